@@ -1,0 +1,10 @@
+namespace Brinelor.Desktop.Workspace;
+
+/// <summary>
+/// Option enums for workspace origin, cut connectors and arrays.
+/// </summary>
+public enum WorkspaceCoordinateOriginMode { PositiveCorner, Centered, Generic }
+public enum WorkspaceCutConnectorType { Plug, Dowel, Snap }
+public enum WorkspaceCutConnectorStyle { Prism, Frustum }
+public enum WorkspaceCutConnectorShape { Triangle, Square, Hexagon, Circle }
+public enum WorkspaceArrayKind { Linear, Circular, Grid }

@@ -1,0 +1,11 @@
+namespace Brinelor.Desktop.Workspace;
+
+public enum WorkspaceColorPartRemapResult
+{
+    /// <summary>
+    /// Reports what a color part remap did, including running out of room.
+    /// </summary>
+    Unchanged,
+    Remapped,
+    CapacityReached
+}

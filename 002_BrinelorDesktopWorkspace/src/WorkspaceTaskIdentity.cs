@@ -1,0 +1,13 @@
+namespace Brinelor.Desktop.Workspace;
+
+/// <summary>
+/// Value equality over all fields, including the project paths and source JSON.
+/// </summary>
+internal sealed record WorkspaceTaskIdentity(
+    string TaskName,
+    string ModelName,
+    string ModelPath,
+    string ProjectPath,
+    string AutomaticProjectPath,
+    string CadSourceJson,
+    bool IsBundledDemo);

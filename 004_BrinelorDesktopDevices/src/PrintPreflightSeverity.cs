@@ -1,0 +1,11 @@
+namespace Brinelor.Desktop.Devices;
+
+/// <summary>
+/// Only Blocking findings stop the print.
+/// </summary>
+public enum PrintPreflightSeverity
+{
+    Information,
+    Warning,
+    Blocking
+}

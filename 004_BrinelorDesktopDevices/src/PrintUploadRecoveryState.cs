@@ -1,0 +1,12 @@
+namespace Brinelor.Desktop.Devices;
+
+/// <summary>
+/// What can be recovered of an earlier upload.
+/// </summary>
+public enum PrintUploadRecoveryState
+{
+    Unsupported,
+    Missing,
+    Complete,
+    Partial
+}

@@ -1,0 +1,10 @@
+namespace Brinelor.Desktop.Devices;
+
+/// <summary>
+/// The physical path used for a local connection.
+/// </summary>
+public enum PrinterLocalConnectionKind
+{
+    Lan,
+    Usb
+}

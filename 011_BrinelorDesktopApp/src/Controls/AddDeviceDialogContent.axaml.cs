@@ -1,0 +1,34 @@
+using System.Linq;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Markup.Xaml;
+using Brinelor.Desktop.App.Services;
+using Brinelor.Desktop.App.Themes.Porcelain.Controls;
+using PpButton = Brinelor.Desktop.App.Themes.Porcelain.Controls.PpButton;
+using PpIconButton = Brinelor.Desktop.App.Themes.Porcelain.Controls.PpIconButton;
+using PpInlineNotice = Brinelor.Desktop.App.Themes.Porcelain.Controls.PpInlineNotice;
+using PpNoticeKind = Brinelor.Desktop.App.Themes.Porcelain.Controls.PpNoticeKind;
+using PpSelectBox = Brinelor.Desktop.App.Themes.Porcelain.Controls.PpSelectBox;
+using PpSelectionList = Brinelor.Desktop.App.Themes.Porcelain.Controls.PpSelectionList;
+using PpTextField = Brinelor.Desktop.App.Themes.Porcelain.Controls.PpTextField;
+
+namespace Brinelor.Desktop.App.Controls
+{
+    /// <summary>
+    /// &quot;Add printer&quot; overlay content&#x2014;tab strip with LAN, USB and Wi-Fi provisioning panes, built from Porcelain Pp* controls.
+    /// </summary>
+    public sealed partial class AddDeviceDialogContent : UserControl
+    {
+        /// <summary>
+        /// The markup is bound at compile time to AddDeviceDialogViewModel, so the DataContext
+        /// handed down from the host must be that type. Visibility follows IsAddDeviceDialogOpen,
+        /// so the instance stays alive while hidden.
+        /// </summary>
+        public AddDeviceDialogContent()
+        {
+            // Loads the markup that holds every pane and binding. Without this call the control
+            // stays empty.
+            InitializeComponent();
+        }
+    }
+}

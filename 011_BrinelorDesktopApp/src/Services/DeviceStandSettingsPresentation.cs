@@ -1,0 +1,274 @@
+namespace Brinelor.Desktop.App.Services;
+
+using TorviNia.Core.Templates;
+
+/// <summary>
+/// Device Stand template settings descriptor.
+/// </summary>
+public static class DeviceStandSettingsPresentation
+{
+    /// <summary>
+    /// Keys in each label dictionary are the stored option values and must match the values the
+    /// template accepts. The Chinese strings are display text only. A stored value with no entry
+    /// here has no label in this panel.
+    /// </summary>
+    private static readonly Dictionary<string, string> UsageLabels =
+        new() { ["phone"] = "手机", ["tablet"] = "限定小平板" };
+
+    private static readonly Dictionary<string, string> OrientLabels =
+        new() { ["portrait"] = "竖放", ["landscape"] = "横放" };
+
+    /// <summary>
+    /// S01, S02 and S03 are option values, not display text. The struct field shows them in 3 rows,
+    /// one option per row.
+    /// </summary>
+    private static readonly Dictionary<string, string> StructLabels =
+        new() { ["S01"] = "轻量三角一体", ["S02"] = "双侧支撑", ["S03"] = "两片插接便携" };
+
+    private static readonly Dictionary<string, string> SizingLabels =
+        new() { ["compact"] = "紧凑", ["wide"] = "宽底支承" };
+
+    /// <summary>
+    /// "desk" measures the angle from the tabletop and "vert" measures it from vertical. This
+    /// choice drives the mirror on the "ang" field below.
+    /// </summary>
+    private static readonly Dictionary<string, string> AngleLabels =
+        new() { ["desk"] = "α 与桌面", ["vert"] = "β 相对竖直" };
+
+    /// <summary>
+    /// Shared by DbMode and liftMode. In "auto" the paired value is presumably derived, and in
+    /// "manual" it is entered by hand. Both pairs give their numeric field two decimal places.
+    /// </summary>
+    private static readonly Dictionary<string, string> ModeLabels =
+        new() { ["auto"] = "自动", ["manual"] = "手动" };
+
+    private static readonly Dictionary<string, string> EdgeLabels =
+        new() { ["bottom"] = "下边", ["top"] = "上边", ["left"] = "左边", ["right"] = "右边" };
+
+    private static readonly Dictionary<string, string> ExitLabels =
+        new() { ["front"] = "向前", ["back"] = "向后" };
+
+    public static TemplateSettingsPresentation Definition { get; } = new(
+        "Design.DeviceStand",
+        new[]
+        {
+            new TemplateSettingsTab(
+                "device",
+                "设备与姿态",
+                new[]
+                {
+                    new TemplateSettingsGroup("issues-device", "需要处理", Array.Empty<TemplateSettingsField>(), false, "issues", true),
+                    new TemplateSettingsGroup(
+                        "usage",
+                        "用途与放置方向",
+                        new[]
+                        {
+                            new TemplateSettingsField("usage", TemplateSettingsEditor.GraphicChoice, 2, labels: UsageLabels),
+                            new TemplateSettingsField("orient", TemplateSettingsEditor.GraphicChoice, 2, labels: OrientLabels),
+                        },
+                        note: "usage-note"),
+                    new TemplateSettingsGroup(
+                        "device-size",
+                        "参考设备（不打印）",
+                        new[]
+                        {
+                            new TemplateSettingsField("dW", steps: 4, integer: false),
+                            new TemplateSettingsField("dH", steps: 4, integer: false),
+                            new TemplateSettingsField("dT", steps: 4, integer: false),
+                        },
+                        note: "device-figure"),
+                    new TemplateSettingsGroup(
+                        "angle",
+                        "角度",
+                        new[]
+                        {
+                            new TemplateSettingsField("angMode", labels: AngleLabels),
+                            new TemplateSettingsField(
+                                "ang",
+                                integer: false,
+                                decimalPlaces: 2,
+                                mirror: new TemplateFieldMirror("angMode", "vert", 90d, "DeviceStand.Ui.Beta")),
+                        },
+                        note: "angle-figure"),
+                    new TemplateSettingsGroup("fit", "设备容纳", new TemplateSettingsField[] { new("gap", steps: 4, integer: false) }, note: "fit-note"),
+                    new TemplateSettingsGroup(
+                        "screen",
+                        "有效屏幕区（选填）",
+                        new[]
+                        {
+                            new TemplateSettingsField("scr.on"),
+                            new TemplateSettingsField("scr.b", steps: 4, integer: false),
+                            new TemplateSettingsField("scr.t", steps: 4, integer: false),
+                            new TemplateSettingsField("scr.s", steps: 4, integer: false),
+                        },
+                        note: "screen-note"),
+                    new TemplateSettingsGroup(
+                        "cam",
+                        "背面凸起 / 接触禁区（选填）",
+                        new[]
+                        {
+                            new TemplateSettingsField("cam.on"),
+                            new TemplateSettingsField("cam.x", steps: 4, integer: false),
+                            new TemplateSettingsField("cam.y", steps: 4, integer: false),
+                            new TemplateSettingsField("cam.w", steps: 4, integer: false),
+                            new TemplateSettingsField("cam.h", steps: 4, integer: false),
+                            new TemplateSettingsField("cam.p", steps: 4, integer: false),
+                        },
+                        note: "cam-note"),
+                    new TemplateSettingsGroup(
+                        "more",
+                        "更多：外形圆角与质量",
+                        new[] { new TemplateSettingsField("dR", steps: 4, integer: false), new TemplateSettingsField("dM", steps: 4, integer: false) },
+                        defaultExpanded: true),
+                }),
+            new TemplateSettingsTab(
+                "stand",
+                "支架与支撑",
+                new[]
+                {
+                    new TemplateSettingsGroup("issues-stand", "需要处理", Array.Empty<TemplateSettingsField>(), false, "issues", true),
+                    new TemplateSettingsGroup(
+                        "struct",
+                        "结构",
+                        new[] { new TemplateSettingsField("struct", TemplateSettingsEditor.GraphicChoice, rows: 3, labels: StructLabels) },
+                        note: "struct-note"),
+                    new TemplateSettingsGroup(
+                        "sizing",
+                        "支承规格",
+                        new[] { new TemplateSettingsField("sizing", TemplateSettingsEditor.GraphicChoice, 2, labels: SizingLabels) }
+                            .Concat(DeviceStandTemplateDefinition.SizingKeys
+                                .Select(k => new TemplateSettingsField(DeviceStandTemplateDefinition.ManualId(k), steps: 4, integer: false, manualOnly: true)))
+                            .ToArray(),
+                        note: "sizing-note"),
+                    new TemplateSettingsGroup(
+                        "base",
+                        "底座",
+                        new[]
+                        {
+                            new TemplateSettingsField("Ws", steps: 4, integer: false),
+                            new TemplateSettingsField("cc", steps: 4, integer: false),
+                            new TemplateSettingsField("ws2", steps: 4, integer: false),
+                            new TemplateSettingsField("DbMode", labels: ModeLabels),
+                            new TemplateSettingsField("Db", steps: 4, integer: false, decimalPlaces: 2),
+                            new TemplateSettingsField("mr", steps: 4, integer: false),
+                            new TemplateSettingsField("mf", steps: 4, integer: false),
+                            new TemplateSettingsField("tb", steps: 4, integer: false),
+                            new TemplateSettingsField("rb", steps: 4, integer: false),
+                        },
+                        note: "base-derived"),
+                    new TemplateSettingsGroup(
+                        "support",
+                        "承托、托台与前挡",
+                        new[]
+                        {
+                            new TemplateSettingsField("Ls", steps: 4, integer: false),
+                            new TemplateSettingsField("ts", steps: 4, integer: false),
+                            new TemplateSettingsField("tl", steps: 4, integer: false),
+                            new TemplateSettingsField("hl", steps: 4, integer: false),
+                            new TemplateSettingsField("tlip", steps: 4, integer: false),
+                            new TemplateSettingsField("liftMode", labels: ModeLabels),
+                            new TemplateSettingsField("lift", steps: 4, integer: false, decimalPlaces: 2),
+                        },
+                        note: "support-figure"),
+                    new TemplateSettingsGroup(
+                        "strut",
+                        "后撑与横梁",
+                        new[]
+                        {
+                            new TemplateSettingsField("tr", steps: 4, integer: false),
+                            new TemplateSettingsField("ra", steps: 4, integer: false),
+                            new TemplateSettingsField("tx", steps: 4, integer: false),
+                        },
+                        note: "strut-note"),
+                    new TemplateSettingsGroup(
+                        "joint",
+                        "插接（两片配合）",
+                        new[]
+                        {
+                            new TemplateSettingsField("tp", steps: 4, integer: false),
+                            new TemplateSettingsField("dj", steps: 4, integer: false),
+                            new TemplateSettingsField("Lins", steps: 4, integer: false),
+                            new TemplateSettingsField("eEnd", steps: 4, integer: false),
+                            new TemplateSettingsField("wt", steps: 4, integer: false),
+                            new TemplateSettingsField("ct", steps: 4, integer: false),
+                            new TemplateSettingsField("dx", steps: 4, integer: false),
+                            new TemplateSettingsField("wb", steps: 4, integer: false),
+                            new TemplateSettingsField("bh", steps: 4, integer: false),
+                        },
+                        note: "joint-figure"),
+                    new TemplateSettingsGroup("insert", "装入轨迹与观察", Array.Empty<TemplateSettingsField>(), note: "insert-figure"),
+                    new TemplateSettingsGroup(
+                        "pads",
+                        "脚垫槽与另备脚垫（选填）",
+                        new[]
+                        {
+                            new TemplateSettingsField("pad.on"),
+                            new TemplateSettingsField("pad.d", steps: 4, integer: false),
+                            new TemplateSettingsField("pad.s", steps: 4, integer: false),
+                            new TemplateSettingsField("pad.t", steps: 4, integer: false),
+                            new TemplateSettingsField("pad.m", steps: 4, integer: false),
+                            new TemplateSettingsField("pad.use"),
+                        },
+                        note: "pad-figure"),
+                    new TemplateSettingsGroup("summary", "成品摘要", Array.Empty<TemplateSettingsField>(), false, "summary", true),
+                }),
+            new TemplateSettingsTab(
+                "charging",
+                "充电与细节",
+                new[]
+                {
+                    new TemplateSettingsGroup("issues-charging", "需要处理", Array.Empty<TemplateSettingsField>(), false, "issues", true),
+                    new TemplateSettingsGroup(
+                        "charge",
+                        "边充边用与端口",
+                        new[]
+                        {
+                            new TemplateSettingsField("chg.on"),
+                            new TemplateSettingsField("chg.edge", labels: EdgeLabels),
+                            new TemplateSettingsField("chg.pos", steps: 4, integer: false),
+                        },
+                        note: "port-note"),
+                    new TemplateSettingsGroup(
+                        "plug",
+                        "接头包络",
+                        new[]
+                        {
+                            new TemplateSettingsField("chg.w", steps: 4, integer: false),
+                            new TemplateSettingsField("chg.t", steps: 4, integer: false),
+                            new TemplateSettingsField("chg.L", steps: 4, integer: false),
+                            new TemplateSettingsField("chg.s", steps: 4, integer: false),
+                            new TemplateSettingsField("chg.d", steps: 4, integer: false),
+                        },
+                        note: "plug-note"),
+                    new TemplateSettingsGroup(
+                        "boot",
+                        "护套与弯曲包络（候选）",
+                        new[]
+                        {
+                            new TemplateSettingsField("chg.bootOn"),
+                            new TemplateSettingsField("chg.bL", steps: 4, integer: false),
+                            new TemplateSettingsField("chg.bD", steps: 4, integer: false),
+                            new TemplateSettingsField("chg.bR", steps: 4, integer: false),
+                        }),
+                    new TemplateSettingsGroup(
+                        "channel",
+                        "通道与出线",
+                        new[]
+                        {
+                            new TemplateSettingsField("chg.exit", labels: ExitLabels),
+                            new TemplateSettingsField("chg.chc", steps: 4, integer: false),
+                            new TemplateSettingsField("chg.desk", steps: 4, integer: false),
+                        },
+                        note: "charge-figure"),
+                    new TemplateSettingsGroup("summary-charging", "成品摘要", Array.Empty<TemplateSettingsField>(), false, "summary", true),
+                }),
+        });
+
+    /// <summary>
+    /// Maps a selected part's role to the tab that opens first. Only "plate" and "base" open the
+    /// "stand" tab. Any other role, including an empty or unrecognised one, falls back to "device".
+    /// The result must match one of the tab ids declared in Definition ("device", "stand" or
+    /// "charging"), so renaming a tab means updating this mapping too.
+    /// </summary>
+    public static string DefaultTab(string role) => role is "plate" or "base" ? "stand" : "device";
+}

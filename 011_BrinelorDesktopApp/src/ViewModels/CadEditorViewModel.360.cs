@@ -1,0 +1,584 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
+using Avalonia.Input;
+using Avalonia.Media;
+using Avalonia.Controls;
+using Avalonia.VisualTree;
+using Clipper2Lib;
+using Brinelor.Desktop.Cad;
+using Brinelor.Desktop.Accounts;
+using Brinelor.Desktop.App.Services;
+using Brinelor.Desktop.App.Views;
+using Brinelor.Desktop.Jobs;
+using Brinelor.Desktop.Localization;
+using Brinelor.Desktop.Resources;
+using Brinelor.Desktop.Slicing;
+using Brinelor.Desktop.Workspace;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using TorviNia.Core.Models;
+using TorviNia.Core.Templates;
+using TorviNia.Core.Units;
+using TorviNia.Geometry.Text.Stroke;
+using TorviNia.Geometry.Operations;
+using TorviNia.Importing;
+using Telrabex.SharpEngine.AvaloniaUI;
+using Telrabex.SharpEngine.Cameras;
+using Telrabex.SharpEngine.Common;
+using Telrabex.SharpEngine.Core;
+using Telrabex.SharpEngine.Materials;
+using Telrabex.SharpEngine.Meshes;
+using Telrabex.SharpEngine.SceneNodes;
+using Telrabex.SharpEngine.Utilities;
+using Telrabex.SharpEngine.Vulkan;
+using System.Linq;
+using System.Numerics;
+using System.Windows.Input;
+using System.Xml.Linq;
+using SkiaSharp;
+
+namespace Brinelor.Desktop.App.ViewModels;
+
+public sealed partial class CadEditorViewModel
+{
+    private void SplitCollarDraftChanged(object? sender, (string Field, bool Commit, string Raw) draft)
+    {
+        var edit = _sclEdit;
+        if (_sclUpdating || edit is null) return;
+        if (draft.Commit)
+        {
+            // A field that already has a deferral waiting only gets its raw text replaced, so the
+            // waiting task applies the latest value and no second task starts.
+            if (_sclDeferredDrafts.ContainsKey(draft.Field)) _sclDeferredDrafts[draft.Field] = draft.Raw;
+            else if (edit.IsApplied && !edit.DraftErrors.ContainsKey(draft.Field) && SplitCollarStepPending(edit, SplitCollarValues()))
+            {
+                _sclDeferredDrafts[draft.Field] = draft.Raw;
+                // This is fire-and-forget. The task waits for the commit or rebuild to finish,
+                // then takes the draft out of _sclDeferredDrafts.
+                _ = DeferSplitCollarDraftAsync(edit, draft.Field);
+            }
+            else
+            {
+                edit.ChangeDraft(draft.Field, draft.Raw);
+                // Applying a raw draft cancels any debounced build, so that build cannot start
+                // from values this draft has just replaced.
+                _sclDelay?.Cancel();
+                if (_sclPanel is not null) _sclPanel.IsBuilding = false;
+                ShowSplitCollarLastValidForRawInput(edit);
+            }
+        }
+        else if (!_sclDeferredDrafts.Remove(draft.Field) && edit.DraftErrors.ContainsKey(draft.Field))
+        {
+            edit.ResolveDraft(draft.Field);
+            // If the resolved values match the committed instance and it can be restored, no
+            // rebuild is scheduled. Any other case falls through to a debounced build.
+            if (!edit.IsApplied || edit.Committed is not { } committed ||
+                !SplitCollarSameInput(SplitCollarValues(), committed) || !edit.TryRestoreCommitted())
+                ScheduleSplitCollarBuild();
+            RefreshViewportDimensions();
+            SchedulePreviewRefresh(immediate: true);
+        }
+        UpdateSplitCollarEligibility();
+        RefreshSplitCollarPanel();
+        RefreshObjectTree();
+    }
+
+    private async Task DeferSplitCollarDraftAsync(
+        TemplateEditSession<CadPartSetTemplateInstance> edit, string field)
+    {
+        while (_sclCommitting || _sclRebuilding) await Task.Delay(25);
+        // After the wait, nothing is applied if the edit session was replaced, the field gained an
+        // error, or the draft was removed meanwhile by a non-commit edit or by
+        // DropSplitCollarPendingSteps.
+        if (!ReferenceEquals(edit, _sclEdit) || edit.DraftErrors.ContainsKey(field) ||
+            !_sclDeferredDrafts.Remove(field, out var raw)) return;
+        edit.ChangeDraft(field, raw);
+        _sclDelay?.Cancel();
+        if (_sclPanel is not null) _sclPanel.IsBuilding = false;
+        ShowSplitCollarLastValidForRawInput(edit);
+        UpdateSplitCollarEligibility();
+        RefreshSplitCollarPanel();
+        RefreshObjectTree();
+        RefreshViewportDimensions();
+        SchedulePreviewRefresh(immediate: true);
+    }
+
+    private void ShowSplitCollarLastValidForRawInput(TemplateEditSession<CadPartSetTemplateInstance> edit)
+    {
+        // Calls for an edit session that is no longer current are ignored.
+        if (!ReferenceEquals(edit, _sclEdit)) return;
+        // Clearing the diagnostic makes the view return to the last valid result while the raw
+        // input is invalid.
+        if (_sclDiagnostic is not null)
+        {
+            _sclDiagnostic = null;
+            NormalizeSplitCollarView();
+        }
+        RefreshViewportDimensions();
+        SchedulePreviewRefresh(immediate: true);
+    }
+
+    private void SplitCollarEditEnded(object? sender, EventArgs args)
+    {
+        var edit = _sclEdit;
+        if (edit is null) return;
+        // A rebuild starts only with no draft errors and a Clean or Building state. EndEdit runs
+        // right after the rebuild is started, without waiting for it.
+        if (edit.DraftErrors.Count == 0 && edit.State is TemplateEditState.Clean or TemplateEditState.Building)
+            _ = RebuildSplitCollarAsync();
+        edit.EndEdit();
+    }
+
+    private void ScheduleSplitCollarBuild()
+    {
+        // Each schedule cancels and replaces the previous token. Only the last change inside the
+        // delay window reaches RebuildSplitCollarAsync.
+        _sclDelay?.Cancel();
+        _sclDelay?.Dispose();
+        _sclDelay = new CancellationTokenSource();
+        _sclPanel?.RefreshResolution();
+        if (_sclPanel is { } status)
+            SclStatus(status, status.Resolution.IsValid
+                ? "Design.SplitCollar.Host.Waiting" : "Template.Host.ConflictKept");
+        UpdateSplitCollarEligibility();
+        RefreshSplitCollarPanel();
+        RefreshViewportDimensions();
+        _ = DelayedSplitCollarBuildAsync(_sclDelay.Token);
+    }
+
+    private async Task DelayedSplitCollarBuildAsync(CancellationToken token)
+    {
+        try
+        {
+            // This is a 400 ms debounce. Cancelling the token during the delay ends the task
+            // quietly through the filtered catch below.
+            await Task.Delay(400, token);
+            await RebuildSplitCollarAsync();
+        }
+        catch (OperationCanceledException) when (token.IsCancellationRequested) { }
+    }
+
+    private bool NeedsSplitCollarPriorCommit(TemplateEditSession<CadPartSetTemplateInstance> edit,
+        IReadOnlyDictionary<string, TemplateParameterValue> prior)
+    {
+        // No prior commit is needed when the part is not applied, has draft errors, has no
+        // committed instance, or the prior values mean the same as the committed ones.
+        if (!edit.IsApplied || edit.DraftErrors.Count > 0 || edit.Committed is not { } committed ||
+            SplitCollarSameInput(prior, committed)) return false;
+        // A missing cached evaluation counts as completable. Only a known CanComplete of false
+        // suppresses the prior commit.
+        return SplitCollarCachedEvaluation(prior) is not { CanComplete: false };
+    }
+
+    private static bool SplitCollarSameInput(
+        IReadOnlyDictionary<string, TemplateParameterValue> values,
+        CadPartSetTemplateInstance committed)
+    {
+        // A committed instance with no stored table is compared through
+        // SplitCollarMemberTable.Empty, so both sides are written with the same table before the
+        // semantic comparison.
+        var table = SplitCollarMemberTables.Read(committed.Parameters).Table ?? SplitCollarMemberTable.Empty;
+        return SplitCollarParameterResolver.SameSemantics(SplitCollarMemberTables.Write(values, table),
+            committed.Parameters);
+    }
+
+    private async Task RebuildSplitCollarAsync(
+        IReadOnlyDictionary<string, TemplateParameterValue>? input = null, string? migration = null)
+    {
+        // The build needs a device and both renderers. Without them the call returns before
+        // _sclRebuilding is set, so deferred drafts are not held.
+        if (!CanBuildSplitCollar || _device is null || _renderD is null || _renderS is null) return;
+        // While this is true, DeferSplitCollarDraftAsync keeps polling. The finally block always
+        // clears it, including on failure or early return.
+        _sclRebuilding = true;
+        var edit = _sclEdit!;
+        var values = input ?? SplitCollarValues();
+        // The ticket binds this build to the hash of the values it used. TryAccept rejects it if
+        // the session moved on.
+        var ticket = edit.BeginBuild(CadTemplateInstance.Hash(values)).Ticket;
+        UpdateSplitCollarEligibility();
+        RefreshSplitCollarPanel();
+        try
+        {
+            // The clone is only used to resolve a migration context when no stored context exists.
+            var base_ = _session.CloneForCandidate();
+            var previous = ticket.Instance;
+            // Member-body parameters are full-rebuilt too, so one Session owns file change and commit together.
+            var candidate = await _session.PrepareSplitCollarAsync(
+                new SplitCollarUpdate(
+                    (CadPartSetTemplateInstance)ticket.Instance.WithParameters(values, previous.ResultVersion, previous),
+                    values, ticket.Revision)
+                { SuiteName = _sclName, MemberNames = SplitCollarMemberNames(values), Origin = _sclOrigin,
+                    Migration = migration is null ? null
+                        : (_sclMigrationContext ?? SplitCollarMigrationContext.Resolve(base_, previous.Outputs, migration)),
+                    PreviewMembers = _sclMembers, EditSession = _sclEditSession }, default);
+            // A result that arrives after the session was replaced, or after it became applied, is
+            // dropped without touching the preview.
+            if (!ReferenceEquals(edit, _sclEdit) || edit.IsApplied) return;
+            if (!edit.TryAccept(ticket, candidate.Instance, true, new TemplateResultCapabilities(true, true))) return;
+            _sclCandidate = candidate; _sclResult = candidate.Instance; _sclTicket = ticket;
+            _sclMembers = candidate.Members; _session.ShowPartSetPreview(candidate.Instance, candidate.Document);
+        }
+        catch (Exception full)
+        {
+            // Failures from a replaced session are ignored, so they do not overwrite the current
+            // panel status.
+            if (!ReferenceEquals(edit, _sclEdit)) return;
+            // Viewport fallback also fills PreviewMembers with bounded real-member meshes, even with no
+            // table stock. One table read prevents build order from changing every side effect.
+            var fallback = SplitCollarValuesAndCommitted();
+            var table = fallback.Table ?? SplitCollarMemberTable.Empty;
+            // A diagnostic model is built only when the table has dormant print members or at
+            // least one enabled part. Otherwise the view keeps its current state.
+            if (table.DormantPrint.Count > 0 || table.Parts.Any(p => p.Enabled))
+            {
+                _sclDiagnostic = SplitCollarDiagnosticModel(fallback.Parameters, table, ticket.Revision);
+                if (_sclDiagnostic is not null) NormalizeSplitCollarView();
+            }
+            if (_sclPanel is { } generation) { generation.IsBuilding = false; generation.SetFailureStatus(full, true); }
+            RefreshViewportDimensions(); SchedulePreviewRefresh(immediate: true); RefreshDeskPlateItemCard(); return;
+        }
+        finally { _sclRebuilding = false; }
+        // The preview is published only while the part is still unapplied. _sclPriorInput records
+        // the values this preview stands for.
+        if (edit.IsApplied) return;
+        _sclPriorInput = SplitCollarValues();
+        await PublishSplitCollarPreviewAsync(edit, ticket, migration);
+    }
+
+    private void RetrySplitCollarAfterReload(
+        TemplateEditSession<CadPartSetTemplateInstance> edit, TemplateBuildTicket ticket)
+    {
+        // A retry happens only for the same session and the same revision, so a newer edit is
+        // never rolled back by an old stale-result error.
+        if (!ReferenceEquals(edit, _sclEdit) || edit.Revision != ticket.Revision) return;
+        edit.Invalidate(); if (_sclPanel is not null) _sclPanel.IsBuilding = false; ScheduleSplitCollarBuild();
+    }
+
+    internal static IReadOnlyDictionary<string, CadMeshData>? SplitCollarDiagnosticMeshes(
+        TorviNia.Geometry.Templates.SplitCollar.SplitCollarEvaluation model,
+        System.Threading.CancellationToken token)
+    {
+        try
+        {
+            var placement = TorviNia.Geometry.Templates.SplitCollar.SplitCollarGenerator.Placement(model);
+            // Keys are compared ordinally, matching the role lookups elsewhere.
+            return model.Members.ToDictionary(r => r, r =>
+                TorviNia.Geometry.Templates.DeskPlate.DeskPlateGeometryKit.Transform(
+                    TorviNia.Geometry.Templates.SplitCollar.SplitCollarGenerator.BuildMember(model, r, token),
+                    placement),
+                StringComparer.Ordinal);
+        }
+        catch (Exception e) when (e is TorviNia.Geometry.Templates.SplitCollar.SplitCollarGenerationException
+            or InvalidOperationException or ArgumentException)
+        {
+            // Null means no diagnostic meshes. Only generation, invalid-operation and argument
+            // failures are absorbed; other exceptions propagate.
+            return null;
+        }
+    }
+
+    private void CommitSplitCollarCandidate(SplitCollarCandidate candidate, TemplateBuildTicket ticket,
+        CadPartSetTemplateInstance? previous, bool migrationConfirmed = false)
+    {
+        // This blocks deferred drafts until the commit has finished. The finally block also
+        // records the document that was observed after the commit.
+        _sclCommitting = true;
+        try
+        {
+            var committed = candidate.Instance;
+            var separated = previous is not null && SplitCollarSeparateStep(previous.Parameters, committed.Parameters);
+            var version = previous is not null && previous.GeneratorVersion != committed.GeneratorVersion;
+            _session.CommitSplitCollar(candidate, _sclEdit!.Revision,
+                () => _sclEdit?.CanUseCurrentResult ?? false,
+                (separated || version || migrationConfirmed) ? null : ticket.EditIdentity,
+                _sclEditSession);
+            _sclEdit!.ConfirmCommitted(committed); _sclResultVersion = committed.ResultVersion;
+            _sclItemIds = committed.Outputs.ToDictionary(o => o.Role, o => o.ItemId, StringComparer.Ordinal);
+            _sclMembersNote = previous is null ? null : SplitCollarMembersNote(previous, committed);
+            // The version base moves only on a first commit or a separate step. Ordinary steps
+            // keep comparing against the older base.
+            if (previous is null || separated || version || migrationConfirmed) _sclVersionBase = committed;
+        }
+        finally { _sclObservedDocument = _session.Document; _sclCommitting = false; }
+        RefreshDeskPlateItemCard();
+    }
+
+    internal static bool SplitCollarSeparateStep(
+        IReadOnlyDictionary<string, TemplateParameterValue> before,
+        IReadOnlyDictionary<string, TemplateParameterValue> after)
+    {
+        // Keys missing on either side read as null. A switch field that appears or disappears
+        // therefore counts as a separate step.
+        return SplitCollarSwitchFields.Any(k => !Equals(
+            before.GetValueOrDefault(k), after.GetValueOrDefault(k)));
+    }
+
+    private CadPartSetTemplateInstance? SplitCollarVersionBaseFor(CadPartSetTemplateInstance? previous,
+        IReadOnlyDictionary<string, TemplateParameterValue> values, string? migration)
+    {
+        // A base is only valid for the same instance with no migration. Any switch-field change
+        // also drops it.
+        if (previous is null || migration is not null || _sclVersionBase is not { } base_ || base_.InstanceId != previous.InstanceId)
+            return null;
+        return SplitCollarSeparateStep(previous.Parameters, values) ? null : base_;
+    }
+
+    internal static Func<string> SplitCollarMembersNote(CadPartSetTemplateInstance before,
+        CadPartSetTemplateInstance after)
+    {
+        var parts = new List<Func<string>>();
+        // Roles listed as dormant in the previous table are reported as restored rather than
+        // added.
+        var dormant = SplitCollarMemberTables.Read(before.Parameters).Table?.DormantPrint
+            ?? new Dictionary<string, SplitCollarDormantPrintMember>(StringComparer.Ordinal);
+        foreach (var output in after.Outputs)
+        {
+            var old = before.Output(output.Role); var role = SplitCollarRoleName(output.Role);
+            // A missing revision counts as 1, both here and for the old output below.
+            var revision = output.Revision ?? 1;
+            var number = SplitCollarParameterResolver.ShortId(output.ItemId);
+            if (old is null)
+            {
+                if (dormant.ContainsKey(output.Role))
+                    parts.Add(() => SclF("Design.SplitCollar.Host.Member.Restored", role, number, revision));
+                else parts.Add(() => SclF("Design.SplitCollar.Host.Member.Added", role, number, revision));
+            }
+            else if (!(old.GeometryFingerprint is { } og && output.GeometryFingerprint is { } nu
+                    ? og == nu : old.MeshFingerprint == output.MeshFingerprint))
+                parts.Add(() => SclF("Design.SplitCollar.Host.Member.Changed", role, revision));
+            else if (revision > (old.Revision ?? 1))
+                parts.Add(() => SclF("Design.SplitCollar.Host.Member.IdentityOnly", role, revision));
+        }
+        // Roles present before but absent after are reported as dormant.
+        foreach (var output in before.Outputs.Where(o => after.Output(o.Role) is null))
+        {
+            var role = SplitCollarRoleName(output.Role);
+            var number = SplitCollarParameterResolver.ShortId(output.ItemId);
+            parts.Add(() => SclF("Design.SplitCollar.Host.Member.Dormant", role, number));
+        }
+        var version = after.ResultVersion;
+        // The note is returned as a function, so the text is localized when it is shown rather
+        // than when it is committed.
+        return () => parts.Count == 0 ? SclF("Design.SplitCollar.Host.Member.Same", version)
+            : string.Join(SclT("Design.SplitCollar.Arg.ClauseSeparator"), parts.Select(p => p()));
+    }
+
+    private async Task ApplySplitCollarFromPanelAsync()
+    {
+        // Applying needs a usable current result and a candidate that is still current for the
+        // session.
+        if (_sclEdit is not { CanUseCurrentResult: true } edit || !await RefreshSplitCollarPreviewCandidateAsync(edit)) return;
+        ApplySplitCollar();
+    }
+
+    internal async Task<bool> RefreshSplitCollarPreviewCandidateAsync(
+        TemplateEditSession<CadPartSetTemplateInstance> edit)
+    {
+        if (!ReferenceEquals(edit, _sclEdit)) return false;
+        // An applied session, or a shown candidate that is still current, needs no new
+        // preparation.
+        if (edit.IsApplied || (_sclCandidate is { } shown && _session.IsSplitCollarCandidateCurrent(shown))) return true;
+        if (_sclResult is not { } rr || !edit.CanUseCurrentResult) return false;
+        try
+        {
+            var values = SplitCollarValues();
+            var candidate = await _session.PrepareSplitCollarAsync(new SplitCollarUpdate(edit.InstanceId,
+                values, edit.Revision) { SuiteName = _sclName, MemberNames = SplitCollarMemberNames(values),
+                Origin = _sclOrigin, PreviewMembers = _sclMembers, EditSession = _sclEditSession });
+            if (!ReferenceEquals(edit, _sclEdit) || edit.IsApplied || !edit.CanUseCurrentResult) return false;
+            if (_sclCandidate is { } p && _session.IsSplitCollarCandidateCurrent(p)) return true;
+            // The rebuilt candidate is kept only if _sclResult did not change during the await and
+            // the candidate has a document and is current.
+            if (!ReferenceEquals(rr, _sclResult) || candidate.Document is null
+                || !_session.IsSplitCollarCandidateCurrent(candidate)) return false;
+            // A fresh ticket is taken so TryAccept ties the new candidate to the current revision.
+            var ticket = edit.BeginBuild(CadTemplateInstance.Hash(values)).Ticket;
+            if (!edit.TryAccept(ticket, candidate.Instance, true, new TemplateResultCapabilities(true, true))) return false;
+            _sclCandidate = candidate; _sclResult = candidate.Instance; _sclTicket = ticket;
+            _sclMembers = candidate.Members;
+            _session.ShowPartSetPreview(candidate.Instance, candidate.Document);
+            return true;
+        }
+        catch (Exception failure) when (failure is InvalidOperationException or InvalidDataException)
+        {
+            if (ReferenceEquals(edit, _sclEdit) && _sclPanel is { } p) p.SetFailureStatus(failure, true);
+        }
+        return false;
+    }
+
+    private void ApplySplitCollar()
+    {
+        // Apply goes ahead only when the edit's current result is exactly the shown candidate
+        // instance.
+        if (_sclCandidate is not { } candidate || _sclTicket is null || _sclEdit is not { } edit ||
+            edit.RequireCurrentResult() is not { } current || !ReferenceEquals(current, candidate.Instance)) return;
+        try { CommitSplitCollarCandidate(candidate, _sclTicket, null); }
+        catch (SplitCollarStaleResultException) { RetrySplitCollarAfterReload(edit, _sclTicket); return; }
+        catch (PartSetBlockedException blocked)
+        {
+            if (_sclPanel is { } p) p.SetLocalizedStatus(() => PartSetBlockText(
+                SplitCollarArgumentText(blocked.Message), blocked.Code)); return;
+        }
+        // If the commit returned but the session did not become applied, the panel stays
+        // unapplied.
+        if (!edit.IsApplied) return;
+        _sclPanel!.IsApplied = true;
+        edit.EndEdit();
+        if (current.Outputs.Count > 0) SelectDesignItems([current.Outputs[0].ItemId]);
+        UpdateSplitCollarEligibility(); RefreshSplitCollarPanel(); RefreshViewportDimensions();
+    }
+
+    private void DropSplitCollarPendingSteps()
+    {
+        // Bumping the generation marks queued work from before the drop as outdated.
+        _sclQueueGeneration++;
+        _sclQueuedSteps.Clear(); _sclStepQueue = null; _sclLastStepStructural = false;
+        var drafts = _sclDeferredDrafts.Keys.ToArray();
+        _sclDeferredDrafts.Clear();
+        if (drafts.Length == 0 || _sclPanel is not { } panel) return;
+        // This suppresses the draft-changed events that discarding a field raises.
+        _sclUpdating = true;
+        try { foreach (var field in drafts) DiscardSplitCollarFieldDraft(panel, field); }
+        finally { _sclUpdating = false; }
+    }
+
+    public void RevertSplitCollarToCommitted()
+    {
+        if (_sclEdit?.Committed is not { } committed || _sclPanel is null) return;
+        DropSplitCollarPendingSteps();
+        ReloadSplitCollarFrom(committed, "Template.Host.DraftDiscarded");
+        RefreshObjectTree();
+    }
+
+    private void DiscardSplitCollarDraft()
+    {
+        if (_sclEdit is { Committed: not null }) RevertSplitCollarToCommitted(); else CloseSplitCollar();
+    }
+
+    private void ReloadSplitCollarFrom(CadPartSetTemplateInstance instance, string statusResourceKey)
+    {
+        if (_sclEdit is not { } edit || _sclPanel is not { } panel) return;
+        _sclDelay?.Cancel();
+        // The order matters here. Values are set, draft errors are cleared, and then a build of
+        // the committed instance is accepted and confirmed, so the session ends clean without
+        // running the generator.
+        edit.Invalidate();
+        SetSplitCollarWholeValues(instance.Parameters);
+        _sclUpdating = true;
+        try { foreach (var field in edit.DraftErrors.Keys.ToArray())
+        { edit.ResolveDraft(field); DiscardSplitCollarFieldDraft(panel, field); } }
+        finally { _sclUpdating = false; }
+        var ticket = edit.BeginBuild(instance.InputFingerprint).Ticket;
+        edit.TryAccept(ticket, instance, true, new TemplateResultCapabilities(true, true));
+        edit.ConfirmCommitted(instance);
+        _sclResult = instance;
+        _sclResultVersion = instance.ResultVersion;
+        _sclItemIds = instance.Outputs.ToDictionary(o => o.Role, o => o.ItemId, StringComparer.Ordinal);
+        // A selected role that no longer exists among the outputs is cleared.
+        if (_sclSelectedRole is not null && !_sclItemIds.ContainsKey(_sclSelectedRole)) _sclSelectedRole = null;
+        _sclCandidate = null;
+        _sclTicket = null;
+        _sclBlocked = null;
+        _sclFailure = null;
+        _sclDiagnostic = null;
+        _sclAwait = null;
+        _sclLockBlock = null;
+        _sclPriorInput = SplitCollarValues();
+        NormalizeSplitCollarView();
+        panel.IsApplied = true;
+        panel.IsBuilding = false;
+        panel.ShowDiscardDraft = false;
+        SclStatus(panel, statusResourceKey, instance.ResultVersion);
+        panel.RefreshResolution();
+        panel.ClearGenerationIssues();
+        UpdateSplitCollarEligibility();
+        RefreshSplitCollarPanel();
+        RefreshViewportDimensions();
+    }
+
+    private string? SplitCollarReadinessReason(Guid instanceId)
+    {
+        var edit = _sclEdit;
+        if (edit is null || edit.InstanceId != instanceId) return null;
+        if (!edit.CanOutput) return CadTexts.Format("Template.Host.NotReadyReason", _sclName);
+        return null;
+    }
+
+    private async Task<bool> ConfirmSplitCollarDraftBeforeHistoryAsync(bool undo)
+    {
+        // The prompt appears only when an applied part cannot output and has a committed state to
+        // fall back to.
+        if (_sclEdit is { IsApplied: true, CanOutput: false } edit && edit.Committed is not null && _sclPanel is not null)
+        {
+            StopSplitCollarBuildForAsk(edit);
+            var choice = await AskSplitCollarAsync(SclT("Design.SplitCollar.PendingTitle"),
+                CadTexts.Format(undo ? "Template.Host.HistoryBody.Undo" : "Template.Host.HistoryBody.Redo", _sclName, edit.Committed.ResultVersion), "continue",
+                CadTexts["Template.Host.ContinueFix"],
+                (undo ? "discard-undo" : "discard-redo", CadTexts[undo ? "Template.Host.HistoryDiscard.Undo" : "Template.Host.HistoryDiscard.Redo"], "danger"));
+            // Any answer other than a discard choice cancels the undo or redo. A session replaced
+            // while the dialog was open cancels it too.
+            if ((choice != "discard-undo" && choice != "discard-redo") || !ReferenceEquals(edit, _sclEdit)) return false;
+            RevertSplitCollarToCommitted();
+        }
+        return true;
+    }
+
+    private async Task DuplicateSplitCollarAsync()
+    {
+        if (_sclEdit?.Committed is not { } inst || _sclResult is null) return;
+        var dir = _vm.ProjectParentDirectory; if (dir is null) return;
+        try
+        {
+            // Save/Duplicate follow the candidate result. `duplicate_suite` is the only deduped axis.
+            var values = SplitCollarValues();
+            var prepared = await _session.PrepareSplitCollarAsync(new SplitCollarUpdate(Guid.NewGuid(), values,
+                _sclEdit.Revision, "duplicate_suite"){ SuiteName = _sclName, MemberNames = SplitCollarMemberNames(values),
+                Origin = _sclOrigin, PreviewMembers = _sclMembers, EditSession = _sclEditSession });
+            // The session is captured after the await, so the later checks and the accepted
+            // candidate refer to the same edit session.
+            var gate = _sclEdit;
+            if (!ReferenceEquals(gate, _sclEdit) || gate.Committed is null) return;
+            // A candidate that is not current is first synchronized into the document under the
+            // same revision guard. If that fails, nothing is duplicated.
+            if (!_session.IsSplitCollarCandidateCurrent(prepared))
+            {
+                if (!gate.CanUseCurrentResult || prepared.Document is null || _sclTicket is null
+                    || !_session.SyncDocument(prepared.Document, gate.Revision, () => gate.CanUseCurrentResult)) return;
+                gate.TryAccept(_sclTicket, prepared.Instance, true, new TemplateResultCapabilities(true, true));
+                _sclCandidate = prepared;
+                _sclResult = prepared.Instance;
+                _sclMembers = prepared.Members;
+            }
+
+            var duplicate = prepared.Instance;
+            // The new project uses the current project name. Its file name comes from
+            // NextVariantName, based on the committed instance name.
+            var root = new Brinelor.Desktop.Workspace.ProjectItemRecord(_vm.ProjectName,
+                _vm.WorkspaceStore.InsertProject(_vm.ProjectName, false, dir), _vm.ProjectName) { IsProject = false };
+            var project = new Brinelor.Desktop.Workspace.CadWorkspaceRecord(
+                new CadProjectSuite(Guid.NewGuid(), _vm.ProjectName, [duplicate]),
+                _vm.ProjectName, dir, NextVariantName(dir, inst.Name), null);
+            var handle = _vm.ProjectWorkspace.AddCad(dir, project.Suite);
+            var id = _vm.ProjectWorkspace.RecordFor(new ProjectItemKey(ProjectItemKind.CadProject, handle))!.Id;
+            var created = _vm.ProjectWorkspace.CreateWorkspaceItem(id, ProjectItemKind.CadFile, project.FileName, project.FileName);
+            var record = _vm.ProjectWorkspace.RecordFor(created)!;
+            var item = new ProjectItemRecord(project.DisplayName, record.Id, project.FileName, ProjectItemKind.CadFile, 0, false, false, ItemState(record))
+            { CanonicalPath = record.CanonicalPath, CreatedUtc = record.CreatedAtUtc, UpdatedUtc = record.UpdatedAtUtc };
+            DesignItem root2 = Design.AddItem(new DesignItem(project.DisplayName, ProjectItemKind.CadFile, project.FileName) { Attachment = item.Key.ToString() });
+            Design.Save(project, root, [root, item], new DesignItem(_vm.ProjectName, ProjectItemKind.CadProject, "project.selritiaproject") { Attachment = root.Key.ToString() });
+            _vm.ProjectTree.Add(root); _vm.ProjectTree.Add(item);
+        }
+        // Failure is reported in the message box instead of a dead, silent override button.
+        catch (IOException failure) { ShowError(CadProjectProblem.DuplicateText(failure)); }
+        catch (Brinelor.Desktop.Cad.PartSetBlockedException blocked)
+        {
+            ShowError(PartSetBlockText(SplitCollarArgumentText(blocked.Message), blocked.Code));
+        }
+        catch (InvalidOperationException failure) { ShowError(SplitCollarArgumentText(failure.Message)); }
+        catch { /* no active row or a cleanly rejected candidate */ }
+    }
+}

@@ -1,0 +1,42 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using DevicePoint = global::Brinelor.Desktop.Devices.DevicePoint;
+using TorviNia.Core.Models;
+using TorviNia.Core.Services;
+using System.Net.Http;
+
+namespace Brinelor.Desktop.App.ViewModels;
+
+public sealed partial class CadEditorViewModel
+{
+    /// <summary>
+    /// No initializer, so the option starts at the type's default until it is set.
+    /// </summary>
+    [ObservableProperty]
+    public partial CadReferenceWorkspaceOption SelectedReferenceWorkspaceOption { get; set; }
+
+    /// <summary>
+    /// Raised when the reference workspace does not match, which can lead to the coordinate
+    /// migration dialog.
+    /// </summary>
+    [ObservableProperty]
+    public partial bool HasReferenceMismatch { get; set; }
+
+    [ObservableProperty]
+    public partial bool IsCustomReferenceDialogOpen { get; set; }
+
+    /// <summary>
+    /// Custom width, depth and height start at zero until the dialog fills them in.
+    /// </summary>
+    [ObservableProperty]
+    public partial double CustomReferenceWidth { get; set; }
+
+    [ObservableProperty]
+    public partial double CustomReferenceDepth { get; set; }
+
+    [ObservableProperty]
+    public partial double CustomReferenceHeight { get; set; }
+
+    [ObservableProperty]
+    public partial bool IsCoordinateMigrationDialogOpen { get; set; }
+}

@@ -1,0 +1,27 @@
+using Avalonia;
+using Avalonia.Media;
+using Avalonia.Media.Imaging;
+using CommunityToolkit.Mvvm.ComponentModel;
+using Brinelor.Desktop.App.Rendering;
+using TorviNia.Ai.CadSync;
+using TorviNia.Core.AiSafety;
+using TorviNia.Core.Services;
+using TorviNia.HostContracts;
+
+namespace Brinelor.Desktop.App.ViewModels;
+
+public sealed partial class CadEditorViewModel
+{
+    /// <summary>
+    /// Whether an accent is shown, apart from whether any accents exist.
+    /// </summary>
+    [ObservableProperty]
+    public partial bool ShowTemplateAccent { get; set; }
+
+    /// <summary>
+    /// Changes here also notify HasViewportObservationControls, whose value depends on this flag.
+    /// </summary>
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(HasViewportObservationControls))]
+    public partial bool HasTemplateAccents { get; set; }
+}

@@ -1,0 +1,33 @@
+using Avalonia;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using Brinelor.Desktop.App.Rendering;
+using TorviNia.AiClient;
+using TorviNia.AiClient.Translation;
+using TorviNia.Core.AiSafety;
+using TorviNia.Core.Services;
+
+namespace Brinelor.Desktop.App.ViewModels;
+
+public sealed partial class CadEditorViewModel
+{
+    [ObservableProperty]
+    public partial bool IsAdvancedCommandOpen { get; set; }
+
+    partial void OnIsAdvancedCommandOpenChanged(bool value)
+    {
+        // Only closing cancels the topology inspection and preflight and clears their state, so
+        // nothing stale outlives the panel.
+        if (!value)
+        {
+            _topologyInspectionCancellation?.Cancel();
+            ResetTopologySelection();
+
+            _advancedPreflightCts?.Cancel();
+            AdvancedPreflightMessage = string.Empty;
+        }
+
+        // Runs on both open and close, so topology bindings refresh either way.
+        NotifyTopologyState();
+    }
+}

@@ -1,0 +1,184 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using Brinelor.Desktop.Devices;
+using Brinelor.Desktop.Workspace.Shell;
+using TorviNia.Geometry;
+using TorviNia.Core.Interop.Geometry;
+using TorviNia.AiClient;
+using TorviNia.Ai.Contracts.Api;
+using Brinelor.Desktop.App;
+using Brinelor.Desktop.Localization;
+using Brinelor.Desktop.Workspace;
+using Brinelor.Desktop.AiCad;
+using Brinelor.Desktop.Slicing;
+using Brinelor.Desktop.Modeling;
+using Brinelor.Desktop.Accounts;
+using Brinelor.Desktop.Accounts.Client;
+using Brinelor.Desktop.App.Localization;
+using Brinelor.Desktop.App.Modeling;
+using TorviNia.HostContracts.Plugins;
+using TorviNia.HostContracts.Settings;
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Immutable;
+using System.Net.Http;
+using System.Threading.Channels;
+using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Threading;
+using Telrabex.Vulkan;
+using Clipper2Lib;
+using TorviNia.AvaloniaHost.Plugins;
+using TorviNia.Core.Api;
+using TorviNia.WindowsHost.Plugins;
+using Avalonia;
+using Avalonia.Layout;
+using TorviNia.Modeling;
+using TorviNia.Ui.Avalonia.Workspace;
+using Brinelor.Desktop.Cad;
+using AvaloniaEdit;
+using Avalonia.Media;
+using PriraFen.Modeling;
+using Telrabex.SharpEngine.Vulkan;
+using Avalonia.Remote.Protocol.Viewport;
+using TorviNia.Core.Api.Document;
+using TorviNia.Core.Api.Interop;
+using TorviNia.Core.Api.Objects;
+using TorviNia.Core.Api.AI;
+using TorviNia.Core.Api.CAD;
+using TorviNia.Core.Api.Ui.Commands;
+using WorkspaceDocument = Brinelor.Desktop.Slicing.WorkspaceDocument;
+using Vector3 = System.Numerics.Vector3;
+using System.Text.Json;
+using PriraFen.Core;
+using Microsoft.Extensions.Configuration;
+using TorviNia.Importing.Stl;
+namespace Brinelor.Desktop.App.ViewModels;
+
+public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDisposable
+{
+    /// <summary>
+    /// The toolkit generates a public ActivePlateName property from this field that raises change
+    /// notifications, so set the property rather than the field or the view won't update.
+    /// </summary>
+    [ObservableProperty]
+    private string _activePlateName = "Plate 1";
+
+    /// <summary>
+    /// Grab is the starting gizmo mode before the user picks another.
+    /// </summary>
+    [ObservableProperty]
+    private WorkspaceGizmoMode _workspaceGizmoMode = WorkspaceGizmoMode.Grab;
+
+    [ObservableProperty]
+    private WorkspaceTransformAxis _workspaceTransformAxis;
+
+    /// <summary>
+    /// This stays null until a measurement is assigned.
+    /// </summary>
+    [ObservableProperty]
+    private WorkspaceMeasurement? _workspaceMeasurement;
+
+    /// <summary>
+    /// This stays null until a cut-plane preview is assigned.
+    /// </summary>
+    [ObservableProperty]
+    private WorkspaceCutPlanePreview? _workspaceCutPlanePreview;
+
+    [ObservableProperty]
+    private bool _isCutPlaneEditorOpen;
+
+    [ObservableProperty]
+    private double _cutPlaneRotationX;
+
+    [ObservableProperty]
+    private double _cutPlaneRotationY;
+
+    [ObservableProperty]
+    private double _cutPlaneOffset;
+
+    /// <summary>
+    /// The minimum and maximum offset both start at zero until a range is assigned.
+    /// </summary>
+    [ObservableProperty]
+    private double _cutPlaneMinimumOffset;
+
+    [ObservableProperty]
+    private double _cutPlaneMaximumOffset;
+
+    /// <summary>
+    /// Only the negative side is kept by default. This flag and the positive-side flag are
+    /// independent fields, so any combination of kept sides can be stored.
+    /// </summary>
+    [ObservableProperty]
+    private bool _cutPlaneKeepNegativeSide = true;
+
+    [ObservableProperty]
+    private bool _cutPlaneKeepPositiveSide;
+
+    /// <summary>
+    /// Starts empty rather than null, so bindings always receive a string.
+    /// </summary>
+    [ObservableProperty]
+    private string _cutPlaneStatusText = "";
+
+    [ObservableProperty]
+    private WorkspaceCutConnectorChoice<WorkspaceCutMode> _selectedCutModeChoice;
+
+    [ObservableProperty]
+    private double _cutGrooveWidth;
+
+    [ObservableProperty]
+    private double _cutGrooveDepth;
+
+    [ObservableProperty]
+    private double _cutGrooveFlapAngle;
+
+    [ObservableProperty]
+    private double _cutGrooveRotation;
+
+    [ObservableProperty]
+    private double _cutGrooveWidthTolerance;
+
+    [ObservableProperty]
+    private double _cutGrooveDepthTolerance;
+
+    /// <summary>
+    /// The groove count is a whole number, unlike the other groove settings, which are doubles.
+    /// </summary>
+    [ObservableProperty]
+    private int _cutGrooveCount;
+
+    [ObservableProperty]
+    private double _cutGrooveGap;
+
+    /// <summary>
+    /// This stays null while no connector is selected.
+    /// </summary>
+    [ObservableProperty]
+    private WorkspaceCutConnector? _selectedWorkspaceCutConnector;
+
+    [ObservableProperty]
+    private WorkspaceCutConnectorChoice<WorkspaceCutConnectorType> _selectedCutConnectorTypeChoice;
+
+    [ObservableProperty]
+    private WorkspaceCutConnectorChoice<WorkspaceCutConnectorStyle> _selectedCutConnectorStyleChoice;
+
+    [ObservableProperty]
+    private WorkspaceCutConnectorChoice<WorkspaceCutConnectorShape> _selectedCutConnectorShapeChoice;
+
+    /// <summary>
+    /// U and V are separate doubles that place a connector on the cut plane.
+    /// </summary>
+    [ObservableProperty]
+    private double _cutConnectorPlaneU;
+
+    [ObservableProperty]
+    private double _cutConnectorPlaneV;
+
+    [ObservableProperty]
+    private double _cutConnectorSize;
+
+    [ObservableProperty]
+    private double _cutConnectorDepth;
+}

@@ -1,0 +1,141 @@
+using System;
+using System.Collections.Generic;
+using CommunityToolkit.Mvvm.ComponentModel;
+using Brinelor.Desktop.App.Controls;
+using Brinelor.Desktop.Devices;
+using Brinelor.Desktop.Slicing;
+
+namespace Brinelor.Desktop.App.ViewModels;
+
+public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDisposable
+{
+    /// <summary>
+    /// Each field generates a public property that raises change notification when assigned.
+    /// </summary>
+    [ObservableProperty]
+    private bool _deviceFileDeleteConfirmationHasError;
+
+    [ObservableProperty]
+    private bool _isDeviceFileDeleteConfirmationReady;
+
+    [ObservableProperty]
+    private string _deviceFileDeleteConfirmationErrorText = string.Empty;
+
+    [ObservableProperty]
+    private bool _isDeviceFileFeedbackVisible;
+
+    /// <summary>
+    /// Feedback starts as Info, so a notice shown before any kind is set uses the neutral style.
+    /// </summary>
+    [ObservableProperty]
+    private PpNoticeKind _deviceFileFeedbackKind = PpNoticeKind.Info;
+
+    [ObservableProperty]
+    private string _deviceFileFeedbackText = string.Empty;
+
+    [ObservableProperty]
+    private string _deviceFileStatusText = string.Empty;
+
+    [ObservableProperty]
+    private bool _isDeviceManagementBusy;
+
+    [ObservableProperty]
+    private bool _deviceWorkLightDraft;
+
+    [ObservableProperty]
+    private bool _deviceQuietPrintingDraft;
+
+    [ObservableProperty]
+    private bool _deviceRunoutDetectionDraft;
+
+    /// <summary>
+    /// The Z offset draft starts at 0 until a value is assigned.
+    /// </summary>
+    [ObservableProperty]
+    private double _deviceZOffsetDraft;
+
+    [ObservableProperty]
+    private string _deviceEndstopSummary = string.Empty;
+
+    [ObservableProperty]
+    private string _deviceFirmwareUpdateStatusText = string.Empty;
+
+    [ObservableProperty]
+    private string _deviceCameraStreamText = string.Empty;
+
+    [ObservableProperty]
+    private string _deviceManagementStatusText = string.Empty;
+
+    [ObservableProperty]
+    private PrinterDeviceLogEntry? _selectedDeviceLog;
+
+    /// <summary>
+    /// The pending and open states of the stop-print confirmation are separate flags, so each can
+    /// change without the other.
+    /// </summary>
+    [ObservableProperty]
+    private bool _isStopPrinterConfirmationPending;
+
+    [ObservableProperty]
+    private bool _isStopPrinterConfirmationOpen;
+
+    [ObservableProperty]
+    private bool _isArtifactReady;
+
+    [ObservableProperty]
+    private bool _isArtifactStale;
+
+    [ObservableProperty]
+    private bool _isPreviewReviewed;
+
+    [ObservableProperty]
+    private string _plateBatchSliceStatus = string.Empty;
+
+    [ObservableProperty]
+    private bool _isBatchSlicing;
+
+    [ObservableProperty]
+    private PlateBatchSliceItem? _selectedPlateBatchSliceResult;
+
+    [ObservableProperty]
+    private GCodePreviewDocument? _previewDocument;
+
+    [ObservableProperty]
+    private GCodePreviewLayer? _currentPreviewLayer;
+
+    [ObservableProperty]
+    private bool _showTravel;
+
+    [ObservableProperty]
+    private bool _showRetractions;
+
+    [ObservableProperty]
+    private bool _showSeams;
+
+    /// <summary>
+    /// Extrusion geometry is the one preview overlay that starts visible. Travel, retractions and
+    /// seams start off.
+    /// </summary>
+    [ObservableProperty]
+    private bool _showExtrusionGeometry = true;
+
+    /// <summary>
+    /// Features in this set start hidden, so the preview opens showing only walls and the other
+    /// kinds not listed. Change notification fires only when the property is assigned, so toggling
+    /// a feature means assigning a new set rather than changing this one.
+    /// </summary>
+    [ObservableProperty]
+    private IReadOnlySet<GCodeFeatureKind> _hiddenPreviewFeatures =
+        new HashSet<GCodeFeatureKind>
+        {
+            GCodeFeatureKind.Skirt,
+            GCodeFeatureKind.Brim,
+            GCodeFeatureKind.Fill,
+            GCodeFeatureKind.Infill,
+            GCodeFeatureKind.Support,
+            GCodeFeatureKind.SupportInterface,
+            GCodeFeatureKind.Bridge,
+            GCodeFeatureKind.Wipe,
+            GCodeFeatureKind.NozzleCleaning
+        };
+}

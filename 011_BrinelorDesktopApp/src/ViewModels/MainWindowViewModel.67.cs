@@ -1,0 +1,188 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+using Brinelor.Desktop.App.Comparison;
+using Brinelor.Desktop.App.Controls;
+using Brinelor.Desktop.App.Diagnostics;
+using Brinelor.Desktop.App.MachineProfiles;
+using Brinelor.Desktop.App.Mesh;
+using Brinelor.Desktop.App.Services;
+using Brinelor.Desktop.App.Settings;
+using Brinelor.Desktop.App.Settings.Machine;
+using Brinelor.Desktop.Cad;
+using Brinelor.Desktop.Localization;
+using Brinelor.Desktop.Resources;
+using Brinelor.Desktop.Devices;
+using Brinelor.Desktop.Jobs;
+using Brinelor.Desktop.Devices.Printers;
+using Brinelor.Desktop.Slicing;
+using Brinelor.Desktop.Workspace;
+using Brinelor.Desktop.Workspace.Slicing;
+
+namespace Brinelor.Desktop.App.ViewModels;
+
+public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDisposable
+{
+    /// <summary>
+    /// The [ObservableProperty] fields below generate public properties with change notification;
+    /// bind to those generated properties, since assigning a field directly raises no
+    /// PropertyChanged event.
+    /// </summary>
+    [ObservableProperty]
+    private bool _hasMeshDiagnosisError;
+
+    /// <summary>
+    /// The default text is formatted with a count of 0, so the template must accept one argument; a
+    /// template without that placeholder would have to drop the argument here.
+    /// </summary>
+    [ObservableProperty]
+    private string _meshDiagnosisErrorText = LocalizedStringCatalog.Default.Format(
+        DesktopStringIds.App.ViewModels.MainWindowViewModel.MeshDiagnosisErrorTextDefaultTemplate,
+        0
+    );
+
+    [ObservableProperty]
+    private string _meshGuidanceStage = LocalizedStringCatalog.Default.Get(
+        DesktopStringIds.App.ViewModels.MainWindowViewModel.MeshGuidanceStageDefault
+    );
+
+    /// <summary>
+    /// Separate from IsMeshRepairRunning, so the confirmation prompt and the running repair are
+    /// tracked as distinct states.
+    /// </summary>
+    [ObservableProperty]
+    private bool _isMeshRepairConfirmationOpen;
+
+    [ObservableProperty]
+    private bool _isMeshRepairRunning;
+
+    [ObservableProperty]
+    private bool _hasMeshRepairError;
+
+    /// <summary>
+    /// Unlike the diagnosis error text, this template is formatted with no arguments, so adding a
+    /// placeholder to it would also need an argument here.
+    /// </summary>
+    [ObservableProperty]
+    private string _meshRepairErrorText = LocalizedStringCatalog.Default.Format(
+        DesktopStringIds.App.ViewModels.MainWindowViewModel.MeshRepairErrorTextDefaultTemplate
+    );
+
+    [ObservableProperty]
+    private string _meshRepairStage = LocalizedStringCatalog.Default.Get(
+        DesktopStringIds.App.ViewModels.MainWindowViewModel.MeshRepairStageDefault
+    );
+
+    [ObservableProperty]
+    private bool _isPrinterConnecting;
+
+    [ObservableProperty]
+    private bool _isPrinterParameterBusy;
+
+    [ObservableProperty]
+    private string _printerParameterStatusText = LocalizedStringCatalog.Default.Get(
+        DesktopStringIds.App.ViewModels.MainWindowViewModel.PrinterParameterStatusTextDefault
+    );
+
+    /// <summary>
+    /// Starts as Info so the first status shown uses the neutral style before any parameter
+    /// operation reports a result.
+    /// </summary>
+    [ObservableProperty]
+    private PpNoticeKind _printerParameterStatusKind = PpNoticeKind.Info;
+
+    /// <summary>
+    /// Changing the selected profile model also raises PropertyChanged for
+    /// IsProfileModelDetailMode, so bindings on that property refresh when the selection is set or
+    /// cleared to null.
+    /// </summary>
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(IsProfileModelDetailMode))]
+    private DesktopGalleryCardViewModel? _selectedProfileModel;
+
+    [ObservableProperty]
+    private string _debugQuickPrintAuditResult = LocalizedStringCatalog.Default.Get(
+        DesktopStringIds.App.ViewModels.MainWindowViewModel.DebugQuickPrintAuditResultDefault
+    );
+
+    [ObservableProperty]
+    private bool _isClosePreparationRunning;
+
+    [ObservableProperty]
+    private string _closePreparationStage = LocalizedStringCatalog.Default.Get(
+        DesktopStringIds.App.ViewModels.MainWindowViewModel.ClosePreparationStageDefault
+    );
+
+    [ObservableProperty]
+    private bool _isSlicingOperationRunning;
+
+    /// <summary>
+    /// Separate from the running flag, so the view can show a cancel request while the operation is
+    /// still running.
+    /// </summary>
+    [ObservableProperty]
+    private bool _isSlicingOperationCancelling;
+
+    [ObservableProperty]
+    private string _slicingOperationTitle = LocalizedStringCatalog.Default.Get(
+        DesktopStringIds.App.ViewModels.MainWindowViewModel.SlicingOperationTitleDefault
+    );
+
+    [ObservableProperty]
+    private string _slicingOperationItemName = LocalizedStringCatalog.Default.Get(
+        DesktopStringIds.App.ViewModels.MainWindowViewModel.SlicingOperationItemNameDefault
+    );
+
+    [ObservableProperty]
+    private string _slicingOperationSummaryText = LocalizedStringCatalog.Default.Get(
+        DesktopStringIds.App.ViewModels.MainWindowViewModel.SlicingOperationSummaryTextDefault
+    );
+
+    [ObservableProperty]
+    private string _slicingOperationStageText = LocalizedStringCatalog.Default.Get(
+        DesktopStringIds.App.ViewModels.MainWindowViewModel.SlicingOperationStageTextDefault
+    );
+
+    [ObservableProperty]
+    private string _slicingOperationElapsedText = LocalizedStringCatalog.Default.Get(
+        DesktopStringIds.App.ViewModels.MainWindowViewModel.SlicingOperationElapsedTextDefault
+    );
+
+    [ObservableProperty]
+    private bool _isTimelapseBusy;
+
+    [ObservableProperty]
+    private bool _isTimelapseDownloading;
+
+    /// <summary>
+    /// Starts at 0 and stays at that value until a download reports progress.
+    /// </summary>
+    [ObservableProperty]
+    private double _timelapseDownloadPercent;
+
+    [ObservableProperty]
+    private string _timelapseDownloadText = LocalizedStringCatalog.Default.Get(
+        DesktopStringIds.App.ViewModels.MainWindowViewModel.TimelapseDownloadTextDefault
+    );
+
+    [ObservableProperty]
+    private string _timelapseStatusText = LocalizedStringCatalog.Default.Get(
+        DesktopStringIds.App.ViewModels.MainWindowViewModel.TimelapseStatusTextDefault
+    );
+
+    [ObservableProperty]
+    private PpNoticeKind _timelapseStatusKind = PpNoticeKind.Info;
+
+    /// <summary>
+    /// Separate from IsTimelapseDeleteBusy: this flag covers the open confirmation prompt, the busy
+    /// flag covers the deletion itself.
+    /// </summary>
+    [ObservableProperty]
+    private bool _isTimelapseDeleteConfirmationOpen;
+
+    [ObservableProperty]
+    private bool _isTimelapseDeleteBusy;
+
+    [ObservableProperty]
+    private string _timelapseDeleteConfirmationText = LocalizedStringCatalog.Default.Get(
+        DesktopStringIds.App.ViewModels.MainWindowViewModel.TimelapseDeleteConfirmationTextDefault
+    );
+}

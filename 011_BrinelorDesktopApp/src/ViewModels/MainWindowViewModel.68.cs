@@ -1,0 +1,288 @@
+using Avalonia.Threading;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using Brinelor.Desktop.App.Services;
+using Brinelor.Desktop.App.Slicing;
+using PriraFen.Modeling;
+using PriraFen.Modeling.BrinelorModeling;
+using TorviNia.AiClient;
+using Brinelor.Desktop.Cad;
+using Brinelor.Desktop.Cad.Ai;
+using Brinelor.Desktop.Cad.AssemblyViewing;
+using TorviNia.Core.Primitives;
+using TorviNia.Core.Serialization;
+using Brinelor.Desktop.Content;
+using Brinelor.Desktop.Content.Models;
+using Brinelor.Desktop.Content.Repositories;
+using PriraFen.Core.Contracts;
+using Brinelor.Desktop.Devices;
+using Brinelor.Desktop.Jobs;
+using Brinelor.Desktop.Localization;
+using Brinelor.Desktop.BrinelorModeling;
+using Brinelor.Desktop.Resources;
+using Brinelor.Desktop.Slicing;
+using Brinelor.Desktop.Update.Contracts;
+using Brinelor.Desktop.Workspace;
+using Brinelor.Desktop.Accounts;
+using System.Text.Json;
+
+namespace Brinelor.Desktop.App.ViewModels;
+
+public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDisposable
+{
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(IsSliceStatusNotificationActuallyVisible))]
+    public partial bool IsPrinterCalibrationBusy { get; set; }
+
+    /// <summary>
+    /// The property notification only covers the notification visibility; the remaining
+    /// calibration-dependent state is raised here.
+    /// </summary>
+    partial void OnIsPrinterCalibrationBusyChanged(bool value)
+    {
+        NotifyPrinterCalibrationState();
+    }
+
+    [ObservableProperty]
+    public partial PrinterProfileOption? SelectedPrinter { get; set; }
+
+    [ObservableProperty]
+    public partial SlicerPresetOption? SelectedMaterial { get; set; }
+
+    /// <summary>
+    /// Runs before the new printer is stored, so the outgoing printer's parameter state is queued
+    /// for saving while it is still current. Null or same-instance assignments save nothing.
+    /// </summary>
+    partial void OnSelectedPrinterChanging(PrinterProfileOption? oldValue, PrinterProfileOption? newValue)
+    {
+        if (oldValue is not null && !ReferenceEquals(oldValue, newValue))
+        {
+            QueueCurrentParameterPersistence(oldValue);
+        }
+    }
+
+    partial void OnSelectedPrinterChanged(PrinterProfileOption? value)
+    {
+        OnPropertyChanged(nameof(CadSliceSourceStatusText));
+        // Pending numeric edits were typed against the old profile. They are discarded rather than
+        // applied to the new one.
+        _numericEdits?.CancelAll();
+        OnPropertyChanged(nameof(ProfileSelectionSummary));
+        OnPropertyChanged(nameof(DevicePageTitle));
+        // Overrides belong to the previous printer's profiles. Clearing them here keeps stale keys
+        // out of the restore and refresh steps below.
+        _orcaPrinterOverrides.Clear();
+        _orcaFilamentOverrides.Clear();
+        OnPropertyChanged(nameof(CurrentEngineName));
+        OnPropertyChanged(nameof(CanEditOrcaProfiles));
+        OnPropertyChanged(nameof(IsOrcaPrinterSelected));
+        OnPropertyChanged(nameof(IsV4BuildPlateSelectionVisible));
+        OnPropertyChanged(nameof(SupportsObjectSettingsScope));
+        OnPropertyChanged(nameof(CanOpenObjectPanel));
+        OnPropertyChanged(nameof(CanUseObjectSettings));
+        OnPropertyChanged(nameof(CanEditCurrentSettingsScope));
+        OnPropertyChanged(nameof(CanUseModifierSettings));
+        OnPropertyChanged(nameof(ObjectSettingsScopeHint));
+        OnPropertyChanged(nameof(ModifierSettingsScopeHint));
+        OnPropertyChanged(nameof(SettingsScopeHint));
+        OnPropertyChanged(nameof(CanUseCuraPreparationTools));
+        OnPropertyChanged(nameof(CanUseSupportPainting));
+        OnPropertyChanged(nameof(CanUseMaterialPaint));
+        OnPropertyChanged(nameof(IsMultiMaterialPrinter));
+        NotifyHeightColorChangeAvailability();
+        OnPropertyChanged(nameof(SupportsCuraDualExtrusion));
+        OnPropertyChanged(nameof(CanApplyCuraDualExtrusion));
+        OnPropertyChanged(nameof(PreparationCapabilityText));
+        // A paint tool left active after the switch may not be supported by the new printer. It is
+        // dropped to Idle and the user is told why.
+        if (WorkspaceGizmoMode == WorkspaceGizmoMode.MaterialPaint && !CanUseMaterialPaint)
+        {
+            WorkspaceGizmoMode = WorkspaceGizmoMode.Idle;
+            SetLocalizedStatus("Slice.Paint.Status.UnsupportedMaterialExited");
+        }
+        else if (WorkspaceGizmoMode is WorkspaceGizmoMode.SupportEnforcer or WorkspaceGizmoMode.SupportBlocker
+                 && !CanUseSupportPainting)
+        {
+            WorkspaceGizmoMode = WorkspaceGizmoMode.Idle;
+            SetLocalizedStatus("Slice.Paint.Status.UnsupportedSupportExited");
+        }
+        // Object scope stays valid only for the Orca and Anycubic engines, and modifier scope only
+        // for Orca. Any other engine, or no printer at all, falls back to global scope.
+        if (IsObjectSettingsScope
+                && value?.Engine is not SlicerEngineKind.OrcaOpenSource and not SlicerEngineKind.AnycubicOpenSource
+            || IsModifierSettingsScope && value?.Engine != SlicerEngineKind.OrcaOpenSource)
+        {
+            IsObjectSettingsScope = false;
+            IsModifierSettingsScope = false;
+            IsGlobalSettingsScope = true;
+            OnPropertyChanged(nameof(SettingsScopeHint));
+        }
+        // Order matters here: profile options are rebuilt first, then the saved parameter state
+        // for this printer is restored, then the filament slots are rebuilt from it. The staleness
+        // mark and persistence are queued last, after the selection is fully settled.
+        RefreshProfileOptions();
+        RestoreCurrentParameterState(value);
+        RebuildFilamentSlots();
+        RefreshParameterPresetOptions();
+        MarkArtifactStale(DesktopDisplayMessage.Resource("Artifact.Stale.PrinterProfileChanged"), true);
+        QueueSlicerSelectionPersistence();
+        SchedulePrintPreparationCheck();
+    }
+
+    partial void OnSelectedMaterialChanged(SlicerPresetOption? value)
+    {
+        _numericEdits?.CancelAll();
+        OnPropertyChanged(nameof(ProfileSelectionSummary));
+        OnPropertyChanged(nameof(CanEditOrcaProfiles));
+        // A multi-slot material maps its slot profiles to filament slots by position. Only the
+        // overlap is synced, so with 4 slot profiles and 2 slots, slots 0 and 1 are updated and
+        // the extra profiles are ignored.
+        var slotProfiles = value?.FilamentSlotProfiles;
+        if (slotProfiles is { Count: > 0 })
+        {
+            for (var index = 0; index < Math.Min(slotProfiles.Count, FilamentSlots.Count); index++)
+            {
+                FilamentSlots[index].SynchronizeBaseMaterial(slotProfiles[index].Id, true);
+            }
+        }
+        else
+        {
+            // A single-profile material, or a null selection, only syncs slot number 1. A null
+            // selection passes a null profile id.
+            FilamentSlots.FirstOrDefault(slot => slot.SlotNumber == 1)
+                ?.SynchronizeBaseMaterial(value?.EffectiveProfileId, false);
+        }
+        // Reentrant changes made while the profile list is being refreshed skip the override
+        // reset, persistence and staleness marking. A null selection skips them as well.
+        if (!_refreshingProfileSelection && value is not null)
+        {
+            // With no user overrides, an empty ordinal map replaces the current filament
+            // overrides, so earlier overrides do not carry over to this material.
+            ReplaceOverrides(_orcaFilamentOverrides, value.UserOverrides ?? new Dictionary<string, string>(
+                StringComparer.Ordinal));
+            RefreshProfileSettings(resetCategorySelection: true);
+            MarkArtifactStale(DesktopDisplayMessage.Resource("Artifact.Stale.MaterialProfileChanged"), true);
+            QueueSlicerSelectionPersistence();
+            // A null argument means no previous printer's state is being saved here; only the
+            // current state is queued.
+            QueueCurrentParameterPersistence(null);
+        }
+        // The print preparation check is rescheduled even during a profile refresh or on a null
+        // selection.
+        SchedulePrintPreparationCheck();
+    }
+
+    [ObservableProperty]
+    public partial Tina2cWifiNetwork? SelectedTina2cWifiNetwork { get; set; }
+
+    partial void OnSelectedTina2cWifiNetworkChanged(Tina2cWifiNetwork? value)
+    {
+        if (value is null || string.IsNullOrWhiteSpace(value.Ssid) || string.IsNullOrWhiteSpace(Tina2cWifiPassword))
+        {
+            return;
+        }
+    }
+
+    [ObservableProperty]
+    public partial string Tina2cWifiSsid { get; set; } = "";
+
+    partial void OnTina2cWifiSsidChanged(string value)
+    {
+        // Blank or whitespace input keeps the current network selection.
+        if (string.IsNullOrWhiteSpace(value))
+        {
+            return;
+        }
+
+        // Typing an SSID selects a scanned network only on an exact match. The selection is
+        // reassigned only when it actually differs, which avoids a redundant change notification.
+        var matchedNetwork = Tina2cWifiScanner.FindExactMatch(Tina2cWifiNetworks, value);
+        if (matchedNetwork is not null && !ReferenceEquals(matchedNetwork, SelectedTina2cWifiNetwork))
+        {
+            SelectedTina2cWifiNetwork = matchedNetwork;
+        }
+    }
+
+    [ObservableProperty]
+    public partial string Tina2cWifiPassword { get; set; } = "";
+
+    [ObservableProperty]
+    public partial bool IsTina2cProvisioningBusy { get; set; }
+
+    [ObservableProperty]
+    public partial bool IsTina2cProvisioningSucceeded { get; set; }
+
+    [ObservableProperty]
+    public partial string Tina2cCloudSerial { get; set; } = "";
+
+    [ObservableProperty]
+    public partial string Tina2cProvisioningStatus { get; set; } = "";
+
+    [ObservableProperty]
+    public partial bool IsDesktopUpdateBusy { get; set; }
+
+    [ObservableProperty]
+    public partial bool HasDesktopUpdateAvailable { get; set; }
+
+    [ObservableProperty]
+    public partial bool IsUsbPrintActive { get; set; }
+
+    [ObservableProperty]
+    public partial bool HasUsbPrintJob { get; set; }
+
+    [ObservableProperty]
+    public partial bool IsUsbPrintDetailsOpen { get; set; }
+
+    [ObservableProperty]
+    public partial bool IsUsbStopConfirmationOpen { get; set; }
+
+    [ObservableProperty]
+    public partial bool IsUsbCloseBlocked { get; set; }
+
+    [ObservableProperty]
+    public partial string UsbPrintFileName { get; set; } = string.Empty;
+
+    /// <summary>
+    /// UsbPrintTitle is derived from the file name, so it has to be raised on every change.
+    /// </summary>
+    partial void OnUsbPrintFileNameChanged(string value) => OnPropertyChanged(nameof(UsbPrintTitle));
+
+    [ObservableProperty]
+    public partial string UsbPrintDeviceName { get; set; } = string.Empty;
+
+    [ObservableProperty]
+    public partial double UsbPrintPercent { get; set; }
+
+    /// <summary>
+    /// UsbPrintProgress is derived from the percent, so it has to be raised on every change.
+    /// </summary>
+    partial void OnUsbPrintPercentChanged(double value) => OnPropertyChanged(nameof(UsbPrintProgress));
+
+    [ObservableProperty]
+    public partial string UsbPrintElapsed { get; set; } = "00:00";
+
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(IsSliceStatusNotificationActuallyVisible))]
+    public partial bool IsWorkspaceLoading { get; set; }
+
+    [ObservableProperty]
+    public partial string WorkspaceLoadingTitle { get; set; } = string.Empty;
+
+    [ObservableProperty]
+    public partial string WorkspaceLoadingStage { get; set; } = string.Empty;
+
+    [ObservableProperty]
+    public partial double WorkspaceLoadingProgress { get; set; }
+
+    /// <summary>
+    /// Starts indeterminate until a real progress value is known.
+    /// </summary>
+    [ObservableProperty]
+    public partial bool IsWorkspaceLoadingIndeterminate { get; set; } = true;
+
+    [ObservableProperty]
+    public partial bool IsWorkspaceLoadingCancelling { get; set; }
+
+    [ObservableProperty]
+    public partial string WorkspaceLoadingElapsedText { get; set; } = string.Empty;
+}

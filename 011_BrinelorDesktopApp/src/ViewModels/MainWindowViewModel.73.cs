@@ -1,0 +1,498 @@
+using Avalonia.Layout;
+using Avalonia;
+using Avalonia.Input;
+using Avalonia.Media.Imaging;
+using Avalonia.Platform.Storage;
+using Brinelor.Desktop.Accounts;
+using Brinelor.Desktop.AiCad;
+using Brinelor.Desktop.Content;
+using Brinelor.Desktop.Devices;
+using Brinelor.Desktop.Localization;
+using Brinelor.Desktop.Resources;
+using Brinelor.Desktop.Workspace;
+using Brinelor.Desktop.Jobs;
+using Brinelor.Desktop.Slicing;
+using System.Net.Http;
+using Brinelor.Desktop.Update.Contracts;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using PriraFen.Core.Enums;
+using TorviNia.AiClient;
+using TorviNia.Ai.Contracts;
+using TorviNia.Core;
+using TorviNia.Core.Kernels;
+using TorviNia.Core.Management;
+using TorviNia.Core.Primitives;
+using TorviNia.Geometry;
+using TorviNia.HostContracts;
+using TorviNia.Importing;
+using SkiaSharp;
+using System;
+using System.Linq;
+using System.Numerics;
+using System.Threading;
+using System.Threading.Tasks;
+using Telrabex.SharpEngine.Cameras;
+using Telrabex.SharpEngine.Common;
+using Telrabex.SharpEngine.Core;
+using Telrabex.SharpEngine.SceneNodes;
+
+namespace Brinelor.Desktop.App.ViewModels;
+
+public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDisposable
+{
+    [RelayCommand]
+    private async Task ConfirmPrinterCalibrationInspectionAsync(CancellationToken cancellationToken)
+    {
+        // Confirming applies the calibration result on top of the current editor device rather
+        // than replacing it outright. The result is then saved locally, shown, and dispatched to
+        // the workspace.
+        var calibration = _printerCalibration.ConfirmInspection();
+        _editorDevice = calibration.Apply(_editorDevice);
+        SaveSharedLocalEditorDevice(_editorDevice);
+        PrinterCalibrationNotice = tr("Printer.Calibration.InspectionConfirmed", "Inspection confirmed; the current profile is routable.");
+        RefreshDeviceViews();
+        // The workspace device view model is rebuilt after RefreshDeviceViews so that it reflects
+        // the device list that was just refreshed.
+        SelectedWorkspaceDevice = BuildWorkspaceDeviceViewModel(null);
+        _workspaceCommandRouter.Dispatch(WorkspaceCommand.SetDevice(_editorDevice));
+        // The profile save runs last, after the UI and router already hold the new device. A
+        // failure or cancellation here does not roll back the local save or the dispatch.
+        await SaveSelectedDeviceProfileIfNeededAsync(cancellationToken).ConfigureAwait(false);
+    }
+
+    [RelayCommand]
+    private async Task OpenPrinterCalibrationAdjustmentAsync(CancellationToken cancellationToken)
+    {
+        var calibration = _printerCalibration.OpenAdjustment();
+        // Opening adjustment may or may not return a profile. Without one, only the phase changes
+        // and the notice is cleared, and no save or dispatch takes place.
+        if (calibration.Profile is not null)
+        {
+            _editorDevice = calibration.Profile;
+            _devices = _devices.Select(device => device.Key == calibration.Profile.Key ? calibration.Profile : device).ToArray();
+            SaveSharedLocalEditorDevice(_editorDevice);
+            RefreshDeviceViews();
+            SelectedWorkspaceDevice = BuildWorkspaceDeviceViewModel(null);
+            _workspaceCommandRouter.Dispatch(WorkspaceCommand.SetDevice(_editorDevice));
+            await SaveSelectedDeviceProfileIfNeededAsync(cancellationToken).ConfigureAwait(false);
+        }
+        // The phase is set whether or not a profile came back, so the calibration view always
+        // follows the state returned by OpenAdjustment.
+        PrinterCalibrationPhase = calibration.Phase;
+        PrinterCalibrationNotice = string.Empty;
+    }
+
+    [RelayCommand]
+    private async Task MovePrinterCalibrationAsync(string? direction, CancellationToken cancellationToken)
+    {
+        var calibration = _printerCalibration.Move(direction);
+        // A move needs both an updated profile and an execution payload. Without either, nothing
+        // is saved, routed or queued, and only the notice changes.
+        if (calibration.Profile is null || calibration.ExecutionJson is null)
+        {
+            PrinterCalibrationNotice = tr("Printer.Calibration.NoMoveAvailable", "No machine motion tool is configured for this printer.");
+            return;
+        }
+        // The profile is persisted, the device list refreshed, and the router told of the new
+        // device before the job is queued. The queued job is therefore built from the same
+        // _editorDevice that was just saved and dispatched.
+        _editorDevice = calibration.Profile;
+        // Replaces the entry that has the same Key as the new profile and leaves every other
+        // device in place. If no device shares that Key, _devices keeps its contents and the new
+        // profile is not added.
+        _devices = _devices.Select(device => device.Key == calibration.Profile.Key ? calibration.Profile : device).ToArray();
+        SaveSharedLocalEditorDevice(_editorDevice);
+        RefreshDeviceViews();
+        SelectedWorkspaceDevice = BuildWorkspaceDeviceViewModel(null);
+        _workspaceCommandRouter.Dispatch(WorkspaceCommand.SetDevice(_editorDevice));
+        await SaveSelectedDeviceProfileIfNeededAsync(cancellationToken).ConfigureAwait(false);
+        // The null-forgiving operator on direction relies on Move having returned a profile and
+        // execution JSON, which is the only way to reach this line. The parsed path is read only
+        // for its X component, which becomes the distance shown in the job label.
+        var toolPath = DeviceMachineExecutionService.ParseDeviceLocalPath(_editorDevice, direction!);
+        // Picks "Y" when ExecutionJson contains the letter Y in either case, otherwise "X". This
+        // is a substring test on the whole JSON text, so a Y appearing in any key or value, not
+        // only in an axis field, also yields "Y".
+        var axisLabel = calibration.ExecutionJson.Contains("Y", StringComparison.OrdinalIgnoreCase) ? "Y" : "X";
+        // The label's distance is negated for "left" and "backward", so the job text shows a
+        // signed move. For example, a parsed X of 10 with direction "left" formats as "-10 mm".
+        // The comparison is ordinal and case-sensitive, so "Left" keeps the positive sign.
+        await QueueMachineCalibrationJobAsync(_editorDevice, calibration.ExecutionJson,
+            tr("Printer.Calibration.MoveJobType", "Printer calibration move"),
+            string.Format(tr("Printer.Calibration.MoveJob", "Calibration {0} {1:F0} mm"), axisLabel, direction == "left" || direction == "backward" ? -toolPath.X : toolPath.X), cancellationToken).ConfigureAwait(false);
+        // The notice from Move is set only after the job has been queued. If queueing throws or is
+        // cancelled, the notice from before the move stays visible.
+        PrinterCalibrationNotice = calibration.Notice;
+    }
+
+    [RelayCommand]
+    private async Task SavePrinterCalibrationAsync(CancellationToken cancellationToken)
+    {
+        // Save follows the same apply, persist, dispatch order as ConfirmInspection. Only the
+        // notice differs, stating that inspection is required again.
+        var calibration = _printerCalibration.Save();
+        _editorDevice = calibration.Apply(_editorDevice);
+        SaveSharedLocalEditorDevice(_editorDevice);
+        PrinterCalibrationNotice = tr("Printer.Calibration.Saved", "Origin saved and inspection required.");
+        RefreshDeviceViews();
+        SelectedWorkspaceDevice = BuildWorkspaceDeviceViewModel(null);
+        _workspaceCommandRouter.Dispatch(WorkspaceCommand.SetDevice(_editorDevice));
+        await SaveSelectedDeviceProfileIfNeededAsync(cancellationToken).ConfigureAwait(false);
+    }
+
+    [RelayCommand]
+    private Task ExitPrinterCalibrationAsync(CancellationToken cancellationToken)
+    {
+        // Exit changes only the phase and the notice. The device, the profile store and the router
+        // are left untouched.
+        var calibration = _printerCalibration.Exit();
+        PrinterCalibrationPhase = calibration.Phase;
+        PrinterCalibrationNotice = string.Empty;
+        return Task.CompletedTask;
+    }
+
+    [RelayCommand(CanExecute = nameof(CanCopyWorkspaceSelection))]
+    private Task CopyWorkspaceSelectionAsync(CancellationToken cancellationToken)
+    {
+        return ApplyCommandAsync(WorkspaceCommand.Copy(), cancellationToken);
+    }
+
+    [RelayCommand(CanExecute = nameof(CanPasteWorkspaceSelection))]
+    private Task PasteWorkspaceSelectionAsync(CancellationToken cancellationToken)
+    {
+        return ApplyCommandAsync(WorkspaceCommand.Paste(), cancellationToken);
+    }
+
+    [RelayCommand]
+    private void ToggleFilamentSlotPanel()
+    {
+        IsFilamentSlotPanelVisible = !IsFilamentSlotPanelVisible;
+        AddLog(IsFilamentSlotPanelVisible
+            ? tr("Prepare.FilamentSlotsShown", "Filament slot panel shown")
+            : tr("Prepare.FilamentSlotsHidden", "Filament slot panel hidden"));
+    }
+
+    /// <summary>
+    /// Cancellation is accepted so the generated command has a cancellable signature, but the token
+    /// is not passed on to the overload being called.
+    /// </summary>
+    [RelayCommand]
+    private Task RenameManagedPrinterAsync(CancellationToken cancellationToken)
+    {
+        return RenameManagedPrinterAsync();
+    }
+
+    [RelayCommand]
+    private Task RemoveManagedPrinterAsync(CancellationToken cancellationToken)
+    {
+        return RemoveManagedPrinterAsync();
+    }
+
+    [RelayCommand]
+    private void ShowPrepare()
+    {
+        SelectedWorkspaceTab = WorkspaceTab.Prepare;
+    }
+
+    [RelayCommand]
+    private Task ShowPreviewAsync(CancellationToken cancellationToken)
+    {
+        return StartPreviewAsync();
+    }
+
+    [RelayCommand]
+    private void AddPlate()
+    {
+        CreatePlate();
+    }
+
+    [RelayCommand]
+    private void DuplicatePlate()
+    {
+        DuplicateSelectedPlate();
+    }
+
+    [RelayCommand]
+    private void DeletePlate()
+    {
+        DeleteSelectedPlate();
+    }
+
+    [RelayCommand]
+    private void RenamePlate()
+    {
+        RenameSelectedPlate();
+    }
+
+    [RelayCommand]
+    private void UseSelectGizmo()
+    {
+        SelectedGizmoTool = PlateGizmoToolItem.Select;
+    }
+
+    [RelayCommand]
+    private void UseMoveGizmo()
+    {
+        SelectedGizmoTool = PlateGizmoToolItem.Move;
+    }
+
+    [RelayCommand]
+    private void UseRotateGizmo()
+    {
+        SelectedGizmoTool = PlateGizmoToolItem.Rotate;
+    }
+
+    [RelayCommand]
+    private void UseScaleGizmo()
+    {
+        SelectedGizmoTool = PlateGizmoToolItem.Scale;
+    }
+
+    [RelayCommand]
+    private void UseTransformAxis(string? axisName)
+    {
+        SetTransformAxis(axisName);
+    }
+
+    [RelayCommand]
+    private void UseSupportEnforcerPaint()
+    {
+        SelectedTransformTool = ObjectTransformToolItem.SupportEnforcerPaint;
+    }
+
+    [RelayCommand]
+    private void UseAutomaticSupport()
+    {
+        SelectedTransformTool = ObjectTransformToolItem.AutomaticSupport;
+    }
+
+    [RelayCommand]
+    private void UseSupportBlockerPaint()
+    {
+        SelectedTransformTool = ObjectTransformToolItem.SupportBlockerPaint;
+    }
+
+    [RelayCommand]
+    private void UseFaceBrushSelection()
+    {
+        SelectedTransformTool = ObjectTransformToolItem.FaceBrush;
+    }
+
+    [RelayCommand]
+    private void UseFaceTriangleSelection()
+    {
+        SelectedTransformTool = ObjectTransformToolItem.FaceTriangle;
+    }
+
+    [RelayCommand]
+    private void UseFaceSphereSelection()
+    {
+        SelectedTransformTool = ObjectTransformToolItem.FaceSphere;
+    }
+
+    [RelayCommand]
+    private void UseFaceHeightRangeSelection()
+    {
+        SelectedTransformTool = ObjectTransformToolItem.FaceHeightRange;
+    }
+
+    [RelayCommand]
+    private void UseFaceAngleFillSelection()
+    {
+        SelectedTransformTool = ObjectTransformToolItem.FaceAngleFill;
+    }
+
+    [RelayCommand]
+    private void UseFaceConnectedFillSelection()
+    {
+        SelectedTransformTool = ObjectTransformToolItem.FaceConnectedFill;
+    }
+
+    [RelayCommand]
+    private void UseMaterialPaint()
+    {
+        SelectedTransformTool = ObjectTransformToolItem.MaterialPaint;
+    }
+
+    /// <summary>
+    /// Clears only the face colour layer named "material", leaving the other paint layers as they
+    /// are.
+    /// </summary>
+    [RelayCommand]
+    private void ClearMaterialFacePaints()   => ClearSelectedFaceColorLayer("material");
+
+    [RelayCommand]
+    private void RemapMaterialFacePaints()   => RemapSelectedFaceColorLayers();
+
+    [RelayCommand]
+    private void UseSeamPaint()
+    {
+        SelectedTransformTool = ObjectTransformToolItem.SeamPaint;
+    }
+
+    [RelayCommand]
+    private void UseErasePaint()
+    {
+        SelectedTransformTool = ObjectTransformToolItem.EraseAnyPaint;
+    }
+
+    [RelayCommand]
+    private void UseMeasureTool()
+    {
+        SelectedTransformTool = ObjectTransformToolItem.Measure;
+    }
+
+    [RelayCommand]
+    private void UseLayOnFaceTool()
+    {
+        SelectedTransformTool = ObjectTransformToolItem.LayOnFace;
+    }
+
+    [RelayCommand]
+    private void ClearWorkspaceMeasurement()
+    {
+        WorkspaceMeasurement = null;
+        // Clearing a measurement resets the shared hint text to the lay-on-face guidance.
+        DiameterText = tr("Measure.Hint", "Lay on face is active once one object is selected; then hover a planar face and click to place the object.");
+    }
+
+    [RelayCommand]
+    private void AddParameterModifier()
+    {
+        _workspaceCommandRouter.Dispatch(WorkspaceCommand.AddParameterModificationVolume(
+            SelectedParameterModifierVolumeKind, BuildDefaultParameterModifier(SelectedParameterModifierVolumeKind)));
+    }
+
+    [RelayCommand]
+    private void AddHeightRangeModifier()
+    {
+        _workspaceCommandRouter.Dispatch(WorkspaceCommand.AddParameterModificationVolume(
+            PrintParameterModificationVolumeKind.HeightRange, BuildDefaultHeightRangeModifier()));
+    }
+
+    [RelayCommand]
+    private void UpdateSelectedHeightRangeModifier()
+    {
+        // The two bounds are sorted so the modifier always gets MinZMm less than or equal to
+        // MaxZMm, whatever order the user entered them in. For example, 5 and 2 become 2 and 5.
+        var z1 = Math.Min(SelectedModifierHeightRangeZ1, SelectedModifierHeightRangeZ2);
+        var z2 = Math.Max(SelectedModifierHeightRangeZ1, SelectedModifierHeightRangeZ2);
+        // The numbers are written with the invariant culture so that the decimal separator is
+        // always ".", whatever the user's locale. Fields not set here keep the default
+        // height-range values.
+        _workspaceCommandRouter.Dispatch(WorkspaceCommand.UpdateSelectedParameterModificationVolume(
+            PrintParameterModificationVolumeKind.HeightRange, BuildDefaultHeightRangeModifier() with
+            {
+                MinZMm = z1.ToString(System.Globalization.CultureInfo.InvariantCulture),
+                MaxZMm = z2.ToString(System.Globalization.CultureInfo.InvariantCulture),
+                LayerHeightMm = SelectedModifierHeightRangeLayerHeightMm.ToString(System.Globalization.CultureInfo.InvariantCulture),
+                WallCountOverride = SelectedModifierHeightRangeInnerWalls.ToString(System.Globalization.CultureInfo.InvariantCulture),
+                InfillRatioPercent = SelectedModifierHeightRangeInfill.ToString(System.Globalization.CultureInfo.InvariantCulture),
+                Name = $"{tr("PrintParameterModifier.HeightRange.DefaultPrefix", "Z")} {SelectedModifierHeightRangeLayerRangeText}",
+            }));
+    }
+
+    [RelayCommand]
+    private void AddSupportEnforcer()
+    {
+        _workspaceCommandRouter.Dispatch(WorkspaceCommand.AddParameterModificationVolume(
+            PrintParameterModificationVolumeKind.SupportEnforcer, BuildDefaultSupportConstraintModifier(PrintParameterModificationVolumeKind.SupportEnforcer)));
+    }
+
+    [RelayCommand]
+    private void AddSupportBlocker()
+    {
+        _workspaceCommandRouter.Dispatch(WorkspaceCommand.AddParameterModificationVolume(
+            PrintParameterModificationVolumeKind.SupportBlocker, BuildDefaultSupportConstraintModifier(PrintParameterModificationVolumeKind.SupportBlocker)));
+    }
+
+    [RelayCommand]
+    private void DeleteSelectedModifier()
+    {
+        _workspaceCommandRouter.Dispatch(WorkspaceCommand.DeleteSelectedParameterModificationVolume());
+    }
+
+    [RelayCommand]
+    private void ApplySeamAnchor()
+    {
+        // A precise anchor on the selected model's face takes priority. The hovered-paint anchor
+        // is used only as a fallback.
+        if (CanApplySelectedModelFaceSeamAnchor)
+        {
+            _workspaceCommandRouter.Dispatch(WorkspaceCommand.ApplyHoveredPreciseSeamAnchor());
+            return;
+        }
+        if (!CanApplyHoveredSeamPaint)
+        {
+            AddLog(tr("Workspace.Seam.AnchorUnavailable", "Move the cursor over the selected model and repeat the click to pin the seam."));
+            return;
+        }
+        _workspaceCommandRouter.Dispatch(WorkspaceCommand.ApplyHoveredSeamAnchor());
+    }
+
+    [RelayCommand]
+    private void RemoveSeamAnchor()
+    {
+        if (!CanRemoveHoveredSeamPaint)
+        {
+            AddLog(tr("Workspace.Seam.RemoveAnchorUnavailable", "Move the cursor over an existing pin before removing it."));
+            return;
+        }
+        _workspaceCommandRouter.Dispatch(WorkspaceCommand.RemoveHoveredSeamAnchor());
+    }
+
+    [RelayCommand]
+    private void ClearAllWorkspaceSelection()
+    {
+        ApplyWorkspaceCommand(WorkspaceCommand.ClearSelection(), tr("Workspace.Selection.AllCleared", "Object selection cleared"));
+    }
+
+    [RelayCommand]
+    private void SelectAllWorkspaceObjects()
+    {
+        ApplyWorkspaceCommand(WorkspaceCommand.SelectAll(), tr("Workspace.Selection.AllObjectsSelected", "Selected all objects on the workspace"));
+    }
+
+    [RelayCommand]
+    private void MoveModel()
+    {
+        MoveSelectedWorkspaceObject();
+    }
+
+    [RelayCommand]
+    private void RotateModel()
+    {
+        RotateSelectedWorkspaceObject();
+    }
+
+    [RelayCommand]
+    private void ScaleModel()
+    {
+        ScaleSelectedWorkspaceObject();
+    }
+
+    [RelayCommand]
+    private Task MirrorModelAsync(string? axisName, CancellationToken cancellationToken)
+    {
+        // The axis is matched after trimming and lowercasing. Null, empty or unrecognised input
+        // falls back to the X axis.
+        MirrorSelectedWorkspaceObjectCommand((axisName ?? string.Empty).Trim().ToLowerInvariant() switch
+        {
+            "y" => MirrorAxis.Y, "z" => MirrorAxis.Z, _ => MirrorAxis.X,
+        });
+        return Task.CompletedTask;
+    }
+
+    [RelayCommand]
+    private void PlaceModel()
+    {
+        PlaceSelectedWorkspaceObject();
+    }
+
+    [RelayCommand]
+    private void CenterModel()
+    {
+        CenterSelectedWorkspaceObject();
+    }
+}

@@ -1,0 +1,55 @@
+using System.Collections.Generic;
+using Avalonia;
+using Avalonia.Media;
+using Avalonia.Platform;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using TorviNia.Core.Documents;
+using TorviNia.Core.Templates.Manifests;
+using TorviNia.Core.Templates.Engineering;
+using TorviNia.Geometry.Templates.SplitCollar;
+using TorviNia.Geometry.Templates.PrintLayout;
+using TorviNia.Geometry.Core;
+using TorviNia.Modeling;
+using TorviNia.Modeling.Primitives;
+using PriraFen.Modeling;
+using Brinelor.Desktop.Slicing;
+using Brinelor.Desktop.Cad;
+using PrinterScreenKind = Brinelor.Desktop.Devices.PrinterScreenKind;
+using SplitCollarEditorTratamento = Brinelor.Desktop.Cad.SplitCollarStepEditMeaningTreatment;
+using System.Numerics;
+using Brinelor.Desktop.Localization;
+using Brinelor.Desktop.AiCad;
+using Brinelor.Desktop.Accounts;
+using TorviNia.Core.Platform;
+using TorviNia.Core.Project;
+using TorviNia.Core.Templates.Generation;
+using Brinelor.Desktop.Update.Core;
+using Brinelor.Desktop.Update.Contracts;
+using Brinelor.Desktop.Jobs;
+using Brinelor.Desktop.Resources;
+using TorviNia.Ai.Contracts;
+using TorviNia.AiClient;
+using Path = System.IO.Path;
+using SliceEngineSource = Brinelor.Desktop.Slicing.SliceEngineSource;
+using ObjSource = Brinelor.Desktop.Slicing.ObjSource;
+
+namespace Brinelor.Desktop.App.ViewModels;
+
+/// <summary>
+/// Immutable record carrying the collar's bill of materials and install notes for the panel. Being
+/// a record, two instances compare equal only when every field matches, and the list fields compare
+/// by reference, not by contents. The member, purchased, reference and dormant lists stay as plain
+/// strings, while the structured lines come separately as EngineeringBomLine values.
+/// </summary>
+internal sealed record SplitCollarManifestBom(
+    IReadOnlyList<string> SelectedMembers,
+    IReadOnlyList<string> SuiteMembers,
+    IReadOnlyList<string> Purchased,
+    IReadOnlyList<string> References,
+    IReadOnlyList<string> Dormant,
+    string Product,
+    string InstallPlan,
+    string InstallResult,
+    IReadOnlyList<string> Limits,
+    IReadOnlyList<EngineeringBomLine> Lines);

@@ -1,0 +1,51 @@
+using System.Collections.Generic;
+using Avalonia;
+using Avalonia.Media;
+using Avalonia.Platform;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using TorviNia.Core.Documents;
+using TorviNia.Core.Templates.Manifests;
+using TorviNia.Core.Templates.Engineering;
+using TorviNia.Geometry.Templates.SplitCollar;
+using TorviNia.Geometry.Templates.PrintLayout;
+using TorviNia.Geometry.Core;
+using TorviNia.Modeling;
+using TorviNia.Modeling.Primitives;
+using PriraFen.Modeling;
+using Brinelor.Desktop.Slicing;
+using Brinelor.Desktop.Cad;
+using PrinterScreenKind = Brinelor.Desktop.Devices.PrinterScreenKind;
+using SplitCollarEditorTratamento = Brinelor.Desktop.Cad.SplitCollarStepEditMeaningTreatment;
+using System.Numerics;
+using Brinelor.Desktop.Localization;
+using Brinelor.Desktop.AiCad;
+using Brinelor.Desktop.Accounts;
+using TorviNia.Core.Platform;
+using TorviNia.Core.Project;
+using TorviNia.Core.Templates.Generation;
+using Brinelor.Desktop.Update.Core;
+using Brinelor.Desktop.Update.Contracts;
+using Brinelor.Desktop.Jobs;
+using Brinelor.Desktop.Resources;
+using TorviNia.Ai.Contracts;
+using TorviNia.AiClient;
+using Path = System.IO.Path;
+using SliceEngineSource = Brinelor.Desktop.Slicing.SliceEngineSource;
+using ObjSource = Brinelor.Desktop.Slicing.ObjSource;
+
+namespace Brinelor.Desktop.App.ViewModels;
+
+/// <summary>
+/// Placement of one printed part on the build plate. Rotation and Shift are System.Numerics values,
+/// so they use its row-vector convention when combined. Size is a list rather than a fixed vector,
+/// so its length is not checked here. CenterX is stored apart from Shift, and the record does not
+/// keep the two consistent.
+/// </summary>
+internal sealed record SplitCollarPrintSlot(
+    string Role,
+    string PoseId,
+    Matrix4x4 Rotation,
+    Vector3 Shift,
+    IReadOnlyList<double> Size,
+    double CenterX);

@@ -1,0 +1,131 @@
+using Avalonia;
+using Avalonia.Automation;
+using Avalonia.Controls;
+using Avalonia.Controls.Templates;
+using Avalonia.Data;
+using Avalonia.Interactivity;
+using Avalonia.Threading;
+
+using Brinelor.Desktop.App.Controls;
+using Brinelor.Desktop.App.Services;
+using Brinelor.Desktop.App.ViewModels;
+using Brinelor.Desktop.App.ViewModels.Common;
+using Brinelor.Desktop.Content.Models;
+
+namespace Brinelor.Desktop.App.Views.Pages;
+
+public sealed partial class DesignPage : ContentPage
+{
+    public DesignPage()
+    {
+        // Disabling the horizontal scroll bar holds the content to the viewport width, which gives
+        // the responsive panel a finite width to lay its columns out against.
+        Content = new ScrollViewer
+        {
+            VerticalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Auto,
+            HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled,
+            Padding = new Avalonia.Thickness(0, 0, 8, 0),
+            Content = new StackPanel
+            {
+                Spacing = 16,
+                Children =
+                {
+                    new TextBlock
+                    {
+                        [!TextBlock.TextProperty] = new DesignTextExtension("Title").ToBinding(),
+                        Classes = { "page-title" },
+                    },
+
+                    new TextBlock
+                    {
+                        [!TextBlock.TextProperty] = new DesignTextExtension("Subtitle").ToBinding(),
+                        Classes = { "settings-help mono" },
+                    },
+                    new ItemsControl
+                    {
+                        ItemsSource = DesignTemplateCatalog.All,
+                        ItemsPanel = CreateCardPanelTemplate("Pp.Simple.QuickBuildHeight"),
+                        ItemTemplate = new FuncDataTemplate<DesignQuickTemplateDescriptor>((_, _) =>
+                        {
+                            var button = new PpButton
+                            {
+                                Theme = (Avalonia.Styling.ControlTheme?)Avalonia.Application.Current!.FindResource("Pp.Theme.Button.DesignTemplate"),
+                                [!ContentControl.ContentProperty] = new TemplateNameExtension().ToBinding(),
+                                IsEnabled = DesignTemplateCatalog.All.Count > 0,
+                                [!AutomationProperties.NameProperty] = new TemplateNameExtension().ToBinding(),
+                                [!AutomationProperties.AutomationIdProperty] = new Binding(nameof(DesignQuickTemplateDescriptor.TemplateId))
+                                {
+                                    StringFormat = "Simple.{0}",
+                                },
+                            };
+                            // Each generated button gets its own click handler, and every handler
+                            // routes to the same method.
+                            button.AddHandler(PpButton.ClickEvent, QuickDesignTemplate_OnClick);
+                            return button;
+                        }),
+                    },
+                    new TextBlock
+                    {
+                        [!TextBlock.TextProperty] = new DesignTextExtension("InsertMode").ToBinding(),
+                        Classes = { "settings-help" },
+                    },
+                }
+            }
+        };
+    }
+
+    private static FuncTemplate<Panel?> CreateControlCardPanelTemplate()
+        => CreateCardPanelTemplate("Pp.ControlHeight.XL");
+
+    private static FuncTemplate<Panel?> CreateCardPanelTemplate(string itemHeightKey)
+        => new(() =>
+        {
+            // The panel shows two columns at the compact, regular and reference widths, so only
+            // the thresholds and spacing vary.
+            var panel = new PpResponsiveCardPanel
+            {
+                CompactColumns = 2,
+                RegularColumns = 2,
+                ReferenceColumns = 2,
+                AutoItemHeight = true,
+            };
+
+            // The threshold is overridden only when the application defines the resource.
+            // Otherwise the panel keeps its own default, and with no current application nothing
+            // is set.
+            if (Avalonia.Application.Current?.TryFindResource("Pp.Grid.RegularThreshold", out var regularThreshold) == true)
+            {
+                panel.SetValue(PpResponsiveCardPanel.RegularThresholdProperty, regularThreshold);
+            }
+
+            if (Avalonia.Application.Current?.TryFindResource("Pp.Grid.ReferenceThreshold", out var referenceThreshold) == true)
+            {
+                panel.SetValue(PpResponsiveCardPanel.ReferenceThresholdProperty, referenceThreshold);
+            }
+
+            // These bindings use resource observables, so the gaps and item height follow later
+            // changes to the resources instead of keeping the value read at creation.
+            panel.Bind(PpResponsiveCardPanel.ColumnGapProperty, panel.GetResourceObservable("Pp.Space.8"));
+            panel.Bind(PpResponsiveCardPanel.RowGapProperty, panel.GetResourceObservable("Pp.Space.8"));
+            panel.Bind(PpResponsiveCardPanel.ItemHeightProperty, panel.GetResourceObservable(itemHeightKey));
+            return panel;
+        });
+
+    /// <summary>
+    /// The handler acts only when the page's DataContext is a DesignPageViewModel, the sender is a
+    /// Button and its Tag holds a string. In every other case the click is ignored without any
+    /// error.
+    /// </summary>
+    private void QuickDesignTemplate_OnClick(object? sender, RoutedEventArgs e)
+    {
+        if (DataContext is not ViewModels.DesignPageViewModel viewModel ||
+            sender is not Button button ||
+            button.Tag is not string templateId)
+        {
+            return;
+        }
+
+        // The string from the clicked button's Tag is passed as the command parameter.
+        viewModel.CreateQuickTemplateCommand.Execute(templateId);
+    }
+}

@@ -1,0 +1,251 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Layout;
+using Avalonia.Interactivity;
+using Brinelor.Desktop.App.Controls;
+using Brinelor.Desktop.App.Services;
+using Brinelor.Desktop.App.ViewModels;
+using Brinelor.Desktop.Content;
+using Brinelor.Desktop.Content.DesignTemplates;
+using Brinelor.Desktop.Cad;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Avalonia.LogicalTree;
+using Avalonia.VisualTree;
+using TorviNia.Core.Models;
+
+namespace Brinelor.Desktop.App.Views.Pages;
+
+/// <summary>
+/// Forwards template selections from the product shelf to the CAD workspace.
+/// </summary>
+public sealed partial class DesignPage : ContentPage
+{
+    private async Task<bool> ConfirmDiscardUnsavedChangesAsync(MainWindowViewModel viewModel)
+    {
+        // The batch and reopen gates run before the dirty check, so they are consulted even when
+        // nothing is unsaved; a false from any gate aborts without showing the discard prompt.
+        if (!await viewModel.CadEditor.PassNapkinRingBatchGateAsync(CadEditorViewModel.NkrT("Design.NapkinRing.Target.OpenProject"), false))
+            return false;
+        if (!await viewModel.CadEditor.PassBookmarkBatchGateAsync(CadEditorViewModel.BmkT("Design.Bookmark.Target.OpenProject"), false))
+            return false;
+        if (!await viewModel.CadEditor.PassNapkinRingReopenGateAsync())
+            return false;
+        if (!await viewModel.CadEditor.PassBookmarkReopenGateAsync())
+            return false;
+
+        // With no dirty model, no scribble draft and no pending template changes, there is nothing
+        // to lose, so the open proceeds without asking.
+        if (!viewModel.CadEditor.IsDirty && !viewModel.CadEditor.HasScribbleDraft && !viewModel.CadEditor.HasPendingTemplateChanges)
+            return true;
+
+        var continueButton = DesktopPageDialogs.CreateButton(UiText("Design.KeepEditing"), "Pp.Theme.Button.Soft", "CadKeepEditingButton");
+        var discardButton = DesktopPageDialogs.CreateButton(UiText("Design.DiscardChanges"), "Pp.Theme.Button.Danger", "CadDiscardChangesButton");
+        var confirmationWindow = DesktopPageDialogs.CreateDialogWindow(
+            UiText("Design.ConfirmDiscardUnsaved"),
+            500,
+            240,
+            new StackPanel
+            {
+                Margin = new Thickness(24),
+                Spacing = 16,
+                Children =
+                {
+                    DesktopPageDialogs.CreateBodyText(UiText("Design.UnsavedDiscardHint")),
+                    new StackPanel
+                    {
+                        Orientation = Orientation.Horizontal,
+                        HorizontalAlignment = HorizontalAlignment.Right,
+                        Spacing = 10,
+                        Children = { continueButton, discardButton },
+                    },
+                },
+            });
+        continueButton.Click += (_, _) => confirmationWindow.Close(false);
+        discardButton.Click += (_, _) => confirmationWindow.Close(true);
+        // Keep Editing takes focus when the dialog opens, so pressing Enter keeps the work rather
+        // than discarding it.
+        confirmationWindow.Opened += (_, _) => continueButton.Focus();
+        // Closing the window without either button yields the default false, which keeps the
+        // unsaved work.
+        var discardUnsaved = await confirmationWindow.ShowDialog<bool>(DesktopPageDialogs.GetOwner(this));
+        // The scribble draft is discarded explicitly and the canvas cleared only after the user
+        // chose to discard; other unsaved state is left for the caller to replace.
+        if (discardUnsaved && viewModel.CadEditor.HasScribbleDraft)
+        {
+            viewModel.CadEditor.ConfirmDiscardScribbleCommand.Execute(null);
+            CadScribbleCanvas.LoadDocument(null);
+        }
+
+        return discardUnsaved;
+    }
+
+    private async void OnPreview(object? sender, RoutedEventArgs e)
+    {
+        // Only cards marked available for creation react; other senders or cards are ignored
+        // without a message.
+        if (Workspace is null || sender is not Control { DataContext: DesignTemplateCardViewModel { IsAvailableForCreation: true } card })
+            return;
+
+        var template = card.Template;
+        if (template is null)
+            return;
+        try
+        {
+            // Templates with a choice set open their style dialog directly from the product card.
+            if (Workspace.TryOpenTemplateStylePicker(template))
+                return;
+
+            var templateId = template.Id;
+            // A template opens straight in the CAD editor when it is one of the three listed
+            // text-signage ids or any built-in start lookup recognises its id; each lookup signals
+            // a match with a value instead of null.
+            var opensInCad = templateId is "text-signage.name-tag" or "text-signage.desk-sign" or "text-signage.qr-stand"
+                || BuiltInLocalTemplateProvider.DoorSignStart(templateId).HasValue
+                || BuiltInLocalTemplateProvider.StorageLabelStart(templateId) is not null
+                || BuiltInLocalTemplateProvider.StorageBoxStart(templateId) is not null
+                || BuiltInLocalTemplateProvider.DeskTrayStart(templateId) is not null
+                || BuiltInLocalTemplateProvider.PenHolderStart(templateId) is not null
+                || BuiltInLocalTemplateProvider.LiddedBoxStart(templateId) is not null
+                || BuiltInLocalTemplateProvider.DeviceStandStart(templateId) is not null
+                || BuiltInLocalTemplateProvider.CableOrganizerStart(templateId) is not null
+                || BuiltInLocalTemplateProvider.CableWinderStart(templateId) is not null
+                || BuiltInLocalTemplateProvider.HeadphoneStandStart(templateId) is not null
+                || BuiltInLocalTemplateProvider.SoapDishStart(templateId) is not null
+                || BuiltInLocalTemplateProvider.SpongeRackStart(templateId) is not null
+                || BuiltInLocalTemplateProvider.ToothbrushRackStart(templateId) is not null
+                || BuiltInLocalTemplateProvider.BagClipStart(templateId) is not null
+                || BuiltInLocalTemplateProvider.LightHookStart(templateId) is not null
+                || BuiltInLocalTemplateProvider.KnobPullStart(templateId) is not null
+                || BuiltInLocalTemplateProvider.TubeCapStart(templateId) is not null
+                || BuiltInLocalTemplateProvider.ShimWedgeStart(templateId) is not null
+                || BuiltInLocalTemplateProvider.PlantLabelStart(templateId) is not null
+                || BuiltInLocalTemplateProvider.PlanterStart(templateId) is not null
+                || BuiltInLocalTemplateProvider.PlantClipStart(templateId) is not null
+                || BuiltInLocalTemplateProvider.FlowerFrogStart(templateId) is not null
+                || BuiltInLocalTemplateProvider.PictureFrameStart(templateId) is not null
+                || BuiltInLocalTemplateProvider.HolidayPendantStart(templateId) is not null
+                || BuiltInLocalTemplateProvider.PatternCoasterStart(templateId) is not null
+                || BuiltInLocalTemplateProvider.PhotoPlaqueStart(templateId) is not null
+                || BuiltInLocalTemplateProvider.CookieCutterStart(templateId) is not null
+                || BuiltInLocalTemplateProvider.HandStampStart(templateId) is not null
+                || BuiltInLocalTemplateProvider.StencilStart(templateId) is not null
+                || BuiltInLocalTemplateProvider.EmbossToolStart(templateId) is not null
+                || BuiltInLocalTemplateProvider.NapkinRingStart(templateId) is not null
+                || BuiltInLocalTemplateProvider.BookmarkStart(templateId) is not null
+                || BuiltInLocalTemplateProvider.BearingHousingStart(templateId) is not null
+                || BuiltInLocalTemplateProvider.BushingStart(templateId) is not null
+                || BuiltInLocalTemplateProvider.SplitCollarStart(templateId) is not null;
+
+            // Order matters: CAD-capable templates win even when the card is online; other online
+            // templates go to the wizard and the rest only become the selected template.
+            if (opensInCad)
+                await Workspace.StartTemplateCadDesignAsync(template);
+            else if (card.IsOnlineTemplate)
+                await Workspace.OpenOnlineTemplateWizardAsync(template);
+            else
+                Workspace.SelectDesignTemplate(template);
+        }
+        catch (Exception exception)
+        {
+            await ShowErrorAsync(UiText("Dialog.Error.Open"), DesktopErrorPresentation.Format(exception, ControlLanguageSubscription.ResolveTexts()));
+        }
+    }
+
+    private async void OnCreate(object? sender, RoutedEventArgs e)
+    {
+        if (Workspace is null)
+            return;
+
+        // The button may be bound to a template directly or to a card; a card counts only when it
+        // is available for creation.
+        DesignTemplateDefinition? template = (sender as PpButton)?.DataContext switch
+        {
+            DesignTemplateDefinition local => local,
+            DesignTemplateCardViewModel card when card.IsAvailableForCreation => card.Template,
+            _ => null,
+        };
+        if (template is null)
+            return;
+
+        try
+        {
+            // The simple editor always replaces the current design; Single throws if the overwrite
+            // option is missing or listed twice, which the catch below reports as an error.
+            if (Workspace.CadEditor.IsSimpleEditor)
+            {
+                Workspace.CadEditor.SelectedTemplateInsertModeOption = Workspace.CadEditor.TemplateInsertModeOptions
+                    .Single(x => x.Mode == CadTemplateInsertMode.Overwrite);
+            }
+
+            // A template with a style picker stops here, so it is not marked as selected and no
+            // CAD session starts yet.
+            if (Workspace.TryOpenTemplateStylePicker(template))
+                return;
+            Workspace.SelectedDesignTemplate = template;
+            await Workspace.StartTemplateCadDesignAsync(template);
+        }
+        catch (Exception exception)
+        {
+            await ShowErrorAsync(UiText("Dialog.Error.Preview"), DesktopErrorPresentation.Format(exception, ControlLanguageSubscription.ResolveTexts()));
+        }
+    }
+
+    private async Task<bool> SelectLooseHoleOutputTargetAsync(MainWindowViewModel viewModel, CancellationToken cancellationToken)
+    {
+        // Returns false without showing anything when the page is shut down, no workspace is
+        // attached, or another hole choice is still pending; at most one hole choice runs at a
+        // time.
+        if (_isShutdown || Workspace is null || _looseHoleChoice is not null)
+            return false;
+
+        IReadOnlyList<CadObject> holes = Workspace.CadEditor.LooseOutputHoles;
+        // Every loose hole starts out selected, so confirming without changes keeps all of them in
+        // the output.
+        _looseHoleSelection = [.. holes.Select(item => item.Id)];
+        LooseHoleNames.ItemsSource = holes.Select(item => item.Name).ToArray();
+
+        // RunContinuationsAsynchronously keeps the awaiting code from running inline inside
+        // whichever handler completes the choice, such as a dialog button click or the
+        // cancellation callback.
+        var completion = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+        _looseHoleChoice = completion;
+        LooseHoleOutputDialog.IsOpen = true;
+        // Cancelling the token ends the wait with a cancellation instead of a result; the finally
+        // block below still resets the state and closes the dialog.
+        using var registration = cancellationToken.Register(() => completion.TrySetCanceled(cancellationToken));
+        try
+        {
+            return await completion.Task;
+        }
+        finally
+        {
+            // Only the call that still owns the pending choice resets the shared state and closes
+            // the dialog, so a newer request's selection and open dialog are left untouched.
+            if (ReferenceEquals(_looseHoleChoice, completion))
+            {
+                _looseHoleChoice = null;
+                _looseHoleSelection = [];
+                LooseHoleOutputDialog.Close();
+            }
+        }
+    }
+
+    private async void OnOnlineTemplatePathCompleted(object? sender, OnlineTemplatePathCompletedEventArgs eventArgs)
+    {
+        try
+        {
+            // Errors from an invalid sketched outline are shown in a dialog; async void would
+            // otherwise let the exception escape the handler.
+            Workspace?.SetOnlineTemplateSketchPath(eventArgs.Points);
+        }
+        catch (Exception exception)
+        {
+            await ShowErrorAsync(UiText("Dialog.Error.InvalidOutline"), DesktopErrorPresentation.Format(exception, ControlLanguageSubscription.ResolveTexts()));
+        }
+    }
+}

@@ -1,0 +1,16 @@
+using Avalonia.Controls;
+using Avalonia.Markup.Xaml;
+
+namespace Brinelor.Desktop.App.Views.Pages
+{
+    public partial class PlaceholderPage : UserControl
+    {
+        /// <summary>
+        /// Loads the page's markup; the page has no other logic.
+        /// </summary>
+        public PlaceholderPage()
+        {
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,353 @@
+using System.IO;
+using System.Threading.Tasks;
+using Brinelor.Desktop.App.Controls;
+using Brinelor.Desktop.App.Services;
+using Brinelor.Desktop.App.ViewModels;
+using Brinelor.Desktop.Content;
+using Brinelor.Desktop.Devices;
+using Brinelor.Desktop.Slicing;
+using Brinelor.Desktop.Workspace;
+using Avalonia;
+using Avalonia.Automation;
+using Avalonia.Controls;
+using Avalonia.Controls.Shapes;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Media;
+using Avalonia.Platform.Storage;
+using Avalonia.Threading;
+
+namespace Brinelor.Desktop.App.Views.Pages;
+
+public sealed partial class SlicingPage : ContentPage
+{
+    /// <summary>
+    /// Shows a modal rename dialog for the object with this id; does nothing when no workspace or
+    /// no matching object exists.
+    /// </summary>
+    private async Task PromptRenameWorkspaceObjectAsync(Guid objectId)
+    {
+        var viewModel = Workspace;
+        var item = viewModel?.WorkspaceObjects.FirstOrDefault(item => item.Id == objectId);
+        if (item is null)
+        {
+            return;
+        }
+
+        var nameInput = new TextBox
+        {
+            Text = item.Name,
+            MaxLength = 120,
+            PlaceholderText = UiText("Design.ObjectName")
+        };
+        AutomationProperties.SetAutomationId(nameInput, "SliceObjectRenameInput");
+        var validation = new TextBlock
+        {
+            Text = UiText("Common.NameRequired"),
+            IsVisible = false,
+            Foreground = Brushes.IndianRed,
+            FontSize = 11
+        };
+        Grid.SetRow(nameInput, 1);
+        Grid.SetRow(validation, 2);
+
+        var cancel = DesktopPageDialogs.CreateButton(
+            UiText("Common.Cancel"),
+            "Pp.Theme.Button.Ghost",
+            "SliceObjectRenameCancelButton");
+        var save = DesktopPageDialogs.CreateButton(
+            UiText("Common.Save"),
+            "Pp.Theme.Button.Primary",
+            "SliceObjectRenameSaveButton");
+
+        var dialog = DesktopPageDialogs.CreateDialogWindow(
+            UiText("Slicing.RenameObject"),
+            width: 420,
+            height: 210,
+            content: new Grid
+            {
+                RowDefinitions = RowDefinitions.Parse("Auto,Auto,*,Auto"),
+                Margin = new Thickness(24),
+                RowSpacing = 8,
+                Children =
+                {
+                    new TextBlock { Text = UiText("Design.ObjectName"), FontWeight = FontWeight.SemiBold },
+                    nameInput,
+                    validation,
+                    new StackPanel
+                    {
+                        Orientation = Avalonia.Layout.Orientation.Horizontal,
+                        [Grid.RowProperty] = 3,
+                        HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Right,
+                        Spacing = 8,
+                        Children = { cancel, save }
+                    }
+                }
+            });
+
+        // Set only by SaveAndClose, so closing the window any other way discards the edit.
+        var saveChanges = false;
+        void SaveAndClose()
+        {
+            // Blank or whitespace-only names keep the dialog open and show the validation text
+            // instead of saving.
+            if (string.IsNullOrWhiteSpace(nameInput.Text))
+            {
+                validation.IsVisible = true;
+                return;
+            }
+
+            saveChanges = true;
+            dialog.Close();
+        }
+
+        cancel.Click += (_, _) => dialog.Close();
+        save.Click += (_, _) => SaveAndClose();
+        nameInput.KeyDown += (_, keyEventArgs) =>
+        {
+            if (keyEventArgs.Key == Key.Enter)
+            {
+                SaveAndClose();
+                // Marks Enter handled so it does not also reach the dialog's default handling
+                // after the dialog may already be closed.
+                keyEventArgs.Handled = true;
+            }
+        };
+        // Focus and selection wait for Opened because the text box cannot take focus before the
+        // window is shown.
+        dialog.Opened += (_, _) =>
+        {
+            nameInput.Focus();
+            nameInput.SelectAll();
+        };
+
+        await dialog.ShowDialog(DesktopPageDialogs.GetOwner(this));
+        if (saveChanges)
+        {
+            // The rename is applied after the modal returns, using the text as typed; it is not
+            // trimmed here.
+            viewModel.RenameWorkspaceObject(objectId, nameInput.Text);
+        }
+    }
+    /// <summary>
+    /// Toggles the recent-files context menu: a second click closes it, and the lists are refreshed
+    /// from the view model before each opening.
+    /// </summary>
+    private async void RefreshSceneLibraryMenus(object? sender, RoutedEventArgs args)
+    {
+        if (sender is not Control { ContextMenu: PpContextMenu menu })
+        {
+            return;
+        }
+        if (menu.IsOpen)
+        {
+            menu.Close();
+            return;
+        }
+
+        // Guards against re-entry while an earlier refresh is still awaiting, since async void
+        // handlers can overlap on repeated clicks.
+        if (_refreshingRecentMenu
+            || Workspace is not { } viewModel)
+        {
+            return;
+        }
+
+        _refreshingRecentMenu = true;
+        try
+        {
+            await viewModel.RefreshRecentModelsAsync();
+            await viewModel.RefreshRecentSlicingProjectsAsync();
+
+            var modelFiles = viewModel.RecentLoadedModels
+                .Select(file => (
+                    file.FileName,
+                    file.Path,
+                    "Slice" + file.AutomationId));
+            PopulateRecentFileMenu(
+                SliceRecentModelsMenu,
+                modelFiles,
+                false);
+
+            var projectFiles = viewModel.RecentSlicingProjects
+                .Select(file => (
+                    file.FileName,
+                    file.Path,
+                    "Slice" + file.AutomationId));
+            PopulateRecentFileMenu(
+                SliceRecentProjectsMenu,
+                projectFiles,
+                true);
+
+            // Opened only after both lists are repopulated, so the menu never shows entries from
+            // the previous refresh.
+            menu.Open(sender as Control);
+        }
+        catch (Exception exception)
+        {
+            await ShowErrorAsync(UiText(
+                "Dialog.Error.Load"),
+                DesktopErrorPresentation.Format(exception, ControlLanguageSubscription.ResolveTexts()));
+        }
+        finally
+        {
+            // Reset in finally so a failed refresh does not leave the menu permanently blocked.
+            _refreshingRecentMenu = false;
+        }
+    }
+    /// <summary>
+    /// Loads a G-code file into the preview. When the GPU path is not ready, it waits up to five
+    /// seconds for the fallback renderer to settle on the whole document before switching tabs, so
+    /// a timeout or render failure propagates to the caller. Returns without changing the view when
+    /// the file has no layers.
+    /// </summary>
+    public async Task OpenGCodePreviewAsync(string filePath)
+    {
+        var resolvedPath = Path.GetFullPath(filePath);
+        var document = await GCodePreviewLoader.LoadAsync(resolvedPath);
+        if (document.Layers.Count == 0)
+        {
+            return;
+        }
+
+        var rendered = new TaskCompletionSource();
+        var last = document.Layers.Count - 1;
+        // Completes only for a frame of this exact document covering every layer from 0 to last
+        // with all segments of the last layer drawn; partial or stale frames are ignored. Example:
+        // 12 layers gives last = 11, so the frame must report 0..11.
+        void Rendered(object? sender, GCodeFrameEventArgs args)
+        {
+            if (!ReferenceEquals(args.Document, document)
+                || args.FirstLayer != 0
+                || args.LastLayer != last
+                || args.CurrentSegments != document.Layers[last].Segments.Count)
+            {
+                return;
+            }
+
+            // Once the GPU path is ready, only frames raised by the preview control itself count.
+            if (GpuGCodePreview.IsGpuReady
+                && !ReferenceEquals(sender, GpuGCodePreview))
+            {
+                return;
+            }
+
+            rendered.TrySetResult();
+        }
+
+        void Failed(object? sender, PreviewFrameFailedEventArgs args)
+        {
+            // Failures matter only while the GPU path is not ready; afterwards the wait is
+            // skipped, so faulting the task would have no effect.
+            if (ReferenceEquals(args.Source, document) && !GpuGCodePreview.IsGpuReady)
+            {
+                rendered.TrySetException(
+                    new InvalidOperationException("完整 G-code 预览无法生成。", args.Error));
+            }
+        }
+
+        // Handlers are attached before Document is set so a frame raised by that assignment is not
+        // missed; the finally block detaches them even on timeout or failure.
+        GpuGCodePreview.RenderSettled += Rendered;
+        GpuGCodePreview.RenderFailed += Failed;
+        try
+        {
+            GpuGCodePreview.Document = document;
+            if (!GpuGCodePreview.IsGpuReady)
+            {
+                GpuGCodePreview.RequestFrame(PreviewFrameReason.StateChanged);
+                // WaitAsync throws TimeoutException after five seconds; the handlers are still
+                // removed by the finally block.
+                await rendered.Task.WaitAsync(TimeSpan.FromSeconds(5));
+            }
+
+            StackTabs.SelectedIndex = 0;
+            ResetWorkspaceCameraButton.IsVisible = false;
+            GpuGCodePreview.RequestFrame(PreviewFrameReason.StateChanged);
+            OutputText.Text = WorkspaceDebugCopy.Text(
+                WorkspaceDebugCopyKind.GCodeOpenedSummary,
+                Path.GetFileName(resolvedPath),
+                Path.GetExtension(resolvedPath),
+                document.Vertices.Length,
+                document.Segments.Length,
+                document.Maximums,
+                document.Minimums);
+        }
+        finally
+        {
+            GpuGCodePreview.RenderSettled -= Rendered;
+            GpuGCodePreview.RenderFailed -= Failed;
+        }
+    }
+    /// <summary>
+    /// Rebuilds a recent-file submenu. An empty sequence produces one disabled placeholder item.
+    /// The sequence is enumerated twice, once by Any and once by foreach.
+    /// </summary>
+    private void PopulateRecentFileMenu(
+        MenuItem parent,
+        IEnumerable<(string FileName, string Path, string IdPrefix)> files,
+        bool isProject)
+    {
+        parent.Items.Clear();
+        if (!files.Any())
+        {
+            parent.Items.Add(new MenuItem
+            {
+                Header = UiText("Recent.Empty"),
+                IsEnabled = false
+            });
+            return;
+        }
+
+        foreach (var file in files)
+        {
+            var item = new MenuItem
+            {
+                Header = file.FileName,
+                Icon = RecentFileMenuIcons.CreateIcon(file.Path),
+                Tag = file.Path
+            };
+            SidebarTooltip.SetText(item, file.Path);
+            AutomationProperties.SetName(
+                item,
+                UiText("Workspace.LoadModelAutomation", file.FileName));
+            AutomationProperties.SetAutomationId(
+                item,
+                SliceMenuButtonIdPrefix + file.IdPrefix);
+            item.Click += async (_, args) =>
+            {
+                // Handled is set first so the click does not bubble to parent menu items.
+                args.Handled = true;
+
+                var viewModel = Workspace;
+                // Clicks while the workspace is busy are ignored rather than queued.
+                if (viewModel is null || viewModel.IsBusy)
+                {
+                    return;
+                }
+
+                try
+                {
+                    if (isProject)
+                    {
+                        await viewModel.LoadWorkspaceProjectAsync(file.Path);
+                    }
+                    else
+                    {
+                        await viewModel.ImportModelsAsync([file.Path]);
+                    }
+                }
+                catch (OperationCanceledException)
+                {
+                }
+                catch (Exception exception)
+                {
+                    await ShowErrorAsync(UiText(
+                        "Dialog.Error.Load"),
+                        DesktopErrorPresentation.Format(exception, ControlLanguageSubscription.ResolveTexts()));
+                }
+            };
+            parent.Items.Add(item);
+        }
+    }
+}

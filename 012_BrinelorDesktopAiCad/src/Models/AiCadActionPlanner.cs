@@ -1,0 +1,1 @@
+namespace Brinelor.Desktop.AiCad.Models;

@@ -1,0 +1,6 @@
+using TorviNia.Core.Providers;
+using TorviNia.Core.Templates;
+
+namespace TorviNia.Geometry.Templates.Bookmark;
+
+public sealed record BookmarkNameFit(double Height, bool Ok, double X, double Y);

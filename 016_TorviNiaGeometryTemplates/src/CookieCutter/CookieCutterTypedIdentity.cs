@@ -1,0 +1,3 @@
+using TorviNia.Core.Templates;
+
+namespace TorviNia.Geometry.Templates.CookieCutter;

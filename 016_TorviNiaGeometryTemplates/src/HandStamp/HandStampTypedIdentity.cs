@@ -1,0 +1,4 @@
+using System.Security.Cryptography;
+using TorviNia.Core.Templates;
+
+namespace TorviNia.Geometry.Templates.HandStamp;

@@ -1,0 +1,13 @@
+namespace TorviNia.Geometry.Templates.Stencil;
+
+/// <summary>
+/// Всичко за ред σ: име, вид, състояние.
+/// </summary>
+public sealed record StencilRowAt(
+    string Name,
+    StencilRowKind Kind,
+    StencilContactState State,
+    IReadOnlyList<string> Parts,
+    string Why,
+    StencilPenClass? Class,
+    StencilPenPose? Pose);

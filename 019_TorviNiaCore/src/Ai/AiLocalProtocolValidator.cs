@@ -1,0 +1,1 @@
+namespace TorviNia.Core.Ai;

@@ -1,0 +1,4 @@
+using TorviNia.Core.Exporting;
+using TorviNia.Core.Models;
+
+namespace TorviNia.Core.Editing;

@@ -1,0 +1,4 @@
+using System.Diagnostics.CodeAnalysis;
+using System.Runtime.CompilerServices;
+
+namespace TorviNia.Core.Models;

@@ -1,0 +1,10 @@
+namespace TorviNia.Core.Models;
+
+/// <summary>
+/// Kinds of motion an exploded view can apply.
+/// </summary>
+public enum CadExplosionOperation
+{
+    Translation,
+    Rotation
+}

@@ -1,0 +1,4 @@
+using TorviNia.Core.Exporting;
+using TorviNia.Core.Layout;
+
+namespace TorviNia.Core.Models;

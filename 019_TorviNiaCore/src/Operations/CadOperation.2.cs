@@ -1,0 +1,197 @@
+using System.Diagnostics.CodeAnalysis;
+using System.Runtime.CompilerServices;
+using TorviNia.Core.Editing;
+using TorviNia.Core.Models;
+using TorviNia.Core.Printing;
+
+namespace TorviNia.Core.Operations;
+
+/// <summary>
+/// Comparison used when checking a numeric value against a limit.
+/// </summary>
+public enum CadComparisonOperator
+{
+    LessThan,
+    LessThanOrEqual,
+    Equal,
+    GreaterThanOrEqual,
+    GreaterThan,
+    NotEqual
+}
+
+/// <summary>
+/// Which side of the profile plane an extrusion grows toward; Symmetric splits it across both
+/// sides.
+/// </summary>
+public enum CadExtrudeDirection
+{
+    Positive,
+    Negative,
+    Symmetric
+}
+
+public enum CadPathKind
+{
+    Polyline,
+    Arc,
+    Helix
+}
+
+public enum CadSweepOrientation
+{
+    ParallelTransport,
+    FixedDirection
+}
+
+public enum CadAdvancedGeometryKind
+{
+    Revolve,
+    Sweep,
+    Loft,
+    Chamfer,
+    Fillet,
+    Shell,
+    Subdivide,
+    Bend,
+    Twist,
+    Taper,
+    Extrude,
+    AppearanceMesh
+}
+
+public enum CadShellOpening
+{
+    None,
+    Top,
+    Bottom,
+    Both
+}
+
+public enum CadFeatureEdgeSelection
+{
+    All,
+    Top,
+    Bottom,
+    Vertical
+}
+
+public enum CadTopologyElementKind
+{
+    Edge,
+    Face
+}
+
+/// <summary>
+/// Named numeric inputs for advanced geometry; entries are used by position, so add new ones only
+/// at the end.
+/// </summary>
+public enum CadAdvancedParameter
+{
+    AngleDegrees,
+    TwistDegrees,
+    Distance,
+    EndScale,
+    Segments,
+    Levels,
+    PathRadius,
+    PathPitch,
+    PathTurns,
+    PathAngleDegrees,
+    FirstSectionWidth,
+    FirstSectionHeight,
+    SecondSectionWidth,
+    SecondSectionHeight,
+    LoftSpacing,
+    FirstSectionHoleWidth,
+    FirstSectionHoleHeight,
+    SecondSectionHoleWidth,
+    SecondSectionHoleHeight,
+    MeshWidth,
+    MeshDepth,
+    MeshRiseX,
+    MeshRiseY,
+    MeshLayerDistance,
+    MeshUSegments,
+    MeshVSegments,
+    MeshLobe1CenterX,
+    MeshLobe1CenterY,
+    MeshLobe1RadiusX,
+    MeshLobe1RadiusY,
+    MeshLobe1RotationDegrees,
+    MeshLobe1Amplitude,
+    MeshLobe1SkewX,
+    MeshLobe1SkewY,
+    MeshLobe2CenterX,
+    MeshLobe2CenterY,
+    MeshLobe2RadiusX,
+    MeshLobe2RadiusY,
+    MeshLobe2RotationDegrees,
+    MeshLobe2Amplitude,
+    MeshLobe2SkewX,
+    MeshLobe2SkewY
+}
+
+public enum CadNumericOperator
+{
+    Add,
+    Subtract,
+    Multiply,
+    Divide
+}
+
+public enum CadNumericFunction
+{
+    Sin,
+    Cos
+}
+
+/// <summary>
+/// Draft command lifecycle, where Applied, Cancelled and Conflict are the end states.
+/// </summary>
+public enum CadCommandDraftState
+{
+    Editing,
+    Computing,
+    Ready,
+    Applied,
+    Cancelled,
+    Conflict
+}
+
+/// <summary>
+/// Every kind of editing operation recorded in history; the values are positional, so append new
+/// kinds rather than reorder.
+/// </summary>
+public enum CadOperationKind
+{
+    AddShape,
+    SetTransform,
+    SetRole,
+    Duplicate,
+    Align,
+    Mirror,
+    MoveToPlate,
+    SnapBelow,
+    Boolean,
+    Group,
+    Ungroup,
+    SetPrimitiveParameters,
+    SetAppearance,
+    CreateLinearArray,
+    CreateCircularArray,
+    CreateGridArray,
+    SetText,
+    Rename,
+    Delete,
+    ExtrudeProfile,
+    SetWorkplane,
+    ResetWorkplane,
+    AdvancedGeometry,
+    DuplicateSelection,
+    RenameGroup,
+    CenterSelection,
+    ApplyTransformDelta,
+    SetTransforms,
+    SetGroupBooleanEnabled,
+    DetachGroupInput
+}

@@ -1,0 +1,1 @@
+namespace TorviNia.Core.Operations; public sealed record CadProfileDefinition(IReadOnlyList<string> OuterPaths,IReadOnlyList<string> HolePaths,double TargetWidthMm,double TargetHeightMm,double ThicknessMm);

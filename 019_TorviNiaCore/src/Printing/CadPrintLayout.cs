@@ -1,0 +1,26 @@
+using TorviNia.Core.Editing;
+using TorviNia.Core.Exporting;
+using TorviNia.Core.Models;
+
+namespace TorviNia.Core.Printing;
+
+/// <summary>
+/// Kinds of problem that can block or flag a print layout.
+/// </summary>
+public enum PrintIssueKind
+{
+    UnresolvedHole,
+    FloatingObject,
+    OutOfBuildVolume,
+    ProceduralNotValidated
+}
+
+/// <summary>
+/// Printer targets a layout can be prepared for.
+/// </summary>
+public enum PrinterModel
+{
+    Tina2S,
+    Tina3,
+    TinaUltra
+}

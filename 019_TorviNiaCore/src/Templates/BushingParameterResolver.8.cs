@@ -1,0 +1,5 @@
+namespace TorviNia.Core.Templates;
+
+public static partial class BushingParameterResolver
+{
+}

@@ -1,0 +1,54 @@
+using TorviNia.Core.Models;
+
+namespace TorviNia.Core.Templates;
+
+/// <summary>
+/// Device stand as one rigid oriented box: its center, half extents and the
+/// three box axes.
+/// </summary>
+public sealed record DeviceStandBox(
+    CadVector3 Center,
+    CadVector3 Half,
+    CadVector3[] Axes)
+{
+    /// <summary>
+    /// Only the center moves. Half and the Axes array reference carry over unchanged, so both boxes
+    /// share one array.
+    /// </summary>
+    public DeviceStandBox Translate(double dx, double dy, double dz) => this with
+    {
+        Center = new CadVector3(Center.X + dx, Center.Y + dy, Center.Z + dz),
+    };
+
+    /// <summary>
+    /// Axes must hold at least three entries, or indexing throws. sx is the outermost loop, so the
+    /// index is 4·(sx&gt;0) + 2·(sy&gt;0) + (sz&gt;0). Index 0 is the all-minus corner and index 7
+    /// the all-plus corner.
+    /// </summary>
+    public CadVector3[] Vertices()
+    {
+        var vertices = new CadVector3[8];
+        var index = 0;
+        foreach (var sx in new[] { -1.0, 1.0 })
+        {
+            foreach (var sy in new[] { -1.0, 1.0 })
+            {
+                foreach (var sz in new[] { -1.0, 1.0 })
+                {
+                    vertices[index++] = new CadVector3(
+                        Center.X + sx * Half.X * Axes[0].X + sy * Half.Y * Axes[1].X + sz * Half.Z * Axes[2].X,
+                        Center.Y + sx * Half.X * Axes[0].Y + sy * Half.Y * Axes[1].Y + sz * Half.Z * Axes[2].Y,
+                        Center.Z + sx * Half.X * Axes[0].Z + sy * Half.Y * Axes[1].Z + sz * Half.Z * Axes[2].Z);
+                }
+            }
+        }
+
+        return vertices;
+    }
+
+    /// <summary>
+    /// All eight corners are rebuilt on every call. With a center z of 10, a half z of 5, Axes[2] =
+    /// (0,0,1) and the other axes horizontal, the result is 5.
+    /// </summary>
+    public double MinZ() => Vertices().Min(v => v.Z);
+}

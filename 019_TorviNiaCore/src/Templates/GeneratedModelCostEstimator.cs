@@ -1,0 +1,4 @@
+using TorviNia.Ai.Contracts;
+using TorviNia.Core.Models;
+
+namespace TorviNia.Core.Templates;

@@ -1,0 +1,832 @@
+using System;
+using System.Collections.Generic;
+
+namespace TorviNia.Core.Templates;
+
+// 参数字典的键、顺序与短语表。
+public static partial class HandStampParameterResolver
+{
+    // ──────────────────── 条件键分组 ────────────────────
+
+    private static readonly string[] RealKinds = { "pr", "ik", "us" };
+    /// <summary>
+    /// Transform keys for the pattern layer; "k.w" sits here beside the "i." keys, so it is grouped
+    /// by what it conditions rather than by its prefix.
+    /// </summary>
+    private static readonly string[] ArtTransformKeys = { "i.dx", "i.dy", "i.sc", "i.rot", "k.w" };
+    /// <summary>
+    /// Border width b and clear band c. The content area is A = I⊖(b+c); for example, b = 1.0 and c
+    /// = 0.8 shrink the face domain by 1.8 mm.
+    /// </summary>
+    private static readonly string[] BorderKeys = { "b.w", "b.c" };
+    /// <summary>
+    /// Base thickness t and height difference h. Their display names are "evsub.body.t" and
+    /// "evsub.body.h".
+    /// </summary>
+    private static readonly string[] BaseKeys = { "k.t", "k.h" };
+    /// <summary>
+    /// Handle height, root and grip diameters, and handle position. These values are kept dormant,
+    /// not cleared, while the handle is off.
+    /// </summary>
+    private static readonly string[] HandleKeys = { "hl.hg", "hl.dr", "hl.de", "hl.x", "hl.y" };
+    /// <summary>
+    /// Paper reference position, size, height and height error. They match the "evsub.pp.*" display
+    /// names one for one.
+    /// </summary>
+    private static readonly string[] PaperKeys = { "pp.x", "pp.y", "pp.w", "pp.d", "pp.z", "pp.ez" };
+    /// <summary>
+    /// Obstacle position, size and the per-axis errors "ob.ex", "ob.ey" and "ob.ez". They match the
+    /// "evsub.ob.*" display names one for one.
+    /// </summary>
+    private static readonly string[] ObstacleKeys = { "ob.x", "ob.y", "ob.z", "ob.w", "ob.h", "ob.d", "ob.ex", "ob.ey", "ob.ez" };
+    /// <summary>
+    /// The start and end gaps d0 and d1 and the alignment offset for the pressing motion. They
+    /// match the "evsub.mv.*" display names.
+    /// </summary>
+    private static readonly string[] MotionKeys = { "mv.d0", "mv.d1", "mv.x", "mv.y" };
+    /// <summary>
+    /// The four "mv." keys of MotionKeys plus "out.rot"; an entry added to MotionKeys is not picked
+    /// up here, so both lists have to be kept in step by hand.
+    /// </summary>
+    private static readonly string[] AlwaysKeys = { "mv.d0", "mv.d1", "mv.x", "mv.y", "out.rot" };
+    /// <summary>
+    /// Shared empty raw-value map with ordinal comparison, so key matching never depends on the
+    /// current culture; typed as read-only, so callers are not meant to write to it.
+    /// </summary>
+    private static readonly IReadOnlyDictionary<string, string> NoRaw = new Dictionary<string, string>(StringComparer.Ordinal);
+
+    // ──────────────────── 符号与顺序 ────────────────────
+
+    public static IReadOnlyList<string> Layers { get; } = new[]
+    { "geom", "content", "dir", "face", "use", "mfg", "ck", "real" };
+
+    // 状态行只覆盖 geom/content/dir/face/use。
+    public static IReadOnlyList<string> StatusLineLayers { get; } = new[]
+    { "geom", "content", "dir", "face", "use" };
+
+    /// <summary>
+    /// CheckSummaryLayers is the status-line set plus "mfg"; "ck" and "real" are left out of the
+    /// check summary. All three lists follow the order of Layers, so code that walks them in turn
+    /// sees the layers in the same sequence.
+    /// </summary>
+    public static IReadOnlyList<string> CheckSummaryLayers { get; } = new[]
+    { "geom", "content", "dir", "face", "use", "mfg" };
+
+    /// <summary>
+    /// These are the bare state values. The display text for each value lives under the key "st."
+    /// plus the value in StatusPhrases, so a new value needs a matching entry there. "touch" has a
+    /// phrase but no entry in this list.
+    /// </summary>
+    public static IReadOnlyList<string> StateValues { get; } = new[]
+    { "ok", "partial", "bad", "unknown", "off", "na", "unverified", "record", "out", "pend", "none" };
+
+    /// <summary>
+    /// Each switch key is the prefix of a reference ("pp", "ob", "hn", "tr") plus ".use". The
+    /// display names live under "ref." plus that prefix in BasePhrases.
+    /// </summary>
+    public static IReadOnlyList<string> UseSwitchKeys { get; } = new[] { "pp.use", "ob.use", "hn.use", "tr.use" };
+
+    /// <summary>
+    /// Dimension keys are the switches that change what gets generated: polarity, handle, handle
+    /// mode, border, outer-shape source and library, and the pattern and text lines. Changing any
+    /// of them is covered by a "switch.*" impact text in BasePhrases.
+    /// </summary>
+    public static IReadOnlyList<string> DimensionKeys { get; } = new[]
+    { "pol", "hl.on", "hst.mode", "b.on", "o.src", "o.lib", "i.src", "i.lib", "i.on", "t1.on", "t2.on" };
+
+    // ──────────────────── 短语表（显示名与固定文案只走这里）────────────────────
+
+    private static readonly (string Key, string Text)[] BasePhrases =
+    {
+        ("field.required", "请输入数值（必填）"),
+        ("field.format", "格式错误：「{0}」不是有限数字（原文保留，不改成 0 或旧值）"),
+        ("field.range", "超出本轮候选支持域 {0}…{1}{2}（原值保留，不夹成合法值；90 mm 只是默认推荐）"),
+        ("dormant", "{0}（休眠，不参与当前生成）：{1}"),
+        ("content.unreadable", "{0}的内容无法读取（原文保留，不当作空内容）"),
+        ("content.unreadableItems", "图案条目无法读取（原文保留，不当作没有图案）"),
+        ("pol.pos", "阳文"),
+        ("pol.neg", "阴文"),
+        ("pol.pos.head", "图文着墨（图文凸起）"),
+        ("pol.neg.head", "底色着墨、图文留白（图文凹下）"),
+        ("pol.pos.sub", "图文着墨（图文凸起）：图文接触理想平面，背景低于印面；纸上得到有色图文"),
+        ("pol.neg.sub", "底色着墨、图文留白（图文凹下）：背景接触理想平面，图文对应区域退低；纸上得到留白图文"),
+        ("src.lib", "参数化外形"),
+        ("src.svg", "导入 SVG"),
+        ("src.draw", "自绘"),
+        ("isrc.lib", "基础图案"),
+        ("isrc.draw", "自绘"),
+        ("isrc.svg", "导入 SVG"),
+        ("line.1", "主行"),
+        ("line.2", "副行"),
+        ("font.sans", "内置黑体"),
+        ("font.serif", "内置宋体"),
+        ("align.l", "左"),
+        ("align.c", "中"),
+        ("align.r", "右"),
+        ("view.imprint", "印迹预览"),
+        ("view.work", "工作面（镜像）"),
+        ("view.src", "内容源"),
+        ("refsrc.demo", "示例"),
+        ("refsrc.meas", "用户提供／测量"),
+        ("refsrc.unk", "存在但尺寸未知"),
+        ("refsrc.unrec", "来源未记录／待确认"),
+        ("ref.pp", "纸面"),
+        ("ref.ob", "测试障碍"),
+        ("ref.hn", "手部占位"),
+        ("ref.tr", "描摹参考图"),
+        ("ref.pp.what", "使用接触与过程关系"),
+        ("ref.ob.what", "静态与过程关系"),
+        ("ref.hn.what", "（只显示，不参与判定）"),
+        ("ref.tr.what", "（只作描摹，不进入制造几何）"),
+        ("evmat.other", "其他"),
+        ("trace.note", "描摹参考图只作参考，不进入制造路径"),
+        ("trace.keep", "将描摹参考图保存到本工程（仅本地，不上传）"),
+        ("svg.keep", "将原始 SVG 保存到本工程（仅本地，不上传）"),
+        ("res.active", "活动原始素材缺失（不能重新处理源素材）：{0}"),
+        ("res.dormant", "休眠素材缺失（不阻断当前几何）：{0}"),
+        ("snap.missing", "最终几何快照缺失"),
+        ("snap.struct", "二进制结构不合法：{0}"),
+        ("snap.sig", "快照内容签名 {0} 与记录 {1} 不符"),
+        ("snap.mesh", "快照网格自检不通过：{0}"),
+
+        // SVG 导入
+        ("svg.loss.text", "文字未转曲（不进入模型）"),
+        ("svg.loss.image", "位图图像（不进入模型；描摹参考请用“描摹参考图”）"),
+        ("svg.loss.badNumber", "坐标无效"),
+        ("svg.loss.nestedSvg", "嵌套的 <svg>"),
+        ("svg.loss.use", "引用元素未展开"),
+        ("svg.loss.unknownEl", "未识别的元素"),
+        ("svg.loss.foreignObject", "外来对象"),
+        ("svg.loss.css", "样式表未解析（填充或描边可能不同）"),
+        ("svg.loss.external", "外部资源未追取"),
+        ("svg.loss.script", "脚本未执行"),
+        ("svg.loss.switch", "条件选择只取一个子元素"),
+        ("svg.loss.clip", "裁切未执行（可见范围可能更小）"),
+        ("svg.loss.mask", "遮罩未执行"),
+        ("svg.loss.filter", "滤镜未执行"),
+        ("svg.loss.openFill", "开放路径的填充（SVG 会隐式闭合；本轮不自动闭合，未计入）"),
+        ("svg.loss.capJoin", "描边端点／转角不是圆端圆角（按圆端圆角扩宽，边缘形状会变）"),
+        ("svg.keepFill", "{0} 填充"),
+        ("svg.keepStroke", "{0} 描边（线条图案，宽 {1} 用户单位）"),
+        ("svg.openFill", "开放子路径 {0} 条的填充未计入"),
+        ("svg.openFillDiag", "开放子路径的填充不自动闭合、未计入"),
+        ("svg.strokeLine", "描边按线条图案扩宽（圆端圆角；开放路径不首尾相连）"),
+        ("svg.capJoin", "端点 {0}／转角 {1} 按圆端圆角扩宽"),
+        ("svg.capJoinDiag", "描边端点／转角按圆端圆角扩宽"),
+        ("svg.noPaint", "开放路径既无填充也无描边：不可见，未计入"),
+        ("svg.fileEl", "（文件）"),
+        ("svg.none.outer", "没有可制造的内容（印面外形需要至少一个闭合填充或闭合描边路径）：不采用"),
+        ("svg.none.inner", "没有可制造的内容（没有受支持的填充或描边）：不采用"),
+        ("svg.needUnit", "SVG 根元素没有绝对单位：请在采用前选择单位，或明确“按允许域放下”（不按屏幕像素猜测）"),
+        ("svg.adoptLine", "只采用 {0}；{1} 不进入模型"),
+        ("svg.unit", "{0}（1 单位＝{1} mm）"),
+        ("svg.role.outer", "印面外形"),
+        ("svg.role.inner", "图文"),
+
+        // 切换影响
+        ("switch.pol.title", "切换：{0} → {1}"),
+        ("switch.pol.what", "{0}：{1}"),
+        ("switch.pol.toNeg", "图文源（路径、文本、字体与坐标）原样保留、不做源镜像改写；只改变接触区的真实材料（C＝(A−G)∪B），印迹预览同步改变；切回恢复"),
+        ("switch.pol.toPos", "图文源（路径、文本、字体与坐标）原样保留、不做源镜像改写；只改变接触区的真实材料（C＝G∪B），印迹预览同步改变；切回恢复"),
+        ("switch.hl.on.title", "开启握柄"),
+        ("switch.hl.off.title", "关闭握柄（无柄章体）"),
+        ("switch.hl.same", "同一个章体：不新增或移除打印成员、章体编号不变；制造几何改变才更新章体制造版本"),
+        ("switch.hl.addMember", "分件打印：新增打印成员“握柄”（新编号）；印面块编号不变、背面开螺纹孔"),
+        ("switch.hl.dropMember", "分件打印：握柄成员退役（编号不再复用）；印面块编号不变、背面不再开螺纹孔"),
+        ("switch.joint.on", "肩台 ⌀{0}×{1}、螺纹 {2}（径向间隙 {3}）生效"),
+        ("switch.thread.t", "保底厚度 t {0} → {1} mm（容纳 5.5 mm 深的螺纹孔，孔顶至少 1.2 mm）"),
+        ("switch.mode.title", "切换打印结构：{0} → {1}"),
+        ("switch.mode.noHandle", "无柄：两种结构都只有印面块一件（几何不变）；只影响开启握柄以后的成员"),
+        ("switch.mode.toSplit", "拆成两件：印面块（沿用原章体编号，背面开螺纹孔）＋握柄（新编号，含肩台与外螺纹螺柱）"),
+        ("switch.mode.toWhole", "合成一件：握柄成员退役（编号不再复用），章体沿用印面块编号；肩台尺寸与螺纹径向间隙休眠保留"),
+        ("switch.mode.keepT", "保底厚度 t 保持 {0} mm（不自动改；一体打印常用 {1} mm，可按需改回）"),
+        ("switch.mode.use", "纸面与测试障碍的使用检查按组装后的真实材料重新检查（分件时握柄根部附近多出肩台）"),
+        ("mode.split", "分件打印（印面块＋握柄）"),
+        ("mode.whole", "一体打印（单件章体）"),
+        ("label.split", "分件打印"),
+        ("switch.hl.on", "握柄尺寸恢复生效（hg {0}、根部 ⌀{1}、握持端 ⌀{2}）"),
+        ("switch.hl.off", "握柄尺寸休眠保留；无柄章体（不对握持下结论）"),
+        ("switch.b.on.title", "开启边框"),
+        ("switch.b.off.title", "关闭边框"),
+        ("switch.b.on", "边框区 B＝I−(I⊖b)、内容允许域 A＝I⊖(b＋c)（b＝{0}、c＝{1}）；{2}"),
+        ("switch.b.onNeg", "阴文：背景按 A 着墨、留白带真实不着墨"),
+        ("switch.b.onPos", "阳文：边框与图文共面着墨"),
+        ("switch.b.off", "边框宽与留白带休眠保留；内容允许域回到 A＝I"),
+        ("switch.src.title", "切换印面外形来源：{0} → {1}"),
+        ("switch.src.svg", "SVG「{0}」"),
+        ("switch.src.draw", "自绘路径"),
+        ("switch.src.line", "另一来源的数据休眠保留（{0}参数化尺寸）；图文源与位置保留（不自动适配；“适配到允许域”是显式动作）"),
+        ("switch.lib.title", "换印面外形：{0} → {1}"),
+        ("switch.lib.size", "尺寸字段原值保留（圆形用宽作直径）；t、h、边距、边框与握柄各自保持（不按比例放大）"),
+        ("switch.lib.art", "图文源与位置保留；越出新允许域时报告位置，不暗裁"),
+        ("switch.isrc.title", "切换图案来源：{0} → {1}"),
+        ("switch.isrc.line", "已有图案条目保留在原来源（身份不变）；新来源的条目各有自己的身份（同名“路径1”不改绑）"),
+        ("switch.graphic.title", "换基础图案：{0} → {1}"),
+        ("switch.graphic.line", "新图案按当前内容允许域等比适配（只缩放，不压扁）；新图案条目使用自己的身份，旧图案条目不改绑"),
+        ("switch.graphic.missing", "基础图案「{0}」的资源不可用（文件缺失或校验不符）：不改用别的图案，草稿只记下所选图案"),
+        ("switch.ion.on.title", "启用图案层"),
+        ("switch.ion.off.title", "关闭图案层"),
+        ("switch.ion.on", "图案条目恢复生效（{0} 条）"),
+        ("switch.ion.off", "图案条目、填充规则与身份休眠保留（{0} 条）"),
+        ("switch.line.on.title", "启用{0}"),
+        ("switch.line.off.title", "关闭{0}"),
+        ("switch.line.on", "原文、字体与排版参数恢复生效"),
+        ("switch.line.off", "原文「{0}」、字体与排版参数休眠保留（不删除）"),
+        ("switch.records", "已链接记录（{0}）按各自条件重新判断（原记录保留）"),
+        ("switch.envelope", "章体包络：{0} → {1}"),
+        ("switch.after.ok", "切换后几何可生成（检查结论以切换后的读数为准）"),
+        ("switch.after.errors", "切换后需处理：{0}"),
+        ("switch.confirm", "确认切换"),
+        ("switch.body", "章体编号 {0} 保持；取消则保持原完整结果"),
+        ("switch.bodyPreview", "章体编号（预览中）保持；取消则保持原完整结果"),
+
+        // 预设切换
+        ("switch.preset.title", "换候选预设：{0} {1}"),
+        ("switch.preset.confirm", "确认换为 {0}"),
+        ("switch.preset.custom", "自定义"),
+        ("switch.preset.line", "候选预设：{0} → {1} {2}（本模板候选）"),
+        ("switch.preset.body", "印面与结构：{0} → {1}（仍是一个打印成员“章体”，编号不变）"),
+        ("switch.preset.keepMode", "打印结构保持：{0}（换预设不改分件／一体）"),
+        ("switch.preset.wholeT", "一体打印：保底厚度 t 取 {1} mm（一体打印的常用值；预设的 {0} mm 是分件螺纹孔需要的厚度）"),
+        ("switch.preset.members", "印面与结构：{0} → {1}（打印成员：{2} → {3}；印面块／章体编号不变，新增的握柄用新编号）"),
+        ("switch.preset.outer", "外形：{0} → {1}"),
+        ("switch.preset.art", "图文：{0} → {1}"),
+        ("switch.preset.keepDraw", "（你自绘的 {0} 条笔画保留）"),
+        ("switch.preset.keep", "保留：已采用或实测的参考（纸面、障碍）、过程观察、输出姿态、四类记录的填写（记录按新几何重新判断，不自动重新链接）；另一来源的自绘外形与导入外形数据休眠保留"),
+        ("switch.preset.import", "正在进行的素材导入将作废（不写入资源表与草稿）"),
+        ("switch.preset.edit2d", "二维内容会话里尚未采用的内容不受影响（换预设前请先采用或放弃）"),
+
+        // 参考的采用
+        ("switch.use.on", "重新采用{0}：{1}立即重新检查（原值原样保留）"),
+        ("switch.use.off", "{0}原值保留；{1}变为“未采用（未核对）”（不是通过）；相关记录按条件重新判断（不自动重新链接）"),
+
+        // 观察显示（只控制观察，隐藏不关闭检查）
+        ("switch.show.on", "{0}显示开启：只控制观察，隐藏不关闭检查"),
+        ("switch.show.off", "{0}显示关闭：只控制观察，隐藏不关闭检查"),
+
+        // 参数化印面输出标签
+        ("label.handle", "带柄"),
+        ("label.noHandle", "无柄"),
+        ("label.border", "边框"),
+        ("label.outerSvg", "SVG「{0}」"),
+        ("label.outerDraw", "自绘外形"),
+        ("label.graphic", "图案「{0}」"),
+        ("label.items", "{0} 条图案"),
+        ("label.text", "「{0}」"),
+        ("label.artNone", "无图文"),
+
+        // 部件身份
+        ("id.why.missing", "存档未记录生成规则（不按当前规则猜测）"),
+        ("id.why.unknownRule", "记录为未知生成规则 {0}（不按当前或旧规则猜测覆盖）"),
+        ("id.why.sig.missing", "保存签名缺失：不以重算签名补上、不重签历史"),
+        ("id.why.sig.null", "保存签名为 null：不以重算签名补上、不重签历史"),
+        ("id.why.sig.empty", "保存签名为空字符串：不以重算签名补上、不重签历史"),
+        ("id.why.sig.invalid", "保存签名格式无效（「{0}」）：不以重算签名补上、不重签历史"),
+        ("id.why.mismatch", "签名不符：保存签名 {0} 不能由记录的生成规则按保存的参数重建（重建得到 {1}；不以重算签名覆盖保存签名）——原参数、历史与记录保留，只限制这一实例的输出，确认按当前参数重新生成并迁移后才成为正式结果"),
+        ("id.why.invalid", "当前检查下结构无效"),
+        ("id.why.resource", "活动原始素材缺失：{0}（不能依源重建、不补造签名；保存的成员网格仍可显式使用）"),
+        ("id.why.pending", "旧几何已按记录的生成规则 {0} 重建并核对签名；当前规则 {1} 生成结果不同，需确认迁移"),
+        ("id.idOnly", "只确认生成身份（几何与签名不变）"),
+        ("id.preview", "视口显示的是当前规则预览；确认迁移前不得按这份新几何输出"),
+        ("id.why.member", "{0}：{1}"),
+        ("id.state.normal", "生成身份正常"),
+        ("id.state.pending", "几何待迁移"),
+        ("id.state.unknown", "几何身份无法确定"),
+        ("id.state.invalid", "结构无效"),
+        ("st.itemSep", "，"),
+        ("status.item", "{0} {1}"),
+
+        // 条件判断
+        ("ev.na", "不适用／未采用"),
+        ("ev.unk", "未输入"),
+        ("ev.noGeo", "无有效几何"),
+        ("ev.notSaved", "（旧记录未保存）"),
+        ("ev.raw", "「{0}」（无效原文）"),
+        ("ev.yes", "是"),
+        ("ev.no", "否"),
+        ("ev.deg", "{0}°"),
+        ("ev.group", "{0}：{1}"),
+        ("ev.change", "{0} {1} → {2}"),
+        ("ev.changes", "记录时 → 当前：{0}"),
+        ("ev.detail", "{0}：{1}"),
+        ("ev.digest", "摘要 {0}"),
+        ("ev.geoChanged", "{0}已变化（技术详情：签名 {1} → {2}）"),
+        ("ev.missing", "历史条件不完整：记录没有保存 {0}（不按当前值倒填；适用性待确认）"),
+        ("ev.missingAlso", "另：记录缺少 {0}"),
+        ("ev.unreadable", "记录没有可读的条件快照"),
+        ("ev.hashMismatch", "记录快照校验不符"),
+        ("ev.format", "记录格式 {0} 无法识别（未知或更新的格式：保留记录，不按当前规则猜测）"),
+        ("ev.labelWhy", "{0}（{1}）"),
+        ("ev.noSnapshot", "（没有可读的条件快照）"),
+        ("ev.condText", "记录格式 1 · {0} 项 · {1}"),
+        ("ev.oldRule", "旧检查口径（{0}）：当时结论保留原文；当前结果按{1}另算，不自动重签"),
+        ("ev.ruleName", "F30 检查口径 {0}"),
+        ("ev.ckRuleMissing", "检查口径未记录"),
+        ("ev.ckRuleNote", "（{0}；当时结论保留原文，不自动重签）"),
+        ("ev.software", "软件检查记录只说明链接时软件检查的条件与结论；不是实物证据，不计入实物通过"),
+
+        // 摘要内各分组的显示名
+        ("evsub.diff", "{0} {1} → {2}"),
+        ("evsub.item", "{0} {1}"),
+        ("evsub.face.src", "来源"),
+        ("evsub.face.W", "宽"),
+        ("evsub.face.H", "高"),
+        ("evsub.face.rc", "外圆角"),
+        ("evsub.face.L", "长边"),
+        ("evsub.face.rot", "旋转"),
+        ("evsub.face.m", "边距"),
+        ("evsub.art.items", "图案条目（内容摘要）"),
+        ("evsub.art.n", "条目数"),
+        ("evsub.art.dx", "位置 X"),
+        ("evsub.art.dy", "位置 Y"),
+        ("evsub.art.sc", "缩放"),
+        ("evsub.art.rot", "旋转"),
+        ("evsub.art.w", "笔画宽"),
+        ("evsub.art.blank", "空白章坯"),
+        ("evsub.art.text1", "主行"),
+        ("evsub.art.font1", "主行字体"),
+        ("evsub.art.al1", "主行对齐"),
+        ("evsub.art.h1", "主行字高"),
+        ("evsub.art.x1", "主行 X"),
+        ("evsub.art.y1", "主行 Y"),
+        ("evsub.art.rot1", "主行旋转"),
+        ("evsub.art.sp1", "主行字距"),
+        ("evsub.art.text2", "副行"),
+        ("evsub.art.font2", "副行字体"),
+        ("evsub.art.al2", "副行对齐"),
+        ("evsub.art.h2", "副行字高"),
+        ("evsub.art.x2", "副行 X"),
+        ("evsub.art.y2", "副行 Y"),
+        ("evsub.art.rot2", "副行旋转"),
+        ("evsub.art.sp2", "副行字距"),
+        ("evsub.border.w", "边框宽"),
+        ("evsub.border.c", "留白带"),
+        ("evsub.body.t", "保底 t"),
+        ("evsub.body.h", "高差 h"),
+        ("evsub.body.hl", "握柄"),
+        ("evsub.body.hg", "柄高"),
+        ("evsub.body.dr", "根部直径"),
+        ("evsub.body.de", "握持端直径"),
+        ("evsub.body.x", "握柄 X"),
+        ("evsub.body.y", "握柄 Y"),
+        ("evsub.joint.mode", "打印结构"),
+        ("evsub.joint.fd", "肩台直径"),
+        ("evsub.joint.ft", "肩台厚"),
+        ("evsub.joint.thread", "螺纹规格"),
+        ("evsub.joint.cr", "螺纹径向间隙"),
+        ("evsub.pp.x", "X"),
+        ("evsub.pp.y", "Y"),
+        ("evsub.pp.w", "宽"),
+        ("evsub.pp.d", "深"),
+        ("evsub.pp.z", "高度"),
+        ("evsub.pp.ez", "高度误差"),
+        ("evsub.ob.x", "X"),
+        ("evsub.ob.y", "Y"),
+        ("evsub.ob.z", "Z"),
+        ("evsub.ob.w", "宽"),
+        ("evsub.ob.h", "深"),
+        ("evsub.ob.d", "高"),
+        ("evsub.ob.ex", "X 误差"),
+        ("evsub.ob.ey", "Y 误差"),
+        ("evsub.ob.ez", "Z 误差"),
+        ("evsub.mv.d0", "起点间隙"),
+        ("evsub.mv.d1", "终点间隙"),
+        ("evsub.mv.x", "对位 X"),
+        ("evsub.mv.y", "对位 Y"),
+
+        // 条件摘要的短分组
+        ("ev.short.geo.body", "章体签名"),
+        ("ev.short.geo.handle", "握柄签名"),
+        ("ev.short.x.joint", "结构与连接"),
+        ("ev.short.pol", "阴阳文"),
+        ("ev.short.x.face", "印面"),
+        ("ev.short.x.art", "图文"),
+        ("ev.short.x.border", "边框"),
+        ("ev.short.x.body", "章体"),
+        ("ev.short.pp.use", "采用纸面"),
+        ("ev.short.pp.src", "纸面来源"),
+        ("ev.short.x.pp", "纸面"),
+        ("ev.short.ob.use", "采用障碍"),
+        ("ev.short.ob.src", "障碍来源"),
+        ("ev.short.x.ob", "障碍"),
+        ("ev.short.x.mv", "过程"),
+        ("ev.short.x.fx", "夹具"),
+        ("ev.short.out.pose", "输出姿态"),
+        ("ev.short.out.rot", "输出转角"),
+        ("ev.short.pr.mat", "打印材料"),
+        ("ev.short.pr.dev", "打印设备"),
+        ("ev.short.pr.proc", "打印工艺"),
+        ("ev.short.ik.paper", "纸张"),
+        ("ev.short.ik.ink", "印泥／墨"),
+        ("ev.short.ik.how", "按压方式"),
+        ("ev.short.us.use", "用途"),
+        ("ev.short.us.mat", "材料与表面处理"),
+        ("ev.short.us.clean", "清洁方式"),
+
+        // 旧记录适用性判断（当前成立·已失效·待确认·无记录）
+        ("rec.ck.unverified", "无软件检查记录"),
+        ("rec.ck.record", "软件检查记录适用于当前条件"),
+        ("rec.ck.oldrule", "软件检查记录为旧检查口径（条件未变；当前结果另算）"),
+        ("rec.ck.stale", "软件检查记录已失效"),
+        ("rec.ck.incomplete", "软件检查记录条件不完整／待确认"),
+        ("rec.ck.na", "不适用"),
+        ("rec.pr.unverified", "无实际打印记录"),
+        ("rec.pr.record", "实际打印记录适用于当前几何与打印条件"),
+        ("rec.pr.stale", "实际打印记录不适用于当前条件"),
+        ("rec.pr.incomplete", "实际打印记录条件不完整／待确认"),
+        ("rec.pr.na", "不适用"),
+        ("rec.ik.unverified", "待实物验证（无实物着墨／图案验证记录）"),
+        ("rec.ik.record", "实物着墨／图案验证记录适用于当前图文、阴阳文与着墨条件"),
+        ("rec.ik.stale", "实物着墨／图案验证记录已失效／不适用于当前条件"),
+        ("rec.ik.incomplete", "实物着墨／图案验证记录历史条件不完整／待确认"),
+        ("rec.ik.na", "不适用"),
+        ("rec.us.unverified", "无持续使用／清洁记录"),
+        ("rec.us.record", "持续使用／清洁记录适用于当前章体"),
+        ("rec.us.stale", "持续使用／清洁记录已失效／不适用于当前条件"),
+        ("rec.us.incomplete", "历史条件不完整／当前适用性待确认"),
+        ("rec.us.na", "不适用"),
+        ("rec.hint.record", "适用"),
+        ("rec.hint.stale", "已失效"),
+        ("rec.hint.incomplete", "待确认"),
+        ("rec.hint.unverified", "无记录"),
+        ("rec.hint.na", "不适用"),
+        ("rec.hint.oldrule", "旧口径"),
+
+        // 实物验证
+        ("real.pr", "实际打印"),
+        ("real.ik", "实物着墨／图案验证"),
+        ("real.us", "持续使用／清洁"),
+        ("real.has", "有记录：{0}"),
+        ("real.pending", "（{0}待验证）"),
+        ("real.staleAlso", "{0}记录失效或待确认"),
+        ("real.staleOnly", "{0}记录失效或待确认（当前无适用实物记录）"),
+    };
+
+    /// <summary>
+    /// The phrase dictionary is built on first use instead of in the static initializer.
+    /// Lazy&lt;T&gt; with its default mode is thread-safe, so BuildPhrases runs once even if
+    /// several threads ask at the same time. If it throws, that exception is cached and rethrown on
+    /// every later access.
+    /// </summary>
+    private static readonly Lazy<Dictionary<string, string>> LazyPhrases = new Lazy<Dictionary<string, string>>(BuildPhrases);
+
+    /// <summary>
+    /// The resource map is also built lazily and only once, through a lambda around BuildResources.
+    /// An exception thrown while building it is cached in the same way as for the phrase table.
+    /// </summary>
+    private static readonly Lazy<IReadOnlyDictionary<string, string>> LazyResources = new Lazy<IReadOnlyDictionary<string, string>>(() => BuildResources());
+
+    // 问题码与话语。
+    private static readonly (string Key, string Template)[] IssuePhrases =
+    {
+        ("outerSelfX", "印面外形自交 {0} 处（首处约 ({1}, {2}) mm）：不是单一闭合、无自交外环；原路径保留，请回到外形编辑修正"),
+        ("outerMulti", "印面外形有 {0} 个分离外环：本轮只支持一个外轮廓——请合并重叠外环、删除多余的环或另建实例（不自动取第一个或最大的环）"),
+        ("outerOverlap", "自绘外形的外环 {0} 与 {1} 相互重叠（约 {2} mm²）{3}：不自动并成一个外形——请在“自绘外形（2D）”里删除多余的环，或选中后明确“合并重叠外环”"),
+        ("outerOverlap.inside", "自绘外形的外环 {0} 与 {1} 一个套在另一个里{2}：不自动并成一个外形——请在“自绘外形（2D）”里删除多余的环，或选中后明确“合并重叠外环”"),
+        ("outerOverlap.count", "（共 {0} 处）"),
+        ("outerNone", "没有可用的印面外形"),
+        ("outerNone.src", "没有印面外形来源"),
+        ("libMissing", "参数化外形「{0}」不在本模板的外形表中：不改用别的外形、不静默换形"),
+        ("libMissing.graphic", "基础图案「{0}」的资源文件缺失或校验不符：不改用别的图案、不静默换图"),
+        ("srcMissing", "印面外形来自 SVG，但规范化路径缺失（原输入保留；重新导入同一文件可恢复）"),
+        ("outerHoles", "印面外形含内孔：本轮章体外形是单一闭合外环（不把空区填成实体，也不忽略孔）"),
+        ("spike", "印面外形在 ({0}, {1}) 有 {2}° 的极短回折（边长 {3} mm）：可能是意外毛刺；本软件不改你的源轮廓"),
+        ("edgeBudget", "印面外形与图文展开后共 {0} 条边，超过本模板预算 {1}：不偷偷降低精度（请简化路径）"),
+        ("faceNone", "非着墨外边距 m＝{0} mm 时印面域 I＝Q⊖m 为空：没有可着墨的区域（不暗改边距或外形）"),
+        ("faceSplit", "印面域 I 在窄处断成 {0} 块（Q 的窄处小于 2m）：保底板仍是一整块，但着墨区在窄处中断（本模板候选提示；不自动缩小边距）"),
+        ("borderCollapse", "边框宽 b＝{0} mm 时 I⊖b 为空：边框坍缩成整个印面域（不自动减小边框）"),
+        ("areaNone", "边框宽 b＋留白带 c＝{0} mm 后内容允许域 A 为空：图文没有位置（不自动减小边框或留白）"),
+        ("glyphMissing", "{0}「{1}」中 {2}：不生成方框或替代字形、不静默换字体；原文保留"),
+        ("glyphMissing.item", "“{0}”（{1}）（{2}）"),
+        ("glyphMissing.missing", "字体缺字"),
+        ("glyphMissing.noref", "缺参考字形"),
+        ("glyphMissing.unavailable", "字体不可用"),
+        ("txtLong", "{0}「{1}」有 {2} 个 Unicode 标量，超过每行上限 {3}：原文保留，不截字、不自动换行"),
+        ("textEmpty", "{0}已启用但文字为空：这一行不生成（启用状态与字体保留；输入中的空串不当作完成的印面）"),
+        ("artOverlap", "图文有重叠：按实际布尔并集成形（并集面积 {0} mm²，各部分面积和 {1} mm²；不重复计体积、不留内部重复面）"),
+        ("contentOut", "图文有 {0} mm² 超出内容允许域 A（在 ({1}, {2}) 附近；{3}）：不静默截掉笔画、填孔或缩字——请移动、缩小图文或调整边距／边框"),
+        ("contentOut.border", "A＝I⊖(b＋c)"),
+        ("contentOut.noBorder", "A＝I＝Q⊖m"),
+        ("lineThin", "图案条目「{0}」线宽 {1} mm 细于本模板候选下限 {2} mm{3}：可能印不出或打印不清——不自动加粗；可明确加粗（先看旧值、新值与影响，可撤销）或回到源文件修改"),
+        ("lineThin.src", "（源文件线宽 {0} mm，导入时如实保留）"),
+        ("lineThin.user", "（源文件线宽 {0} mm，已由你改为 {1} mm）"),
+        ("inkThin", "着墨区在 ({0}, {1}) 的一块整体细于本模板候选下限 {2} mm（{3} mm²）：可能印不出或打印不清（不自动加粗或删除）"),
+        ("inkNeck", "着墨区在 ({0}, {1}) 附近有细于 {2} mm 的局部（约 {3} mm²）：细部可能印不清（本模板候选提示）"),
+        ("inkIsland", "着墨区在 ({0}, {1}) 有很小的独立块（{2} mm²）：它通过保底板连成一个打印体，但小块可能印不清或折断（本模板候选提示；不删除、不加桥）"),
+        ("faceEmpty", "阳文没有任何有效图文或边框：没有预期着墨区，不能当作“图文印章已成立”（草稿保留；如确要空白章坯，请在“图案与文字”明确选择）"),
+        ("solidFace", "阴文还没有图文：当前会印成整块实心色块（底色着墨）——不把“文字尚未输入”当作你已选择整块背景"),
+        ("blankFace", "空白章坯（你已明确选择）：没有图文与边框，章体合法但未形成印面——不报“印章已完成”"),
+        ("blankSolid", "阴文实心章坯（你已明确选择）：没有图文，整块背景着墨（实心色块）"),
+        ("contactMismatch", "实际最高工作面（z＝{0}）的材料只有 {1} mm²，与预期着墨区 {2} mm² 不一致{3}（印迹预览按实际最高面显示）"),
+        ("contactMismatch.onlyB", "：只有边框先接触纸面，图文够不到——不能继续显示全文着墨"),
+        ("handleOff", "握柄根部（中心 ({0}, {1})、半径 {2}）完全在章体外形之外：根部下面没有保底材料，握柄与章体不相连（不按同组或包围盒放行）"),
+        ("handleEdge", "握柄根部有 {0}% 伸出章体外缘（连接面积 {1}／{2} mm²）：根部材料不足——请把握柄移回章体内或减小根部直径（不自动挪位）"),
+        ("flangeOff", "握柄肩台（中心 ({0}, {1})、半径 {2}）完全在印面块外形之外：肩台没有可贴住的保底材料，握柄与印面块不相连（不按同组或包围盒放行）"),
+        ("flangeEdge", "握柄肩台有 {0}% 伸出印面块外缘（贴合面积 {1}／{2} mm²）：肩台承压面不足——请把握柄移回印面内、减小肩台直径或改用一体打印（不自动挪位）"),
+        ("flangeTall", "肩台 {0} mm＋45° 台阶锥面 {1} mm＝{2} mm，超过握柄根部段 {3} mm（握柄高的 0.35）：肩台会伸进握柄过渡段——请减小肩台直径或肩台厚，或加大握柄高（不自动缩小）"),
+        ("holeThin", "螺纹孔顶只剩 {0} mm（保底厚度 {1} − 孔深 {2}）：小于本模板候选 {3} mm——请把保底厚度加到 {4} mm 以上（不自动改值）"),
+        ("bearingNarrow", "肩台直径 {0} mm 小于孔口倒角外径 {1} mm＋2×{2} mm：承压环每侧不足 {2} mm，盖章时的压力传不稳——请把肩台直径加到 {3} mm 以上（不自动改值）"),
+        ("threadFit", "螺纹配合检查余量不足：闭合姿态最小径向间隙 {0} mm 扣除网格弦高 {1} mm 后只剩 {2} mm，小于 {3} mm（径向间隙 {4} mm）——请调大径向间隙（不自动改值）"),
+        ("island", "章体有 {0} 个分离实体（一个打印成员必须是一个实体；不填缝、不删小块、不加桥）{1}"),
+        ("island.cause", "——由上面的连接／越界问题造成"),
+        ("meshInvalid", "章体网格自检不通过：{0}"),
+        ("meshInvalid.faceBlock", "印面块网格自检不通过：{0}"),
+        ("meshInvalid.handle", "握柄网格自检不通过：{0}"),
+        ("island.faceBlock", "印面块有 {0} 个分离实体（一个打印成员必须是一个实体；不填缝、不删小块、不加桥）{1}"),
+        ("island.handle", "握柄有 {0} 个分离实体（一个打印成员必须是一个实体；不填缝、不删小块、不加桥）{1}"),
+        ("meshInvalid.touch", "图文或轮廓只在一点相接（点相切，该处不是流形）"),
+        ("meshInvalid.self", "同一轮廓在一点自相接（该处不是流形）"),
+        ("meshInvalid.cross", "同一平面上的轮廓相交或重叠"),
+        ("meshInvalid.triangulate", "有封口面不能三角化"),
+        ("meshInvalid.open", "有未成对的边（网格不封闭）"),
+        ("meshInvalid.nonManifold", "有边被多于两个面共用（非流形或只有线接触）"),
+        ("meshInvalid.duplicate", "有重复的面"),
+        ("meshInvalid.winding", "相邻面的朝向不一致"),
+        ("meshInvalid.degenerate", "有面积近似为零的退化三角形"),
+        ("meshInvalid.volume", "有向体积不为正（面朝向相反）"),
+        ("meshInvalid.export", "未通过导出前的网格检查"),
+        ("meshInvalid.more", "{0} 等 {1} 项"),
+        ("def90", "完整章体 {0} mm 超过默认推荐 90：合法自定义照常完成、保存与普通导出；不截断、不缩放文字或整件；当前设备资格按本次输出姿态另判"),
+        ("geoRule", "生成规则 {0} 未知：不按当前规则猜测、不重建"),
+        ("internal", "内部错误：{0}（请报告此组合）"),
+        ("range", "{0}：{1}"),
+        ("pressThrough", "{0}；行程 δ∈{1}（δ＝离保持位置还剩的行程）{2}——本轮刚性模型不把它解释为纸张或印面弹性压缩；完成、保存后的输出与切片都按当前条件拦下（不自动改 d1、不移动纸面）。可调整终点名义间隙 d1 或纸面位置，或明确取消采用纸面"),
+        ("pressThrough.who", "{0}在过程中与纸面确定穿插"),
+        ("pressThrough.offFace", "。最高着墨区不在纸面上方（未对准、没有预期印迹），但不能抵消{0}的穿插"),
+        ("contactUnconf", "{0}（{1}）——不写成确定接触"),
+        ("contactPoss", "{0}（{1}）——不写成确定接触"),
+        ("noContact", "保持段仍与纸面分离（{0}）：名义上没有着墨接触（不写成“已压到纸面”）"),
+        ("notOnPaper", "最高着墨区整片不在纸面范围内（对位 ({0}, {1})）：未对准，没有获得预期着墨接触{2}——纸面目标已保留（不写成“未设”；最高面基准间隙 {3} mm 不是材料穿透量）"),
+        ("notOnPaper.mat", "；{0}"),
+        ("notOnPaper.notInk", "（不是图文着墨）"),
+        ("paperPartial", "纸面只覆盖接触区的一部分（{0}／{1} mm²）：只在已知纸面范围内求值，部分检查（不外推到未知空间）"),
+        ("edgeContact", "接触区只在纸面边界上相遇（线／点接触）：理想接触面积 0"),
+        ("contactNominal", "保持段名义接触（不是干涉，也没有间隙；按 1e-7 mm 计算误差判零）：理想平面着墨面积 {0} mm²（{1}；不是外轮廓面积）——不等于实际印迹清晰或印刷通过"),
+        ("contactNominal.pos", "阳文：图文＋边框"),
+        ("contactNominal.neg", "阴文：背景＋边框"),
+        ("paperOff", "纸面参考未采用：章体自身结构照常判断，使用接触“未核对”（不是“完整压印过程无干涉”）"),
+        ("paperUnk", "纸面{0}：接触与覆盖未确认（不当作不存在、不用旧值；章体、图文与其它障碍照常检查）"),
+        ("pathHit", "{0}确定干涉{1}：δ∈{2}{3}{4}——全程失败；完成、保存后的输出与切片都按当前条件拦下（不自动移动障碍、不改误差）；当前时刻状态另判，不能互相覆盖"),
+        ("pathHit.joint", "（{0}）"),
+        ("pathHit.jointBasis", "（全误差域依据·连续章体跨层覆盖：{0}）"),
+        ("pathHit.cover", "（全误差域依据：每个允许位置都与 {0} 的实心材料正体积相交{1}）"),
+        ("pathHit.coverEmpty", "；全部可能位置的公共部分退化或为空不排除该证明"),
+        ("pathHit.poss", "；另有可能干涉 δ∈{0}（两者都保留）"),
+        ("pathHit.short", "{0}确定干涉{1}：δ∈{2}，不能完成或输出（依据见面板上方问题）"),
+        ("pathHit.shortJoint", "（{0}，跨层覆盖）"),
+        ("pathPoss", "{0}可能干涉（未确认，按测量误差 ±{1}）：δ∈{2}"),
+        ("pathPTouch", "{0}可能接触（未确认：误差域边界位置恰好贴上，误差域内不穿插）：{1} δ∈{2}"),
+        ("refUnk", "{0}{1}：静态与过程关系都未核对（不当作不存在、不用旧值；其它对象照常检查）"),
+        ("refUnk.unk", "已采用但尺寸未知"),
+        ("refUnk.bad", "已采用但数值无效"),
+        ("refUnk.size", "已采用但尺寸未输入"),
+        ("refUnk.unrec", "已采用但来源未记录／待确认"),
+        ("pathInput", "过程／对位输入无效（{0}）：使用接触与过程关系未确认——原文保留，不按 0 或旧值计算"),
+        ("tiltUnsupported", "倾斜按压不在本模板检查范围（只检查竖直接近、保持与离开）"),
+        ("realUnverified", "实物待验证：实际着墨、印迹清晰度、纸张吸墨、材料弹性、压力分布、握持与寿命都不在软件检查范围（没有实物记录不阻止合法完成、保存与普通输出）"),
+        ("useUnverified", "持续使用、清洁与握持未经实物验证：软件只检查几何，不对使用与清洁下结论"),
+        ("svgAdopt", "SVG「{0}」含会舍弃或改变的内容（{1}）：需要明确“只采用受支持部分”后才进入草稿"),
+        ("demoPos", "纸面来源为“示例”：位置、尺寸与高度是示例值（不是实测），使用接触只对示例纸面成立"),
+    };
+
+    // 检查层与状态的短语。
+    private static readonly (string Key, string Text)[] StatusPhrases =
+    {
+        ("lay.geom", "A 章体与保底几何"),
+        ("lay.content", "B 图文与内容布局"),
+        ("lay.dir", "C 镜像方向与阴阳文"),
+        ("lay.face", "D 最高工作面与名义着墨区"),
+        ("lay.use", "E 参考接触与完整动作"),
+        ("lay.mfg", "F 当前设备资格"),
+        ("lay.ck", "软件检查记录"),
+        ("lay.real", "G 实际打印与实物着墨记录"),
+        ("lay.short.geom", "章体与保底几何"),
+        ("lay.short.content", "图文与内容布局"),
+        ("lay.short.dir", "镜像方向与阴阳文"),
+        ("lay.short.face", "最高工作面与名义着墨区"),
+        ("lay.short.use", "参考接触与完整动作"),
+        ("lay.short.mfg", "当前设备资格"),
+        ("lay.short.ck", "软件检查记录"),
+        ("lay.short.real", "实际打印与实物着墨记录"),
+        ("st.ok", "成立"),
+        ("st.partial", "部分（有未确认或提示）"),
+        ("st.bad", "不成立"),
+        ("st.unknown", "未确认"),
+        ("st.off", "未采用（未核对）"),
+        ("st.na", "不适用"),
+        ("st.unverified", "待实物验证"),
+        ("st.record", "有记录"),
+        ("st.out", "放不下"),
+        ("st.pend", "处理中（结果过期）"),
+        ("st.none", "无记录"),
+        ("st.touch", "名义接触（不是干涉，也没有间隙）"),
+        ("status.line", "{0} {1}"),
+        ("status.lim", "{0}（{1}）"),
+        ("status.unbuilt", "实体未生成"),
+        ("status.geom.partial", "部分（{0}提示）"),
+        ("status.geom.why",
+            "章体 {0} mm，一个封闭实体、面合法、体积为正；保底 t＝{1}、凹区背后残厚＝{2}、高差 h＝{3}{4}"),
+        ("status.geom.handle", "；握柄根部 ⌀{0} 全部落在章体内（连接 {1} mm²）"),
+        ("status.geom.noHandle", "；无柄"),
+        ("status.geom.whySplit",
+            "分件打印：印面块 {0} mm、握柄 {1} mm，各为一个封闭实体、面合法、体积为正；组装后 {2} mm；保底 t＝{3}、螺纹孔顶厚 {4}、凹区背后残厚＝{5}、高差 h＝{6}{7}"),
+        ("status.geom.flange",
+            "；握柄肩台 ⌀{0} 全部落在印面块背面内（承压环 {1} mm²），螺柱 {2} 拧进 ⌀{3} 螺纹孔（孔深 {4}、径向间隙 {5}，配合检查余量 {6}）"),
+        ("status.content.faceEmpty", "部分（没有图文：未形成印面）"),
+        ("status.content.solidFace", "部分（阴文实心色块，尚无图文）"),
+        ("status.content.why",
+            "外形：{0}「{1}」；图文：{2}{3}{4}{5}"),
+        ("status.content.items", "图案 {0} 条"),
+        ("status.content.noItems", "无图案"),
+        ("status.content.line", "＋{0}「{1}」"),
+        ("status.content.border", "＋边框 b{0}／留白 c{1}"),
+        ("status.content.blank", "；你已明确选择空白章坯"),
+        ("status.dir.why",
+            "{0}（{1}）；制造映射 (x,y)＝(−u,v) 只做一次——从工作面外侧直视为镜像，正常使用（绕 Y 轴 180°）后印迹正读；源内容不改写"),
+        ("status.dir.lim", "方向由几何推导，不是实际印迹效果"),
+        ("status.face.noInk", "没有着墨区（未形成印面）"),
+        ("status.face.blank", "空白章坯（未形成印面）"),
+        ("status.face.noInkWhy", "最高工作面没有接触材料"),
+        ("status.face.partial", "部分（{0}）"),
+        ("status.face.why",
+            "最高工作面 z＝{0} 全部共面；实际接触材料 {1} mm² ＝预期{2} {3} mm²（逐区对照差 {4}）"),
+        ("status.face.pos", "阳文图文"),
+        ("status.face.neg", "阴文背景"),
+        ("status.face.border", "＋边框"),
+        ("status.face.lim", "理想平面几何，不是实际印迹清晰度"),
+        ("use.paper.off", "纸面未采用：使用接触未核对"),
+        ("use.paper.unk", "纸面{0}"),
+        ("use.paper.hit", "{0}与纸面确定穿插"),
+        ("use.paper.notOn", "未对准（最高着墨区不在纸面上，没有预期印迹）{0}"),
+        ("use.paper.notOnTouch", "；{0}与纸面名义接触（不是图文着墨）"),
+        ("use.paper.unconf", "{0}与纸面接触未确认"),
+        ("use.paper.possTouch", "{0}与纸面可能接触（未确认）"),
+        ("use.paper.noContact", "保持段未接触"),
+        ("use.paper.partial", "部分检查（纸面只覆盖部分印面）"),
+        ("use.paper.edge", "只在纸面边界相遇（面积 0）"),
+        ("use.ob.unk", "测试障碍未确认（{0}）"),
+        ("use.ob.hit", "测试障碍确定干涉{0}"),
+        ("use.ob.poss", "测试障碍可能干涉（未确认）"),
+        ("use.ob.ptouch", "测试障碍可能接触（未确认）"),
+        ("use.ob.touch", "测试障碍名义接触（不是干涉，也没有间隙）"),
+        ("use.ob.clear", "已检查的测试障碍分离"),
+        ("use.hitDefault", "过程中确定干涉"),
+        ("use.why.paper",
+            "最高工作面基准：保持段 {0}（间隙 {1}{2}）；完整材料：{3}；最高着墨区覆盖 {4}，理想着墨面积 {5} mm²"),
+        ("use.why.err", " ±{0}"),
+        ("use.why.paperUnk", "纸面{0}"),
+        ("use.why.self", "只有章体自身结构{0}参与检查"),
+        ("use.why.selfOb", "与已采用的测试障碍"),
+        ("use.why.proc", "；过程接近 {0} mm／保持／离开"),
+        ("use.why.obs", "；{0}"),
+        ("status.use.lim", "刚体竖直动作，不评价压力、弹性或油墨转移"),
+        ("cov.full", "全部"),
+        ("cov.partial", "部分"),
+        ("cov.edge", "只在边界"),
+        ("cov.off", "无（未对准）"),
+        ("cov.none", "—"),
+
+        // 当前设备资格。
+        ("status.mfg.why", "{0}：章体（{1}）{2}{3}"),
+        ("status.mfg.whySplit", "{0}：印面块（{1}）{2}{3}；握柄（握持端贴床）{4}{5}"),
+        ("status.mfg.fits", " 可放（空间可放不代表工艺、材料与印迹通过）"),
+        ("status.mfg.out", " 放不下——只限制该设备切片／发送，不阻止保存与普通导出"),
+        ("device.m100", "当前机型 · 名义 100×100×100"),
+
+        // 软件检查记录。
+        ("status.ck.why", "{0}（软件记录不计为实物通过）"),
+
+        // 实物验证。
+        ("status.real.item", "{0}：{1}"),
+        ("status.real.why",
+            "{0}。实际着墨、印迹清晰度、纸张吸墨、材料弹性、握持与寿命都待实物验证"),
+
+        // 纸面、障碍与过程关系。
+        ("paper.mat.sepNoXY", "完整章体与纸面在 XY 上不重叠（没有相遇）"),
+        ("paper.mat.sep", "完整章体与纸面分离（{0}下表面间隙 {1}{2} mm）"),
+        ("paper.mat.pen", "{0}与纸面确定穿插（保持段{1}）"),
+        ("paper.mat.penDepth", "穿入 {0} mm"),
+        ("paper.mat.unconf", "{0}与纸面接触未确认（误差域内可能分离、接触或穿透）"),
+        ("paper.mat.possTouch", "{0}与纸面可能接触（未确认：误差域内不穿透，只在边界恰好贴上）"),
+        ("paper.mat.touch", "{0}与纸面名义接触（不是干涉，也没有间隙）"),
+        ("paper.why.unk", "已采用但纸面尺寸／位置未知"),
+        ("paper.why.bad", "已采用但数值无效"),
+        ("gap.text", "最高工作面基准间隙 d1−纸面高度＝{0}{1} mm"),
+        ("gap.err", "，误差 ±{0} → 间隙域 {1}"),
+        ("gap.sep", "确定分离（未接触）"),
+        ("gap.pen", "确定穿透（刚性模型）"),
+        ("gap.touch", "名义接触"),
+        ("gap.possTouch", "可能接触（未确认）"),
+        ("gap.unconf", "未确认（可能分离、接触或穿透）"),
+        ("path.st.hit", "确定干涉／穿透"),
+        ("path.st.poss", "可能干涉（未确认）"),
+        ("path.st.touch", "名义接触"),
+        ("path.st.ptouch", "可能接触／关系未确认"),
+        ("path.st.clear", "分离"),
+        ("path.st.unk", "关系未确认（参考未知）"),
+        ("path.st.off", "未核对（没有已采用的参考）"),
+        ("path.none", "{0}：使用关系未核对"),
+        ("path.offNames", "{0}未采用"),
+        ("path.noRefs", "没有已采用的参考"),
+        ("path.head", "{0}（{1}）"),
+        ("path.unkOnly", "{0}：关系未确认（参考未知）"),
+        ("path.clearChecked", "已检查的{0}分离"),
+        ("path.also", "；另有{0}（{1}）"),
+        ("path.alsoClear", "；已检查的{0}分离"),
+        ("path.alsoUnk", "；{0}：关系未确认"),
+        ("path.offTail", "；{0}接触未核对（未采用）"),
+        ("path.away", "；全程另有确定干涉（{0}），整条过程失败"),
+        ("path.awayItem", "{0} δ∈{1}"),
+        ("path.who", "{0}·{1}"),
+        ("path.input", "过程／对位输入无效：当前位姿与关系未确认（原文保留）"),
+        ("path.pose", "绕 Y 轴 180° 后平移 h＋δ：工作面世界 Z＝{0}＋δ；起点离终点 {1} mm"),
+        ("path.now", "{0} δ＝{1}：{2}"),
+        ("obrel.unk", "未确认（{0}）"),
+        ("obrel.hit", "确定干涉{0} δ∈{1}{2}{3}"),
+        ("obrel.basis", "——依据：{0}"),
+        ("obrel.alsoPoss", "；另有可能干涉 δ∈{0}"),
+        ("obrel.poss", "可能干涉（未确认）{0} δ∈{1}：误差域内既有相交也有不相交的位置，或不能证明全部位置相交"),
+        ("obrel.ptouch", "可能接触（未确认）{0} δ∈{1}"),
+        ("obrel.touch", "名义接触（不是干涉，也没有间隙）{0} δ∈{1}"),
+        ("obrel.clear", "全程确定分离"),
+        ("obrel.parts", "（{0}）"),
+        ("joint.text", "{0}在障碍的全部允许 XY 占位上都有实际材料截面，沿 Z 连成一段连续材料（行程 δ＝0 时世界 Z∈[{1}, {2}]，δ 处整体上移 δ）；障碍中心 Z∈[{3}, {4}]、全部允许位置占位 Z∈[{5}, {6}]，在 δ∈{7} 内每个允许位置都至少与其中一层正体积相交（不表示每个位置都同时穿入每一层）"),
+        ("joint.and", "与"),
+        ("joint.name", "连续章体：{0}"),
+        ("joint.plus", "＋"),
+        ("view.block", "{0}——完成编辑、保存后的输出与切片都按当前条件拦下"),
+        ("view.joint", "跨层覆盖：每个允许位置都至少与其中一层正体积相交，不是每层各自必然相交"),
+        ("part.work.pos", "工作面（阳文图文＋边框）"),
+        ("part.work.neg", "工作面（阴文背景＋边框）"),
+        ("part.base", "保底板"),
+        ("part.root", "握柄根部"),
+        ("part.flare", "握柄过渡{0}/{1}"),
+        ("part.flareShort", "握柄过渡"),
+        ("part.grip", "握持端"),
+        ("part.raise", "边框抬高（人工测试夹具）"),
+        ("part.body", "章体"),
+        ("part.cone", "握柄肩台锥面"),
+        ("part.flange", "握柄肩台"),
+        ("part.stud", "螺柱"),
+        ("part.hole", "保底板（螺纹孔段）"),
+        ("part.chamfer", "保底板（孔口倒角段）"),
+        ("obj.paper", "纸面（刚性平面参考）"),
+        ("obj.paperShort", "纸面"),
+        ("obj.ob", "测试障碍"),
+        ("phase.down", "接近"),
+        ("phase.hold", "名义接触保持"),
+        ("phase.up", "离开"),
+        ("phase.all", "全过程"),
+
+        // 修正建议。
+        ("fix.verified", "已按完整组合重新校验"),
+        ("fix.verifiedRest", "已消除此项；仍有 {0} 项需另处理"),
+        ("fix.envelope", "；包络 {0} → {1}{2}"),
+        ("fix.envelope90", "（超默认推荐 90，不是限制）"),
+        ("fix.contentOut.scale", "图案整体缩放改为 {0}%（等比；先预览）"),
+        ("fix.contentOut.center", "图案位置回到中心"),
+        ("fix.contentOut.height", "{0}字高改为 {1} mm（实际墨迹高）"),
+        ("fix.contentOut.gap", "留白带改为 0.6（内容允许域加大）"),
+        ("fix.handle.center", "握柄中心回到印面中心 (0, 0)"),
+        ("fix.handle.off", "明确关闭握柄（无柄章体；握柄尺寸休眠保留）"),
+        ("fix.flange.whole", "改用一体打印（握柄与印面块一体，肩台尺寸与螺纹径向间隙休眠保留）"),
+        ("fix.flange.diameter", "肩台直径改为 {0} mm"),
+        ("fix.flange.thickness", "肩台厚改为 {0} mm"),
+        ("fix.flange.height", "握柄高改为 {0} mm"),
+        ("fix.hole.t", "保底厚度 t 改为 {0} mm"),
+        ("fix.thread.cr", "螺纹径向间隙改为 {0} mm"),
+        ("fix.faceNone", "非着墨外边距 m 改为 0.5"),
+        ("fix.border.shrink", "边框宽改为 1.0、留白带改为 0.8"),
+        ("fix.border.off", "明确关闭边框（b、c 休眠保留）"),
+        ("fix.d1.notOver", "终点名义间隙 d1 改为纸面高度 {0}（最高工作面基准与纸面同高；最高着墨区仍不在纸面上方——只消除材料穿插，不形成印迹）"),
+        ("fix.d1.over", "终点名义间隙 d1 改为纸面高度 {0}（最高工作面与纸面名义接触）"),
+        ("fix.paper.off", "明确取消采用纸面（回到裸件设计；纸面位置与尺寸休眠保留）"),
+        ("fix.align", "章体对位移到纸面中心 ({0}, {1})"),
+        ("fix.lineThin.bold", "把「{0}」线宽 {1} → {2} mm…"),
+        ("fix.lineThin.global", "「{0}」改用全局笔画宽 {1} mm…"),
+        ("fix.lineThin.ask", "旧值 {0} mm → 新值 {1} mm；面积 {2} → {3} mm²，体积 {4} → {5} mm³（源文件线宽 {6} mm 保留；可撤销）"),
+        ("fix.ob.off", "明确不采用测试障碍（原测量保留；不是通过）"),
+        ("fix.faceEmpty", "明确选择空白章坯（章体合法、未形成印面）"),
+        ("fix.solidFace", "明确选择实心章坯（整块底色着墨）"),
+        ("fix.fit", "适配到允许域：图案整体缩放改为 {0}%（先预览再确认）"),
+        ("fix.stale", "这次确认已失效（草稿、实例或编辑会话已变化）：没有修改"),
+
+        // 确认前的阻挡：说明还差什么。
+        ("block.edit2d", "二维内容还有未采用的修改或未结束的笔画：请先在二维编辑里采用、放弃或结束笔画（不写盘、不改勾选）"),
+        ("block.import", "素材导入还没有结束：请等待导入结束或取消导入后再继续"),
+        ("block.busy", "章体仍在生成：请等待本次生成结束后再继续"),
+        ("block.draft", "模板草稿有未完成的修改或问题：请先完成编辑或放弃修改"),
+        ("block.stale", "检查结果已过期（重新检查中）：请等待重新检查结束后再确认"),
+
+        // 按成员拦下的输出。
+        ("block.member", "{0}：当前检查下不能作为有效结果输出（{1}）"),
+        ("block.identity", "{0}：生成身份不正常（{1}），不能输出——确认迁移后才成为正式结果"),
+        ("block.device", "{0}：本次输出姿态 {1} mm 放不下当前设备 {2}——只限制该设备的切片与发送"),
+
+        // 网格自检。
+        ("block.mesh", "章体网格未通过闭合与单连通检查：本次未更新，保持上次有效结果"),
+        ("block.boolean", "章体布尔运算失败：本次未更新，保持上次有效结果"),
+        ("block.coupon", "螺纹试配件网格未通过闭合与单连通检查，本次没有生成"),
+        ("block.couponBoolean", "螺纹试配件布尔运算失败，本次没有生成"),
+    };
+}

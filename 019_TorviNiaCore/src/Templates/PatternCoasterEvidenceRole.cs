@@ -1,0 +1,10 @@
+using System.Collections.Immutable;
+using System.Security.Cryptography;
+using TorviNia.Ai.Contracts;
+using TorviNia.Core.Models;
+using TorviNia.Core.Validation;
+
+namespace TorviNia.Core.Templates;
+
+/// <summary>Runtime-only roundel evidence. Role pair and label multiset are generator identity; count is not.</summary>
+public enum PatternCoasterEvidenceRole { Condition, Geometry, Excluded, Record }

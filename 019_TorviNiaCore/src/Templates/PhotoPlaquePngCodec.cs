@@ -1,0 +1,225 @@
+using System.Buffers.Binary;
+using System.IO.Compression;
+
+namespace TorviNia.Core.Templates;
+
+/// <summary>
+/// 只做“安全解码”这一件事：解压/滤波全程强制上界（防解压炸弹，
+/// inflate 靠 <c>ZLibStream.Read</c> 截断到预期字节数达成）。
+/// </summary>
+public static class PhotoPlaquePngCodec
+{
+    private static readonly uint[] CrcTable = BuildCrcTable();
+
+    private static readonly int[][] Adam7 = new[]
+    {
+        new[] { 0, 0, 8, 8 }, new[] { 4, 0, 8, 8 }, new[] { 0, 4, 4, 8 }, new[] { 2, 0, 4, 4 },
+        new[] { 0, 2, 2, 4 }, new[] { 1, 0, 2, 2 }, new[] { 0, 1, 1, 2 },
+    };
+
+    public static uint Crc32(ReadOnlySpan<byte> data)
+    {
+        var c = 0xFFFFFFFFu;
+        foreach (var b in data)
+        {
+            c = CrcTable[(int)((c ^ b) & 0xFF)] ^ (c >> 8);
+        }
+
+        return c ^ 0xFFFFFFFFu;
+    }
+
+    /// <summary>
+    /// Counts pixels in one Adam7 pass along an axis, e.g. size 10, start 4, step 8 gives 1; zero
+    /// when the pass starts beyond the image.
+    /// </summary>
+    private static long PassSize(long size, int start, int step)
+        => size - start <= 0 ? 0 : (size - start + step - 1) / step;
+
+    /// <summary>
+    /// Row bytes rounded up to whole bytes, e.g. 3 pixels at 1 bit by 1 channel gives 1 byte.
+    /// </summary>
+    private static long Stride(long pw, int bd, int ch) => (pw * bd * ch + 7) / 8;
+
+    private static void Unfilter(int ft, byte[] cur, byte[] prev, int bpp)
+    {
+        if (ft is < 0 or > 4)
+        {
+            // Only filter types 0 to 4 exist; anything else means corrupt data.
+            throw new PhotoPlaqueImageException("corrupt", $"未知滤波 {ft}");
+        }
+
+        for (var i = 0; i < cur.Length; i++)
+        {
+            // Left and upper-left neighbours count as zero within the first pixel; prev must be
+            // all zeros for the first row.
+            var a = i < bpp ? 0 : cur[i - bpp];
+            var b = prev[i];
+            var c = i < bpp ? 0 : prev[i - bpp];
+            int x = cur[i];
+            switch (ft)
+            {
+                case 1: x += a; break;
+                case 2: x += b; break;
+                case 3: x += (a + b) >> 1; break;
+                case 4:
+                {
+                    var p = a + b - c;
+                    var pa = Math.Abs(p - a);
+                    var pb = Math.Abs(p - b);
+                    var pc = Math.Abs(p - c);
+                    // Ties favour a, then b, as the Paeth predictor requires.
+                    x += pa <= pb && pa <= pc ? a : (pb <= pc ? b : c);
+                    break;
+                }
+            }
+
+            cur[i] = (byte)(x & 0xFF);
+        }
+    }
+
+    private static int Sample(byte[] cur, int idx, int bd, int max)
+    {
+        if (bd == 8)
+        {
+            return cur[idx];
+        }
+
+        if (bd == 16)
+        {
+            return (cur[idx * 2] << 8) | cur[idx * 2 + 1];
+        }
+
+        var bit = idx * bd;
+        // Sub-byte samples are packed most significant bit first; for bd=2, idx=5 gives bit 10,
+        // byte 1, shift 8-2-2=4.
+        return (cur[bit >> 3] >> (8 - bd - (bit & 7))) & max;
+    }
+
+    private static byte To8(int v, int bd, int max)
+    {
+        if (bd == 8)
+        {
+            return (byte)v;
+        }
+
+        // 四舍五入：Math.Floor(x + 0.5)
+        var d = bd == 16 ? v * 255.0 / 65535 : v * 255.0 / max;
+        // Rescales to 0..255 rounding half up; a 4-bit value 7 gives 7*255/15=119.
+        return (byte)Math.Floor(d + 0.5);
+    }
+
+    private static byte[] Inflate(
+        IReadOnlyList<ReadOnlyMemory<byte>> chunks, long expected,
+        out long length, CancellationToken cancellationToken)
+    {
+        long total = 0;
+        foreach (var c in chunks)
+        {
+            total += c.Length;
+        }
+
+        var compressed = new byte[total];
+        var co = 0;
+        foreach (var c in chunks)
+        {
+            c.Span.CopyTo(compressed.AsSpan(co));
+            co += c.Length;
+        }
+
+        var result = new byte[expected];
+        length = 0;
+        uint s1 = 1, s2 = 0;
+        try
+        {
+            using var input = new MemoryStream(compressed, writable: false);
+            using var zs = new ZLibStream(input, CompressionMode.Decompress);
+            var sink = new byte[64 * 1024];
+            while (true)
+            {
+                cancellationToken.ThrowIfCancellationRequested();
+                // Inflation stops once expected bytes are filled, so an oversized stream never
+                // grows the result array; surplus still feeds the checksum below.
+                if (length < expected)
+                {
+                    // Reads are capped at 1 MiB, so the int cast never overflows even when
+                    // expected is large.
+                    var need = (int)Math.Min(expected - length, 1u << 20);
+                    var n = zs.Read(result, (int)length, need);
+                    if (n == 0)
+                    {
+                        break;
+                    }
+
+                    Adler(result.AsSpan((int)length, n), ref s1, ref s2);
+                    length += n;
+                }
+                else
+                {
+                    // 收满预期长度后的数据只解压到丢弃缓冲区，仅用于 Adler-32 校验
+                    var n = zs.Read(sink, 0, sink.Length);
+                    if (n == 0)
+                    {
+                        break;
+                    }
+
+                    Adler(sink.AsSpan(0, n), ref s1, ref s2);
+                }
+            }
+        }
+        catch (InvalidDataException e)
+        {
+            throw new PhotoPlaqueImageException(
+                "corrupt", "图像数据解压失败", e);
+        }
+
+        // Adler-32 covers every decompressed byte, including those past expected, and is compared
+        // with the big-endian trailer in the last four bytes of the zlib stream.
+        var adler = (uint)((s2 << 16) | s1);
+        // Fewer than six bytes cannot hold the two-byte zlib header plus the four-byte trailer.
+        if (compressed.Length < 6
+            || (uint)PhotoPlaqueImageFormat.Be32(compressed, compressed.Length - 4) != adler)
+        {
+            throw new PhotoPlaqueImageException(
+                "corrupt", "图像数据解压失败");
+        }
+
+        return result;
+    }
+
+    private static void Adler(ReadOnlySpan<byte> data, ref uint s1, ref uint s2)
+    {
+        // 5552 is the largest run for which s2 cannot overflow a uint before the modulo, so
+        // reducing once per block keeps the sums exact.
+        const int block = 5552;
+        var o = 0;
+        while (o < data.Length)
+        {
+            var end = Math.Min(block, data.Length - o);
+            for (var e = o + end; o < e; o++)
+            {
+                s1 += data[o];
+                s2 += s1;
+            }
+
+            s1 %= 65521;
+            s2 %= 65521;
+        }
+    }
+
+    private static uint[] BuildCrcTable()
+    {
+        var t = new uint[256];
+        for (uint n = 0; n < 256; n++)
+        {
+            var c = n;
+            for (var k = 0; k < 8; k++)
+            {
+                c = (c & 1) != 0 ? 0xEDB88320u ^ (c >> 1) : c >> 1;
+            }
+
+            t[n] = c;
+        }
+
+        return t;
+    }
+}

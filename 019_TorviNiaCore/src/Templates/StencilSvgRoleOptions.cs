@@ -1,0 +1,10 @@
+using TorviNia.Ai.Contracts;
+using TorviNia.Core.Imports;
+
+namespace TorviNia.Core.Templates;
+
+/// <summary>Rendering and fit options for the generic version's SVG_ROLE slot.</summary>
+public sealed record StencilSvgRoleOptions(
+    double TargetLongSide = 80,
+    double? MillimetersPerUnit = null,
+    double? FitShortSide = null);

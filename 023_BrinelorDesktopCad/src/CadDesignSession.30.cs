@@ -1,0 +1,102 @@
+using TorviNia.AiServer.Contracts;
+using TorviNia.Core.Models;
+using TorviNia.Core.Procedural;
+
+namespace Brinelor.Desktop.Cad;
+
+public sealed partial class CadDesignSession
+{
+    /// <summary>
+    /// Re-evaluates the feature program with the edited parameter values, builds a preview snapshot of the result
+    /// and commits it as one undoable transaction when the project has not changed in the meantime.
+    /// </summary>
+    public async Task<CadProceduralEvaluation> ApplyFeatureEditAsync(
+        CadProceduralProgram program,
+        CancellationToken cancellationToken,
+        CadDocument? replacementBase = null)
+    {
+        EnsureWritable();
+        var source = Document;
+        var state = source.Procedural ?? throw new InvalidOperationException("缺少特征程序。");
+        CadProceduralEvaluator.EnsureEditable(state, source);
+        var draft = _commandDraft;
+        var authoringContext = _authoringContext;
+        // A pending command draft is allowed only if it is the program-edit command for this
+        // project, revision and authoring context; any native draft, template proposal or gesture
+        // in progress blocks the edit.
+        if (program.Id != state.Program.Id
+            || (draft is not null && (draft.Descriptor.Id != "EditProgram" || _commandAuthoringContext != authoringContext || draft.ProjectId != source.ProjectId || draft.BaseDocumentRevision != source.Revision))
+            || _nativeDraft is not null || _templateProposal is not null || _gestureStartDocument is not null)
+        {
+            throw new InvalidOperationException("特征编辑上下文已改变。");
+        }
+
+        await using var geometryScope = new DesktopCadGeometryWorker.EvaluationScope(null, null);
+        var executors = geometryScope.Executors;
+        // Values for names the stored program does not define are dropped here.
+        var values = program.Values.Where(x => state.Program.Values.ContainsKey(x.Key)).ToArray();
+        var sameSource = replacementBase is null && values.Length > 0
+            && CadCanonicalJson.Hash("feature-source", program with { Values = state.Program.Values }) == CadCanonicalJson.Hash("feature-source", state.Program);
+        // A value counts as changed only when it differs from the stored one by more than 1e-12,
+        // so a value of 2.0000000000001 against 2.0 is not treated as an edit.
+        var changes = values.SelectMany(x => state.Program.Values.TryGetValue(x.Key, out var old) && Math.Abs(old - x.Value) > 1e-12
+                ? new[] { new CadParameterChange(x.Key, old, x.Value) }
+                : Array.Empty<CadParameterChange>())
+            .ToArray();
+        CadProceduralEvaluation evaluated;
+        // The direct patch path is taken only when the program differs from the stored one in
+        // parameter values alone, no replacement base is given, and every supplied value is a real
+        // change; otherwise the whole feature program is re-evaluated.
+        if (sameSource && values.All(x => changes.Any(change => change.Name == x.Key)))
+        {
+            var snapshot = CreateProjectSnapshot();
+            var candidateExecutors = DesignExecutors(geometryScope, cancellationToken);
+            var manifest = CadDesignCapabilities.Create("desktop-feature", "candidate", candidateExecutors, null);
+            var patch = CadDesignPatchFactory.ForHuman(snapshot, changes, manifest, "Professional feature parameter edit");
+            var direct = await CadDesignPatchExecutor.ExecuteAsync(snapshot, patch, patch.Authorization, manifest,
+                patch.GoalSetHash, patch.AssumptionSetHash, candidateExecutors, cancellationToken);
+            evaluated = new CadProceduralEvaluation(direct.Document, direct.ChangedDependencies, Array.Empty<string>(), 0) { ParameterChanges = direct.Changes };
+        }
+        else
+        {
+            var boolean = executors.Boolean;
+            var profile = executors.Profile;
+            evaluated = await CadProceduralEvaluator.EvaluateAsync(
+                replacementBase ?? state.BaseDocument, program, state, boolean is null ? null : boolean.ExecuteAsync, profile is null ? null : profile.ExecuteAsync,
+                state.EnvironmentFingerprint, executors.Advanced, cancellationToken: cancellationToken);
+            if (values.Length > 0)
+            {
+                var measured = evaluated with { };
+                measured.ParameterChanges = await CadFeatureParameterEffects.MeasureAsync(source, evaluated.Document, values.Select(x => x.Key).ToArray(), DesignExecutors(geometryScope, cancellationToken), cancellationToken);
+                evaluated = measured;
+            }
+        }
+        // Releases the geometry executors before mesh building and commit, rather than at the end
+        // of the method.
+        await geometryScope.DisposeAsync();
+        // A preview mesh is built only when some group takes part in booleans and a production
+        // object exists.
+        if (evaluated.Document.Groups.Any(group => !group.IsBooleanDisabled) && evaluated.Document.Objects.Any(item => item.Role == CadObjectRole.Production))
+        {
+            using var compiler = new DesktopCadMeshCompiler();
+            await compiler.CreatePreviewSnapshotAsync(evaluated.Document, cancellationToken: cancellationToken);
+        }
+        cancellationToken.ThrowIfCancellationRequested();
+        EnsureWritable();
+        // Rechecks after the awaits everything captured before them (project, revision, active
+        // item, command draft, authoring context, no other pending edit); committing a result
+        // built from an older document would overwrite edits made during the rebuild.
+        if (Document.ProjectId != source.ProjectId || Document.Revision != source.Revision
+            || Document.ActiveItemId != source.ActiveItemId || draft != _commandDraft || authoringContext != _authoringContext || _nativeDraft is not null || _templateProposal is not null || _gestureStartDocument is not null)
+        {
+            throw new InvalidOperationException("重建期间工程已改变，请重新打开特征编辑器。");
+        }
+        Commit(evaluated.Document, historyKind: "human");
+        // The command draft is cleared only after a successful commit.
+        if (draft is not null)
+        {
+            ClearCommand();
+        }
+        return evaluated;
+    }
+}

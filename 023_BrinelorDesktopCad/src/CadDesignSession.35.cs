@@ -1,0 +1,101 @@
+using TorviNia.Core.Documents;
+using TorviNia.Core.History;
+using TorviNia.Core.Geometry;
+using TorviNia.Core.Models;
+using TorviNia.Core.MultiBody;
+using TorviNia.Core.Operations;
+using TorviNia.Core.Procedural;
+using TorviNia.Core.Projection;
+using TorviNia.Core.Environment;
+using DesktopCadAi = TorviNia.AiClient.Cad.CadAi;
+using TorviNia.Core.Editing;
+using TorviNia.Core.Mates;
+using TorviNia.Core.Assemblies;
+using TorviNia.Core.RigidMechanisms;
+using TorviNia.Core.Hybrid;
+using TorviNia.Core.Query;
+using TorviNia.Core.Semantics;
+using TorviNia.Core.Diagnostics;
+using TorviNia.Core.Tasks;
+using TorviNia.Core.Integrations;
+using TorviNia.Core.Generation;
+using TorviNia.Core.Parts;
+using TorviNia.Core.Interconnects;
+using TorviNia.Core.Printing;
+using TorviNia.EmbodiedGeometry;
+using TorviNia.Geometry;
+using TorviNia.Importing;
+using PriraFen.Modeling;
+using TorviNia.Core.Integrity;
+using TorviNia.Core.Sketch;
+using TorviNia.Projects;
+using TorviNia.Core.Templates;
+using TorviNia.Ai.Contracts;
+using CadDesignApprovalService = TorviNia.AiClient.Cad.CadDesignApprovalService;
+using JsonSerializer = System.Text.Json.JsonSerializer;
+using MathModel = TorviNia.Math.Models;
+using Brinelor.Desktop.Workspace;
+using Brinelor.Desktop.Cad;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Reflection;
+using System.Security.Cryptography;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+
+namespace Brinelor.Desktop.Cad;
+
+public sealed partial class CadDesignSession {
+    public async Task DeleteTemplateSetAsync(Guid instanceId, CancellationToken token = default) {
+        EnsureWritable();
+        EnsurePartSetReady(instanceId);
+        var document=Document; var state=document.Procedural ?? throw new InvalidOperationException("工程没有生成程序。");
+        var node=state.Program.Nodes.SingleOrDefault(x=>x.PartSetTemplate?.InstanceId==instanceId)
+            ?? throw new InvalidOperationException("模板套件已不存在。");
+        var affected=node.PartSetTemplate!.Outputs.Select(x=>x.ItemId).ToHashSet();
+        // "is not false" also rejects when Items is null, so a design without an item list never
+        // deletes a set.
+        if(document.Items?.Any(item=>affected.Contains(item.Id) && (item.Locked || !string.IsNullOrWhiteSpace(item.ExternalSource))) is not false)
+            throw new InvalidOperationException("套件成员已锁定或缺失，整套删除被拒绝。");
+        if(state.Program.Nodes.Any(item=>item.Id!=node.Id && CadProceduralValueDependencies.ForNode(item).Any(constraint=>affected.Contains(constraint.TargetObjectId))))
+            throw new InvalidOperationException("其它特征依赖此套件，不能删除整套；请先解除模板关联。");
+        var generatedIds=node.PartSetTemplate!.Outputs.Select(x=>x.ItemId).ToHashSet();
+        // Any direct edit that adds an assembly or a sketch blocks deletion even when it does not
+        // touch the set, because replaying history without the set could not place that content.
+        if(document.Objects.Any(item=>generatedIds.Contains(item.ItemId))
+           || document.Groups.Any(group=>generatedIds.Contains(group.ItemId))
+           || state.DirectEdits?.Any(edit=>generatedIds.Contains(edit.Change.TargetItemId)
+               || edit.Resolved.AddedObjects.Any(added=>generatedIds.Contains(added.ItemId))
+               || edit.Resolved.AddedGroups.Any(added=>generatedIds.Contains(added.ItemId))
+               || edit.Resolved.Assembly is not null
+               || edit.Change.AssemblyPartRemovals.Any(removal=>generatedIds.Contains(removal.ItemId))
+               || edit.Resolved.CreatedSketch is not null
+               || edit.Change.Sketch is not null)==true)
+            throw new InvalidOperationException("套件成员内已有用户加工或其它内容；请先解除模板关联后再删除。");
+        var assembly=document.Assembly;
+        // Each unregister works on the assembly left by the previous one, so removals accumulate;
+        // ids with no occurrence are skipped.
+        foreach(var id in affected) if(assembly?.Occurrences.Any(item=>item.Id==id)==true)
+            assembly=CadAssemblyService.Unregister(document with { Assembly=assembly },id,deleteDocuments:true).Assembly;
+        var generatedItems=document.Items!.Where(item=>generatedIds.Contains(item.Id)).ToArray();
+        // The rebuilt base needs at least one item, so a fresh target item stands in when none of
+        // the outputs still exists.
+        if(generatedItems.Length==0)
+            generatedItems=[new(Guid.NewGuid(),NextItemName([]),CadPartPurpose.Target,CadRigidPose.Identity)];
+        var program=state.Program with { Nodes=state.Program.Nodes.Where(item=>item.Id!=node.Id).ToArray() };
+        // The base drops its assembly because the assembly computed above is reattached after
+        // evaluation.
+        var newBase=state.BaseDocument with { Items=generatedItems, ActiveItemId=PreserveActiveItem(document,generatedItems), Assembly=null };
+        await using var worker=new DesktopCadGeometryWorker.EvaluationScope(null,null);
+        var executors=worker.Executors;
+        var evaluated=await CadProceduralEvaluator.EvaluateAsync(newBase,program,state,boolean:executors.Boolean is null?null:(document,step)=>executors.Boolean!.ExecuteAsync(new CadBooleanRequest(document,step.TargetObjectIds[0],step.TargetObjectIds[1],step.BooleanMode,Guid.Empty,step.PreserveInputs,step.StableIdentityPolicy)),profile:executors.Profile is null?null:(document,step)=>executors.Profile!.ExecuteAsync(step,document),advanced:executors.Advanced,environmentFingerprint:state.EnvironmentFingerprint,cancellationToken:token);
+        token.ThrowIfCancellationRequested();
+        // The evaluation awaits, so the session document may have been replaced meanwhile;
+        // committing a result built from the captured snapshot would overwrite that newer change,
+        // so it is refused instead.
+        if(!ReferenceEquals(document,Document)) throw new InvalidOperationException("删除生成期间工程已改变。");
+        // DesignData comes from the live document rather than the evaluated result so design
+        // metadata is not reset by the rebuild.
+        Commit(evaluated.Document with { Assembly=assembly, DesignData=document.DesignData });
+    }
+}
