@@ -1,0 +1,8 @@
+namespace Brinelor.Desktop.Resources;
+
+public enum MemoryPressureLevel
+{
+    Normal,
+    Elevated,
+    Critical,
+}
