@@ -34,6 +34,60 @@ public sealed class DesktopAccountCredentialStore
     internal static string KeychainAccountFor(string credentialPath) =>
         "door-session:" + Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(credentialPath)));
 
+    internal DesktopPersistedAccountSession? Load()
+    {
+        if (OperatingSystem.IsMacOS()) return LoadFromKeychain();
+        if (!OperatingSystem.IsWindows())
+        {
+            StatusMessage = "当前平台尚未启用系统账号凭据持久化";
+            return null;
+        }
+        byte[]? protectedValue = null;
+        byte[]? plain = null;
+        try
+        {
+            var file = new FileInfo(CredentialPath);
+            if (!file.Exists)
+            {
+                StatusMessage = "本机没有已保存的账号会话";
+                return null;
+            }
+            if (file.Length is <= 0 or > MaximumProtectedBytes)
+            {
+                DeleteInvalidFile();
+                StatusMessage = "本机账号会话内容无效，已安全清除";
+                return null;
+            }
+            protectedValue = File.ReadAllBytes(CredentialPath);
+            plain = ProtectedData.Unprotect(protectedValue, Entropy, DataProtectionScope.CurrentUser);
+            var persisted = JsonSerializer.Deserialize<DesktopPersistedAccountSession>(plain, SerializerOptions);
+            if (!IsValid(persisted))
+            {
+                DeleteInvalidFile();
+                StatusMessage = "本机账号会话内容无效，已安全清除";
+                return null;
+            }
+            StatusMessage = "已从 Windows DPAPI CurrentUser 恢复账号会话";
+            return persisted;
+        }
+        catch (Exception exception) when (exception is CryptographicException or JsonException)
+        {
+            DeleteInvalidFile();
+            StatusMessage = "本机账号会话不可读取，已安全回退为未登录";
+            return null;
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+        {
+            StatusMessage = "本机账号会话读取失败；请检查用户数据目录权限";
+            return null;
+        }
+        finally
+        {
+            if (protectedValue is not null) CryptographicOperations.ZeroMemory(protectedValue);
+            if (plain is not null) CryptographicOperations.ZeroMemory(plain);
+        }
+    }
+
     internal bool Save(DesktopPersistedAccountSession persisted)
     {
         ArgumentNullException.ThrowIfNull(persisted);

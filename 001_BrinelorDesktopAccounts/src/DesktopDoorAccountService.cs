@@ -169,6 +169,7 @@ public sealed class DesktopDoorAccountService : IDesktopDoorAccountService
         CancellationToken cancellationToken = default)
     {
         DesktopAccountSnapshot snapshot;
+        string? refreshToken = null;
         string account;
         DesktopDoorOptions options;
         // Reads the session and options in one locked step so they describe the same sign-in.
@@ -221,6 +222,7 @@ public sealed class DesktopDoorAccountService : IDesktopDoorAccountService
                 // Another caller may have renewed while this one waited, so the snapshot is reread
                 // before posting.
                 snapshot = _session.Snapshot;
+                refreshToken = _session.GetRefreshToken();
                 if (snapshot.ExpiresAt is { } currentExpiresAt &&
                     currentExpiresAt > DateTimeOffset.UtcNow + RefreshLeadTime)
                 {
@@ -234,7 +236,7 @@ public sealed class DesktopDoorAccountService : IDesktopDoorAccountService
                     grant_type = "refresh_token",
                     client_id = options.ClientId,
                     client_secret = options.ClientSecret,
-                    refresh_token = snapshot.RefreshToken
+                    refresh_token = refreshToken
                 }, cancellationToken).ConfigureAwait(false);
 
             lock (_sessionGate)
@@ -246,7 +248,7 @@ public sealed class DesktopDoorAccountService : IDesktopDoorAccountService
 
                 // The old refresh token is kept when the response omits a new one.
                 var persisted = ApplyTokenResponse(refreshDocument.RootElement, options.Region, account,
-                    snapshot.RefreshToken);
+                    refreshToken);
                 _activeOptions = options;
                 return new(true, persisted
                     ? DesktopAccountOperationCode.SessionRefreshed
@@ -275,7 +277,7 @@ public sealed class DesktopDoorAccountService : IDesktopDoorAccountService
             {
                 if (operationGeneration != _sessionGeneration ||
                     _session.Snapshot.Account != account ||
-                    !string.Equals(_session.Snapshot.RefreshToken, snapshot.RefreshToken,
+                    !string.Equals(_session.GetRefreshToken(), refreshToken,
                         StringComparison.Ordinal))
                 {
                     return new(false, DesktopAccountOperationCode.Superseded);

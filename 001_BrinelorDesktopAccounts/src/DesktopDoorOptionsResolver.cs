@@ -28,10 +28,10 @@ public sealed class DesktopDoorOptionsResolver : IDesktopDoorOptionsResolver
             throw new NotSupportedException("The account region is not supported by this distribution.");
         }
 
-        var regionName = region == DesktopAccountRegion.ChinaMainland ? "CN" : "GLOBAL";
-        var productName = region == DesktopAccountRegion.ChinaMainland ? "GARREVIK" : "BRINELOR";
-        var buildConfigurationKeyPrefix = region == DesktopAccountRegion.ChinaMainland ? "DesktopAccount.China" : "DesktopAccount.Global";
-        var defaultBaseUrl = region == DesktopAccountRegion.ChinaMainland ? ChinaDoorBaseUrl : GlobalDoorBaseUrl;
+        var regionName = region == DesktopAccountRegion.China ? "CN" : "GLOBAL";
+        var productName = region == DesktopAccountRegion.China ? "GARREVIK" : "BRINELOR";
+        var buildConfigurationKeyPrefix = region == DesktopAccountRegion.China ? "DesktopAccount.China" : "DesktopAccount.Global";
+        var defaultBaseUrl = region == DesktopAccountRegion.China ? ChinaDoorBaseUrl : GlobalDoorBaseUrl;
         // Public distributions always use the built-in base URL; environment overrides apply only
         // to other distributions.
         var baseUrlValue = DesktopDistributionPolicy.IsPublic
