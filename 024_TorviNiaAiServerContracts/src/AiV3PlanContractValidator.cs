@@ -1113,6 +1113,46 @@ public static partial class AiV3PlanContractValidator
         if (operation.Appearance is not null) ValidateAppearance(operation.Appearance);
         if (isText) ValidateText(operation.Text, operation.FontFamily, fontOptional: false);
     }
+    /// <summary>
+    /// An expression is exactly one of a constant, a variable reference or an expression array.
+    /// </summary>
+    private static void EnsureExpressionUnion(AiExpressionDto expression)
+    {
+        if (expression is null || (expression.Const is null ? 0 : 1) + (expression.Var is null ? 0 : 1) + (expression.Expr is null ? 0 : 1) != 1)
+            throw new InvalidDataException("AI v3 表达式必须且只能包含 const、var、expr 之一。");
+    }
+    /// <summary>
+    /// Segment counts and star points are bounded integers, ratios lie in 0 to 1, the bevel is at
+    /// most the 1000 mm size limit and angles lie within one turn either way. A required patch must
+    /// set at least one value.
+    /// </summary>
+    private static void ValidatePrimitivePatch(AiPrimitiveParametersDto? patch, bool required)
+    {
+        if (patch is null)
+        {
+            if (required) throw new InvalidDataException("AI v3 图元参数 patch 不能为空。");
+            return;
+        }
+        if (required && patch == new AiPrimitiveParametersDto()) throw new InvalidDataException("AI v3 图元参数 patch 不能为空。");
+        ValidateInteger(patch.RadialSegments, 3, 256, "radialSegments");
+        ValidateInteger(patch.VerticalSegments, 1, 256, "verticalSegments");
+        ValidateInteger(patch.CornerSegments, 1, 64, "cornerSegments");
+        ValidateInteger(patch.TubeSegments, 3, 256, "tubeSegments");
+        ValidateInteger(patch.StarPoints, 3, 64, "starPoints");
+        ValidateRange(patch.CornerRadiusRatio, 0, 1, "cornerRadiusRatio");
+        ValidateRange(patch.TopRadiusRatio, 0, 1, "topRadiusRatio");
+        ValidateRange(patch.WallThicknessRatio, 0, 1, "wallThicknessRatio");
+        ValidateRange(patch.TubeRadiusRatio, 0, 1, "tubeRadiusRatio");
+        ValidateRange(patch.MajorRadiusRatio, 0, 1, "majorRadiusRatio");
+        ValidateRange(patch.SlopeRatio, 0, 1, "slopeRatio");
+        ValidateRange(patch.CapHeightRatio, 0, 1, "capHeightRatio");
+        ValidateRange(patch.CapsuleCapRatio, 0, 1, "capsuleCapRatio");
+        ValidateRange(patch.EdgeRadiusRatio, 0, 1, "edgeRadiusRatio");
+        ValidateRange(patch.InnerRadiusRatio, 0, 1, "innerRadiusRatio");
+        ValidateRange(patch.BevelSize, 0, 1000, "bevelSize");
+        ValidateRange(patch.StartAngleDegrees, -360, 360, "startAngleDegrees");
+        ValidateRange(patch.TwistDegrees, -360, 360, "twistDegrees");
+    }
     private static void ValidateAppearance(AiAppearanceDto appearance)
     {
         if (appearance is null || appearance.ColorHex is null && appearance.Opacity is null)

@@ -57,6 +57,16 @@ public static void Validate(CadJobSnapshot value){ArgumentNullException.ThrowIfN
 public static void Validate(CadDelivery value){ArgumentNullException.ThrowIfNull(value);Id(value.DeliveryId);Id(value.JobId);Id(value.CandidateId);DesignHash(value.CandidateContentHash);Binding(value.ExecutionBinding);Snapshot(value.Baseline);if(value.Policy!="create_independent_result")Fail("OPERATION_UNSUPPORTED");}
 public static void Validate(CadCancelRequest value){ArgumentNullException.ThrowIfNull(value);Id(value.CancelRequestId);Binding(value.ExecutionBinding);}
 /// <summary>
+/// A patch is built against the protocol version, a baseline snapshot and hashed goal, assumption and
+/// capability sets; each change must be a parameter operation its own authorization allows.
+/// </summary>
+public static void Validate(CadDesignPatch value){ArgumentNullException.ThrowIfNull(value);Id(value.PatchId);Snapshot(value.Baseline);Hash(value.GoalSetHash);Hash(value.AssumptionSetHash);Hash(value.CapabilityDigest);Authorization(value.Authorization);if(value.PatchVersion!=ProtocolVersion)Fail("OPERATION_UNSUPPORTED");if(value.Changes==null||value.AffectedFeatureIds==null||value.AffectedObjectIds==null||value.ReasonSummary is not {Length:<=4096})Fail("SCHEMA_INVALID");foreach(var change in value.Changes){if(change is null||change.NewValue is {}newValue&&!double.IsFinite(newValue))Fail("SCHEMA_INVALID");if(!ParameterOperations.Contains(change.Op,StringComparer.Ordinal)||!value.Authorization.AllowedOperations.Contains(change.Op,StringComparer.Ordinal))Fail("CONSTRAINT_VIOLATION");}}
+/// <summary>
+/// A committed delivery names its result document and no cancel; a cancelled one names the cancel and
+/// no result; one cancelled too late names both.
+/// </summary>
+public static void Validate(CadDeliveryReceipt value){ArgumentNullException.ThrowIfNull(value);Id(value.DeliveryId);Id(value.JobId);DesignHash(value.CandidateContentHash);Binding(value.ExecutionBinding);if(value.CommitSequence<1||value.Status is not("committed" or "cancel_too_late" or "cancelled")||(value.Status=="cancelled")!=(value.ResultDocumentId is null)||(value.Status=="committed")!=(value.CancelRequestId is null))Fail("SCHEMA_INVALID");if(value.CancelRequestId is not null)Id(value.CancelRequestId);}
+/// <summary>
 /// The new session id must differ from the previous one. Any carried build or delivery receipt must
 /// belong to the previous binding, otherwise the lease is reported as stale.
 /// </summary>

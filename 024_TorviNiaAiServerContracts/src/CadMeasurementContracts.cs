@@ -55,5 +55,17 @@ public static class CadProtocolHashes { public static string GoalSet(CadGoalSet 
 /// <summary>
 /// Only the checkpoint is taken from the manifest, and the rest of the input is kept.
 /// </summary>
-public static class CadPythonArtifactManifest { public static CadPythonSource Candidate(CadPythonSource input,JsonElement manifest)=>input with{Checkpoint=manifest.GetProperty("checkpoint").GetString()!}; private static void Require(bool condition){if(!condition)throw new InvalidDataException("PYTHON_MANIFEST_MISMATCH");}}
+public static class CadPythonArtifactManifest { public static CadPythonSource Candidate(CadPythonSource input,JsonElement manifest)=>input with{Checkpoint=manifest.GetProperty("checkpoint").GetString()!};
+  /// <summary>
+  /// The manifest must be bound to this input: its source hash is the input's hash, its candidate
+  /// source hash that of the candidate it names, and its runtime fingerprint the given hash. A
+  /// checkpoint candidate needs a checkpoint. There are 1 to 8 distinct parts, each with finite
+  /// bounds and exactly one STL artifact carrying a SHA-256 and a positive size.
+  /// </summary>
+  public static void Validate(CadPythonSource input,JsonElement manifest,string? runtime){input.Validate();try{Require(manifest.ValueKind==JsonValueKind.Object&&CadCanonicalJson.IsHash(runtime)&&manifest.GetProperty("runtime_fingerprint").GetString()==runtime);var candidate=Candidate(input,manifest);candidate.Validate();
+    Require(manifest.GetProperty("source_hash").GetString()==input.InputHash()&&manifest.GetProperty("candidate_source_hash").GetString()==candidate.InputHash());var mode=manifest.GetProperty("candidate_mode").GetString();Require(mode is "complete" or "checkpoint"&&(mode!="checkpoint"||candidate.Checkpoint is not null));
+    var parts=manifest.GetProperty("parts").EnumerateArray().ToArray();var artifacts=manifest.GetProperty("artifacts").EnumerateArray().ToArray();Require(parts.Length is >=1 and <=8&&parts.Select(p=>p.GetProperty("part_id").GetString()).Distinct(StringComparer.Ordinal).Count()==parts.Length);
+    foreach(var part in parts){var id=part.GetProperty("part_id").GetString();var bounds=part.GetProperty("bounds_mm");Require(!string.IsNullOrWhiteSpace(id)&&Enumerable.Range(0,3).All(axis=>double.IsFinite(bounds[0][axis].GetDouble())&&double.IsFinite(bounds[1][axis].GetDouble())&&bounds[0][axis].GetDouble()<=bounds[1][axis].GetDouble()));
+      var stl=artifacts.Where(a=>a.GetProperty("part_id").GetString()==id&&a.GetProperty("format").GetString()=="stl").ToArray();Require(stl.Length==1&&CadCanonicalJson.IsHash(stl[0].GetProperty("sha256").GetString())&&stl[0].GetProperty("size_bytes").GetInt64()>0&&!string.IsNullOrWhiteSpace(stl[0].GetProperty("file").GetString()));}}
+    catch(Exception ex) when(ex is KeyNotFoundException or InvalidOperationException or FormatException or IndexOutOfRangeException or ArgumentException){throw new InvalidDataException("PYTHON_MANIFEST_MISMATCH",ex);}} private static void Require(bool condition){if(!condition)throw new InvalidDataException("PYTHON_MANIFEST_MISMATCH");}}
 public sealed record CadPythonGoal(string Key,double Value,string Unit,string Command,string? Parameter=null,string? Measure=null);

@@ -56,7 +56,7 @@ public sealed record CadDesignPrinter(string Id, string Name, string Source, dou
         // The region is centred on the origin in X and Y and starts at the bed in Z; for cube100,
         // X and Y run from -45 to 45 and Z from 0 to 90.
         return [new("system-printer-region", "当前设备允许打印区域", "hard", "print_region", 1, "bool", 0.001)
-        { Parameters = new() { ["minX"] = -AllowedDimension("x") / 2, ["maxX"] = AllowedDimension("x") / 2,
+        { Parameters = new Dictionary<string, double> { ["minX"] = -AllowedDimension("x") / 2, ["maxX"] = AllowedDimension("x") / 2,
             ["minY"] = -AllowedDimension("y") / 2, ["maxY"] = AllowedDimension("y") / 2,
             ["minZ"] = 0, ["maxZ"] = AllowedDimension("z") } }];
     }

@@ -1,5 +1,18 @@
 namespace TorviNia.AiServer.Contracts;
 
+public sealed record AiCapabilitiesResponse(
+    int SchemaVersion,
+    string CapabilityVersion,
+    bool AiModelingEnabled,
+    int MaximumInputCharacters,
+    int MaximumOperations,
+    IReadOnlyList<string> ShapeKinds,
+    IReadOnlyList<string> Operations,
+    IReadOnlyList<AiShapeCapabilityDto>? ShapeDefinitions = null,
+    AiFeatureFlagsDto? Features = null);
+
+public sealed record AiDeviceCredentialResponse(string Credential, DateTimeOffset ExpiresAtUtc);
+
 /// <summary>
 /// RetryAfterUtc defaults to null, so callers must handle a denial with no retry time as well as
 /// one with a time.
