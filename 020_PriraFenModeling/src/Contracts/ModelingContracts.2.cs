@@ -15,10 +15,11 @@ public enum ModelingStatus
     /// First member, so it is the default value of the enum.
     /// </summary>
     Unknown,
-    Pending,
+    Waiting,
     Queued,
-    Running,
-    Finished,
+    Preparing,
+    Executing,
+    Completed,
     Failed,
     Cancelled
 }

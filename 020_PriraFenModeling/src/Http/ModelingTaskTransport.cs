@@ -2,7 +2,6 @@ using System.Net.Http.Headers;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using PriraFen.Modeling.Contracts;
-using PriraFen.Modeling.Tasks;
 
 namespace PriraFen.Modeling.Http;
 
