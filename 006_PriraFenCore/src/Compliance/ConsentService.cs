@@ -49,7 +49,7 @@ public sealed record ConsentDecision(ConsentStatus Status, IReadOnlyList<Consent
                 r.AgeConfirmed);
             if (!accepted) pending.Add(document);
         }
-        return new ConsentDecision(pending.Count == 0 ? ConsentStatus.Ready : ConsentStatus.Required, pending);
+        return new ConsentDecision(pending.Count == 0 ? ConsentStatus.Satisfied : ConsentStatus.PendingConsent, pending);
     }
 
     /// <summary>
@@ -127,8 +127,6 @@ public static class ConsentDocumentContent
         return blocks;
     }
 }
-
-public enum ConsentBlockKind { Paragraph, Heading, ListItem }
 
 public sealed record ConsentBlock(ConsentBlockKind Kind, string Text);
 

@@ -4,6 +4,7 @@ using System.Text.Json.Serialization;
 namespace PriraFen.Core.Media;
 
 /// <summary>
+/// Written into each video folder as manifest.json; IsComplete checks SourceUrl and Segments.
 /// Read back case-insensitively, so property names differing only in case from these parameters
 /// still bind.
 /// </summary>

@@ -30,6 +30,8 @@ public enum StartupAuthenticationResult
   Invalid = 3,
   InvalidFormat = 4,
   Expired = 5,
+  SubjectMismatch = 6,
+  AccountAmbiguous = 7,
 }
 
 public enum StartupSessionState

@@ -102,7 +102,7 @@ public sealed class UploadExecution
         return operation.Id;
     }
 
-    public Task AfterSendAsync(Guid operationId, bool responseReceived, int? statusCode) => UpdateAsync(x => x with
+    public Task AfterSendAsync(Guid operationId, bool responseReceived, int? statusCode = null) => UpdateAsync(x => x with
     {
         Operations = x.Operations.Select(o => o.Id != operationId ? o : o with
         {

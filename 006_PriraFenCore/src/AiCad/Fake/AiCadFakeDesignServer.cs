@@ -1239,9 +1239,9 @@ public sealed class AiCadFakeDesignServer
                     d.Stage = AiCadStage.NeedsInfo;
                     d.Question = new AiCadQuestion(
                         "overflow",
-                        $"加高 {AiCadFakeCatalog.N(overflow.Req)} mm 后为 {AiCadFakeCatalog.N(overflow.New)} mm，超出 AI 允许范围 {AiCadFakeCatalog.N(maxMillimeters)} mm。怎么处理？",
+                        $"加高 {AiCadFakeCatalog.N(overflow.Inc)} mm 后为 {AiCadFakeCatalog.N(overflow.Next)} mm，超出 AI 允许范围 {AiCadFakeCatalog.N(maxMillimeters)} mm。怎么处理？",
                         "分件打印当前未开放；也不会自动缩放。",
-                        [$"加高到 {AiCadFakeCatalog.N(maxMillimeters)} mm 为止", $"保持原高度 {AiCadFakeCatalog.N(overflow.Keep)} mm"]);
+                        [$"加高到 {AiCadFakeCatalog.N(maxMillimeters)} mm 为止", $"保持原高度 {AiCadFakeCatalog.N(overflow.From)} mm"]);
                     Speak("这个修改会超出打印范围，需要你选择。");
                     return;
                 }

@@ -1,15 +1,5 @@
 namespace PriraFen.Core.Gallery.Search;
 
-public enum SearchPageState
-{
-    InitialEmpty,
-    InitialWithHistory,
-    Loading,
-    Results,
-    NoResults,
-    Error,
-}
-
 /// <summary>
 /// Keeps the empty, loading, successful, and failed result regions mutually
 /// exclusive on every client.

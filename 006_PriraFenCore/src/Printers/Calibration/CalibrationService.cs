@@ -424,13 +424,13 @@ public sealed class CalibrationService : ICalibrationService
                 var command = new SemanticCalibrationCommand(
                     current.RequestId,
                     SemanticCalibrationAction.Confirm,
-                    ExpectedOffset: current.DraftOffset);
+                    FinalOffset: current.DraftOffset);
                 var accepted = await transport.SubmitSemanticCommandAsync(current.Target, command, cancellationToken)
                     .ConfigureAwait(false);
                 state = current with
                 {
                     Phase = accepted ? CalibrationPagePhase.SavingOffset : CalibrationPagePhase.Failed,
-                    Error = accepted ? CalibrationError.None : CalibrationError.SaveRejected,
+                    Error = accepted ? CalibrationError.None : CalibrationError.PersistRejected,
                 };
                 return state;
             }
@@ -444,7 +444,7 @@ public sealed class CalibrationService : ICalibrationService
             {
                 Phase = saved ? CalibrationPagePhase.Saved : CalibrationPagePhase.Failed,
                 CurrentOffset = saved ? current.DraftOffset : current.CurrentOffset,
-                Error = saved ? CalibrationError.None : CalibrationError.SaveRejected,
+                Error = saved ? CalibrationError.None : CalibrationError.PersistRejected,
             };
             return state;
         }
@@ -533,9 +533,8 @@ public sealed class CalibrationService : ICalibrationService
             if (observation is not null &&
                 observation.RequestId == current.RequestId &&
                 (!observation.IsActive ||
-                 observation.Status is SemanticCalibrationStatus.Canceled
-                     or SemanticCalibrationStatus.Cancel
-                     or SemanticCalibrationStatus.Error))
+                 observation.Status is SemanticCalibrationStatus.Cancelled
+                     or SemanticCalibrationStatus.Failed))
             {
                 return true;
             }

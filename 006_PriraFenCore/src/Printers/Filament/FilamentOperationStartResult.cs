@@ -7,8 +7,8 @@ namespace PriraFen.Core.Printers.Filament;
 public sealed record FilamentOperationStartResult(
     bool Accepted,
     uint OperationId,
-    bool SupportsDetailedStatus,
-    FilamentOperationError Error)
+    bool SupportsDetailedStatus = false,
+    FilamentOperationError Error = FilamentOperationError.None)
 {
     public static FilamentOperationStartResult Rejected(FilamentOperationError error) =>
         new(false, 0, false, error);

@@ -8,7 +8,7 @@ public static class FirmwareCapabilityCatalog
     private static readonly FirmwareChannelCapability Unsupported = new(
         Supported: false,
         Transport: FirmwareUpdateTransport.None,
-        Trigger: FirmwareTriggerMode.None,
+        TriggerMode: FirmwareTriggerMode.None,
         Reason: FirmwareCapabilityReason.UnsupportedDevice);
 
     /// <summary>
@@ -40,7 +40,7 @@ public static class FirmwareCapabilityCatalog
             : new FirmwareChannelCapability(
                 Supported: true,
                 Transport: FirmwareUpdateTransport.CloudFileStaging,
-                Trigger: FirmwareTriggerMode.StagedManualConfirmation,
+                TriggerMode: FirmwareTriggerMode.StagedManualConfirmation,
                 Reason: FirmwareCapabilityReason.None);
 
         return new FirmwareCapabilityProfile(capability, capability);
@@ -100,7 +100,7 @@ public static class FirmwareCapabilityCatalog
         return new FirmwareChannelCapability(
             Supported: true,
             Transport: transport,
-            Trigger: FirmwareTriggerMode.Automatic,
+            TriggerMode: FirmwareTriggerMode.Automatic,
             Reason: FirmwareCapabilityReason.None);
     }
 
@@ -109,7 +109,7 @@ public static class FirmwareCapabilityCatalog
         return new FirmwareChannelCapability(
             Supported: false,
             Transport: FirmwareUpdateTransport.None,
-            Trigger: FirmwareTriggerMode.None,
+            TriggerMode: FirmwareTriggerMode.None,
             Reason: reason);
     }
 }
@@ -312,7 +312,7 @@ public static class FirmwareCatalogV2Json
         return new FirmwareChannelRelease(
             Channel: channel,
             UpdateAvailable: response.UpdateAvailable,
-            HardwareVersion: response.Hardware,
+            Hardware: response.Hardware,
             LatestVersion: response.LatestVersion,
             DownloadUrl: response.DownloadUrl,
             Sha256: response.Sha256,

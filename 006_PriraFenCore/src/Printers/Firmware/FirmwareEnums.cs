@@ -12,6 +12,8 @@ public enum FirmwareCapabilityReason
   ServerPolicyRequired = 4,
   RemoteDeviceOffline = 5,
   IncompleteInventory = 6,
+  WifiLocalDisabled = 7,
+  CloudPolicyRequired = 8,
 }
 
 public enum FirmwareCatalogChannelStatus
@@ -99,6 +101,7 @@ public enum FirmwareUpdateState
   Completed = 13,
   Failed = 14,
   Unsupported = 15,
+  Cancelled = 16,
 }
 
 /// <summary>
@@ -110,4 +113,5 @@ public enum FirmwareUpdateTransport
   LocalRest = 1,
   CloudFirmwareRpc = 2,
   CloudFileStaging = 3,
+  LocalFirmwareRpc = 4,
 }

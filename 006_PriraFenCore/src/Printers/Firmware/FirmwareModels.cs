@@ -1,11 +1,5 @@
 namespace PriraFen.Core.Printers.Firmware;
 
-public enum FirmwareChannel
-{
-    Motor,
-    Wifi
-}
-
 public sealed record FirmwareRelease(
     string FirmwareFamily,
     string ReleaseId,
@@ -27,13 +21,6 @@ public sealed record FirmwareRelease(
         channel == FirmwareChannel.Motor ? Motor : Wifi;
 }
 
-public enum FirmwareCatalogStatus
-{
-    Ok,
-    NotPublished,
-    Error
-}
-
 public sealed record FirmwareCatalogResult(
     FirmwareCatalogStatus Status,
     FirmwareRelease? Release,
@@ -48,18 +35,6 @@ public sealed record FirmwareCatalogResult(
 
     public static FirmwareCatalogResult Failed(string errorCode) =>
         new(FirmwareCatalogStatus.Error, null, errorCode);
-}
-
-public enum FirmwareUpdateTransport
-{
-    RemoteHttps,
-    LocalHttp
-}
-
-public enum FirmwareTriggerMode
-{
-    User,
-    Automatic
 }
 
 /// <summary>

@@ -34,7 +34,7 @@ public static class DeviceSettingAvailabilityPolicy
                 Enabled: false,
                 capability.WritableLocally
                     ? DeviceSettingUnavailableReason.LocalConnectionRequired
-                    : DeviceSettingUnavailableReason.RemoteReadOnly);
+                    : DeviceSettingUnavailableReason.RemoteControlUnsupported);
         }
 
         // The connection checks come before the snapshot and firmware checks, so a connection

@@ -70,10 +70,10 @@ public static class DeviceSettingsCapabilityPolicy
         return new DeviceSettingsCapabilities(
             WorkLight: Setting("work_light"),
             QuietPrinting: Setting("quiet_printing"),
-            DisplayOrientation: Unsupported,
-            AlarmNotification: Unsupported,
-            ThreeDConnexion: Unsupported,
-            VoiceMode: Unsupported);
+            RunoutDetection: Unsupported,
+            PowerLossRecovery: Unsupported,
+            DeviceSound: Unsupported,
+            SmartTemperature: Unsupported);
     }
 
     /// <summary>
@@ -86,10 +86,10 @@ public static class DeviceSettingsCapabilityPolicy
             QuietPrinting: supportsQuietPrinting
                 ? Local(persistent: true, writableWhilePrinting: false)
                 : Unsupported,
-            DisplayOrientation: Unsupported,
-            AlarmNotification: Unsupported,
-            ThreeDConnexion: Unsupported,
-            VoiceMode: Unsupported);
+            RunoutDetection: Unsupported,
+            PowerLossRecovery: Unsupported,
+            DeviceSound: Unsupported,
+            SmartTemperature: Unsupported);
 
     /// <summary>
     /// Local settings are writable locally but not remotely, so remote sessions report

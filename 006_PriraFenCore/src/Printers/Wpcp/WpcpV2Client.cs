@@ -221,7 +221,7 @@ public sealed class WpcpV2Client
         {
             retryAfter = retryAt - DateTimeOffset.UtcNow;
         }
-        throw new WpcpV2HttpException(response.StatusCode, errorCode, retryAfter);
+        throw new WpcpV2HttpException(errorCode, errorCode, response.StatusCode, retryAfter);
     }
 
     private HttpRequestMessage Create(HttpMethod method, string relative, bool authenticated)

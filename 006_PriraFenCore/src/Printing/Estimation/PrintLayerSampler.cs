@@ -103,18 +103,18 @@ internal static class PrintLayerSampler {
 		}
 
 		return new LayerSampleSummary(
-			TotalLayers: totalLayers,
-			SampledLayers: actualSampleCount,
-			LayersWithMaterial: withMaterial,
-			OpenContourSamples: openContourSamples,
-			AverageLayerArea: estimatedArea,
-			AverageLayerPerimeter: estimatedPerimeter,
-			AverageIslandCount: estimatedIslands,
-			MaximumIslandCount: islands.Max(),
-			EstimatedTotalLayerArea: estimatedArea * totalLayers,
-			EstimatedTotalPerimeter: estimatedPerimeter * totalLayers,
-			EstimatedIslandCount: estimatedIslands * totalLayers,
-			EstimatedBaseMaterialVolumeMillimeters3: estimatedArea
+			LayerCount: totalLayers,
+			SampleCount: actualSampleCount,
+			ValidSectionCount: withMaterial,
+			OpenSectionCount: openContourSamples,
+			MeanArea: estimatedArea,
+			MeanPerimeter: estimatedPerimeter,
+			MeanIslandCount: estimatedIslands,
+			MaxIslandCount: islands.Max(),
+			EstimatedAreaLayerSum: estimatedArea * totalLayers,
+			EstimatedPerimeterLayerSum: estimatedPerimeter * totalLayers,
+			EstimatedIslandLayerSum: estimatedIslands * totalLayers,
+			EstimatedVolume: estimatedArea
 				* geometry.Dimensions.Z,
 			Warnings: warnings
 		);

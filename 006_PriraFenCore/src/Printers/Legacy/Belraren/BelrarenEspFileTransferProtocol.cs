@@ -7,55 +7,6 @@ using System.Text;
 
 namespace PriraFen.Core.Printers.Legacy.Belraren;
 
-/// <summary>ESP file-transfer commands.</summary>
-public enum BelrarenEspCommand : byte
-{
-    /// <summary>Start one file transfer with the remote file name.</summary>
-    FileStart = 0x57,
-
-    /// <summary>Send one block of up to 200 payload bytes.</summary>
-    PacketA = 0x44,
-
-    /// <summary>End an ESP file transfer.</summary>
-    FileEnd = 0x45
-}
-
-public enum BelrarenEspTransferReplyKind
-{
-    Invalid,
-    Accepted,
-    Error,
-    Retry
-}
-
-public sealed record BelrarenEspTransferReply(
-    BelrarenEspTransferReplyKind Kind,
-    BelrarenEspCommand? Command,
-    BelrarenPacketError FrameError);
-
-/// <summary>
-/// Ordered frames for one transfer: the start frame, the data blocks, then the end frame as the
-/// last item.
-/// </summary>
-public sealed record BelrarenEspFileTransfer : IReadOnlyList<byte[]>
-{
-    private readonly IReadOnlyList<byte[]> frames;
-
-    internal BelrarenEspFileTransfer(string remoteFileName, IReadOnlyList<byte[]> frames, int startIndex)
-    {
-        RemoteFileName = remoteFileName;
-        this.frames = frames ?? throw new ArgumentNullException(nameof(frames));
-        StartIndex = startIndex;
-    }
-
-    public string RemoteFileName { get; }
-    public int StartIndex { get; }
-    public int Count => frames.Count;
-    public byte[] this[int index] => frames[index];
-    public IEnumerator<byte[]> GetEnumerator() => frames.GetEnumerator();
-    System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
-}
-
 /// <summary>
 /// Builds ESP file-transfer frames and parses the printer's transfer replies.
 /// </summary>
@@ -93,7 +44,7 @@ public static class BelrarenEspFileTransferProtocol
                 block.Add(value);
                 if (block.Count != BlockSize) continue;
                 frames.Add(BelrarenPacketProtocol.Encode(
-                    (byte)BelrarenEspCommand.PacketA,
+                    (byte)BelrarenEspCommand.FileData,
                     block.ToArray()));
                 block.Clear();
             }
@@ -105,7 +56,7 @@ public static class BelrarenEspFileTransferProtocol
             throw new ArgumentException("At least one G-code line is required.", nameof(gcodeLines));
         if (block.Count > 0)
             frames.Add(BelrarenPacketProtocol.Encode(
-                (byte)BelrarenEspCommand.PacketA,
+                (byte)BelrarenEspCommand.FileData,
                 block.ToArray()));
 
         // Index of the last data frame, the one just before the end frame.
@@ -156,7 +107,7 @@ public static class BelrarenEspFileTransferProtocol
         if (!BelrarenPacketProtocol.TryDecode(frame, out var packet, out var error) || packet is null)
             return new BelrarenEspTransferReply(BelrarenEspTransferReplyKind.Invalid, null, error);
         var command = (BelrarenEspCommand)packet!.Command;
-        if (command is not (BelrarenEspCommand.PacketA or BelrarenEspCommand.FileEnd or
+        if (command is not (BelrarenEspCommand.FileData or BelrarenEspCommand.FileEnd or
             BelrarenEspCommand.FileStart) || packet.Data.Length == 0)
         {
             return new BelrarenEspTransferReply(

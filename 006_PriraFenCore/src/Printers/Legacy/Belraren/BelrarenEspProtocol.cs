@@ -15,6 +15,10 @@ public sealed record BelrarenEspTransferReply(
     BelrarenEspCommand? Command,
     BelrarenPacketError PacketError);
 
+/// <summary>
+/// Ordered frames for one transfer: the start frame, the data blocks, then the end frame as the
+/// last item.
+/// </summary>
 public sealed record BelrarenEspFileTransfer(
     string ShortFileName,
     IReadOnlyList<byte[]> Frames,
@@ -42,7 +46,7 @@ public static class BelrarenEspProtocol
         // Trimming and the single-line check keep one command to one packet and stop embedded line
         // breaks from adding further G-code lines.
         string line = NormalizeAsciiLine(gcode, nameof(gcode));
-        return BelrarenPacketProtocol.Encode((byte)BelrarenEspCommand.GCodeCommand, Encoding.ASCII.GetBytes(line));
+        return BelrarenPacketProtocol.Encode((byte)BelrarenEspCommand.GCode, Encoding.ASCII.GetBytes(line));
     }
 
     public static IReadOnlyList<byte[]> CreateJogCommands(char axis, double distanceMillimeters, int direction = 1)
@@ -119,11 +123,11 @@ public static class BelrarenEspProtocol
     };
 
     private static BelrarenTemperatureSnapshot ParseTemperatures(string text) => new(
-        NozzleCelsius: ParseDoubleToken(text, "T:"),
-        Nozzle0Celsius: ParseDoubleToken(text, "T0:"),
-        Nozzle1Celsius: ParseDoubleToken(text, "T1:"),
-        BedCelsius: ParseDoubleToken(text, "B:"),
-        ChamberCelsius: ParseDoubleToken(text, "C:"));
+        Tool: ParseDoubleToken(text, "T:"),
+        Tool0: ParseDoubleToken(text, "T0:"),
+        Tool1: ParseDoubleToken(text, "T1:"),
+        Bed: ParseDoubleToken(text, "B:"),
+        Cavity: ParseDoubleToken(text, "C:"));
 
     private static double? ParseDoubleToken(string text, string prefix)
     {

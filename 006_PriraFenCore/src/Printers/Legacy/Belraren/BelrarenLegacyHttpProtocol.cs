@@ -12,16 +12,6 @@ using System.Threading.Tasks;
 namespace PriraFen.Core.Printers.Legacy.Belraren;
 
 /// <summary>
-/// Upload mode for the legacy HTTP upload. The paced mode writes small flushed chunks with
-/// short pauses and is the default; the continuous mode copies the file in one pass.
-/// </summary>
-public enum BelrarenLegacyUploadMode
-{
-    CompatibilityPaced,
-    Continuous
-}
-
-/// <summary>
 /// Builds the OctoPrint-style HTTP requests for legacy Belraren printers.
 /// The API key is sent in a header and never placed in a URL.
 /// </summary>

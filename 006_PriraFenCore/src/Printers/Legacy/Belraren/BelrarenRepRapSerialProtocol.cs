@@ -87,7 +87,7 @@ public static class BelrarenRepRapSerialProtocol
         var normalized = raw.Trim();
         if (normalized.Length == 0)
         {
-            return Result(BelrarenRepRapResponseKind.Noise, normalized);
+            return Result(BelrarenRepRapResponseKind.Empty, normalized);
         }
 
         // Temperatures are read before the kind is decided, so every kind, even Resend or Error,
@@ -103,7 +103,7 @@ public static class BelrarenRepRapSerialProtocol
 
         if (TryParseIntegerAfterMarker(normalized, "REPETIER_PROTOCOL:", out var protocolVersion))
         {
-            return Result(BelrarenRepRapResponseKind.Protocol, normalized, binaryProtocolVersion: protocolVersion, temperatures: temperatures);
+            return Result(BelrarenRepRapResponseKind.BinaryProtocol, normalized, binaryProtocolVersion: protocolVersion, temperatures: temperatures);
         }
 
         if (TryParseIntegerAfterMarker(normalized, "Resend:", out var resendLine))
@@ -119,7 +119,7 @@ public static class BelrarenRepRapSerialProtocol
                 ExtractFirmwareField(normalized, "PROTOCOL_VERSION:"),
                 ExtractFirmwareField(normalized, "MACHINE_TYPE:"),
                 ParseNullableInteger(ExtractFirmwareField(normalized, "EXTRUDER_COUNT:")));
-            return Result(BelrarenRepRapResponseKind.Firmware, normalized, temperatures: temperatures, firmware: identity);
+            return Result(BelrarenRepRapResponseKind.FirmwareInfo, normalized, temperatures: temperatures, firmware: identity);
         }
 
         if (normalized.StartsWith("Error:", StringComparison.OrdinalIgnoreCase)
@@ -140,7 +140,7 @@ public static class BelrarenRepRapSerialProtocol
 
         return temperatures.HasValue
             ? Result(BelrarenRepRapResponseKind.Temperature, normalized, temperatures: temperatures)
-            : Result(BelrarenRepRapResponseKind.Unknown, normalized, temperatures: temperatures);
+            : Result(BelrarenRepRapResponseKind.Other, normalized, temperatures: temperatures);
     }
 
     public static bool IsValidSettings(BelrarenSerialPortSettings? settings)

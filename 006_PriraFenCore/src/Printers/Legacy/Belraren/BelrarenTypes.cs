@@ -44,6 +44,10 @@ public enum BelrarenEspTransferReplyKind
   Invalid = 3,
 }
 
+/// <summary>
+/// Upload mode for the legacy HTTP upload. The paced mode writes small flushed chunks with
+/// short pauses and is the default; the continuous mode copies the file in one pass.
+/// </summary>
 public enum BelrarenLegacyUploadMode
 {
   CompatibilityPaced = 0,
