@@ -269,7 +269,7 @@ public sealed class EngineSettingCatalog
                 System.Text.Json.Nodes.JsonNode.Parse(setting.Value)!;
         // Only keys that appear in the returned map are replaced, and the order of the printer
         // list is kept.
-        var effective = constraints.ApplyTo(printerSettings);
+        var effective = constraints.ApplyTo(printerSettings, null);
         return printer.Select(item =>
                 effective.TryGetValue(
                         item.NativeKey,
@@ -431,7 +431,7 @@ public sealed class EngineSettingCatalog
         // The value type is resolved in this order: contract, presentation, enum when choice
         // labels exist, then inference. Because ReadPresentationChoices returns an empty map when
         // choices is absent, an empty map does not force enum.
-        var valueType = raftGeometry?.ValueType ?? presented?.ValueType ??
+        var valueType = raftGeometry?.Type ?? presented?.ValueType ??
             (choiceLabels is { Count: > 0 }
                 ? "enum"
                 : InferOrcaValueType(property.Name, property.Value, rawValue));
@@ -457,17 +457,17 @@ public sealed class EngineSettingCatalog
             Unit: unit,
             Label: label,
             Description: description,
-            MinimumValue: raftGeometry?.MinimumValue ?? presented?.MinimumValue,
-            MaximumValue: raftGeometry?.MaximumValue ?? presented?.MaximumValue,
+            MinimumValue: raftGeometry?.Min ?? presented?.MinimumValue,
+            MaximumValue: raftGeometry?.Max ?? presented?.MaximumValue,
             AllowedValues: choiceLabels is null
                 ? null
                 : [.. choiceLabels.Keys],
             ValueType: valueType,
             SettablePerMesh: domain == OrcaSettingDomain.Process,
-            IsAdvanced: domain == OrcaSettingDomain.Process &&
+            ShowInSimplified: domain == OrcaSettingDomain.Process &&
                 IsSimplifiedOrcaKey(property.Name),
             Domain: domain,
-            ChoiceLabels: choiceLabels,
+            AllowedValueLabels: choiceLabels,
             CategoryId: categoryId)
         { DisplayCatalog = "orca" };
     }

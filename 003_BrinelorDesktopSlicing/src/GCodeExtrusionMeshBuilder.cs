@@ -57,7 +57,7 @@ public static class GCodeExtrusionMeshBuilder
         out GCodeExtrusionDimensions? dimensions)
     {
         dimensions = null;
-        if (segment.Feature == GCodePreviewFeature.Travel)
+        if (segment.Feature == GCodeFeatureKind.Travel)
         {
             return false;
         }

@@ -149,7 +149,10 @@ public sealed record GCodePreviewSourceIdentity(
     string Path,
     long LengthBytes,
     string Sha256,
-    DateTime LastWriteTimeUtc);
+    DateTime LastWriteTimeUtc)
+{
+    public static GCodePreviewSourceIdentity Empty { get; } = new(string.Empty, 0, string.Empty, default);
+}
 
 public sealed record GCodePreviewParseProgress(
     long ProcessedLines,
@@ -237,6 +240,7 @@ internal sealed class GCodePreviewInput : Stream
                 if (carry.Length + length > MaximumLineCharacters)
                     throw new InvalidDataException("G-code 单行超过安全长度上限。");
                 carry.Write(buffer, start, length);
+                ConsumedLineBytes += carry.Length;
                 // GetBuffer exposes the carry bytes without a copy. Decoding must finish before
                 // SetLength clears them for the next line.
                 yield return DecodeLine(carry.GetBuffer(), 0, checked((int)carry.Length), firstByte);
@@ -252,7 +256,10 @@ internal sealed class GCodePreviewInput : Stream
         }
         // The last line may lack a trailing newline.
         if (carry.Length > 0)
+        {
+            ConsumedLineBytes += carry.Length;
             yield return DecodeLine(carry.GetBuffer(), 0, checked((int)carry.Length), firstByte);
+        }
     }
 
     /// <summary>解码一行；注释之前的部分须为严格 UTF-8，并去除尾随 <c>\r</c>。</summary>

@@ -93,7 +93,7 @@ public static class GCodePreviewMetrics
     {
         ArgumentNullException.ThrowIfNull(layers);
         cancellationToken.ThrowIfCancellationRequested();
-        if (colorMode is GCodePreviewColorMode.None or GCodePreviewColorMode.FeatureType)
+        if (colorMode == GCodePreviewColorMode.Feature)
             return (0, 0);
         if (colorMode == GCodePreviewColorMode.Fan)
             return (0, 100);

@@ -715,7 +715,7 @@ public sealed partial class LocalSlicingService
         return Convert.ToHexString(hash).ToLowerInvariant();
     }
 
-    private static string ComputeSettingsSha256(SliceRequest request)
+    internal static string ComputeSettingsSha256(SliceRequest request)
     {
         // All three override maps are merged and sorted by key, then by value, with ordinal
         // comparison. The hash does not depend on dictionary order, and identical keys from

@@ -1,8 +1,6 @@
 using System.Collections.Concurrent;
 using System.IO.Compression;
 using System.Text.Json;
-using Brinelor.Desktop.Properties;
-using Brinelor.Desktop.Resources.Models.Runtime;
 
 namespace Brinelor.Desktop.Slicing;
 

@@ -108,8 +108,8 @@ public sealed class PlateBatchSlicingService
                     message,
                     result));
                 Report(progress, target, targets.Count, 100, ready ? "Slice passed validation." : "Slice failed validation.", ready
-                    ? PlateBatchSliceProgressCode.Completed
-                    : PlateBatchSliceProgressCode.Failed);
+                    ? PlateBatchSliceProgressCode.Ready
+                    : PlateBatchSliceProgressCode.Rejected);
             }
             catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
             {

@@ -15,7 +15,7 @@ public interface ISlicerSettingValidationFailure
 /// <summary>
 /// Stale means a slice result exists but no longer matches current inputs.
 /// </summary>
-public enum SliceArtifactState { Ready, Stale, Invalid }
+public enum SliceArtifactState { Ready, Stale, Invalid, Verified }
 
 public enum SliceSupportFacetKind
 {
