@@ -69,66 +69,66 @@ public static class BelrarenPrinterRegistry
             ["TINA2"] = new(
                 CanonicalMachineType: "TINA2",
                 BroadcastCode: "TP1",
-                PreferredLegacyKind: BelrarenLegacyWifiKind.Tina2,
+                PreferredLegacyKind: BelrarenLegacyWifiKind.EspUdpTcp,
                 UsbBaudRates: Tina2UsbBaudRates),
             ["TINA2S"] = new(
                 CanonicalMachineType: "TINA2S",
                 BroadcastCode: "TP17",
-                PreferredLegacyKind: BelrarenLegacyWifiKind.TcpHelloStatus,
+                PreferredLegacyKind: BelrarenLegacyWifiKind.OctoLikeHttp,
                 UsbBaudRates: StandardUsbBaudRates),
             ["TINA2C"] = new(
                 CanonicalMachineType: "TINA2C",
                 BroadcastCode: "TP17",
-                PreferredLegacyKind: BelrarenLegacyWifiKind.TcpHelloStatus,
+                PreferredLegacyKind: BelrarenLegacyWifiKind.OctoLikeHttp,
                 UsbBaudRates: StandardUsbBaudRates),
             ["TINA2PLUS"] = new(
                 CanonicalMachineType: "TINA2Plus",
                 BroadcastCode: null,
-                PreferredLegacyKind: BelrarenLegacyWifiKind.TcpHelloStatus,
+                PreferredLegacyKind: BelrarenLegacyWifiKind.OctoLikeHttp,
                 UsbBaudRates: StandardUsbBaudRates),
             ["TINA2PLUSV4"] = new(
                 CanonicalMachineType: "TINA2PlusV4",
                 BroadcastCode: "TP31",
-                PreferredLegacyKind: BelrarenLegacyWifiKind.Line,
+                PreferredLegacyKind: BelrarenLegacyWifiKind.OctoLikeHttp,
                 UsbBaudRates: StandardUsbBaudRates,
                 RequiredWpcpModel: "TINA2PLUSV4",
                 SalesModelName: null),
             ["TINA2SV14"] = new(
                 CanonicalMachineType: "TINA2SV14",
                 BroadcastCode: "TP34",
-                PreferredLegacyKind: BelrarenLegacyWifiKind.Line,
+                PreferredLegacyKind: BelrarenLegacyWifiKind.OctoLikeHttp,
                 UsbBaudRates: StandardUsbBaudRates,
                 RequiredWpcpModel: "TINA2SV14",
                 SalesModelName: "TINA2S V14"),
             ["X40"] = new(
                 CanonicalMachineType: "X40",
                 BroadcastCode: "TP8",
-                PreferredLegacyKind: BelrarenLegacyWifiKind.TcpHelloStatus,
+                PreferredLegacyKind: BelrarenLegacyWifiKind.OctoLikeHttp,
                 UsbBaudRates: Array.AsReadOnly([115200, 57600, 1000000])),
             ["STARRYPLUS"] = new(
                 CanonicalMachineType: "Starry Plus",
                 BroadcastCode: null,
-                PreferredLegacyKind: BelrarenLegacyWifiKind.TcpHelloStatus,
+                PreferredLegacyKind: BelrarenLegacyWifiKind.OctoLikeHttp,
                 UsbBaudRates: StandardUsbBaudRates),
             ["STARRYPRO"] = new(
                 CanonicalMachineType: "Starry Pro",
                 BroadcastCode: "TP21",
-                PreferredLegacyKind: BelrarenLegacyWifiKind.TcpHelloStatus,
+                PreferredLegacyKind: BelrarenLegacyWifiKind.OctoLikeHttp,
                 UsbBaudRates: StandardUsbBaudRates),
             ["ME40"] = new(
                 CanonicalMachineType: "ME40",
                 BroadcastCode: null,
-                PreferredLegacyKind: BelrarenLegacyWifiKind.TcpHelloStatus,
+                PreferredLegacyKind: BelrarenLegacyWifiKind.OctoLikeHttp,
                 UsbBaudRates: DefaultUsbBaudRates),
             ["TINA3"] = new(
                 CanonicalMachineType: "TINA3",
                 BroadcastCode: "TP32",
-                PreferredLegacyKind: BelrarenLegacyWifiKind.Line,
+                PreferredLegacyKind: BelrarenLegacyWifiKind.OctoLikeHttp,
                 UsbBaudRates: DefaultUsbBaudRates),
             ["TINA3PRO"] = new(
                 CanonicalMachineType: "TINA3PRO",
                 BroadcastCode: "TP33",
-                PreferredLegacyKind: BelrarenLegacyWifiKind.Line,
+                PreferredLegacyKind: BelrarenLegacyWifiKind.OctoLikeHttp,
                 UsbBaudRates: DefaultUsbBaudRates),
         };
 
@@ -204,8 +204,8 @@ public static class BelrarenPrinterRegistry
         // This compares canonical names, so the mixed-case "TINA2Plus" is the correct spelling
         // here. An unknown input is only trimmed and falls through to the classic mode.
         return normalized is "TINA2S" or "TINA2C" or "TINA2Plus"
-            ? BelrarenLegacyUploadMode.Tina2sHttpHello2
-            : BelrarenLegacyUploadMode.Tina2ClassicHttp;
+            ? BelrarenLegacyUploadMode.Continuous
+            : BelrarenLegacyUploadMode.CompatibilityPaced;
     }
 
     public static string ResolveSalesModelName(string? machineType, string? displayName = null)

@@ -62,3 +62,13 @@ public static class BlePeripheralClassifier
             .Trim();
     }
 }
+
+/// <summary>
+/// One BLE scan: whether the platform supports scanning, whether an adapter was available, the
+/// classified candidates and a reason text.
+/// </summary>
+public sealed record BleScanResult(
+    bool IsSupported,
+    bool IsAdapterAvailable,
+    IReadOnlyList<BlePeripheralCandidate> Candidates,
+    string Message);

@@ -55,7 +55,7 @@ public sealed class DefaultPrintTransportAdapterFactory : IPrintTransportAdapter
         // or a cloud device id.
         return target.Selection.Protocol switch
         {
-            BelrarenProtocolKind.Wpcp => new WpcpPrintTransportAdapter(
+            BelrarenProtocolKind.WpcpV2 => new WpcpPrintTransportAdapter(
                 new WpcpClient(
                     _httpClient,
                     BuildHttpUri(target.Selection.Endpoint),
@@ -63,14 +63,14 @@ public sealed class DefaultPrintTransportAdapterFactory : IPrintTransportAdapter
                     target.Manifest?.IsKcSg2002 == true),
                 fileName,
                 target.Manifest?.IsKcSg2002 == true),
-            BelrarenProtocolKind.LegacyEsp => new EspPrintTransportAdapter(
+            BelrarenProtocolKind.LegacyEspUdpTcp => new EspPrintTransportAdapter(
                 new LegacyEspPrinterClient(
                     ParseIpAddress(target.Selection.Endpoint),
                     target.EspControlPort,
                     target.EspFilePort),
                 fileName),
-            BelrarenProtocolKind.LegacyHttp => CreateLegacyHttpAdapter(target, fileName),
-            BelrarenProtocolKind.LegacyUsb => new UsbPrintTransportAdapter(
+            BelrarenProtocolKind.LegacyOctoLikeHttp => CreateLegacyHttpAdapter(target, fileName),
+            BelrarenProtocolKind.LegacyRepRapUsb => new UsbPrintTransportAdapter(
                 _serialPortFactory(),
                 new BelrarenSerialPortSettings(
                     target.Selection.Endpoint,
@@ -78,11 +78,11 @@ public sealed class DefaultPrintTransportAdapterFactory : IPrintTransportAdapter
                     DataBits: 8,
                     Parity: BelrarenSerialParity.None,
                     StopBits: BelrarenSerialStopBits.One,
-                    ResetMode: BelrarenSerialResetMode.AvoidReset),
+                    ResetMode: BelrarenSerialResetMode.Disabled),
                 target.MachineType,
                 target.UsbFirmwareIdentity,
                 target.UsbManagementVersion),
-            BelrarenProtocolKind.Remote => new RemotePrintTransportAdapter(_remoteGateway ?? throw new InvalidOperationException("当前宿主未配置账号远程打印机网关。"), target.Selection.Endpoint),
+            BelrarenProtocolKind.CloudIot => new RemotePrintTransportAdapter(_remoteGateway ?? throw new InvalidOperationException("当前宿主未配置账号远程打印机网关。"), target.Selection.Endpoint),
             var protocol => throw new NotSupportedException($"Unsupported print protocol: {protocol}.")
         };
     }
@@ -173,7 +173,7 @@ public sealed class DefaultPrintTransportAdapterFactory : IPrintTransportAdapter
         public Task<PrinterControlReceipt> ExecuteControlAsync(PrinterControlRequest request, CancellationToken cancellationToken) => _gateway.ExecuteControlAsync(_cloudDeviceId, request, cancellationToken);
         public Task<bool> ExecuteFilamentOperationAsync(PriraFen.Core.Printers.Filament.FilamentOperationKind operation, int targetTemperatureCelsius, CancellationToken cancellationToken) => _gateway.ExecuteFilamentOperationAsync(_cloudDeviceId, operation, targetTemperatureCelsius, cancellationToken);
         public Task<bool> StopFilamentOperationAsync(CancellationToken cancellationToken) => _gateway.StopFilamentOperationAsync(_cloudDeviceId, cancellationToken);
-        public Task<bool> SendRawGCodeAsync(string gcode, CancellationToken cancellationToken) => _gateway.SendRawGCodeAsync(_cloudDeviceId, gcode, cancellationToken);
+        public Task<bool> SendRawGCodeAsync(string gcode, CancellationToken cancellationToken) => _gateway.SendGCodeAsync(_cloudDeviceId, gcode, cancellationToken);
         public ValueTask DisposeAsync() => ValueTask.CompletedTask;
     }
 
@@ -235,7 +235,7 @@ public sealed class DefaultPrintTransportAdapterFactory : IPrintTransportAdapter
             var state = await _client.GetStateAsync(cancellationToken).ConfigureAwait(false);
             // Online means the core reports online and the state is not Offline.
             return new PrinterRuntimeSnapshot(
-                BelrarenProtocolKind.Wpcp,
+                BelrarenProtocolKind.WpcpV2,
                 state.State,
                 state.CoreOnline && state.State is not BelrarenPrinterState.Offline,
                 state.HotendCurrent,
@@ -315,7 +315,7 @@ public sealed class DefaultPrintTransportAdapterFactory : IPrintTransportAdapter
 
             // Upload never starts the print on this protocol, so the caller must call StartAsync
             // afterwards.
-            return new PrintUploadReceipt(remoteName, PrintUploadConfirmationKind.RemoteFileVerified, StartAccepted: false);
+            return new PrintUploadReceipt(remoteName, PrintUploadConfirmationKind.RemoteFileVerified, StartedDuringUpload: false);
         }
 
         public async Task<PrintUploadRecoveryProbe> ProbeUploadAsync(string gcodePath, PrintSubmissionMode mode, CancellationToken cancellationToken)
@@ -328,7 +328,7 @@ public sealed class DefaultPrintTransportAdapterFactory : IPrintTransportAdapter
             return file is null
                 ? new PrintUploadRecoveryProbe(PrintUploadRecoveryState.Missing, remoteName, expectedBytes, null, true, true, false)
                 : new PrintUploadRecoveryProbe(
-                    file.Size == expectedBytes ? PrintUploadRecoveryState.Verified : PrintUploadRecoveryState.SizeMismatch,
+                    file.Size == expectedBytes ? PrintUploadRecoveryState.Complete : PrintUploadRecoveryState.Partial,
                     remoteName,
                     expectedBytes,
                     file.Size,
@@ -481,9 +481,9 @@ public sealed class DefaultPrintTransportAdapterFactory : IPrintTransportAdapter
                 temperatures = BelrarenTemperatureSnapshot.Empty;
             }
             // Only Disconnected and Offline count as not online.
-            bool isOnline = state is not (BelrarenPrinterState.Disconnected or BelrarenPrinterState.Offline);
+            bool isOnline = state is not (BelrarenPrinterState.Unknown or BelrarenPrinterState.Offline);
             return new PrinterRuntimeSnapshot(
-                BelrarenProtocolKind.LegacyEsp,
+                BelrarenProtocolKind.LegacyEspUdpTcp,
                 state,
                 isOnline,
                 temperatures.Tool ?? temperatures.Tool0,
@@ -521,7 +521,7 @@ public sealed class DefaultPrintTransportAdapterFactory : IPrintTransportAdapter
                 cancellationToken).ConfigureAwait(false);
             // The printer may store the file under a shortened name, and that name is what
             // StartAsync must select.
-            return new PrintUploadReceipt(result.ShortFileName, PrintUploadConfirmationKind.ProtocolCompletionAcknowledged, StartAccepted: false);
+            return new PrintUploadReceipt(result.ShortFileName, PrintUploadConfirmationKind.ProtocolCompletionAcknowledged, StartedDuringUpload: false);
         }
 
         public async Task StartAsync(string jobId, PrintUploadReceipt receipt, CancellationToken cancellationToken)
@@ -685,7 +685,7 @@ public sealed class DefaultPrintTransportAdapterFactory : IPrintTransportAdapter
                     remoteName,
                     startAfterUpload,
                     cancellationToken,
-                    requestBodyCompleted: () => Interlocked.CompareExchange(
+                    requestBodySerialized: () => Interlocked.CompareExchange(
                         ref requestBodyCompletedTimestamp,
                         System.Diagnostics.Stopwatch.GetTimestamp(),
                         0)).ConfigureAwait(false);
@@ -693,7 +693,7 @@ public sealed class DefaultPrintTransportAdapterFactory : IPrintTransportAdapter
                 return new PrintUploadReceipt(
                     result.RemoteName,
                     result.RemoteNameConfirmed
-                        ? PrintUploadConfirmationKind.LegacyHttpFileListConfirmed
+                        ? PrintUploadConfirmationKind.RemoteFileVerified
                         : PrintUploadConfirmationKind.None,
                     startAfterUpload);
             }
@@ -778,7 +778,7 @@ public sealed class DefaultPrintTransportAdapterFactory : IPrintTransportAdapter
                     // The printer's full path is returned, not the bare name, so a later start or
                     // delete addresses the stored file.
                     return new PrintUploadRecoveryProbe(
-                        file.SizeBytes == expectedBytes ? PrintUploadRecoveryState.Verified : PrintUploadRecoveryState.SizeMismatch,
+                        file.SizeBytes == expectedBytes ? PrintUploadRecoveryState.Complete : PrintUploadRecoveryState.Partial,
                         file.Path,
                         expectedBytes,
                         file.SizeBytes,
@@ -906,7 +906,7 @@ public sealed class DefaultPrintTransportAdapterFactory : IPrintTransportAdapter
         /// opens its own serial read.
         /// </summary>
         public Task<BelrarenPrinterState> GetStateAsync(CancellationToken cancellationToken)
-            => Task.FromResult(BelrarenPrinterState.Disconnected);
+            => Task.FromResult(BelrarenPrinterState.Unknown);
 
         public Task<PrinterRuntimeSnapshot> GetRuntimeSnapshotAsync(CancellationToken cancellationToken)
             => _client.ReadTemperatureAsync(_settings, _expectedMachineType, _expectedIdentity, cancellationToken, true);
@@ -948,7 +948,7 @@ public sealed class DefaultPrintTransportAdapterFactory : IPrintTransportAdapter
                 .ConfigureAwait(false);
             // Lines are streamed and executed as they arrive, so the print is already running and
             // StartAsync has nothing left to do.
-            return new PrintUploadReceipt(Path.GetFileName(gcodePath), PrintUploadConfirmationKind.None, StartAccepted: true);
+            return new PrintUploadReceipt(Path.GetFileName(gcodePath), PrintUploadConfirmationKind.None, StartedDuringUpload: true);
         }
 
         public Task StartAsync(string jobId, PrintUploadReceipt receipt, CancellationToken cancellationToken)

@@ -66,7 +66,7 @@ public sealed class DesktopPrinterCalibrationTransport : ICalibrationTransport
         var runtime = await adapter.GetRuntimeSnapshotAsync(cancellationToken).ConfigureAwait(false);
         // A printer counts as busy only when it is online and its state is Operational or Paused.
         var busy = runtime.IsOnline && runtime.State is
-            PriraFen.Core.Printers.Legacy.Belraren.BelrarenPrinterState.Operational or
+            PriraFen.Core.Printers.Legacy.Belraren.BelrarenPrinterState.Printing or
             PriraFen.Core.Printers.Legacy.Belraren.BelrarenPrinterState.Paused;
         return new CalibrationDeviceObservation(
             target.DeviceId,
@@ -83,17 +83,17 @@ public sealed class DesktopPrinterCalibrationTransport : ICalibrationTransport
         EnsureTarget(target);
         // Offset readback is supported only over serial or USB with a management transport; every
         // other case returns null rather than a guessed value.
-        if (target.Connection != CalibrationConnectionKind.SerialOrUsb ||
+        if (target.Connection != CalibrationConnectionKind.Local ||
             _managementTransport == null)
             return null;
-        if (target.Model == CalibrationPrinterModel.MarlinLike)
+        if (target.Model == CalibrationPrinterModel.Tina2S)
         {
             var settings = await _managementTransport
                 .ReadSettingsAsync(_session.Target, cancellationToken)
                 .ConfigureAwait(false);
             return settings.ZOffsetMillimeters is { } marlinOffset ? (decimal)marlinOffset : null;
         }
-        if (target.Model != CalibrationPrinterModel.RepetierLike) return null;
+        if (target.Model != CalibrationPrinterModel.Tina2C) return null;
         var lines = await _managementTransport
             .ReadParameterLinesAsync(_session.Target, cancellationToken)
             .ConfigureAwait(false);
@@ -142,10 +142,10 @@ public sealed class DesktopPrinterCalibrationTransport : ICalibrationTransport
         bool written;
         // The same conditions as the readback apply here, so a write is never attempted when it
         // cannot be verified afterwards.
-        if (target.Connection != CalibrationConnectionKind.SerialOrUsb ||
+        if (target.Connection != CalibrationConnectionKind.Local ||
             _managementTransport == null)
             return false;
-        if (target.Model == CalibrationPrinterModel.MarlinLike)
+        if (target.Model == CalibrationPrinterModel.Tina2S)
         {
             // 写入结束后先释放当前短连接，再读回实际 offset。
             await using (var adapter = _adapterFactory.Create(_session.Target))
@@ -157,7 +157,7 @@ public sealed class DesktopPrinterCalibrationTransport : ICalibrationTransport
                     cancellationToken).ConfigureAwait(false);
             }
         }
-        else if (target.Model == CalibrationPrinterModel.RepetierLike)
+        else if (target.Model == CalibrationPrinterModel.Tina2C)
         {
             // 保留现有固件持久化 acknowledgement；下面的实际读回继续用于所有协议。
             written = await SendLegacyGCodeAsync(
@@ -226,8 +226,8 @@ public sealed class DesktopPrinterCalibrationTransport : ICalibrationTransport
         var receipt = await adapter.ExecuteControlAsync(new PrinterControlRequest(
             Guid.NewGuid().ToString("N"),
             PrinterControlCommand.Home,
-            Axes: new[] { "x", "y", "z" },
-            FeedRateMillimetersPerMinute: 900), cancellationToken)
+            HomeAxes: new[] { "x", "y", "z" },
+            FeedrateMillimetersPerMinute: 900), cancellationToken)
             .ConfigureAwait(false);
         return receipt.Accepted;
     }
@@ -243,7 +243,7 @@ public sealed class DesktopPrinterCalibrationTransport : ICalibrationTransport
         // Operational and Paused are the only states that allow a write. An offline printer or any
         // other state throws an exception instead of returning false.
         var safeToAdjust = runtime.IsOnline && runtime.State is
-            PriraFen.Core.Printers.Legacy.Belraren.BelrarenPrinterState.Operational or
+            PriraFen.Core.Printers.Legacy.Belraren.BelrarenPrinterState.Printing or
             PriraFen.Core.Printers.Legacy.Belraren.BelrarenPrinterState.Paused;
         if (!safeToAdjust)
             throw new InvalidOperationException(
@@ -268,7 +268,7 @@ public sealed class DesktopPrinterCalibrationTransport : ICalibrationTransport
     private static CalibrationConnectionKind ResolveConnection(
         PriraFen.Core.Printers.Legacy.Belraren.BelrarenProtocolKind protocol) => protocol switch
     {
-        PriraFen.Core.Printers.Legacy.Belraren.BelrarenProtocolKind.BelrarenTcp => CalibrationConnectionKind.NetworkOrWan,
-        _ => CalibrationConnectionKind.SerialOrUsb,
+        PriraFen.Core.Printers.Legacy.Belraren.BelrarenProtocolKind.CloudIot => CalibrationConnectionKind.Remote,
+        _ => CalibrationConnectionKind.Local,
     };
 }

@@ -21,12 +21,12 @@ public sealed class LegacyEspPrinterClient
 
     public async Task<BelrarenPrinterState> GetStateAsync(CancellationToken cancellationToken = default)
     {
-        return (await QueryAsync(BelrarenEspCommand.State, cancellationToken).ConfigureAwait(false)).State!;
+        return (await QueryAsync(BelrarenEspCommand.Status, cancellationToken).ConfigureAwait(false)).State!;
     }
 
     public async Task<BelrarenTemperatureSnapshot> GetTemperaturesAsync(CancellationToken cancellationToken = default)
     {
-        return (await QueryAsync(BelrarenEspCommand.Temperatures, cancellationToken).ConfigureAwait(false)).Temperatures!;
+        return (await QueryAsync(BelrarenEspCommand.Temperature, cancellationToken).ConfigureAwait(false)).Temperatures!;
     }
 
     public Task<BelrarenEspResponse> GetVersionAsync(CancellationToken cancellationToken = default)
@@ -86,12 +86,12 @@ public sealed class LegacyEspPrinterClient
                 // Exactly one reply packet is read per frame write, so frames are never pipelined
                 // and the next frame waits for this acknowledgement.
                 var reply = BelrarenEspFileTransferProtocol.ParseReply(await ReadPacketAsync(stream, cancellationToken).ConfigureAwait(false));
-                if (reply.Kind == BelrarenEspTransferReplyKind.Acknowledged)
+                if (reply.Kind == BelrarenEspTransferReplyKind.Accepted)
                     break;
 
                 // The post-increment allows three resends, so one frame is written at most four
                 // times; any other reply, or a fourth resend request, ends the upload.
-                if (reply.Kind == BelrarenEspTransferReplyKind.Resend && retries++ < 3)
+                if (reply.Kind == BelrarenEspTransferReplyKind.Retry && retries++ < 3)
                     continue;
 
                 throw new IOException($"ESP file transfer failed with reply {reply.Kind}.");

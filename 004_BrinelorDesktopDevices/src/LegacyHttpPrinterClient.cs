@@ -40,16 +40,17 @@ public sealed class LegacyHttpPrinterClient
         var active = printer.State is not (BelrarenPrinterState.Idle or BelrarenPrinterState.Offline);
 
         return new PrinterRuntimeSnapshot(
-            TransportKind: BelrarenProtocolKind.LegacyHttp,
-            PrinterState: printer.State,
-            IsJobActive: active,
-            HotendCurrentCelsius: printer.HotendCurrent,
-            HotendTargetCelsius: printer.HotendTarget,
-            BedCurrentCelsius: printer.BedCurrent,
-            BedTargetCelsius: printer.BedTarget,
+            Protocol: BelrarenProtocolKind.LegacyOctoLikeHttp,
+            State: printer.State,
+            IsOnline: true,
+            Busy: active,
+            HotendCurrent: printer.HotendCurrent,
+            HotendTarget: printer.HotendTarget,
+            BedCurrent: printer.BedCurrent,
+            BedTarget: printer.BedTarget,
             ProgressPercent: job.ProgressPercent,
             RemainingTimeSeconds: job.RemainingTimeSeconds,
-            CurrentFileName: job.FileName,
+            FileName: job.FileName,
             Faults: printer.Faults);
     }
 

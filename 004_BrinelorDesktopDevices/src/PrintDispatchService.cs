@@ -87,8 +87,8 @@ public sealed class PrintDispatchService
                 false,
                 request.Target.Selection.Protocol,
                 null,
-                BelrarenPrinterState.Unavailable,
-                request.Target.Selection.Protocol == BelrarenProtocolKind.UsbSerialGcode
+                BelrarenPrinterState.Unknown,
+                request.Target.Selection.Protocol == BelrarenProtocolKind.LegacyRepRapUsb
                     ? "当前 USB 串口协议会直接执行 G-code，不能只保存文件到打印机。"
                     : "当前连接协议不支持所选发送方式。");
         }
@@ -113,7 +113,7 @@ public sealed class PrintDispatchService
                 false,
                 request.Target.Selection.Protocol,
                 null,
-                BelrarenPrinterState.Unavailable,
+                BelrarenPrinterState.Unknown,
                 message,
                 blockingChecks.Any(check => check.Id == "gcode.travel")
                     ? "dispatch.out_of_travel"
@@ -132,10 +132,10 @@ public sealed class PrintDispatchService
         var transportState = initialWpcpState?.State ?? await adapter.GetStateAsync(cancellationToken).ConfigureAwait(false);
         // USB serial may report Unavailable and still go ahead, because that state is what a
         // serial link reports. Every other target must be Idle or Completed to accept a new job.
-        if (!(request.Target.Selection.Protocol == BelrarenProtocolKind.UsbSerialGcode
-              && transportState == BelrarenPrinterState.Unavailable)
+        if (!(request.Target.Selection.Protocol == BelrarenProtocolKind.LegacyRepRapUsb
+              && transportState == BelrarenPrinterState.Unknown)
             && transportState is not
-                (BelrarenPrinterState.Idle or BelrarenPrinterState.Completed))
+                (BelrarenPrinterState.Idle or BelrarenPrinterState.Finished))
         {
             var text = transportState switch
             {
@@ -156,7 +156,7 @@ public sealed class PrintDispatchService
 
         // USB streams and runs the G-code itself, so it returns here with no upload, start or
         // read-back. On failure it reports Idle and "usb.stopped".
-        if (request.Target.Selection.Protocol == BelrarenProtocolKind.UsbSerialGcode
+        if (request.Target.Selection.Protocol == BelrarenProtocolKind.LegacyRepRapUsb
             && adapter is IUsbPrintTransportAdapter usbAdapter)
         {
             var usbSucceeded = await usbAdapter.PrintAsync(
@@ -171,7 +171,7 @@ public sealed class PrintDispatchService
                 usbSucceeded,
                 request.Target.Selection.Protocol,
                 null,
-                usbSucceeded ? BelrarenPrinterState.Completed : BelrarenPrinterState.Idle,
+                usbSucceeded ? BelrarenPrinterState.Finished : BelrarenPrinterState.Idle,
                 usbSucceeded
                     ? "USB commands acknowledged and motion queue drained."
                     : "USB stopped; motion drained and heater targets confirmed off.",
@@ -342,18 +342,18 @@ public sealed class PrintDispatchService
         var acceptedState = request.Mode == PrintSubmissionMode.UploadOnly
             ? receipt.IsDeliveryConfirmed
                 && state is not (BelrarenPrinterState.Offline or BelrarenPrinterState.Error)
-            : request.Target.Selection.Protocol == BelrarenProtocolKind.UsbSerialGcode
-                ? state == BelrarenPrinterState.Unavailable
-            : request.Target.Selection.Protocol == BelrarenProtocolKind.NetworkWpcpV14
+            : request.Target.Selection.Protocol == BelrarenProtocolKind.LegacyRepRapUsb
+                ? state == BelrarenPrinterState.Unknown
+            : request.Target.Selection.Protocol == BelrarenProtocolKind.WpcpV2
                 ? state is BelrarenPrinterState.Starting or BelrarenPrinterState.Printing
             : state is
-                BelrarenPrinterState.Unavailable or
+                BelrarenPrinterState.Unknown or
                 BelrarenPrinterState.Idle or
                 BelrarenPrinterState.Starting or
                 BelrarenPrinterState.Printing or
-                BelrarenPrinterState.Completed;
+                BelrarenPrinterState.Finished;
         progress?.Report(new PrintDispatchProgress(
-            acceptedState ? PrintDispatchStage.Accepted : PrintDispatchStage.Failed,
+            acceptedState ? PrintDispatchStage.Completed : PrintDispatchStage.Failed,
             100,
             acceptedState
                 ? request.Mode == PrintSubmissionMode.UploadOnly ? "文件已发送到打印机，未启动打印" : "任务已提交到设备"
@@ -366,11 +366,11 @@ public sealed class PrintDispatchService
             receipt.RemoteName,
             state,
             acceptedState
-                ? request.Mode == PrintSubmissionMode.UploadOnly ? "文件已发送到打印机：" + receipt.RemoteName : request.Target.Selection.Protocol == BelrarenProtocolKind.UsbSerialGcode ? "所有 G-code 行已获 USB 协议确认；打印完成状态未验证"
+                ? request.Mode == PrintSubmissionMode.UploadOnly ? "文件已发送到打印机：" + receipt.RemoteName : request.Target.Selection.Protocol == BelrarenProtocolKind.LegacyRepRapUsb ? "所有 G-code 行已获 USB 协议确认；打印完成状态未验证"
                     : "任务已按锁定协议提交"
                 : request.Mode == PrintSubmissionMode.UploadOnly && !receipt.IsDeliveryConfirmed
                     ? "文件传输结束，但当前协议没有确认文件完整交付。请检查打印机存储后再操作。"
-                : request.Target.Selection.Protocol == BelrarenProtocolKind.NetworkWpcpV14
+                : request.Target.Selection.Protocol == BelrarenProtocolKind.WpcpV2
                     ? "文件已上传，但打印机未确认开始打印（设备状态：" + state + "）。"
                 : "设备回读状态为 " + state);
     }
@@ -381,7 +381,7 @@ public sealed class PrintDispatchService
     /// </summary>
     private static bool IsKcSg2002(PrintDispatchRequest request)
     {
-        return request.Target.Selection.Protocol == BelrarenProtocolKind.NetworkWpcpV14
+        return request.Target.Selection.Protocol == BelrarenProtocolKind.WpcpV2
             && (request.Target.Manifest?.IsKcSg2002 ?? false);
     }
 
@@ -392,7 +392,7 @@ public sealed class PrintDispatchService
     {
         return state switch
         {
-            BelrarenPrinterState.Offline or BelrarenPrinterState.Unavailable
+            BelrarenPrinterState.Offline or BelrarenPrinterState.Unknown
                 => "dispatch.device_offline",
             _ when state == BelrarenPrinterState.Error => "dispatch.printer_error",
             _ => "dispatch.device_not_idle"
@@ -417,17 +417,17 @@ public sealed class PrintDispatchService
         while (true)
         {
             state = await adapter.GetWpcpStateAsync(cancellationToken).ConfigureAwait(false);
-            finalState = state?.State ?? BelrarenPrinterState.Unavailable;
+            finalState = state?.State ?? BelrarenPrinterState.Unknown;
             // Completed counts as started only after Starting was seen. Otherwise it could be the
             // state left over from an earlier job.
             if (finalState is BelrarenPrinterState.Printing or BelrarenPrinterState.Paused
-                || (finalState == BelrarenPrinterState.Completed && sawStart))
+                || (finalState == BelrarenPrinterState.Finished && sawStart))
                 break;
             // Set after the success test, so Completed read in the same poll that first shows
             // Starting does not count.
             sawStart |= finalState == BelrarenPrinterState.Starting;
             var liveIdleAfterStart = sawStart
-                && finalState is BelrarenPrinterState.Idle or BelrarenPrinterState.Completed;
+                && finalState is BelrarenPrinterState.Idle or BelrarenPrinterState.Finished;
             if (finalState is BelrarenPrinterState.Offline or BelrarenPrinterState.Error
                 || liveIdleAfterStart
                 || (finalState == BelrarenPrinterState.Idle && state?.ErrorCode is not null)) break;
@@ -439,17 +439,17 @@ public sealed class PrintDispatchService
             if (delay > TimeSpan.Zero) await Task.Delay(delay, cancellationToken).ConfigureAwait(false);
         }
 
-        finalState = state?.State ?? BelrarenPrinterState.Unavailable;
+        finalState = state?.State ?? BelrarenPrinterState.Unknown;
         var started = finalState is BelrarenPrinterState.Printing or BelrarenPrinterState.Paused
-            || (finalState == BelrarenPrinterState.Completed && sawStart);
+            || (finalState == BelrarenPrinterState.Finished && sawStart);
         // Maps the final state to a failure reason when the print did not start. Any state other
         // than Idle, Completed, Error, Offline or Unavailable means the start could not be
         // confirmed.
         var failureReason = started ? null : finalState switch
         {
             BelrarenPrinterState.Error => "dispatch.printer_error",
-            BelrarenPrinterState.Offline or BelrarenPrinterState.Unavailable => "dispatch.device_offline",
-            BelrarenPrinterState.Idle or BelrarenPrinterState.Completed => "dispatch.start_failed",
+            BelrarenPrinterState.Offline or BelrarenPrinterState.Unknown => "dispatch.device_offline",
+            BelrarenPrinterState.Idle or BelrarenPrinterState.Finished => "dispatch.start_failed",
             _ => "dispatch.start_unconfirmed"
         };
         var text = started
@@ -460,7 +460,7 @@ public sealed class PrintDispatchService
                   (state?.ErrorMessage is { } errorMessage ? "，原因：" + errorMessage : string.Empty) + "）。"
                 : $"文件已上传，但打印机未确认开始打印（设备状态：{finalState}）。";
         progress?.Report(new PrintDispatchProgress(
-            started ? PrintDispatchStage.Accepted : PrintDispatchStage.Failed,
+            started ? PrintDispatchStage.Completed : PrintDispatchStage.Failed,
             100,
             started ? "任务已提交到设备" : "设备未确认任务状态"));
         return new PrintDispatchResult(
@@ -485,8 +485,8 @@ public sealed class PrintDispatchService
     {
         var state = await adapter.GetStateAsync(cancellationToken).ConfigureAwait(false);
         if (request.Mode != PrintSubmissionMode.UploadAndStart
-            || request.Target.Selection.Protocol != BelrarenProtocolKind.NetworkWpcpV14
-            || state is not (BelrarenPrinterState.Unavailable or BelrarenPrinterState.Idle))
+            || request.Target.Selection.Protocol != BelrarenProtocolKind.WpcpV2
+            || state is not (BelrarenPrinterState.Unknown or BelrarenPrinterState.Idle))
         {
             return state;
         }
@@ -503,7 +503,7 @@ public sealed class PrintDispatchService
             if (delay > TimeSpan.Zero)
                 await Task.Delay(delay, cancellationToken).ConfigureAwait(false);
             state = await adapter.GetStateAsync(cancellationToken).ConfigureAwait(false);
-            if (state is not (BelrarenPrinterState.Unavailable or BelrarenPrinterState.Idle))
+            if (state is not (BelrarenPrinterState.Unknown or BelrarenPrinterState.Idle))
                 break;
         }
 
@@ -515,7 +515,7 @@ public sealed class PrintDispatchService
         BelrarenPrinterState.Starting => "正在启动打印",
         BelrarenPrinterState.Printing => "正在打印",
         BelrarenPrinterState.Paused => "已暂停",
-        BelrarenPrinterState.Canceling => "正在取消任务",
+        BelrarenPrinterState.Cancelling => "正在取消任务",
         BelrarenPrinterState.Offline => "离线",
         BelrarenPrinterState.Error => "错误",
         _ => "不可用"

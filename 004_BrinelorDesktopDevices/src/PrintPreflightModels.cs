@@ -2,6 +2,9 @@ using System.Linq;
 
 namespace Brinelor.Desktop.Devices;
 
+/// <summary>
+/// Whether the print starts after the upload or the file is only stored.
+/// </summary>
 public enum PrintSubmissionMode
 {
     SafeVerified,
@@ -17,29 +20,22 @@ public static class PrintSubmissionModePolicy
         PriraFen.Core.Printers.Legacy.Belraren.BelrarenProtocolKind protocol,
         PrintSubmissionMode mode)
     {
-        // Only UploadAndStart and UploadOnly are ever supported, and B8 allows UploadAndStart but
+        // Only UploadAndStart and UploadOnly are ever supported, and USB allows UploadAndStart but
         // not UploadOnly; SafeVerified and any other mode return false for every protocol.
         return mode switch
         {
             PrintSubmissionMode.UploadAndStart =>
-                protocol is PriraFen.Core.Printers.Legacy.Belraren.BelrarenProtocolKind.Belraren
-                    or PriraFen.Core.Printers.Legacy.Belraren.BelrarenProtocolKind.B8
-                    or PriraFen.Core.Printers.Legacy.Belraren.BelrarenProtocolKind.Polo
-                    or PriraFen.Core.Printers.Legacy.Belraren.BelrarenProtocolKind.Jedi,
+                protocol is PriraFen.Core.Printers.Legacy.Belraren.BelrarenProtocolKind.WpcpV2
+                    or PriraFen.Core.Printers.Legacy.Belraren.BelrarenProtocolKind.LegacyRepRapUsb
+                    or PriraFen.Core.Printers.Legacy.Belraren.BelrarenProtocolKind.LegacyEspUdpTcp
+                    or PriraFen.Core.Printers.Legacy.Belraren.BelrarenProtocolKind.LegacyOctoLikeHttp,
             PrintSubmissionMode.UploadOnly =>
-                protocol is PriraFen.Core.Printers.Legacy.Belraren.BelrarenProtocolKind.Belraren
-                    or PriraFen.Core.Printers.Legacy.Belraren.BelrarenProtocolKind.Polo
-                    or PriraFen.Core.Printers.Legacy.Belraren.BelrarenProtocolKind.Jedi,
+                protocol is PriraFen.Core.Printers.Legacy.Belraren.BelrarenProtocolKind.WpcpV2
+                    or PriraFen.Core.Printers.Legacy.Belraren.BelrarenProtocolKind.LegacyEspUdpTcp
+                    or PriraFen.Core.Printers.Legacy.Belraren.BelrarenProtocolKind.LegacyOctoLikeHttp,
             _ => false,
         };
     }
-}
-
-/// <summary>Human-review decision attached to one preflight check.</summary>
-public enum PrintPreflightSeverity
-{
-    Blocking,
-    Warning,
 }
 
 /// <summary>A deterministic preflight result suitable for dispatch logs and UI review.</summary>

@@ -1,7 +1,7 @@
 namespace Brinelor.Desktop.Devices;
 
 /// <summary>
-/// Only Blocking findings stop the print.
+/// Human-review decision attached to one preflight check. Only Blocking findings stop the print.
 /// </summary>
 public enum PrintPreflightSeverity
 {

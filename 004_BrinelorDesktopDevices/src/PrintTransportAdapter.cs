@@ -42,8 +42,8 @@ public interface IPrintTransportAdapter : IAsyncDisposable
     {
         var legacyState = await GetStateAsync(cancellationToken).ConfigureAwait(false);
         return new PrinterRuntimeSnapshot(
-            Protocol: BelrarenProtocolKind.LegacyBelraren,
-            PrinterState: legacyState,
+            Protocol: BelrarenProtocolKind.LegacyEspUdpTcp,
+            State: legacyState,
             legacyState is not (BelrarenPrinterState.Printing or BelrarenPrinterState.Paused));
     }
 

@@ -21,10 +21,10 @@ internal static class PrinterCalibrationModelResolver
             .ToUpperInvariant();
         model = normalized switch
         {
-            "TINA2S" => CalibrationPrinterModel.TinaTwoS,
-            "TINA2C" => CalibrationPrinterModel.TinaTwoC,
+            "TINA2S" => CalibrationPrinterModel.Tina2S,
+            "TINA2C" => CalibrationPrinterModel.Tina2C,
             "TINA2PLUS" or "TINA2PLUSV4" or "TINA2SPLUS" or "TINA2SV14"
-                => CalibrationPrinterModel.TinaTwoPlus,
+                => CalibrationPrinterModel.Tina2PlusV4,
             _ => CalibrationPrinterModel.Unknown
         };
         // Returns false exactly when the model is Unknown.

@@ -40,19 +40,75 @@ namespace Brinelor.Desktop.Devices
             _legacyProbe = legacyProbe ?? ProbeLegacyProtocolAsync;
         }
 
+        /// <summary>
+        /// Locks the protocol for a printer the user picked on the LAN: a WPCP manifest that fits
+        /// the model wins; otherwise the approved legacy protocol is probed. A printer last
+        /// reached over a legacy protocol is probed that way first.
+        /// </summary>
+        public async Task<PrinterConnectionProbe> ProbeUserSelectedWifiAsync(
+            BelrarenDiscoveryRecord discovery,
+            CancellationToken cancellationToken,
+            BelrarenProtocolKind? previousProtocol = null)
+        {
+            ArgumentNullException.ThrowIfNull(discovery);
+            var identity = BelrarenPrinterRegistry.Resolve(discovery);
+            var legacyFirst = previousProtocol is BelrarenProtocolKind.LegacyEspUdpTcp or BelrarenProtocolKind.LegacyOctoLikeHttp;
+            LegacyProtocolProbe? legacy = legacyFirst ? await _legacyProbe(discovery, cancellationToken).ConfigureAwait(false) : null;
+            if (legacy is null)
+            {
+                var manifest = await TryReadManifestAsync(discovery, cancellationToken).ConfigureAwait(false);
+                if (manifest is not null && (identity.RequiredWpcpModel is { } required
+                        ? IsCompatibleRequiredWpcpManifest(manifest, required)
+                        : manifest.Major == 2))
+                {
+                    return new PrinterConnectionProbe(
+                        BelrarenProtocolResolver.ResolveUserSelectedWifi(discovery, true, BelrarenLegacyWifiKind.Unknown),
+                        manifest,
+                        BelrarenPrinterRegistry.ResolveConfirmedMachineType(identity, manifest.Model),
+                        false);
+                }
+                if (!legacyFirst) legacy = await _legacyProbe(discovery, cancellationToken).ConfigureAwait(false);
+            }
+            var approved = legacy is null ? BelrarenLegacyWifiKind.Unknown : legacy.Kind;
+            return new PrinterConnectionProbe(
+                BelrarenProtocolResolver.ResolveUserSelectedWifi(discovery, false, approved),
+                null!,
+                BelrarenPrinterRegistry.ResolveConfirmedMachineType(identity, legacy?.ReportedMachineType),
+                legacy is not null);
+        }
+
+        private async Task<WpcpManifest?> TryReadManifestAsync(BelrarenDiscoveryRecord discovery, CancellationToken cancellationToken)
+        {
+            using var timeoutSource = new CancellationTokenSource(_probeTimeout);
+            using var linkedSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, timeoutSource.Token);
+            try
+            {
+                return await new WpcpClient(_httpClient, new Uri($"http://{discovery.IpAddress}/"))
+                    .GetManifestAsync(linkedSource.Token).ConfigureAwait(false);
+            }
+            catch (OperationCanceledException) when (timeoutSource.IsCancellationRequested && !cancellationToken.IsCancellationRequested)
+            {
+                return null;
+            }
+            catch (Exception exception) when (exception is HttpRequestException or InvalidDataException or JsonException)
+            {
+                return null;
+            }
+        }
+
         private async Task<LegacyProtocolProbe?> ProbeLegacyProtocolAsync(
             BelrarenDiscoveryRecord discovery,
             CancellationToken cancellationToken)
         {
             // The printer's preferred legacy protocol is probed first and the other is the
             // fallback; any kind other than ESP puts HTTP first.
-            BelrarenLegacyWifiKind[] legacyProbeOrder = BelrarenPrinterRegistry.Resolve(discovery).PreferredLegacyKind == BelrarenLegacyWifiKind.ESP
-                ? [BelrarenLegacyWifiKind.ESP, BelrarenLegacyWifiKind.HTTP]
-                : [BelrarenLegacyWifiKind.HTTP, BelrarenLegacyWifiKind.ESP];
+            BelrarenLegacyWifiKind[] legacyProbeOrder = BelrarenPrinterRegistry.Resolve(discovery).PreferredLegacyKind == BelrarenLegacyWifiKind.EspUdpTcp
+                ? [BelrarenLegacyWifiKind.EspUdpTcp, BelrarenLegacyWifiKind.OctoLikeHttp]
+                : [BelrarenLegacyWifiKind.OctoLikeHttp, BelrarenLegacyWifiKind.EspUdpTcp];
 
             foreach (BelrarenLegacyWifiKind legacyKind in legacyProbeOrder)
             {
-                LegacyProtocolProbe? legacyProbe = legacyKind == BelrarenLegacyWifiKind.HTTP
+                LegacyProtocolProbe? legacyProbe = legacyKind == BelrarenLegacyWifiKind.OctoLikeHttp
                     ? await TryProbeLegacyHttpAsync(discovery, cancellationToken).ConfigureAwait(false)
                     : await TryProbeLegacyEspAsync(discovery, cancellationToken).ConfigureAwait(false);
                 if (legacyProbe is not null)
@@ -91,7 +147,7 @@ namespace Brinelor.Desktop.Devices
                 // legacy printer, so the probe reports no match.
                 return string.IsNullOrWhiteSpace(version)
                     ? null
-                    : new LegacyProtocolProbe(BelrarenLegacyWifiKind.HTTP, version);
+                    : new LegacyProtocolProbe(BelrarenLegacyWifiKind.OctoLikeHttp, version);
             }
             catch (OperationCanceledException) when (timeoutSource.IsCancellationRequested && !cancellationToken.IsCancellationRequested)
             {
@@ -121,15 +177,15 @@ namespace Brinelor.Desktop.Devices
                 // timeout as HTTP.
                 var client = new LegacyEspPrinterClient(
                     address,
-                    commandPort: 5060,
-                    discoveryPort: 5050,
-                    timeout: _probeTimeout);
+                    controlPort: 5060,
+                    filePort: 5050,
+                    responseTimeout: _probeTimeout);
                 BelrarenEspResponse response = await client.GetVersionAsync(cancellationToken).ConfigureAwait(false);
                 // An ESP answer counts only when it echoes the VERSION command with a non-blank
                 // version or raw text, and it carries no machine type, unlike the HTTP probe.
-                return response.Command == BelrarenEspCommand.VERSION &&
+                return response.Command == BelrarenEspCommand.Version &&
                        (!string.IsNullOrWhiteSpace(response.Version) || !string.IsNullOrWhiteSpace(response.RawText))
-                    ? new LegacyProtocolProbe(BelrarenLegacyWifiKind.ESP, null)
+                    ? new LegacyProtocolProbe(BelrarenLegacyWifiKind.EspUdpTcp, null)
                     : null;
             }
             catch (Exception exception) when (

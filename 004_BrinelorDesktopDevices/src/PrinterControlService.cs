@@ -1,13 +1,6 @@
 using System.Runtime.ExceptionServices;
 using System.Text.Json;
-using PriraFen.Core.Printers.Contracts;
-using PriraFen.Core.Printers.Raw;
-using PriraFen.Core.Printers.Gcode;
 using PriraFen.Core.Printers.Legacy.Belraren;
-using PriraFen.Core.Printers.Legacy.BelrarenEsp;
-using PriraFen.Core.Printers.Hottory;
-using PriraFen.Core.Printers.Graphtec;
-using PriraFen.Core.Printers.Usb;
 
 namespace Brinelor.Desktop.Devices;
 public sealed class PrinterControlService
@@ -22,11 +15,10 @@ public sealed class PrinterControlService
         if(target is null||!target.Selection.IsLocked||!target.IdentityConfirmed)return PrinterControlCapabilities.None;
         return target.Selection.Protocol switch
         {
-            BelrarenProtocolKind.Wpcp=>FromWpcpManifest(target.Manifest),
-            BelrarenProtocolKind.Usb when target.UsbManagementVersion==1&&!string.IsNullOrWhiteSpace(target.UsbFirmwareIdentity)=>new(false,false,false,true,true,true,true,true),
-            BelrarenProtocolKind.Esp=>new(true,true,true,true,true,true,true,true),
-            BelrarenProtocolKind.Raw=>new(true,true,true,true,true,true,true,true),
-            BelrarenProtocolKind.Gcode=>new(true,true,true,true,true,true,true,true),
+            BelrarenProtocolKind.WpcpV2=>FromWpcpManifest(target.Manifest),
+            BelrarenProtocolKind.LegacyRepRapUsb when target.UsbManagementVersion==1&&!string.IsNullOrWhiteSpace(target.UsbFirmwareIdentity)=>new(false,false,false,true,true,true,true,true),
+            BelrarenProtocolKind.LegacyEspUdpTcp=>new(true,true,true,true,true,true,true,true),
+            BelrarenProtocolKind.LegacyOctoLikeHttp=>new(true,true,true,true,true,true,true,true),
             _=>PrinterControlCapabilities.None
         };
     }
@@ -35,7 +27,7 @@ public sealed class PrinterControlService
         ArgumentNullException.ThrowIfNull(target);ArgumentNullException.ThrowIfNull(request);ValidateTarget(target);ValidateRequest(target,request);
         // USB requests are encoded once up front so an unencodable request throws before any
         // capability check, snapshot or device traffic.
-        var usb=target.Selection.Protocol==BelrarenProtocolKind.Usb;if(usb)UsbManagementProtocol.Encode(request);
+        var usb=target.Selection.Protocol==BelrarenProtocolKind.LegacyRepRapUsb;if(usb)UsbManagementProtocol.Encode(request);
         if(!GetCapabilities(target).Supports(request.Command))throw new NotSupportedException($"{target.Selection.Protocol} does not declare {request.Command}.");
         // USB gets three minutes because it shares one deadline across the snapshot, the command
         // and the readback; other protocols use the constructor timeout, eight seconds by default.
@@ -50,7 +42,7 @@ public sealed class PrinterControlService
             ValidateState(request.Command,before.State);
             // USB control additionally needs an online, not-busy printer that is Idle or
             // Completed; a jog also needs AllAxesHomed to be true, so null counts as not homed.
-            if(usb&&(!before.IsOnline||before.Busy!=false||(before.State!=BelrarenPrinterState.Idle&&before.State!=BelrarenPrinterState.Completed)||(request.Command==PrinterControlCommand.Jog&&before.AllAxesHomed is not true)))throw new InvalidOperationException("USB control requires a fresh idle snapshot and trusted axes for jog.");
+            if(usb&&(!before.IsOnline||before.Busy!=false||(before.State!=BelrarenPrinterState.Idle&&before.State!=BelrarenPrinterState.Finished)||(request.Command==PrinterControlCommand.Jog&&before.AllAxesHomed is not true)))throw new InvalidOperationException("USB control requires a fresh idle snapshot and trusted axes for jog.");
             var receipt=await adapter.ExecuteControlAsync(request,linked.Token).ConfigureAwait(false);
             if(!receipt.Accepted){result=new(request.RequestId,request.Command,false,false,"设备协议拒绝命令："+receipt.Status,before);}
             else
@@ -92,11 +84,11 @@ public sealed class PrinterControlService
         if(axes.Any(value=>!double.IsFinite(value)||Math.Abs(value)>102)||axes.All(value=>Math.Abs(value)<0.000001))throw new ArgumentOutOfRangeException(nameof(request),"Jog requires a finite non-zero axis within 102 mm.");
         // Any Z movement caps feedrate at 900 mm/min, XY-only at 9000; ESP is capped at 1000
         // regardless.
-        var maximumFeedrate=target.Selection.Protocol==BelrarenProtocolKind.Esp?1000:Math.Abs(request.ZMillimeters)>0.000001?900:9000;
+        var maximumFeedrate=target.Selection.Protocol==BelrarenProtocolKind.LegacyEspUdpTcp?1000:Math.Abs(request.ZMillimeters)>0.000001?900:9000;
         if(request.FeedrateMillimetersPerMinute<1||request.FeedrateMillimetersPerMinute>maximumFeedrate)throw new ArgumentOutOfRangeException(nameof(request.FeedrateMillimetersPerMinute));
-        if(target.Selection.Protocol==BelrarenProtocolKind.Esp){if(axes.Count(value=>Math.Abs(value)>=0.000001)!=1)throw new NotSupportedException("Legacy ESP point movement is limited to one axis per command.");}
+        if(target.Selection.Protocol==BelrarenProtocolKind.LegacyEspUdpTcp){if(axes.Count(value=>Math.Abs(value)>=0.000001)!=1)throw new NotSupportedException("Legacy ESP point movement is limited to one axis per command.");}
         // Together with the cap above, ESP accepts exactly F1000 and one moving axis.
-        if(target.Selection.Protocol==BelrarenProtocolKind.Esp&&request.FeedrateMillimetersPerMinute!=1000)throw new NotSupportedException("Legacy ESP uses the decompiled fixed F1000 jog contract.");
+        if(target.Selection.Protocol==BelrarenProtocolKind.LegacyEspUdpTcp&&request.FeedrateMillimetersPerMinute!=1000)throw new NotSupportedException("Legacy ESP uses the decompiled fixed F1000 jog contract.");
     }
     private static void ValidateState(PrinterControlCommand command,BelrarenPrinterState state)
     {
@@ -106,8 +98,8 @@ public sealed class PrinterControlService
             PrinterControlCommand.Pause=>state==BelrarenPrinterState.Printing,
             PrinterControlCommand.Resume=>state==BelrarenPrinterState.Paused,
             PrinterControlCommand.Cancel=>state is BelrarenPrinterState.Printing or BelrarenPrinterState.Paused,
-            PrinterControlCommand.Jog or PrinterControlCommand.Home or PrinterControlCommand.DisableMotors=>state is BelrarenPrinterState.Idle or BelrarenPrinterState.Completed,
-            PrinterControlCommand.SetHotendTemperature or PrinterControlCommand.SetBedTemperature=>state is BelrarenPrinterState.Idle or BelrarenPrinterState.Printing or BelrarenPrinterState.Paused or BelrarenPrinterState.Completed,
+            PrinterControlCommand.Jog or PrinterControlCommand.Home or PrinterControlCommand.DisableMotors=>state is BelrarenPrinterState.Idle or BelrarenPrinterState.Finished,
+            PrinterControlCommand.SetHotendTemperature or PrinterControlCommand.SetBedTemperature=>state is BelrarenPrinterState.Idle or BelrarenPrinterState.Printing or BelrarenPrinterState.Paused or BelrarenPrinterState.Finished,
             _=>false
         };
         if(!allowed)throw new InvalidOperationException($"Printer state {state} does not allow {command}.");
@@ -123,7 +115,7 @@ public sealed class PrinterControlService
         {
             PrinterControlCommand.Pause=>snapshot.State==BelrarenPrinterState.Paused,
             PrinterControlCommand.Resume=>snapshot.State==BelrarenPrinterState.Printing,
-            PrinterControlCommand.Cancel=>snapshot.State is BelrarenPrinterState.Idle or BelrarenPrinterState.Cancelled or BelrarenPrinterState.Completed,
+            PrinterControlCommand.Cancel=>snapshot.State is BelrarenPrinterState.Idle or BelrarenPrinterState.Finished,
             PrinterControlCommand.SetHotendTemperature=>Near(snapshot.HotendTarget,request.TargetTemperatureCelsius),
             PrinterControlCommand.SetBedTemperature=>Near(snapshot.BedTarget,request.TargetTemperatureCelsius),
             _=>false

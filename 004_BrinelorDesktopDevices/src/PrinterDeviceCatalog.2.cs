@@ -291,7 +291,7 @@ public sealed partial class PrinterDeviceCatalog
     {
         ArgumentNullException.ThrowIfNull(device);
         // Only a defined protocol other than Unknown is stored as the last working connection.
-        if (!Enum.IsDefined(protocol) || protocol == BelrarenProtocolKind.Unknown)
+        if (!Enum.IsDefined(protocol) || protocol == BelrarenProtocolKind.Unsupported)
             throw new ArgumentException(
                 "不保存未验证的连接协议。", nameof(protocol));
         await _gate.WaitAsync(cancellationToken).ConfigureAwait(false);

@@ -1,6 +1,5 @@
 using PriraFen.Core.Printers.Firmware;
 using System.IO;
-using PriraFen.Core.Printers.FilesVideos;
 using PriraFen.Core.Printers.Settings;
 
 namespace Brinelor.Desktop.Devices;

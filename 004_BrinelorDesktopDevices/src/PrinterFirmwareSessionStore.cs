@@ -73,8 +73,8 @@ public sealed class PrinterFirmwareSessionStore
     /// pair is not atomic.
     /// </summary>
     public async Task<FirmwareUpdateRequest?> GetAnyAsync(string deviceId, CancellationToken cancellationToken = default)
-        => await GetAsync(deviceId, FirmwareChannel.Stable, cancellationToken).ConfigureAwait(false)
-            ?? await GetAsync(deviceId, FirmwareChannel.Insider, cancellationToken).ConfigureAwait(false);
+        => await GetAsync(deviceId, FirmwareChannel.Motor, cancellationToken).ConfigureAwait(false)
+            ?? await GetAsync(deviceId, FirmwareChannel.Wifi, cancellationToken).ConfigureAwait(false);
 
     public async Task RemoveAsync(FirmwareUpdateRequest request, CancellationToken cancellationToken = default)
     {

@@ -48,7 +48,7 @@ public sealed class PrinterManager : IAsyncDisposable, IDisposable
  /// <summary>
  /// Cloud sessions poll every 2 s; every other protocol polls every 20 s.
  /// </summary>
- public static TimeSpan ResolveMonitorInterval(BelrarenProtocolKind protocol) => protocol == BelrarenProtocolKind.Cloud ? CloudMonitorInterval : DefaultMonitorInterval;
+ public static TimeSpan ResolveMonitorInterval(BelrarenProtocolKind protocol) => protocol == BelrarenProtocolKind.CloudIot ? CloudMonitorInterval : DefaultMonitorInterval;
  /// <summary>
  /// KC-SG2002 uses a faster LAN polling cadence only while realtime monitoring is requested.
  /// </summary>
@@ -56,10 +56,10 @@ public sealed class PrinterManager : IAsyncDisposable, IDisposable
  {
   ArgumentNullException.ThrowIfNull(target);
   // Serial targets always poll every 5 s, whatever the realtime request says.
-  if (target.Selection.Protocol == BelrarenProtocolKind.Serial) { return TimeSpan.FromSeconds(5); }
+  if (target.Selection.Protocol == BelrarenProtocolKind.LegacyRepRapUsb) { return TimeSpan.FromSeconds(5); }
   // Only WPCP HTTP targets whose manifest reports KC-SG2002 get the 1 s or 5 s cadence. A missing
   // manifest counts as not KC-SG2002 and falls back to the per-protocol default.
-  if (target.Selection.Protocol != BelrarenProtocolKind.WpcpHttp || !(target.Manifest?.IsKcSg2002 ?? false)) { return ResolveMonitorInterval(target.Selection.Protocol); }
+  if (target.Selection.Protocol != BelrarenProtocolKind.WpcpV2 || !(target.Manifest?.IsKcSg2002 ?? false)) { return ResolveMonitorInterval(target.Selection.Protocol); }
   return realtimeRequested ? KcSg2002VisibleMonitorInterval : KcSg2002BackgroundMonitorInterval;
  }
  public void SetRealtimeMonitoring(bool requested) => _realtimeMonitoringRequested = requested;
@@ -104,7 +104,7 @@ public Task<bool> RemoveDeviceAsync(string stableId, CancellationToken cancellat
 public async Task<PrinterLocalAccessState> ReadLocalAccessAsync(CancellationToken cancellationToken = default)
 {
  PrinterSessionSnapshot session=RequireSession();
- if(session.Target.Selection.Protocol!=BelrarenProtocolKind.WpcpHttp || _localAccessGateway is null)
+ if(session.Target.Selection.Protocol!=BelrarenProtocolKind.WpcpV2 || _localAccessGateway is null)
  { throw new NotSupportedException("当前设备或账号不支持 WPCP 访问模式管理。"); }
  var state=await _localAccessGateway.GetAsync(session.Target.Selection.DeviceId,cancellationToken).ConfigureAwait(false);
  EnsureCurrent(session.Generation); return state;
@@ -113,7 +113,7 @@ public async Task<PrinterLocalAccessState> ReadLocalAccessAsync(CancellationToke
 public async Task<PrinterLocalAccessState> SetLocalAccessPrivateAsync(bool isPrivate,CancellationToken cancellationToken=default)
 {
  PrinterSessionSnapshot session=RequireSession();
- if(session.Target.Selection.Protocol!=BelrarenProtocolKind.WpcpHttp || _localAccessGateway is null)
+ if(session.Target.Selection.Protocol!=BelrarenProtocolKind.WpcpV2 || _localAccessGateway is null)
  { throw new NotSupportedException("当前设备或账号不支持 WPCP 访问模式管理。"); }
  await EnsureNoFirmwareUpdateAsync(session,cancellationToken).ConfigureAwait(false);
  // The privacy write goes through the gate; the access-state read in ReadLocalAccessAsync does
@@ -161,16 +161,16 @@ public void Bind(PrintDispatchTarget target)
  SessionChanged?.Invoke(this,next);
  // Serial targets are polled only when their UsbManagementVersion is 1. Other serial sessions get
  // no background monitor.
- if(_monitoringEnabled && target is not null && (target.Selection.Protocol!=BelrarenProtocolKind.Serial || target.UsbManagementVersion==1)) StartMonitor(next!);
+ if(_monitoringEnabled && target is not null && (target.Selection.Protocol!=BelrarenProtocolKind.LegacyRepRapUsb || target.UsbManagementVersion==1)) StartMonitor(next!);
 }
 public PrinterControlCapabilities GetCapabilities()=>_controlService.GetCapabilities(CurrentSession?.Target);
 public PrinterManagerCapabilities GetManagerCapabilities()
 {
  PrinterSessionSnapshot? session=CurrentSession;
- var protocol=session?.Target.Selection.Protocol ?? BelrarenProtocolKind.Unknown;
- bool isLegacyLan=protocol==BelrarenProtocolKind.Wbp;
- bool isCloudChannel=protocol==BelrarenProtocolKind.Cloud;
- bool wpcpFiles=protocol==BelrarenProtocolKind.WpcpHttp && session?.Target.Manifest?.FilesSupported==true;
+ var protocol=session?.Target.Selection.Protocol ?? BelrarenProtocolKind.Unsupported;
+ bool isLegacyLan=protocol is BelrarenProtocolKind.LegacyEspUdpTcp or BelrarenProtocolKind.LegacyOctoLikeHttp;
+ bool isCloudChannel=protocol==BelrarenProtocolKind.CloudIot;
+ bool wpcpFiles=protocol==BelrarenProtocolKind.WpcpV2 && session?.Target.Manifest?.FilesSupported==true;
  bool filesRoute=isLegacyLan || wpcpFiles || isCloudChannel;
  bool uploadRoute=isLegacyLan || wpcpFiles;
  // The session! dereferences are reached only when wpcpFiles is true, and wpcpFiles already
@@ -179,12 +179,12 @@ public PrinterManagerCapabilities GetManagerCapabilities()
  bool startRoute=isLegacyLan || isCloudChannel || (wpcpFiles && session!.Target.Manifest!.Commands.Contains("job.start"));
  bool managedLegacy=isLegacyLan && session?.Target.LegacyProtocolVerified==true && _managementTransport is not null;
  var manifest=session?.Target.Manifest;
- bool hasWpcpSettingRoute=protocol==BelrarenProtocolKind.WpcpHttp
+ bool hasWpcpSettingRoute=protocol==BelrarenProtocolKind.WpcpV2
   && manifest is not null
   && manifest.Commands.Contains("setting.get")
   && manifest.Commands.Contains("setting.set")
   && _managementTransport is not null;
- bool hasWpcpManagementRoute=protocol==BelrarenProtocolKind.WpcpHttp
+ bool hasWpcpManagementRoute=protocol==BelrarenProtocolKind.WpcpV2
   && manifest is not null && _managementTransport is not null;
  bool hasCloudDiagnosticsRoute=session is not null && _remoteDiagnosticsGateway is not null
   && TryResolveCloudDiagnosticsDeviceId(session.Target,out _);
@@ -203,11 +203,11 @@ public PrinterManagerCapabilities GetManagerCapabilities()
  var lanCamera=managedLegacy && _managementTransport!.GetCameraDescriptor(session!.Target) is not null;
  bool canManageFilament=session is not null && TryResolveFilamentModel(session.Target.MachineType,out _) &&
   (isCloudChannel && _filamentOperationService is not null ||
-   protocol is BelrarenProtocolKind.LegacySerial or BelrarenProtocolKind.Wbp ||
-   protocol==BelrarenProtocolKind.WpcpHttp && manifest is not null && manifest.Commands.Contains("filament.load")
+   protocol is BelrarenProtocolKind.LegacyRepRapUsb or BelrarenProtocolKind.LegacyEspUdpTcp or BelrarenProtocolKind.LegacyOctoLikeHttp ||
+   protocol==BelrarenProtocolKind.WpcpV2 && manifest is not null && manifest.Commands.Contains("filament.load")
    && manifest.Commands.Contains("filament.unload"));
  bool canCheckFirmware=session is not null && _firmwareUpdateCoordinator is not null &&
-  protocol is BelrarenProtocolKind.WpcpHttp or BelrarenProtocolKind.Wbp or BelrarenProtocolKind.Cloud &&
+  protocol is BelrarenProtocolKind.WpcpV2 or BelrarenProtocolKind.LegacyEspUdpTcp or BelrarenProtocolKind.LegacyOctoLikeHttp or BelrarenProtocolKind.CloudIot &&
   (manifest is null || manifest.FirmwareUpdateSupported != false);
  return new(protocol,session is not null,filesRoute,uploadRoute,deleteRoute,startRoute,control,settings,writeSettings,endstops,
   logs,firmwareStatus,lanCamera,canManageFilament,canCaptureCamera,canCheckFirmware,
@@ -215,9 +215,9 @@ public PrinterManagerCapabilities GetManagerCapabilities()
   managedLegacy || manifest?.DeclaredSettings.Contains("work_light")==true,
   managedLegacy || manifest?.DeclaredSettings.Contains("quiet_printing")==true,
   manifest?.DeclaredSettings.Contains("runout")==true,managedLegacy || manifest?.DeclaredSettings.Contains("z_offset")==true,
-  protocol == BelrarenProtocolKind.WpcpHttp && manifest?.SupportsSettingList == true && _managementTransport is not null,
-  protocol == BelrarenProtocolKind.WpcpHttp && manifest?.TimelapseSupported == true && _managementTransport is not null,
-  protocol == BelrarenProtocolKind.WpcpHttp && manifest?.CameraLiveSupported == true && _managementTransport is not null);
+  protocol == BelrarenProtocolKind.WpcpV2 && manifest?.SupportsSettingList == true && _managementTransport is not null,
+  protocol == BelrarenProtocolKind.WpcpV2 && manifest?.TimelapseSupported == true && _managementTransport is not null,
+  protocol == BelrarenProtocolKind.WpcpV2 && manifest?.CameraLiveSupported == true && _managementTransport is not null);
 }
 
 /// <summary>Creates one active wizard owned by the current printer generation and serializes entry.</summary>
@@ -263,7 +263,7 @@ public async Task<PrintDispatchResult> DispatchAsync(PrintDispatchRequest reques
  // The target must be the one already bound; a request built for an earlier binding is rejected
  // here rather than sent to whatever printer is bound now.
  ArgumentNullException.ThrowIfNull(request); var session=RequireSession(); if(!Equals(session.Target,request.Target)) throw new PrinterSessionChangedException(); await EnsureNoFirmwareUpdateAsync(session,cancellationToken).ConfigureAwait(false);
- bool usb=request.Target.Selection.Protocol==BelrarenProtocolKind.Serial;
+ bool usb=request.Target.Selection.Protocol==BelrarenProtocolKind.LegacyRepRapUsb;
  // The USB owner flag is claimed under the same lock Bind uses, after the generation check. Bind
  // therefore can never switch away from a session whose USB job has already started, and two USB
  // dispatches cannot both claim ownership.
@@ -328,7 +328,7 @@ public async Task StartStoredFileAsync(string remotePath,CancellationToken cance
  await EnsureNoFirmwareUpdateAsync(session,cancellationToken).ConfigureAwait(false);
  // The stored path is wrapped as an already-verified receipt because no upload happens on this
  // path. Each start gets a new job id, a GUID in "N" format (32 hex digits, no hyphens).
- await RunExclusiveAsync(async token=>{await using var adapter=_adapterFactory.Create(session.Target);await EnsureDeviceReadyForFileWriteAsync(adapter,"启动打印",token).ConfigureAwait(false);var receipt=new PrintUploadReceipt(remotePath,PrintUploadConfirmationKind.RemoteFileVerified);await adapter.StartAsync(Guid.NewGuid().ToString("N"),receipt,token).ConfigureAwait(false);},cancellationToken).ConfigureAwait(false);
+ await RunExclusiveAsync(async token=>{await using var adapter=_adapterFactory.Create(session.Target);await EnsureDeviceReadyForFileWriteAsync(adapter,"启动打印",token).ConfigureAwait(false);var receipt=new PrintUploadReceipt(remotePath,PrintUploadConfirmationKind.RemoteFileVerified,false);await adapter.StartAsync(Guid.NewGuid().ToString("N"),receipt,token).ConfigureAwait(false);},cancellationToken).ConfigureAwait(false);
  EnsureCurrent(session.Generation);
 }
 /// <summary>Reads device settings for the current session.</summary>
@@ -459,7 +459,7 @@ public async Task<PrinterFirmwareUpdateSnapshot> ReadFirmwareUpdateStatusAsync(C
  PrinterFirmwareUpdateSnapshot snapshot;
  // For Cloud, the status capability is true only when the remote diagnostics gateway is set, so
  // the null-forgiving use here is backed by that check.
- if(session.Target.Selection.Protocol==BelrarenProtocolKind.Cloud)
+ if(session.Target.Selection.Protocol==BelrarenProtocolKind.CloudIot)
  {
   snapshot=await RunExclusiveAsync(token=>_remoteDiagnosticsGateway!.ReadFirmwareUpdateStatusAsync(
    session.Target.Selection.Endpoint,token),cancellationToken).ConfigureAwait(false);
@@ -525,8 +525,8 @@ public async Task<FilamentOperationStartResult> StartFilamentOperationAsync(
  var session=RequireSession();
  await EnsureNoFirmwareUpdateAsync(session,cancellationToken).ConfigureAwait(false);
  if(!GetManagerCapabilities().CanManageFilament || !TryResolveFilamentModel(session.Target.MachineType,out var model))
-  return FilamentOperationStartResult.Rejected(FilamentOperationError.UnsupportedDevice);
- if(session.Target.Selection.Protocol==BelrarenProtocolKind.Cloud)
+  return FilamentOperationStartResult.Rejected(FilamentOperationError.CloudBindingRequired);
+ if(session.Target.Selection.Protocol==BelrarenProtocolKind.CloudIot)
  {
   // The null-forgiving use is backed by the capability check: for Cloud, CanManageFilament is true
   // only when _filamentOperationService is set.
@@ -540,22 +540,22 @@ public async Task<FilamentOperationStartResult> StartFilamentOperationAsync(
  // no profile for that material is rejected instead of using a default temperature.
  var profile=PriraFen.Core.Printers.Filament.FilamentOperationProfileCatalog.Get(model)
   .Materials.FirstOrDefault(item=>item.Material==material);
- if(profile is null)return FilamentOperationStartResult.Rejected(FilamentOperationError.InvalidMaterial);
+ if(profile is null)return FilamentOperationStartResult.Rejected(FilamentOperationError.UnsupportedMaterial);
  var result=await RunExclusiveAsync(async token=>
  {
   await using var adapter=_adapterFactory.Create(session.Target);
   var state=await adapter.GetStateAsync(token).ConfigureAwait(false);
   // State is read inside the gate, right before the command, so no other operation can change it
   // between the check and the filament command. Only Idle or Cancelled counts as free.
-  if(state is not (BelrarenPrinterState.Idle or BelrarenPrinterState.Cancelled))
+  if(state is not (BelrarenPrinterState.Idle or BelrarenPrinterState.Finished))
    throw new InvalidOperationException("打印机正在执行其它任务，不能开始耗材维护。");
   var accepted=await adapter.ExecuteFilamentOperationAsync(operation,profile.MaintenanceTemperature,token).ConfigureAwait(false);
   // The latest flag is set only for WPCP, whose status can be read back through
   // ReadFilamentOperationAsync. Other local protocols return null from that method.
-  bool latest=session.Target.Selection.Protocol==BelrarenProtocolKind.WpcpHttp;
+  bool latest=session.Target.Selection.Protocol==BelrarenProtocolKind.WpcpV2;
   return accepted
    ? new FilamentOperationStartResult(true,(uint)(Environment.TickCount64 & int.MaxValue) + 1,latest)
-   : FilamentOperationStartResult.Rejected(FilamentOperationError.Rejected);
+   : FilamentOperationStartResult.Rejected(FilamentOperationError.TransportRejected);
  },cancellationToken).ConfigureAwait(false);
  EnsureCurrent(session.Generation);
  return result;
@@ -572,13 +572,13 @@ public async Task<FilamentOperationSnapshot?> ReadFilamentOperationAsync(uint op
  var session=RequireSession();
  if(!GetManagerCapabilities().CanManageFilament)throw new NotSupportedException("当前设备不支持耗材管理。");
  FilamentOperationSnapshot? snapshot;
- if(session.Target.Selection.Protocol==BelrarenProtocolKind.Cloud)
+ if(session.Target.Selection.Protocol==BelrarenProtocolKind.CloudIot)
  {
   if(_filamentOperationService is null)throw new NotSupportedException("当前设备不支持账号耗材管理。");
   snapshot=await RunExclusiveAsync(token=>_filamentOperationService.ReadStatusAsync(session.Target.Selection.Endpoint,operationId,token),
    cancellationToken).ConfigureAwait(false);
  }
- else if(session.Target is { Selection.Protocol: BelrarenProtocolKind.WpcpHttp })
+ else if(session.Target is { Selection.Protocol: BelrarenProtocolKind.WpcpV2 })
  {
   snapshot=await RunExclusiveAsync(async token=>
   {
@@ -601,7 +601,7 @@ public async Task<bool> ControlFilamentOperationAsync(uint operationId,FilamentS
 {
  // Only cloud sessions support session control. Other protocols get false before the firmware
  // check or any device access.
- var session=RequireSession(); if(session.Target.Selection.Protocol != BelrarenProtocolKind.Cloud) return false;
+ var session=RequireSession(); if(session.Target.Selection.Protocol != BelrarenProtocolKind.CloudIot) return false;
  await EnsureNoFirmwareUpdateAsync(session,cancellationToken).ConfigureAwait(false);
  if(!GetManagerCapabilities().CanManageFilament || _filamentOperationService is null)throw new NotSupportedException("当前设备不支持账号耗材管理。");
  bool accepted=await RunExclusiveAsync(
@@ -677,7 +677,7 @@ private static bool TryResolveFilamentModel(string machineType,out FilamentPrint
  model=key.ToUpperInvariant() switch {
   "TINA2S"=>FilamentPrinterModel.Tina2S,
   "TINA2C"=>FilamentPrinterModel.Tina2C,
-  "TINA2PLUS" or "TINA2PLUSV4" or "TINA2SPLUS" or "TINA2SV14"=>FilamentPrinterModel.Tina2SPlus,
+  "TINA2PLUS" or "TINA2PLUSV4" or "TINA2SPLUS" or "TINA2SV14"=>FilamentPrinterModel.Tina2Plus,
   _=>FilamentPrinterModel.Tina2S
  };
  return key.ToUpperInvariant() is "TINA2S" or "TINA2C" or "TINA2PLUS" or "TINA2PLUSV4" or "TINA2SPLUS" or "TINA2SV14";
@@ -702,7 +702,7 @@ private static PriraFen.Core.Printers.Filament.FilamentOperationPhase ParseFilam
   "failed"=>PriraFen.Core.Printers.Filament.FilamentOperationPhase.Failed,
   _=>string.Equals(state,"failed",StringComparison.OrdinalIgnoreCase)?PriraFen.Core.Printers.Filament.FilamentOperationPhase.Failed
    : string.Equals(state,"succeeded",StringComparison.OrdinalIgnoreCase)?PriraFen.Core.Printers.Filament.FilamentOperationPhase.Completed
-   : PriraFen.Core.Printers.Filament.FilamentOperationPhase.Unknown
+   : PriraFen.Core.Printers.Filament.FilamentOperationPhase.Idle
  };
 }
 private static bool CanCalibrate(PrintDispatchTarget target,bool hasSemanticGateway)
@@ -710,16 +710,16 @@ private static bool CanCalibrate(PrintDispatchTarget target,bool hasSemanticGate
  if(!PrinterCalibrationModelResolver.TryResolve(target.MachineType,out var model))return false;
  var protocol=target.Selection.Protocol;
  // KC-SG2002 calibration runs only over the cloud channel and needs the semantic calibration
- // gateway. Other resolvable models accept LegacySerial, Wbp or Cloud.
- return model==CalibrationPrinterModel.KcSg2002 ? protocol==BelrarenProtocolKind.Cloud && hasSemanticGateway :
-  protocol is BelrarenProtocolKind.LegacySerial or BelrarenProtocolKind.Wbp or BelrarenProtocolKind.Cloud;
+ // gateway. Other resolvable models accept USB, the legacy LAN protocols or Cloud.
+ return model==CalibrationPrinterModel.Tina2PlusV4 ? protocol==BelrarenProtocolKind.CloudIot && hasSemanticGateway :
+  protocol is BelrarenProtocolKind.LegacyRepRapUsb or BelrarenProtocolKind.LegacyEspUdpTcp or BelrarenProtocolKind.LegacyOctoLikeHttp or BelrarenProtocolKind.CloudIot;
 }
 private async Task<CalibrationDeviceTarget> CreateCalibrationTargetAsync(PrinterSessionSnapshot session,CancellationToken cancellationToken)
 {
  if(!PrinterCalibrationModelResolver.TryResolve(session.Target.MachineType,out var model))throw new NotSupportedException("当前机型不支持校准向导。");
- var connection=session.Target.Selection.Protocol==BelrarenProtocolKind.Cloud
-  ? CalibrationConnectionKind.AuthenticatedWpcp : CalibrationConnectionKind.LegacyMeta;
- var capability=model==CalibrationPrinterModel.KcSg2002 && _calibrationGateway is not null
+ var connection=session.Target.Selection.Protocol==BelrarenProtocolKind.CloudIot
+  ? CalibrationConnectionKind.Remote : CalibrationConnectionKind.Local;
+ var capability=model==CalibrationPrinterModel.Tina2PlusV4 && _calibrationGateway is not null
   ? await _calibrationGateway.ReadCapabilityAsync(session.Target.Selection.Endpoint,cancellationToken).ConfigureAwait(false) : null;
  EnsureCurrent(session.Generation);
  return new(session.Target.Selection.Endpoint,model,connection,capability);
@@ -755,7 +755,7 @@ private async Task MonitorAsync(PrinterSessionSnapshot session,CancellationToken
    // A zero timeout means a poll is skipped, not queued, while a user operation holds the gate.
    // Background reads never delay or interleave with device commands.
    if(await _operationGate.WaitAsync(0,cancellationToken).ConfigureAwait(false))
-   { try{ if(session.Target.Selection.Protocol!=BelrarenProtocolKind.Serial || Volatile.Read(ref _usbDispatchActive)==0){var runtime=await _statusService.ReadAsync(session.Target,cancellationToken).ConfigureAwait(false);PublishRuntime(session.Generation,runtime);}} finally { _operationGate.Release(); } }
+   { try{ if(session.Target.Selection.Protocol!=BelrarenProtocolKind.LegacyRepRapUsb || Volatile.Read(ref _usbDispatchActive)==0){var runtime=await _statusService.ReadAsync(session.Target,cancellationToken).ConfigureAwait(false);PublishRuntime(session.Generation,runtime);}} finally { _operationGate.Release(); } }
   }
   catch(OperationCanceledException) when(cancellationToken.IsCancellationRequested) { return; }
   catch(Exception ex) when(ex is HttpRequestException or IOException or UnauthorizedAccessException or InvalidDataException or System.Text.Json.JsonException or System.Net.Sockets.SocketException or TimeoutException) { PublishRuntime(session.Generation,null,ex.Message); }
@@ -767,7 +767,7 @@ private static async Task EnsureDeviceReadyForFileWriteAsync(IPrintTransportAdap
 {
  var runtime=await adapter.GetRuntimeSnapshotAsync(cancellationToken).ConfigureAwait(false);
  // A printer that is offline or in an unknown state is treated as not ready.
- if(!runtime.IsOnline || runtime.State is not (BelrarenPrinterState.Idle or BelrarenPrinterState.Cancelled))
+ if(!runtime.IsOnline || runtime.State is not (BelrarenPrinterState.Idle or BelrarenPrinterState.Finished))
   throw new InvalidOperationException($"无法{operationName}：打印机当前状态为 {DescribeRuntimeState(runtime)}。请刷新设备状态，确认打印机空闲后重试。");
  // An idle state is not enough: a printer that reports Busy (homing, parking or receiving a file)
  // is also refused. A null Busy value counts as not busy.
@@ -806,7 +806,7 @@ private PrinterDeviceCatalog RequireCatalog() => _deviceCatalog ?? throw new Inv
 private bool TryResolveCloudDiagnosticsDeviceId(PrintDispatchTarget target, out string cloudDeviceId)
 {
  // Cloud sessions use the endpoint itself as the cloud device id.
- if(target.Selection.Protocol==BelrarenProtocolKind.Cloud && !string.IsNullOrWhiteSpace(target.Selection.Endpoint))
+ if(target.Selection.Protocol==BelrarenProtocolKind.CloudIot && !string.IsNullOrWhiteSpace(target.Selection.Endpoint))
  {
   cloudDeviceId=target.Selection.Endpoint; return true;
  }
@@ -814,7 +814,7 @@ private bool TryResolveCloudDiagnosticsDeviceId(PrintDispatchTarget target, out 
  // A WPCP target has a cloud id only if a catalog entry that has one matches its trimmed device
  // id. The match is case-insensitive against the stable id, the serial number or the discovered
  // device id, and the first such entry wins.
- if(target.Selection.Protocol!=BelrarenProtocolKind.WpcpHttp || _deviceCatalog is null || string.IsNullOrWhiteSpace(target.Selection.DeviceId))return false;
+ if(target.Selection.Protocol!=BelrarenProtocolKind.WpcpV2 || _deviceCatalog is null || string.IsNullOrWhiteSpace(target.Selection.DeviceId))return false;
  var deviceId=target.Selection.DeviceId.Trim();
  var device=_deviceCatalog.Snapshot.Devices.FirstOrDefault(device=>
   !string.IsNullOrWhiteSpace(device.CloudDeviceId) &&

@@ -268,7 +268,7 @@ public sealed class SystemSerialPortAdapter :
         BelrarenSerialResetMode resetMode,
         CancellationToken cancellationToken)
     {
-        if (resetMode == BelrarenSerialResetMode.None)
+        if (resetMode == BelrarenSerialResetMode.Disabled)
         {
             return;
         }
@@ -277,9 +277,9 @@ public sealed class SystemSerialPortAdapter :
 
         bool[] pulse = resetMode switch
         {
-            BelrarenSerialResetMode.DtrPulse => [false, true],
-            BelrarenSerialResetMode.DtrRtsPulse => [false, true, false],
-            BelrarenSerialResetMode.OpenCloseReset => [!originalDtr],
+            BelrarenSerialResetMode.LowHigh => [false, true],
+            BelrarenSerialResetMode.LowHighLow => [false, true, false],
+            BelrarenSerialResetMode.Toggle => [!originalDtr],
             _ => Array.Empty<bool>()
         };
 

@@ -294,15 +294,15 @@ public sealed class WpcpClient
         // Core 4.5.3 mirrors command errors at the state root, but this coarse
         // state condition has no primary/active/legacy/detail diagnostics yet.
         return new WpcpV2FaultSnapshot(
-            HasKnownFault: false,
-            HasUnknownFault: false,
-            TotalFaultCount: 0,
+            StructuredAvailable: false,
+            Active: false,
+            Count: 0,
             Primary: null,
-            LegacyDisplayMessage: null,
-            Generation: 0,
-            Origin: "unknown",
-            HasRootErrorMirror: true,
-            RootErrorCode: OptionalString(error, "code"));
+            JournalCursor: null,
+            PendingUploadCount: 0,
+            HealthStatus: "unknown",
+            Legacy: true,
+            LegacyCode: OptionalString(error, "code"));
     }
 
     public async Task<WpcpCommandResult> ExecuteCommandAsync(
@@ -439,11 +439,11 @@ public sealed class WpcpClient
             var isDirectory = string.Equals(type, "directory", StringComparison.OrdinalIgnoreCase) ||
                 string.Equals(type, "folder", StringComparison.OrdinalIgnoreCase);
             items.Add(new PrinterFileEntry(
-                DisplayName: name,
-                RemotePath: "/" + name,
+                Name: name,
+                Path: "/" + name,
                 SizeBytes: entrySize,
                 IsDirectory: isDirectory,
-                LastWriteTime: null));
+                ModifiedAtUtc: null));
         }
 
         var hasMore = root.TryGetProperty("has_more", out var hasMoreValue) &&
@@ -451,9 +451,9 @@ public sealed class WpcpClient
         return new PrinterFilePage(
             Entries: items,
             PageIndex: pageIndex,
-            HasNextPage: hasMore,
-            TotalSizeOverride: null,
-            UsedSizeOverride: null);
+            HasMore: hasMore,
+            FreeBytes: null,
+            TotalBytes: null);
     }
 
     public async Task DeleteFileAsync(string requestId, string remotePath, CancellationToken cancellationToken = default)
@@ -833,7 +833,7 @@ public sealed class WpcpClient
             "paused" => PriraFen.Core.Printers.Legacy.Belraren.BelrarenPrinterState.Paused,
             "cancelling" => PriraFen.Core.Printers.Legacy.Belraren.BelrarenPrinterState.Cancelling,
             "finished" => PriraFen.Core.Printers.Legacy.Belraren.BelrarenPrinterState.Finished,
-            "offline" => PriraFen.Core.Printers.Legacy.Belraren.BelrarenPrinterState.PowerOffline,
+            "offline" => PriraFen.Core.Printers.Legacy.Belraren.BelrarenPrinterState.Offline,
             "error" => PriraFen.Core.Printers.Legacy.Belraren.BelrarenPrinterState.Error,
             "filament" or
             "z_offset" or

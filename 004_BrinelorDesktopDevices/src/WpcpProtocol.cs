@@ -1,5 +1,4 @@
 using System.Text.Json;
-using Brinelor.Desktop.Devices.AccessoryNative;
 using PriraFen.Core.Printers.Legacy.Belraren;
 using PriraFen.Core.Printers.Wpcp;
 

@@ -322,7 +322,7 @@ public sealed class LanCameraLiveSession : IAsyncDisposable
         var interval = keepAliveInterval <= TimeSpan.Zero ? TimeSpan.FromSeconds(15) : keepAliveInterval;
         // If no picture is decoded within the initial timeout, the session ends as
         // "camera.no_video".
-        await Task.Delay(_options.InitialFrameTimeout, token).ConfigureAwait(false);
+        await Task.Delay(_options.FirstFrameTimeout, token).ConfigureAwait(false);
         if (Volatile.Read(ref _framesDecoded) == 0)
         {
             End("camera.no_video");
@@ -344,7 +344,7 @@ public sealed class LanCameraLiveSession : IAsyncDisposable
             try
             {
                 await timer.WaitForNextTickAsync(token).ConfigureAwait(false);
-                await _endpoint.Signaling.CheckSessionAsync(_sessionId!, token).ConfigureAwait(false);
+                await _endpoint.Signaling.KeepAliveAsync(_sessionId!, token).ConfigureAwait(false);
                 failures = 0;
                 var frames = Interlocked.Read(ref _framesDecoded);
                 // The frame rate uses the nominal interval, not the measured time; 150 frames over

@@ -1,6 +1,5 @@
 using System.Net;
 using System.Net.Sockets;
-using PriraFen.Core.Devices;
 using SIPSorcery.Net;
 
 namespace Brinelor.Desktop.Devices.Camera;

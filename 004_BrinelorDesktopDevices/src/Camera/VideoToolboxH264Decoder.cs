@@ -44,6 +44,53 @@ internal sealed class VideoToolboxH264Decoder : H264DecoderBase
     public override string Name => "VideoToolbox";
 
     /// <summary>
+    /// Builds the format description from the SPS and PPS and opens a decompression session that
+    /// delivers BGRA pictures to OnDecompressed; false leaves nothing open.
+    /// </summary>
+    protected override unsafe bool TryOpenSession(byte[] sps, byte[] pps)
+    {
+        IntPtr format;
+        int status;
+        fixed (byte* spsBytes = sps)
+        fixed (byte* ppsBytes = pps)
+        {
+            byte** sets = stackalloc byte*[] { spsBytes, ppsBytes };
+            nuint* sizes = stackalloc nuint[] { (nuint)sps.Length, (nuint)pps.Length };
+            // AVCC length prefixes are four bytes, matching H264AnnexB.ToAvcc.
+            status = CMVideoFormatDescriptionCreateFromH264ParameterSets(IntPtr.Zero, 2, sets, sizes, 4, &format);
+        }
+        if (status != 0 || format == IntPtr.Zero)
+        {
+            _note?.Invoke($"videotoolbox_format status={status}");
+            return false;
+        }
+        _format = format;
+        var attributes = CreateBgraAttributes();
+        try
+        {
+            var callback = new VTDecompressionOutputCallbackRecord
+            {
+                Callback = (IntPtr)(delegate* unmanaged<IntPtr, IntPtr, int, uint, IntPtr, CMTime, CMTime, void>)&OnDecompressed,
+                RefCon = GCHandle.ToIntPtr(_self),
+            };
+            IntPtr session;
+            status = VTDecompressionSessionCreate(IntPtr.Zero, _format, IntPtr.Zero, attributes, &callback, &session);
+            if (status != 0 || session == IntPtr.Zero)
+            {
+                _note?.Invoke($"videotoolbox_session status={status}");
+                CloseSession();
+                return false;
+            }
+            _session = session;
+            return true;
+        }
+        finally
+        {
+            CFRelease(attributes);
+        }
+    }
+
+    /// <summary>
     /// Returns false when any CoreMedia or VideoToolbox call reports a nonzero status. Decoded
     /// output is reported separately through the callback.
     /// </summary>
@@ -250,6 +297,18 @@ internal sealed class VideoToolboxH264Decoder : H264DecoderBase
         IntPtr allocator, IntPtr dataBuffer, IntPtr formatDescription, nint numSamples,
         nint numSampleTimingEntries, CMSampleTimingInfo* sampleTimingArray, nint numSampleSizeEntries,
         nuint* sampleSizeArray, IntPtr* sampleBufferOut);
+
+    [StructLayout(LayoutKind.Sequential)]
+    private struct VTDecompressionOutputCallbackRecord
+    {
+        public IntPtr Callback;
+        public IntPtr RefCon;
+    }
+
+    [DllImport(VideoToolboxPath)]
+    private static extern unsafe int VTDecompressionSessionCreate(
+        IntPtr allocator, IntPtr videoFormatDescription, IntPtr videoDecoderSpecification,
+        IntPtr destinationImageBufferAttributes, VTDecompressionOutputCallbackRecord* outputCallback, IntPtr* decompressionSessionOut);
 
     [DllImport(VideoToolboxPath)]
     private static extern unsafe int VTDecompressionSessionDecodeFrame(
