@@ -14,8 +14,6 @@ namespace Brinelor.Desktop.App.Controls;
 
 public sealed partial class ModelWorkspacePreviewControl : Control
 {
-    private sealed partial record SoftwareFrameRequest;
-
     /// <summary>
     /// Screen-space layout of the move, rotate and scale handles for one frame. The list members
     /// are held by reference, not copied, so a caller that mutates a list after construction
@@ -176,28 +174,6 @@ public sealed partial class ModelWorkspacePreviewControl : Control
             X = this.X;
             Y = this.Y;
             Depth = this.Depth;
-        }
-    }
-
-    private readonly partial record struct TransparentProjectedTriangle
-    {
-        /// <summary>
-        /// Depth is one value for the whole triangle, which lets transparent triangles be sorted as
-        /// units before drawing. Blending gives different results if they are drawn out of depth
-        /// order.
-        /// </summary>
-        public TransparentProjectedTriangle(
-            Point First,
-            Point Second,
-            Point Third,
-            Color Color,
-            double Depth)
-        {
-            this.First = First;
-            this.Second = Second;
-            this.Third = Third;
-            this.Color = Color;
-            this.Depth = Depth;
         }
     }
 }

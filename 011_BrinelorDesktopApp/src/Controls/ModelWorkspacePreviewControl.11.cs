@@ -106,6 +106,11 @@ public sealed partial class ModelWorkspacePreviewControl : Control
         public Point Second { get; init; } = Second;
         public Point Third { get; init; } = Third;
         public Color Color { get; init; } = Color;
+        /// <summary>
+        /// Depth is one value for the whole triangle, which lets transparent triangles be sorted as
+        /// units before drawing. Blending gives different results if they are drawn out of depth
+        /// order.
+        /// </summary>
         public double Depth { get; init; } = Depth;
     }
 

@@ -10,10 +10,6 @@ using Avalonia.Styling;
 
 public sealed partial class SendDeviceDialogContent : UserControl
 {
-    public SendDeviceDialogContent()
-    {
-        InitializeComponent();
-    }
 
     internal static IDataTemplate DeviceItemTemplate { get; } =
         new FuncDataTemplate<object>((_, _) => BuildDeviceItem());

@@ -893,7 +893,7 @@ public sealed class ThingsBoardPrinterAccessService :
         return string.IsNullOrWhiteSpace(state) ? null : state;
     }
 
-    public async Task<ThingsBoardPrinterAccessState?> GetAsync(
+    public async Task<PrinterLocalAccessState?> GetAsync(
         string deviceWtid,
         CancellationToken cancellationToken = default)
     {
@@ -913,7 +913,7 @@ public sealed class ThingsBoardPrinterAccessService :
             .ConfigureAwait(false);
     }
 
-    public async Task<ThingsBoardPrinterAccessState?> SetPrivateAsync(
+    public async Task<PrinterLocalAccessState?> SetPrivateAsync(
         string deviceWtid,
         bool isPrivate,
         CancellationToken cancellationToken = default)
@@ -950,20 +950,6 @@ public sealed class ThingsBoardPrinterAccessService :
                 return confirmed;
         }
         return null;
-    }
-
-    async Task<Brinelor.Desktop.Devices.PrinterLocalAccessState?> IPrinterLocalAccessGateway.GetAsync(
-        string deviceWtid, CancellationToken cancellationToken)
-    {
-        var state = await GetAsync(deviceWtid, cancellationToken).ConfigureAwait(false);
-        return state is null ? null : new(state.ThingsBoardDeviceId, state.IsPrivate, state.AccessCode);
-    }
-
-    async Task<Brinelor.Desktop.Devices.PrinterLocalAccessState?> IPrinterLocalAccessGateway.SetPrivateAsync(
-        string deviceWtid, bool isPrivate, CancellationToken cancellationToken)
-    {
-        var state = await SetPrivateAsync(deviceWtid, isPrivate, cancellationToken).ConfigureAwait(false);
-        return state is null ? null : new(state.ThingsBoardDeviceId, state.IsPrivate, state.AccessCode);
     }
 
     public async Task<ThingsBoardDeviceRegistrationResult> RegisterTina2cAsync(
@@ -1114,7 +1100,7 @@ public sealed class ThingsBoardPrinterAccessService :
         return null;
     }
 
-    private async Task<ThingsBoardPrinterAccessState?> ReadStateAsync(
+    private async Task<PrinterLocalAccessState?> ReadStateAsync(
         Uri baseAddress,
         string token,
         string deviceId,
@@ -1140,7 +1126,7 @@ public sealed class ThingsBoardPrinterAccessService :
             else if (key == "wpcp_access_code" && IsValidAccessCode(value)) code = value;
         }
         return mode is "public" or "private"
-            ? new ThingsBoardPrinterAccessState(deviceId, mode == "private", code)
+            ? new PrinterLocalAccessState(deviceId, mode == "private", code)
             : null;
     }
 

@@ -18,17 +18,8 @@ namespace Brinelor.Desktop.App.ViewModels
 {
     public sealed partial class CadEditorViewModel : ObservableObject
     {
-        private TemplateEditSession<CadPartSetTemplateInstance> _nkrEdit;
-        private TemplateSettingsViewModel _nkrPanel;
-        private (NapkinRingEvaluation Resolved, IReadOnlyDictionary<string, CadMeshData> Meshes, IReadOnlyDictionary<string, CadRigidPose> Poses)? _nkrDiagnostic;
-        private int _nkrProgress;
         private bool _nkrTranslucent;
         private DeskPlateProgress _nkrBarProgress;
-        /// <summary>
-        /// Keyed weakly on the evaluation so each print layout is computed once per result and
-        /// dropped along with it; the StrongBox lets a null slot be cached too.
-        /// </summary>
-        private static readonly ConditionalWeakTable<NapkinRingEvaluation, StrongBox<NapkinRingPrintSlot>> NapkinRingLayoutCache = new ConditionalWeakTable<NapkinRingEvaluation, StrongBox<NapkinRingPrintSlot>>();
 
         private static string NapkinRingViewName(string mode)
         {

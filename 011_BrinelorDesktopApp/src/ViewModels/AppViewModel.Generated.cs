@@ -24,15 +24,8 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private TemplateEditSession<CadPartSetTemplateInstance> _pcoEdit;
     private (PatternCoasterModel Model, IReadOnlyDictionary<string, CadMeshData> Meshes, IReadOnlyDictionary<string, CadRigidPose> Poses)? _pcoDiagnostic;
-    private int _pcoProgress;
     private bool _pcoTranslucent;
-    private DoorSignPatternToolsViewModel _libraryPatternTools;
-    private TemplateEditSession<CadPartSetTemplateInstance> _penEdit;
-    private string _penRegion;
-    private string _penTarget;
-    private bool _penSoloCell;
 
     internal Dictionary<Guid, Matrix4x4> PatternCoasterObservationTransforms(CadDocument document)
     {

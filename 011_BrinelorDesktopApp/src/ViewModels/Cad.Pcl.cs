@@ -22,19 +22,7 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    // 植夹器模板的编辑会话、设置面板与观察结果。
-    private readonly CadDesignSession _session;
-    private TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? _pclEdit;
-    private TemplateSettingsViewModel? _pclPanel;
     private TorviNia.Core.Templates.CadPartSetTemplateInstance? _pclResult;
-    private (TorviNia.Geometry.Templates.PlantClip.PlantClipModel Model, IReadOnlyDictionary<string, CadMeshData>? Assets, IReadOnlyDictionary<string, CadRigidPose>? Poses)? _pclDiagnostic;
-    private static readonly IReadOnlyDictionary<string, string> PlantClipConditionGroups;
-    private static readonly Lazy<Dictionary<string, string>> PlantClipFixedFragments;
-    private static readonly ConcurrentDictionary<string, Regex> PlantClipPhrasePatterns;
-    private static readonly Lazy<(string Key, string Pattern)[]> PlantClipSubPhrases;
-    private static readonly Regex PlantClipHan;
-    private int _pclProgress;
-    private bool _pclTranslucent;
     private string? _pclRegion;
 
     /// <summary>

@@ -19,12 +19,8 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly CadDesignSession _session;
-    private TorviNia.Core.Templates.TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance> _nkrEdit;
-    private TemplateSettingsViewModel _nkrPanel;
     private System.Threading.CancellationTokenSource _nkrEvalCancel;
     private string _nkrEvalKey;
-    private TorviNia.Geometry.Templates.NapkinRing.NapkinRingEvaluation _nkrLastEvaluation;
     private (string Key, System.Collections.Generic.IReadOnlyList<TorviNia.Geometry.Templates.NapkinRing.NapkinRingFix> Fixes)? _nkrFixes;
     private System.Threading.CancellationTokenSource _nkrFixCancel;
     private string _nkrFixKey;

@@ -19,17 +19,7 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel
 {
-    private TemplateEditSession<CadPartSetTemplateInstance>? _bshEdit;
-    private TemplateSettingsViewModel? _bshPanel;
     private string? _bshBlocked;
-    private BushingLockBlock? _bshLockBlock;
-    private (string, Func<string>, IReadOnlyList<string>)? _bshFailure;
-    private BearingHousingLockDialogViewModel? _bshLockDialog;
-
-    internal const string BushingOutputsKey = "e02.outputs";
-
-    private readonly CadDesignSession _session;
-    private string? _cadOutputPreparedModeKey;
 
     internal Task ShowBushingLockBlockAsync(BushingLockBlock block, BushingLockTrigger trigger)
     {

@@ -11,8 +11,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private TemplateEditSession<CadPartSetTemplateInstance>? _kplEdit;
-    private TemplateSettingsViewModel? _kplPanel;
     private Guid _kplItemId;
     private CancellationTokenSource? _kplDelay;
     private Task? _kplStepQueue;

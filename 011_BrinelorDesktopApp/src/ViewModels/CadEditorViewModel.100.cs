@@ -109,12 +109,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
     [ObservableProperty]
     private IReadOnlyList<AssemblyStepChoice> _assemblySteps = Array.Empty<AssemblyStepChoice>();
 
-    [ObservableProperty]
-    private string _assemblyStepDescription = "";
-
-    [ObservableProperty]
-    private double _assemblyStepDuration = 1d;
-
     /// <summary>
     /// Measures elapsed time of assembly playback independently of frame rate. The clock is created
     /// stopped.
@@ -129,9 +123,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private readonly List<FaceSpatialIndex> _assemblyFaceIndexes = new();
     private readonly Dictionary<CadTopologySelectionBinding, string> _assemblyFaceNames = new();
     private string _assemblyAnchorDraftDescription = "";
-
-    [ObservableProperty]
-    private string _assemblyImageDetails = "";
 
     [ObservableProperty]
     private string _assemblyViewName = string.Empty;
@@ -162,9 +153,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
 
     [ObservableProperty]
     private bool _assemblyOpposedAxes = true;
-
-    [ObservableProperty]
-    private double _assemblySectionHeight = 10d;
 
     /// <summary>
     /// The first six fields are lengths in millimetres. The last three have no unit and default to
@@ -205,9 +193,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
 
     [ObservableProperty]
     private IReadOnlyList<AssemblyNumberField> _assemblyValues = Array.Empty<AssemblyNumberField>();
-
-    [ObservableProperty]
-    private IReadOnlyList<AssemblyAnchorChoice> _assemblyAnchorChoices = Array.Empty<AssemblyAnchorChoice>();
 
     public IReadOnlyList<AssemblyActionChoice> AssemblyActions { get; } =
     [
@@ -348,11 +333,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private string _bmkViewMode = "whole";
     private string _bmkSection = "";
     private string _bmkLayoutView = "lay";
-    private Task _bmkShowWrite = Task.CompletedTask;
     public BookmarkViewViewModel BookmarkView { get; } = new();
-
-    [ObservableProperty]
-    private string _brepStatus = "";
 
     public ObservableCollection<NativeChoice<string>> BrepNodes { get; } = new();
     public ObservableCollection<BrepNumberField> BrepFields { get; } = new();
@@ -363,9 +344,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
     public ObservableCollection<NativeChoice<DesktopCadBrepControlPoint>> BrepControlPoints { get; } = new();
     public ObservableCollection<BrepNumberField> BrepPointFields { get; } = new();
 
-    [ObservableProperty]
-    private string _brepDatumName = "";
-
     public ObservableCollection<NativeChoice<string>> BrepDatumReferences { get; } = new();
     public ObservableCollection<BrepEdgeChoice> BrepEdges { get; } = new();
     /// <summary>
@@ -374,20 +352,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
     /// </summary>
     private readonly Dictionary<(Guid, string), int> _brepOffsetFaceNumbers = new();
 
-    [ObservableProperty]
-    private string _brepEdgeCoverage = "";
-
     private readonly List<NativeChoice<DesktopCadBrepFaceReference>> _brepEngineeringOuter = new();
     private readonly List<NativeChoice<DesktopCadBrepFaceReference>> _brepEngineeringInner = new();
-
-    /// <summary>
-    /// The default minimum wall thickness checked is 1.8.
-    /// </summary>
-    [ObservableProperty]
-    private double _brepMinimumThickness = 1.8;
-
-    [ObservableProperty]
-    private string _brepThicknessDirection = "N";
 
     [ObservableProperty]
     private string _brepSectionAxis = "Y";
@@ -398,13 +364,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
     /// </summary>
     public IReadOnlyList<string> BrepThicknessDirections { get; } = ["N", "+X", "-X", "+Y", "-Y", "+Z", "-Z"];
     public IReadOnlyList<string> BrepSectionAxes { get; } = ["X", "Y", "Z"];
-
-    /// <summary>
-    /// The default export deviation threshold is 0.05. Deviations above it are reported against the
-    /// exported shape.
-    /// </summary>
-    [ObservableProperty]
-    private double _brepExportDeviationThreshold = 0.05;
 
     public ObservableCollection<NativeChoice<DesktopCadBrepFaceReference>> BrepRoundFaces { get; } = new();
     public ObservableCollection<BrepFilletStopChoice> BrepFilletStops { get; } = new();
@@ -439,9 +398,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
     public ObservableCollection<BrepNumberField> BrepSketchOriginFields { get; } = new();
     public ObservableCollection<BrepNumberField> BrepSketchConstraintFields { get; } = new();
 
-    [ObservableProperty]
-    private string _brepSketchStatus = "";
-
     public ObservableCollection<NativeChoice<string>> BrepSketchKinds { get; } = new();
     public ObservableCollection<NativeChoice<Guid>> BrepSketchSegments { get; } = new();
     /// <summary>
@@ -468,9 +424,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
 
     [ObservableProperty]
     private double _brepEdgeSecondDistance = 2d;
-
-    [ObservableProperty]
-    private double _brepEdgeAngle = 45d;
 
     [ObservableProperty]
     private double _brepShellThickness = 2.5;
@@ -510,9 +463,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
 
     [ObservableProperty]
     private double _brepVariableRadius0 = 1d;
-
-    [ObservableProperty]
-    private double _brepVariableRadius1 = 2d;
 
     [ObservableProperty]
     private double _brepVariableRadius2 = 3d;
@@ -665,9 +615,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private bool _isSizeAspectLocked = true;
 
     [ObservableProperty]
-    private string _objectName = string.Empty;
-
-    [ObservableProperty]
     private double _sizeX = 1d;
 
     [ObservableProperty]
@@ -677,46 +624,11 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private double _sizeZ = 1d;
 
     [ObservableProperty]
-    private string _colorHex = "#27C6D9";
-
-    [ObservableProperty]
     private double _opacityPercent = 100d;
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(FontPreviewText))]
     private string _textContent = "LEO";
-
-    /// <summary>
-    /// The first insert-mode option is the default. The static list must be non-empty, and it is
-    /// initialised before instance fields because it is static.
-    /// </summary>
-    [ObservableProperty]
-    private CadTemplateInsertModeOption _selectedTemplateInsertModeOption = s_templateInsertModeOptions[0];
-
-    [ObservableProperty]
-    private CadBooleanOperationOption _selectedBooleanOperationOption = s_booleanOperationOptions[0];
-
-    [ObservableProperty]
-    private double _arrayCount = 3d;
-
-    [ObservableProperty]
-    private double _arraySpacing = 20d;
-
-    [ObservableProperty]
-    private double _arrayCountX = 2d;
-
-    [ObservableProperty]
-    private double _arrayCountY = 2d;
-
-    [ObservableProperty]
-    private double _arraySpacingX = 20d;
-
-    [ObservableProperty]
-    private double _arraySpacingY = 20d;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(IsGroupNameDirty))]
-    private string _groupName = string.Empty;
 
     [ObservableProperty]
     private double _svgExtrusionThickness = 3d;
@@ -724,20 +636,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     [ObservableProperty]
     private double _scribbleStrokeWidth = 18d;
 
-    [ObservableProperty]
-    private CadObjUnitOption _selectedObjUnitOption = s_objUnitOptions[0];
-
-    /// <summary>
-    /// Index 2 selects the third snap option as the default, so the static option list must hold at
-    /// least three entries or construction throws.
-    /// </summary>
-    [ObservableProperty]
-    private CadSnapIncrementOption _selectedSnapIncrementOption = s_snapIncrementOptions[2];
-
     private readonly Dictionary<Guid, Func<string>> _suiteHeaderTexts = new();
-
-    [ObservableProperty]
-    private string _designArchiveText = "";
 
     private readonly ObservableCollection<CadFeatureParameterItem> _designParameters = new();
     private readonly Dictionary<string, double?> _designParameterSourceValues = new(StringComparer.Ordinal);
@@ -814,12 +713,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private readonly Dictionary<string, DoorSignPatternToolsViewModel> _doorTools = new(StringComparer.Ordinal);
     private readonly DoorSignImportEditorViewModel _doorImportEditor = new("Design.DoorSign");
     private string _patternFace = "front";
-
-    [ObservableProperty]
-    private string _designDslText = "";
-
-    [ObservableProperty]
-    private string _designDslError = "";
 
     [ObservableProperty]
     private string _designDslChanges = "";
@@ -1202,8 +1095,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private IReadOnlyDictionary<Guid, DesktopColorChangeHint> _cadOutputPauseHints = new Dictionary<Guid, DesktopColorChangeHint>();
     private IReadOnlyList<(Guid, double?, string)> _cadOutputMergedPauseMembers = Array.Empty<(Guid, double?, string)>();
 
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(CadOutputTaskNameError), nameof(CanConfirmNamedCadOutputPreview))]
     private string _cadOutputTaskName = string.Empty;
 
     [ObservableProperty]
@@ -1241,10 +1132,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private readonly Dictionary<(DesktopTemplateFontFace, string), TemplateTextOutline> _penOutlineCache = new();
     private IReadOnlyDictionary<string, TemplateTextOutline> _penSavedOutlines = new Dictionary<string, TemplateTextOutline>();
     private IReadOnlyDictionary<string, TemplateVectorRegion> _penSavedPatterns = new Dictionary<string, TemplateVectorRegion>();
-    /// <summary>
-    /// The queued steps hold single parameter values, as in DeviceStand and LiddedBox.
-    /// </summary>
-    private readonly List<(object, string, TemplateParameterValue, TemplateParameterValue)> _penQueuedSteps = new();
     private readonly Dictionary<string, string> _penDeferredDrafts = new(StringComparer.Ordinal);
     /// <summary>
     /// Font requests carry a stamp alongside the task so that stale completions can be detected per
@@ -1318,7 +1205,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private readonly DeskPlateSuiteHeaderViewModel _pclHeader = new();
     private readonly Dictionary<string, DeskPlateBlockViewModel> _pclBlocks = new(StringComparer.Ordinal);
     private string _pclViewMode = "assembly";
-    private int _pclReference = 2;
     private string _pclSection = "band";
     private readonly Dictionary<string, CadMeshData> _pclSectionCache = new(StringComparer.Ordinal);
 
@@ -1381,13 +1267,10 @@ public sealed partial class CadEditorViewModel : ObservableObject
 
     public ObservableCollection<CadReferenceWorkspaceOption> ReferenceWorkspaceOptions { get; } = new();
 
-    [ObservableProperty]
     private double _customReferenceWidth = 200d;
 
-    [ObservableProperty]
     private double _customReferenceDepth = 200d;
 
-    [ObservableProperty]
     private double _customReferenceHeight = 200d;
 
     private readonly ShimWedgeGenerator _shwGenerator = new(DeskPlateKernel);

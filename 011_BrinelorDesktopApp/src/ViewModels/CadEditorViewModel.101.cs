@@ -12,15 +12,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 public sealed partial class CadEditorViewModel : ObservableObject
 {
     private Guid? _assemblyChildToConnect;
-    private static readonly FontFamily s_notoSansMonoPreviewFont = new("avares://Brinelor.Desktop.Resources/Assets/Fonts#Noto Sans Mono");
-    private static readonly FontFamily s_notoSerifPreviewFont = new("avares://Brinelor.Desktop.Resources/Assets/Fonts#Noto Serif");
-    /// <summary>
-    /// One option per enum value in declaration order, so a new insert mode appears in the list
-    /// automatically.
-    /// </summary>
-    private static readonly IReadOnlyList<CadTemplateInsertModeOption> s_templateInsertModeOptions = Enum.GetValues<CadTemplateInsertMode>()
-        .Select(mode => new CadTemplateInsertModeOption(mode))
-        .ToArray();
 
     private static readonly IReadOnlyList<CadBooleanOperationOption> s_booleanOperationOptions = new[]
     {
@@ -44,12 +35,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
         new CadShapeOption(CadShapeKind.Arc, "CAD.Shape.ArcLabel", 20d, 20d, 30d, ShowsInShapeMenu: true)
     };
 
-    private static readonly IReadOnlyList<CadObjUnitOption> s_objUnitOptions = new[]
-    {
-        new CadObjUnitOption(false, "CAD.Import.OBJ.MillimetersPerUnit", "密封交换模型按毫米计量"),
-        new CadObjUnitOption(true, "CAD.Import.OBJ.InchesPerUnit", "密封交换模型按英寸计量；读取后转换为厘米")
-    };
-
     /// <summary>
     /// A null increment means snapping is off; the other values are in millimetres.
     /// </summary>
@@ -60,15 +45,10 @@ public sealed partial class CadEditorViewModel : ObservableObject
         new CadSnapIncrementOption(1d, "1 mm", "常规定位"),
         new CadSnapIncrementOption(5d, "5 mm", "粗略对齐")
     };
-
-    private readonly CadDesignSession _session;
     private Func<CadSliceTransferRequest, CancellationToken, Task>? _sendToSliceHandler;
     private bool _refreshingSelection;
-    private Guid? _primarySelectedObjectId;
     private bool _initialized;
     private bool _isGizmoTransformActive;
-    private string? _activeTemplateName;
-    private bool _featureRebuildInProgress;
     private CadReferenceWorkspaceOption? _currentSlicingTarget;
 
     public ObservableCollection<CadTextFontFamily> Fonts { get; } = new();

@@ -13,7 +13,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly CadDesignSession _session;
     private System.Guid? _primarySelectedObjectId;
 
     public void SelectTreeItems(IReadOnlyList<Brinelor.Desktop.App.Models.Cad.CadObjectTreeItem> items)

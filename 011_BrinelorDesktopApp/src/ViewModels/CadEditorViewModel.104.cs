@@ -29,8 +29,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly CadDesignSession _session;
-    private readonly DesktopCadMeshCompiler _meshCompiler;
     private Guid? _convertedProgramId;
     private const int SplitCollarFrozenScopeLimit = 64;
 

@@ -20,21 +20,15 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly CadDesignSession _session;
     private readonly CustomShapeStore _customShapeStore;
-    private CancellationTokenSource? _previewCancellation;
-    private bool _isGizmoTransformActive;
     private ModelWorkspaceSnapshot? _gizmoStartSnapshot;
     private CadDocument? _gizmoStartDocument;
     private bool _scaleAxisUnalignedNotified;
     private double _lastGesturePrimary;
     private double _lastGestureSecondary;
     private bool _isTemplateSelectionGesture;
-    private CadVector3 _templateGestureScaleSize;
     private bool _gizmoSizeAspectLocked;
     private CadDocument? _itemGestureSource;
-    private const int SplitCollarFrozenScopeLimit = 64;
-    private const double Stencil2DBridgeWidthStep = 0.1;
 
     public async Task ImportObjBatchAsync(
         IReadOnlyList<string> objFileNames,

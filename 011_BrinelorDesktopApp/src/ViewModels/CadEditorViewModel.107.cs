@@ -17,7 +17,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly CadDesignSession _session = new();
 
     [RelayCommand]
     private async Task UndoCadAsync(CancellationToken cancellationToken)

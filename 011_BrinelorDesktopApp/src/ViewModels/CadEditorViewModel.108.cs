@@ -15,12 +15,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private Guid? _assemblyChildToConnect;
-    private readonly CadDesignSession _session;
-    private readonly DesktopCadMeshCompiler _meshCompiler;
-    private Guid? _primarySelectedObjectId;
-    private bool _suppressSessionPreviewRefresh;
-    private bool _isGizmoTransformActive;
 
     [RelayCommand]
     private async Task CenterCadSelectionOnPlatformAsync(CancellationToken cancellationToken)

@@ -28,24 +28,9 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private CadDocument? _assemblyMateSource;
-    private CadDocument? _assemblyMateResult;
-    private string? _assemblyMateSignature;
-    private CadDocument? _assemblySourcePreviewDocument;
-    private ModelWorkspaceSnapshot? _assemblySourcePreview;
-    private readonly CadDesignSession _session;
-    private readonly DesktopCadMeshCompiler _meshCompiler;
     private System.Threading.CancellationTokenSource? _previewCancellation;
-    private System.Guid? _primarySelectedObjectId;
-    private bool _initialized;
-    private bool _suppressSessionPreviewRefresh;
-    private bool _isGizmoTransformActive;
-    private ModelWorkspaceSnapshot? _gizmoStartSnapshot;
-    private CadDocument? _gizmoStartDocument;
-    private bool _isTemplateSelectionGesture;
     private TorviNia.Core.Models.CadVector3 _templateGestureScaleSize;
     private System.Guid? _primitiveInspectorObjectId;
-    private string? _assemblySourcePreviewAccent;
 
     /// <summary>
     /// A null item clears the primitive parameters and forgets the inspected object, so the next

@@ -7,9 +7,7 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly CadDesignSession _session;
     private string? _activeTemplateName;
-    private const double Stencil2DBridgeWidthStep = 0.1;
 
     /// <summary>
     /// Returns the editable parameters shown for one object as key, label, range, decimal places

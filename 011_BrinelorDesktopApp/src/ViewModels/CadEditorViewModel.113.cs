@@ -8,12 +8,9 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel
 {
-	private TemplateEditSession<CadPartSetTemplateInstance>? _deskEdit;
-	private TemplateSettingsViewModel? _deskPanel;
 	private DesktopTemplateFontFace? _deskMainFace;
 	private DesktopTemplateFontFace? _deskSubFace;
 	private IReadOnlyDictionary<string, TemplateQrCodeSnapshot>? _deskLastQr;
-	private CadPartSetTemplateInstance? _deskResult;
 	private CadDocument? _deskCandidate;
 	private TemplateBuildTicket? _deskTicket;
 	private CancellationTokenSource? _deskDelay;

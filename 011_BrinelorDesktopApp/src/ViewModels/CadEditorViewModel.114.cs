@@ -14,26 +14,10 @@ using System.Security.Cryptography;
 namespace Brinelor.Desktop.App.ViewModels;
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly CadDesignSession _session;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _deskEdit;
-    private TemplateSettingsViewModel? _deskPanel;
-    private DesktopTemplateFontFace? _deskMainFace;
-    private DesktopTemplateFontFace? _deskSubFace;
-    private IReadOnlyDictionary<string, TemplateQrCodeSnapshot>? _deskLastQr;
-    private CadPartSetTemplateInstance? _deskResult;
-    private CadDocument? _deskCandidate;
-    private TemplateBuildTicket? _deskTicket;
-    private CancellationTokenSource? _deskDelay;
-    private bool _deskUpdating;
-    private bool _deskCommitting;
-    private bool _deskConfirming;
     private long _deskConfirmSerial;
     private Task<string>? _deskConfirmTask;
-    private long _deskFinishRequest;
     private CadDocument? _deskObservedDocument;
-    private string? _deskFocusRole;
     private string? _deskCandidateTreeNote;
-    private Guid[]? _cadOutputItemIds;
     #region Plate session
 
     private async Task<(DesktopTemplateFontFace? Main, DesktopTemplateFontFace? Sub)> ResolveDeskPlateFontsAsync(
@@ -118,8 +102,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // cancellations still surface.
         try { await Task.Delay(400, token); await RebuildDeskPlateAsync(); } catch (OperationCanceledException) when (token.IsCancellationRequested) { }
     }
-
-    internal const string FontCoverCorrection = "font:cover";
 
     private async Task<TemplateTextOutline> DeskOutlineAsync(string slot, string text, bool subtitle, string fontKey, CancellationToken token)
     {

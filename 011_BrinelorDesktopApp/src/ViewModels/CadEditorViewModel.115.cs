@@ -43,32 +43,13 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly CadDesignSession _session;
-
-    // A deskplate edit session, or null when none is open.
-    private TemplateEditSession<CadPartSetTemplateInstance>? _deskEdit;
-    private TemplateSettingsViewModel? _deskPanel;
-    private CadPartSetTemplateInstance? _deskResult;
-    private CancellationTokenSource? _deskDelay;
     // True during the session's own Document change, which must not
     // synchronize the panel it source-selects from.
     private bool _deskCommitting;
     // True while a confirmation is awaited; confirmations are serialized.
     private bool _deskConfirming;
-    private long _deskConfirmSerial;
-    private Task<string>? _deskConfirmTask;
-    private CadDocument? _deskObservedDocument;
     // The role whose body item was selected.
     private string? _deskFocusRole;
-    // The parameters each structure scopes.
-    private static readonly IReadOnlyDictionary<string, string[]> DeskStructureParameters =
-        new Dictionary<string, string[]>(StringComparer.Ordinal)
-        {
-            ["S02"] = ["theta", "tongueDepth", "tongueInset", "tongueWidth", "cutHeight"],
-            ["R01"] = ["clampClearance", "cutHeight"]
-        };
-    private Func<string>? _deskAdaptNote;
-    private const double SplitCollarAxisRotationTolerance = 1e-9;
 
     private void SynchronizeDeskPlateSession()
     {

@@ -15,12 +15,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    internal const double BearingHousingExplodeGap = 14;
-
-    readonly CadDesignSession _session;
-    TemplateEditSession<CadPartSetTemplateInstance>? _deskEdit;
-    CadPartSetTemplateInstance? _deskResult;
-    string? _deskFocusRole;
 
     void RefreshDeskPlateBase(IReadOnlyDictionary<string, TemplateParameterValue> values,
         CadPartSetTemplateInstance? shown, string structure)

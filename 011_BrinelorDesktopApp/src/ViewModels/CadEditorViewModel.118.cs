@@ -12,11 +12,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    internal const double BearingHousingExplodeGap = 14d;
-    private readonly CadDesignSession _session;
-
-    private static readonly TorviNia.Geometry.Templates.DeskPlate.DeskPlateBooleanKernel DeskPlateKernel
-        = new TorviNia.Geometry.Templates.DeskPlate.DeskPlateBooleanKernel();
     private TorviNia.Core.Templates.TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? _deskEdit;
     private TemplateSettingsViewModel? _deskPanel;
 

@@ -21,9 +21,7 @@ namespace Brinelor.Desktop.App.ViewModels;
 /// <summary>创意 CAD 的应用侧状态和命令入口。</summary>
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    TemplateEditSession<CadPartSetTemplateInstance>? _bgcEdit;
     string? _bgcWarmKey;
-    readonly CadDesignSession _session;
     /// <summary>沿 X 轴的管状线框: 两端各一个截面环, 加四条纵向连线。</summary>
     static IEnumerable<(CadVector3[] Path, bool Closed, string? Label, bool Danger, bool Strong)> BgcTubeX(
         IReadOnlyList<CadVector2> ring, double x0, double x1, string? label, bool danger, bool strong)

@@ -15,18 +15,8 @@ namespace Brinelor.Desktop.App.ViewModels;
 /// <summary>ユーザーオブジェクト編集のCAD固有状態を管理します。</summary>
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly CadDesignSession _session;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _deskEdit;
-    private TemplateSettingsViewModel? _deskPanel;
     private bool _pickingDesignItem;
     private bool _releasingDesignItemPicker;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _trayEdit;
-    private TemplateSettingsViewModel? _trayPanel;
-    private DesktopTemplateFontFace? _trayFloorFace;
-    private DesktopTemplateFontFace? _trayFrontFace;
-    private bool _trayUpdating;
-    private string? _trayRegion;
-    private Dictionary<string, TemplateParameterValue>? _trayBefore;
 
     public DesignItemPickerOption? DesignItemPickerSelection
     {

@@ -15,11 +15,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 /// <summary>3D 模型设计器视图模型。</summary>
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly CadDesignSession _session;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _trayEdit;
-    private const double Stencil2DBridgeWidthStep = 0.1;
-
-    internal const double BearingHousingExplodeGap = 14d;
 
     internal static ViewportDimensionSet? BuildDeskTrayDimensions(CadDocument document, Guid itemId, string group, bool assemblyView, string region, Func<Guid, string?>? reference = null)
     {

@@ -16,19 +16,10 @@ namespace Brinelor.Desktop.App.ViewModels
 {
     public sealed partial class CadEditorViewModel : ObservableObject
     {
-        private readonly CadDesignSession _session;
-
-        // ——— desk-tray tab: editor section state ———
-        private TemplateEditSession<CadPartSetTemplateInstance>? _trayEdit;
-        private TemplateSettingsViewModel? _trayPanel;
         private CadPartSetTemplateInstance? _trayResult;
         private string? _trayBlocked;
         private (string? Field, Func<string> Message)? _trayFailure;
-        private string? _trayRegion;
         private string? _trayLayoutOptionsShape;
-
-        /// <summary>Fix action token that switches to a covering font.</summary>
-        internal const string FontCoverCorrection = "font:cover";
 
         /// <summary>
         /// Runs a card action (copy, copy as geometry, detach, delete) on a

@@ -35,18 +35,9 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private TemplateSettingsViewModel? _trayPanel;
-    private DesktopTemplateFontFace? _trayFloorFace;
-    private DesktopTemplateFontFace? _trayFrontFace;
-    private string? _trayRegion;
     private DoorSignPatternToolsViewModel? _trayFloorPatternTools;
     private DoorSignPatternToolsViewModel? _trayFrontPatternTools;
     private TemplateSettingsViewModel? _trayPatternToolsPanel;
-    private readonly DeskTrayZoneMapViewModel _trayZoneMap = new();
-    private static IDesktopLocalizationService UiTexts =>
-        DesktopLocalizationCatalog.Default.GetRequiredService<IDesktopLocalizationService>();
-    private IDesktopLocalizationService CadTexts => LocalizationService;
-    public TemplateFavorites TemplateFavorites { get; }
         private void RefreshDeskTrayZoneBlocks(
             TemplateSettingsViewModel vm,
             IReadOnlyDictionary<string, TemplateParameterValue> values,

@@ -26,20 +26,12 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly CadDesignSession _session;
-    private TemplateEditSession<CadPartSetTemplateInstance> _standEdit;
-    private TemplateSettingsViewModel _standPanel;
-    private CadPartSetTemplateInstance _standResult;
-    private CancellationTokenSource _standDelay;
-    private Task _standStepQueue;
     private long _standHoldSerial;
-    private long _standQueueGeneration;
     private bool _standUpdating;
     private bool _standConfirming;
     private long _standConfirmSerial;
     private Task<string> _standConfirmTask;
     private Func<string> _standNote;
-    private Dictionary<string, TemplateParameterValue> _standPriorInput;
 
     /// <summary>
     /// Handles one settings-field edit. Structure, orientation, usage and sizing switches on an

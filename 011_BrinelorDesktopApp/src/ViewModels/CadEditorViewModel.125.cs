@@ -18,22 +18,13 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly CadDesignSession _session;
-    // 组合体（热台）编辑会话
-    private TemplateEditSession<CadPartSetTemplateInstance>? _standEdit;
-    private TemplateSettingsViewModel? _standPanel;
-    private CadPartSetTemplateInstance? _standResult;
     private CadDocument? _standCandidate;
     private TemplateBuildTicket? _standTicket;
     private CancellationTokenSource? _standDelay;
     private Task? _standStepQueue;
     private bool _standLastStepStructural;
-    private long _standQueueGeneration;
-    private bool _standUpdating;
     private bool _standCommitting;
-    private long _standFinishRequest;
     private CadDocument? _standObservedDocument;
-    private string? _standBlocked;
     private (string Resource, Func<string> Detail, IReadOnlyList<string> Trace)? _standFailure;
     private Dictionary<string, TemplateParameterValue>? _standPriorInput;
     private Func<string>? _standMembersNote;

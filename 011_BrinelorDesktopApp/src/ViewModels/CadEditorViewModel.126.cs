@@ -24,53 +24,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    TemplateEditSession<CadPartSetTemplateInstance>? _bgcEdit;
-    TemplateEditSession<CadPartSetTemplateInstance>? _clipEdit;
-    TemplateEditSession<CadPartSetTemplateInstance>? _windEdit;
-    private readonly Brinelor.Desktop.Cad.CadDesignSession _session;
-    TemplateEditSession<CadPartSetTemplateInstance>? _deskEdit;
-    TemplateEditSession<CadPartSetTemplateInstance>? _trayEdit;
-    TemplateEditSession<CadPartSetTemplateInstance>? _standEdit;
-    TemplateSettingsViewModel? _standPanel;
-    CadPartSetTemplateInstance? _standResult;
-    CadDocument? _standCandidate;
-    TemplateBuildTicket? _standTicket;
-    CancellationTokenSource? _standDelay;
-    Task? _standStepQueue;
-    bool _standLastStepStructural;
-    bool _standCommitting;
-    bool _standConfirming;
-    long _standConfirmSerial;
-    Task<string>? _standConfirmTask;
-    long _standFinishRequest;
-    CadDocument? _standObservedDocument;
-    (string Field, Func<string> Cause, IReadOnlyList<string> Panels)? _standFailure;
-    Dictionary<string, TemplateParameterValue>? _standPriorInput;
-    Func<string>? _standMembersNote;
-    static readonly ConcurrentDictionary<string, Regex> DeviceStandPhrases = new();
-    TemplateEditSession<CadPartSetTemplateInstance>? _doorEdit;
-    TemplateEditSession<CadPartSetTemplateInstance>? _ffgEdit;
-    TemplateEditSession<CadPartSetTemplateInstance>? _hphEdit;
-    TemplateEditSession<CadPartSetTemplateInstance>? _hpdEdit;
-    TemplateEditSession<CadPartSetTemplateInstance>? _kplEdit;
-    TemplateEditSession<CadPartSetTemplateInstance>? _lidEdit;
-    TemplateEditSession<CadPartSetTemplateInstance>? _lhkEdit;
-    Guid[] _cadOutputItemIds;
-    TemplateEditSession<CadTemplateInstance>? _nameplateEdit;
-    TemplateEditSession<CadPartSetTemplateInstance>? _pcoEdit;
-    TemplateEditSession<CadPartSetTemplateInstance>? _penEdit;
-    TemplateEditSession<CadPartSetTemplateInstance>? _plqEdit;
-    TemplateEditSession<CadPartSetTemplateInstance>? _pfrEdit;
-    TemplateEditSession<CadPartSetTemplateInstance>? _pclEdit;
-    TemplateEditSession<CadPartSetTemplateInstance>? _plnEdit;
-    TemplateEditSession<CadPartSetTemplateInstance>? _pltEdit;
-    TemplateEditSession<CadPartSetTemplateInstance>? _shwEdit;
-    TemplateEditSession<CadPartSetTemplateInstance>? _sdhEdit;
-    TemplateEditSession<CadPartSetTemplateInstance>? _srkEdit;
-    TemplateEditSession<CadPartSetTemplateInstance>? _boxEdit;
-    TemplateEditSession<CadPartSetTemplateInstance>? _labelEdit;
-    TemplateEditSession<CadPartSetTemplateInstance>? _tbrEdit;
-    TemplateEditSession<CadPartSetTemplateInstance>? _tcapEdit;
 
     void CloseDeviceStand()
     {

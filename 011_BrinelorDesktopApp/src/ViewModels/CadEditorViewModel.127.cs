@@ -50,9 +50,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly CadDesignSession _session;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _standEdit;
-    private const double Stencil2DBridgeWidthStep = 0.1;
 
     internal static ViewportDimensionSet? BuildDeviceStandDimensions(
         CadDocument document,

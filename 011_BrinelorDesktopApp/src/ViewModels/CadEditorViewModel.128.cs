@@ -36,12 +36,8 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private TemplateEditSession<CadPartSetTemplateInstance>? _standEdit;
-    private TemplateSettingsViewModel? _standPanel;
-    private CadPartSetTemplateInstance? _standResult;
     /// <summary> 설정되어 있으면 판 상태를 막힘으로 보인다. </summary>
     private string? _standBlocked;
-    private (string Field, Func<string> Message, IReadOnlyList<string> Fixes)? _standFailure;
 
     internal static string DeviceStandDetail(CadPartSetTemplateInstance instance)
     {

@@ -21,10 +21,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private TemplateEditSession<CadPartSetTemplateInstance> _bgcEdit;
-    private TemplateSettingsViewModel _bgcPanel;
-    private CadPartSetTemplateInstance _bgcResult;
-    private string _bgcBlocked;
     private (string Id, System.Func<string> Text, IReadOnlyList<string> Why)? _bgcFailure;
 
     /// <summary>

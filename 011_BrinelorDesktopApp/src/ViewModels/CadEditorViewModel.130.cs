@@ -15,18 +15,6 @@ namespace Brinelor.Desktop.App.ViewModels
     /// <summary>Состояние редактора CAD в главном окне приложения.</summary>
     public sealed partial class CadEditorViewModel : ObservableObject
     {
-        /// <summary>
-        /// This gap widens the joint socket beyond the slot depth in the joint figure.
-        /// </summary>
-        internal const double BearingHousingExplodeGap = 14.0;
-
-        /// <summary>Превью подставки кэшируется навсегда, это геометрия параметров, не «объект».
-        /// Ключ — имя параметра и значение; фигура от остальных переключателей подставки не зависит.</summary>
-        private static readonly ConcurrentDictionary<(string Id, string Value), CadVector2[][]> DeviceStandThumbnails = new();
-
-        private static IDesktopLocalizationService UiTexts => DesktopLocalization.Instance;
-
-        private IDesktopLocalizationService CadTexts { get; }
 
         private void RefreshDeviceStandChargingBlocks(
             TemplateSettingsViewModel vm,

@@ -23,11 +23,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly CadDesignSession _session;
-
-    // 仕様 §4.9.6 装置スタンドの観察 — live 編集中だけの画面 UI 状態.
-    //   拡大/回転はビューポートのカメラ操作そのもの。表示モード・挿入進捗はコミットしない。
-    private TemplateEditSession<CadPartSetTemplateInstance>? _standEdit;
     private TemplateSettingsViewModel? _standPanel;   // 挿入表示板を差し替える観察パネル
     private CadPartSetTemplateInstance? _standResult; // 構造確定（プレビュー）結果 — 配置変換の入力
     private bool _standTranslucent;                   // 半透明表示
@@ -125,9 +120,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
         accent = FigureGeometry(crucibles.Count > 0 ? NameplatePlanarGeometry.Union(crucibles) : Array.Empty<Vector2[]>(), x, y);
         return FigureGeometry(baseSet, x, y);
     }
-
-    /// <summary>仕様 §4.9.6 S03 の挿入段階（%）— 観察パネルの摘みの刻み。</summary>
-    public static IReadOnlyList<int> DeviceStandInsertSteps { get; } = [0, 70, 80, 100];
     /// <summary>
     /// Only S03 has insert and explode modes. Every other structure offers only assembled and
     /// print.

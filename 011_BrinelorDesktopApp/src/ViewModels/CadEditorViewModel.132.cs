@@ -15,24 +15,11 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly CadDesignSession _session;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _standEdit;
-    private bool _standTranslucent;
-    /// <summary>
-    /// The key is language and provider only. The spec passed by the caller is not part of it, so
-    /// the first spec cached for a provider is reused until the language code changes.
-    /// </summary>
-    private static readonly ConcurrentDictionary<(string Language, string Provider), ViewportDimensionGroupOption[]> DimensionGroupCache = new();
-    private TemplateEditSession<CadPartSetTemplateInstance>? _doorEdit;
-    private TemplateSettingsViewModel? _doorPanel;
     private Guid _doorItemId;
     private DesktopTemplateFontFace? _doorMainFace;
     private DesktopTemplateFontFace? _doorSubFace;
-    private CadPartSetTemplateInstance? _doorResult;
     private CadDocument? _doorCandidate;
     private TemplateBuildTicket? _doorTicket;
-    private CancellationTokenSource? _doorDelay;
-    private bool _doorUpdating;
     private string? _doorBlocked;
 
     internal static (double Angle, double X, double Y, string Translation) DeviceStandInsertPose(DeviceStandJoint joint, int percent)
@@ -76,8 +63,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
             PreviewTriangles = [.. snapshot.PreviewTriangles.Select(t => indices.Contains(t.ObjectIndex) ? t with { Opacity = .4, BaseColorHex = t.BaseColorHex ?? "#9AA6B4" } : t)]
         };
     }
-
-    private static IDesktopLocalizationService UiTexts => ControlLanguageSubscription.ResolveTexts();
 
     private static ViewportDimensionGroupOption[] DimensionGroups(string provider, params (string Id, string TextKey)[] spec)
     {

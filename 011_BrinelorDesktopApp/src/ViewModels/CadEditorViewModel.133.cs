@@ -19,14 +19,10 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly CadDesignSession _session;
 
     // === 标准牌 v2 编辑状态（模板化标准牌） ===
     private TorviNia.Core.Templates.TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? _doorEdit;
-    private TemplateSettingsViewModel? _doorPanel;
-    private Guid _doorItemId;
     private TorviNia.Core.Templates.CadPartSetTemplateInstance? _doorResult;
-    private string? _doorBlocked;
 
     internal static System.Collections.Generic.IReadOnlyList<DeskPlateLine> DoorSignSummaryLines(
         TorviNia.Core.Templates.CadPartSetTemplateInstance shown)

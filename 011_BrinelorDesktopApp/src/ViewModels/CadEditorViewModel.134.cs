@@ -16,10 +16,7 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    internal const double BearingHousingExplodeGap = 14D;
-    private TorviNia.Core.Templates.TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? _doorEdit;
     private TemplateSettingsViewModel? _doorPanel;
-    private Func<string>? _doorNote;
     private void RefreshDoorSignTextBlocks(IReadOnlyDictionary<string, TorviNia.Core.Templates.TemplateParameterValue> values, TorviNia.Core.Templates.CadPartSetTemplateInstance? shown)
     {
         var panel = TemplateSettings!; var text = DoorBlock("text-height");
@@ -127,9 +124,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
     /// </summary>
     private PatternEditorHost? DoorPatternHost() => _doorEdit is { } door && _doorPanel is { } panel ? new("Design.DoorSign", CadTexts["Template.DefaultName.DoorSign"], door.InstanceId, panel, DoorSignImportEditor, DoorSignValues, SetDoorSignValues, field => DoorSignFieldChanged(this, field), DoorSignEditFace, (values, face) => DoorSignParameterResolver.EffectiveFaceMode(values) == "separate" && face == "back" ? "back" : "front", face => face + "Pattern", new[] { "front", "back" }, face => CadTexts[face == "back" ? "DeskPlate.Face.Back" : "DeskPlate.Face.Front"], note => _doorNote = note, "pattern") : null;
     private TorviNia.Core.Templates.DoorSignPatternSource? _patternDraft, _patternOrigin;
-    private (Guid Instance, string Face, string Pattern)? _patternStatusScope;
-    private Func<string>? _patternStatusPresentation;
-    private string? _patternSlot;
     /// <summary>
     /// A draft counts as pending when no slot is bound yet, or once it has diverged by reference
     /// from the origin it was opened from; an unchanged draft bound to a slot is not pending.

@@ -15,8 +15,6 @@ using Brinelor.Desktop.Localization;
 
 namespace Brinelor.Desktop.App.ViewModels {
 public sealed partial class CadEditorViewModel : ObservableObject {
-	private DoorSignPatternSource? _patternDraft;
-	private DoorSignPatternSource? _patternOrigin;
 	private (Guid InstanceId, string Face, string? Pattern)? _patternStatusScope;
 	private Func<string>? _patternStatusPresentation;
 	private string? _patternSlot;

@@ -31,16 +31,8 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly CadDesignSession _session;
     private IReadOnlyList<PpTabItem> _editorModeOptions;
     private PpTabItem _selectedEditorMode;
-    TorviNia.Core.Templates.TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance> _emtEdit;
-    TemplateSettingsViewModel _emtPanel;
-
-    Task _emtStepQueue;
-    bool _emtLastStepStructural;
-    bool _emtUpdating;
-    Dictionary<string, TemplateParameterValue> _emtPriorInput;
 
     public IReadOnlyList<PpTabItem> EditorModeOptions => _editorModeOptions ??= new[]
     {
@@ -289,8 +281,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
             _emtPanel?.SetFailureStatus(ex, false);
         }
     }
-
-    internal static IReadOnlyList<string> EmbossToolSwitchFields { get; } = FiniteParameterPolicy.SteppingFields.ToArray();
     private static bool EmbossToolSwitchMayConfirm(string field) => EmbossToolSwitchFields.Contains(field);
 
     /// <summary>

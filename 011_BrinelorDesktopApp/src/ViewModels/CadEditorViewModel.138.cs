@@ -13,20 +13,8 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private TemplateEditSession<CadPartSetTemplateInstance>? _emtEdit;
-    private TemplateSettingsViewModel? _emtPanel;
-    private CancellationTokenSource? _emtDelay;
-    private Task? _emtStepQueue;
     private long _emtHoldSerial;
-    private long _emtQueueGeneration;
-    private bool _emtUpdating;
-    private bool _emtConfirming;
-    private long _emtConfirmSerial;
-    private Task<string>? _emtConfirmTask;
-    private Func<string>? _emtNote;
     private (string Hash, Func<string> Note)? _emtSwitchDraftNote;
-    private Dictionary<string, TemplateParameterValue>? _emtPriorInput;
-    private bool _emtSourceEntry;
 
     private async Task HandleEmbossToolFieldCoreAsync(
         string field,

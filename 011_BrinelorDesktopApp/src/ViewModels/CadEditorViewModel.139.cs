@@ -9,26 +9,10 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel
 {
-    private readonly CadDesignSession _session;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _emtEdit;
-    private TemplateSettingsViewModel? _emtPanel;
-    private CadPartSetTemplateInstance? _emtResult;
     private CadDocument? _emtCandidate;
     private TemplateBuildTicket? _emtTicket;
-    private CancellationTokenSource? _emtDelay;
-    private Task? _emtStepQueue;
     private bool _emtLastStepStructural;
-    private long _emtQueueGeneration;
-    private bool _emtUpdating;
-    private bool _emtCommitting;
-    private long _emtFinishRequest;
-    private CadDocument? _emtObservedDocument;
     private string? _emtBlocked;
-    private (string, Func<string>, IReadOnlyList<string>)? _emtFailure;
-    private Dictionary<string, TemplateParameterValue>? _emtPriorInput;
-    private Func<string>? _emtMembersNote;
-    private (EmbossToolEvaluation, IReadOnlyDictionary<string, CadMeshData>, IReadOnlyDictionary<string, CadRigidPose>)? _emtDiagnostic;
-    private (CadPartSetTemplateInstance, CadDocument, TemplateBuildTicket, IReadOnlyDictionary<string, TemplateParameterValue>)? _emtAwait;
 
     //2D 编辑后按当前再生结果重新准备候选文档并刷新预览。
     private async Task ReanchorEmbossToolPreviewAsync(TemplateEditSession<CadPartSetTemplateInstance> edit)

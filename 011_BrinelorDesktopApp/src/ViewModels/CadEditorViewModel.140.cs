@@ -14,16 +14,11 @@ namespace Brinelor.Desktop.App.ViewModels
 {
     public sealed partial class CadEditorViewModel : ObservableObject
     {
-        private TorviNia.Core.Templates.TemplateEditSession<CadPartSetTemplateInstance>? _emtEdit;
-        private TemplateSettingsViewModel? _emtPanel;
         private Dictionary<string, TorviNia.Core.Templates.TemplateParameterValue>? _emtPriorInput;
-        // The text-space model the input implies, evaluated off the UI thread.
-        private CancellationTokenSource? _emtEvalCancel;
         private string? _emtEvalKey;
         private EmbossToolEvaluation? _emtLastModel;
         // The repairable issues of the model shown, found off the UI thread.
         private (string Key, System.Collections.Generic.IReadOnlyList<EmbossToolFix> Fixes)? _emtFixes;
-        private CancellationTokenSource? _emtFixCancel;
         private string? _emtFixKey;
 
         private TorviNia.Core.Templates.TemplateParameterResolution EmbossToolResolveQuick(

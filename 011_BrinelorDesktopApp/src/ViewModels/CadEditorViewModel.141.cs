@@ -18,13 +18,6 @@ namespace Brinelor.Desktop.App.ViewModels
 {
     public sealed partial class CadEditorViewModel : ObservableObject
     {
-        private readonly CadDesignSession _session;
-
-        // The session-local copy the panel edits, the panel, its last committed
-        // result, and a flag so the session's own commit is not mistaken for an
-        // outside document change.
-        private TemplateEditSession<CadPartSetTemplateInstance>? _emtEdit;
-        private TemplateSettingsViewModel? _emtPanel;
         private CadPartSetTemplateInstance? _emtResult;
         private bool _emtCommitting;
 
@@ -34,20 +27,8 @@ namespace Brinelor.Desktop.App.ViewModels
         private CadDocument? _emtObservedDocument;
 
         private const string EmbossTool2DAutomationPrefix = "Design.EmbossTool.Canvas";
-        private EmbossTool2DSession? _emt2d;
         private long _emt2dSerial;
         private CookieCutter2DViewModel? _emt2dView;
-        private Func<string>? _emt2dNote;
-
-        private Task? _emtEvaluation;
-        private Task? _emtFixTask;
-        private Task? _emtThinTask;
-
-        private bool EmbossToolOutputPending { get; }
-
-        public CookieCutter2DViewModel ActiveContent2D => (_emt2d != null && EmbossTool2D.IsOverlay) ? EmbossTool2D : _session.Content2D;
-
-        private (Guid SessionId, long DocumentSerial) CadProjectOwner => (_session.SessionId, _session.DocumentSerial);
 
         // M7: persist exactly the changed M4 Show parameter keys through the shared committer.
         private async Task<bool> PersistEmbossToolShowAsync(TemplateEditSession<CadPartSetTemplateInstance> edit)

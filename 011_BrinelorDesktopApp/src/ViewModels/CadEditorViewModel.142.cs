@@ -11,8 +11,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel
 {
-    private EmbossTool2DSession? _emt2d;
-    private Func<string>? _emt2dNote;
 
     internal void EmbossTool2DAddPoint(CookieCutterPoint world)
     {

@@ -11,9 +11,7 @@ namespace Brinelor.Desktop.App.ViewModels;
 public sealed partial class CadEditorViewModel : ObservableObject
 {
     private CadEditorViewModel.EmbossTool2DSession? _emt2d;
-    private Func<string>? _emt2dNote;
     private bool _emt2dRefreshing;
-    private static readonly CookieCutterInnerTransform EmbossTool2DIdentity;
 
     // Moves the item by whole periods so that its centre falls into the first period.
     private static CookieCutterItem EmbossTool2DWrapped(CookieCutterItem item, CadEditorViewModel.EmbossTool2DGeo? geo)

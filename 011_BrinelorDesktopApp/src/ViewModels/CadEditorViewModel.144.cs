@@ -9,11 +9,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly CadDesignSession _session;
-
-    // The single emboss-tool Template Edit Session.
-    private TemplateEditSession<CadPartSetTemplateInstance>? _emtEdit;
-    private TemplateSettingsViewModel? _emtPanel;
     // A Rebuild already past its await but not yet committed. Its draft, once built, is stored
     // with its outcome so the identity dialog reads the geometry the commit will store.
     private (CadPartSetTemplateInstance CommittedAtStart, CadDocument After, TemplateBuildTicket Ticket, IReadOnlyDictionary<string, TemplateParameterValue>? Values)? _emtAwait;

@@ -14,8 +14,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly Cad.CadDesignSession _session;
-    private TorviNia.Core.Templates.TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? _emtEdit;
 
     /// <summary>把一件坯料的手艺卡打包成甲板卡（<see cref="DeskPlateItemCardViewModel"/>）。</summary>
     private DeskPlateItemCardViewModel EmbossToolItemCard(CadDesignItem item, CadPartSetTemplateInstance instance)

@@ -21,11 +21,7 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly CadDesignSession _session;
-
-    internal const string EmbossToolOutputsKey = "f32.outputs";
     private (string DocumentKey, IReadOnlyDictionary<Guid, EmbossToolOutputFit> Fits)? _cadOutputEmbossToolFits;
-    private CadReferenceWorkspaceOption? _currentSlicingTarget;
 
     internal string EmbossToolOutputNote(CadDocument document, Guid itemId)
     {

@@ -31,13 +31,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly CadDesignSession _session;
-    /// <summary>
-    /// Emboss-tool open in the work tray (research 36): owns the calculation — quiet (never re-entrant) —
-    /// while the panel re-presents each settled <see cref="TemplateEditSession{T}"/> snapshot. Null with no
-    /// edit open. The edit operates on its own private copy of the instance, never the saved document.
-    /// </summary>
-    private TemplateEditSession<CadPartSetTemplateInstance> _emtEdit;
 
     internal const string EmbossToolOutputsKey = "f32.outputs";
     private string _emtRegion;

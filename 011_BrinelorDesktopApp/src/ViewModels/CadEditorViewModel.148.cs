@@ -35,17 +35,9 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    /// <summary>Открытая сессия режима или null, пока режим не на экране.</summary>
-    private TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? _emtEdit;
-
-    /// <summary>Панель вкладки режима.</summary>
-    private TemplateSettingsViewModel? _emtPanel;
 
     /// <summary>Идёт ли сейчас собственная запись полей (перевод черновика панели).</summary>
     private bool _emtUpdating;
-
-    /// <summary>Последний провал чистого вычисления текущего результата.</summary>
-    private (string Field, Func<string> Describe, IReadOnlyList<string> Input)? _emtFailure;
 
     /// <summary>
     /// Группы пояснений к результату: ошибки с путями исправления — в блоке «issues», советы и

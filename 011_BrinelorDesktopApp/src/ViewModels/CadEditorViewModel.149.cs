@@ -26,7 +26,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
     {
-        private TorviNia.Core.Templates.TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? _emtEdit;
 
         /// <summary>
         /// Rebuilds every embossing-tool readout block on the settings panel from the current

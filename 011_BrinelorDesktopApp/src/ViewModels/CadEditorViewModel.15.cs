@@ -18,7 +18,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 public sealed partial class CadEditorViewModel : ObservableObject
 {
     private int _bgcProgress;
-    private const double SplitCollarAxisRotationTolerance = 1e-9;
 
     // ---------- Bag-clip check panels ----------
 

@@ -13,9 +13,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-	private TemplateEditSession<CadPartSetTemplateInstance> _emtEdit;
-
-	private TemplateSettingsViewModel _emtPanel;
 
 	private (string Key, IReadOnlyList<EmbossToolFix> Fixes)? _emtThinFixes;
 

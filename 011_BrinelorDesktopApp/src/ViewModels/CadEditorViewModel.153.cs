@@ -24,11 +24,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly CadDesignSession _session;
-
-    // Инструментальная модель штампа: текущие вычисления и состояние её блоков.
-    private TemplateEditSession<CadPartSetTemplateInstance> _emtEdit;
-    private TemplateSettingsViewModel _emtPanel;
     // По чему срезаны блоки вида, и их состав — чтобы добавление/снос уведомления перерисованного блока не
     // задевало остальные.
     private EmbossToolEvaluation _emtBlockSource;
@@ -40,15 +35,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private bool _emtFollowPending;
     private bool _emtFollowHooked;
 
-    /// <summary>На сколько миллиметров пара, лист и ролик расходятся в режиме «расставить», чтобы три тела
-    /// не смыкались в один сплошной брус.</summary>
-    private const double EmbossToolApartGap = 34;
-
     /// <summary>Ход листа в процентах, 0–100 с шагом один: метка слайдера, клавиатура и метка кадра.</summary>
     private int _emtProgress;
-
-    /// <summary>Допуск прежнего направления коллара; им же гасится погрешность при округлении остановок хода.</summary>
-    private const double SplitCollarAxisRotationTolerance = 1e-9;
 
     /// <summary>Остановки хода по фазам: начало каждого сегмента в процентах, округлённое вверх.</summary>
     internal static IReadOnlyList<(string Phase, int PercentBasis)> EmbossToolPathStops(EmbossToolRelationResult rel) =>

@@ -17,23 +17,8 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private const int SplitCollarFrozenScopeLimit = 64;
-
-    private static readonly Lazy<Dictionary<string, string>> EmbossToolPhraseIndex;
-
-    private static readonly Lazy<(Regex Pattern, string Key, int ArgumentCount)[]> EmbossToolPatternIndex;
-
-    private static readonly Lazy<Dictionary<string, string>> EmbossToolPoseShortIndex;
 
     private static readonly HashSet<char> EmbossToolNoOwnHan = new();
-
-    private static readonly ConcurrentDictionary<string, HashSet<char>> EmbossToolOwnHanSets = new();
-
-    private static readonly ConcurrentDictionary<(string, string), string> EmbossToolArgumentMemo = new();
-
-    private static readonly Lazy<string[]> EmbossToolJoinedPrefixes;
-
-    private TemplateSettingsViewModel _emtPanel;
 
     private static IEnumerable<string> EmbossToolPatternTexts(string piece)
     {

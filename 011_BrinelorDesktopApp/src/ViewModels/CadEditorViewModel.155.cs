@@ -17,11 +17,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private TemplateEditSession<CadPartSetTemplateInstance>? _emtEdit;
-
-    private int _emtProgress;
-
-    private const double SplitCollarAxisRotationTolerance = 1e-9;
 
     private IReadOnlyList<DeskPlateChip> EmbossToolObservationChips(CadPartSetTemplateInstance instance)
     {

@@ -15,8 +15,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 public sealed partial class CadEditorViewModel : ObservableObject
 {
     private string? _manualInputSignature;
-
-    private readonly CadDesignSession _session;
     private bool _suppressSessionPreviewRefresh;
 
     private CancellationTokenSource? _featureRebuildCancellation;
@@ -28,7 +26,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private bool _featureHasUncommittedText;
     private long _featureBaselineRevision;
     private bool _refreshingFeatureFields;
-    private CadProceduralProgram? _featureProgram;
     private (Guid NodeId, string Signature)? _featureBuildFailure;
 
     private CadProceduralProgram ApplyAdvancedFeatureFields(CadProceduralProgram program)

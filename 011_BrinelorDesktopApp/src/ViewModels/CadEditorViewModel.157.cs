@@ -143,7 +143,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
             (preview.Report.Losses.Count == 0 ? "" : "\n\n" + string.Join("\n",
                 preview.Report.Losses.Select(loss => "− " + loss)))
         : string.Empty;
-    public bool CanExportMobileProject => !_session.IsReadOnly && CanUseDocumentOutput;
 
     public bool CanExportMobileSourceProject => CanExportMobileProject &&
         _session.Document.Assembly == null && _session.Document.Items == null;

@@ -32,14 +32,10 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel
 {
-    private readonly CadDesignSession _session;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _ffgEdit;
-    private TemplateSettingsViewModel? _ffgPanel;
     private CancellationTokenSource? _ffgDelay;
     private Task? _ffgStepQueue;
     private bool _ffgLastStepStructural;
     private long _ffgHoldSerial;
-    private long _ffgQueueGeneration;
     private bool _ffgUpdating;
     private bool _ffgConfirming;
     private long _ffgConfirmSerial;

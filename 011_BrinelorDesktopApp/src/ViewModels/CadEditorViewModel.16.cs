@@ -20,15 +20,7 @@ using TorviNia.Geometry.Templates.BagClip;
 namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
-{ TemplateEditSession<CadPartSetTemplateInstance>? _bgcEdit;
-    TemplateSettingsViewModel? _bgcPanel;
-    CadPartSetTemplateInstance? _bgcResult;
-    (BagClipModel Source, IReadOnlyDictionary<string, CadMeshData> Meshes, IReadOnlyDictionary<string, CadRigidPose> Poses)? _bgcDiagnostic;
-    int _bgcProgress;
-    bool _bgcTranslucent;
-    TemplateEditSession<CadPartSetTemplateInstance>? _brhEdit;
-    const double SplitCollarAxisRotationTolerance = 1e-9;
-    private void RefreshBagClipObservation()
+{     private void RefreshBagClipObservation()
     {
         if (_bgcPanel is null || _bgcEdit is null) return;
         var result = _bgcResult ?? _bgcEdit.Committed;

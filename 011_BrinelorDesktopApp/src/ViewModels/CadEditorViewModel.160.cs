@@ -23,23 +23,11 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly CadDesignSession _session;
-
-    private TemplateEditSession<CadPartSetTemplateInstance>? _ffgEdit;
-    private TemplateSettingsViewModel? _ffgPanel;
-    private CadPartSetTemplateInstance? _ffgResult;
     private CadDocument? _ffgCandidate;
     private TemplateBuildTicket? _ffgTicket;
-    private CancellationTokenSource? _ffgDelay;
-    private bool _ffgUpdating;
     private bool _ffgCommitting;
-    private bool _ffgConfirming;
-    private long _ffgConfirmSerial;
-    private Task<string>? _ffgConfirmTask;
     private CadDocument? _ffgObservedDocument;
-    private Func<string>? _ffgNote;
     private Func<string>? _ffgMembersNote;
-    private (FlowerFrogModel Model, IReadOnlyDictionary<string, CadMeshData> Overrides, IReadOnlyDictionary<string, CadRigidPose> Poses)? _ffgDiagnostic;
 
 
     /// <summary>

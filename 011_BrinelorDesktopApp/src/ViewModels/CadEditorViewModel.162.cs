@@ -9,12 +9,8 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-	// P26: 花盘的交互式尺寸编辑会话 + 当前可用的成品(undo/discard 与采信)
-	private TemplateEditSession<CadPartSetTemplateInstance>? _ffgEdit;
-	private CadPartSetTemplateInstance? _ffgResult;
 	// WS041B3b-2: 「表达被拒绝」的草案取得 + 最近被拒绝候选的图样实体隔离快照。
 	private (TorviNia.Geometry.Templates.FlowerFrog.FlowerFrogModel Model, IReadOnlyDictionary<string, CadMeshData> Meshes, IReadOnlyDictionary<string, CadRigidPose> Frames)? _ffgDiagnostic;
-	private (CadPartSetTemplateInstance, CadDocument, TemplateBuildTicket, IReadOnlyDictionary<string, TemplateParameterValue>)? _ffgAwait;
 
 	/// <summary>
 	/// Picks the resize banner; checks run in priority order, so an awaited build outranks a usable

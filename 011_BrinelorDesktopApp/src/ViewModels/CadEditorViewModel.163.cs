@@ -27,13 +27,8 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly CadDesignSession _session;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _ffgEdit;
-    private TemplateSettingsViewModel? _ffgPanel;
     private (CadPartSetTemplateInstance Candidate, CadDocument Document, TemplateBuildTicket Ticket, IReadOnlyDictionary<string, TemplateParameterValue> Draft)? _ffgAwait;
     private (Guid Instance, string Token)? _ffgMigrationInFlight;
-    private static readonly ConditionalWeakTable<CadMeshData, StrongBox<bool>> FlowerFrogFrozenMeshGate = new();
-    private const int SplitCollarFrozenScopeLimit = 64;
 
     private static IEnumerable<(CadVector3[] Ring, bool Marked, string? Label, string Tone)> FlowerFrogBox(
         double x0, double x1, double y0, double y1, double z0, double z1, string label, string tone)

@@ -22,10 +22,8 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly CadDesignSession _session;
     internal const string FlowerFrogOutputsKey = "f24.outputs";
     private (string Signature, IReadOnlyDictionary<Guid, FlowerFrogOutputFit> Fits)? _cadOutputFlowerFrogFits;
-    private CadReferenceWorkspaceOption _currentSlicingTarget;
 
     private IReadOnlyDictionary<Guid, FlowerFrogOutputFit> PrepareFlowerFrogOutputFits(
         CadDocument document, IReadOnlyList<DesktopDesignItemMesh> projected, BuildVolume volume)

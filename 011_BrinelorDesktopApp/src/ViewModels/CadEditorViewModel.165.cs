@@ -8,7 +8,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel
 {
-    private TemplateEditSession<CadPartSetTemplateInstance>? _ffgEdit;
     private DeskPlateProgress? _ffgPathProgress;
 
     private DeskPlateSelector? _ffgHoleSelector;

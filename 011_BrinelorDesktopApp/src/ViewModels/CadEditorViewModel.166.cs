@@ -12,35 +12,10 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private TemplateSettingsViewModel _ffgPanel;
-    private static readonly ConcurrentDictionary<(string Language, string Piece), (string Text, bool Exact)> FlowerFrogArgumentCache = new();
-    private static readonly IReadOnlyDictionary<string, string> FlowerFrogConditionGroups = CoreTmpl.FlowerFrogTemplateDefinition.ConditionGroups;
-    private static readonly Lazy<Dictionary<string, string>> FlowerFrogFixedFragments = new(() =>
-        TemplateUiText.FlowerFrogLocalizedPieces(
-            FlowerFrogSettingsPresentation.Definition, key => CoreTmpl.FlowerFrogParameterResolver.Phrases[key]));
-    private static readonly ConcurrentDictionary<string, Regex> FlowerFrogPhrasePatterns = new();
-    /// <summary>
-    /// Issue keys are left out here because FlowerFrogEmbeddedSentence handles them.
-    /// </summary>
-    private static readonly Lazy<(string Key, string Format)[]> FlowerFrogSubPhrases = new(() =>
-        FlowerFrogSettingsPresentation.Definition.Appearance.IssuePhrases
-            .Where(e => FlowerFrogIssueKeys.IndexOf(e.Key) < 0)
-            .OrderByDescending(e => e.Value.Length, Comparer<int>.Create((a, b) =>
-                Convert.ToInt32(new CaseInsensitiveComparer(CultureInfo.InvariantCulture).Compare(a, b))))
-            .Select(e => (e.Value, CoreTmpl.FlowerFrogParameterResolver.Phrase(e.Key)))
-            .ToArray());
-    private static readonly Lazy<(string Key, string Format)[]> FlowerFrogEmbeddedSentences = new(() =>
-        FlowerFrogIssueKeys.Select(key => (key, CoreTmpl.FlowerFrogParameterResolver.Phrase(key))).ToArray());
     private static readonly Regex FlowerFrogHan = new(@"\p{Script=Han}",
         RegexOptions.CultureInvariant | RegexOptions.Compiled);
     private static readonly Regex FlowerFrogKana = new(@"[\p{Script=Hiragana}\p{Script=Katakana}]",
         RegexOptions.CultureInvariant | RegexOptions.Compiled);
-    private static readonly Lazy<string> FlowerFrogPairSeparator =
-        new(() => CoreTmpl.FlowerFrogParameterResolver.Phrase("st.pair1", string.Empty, string.Empty));
-
-    private int _ffgProgress;
-
-    private const double Stencil2DBridgeWidthStep = 0.1;
 
     private void FlowerFrogPathFigure(FrogGeo.FlowerFrogModel model, FrogGeo.FlowerFrogPath plan, DeskPlateBlockViewModel block)
     {

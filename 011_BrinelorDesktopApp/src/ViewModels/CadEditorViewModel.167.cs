@@ -256,17 +256,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
         return planes.FirstOrDefault(p => p.Id == section) ?? planes[0];
     }
 
-    private readonly CadDesignSession _session;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _ffgEdit;
-    private TemplateSettingsViewModel? _ffgPanel;
-    private int _ffgProgress;
-    private bool _ffgTranslucent;
-    private string? _ffgRegion;
-    private CadPartSetTemplateInstance? _ffgResult;
-    private (FlowerFrogModel Model,
-        IReadOnlyDictionary<string, CadMeshData> Meshes,
-        IReadOnlyDictionary<string, CadRigidPose> Poses)? _ffgDiagnostic;
-
     internal static string FlowerFrogStatusDetail(FlowerFrogStatus status, string key)
     {
         var layer = status[key];

@@ -64,17 +64,7 @@ namespace Brinelor.Desktop.App.ViewModels;
 /// </summary>
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly CadDesignSession _session;
-
-    // ── FlowerFrog 模型设计过程观察 ─────────────────────────
-    private TemplateEditSession<CadPartSetTemplateInstance>? _ffgEdit;
-    private TemplateSettingsViewModel? _ffgPanel;
-    private CadPartSetTemplateInstance? _ffgResult;
-    private (FlowerFrogModel Model, IReadOnlyDictionary<string, CadMeshData> Meshes, IReadOnlyDictionary<string, CadRigidPose> Poses)? _ffgDiagnostic;
-    private int _ffgProgress;
     private bool _ffgTranslucent;
-    // ── P6：器具编辑会话 ──
-    private TemplateEditSession<CadPartSetTemplateInstance>? _hstEdit;
 
     /// <summary>
     /// 刷新花插观察区块：视图模式、路径进度、参考图、半透明与提示。

@@ -32,12 +32,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 public sealed partial class CadEditorViewModel : ObservableObject
 {
     /// <summary>
-    /// The live edit session; it stays null until a start has built a coherent part set, and every
-    /// handler returns early while it is null.
-    /// </summary>
-    private TemplateEditSession<CadPartSetTemplateInstance>? _hstEdit;
-    private TemplateSettingsViewModel? _hstPanel;
-    /// <summary>
     /// Delay before a scheduled build; a confirmation dialog cancels it so no build starts against
     /// a paused step.
     /// </summary>
@@ -53,7 +47,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
     /// steps on one field never release each other's hold.
     /// </summary>
     private long _hstHoldSerial;
-    private long _hstQueueGeneration;
     private bool _hstUpdating;
     // True while a confirmation dialog waits for a choice.
     private bool _hstConfirming;
@@ -64,11 +57,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
     /// would reopen a build that the newer dialog requires to stay closed.
     /// </summary>
     private long _hstConfirmSerial;
-    /// <summary>
-    /// The confirmation dialog's already-running ask.
-    /// </summary>
-    private Task<string>? _hstConfirmTask;
-    private Func<string>? _hstNote;
     private (string Hash, Func<string> Note)? _hstSwitchDraftNote;
     /// <summary>
     /// Values as last applied by a step; they serve as the before-click baseline when a change
@@ -281,17 +269,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
             _hstPanel?.SetFailureStatus(exception, false);
         }
     }
-
-    /// <summary>
-    /// Fields whose value is a whole named selection rather than a number inside
-    /// the base's rules: switching one asks a choice before a content-bearing
-    /// selection is replaced.
-    /// </summary>
-    internal static IReadOnlyList<string> HandStampSwitchFields { get; } =
-        [
-            "o.src",
-            "i.src"
-        ];
 
     private static bool HandStampSwitchMayConfirm(string field) => HandStampSwitchFields.Contains(field);
 

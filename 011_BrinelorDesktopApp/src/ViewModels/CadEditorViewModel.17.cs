@@ -7,8 +7,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    // The template edit session (null = not in a bearing-housing edit).
-    private TemplateEditSession<CadPartSetTemplateInstance>? _brhEdit;
 
     // The settings panel of the open bearing-housing edit.
     private TemplateSettingsViewModel? _brhPanel;
@@ -23,7 +21,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
 
     // Cached fix evaluation and the key it was computed for.
     private string? _brhEvalKey;
-    private (string, IReadOnlyList<(int, BearingHousingFix)>)? _brhFixes;
 
     /// <summary>Current working-instance id (null when no bearing-housing edit is open).</summary>
     public Guid? BearingHousingInstanceId => _brhEdit?.InstanceId;
@@ -307,9 +304,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
             _brhPanel?.SetFailureStatus(exception);
         }
     }
-
-    internal static IReadOnlyList<string> BearingHousingSwitchFields { get; } =
-        BearingHousingParameterResolver.UseSwitchKeys;
 
     private static bool BearingHousingSwitchMayConfirm(string field)
         => BearingHousingSwitchFields.Contains(field);

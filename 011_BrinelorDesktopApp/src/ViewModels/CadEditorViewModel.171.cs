@@ -11,34 +11,12 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly CadDesignSession _session;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _hstEdit;
-    private TemplateSettingsViewModel? _hstPanel;
-    private CadPartSetTemplateInstance? _hstResult;
     private CadDocument? _hstCandidate;
     private TemplateBuildTicket? _hstTicket;
-    private CancellationTokenSource? _hstDelay;
-    private Task? _hstStepQueue;
-    private bool _hstLastStepStructural;
-    private bool _hstUpdating;
     private bool _hstCommitting;
-    private bool _hstConfirming;
-    private long _hstConfirmSerial;
-    private Task<string>? _hstConfirmTask;
-    private long _hstFinishRequest;
     private CadDocument? _hstObservedDocument;
     private (string? Field, Func<string?> Cause, IReadOnlyList<string> Recovery)? _hstFailure;
-    private Dictionary<string, TemplateParameterValue>? _hstPriorInput;
     private Func<string>? _hstMembersNote;
-    private CancellationTokenSource? _hstEvalCancel;
-    private string? _hstEvalKey;
-    private HandStampEvaluation? _hstLastModel;
-    private (string Key, IReadOnlyList<HandStampFix> Fixes)? _hstFixes;
-    private (HandStampEvaluation Evaluation, IReadOnlyDictionary<string, CadMeshData> Meshes, IReadOnlyDictionary<string, CadRigidPose> Poses)? _hstDiagnostic;
-    private (CadPartSetTemplateInstance Instance, CadDocument Document, TemplateBuildTicket? Ticket, IReadOnlyDictionary<string, TemplateParameterValue> Input)? _hstAwait;
-    private CancellationTokenSource? _hstFixCancel;
-    private string? _hstRegion;
-    private Guid[] _cadOutputItemIds = [];
 
     // ---------------- 手戳（商标/铭牌印章） ----------------
 

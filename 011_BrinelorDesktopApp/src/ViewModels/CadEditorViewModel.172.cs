@@ -12,14 +12,11 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private TemplateSettingsViewModel? _hstPanel;
     private CancellationTokenSource? _hstEvalCancel;
     private string? _hstEvalKey;
-    private HandStampEvaluation? _hstLastModel;
     private (string Key, IReadOnlyList<HandStampFix> Fixes)? _hstFixes;
     private CancellationTokenSource? _hstFixCancel;
     private string? _hstFixKey;
-    private CadEditorViewModel.HandStamp2DSession? _hs2d;
     private CookieCutter2DViewModel? _hs2dView;
     private CookieCutter2DViewModel _stc2dView = default!;
 

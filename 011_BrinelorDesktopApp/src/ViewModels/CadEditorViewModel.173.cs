@@ -16,20 +16,11 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly CadDesignSession _session;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _hstEdit;
-    private TemplateSettingsViewModel? _hstPanel;
-    private long _hstConfirmSerial;
     private long _hstGeneration;
-    private Func<string>? _hstNote;
-    private HandStampEvaluation? _hstLastModel;
     private const string HandStamp2DAutomationPrefix = "Design.HandStamp.Canvas";
-    private HandStamp2DSession? _hs2d;
     private long _hs2dSerial;
     private (long Serial, long Ck)? _hs2dAsk;
     private HandStamp2DState _hs2dShownState;
-    private Func<string>? _hs2dNote;
-    private (string, IImage, int, int)? _hs2dTrace;
 
     /// <summary>
     /// The host's private 2D editor: a delegate-only view wired to the

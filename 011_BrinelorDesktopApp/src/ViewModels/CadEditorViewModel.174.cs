@@ -13,15 +13,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private TemplateEditSession<CadPartSetTemplateInstance> _hstEdit;
-    private TemplateSettingsViewModel _hstPanel;
-    private Task _hstStepQueue;
-    private long _hstConfirmSerial;
-    private (string, Func<string>, IReadOnlyList<string>)? _hstFailure;
-    private HandStampEvaluation _hstLastModel;
-    private HandStamp2DSession _hs2d;
-    private (long, long)? _hs2dAsk;
-    private Func<string> _hs2dNote;
 
     // Reloads the saved drawing into an untouched session so it follows parameter changes.
     private void RebaseHandStamp2DIfClean()

@@ -14,7 +14,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private Func<string> _hs2dNote;
 
     internal void HandStamp2DUndo()
     {

@@ -53,8 +53,6 @@ public sealed partial class CadEditorViewModel
     private System.Func<string>? _hs2dNote;
     private bool _hs2dRefreshing;
 
-    private static readonly CookieCutterInnerTransform HandStamp2DIdentity = new(1, 0, 0, 0);
-
     private static HandStamp2DTargetPaths? HandStamp2DTarget(HandStamp2DSession s, string? id = null)
     {
         var target = id ?? s.Sel;

@@ -22,8 +22,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly CadDesignSession _session;
-    private (Guid, string)? _hstMigrationInFlight;
 
     internal static ViewportDimensionSet? BuildHandStampDimensions(
         CadDocument document,

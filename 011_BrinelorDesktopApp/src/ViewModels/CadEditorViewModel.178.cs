@@ -12,16 +12,7 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly CadDesignSession _session;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _hstEdit;
-    private TemplateSettingsViewModel? _hstPanel;
-    private (CadPartSetTemplateInstance Instance, CadDocument Document, TemplateBuildTicket Ticket, IReadOnlyDictionary<string, TemplateParameterValue> Input)? _hstAwait;
     private (Guid InstanceId, string Token)? _hstMigrationInFlight;
-    /// <summary>
-    /// Keyed weakly on the mesh object, so cached gate results go away with their meshes and a mesh
-    /// is checked at most once.
-    /// </summary>
-    private static readonly ConditionalWeakTable<CadMeshData, StrongBox<bool>> HandStampFrozenMeshGate = new();
 
     private string? HandStampFreezeBlock(CadPartSetTemplateInstance instance)
     {

@@ -17,8 +17,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly CadDesignSession _session;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _hstEdit;
 
     private DeskPlateItemCardViewModel HandStampItemCard(CadDesignItem item,
         CadPartSetTemplateInstance instance)

@@ -5,21 +5,15 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private TemplateEditSession<CadPartSetTemplateInstance>? _brhEdit;
-    private TemplateSettingsViewModel? _brhPanel;
     private CancellationTokenSource? _brhDelay;
-    private Task? _brhStepQueue;
     private long _brhHoldSerial;
     private long _brhQueueGeneration;
-    private bool _brhUpdating;
     private bool _brhConfirming;
     private TemplateEditSession<CadPartSetTemplateInstance>? _brhPlanningEdit;
     private int _brhPlanning;
     private long _brhConfirmSerial;
     private Task<string?>? _brhConfirmTask;
-    private Func<string>? _brhNote;
     private (string Input, Func<string> Note)? _brhSwitchDraftNote;
-    private Dictionary<string, TemplateParameterValue>? _brhPriorInput;
 
     private async Task HandleBearingHousingFieldCoreAsync(
         string field,

@@ -14,10 +14,8 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly CadDesignSession _session;
     internal const string HandStampOutputsKey = "f30.outputs";
     private (string Key, IReadOnlyDictionary<Guid, HandStampOutputFit> Fits)? _cadOutputHandStampFits;
-    private CadReferenceWorkspaceOption _currentSlicingTarget;
 
     internal string HandStampHoleBridgeText(HandStampEvaluation model)
     {

@@ -10,10 +10,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : CommunityToolkit.Mvvm.ComponentModel.ObservableObject
 {
-    private readonly CadDesignSession _session;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _hstEdit;
-
-    internal const string HandStampOutputsKey = "f30.outputs";
 
     /// <summary>
     /// Trims the passed dictionary in place while it searches for a payload that fits, so the
@@ -282,7 +278,6 @@ public sealed partial class CadEditorViewModel : CommunityToolkit.Mvvm.Component
         block.Selector = null;
         block.Images = Array.Empty<DeskPlateImage>();
     }
-    internal static IReadOnlyList<string> HandStampRegions { get; } = [.. HandStampTemplateDefinition.Parts.Keys];
     /// <summary>
     /// Four directions for each of straight and turn, plus a single finish step whose direction is
     /// 0.

@@ -13,8 +13,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    /// <summary>Hand-stamp edit session.</summary>
-    private TemplateEditSession<CadPartSetTemplateInstance>? _hstEdit;
 
     /// <summary>
     /// Rebuilds every hand-stamp readout block from the given values and evaluation, then stores

@@ -11,7 +11,6 @@ namespace Brinelor.Desktop.App.ViewModels
 {
     public sealed partial class CadEditorViewModel : ObservableObject
     {
-        private TorviNia.Core.Templates.TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? _hstEdit;
 
         private void RefreshHandStampMoldBlocks(
             TemplateSettingsViewModel vm,

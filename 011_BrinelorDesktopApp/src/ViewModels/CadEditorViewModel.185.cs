@@ -13,7 +13,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private TorviNia.Core.Templates.TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? _hstEdit;
 
     // Current panel values, or null when no session is open.
     internal System.Collections.Generic.IReadOnlyDictionary<string, TorviNia.Core.Templates.TemplateParameterValue>? HandStampDraftValues
@@ -21,24 +20,15 @@ public sealed partial class CadEditorViewModel : ObservableObject
 
     internal System.Collections.Generic.IReadOnlyDictionary<string, string> HandStampSvgSources => _hstSvgSources;
     internal System.Collections.Generic.IReadOnlyDictionary<string, byte[]> HandStampTraceImages => _hstTraceImages;
-
-    private TemplateSettingsViewModel? _hstPanel;
-
-    private CancellationTokenSource? _hstDelay;
-    private bool _hstConfirming;
-    private long _hstConfirmSerial;
     private Task<string?>? _hstConfirmTask;
 
     private (CadPartSetTemplateInstance Instance, TorviNia.Core.Models.CadDocument Document, TemplateBuildTicket Ticket,
         IReadOnlyDictionary<string, TemplateParameterValue> Parameters)? _hstAwait;
 
-    private long _hstDraftGeneration;
-
     internal long HandStampDraftGeneration => _hstDraftGeneration;
 
     // Progress marker position along the path figure, in percent.
     private int _hstProgress;
-    private const double Stencil2DBridgeWidthStep = 0.1;
 
     // Section view of the stamp: the returned figure holds the body cells,
     // accent the contact/highlight cells and muted the muted cells.

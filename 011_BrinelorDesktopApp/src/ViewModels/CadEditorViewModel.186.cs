@@ -8,15 +8,10 @@ namespace Brinelor.Desktop.App.ViewModels;
 public sealed partial class CadEditorViewModel : CommunityToolkit.Mvvm.ComponentModel.ObservableObject
 
 {
-    private TorviNia.Core.Templates.TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance> _hstEdit;
-    private TemplateSettingsViewModel _hstPanel;
-    private long _hstConfirmSerial;
     private System.Nullable<System.ValueTuple<string, Avalonia.Media.IImage, int, int>> _hs2dTrace;
     private long _hstDraftGeneration;
     private System.Nullable<System.ValueTuple<long, string, string, string>> _hstImport;
     private System.Nullable<System.ValueTuple<long, string, long>> _hstAdopt;
-    private long _hstImportSerial;
-    private long _hstImportCommittedSerial;
     private System.Nullable<System.ValueTuple<Brinelor.Desktop.App.Controls.PpNoticeKind, System.Func<string>, string>> _hstImportNote;
     private System.Nullable<System.ValueTuple<long, string, string>> _hstImportWait;
     private System.Nullable<System.ValueTuple<Brinelor.Desktop.App.Controls.PpNoticeKind, System.Func<string>, string>> _hstWaitNote;

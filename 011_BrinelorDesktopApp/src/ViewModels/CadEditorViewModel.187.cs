@@ -15,12 +15,8 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly CadDesignSession _session;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _hstEdit;
     private TemplateSettingsViewModel? _hstPanel;          // 손인상 옵션/보기 패널
     private CadPartSetTemplateInstance? _hstResult;        // 파트셋 생성 결과
-    private (HandStampEvaluation Model, IReadOnlyDictionary<string, CadMeshData> Meshes, IReadOnlyDictionary<string, CadRigidPose> Poses)? _hstDiagnostic;
-    private int _hstProgress;             // 경로 진행률 보기 0~100
     private bool _hstTranslucent;         // 전체 보기 반투명
     private string? _hstRegion;                // 점 찍은 자리
 

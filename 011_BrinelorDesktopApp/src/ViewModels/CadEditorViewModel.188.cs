@@ -22,12 +22,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly CadDesignSession _session;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _hstEdit;
-    private (HandStampEvaluation Model, IReadOnlyDictionary<string, CadMeshData> Meshes, IReadOnlyDictionary<string, CadRigidPose> Poses)? _hstDiagnostic;
-    private int _hstProgress;
-    private bool _hstTranslucent;
-    private static readonly ConditionalWeakTable<HandStampEvaluation, IReadOnlyList<HandStampPrintSlot>> HandStampLayoutCache = new();
 
     internal Dictionary<Guid, Matrix4x4> HandStampObservationTransforms(CadDocument document)
     {
@@ -223,13 +217,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
 
     public bool IsHeadphoneStandOpen => this._hphEdit is not null;
     public Guid? HeadphoneStandInstanceId => this._hphEdit?.InstanceId;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _hphEdit;
-    private TemplateSettingsViewModel? _hphPanel;
-    private Task? _hphStepQueue;
     private bool _hphLastStepStructural;
-    private bool _hphUpdating;
-
-    private Dictionary<string, TemplateParameterValue>? _hphPriorInput;
 
     public string? HeadphoneStandFocusRole => this._hphEdit is not null ? this._hphFocusRole : (string)null;
 

@@ -26,16 +26,12 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly CadDesignSession _session;
-    private TorviNia.Core.Templates.TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? _hphEdit;
-    private TemplateSettingsViewModel? _hphPanel;
     private TorviNia.Core.Templates.CadPartSetTemplateInstance? _hphResult;
     private TorviNia.Core.Models.CadDocument? _hphCandidate;
     private TorviNia.Core.Templates.TemplateBuildTicket? _hphTicket;
     private CancellationTokenSource? _hphDelay;
     private Task? _hphStepQueue;
     private long _hphHoldSerial;
-    private long _hphQueueGeneration;
     private bool _hphUpdating;
     private bool _hphConfirming;
     private long _hphConfirmSerial;

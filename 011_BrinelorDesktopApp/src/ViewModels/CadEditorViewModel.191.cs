@@ -11,18 +11,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 /// <summary>Controller-style CAD editor. CadDesignSession owns document state.</summary>
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private TemplateEditSession<CadPartSetTemplateInstance>? _bgcEdit, _clipEdit, _windEdit;
-
-    private readonly CadDesignSession _session;
-
-    private TemplateEditSession<CadPartSetTemplateInstance>? _deskEdit;
-
-    private TemplateEditSession<CadPartSetTemplateInstance>? _trayEdit, _standEdit, _doorEdit;
-
-    private TemplateEditSession<CadPartSetTemplateInstance>? _ffgEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _hphEdit;
-    private TemplateSettingsViewModel? _hphPanel;
-    private CadPartSetTemplateInstance? _hphResult;
     private bool _hphCommitting;
     private CadDocument? _hphObservedDocument;
     private CancellationTokenSource? _hphEvalCancel;
@@ -31,14 +19,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private (string Key, IReadOnlyList<HeadphoneStandFix> Fixes)? _hphFixes;
     private CancellationTokenSource? _hphFixCancel;
     private string? _hphFixKey;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _hpdEdit, _kplEdit, _lidEdit, _lhkEdit;
-    private TemplateEditSession<CadTemplateInstance>? _nameplateEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _pcoEdit, _penEdit, _plqEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _pfrEdit, _pclEdit, _plnEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _pltEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _shwEdit, _sdhEdit, _srkEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _boxEdit, _labelEdit, _tbrEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _tcapEdit;
 
     private void SynchronizeHeadphoneStandSession()
     {

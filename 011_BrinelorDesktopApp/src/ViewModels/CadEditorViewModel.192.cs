@@ -10,8 +10,6 @@ namespace Brinelor.Desktop.App.ViewModels
 {
     public sealed partial class CadEditorViewModel : ObservableObject
     {
-        private readonly CadDesignSession _session;
-        private TemplateEditSession<CadPartSetTemplateInstance>? _hphEdit;
 
         /// <summary>
         /// Builds the outline loops for previewing a solid. Each tuple is a vertex run plus whether

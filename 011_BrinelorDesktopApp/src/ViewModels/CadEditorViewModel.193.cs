@@ -11,12 +11,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private TemplateEditSession<CadPartSetTemplateInstance>? _hphEdit;
-    private TemplateSettingsViewModel? _hphPanel;
-
-    // The result shown in the plate, the reason the stand is blocked, and the
-    // field the last geometry build failed on.
-    private CadPartSetTemplateInstance? _hphResult;
     private string? _hphBlocked;
     private (string Field, Func<string> Why, IReadOnlyList<string> MarkErrors)? _hphFailure;
 

@@ -14,7 +14,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    TemplateSettingsViewModel? _hphPanel;
 
     void RefreshHeadphoneStandSummary(
         TemplateSettingsViewModel vm, IReadOnlyDictionary<string, TemplateParameterValue> values,

@@ -6,18 +6,14 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel
 {
-    private TemplateEditSession<CadPartSetTemplateInstance>? _hpdEdit;
-    private TemplateSettingsViewModel? _hpdPanel;
     private CancellationTokenSource? _hpdDelay;
     private Task? _hpdStepQueue;
     private bool _hpdLastStepStructural;
     private long _hpdHoldSerial;
     private long _hpdQueueGeneration;
-    private bool _hpdUpdating;
     private bool _hpdConfirming;
     private long _hpdConfirmSerial;
     private Task<string>? _hpdConfirmTask;
-    private Func<string>? _hpdNote;
     private (string Hash, Func<string> Note)? _hpdSwitchDraftNote;
     private Dictionary<string, TemplateParameterValue>? _hpdPriorInput;
 

@@ -57,38 +57,7 @@ namespace Brinelor.Desktop.App.ViewModels;
 /// <summary>The CAD workspace view-model: owns the <see cref="CadDesignSession"/> and the template edit sessions opened on it.</summary>
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    /// <summary>The undo/redo command line of the balloon greeting-card edit wizard; <see langword="null"/> when that part is no longer the selection.</summary>
-    private TemplateEditSession<CadPartSetTemplateInstance>? _bgcEdit;
-
-    /// <summary>The undo/redo command line of the open clip edit wizard; <see langword="null"/> when that part is no longer the selection.</summary>
-    private TemplateEditSession<CadPartSetTemplateInstance>? _clipEdit;
-
-    /// <summary>The undo/redo command line of the open wind-decoration edit wizard; <see langword="null"/> when that part is no longer the selection.</summary>
-    private TemplateEditSession<CadPartSetTemplateInstance>? _windEdit;
-
-    private readonly CadDesignSession _session;
     public CadDesignSession Session => _session;
-
-    /// <summary>The undo/redo command line of the desk edit wizard; <see langword="null"/> when the desk part is no longer the selection.</summary>
-    private TemplateEditSession<CadPartSetTemplateInstance>? _deskEdit;
-
-    /// <summary>The undo/redo command line of the foldable-lid tray edit wizard; <see langword="null"/> when that part is no longer the selection.</summary>
-    private TemplateEditSession<CadPartSetTemplateInstance>? _trayEdit;
-
-    /// <summary>The undo/redo command line of the standee edit wizard; <see langword="null"/> when that part is no longer the selection.</summary>
-    private TemplateEditSession<CadPartSetTemplateInstance>? _standEdit;
-
-    /// <summary>The undo/redo command line of the door edit wizard; <see langword="null"/> when that part is no longer the selection.</summary>
-    private TemplateEditSession<CadPartSetTemplateInstance>? _doorEdit;
-
-    /// <summary>The undo/redo command line of the folding fish-tail gift-box edit wizard; <see langword="null"/> when that part is no longer the selection.</summary>
-    private TemplateEditSession<CadPartSetTemplateInstance>? _ffgEdit;
-
-    /// <summary>The undo/redo command line of the holiday-pendant host edit wizard; <see langword="null"/> when that part is no longer the selection.</summary>
-    private TemplateEditSession<CadPartSetTemplateInstance>? _hphEdit;
-
-    /// <summary>The live undo/redo command line of the open holiday-pendant edit wizard; <see langword="null"/> when no such part is the selection.</summary>
-    private TemplateEditSession<CadPartSetTemplateInstance>? _hpdEdit;
 
     /// <summary>The open holiday-pendant wizard's settings panel.</summary>
     private TemplateSettingsViewModel? _hpdPanel;
@@ -102,76 +71,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
     /// <summary>The note to show for the last holiday-pendant step, produced on demand so it follows the current language.</summary>
     private Func<string>? _hpdNote;
 
-    /// <summary>The open holiday-pendant diagnostic: the model, meshes and poses of the conflicting result; <see langword="null"/> when there is none.</summary>
-    private (HolidayPendantModel Model, IReadOnlyDictionary<string, CadMeshData> Meshes, IReadOnlyDictionary<string, CadRigidPose> Poses)? _hpdDiagnostic;
-
     /// <summary>The pending holiday-pendant build: the part set and document it started from, its ticket and the values it was built from; <see langword="null"/> when no build is outstanding.</summary>
     private (CadPartSetTemplateInstance Base, CadDocument Document, TemplateBuildTicket Ticket, IReadOnlyDictionary<string, TemplateParameterValue> Values)? _hpdAwait;
-
-    /// <summary>The undo/redo command line of the kraft-paper gift-box edit wizard; <see langword="null"/> when that part is no longer the selection.</summary>
-    private TemplateEditSession<CadPartSetTemplateInstance>? _kplEdit;
-
-    /// <summary>The undo/redo command line of the lid edit wizard; <see langword="null"/> when the lid part is no longer the selection.</summary>
-    private TemplateEditSession<CadPartSetTemplateInstance>? _lidEdit;
-
-    /// <summary>The undo/redo command line of the lacy-heart keychain edit wizard; <see langword="null"/> when no such part is the selection.</summary>
-    private TemplateEditSession<CadPartSetTemplateInstance>? _lhkEdit;
-
-    /// <summary>The undo/redo command line of the open nameplate edit wizard (a single-part host); <see langword="null"/> when the nameplate is no longer the selection.</summary>
-    private TemplateEditSession<CadTemplateInstance>? _nameplateEdit;
-
-    /// <summary>The undo/redo command line of the open paper-crown assembly edit wizard; <see langword="null"/> when that part is no longer the selection.</summary>
-    private TemplateEditSession<CadPartSetTemplateInstance>? _pcoEdit;
-
-    /// <summary>The undo/redo command line of the pen-holder edit wizard; <see langword="null"/> when that part is no longer the selection.</summary>
-    private TemplateEditSession<CadPartSetTemplateInstance>? _penEdit;
-
-    /// <summary>The undo/redo command line of the star-quartz pencil edit wizard; <see langword="null"/> when that part is no longer the selection.</summary>
-    private TemplateEditSession<CadPartSetTemplateInstance>? _plqEdit;
-
-    /// <summary>The undo/redo command line of the photo-frame edit wizard; <see langword="null"/> when that part is no longer the selection.</summary>
-    private TemplateEditSession<CadPartSetTemplateInstance>? _pfrEdit;
-
-    /// <summary>The undo/redo command line of the open plant-clip edit wizard; <see langword="null"/> when that part is no longer the selection.</summary>
-    private TemplateEditSession<CadPartSetTemplateInstance>? _pclEdit;
-
-    /// <summary>The undo/redo command line of the pleated-lantern edit wizard; <see langword="null"/> when that part is no longer the selection.</summary>
-    private TemplateEditSession<CadPartSetTemplateInstance>? _plnEdit;
-
-    /// <summary>The undo/redo command line of the pleated-string-tassel edit wizard; <see langword="null"/> when that part is no longer the selection.</summary>
-    private TemplateEditSession<CadPartSetTemplateInstance>? _pltEdit;
-
-    /// <summary>The undo/redo command line of the holiday-pendant shared-wire edit wizard; <see langword="null"/> when that part is no longer the selection.</summary>
-    private TemplateEditSession<CadPartSetTemplateInstance>? _shwEdit;
-
-    /// <summary>The undo/redo command line of the sticker-dispenser edit wizard; <see langword="null"/> when that part is no longer the selection.</summary>
-    private TemplateEditSession<CadPartSetTemplateInstance>? _sdhEdit;
-
-    /// <summary>The undo/redo command line of the pouch-opening seal-key edit wizard; <see langword="null"/> when that part is no longer the selection.</summary>
-    private TemplateEditSession<CadPartSetTemplateInstance>? _srkEdit;
-
-    /// <summary>The undo/redo command line of the storage-box decoration edit wizard; <see langword="null"/> when that part is no longer the selection.</summary>
-    private TemplateEditSession<CadPartSetTemplateInstance>? _boxEdit;
-
-    /// <summary>The universal-label (Template.Label) inline edit session.</summary>
-    private TemplateEditSession<CadPartSetTemplateInstance>? _labelEdit;
-
-    private Brinelor.Desktop.Localization.IDesktopLocalizationService CadTexts { get; }
-
-    /// <summary>The undo/redo command line of the taped-battery edit wizard; <see langword="null"/> when that part is no longer the selection.</summary>
-    private TemplateEditSession<CadPartSetTemplateInstance>? _tbrEdit;
-
-    /// <summary>The undo/redo command line of the transparent-capsule edit wizard; <see langword="null"/> when that part is no longer the selection.</summary>
-    private TemplateEditSession<CadPartSetTemplateInstance>? _tcapEdit;
-
-    /// <summary>The stable design item behind every holiday-pendant workbench id.</summary>
-    private Dictionary<string, Guid> _hpdItemIds = [];
-
-    /// <summary>The dimension group of the holiday-pendant field that was changed last.</summary>
-    private string? _hpdLastFieldGroup;
-
-    /// <summary>The workbench selection for dimensions (a displayed design item id); companion tables merge into their owner. Null: whole selection (a bare template drawer).</summary>
-    private Guid[]? _selectedDesignItemIds;
 
     /// <summary>Removes a bridge from the open holiday-pendant wizard, dropping the pending drafts of its fields.</summary>
     public void RemoveHolidayPendantBridge(string bridgeId)

@@ -38,10 +38,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly CadDesignSession _session;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _hpdEdit;
-    private TemplateSettingsViewModel? _hpdPanel;
-    private (CadPartSetTemplateInstance, CadDocument, TemplateBuildTicket, IReadOnlyDictionary<string, TemplateParameterValue>)? _hpdAwait;
     private (Guid, string)? _hpdMigrationInFlight;
 
     private void SetHolidayPendantSavedOutlines(IReadOnlyDictionary<string, TemplateTextOutline>? outlines)

@@ -21,10 +21,6 @@ namespace Brinelor.Desktop.App.ViewModels
 
     public sealed partial class CadEditorViewModel : ObservableObject
     {
-        private readonly CadDesignSession? _session;
-        private TemplateEditSession<CadPartSetTemplateInstance>? _hpdEdit;
-        private (CadPartSetTemplateInstance instance, CadDocument document, TemplateBuildTicket ticket,
-            IReadOnlyDictionary<string, TemplateParameterValue> memento)? _hpdAwait;
 
         /// <summary>
         /// Caches the mesh-gate result per mesh instance, so each mesh object is checked once.
@@ -32,7 +28,6 @@ namespace Brinelor.Desktop.App.ViewModels
         /// result.
         /// </summary>
         private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<CadMeshData, StrongBox<bool>> HolidayPendantFrozenMeshGate = new();
-        private const int SplitCollarFrozenScopeLimit = 64;
 
         private static IReadOnlyList<double>? HolidayPendantSavedSize(CadPartSetTemplateInstance instance, string role)
         {

@@ -39,12 +39,9 @@ public sealed partial class CadEditorViewModel : CommunityToolkit.Mvvm.Component
     private CadDocument? _assemblyRemovalBaseline;
     private Guid _assemblyRemovalPartId;
     private CadDocument? _assemblySourcePreviewDocument;
-    private ModelWorkspaceSnapshot? _assemblySourcePreview;
     private CadAssemblyResetPlan? _assemblyResetPlan;
     private Guid? _assemblySourceEditingId;
     private Guid? _assemblySourceEditingProject;
-    private readonly CadDesignSession _session;
-    private bool _usesTopologySelection;
 
     private async System.Threading.Tasks.Task PreviewAdvancedCommandAsync(CancellationToken cancellationToken)
     {

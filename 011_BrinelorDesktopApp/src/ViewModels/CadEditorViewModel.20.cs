@@ -18,17 +18,12 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? _brhEdit;
-    private TemplateSettingsViewModel? _brhPanel;
     private CadVector3 _brhOrigin;
     private TorviNia.Core.Templates.CadPartSetTemplateInstance? _brhResult;
     private BearingHousingCandidate? _brhCandidate;
-    private TemplateBuildTicket _brhTicket;
     private bool _brhCommitting;
     private TorviNia.Core.Models.CadDocument? _brhObservedDocument;
-    private BearingHousingLockBlock? _brhLockBlock;
     private TorviNia.Core.Templates.CadPartSetTemplateInstance? _brhVersionBase;
-    private readonly CadDesignSession _session;
 
     private void SynchronizeBearingHousingSession()
     {

@@ -54,12 +54,8 @@ using CommunityToolkit.Mvvm.Input;
 namespace Brinelor.Desktop.App.ViewModels;
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly CadDesignSession _session;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _hpdEdit;
-    internal const string HolidayPendantOutputsKey = "f26.outputs";
     private static readonly string[] HolidayPendantOutputLineKeys = ["HolidayPendant.Arg.status.id", "HolidayPendant.Arg.status.privateRevision", "HolidayPendant.Arg.status.geometry", "HolidayPendant.Arg.status.rule", "HolidayPendant.Arg.status.outputPose", "HolidayPendant.Arg.status.item", "HolidayPendant.Arg.status.manual"];
     private (string Source, IReadOnlyDictionary<Guid, HolidayPendantOutputFit> Values)? _cadOutputHolidayPendantFits;
-    private CadReferenceWorkspaceOption? _currentSlicingTarget;
     private async Task RunHolidayPendantActionAsync(string action, CadPartSetTemplateInstance instance, Guid itemId)
     {
         try

@@ -14,7 +14,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly CadDesignSession _session;
     internal const string HolidayPendantOutputsKey = "f26.outputs";
 
     private void RecordHolidayPendantOutputs(

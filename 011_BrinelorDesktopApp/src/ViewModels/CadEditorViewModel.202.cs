@@ -33,15 +33,8 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel
 {
-    private TemplateEditSession<CadPartSetTemplateInstance>? _hpdEdit;
-    private TemplateSettingsViewModel? _hpdPanel;
-    private CadPartSetTemplateInstance? _hpdResult;
     private string? _hpdBlocked;
     private (string Field, Func<string> Message, IReadOnlyList<string> Related)? _hpdFailure;
-    private (CadPartSetTemplateInstance Basis, CadDocument Frozen, TemplateBuildTicket Ticket,
-        IReadOnlyDictionary<string, TemplateParameterValue> Draft)? _hpdAwait;
-    private (long Tag, string Name)? _hpdImport;
-    private string? _hpdRegion;
 
     private void RefreshHolidayPendantPanel()
     {

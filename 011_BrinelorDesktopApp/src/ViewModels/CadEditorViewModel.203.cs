@@ -12,9 +12,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private TemplateEditSession<CadPartSetTemplateInstance>? _hpdEdit;
-    private (long, string)? _hpdImport;
-    private (PpNoticeKind, Func<string>)? _hpdImportNote;
 
     private void RefreshHolidayPendantShapeBlocks(
         TemplateSettingsViewModel vm,

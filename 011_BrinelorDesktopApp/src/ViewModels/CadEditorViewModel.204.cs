@@ -12,11 +12,8 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private TemplateEditSession<CadPartSetTemplateInstance>? _hpdEdit;
-    private HolidayPendantModel? _hpdLastModel;
     private DeskPlateProgress? _hpdPathProgress;
     private DeskPlateSelector? _hpdHoleSelector;
-    private int _hpdProgress;
 
     private void RefreshHolidayPendantHangBlocks(TemplateSettingsViewModel vm, IReadOnlyDictionary<string, TemplateParameterValue> values, HolidayPendantModel? current, bool pending, HolidayPendantModel? source, CadPartSetTemplateInstance shown)
     {

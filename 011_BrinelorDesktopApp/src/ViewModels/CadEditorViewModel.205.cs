@@ -54,9 +54,7 @@ namespace Brinelor.Desktop.App.ViewModels;
 
     public sealed partial class CadEditorViewModel : ObservableObject
     {
-        TemplateEditSession<CadPartSetTemplateInstance>? _hpdEdit;
         string? _hpdWarmKey;
-        const double SplitCollarAxisRotationTolerance = 1e-9;
         void RefreshHolidayPendantCheckBlocks(
             TemplateSettingsViewModel vm,
             IReadOnlyDictionary<string, TemplateParameterValue> values,

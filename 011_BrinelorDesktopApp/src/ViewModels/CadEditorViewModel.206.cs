@@ -20,23 +20,13 @@ namespace Brinelor.Desktop.App.ViewModels;
 /// <summary>CAD 編集キャンバスと backend-owned DesignSession の ViewModel。</summary>
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly CadDesignSession _session;
-    private TorviNia.Core.Templates.TemplateEditSession<
-        TorviNia.Core.Templates.CadPartSetTemplateInstance>? _hpdEdit;
-    private TemplateSettingsViewModel? _hpdPanel;
     private (long Serial, string Name)? _hpdImport;
     private long _hpdImportSerial;
     private long _hpdDraftGeneration;
     private (PpNoticeKind Kind, Func<string> Text)? _hpdImportNote;
-    private static readonly ConcurrentDictionary<(string, string), (string, bool)>
-        HolidayPendantArgumentCache = new();
-    private static readonly Regex HolidayPendantHan = new("\\p{IsCJKUnifiedIdeographs}");
-    private static readonly Regex HolidayPendantKana = new("\\p{IsHiragana}|\\p{IsKatakana}");
     private static readonly Lazy<string> HolidayPendantPairSeparator = new(
         () => TorviNia.Core.Templates.HolidayPendantParameterResolver.Phrase(
             "value.sep", System.Array.Empty<object>()));
-    private int _hpdProgress;
-    private const double Stencil2DBridgeWidthStep = 0.1;
 
     private void HolidayPendantPathFigure(HolidayPendantPath plan, DeskPlateBlockViewModel block)
     {

@@ -22,13 +22,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel
 {
-    private readonly CadDesignSession _session;
-
-    private TemplateEditSession<CadPartSetTemplateInstance>? _hpdEdit;
-
-    private TemplateSettingsViewModel? _hpdPanel;
-
-    private CadPartSetTemplateInstance? _hpdResult;
 
     // The last modeling failure of the provider (RFC-0007 §13.10): session state, null while modeling
     // draws the instance.
@@ -37,8 +30,6 @@ public sealed partial class CadEditorViewModel
     // Display mode (RFC-0007 §13.10): none of this is a parameter of the instance - the session neither
     // derives a new value from it, nor checkpoints it, nor lets undo revert it (RFC-0003 §14.3).
     private int _hpdProgress;
-
-    private bool _hpdTranslucent;
 
     // Region anchor (human view §13.12): naming a vocabulary region is not an instruction to output
     // or hide anything; it is only a pointing word the agent can reference with "the <kind> region".

@@ -24,13 +24,7 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    TemplateEditSession<CadPartSetTemplateInstance>? _brhEdit;
-    TemplateSettingsViewModel? _brhPanel;
-    bool _brhUpdating;
-    BearingHousingLockBlock? _brhLockBlock;
     CancellationTokenSource? _brhEvalCancel;
-    string? _brhEvalKey;
-    BearingHousingEvaluation? _brhLastEvaluation;
     (string Key, IReadOnlyList<(int Param, BearingHousingFix Fix)> All)? _brhFixes;
     CancellationTokenSource? _brhFixCancel;
     string? _brhFixKey;
@@ -376,17 +370,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
     /// Segment length for the reference circle; smaller values give more segments per circle.
     /// </summary>
     const double BearingHousingViewportCircleSegmentLength = 0.01;
-
-    /// <summary>
-    /// Cover cache shared across all instances and threads, keyed by the canonical parameter text
-    /// so equal designs share one cover.
-    /// </summary>
-    static readonly ConcurrentDictionary<string, DoorSignCover> BearingHousingCardCovers = new(StringComparer.Ordinal);
-    internal static IReadOnlyList<(string Key, bool Scene)> BearingHousingCardKeys { get; } =
-    [
-        (BearingHousingTemplateDefinition.NewKey, false),
-        (BearingHousingTemplateDefinition.HatSensorKey, false)
-    ];
 
     internal static Dictionary<string, TemplateParameterValue> BearingHousingCardValues(
         string key,

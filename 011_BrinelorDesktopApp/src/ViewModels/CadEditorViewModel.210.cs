@@ -21,14 +21,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    /// <summary>
-    /// An entry without a ShapeKind falls back to Cube.
-    /// </summary>
-    private static readonly IReadOnlyList<CadShapeOption> s_shapeOptions = TorviNia.Core.Models.CadShapeCatalog.Entries
-        .Select(entry => new CadShapeOption(entry.DefinitionId, entry.ShapeKind ?? CadShapeKind.Cube))
-        .ToArray();
-    private readonly CadDesignSession _session;
-    private Guid? _primarySelectedObjectId;
     private Guid? _deleteDesignItemId;
     private Func<bool, CancellationToken, Task>? _pendingAddItemAction;
     private CadDocument? _addTargetBaseline;

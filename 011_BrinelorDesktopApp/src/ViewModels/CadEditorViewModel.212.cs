@@ -35,11 +35,7 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel
 {
-    private readonly CadDesignSession _session;
-    private Guid? _selectedDesignItemId;
-    private Guid? _deleteDesignItemId;
     private long _deleteDesignItemRevision;
-    private Guid? _itemSelectionContextDocumentId;
 
     /// <summary>
     /// Marks the objects of the selected design items as selected in the workspace snapshot. This

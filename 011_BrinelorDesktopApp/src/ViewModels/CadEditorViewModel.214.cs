@@ -9,12 +9,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private TemplateEditSession<CadPartSetTemplateInstance>? _kplEdit;
-    private CadPartSetTemplateInstance? _kplResult;
-    private (KnobPullModel, CadMeshData, CadRigidPose)? _kplDiagnostic;
-    private string? _kplWarmKey;
-    private const double SplitCollarAxisRotationTolerance = 1e-09;
-    private const double Stencil2DBridgeWidthStep = 0.1;
 
     // Banner over the dimension overlay: null while the current result can be used;
     // otherwise a conflict, preview, committed-version or building notice.

@@ -11,10 +11,7 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly CadDesignSession _session;
-    private TorviNia.Core.Templates.TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? _kplEdit;
     private string? _kplWarmKey;
-    private const double SplitCollarAxisRotationTolerance = 1e-9;
 
     private async Task WarmKnobPullAsync(
         Dictionary<string, TemplateParameterValue> parameters, string key)

@@ -10,9 +10,7 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    internal const double BushingRadialDeltaStep = 0.005;
 #region knob-pull
-private TemplateEditSession<CadPartSetTemplateInstance> _kplEdit;
 
 void RefreshKnobPullCheckBlocks(TemplateSettingsViewModel vm, IReadOnlyDictionary<string, TemplateParameterValue> values, KnobPullModel current, bool pending, KnobPullModel source, CadPartSetTemplateInstance shown)
 {

@@ -13,11 +13,9 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private const double EmbossTool2DSeamMargin = 0.12;
 
     private TemplateSettingsViewModel? _kplPanel;
     private string? _kplStyleWarmKey;
-    private const double SplitCollarAxisRotationTolerance = 1e-9;
 
     private void RefreshKnobPullSummary(TemplateSettingsViewModel vm, IReadOnlyDictionary<string, TemplateParameterValue> values, KnobPullModel? model, bool pending, CadPartSetTemplateInstance? shown)
     {

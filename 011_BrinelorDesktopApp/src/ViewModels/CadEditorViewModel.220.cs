@@ -13,18 +13,8 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly CadDesignSession _session;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _kplEdit;
-    private TemplateSettingsViewModel? _kplPanel;
-    private Guid _kplItemId;
-    private CadPartSetTemplateInstance? _kplResult;
-    private (KnobPullModel Model, CadMeshData Mesh, CadRigidPose Pose)? _kplDiagnostic;
-    private static readonly IReadOnlyDictionary<string, string> KnobPullConditionGroups;
-    private static readonly ConcurrentDictionary<string, Regex> KnobPullPhrasePatterns;
-    private static readonly Lazy<(string Key, string Phrase)[]> KnobPullSubPhrases;
     private int _kplProgress;
     private bool _kplTranslucent;
-    private string? _kplRegion;
     private (string Fingerprint, CadMeshData Mesh)? _kplSectionCache;
 
     /// <summary>Arg key for one K1 phrase fragment: '+' is spelled 'p' and '.-' is spelled '.m'.</summary>

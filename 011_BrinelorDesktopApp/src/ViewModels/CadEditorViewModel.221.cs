@@ -15,15 +15,7 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 partial class CadEditorViewModel
 {
-    private TemplateEditSession<CadPartSetTemplateInstance>? _kplEdit;
-    private TemplateSettingsViewModel? _kplPanel;
-    private CadPartSetTemplateInstance? _kplResult;
     private (KnobPullModel Pulled, CadMeshData Mesh, CadRigidPose Frame)? _kplDiagnostic;
-    private int _kplProgress;
-    private bool _kplTranslucent;
-    private (string Key, CadMeshData Mesh)? _kplSectionCache;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _lidEdit;
-    private string? _lidRegion;
 
     private void RefreshKnobPullObservation()
     {

@@ -13,14 +13,8 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly CadDesignSession _session;
-
-    private TemplateEditSession<CadPartSetTemplateInstance>? _lidEdit;
-    private TemplateSettingsViewModel? _lidPanel;
     private Task _lidStepQueue = Task.CompletedTask;
     private bool _lidLastStepStructural;
-    private bool _lidUpdating;
-    private string? _lidRegion;
     private Dictionary<string, TemplateParameterValue>? _lidPriorInput;
 
     private void SelectLiddedBoxTab(string tab)

@@ -12,23 +12,8 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    /// <summary>
-    /// Edit state for the lidded-box panel. Async field handlers run against it, and each re-checks
-    /// the session and generation after every await because the panel or session may have moved on
-    /// meanwhile.
-    /// </summary>
-    private TemplateEditSession<CadPartSetTemplateInstance>? _lidEdit;
-    private TemplateSettingsViewModel? _lidPanel;
-    private CancellationTokenSource? _lidDelay;
-    private Task? _lidStepQueue;
     private long _lidHoldSerial;
-    private long _lidQueueGeneration;
-    private bool _lidUpdating;
-    private bool _lidConfirming;
-    private long _lidConfirmSerial;
     private Task<string?>? _lidConfirmTask;
-    private Func<string>? _lidNote;
-    private Dictionary<string, TemplateParameterValue>? _lidPriorInput;
 
     private async Task HandleLiddedBoxFieldCoreAsync(string field)
     {

@@ -16,8 +16,6 @@ using TorviNia.Geometry.Templates.DoorSign;
 namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject {
-    internal const string FontCoverCorrection = "font:cover";
-    private TemplateEditSession<CadPartSetTemplateInstance>? _lidEdit;
     private TemplateSettingsViewModel? _lidPanel;
     private CancellationTokenSource? _lidDelay;
     private bool _lidUpdating;

@@ -15,30 +15,14 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly CadDesignSession _session;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _lidEdit;
-    private TemplateSettingsViewModel? _lidPanel;
-    private CadPartSetTemplateInstance? _lidResult;
     private CadDocument? _lidCandidate;
     private TemplateBuildTicket? _lidTicket;
-    private CancellationTokenSource? _lidDelay;
-    private Task? _lidStepQueue;
-    private bool _lidLastStepStructural;
-    private long _lidQueueGeneration;
-    private bool _lidUpdating;
     private bool _lidCommitting;
     private bool _lidConfirming;
     private long _lidConfirmSerial;
-    private Task<string>? _lidConfirmTask;
-    private long _lidFinishRequest;
     private CadDocument? _lidObservedDocument;
     private string? _lidBlocked;
-    private (string Field, Func<string> Issue, IReadOnlyList<string> Alternatives)? _lidFailure;
-    private string? _lidRegion;
-    private Dictionary<string, TemplateParameterValue>? _lidPriorInput;
     private Func<string>? _lidMembersNote;
-    private Guid[]? _cadOutputItemIds;
-    internal const string FontCoverCorrection = "font:cover";
 
     private async Task<(CadDocument Source, CadDocument Candidate)> PrepareLiddedBoxCandidateAsync(CadPartSetTemplateInstance result, CancellationToken token)
     {

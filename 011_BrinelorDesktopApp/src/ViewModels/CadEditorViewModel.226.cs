@@ -14,41 +14,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel
 {
-
-    private TemplateEditSession<CadPartSetTemplateInstance>? _bgcEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _clipEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _deskEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _doorEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _ffgEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _hphEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _hpdEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _kplEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _lidEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _lhkEdit;
-    private TemplateEditSession<CadTemplateInstance>? _nameplateEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _pcoEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _penEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _plqEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _pfrEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _pclEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _plnEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _pltEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _shwEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _sdhEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _srkEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _boxEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _labelEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _standEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _tbrEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _tcapEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _trayEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _windEdit;
-    private readonly CadDesignSession _session;
-    private TemplateSettingsViewModel? _lidPanel;
-    private CadPartSetTemplateInstance? _lidResult;
-    private bool _lidCommitting;
-    private CadDocument? _lidObservedDocument;
-    private Func<string>? _lidNote;
     private (string? Field, Func<string> Reason, IReadOnlyList<string> Details)? _lidFailure;
 
     /// <summary>
@@ -145,8 +110,6 @@ public sealed partial class CadEditorViewModel
                 RegexOptions.Singleline | RegexOptions.CultureInvariant, TimeSpan.FromMilliseconds(200))).Match(piece);
         return match.Success ? match.Groups.Cast<Group>().Skip(1).Select(g => g.Value).ToArray() : null;
     }
-
-    private static readonly ConcurrentDictionary<string, Regex> LiddedPhrases = new(StringComparer.Ordinal);
 
     /// <summary>
     /// Rebuilds one list item in the user's language by matching it against each known message

@@ -10,7 +10,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private const double Stencil2DBridgeWidthStep = 0.1;
 
     // Lidded-box spatial dimensions / references over the document's container
     // template; all units are document units.

@@ -12,13 +12,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private TemplateEditSession<CadPartSetTemplateInstance> _lidEdit;
-    private TemplateSettingsViewModel _lidPanel;
-    private CadPartSetTemplateInstance _lidResult;
-    private string _lidBlocked;
-    private (string Field, Func<string> Message, IReadOnlyList<string> Fixes)? _lidFailure;
-    private string _lidRegion;
-    internal const string FontCoverCorrection = "font:cover";
 
     private DeskPlateBlockViewModel LidNote(string id, Brinelor.Desktop.App.Controls.PpNoticeKind kind, string message)
     {

@@ -14,11 +14,7 @@ namespace Brinelor.Desktop.App.ViewModels
 {
     public sealed partial class CadEditorViewModel : ObservableObject
     {
-        private TemplateEditSession<CadPartSetTemplateInstance>? _brhEdit;
-        private TemplateSettingsViewModel? _brhPanel;
-        private (BearingHousingCandidate Candidate, TemplateBuildTicket Ticket, IReadOnlyDictionary<string, TemplateParameterValue> Draft)? _brhAwait;
         private (Guid Instance, string Token)? _brhMigrationInFlight;
-        private readonly CadDesignSession _session;
         internal static IReadOnlyList<BearingHousingWireShape> BearingHousingReferenceShapes(
             BearingHousingEvaluation model,
             string mode,

@@ -25,9 +25,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly CadDesignSession _session;
-    private TorviNia.Core.Templates.TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? _lidEdit;
-    private const double EmbossToolApartGap = 34.0;
 
     private void RefreshLiddedBoxCouponBlock(
         TemplateSettingsViewModel vm,

@@ -27,7 +27,6 @@ using Brinelor.Desktop.App.CadExport;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    internal const double BearingHousingExplodeGap = 14d;
 
     private static TorviNia.Core.Models.CadVector2[][] LidBasisThumbnail(string basis)
     {
@@ -212,11 +211,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             : Array.Empty<System.Numerics.Vector2[]>(), left, top);
         return FigureGeometry(TorviNia.Geometry.Templates.NameplatePlanarGeometry.Union(rings), left, top);
     }
-
-    private TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance> _lidEdit;
-    private TemplateSettingsViewModel _lidPanel;
     private TorviNia.Core.Templates.CadPartSetTemplateInstance _lidResult;
-    private string _lidRegion;
     private bool _lidTranslucent;
     public static IReadOnlyList<string> LiddedBoxViewModes { get; } =
         ["closed", "open", "parts", "print"];

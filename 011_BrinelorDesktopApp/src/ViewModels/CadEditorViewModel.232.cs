@@ -8,15 +8,10 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private TemplateEditSession<CadPartSetTemplateInstance>? _lidEdit;
-    private bool _lidTranslucent;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _lhkEdit;
-    private TemplateSettingsViewModel? _lhkPanel;
     private Guid _lhkItemId;
     private Task? _lhkStepQueue;
     private bool _lhkLastStepStructural;
     private long _lhkHoldSerial;
-    private long _lhkQueueGeneration;
     private bool _lhkUpdating;
     private Func<string>? _lhkNote;
     private Dictionary<string, TemplateParameterValue>? _lhkPriorInput;

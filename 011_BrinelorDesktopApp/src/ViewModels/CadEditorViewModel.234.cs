@@ -24,9 +24,7 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private TemplateEditSession<CadPartSetTemplateInstance>? _lhkEdit;
     private string? _lhkWarmKey;
-private const double Stencil2DBridgeWidthStep = 0.1;
 
     /// <summary>视图标注：灯钩的正交线性尺寸与指路标。有草稿时用草稿参数、网格与位姿，否则读正式实例的缓存；
     /// 缓存未命中时交给 warm 预热并返回 null。</summary>

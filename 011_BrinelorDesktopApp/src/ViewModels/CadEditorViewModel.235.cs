@@ -10,7 +10,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private const double SplitCollarAxisRotationTolerance = 1e-9;
 
     /// <summary>Extrudes a section (Y/Z) along X between x0 and x1: both end caps
     /// plus four connecting edges. With a cut plane only the section at the cut is

@@ -8,11 +8,6 @@ using static TorviNia.Core.Templates.LightHookParameterResolver;
 namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject {
-	TemplateEditSession<CadPartSetTemplateInstance>? _lhkEdit;
-	TemplateSettingsViewModel? _lhkPanel;
-	CadPartSetTemplateInstance? _lhkResult;
-	string? _lhkBlocked;
-	(string Id, Func<string> Cause, IReadOnlyList<string> Fix)? _lhkFailure;
 
 	string LightHookItemBrief(IReadOnlyDictionary<string, TemplateParameterValue> values)
 		=> B(values, "it.use") is false

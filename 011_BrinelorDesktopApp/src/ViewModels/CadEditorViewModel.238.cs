@@ -21,21 +21,8 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly CadDesignSession _session;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _lhkEdit;
     private TemplateSettingsViewModel? _lhkPanel;
     private CadPartSetTemplateInstance? _lhkResult;
-    private (LightHookModel Model, CadMeshData Mesh, CadRigidPose Pose)? _lhkDiagnostic;
-    private string? _lhkStyleWarmKey;
-    private static readonly ConcurrentDictionary<string, Regex> LightHookPhrasePatterns = new(StringComparer.Ordinal);
-    private static readonly Lazy<(string Key, string Pattern)[]> LightHookSubPhrases = new(()
-        => LightHookParameterResolver.Phrases
-            .Where(p => IsLightHookFragment(p.Key) && p.Value.Contains('{', StringComparison.Ordinal))
-            // Longest template first: the shortest pattern can match a phrase
-            // that a longer one would have claimed.
-            .OrderByDescending(p => p.Value.Length)
-            .Select(p => (Key: p.Key, Pattern: p.Value))
-            .ToArray());
 
     private int _lhkProgress;
     private bool _lhkTranslucent;
@@ -432,8 +419,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
 
     private static string LhkInt(int value)
         => value.ToString(CultureInfo.InvariantCulture);
-
-    public static IReadOnlyList<string> LightHookViewModes { get; } = ["use", "section", "path"];
 
     /// <summary>
     /// Without an edit session, the view-state properties report fixed defaults: use view,

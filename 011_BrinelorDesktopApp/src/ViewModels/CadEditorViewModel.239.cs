@@ -98,8 +98,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
     /// </summary>
     public bool IsLocalCodexDockOpen { get => false; set { } }
 
-    private IDesktopLocalizationService CadTexts => _cadTexts;
-
     public int ShapeGridPreferredColumns =>
         CadDisplayText.ShapeGridPreferredColumns(CadTexts.LanguageCode);
 
@@ -119,13 +117,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
 
     public string ReferenceMismatchMessage => _referenceMismatchMessage.Format(CadTexts);
     public string ReferenceMismatchSummary => _referenceMismatchSummaryMessage.Format(CadTexts);
-    public string CadOutputPreviewTitle => _cadOutputPreviewTitleMessage.Format(CadTexts);
-    public string CadOutputPreviewConfirmText => _cadOutputPreviewConfirmMessage.Format(CadTexts);
-    public string CadOutputPreviewMessage => _cadOutputPreviewMessage.Format(CadTexts);
-    public string CadOutputPreviewErrorText => _cadOutputPreviewErrorMessage.Format(CadTexts);
     public string CadOutputWarningSummary => _cadOutputWarningSummaryMessage.Format(CadTexts);
-    public string CadOutputBlockedSummary => _cadOutputBlockedSummaryMessage.Format(CadTexts);
-    public bool HasCadOutputBlockedSummary => !string.IsNullOrWhiteSpace(CadOutputBlockedSummary);
     public string CadOutputBoundsStatus => _cadOutputBoundsStatusMessage.Format(CadTexts);
     public string CadOutputBoundsDetail => _cadOutputBoundsDetailMessage.Format(CadTexts);
     public string CadOutputFloatingStatus => _cadOutputFloatingStatusMessage.Format(CadTexts);

@@ -25,8 +25,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private TemplateEditSession<CadPartSetTemplateInstance>? _brhEdit;
-    private readonly CadDesignSession _session;
 
     internal static bool BearingHousingHistoricGeometryInvalid(CadDocument document, Guid itemId)
     {

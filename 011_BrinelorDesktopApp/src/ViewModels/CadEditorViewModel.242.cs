@@ -14,16 +14,13 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private TemplateEditSession<CadPartSetTemplateInstance>? _bgcEdit, _brhEdit, _bmkEdit, _bshEdit, _clipEdit, _windEdit,
+    private TemplateEditSession<CadPartSetTemplateInstance>? _bgcEdit, _brhEdit, _bshEdit, _windEdit,
         _ccsEdit;
-    private readonly CadDesignSession _session;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _deskEdit, _trayEdit, _standEdit, _doorEdit; private Guid _doorItemId;
     private TemplateEditSession<CadPartSetTemplateInstance>? _emtEdit, _ffgEdit, _hstEdit,
         _hphEdit, _hpdEdit, _kplEdit, _lidEdit, _lhkEdit;
-    private TemplateEditSession<CadTemplateInstance>? _nameplateEdit; private TemplateSettingsViewModel? _nameplatePanel;
+private TemplateSettingsViewModel? _nameplatePanel;
     private TemplateEditSession<CadPartSetTemplateInstance>? _nkrEdit, _pcoEdit, _penEdit, _plqEdit, _pfrEdit, _pclEdit, _plnEdit, _pltEdit,
          _shwEdit, _sdhEdit, _sclEdit, _srkEdit, _stcEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _boxEdit, _labelEdit, _tbrEdit, _tcapEdit;
 
     /// <summary>
     /// Names an output item, appending a nameplate's outline text in full-width brackets when the

@@ -16,11 +16,8 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly CadDesignSession _session;
     private Guid[]? _pendingOutputSelection;
-    private bool _featureHasUncommittedText;
     private TorviNia.Core.Procedural.CadProceduralProgram? _featureProgram;
-    private Guid[]? _cadOutputItemIds;
     private CadDocument? _cadOutputLabelSource;
     private bool _cadOutputTemplateBlocked;
     private DesktopItemOutputScope? _cadOutputItemScope;
@@ -32,7 +29,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private bool _cadItemStlModeChosen;
     private CadItemPlacementChoice? _selectedCadItemPlacement;
     private CadProjectAuthoringContext? _cadOutputSourceAuthoringContext;
-    private CadReferenceWorkspaceOption? _currentSlicingTarget;
     /// <summary>
     /// Throws when pending feature edits could change any selected item; returns quietly when there
     /// are none or none touch the selection.
@@ -114,10 +110,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
     /// "reference|220|220|250".
     /// </summary>
     private string CadOutputDeviceKey => string.Create(CultureInfo.InvariantCulture, $"{(CurrentCadOutputIntent == CadOutputIntent.SendToSlice ? _currentSlicingTarget?.SourceId ?? "" : "reference")}|{CadOutputBuildVolume.Width:R}|{CadOutputBuildVolume.Depth:R}|{CadOutputBuildVolume.Height:R}");
-
-    public IReadOnlyList<CadOutputItemChoice> CadOutputItemChoices => _cadOutputChoices;
-
-    public bool IsMultiItemOutput => _cadOutputItemIds is not null;
 
     /// <summary>
     /// Slicing a single item is always one file, so the multi-file mode only applies to assembly
@@ -228,8 +220,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
         set { if (!SetProperty(ref _selectedCadItemPlacement, value)) return; if (!_updatingCadOutputItems && IsCadOutputPreviewOpen && _cadOutputItemScope is not null) MarkCadOutputStale(); }
     }
     private bool UseItemOutput(CadDocument document) => document.Items is not null;
-
-    public string CadOutputPlatformText => $"{PreviewPrinterDisplayName} · {_previewBuildVolume.Width:0.###} × {_previewBuildVolume.Depth:0.###} × {_previewBuildVolume.Height:0.###} mm";
 
     private void UpdateCadOutputItemChoices(CadDocument document, bool resetSelection)
     {

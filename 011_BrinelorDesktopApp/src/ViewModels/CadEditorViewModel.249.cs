@@ -33,28 +33,12 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly CadDesignSession _session;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _nkrEdit;
-    private TemplateSettingsViewModel? _nkrPanel;
-    private CadPartSetTemplateInstance? _nkrResult;
     private CadDocument? _nkrCandidate;
     private CadDocument? _nkrCandidateSource;
     private TemplateBuildTicket? _nkrTicket;
-    private CancellationTokenSource? _nkrDelay;
-    private Task? _nkrStepQueue;
     private bool _nkrLastStepStructural;
-    private long _nkrQueueGeneration;
-    private bool _nkrUpdating;
-    private bool _nkrCommitting;
-    private CadDocument? _nkrObservedDocument;
-    private string? _nkrBlocked;
     private (string Key, Func<string> Reason, IReadOnlyList<string>? Errors)? _nkrFailure;
-    private Dictionary<string, TemplateParameterValue>? _nkrPriorInput;
     private Func<string>? _nkrMembersNote;
-    private (NapkinRingEvaluation Model, IReadOnlyDictionary<string, CadMeshData> Meshes, IReadOnlyDictionary<string, CadRigidPose> Poses)? _nkrDiagnostic;
-    private (CadPartSetTemplateInstance Instance, CadDocument Document,
-        TemplateBuildTicket Ticket, IReadOnlyDictionary<string, TemplateParameterValue> Input)? _nkrAwait;
-    private bool _nkrBatchCommitting;
 
     private void ShowNapkinRingLastValidForRawInput(TemplateEditSession<CadPartSetTemplateInstance> edit)
     {

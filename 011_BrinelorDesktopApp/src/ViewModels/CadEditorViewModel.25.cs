@@ -17,10 +17,7 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private TemplateEditSession<CadPartSetTemplateInstance>? _brhEdit;
-    private TemplateSettingsViewModel? _brhPanel;
     private string? _brhBlocked;
-    private BearingHousingLockBlock? _brhLockBlock;
     /// <summary>
     /// Body is a delegate so the text can be produced again later, for example after the language
     /// changes.
@@ -30,8 +27,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
     // Session an open lock dialog belongs to, so a dialog orphaned by closing the session
     // closes its modals instead of running against the next session's state.
     private TemplateEditSession<CadPartSetTemplateInstance>? _brhLockDialogEdit;
-    internal const string BearingHousingOutputsKey = "e01.outputs";
-    private readonly CadDesignSession _session;
 
     /// <summary>
     /// Returns true when the delete was handled here, so the caller must not run its own deletion.

@@ -40,28 +40,16 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private TorviNia.Core.Templates.TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? _nkrEdit;
 
     // The 2D gate checks after each await that this is still the owning panel before it
     // writes a status to it.
     private TemplateSettingsViewModel _nkrPanel = null!;
 
-    // Pending step queue; the 2D gate waits until it has completed before it rebuilds.
-    private Task? _nkrStepQueue;
-
     // Confirmation serial; the 2D gate tags its pending question with the next value.
     private long _nkrConfirmSerial;
 
-    // Last failure summary; its text provider is shown when the evaluation reports no issues.
-    private (string Schema, Func<string> Text, IReadOnlyList<string> Arguments)? _nkrFailure;
-
-    // The last NapkinRing evaluation result; the gate reads its errors.
-    private NapkinRingEvaluation? _nkrLastEvaluation;
-
     // Serial and content key of the open 2D gate question.
     private (long Serial, long Key)? _nkr2dAsk;
-
-    private Func<string>? _nkr2dNote;
 
     /// <summary>
     /// Carries the drawing over when the template's resolved items change: the current items and

@@ -14,28 +14,13 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    // Napkin-ring template editor (ns ctpl/nkr).
-    private TorviNia.Core.Templates.TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? _nkrEdit;
-    private TemplateSettingsViewModel? _nkrPanel;
     private TorviNia.Geometry.Templates.NapkinRing.NapkinRingEvaluation? _nkrLastEvaluation;
     private NapkinRing2DSession? _nkr2d;
     private CookieCutter2DViewModel? _nkr2dView;
     private NapkinRing2DState _nkr2dShownState = NapkinRing2DState.None;
-    private Func<string>? _nkr2dNote;
     private (string Id, IImage Image, int Width, int Height)? _nkr2dTrace;
     private bool _nkr2dRefreshing;
-    private long _nkrDraftGeneration;
-    private (long Serial, string Name, string Role, string Path)? _nkrImport;
-    private (long Serial, string Path, long Size)? _nkrAdopt;
-    private long _nkrImportSerial;
-    private (PpNoticeKind Kind, Func<string> Message, string Code)? _nkrImportNote;
     private (long Serial, string Target, string Role)? _nkrImportWait;
-    private (PpNoticeKind Kind, Func<string> Message, string Code)? _nkrWaitNote;
-    private readonly Dictionary<string, byte[]> _nkrTraceImages = new();
-    public string StatusText { get; set; } = "";
-
-    public CookieCutter2DViewModel NapkinRing2D { get; }
-    internal NapkinRing2DState NapkinRing2DCurrentState { get; }
     private void RefreshNapkinRing2DCore()
     {
         var view = NapkinRing2D;

@@ -11,11 +11,8 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly CadDesignSession _session;
     // Selection is by stable design-item identity (INV-E2), not by tree index.
     private Guid? _selectedDesignItemId;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _nkrEdit;
-    private TemplateSettingsViewModel? _nkrPanel;
     // The napkin-ring design space — spec/napkin-ring-refact.md, later supplemented by
     // specs/napkin-ring-design-list.md. The design owns a snapshot of its source settings; the
     // list is session-only and generates the real deck items only on confirmation.

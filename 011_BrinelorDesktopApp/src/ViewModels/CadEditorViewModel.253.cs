@@ -10,27 +10,9 @@ using CommunityToolkit.Mvvm.ComponentModel;
 /// <summary>Pomocný ViewModel editoru CAD dílu/návrhu.</summary>
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly CadDesignSession _session;
-    // Napkin ring — session editu šablony.
-    private TemplateEditSession<CadPartSetTemplateInstance>? _nkrEdit;
-    private TemplateSettingsViewModel? _nkrPanel;
-    private CadPartSetTemplateInstance? _nkrResult;
-    private CadDocument? _nkrCandidate;
-    private CadDocument? _nkrCandidateSource;
-    private bool _nkrCommitting;
-    private CadDocument? _nkrObservedDocument;
     // Rozpracovaný Apply, který čeká na kandidátní dokument.
     private (CadPartSetTemplateInstance Result, CadDocument? Source, TemplateBuildTicket Ticket,
         IReadOnlyDictionary<string, TemplateParameterValue> Values)? _nkrAwait;
-    // Dávka NR; VM drží jen rozpracovanou dávku, průběh a zdroje stylu, SVG a obrázků.
-    private NapkinRingBatch? _nkrBatch;
-    private IReadOnlyDictionary<string, NapkinRingBatchRowResult>? _nkrBatchProgress;
-    private Guid? _nkrBatchStyleSource;
-    private IReadOnlyDictionary<string, string>? _nkrBatchSvgSources;
-    private IReadOnlyDictionary<string, byte[]>? _nkrBatchTraceImages;
-    private bool _nkrBatchCommitting;
-    private (string Bid, long ListRev, long RawRev)? _nkrBatchAck;
-    private (string Bid, long ListRev, long RawRev)? _nkrBatchKeepOnce;
     private bool _nkrBatchResuming;
 
     // ---- Napkin ring · dávka dílů ----

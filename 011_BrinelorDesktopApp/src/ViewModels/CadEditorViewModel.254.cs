@@ -41,16 +41,7 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly CadDesignSession _session;
-    private TorviNia.Core.Templates.TemplateEditSession<CadPartSetTemplateInstance>? _nkrEdit;
-    private TemplateSettingsViewModel? _nkrPanel;
-    private CadPartSetTemplateInstance? _nkrResult;
-    private NapkinRingEvaluation? _nkrLastEvaluation;
     private (NapkinRingEvaluation Evaluation, IReadOnlyDictionary<string, CadMeshData> Meshes, IReadOnlyDictionary<string, CadRigidPose> Poses)? _nkrDiagnostic;
-    private (CadPartSetTemplateInstance Instance, CadDocument Document, TemplateBuildTicket Ticket, IReadOnlyDictionary<string, TemplateParameterValue> ShownValues)? _nkrAwait;
-    private NapkinRingBatch? _nkrBatch;
-    private static readonly ConcurrentDictionary<string, ViewportDimensionGroupOption[]> NapkinRingGroupCache =
-        new(StringComparer.Ordinal);
 
     private void RefreshNapkinRingBatchBlock(TemplateSettingsViewModel vm)
     {

@@ -18,9 +18,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel
 {
-    private readonly CadDesignSession _session;
-
-    private TemplateEditSession<CadPartSetTemplateInstance>? _nkrEdit;
     private (string Revision, IReadOnlyDictionary<Guid, NapkinRingOutputFit> Fits)? _cadOutputNapkinRingFits;
 
     private DeskPlateItemCardViewModel NapkinRingItemCard(

@@ -37,13 +37,10 @@ using SkiaSharp;
 namespace Brinelor.Desktop.App.ViewModels;
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly CadDesignSession _session;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _nkrEdit;
 
     internal const string NapkinRingOutputsKey = "f33.outputs";
 
     private string? _nkrRegion;
-    private CadReferenceWorkspaceOption? _currentSlicingTarget;
 
     private IReadOnlyList<TemplateOutputBlock> NapkinRingIdentityOutputBlocks(IReadOnlySet<Guid> selected)
     {

@@ -17,14 +17,8 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly CadDesignSession _session;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _nkrEdit;
-    private TemplateSettingsViewModel? _nkrPanel;
     private CadPartSetTemplateInstance? _nkrResult;
     private string? _nkrBlocked;
-    private (CadPartSetTemplateInstance, CadDocument, TemplateBuildTicket,
-        IReadOnlyDictionary<string, TemplateParameterValue>)? _nkrAwait;
-    private string? _nkrRegion;
 
     // === Napkin-ring workbench ==============================================
     //

@@ -11,10 +11,7 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private TemplateEditSession<CadPartSetTemplateInstance>? _nkrEdit;
-    private TemplateSettingsViewModel? _nkrPanel;
     private bool _nkrUpdating;
-    private (string Field, Func<string> Cause, IReadOnlyList<string> Parts)? _nkrFailure;
 
     // 预热去重键 = 求值键 + 结果对象版本 + InstanceId。
     private string? _nkrWarmKey;

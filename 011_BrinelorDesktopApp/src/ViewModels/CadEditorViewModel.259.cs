@@ -12,11 +12,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private TorviNia.Core.Templates.TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? _nkrEdit;
-
-    private TemplateSettingsViewModel? _nkrPanel;
-
-    private string? _nkrWarmKey;
 
     // The style-selector figure, keyed by the body-input key + style; null means "not computed yet".
     private (string Key, Geometry? Figure, Geometry? FigureAccent)? _nkrStyleFigure;

@@ -33,13 +33,8 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    internal const string BearingHousingOutputsKey = "e01.outputs";
     internal sealed record BearingHousingOutputFit(string Name, IReadOnlyList<double> Size, bool Fits, bool EngineeringOk);
     private (string Key, IReadOnlyDictionary<Guid, BearingHousingOutputFit> Fits)? _cadOutputBearingHousingFits;
-    private BearingHousingOutputDevice? _cadOutputPreparedBearingHousingDevice;
-    private readonly CadDesignSession _session;
-    private CadReferenceWorkspaceOption? _currentSlicingTarget;
-    private const double SplitCollarAxisRotationTolerance = 1e-09;
     private JsonElement? BearingHousingOutputsPayload(Dictionary<Guid, List<BearingHousingOutputEntry>> records, JsonObject? manifest)
     {
         // The payload budget is 64 KiB minus what other extensions already use under this key's

@@ -12,7 +12,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private TemplateEditSession<CadPartSetTemplateInstance> _nkrEdit;
 
     private void RefreshNapkinRingShapeBlocks(TemplateSettingsViewModel vm, IReadOnlyDictionary<string, TemplateParameterValue> values, NapkinRingEvaluation current, bool pending, NapkinRingEvaluation source, CadPartSetTemplateInstance shown)
     {

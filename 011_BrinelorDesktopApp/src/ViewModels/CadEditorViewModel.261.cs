@@ -16,10 +16,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    // Shared napkin-ring generator state (napkin ring only)
-    private TemplateEditSession<CadPartSetTemplateInstance>? _nkrEdit;
-    private TemplateSettingsViewModel? _nkrPanel;
-    private (CadPartSetTemplateInstance Template, CadDocument Document, TemplateBuildTicket Ticket, IReadOnlyDictionary<string, TemplateParameterValue> Values)? _nkrAwait;
     private DeskPlateProgress? _nkrPathProgress;
     private long _nkrDraftGeneration;
     private int _nkrProgress;

@@ -19,17 +19,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private TemplateEditSession<CadPartSetTemplateInstance>? _nkrEdit;
-    private TemplateSettingsViewModel? _nkrPanel;
-    private long _nkrConfirmSerial;
-    private Dictionary<string, TemplateParameterValue>? _nkrPriorInput;
-    private (long Serial, string Name, string Role, string Stage)? _nkrImport;
-    private (long Serial, string Name, long Revision)? _nkrAdopt;
-    private long _nkrImportSerial;
-    private long _nkrImportCommittedSerial;
-    private (PpNoticeKind Kind, Func<string> Text, string Glyph)? _nkrImportNote;
-    private (long Serial, string Name, string Role)? _nkrImportWait;
-    private (PpNoticeKind Kind, Func<string> Text, string Glyph)? _nkrWaitNote;
 
     /// <summary>Applies a committed Napkin Ring step; false when nothing changes.</summary>
     internal bool WriteNapkinRingContent(

@@ -43,15 +43,8 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly CadDesignSession _session;
-    private const double EmbossTool2DSeamMargin = 0.12;
-
-    private TemplateEditSession<CadPartSetTemplateInstance>? _nkrEdit;
-    private TemplateSettingsViewModel? _nkrPanel;
-    private CadPartSetTemplateInstance? _nkrResult;
     private bool _nkrCommitting;
     private CadDocument? _nkrObservedDocument;
-    private const double SplitCollarAxisRotationTolerance = 1e-9;
 
     /// <summary>
     /// Returns the main figure and sets three overlay figures that share one origin from the

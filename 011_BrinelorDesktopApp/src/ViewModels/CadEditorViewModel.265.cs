@@ -16,8 +16,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private ICadEditorAiCadBridge? _aiCad;
-    private readonly CadDesignSession _session;
     private OperationsParametersPanelViewModel? _operationsPanel;
     /// <summary>
     /// Builds one row per entry in the "parameters" object. The feature plan takes precedence over

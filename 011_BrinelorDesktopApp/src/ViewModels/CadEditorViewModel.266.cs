@@ -150,29 +150,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
             new CadOutputColorMode("accent", CadTexts["Design.Output.ColorMode.Accent"])
         };
 
-    public CadOutputColorMode SelectedCadOutputColorMode
-    {
-        // If the stored key is not among the current modes, for example accent after switching to
-        // pause, the first mode, single, is reported instead.
-        get => CadOutputColorModes.FirstOrDefault(x => x.Key == _selectedCadOutputColorKey) ?? CadOutputColorModes[0];
-        set
-        {
-            // 值没变就不发通知，否则绑定它的视图会反复替换选项。
-            if (value is null || value.Key == SelectedCadOutputColorMode?.Key ||
-                // 不在当前候选里的 key 不接受，避免绑定残留失效选项。
-                CadOutputColorModes.All(x => x.Key != value.Key))
-            {
-                return;
-            }
-            _selectedCadOutputColorKey = value.Key;
-            OnPropertyChanged();
-            OnPropertyChanged(nameof(CadOutputColorSummary));
-            OnPropertyChanged(nameof(IsAccentOutput));
-            OnPropertyChanged(nameof(IsPauseOutput));
-            OnPropertyChanged(nameof(HasCadOutputColorSummary));
-        }
-    }
-
     /// <summary>
     /// Pause mode additionally needs pause support and at least one pause hint; otherwise at least
     /// one accent item is required.

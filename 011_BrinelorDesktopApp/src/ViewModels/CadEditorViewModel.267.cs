@@ -66,8 +66,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
         HasCadOutputColorChoice && IsCadOutputColorChoiceEnabled &&
         IsPauseColorChoice && SelectedCadOutputColorMode?.Key == "pause";
 
-    public bool HasCadOutputColorSummary => IsAccentOutput || IsPauseOutput;
-
     public string CadOutputColorSummary
     {
         get

@@ -32,15 +32,11 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly CadDesignSession _session;
     private (Guid Project, long Generation)? _cadOutputOwnerProject;
     private CadCommitBaseline _parameterOperationBaseline;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _pcoEdit;
-    private TemplateSettingsViewModel? _pcoPanel;
     private Task? _pcoStepQueue;
     private bool _pcoLastStepStructural;
     private bool _pcoUpdating;
-    private Dictionary<string, TemplateParameterValue>? _pcoPriorInput;
 
     internal static CadSliceColorChangeHint? MergedColorChangeHint(IReadOnlyList<DesktopDesignItemMesh> prepared, IReadOnlyDictionary<Guid, CadSliceColorChangeHint> hints)
     {
@@ -63,7 +59,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
     }
     (string Main, string Accent) AccentPartNames => (CadTexts["Cad.Output.Accent.MainPart"], CadTexts["Cad.Output.Accent.AccentPart"]);
     public bool IsCadSliceOutput => CurrentCadOutputIntent == CadOutputIntent.SendToSlice;
-    public bool IsCadOutputProjectUnsaved => _session.ProjectPath is null;
     /// <summary>
     /// The name error applies only to slice output. A name made only of whitespace counts as
     /// missing.

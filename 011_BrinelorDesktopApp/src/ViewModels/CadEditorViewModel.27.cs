@@ -15,7 +15,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
 {
     internal const string BearingHousingOutputsKey = "e01.outputs";
     private BearingHousingOutputDevice? _cadOutputPreparedBearingHousingDevice;
-    private readonly CadDesignSession _session;
 
     /// <summary>
     /// 산출물 Item에 붙는 근거 한 줄. 역할·개정·지문·생성 규칙·자세·기하 상태를 적는다.

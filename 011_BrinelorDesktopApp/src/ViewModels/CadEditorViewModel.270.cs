@@ -35,27 +35,17 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly CadDesignSession _session;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _pcoEdit;
-    private TemplateSettingsViewModel? _pcoPanel;
-    private CadPartSetTemplateInstance? _pcoResult;
     private CadDocument? _pcoCandidate;
     private TemplateBuildTicket? _pcoTicket;
     private System.Threading.CancellationTokenSource? _pcoDelay;
-    private Task? _pcoStepQueue;
-    private bool _pcoLastStepStructural;
     private long _pcoQueueGeneration;
-    private bool _pcoUpdating;
     private bool _pcoCommitting;
     private long _pcoFinishRequest;
     private CadDocument? _pcoObservedDocument;
-    private string? _pcoBlocked;
     private (string Message, Func<string>? Detail, IReadOnlyList<string> Locations)? _pcoFailure;
     private Dictionary<string, TemplateParameterValue> _pcoPriorInput = new(StringComparer.Ordinal);
     private Func<string>? _pcoMembersNote;
-    private (PatternCoasterModel Model, IReadOnlyDictionary<string, CadMeshData> Meshes, IReadOnlyDictionary<string, CadRigidPose> Poses)? _pcoDiagnostic;
     private (CadPartSetTemplateInstance Instance, CadDocument Candidate, TemplateBuildTicket Ticket, IReadOnlyDictionary<string, TemplateParameterValue> PriorInput)? _pcoAwait;
-    private (PpNoticeKind Kind, Func<string> Message)? _pcoImportNote;
 
     private bool NeedsPatternCoasterPriorCommit(TemplateEditSession<CadPartSetTemplateInstance> edit, IReadOnlyDictionary<string, TemplateParameterValue> prior)
     {

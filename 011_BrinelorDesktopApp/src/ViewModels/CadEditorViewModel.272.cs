@@ -15,49 +15,11 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private TemplateEditSession<CadPartSetTemplateInstance>? _bgcEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _clipEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _windEdit;
-    private readonly CadDesignSession _session;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _deskEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _trayEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _standEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _doorEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _ffgEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _hphEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _hpdEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _kplEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _lidEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _lhkEdit;
-    private TemplateEditSession<CadTemplateInstance>? _nameplateEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _pcoEdit;
-    private TemplateSettingsViewModel? _pcoPanel;
-    private CadPartSetTemplateInstance? _pcoResult;
     private string? _pcoEvalKey;
     private PatternCoasterModel? _pcoLastModel;
     private (string Key, IReadOnlyList<PatternCoasterFix> Fixes)? _pcoFixes;
-    private (PatternCoasterModel Model, IReadOnlyDictionary<string, CadMeshData> Meshes,
-        IReadOnlyDictionary<string, CadRigidPose> Poses)? _pcoDiagnostic;
-    private (
-        CadPartSetTemplateInstance Instance,
-        CadDocument Document,
-        TemplateBuildTicket Ticket,
-        IReadOnlyDictionary<string, TemplateParameterValue> Values
-    )? _pcoAwait;
     private CancellationTokenSource? _pcoFixCancel;
     private string? _pcoFixKey;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _penEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _pfrEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _pclEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _plnEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _pltEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _shwEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _sdhEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _srkEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _boxEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _labelEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _tbrEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _tcapEdit;
 
     private async Task EvaluatePatternCoasterInBackgroundAsync(
         TemplateSettingsViewModel vm,

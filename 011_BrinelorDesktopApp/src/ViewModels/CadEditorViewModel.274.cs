@@ -16,12 +16,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    readonly CadDesignSession _session;
-    TemplateEditSession<CadPartSetTemplateInstance>? _pcoEdit;
-    TemplateSettingsViewModel? _pcoPanel;
-    (CadPartSetTemplateInstance Target, CadDocument Expected,
-        TemplateBuildTicket Ticket,
-        IReadOnlyDictionary<string, TemplateParameterValue> Draft)? _pcoAwait;
     (Guid Instance, string Token)? _pcoMigrationInFlight;
 
     /// <summary>
@@ -388,15 +382,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 !PatternCoasterFrozenMeshGate.GetValue(mesh, m =>
                     new(PatternCoasterGenerator.MeshPassesGate(m))).Value);
     }
-    /// <summary>
-    /// Gate results are keyed weakly by mesh instance, so they are dropped with the mesh. A mesh
-    /// changed in place keeps its old result.
-    /// </summary>
-    static readonly System.Runtime.CompilerServices.ConditionalWeakTable<
-        CadMeshData, System.Runtime.CompilerServices.StrongBox<bool>>
-        PatternCoasterFrozenMeshGate = [];
-
-    const int SplitCollarFrozenScopeLimit = 64;
 
     string PatternCoasterHistoricText() =>
         CadTexts.Format("PatternCoaster.Frozen.Banner",

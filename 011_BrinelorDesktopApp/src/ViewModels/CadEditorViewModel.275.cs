@@ -16,8 +16,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly CadDesignSession _session;
-    private TemplateEditSession<CadPartSetTemplateInstance> _pcoEdit;
 
     private DeskPlateItemCardViewModel PatternCoasterFrozenItemCard(
         CadDocument document,

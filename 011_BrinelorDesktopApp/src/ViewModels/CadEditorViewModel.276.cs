@@ -46,16 +46,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         string Device,
         string Timestamp,
         string Action);
-
-    private readonly CadDesignSession _session;
     private (string Key, IReadOnlyDictionary<Guid, PatternCoasterOutputFit> Fits)? _cadOutputPatternCoasterFits;
-    private static readonly string[] PatternCoasterOutputLineKeys =
-    [
-        "PatternCoaster.Output.StatusMessage",
-        "PatternCoaster.Output.IssueMore",
-        "PatternCoaster.Output.Issue"
-    ];
-    private CadReferenceWorkspaceOption? _currentSlicingTarget;
 
     // Plate's own words for the output panel. Role name and rule version come
     // from the plate as-is.

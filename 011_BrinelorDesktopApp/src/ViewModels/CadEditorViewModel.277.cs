@@ -18,16 +18,8 @@ namespace Brinelor.Desktop.App.ViewModels;
 /// <summary>デスクトップのCADエディタ（Kernel / CAD-AI P2）。</summary>
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly CadDesignSession _session;
-
-    private TemplateEditSession<CadPartSetTemplateInstance>? _pcoEdit;
-    private TemplateSettingsViewModel? _pcoPanel;
     private CadPartSetTemplateInstance? _pcoResult;
     private string? _pcoBlocked;
-    private (CadPartSetTemplateInstance Instance, CadDocument Document, TemplateBuildTicket Ticket,
-        IReadOnlyDictionary<string, TemplateParameterValue> Held)? _pcoAwait;
-    private (long Revision, string Name)? _pcoImport;
-    private (long Revision, string Key)? _pcoAdopt;
     // 選択中のリージョン。null は部品全体（外形・注釈・スロット位置）。
     private string? _pcoRegion;
 

@@ -19,12 +19,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private TemplateEditSession<CadPartSetTemplateInstance>? _pcoEdit;
-    private (string Id, Func<string> Phrase, IReadOnlyList<string> Args)? _pcoFailure;
-    private (CadPartSetTemplateInstance Shown, CadDocument Document, TemplateBuildTicket Ticket,
-        IReadOnlyDictionary<string, TemplateParameterValue> Values)? _pcoAwait;
-    private (long Job, string Name)? _pcoImport;
-    private (PpNoticeKind Kind, Func<string> Phrase)? _pcoImportNote;
 
     private DeskPlateNotice? PatternCoasterSourceNotice(
         PatternCoasterModel? current, bool pending,

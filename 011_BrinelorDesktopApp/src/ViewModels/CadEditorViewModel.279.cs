@@ -13,8 +13,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 public sealed partial class CadEditorViewModel : ObservableObject
 {
     private DeskPlateProgress _pcoPathProgress;
-    private int _pcoProgress;
-    private const double SplitCollarAxisRotationTolerance = 1e-09;
 
     private static string CstRange(double lo, double hi)
     {

@@ -15,15 +15,8 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private TorviNia.Core.Templates.TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? _brhEdit;
-    private TemplateSettingsViewModel? _brhPanel;
-    private TorviNia.Core.Templates.CadPartSetTemplateInstance? _brhResult;
-    private string? _brhBlocked;
     private Brinelor.Desktop.Cad.BearingHousingLockBlock? _brhLockBlock;
-    private Func<string>? _brhNote;
-    private (string Field, Func<string> Text, IReadOnlyList<string> Items)? _brhFailure;
     private (Brinelor.Desktop.Cad.BearingHousingCandidate, TorviNia.Core.Templates.TemplateBuildTicket, IReadOnlyDictionary<string, TorviNia.Core.Templates.TemplateParameterValue>)? _brhAwait;
-    private string? _brhRegion;
 
     private void RefreshBearingHousingPanel()
     {

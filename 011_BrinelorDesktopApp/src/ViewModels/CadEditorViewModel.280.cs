@@ -26,11 +26,8 @@ namespace Brinelor.Desktop.App.ViewModels;
 /// Pattern Coaster の検証行・断面行・注記・断面名を組み立てる。</summary>
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private TemplateEditSession<CadPartSetTemplateInstance>? _pcoEdit;
     private string? _pcoWarmKey;
     private int _pcoProgress;
-    private const double SplitCollarAxisRotationTolerance = 1e-9;
-    private const double Stencil2DBridgeWidthStep = 0.1;
 
     private void RefreshPatternCoasterCheckBlocks(
         TemplateSettingsViewModel vm,

@@ -14,11 +14,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly CadDesignSession _session;
-
-    private TemplateEditSession<CadPartSetTemplateInstance>? _pcoEdit;
-
-    private TemplateSettingsViewModel? _pcoPanel;
 
     // Serial and file name of the running SVG import.
     private (long Serial, string Name)? _pcoImport;
@@ -33,9 +28,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
 
     // Notice of the last attempt, shown beside the action.
     private (PpNoticeKind Type, Func<string> Text)? _pcoImportNote;
-
-    // Caches translated argument pieces per language.
-    private static readonly ConcurrentDictionary<(string Language, string Piece), (string? Text, bool Resolved)> PatternCoasterArgumentCache = new();
 
     // Detects Han/Kana characters using pre-parsed regular expressions to avoid repeated construction.
     private static readonly Regex PatternCoasterHan = new(@"\p{IsCJKUnifiedIdeographs}", RegexOptions.Compiled);

@@ -33,16 +33,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
 {
     private TemplateSettingsViewModel? _pcoPanel;
 
-    private static readonly Lazy<Dictionary<string, string>> PatternCoasterFixedFragments;
-
-    private static readonly ConcurrentDictionary<string, Regex> PatternCoasterPhrasePatterns = new();
-
-    private static readonly Lazy<(string, string)[]> PatternCoasterSubPhrases;
-
-    private static readonly Lazy<(string, string)[]> PatternCoasterEmbeddedSentences;
-
-    private static readonly Lazy<string> PatternCoasterPairSeparator;
-
     /// <summary>
     /// 论据的一片。定长片由内置词汇登记给出 key；不定长片在这里直接拼装，拼装出来的词都登记在 Strings.xlf。
     /// </summary>
@@ -283,13 +273,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
     /// A group name that is not in the table maps to the "use" key.
     /// </summary>
     internal static string PatternCoasterConditionGroupKey(string group) => "PatternCoaster.Evidence.Group." + (PatternCoasterConditionGroups.TryGetValue(group, out var name) ? name : "use");
-
-    private static readonly IReadOnlyDictionary<string, string> PatternCoasterConditionGroups = new Dictionary<string, string>
-    {
-        ["选择"] = "choice",
-        ["几何"] = "geo",
-        ["校验"] = "verify",
-    };
 
     /// <summary>论据片本身就是词表登记词（如「夹具背面」）时，拼分隔句之前先取整译。</summary>
     private static string? PatternCoasterFragmentKey (string piece)
@@ -616,7 +599,4 @@ public sealed partial class CadEditorViewModel : ObservableObject
         }
         return string.Join(UiTexts["PatternCoaster.Arg.ClauseSeparator"], parts);
     }
-
-    private static string PatternCoasterRuleName (int? rule)
-        => rule is { } value ? UiTexts.Format("PatternCoaster.Evidence.RuleName", value) : UiTexts["PatternCoaster.Evidence.RuleMissing"];
 }

@@ -39,15 +39,11 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private TemplateEditSession<CadPartSetTemplateInstance>? _penEdit;
-    private TemplateSettingsViewModel? _penPanel;
     private global::System.Threading.Tasks.Task? _penStepQueue;
     private bool _penLastStepStructural;
     private bool _penUpdating;
     private string? _penRegion;
-    private string? _penTarget;
     private bool _penSoloCell;
-    private Dictionary<string, TemplateParameterValue>? _penBefore;
 
     // Whether the selected instance's every text slot is backed by a loaded font. One without a
     // face cannot be measured, drawn or turned into letterforms, so the header warns with the

@@ -15,45 +15,18 @@ namespace Brinelor.Desktop.App.ViewModels;
 public sealed partial class CadEditorViewModel
     : ObservableObject
 {
-    private TorviNia.Core.Templates.TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? _penEdit;
-
-    private TemplateSettingsViewModel? _penPanel;
 
     private System.Threading.CancellationTokenSource? _penDelay;
 
-    private System.Threading.Tasks.Task? _penStepQueue;
-
     private long _penHoldSerial;
-
-    private long _penQueueGeneration;
-
-    private bool _penUpdating;
-
-    private bool _penConfirming;
-
-    private long _penConfirmSerial;
 
     private System.Threading.Tasks.Task<string>? _penConfirmTask;
 
     private Func<string>? _penNote;
 
-    private string? _penRegion;
-
     private Dictionary<string, TorviNia.Core.Templates.TemplateParameterValue> _penBefore = [];
 
-    private string _penName = "";
-
     private readonly List<(object Token, string Field, TorviNia.Core.Templates.TemplateParameterValue Before, TorviNia.Core.Templates.TemplateParameterValue Value)> _penQueuedSteps = [];
-
-    private readonly Dictionary<string, string> _penDeferredDrafts = new(StringComparer.Ordinal);
-
-    private string _penLastFieldGroup = "";
-
-    private IDesktopLocalizationService CadTexts { get; }
-
-
-    private bool PenHolderQueueBusy =>
-        !(_penStepQueue?.IsCompleted ?? true);
 
 
     private async Task HandlePenHolderFieldCoreAsync(string field)

@@ -8,9 +8,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    internal const double BearingHousingExplodeGap = 14;
-
-    private const double Stencil2DBridgeWidthStep = 0.1;
 
     private static IDesktopLocalizationService UiTexts { get; } = App.GetRequiredService<IDesktopLocalizationService>();
 

@@ -12,11 +12,6 @@ namespace Brinelor.Desktop.App.ViewModels
 {
 	public sealed partial class CadEditorViewModel : ObservableObject
 	{
-		private TemplateSettingsViewModel? _penPanel;
-
-		private (string Id, Func<string> Cause, IReadOnlyList<string> Actions)? _penFailure;
-
-		internal const string FontCoverCorrection = "font:cover";
 
 		private void RefreshPenHolderIssues(TemplateSettingsViewModel vm, IReadOnlyDictionary<string, TemplateParameterValue> values, PenHolderModel model, TemplateEditSession<CadPartSetTemplateInstance> edit)
 		{

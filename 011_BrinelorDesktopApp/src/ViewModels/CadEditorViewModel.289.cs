@@ -12,11 +12,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private const double SplitCollarAxisRotationTolerance = 1e-9;
-
-    private string? _penRegion;
-
-    private bool _penSoloCell;
 
     // ── Parametric blocks derived from the resolved model ──────────────
 

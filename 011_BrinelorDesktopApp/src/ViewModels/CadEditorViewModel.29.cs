@@ -10,8 +10,6 @@ using TorviNia.Geometry.Templates.BearingHousing;
 namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject {
-	private TorviNia.Core.Templates.TemplateEditSession<CadPartSetTemplateInstance>? _brhEdit;
-	private TemplateSettingsViewModel? _brhPanel;
 	private string? _brhWarmKey;
 
 	internal string BearingHousingIssueField(BearingHousingIssue issue) {

@@ -8,11 +8,8 @@ using TorviNia.Geometry.Templates.PenHolder;
 namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject {
-    private TemplateEditSession<CadPartSetTemplateInstance>? _plqEdit;
-    private TemplateSettingsViewModel? _plqPanel;
     private Task? _plqStepQueue;
     private bool _plqLastStepStructural;
-    private bool _plqUpdating;
     private Dictionary<string, TemplateParameterValue>? _plqPriorInput;
 
     private static CadVector2[][] PenRimThumbnail(string? rim) {

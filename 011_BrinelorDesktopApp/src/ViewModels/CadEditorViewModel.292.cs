@@ -21,13 +21,7 @@ namespace Brinelor.Desktop.App.ViewModels;
 /// <remarks>负责 CAD 设计会话操作的界面绑定、历史指令分发、属性表单同步与状态提示。</remarks>
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly Brinelor.Desktop.Cad.CadDesignSession _session;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _plqEdit;
-    private CadPartSetTemplateInstance? _plqResult;
-    private (PhotoPlaqueResult, IReadOnlyDictionary<string, CadMeshData>, IReadOnlyDictionary<string, CadRigidPose>)? _plqDiagnostic;
-    private (CadPartSetTemplateInstance, CadDocument, TemplateBuildTicket, IReadOnlyDictionary<string, TemplateParameterValue>)? _plqAwait;
     private (Guid, string)? _plqMigrationInFlight;
-    private const double SplitCollarAxisRotationTolerance = 1e-9;
 
     /// <summary>照片挂牌模板的尺寸批注横幅（等待、冲突、预览、已提交、构建中）。</summary>
     private string? PhotoPlaqueDimensionBanner()

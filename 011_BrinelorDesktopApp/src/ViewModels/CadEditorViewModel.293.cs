@@ -21,13 +21,8 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly CadDesignSession _session;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _plqEdit;
-    private TemplateSettingsViewModel? _plqPanel;
     private Func<string>? _plqNote;
-    private (long Serial, string PendingId, string Locator)? _plqImport;
     private long _plqImportSerial;
-    private (PpNoticeKind Kind, Func<string> Text)? _plqImportNote;
     private long _plqImportCommittedSerial;
 
     public async Task ImportPhotoPlaqueImageAsync()

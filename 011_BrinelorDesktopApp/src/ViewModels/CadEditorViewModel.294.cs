@@ -29,7 +29,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly CadDesignSession _session;
 
     /// Latest recorded output for one assembly occurrence.
     internal string? PhotoPlaqueLastOutput(Guid instanceId, Guid itemId)

@@ -14,11 +14,7 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private TemplateEditSession<CadPartSetTemplateInstance>? _plqEdit;
-    private (TemplateEditSession<CadPartSetTemplateInstance> Session, long Stamp, double X, double Y, double Scale)? _plqCrop;
-    private (long Stamp, string Name, string Path)? _plqImport;
     private (PpNoticeKind Kind, Func<string> Text)? _plqImportNote;
-    private (long Stamp, string Name)? _plqImportWait;
     private (PpNoticeKind Kind, Func<string> Text)? _plqWaitNote;
 
     private string PhotoPlaqueFixLabel(PhotoPlaqueFix fix)

@@ -13,7 +13,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 public sealed partial class CadEditorViewModel : ObservableObject
 {
 private DeskPlateProgress? _plqPathProgress;
-private int _plqProgress;
 
 /// <summary>
 /// Rebuilds the four mounting read-outs (fit, path, support, refs) from source; when source is null

@@ -27,12 +27,7 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private TorviNia.Core.Templates.TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? _plqEdit;
     private string? _plqWarmKey;
-    private int _plqProgress;
-
-    private const double SplitCollarAxisRotationTolerance = 1e-9;
-    private const double Stencil2DBridgeWidthStep = 0.1;
 
     private void RefreshPhotoPlaqueCheckBlocks(
         TemplateSettingsViewModel vm,

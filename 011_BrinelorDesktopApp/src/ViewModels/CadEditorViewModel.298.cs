@@ -49,12 +49,6 @@ public sealed partial class CadEditorViewModel
     /// The view modes the photo plaque editor can show.
     /// </summary>
     public static System.Collections.Generic.IReadOnlyList<string> PhotoPlaqueViewModes { get; } = new[] { "use", "path", "print", "section" };
-
-    private readonly CadDesignSession _session;
-    // In-place edit of a photo plaque.
-    private TemplateEditSession<CadPartSetTemplateInstance>? _plqEdit;
-    private TemplateSettingsViewModel? _plqPanel;
-    private CadPartSetTemplateInstance? _plqResult;
     // A model proved from a throw-away audit; when set, the viewport shows it in place of
     // the saved instance's model.
     private (PhotoPlaqueResult Model, IReadOnlyDictionary<string, CadMeshData> Mesh, IReadOnlyDictionary<string, CadRigidPose> Poses)? _plqDiagnostic;
@@ -66,7 +60,6 @@ public sealed partial class CadEditorViewModel
     // The backlight picture as actually drawn, cached against the model it was read from.
     private (PhotoPlaqueResult Model, IImage? Image, bool Translucent)? _plqBacklight;
     private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, System.Text.RegularExpressions.Regex> PhotoPlaquePhrasePatterns = new(StringComparer.Ordinal);
-    private int _plqProgress;
     private bool _plqTranslucent;
     private string? _plqRegion;
 
@@ -311,11 +304,6 @@ public sealed partial class CadEditorViewModel
                 PhotoPlaqueRuleName(evidence.CheckRule)));
         }
         return string.Join(UiTexts["PhotoPlaque.Arg.ClauseSeparator"], parts);
-    }
-
-    private static string PhotoPlaqueRuleName(int? rule)
-    {
-        return rule is int r ? UiTexts.Format("PhotoPlaque.Evidence.RuleName", r) : UiTexts["PhotoPlaque.Evidence.RuleMissing"];
     }
 
     // A record token as the reader should see it: the parameter's own wording where there is

@@ -12,13 +12,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private TemplateEditSession<CadPartSetTemplateInstance>? _plqEdit;
-    private TemplateSettingsViewModel? _plqPanel;
-    private CadPartSetTemplateInstance? _plqResult;
-    private (PhotoPlaqueResult Model, IReadOnlyDictionary<string, CadMeshData> Outputs,
-        IReadOnlyDictionary<string, CadRigidPose> Frames)? _plqDiagnostic;
-    private int _plqProgress;
-    private bool _plqTranslucent;
     private void RefreshPhotoPlaqueObservation()
     {
         var panel = _plqPanel;

@@ -17,32 +17,8 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly CadDesignSession _session;
-    internal const string PictureFrameOutputsKey = "f25.outputs";
-    private static readonly string[] PictureFrameOutputLineKeys =
-    [
-        "PictureFrame.LookState.Accepted",
-        "PictureFrame.LookState.Building",
-        "PictureFrame.LookState.Attention"
-    ];
 
     private (string Key, IReadOnlyDictionary<Guid, PictureFrameOutputFit> Fits)? _cadOutputPictureFrameFits;
-
-    private CadReferenceWorkspaceOption? _currentSlicingTarget;
-
-    public Guid ProjectId { get; }
-
-    private static IDesktopLocalizationService UiTexts => BrinelorDesktopLocalization.Get(DesktopLocalizationDomains.Ui);
-    private IDesktopLocalizationService CadTexts => BrinelorDesktopLocalization.Get(Domain);
-    /// <summary>
-    /// Sending several pieces at once counts as an assembly, and that changes both the fit key and
-    /// whether the recommended-pose status is shown.
-    /// </summary>
-    private DesktopItemOutputUse ItemOutputUse => CadSelection.IsMultiSelection || SelectedPieces.Count > 1
-        ? DesktopItemOutputUse.Assembly
-        : DesktopItemOutputUse.Single;
-
-    public CadItemPoseChoice? SelectedCadItemPoseSource { get; set; }
 
     /// <summary>
     /// Each missing dimension of the slicing target falls back to its own default, so a target that
@@ -54,8 +30,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
             _currentSlicingTarget.Width ?? BuildVolume.Default.Width,
             _currentSlicingTarget.Depth ?? BuildVolume.Default.Depth,
             _currentSlicingTarget.Height ?? BuildVolume.Default.Height);
-
-    public bool UseRecommendedPrintPose { get; set; } = true;
 
     private string PictureFrameOutputStatusLine(CadDocument document, PictureFrameStatus status, Guid itemId)
     {

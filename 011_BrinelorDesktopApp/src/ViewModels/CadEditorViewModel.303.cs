@@ -17,20 +17,11 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-  private readonly CadDesignSession _session;
-
-  TemplateEditSession<CadPartSetTemplateInstance>? _pfrEdit;
-  TemplateSettingsViewModel? _pfrPanel;
-  CadPartSetTemplateInstance? _pfrResult;
   string? _pfrBlocked;
-  (CadPartSetTemplateInstance Shown, CadDocument Document,
-    TemplateBuildTicket Ticket,
-    IReadOnlyDictionary<string, TemplateParameterValue> Values)? _pfrAwait;
   internal const string PictureFrameOutputsKey = "f25.outputs";
   // The payload has a 64 KiB project budget, less 8 KiB of headroom.
   const long PictureFrameOutputsBudget =
     64L * 1024 - 8L * 1024;
-  string? _pfrRegion;
 
   JsonElement? PictureFrameOutputsPayload(
     Dictionary<Guid, List<PictureFrameOutputRecord>> records)

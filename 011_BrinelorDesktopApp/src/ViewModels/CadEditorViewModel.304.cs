@@ -13,7 +13,6 @@ using TorviNia.Geometry.Templates.PictureFrame;
 namespace Brinelor.Desktop.App.ViewModels;
 public sealed partial class CadEditorViewModel : ObservableObject{
 private (string field,Func<string> lines,IReadOnlyList<string> sorted)?_pfrFailure;
-private const double SplitCollarAxisRotationTolerance=1e-9;
 private void RefreshPictureFrameIssues(TemplateSettingsViewModel vm,IReadOnlyDictionary<string,TemplateParameterValue> values,
  PictureFrameModel? model,bool pending,TemplateEditSession<CadPartSetTemplateInstance> edit){
     // This turns a fix action into one id segment. For example, "a:b=1;c" becomes "a-b-1-c".

@@ -16,11 +16,7 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    // Picture-frame template editing: the edit session, the path progress selector and the
-    // selected path step.
-    private TemplateEditSession<CadPartSetTemplateInstance>? _pfrEdit;
     private DeskPlateProgress? _pfrPathProgress;
-    private int _pfrProgress;
 
     // Fills the mount-related readout blocks: backing, fastening, desk, wall, photo and path.
     private void RefreshPictureFrameMountBlocks(TemplateSettingsViewModel vm, IReadOnlyDictionary<string, TemplateParameterValue> values,

@@ -21,28 +21,10 @@ namespace Brinelor.Desktop.App.ViewModels
 {
     public sealed partial class CadEditorViewModel : ObservableObject
     {
-        private TemplateSettingsViewModel _pfrPanel;
-
-        /// <summary>Resolved arguments, keyed by interface language and argument text.</summary>
-        static readonly ConcurrentDictionary<(string Language, string Piece), (string Value, bool Ok)> PictureFrameArgumentCache = new();
-
-        static readonly IReadOnlyDictionary<string, string> PictureFrameConditionGroups;
-
-        static readonly Lazy<Dictionary<string, string>> PictureFrameFixedFragments;
-
-        /// <summary>^…(.+?)…$ — one pattern per catalogued phrase. Cached, because the phrases are a
-        /// fixed catalogue.</summary>
-        static readonly ConcurrentDictionary<string, Regex> PictureFramePhrasePatterns = new();
-
-        static readonly Lazy<(string Key, string Phrase)[]> PictureFrameSubPhrases;
-
-        static readonly Lazy<(string Code, string Sentence)[]> PictureFrameEmbeddedSentences;
 
         static readonly Regex PictureFrameHan = new(@"\p{Han}", RegexOptions.CultureInvariant | RegexOptions.Compiled);
 
         static readonly Regex PictureFrameKana = new(@"[\p{IsHiragana}\p{IsKatakana}]", RegexOptions.CultureInvariant | RegexOptions.Compiled);
-
-        static readonly Lazy<string> PictureFramePairSeparator;
 
         /// <summary>The catalogue key for a translatable argument.</summary>
         internal static string PictureFrameArgKey(string fragment) => "PictureFrame.Arg." + fragment;

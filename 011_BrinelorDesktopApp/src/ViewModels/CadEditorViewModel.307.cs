@@ -19,12 +19,8 @@ using Brinelor.Desktop.Workspace;
 namespace Brinelor.Desktop.App.ViewModels;
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    TorviNia.Core.Templates.TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? _pfrEdit;
-    TemplateSettingsViewModel? _pfrPanel;
     TorviNia.Core.Templates.CadPartSetTemplateInstance? _pfrResult;
     (PictureFrameModel Model, IReadOnlyDictionary<string, TorviNia.Core.Models.CadMeshData> Meshes, IReadOnlyDictionary<string, TorviNia.Core.Models.CadRigidPose> Poses)? _pfrDiagnostic;
-    int _pfrProgress;
-    private bool _pfrTranslucent;
     void RefreshPictureFrameObservation()
         {
         if (_pfrPanel is null || _pfrEdit is null)

@@ -40,33 +40,14 @@ using MeshData = TorviNia.Core.Models.CadMeshData;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly CadDesignSession _session;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _pclEdit;
-    private TemplateSettingsViewModel? _pclPanel;
-    private CadPartSetTemplateInstance? _pclResult;
     private CadDocument? _pclCandidate;
     private TemplateBuildTicket? _pclTicket;
     private CancellationTokenSource? _pclDelay;
-    private Task? _pclStepQueue;
-    private bool _pclLastStepStructural;
-    private long _pclQueueGeneration;
-    private bool _pclUpdating;
     private bool _pclCommitting;
-    private long _pclFinishRequest;
     private CadDocument? _pclObservedDocument;
     private string? _pclBlocked;
     private (string Message, Func<string> Detail, IReadOnlyList<string> Fields)? _pclFailure;
-    private Dictionary<string, TemplateParameterValue>? _pclPriorInput;
     private Func<string>? _pclMembersNote;
-    private (
-        PlantClipModel Model,
-        IReadOnlyDictionary<string, CadMeshData> Meshes,
-        IReadOnlyDictionary<string, CadRigidPose> Poses)? _pclDiagnostic;
-    private (
-        CadPartSetTemplateInstance Instance,
-        CadDocument Source,
-        TemplateBuildTicket Ticket,
-        IReadOnlyDictionary<string, TemplateParameterValue> Values)? _pclAwait;
 
     // A change that cannot change the body or any outlet still replays through the host only while
     // the parameter set is unchanged; adding or retiring a parameter means the new answers must be

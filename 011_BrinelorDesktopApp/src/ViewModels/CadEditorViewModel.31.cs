@@ -76,21 +76,14 @@ public sealed partial class CadEditorViewModel : ObservableObject
     internal readonly record struct BearingHousingBar(
         int Row, int Index, int Layer, double T0, double T1,
         TorviNia.Geometry.Templates.BearingHousing.BearingHousingPathClass Class, bool Narrow);
-
-    private TemplateSettingsViewModel? _brhPanel;
-    private TorviNia.Core.Templates.TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? _brhEdit;
     private TorviNia.Geometry.Templates.BearingHousing.BearingHousingEvaluation? _brhBlockSource;
     private DeskPlateNotice? _brhBlockNotice;
-    private int _brhProgress;
     private DeskPlateProgress? _brhPathProgress;
-    internal static readonly Lazy<IReadOnlyDictionary<string, string>> BearingHousingPhraseTable;
     /// <summary>
     /// Track width passed to NarrowRuns to decide which runs are too short to see. The same value
     /// is used in the figure and in the text.
     /// </summary>
     internal const double BookmarkTrackPixels = 216;
-    private readonly CadDesignSession _session;
-    private const double SplitCollarAxisRotationTolerance = 1e-9;
 
     /// <summary>
     /// Builds the process-device block: the chosen device, one chip per available

@@ -11,13 +11,6 @@ using System.Text.Json;
 namespace Brinelor.Desktop.App.ViewModels;
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly CadDesignSession _session;
-
-    private TorviNia.Core.Templates.TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>?
-        _pclEdit;
-
-    internal const string PlantClipOutputsKey = "f23.outputs";
-    private CadReferenceWorkspaceOption? _currentSlicingTarget;
 
     private async Task ConfirmPlantClipIdentityFromCardAsync(CadPartSetTemplateInstance instance)
     {

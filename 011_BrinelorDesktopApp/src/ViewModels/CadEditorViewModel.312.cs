@@ -8,7 +8,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private const double SplitCollarAxisRotationTolerance = 1e-9;
 
         /// <summary>
         /// Rebuilds the style note, main, body, closure and slot blocks in that order; `notices`

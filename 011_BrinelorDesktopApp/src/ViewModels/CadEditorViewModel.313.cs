@@ -46,8 +46,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private TemplateEditSession<CadPartSetTemplateInstance>? _pclEdit;
-    private int _pclProgress;
 
     private void RefreshPlantClipMountBlocks(TemplateSettingsViewModel vm,
         IReadOnlyDictionary<string, TemplateParameterValue> values, PlantClipModel? current,

@@ -26,9 +26,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private const double EmbossTool2DSeamMargin = 0.12;
-    private const double SplitCollarAxisRotationTolerance = 1e-09;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _pclEdit;
     private TemplateSettingsViewModel? _pclPanel;
     private string? _pclStyleWarmKey;
     private string? _pclWarmKey;

@@ -36,38 +36,15 @@ namespace Brinelor.Desktop.App.ViewModels
 {
     public sealed partial class CadEditorViewModel : ObservableObject
     {
-        private static IDesktopLocalizationService UiTexts { get; } = DesktopLocalizationServices.Shared;
-        private IDesktopLocalizationService CadTexts { get; } = DesktopLocalizationServices.Shared;
-        private readonly CadDesignSession _session;
-        private TemplateEditSession<CadPartSetTemplateInstance>? _pclEdit;
-        private TemplateSettingsViewModel? _pclPanel;
-        private CadPartSetTemplateInstance? _pclResult;
-        private (PlantClipModel Model, IReadOnlyDictionary<string, CadMeshData> Meshes, IReadOnlyDictionary<string, CadRigidPose> Poses)? _pclDiagnostic;
         /// <summary>
         /// This is the distance the closure is moved along the clip's Y in the explode view.
         /// </summary>
         internal const double BearingHousingExplodeGap = 14;
-        public static IReadOnlyList<string> PlantClipViewModes { get; } = ["assembly", "body", "closure", "section", "path", "explode", "bare", "print"];
-        public string PlantClipViewMode => _pclViewMode;
-        public int PlantClipProgress => _pclProgress;
-        public int PlantClipReferenceLevel => _pclReference;
-        public bool IsPlantClipReferenceShown => _pclReference > 0;
-        public bool IsPlantClipTranslucent => _pclTranslucent;
-        public string PlantClipSection => _pclSection;
-        public string? PlantClipRegion => _pclRegion;
-        public bool ShowViewportDimensions { get; set; }
-        private int _pclProgress;
-        private bool _pclTranslucent;
-        private string? _pclRegion;
-        private Dictionary<string, Guid> _pclItemIds = new();
-        private string _pclViewMode = "assembly";
         /// <summary>
         /// Level 0 hides the reference, 1 shows it strong and 2 shows it faint. It starts at 2,
         /// which is shown.
         /// </summary>
         private int _pclReference = 2;
-        private string _pclSection = "band";
-        private readonly Dictionary<string, CadMeshData> _pclSectionCache = new();
 
         private void LocatePlantClipRegionAt(Guid objectId, WorkspacePoint3 hit)
         {

@@ -3,13 +3,11 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel
 {
-    private TorviNia.Core.Templates.TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? _pclEdit;
     private (
         TorviNia.Geometry.Templates.PlantClip.PlantClipModel Model,
         IReadOnlyDictionary<string, TorviNia.Core.Models.CadMeshData> Preview,
         IReadOnlyDictionary<string, TorviNia.Core.Models.CadRigidPose> Poses)? _pclDiagnostic;
     private bool _pclTranslucent;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _plnEdit;
     private TemplateSettingsViewModel? _plnPanel;
     private Task? _plnStepQueue;
     private bool _plnLastStepStructural;

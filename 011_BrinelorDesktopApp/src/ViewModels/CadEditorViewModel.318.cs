@@ -30,44 +30,8 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 /// <summary>The CAD design tab: each opened template kind has its own edit session.</summary>
 public sealed partial class CadEditorViewModel : ObservableObject {
-    TemplateEditSession<CadPartSetTemplateInstance>? _bgcEdit;
-    TemplateEditSession<CadPartSetTemplateInstance>? _clipEdit;
-    TemplateEditSession<CadPartSetTemplateInstance>? _windEdit;
-    readonly CadDesignSession _session;
-    TemplateEditSession<CadPartSetTemplateInstance>? _deskEdit;
-    TemplateEditSession<CadPartSetTemplateInstance>? _trayEdit;
-    TemplateEditSession<CadPartSetTemplateInstance>? _standEdit;
-    TemplateEditSession<CadPartSetTemplateInstance>? _doorEdit;
-    TemplateEditSession<CadPartSetTemplateInstance>? _ffgEdit;
-    TemplateEditSession<CadPartSetTemplateInstance>? _hphEdit;
-    TemplateEditSession<CadPartSetTemplateInstance>? _hpdEdit;
-    TemplateEditSession<CadPartSetTemplateInstance>? _kplEdit;
-    TemplateEditSession<CadPartSetTemplateInstance>? _lidEdit;
-    TemplateEditSession<CadPartSetTemplateInstance>? _lhkEdit;
-    TemplateEditSession<CadTemplateInstance>? _nameplateEdit;
-    TemplateEditSession<CadPartSetTemplateInstance>? _pcoEdit;
-    TemplateEditSession<CadPartSetTemplateInstance>? _penEdit;
-    TemplateEditSession<CadPartSetTemplateInstance>? _plqEdit;
-    TemplateEditSession<CadPartSetTemplateInstance>? _pfrEdit;
-    TemplateEditSession<CadPartSetTemplateInstance>? _pclEdit;
-    TemplateEditSession<CadPartSetTemplateInstance>? _plnEdit;
-    TemplateSettingsViewModel? _plnPanel;
-    CadPartSetTemplateInstance? _plnResult;
-    /// <summary>The fixes found for one parameter key; fixes found for a different
-    /// key are never shown.</summary>
-    (string Key, IReadOnlyList<PlanterFix> Fixes)? _plnFixes;
     (PlanterModel? Source, IReadOnlyDictionary<string, CadMeshData>? Meshes, IReadOnlyDictionary<string, CadRigidPose>? Poses)? _plnDiagnostic;
-    (CadPartSetTemplateInstance Base, CadDocument Document, TemplateBuildTicket Ticket, IReadOnlyDictionary<string, TemplateParameterValue> Values)? _plnAwait;
     System.Threading.CancellationTokenSource? _plnFixCancel;
-    string? _plnFixKey;
-    TemplateEditSession<CadPartSetTemplateInstance>? _pltEdit;
-    TemplateEditSession<CadPartSetTemplateInstance>? _shwEdit;
-    TemplateEditSession<CadPartSetTemplateInstance>? _sdhEdit;
-    TemplateEditSession<CadPartSetTemplateInstance>? _srkEdit;
-    TemplateEditSession<CadPartSetTemplateInstance>? _boxEdit;
-    TemplateEditSession<CadPartSetTemplateInstance>? _labelEdit;
-    TemplateEditSession<CadPartSetTemplateInstance>? _tbrEdit;
-    TemplateEditSession<CadPartSetTemplateInstance>? _tcapEdit;
 
     async Task FindPlanterFixesAsync(TemplateSettingsViewModel vm, Dictionary<string, TemplateParameterValue> values,
         PlanterModel model, string key, PlanterDevice device, System.Threading.CancellationToken token) {

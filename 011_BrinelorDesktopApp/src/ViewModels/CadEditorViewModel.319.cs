@@ -34,14 +34,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly CadDesignSession _session;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _plnEdit;
-    private TemplateSettingsViewModel? _plnPanel;
-    private (CadPartSetTemplateInstance Owner, CadDocument Result, TemplateBuildTicket Ticket,
-        IReadOnlyDictionary<string, TemplateParameterValue> Values)? _plnAwait;
-    /// <summary>One gate probe per frozen mesh object.</summary>
-    private static readonly ConditionalWeakTable<CadMeshData, StrongBox<bool>> PlanterFrozenMeshGate = new();
-    private const int SplitCollarFrozenScopeLimit = 64;
 
     private string? PlanterFreezeBlock(CadPartSetTemplateInstance instance)
     {

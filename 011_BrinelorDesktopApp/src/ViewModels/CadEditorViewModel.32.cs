@@ -67,56 +67,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private TorviNia.Core.Templates.TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? _brhEdit;
-    private TemplateSettingsViewModel? _brhPanel;
-
-    /// <summary>
-    /// Maps resource keys to the Chinese template text from the geometry layer. It serves as the
-    /// last-resort fallback in `BrhT` and as the source of pattern text. Entries with a null
-    /// template are left out, so a lookup on them falls through to the key itself.
-    /// </summary>
-    internal static readonly Lazy<IReadOnlyDictionary<string, string>> BearingHousingPhraseTable = new(() =>
-    {
-        var table = new Dictionary<string, string>(StringComparer.Ordinal);
-        void Add(string resourceKey, string? chinese) { if (chinese is not null) { table[resourceKey] = chinese; } }
-        foreach (var entry in TorviNia.Geometry.Templates.BearingHousing.BearingHousingStatusBuilder.WallMessageEntries)
-        {
-            Add(entry.Key, entry.Template);
-        }
-
-        foreach (var entry in TorviNia.Geometry.Templates.BearingHousing.BearingHousingContactReport.ContactConclusions)
-        {
-            Add(entry.Key, entry.Template);
-        }
-
-        return table;
-    });
-
-    /// <summary>
-    /// Maps exact construct names and words to their resource keys, for whole-piece lookup in
-    /// `BearingHousingArgument`. A word sharing a construct's name overwrites the construct entry,
-    /// because words are added second.
-    /// </summary>
-    private static readonly Lazy<Dictionary<string, string>> BearingHousingPhraseIndex = new(() =>
-    {
-        var table = new Dictionary<string, string>(StringComparer.Ordinal);
-        foreach (var construct in TorviNia.Geometry.Templates.BearingHousing.BearingHousingScadEvaluator.ConstructNames)
-        {
-            table[construct] = "Design.BearingHousing.Message.Construct." + construct;
-        }
-
-        foreach (var word in TorviNia.Geometry.Templates.BearingHousing.BearingHousingTextTranslator.Words)
-        {
-            table[word.Key] = "Design.BearingHousing.Message.Word." + word.Key;
-        }
-
-        return table;
-    });
-
-    private static readonly Lazy<(string[] Literals, int[] Slots, string Key, int Count, string Anchor)[]>
-        BearingHousingPatternIndex;
-
-    private const double SplitCollarAxisRotationTolerance = 1e-09;
 
     /// <summary>
     /// Collects the 2D regions cut by `plane`: first the printed members, then the bearing, then

@@ -20,10 +20,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly CadDesignSession _session;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _plnEdit;
-    internal const string PlanterOutputsKey = "f22.outputs";
-    private CadReferenceWorkspaceOption? _currentSlicingTarget;
 
     private async Task RunPlanterActionAsync(string action, CadPartSetTemplateInstance instance, Guid itemId)
     {

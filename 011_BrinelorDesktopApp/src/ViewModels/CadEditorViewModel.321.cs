@@ -16,7 +16,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly CadDesignSession _session;
     internal const string PlanterOutputsKey = "f22.outputs";
 
     private void RecordPlanterOutputs(

@@ -12,30 +12,11 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private TemplateEditSession<CadPartSetTemplateInstance>? _plnEdit;
-    private TemplateSettingsViewModel? _plnPanel;
-    private CadPartSetTemplateInstance? _plnResult;
     private string? _plnBlocked;
     private (string Action, Func<string> Reason, IReadOnlyList<string> Subject)? _plnFailure;
     private (CadPartSetTemplateInstance Shown, CadDocument Document, TemplateBuildTicket Ticket,
         IReadOnlyDictionary<string, TemplateParameterValue> Values)? _plnAwait;
     private string _plnRegion = PlanterTemplateDefinition.TrayId;
-    private string? _plnFocusRole;
-    private string _plnName = "";
-    private readonly DeskPlateSuiteHeaderViewModel _plnHeader = new();
-
-    /// <summary>
-    /// Wires this sandbox's header and fields to the active interface language. It throws when the host omitted that
-    /// contract and falls back silently when the bridge has no catalog text yet.
-    /// </summary>
-    private IDesktopLocalizationService CadTexts { get; }
-    // sections: source, selection, shape, drain, check, summary, evidence footer
-    /// <summary>
-    /// Divides the work by the user's ordinary path: choose S01/S04, change dimensions and drain, check the printed
-    /// bodies, and finally write the reviewable CAD record. Low-frequency source, record, and constitution facts are
-    /// folded; section evidence becomes primary only after that section is tested against a governed revision.
-    /// </summary>
-    public TemplateSettingsViewModel TemplateSettings { get; set; }
     /// <summary>
     /// Publishes S03 through the existing template host by reusing its single settings panel and template phase. Body,
     /// section, responses, dimensions, and solid stay in their own area, so every editor agrees on one revision.

@@ -25,13 +25,7 @@ namespace Brinelor.Desktop.App.ViewModels;
 public sealed partial class CadEditorViewModel : ObservableObject
 {
     #region
-
-    private TemplateEditSession<CadPartSetTemplateInstance> _plnEdit;
-
-    private TemplateSettingsViewModel _plnPanel;
     private string _plnStyleWarmKey;
-
-    private string _plnWarmKey;
 
     /// <summary>
     /// Starts at 50 and is changed by SetPlanterProgress. It is shown as the current path position

@@ -22,24 +22,9 @@ namespace Brinelor.Desktop.App.ViewModels
 {
     public sealed partial class CadEditorViewModel : ObservableObject
     {
-        private const double EmbossTool2DSeamMargin = 0.12;
-
-        private TorviNia.Core.Templates.TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? _plnEdit;
-        private TemplateSettingsViewModel? _plnPanel;
         private string? _plnWarmKey;
-        private static readonly IReadOnlyDictionary<string, string> PlanterConditionGroups = new Dictionary<string, string>
-        {
-            ["lift"] = "ready", ["inner"] = "ready", ["vent"] = "use", ["d.vent"] = "use",
-            ["amount"] = "use", ["path"] = "use", ["sealing"] = "use", ["moisture"] = "use", ["d.o"] = "shape"
-        };
         private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, System.Text.RegularExpressions.Regex> PlanterPhrasePatterns = new();
-        /// <summary>
-        /// Longest English first, so a more specific pattern is tried before a shorter one that
-        /// could also match.
-        /// </summary>
-        private static readonly System.Lazy<(string Key, string English)[]> PlanterSubPhrases = new(() => TorviNia.Core.Templates.PlanterParameterResolver.Phrases.Select(pair => (Key: pair.Key, English: pair.Value)).Where(pair => TorviNia.Core.Templates.PlanterParameterResolver.IsCjkTitleKey(pair.Key)).OrderByDescending(pair => pair.English.Length).ToArray());
         private static readonly System.Text.RegularExpressions.Regex PlanterHan = new(@"\p{IsCJKUnifiedIdeographs}", System.Text.RegularExpressions.RegexOptions.Compiled | System.Text.RegularExpressions.RegexOptions.CultureInvariant, System.TimeSpan.FromMilliseconds(200));
-        private const double SplitCollarAxisRotationTolerance = 1e-9;
 
         private async System.Threading.Tasks.Task WarmPlanterAsync(TorviNia.Core.Templates.CadPartSetTemplateInstance instance, PlanterDevice device, string key)
         {

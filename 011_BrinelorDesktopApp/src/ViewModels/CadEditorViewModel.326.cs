@@ -17,17 +17,8 @@ namespace Brinelor.Desktop.App.ViewModels;
 /// <summary>Workspace-backed editor for the local complete-template authoring flows.</summary>
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private TemplateEditSession<CadPartSetTemplateInstance>? _plnEdit;
-    private (PlanterModel Model, IReadOnlyDictionary<string, CadMeshData> Meshes,
-        IReadOnlyDictionary<string, CadRigidPose> Poses)? _plnDiagnostic;
-    private int _plnProgress;
-    private bool _plnTranslucent;
-
-    private TemplateEditSession<CadPartSetTemplateInstance>? _pltEdit;
-    private TemplateSettingsViewModel? _pltPanel;
     private Task? _pltStepQueue;
     private bool _pltLastStepStructural;
-    private bool _pltUpdating;
     private Dictionary<string, TemplateParameterValue>? _pltPriorInput;
 
     /// <summary>

@@ -10,37 +10,10 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private TemplateEditSession<CadPartSetTemplateInstance>? _bgcEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _deskEdit;
-    private TemplateEditSession<CadTemplateInstance>? _nameplateEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _trayEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _standEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _hphEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _shwEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _clipEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _kplEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _lhkEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _labelEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _sdhEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _srkEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _tcapEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _tbrEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _penEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _doorEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _boxEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _pltEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _windEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _lidEdit;
-    private readonly CadDesignSession _session;
-    private TemplateSettingsViewModel? _pltPanel;
-    private CadPartSetTemplateInstance? _pltResult;
     private CancellationTokenSource? _pltEvalCancel;
     private string? _pltEvalKey;
     private PlantLabelModel? _pltLastModel;
     private (string Key, IReadOnlyList<PlantLabelFix> Fixes)? _pltFixes;
-    private (PlantLabelModel Model, IReadOnlyDictionary<string, CadMeshData> Meshes, IReadOnlyDictionary<string, CadRigidPose> Poses)? _pltDiagnostic;
-    private (CadPartSetTemplateInstance Instance, CadDocument Document, TemplateBuildTicket Ticket,
-        IReadOnlyDictionary<string, TemplateParameterValue> Values)? _pltAwait;
     private CancellationTokenSource? _pltFixCancel;
     private string? _pltFixKey;
 

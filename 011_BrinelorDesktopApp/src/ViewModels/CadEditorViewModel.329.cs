@@ -58,16 +58,11 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private TorviNia.Core.Templates.TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? _pltEdit;
-    private TemplateSettingsViewModel? _pltPanel;
     private bool _pltUpdating;
     private Func<string>? _pltNote;
     private (TorviNia.Core.Templates.CadPartSetTemplateInstance Candidate, CadDocument Result, TemplateBuildTicket Ticket, IReadOnlyDictionary<string, TemplateParameterValue> Values)? _pltAwait;
-    private DesktopTemplateFontFace? _pltFace;
     private long _pltFontRequest;
     private (Guid Instance, string Token)? _pltMigrationInFlight;
-
-    private const int SplitCollarFrozenScopeLimit = 64;
 
     /// <summary>按当前参数与字体求装置标签的文字输入；结果按文字与字体缓存。</summary>
     private async Task<(TorviNia.Geometry.Templates.PlantLabel.PlantLabelTextInput Input, IReadOnlyDictionary<string, TorviNia.Core.Templates.TemplateTextOutline> Texts)> PlantLabelTextCoreAsync(

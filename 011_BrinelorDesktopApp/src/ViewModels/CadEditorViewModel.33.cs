@@ -15,15 +15,8 @@ namespace Brinelor.Desktop.App.ViewModels;
 /// <summary>The BearingHousing observation state of <see cref="CadEditorViewModel"/>.</summary>
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private TemplateEditSession<CadPartSetTemplateInstance>? _brhEdit;
-    private TemplateSettingsViewModel? _brhPanel;
-    private CadPartSetTemplateInstance? _brhResult;
     private BearingHousingEvaluation? _brhLastEvaluation;
-    private (BearingHousingEvaluation Evaluation, IReadOnlyDictionary<string, CadMeshData> Meshes, IReadOnlyDictionary<string, CadRigidPose> Poses)? _brhDiagnostic;
-    private (BearingHousingCandidate Candidate, TemplateBuildTicket Ticket, IReadOnlyDictionary<string, TemplateParameterValue> Options)? _brhAwait;
-    private int _brhProgress;
     private DeskPlateProgress? _brhBarProgress;
-    private readonly CadDesignSession _session;
     /// <summary>
     /// Maps both every localized text and its English text back to the shared key. Entries whose
     /// key or English text holds a "{0}" placeholder are left out, because they cannot match a
@@ -69,7 +62,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 .Select(pair => (pair.Key, pair.Value)),
         ];
     });
-    private static readonly ConcurrentDictionary<(string Mode, string Text), (string? Translation, int Han)> BearingHousingArgumentMemo = new();
 
     private static (string? Translation, int Han) BearingHousingConvert(string piece)
     {
@@ -642,8 +634,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // released together with the evaluation.
         return BearingHousingPrintCache.GetValue(model, static m => BearingHousingPrintLayoutCore(m));
     }
-
-    private static readonly ConditionalWeakTable<BearingHousingEvaluation, IReadOnlyList<BearingHousingPrintSlot>> BearingHousingPrintCache = new();
 
     private static IReadOnlyList<BearingHousingPrintSlot> BearingHousingPrintLayoutCore(BearingHousingEvaluation m)
     {

@@ -26,11 +26,7 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly CadDesignSession _session;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _pltEdit;
-    private (CadPartSetTemplateInstance Instance, CadDocument Document, TemplateBuildTicket Ticket, IReadOnlyDictionary<string, TemplateParameterValue> DraftValues)? _pltAwait;
     private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<CadMeshData, System.Runtime.CompilerServices.StrongBox<bool>> PlantLabelFrozenMeshGate = new();
-    private const int SplitCollarFrozenScopeLimit = 64;
 
     /// <summary>
     /// Returns the saved size only if the output mesh validates and all three stored measurements

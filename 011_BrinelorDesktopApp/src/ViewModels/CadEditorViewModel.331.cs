@@ -30,8 +30,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly CadDesignSession _session;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _pltEdit;
 
     // The PLT's per-object ledger is a UI/session concern, so it is stored
     // here under its own extension key. It records, per object, what was

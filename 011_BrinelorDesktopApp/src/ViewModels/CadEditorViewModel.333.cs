@@ -14,13 +14,8 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private TemplateEditSession<CadPartSetTemplateInstance>? _pltEdit;
-    private TemplateSettingsViewModel? _pltPanel;
-    private CadPartSetTemplateInstance? _pltResult;
     private string? _pltBlocked;
     private (string Id, Func<string> Message, IReadOnlyList<string> Roles)? _pltFailure;
-    private (CadPartSetTemplateInstance Instance, CadDocument Seed, TemplateBuildTicket Ticket, IReadOnlyDictionary<string, TemplateParameterValue> Next)? _pltAwait;
-    private string? _pltRegion;
 
     /// <summary>
     /// Builds the printer line: bed size rounded to two places, then each output's fit or per-axis

@@ -12,9 +12,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private const double Stencil2DBridgeWidthStep = 0.1;
-
-    private IDesktopLocalizationService CadTexts { get; }
 
 
     private void RefreshPlantLabelShapeBlocks(TemplateSettingsViewModel vm, System.Collections.Generic.IReadOnlyDictionary<string, TorviNia.Core.Templates.TemplateParameterValue> values, TorviNia.Geometry.Templates.PlantLabel.PlantLabelModel current, bool pending, TorviNia.Geometry.Templates.PlantLabel.PlantLabelModel? source, TorviNia.Core.Templates.CadPartSetTemplateInstance shown)

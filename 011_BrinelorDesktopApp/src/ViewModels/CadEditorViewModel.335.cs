@@ -11,8 +11,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel
 {
-    private const double EmbossTool2DSeamMargin = 0.12;
-    private TorviNia.Core.Templates.TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? _pltEdit;
     private TemplateSettingsViewModel? _pltPanel;
     private string? _pltStyleWarmKey;
     private string? _pltWarmKey;
@@ -348,13 +346,6 @@ public sealed partial class CadEditorViewModel
     internal static string PlantLabelConditionGroupKey(string group) =>
         "PlantLabel.Evidence.Group." +
         (PlantLabelConditionGroups.TryGetValue(group, out var key) ? key : "use");
-
-    private static readonly IReadOnlyDictionary<string, string> PlantLabelConditionGroups = new Dictionary<string, string>
-    {
-        ["ins"] = "insert",
-        ["en"] = "ground",
-        ["rew"] = "path"
-    };
 
     /// <summary>Zerlegt an einer Trennung nur außerhalb von Klammern;
     /// unbalanciert → null.</summary>

@@ -37,23 +37,13 @@ public sealed partial class CadEditorViewModel : ObservableObject
 {
     #region 患间
 
-    private readonly CadDesignSession _session;
-
     #endregion
 
     #region 标
-    private TemplateEditSession<CadPartSetTemplateInstance>? _pltEdit;
-    private TemplateSettingsViewModel? _pltPanel;
     private CadPartSetTemplateInstance? _pltResult;
     private (PlantLabelModel Model,
         System.Collections.Generic.IReadOnlyDictionary<string, CadMeshData> BodyMeshes,
         System.Collections.Generic.IReadOnlyDictionary<string, CadRigidPose> BodyPoses)? _pltDiagnostic;
-    private static readonly ConcurrentDictionary<string, Regex> PlantLabelPhrasePatterns = new(StringComparer.Ordinal);
-    private static readonly Lazy<(string Key, string Chinese)[]> PlantLabelSubPhrases = new(static () =>
-        UiTexts.KeysWithPrefix("PlantLabel.Arg.")
-            .Select(key => (key: key, zh: UiTexts.Format(key, LocalizationLanguageCodes.ChineseSimplified)))
-            .OrderByDescending(pair => pair.zh.Length)
-            .ToArray());
     private static readonly Regex PlantLabelHan = new(@"\p{IsCJKUnifiedIdeographs}", RegexOptions.Compiled);
     private int _pltProgress;
     private bool _pltTranslucent;
@@ -197,8 +187,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
             _ => token,
         };
     }
-
-    public static IReadOnlyList<string> PlantLabelViewModes { get; } = PlantLabelModel.ViewModes;
 
     /// <summary>当前名牌示意图的视图：未在编辑名牌时恒返回铲土。</summary>
     public string PlantLabelViewMode => _pltEdit is null ? "soil" : _pltViewMode;

@@ -47,12 +47,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 /// </summary>
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private TemplateEditSession<CadPartSetTemplateInstance>? _pltEdit;
-    private TemplateSettingsViewModel? _pltPanel;
-    private CadPartSetTemplateInstance? _pltResult;
-    private (PlantLabelModel Model, IReadOnlyDictionary<string, CadMeshData> Meshes, IReadOnlyDictionary<string, CadRigidPose> Poses)? _pltDiagnostic;
-    private int _pltProgress;
-    private bool _pltTranslucent;
 
     /// <summary>The section planes the viewer offers: the long one, then the guide, root and
     /// text planes where the model has them.</summary>

@@ -17,7 +17,6 @@ using TorviNia.Core.Procedural;
 namespace Brinelor.Desktop.App.ViewModels;
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly CadDesignSession _session;
     private bool _cadOutputConfirming;
 
     public IReadOnlyList<CadRecordChoice> RecordChoices
@@ -44,7 +43,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private readonly DesktopProjectRecoveryStore? _recoveryStore;
     private CancellationTokenSource? _recoveryCancellation;
     private (Guid ProjectId, long Revision)? _recoveryRevision;
-    private CadReferenceWorkspaceOption? _currentSlicingTarget;
     private DesktopApplicationSettings? _pendingReferencePreference;
     private bool _hasPinnedReferencePreference;
 
@@ -178,15 +176,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
         : CadTexts.Format("Cad.Reference.TargetSummary", _currentSlicingTarget.SourceDisplayName ?? _currentSlicingTarget.Name,
             _currentSlicingTarget.DimensionText);
     /// <summary>
-    /// The slicing target's volume is used only when sending to slice and all three dimensions are
-    /// known. Otherwise the output falls back to the reference preview volume.
-    /// </summary>
-    private BuildVolume CadOutputBuildVolume
-        => CurrentCadOutputIntent == CadOutputIntent.SendToSlice
-            && _currentSlicingTarget is { Width: { } width, Depth: { } depth, Height: { } height }
-            ? new BuildVolume(width, depth, height)
-            : _previewBuildVolume;
-    /// <summary>
     /// The platform counts as generic only if the reference is Generic and no slicing volume will
     /// override it.
     /// </summary>
@@ -217,11 +206,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
         => CanModifyFormalDocument
             && _session.AuthoringContext.CoordinateFrame == CadCoordinateFrame.LegacyPositiveOrigin
             && _session.AuthoringContext.ReferenceWorkspace.IsBounded;
-
-    public bool CanConfirmCustomReference => CanModifyFormalDocument
-        && IsReferenceDimensionValid(CustomReferenceWidth)
-        && IsReferenceDimensionValid(CustomReferenceDepth)
-        && IsReferenceDimensionValid(CustomReferenceHeight);
     public bool CanEditCustomReference
     {
         get

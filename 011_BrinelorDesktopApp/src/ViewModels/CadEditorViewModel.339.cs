@@ -14,7 +14,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly Brinelor.Desktop.Cad.CadDesignSession _session;
     private bool _suppressReferenceSelection;
 
     private void RestoreSelectedReferenceOption()
@@ -153,9 +152,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // across locales. For example, source "a" with 200 × 200 × 180 gives "a|200|200|180".
         return FormattableString.Invariant($"{sourceId}|{volume.Width:R}|{volume.Depth:R}|{volume.Height:R}");
     }
-
-    private TemplateEditSession<CadPartSetTemplateInstance>? _shwEdit;
-    private TemplateSettingsViewModel? _shwPanel;
     private Guid _shwItemId;
     private Task? _shwStepQueue;
     private bool _shwLastStepStructural;

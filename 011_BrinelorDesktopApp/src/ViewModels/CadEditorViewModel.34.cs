@@ -39,16 +39,8 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private TorviNia.Core.Templates.TemplateEditSession<CadPartSetTemplateInstance>? _bmkEdit;
-    private TemplateSettingsViewModel? _bmkPanel;
-
-    private TorviNia.Geometry.Templates.BearingHousing.BearingHousingEvaluation _brhBlockSource;
-    private DeskPlateNotice _brhBlockNotice;
     private int _brhProgress;
     private bool _bmkLastStepStructural;
-    private bool _bmkUpdating;
-    private Task? _bmkStepQueue;
-    private Dictionary<string, TemplateParameterValue>? _bmkPriorInput;
     // The draft generation carried in the owner token.
     private long _bmkDraftGeneration;
 
@@ -171,8 +163,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
             _bmkPanel?.SetFailureStatus(ex, false);
         }
     }
-    /// <summary>The switch fields, as checked by <see cref="BookmarkSwitchMayConfirm"/>.</summary>
-    internal static IReadOnlyList<string> BookmarkSwitchFields { get; } = [BookmarkTemplateDefinition.ApproveSubstitution, BookmarkTemplateDefinition.UsePrecode];
 
     private static bool BookmarkSwitchMayConfirm(string field) => BookmarkSwitchFields.Contains(field);
 

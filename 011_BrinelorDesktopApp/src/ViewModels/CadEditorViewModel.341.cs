@@ -67,75 +67,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         }
     }
 
-    private TorviNia.Core.Templates.TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? _bgcEdit;
-
-    private TorviNia.Core.Templates.TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? _clipEdit;
-
-    private TorviNia.Core.Templates.TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? _deskEdit;
-
-    private TorviNia.Core.Templates.TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? _doorEdit;
-
-    private TorviNia.Core.Templates.TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? _ffgEdit;
-
-    private TorviNia.Core.Templates.TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? _hphEdit;
-
-    private TorviNia.Core.Templates.TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? _hpdEdit;
-
-    private TorviNia.Core.Templates.TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? _kplEdit;
-
-    private TorviNia.Core.Templates.TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? _lidEdit;
-
-    private TorviNia.Core.Templates.TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? _lhkEdit;
-
-    private TemplateEditSession<CadTemplateInstance>? _nameplateEdit;
-
-    private TorviNia.Core.Templates.TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? _pcoEdit;
-
-    private TorviNia.Core.Templates.TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? _penEdit;
-
-    private TorviNia.Core.Templates.TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? _plqEdit;
-
-    private TorviNia.Core.Templates.TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? _pfrEdit;
-
-    private TorviNia.Core.Templates.TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? _pclEdit;
-
-    private TemplateEditSession<CadPartSetTemplateInstance>? _plnEdit;
-
-    private TorviNia.Core.Templates.TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? _pltEdit;
-
-    private TorviNia.Core.Templates.TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? _shwEdit;
-
-    private Guid _shwItemId;
-
     private TorviNia.Core.Templates.CadPartSetTemplateInstance? _shwResult;
-
-    private (ShimWedgeModel Model, CadMeshData Mesh, CadRigidPose Pose)? _shwDiagnostic;
-
-    private (
-        CadPartSetTemplateInstance Candidate,
-        CadDocument Document,
-        TemplateBuildTicket Ticket,
-        IReadOnlyDictionary<string, TemplateParameterValue> Values)? _shwAwait;
-
-    private TorviNia.Core.Templates.TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? _sdhEdit;
-
-    private TorviNia.Core.Templates.TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? _srkEdit;
-
-    private TemplateEditSession<CadPartSetTemplateInstance>? _boxEdit;
-
-    private TemplateEditSession<CadPartSetTemplateInstance>? _labelEdit;
-
-    private TorviNia.Core.Templates.TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? _trayEdit;
-
-    private TorviNia.Core.Templates.TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? _standEdit;
-
-    private TorviNia.Core.Templates.TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? _tbrEdit;
-
-    private TorviNia.Core.Templates.TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? _tcapEdit;
-
-    private TorviNia.Core.Templates.TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? _windEdit;
-
-    private readonly CadDesignSession _session;
 
     private static ViewportDimensionGroupOption[] ShimWedgeDimensionGroups =>
         DimensionGroups("shimwedge", ("auto", "Template.Dim.Group.AutoShort"),

@@ -11,10 +11,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private const double SplitCollarAxisRotationTolerance = 1e-09;
-    private const double Stencil2DBridgeWidthStep = 0.1;
-
-    private string? _shwWarmKey;
 
     /// <summary>Viewport dimension annotations for the selected shim wedge: its size in the print orientation, or the marks
     /// of the chosen height, contact, groove, path or overall group, plus the ground-contact marks in the use and section

@@ -13,8 +13,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly CadDesignSession _session;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _shwEdit;
     internal const string ShimWedgeOutputsKey = "f20.outputs";
 
     private async Task<bool> InterceptShimWedgeMemberDeleteAsync(IReadOnlyCollection<Guid> itemIds)

@@ -14,14 +14,7 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly CadDesignSession _session;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _shwEdit;
-    private TemplateSettingsViewModel? _shwPanel;
-    private CadPartSetTemplateInstance? _shwResult;
     private string? _shwBlocked;
-    private (CadPartSetTemplateInstance Source, CadDocument Before, TemplateBuildTicket Ticket,
-        IReadOnlyDictionary<string, TemplateParameterValue> Values)? _shwAwait;
-    internal const string ShimWedgeOutputsKey = "f20.outputs";
     // Keep only the newest records inside the 64 KiB extension object.
     private System.Text.Json.JsonElement? ShimWedgeOutputsPayload(
         Dictionary<Guid, List<ShimWedgeOutputRecord>> records)
@@ -76,8 +69,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // null as "nothing to store".
         return null;
     }
-
-    private string? _shwRegion;
     /// <summary>
     /// A block is created on first request under the "shw." prefix and reused after that.
     /// </summary>

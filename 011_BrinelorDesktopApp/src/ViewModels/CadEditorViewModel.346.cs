@@ -37,8 +37,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private static IDesktopLocalizationService UiTexts => DesktopLocalizationService.Instance;
-    private IDesktopLocalizationService CadTexts => DesktopLocalizationRootViewModel.Current;
     private void RefreshShimWedgeSupportBlocks(
         TemplateSettingsViewModel vm,
         IReadOnlyDictionary<string, TemplateParameterValue> values,

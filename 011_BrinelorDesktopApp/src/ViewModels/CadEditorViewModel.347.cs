@@ -15,12 +15,7 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private TemplateEditSession<CadPartSetTemplateInstance>? _shwEdit;
-    private TemplateSettingsViewModel? _shwPanel;
     private string? _shwStyleWarmKey;
-
-    private const double SplitCollarAxisRotationTolerance = 1e-9;
-    private const double Stencil2DBridgeWidthStep = 0.1;
     private void RefreshShimWedgeGrooveBlocks(
         TemplateSettingsViewModel vm,
         IReadOnlyDictionary<string, TemplateParameterValue> values,

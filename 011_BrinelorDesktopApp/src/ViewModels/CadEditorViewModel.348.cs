@@ -12,17 +12,8 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly CadDesignSession _session;
-    /// <summary>Pågående Justera-dialog (null utanför läget).</summary>
-    private TemplateEditSession<CadPartSetTemplateInstance>? _shwEdit;
-    private TemplateSettingsViewModel? _shwPanel;
-    private (ShimWedgeModel Model, CadMeshData Mesh, CadRigidPose Pose)? _shwDiagnostic;
     private int _shwProgress;
-    private bool _shwTranslucent;
     private string? _shwRegion;
-    private (string Key, CadMeshData Mesh)? _shwSectionCache;
-    private Guid _shwItemId;
-    private CadPartSetTemplateInstance? _shwResult;
 
     public bool IsShimWedgeReferenceShown => _shwEdit is null || _shwReference > 0;
 

@@ -23,8 +23,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly CadDesignSession _session;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _shwEdit;
     private (ShimWedgeModel Shim, CadMeshData Render, CadRigidPose Pose)? _shwDiagnostic;
     private bool _shwTranslucent;
     private (string Key, CadMeshData Mesh)? _shwSectionCache;
@@ -200,9 +198,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
     public string? SoapDishFocusRole => _sdhEdit is null ? null : _sdhFocusRole;
 
     internal IReadOnlyDictionary<string, Guid> SoapDishItemIds => _sdhItemIds;
-
-    private TemplateEditSession<CadPartSetTemplateInstance>? _sdhEdit;
-    private TemplateSettingsViewModel? _sdhPanel;
     private Task? _sdhStepQueue;
     private bool _sdhLastStepStructural;
     private bool _sdhUpdating;

@@ -16,27 +16,15 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private TemplateEditSession<CadPartSetTemplateInstance>? _bmkEdit;
-    private TemplateSettingsViewModel? _bmkPanel;
-    private CadPartSetTemplateInstance? _bmkResult;
     private CadDocument? _bmkCandidate;
     private CadDocument? _bmkCandidateSource;
     private TemplateBuildTicket? _bmkTicket;
     private System.Threading.CancellationTokenSource? _bmkDelay;
     private System.Threading.Tasks.Task? _bmkStepQueue;
-    private bool _bmkLastStepStructural;
-    private long _bmkQueueGeneration;
-    private bool _bmkUpdating;
     private bool _bmkCommitting;
-    private long _bmkFinishRequest;
     private CadDocument? _bmkObservedDocument;
-    private string? _bmkBlocked;
-    private (string Key, Func<string> Text, IReadOnlyList<string> Args)? _bmkFailure;
     private Dictionary<string, TorviNia.Core.Templates.TemplateParameterValue>? _bmkPriorInput;
     private Func<string>? _bmkMembersNote;
-    private (TorviNia.Geometry.Templates.Bookmark.BookmarkEvaluation Evaluation, IReadOnlyDictionary<string, CadMeshData> ImportMeshes, IReadOnlyDictionary<string, CadRigidPose> Poses)? _bmkDiagnostic;
-    private (CadPartSetTemplateInstance Instance, CadDocument Document, TemplateBuildTicket Ticket, IReadOnlyDictionary<string, TorviNia.Core.Templates.TemplateParameterValue> Input)? _bmkAwait;
-    private readonly CadDesignSession _session;
 
     /// <summary>
     /// Builds a preview document for the result against the session document, retrying when the

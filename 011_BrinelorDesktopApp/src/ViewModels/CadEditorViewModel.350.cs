@@ -14,21 +14,13 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly CadDesignSession _session;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _sdhEdit;
-    private TemplateSettingsViewModel? _sdhPanel;
-    private CadPartSetTemplateInstance? _sdhResult;
     private CadDocument? _sdhCandidate;
     private CancellationTokenSource? _sdhDelay;
-    private Task? _sdhStepQueue;
     private long _sdhHoldSerial;
-    private long _sdhQueueGeneration;
-    private bool _sdhUpdating;
     private bool _sdhConfirming;
     private long _sdhConfirmSerial;
     private Task<string>? _sdhConfirmTask;
     private Func<string>? _sdhNote;
-    private Dictionary<string, TemplateParameterValue>? _sdhPriorInput;
     private (SoapDishModel Model, IReadOnlyDictionary<string, CadMeshData> Meshes,
         IReadOnlyDictionary<string, CadRigidPose> DocumentPoses)? _sdhDiagnostic;
 

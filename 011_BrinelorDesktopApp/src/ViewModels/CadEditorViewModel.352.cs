@@ -30,9 +30,7 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private TorviNia.Core.Templates.TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? _sdhEdit;
     private string? _sdhWarmKey;
-    private const double Stencil2DBridgeWidthStep = 0.1;
 
     internal static ViewportDimensionSet? BuildSoapDishDimensions(
         CadDocument document, Guid itemId, string group, bool assemblyView, string viewMode,

@@ -12,11 +12,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel
 {
-        // ─── Soap dish template host ───────────────────────────────────
-
-        private TemplateEditSession<CadPartSetTemplateInstance>? _sdhEdit;
-        private TemplateSettingsViewModel? _sdhPanel;
-        private CadPartSetTemplateInstance? _sdhResult;
         private string? _sdhBlocked;
 
         internal IReadOnlyList<DeskPlateLine> SoapDishSummaryLines(CadPartSetTemplateInstance shown)

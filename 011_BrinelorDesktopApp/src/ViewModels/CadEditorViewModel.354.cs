@@ -14,8 +14,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 public sealed partial class CadEditorViewModel : ObservableObject {
     private (string Field, Func<string> Cause, IReadOnlyList<string> Keys)? _sdhFailure;
 
-    private const double SplitCollarAxisRotationTolerance = 1e-9;
-
     private void RefreshSoapDishIssues(TemplateSettingsViewModel vm, IReadOnlyDictionary<string, TemplateParameterValue> values, SoapDishModel? model, bool pending, TemplateEditSession<CadPartSetTemplateInstance> edit) {
         // While a new evaluation is pending, the blocks from the last result are held rather than
         // redrawn, so the panel does not flash empty between edits.

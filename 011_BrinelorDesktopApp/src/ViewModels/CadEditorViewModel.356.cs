@@ -24,14 +24,8 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly CadDesignSession _session;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _sdhEdit;
     private TemplateSettingsViewModel? _sdhPanel;
     private CadPartSetTemplateInstance? _sdhResult;
-    private (SoapDishModel Model, IReadOnlyDictionary<string, CadMeshData>, IReadOnlyDictionary<string, CadRigidPose>)? _sdhDiagnostic;
-    private static readonly ConcurrentDictionary<string, Regex> SoapDishPhrasePatterns = new(StringComparer.Ordinal);
-
-    private int _sdhCleanProgress;
 
     private bool _sdhTranslucent;
 

@@ -13,13 +13,7 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly CadDesignSession _session;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _sdhEdit;
-    private TemplateSettingsViewModel? _sdhPanel;
-    private CadPartSetTemplateInstance? _sdhResult;
-    private (SoapDishModel Model, IReadOnlyDictionary<string, CadMeshData> Meshes, IReadOnlyDictionary<string, CadRigidPose> Poses)? _sdhDiagnostic;
     private int _sdhCleanProgress = 100;
-    private bool _sdhTranslucent;
 
     private void RefreshSoapDishObservation()
     {

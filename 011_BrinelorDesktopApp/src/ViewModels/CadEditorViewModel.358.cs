@@ -10,16 +10,9 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel
 {
-    private string? _manualInputSignature;
-    private readonly CadDesignSession _session;
-    private bool _suppressSessionPreviewRefresh;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _sclEdit;
-    private TemplateSettingsViewModel? _sclPanel;
     private Task? _sclStepQueue;
     private bool _sclLastStepStructural;
-    private bool _sclUpdating;
     private Dictionary<string, TemplateParameterValue>? _sclPriorInput;
-    private string? _sclRadialRaw;
 
     private async Task PreviewRetainInputsAsync(IReadOnlyList<Guid> targets, CancellationToken cancellationToken)
     {

@@ -25,23 +25,14 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly CadDesignSession _session;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _sclEdit;
-    private TemplateSettingsViewModel? _sclPanel;
-    private SplitCollarMemberSet? _sclMembers;
     private CancellationTokenSource? _sclDelay;
-    private Task? _sclStepQueue;
     private long _sclHoldSerial;
-    private long _sclQueueGeneration;
-    private bool _sclUpdating;
     private bool _sclConfirming;
     private TemplateEditSession<CadPartSetTemplateInstance>? _sclPlanningEdit;
     private int _sclPlanning;
     private long _sclConfirmSerial;
     private Task<string>? _sclConfirmTask;
-    private Func<string>? _sclNote;
     private (string Hash, Func<string> Note)? _sclSwitchDraftNote;
-    private Dictionary<string, TemplateParameterValue>? _sclPriorInput;
 
     private async Task HandleSplitCollarFieldCoreAsync(
         string field,

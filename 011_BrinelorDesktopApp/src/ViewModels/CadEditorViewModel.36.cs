@@ -44,9 +44,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel
 {
-    // MARK: Bookmark template
-    private TorviNia.Core.Templates.TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? _bmkEdit;
-    private TemplateSettingsViewModel? _bmkPanel;
     private System.Threading.CancellationTokenSource? _bmkEvalCancel;
     private string? _bmkEvalKey;
     private TorviNia.Geometry.Templates.Bookmark.BookmarkEvaluation? _bmkLastEvaluation;

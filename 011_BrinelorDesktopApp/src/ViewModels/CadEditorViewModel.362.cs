@@ -12,23 +12,12 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly CadDesignSession _session;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _sclEdit;
-    private TemplateSettingsViewModel? _sclPanel;
     private Guid _sclEditSession;
-    private SplitCollarMemberSet? _sclMembers;
     private CadVector3 _sclOrigin;
-    private CadPartSetTemplateInstance? _sclResult;
     private SplitCollarCandidate? _sclCandidate;
     private TemplateBuildTicket? _sclTicket;
-    private SplitCollarLockBlock? _sclLockBlock;
     private CancellationTokenSource? _sclEvalCancel;
     private string? _sclEvalKey;
-    private SplitCollarEvaluation? _sclLastEvaluation;
-    private (string Key, IReadOnlyList<(int Index, SplitCollarFix Fix)> Fixes)? _sclFixes;
-    private CancellationTokenSource? _sclFixCancel;
-    private string? _sclFixKey;
-    private string? _sclSelectedRole;
 
     private async Task ReanchorSplitCollarPreviewAsync(TemplateEditSession<CadPartSetTemplateInstance> edit)
     {

@@ -31,12 +31,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly DesktopCadMeshCompiler _meshCompiler;
-
-    private const int SplitCollarFrozenScopeLimit = 64;
-    private const string FrozenRecommendedPoseId = "frozen";
-    private const double SplitCollarAxisRotationTolerance = 1e-9;
-    private const double Stencil2DBridgeWidthStep = 0.1;
 
     internal static ViewportDimensionSet? BuildSplitCollarDimensions(
         CadDocument document, Guid itemId, string? group, bool assemblyView,

@@ -44,14 +44,7 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly CadDesignSession _session;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _sclEdit;
-    private TemplateSettingsViewModel? _sclPanel;
     private string? _sclBlocked;
-    private SplitCollarLockBlock? _sclLockBlock;
-    private (string Key, Func<string> Localize, IReadOnlyList<string>? Arguments)? _sclFailure;
-
-    internal const string SplitCollarOutputsKey = "e03.outputs";
 
     private DeskPlateSelector? _sclMemberSelector;
     private TemplateEditSession<CadPartSetTemplateInstance>? _sclMemberSelectorEdit;

@@ -21,7 +21,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
 {
     private IReadOnlyList<DesktopDesignItemMesh> _cadOutputPreparedMeshes = Array.Empty<DesktopDesignItemMesh>();
     private string _cadOutputPreparedModeKey = string.Empty;
-    private const string FrozenRecommendedPoseId = "frozen";
 
 
     private JsonObject? SplitCollarManifestFor(CadDocument document, IReadOnlyList<Guid> ids, CadOutputIntent intent, IReadOnlyCollection<Guid> recommendedItems,

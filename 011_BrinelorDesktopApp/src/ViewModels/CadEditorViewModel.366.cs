@@ -11,8 +11,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly CadDesignSession _session;
-    private const double SplitCollarAxisRotationTolerance = 1e-09;
 
     private (string Key, IReadOnlyDictionary<Guid, SplitCollarPreparedFit> Fits)? _cadOutputSplitCollarFits;
 

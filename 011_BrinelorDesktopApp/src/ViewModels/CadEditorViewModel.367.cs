@@ -14,10 +14,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly CadDesignSession _session;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _sclEdit;
-    internal const string SplitCollarOutputsKey = "e03.outputs";
-    private SplitCollarDevice? _cadOutputPreparedSplitCollarDevice;
     internal Dictionary<Guid, List<SplitCollarOutputEntry>> ReadSplitCollarOutputs()
     {
         var result = new Dictionary<Guid, List<SplitCollarOutputEntry>>();
@@ -242,8 +238,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
             SplitCollarOutputsPayload(outputs, SplitCollarManifestFor(document, ids, intent,
                 recommendedItems, device, exportPath, recordedAt)));
     }
-
-    public string CadOutputMigrationActionText => SclT("Design.SplitCollar.Output.ConfirmMigration");
 
     public bool HasCadOutputMigrationAction => SplitCollarMigrationProblemOf(CadOutputProblemItemId) is not null;
 

@@ -23,11 +23,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly CadDesignSession _session;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _sclEdit;
-    private TemplateSettingsViewModel? _sclPanel;
-    private (SplitCollarCandidate Candidate, TemplateBuildTicket Ticket, IReadOnlyDictionary<string, TemplateParameterValue> Baseline)? _sclAwait;
-    private const double SplitCollarAxisRotationTolerance = 1e-9;
     private string? _sclRegion, _sclSelectedRole;
 
     internal SplitCollarManifestBom SplitCollarBomOf(CadPartSetTemplateInstance instance, SplitCollarEvaluation model)

@@ -15,14 +15,8 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 	public sealed partial class CadEditorViewModel : ObservableObject
 	{
-		private readonly CadDesignSession _session;
-	private TorviNia.Core.Templates.TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? _sclEdit;
-	private TemplateSettingsViewModel? _sclPanel; private TorviNia.Core.Templates.CadPartSetTemplateInstance? _sclResult;
-	private string? _sclBlocked;
-	private SplitCollarLockBlock? _sclLockBlock;
+private TorviNia.Core.Templates.CadPartSetTemplateInstance? _sclResult;
 	private (SplitCollarCandidate C, TorviNia.Core.Templates.TemplateBuildTicket T, IReadOnlyDictionary<string, TorviNia.Core.Templates.TemplateParameterValue> A)? _sclAwait;
-	private string? _sclRegion;
-	private string? _sclSelectedRole;
 		public void SelectSplitCollarRegion(string region)
 		{
 			if (_sclEdit is null || _sclPanel is not { } vm || SplitCollarRegionGroup(region) is not { } place) return;

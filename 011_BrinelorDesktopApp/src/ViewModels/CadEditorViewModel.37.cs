@@ -12,30 +12,13 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel
 {
-    private TemplateEditSession<CadPartSetTemplateInstance>? _bmkEdit;
-    private TemplateSettingsViewModel? _bmkPanel;
-    private long _bmkConfirmSerial;
     private long _bmkGeneration;
-    private Func<string>? _bmkNote;
     private const string Bookmark2DAutomationPrefix = "Design.Bookmark.Canvas";
-    private Bookmark2DSession? _bmk2d;
     /// <summary>
     /// Incremented on every open, so each session gets a distinct Ck and late callbacks can be
     /// matched against the current one.
     /// </summary>
     private long _bmk2dSerial;
-    /// <summary>
-    /// Pairs the confirm serial with the session serial (Ck) an open gate was asked for, so a later
-    /// session can tell the gate is stale.
-    /// </summary>
-    private (long, long)? _bmk2dAsk;
-    private Func<string>? _bmk2dNote;
-    /// <summary>
-    /// Cached trace for the canvas; cleared whenever the session is dropped so it never outlives
-    /// the session it belonged to.
-    /// </summary>
-    private (string, IImage, int, int)? _bmk2dTrace;
-    private static readonly CookieCutterInnerTransform Bookmark2DIdentity;
 
     private CookieCutter2DViewModel CreateBookmark2DView()
     {

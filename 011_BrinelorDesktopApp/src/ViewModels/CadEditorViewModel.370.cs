@@ -19,11 +19,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    // split collar.
-
-    private TorviNia.Core.Templates.TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? _sclEdit;
-    private TemplateSettingsViewModel? _sclPanel;
-    private SplitCollarLockBlock? _sclLockBlock;
     private Func<string>? _sclNote;
     private (string Message, Func<string> Cause, IReadOnlyList<string>? AffectedArguments)? _sclFailure;
     private string? _sclWarmKey;

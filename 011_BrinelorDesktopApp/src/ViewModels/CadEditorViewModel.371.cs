@@ -35,12 +35,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 /// <summary>CAD editor VM: split-collar template readouts and member picker.</summary>
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    // ShaftCollarStyle — the active SCL edit SESSION (buffer + target), and the part
-    // member selector's cache (rebuilt per edit session).
-    private TemplateEditSession<CadPartSetTemplateInstance>? _sclEdit;
-    private string? _sclSelectedRole;
-    private DeskPlateSelector? _sclMemberSelector;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _sclMemberSelectorEdit;
     // GCS-0.73 — SCL Dh/Re/Rr/ti readback display block (ARG-1 token · GC-1).
     private void RefreshSplitCollarDimBlocks(TemplateSettingsViewModel vm, IReadOnlyDictionary<string, TemplateParameterValue> values, SplitCollarEvaluation? current, bool pending, SplitCollarEvaluation? source, CadPartSetTemplateInstance? shown)
     {

@@ -33,8 +33,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    // Split-collar template: transient edit session.
-    private TemplateEditSession<CadPartSetTemplateInstance>? _sclEdit;
 
     /// <summary>
     /// Rebuilds the shaft, fastener, spec, target and process readouts from one evaluation.

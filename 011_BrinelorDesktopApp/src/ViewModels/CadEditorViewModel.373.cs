@@ -43,7 +43,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : CommunityToolkit.Mvvm.ComponentModel.ObservableObject
 {
-    private TorviNia.Core.Templates.TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? _sclEdit;
     private Brinelor.Desktop.Cad.SplitCollarMemberSet? _sclMembers;
 /// <summary>
     /// The "Check" and "OUT" blocks of a split collar (§4.17.3). The engineering rule is owned by

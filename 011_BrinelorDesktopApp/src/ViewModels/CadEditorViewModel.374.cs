@@ -41,10 +41,8 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-        private TorviNia.Core.Templates.TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? _sclEdit;
         private TemplateSettingsViewModel? _sclPanel;
         private bool _sclUpdating;
-        private const double SplitCollarAxisRotationTolerance = 1e-9;
         internal const double SplitCollarRadialDeltaStep = 0.025;
         private string? _sclRadialRaw;
         private DeskPlateNumber? _sclRadialNumber;

@@ -35,21 +35,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private TemplateSettingsViewModel _sclPanel;
-
-    private const double SplitCollarAxisRotationTolerance = 1e-9;
-
-    internal static readonly Lazy<IReadOnlyDictionary<string, string>> SplitCollarPhraseTable;
-
-    private static readonly Lazy<Dictionary<string, string>> SplitCollarPhraseIndex;
-
-    private static readonly Lazy<(string Suffix, string Key)[]> SplitCollarBracketSuffixes;
-
-    private static readonly Lazy<(string Prefix, Func<string> Label)[]> SplitCollarSpacePrefixes;
-
-    private static readonly Lazy<(string[] Literals, int[] Slots, string Key, int Count, string CheapLiteral)[]> SplitCollarPatternIndex;
-
-    private static readonly ConcurrentDictionary<(string Language, string Piece), (string? Text, int Left)> SplitCollarArgumentMemo;
 
     /// <summary>
     /// Caption of a section view through the body, the axis or the lug: the plane and its

@@ -11,15 +11,8 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly CadDesignSession _session;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _sclEdit;
-    private CadPartSetTemplateInstance? _sclResult;
     private SplitCollarEvaluation? _sclLastEvaluation;
-    private (SplitCollarEvaluation Model, IReadOnlyDictionary<string, CadMeshData> Meshes, IReadOnlyDictionary<string, CadRigidPose> Poses)? _sclDiagnostic;
-    private (SplitCollarCandidate Candidate, TemplateBuildTicket Ticket, IReadOnlyDictionary<string, TemplateParameterValue> After)? _sclAwait;
     private DeskPlateProgress? _sclBarProgress;
-    private static readonly ConditionalWeakTable<SplitCollarEvaluation, IReadOnlyList<SplitCollarPrintSlot>> SplitCollarPrintCache = new();
-    private int _sclProgress;
 
     internal static IReadOnlyList<string> SplitCollarLockLines(SplitCollarLockBlock block)
     {
@@ -46,8 +39,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
 
         return lines;
     }
-
-    public static IReadOnlyList<string> SplitCollarViewModes { get; }
     private static bool IsSplitCollar2DView(string mode) => mode == "section";
 
     internal string? SplitCollarSectionId => _sclSection;

@@ -24,8 +24,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly CadDesignSession _session;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _sclEdit;
     private (SplitCollarEvaluation Model, IReadOnlyDictionary<string, CadMeshData> Generated, IReadOnlyDictionary<string, CadRigidPose> Transforms)? _sclDiagnostic;
     private SplitCollarEvaluation? _sclObservedModel;
     private int _sclProgress;
@@ -311,9 +309,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         return BuildSplitCollarDimensions(document, target, "dim", assembly, _sclViewMode, _sclProgress,
             SplitCollarDraftModel, SplitCollarSavedModel, WarmSplitCollar, editable: false);
     }
-    private TemplateEditSession<CadPartSetTemplateInstance>? _srkEdit;
     private TemplateSettingsViewModel? _srkPanel;
-    private Guid _srkItemId;
     private bool _srkUpdating;
     public bool IsSpongeRackOpen => _srkEdit is not null;
     public Guid? SpongeRackInstanceId => _srkEdit?.InstanceId;

@@ -23,22 +23,15 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly CadDesignSession _session;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _srkEdit;
-    private TemplateSettingsViewModel? _srkPanel;
-    private CadPartSetTemplateInstance? _srkResult;
     private CancellationTokenSource? _srkDelay;
     private Task? _srkStepQueue;
     private bool _srkLastStepStructural;
     private long _srkHoldSerial;
-    private long _srkQueueGeneration;
-    private bool _srkUpdating;
     private bool _srkConfirming;
     private long _srkConfirmSerial;
     private Task<string>? _srkConfirmTask;
     private Func<string>? _srkNote;
     private Dictionary<string, TemplateParameterValue>? _srkPriorInput;
-    private (SpongeRackModel Model, CadMeshData Mesh)? _srkDiagnostic;
 
     /// <summary>
     /// Switching any of these fields can reshape the part rather than just resize it. A click on

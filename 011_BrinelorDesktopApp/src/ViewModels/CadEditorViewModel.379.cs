@@ -38,35 +38,14 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly CadDesignSession _session;
-    private Guid[]? _cadOutputItemIds;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _srkEdit;
-    private TemplateSettingsViewModel? _srkPanel;
-    private Guid _srkItemId;
-    private CadPartSetTemplateInstance? _srkResult;
     private CadDocument? _srkCandidate;
     private TemplateBuildTicket? _srkTicket;
-    private CancellationTokenSource? _srkDelay;
-    private Task? _srkStepQueue;
-    private bool _srkLastStepStructural;
-    private long _srkQueueGeneration;
-    private bool _srkUpdating;
     private bool _srkCommitting;
-    private bool _srkConfirming;
-    private long _srkConfirmSerial;
-    private Task<string>? _srkConfirmTask;
-    private long _srkFinishRequest;
     private CadDocument? _srkObservedDocument;
     private string? _srkBlocked;
-    private (string Message, Func<string> Status, IReadOnlyList<string> Corrections)? _srkFailure;
-    private Dictionary<string, TemplateParameterValue>? _srkPriorInput;
     private Func<string>? _srkBodyNote;
-    private CancellationTokenSource? _srkEvalCancel;
     private string? _srkEvalKey;
     private SpongeRackModel? _srkLastModel;
-    private (string Key, IReadOnlyList<SpongeRackFix> Fixes)? _srkFixes;
-    private (SpongeRackModel Model, CadMeshData Mesh)? _srkDiagnostic;
-    private CancellationTokenSource? _srkFixCancel;
 
     private void SpongeRackEditEnded(object? sender, EventArgs args)
     {

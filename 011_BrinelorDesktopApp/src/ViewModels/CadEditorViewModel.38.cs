@@ -10,12 +10,8 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private TemplateEditSession<CadPartSetTemplateInstance>? _bmkEdit;
-    private TemplateSettingsViewModel? _bmkPanel;
-    private Task? _bmkStepQueue;
     private long _bmkConfirmSerial;
     private (string Key, Func<string> Arg, IReadOnlyList<string>? Detail)? _bmkFailure;
-    private BookmarkEvaluation? _bmkLastEvaluation;
     private (long SerialNo, long Stamp)? _bmk2dAsk;
     private Func<string>? _bmk2dNote;
 

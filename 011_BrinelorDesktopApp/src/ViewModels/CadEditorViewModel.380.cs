@@ -14,11 +14,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    TemplateEditSession<CadPartSetTemplateInstance>? _srkEdit;
-    TemplateSettingsViewModel? _srkPanel;
-    CadPartSetTemplateInstance? _srkResult;
-    string? _srkBlocked;
-    (string Template, Func<string> Reason, IReadOnlyList<string> Paths)? _srkFailure;
 
     internal IReadOnlyList<DeskPlateLine> SpongeRackSummaryLines(CadPartSetTemplateInstance shown)
     {

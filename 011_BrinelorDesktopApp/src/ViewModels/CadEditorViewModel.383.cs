@@ -23,19 +23,13 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly CadDesignSession _session;
 
     // === Sponge-rack parameter editing & observation ===============
     private const string SpongeRackDefaultViewMode = "use";
-
-    private TemplateEditSession<CadPartSetTemplateInstance>? _srkEdit;
-    private TemplateSettingsViewModel? _srkPanel;
     private int _srkProgress;
-    private bool _srkTranslucent;
     private string? _srkRegion;
     private Guid _srkItemId = Guid.Empty;
     private CadPartSetTemplateInstance? _srkResult;
-    private (SpongeRackModel Model, CadMeshData Mesh)? _srkDiagnostic;
 
     /// <summary>Cached section figure, keyed by a fingerprint that
     /// starts with the committed body mesh fingerprint.</summary>

@@ -17,13 +17,7 @@ namespace Brinelor.Desktop.App.ViewModels;
 /// Host-agnostic — the shell hands presentation services via delegates.</summary>
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    // The sponge-rack draft. The editor owns the preview lifecycle and the
-    // workspace observation shows the draft geometry; an invalid draft keeps
-    // the last valid geometry visible, made translucent.
-    private TemplateEditSession<CadPartSetTemplateInstance>? _srkEdit;
-    private (SpongeRackModel Model, CadMeshData Mesh)? _srkDiagnostic;
     private bool _srkTranslucent;
-    private (string Key, CadMeshData Section)? _srkSectionCache;
 
     /// <summary>Editor-owned observation: the solid preview always shows;
     /// translucency is added on failure or when requested.</summary>
@@ -162,14 +156,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
             return null;
         }
     }
-
-    // The stencil template editor: structured authoring over the Core
-    // template model through a shared settings panel.
-    private TemplateEditSession<CadPartSetTemplateInstance>? _stcEdit;
-    private TemplateSettingsViewModel? _stcPanel;
     private Task? _stcStepQueue;
     private bool _stcLastStepStructural;
-    private bool _stcUpdating;
     // values before a click-triggered switch; null when none is held.
     private Dictionary<string, TemplateParameterValue>? _stcPriorInput;
 

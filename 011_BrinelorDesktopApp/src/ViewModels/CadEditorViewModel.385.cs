@@ -21,19 +21,8 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel
 {
-    TemplateEditSession<CadPartSetTemplateInstance>? _stcEdit;
-    TemplateSettingsViewModel? _stcPanel;
-    CancellationTokenSource? _stcDelay;
-    Task? _stcStepQueue;
     long _stcHoldSerial;
-    long _stcQueueGeneration;
-    bool _stcUpdating;
-    bool _stcConfirming;
-    long _stcConfirmSerial;
-    Task<string>? _stcConfirmTask;
-    Func<string>? _stcNote;
     (string Hash, Func<string> Text)? _stcSwitchDraftNote;
-    Dictionary<string, TemplateParameterValue>? _stcPriorInput;
 
     async Task HandleStencilFieldCoreAsync(
     string field,

@@ -15,13 +15,9 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly CadDesignSession _session;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _stcEdit;
     private TemplateSettingsViewModel? _stcPanel;
-    private long _stcGeneration;
     private CancellationTokenSource? _stcEvalCancel;
     private string? _stcEvalKey;
-    private StencilEvaluation? _stcLastModel;
     private (string Key, IReadOnlyList<StencilFix> Fixes)? _stcFixes;
     private CancellationTokenSource? _stcFixCancel;
     private string? _stcFixKey;
@@ -29,8 +25,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private const double Stencil2DBridgeWidthStep = 0.1;
     /// <summary>Root of the 2D editor's UI Automation ids (batch-9 570).</summary>
     private const string Stencil2DAutomationPrefix = "Design.Stencil.Canvas";
-    private Stencil2DSession? _stc2d;
-    private CookieCutter2DViewModel? _stc2dView;
 
     /// <summary>Every key the stencil resolver reads while these values are live, in resolver order; a key whose
     /// control is hidden (a disabled line, an unused source, a switched-off option) is left out.</summary>

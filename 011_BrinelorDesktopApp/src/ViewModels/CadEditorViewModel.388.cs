@@ -40,17 +40,10 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel
 {
-    private readonly CadDesignSession _session;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _stcEdit;
-    private TemplateSettingsViewModel? _stcPanel;
     private long _stcConfirmSerial, _stcGeneration;
     private TorviNia.Geometry.Templates.Stencil.StencilEvaluation? _stcLastModel;
-    private Stencil2DSession? _stc2d;
     private long _stc2dSerial;
-    private (long Ck, long Sk)? _stc2dAsk;
     private Stencil2DState _stc2dShownState;
-    private Func<string>? _stc2dNote;
-    private (string, IImage, int, int)? _stc2dTrace;
     private string? _stcSelectedBridge, _stcSelectedHole;
     internal void OpenStencil2D(string mode)
     {

@@ -7,20 +7,8 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private const double SplitCollarAxisRotationTolerance = 1.0e-9;
-
-    private TemplateEditSession<CadPartSetTemplateInstance>? _stcEdit;
-    private TemplateSettingsViewModel? _stcPanel;
-    private Task? _stcStepQueue;
-    private long _stcConfirmSerial;
-    private Func<string>? _stcNote;
     private (string Code, Func<string> Text, IReadOnlyList<string> Args)? _stcFailure;
-    private StencilEvaluation? _stcLastModel;
-    private Stencil2DSession? _stc2d;
     private (long Serial, long Ck)? _stc2dAsk;
-    private Func<string>? _stc2dNote;
-    private string? _stcSelectedBridge;
-    private string? _stcSelectedHole;
 
     internal Stencil2DApplyOutcome ApplyStencil2D()
     {

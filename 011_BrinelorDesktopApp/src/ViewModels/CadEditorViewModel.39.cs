@@ -7,15 +7,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    // The last bookmark evaluation, the 2D editor session and the notice
-    // a toolbar action left behind.
-    private TorviNia.Geometry.Templates.Bookmark.BookmarkEvaluation _bmkLastEvaluation;
-    private Bookmark2DSession _bmk2d;
-    private Func<string> _bmk2dNote;
-    private static readonly TorviNia.Geometry.Templates.CookieCutter.CookieCutterInnerTransform Bookmark2DIdentity;
-
-    public CookieCutter2DViewModel Bookmark2D { get; }
-    public string StatusText { get; set; }
 
     /// <summary>
     /// Delete the selected node. A contour must keep its own minimum

@@ -16,15 +16,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
 {
     // === Stencil 2D sheet ===
     private Stencil2DSession? _stc2d;
-    private Func<string>? _stc2dNote;
     private bool _stc2dRefreshing;
-
-    /// <summary>
-    /// Scale 1 with no rotation or offset, used by modes other than "art" so their points pass
-    /// through unchanged.
-    /// </summary>
-    private static readonly CookieCutterInnerTransform Stencil2DIdentity =
-        new(1, 0, 0, 0);
     private string? _stcSelectedIsland;
 
     private static (double X, double Y) Stencil2DCenter(IReadOnlyList<IReadOnlyList<CookieCutterPoint>> paths)

@@ -19,14 +19,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    TemplateEditSession<CadPartSetTemplateInstance>? _stcEdit;
-    TemplateSettingsViewModel? _stcPanel;
-    Stencil2DState _stc2dShownState;
-    (string Id, IImage Image, int SourceWidth, int SourceHeight)? _stc2dTrace;
-    string? _stcSelectedBridge;
-    string? _stcSelectedHole;
-    string? _stcSelectedIsland;
-    (string Token, StencilBridgeSuggestion Suggestion)? _stcSuggestion;
     void RefreshStencil2DTrace(CookieCutter2DViewModel view, Stencil2DSession s, IReadOnlyDictionary<string, TemplateParameterValue> values)
     {
         // The trace image is hidden while editing bridges or holes.

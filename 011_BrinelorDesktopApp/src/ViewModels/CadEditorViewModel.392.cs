@@ -13,10 +13,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly CadDesignSession _session;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _stcEdit;
-    private string? _stcSelectedBridge;
-    private string? _stcSelectedHole;
 
     private static ViewportDimensionGroupOption[] StencilDimensionGroups =>
         DimensionGroups("stencil",

@@ -13,17 +13,7 @@ namespace Brinelor.Desktop.App.ViewModels;
 /// </summary>
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly CadDesignSession _session;
-    // 图纸模板的进行中编辑；网格依赖可见的结果，而不是面板上的一份草稿。
-    private TemplateEditSession<CadPartSetTemplateInstance>? _stcEdit;
-    private TemplateSettingsViewModel? _stcPanel;
     private CadPartSetTemplateInstance? _stcResult;
-    private StencilEvaluation? _stcLastModel;
-    private (StencilEvaluation Model, IReadOnlyDictionary<string, CadMeshData> Scan, IReadOnlyDictionary<string, CadRigidPose> Poses)? _stcDiagnostic;
-    // 候选预览正在后台生成；可见网格仍是上一次成功结果，保存会等这个世代完成。
-    private (CadPartSetTemplateInstance Candidate, CadDocument Base, TemplateBuildTicket Ticket, IReadOnlyDictionary<string, TemplateParameterValue> EditorRevision)? _stcAwait;
-    // 同一候选只能有一个历史升级任务；字段归 VM，不落进候选对象或新结果参数。
-    private (Guid InstanceId, string CandidateToken)? _stcMigrationInFlight;
 
     private string? StencilDimensionBanner()
     {

@@ -14,13 +14,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly CadDesignSession _session;
-
-    // ── Stencil member identity continuation confirmation (v2.6) ──────────
-
-    private TemplateEditSession<CadPartSetTemplateInstance>? _stcEdit;
-    private TemplateSettingsViewModel? _stcPanel;
-    private (CadPartSetTemplateInstance CommittedAtSend, CadDocument Document, TemplateBuildTicket Ticket, IReadOnlyDictionary<string, TemplateParameterValue> Sent)? _stcAwait;
 
     /// <summary>
     /// A stale-safe migration attempt (v2.6 §17.3): the same instance id and the same operation

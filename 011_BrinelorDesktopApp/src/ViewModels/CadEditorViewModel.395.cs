@@ -17,9 +17,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : CommunityToolkit.Mvvm.ComponentModel.ObservableObject
 {
-    private readonly Brinelor.Desktop.Cad.CadDesignSession _session;
-    private TorviNia.Core.Templates.TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? _stcEdit;
-    private int _stcProgress;
 
     private DeskPlateItemCardViewModel StencilItemCard(TorviNia.Core.Models.CadDesignItem item, TorviNia.Core.Templates.CadPartSetTemplateInstance instance)
     {

@@ -15,18 +15,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly CadDesignSession _session;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _stcEdit;
-    private TemplateSettingsViewModel? _stcPanel;
-    private CadPartSetTemplateInstance? _stcResult;
-    private string? _stcBlocked;
-    private (CadPartSetTemplateInstance, CadDocument, TemplateBuildTicket, IReadOnlyDictionary<string, TemplateParameterValue>)? _stcAwait;
-
-    internal const string StencilOutputsKey = "f31.outputs";
-
-    private string? _stcRegion;
-
-    internal static IReadOnlyList<string> StencilRegions { get; }
 
     private JsonElement? StencilOutputsPayload(Dictionary<Guid, List<StencilOutputRecord>> records)
     {

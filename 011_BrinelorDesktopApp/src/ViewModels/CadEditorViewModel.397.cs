@@ -28,10 +28,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private TorviNia.Core.Templates.TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? _stcEdit;
-    private TemplateSettingsViewModel? _stcPanel;
-    private bool _stcUpdating;
-    private (string, Func<string>, IReadOnlyList<string>)? _stcFailure;
     private (TorviNia.Core.Templates.CadPartSetTemplateInstance, TorviNia.Core.Models.CadDocument, TorviNia.Core.Templates.TemplateBuildTicket, IReadOnlyDictionary<string, TorviNia.Core.Templates.TemplateParameterValue>)? _stcAwait;
 
     private DeskPlateNotice? StencilSourceNotice(StencilEvaluation? current, bool pending, StencilEvaluation? source, TorviNia.Core.Templates.CadPartSetTemplateInstance? shown, string id)

@@ -32,12 +32,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private const double SplitCollarAxisRotationTolerance = 1e-9;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _stcEdit;
-    private TemplateSettingsViewModel? _stcPanel;
-    private CancellationTokenSource? _stcDelay;
-    private bool _stcConfirming;
-    private long _stcConfirmSerial;
     private Task<string?>? _stcConfirmTask;
 
     private static Vector2 StcV(double x, double y) => new((float)x, (float)y);

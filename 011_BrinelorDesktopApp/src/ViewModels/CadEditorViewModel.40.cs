@@ -36,14 +36,9 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-   private static readonly ConcurrentDictionary<string, ViewportDimensionGroupOption[]> BookmarkGroupCache = new();
-   private readonly CadDesignSession _session;
 
    private global::TorviNia.Core.Templates.TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? _bmkEdit;
-
-   private TemplateSettingsViewModel? _bmkPanel;
    private CadPartSetTemplateInstance? _bmkResult;
-   private TorviNia.Geometry.Templates.Bookmark.BookmarkEvaluation? _bmkLastEvaluation;
    private (TorviNia.Geometry.Templates.Bookmark.BookmarkEvaluation Model,
       IReadOnlyDictionary<string, CadMeshData> Meshes, IReadOnlyDictionary<string, CadRigidPose>? Poses)? _bmkDiagnostic;
 
@@ -54,7 +49,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
 
    private TorviNia.Core.Templates.BookmarkBatch? _bmkBatch;
    private IReadOnlyDictionary<string, TorviNia.Core.Templates.BookmarkBatchRowResult>? _bmkBatchProgress;
-   private bool _bmkBatchCommitting;
    /// <summary>
    /// Snapshot of the batch the user agreed to output with. It stays valid only while Bid and both
    /// revisions are unchanged.
@@ -382,8 +376,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
       BookmarkBatchWindow.RequestFocus(rid);
       return true;
    }
-
-   internal static IReadOnlyList<string> BookmarkDimensionLayers { get; } = ["Flat", "Silk", "Fbr", "ED"];
    private static string BookmarkDimensionGroupName(string group) => BookmarkResolve(
       TorviNia.Core.Templates.BookmarkParameterResolver.ResourceKey("dim." + group),
       TorviNia.Core.Templates.BookmarkParameterResolver.Phrases.GetValueOrDefault("dim." + group, group));

@@ -27,8 +27,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-	private TemplateEditSession<CadPartSetTemplateInstance>? _stcEdit;
-	private TemplateSettingsViewModel? _stcPanel;
 	private void RefreshStencilRouteBlock(TemplateSettingsViewModel vm, IReadOnlyDictionary<string, TemplateParameterValue> values,
 		StencilEvaluation? source, DeskPlateNotice[] readOnly)
 	{
@@ -303,9 +301,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
 	internal IReadOnlyDictionary<string, string> StencilSvgSources => _stcSvgSources;
 	internal IReadOnlyDictionary<string, byte[]> StencilTraceImages => _stcTraceImages;
 	private DeskPlateProgress? _stcPathProgress;
-	private const double Stencil2DBridgeWidthStep = 0.1;
 	private DeskPlateSelector? _stcRouteSelector;
-	private long _stcDraftGeneration;
 
 	// Шаг — прогресс [0,100].
 	private int _stcProgress;

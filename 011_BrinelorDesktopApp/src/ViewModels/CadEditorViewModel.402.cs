@@ -16,16 +16,7 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private TemplateSettingsViewModel _stcPanel;
-    private Func<string> _stcNote;
-    private (long, string, string, string)? _stcImport;
-    private (long, string, long)? _stcAdopt;
     private long _stcImportSerial;
-    private long _stcImportCommittedSerial;
-    private (PpNoticeKind, Func<string>, string)? _stcImportNote;
-    private static readonly Lazy<Dictionary<string, string>> StencilPhraseIndex;
-    private static readonly Lazy<(Regex, string, int)[]> StencilPatternIndex;
-    private static readonly ConcurrentDictionary<(string, string), string> StencilArgumentMemo;
 
     private static string DecodeStencilSvg(byte[] data)
     {

@@ -20,34 +20,18 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly CadDesignSession _session;
-
-    /// <summary>The stencil workshop: an open, uncommitted draft, its panel, the latest result.</summary>
-    private TemplateEditSession<CadPartSetTemplateInstance>? _stcEdit;
-    private TemplateSettingsViewModel? _stcPanel;
-    private CadPartSetTemplateInstance? _stcResult;
-    private (StencilEvaluation Model,
-        IReadOnlyDictionary<string, CadMeshData> Meshes,
-        IReadOnlyDictionary<string, CadRigidPose> Poses)? _stcDiagnostic;
-    private Stencil2DSession? _stc2d;
     private (string Id, IImage Image, int Width, int Height)? _stc2dTrace;
-    private string? _stcSelectedBridge;
-    private string? _stcSelectedHole;
-    private string? _stcSelectedIsland;
-    private (string Where, StencilBridgeSuggestion Suggestion)? _stcSuggestion;
     /// <summary>Identifies the current live draft; changed import results are ignored.</summary>
     private long _stcDraftGeneration;
     /// <summary>The single in-flight import; replacing it makes every earlier continuation stale.</summary>
     private (long Serial, string Name, string Mode, string Stage)? _stcImport;
     private (long Serial, string Name, long Bytes)? _stcAdopt;
-    private long _stcImportSerial;
     /// <summary>The serial whose result is currently in the token table; -1 until the first commit.</summary>
     private long _stcImportCommittedSerial = -1L;
     /// <summary>The note left by the last finished import.</summary>
     private (PpNoticeKind Kind, Func<string?> Text, string Group)? _stcImportNote;
     /// <summary>In-flight inline preparation; legible before the first job status arrives.</summary>
     private (PpNoticeKind Kind, Func<string?> Text, string Group)? _stcWaitNote;
-    private int _stcProgress;
     private bool _stcTranslucent;
     private string? _stcRegion;
 
@@ -185,8 +169,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
             }
         }
     }
-    /// <summary>Stencil viewport observation modes. Order is the Guide 7 3.5 / S.3 cycle order.</summary>
-    public static IReadOnlyList<string> StencilViewModes { get; } = ["whole", "use", "path", "draw", "section"];
 
     /// <summary>
     /// Only these modes are drawn by the 2D sketch rather than the 3D viewport.

@@ -25,23 +25,12 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-	private readonly CadDesignSession _session;
-	private TemplateEditSession<CadPartSetTemplateInstance>? _stcEdit;
-	private TemplateSettingsViewModel? _stcPanel;
-	private CadPartSetTemplateInstance? _stcResult;
 	private (TorviNia.Geometry.Templates.Stencil.StencilEvaluation Evaluation, IReadOnlyDictionary<string, CadMeshData>? Draft, IReadOnlyDictionary<string, CadRigidPose>? Frames)? _stcDiagnostic;
-	private int _stcProgress;
-	private bool _stcTranslucent;
 	/// <summary>
 	/// Cached per evaluation and dropped along with it. The StrongBox lets a null layout be cached
 	/// as well, so PrintLayout runs at most once per evaluation even when it yields no slot.
 	/// </summary>
 	private static readonly ConditionalWeakTable<TorviNia.Geometry.Templates.Stencil.StencilEvaluation, StrongBox<TorviNia.Geometry.Templates.Stencil.StencilPrintSlot?>> StencilLayoutCache = new();
-	private TemplateEditSession<CadPartSetTemplateInstance>? _boxEdit;
-	private TemplateSettingsViewModel? _boxPanel;
-	private DesktopTemplateFontFace? _boxFace;
-	private bool _boxUpdating;
-	private string? _boxRegion;
 	private void RefreshStencilObservation()
 	{
 		var panel = _stcPanel;

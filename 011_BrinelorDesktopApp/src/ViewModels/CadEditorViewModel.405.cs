@@ -13,18 +13,14 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private TemplateEditSession<CadPartSetTemplateInstance>? _boxEdit;
-    private TemplateSettingsViewModel? _boxPanel;
     private DesktopTemplateFontFace? _boxFace;
     private CancellationTokenSource? _boxDelay;
     private bool _boxUpdating;
     private bool _boxConfirming;
     // One serial identifies the confirmation boundary, so only the latest dialog clears the confirming state.
     private long _boxConfirmSerial;
-    private Task<string>? _boxConfirmTask;
     private Func<string>? _boxNote;
     private Func<string>? _boxRefusal;
-    private string? _boxRegion;
     private Dictionary<string, TemplateParameterValue>? _boxBefore;
 
     public void SelectStorageBoxRegion(string region)

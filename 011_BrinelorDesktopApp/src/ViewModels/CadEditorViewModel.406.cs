@@ -12,40 +12,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 /// <summary>Desktop CAD design and preview orchestration.</summary>
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private TorviNia.Core.Templates.TemplateEditSession<CadPartSetTemplateInstance>? _bgcEdit;
-    private TorviNia.Core.Templates.TemplateEditSession<CadPartSetTemplateInstance>? _clipEdit;
-    private TorviNia.Core.Templates.TemplateEditSession<CadPartSetTemplateInstance>? _windEdit;
-    private readonly CadDesignSession _session;
-    private TorviNia.Core.Templates.TemplateEditSession<CadPartSetTemplateInstance>? _deskEdit;
-    private TorviNia.Core.Templates.TemplateEditSession<CadPartSetTemplateInstance>? _trayEdit;
-    private TorviNia.Core.Templates.TemplateEditSession<CadPartSetTemplateInstance>? _standEdit;
-    private TorviNia.Core.Templates.TemplateEditSession<CadPartSetTemplateInstance>? _doorEdit;
-    private TorviNia.Core.Templates.TemplateEditSession<CadPartSetTemplateInstance>? _ffgEdit;
-    private TorviNia.Core.Templates.TemplateEditSession<CadPartSetTemplateInstance>? _hphEdit;
-    private TorviNia.Core.Templates.TemplateEditSession<CadPartSetTemplateInstance>? _hpdEdit;
-    private TorviNia.Core.Templates.TemplateEditSession<CadPartSetTemplateInstance>? _kplEdit;
-    private TorviNia.Core.Templates.TemplateEditSession<CadPartSetTemplateInstance>? _lidEdit;
-    private TorviNia.Core.Templates.TemplateEditSession<CadPartSetTemplateInstance>? _lhkEdit;
-    private TorviNia.Core.Templates.TemplateEditSession<CadTemplateInstance>? _nameplateEdit;
-    private TorviNia.Core.Templates.TemplateEditSession<CadPartSetTemplateInstance>? _pcoEdit;
-    private TorviNia.Core.Templates.TemplateEditSession<CadPartSetTemplateInstance>? _penEdit;
-    private TorviNia.Core.Templates.TemplateEditSession<CadPartSetTemplateInstance>? _plqEdit;
-    private TorviNia.Core.Templates.TemplateEditSession<CadPartSetTemplateInstance>? _pfrEdit;
-    private TorviNia.Core.Templates.TemplateEditSession<CadPartSetTemplateInstance>? _pclEdit;
-    private TorviNia.Core.Templates.TemplateEditSession<CadPartSetTemplateInstance>? _plnEdit;
-    private TorviNia.Core.Templates.TemplateEditSession<CadPartSetTemplateInstance>? _pltEdit;
-    private TorviNia.Core.Templates.TemplateEditSession<CadPartSetTemplateInstance>? _shwEdit;
-    private TorviNia.Core.Templates.TemplateEditSession<CadPartSetTemplateInstance>? _sdhEdit;
-    private TorviNia.Core.Templates.TemplateEditSession<CadPartSetTemplateInstance>? _srkEdit;
-    private TorviNia.Core.Templates.TemplateEditSession<CadPartSetTemplateInstance>? _boxEdit;
-    private TemplateSettingsViewModel? _boxPanel;
-    private Guid _boxItemId;
-    private CadPartSetTemplateInstance? _boxResult;
-    private bool _boxCommitting;
-    private CadDocument? _boxObservedDocument;
-    private TorviNia.Core.Templates.TemplateEditSession<CadPartSetTemplateInstance>? _labelEdit;
-    private TorviNia.Core.Templates.TemplateEditSession<CadPartSetTemplateInstance>? _tbrEdit;
-    private TorviNia.Core.Templates.TemplateEditSession<CadPartSetTemplateInstance>? _tcapEdit;
 
     /// <summary>
     /// Keeps the open storage-box session matched to the current design document. Skipped while a

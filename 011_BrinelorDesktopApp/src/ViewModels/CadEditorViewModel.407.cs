@@ -32,8 +32,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly CadDesignSession _session;
-    private const double Stencil2DBridgeWidthStep = 0.1;
     internal static ViewportDimensionSet? BuildStorageBoxDimensions(
         CadDocument document,
         Guid itemId,

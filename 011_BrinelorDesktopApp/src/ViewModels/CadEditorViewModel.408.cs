@@ -10,21 +10,12 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    internal const string FontCoverCorrection = "font:cover";
-
-    private readonly CadDesignSession _session;
-
-    private TemplateEditSession<CadPartSetTemplateInstance>? _boxEdit;
-
-    private TemplateSettingsViewModel? _boxPanel;
 
     private CadPartSetTemplateInstance? _boxResult;
 
     private string? _boxBlocked;
 
     private (string? Field, Func<string> Message)? _boxFailure;
-
-    private string? _boxRegion;
 
     private async Task<bool> EnsureStorageBoxReadyAsync(Guid instanceId, string action)
     {

@@ -20,9 +20,6 @@ public sealed partial class CadEditorViewModel
     /// leaves a 1-unit frame inside its 36-unit outer shape.
     /// </summary>
     private const double EmbossToolApartGap = 34.0;
-    private TemplateSettingsViewModel? _boxPanel;
-    private DoorSignPatternToolsViewModel? _boxPatternTools;
-    private TemplateSettingsViewModel? _boxPatternToolsPanel;
 
         private void RefreshStorageBoxDetailBlocks(
                 TemplateSettingsViewModel vm,

@@ -16,22 +16,9 @@ public sealed partial class CadEditorViewModel : ObservableObject
 {
     /// <summary>Correction action that looks for an installed font covering the label text.</summary>
     internal const string FontCoverCorrection = "font:cover";
-
-    private readonly CadDesignSession _session;
-    private Guid[] _cadOutputItemIds = [];
-    private TemplateEditSession<CadPartSetTemplateInstance>? _labelEdit;
-    private TemplateSettingsViewModel? _labelPanel;
-    private string? _labelFocusRole;
-    private DesktopTemplateFontFace? _labelMainFace;
-    private CadPartSetTemplateInstance? _labelResult;
-    private CadDocument? _labelCandidate;
-    private TemplateBuildTicket? _labelTicket;
-    private CancellationTokenSource? _labelDelay;
     private bool _labelCommitting, _labelConfirming;
-    private long _labelConfirmSerial;
     private Task<string?>? _labelConfirmTask;
     private long _labelFinishRequest;
-    private CadDocument? _labelObservedDocument;
     private (string? Field, Func<string> Message)? _labelFailure;
 
     private async Task FinishStorageLabelAsync()

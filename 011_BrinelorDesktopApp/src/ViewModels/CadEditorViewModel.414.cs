@@ -17,12 +17,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly CadDesignSession _session;
-
-    private static readonly DeskPlateBooleanKernel DeskPlateKernel = new();
-
-    private TemplateEditSession<CadPartSetTemplateInstance>? _labelEdit;
-    private TemplateSettingsViewModel? _labelPanel;
     private string? _labelFocusRole;
     private CadPartSetTemplateInstance? _labelResult;
     private string? _labelBlocked;

@@ -12,21 +12,8 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    /// <summary>
-    /// Also used as the 14-unit height of the S03 and default structure glyphs.
-    /// </summary>
-    internal const double BearingHousingExplodeGap = 14.0;
-
-    private readonly CadDesignSession _session;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _labelEdit;
-    private CadPartSetTemplateInstance? _labelResult;
-    private CancellationTokenSource? _labelDelay;
-    private bool _labelConfirming;
     private long _labelConfirmSerial;
-    private Task<string>? _labelConfirmTask;
     private SystemTextEditorViewModel? _systemText;
-    private DesktopTemplateFontFace? _systemTextFace;
-    private bool _systemTextUpdating;
 
     private static CadVector2[][] StructureGlyph(string structure) => structure switch
     {

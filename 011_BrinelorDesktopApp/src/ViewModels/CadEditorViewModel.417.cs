@@ -20,8 +20,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private ModelWorkspaceSnapshot? _assemblySourcePreview;
-    private readonly CadDesignSession _session;
     private Guid? _systemTextObjectId;
     private CadSystemTextSource? _systemTextOriginal;
     private CadSystemTextSource? _systemTextDraft;
@@ -185,12 +183,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
         CadTexts[ShowTemplateAccent ? "Design.View.AccentOn" : "Design.View.AccentOff"];
 
     internal string? PreviewAccentColor => ShowTemplateAccent ? TemplateAccent.ColorHex : null;
-
-    [RelayCommand]
-    private void ToggleTemplateAccent()
-    {
-        ShowTemplateAccent = !ShowTemplateAccent;
-    }
 
     private TemplateAccentViewModel CreateTemplateAccent()
     {

@@ -24,9 +24,6 @@ public sealed partial class CadEditorViewModel:ObservableObject
 {
  private TemplateSettingsViewModel? _boxPanel, _boxPatternToolsPanel;
  private DoorSignPatternToolsViewModel? _boxPatternTools, _libraryPatternTools;
- private TorviNia.Core.Templates.TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? _sdhEdit;
- private TorviNia.Core.Templates.TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? _tbrEdit;
- private TorviNia.Core.Templates.TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? _bgcEdit;
  private Brinelor.Desktop.App.Services.TemplateFavorites? _templateFavoritesStore;
 
  internal IReadOnlyList<Guid> TemplateDraftObjectIds(CadDocument document,IReadOnlyCollection<Guid> itemIds)

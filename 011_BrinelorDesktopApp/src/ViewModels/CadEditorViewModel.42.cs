@@ -26,15 +26,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private TemplateEditSession<CadPartSetTemplateInstance>? _bmkEdit;
-    private TemplateSettingsViewModel? _bmkPanel;
-    private (
-        CadPartSetTemplateInstance Candidate,
-        CadDocument Document,
-        TemplateBuildTicket Ticket,
-        IReadOnlyDictionary<string, TemplateParameterValue> BuildParams)? _bmkAwait;
-    private (Guid Instance, string Token)? _bmkMigrationInFlight;
-    private readonly CadDesignSession _session;
 
     internal static IEnumerable<BookmarkPageShape> BookmarkPageShapes(
         BookmarkEvaluation model,

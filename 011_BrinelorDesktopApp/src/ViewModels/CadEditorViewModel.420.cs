@@ -12,7 +12,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 	public sealed partial class CadEditorViewModel : ObservableObject
 	{
-		private TorviNia.Core.Templates.TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? _tbrEdit;
 		private TemplateSettingsViewModel? _tbrPanel;
 		private Task? _tbrStepQueue;
 		private long _tbrHoldSerial;

@@ -49,18 +49,11 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly Brinelor.Desktop.Cad.CadDesignSession _session;
-
-    private TorviNia.Core.Templates.TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? _tbrEdit;
-    private TemplateSettingsViewModel? _tbrPanel;
     private TorviNia.Core.Templates.CadPartSetTemplateInstance? _tbrResult;
     private TorviNia.Core.Models.CadDocument? _tbrCandidate;
     private TorviNia.Core.Templates.TemplateBuildTicket? _tbrTicket;
     private CancellationTokenSource? _tbrDelay;
-    private Task? _tbrStepQueue;
     private bool _tbrLastStepStructural;
-    private long _tbrQueueGeneration;
-    private bool _tbrUpdating;
     private bool _tbrCommitting;
     private bool _tbrConfirming;
     private long _tbrConfirmSerial;
@@ -68,7 +61,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private TorviNia.Core.Models.CadDocument? _tbrObservedDocument;
     private string? _tbrBlocked;
     private (string Title, Func<string> Detail, IReadOnlyList<string>? Guide)? _tbrFailure;
-    private Dictionary<string, TorviNia.Core.Templates.TemplateParameterValue>? _tbrPriorInput;
     private Func<string>? _tbrMembersNote;
     private (TorviNia.Core.Templates.ToothbrushRackModel Model, IReadOnlyDictionary<string, TorviNia.Core.Models.CadMeshData> Meshes, IReadOnlyDictionary<string, TorviNia.Core.Models.CadRigidPose> Poses)? _tbrDiagnostic;
 

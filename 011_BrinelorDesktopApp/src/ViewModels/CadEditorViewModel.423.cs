@@ -44,42 +44,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private string? _tbrEvalKey;
     private CancellationTokenSource? _tbrEvalCancel;
     private (string Key, IReadOnlyList<ToothbrushRackFix> Fixes, IReadOnlyList<ToothbrushRackFix> NoteFixes)? _tbrFixes;
-    private (ToothbrushRackModel Model,
-        IReadOnlyDictionary<string, CadMeshData> Cache,
-        IReadOnlyDictionary<string, CadRigidPose> Poses)? _tbrDiagnostic;
     private CancellationTokenSource? _tbrFixCancel;
     private string? _tbrFixKey;
-    private readonly CadDesignSession _session;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _bgcEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _clipEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _deskEdit;
-    private TemplateEditSession<CadTemplateInstance>? _nameplateEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _doorEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _ffgEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _hphEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _hpdEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _kplEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _lhkEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _lidEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _pcoEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _penEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _plqEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _pfrEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _pclEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _plnEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _pltEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _shwEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _sdhEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _srkEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _standEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _tbrEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _boxEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _labelEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _tcapEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _trayEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _windEdit;
-    private TemplateSettingsViewModel? _tbrPanel;
-    private CadPartSetTemplateInstance? _tbrResult;
 
     private (ToothbrushRackModel? Model, bool Pending) ToothbrushRackModelFor(
         IReadOnlyDictionary<string, TemplateParameterValue> values)

@@ -12,8 +12,6 @@ using TorviNia.Core.Templates;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private const double Stencil2DBridgeWidthStep = 0.1;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _tbrEdit;
 
     // Stripe H30 Z.3 — the fingerprint of the parameters a solve is being kicked for, or null when none is in flight.
     // The family is a pure function of its parameters, so one rack layout keeps one key and pointer drags over unchanged

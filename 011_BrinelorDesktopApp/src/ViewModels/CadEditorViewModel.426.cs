@@ -11,11 +11,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private TorviNia.Core.Templates.TemplateEditSession<CadPartSetTemplateInstance>? _tbrEdit;
-    private TemplateSettingsViewModel? _tbrPanel;
-    private CadPartSetTemplateInstance? _tbrResult;
-    private string? _tbrBlocked;
-    private (string Key, Func<string> Reason, IReadOnlyList<string> RuleKeys)? _tbrFailure;
 
     internal IReadOnlyList<DeskPlateLine> ToothbrushRackSummaryLines(CadPartSetTemplateInstance shown)
     {

@@ -16,26 +16,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly CadDesignSession _session;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _tbrEdit;
-    private TemplateSettingsViewModel? _tbrPanel;
-    private CadPartSetTemplateInstance? _tbrResult;
-    private (ToothbrushRackModel Model, IReadOnlyDictionary<string, CadMeshData> Meshes, IReadOnlyDictionary<string, CadRigidPose> Poses)? _tbrDiagnostic;
-    private static readonly Lazy<(string Name, string ArgumentsPattern, Regex? Argument)[]> ToothbrushRackFragments = new(() =>
-    [
-        ("Hole", @"^([Ø−\-+]?(?<a>\d+(\.\d+)?)) ?mm (\((?<c>T[1-6])\)組　)?(\(保持\)　)?穴$", null),
-        ("HoleRange", @"^(?<a>T[1-6]) ?- ?(?<b>T[1-6]) 穴(\((?<c>T[1-6])\)組　)?(\(保持\)　)?(\(?Ø(?<d>\d+(\.\d+)?) mm\)?)?$", null),
-        ("Rect", @"^((?<a>\d+(\.\d+)?) ?mm × (?<b>\d+(\.\d+)?) ?)?(mm )?(\(未調整\)　)?(長方形|長方形分離穴|オーバル|線)$", null),
-        ("RectRange", @"^(?<a>T[1-6]) ?- ?(?<b>T[1-6]) ((?<c>\d+(\.\d+)?) ?mm × (?<d>\d+(\.\d+)?) ?)?mm (\(未調整\)　)?長方形$", null),
-        ("Cm", @"^(?<a>[+\-][a-z]|[a-z]) (?<b>元|上肩|下肩|角) (\((?<c>T[1-6])\)組　)?(\(保持\)　)?(\(保持\)　)?穴$", null),
-        ("CmError", @"^(?<a>[+\-][a-z]|[a-z]) (?<b>元|上肩|下肩|角) (\((?<c>T[1-6])\)組　)?(\(保持\)　)?(\(保持\)　)?穴　本体寸法を変えてください$", null),
-        ("Cap", @"^cap\.(?<a>[左中右])　引き出し取っ手穴$", null),
-        ("Pull", @"^pull\.(?<a>[左中右])　引き出し取っ手穴$", null),
-        ("Age", @"^age(?<a>\d+)　高さ(?<b>\d+(\.\d+)?) mm（T[1-6]）×奥（T[1-6]）$", null),
-        ("End", @"^酔止め　引き出し取っ手穴$", null),
-        ("Numbered", @"_(?<a>\d+)$", null),
-        ("Drip", @"^設置部（奥)（分離(?<a>[+\-])）$", null)
-    ]);
     private int _tbrProgress;
     private bool _tbrTranslucent;
 

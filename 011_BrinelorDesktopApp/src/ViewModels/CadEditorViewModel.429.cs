@@ -34,15 +34,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-private readonly CadDesignSession _session;
-private TemplateEditSession<CadPartSetTemplateInstance>? _tbrEdit;
-private TemplateSettingsViewModel? _tbrPanel;
-private CadPartSetTemplateInstance? _tbrResult;
-private (ToothbrushRackModel Model,
-        IReadOnlyDictionary<string, CadMeshData> Meshes,
-        IReadOnlyDictionary<string, CadRigidPose> Poses)? _tbrDiagnostic;
-private int _tbrProgress;
-private bool _tbrTranslucent;
 
     private void SelectToothbrushRackPositionAt(Guid objectId, WorkspacePoint3 hit)
     {

@@ -22,17 +22,7 @@ namespace Brinelor.Desktop.App.ViewModels;
 /// </summary>
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private TemplateEditSession<CadPartSetTemplateInstance>? _bmkEdit;
-    private TemplateSettingsViewModel? _bmkPanel;
-    private (CadPartSetTemplateInstance Result, CadDocument Document, TemplateBuildTicket Ticket,
-        IReadOnlyDictionary<string, TemplateParameterValue> Inputs)? _bmkAwait;
     private (Guid InstanceId, string Token)? _bmkMigrationInFlight;
-    /// <summary>
-    /// The table is keyed weakly on each mesh instance. A cached gate result is dropped with its
-    /// mesh, and a replaced mesh is checked again.
-    /// </summary>
-    private static readonly ConditionalWeakTable<CadMeshData, StrongBox<bool>> BookmarkFrozenMeshGate = new();
-    private readonly CadDesignSession _session;
 
     private async System.Threading.Tasks.Task<bool> ConfirmBookmarkMigrationAsync(
         string how, IReadOnlyDictionary<string, TemplateParameterValue>? draft)

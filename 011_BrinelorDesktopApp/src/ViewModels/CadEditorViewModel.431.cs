@@ -15,7 +15,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private TemplateEditSession<CadPartSetTemplateInstance>? _tcapEdit;
     private TemplateSettingsViewModel? _tcapPanel;
     private CancellationTokenSource? _tcapDelay;
     private Task? _tcapStepQueue;

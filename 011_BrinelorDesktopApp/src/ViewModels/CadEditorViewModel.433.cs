@@ -9,41 +9,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private TemplateEditSession<CadPartSetTemplateInstance>? _bgcEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _clipEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _windEdit;
-    private readonly CadDesignSession _session;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _deskEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _trayEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _standEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _doorEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _ffgEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _hphEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _hpdEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _kplEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _lidEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _lhkEdit;
-    private TemplateEditSession<CadTemplateInstance>? _nameplateEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _pcoEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _penEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _plqEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _pfrEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _pclEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _plnEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _pltEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _shwEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _sdhEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _srkEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _boxEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _labelEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _tbrEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _tcapEdit;
-    private TemplateSettingsViewModel? _tcapPanel;
-    private Guid _tcapItemId;
-    // Evaluacion del dimensionado comprobado de tapon terminal desacoplada del
-    // hilo de UI: el ultimo resultado valido se sirve desde _tcapResult y la
-    // reevaluacion arranca en background (_tcapEvalKey marca la pendiente).
-    private CadPartSetTemplateInstance? _tcapResult;
     private TorviNia.Core.Templates.TubeCapModel? _tcapLastModel;
     private string? _tcapEvalKey;
     // Fixes del comprobador, tambien fuera del hilo de UI. Arrancan al
@@ -52,11 +17,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private (string Key, IReadOnlyList<TubeCapFix> Auto, IReadOnlyList<TubeCapFix> Manual)? _tcapFixes;
     private CancellationTokenSource? _tcapFixCancel;
     private string? _tcapFixKey;
-    // Diagnostico comprobado de inserciones con conflicto; mientras existe, el
-    // dimensionado muestra el aviso de conflicto.
-    private (TubeCapModel, CadMeshData, CadRigidPose)? _tcapDiagnostic;
-    private (CadPartSetTemplateInstance Instance, CadDocument Base, TemplateBuildTicket Ticket,
-        IReadOnlyDictionary<string, TemplateParameterValue> Values)? _tcapAwait;
 
     private async Task EvaluateTubeCapInBackgroundAsync(TemplateSettingsViewModel vm,
         Dictionary<string, TemplateParameterValue> values, string key,

@@ -24,13 +24,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly CadDesignSession _session;
-
-    // ── 工作台·圆管成品帽 登记 ─────────────────────────────────
-    private TemplateEditSession<CadPartSetTemplateInstance> _tcapEdit;
-    private TemplateSettingsViewModel _tcapPanel;
-    private (CadPartSetTemplateInstance Candidate, CadDocument Draft, TemplateBuildTicket Ticket,
-             IReadOnlyDictionary<string, TemplateParameterValue> Values)? _tcapAwait;
 
     /// <summary>身份状态的说明文字：就绪时给规则名，否则给状态、原因、实例规则与当前规则。</summary>
     internal static string TubeCapIdentityText(TubeCapIdentityState state)

@@ -16,8 +16,6 @@ using TorviNia.Geometry.Templates.TubeCap;
 namespace Brinelor.Desktop.App.ViewModels;
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly CadDesignSession _session;
-    TemplateEditSession<CadPartSetTemplateInstance>? _tcapEdit; TemplateSettingsViewModel? _tcapPanel; Func<string>? _tcapNote;
     internal string TubeCapTrialStateText(CadAuxiliaryItemInfo coupon)             // 试修版块版本行与右栏试修卡共用
     {
         // The source is looked up first because it may have been deleted; "deleted" must be

@@ -32,8 +32,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
 {
     internal const string TubeCapOutputsKey = "f19.outputs";
 
-    readonly CadDesignSession _session;
-
     internal string TubeCapOutputNote(CadDocument document, Guid itemId)
     {
         var item = document.Items?.FirstOrDefault(i => i.Id == itemId);

@@ -10,13 +10,9 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private TemplateEditSession<CadPartSetTemplateInstance>? _tcapEdit;
-    private TemplateSettingsViewModel? _tcapPanel;
-    private CadPartSetTemplateInstance? _tcapResult;
     private string? _tcapBlocked;
     private (string Field, Func<string> Message, IReadOnlyList<string> Arguments)? _tcapFailure;
     private (CadPartSetTemplateInstance Instance, CadDocument Document, TemplateBuildTicket Ticket, IReadOnlyDictionary<string, TemplateParameterValue> Values)? _tcapAwait;
-    private string? _tcapRegion;
 
     private string TubeCapPoseText(CadPartSetTemplateInstance instance, CadPartSetTemplateOutput output)
     {

@@ -30,11 +30,7 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly CadDesignSession _session;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _tcapEdit;
-    private TemplateSettingsViewModel? _tcapPanel;
     private string? _tcapStyleWarmKey;
-    private AvaloniaGeometry? trialAccentOut;
 
     /// <summary>
     /// Any plane id other than "diag" or "cross" is shown as the axis section.

@@ -49,11 +49,8 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private TemplateEditSession<CadPartSetTemplateInstance>? _bmkEdit;
     internal const string BookmarkOutputsKey = "f34.outputs";
     private string? _bmkRegion;
-    private readonly CadDesignSession _session;
-    private CadReferenceWorkspaceOption? _currentSlicingTarget;
 
     private IReadOnlyList<TemplateOutputBlock> BookmarkIdentityOutputBlocks(IReadOnlySet<Guid> selected)
     {

@@ -17,13 +17,11 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly CadDesignSession _session;
 
     // Edición en vivo del plato ACP de tubo y tapa (plan TubeCap): mientras
     // está null todo lo demás queda inerte.
     private TorviNia.Core.Templates.TemplateEditSession<
         TorviNia.Core.Templates.CadPartSetTemplateInstance>? _tcapEdit;
-    private TemplateSettingsViewModel? _tcapPanel;
     private Guid _tcapItemId;
     // Resultado de la última re-ejecución para las vistas y la proyección.
     private TorviNia.Core.Templates.CadPartSetTemplateInstance? _tcapResult;

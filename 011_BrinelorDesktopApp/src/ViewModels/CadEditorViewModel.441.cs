@@ -295,11 +295,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
         }
     }
 
-    public string DesignOutputRequestSummary
-    {
-        get { return _designOutputRequestSummary; }
-    }
-
     private void SetDesignOutputRequestSummary(string value)
     {
         _designOutputRequestSummary = value;

@@ -20,15 +20,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    /// <summary>
-    /// These are the names that NotifyViewportChip checks. Keep this list in step with the five
-    /// names it raises.
-    /// </summary>
-    private static readonly string[] s_viewportChipDependencies =
-    ["IsViewportChipEmphasized", "DesignViewportChipText", "DesignViewportChipHint",
-        "HasDesignViewportChip", "HasDesignViewportChipHint"];
-
-    private readonly Cad.CadDesignSession _session;
 
     /// <summary>
     /// Order matters here. Open template settings win over an active template preview, which wins
@@ -327,7 +318,4 @@ public sealed partial class CadEditorViewModel : ObservableObject
         ShowViewportDimensions
             ? CadTexts.Format("Template.Dim.Toggle", ViewportDimensions?.GroupTitle ?? SelectedDimensionGroup?.Label ?? "")
             : CadTexts["Template.Dim.ToggleOff"];
-
-    [RelayCommand]
-    private void ToggleViewportDimensions() => ShowViewportDimensions = !ShowViewportDimensions;
 }

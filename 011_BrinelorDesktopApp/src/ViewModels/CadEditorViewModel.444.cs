@@ -143,10 +143,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private void ViewSelectedBack() =>
         RequestViewportFocus("back");
 
-    [RelayCommand]
-    private void ViewSelectedSide() =>
-        RequestViewportFocus("side");
-
     private void RequestViewportFocus(string? face)
     {
         var document = _session.PreviewDocument;
@@ -353,22 +349,10 @@ public sealed partial class CadEditorViewModel : ObservableObject
     public partial NativeChoice<CadAdvancedGeometryKind>? SelectedAdvancedCommand { get; set; }
 
     [ObservableProperty]
-    public partial string AdvancedPreflightMessage { get; set; }
-
-    [ObservableProperty]
     public partial bool IsAssemblyOpen { get; set; }
 
     [ObservableProperty]
-    public partial string AssemblyName { get; set; }
-
-    [ObservableProperty]
     public partial CadPartPurpose AssemblyPurpose { get; set; }
-
-    [ObservableProperty]
-    public partial string AssemblyError { get; set; }
-
-    [ObservableProperty]
-    public partial IReadOnlyList<AssemblyPartChoice> AssemblyParts { get; set; }
 
     [ObservableProperty]
     public partial AssemblyPartChoice? SelectedAssemblyPart { get; set; }
@@ -378,9 +362,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
 
     [ObservableProperty]
     public partial bool IsAssemblyShapeNoticeOpen { get; set; }
-
-    [ObservableProperty]
-    public partial IReadOnlyList<AssemblyStepChoice> AssemblySteps { get; set; }
 
     [ObservableProperty]
     public partial AssemblyStepChoice? AssemblyStep { get; set; }

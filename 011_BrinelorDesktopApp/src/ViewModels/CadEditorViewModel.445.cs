@@ -7,17 +7,9 @@ namespace Brinelor.Desktop.App.ViewModels;
 public sealed partial class CadEditorViewModel : ObservableObject
 {
     /// <summary>
-    /// The generator turns each field into a public property that raises change notification, so
-    /// views bind to the property names, never to the fields. Lists start empty rather than null so
-    /// bindings can enumerate them at once.
-    /// </summary>
-    [ObservableProperty] private IReadOnlyList<AssemblyStepRow> _assemblyStepRows = [];
-    [ObservableProperty] private IReadOnlyList<AssemblySourceChoice> _assemblyUnassigned = [];
-    /// <summary>
     /// Null means no source is selected.
     /// </summary>
     [ObservableProperty] private AssemblySourceChoice? _selectedAssemblySource;
-    [ObservableProperty] private IReadOnlyList<AssemblySourceChoice> _assemblyIneligible = [];
     [ObservableProperty] private bool _assemblyIneligibleExpanded;
 
     [ObservableProperty] private bool _isBrepEditorOpen;
@@ -44,12 +36,9 @@ public sealed partial class CadEditorViewModel : ObservableObject
     [ObservableProperty] private double _brepMinimumThickness = 0.8;
     [ObservableProperty] private double _brepSectionOffset;
     [ObservableProperty] private string _brepThicknessDirection = "Automatic";
-    [ObservableProperty] private string _brepSectionAxis = "X";
-    [ObservableProperty] private double _brepExportDeviationThreshold = 0.5;
     [ObservableProperty] private NativeChoice<DesktopCadBrepFaceReference>? _selectedBrepRoundFirst;
     [ObservableProperty] private NativeChoice<DesktopCadBrepFaceReference>? _selectedBrepRoundMiddle;
     [ObservableProperty] private NativeChoice<DesktopCadBrepFaceReference>? _selectedBrepRoundLast;
-    [ObservableProperty] private bool _brepFilletPropagate = true;
     [ObservableProperty] private bool _brepLocalTrimAuthorized;
     [ObservableProperty] private NativeChoice<string>? _selectedBrepLoftSection;
     /// <summary>
@@ -58,5 +47,4 @@ public sealed partial class CadEditorViewModel : ObservableObject
     /// </summary>
     [ObservableProperty] private int _brepMirrorAxisIndex = 2;
     [ObservableProperty] private double _brepMirrorOffset;
-    [ObservableProperty] private bool _brepMirrorKeepOriginal;
 }

@@ -69,53 +69,11 @@ public sealed partial class CadEditorViewModel : ObservableObject
     [ObservableProperty]
     private bool _showBrepSurfaceZebra;
 
-    [ObservableProperty]
-    private double _brepEdgeFirst = 1;
-
-    [ObservableProperty]
-    private double _brepEdgeSecondDistance = 1;
-
     /// <summary>
     /// Unlike the other edge values, which start at 1, the angle starts at 15.
     /// </summary>
     [ObservableProperty]
     private double _brepEdgeAngle = 15;
-
-    [ObservableProperty]
-    private double _brepShellThickness = 1;
-
-    [ObservableProperty]
-    private double _brepFaceRoundRadius = 1;
-
-    [ObservableProperty]
-    private double _brepCornerRadius = 1;
-
-    [ObservableProperty]
-    private double _brepCornerEdgeRadius1 = 1;
-
-    [ObservableProperty]
-    private double _brepCornerEdgeRadius2 = 1;
-
-    [ObservableProperty]
-    private double _brepCornerEdgeRadius3 = 1;
-
-    [ObservableProperty]
-    private double _brepCornerDistance1 = 1;
-
-    [ObservableProperty]
-    private double _brepCornerDistance2 = 1;
-
-    [ObservableProperty]
-    private double _brepCornerDistance3 = 1;
-
-    [ObservableProperty]
-    private double _brepSketchCornerFirst = 1;
-
-    [ObservableProperty]
-    private double _brepSketchCornerSecond = 1;
-
-    [ObservableProperty]
-    private double _brepVariableRadius0 = 1;
 
     /// <summary>
     /// The middle radius starts at 1.5 while both ends start at 1, so the first variable-radius
@@ -123,7 +81,4 @@ public sealed partial class CadEditorViewModel : ObservableObject
     /// </summary>
     [ObservableProperty]
     private double _brepVariableRadius1 = 1.5;
-
-    [ObservableProperty]
-    private double _brepVariableRadius2 = 1;
 }

@@ -24,36 +24,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
     [ObservableProperty]
     private double _booleanProgress;
 
-    /// <summary>
-    /// Array counts start at zero, unlike the spacings, which default to 3.
-    /// </summary>
-    [ObservableProperty]
-    private double _arrayCount;
-
-    [ObservableProperty]
-    private double _arraySpacing = 3d;
-
-    [ObservableProperty]
-    private double _arrayCountX;
-
-    [ObservableProperty]
-    private double _arrayCountY;
-
-    [ObservableProperty]
-    private double _arraySpacingX = 3d;
-
-    [ObservableProperty]
-    private double _arraySpacingY = 3d;
-
-    [ObservableProperty]
-    private double _arrayCenterX;
-
-    [ObservableProperty]
-    private double _arrayCenterY;
-
-    [ObservableProperty]
-    private double _arrayCenterZ;
-
     [ObservableProperty]
     private bool _alignToPrimary;
 
@@ -64,12 +34,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(IsGroupNameDirty))]
     private string _groupName = string.Empty;
-
-    [ObservableProperty]
-    private double _svgExtrusionThickness = 3d;
-
-    [ObservableProperty]
-    private double _scribbleStrokeWidth = 2d;
 
     [ObservableProperty]
     private CadObjUnitOption _selectedObjUnitOption = CadObjUnitOptions.Defaults[0];
@@ -98,22 +62,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private DeskPlateItemCardViewModel? _deskPlateItemCard;
 
     [ObservableProperty]
-    private bool _useRecommendedPrintPose = true;
-
-    [ObservableProperty]
     private bool _hasRecommendedPoseItems;
-
-    /// <summary>
-    /// Left null until assigned, although declared non-nullable.
-    /// </summary>
-    [ObservableProperty]
-    private string _recommendedPoseSummary;
-
-    [ObservableProperty]
-    private string _cadOutputContextLabel;
-
-    [ObservableProperty]
-    private bool _isPartsObservation;
 
     [ObservableProperty]
     private bool _isSoloSelection;

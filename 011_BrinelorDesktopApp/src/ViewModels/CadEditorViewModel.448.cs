@@ -44,28 +44,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private PpTabItem _selectedLeftTabOption;
 
     [ObservableProperty]
-    private string _designDslChanges;
-
-    [ObservableProperty]
-    private bool _isDesignGroundVisible;
-
-    [ObservableProperty]
     private bool _isSimpleToolsMinimal;
-
-    [ObservableProperty]
-    private bool _isSimpleAutoDropEnabled;
-
-    [ObservableProperty]
-    private CadShapeOption _featureShape;
-
-    [ObservableProperty]
-    private string _featureText;
-
-    [ObservableProperty]
-    private CadBooleanOperationOption _featureBooleanOperation;
-
-    [ObservableProperty]
-    private CadFeatureTargetOption _featureTargetA;
 
     [ObservableProperty]
     private CadFeatureTargetOption _featureTargetB;
@@ -78,9 +57,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
 
     [ObservableProperty]
     private CadFeatureItem _selectedFeature;
-
-    [ObservableProperty]
-    private string _featureChangeSummary;
 
     [ObservableProperty]
     private bool _isCompatibilityCopyDialogOpen;
@@ -132,19 +108,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
 
     [ObservableProperty]
     private bool _isScribbleDiscardDialogOpen;
-
-    /// <summary>
-    /// Width, height and thickness of the scribble output are independent observable values; none
-    /// is derived from another here.
-    /// </summary>
-    [ObservableProperty]
-    private double _scribbleOutputWidth;
-
-    [ObservableProperty]
-    private double _scribbleOutputHeight;
-
-    [ObservableProperty]
-    private double _scribbleOutputThickness;
 
     /// <summary>
     /// Both inspector tab flags are re-notified together, so switching tabs clears one and sets the

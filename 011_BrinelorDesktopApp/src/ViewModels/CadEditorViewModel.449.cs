@@ -55,9 +55,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
     public partial CadAddItemTarget SelectedAddItemTarget { get; set; }
 
     [ObservableProperty]
-    public partial string DesignItemName { get; set; }
-
-    [ObservableProperty]
     public partial double DesignItemSizeX { get; set; }
 
     [ObservableProperty]
@@ -65,9 +62,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
 
     [ObservableProperty]
     public partial double DesignItemSizeZ { get; set; }
-
-    [ObservableProperty]
-    public partial string DesignItemGeometryError { get; set; }
 
     /// <summary>
     /// CanEditDesignItemGeometry is refreshed with the busy flag, so editing is re-evaluated when a
@@ -80,9 +74,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
 
     [ObservableProperty]
     public partial bool IsModeDowngradeOpen { get; set; }
-
-    [ObservableProperty]
-    public partial string ModeChoiceError { get; set; }
 
     [ObservableProperty]
     public partial Guid? CadOutputProblemItemId { get; set; }
@@ -161,15 +152,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
 
     [ObservableProperty]
     public partial PpSemanticTone CadOutputMeshTone { get; set; } = PpSemanticTone.Neutral;
-
-    /// <summary>
-    /// Both the name error and the named-confirm flag are recomputed on every edit of the task
-    /// name, so the name is validated as the user types.
-    /// </summary>
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(CadOutputTaskNameError))]
-    [NotifyPropertyChangedFor(nameof(CanConfirmNamedCadOutputPreview))]
-    public partial string CadOutputTaskName { get; set; }
 
     [ObservableProperty]
     public partial bool IsParameterOperationOpen { get; set; }

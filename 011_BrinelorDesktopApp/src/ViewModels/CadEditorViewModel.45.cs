@@ -15,14 +15,7 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public partial class CadEditorViewModel
 {
-    private TemplateEditSession<CadPartSetTemplateInstance>? _bmkEdit;
-    private TemplateSettingsViewModel? _bmkPanel;
-    private CadPartSetTemplateInstance? _bmkResult;
     private string? _bmkBlocked;
-    private (CadPartSetTemplateInstance Instance, CadDocument Document, TemplateBuildTicket Ticket,
-        IReadOnlyDictionary<string, TemplateParameterValue> Values)? _bmkAwait;
-    private string? _bmkRegion;
-    private readonly CadDesignSession _session;
 
     /// <summary>One View-page read line per progress layer that the model has reached: its name, its value text and
     /// a focus key, so the View page names exactly what the 3D is showing.</summary>

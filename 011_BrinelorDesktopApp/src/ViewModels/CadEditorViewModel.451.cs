@@ -48,28 +48,13 @@ public sealed partial class CadEditorViewModel : ObservableObject
         NotifyBrepExportInspection();
     }
 
-    [ObservableProperty]
-    private NativeChoice<DesktopCadBrepFaceReference>? selectedBrepRoundFirst;
-
     partial void OnSelectedBrepRoundFirstChanged(NativeChoice<DesktopCadBrepFaceReference>? value) => RoundSelectionChanged();
-
-    [ObservableProperty]
-    private NativeChoice<DesktopCadBrepFaceReference>? selectedBrepRoundMiddle;
 
     partial void OnSelectedBrepRoundMiddleChanged(NativeChoice<DesktopCadBrepFaceReference>? value) => RoundSelectionChanged();
 
-    [ObservableProperty]
-    private NativeChoice<DesktopCadBrepFaceReference>? selectedBrepRoundLast;
-
     partial void OnSelectedBrepRoundLastChanged(NativeChoice<DesktopCadBrepFaceReference>? value) => RoundSelectionChanged();
 
-    [ObservableProperty]
-    private bool brepFilletPropagate;
-
     partial void OnBrepFilletPropagateChanged(bool value) => FilletControlsChanged();
-
-    [ObservableProperty]
-    private bool brepLocalTrimAuthorized;
 
     partial void OnBrepLocalTrimAuthorizedChanged(bool value)
     {
@@ -85,8 +70,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
         NotifyBrepLocalTrim();
     }
 
-    [ObservableProperty] private NativeChoice<string>? selectedBrepLoftSection;
-
     partial void OnSelectedBrepLoftSectionChanged(NativeChoice<string>? value)
     {
         // Selecting a section while the loft list is being populated must not copy it into the
@@ -98,15 +81,9 @@ public sealed partial class CadEditorViewModel : ObservableObject
         }
     }
 
-    [ObservableProperty] private int brepMirrorAxisIndex;
-    [ObservableProperty] private double brepMirrorOffset;
-    [ObservableProperty] private bool brepMirrorKeepOriginal;
-
     partial void OnBrepMirrorAxisIndexChanged(int value) => NotifyBrepToolParameters();
     partial void OnBrepMirrorOffsetChanged(double value) => NotifyBrepToolParameters();
     partial void OnBrepMirrorKeepOriginalChanged(bool value) => NotifyBrepToolParameters();
-
-    [ObservableProperty] private NativeChoice<Guid>? selectedBrepPatternMember;
 
     partial void OnSelectedBrepPatternMemberChanged(NativeChoice<Guid>? value)
     {
@@ -118,8 +95,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
             NotifyBrepPattern();
         }
     }
-
-    [ObservableProperty] private NativeChoice<string>? selectedBrepProjectionRegion;
 
     partial void OnSelectedBrepProjectionRegionChanged(NativeChoice<string>? value)
     {
@@ -145,17 +120,10 @@ public sealed partial class CadEditorViewModel : ObservableObject
             BrepStatus = CadTexts["Brep.Construction.EditParameters"];
     }
 
-    [ObservableProperty] private NativeChoice<int>? selectedBrepSketchPoint;
-
     partial void OnSelectedBrepSketchPointChanged(NativeChoice<int>? value) => PopulateBrepSketchPointFields();
-
-    [ObservableProperty] private NativeChoice<Guid>? selectedBrepSketchConstraint;
 
     partial void OnSelectedBrepSketchConstraintChanged(NativeChoice<Guid>? value) =>
         PopulateBrepSketchConstraintFields();
-
-    [ObservableProperty]
-    private NativeChoice<string>? selectedBrepSketchKind;
 
     private double _brepSketchAuthorValue;
 
@@ -170,13 +138,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
         PopulateBrepSketchAuthorFields();
     }
 
-    [ObservableProperty]
-    private NativeChoice<DesktopCadBrepSketchCornerChoice>? selectedBrepSketchCorner;
-
     partial void OnSelectedBrepSketchCornerChanged(NativeChoice<DesktopCadBrepSketchCornerChoice>? value) =>
         NotifyBrepSketchCorner();
-
-    [ObservableProperty] private NativeChoice<string>? selectedBrepSewInput;
 
     partial void OnSelectedBrepSewInputChanged(NativeChoice<string>? value)
     {
@@ -185,20 +148,13 @@ public sealed partial class CadEditorViewModel : ObservableObject
         if (!_brepPopulatingAssembly) NotifyBrepSurfaceAssembly();
     }
 
-    [ObservableProperty] private NativeChoice<string>? selectedBrepSewCandidate;
-
     partial void OnSelectedBrepSewCandidateChanged(NativeChoice<string>? value)
     {
         if (!_brepPopulatingAssembly) NotifyBrepSurfaceAssembly();
     }
 
-    [ObservableProperty]
-    private NativeChoice<DesktopCadBrepFaceReference>? selectedBrepDiagnosticFace;
-
     partial void OnSelectedBrepDiagnosticFaceChanged(NativeChoice<DesktopCadBrepFaceReference>? value) =>
         InvalidateBrepSurfaceDiagnostic();
-
-    [ObservableProperty] private bool showBrepSurfaceZebra;
 
     /// <summary>
     /// Zebra only changes how the diagnostic is drawn and summarised. The diagnostic itself is not
@@ -210,70 +166,37 @@ public sealed partial class CadEditorViewModel : ObservableObject
         OnPropertyChanged(nameof(BrepSurfaceDiagnosticSummary));
     }
 
-    [ObservableProperty] private double brepEdgeFirst;
-
     partial void OnBrepEdgeFirstChanged(double value) => NotifyBrepTool();
-    [ObservableProperty] private double brepEdgeSecondDistance;
 
     partial void OnBrepEdgeSecondDistanceChanged(double value) => NotifyBrepToolParameters();
 
-    [ObservableProperty] private double brepEdgeAngle;
-
     partial void OnBrepEdgeAngleChanged(double value) => NotifyBrepToolParameters();
-
-    [ObservableProperty] private double brepShellThickness;
 
     partial void OnBrepShellThicknessChanged(double value) => NotifyBrepToolParameters();
 
-    [ObservableProperty] private double brepFaceRoundRadius;
-
     partial void OnBrepFaceRoundRadiusChanged(double value) => NotifyBrepToolParameters();
-
-    [ObservableProperty] private double brepCornerRadius;
 
     partial void OnBrepCornerRadiusChanged(double value) => NotifyBrepToolParameters();
 
-    [ObservableProperty] private double brepCornerEdgeRadius1;
-
     partial void OnBrepCornerEdgeRadius1Changed(double value) => NotifyBrepToolParameters();
-
-    [ObservableProperty] private double brepCornerEdgeRadius2;
 
     partial void OnBrepCornerEdgeRadius2Changed(double value) => NotifyBrepToolParameters();
 
-    [ObservableProperty] private double brepCornerEdgeRadius3;
-
     partial void OnBrepCornerEdgeRadius3Changed(double value) => NotifyBrepToolParameters();
-
-    [ObservableProperty] private double brepCornerDistance1;
 
     partial void OnBrepCornerDistance1Changed(double value) => NotifyBrepToolParameters();
 
-    [ObservableProperty] private double brepCornerDistance2;
-
     partial void OnBrepCornerDistance2Changed(double value) => NotifyBrepToolParameters();
-
-    [ObservableProperty] private double brepCornerDistance3;
 
     partial void OnBrepCornerDistance3Changed(double value) => NotifyBrepToolParameters();
 
-    [ObservableProperty] private double brepSketchCornerFirst;
-
     partial void OnBrepSketchCornerFirstChanged(double value) => NotifyBrepToolParameters();
-
-    [ObservableProperty] private double brepSketchCornerSecond;
 
     partial void OnBrepSketchCornerSecondChanged(double value) => NotifyBrepToolParameters();
 
-    [ObservableProperty] private double brepVariableRadius0;
-
     partial void OnBrepVariableRadius0Changed(double value) => NotifyBrepToolParameters();
 
-    [ObservableProperty] private double brepVariableRadius1;
-
     partial void OnBrepVariableRadius1Changed(double value) => NotifyBrepToolParameters();
-
-    [ObservableProperty] private double brepVariableRadius2;
 
     partial void OnBrepVariableRadius2Changed(double value) => NotifyBrepToolParameters();
 
@@ -356,9 +279,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
         OnPropertyChanged(nameof(IsWorkplaneToolActive));
     }
 
-    [ObservableProperty]
-    private bool isRotationSnapEnabled;
-
     partial void OnIsRotationSnapEnabledChanged(bool value)
     {
         // Rotation snap uses a fixed 5-degree step when on, and 0 when off.
@@ -366,8 +286,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
         SetCadDisplayStatus(DesktopDisplayMessage.Resource(
             value ? "Cad.Status.RotationSnapOn" : "Cad.Status.RotationSnapOff"));
     }
-
-    [ObservableProperty] private bool isSizeAspectLocked = true;
 
     partial void OnIsSizeAspectLockedChanged(bool value) => MarkInspectorDirty();
 
@@ -406,18 +324,9 @@ public sealed partial class CadEditorViewModel : ObservableObject
 
     partial void OnRotationZChanged(double value) => MarkInspectorDirty();
 
-    [ObservableProperty]
-    private double sizeX;
-
     partial void OnSizeXChanged(double value) => MarkInspectorDirty();
 
-    [ObservableProperty]
-    private double sizeY;
-
     partial void OnSizeYChanged(double value) => MarkInspectorDirty();
-
-    [ObservableProperty]
-    private double sizeZ;
 
     partial void OnSizeZChanged(double value) => MarkInspectorDirty();
 
@@ -435,13 +344,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
 
     partial void OnColorHexChanged(string value) => MarkInspectorDirty();
 
-    [ObservableProperty]
-    private double opacityPercent = 100;
-
     partial void OnOpacityPercentChanged(double value) => MarkInspectorDirty();
-
-    [ObservableProperty]
-    private string textContent = "";
 
     partial void OnTextContentChanged(string value) => MarkInspectorDirty();
 
@@ -471,17 +374,11 @@ public sealed partial class CadEditorViewModel : ObservableObject
         OnPropertyChanged(nameof(CanApplyTemplatePreview));
     }
 
-    [ObservableProperty]
-    private CadTemplateInsertModeOption? selectedTemplateInsertModeOption;
-
     partial void OnSelectedTemplateInsertModeOptionChanged(CadTemplateInsertModeOption? value)
     {
         OnPropertyChanged(nameof(TemplatePreviewBannerText));
         OnPropertyChanged(nameof(CanChooseTemplateInsertMode));
     }
-
-    [ObservableProperty]
-    private CadBooleanOperationOption? selectedBooleanOperationOption;
 
     partial void OnSelectedBooleanOperationOptionChanged(CadBooleanOperationOption? value)
     {
@@ -490,16 +387,10 @@ public sealed partial class CadEditorViewModel : ObservableObject
         InvalidateManualCommandInput();
     }
 
-    [ObservableProperty]
-    private bool isBooleanRunning;
-
     partial void OnIsBooleanRunningChanged(bool value)
     {
         NotifyStateProperties();
     }
-
-    [ObservableProperty]
-    private double booleanProgress;
 
     partial void OnBooleanProgressChanged(double value)
     {
@@ -533,16 +424,10 @@ public sealed partial class CadEditorViewModel : ObservableObject
     [ObservableProperty] private double arrayCenterZ = CadEditorProfile.Parameter("array", "defaultCenter");
     partial void OnArrayCenterZChanged(double value) => NotifyManualCommandState();
 
-    [ObservableProperty]
-    private bool alignToPrimary;
-
     /// <summary>
     /// Alignment affects the computed command input, so the prepared input is invalidated.
     /// </summary>
     partial void OnAlignToPrimaryChanged(bool value) => InvalidateManualCommandInput();
-
-    [ObservableProperty]
-    private CadSnapIncrementOption? selectedSnapIncrementOption;
 
     partial void OnSelectedSnapIncrementOptionChanged(CadSnapIncrementOption? value)
     {
@@ -551,9 +436,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
         SetCadDisplayStatus(DesktopDisplayMessage.Resource("Cad.Status.GridSnap",
             DesktopDisplayMessage.Raw(value.Name)));
     }
-
-    [ObservableProperty]
-    private CustomShapeSummary? selectedCustomShape;
 
     partial void OnSelectedCustomShapeChanged(CustomShapeSummary? value)
     {
@@ -584,11 +466,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
     /// </summary>
     partial void OnIsPartsObservationChanged(bool value) => SchedulePreviewRefresh(true);
 
-    [ObservableProperty]
-    private bool isSoloSelection;
-
-    private Guid[] _soloItemIds = [];
-
     partial void OnIsSoloSelectionChanged(bool value)
     {
         // The solo targets are captured once when solo is turned on. Later selection changes do
@@ -601,17 +478,11 @@ public sealed partial class CadEditorViewModel : ObservableObject
         SchedulePreviewRefresh(true);
     }
 
-    [ObservableProperty]
-    private bool isObjectTreeCollapsed;
-
     partial void OnIsObjectTreeCollapsedChanged(bool value)
     {
         OnPropertyChanged(nameof(CanToggleObjectTree));
         OnPropertyChanged(nameof(ObjectTreeToggleText));
     }
-
-    [ObservableProperty]
-    private string designDslText = "";
 
     partial void OnDesignDslTextChanged(string value)
     {
@@ -621,8 +492,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
         DesignDslChanges = "";
         OnPropertyChanged(nameof(CanApplyDesignDsl));
     }
-
-    [ObservableProperty] private bool isSimpleAutoDropEnabled = true;
 
     partial void OnIsSimpleAutoDropEnabledChanged(bool value)
     {
@@ -654,9 +523,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // second time with the same value.
         FeatureText = shape.Text ?? "";
     }
-
-    [ObservableProperty]
-    private string featureText = "";
 
     partial void OnFeatureTextChanged(string value)
     {

@@ -45,7 +45,7 @@ using Brinelor.Desktop.App.Adapters;
 
 public sealed partial class CadEditorViewModel
 {
-    private void OnFeatureTargetBChanged(CadFeatureTargetOption? value)
+    partial void OnFeatureTargetBChanged(CadFeatureTargetOption? value)
     {
         // 目标 B 是第二个引用目标。
         if (value is not null)
@@ -64,13 +64,13 @@ public sealed partial class CadEditorViewModel
         }
     }
 
-    private void OnFeatureFontChanged(CadTextFontFamily value)
+    partial void OnFeatureFontChanged(CadTextFontFamily value)
     {
         // 字体操作的编辑入口只暴露受控字体，不接受调用方绕过字体契约写入任意 family。
         ChangeFeatureOperation(operation => operation with { TextFontFamily = value });
     }
 
-    private void OnIsFeatureEditorOpenChanged(bool value)
+    partial void OnIsFeatureEditorOpenChanged(bool value)
     {
         OnFeatureTopologyEditorVisibilityChanged(value);
         RefreshFeatureTreeEditingState();
@@ -79,7 +79,7 @@ public sealed partial class CadEditorViewModel
         OnPropertyChanged(nameof(NativeViewportCommandTitle));
     }
 
-    private void OnSelectedFeatureChanged(CadFeatureItem? value)
+    partial void OnSelectedFeatureChanged(CadFeatureItem? value)
     {
         OnPropertyChanged(nameof(IsAppearanceMeshFeature));
         OnPropertyChanged(nameof(AppearanceMeshFeatureHelp));
@@ -108,12 +108,12 @@ public sealed partial class CadEditorViewModel
         OnPropertyChanged(nameof(FeatureAdvancedFields));
     }
 
-    private void OnFeatureChangeSummaryChanged(string? value)
+    partial void OnFeatureChangeSummaryChanged(string? value)
     {
         OnPropertyChanged(nameof(HasFeatureChangeSummary));
     }
 
-    private void OnShowHoleGuidesChanged(bool value)
+    partial void OnShowHoleGuidesChanged(bool value)
     {
         // 预览缓存只保存绘制指纹；切换开关后仍必须重新渲染可枚举的真实预览产物。
         _assemblySourcePreview = null;
@@ -121,29 +121,29 @@ public sealed partial class CadEditorViewModel
         SchedulePreviewRefresh(renderNow: true);
     }
 
-    private void OnSelectedLeftTabOptionChanged(PpTabItem? value)
+    partial void OnSelectedLeftTabOptionChanged(PpTabItem? value)
     {
         IsNativeLibraryExpanded = true;
     }
 
-    private void OnSelectedInspectorTabOptionChanged(PpTabItem? value)
+    partial void OnSelectedInspectorTabOptionChanged(PpTabItem? value)
     {
         // The chosen inspector tab is remembered for each selection category, so returning to that
         // category can restore it.
         _inspectorTabMemory[SelectionCategory] = ResolveInspectorTab();
     }
 
-    private void OnSelectedArrayModeOptionChanged(PpTabItem? value)
+    partial void OnSelectedArrayModeOptionChanged(PpTabItem? value)
     {
         NotifyManualCommandState();
     }
 
-    private void OnCadOutputProblemItemIdChanged(Guid? value)
+    partial void OnCadOutputProblemItemIdChanged(Guid? value)
     {
         OnPropertyChanged(nameof(HasCadOutputMigrationAction));
     }
 
-    private void OnTemplateSettingsChanged(TemplateSettingsViewModel? value)
+    partial void OnTemplateSettingsChanged(TemplateSettingsViewModel? value)
     {
         OnPropertyChanged(nameof(IsTemplateObservation));
         // 模板设置切换时对象身份不变但文字/参数集合会替换；重建分类树避免旧文字范围错绑。
@@ -151,7 +151,7 @@ public sealed partial class CadEditorViewModel
         SchedulePreviewRefresh(renderNow: true);
     }
 
-    private void OnTemplateSettingsChanged(TemplateSettingsViewModel? oldValue, TemplateSettingsViewModel? newValue)
+    partial void OnTemplateSettingsChanged(TemplateSettingsViewModel? oldValue, TemplateSettingsViewModel? newValue)
     {
         if (oldValue is not null)
         {
@@ -175,27 +175,27 @@ public sealed partial class CadEditorViewModel
         }
     }
 
-    private void OnOperationParameterChanged(CadFeatureParameterItem? value)
+    partial void OnOperationParameterChanged(CadFeatureParameterItem? value)
     {
         RefreshParameterOperation();
     }
 
-    private void OnParameterOperationChanged(CadParameterOperationChoice value)
+    partial void OnParameterOperationChanged(CadParameterOperationChoice value)
     {
         NotifyParameterOperation();
     }
 
-    private void OnParameterTargetChanged(CadParameterTargetChoice? value)
+    partial void OnParameterTargetChanged(CadParameterTargetChoice? value)
     {
         NotifyParameterOperation();
     }
 
-    private void OnRebindSourceChanged(CadFeatureParameterItem? value)
+    partial void OnRebindSourceChanged(CadFeatureParameterItem? value)
     {
         NotifyParameterOperation();
     }
 
-    private void OnRecordKindChanged(NativeChoice<string>? value)
+    partial void OnRecordKindChanged(NativeChoice<string>? value)
     {
         OnPropertyChanged(nameof(RecordChoices));
         OnPropertyChanged(nameof(IsRecordMeasurement));
@@ -211,13 +211,13 @@ public sealed partial class CadEditorViewModel
         RecordError = "";
     }
 
-    private void OnRecordSelectionChanged(CadRecordChoice? value)
+    partial void OnRecordSelectionChanged(CadRecordChoice? value)
     {
         RecordText = value?.Text ?? "";
         RecordError = "";
     }
 
-    private void OnSelectedReferenceWorkspaceOptionChanged(CadReferenceWorkspaceOption? value)
+    partial void OnSelectedReferenceWorkspaceOptionChanged(CadReferenceWorkspaceOption? value)
     {
         // Changes caused by restoring the selection in code are ignored here, and so is a null
         // value.
@@ -258,27 +258,12 @@ public sealed partial class CadEditorViewModel
         ApplyReferenceWorkspace(effective, persist: true);
     }
 
-    private void OnCustomReferenceWidthChanged(double value)
-    {
-        OnPropertyChanged(nameof(CanConfirmCustomReference));
-    }
-
-    private void OnCustomReferenceDepthChanged(double value)
-    {
-        OnPropertyChanged(nameof(CanConfirmCustomReference));
-    }
-
-    private void OnCustomReferenceHeightChanged(double value)
-    {
-        OnPropertyChanged(nameof(CanConfirmCustomReference));
-    }
-
-    private void OnSelectedArchivedInputChanged(CadObject? value)
+    partial void OnSelectedArchivedInputChanged(CadObject? value)
     {
         OnPropertyChanged(nameof(CanRestoreArchivedInput));
     }
 
-    private void OnIsInsertProgressVisibleChanged(bool value)
+    partial void OnIsInsertProgressVisibleChanged(bool value)
     {
         SchedulePreviewRefresh(renderNow: true);
         if (_labelPanel is not null)
@@ -287,7 +272,7 @@ public sealed partial class CadEditorViewModel
         }
     }
 
-    private void OnInsertProgressChanged(double value)
+    partial void OnInsertProgressChanged(double value)
     {
         OnPropertyChanged(nameof(InsertProgressText));
         // Progress changes re-render the preview only while the progress is visible.
@@ -297,18 +282,18 @@ public sealed partial class CadEditorViewModel
         }
     }
 
-    private void OnShowTemplateAccentChanged(bool value)
+    partial void OnShowTemplateAccentChanged(bool value)
     {
         OnPropertyChanged(nameof(TemplateAccentToggleText));
         RefreshAccentPreview();
     }
 
-    private void OnShowViewportDimensionsChanged(bool value)
+    partial void OnShowViewportDimensionsChanged(bool value)
     {
         RefreshViewportDimensions();
     }
 
-    private void OnSelectedDimensionGroupChanged(ViewportDimensionGroupOption? value)
+    partial void OnSelectedDimensionGroupChanged(ViewportDimensionGroupOption? value)
     {
         if (value is null)
         {
@@ -333,7 +318,7 @@ public sealed partial class CadEditorViewModel
         RefreshViewportDimensions();
     }
 
-    private void OnViewportDimensionsChanged(ViewportDimensionSet value)
+    partial void OnViewportDimensionsChanged(ViewportDimensionSet value)
     {
         OnPropertyChanged(nameof(DimensionToggleText));
     }

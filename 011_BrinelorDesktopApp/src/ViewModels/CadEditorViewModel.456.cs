@@ -86,14 +86,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, ViewportDimensionGroupOption[]> BearingHousingGroupCache =
         new(StringComparer.Ordinal);
 
-    private static readonly IReadOnlyList<string> BearingHousingDimensionLayers =
-    [
-        "env",
-        "bore",
-        "mount",
-        "out",
-    ];
-
     private static readonly IReadOnlyList<string> BearingHousingSectionKinds = ["axial", "radial"];
 
     /// <summary>
@@ -163,35 +155,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
         return dict;
     });
 
-    private static readonly Lazy<Dictionary<string, string>> BearingHousingPhraseIndex = new(() =>
-    {
-        var dict = new Dictionary<string, string>(StringComparer.Ordinal);
-        foreach (var (key, value) in BearingHousingPhraseTable.Value)
-        {
-            // This is a reverse lookup from text to key, for fixed texts only. Empty values and
-            // anything with a placeholder are left out. When two keys share the same text, TryAdd
-            // keeps the first key in the source's iteration order.
-            if (value.Length > 0 && !value.Contains('{', StringComparison.Ordinal))
-            {
-                dict.TryAdd(value, key);
-            }
-        }
-
-        return dict;
-    });
-
-    /// <summary>
-    /// Fixed phrases wrapped in full-width parentheses. A length of 3 or more guarantees at least
-    /// one character between the brackets. They are ordered longest first, so a longer bracketed
-    /// suffix is matched before any shorter one it contains.
-    /// </summary>
-    private static readonly Lazy<(string Zh, string Key)[]> BearingHousingBracketSuffixes = new(() =>
-        BearingHousingPhraseIndex.Value
-            .Where(p => p.Key.Length >= 3 && p.Key[0] == '（' && p.Key[^1] == '）')
-            .Select(p => (p.Key, p.Value))
-            .OrderByDescending(p => p.Item1.Length)
-            .ToArray());
-
     /// <summary>
     /// A precomputed split of each placeholder phrase. Splitting with a captured group makes the
     /// parts alternate between literal and index. For "A{0}B{1}" the parts are
@@ -225,16 +188,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
     /// removed, so it lasts for the life of the process.
     /// </summary>
     private static readonly System.Collections.Concurrent.ConcurrentDictionary<(string Code, string Key), (string Text, int Placeholders)> BearingHousingArgumentMemo = new();
-
-    private static readonly IReadOnlyList<string> BearingHousingViewModes =
-    [
-        "whole",
-        "apart",
-        "axial",
-        "radial",
-        "path",
-        "print"
-    ];
 
     /// <summary>
     /// Keyed by the identity of the evaluation object. A cached slot list lives only as long as
@@ -380,11 +333,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
         BookmarkLayoutCache = new();
 
     /// <summary>
-    /// The web defaults use camelCase property names and case-insensitive matching on read.
-    /// </summary>
-    private static readonly JsonSerializerOptions BrepOptions = new(JsonSerializerDefaults.Web);
-
-    /// <summary>
     /// nameof keeps each entry equal to its property's name, so renaming a property never leaves a
     /// stale string in this list.
     /// </summary>
@@ -513,27 +461,11 @@ public sealed partial class CadEditorViewModel : ObservableObject
         "fillet", "chamfer", "controlledFillet", "variableFillet", "faceFillet", "fullRound", "cornerSetback"
     ];
 
-    private static readonly IReadOnlyList<string> BushingSwitchFields =
-    [
-        "structure", "source.kind", "fit.intent", "shaftRef.enabled", "shaftRef.source", "shaftRef.inProduct",
-        "mountRef.enabled", "mountRef.source", "plan.mode"
-    ];
-
     private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, DoorSignCover> BushingCardCovers =
         new(StringComparer.Ordinal);
 
     private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, ViewportDimensionGroupOption[]> BushingGroupCache =
         new(StringComparer.Ordinal);
-
-    private static readonly IReadOnlyList<string> BushingDimensionLayers =
-    [
-        "dim",
-        "fit",
-        "env",
-        "out",
-    ];
-
-    private static readonly IReadOnlyList<string> BushingSectionIds = ["ax", "zmin"];
 
     /// <summary>
     /// 资源词条表：中文词条，加上各段落与状态串的原文；带"："或"——"的词条另把前段登记成
@@ -728,11 +660,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, System.Text.RegularExpressions.Regex> CableOrganizerPhrases =
         new(StringComparer.Ordinal);
 
-    /// <summary>
-    /// Step values ascend from 0 to 100.
-    /// </summary>
-    private static readonly IReadOnlyList<int> CableOrganizerInsertSteps = [0, 25, 50, 75, 100];
-
     private static readonly IReadOnlyList<string> CableOrganizerViewModes =
     [
         "assembled",
@@ -757,19 +684,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
 
     private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, System.Text.RegularExpressions.Regex> CableWinderPhrases =
         new(StringComparer.Ordinal);
-
-    /// <summary>
-    /// Steps ascend from 0 to 100, packed closely near both ends.
-    /// </summary>
-    private static readonly IReadOnlyList<int> CableWinderDemoSteps = [0, 5, 50, 95, 100];
-
-    private static readonly IReadOnlyList<string> CableWinderViewModes =
-    [
-        "wound",
-        "demo",
-        "section",
-        "print",
-    ];
 
     /// <summary>
     /// Built on first access, and only once.
@@ -824,42 +738,11 @@ public sealed partial class CadEditorViewModel : ObservableObject
         new(Brinelor.Desktop.Cad.CadTemplateInsertMode.Replace, "Replace")
     ];
 
-    private static readonly IReadOnlyList<CadBooleanOperationOption> s_booleanOperationOptions =
-    [
-        new(BooleanOperationKind.Union, "Union", "Merge all selected solids"),
-        new(BooleanOperationKind.Subtract, "Subtract", "Subtract the other selected solids from A"),
-        new(BooleanOperationKind.Intersect, "Intersect", "Keep the overlap of all selected solids")
-    ];
-
-    /// <summary>
-    /// This is built eagerly during type initialization, unlike the Lazy fields, and it calls the
-    /// two name helpers once for each catalog entry.
-    /// </summary>
-    private static readonly IReadOnlyList<CadShapeOption> s_shapeOptions =
-        CadShapeCatalog.Entries
-            .Select(entry => new CadShapeOption(
-                entry.DefinitionId,
-                GetShapeOptionName(entry.DefinitionId, entry.ShapeKind),
-                GetShapeAutomationId(entry.DefinitionId, entry.ShapeKind)))
-            .ToArray();
-
     private static readonly IReadOnlyList<CadObjUnitOption> s_objUnitOptions =
     [
         new(ImportedModelLengthUnit.Millimeter, "Millimeter"),
         new(ImportedModelLengthUnit.Centimeter, "Centimeter"),
         new(ImportedModelLengthUnit.Meter, "Meter")
-    ];
-
-    /// <summary>
-    /// The first option's value comes from a constant, but its label is fixed text. The label does
-    /// not follow the constant if the constant changes.
-    /// </summary>
-    private static readonly IReadOnlyList<CadSnapIncrementOption> s_snapIncrementOptions =
-    [
-        new(Stencil2DBridgeWidthStep, "0.1 mm"),
-        new(0.5, "0.5 mm"),
-        new(1, "1 mm"),
-        new(5, "5 mm")
     ];
 
     /// <summary>
@@ -934,8 +817,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
 
     private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, ViewportDimensionGroupOption[]> EmbossToolGroupCache = new(StringComparer.Ordinal);
 
-    private static readonly ConditionalWeakTable<TorviNia.Core.Models.CadMeshData, StrongBox<bool>> EmbossToolFrozenMeshGate = new();
-
     /// <summary>
     /// Advice is memoized per evaluation instance, and then per string key inside a concurrent map.
     /// </summary>
@@ -991,8 +872,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
 
         return dict;
     });
-
-    private static readonly HashSet<char> EmbossToolNoOwnHan = [];
     /// <summary>
     /// Keys are compared ignoring case.
     /// </summary>
@@ -1092,30 +971,11 @@ public sealed partial class CadEditorViewModel : ObservableObject
             .ToArray());
 
     /// <summary>
-    /// One CJK unified ideograph, anywhere in the string; the pattern is unanchored.
-    /// </summary>
-    private static readonly Regex FlowerFrogHan = new("[一-鿿]", RegexOptions.CultureInvariant);
-
-    /// <summary>
-    /// One character from the Hiragana and Katakana blocks, unanchored.
-    /// </summary>
-    private static readonly Regex FlowerFrogKana = new("[぀-ヿ]", RegexOptions.CultureInvariant);
-
-    /// <summary>
     /// The "pair" phrase with its placeholders removed, which leaves only the text that joins the
     /// two values. Phrases["pair"] throws on first access if the resolver defines no "pair" entry.
     /// </summary>
     private static readonly Lazy<string> FlowerFrogPairSeparator = new(() =>
         Regex.Replace(TorviNia.Core.Templates.FlowerFrogParameterResolver.Phrases["pair"], @"\{\d\}", ""));
-
-    private static readonly IReadOnlyList<string> FlowerFrogViewModes =
-    [
-        "use",
-        "section",
-        "path",
-        "bare",
-        "print",
-    ];
 
     private static readonly IReadOnlyList<string> HandStampSwitchFields = ["pol", "hl.on", "hst.mode", "b.on", "o.src", "i.src", "i.on", "t1.on", "t2.on"];
 
@@ -1124,14 +984,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
 
     private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<TorviNia.Core.Models.CadMeshData, StrongBox<bool>>
         HandStampFrozenMeshGate = new();
-
-    /// <summary>
-    /// Each action is paired with a position from 0 to 100, in ascending order.
-    /// </summary>
-    private static readonly IReadOnlyList<(string Action, int Percent)> HandStampPathActions =
-    [
-        ("start", 0), ("hold", 40), ("holdEnd", 60), ("done", 100),
-    ];
 
     private static readonly IReadOnlyList<string> HandStampRegions =
     [
@@ -1171,16 +1023,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     /// </summary>
     private static readonly ConditionalWeakTable<TorviNia.Geometry.Templates.HandStamp.HandStampEvaluation, IReadOnlyList<TorviNia.Geometry.Templates.HandStamp.HandStampPrintSlot>>
         HandStampLayoutCache = new();
-
-    private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, System.Text.RegularExpressions.Regex> HeadphoneStandPhrasePatterns =
-        new(StringComparer.Ordinal);
-    private static readonly IReadOnlyList<int> HeadphoneStandPickSteps = [0, 25, 50, 75, 100];
     private static readonly IReadOnlyList<int> HeadphoneStandInstallSteps = [0, 20, 40, 60, 80, 100];
-
-    private static readonly ConditionalWeakTable<TorviNia.Core.Models.CadMeshData, StrongBox<bool>>
-        HolidayPendantFrozenMeshGate = new();
-
-    private static readonly string[] HolidayPendantOutputLineKeys = ["geom", "struct", "fit", "path"];
 
     private static readonly System.Collections.Concurrent.ConcurrentDictionary<(string Code, string Key), (string Text, bool Custom)> HolidayPendantArgumentCache = new();
 
@@ -1242,25 +1085,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
 
     private static readonly Regex HolidayPendantKana = new("[぀-ヿ]", RegexOptions.CultureInvariant);
 
-    /// <summary>
-    /// The literal text of the "pair" phrase without its placeholders. This throws on first access
-    /// if "pair" is missing.
-    /// </summary>
-    private static readonly Lazy<string> HolidayPendantPairSeparator = new(() =>
-        Regex.Replace(TorviNia.Core.Templates.HolidayPendantParameterResolver.Phrases["pair"], @"\{\d+\}", ""));
-
-    private static readonly IReadOnlyList<string> HolidayPendantViewModes =
-    [
-        "flat",
-        "hang",
-        "section",
-        "path",
-        "print",
-    ];
-
-    private static readonly string[] PrintPoseValues =
-        ["none", "current", "bottom", "top", "front", "back", "left", "right"];
-
     private static readonly Dictionary<string, string> KnobPullConditionGroups = new Dictionary<string, string>(StringComparer.Ordinal)
     {
         ["本体几何"] = "geo",
@@ -1286,27 +1110,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
             .Select(p => (p.Key, p.Value))
             .ToArray());
 
-    private static readonly IReadOnlyList<string> KnobPullViewModes =
-    [
-        "use",
-        "section",
-        "path",
-        "bare",
-        "print",
-    ];
-
     private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, System.Text.RegularExpressions.Regex> LiddedPhrases =
         new(StringComparer.Ordinal);
-
-    private static readonly IReadOnlyList<string> LiddedBoxViewModes =
-    [
-        "closed",
-        "open",
-        "parts",
-        "print",
-    ];
-
-    private static readonly IReadOnlyList<int> LiddedBoxOpenSteps = [0, 25, 50, 75, 100];
 
     private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, Regex> LightHookPhrasePatterns = new(StringComparer.Ordinal);
 
@@ -1338,8 +1143,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
     /// The heart dimensions are fixed and do not depend on any parameter.
     /// </summary>
     private static readonly (double Width, double Height) NameplateHeartSize = (56, 50);
-
-    private static readonly IReadOnlyList<string> NapkinRingSwitchFields = ["style", "h.sh", "k.pol", "i.src", "i.on", "t1.on", "t1.f"];
 
     private static readonly TorviNia.Geometry.Templates.CookieCutter.CookieCutterInnerTransform
         NapkinRing2DIdentity = new(1d, 0d, 0d, 0d);
@@ -1421,8 +1224,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 p.Key,
                 p.Placeholders))
             .ToArray());
-
-    private static readonly HashSet<char> NapkinRingNoOwnHan = [];
 
     /// <summary>
     /// Keys are compared ignoring case.
@@ -1552,25 +1353,12 @@ public sealed partial class CadEditorViewModel : ObservableObject
             .Select(p => (p.Key, p.Value))
             .ToArray());
 
-    private static readonly Regex PatternCoasterHan = new("[一-鿿]", RegexOptions.CultureInvariant);
-
-    private static readonly Regex PatternCoasterKana = new("[぀-ヿ]", RegexOptions.CultureInvariant);
-
     /// <summary>
     /// The literal text of the "pair" phrase without its placeholders. This throws on first access
     /// if "pair" is missing.
     /// </summary>
     private static readonly Lazy<string> PatternCoasterPairSeparator = new(() =>
         Regex.Replace(TorviNia.Core.Templates.PatternCoasterParameterResolver.Phrases["pair"], @"\{\d+\}", ""));
-
-    private static readonly IReadOnlyList<string> PatternCoasterViewModes =
-    [
-        "use",
-        "flat",
-        "section",
-        "path",
-        "print",
-    ];
 
     /// <summary>
     /// Matches a list of at least two ids separated by "、". Each id is A, B or T followed by
@@ -1585,16 +1373,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
 
     private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<TorviNia.Core.Models.CadMeshData, StrongBox<bool>>
         PhotoPlaqueFrozenMeshGate = new();
-
-    private static readonly string[] PhotoPlaqueOutputLineKeys = ["geom", "struct", "fit", "sup", "path"];
-
-    /// <summary>
-    /// Each action is paired with a position from 0 to 100, in ascending order.
-    /// </summary>
-    private static readonly IReadOnlyList<(string Action, int Percent)> PhotoPlaquePathActions =
-    [
-        ("prep", 0), ("insert", 23), ("seat", 50), ("remove", 78), ("done", 100),
-    ];
 
     private static readonly System.Collections.Concurrent.ConcurrentDictionary<(string Code, string Key), (string Text, bool Custom)> PhotoPlaqueArgumentCache = new();
 
@@ -1627,8 +1405,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
         return dict;
     });
 
-    private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, Regex> PhotoPlaquePhrasePatterns = new(StringComparer.Ordinal);
-
     private static readonly Lazy<(string Key, string Value)[]> PhotoPlaqueSubPhrases = new(() =>
         TorviNia.Core.Templates.PhotoPlaqueParameterResolver.Phrases
             .Where(p => IsPhotoPlaqueFragment(p.Key) && p.Value.Contains('{', StringComparison.Ordinal)
@@ -1656,17 +1432,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
     /// </summary>
     private static readonly Lazy<string> PhotoPlaquePairSeparator = new(() =>
         Regex.Replace(TorviNia.Core.Templates.PhotoPlaqueParameterResolver.Phrases["pair"], @"\{\d+\}", ""));
-
-    private static readonly IReadOnlyList<string> PhotoPlaqueViewModes =
-    [
-        "use",
-        "flat",
-        "thick",
-        "back",
-        "section",
-        "path",
-        "print",
-    ];
 
     private static readonly ConditionalWeakTable<TorviNia.Core.Models.CadMeshData, StrongBox<bool>>
         PictureFrameFrozenMeshGate = new();
@@ -1727,10 +1492,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
             .Select(p => (p.Key, p.Value))
             .ToArray());
 
-    private static readonly Regex PictureFrameHan = new("[一-鿿]", RegexOptions.CultureInvariant);
-
-    private static readonly Regex PictureFrameKana = new("[぀-ヿ]", RegexOptions.CultureInvariant);
-
     /// <summary>
     /// The literal text of the "pair" phrase without its placeholders. This throws on first access
     /// if "pair" is missing.
@@ -1738,22 +1499,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private static readonly Lazy<string> PictureFramePairSeparator = new(() =>
         Regex.Replace(TorviNia.Core.Templates.PictureFrameParameterResolver.Phrases["pair"], @"\{\d+\}", ""));
 
-    private static readonly IReadOnlyList<string> PictureFrameViewModes =
-    [
-        "use",
-        "explode",
-        "section",
-        "path",
-        "print",
-    ];
-
-    private static readonly IReadOnlyList<string> PictureFrameSections =
-        ["mid", "rail", "cross", "plane"];
-
     private static readonly ConditionalWeakTable<TorviNia.Core.Models.CadMeshData, StrongBox<bool>>
         PlantClipFrozenMeshGate = new();
-
-    private static readonly System.Collections.Concurrent.ConcurrentDictionary<(string Code, string Key), string> PlantClipArgumentCache = new();
 
     private static readonly Dictionary<string, string> PlantClipConditionGroups = new Dictionary<string, string>(StringComparer.Ordinal)
     {
@@ -1798,18 +1545,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
 
     private static readonly Regex PlantClipHan = new("[一-鿿]", RegexOptions.CultureInvariant);
 
-    private static readonly IReadOnlyList<string> PlantClipViewModes =
-    [
-        "assembly",
-        "body",
-        "closure",
-        "explode",
-        "section",
-        "path",
-        "bare",
-        "print",
-    ];
-
     private static readonly ConditionalWeakTable<TorviNia.Core.Models.CadMeshData, StrongBox<bool>>
         PlanterFrozenMeshGate = new();
 
@@ -1829,8 +1564,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
         ["使用条件"] = "use",
     };
 
-    private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, Regex> PlanterPhrasePatterns = new(StringComparer.Ordinal);
-
     private static readonly Lazy<(string Key, string Value)[]> PlanterSubPhrases = new(() =>
         TorviNia.Core.Templates.PlanterParameterResolver.Phrases
             .Where(p => IsPlanterFragment(p.Key) && p.Value.Contains('{', StringComparison.Ordinal))
@@ -1838,21 +1571,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
             .ThenBy(p => p.Key, StringComparer.Ordinal)
             .Select(p => (p.Key, p.Value))
             .ToArray());
-
-    private static readonly Regex PlanterHan = new("[一-鿿]", RegexOptions.CultureInvariant);
-
-    private static readonly IReadOnlyList<string> PlanterViewModes =
-    [
-        "assembly",
-        "explode",
-        "section",
-        "path",
-        "bare",
-        "print",
-    ];
-
-    private static readonly ConditionalWeakTable<TorviNia.Core.Models.CadMeshData, StrongBox<bool>>
-        PlantLabelFrozenMeshGate = new();
 
     private static readonly Dictionary<string, string> PlantLabelConditionGroups = new Dictionary<string, string>(StringComparer.Ordinal)
     {
@@ -1877,8 +1595,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
             .ThenBy(p => p.Key, StringComparer.Ordinal)
             .Select(p => (p.Key, p.Value))
             .ToArray());
-
-    private static readonly Regex PlantLabelHan = new("[一-鿿]", RegexOptions.CultureInvariant);
 
     private static readonly IReadOnlyList<string> PlantLabelViewModes =
     [
@@ -1925,36 +1641,13 @@ public sealed partial class CadEditorViewModel : ObservableObject
         "print",
     ];
 
-    /// <summary>
-    /// Only these derived keys are listed.
-    /// </summary>
-    private static readonly string[] SoapDishDerivedKeys = ["dr.a", "dr.dh"];
-
     private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, Regex> SoapDishPhrasePatterns = new(StringComparer.Ordinal);
-
-    private static readonly IReadOnlyList<int> SoapDishCleanSteps = [0, 12, 20, 45, 70, 100];
 
     private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, DoorSignCover> SplitCollarCardCovers =
         new(StringComparer.Ordinal);
 
-    private static readonly IReadOnlyList<string> SplitCollarStructureCardKeys =
-        TorviNia.Core.Templates.SplitCollarTemplateDefinition.Structures;
-
     private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, ViewportDimensionGroupOption[]> SplitCollarGroupCache =
         new(StringComparer.Ordinal);
-
-    private static readonly IReadOnlyList<string> SplitCollarDimensionLayers =
-    [
-        "dim",
-        "fit",
-        "env",
-        "out",
-    ];
-
-    private static readonly IReadOnlyList<string> SplitCollarRegions =
-    [
-        "bore", "body", "split", "lug", "hole", "fast", "shaft", "path", "out",
-    ];
 
     private static readonly IReadOnlyList<string> SplitCollarSectionIds = ["axis", "body", "lug"];
 
@@ -2118,13 +1811,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
 
     private static readonly IReadOnlyList<int> SpongeRackInstallSteps = [0, 20, 40, 70, 100];
 
-    private static readonly IReadOnlyList<string> StencilSwitchFields = ["o.src", "i.src", "i.on", "t1.on", "t2.on", "hole.on", "pa.kind"];
-
     private static readonly TorviNia.Geometry.Templates.CookieCutter.CookieCutterInnerTransform
         Stencil2DIdentity = new(1d, 0d, 0d, 0d);
-
-    private static readonly ConditionalWeakTable<TorviNia.Core.Models.CadMeshData, StrongBox<bool>>
-        StencilFrozenMeshGate = new();
 
     private static readonly IReadOnlyList<string> StencilRegions =
     [
@@ -2189,13 +1877,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
     ];
 
     /// <summary>
-    /// Each evaluation instance gets at most one boxed print slot, which is released along with the
-    /// evaluation.
-    /// </summary>
-    private static readonly ConditionalWeakTable<TorviNia.Geometry.Templates.Stencil.StencilEvaluation, StrongBox<TorviNia.Geometry.Templates.Stencil.StencilPrintSlot>>
-        StencilLayoutCache = new();
-
-    /// <summary>
     /// This list is identical to TrayDormantFamilies, so the two must be edited together if they
     /// are meant to stay in step.
     /// </summary>
@@ -2204,8 +1885,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
         "Arial", "Helvetica Neue", "Helvetica", "PingFang SC", "Hiragino Sans GB", "Songti SC",
         "STHeiti", "Microsoft YaHei", "Segoe UI",
     ];
-
-    private static readonly string[] TemplateResultBlockIds = ["issues", "tips"];
 
     private static readonly string[] ToothbrushRackFragmentPrefixes =
     {
@@ -2243,10 +1922,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 : null!))
             .ToArray());
 
-    private static readonly IReadOnlyList<int> ToothbrushRackPullSteps = [0, 30, 60, 80, 100];
-
-    private static readonly IReadOnlyList<int> ToothbrushRackCleanSteps = [0, 40, 58, 75, 100];
-
     private static readonly Dictionary<string, string> TubeCapConditionGroups = new Dictionary<string, string>(StringComparer.Ordinal)
     {
         ["几何身份"] = "geo",
@@ -2269,15 +1944,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
             .ThenBy(p => p.Key, StringComparer.Ordinal)
             .Select(p => (p.Key, p.Value))
             .ToArray());
-
-    private static readonly IReadOnlyList<string> TubeCapViewModes =
-    [
-        "use",
-        "section",
-        "path",
-        "bare",
-        "print",
-    ];
 
     private static readonly string[] s_viewportChipDependencies = new[]
     {

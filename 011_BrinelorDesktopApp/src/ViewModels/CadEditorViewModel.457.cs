@@ -20,25 +20,14 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private Guid? _brepObjectId;
     private long _brepInputGeneration;
     private long _brepSurfaceDiagnosticGeneration;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _bshEdit;
-    private TemplateSettingsViewModel? _bshPanel;
-    private long _bshQueueGeneration;
     private long _bshFinishRequest;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _clipEdit;
-    private TemplateSettingsViewModel? _clipPanel;
     private long _clipQueueGeneration;
     private long _clipFinishRequest;
     private bool _clipTranslucent;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _windEdit;
-    private TemplateSettingsViewModel? _windPanel;
-    private long _windQueueGeneration;
     private long _windFinishRequest;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _ccsEdit;
     private TemplateSettingsViewModel? _ccsPanel;
     private long _ccsQueueGeneration;
     private long _ccsFinishRequest;
-    private Cookie2DSession? _cc2d;
-    private readonly CadDesignSession _session;
 
     private bool IsSourceSelected(CadBrepObjectSource source)
         => _session.Document.SelectedObjectIds.Contains(source.ObjectId);
@@ -228,14 +217,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
     /// With no bushing edit session, the result is never usable.
     /// </summary>
     private bool CanUseBushingResult() => _bshEdit?.CanUseCurrentResult ?? false;
-
-    internal static bool AllFinite(params double[] values) => values.All(double.IsFinite);
-
-    /// <summary>
-    /// Uses a small tolerance above 100 so that values at 100 plus floating-point noise are not
-    /// counted as over. For example, 100.0000000005 passes but 100.00000001 does not.
-    /// </summary>
-    internal static bool AnyAboveHundred(IReadOnlyList<double> s) => s.Any(v => v > 100.000000001);
 
     /// <summary>
     /// The half-step offset (i + 0.5) moves each of the 32 points half a segment off the +X axis.

@@ -17,27 +17,12 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private TemplateSettingsViewModel? _trayPanel;
     private long _trayFinishRequest;
     private string? _trayRegion;
-
-    // ===== 设备支架模板 =====
-    private TemplateEditSession<CadPartSetTemplateInstance>? _standEdit;
-    private TemplateSettingsViewModel? _standPanel;
     private long _standQueueGeneration;
     private long _standFinishRequest;
-
-    // ===== 门牌标识牌（两面文字）=====
-    private TemplateEditSession<CadPartSetTemplateInstance>? _doorEdit;
     private long _doorFinishRequest;
-
-    // ===== 压花模具模板 =====
-    private TemplateEditSession<CadPartSetTemplateInstance>? _emtEdit;
-    private TemplateSettingsViewModel? _emtPanel;
     private long _emtQueueGeneration;
     private long _emtFinishRequest;
     private const int EmbossTool2DGhostBudget = 480;
-    private EmbossTool2DSession? _emt2d;
-
-    // ===== 花插模板 =====
-    private TemplateEditSession<CadPartSetTemplateInstance>? _ffgEdit;
     private TemplateSettingsViewModel? _ffgPanel;
     private long _ffgQueueGeneration;
     private long _ffgFinishRequest;
@@ -228,14 +213,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
     }
     private static bool IsEmbossToolRefShown(string kind, bool fallback, IReadOnlySet<string>? shown)
         => shown is not null ? TorviNia.Core.Templates.EmbossToolParameterResolver.RefShown(shown, kind) : fallback;
-    internal static IEnumerable<(TorviNia.Core.Models.CadVector3[] P, bool Loop, string? Label, string Tone)> BoxEdges(double x0, double x1, double y0, double y1, double z0, double z1, string label, string tone)
-    {
-        // The bottom loop carries the label; the top loop and the four vertical edges are drawn
-        // without one.
-        yield return (new[] { V3(x0, y0, z0), V3(x1, y0, z0), V3(x1, y1, z0), V3(x0, y1, z0) }, true, label, tone);
-        yield return (new[] { V3(x0, y0, z1), V3(x1, y0, z1), V3(x1, y1, z1), V3(x0, y1, z1) }, true, null, tone);
-        foreach (var (jx, jy) in new[] { (x0, y0), (x1, y0), (x1, y1), (x0, y1) }) yield return (new[] { V3(jx, jy, z0), V3(jx, jy, z1) }, false, null, tone);
-    }
     private static string EmbossToolEntryString(string name, System.Text.Json.JsonElement entry)
         => entry.TryGetProperty(name, out var v) && v.ValueKind == System.Text.Json.JsonValueKind.String ? v.GetString() ?? "" : "";
     private static int? EmbossToolEntryInt(string name, int min, System.Text.Json.JsonElement entry)

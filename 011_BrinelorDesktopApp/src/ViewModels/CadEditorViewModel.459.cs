@@ -11,43 +11,14 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private int _ffgProgress;
-
-    // ----- Hand stamp: edit session, parameter panel and 2D session -----
-    private TemplateEditSession<CadPartSetTemplateInstance>? _hstEdit;
-    private TemplateSettingsViewModel? _hstPanel;
     private long _hstQueueGeneration;
     private long _hstFinishRequest;
-    private HandStamp2DSession? _hs2d;
-
-    // ----- Headphone stand: edit session and parameter panel -----
-    private TemplateEditSession<CadPartSetTemplateInstance>? _hphEdit;
-    private TemplateSettingsViewModel? _hphPanel;
     private long _hphQueueGeneration;
     private long _hphFinishRequest;
-
-    // ----- Holiday pendant: edit session, parameter panel and playback step -----
-    private TemplateEditSession<CadPartSetTemplateInstance>? _hpdEdit;
-    private TemplateSettingsViewModel? _hpdPanel;
-    private long _hpdQueueGeneration;
     private long _hpdFinishRequest;
-    private int _hpdProgress;
-
-    // ----- Knob pull: edit session and parameter panel -----
-    private TemplateEditSession<CadPartSetTemplateInstance>? _kplEdit;
-    private TemplateSettingsViewModel? _kplPanel;
-    private long _kplQueueGeneration;
     private long _kplFinishRequest;
-
-    // ----- Lidded box: edit session and parameter panel -----
-    private TemplateEditSession<CadPartSetTemplateInstance>? _lidEdit;
-    private TemplateSettingsViewModel? _lidPanel;
     private long _lidQueueGeneration;
     private long _lidFinishRequest;
-
-    // ----- Light hook: edit session and parameter panel -----
-    private TemplateEditSession<CadPartSetTemplateInstance>? _lhkEdit;
-    private TemplateSettingsViewModel? _lhkPanel;
     private long _lhkQueueGeneration;
     private long _lhkFinishRequest;
 

@@ -54,11 +54,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 /// </summary>
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private TorviNia.Core.Templates.TemplateEditSession<CadPartSetTemplateInstance>? _bmkEdit;
-    private TemplateSettingsViewModel? _bmkPanel;
-    private bool _bmkUpdating;
-    private Func<string>? _bmkNote;
-    private (string, Func<string>, IReadOnlyList<string>)? _bmkFailure;
     private string? _bmkWarmKey;
 
     internal static string BookmarkFixAction(BookmarkFix fix)

@@ -22,38 +22,7 @@ using TorviNia.Core.Templates;
 using TorviNia.Geometry.Templates;
 
 public sealed partial class CadEditorViewModel : ObservableObject {
-	readonly CadDesignSession _session;
-	/// <summary>Nameplate template edit session.</summary>
-	TemplateEditSession<CadTemplateInstance>? _nameplateEdit;
-	long _nameplateFinishRequest;
-	/// <summary>Napkin-ring template edit session.</summary>
-	TemplateEditSession<CadPartSetTemplateInstance>? _nkrEdit;
-	/// <summary>The napkin ring's settings panel, when it is open.</summary>
-	TemplateSettingsViewModel? _nkrPanel;
-	/// <summary>Queue generation for the napkin-ring wizard session.</summary>
-	long _nkrQueueGeneration;
 	long _nkrFinishRequest;
-	/// <summary>Embedded 2D editor of the napkin ring's Decor art.</summary>
-	NapkinRing2DSession? _nkr2d;
-	/// <summary>Pattern coaster template edit session.</summary>
-	TemplateEditSession<CadPartSetTemplateInstance>? _pcoEdit;
-	TemplateSettingsViewModel? _pcoPanel;
-	long _pcoQueueGeneration;
-	long _pcoFinishRequest;
-	/// <summary>Requested generated progress step.</summary>
-	int _pcoProgress;
-	/// <summary>Pen/pencil holder template edit session.</summary>
-	TemplateEditSession<CadPartSetTemplateInstance>? _penEdit;
-	TemplateSettingsViewModel? _penPanel;
-	long _penQueueGeneration;
-	long _penFinishRequest;
-	string _penRegion;
-	string _penTarget;
-	/// <summary>Photo plaque template edit session.</summary>
-	TemplateEditSession<CadPartSetTemplateInstance>? _plqEdit;
-	TemplateSettingsViewModel? _plqPanel;
-	long _plqQueueGeneration;
-	long _plqFinishRequest;
 
 	/// <summary>Formats one stored light-hook value in millimeters, or the localized
 	/// unknown text when the value is not known.</summary>

@@ -18,27 +18,14 @@ namespace Brinelor.Desktop.App.ViewModels;
 public sealed partial class CadEditorViewModel : ObservableObject
 {
     private int _plqProgress;
-
-    private TemplateEditSession<CadPartSetTemplateInstance>? _pfrEdit;
-    private TemplateSettingsViewModel? _pfrPanel;
     // 队列世代：只有该世代的点击可以真正开始一次处理
     private long _pfrQueueGeneration;
     private long _pfrFinishRequest;
-    private int _pfrProgress;
-
-    private TemplateEditSession<CadPartSetTemplateInstance>? _pclEdit;
-    private TemplateSettingsViewModel? _pclPanel;
     private long _pclQueueGeneration;
     private long _pclFinishRequest;
     private int _pclProgress;
-
-    private TemplateEditSession<CadPartSetTemplateInstance>? _plnEdit;
-    private TemplateSettingsViewModel? _plnPanel;
     private long _plnQueueGeneration;
     private long _plnFinishRequest;
-
-    private TemplateEditSession<CadPartSetTemplateInstance>? _pltEdit;
-    private TemplateSettingsViewModel? _pltPanel;
     private long _pltQueueGeneration;
     private long _pltFinishRequest;
 

@@ -12,8 +12,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private TorviNia.Core.Templates.TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? _shwEdit;
-    private TemplateSettingsViewModel? _shwPanel;
     /// <summary>
     /// The generation a queued rebuild was started with is compared against this field to spot
     /// stale results.
@@ -23,41 +21,17 @@ public sealed partial class CadEditorViewModel : ObservableObject
     /// Raised whenever a finish is abandoned, so older finish requests can be told apart.
     /// </summary>
     private long _shwFinishRequest;
-    private TorviNia.Core.Templates.TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? _sdhEdit;
-    private TemplateSettingsViewModel? _sdhPanel;
     private long _sdhQueueGeneration;
     private long _sdhFinishRequest;
-    private TorviNia.Core.Templates.TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? _sclEdit;
-    private TemplateSettingsViewModel? _sclPanel;
     private long _sclQueueGeneration;
     private long _sclFinishRequest;
-    /// <summary>
-    /// Below this axis length the pose gives no usable direction.
-    /// </summary>
-    private const double SplitCollarAxisRotationTolerance = 1e-9;
-    private TorviNia.Core.Templates.TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? _srkEdit;
-    private TemplateSettingsViewModel? _srkPanel;
     private long _srkQueueGeneration;
     private long _srkFinishRequest;
-    private TorviNia.Core.Templates.TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? _stcEdit;
-    private TemplateSettingsViewModel? _stcPanel;
     private long _stcQueueGeneration;
     private long _stcFinishRequest;
-    private Stencil2DSession? _stc2d;
-    private string? _stcSelectedBridge;
-    private string? _stcSelectedHole;
-    private TemplateSettingsViewModel? _boxPanel;
     private long _boxFinishRequest;
-    private string? _boxRegion;
     private TorviNia.Core.Templates.TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? _labelEdit;
-    private TemplateSettingsViewModel? _labelPanel;
-    private TorviNia.Core.Templates.TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? _tbrEdit;
-    private TemplateSettingsViewModel? _tbrPanel;
-    private long _tbrQueueGeneration;
     private long _tbrFinishRequest;
-    private TorviNia.Core.Templates.TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? _tcapEdit;
-    private TemplateSettingsViewModel? _tcapPanel;
-    private long _tcapQueueGeneration;
     private long _tcapFinishRequest;
 
     /// <summary>
@@ -714,5 +688,4 @@ public sealed partial class CadEditorViewModel : ObservableObject
         public List<Bookmark2DSnapshot> Fut { get; } = [];
     }
 
-    private sealed partial record Bookmark2DSnapshot(IReadOnlyList<CookieCutterItem> Items, string? Sel, string? Label);
 }

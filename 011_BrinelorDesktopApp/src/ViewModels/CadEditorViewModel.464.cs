@@ -9,21 +9,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private sealed partial record BushingPoseReadingValue
-    {
-        public IReadOnlyList<BushingPoseAdvice> Advice
-        {
-            get => pwp;
-            init => pwp = value;
-        }
-
-        public IReadOnlyDictionary<string, IReadOnlyList<double>> Envelopes
-        {
-            get => pwq;
-            init => pwq = value;
-        }
-    }
-
     private sealed class Cookie2DSession
     {
         /// <summary>

@@ -174,7 +174,5 @@ namespace Brinelor.Desktop.App.ViewModels
         }
 
         private sealed record EmbossTool2DSnapshot(System.Collections.Generic.IReadOnlyList<TorviNia.Core.Templates.CookieCutterItem> Items, System.Collections.Generic.IReadOnlyList<System.Collections.Generic.IReadOnlyList<TorviNia.Core.Templates.CookieCutterPoint>> Rings, System.Collections.Generic.IReadOnlyList<string> Ids, string Sel, string From, string Label);
-
-        private sealed partial record EmbossTool2DDrag(string Target, int Path, int Node, System.Collections.Generic.IReadOnlyList<System.Collections.Generic.IReadOnlyList<TorviNia.Core.Templates.CookieCutterPoint>> Paths, TorviNia.Geometry.Templates.CookieCutter.CookieCutterInnerTransform Transform);
     }
 }

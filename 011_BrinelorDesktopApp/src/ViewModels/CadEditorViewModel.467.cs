@@ -40,10 +40,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 public sealed partial class CadEditorViewModel : ObservableObject
 {
     /// <summary>
-    /// This is a hand stamp undo snapshot. Rings and Ids are kept as separate lists next to Items.
-    /// </summary>
-    private sealed record HandStamp2DSnapshot(IReadOnlyList<CookieCutterItem> Items, IReadOnlyList<IReadOnlyList<CookieCutterPoint>> Rings, IReadOnlyList<string> Ids, string Sel, string From, string Label);
-    /// <summary>
     /// Path and Node are indexes into Paths for the node being dragged.
     /// </summary>
     private sealed record HandStamp2DDrag(string Target, int Path, int Node, IReadOnlyList<IReadOnlyList<CookieCutterPoint>> Paths, CookieCutterInnerTransform Transform);
@@ -93,6 +89,5 @@ public sealed partial class CadEditorViewModel : ObservableObject
             }
         }
     }
-    private sealed record NapkinRing2DSnapshot(IReadOnlyList<CookieCutterItem> Items, string Sel, string Label);
     private sealed record KnobPullPrism(IReadOnlyList<CadVector2> Profile, char Axis, double A0, double A1, string Label, string Tone);
 }

@@ -12,11 +12,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 public sealed partial class CadEditorViewModel : ObservableObject
 {
     /// <summary>
-    /// 2D餐巾环编辑器专用的可见条目快照
-    /// </summary>
-    private sealed partial record NapkinRing2DSnapshot;
-
-    /// <summary>
     /// 2D餐巾环控制柄拖拽缓冲
     /// </summary>
     private sealed record NapkinRing2DDrag(
@@ -25,16 +20,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
         int Node,
         IReadOnlyList<IReadOnlyList<CookieCutterPoint>> Paths,
         CookieCutterInnerTransform Transform);
-
-    /// <summary>
-    /// 解码2D餐巾环目标的已持久化路径元数据
-    /// </summary>
-    private sealed record NapkinRing2DTargetPaths(
-        string Id,
-        int Index,
-        CookieCutterItem Item,
-        IReadOnlyList<IReadOnlyList<CookieCutterPoint>> Paths,
-        IReadOnlyList<bool> Closed);
 
     /// <summary>
     /// 2D几何体渲染所需的预处理路径数据
@@ -145,11 +130,4 @@ public sealed partial class CadEditorViewModel : ObservableObject
             }
         }
     }
-
-    /// <summary>
-    /// 拆分夹具定位可读输出的投影。
-    /// </summary>
-    private sealed partial record SplitCollarPoseReadingValue(
-        IReadOnlyDictionary<string, IReadOnlyList<SplitCollarPoseAdvice>> Results,
-        SplitCollarPrintLayout? PrintLayout);
 }

@@ -110,6 +110,5 @@ namespace Brinelor.Desktop.App.ViewModels {
     /// Path and Node index into Paths, the copy of the target's paths taken when the drag began.
     /// </summary>
     private sealed record Stencil2DDrag(string Target, int Path, int Node, IReadOnlyList<IReadOnlyList<CookieCutterPoint>> Paths, CookieCutterInnerTransform Transform);
-    private sealed partial record Stencil2DTargetPaths(string Id, bool IsRing, int Index, CookieCutterItem Item, IReadOnlyList<IReadOnlyList<CookieCutterPoint>> Paths, IReadOnlyList<bool> Closed, StencilBridge? Bridge = null, StencilHole? Hole = null);
   }
 }

@@ -84,64 +84,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
         /// </summary>
         internal Vector3 MapPoint(CadVector3 p) => dimensions.afkd(anchor, p.X, p.Y + dy, p.Z);
     }
-    private sealed class IdentityConfirmScope
-    {
-        public IReadOnlyDictionary<string, TemplateParameterValue> draft;
-        public PhotoPlaqueIdentityState identity;
-        public CadPartSetTemplateInstance newResult;
-        public CadPartSetTemplateInstance committed;
-        public CadEditorViewModel owner;
-        internal (int? Revision, bool Stale) RoleState(string r)
-        {
-            // With a draft open, the presented fingerprint comes from the freshly built result,
-            // which may be null before a build finishes. Without a draft it comes from the
-            // identity state's current map.
-            string presented = draft != null ? newResult?.Output(r)?.GeometryFingerprint : identity.Current?.GetValueOrDefault(r);
-            var after = committed.Output(r);
-            // Revision falls back to 1 when the committed output exists but carries no revision,
-            // and stays null when there is no committed output. The role counts as stale unless
-            // both fingerprints exist and match, so a missing presented or committed fingerprint
-            // always reads as stale.
-            return (after?.Revision ?? (after != null ? 1 : default(int?)), presented == null || after == null || presented != after.GeometryFingerprint);
-        }
-
-        /// <summary>
-        /// Parameters whose key starts with "id." are identity keys and never count as changed.
-        /// Keys missing from the committed parameters are ignored as well.
-        /// </summary>
-        internal bool IsChangedParameter(KeyValuePair<string, TemplateParameterValue> p)
-            => !p.Key.StartsWith("id.", StringComparison.Ordinal)
-               && committed.Parameters.TryGetValue(p.Key, out var o) && !Equals(o, p.Value);
-        internal string FieldLabel(KeyValuePair<string, TemplateParameterValue> p) => owner.PhotoPlaqueFieldLabel(p.Key);
-        internal string MemberText(KeyValuePair<string, (int Old, int New, bool Identity)> p)
-            => owner.CadTexts.Format(p.Value.Identity ? "PhotoPlaque.Identity.Confirm.MemberIdentity" : "PhotoPlaque.Identity.Confirm.MemberVersion",
-                PhotoPlaqueRoleName(p.Key, "P"), p.Value.Old, p.Value.New);
-        internal string ShapeText(string role)
-        {
-            var before = PhotoPlaqueSavedSize(committed, role);
-            // With no new result and no draft, the saved size is reused for comparison only when
-            // the identity still has a fingerprint for the role and its signature is unchanged.
-            // Otherwise the new shape is shown as known only after a build.
-            var compare = newResult != null ? PhotoPlaqueSavedSize(newResult, role)
-                : draft == null && identity.Current?.GetValueOrDefault(role) is not null
-                    ? PhotoPlaqueSavedSize(committed, role) is { } saved && identity.SameSignature(role) ? saved : null
-                    : null;
-            var o = before == null ? owner.CadTexts["PhotoPlaque.Identity.Confirm.OldUnknown"] : owner.CadTexts.Format("PhotoPlaque.Identity.Confirm.OldFromMesh", PlqT3(before));
-            var n = compare == null ? owner.CadTexts["PhotoPlaque.Identity.Confirm.AfterBuild"] : PlqT3(compare);
-            // The shapes count as equal only when both sizes are known and every axis differs by
-            // at most 1e-6 mm. Zip stops at the shorter array, so a size with fewer axes is
-            // compared only on the axes both have.
-            return before != null && compare != null && before.Zip(compare).All(p => Math.Abs(p.First - p.Second) <= 1e-6)
-                ? owner.CadTexts.Format("PhotoPlaque.Identity.Confirm.ShapeSame", o) : owner.CadTexts.Format("PhotoPlaque.Identity.Confirm.ShapeValue", o, n);
-        }
-        internal string StaleText() => owner.CadTexts["PhotoPlaque.Identity.Confirm.Stale"];
-    }
-    private sealed class ItemMeshScope
-    {
-        public Guid itemId;
-        internal bool IsItem(CadDesignItem i) => i.Id == itemId;
-        internal bool HasItemMesh(CadObject o) => o.ItemId == itemId && o.MeshData != null;
-    }
     private sealed class ImageChoiceScope
     {
         public string currentId;
@@ -220,8 +162,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
     }
     private sealed class ItemSizeScope
     {
-        public IReadOnlyList<DesktopDesignItemMesh> prepared;
-        public HashSet<Guid> live;
         public Func<Guid, bool> isGoneCache;
         internal double[] SizeOf(Guid id)
         {
@@ -233,7 +173,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // as a size change.
             return [Math.Round(max.X - min.X, 3), Math.Round(max.Y - min.Y, 3), Math.Round(max.Z - min.Z, 3)];
         }
-        internal bool IsGone(Guid k) => !live.Contains(k);
     }
     private sealed class IssueScope
     {
@@ -274,12 +213,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
         /// </summary>
         internal bool IsShorterSuffix(string f) => f.Length < piece.Length && piece.EndsWith(f, StringComparison.Ordinal);
     }
-    private sealed class DesignItemScope
-    {
-        public Guid itemId;
-        internal bool IsItem(CadDesignItem i) => i.Id == itemId;
-        internal bool HasItemMesh(CadObject o) => o.ItemId == itemId && o.MeshData != null;
-    }
     private sealed class StatusScope
     {
         public PhotoPlaqueStatus status;
@@ -299,11 +232,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
         /// </summary>
         internal WorkspaceRenderMesh FadeMesh(WorkspaceRenderMesh m) => all.Contains(m.ObjectId) ? m with { Opacity = 0.4, BaseColorHex = m.BaseColorHex ?? "#9AA6B4" } : m;
         internal WorkspacePreviewTriangle FadeTriangle(WorkspacePreviewTriangle t) => indices.Contains(t.ObjectIndex) ? t with { Opacity = 0.4, BaseColorHex = t.BaseColorHex ?? "#9AA6B4" } : t;
-    }
-    private sealed class OutputScope
-    {
-        public CadPartSetTemplateOutput output;
-        internal bool IsOutputObject(CadObject x) => x.ItemId == output.ItemId;
     }
     private sealed partial class StyleChangeScope
     {

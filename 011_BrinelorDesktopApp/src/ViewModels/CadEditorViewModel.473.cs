@@ -373,7 +373,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         }
     }
 
-    private sealed class DimensionScope
+    private sealed partial class DimensionScope
     {
         public IReadOnlyDictionary<string, CadMeshData> draftMeshes;
 
@@ -578,7 +578,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         }
     }
 
-    private sealed class SectionPlaneScope
+    private sealed partial class SectionPlaneScope
     {
         public PictureFrameSectionPlane plane;
 

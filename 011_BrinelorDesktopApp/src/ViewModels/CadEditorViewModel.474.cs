@@ -81,8 +81,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
     {
         public System.Guid itemId;
 
-        internal bool IsItem(CadDesignItem i) => i.Id == this.itemId;
-
         internal bool IsItemMesh(CadObject o)
         {
             System.Guid? objectItemId = o.ItemId;

@@ -311,28 +311,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
         }
     }
 
-    private sealed class PartSetEditScope
-    {
-        public TemplateEditSession<CadPartSetTemplateInstance> edit;
-
-        public Guid itemId;
-
-        internal bool IsEditedInstance(CadPartSetLocation x)
-        {
-            return x.Instance.InstanceId == edit.InstanceId;
-        }
-
-        internal bool IsItemOutput(CadPartSetTemplateOutput o)
-        {
-            return o.ItemId == itemId;
-        }
-
-        internal bool IsItem(CadDesignItem i)
-        {
-            return i.Id == itemId;
-        }
-    }
-
     private sealed class PlantClipDimensionScope
     {
         public CadPartSetTemplateInstance instance;
@@ -542,58 +520,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
         internal string StaleText()
         {
             return owner.CadTexts["PlantClip.Identity.Confirm.Stale"];
-        }
-    }
-
-    private sealed class ItemMeshScope
-    {
-        public Guid itemId;
-
-        internal bool IsItem(CadDesignItem i)
-        {
-            return i.Id == itemId;
-        }
-
-        internal bool IsItemMesh(CadObject o)
-        {
-            if (o.ItemId == itemId)
-            {
-                return o.MeshData != null;
-            }
-            return false;
-        }
-    }
-
-    private sealed class PreparedMeshScope
-    {
-        public IReadOnlyList<DesktopDesignItemMesh> prepared;
-
-        public HashSet<Guid> live;
-
-        internal double[] SizeOf(Guid id)
-        {
-            DesktopDesignItemMesh desktopDesignItemMesh = prepared.FirstOrDefault((p) => p.ItemId == id);
-            // Missing or empty meshes give an empty array rather than a zero size.
-            if (desktopDesignItemMesh == null || desktopDesignItemMesh.Mesh.Vertices.Length == 0)
-            {
-                return [];
-            }
-            (CadVector3, CadVector3) tuple = DeskPlateGeometryKit.Bounds(desktopDesignItemMesh.Mesh);
-            CadVector3 item = tuple.Item1;
-            CadVector3 item2 = tuple.Item2;
-            // Extents are rounded to 3 decimals; for example, bounds from 0 to 12.34567 give
-            // 12.346.
-            return new double[]
-            {
-                Math.Round(item2.X - item.X, 3),
-                Math.Round(item2.Y - item.Y, 3),
-                Math.Round(item2.Z - item.Z, 3)
-            };
-        }
-
-        internal bool IsGone(Guid k)
-        {
-            return !live.Contains(k);
         }
     }
 

@@ -351,29 +351,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
         }
     }
 
-    private sealed class ItemSizeScope
-    {
-        public IReadOnlyList<DesktopDesignItemMesh> prepared;
-        public HashSet<Guid> live;
-        public Func<Guid, bool> isGoneFilter;
-
-        internal double[] ItemSize(Guid id)
-        {
-            var body = prepared.FirstOrDefault(p => p.ItemId == id);
-            // A missing item or a mesh with no vertices gives an empty size, not a zero box.
-            if (body is null || body.Mesh.Vertices.Length == 0) return [];
-            var (min, max) = DeskPlateGeometryKit.Bounds(body.Mesh);
-            // Extents are rounded to three decimals, so 12.34567 becomes 12.346. This keeps tiny
-            // mesh noise out of size comparisons.
-            return [Math.Round(max.X - min.X, 3), Math.Round(max.Y - min.Y, 3), Math.Round(max.Z - min.Z, 3)];
-        }
-
-        internal bool IsGone(Guid k)
-        {
-            return !live.Contains(k);
-        }
-    }
-
     private sealed class PlantLabelNoteScope
     {
         public CadEditorViewModel owner;
@@ -592,6 +569,5 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private sealed partial class SectionPlaneScope
     {
         public bool longitudinal;
-        public PlantLabelSectionPlane plane;
     }
 }

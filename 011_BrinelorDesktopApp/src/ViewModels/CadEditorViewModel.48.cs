@@ -74,7 +74,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private TemplateEditSession<CadPartSetTemplateInstance>? _bmkEdit;
 
     /// <summary>
     /// Rebuilds the bookmark panel's name, layout, art and trace readout blocks.

@@ -264,18 +264,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     : failure.rebuild.vm.GenerationIssueStatus(kept);
             }
     }
-    private sealed class PartSetOutputMatch
-    {
-        public TemplateEditSession<CadPartSetTemplateInstance> edit;
-        public Guid itemId;
-        internal bool IsSameInstance(CadPartSetLocation x) {
-                        return x.Instance.InstanceId == edit.InstanceId;
-                    }
-
-        internal bool IsItemOutput(CadPartSetTemplateOutput o) {
-                                    return o.ItemId == itemId;
-                                }
-    }
     private sealed class PartSetItemMatch
     {
         public TemplateEditSession<CadPartSetTemplateInstance> edit;

@@ -321,12 +321,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
             pointScope.owner.ApplyBrepToolCommand.NotifyCanExecuteChanged();
         }
     }
-    private sealed class AssemblyPartScope
-    {
-        public CancellationToken token;
-        public AssemblyPartChoice part;
-        public Func<CadPartOccurrence, bool> matchOccurrence;
-    }
     private sealed class AssemblyPartGeometryScope
     {
         public DesktopAssemblyPartMesh geometry;

@@ -303,9 +303,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
             };
         }
     }
-    private sealed class GraphicOptionScope
+    private sealed partial class GraphicOptionScope
     {
-        public string value;
         public CadEditorViewModel.GraphicFieldScope graphicField;
         public GraphicOptionScope()
         {

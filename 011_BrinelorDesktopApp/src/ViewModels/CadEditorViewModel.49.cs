@@ -28,7 +28,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private TemplateEditSession<CadPartSetTemplateInstance>? _bmkEdit;
 
     /// <summary>
     /// Rebuilds every mold readout block on the settings panel from one evaluation pass. Blocks

@@ -277,13 +277,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
         => this.indices.Contains(t.ObjectIndex) ? t with { Opacity = 0.4, BaseColorHex = t.BaseColorHex ?? "#9AA6B4" } : t;
     }
 
-    private sealed class OutputObjectScope
-    {
-        public CadPartSetTemplateOutput output = null!;
-        internal bool IsOutputObject(CadObject x)
-        => x.ItemId == this.output.ItemId;
-    }
-
     private sealed class FeatureEditorScope
     {
         public CadOperation operation = null!;

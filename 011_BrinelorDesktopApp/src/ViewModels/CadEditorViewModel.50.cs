@@ -13,16 +13,7 @@ namespace Brinelor.Desktop.App.ViewModels;
 /// <summary>Bookmark template editing in the CAD editor: panel readouts, gap suggestions, graphic pick, and the progress bar's text, stops and marks.</summary>
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    TemplateEditSession<CadPartSetTemplateInstance>? _bmkEdit;
-    TemplateSettingsViewModel? _bmkPanel;
-    CancellationTokenSource? _bmkDelay;
-    bool _bmkConfirming;
-    long _bmkConfirmSerial;
-    Task<string?>? _bmkConfirmTask;
     BookmarkEvaluation? _bmkBlockSource;
-    int _bmkProgress;
-    readonly CadDesignSession _session;
-    const double SplitCollarAxisRotationTolerance = 1e-9;
 
     private void RefreshBookmarkGroupHints(
         TemplateSettingsViewModel vm,
@@ -204,9 +195,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
         }
     }
 
-    /// <summary>Nav bar pixel width, used to find runs too narrow to draw as bars.</summary>
-    internal const double BookmarkTrackPixels = 216.0;
-
     /// <summary>Head, detail and path text of the progress bar at the given percent; the last flag marks a reading that needs attention.</summary>
     internal static BookmarkBriefText BookmarkBrief(BookmarkEvaluation model, int progress)
     {
@@ -296,8 +284,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // Falls back to the model shown in the document when no block source has been stored.
         RefreshBookmarkLiveBlocksOf(vm, _bmkBlockSource ?? BookmarkDisplayedModel(BookmarkObservedInstance(_session.Document)));
     }
-
-    DeskPlateNotice? _bmkBlockNotice;
     DeskPlateNotice[] BookmarkReadNotices() => _bmkBlockNotice is { } n ? [n] : [];
 
     /// <summary>Updates the current-position line in the reference and status blocks, or removes it when there is no drawable evaluation.</summary>

@@ -14,19 +14,12 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel
 {
-    TemplateEditSession<CadPartSetTemplateInstance>? _bmkEdit;
-    TemplateSettingsViewModel? _bmkPanel;
-    long _bmkConfirmSerial;
-    Func<string>? _bmkNote;
     (long Serial, string Name, string Source, string Art)? _bmkImport;
     (long Serial, string Name, long Confirm)? _bmkAdopt;
-    long _bmkImportSerial;
     long _bmkImportCommittedSerial;
     (PpNoticeKind Kind, Func<string> Text, string Group)? _bmkImportNote;
     (long Serial, string Name, string Art)? _bmkImportWait;
     (PpNoticeKind Kind, Func<string> Text, string Group)? _bmkWaitNote;
-
-    internal static readonly Lazy<IReadOnlyDictionary<string, string>> BookmarkPhraseTable;
 
     void RefreshBookmarkImportState()
     {

@@ -41,15 +41,7 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private TemplateEditSession<CadPartSetTemplateInstance>? _bmkEdit;
-
-    private (BookmarkEvaluation Result, IReadOnlyDictionary<string, CadMeshData> Meshes, IReadOnlyDictionary<string, CadRigidPose> Poses)? _bmkDiagnostic;
-
-    // Положение просмотра прогона, %.
-    private int _bmkProgress;
     private DeskPlateProgress? _bmkBarProgress;
-
-    private static readonly ConditionalWeakTable<BookmarkEvaluation, StrongBox<BookmarkPrintSlot>> BookmarkLayoutCache = new();
 
     private static string BookmarkLayoutName(string view) => BmkT("Design.Bookmark.Layout." + view);
 

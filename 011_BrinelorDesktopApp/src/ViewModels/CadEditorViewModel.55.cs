@@ -30,25 +30,13 @@ namespace Brinelor.Desktop.App.ViewModels;
 /// </summary>
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    // Bookmark internals
-    private TemplateEditSession<CadPartSetTemplateInstance>? _bmkEdit;
-    private int _bmkProgress;
 
     // Folding angle of the tongue in the clip view: 7 degrees off the flat strip axis.
     private const double BookmarkClipAngle = 7.0 / 180.0 * System.Math.PI;
     private const double BookmarkClipZScale = 2.2;
 
-    private readonly CadDesignSession _session;
-    private const double EmbossTool2DSeamMargin = 0.12;
-    private const double SplitCollarAxisRotationTolerance = 1e-9;
-    private string _bmkViewMode;
-
     // Chains the presentation checkbox writes so that one runs at a time.
     private Task _bmkShowWrite = Task.CompletedTask;
-
-    public bool CanModifyFormalDocument { get; }
-
-    private (Guid Id, long Revision) CadProjectOwner => (_session.ProjectId, _session.ProjectRevision);
 
     /// <summary>
     /// Tick marks below the profile at the start and the end of the ramp; none for an S01 chain.

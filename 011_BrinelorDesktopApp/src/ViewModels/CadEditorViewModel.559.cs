@@ -332,15 +332,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
             throw new NotSupportedException();
         }
 
-        object IEnumerator.Current
-        {
-            [DebuggerHidden]
-            get
-            {
-                return bfmd;
-            }
-        }
-
         [DebuggerHidden]
         IEnumerator<(CadVector3[] Points,bool Closed,string? Label,bool Warning)> IEnumerable<(CadVector3[] Points,bool Closed,string? Label,bool Warning)>.GetEnumerator()
         {
@@ -360,12 +351,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
             hhd.viewMode = bfmf;
             hhd.cleanProgress = bfmh;
             return hhd;
-        }
-
-        [DebuggerHidden]
-        IEnumerator IEnumerable.GetEnumerator()
-        {
-            return ((IEnumerable<(CadVector3[] Points,bool Closed,string? Label,bool Warning)>)this).GetEnumerator();
         }
     }
 
@@ -460,15 +445,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
             throw new NotSupportedException();
         }
 
-        object IEnumerator.Current
-        {
-            [DebuggerHidden]
-            get
-            {
-                return current;
-            }
-        }
-
         [DebuggerHidden]
         IEnumerator<Vector2[]> IEnumerable<Vector2[]>.GetEnumerator()
         {
@@ -487,12 +463,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
             hhi.r = bfoj;
             hhi.w = bfok;
             return hhi;
-        }
-
-        [DebuggerHidden]
-        IEnumerator IEnumerable.GetEnumerator()
-        {
-            return ((IEnumerable<Vector2[]>)this).GetEnumerator();
         }
     }
 
@@ -730,15 +700,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
             throw new NotSupportedException();
         }
 
-        object IEnumerator.Current
-        {
-            [DebuggerHidden]
-            get
-            {
-                return current;
-            }
-        }
-
         [DebuggerHidden]
         IEnumerator<(Vector3[] Points,bool Closed)> IEnumerable<(Vector3[] Points,bool Closed)>.GetEnumerator()
         {
@@ -754,12 +715,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
             }
             hhn.p = bfqa;
             return hhn;
-        }
-
-        [DebuggerHidden]
-        IEnumerator IEnumerable.GetEnumerator()
-        {
-            return ((IEnumerable<(Vector3[] Points,bool Closed)>)this).GetEnumerator();
         }
     }
 }

@@ -12,62 +12,20 @@ public sealed partial class CadEditorViewModel
     /// Exact comparison skips the commit when the same value is assigned again; any different
     /// value, including NaN, triggers it.
     /// </summary>
-    public double CustomReferenceWidth { get => _customReferenceWidth; set { if (_customReferenceWidth != value) { _customReferenceWidth = value; CommitCustomReferenceDimensions(); } } }
-    public double CustomReferenceDepth { get => _customReferenceDepth; set { if (_customReferenceDepth != value) { _customReferenceDepth = value; CommitCustomReferenceDimensions(); } } }
-    public double CustomReferenceHeight { get => _customReferenceHeight; set { if (_customReferenceHeight != value) { _customReferenceHeight = value; CommitCustomReferenceDimensions(); } } }
-    public bool IsCompatibilityCopyDialogOpen { get; set; }
-
-    public bool IsCoordinateMigrationDialogOpen
-    {
-        get => _isCoordinateMigrationDialogOpen;
-        set => SetProperty(ref _isCoordinateMigrationDialogOpen, value);
-    }
-
-    /// <summary>
-    /// Reading this property has a side effect: a successful preview clears the stored preview
-    /// error and an InvalidOperationException records it, so HasMobileProjectPreviewError and
-    /// CanExportMobileProject depend on this getter having been read first.
-    /// </summary>
-    public string MobileProjectPreviewText
-    {
-        get
-        {
-            try
-            {
-                var preview = _cadController.CreateMobileProjectPreview();
-                ClearMobileProjectPreviewError();
-                return preview.DisplayText;
-            }
-            catch (InvalidOperationException error)
-            {
-                SetMobileProjectPreviewError(error.Message);
-                return error.Message;
-            }
-        }
-    }
+    public double CustomReferenceWidth { get => _customReferenceWidth; set { if (_customReferenceWidth != value) { _customReferenceWidth = value; OnPropertyChanged(); CommitCustomReferenceDimensions(); } } }
+    public double CustomReferenceDepth { get => _customReferenceDepth; set { if (_customReferenceDepth != value) { _customReferenceDepth = value; OnPropertyChanged(); CommitCustomReferenceDimensions(); } } }
+    public double CustomReferenceHeight { get => _customReferenceHeight; set { if (_customReferenceHeight != value) { _customReferenceHeight = value; OnPropertyChanged(); CommitCustomReferenceDimensions(); } } }
 
     /// <summary>
     /// Export needs both a preview without error and no pending legacy primitive recovery entries;
     /// the recovery check enumerates only until the first entry.
     /// </summary>
     public bool CanExportMobileProject => !HasMobileProjectPreviewError && !_cadController.EnumerateLegacyPrimitiveRecovery().Any();
-    public bool IsAddItemTargetOpen { get; set; }
-    public bool CanConfirmAddItemTarget => SelectedAddItemTarget is not null;
-    public IReadOnlyList<CadAddItemTarget> AddItemTargets { get; set; } = [];
-    public CadAddItemTarget? SelectedAddItemTarget { get; set; }
-    public bool IsDeleteDesignItemOpen { get; set; }
-    public string DeleteDesignItemSummary => DeleteCommand.Text;
     public string DesignOutputRequestSummary => CadOutputControlState.CreateMetadata(2, 0, "示例任务", CadOutputDestinationKind.LocalPreview, CadStlMode.Combined, gapWidthMm: 120);
-    public bool IsCadOutputPreviewOpen { get; set; }
     public string CadOutputPreviewTitle { get; private set; } = string.Empty;
     public string CadOutputPreviewMessage { get; private set; } = string.Empty;
     public string CadOutputPreviewConfirmText { get; private set; } = string.Empty;
-    public bool IsCadOutputPreviewLoading { get => _isCadOutputPreviewLoading; set => SetProperty(ref _isCadOutputPreviewLoading, value); }
-    public bool CanConfirmNamedCadOutputPreview => IsCadSliceOutput && !IsCadOutputPreviewLoading;
-    public bool HasCadOutputPreviewError { get => _hasCadOutputPreviewError; set => SetProperty(ref _hasCadOutputPreviewError, value); }
     public string CadOutputPreviewErrorText { get => _cadOutputPreviewErrorText; private set => SetProperty(ref _cadOutputPreviewErrorText, value); }
-    public IAsyncRelayCommand RefreshCadOutputPreviewCommand { get; } = new AsyncRelayCommand(() => Task.CompletedTask);
-    public bool IsCadSliceOutput => false;
 
     public string CadOutputTaskName
     {
@@ -79,13 +37,13 @@ public sealed partial class CadEditorViewModel
             if (_cadOutputTaskName != value)
             {
                 SetProperty(ref _cadOutputTaskName, value);
+                OnPropertyChanged(nameof(CadOutputTaskNameError));
+                OnPropertyChanged(nameof(CanConfirmNamedCadOutputPreview));
                 CancelCadOutputPreviewRefresh();
                 RefreshCadSliceOutputPreview();
             }
         }
     }
-
-    public string CadOutputTaskNameError => _cadController.ValidateCadOutputTaskNameReference(CadOutputTaskName) is false ? Text.CadTaskNamePlaceholder : string.Empty;
     public bool IsCadOutputProjectUnsaved => IsCadSliceOutput && CanSelectCadOutputDestination(CadOutputDestinationKind.NamedProject) is false;
     public bool IsMultiItemOutput => (IsCadSliceOutput && _cadController.IsMultiItemCadOutputConfigurationAvailable) || IsMultiItemStlExport;
 
@@ -111,10 +69,6 @@ public sealed partial class CadEditorViewModel
     }
 
     public bool HasCadOutputBlockedSummary => string.IsNullOrWhiteSpace(CadOutputBlockedSummary) is false;
-    public Guid? CadOutputProblemItemId { get; set; }
-    public IRelayCommand EditCadOutputProblemItemCommand { get; } = new RelayCommand(() => { });
-    public IAsyncRelayCommand ConfirmCadOutputMigrationCommand { get; } = new AsyncRelayCommand(() => Task.CompletedTask);
-    public bool HasCadOutputMigrationAction => CadOutputMigrationActionText.Length > 0;
     /// <summary>
     /// An unsaved project takes priority over blocked items, so only one migration action is
     /// offered at a time.
@@ -141,13 +95,7 @@ public sealed partial class CadEditorViewModel
             return string.IsNullOrWhiteSpace(stlHint) ? string.Empty : string.Concat(Text.SliceOutput, "  ", stlHint);
         }
     }
-
-    public bool ShowSeparateStlDirectoryHint => !CurrentCadMachinePlatform.IsPoloPromo && IsMultiItemOutput;
     public IReadOnlyList<CadOutputItemChoice> CadOutputItemChoices => [];
-
-    public bool HasCadOutputColorChoice => OutputCandidates.IsGeneratedReady;
-    public bool IsCadOutputColorChoiceEnabled { get; private set; }
-    public IReadOnlyList<CadOutputColorMode> CadOutputColorModes => [];
 
     /// <summary>
     /// Resolves the controller's current duplicate display mode to a listed choice; if none
@@ -202,19 +150,7 @@ public sealed partial class CadEditorViewModel
             OnPropertyChanged();
         }
     }
-
-    public string CadOutputColorSummary => SelectedCadOutputColorMode?.Label ?? CadOutputColorModes.FirstOrDefault()?.Label ?? string.Empty;
     public bool HasCadOutputColorSummary => string.IsNullOrWhiteSpace(CadOutputColorSummary) is false;
-    public string CadOutputColorDisabledReason => string.Empty;
-
-    /// <summary>
-    /// Separate STL export counts as multi-item only when more than one item exists; a single item
-    /// in Separate mode stays single-item.
-    /// </summary>
-    public bool IsMultiItemStlExport => _cadController.Items.Count > 1 &&
-        (CadStlMode)_cadController.StlModeIndex == CadStlMode.Separate;
-
-    public IReadOnlyList<CadStlModeChoice> CadItemStlModes => [];
 }
 
 public partial class CadEditorViewModel
@@ -234,17 +170,12 @@ public partial class CadEditorViewModel
     }
 }
 
-public sealed class CadOutputItemChoice
+public sealed partial class CadOutputItemChoice
 {
     public string Label
     {
         get => field;
         init => field = value;
-    }
-    public bool IsSelected
-    {
-        get => field;
-        set => field = value;
     }
     public bool CanSelect
     {

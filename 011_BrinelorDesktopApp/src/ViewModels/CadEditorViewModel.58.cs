@@ -17,13 +17,9 @@ namespace Brinelor.Desktop.App.ViewModels;
 public sealed partial class CadEditorViewModel : ObservableObject
 {
     private readonly IDesktopCadBrepEvaluator _brepEvaluator;
-    private JsonObject? _brepInput;
-    private Guid? _brepObjectId;
     private string? _brepLoadedFingerprint;
     private string? _brepLoadedSource;
     private CancellationTokenSource? _brepCancellation;
-    private long _brepInputGeneration;
-    private bool _brepHasDraftText;
 
     [RelayCommand(CanExecute = nameof(CanSetBrepPatchOrder))]
     private void SetBrepPatchOrder(string order)
@@ -159,7 +155,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
         OnPropertyChanged(nameof(HasBrepContinuityDiagnostic));
         OnPropertyChanged(nameof(BrepCurvatureCombVisuals));
     }
-    private readonly CadDesignSession _session;
 
     private bool CanCreateBrepPrimitive => IsBrepEditorOpen
         && !BrepBusy

@@ -31,31 +31,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    static readonly JsonSerializerOptions BrepOptions = new()
-    {
-        WriteIndented = false,
-        Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping
-    };
-    /// <summary>
-    /// Evaluator that turns a source JSON into an edge selection; LoadBrepEdgesAsync awaits it
-    /// under a cancellation token.
-    /// </summary>
-    readonly IDesktopCadBrepEvaluator _brepEvaluator;
-    JsonObject? _brepInput;
-    Guid? _brepObjectId;
-    string? _brepLoadedFingerprint;
-    CancellationTokenSource? _brepCancellation;
-    /// <summary>
-    /// Bumped on every local edit of _brepInput. Async work captures it and drops its result if the
-    /// value moved on meanwhile.
-    /// </summary>
-    long _brepInputGeneration;
-    bool _brepHasDraftText;
-    DesktopCadBrepSelection? _brepSelection;
-    DesktopCadBrepInputQuery? _brepRebindQuery;
-    DesktopCadBrepRebindingProposal? _brepReplacement;
-    readonly CadDesignSession _session;
-    const int SplitCollarFrozenScopeLimit = 64;
 
     void PopulateBrepControlPoints()
     {

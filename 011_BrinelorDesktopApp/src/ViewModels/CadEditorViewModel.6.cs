@@ -106,13 +106,6 @@ public string AssemblyPlacementStatus { get => _assemblyPlacementStatusMessage.F
     /// and the text never depends on the UI language.
     /// </summary>
     private string MateSignature() => $"{AssemblyChildAnchor?.Id}|{AssemblyParentAnchor?.Id}|{AssemblyOpposedAxes}|{string.Join("|", AssemblyValues.Select(v => v.Value.ToString("R", CultureInfo.InvariantCulture)))}";
-    /// <summary>
-    /// Resolves the mate without applying it; the result, the document it was computed from and the
-    /// input signature are kept so confirmation can reject a stale preview. The null-forgiving
-    /// operators assume the part and both anchors are chosen before this runs.
-    /// </summary>
-    [RelayCommand] private void PreviewAssemblyMate()
-        => RunAssemblyEdit(() => { _assemblyMateResult = SessionService.ResolveMate(_session.Document, SelectedAssemblyPart!.Id, AssemblyChildAnchor!.Id, AssemblyParentAnchor!.Id, AssemblyOpposedAxes, AssemblyValue("OX"), AssemblyValue("OY"), AssemblyValue("OZ"), out _); _assemblyMateSource = _session.Document; _assemblyMateSignature = MateSignature(); }, remember: false);
     private void ConfirmAssemblyMate()
     {
         // The preview is only valid for the same project, the same document revision and the same

@@ -127,11 +127,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
             BrepThicknessDirections.Contains(BrepThicknessDirection) && BrepSectionAxes.Contains(BrepSectionAxis) &&
             _brepEngineeringOuter.Concat(_brepEngineeringInner).All(f => BrepShellFaces.Any(p => p.Value == f.Value));
 
-    public string BrepEngineeringScope => CadTexts.Format(
-        "Brep.Engineering.Scope",
-        string.Join("; ", _brepEngineeringOuter.Select(f => f.Label)),
-        string.Join("; ", _brepEngineeringInner.Select(f => f.Label)));
-
     public IReadOnlyList<BrepEngineeringVisual> BrepEngineeringVisuals
     {
         get

@@ -20,14 +20,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 public sealed partial class CadEditorViewModel : ObservableObject
 {
     private static readonly JsonSerializerOptions BrepOptions = new() { PropertyNamingPolicy = JsonNamingPolicy.CamelCase, WriteIndented = true };
-    private readonly IDesktopCadBrepEvaluator _brepEvaluator;
-    private JsonObject _brepInput;
-    private string _brepLoadedFingerprint;
-    private CancellationTokenSource _brepCancellation;
-    private long _brepInputGeneration;
-    private bool _brepHasDraftText;
-    private DesktopCadBrepContinuityReport _brepContinuity;
-    private DesktopCadBrepSelection _brepSelection;
     private JsonObject _brepParameterRoot;
     private DesktopCadBrepParameterEdit _brepParameterEdit;
     private bool _brepPopulatingProjection;
@@ -39,9 +31,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private ModelWorkspaceSnapshot _brepRebindInputSnapshot;
     private ModelWorkspaceSnapshot _brepRebindResultSnapshot;
     private JsonObject _brepSketchRoot;
-    private readonly CadDesignSession _session;
-    private readonly DesktopCadMeshCompiler _meshCompiler;
-    private const int SplitCollarFrozenScopeLimit = 64;
     /// <summary>
     /// Shows the rebuilt preview once it exists, otherwise the queried input solid; null outside a
     /// current rebind.

@@ -15,7 +15,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private TorviNia.Core.Templates.TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? _bshEdit;
     private TemplateSettingsViewModel? _bshPanel;
 
     private CancellationTokenSource? _bshEvalCancel;
@@ -26,8 +25,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private (string Key, IReadOnlyList<(int Index, BushingFix Fix)> Fixes)? _bshFixes;
     private CancellationTokenSource? _bshFixCancel;
     private string? _bshFixKey;
-
-    private IReadOnlyList<HoleShaftFitProfile>? _bshProfiles;
     private int _bshProfileStamp;
 
     private async Task<bool> LeaveBushingAsync(string target)

@@ -23,13 +23,8 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private TorviNia.Core.Templates.TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? _bshEdit;
-    private TemplateSettingsViewModel? _bshPanel;
     private (Brinelor.Desktop.Cad.BushingCandidate Candidate, TorviNia.Core.Templates.TemplateBuildTicket Ticket, System.Collections.Generic.IReadOnlyDictionary<string, TorviNia.Core.Templates.TemplateParameterValue>? Draft)? _bshAwait;
     private (System.Guid Instance, string Token)? _bshMigrationInFlight;
-    private readonly Brinelor.Desktop.Cad.CadDesignSession _session;
-    private const double SplitCollarAxisRotationTolerance = 1e-9;
-    private const double Stencil2DBridgeWidthStep = 0.1;
 
     /// <summary>The bushing's measured dimensions and its reference lines for the viewport in the given view mode; none when the bushing is hidden, has no drawable model or is shown in 2D. A reading over 100 mm in one direction takes the warning tone.</summary>
     internal static ViewportDimensionSet? BuildBushingDimensions(TorviNia.Core.Models.CadDocument document, System.Guid itemId, string group, bool assemblyView, string viewMode, int progress, TorviNia.Geometry.Templates.Bushing.BushingEvaluation? draft, System.Func<TorviNia.Core.Templates.CadPartSetTemplateInstance, TorviNia.Geometry.Templates.Bushing.BushingEvaluation?> saved, System.Action<TorviNia.Core.Templates.CadPartSetTemplateInstance> warm, bool measures = true)

@@ -16,12 +16,7 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private IReadOnlyList<HoleShaftFitProfile>? _bshProfiles;
-    internal const string BushingOutputsKey = "e02.outputs";
     private TorviNia.Geometry.Templates.Bushing.BushingDeviceVolume? _cadOutputPreparedBushingDevice;
-    private readonly CadDesignSession _session;
-    private IReadOnlyList<DesktopDesignItemMesh>? _cadOutputPreparedMeshes;
-    private string? _cadOutputPreparedModeKey;
 
     private Dictionary<Guid, string> BushingOutputFileNames(
         CadOutputIntent intent,

@@ -10,15 +10,7 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private TorviNia.Core.Templates.TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? _bshEdit;
-    private TemplateSettingsViewModel? _bshPanel;
-    private Guid _bshItemId;
     private TorviNia.Core.Templates.CadPartSetTemplateInstance? _bshResult;
-    private string? _bshBlocked;
-    private BushingLockBlock? _bshLockBlock;
-    private (BushingCandidate Candidate, TemplateBuildTicket Ticket, IReadOnlyDictionary<string, TemplateParameterValue> Values)? _bshAwait;
-    private string? _bshRegion;
-    private readonly CadDesignSession _session;
 
     /// <summary>预设芯片取代预设下拉。</summary>
     private void RefreshBushingPresetBlock(TemplateSettingsViewModel vm, IReadOnlyDictionary<string, TemplateParameterValue> values)

@@ -20,17 +20,10 @@ namespace Brinelor.Desktop.App.ViewModels;
 // Product-template editing lane of the shared CAD editor: the Nylon Bushing / Split Collar card.
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    TemplateEditSession<CadPartSetTemplateInstance>? _bshEdit;
-    TemplateSettingsViewModel? _bshPanel;
-    bool _bshUpdating;
-    IReadOnlyList<HoleShaftFitProfile> _bshProfiles = [];
     internal const double BushingRadialDeltaStep = 0.005;
     string? _bshRadialRaw;
     DeskPlateNumber? _bshRadialNumber;
     string? _bshRadialLanguage;
-    BushingEvaluation? _bshBlockSource;
-    readonly CadDesignSession _session;
-    const double SplitCollarAxisRotationTolerance = 1e-09;
 
     internal IReadOnlyList<DeskPlateLine> BushingPoseConditionLines(BushingEvaluation source)
     {

@@ -14,22 +14,11 @@ namespace Brinelor.Desktop.App.ViewModels;
 public sealed partial class CadEditorViewModel : ObservableObject
 {
     #region Bushing
-
-    private TemplateEditSession<CadPartSetTemplateInstance>? _bshEdit;
-    private TemplateSettingsViewModel? _bshPanel;
-    private CadPartSetTemplateInstance? _bshResult;
-    /// <summary>
-    /// Holds a build that has been started but not yet taken in; while it is set, the record block
-    /// treats geometry as not ready and offers no link.
-    /// </summary>
-    private (BushingCandidate, TemplateBuildTicket, IReadOnlyDictionary<string, TemplateParameterValue>)? _bshAwait;
-    private IReadOnlyList<HoleShaftFitProfile>? _bshProfiles;
     /// <summary>
     /// The selector is kept across refreshes and rebuilt only when the edit session changes, so its
     /// pick callback always captures the session it was made for.
     /// </summary>
     private DeskPlateSelector? _bshJ01Selector;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _bshJ01SelectorEdit;
 
     private void RefreshBushingRecordBlock(TemplateSettingsViewModel vm,
                                            IReadOnlyDictionary<string, TemplateParameterValue> values,

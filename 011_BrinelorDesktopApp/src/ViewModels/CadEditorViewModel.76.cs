@@ -309,8 +309,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
         return BushingArgumentText(status.Line(layers, null, null));
     }
 
-    public static IReadOnlyList<string> BushingViewModes { get; }
-
     private static bool IsBushing2DView(string mode) => mode == "section";
 
     internal string BushingSectionId => _bshSection;

@@ -17,9 +17,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private TemplateEditSession<CadPartSetTemplateInstance>? _clipEdit;
-    private readonly CadDesignSession _session;
-    private const double Stencil2DBridgeWidthStep = 0.1;
 
     internal static ViewportDimensionSet BuildCableOrganizerDimensions(CadDocument document, Guid itemId, string group,
         bool assemblyView, int slot, bool referenceShown, int? insertProgress)
@@ -259,31 +256,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
             new(CadTexts["DoorSign.Card.Detach"], CanModifyFormalDocument ? new AsyncRelayCommand(() => RunCableOrganizerActionAsync("detach", instance, item.Id)) : null, "Design.CableOrganizer.Card.Detach", "ghost", ""),
             new(CadTexts["Template.Card.Delete"], CanModifyFormalDocument ? new AsyncRelayCommand(() => RunCableOrganizerActionAsync("delete", instance, item.Id)) : null, "Design.CableOrganizer.Card.Delete", "danger", "")]
         };
-    }
-
-
-    private async Task<bool> EnsureCableOrganizerReadyAsync(Guid instanceId, string action)
-    {
-        // Validation blockers stop every card action before any dialog appears.
-        if (_session.HasValidationBlockers)
-        {
-            SetCadDisplayStatus(Brinelor.Desktop.App.Services.DesktopDisplayMessage.Resource(DesktopDisplayMessageTemplates.PrintBlockerNotice, CadTexts.Format(DesktopDisplayMessageTemplates.PrintBlockerNotice, CadTexts[action])), false);
-            return false;
-        }
-        var anchor = TemplateEditSession.ConcealableAnchors.FirstOrDefault(a => a.Kind == TemplateEditSession.OrganizerKind);
-        // With no open organizer session there is nothing to commit, so the action proceeds at
-        // once.
-        if (anchor is null) return true;
-        string message = CadTexts.Format("CableOrganizer.Card.LeaveConfirm", CadTexts[action]);
-        if (await DeskPlateDialog.AskAsync(CadTexts["DeskPlate.Dialog.LeaveSession"], message!, "confirm",
-            CadTexts["DeskPlate.Dialog.Confirm"], action: action) != "confirm") return false;
-        // The session is dropped only when the commit returns a result; otherwise it stays
-        // attached.
-        if (await _clipEdit!.CommitAsync() is not null) _clipEdit = null;
-        await AttachTemplateSessionAsync(anchor.Instance.InstanceId, anchor.Kind);
-        SelectDesignItems([instanceId]);
-        SetCadDisplayStatus(Brinelor.Desktop.App.Services.DesktopDisplayMessage.Resource("CableOrganizer.Status.Session.Commit", Array.Empty<object>()), false);
-        return true;
     }
 
 

@@ -23,20 +23,8 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private TemplateEditSession<CadPartSetTemplateInstance>? _clipEdit;
-    private TemplateSettingsViewModel? _clipPanel;
-    private CadPartSetTemplateInstance? _clipResult;
     private string? _clipBlocked;
     private (string Parameter, Func<string> Detail, IReadOnlyList<string> Actions)? _clipFailure;
-    internal static readonly HashSet<string> CableOrganizerFixCodes = new(StringComparer.Ordinal)
-    {
-        "C-CLIP-ROUTE-DIAMETER",
-        "C-CLIP-DIAMETER-FLOOR",
-        "C-CLIP-RANGE",
-        "C-CLIP-ROUTE-CACHE",
-        "C-CLIP-CABLE-FIT",
-        "C-CLIP-MOUNT-HOLE",
-    };
     private string CableOrganizerPoseText(CadPartSetTemplateInstance instance, CadPartSetTemplateOutput output)
     {
         // When the output has no print pose, base-down is assumed. The same pose string keys the

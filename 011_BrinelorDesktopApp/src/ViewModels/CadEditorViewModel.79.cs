@@ -28,14 +28,7 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly CadDesignSession _session;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _clipEdit;
-    private TemplateSettingsViewModel? _clipPanel;
     private Guid _clipItemId;
-    private bool _clipUpdating;
-    private bool _clipConfirming;
-    private const double EmbossTool2DSeamMargin = 0.12;
-    private const double Stencil2DBridgeWidthStep = 0.1;
 
     private static Vector2[][] ClipFront(CableOrganizerModel model)
     {

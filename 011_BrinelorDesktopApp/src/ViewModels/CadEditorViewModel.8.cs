@@ -17,14 +17,11 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    ModelWorkspaceSnapshot? _assemblySourcePreview;
     CadExplosionStep? _assemblyStepDraft;
     Guid? _assemblyEditingStepId;
     CadDocument? _assemblyStepDraftSource;
     CadVector3 _assemblyStepPivot;
     bool _selectingAssembly;
-    readonly CadDesignSession _session;
-    Guid? _primarySelectedObjectId;
 
     void UpdateAssemblyStepGesture(WorkspaceGizmoMode mode, WorkspaceTransformAxis axis, double primary, double secondary)
     {

@@ -26,15 +26,8 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private TemplateEditSession<CadPartSetTemplateInstance>? _clipEdit;
-    private TemplateSettingsViewModel? _clipPanel;
-    private Guid _clipItemId;
-    private CadPartSetTemplateInstance? _clipResult;
     internal const string CableOrganizerRouteAccentColor = "#2F6FEB";
-    private bool _clipTranslucent;
     private (string Fingerprint, TorviNia.Core.Models.CadMeshData Mesh)? _clipSectionCache;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _windEdit;
-    private TemplateSettingsViewModel? _windPanel;
     // START CABLEORGANIZER VM//
     private void RefreshCableOrganizerObservation()
     {

@@ -10,7 +10,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel
 {
-    private TemplateEditSession<CadPartSetTemplateInstance>? _windEdit;
     private TemplateSettingsViewModel? _windPanel;
     private CancellationTokenSource? _windDelay;
     private Task? _windStepQueue;

@@ -12,9 +12,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 /// </summary>
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    // Edit session for the winder parameters; its draft errors pause the ledger.
-    private TemplateEditSession<CadPartSetTemplateInstance>? _windEdit;
-    private const double SplitCollarAxisRotationTolerance = 1e-9;
 
     /// <summary>
     /// Detail sidebar content for the winding path: ledger, lane capacity,

@@ -24,11 +24,7 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private TemplateEditSession<CadPartSetTemplateInstance>? _windEdit;
-    private TemplateSettingsViewModel? _windPanel;
     private Guid _windItemId;
-    private CadPartSetTemplateInstance? _windResult;
-    private static readonly ConcurrentDictionary<string, Regex> CableWinderPhrases = new();
     private bool _windTranslucent;
     private (string Key, TorviNia.Core.Models.CadMeshData Mesh)? _windSectionCache;
 

@@ -11,27 +11,16 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel
 {
-    private TorviNia.Core.Templates.TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? _ccsEdit;
-    private TemplateSettingsViewModel? _ccsPanel;
     private long _ccsConfirmSerial;
     private long _ccsGeneration;
 
     private CookieCutterEvaluation? _ccsLastModel;
-    private (string Key, IReadOnlyList<CookieCutterFix> Fixes)? _ccsFixes;
     private CancellationTokenSource? _ccsFixCancel;
     private string? _ccsFixKey;
-
-    private Cookie2DSession? _cc2d;
     private long _cc2dSerial;
     private CookieCutter2DViewModel? _cc2dView;
-    private (long Ck, long Ask)? _cc2dAsk;
 
     private Cookie2DState _cc2dShownState = Cookie2DState.None;
-
-    private Func<string>? _cc2dNote;
-    private (string Kind, IImage Image, int W, int H)? _cc2dTrace;
-
-    private readonly CadDesignSession _session;
 
     private async Task FindCookieCutterFixesAsync(
         TemplateSettingsViewModel vm,

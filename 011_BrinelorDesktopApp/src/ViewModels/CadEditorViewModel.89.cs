@@ -13,16 +13,7 @@ namespace Brinelor.Desktop.App.ViewModels;
 // adopt-or-discard gate.  Stroke and ring points are stored in the drawing's own local space,
 // so every canvas point is taken back through the inverse of the current display transform.
 public sealed partial class CadEditorViewModel : ObservableObject {
-    private TemplateEditSession<CadPartSetTemplateInstance>? _ccsEdit;
-    private TemplateSettingsViewModel? _ccsPanel;
-    private Task? _ccsStepQueue;
-    private long _ccsConfirmSerial;
-    private Func<string>? _ccsNote;
-    private (string Code, Func<string> Subject, IReadOnlyList<string> Details)? _ccsFailure;
-    private CookieCutterEvaluation? _ccsLastModel;
-    private Cookie2DSession? _cc2d;
     private (long Serial, long Ck)? _cc2dAsk;
-    private Func<string>? _cc2dNote;
 
     internal void CancelCookieCutter2D() {
         if (_cc2d == null) return;

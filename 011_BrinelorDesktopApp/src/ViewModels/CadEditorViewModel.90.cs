@@ -14,14 +14,8 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    // Cookie Cutter 编辑会话。
-    private TemplateEditSession<CadPartSetTemplateInstance>? _ccsEdit;
-    private TemplateSettingsViewModel? _ccsPanel;
     private (CadPartSetTemplateInstance Candidate, CadDocument Document,
         TemplateBuildTicket Ticket, IReadOnlyDictionary<string, TemplateParameterValue> Draft)? _ccsAwait;
-    // 冻结网格的校验结果，按网格引用缓存。
-    private static readonly ConditionalWeakTable<CadMeshData, StrongBox<bool>> CookieCutterFrozenMeshGate = [];
-    private readonly CadDesignSession _session;
 
     /// <summary>
     /// Only cookie-cutter stamp sets are checked. A save problem takes priority over the identity

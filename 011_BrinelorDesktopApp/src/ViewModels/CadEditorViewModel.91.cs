@@ -41,12 +41,7 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    internal const string CookieCutterOutputsKey = "f29.outputs";
-
-    private TemplateEditSession<CadPartSetTemplateInstance>? _ccsEdit;
     private (string Key, IReadOnlyDictionary<Guid, CookieCutterOutputFit> Fits)? _cadOutputCookieCutterFits;
-    private readonly CadDesignSession _session;
-    private CadReferenceWorkspaceOption? _currentSlicingTarget;
 
     private async Task<bool> InterceptCookieCutterMemberDeleteAsync(IReadOnlyCollection<Guid> itemIds)
     {

@@ -29,7 +29,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 public sealed partial class CadEditorViewModel : ObservableObject
 {
     internal const string CookieCutterOutputsKey = "f29.outputs";
-    private readonly CadDesignSession _session;
 
 private void RecordCookieCutterOutputs(CadDocument document, IReadOnlyList<Guid> ids, CadOutputIntent intent, IReadOnlyList<DesktopDesignItemMesh> prepared, DesktopItemPoseSource pose, IReadOnlyCollection<Guid> recommendedItems, TorviNia.Geometry.Templates.CookieCutter.CookieCutterDevice device)
     {

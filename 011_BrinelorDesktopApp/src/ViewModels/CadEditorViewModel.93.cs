@@ -13,11 +13,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    TemplateEditSession<CadPartSetTemplateInstance>? _ccsEdit;
-    TemplateSettingsViewModel? _ccsPanel;
-    readonly Dictionary<string, string> _ccsSvgSources = new(StringComparer.OrdinalIgnoreCase);
-    static IDesktopLocalizationService UiTexts => DesktopEnvironment.GetRequiredService<IDesktopLocalizationService>();
-    IDesktopLocalizationService CadTexts { get; }
 
     // The dimension to correct is named by the issue itself.
     string CookieCutterIssueField(CookieCutterIssue issue)

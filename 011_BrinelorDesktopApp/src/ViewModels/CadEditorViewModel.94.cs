@@ -13,10 +13,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    /// <summary>
-    /// The record actions are enabled only while this session is set and has no draft errors.
-    /// </summary>
-    private TemplateEditSession<CadPartSetTemplateInstance>? _ccsEdit;
 
     private void RefreshCookieCutterMoldBlocks(
         TemplateSettingsViewModel vm,

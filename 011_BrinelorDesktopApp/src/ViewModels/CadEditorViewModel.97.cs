@@ -12,8 +12,6 @@ namespace Brinelor.Desktop.App.ViewModels
 
     public sealed partial class CadEditorViewModel : CommunityToolkit.Mvvm.ComponentModel.ObservableObject
     {
-        TemplateSettingsViewModel _ccsPanel;
-        Func<string> _ccsNote;
         (
             long Serial,
             string File,
@@ -29,21 +27,6 @@ namespace Brinelor.Desktop.App.ViewModels
             PpNoticeKind Kind,
             Func<string> Text,
             string Role)? _ccsImportNote;
-        /// <summary>
-        /// Reverse index from English phrase text to its resource key. It lets already formatted
-        /// English pieces coming from the geometry layer be translated after the fact. When two
-        /// phrases share a text, the later key wins.
-        /// </summary>
-        static readonly Lazy<Dictionary<string, string>> CookieCutterPhraseIndex = new(() =>
-        {
-            Dictionary<string, string> index = new(StringComparer.Ordinal);
-
-            foreach (KeyValuePair<string, string> phrase in CookieCutterParameterResolver.Phrases)
-            {
-                index[phrase.Value] = CookieCutterParameterResolver.ResourceKey(phrase.Key);
-            }
-            return index;
-        });
 
         async Task CommitCookieCutterSvgImportAsync(
             string name,

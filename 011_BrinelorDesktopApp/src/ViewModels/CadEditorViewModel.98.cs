@@ -22,11 +22,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 // Cookie cutter 観察。
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private TemplateEditSession<CadPartSetTemplateInstance>? _ccsEdit;
-    private TemplateSettingsViewModel? _ccsPanel;
-    private CadPartSetTemplateInstance? _ccsResult;
-    private (CookieCutterEvaluation Model, IReadOnlyDictionary<string, CadMeshData> Meshes, IReadOnlyDictionary<string, CadRigidPose> Frames)? _ccsDiagnostic;
-    private int _ccsProgress;
     private bool _ccsTranslucent;
 
     void RefreshCookieCutterObservation()

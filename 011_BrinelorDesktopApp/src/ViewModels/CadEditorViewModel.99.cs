@@ -37,9 +37,7 @@ namespace Brinelor.Desktop.App.ViewModels;
 /// </summary>
 public sealed partial class CadEditorViewModel
 {
-    private TemplateEditSession<CadPartSetTemplateInstance>? _ccsEdit;
     private (TorviNia.Geometry.Templates.CookieCutter.CookieCutterEvaluation Evaluation, IReadOnlyDictionary<string, CadMeshData> Meshes, IReadOnlyDictionary<string, CadRigidPose> Poses)? _ccsDiagnostic;
-    private bool _ccsTranslucent;
 
     /// <summary>
     /// Returns the snapshot unchanged unless a cookie-cutter edit session is open and the observed

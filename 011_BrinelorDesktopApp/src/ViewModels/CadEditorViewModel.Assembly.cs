@@ -42,19 +42,6 @@ public sealed partial class CadEditorViewModel
     private CadAssemblyView? _selectedAssemblyView;
 
     [ObservableProperty]
-    private string _assemblyViewName = string.Empty;
-
-    [ObservableProperty]
-    private double _assemblyNearDistance;
-
-    /// <summary>
-    /// Starts as an empty list rather than null, so bindings have rows to enumerate before any
-    /// inspection has run.
-    /// </summary>
-    [ObservableProperty]
-    private IReadOnlyList<AssemblyPairRow> _assemblyInspectionRows = [];
-
-    [ObservableProperty]
     private AssemblyPairRow? _assemblyInspectionSelection;
 
     [ObservableProperty]
@@ -70,12 +57,6 @@ public sealed partial class CadEditorViewModel
     private double _assemblySectionMinimum;
 
     [ObservableProperty]
-    private double _assemblySectionMaximum;
-
-    [ObservableProperty]
-    private bool _assemblyOpposedAxes;
-
-    [ObservableProperty]
     private bool _assemblySectionEnabled;
 
     /// <summary>
@@ -83,12 +64,6 @@ public sealed partial class CadEditorViewModel
     /// </summary>
     [ObservableProperty]
     private double _assemblySectionHeight = 35;
-
-    /// <summary>
-    /// Starts empty; SelectedAssemblyBatch stays null until a batch is picked from this list.
-    /// </summary>
-    [ObservableProperty]
-    private IReadOnlyList<AssemblyBatchChoice> _assemblyBatches = [];
 
     [ObservableProperty]
     private AssemblyBatchChoice? _selectedAssemblyBatch;
@@ -101,9 +76,6 @@ public sealed partial class CadEditorViewModel
 
     [ObservableProperty]
     private AssemblyActionChoice? _assemblyAction;
-
-    [ObservableProperty]
-    private IReadOnlyList<AssemblyNumberField> _assemblyValues = [];
 
     /// <summary>
     /// The two anchor choices pair a label with a number, Child as 0 and Parent as 1, and the

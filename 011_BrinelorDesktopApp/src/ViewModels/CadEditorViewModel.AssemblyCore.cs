@@ -11,7 +11,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel
 {
-    private readonly CadDesignSession _session;
 
     private CadDocument? _assemblyAnchorDraftSource;
     private CadDocument? _assemblyMateSource;
@@ -22,22 +21,9 @@ public sealed partial class CadEditorViewModel
     private CadDocument? _assemblyRegistrationSource;
     private CadDocument? _assemblyRegistrationResult;
     private CadPartPurpose _assemblyRegistrationPurpose = CadPartPurpose.Component;
-
-    private TemplateEditSession<CadPartSetTemplateInstance>? _bgcEdit;
-    private TemplateSettingsViewModel? _bgcPanel;
-    private long _bgcQueueGeneration;
-    private long _bgcFinishRequest;
-
-    private TemplateEditSession<CadPartSetTemplateInstance>? _brhEdit;
-    private TemplateSettingsViewModel? _brhPanel;
-    private long _brhQueueGeneration;
     private long _brhFinishRequest;
-
-    private TemplateEditSession<CadPartSetTemplateInstance>? _bmkEdit;
-    private TemplateSettingsViewModel? _bmkPanel;
     private long _bmkQueueGeneration;
     private long _bmkFinishRequest;
-    private Bookmark2DSession? _bmk2d;
 
     private void ApplyAssemblyBase()
     {
@@ -102,6 +88,7 @@ public sealed partial class CadEditorViewModel
            && assembly.Anchors.Any(anchor => anchor.Id == choice.Id
                                              && (SelectedAssemblyPart is null || anchor.OccurrenceId != SelectedAssemblyPart.Id));
 
+    [RelayCommand]
     private void PreviewAssemblyMate()
     {
         // Uncommitted numeric text would be missed by MateNumber, so the preview would use stale

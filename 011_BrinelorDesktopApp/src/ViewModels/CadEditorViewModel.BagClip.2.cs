@@ -19,48 +19,11 @@ namespace Brinelor.Desktop.App.ViewModels
     /// </summary>
     public sealed partial class CadEditorViewModel : ObservableObject
     {
-        private TemplateEditSession<CadPartSetTemplateInstance>? _bgcEdit;
 
         private TemplateSettingsViewModel? _bgcPanel;
         private CadPartSetTemplateInstance? _bgcResult;
 
-        private (BagClipModel M, IReadOnlyDictionary<string, CadMeshData> S,
-                 IReadOnlyDictionary<string, CadRigidPose> R)? _bgcDiagnostic;
-
-        /// <summary>
-        /// Known argument fragments with their localization keys: an exact text when
-        /// there is no pattern, otherwise a pattern whose groups are translated in turn.
-        /// </summary>
-        private static readonly Lazy<(string Key, string Role, Regex? Pattern)[]> BagClipFragments =
-            new(() => new (string Key, string Role, Regex? Pattern)[]
-            {
-                (BagClipPartResolver.CoverCapOpeningMmKey,
-                    BagClipTemplateDefinition.CoverCapRole, null),
-                ("half_locks", BagClipTemplateDefinition.ShellRole,
-                    new Regex(@"^ل؟•ذ¢ل»§؟•ذ¢ل»§؟•ذ¢ (.+) mm$")),
-                ("half_circles", BagClipTemplateDefinition.ShellRole,
-                    new Regex(@"^ر¯ل؛،ل؛،ر¯ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛، (.+) mm$")),
-                ("strip_dims_2", BagClipTemplateDefinition.ElasticRole,
-                    new Regex(@"^ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛، (.+) mm$")),
-                ("strip_dims_3", BagClipTemplateDefinition.ElasticRole,
-                    new Regex(@"^ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛، (.+) mm$")),
-                ("strip_dims_4", BagClipTemplateDefinition.ElasticRole,
-                    new Regex(@"^ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛، (.+) mm$")),
-                ("strip_dims_5", BagClipTemplateDefinition.ElasticRole,
-                    new Regex(@"^ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛، (.+) mm$")),
-                ("strip_dims_6", BagClipTemplateDefinition.ElasticRole,
-                    new Regex(@"^ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛، (.+) mm$")),
-                ("notch_shape", BagClipTemplateDefinition.ElasticRole,
-                    new Regex(@"^ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛،ل؛، (.+)$")),
-            });
-
-        private int _bgcProgress;
-
         private bool _bgcTranslucent;
-
-        private readonly CadDesignSession _session;
-
-        private const double SplitCollarAxisRotationTolerance = 1e-09;
 
         /// <summary>Cross-section of the parts at the middle of the segment.</summary>
         private static Geometry BagClipSlideFigure(BagClipModel model, out Geometry accent)
@@ -333,9 +296,6 @@ namespace Brinelor.Desktop.App.ViewModels
         private static string BagClipPhaseLabel(string style, double progress) =>
             BagClipArgumentText(BagClipParameterResolver.PhaseName(
                 style, BagClipModel.PhaseOf(style, progress)));
-
-        /// <summary>The view modes, in display order.</summary>
-        public static IReadOnlyList<string> BagClipViewModes { get; } = ["use", "explode", "path"];
 
         /// <summary>
         /// Without an open edit the mode reads as "use" whatever the stored field holds.

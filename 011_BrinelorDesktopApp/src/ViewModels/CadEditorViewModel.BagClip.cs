@@ -8,10 +8,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel
 {
-    private readonly CadDesignSession _session;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _bgcEdit;
-    private TemplateSettingsViewModel? _bgcPanel;
-    private CadPartSetTemplateInstance? _bgcResult;
     /// <summary>已构建、尚未提交的候选文档。</summary>
     private CadDocument? _bgcCandidate;
     private TemplateBuildTicket? _bgcTicket;
@@ -24,7 +20,6 @@ public sealed partial class CadEditorViewModel
     private Dictionary<string, TemplateParameterValue>? _bgcPriorInput;
     private CadDocument? _bgcObservedDocument;
     private string? _bgcBlocked;
-    private (string Message, Func<string> Display, IReadOnlyList<string> Actions)? _bgcFailure;
     private (BagClipModel Model, IReadOnlyDictionary<string, CadMeshData> Meshes, IReadOnlyDictionary<string, CadRigidPose> Poses)? _bgcDiagnostic;
     private Func<string>? _bgcMembersNote;
     public void RevertBagClipToCommitted()

@@ -22,13 +22,7 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    // BRH 정보 페이지: 레지스트리 템플릿(<see cref="BearingHousingTemplateDefinition"/>)을 편집·검증·빌드한다.
-    private TemplateEditSession<CadPartSetTemplateInstance>? _brhEdit;
-    private TemplateSettingsViewModel? _brhPanel;
-    private (BearingHousingCandidate Candidate, TemplateBuildTicket Ticket,
-        IReadOnlyDictionary<string, TorviNia.Core.Templates.TemplateParameterValue> Values)? _brhAwait;
     private string? _brhRegion;
-    private readonly CadDesignSession _session;
 
     private IEnumerable<string> BearingHousingBomLines(
         CadPartSetTemplateInstance instance, BearingHousingEvaluation model, BearingHousingOutputContext context)

@@ -23,15 +23,10 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel
 {
-    private TemplateEditSession<CadPartSetTemplateInstance>? _brhEdit;
-    private TemplateSettingsViewModel? _brhPanel;
     private Func<string>? _brhNote;
     private object? _brhPoseSelectorEdit;
     private DeskPlateSelector? _brhSpecSelector;
     private object? _brhSpecSelectorEdit;
-    private readonly CadDesignSession _session;
-
-    private const double SplitCollarAxisRotationTolerance = 1e-9;
 
     private void RefreshBearingHousingPoseBlocks(TemplateSettingsViewModel vm,
         IReadOnlyDictionary<string, TemplateParameterValue> values, BearingHousingEvaluation? source)

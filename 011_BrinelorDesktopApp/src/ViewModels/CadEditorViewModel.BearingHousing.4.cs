@@ -22,17 +22,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private TemplateEditSession<CadPartSetTemplateInstance>? _brhEdit;
-    private (
-        BearingHousingEvaluation Evaluation,
-        IReadOnlyDictionary<string, CadMeshData> Meshes,
-        IReadOnlyDictionary<string, CadRigidPose> Poses
-    )? _brhDiagnostic;
-
-    private BearingHousingEvaluation? _brhBlockSource;
-    private DeskPlateNotice? _brhBlockNotice;
-    private int _brhProgress;
-    private readonly CadDesignSession _session;
 
     internal static System.Numerics.Matrix4x4? BearingHousingMemberMatrix(
         BearingHousingEvaluation model,

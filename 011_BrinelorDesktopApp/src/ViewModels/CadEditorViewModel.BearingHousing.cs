@@ -17,23 +17,9 @@ namespace Brinelor.Desktop.App.ViewModels;
 /// </summary>
 public sealed partial class CadEditorViewModel
 {
-    private TemplateEditSession<CadPartSetTemplateInstance>? _brhEdit;
-    private TemplateSettingsViewModel? _brhPanel;
-    private CadV _brhOrigin;
-    private CadPartSetTemplateInstance? _brhResult;
-    private BearingHousingCandidate? _brhCandidate;
     private TemplateBuildTicket? _brhTicket;
-    private CancellationTokenSource? _brhDelay;
-    private Task? _brhStepQueue;
-    private bool _brhLastStepStructural;
-    private long _brhQueueGeneration;
-    private bool _brhUpdating;
-    private bool _brhCommitting;
-    private TorviNia.Core.Models.CadDocument? _brhObservedDocument;
     private Func<string>? _brhMembersNote;
     private (BearingHousingEvaluation Model, IReadOnlyDictionary<string, TorviNia.Core.Models.CadMeshData> Meshes, IReadOnlyDictionary<string, TorviNia.Core.Models.CadRigidPose> Poses)? _brhDiagnostic;
-    private CadPartSetTemplateInstance? _brhVersionBase;
-    private readonly CadDesignSession _session;
 
     private string BearingHousingMembersSuffix(
         IReadOnlyList<string> before, IReadOnlyList<string> after)

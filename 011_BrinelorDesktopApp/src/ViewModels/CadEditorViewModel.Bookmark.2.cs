@@ -32,13 +32,7 @@ namespace Brinelor.Desktop.App.ViewModels;
 /// <summary>骨签编辑宿主：唯一正例，读取、预览与结果同一流程。</summary>
 public sealed partial class CadEditorViewModel
 {
-    private TemplateEditSession<CadPartSetTemplateInstance>? _bmkEdit;
-    private TemplateSettingsViewModel? _bmkPanel;
-    private CancellationTokenSource? _bmkDelay;
     private bool _bmkUpdating;
-    private Func<string>? _bmkNote;
-    private (BookmarkEvaluation Model, IReadOnlyDictionary<string, CadMeshData> Meshes, IReadOnlyDictionary<string, CadRigidPose> Poses)?
-        _bmkDiagnostic;
 
     /// <summary>图形切换（给选项）：预设先看见整组图形及中性尺寸，用户选定后才提交。</summary>
     public async Task ChangeBookmarkGraphicAsync(string graphicKey)

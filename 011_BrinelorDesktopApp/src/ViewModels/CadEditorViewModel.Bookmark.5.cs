@@ -17,15 +17,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 /// cached glyph outlines of the name text.</summary>
 public sealed partial class CadEditorViewModel
 {
-    TemplateSettingsViewModel? _bmkPanel;
-    internal static readonly Lazy<IReadOnlyDictionary<string, string>> BookmarkPhraseTable;
-    static readonly Lazy<Dictionary<string, string>> BookmarkPhraseIndex;
-    static readonly Lazy<(Regex Pattern, string Resource, int Arity)[]> BookmarkPatternIndex;
-    static readonly HashSet<char> BookmarkNoOwnHan = new();
-    static readonly ConcurrentDictionary<string, HashSet<char>> BookmarkOwnHanSets = new();
-    static readonly ConcurrentDictionary<(string Language, string Piece), string?> BookmarkArgumentMemo = new();
-    static readonly Lazy<string[]> BookmarkJoinedPrefixes;
-    const int SplitCollarFrozenScopeLimit = 64;
 
     internal static string BookmarkChoiceName(string field, string value)
     {

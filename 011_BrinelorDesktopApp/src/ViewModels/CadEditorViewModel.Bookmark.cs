@@ -9,19 +9,11 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel
 {
-    private TemplateEditSession<CadPartSetTemplateInstance>? _bmkEdit;
-    private TemplateSettingsViewModel? _bmkPanel;
-    private CancellationTokenSource? _bmkDelay;
-    private Task? _bmkStepQueue;
     private long _bmkHoldSerial;
-    private long _bmkQueueGeneration;
-    private bool _bmkUpdating;
     private bool _bmkConfirming;
-    private long _bmkConfirmSerial;
     private Task<string>? _bmkConfirmTask;
     private Func<string?>? _bmkNote;
     private (string Hash, Func<string?> Note)? _bmkSwitchDraftNote;
-    private Dictionary<string, TemplateParameterValue>? _bmkPriorInput;
 
     private async Task HandleBookmarkFieldCoreAsync(string field, IReadOnlyDictionary<string, TemplateParameterValue>? clickBefore = null)
     {

@@ -18,16 +18,10 @@ public sealed partial class CadEditorViewModel
     /// <summary>TorviNia.AgentProfile §9 — 분할 칼라 출력 조건 종류.</summary>
     internal const string SplitCollarOutputConditionKind = "SplitCollarCondition";
 
-    private const double SplitCollarAxisRotationTolerance = 1e-09;
-
-    /// <summary>TorviNia.AgentProfile §e02 배출 — 저장된 배출 기록의 프로젝트 부가값 키.</summary>
-    internal const string BushingOutputsKey = "e02.outputs";
-
     /// <summary>TorviNia.AgentProfile §e02 배출 — 출력 조건 종류.</summary>
     internal const string BushingOutputConditionKind = "BushingCondition";
 
     private IReadOnlyList<HoleShaftFitProfile> _bshProfiles = [];
-    private readonly CadDesignSession _session;
     private (string Fingerprint, IReadOnlyDictionary<Guid, BushingPreparedFit> Fits)? _cadOutputBushingFits;
 
     private IReadOnlyDictionary<Guid, BushingPreparedFit> PrepareBushingOutputFits(

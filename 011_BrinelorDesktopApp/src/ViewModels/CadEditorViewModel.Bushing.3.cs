@@ -18,24 +18,12 @@ namespace Brinelor.Desktop.App.ViewModels;
 /// </summary>
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    // The open bushing edit session, its settings panel, and a build that is awaited.
-    private TemplateEditSession<CadPartSetTemplateInstance>? _bshEdit;
-    private TemplateSettingsViewModel? _bshPanel;
-    private (BushingCandidate Candidate, TemplateBuildTicket Ticket,
-        IReadOnlyDictionary<string, TemplateParameterValue> Values)? _bshAwait;
     private string? _bshRegion;
-    private readonly CadDesignSession _session;
     /// <summary>
     /// The project extension that holds the recorded bushing outputs — written only
     /// when something was recorded.
     /// </summary>
     internal const string BushingOutputsKey = "e02.outputs";
-
-    /// <summary>
-    /// The device prepared for the current output, when there is one; otherwise the
-    /// output device is asked for.
-    /// </summary>
-    private BushingDeviceVolume? _cadOutputPreparedBushingDevice;
 
     /// <summary>
     /// On save, record what each bushing output now uses, keyed by part set and bounded

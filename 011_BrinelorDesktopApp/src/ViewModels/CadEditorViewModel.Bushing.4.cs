@@ -56,10 +56,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel
 {
-	private TemplateEditSession<CadPartSetTemplateInstance>? _bshEdit;
-	private TemplateSettingsViewModel? _bshPanel;
-	private BushingLockBlock? _bshLockBlock;
-	private Func<string>? _bshNote;
 
 	private (string ParameterId, Func<string> TitleKey, IReadOnlyList<string> ArgKeys)? _bshFailure;
 	private string? _bshWarmKey;

@@ -14,16 +14,9 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel
 {
-    private TemplateEditSession<CadPartSetTemplateInstance>? _bshEdit;
-    private TemplateSettingsViewModel? _bshPanel;
     private Guid _bshItemId;
-    private Func<string>? _bshNote;
-    private BushingEvaluation? _bshLastEvaluation;
-    private (BushingCandidate, TemplateBuildTicket, IReadOnlyDictionary<string, TemplateParameterValue>)? _bshAwait;
     private DeskPlateProgress? _bshPathProgress;
-    private DeskPlateNotice? _bshBlockNotice;
     private (TemplateEditSession<CadPartSetTemplateInstance>, IReadOnlyDictionary<string, TemplateParameterValue>?)? _bshRecordBase;
-    private int _bshProgress;
 
     // Process 블록 = 경로(부시 폭의 하중)에서 읽히는 구조. 이 블록은 그 경로의 순서이고, 드래그는 0→100% 구간을 지배클래스 단계 단위로
     // 따라가며, 한 단계의 기둥 한 줄은 그 단계의 여유만큼 안쪽으로 선다. 아래는 그 단계와 단계 사이의 지배 관계가 다른 순서로 일어나는

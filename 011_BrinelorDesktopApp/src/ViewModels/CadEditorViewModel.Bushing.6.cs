@@ -18,14 +18,7 @@ namespace Brinelor.Desktop.App.ViewModels;
 /// </summary>
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private TemplateEditSession<CadPartSetTemplateInstance>? _bshEdit;
-    private TemplateSettingsViewModel? _bshPanel;
-    private (TemplateEditSession<CadPartSetTemplateInstance>, IReadOnlyDictionary<string, TemplateParameterValue>)? _bshRecordBase;
-    private DeskPlateSelector? _bshJ01Selector;
     private TemplateEditSession<CadPartSetTemplateInstance>? _bshJ01SelectorEdit;
-
-    /// <summary>最薄处横截面上切面标记的半长（相对尺寸的比例）。</summary>
-    private const double EmbossTool2DSeamMargin = 0.12;
 
     /// <summary>评估出的错误；评估抛出时为 null。</summary>
     private static IReadOnlyList<BushingIssue>? BushingAdoptErrors(BushingInputs? inputs)
@@ -339,19 +332,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
         rows.Add(BshT("Design.Bushing.Section.Foot.ax"));
         return string.Join(sep, rows);
     }
-
-    // ---------- 衬套：词汇与读话 ----------
-
-    /// <summary>英文兜底词表。</summary>
-    internal static readonly Lazy<IReadOnlyDictionary<string, string>> BushingPhraseTable = new(() =>
-        new Dictionary<string, string>(StringComparer.Ordinal)
-        {
-            [BushingParameterResolver.ResourceKey("phrase.roleShaft")] = "Shaft",
-            [BushingParameterResolver.ResourceKey("phrase.roleBushing")] = "Bushing",
-            [BushingParameterResolver.ResourceKey("phrase.roleMounting")] = "Mounting insert",
-            [BushingParameterResolver.ResourceKey("scene.installScene.name")] = "Install relation demo",
-        },
-        LazyThreadSafetyMode.PublicationOnly);
 
     internal static string BshT(string key)
     {

@@ -103,9 +103,6 @@ public sealed partial class CadEditorViewModel
         => Application.Current?.ActualThemeVariant?.ToString()
         + "|" + UiTexts.LanguageCode;
 
-    // 按规范化参数缓存卡片轮廓。
-    private static readonly ConcurrentDictionary<string, DoorSignCover?> BushingCardCovers = new();
-
     internal static DoorSignCover? BushingCardCover(IReadOnlyDictionary<string, TemplateParameterValue> values)
     {
         ArgumentNullException.ThrowIfNull(values);
@@ -308,9 +305,6 @@ public sealed partial class CadEditorViewModel
 
     private static string BushingDimensionGroupName(string group)
         => BshT("Design.Bushing.Dim.Group." + group);
-
-    // 组名随界面语言重建的选项序列，按语言缓存。
-    private static readonly ConcurrentDictionary<string, ViewportDimensionGroupOption[]> BushingGroupCache = new();
 
     internal static IReadOnlyList<string> BushingDimensionLayers { get; } =
         ["mount", "out", "env", "dim", "abl", "inn"];

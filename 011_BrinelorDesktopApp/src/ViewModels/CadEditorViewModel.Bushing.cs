@@ -21,20 +21,10 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel
 {
-    private TemplateEditSession<CadPartSetTemplateInstance>? _bshEdit;
-    private TemplateSettingsViewModel? _bshPanel;
-    private Guid _bshItemId;
-    private CadPartSetTemplateInstance? _bshResult;
-    private bool _bshUpdating;
-    private BushingLockBlock? _bshLockBlock;
-    private BushingEvaluation? _bshLastEvaluation;
     private (BushingEvaluation Evaluation, CadMeshData Mesh, CadRigidPose Mount)? _bshDiagnostic;
-    private (BushingCandidate Candidate, TemplateBuildTicket Ticket, IReadOnlyDictionary<string, TemplateParameterValue> Values)? _bshAwait;
     private CadPartSetTemplateInstance? _bshVersionBase;
     private (string Key, IReadOnlyList<DeskPlateImage> Images)? _bshCardImages;
     private Task? _bshCardTask;
-    private readonly CadDesignSession _session;
-    private CadReferenceWorkspaceOption? _currentSlicingTarget;
 
     internal long BushingEditRevision => _bshEdit?.Revision ?? -1;
     internal bool BushingCanOutput => _bshEdit?.CanOutput ?? false;

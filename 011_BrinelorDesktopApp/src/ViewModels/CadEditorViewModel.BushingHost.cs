@@ -12,8 +12,6 @@ namespace Brinelor.Desktop.App.ViewModels
 {
     public sealed partial class CadEditorViewModel : ObservableObject
     {
-        private TemplateEditSession<CadPartSetTemplateInstance>? _bshEdit;
-        private TemplateSettingsViewModel? _bshPanel;
         private CancellationTokenSource? _bshDelay;
         private Task? _bshStepQueue;
         private long _bshHoldSerial;

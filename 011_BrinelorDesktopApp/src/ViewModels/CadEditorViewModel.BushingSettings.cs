@@ -16,22 +16,8 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel
 {
-    /// <summary>
-    /// State of the bushing template edit session; null when no bushing set is open for editing.
-    /// The handlers below compare against it to ignore callbacks from a session that has since been
-    /// replaced.
-    /// </summary>
-    private TemplateEditSession<CadPartSetTemplateInstance>? _bshEdit;
-    private TemplateSettingsViewModel? _bshPanel;
     private BushingLockBlock? _bshLockBlock;
-    /// <summary>
-    /// Pending draft awaiting identity confirmation; while set, the identity block adds a draft
-    /// notice and offers the confirm action even when the identity itself is not migratable.
-    /// </summary>
-    private (BushingCandidate, TemplateBuildTicket,
-        IReadOnlyDictionary<string, TemplateParameterValue>)? _bshAwait;
     private BearingHousingLockDialogViewModel? _bshLockDialog;
-    private readonly CadDesignSession _session;
 
     /// <summary>
     /// Rebuilds the "identity" block of the settings panel. Only an applied edit with a committed

@@ -19,11 +19,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 /// </summary>
 public sealed partial class CadEditorViewModel
 {
-    /// <summary>編集中のブシュのセッション。</summary>
-    private TemplateEditSession<CadPartSetTemplateInstance>? _bshEdit;
-
-    /// <summary>保持している診断結果（模型・メッシュ・姿勢）。</summary>
-    private (BushingEvaluation, CadMeshData, CadRigidPose)? _bshDiagnostic;
 
     /// <summary>工程の進み（%）。</summary>
     private int _bshProgress;

@@ -13,8 +13,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 // preservation.
 public sealed partial class CadEditorViewModel
 {
-    private TemplateEditSession<CadPartSetTemplateInstance>? _clipEdit;
-    private TemplateSettingsViewModel? _clipPanel;
 
     // The review text of the last attempted field is remembered until the
     // next one replaces it.
@@ -26,9 +24,7 @@ public sealed partial class CadEditorViewModel
     // Each queued step holds the edit under a distinct key; serials only ever
     // increase, so a dropped step's key can never be released by a later one.
     private long _clipHoldSerial;
-    private long _clipQueueGeneration;
     private bool _clipUpdating;
-    private readonly CadDesignSession _session;
 
     private void SetCableOrganizerValues(
         IReadOnlyDictionary<string, TemplateParameterValue> values)

@@ -21,12 +21,9 @@ namespace Brinelor.Desktop.App.ViewModels;
 /// </summary>
 public sealed partial class CadEditorViewModel
 {
-    private TemplateEditSession? _windEdit;
-    private TemplateSettingsViewModel? _windPanel;
     private CadPartSetTemplateInstance? _windResult;
     private string? _windBlocked;
     private (string Issue, Func<string> Cause, IReadOnlyList<string> Run)? _windFailure;
-    private readonly CadDesignSession _session;
 
     /// <summary>
     /// Runs one card action (copy, copy-geometry, detach or delete) on a winder. Returning early on

@@ -15,13 +15,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private const double SplitCollarAxisRotationTolerance = 1e-9;
-
-    private readonly Brinelor.Desktop.Cad.CadDesignSession _session;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _windEdit;
-    private TemplateSettingsViewModel? _windPanel;
-    private Guid _windItemId;
-    private bool _windConfirming;
     private string? _windWarmKey;
 
     /// <summary>

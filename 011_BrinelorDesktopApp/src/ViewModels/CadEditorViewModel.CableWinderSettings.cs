@@ -14,7 +14,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel
 {
-    TemplateSettingsViewModel? _windPanel;
 
     void RefreshCableWinderClipBlocks(
         TemplateSettingsViewModel vm,

@@ -14,7 +14,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 /// </summary>
 public sealed partial class CadEditorViewModel
 {
-    private const double SplitCollarAxisRotationTolerance = 1e-9;
 
     private void RefreshCableOrganizerCableBlocks(TemplateSettingsViewModel vm,
         IReadOnlyDictionary<string, TemplateParameterValue> values,

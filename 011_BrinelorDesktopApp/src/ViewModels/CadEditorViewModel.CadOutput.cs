@@ -20,19 +20,11 @@ public sealed partial class CadEditorViewModel
 {
     private DesktopAssemblyPrintSnapshot? _assemblyPrintSnapshot;
     private Guid? _assemblyOutputPartId;
-    private readonly CadDesignSession _session;
-    private readonly DesktopCadMeshCompiler _meshCompiler;
-    private Guid[]? _cadOutputItemIds;
-    private CadDocument? _cadOutputItemDocument;
-    private DesktopItemOutputScope? _cadOutputItemScope;
-    private string? _cadOutputEffectiveSha256;
     private Guid _cadOutputSourceProjectId;
     private long _cadOutputSourceRevision;
-    private CadProjectAuthoringContext? _cadOutputSourceAuthoringContext;
     private CadDocument? _cadOutputPreparedDocument;
     private CancellationTokenSource? _cadOutputCancellation;
     private int _cadOutputGeneration;
-    private bool _cadOutputConfirming;
     private string? _confirmedLooseHoleSignature;
     private HashSet<Guid>? _looseHoleOutputItemIds;
 

@@ -15,12 +15,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 public sealed partial class CadEditorViewModel : ObservableObject
 {
     /// <summary>
-    /// The open template edit for the cookie cutter; null when no cutter is being edited, and every
-    /// handler below returns early in that case.
-    /// </summary>
-    private TemplateEditSession<CadPartSetTemplateInstance>? _ccsEdit;
-    private TemplateSettingsViewModel? _ccsPanel;
-    /// <summary>
     /// Set while this view model writes its own commit back into the session, so
     /// SynchronizeCookieCutterSession ignores the document change it caused itself.
     /// </summary>
@@ -32,16 +26,12 @@ public sealed partial class CadEditorViewModel : ObservableObject
     /// fails, so the same inputs can be started again later.
     /// </summary>
     private string? _ccsEvalKey;
-    private CookieCutterEvaluation? _ccsLastModel;
     /// <summary>
     /// Fixes are cached under the same kind of key as the evaluation, so they stay valid only while
     /// the inputs and the device are unchanged.
     /// </summary>
     private (string Key, IReadOnlyList<CookieCutterFix> Fixes)? _ccsFixes;
-    private CancellationTokenSource? _ccsFixCancel;
-    private string? _ccsFixKey;
     private string? _ccsRegion;
-    private readonly CadDesignSession _session;
 
     /// <summary>
     /// Brings the open cutter edit back in line after the session document is replaced. The order

@@ -19,7 +19,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 public sealed partial class CadEditorViewModel : ObservableObject
 {
     private (Guid, string)? _ccsMigrationInFlight;
-    private readonly CadDesignSession _session;
 
     internal static ViewportDimensionSet? BuildCookieCutterDimensions(
         CadDocument document,

@@ -9,10 +9,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel
 {
-    /// <summary>Draft-first editing state for the currently loaded Cookie Cutter.</summary>
-    private TemplateEditSession<CadPartSetTemplateInstance>? _ccsEdit;
-
-    private TemplateSettingsViewModel? _ccsPanel;
 
     /// <summary>
     /// Builds the art blocks of the Cookie Cutter Deskplate: inner source, text, stroke, trace and imprint readouts.

@@ -12,7 +12,6 @@ public sealed partial class CadEditorViewModel
     // Panel transforms of the selected napkin-ring 2D item. Every edit pushes a
     // labelled undo snapshot before it mutates the session.
     private System.Func<string>? _nkr2dNote;
-    private static readonly CookieCutterInnerTransform NapkinRing2DIdentity = new(0, 0, 1, 0);
 
     /// <summary>
     /// Pushes the snapshot of the current items, selection and label before running the mutation,

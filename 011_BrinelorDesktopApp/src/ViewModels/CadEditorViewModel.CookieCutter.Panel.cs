@@ -21,10 +21,8 @@ namespace Brinelor.Desktop.App.ViewModels;
 // 틀조각 도면패널·미리보기.
 public sealed partial class CadEditorViewModel
 {
-    private TemplateEditSession<CadPartSetTemplateInstance>? _ccsEdit;
     private DeskPlateProgress? _ccsPathProgress; // 공정표 진행
     private string? _ccsWarmKey;
-    private const double Stencil2DBridgeWidthStep = 0.1;
     private int _ccsProgress; // 공정표 진행(눈금 0~100)
 
     private void RefreshCookieCutterPathBlock(

@@ -16,22 +16,15 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private TemplateEditSession<CadPartSetTemplateInstance>? _ccsEdit;
-    private TemplateSettingsViewModel? _ccsPanel;
     private CadPartSetTemplateInstance? _ccsResult;
     private CadDocument? _ccsCandidate;
     private TemplateBuildTicket? _ccsTicket;
     private CancellationTokenSource? _ccsDelay;
     private Task? _ccsStepQueue;
     private bool _ccsLastStepStructural;
-    private long _ccsQueueGeneration;
     private bool _ccsUpdating;
-    private bool _ccsCommitting;
-    private CadDocument? _ccsObservedDocument;
     private Func<string>? _ccsNote;
     private Func<string>? _ccsMembersNote;
-    private (CookieCutterEvaluation Model, IReadOnlyDictionary<string, CadMeshData> Meshes, IReadOnlyDictionary<string, CadRigidPose> Poses)? _ccsDiagnostic;
-    private readonly CadDesignSession _session;
 
     private string CookieCutterLinkInfo()
     {

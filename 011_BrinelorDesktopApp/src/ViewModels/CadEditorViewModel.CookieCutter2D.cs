@@ -17,17 +17,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private TemplateEditSession<CadPartSetTemplateInstance>? _ccsEdit;
-    private TemplateSettingsViewModel? _ccsPanel;
-    private CadPartSetTemplateInstance? _ccsResult;
-    private (CookieCutterEvaluation Evaluation, IReadOnlyDictionary<string, CadMeshData> Meshes, IReadOnlyDictionary<string, CadRigidPose> Poses)? _ccsDiagnostic;
-    private (CadPartSetTemplateInstance Baseline, CadDocument Document, TemplateBuildTicket Ticket, IReadOnlyDictionary<string, TemplateParameterValue> Values)? _ccsAwait;
-    private readonly CadDesignSession _session;
-    private static readonly CookieCutterInnerTransform Cookie2DIdentity = CookieCutterInnerTransform.Identity;
-
-    private Cookie2DSession? _cc2d;
-    private Cookie2DState _cc2dShownState;
-    private Func<string>? _cc2dNote;
     private (string Id, Avalonia.Media.IImage Image, int Width, int Height)? _cc2dTrace;
 
     // ==================== 캔버스 2D 뷰 투영 ====================

@@ -19,17 +19,9 @@ namespace Brinelor.Desktop.App.ViewModels;
 /// </remarks>
 public sealed partial class CadEditorViewModel
 {
-    private TemplateEditSession<CadPartSetTemplateInstance>? _ccsEdit;
-    private TemplateSettingsViewModel? _ccsPanel;
-    private CancellationTokenSource? _ccsDelay;
-    private Task? _ccsStepQueue;
     private long _ccsHoldSerial;
-    private long _ccsQueueGeneration;
-    private bool _ccsUpdating;
     private bool _ccsConfirming;
-    private long _ccsConfirmSerial;
     private Task<string>? _ccsConfirmTask;
-    private Func<string>? _ccsNote;
     private (string, Func<string>)? _ccsSwitchDraftNote;
     private Dictionary<string, TemplateParameterValue>? _ccsPriorInput;
 

@@ -26,8 +26,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
 {
     private DoorSignPatternSource? _plainSvgDraft;
     private (string FileName, byte[] Data)? _plainSvgFile;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _pclEdit;
-    private TemplateSettingsViewModel? _pclPanel;
     private Task? _pclStepQueue;
     private bool _pclLastStepStructural;
     private bool _pclUpdating;

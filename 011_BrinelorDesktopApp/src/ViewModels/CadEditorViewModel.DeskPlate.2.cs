@@ -16,25 +16,7 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel
 {
-    private readonly CadDesignSession _session;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _plqEdit;
-    private TemplateSettingsViewModel? _plqPanel;
-    private (CadPartSetTemplateInstance Instance, CadDocument Document, TemplateBuildTicket Ticket,
-        IReadOnlyDictionary<string, TemplateParameterValue> Draft)? _plqAwait;
-    private (TemplateEditSession<CadPartSetTemplateInstance>, long, double, double, double)? _plqCrop;
-    /// <summary>
-    /// Caches the gate verdict per mesh instance, so a stored mesh is checked once however often
-    /// banners and cards are rebuilt; an entry goes away with its mesh and never keeps it alive.
-    /// </summary>
-    private static readonly ConditionalWeakTable<CadMeshData, StrongBox<bool>> PhotoPlaqueFrozenMeshGate = new();
-    private (long Serial, string Source, string)? _plqImport;
-    private (long Serial, string Source)? _plqAdopt;
-    private long _plqImportSerial;
-    private long _plqDraftGeneration;
-    private (PpNoticeKind Kind, Func<string> Text)? _plqImportNote;
     private (long Serial, string Target)? _plqImportWait;
-    private long _plqImportCommittedSerial;
-    private (PpNoticeKind Kind, Func<string> Text)? _plqWaitNote;
 
     /// <summary>
     /// Returns the reason a photo plaque may not be frozen, or null when it may. Other templates
@@ -150,8 +132,6 @@ public sealed partial class CadEditorViewModel
                 "Design.PhotoPlaque.Identity.Confirm", "soft")] : Array.Empty<DeskPlateAction>();
         vm.SetBlock("identity", block);
     }
-
-    private const int SplitCollarFrozenScopeLimit = 64;
 
     /// <summary>
     /// True only for a frozen photo plaque panel with known rules and a well-formed fingerprint,

@@ -13,12 +13,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    /// <summary>
-    /// Caches the gate result per mesh instance, so a mesh is checked once and the entry goes away
-    /// with the mesh.
-    /// </summary>
-    private static readonly ConditionalWeakTable<
-        CadMeshData, StrongBox<bool>> NapkinRingFrozenMeshGate = [];
 
     /// <summary>
     /// True only for a recognised frozen napkin-ring item: a known role, a known generator version

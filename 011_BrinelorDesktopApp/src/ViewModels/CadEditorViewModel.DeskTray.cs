@@ -8,8 +8,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private TemplateEditSession<CadPartSetTemplateInstance>? _trayEdit;
-    private TemplateSettingsViewModel? _trayPanel;
     private DesktopTemplateFontFace? _trayFloorFace;
     private DesktopTemplateFontFace? _trayFrontFace;
     private CancellationTokenSource? _trayDelay;

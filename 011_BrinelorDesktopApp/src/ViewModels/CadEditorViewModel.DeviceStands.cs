@@ -26,8 +26,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 // (member list included, with its keyboard continuity) belongs to the design shell.
 public sealed partial class CadEditorViewModel
 {
-    private readonly Brinelor.Desktop.Cad.CadDesignSession _session;
-    private TemplateEditSession<CadPartSetTemplateInstance> _standEdit;
     internal const string DeviceStandOutputsKey = "f09.outputs";
 
     private async Task<bool> InterceptDeviceStandMemberDeleteAsync(IReadOnlyCollection<Guid> itemIds)

@@ -12,23 +12,10 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly CadDesignSession _session;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _doorEdit;
-    private TemplateSettingsViewModel? _doorPanel;
-    private DesktopTemplateFontFace? _doorMainFace;
-    private DesktopTemplateFontFace? _doorSubFace;
-    private CadPartSetTemplateInstance? _doorResult;
-    private CadDocument? _doorCandidate;
-    private TemplateBuildTicket? _doorTicket;
-    private CancellationTokenSource? _doorDelay;
     private bool _doorUpdating, _doorCommitting;
     private bool _doorConfirming;
     private long _doorConfirmSerial;
-    private Task<string?>? _doorConfirmTask;
-    private long _doorFinishRequest;
     private CadDocument? _doorObservedDocument;
-    private Guid[]? _cadOutputItemIds;
-    internal const string FontCoverCorrection = "font:cover";
 
     private void DoorSignEditEnded(object? sender, EventArgs args)
     {

@@ -15,14 +15,8 @@ namespace Brinelor.Desktop.App.ViewModels;
 public sealed partial class CadEditorViewModel : ObservableObject
 {
     private System.Threading.CancellationTokenSource? _doorDelay;
-    private bool _doorConfirming;
-    private long _doorConfirmSerial;
     private System.Threading.Tasks.Task<string>? _doorConfirmTask;
     private System.Func<string>? _doorNote;
-    private TorviNia.Core.Templates.DoorSignPatternSource? _patternDraft;
-    private string? _patternSlot;
-
-    private const double SplitCollarAxisRotationTolerance = 1e-09;
 
     private void ApplyPatternEdit()
     {

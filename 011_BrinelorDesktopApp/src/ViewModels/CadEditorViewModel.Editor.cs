@@ -17,14 +17,8 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private TemplateEditSession<CadPartSetTemplateInstance>? _ccsEdit;
-    private TemplateSettingsViewModel? _ccsPanel;
-    private CadPartSetTemplateInstance? _ccsResult;
     private string? _ccsBlocked;
     private (string Param, Func<string> Build, IReadOnlyList<string> Receivers)? _ccsFailure;
-    private (CadPartSetTemplateInstance Output, CadDocument PreBuild, TemplateBuildTicket Ticket, IReadOnlyDictionary<string, TemplateParameterValue> Values)? _ccsAwait;
-    private Cookie2DSession? _cc2d;
-    private string? _ccsRegion;
 
     private void RefreshCookieCutterPresetBlock(
         TemplateSettingsViewModel vm,

@@ -25,22 +25,10 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly CadDesignSession _session;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _emtEdit;
-    private TemplateSettingsViewModel? _emtPanel;
-    private CadPartSetTemplateInstance? _emtResult;
-    private CancellationTokenSource? _emtDelay;
     private bool _emtConfirming;
-    private long _emtConfirmSerial;
     private Task<string?>? _emtConfirmTask;
-    private EmbossToolEvaluation? _emtLastModel;
-    private (EmbossToolEvaluation Model, IReadOnlyDictionary<string, CadMeshData> Meshes, IReadOnlyDictionary<string, CadRigidPose> Poses)? _emtDiagnostic;
-    private (CadPartSetTemplateInstance Result, CadDocument Document, TemplateBuildTicket Ticket, IReadOnlyDictionary<string, TemplateParameterValue> Values)? _emtAwait;
-    private EmbossTool2DState _emt2dShownState;
     private (string Id, Avalonia.Media.IImage Image, int Width, int Height)? _emt2dTrace;
-    private static readonly ConcurrentDictionary<string, ViewportDimensionGroupOption[]> EmbossToolGroupCache = new();
     private bool _emtSourceEntry;
-    private int _emtProgress;
     private int _emtSpin;
 
     /// <summary>

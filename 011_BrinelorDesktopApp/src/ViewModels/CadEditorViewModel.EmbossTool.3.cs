@@ -16,16 +16,8 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel
 {
-    private TemplateEditSession<CadPartSetTemplateInstance>? _emtEdit;
 
     private string? _emtWarmKey;
-
-    /// <summary>
-    /// Memo of pose advice per evaluation and role. The weak table lets an entry die with its
-    /// evaluation, and the concurrent dictionary lets several callers share one computed list per
-    /// role.
-    /// </summary>
-    private static readonly ConditionalWeakTable<EmbossToolEvaluation, ConcurrentDictionary<string, IReadOnlyList<EmbossToolPoseAdvice>>> EmbossToolAdviceMemo = new();
 
     private void WarmEmbossTool(CadPartSetTemplateInstance instance) =>
         WarmEmbossTool(instance, EmbossToolCurrentDevice());

@@ -15,8 +15,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 public sealed partial class CadEditorViewModel : ObservableObject
 {
     private DeskPlateProgress? _emtPathProgress;
-    private long _emtDraftGeneration;
-    private int _emtProgress;
 
     private void RefreshEmbossToolProcessBlocks(TemplateSettingsViewModel vm, EmbossToolEvaluation? source)
     {

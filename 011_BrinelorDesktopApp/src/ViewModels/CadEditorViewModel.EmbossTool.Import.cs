@@ -16,20 +16,11 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private const long EmbossToolSvgBudget = 2_000_000;
     private const long EmbossToolTraceBudget = 8_000_000;
 
-    /// <summary>The session being edited; null outside the emboss tool.</summary>
-    private TemplateEditSession<CadPartSetTemplateInstance>? _emtEdit;
-
     /// <summary>The open emboss settings panel; null while no settings are offered.</summary>
     private TemplateSettingsViewModel? _emtPanel;
 
     /// <summary>The serial of the confirmation an adoption may still show.</summary>
     private long _emtConfirmSerial;
-
-    /// <summary>A build that is still awaited for the committed session.</summary>
-    private (CadPartSetTemplateInstance Instance, CadDocument Document, TemplateBuildTicket Ticket, IReadOnlyDictionary<string, TemplateParameterValue> Values)? _emtAwait;
-
-    /// <summary>The traced 2D image with its source signature and its panel and 2D pixel sizes.</summary>
-    private (string Sig, IImage Image, int PanelPx, int U2dPx)? _emt2dTrace;
 
     /// <summary>Raised whenever the 2D draft's basis changes, so stale completions can be recognised.</summary>
     private long _emtDraftGeneration;
@@ -39,8 +30,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
 
     /// <summary>A pending adoption: its serial, name and the confirmation serial it shows.</summary>
     private (long Serial, string Name, long Generation)? _emtAdopt;
-
-    private long _emtImportSerial;
 
     private long _emtImportCommittedSerial;
 

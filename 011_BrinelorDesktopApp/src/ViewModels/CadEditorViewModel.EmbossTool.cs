@@ -17,32 +17,11 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel
 {
-    private readonly CadDesignSession _session;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _emtEdit;
-    private TemplateSettingsViewModel? _emtPanel;
-    private CadPartSetTemplateInstance? _emtResult;
-    private CadDocument? _emtCandidate;
-    private TemplateBuildTicket? _emtTicket;
     private System.Threading.CancellationTokenSource? _emtDelay;
-    private Task? _emtStepQueue;
-    private bool _emtLastStepStructural;
-    private bool _emtCommitting;
-    private bool _emtConfirming;
-    private long _emtConfirmSerial;
-    private Task<string>? _emtConfirmTask;
-    private long _emtFinishRequest;
-    private CadDocument? _emtObservedDocument;
     private (string? Field, System.Func<string> Cause, IReadOnlyList<string> AllowedFields)? _emtFailure;
-    private Dictionary<string, TemplateParameterValue>? _emtPriorInput;
     private System.Func<string>? _emtMembersNote;
     private System.Threading.CancellationTokenSource? _emtEvalCancel;
-    private string? _emtEvalKey;
-    private EmbossToolEvaluation? _emtLastModel;
-    private (string Key, IReadOnlyList<EmbossToolFix> Fixes)? _emtFixes;
-    private (EmbossToolEvaluation Model, IReadOnlyDictionary<string, CadMeshData> Meshes, IReadOnlyDictionary<string, CadRigidPose> Poses)? _emtDiagnostic;
-    private (CadPartSetTemplateInstance Result, CadDocument Candidate, TemplateBuildTicket Ticket, IReadOnlyDictionary<string, TemplateParameterValue> Input)? _emtAwait;
     private System.Threading.CancellationTokenSource? _emtFixCancel;
-    private Guid[]? _cadOutputItemIds;
 
     void CloseEmbossTool()
     {

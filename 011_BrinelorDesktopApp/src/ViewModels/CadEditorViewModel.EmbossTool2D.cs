@@ -16,19 +16,10 @@ namespace Brinelor.Desktop.App.ViewModels;
 /// </summary>
 public sealed partial class CadEditorViewModel
 {
-    private TemplateEditSession<CadPartSetTemplateInstance>? _emtEdit;
-    private TemplateSettingsViewModel? _emtPanel;
     private Task? _emtStepQueue;
-    private long _emtConfirmSerial;
-    private Func<string>? _emtNote;
-    private (string, Func<string>, IReadOnlyList<string>)? _emtFailure;
-    private EmbossToolEvaluation? _emtLastModel;
 
     /// <summary>周期接缝两端在视图边框中各留的余量（占周期的比例）。</summary>
     private const double EmbossTool2DSeamMargin = 0.12;
-
-    /// <summary>仿形 2D 编辑会话（null = 未在编辑）。</summary>
-    private EmbossTool2DSession? _emt2d;
 
     /// <summary>本会话发出的离开询问（确认序号 + 会话 Ck）；会话已不在时经
     /// <see cref="DeskPlateDialog.Expire"/> 收成「已过期」。</summary>
@@ -36,10 +27,6 @@ public sealed partial class CadEditorViewModel
 
     /// <summary>上次显示的会话状态；会话结束时清为 <see cref="EmbossTool2DState.None"/>。</summary>
     private EmbossTool2DState _emt2dShownState;
-
-    private Func<string>? _emt2dNote;
-    private (string, IImage, int, int)? _emt2dTrace;
-    private static readonly CookieCutterInnerTransform EmbossTool2DIdentity = new(1, 0, 0, 0);
 
     /// <summary>把会话制成 2D 视图的世界边框（<see cref="CookieCutterWorldRect.FromPoints"/>）。
     /// 外轮廓取截面环与参考环；其余取成型面、经内容变换的条目路径，

@@ -12,20 +12,11 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel
 {
-    private TemplateSettingsViewModel? _emtPanel;
-    private Func<string>? _emtNote;
-    /// <summary>
-    /// Pending import state; a commit clears it together with the adoption state.
-    /// </summary>
-    private (long, string, string, string)? _emtImport;
-    private (long, string, long)? _emtAdopt;
     /// <summary>
     /// The serial is copied into the committed serial on commit, so the two differ while an import
     /// is still outstanding.
     /// </summary>
     private long _emtImportSerial;
-    private long _emtImportCommittedSerial;
-    private (PpNoticeKind, Func<string>, string)? _emtImportNote;
 
     /// <summary>
     /// For roller tools the artwork role gets the "unroll" wording; it needs the panel to read

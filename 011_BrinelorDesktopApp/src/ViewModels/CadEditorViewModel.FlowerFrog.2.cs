@@ -12,10 +12,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel
 {
-    private readonly CadDesignSession _session;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _ffgEdit;
-    private static readonly string[] FlowerFrogOutputLineKeys;
-    private (string Key, IReadOnlyDictionary<Guid, FlowerFrogOutputFit> Fits)? _cadOutputFlowerFrogFits;
 
     // 对象列表项的套件卡片。
     private DeskPlateItemCardViewModel FlowerFrogItemCard(

@@ -20,13 +20,10 @@ namespace Brinelor.Desktop.App.ViewModels;
 /// <summary>Természetes alaktag templatejének szerkesztői panele (TRM-FFG-01..…).</summary>
 public sealed partial class CadEditorViewModel
 {
-    private TorviNia.Core.Templates.TemplateEditSession<CadPartSetTemplateInstance>? _ffgEdit;
-    private TemplateSettingsViewModel? _ffgPanel;
     private CadPartSetTemplateInstance? _ffgResult;
     private string? _ffgBlocked;
 
     (string PlaceId, Func<string> Cause, IReadOnlyList<string> Locate)? _ffgFailure;
-    (CadPartSetTemplateInstance Last, CadDocument Document, TemplateBuildTicket Ticket, IReadOnlyDictionary<string, TemplateParameterValue> Values)? _ffgAwait;
     /// <summary>A csúcs-szegmens kézilag kijelölt régiója (FFG-9); null: az aktív régió a csúcs.</summary>
     private string? _ffgRegion;
 

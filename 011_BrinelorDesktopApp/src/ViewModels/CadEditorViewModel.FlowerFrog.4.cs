@@ -14,9 +14,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel
 {
-    private const double SplitCollarAxisRotationTolerance = 1e-09;
-
-    private TemplateEditSession<CadPartSetTemplateInstance>? _ffgEdit;
     private string? _ffgWarmKey;
 
     /// <summary>Writes the whole flower-frog readout (status/check, section, pose,

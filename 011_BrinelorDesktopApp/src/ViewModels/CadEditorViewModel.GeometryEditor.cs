@@ -14,20 +14,13 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private TemplateEditSession<CadPartSetTemplateInstance>? _shwEdit;
-    private TemplateSettingsViewModel? _shwPanel;
-    private Guid _shwItemId;
     private CancellationTokenSource? _shwDelay;
-    private Task? _shwStepQueue;
     private long _shwHoldSerial;
-    private long _shwQueueGeneration;
-    private bool _shwUpdating;
     private bool _shwConfirming;
     private long _shwConfirmSerial;
     private Task<string>? _shwConfirmTask;
     private Func<string>? _shwNote;
     private (string Hash, Func<string> Note)? _shwSwitchDraftNote;
-    private Dictionary<string, TemplateParameterValue>? _shwPriorInput;
 
     /// <summary>Reads a newly chosen value into the draft. A structural change is confirmed first, and declining
     /// restores the previous value.</summary>

@@ -16,12 +16,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel
 {
-    private readonly CadDesignSession _session;
-    TemplateEditSession<CadPartSetTemplateInstance>? _hstEdit;
-    TemplateSettingsViewModel? _hstPanel;
-    HandStamp2DState _hs2dShownState;
-    (string Id, IImage Image, int Width, int Height)? _hs2dTrace;
-    const double SplitCollarAxisRotationTolerance = 1e-9;
     private static double HandStamp2DSpan(HandStamp2DSession s)
         => Math.Max(40, Math.Max(s.View?.Width ?? 70, s.View?.Height ?? 70)) * 1.15;
     private static IReadOnlyList<CookieCutterPoint> HandStamp2DFinite(IReadOnlyList<CookieCutterPoint> ring)

@@ -15,18 +15,7 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel
 {
-    private readonly CadDesignSession _session;
-    private static readonly DeskPlateBooleanKernel DeskPlateKernel = new();
-
-    private TemplateEditSession<CadPartSetTemplateInstance>? _hstEdit;
-    private TemplateSettingsViewModel? _hstPanel;
-    private CadPartSetTemplateInstance? _hstResult;
-    private Func<string>? _hstNote;
-    private HandStampEvaluation? _hstLastModel;
     private (HandStampEvaluation Evaluation, IReadOnlyDictionary<string, CadMeshData> Meshes, IReadOnlyDictionary<string, CadRigidPose>? Poses)? _hstDiagnostic;
-    private (CadPartSetTemplateInstance Work, CadDocument Baseline,
-        TemplateBuildTicket Ticket,
-        IReadOnlyDictionary<string, TemplateParameterValue> Values)? _hstAwait;
     private bool _hstCouponBusy;
     private static ViewportDimensionGroupOption[] HandStampDimensionGroups =>
         DimensionGroups("hand-stamp",

@@ -9,22 +9,8 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel
 {
-    private TemplateEditSession<CadPartSetTemplateInstance>? _hstEdit;
-
-    private TemplateSettingsViewModel? _hstPanel;
-
-    private CadPartSetTemplateInstance? _hstResult;
 
     private string? _hstBlocked;
-
-    /// The field that keeps a saved model from building, with its message; shown as a danger
-    /// line while the edit is invalid. Null when the cause has no field.
-    private (string Field, Func<string> Message, IReadOnlyList<string> Args)? _hstFailure;
-
-    /// A saved model being carried into the active family.
-    private (CadPartSetTemplateInstance Instance, CadDocument Document, TemplateBuildTicket Ticket, IReadOnlyDictionary<string, TemplateParameterValue> Local)? _hstAwait;
-
-    private string? _hstRegion;
 
     private void RefreshHandStampPanel()
     {

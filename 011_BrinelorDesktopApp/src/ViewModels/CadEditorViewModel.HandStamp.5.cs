@@ -14,10 +14,8 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel
 {
-    private TemplateEditSession<CadPartSetTemplateInstance>? _hstEdit;
     private DeskPlateProgress? _hstPathProgress;
     private string? _hstWarmKey;
-    private int _hstProgress;
 
     /// Rebuild the handle read-out block in place from the current values
     /// and the evaluated model.

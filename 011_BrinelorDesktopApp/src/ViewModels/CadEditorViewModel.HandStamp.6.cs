@@ -9,17 +9,9 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private TemplateSettingsViewModel? _hstPanel;
-    private Func<string>? _hstNote;
     private HandStampEvaluation? _hstLastModel;
-    /// <summary>最近一次导入的 SVG 模板。</summary>
-    private (long Serial, string Role, string Segments, string Note)? _hstImport;
-    private (long Serial, string Source, long AdoptSerial)? _hstAdopt;
     private long _hstImportSerial;
     private long _hstImportCommittedSerial;
-    /// <summary>导入反馈。</summary>
-    private (PpNoticeKind Kind, Func<string> Text, string Role)? _hstImportNote;
-    private static readonly Lazy<Dictionary<string, string>> HandStampPhraseIndex;
 
     /// <summary>列出将保留与丢弃的要素，询问用户是否采纳。</summary>
     private async Task<bool> AskHandStampSvgAdoptAsync(string name, string role, CookieCutterSvgRoleResult result)

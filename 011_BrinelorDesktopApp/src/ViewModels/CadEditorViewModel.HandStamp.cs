@@ -7,8 +7,6 @@ namespace Brinelor.Desktop.App.ViewModels
 {
     public sealed partial class CadEditorViewModel
     {
-        private TemplateEditSession<CadPartSetTemplateInstance>? _hstEdit;
-        private TemplateSettingsViewModel? _hstPanel;
         private Func<string>? _hstNote;
 
         public async System.Threading.Tasks.Task ChangeHandStampPresetAsync(string presetId)

@@ -12,10 +12,7 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly Brinelor.Desktop.Cad.CadDesignSession _session;
-    private TorviNia.Core.Templates.TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? _hphEdit;
     private TemplateSettingsViewModel? _hphPanel;
-    private CadPartSetTemplateInstance? _hphResult;
     private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, System.Text.RegularExpressions.Regex> HeadphoneStandPhrasePatterns = new(System.StringComparer.Ordinal);
 
     // Maps a headphone-stand phrase (field.*/install.*/hit.*/gap.*/hw.*) back to its localized
@@ -61,7 +58,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
         : UiTexts["HeadphoneStand.Arg.step." + hit.Step];
 
     public static System.Collections.Generic.IReadOnlyList<int> HeadphoneStandPickSteps { get; } = HeadphoneStandPickTimeline.PhaseBoundaries;
-    public static System.Collections.Generic.IReadOnlyList<int> HeadphoneStandInstallSteps { get; } = HeadphoneStandInstallTimeline.PhaseBoundaries;
 
     /// <summary>The observations this assembly offers; style S01 has no install observation.</summary>
     internal static System.Collections.Generic.IReadOnlyList<string> HeadphoneStandViewModes(
@@ -443,8 +439,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // of 40.
         return new CadVector3(maxX - minX, maxY - minY, maxZ - minZ);
     }
-
-    private TorviNia.Core.Templates.TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? _hpdEdit;
 
     public bool IsHolidayPendantOpen => _hpdEdit is not null;
     public Guid? HolidayPendantInstanceId => _hpdEdit?.InstanceId;

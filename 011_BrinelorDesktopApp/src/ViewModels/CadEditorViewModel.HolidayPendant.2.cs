@@ -12,17 +12,12 @@ using TorviNia.Geometry.Templates.HolidayPendant;
 // 节日吊牌宿主：离开守卫、面板校验、后台求值与候补修正的接线。
 public sealed partial class CadEditorViewModel
 {
-	private readonly CadDesignSession _session;
-	private TemplateEditSession<CadPartSetTemplateInstance>? _hpdEdit;
-	private TemplateSettingsViewModel? _hpdPanel;
-	private Func<string>? _hpdNote;
 	private CancellationTokenSource? _hpdEvalCancel;
 	private string? _hpdEvalKey;
 	private HolidayPendantModel? _hpdLastModel;
 	private (string Key, IReadOnlyList<HolidayPendantFix> Fixes)? _hpdFixes;
 	private CancellationTokenSource? _hpdFixCancel;
 	private string? _hpdFixKey;
-	private string? _hpdRegion;
 
 	// 询问「继续修正」/「放弃直接切换」，放弃 = 关掉吊牌会话再去目标。
 	private async System.Threading.Tasks.Task AskLeaveHolidayPendantAsync(System.Guid[]? targetItems)

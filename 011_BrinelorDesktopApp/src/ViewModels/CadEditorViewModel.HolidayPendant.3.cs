@@ -14,44 +14,7 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel
 {
-    private TemplateEditSession<CadPartSetTemplateInstance> _hpdEdit;
-    private TemplateSettingsViewModel _hpdPanel;
-    private CadPartSetTemplateInstance _hpdResult;
-    /// <summary>上次能量化出来的诊断方案——实例上保存的方案不求解时显示它，而不是一片空白。</summary>
-    private (HolidayPendantModel Model, IReadOnlyDictionary<string, CadMeshData> PartMeshes,
-        IReadOnlyDictionary<string, CadRigidPose> PartPoses)? _hpdDiagnostic;
-    private int _hpdProgress;
     private bool _hpdTranslucent;
-    private string _hpdRegion;
-
-    private static readonly IReadOnlyDictionary<string, string> HolidayPendantConditionGroups =
-        new Dictionary<string, string>(StringComparer.Ordinal)
-        {
-            ["m0"] = "mat",
-            ["m1"] = "mat",
-        };
-
-    /// <summary>
-    /// Keys are the German fixed text up to the first '→', mapped back to fragment names. Two
-    /// entries sharing that prefix would make ToDictionary throw.
-    /// </summary>
-    private static readonly Lazy<Dictionary<string, string>> HolidayPendantFixedFragments = new(() =>
-        HolidayPendantTemplateDefinition.FixedText("de").ToDictionary(
-            t => t.Value.Split('→')[0],
-            t => t.Key,
-            StringComparer.Ordinal));
-
-    private static readonly ConcurrentDictionary<string, Regex> HolidayPendantPhrasePatterns = new(StringComparer.Ordinal);
-
-    private static readonly Lazy<(string Name, string Sample)[]> HolidayPendantEmbeddedSentences = new(() => (
-        from code in HolidayPendantParameterResolver.Phrases.Keys
-        where code.StartsWith(HolidayPendantTemplateDefinition.IssuePrefix, StringComparison.Ordinal)
-        let sample = UiTexts["HolidayPendant.Issue." + code[HolidayPendantTemplateDefinition.IssuePrefix.Length..]]
-        select (code[HolidayPendantTemplateDefinition.IssuePrefix.Length..], sample)).ToArray());
-
-    private static readonly Lazy<(string Key, string Sample)[]> HolidayPendantSubPhrases = new(() =>
-        HolidayPendantParameterResolver.Phrases
-            .Select(p => (p.Key, p.Value)).ToArray());
 
     private static string HolidayPendantSuffixSplit(string piece)
     {

@@ -21,19 +21,8 @@ namespace Brinelor.Desktop.App.ViewModels;
 /// </summary>
 public sealed partial class CadEditorViewModel
 {
-    private readonly CadDesignSession _session;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _hpdEdit;
-    private TemplateSettingsViewModel? _hpdPanel;
-    private CadPartSetTemplateInstance? _hpdResult;
     private CadDocument? _hpdCandidate;
     private TemplateBuildTicket? _hpdTicket;
-    private CancellationTokenSource? _hpdDelay;
-    private Task? _hpdStepQueue;
-    private bool _hpdLastStepStructural;
-    private long _hpdQueueGeneration;
-    private bool _hpdUpdating;
-    private (HolidayPendantModel Model, IReadOnlyDictionary<string, CadMeshData> Meshes,
-        IReadOnlyDictionary<string, CadRigidPose> Poses)? _hpdDiagnostic;
 
     /// <summary>依目前參數試算穿繩孔建議，由使用者確認後才寫回參數。</summary>
     public async Task SuggestHolidayPendantHoleAsync()
@@ -377,7 +366,6 @@ public sealed partial class CadEditorViewModel
 
     private bool _hpdCommitting;
     private CadDocument? _hpdObservedDocument;
-    private Func<string>? _hpdNote;
     // 套用後要補的掛件變動說明。
     private Func<string>? _hpdMembersNote;
 

@@ -18,8 +18,6 @@ namespace Brinelor.Desktop.App.ViewModels
     /// </summary>
     public sealed partial class CadEditorViewModel
     {
-        private TemplateEditSession<CadPartSetTemplateInstance>? _kplEdit;
-        private TemplateSettingsViewModel? _kplPanel;
         private CadPartSetTemplateInstance? _kplResult;
         private string? _kplBlocked;
         private (string Field, Func<string> WhySource, IReadOnlyList<string> Args)? _kplFailure;

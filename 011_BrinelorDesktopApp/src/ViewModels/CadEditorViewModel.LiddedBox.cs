@@ -11,8 +11,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel
 {
-    private readonly CadDesignSession _session;
-    private TemplateEditSession<CadPartSetTemplateInstance> _lidEdit;
 
     private DeskPlateItemCardViewModel LiddedBoxItemCard(
         CadDesignItem item,

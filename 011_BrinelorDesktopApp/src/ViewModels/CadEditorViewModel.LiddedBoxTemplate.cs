@@ -16,14 +16,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel
 {
-    private readonly CadDesignSession _session;
-
-    /// <summary>The one process-wide kernel for lids and coupons.</summary>
-    private static readonly DeskPlateBooleanKernel DeskPlateKernel = new(4_000);
-
-    // The Lidded Box component panel's working state.
-    private TemplateEditSession<CadPartSetTemplateInstance>? _lidEdit;
-    private TemplateSettingsViewModel? _lidPanel;
     private Func<string?>? _lidNote;
 
     internal const string LiddedBoxOutputsKey = "f08.outputs";

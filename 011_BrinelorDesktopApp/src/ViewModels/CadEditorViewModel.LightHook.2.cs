@@ -17,29 +17,10 @@ namespace Brinelor.Desktop.App.ViewModels;
 /// </summary>
 public sealed partial class CadEditorViewModel
 {
-    private readonly CadDesignSession _session;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _lhkEdit;
-    private TemplateSettingsViewModel? _lhkPanel;
-    private Guid _lhkItemId;
-    private CadPartSetTemplateInstance? _lhkResult;
-    private CadDocument? _lhkCandidate;
-    private TemplateBuildTicket? _lhkTicket;
-    private CancellationTokenSource? _lhkDelay;
-    private Task? _lhkStepQueue;
-    private bool _lhkLastStepStructural;
-    private bool _lhkUpdating;
-    private bool _lhkCommitting;
-    private bool _lhkConfirming;
-    private long _lhkConfirmSerial;
-    private Task<string>? _lhkConfirmTask;
-    private long _lhkFinishRequest;
-    private CadDocument? _lhkObservedDocument;
     private (
         string? Field,
         Func<string> Message,
         IReadOnlyList<string> Reasons)? _lhkFailure;
-    private Dictionary<string, TemplateParameterValue>? _lhkPriorInput;
-    private Func<string>? _lhkBodyNote;
     private CancellationTokenSource? _lhkEvalCancel;
     private string? _lhkEvalKey;
     private LightHookModel? _lhkLastModel;
@@ -47,11 +28,7 @@ public sealed partial class CadEditorViewModel
         string Key,
         IReadOnlyList<LightHookFix> Fixes,
         IReadOnlyList<LightHookFix> Exceptional)? _lhkFixes;
-    private (LightHookModel Model, CadMeshData Body, CadRigidPose Pose)?
-        _lhkDiagnostic;
     private CancellationTokenSource? _lhkFixCancel;
-
-    private Guid[] _cadOutputItemIds = [];
 
     /// <summary>
     /// Finishes LightHook's panel edit. When the current settings can build,

@@ -12,8 +12,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 // (CAD-LHK-003).
 public sealed partial class CadEditorViewModel
 {
-    private readonly CadDesignSession _session;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _lhkEdit;
 
     // The light-hook item card: the panel's summary lines plus this
     // member's own identity, with the suite verbs around it.

@@ -8,27 +8,15 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel
 {
-    private readonly CadDesignSession _session;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _lhkEdit;
-    private TemplateSettingsViewModel? _lhkPanel;
-    private Guid _lhkItemId;
-    private CadPartSetTemplateInstance? _lhkResult;
     private CadDocument? _lhkCandidate;
     private TemplateBuildTicket? _lhkTicket;
     private CancellationTokenSource? _lhkDelay;
-    private Task? _lhkStepQueue;
-    private bool _lhkLastStepStructural;
-    private long _lhkQueueGeneration;
-    private bool _lhkUpdating;
     private bool _lhkCommitting;
     private bool _lhkConfirming;
     private long _lhkConfirmSerial;
     private Task<string>? _lhkConfirmTask;
     private CadDocument? _lhkObservedDocument;
     private string? _lhkBlocked;
-    private Func<string>? _lhkNote;
-    private (string Key, Func<string> Arg, IReadOnlyList<string>? Clauses)? _lhkFailure;
-    private Dictionary<string, TemplateParameterValue>? _lhkPriorInput;
     private Func<string>? _lhkBodyNote;
     private (LightHookModel Model, CadMeshData Body, CadRigidPose Truth)? _lhkDiagnostic;
 

@@ -18,16 +18,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel
 {
-    private readonly CadDesignSession _session;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _lhkEdit;
-    private TemplateSettingsViewModel? _lhkPanel;
-    private Guid _lhkItemId;
-    private CadPartSetTemplateInstance? _lhkResult;
-    private (LightHookModel, CadMeshData, CadRigidPose)? _lhkDiagnostic;
-    private int _lhkProgress;
-    private bool _lhkTranslucent;
-    private string? _lhkRegion;
-    private (string, CadMeshData)? _lhkSectionCache;
 
     // ── locating a structural part from the viewport ────────────────────
 

@@ -9,28 +9,12 @@ using SkiaSharp;
 namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel {
-    internal const string FontCoverCorrection = "font:cover";
-    private readonly CadDesignSession _session;
-    private Guid[]? _cadOutputItemIds;
-    private CancellationTokenSource? _boxDelay;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _boxEdit;
-    private TemplateSettingsViewModel? _boxPanel;
     private Guid _boxItemId;
-    private DesktopTemplateFontFace? _boxFace;
-    private CadPartSetTemplateInstance? _boxResult;
     private CadDocument? _boxCandidate;
     private TemplateBuildTicket? _boxTicket;
-    private bool _boxUpdating;
     private bool _boxCommitting;
-    private bool _boxConfirming;
-    private long _boxConfirmSerial;
     private Task<string?>? _boxConfirmTask;
-    private long _boxFinishRequest;
     private CadDocument? _boxObservedDocument;
-    private string? _boxBlocked;
-    private Func<string>? _boxRefusal;
-    private (string Field, Func<string>? Refusal)? _boxFailure;
-    private Dictionary<string, TemplateParameterValue>? _boxBefore;
 
     private void ScheduleStorageBoxBuild() {
         // Each schedule cancels and replaces the token, so within a 400 ms burst of edits only the

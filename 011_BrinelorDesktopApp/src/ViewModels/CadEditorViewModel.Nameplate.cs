@@ -16,13 +16,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel
 {
-    internal const string FontCoverCorrection = "font:cover";
-    private TemplateEditSession<CadPartSetTemplateInstance>? _bmkEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _ccsEdit;
-    private readonly CadDesignSession _session;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _emtEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _hstEdit;
-    private TemplateEditSession<CadTemplateInstance>? _nameplateEdit;
     private DesktopTemplateFontFace? _nameplateFace;
     private TemplateVectorRegion? _nameplatePattern;
     private CadDocument? _nameplateCandidate;
@@ -33,8 +26,6 @@ public sealed partial class CadEditorViewModel
     private long _nameplateFinishRequest;
     private CadDocument? _nameplateObservedDocument;
     private bool _nameplateSelectingOwnItem;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _nkrEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _stcEdit;
 
     public bool IsTemplateSettingsOpen => TemplateSettings is not null;
     public bool HasPendingTemplateChanges => ActiveTemplateEdit is { CanOutput: false } || ActiveTemplateEdit is not null && HasPendingPatternDraft || IsPhotoPlaqueImporting || IsPhotoPlaqueAdoptPending || IsPhotoPlaqueCropping || _ccsEdit is not null && CookieCutterOutputPending || _hstEdit is not null && HandStampOutputPending || _stcEdit is not null && StencilOutputPending || _emtEdit is not null && EmbossToolOutputPending || _nkrEdit is not null && NapkinRingOutputPending || _bmkEdit is not null && BookmarkOutputPending;

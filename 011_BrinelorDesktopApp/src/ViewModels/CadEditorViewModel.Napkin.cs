@@ -20,19 +20,12 @@ using TorviNia.Geometry.Templates.PatternSweep;
 namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject {
-
-    private readonly CadDesignSession _session;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _nkrEdit;
-    private TemplateSettingsViewModel? _nkrPanel;
     private CancellationTokenSource? _nkrDelay;
     private bool _nkrConfirming;
-    private long _nkrConfirmSerial;
     private Task<string?>? _nkrConfirmTask;
     private NapkinRingEvaluation? _nkrBlockSource;
     private DeskPlateNotice? _nkrBlockNotice;
     private (TemplateSettingsViewModel?, NapkinRingEvaluation?, string, string?, bool) _nkrArtBlockKey;
-    private int _nkrProgress;
-    private const double SplitCollarAxisRotationTolerance = 1e-9;
 
     internal async Task AskNapkinRingBoreSuggestionAsync() {
         // Draft errors mean the current values may not parse, so no suggestion is offered from

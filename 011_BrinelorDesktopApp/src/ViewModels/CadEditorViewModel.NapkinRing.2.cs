@@ -12,13 +12,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 // Napkin Ring parameter panel: preset and graphic switches, evidence records and draft input.
 public sealed partial class CadEditorViewModel
 {
-    private TemplateEditSession<CadPartSetTemplateInstance>? _nkrEdit;
-    private TemplateSettingsViewModel? _nkrPanel;
-    private CancellationTokenSource? _nkrDelay;
-    private bool _nkrUpdating;
-    private bool _nkrConfirming;
-    private long _nkrConfirmSerial;
-    private Task<string>? _nkrConfirmTask;
     private Func<string?>? _nkrNote;
 
     internal async Task<string> AskNapkinRingAsync(string title, string body, string confirmKey,

@@ -11,7 +11,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    (Guid Instance, string Token)? _nkrMigrationInFlight;
 
     static string NapkinRingLayerDimensions(NapkinRingEvaluation model, NapkinRingModel m, string group,
         double gap, NapkinRingLinear linear, NapkinRingNote note)

@@ -9,7 +9,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private TemplateEditSession<CadPartSetTemplateInstance>? _nkrEdit;
 
     /// <summary>
     /// Fills the read-only readouts from the evaluation being displayed (source), which may differ

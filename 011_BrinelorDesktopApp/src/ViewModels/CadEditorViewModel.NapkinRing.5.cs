@@ -101,71 +101,14 @@ public sealed partial class CadEditorViewModel
         if (!WriteNapkinRingContent(changes, "import")) { _nkrNote = null; }
         RefreshNapkinRingImportState();
     }
-    private TemplateSettingsViewModel? _nkrPanel;
     internal bool NapkinRingFontsUnavailable { get; set; }
-    private Func<string>? _nkrNote;
-    private (long serial, string source, string name, string details)? _nkrImport;
     private (long serial, string source, long reference)? _nkrAdopt;
     private long _nkrImportSerial;
     private long _nkrImportCommittedSerial;
-    private (PpNoticeKind kind, Func<string> text, string origin)? _nkrImportNote;
-
-    /// <summary>One host-owned phrase table. The module ships no text (tracker note 53),
-    /// so the generation-time phrases and the editor's import notices live here
-    /// together and are addressed by ID.</summary>
-    internal static readonly Lazy<IReadOnlyDictionary<string, string>> NapkinRingPhraseTable =
-        new(() => HostStringCatalog.ByName("template.napkinRingHost.json"));
-
-    /// <summary>
-    /// Maps each generation-time phrase back to its catalog ID (tracker notes 59e/60),
-    /// so those phrases translate like every other text.
-    /// </summary>
-    private static readonly Lazy<Dictionary<string, string>> NapkinRingPhraseIndex = new(() => new(HostStringCatalog.ByName(
-        "template.napkinRingHost.json", HostStringCatalog.LanguageCode, "zh-CN", "ja-JP", "en-US")
-        .Where(p => !p.Value.Contains("{0}")).Select(p => new KeyValuePair<string, string>(p.Value, p.Key)), StringComparer.Ordinal));
-
-    /// <summary>
-    /// The argument-shaped generation phrases as catalog ID + pattern (tracker note 60d):
-    /// "对象半径≠输入半径" → template.napkinring.phrase.obj-r-ne-in-r with "对象半径",
-    /// "输入半径". Longest pattern first.
-    /// </summary>
-    private static readonly Lazy<(Regex Regex, string Id, int Arguments)[]> NapkinRingPatternIndex = new(() =>
-        HostStringCatalog.ByName("template.napkinRingHost.json", HostStringCatalog.LanguageCode, "zh-CN", "ja-JP", "en-US")
-            .Where(p => p.Value.Contains("{0}"))
-            .OrderByDescending(p => p.Value.Length)
-            .Select(p =>
-            {
-                var regex = "^" + Regex.Escape(p.Value) + "$";
-                var count = -1;
-                var flag = 0;
-                // Counts the placeholders as a run of consecutive indices from {0} upward,
-                // stopping at the first index not found. "{0}≠{1}" gives a count of 2, and "{1}"
-                // alone gives 0. The count starts at -1 so that the first pre-increment searches
-                // for "{0}".
-                while ((flag = regex.IndexOf("{" + (++count), flag, StringComparison.Ordinal)) >= 0) { }
-                for (var i = 0; i < count; i++)
-                {
-                    // Regex.Escape turns "{" into "\{" and leaves "}" as it is, so the escaped
-                    // placeholder reads "\{0}". Each one becomes a lazy named group a0, a1, … that
-                    // NapkinRingPatternTexts reads back by name.
-                    regex = regex.Replace("\\{" + i + "}", "(?<a" + i + ">.+?)");
-                }
-                return (Regex: new Regex(regex, RegexOptions.CultureInvariant), Id: p.Key, Arguments: count);
-            })
-            .ToArray());
 
     /// <summary>Characters of the interface's own text that do not count as left
     /// untranslated; only a Japanese interface has its own ideographs.</summary>
     private static readonly HashSet<char> NapkinRingNoOwnHan = ['·'];
-    private static readonly ConcurrentDictionary<string, HashSet<char>> NapkinRingOwnHanSets = new(StringComparer.Ordinal);
-
-    /// <summary>Backtracked pieces repeat, and a wrong raw hit's own arguments are
-    /// phrased again inside the entry that finally wins (tracker note 60q).</summary>
-    private static readonly ConcurrentDictionary<(string Language, string Piece), string?> NapkinRingArgumentMemo = new();
-
-    /// <summary>Known literal phrases that may open a longer joined piece.</summary>
-    private static readonly Lazy<string[]> NapkinRingJoinedPrefixes = new(() =>
-        NapkinRingPhraseIndex.Value.Keys.OrderByDescending(k => k.Length).ToArray());
 
     internal static string NkrT(string key) => Desktop.App.Services.TemplateUiText.Resolve(key,
         NapkinRingHostStrings.Find(key) ?? NapkinRingPhraseTable.Value.GetValueOrDefault(key) ?? key);

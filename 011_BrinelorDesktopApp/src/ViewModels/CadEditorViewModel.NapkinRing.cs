@@ -21,16 +21,10 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel
 {
-    TorviNia.Core.Templates.TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance> _nkrEdit;
-    TemplateSettingsViewModel _nkrPanel;
     System.Threading.Tasks.Task _nkrStepQueue;
-    bool _nkrLastStepStructural;
     long _nkrHoldSerial, _nkrQueueGeneration;
-    bool _nkrUpdating;
-    System.Func<string> _nkrNote;
     (string Hash, System.Func<string> Note)? _nkrSwitchDraftNote;
     System.Collections.Generic.Dictionary<string, TorviNia.Core.Templates.TemplateParameterValue> _nkrPriorInput;
-    long _nkrDraftGeneration;
 
     /// <summary>True while the captured Napkin ring tab still owns the exact editor, panel, project and draft generation.</summary>
     internal bool NapkinRingOwned(NapkinRingOwnerToken token) => ReferenceEquals(token.Edit, _nkrEdit) && ReferenceEquals(token.Panel, _nkrPanel) && token.Project == CadProjectOwner && token.DraftGeneration == _nkrDraftGeneration;

@@ -18,71 +18,17 @@ namespace Brinelor.Desktop.App.ViewModels
 {
     public sealed partial class CadEditorViewModel : ObservableObject
     {
-        // ── 2D drawing overlay session ──
-
-        private TemplateEditSession<CadPartSetTemplateInstance>? _nkrEdit;
-        private TemplateSettingsViewModel? _nkrPanel;
-        private long _nkrConfirmSerial;
         private long _nkrGeneration;
-        private Func<string>? _nkrNote;
-        private NapkinRingEvaluation? _nkrLastEvaluation;
 
         /// <summary>Automation prefix of the napkin ring's 2D drawing canvas.</summary>
         private const string NapkinRing2DAutomationPrefix = "Design.NapkinRing.Canvas";
-
-        private NapkinRing2DSession? _nkr2d;
         private long _nkr2dSerial;
-        private CookieCutter2DViewModel? _nkr2dView;
-        private (long A, long B)? _nkr2dAsk;
-        private Func<string>? _nkr2dNote;
-        private (string, IImage, int, int)? _nkr2dTrace;
-        private static readonly CookieCutterInnerTransform NapkinRing2DIdentity;
-
-        /// <summary>The open drawing overlay session. NULL is Closed.</summary>
-        private sealed class NapkinRing2DSession
-        {
-            public long Ck;
-            public Guid Sid;
-            public long Sk;
-            public (Guid P, long K) Owner;
-            public IReadOnlyList<CookieCutterItem> Items = null!;
-            public List<NapkinRing2DSnapshot> Hist = [];  // undo history
-            public List<NapkinRing2DSnapshot> Fut = [];   // redo future
-            public List<CookieCutterPoint> Pts = [];      // current stroke
-            public CookieCutterCanvasTool Tool = CookieCutterCanvasTool.Line;
-            public string? Sel;                 // selected item key, NULL none
-            public CookieCutterNodeRef? Node;   // selected vertex node
-            public (string Id, int Before, int After)? Nap;
-
-            /// <summary>Gesture drag state captured at pointer-down.</summary>
-            public GeoDrag? Drag;
-
-            public NapkinRing2DGeo? Geo;
-            public IReadOnlyList<CookieCutterItem>? SyncItems;
-            public List<CookieCutterItem>? LastSyncItems;
-            public int Count0;
-            public string Base = "";   // form key of the document as received
-            public string Key = "";    // key of the drafted document
-            public ValueTuple<double, double>? Dt; // live cursor world position
-
-            // ── view ──
-            public CookieCutterWorldRect? View;
-            public bool Vt;
-            public bool Hv;            // hover preview
-            public bool Ask;
-            public bool Block;
-            public bool Ok;
-            public CookieCutter2DState State;
-            public string Reason = "";
-        }
 
         /// <summary>A committed 2D geometry change (undo snapshot / future snapshot).</summary>
         private sealed record NapkinRing2DSnapshot(IReadOnlyList<CookieCutterItem> Items, string Sel, CookieCutterNodeRef? Node);
 
         /// <summary>Snapshots taken at the start of a drag gesture.</summary>
         private sealed record GeoDrag(List<List<CookieCutterPoint>> Rings0, List<List<List<CookieCutterPoint>>> Undo, List<List<List<CookieCutterPoint>>> Fut, string Sel0, CookieCutterNodeRef? Node0, string Item0);
-
-        internal bool NapkinRingCanOutput => _nkrEdit?.CanOutput == true;
 
         internal NapkinRingEvaluation? NapkinRingLastEvaluation => _nkrLastEvaluation;
 

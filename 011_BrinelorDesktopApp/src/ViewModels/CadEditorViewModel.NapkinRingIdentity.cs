@@ -13,12 +13,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly CadDesignSession _session;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _nkrEdit;
-    private TemplateSettingsViewModel? _nkrPanel;
-    private (CadPartSetTemplateInstance Instance, CadDocument Document,
-        TemplateBuildTicket Ticket,
-        IReadOnlyDictionary<string, TemplateParameterValue> Inputs)? _nkrAwait;
     private (Guid InstanceId, string Token)? _nkrMigrationInFlight;
 
     /// <summary>

@@ -24,16 +24,4 @@ public sealed partial class CadEditorViewModel
 
     [ObservableProperty]
     public partial CadFeatureParameterItem? RebindSource { get; set; }
-
-    /// <summary>
-    /// Value, error and result stay as text and start empty, so the panel opens blank.
-    /// </summary>
-    [ObservableProperty]
-    public partial string ParameterOperationValue { get; set; } = string.Empty;
-
-    [ObservableProperty]
-    public partial string ParameterOperationError { get; set; } = string.Empty;
-
-    [ObservableProperty]
-    public partial string ParameterOperationResult { get; set; } = string.Empty;
 }

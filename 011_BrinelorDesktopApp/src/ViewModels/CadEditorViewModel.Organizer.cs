@@ -21,17 +21,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 /// CADエディター ViewModel の機能分割部分。</summary>
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    /// <summary>
-    /// Shared design session; the bushing and organizer parts read the current and preview
-    /// documents through it.
-    /// </summary>
-    private readonly CadDesignSession _session;
-
-    /// <summary>編集中の整理ツールのセッション。</summary>
-    private TemplateEditSession<CadPartSetTemplateInstance>? _clipEdit;
-
-    /// <summary>整理ツールの設定パネル。</summary>
-    private TemplateSettingsViewModel? _clipPanel;
 
     /// <summary>整理ツールを編集中か。</summary>
     public bool IsCableOrganizerOpen => _clipEdit != null;

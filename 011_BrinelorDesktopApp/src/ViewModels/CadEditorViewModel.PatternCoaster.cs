@@ -29,14 +29,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 /// </summary>
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly CadDesignSession _session;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _pcoEdit;
-    private TemplateSettingsViewModel? _pcoPanel;
-    private CadPartSetTemplateInstance? _pcoResult;
-    private (PatternCoasterModel Model, IReadOnlyDictionary<string, CadMeshData> Meshes, IReadOnlyDictionary<string, CadRigidPose> Poses)? _pcoDiagnostic;
-    private int _pcoProgress;
-    private bool _pcoTranslucent;
-    private string? _pcoRegion;
 
     /// <summary>The published views, in the order the panel lists them.</summary>
     public static IReadOnlyList<string> PatternCoasterViewModes { get; } = ["use", "path", "section", "plane", "flat", "print"];

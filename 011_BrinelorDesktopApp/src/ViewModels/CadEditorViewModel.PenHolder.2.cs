@@ -17,12 +17,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-  private readonly CadDesignSession _session;
-  private TemplateEditSession<CadPartSetTemplateInstance> _penEdit;
-  private TemplateSettingsViewModel _penPanel;
-  private CadPartSetTemplateInstance _penResult;
-  private string _penBlocked;
-  private string _penRegion;
 
   private DeskPlateItemCardViewModel PenHolderItemCard(CadDesignItem item, CadPartSetTemplateInstance instance)
   {

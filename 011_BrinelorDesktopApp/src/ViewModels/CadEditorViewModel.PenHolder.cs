@@ -16,32 +16,15 @@ namespace Brinelor.Desktop.App.ViewModels;
 public sealed partial class CadEditorViewModel : ObservableObject
 {
     #region 筆立て編集状態
-
-    internal const string FontCoverCorrection = "font:cover";
-
-    private readonly CadDesignSession _session;
-    private Guid[]? _cadOutputItemIds;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _penEdit;
-    private TemplateSettingsViewModel? _penPanel;
     private Guid _penItemId;
     private CadPartSetTemplateInstance? _penResult;
     private CadDocument? _penCandidate;
     private TemplateBuildTicket? _penTicket;
-    private CancellationTokenSource? _penDelay;
-    private Task? _penStepQueue;                 // 直列化した最後の状態変更
-    private bool _penLastStepStructural;
     private long _penQueueGeneration;
-    private bool _penUpdating;
     private bool _penConfirming;
     private long _penConfirmSerial;
-    private Task<string?>? _penConfirmTask;
     private long _penFinishRequest;
     private string? _penBlocked;
-    private (string? Field, Func<string> Cause, IReadOnlyList<string> Places)? _penFailure;
-    private string? _penRegion;
-    private string? _penTarget;
-    private bool _penSoloCell;
-    private Dictionary<string, TemplateParameterValue>? _penBefore;
 
     #endregion
 

@@ -16,7 +16,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private TemplateEditSession<CadPartSetTemplateInstance>? _plqEdit;
     private TemplateSettingsViewModel? _plqPanel;
     private CancellationTokenSource? _plqEvalCancel;
     private string? _plqEvalKey;
@@ -26,8 +25,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private string? _plqFixKey;
     private const int PhotoPlaqueThumbnailSide = 220;
     private const int PhotoPlaqueCropSide = 900;
-    private (TemplateEditSession<CadPartSetTemplateInstance> Session, long Gen, double U, double V, double Scale)? _plqCrop;
-    private (double X, double Y)? _plqCropDragStart;
     private long _plqDraftGeneration;
 
     private (PhotoPlaqueResult Model, bool Partial) PhotoPlaqueResultFor(IReadOnlyDictionary<string, TemplateParameterValue> values)

@@ -34,7 +34,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel
 {
-    private TemplateEditSession<CadPartSetTemplateInstance>? _plqEdit;
 
     private async Task<bool> EnsurePhotoPlaqueReadyAsync(Guid instanceId, string action)
     {
@@ -249,7 +248,6 @@ public sealed partial class CadEditorViewModel
     ];
 
     private (string Entity, IReadOnlyDictionary<Guid, PhotoPlaqueOutputFit> Fits)? _cadOutputPhotoPlaqueFits;
-    private CadReferenceWorkspaceOption? _currentSlicingTarget;
 
     private string PhotoPlaqueOutputStatusLine(CadDocument document, PhotoPlaqueStatus status, Guid itemId)
     {

@@ -16,17 +16,7 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly CadDesignSession _session;
-    private TemplateEditSession<CadPartSetTemplateInstance> _pfrEdit;
-    private TemplateSettingsViewModel _pfrPanel;
-    private (CadPartSetTemplateInstance Instance, CadDocument Document, TemplateBuildTicket Ticket, IReadOnlyDictionary<string, TemplateParameterValue> Values)? _pfrAwait;
     private (Guid Instance, string Token)? _pfrMigrationInFlight;
-    /// <summary>
-    /// Caches the mesh gate result per mesh instance, so a mesh is checked once; entries go away
-    /// when the mesh is collected, so a replaced mesh is checked again.
-    /// </summary>
-    private static readonly ConditionalWeakTable<CadMeshData, StrongBox<bool>> PictureFrameFrozenMeshGate = new();
-    private const int SplitCollarFrozenScopeLimit = 64;
 
     private static IEnumerable<(double X, double Y)> PictureFrameRoundRect(double x0, double x1, double y0, double y1, double r)
     {

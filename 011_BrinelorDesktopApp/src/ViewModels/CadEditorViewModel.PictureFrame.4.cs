@@ -10,8 +10,6 @@ using TorviNia.Geometry.Templates.PictureFrame;
 
 public sealed partial class CadEditorViewModel
 {
-    private readonly CadDesignSession _session;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _pfrEdit;
 
     /// <summary>画框成员卡：来源、角色、迁移记录、形状摘要、提示与套件操作。</summary>
     private DeskPlateItemCardViewModel PictureFrameItemCard(CadDesignItem item, CadPartSetTemplateInstance instance)

@@ -23,10 +23,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel
 {
-    private const double EmbossTool2DSeamMargin = 0.12;
-    private const double Stencil2DBridgeWidthStep = 0.1;
-
-    private TemplateEditSession<CadPartSetTemplateInstance>? _pfrEdit;
     private TemplateSettingsViewModel? _pfrPanel;
     private string? _pfrWarmKey;
     private int _pfrProgress;

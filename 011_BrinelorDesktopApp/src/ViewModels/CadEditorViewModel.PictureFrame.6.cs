@@ -13,15 +13,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel
 {
-    private readonly Brinelor.Desktop.Cad.CadDesignSession _session;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _pfrEdit;
-    private TemplateSettingsViewModel? _pfrPanel;
-    private CadPartSetTemplateInstance? _pfrResult;
-    private (
-        PictureFrameModel,
-        IReadOnlyDictionary<string, CadMeshData>,
-        IReadOnlyDictionary<string, CadRigidPose>)? _pfrDiagnostic;
-    private int _pfrProgress;
     private bool _pfrTranslucent;
     private string? _pfrRegion;
 

@@ -19,20 +19,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel
 {
-    private readonly CadDesignSession _session;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _pclEdit;
-    private TemplateSettingsViewModel? _pclPanel;
-
-    private (CadPartSetTemplateInstance Old, CadDocument Candidate,
-        TemplateBuildTicket Ticket, IReadOnlyDictionary<string, TemplateParameterValue> Values)? _pclAwait;
-
-    /// <summary>
-    /// The weak table lets cached gate results die with their mesh, so the cache grows no further
-    /// than the meshes still alive.
-    /// </summary>
-    private static readonly ConditionalWeakTable<CadMeshData, StrongBox<bool>> PlantClipFrozenMeshGate = new();
-
-    private const int SplitCollarFrozenScopeLimit = 64;
 
     private static string PlantClipRuleName(int rule)
     {

@@ -23,42 +23,9 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel
 {
-    private TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? _bgcEdit;
-    private TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? _clipEdit;
-    private TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? _windEdit;
-    private readonly CadDesignSession _session;
-    private TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? _deskEdit;
-    private TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? _trayEdit;
-    private TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? _standEdit;
-    private TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? _doorEdit;
-    private TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? _ffgEdit;
-    private TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? _hphEdit;
-    private TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? _hpdEdit;
-    private TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? _kplEdit;
-    private TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? _lidEdit;
-    private TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? _lhkEdit;
-    private TemplateEditSession<TorviNia.Core.Templates.CadTemplateInstance>? _nameplateEdit;
-    private TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? _pcoEdit;
-    private TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? _penEdit;
-    private TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? _plqEdit;
-    private TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? _pfrEdit;
-    private TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? _pclEdit;
-    private TemplateSettingsViewModel? _pclPanel;
-    private TorviNia.Core.Templates.CadPartSetTemplateInstance? _pclResult;
     private (string Key, IReadOnlyList<TorviNia.Geometry.Templates.PlantClip.PlantClipFix> Fixes)? _pclFixes;
-    private (TorviNia.Geometry.Templates.PlantClip.PlantClipModel Model, IReadOnlyDictionary<string, CadMeshData> Meshes, IReadOnlyDictionary<string, CadRigidPose> Poses)? _pclDiagnostic;
-    private (TorviNia.Core.Templates.CadPartSetTemplateInstance Instance, CadDocument Document, TemplateBuildTicket Ticket, IReadOnlyDictionary<string, TemplateParameterValue> Values)? _pclAwait;
     private CancellationTokenSource? _pclFixCancel;
     private string? _pclFixKey;
-    private TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? _plnEdit;
-    private TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? _pltEdit;
-    private TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? _shwEdit;
-    private TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? _sdhEdit;
-    private TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? _srkEdit;
-    private TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? _boxEdit;
-    private TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? _labelEdit;
-    private TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? _tbrEdit;
-    private TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? _tcapEdit;
 
     private (IReadOnlyList<TorviNia.Geometry.Templates.PlantClip.PlantClipFix> Fixes, bool Pending) PlantClipFixesFor(
         IReadOnlyDictionary<string, TemplateParameterValue> values,

@@ -10,8 +10,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel
 {
-    TemplateEditSession<CadPartSetTemplateInstance>? _pltEdit;
-    int _pltProgress;
     void RefreshPlantLabelFitBlocks(TemplateSettingsViewModel vm, IReadOnlyDictionary<string, TemplateParameterValue> values, PlantLabelModel? current, bool pending, PlantLabelModel? source, CadPartSetTemplateInstance? shown)
     {
         var sourceNotice = PlantLabelSourceNotice(current, pending, source, shown, "fit");

@@ -11,20 +11,13 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel
 {
-    private TemplateEditSession<CadPartSetTemplateInstance>? _pltEdit;
-    private TemplateSettingsViewModel? _pltPanel;
     private CancellationTokenSource? _pltDelay;
-    private Task? _pltStepQueue;
     private long _pltHoldSerial;
-    private long _pltQueueGeneration;
-    private bool _pltUpdating;
     private bool _pltConfirming;
     private long _pltConfirmSerial;
     private Task<string>? _pltConfirmTask;
-    private Func<string>? _pltNote;
     // The draft note of the last style switch, keyed by the hash of the input it was made for.
     private (string Key, Func<string> Note)? _pltSwitchDraftNote;
-    private Dictionary<string, TemplateParameterValue>? _pltPriorInput;
 
     // The tracked inputs a step changes, as they were before it and as they are now.
     private static (Dictionary<string, TemplateParameterValue> Before, Dictionary<string, TemplateParameterValue> After) PlantLabelStepChanges(

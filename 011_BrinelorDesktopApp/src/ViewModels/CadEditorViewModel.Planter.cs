@@ -20,18 +20,13 @@ namespace Brinelor.Desktop.App.ViewModels;
 // Host wiring of the planter plate to the document session.
 public sealed partial class CadEditorViewModel
 {
-    private readonly CadDesignSession _session;
-    private TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? _plnEdit;
-    private TemplateSettingsViewModel? _plnPanel;
     // Host synchronization must not interrupt a commit in progress.
     private bool _plnCommitting;
     private CadDocument? _plnObservedDocument;
-    private (string Field, Func<string> Cause, IReadOnlyList<string> Wants)? _plnFailure;
     private CancellationTokenSource? _plnEvalCancel;
     private string? _plnEvalKey;
     private PlanterModel? _plnLastModel;
     private (string Key, IReadOnlyList<PlanterFix> Fixes)? _plnFixes;
-    private CancellationTokenSource? _plnFixCancel;
     private string? _plnFixKey;
     private TemplateOutputBlock? PlanterOutputBlock(Guid itemId)
     {

@@ -15,7 +15,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
     /// token for the same instance counts as a different migration.
     /// </summary>
     private (Guid instance, string token)? _plnMigrationInFlight;
-    private const double SplitCollarAxisRotationTolerance = 1e-09;
 
     /// <summary>
     /// Builds the dimension set of one garden planter instance for the given

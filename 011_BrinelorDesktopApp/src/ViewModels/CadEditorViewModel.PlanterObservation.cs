@@ -20,15 +20,8 @@ namespace Brinelor.Desktop.App.ViewModels;
 /// </summary>
 public sealed partial class CadEditorViewModel
 {
-    private readonly CadDesignSession _session;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _plnEdit;
-    private TemplateSettingsViewModel? _plnPanel;
     private CadPartSetTemplateInstance? _plnResult;
-    private (PlanterModel model, IReadOnlyDictionary<string, CadMeshData> meshes,
-        IReadOnlyDictionary<string, CadRigidPose> poses)? _plnDiagnostic;
-    private int _plnProgress;
     private bool _plnTranslucent;
-    private string? _plnRegion;
 
     internal static string PlanterEvidenceWhy(PlanterEvidence evidence)
     {

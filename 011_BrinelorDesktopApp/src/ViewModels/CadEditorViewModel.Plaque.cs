@@ -17,15 +17,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel
 {
-    private TemplateSettingsViewModel? _plqPanel;
-    private static readonly IReadOnlyDictionary<string, string> PhotoPlaqueConditionGroups;
-    private static readonly Lazy<Dictionary<string, string>> PhotoPlaqueFixedFragments;
-    private static readonly ConcurrentDictionary<string, Regex> PhotoPlaquePhrasePatterns = new();
-    private static readonly Lazy<(string key, string format)[]> PhotoPlaqueSubPhrases;
-    private static readonly Lazy<(string key, string format)[]> PhotoPlaqueEmbeddedSentences;
-    private static readonly Regex PhotoPlaqueHan;
-    private static readonly Regex PhotoPlaqueKana;
-    private static readonly Lazy<string> PhotoPlaquePairSeparator;
 
     /// <summary>Snapshot a photo instance into preview inputs. The built-in demo image is supplied when a saved plaque references it without byte staging.</summary>
     private static TorviNia.Geometry.Templates.PhotoPlaque.PhotoPlaqueSource PhotoPlaqueInstanceSource(CadPartSetTemplateInstance instance)
@@ -108,9 +99,6 @@ public sealed partial class CadEditorViewModel
     private static string PlqT3(IReadOnlyList<double> size)
         => size.Count >= 3 ? $"{PlqMm(size[0])} × {PlqMm(size[1])} × {PlqMm(size[2])} mm" : "—";
     internal static string PhotoPlaqueArgument(string piece) => PhotoPlaqueArgumentResult(piece).text;
-
-    /// Memoized results, keyed by language + piece.
-    private static readonly ConcurrentDictionary<(string language, string piece), (string? text, bool full)> PhotoPlaqueArgumentCache = new();
     private static (string? text, bool full) PhotoPlaqueArgumentResult(string piece)
     {
         if (string.IsNullOrEmpty(piece)) return (null, true);

@@ -12,11 +12,8 @@ namespace Brinelor.Desktop.App.ViewModels;
 // 桌面板 QR 私有的 focused inspector 构建器。
 public sealed partial class CadEditorViewModel : CommunityToolkit.Mvvm.ComponentModel.ObservableObject
 {
-    private readonly Brinelor.Desktop.Cad.CadDesignSession _session;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _deskEdit;
     private CadPartSetTemplateInstance? _deskResult;
     private string? _deskReadbackFingerprint;
-    private const double SplitCollarAxisRotationTolerance = 1e-09;
 
     private void RefreshDeskPlateFaceTarget(IReadOnlyDictionary<string, TemplateParameterValue> values, string use)
     {

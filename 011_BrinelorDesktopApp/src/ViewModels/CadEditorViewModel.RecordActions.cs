@@ -31,20 +31,4 @@ public sealed partial class CadEditorViewModel
     /// </summary>
     [ObservableProperty]
     public partial CadMeasurementTarget MeasurementTarget { get; set; } = CadMeasurementTarget.Distance;
-
-    [ObservableProperty]
-    public partial string RecordText { get; set; } = string.Empty;
-
-    [ObservableProperty]
-    public partial string RecordError { get; set; } = string.Empty;
-
-    /// <summary>
-    /// Expected value and tolerance are kept as text, so a partial entry can sit in the box before
-    /// it is parsed.
-    /// </summary>
-    [ObservableProperty]
-    public partial string MeasurementExpected { get; set; } = "0";
-
-    [ObservableProperty]
-    public partial string MeasurementTolerance { get; set; } = CadText.Measurement.Tolerance;
 }

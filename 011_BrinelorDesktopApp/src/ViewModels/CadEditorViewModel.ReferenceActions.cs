@@ -25,18 +25,6 @@ public sealed partial class CadEditorViewModel
     [ObservableProperty]
     public partial bool IsCustomReferenceDialogOpen { get; set; }
 
-    /// <summary>
-    /// Custom width, depth and height start at zero until the dialog fills them in.
-    /// </summary>
-    [ObservableProperty]
-    public partial double CustomReferenceWidth { get; set; }
-
-    [ObservableProperty]
-    public partial double CustomReferenceDepth { get; set; }
-
-    [ObservableProperty]
-    public partial double CustomReferenceHeight { get; set; }
-
     [ObservableProperty]
     public partial bool IsCoordinateMigrationDialogOpen { get; set; }
 }

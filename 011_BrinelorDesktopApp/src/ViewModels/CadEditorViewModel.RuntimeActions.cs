@@ -31,7 +31,4 @@ public sealed partial class CadEditorViewModel
     /// </summary>
     [ObservableProperty]
     public partial bool IsInsertProgressVisible { get; set; }
-
-    [ObservableProperty]
-    public partial double InsertProgress { get; set; }
 }

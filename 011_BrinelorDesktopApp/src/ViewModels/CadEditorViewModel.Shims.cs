@@ -10,9 +10,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel
 {
-    private readonly CadDesignSession _session;
-    private TorviNia.Core.Templates.TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? _shwEdit;
-    private TemplateSettingsViewModel? _shwPanel;
     private (TorviNia.Core.Templates.CadPartSetTemplateInstance Committed, TorviNia.Core.Models.CadDocument? PreviewDocument, TorviNia.Core.Templates.TemplateBuildTicket? Ticket, IReadOnlyDictionary<string, TorviNia.Core.Templates.TemplateParameterValue> Parameters)? _shwAwait;
     private string? _shwWarmKey;
     private (Guid Instance, string Token)? _shwMigrationInFlight;

@@ -23,9 +23,6 @@ public sealed partial class CadEditorViewModel
     /// application version.
     /// </summary>
     internal const string StencilOutputsKey = "f31.outputs";
-
-    private readonly CadDesignSession _session;
-    private CadReferenceWorkspaceOption? _currentSlicingTarget;
     private (string Key, IReadOnlyDictionary<Guid, StencilOutputFit> Fits)? _cadOutputStencilFits;
 
     /// <summary>

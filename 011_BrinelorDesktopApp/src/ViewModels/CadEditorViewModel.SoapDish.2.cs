@@ -20,8 +20,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel
 {
-    private readonly CadDesignSession _session;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _sdhEdit;
 
     private DeskPlateItemCardViewModel SoapDishItemCard(CadDesignItem item, CadPartSetTemplateInstance instance)
     {

@@ -22,12 +22,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 /// </summary>
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly CadDesignSession _session;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _sclEdit;
-    private CadPartSetTemplateInstance? _sclResult;
-    private SplitCollarEvaluation? _sclLastEvaluation;
-    private (SplitCollarEvaluation, IReadOnlyDictionary<string, CadMeshData>, IReadOnlyDictionary<string, CadRigidPose>)? _sclDiagnostic;
-    private (SplitCollarCandidate, TemplateBuildTicket, IReadOnlyDictionary<string, TemplateParameterValue>)? _sclAwait;
 
     /// <summary>预生成全部卡片图（后台线程）并刷新面板，抹平切换预设时的重建。</summary>
     private async Task WarmSplitCollarCardsAsync()
@@ -133,9 +127,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
     /// <summary>层显示名（本地化）。</summary>
     private static string SplitCollarDimensionGroupName(string group)
         => SclT("Design.SplitCollar.Dim.Group." + group);
-
-    /// <summary>「自动」+ 逐层选项表；按语言缓存。</summary>
-    private static readonly ConcurrentDictionary<string, ViewportDimensionGroupOption[]> SplitCollarGroupCache = new();
     private static ViewportDimensionGroupOption[] SplitCollarGroupsOfLanguage
         => SplitCollarGroupCache.GetOrAdd(UiTexts.LanguageCode,
             static _ =>

@@ -11,9 +11,6 @@ using TorviNia.Geometry.Templates.SplitCollar;
 namespace Brinelor.Desktop.App.ViewModels;
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly CadDesignSession _session;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _sclEdit;
-    private TemplateSettingsViewModel? _sclPanel;
     private SplitCollarLockBlock? _sclLockBlock;
     private BearingHousingLockDialogViewModel? _sclLockDialog;
     private TemplateEditSession<CadPartSetTemplateInstance>? _sclLockDialogEdit;

@@ -22,20 +22,10 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel
 {
-    private CadReferenceWorkspaceOption? _currentSlicingTarget;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _sclEdit;
-    private TemplateSettingsViewModel? _sclPanel;
-    private bool _sclUpdating;
-    private SplitCollarLockBlock _sclLockBlock;
-    private SplitCollarEvaluation? _sclLastEvaluation;
     private (string Key, IReadOnlyList<(int Index, SplitCollarFix Fix)> Items)? _sclFixes;
-    private (SplitCollarEvaluation Model,
-             IReadOnlyDictionary<string, CadMeshData> Meshes,
-             IReadOnlyDictionary<string, CadRigidPose> Poses)? _sclDiagnostic;
     private CadPartSetTemplateInstance? _sclVersionBase;
     private CancellationTokenSource? _sclFixCancel;
     private string? _sclFixKey;
-    private static readonly ConcurrentDictionary<string, DoorSignCover> SplitCollarCardCovers = new();
     private Task? _sclCardTask;
     private const string SplitCollarCardIdPrefix = "Design.SplitCollar.Card.";
     private TemplateEditSession<CadPartSetTemplateInstance>? _sclCardCommandsEdit;

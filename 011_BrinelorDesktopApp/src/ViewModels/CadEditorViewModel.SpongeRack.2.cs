@@ -15,8 +15,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
     /// </summary>
     private string? _srkWarmKey;
 
-    private const double Stencil2DBridgeWidthStep = 0.1;
-
     internal static ViewportDimensionSet? BuildSpongeRackDimensions(
             CadDocument document, Guid itemId, string group, bool assemblyView, string viewMode, int progress, bool referenceShown, bool strong,
             SpongeRackModel? draft = null, Action<IReadOnlyDictionary<string, TemplateParameterValue>>? warm = null,

@@ -15,73 +15,10 @@ using TorviNia.Importing;
 
 public sealed partial class CadEditorViewModel
 {
-    private TemplateEditSession<CadPartSetTemplateInstance> _bgcEdit;
-
-    private TemplateEditSession<CadPartSetTemplateInstance> _clipEdit;
-
-    private TemplateEditSession<CadPartSetTemplateInstance> _windEdit;
-
-    private readonly CadDesignSession _session;
-
-    private TemplateEditSession<CadPartSetTemplateInstance> _deskEdit;
-
-    private TemplateEditSession<CadPartSetTemplateInstance> _trayEdit;
-
-    private TemplateEditSession<CadPartSetTemplateInstance> _standEdit;
-
-    private TemplateEditSession<CadPartSetTemplateInstance> _doorEdit;
-
-    private TemplateEditSession<CadPartSetTemplateInstance> _ffgEdit;
-
-    private TemplateEditSession<CadPartSetTemplateInstance> _hphEdit;
-
-    private TemplateEditSession<CadPartSetTemplateInstance> _hpdEdit;
-
-    private TemplateEditSession<CadPartSetTemplateInstance> _kplEdit;
-
-    private TemplateEditSession<CadPartSetTemplateInstance> _lidEdit;
-
-    private TemplateEditSession<CadPartSetTemplateInstance> _lhkEdit;
-
-    private TemplateEditSession<CadTemplateInstance> _nameplateEdit;
-
-    private TemplateEditSession<CadPartSetTemplateInstance> _pcoEdit;
-
-    private TemplateEditSession<CadPartSetTemplateInstance> _penEdit;
-
-    private TemplateEditSession<CadPartSetTemplateInstance> _plqEdit;
-
-    private TemplateEditSession<CadPartSetTemplateInstance> _pfrEdit;
-
-    private TemplateEditSession<CadPartSetTemplateInstance> _pclEdit;
-
-    private TemplateEditSession<CadPartSetTemplateInstance> _plnEdit;
-
-    private TemplateEditSession<CadPartSetTemplateInstance> _pltEdit;
-
-    private TemplateEditSession<CadPartSetTemplateInstance> _shwEdit;
-
-    private TemplateEditSession<CadPartSetTemplateInstance> _sdhEdit;
-
-    private TemplateEditSession<CadPartSetTemplateInstance> _srkEdit;
-
-    private TemplateSettingsViewModel _srkPanel;
-
-    private Guid _srkItemId;
-
-    private CadPartSetTemplateInstance _srkResult;
-
-    private bool _srkCommitting;
-
-    private CadDocument _srkObservedDocument;
 
     private System.Nullable<ValueTuple<string, System.Func<string>, System.Collections.Generic.IReadOnlyList<string>>> _srkFailure;
 
     private System.Threading.CancellationTokenSource _srkEvalCancel;
-
-    private string _srkEvalKey;
-
-    private SpongeRackModel _srkLastModel;
 
     private System.Nullable<ValueTuple<string, System.Collections.Generic.IReadOnlyList<SpongeRackFix>>> _srkFixes;
 
@@ -90,14 +27,6 @@ public sealed partial class CadEditorViewModel
     private System.Threading.CancellationTokenSource _srkFixCancel;
 
     private string _srkFixKey;
-
-    private TemplateEditSession<CadPartSetTemplateInstance> _boxEdit;
-
-    private TemplateEditSession<CadPartSetTemplateInstance> _labelEdit;
-
-    private TemplateEditSession<CadPartSetTemplateInstance> _tbrEdit;
-
-    private TemplateEditSession<CadPartSetTemplateInstance> _tcapEdit;
 
     // ---- 해면틀 호스트에 고유한 행동 ----
     private TemplateOutputBlock SpongeRackOutputBlock(Guid itemId)

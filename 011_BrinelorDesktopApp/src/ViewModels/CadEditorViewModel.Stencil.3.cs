@@ -7,10 +7,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel
 {
-    private TemplateEditSession<CadPartSetTemplateInstance>? _stcEdit;
-    private TemplateSettingsViewModel? _stcPanel;
-    private Func<string>? _stcNote;
-    private string? _stcSelectedBridge;
 
     /// <summary>Poslední nalezený návrh áček spolu se vstupem, ze kterého vznikl.</summary>
     private (string Cavity, StencilBridgeSuggestion Suggestion)? _stcSuggestion;

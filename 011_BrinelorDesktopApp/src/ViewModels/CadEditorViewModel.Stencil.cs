@@ -12,15 +12,12 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private TemplateEditSession<CadPartSetTemplateInstance>? _stcEdit;
-    private TemplateSettingsViewModel? _stcPanel;
     private CancellationTokenSource? _stcDelay;
     private bool _stcUpdating;
     private bool _stcConfirming;
     private Func<string>? _stcNote;
     // Last parameter set whose text layout was accepted; drafts are rebased against it.
     private IReadOnlyDictionary<string, TemplateParameterValue>? _stcRebaseBase;
-    private (StencilEvaluation Evaluation, IReadOnlyDictionary<string, CadMeshData> Meshes, IReadOnlyDictionary<string, CadRigidPose> Poses)? _stcDiagnostic;
 
     public async Task ChangeStencilShapeAsync(string shapeKey)
     {

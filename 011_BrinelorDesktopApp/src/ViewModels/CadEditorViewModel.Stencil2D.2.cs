@@ -10,19 +10,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 /// </summary>
 public sealed partial class CadEditorViewModel
 {
-    // ── 상태 ────────────────────────────────────────────────────────────────
-
-    private Func<string>? _stc2dNote;
-
-    private sealed record Stencil2DTargetPaths(
-        string Id,
-        bool IsRing,
-        int Index,
-        CookieCutterItem? Item,
-        IReadOnlyList<IReadOnlyList<CookieCutterPoint>> Paths,
-        IReadOnlyList<bool> Closed,
-        StencilBridge? Bridge,
-        StencilHole? Hole);
 
     internal void Stencil2DToggle()
     {

@@ -8,17 +8,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel
 {
-	private Stencil2DSession? _stc2d;
-	private Func<string>? _stc2dNote;
-	private string? _stcSelectedBridge;
-	private string? _stcSelectedHole;
-
-	/// <summary>
-	/// While a 2D session is active, undo availability follows the session history instead of
-	/// template edits.
-	/// </summary>
-	public bool CanUndo => Stencil2DActive() is null ? CanUndoTemplateEdit() : Stencil2DHasHistoryStep(true);
-	public bool CanRedo => Stencil2DActive() is null ? CanRedoTemplateEdit() : Stencil2DHasHistoryStep(false);
 	private IDesktopLocalizationService CadTexts { get; } = Brinelor.Desktop.Localization.DesktopLocalization.For("Cad");
 
 	private void Stencil2DRememberSelection(Stencil2DSession s)

@@ -16,8 +16,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel
 {
-    private TemplateEditSession<CadPartSetTemplateInstance>? _bmkEdit;
-    private TemplateSettingsViewModel? _bmkPanel;
     private (string Key, Geometry? Figure, Geometry? Accent)? _bmkStyleFigure;
     private (string Key, Geometry? Figure, Geometry? Accent)? _bmkPlaqueFigure;
 

@@ -16,23 +16,14 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel
 {
-    private readonly CadDesignSession _session;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _labelEdit;
-    private TemplateSettingsViewModel? _labelPanel;
-    private string? _labelFocusRole;
     private DesktopTemplateFontFace? _labelMainFace;
     private DesktopTemplateFontFace? _labelSubFace;
-    private CadPartSetTemplateInstance? _labelResult;
     private CadDocument? _labelCandidate;
     private TemplateBuildTicket? _labelTicket;
     private CancellationTokenSource? _labelDelay;
     private bool _labelUpdating;
-    private bool _labelCommitting;
     private CadDocument? _labelObservedDocument;
-    private string? _labelBlocked;
-    private (string Parameter, Func<string> Text)? _labelFailure;
     private const string DefaultLabelGlyphs = "收纳标签线材文具零件冬季衣物螺丝笔盒工具电池药品玩具书本数据线充电器";
-    internal const string FontCoverCorrection = "font:cover";
 
     private async Task<(DesktopTemplateFontFace Main, DesktopTemplateFontFace? Sub)> ResolveStorageLabelFontsAsync(CadPartSetTemplateInstance? existing, IReadOnlyDictionary<string, TemplateParameterValue> values, CancellationToken token)
     {

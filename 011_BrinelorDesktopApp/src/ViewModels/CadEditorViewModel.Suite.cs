@@ -15,11 +15,8 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel
 {
-    private TemplateEditSession<CadPartSetTemplateInstance>? _bmkEdit;
 
     private (string, IReadOnlyDictionary<Guid, BookmarkOutputFit>)? _cadOutputBookmarkFits;
-
-    private readonly CadDesignSession _session;
 
     private DeskPlateItemCardViewModel BookmarkItemCard(
         CadDesignItem item,

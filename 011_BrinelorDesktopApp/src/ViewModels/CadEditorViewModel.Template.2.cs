@@ -11,30 +11,16 @@ using TorviNia.Geometry.Templates.PhotoPlaque;
 /// <summary>模板态会话编辑器。它们只改变产品与控件，不改变世界单位或高层编辑契约。</summary>
 public sealed partial class CadEditorViewModel
 {
-    private readonly CadDesignSession _session;
-
-    private TemplateEditSession<CadPartSetTemplateInstance>? _plqEdit;
-    private TemplateSettingsViewModel? _plqPanel;
-    private CadPartSetTemplateInstance? _plqResult;
     private CadDocument? _plqCandidate;
     private TemplateBuildTicket? _plqTicket;
     private CancellationTokenSource? _plqDelay;
-    private Task? _plqStepQueue;
-    private bool _plqLastStepStructural;
     private long _plqQueueGeneration;
 
     private bool _plqUpdating, _plqCommitting;
     private long _plqFinishRequest;
     private CadDocument? _plqObservedDocument;
     private string? _plqBlocked;
-    private (string, Func<string>, IReadOnlyList<string>)? _plqFailure;
-    private Dictionary<string, TemplateParameterValue>? _plqPriorInput;
     private Func<string>? _plqMembersNote;
-    private (PhotoPlaqueResult, IReadOnlyDictionary<string, CadMeshData>, IReadOnlyDictionary<string, CadRigidPose>)? _plqDiagnostic;
-    private (CadPartSetTemplateInstance Result, CadDocument Preview, TemplateBuildTicket Ticket,
-        IReadOnlyDictionary<string, TemplateParameterValue> Input)? _plqAwait;
-    private (TemplateEditSession<CadPartSetTemplateInstance>, long, double, double, double)? _plqCrop;
-    private (PpNoticeKind, Func<string>)? _plqImportNote;
 
     /// <summary>
     /// A prior commit is needed only when the session is applied, has no draft errors, its

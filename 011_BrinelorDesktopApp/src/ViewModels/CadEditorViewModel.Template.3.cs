@@ -26,11 +26,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 /// <summary>decor.picture-frame 的编辑器门面.</summary>
 public sealed partial class CadEditorViewModel
 {
-    // ═══ 编辑会话 ═══
-    private TemplateEditSession<CadPartSetTemplateInstance>? _pfrEdit;
-    private CadPartSetTemplateInstance? _pfrResult;
-    private (PictureFrameModel Model, IReadOnlyDictionary<string, CadMeshData> Meshes,
-        IReadOnlyDictionary<string, CadRigidPose> Frames)? _pfrDiagnostic;
     private (CadPartSetTemplateInstance Instance, CadDocument? Document, TemplateBuildTicket Queued,
         IReadOnlyDictionary<string, TemplateParameterValue> Typed)?
         _pfrAwait;

@@ -10,30 +10,12 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly CadDesignSession _session;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _stcEdit;
-    private TemplateSettingsViewModel? _stcPanel;
-    private CadPartSetTemplateInstance? _stcResult;
     private CadDocument? _stcCandidate;
     private TemplateBuildTicket? _stcTicket;
-    private CancellationTokenSource? _stcDelay;
-    private Task? _stcStepQueue;
-    private bool _stcLastStepStructural;
-    private long _stcQueueGeneration;
-    private bool _stcUpdating;
     private bool _stcCommitting;
-    private long _stcFinishRequest;
     private CadDocument? _stcObservedDocument;
     private string? _stcBlocked;
-    private (string, Func<string>, IReadOnlyList<string>)? _stcFailure;
-    private Dictionary<string, TemplateParameterValue>? _stcPriorInput;
-    private IReadOnlyDictionary<string, TemplateParameterValue>? _stcRebaseBase;
     private Func<string>? _stcMembersNote;
-    private (StencilEvaluation, IReadOnlyDictionary<string, CadMeshData>, IReadOnlyDictionary<string, CadRigidPose>)? _stcDiagnostic;
-    private (CadPartSetTemplateInstance Result, CadDocument Document, TemplateBuildTicket Ticket, IReadOnlyDictionary<string, TemplateParameterValue> Input)? _stcAwait;
-    private string? _stcSelectedBridge;
-    private string? _stcSelectedHole;
-    private string? _stcSelectedIsland;
 
     #region 版筒版模板编辑
 

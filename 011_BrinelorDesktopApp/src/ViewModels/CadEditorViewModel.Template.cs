@@ -18,11 +18,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 // The Emboss Tool host: shape changes, evidence records, draft edits and the delayed rebuild.
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-	private readonly Brinelor.Desktop.Cad.CadDesignSession _session;
-	private TemplateEditSession<CadPartSetTemplateInstance>? _emtEdit;
-	private TemplateSettingsViewModel? _emtPanel;
-	private CancellationTokenSource? _emtDelay;
-	private bool _emtUpdating;
 	private Func<string>? _emtNote; // host note, applied by whichever render that builds the change
 	private (EmbossToolEvaluation Model, IReadOnlyDictionary<string, CadMeshData> Meshes, IReadOnlyDictionary<string, CadRigidPose> Poses)? _emtDiagnostic; // rejected model, off the user's path
 

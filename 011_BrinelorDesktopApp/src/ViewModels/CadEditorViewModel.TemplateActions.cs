@@ -12,11 +12,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel
 {
-    /// <summary>
-    /// Whether an accent is shown, apart from whether any accents exist.
-    /// </summary>
-    [ObservableProperty]
-    public partial bool ShowTemplateAccent { get; set; }
 
     /// <summary>
     /// Changes here also notify HasViewportObservationControls, whose value depends on this flag.

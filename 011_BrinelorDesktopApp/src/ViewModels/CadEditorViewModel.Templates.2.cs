@@ -12,7 +12,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel
 {
-    private TemplateEditSession<CadPartSetTemplateInstance>? _stcEdit;
 
     private void RefreshStencilMoldBlocks(
         TemplateSettingsViewModel vm,

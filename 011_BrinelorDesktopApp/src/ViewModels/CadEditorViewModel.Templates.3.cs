@@ -16,42 +16,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    TemplateEditSession<CadPartSetTemplateInstance>? _bgcEdit;
-    TemplateEditSession<CadPartSetTemplateInstance>? _brhEdit;
-    TemplateEditSession<CadPartSetTemplateInstance>? _bmkEdit;
-    TemplateEditSession<CadPartSetTemplateInstance>? _bshEdit;
-    TemplateEditSession<CadPartSetTemplateInstance>? _clipEdit;
-    TemplateEditSession<CadPartSetTemplateInstance>? _windEdit;
-    TemplateEditSession<CadPartSetTemplateInstance>? _ccsEdit;
-    readonly CadDesignSession _session;
-
-    TemplateEditSession<CadPartSetTemplateInstance>? _deskEdit;
-    TemplateEditSession<CadPartSetTemplateInstance>? _trayEdit;
-    TemplateEditSession<CadPartSetTemplateInstance>? _standEdit;
-    TemplateEditSession<CadPartSetTemplateInstance>? _doorEdit;
-    TemplateEditSession<CadPartSetTemplateInstance>? _emtEdit;
-    TemplateEditSession<CadPartSetTemplateInstance>? _ffgEdit;
-    TemplateEditSession<CadPartSetTemplateInstance>? _hstEdit;
-    TemplateEditSession<CadPartSetTemplateInstance>? _hphEdit;
-    TemplateEditSession<CadPartSetTemplateInstance>? _hpdEdit;
-    TemplateEditSession<CadPartSetTemplateInstance>? _kplEdit;
-    TemplateEditSession<CadPartSetTemplateInstance>? _lidEdit;
-    TemplateEditSession<CadPartSetTemplateInstance>? _lhkEdit;
-    TemplateEditSession<CadPartSetTemplateInstance>? _nkrEdit;
-    TemplateEditSession<CadPartSetTemplateInstance>? _pcoEdit;
-    TemplateEditSession<CadPartSetTemplateInstance>? _penEdit;
-    TemplateEditSession<CadPartSetTemplateInstance>? _plqEdit;
-    TemplateEditSession<CadPartSetTemplateInstance>? _pfrEdit;
-    TemplateEditSession<CadPartSetTemplateInstance>? _pclEdit;
-    TemplateEditSession<CadPartSetTemplateInstance>? _plnEdit;
-    TemplateEditSession<CadPartSetTemplateInstance>? _pltEdit;
-    TemplateEditSession<CadPartSetTemplateInstance>? _shwEdit;
-    TemplateEditSession<CadPartSetTemplateInstance>? _sdhEdit;
-    TemplateEditSession<CadPartSetTemplateInstance>? _sclEdit;
-    TemplateEditSession<CadPartSetTemplateInstance>? _srkEdit;
-    TemplateEditSession<CadPartSetTemplateInstance>? _stcEdit;
-    TemplateEditSession<CadPartSetTemplateInstance>? _boxEdit;
-    TemplateEditSession<CadPartSetTemplateInstance>? _labelEdit;
     Guid? _cameraFramedInstance;
     Guid? _focusPreviewInstanceAfterRefresh;
 
@@ -283,9 +247,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
 
     static readonly string[] TemplateResultBlockIds =
         ["deskplate.validation", "deskplate.generation", "deskplate.result"];
-
-    TemplateEditSession<CadPartSetTemplateInstance>? _tbrEdit;
-    TemplateEditSession<CadPartSetTemplateInstance>? _tcapEdit;
 
     void HoldTemplateResultBlocks(TemplateSettingsViewModel vm)
     {

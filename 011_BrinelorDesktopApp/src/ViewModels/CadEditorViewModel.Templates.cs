@@ -16,14 +16,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly CadDesignSession _session;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _sclEdit;
-    private TemplateSettingsViewModel? _sclPanel;
-    private Func<string>? _sclNote;
-    private SplitCollarEvaluation? _sclLastEvaluation;
-    // The evaluation being awaited right now, keyed by the candidate snapshot that produced it.
-    private (SplitCollarCandidate Candidate, TemplateBuildTicket Ticket,
-        IReadOnlyDictionary<string, TemplateParameterValue> Values)? _sclAwait;
     private DeskPlateProgress? _sclPathProgress;
     // The evaluation the process block currently shows.
     private SplitCollarEvaluation? _sclBlockSource;
@@ -32,7 +24,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
     // The committed parameters of the edit session, cached per session.
     private (TemplateEditSession<CadPartSetTemplateInstance> Session,
         IReadOnlyDictionary<string, TemplateParameterValue>? Base)? _sclRecordBase;
-    private int _sclProgress;
 
     internal static (IReadOnlyList<(string Name, string Class)> Rows, int Separate) SplitCollarRelationsNow(
         IReadOnlyList<SplitCollarPathRow> rows, int progress)

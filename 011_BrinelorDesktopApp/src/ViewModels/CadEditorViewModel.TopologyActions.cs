@@ -11,8 +11,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel
 {
-    [ObservableProperty]
-    public partial bool IsAdvancedCommandOpen { get; set; }
 
     partial void OnIsAdvancedCommandOpenChanged(bool value)
     {

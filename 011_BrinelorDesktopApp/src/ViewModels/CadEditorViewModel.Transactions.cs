@@ -18,9 +18,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 /// <summary>菜单栏承载的异步衔接、编辑器事务流与剖切面板动作。</summary>
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private readonly CadDesignSession _session;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _srkEdit;
-    private string? _srkWarmKey;
 
     /// <summary>后台预热参数求值缓存；Key 仍为当前预热键时才清除，过期任务不覆盖新任务。</summary>
     private async System.Threading.Tasks.Task WarmSpongeRackAsync(Dictionary<string, TemplateParameterValue> parameters, string key)

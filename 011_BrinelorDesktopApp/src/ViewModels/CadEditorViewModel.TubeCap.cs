@@ -19,11 +19,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel
 {
-    private const double EmbossTool2DSeamMargin = 0.12;
-    private const double SplitCollarAxisRotationTolerance = 1e-09;
-    private const double Stencil2DBridgeWidthStep = 0.1;
-
-    private TemplateSettingsViewModel _tcapPanel;
     private Avalonia.Media.Geometry trialAccentOut;
 
     private static Avalonia.Media.Geometry TcFigure(
@@ -491,20 +486,4 @@ public sealed partial class CadEditorViewModel
         }
         return null;
     }
-
-    private static readonly IReadOnlyDictionary<string, string> TubeCapConditionGroups =
-        new Dictionary<string, string>(StringComparer.Ordinal)
-    {
-        ["标签"] = "label", ["插口"] = "socket", ["可见"] = "visible",
-        ["位置"] = "position", ["匹配"] = "match", ["使用"] = "use",
-    };
-
-    /// <summary>复合片段模板 → 匹配用正则（缓存）。</summary>
-    private static readonly ConcurrentDictionary<string, Regex> TubeCapPhrasePatterns = new();
-
-    /// <summary>带占位符的复合片段（键 + 模板）。</summary>
-    private static readonly Lazy<(string Key, string Zh)[]> TubeCapSubPhrases =
-        new(() => TubeCapParameterResolver.Phrases
-            .Where(p => IsTubeCapFragment(p.Key) && p.Value.Contains('{'))
-            .Select(p => (p.Key, p.Value)).ToArray());
 }

@@ -12,15 +12,6 @@ public sealed partial class CadEditorViewModel
     [ObservableProperty]
     public partial bool IsBooleanPanelOpen { get; set; }
 
-    [ObservableProperty]
-    public partial bool ShowViewportDimensions { get; set; }
-
-    /// <summary>
-    /// Dimensions cover the whole model until another group is chosen.
-    /// </summary>
-    [ObservableProperty]
-    public partial ViewportDimensionGroupOption SelectedDimensionGroup { get; set; } = ViewportDimensionGroupOption.WholeModel;
-
     /// <summary>
     /// Null while no dimensions have been computed.
     /// </summary>

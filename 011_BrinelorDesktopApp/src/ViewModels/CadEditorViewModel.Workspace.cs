@@ -19,10 +19,6 @@ namespace Brinelor.Desktop.App.ViewModels
 {
     public sealed partial class CadEditorViewModel : ObservableObject
     {
-        // --- Split-collar suite -------------------------------------
-
-        private readonly Brinelor.Desktop.Cad.CadDesignSession _session;
-        private TemplateEditSession<CadPartSetTemplateInstance>? _sclEdit;
         private IReadOnlyDictionary<Guid, string>? _cadOutputPreparedSplitCollarSources;
 
         private const string FrozenRecommendedPoseId = "frozen";

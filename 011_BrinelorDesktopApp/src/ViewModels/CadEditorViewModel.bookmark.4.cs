@@ -17,21 +17,9 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel
 {
-    private TemplateEditSession<CadPartSetTemplateInstance>? _bmkEdit;
-    private TemplateSettingsViewModel? _bmkPanel;
-    private Bookmark2DSession? _bmk2d;
-    private CookieCutter2DViewModel? _bmk2dView;
     private Bookmark2DState _bmk2dShownState;
-    private Func<string>? _bmk2dNote;
     private (string Id, IImage Image, int W, int H)? _bmk2dTrace;
-    private long _bmkDraftGeneration;
-    private (long, string, string, string)? _bmkImport;
-    private (long, string, long)? _bmkAdopt;
     private long _bmkImportSerial;
-    private (PpNoticeKind, Func<string>, string)? _bmkImportNote;
-    private (long, string, string)? _bmkImportWait;
-    private (PpNoticeKind, Func<string>, string)? _bmkWaitNote;
-    private readonly Brinelor.Desktop.Cad.CadDesignSession _session;
 
     private static IReadOnlyList<IReadOnlyList<CookieCutterPoint>> Bookmark2DRings(Paths64 paths) =>
         [.. CookieCutterPlanar.ToRings(paths).Select(Bookmark2DFinite)];
@@ -413,8 +401,6 @@ public sealed partial class CadEditorViewModel
 
     internal void ImportBookmarkSvg(string role) => _ = ImportBookmarkSvgAsync();
     internal void ImportBookmarkTrace() => _ = ImportBookmarkTraceAsync();
-
-    private BookmarkBatch? _bmkBatch;
     private BookmarkBatchViewModel? _bmkBatchWindow;
     private Guid? _bmkBatchStyleSource;
     private IReadOnlyDictionary<string, string>? _bmkBatchSvgSources;

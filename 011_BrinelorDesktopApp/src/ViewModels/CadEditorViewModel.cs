@@ -27,7 +27,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private bool _refreshingAdvancedLanguage;
     private bool _usesTopologySelection;
     private CancellationTokenSource? _advancedPreflightCts;
-    private readonly CadDesignSession _session;
     private readonly DesktopCadMeshCompiler _meshCompiler;
 
     public bool IsActualSizeReady => SelectedObject is not { } selected

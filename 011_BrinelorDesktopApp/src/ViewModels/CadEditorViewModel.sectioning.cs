@@ -23,21 +23,10 @@ public sealed partial class CadEditorViewModel
     /// <summary>当前这次确认的应答。</summary>
     private Task<string?>? _clipConfirmTask;
 
-    /// <summary>词条插值句反解用的正则缓存,按插值句取。</summary>
-    private static readonly ConcurrentDictionary<string, Regex> CableOrganizerPhrases = new();
-
-    private bool _clipTranslucent;
-    /// <summary>
-    /// This is the cached section mesh for a key, and it is cleared whenever the view is reset.
-    /// </summary>
-    private (string, CadMeshData)? _clipSectionCache;
-
     /// <summary>
     /// These are the fixed insertion percentages offered to the user; the ends are 0 and 100.
     /// </summary>
     public static IReadOnlyList<int> CableOrganizerInsertSteps { get; } = [0, 12, 24, 50, 75, 100];
-
-    internal static IReadOnlyList<string> CableOrganizerViewModes { get; }
 
     /// <summary>会话中这一件的当前实例:先在文档里按实例 id 找,找不到就用最后一次建出的结果;
     /// 没开会话返回 null。</summary>

@@ -12,14 +12,8 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel
 {
-    private TorviNia.Core.Templates.TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? _pclEdit;
-    private TemplateSettingsViewModel? _pclPanel;
-    private TorviNia.Core.Templates.CadPartSetTemplateInstance? _pclResult;
-    private string? _pclBlocked;
-    private (string Field, Func<string> Reason, IReadOnlyList<string> Fields)? _pclFailure;
     private (TorviNia.Core.Templates.CadPartSetTemplateInstance Last, TorviNia.Core.Models.CadDocument File, TorviNia.Core.Templates.TemplateBuildTicket Ticket,
         IReadOnlyDictionary<string, TorviNia.Core.Templates.TemplateParameterValue> Params)? _pclAwait;
-    private string? _pclRegion;
     private void RefreshPlantClipPanel()
     {
         var vm = _pclPanel;

@@ -19,11 +19,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel
 {
-    private readonly CadDesignSession _session;
-    private TemplateEditSession<CadPartSetTemplateInstance>? _sclEdit;
-    private TemplateSettingsViewModel? _sclPanel;
-    private (SplitCollarCandidate Split, TemplateBuildTicket Ticket,
-        IReadOnlyDictionary<string, TemplateParameterValue> Parameters)? _sclAwait;
     private (Guid InstanceId, string Token)? _sclMigrationInFlight;
 
     internal string? SplitCollarFreezeBlock(CadPartSetTemplateInstance instance)

@@ -17,22 +17,6 @@ public sealed partial class CadOutputItemChoice(
     /// <summary>Suffix of the detail automation id; NULL falls back to "Detail".</summary>
     private readonly string? _detailKind = detailKind;
     public Guid Id { get; } = id;
-    public string Label { get; } = label;
-    public bool CanSelect { get; } = canSelect;
-    /// <summary>
-    /// Built from Id in "N" format (32 hex digits, no hyphens), so each row gets its own stable
-    /// automation id; the detail id is built on this one.
-    /// </summary>
-    public string AutomationId => $"Design.Output.Item.{Id:N}";
-    /// <summary>The row's optional detail line; NULL when the row has no detail.</summary>
-    public string? Detail { get; } = detail;
-    /// <summary>
-    /// An empty detail string counts as no detail, just like null, so the detail line is hidden for
-    /// both.
-    /// </summary>
-    public bool HasDetail => !string.IsNullOrEmpty(Detail);
-    /// <summary>The row's automation id plus the detail kind (or &quot;Detail&quot;), its own automation target for the detail line.</summary>
-    public string DetailAutomationId => AutomationId + "." + (_detailKind ?? "Detail");
     /// <summary>
     /// Rows start selected, so every item is included until the user unchecks it.
     /// </summary>

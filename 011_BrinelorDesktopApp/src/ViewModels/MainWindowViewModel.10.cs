@@ -48,9 +48,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     private DesktopDisplayMessage _printerCalibrationStatusMessage =
         DesktopDisplayMessage.Resource("Device.Calibration.Runtime.ConnectFirst");
 
-    [ObservableProperty]
-    private string _printerCalibrationStatusText = string.Empty;
-
     private DesktopDisplayMessage _galleryStatusMessage =
         DesktopDisplayMessage.Resource("Gallery.Status.NotConnected");
     private DesktopDisplayMessage _librarySummaryMessage =
@@ -99,8 +96,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     /// stored separately.
     /// </summary>
     private readonly Dictionary<string, string> _settingOverrides = new(StringComparer.Ordinal);
-    private readonly Dictionary<string, string> _orcaPrinterOverrides = new(StringComparer.Ordinal);
-    private readonly Dictionary<string, string> _orcaFilamentOverrides = new(StringComparer.Ordinal);
     private readonly HashSet<string> _invalidSettingKeys = new(StringComparer.Ordinal);
     private readonly HashSet<string> _invalidObjectSettingKeys = new(StringComparer.Ordinal);
     private readonly HashSet<string> _invalidModifierSettingKeys = new(StringComparer.Ordinal);
@@ -340,12 +335,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     public ObservableCollection<LocalPrintJobRecord> DeviceHistoryJobs { get; } = new();
 
     [ObservableProperty]
-    private double _dualPrimeTowerSize = 15.0;
-
-    [ObservableProperty]
-    private double _dualPrimeTowerMinimumVolume = 10.0;
-
-    [ObservableProperty]
     private double _dualPrimeTowerPositionX = 50.0;
 
     [ObservableProperty]
@@ -356,12 +345,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
 
     [ObservableProperty]
     private bool _dualPrimeTowerBrimEnabled = true;
-
-    [ObservableProperty]
-    private string _dualExtrusionStatus = string.Empty;
-
-    [ObservableProperty]
-    private string _currentPage = "slice";
 
     [ObservableProperty]
     private bool _isSlicingPage = true;
@@ -393,17 +376,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
 
     [ObservableProperty]
     private string _profileDisplayIdText = string.Empty;
-
-    [ObservableProperty]
-    private string _designTemplateSearch = string.Empty;
-
-    /// <summary>
-    /// This default is a separate "all" instance with its third flag false, unlike the entry in
-    /// DesignTemplateCategoryFilterOptions. It is not reference-equal to that list item.
-    /// </summary>
-    [ObservableProperty]
-    private DesignTemplateFilterOption _selectedDesignTemplateCategoryFilter =
-        new("all", "All", false, true);
     [ObservableProperty]
     private double _templateWidth = 70.0;
 
@@ -438,25 +410,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     private bool _autoOpenRecentSlicingProject = true;
 
     [ObservableProperty]
-    private bool _automaticPrintPreparationChecksEnabled = true;
-
-    [ObservableProperty]
-    private bool _automaticMeshDiagnosisEnabled = true;
-
-    [ObservableProperty]
-    private bool _automaticLocalDeviceDiscoveryEnabled = true;
-
-    [ObservableProperty]
     private bool _printQueueEnabled = true;
-
-    [ObservableProperty]
-    private string _selectedAddDeviceTab = "lan";
-
-    [ObservableProperty]
-    private string _selectedDeviceSection = "status";
-
-    [ObservableProperty]
-    private bool _isDeviceQueueTabSelected = true;
 
     private readonly IReadOnlyList<SegmentedOption> _addDeviceOptions =
     [
@@ -465,31 +419,14 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         new("Set up printer", "AddDeviceProvisioningTab")
     ];
 
-    [ObservableProperty]
-    private string _desktopLoginEmail = string.Empty;
-
-    [ObservableProperty]
-    private string _desktopLoginPassword = string.Empty;
-
-    [ObservableProperty]
-    private string _desktopLoginMessage = string.Empty;
-
-    [ObservableProperty]
-    private string _manualPrinterIpAddress = string.Empty;
-
-    [ObservableProperty]
-    private bool _isSimpleMode = true;
-
-    [ObservableProperty]
-    private bool _isGlobalSettingsScope = true;
-
-    [ObservableProperty]
-    private bool _isPrepareMode = true;
-
+    [NotifyPropertyChangedFor(nameof(SliceWorkspaceTitle))]
+    [NotifyPropertyChangedFor(nameof(LocalizedModelName))]
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(SliceWorkspaceTitle), nameof(LocalizedModelName))]
     private string _modelPath = string.Empty;
 
+    [NotifyPropertyChangedFor(nameof(SliceWorkspaceTitle))]
+    [NotifyPropertyChangedFor(nameof(LocalizedModelName))]
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(SliceWorkspaceTitle), nameof(LocalizedModelName))]
     private string _modelName = string.Empty;
@@ -498,19 +435,10 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     private double _heightRangeEndMm = 10;
 
     [ObservableProperty]
-    private string _activePlateName = "Plate 1";
-
-    [ObservableProperty]
-    private WorkspaceTransformAxis _workspaceTransformAxis = WorkspaceTransformAxis.Z;
-
-    [ObservableProperty]
     private double _cutPlaneMinimumOffset = -1.0;
 
     [ObservableProperty]
     private double _cutPlaneMaximumOffset = 1.0;
-
-    [ObservableProperty]
-    private bool _cutPlaneKeepNegativeSide = true;
 
     [ObservableProperty]
     private bool _cutPlaneKeepPositiveSide = true;
@@ -530,12 +458,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
 
     [ObservableProperty]
     private double _cutGrooveFlapAngle = 60.0;
-
-    [ObservableProperty]
-    private double _cutGrooveWidthTolerance = 0.2;
-
-    [ObservableProperty]
-    private double _cutGrooveDepthTolerance = 0.1;
 
     [ObservableProperty]
     private int _cutGrooveCount = 1;
@@ -560,9 +482,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
 
     [ObservableProperty]
     private double _cutConnectorDepth = 3.0;
-
-    [ObservableProperty]
-    private double _cutConnectorDepthTolerance = 0.1;
 
     [ObservableProperty]
     private double _cutConnectorSnapSpaceProportion = 0.3;
@@ -615,9 +534,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     private double _faceFillAngleDegrees = 30;
 
     [ObservableProperty]
-    private bool _repairFillPlanarHoles = true;
-
-    [ObservableProperty]
     private double _repairMaximumHoleDiameter = 10.0;
 
     [ObservableProperty]
@@ -625,9 +541,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
 
     [ObservableProperty]
     private string _meshRepairAnalysisText = string.Empty;
-
-    [ObservableProperty]
-    private double _modelScaleXPercent = 100;
 
     [ObservableProperty]
     private double _modelScaleYPercent = 100;
@@ -640,15 +553,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
 
     [ObservableProperty]
     private string _engineStatus = string.Empty;
-
-    [ObservableProperty]
-    private string _previewTotalTimeText = "—";
-
-    [ObservableProperty]
-    private string _previewFilamentLengthText = "—";
-
-    [ObservableProperty]
-    private string _previewLayerCountText = "—";
 
     [ObservableProperty]
     private string _managedPrinterNameDraft = string.Empty;
@@ -695,9 +599,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     private int _deviceBedMaximumCelsius = 120;
 
     [ObservableProperty]
-    private double _deviceJogStepMillimeters = 1.0;
-
-    [ObservableProperty]
     private string _deviceFileDeleteConfirmationSummary = string.Empty;
 
     [ObservableProperty]
@@ -728,76 +629,13 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     private string _plateBatchSliceStatus = string.Empty;
 
     [ObservableProperty]
-    private bool _showExtrusionGeometry = true;
-
-    /// <summary>
-    /// An empty set means no preview feature kinds are hidden.
-    /// </summary>
-    [ObservableProperty]
-    private IReadOnlySet<GCodeFeatureKind> _hiddenPreviewFeatures = new HashSet<GCodeFeatureKind>();
-
-    [ObservableProperty]
-    private double _previewClipNormalX = 1;
-
-    [ObservableProperty]
     private int _previewLayerDisplayModeIndex = 1;
 
     [ObservableProperty]
     private int _previewPlaybackSpeedIndex = 1;
 
     [ObservableProperty]
-    private string _previewMoveText = "0 / 0";
-
-    [ObservableProperty]
-    private string _previewLayerText = "—";
-
-    [ObservableProperty]
-    private string _previewLayerHeightText = "—";
-
-    [ObservableProperty]
-    private string _previewLayerMotionTimeText = "—";
-
-    [ObservableProperty]
-    private string _previewToolText = "—";
-
-    [ObservableProperty]
-    private string _previewSpeedText = "—";
-
-    [ObservableProperty]
-    private string _previewTemperatureText = "—";
-
-    [ObservableProperty]
-    private string _previewFanText = "—";
-
-    [ObservableProperty]
-    private string _previewVolumetricFlowText = "—";
-
-    [ObservableProperty]
-    private string _previewLineWidthText = "—";
-
-    [ObservableProperty]
-    private string _previewAccelerationText = "—";
-
-    [ObservableProperty]
-    private string _previewJerkText = "—";
-
-    [ObservableProperty]
-    private string _previewPressureAdvanceText = "—";
-
-    [ObservableProperty]
-    private string _previewSourceLocationText = "—";
-
-    [ObservableProperty]
-    private string _previewSourceCommandText = "—";
-
-    [ObservableProperty]
-    private string _previewRetractionText = "—";
-
-    [ObservableProperty]
     private bool _isSendConnectionChooserVisible = true;
-
-    [ObservableProperty]
-    private string _sendDialogTitle = string.Empty;
 
     [ObservableProperty]
     private string _sendDialogDeviceSummary = string.Empty;
@@ -839,9 +677,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     private string _sendFailureTechnicalDetails = string.Empty;
 
     [ObservableProperty]
-    private double _infillPercent = 15;
-
-    [ObservableProperty]
     private bool _brimEnabled = true;
 
     [ObservableProperty]
@@ -877,6 +712,9 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
 
     private IReadOnlyList<DesignTemplateDefinition> _templateStyleAllOptions = Array.Empty<DesignTemplateDefinition>();
 
+    [NotifyPropertyChangedFor(nameof(IsQuickTemplateSearchActive))]
+    [NotifyPropertyChangedFor(nameof(IsQuickTemplateBrowsing))]
+    [NotifyPropertyChangedFor(nameof(HasNoQuickTemplateSearchResults))]
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(IsQuickTemplateSearchActive), nameof(IsQuickTemplateBrowsing), nameof(HasNoQuickTemplateSearchResults))]
     private string _quickTemplateSearch = string.Empty;
@@ -998,16 +836,11 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     /// An empty array means no frame is pending.
     /// </summary>
     private byte[] _liveCameraPendingPixels = Array.Empty<byte>();
-    [ObservableProperty]
-    private string _deviceLiveCameraStatusText = string.Empty;
 
     private readonly DesktopContentLanguageSession _contentLanguageSession = new();
     private readonly SemaphoreSlim _academyRefreshGate = new(1, 1);
     private string _addDeviceDiscoveryStatusKey = "AddDevice.Preparing";
     private object[] _addDeviceDiscoveryStatusArguments = Array.Empty<object>();
-
-    [ObservableProperty]
-    private double _meshOptimizationMaximumError = 0.1;
 
     [ObservableProperty]
     private string _meshOptimizationStage = string.Empty;
@@ -1019,9 +852,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     private string _meshOptimizationErrorText = string.Empty;
 
     [ObservableProperty]
-    private string _meshDiagnosisProgressText = "0%";
-
-    [ObservableProperty]
     private string _meshDiagnosisElapsedText = string.Empty;
 
     [ObservableProperty]
@@ -1029,18 +859,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
 
     [ObservableProperty]
     private string _meshDiagnosisSummaryText = string.Empty;
-
-    [ObservableProperty]
-    private string _meshDiagnosisErrorText = string.Empty;
-
-    [ObservableProperty]
-    private string _meshGuidanceStage = string.Empty;
-
-    [ObservableProperty]
-    private string _meshRepairErrorText = string.Empty;
-
-    [ObservableProperty]
-    private string _meshRepairStage = string.Empty;
 
     private DesktopDisplayMessage _meshOptimizationStageMessage =
         DesktopDisplayMessage.Resource("Mesh.Optimization.Stage.Ready");
@@ -1079,9 +897,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     private DesktopDisplayMessage _printerParameterStatusMessage =
         DesktopDisplayMessage.Resource("Device.Parameters.Hint");
 
-    [ObservableProperty]
-    private string _printerParameterStatusText = string.Empty;
-
     public ObservableCollection<PrinterParameterGroupViewModel> PrinterParameterGroups { get; } = new();
 
     private readonly SemaphoreSlim _printPreparationCheckGate = new(1, 1);
@@ -1100,9 +915,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     private readonly QuickPrintGeometrySession _quickPrintGeometrySession = new();
     public ObservableCollection<QuickPrintPrinterCandidate> QuickPrintPrinters { get; } = new();
     public ObservableCollection<QuickPrintCheckItem> QuickPrintChecks { get; } = new();
-
-    [ObservableProperty]
-    private string _debugQuickPrintAuditResult = string.Empty;
 
     private readonly PrintOperationLifecycle _printLifecycle = new();
 
@@ -1160,10 +972,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         DesktopDisplayMessage.Resource("Send.Runtime.Dispatch.NotChecked");
 
 
-    [ObservableProperty]
-    private string _closePreparationStage = string.Empty;
-
-
     private DesktopDisplayMessage _sendFailureTechnicalDetailsDisplay = DesktopDisplayMessage.Raw(string.Empty);
     private readonly SemaphoreSlim _workspaceProjectSaveGate = new(1, 1);
     private DesktopDisplayMessage _slicingOperationTitleMessage =
@@ -1175,21 +983,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     private DesktopDisplayMessage _slicingOperationStageMessage =
         SlicingOperationPresentation.Stage(SliceStage.None);
 
-    [ObservableProperty]
-    private string _slicingOperationTitle = string.Empty;
-
-    [ObservableProperty]
-    private string _slicingOperationItemName = string.Empty;
-
-    [ObservableProperty]
-    private string _slicingOperationSummaryText = string.Empty;
-
-    [ObservableProperty]
-    private string _slicingOperationStageText = string.Empty;
-
-    [ObservableProperty]
-    private string _slicingOperationElapsedText = string.Empty;
-
     public ObservableCollection<RecentSlicingProject> RecentSlicingProjects { get; } = new();
 
     private DesktopDisplayMessage _statusMessage = DesktopDisplayMessage.Resource("Notification.Ready");
@@ -1199,15 +992,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     private DesktopDisplayMessage _slicingFailureDetails = DesktopDisplayMessage.Raw(string.Empty);
 
     private DesktopDisplayMessage _timelapseStatusMessage = DesktopDisplayMessage.Resource("Device.Timelapse.Hint");
-
-    [ObservableProperty]
-    private string _timelapseDownloadText = string.Empty;
-
-    [ObservableProperty]
-    private string _timelapseStatusText = string.Empty;
-
-    [ObservableProperty]
-    private string _timelapseDeleteConfirmationText = string.Empty;
 
     public ObservableCollection<TimelapseVideoItemViewModel> TimelapseVideos { get; } = new();
 

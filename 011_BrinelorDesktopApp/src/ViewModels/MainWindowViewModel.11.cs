@@ -222,8 +222,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
 
     public bool IsDeviceFirmwareCardVisible => IsDeviceManagementSectionVisible && IsPrinterFirmwareManagementVisible;
 
-    public bool IsDeviceAdvancedManagementCardVisible => IsDeviceManagementSectionVisible && IsDeviceManagementVisible;
-
     public bool IsDeviceFilamentCardVisible => IsDeviceFilamentSectionVisible && IsPrinterFilamentManagementVisible;
 
     public bool IsDeviceCalibrationCardVisible => IsDeviceManagementSectionVisible && IsPrinterCalibrationVisible;

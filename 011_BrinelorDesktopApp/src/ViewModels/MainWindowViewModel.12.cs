@@ -296,22 +296,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         && _lastDeviceRuntimeState is BelrarenPrinterState.Idle or BelrarenPrinterState.Finished;
 
     /// <summary>
-    /// A fault counts only while runtime data is available. An Error state is held back while an
-    /// internal device diagnostic is running, so a transient error read during a check does not
-    /// lock the controls.
-    /// </summary>
-    public bool IsDeviceRuntimeFaulted =>
-        IsDeviceRuntimeAvailable
-        && (IsDeviceControlLockedByFault
-            || _lastDeviceRuntimeState == BelrarenPrinterState.Error && !HasInternalDeviceDiagnostic);
-
-    public bool IsDeviceRuntimePassive =>
-        IsDeviceRuntimeAvailable
-        && !IsDeviceRuntimeJobActive
-        && !IsDeviceRuntimeReadyForNewJob
-        && !IsDeviceRuntimeFaulted;
-
-    /// <summary>
     /// Pending is suppressed only when a USB print job exists on a USB CDC target, because that
     /// path has no runtime feed to wait for. A network target with a USB job still shows pending.
     /// </summary>
@@ -319,9 +303,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         IsCurrentDeviceWorkspaceVisible
         && (!HasUsbPrintJob || LockedPrintTarget?.Selection.Protocol != BelrarenProtocolKind.UsbCdcJson)
         && !IsDeviceRuntimeAvailable;
-
-    public string DeviceRuntimeTemperatureSummary =>
-        DeviceHotendText + " · " + DeviceBedText;
 
     public string DeviceHotendCurrentText => DeviceTemperatureText.Format(_lastDeviceRuntimeSnapshot?.HotendCurrent);
 
@@ -364,11 +345,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         !IsDeviceOperationBusy
         && _deviceControlCapabilities.CanPause
         && _lastDeviceRuntimeState == BelrarenPrinterState.Printing;
-
-    public bool CanResumePrinter =>
-        !IsDeviceOperationBusy
-        && _deviceControlCapabilities.CanResume
-        && _lastDeviceRuntimeState == BelrarenPrinterState.Paused;
 
     public bool CanStopPrinter =>
         !IsDeviceOperationBusy
@@ -432,9 +408,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         && IsIdleControlState(_lastDeviceRuntimeState)
         && (IsDeviceRuntimeBusy || _lastDeviceRuntimeSnapshot?.AllAxesHomed != true);
 
-    public string DeviceJogHintText =>
-        Texts[IsDeviceRuntimeBusy ? "Device.Jog.Busy" : "Device.Jog.HomeFirst"];
-
     /// <summary>
     /// The notice is shown only once the printer can take a new job and the error code is exactly
     /// "PRINTER_ERROR" under a case-sensitive comparison.
@@ -492,19 +465,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         && IsPrinterConnectionConfirmed
         && _printerManagerCapabilities.CanListFiles;
 
-    /// <summary>
-    /// Upload and start also require no fault lock and an idle control state. Refresh and delete
-    /// skip these, so the list can still be managed during a fault.
-    /// </summary>
-    public bool CanUploadDeviceFile =>
-        !IsDebugPresentationActive
-        && !IsBusy
-        && !IsDeviceFileOperationBusy
-        && IsPrinterConnectionConfirmed
-        && _printerManagerCapabilities.CanUploadFiles
-        && !IsDeviceControlLockedByFault
-        && IsIdleControlState(_lastDeviceRuntimeState);
-
     public bool CanStartDeviceFile =>
         !IsDebugPresentationActive
         && !IsBusy
@@ -514,10 +474,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         && !IsDeviceControlLockedByFault
         && IsIdleControlState(_lastDeviceRuntimeState);
 
-    public bool CanStartSelectedDeviceFile =>
-        SelectedDeviceFile is not null
-        && CanStartDeviceFile;
-
     public bool CanDeleteSelectedDeviceFiles =>
         SelectedDeviceFileCount > 0
         && !IsDebugPresentationActive
@@ -525,8 +481,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         && !IsDeviceFileOperationBusy
         && IsPrinterConnectionConfirmed
         && _printerManagerCapabilities.CanDeleteFiles;
-
-    public bool CanDeleteSelectedDeviceFile => CanDeleteSelectedDeviceFiles;
 
     /// <summary>
     /// Confirming repeats the delete gates at click time, and it also needs the dialog open, not
@@ -543,8 +497,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         && !IsDeviceFileOperationBusy
         && IsPrinterConnectionConfirmed
         && _printerManagerCapabilities.CanDeleteFiles;
-
-    public string DeviceFileCountText => Texts.Format("Device.FileCount", DeviceFiles.Count);
 
     /// <summary>
     /// This is a fresh count over the list on each read, so it needs a change notification raised

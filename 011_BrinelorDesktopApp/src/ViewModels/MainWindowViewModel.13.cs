@@ -10,8 +10,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDisposable
 {
-    public string DeviceFileSelectionText =>
-        Texts.Format("Device.FilesSelected", SelectedDeviceFileCount);
 
     /// <summary>
     /// The Any check is needed because All returns true on an empty sequence, so without it the
@@ -22,8 +20,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         DeviceFiles.Where(item => item.CanSelect).All(item => item.IsSelected);
 
     public bool HasDeviceFiles => DeviceFiles.Count > 0;
-    public bool HasMoreDeviceFiles => _hasMoreDeviceFiles;
-    public bool CanLoadMoreDeviceFiles => CanRefreshDeviceFiles && HasMoreDeviceFiles;
     /// <summary>
     /// The print flag is read with Volatile.Read because it can change off the UI thread; any
     /// nonzero value means a print operation is running and blocks choosing a new G-code file.

@@ -469,18 +469,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     }
 
     [RelayCommand]
-    private void UseSeamPaint()
-    {
-        WorkspaceGizmoMode = WorkspaceGizmoMode.PaintSeam;
-    }
-
-    [RelayCommand]
-    private void UseErasePaint()
-    {
-        WorkspaceGizmoMode = WorkspaceGizmoMode.EraseSurfacePaint;
-    }
-
-    [RelayCommand]
     private void UseMeasureTool()
     {
         // Entering measure or lay-on-face mode discards any old measurement, so the first click
@@ -579,14 +567,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     }
 
     [RelayCommand]
-    private void AddParameterModifier()
-    {
-        ApplyWorkspaceOperation(
-            () => _workspaceService.AddModifierBox(WorkspaceMeshRole.ParameterModifier),
-            "Workspace.Operation.ModifierAdded");
-    }
-
-    [RelayCommand]
     private void AddHeightRangeModifier()
     {
         if (!CanUseCuraPreparationTools)
@@ -616,40 +596,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     }
 
     [RelayCommand]
-    private void UpdateSelectedHeightRangeModifier()
-    {
-        if (!CanUseModifierSettings ||
-            SelectedWorkspaceModifier is null)
-        {
-            StatusText = ModifierSettingsScopeHint;
-            return;
-        }
-
-        ApplyWorkspaceOperation(
-            () => _workspaceService.UpdateHeightRangeModifier(
-                SelectedWorkspaceModifier.Id,
-                HeightRangeStartMm,
-                HeightRangeEndMm),
-            "Workspace.Operation.HeightModifierUpdated");
-    }
-
-    [RelayCommand]
-    private void AddSupportEnforcer()
-    {
-        ApplyWorkspaceOperation(
-            () => _workspaceService.AddModifierBox(WorkspaceMeshRole.SupportEnforcer),
-            "Workspace.Operation.SupportEnforcerAdded");
-    }
-
-    [RelayCommand]
-    private void AddSupportBlocker()
-    {
-        ApplyWorkspaceOperation(
-            () => _workspaceService.AddModifierBox(WorkspaceMeshRole.SupportBlocker),
-            "Workspace.Operation.SupportBlockerAdded");
-    }
-
-    [RelayCommand]
     private void DeleteSelectedModifier()
     {
         if (SelectedWorkspaceModifier is null)
@@ -661,22 +607,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         ApplyWorkspaceOperation(
             () => _workspaceService.DeleteModifier(SelectedWorkspaceModifier.Id),
             "Workspace.Operation.ModifierDeleted");
-    }
-
-    [RelayCommand]
-    private void ApplySeamAnchor()
-    {
-        ApplyWorkspaceOperation(
-            () => _workspaceService.SetSelectedSeamAnchor(SeamAnchorX, SeamAnchorY),
-            "Workspace.Operation.SeamAnchorApplied");
-    }
-
-    [RelayCommand]
-    private void RemoveSeamAnchor()
-    {
-        ApplyWorkspaceOperation(
-            () => _workspaceService.RemoveSelectedSeamAnchor(),
-            "Workspace.Operation.SeamAnchorRemoved");
     }
 
     public void SelectWorkspaceObject(
@@ -839,12 +769,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         {
             RefreshWorkspaceSnapshot();
         }
-    }
-
-    [RelayCommand]
-    private void ClearAllWorkspaceSelection()
-    {
-        ClearWorkspaceSelection();
     }
 
     [RelayCommand]

@@ -689,47 +689,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     private void CenterModel() => ApplyWorkspaceOperation(_workspaceService.CenterSelectedOnBed, "Workspace.Operation.Centered");
 
     [RelayCommand]
-    private void DropModelToBed() => ApplyWorkspaceOperation(_workspaceService.DropSelectedToBed, "Workspace.Operation.Dropped");
-
-    [RelayCommand]
-    private Task AutoLayFlatModelAsync(CancellationToken cancellationToken) => AutoOrientModelAsync(cancellationToken);
-
-    [RelayCommand]
-    private void DuplicateModel() => ApplyWorkspaceOperation(() => _workspaceService.DuplicateSelected(), "Workspace.Operation.Duplicated");
-
-    /// <summary>
-    /// Adding an instance is the same as duplicating the selection.
-    /// </summary>
-    [RelayCommand]
-    private void IncreaseWorkspaceInstance() => DuplicateModel();
-
-    [RelayCommand]
-    private void DecreaseWorkspaceInstance()
-    {
-        if (!CanDecreaseWorkspaceInstance)
-        {
-            SetLocalizedStatus("Workspace.Status.SingleInstance");
-            return;
-        }
-
-        DeleteSelectedWorkspaceObjects();
-    }
-
-    [RelayCommand]
-    private void ToggleWorkspaceAdvancedInspector()
-    {
-        bool willOpen = !IsWorkspaceAdvancedInspectorOpen;
-        // The object settings scope is switched in only when the inspector opens, never when it
-        // closes.
-        if (willOpen && CanOpenObjectPanel)
-        {
-            ShowObjectSettingsScope();
-        }
-
-        IsWorkspaceAdvancedInspectorOpen = willOpen;
-    }
-
-    [RelayCommand]
     private void ToggleSliceStatusNotification()
     {
         IsSliceStatusNotificationMinimized = !IsSliceStatusNotificationMinimized;

@@ -76,42 +76,6 @@ public sealed partial class MainWindowViewModel
     }
 
     [RelayCommand]
-    private void CancelCutPlane()
-    {
-        CloseCutPlaneEditor();
-        SetLocalizedStatus("Workspace.Status.PlaneCutCancelled");
-    }
-
-    [RelayCommand]
-    private void ResetCutPlane()
-    {
-        if (!IsCutPlaneEditorOpen)
-        {
-            return;
-        }
-
-        // The flag suppresses per-property preview rebuilds while the five editor fields are
-        // reset; the preview is rebuilt once afterwards. The finally clears the flag even if a
-        // setter throws.
-        _updatingCutPlaneEditor = true;
-        try
-        {
-            CutPlaneRotationX = 0;
-            CutPlaneRotationY = 0;
-            CutPlaneOffset = 0;
-            CutPlaneKeepNegativeSide = true;
-            CutPlaneKeepPositiveSide = true;
-        }
-        finally
-        {
-            _updatingCutPlaneEditor = false;
-        }
-
-        UpdateCutPlanePreviewFromEditor();
-        SetLocalizedStatus("Workspace.Status.PlaneCutReset");
-    }
-
-    [RelayCommand]
     private void AddCutConnector()
     {
         if (!CanAddCutConnector || WorkspaceCutPlanePreview is not { } preview)
@@ -237,135 +201,6 @@ public sealed partial class MainWindowViewModel
         }
     }
 
-    [RelayCommand]
-    private void DeleteCutConnector()
-    {
-        if (!CanDeleteCutConnector || SelectedWorkspaceCutConnector is not { } connector)
-        {
-            return;
-        }
-
-        // No service call here, so removal can't fail; the preview is rebuilt from the editor
-        // afterwards.
-        WorkspaceCutConnectors.Remove(connector);
-        SelectedWorkspaceCutConnector = WorkspaceCutConnectors.LastOrDefault();
-        UpdateCutPlanePreviewFromEditor(false);
-        NotifyCutConnectorState();
-        SetLocalizedStatus("Workspace.Status.ConnectorDeleted");
-    }
-
-    [RelayCommand]
-    private void SplitModelIntoParts()
-    {
-        try
-        {
-            var result = _workspaceService.SplitSelectedIntoParts();
-            // One part or fewer means the mesh is a single shell; the workspace is left
-            // unrefreshed and the artifact is not marked stale.
-            if (result.PartCount <= 1)
-            {
-                SetLocalizedStatus("Workspace.Status.SingleShell");
-                return;
-            }
-
-            WorkspaceMeasurement = null;
-            RefreshWorkspaceSnapshot();
-            MarkArtifactStale(DesktopDisplayMessage.Resource("Artifact.Stale.SplitApplied"));
-            SetLocalizedStatus("Workspace.Status.SplitCompleted", false, result.PartCount);
-        }
-        catch (Exception ex)
-        {
-            SetLocalizedStatus("Notification.Failure.SplitParts", true, DesktopErrorPresentation.CreateMessage(ex));
-        }
-    }
-
-    [RelayCommand]
-    private void UndoWorkspace()
-    {
-        // A false result means nothing was undone, so the snapshot, artifact and status stay
-        // unchanged.
-        if (!_workspaceService.Undo())
-        {
-            return;
-        }
-
-        WorkspaceMeasurement = null;
-        RefreshWorkspaceSnapshot();
-        MarkArtifactStale(DesktopDisplayMessage.Resource("Artifact.Stale.Undo"));
-        // The task identity recorded with the restored state is applied after the snapshot
-        // refresh.
-        RestoreWorkspaceTaskIdentity(_workspaceService.RestoredTaskIdentity);
-        SetLocalizedStatus("Workspace.Status.Undo");
-    }
-
-    [RelayCommand]
-    private void RedoWorkspace()
-    {
-        if (!_workspaceService.Redo())
-        {
-            return;
-        }
-
-        WorkspaceMeasurement = null;
-        RefreshWorkspaceSnapshot();
-        MarkArtifactStale(DesktopDisplayMessage.Resource("Artifact.Stale.Redo"));
-        RestoreWorkspaceTaskIdentity(_workspaceService.RestoredTaskIdentity);
-        SetLocalizedStatus("Workspace.Status.Redo");
-    }
-
-    [RelayCommand]
-    private void ApplyExactTransform()
-    {
-        var selected = WorkspaceSnapshot?.SelectedObject;
-        if (selected is null)
-        {
-            return;
-        }
-        var inputPositionX = ModelPositionX;
-        var inputPositionY = ModelPositionY;
-        var inputPositionZ = ModelPositionZ;
-        // A single selection uses the entered position as is; the bounds are only read for
-        // multi-selection.
-        if (WorkspaceSnapshot!.SelectedObjectIds.Count > 1
-            && TryGetSelectedWorkspaceBounds(out var selectionBounds))
-        {
-            // With several objects selected, the entered position is read as the centre of the
-            // selection bounds, so the selected object is moved by the gap between that centre and
-            // the input. Example: object at 10, bounds 0..40, input 30 gives 10 + 30 - 20 = 20.
-            inputPositionX = selected.Transform.PositionX
-                + ModelPositionX
-                - (selectionBounds.MinX + selectionBounds.MaxX) / 2d;
-            inputPositionY = selected.Transform.PositionY
-                + ModelPositionY
-                - (selectionBounds.MinY + selectionBounds.MaxY) / 2d;
-            inputPositionZ = selected.Transform.PositionZ
-                + ModelPositionZ
-                - (selectionBounds.MinZ + selectionBounds.MaxZ) / 2d;
-        }
-
-        // The uniform scale argument is 1 and the per-axis scales come from the percent fields, so
-        // 150 % becomes 1.5.
-        var target = new ModelTransformState(
-            inputPositionX,
-            inputPositionY,
-            inputPositionZ,
-            ModelRotationX,
-            ModelRotationY,
-            ModelRotationZ,
-            1)
-        {
-            ScaleX = ModelScaleXPercent / 100d,
-            ScaleY = ModelScaleYPercent / 100d,
-            ScaleZ = ModelScaleZPercent / 100d
-        };
-        ApplyWorkspaceOperation(
-            () => _workspaceService.SetSelectedTransform(target),
-            WorkspaceSnapshot!.SelectedObjectIds.Count > 1
-                ? "Workspace.Operation.TransformedMultiple"
-                : "Workspace.Operation.Transformed",
-            WorkspaceSnapshot!.SelectedObjectIds.Count);
-    }
-
     public int SliceParameterModeIndex
     {
         // Index 1 is professional mode; any other value set selects simple mode.
@@ -403,21 +238,6 @@ public sealed partial class MainWindowViewModel
 
             OnPropertyChanged(nameof(SliceSettingsScopeIndex));
         }
-    }
-
-    [RelayCommand]
-    private void ShowSimpleMode()
-    {
-        IsSimpleMode = true;
-        IsProfessionalMode = false;
-    }
-
-    [RelayCommand]
-    private void ShowProfessionalMode()
-    {
-        IsSimpleMode = false;
-        IsProfessionalMode = true;
-        ApplySettingFilter();
     }
 
     [RelayCommand]
@@ -690,12 +510,6 @@ public sealed partial class MainWindowViewModel
             MarkArtifactStale(DesktopDisplayMessage.Resource("Artifact.Stale.X40DefaultsRestored"));
             QueueCurrentParameterPersistence();
         }
-    }
-
-    [RelayCommand]
-    private async Task SaveParameterPresetAsync(CancellationToken cancellationToken)
-    {
-        await SaveCurrentParameterPresetAsync(ParameterPresetName, cancellationToken);
     }
 
     public async Task<bool> SaveCurrentParameterPresetAsync(

@@ -16,42 +16,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDisposable
 {
-    // ==================== Plate 批量切片 ====================
-    [RelayCommand(IncludeCancelCommand = true)]
-    private async Task SliceAllPlatesAsync(CancellationToken cancellationToken)
-    {
-        if (!CommitNumericDrafts()) return;
-        if (IsUpdateActivationPrepared) return;
-
-        // Only one slicing run can be active at a time. The compare-exchange claims the flag, and
-        // a second caller gets a duplicate status and leaves without touching the running
-        // operation.
-        if (Interlocked.CompareExchange(ref _sliceOperationActive, 1, 0) != 0)
-        {
-            SetLocalizedStatus("Slice.Status.Duplicate");
-            SetLocalizedResultSummary("Slice.Result.BatchDuplicate");
-            return;
-        }
-        // CanStartSlice and CanSliceAllPlates are raised after the flag flips so bound buttons
-        // reflect the claimed state.
-        OnPropertyChanged(nameof(CanStartSlice));
-        OnPropertyChanged(nameof(CanSliceAllPlates));
-
-        var operationCancellation = BeginSlicingOperation(cancellationToken, true);
-        try
-        {
-            await SliceAllPlatesCoreAsync(operationCancellation);
-        }
-        finally
-        {
-            EndSlicingOperation();
-            // The flag is cleared after EndSlicingOperation, so a new run can't start while the
-            // previous operation is still being torn down.
-            Interlocked.Exchange(ref _sliceOperationActive, 0);
-            OnPropertyChanged(nameof(CanStartSlice));
-            OnPropertyChanged(nameof(CanSliceAllPlates));
-        }
-    }
 
     [RelayCommand]
     private async Task OpenSelectedPlateBatchSliceResultAsync(CancellationToken cancellationToken)

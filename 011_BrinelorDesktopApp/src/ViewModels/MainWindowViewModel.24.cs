@@ -42,47 +42,10 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     /// selection, and printer/BLE discovery state shown in the main window.
     /// </summary>
     private readonly OrcaProfileCompiler _orcaCompiler;
-    private readonly SlicerProcessHost _processHost;
-    private readonly GCodeInspector _gcodeInspector;
-    private readonly SliceArtifactManifestService _artifactManifestService;
-    private readonly IBlePeripheralScanner _blePeripheralScanner;
-    private readonly PrinterManager _printerManager;
-    private bool _refreshingProfileSelection;
-    private bool _refreshingDiscoveredPrinters;
-    private Task<PrinterDeviceCatalogSnapshot>? _automaticWifiScanTask;
-    private volatile bool _isDisposing;
-    private PrimeTowerMoveTransaction? _primeTowerMoveTransaction;
-    private readonly Dictionary<string, int> _discoveredPrinterMissCounts =
-        new(StringComparer.OrdinalIgnoreCase);
-    private IReadOnlyList<OrcaUserProfileConfiguration> _userProfileConfigurations = [];
-    private Task? _automaticWifiObserverTask;
-    private CancellationTokenSource? _automaticDeviceDiscoveryCancellation;
-    private Task _automaticDeviceDiscoveryTask = Task.CompletedTask;
-    private readonly Dictionary<string, string> _settingOverrides = new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<string, string> _orcaPrinterOverrides =
         new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<string, string> _orcaFilamentOverrides =
         new(StringComparer.OrdinalIgnoreCase);
-
-    public WorkspacePrimeTowerPreview? PrimeTowerPreview { get; }
-    public string PrimeTowerPreviewText { get; }
-    public bool IsAccountMode { get; }
-    public bool CanProbeSelectedLanDevice { get; }
-    public bool IsSendLanPrinterSelectionLoading { get; }
-
-    public PrinterProfileOption? SelectedPrinter { get; set; }
-
-    public SlicerPresetOption? SelectedMaterial { get; set; }
-    public bool AutomaticLocalDeviceDiscoveryEnabled { get; set; }
-
-    public ModelWorkspaceSnapshot WorkspaceSnapshot { get; set; }
-
-    public bool IsBusy { get; set; }
-
-    public bool IsLanDiscoveryBusy { get; set; }
-
-    public DiscoveredPrinter? SelectedDiscoveredPrinter { get; set; }
-    public BlePeripheralCandidate? SelectedBlePeripheral { get; set; }
 
     public void UpdatePrimeTowerPosition(
         WorkspaceGizmoGesturePhase phase,

@@ -329,7 +329,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         (selected.CloudDeviceId is not null || selected.IsRemembered) &&
         !IsDeviceOperationBusy && !IsManagedPrinterMutationBusy;
     public bool HasSelectedManagedCloudDevice => SelectedManagedPrinter?.CloudDeviceId is not null;
-    public string RemoveManagedPrinterButtonText => IsManagedPrinterRemoveConfirmationPending ? Texts["Device.ConfirmRemove"] : ManagedPrinterRemoveActionText;
 
     [RelayCommand]
     private async Task AddSelectedLocalDeviceAsync(CancellationToken cancellationToken)

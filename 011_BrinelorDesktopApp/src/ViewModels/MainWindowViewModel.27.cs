@@ -20,79 +20,10 @@ namespace Brinelor.Desktop.App.ViewModels;
 /// </summary>
 public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDisposable
 {
-    private readonly PrinterManager _printerManager;
-    private BelrarenPrinterState _lastDeviceRuntimeState;
-    private DateTimeOffset _stopPrinterConfirmationExpiresAt;
-    private PrinterRuntimeSnapshot? _lastDeviceRuntimeSnapshot;
-    private int _deviceBedMaximumCelsius = 110;
-
-    public ObservableCollection<PrinterProfileOption> Printers { get; }
 
 
     public bool IsDeviceAdvancedManagementCardVisible =>
         IsDeviceManagementVisible && DeviceSettingsSupport.IsPanelVisible;
-
-
-    /// <summary>
-    /// When the printer is ready for a new job and a target is locked, the target's name replaces
-    /// the state name as the title.
-    /// </summary>
-    public string DeviceRuntimePresentationTitle
-    {
-        get
-        {
-            string? stateName = DevicePresentationCoordinator.GetStateName(_lastDeviceRuntimeState);
-            return IsDeviceRuntimeReadyForNewJob && LockedPrintTarget is not null
-                ? LockedPrintTarget.DisplayName
-                : stateName is null
-                    ? Texts["Printer.Monitor.UnknownState"]
-                    : Texts[$"Printer.State.{stateName}"];
-        }
-    }
-
-
-    public string DeviceRuntimePresentationDescription
-    {
-        get
-        {
-            if (!IsDeviceRuntimeReadyForNewJob || LockedPrintTarget is null)
-            {
-                return DeviceRuntimeSnapshot;
-            }
-
-            var snapshot = _lastDeviceRuntimeSnapshot;
-            // The timed summary needs both progress and remaining time. If either is missing, a
-            // failed last print shows the plain runtime snapshot instead.
-            if (snapshot is { ProgressPercent: not null, RemainingTimeSeconds: not null })
-            {
-                double? progress = snapshot.ProgressPercent is null
-                    ? null
-                    : Math.Clamp(snapshot.ProgressPercent.Value, 0, 100);
-                return Texts.Format(
-                    "Device.Runtime.ActiveSummaryWithTime",
-                    DeviceRuntimeFileName,
-                    progress is null ? "—" : $"{progress.Value:0.#} %",
-                    FormatRemainingTime(snapshot.RemainingTimeSeconds));
-            }
-
-
-            return snapshot is not null && IsDeviceLastPrintFailed(snapshot)
-                ? DeviceRuntimeSnapshot
-                : Texts.Format("Device.Runtime.ActiveSummary", DeviceRuntimeFileName);
-        }
-    }
-
-
-    public bool IsDeviceRuntimeJobActive =>
-        IsDeviceRuntimeReadyForNewJob;
-
-
-    public bool IsDeviceRuntimeReadyForNewJob =>
-        DevicePresentationCoordinator.IsReadyForNewJob(
-            IsDebugPresentationActive,
-            IsDeviceRuntimeAvailable,
-            IsPrinterConnectionConfirmed,
-            _lastDeviceRuntimeState);
 
 
     /// <summary>
@@ -118,15 +49,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             _lastDeviceRuntimeState);
 
 
-    public bool IsDeviceRuntimeConnectionPending =>
-        !IsDebugPresentationActive &&
-        DevicePresentationCoordinator.IsConnectionPending(
-            IsDebugPresentationActive,
-            IsDeviceRuntimeAvailable,
-            IsPrinterConnectionConfirmed,
-            _lastDeviceRuntimeState);
-
-
     /// <summary>
     /// The summary is reported as unknown only when all four readings are missing; a single reading
     /// is enough to show it.
@@ -144,10 +66,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
                 FormatTemperature("Device.Temperature.Bed", _lastDeviceRuntimeSnapshot.BedCurrentCelsius, _lastDeviceRuntimeSnapshot.BedTargetCelsius));
 
 
-    public bool CanPausePrinter =>
-        IsDeviceRuntimeJobActive && !IsDeviceRuntimeBusy;
-
-
     /// <summary>
     /// Resume is allowed from PauseRequested as well as Paused. It does not require a job to be
     /// active in the new-job sense.
@@ -157,79 +75,10 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         _lastDeviceRuntimeState is BelrarenPrinterState.Paused or BelrarenPrinterState.PauseRequested;
 
 
-    public bool CanStopPrinter =>
-        IsDeviceRuntimeJobActive && !IsDeviceRuntimeBusy;
-
-
-    /// <summary>
-    /// Heater targets can be changed while printing but not while paused.
-    /// </summary>
-    public bool CanSetDeviceHotendTemperature =>
-        IsDeviceRuntimeAvailable && !IsDeviceRuntimeBusy &&
-        CanSetTemperatureInState(_lastDeviceRuntimeState) &&
-        DeviceSupports(PrinterControlCapability.HotendHeat);
-
-
-    public bool CanSetDeviceBedTemperature =>
-        IsDeviceRuntimeAvailable && !IsDeviceRuntimeBusy &&
-        CanSetTemperatureInState(_lastDeviceRuntimeState) &&
-        DeviceSupports(PrinterControlCapability.BedHeat);
-
-
-    /// <summary>
-    /// Jog, home and motor-off need point control and an Idle or Stopped state.
-    /// </summary>
-    public bool CanJogDevice =>
-        IsDeviceRuntimePointControlling && IsIdleControlState(_lastDeviceRuntimeState) &&
-        DeviceSupports(PrinterControlCapability.Jog);
-
-
-    public bool CanHomeDevice =>
-        IsDeviceRuntimePointControlling && IsIdleControlState(_lastDeviceRuntimeState) &&
-        DeviceSupports(PrinterControlCapability.Home);
-
-
-    public bool CanDisableDeviceMotors =>
-        IsDeviceRuntimePointControlling && IsIdleControlState(_lastDeviceRuntimeState) &&
-        DeviceSupports(PrinterControlCapability.DisableMotors);
-
-
-    public bool IsDeviceRuntimeBusy =>
-        IsDeviceControlDispatchBusy;
-
-
-    public bool IsDeviceJogHintVisible =>
-        DeviceSupports(PrinterControlCapability.Jog) &&
-        (DeviceSupportsSimulatedLayerPrint || DeviceRequiresHomingForPointControl);
-
-
     public string DeviceJogHintText =>
         DeviceSupportsSimulatedLayerPrint
             ? Texts["Device.Jog.DryRunUnavailable"]
             : Texts["Device.Jog.HomeRequired"];
-
-
-    public bool IsDeviceLastPrintFailedVisible =>
-        _lastDeviceRuntimeSnapshot is not null && IsDeviceLastPrintFailed(_lastDeviceRuntimeSnapshot);
-
-
-    public string DeviceLastPrintFailedText
-    {
-        get
-        {
-            PrinterRuntimeSnapshot? snapshot = _lastDeviceRuntimeSnapshot;
-            return snapshot?.LastMotionFaultStopped is true
-                ? Texts.Format("Device.Runtime.LastMotionFaultStopped", snapshot.LastMotionFaultReason ?? snapshot.LastFailedFileName ?? "—")
-                : Texts.Format("Device.Runtime.LastPrintFailed", snapshot?.LastFailedFileName ?? "—");
-        }
-    }
-
-
-    public bool CanRefreshDeviceFiles =>
-        DeviceFileInventoryController.CanRefreshFromDevice(
-            IsDeviceAccessBusy,
-            IsDebugPresentationActive,
-            IsDeviceControlJobLocked);
 
 
     public bool CanUploadDeviceFile =>
@@ -242,29 +91,12 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             _lastDeviceRuntimeState);
 
 
-    public bool CanStartDeviceFile =>
-        DeviceFileInventoryController.CanPrepareStartFromFileCenter(
-            IsDeviceAccessBusy,
-            IsDebugPresentationActive,
-            IsDeviceControlJobLocked,
-            SelectedDeviceFile is not null);
-
-
     public bool CanStartSelectedDeviceFile =>
         DeviceFileInventoryController.CanPrepareStartFromFileCenter(
             IsDeviceAccessBusy,
             IsDebugPresentationActive,
             IsDeviceControlJobLocked,
             SelectedDeviceFile?.IsSelected == true);
-
-
-    public bool CanDeleteSelectedDeviceFiles =>
-        DeviceFileInventoryController.CanOpenDeleteConfirmation(
-            IsDeviceFileDeleteDialogBusy,
-            IsDeviceAccessBusy,
-            IsDebugPresentationActive,
-            IsDeviceControlJobLocked,
-            SelectedDeviceFile is not null);
 
 
     public bool CanDeleteSelectedDeviceFile =>
@@ -276,36 +108,12 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             SelectedDeviceFile?.IsSelected == true);
 
 
-    public bool CanConfirmDeleteSelectedDeviceFiles =>
-        DeviceFileInventoryController.CanConfirmDelete(
-            IsDeviceFileDeleteDialogBusy,
-            IsDeviceAccessBusy,
-            IsDebugPresentationActive,
-            IsDeviceControlJobLocked,
-            SelectedDeviceFileCount);
-
-
     public string DeviceFileCountText =>
         Texts.Format("Device.Files.Total", DeviceFiles.Count);
 
 
-    /// <summary>
-    /// This count is recomputed by scanning the list on every read.
-    /// </summary>
-    public int SelectedDeviceFileCount =>
-        DeviceFiles.Count(item => item.IsSelected);
-
-
     public string DeviceFileSelectionText =>
         Texts.Format("Device.Files.SelectedCount", SelectedDeviceFileCount);
-
-
-    public bool AreAllDeviceFilesSelected =>
-        DeviceFiles.Count > 0 && DeviceFiles.All(item => item.IsSelected);
-
-
-    public bool HasDeviceFiles =>
-        DeviceFiles.Count > 0;
 
 
     public bool HasMoreDeviceFiles =>
@@ -320,68 +128,8 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             IsDeviceControlJobLocked);
 
 
-    public bool CanRefreshDeviceManagement =>
-        !IsDeviceAccessBusy && !IsDebugPresentationActive && !IsDeviceControlJobLocked && DeviceProfile?.AccessMode == PrintDeviceAccessMode.Belraren;
-
-
-    public bool IsDeviceManagementVisible =>
-        DeviceProfile?.AccessMode == PrintDeviceAccessMode.Belraren;
-
-
-    public bool CanApplyDeviceManagementSettings =>
-        CanRefreshDeviceManagement;
-
-
-    public bool IsDeviceWorkLightSettingVisible => DeviceSettingsSupport.WorkLight;
-
-
-    public bool IsDeviceQuietPrintingSettingVisible => DeviceSettingsSupport.QuietPrinting;
-
-
-    public bool IsDeviceRunoutSettingVisible => DeviceSettingsSupport.Runout;
-
-
-    public bool IsDeviceZOffsetSettingVisible => DeviceSettingsSupport.ZOffset;
-
-
-    public bool CanRefreshDeviceLogs =>
-        CanRefreshDeviceManagement;
-
-
-    public bool CanCaptureDeviceCamera =>
-        CanRefreshDeviceManagement;
-
-
-    public bool CanRenameManagedPrinter =>
-        !IsPrinterManagementBusy && !IsDebugPresentationActive && !IsDeviceControlJobLocked && SelectedManagedCloudPrinter is not null;
-
-
-    public bool CanRemoveManagedPrinter =>
-        !IsPrinterManagementBusy && !IsDebugPresentationActive && !IsDeviceControlJobLocked && SelectedManagedCloudPrinter is not null;
-
-
     public string RemoveManagedPrinterButtonText =>
         SelectedManagedCloudPrinter?.Bound is true ? "解绑" : "删除";
-
-
-    /// <summary>
-    /// Long references are cut to 45 characters plus "...", so the text never exceeds 48
-    /// characters.
-    /// </summary>
-    public string StructuredDeviceFaultReference =>
-        _lastDeviceRuntimeSnapshot?.StructuredFaultReference switch
-        {
-            null => Texts["Device.Runtime.NoStructuredFault"],
-            { Length: > 48 } value => value[..45] + "...",
-            var value => value
-        };
-
-
-
-    public string DeviceManagementAvailabilityText =>
-        CanRefreshDeviceManagement
-            ? Texts["Device.Management.ReadyHint"]
-            : DeviceManagementUnavailableReason;
 
 
     /// <summary>

@@ -215,6 +215,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         _designStatusKey = key;
         _designStatusArguments = arguments;
         OnPropertyChanged(nameof(DesignStatus));
+        OnPropertyChanged(nameof(ConnectionPageStatus));
     }
 
     private string FormatDesignDisplayStatus(
@@ -471,16 +472,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         OnPropertyChanged(nameof(IsDeviceFaultDiagnosticVisible));
     }
 
-    [RelayCommand]
-    private void PrepareDeviceFaultSupport()
-    {
-        // Order matters here. The fault is marked unresolved first so the bundle includes that
-        // state, and the final status overwrites the "diagnostics ready" message.
-        MarkDeviceFaultUnresolved();
-        GenerateDeviceFaultDiagnostics();
-        SetLocalizedStatus("Device.Fault.ContactSupport");
-    }
-
     /// <summary>
     /// Every fault-derived property is listed here, because the getters read plain fields that
     /// raise no notifications of their own.
@@ -699,11 +690,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
                     : _lastDeviceRuntimeState is BelrarenPrinterState.Printing or BelrarenPrinterState.Paused
                         ? Texts["Device.Manage.Printing"]
                         : string.Empty;
-    public string DeviceHotendHeatingText =>
-        FormatHeatingTarget(_lastDeviceRuntimeSnapshot?.HotendTarget);
-
-    public string DeviceBedHeatingText =>
-        FormatHeatingTarget(_lastDeviceRuntimeSnapshot?.BedTarget);
 
     /// <summary>
     /// Non-finite or missing targets show as unknown. A target of exactly 0 means heating is

@@ -130,14 +130,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         SelectedQuality?.DisplayName ?? Texts["FailureDiagnosis.Context.NoProcess"]);
 
     [RelayCommand]
-    private void OpenFailureDiagnosis()
-    {
-        IsFailureDiagnosisOpen = true;
-        IsFailureDiagnosisSuggestionVisible = false;
-        OnPropertyChanged(nameof(FailureDiagnosisContext));
-    }
-
-    [RelayCommand]
     private void CloseFailureDiagnosis()
     {
         IsFailureDiagnosisOpen = false;
@@ -196,17 +188,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         IsFailureDiagnosisSuggestionVisible = true;
     }
 
-    [RelayCommand]
-    private void ReselectFailureSymptom() => IsFailureDiagnosisSuggestionVisible = false;
-
-    [RelayCommand]
-    private async Task ReviewFailureDiagnosisParametersAsync(CancellationToken cancellationToken)
-    {
-        SetLocalizedStatus("FailureDiagnosis.Status.Review", false, FailureDiagnosisTitle);
-        IsFailureDiagnosisOpen = false;
-        await NavigateAsync("slice", cancellationToken);
-    }
-
     [RelayCommand(CanExecute = nameof(HasFailureDiagnosisTutorial))]
     private async Task OpenFailureDiagnosisTutorialAsync(CancellationToken cancellationToken)
     {
@@ -222,9 +203,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         await NavigateAsync("academy", cancellationToken);
         OpenAcademyGuide(FailureDiagnosisGuidePrefix);
     }
-
-    [RelayCommand]
-    private void OpenFirstLayerGuide() => OpenAcademyGuide("kb-first-layer-master-");
 
     private void OpenAcademyGuide(string? prefix)
     {
@@ -245,14 +223,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         {
             AcademyStatus = Texts["Academy.GuideUnavailable"];
         }
-    }
-
-    [RelayCommand]
-    private async Task PrepareFailureDiagnosisRetryAsync(CancellationToken cancellationToken)
-    {
-        SetLocalizedStatus("FailureDiagnosis.Status.Retry", false, FailureDiagnosisTitle);
-        IsFailureDiagnosisOpen = false;
-        await NavigateAsync("slice", cancellationToken);
     }
 
     public bool IsPrinterFilamentManagementVisible => _printerManagerCapabilities.CanManageFilament;
@@ -288,77 +258,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         && !IsPrinterFilamentOperationBusy
         && _activePrinterFilamentOperationId > 0
         && LockedPrintTarget?.Selection.Protocol == BelrarenProtocolKind.Wlp;
-
-    [RelayCommand]
-    private async Task StartPrinterFilamentOperationAsync(CancellationToken cancellationToken)
-    {
-        if (!CanStartPrinterFilamentOperation)
-        {
-            SetPrinterFilamentStatus(DesktopDisplayMessage.Resource("Device.Filament.Runtime.StartUnavailable"));
-            return;
-        }
-
-        // A first click only arms a 10-second confirmation; a second click inside that window
-        // performs the start. Once the window has passed, the next click re-arms instead of
-        // starting, so a stale confirmation never submits.
-        if (!IsPrinterFilamentConfirmationPending || DateTimeOffset.UtcNow > _printerFilamentConfirmationExpiresAt)
-        {
-            IsPrinterFilamentConfirmationPending = true;
-            _printerFilamentConfirmationExpiresAt = DateTimeOffset.UtcNow.AddSeconds(10);
-            SetPrinterFilamentStatus(DesktopDisplayMessage.Resource(
-                "Device.Filament.Runtime.Confirm",
-                PrinterFilamentPresentation.Operation(SelectedPrinterFilamentAction.Value),
-                DesktopDisplayMessage.Raw(SelectedPrinterFilamentMaterial.DisplayName)));
-            // Not awaited, so the command returns at once. The captured expiry lets a later re-arm
-            // invalidate this timer, because the timer only clears a confirmation whose expiry
-            // still matches.
-            ExpirePrinterFilamentConfirmationAsync(_printerFilamentConfirmationExpiresAt);
-            return;
-        }
-
-        // The confirmation is consumed before the debug check, so a blocked attempt must be armed
-        // again.
-        IsPrinterFilamentConfirmationPending = false;
-        if (IsDebugPresentationActive)
-        {
-            SetPrinterFilamentStatus(DesktopDisplayMessage.Resource("Device.Filament.Runtime.DebugBlocked"));
-            return;
-        }
-
-        // The busy flag disables all three filament commands until the finally block clears it,
-        // and this holds on every exit path.
-        IsPrinterFilamentOperationBusy = true;
-        SetPrinterFilamentStatus(DesktopDisplayMessage.Resource("Device.Filament.Runtime.Submitting"));
-        try
-        {
-            var result = await _printerManager.StartFilamentOperationAsync(SelectedPrinterFilamentAction.Value, SelectedPrinterFilamentMaterial.Value, cancellationToken);
-            if (!result.Accepted)
-            {
-                SetPrinterFilamentStatus(PrinterFilamentPresentation.Error(result.Error));
-                return;
-            }
-
-            // The id is kept so that refresh and stop can address this operation; zero means none.
-            _activePrinterFilamentOperationId = result.OperationId;
-            SetPrinterFilamentStatus(DesktopDisplayMessage.Resource(result.SupportsDetailedStatus
-                ? "Device.Filament.Runtime.StartAcceptedDetailed"
-                : "Device.Filament.Runtime.StartAcceptedBasic"));
-        }
-        catch (OperationCanceledException)
-        {
-            SetPrinterFilamentStatus(DesktopDisplayMessage.Resource("Device.Filament.Runtime.StartCancelled"));
-        }
-        catch (Exception exception)
-        {
-            System.Diagnostics.Trace.TraceError($"Printer filament start failed: {exception}");
-            SetPrinterFilamentStatus(DesktopDisplayMessage.Resource("Device.Filament.Runtime.StartFailed", PrinterFilamentPresentation.Failure(exception)));
-        }
-        finally
-        {
-            IsPrinterFilamentOperationBusy = false;
-            NotifyPrinterFilamentState();
-        }
-    }
 
     [RelayCommand]
     private async Task RefreshPrinterFilamentOperationAsync(CancellationToken cancellationToken)

@@ -111,9 +111,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         }
     }
 
-    [RelayCommand]
-    private void CancelPrinterFirmwareOperation() => _printerFirmwareOperationCancellation?.Cancel();
-
     private async Task ExpirePrinterFirmwareConfirmationAsync(
         FirmwareChannel expectedChannel,
         DateTimeOffset expectedExpiration)

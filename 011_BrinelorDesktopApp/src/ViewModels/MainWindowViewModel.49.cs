@@ -290,41 +290,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     }
 
     /// <summary>
-    /// 从附带的 STL 开始一个完整的离线快速打印任务，无需离开向导。
-    /// 这样保证模拟器练习与本地制造商包演练是相同的流程。
-    /// </summary>
-    [RelayCommand]
-    private async Task StartQuickPrintWithSampleAsync(CancellationToken cancellationToken)
-    {
-        if (IsBusy || IsPrintSubmissionInProgress)
-        {
-            return;
-        }
-
-        // Running checks from any earlier session are cancelled before the wizard restarts with
-        // the bundled sample.
-        CancelQuickPrintChecks();
-        _quickPrintSuspended = false;
-        _quickPrintWizard.Start();
-        // The flag is set after Start so that selecting a printer later loads the sample model
-        // automatically.
-        _quickPrintUseBundledSample = true;
-        NotifyQuickPrintPresentation();
-        await RefreshQuickPrintPrintersAsync(cancellationToken);
-    }
-
-    /// <summary>
-    /// 扫描设备并重建快速打印的打印机候选列表。
-    /// </summary>
-    [RelayCommand]
-    private async Task RefreshQuickPrintPrintersAsync(CancellationToken cancellationToken)
-    {
-        await ScanDevicesAsync(cancellationToken);
-        RebuildQuickPrintPrinterCandidates();
-        NotifyQuickPrintPresentation();
-    }
-
-    /// <summary>
     /// 选择一台打印机，并在进入模型导入前探测并确认该设备。
     /// </summary>
     [RelayCommand(CanExecute = nameof(CanSelectQuickPrintPrinter))]
@@ -403,13 +368,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             await LoadQuickPrintModelsAsync([samplePath], cancellationToken);
         }
     }
-
-    private bool CanSelectQuickPrintPrinter(QuickPrintPrinterCandidate? candidate) =>
-        candidate is { CanSelect: true, Profile: not null }
-        && IsQuickPrintPickPrinterStep
-        && !IsBusy
-        && !IsPrinterConnecting
-        && !_isDisposing;
 
     /// <summary>
     /// 将本地 STL 导入或打开无质量损失项目3MF文件，随后进行检查。
@@ -492,34 +450,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         await CompleteQuickPrintModelSelectionAsync(previousRevision, cancellationToken);
     }
 
-    /// <summary>
-    /// 下载所选的云端模型但不写入用户选择的文件。
-    /// 向导在导入后管理检查。
-    /// </summary>
-    [RelayCommand]
-    private async Task SelectQuickPrintGalleryModelAsync(DesktopGalleryCardViewModel? card, CancellationToken cancellationToken)
-    {
-        if (!IsQuickPrintPickModelStep || IsBusy || IsGalleryBusy || card?.CanDownloadPrimaryStl != true)
-        {
-            return;
-        }
-
-        var previousRevision = _workspaceService.Revision;
-        IsGalleryBusy = true;
-        try
-        {
-            if (!await TryRunUserFileOperationAsync(() => DownloadGalleryModelAsync(card.Item, cancellationToken), DesktopDisplayMessage.Resource("QuickPrint.Runtime.OpenModel")))
-            {
-                return;
-            }
-            await CompleteQuickPrintModelSelectionAsync(previousRevision, cancellationToken);
-        }
-        finally
-        {
-            IsGalleryBusy = false;
-        }
-    }
-
     private async Task CompleteQuickPrintModelSelectionAsync(long previousRevision, CancellationToken cancellationToken)
     {
         cancellationToken.ThrowIfCancellationRequested();
@@ -542,91 +472,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         _quickPrintSupportPreference.BeginModel();
         NotifyQuickPrintPresentation();
         await RunQuickPrintChecksAsync(cancellationToken);
-    }
-
-    /// <summary>
-    /// 运行与预览相同的冻结预检快照，然后一次性合并掉向导自己那些
-    /// 更轻量的布局/支撑检查。布局检查会取消之前的优化
-    /// 批次，这样陈旧结果就永远不会变成红色或绿色的策略解读。
-    /// 切片仍然需要单独的显式操作。
-    /// </summary>
-    /// <param name="cancellationToken">支持应用程序关闭。</param>
-    [RelayCommand]
-    private async Task RunQuickPrintChecksAsync(CancellationToken cancellationToken)
-    {
-        if (!IsQuickPrintConfirmStep)
-        {
-            return;
-        }
-
-        // Geometry and failure state are cleared and the three rows are shown as pending first, so
-        // a previous model's pass or fail never shows while the new analysis runs.
-        IsQuickPrintChecking = true;
-        _quickPrintGeometry = null;
-        _quickPrintGeometryFailed = false;
-        QuickPrintChecks.Clear();
-        foreach (var title in new[] { "Slice.Readiness.Title.BuildVolume", "Slice.Readiness.Title.Mesh", "Slice.Readiness.Title.Overhang" })
-        {
-            QuickPrintChecks.Add(new QuickPrintCheckItem(Texts[title], Texts["QuickPrint.CheckingMesh"], false, false) { IsPending = true });
-        }
-
-        NotifyQuickPrintPresentation();
-        var outcome = await _quickPrintGeometrySession.RunAsync(async token =>
-        {
-            _quickPrintAnalysisRuns++;
-            if (IsDebugTestFeatureEnabled && IsDebugPresentationActive)
-            {
-                // 能力审阅需要可重复的结果。本机快速打印路径实际上
-                // 仍然会调用下面的真实分析器；这个钩子被刻意禁止
-                // 在非调试标志之外使用。
-                if (_debugQuickPrintAnalysis is not null)
-                {
-                    return await _debugQuickPrintAnalysis(token);
-                }
-            }
-
-            // 切片、发送前检查、固件兼容性和快速打印遇险
-            // 评审读取相同的已准备好的快照。
-            await RefreshPrintPreparationChecksAsync(refreshPrinterCompatibility: true, token);
-            token.ThrowIfCancellationRequested();
-            // The analysis takes 45 and 1 as arguments; it runs on the thread pool with the
-            // session token so cancellation reaches both the wait and the work.
-            return await Task.Run(() => _workspaceService.AnalyzeQuickPrintGeometry(45d, 1d, token), token);
-        }, cancellationToken);
-
-        // A null outcome, or a wizard that left the confirm step while the analysis ran, means the
-        // result belongs to a run nobody is waiting for, so it is dropped without touching the
-        // checks list.
-        if (outcome is null || !IsQuickPrintConfirmStep)
-        {
-            return;
-        }
-
-        _quickPrintGeometry = outcome.Analysis;
-        _quickPrintGeometryFailed = outcome.Error is not null;
-        if (outcome.Cancelled)
-        {
-            SetLocalizedStatus("QuickPrint.Geometry.Cancelled");
-        }
-        else if (outcome.Error is { } failure)
-        {
-            Trace.TraceError($"Quick-print geometry check failed: {failure}");
-            SetLocalizedStatus("QuickPrint.Geometry.Failed", true);
-        }
-        else if (outcome.Analysis is { } completedAnalysis
-            && _quickPrintSupportPreference.ShouldEnable(
-                completedAnalysis.OverhangRegionCount > 0,
-                SupportEnabled))
-        {
-            // 只有当分析报告了悬垂区域且支撑偏好允许时，才会自动启用支撑。
-            SupportEnabled = true;
-        }
-
-        // Checking ends on every path that reaches this point, including cancellation and failure,
-        // so the slice button can re-evaluate.
-        IsQuickPrintChecking = false;
-        RebuildQuickPrintChecks();
-        NotifyQuickPrintPresentation();
     }
 
     /// <summary>

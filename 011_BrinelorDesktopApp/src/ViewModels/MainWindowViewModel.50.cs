@@ -624,17 +624,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         _selectedQuickPrintPrinter is null ? string.Empty : ProtocolStatus;
 
     [RelayCommand]
-    private async Task RefreshQuickPrintPreflightAsync(CancellationToken cancellationToken)
-    {
-        if (!IsQuickPrintSendStep || IsBusy || IsQuickPrintSubmitting)
-        {
-            return;
-        }
-        await RefreshSendPreflightAsync(cancellationToken);
-        NotifyQuickPrintPresentation();
-    }
-
-    [RelayCommand]
     private async Task ChangeQuickPrintPrinterAsync(CancellationToken cancellationToken)
     {
         // The wizard decides whether it can go back. The printer lock, connection confirmation and

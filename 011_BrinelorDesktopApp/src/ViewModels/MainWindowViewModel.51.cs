@@ -489,17 +489,6 @@ public sealed partial class MainWindowViewModel
         IsSlicingOperationCancelling = false;
     }
 
-    [RelayCommand(CanExecute = nameof(CanCancelSlicingOperation))]
-    private void CancelSlicingOperation()
-    {
-        // The command may still run after the state has changed, so it checks again. Cancel is
-        // called last, after the UI already shows the stopping stage.
-        if (!CanCancelSlicingOperation || _slicingOperationCancellation is null) return;
-        IsSlicingOperationCancelling = true;
-        SetSlicingOperationStage(DesktopDisplayMessage.Resource("Task.Slicing.Stage.Stopping"));
-        _slicingOperationCancellation.Cancel();
-    }
-
     private void OnSlicingOperationElapsedTimerTick(object? sender, EventArgs e)
     {
         if (_slicingOperationStopwatch is not null)

@@ -352,75 +352,6 @@ public sealed partial class MainWindowViewModel
 		}
 	}
 
-	public async Task DownloadTimelapseVideoAsync(TimelapseVideoItemViewModel item, string localPath)
-	{
-		if (item is null || string.IsNullOrWhiteSpace(localPath) || !CanOperateTimelapseVideos || !TimelapseVideos.Contains(item)) return;
-		var generation = _timelapseGeneration;
-		// The download goes to a sibling ".download" file and is moved over localPath only after
-		// it completes, so a cancelled or failed download never leaves a partial file at the
-		// chosen path and never replaces an existing one.
-		var temporaryPath = localPath + ".download";
-		var downloadCancellation = new CancellationTokenSource();
-		// Stored so CancelTimelapseDownload and ResetTimelapseVideos can cancel this download;
-		// only one download is tracked at a time.
-		_timelapseDownloadCancellation = downloadCancellation;
-		var cancellationToken = downloadCancellation.Token;
-		IsTimelapseDownloading = true;
-		IsTimelapseBusy = true;
-		TimelapseDownloadPercent = 0d;
-		var progress = new Progress<PrinterTimelapseVideoDownloadProgress>(value =>
-		{
-			// Progress callbacks can arrive after a reset; the generation check keeps them from
-			// writing a percentage into the new printer's view.
-			if (generation == _timelapseGeneration) UpdateTimelapseDownloadProgress(item, value.RawReceivedBytes, value.RawTotalBytes);
-		});
-		try
-		{
-			// Shows 0% right away, using the listed size as the total before the first progress
-			// report arrives.
-			UpdateTimelapseDownloadProgress(item, 0L, item.SizeBytes);
-			await _printerManager.DownloadTimelapseVideoAsync(item.Video, temporaryPath, progress, cancellationToken);
-			// overwrite: true lets the user pick an existing file in the save dialog and have it
-			// replaced.
-			File.Move(temporaryPath, localPath, overwrite: true);
-		}
-		catch (OperationCanceledException)
-		{
-			TryDeleteTimelapseTemporaryFile(temporaryPath);
-			if (generation == _timelapseGeneration) SetTimelapseStatus(PpNoticeKind.Info, DesktopDisplayMessage.Resource("Device.Timelapse.DownloadCancelled"));
-			return;
-		}
-		catch (Exception exception) when (IsTimelapseFailure(exception))
-		{
-			TryDeleteTimelapseTemporaryFile(temporaryPath);
-			Trace.TraceError("延时录像下载失败：{0}", exception);
-			if (generation == _timelapseGeneration) SetTimelapseStatus(PpNoticeKind.Danger, DesktopDisplayMessage.Resource("Device.Timelapse.DownloadFailed"));
-			return;
-		}
-		finally
-		{
-			// A reset may already have cleared this field, or a later download may own it by now;
-			// the field is cleared only while it still refers to this download's source.
-			if (ReferenceEquals(_timelapseDownloadCancellation, downloadCancellation))
-			{
-				_timelapseDownloadCancellation = null;
-			}
-			downloadCancellation.Dispose();
-			if (generation == _timelapseGeneration)
-			{
-				IsTimelapseDownloading = false;
-				IsTimelapseBusy = false;
-			}
-		}
-		// The list is re-read in the background after a successful download and the UI does not
-		// wait for it; the reload clears IsTimelapseBusy again if the generation still matches.
-		InteractionGuard.Forget(ReloadTimelapseVideosAsync(generation, CancellationToken.None));
-		if (generation == _timelapseGeneration) SetTimelapseStatus(PpNoticeKind.Info, DesktopDisplayMessage.Resource("Device.Timelapse.Downloaded"));
-	}
-
-	[RelayCommand]
-	private void CancelTimelapseDownload() => _timelapseDownloadCancellation?.Cancel();
-
 	[RelayCommand]
 	private void RequestDeleteTimelapseVideo(TimelapseVideoItemViewModel item)
 	{
@@ -440,53 +371,6 @@ public sealed partial class MainWindowViewModel
 		// the delete succeeds.
 		if (IsTimelapseDeleteBusy) return;
 		CloseTimelapseDeleteConfirmation();
-	}
-
-	[RelayCommand]
-	private async Task ConfirmDeleteTimelapseVideoAsync(CancellationToken cancellationToken)
-	{
-		// The pending item is checked again because the list may have been reloaded or reset
-		// between opening the confirmation and confirming it.
-		if (_pendingTimelapseDelete is not { } item || !CanOperateTimelapseVideos || !TimelapseVideos.Contains(item)) return;
-		var generation = _timelapseGeneration;
-		IsTimelapseDeleteBusy = true;
-		IsTimelapseBusy = true;
-		SetTimelapseStatus(PpNoticeKind.Info, DesktopDisplayMessage.Resource("Device.Timelapse.Deleting"));
-		try
-		{
-			await _printerManager.DeleteTimelapseVideoAsync(item.Video, cancellationToken);
-			// The dialog closes only on success; on failure or cancel it stays open so the user
-			// can retry or cancel.
-			CloseTimelapseDeleteConfirmation();
-		}
-		catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
-		{
-			if (generation == _timelapseGeneration)
-			{
-				IsTimelapseBusy = false;
-				SetTimelapseStatus(PpNoticeKind.Info, DesktopDisplayMessage.Resource("Device.Timelapse.Cancelled"));
-			}
-			return;
-		}
-		catch (Exception exception) when (IsTimelapseFailure(exception))
-		{
-			Trace.TraceError("延时录像删除失败：{0}", exception);
-			if (generation == _timelapseGeneration)
-			{
-				IsTimelapseBusy = false;
-				SetTimelapseStatus(PpNoticeKind.Danger, DesktopDisplayMessage.Resource("Device.Timelapse.DeleteFailed"));
-			}
-			return;
-		}
-		finally
-		{
-			if (generation == _timelapseGeneration) IsTimelapseDeleteBusy = false;
-		}
-		// Unlike a download, the reload after a delete is awaited, so the "Deleted" status appears
-		// only once the list no longer shows the item. IsTimelapseBusy is still true here and the
-		// reload clears it.
-		await ReloadTimelapseVideosAsync(generation, CancellationToken.None);
-		if (generation == _timelapseGeneration) SetTimelapseStatus(PpNoticeKind.Info, DesktopDisplayMessage.Resource("Device.Timelapse.Deleted"));
 	}
 
 	/// <summary>
@@ -655,47 +539,6 @@ public sealed partial class MainWindowViewModel
 	/// </summary>
 	public bool CanRegisterTina2cCloud => !IsTina2cProvisioningBusy && IsTina2cProvisioningSucceeded && IsDesktopAccountAuthenticated
 		&& PrinterSerialQrCodeParser.TryParse(Tina2cCloudSerial, out var serial) && serial.Serial.StartsWith("WJ", StringComparison.OrdinalIgnoreCase);
-
-	[RelayCommand]
-	private async Task ScanTina2cWifiAsync(CancellationToken cancellationToken)
-	{
-		if (!CanScanTina2cWifi || SelectedBlePeripheral is null)
-		{
-			SetTina2cProvisioningStatus("Tina2c.Status.SelectPrinter");
-			return;
-		}
-		// Provisioning is an optional interface on the BLE scanner; scanners that do not implement
-		// it get an "unsupported" status and no busy state.
-		if (_blePeripheralScanner is not ITina2cProvisioningService provisioningService)
-		{
-			SetTina2cProvisioningStatus("Tina2c.Status.ScanUnsupported");
-			return;
-		}
-		IsTina2cProvisioningBusy = true;
-		SetTina2cProvisioningStatus("Tina2c.Status.Scanning");
-		try
-		{
-			var networks = await provisioningService.ScanWifiAsync(SelectedBlePeripheral.DeviceId, cancellationToken);
-			// The old network list is replaced only after a scan succeeds; on cancel or failure
-			// the previous results stay.
-			Tina2cWifiNetworks.Clear();
-			foreach (var network in networks) Tina2cWifiNetworks.Add(network);
-			SetTina2cProvisioningStatus(networks.Count == 0 ? "Tina2c.Status.NoNetworks" : "Tina2c.Status.NetworksFound", networks.Count);
-		}
-		catch (OperationCanceledException)
-		{
-			SetTina2cProvisioningStatus("Tina2c.Status.ScanCancelled");
-		}
-		catch (Exception exception)
-		{
-			Trace.TraceWarning("TINA2C Wi-Fi scan failed: {0}", exception);
-			SetTina2cProvisioningStatus("Tina2c.Status.ScanFailed");
-		}
-		finally
-		{
-			IsTina2cProvisioningBusy = false;
-		}
-	}
 
 	[RelayCommand]
 	private async Task ReadTina2cWifiStatusAsync(CancellationToken cancellationToken)

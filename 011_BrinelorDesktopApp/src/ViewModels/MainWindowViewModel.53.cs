@@ -213,7 +213,6 @@ public string DesktopUpgradeActionText => IsDesktopUpdateBusy
     ? _desktopUpgradeProgress >= 100 ? Texts["Updates.Simple.Restarting"]
     : Texts.Format("Updates.Simple.Progress", _desktopUpgradeProgress)
     : Texts["Updates.Simple.Now"];
-public bool CanUpgradeDesktop => HasDesktopUpdateAvailable && !IsDesktopUpdateBusy;
 
 [RelayCommand(CanExecute = nameof(CanUpgradeDesktop))]
 private async Task UpgradeDesktopAsync(CancellationToken cancellationToken)
@@ -274,25 +273,11 @@ public async Task StopAutomaticUpdateChecksAsync()
         await _automaticUpdateTask;
 }
 
-[RelayCommand]
-private void DismissDesktopUpdate()
-{
-    // Only this exact release is hidden. The dismissal is not persisted by this method.
-    _dismissedDesktopUpdate = _availableDesktopUpdate;
-    HasDesktopUpdateAvailable = false;
-}
-
 public string DesktopUpdateStatus => _desktopUpdateStatusMessage.Format(Texts);
 public string DesktopUpdateChannelText => Texts.Format("Settings.Update.Channel",
     _desktopUpdateCoordinator?.Channel ?? "stable");
 public string DesktopUpdateCheckButtonText => IsDesktopUpdateBusy
     ? Texts["Settings.Update.CheckingAction"] : Texts["Settings.Update.CheckAction"];
-
-public bool CanUseDesktopUpdateActions => !IsDesktopUpdateBusy;
-
-[RelayCommand(CanExecute = nameof(CanUseDesktopUpdateActions))]
-private async Task CheckForDesktopUpdatesAsync(CancellationToken cancellationToken) =>
-    await CheckDesktopUpdatesCoreAsync(cancellationToken);
 
 private async Task<bool> CheckDesktopUpdatesCoreAsync(CancellationToken cancellationToken)
 {
@@ -426,44 +411,6 @@ public string UsbPowerHint => Texts[OperatingSystem.IsWindows()
 public bool CanRequestUsbStop => IsUsbPrintActive && _usbPrintControl is not null && !_usbPrintControl.IsStopRequested;
 public bool IsDeviceOperationBusy => IsBusy || IsUsbPrintActive;
 public bool IsUsbPrintTarget => LockedPrintTarget?.Selection.Protocol == BelrarenProtocolKind.LegacyDm;
-
-[RelayCommand]
-private void ShowUsbPrintDetails()
-{
-    IsUsbPrintDetailsOpen = HasUsbPrintJob;
-}
-
-[RelayCommand]
-private void HideUsbPrintDetails()
-{
-    IsUsbPrintDetailsOpen = false;
-}
-
-[RelayCommand]
-private void AcknowledgeUsbPrintResult()
-{
-    // A running job's result cannot be dismissed. Only a finished job is cleared.
-    if (IsUsbPrintActive) return;
-    HasUsbPrintJob = false;
-    IsUsbPrintDetailsOpen = false;
-}
-
-[RelayCommand]
-private async Task ViewPrintStatusAsync()
-{
-    // With a USB job the details panel opens. Otherwise the user goes to the device page.
-    if (HasUsbPrintJob) ShowUsbPrintDetails(); else await NavigateAsync("device", CancellationToken.None);
-}
-
-[RelayCommand]
-private void RequestUsbStop()
-{
-    if (!CanRequestUsbStop) return;
-    IsUsbStopConfirmationOpen = true;
-}
-
-[RelayCommand]
-private void DismissUsbStop() => IsUsbStopConfirmationOpen = false;
 
 [RelayCommand]
 private void ConfirmUsbStop()

@@ -70,9 +70,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     [ObservableProperty]
     private WorkspaceGizmoMode _workspaceGizmoMode = WorkspaceGizmoMode.Grab;
 
-    [ObservableProperty]
-    private WorkspaceTransformAxis _workspaceTransformAxis;
-
     /// <summary>
     /// This stays null until a measurement is assigned.
     /// </summary>
@@ -85,27 +82,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     [ObservableProperty]
     private WorkspaceCutPlanePreview? _workspaceCutPlanePreview;
 
-    [ObservableProperty]
-    private bool _isCutPlaneEditorOpen;
-
-    [ObservableProperty]
-    private double _cutPlaneRotationX;
-
-    [ObservableProperty]
-    private double _cutPlaneRotationY;
-
-    [ObservableProperty]
-    private double _cutPlaneOffset;
-
-    /// <summary>
-    /// The minimum and maximum offset both start at zero until a range is assigned.
-    /// </summary>
-    [ObservableProperty]
-    private double _cutPlaneMinimumOffset;
-
-    [ObservableProperty]
-    private double _cutPlaneMaximumOffset;
-
     /// <summary>
     /// Only the negative side is kept by default. This flag and the positive-side flag are
     /// independent fields, so any combination of kept sides can be stored.
@@ -113,72 +89,15 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     [ObservableProperty]
     private bool _cutPlaneKeepNegativeSide = true;
 
-    [ObservableProperty]
-    private bool _cutPlaneKeepPositiveSide;
-
-    /// <summary>
-    /// Starts empty rather than null, so bindings always receive a string.
-    /// </summary>
-    [ObservableProperty]
-    private string _cutPlaneStatusText = "";
-
-    [ObservableProperty]
-    private WorkspaceCutConnectorChoice<WorkspaceCutMode> _selectedCutModeChoice;
-
-    [ObservableProperty]
-    private double _cutGrooveWidth;
-
-    [ObservableProperty]
-    private double _cutGrooveDepth;
-
-    [ObservableProperty]
-    private double _cutGrooveFlapAngle;
-
-    [ObservableProperty]
-    private double _cutGrooveRotation;
-
-    [ObservableProperty]
-    private double _cutGrooveWidthTolerance;
-
-    [ObservableProperty]
-    private double _cutGrooveDepthTolerance;
-
-    /// <summary>
-    /// The groove count is a whole number, unlike the other groove settings, which are doubles.
-    /// </summary>
-    [ObservableProperty]
-    private int _cutGrooveCount;
-
-    [ObservableProperty]
-    private double _cutGrooveGap;
-
     /// <summary>
     /// This stays null while no connector is selected.
     /// </summary>
     [ObservableProperty]
     private WorkspaceCutConnector? _selectedWorkspaceCutConnector;
 
-    [ObservableProperty]
-    private WorkspaceCutConnectorChoice<WorkspaceCutConnectorType> _selectedCutConnectorTypeChoice;
-
-    [ObservableProperty]
-    private WorkspaceCutConnectorChoice<WorkspaceCutConnectorStyle> _selectedCutConnectorStyleChoice;
-
-    [ObservableProperty]
-    private WorkspaceCutConnectorChoice<WorkspaceCutConnectorShape> _selectedCutConnectorShapeChoice;
-
     /// <summary>
     /// U and V are separate doubles that place a connector on the cut plane.
     /// </summary>
     [ObservableProperty]
     private double _cutConnectorPlaneU;
-
-    [ObservableProperty]
-    private double _cutConnectorPlaneV;
-
-    [ObservableProperty]
-    private double _cutConnectorSize;
-
-    [ObservableProperty]
-    private double _cutConnectorDepth;
 }

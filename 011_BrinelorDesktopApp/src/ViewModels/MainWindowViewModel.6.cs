@@ -75,7 +75,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     /// *ConfirmationExpiresAt fields.
     /// </summary>
     private DateTimeOffset _printerCalibrationConfirmationExpiresAt = DateTimeOffset.MinValue;
-    [ObservableProperty] private bool _isPrinterCalibrationBusy;
     private Task? _workspaceCopyTask;
     [ObservableProperty] private bool _isFilamentSlotPanelExpanded;
     /// <summary>
@@ -83,7 +82,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     /// _galleryLastPageHadItems) are tracked against pages of this size.
     /// </summary>
     private const int GalleryPageSize = 12;
-    private readonly OrcaProfileCompiler _orcaCompiler;
     private readonly SlicerProcessHost _processHost;
     private readonly GCodeInspector _gcodeInspector;
     private readonly SliceArtifactManifestService _artifactManifestService;
@@ -235,25 +233,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     private PrinterProfileOption? _selectedPrinter;
 
     [ObservableProperty]
-    private SlicerPresetOption? _selectedMaterial;
-
-    [ObservableProperty]
-    private FilamentSlotOption? _selectedFilamentSlot;
-
-    [ObservableProperty]
     private FilamentSlotOption? _selectedRemapSourceSlot;
-
-    [ObservableProperty]
-    private SlicerPresetOption? _selectedQuality;
-
-    [ObservableProperty]
-    private SlicerPresetOption? _selectedOrcaBedType;
-
-    [ObservableProperty]
-    private SlicerParameterPreset? _selectedParameterPreset;
-
-    [ObservableProperty]
-    private ParameterPresetOption? _selectedParameterPresetOption;
 
     [ObservableProperty]
     private ParameterPresetOption? _selectedMainParameterPresetOption;
@@ -294,16 +274,10 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     private bool _isProfilePage;
 
     [ObservableProperty]
-    private bool _isSettingsPage;
-
-    [ObservableProperty]
     private bool _isPlaceholderPage;
 
     [ObservableProperty]
     private DesktopGalleryCategoryViewModel? _selectedGalleryCategory;
-
-    [ObservableProperty]
-    private bool _isGalleryThemeMode;
 
     [ObservableProperty]
     private bool _isGalleryThemeDetailMode;
@@ -311,25 +285,11 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     [ObservableProperty]
     private bool _isGalleryModelDetailMode;
 
-    [ObservableProperty]
-    private DesktopGalleryCardViewModel? _selectedGalleryModel;
-
-    [ObservableProperty]
-    private bool _isProfileBusy;
-
     /// <summary>
     /// Set once the account profile has been fetched, so the profile page can skip refetching on
     /// every visit.
     /// </summary>
     private bool _hasLoadedAccountProfile;
-
-    /// <summary>
-    /// Changing the avatar also notifies HasDesktopAccountAvatar, because that derived property
-    /// depends on this value.
-    /// </summary>
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(HasDesktopAccountAvatar))]
-    private Bitmap? _desktopAccountAvatar;
 
     [ObservableProperty]
     private int _profileFollowingCount;
@@ -344,89 +304,28 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     private int _profileReceivedLikeCount;
 
     [ObservableProperty]
-    private DesktopProfileModelTab _selectedProfileModelTab = DesktopProfileModelTab.Owned;
-
-    [ObservableProperty]
-    private long _profileOwnedModelCount;
-
-    [ObservableProperty]
     private long _profileSharedModelCount;
 
     [ObservableProperty]
     private long _profileCollectionModelCount;
 
-    /// <summary>
-    /// The display name and description shown for a template are derived from this selection. Both
-    /// are re-notified whenever it changes.
-    /// </summary>
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(SelectedDesignTemplateDisplayName))]
-    [NotifyPropertyChangedFor(nameof(SelectedDesignTemplateDisplayDescription))]
-    private DesignTemplateDefinition? _selectedDesignTemplate;
-
     [ObservableProperty]
     private bool _isDesignTemplateParametersVisible;
-
-    [ObservableProperty]
-    private bool _showPracticalPartsOnly;
 
     [ObservableProperty]
     private AcademyArticle? _selectedAcademyArticle;
 
     [ObservableProperty]
-    private bool _isAcademyOnlineBusy;
-
-    [ObservableProperty]
-    private bool _isAcademyCatalogOpen;
-
-    [ObservableProperty]
-    private bool _isAcademyArticleOpen;
-
-    [ObservableProperty]
     private AcademyArticle? _featuredAcademyArticle;
-
-    [ObservableProperty]
-    private DesktopThemeOption? _selectedThemeOption;
-
-    [ObservableProperty]
-    private DesktopUiScaleOption? _selectedUiScaleOption;
-
-    [ObservableProperty]
-    private DesktopAccountRegionOption? _selectedAccountRegionOption;
-
-    [ObservableProperty]
-    private DesktopStartupPageOption? _selectedStartupPageOption;
-
-    [ObservableProperty]
-    private SlicerRuntimeDescriptor? _selectedOrcaRuntime;
-
-    [ObservableProperty]
-    private DesktopRenderingModePreference _renderingMode =
-        DesktopRenderingModePreference.Compatibility;
-
-    [ObservableProperty]
-    private bool _invertViewportHorizontalRotation;
-
-    [ObservableProperty]
-    private bool _invertViewportVerticalRotation;
 
     [ObservableProperty]
     private bool _invertViewportWheelZoom;
 
     [ObservableProperty]
-    private bool _isCloudDeviceCatalogSelected;
-
-    [ObservableProperty]
     private bool _isAddDeviceDialogOpen;
 
     [ObservableProperty]
-    private bool _isDeviceQueueCurrentDeviceOnly;
-
-    [ObservableProperty]
     private bool _hasShownSlicingFirstUseDemo;
-
-    [ObservableProperty]
-    private bool _isDesktopAccountBusy;
 
     /// <summary>
     /// Both dialogs start visible, so the first screen shows mode selection and login before
@@ -441,44 +340,15 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     [ObservableProperty]
     private LocalPrintJobRecord? _selectedQueueJob;
 
-    [ObservableProperty]
-    private LocalPrintJobRecord? _selectedHistoryJob;
-
-    [ObservableProperty]
-    private bool _isProfessionalMode;
-
-    [ObservableProperty]
-    private bool _isObjectSettingsScope;
-
-    [ObservableProperty]
-    private bool _isModifierSettingsScope;
-
-    [ObservableProperty]
-    private bool _isPreviewMode;
-
     /// <summary>
     /// The window title and localized model name are derived from the project path, so they are
     /// re-notified when it changes.
     /// </summary>
+    [NotifyPropertyChangedFor(nameof(SliceWorkspaceTitle))]
+    [NotifyPropertyChangedFor(nameof(LocalizedModelName))]
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(SliceWorkspaceTitle), nameof(LocalizedModelName))]
     private string? _workspaceProjectPath;
-
-    /// <summary>
-    /// Every summary, build-volume and overlap message listed here is computed from the snapshot. A
-    /// new derived property that reads the snapshot must be added to this list, or the view will
-    /// show stale text.
-    /// </summary>
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(
-        nameof(SliceWorkspaceTitle),
-        nameof(LocalizedModelName),
-        nameof(WorkspaceDisplaySummary),
-        nameof(WorkspaceDisplaySelection),
-        nameof(WorkspaceDisplayBuildVolume),
-        nameof(WorkspaceBuildVolumeViolationMessage),
-        nameof(WorkspaceObjectOverlapMessage))]
-    private ModelWorkspaceSnapshot? _workspaceSnapshot;
 
     [ObservableProperty]
     private ModelWorkspaceObject? _selectedWorkspaceObject;
@@ -491,15 +361,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
 
     [ObservableProperty]
     private double _heightRangeStartMm;
-
-    [ObservableProperty]
-    private WorkspaceGizmoMode _workspaceGizmoMode;
-
-    [ObservableProperty]
-    private WorkspaceMeasurement? _workspaceMeasurement;
-
-    [ObservableProperty]
-    private WorkspaceCutPlanePreview? _workspaceCutPlanePreview;
 
     [ObservableProperty]
     private bool _isCutPlaneEditorOpen;
@@ -517,16 +378,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     private double _cutGrooveRotation;
 
     [ObservableProperty]
-    private WorkspaceCutConnector? _selectedWorkspaceCutConnector;
-
-    [ObservableProperty]
-    private double _cutConnectorPlaneU;
-
-    [ObservableProperty]
     private double _cutConnectorPlaneV;
-
-    [ObservableProperty]
-    private double _cutConnectorSizeTolerance;
 
     [ObservableProperty]
     private double _cutConnectorRotation;
@@ -541,28 +393,13 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     private double _workspaceArrayCenterY;
 
     [ObservableProperty]
-    private double _workspaceArrayCenterZ;
-
-    [ObservableProperty]
-    private WorkspaceFaceSelectionMode _faceSelectionMode;
-
-    [ObservableProperty]
-    private bool _materialPaintVerticalFacesOnly;
-
-    [ObservableProperty]
     private bool _materialPaintHorizontalFacesOnly;
-
-    [ObservableProperty]
-    private double _materialPaintSectionViewPercent;
 
     [ObservableProperty]
     private double _seamAnchorX;
 
     [ObservableProperty]
     private double _seamAnchorY;
-
-    [ObservableProperty]
-    private double _modelPositionX;
 
     [ObservableProperty]
     private double _modelPositionY;
@@ -580,15 +417,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     private double _modelRotationZ;
 
     [ObservableProperty]
-    private double _modelSizeX;
-
-    [ObservableProperty]
-    private double _modelSizeY;
-
-    [ObservableProperty]
-    private double _modelSizeZ;
-
-    [ObservableProperty]
     private bool _isWorkspaceAdvancedInspectorOpen;
 
     /// <summary>
@@ -603,9 +431,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     /// switched back.
     /// </summary>
     private string? _brimTypeBeforeSimplifiedOff;
-
-    [ObservableProperty]
-    private bool _isSliceStatusNotificationVisible;
 
     [ObservableProperty]
     private bool _isSliceStatusNotificationMinimized;
@@ -632,11 +457,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     private string _lastWorkspaceReportedStage = string.Empty;
     private bool _workspaceLoadPresenting;
 
-    [ObservableProperty] private double _progressPercent;
-
-    [ObservableProperty]
-    private bool _isBusy;
-
     [ObservableProperty]
     private bool _isLanDiscoveryBusy;
 
@@ -659,9 +479,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     private bool _isManagedPrinterMutationBusy;
 
     [ObservableProperty]
-    private bool _isManagedPrinterRemoveConfirmationPending;
-
-    [ObservableProperty]
     private SerialPortCandidate? _selectedSerialPort;
 
     [ObservableProperty]
@@ -678,9 +495,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
 
     [ObservableProperty]
     private bool _isWpcpLocalAccessBusy;
-
-    [ObservableProperty]
-    private string? _deviceRuntimeFileName;
 
     [ObservableProperty]
     private double _deviceRuntimeProgressPercent;
@@ -713,16 +527,10 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     private double _deviceFileDeleteProgressPercent;
 
     [ObservableProperty]
-    private bool _deviceFileDeleteConfirmationHasError;
-
-    [ObservableProperty]
     private bool _isDeviceFileDeleteConfirmationReady;
 
     [ObservableProperty]
     private bool _isDeviceFileFeedbackVisible;
-
-    [ObservableProperty]
-    private PpNoticeKind _deviceFileFeedbackKind = PpNoticeKind.Success;
 
     [ObservableProperty]
     private bool _isDeviceManagementBusy;
@@ -737,9 +545,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     private bool _deviceRunoutDetectionDraft;
 
     [ObservableProperty]
-    private double _deviceZOffsetDraft;
-
-    [ObservableProperty]
     private PrinterDeviceLogEntry? _selectedDeviceLog;
 
     private PrinterDeviceSettingsSnapshot? _lastDeviceSettingsSnapshot;
@@ -749,9 +554,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     /// should be requested.
     /// </summary>
     private bool _hasMoreDeviceFiles;
-
-    [ObservableProperty]
-    private bool _isStopPrinterConfirmationPending;
 
     [ObservableProperty]
     private bool _isStopPrinterConfirmationOpen;
@@ -802,24 +604,8 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     [ObservableProperty]
     private double _previewClipOffset = 1000;
 
-    /// <summary>
-    /// Layer and move indices are doubles, which lets them bind directly to slider values. Round
-    /// them before using them as list indices.
-    /// </summary>
-    [ObservableProperty]
-    private double _selectedLayerIndex;
-
-    [ObservableProperty]
-    private double _minimumPreviewLayerIndex;
-
-    [ObservableProperty]
-    private double _selectedPreviewMoveIndex;
-
     [ObservableProperty]
     private bool _isPreviewPlaybackRunning;
-
-    [ObservableProperty]
-    private GCodePreviewColorMode _previewColorMode = GCodePreviewColorMode.FeatureType;
 
     [ObservableProperty]
     private int _previewColorModeIndex;
@@ -838,19 +624,10 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     private bool _isSendTechnicalDetailsVisible;
 
     [ObservableProperty]
-    private bool _isSendPreflightDetailsVisible;
-
-    [ObservableProperty]
-    private bool _isSendPreflightPassed;
-
-    [ObservableProperty]
     private bool _hasSendBlockingChecks;
 
     [ObservableProperty]
     private bool _hasSendWarningChecks;
-
-    [ObservableProperty]
-    private PrintSubmissionMode _selectedPrintSubmissionMode;
 
     [ObservableProperty]
     private bool _isSaveToQueueSelected;
@@ -1053,14 +830,8 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     [ObservableProperty]
     private bool _isGCodeExporting;
 
-    [ObservableProperty]
-    private double _gCodeExportProgressPercent;
-
     private bool _restoringHeightColorChange;
     private bool _heightColorChangeEditedSinceSlice;
-
-    [ObservableProperty]
-    private bool _isHeightColorChangeEnabled;
 
     [ObservableProperty]
     private bool _isNavigationCollapsed;
@@ -1086,16 +857,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     private int _liveCameraRenderPending;
 
     [ObservableProperty]
-    private Bitmap? _deviceLiveCameraFrame;
-
-    [ObservableProperty]
     private bool _isDeviceLiveCameraOpen;
-
-    [ObservableProperty]
-    private bool _isDeviceLiveCameraShowingVideo;
-
-    [ObservableProperty]
-    private PpNoticeKind _deviceLiveCameraStatusKind;
 
     private int? _languageGalleryCategoryId;
     private string? _loadedAcademyLanguage;
@@ -1117,19 +879,10 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     private bool _isMeshOptimizationRunning;
 
     [ObservableProperty]
-    private double _meshOptimizationProgress;
-
-    [ObservableProperty]
     private bool _hasMeshOptimizationError;
 
     [ObservableProperty]
-    private bool _isMeshGuidanceDismissed;
-
-    [ObservableProperty]
     private bool _isMeshDiagnosisRunning;
-
-    [ObservableProperty]
-    private bool _isMeshDiagnosisCancelling;
 
     [ObservableProperty]
     private double _meshDiagnosisProgress;
@@ -1139,12 +892,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
 
     [ObservableProperty]
     private bool _hasMeshDiagnosisIssues;
-
-    [ObservableProperty]
-    private bool _hasMeshDiagnosisError;
-
-    [ObservableProperty]
-    private bool _isMeshRepairConfirmationOpen;
 
     [ObservableProperty]
     private bool _isMeshRepairRunning;
@@ -1180,9 +927,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     [ObservableProperty]
     private bool _isPrinterParameterBusy;
 
-    [ObservableProperty]
-    private PpNoticeKind _printerParameterStatusKind;
-
     /// <summary>
     /// Delay, in milliseconds, before a print-preparation check runs. Rapid successive edits within
     /// 300 ms collapse into one check.
@@ -1206,10 +950,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     /// </summary>
     private int _profileModelGeneration;
     private int _profileAccountGeneration;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(IsProfileModelDetailMode))]
-    private DesktopGalleryCardViewModel? _selectedProfileModel;
 
     private QuickPrintGeometryAnalysis? _quickPrintGeometry;
     private bool _quickPrintGeometryFailed;
@@ -1243,9 +983,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
 
     [ObservableProperty]
     private bool _isSlicingOperationRunning;
-
-    [ObservableProperty]
-    private bool _isSlicingOperationCancelling;
     private bool _isExplicitStatusFailure;
     private DesktopDisplayMessage _timelapseDownloadMessage = DesktopDisplayMessage.Empty;
     private DesktopDisplayMessage _timelapseDeleteConfirmationMessage = DesktopDisplayMessage.Empty;
@@ -1265,13 +1002,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     private bool _isTimelapseDownloading;
 
     [ObservableProperty]
-    private double _timelapseDownloadPercent;
-
-    [ObservableProperty]
     private PpNoticeKind _timelapseStatusKind = PpNoticeKind.Info;
-
-    [ObservableProperty]
-    private bool _isTimelapseDeleteConfirmationOpen;
 
     [ObservableProperty]
     private bool _isTimelapseDeleteBusy;

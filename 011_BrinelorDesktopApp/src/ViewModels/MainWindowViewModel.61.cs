@@ -39,65 +39,12 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     [ObservableProperty]
     private double _modelPositionX;
 
-    [ObservableProperty]
-    private double _modelPositionY;
-
-    [ObservableProperty]
-    private double _modelPositionZ;
-
-    [ObservableProperty]
-    private double _modelRotationX;
-
-    [ObservableProperty]
-    private double _modelRotationY;
-
-    [ObservableProperty]
-    private double _modelRotationZ;
-
     /// <summary>
     /// Scale is held as a percentage, so 100 is the unscaled model; 50 halves that axis, and 200
     /// doubles it.
     /// </summary>
     [ObservableProperty]
     private double _modelScaleXPercent = 100;
-
-    [ObservableProperty]
-    private double _modelScaleYPercent = 100;
-
-    [ObservableProperty]
-    private double _modelScaleZPercent = 100;
-
-    /// <summary>
-    /// Size is stored per axis alongside scale, so a model 20 wide at 150 percent would show 30
-    /// here.
-    /// </summary>
-    [ObservableProperty]
-    private double _modelSizeX;
-
-    [ObservableProperty]
-    private double _modelSizeY;
-
-    [ObservableProperty]
-    private double _modelSizeZ;
-
-    /// <summary>
-    /// When true, the three scale percentages are meant to move together and keep the model's
-    /// proportions.
-    /// </summary>
-    [ObservableProperty]
-    private bool _isModelScaleRatioLocked;
-
-    [ObservableProperty]
-    private bool _isWorkspaceAdvancedInspectorOpen;
-
-    [ObservableProperty]
-    private string _engineStatus = "C# Avalonia shell ready. Workspace, lanes, task cards, import/export, and the C# slice bridge are live.";
-
-    [ObservableProperty]
-    private bool _isSliceStatusNotificationVisible;
-
-    [ObservableProperty]
-    private bool _isSliceStatusNotificationMinimized;
 
     /// <summary>
     /// The preview figures read "--" until a slice has produced real values.
@@ -120,40 +67,10 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     [ObservableProperty]
     private bool _isBusy = true;
 
-    [ObservableProperty]
-    private bool _isLanDiscoveryBusy;
-
-    [ObservableProperty]
-    private bool _isGalleryBusy;
-
-    [ObservableProperty]
-    private DiscoveredPrinter? _selectedDiscoveredPrinter;
-
-    [ObservableProperty]
-    private ManagedPrinterDevice? _selectedManagedPrinter;
-
-    [ObservableProperty]
-    private PrinterDeviceCandidate? _selectedLocalDeviceCandidate;
-
-    [ObservableProperty]
-    private int _managedConnectionPreferenceIndex;
-
-    [ObservableProperty]
-    private string _managedPrinterNameDraft = string.Empty;
-
-    [ObservableProperty]
-    private bool _isManagedPrinterMutationBusy;
-
     /// <summary>
     /// Removing a managed printer takes a second step; this flag is true while that confirmation is
     /// pending.
     /// </summary>
     [ObservableProperty]
     private bool _isManagedPrinterRemoveConfirmationPending;
-
-    [ObservableProperty]
-    private string _managedPrinterMutationStatus = "Select one printer and choose an action.";
-
-    [ObservableProperty]
-    private SerialPortCandidate? _selectedSerialPort;
 }

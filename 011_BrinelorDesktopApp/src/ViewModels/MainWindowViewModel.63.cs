@@ -15,38 +15,11 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     [ObservableProperty]
     private bool _deviceFileDeleteConfirmationHasError;
 
-    [ObservableProperty]
-    private bool _isDeviceFileDeleteConfirmationReady;
-
-    [ObservableProperty]
-    private string _deviceFileDeleteConfirmationErrorText = string.Empty;
-
-    [ObservableProperty]
-    private bool _isDeviceFileFeedbackVisible;
-
     /// <summary>
     /// Feedback starts as Info, so a notice shown before any kind is set uses the neutral style.
     /// </summary>
     [ObservableProperty]
     private PpNoticeKind _deviceFileFeedbackKind = PpNoticeKind.Info;
-
-    [ObservableProperty]
-    private string _deviceFileFeedbackText = string.Empty;
-
-    [ObservableProperty]
-    private string _deviceFileStatusText = string.Empty;
-
-    [ObservableProperty]
-    private bool _isDeviceManagementBusy;
-
-    [ObservableProperty]
-    private bool _deviceWorkLightDraft;
-
-    [ObservableProperty]
-    private bool _deviceQuietPrintingDraft;
-
-    [ObservableProperty]
-    private bool _deviceRunoutDetectionDraft;
 
     /// <summary>
     /// The Z offset draft starts at 0 until a value is assigned.
@@ -54,63 +27,12 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     [ObservableProperty]
     private double _deviceZOffsetDraft;
 
-    [ObservableProperty]
-    private string _deviceEndstopSummary = string.Empty;
-
-    [ObservableProperty]
-    private string _deviceFirmwareUpdateStatusText = string.Empty;
-
-    [ObservableProperty]
-    private string _deviceCameraStreamText = string.Empty;
-
-    [ObservableProperty]
-    private string _deviceManagementStatusText = string.Empty;
-
-    [ObservableProperty]
-    private PrinterDeviceLogEntry? _selectedDeviceLog;
-
     /// <summary>
     /// The pending and open states of the stop-print confirmation are separate flags, so each can
     /// change without the other.
     /// </summary>
     [ObservableProperty]
     private bool _isStopPrinterConfirmationPending;
-
-    [ObservableProperty]
-    private bool _isStopPrinterConfirmationOpen;
-
-    [ObservableProperty]
-    private bool _isArtifactReady;
-
-    [ObservableProperty]
-    private bool _isArtifactStale;
-
-    [ObservableProperty]
-    private bool _isPreviewReviewed;
-
-    [ObservableProperty]
-    private string _plateBatchSliceStatus = string.Empty;
-
-    [ObservableProperty]
-    private bool _isBatchSlicing;
-
-    [ObservableProperty]
-    private PlateBatchSliceItem? _selectedPlateBatchSliceResult;
-
-    [ObservableProperty]
-    private GCodePreviewDocument? _previewDocument;
-
-    [ObservableProperty]
-    private GCodePreviewLayer? _currentPreviewLayer;
-
-    [ObservableProperty]
-    private bool _showTravel;
-
-    [ObservableProperty]
-    private bool _showRetractions;
-
-    [ObservableProperty]
-    private bool _showSeams;
 
     /// <summary>
     /// Extrusion geometry is the one preview overlay that starts visible. Travel, retractions and

@@ -51,12 +51,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     [ObservableProperty]
     private bool _isMeshRepairConfirmationOpen;
 
-    [ObservableProperty]
-    private bool _isMeshRepairRunning;
-
-    [ObservableProperty]
-    private bool _hasMeshRepairError;
-
     /// <summary>
     /// Unlike the diagnosis error text, this template is formatted with no arguments, so adding a
     /// placeholder to it would also need an argument here.
@@ -70,12 +64,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     private string _meshRepairStage = LocalizedStringCatalog.Default.Get(
         DesktopStringIds.App.ViewModels.MainWindowViewModel.MeshRepairStageDefault
     );
-
-    [ObservableProperty]
-    private bool _isPrinterConnecting;
-
-    [ObservableProperty]
-    private bool _isPrinterParameterBusy;
 
     [ObservableProperty]
     private string _printerParameterStatusText = LocalizedStringCatalog.Default.Get(
@@ -104,15 +92,9 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     );
 
     [ObservableProperty]
-    private bool _isClosePreparationRunning;
-
-    [ObservableProperty]
     private string _closePreparationStage = LocalizedStringCatalog.Default.Get(
         DesktopStringIds.App.ViewModels.MainWindowViewModel.ClosePreparationStageDefault
     );
-
-    [ObservableProperty]
-    private bool _isSlicingOperationRunning;
 
     /// <summary>
     /// Separate from the running flag, so the view can show a cancel request while the operation is
@@ -146,12 +128,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         DesktopStringIds.App.ViewModels.MainWindowViewModel.SlicingOperationElapsedTextDefault
     );
 
-    [ObservableProperty]
-    private bool _isTimelapseBusy;
-
-    [ObservableProperty]
-    private bool _isTimelapseDownloading;
-
     /// <summary>
     /// Starts at 0 and stays at that value until a download reports progress.
     /// </summary>
@@ -168,18 +144,12 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         DesktopStringIds.App.ViewModels.MainWindowViewModel.TimelapseStatusTextDefault
     );
 
-    [ObservableProperty]
-    private PpNoticeKind _timelapseStatusKind = PpNoticeKind.Info;
-
     /// <summary>
     /// Separate from IsTimelapseDeleteBusy: this flag covers the open confirmation prompt, the busy
     /// flag covers the deletion itself.
     /// </summary>
     [ObservableProperty]
     private bool _isTimelapseDeleteConfirmationOpen;
-
-    [ObservableProperty]
-    private bool _isTimelapseDeleteBusy;
 
     [ObservableProperty]
     private string _timelapseDeleteConfirmationText = LocalizedStringCatalog.Default.Get(

@@ -30,9 +30,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDisposable
 {
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(IsSliceStatusNotificationActuallyVisible))]
-    public partial bool IsPrinterCalibrationBusy { get; set; }
 
     /// <summary>
     /// The property notification only covers the notification visibility; the remaining
@@ -42,12 +39,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     {
         NotifyPrinterCalibrationState();
     }
-
-    [ObservableProperty]
-    public partial PrinterProfileOption? SelectedPrinter { get; set; }
-
-    [ObservableProperty]
-    public partial SlicerPresetOption? SelectedMaterial { get; set; }
 
     /// <summary>
     /// Runs before the new printer is stored, so the outgoing printer's parameter state is queued
@@ -172,22 +163,9 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         SchedulePrintPreparationCheck();
     }
 
-    [ObservableProperty]
-    public partial Tina2cWifiNetwork? SelectedTina2cWifiNetwork { get; set; }
-
-    partial void OnSelectedTina2cWifiNetworkChanged(Tina2cWifiNetwork? value)
-    {
-        if (value is null || string.IsNullOrWhiteSpace(value.Ssid) || string.IsNullOrWhiteSpace(Tina2cWifiPassword))
-        {
-            return;
-        }
-    }
-
-    [ObservableProperty]
-    public partial string Tina2cWifiSsid { get; set; } = "";
-
     partial void OnTina2cWifiSsidChanged(string value)
     {
+        NotifyTina2cProvisioningState();
         // Blank or whitespace input keeps the current network selection.
         if (string.IsNullOrWhiteSpace(value))
         {
@@ -202,87 +180,4 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             SelectedTina2cWifiNetwork = matchedNetwork;
         }
     }
-
-    [ObservableProperty]
-    public partial string Tina2cWifiPassword { get; set; } = "";
-
-    [ObservableProperty]
-    public partial bool IsTina2cProvisioningBusy { get; set; }
-
-    [ObservableProperty]
-    public partial bool IsTina2cProvisioningSucceeded { get; set; }
-
-    [ObservableProperty]
-    public partial string Tina2cCloudSerial { get; set; } = "";
-
-    [ObservableProperty]
-    public partial string Tina2cProvisioningStatus { get; set; } = "";
-
-    [ObservableProperty]
-    public partial bool IsDesktopUpdateBusy { get; set; }
-
-    [ObservableProperty]
-    public partial bool HasDesktopUpdateAvailable { get; set; }
-
-    [ObservableProperty]
-    public partial bool IsUsbPrintActive { get; set; }
-
-    [ObservableProperty]
-    public partial bool HasUsbPrintJob { get; set; }
-
-    [ObservableProperty]
-    public partial bool IsUsbPrintDetailsOpen { get; set; }
-
-    [ObservableProperty]
-    public partial bool IsUsbStopConfirmationOpen { get; set; }
-
-    [ObservableProperty]
-    public partial bool IsUsbCloseBlocked { get; set; }
-
-    [ObservableProperty]
-    public partial string UsbPrintFileName { get; set; } = string.Empty;
-
-    /// <summary>
-    /// UsbPrintTitle is derived from the file name, so it has to be raised on every change.
-    /// </summary>
-    partial void OnUsbPrintFileNameChanged(string value) => OnPropertyChanged(nameof(UsbPrintTitle));
-
-    [ObservableProperty]
-    public partial string UsbPrintDeviceName { get; set; } = string.Empty;
-
-    [ObservableProperty]
-    public partial double UsbPrintPercent { get; set; }
-
-    /// <summary>
-    /// UsbPrintProgress is derived from the percent, so it has to be raised on every change.
-    /// </summary>
-    partial void OnUsbPrintPercentChanged(double value) => OnPropertyChanged(nameof(UsbPrintProgress));
-
-    [ObservableProperty]
-    public partial string UsbPrintElapsed { get; set; } = "00:00";
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(IsSliceStatusNotificationActuallyVisible))]
-    public partial bool IsWorkspaceLoading { get; set; }
-
-    [ObservableProperty]
-    public partial string WorkspaceLoadingTitle { get; set; } = string.Empty;
-
-    [ObservableProperty]
-    public partial string WorkspaceLoadingStage { get; set; } = string.Empty;
-
-    [ObservableProperty]
-    public partial double WorkspaceLoadingProgress { get; set; }
-
-    /// <summary>
-    /// Starts indeterminate until a real progress value is known.
-    /// </summary>
-    [ObservableProperty]
-    public partial bool IsWorkspaceLoadingIndeterminate { get; set; } = true;
-
-    [ObservableProperty]
-    public partial bool IsWorkspaceLoadingCancelling { get; set; }
-
-    [ObservableProperty]
-    public partial string WorkspaceLoadingElapsedText { get; set; } = string.Empty;
 }

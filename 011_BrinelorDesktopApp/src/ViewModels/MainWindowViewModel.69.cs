@@ -199,9 +199,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     [NotifyPropertyChangedFor(nameof(CurrentMaterialTempDescription))]
     private MaterialDefinition? _selectedMaterial;
 
-    [ObservableProperty]
-    private string _librarySearch = string.Empty;
-
     partial void OnLibrarySearchChanged(string value) => ApplyLibraryFilter();
 
     [ObservableProperty]
@@ -251,6 +248,8 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         OnPropertyChanged(nameof(IsProfileCollectionTab));
     }
 
+    [NotifyPropertyChangedFor(nameof(SelectedDesignTemplateDisplayName))]
+    [NotifyPropertyChangedFor(nameof(SelectedDesignTemplateDisplayDescription))]
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(SelectedDesignTemplateName))]
     [NotifyPropertyChangedFor(nameof(SelectedDesignTemplateCategory))]
@@ -336,9 +335,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     [NotifyCanExecuteChangedFor(nameof(ReplaceDesignTemplateCommand))]
     private bool _isDesignBusy;
 
-    [ObservableProperty]
-    private bool _isDesignTemplateParametersVisible;
-
     partial void OnIsDesignTemplateParametersVisibleChanged(bool value)
     {
         // Outside a template re-edit, visibility changes have no side effects.
@@ -367,9 +363,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     [NotifyPropertyChangedFor(nameof(DesignResultMessage))]
     private string _designResultDetail = DesktopDisplayMessage.Resource("Design.Empty.ResultDetail", System.Array.Empty<object>());
 
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(ConnectionPageStatus))]
-    private string _designStatus = DesktopDisplayMessage.Resource("Design.Runtime.LoadingTemplates", System.Array.Empty<object>());
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(IsDesignTemplateRecommendationEmpty))]
@@ -415,9 +408,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     private bool _isAcademyCatalogOpen;
 
     partial void OnIsAcademyCatalogOpenChanged(bool value) => OnPropertyChanged(nameof(IsAcademyOverviewVisible));
-
-    [ObservableProperty]
-    private string _academySearch = string.Empty;
 
     partial void OnAcademySearchChanged(string value) => RebuildAcademySections();
 
@@ -508,14 +498,8 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             clearPreview: true);
     }
 
-    [ObservableProperty]
-    private bool _autoSaveSlicingProjects;
-
     partial void OnAutoSaveSlicingProjectsChanged(bool value)
         => QueueImmediateApplicationSettingsPersistence();
-
-    [ObservableProperty]
-    private bool _autoOpenRecentSlicingProject;
 
     partial void OnAutoOpenRecentSlicingProjectChanged(bool value)
         => QueueImmediateApplicationSettingsPersistence();
@@ -587,9 +571,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         }
     }
 
-    [ObservableProperty]
-    private bool _printQueueEnabled;
-
     partial void OnPrintQueueEnabledChanged(bool value)
     {
         // Turning the queue off falls back to send-now only if save-to-queue was selected. The
@@ -642,9 +623,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
 
     partial void OnInvertViewportVerticalRotationChanged(bool value)
         => ApplyViewportInputPreferencesAndPersist();
-
-    [ObservableProperty]
-    private bool _invertViewportWheelZoom;
 
     partial void OnInvertViewportWheelZoomChanged(bool value)
         => ApplyViewportInputPreferencesAndPersist();
@@ -889,6 +867,21 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     }
 
     /// <summary>当前工作区变化后更新依赖于活动盘/选中对象的按钮状态。</summary>
+    [NotifyPropertyChangedFor(nameof(SliceWorkspaceTitle))]
+    [NotifyPropertyChangedFor(nameof(LocalizedModelName))]
+    [NotifyPropertyChangedFor(nameof(WorkspaceDisplaySummary))]
+    [NotifyPropertyChangedFor(nameof(WorkspaceDisplaySelection))]
+    [NotifyPropertyChangedFor(nameof(WorkspaceDisplayBuildVolume))]
+    [NotifyPropertyChangedFor(nameof(WorkspaceBuildVolumeViolationMessage))]
+    [NotifyPropertyChangedFor(nameof(WorkspaceObjectOverlapMessage))]
+    [NotifyPropertyChangedFor(
+        nameof(SliceWorkspaceTitle),
+        nameof(LocalizedModelName),
+        nameof(WorkspaceDisplaySummary),
+        nameof(WorkspaceDisplaySelection),
+        nameof(WorkspaceDisplayBuildVolume),
+        nameof(WorkspaceBuildVolumeViolationMessage),
+        nameof(WorkspaceObjectOverlapMessage))]
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(HasWorkspaceProject))]
     [NotifyPropertyChangedFor(nameof(HasMultipleWorkspaceSelection))]

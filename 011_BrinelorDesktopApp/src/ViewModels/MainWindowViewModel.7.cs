@@ -403,47 +403,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             cancellationToken);
 
     [RelayCommand]
-    private Task ConfirmPrinterCalibrationInspectionAsync(CancellationToken cancellationToken)
-        => RunPrinterCalibrationActionAsync(
-            token => _printerManager.ConfirmCalibrationInspectionAsync(token),
-            DesktopDisplayMessage.Resource("Device.Calibration.Runtime.ConfirmingPosition"),
-            cancellationToken);
-
-    [RelayCommand]
-    private Task OpenPrinterCalibrationAdjustmentAsync(CancellationToken cancellationToken)
-        => RunPrinterCalibrationActionAsync(
-            token => _printerManager.OpenCalibrationAdjustmentAsync(token),
-            DesktopDisplayMessage.Resource("Device.Calibration.Runtime.ReadingOffset"),
-            cancellationToken);
-
-    [RelayCommand]
-    private Task MovePrinterCalibrationAsync(string? delta, CancellationToken cancellationToken)
-    {
-        // The step is parsed with the invariant culture, so "0.1" and "-0.05" parse the same in
-        // every locale. Text that fails to parse is reported and nothing is sent.
-        if (!decimal.TryParse(
-            delta,
-            System.Globalization.NumberStyles.Float,
-            System.Globalization.CultureInfo.InvariantCulture,
-            out var parsed))
-        {
-            SetPrinterCalibrationStatus(DesktopDisplayMessage.Resource("Device.Calibration.Runtime.InvalidStep"));
-            return Task.CompletedTask;
-        }
-        return RunPrinterCalibrationActionAsync(
-            token => _printerManager.MoveCalibrationAsync(parsed, token),
-            DesktopDisplayMessage.Resource("Device.Calibration.Runtime.Moving", parsed),
-            cancellationToken);
-    }
-
-    [RelayCommand]
-    private Task SavePrinterCalibrationAsync(CancellationToken cancellationToken)
-        => RunPrinterCalibrationActionAsync(
-            token => _printerManager.ConfirmCalibrationAsync(token),
-            DesktopDisplayMessage.Resource("Device.Calibration.Runtime.Saving"),
-            cancellationToken);
-
-    [RelayCommand]
     private async Task ExitPrinterCalibrationAsync(CancellationToken cancellationToken)
     {
         // With no active session there is nothing to exit, so no status is changed.

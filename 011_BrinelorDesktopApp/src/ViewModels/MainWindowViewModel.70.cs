@@ -27,59 +27,9 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDisposable
 {
-    [ObservableProperty]
-    private ModelWorkspaceObject? _selectedWorkspaceObject;
-
-    [ObservableProperty]
-    private WorkspacePlateSummary? _selectedWorkspacePlate;
-
-    [ObservableProperty]
-    private WorkspaceModifierSnapshot? _selectedWorkspaceModifier;
-
-    [ObservableProperty]
-    private WorkspaceGizmoMode _workspaceGizmoMode = WorkspaceGizmoMode.Select;
 
     [ObservableProperty]
     private WorkspaceTransformAxis _workspaceTransformAxis = WorkspaceTransformAxis.All;
-
-    [ObservableProperty]
-    private WorkspaceMeasurement? _workspaceMeasurement;
-
-    [ObservableProperty]
-    private WorkspaceCutPlanePreview? _workspaceCutPlanePreview;
-
-    [ObservableProperty]
-    private bool _isCutPlaneEditorOpen;
-
-    [ObservableProperty]
-    private double _cutPlaneRotationX;
-
-    [ObservableProperty]
-    private double _cutPlaneRotationY;
-
-    [ObservableProperty]
-    private double _cutPlaneOffset;
-
-    [ObservableProperty]
-    private bool _cutPlaneKeepNegativeSide = true;
-
-    [ObservableProperty]
-    private bool _cutPlaneKeepPositiveSide = true;
-
-    [ObservableProperty]
-    private WorkspaceCutConnectorChoice<WorkspaceCutMode> _selectedCutModeChoice;
-
-    [ObservableProperty]
-    private double _cutGrooveWidth = 6;
-
-    [ObservableProperty]
-    private double _cutGrooveDepth = 5;
-
-    [ObservableProperty]
-    private double _cutGrooveFlapAngle = 30;
-
-    [ObservableProperty]
-    private double _cutGrooveRotation;
 
     [ObservableProperty]
     private double _cutGrooveWidthTolerance = 0.25;
@@ -88,31 +38,10 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     private double _cutGrooveDepthTolerance = 0.25;
 
     [ObservableProperty]
-    private int _cutGrooveCount = 1;
-
-    [ObservableProperty]
-    private double _cutGrooveGap = 8;
-
-    [ObservableProperty]
-    private WorkspaceCutConnector? _selectedWorkspaceCutConnector;
-
-    [ObservableProperty]
-    private WorkspaceCutConnectorChoice<WorkspaceCutConnectorType> _selectedCutConnectorTypeChoice;
-
-    [ObservableProperty]
-    private WorkspaceCutConnectorChoice<WorkspaceCutConnectorStyle> _selectedCutConnectorStyleChoice;
-
-    [ObservableProperty]
-    private WorkspaceCutConnectorChoice<WorkspaceCutConnectorShape> _selectedCutConnectorShapeChoice;
-
-    [ObservableProperty]
     private double _cutConnectorXOffset;
 
     [ObservableProperty]
     private double _cutConnectorYOffset;
-
-    [ObservableProperty]
-    private double _cutConnectorRotation;
 
     [ObservableProperty]
     private double _cutConnectorSnapCenterOffset;
@@ -139,25 +68,13 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     private bool _cutConnectorConfigured;
 
     [ObservableProperty]
-    private WorkspaceArrayChoice<WorkspaceArrayKind> _selectedWorkspaceArrayKindChoice;
-
-    [ObservableProperty]
-    private WorkspaceArrayChoice<TransformAxis> _selectedWorkspaceArrayAxisChoice;
-
-    [ObservableProperty]
     private double _workspaceArrayDistance = 20;
-
-    [ObservableProperty]
-    private int _workspaceArrayCount = 3;
 
     [ObservableProperty]
     private double _workspaceArrayAngleRange = 90;
 
     [ObservableProperty]
     private WorkspaceArrayChoice<Axis> _selectedWorkspaceArrayRotationAxisChoice;
-
-    [ObservableProperty]
-    private int _workspaceArrayCountX = 2;
 
     [ObservableProperty]
     private double _workspaceArrayDistanceX = 20;
@@ -172,9 +89,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     private double _workspaceArrayOffsetXZ;
 
     [ObservableProperty]
-    private int _workspaceArrayCountY = 2;
-
-    [ObservableProperty]
     private double _workspaceArrayDistanceY = 20;
 
     [ObservableProperty]
@@ -187,49 +101,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     private double _workspaceArrayOffsetYZ;
 
     [ObservableProperty]
-    private double _surfaceBrushRadius = 4;
-
-    [ObservableProperty]
-    private double _surfaceHeightRange = 2.4;
-
-    [ObservableProperty]
-    private WorkspaceFaceSelectionMode _faceSelectionMode = WorkspaceFaceSelectionMode.Triangle;
-
-    [ObservableProperty]
-    private double _faceFillAngleDegrees = 25;
-
-    [ObservableProperty]
-    private bool _materialPaintVerticalFacesOnly;
-
-    [ObservableProperty]
-    private bool _materialPaintHorizontalFacesOnly;
-
-    [ObservableProperty]
-    private double _materialPaintSectionViewPercent;
-
-    [ObservableProperty]
     private double _selectedObjectPlateBottomDistance;
-
-    [ObservableProperty]
-    private bool _repairFillPlanarHoles;
-
-    [ObservableProperty]
-    private double _repairMaximumHoleDiameter = 5;
-
-    [ObservableProperty]
-    private bool _repairOrientClosedComponents;
-
-    [ObservableProperty]
-    private string? _meshRepairAnalysisText;
-
-    [ObservableProperty]
-    private double _modelScaleXPercent = 100;
-
-    [ObservableProperty]
-    private double _modelScaleYPercent = 100;
-
-    [ObservableProperty]
-    private double _modelScaleZPercent = 100;
 
     [ObservableProperty]
     private double _originalModelHeightMillimeters;
@@ -247,16 +119,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     private bool _lockModelScale = true;
 
     [ObservableProperty]
-    private bool _isGlobalSettingsScope = true;
-
-    [ObservableProperty]
     private bool _isSliceStatusNotificationVisible = true;
-
-    [ObservableProperty]
-    private bool _isSliceStatusNotificationMinimized;
-
-    [ObservableProperty]
-    private double _progressPercent;
 
     /// <summary>
     /// Selecting an object in the viewport and setting this property both end up here. The guard
@@ -507,12 +370,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         OnPropertyChanged(nameof(CanEditCutConnectorShape));
     }
 
-    partial void OnIsWorkspaceArrayEditorOpenChanged(bool value)
-    {
-        OnPropertyChanged(nameof(IsWorkspaceSpecialEditorOverlayVisible));
-        NotifyWorkspaceArrayState();
-    }
-
     partial void OnSelectedWorkspaceArrayKindChoiceChanged(WorkspaceArrayChoice<WorkspaceArrayKind> value)
     {
         // A circular array always rotates about Z, so the axis choice is reset whenever Circular
@@ -613,17 +470,11 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         OnPropertyChanged(nameof(SurfacePaintInstruction));
     }
 
-    partial void OnRepairFillPlanarHolesChanged(bool value)
-        => NotifyMeshGuidanceStateChanged();
-
     partial void OnRepairMaximumHoleDiameterChanged(double value)
         => NotifyMeshGuidanceStateChanged();
 
     partial void OnRepairOrientClosedComponentsChanged(bool value)
         => NotifyMeshGuidanceStateChanged();
-
-    partial void OnMeshRepairAnalysisTextChanged(string? value)
-        => OnPropertyChanged(nameof(MeshGuidanceAutomationText));
 
     partial void OnModelScaleXPercentChanged(double value)
     {

@@ -18,8 +18,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDisposable
 {
-    [ObservableProperty]
-    private DiscoveredPrinter? _selectedDiscoveredPrinter;
 
     partial void OnSelectedDiscoveredPrinterChanged(DiscoveredPrinter? value)
     {
@@ -51,9 +49,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
 
         InvalidateLockedPrintTargetForSelection(value);
     }
-
-    [ObservableProperty]
-    private ManagedPrinterDevice? _selectedManagedPrinter;
 
     partial void OnSelectedManagedPrinterChanged(ManagedPrinterDevice? value)
     {
@@ -110,14 +105,8 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         OnPropertyChanged(nameof(CanProbeSelectedDevice));
     }
 
-    [ObservableProperty]
-    private PrinterDeviceCandidate? _selectedLocalDeviceCandidate;
-
     partial void OnSelectedLocalDeviceCandidateChanged(PrinterDeviceCandidate? value) =>
         OnPropertyChanged(nameof(CanAddSelectedLocalDevice));
-
-    [ObservableProperty]
-    private int _managedConnectionPreferenceIndex;
 
     partial void OnManagedConnectionPreferenceIndexChanged(int value)
     {
@@ -148,29 +137,17 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         OnPropertyChanged(nameof(CanProbeSelectedDevice));
     }
 
-    [ObservableProperty]
-    private string _managedPrinterNameDraft = string.Empty;
-
     partial void OnManagedPrinterNameDraftChanged(string value) =>
         OnPropertyChanged(nameof(CanRenameManagedPrinter));
 
-    [ObservableProperty]
-    private bool _isManagedPrinterMutationBusy;
-
     partial void OnIsManagedPrinterMutationBusyChanged(bool value) =>
         NotifyManagedPrinterMutationState();
-
-    [ObservableProperty]
-    private bool _isManagedPrinterRemoveConfirmationPending;
 
     partial void OnIsManagedPrinterRemoveConfirmationPendingChanged(bool value)
     {
         OnPropertyChanged(nameof(RemoveManagedPrinterButtonText));
         OnPropertyChanged(nameof(CanRemoveManagedPrinter));
     }
-
-    [ObservableProperty]
-    private BlePeripheralCandidate? _selectedBlePeripheral;
 
     partial void OnSelectedBlePeripheralChanged(BlePeripheralCandidate? value)
     {
@@ -185,9 +162,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             : "Tina2c.Status.SelectCandidate");
         NotifyTina2cProvisioningState();
     }
-
-    [ObservableProperty]
-    private PrintDispatchTarget? _lockedPrintTarget;
 
     partial void OnLockedPrintTargetChanged(PrintDispatchTarget? value)
     {
@@ -324,27 +298,15 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         NotifyManagedPrinterPresentation();
     }
 
-    [ObservableProperty]
-    private bool _isWpcpLocalAccessVisible;
-
     partial void OnIsWpcpLocalAccessVisibleChanged(bool value)
     {
         OnPropertyChanged(nameof(CanChangeWpcpLocalAccess));
         OnPropertyChanged(nameof(IsDeviceWpcpSettingsVisible));
     }
 
-    [ObservableProperty]
-    private bool _isWpcpPrivateMode;
-
     partial void OnIsWpcpPrivateModeChanged(bool value) => OnPropertyChanged(nameof(WpcpLocalAccessModeText));
 
-    [ObservableProperty]
-    private bool _isWpcpLocalAccessBusy;
-
     partial void OnIsWpcpLocalAccessBusyChanged(bool value) => OnPropertyChanged(nameof(CanChangeWpcpLocalAccess));
-
-    [ObservableProperty]
-    private string _deviceRuntimeStatusText = "等待锁定打印机读取运行信息。";
 
     partial void OnDeviceRuntimeStatusTextChanged(string value)
     {
@@ -361,17 +323,11 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         OnPropertyChanged(nameof(DeviceRuntimeFileText));
     }
 
-    [ObservableProperty]
-    private string _deviceHotendText = "-- / --";
-
     partial void OnDeviceHotendTextChanged(string value)
     {
         OnPropertyChanged(nameof(DeviceRuntimeTemperatureSummary));
         OnPropertyChanged(nameof(DeviceHotendCurrentText));
     }
-
-    [ObservableProperty]
-    private string _deviceBedText = "-- / --";
 
     partial void OnDeviceBedTextChanged(string value)
     {
@@ -379,14 +335,8 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         OnPropertyChanged(nameof(DeviceBedCurrentText));
     }
 
-    [ObservableProperty]
-    private string _deviceRemainingText = "-- 分钟";
-
     partial void OnDeviceRemainingTextChanged(string value) =>
         OnPropertyChanged(nameof(HomeCurrentTaskRemaining));
-
-    [ObservableProperty]
-    private bool _isDeviceRuntimeAvailable;
 
     partial void OnIsDeviceRuntimeAvailableChanged(bool value)
     {
@@ -397,9 +347,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         NotifyHomePrintPresentation();
     }
 
-    [ObservableProperty]
-    private bool _isPrinterConnectionConfirmed;
-
     partial void OnIsPrinterConnectionConfirmedChanged(bool value)
     {
         OnPropertyChanged(nameof(ShellDeviceStatusText));
@@ -409,18 +356,12 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         NotifyDeviceFileState();
     }
 
-    [ObservableProperty]
-    private bool _isAutomaticPrinterConnecting;
-
     partial void OnIsAutomaticPrinterConnectingChanged(bool value)
     {
         OnPropertyChanged(nameof(ShellDeviceStatusText));
         NotifyManagedPrinterPresentation();
         NotifyDeviceRuntimePresentation();
     }
-
-    [ObservableProperty]
-    private int _deviceHotendTargetCelsius = 220;
 
     partial void OnDeviceHotendTargetCelsiusChanged(int value)
     {
@@ -429,9 +370,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         OnPropertyChanged(nameof(IsDeviceHotend210PresetSelected));
         OnPropertyChanged(nameof(IsDeviceHotend220PresetSelected));
     }
-
-    [ObservableProperty]
-    private int _deviceBedTargetCelsius = 45;
 
     partial void OnDeviceBedTargetCelsiusChanged(int value)
     {
@@ -447,9 +385,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     partial void OnDeviceJogStepMillimetersChanged(double value) =>
         OnPropertyChanged(nameof(SelectedDeviceJogStepSegment));
 
-    [ObservableProperty]
-    private DeviceFileListItem? _selectedDeviceFile;
-
     partial void OnSelectedDeviceFileChanged(DeviceFileListItem? value)
     {
         // While a delete is in progress the confirmation stays open, so the busy dialog is not
@@ -459,77 +394,41 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         NotifyDeviceFileState();
     }
 
-    [ObservableProperty]
-    private bool _isDeviceFileOperationBusy;
-
     partial void OnIsDeviceFileOperationBusyChanged(bool value) =>
         NotifyDeviceFileState();
-
-    [ObservableProperty]
-    private bool _isDeviceFileDeleteConfirmationOpen;
 
     partial void OnIsDeviceFileDeleteConfirmationOpenChanged(bool value) =>
         NotifyDeviceFileState();
 
-    [ObservableProperty]
-    private bool _isDeviceFileDeleteDialogBusy;
-
     partial void OnIsDeviceFileDeleteDialogBusyChanged(bool value) =>
         NotifyDeviceFileState();
-
-    [ObservableProperty]
-    private bool _deviceFileDeleteConfirmationHasError;
 
     partial void OnDeviceFileDeleteConfirmationHasErrorChanged(bool value) =>
         NotifyDeviceFileState();
 
-    [ObservableProperty]
-    private bool _isDeviceFileDeleteConfirmationReady;
-
     partial void OnIsDeviceFileDeleteConfirmationReadyChanged(bool value) =>
         NotifyDeviceFileState();
-
-    [ObservableProperty]
-    private bool _isDeviceManagementBusy;
 
     partial void OnIsDeviceManagementBusyChanged(bool value) =>
         NotifyDeviceManagementState();
 
-    [ObservableProperty]
-    private bool _deviceWorkLightDraft;
-
     partial void OnDeviceWorkLightDraftChanged(bool value) =>
         OnPropertyChanged(nameof(CanApplyDeviceManagementSettings));
-
-    [ObservableProperty]
-    private bool _deviceQuietPrintingDraft;
 
     partial void OnDeviceQuietPrintingDraftChanged(bool value) =>
         OnPropertyChanged(nameof(CanApplyDeviceManagementSettings));
 
-    [ObservableProperty]
-    private bool _deviceRunoutDetectionDraft;
-
     partial void OnDeviceRunoutDetectionDraftChanged(bool value) =>
         OnPropertyChanged(nameof(CanApplyDeviceManagementSettings));
 
-    [ObservableProperty]
-    private double _deviceZOffsetDraft;
-
     partial void OnDeviceZOffsetDraftChanged(double value) =>
         OnPropertyChanged(nameof(CanApplyDeviceManagementSettings));
-
-    [ObservableProperty]
-    private bool _isStopPrinterConfirmationPending;
 
     partial void OnIsStopPrinterConfirmationPendingChanged(bool value)
     {
         OnPropertyChanged(nameof(StopPrinterButtonText));
         OnPropertyChanged(nameof(CanConfirmStopPrinter));
     }
-
-    [ObservableProperty]
-    private bool _isArtifactReady;
 
     partial void OnIsArtifactReadyChanged(bool value)
     {
@@ -540,9 +439,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             ShowSliceStatusNotification(true);
     }
 
-    [ObservableProperty]
-    private bool _isArtifactStale;
-
     partial void OnIsArtifactStaleChanged(bool value)
     {
         OnPropertyChanged(nameof(CanEditGCode));
@@ -551,9 +447,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         if (value)
             ShowSliceStatusNotification(true);
     }
-
-    [ObservableProperty]
-    private bool _isPreviewReviewed;
 
     partial void OnIsPreviewReviewedChanged(bool value)
     {
@@ -570,20 +463,8 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         NotifyQuickPrintPresentation();
     }
 
-    [ObservableProperty]
-    private PlateBatchSliceItem? _selectedPlateBatchSliceResult;
-
     partial void OnSelectedPlateBatchSliceResultChanged(PlateBatchSliceItem? value) =>
         OnPropertyChanged(nameof(CanOpenSelectedPlateBatchSliceResult));
-
-    [ObservableProperty]
-    private double _selectedLayerIndex;
-
-    [ObservableProperty]
-    private double _minimumPreviewLayerIndex;
-
-    [ObservableProperty]
-    private GCodePreviewDocument? _previewDocument;
 
     partial void OnPreviewDocumentChanged(GCodePreviewDocument? value)
     {
@@ -638,9 +519,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         Dispatcher.UIThread.Post(oldValue.Dispose, DispatcherPriority.Background);
     }
 
-    [ObservableProperty]
-    private GCodePreviewLayer? _currentPreviewLayer;
-
     partial void OnCurrentPreviewLayerChanged(GCodePreviewLayer? value)
     {
         NotifyCurrentPreviewLayerQuantities();
@@ -650,40 +528,25 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     [ObservableProperty]
     private bool _isPreviewWireframeEnabled;
 
-    [ObservableProperty]
-    private bool _isPreviewClipEnabled;
-
     partial void OnIsPreviewClipEnabledChanged(bool value)
     {
         RefreshPreviewClipPlane();
     }
-
-    [ObservableProperty]
-    private double _previewClipNormalX;
 
     partial void OnPreviewClipNormalXChanged(double value)
     {
         RefreshPreviewClipPlane();
     }
 
-    [ObservableProperty]
-    private double _previewClipNormalY;
-
     partial void OnPreviewClipNormalYChanged(double value)
     {
         RefreshPreviewClipPlane();
     }
 
-    [ObservableProperty]
-    private double _previewClipNormalZ;
-
     partial void OnPreviewClipNormalZChanged(double value)
     {
         RefreshPreviewClipPlane();
     }
-
-    [ObservableProperty]
-    private double _previewClipOffset;
 
     partial void OnPreviewClipOffsetChanged(double value)
     {

@@ -30,8 +30,7 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDisposable
 {
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnPreviewLayerDisplayModeIndexChanged(int value)
+    partial void OnPreviewLayerDisplayModeIndexChanged(int value)
         {
         int normalized = Math.Clamp(value, 0, PreviewLayerDisplayModes.Count - 1);
         if (value != normalized)
@@ -47,24 +46,20 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         OnPropertyChanged(nameof(PreviewVisibleLayerRangeText));
         NotifyPreviewLegend();
         }
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnSelectedPreviewMoveIndexChanged(double value)
+    partial void OnSelectedPreviewMoveIndexChanged(double value)
     {
         RefreshPreviewMoveState();
         OnPropertyChanged(nameof(PreviewCurrentLayerVisibleCountValue));
     }
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnIsPreviewPlaybackRunningChanged(bool value)
+    partial void OnIsPreviewPlaybackRunningChanged(bool value)
     {
         OnPropertyChanged(nameof(PreviewPlaybackButtonText));
     }
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnPreviewPlaybackSpeedIndexChanged(int value)
+    partial void OnPreviewPlaybackSpeedIndexChanged(int value)
     {
         OnPropertyChanged(nameof(PreviewPlaybackSegmentsPerSecond));
     }
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnPreviewColorModeChanged(GCodePreviewColorMode value)
+    partial void OnPreviewColorModeChanged(GCodePreviewColorMode value)
     {
         OnPropertyChanged(nameof(IsPreviewFeatureColorMode));
         OnPropertyChanged(nameof(IsPreviewToolColorMode));
@@ -80,13 +75,11 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         OnPropertyChanged(nameof(IsPreviewPressureAdvanceColorMode));
         NotifyPreviewLegend();
     }
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnPreviewColorModeIndexChanged(int value)
+    partial void OnPreviewColorModeIndexChanged(int value)
     {
         PreviewColorMode = (GCodePreviewColorMode)Math.Clamp(value, 0, 11);
     }
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnSendDialogPhaseChanged(SendDialogPhase value)
+    partial void OnSendDialogPhaseChanged(SendDialogPhase value)
     {
         OnPropertyChanged(nameof(IsSendComposeVisible));
         OnPropertyChanged(nameof(IsSendProgressVisible));
@@ -98,33 +91,27 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         OnPropertyChanged(nameof(SendSecondaryActionText));
         OnPropertyChanged(nameof(CanInvokeSendPrimaryAction));
     }
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnIsSendTechnicalDetailsVisibleChanged(bool value)
+    partial void OnIsSendTechnicalDetailsVisibleChanged(bool value)
     {
         OnPropertyChanged(nameof(SendTechnicalDetailsToggleText));
     }
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnIsSendPreflightDetailsVisibleChanged(bool value)
+    partial void OnIsSendPreflightDetailsVisibleChanged(bool value)
     {
         OnPropertyChanged(nameof(SendPreflightDetailsToggleText));
     }
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnHasSendBlockingChecksChanged(bool value)
+    partial void OnHasSendBlockingChecksChanged(bool value)
     {
         OnPropertyChanged(nameof(SendPreflightGuidanceText));
     }
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnHasSendWarningChecksChanged(bool value)
+    partial void OnHasSendWarningChecksChanged(bool value)
     {
         OnPropertyChanged(nameof(SendPreflightGuidanceText));
     }
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnSendDialogTitleChanged(string value)
+    partial void OnSendDialogTitleChanged(string value)
     {
         OnPropertyChanged(nameof(SendDialogPresentationTitle));
     }
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnSelectedPrintSubmissionModeChanged(PrintSubmissionMode value)
+    partial void OnSelectedPrintSubmissionModeChanged(PrintSubmissionMode value)
     {
         OnPropertyChanged(nameof(SendDialogSubtitle));
         OnPropertyChanged(nameof(SendPrimaryActionText));
@@ -134,8 +121,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             ? "Send.Runtime.Dispatch.UploadOnlySelected"
             : "Send.Runtime.Dispatch.UploadStartSelected");
     }
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnIsSaveToQueueSelectedChanged(bool value)
+    partial void OnIsSaveToQueueSelectedChanged(bool value)
     {
         OnPropertyChanged(nameof(SendDialogSubtitle));
         OnPropertyChanged(nameof(SendPrimaryActionText));
@@ -147,42 +133,35 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             UpdateSendDialogTargetPresentation(LockedPrintTarget);
         }
     }
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnIsQueueSaveCompletedChanged(bool value)
+    partial void OnIsQueueSaveCompletedChanged(bool value)
     {
         OnPropertyChanged(nameof(SendPrimaryActionText));
     }
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnIsQueueJobSendFlowChanged(bool value)
+    partial void OnIsQueueJobSendFlowChanged(bool value)
     {
         OnPropertyChanged(nameof(IsSendSubmissionModeSelectorVisible));
         OnPropertyChanged(nameof(IsSaveToQueueOptionVisible));
     }
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnIsExternalArtifactSendFlowChanged(bool value)
+    partial void OnIsExternalArtifactSendFlowChanged(bool value)
     {
         OnPropertyChanged(nameof(IsSaveToQueueOptionVisible));
     }
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnSendFailureTechnicalDetailsChanged(string value)
+    partial void OnSendFailureTechnicalDetailsChanged(string value)
     {
         OnPropertyChanged(nameof(HasSendFailureTechnicalDetails));
     }
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnCanStartPrintChanged(bool value)
+    partial void OnCanStartPrintChanged(bool value)
     {
         NotifyQuickPrintPresentation();
         OnPropertyChanged(nameof(CanInvokeSendPrimaryAction));
     }
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnInfillPercentChanged(double value)
+    partial void OnInfillPercentChanged(double value)
     {
         WriteSimplifiedToggleAfterChange(SimplifiedToggle.Infill);
         MarkArtifactStale(DesktopDisplayMessage.Resource("Artifact.Stale.InfillChanged"));
         QueueCurrentParameterPersistence();
     }
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnSupportEnabledChanged(bool value)
+    partial void OnSupportEnabledChanged(bool value)
     {
         WriteSimplifiedToggleAfterChange(SimplifiedToggle.Support);
         RebuildQuickPrintChecks();
@@ -191,15 +170,13 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         QueueCurrentParameterPersistence();
         SchedulePrintPreparationCheck();
     }
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnBrimEnabledChanged(bool value)
+    partial void OnBrimEnabledChanged(bool value)
     {
         WriteSimplifiedToggleAfterChange(SimplifiedToggle.Brim);
         MarkArtifactStale(DesktopDisplayMessage.Resource("Artifact.Stale.AdhesionChanged"));
         QueueCurrentParameterPersistence();
     }
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnSettingSearchChanged(string value)
+    partial void OnSettingSearchChanged(string value)
     {
         OnPropertyChanged(nameof(HasActiveSettingFilters));
         if (!_updatingSettingFilters)
@@ -207,8 +184,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             ApplySettingFilter();
         }
     }
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnShowModifiedSettingsOnlyChanged(bool value)
+    partial void OnShowModifiedSettingsOnlyChanged(bool value)
     {
         OnPropertyChanged(nameof(HasActiveSettingFilters));
         if (!_updatingSettingFilters)
@@ -216,37 +192,31 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             ApplySettingFilter();
         }
     }
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnIsDebugPresentationActiveChanged(bool value)
+    partial void OnIsDebugPresentationActiveChanged(bool value)
     {
         OnPropertyChanged(nameof(CanConfirmStopPrinter));
         NotifyParameterPresetState();
     }
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnSelectedTemplateStyleUsageChanged(PpTabItem? value)
+    partial void OnSelectedTemplateStyleUsageChanged(PpTabItem? value)
     {
         if (IsTemplateStylePickerOpen)
         {
             TemplateStyleOptions = FilterTemplateStyleUsage();
         }
     }
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnQuickTemplateSearchChanged(string value)
+    partial void OnQuickTemplateSearchChanged(string value)
     {
         ApplyQuickTemplateSearch();
     }
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnIsDesignEditorOpenChanged(bool value)
+    partial void OnIsDesignEditorOpenChanged(bool value)
     {
         OnPropertyChanged(nameof(IsDesignHubVisible));
     }
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnHasResumableModelingTaskChanged(bool value)
+    partial void OnHasResumableModelingTaskChanged(bool value)
     {
         OnPropertyChanged(nameof(IsModelingTaskNoticeVisible));
     }
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnSelectedDesignTemplateSourceOptionChanged(PpTabItem? value)
+    partial void OnSelectedDesignTemplateSourceOptionChanged(PpTabItem? value)
     {
         if (ResolveDesignTemplateSource() == DesignTemplateSourceFilter.Online &&
             (!IsOnlineTemplatesVisible || !IsOnlineTemplateCatalogReady))
@@ -261,81 +231,66 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
 
         ApplyDesignTemplateFilter();
     }
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnIsPrinterFilamentOperationBusyChanged(bool value)
+    partial void OnIsPrinterFilamentOperationBusyChanged(bool value)
     {
         NotifyPrinterFilamentState();
     }
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnIsPrinterFilamentConfirmationPendingChanged(bool value)
+    partial void OnIsPrinterFilamentConfirmationPendingChanged(bool value)
     {
         OnPropertyChanged(nameof(StartPrinterFilamentOperationButtonText));
         OnPropertyChanged(nameof(CanStartPrinterFilamentOperation));
     }
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnIsPrinterFirmwareOperationBusyChanged(bool value)
+    partial void OnIsPrinterFirmwareOperationBusyChanged(bool value)
     {
         NotifyPrinterFirmwareState();
     }
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnIsGCodeEditorOpenChanged(bool value)
+    partial void OnIsGCodeEditorOpenChanged(bool value)
     {
         NotifyGCodeEditing();
     }
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnIsGCodeEditApplyingChanged(bool value)
+    partial void OnIsGCodeEditApplyingChanged(bool value)
     {
         NotifyGCodeEditing();
     }
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnIsGCodeExportingChanged(bool value)
+    partial void OnIsGCodeExportingChanged(bool value)
     {
         OnPropertyChanged(nameof(CanExportGCode));
         OnPropertyChanged(nameof(CanOpenSendDialog));
         OnPropertyChanged(nameof(PreviewReviewStatusText));
     }
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnGCodeExportProgressPercentChanged(double value)
+    partial void OnGCodeExportProgressPercentChanged(double value)
     {
         OnPropertyChanged(nameof(GCodeExportProgressText));
     }
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnIsHeightColorChangeEnabledChanged(bool value)
+    partial void OnIsHeightColorChangeEnabledChanged(bool value)
     {
         OnHeightColorChangeEdited(refreshCustomGCode: true);
     }
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnIsNavigationCollapsedChanged(bool value)
+    partial void OnIsNavigationCollapsedChanged(bool value)
     {
         PersistLayoutPreferences();
     }
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnIsDeviceLiveCameraOpenChanged(bool value)
+    partial void OnIsDeviceLiveCameraOpenChanged(bool value)
     {
         OnPropertyChanged(nameof(CanOpenDeviceLiveCamera));
     }
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnIsDeviceLiveCameraShowingVideoChanged(bool value)
+    partial void OnIsDeviceLiveCameraShowingVideoChanged(bool value)
     {
         OnPropertyChanged(nameof(IsDeviceLiveCameraPlaceholderVisible));
     }
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnDeviceLiveCameraStatusTextChanged(string value)
+    partial void OnDeviceLiveCameraStatusTextChanged(string value)
     {
         OnPropertyChanged(nameof(IsDeviceLiveCameraStatusVisible));
     }
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnIsMeshOptimizationOpenChanged(bool value)
+    partial void OnIsMeshOptimizationOpenChanged(bool value)
     {
         NotifyMeshOptimizationStateChanged();
     }
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnIsMeshOptimizationRunningChanged(bool value)
+    partial void OnIsMeshOptimizationRunningChanged(bool value)
     {
         NotifyMeshOptimizationStateChanged();
     }
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnMeshOptimizationMaximumErrorChanged(double value)
+    partial void OnMeshOptimizationMaximumErrorChanged(double value)
     {
         if (IsMeshOptimizationRunning || _meshOptimizationCandidate is null)
         {
@@ -348,58 +303,47 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         SetMeshOptimizationResult("Mesh.Optimization.Result.Unchanged");
         NotifyMeshOptimizationStateChanged();
     }
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnHasMeshOptimizationErrorChanged(bool value)
+    partial void OnHasMeshOptimizationErrorChanged(bool value)
     {
         OnPropertyChanged(nameof(MeshOptimizationNoticeState));
     }
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnIsMeshGuidanceDismissedChanged(bool value)
+    partial void OnIsMeshGuidanceDismissedChanged(bool value)
     {
         NotifyMeshGuidanceStateChanged();
     }
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnIsMeshDiagnosisRunningChanged(bool value)
+    partial void OnIsMeshDiagnosisRunningChanged(bool value)
     {
         NotifyMeshDiagnosisDialogStateChanged();
     }
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnIsMeshDiagnosisCancellingChanged(bool value)
+    partial void OnIsMeshDiagnosisCancellingChanged(bool value)
     {
         NotifyMeshDiagnosisDialogStateChanged();
     }
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnHasMeshDiagnosisResultChanged(bool value)
+    partial void OnHasMeshDiagnosisResultChanged(bool value)
     {
         NotifyMeshGuidanceStateChanged();
     }
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnHasMeshDiagnosisIssuesChanged(bool value)
+    partial void OnHasMeshDiagnosisIssuesChanged(bool value)
     {
         NotifyMeshGuidanceStateChanged();
     }
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnHasMeshDiagnosisErrorChanged(bool value)
+    partial void OnHasMeshDiagnosisErrorChanged(bool value)
     {
         NotifyMeshGuidanceStateChanged();
     }
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnMeshGuidanceStageChanged(string value)
+    partial void OnMeshGuidanceStageChanged(string value)
     {
         OnPropertyChanged(nameof(MeshGuidanceAutomationText));
     }
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnIsMeshRepairConfirmationOpenChanged(bool value)
+    partial void OnIsMeshRepairConfirmationOpenChanged(bool value)
     {
         NotifyMeshGuidanceStateChanged();
     }
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnIsMeshRepairRunningChanged(bool value)
+    partial void OnIsMeshRepairRunningChanged(bool value)
     {
         NotifyMeshGuidanceStateChanged();
     }
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnIsPrinterConnectingChanged(bool value)
+    partial void OnIsPrinterConnectingChanged(bool value)
     {
         SelectQuickPrintPrinterCommand.NotifyCanExecuteChanged();
         OnPropertyChanged(nameof(PrinterConnectActionText));
@@ -408,70 +352,54 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         OnPropertyChanged(nameof(CanProbeSelectedLanDevice));
         OnPropertyChanged(nameof(CanInvokeSendPrimaryAction));
     }
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnIsPrinterParameterBusyChanged(bool value)
+    partial void OnIsPrinterParameterBusyChanged(bool value)
     {
         NotifyPrinterParameterState();
     }
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnIsSlicingOperationRunningChanged(bool value)
+    partial void OnIsSlicingOperationRunningChanged(bool value)
     {
         NotifyQuickPrintPresentation();
         OnPropertyChanged(nameof(CanCancelSlicingOperation));
         OnPropertyChanged(nameof(IsSliceStatusNotificationActuallyVisible));
         CancelSlicingOperationCommand.NotifyCanExecuteChanged();
     }
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnIsSlicingOperationCancellingChanged(bool value)
+    partial void OnIsSlicingOperationCancellingChanged(bool value)
     {
         OnPropertyChanged(nameof(CanCancelSlicingOperation));
         CancelSlicingOperationCommand.NotifyCanExecuteChanged();
     }
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnIsTimelapseBusyChanged(bool value)
+    partial void OnIsTimelapseBusyChanged(bool value)
     {
         NotifyTimelapseState();
     }
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnIsTimelapseDownloadingChanged(bool value)
+    partial void OnIsTimelapseDownloadingChanged(bool value)
     {
         NotifyTimelapseState();
     }
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnTimelapseStatusTextChanged(string value)
+    partial void OnTimelapseStatusTextChanged(string value)
     {
         OnPropertyChanged(nameof(IsTimelapseStatusVisible));
     }
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnSelectedTina2cWifiNetworkChanged(Tina2cWifiNetwork value)
+    partial void OnSelectedTina2cWifiNetworkChanged(Tina2cWifiNetwork value)
     {
         if (value is not null)
         {
         Tina2cWifiSsid = value.Ssid;
         }
     }
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnTina2cWifiSsidChanged(string value)
+    partial void OnIsTina2cProvisioningBusyChanged(bool value)
     {
         NotifyTina2cProvisioningState();
     }
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnIsTina2cProvisioningBusyChanged(bool value)
+    partial void OnIsTina2cProvisioningSucceededChanged(bool value)
     {
         NotifyTina2cProvisioningState();
     }
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnIsTina2cProvisioningSucceededChanged(bool value)
+    partial void OnTina2cCloudSerialChanged(string value)
     {
         NotifyTina2cProvisioningState();
     }
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnTina2cCloudSerialChanged(string value)
-    {
-        NotifyTina2cProvisioningState();
-    }
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnIsDesktopUpdateBusyChanged(bool value)
+    partial void OnIsDesktopUpdateBusyChanged(bool value)
     {
         OnPropertyChanged(nameof(DesktopUpgradeActionText));
         OnPropertyChanged(nameof(CanUpgradeDesktop));
@@ -481,14 +409,12 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         CheckForDesktopUpdatesCommand.NotifyCanExecuteChanged();
         OpenDesktopUpdateManagerCommand.NotifyCanExecuteChanged();
     }
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnHasDesktopUpdateAvailableChanged(bool value)
+    partial void OnHasDesktopUpdateAvailableChanged(bool value)
     {
         OnPropertyChanged(nameof(CanUpgradeDesktop));
         UpgradeDesktopCommand.NotifyCanExecuteChanged();
     }
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnIsUsbPrintActiveChanged(bool value)
+    partial void OnIsUsbPrintActiveChanged(bool value)
     {
         NotifyHomePrintPresentation();
         OnPropertyChanged(nameof(IsDeviceOperationBusy));
@@ -504,33 +430,20 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         OnPropertyChanged(nameof(CanChooseExternalGCodeForSend));
         OnPropertyChanged(nameof(CanPrepareUpdateActivation));
     }
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnHasUsbPrintJobChanged(bool value)
+    partial void OnHasUsbPrintJobChanged(bool value)
     {
         OnPropertyChanged(nameof(IsDeviceRuntimeConnectionPending));
         OnPropertyChanged(nameof(ShellDeviceStatusText));
         NotifyHomePrintPresentation();
     }
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnUsbPrintFileNameChanged(string value)
+    partial void OnUsbPrintFileNameChanged(string value)
     {
         OnPropertyChanged(nameof(HomeCurrentTaskName));
+        OnPropertyChanged(nameof(UsbPrintTitle));
     }
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnUsbPrintPercentChanged(double value)
+    partial void OnUsbPrintPercentChanged(double value)
     {
         OnPropertyChanged(nameof(HomeCurrentTaskProgress));
+        OnPropertyChanged(nameof(UsbPrintProgress));
     }
-
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.RelayCommandGenerator", "8.4.0.0")]
-    [global::System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
-    public global::CommunityToolkit.Mvvm.Input.IRelayCommand OpenAcademyBeginnerCoursesCommand => openAcademyBeginnerCoursesCommand ??= new global::CommunityToolkit.Mvvm.Input.RelayCommand(new global::System.Action(OpenAcademyBeginnerCourses));
-
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.RelayCommandGenerator", "8.4.0.0")]
-    [global::System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
-    public global::CommunityToolkit.Mvvm.Input.IAsyncRelayCommand StartPrinterCalibrationCommand => startPrinterCalibrationCommand ??= new global::CommunityToolkit.Mvvm.Input.AsyncRelayCommand(new global::System.Func<global::System.Threading.CancellationToken, global::System.Threading.Tasks.Task>(StartPrinterCalibrationAsync));
-
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.RelayCommandGenerator", "8.4.0.0")]
-    [global::System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
-    public global::CommunityToolkit.Mvvm.Input.IAsyncRelayCommand RefreshPrinterCalibrationCommand => refreshPrinterCalibrationCommand ??= new global::CommunityToolkit.Mvvm.Input.AsyncRelayCommand(new global::System.Func<global::System.Threading.CancellationToken, global::System.Threading.Tasks.Task>(RefreshPrinterCalibrationAsync));
 }

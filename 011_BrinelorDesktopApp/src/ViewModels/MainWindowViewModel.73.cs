@@ -142,29 +142,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     }
 
     [RelayCommand]
-    private Task ExitPrinterCalibrationAsync(CancellationToken cancellationToken)
-    {
-        // Exit changes only the phase and the notice. The device, the profile store and the router
-        // are left untouched.
-        var calibration = _printerCalibration.Exit();
-        PrinterCalibrationPhase = calibration.Phase;
-        PrinterCalibrationNotice = string.Empty;
-        return Task.CompletedTask;
-    }
-
-    [RelayCommand(CanExecute = nameof(CanCopyWorkspaceSelection))]
-    private Task CopyWorkspaceSelectionAsync(CancellationToken cancellationToken)
-    {
-        return ApplyCommandAsync(WorkspaceCommand.Copy(), cancellationToken);
-    }
-
-    [RelayCommand(CanExecute = nameof(CanPasteWorkspaceSelection))]
-    private Task PasteWorkspaceSelectionAsync(CancellationToken cancellationToken)
-    {
-        return ApplyCommandAsync(WorkspaceCommand.Paste(), cancellationToken);
-    }
-
-    [RelayCommand]
     private void ToggleFilamentSlotPanel()
     {
         IsFilamentSlotPanelVisible = !IsFilamentSlotPanelVisible;
@@ -172,158 +149,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             ? tr("Prepare.FilamentSlotsShown", "Filament slot panel shown")
             : tr("Prepare.FilamentSlotsHidden", "Filament slot panel hidden"));
     }
-
-    /// <summary>
-    /// Cancellation is accepted so the generated command has a cancellable signature, but the token
-    /// is not passed on to the overload being called.
-    /// </summary>
-    [RelayCommand]
-    private Task RenameManagedPrinterAsync(CancellationToken cancellationToken)
-    {
-        return RenameManagedPrinterAsync();
-    }
-
-    [RelayCommand]
-    private Task RemoveManagedPrinterAsync(CancellationToken cancellationToken)
-    {
-        return RemoveManagedPrinterAsync();
-    }
-
-    [RelayCommand]
-    private void ShowPrepare()
-    {
-        SelectedWorkspaceTab = WorkspaceTab.Prepare;
-    }
-
-    [RelayCommand]
-    private Task ShowPreviewAsync(CancellationToken cancellationToken)
-    {
-        return StartPreviewAsync();
-    }
-
-    [RelayCommand]
-    private void AddPlate()
-    {
-        CreatePlate();
-    }
-
-    [RelayCommand]
-    private void DuplicatePlate()
-    {
-        DuplicateSelectedPlate();
-    }
-
-    [RelayCommand]
-    private void DeletePlate()
-    {
-        DeleteSelectedPlate();
-    }
-
-    [RelayCommand]
-    private void RenamePlate()
-    {
-        RenameSelectedPlate();
-    }
-
-    [RelayCommand]
-    private void UseSelectGizmo()
-    {
-        SelectedGizmoTool = PlateGizmoToolItem.Select;
-    }
-
-    [RelayCommand]
-    private void UseMoveGizmo()
-    {
-        SelectedGizmoTool = PlateGizmoToolItem.Move;
-    }
-
-    [RelayCommand]
-    private void UseRotateGizmo()
-    {
-        SelectedGizmoTool = PlateGizmoToolItem.Rotate;
-    }
-
-    [RelayCommand]
-    private void UseScaleGizmo()
-    {
-        SelectedGizmoTool = PlateGizmoToolItem.Scale;
-    }
-
-    [RelayCommand]
-    private void UseTransformAxis(string? axisName)
-    {
-        SetTransformAxis(axisName);
-    }
-
-    [RelayCommand]
-    private void UseSupportEnforcerPaint()
-    {
-        SelectedTransformTool = ObjectTransformToolItem.SupportEnforcerPaint;
-    }
-
-    [RelayCommand]
-    private void UseAutomaticSupport()
-    {
-        SelectedTransformTool = ObjectTransformToolItem.AutomaticSupport;
-    }
-
-    [RelayCommand]
-    private void UseSupportBlockerPaint()
-    {
-        SelectedTransformTool = ObjectTransformToolItem.SupportBlockerPaint;
-    }
-
-    [RelayCommand]
-    private void UseFaceBrushSelection()
-    {
-        SelectedTransformTool = ObjectTransformToolItem.FaceBrush;
-    }
-
-    [RelayCommand]
-    private void UseFaceTriangleSelection()
-    {
-        SelectedTransformTool = ObjectTransformToolItem.FaceTriangle;
-    }
-
-    [RelayCommand]
-    private void UseFaceSphereSelection()
-    {
-        SelectedTransformTool = ObjectTransformToolItem.FaceSphere;
-    }
-
-    [RelayCommand]
-    private void UseFaceHeightRangeSelection()
-    {
-        SelectedTransformTool = ObjectTransformToolItem.FaceHeightRange;
-    }
-
-    [RelayCommand]
-    private void UseFaceAngleFillSelection()
-    {
-        SelectedTransformTool = ObjectTransformToolItem.FaceAngleFill;
-    }
-
-    [RelayCommand]
-    private void UseFaceConnectedFillSelection()
-    {
-        SelectedTransformTool = ObjectTransformToolItem.FaceConnectedFill;
-    }
-
-    [RelayCommand]
-    private void UseMaterialPaint()
-    {
-        SelectedTransformTool = ObjectTransformToolItem.MaterialPaint;
-    }
-
-    /// <summary>
-    /// Clears only the face colour layer named "material", leaving the other paint layers as they
-    /// are.
-    /// </summary>
-    [RelayCommand]
-    private void ClearMaterialFacePaints()   => ClearSelectedFaceColorLayer("material");
-
-    [RelayCommand]
-    private void RemapMaterialFacePaints()   => RemapSelectedFaceColorLayers();
 
     [RelayCommand]
     private void UseSeamPaint()
@@ -338,37 +163,10 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     }
 
     [RelayCommand]
-    private void UseMeasureTool()
-    {
-        SelectedTransformTool = ObjectTransformToolItem.Measure;
-    }
-
-    [RelayCommand]
-    private void UseLayOnFaceTool()
-    {
-        SelectedTransformTool = ObjectTransformToolItem.LayOnFace;
-    }
-
-    [RelayCommand]
-    private void ClearWorkspaceMeasurement()
-    {
-        WorkspaceMeasurement = null;
-        // Clearing a measurement resets the shared hint text to the lay-on-face guidance.
-        DiameterText = tr("Measure.Hint", "Lay on face is active once one object is selected; then hover a planar face and click to place the object.");
-    }
-
-    [RelayCommand]
     private void AddParameterModifier()
     {
         _workspaceCommandRouter.Dispatch(WorkspaceCommand.AddParameterModificationVolume(
             SelectedParameterModifierVolumeKind, BuildDefaultParameterModifier(SelectedParameterModifierVolumeKind)));
-    }
-
-    [RelayCommand]
-    private void AddHeightRangeModifier()
-    {
-        _workspaceCommandRouter.Dispatch(WorkspaceCommand.AddParameterModificationVolume(
-            PrintParameterModificationVolumeKind.HeightRange, BuildDefaultHeightRangeModifier()));
     }
 
     [RelayCommand]
@@ -408,12 +206,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     }
 
     [RelayCommand]
-    private void DeleteSelectedModifier()
-    {
-        _workspaceCommandRouter.Dispatch(WorkspaceCommand.DeleteSelectedParameterModificationVolume());
-    }
-
-    [RelayCommand]
     private void ApplySeamAnchor()
     {
         // A precise anchor on the selected model's face takes priority. The hovered-paint anchor
@@ -446,53 +238,5 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     private void ClearAllWorkspaceSelection()
     {
         ApplyWorkspaceCommand(WorkspaceCommand.ClearSelection(), tr("Workspace.Selection.AllCleared", "Object selection cleared"));
-    }
-
-    [RelayCommand]
-    private void SelectAllWorkspaceObjects()
-    {
-        ApplyWorkspaceCommand(WorkspaceCommand.SelectAll(), tr("Workspace.Selection.AllObjectsSelected", "Selected all objects on the workspace"));
-    }
-
-    [RelayCommand]
-    private void MoveModel()
-    {
-        MoveSelectedWorkspaceObject();
-    }
-
-    [RelayCommand]
-    private void RotateModel()
-    {
-        RotateSelectedWorkspaceObject();
-    }
-
-    [RelayCommand]
-    private void ScaleModel()
-    {
-        ScaleSelectedWorkspaceObject();
-    }
-
-    [RelayCommand]
-    private Task MirrorModelAsync(string? axisName, CancellationToken cancellationToken)
-    {
-        // The axis is matched after trimming and lowercasing. Null, empty or unrecognised input
-        // falls back to the X axis.
-        MirrorSelectedWorkspaceObjectCommand((axisName ?? string.Empty).Trim().ToLowerInvariant() switch
-        {
-            "y" => MirrorAxis.Y, "z" => MirrorAxis.Z, _ => MirrorAxis.X,
-        });
-        return Task.CompletedTask;
-    }
-
-    [RelayCommand]
-    private void PlaceModel()
-    {
-        PlaceSelectedWorkspaceObject();
-    }
-
-    [RelayCommand]
-    private void CenterModel()
-    {
-        CenterSelectedWorkspaceObject();
     }
 }

@@ -293,18 +293,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     }
 
     [RelayCommand]
-    private void ToggleSliceStatusNotification()
-    {
-        IsSliceStatusNotificationVisible = !IsSliceStatusNotificationVisible;
-    }
-
-    [RelayCommand]
-    private void CloseSliceStatusNotification()
-    {
-        IsSliceStatusNotificationVisible = false;
-    }
-
-    [RelayCommand]
     private void ResetModelRotation()
     {
         if (SelectedModel is null)
@@ -746,38 +734,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     }
 
     [RelayCommand]
-    private void ApplyCutPlane()
-    {
-        var model = SelectedModel;
-        if (model is null)
-        {
-            return;
-        }
-
-        try
-        {
-            // The cut and its history entry run inside a snapshot mutation scope that is disposed
-            // when the try block ends, whether or not the cut succeeds.
-            using var snapshotScope = model.BeginSnapshotMutationScope();
-            model.ApplyCuraCut();
-            // Only the after-state is recorded here; no before-state is captured for the cut.
-            RecordWorkspaceModelPlacementHistory(model);
-            HideCutControls();
-            RenderAllModelSettings(preserveScrollPosition: true);
-            RefreshModelPreview();
-            ClearSliceDiagnostics();
-            StatusText = L("MainWindow.Status.CutApplied", "Cut applied. The model now has connector metadata for Slicing.");
-        }
-        catch
-        {
-            HideCutControls();
-            RenderAllModelSettings(preserveScrollPosition: true);
-            RefreshModelPreview();
-            StatusText = L("MainWindow.Status.CutApplyFailed", "Cut apply failed. Try a smaller cut change or swap the plate for bigger parts.");
-        }
-    }
-
-    [RelayCommand]
     private void CancelCutPlane()
     {
         StatusText = L("MainWindow.Status.CutPlaneCancelled", "Cut plane cancelled.");
@@ -811,80 +767,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         // that now exist.
         ResetCutPlaneControls();
         StatusText = L("MainWindow.Status.CutPlaneWorkspaceReset", "Cut workspace reset to a clean default plane.");
-    }
-
-    [RelayCommand]
-    private void AddCutConnector()
-    {
-        var model = SelectedModel;
-        if (model is null)
-        {
-            return;
-        }
-
-        ActiveMode = MainWorkspaceMode.Modify;
-        if (_cadWorkspace.CutControls is null)
-        {
-            ConfigureCutControls();
-        }
-        else
-        {
-            _cadWorkspace.CutControls.IsVisible = true;
-            _cadWorkspace.RenderActiveMode3DAssets();
-        }
-
-        // The connector commands only show the controls and log intent. The connector change
-        // itself takes effect when the cut is applied.
-        CoreLogService.Instance.Log("cad.cut.connector.add", $"model={model.DisplayFilePath};mode={model.LastWorkflowMode}");
-        StatusText = L("MainWindow.Status.CutConnectorReady", "Connector ready. Tune the style, then press running man to apply.");
-    }
-
-    [RelayCommand]
-    private void AutoPlaceCutConnectors()
-    {
-        var model = SelectedModel;
-        if (model is null)
-        {
-            return;
-        }
-
-        ActiveMode = MainWorkspaceMode.Modify;
-        if (_cadWorkspace.CutControls is null)
-        {
-            ConfigureCutControls();
-        }
-        else
-        {
-            _cadWorkspace.CutControls.IsVisible = true;
-            _cadWorkspace.RenderActiveMode3DAssets();
-        }
-
-        CoreLogService.Instance.Log("cad.cut.connector.auto", $"model={model.DisplayFilePath};mode={model.LastWorkflowMode}");
-        StatusText = L("MainWindow.Status.ConnectorsAutoPositioned", "Connectors auto positioned. Adjust if needed, then press running man to apply.");
-    }
-
-    [RelayCommand]
-    private void UpdateCutConnector()
-    {
-        var model = SelectedModel;
-        if (model is null)
-        {
-            return;
-        }
-
-        ActiveMode = MainWorkspaceMode.Modify;
-        if (_cadWorkspace.CutControls is null)
-        {
-            ConfigureCutControls();
-        }
-        else
-        {
-            _cadWorkspace.CutControls.IsVisible = true;
-            _cadWorkspace.RenderActiveMode3DAssets();
-        }
-
-        CoreLogService.Instance.Log("cad.cut.connector.update.preview", $"model={model.DisplayFilePath};mode={model.LastWorkflowMode}");
-        StatusText = L("MainWindow.Status.ConnectorUpdated", "Connector updated. Press running man to apply.");
     }
 
     [RelayCommand]
@@ -1124,91 +1006,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     }
 
     [RelayCommand]
-    private void ShowGlobalSettingsScope()
-    {
-        // When no matching option is listed, the scope is still set to Global directly. The same
-        // fallback applies to the Object and Modifier scopes below.
-        SettingsScope = SettingsScopeOptions.FirstOrDefault(option => option.Scope == SettingsScope.Global)?.Scope ?? SettingsScope.Global;
-    }
-
-    [RelayCommand]
-    private void ShowObjectSettingsScope()
-    {
-        SettingsScope = SettingsScopeOptions.FirstOrDefault(option => option.Scope == SettingsScope.Object)?.Scope ?? SettingsScope.Object;
-    }
-
-    [RelayCommand]
-    private void ShowModifierSettingsScope()
-    {
-        SettingsScope = SettingsScopeOptions.FirstOrDefault(option => option.Scope == SettingsScope.Modifier)?.Scope ?? SettingsScope.Modifier;
-    }
-
-    [RelayCommand]
-    private void ClearSettingFilters()
-    {
-        SettingsSearch = string.Empty;
-        // Resets to the first filter option, or to an empty string when there are no options.
-        SelectedSettingFilter = SettingFilterOptions.FirstOrDefault() ?? string.Empty;
-        RenderActiveScopeSettingList();
-        CoreLogService.Instance.Log("settings.filter.cleared");
-        StatusText = L("MainWindow.Status.FiltersCleared", "Parameter filters cleared.");
-    }
-
-    [RelayCommand]
-    private void ResetAllSettingOverrides()
-    {
-        // Overrides are reset only for the selected model, with placement history recorded around
-        // the reset so it can be undone.
-        if (SelectedModel is null)
-        {
-            return;
-        }
-
-        RecordWorkspaceModelPlacementHistory(SelectedModel);
-        SelectedModel.ResetAllSettingOverrides();
-        RecordWorkspaceModelPlacementHistory(SelectedModel);
-        RenderAllModelSettings(preserveScrollPosition: true);
-        CoreLogService.Instance.Log("settings.override.reset_all", $"model={SelectedModel.DisplayFilePath};scope={SettingsScope}");
-        StatusText = L("MainWindow.Status.OverridesReset", "Object and per-object modifier overrides reset to inherited machine/filament values.");
-    }
-
-    [RelayCommand]
-    private void ApplyCuraDualExtrusion()
-    {
-        if (SelectedModel is null)
-        {
-            return;
-        }
-
-        RecordWorkspaceModelPlacementHistory(SelectedModel);
-        SelectedModel.ApplyCuraDualExtrusionOverrides();
-        RecordWorkspaceModelPlacementHistory(SelectedModel);
-        RenderAllModelSettings(preserveScrollPosition: true);
-        ClearSliceDiagnostics();
-        StatusText = L("MainWindow.Status.CuraDualExtrusionApplied", "Applied the dual-extrusion starter setup: PLA+/PLA, wipe tower enabled, support soluble, and LeftExtruder modifier overrides.");
-        CoreLogService.Instance.Log("cura.dual.apply", $"model={SelectedModel.DisplayFilePath}");
-    }
-
-    [RelayCommand]
-    private void ResetCuraDualExtrusion()
-    {
-        if (SelectedModel is null)
-        {
-            return;
-        }
-
-        // Resetting dual extrusion clears every setting override on the model, not only those set
-        // by the dual-extrusion setup.
-        RecordWorkspaceModelPlacementHistory(SelectedModel);
-        SelectedModel.ResetAllSettingOverrides();
-        RecordWorkspaceModelPlacementHistory(SelectedModel);
-        RenderAllModelSettings(preserveScrollPosition: true);
-        ClearSliceDiagnostics();
-        StatusText = L("MainWindow.Status.CuraDualExtrusionReset", "Reset dual-extrusion Cura parameters for the selected model.");
-        CoreLogService.Instance.Log("cura.dual.reset", $"model={SelectedModel.DisplayFilePath}");
-    }
-
-    [RelayCommand]
     private async Task SaveParameterPresetAsync(CancellationToken cancellationToken)
     {
         var document = SelectedWorkspaceDocument;
@@ -1276,33 +1073,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     }
 
     [RelayCommand]
-    private void ApplyParameterPreset()
-    {
-        if (SelectedWorkspaceDocument is null || SelectedParameterPreset is null)
-        {
-            StatusText = L("MainWindow.Status.ApplyPresetNeedsSelection", "Choose a saved preset to apply.");
-            return;
-        }
-
-        var beforeState = CaptureWorkspaceEditState(SelectedWorkspaceDocument);
-        SelectedWorkspaceDocument.ActivePresetId = SelectedParameterPreset.PresetId;
-        // The preset parameters are copied, so later edits to the document do not change the
-        // stored preset.
-        SelectedWorkspaceDocument.Parameters = new System.Collections.Generic.Dictionary<string, string?>(SelectedParameterPreset.Parameters, StringComparer.OrdinalIgnoreCase);
-        CurrentModelSettingOverrides = new Dictionary<string, string?>(SelectedParameterPreset.Parameters, StringComparer.OrdinalIgnoreCase);
-        ApplyDefaultsOnFutureImports = SelectedParameterPreset.ApplyDefaultsOnFutureImports;
-        RecordWorkspaceSettingsHistory(
-            $"Apply preset - {SelectedParameterPreset.Name}",
-            beforeState,
-            CaptureWorkspaceEditState(SelectedWorkspaceDocument));
-        // Archived presets and presets whose compatibility state is "readonlyOnly" (compared
-        // case-insensitively) are reported as read-only.
-        StatusText = SelectedParameterPreset.IsArchived || string.Equals(SelectedParameterPreset.CompatibilityState, "readonlyOnly", StringComparison.OrdinalIgnoreCase)
-            ? string.Format(L("MainWindow.Status.PresetAppliedReadOnly", "Applied read-only preset {0}."), SelectedParameterPreset.Name)
-            : string.Format(L("MainWindow.Status.PresetApplied", "Applied preset: {0}."), SelectedParameterPreset.Name);
-    }
-
-    [RelayCommand]
     private async Task DeleteParameterPresetAsync(CancellationToken cancellationToken)
     {
         if (_profileRootPath is null || SelectedParameterPreset is null)
@@ -1362,30 +1132,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     }
 
     [RelayCommand]
-    private async Task OpenSelectedQueueJobAsync(CancellationToken cancellationToken)
-    {
-        if (SelectedQueueJob is null)
-        {
-            StatusText = L("MainWindow.Status.QueueNoSelection", "Select a queue job to open.");
-            return;
-        }
-
-        var targetPath = ResolveQueueJobPath(SelectedQueueJob);
-        // The path must exist as either a file or a directory before anything is launched.
-        if (string.IsNullOrWhiteSpace(targetPath) || (!File.Exists(targetPath) && !Directory.Exists(targetPath)))
-        {
-            StatusText = L("MainWindow.Status.QueueArtifactMissing", "The selected queue artifact is missing.");
-            return;
-        }
-
-        await LaunchExternalProcessAsync(
-            "queue.job.open",
-            BuildQueueJobLaunchTarget(targetPath),
-            string.Format(L("MainWindow.Status.QueueOpenFailed", "Could not open artifact: {0}"), SelectedQueueJob.DisplayName),
-            string.Format(L("MainWindow.Status.QueueOpened", "Opened queue artifact for {0}."), SelectedQueueJob.DisplayName));
-    }
-
-    [RelayCommand]
     private async Task CancelSelectedQueueJobAsync(CancellationToken cancellationToken)
     {
         if (_jobs is null)
@@ -1427,12 +1173,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     }
 
     [RelayCommand]
-    private void CloseQueueDeleteConfirmation()
-    {
-        StatusText = L("MainWindow.Status.DeleteConfirmationClosed", "Delete confirmation closed.");
-    }
-
-    [RelayCommand]
     private async Task ConfirmDeleteQueueJobAsync(CancellationToken cancellationToken)
     {
         if (_jobs is null)
@@ -1466,26 +1206,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             CoreLogService.Instance.Log("ui.queue.job.deleted", $"jobId={selected.Id};state={target.State};file={target.ProfilePath ?? "-"}");
             await RefreshQueueAndHistoryViewsAsync(ct);
         }, _ => string.Format(L("MainWindow.Status.QueueDeleteFailed", "Could not delete {0}."), displayName), ct: cancellationToken);
-    }
-
-    [RelayCommand]
-    private async Task RequeueSelectedHistoryJobAsync(CancellationToken cancellationToken)
-    {
-        if (SelectedHistoryJob is null)
-        {
-            StatusText = L("MainWindow.Status.HistoryNoSelection", "Select a history job to requeue.");
-            return;
-        }
-
-        await RunBusyAsync(async ct =>
-        {
-            await RequeueSelectedHistoryJobCoreAsync(ct);
-            // The selected history job may be null after the requeue, in which case a generic
-            // label is shown instead.
-            StatusText = string.Format(
-                L("MainWindow.Status.HistoryRequeued", "Requeued {0} from Production History."),
-                SelectedHistoryJob is not null ? GetHistoryJobDisplayText(SelectedHistoryJob) : L("MainWindow.Status.HistoryJobFallback", "the selected job"));
-        }, _ => L("MainWindow.Status.HistoryRequeueFailed", "History requeue failed."), ct: cancellationToken);
     }
 
 }

@@ -129,48 +129,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         return _automaticQuickPrintPrinter is not null || CandidateSelectedPrinter is not null;
     }
 
-    [RelayCommand(CanExecute = nameof(CanSelectQuickPrintPrinter))]
-    private async Task SelectQuickPrintPrinterAsync(QuickPrintPrinterCandidate? candidate, CancellationToken cancellationToken)
-    {
-        SelectedQuickPrintPrinter = candidate ?? _automaticQuickPrintPrinter ?? CandidateSelectedPrinter;
-        SyncQuickPrintSelectionState();
-        CloseQuickPrintSelectorPopover();
-
-        // Checks run only when a quick print can start. The no-printer message is set only when
-        // the fallback also gave no printer.
-        if (!CanStartHomeQuickPrint)
-        {
-            if (SelectedQuickPrintPrinter is null)
-            {
-                QuickPrintResultSummary = T("QuickPrint.NoPrinter");
-            }
-
-            return;
-        }
-
-        await RunQuickPrintChecksAsync(cancellationToken);
-    }
-
-    [RelayCommand]
-    private async Task SelectQuickPrintRecentModelAsync(HomeRecentModelViewModel? item, CancellationToken cancellationToken)
-    {
-        if (item is null || string.IsNullOrWhiteSpace(item.Path) || !File.Exists(item.Path))
-        {
-            CloseQuickPrintSelectorPopover();
-            StatusMessage = T("QuickPrint.NoLocalModel");
-            LogService.Warning("Quick Print tried to use a missing local model.");
-            return;
-        }
-
-        _selectedModelFromDisk = item.Path;
-        SelectedModelDisplayName = item.DisplayName;
-        UpdateSelectedModelVisualPreview();
-        StatusMessage = T("QuickPrint.ModelSelected");
-        LogService.Info($"Quick Print selected local model: {item.Path}");
-        CloseQuickPrintSelectorPopover();
-        await RunQuickPrintChecksAsync(cancellationToken);
-    }
-
     [RelayCommand]
     private async Task SelectQuickPrintGalleryModelAsync(DesktopGalleryCardViewModel? item, CancellationToken cancellationToken)
     {
@@ -345,14 +303,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         StatusMessage = canStart ? T("HomePrintSurface.Preflight.Complete") : T("Home.QuickPrint.FixRequired");
     }
 
-    [RelayCommand]
-    private void ChangeQuickPrintModel()
-    {
-        ExecutionWarningSummary = string.Empty;
-        OpenLibraryForHomePrint();
-        QuickPrintResultSummary = T("QuickPrint.OpenLibrary");
-    }
-
     [RelayCommand(CanExecute = nameof(CanCancelSlicingOperation))]
     private void CancelSlicingOperation()
     {
@@ -363,56 +313,11 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     }
 
     [RelayCommand]
-    private async Task RefreshTimelapseVideosAsync(CancellationToken cancellationToken)
-    {
-        try
-        {
-            var page = await LoadTimelapseVideoPageAsync(cancellationToken);
-            ApplyTimelapseVideoPage(page);
-            StatusMessage = string.IsNullOrWhiteSpace(page.Message)
-                ? T("History.Timelapse.Status", ManagedTimelapseVideos.Count, TimelapseHotspotCount)
-                : page.Message!;
-        }
-        catch (DeviceApiException exception)
-        {
-            ManagedTimelapseVideos.Clear();
-            TimelapseNextCursor = null;
-            TimelapseHasMore = false;
-            StatusMessage = DeviceApiMessages.TimelapseRequestFailed + " · " + DeviceApiMessages.Normalize(exception.Message);
-        }
-        catch (Exception exception)
-        {
-            ManagedTimelapseVideos.Clear();
-            TimelapseNextCursor = null;
-            TimelapseHasMore = false;
-            StatusMessage = DeviceApiMessages.TimelapseRequestFailed + " · " + DeviceApiMessages.Normalize(exception.Message);
-        }
-    }
-
-    [RelayCommand]
     private void CancelTimelapseDownload()
     {
         LogService.Warning("Timelapse download cancellation requested.");
         _timelapseDownloadCancellationSource?.Cancel();
         StatusMessage = T("History.Timelapse.DownloadCanceled");
-    }
-
-    [RelayCommand]
-    private void RequestDeleteTimelapseVideo(TimelapseVideoItemViewModel? video)
-    {
-        if (video is null)
-        {
-            return;
-        }
-
-        _requestedTimelapseVideoDeletionId = video.Id;
-        HistoryActionStatus = T("History.Timelapse.ConfirmDelete", video.FileName);
-    }
-
-    [RelayCommand]
-    private void CancelDeleteTimelapseVideo()
-    {
-        _requestedTimelapseVideoDeletionId = null;
     }
 
     [RelayCommand]
@@ -535,135 +440,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         }
     }
 
-    [RelayCommand]
-    private async Task ReadTina2cWifiStatusAsync(CancellationToken cancellationToken)
-    {
-        var selected = SelectedTina2cNetwork;
-        // Without a selected network whose backend is "real", the hardware is not queried. The UI
-        // instead shows the SoftAP SSID as saved and not hidden, with a zero-length password.
-        if (selected is null || selected.Backend != "real")
-        {
-            Tina2cUiStatus = 5;
-            Tina2cHardwareSsid = Tina2cSoftApSsid;
-            Tina2cHardwareHidden = false;
-            Tina2cHardwarePasswordLength = 0;
-            Tina2cHardwareSaved = true;
-            RefreshTina2cDerivedState();
-            Tina2cScanMessage = null;
-            StatusMessage = Tina2cStatusMessage;
-            return;
-        }
-
-        try
-        {
-            var status = await _tina2cWifiService.ReadWifiStatusAsync(cancellationToken);
-            ApplyTina2cWifiStatus(status);
-            Tina2cScanMessage = Tina2cDetectedWifiState switch
-            {
-                _ => $"Tina2C hardware SoftAP: {Tina2cDetectedWifiState}",
-            };
-            StatusMessage = Tina2cScanMessage;
-        }
-        catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
-        {
-            return;
-        }
-        catch (Exception exception)
-        {
-            Tina2cScanMessage = $"{T("VisualRedesign.Tina2cPrepare.ScanFailed")}: {exception.Message}";
-            StatusMessage = Tina2cScanMessage;
-        }
-    }
-
-    [RelayCommand]
-    private async Task ProvisionSelectedTina2cAsync(CancellationToken cancellationToken)
-    {
-        var validation = ValidateTina2cProvisionForm();
-        if (validation is not null)
-        {
-            Tina2cScanMessage = validation;
-            StatusMessage = validation;
-            return;
-        }
-
-        IsTina2cProvisioning = true;
-        Tina2cScanMessage = T("VisualRedesign.Tina2cPrepare.Saving");
-        StatusMessage = Tina2cScanMessage;
-        try
-        {
-            await _tina2cWifiService.ProvisionSoftApAsync(Tina2cSoftApSsid, Tina2cSoftApPasswordInput, cancellationToken);
-            var status = await _tina2cWifiService.ReadWifiStatusAsync(cancellationToken);
-            ApplyTina2cWifiStatus(status);
-            // The setup counts as saved only when the readback reports state "saved"
-            // (case-insensitive), the SSID matches exactly, and the password is non-empty. A
-            // provision call that returns without this readback produces the mismatch message
-            // instead.
-            var saved = status.State.Equals("saved", StringComparison.OrdinalIgnoreCase)
-                && status.Ssid.Equals(Tina2cSoftApSsid, StringComparison.Ordinal)
-                && status.PasswordLength > 0;
-            Tina2cScanMessage = saved
-                ? T("VisualRedesign.Tina2cPrepare.Saved") + ": " + Tina2cSoftApSsid
-                : $"Hardware provision returned, but readback is {Tina2cDetectedWifiState}.";
-            StatusMessage = Tina2cScanMessage;
-            // The editor switches to the device rest view even when the readback did not confirm
-            // the save.
-            await ApplyCadEditorPresentationAsync(new CadEditorPresentation(CadEditorViewMode.Device3dRest), cancellationToken);
-        }
-        catch (Exception exception)
-        {
-            Tina2cScanMessage = $"{T("VisualRedesign.Tina2cPrepare.ProvisionFailed")}: {exception.Message}";
-            StatusMessage = Tina2cScanMessage;
-        }
-        finally
-        {
-            IsTina2cProvisioning = false;
-        }
-    }
-
-    [RelayCommand]
-    private async Task RegisterTina2cCloudAsync(CancellationToken cancellationToken)
-    {
-        // Without an access token, a pairing bind code is requested instead of registering. Any
-        // exception from that request is not caught in this method.
-        if (string.IsNullOrWhiteSpace(_coreAuthSession.AccessToken))
-        {
-            Tina2cScanMessage = T("VisualRedesign.Tina2cPrepare.LoginRequired");
-            StatusMessage = Tina2cScanMessage;
-            var pairing = await _deviceGatewayClient.CreatePairingCodeAsync(cancellationToken: cancellationToken);
-            Tina2cWanBindingMessage = $"Bind code: {pairing.BindCode}";
-            return;
-        }
-
-        // The same busy flag as provisioning is set, so both flows share one in-progress state.
-        IsTina2cProvisioning = true;
-        try
-        {
-            var device = await _deviceGatewayClient.RegisterCloudDeviceAsync(
-                new DeviceCloudRegisterInput("tina2c_soft_ap_appointment", "Tina2C soft AP appointment", _coreAuthSession.AccessToken, "desktop-wifi-setup"),
-                cancellationToken);
-            // EmptyToNull turns an empty device id into null instead of storing an empty string.
-            Tina2cPairedDeviceId = EmptyToNull(device.DeviceId);
-            Tina2cPairedMessage = $"Cloud device ready: {device.DeviceId}";
-            Tina2cWanBindingMessage = $"Bind code: {device.BindCode}";
-            StatusMessage = Tina2cPairedMessage;
-        }
-        catch (Exception exception)
-        {
-            Tina2cScanMessage = $"Cloud bind failed: {exception.Message}";
-            StatusMessage = Tina2cScanMessage;
-        }
-        finally
-        {
-            IsTina2cProvisioning = false;
-        }
-    }
-
-    [RelayCommand(CanExecute = nameof(CanUpgradeDesktop))]
-    private async Task UpgradeDesktopAsync(CancellationToken cancellationToken)
-    {
-        await CheckForDesktopUpdatesAsync(cancellationToken, openManagerWhenCheckFails: true);
-    }
-
     /// <summary>
     /// Upgrade also stays available while the gate is blocked for network unavailability, which
     /// lets the user retry the check. Every other block code disables it.
@@ -694,17 +470,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     }
 
     private bool CanUseDesktopUpdateActions => !_updateGate.IsBlocked;
-
-    [RelayCommand(CanExecute = nameof(CanUseDesktopUpdateActions))]
-    private async Task OpenDesktopUpdateManagerAsync(CancellationToken cancellationToken)
-    {
-        await _updateGate.BeginManagerAsync(force: false, cancellationToken);
-        SyncUpdateGateAliases();
-        SelectPage("设置");
-        StatusMessage = _updateGate.ModalState == UpdateModalState.Error
-            ? T("Update.Modal.Error")
-            : T("Update.Status.Checking");
-    }
 
     [RelayCommand]
     private void ShowUsbPrintDetails()
@@ -789,14 +554,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     private void DismissUsbStop()
     {
         UsbStopConfirmationVisible = false;
-    }
-
-    [RelayCommand]
-    private void ConfirmUsbStop()
-    {
-        // The stop runs fire-and-forget, so an exception that escapes it, including a rethrown
-        // cancellation, is not observed by this command.
-        _ = StopCurrentUsbPrintAsync();
     }
 
     /// <summary>
@@ -1029,12 +786,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         await CancelRouteActivationAsync("home", T("Shell.LoadingCancelled"));
     }
 
-    [RelayCommand]
-    private void CancelWorkspaceLoading()
-    {
-        _ = CancelWorkspaceLoadingAsync();
-    }
-
     private void BeginRouteActivation(string routeKey)
     {
         FragmentNavigation.BeginRouteActivation(routeKey);
@@ -1079,18 +830,4 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         return affectedRouteKeys.Count;
     }
 
-    private sealed partial record PlateBatchSliceContext(
-        LocalSlicerInstallation Slicer,
-        PrinterProfileOption Printer,
-        SlicerPresetOption Quality,
-        SlicerPresetOption Material,
-        string ProcessId,
-        IReadOnlyDictionary<string, string> PrintOverrides,
-        IReadOnlyDictionary<string, string> FilamentOverrides,
-        IReadOnlyDictionary<string, string> PrintExtensions,
-        IReadOnlyList<string> FilamentExtensions,
-        IReadOnlyList<string> ObjectExtensions,
-        IReadOnlyList<EngineSettingDefinition> EngineSettings,
-        SlicingInputStamp StampBase,
-        string DownloadId);
 }

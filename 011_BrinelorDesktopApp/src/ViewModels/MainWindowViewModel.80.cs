@@ -64,6 +64,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
 		}
 	}
 
+	[RelayCommand(IncludeCancelCommand = true)]
 	private async Task SliceAllPlatesAsync(CancellationToken cancellationToken)
 	{
 		ClearSlicingFailurePresentation();

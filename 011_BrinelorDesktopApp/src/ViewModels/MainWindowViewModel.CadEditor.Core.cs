@@ -12,42 +12,9 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : CommunityToolkit.Mvvm.ComponentModel.ObservableObject
 {
-    private TemplateEditSession<CadPartSetTemplateInstance> _bgcEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance> _clipEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance> _windEdit;
-    private readonly CadDesignSession _session;
-    private TemplateEditSession<CadPartSetTemplateInstance> _deskEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance> _trayEdit;
-    private TemplateSettingsViewModel _trayPanel;
     private Guid _trayItemId;
-    private CadPartSetTemplateInstance _trayResult;
     private bool _trayCommitting;
     private CadDocument _trayObservedDocument;
-    private (string Field, Func<string> Failure)? _trayFailure;
-    private TemplateEditSession<CadPartSetTemplateInstance> _standEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance> _doorEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance> _ffgEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance> _hphEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance> _hpdEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance> _kplEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance> _lidEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance> _lhkEdit;
-    private Guid[] _cadOutputItemIds;
-    private TemplateEditSession<CadTemplateInstance> _nameplateEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance> _pcoEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance> _penEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance> _plqEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance> _pfrEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance> _pclEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance> _plnEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance> _pltEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance> _shwEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance> _sdhEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance> _srkEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance> _boxEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance> _labelEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance> _tbrEdit;
-    private TemplateEditSession<CadPartSetTemplateInstance> _tcapEdit;
 
     private void UpdateDeskTrayEligibility()
     {

@@ -248,50 +248,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     }
 
     /// <summary>
-    /// A delete that finds nothing reports "missing" rather than failing. Cancellation and errors
-    /// are shown as a status and are not rethrown.
-    /// </summary>
-    [RelayCommand]
-    private async Task DeleteParameterPresetAsync(CancellationToken cancellationToken)
-    {
-        if (!CanDeleteParameterPreset || SelectedParameterPreset is not { } preset)
-        {
-            return;
-        }
-
-        IsBusy = true;
-        try
-        {
-            var deleted = await _parameterPresetStore.DeleteAsync(preset.Id, cancellationToken);
-            // The list is refreshed even when nothing was deleted, so a preset that is already
-            // gone drops out of the list.
-            await RefreshParameterPresetsAsync(cancellationToken);
-            ParameterPresetName = string.Empty;
-            if (deleted)
-            {
-                SetParameterPresetStatus("Preset.Runtime.Deleted", preset.Name);
-            }
-            else
-            {
-                SetParameterPresetStatus("Preset.Runtime.Missing");
-            }
-        }
-        catch (OperationCanceledException)
-        {
-            SetParameterPresetStatus("Preset.Runtime.DeleteCancelled");
-        }
-        catch (Exception ex)
-        {
-            Trace.TraceError("Parameter preset delete failed: {0}", ex);
-            SetParameterPresetStatus("Preset.Runtime.DeleteFailed");
-        }
-        finally
-        {
-            IsBusy = false;
-        }
-    }
-
-    /// <summary>
     /// Unlike apply and delete, import and export rethrow after setting the status, so the caller
     /// sees the failure.
     /// </summary>
@@ -382,12 +338,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         {
             IsBusy = false;
         }
-    }
-
-    [RelayCommand]
-    private async Task AddCurrentArtifactToQueueAsync(CancellationToken cancellationToken)
-    {
-        await SaveCurrentArtifactToQueueAsync(cancellationToken);
     }
 
     /// <summary>
@@ -502,52 +452,11 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     }
 
     [RelayCommand]
-    private async Task CancelSelectedQueueJobAsync(CancellationToken cancellationToken)
-    {
-        if (SelectedQueueJob is null)
-        {
-            return;
-        }
-
-        // Only jobs still in the Queued state can be deleted; any other state only sets a status.
-        if (SelectedQueueJob.State != LocalPrintJobState.Queued)
-        {
-            SetLocalizedStatus("Workspace.Status.QueueSubmitting");
-            return;
-        }
-
-        // The job id is held until the user confirms, so a change of selection in the meantime
-        // does not change which job is deleted.
-        _pendingQueueDeleteJobId = SelectedQueueJob.JobId;
-        QueueDeleteConfirmationName = SelectedQueueJob.ModelName;
-        IsQueueDeleteConfirmationOpen = true;
-        await Task.CompletedTask;
-    }
-
-    [RelayCommand]
     private void CloseQueueDeleteConfirmation()
     {
         _pendingQueueDeleteJobId = null;
         QueueDeleteConfirmationName = string.Empty;
         IsQueueDeleteConfirmationOpen = false;
-    }
-
-    [RelayCommand]
-    private async Task ConfirmDeleteQueueJobAsync(CancellationToken cancellationToken)
-    {
-        var jobId = _pendingQueueDeleteJobId;
-        if (jobId is null)
-        {
-            CloseQueueDeleteConfirmation();
-            return;
-        }
-
-        // The confirmation stays open if the delete throws, because the close only runs after the
-        // delete succeeds.
-        await _jobLedgerStore.DeleteQueuedAsync(jobId, cancellationToken);
-        CloseQueueDeleteConfirmation();
-        await RefreshJobLedgerAsync(cancellationToken);
-        SetLocalizedStatus("Workspace.Status.QueueDeleted");
     }
 
     [RelayCommand]

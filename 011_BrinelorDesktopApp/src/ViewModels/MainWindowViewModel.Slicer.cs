@@ -160,10 +160,4 @@ public sealed partial class MainWindowViewModel
         Dispatcher.UIThread.Post(() =>
             RemapColorPart(row.ObjectId, row.Part, slot.SlotNumber));
     }
-
-    [RelayCommand]
-    private void ToggleFilamentSlotPanel()
-    {
-        IsFilamentSlotPanelExpanded = !IsFilamentSlotPanelExpanded;
-    }
 }

@@ -14,8 +14,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class MainWindowViewModel
 {
-    [ObservableProperty]
-    private bool _isPreviewClipEnabled;
 
     /// <summary>
     /// Defaults to the X axis so the clip plane has a non-zero normal before the user picks one; Y
@@ -23,15 +21,6 @@ public sealed partial class MainWindowViewModel
     /// </summary>
     [ObservableProperty]
     private double _previewClipNormalX = 1;
-
-    [ObservableProperty]
-    private double _previewClipNormalY;
-
-    [ObservableProperty]
-    private double _previewClipNormalZ;
-
-    [ObservableProperty]
-    private double _previewClipOffset;
 
     /// <summary>
     /// Layer and move indices are doubles because they back slider values; both start at 1,
@@ -48,16 +37,7 @@ public sealed partial class MainWindowViewModel
     private double _minimumPreviewLayerIndex;
 
     [ObservableProperty]
-    private int _previewLayerDisplayModeIndex;
-
-    [ObservableProperty]
     private double _selectedPreviewMoveIndex = 1;
-
-    [ObservableProperty]
-    private bool _isPreviewPlaybackRunning;
-
-    [ObservableProperty]
-    private int _previewPlaybackSpeedIndex;
 
     /// <summary>
     /// Placeholder texts use "-" for values not known until a toolpath is loaded.
@@ -83,9 +63,6 @@ public sealed partial class MainWindowViewModel
     /// </summary>
     [ObservableProperty]
     private GCodePreviewColorMode _previewColorMode = GCodePreviewColorMode.Colors;
-
-    [ObservableProperty]
-    private int _previewColorModeIndex;
 
     [ObservableProperty]
     private string _previewSpeedText = "Print speed -";
@@ -122,16 +99,4 @@ public sealed partial class MainWindowViewModel
 
     [ObservableProperty]
     private string _previewRetractionText = "Retraction -";
-
-    [ObservableProperty]
-    private bool _isSendDialogOpen;
-
-    [ObservableProperty]
-    private SendDialogPhase _sendDialogPhase;
-
-    [ObservableProperty]
-    private bool _isSendConnectionChooserVisible;
-
-    [ObservableProperty]
-    private bool _isSendTechnicalDetailsVisible;
 }

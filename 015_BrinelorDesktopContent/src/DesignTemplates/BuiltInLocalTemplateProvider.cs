@@ -15,107 +15,61 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
     /// </summary>
     private readonly CadBuiltInTemplateProvider _shared = new();
 
-    /// <summary>
-    /// Q chooses which family prefix an entry's id is built under in DeskPlateStart. The two
-    /// unnamed strings are never read by that resolver.
-    /// </summary>
-    private static readonly (string Edition, string Start, string, string, bool Q)[] DeskPlatePresetEntries;
-
     public const string DoorSignId = "text-signage.door-sign";
-    /// <summary>
-    /// DoorSignStart never reads this table. Door-sign editions resolve by the last character of
-    /// the id, not by an entry lookup.
-    /// </summary>
-    private static readonly (string Edition, string Start, string)[] DoorSignPresetEntries;
 
     public const string StorageLabelId = "text-signage.storage-label";
-    private static readonly (string Edition, string Start, string)[] StorageLabelPresetEntries;
 
     public const string NameplateId = "text-signage.name-tag";
-    /// <summary>
-    /// The two unnamed strings are not read by NameplateStart. Only Edition and Start take part in
-    /// resolution.
-    /// </summary>
-    private static readonly (string Edition, string Start, string, string)[] NameplatePresetEntries;
 
     public const string StorageBoxId = "containers.storage-box";
-    private static readonly (string Edition, string Start, string, string)[] StorageBoxPresetEntries;
 
     public const string DeskTrayId = "containers.desk-tray";
-    private static readonly (string Edition, string Start, string, string)[] DeskTrayPresetEntries;
 
     public const string PenHolderId = "containers.pen-holder";
-    private static readonly (string Edition, string Start, string, string)[] PenHolderPresetEntries;
 
     public const string LiddedBoxId = "containers.lidded-box";
-    private static readonly (string Edition, string Start, string, string)[] LiddedBoxPresetEntries;
 
     public const string DeviceStandId = "stands-holders.device-stand";
-    private static readonly (string Edition, string Start, string, string)[] DeviceStandPresetEntries;
 
     public const string CableOrganizerId = "stands-holders.cable-organizer";
-    private static readonly (string Edition, string Start, string, string)[] CableOrganizerPresetEntries;
 
     public const string CableWinderId = "stands-holders.cable-winder";
-    private static readonly (string Edition, string Start, string, string)[] CableWinderPresetEntries;
 
     public const string HeadphoneStandId = "stands-holders.headphone-stand";
-    private static readonly (string Edition, string Start, string, string)[] HeadphoneStandPresetEntries;
 
     public const string SoapDishId = "kitchen-bath.soap-dish";
-    private static readonly (string Edition, string Start, string, string)[] SoapDishPresetEntries;
 
     public const string SpongeRackId = "kitchen-bath.sponge-rack";
-    private static readonly (string Edition, string Start, string, string)[] SpongeRackPresetEntries;
 
     public const string ToothbrushRackId = "kitchen-bath.toothbrush-rack";
-    private static readonly (string Edition, string Start, string, string)[] ToothbrushRackPresetEntries;
 
     public const string BagClipId = "kitchen-bath.bag-clip";
-    private static readonly (string Edition, string Start, string, string)[] BagClipPresetEntries;
 
     public const string LightHookId = "home-hardware.light-hook";
-    private static readonly (string Edition, string Start, string, string)[] LightHookPresetEntries;
 
     public const string KnobPullId = "home-hardware.furniture-knob-pull";
-    private static readonly (string Edition, string Start, string, string)[] KnobPullPresetEntries;
 
     public const string TubeCapId = "home-hardware.tube-end-cap";
-    /// <summary>
-    /// Single-string entries carry one extra unnamed value, which the resolvers in this file do not
-    /// read.
-    /// </summary>
-    private static readonly (string Edition, string Start, string)[] TubeCapPresetEntries;
 
     public const string ShimWedgeId = "home-hardware.shim-wedge";
-    private static readonly (string Edition, string Start, string)[] ShimWedgePresetEntries;
 
     public const string PlantLabelId = "garden.plant-label";
-    private static readonly (string Edition, string Start, string)[] PlantLabelPresetEntries;
 
     public const string PlanterId = "garden.planter";
-    private static readonly (string Edition, string Start, string)[] PlanterPresetEntries;
 
     public const string PlantClipId = "garden.plant-clip";
-    private static readonly (string Edition, string Start, string)[] PlantClipPresetEntries;
 
     public const string FlowerFrogId = "garden.flower-frog";
-    private static readonly (string Edition, string Start, string)[] FlowerFrogPresetEntries;
 
     public const string PictureFrameId = "decor.picture-frame";
-    private static readonly (string Edition, string Start, string)[] PictureFramePresetEntries;
 
     public const string HolidayPendantId = "decor.holiday-pendant";
-    private static readonly (string Edition, string Start, string)[] HolidayPendantPresetEntries;
 
     public const string PatternCoasterId = "decor.pattern-coaster";
-    private static readonly (string Edition, string Start, string)[] PatternCoasterPresetEntries;
 
     public const string PhotoPlaqueId = "decor.photo-plaque";
-    private static readonly (string Edition, string Start, string)[] PhotoPlaquePresetEntries;
 
     public const string CookieCutterId = "craft.cookie-cutter-stamp";
-    private static readonly (string Edition, string Start, string)[] CookieCutterPresetEntries;
     /// <summary>
     /// Cover prefixes end in ".", so a key appended to one forms a dotted id under the family id,
     /// in the same shape that the edition lookups parse.
@@ -123,38 +77,26 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
     public const string CookieCutterLibraryCoverPrefix = "craft.cookie-cutter-stamp.lib.";
 
     public const string HandStampId = "craft.hand-stamp";
-    private static readonly (string Edition, string Start, string)[] HandStampPresetEntries;
     public const string HandStampGraphicCoverPrefix = "craft.hand-stamp.graphic.";
 
     public const string StencilId = "craft.stencil";
-    private static readonly (string Edition, string Start, string)[] StencilPresetEntries;
     public const string StencilGraphicCoverPrefix = "craft.stencil.graphic.";
 
     public const string EmbossToolId = "craft.emboss-tool";
-    private static readonly (string Edition, string Start, string)[] EmbossToolPresetEntries;
     public const string EmbossToolGraphicCoverPrefix = "craft.emboss-tool.graphic.";
 
     public const string NapkinRingId = "kitchen-bath.napkin-ring";
-    private static readonly (string Edition, string Start, string)[] NapkinRingPresetEntries;
     public const string NapkinRingGraphicCoverPrefix = "kitchen-bath.napkin-ring.graphic.";
 
     public const string BookmarkId = "decor.bookmark";
-    private static readonly (string Edition, string Start, string)[] BookmarkPresetEntries;
     public const string BookmarkGraphicCoverPrefix = "decor.bookmark.graphic.";
 
     public const string BearingHousingId = "engineering-parts.bearing-housing";
-    private static readonly (string Edition, string Start, string)[] BearingHousingPresetEntries;
     public const string BearingHousingSceneCoverPrefix = "engineering-parts.bearing-housing.scene.";
 
     public const string BushingId = "engineering-parts.bushing";
-    private static readonly (string Edition, string Start, string)[] BushingPresetEntries;
 
     public const string SplitCollarId = "engineering-parts.split-collar";
-    private static readonly (string Edition, string Start, string)[] SplitCollarPresetEntries;
-
-    public static ParametricTemplateDefinition QrStandCard { get; }
-
-    public static IReadOnlyList<ParametricTemplateDefinition> DeskPlatePresetStarts { get; }
 
     /// <summary>Resolves a desk-plate or QR-stand id to its packaged start.</summary>
     public static string? DeskPlateStart(string templateId)
@@ -175,16 +117,6 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
             .FirstOrDefault(entry => templateId == (entry.Q ? QrStandId : "text-signage.desk-sign") + "." + entry.Edition)
             .Start;
     }
-
-    /// <summary>
-    /// Alias lists are separate from the Start resolvers, and the resolvers here never consult
-    /// them.
-    /// </summary>
-    public static IReadOnlyList<string> DoorSignAliases { get; }
-
-    public static ParametricTemplateDefinition DoorSignCard { get; }
-
-    public static IReadOnlyList<ParametricTemplateDefinition> DoorSignPresetStarts { get; }
 
     /// <summary>Maps current and historical editable ids to a packaged start and optional alternate id.</summary>
     public static (string Start, string? Alternate)? DoorSignStart(string templateId)
@@ -208,13 +140,6 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
         return null;
     }
 
-    /// <summary>Extra ids that still resolve in <see cref="Resolve"/> (older saves).</summary>
-    public static IReadOnlyList<string> StorageLabelAliases { get; }
-
-    public static ParametricTemplateDefinition StorageLabelCard { get; }
-
-    public static IReadOnlyList<ParametricTemplateDefinition> StorageLabelPresetStarts { get; }
-
     /// <summary>Resolves one packaged storage-label edition.</summary>
     public static string? StorageLabelStart(string templateId)
     {
@@ -237,8 +162,6 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
             .Start;
     }
 
-    public static IReadOnlyList<ParametricTemplateDefinition> NameplatePresetStarts { get; }
-
     /// <summary>Resolves one packaged nameplate edition.</summary>
     public static string? NameplateStart(string templateId)
     {
@@ -252,13 +175,6 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
         return NameplatePresetEntries.FirstOrDefault(e => e.Edition == suffix)
             .Start;
     }
-
-    /// <summary>Extra ids that still resolve in <see cref="Resolve"/> (older saves).</summary>
-    public static IReadOnlyList<string> StorageBoxAliases { get; }
-
-    public static ParametricTemplateDefinition StorageBoxCard { get; }
-
-    public static IReadOnlyList<ParametricTemplateDefinition> StorageBoxPresetStarts { get; }
 
     /// <summary>Resolves one packaged storage-box edition (current F05-A or a legacy alias).</summary>
     public static string? StorageBoxStart(string templateId)
@@ -274,13 +190,6 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
             .Start;
     }
 
-    /// <summary>Extra ids that still resolve in <see cref="Resolve"/> (older saves).</summary>
-    public static IReadOnlyList<string> DeskTrayAliases { get; }
-
-    public static ParametricTemplateDefinition DeskTrayCard { get; }
-
-    public static IReadOnlyList<ParametricTemplateDefinition> DeskTrayPresetStarts { get; }
-
     /// <summary>Resolves one packaged desk-tray edition (current F06-A or previous alternate id).</summary>
     public static string? DeskTrayStart(string templateId)
     {
@@ -292,13 +201,6 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
         return DeskTrayPresetEntries.FirstOrDefault(e => e.Edition == suffix)
             .Start;
     }
-
-    /// <summary>Extra ids that still resolve in <see cref="Resolve"/> (older saves).</summary>
-    public static IReadOnlyList<string> PenHolderAliases { get; }
-
-    public static ParametricTemplateDefinition PenHolderCard { get; }
-
-    public static IReadOnlyList<ParametricTemplateDefinition> PenHolderPresetStarts { get; }
 
     /// <summary>Resolves one packaged pen-holder edition (current F07-A or legacy alias).</summary>
     public static string? PenHolderStart(string templateId)
@@ -312,13 +214,6 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
             .Start;
     }
 
-    /// <summary>Extra ids that still resolve in <see cref="Resolve"/> (older saves).</summary>
-    public static IReadOnlyList<string> LiddedBoxAliases { get; }
-
-    public static ParametricTemplateDefinition LiddedBoxCard { get; }
-
-    public static IReadOnlyList<ParametricTemplateDefinition> LiddedBoxPresetStarts { get; }
-
     /// <summary>Resolves one packaged lidded-box edition (current F08-A or a legacy alias).</summary>
     public static string? LiddedBoxStart(string templateId)
     {
@@ -330,13 +225,6 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
         return LiddedBoxPresetEntries.FirstOrDefault(e => e.Edition == suffix)
             .Start;
     }
-
-    /// <summary>Extra ids that still resolve in <see cref="Resolve"/> (older saves).</summary>
-    public static IReadOnlyList<string> DeviceStandAliases { get; }
-
-    public static ParametricTemplateDefinition DeviceStandCard { get; }
-
-    public static IReadOnlyList<ParametricTemplateDefinition> DeviceStandPresetStarts { get; }
 
     /// <summary>Resolves one packaged device-stand edition (current F09-A or a legacy alias).</summary>
     public static string? DeviceStandStart(string templateId)
@@ -350,13 +238,6 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
             .Start;
     }
 
-    /// <summary>Extra ids that still resolve in <see cref="Resolve"/> (older saves).</summary>
-    public static IReadOnlyList<string> CableOrganizerAliases { get; }
-
-    public static ParametricTemplateDefinition CableOrganizerCard { get; }
-
-    public static IReadOnlyList<ParametricTemplateDefinition> CableOrganizerPresetStarts { get; }
-
     /// <summary>Resolves one packaged cable-organizer edition (current F10-A or a legacy alias).</summary>
     public static string? CableOrganizerStart(string templateId)
     {
@@ -369,13 +250,6 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
             .Start;
     }
 
-    /// <summary>Extra ids that still resolve in <see cref="Resolve"/> (older saves).</summary>
-    public static IReadOnlyList<string> CableWinderAliases { get; }
-
-    public static ParametricTemplateDefinition CableWinderCard { get; }
-
-    public static IReadOnlyList<ParametricTemplateDefinition> CableWinderPresetStarts { get; }
-
     /// <summary>Resolves one packaged cable-winder edition (current F11-A or a legacy alias).</summary>
     public static string? CableWinderStart(string templateId)
     {
@@ -387,13 +261,6 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
         return CableWinderPresetEntries.FirstOrDefault(e => e.Edition == suffix)
             .Start;
     }
-
-    /// <summary>Extra ids that still resolve in <see cref="Resolve"/> (older saves).</summary>
-    public static IReadOnlyList<string> HeadphoneStandAliases { get; }
-
-    public static ParametricTemplateDefinition HeadphoneStandCard { get; }
-
-    public static IReadOnlyList<ParametricTemplateDefinition> HeadphoneStandPresetStarts { get; }
 
     /// <summary>Resolves one packaged headphone-stand edition (current F12-B or a legacy alias).</summary>
     public static string? HeadphoneStandStart(string templateId)
@@ -409,13 +276,6 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
             .Start;
     }
 
-    /// <summary>Extra ids that still resolve in <see cref="Resolve"/> (older saves).</summary>
-    public static IReadOnlyList<string> SoapDishAliases { get; }
-
-    public static ParametricTemplateDefinition SoapDishCard { get; }
-
-    public static IReadOnlyList<ParametricTemplateDefinition> SoapDishPresetStarts { get; }
-
     /// <summary>Resolves one packaged soap-dish edition (current F13-B or a legacy alias).</summary>
     public static string? SoapDishStart(string templateId)
     {
@@ -429,13 +289,6 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
             .Start;
     }
 
-    /// <summary>Extra ids that still resolve in <see cref="Resolve"/> (older saves).</summary>
-    public static IReadOnlyList<string> SpongeRackAliases { get; }
-
-    public static ParametricTemplateDefinition SpongeRackCard { get; }
-
-    public static IReadOnlyList<ParametricTemplateDefinition> SpongeRackPresetStarts { get; }
-
     /// <summary>Resolves one packaged sponge-rack edition (current F14-A or a legacy alias).</summary>
     public static string? SpongeRackStart(string templateId)
     {
@@ -447,13 +300,6 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
         return SpongeRackPresetEntries.FirstOrDefault(e => e.Edition == suffix)
             .Start;
     }
-
-    /// <summary>Extra ids that still resolve in <see cref="Resolve"/> (older saves).</summary>
-    public static IReadOnlyList<string> ToothbrushRackAliases { get; }
-
-    public static ParametricTemplateDefinition ToothbrushRackCard { get; }
-
-    public static IReadOnlyList<ParametricTemplateDefinition> ToothbrushRackPresetStarts { get; }
 
     /// <summary>Resolves one packaged toothbrush-rack edition (current F15-C or a legacy alias).</summary>
     public static string? ToothbrushRackStart(string templateId)
@@ -468,13 +314,6 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
             .Start;
     }
 
-    /// <summary>Extra ids that still resolve in <see cref="Resolve"/> (older saves).</summary>
-    public static IReadOnlyList<string> BagClipAliases { get; }
-
-    public static ParametricTemplateDefinition BagClipCard { get; }
-
-    public static IReadOnlyList<ParametricTemplateDefinition> BagClipPresetStarts { get; }
-
     /// <summary>Resolves one packaged bag-clip edition (current F16-A or a legacy alias).</summary>
     public static string? BagClipStart(string templateId)
     {
@@ -486,13 +325,6 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
         return BagClipPresetEntries.FirstOrDefault(e => e.Edition == suffix)
             .Start;
     }
-
-    /// <summary>Extra ids that still resolve in <see cref="Resolve"/> (older saves).</summary>
-    public static IReadOnlyList<string> LightHookAliases { get; }
-
-    public static ParametricTemplateDefinition LightHookCard { get; }
-
-    public static IReadOnlyList<ParametricTemplateDefinition> LightHookPresetStarts { get; }
 
     /// <summary>Resolves one packaged light-hook edition (current F17-A or a legacy alias).</summary>
     public static string? LightHookStart(string templateId)
@@ -506,13 +338,6 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
             .Start;
     }
 
-    /// <summary>Extra ids that still resolve in <see cref="Resolve"/> (older saves).</summary>
-    public static IReadOnlyList<string> KnobPullAliases { get; }
-
-    public static ParametricTemplateDefinition KnobPullCard { get; }
-
-    public static IReadOnlyList<ParametricTemplateDefinition> KnobPullPresetStarts { get; }
-
     /// <summary>Resolves one packaged furniture-knob edition (current F18-A or a legacy alias).</summary>
     public static string? KnobPullStart(string templateId)
     {
@@ -524,13 +349,6 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
         return KnobPullPresetEntries.FirstOrDefault(e => e.Edition == suffix)
             .Start;
     }
-
-    /// <summary>Extra ids that still resolve in <see cref="Resolve"/> (older saves).</summary>
-    public static IReadOnlyList<string> TubeCapAliases { get; }
-
-    public static ParametricTemplateDefinition TubeCapCard { get; }
-
-    public static IReadOnlyList<ParametricTemplateDefinition> TubeCapPresetStarts { get; }
 
     /// <summary>Resolves one packaged tube-cap edition (current F19-A or a legacy alias).</summary>
     public static string? TubeCapStart(string templateId)
@@ -544,13 +362,6 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
             .Start;
     }
 
-    /// <summary>Extra ids that still resolve in <see cref="Resolve"/> (older saves).</summary>
-    public static IReadOnlyList<string> ShimWedgeAliases { get; }
-
-    public static ParametricTemplateDefinition ShimWedgeCard { get; }
-
-    public static IReadOnlyList<ParametricTemplateDefinition> ShimWedgePresetStarts { get; }
-
     /// <summary>Resolves one packaged shim-wedge edition (current F20-A or a legacy alias).</summary>
     public static string? ShimWedgeStart(string templateId)
     {
@@ -562,13 +373,6 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
         return ShimWedgePresetEntries.FirstOrDefault(e => e.Edition == suffix)
             .Start;
     }
-
-    /// <summary>Extra ids that still resolve in <see cref="Resolve"/> (older saves).</summary>
-    public static IReadOnlyList<string> PlantLabelAliases { get; }
-
-    public static ParametricTemplateDefinition PlantLabelCard { get; }
-
-    public static IReadOnlyList<ParametricTemplateDefinition> PlantLabelPresetStarts { get; }
 
     /// <summary>Resolves one packaged plant-label edition (current F21-A or a legacy alias).</summary>
     public static string? PlantLabelStart(string templateId)
@@ -582,13 +386,6 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
             .Start;
     }
 
-    /// <summary>Extra ids that still resolve in <see cref="Resolve"/> (older saves).</summary>
-    public static IReadOnlyList<string> PlanterAliases { get; }
-
-    public static ParametricTemplateDefinition PlanterCard { get; }
-
-    public static IReadOnlyList<ParametricTemplateDefinition> PlanterPresetStarts { get; }
-
     /// <summary>Resolves one packaged planter edition (current F22-A or a legacy alias).</summary>
     public static string? PlanterStart(string templateId)
     {
@@ -600,11 +397,4 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
         return PlanterPresetEntries.FirstOrDefault(e => e.Edition == suffix)
             .Start;
     }
-
-    /// <summary>Extra ids that still resolve in <see cref="Resolve"/> (older saves).</summary>
-    public static IReadOnlyList<string> PlantClipAliases { get; }
-
-    public static ParametricTemplateDefinition PlantClipCard { get; }
-
-    public static IReadOnlyList<ParametricTemplateDefinition> PlantClipPresetStarts { get; }
 }

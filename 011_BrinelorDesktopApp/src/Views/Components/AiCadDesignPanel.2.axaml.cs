@@ -16,10 +16,6 @@ namespace Brinelor.Desktop.App.Views.Components;
 
 public partial class AiCadDesignPanel : UserControl
 {
-    public AiCadDesignPanel()
-    {
-        AvaloniaXamlLoader.Load(this);
-    }
 
     private ITemplate<Panel?> CreateDesignListItemsPanel() => CreateSpacedStackItemsPanel("Pp.Space.2");
 

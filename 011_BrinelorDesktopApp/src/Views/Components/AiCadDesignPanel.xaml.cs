@@ -85,19 +85,6 @@ namespace Brinelor.Desktop.App.Views.Components
             return chip;
         });
 
-        private IDataTemplate CreateHelpLineTemplate() => new FuncDataTemplate<object>((_, _) =>
-        {
-            var text = new TextBlock
-            {
-                Theme = FindTheme("Pp.TextTheme.DesignHelp"),
-                TextWrapping = TextWrapping.Wrap
-            };
-            // An empty path binds the item itself, so each help line shows as "· " followed by the
-            // item's text.
-            text.Bind(TextBlock.TextProperty, new Binding { StringFormat = "· {0}" });
-            return text;
-        });
-
         private IDataTemplate CreateValueRowTemplate() => new FuncDataTemplate<object>((_, _) =>
         {
             var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto") };

@@ -10,28 +10,12 @@ namespace Brinelor.Desktop.App.Views.Components;
 
 public partial class AssemblyPanel : UserControl
 {
-    public AssemblyPanel()
-    {
-        InitializeComponent();
-    }
 
     /// <summary>
     /// This is null when DataContext is not an AssemblyPanelViewModel, and both handlers then do
     /// nothing.
     /// </summary>
     public AssemblyPanelViewModel? ViewModel => DataContext as AssemblyPanelViewModel;
-
-    private void Number_UncommittedTextChanged(object? sender, System.EventArgs e)
-    {
-        if (sender is PpNumericEditor editor)
-            ViewModel?.MarkInputActivity();
-    }
-
-    private void Number_EditCanceled(object? sender, System.EventArgs e)
-    {
-        // A cancelled edit is reported as input activity just like typing.
-        ViewModel?.MarkInputActivity();
-    }
 
     private PropertyEditorRow BuildAxisRow()
     {

@@ -182,12 +182,6 @@ public partial class AssemblyPanel : UserControl
     }
 
     /// <summary>
-    /// Returns null when the key is missing or the resource is not a ControlTheme. Assigning null
-    /// leaves the control with its default theme.
-    /// </summary>
-    private ControlTheme? FindTheme(string key) => this.FindResource(key) as ControlTheme;
-
-    /// <summary>
     /// Binds to the resource observable instead of reading the value once, so values looked up from
     /// the target's position in the tree follow later resource or theme changes.
     /// </summary>

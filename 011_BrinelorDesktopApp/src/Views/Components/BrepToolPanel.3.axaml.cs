@@ -9,13 +9,6 @@ public sealed partial class BrepToolPanel : UserControl
     public event EventHandler? BoolUnionRequested;
     public event EventHandler? BoolCutRequested;
 
-    public BrepToolPanel()
-    {
-        InitializeComponent();
-        BoolUnionButton.Click += OnBoolUnion;
-        BoolCutButton.Click += OnBoolCut;
-    }
-
     /// <summary>
     /// The event sender is this panel, not the clicked button.
     /// </summary>

@@ -20,35 +20,6 @@ public sealed partial class BrepToolPanel : UserControl
 
     public static void SetImmediateUiRefresh(Action? refresh) => _immediateUiRefresh = refresh;
 
-    public BrepToolPanel()
-    {
-        InitializeComponent();
-        DesignTokens.ApplyThemeStyles(this);
-        AutomationProperties.SetName(this, CadAppText.Get("Brep.Tools.Section"));
-        AutomationProperties.SetAutomationId(this, "brep.tools.root");
-        // Syncs the draft once at construction; DataContext is normally still unset here, so this
-        // returns early until a view model arrives.
-        Number_OnDraftChanged(null, EventArgs.Empty);
-    }
-
-    private void Number_OnDraftChanged(object? sender, EventArgs e)
-    {
-        if (DataContext is not BrepToolPanelViewModel vm)
-            return;
-        // Keeps the typed but uncommitted text in the model, so the model can read a draft before
-        // the value is committed.
-        vm.NumberDraft = Number.UncommittedText;
-    }
-
-    protected override void OnDataContextChanged(EventArgs e)
-    {
-        base.OnDataContextChanged(e);
-        // Re-registered on each DataContext change so a replacement view model also commits
-        // through the dispatcher.
-        if (DataContext is BrepToolPanelViewModel vm)
-            vm.SetCommitApplyImmediately(RunBrepCommitOutsideGridLayout);
-    }
-
     /// <summary>
     /// Every commit goes through the dispatcher so the apply and the following refresh run as one
     /// unit on the UI thread, as its name says, within the data grid prepare pass.

@@ -16,7 +16,6 @@ namespace Brinelor.Desktop.App.Views.Components;
 /// <summary>Selection-scoped BREP tool strip.</summary>
 public sealed partial class BrepToolPanel : UserControl
 {
-    public BrepToolPanel() => InitializeComponent();
 
     /// <summary>Builds one selection entry: badge, label and a remove button.</summary>
     private Control BuildSelectionChip(IServiceProvider services)

@@ -14,10 +14,6 @@ namespace Brinelor.Desktop.App.Views.Components;
 
 public sealed partial class BrepToolPanel : UserControl
 {
-	public BrepToolPanel()
-	{
-		this.InitializeComponent();
-	}
 
 	internal static Control BuildSelectionItem(IServiceProvider serviceProvider)
 	{

@@ -20,11 +20,6 @@ public sealed partial class BrepToolPanel : UserControl
 {
     private CadEditorViewModel? _observed;
 
-    public BrepToolPanel()
-    {
-        InitializeComponent();
-    }
-
     protected override void OnDataContextChanged(EventArgs e)
     {
         base.OnDataContextChanged(e);

@@ -11,10 +11,6 @@ namespace Brinelor.Desktop.App.Views.Components;
 
 public partial class TemplateSettingsPanel : UserControl
 {
-    public TemplateSettingsPanel()
-    {
-        AvaloniaXamlLoader.Load(this);
-    }
 
     private Control BuildTemplateGroup()
     {

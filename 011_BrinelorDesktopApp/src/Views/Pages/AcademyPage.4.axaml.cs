@@ -12,10 +12,6 @@ namespace Brinelor.Desktop.App.Views.Pages;
 /// </summary>
 public sealed partial class AcademyPage : ContentPage
 {
-    public AcademyPage()
-    {
-        InitializeComponent();
-    }
 
     /// <summary>Сетка карточек: четыре колонки при любой ширине, высота карточки из ресурса.</summary>
     private ITemplate<Panel?> FourColumnCardsPanel =>

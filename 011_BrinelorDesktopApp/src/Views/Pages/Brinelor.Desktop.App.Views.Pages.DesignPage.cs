@@ -15,7 +15,7 @@ namespace Brinelor.Desktop.App.Views.Pages;
 
 public sealed partial class DesignPage : ContentPage
 {
-    private class XamlClosure_63
+    private partial class XamlClosure_63
     {
         public static object? Build_89(IServiceProvider prov)
         {

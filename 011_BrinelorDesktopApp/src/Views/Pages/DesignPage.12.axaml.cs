@@ -399,24 +399,4 @@ public sealed partial class DesignPage : ContentPage
     /// </summary>
     private T? StaticResource<T>(string key) =>
         this.TryFindResource(key, out var value) && value is T typed ? typed : default;
-
-    /// <summary>
-    /// Unlike StaticResource, this follows the resource as it changes, so brushes and sizes track a
-    /// theme switch. The observable is taken from the target, so the lookup starts at the target's
-    /// own place in the tree.
-    /// </summary>
-    private static void BindResource(Control target, AvaloniaProperty property, string key) =>
-        target.Bind(property, target.GetResourceObservable(key));
-
-    /// <summary>
-    /// Markup extensions may hand back either a binding or a plain value. A binding is attached so
-    /// the text stays live, and anything else, null included, is set once.
-    /// </summary>
-    private static void Apply(AvaloniaObject target, AvaloniaProperty property, object? value)
-    {
-        if (value is BindingBase binding)
-            target.Bind(property, binding);
-        else
-            target.SetValue(property, value);
-    }
 }

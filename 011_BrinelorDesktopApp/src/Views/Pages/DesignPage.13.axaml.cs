@@ -14,12 +14,6 @@ namespace Brinelor.Desktop.App.Views.Pages
     {
         private DesignStudioViewModel? _vm;
 
-        public DesignPage()
-        {
-            InitializeComponent();
-            DataContextChanged += OnDataContextChanged;
-        }
-
         private void OnDataContextChanged(object? sender, EventArgs e)
         {
             // Unsubscribe from the previous view model first, so a replaced DataContext no longer

@@ -113,22 +113,4 @@ public sealed partial class DesignPage : ContentPage
     /// </summary>
     private static object? FindStaticResource(string key)
         => Application.Current?.FindResource(key);
-
-    /// <summary>
-    /// A resource observable, not a one-off lookup, lets values follow theme and variant changes.
-    /// </summary>
-    private static void BindResource(Control target, AvaloniaProperty property, string key)
-        => target.Bind(property, target.GetResourceObservable(key));
-
-    /// <summary>
-    /// ProvideValue can return either a binding or a plain value, so this handles both the same
-    /// way.
-    /// </summary>
-    private static void SetOrBind(AvaloniaObject target, AvaloniaProperty property, object? value)
-    {
-        if (value is BindingBase binding)
-            target.Bind(property, binding);
-        else
-            target.SetValue(property, value);
-    }
 }

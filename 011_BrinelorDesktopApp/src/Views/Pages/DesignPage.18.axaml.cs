@@ -110,22 +110,4 @@ public sealed partial class DesignPage : ContentPage
             panel.Bind(PpResponsiveCardPanel.ItemHeightProperty, panel.GetResourceObservable(itemHeightKey));
             return panel;
         });
-
-    /// <summary>
-    /// The handler acts only when the page's DataContext is a DesignPageViewModel, the sender is a
-    /// Button and its Tag holds a string. In every other case the click is ignored without any
-    /// error.
-    /// </summary>
-    private void QuickDesignTemplate_OnClick(object? sender, RoutedEventArgs e)
-    {
-        if (DataContext is not ViewModels.DesignPageViewModel viewModel ||
-            sender is not Button button ||
-            button.Tag is not string templateId)
-        {
-            return;
-        }
-
-        // The string from the clicked button's Tag is passed as the command parameter.
-        viewModel.CreateQuickTemplateCommand.Execute(templateId);
-    }
 }

@@ -109,18 +109,4 @@ public sealed partial class DesignPage : ContentPage
             target.SetValue(property, value);
         }
     }
-
-    private sealed class MarkupTarget(AvaloniaObject targetObject, AvaloniaProperty targetProperty)
-        : IServiceProvider, IProvideValueTarget
-    {
-        public object TargetObject => targetObject;
-
-        public object TargetProperty => targetProperty;
-
-        /// <summary>
-        /// Answers only for service types this object implements, such as IProvideValueTarget;
-        /// every other request gets null.
-        /// </summary>
-        public object? GetService(Type serviceType) => serviceType.IsInstanceOfType(this) ? this : null;
-    }
 }

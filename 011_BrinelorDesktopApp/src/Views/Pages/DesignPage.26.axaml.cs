@@ -72,12 +72,6 @@ public sealed partial class DesignPage : ContentPage
         return panel;
     }
 
-    /// <summary>
-    /// Returns null when the key is missing or is not a ControlTheme, which leaves the default
-    /// theme in place.
-    /// </summary>
-    private ControlTheme? FindTheme(string key) => this.FindResource(key) as ControlTheme;
-
     private static void ApplyDesignText(AvaloniaObject target, AvaloniaProperty property, string key)
     {
         // The markup extension may return either a binding or a plain value, so both cases are

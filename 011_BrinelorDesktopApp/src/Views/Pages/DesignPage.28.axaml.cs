@@ -26,11 +26,6 @@ namespace Brinelor.Desktop.App.Views.Pages;
 
 public sealed partial class DesignPage : ContentPage
 {
-    public DesignPage()
-    {
-        // Builds the controls declared in the page's markup.
-        AvaloniaXamlLoader.Load(this);
-    }
 
     private static StackPanel BuildSpacedStackPanel()
     {

@@ -119,25 +119,6 @@ public sealed partial class DesignPage : ContentPage
         return row;
     }
 
-    private PpNumericEditor CreateAxisEditor(string prefix, string valuePath, string automationIdPath)
-    {
-        var editor = new PpNumericEditor
-        {
-            Theme = FindTheme("Pp.Theme.NumericEditor.DesignAxis"),
-            UseExactValue = true,
-            Minimum = -10000d,
-            Maximum = 10000d,
-            PrefixText = prefix,
-        };
-        // No two-way mode is set here; ExactValue writes back to the entry only if the property
-        // defaults to two-way.
-        editor.Bind(PpNumericEditor.ExactValueProperty, new Binding(valuePath));
-        editor.Bind(PpTextField.InputAutomationIdProperty, new Binding(automationIdPath));
-        BindAutomationName(editor);
-        editor.UncommittedTextChanged += AdvancedNumeric_OnDraftChanged;
-        return editor;
-    }
-
     private static void BindAutomationName(Control control)
     {
         control.Bind(AutomationProperties.NameProperty, new Binding("Label"));
@@ -147,10 +128,4 @@ public sealed partial class DesignPage : ContentPage
     {
         control.Bind(AutomationProperties.AutomationIdProperty, new Binding("Id"));
     }
-
-    /// <summary>
-    /// Returns null when the key is missing or is not a ControlTheme, leaving the control on its
-    /// default theme.
-    /// </summary>
-    private ControlTheme? FindTheme(string key) => this.FindResource(key) as ControlTheme;
 }

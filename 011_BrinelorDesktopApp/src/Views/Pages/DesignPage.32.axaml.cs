@@ -14,22 +14,6 @@ namespace Brinelor.Desktop.App.Views.Pages;
 
 public sealed partial class DesignPage : ContentPage
 {
-    public DesignPage()
-    {
-        AvaloniaXamlLoader.Load(this);
-    }
-
-    private void AdvancedNumeric_OnDraftChanged(object? sender, EventArgs e)
-    {
-        // The handler can fire before a view model is attached or after it is swapped for another
-        // type; in that case the keystroke is ignored.
-        if (DataContext is DesignPageViewModel vm)
-        {
-            // Editing in a numeric field does not change the bound value until it is committed, so
-            // the entry error is re-read from the view model on each keystroke instead.
-            vm.RefreshAdvancedNumericDraftError();
-        }
-    }
 
     /// <summary>
     /// Builds one row set for a single advanced input: all five editors are created and each shows

@@ -18,11 +18,6 @@ namespace Brinelor.Desktop.App.Views.Pages;
 
 public sealed partial class DesignPage : ContentPage
 {
-    public DesignPage()
-        : base()
-    {
-        InitializeComponent();
-    }
 
     /// <summary>
     /// A new template is created on each read; every realized item gets its own freshly built row.

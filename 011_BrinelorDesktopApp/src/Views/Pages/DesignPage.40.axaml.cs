@@ -78,20 +78,4 @@ public sealed partial class DesignPage : ContentPage
         panel.Bind(StackPanel.SpacingProperty, panel.GetResourceObservable("Pp.Space.12"));
         return panel;
     }
-
-    /// <summary>
-    /// Localization extensions may return either a binding or a plain value; binding a non-binding
-    /// or setting a binding would fail, so this picks the matching path.
-    /// </summary>
-    private static void SetOrBind(AvaloniaObject target, AvaloniaProperty property, object value)
-    {
-        if (value is BindingBase binding)
-        {
-            target.Bind(property, binding);
-        }
-        else
-        {
-            target.SetValue(property, value);
-        }
-    }
 }

@@ -26,13 +26,6 @@ public sealed partial class DesignPage : ContentPage
     private bool _loaded;
     private DesignTemplatesViewModel? _templates;
 
-    public DesignPage()
-    {
-        InitializeComponent();
-        Loaded += DesignPage_OnLoaded;
-        Unloaded += DesignPage_OnUnloaded;
-    }
-
     public new async Task OnPageActivatedAsync()
     {
         // The first activation builds the view model and loads templates. Later activations only
@@ -129,11 +122,6 @@ public sealed partial class DesignPage : ContentPage
             Dispatcher.UIThread.Post(() => EnsureTemplatePreviewLoaded(), DispatcherPriority.Background);
         else if (e.PropertyName == nameof(DesignTemplatesViewModel.PreviewRevision))
             Dispatcher.UIThread.Post(() => RecordDesignPreviewPerformance(), DispatcherPriority.Background);
-    }
-
-    private void DesignTemplateCategoryChip_OnClick(object? sender, RoutedEventArgs e)
-    {
-        RememberDesignContext(sender);
     }
 
     private void DesignTemplateCard_OnClick(object? sender, RoutedEventArgs e)

@@ -23,11 +23,6 @@ namespace Brinelor.Desktop.App.Views.Pages
         private IStorageProvider StorageProvider => TopLevel.GetTopLevel(this)?.StorageProvider
             ?? throw new InvalidOperationException("页面尚未连接到桌面窗口。");
 
-        public PlaceholderPage()
-        {
-            InitializeComponent();
-        }
-
         private System.Threading.Tasks.Task ShowErrorAsync(string title, string message) =>
             DesktopPageDialogs.ShowErrorAsync(this, title, message);
     }

@@ -232,14 +232,6 @@ public sealed partial class SlicingPage
         }
     }
 
-    private void SettingCategory_OnClick(object? sender, RoutedEventArgs eventArgs)
-    {
-        if (Workspace is null || sender is not Button { DataContext: SettingCategoryOption category })
-            return;
-
-        Workspace.SelectSettingCategory(category);
-    }
-
     private void GpuModelWorkspacePreview_OnGpuAvailabilityChanged(
         object? sender,
         EventArgs eventArgs)
