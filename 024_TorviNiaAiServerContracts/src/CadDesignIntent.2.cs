@@ -8,6 +8,14 @@ public sealed record CadLegacyResolveRequest(string OriginalFileHash,CadLegacySo
 public sealed record CadLegacyJobRequest(Guid GenerationIntentId,Guid AdmissionId,Guid? BaseJobId,string ExpectedInputHash,CadLegacySource Source,CadDesignPrinter? Printer=null);
 public static class CadLegacyArtifactManifest{
  public const string QualifiedRuntime="e4187868aa8927eadd6f536de0c0f30a6617a962fc1635281c8c66156d5a1202";
+ /// <summary>
+ /// The manifest must be bound to this source: its runtime fingerprint is the qualified runtime and
+ /// its source hash the source's execution hash, with exactly one STL artifact carrying a SHA-256
+ /// and a positive size.
+ /// </summary>
+ public static void Validate(CadLegacySource source,JsonElement manifest,string runtime){source.Validate();try{Require(manifest.ValueKind==JsonValueKind.Object&&runtime==QualifiedRuntime&&manifest.GetProperty("runtime_fingerprint").GetString()==runtime&&manifest.GetProperty("source_hash").GetString()==source.ExecutionHash());
+   var stl=manifest.GetProperty("artifacts").EnumerateArray().Where(a=>a.GetProperty("format").GetString()=="stl").ToArray();Require(stl.Length==1&&CadCanonicalJson.IsHash(stl[0].GetProperty("sha256").GetString())&&stl[0].GetProperty("size_bytes").GetInt64()>0);}
+  catch(Exception ex) when(ex is KeyNotFoundException or InvalidOperationException or FormatException){throw new InvalidDataException("LEGACY_MANIFEST_MISMATCH",ex);}}
  private static void Require(bool valid){if(!valid)throw new InvalidDataException("LEGACY_MANIFEST_MISMATCH");}
 }
 public static class CadModelImageLimits{

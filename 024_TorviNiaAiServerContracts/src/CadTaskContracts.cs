@@ -13,7 +13,8 @@ public sealed record CadEditAuthorization(
     Guid[] ProtectedObjectIds,
     string[] ProtectedFeatureIds,
     string[] AllowedOperations,
-    bool AllowCreateObjects);
+    bool AllowCreateObjects = false,
+    bool IncludesDesignMetadata = false);
 
 public sealed record CadTaskGoal(
     string Id,

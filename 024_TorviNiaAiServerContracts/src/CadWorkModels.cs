@@ -20,4 +20,8 @@ public sealed record CadModelUsage(string ModelCallId, string Provider, string M
     /// </summary>
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public string? DispatchStatus { get; init; }
+    public long? DurationMs { get; init; }
+    /// <summary>"exact", "estimated" or "unavailable"; Estimated is true exactly when it is "estimated".</summary>
+    public string? Usage { get; init; }
+    public bool Estimated { get; init; }
 }
