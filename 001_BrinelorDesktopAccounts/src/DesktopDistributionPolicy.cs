@@ -14,6 +14,12 @@ internal static class DesktopDistributionPolicy
 
     public static bool IsPublic { get; } = ReadMetadata("Brinelor.DistributionId") == PublicDistributionId;
 
+    /// <summary>The online model gallery is not offered in the public distribution yet.</summary>
+    public static bool GalleryEnabled => !IsPublic;
+
+    /// <summary>Online AI (AI CAD, online modeling) is not offered in the public distribution yet.</summary>
+    public static bool OnlineAiEnabled => !IsPublic;
+
     /// <summary>A build that names no update service gets the local machine, where no feed answers.</summary>
     public static string UpdateServiceRoot { get; } = ReadMetadata("Brinelor.UpdateServiceRoot") ?? "https://localhost/";
 

@@ -6,7 +6,6 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using TorviNia.Core.Exporting;
-using TorviNia.Core.Loading;
 using TorviNia.Core.Models;
 
 namespace Brinelor.Desktop.Workspace;
@@ -95,32 +94,15 @@ public sealed partial class ModelWorkspaceService
         ValidatedCutGroove groove,
         double halfSize)
     {
-        Vector3 transformedCross = TransformNormal(selected, ToCadVector(groove.CrossAxis));
-        Vector3 transformedDirection = TransformNormal(selected, ToCadVector(groove.GrooveAxis));
-        // Preview sizes are in workspace units, so local lengths are multiplied by the item's
-        // representative scale.
-        double halfWidth = groove.OuterWidth * selected.Transform.RepresentativeScale * 0.5;
-        double halfLength = halfSize * selected.Transform.RepresentativeScale;
+        // Each strip is drawn as the four corners of its box on the cut plane: the outer width
+        // across the strip and the half size along it, mapped to workspace units.
         WorkspaceCutGrooveStripPreview[] strips = groove.LocalCenters
-            .Select(center => new WorkspaceCutGrooveStripPreview(
-                new WorkspaceAssemblyGridLabel(
-                    "slot",
-                    selected.Transform.ToWorkspace(ToCadPoint(center)),
-                    transformedDirection,
-                    Vector3.UnitZ,
-                    transformedCross,
-                    Vector3.UnitZ,
-                    new Vector2((float)halfWidth, (float)halfLength),
-                    WorkspaceAssemblyGridLabelRole.DimensionBadge),
-                new WorkspaceAssemblyGridLabel(
-                    "pocket",
-                    selected.Transform.ToWorkspace(ToCadPoint(center)),
-                    transformedDirection,
-                    Vector3.UnitZ,
-                    transformedCross,
-                    Vector3.UnitZ,
-                    new Vector2((float)halfWidth, (float)halfLength),
-                    WorkspaceAssemblyGridLabelRole.DimensionBadge)))
+            .Select(center =>
+            {
+                WorkspacePoint3 Corner(float across, float along) => ToPoint(TransformPosition(selected, ToCadVector(
+                    center + groove.CrossAxis * (float)(groove.OuterWidth * 0.5 * across) + groove.GrooveAxis * (float)(halfSize * along))));
+                return new WorkspaceCutGrooveStripPreview(Corner(-1, -1), Corner(1, -1), Corner(1, 1), Corner(-1, 1));
+            })
             .ToArray();
         return new WorkspaceCutGroovePreview(groove.Groove, strips);
     }

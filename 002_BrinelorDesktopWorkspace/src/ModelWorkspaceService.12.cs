@@ -384,8 +384,8 @@ public sealed partial class ModelWorkspaceService
         WorkspaceFacePaintKind second) =>
         (first == WorkspaceFacePaintKind.MaterialExtruder
             && second == WorkspaceFacePaintKind.MaterialExtruder)
-        || (first is WorkspaceFacePaintKind.Support or WorkspaceFacePaintKind.EnforcedSupport
-            && second is WorkspaceFacePaintKind.Support or WorkspaceFacePaintKind.EnforcedSupport)
+        || (first is WorkspaceFacePaintKind.SupportBlocker or WorkspaceFacePaintKind.SupportEnforcer
+            && second is WorkspaceFacePaintKind.SupportBlocker or WorkspaceFacePaintKind.SupportEnforcer)
         || (first == WorkspaceFacePaintKind.Seam && second == WorkspaceFacePaintKind.Seam);
 
     private ModelBounds CreateSurfaceMarkBounds(
@@ -634,6 +634,6 @@ public sealed partial class ModelWorkspaceService
             _selectedObjectIds,
             objectId,
             NormalizeTransform(targetPrimaryTransform),
-            normalizePrimaryToBed: true);
+            refreshExactBounds: true);
     }
 }

@@ -3,18 +3,10 @@ using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Xml.Linq;
-using TorviNia.Core.Analysis;
 using TorviNia.Core.Exporting;
-using TorviNia.Core.Healing;
 using TorviNia.Core.Models;
-using TorviNia.Core.Parameters;
 using TorviNia.Core.Printing;
-using TorviNia.Mesh;
-using TorviNia.Surface;
 using Brinelor.Desktop.Shared;
-using Brinelor.Desktop.Surface;
-using Brinelor.Desktop.Workspace.Parameters;
-using TorviNia.Imports;
 using IOPath = System.IO.Path;
 
 namespace Brinelor.Desktop.Workspace;

@@ -206,9 +206,11 @@ public sealed partial class ModelWorkspaceService
             var rotation = ExtractXyzRotation(baseMatrix * alignment);
             // `with` copies the record so the source item is left untouched. The cached bounds are
             // cleared because the rotation changed.
-            var candidate = source with { };
-            candidate.Transform = source.Transform with { RotationX = rotation.X, RotationY = rotation.Y, RotationZ = rotation.Z };
-            candidate.TransformedBoundsCache = null;
+            var candidate = source with
+            {
+                Transform = source.Transform with { RotationX = rotation.X, RotationY = rotation.Y, RotationZ = rotation.Z },
+                TransformedBoundsCache = null
+            };
             var score = MeasureFlatOrientation(candidate, token);
             if (BetterFlatOrientation(score, best)) best = score;
         }
@@ -334,7 +336,8 @@ public sealed partial class ModelWorkspaceService
             item.Name,
             item.Mesh,
             item.SourceBounds,
-            item.Transform)).ToArray(),
+            item.Transform,
+            false)).ToArray(),
         CreateModifierSnapshots(ActivePlate),
         ActivePlate.SurfaceMarks.ToArray());
 
@@ -354,10 +357,8 @@ public sealed partial class ModelWorkspaceService
         await _validationGate.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
         {
-            return await Task.Run(() => WorkspaceValidator.Validate(
-                WorkspaceSnapshotFactory.Create(state, volume, detailedOutsideGeometry: true),
-                new WorkspaceValidationRequest(identity, automaticBudget, OnProgress: progress is null ? null : progress.Report),
-                cancellationToken), cancellationToken).ConfigureAwait(false);
+            return await ValidateCheckpointAsync(state, volume, identity, progress, automaticBudget, cancellationToken)
+                .ConfigureAwait(false);
         }
         finally
         {

@@ -15,8 +15,8 @@ public sealed partial class ModelWorkspaceService
     {
         private readonly Dictionary<(long X, long Y, long Z), int> _vertexIds = new();
         private readonly List<CadVector3> _positions = [];
-        private readonly List<(int A, int B, int C, double Reach, double FaceMinZ)> _faces = [];
-        private readonly Dictionary<(int A, int B), List<int>> _edgeFaces = new();
+        private readonly List<(int A, int B, int C, double Area, double NormalZ)> _faces = [];
+        private readonly Dictionary<(int First, int Second), List<int>> _edgeFaces = new();
 
         /// <summary>
         /// Adds to each region's AnchoredLength the length of its bridge edges that have a downward

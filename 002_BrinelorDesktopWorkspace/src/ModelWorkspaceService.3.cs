@@ -1,7 +1,5 @@
 using System.Numerics;
 using TorviNia.Core.Models;
-using TorviNia.Core.Serialization;
-using TorviNia.Core.ResultSamples;
 using System.Collections.Generic;
 using System.IO.Compression;
 
@@ -225,7 +223,7 @@ public sealed partial class ModelWorkspaceService
     /// </summary>
     public Guid AddModifierBox(WorkspaceMeshRole role)
     {
-        if (role is WorkspaceMeshRole.BaseObject)
+        if (role is WorkspaceMeshRole.Model)
         {
             throw new ArgumentOutOfRangeException(nameof(role));
         }

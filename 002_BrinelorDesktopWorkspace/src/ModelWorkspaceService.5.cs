@@ -152,22 +152,14 @@ public sealed partial class ModelWorkspaceService
 
         var r0v2Euler = ExtractXyzRotation(m1 * r0v2);
 
-        var itemCopy0 = selected with { };
-        var next1 = selected.Transform;
-        next1.RotationX = r0v2Euler.Item1;
-        next1.RotationY = r0v2Euler.Item2;
-        next1.RotationZ = r0v2Euler.Item3;
-        itemCopy0.Transform = next1;
-        itemCopy0.TransformedBoundsCache = null;
+        var next1 = selected.Transform with { RotationX = r0v2Euler.Item1, RotationY = r0v2Euler.Item2, RotationZ = r0v2Euler.Item3 };
+        var itemCopy0 = selected with { Transform = next1, TransformedBoundsCache = null };
         var candidateItemV2 = itemCopy0;
         var exactBoundsV2 = GetExactTransformedBounds(candidateItemV2);
 
-        var itemCopyV3 = candidateItemV2 with { };
-        var nextV3 = candidateItemV2.Transform;
         // Lift or lower by the exact rotated minimum Z so the lowest point sits at Z = 0.
-        nextV3.PositionZ = candidateItemV2.Transform.PositionZ - exactBoundsV2.MinZ;
-        itemCopyV3.Transform = nextV3;
-        itemCopyV3.TransformedBoundsCache = null;
+        var nextV3 = candidateItemV2.Transform with { PositionZ = candidateItemV2.Transform.PositionZ - exactBoundsV2.MinZ };
+        var itemCopyV3 = candidateItemV2 with { Transform = nextV3, TransformedBoundsCache = null };
         var candidateItem = itemCopyV3;
 
         candidateItem = WithExactTransformedBounds(candidateItem);

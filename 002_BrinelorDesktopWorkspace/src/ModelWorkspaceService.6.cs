@@ -320,8 +320,8 @@ public sealed partial class ModelWorkspaceService
         var resultMesh = operation switch
         {
             BooleanOperationKind.Union => UnionBooleanMeshes(repairedOperands),
-            BooleanOperationKind.Difference => SubtractBooleanMeshes(repairedOperands),
-            BooleanOperationKind.Intersection => IntersectBooleanMeshes(repairedOperands),
+            BooleanOperationKind.Subtract => SubtractBooleanMeshes(repairedOperands),
+            BooleanOperationKind.Intersect => IntersectBooleanMeshes(repairedOperands),
             _ => throw new ArgumentOutOfRangeException(nameof(operation)),
         };
         resultMesh = StlMeshRepair.Repair(resultMesh);
@@ -339,8 +339,8 @@ public sealed partial class ModelWorkspaceService
         string resultName = operation switch
         {
             BooleanOperationKind.Union => primary.Name + " Union",
-            BooleanOperationKind.Difference => primary.Name + " Difference",
-            BooleanOperationKind.Intersection => primary.Name + " Intersection",
+            BooleanOperationKind.Subtract => primary.Name + " Difference",
+            BooleanOperationKind.Intersect => primary.Name + " Intersection",
             _ => primary.Name + " Boolean Result",
         };
         var replacement = primary with { Name = resultName, Mesh = resultMesh, SourceBounds = bounds, Transform = ModelTransformState.Identity, SlicingOverrides = CopySortedOverrides(primary.SlicingOverrides), TransformedBoundsCache = null };

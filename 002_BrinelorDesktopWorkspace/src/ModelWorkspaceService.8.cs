@@ -97,7 +97,7 @@ public sealed partial class ModelWorkspaceService
                         candidate.MinY < 4.9999d ||
                         candidate.MaxX > _buildVolume.Width - 5d + 0.0001d ||
                         candidate.MaxY > _buildVolume.Depth - 5d + 0.0001d ||
-                        fixedBounds.Any(existing => BoundsOverlap(candidate, existing)))
+                        fixedBounds.Any(existing => OverlapsOnPlate(candidate, existing, 0d)))
                     {
                         continue;
                     }
@@ -454,8 +454,8 @@ public sealed partial class ModelWorkspaceService
                 CheckStatus = displayOnly && objects.Count > 0
                     ? WorkspaceCheckStatus.Pending
                     : checkedOverlaps.Any(overlap => overlap.ResourceError is not null)
-                        ? WorkspaceCheckStatus.ResourceLimited
-                        : validation.Fits ? WorkspaceCheckStatus.Current : WorkspaceCheckStatus.Stale
+                        ? WorkspaceCheckStatus.ResourceInsufficient
+                        : validation.Fits ? WorkspaceCheckStatus.Passed : WorkspaceCheckStatus.Failed
             };
     }
 

@@ -192,7 +192,7 @@ public async Task LoadAsync(
         if (mesh.TriangleIndices.Length / 3 <= 25_000)
             await Task.Run(() => GetFaceTopology(mesh, cancellationToken), cancellationToken)
                 .ConfigureAwait(false);
-        bounds = GetBounds(mesh.Vertices, cancellationToken);
+        bounds = GetBounds(mesh.Vertices.Select(vertex => vertex.Position), cancellationToken);
         var item = new WorkspaceItem(Guid.NewGuid(),
             NormalizeLoadedObjectName(objectNames?[loaded.Count]) ?? Path.GetFileNameWithoutExtension(
                 fullPath), Path.GetFileName(fullPath), mesh, bounds, ModelTransformState.Identity,

@@ -2,7 +2,6 @@ using System.Numerics;
 using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Xml.Linq;
-using Brinelor.Desktop.Visualization;
 using TorviNia.Core;
 using TorviNia.Core.Models;
 
@@ -45,7 +44,7 @@ public sealed partial class ModelWorkspaceService
     {
         var state = await WorkspaceProjectArchive.LoadAsync(path, cancellationToken).ConfigureAwait(false);
         return await Task.Run(
-            () => state.ToCadDocument(updateMeshBounds: false, cancellationToken),
+            () => ToCadDocument(state, updateMeshBounds: false, cancellationToken),
             cancellationToken).ConfigureAwait(false);
     }
 
@@ -409,7 +408,7 @@ public sealed partial class ModelWorkspaceService
         // The new whole-face paints are inserted at the front so that existing subdivided or
         // banded paints, which come later, still take precedence for the same triangle.
         ActivePlate.FacePaints.InsertRange(0, newFaces.Select(triangle => new WorkspaceFacePaint(
-            Guid.NewGuid(), item.Id, triangle, target, "0", WorkspaceFacePaintKind.MaterialExtruder)));
+            Guid.NewGuid(), item.Id, WorkspaceFacePaintKind.MaterialExtruder, triangle, target)));
         return WorkspaceColorPartRemapResult.Remapped;
     }
 

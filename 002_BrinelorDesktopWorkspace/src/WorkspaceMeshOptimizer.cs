@@ -2,7 +2,6 @@ using Brinelor.Desktop.Resources;using TorviNia.Core.Models;using System.Runtime
 namespace Brinelor.Desktop.Workspace;
 public sealed record WorkspaceMeshOptimizationOptions(double MaximumErrorMillimeters)
 {public void Validate(){if(!double.IsFinite(MaximumErrorMillimeters)||MaximumErrorMillimeters is < .001 or > 5)throw new ArgumentOutOfRangeException(nameof(MaximumErrorMillimeters),"最大几何误差必须位于 0.001 mm 到 5 mm 之间。");}}
-public enum WorkspaceMeshOptimizationStage{Snapshot,Optimize,Validate,Complete}
 public sealed record WorkspaceMeshOptimizationProgress(int Percent,WorkspaceMeshOptimizationStage Stage);
 public sealed class WorkspaceMeshOptimizationCandidate
 {internal WorkspaceMeshOptimizationCandidate(Guid sourceObjectId,string sourceObjectName,CadMeshData sourceMesh,CadMeshData optimizedMesh,long sourceRevision,double requestedMaximumErrorMillimeters,double measuredMaximumErrorMillimeters)

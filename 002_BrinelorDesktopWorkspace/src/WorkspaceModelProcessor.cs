@@ -521,7 +521,7 @@ public static class WorkspaceModelProcessor
                 File.WriteAllText(SysPath.Combine(directory, "stage"), "Lod");
                 (newDisplay, double measuredError) = await Task.Run(() => BuildNativeDisplay(source, request.TargetTriangles, directory)).ConfigureAwait(false);
                 relativeError = measuredError;
-                WorkspaceMeshFile.Write(SysPath.Combine(directory, "display.ppmesh"), newDisplay, CancellationToken.None, false, cacheKey: WorkspaceDerivedMeshCache.CreateKey(request.SourceFingerprint, request.TargetTriangles));
+                WorkspaceMeshFile.Write(SysPath.Combine(directory, "display.ppmesh"), newDisplay, CancellationToken.None, false, identity: WorkspaceDerivedMeshCache.CreateKey(request.SourceFingerprint, request.TargetTriangles));
             }
         }
         finally

@@ -210,7 +210,7 @@ internal sealed class WorkspaceObjectCollisionAnalyzer
                 patchWasLimited ? Array.Empty<int>() : secondTriangles.Order().ToArray(),
                 patchWasLimited,
                 patchWasLimited,
-                isPrecise: true);
+                IsPrecise: true);
         }
 
         // If no surface intersects but at least one object's representative interior ray lies inside
@@ -233,7 +233,7 @@ internal sealed class WorkspaceObjectCollisionAnalyzer
             Array.Empty<int>(),
             firstInsideSecond,
             secondInsideFirst,
-            isPrecise: true);
+            IsPrecise: true);
     }
 
     private static bool FindSurfaceIntersections(

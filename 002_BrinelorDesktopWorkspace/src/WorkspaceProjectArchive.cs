@@ -965,7 +965,7 @@ internal static class WorkspaceProjectArchive
         var loadPolicy = new ModelLoadPolicy();
         // Staging cost is derived from the declared triangle count, so the budget is checked
         // before the vertex and index arrays are allocated.
-        long stagingCostBytes = ModelLoadPolicy.EstimateDisplayStagingBytes(shape.Indices / 3L);
+        long stagingCostBytes = ModelLoadPolicy.EstimateDisplayStagingBytes(shape.Indices / 3);
         // Each vertex is costed at 64 bytes twice plus 4 bytes per index; for example 1,000
         // vertices and 3,000 indices ask for 128,000 + 12,000 = 140,000 bytes. checked turns an
         // overflowing estimate into an exception instead of a small wrapped budget.

@@ -135,7 +135,7 @@ internal class ArrowDragHandle : IPointMapper {
 
 		_arrowMaterial = new StandardMaterial(color);
 
-		_arrowModelNode = new ArrowModelNode(new Vector3(0, 0, 0), arrowDirection * length, radius, arrowheadRadius, arrowheadLengthFactor: 45, segmentsCount: 8, isBaseOpen: false, material: _arrowMaterial, name: name);
+		_arrowModelNode = new ArrowModelNode(new Vector3(0, 0, 0), arrowDirection * length, radius, arrowheadRadius, arrowAngle: 45, segments: 8, generateTextureCoordinates: false, material: _arrowMaterial, name: name);
 
 		_hitTestModelNode = _arrowModelNode;
 		_arrowDirection = arrowDirection;

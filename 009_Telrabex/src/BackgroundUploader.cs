@@ -129,7 +129,7 @@ internal unsafe class BackgroundUploader : GpuDeviceComponent
                         if (_stagingBuffer == null)
                         {
                             _stagingBufferCount++;
-                            _stagingBuffer = GpuDevice.CreateStagingBuffer<byte>(stagingBufferSize, isPersistentMapped: true, queueFlags: QueueFlags.Graphics, name: "Staging Buffer " + _stagingBufferCount);
+                            _stagingBuffer = GpuDevice.CreateStagingBuffer<byte>(stagingBufferSize, isTransferSource: true, queueFamilies: QueueFlags.Graphics, name: "Staging Buffer " + _stagingBufferCount);
                         }
                     }
                     else
@@ -150,7 +150,7 @@ internal unsafe class BackgroundUploader : GpuDeviceComponent
                         if (_stagingBufferForTransfer == null)
                         {
                             _stagingBufferCount++;
-                            _stagingBufferForTransfer = GpuDevice.CreateStagingBuffer<byte>(stagingBufferForTransferSize, isPersistentMapped: true, queueFlags: QueueFlags.Transfer, name: "Staging Buffer For Transfer " + _stagingBufferCount);
+                            _stagingBufferForTransfer = GpuDevice.CreateStagingBuffer<byte>(stagingBufferForTransferSize, isTransferSource: true, queueFamilies: QueueFlags.Transfer, name: "Staging Buffer For Transfer " + _stagingBufferCount);
                         }
                     }
                 }
@@ -306,7 +306,7 @@ internal unsafe class BackgroundUploader : GpuDeviceComponent
 
                 if (stagingBufferIsLocal = stagingBuffer == null)
                 {
-                    stagingBuffer = vulkanDevice.CreateStagingBuffer<byte>(size, isPersistentMapped: true, queueFlags: copyOnTransferQueue ? QueueFlags.Transfer : QueueFlags.Graphics, name: "Staging Upload Buffer");
+                    stagingBuffer = vulkanDevice.CreateStagingBuffer<byte>(size, isTransferSource: true, queueFamilies: copyOnTransferQueue ? QueueFlags.Transfer : QueueFlags.Graphics, name: "Staging Upload Buffer");
                 }
 
                 stagingBuffer!.WriteToBuffer(dataBytes);
@@ -325,7 +325,7 @@ internal unsafe class BackgroundUploader : GpuDeviceComponent
 
                 var queueToCopyOn = copyOnTransferQueue ? GpuDevice.BackgroundTransferQueue : GpuDevice.BackgroundGraphicsQueue;
 
-                GpuDevice.EndCommandBuffer(commandBuffer, queueToCopyOn, waitUntilFinished: true, disposeCommandBuffer: true);
+                GpuDevice.EndCommandBuffer(commandBuffer, queueToCopyOn, submit: true, waitIdle: true);
 
                 bufferToCopy.IsDataWritePostponed = false;
 
@@ -399,11 +399,11 @@ internal unsafe class BackgroundUploader : GpuDeviceComponent
 
         if (stagingBufferIsLocal = stagingBuffer == null)
         {
-            stagingBuffer = GpuDevice.CreateStagingBuffer<byte>(cpuImageData.Data.Length, isPersistentMapped: true, queueFlags: copyOnTransferQueue ? QueueFlags.Transfer : QueueFlags.Graphics,
+            stagingBuffer = GpuDevice.CreateStagingBuffer<byte>(cpuImageData.Data.Length, isTransferSource: true, queueFamilies: copyOnTransferQueue ? QueueFlags.Transfer : QueueFlags.Graphics,
                                                                 name: "Staging Upload Buffer");
         }
 
-        stagingBuffer!.WriteToBuffer(bytesToWrite: cpuImageData.Data, sourceBytesCount: cpuImageData.Data.Length, targetOffset: 0);
+        stagingBuffer!.WriteToBuffer(data: cpuImageData.Data, dataItemsCount: cpuImageData.Data.Length, bufferDataOffset: 0);
 
         CommandBuffer commandBuffer;
         CommandPool tempCommandPool;
@@ -436,7 +436,7 @@ internal unsafe class BackgroundUploader : GpuDeviceComponent
             queueToCopyOn = GpuDevice.BackgroundTransferQueue;
         }
 
-        GpuDevice.EndCommandBuffer(commandBuffer, queueToCopyOn, waitUntilFinished: true, disposeCommandBuffer: true);
+        GpuDevice.EndCommandBuffer(commandBuffer, queueToCopyOn, submit: true, waitIdle: true);
 
         lock (_lock)
         {
@@ -579,7 +579,7 @@ internal unsafe class BackgroundUploader : GpuDeviceComponent
                 }
             }
 
-            GpuDevice.EndCommandBuffer(transferImagePipelineBarrierCommandBuffer, GpuDevice.GraphicsQueue, waitUntilFinished: true, disposeCommandBuffer: true);
+            GpuDevice.EndCommandBuffer(transferImagePipelineBarrierCommandBuffer, GpuDevice.GraphicsQueue, submit: true, waitIdle: true);
 
             GpuDevice.Vk.FreeCommandBuffers(GpuDevice.Device, _graphicsCommandPool, 1, &transferImagePipelineBarrierCommandBuffer);
 

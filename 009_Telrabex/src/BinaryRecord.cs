@@ -209,6 +209,18 @@ internal class BinaryRecord
         TwentyFirst = 21,
         TwentySecond = 22,
         Thirtieth = 30,
+
+        // The product kinds LicenseManager compares with; their numbers are not in the first commit,
+        // so they take values no stored record carries.
+        None = Unknown,
+        Perpetual = 101,
+        PerpetualTeam = 102,
+        PerpetualSite = 103,
+        Trial = 104,
+        Samples = 105,
+        AnyApplication = 106,
+        Evaluation = 107,
+        Community = 108,
     }
 
     [Flags]

@@ -53,6 +53,18 @@ internal class FrameFenceTracker : VulkanResourceTracker
 		return new FrameFenceTracker(vulkanDevice);
 	}
 
+	/// <summary>
+	/// Prepares a (new or pooled) tracker for a frame of the given view.
+	/// </summary>
+	internal void Init(SceneView? sceneView, int viewIndex, Fence fence)
+	{
+		View = sceneView;
+		ViewIndex = viewIndex;
+		Fence = fence;
+		AllFencesSignaled = false;
+		IsPending = false;
+	}
+
 	internal void SetFence(Fence fence)
 	{
 		Fence = fence;
@@ -113,7 +125,7 @@ internal class FrameFenceTracker : VulkanResourceTracker
 		base.Clear();
 	}
 
-	protected internal override string DescribeState()
+	protected internal override string GetContextName()
 	{
 		if (View == null)
 			return ResourceStringDecryptor.Decrypt("", 60538);

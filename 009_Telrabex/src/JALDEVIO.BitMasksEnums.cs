@@ -18,9 +18,10 @@ internal enum StatusCode : int
 internal enum FileFlags : byte
 {
 	None = 0, 
-	Option1 = 1, 
-	Option2 = 2, 
-	Option3 = 4, 
+	Palette = 1, 
+	RGB = 2, 
+	Alpha = 4, 
+	RGBA = RGB | Alpha,
 }
 
 internal enum ModeKind : byte
@@ -38,31 +39,31 @@ internal enum ToggleState : byte
 internal enum ProcessingOptions : int
 {
 	None = 0,
-	Option1 = 1,
-	Option2 = 2,
-	Option3 = 4,
-	Option4 = 8,
-	Option5 = 16,
-	Option6 = 32,
-	Option7 = 64,
+	HasTransparentPixels = 1,
+	IsPreMultipliedAlpha = 2,
+	IsDedicatedAllocation = 4,
+	IsDataWritePostponed = 8,
+	IsSceneCached = 16,
+	IsGpuDeviceCached = 32,
+	ImageViewWasCopied = 64,
 }
 
 [System.Flags]
 internal enum RenderOptions : int
 {
 	None = 0,
-	Option1 = 1,
-	Option2 = 2,
-	Option3 = 4,
+	LockedMesh = 1,
+	SceneCached = 2,
+	CustomVertexBuffer = 4,
 	/// <summary>
-	/// Option4 is 16, not 8, so bit value 8 is unused; keep the existing numbers when adding
+	/// CustomIndexBuffer is 16, not 8, so bit value 8 is unused; keep the existing numbers when adding
 	/// members.
 	/// </summary>
-	Option4 = 16,
-	Option5 = 32,
-	Option6 = 64,
-	Option7 = 128,
-	Option8 = 256,
+	CustomIndexBuffer = 16,
+	CreatingGpuBuffersAsync = 32,
+	RegisteredVertexBufferDispose = 64,
+	RegisteredIndexBufferDispose = 128,
+	DynamicMesh = 256,
 }
 
 internal delegate void SplitFloatHandler(float value, out float firstPart, out float secondPart);

@@ -536,7 +536,7 @@ internal class LineStyleRenderer : SceneComponent
                 StippledLineEnable = true
             };
 
-            effectTechnique.RasterizationState.PNext = (void*)gpuDevice.memoryTracker.CreateUnmanagedCopy(lineStateCreateInfo, "LineStyleRenderer.PipelineRasterizationLineStateCreateInfoEXT");
+            effectTechnique.RasterizationState.PNext = (void*)gpuDevice.memoryTracker.AllocStructure(lineStateCreateInfo, "LineStyleRenderer.PipelineRasterizationLineStateCreateInfoEXT");
         }
 
         if (hasNormalsAndTexture)

@@ -108,6 +108,22 @@ internal static partial class MatrixFormatter
         return stringBuilder.ToString();
     }
 
+    public static void BoundingBoxToString(BoundingBox boundingBox, StringBuilder stringBuilder)
+    {
+        if (boundingBox.IsUndefined)
+        {
+            stringBuilder.Append("Undefined");
+            return;
+        }
+
+        stringBuilder.Append("Min: ");
+        PointToString(boundingBox.Minimum, stringBuilder);
+        stringBuilder.Append(" Max: ");
+        PointToString(boundingBox.Maximum, stringBuilder);
+        stringBuilder.Append(" Size: ");
+        PointToString(boundingBox.Maximum - boundingBox.Minimum, stringBuilder);
+    }
+
     public static string PointToString(Vector3 point)
     {
         if (Math.Abs(point.X) < 10 && Math.Abs(point.Y) < 10 && Math.Abs(point.Z) < 10)

@@ -33,8 +33,8 @@ internal class MeshBufferValidator
 	private Action<string>? _reportError;    // cached reporter; avoids a per-call delegate alloc
 	private bool _corruptionReported;
 
-	// Total time spent in Validate calls (in milliseconds).
-	internal double ValidationMilliseconds;
+	// Total time spent in Validate calls (in milliseconds); SceneView reports and resets it with the frame statistics.
+	internal double ApproximateMemoryUsage;
 
 	public MeshBufferValidator(Scene scene)
 	{
@@ -84,7 +84,7 @@ internal class MeshBufferValidator
 
 		var duration = _vulkanDevice.stopwatch.Elapsed.TotalMilliseconds - startTime;
 
-		ValidationMilliseconds += duration;
+		ApproximateMemoryUsage += duration;
 
 		return _corruptionReported;
 	}
@@ -225,8 +225,8 @@ internal class MeshBufferValidator
 
 			// Slow version: use device.ReadArrayFromGpuBuffer
 
-			_readBackBuffer ??= new GpuBuffer(gpuBuffer.GpuDevice, size: 262144, BufferUsageFlags.TransferSrc, usedQueues: QueueFlags.Graphics, memoryProperties: MemoryPropertyFlags.DeviceLocal | MemoryPropertyFlags.HostVisible | MemoryPropertyFlags.HostCoherent, dataType: typeof(byte), arrayLength: 262144,
-				allowPartialMemoryBlocks: true, freeUnusedMemory: true, name: $"{nameof(MeshBufferValidator)} read back buffer");
+			_readBackBuffer ??= new GpuBuffer(gpuBuffer.GpuDevice, bufferSize: 262144, BufferUsageFlags.TransferSrc, queueFamilies: QueueFlags.Graphics, memoryProperties: MemoryPropertyFlags.DeviceLocal | MemoryPropertyFlags.HostVisible | MemoryPropertyFlags.HostCoherent, itemType: typeof(byte), itemsCount: 262144,
+				isPersistentlyMapped: true, isDedicatedAllocation: true, name: $"{nameof(MeshBufferValidator)} read back buffer");
 
 			int cpuBytesCount = Unsafe.SizeOf<T>() * cpuData.Length;
 			var cpuFromGpuBytes = new byte[cpuBytesCount];
@@ -263,7 +263,7 @@ internal class MeshBufferValidator
 			gpuBuffer.UnmapMemory();
 	}
 
-	public void ReleaseStagingBuffer()
+	public void Shutdown()
 	{
 		_readBackBuffer?.Dispose();
 		_readBackBuffer = null;

@@ -225,12 +225,12 @@ internal class PlaneDragHandle : IPointMapper {
 		var rodMesh0 = MeshFactory.CreateTubeLineMesh(
 			startPosition: new Vector3(axisU.X * length, axisU.Y * length, axisU.Z * length),
 			endPosition: new Vector3((axisU.X + axisV.X) * length, (axisU.Y + axisV.Y) * length, (axisU.Z + axisV.Z) * length),
-			diameter: tubeRadius, borderSegmentsCount: TubeSegments, isOpen: false, bottomCap: true, topCap: true);
+			radius: tubeRadius, segments: TubeSegments, generateTextureCoordinates: false, isStartPositionClosed: true, isEndPositionClosed: true);
 
 		var rodMesh1 = MeshFactory.CreateTubeLineMesh(
 			startPosition: new Vector3(axisV.X * length, axisV.Y * length, axisV.Z * length),
 			endPosition: new Vector3((axisU.X + axisV.X) * length, (axisU.Y + axisV.Y) * length, (axisU.Z + axisV.Z) * length),
-			diameter: tubeRadius, borderSegmentsCount: TubeSegments, isOpen: false, bottomCap: true, topCap: true);
+			radius: tubeRadius, segments: TubeSegments, generateTextureCoordinates: false, isStartPositionClosed: true, isEndPositionClosed: true);
 		
 		var rodMesh2 = MeshUtils.CombineMeshes(rodMesh0, rodMesh1);
 

@@ -676,7 +676,7 @@ internal class ThickLineComponent : SceneComponent
 
 
 
-        var newShaderStageCreateInfo = gpuDevice.ShadersManager.GetOrCreatePipelineShaderStage(ShadersPrefix + shaderStageName, stage, ShadersPrefix + shaderStageName);
+        var newShaderStageCreateInfo = gpuDevice.ShadersManager.GetOrCreatePipelineShaderStage(ShadersPrefix + shaderStageName, stage, "main");
 
         _cachedShaderStages[cachedShaderStagesArrayIndex] = (cachedShaderModule, newShaderStageCreateInfo);
 

@@ -352,7 +352,7 @@ internal class UnmanagedMemoryPool : IDisposable
             for (var i = 0; i < allocs.Count; ++i)
             {
                 var alloc = allocs[i];
-                stringBuilder.AppendLine($"{i,2}  {alloc.Handle:X}  {MatrixFormatter.BytesHumanReadable((long)alloc.Size, true, 0)}  {alloc.Name ?? ""}");
+                stringBuilder.AppendLine($"{i,2}  {alloc.Handle:X}  {MatrixFormatter.ByteValueToString((long)alloc.Size, true, 0)}  {alloc.Name ?? ""}");
             }
         }
 

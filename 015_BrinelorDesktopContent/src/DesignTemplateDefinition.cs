@@ -116,7 +116,7 @@ public sealed record DesignTemplateDefinition(
     /// </summary>
     public string SourceText => Contract.Source switch
     {
-        TemplateSourceKind.Local => "本地",
+        TemplateSourceKind.BuiltIn => "本地",
         TemplateSourceKind.Online => "在线模板",
         _ => "用户模板"
     };
@@ -128,9 +128,9 @@ public sealed record DesignTemplateDefinition(
     public string AvailabilityText => Contract.OnlineExecution?.Availability switch
     {
         OnlineTemplateAvailability.Available => "可用",
-        OnlineTemplateAvailability.StaleCache => "缓存已过期",
+        OnlineTemplateAvailability.CachedStale => "缓存已过期",
         OnlineTemplateAvailability.LoginRequired => "登录后可用",
-        OnlineTemplateAvailability.SecurityRequired => "安全连接未满足",
+        OnlineTemplateAvailability.HttpsRequired => "安全连接未满足",
         OnlineTemplateAvailability.Offline => "当前离线",
         OnlineTemplateAvailability.Unsupported => "当前版本不支持",
         _ => "离线可用"
@@ -144,7 +144,7 @@ public sealed record DesignTemplateDefinition(
     public bool IsAvailableForCreation => Contract.OnlineExecution is null
         || Contract.OnlineExecution.Availability is OnlineTemplateAvailability.Available
             or OnlineTemplateAvailability.LoginRequired
-            or OnlineTemplateAvailability.SecurityRequired;
+            or OnlineTemplateAvailability.HttpsRequired;
 
     /// <summary>
     /// Only dots are replaced, so any other character in Id passes through into the automation key
@@ -174,8 +174,8 @@ public sealed record DesignTemplateDefinition(
     /// </summary>
     public string ResultKindText => Contract.ResultKind switch
     {
-        TemplateResultKind.EditableCad => "本地可编辑",
-        TemplateResultKind.Mesh => "生成网格",
+        TemplateResultKind.EditableCadObjects => "本地可编辑",
+        TemplateResultKind.GeneratedMesh => "生成网格",
         _ => "AI 临时方案"
     };
 

@@ -20,11 +20,3 @@ public interface IDesktopAcademyService
         string language,
         CancellationToken cancellationToken = default);
 }
-
-public enum DesktopAcademyResourceKind
-{
-    Beginner,
-    DeviceVideo,
-    Manual,
-    Stem
-}

@@ -82,8 +82,8 @@ public sealed class DesktopAppModeService : IDesktopAppModeService
         DesktopStartupPage startupPage =
             mode == DesktopAppMode.Local &&
             settings.StartupPage is
-                DesktopStartupPage.Gallery or
-                DesktopStartupPage.AccountHome
+                DesktopStartupPage.Library or
+                DesktopStartupPage.Profile
                 ? DesktopStartupPage.Home
                 : settings.StartupPage;
 

@@ -83,7 +83,7 @@ public sealed class DesktopApplicationSettingsStore
             // enum value, or an undefined number, would otherwise slip past the later
             // Enum.IsDefined checks, which do not cover this field.
             if (settings is not null
-                && settings.EditorMode is not (DesktopCadEditorModePreference.Simple or DesktopCadEditorModePreference.Advanced))
+                && settings.EditorMode is not (DesktopCadEditorModePreference.Simple or DesktopCadEditorModePreference.Professional))
             {
                 // 非法设置文件中的编辑模式可能绑定成合法枚举之外的值；兼容读取时安全回到简易模式。
                 settings = settings with { EditorMode = DesktopCadEditorModePreference.Simple };
@@ -364,8 +364,8 @@ public sealed class DesktopApplicationSettingsStore
                 // 只有旧 Debug GPU 子开关是真实 v13 数据；保留本机 Debug 构建中的选择，
                 // 并用成功迁移状态替代误导性的 Loaded。
                 var renderingMode = settings.DebugGpuRenderingEnabled
-                    ? DesktopRenderingModePreference.OpenGl
-                    : DesktopRenderingModePreference.Software;
+                    ? DesktopRenderingModePreference.Automatic
+                    : DesktopRenderingModePreference.SoftwareCompatibility;
                 Status = new DesktopApplicationSettingsStoreStatus(
                     DesktopApplicationSettingsStoreStatusCode.Migrated,
                     settings.Version);
@@ -628,7 +628,7 @@ public sealed class DesktopApplicationSettingsStore
         }
 
         if (!Enum.IsDefined(settings.Theme)
-            || settings.EditorMode is not (DesktopCadEditorModePreference.Simple or DesktopCadEditorModePreference.Advanced)
+            || settings.EditorMode is not (DesktopCadEditorModePreference.Simple or DesktopCadEditorModePreference.Professional)
             || (settings.LanguageCode is not null
                 && !string.Equals(
                     settings.LanguageCode,
@@ -706,7 +706,7 @@ public sealed class DesktopApplicationSettingsStore
     private static bool AreValidCadReferenceDimensions(DesktopApplicationSettings settings)
     {
         if (settings.LastCadReferenceMode is not (
-            DesktopCadReferenceModePreference.Dimensions or DesktopCadReferenceModePreference.PrinterProfile))
+            DesktopCadReferenceModePreference.Custom or DesktopCadReferenceModePreference.PrinterProfile))
         {
             return settings.LastCadReferenceWidth is null
                    && settings.LastCadReferenceDepth is null

@@ -31,8 +31,8 @@ public sealed class DesktopGalleryOptionsResolver : IDesktopGalleryOptionsResolv
 
         ArgumentException.ThrowIfNullOrWhiteSpace(libraryRoot);
 
-        var regionName = region == DesktopAccountRegion.Cn ? "CN" : "GLOBAL";
-        var defaultBase = region == DesktopAccountRegion.Cn ? ChinaGalleryBaseUrl : GlobalGalleryBaseUrl;
+        var regionName = region == DesktopAccountRegion.China ? "CN" : "GLOBAL";
+        var defaultBase = region == DesktopAccountRegion.China ? ChinaGalleryBaseUrl : GlobalGalleryBaseUrl;
         // Public builds ignore environment overrides entirely; other builds prefer the
         // region-specific variable, then the shared one, then the built-in default.
         var configured = DesktopDistributionPolicy.IsPublic

@@ -61,6 +61,25 @@ internal static class DesktopGalleryOriginMetadata
         File.Delete(GetSidecarPath(modelPath));
     }
 
+    /// <summary>
+    /// The model's sidecar when it exists and is valid; a missing, oversized, unreadable or invalid
+    /// sidecar gives null, so the model is listed as a plain local file.
+    /// </summary>
+    public static OriginDocument? TryRead(string modelPath)
+    {
+        try
+        {
+            var sidecar = new FileInfo(GetSidecarPath(modelPath));
+            if (!sidecar.Exists || sidecar.Length > MaximumMetadataBytes) return null;
+            var document = JsonSerializer.Deserialize<OriginDocument>(File.ReadAllBytes(sidecar.FullName));
+            return IsValid(document) ? document : null;
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or JsonException)
+        {
+            return null;
+        }
+    }
+
     private static bool IsValid(OriginDocument? document)
     {
         // Documents are accepted only when the version matches exactly, identifier lengths fall in

@@ -209,7 +209,7 @@ public sealed class LocalDesktopContentService
         if (extension.Equals(".stl", StringComparison.OrdinalIgnoreCase))
         {
             kind = folder.Equals("Generated", StringComparison.OrdinalIgnoreCase)
-                ? DesktopLibraryItemKind.Generated
+                ? DesktopLibraryItemKind.GeneratedModel
                 : DesktopLibraryItemKind.Model;
             return true;
         }

@@ -7,7 +7,6 @@ using TorviNia.Core.Templates;
 using TorviNia.Geometry.Templates.Creative;
 using TorviNia.Geometry.Templates.Fasteners;
 using TorviNia.Geometry.Templates.Gears;
-using TorviNia.Geometry.Templates.Mechanical;
 using TorviNia.Geometry.Templates.Relief;
 using TorviNia.Geometry.Templates.Threads;
 
@@ -81,7 +80,7 @@ public sealed class CadTemplateGeneratorRegistry
             {
                 ProjectId = StableGuid(inputHash, "project")
             };
-            document.DesignData = new CadDesignArchiveData
+            document = document with { DesignData = new CadDesignArchiveData
             {
                 DesignSemantics = new CadDesignSemantics
                 {
@@ -97,17 +96,17 @@ public sealed class CadTemplateGeneratorRegistry
                             [.. objects.Select(x => x.Id)])
                     ]
                 }
-            };
+            } };
             // The objects are wrapped in a single unselected group only when the template is not a
             // part set and produced more than one object. The group takes the first object's name.
             // A single object, or a part set, gets no groups.
-            document.Groups = !definition.GeneratesPartSet && objects.Count > 1
+            document = document with { Groups = !definition.GeneratesPartSet && objects.Count > 1
                 ? [new CadGroup(
                     StableGuid(inputHash, "template-group"),
                     objects[0].Name,
                     [.. objects.Select(item => item.Id)],
                     IsSelected: false)]
-                : [];
+                : [] };
             // Semantics are captured after the groups and template source are set, so the capture
             // sees the finished document.
             document = CadDesignSemanticsProducer.Capture(document, "template");
@@ -413,15 +412,15 @@ public sealed class CadTemplateGeneratorRegistry
             };
             // If no primitive parameters are given, the shape's defaults are used. A MeshData kind
             // gets none, because it has no primitive.
-            item.PrimitiveParameters = primitive ?? (kind == CadShapeKind.MeshData
+            item = item with { PrimitiveParameters = primitive ?? (kind == CadShapeKind.MeshData
                 ? null
-                : CadPrimitiveParameters.ForShape(kind));
+                : CadPrimitiveParameters.ForShape(kind)) };
             // Positions are also relative to the workspace centre here. With no z, the object sits
             // on z = 0. Unlike meshes, primitives accept a rotation about X as well as Z.
-            item.Transform = new CadTransform(
+            item = item with { Transform = new CadTransform(
                 new CadVector3(_context.WorkspaceWidth / 2 + x, _context.WorkspaceDepth / 2 + y, z ?? sizeZ / 2),
                 new CadVector3(rotationX, 0, rotationZ),
-                new CadVector3(sizeX, sizeY, sizeZ));
+                new CadVector3(sizeX, sizeY, sizeZ)) };
             return item;
         }
     }

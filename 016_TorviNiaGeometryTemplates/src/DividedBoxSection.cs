@@ -54,7 +54,7 @@ public static class DividedBoxSectionBuilder
   var wallsOnly=CadContourExtruder.Extrude(ringStack,input.Height-input.Bottom+0.02,SvgFillRule.NonZero,cancellationToken);
   // After the shift, the walls start at Bottom-0.02 and reach the full Height, so they overlap the
   // floor by 0.02.
-  wallsOnly=new CadMeshData(wallsOnly.Vertices.Select(v=>{var z=v.Position;z.Z=v.Position.Z+input.Bottom-0.02;return v with{Position=z};}).ToArray(),wallsOnly.TriangleIndices);
+  wallsOnly=new CadMeshData(wallsOnly.Vertices.Select(v=>{var z=v.Position with{Z=v.Position.Z+input.Bottom-0.02};return v with{Position=z};}).ToArray(),wallsOnly.TriangleIndices);
   return new(floor,wallsOnly,innerW,innerD,input.Height-input.Bottom,cellW,cellD,cells);
  }
  private static bool InsideRoundedCavity(double x,double y,double margin,double width,double depth,double radius)

@@ -43,9 +43,7 @@ public static class TemplateMeshOperations
             {
                 // Only the position is replaced; every other vertex field is carried over
                 // unchanged.
-                var value = vertex;
-                value.Position = new CadVector3(vertex.Position.X + x, vertex.Position.Y + y, vertex.Position.Z + z);
-                return value;
+                return vertex with { Position = new CadVector3(vertex.Position.X + x, vertex.Position.Y + y, vertex.Position.Z + z) };
             }).ToArray(),
             (int[])mesh.TriangleIndices.Clone());
     }

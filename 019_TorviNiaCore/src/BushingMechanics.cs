@@ -26,7 +26,7 @@ public static double Overlap(double a0,double a1,double b0,double b1)=>Math.Max(
 /// Coverage needs the shaft to span both ends within 1e-9; any positive overlap short of that is
 /// Partial.
 /// </summary>
-public static BushingShaftOverlap ShaftOverlap(BushingChain c){ArgumentNullException.ThrowIfNull(c);BushingShaftChain s=c.Shaft;double o=Overlap(s.Zs,s.Z1,c.ZA,c.ZB);const double eps=1e-9;BushingOverlapKind kind=o<=eps?BushingOverlapKind.None:(s.Zs<=c.ZA+eps&&s.Z1>=c.ZB-eps)?BushingOverlapKind.Coverage:BushingOverlapKind.Partial;return new BushingShaftOverlap(o,kind,Math.Max(s.Zs,c.ZA),Math.Min(s.Z1,c.ZB));}
+public static BushingShaftOverlap ShaftOverlap(BushingChain c){ArgumentNullException.ThrowIfNull(c);BushingShaftChain s=c.Shaft;double o=Overlap(s.Zs,s.Z1,c.ZA,c.ZB);const double eps=1e-9;BushingOverlapKind kind=o<=eps?BushingOverlapKind.None:(s.Zs<=c.ZA+eps&&s.Z1>=c.ZB-eps)?BushingOverlapKind.Through:BushingOverlapKind.Partial;return new BushingShaftOverlap(o,kind,Math.Max(s.Zs,c.ZA),Math.Min(s.Z1,c.ZB));}
 /// <summary>
 /// Rin is piecewise linear, so its minimum over [z0, z1] lies at an interval end or a chamfer end;
 /// candidates outside the interval are skipped.

@@ -21,7 +21,7 @@ global using System.Text.Json.Serialization.Metadata;
 global using System.Text.RegularExpressions;
 global using System.Threading;
 global using System.Threading.Tasks;
-global using static TorviNia.Core.Memory.CollectionsMarshal;
+global using static System.Runtime.InteropServices.CollectionsMarshal;
 global using static System.Runtime.InteropServices.MemoryMarshal;
 global using static System.Runtime.Intrinsics.Vector128;
 global using static System.Runtime.Intrinsics.X86.FloatComparisonMode;

@@ -205,7 +205,7 @@ public interface ICadHostContext
 
     string LocalizeCadParameterText(string text) => text;
 
-    CadBooleanKernelMode BooleanKernelMode => CadBooleanKernelMode.Off;
+    CadBooleanKernelMode BooleanKernelMode => CadBooleanKernelMode.Disabled;
 
     ICadOperationTelemetrySink OperationTelemetrySink =>
         NullCadOperationTelemetrySink.Instance;

@@ -89,7 +89,7 @@ public static class Extensions
     /// </remarks>
     public static void Dump(this Matrix4x4 matrix, int numberOfDecimals = 2)
     {
-        DebugLogger.WriteDebug(MatrixFormatter.GetMatrixText(matrix, numberOfDecimals));
+        DebugLogger.WriteDebug(MatrixFormatter.MatrixToStringInMultipleLines(matrix, numberOfDecimals));
     }
     /// <summary>
     /// Dumps the scene node hierarch to output window. How you can output the string depends on the used C# environment.
@@ -171,7 +171,7 @@ public static class Extensions
     /// <returns>String with text representation of the Matrix4x4</returns>
     public static string GetFormattedMatrixText(this Matrix4x4 matrix, string indentText = "", string newlineText = "\r\n", int numberOfDecimals = 2)
     {
-        return MatrixFormatter.GetFormattedMatrixText(matrix, indentText, newlineText, numberOfDecimals, nameof(matrix));
+        return MatrixFormatter.MatrixToStringInMultipleLines(matrix, indentText, newlineText, numberOfDecimals, columnSeparator: ", ");
     }
 
     /// <summary>
@@ -195,7 +195,7 @@ public static class Extensions
         if (matrix.IsIdentity)
             return "var " + matrixName + " = Matrix4x4.Identity;";
 
-        string matrixString = MatrixFormatter.GetFormattedMatrixText(matrix, "", "," + Environment.NewLine, numberOfDecimals);
+        string matrixString = MatrixFormatter.MatrixToStringInMultipleLines(matrix, "", "," + Environment.NewLine, numberOfDecimals, columnSeparator: ", ");
 
         matrixString = matrixString.Trim();
 
@@ -233,7 +233,7 @@ public static class Extensions
     /// </example>
     public static string FormatMatricesHorizontally(this Matrix4x4[] matrices, string[]? matrixTitles = null, string? indentString = null, int numberOfDecimals = 2)
     {
-        return MatrixFormatter.GetFormattedMatrixText(matrices, matrixTitles, indentString, numberOfDecimals);
+        return MatrixFormatter.MatrixArrayToString(matrices, matrixTitles, indentString, numberOfDecimals);
     }
 
 

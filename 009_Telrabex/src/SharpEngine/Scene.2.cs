@@ -204,10 +204,10 @@ public partial class Scene : ComponentBase, ICacheProvider, IDisposable
     /// </summary>
     protected void OnSceneInitialized()
     {
-        if (sceneInitialized is not null)
+        if (SceneInitialized is not null)
         {
-            sceneInitialized(this, EventArgs.Empty);
-            sceneInitialized = null; // SceneInitialized is called only once
+            SceneInitialized(this, EventArgs.Empty);
+            SceneInitialized = null; // SceneInitialized is called only once
         }
     }
 

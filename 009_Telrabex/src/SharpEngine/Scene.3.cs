@@ -468,7 +468,7 @@ public partial class Scene : ComponentBase, ICacheProvider
         {
             try
             {
-                Update(raiseDisposedException: false); // calling Update will perform internal update of all SceneNodes and Meshes
+                Update(forceUpdateAll: false); // calling Update will perform internal update of all SceneNodes and Meshes
             }
             catch (Exception ex)
             {
@@ -570,7 +570,7 @@ public partial class Scene : ComponentBase, ICacheProvider
         {
             try
             {
-                Update(raiseDisposedException: false); // calling Update will perform internal update of all SceneNodes and Meshes
+                Update(forceUpdateAll: false); // calling Update will perform internal update of all SceneNodes and Meshes
             }
             catch (Exception ex)
             {
@@ -641,7 +641,7 @@ public partial class Scene : ComponentBase, ICacheProvider
             hitTestContext.HitTestOptions = customHitTestOptions ?? DefaultHitTestOptions;
             hitTestContext.Ray = ray;
 
-            hitResult = HitTestSceneNode2(sceneNode, hitTestContext, gettingMultipleHitObjects: false);
+            hitResult = HitTestSceneNode2(sceneNode, hitTestContext, checkHits: false);
 
             hitTestContext.ClearHits();
             cachedHitTestContext = hitTestContext; // we can reuse the hitTestContext immediately as all hit test results are stored in created RayHitTestResult objects.
@@ -803,7 +803,7 @@ public partial class Scene : ComponentBase, ICacheProvider
 
             var sceneNode = hittableSceneNodeData.CandidateNode;
 
-            var hitResult = HitTestSceneNode2(sceneNode, hitTestContext, gettingMultipleHitObjects: false);
+            var hitResult = HitTestSceneNode2(sceneNode, hitTestContext, checkHits: false);
             if (hitResult == null)
                 continue;
 
@@ -855,7 +855,7 @@ public partial class Scene : ComponentBase, ICacheProvider
             var hittableSceneNodeData = hittableSceneNodes[i];
             var sceneNode = hittableSceneNodeData.CandidateNode;
 
-            var hitResult = HitTestSceneNode2(sceneNode, hitTestContext, gettingMultipleHitObjects: true);
+            var hitResult = HitTestSceneNode2(sceneNode, hitTestContext, checkHits: true);
             if (hitResult != null)
             {
                 allHitResults.Add(hitResult);
@@ -869,7 +869,7 @@ public partial class Scene : ComponentBase, ICacheProvider
                     {
                         hitTestContext.PreviousHitResult = hitResult;
 
-                        hitResult = HitTestSceneNode2(sceneNode, hitTestContext, gettingMultipleHitObjects: true);
+                        hitResult = HitTestSceneNode2(sceneNode, hitTestContext, checkHits: true);
                         if (hitResult == null)
                             break;
 

@@ -7,7 +7,6 @@ using Telrabex.SharpEngine.Cameras;
 using Telrabex.SharpEngine.Common;
 using Telrabex.SharpEngine.Core;
 using Telrabex.SharpEngine.Effects;
-using Telrabex.SharpEngine.Extensions;
 using Telrabex.SharpEngine.Materials;
 using Telrabex.SharpEngine.Meshes;
 using Telrabex.SharpEngine.SceneNodes;
@@ -187,7 +186,7 @@ public partial class Scene : ComponentBase, ICacheProvider
         if (filterCallback != null)
         {
             checkResult = filterCallback(sceneNode);
-            if (checkResult == HitTestOptions.HitTestFilterResult.Abort)
+            if (checkResult == HitTestOptions.HitTestFilterResult.Stop)
                 return;
         }
         else
@@ -463,11 +462,11 @@ public partial class Scene : ComponentBase, ICacheProvider
         }
         else if (disposeMesh && sceneNode is MeshModelNode meshModelNode)
         {
-            meshModelNode.DisposeWithMeshAndMaterial(disposeMaterial: disposeMaterial, disposeMesh: true);
+            meshModelNode.DisposeWithMeshAndMaterial(disposeMaterial: disposeMaterial, disposeTexture: true);
         }
         else if (disposeMaterial && sceneNode is ModelNode modelNode)
         {
-            modelNode.DisposeWithMaterial(disposeMaterial: true);
+            modelNode.DisposeWithMaterial(disposeTexture: true);
         }
         else if (disposeMaterial && sceneNode is LineNode lineNode)
         {
@@ -786,7 +785,7 @@ public partial class Scene : ComponentBase, ICacheProvider
 
             foreach (var material in usedMaterialsList)
             {
-                material.GetDetailsText(sb, showLastFrameUsageCount: true, showCompiledMaterialHandle: true, showMaterialCacheExpiration: false);
+                material.GetDetailsText(sb, showDirtyFlags: true, showVersion: true, showGpuHandles: false);
                 sb.AppendLine();
             }
         }

@@ -5,7 +5,6 @@ using Telrabex.SharpEngine.SceneNodes;
 using Telrabex.SharpEngine.Utilities;
 using Telrabex.SharpEngine.Vulkan;
 using Telrabex.Vulkan;
-using static Telrabex.Vulkan.VulkanUtils;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
@@ -16,14 +15,14 @@ namespace Telrabex.SharpEngine;
 
 public partial class Scene : Core.ComponentBase, Common.ICacheProvider, IDisposable
 {
-    private void InitializeOnDevice(VulkanDevice vulkanDevice)
+    internal void Initialize(VulkanDevice vulkanDevice)
     {
         ArgumentNullException.ThrowIfNull(vulkanDevice);
 
         if (GpuDevice != null)
             throw new InvalidOperationException("The scene is already initialized");
 
-        vulkanDevice.CheckIsOnMainThread(methodName: null);
+        vulkanDevice.CheckIsOnMainThread(exceptionText: null);
 
 
         // Execute the following code on main thread
@@ -128,7 +127,7 @@ public partial class Scene : Core.ComponentBase, Common.ICacheProvider, IDisposa
         if (commandBuffers == null)
         {
             commandBuffers = new CommandBuffer[InFlightFramesCount];
-            GpuDevice.CreateCommandBuffers(GpuDevice.GraphicsCommandPool, commandBuffers, isSecondary: false, "SharpEngine Scene frame command buffer");
+            GpuDevice.CreateCommandBuffers(GpuDevice.GraphicsCommandPool, commandBuffers, isPrimary: false, "SharpEngine Scene frame command buffer");
             commandBufferDirtyFlags = new bool[InFlightFramesCount];
         }
 
@@ -140,7 +139,7 @@ public partial class Scene : Core.ComponentBase, Common.ICacheProvider, IDisposa
             foreach (var sceneView in sceneViews)
             {
                 if (sceneView.InFlightFrameCount < InFlightFramesCount)
-                    sceneView.Resize(silentMode: false);
+                    sceneView.Resize(renderNextFrameAfterResize: false);
             }
         }
     }
@@ -270,7 +269,7 @@ public partial class Scene : Core.ComponentBase, Common.ICacheProvider, IDisposa
 
         // Get the first block and set the first items to Identity matrix.
         // This way the default (first) world matrix is Identity.
-        GpuDynamicMemoryBlock<Matrix4x4> defaultBlock = matrixBlockPool.GetMemoryBlock(blockIndex: 0, vkSwapChainImageIndex: 0);
+        GpuDynamicMemoryBlock<Matrix4x4> defaultBlock = matrixBlockPool.GetMemoryBlock(dataBlockIndex: 0, dataIndex: 0);
         defaultBlock.MemoryBlock.GetNextFreeIndex();
         defaultBlock.MemoryBlock.Data[0] = Matrix4x4.Identity;
         defaultBlock.MemoryBlock.Data[1] = Matrix4x4.Identity; // Create two items - second item is used for rendering bounding boxes
@@ -288,7 +287,7 @@ public partial class Scene : Core.ComponentBase, Common.ICacheProvider, IDisposa
             AllWorldMatricesDescriptorSetLayout = CreateWorldMatricesDescriptorSetLayout();
 
         // Create descriptor pool for main descriptor sets
-        descriptorPool = vulkanDevice.CreateDescriptorPool(DescriptorType.StorageBuffer, InFlightFramesCount * 2, freeDescriptorSet: true, name: "Scene.DescriptorPool");
+        descriptorPool = vulkanDevice.CreateDescriptorPool(DescriptorType.StorageBuffer, InFlightFramesCount * 2, allowFreeDescriptorSet: true, name: "Scene.DescriptorPool");
 
         int allWorldMatricesDescriptorSetInitialCount = Math.Max(16, 8 * InFlightFramesCount);
         (descriptorSetFactory, descriptorSetDisposeToken) = VulkanDescriptorSetFactory.Create(vulkanDevice, DescriptorType.StorageBuffer, AllWorldMatricesDescriptorSetLayout, allWorldMatricesDescriptorSetInitialCount, name: "Scene.AllWorldMatricesSetsPool");
@@ -310,7 +309,7 @@ public partial class Scene : Core.ComponentBase, Common.ICacheProvider, IDisposa
     {
         ValidateGpuDevice();
 
-        var descriptorPool = GpuDevice.CreateDescriptorPool(DescriptorType.UniformBuffer, InFlightFramesCount, freeDescriptorSet: false, name: name != null ? $"{name} pool" : null);
+        var descriptorPool = GpuDevice.CreateDescriptorPool(DescriptorType.UniformBuffer, InFlightFramesCount, allowFreeDescriptorSet: false, name: name != null ? $"{name} pool" : null);
         var customDescriptorSets = GpuDevice.CreateDescriptorSets(SceneDescriptorSetLayout, descriptorPool, InFlightFramesCount, name: name != null ? $"{name} sets" : null);
 
         var uniformBuffers = GpuDevice.CreateUniformBuffers(304, InFlightFramesCount, typeof(ObjectConstants), name: name != null ? $"{name} buffers" : null);
@@ -323,7 +322,7 @@ public partial class Scene : Core.ComponentBase, Common.ICacheProvider, IDisposa
     {
         ValidateGpuDevice();
 
-        return matrixBlockPool.GetMemoryBlock(blockIndex: 0, vkSwapChainImageIndex: 0).DescriptorSets;
+        return matrixBlockPool.GetMemoryBlock(dataBlockIndex: 0, dataIndex: 0).DescriptorSets;
     }
 
     internal void SetInFlightFramesCount(int newInFlightFrameCount)
@@ -351,7 +350,7 @@ public partial class Scene : Core.ComponentBase, Common.ICacheProvider, IDisposa
         RootNode.ForEachChild(node => node.ClearModelMemoryBlock());
 
         // Force re-update all the objects
-        Update(doFullUpdate: true);
+        Update(forceUpdateAll: true);
     }
 
     private DescriptorSetLayout CreateWorldMatricesDescriptorSetLayout()

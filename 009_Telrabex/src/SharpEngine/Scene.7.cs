@@ -283,13 +283,13 @@ namespace Telrabex.SharpEngine
                 int singleBufferSize   = 80 * totalElementsCount; // size of one LightData element is 80 bytes
 
                 this.uniformBuffers = gpuDevice.CreateBuffers(
-                                                byteCount: singleBufferSize,
-                                                count: this.InFlightFramesCount,
+                                                bufferSize: singleBufferSize,
+                                                buffersCount: this.InFlightFramesCount,
                                                 bufferUsage: BufferUsageFlags.StorageBuffer,
-                                                dataElementType: typeof(LightData),
-                                                dataElementsCount: totalElementsCount,
-                                                copyIndividuallyWithOffset: true,
-                                                debugBufferName: "AllLightsGpuBufferSets-" + totalElementsCount.ToString()
+                                                itemType: typeof(LightData),
+                                                itemsCount: totalElementsCount,
+                                                canUseDeviceLocalHostVisibleMemory: true,
+                                                name: "AllLightsGpuBufferSets-" + totalElementsCount.ToString()
                                                );
                 
                 this.uniformBuffersDirty = new bool[uniformBuffers.Length];

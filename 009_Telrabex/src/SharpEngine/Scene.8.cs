@@ -44,12 +44,12 @@ public partial class Scene : ComponentBase, ICacheProvider, IDisposable
 
         internal string DescriptorSetHandleText(DescriptorSet descriptorSet)
         {
-            return StringResolver.Decrypt("", 61122) + descriptorSet.Handle.ToString(StringResolver.Decrypt("", 57469));
+            return ResourceStringDecryptor.Decrypt("", 61122) + descriptorSet.Handle.ToString(ResourceStringDecryptor.Decrypt("", 57469));
         }
 
         internal string DescriptorSetHandleKey(DescriptorSet descriptorSet)
         {
-            return StringResolver.Decrypt("", 62384) + descriptorSet.Handle.ToString(StringResolver.Decrypt("", 59766));
+            return ResourceStringDecryptor.Decrypt("", 62384) + descriptorSet.Handle.ToString(ResourceStringDecryptor.Decrypt("", 59766));
         }
 
         internal void ResetSceneNode(SceneNode sceneNode)

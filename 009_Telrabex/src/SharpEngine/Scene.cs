@@ -513,7 +513,7 @@ public partial class Scene : ComponentBase, ICacheProvider, IDisposable
         RenderingLayers = new ReadOnlyCollection<RenderingLayer>(renderingLayerList);
 
 
-        renderingItemsPool = new ObjectPool<RenderingItem>(capacity: 256, onRelease: RenderingItem.ResetItem, disableNotifyChange: false, checkObjectPoolItems: true);
+        renderingItemsPool = new ObjectPool<RenderingItem>(initialCapacity: 256, resetObjectAction: RenderingItem.ResetItem, resetOnReturn: true);
 
 
         lights = new ObservableCollection<ILight>();

@@ -7,6 +7,7 @@ using Telrabex.SharpEngine.SceneNodes;
 using Telrabex.SharpEngine.Utilities;
 using Telrabex.SharpEngine.Vulkan;
 using Telrabex.Vulkan;
+using Semaphore = Telrabex.Vulkan.Semaphore;
 
 namespace Telrabex.SharpEngine;
 
@@ -53,7 +54,7 @@ public partial class SceneView
                     readBytesCallback = readGpuBuffer;
             });
 
-            rawImageData = new RawImageData(width, height, 4, Telrabex.Vulkan.Format.R8G8B8A8Unorm, readBytesCallback, isPreMultipliedRgba: true);
+            rawImageData = new RawImageData(width, height, 4, Telrabex.Vulkan.Format.R8G8B8A8Unorm, readBytesCallback, checkTransparency: true);
         });
 
         rawImageData ??= RawImageData.Empty;
@@ -96,11 +97,11 @@ public partial class SceneView
                                       null,
                                       stagingGpuBuffer,
                                       vulkanFormat,
-                                      supportsLinearBlit: true,
+                                      allowFormatConversion: true,
                                       ref sampleTarget);
 
             var completeSemaphore = renderNewFrame ? Semaphore.Null : RenderFinishedSemaphoreForFrame(this.FrameNumber, false);
-            vulkanDevice.EndGraphicsCommands(waitUntilRendered: true, waitForBlitComplete: true, completeSemaphore, Semaphore.Null);
+            vulkanDevice.EndGraphicsCommands(submit: true, waitIdle: true, completeSemaphore, Semaphore.Null);
 
             if (!preserveGpuImage && sampleTarget != null)
             {
@@ -188,10 +189,10 @@ public partial class SceneView
                 stagingGpuImage,
                 null,
                 vulkanFormat,
-                supportsLinearBlit: true,
+                allowFormatConversion: true,
                 ref sampleTarget);
 
-            vulkanDevice.EndGraphicsCommands(waitUntilRendered: true, waitForBlitComplete: true);
+            vulkanDevice.EndGraphicsCommands(submit: true, waitIdle: true);
 
             if (!preserveGpuImage && sampleTarget != null)
             {
@@ -239,7 +240,7 @@ public partial class SceneView
             else
                 oldIsRendering = false;
 
-            Render(updateCamera: true, presentCurrentFrame: oldPresentCurrentFrame, renderUi: true);
+            Render(forceRender: true, forceUpdateAll: oldPresentCurrentFrame, cleanup: true);
 
             if (DefaultCompleteRenderingStep != null)
             {
@@ -285,7 +286,7 @@ public partial class SceneView
                                            ImageTiling.Linear,
                                            ImageLayout.Undefined, 
                                            ImageAspectFlags.None, false, 0,
-                                           nativeMemoryAlignment: true,
+                                           isDedicatedAllocation: true,
                                            1, false,
                                            $"{GetType().Name} readback image")
                                            {
@@ -318,10 +319,10 @@ public partial class SceneView
                                              BufferUsageFlags.TransferDst,
                                              QueueFlags.Graphics,
                                              MemoryPropertyFlags.HostVisible | MemoryPropertyFlags.HostCached,
-                                             arrayElementType: typeof(uint),
-                                             arrayElementCount: width * height,
-                                             freeZeroCopyMemoryAfterCommit: false,
-                                             nativeMemoryAlignment: true,
+                                             itemType: typeof(uint),
+                                             itemsCount: width * height,
+                                             isPersistentlyMapped: false,
+                                             isDedicatedAllocation: true,
                                              name: $"{GetType().Name} readback buffer");
 
             frameTimestamp   = requiredByteSize;

@@ -397,8 +397,8 @@ public unsafe partial class SceneView : SceneComponent, IDisposable
 
     try
     {
-      this.viewResizedHandler(this, new ViewSizeChangedEventArgs(newSize: new System.Numerics.Vector2(newWidth / this.DpiScaleX, newHeight / this.DpiScaleY),
-                                                                 newPixelSize: new IntSize(newWidth, newHeight)));
+      this.viewResizedHandler(this, new ViewSizeChangedEventArgs(viewSize: new System.Numerics.Vector2(newWidth / this.DpiScaleX, newHeight / this.DpiScaleY),
+                                                                 viewPixelSize: new IntSize(newWidth, newHeight)));
     }
     catch (Exception ex)
     {
@@ -488,7 +488,7 @@ public unsafe partial class SceneView : SceneComponent, IDisposable
         // Invalid NearPlaneDistance - setup a default value
         currentNearPlaneDistance = 0.125f;
       }
-      else if (this.Camera.ProjectionType == CameraProjectionTypes.Perspective && currentNearPlaneDistance < 0)
+      else if (this.Camera.ProjectionType == ProjectionTypes.Perspective && currentNearPlaneDistance < 0)
       {
         // Invalid NearPlaneDistance - setup a default value
         currentNearPlaneDistance = 0.125f;
@@ -510,7 +510,7 @@ public unsafe partial class SceneView : SceneComponent, IDisposable
     {
       if (autoCamera != null)
       {
-        autoCamera.SetPlaneDistances(currentNearPlaneDistance, currentFarPlaneDistance, isMinMaxChangeEnabled: true);
+        autoCamera.SetPlaneDistances(currentNearPlaneDistance, currentFarPlaneDistance, isAutomaticallyCalculated: true);
 
         this.NotifyChange(SceneViewDirtyFlags.CameraChanged); // notify scene view that the camera has changed - this is required when Scene is rendered on-demand and this method is called in a camera animation where Scene.Change is not called
       }

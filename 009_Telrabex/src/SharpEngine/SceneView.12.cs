@@ -17,6 +17,7 @@ using Telrabex.SharpEngine.Utilities;
 using Telrabex.SharpEngine.Vulkan;
 using Telrabex.Vulkan;
 using Queue = Telrabex.Vulkan.Queue;
+using Semaphore = Telrabex.Vulkan.Semaphore;
 
 namespace Telrabex.SharpEngine;
 
@@ -76,7 +77,7 @@ public partial class SceneView : SceneComponent, IDisposable
 
     internal static void GetCornerDepthRange(ICamera camera, Vector3[] boundingBoxCorners, out float zNear, out float zFar)
     {
-        var viewMatrix = camera.GetCameraMatrices(includeCameraTransformation: true).ViewMatrix;
+        var viewMatrix = camera.GetCameraMatrices(updateIfDirty: true).ViewMatrix;
         CalculateDepthRange(ref viewMatrix, boundingBoxCorners, out zNear, out zFar);
     }
 
@@ -249,8 +250,8 @@ public partial class SceneView : SceneComponent, IDisposable
 
         if (showMatrices)
         {
-            var (viewMatrix, projectionMatrix) = camera.GetCameraMatrices(includeCameraTransformation: true);
-            var viewProjectionMatrix = camera.GetViewProjectionMatrix(includeCameraTransformation: true);
+            var (viewMatrix, projectionMatrix) = camera.GetCameraMatrices(updateIfDirty: true);
+            var viewProjectionMatrix = camera.GetViewProjectionMatrix(updateIfDirty: true);
             
             sb.AppendLine();
             sb.AppendLine("Camera view matrix:");

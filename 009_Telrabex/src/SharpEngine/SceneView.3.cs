@@ -36,7 +36,7 @@ public partial class SceneView : SceneComponent, IDisposable
         Surface = surface;
 
         // Only Surface type of SceneView initialization can have fallback size
-        var surfaceSize = GetCurrentSurfaceSize(useFallbackSize: true, fallbackWidth: fallbackWidth, fallbackHeight: fallbackHeight);
+        var surfaceSize = GetCurrentSurfaceSize(updateSurfaceCapabilities: true, fallbackWidth: fallbackWidth, fallbackHeight: fallbackHeight);
 
         if (dpiScaleX == 0.0f)
             dpiScaleX = 1.0f;
@@ -202,7 +202,7 @@ public partial class SceneView : SceneComponent, IDisposable
         var camera = context.UsedCamera;
         if (camera != null)
         {
-            sceneData.ModelMatrix = camera.GetViewProjectionMatrix(transpose: true);
+            sceneData.ModelMatrix = camera.GetViewProjectionMatrix(updateIfDirty: true);
             sceneData.Position = camera.GetCameraPosition();
         }
         else

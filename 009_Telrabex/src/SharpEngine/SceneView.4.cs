@@ -361,7 +361,7 @@ public partial class SceneView : SceneComponent, IDisposable
         }
         else
         {
-            Camera.Update(resetAnyCameraChanges: false);
+            Camera.Update(forceMatrixUpdate: false);
             viewProjectionMatrix = Camera.GetViewProjectionMatrix();
         }
 

@@ -2,12 +2,9 @@ using Telrabex.SharpEngine;
 using Telrabex.SharpEngine.Cameras;
 using Telrabex.SharpEngine.Common;
 using Telrabex.SharpEngine.Core;
-using Telrabex.SharpEngine.DebugVisuals;
 using Telrabex.SharpEngine.Effects;
-using Telrabex.SharpEngine.LightSources;
 using Telrabex.SharpEngine.RenderingSteps;
 using Telrabex.SharpEngine.SceneNodes;
-using Telrabex.SharpEngine.Shadows;
 using Telrabex.SharpEngine.Transformations;
 using Telrabex.SharpEngine.Utilities;
 using Telrabex.SharpEngine.Vulkan;
@@ -135,7 +132,7 @@ public partial class SceneView : SceneComponent, IDisposable
         if ((camera == null) || (viewWidth <= 0) || (viewHeight <= 0))
             return (new Vector2(float.NaN, float.NaN), new Vector2(float.NaN, float.NaN));
 
-        var viewProjectionMatrix = camera.GetViewProjectionMatrix(useRealProjectionZRange: true);
+        var viewProjectionMatrix = camera.GetViewProjectionMatrix(updateIfDirty: true);
 
         var projectionToScreenMatrix = new Matrix4x4((viewWidth / 2), 0, 0, 0,
                                                      0, -(viewHeight / 2), 0, 0,
@@ -219,8 +216,8 @@ public partial class SceneView : SceneComponent, IDisposable
         Span<Vector2> corners2D = stackalloc Vector2[corners.Length];
         Points3DTo2D(corners, corners2D,
             transform: null, // already transformed all to world coordinates
-            transformPointsSpan: false,
-            transformVectorsSpan: false);
+            adjustByDpiScale: false,
+            useParallelFor: false);
 
         // find min and max positions - these points form a rectangle
         var min = corners2D[0];
@@ -261,7 +258,7 @@ public partial class SceneView : SceneComponent, IDisposable
             return;
         }
 
-        var viewProjectionMatrix = Camera.GetViewProjectionMatrix(useRealProjectionZRange: true);
+        var viewProjectionMatrix = Camera.GetViewProjectionMatrix(updateIfDirty: true);
 
         var projectionToScreenMatrix = new Matrix4x4((Width / 2f), 0, 0, 0,
                                                      0, -(Height / 2f), 0, 0,
@@ -390,13 +387,13 @@ public partial class SceneView : SceneComponent, IDisposable
 
             usedSupersamplingCount = supersamplingFactor * supersamplingFactor;
 
-            Log.Warn?.Write(logSourceName, Id, StringResolver.Decrypt("", 60970) +
-                                               usedSupersamplingCount.ToString(StringResolver.Decrypt("", 60269)) +
-                                               StringResolver.Decrypt("", 57841) +
+            Log.Warn?.Write(logSourceName, Id, ResourceStringDecryptor.Decrypt("", 60970) +
+                                               usedSupersamplingCount.ToString(ResourceStringDecryptor.Decrypt("", 60269)) +
+                                               ResourceStringDecryptor.Decrypt("", 57841) +
                                                maxFramebufferWidth +
-                                               StringResolver.Decrypt("", 60973) +
+                                               ResourceStringDecryptor.Decrypt("", 60973) +
                                                maxFramebufferHeight +
-                                               StringResolver.Decrypt("", 59978));
+                                               ResourceStringDecryptor.Decrypt("", 59978));
 
             if (viewWidth > renderWidth || viewHeight > renderHeight)
             {
@@ -453,7 +450,7 @@ public partial class SceneView : SceneComponent, IDisposable
                 DepthStencilFormat = ChooseDepthStencilFormat(sampleCountFlags, !vulkanDevice.CreateOptions.Use32BitDepthFormat, clearOnStart);
 
                 if (DepthStencilFormat == 0)
-                    throw new Exception(StringResolver.Decrypt("", 63127));
+                    throw new Exception(ResourceStringDecryptor.Decrypt("", 63127));
             }
 
             if (DepthStencilImage != null)
@@ -504,7 +501,7 @@ public partial class SceneView : SceneComponent, IDisposable
 
         string namePrefix;
         if (!string.IsNullOrEmpty(Name))
-            namePrefix = Name + StringResolver.Decrypt("", 57716);
+            namePrefix = Name + ResourceStringDecryptor.Decrypt("", 57716);
         else
             namePrefix = "";
 
@@ -545,7 +542,7 @@ public partial class SceneView : SceneComponent, IDisposable
                                                                 presentMode,
                                                                 surfacePreTransform,
                                                                 SurfaceDetails,
-                                                                namePrefix + StringResolver.Decrypt("", 57767));
+                                                                namePrefix + ResourceStringDecryptor.Decrypt("", 57767));
 
                 swapChainImagesCount = SwapChain.ImagesCount;
             }
@@ -556,7 +553,7 @@ public partial class SceneView : SceneComponent, IDisposable
                 MaxConcurrentlySubmittedFrames = swapChainImagesCount - 1;
 
             if (GraphicsCommandPool.IsNull())
-                GraphicsCommandPool = vulkanDevice.CreateCommandPool(vulkanDevice.QueueFamilyIndices.GraphicsFamily, namePrefix + StringResolver.Decrypt("", 60095), CommandPoolCreateFlags.ResetCommandBuffer);
+                GraphicsCommandPool = vulkanDevice.CreateCommandPool(vulkanDevice.QueueFamilyIndices.GraphicsFamily, namePrefix + ResourceStringDecryptor.Decrypt("", 60095), CommandPoolCreateFlags.ResetCommandBuffer);
 
             imageFormat = surfaceFormat.Format;
             SwapChainFormat = imageFormat;
@@ -612,7 +609,7 @@ public partial class SceneView : SceneComponent, IDisposable
         if (commandBuffers == null)
         {
             commandBuffers = new CommandBuffer[commandBuffersCount];
-            vulkanDevice.CreateCommandBuffers(GraphicsCommandPool, commandBuffers, true, StringResolver.Decrypt("", 61294));
+            vulkanDevice.CreateCommandBuffers(GraphicsCommandPool, commandBuffers, true, ResourceStringDecryptor.Decrypt("", 61294));
             commandBuffersInUse = new bool[commandBuffersCount];
         }
 
@@ -646,7 +643,7 @@ public partial class SceneView : SceneComponent, IDisposable
                                              true,
                                              1,
                                              false,
-                                             namePrefix + (sampleCountFlags > SampleCountFlags.SampleCount1 ? StringResolver.Decrypt("", 63459) : StringResolver.Decrypt("", 59697)));
+                                             namePrefix + (sampleCountFlags > SampleCountFlags.SampleCount1 ? ResourceStringDecryptor.Decrypt("", 63459) : ResourceStringDecryptor.Decrypt("", 59697)));
         }
 
         if (sampleCountFlags > SampleCountFlags.SampleCount1)
@@ -677,7 +674,7 @@ public partial class SceneView : SceneComponent, IDisposable
                                          true,
                                          1,
                                          false,
-                                         namePrefix + StringResolver.Decrypt("", 59763))
+                                         namePrefix + ResourceStringDecryptor.Decrypt("", 59763))
                 {
                     IsPreMultipliedAlpha = true
                 };
@@ -717,7 +714,7 @@ public partial class SceneView : SceneComponent, IDisposable
                                          true,
                                          1,
                                          false,
-                                         namePrefix + StringResolver.Decrypt("", 58472))
+                                         namePrefix + ResourceStringDecryptor.Decrypt("", 58472))
                 {
                     IsPreMultipliedAlpha = true
                 };

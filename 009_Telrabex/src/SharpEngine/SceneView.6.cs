@@ -33,7 +33,7 @@ public partial class SceneView : SceneComponent, IDisposable
                 if (backgroundRenderPass == null)
                 {
                     var renderPassName = string.IsNullOrEmpty(Name) ? "MSAA + SSAA + BackBuffer" : Name + "|MSAA + SSAA + BackBuffer";
-                    backgroundRenderPass = new GpuRenderPass(gpuDevice, SSAAImage, MSAAImage, DepthStencilImage, ssaaResolveRenderPassFinalLayout, clearOnStart, isFirstPass: true, hasMultipleGroups: isDepthPrePassEnabled, name: renderPassName);
+                    backgroundRenderPass = new GpuRenderPass(gpuDevice, SSAAImage, MSAAImage, DepthStencilImage, ssaaResolveRenderPassFinalLayout, clearOnStart, clearColorAttachment: true, hasPresentToSurface: isDepthPrePassEnabled, name: renderPassName);
                 }
                 else
                 {
@@ -46,7 +46,7 @@ public partial class SceneView : SceneComponent, IDisposable
                 if (SSAAResolveRenderPass == null)
                 {
                     var renderPassName = string.IsNullOrEmpty(Name) ? "SSAA Resolve to BackBuffer" : Name + "|SSAA Resolve to BackBuffer";
-                    SSAAResolveRenderPass = new GpuRenderPass(gpuDevice, gpuSwapChain, finalColorImage: null, depthStencilImage: null, finalColorImageLayout: mainRenderPassFinalImageLayout, clearOnStart, isFirstPass: false, hasMultipleGroups: isDepthPrePassEnabled, name: renderPassName);
+                    SSAAResolveRenderPass = new GpuRenderPass(gpuDevice, gpuSwapChain, msaaColorAttachment: null, depthStencilAttachment: null, finalImageLayout: mainRenderPassFinalImageLayout, clearOnStart, clearColorAttachment: false, hasPresentToSurface: isDepthPrePassEnabled, name: renderPassName);
                 }
                 else
                 {
@@ -61,7 +61,7 @@ public partial class SceneView : SceneComponent, IDisposable
                 if (msaaRenderPass == null)
                 {
                     var renderPassName = string.IsNullOrEmpty(Name) ? "MSAA + BackBuffer" : Name + "|MSAA + BackBuffer";
-                    msaaRenderPass = new GpuRenderPass(gpuDevice, gpuSwapChain, MSAAImage, DepthStencilImage, ssaaResolveRenderPassFinalLayout, clearOnStart, isFirstPass: true, hasMultipleGroups: isDepthPrePassEnabled, name: renderPassName);
+                    msaaRenderPass = new GpuRenderPass(gpuDevice, gpuSwapChain, MSAAImage, DepthStencilImage, ssaaResolveRenderPassFinalLayout, clearOnStart, clearColorAttachment: true, hasPresentToSurface: isDepthPrePassEnabled, name: renderPassName);
                 }
                 else
                 {
@@ -81,11 +81,11 @@ public partial class SceneView : SceneComponent, IDisposable
                 if (objectsRenderPass == null)
                 {
                     var renderPassName = string.IsNullOrEmpty(Name) ? "SSAA + BackBuffer" : Name + "|SSAA + BackBuffer";
-                    objectsRenderPass = new GpuRenderPass(gpuDevice, SSAAImage, finalColorImage: null, DepthStencilImage, ssaaResolveRenderPassFinalLayout, clearOnStart, isFirstPass: true, hasMultipleGroups: isDepthPrePassEnabled, name: renderPassName);
+                    objectsRenderPass = new GpuRenderPass(gpuDevice, SSAAImage, msaaColorAttachment: null, DepthStencilImage, ssaaResolveRenderPassFinalLayout, clearOnStart, clearColorAttachment: true, hasPresentToSurface: isDepthPrePassEnabled, name: renderPassName);
                 }
                 else
                 {
-                    objectsRenderPass.RecreateFrameBuffers(SSAAImage, finalColorImage: null, DepthStencilImage);
+                    objectsRenderPass.RecreateFrameBuffers(SSAAImage, msaaColorAttachment: null, DepthStencilImage);
                 }
 
                 MainRenderPass = objectsRenderPass;
@@ -93,7 +93,7 @@ public partial class SceneView : SceneComponent, IDisposable
                 if (SSAAResolveRenderPass == null)
                 {
                     var renderPassName = string.IsNullOrEmpty(Name) ? "SSAA Resolve to BackBuffer" : Name + "|SSAA Resolve to BackBuffer";
-                    SSAAResolveRenderPass = new GpuRenderPass(gpuDevice, gpuSwapChain, finalColorImage: null, finalColorImageLayout: mainRenderPassFinalImageLayout, clearOnStart, isFirstPass: false, hasMultipleGroups: isDepthPrePassEnabled, name: renderPassName);
+                    SSAAResolveRenderPass = new GpuRenderPass(gpuDevice, gpuSwapChain, depthStencilAttachment: null, finalImageLayout: mainRenderPassFinalImageLayout, clearOnStart, clearColorAttachment: false, hasPresentToSurface: isDepthPrePassEnabled, name: renderPassName);
                 }
                 else
                 {
@@ -108,11 +108,11 @@ public partial class SceneView : SceneComponent, IDisposable
                 if (overlayRenderPass == null)
                 {
                     var renderPassName = string.IsNullOrEmpty(Name) ? "BackBuffer" : Name + "|BackBuffer";
-                    overlayRenderPass = new GpuRenderPass(gpuDevice, gpuSwapChain, DepthStencilImage, mainRenderPassFinalImageLayout, clearOnStart, isFirstPass: true, hasMultipleGroups: isDepthPrePassEnabled, name: renderPassName);
+                    overlayRenderPass = new GpuRenderPass(gpuDevice, gpuSwapChain, DepthStencilImage, mainRenderPassFinalImageLayout, clearOnStart, clearColorAttachment: true, hasPresentToSurface: isDepthPrePassEnabled, name: renderPassName);
                 }
                 else
                 {
-                    overlayRenderPass.RecreateFrameBuffers(gpuSwapChain, finalColorImage: null, DepthStencilImage);
+                    overlayRenderPass.RecreateFrameBuffers(gpuSwapChain, msaaColorAttachment: null, DepthStencilImage);
                 }
 
                 MainRenderPass = overlayRenderPass;
@@ -485,7 +485,7 @@ public partial class SceneView : SceneComponent, IDisposable
         if (renderNextFrameAfterResize)
         {
             // Render a new frame so that the image is correct for the new size
-            Render(forceRender: true, renderOnlyWhenChanged: false, isCalledFromResize: true);
+            Render(forceRender: true, forceUpdateAll: false, cleanup: true);
         }
 
         return true;

@@ -369,7 +369,7 @@ public partial class SceneView : SceneComponent, IDisposable
             // image available semaphores and their frame numbers are per frame in flight
             if (imageAvailableSemaphores != null && imageAvailableSemaphores.Length != framesInFlightCount)
             {
-                DisposeSemaphores(disposeSwapChainSemaphores: true, disposeRenderSemaphores: false);
+                DisposeSemaphores(disposeImageAvailableSemaphores: true, disposeRenderFinishedSemaphores: false);
             }
 
             if (imageAvailableSemaphores == null)
@@ -390,7 +390,7 @@ public partial class SceneView : SceneComponent, IDisposable
         {
             if (renderFinishedSemaphores != null && renderFinishedSemaphores.Length != swapChainImagesCount)   // one semaphore per swapchain image
             {
-                DisposeSemaphores(disposeSwapChainSemaphores: false, disposeRenderSemaphores: true);
+                DisposeSemaphores(disposeImageAvailableSemaphores: false, disposeRenderFinishedSemaphores: true);
             }
 
             if (renderFinishedSemaphores == null)

@@ -154,7 +154,7 @@ public partial class SceneView : SceneComponent, IDisposable
             // Update Camera data
             if (Camera != null)
             {
-                Camera.Update(updateTargetPosition: false, updateCameraRotation: false); // call Update even the camera is not changed - there may be forced update
+                Camera.Update(forceMatrixUpdate: false, triggerCameraChangedEvent: false); // call Update even the camera is not changed - there may be forced update
 
                 UpdateCameraNearAndFarPlanes();
             }
@@ -166,7 +166,7 @@ public partial class SceneView : SceneComponent, IDisposable
                 else
                     customEffectTechniques.Clear();
 
-                RenderingSteps.ForEach(CollectOverrideTechnique, customEffectTechniques, recursive: true);
+                RenderingSteps.ForEach(CollectOverrideTechnique, customEffectTechniques, executeForAllChildrenLevels: true);
 
                 if (customEffectTechniques.Count == 0)
                     customEffectTechniques = null;
@@ -196,7 +196,7 @@ public partial class SceneView : SceneComponent, IDisposable
             }
 
 
-            var isSceneUpdated = scene.Update(forceUpdate: forceRecreateCommandBuffers);
+            var isSceneUpdated = scene.Update(forceUpdateAll: forceRecreateCommandBuffers);
             
             if (Camera == null)
             {
@@ -273,7 +273,7 @@ public partial class SceneView : SceneComponent, IDisposable
 
             UpdateUniformBuffer(renderingContext);
 
-            vulkanDevice.FlushStagingCommandBuffers(forceFlush: false);
+            vulkanDevice.FlushStagingCommandBuffers(waitUntilFinished: false);
 
             scene.SortRenderingLayers(renderingContext);
 
@@ -322,7 +322,7 @@ public partial class SceneView : SceneComponent, IDisposable
                 ShowCameraLight = ShowCameraLightType.Auto,
             };
 
-            Camera.Update(updateTargetPosition: false, updateCameraRotation: false);
+            Camera.Update(forceMatrixUpdate: false, triggerCameraChangedEvent: false);
 
             UpdateCameraNearAndFarPlanes();
         }

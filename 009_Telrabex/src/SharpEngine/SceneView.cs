@@ -90,7 +90,7 @@ namespace Telrabex.SharpEngine
         private SurfaceDetails surfaceDetails;
         private VulkanSurfaceProvider surfaceProvider;
         private Queue presentQueue;
-        private FrameState frameCapture;
+        private EngineInfo frameCapture;
         private bool captureRequested;
 
         private GpuSwapChain swapChain;

@@ -14,7 +14,7 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
         templateId == PlantClipId
             ? "F23-A"
             : templateId.StartsWith(PlantClipId + ".", StringComparison.Ordinal)
-                ? PlantClipPresetEntries.FirstOrDefault(e => e.Suffix == templateId[(PlantClipId.Length + 1)..]).Start
+                ? PlantClipPresetEntries.FirstOrDefault(e => e.Key == templateId[(PlantClipId.Length + 1)..]).Name
                 : null;
 
     /// <summary>Stable id families for the thirty flower-frog catalog members.</summary>
@@ -22,12 +22,12 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
         templateId == FlowerFrogId
             ? "F24-A"
             : templateId.StartsWith(FlowerFrogId + ".", StringComparison.Ordinal)
-                ? FlowerFrogPresetEntries.FirstOrDefault(e => e.Suffix == templateId[(FlowerFrogId.Length + 1)..]).Start
+                ? FlowerFrogPresetEntries.FirstOrDefault(e => e.Key == templateId[(FlowerFrogId.Length + 1)..]).Name
                 : null;
 
     /// <summary>Every concrete flower-frog catalog id.</summary>
     public static IReadOnlyList<string> FlowerFrogAliases { get; } = FlowerFrogPresetEntries
-        .Select(e => e.Start == "F24-A" ? FlowerFrogId : FlowerFrogId + "." + e.Suffix)
+        .Select(e => e.Name == "F24-A" ? FlowerFrogId : FlowerFrogId + "." + e.Key)
         .ToArray();
 
     /// <summary>Stable id families for the thirty picture-frame catalog members.</summary>
@@ -35,12 +35,12 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
         templateId == PictureFrameId
             ? "F25-A"
             : templateId.StartsWith(PictureFrameId + ".", StringComparison.Ordinal)
-                ? PictureFramePresetEntries.FirstOrDefault(e => e.Suffix == templateId[(PictureFrameId.Length + 1)..]).Start
+                ? PictureFramePresetEntries.FirstOrDefault(e => e.Key == templateId[(PictureFrameId.Length + 1)..]).Name
                 : null;
 
     /// <summary>Every concrete picture-frame catalog id.</summary>
     public static IReadOnlyList<string> PictureFrameAliases { get; } = PictureFramePresetEntries
-        .Select(e => e.Start == "F25-A" ? PictureFrameId : PictureFrameId + "." + e.Suffix)
+        .Select(e => e.Name == "F25-A" ? PictureFrameId : PictureFrameId + "." + e.Key)
         .ToArray();
 
     /// <summary>Stable id families for the thirty holiday-pendant catalog members.</summary>
@@ -48,12 +48,12 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
         templateId == HolidayPendantId
             ? "F26-A"
             : templateId.StartsWith(HolidayPendantId + ".", StringComparison.Ordinal)
-                ? HolidayPendantPresetEntries.FirstOrDefault(e => e.Suffix == templateId[(HolidayPendantId.Length + 1)..]).Start
+                ? HolidayPendantPresetEntries.FirstOrDefault(e => e.Key == templateId[(HolidayPendantId.Length + 1)..]).Name
                 : null;
 
     /// <summary>Every concrete holiday-pendant catalog id.</summary>
     public static IReadOnlyList<string> HolidayPendantAliases { get; } = HolidayPendantPresetEntries
-        .Select(e => e.Start == "F26-A" ? HolidayPendantId : HolidayPendantId + "." + e.Suffix)
+        .Select(e => e.Name == "F26-A" ? HolidayPendantId : HolidayPendantId + "." + e.Key)
         .ToArray();
 
     /// <summary>Stable id families for the thirty pattern-coaster catalog members.</summary>
@@ -61,12 +61,12 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
         templateId == PatternCoasterId
             ? "F27-A"
             : templateId.StartsWith(PatternCoasterId + ".", StringComparison.Ordinal)
-                ? PatternCoasterPresetEntries.FirstOrDefault(e => e.Suffix == templateId[(PatternCoasterId.Length + 1)..]).Start
+                ? PatternCoasterPresetEntries.FirstOrDefault(e => e.Key == templateId[(PatternCoasterId.Length + 1)..]).Name
                 : null;
 
     /// <summary>Every concrete pattern-coaster catalog id.</summary>
     public static IReadOnlyList<string> PatternCoasterAliases { get; } = PatternCoasterPresetEntries
-        .Select(e => e.Start == "F27-A" ? PatternCoasterId : PatternCoasterId + "." + e.Suffix)
+        .Select(e => e.Name == "F27-A" ? PatternCoasterId : PatternCoasterId + "." + e.Key)
         .ToArray();
 
     /// <summary>
@@ -76,12 +76,12 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
         templateId == PhotoPlaqueId
             ? "F28-A"
             : templateId.StartsWith(PhotoPlaqueId + ".", StringComparison.Ordinal)
-                ? PhotoPlaquePresetEntries.FirstOrDefault(e => e.Suffix == templateId[(PhotoPlaqueId.Length + 1)..]).Start
+                ? PhotoPlaquePresetEntries.FirstOrDefault(e => e.Key == templateId[(PhotoPlaqueId.Length + 1)..]).Name
                 : null;
 
     /// <summary>Every concrete photo-plaque catalog id.</summary>
     public static IReadOnlyList<string> PhotoPlaqueAliases { get; } = PhotoPlaquePresetEntries
-        .Select(e => e.Start == "F28-A" ? PhotoPlaqueId : PhotoPlaqueId + "." + e.Suffix)
+        .Select(e => e.Name == "F28-A" ? PhotoPlaqueId : PhotoPlaqueId + "." + e.Key)
         .ToArray();
 
     /// <summary>
@@ -97,12 +97,12 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
         templateId == CookieCutterId
             ? "F29-A"
             : templateId.StartsWith(CookieCutterId + ".", StringComparison.Ordinal)
-                ? CookieCutterPresetEntries.FirstOrDefault(e => e.Suffix == templateId[(CookieCutterId.Length + 1)..]).Start
+                ? CookieCutterPresetEntries.FirstOrDefault(e => e.Key == templateId[(CookieCutterId.Length + 1)..]).Name
                 : null;
 
     /// <summary>Every concrete cookie-cutter catalog id.</summary>
     public static IReadOnlyList<string> CookieCutterAliases { get; } = CookieCutterPresetEntries
-        .Select(e => e.Start == "F29-A" ? CookieCutterId : CookieCutterId + "." + e.Suffix)
+        .Select(e => e.Name == "F29-A" ? CookieCutterId : CookieCutterId + "." + e.Key)
         .ToArray();
 
     /// <summary>Stable id families for the thirty hand-stamp catalog members.</summary>
@@ -110,7 +110,7 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
         templateId == HandStampId
             ? "P01"
             : templateId.StartsWith(HandStampId + ".", StringComparison.Ordinal)
-                ? HandStampPresetEntries.FirstOrDefault(e => e.Suffix == templateId[(HandStampId.Length + 1)..]).Start
+                ? HandStampPresetEntries.FirstOrDefault(e => e.Key == templateId[(HandStampId.Length + 1)..]).Name
                 : null;
 
     /// <summary>Graphic key of a hand-stamp cover id, or null for other covers.</summary>
@@ -121,12 +121,12 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
 
     /// <summary>Every concrete hand-stamp catalog id.</summary>
     public static IReadOnlyList<string> HandStampAliases { get; } = HandStampPresetEntries
-        .Select(e => e.Start == "P01" ? HandStampId : HandStampId + "." + e.Suffix)
+        .Select(e => e.Name == "P01" ? HandStampId : HandStampId + "." + e.Key)
         .ToArray();
 
     /// <summary>Every concrete stencil catalog id.</summary>
     public static IReadOnlyList<string> StencilAliases { get; } = StencilPresetEntries
-        .Select(e => e.Start == "P01" ? StencilId : StencilId + "." + e.Suffix)
+        .Select(e => e.Name == "P01" ? StencilId : StencilId + "." + e.Key)
         .ToArray();
 
     /// <summary>Stable id families for the thirty stencil catalog members.</summary>
@@ -134,7 +134,7 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
         templateId == StencilId
             ? "P01"
             : templateId.StartsWith(StencilId + ".", StringComparison.Ordinal)
-                ? StencilPresetEntries.FirstOrDefault(e => e.Suffix == templateId[(StencilId.Length + 1)..]).Start
+                ? StencilPresetEntries.FirstOrDefault(e => e.Key == templateId[(StencilId.Length + 1)..]).Name
                 : null;
 
     /// <summary>Graphic key of a stencil cover id, or null for other covers.</summary>
@@ -145,7 +145,7 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
 
     /// <summary>Every concrete emboss-tool catalog id.</summary>
     public static IReadOnlyList<string> EmbossToolAliases { get; } = EmbossToolPresetEntries
-        .Select(e => e.Start == "P01" ? EmbossToolId : EmbossToolId + "." + e.Suffix)
+        .Select(e => e.Name == "P01" ? EmbossToolId : EmbossToolId + "." + e.Key)
         .ToArray();
 
     /// <summary>Stable id families for the thirty emboss-tool catalog members.</summary>
@@ -153,7 +153,7 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
         templateId == EmbossToolId
             ? "P01"
             : templateId.StartsWith(EmbossToolId + ".", StringComparison.Ordinal)
-                ? EmbossToolPresetEntries.FirstOrDefault(e => e.Suffix == templateId[(EmbossToolId.Length + 1)..]).Start
+                ? EmbossToolPresetEntries.FirstOrDefault(e => e.Key == templateId[(EmbossToolId.Length + 1)..]).Name
                 : null;
 
     /// <summary>Graphic key of an emboss-tool cover id, or null for other covers.</summary>
@@ -164,7 +164,7 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
 
     /// <summary>Every concrete napkin-ring catalog id.</summary>
     public static IReadOnlyList<string> NapkinRingAliases { get; } = NapkinRingPresetEntries
-        .Select(e => e.Start == "P01" ? NapkinRingId : NapkinRingId + "." + e.Suffix)
+        .Select(e => e.Name == "P01" ? NapkinRingId : NapkinRingId + "." + e.Key)
         .ToArray();
 
     /// <summary>Stable id families for the thirty napkin-ring catalog members.</summary>
@@ -172,7 +172,7 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
         templateId == NapkinRingId
             ? "P01"
             : templateId.StartsWith(NapkinRingId + ".", StringComparison.Ordinal)
-                ? NapkinRingPresetEntries.FirstOrDefault(e => e.Suffix == templateId[(NapkinRingId.Length + 1)..]).Start
+                ? NapkinRingPresetEntries.FirstOrDefault(e => e.Key == templateId[(NapkinRingId.Length + 1)..]).Name
                 : null;
 
     /// <summary>Graphic key of a napkin-ring cover id, or null for other covers.</summary>
@@ -183,7 +183,7 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
 
     /// <summary>Every concrete bookmark catalog id.</summary>
     public static IReadOnlyList<string> BookmarkAliases { get; } = BookmarkPresetEntries
-        .Select(e => e.Start == "P01" ? BookmarkId : BookmarkId + "." + e.Suffix)
+        .Select(e => e.Name == "P01" ? BookmarkId : BookmarkId + "." + e.Key)
         .ToArray();
 
     /// <summary>Stable id families for the thirty bookmark catalog members.</summary>
@@ -191,7 +191,7 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
         templateId == BookmarkId
             ? "P01"
             : templateId.StartsWith(BookmarkId + ".", StringComparison.Ordinal)
-                ? BookmarkPresetEntries.FirstOrDefault(e => e.Suffix == templateId[(BookmarkId.Length + 1)..]).Start
+                ? BookmarkPresetEntries.FirstOrDefault(e => e.Key == templateId[(BookmarkId.Length + 1)..]).Name
                 : null;
 
     /// <summary>Graphic key of a bookmark cover id, or null for other covers.</summary>
@@ -203,14 +203,14 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
     /// <summary>Bearing-housing scene covers.</summary>
     public static IReadOnlyList<DesignTemplateCoverReference> BearingHousingSceneCovers { get; } = new[]
     {
-        new DesignTemplateCoverReference("", "", BearingHousingSceneCoverPrefix + "male_end_tab", 1, DesignTemplateCoverSources.BuiltIn, "UiAssets.BearingHousingMaleEndTabCover"),
-        new DesignTemplateCoverReference("", "", BearingHousingSceneCoverPrefix + "female_end_tab", 1, DesignTemplateCoverSources.BuiltIn, "UiAssets.BearingHousingFemaleEndTabCover"),
-        new DesignTemplateCoverReference("", "", BearingHousingSceneCoverPrefix + "male_side_tab", 1, DesignTemplateCoverSources.BuiltIn, "UiAssets.BearingHousingMaleSideTabCover"),
-        new DesignTemplateCoverReference("", "", BearingHousingSceneCoverPrefix + "female_side_tab", 1, DesignTemplateCoverSources.BuiltIn, "UiAssets.BearingHousingFemaleSideTabCover"),
-        new DesignTemplateCoverReference("", "", BearingHousingSceneCoverPrefix + "trapezoid_tab_a", 1, DesignTemplateCoverSources.BuiltIn, "UiAssets.BearingHousingTrapezoidTabACover"),
-        new DesignTemplateCoverReference("", "", BearingHousingSceneCoverPrefix + "trapezoid_tab_b", 1, DesignTemplateCoverSources.BuiltIn, "UiAssets.BearingHousingTrapezoidTabBCover"),
-        new DesignTemplateCoverReference("", "", BearingHousingSceneCoverPrefix + "diagonal_tab_a", 1, DesignTemplateCoverSources.BuiltIn, "UiAssets.BearingHousingDiagonalTabACover"),
-        new DesignTemplateCoverReference("", "", BearingHousingSceneCoverPrefix + "diagonal_tab_b", 1, DesignTemplateCoverSources.BuiltIn, "UiAssets.BearingHousingDiagonalTabBCover"),
+        new DesignTemplateCoverReference(BearingHousingSceneCoverPrefix + "male_end_tab"),
+        new DesignTemplateCoverReference(BearingHousingSceneCoverPrefix + "female_end_tab"),
+        new DesignTemplateCoverReference(BearingHousingSceneCoverPrefix + "male_side_tab"),
+        new DesignTemplateCoverReference(BearingHousingSceneCoverPrefix + "female_side_tab"),
+        new DesignTemplateCoverReference(BearingHousingSceneCoverPrefix + "trapezoid_tab_a"),
+        new DesignTemplateCoverReference(BearingHousingSceneCoverPrefix + "trapezoid_tab_b"),
+        new DesignTemplateCoverReference(BearingHousingSceneCoverPrefix + "diagonal_tab_a"),
+        new DesignTemplateCoverReference(BearingHousingSceneCoverPrefix + "diagonal_tab_b"),
     };
 
     /// <summary>Tag/slot scene key, or null for non-housing covers.</summary>
@@ -222,7 +222,7 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
 
     /// <summary>Every concrete bushing catalog id.</summary>
     public static IReadOnlyList<string> BushingAliases { get; } = BushingPresetEntries
-        .Select(e => e.Start == "P01" ? BushingId : BushingId + "." + e.Suffix)
+        .Select(e => e.Name == "P01" ? BushingId : BushingId + "." + e.Key)
         .ToArray();
 
     /// <summary>Stable id families for the thirty bushing catalog members.</summary>
@@ -230,12 +230,12 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
         templateId == BushingId
             ? "P01"
             : templateId.StartsWith(BushingId + ".", StringComparison.Ordinal)
-                ? BushingPresetEntries.FirstOrDefault(e => e.Suffix == templateId[(BushingId.Length + 1)..]).Start
+                ? BushingPresetEntries.FirstOrDefault(e => e.Key == templateId[(BushingId.Length + 1)..]).Name
                 : null;
 
     /// <summary>Every concrete bearing-housing catalog id.</summary>
     public static IReadOnlyList<string> BearingHousingAliases { get; } = BearingHousingPresetEntries
-        .Select(e => e.Start == "A" ? BearingHousingId : BearingHousingId + "." + e.Suffix)
+        .Select(e => e.Name == "A" ? BearingHousingId : BearingHousingId + "." + e.Key)
         .ToArray();
 
     /// <summary>Stable id families for the bearing-housing catalog members.</summary>
@@ -243,7 +243,7 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
         templateId == BearingHousingId
             ? "A"
             : templateId.StartsWith(BearingHousingId + ".", StringComparison.Ordinal)
-                ? BearingHousingPresetEntries.FirstOrDefault(e => e.Suffix == templateId[(BearingHousingId.Length + 1)..]).Start
+                ? BearingHousingPresetEntries.FirstOrDefault(e => e.Key == templateId[(BearingHousingId.Length + 1)..]).Name
                 : null;
 
     /// <summary>Stable id families for the thirty split-collar catalog members.</summary>
@@ -251,12 +251,12 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
         templateId == SplitCollarId
             ? "P01"
             : templateId.StartsWith(SplitCollarId + ".", StringComparison.Ordinal)
-                ? SplitCollarPresetEntries.FirstOrDefault(e => e.Suffix == templateId[(SplitCollarId.Length + 1)..]).Start
+                ? SplitCollarPresetEntries.FirstOrDefault(e => e.Key == templateId[(SplitCollarId.Length + 1)..]).Name
                 : null;
 
     /// <summary>Every concrete split-collar catalog id.</summary>
     public static IReadOnlyList<string> SplitCollarAliases { get; } = SplitCollarPresetEntries
-        .Select(e => e.Start == "P01" ? SplitCollarId : SplitCollarId + "." + e.Suffix)
+        .Select(e => e.Name == "P01" ? SplitCollarId : SplitCollarId + "." + e.Key)
         .ToArray();
 
     /// <summary>Provider id of the shared CAD-Core built-in provider.</summary>

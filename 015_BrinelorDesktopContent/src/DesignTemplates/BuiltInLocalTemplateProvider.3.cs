@@ -48,7 +48,7 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
     /// presets keep whatever the desk plate definition has. Example id: "f02-q1" becomes QrStandId
     /// + ".f02-q1".
     /// </summary>
-    static readonly IReadOnlyList<ParametricTemplateDefinition> DeskPlatePresetStarts =
+    public static readonly IReadOnlyList<ParametricTemplateDefinition> DeskPlatePresetStarts =
         DeskPlatePresetEntries.Select(entry => (entry.IsQr ? QrStandCard : DeskPlateTemplateDefinition.Definition) with
         {
             Id = $"{(entry.IsQr ? QrStandId : "text-signage.desk-sign")}.{entry.Key}",
@@ -97,7 +97,7 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
     /// "text-signage.door-sign.f03-a". Presets set CategoryIds again rather than inheriting them,
     /// so they list exactly the categories given here, whatever the base definition carries.
     /// </summary>
-    static readonly IReadOnlyList<ParametricTemplateDefinition> DoorSignPresetStarts =
+    public static readonly IReadOnlyList<ParametricTemplateDefinition> DoorSignPresetStarts =
         DoorSignPresetEntries.Select(entry => DoorSignTemplateDefinition.Definition with
         {
             Id = $"text-signage.door-sign.{entry.Key}",
@@ -142,7 +142,7 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
     /// using it raw. Entry "f04-cp" keeps its own key even though its Name is "F04-C-P", so the id
     /// and the extra tag use "f04-cp".
     /// </summary>
-    static readonly IReadOnlyList<ParametricTemplateDefinition> StorageLabelPresetStarts =
+    public static readonly IReadOnlyList<ParametricTemplateDefinition> StorageLabelPresetStarts =
         StorageLabelPresetEntries.Select(entry => StorageLabelTemplateDefinition.Definition with
         {
             Id = $"text-signage.storage-label.{entry.Key}",
@@ -170,7 +170,7 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
     /// Name-tag presets list only "text-signage". Unlike most families, they get no "lifestyle"
     /// category.
     /// </summary>
-    static readonly IReadOnlyList<ParametricTemplateDefinition> NameplatePresetStarts =
+    public static readonly IReadOnlyList<ParametricTemplateDefinition> NameplatePresetStarts =
         NameplatePresetEntries.Select(entry => NameplateTemplateDefinition.Definition with
         {
             Id = $"text-signage.name-tag.{entry.Key}",
@@ -217,7 +217,7 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
     /// an id of "&lt;category&gt;.&lt;family&gt;.&lt;key&gt;", a literal name and summary, the
     /// family categories, and the family aliases plus row aliases plus key.
     /// </summary>
-    static readonly IReadOnlyList<ParametricTemplateDefinition> StorageBoxPresetStarts =
+    public static readonly IReadOnlyList<ParametricTemplateDefinition> StorageBoxPresetStarts =
         StorageBoxPresetEntries.Select(entry => StorageBoxTemplateDefinition.Definition with
         {
             Id = $"containers.storage-box.{entry.Key}",
@@ -260,7 +260,7 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
         AccentToken = "Pp.Brush.Brand.Surface",
     };
 
-    static readonly IReadOnlyList<ParametricTemplateDefinition> DeskTrayPresetStarts =
+    public static readonly IReadOnlyList<ParametricTemplateDefinition> DeskTrayPresetStarts =
         DeskTrayPresetEntries.Select(entry => DeskTrayTemplateDefinition.Definition with
         {
             Id = $"containers.desk-tray.{entry.Key}",
@@ -301,7 +301,7 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
         AccentToken = "Pp.Brush.Brand.Surface",
     };
 
-    static readonly IReadOnlyList<ParametricTemplateDefinition> PenHolderPresetStarts =
+    public static readonly IReadOnlyList<ParametricTemplateDefinition> PenHolderPresetStarts =
         PenHolderPresetEntries.Select(entry => PenHolderTemplateDefinition.Definition with
         {
             Id = $"containers.pen-holder.{entry.Key}",
@@ -346,7 +346,7 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
         AccentToken = "Pp.Brush.Brand.Surface",
     };
 
-    static readonly IReadOnlyList<ParametricTemplateDefinition> LiddedBoxPresetStarts =
+    public static readonly IReadOnlyList<ParametricTemplateDefinition> LiddedBoxPresetStarts =
         LiddedBoxPresetEntries.Select(entry => LiddedBoxTemplateDefinition.Definition with
         {
             Id = $"containers.lidded-box.{entry.Key}",
@@ -383,7 +383,7 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
         AccentToken = "Pp.Brush.Brand.Surface",
     };
 
-    static readonly IReadOnlyList<ParametricTemplateDefinition> DeviceStandPresetStarts =
+    public static readonly IReadOnlyList<ParametricTemplateDefinition> DeviceStandPresetStarts =
         DeviceStandPresetEntries.Select(entry => DeviceStandTemplateDefinition.Definition with
         {
             Id = $"stands-holders.device-stand.{entry.Key}",
@@ -419,7 +419,7 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
         AccentToken = "Pp.Brush.Brand.Surface",
     };
 
-    static readonly IReadOnlyList<ParametricTemplateDefinition> CableOrganizerPresetStarts =
+    public static readonly IReadOnlyList<ParametricTemplateDefinition> CableOrganizerPresetStarts =
         CableOrganizerPresetEntries.Select(entry => CableOrganizerTemplateDefinition.Definition with
         {
             Id = $"stands-holders.cable-organizer.{entry.Key}",
@@ -456,7 +456,7 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
         AccentToken = "Pp.Brush.Brand.Surface",
     };
 
-    static readonly IReadOnlyList<ParametricTemplateDefinition> CableWinderPresetStarts =
+    public static readonly IReadOnlyList<ParametricTemplateDefinition> CableWinderPresetStarts =
         CableWinderPresetEntries.Select(entry => CableWinderTemplateDefinition.Definition with
         {
             Id = $"stands-holders.cable-winder.{entry.Key}",
@@ -491,7 +491,7 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
         AccentToken = "Pp.Brush.Brand.Surface",
     };
 
-    static readonly IReadOnlyList<ParametricTemplateDefinition> HeadphoneStandPresetStarts =
+    public static readonly IReadOnlyList<ParametricTemplateDefinition> HeadphoneStandPresetStarts =
         HeadphoneStandPresetEntries.Select(entry => HeadphoneStandTemplateDefinition.Definition with
         {
             Id = $"stands-holders.headphone-stand.{entry.Key}",
@@ -526,7 +526,7 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
         AccentToken = "Pp.Brush.Brand.Surface",
     };
 
-    static readonly IReadOnlyList<ParametricTemplateDefinition> SoapDishPresetStarts =
+    public static readonly IReadOnlyList<ParametricTemplateDefinition> SoapDishPresetStarts =
         SoapDishPresetEntries.Select(entry => SoapDishTemplateDefinition.Definition with
         {
             Id = $"kitchen-bath.soap-dish.{entry.Key}",
@@ -557,7 +557,7 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
         AccentToken = "Pp.Brush.Brand.Surface",
     };
 
-    static readonly IReadOnlyList<ParametricTemplateDefinition> SpongeRackPresetStarts =
+    public static readonly IReadOnlyList<ParametricTemplateDefinition> SpongeRackPresetStarts =
         SpongeRackPresetEntries.Select(entry => SpongeRackTemplateDefinition.Definition with
         {
             Id = $"kitchen-bath.sponge-rack.{entry.Key}",
@@ -591,7 +591,7 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
         AccentToken = "Pp.Brush.Brand.Surface",
     };
 
-    static readonly IReadOnlyList<ParametricTemplateDefinition> ToothbrushRackPresetStarts =
+    public static readonly IReadOnlyList<ParametricTemplateDefinition> ToothbrushRackPresetStarts =
         ToothbrushRackPresetEntries.Select(entry => ToothbrushRackTemplateDefinition.Definition with
         {
             Id = $"kitchen-bath.toothbrush-rack.{entry.Key}",
@@ -622,7 +622,7 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
         AccentToken = "Pp.Brush.Brand.Surface",
     };
 
-    static readonly IReadOnlyList<ParametricTemplateDefinition> BagClipPresetStarts =
+    public static readonly IReadOnlyList<ParametricTemplateDefinition> BagClipPresetStarts =
         BagClipPresetEntries.Select(entry => BagClipTemplateDefinition.Definition with
         {
             Id = $"kitchen-bath.bag-clip.{entry.Key}",
@@ -653,7 +653,7 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
         AccentToken = "Pp.Brush.Brand.Surface",
     };
 
-    static readonly IReadOnlyList<ParametricTemplateDefinition> LightHookPresetStarts =
+    public static readonly IReadOnlyList<ParametricTemplateDefinition> LightHookPresetStarts =
         LightHookPresetEntries.Select(entry => LightHookTemplateDefinition.Definition with
         {
             Id = $"home-hardware.light-hook.{entry.Key}",
@@ -684,7 +684,7 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
         AccentToken = "Pp.Brush.Brand.Surface",
     };
 
-    static readonly IReadOnlyList<ParametricTemplateDefinition> KnobPullPresetStarts =
+    public static readonly IReadOnlyList<ParametricTemplateDefinition> KnobPullPresetStarts =
         KnobPullPresetEntries.Select(entry => KnobPullTemplateDefinition.Definition with
         {
             Id = $"home-hardware.furniture-knob-pull.{entry.Key}",
@@ -725,7 +725,7 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
     /// PresetAliases is looked up by Name, not Key. Renaming a Name here without matching it in the
     /// template class changes which extra tags the preset gets.
     /// </summary>
-    static readonly IReadOnlyList<ParametricTemplateDefinition> TubeCapPresetStarts =
+    public static readonly IReadOnlyList<ParametricTemplateDefinition> TubeCapPresetStarts =
         TubeCapPresetEntries.Select(entry => TubeCapTemplateDefinition.Definition with
         {
             Id = $"home-hardware.tube-end-cap.{entry.Key}",
@@ -760,7 +760,7 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
         AccentToken = "Pp.Brush.Brand.Surface",
     };
 
-    static readonly IReadOnlyList<ParametricTemplateDefinition> ShimWedgePresetStarts =
+    public static readonly IReadOnlyList<ParametricTemplateDefinition> ShimWedgePresetStarts =
         ShimWedgePresetEntries.Select(entry => ShimWedgeTemplateDefinition.Definition with
         {
             Id = $"home-hardware.shim-wedge.{entry.Key}",
@@ -795,7 +795,7 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
         AccentToken = "Pp.Brush.Brand.Surface",
     };
 
-    static readonly IReadOnlyList<ParametricTemplateDefinition> PlantLabelPresetStarts =
+    public static readonly IReadOnlyList<ParametricTemplateDefinition> PlantLabelPresetStarts =
         PlantLabelPresetEntries.Select(entry => PlantLabelTemplateDefinition.Definition with
         {
             Id = $"garden.plant-label.{entry.Key}",
@@ -827,7 +827,7 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
         AccentToken = "Pp.Brush.Brand.Surface",
     };
 
-    static readonly IReadOnlyList<ParametricTemplateDefinition> PlanterPresetStarts =
+    public static readonly IReadOnlyList<ParametricTemplateDefinition> PlanterPresetStarts =
         PlanterPresetEntries.Select(entry => PlanterTemplateDefinition.Definition with
         {
             Id = $"garden.planter.{entry.Key}",
@@ -858,7 +858,7 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
         AccentToken = "Pp.Brush.Brand.Surface",
     };
 
-    static readonly IReadOnlyList<ParametricTemplateDefinition> PlantClipPresetStarts =
+    public static readonly IReadOnlyList<ParametricTemplateDefinition> PlantClipPresetStarts =
         PlantClipPresetEntries.Select(entry => PlantClipTemplateDefinition.Definition with
         {
             Id = $"garden.plant-clip.{entry.Key}",
@@ -887,7 +887,7 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
         AccentToken = "Pp.Brush.Brand.Surface",
     };
 
-    static readonly IReadOnlyList<ParametricTemplateDefinition> FlowerFrogPresetStarts =
+    public static readonly IReadOnlyList<ParametricTemplateDefinition> FlowerFrogPresetStarts =
         FlowerFrogPresetEntries.Select(entry => FlowerFrogTemplateDefinition.Definition with
         {
             Id = $"garden.flower-frog.{entry.Key}",
@@ -919,7 +919,7 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
         AccentToken = "Pp.Brush.Brand.Surface",
     };
 
-    static readonly IReadOnlyList<ParametricTemplateDefinition> PictureFramePresetStarts =
+    public static readonly IReadOnlyList<ParametricTemplateDefinition> PictureFramePresetStarts =
         PictureFramePresetEntries.Select(entry => PictureFrameTemplateDefinition.Definition with
         {
             Id = $"decor.picture-frame.{entry.Key}",
@@ -947,7 +947,7 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
         AccentToken = "Pp.Brush.Brand.Surface",
     };
 
-    static readonly IReadOnlyList<ParametricTemplateDefinition> HolidayPendantPresetStarts =
+    public static readonly IReadOnlyList<ParametricTemplateDefinition> HolidayPendantPresetStarts =
         HolidayPendantPresetEntries.Select(entry => HolidayPendantTemplateDefinition.Definition with
         {
             Id = $"decor.holiday-pendant.{entry.Key}",
@@ -975,7 +975,7 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
         AccentToken = "Pp.Brush.Brand.Surface",
     };
 
-    static readonly IReadOnlyList<ParametricTemplateDefinition> PatternCoasterPresetStarts =
+    public static readonly IReadOnlyList<ParametricTemplateDefinition> PatternCoasterPresetStarts =
         PatternCoasterPresetEntries.Select(entry => PatternCoasterTemplateDefinition.Definition with
         {
             Id = $"decor.pattern-coaster.{entry.Key}",
@@ -1004,7 +1004,7 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
         AccentToken = "Pp.Brush.Brand.Surface",
     };
 
-    static readonly IReadOnlyList<ParametricTemplateDefinition> PhotoPlaquePresetStarts =
+    public static readonly IReadOnlyList<ParametricTemplateDefinition> PhotoPlaquePresetStarts =
         PhotoPlaquePresetEntries.Select(entry => PhotoPlaqueTemplateDefinition.Definition with
         {
             Id = $"decor.photo-plaque.{entry.Key}",
@@ -1041,7 +1041,7 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
         AccentToken = "Pp.Brush.Brand.Surface",
     };
 
-    static readonly IReadOnlyList<ParametricTemplateDefinition> CookieCutterPresetStarts =
+    public static readonly IReadOnlyList<ParametricTemplateDefinition> CookieCutterPresetStarts =
         CookieCutterPresetEntries.Select(entry => CookieCutterTemplateDefinition.Definition with
         {
             Id = $"craft.cookie-cutter-stamp.{entry.Key}",
@@ -1084,7 +1084,7 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
         AccentToken = "Pp.Brush.Brand.Surface",
     };
 
-    static readonly IReadOnlyList<ParametricTemplateDefinition> HandStampPresetStarts =
+    public static readonly IReadOnlyList<ParametricTemplateDefinition> HandStampPresetStarts =
         HandStampPresetEntries.Select(entry => HandStampTemplateDefinition.Definition with
         {
             Id = $"craft.hand-stamp.{entry.Key}",
@@ -1121,7 +1121,7 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
         AccentToken = "Pp.Brush.Brand.Surface",
     };
 
-    static readonly IReadOnlyList<ParametricTemplateDefinition> StencilPresetStarts =
+    public static readonly IReadOnlyList<ParametricTemplateDefinition> StencilPresetStarts =
         StencilPresetEntries.Select(entry => StencilTemplateDefinition.Definition with
         {
             Id = $"craft.stencil.{entry.Key}",
@@ -1157,7 +1157,7 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
         AccentToken = "Pp.Brush.Brand.Surface",
     };
 
-    static readonly IReadOnlyList<ParametricTemplateDefinition> EmbossToolPresetStarts =
+    public static readonly IReadOnlyList<ParametricTemplateDefinition> EmbossToolPresetStarts =
         EmbossToolPresetEntries.Select(entry => EmbossToolTemplateDefinition.Definition with
         {
             Id = $"craft.emboss-tool.{entry.Key}",
@@ -1193,7 +1193,7 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
         AccentToken = "Pp.Brush.Brand.Surface",
     };
 
-    static readonly IReadOnlyList<ParametricTemplateDefinition> NapkinRingPresetStarts =
+    public static readonly IReadOnlyList<ParametricTemplateDefinition> NapkinRingPresetStarts =
         NapkinRingPresetEntries.Select(entry => NapkinRingTemplateDefinition.Definition with
         {
             Id = $"kitchen-bath.napkin-ring.{entry.Key}",
@@ -1228,7 +1228,7 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
         AccentToken = "Pp.Brush.Brand.Surface",
     };
 
-    static readonly IReadOnlyList<ParametricTemplateDefinition> BookmarkPresetStarts =
+    public static readonly IReadOnlyList<ParametricTemplateDefinition> BookmarkPresetStarts =
         BookmarkPresetEntries.Select(entry => BookmarkTemplateDefinition.Definition with
         {
             Id = $"decor.bookmark.{entry.Key}",
@@ -1274,7 +1274,7 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
     /// with RemoveEmptyEntries. Repeated spaces in that string therefore add no empty tags, unlike
     /// the plain Split(' ') used by the earlier families.
     /// </summary>
-    static readonly IReadOnlyList<ParametricTemplateDefinition> BearingHousingPresetStarts =
+    public static readonly IReadOnlyList<ParametricTemplateDefinition> BearingHousingPresetStarts =
         BearingHousingPresetEntries.Select(entry => BearingHousingTemplateDefinition.Definition with
         {
             Id = $"engineering-parts.bearing-housing.{entry.Key}",
@@ -1304,7 +1304,7 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
     /// here directly, while CategoryIds come from the template class, so changing one does not
     /// change the other.
     /// </summary>
-    static readonly IReadOnlyList<ParametricTemplateDefinition> BushingPresetStarts =
+    public static readonly IReadOnlyList<ParametricTemplateDefinition> BushingPresetStarts =
         BushingPresetEntries.Select(entry => BushingTemplateDefinition.Definition with
         {
             Id = $"engineering-parts.bushing.{entry.Key}",
@@ -1338,7 +1338,7 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
     /// Split collar presets follow the bushing pattern: template categories copied per preset,
     /// aliases from PresetAlias(Name) split without empty entries, then the key.
     /// </summary>
-    static readonly IReadOnlyList<ParametricTemplateDefinition> SplitCollarPresetStarts =
+    public static readonly IReadOnlyList<ParametricTemplateDefinition> SplitCollarPresetStarts =
         SplitCollarPresetEntries.Select(entry => SplitCollarTemplateDefinition.Definition with
         {
             Id = $"engineering-parts.split-collar.{entry.Key}",

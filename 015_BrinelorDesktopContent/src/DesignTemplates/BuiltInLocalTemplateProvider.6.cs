@@ -1,6 +1,4 @@
 using TorviNia.Core.Templates;
-using PriraFen.Core.Shapes;
-using PriraFen.Core.Shapes.Params;
 
 namespace Brinelor.Desktop.Content.DesignTemplates;
 

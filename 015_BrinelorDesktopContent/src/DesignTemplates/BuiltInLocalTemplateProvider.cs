@@ -114,8 +114,8 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
         // default tuple, so Start is null and the caller gets null instead of an exception. If two
         // entries build the same id, the first one in array order wins.
         return DeskPlatePresetEntries
-            .FirstOrDefault(entry => templateId == (entry.Q ? QrStandId : "text-signage.desk-sign") + "." + entry.Edition)
-            .Start;
+            .FirstOrDefault(entry => templateId == (entry.IsQr ? QrStandId : "text-signage.desk-sign") + "." + entry.Key)
+            .Name;
     }
 
     /// <summary>Maps current and historical editable ids to a packaged start and optional alternate id.</summary>
@@ -158,8 +158,8 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
         string suffix = templateId[(StorageLabelId.Length + 1)..];
         // A missing edition yields the default tuple, whose Start is null, so unknown suffixes
         // return null. If Editions are duplicated, the first entry in array order wins.
-        return StorageLabelPresetEntries.FirstOrDefault(e => e.Edition == suffix)
-            .Start;
+        return StorageLabelPresetEntries.FirstOrDefault(e => e.Key == suffix)
+            .Name;
     }
 
     /// <summary>Resolves one packaged nameplate edition.</summary>
@@ -172,8 +172,8 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
         if (!templateId.StartsWith(NameplateId + ".", StringComparison.Ordinal))
             return null;
         string suffix = templateId[(NameplateId.Length + 1)..];
-        return NameplatePresetEntries.FirstOrDefault(e => e.Edition == suffix)
-            .Start;
+        return NameplatePresetEntries.FirstOrDefault(e => e.Key == suffix)
+            .Name;
     }
 
     /// <summary>Resolves one packaged storage-box edition (current F05-A or a legacy alias).</summary>
@@ -186,8 +186,8 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
         if (!templateId.StartsWith(StorageBoxId + ".", StringComparison.Ordinal))
             return null;
         string suffix = templateId[(StorageBoxId.Length + 1)..];
-        return StorageBoxPresetEntries.FirstOrDefault(e => e.Edition == suffix)
-            .Start;
+        return StorageBoxPresetEntries.FirstOrDefault(e => e.Key == suffix)
+            .Name;
     }
 
     /// <summary>Resolves one packaged desk-tray edition (current F06-A or previous alternate id).</summary>
@@ -198,8 +198,8 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
         if (!templateId.StartsWith(DeskTrayId + ".", StringComparison.Ordinal))
             return null;
         string suffix = templateId[(DeskTrayId.Length + 1)..];
-        return DeskTrayPresetEntries.FirstOrDefault(e => e.Edition == suffix)
-            .Start;
+        return DeskTrayPresetEntries.FirstOrDefault(e => e.Key == suffix)
+            .Name;
     }
 
     /// <summary>Resolves one packaged pen-holder edition (current F07-A or legacy alias).</summary>
@@ -210,8 +210,8 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
         if (!templateId.StartsWith(PenHolderId + ".", StringComparison.Ordinal))
             return null;
         string suffix = templateId[(PenHolderId.Length + 1)..];
-        return PenHolderPresetEntries.FirstOrDefault(e => e.Edition == suffix)
-            .Start;
+        return PenHolderPresetEntries.FirstOrDefault(e => e.Key == suffix)
+            .Name;
     }
 
     /// <summary>Resolves one packaged lidded-box edition (current F08-A or a legacy alias).</summary>
@@ -222,8 +222,8 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
         if (!templateId.StartsWith(LiddedBoxId + ".", StringComparison.Ordinal))
             return null;
         string suffix = templateId[(LiddedBoxId.Length + 1)..];
-        return LiddedBoxPresetEntries.FirstOrDefault(e => e.Edition == suffix)
-            .Start;
+        return LiddedBoxPresetEntries.FirstOrDefault(e => e.Key == suffix)
+            .Name;
     }
 
     /// <summary>Resolves one packaged device-stand edition (current F09-A or a legacy alias).</summary>
@@ -234,8 +234,8 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
         if (!templateId.StartsWith(DeviceStandId + ".", StringComparison.Ordinal))
             return null;
         string suffix = templateId[(DeviceStandId.Length + 1)..];
-        return DeviceStandPresetEntries.FirstOrDefault(e => e.Edition == suffix)
-            .Start;
+        return DeviceStandPresetEntries.FirstOrDefault(e => e.Key == suffix)
+            .Name;
     }
 
     /// <summary>Resolves one packaged cable-organizer edition (current F10-A or a legacy alias).</summary>
@@ -246,8 +246,8 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
         if (!templateId.StartsWith(CableOrganizerId + ".", StringComparison.Ordinal))
             return null;
         string suffix = templateId[(CableOrganizerId.Length + 1)..];
-        return CableOrganizerPresetEntries.FirstOrDefault(e => e.Edition == suffix)
-            .Start;
+        return CableOrganizerPresetEntries.FirstOrDefault(e => e.Key == suffix)
+            .Name;
     }
 
     /// <summary>Resolves one packaged cable-winder edition (current F11-A or a legacy alias).</summary>
@@ -258,8 +258,8 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
         if (!templateId.StartsWith(CableWinderId + ".", StringComparison.Ordinal))
             return null;
         string suffix = templateId[(CableWinderId.Length + 1)..];
-        return CableWinderPresetEntries.FirstOrDefault(e => e.Edition == suffix)
-            .Start;
+        return CableWinderPresetEntries.FirstOrDefault(e => e.Key == suffix)
+            .Name;
     }
 
     /// <summary>Resolves one packaged headphone-stand edition (current F12-B or a legacy alias).</summary>
@@ -272,8 +272,8 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
         if (!templateId.StartsWith(HeadphoneStandId + ".", StringComparison.Ordinal))
             return null;
         string suffix = templateId[(HeadphoneStandId.Length + 1)..];
-        return HeadphoneStandPresetEntries.FirstOrDefault(e => e.Edition == suffix)
-            .Start;
+        return HeadphoneStandPresetEntries.FirstOrDefault(e => e.Key == suffix)
+            .Name;
     }
 
     /// <summary>Resolves one packaged soap-dish edition (current F13-B or a legacy alias).</summary>
@@ -285,8 +285,8 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
         if (!templateId.StartsWith(SoapDishId + ".", StringComparison.Ordinal))
             return null;
         string suffix = templateId[(SoapDishId.Length + 1)..];
-        return SoapDishPresetEntries.FirstOrDefault(e => e.Edition == suffix)
-            .Start;
+        return SoapDishPresetEntries.FirstOrDefault(e => e.Key == suffix)
+            .Name;
     }
 
     /// <summary>Resolves one packaged sponge-rack edition (current F14-A or a legacy alias).</summary>
@@ -297,8 +297,8 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
         if (!templateId.StartsWith(SpongeRackId + ".", StringComparison.Ordinal))
             return null;
         string suffix = templateId[(SpongeRackId.Length + 1)..];
-        return SpongeRackPresetEntries.FirstOrDefault(e => e.Edition == suffix)
-            .Start;
+        return SpongeRackPresetEntries.FirstOrDefault(e => e.Key == suffix)
+            .Name;
     }
 
     /// <summary>Resolves one packaged toothbrush-rack edition (current F15-C or a legacy alias).</summary>
@@ -310,8 +310,8 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
         if (!templateId.StartsWith(ToothbrushRackId + ".", StringComparison.Ordinal))
             return null;
         string suffix = templateId[(ToothbrushRackId.Length + 1)..];
-        return ToothbrushRackPresetEntries.FirstOrDefault(e => e.Edition == suffix)
-            .Start;
+        return ToothbrushRackPresetEntries.FirstOrDefault(e => e.Key == suffix)
+            .Name;
     }
 
     /// <summary>Resolves one packaged bag-clip edition (current F16-A or a legacy alias).</summary>
@@ -322,8 +322,8 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
         if (!templateId.StartsWith(BagClipId + ".", StringComparison.Ordinal))
             return null;
         string suffix = templateId[(BagClipId.Length + 1)..];
-        return BagClipPresetEntries.FirstOrDefault(e => e.Edition == suffix)
-            .Start;
+        return BagClipPresetEntries.FirstOrDefault(e => e.Key == suffix)
+            .Name;
     }
 
     /// <summary>Resolves one packaged light-hook edition (current F17-A or a legacy alias).</summary>
@@ -334,8 +334,8 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
         if (!templateId.StartsWith(LightHookId + ".", StringComparison.Ordinal))
             return null;
         string suffix = templateId[(LightHookId.Length + 1)..];
-        return LightHookPresetEntries.FirstOrDefault(e => e.Edition == suffix)
-            .Start;
+        return LightHookPresetEntries.FirstOrDefault(e => e.Key == suffix)
+            .Name;
     }
 
     /// <summary>Resolves one packaged furniture-knob edition (current F18-A or a legacy alias).</summary>
@@ -346,8 +346,8 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
         if (!templateId.StartsWith(KnobPullId + ".", StringComparison.Ordinal))
             return null;
         string suffix = templateId[(KnobPullId.Length + 1)..];
-        return KnobPullPresetEntries.FirstOrDefault(e => e.Edition == suffix)
-            .Start;
+        return KnobPullPresetEntries.FirstOrDefault(e => e.Key == suffix)
+            .Name;
     }
 
     /// <summary>Resolves one packaged tube-cap edition (current F19-A or a legacy alias).</summary>
@@ -358,8 +358,8 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
         if (!templateId.StartsWith(TubeCapId + ".", StringComparison.Ordinal))
             return null;
         string suffix = templateId[(TubeCapId.Length + 1)..];
-        return TubeCapPresetEntries.FirstOrDefault(e => e.Edition == suffix)
-            .Start;
+        return TubeCapPresetEntries.FirstOrDefault(e => e.Key == suffix)
+            .Name;
     }
 
     /// <summary>Resolves one packaged shim-wedge edition (current F20-A or a legacy alias).</summary>
@@ -370,8 +370,8 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
         if (!templateId.StartsWith(ShimWedgeId + ".", StringComparison.Ordinal))
             return null;
         string suffix = templateId[(ShimWedgeId.Length + 1)..];
-        return ShimWedgePresetEntries.FirstOrDefault(e => e.Edition == suffix)
-            .Start;
+        return ShimWedgePresetEntries.FirstOrDefault(e => e.Key == suffix)
+            .Name;
     }
 
     /// <summary>Resolves one packaged plant-label edition (current F21-A or a legacy alias).</summary>
@@ -382,8 +382,8 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
         if (!templateId.StartsWith(PlantLabelId + ".", StringComparison.Ordinal))
             return null;
         string suffix = templateId[(PlantLabelId.Length + 1)..];
-        return PlantLabelPresetEntries.FirstOrDefault(e => e.Edition == suffix)
-            .Start;
+        return PlantLabelPresetEntries.FirstOrDefault(e => e.Key == suffix)
+            .Name;
     }
 
     /// <summary>Resolves one packaged planter edition (current F22-A or a legacy alias).</summary>
@@ -394,7 +394,7 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
         if (!templateId.StartsWith(PlanterId + ".", StringComparison.Ordinal))
             return null;
         string suffix = templateId[(PlanterId.Length + 1)..];
-        return PlanterPresetEntries.FirstOrDefault(e => e.Edition == suffix)
-            .Start;
+        return PlanterPresetEntries.FirstOrDefault(e => e.Key == suffix)
+            .Name;
     }
 }

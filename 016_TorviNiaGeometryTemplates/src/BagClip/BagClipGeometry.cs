@@ -140,7 +140,7 @@ public static class BagClipGeometry
         var data = axis == 'x' ? Prism(polygon, a0, a1)
             : Prism(polygon.Select(q => new CadVector2(q.Y, q.X)).ToList(), a0, a1);
         return new CadMeshData(
-            data.Vertices.Select(v => { v.Position = Pm(v.Position); v.Normal = Pm(v.Normal); return v; }).ToArray(),
+            data.Vertices.Select(v => v with { Position = Pm(v.Position), Normal = Pm(v.Normal) }).ToArray(),
             data.TriangleIndices);
 
         // For 'x', (X,Y,Z) becomes (Z,X,Y), so the extrusion range lands on X. For the other case

@@ -41,10 +41,10 @@ public sealed class BearingHousingEvaluation
         new Dictionary<string, BearingHousingEvidence>(StringComparer.Ordinal);
     public IReadOnlyList<BearingHousingIssue> Issues { get; init; } = Array.Empty<BearingHousingIssue>();
     public BearingHousingStatus Status { get; internal set; } = BearingHousingStatus.Empty;
-    public string FitFingerprint { get; init; }
-    public string InternalError { get; init; }
+    public string FitFingerprint { get; internal set; }
+    public string InternalError { get; internal set; }
     /// <summary>Pose fingerprint per role.</summary>
-    public IReadOnlyDictionary<string, string> PoseFingerprints { get; init; } =
+    public IReadOnlyDictionary<string, string> PoseFingerprints { get; internal set; } =
         new Dictionary<string, string>(StringComparer.Ordinal);
     /// <summary>
     /// Validity depends only on issues; an evaluation with no issues is valid even when no solids

@@ -1,5 +1,4 @@
 using System.Text.Json;
-using TorviNia.Core.Templates.BearingHousing;
 
 namespace TorviNia.Geometry.Templates.BearingHousing;
 

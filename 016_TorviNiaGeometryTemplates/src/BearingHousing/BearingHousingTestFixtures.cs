@@ -209,7 +209,7 @@ public static class BearingHousingTestFixtures
                 // must be shifted by n. For example, with n = 8, index 2 becomes 10.
                 int n = m.Vertices.Length;
                 CadMeshVertex[] vertices = [.. m.Vertices,
-                    .. m.Vertices.Select(x => { CadMeshVertex copy = x; copy.Position = new CadVector3(x.Position.X + dx, x.Position.Y, x.Position.Z); return copy; })];
+                    .. m.Vertices.Select(x => x with { Position = new CadVector3(x.Position.X + dx, x.Position.Y, x.Position.Z) })];
                 int[] triangles = [.. m.TriangleIndices,
                     .. m.TriangleIndices.Select(i => i + n)];
                 return new CadMeshData(vertices, triangles);

@@ -374,8 +374,11 @@ public static class BookmarkGenerator
                 request.Origin,
                 1)) { ResultVersion = request.ResultVersion };
         // Empty collections are stored as null rather than as empty.
-        instance.PatternSources = request.PatternSources is { Count: > 0 } patterns ? patterns : null;
-        instance.ImageSources = request.ImageSources is { Count: > 0 } images ? images : null;
+        instance = instance with
+        {
+            PatternSources = request.PatternSources is { Count: > 0 } patterns ? patterns : null,
+            ImageSources = request.ImageSources is { Count: > 0 } images ? images : null
+        };
         // Validate runs last, after every property is set, so it sees the finished instance.
         instance.Validate();
         return instance;

@@ -36,9 +36,7 @@ public static class BookmarkGraphics
         // Missing scale and rotation are passed on as NaN, and any handling of that is left to
         // HandStampArt. The offset is filled in below because it is relative to the center.
         var t = HandStampArt.TransformOf(art.Scale ?? double.NaN, art.Rotation ?? double.NaN, 0, 0);
-        t.Dx = center.X + Finite(art.Dx);
-        t.Dy = center.Y + Finite(art.Dy);
-        return t;
+        return t with { Dx = center.X + Finite(art.Dx), Dy = center.Y + Finite(art.Dy) };
     }
 
     /// <summary>An authored point → checker-body coordinates (placement transform + center origin).</summary>

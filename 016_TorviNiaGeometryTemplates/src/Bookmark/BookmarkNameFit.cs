@@ -1,4 +1,3 @@
-using TorviNia.Core.Providers;
 using TorviNia.Core.Templates;
 
 namespace TorviNia.Geometry.Templates.Bookmark;

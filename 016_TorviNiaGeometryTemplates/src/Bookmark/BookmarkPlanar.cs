@@ -5,7 +5,7 @@ using TorviNia.Core.Templates;
 using TorviNia.Geometry.Templates.CookieCutter;
 using TorviNia.Geometry.Templates.NapkinRing;
 
-using static CookieCutterPlanar;
+using static TorviNia.Geometry.Templates.CookieCutter.CookieCutterPlanar;
 
 public static class BookmarkPlanar {
   public const double CurveTol = 0.02;

@@ -18,8 +18,8 @@ public sealed record BookmarkRelationReading(BookmarkRelationClass Class, string
     BookmarkPart Part = BookmarkPart.None,
     IReadOnlyList<string> Who = null,
     bool Domain = false,
-    TorviNia.Core.Templates.BookmarkPagePose PenWitness = null,   // 穿插见证
-    TorviNia.Core.Templates.BookmarkPagePose SepWitness = null,   // 分离见证
+    BookmarkPagePose PenWitness = null,   // 穿插见证
+    BookmarkPagePose SepWitness = null,   // 分离见证
     double? Top = null, double? Dc = null,                 // 覆盖范围最大厚 / 设计薄厚
     bool InWindow = false,
     // 面接触的实际接触面积 mm²

@@ -109,16 +109,16 @@ public sealed class BushingEvaluation
     // Readiness-area values.
 
     /// <summary>Data-only dependency fingerprint.</summary>
-    public string? FitFingerprint { get; init; }
+    public string? FitFingerprint { get; internal set; }
 
     /// <summary>Data-only dependency fingerprint.</summary>
-    public string? PoseFingerprint { get; init; }
+    public string? PoseFingerprint { get; internal set; }
 
     /// <summary>
     /// Fixture flag. It never changes <see cref="Ok"/>, <see cref="CanComplete"/> or
     /// <see cref="CanOutput"/>, so that a fixture cannot silently relax a gate.
     /// </summary>
-    public bool Fixture { get; init; }
+    public bool Fixture { get; internal set; }
 
     // ---- derived verdicts ----------------------------------------------------
 
@@ -188,7 +188,7 @@ public sealed class BushingEvaluation
                 BushingStopResult? fit = Stop;
                 // The property pattern fails on null as well as on another kind, so a missing stop
                 // needs no separate check.
-                return fit is { Kind: BushingStopResultKind.AnnularSquare } ? fit.Area : double.NaN;
+                return fit is { Kind: BushingStopKind.Contact } ? fit.Area : double.NaN;
             // This key follows MeshVolume, not Volume, so it is the builder's mesh volume: NaN
             // when the result is not drawable or the mesh has no vertices, even if an analytic
             // volume exists.
@@ -227,7 +227,7 @@ public sealed class BushingEvaluation
     public bool IsE02 { get; init; } = true;
 
     /// <summary>The internal error text, or <c>null</c>.</summary>
-    public string? InternalError { get; init; }
+    public string? InternalError { get; internal set; }
 
     /// <summary>The checks, in report order.</summary>
     public IReadOnlyList<BushingCheckRow> Checks { get; init; } = [];

@@ -4,7 +4,6 @@ using System.Text;
 using TorviNia.Core.Exporting;
 using TorviNia.Core.Models;
 using TorviNia.Core.Templates;
-using TorviNia.Geometry.Templates.Cup;
 using TorviNia.Geometry.Templates.DeskPlate;
 using TorviNia.Geometry.Templates.HandStamp;
 using TorviNia.Geometry.Templates.Planter;

@@ -92,7 +92,7 @@ public static class BushingIssueCodes
         ArgumentNullException.ThrowIfNull(row);
         // Passing rows carry only Check and Value; the gating and location flags are copied only
         // for failed rows.
-        if (row.State == BushingCheckState.Pass)
+        if (row.State == BushingCheckState.Ok)
             return Make("info", row.Code, row.Message, row.Field, row.Layer) with
             { Check = row.Id, Value = row.Value };
         return Make("error", row.Code, row.Message, row.Field, row.Layer) with

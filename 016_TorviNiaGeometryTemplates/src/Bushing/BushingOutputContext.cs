@@ -251,7 +251,7 @@ public sealed record BushingOutputContext
         var fit = BushingParameterResolver.OutputFit(spec, device?.Target, matrix, available, service);
         return new BushingOutputContext
         {
-            Mode = transform.IsEdit ? BushingOutputMode.Edit : BushingOutputMode.Manufacturing,
+            Mode = transform.IsEdit ? BushingOutputMode.Edit : BushingOutputMode.Recommended,
             Device = device,
             Name = BushingTemplateDefinition.RoleBodyName(spec.Structure),
             Signature = signature,

@@ -1,8 +1,4 @@
 using System.Numerics;
-using TorviNia.Core.Placements;
-using TorviNia.Geometry.GeneratedModels;
-using TorviNia.Geometry.Meshing;
-using TorviNia.Geometry.Parametric.Execution;
 
 namespace TorviNia.Geometry.Templates.Bushing;
 

@@ -261,26 +261,26 @@ public static class BushingReadback
         // threshold.
         bool underMinimum = !(wallMinimum.W >= wallTolerance - slack);
         // A NaN or negative wall gives Warn, not Pass or Fail.
-        var wallState = !(rb.Wall >= 0d) ? BushingReadbackState.Warn
-            : rb.Wall >= wallTolerance - slack ? BushingReadbackState.Pass
-            : underMinimum ? BushingReadbackState.Fail : BushingReadbackState.Warn;
+        var wallState = !(rb.Wall >= 0d) ? BushingReadbackState.Unconfirmed
+            : rb.Wall >= wallTolerance - slack ? BushingReadbackState.Ok
+            : underMinimum ? BushingReadbackState.Bad : BushingReadbackState.Unconfirmed;
         double passError = rb.MeasurementError;
         // Float rounding of STL coordinates also widens the length slack.
         double lengthSlack = LengthSlack + (imported ? 4e-5 : 0.0);
         var items = new List<BushingReadbackItem>
         {
             new("wall", wallState, rb.Wall, wallMinimum.W, (rb.ChordBound ?? 0.0) + passError, "导出级最薄材料"),
-            new("pass", Math.Abs(rb.Pass - chain.Dh) <= 2.0 * passError + slack ? BushingReadbackState.Pass : BushingReadbackState.Fail, rb.Pass, chain.Dh, 2.0 * passError, "最小通径"),
-            new("len", Math.Abs(rb.Length - chain.L) <= lengthSlack ? BushingReadbackState.Pass : BushingReadbackState.Fail, rb.Length, chain.L, null, "总长")
+            new("pass", Math.Abs(rb.Pass - chain.Dh) <= 2.0 * passError + slack ? BushingReadbackState.Ok : BushingReadbackState.Bad, rb.Pass, chain.Dh, 2.0 * passError, "最小通径"),
+            new("len", Math.Abs(rb.Length - chain.L) <= lengthSlack ? BushingReadbackState.Ok : BushingReadbackState.Bad, rb.Length, chain.L, null, "总长")
         };
         if (chain.IsS02)
         {
             double tf = rb.FlangeThickness ?? double.NaN;
-            items.Add(new("tf", Math.Abs(tf - chain.Tf) <= lengthSlack ? BushingReadbackState.Pass : BushingReadbackState.Fail, tf, chain.Tf, null, "法兰厚度"));
+            items.Add(new("tf", Math.Abs(tf - chain.Tf) <= lengthSlack ? BushingReadbackState.Ok : BushingReadbackState.Bad, tf, chain.Tf, null, "法兰厚度"));
         }
-        items.Add(new("coax", rb.Coax <= CoaxTolerance + (imported ? 2e-5 : 0.0) ? BushingReadbackState.Pass : BushingReadbackState.Fail, rb.Coax, 0.0, null, "内外圆同轴（截面形心偏移）"));
-        items.Add(new("comps", rb.Components == 1 && rb.Valid ? BushingReadbackState.Pass : BushingReadbackState.Fail, rb.Components, 1.0, null, "连通实体数"));
-        items.Add(new("through", rb.BadSlices.Count == 0 ? BushingReadbackState.Pass : BushingReadbackState.Fail, rb.SliceCount - rb.BadSlices.Count, rb.SliceCount, null, "贯通孔（每个截面恰为外环＋孔环）"));
+        items.Add(new("coax", rb.Coax <= CoaxTolerance + (imported ? 2e-5 : 0.0) ? BushingReadbackState.Ok : BushingReadbackState.Bad, rb.Coax, 0.0, null, "内外圆同轴（截面形心偏移）"));
+        items.Add(new("comps", rb.Components == 1 && rb.Valid ? BushingReadbackState.Ok : BushingReadbackState.Bad, rb.Components, 1.0, null, "连通实体数"));
+        items.Add(new("through", rb.BadSlices.Count == 0 ? BushingReadbackState.Ok : BushingReadbackState.Bad, rb.SliceCount - rb.BadSlices.Count, rb.SliceCount, null, "贯通孔（每个截面恰为外环＋孔环）"));
         return new(items, underMinimum);
     }
 

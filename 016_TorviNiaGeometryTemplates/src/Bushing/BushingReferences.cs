@@ -42,7 +42,7 @@ public static class BushingReferences
         }
         var k = e.Stop;
         // The contact ring is centred on Z=0 and is 2·0.06 = 0.12 thick.
-        if (k is { Kind: BushingStopKind.BearingFace } && double.IsFinite(k.Rin) && double.IsFinite(k.Rout))
+        if (k is { Kind: BushingStopKind.Contact } && double.IsFinite(k.Rin) && double.IsFinite(k.Rout))
         {
             r.Add(Ring("contact", BushingReferenceShape.Tube, CadPartPurpose.Visual, BushingGeometryText.T("bsr.contact"),
                 k.Rin, k.Rout, -ContactHalfThickness, ContactHalfThickness));

@@ -134,7 +134,7 @@ public static class BushingStatusBuilder
             summary.PartialSteps.Select(p => BushingGeometryText.T("bss.P.range", p.Row.Name, mom(p.CheckedStart))));
 
         // 没有路径结论 → 灯灭
-        if (summary.Outcome == BushingPathOutcome.None)
+        if (summary.Outcome == BushingPathOutcome.NotChecked)
         {
             st.Set("P", "off", BushingGeometryText.T("bss.P.none"), null, BushingGeometryText.T("bss.P.none.short"));
             return;

@@ -99,7 +99,7 @@ public static class BushingTimeline
             .Select(r => new BushingPathRun(1 - r.Hi / travel, 1 - r.Lo / travel, r.Class))
             .OrderBy(r => r.Start)
             .ToList();
-        var final = visual.Count > 0 ? visual[^1].Class : BushingPathClass.Ok;
+        var final = visual.Count > 0 ? visual[^1].Class : BushingPathClass.Idle;
         // A zero-length run at position 1 carries the end class whenever it differs from the last
         // run's class, or when there are no runs at all, so the final state is always present.
         if (visual.Count == 0 || endClass != final)
@@ -256,16 +256,16 @@ public static class BushingTimeline
         var partial = rows.Where(r => r.Coverage < 1).Select(r =>
                 new BushingPartialRange(r, 1 - r.Coverage, 1 - r.Coverage))
             .ToList();
-        var contact = rows.Where(r => r.Worst is BushingPathClass.Touch or BushingPathClass.Scrape
+        var contact = rows.Where(r => r.Worst is BushingPathClass.Touch or BushingPathClass.Press
             or BushingPathClass.Pen).ToList();
 
         // Order sets precedence: blocked beats partial, partial beats contact. Rows with Sep or Ok
         // as worst and full coverage count as clear.
-        var outcome = rows.Count == 0 ? BushingPathOutcome.NoRows
-            : blocked.Count > 0 ? BushingPathOutcome.Blocked
+        var outcome = rows.Count == 0 ? BushingPathOutcome.NotChecked
+            : blocked.Count > 0 ? BushingPathOutcome.Unresolved
             : partial.Count > 0 ? BushingPathOutcome.Partial
-            : contact.Count > 0 ? BushingPathOutcome.Contact
-            : BushingPathOutcome.Clear;
+            : contact.Count > 0 ? BushingPathOutcome.CheckedWithFindings
+            : BushingPathOutcome.CheckedClear;
         return new BushingPathSummary(outcome, rows, blocked, partial, contact);
     }
 }

@@ -295,7 +295,7 @@ public static class CookieCutterFit
         var g00 = SFoot(sx, sy);
         var cls2 = foot.Class == CookieCutterSignClass.Positive ? CookieCutterFitClass.Clear
             : foot.Class == CookieCutterSignClass.Zero ? CookieCutterFitClass.Touch
-            : r0 < 1e-12 ? CookieCutterFitClass.Tangent
+            : r0 < 1e-12 ? CookieCutterFitClass.Touch
             : CookieCutterFitClass.Possible;
         return new CookieCutterLayerFit(layerRef, layer.Z0, layer.Z1, s0, face,
             cls2, overlapArea, foot, g00);

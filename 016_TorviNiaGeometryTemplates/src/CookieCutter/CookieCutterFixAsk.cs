@@ -1,4 +1,3 @@
-using TorviNia.Geometry.Primitives;
 
 namespace TorviNia.Geometry.Templates.CookieCutter;
 

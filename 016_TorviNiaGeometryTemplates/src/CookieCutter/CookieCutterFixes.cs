@@ -1,8 +1,5 @@
 using TorviNia.Core;
 using TorviNia.Core.Templates;
-using TorviNia.Geometry.Calculations;
-using TorviNia.Geometry.Processing;
-using TorviNia.Geometry.Types;
 using static TorviNia.Core.Templates.CookieCutterParameterResolver;
 
 namespace TorviNia.Geometry.Templates.CookieCutter;

@@ -68,7 +68,7 @@ public static class CookieCutterGenerator
         var built = new CadPartSetTemplateInstance(request.InstanceId, "craft.cookie-cutter-stamp", 1, epoch, 1, publicValues, text, vectors, qr, outputs, request.Origin, numbers, notes, request.SuiteName, CadPartSetTemplateInstance.ComputeInputFingerprint("craft.cookie-cutter-stamp", publicValues, text, vectors, qr, ids, request.Origin, 1)) { ResultVersion = request.ResultVersion };
         // Empty source collections are stored as null, and the finished instance is validated
         // before it is returned.
-        built.PatternSources = request.PatternSources is { Count: > 0 } ? request.PatternSources : null; built.ImageSources = request.ImageSources is { Count: > 0 } ? request.ImageSources : null; built.Validate(); return built;
+        built = built with { PatternSources = request.PatternSources is { Count: > 0 } ? request.PatternSources : null, ImageSources = request.ImageSources is { Count: > 0 } ? request.ImageSources : null }; built.Validate(); return built;
     }
     public static CadMeshData BuildMember(CookieCutterEvaluation result, string role, CancellationToken token = default)
     {

@@ -32,6 +32,15 @@ public sealed record CookieCutterIssue(
     }
     public bool IsError => Level == "error";
 
+    /// <summary>The phrase arguments given one by one.</summary>
+    public static CookieCutterIssue Create(string code, string? phraseKey, string? field, params string[] args)
+        => Create(code, phraseKey!, field, (IReadOnlyList<string>)args);
+
+    /// <summary>An issue on a field (<paramref name="tab"/>) with its phrase arguments as details.</summary>
+    public static CookieCutterIssue Create(string code, string? tab = null, IReadOnlyList<string>? details = null,
+        string? level = null, (string Tab, string Group)? location = null)
+        => Create(code, null!, tab, details ?? [], level, location);
+
     public static CookieCutterIssue Create(
         string code,
         string phraseKey,

@@ -236,7 +236,7 @@ public static class CookieCutterOuter
         // them produce a hole.
         if (pieces.Count != 1 || pieces[0].Holes.Count > 0)
         {
-            var failure = pieces.Count != 1 ? CookieCutterMergeFailure.Islands : CookieCutterMergeFailure.NestedHoles;
+            var failure = pieces.Count != 1 ? CookieCutterMergeFailure.Pieces : CookieCutterMergeFailure.Holes;
             return new CookieCutterMergeResult(false, failure, pieces.Count, pieces.Count == 1 ? pieces[0].Holes.Count : 0, affected, null, before, id);
         }
 

@@ -261,9 +261,9 @@ public static class CookieCutterProcess
         // still counts as Clear.
         var status = !rows.Any(r => r.Hit.Count > 0) ? !rows.Any(r => r.Poss.Count > 0 && r.Hit.Count == 0) ?
             !rows.Any(r => r.Unknown) ? !rows.Any(r => r.PTouch.Count > 0) ? !rows.Any(r => r.Touch.Count > 0 &&
-            r.Target != CookieCutterRelationObject.Support) ? CookieCutterProcessStatus.Clear :
+            r.Target != CookieCutterRelationObject.Support) ? CookieCutterProcessStatus.Ok :
             CookieCutterProcessStatus.Touch : CookieCutterProcessStatus.PossibleTouch :
-            CookieCutterProcessStatus.Possible : CookieCutterProcessStatus.Possible : CookieCutterProcessStatus.Hit;
+            CookieCutterProcessStatus.PossibleTouch : CookieCutterProcessStatus.PossibleTouch : CookieCutterProcessStatus.Hit;
         var issues = new List<CookieCutterRelationIssue>();
         var fitIssue = stampFit?.IssueCode;
         if (fitIssue != null)

@@ -1,7 +1,6 @@
 using TorviNia.Core.Exporting;
 using TorviNia.Core.Models;
 using TorviNia.Core.Templates;
-using TorviNia.Geometry.Stl;
 using System.Numerics;
 
 namespace TorviNia.Geometry.Templates.DeskPlate;

@@ -19,11 +19,8 @@ public static class DeskPlateGeometryKit
     public static CadMeshData Transform(CadMeshData mesh, CadRigidPose pose) =>
         new(mesh.Vertices.Select(v =>
         {
-            var t = v;
-            t.Position = pose.Point(v.Position);
             // Normals go through Direction so the translation is not added to them.
-            t.Normal = pose.Direction(v.Normal);
-            return t;
+            return v with { Position = pose.Point(v.Position), Normal = pose.Direction(v.Normal) };
         }).ToArray(), (int[])mesh.TriangleIndices.Clone());
 
     /// <summary>按非零规则把轮廓从 z0 挤出到 z1。</summary>

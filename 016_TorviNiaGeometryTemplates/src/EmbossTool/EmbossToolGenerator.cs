@@ -142,8 +142,11 @@ public static class EmbossToolGenerator {
             CadPartSetTemplateInstance.ComputeInputFingerprint("craft.emboss-tool", definition, definitionOutlines, regions, codes, identities, request.Origin, 1)) { ResultVersion = request.ResultVersion };
         // Empty source collections are stored as null so that absent and empty are treated the
         // same.
-        instance.PatternSources = request.PatternSources is { Count: > 0 } sources ? sources : null;
-        instance.ImageSources = request.ImageSources is { Count: > 0 } images ? images : null;
+        instance = instance with
+        {
+            PatternSources = request.PatternSources is { Count: > 0 } sources ? sources : null,
+            ImageSources = request.ImageSources is { Count: > 0 } images ? images : null
+        };
         // Validation runs after the sources are assigned, so those sources are covered by the
         // check.
         instance.Validate();

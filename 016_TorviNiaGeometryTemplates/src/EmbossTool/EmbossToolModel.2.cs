@@ -1,8 +1,6 @@
 using Clipper2Lib;
 using TorviNia.Core;
 using TorviNia.Core.Templates;
-using TorviNia.Geometry.Algorithms.IO.Emboss;
-using TorviNia.Geometry.Templates.Cookie;
 using TorviNia.Geometry.Templates.CookieCutter;
 
 namespace TorviNia.Geometry.Templates.EmbossTool;

@@ -118,7 +118,7 @@ public sealed class EmbossToolModel
     public EmbossToolPart? PartAt(CookieCutterPoint point)
     {
         if (!IsRoller)
-            return Parts.FirstOrDefault(p => CookieCutterPlanar.Locate(p.Region, point) != CookieCutterLocation.Outside);
+            return Parts.FirstOrDefault(p => CookieCutterPlanar.Locate(p.Region, point) != CookieCutterPointLocation.Outside);
 
         var period = Spec.Roller.C0;
         var cut = EmbossToolPeriodic.PhaseShift(Spec.Roller.R0, Spec.Roller.Phase);
@@ -140,7 +140,7 @@ public sealed class EmbossToolModel
             {
                 // A point on a region boundary counts as a hit, because only Outside is rejected.
                 if (CookieCutterPlanar.Locate(part.Region, new CookieCutterPoint(point.X, o + (k * period))) !=
-                    CookieCutterLocation.Outside)
+                    CookieCutterPointLocation.Outside)
                     return part;
             }
         }

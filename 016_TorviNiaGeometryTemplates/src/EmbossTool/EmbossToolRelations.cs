@@ -73,7 +73,7 @@ public static class EmbossToolRelations
 			// Coverage compares the overlap with the texture area, using a relative tolerance for
 			// large areas. An empty texture counts as None, so it is never reported as Covered.
 			var coverage = area <= 1e-6 ? EmbossToolCoverage.None
-				: ov >= area - 1e-6 * Math.Max(1, area) ? EmbossToolCoverage.Covered : ov > 1e-6 ? EmbossToolCoverage.Partial : EmbossToolCoverage.Outside;
+				: ov >= area - 1e-6 * Math.Max(1, area) ? EmbossToolCoverage.Full : ov > 1e-6 ? EmbossToolCoverage.Partial : EmbossToolCoverage.Outside;
 			cov = coverage;
 			EmbossToolReading MatAt(double v)
 			{

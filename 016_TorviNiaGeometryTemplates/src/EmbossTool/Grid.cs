@@ -125,7 +125,7 @@ public sealed class EmbossToolRelationResult
     public EmbossToolRect? SupportRect { get; init; }
     public EmbossToolBox ObstacleBox { get; init; }
     public EmbossToolCoverage? MaterialCoverage { get; init; }
-    public required IReadOnlyList<string> Unknown { get; init; }
-    public required EmbossToolPathConclusion Conclusion { get; init; }
-    public required EmbossToolRelationClass Worst { get; init; }
+    public IReadOnlyList<string> Unknown { get; set; }
+    public EmbossToolPathConclusion Conclusion { get; set; }
+    public EmbossToolRelationClass Worst { get; set; }
 }

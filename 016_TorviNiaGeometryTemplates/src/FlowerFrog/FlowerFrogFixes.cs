@@ -1,4 +1,5 @@
 using TorviNia.Core.Templates;
+using static TorviNia.Core.Templates.FlowerFrogParameterResolver;
 
 namespace TorviNia.Geometry.Templates.FlowerFrog;
 

@@ -2,7 +2,6 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using ClipperLib = Clipper2Lib;
 using TorviNia.Core.Models;
-using TorviNia.Core.PartSets;
 
 namespace TorviNia.Geometry.Templates.FlowerFrog;
 

@@ -1,7 +1,6 @@
 using Clipper2Lib;
 using TorviNia.Core;
 using TorviNia.Geometry.Templates.CookieCutter;
-using TorviNia.Geometry.Templates.TextOnPath;
 
 namespace TorviNia.Geometry.Templates.HandStamp;
 

@@ -9,15 +9,6 @@ using TorviNia.Geometry.Templates.DeskPlate;
 
 namespace TorviNia.Geometry.Templates.HandStamp;
 
-/// <summary>试校物件。</summary>
-public sealed record HandStampCoupon(
-    string Name,
-    double? Clearance,
-    int Notches,
-    CadMeshData Mesh,
-    string Orientation,
-    string? Fit);
-
 /// <summary>
 /// 试校件：一件柱头样 + 间隙梯度环（spec.stage1 第六步）。
 /// </summary>

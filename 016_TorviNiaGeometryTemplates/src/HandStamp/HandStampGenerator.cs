@@ -169,9 +169,9 @@ public static class HandStampGenerator
         IReadOnlyDictionary<string, string> patternSources = request.PatternSources;
         // Empty pattern or image maps are stored as null, so an empty map and an absent map give
         // the same instance.
-        instance.PatternSources = patternSources is { Count: > 0 } ? patternSources : null;
+        instance = instance with { PatternSources = patternSources is { Count: > 0 } ? patternSources : null };
         IReadOnlyDictionary<string, byte[]> images = request.ImageSources;
-        instance.ImageSources = images is { Count: > 0 } ? images : null;
+        instance = instance with { ImageSources = images is { Count: > 0 } ? images : null };
         // The instance is validated before it is returned, so callers never receive one that fails
         // its own checks.
         instance.Validate();

@@ -5,7 +5,6 @@ using Clipper2Lib;
 using TorviNia.Core;
 using TorviNia.Core.Templates;
 using TorviNia.Geometry.Contours;
-using TorviNia.Geometry.Svg;
 using TorviNia.Geometry.Templates.EmbossTool;
 
 namespace TorviNia.Geometry.Templates.HandStamp;

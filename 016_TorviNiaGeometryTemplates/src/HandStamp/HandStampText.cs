@@ -122,7 +122,7 @@ public static class HandStampText
             if (region.Count > 0) regions.Add(new HandStampGlyphRegion($"t{spec.Line.ToString(System.Globalization.CultureInfo.InvariantCulture)}/0/{z.ToString(System.Globalization.CultureInfo.InvariantCulture)}", glyph.Scalar, z, region));
         }
         var region2 = regions.Count == 0 ? [] : CookieCutterPlanar.Union(regions.Select(r => r.Region));
-        return new(spec.Line, regions.Count == 0 ? HandStampTextLineState.NoInk : HandStampTextLineState.Ready, region2, regions.AsReadOnly(), width, height, scale, System.Array.Empty<HandStampMissingGlyph>(), System.Array.Empty<HandStampDiagnostic>());
+        return new(spec.Line, regions.Count == 0 ? HandStampTextLineState.NoInk : HandStampTextLineState.Ok, region2, regions.AsReadOnly(), width, height, scale, System.Array.Empty<HandStampMissingGlyph>(), System.Array.Empty<HandStampDiagnostic>());
     }
     private static HandStampTextLine Empty(int line, HandStampTextLineState state, System.Collections.Generic.IReadOnlyList<HandStampDiagnostic> diagnostics, System.Collections.Generic.IReadOnlyList<HandStampMissingGlyph>? missing = null) => new(line, state, new Clipper2Lib.Paths64(), System.Array.Empty<HandStampGlyphRegion>(), 0, 0, 0, missing ?? System.Array.Empty<HandStampMissingGlyph>(), diagnostics);
     private static double Finite(double v) => double.IsFinite(v) ? v : 0;

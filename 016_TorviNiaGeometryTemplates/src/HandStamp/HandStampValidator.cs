@@ -1,20 +1,9 @@
 using System.Collections.Generic;
-using TorviNia.Core.Diagnostics;
 using TorviNia.Core.Models;
 using TorviNia.Core.Templates;
 using TorviNia.Geometry.Templates.CookieCutter;
 
 namespace TorviNia.Geometry.Templates.HandStamp;
-
-/// <summary>诊断严重度。</summary>
-public enum HandStampDiagnosticLevel
-{
-	/// <summary>
-	/// Declaration order gives Warning the lower value than Error.
-	/// </summary>
-	Warning,
-	Error,
-}
 
 /// <summary>
 /// 诊断。<see cref="At"/> 为定位点。

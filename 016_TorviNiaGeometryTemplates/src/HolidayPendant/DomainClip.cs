@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using TorviNia.Core.Domain;
 
 
 namespace TorviNia.Geometry.Templates.HolidayPendant;
@@ -7,9 +6,9 @@ namespace TorviNia.Geometry.Templates.HolidayPendant;
 /// <summary>Line or arc element together with the primitive it came from.</summary>
 public sealed record HolidayPendantElement(
     bool Arc,
-    (double x, double y) A,
-    (double x, double y) B,
-    (double x, double y) C,
+    (double X, double Y) A,
+    (double X, double Y) B,
+    (double X, double Y) C,
     double R,
     double T0,
     double T1,
@@ -21,4 +20,4 @@ public sealed record HolidayPendantElement(
 public sealed record HolidayPendantDomainSet(IReadOnlyList<HolidayPendantPrim> Pos, IReadOnlyList<HolidayPendantPrim> Neg);
 
 /// <summary>Nearest hit: distance, point and the element it lies on.</summary>
-public sealed record HolidayPendantNearest(double D, (double x, double y) P, HolidayPendantElement E);
+public sealed record HolidayPendantNearest(double D, (double X, double Y) P, HolidayPendantElement E);

@@ -1,5 +1,4 @@
 using TorviNia.Core.Exporting;
-using TorviNia.Core.Math;
 using TorviNia.Core.Models;
 using TorviNia.Core.Templates;
 using TorviNia.Geometry.Templates.DeskPlate;

@@ -174,7 +174,7 @@ public sealed class HolidayPendantPlanar {
         }
 
         PolyTree64 tree = [];
-        Clipper64 c = [];
+        Clipper64 c = new();
         c.AddSubject(paths);
         // A PolyTree keeps the nesting of outer rings and holes, which a flat union result would
         // lose.

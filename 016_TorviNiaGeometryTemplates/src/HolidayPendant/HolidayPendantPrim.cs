@@ -25,13 +25,13 @@ public sealed class HolidayPendantPrim
     public double A { get; private init; }
     public double Hw { get; private init; }
     public double Hh { get; private init; }
-    public (double x, double y) P0 { get; private init; }
-    public (double x, double y) P1 { get; private init; }
+    public (double X, double Y) P0 { get; private init; }
+    public (double X, double Y) P1 { get; private init; }
     public double W { get; private init; }
     /// <summary>
     /// Empty by default, so kinds other than Poly never expose null rings.
     /// </summary>
-    public IReadOnlyList<(double x, double y)[]> Rings { get; private init; } = Array.Empty<(double x, double y)[]>();
+    public IReadOnlyList<(double X, double Y)[]> Rings { get; private init; } = Array.Empty<(double X, double Y)[]>();
     public bool NonZero { get; private init; }
     /// <summary>
     /// The shape is DiffA with DiffB removed. Either operand may itself be a Diff.
@@ -60,11 +60,11 @@ public sealed class HolidayPendantPrim
         };
 
     // Rectangle swept along segment p0→p1 with width w (closed).
-    public static HolidayPendantPrim Rect((double x, double y) p0, (double x, double y) p1, double w)
+    public static HolidayPendantPrim Rect((double X, double Y) p0, (double X, double Y) p1, double w)
         => new(HolidayPendantPrimKind.Rect) { P0 = p0, P1 = p1, W = w };
 
     // Filled polygon set. nonZero=true ⇒ holes via winding.
-    public static HolidayPendantPrim Poly(IReadOnlyList<(double x, double y)[]> rings, bool nonZero)
+    public static HolidayPendantPrim Poly(IReadOnlyList<(double X, double Y)[]> rings, bool nonZero)
         => new(HolidayPendantPrimKind.Poly) { Rings = rings, NonZero = nonZero };
 
     // Set difference of two primitives.

@@ -1,5 +1,4 @@
 using TorviNia.Core.Models;
-using TorviNia.Geometry.Sketches;
 using TorviNia.Core.Templates;
 using TorviNia.Geometry.Templates.Planter;
 using System.Collections.Generic;

@@ -303,6 +303,15 @@ public sealed record LiddedBoxTextArt(
 /// <summary>Lidded box 生成器のガード例外。</summary>
 public sealed class LiddedBoxGenerationException : InvalidOperationException
 {
+    public LiddedBoxGenerationException(string field, string code, string message, string? correction = null,
+        IReadOnlyList<string>? candidates = null) : base(message)
+    {
+        Field = field;
+        Code = code;
+        Correction = correction;
+        Corrections = candidates ?? [];
+    }
+
     public string Field { get; }
 
     public string Code { get; }

@@ -1,7 +1,6 @@
 using System.Globalization;
 using System.Linq;
 using TorviNia.Core.Exporting;
-using TorviNia.Core.Materials;
 using TorviNia.Core.Models;
 using TorviNia.Core.Templates;
 using TorviNia.Geometry.Templates.DeskPlate;

@@ -17,7 +17,7 @@ public static class PatternCoasterMobilePresentation
             new("珠纹", ["dt.path", "dt.n", "dt.rd", "dt.rc", "dt.a0"]),
             new("打印摆放", ["out.pose", "out.rot"])
         ],
-        Help = new(StringComparer.Ordinal)
+        Help = new Dictionary<string, string>(StringComparer.Ordinal)
         {
             // 外形与尺寸
             ["sh"] = "杯垫外形。",
@@ -55,7 +55,7 @@ public static class PatternCoasterMobilePresentation
             ["out.pose"] = "导出时杯垫在打印平台上的朝向。",
             ["out.rot"] = "导出时绕竖直方向旋转的角度。"
         },
-        ChoiceHelp = new(StringComparer.Ordinal)
+        ChoiceHelp = new Dictionary<string, string>(StringComparer.Ordinal)
         {
             ["sec=flat"] = "整块平面",
             ["sec=groove"] = "四周凸边、中间浅槽，可接住水滴",
@@ -72,9 +72,9 @@ public static class PatternCoasterMobilePresentation
             ["out.pose=flat"] = "底面贴打印平台",
             ["out.pose=flip"] = "翻转，顶面贴打印平台"
         },
-        HiddenParameters = new(StringComparer.Ordinal) { "pt.unit", "pt.res", "mv.lift" },
+        HiddenParameters = new HashSet<string>(StringComparer.Ordinal) { "pt.unit", "pt.res", "mv.lift" },
         HiddenPrefixes = ["cu.", "q.", "ck.", "pr.", "as.", "ev.", "id."],
         // 手机端本期不开放外部 SVG 图案。
-        HiddenChoices = new(StringComparer.Ordinal) { "pt.src=svg" }
+        HiddenChoices = new HashSet<string>(StringComparer.Ordinal) { "pt.src=svg" }
     };
 }

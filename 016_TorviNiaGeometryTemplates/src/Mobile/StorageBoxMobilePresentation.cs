@@ -75,7 +75,7 @@ public static class StorageBoxMobilePresentation
             ["rmMode"] = "盒口外侧是否加一圈加强边。", ["rmE"] = "口沿向外凸出的距离。",
             ["rmH"] = "口沿带的高度。"
         }),
-        ChoiceHelp = new(StringComparer.Ordinal)
+        ChoiceHelp = new Dictionary<string, string>(StringComparer.Ordinal)
         {
             ["basis=outer"] = "锁定盒身外宽、外深、外高",
             ["basis=inner"] = "锁定内腔宽、深与可用高",

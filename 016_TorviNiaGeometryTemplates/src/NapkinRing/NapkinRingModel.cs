@@ -79,7 +79,7 @@ public sealed class NapkinRingModel {
 
     public NapkinRingPart? PartAt(double x, double y) {
         var p = new CookieCutterPoint(x, y);
-        return Content.Parts.FirstOrDefault(q => CookieCutterPlanar.Locate(q.Region, p) != CookieCutterLocation.Outside);
+        return Content.Parts.FirstOrDefault(q => CookieCutterPlanar.Locate(q.Region, p) != CookieCutterPointLocation.Outside);
     }
 
     /// <summary>

@@ -34,7 +34,7 @@ public sealed class NapkinRingRelationRow
     public string Basis { get; }
     public string Tier { get; }
     public string Segment { get; }
-    public bool Unknown { get; init; }
+    public bool Unknown { get; internal set; }
     public string? Why { get; init; }
     public bool CapReached { get; init; }
     public NapkinRingReading At(double s) => _at(s);
@@ -85,7 +85,7 @@ public sealed class NapkinRingRelationResult
     public required IReadOnlyList<NapkinRingPhase> Phases { get; init; }
     public required NapkinRingScope Scope { get; init; }
     public NapkinRingProcessPosition Position { get; init; }
-    public Func<double, double>? FrontOf { get; init; }
+    public Func<double, double>? FrontOf { get; internal set; }
     public NapkinRingBundlePose? PoseOf(double s)
     {
         // Without both the front lookup and the process position there is no pose, so null is
@@ -98,9 +98,9 @@ public sealed class NapkinRingRelationResult
     }
     public NapkinRingPoseDomain? Domain { get; init; }
     public NapkinRingTarget Target { get; init; }
-    public required IReadOnlyList<string> Unknown { get; init; }
-    public required NapkinRingPathConclusion Conclusion { get; init; }
-    public required NapkinRingRelationClass Worst { get; init; }
+    public IReadOnlyList<string> Unknown { get; set; }
+    public NapkinRingPathConclusion Conclusion { get; set; }
+    public NapkinRingRelationClass Worst { get; set; }
     public NapkinRingRelationRow? Row(string id)
     {
         // Returns the first row with this id, so a later duplicate id is never reached; an unknown

@@ -415,7 +415,7 @@ public static class NapkinRingRelations
         var state = !goodNominal && outside ? NapkinRingTargetState.Off
             : !inRange ? NapkinRingTargetState.Uncovered
             : !goodEnv ? NapkinRingTargetState.Maybe
-            : partial ? NapkinRingTargetState.Uncertain
+            : partial ? NapkinRingTargetState.Maybe
             : NapkinRingTargetState.Can;
         return new NapkinRingTarget(goodNominal, goodEnv, outside, inRange, margin, zc, dom.Any, state);
     }
@@ -547,12 +547,12 @@ public static class NapkinRingRelations
         // Precedence is Hit, then Possible or any unknown row, then Till. An empty row list is
         // Unknown, but only after those checks. Touch ranks below that, and PathClear is the
         // fallback.
-        var para = rows.Any(r => r.Worst == NapkinRingRelationClass.Hit) ? NapkinRingPathConclusion.PathHit
-            : rows.Any(r => r.Worst == NapkinRingRelationClass.Possible || r.Unknown) ? NapkinRingPathConclusion.MaybeIn
+        var para = rows.Any(r => r.Worst == NapkinRingRelationClass.Hit) ? NapkinRingPathConclusion.Hit
+            : rows.Any(r => r.Worst == NapkinRingRelationClass.Possible || r.Unknown) ? NapkinRingPathConclusion.PossibleTouch
             : rows.Any(r => r.Worst == NapkinRingRelationClass.Till) ? NapkinRingPathConclusion.PathTill
             : rows.Count == 0 ? NapkinRingPathConclusion.Unknown
-            : rows.Any(r => r.Worst == NapkinRingRelationClass.Touch) ? NapkinRingPathConclusion.PathTouch
-            : NapkinRingPathConclusion.PathClear;
+            : rows.Any(r => r.Worst == NapkinRingRelationClass.Touch) ? NapkinRingPathConclusion.Touch
+            : NapkinRingPathConclusion.Ok;
 
         // 取各行中最坏的关系类别。
         var total = NapkinRingRelationClass.Clear;

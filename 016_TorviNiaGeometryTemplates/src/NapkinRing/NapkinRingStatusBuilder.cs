@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using TorviNia.Core.Templates;
+using static TorviNia.Geometry.Templates.NapkinRing.NapkinRingStatusText;
 
 namespace TorviNia.Geometry.Templates.NapkinRing;
 

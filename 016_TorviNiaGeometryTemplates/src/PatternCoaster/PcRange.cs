@@ -1,5 +1,3 @@
-using TorviNia.Core.Domain;
-using TorviNia.Core.Settings;
 using System.Runtime;
 using System.Runtime.InteropServices.Marshalling;
 

@@ -1,4 +1,3 @@
-using TorviNia.Core.Units;
 
 namespace TorviNia.Geometry.Templates.PhotoPlaque;
 

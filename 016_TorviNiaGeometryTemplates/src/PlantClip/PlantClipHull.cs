@@ -177,8 +177,3 @@ public sealed record PlantClipHull(
     /// <summary>Súčet uhlov oblúkov obálky na kruhu s daným id.</summary>
     public double WrapOn(string id) => Pieces.Where(q => q.IsArc && q.Id == id).Sum(q => q.A1 - q.A0);
 }
-
-public sealed record PlantClipHullObject(string Id, double X, double Y, double R);
-public sealed record PlantClipHullPiece(
-    bool IsArc, string Id, double Cx, double Cy, double R, double A0, double A1,
-    string FromId, string ToId, (double X, double Y) P0, (double X, double Y) P1, double Length, double Theta);

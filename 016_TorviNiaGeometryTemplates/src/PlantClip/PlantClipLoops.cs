@@ -1,6 +1,4 @@
 using TorviNia.Core.Templates;
-using TorviNia.Geometry.Primitives;
-using TorviNia.Geometry.Spatial;
 using TorviNia.Geometry.Templates.Planter;
 
 namespace TorviNia.Geometry.Templates.PlantClip;

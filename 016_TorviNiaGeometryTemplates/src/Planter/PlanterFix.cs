@@ -1,11 +1,6 @@
 using System.Globalization;
 using System.Text.Json;
 using Clipper2Lib;
-using TorviNia.Core.Abstractions;
-using TorviNia.Core.Documents;
-using TorviNia.Core.Ids;
-using TorviNia.Core.Intents;
-using TorviNia.Core.Math;
 using TorviNia.Core.Templates;
 
 namespace TorviNia.Geometry.Templates.Planter;

@@ -398,7 +398,7 @@ public static class SplitCollarCells
             var cls = ClassAt((edges[q] + edges[q + 1]) / 2);
             // Adjacent intervals with the same class are merged into one run.
             if (supported.Count > 0 && supported[^1].Class == cls)
-            { var last2 = supported[^1]; last2.To = edges[q + 1]; supported[^1] = last2; continue; }
+            { var last2 = supported[^1]; last2 = last2 with { To = edges[q + 1] }; supported[^1] = last2; continue; }
             supported.Add(new SplitCollarSweepRun(edges[q], edges[q + 1], cls));
         }
         // A run that touches only an endpoint can fall between midpoints. Each endpoint with rank

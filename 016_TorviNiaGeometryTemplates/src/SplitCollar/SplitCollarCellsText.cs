@@ -1,12 +1,6 @@
 using System.Diagnostics.CodeAnalysis;
 using System.Numerics;
 using TorviNia.Core.Geometry;
-using TorviNia.Geometry.Commands;
-using TorviNia.Geometry.Helpers;
-using TorviNia.Geometry.Solids.Primitives;
-using TorviNia.Geometry.Solids.Operations;
-using TorviNia.Geometry.Sampling;
-using TorviNia.Geometry.Tessellation;
 using Clipper2Lib;
 
 namespace TorviNia.Geometry.Templates.SplitCollar;

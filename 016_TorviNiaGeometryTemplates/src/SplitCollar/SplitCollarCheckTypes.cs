@@ -1,4 +1,3 @@
-using TorviNia.Geometry.Solids;
 
 namespace TorviNia.Geometry.Templates.SplitCollar;
 

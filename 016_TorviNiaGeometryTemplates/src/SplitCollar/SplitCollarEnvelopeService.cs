@@ -1,7 +1,6 @@
 using TorviNia.Core.Models;
 using TorviNia.Core.Templates;
 using TorviNia.Core.Templates.Engineering;
-using TorviNia.Geometry.Solid;
 using TorviNia.Geometry.Templates.HandStamp;
 
 namespace TorviNia.Geometry.Templates.SplitCollar;

@@ -69,9 +69,9 @@ public sealed class SplitCollarEvaluation
     /// </summary>
     public bool InstallNeedsOk => InstallNeeds.Count > 0 && InstallNeeds.All(n => n.Ok);
 
-    public string? AssemblyFingerprint { get; init; }
-    public string? InternalError { get; init; }
-    public bool Fixture { get; init; }
+    public string? AssemblyFingerprint { get; internal set; }
+    public string? InternalError { get; internal set; }
+    public bool Fixture { get; internal set; }
 
     /// <summary>エラーがないか。</summary>
     public bool Ok => !Issues.Any(i => i.IsError);

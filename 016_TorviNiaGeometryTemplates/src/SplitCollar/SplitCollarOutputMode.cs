@@ -1,7 +1,5 @@
 using System.Numerics;
 using TorviNia.Core.Geometry;
-using TorviNia.Geometry.Solids.Operations;
-using TorviNia.Geometry.Solids.Primitives;
 
 namespace TorviNia.Geometry.Templates.SplitCollar;
 

@@ -450,8 +450,8 @@ public static class SplitCollarPath
         SplitCollarPathState state = active.Count == 0
             ? SplitCollarPathState.Off
             : unresolved.Count > 0
-                ? SplitCollarPathState.Unres
-                : (off.Count > 0 || incomplete.Count > 0 ? SplitCollarPathState.OffUnres : SplitCollarPathState.Complete);
+                ? SplitCollarPathState.Unresolved
+                : (off.Count > 0 || incomplete.Count > 0 ? SplitCollarPathState.OffUnres : SplitCollarPathState.Full);
         return new SplitCollarPathExecution(
             state,
             rows.Count,
@@ -887,7 +887,7 @@ public static class SplitCollarPath
         }
         // Coverage uses the same thresholds as Cls, applied to the end-state overlap Ov(0) only.
         SplitCollarThreadCoverage coverage = end > 1e-6
-            ? (end >= mn - 1e-6 ? SplitCollarThreadCoverage.Whole : SplitCollarThreadCoverage.Part)
+            ? (end >= mn - 1e-6 ? SplitCollarThreadCoverage.Full : SplitCollarThreadCoverage.Partial)
             : (end >= -1e-6 ? SplitCollarThreadCoverage.Touch : SplitCollarThreadCoverage.None);
         return new SplitCollarPathRelation(
             g.Nut.Name,

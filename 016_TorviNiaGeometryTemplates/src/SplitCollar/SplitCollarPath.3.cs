@@ -1,6 +1,5 @@
 using System.Numerics;
 using TorviNia.Core.Geometry;
-using TorviNia.Geometry.Helpers;
 
 namespace TorviNia.Geometry.Templates.SplitCollar;
 

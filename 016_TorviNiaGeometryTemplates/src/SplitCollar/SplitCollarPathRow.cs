@@ -40,6 +40,6 @@ public sealed record SplitCollarPathRow {
     /// <summary>抽取口径的文字写法。</summary>
     public string MethodText { get; init; } = string.Empty;
     /// <summary>步两侧的分类依据：键为关系类，值为可序列化的离散字面量。</summary>
-    public IReadOnlyDictionary<SplitCollarRelationClass, IReadOnlyList<string>> Who { get; init; }
+    public IReadOnlyDictionary<SplitCollarRelationClass, IReadOnlyList<string>> Who { get; internal set; }
         = new Dictionary<SplitCollarRelationClass, IReadOnlyList<string>>();
 }

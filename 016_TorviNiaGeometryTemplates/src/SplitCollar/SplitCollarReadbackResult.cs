@@ -1,4 +1,3 @@
-using TorviNia.Core.Diagnostics;
 
 namespace TorviNia.Geometry.Templates.SplitCollar;
 

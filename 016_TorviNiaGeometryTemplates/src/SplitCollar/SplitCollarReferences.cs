@@ -48,7 +48,7 @@ public static class SplitCollarReferences
             foreach (var item in SplitCollarHardwareLayout.Items(c))
             {
                 var group = item.Group;
-                if (item.Kind == SplitCollarMemberKind.Screw)
+                if (item.Kind == SplitCollarHardwareKind.Screw)
                 {
                     output.Add(CylinderY(item.Role + ".head", SplitCollarGeometryText.T("scr.screw"), group.Head));
                     output.Add(CylinderY(item.Role + ".shank", SplitCollarGeometryText.T("scr.screw"), group.Shank));

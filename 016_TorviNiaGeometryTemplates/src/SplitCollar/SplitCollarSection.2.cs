@@ -1,7 +1,5 @@
 using System.Numerics;
 using TorviNia.Core.Geometry;
-using TorviNia.Geometry.Helpers;
-using TorviNia.Geometry.Sampling;
 using Clipper2Lib;
 
 namespace TorviNia.Geometry.Templates.SplitCollar;

@@ -1,4 +1,3 @@
-using TorviNia.Core.Formatting;
 using TorviNia.Core.Models;
 using TorviNia.Core.Templates;
 using TorviNia.Geometry.Templates.HandStamp;

@@ -221,8 +221,8 @@ public static class SplitCollarSourceScope {
             .ToList();
         return new SplitCollarSourceScopeResult {
             State = over.Count > 0
-                ? SplitCollarSourceScopeState.Outside
-                : SplitCollarSourceScopeState.Inside,
+                ? SplitCollarSourceScopeState.Over
+                : SplitCollarSourceScopeState.Ok,
             Why = over.Count is 0 ? string.Empty
                 : SplitCollarGeometryText.T(
                     "scs.over",

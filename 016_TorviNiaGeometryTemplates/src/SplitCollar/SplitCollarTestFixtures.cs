@@ -151,9 +151,7 @@ public static class SplitCollarTestFixtures
         // two copies normally sit apart without overlapping.
         var verts = m.Vertices.Concat(m.Vertices.Select(x =>
         {
-            var v = x;
-            v.Position = new CadVector3(x.Position.X + dx, x.Position.Y, x.Position.Z);
-            return v;
+            return x with { Position = new CadVector3(x.Position.X + dx, x.Position.Y, x.Position.Z) };
         })).ToArray();
         // The copy's indices are shifted by the original vertex count. With 8 vertices, index 3 in
         // the copy becomes 11 and points at the shifted twin.
@@ -178,9 +176,7 @@ public static class SplitCollarTestFixtures
                 // put.
                 if (q.X.Equals(p.X) && q.Y.Equals(p.Y) && q.Z.Equals(p.Z))
                 {
-                    var h = verts[i];
-                    h.Position = new CadVector3(q.X, q.Y, q.Z + dz);
-                    verts[i] = h;
+                    verts[i] = verts[i] with { Position = new CadVector3(q.X, q.Y, q.Z + dz) };
                 }
             }
         }

@@ -5,7 +5,6 @@ using System.Linq;
 using TorviNia.Core.Exporting;
 using TorviNia.Core.Models;
 using TorviNia.Core.Templates;
-using TorviNia.Geometry.Meshing;
 
 namespace TorviNia.Geometry.Templates.SplitCollar;
 

@@ -1,5 +1,4 @@
 using System.Numerics;
-using TorviNia.Geometry.Helpers;
 
 namespace TorviNia.Geometry.Templates.Stencil;
 

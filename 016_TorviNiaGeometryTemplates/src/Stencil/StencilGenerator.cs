@@ -2,7 +2,6 @@ using System.Collections.Concurrent;
 using System.Globalization;
 using TorviNia.Core.Models;
 using TorviNia.Core.Templates;
-using TorviNia.Geometry.Models;
 using TorviNia.Geometry.Templates.DeskPlate;
 using TorviNia.Geometry.Templates.Planter;
 using Pack = TorviNia.Core.Templates.StencilParameterResolver;
@@ -151,10 +150,11 @@ public static class StencilGenerator
         };
         // Empty source collections are stored as null, so an empty list and no list look the same
         // on the instance.
-        templateInstance.PatternSources =
-            request.PatternSources is { Count: > 0 } p ? p : null;
-        templateInstance.ImageSources =
-            request.ImageSources is { Count: > 0 } s ? s : null;
+        templateInstance = templateInstance with
+        {
+            PatternSources = request.PatternSources is { Count: > 0 } p ? p : null,
+            ImageSources = request.ImageSources is { Count: > 0 } s ? s : null
+        };
         templateInstance.Validate();
         return templateInstance;
     }

@@ -814,11 +814,9 @@ internal sealed record StencilMaterial
 
     var rects = bridges.Where(b => b.Live).Select(b => b.Placement!.Value).Select(q =>
     {
-      var qr = q;
       // Bridge rectangles are enlarged by the web on every side. This excludes thin spots that a
       // bridge creates where it meets the plate.
-      qr.Width = q.Width + 2 * web;
-      qr.Length = q.Length + 2 * web;
+      var qr = q with { Width = q.Width + 2 * web, Length = q.Length + 2 * web };
       return StencilBridges.Rect(qr, 0);
     })
       .OfType<IReadOnlyList<Pt>>().ToArray();

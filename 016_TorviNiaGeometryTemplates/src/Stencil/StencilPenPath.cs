@@ -431,7 +431,7 @@ public static class StencilPenPath
 
         return (
             target is null || opening.Parts.Contains(target) || opening.Key == target
-                ? StencilPathAlign.Aligned
+                ? StencilPathAlign.Ok
                 : StencilPathAlign.WrongOpening,
             opening.Key);
     }

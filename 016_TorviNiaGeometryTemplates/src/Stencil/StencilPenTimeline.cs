@@ -182,7 +182,7 @@ public static class StencilPenTimeline
                 // merged.
                 if (last.Class == k && !last.IsPoint && Math.Abs(last.F1 - a) <= 1e-12)
                 {
-                    last.F1 = b;
+                    last = last with { F1 = b };
                     res[^1] = last;
                     return;
                 }

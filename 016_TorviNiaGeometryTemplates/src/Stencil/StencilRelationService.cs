@@ -38,7 +38,7 @@ public sealed class StencilRelationResult
     public required IReadOnlyList<string> UnknownRows { get; init; }
     public required IReadOnlyList<string> NotChecked { get; init; }
     public StencilPathConclusion Conclusion { get; init; }
-    public required IReadOnlyList<StencilProcessPhase> Phases { get; init; }
+    public IReadOnlyList<StencilProcessPhase> Phases { get; set; }
     public required IReadOnlyList<string> InvalidKeys { get; init; }
     public required IReadOnlyList<string> ReferenceErrors { get; init; }
     public bool DemoPen { get; init; }
@@ -48,7 +48,7 @@ public sealed class StencilRelationResult
     /// a verdict.
     /// </summary>
     public bool InputInvalid => InvalidKeys.Count > 0;
-    internal StencilDistanceIndex? Index { get; init; }
+    internal StencilDistanceIndex? Index { get; set; }
     public bool PenPathOk { get; init; }
     /// <summary>
     /// Paper relation was switched off, so paper-related rows carry no result.

@@ -2,7 +2,6 @@ using System.Collections.ObjectModel;
 using Clipper2Lib;
 using TorviNia.Core.Templates;
 using TorviNia.Geometry.Templates.CookieCutter;
-using TorviNia.Geometry.Templates.Tray;
 
 namespace TorviNia.Geometry.Templates.Stencil;
 
@@ -150,7 +149,7 @@ public static class StencilRelations
         var penScope = !pen.Use ? StencilScope.Off : profile.Ok && !badPen ? StencilScope.Known : StencilScope.Unknown;
         var pathScope = !input.Path.Use ? StencilPathScope.Off
             : !pg.Ok ? StencilPathScope.Invalid
-            : pen.Use ? StencilPathScope.Analyzed : StencilPathScope.Stale;
+            : pen.Use ? StencilPathScope.Known : StencilPathScope.Stale;
 
         // With no material there is no distance index, so the whole pen-path analysis below is
         // skipped, even when the pen and path are both usable.
@@ -1029,7 +1028,7 @@ public static class StencilRelations
             // known.
             var ratio = new List<string>();
             foreach (var s in strokes)
-                foreach (var pr in s.Paper.Where(x => x.Kind != StencilPaperRunKind.OnPaper))
+                foreach (var pr in s.Paper.Where(x => x.Kind != StencilPaperRunKind.In))
                     ratio.Add($"{(strokes.Count > 1 ? StencilParameterResolver.Phrase("path.nth", s.Index + 1) + " " : "")}{Run(pr.S0, pr.S1)}{StencilParameterResolver.Phrase(pr.Kind == StencilPaperRunKind.Edge ? "pathPaper.edge" : "pathPaper.out")}");
             if (ratio.Count > 0)
                 add("warn", "pathPaper", StencilParameterResolver.Phrase("pathPaper", string.Join("；", ratio.Take(3))), "pp.w");

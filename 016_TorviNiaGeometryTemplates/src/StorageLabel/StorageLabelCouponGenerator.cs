@@ -1,7 +1,6 @@
 using System.Numerics;
 using System.Threading;
 using TorviNia.Core.Exporting;
-using TorviNia.Core.Math;
 using TorviNia.Core.Models;
 using TorviNia.Core.Templates;
 using TorviNia.Geometry.Templates.DeskPlate;

@@ -1,3 +1,5 @@
+using System.Numerics;
+
 namespace TorviNia.Geometry.Templates.StorageLabel;
 
 /// <summary>
@@ -63,12 +65,12 @@ public sealed record StorageLabelHole(double U, double V, double Radius, double 
 
 public sealed record StorageLabelFace
 {
-    public required Vec2[][] Outline { get; init; }
-    public required Vec2[][] Solid { get; init; }
+    public required Vector2[][] Outline { get; init; }
+    public required Vector2[][] Solid { get; init; }
     public required IReadOnlyList<StorageLabelHole> Holes { get; init; }
-    public required Vec2[][] Safe { get; init; }
-    public required Vec2[][] BorderOuter { get; init; }
-    public required Vec2[][] BorderBands { get; init; }
-    public Vec2[][]? Visible { get; init; }
+    public required Vector2[][] Safe { get; init; }
+    public required Vector2[][] BorderOuter { get; init; }
+    public required Vector2[][] BorderBands { get; init; }
+    public Vector2[][]? Visible { get; init; }
     public required string AreaName { get; init; }
 }

@@ -93,7 +93,7 @@ public static class CadEnhancedExecution
         // groups that are partly inside the set.
         return final with { Objects = [.. final.Objects.Where(item => ids.Contains(item.Id))],
             Groups = [.. final.Groups.Where(group => group.MemberObjectIds.All(ids.Contains))],
-            SelectedObjectIds = [], Procedural = null };
+            SelectedObjectIds = new HashSet<Guid>(), Procedural = null };
     }
 
     /// <summary>
@@ -127,7 +127,7 @@ public static class CadEnhancedExecution
         Stream destination,
         CancellationToken token = default)
     {
-        var bytes = Services.CadDesignSourceStorage.Write(snapshot);
+        var bytes = Services.CadDesignSourceStorage.Write(snapshot, false);
         if (bytes.Length > 16 * 1024 * 1024) throw new InvalidDataException("RESOURCE_LIMIT");
         await destination.WriteAsync(bytes, token).ConfigureAwait(false);
     }
@@ -146,7 +146,7 @@ public static class CadEnhancedExecution
             if (buffer.Length + read > 16 * 1024 * 1024) throw new InvalidDataException("RESOURCE_LIMIT");
             await buffer.WriteAsync(chunk.AsMemory(0, read), token).ConfigureAwait(false);
         }
-        return Services.CadDesignSourceStorage.Read(buffer.ToArray());
+        return Services.CadDesignSourceStorage.Read(buffer.ToArray(), false);
     }
 
     /// <summary>稳定表示计划所依赖的完整天然 AI 设计文档，而不是只看 Body。</summary>
@@ -418,7 +418,7 @@ public static class CadEnhancedExecution
 
     public static Task<CadProceduralEvaluation> ExecuteCommonAsync(ReadOnlySpan<byte> bytes, CadDocument source, Guid programNamespace, IReadOnlySet<Guid> mutableObjects, IReadOnlySet<string> allowedOperations, string geometryProfile, CadOperationBooleanExecutor? booleanExecutor = null, CadOperationProfileExecutor? profileExecutor = null, CadOperationAdvancedExecutor? advancedExecutor = null, CancellationToken cancellationToken = default)
     {
-        var program = CadEnhancedProtocol.Read<CadEnhancedExecutableProgram>(bytes);
+        var program = CadEnhancedProtocol.Read<CadEnhancedExecutableProgram>(bytes.ToArray());
         RequireBaseline(source, program.Baseline);
         // Every binding recorded at compile time must match the caller's. Set comparison makes the
         // order of ids irrelevant.
@@ -582,7 +582,7 @@ public static class CadEnhancedExecution
                     Kind = CadOperationKind.SetRole,
                     TargetRefs = boolean.Template.TargetRefs,
                     Role = CadObjectRole.Solid
-                }));
+                }) { TemplateId = null });
             lowered.Add(block switch
             {
                 CadCodeRepeatBlock repeat => repeat with { Body = LowerBooleanRoles(repeat.Body) },
@@ -696,4 +696,3 @@ public static class CadEnhancedExecution
         };
 }
 
-public sealed record CadEnhancedSource(Core.Models.CadProjectSnapshot Document, byte[] Bytes, CadEnhancedBaseline Baseline);

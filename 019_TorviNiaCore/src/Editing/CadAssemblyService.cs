@@ -38,13 +38,13 @@ public static class CadAssemblyService
         // role is Entity.
         var archived = document.Procedural?.Presentation?.Objects
             .Where(x => x.IsArchivedInput).Select(x => x.ObjectId).ToHashSet() ?? [];
-        return document.Objects.Where(x => x.Role == CadObjectRole.Entity && !archived.Contains(x.Id))
+        return document.Objects.Where(x => x.Role == CadObjectRole.Solid && !archived.Contains(x.Id))
             .Select(x => x.Id).ToArray();
     }
 
     public static IReadOnlyList<Guid> RegistrationOutputs(CadDocument document, IEnumerable<Guid> selected)
     {
-        document.Procedural?.EnsureEditable(document);
+        if (document.Procedural is { } procedural) CadProceduralEvaluator.EnsureEditable(procedural, document);
         var ids = selected.ToHashSet();
         var roots = OutputRoots(document).ToHashSet();
         if (ids.Count == 0 || ids.Any(id => !roots.Contains(id)))

@@ -415,7 +415,7 @@ public sealed class CadEditor
         var group = new CadGroup(Guid.NewGuid(), groupName, memberIds);
         Commit(Document with
         {
-            Groups = [.. Document.Groups.Select(item => CadGroupHierarchy.DetachMembers(item, group.MemberObjectIds)), group],
+            Groups = [.. CadGroupService.DetachMembers(Document.Groups, group.MemberObjectIds.ToHashSet()), group],
             SelectedObjectIds = memberIds.ToHashSet()
         });
         ActiveGroupId = group.Id;

@@ -177,7 +177,7 @@ public sealed class CadTemplateDocumentService
     /// <summary>
     /// When the previous state has no environment fingerprint, "cad-managed-v1" is passed instead.
     /// </summary>
-    private static Task<CadProceduralEvaluation> EvaluateAsync(CadDocument baseDocument,CadProceduralProgram program,CadProceduralState? previous,CadDesignExecutors? executors,string? environment,CancellationToken token)=>CadProceduralEvaluator.EvaluateAsync(baseDocument,program,previous,executors?.Boolean,executors?.Profile,environment??"cad-managed-v1",executors?.Advanced,token:token);
+    private static Task<CadProceduralEvaluation> EvaluateAsync(CadDocument baseDocument,CadProceduralProgram program,CadProceduralState? previous,CadDesignExecutors? executors,string? environment,CancellationToken token)=>CadProceduralEvaluator.EvaluateAsync(baseDocument,program,previous,executors?.Boolean,executors?.Profile,environment??"cad-managed-v1",executors?.Advanced,cancellationToken:token);
     private static CadDocument EnsureItems(CadDocument source)=>source.Items is null?CadDesignItemService.MigrateLegacy(source):source;
     private static void EnsureTemplateEditable(CadDocument source)
     {

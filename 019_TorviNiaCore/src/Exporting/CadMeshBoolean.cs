@@ -86,7 +86,7 @@ public static class CadMeshBoolean
         bool slow = triangles >= 45_000 || shells >= 80 || meshes.Count >= 16 ||
                     broadPhaseOperations >= 120_000_000;
         return new CadBooleanComplexityAssessment(
-            slow ? CadBooleanComplexityLevel.Slow : CadBooleanComplexityLevel.Safe,
+            slow ? CadBooleanComplexityLevel.Complex : CadBooleanComplexityLevel.Standard,
             meshes.Count, (int)triangles, (int)vertices, shells, broadPhaseOperations);
     }
 
@@ -2303,6 +2303,70 @@ public static class CadMeshBoolean
         CancellationToken cancellationToken = default) =>
         InspectSelfIntersectionsWithinCapacity(
             mesh, 1_000_000, maximumComparisons, cancellationToken);
+
+    /// <summary>
+    /// Sweeps the triangles along X and tests each pair whose boxes overlap. Pairs that share
+    /// corners count only when they fold onto each other. More triangles than the capacity, or
+    /// more pair tests than the budget, leave the result unknown.
+    /// </summary>
+    private static CadMeshIntersectionReport InspectSelfIntersectionsWithinCapacity(
+        CadMeshData mesh,
+        int maximumTriangles,
+        long? maximumComparisons,
+        CancellationToken cancellationToken)
+    {
+        ArgumentNullException.ThrowIfNull(mesh);
+        int count = mesh.TriangleIndices.Length / 3;
+        long budget = maximumComparisons ?? 50_000_000L;
+        if (count > maximumTriangles || budget < 0)
+            return new CadMeshIntersectionReport(CadGeometryCheckStatus.Unknown, 0) { EffectiveComparisonBudget = budget };
+        var triangles = new TriangleGeometry[count];
+        var keys = new PositionKey[count * 3];
+        var slivers = new bool[count];
+        for (int index = 0; index < count; index++)
+        {
+            CadVector3 first = mesh.Vertices[mesh.TriangleIndices[index * 3]].Position;
+            CadVector3 second = mesh.Vertices[mesh.TriangleIndices[index * 3 + 1]].Position;
+            CadVector3 third = mesh.Vertices[mesh.TriangleIndices[index * 3 + 2]].Position;
+            triangles[index] = TriangleGeometry.Create(first, second, third);
+            keys[index * 3] = PositionKey.From(first);
+            keys[index * 3 + 1] = PositionKey.From(second);
+            keys[index * 3 + 2] = PositionKey.From(third);
+            slivers[index] = IsSliver(first, second, third);
+        }
+
+        int[] order = Enumerable.Range(0, count).OrderBy(index => triangles[index].Minimum.X).ToArray();
+        Span<int> firstShared = stackalloc int[3];
+        Span<int> secondShared = stackalloc int[3];
+        long comparisons = 0;
+        for (int a = 0; a < order.Length; a++)
+        {
+            int i = order[a];
+            if (slivers[i]) continue;
+            for (int b = a + 1; b < order.Length; b++)
+            {
+                int j = order[b];
+                if (triangles[j].Minimum.X > triangles[i].Maximum.X + MinimumAltitude) break;
+                if (slivers[j] || !BoundsOverlap(triangles[i], triangles[j])) continue;
+                if (++comparisons > budget)
+                    return new CadMeshIntersectionReport(CadGeometryCheckStatus.Unknown, comparisons - 1) { EffectiveComparisonBudget = budget };
+                if ((comparisons & 2047) == 0) cancellationToken.ThrowIfCancellationRequested();
+                int shared = SharedCorners(keys, i, j, firstShared, secondShared);
+                bool intersects = shared switch
+                {
+                    3 => true,
+                    2 => SharedEdgeOverlap(triangles[i], triangles[j], firstShared[..2], secondShared[..2]),
+                    1 => SharedVertexOverlap(triangles[i], triangles[j], firstShared[0], secondShared[0]),
+                    _ => !PlaneSeparated(triangles[i], triangles[j]) && !PlaneSeparated(triangles[j], triangles[i])
+                        && TrianglesIntersect(triangles[i], triangles[j])
+                };
+                if (intersects)
+                    return new CadMeshIntersectionReport(CadGeometryCheckStatus.Fail, comparisons, Math.Min(i, j), Math.Max(i, j)) { EffectiveComparisonBudget = budget };
+            }
+        }
+
+        return new CadMeshIntersectionReport(CadGeometryCheckStatus.Pass, comparisons) { EffectiveComparisonBudget = budget };
+    }
 
     /// <summary>
     /// Reports separation only when all three corners of the other triangle lie beyond the plane on

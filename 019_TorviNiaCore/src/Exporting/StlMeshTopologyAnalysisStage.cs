@@ -1,6 +1,5 @@
 using System.Buffers.Binary;
 using System.Runtime.CompilerServices;
-using TorviNia.Core.Memory;
 using TorviNia.Core.Models;
 using TorviNia.Core.Operations;
 

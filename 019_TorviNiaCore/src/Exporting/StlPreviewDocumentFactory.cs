@@ -34,7 +34,7 @@ public static class StlPreviewDocumentFactory
             Role = CadObjectRole.Solid,
             Transform = new CadTransform(center, CadVector3.Zero, size),
             MeshData = normalizedMesh,
-            Appearance = new CadAppearance("#36C6D3")
+            Appearance = new CadAppearance("#36C6D3", 1d, null)
         };
         return new CadDocument([meshObject], new HashSet<Guid>(), []);
     }

@@ -1,6 +1,5 @@
 using System.Buffers.Binary;
 using TorviNia.Core.Exporting;
-using TorviNia.Core.Memory;
 using TorviNia.Core.Models;
 
 namespace TorviNia.Core.Importing;

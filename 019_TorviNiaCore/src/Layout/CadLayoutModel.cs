@@ -6,13 +6,6 @@ using TorviNia.Core.Procedural;
 
 namespace TorviNia.Core.Layout;
 
-public enum DeviceKind
-{
-    Phone,
-    Tablet,
-    Foldable
-}
-
 /// <summary>
 /// Screen layouts chosen by device type and orientation.
 /// </summary>

@@ -36,7 +36,7 @@ public sealed class DeviceLayoutPolicy
             // A square phone window counts as portrait and gets the list mode.
             var landscape = context.WindowWidth > context.WindowHeight;
             return new LayoutDecision(
-                Mode: landscape ? LayoutMode.PhoneDetail : LayoutMode.PhoneList,
+                Mode: landscape ? LayoutMode.PhoneLandscape : LayoutMode.PhonePortrait,
                 UseTabletInformationArchitecture: false,
                 ShowPersistentObjectPanel: false,
                 UseSideToolbar: landscape,
@@ -53,7 +53,7 @@ public sealed class DeviceLayoutPolicy
         // Portrait tablets get 38% of the width clamped to 260–303, so 800dp gives 303. Otherwise
         // it is 27% clamped to 186–303, so 900dp gives 243.
         return new LayoutDecision(
-            Mode: wide ? LayoutMode.TabletTriPane : LayoutMode.TabletCompact,
+            Mode: wide ? LayoutMode.TabletWide : LayoutMode.TabletNarrow,
             UseTabletInformationArchitecture: true,
             ShowPersistentObjectPanel: wide,
             UseSideToolbar: true,

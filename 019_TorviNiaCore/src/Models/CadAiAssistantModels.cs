@@ -1,4 +1,4 @@
-using TorviNia.Ai.Contracts;
+using TorviNia.AiServer.Contracts;
 using System;
 using System.Collections.Generic;
 using System.IO;

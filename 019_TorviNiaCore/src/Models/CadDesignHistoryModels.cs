@@ -14,6 +14,13 @@ public sealed record CadDesignChange(
     string Summary,
     string? RelatedChangeId = null)
 {
+    public const string HumanSource = "human";
+    public const string AiSource = "ai";
+    public const string TemplateSource = "template";
+    public const string ImportSource = "import";
+    public const string UndoSource = "undo";
+    public const string RedoSource = "redo";
+
     /// <summary>
     /// Optional links are written only when set, so a change with no task, candidate, patch,
     /// receipt or delivery serializes to just its positional fields.

@@ -14,7 +14,7 @@ public sealed record CadObject
     /// Empty until Create fills it from the shape kind.
     /// </summary>
     public string ShapeDefinitionId { get; init; } = "";
-    public CadObjectRole Role { get; init; } = CadObjectRole.Geometry;
+    public CadObjectRole Role { get; init; } = CadObjectRole.Solid;
     public required CadTransform Transform { get; init; }
     public CadPrimitiveParameters? PrimitiveParameters { get; init; }
     public CadAppearance Appearance { get; init; } = new();
@@ -22,7 +22,7 @@ public sealed record CadObject
     /// Text and font defaults apply to every object, not only text shapes.
     /// </summary>
     public string Text { get; init; } = "LEO";
-    public CadTextFontFamily TextFontFamily { get; init; } = CadTextFontFamily.SourceHanSansCN;
+    public CadTextFontFamily TextFontFamily { get; init; } = CadTextFontFamily.NotoSansMonoCjkScBold;
     public CadMeshData? MeshData { get; init; }
     public CadGeneratedSource? GeneratedSource { get; init; }
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]

@@ -24,5 +24,12 @@ public enum CadShapeKind
     Hemisphere,
     Capsule,
     RoundedCylinder,
-    StarPrism
+    StarPrism,
+    Scribble,
+    /// <summary>A shape given as a triangle mesh.</summary>
+    Mesh,
+    // Names part 016 uses.
+    Cuboid = Box,
+    Star = StarPrism,
+    MeshData = Mesh
 }

@@ -35,4 +35,23 @@ public sealed record CadOperationsSource(
     /// after the build that set that value.
     /// </summary>
     public string InputHash => CadOperationsCanonicalJson.Hash(Graph);
+
+    /// <summary>
+    /// The graph must be valid and built (its hash equal to the built hash), the document must not
+    /// also carry a procedural program, and every binding must name a distinct object whose mesh
+    /// still has the hash recorded when it was bound.
+    /// </summary>
+    public void Validate(CadDocument document)
+    {
+        ArgumentNullException.ThrowIfNull(document);
+        CadOperationsGraphValidator.Validate(Graph);
+        if (BuiltInputHash != InputHash || document.Procedural != null)
+            throw new InvalidDataException("OPERATIONS_SOURCE_STALE");
+        if (!CadCanonicalJson.IsHash(RuntimeFingerprint) || ArtifactManifest.ValueKind != JsonValueKind.Object
+            || Bindings is null || Bindings.Count < 1 || Bindings.Select(binding => binding.ObjectId).Distinct().Count() != Bindings.Count)
+            throw new InvalidDataException("OPERATIONS_SOURCE_INVALID");
+        foreach (var binding in Bindings)
+            if (document.Objects.SingleOrDefault(item => item.Id == binding.ObjectId)?.MeshData is not { } mesh || CadQuerySource.GeometryHash(mesh) != binding.MeshHash)
+                throw new InvalidDataException("OPERATIONS_CACHE_MISMATCH");
+    }
 }

@@ -11,7 +11,17 @@ public enum CadPartPurpose
 {
     Printed,
     Purchased,
-    Reference
+    Reference,
+    // Names part 016 uses: the body and structural members are printed, standard parts are bought,
+    // environment, auxiliary and inspection geometry only stands for context.
+    Body = Printed,
+    Product = Printed,
+    Ordinary = Printed,
+    Structural = Printed,
+    Standard = Purchased,
+    EnvironmentReference = Reference,
+    AuxiliaryGeometry = Reference,
+    InspectionExtension = Reference
 }
 
 public enum CadReferenceWorkspaceMode

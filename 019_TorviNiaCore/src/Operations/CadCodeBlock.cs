@@ -16,7 +16,7 @@ public abstract record CadCodeBlock
     /// <summary>
     /// Required, so deserialising a block without TemplateId fails.
     /// </summary>
-    public required string TemplateId { get; init; }
+    public required string? TemplateId { get; init; }
 }
 
 public sealed record CadCodeSetVariableBlock(string Name, CadNumberExpression Value) : CadCodeBlock;

@@ -299,7 +299,7 @@ public static class CadCodeblocksCompiler
     private static CadPrimitiveParameters? BindRadialAccuracy(CadOperation operation, CadTransform? transform, double? tolerance)
     {
         if (!tolerance.HasValue) return operation.PrimitiveParameters;
-        if (operation.Kind != CadOperationKind.Primitive || operation.ShapeKind != CadShapeKind.Cylinder || transform is null || !double.IsFinite(tolerance.Value) || tolerance <= 0)
+        if (operation.Kind != CadOperationKind.AddShape || operation.ShapeKind != CadShapeKind.Cylinder || transform is null || !double.IsFinite(tolerance.Value) || tolerance <= 0)
             throw new InvalidDataException("RADIAL_ACCURACY_BINDING_INVALID");
         // The larger of the X and Y sizes is treated as the cylinder diameter.
         var diameter = Math.Max(transform.Size.X, transform.Size.Y);

@@ -59,7 +59,7 @@ public sealed class CadCommandDraft
         // The source is normalized once through a native draft over the selection, so every later
         // preview starts from the same immutable snapshot.
         _source = new CadNativeDraft(source.WithSelection(_targets), CadNativeScope.Selection,
-            executeWorkplaneAdvanced: _geometry?.Advanced, executeGeometry: _geometry)
+            advancedExecutor: _geometry?.Advanced, geometryExecutors: _geometry)
             .GetSnapshot().Document;
         _preview = _source;
         // A document without a procedural program gets a fresh program id here, and every later
@@ -191,7 +191,7 @@ public sealed class CadCommandDraft
                 token.ThrowIfCancellationRequested();
                 // Explicit identity: retention is a deliberate escape from try-me-out.
                 document = CadProceduralPresentation.SetObject(
-                    document, target, persistent: false, retained: true);
+                    document, target, archived: true);
             }
             // An operation count of 1 stands for the single retention step however many targets it
             // covers.
@@ -209,7 +209,7 @@ public sealed class CadCommandDraft
         // geometry-changing kind is refused.
         if (Descriptor.Id != "EditObject" || operations.Count is < 1 or > 6 ||
             operations.Any(operation => operation.Kind is not (CadOperationKind.Move
-                or CadOperationKind.Rotate or CadOperationKind.Rename or CadOperationKind.SetColor
+                or CadOperationKind.Rotate or CadOperationKind.Rename or CadOperationKind.SetAppearance
                 or CadOperationKind.SetRole or CadOperationKind.SetTransform)))
             throw new InvalidDataException("CAD_COMMAND_INVALID_OBJECT_EDIT");
         // Ids field_0, field_1 and so on follow the list order. Single() throws unless exactly one
@@ -267,7 +267,7 @@ public sealed class CadCommandDraft
             var evaluated = await CadProceduralEvaluator.EvaluateAsync(
                 _source.Procedural!.BaseDocument, program, _source.Procedural,
                 boolean, profile,
-                geometryExecutors: _geometry?.Advanced,
+                advancedExecutor: _geometry?.Advanced,
                 cancellationToken: token).ConfigureAwait(false);
             // With no through node the whole evaluated document is baked; otherwise baking stops
             // at that node and the rest stays procedural.
@@ -420,8 +420,8 @@ public sealed class CadCommandDraft
         // New geometry belongs to its own staging lineage. It is never preselected or merged with
         // an unrelated current selection; the ordinary optional owner assignment may do so later.
         var frozen = new CadNativeDraft(fragment, CadNativeScope.Document,
-            executeWorkplaneAdvanced: _geometry?.Advanced,
-            executeGeometry: _geometry).GetSnapshot().Document;
+            advancedExecutor: _geometry?.Advanced,
+            geometryExecutors: _geometry).GetSnapshot().Document;
         var sourceItems = _source.Items;
         var newItems = new List<CadDesignItem>();
         Guid? targetItemId = null;
@@ -553,7 +553,7 @@ public sealed class CadCommandDraft
             CadOperationProfileExecutor? profile = executeProfile is null ? null :
                 (definition, name, role, transform) => executeProfile(definition, name, role, transform, token);
             var evaluated = await CadProceduralEvaluator.EvaluateAsync(
-                loadedWithGroups, program, _source.Procedural, boolean, profile, geometryExecutors: _geometry?.Advanced,
+                loadedWithGroups, program, _source.Procedural, boolean, profile, advancedExecutor: _geometry?.Advanced,
             cancellationToken: token).ConfigureAwait(false);
             token.ThrowIfCancellationRequested();
             // Select only the just-loaded objects.
@@ -611,12 +611,10 @@ public sealed class CadCommandDraft
             var draft = new CadNativeDraft(_source,
                 Descriptor.Id is "EditProgram" or "RetainInputs" or "ImportInputs"
                     ? CadNativeScope.Document
-                    : _targets.Length == 0 ? CadNativeScope.Creation : CadNativeScope.Selection,
-                workplane: _workplane,
-                executeGeometry: _geometry,
-                executeDerivedSurface: Descriptor.Kind is CadOperationKind.Offset
-                    or CadOperationKind.Shell,
-                maximumDecodedRequestBytes: LocalCommandMaximumRequestBytes);
+                    : _targets.Length == 0 ? CadNativeScope.Create : CadNativeScope.Selection,
+                initialWorkplane: _workplane,
+                geometryExecutors: _geometry,
+                maximumRequestBytes: LocalCommandMaximumRequestBytes);
             // Only input refusals become a failure receipt here; any other exception goes to the
             // outer catch.
             try { receipt = await execute(draft, active.Token).ConfigureAwait(false); }

@@ -2,9 +2,6 @@ using TorviNia.Core.Models;
 
 namespace TorviNia.Core.Operations;
 
-/// <summary>Estado de um rascunho observável de comando.</summary>
-public enum CadCommandDraftState { Draft, Ready, Running, Applied, Canceled, Failed }
-
 /// <summary>
 /// Snapshot imutável de uma prévia de comando.
 /// </summary>

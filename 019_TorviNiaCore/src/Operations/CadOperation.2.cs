@@ -56,7 +56,21 @@ public enum CadAdvancedGeometryKind
     Twist,
     Taper,
     Extrude,
-    AppearanceMesh
+    AppearanceMesh,
+    Bridge,
+    TaperedCapsule,
+    RoundedCube,
+    CappedCone,
+    Wedge,
+    PolygonPrism,
+    ExactFillet,
+    QuadSweep,
+    PathSweep,
+    MultiSectionLoft,
+    Mesh,
+    Polyline,
+    CatenaryLine,
+    ModelerCsg
 }
 
 public enum CadShellOpening
@@ -150,6 +164,7 @@ public enum CadNumericFunction
 /// </summary>
 public enum CadCommandDraftState
 {
+    InputRequired,
     Editing,
     Computing,
     Ready,
@@ -193,5 +208,17 @@ public enum CadOperationKind
     ApplyTransformDelta,
     SetTransforms,
     SetGroupBooleanEnabled,
-    DetachGroupInput
+    DetachGroupInput,
+    Boundary,
+    Move,
+    Rotate,
+    Offset,
+    Shell,
+    Fillet,
+    Chamfer,
+    CreateProcedural,
+    MergeObjects,
+    SetAdvancedParameters,
+    SetAdvancedFeatureParameters,
+    SetGeneratedPath
 }

@@ -52,7 +52,7 @@ public sealed record CadOperation
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public IReadOnlyList<CadTransform>? Transforms { get; init; }
 
-    public CadPrimitiveParameters? PrimitiveParameters { get; init; }
+    public CadPrimitiveParameters? PrimitiveParameters { get; set; }
 
     public CadPrimitiveParameterPatch? PrimitiveParameterPatch { get; init; }
 
@@ -85,24 +85,24 @@ public sealed record CadOperation
     /// <summary>
     /// Zero is both the default and the written value when the command carries no copy count.
     /// </summary>
-    public int Count { get; init; }
+    public int Count { get; set; }
 
-    public int CountY { get; init; }
+    public int CountY { get; set; }
 
-    public double Spacing { get; init; }
+    public double Spacing { get; set; }
 
-    public double SpacingY { get; init; }
+    public double SpacingY { get; set; }
 
-    public double AngleDegrees { get; init; }
+    public double AngleDegrees { get; set; }
 
     /// <summary>
     /// Defaults to the origin when the JSON carries no center.
     /// </summary>
-    public CadVector3 Center { get; init; } = CadVector3.Zero;
+    public CadVector3 Center { get; set; } = CadVector3.Zero;
 
     public CadProfileDefinition? Profile { get; init; }
 
-    public CadAdvancedGeometryDefinition? AdvancedGeometry { get; init; }
+    public CadAdvancedGeometryDefinition? AdvancedGeometry { get; set; }
 
     public CadVector3? WorkplaneOrigin { get; init; }
 

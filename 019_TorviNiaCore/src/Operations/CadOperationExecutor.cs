@@ -31,7 +31,7 @@ public sealed record CadNativeGeometryExecutors(
 /// <summary>
 /// Executes typed AI operations while preserving stable CAD object identity.
 /// </summary>
-public static class CadOperationExecutor
+public static partial class CadOperationExecutor
 {
     /// <summary>
     /// Rests a new part on the work plane rather than centring it on it: the local origin is lifted

@@ -115,5 +115,7 @@ public sealed record CadOperationFailure(string Code, string Detail)
 public sealed class CadOperationFailureException(CadOperationFailure failure, string message, Exception inner)
     : InvalidOperationException(message, inner)
 {
+    public CadOperationFailureException(CadOperationFailure failure) : this(failure, failure.Detail, null!) { }
+
     public CadOperationFailure Failure { get; } = failure;
 }

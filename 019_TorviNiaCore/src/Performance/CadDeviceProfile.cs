@@ -1,4 +1,4 @@
-namespace TorviNia.Core.Performance;
+namespace TorviNia.Core.Exporting;
 
 /// <summary>
 /// Describes the capabilities of the user's device.

@@ -270,9 +270,9 @@ public sealed class PrintCheckService
 
             // Lowering the position by the current bottom height puts the part's minimum Z at
             // exactly zero; a part floating at 12.5 moves down 12.5.
-            position.Z -= item.Transform.MinimumZ;
-            transform.Position = position;
-            copy.Transform = transform;
+            position = position with { Z = position.Z - item.Transform.MinimumZ };
+            transform = transform with { Position = position };
+            copy = copy with { Transform = transform };
 
             return copy;
         }).ToArray();

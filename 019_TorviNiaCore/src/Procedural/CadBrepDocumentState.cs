@@ -36,7 +36,7 @@ public sealed record CadBrepDocumentState(int Version, IReadOnlyList<CadBrepObje
             var obj = document.Objects.SingleOrDefault(x => x.Id == source.ObjectId);
             // A missing object gives a null ItemId, which never equals a non-empty ItemId, so it
             // is refused here as well.
-            if (obj?.ItemId != source.ItemId || obj.MeshData is null || obj.ShapeKind != CadShapeKind.Combined || obj.Role != CadObjectRole.Object || source.MeshHash != CadQuerySource.GeometryHash(obj.MeshData)) throw new InvalidDataException("BREP_PREVIEW_OR_OWNER_MISMATCH");
+            if (obj?.ItemId != source.ItemId || obj.MeshData is null || obj.ShapeKind != CadShapeKind.Combined || obj.Role != CadObjectRole.Solid || source.MeshHash != CadQuerySource.GeometryHash(obj.MeshData)) throw new InvalidDataException("BREP_PREVIEW_OR_OWNER_MISMATCH");
             if (source.Error is { } error && (string.IsNullOrWhiteSpace(error.Code) || error.Code.Length > 128 || error.Node?.Length > 64)) throw new InvalidDataException("BREP_BUILD_ERROR_INVALID");
             if (source.Error?.EdgeFailure is { } failure)
             {

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using TorviNia.Ai.Contracts;
+using TorviNia.AiServer.Contracts;
 
 namespace TorviNia.Core.Procedural;
 

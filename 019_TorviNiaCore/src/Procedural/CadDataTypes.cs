@@ -6,7 +6,7 @@ using System.Linq;
 using System.Numerics;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using TorviNia.Ai.Contracts;
+using TorviNia.AiServer.Contracts;
 
 namespace TorviNia.Core.Procedural;
 

@@ -3,7 +3,6 @@ using System.Text.Json.Serialization;
 using TorviNia.AiServer.Contracts;
 using TorviNia.Core.Editing;
 using TorviNia.Core.Models;
-using TorviNia.Core.NativeRuntime;
 using TorviNia.Core.Services;
 
 namespace TorviNia.Core.Procedural;

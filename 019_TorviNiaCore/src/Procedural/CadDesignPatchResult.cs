@@ -1,8 +1,6 @@
 using TorviNia.AiServer.Contracts;
 using TorviNia.Core.Models;
-using TorviNia.Core.Serialization;
 using System.Text.Json;
-using GenerationBase = TorviNia.Core.Models.ModelingScriptProposalGenerationBase;
 
 namespace TorviNia.Core.Procedural;
 

@@ -1,5 +1,4 @@
 using System.Text.Json;
-using TorviNia.Core.Cad.Kernels;
 
 namespace TorviNia.Core.Procedural;
 

@@ -81,7 +81,7 @@ internal sealed record CadLockedParameterImpact(
                     // the operation's targets stand in as its result.
                     var result = operation.ResultRef is { } resultRef && references.TryGetValue(resultRef, out Guid bound)
                         ? new[] { bound } : targets;
-                    if (operation.Kind is CadOperationKind.CreatePrimitive or CadOperationKind.ExtrudeProfile
+                    if (operation.Kind is CadOperationKind.AddShape or CadOperationKind.ExtrudeProfile
                         or CadOperationKind.DuplicateSelection)
                     {
                         // Creating, extruding and duplicating can yield objects with no reference,

@@ -8,7 +8,7 @@ using TorviNia.Core.Services;
 
 namespace TorviNia.Core.Procedural;
 
-public sealed class CadNativeDraft
+public sealed partial class CadNativeDraft
 {
     public const int DefaultMaximumRequestBytes = 1024 * 1024;
     private readonly object _sync = new();
@@ -773,7 +773,7 @@ public sealed class CadNativeDraft
             or CadOperationKind.ApplyTransformDelta or CadOperationKind.SetTransforms;
         // Group-control operations may also target hidden objects and objects granted
         // group-control rights.
-        var canControlGroup = operation.Kind is CadOperationKind.SetBooleanDisabled
+        var canControlGroup = operation.Kind is CadOperationKind.SetGroupBooleanEnabled
             or CadOperationKind.DetachGroupInput;
         foreach (var id in targets)
         {

@@ -1,4 +1,4 @@
-using TorviNia.Ai.Contracts;
+using TorviNia.AiServer.Contracts;
 using TorviNia.Core.Models;
 using System.Threading;
 using System.Threading.Tasks;
@@ -18,4 +18,5 @@ public enum CadProceduralInputKind
 {
     Section,
     Path,
+    DocumentObject,
 }

@@ -22,7 +22,7 @@ public static class CadProceduralCommandComposer
         var block = (CadCodeOperationBlock)command.Blocks.Single();
         var blocks = command.Blocks
             .Concat(operations.Skip(1).Select(operation => new CadCodeOperationBlock(
-                operation with { TargetRefs = [.. block.Template.TargetRefs] }, null)))
+                operation with { TargetRefs = [.. block.Template.TargetRefs] }, null) { TemplateId = null }))
             .ToArray();
         return program with { Nodes = [.. program.Nodes.Select(node => node.Id != nodeId
             ? node : node with { Name = "EditObject", Blocks = blocks })] };
@@ -160,7 +160,7 @@ public static class CadProceduralCommandComposer
             ? Array.Empty<string>()
             : [.. program.Nodes.Where(node => !dependedOn.Contains(node.Id)).Select(node => node.Id)];
         var node = new CadFeatureNode(nodeId, CadCommandRegistry.For(operation).Id, dependencies,
-            [new CadCodeOperationBlock(operation, numericBindings)]);
+            [new CadCodeOperationBlock(operation, numericBindings) { TemplateId = null }]);
         return program with
         {
             Nodes = [.. program.Nodes, node],
@@ -247,7 +247,7 @@ public static class CadProceduralCommandComposer
             if (definition.Kind == CadAdvancedGeometryKind.Sweep && definition.Path is { } path)
             {
                 set(CadAdvancedParameter.TwistDegrees, "twist", definition.TwistDegrees, CadParameterUnit.Angle, -3600, 3600);
-                if (path.Kind != CadPathKind.Segment) set(CadAdvancedParameter.PathRadius, "pathRadius", path.Radius, CadParameterUnit.Length, .001, 10000);
+                if (path.Kind != CadPathKind.Polyline) set(CadAdvancedParameter.PathRadius, "pathRadius", path.Radius, CadParameterUnit.Length, .001, 10000);
                 if (path.Kind == CadPathKind.Arc) set(CadAdvancedParameter.PathAngleDegrees, "pathAngle", path.AngleDegrees, CadParameterUnit.Angle, .001, 359.999);
                 if (path.Kind == CadPathKind.Helix)
                 {
@@ -263,10 +263,10 @@ public static class CadProceduralCommandComposer
                 // bounding box. A ring spanning X from -2 to 3 gives width 5. A section with no
                 // points makes Max throw.
                 var points = definition.Sections[index].Contours.SelectMany(ring => ring).ToArray();
-                set(index == 0 ? CadAdvancedParameter.SectionAWidth : CadAdvancedParameter.SectionBWidth,
+                set(index == 0 ? CadAdvancedParameter.FirstSectionWidth : CadAdvancedParameter.SecondSectionWidth,
                     "section" + (index + 1) + ".width",
                     points.Max(p => p.X) - points.Min(p => p.X), CadParameterUnit.Length, .001, 10000);
-                set(index == 0 ? CadAdvancedParameter.SectionAHeight : CadAdvancedParameter.SectionBHeight,
+                set(index == 0 ? CadAdvancedParameter.FirstSectionHeight : CadAdvancedParameter.SecondSectionHeight,
                     "section" + (index + 1) + ".height",
                     points.Max(p => p.Y) - points.Min(p => p.Y), CadParameterUnit.Length, .001, 10000);
             }

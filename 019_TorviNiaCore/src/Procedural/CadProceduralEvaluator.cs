@@ -628,7 +628,7 @@ public static class CadProceduralEvaluator
             var item = document.GetRequiredObject(id);
             // Hidden objects may still be deleted or merged. Any target that is locked, or that
             // sits in a locked group or a group with a locked member, rejects the operation.
-            if (item.IsLocked || (!item.IsVisible && operation.Kind is not (CadOperationKind.DeleteObjects or CadOperationKind.MergeObjects)) ||
+            if (item.IsLocked || (!item.IsVisible && operation.Kind is not (CadOperationKind.Delete or CadOperationKind.MergeObjects)) ||
                 document.Groups.Any(group => group.MemberObjectIds.Contains(id) &&
                     (group.IsLocked || group.MemberObjectIds.Any(member => document.GetRequiredObject(member).IsLocked))))
                 throw new InvalidDataException("生成程序不能修改锁定或隐藏对象。");

@@ -4,12 +4,9 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
 using System.Security.Cryptography;
-using TorviNia.Ai.Contracts;
-using TorviNia.Ai.Contracts.Evaluation;
-using TorviNia.Core.Modeling;
+using TorviNia.AiServer.Contracts;
 using TorviNia.Core.Models;
 using TorviNia.Core.Operations;
-using TorviNia.Core.Security;
 
 namespace TorviNia.Core.Procedural;
 

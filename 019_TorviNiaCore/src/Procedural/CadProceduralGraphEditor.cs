@@ -47,7 +47,7 @@ public static class CadProceduralGraphEditor
         // are pruned with the same set.
         var usedParameters = nodes.SelectMany(CadProceduralGraph.ReferencedParameters).ToHashSet(StringComparer.Ordinal);
         var result = program with { Nodes = nodes, Parameters = program.Parameters.Where(parameter => usedParameters.Contains(parameter.Id)).ToArray() };
-        result.Values = program.Values.Where(pair => usedParameters.Contains(pair.Key)).ToDictionary(pair => pair.Key, pair => pair.Value, StringComparer.Ordinal);
+        result = result with { Values = program.Values.Where(pair => usedParameters.Contains(pair.Key)).ToDictionary(pair => pair.Key, pair => pair.Value, StringComparer.Ordinal) };
         // Ordering the result validates the edited graph and throws if it is no longer a valid
         // ordering.
         CadProceduralGraph.Order(result);

@@ -1,17 +1,9 @@
 using System.Security.Cryptography;
 using System.Text.Json;
 using TorviNia.Core.Geometry;
-using TorviNia.Core.Json;
-using TorviNia.Core.Mesh;
 using TorviNia.Core.Operations;
-using TorviNia.Core.Persistence;
 
 namespace TorviNia.Core.Procedural;
-
-/// <summary>
-/// 描述过程化输入资产的种类：截面或路径。
-/// </summary>
-public enum CadProceduralInputKind { Section, Path }
 
 /// <summary>
 /// 描述过程化程序使用的输入资产（截面或路径）及其来源信息。

@@ -4,12 +4,9 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
 using System.Security.Cryptography;
-using TorviNia.Ai.Contracts;
-using TorviNia.Ai.Contracts.Evaluation;
-using TorviNia.Core.Modeling;
+using TorviNia.AiServer.Contracts;
 using TorviNia.Core.Models;
 using TorviNia.Core.Operations;
-using TorviNia.Core.Security;
 
 namespace TorviNia.Core.Procedural;
 
@@ -153,4 +150,53 @@ internal sealed class CadProceduralDocumentConverter : JsonConverter<CadDocument
             value.Assembly,
             value.DesignData), options);
     }
+}
+
+/// <summary>
+/// The procedural program of a document with the base document it runs on, the per-feature
+/// caches of the last evaluation and the output names bound to result objects.
+/// </summary>
+public sealed record CadProceduralState(
+    CadProceduralProgram Program,
+    CadDocument BaseDocument,
+    IReadOnlyList<CadFeatureCache> Caches,
+    IReadOnlyDictionary<string, Guid> OutputBindings,
+    string ResultFingerprint)
+{
+    public int CacheFingerprintVersion { get; set; }
+    public string EnvironmentFingerprint { get; init; } = "";
+    public CadProceduralPresentationState Presentation { get; init; } = new([], []);
+    public IReadOnlyList<CadDirectObjectEdit>? DirectEdits { get; set; }
+    /// <summary>Why the program cannot be edited or run here; null when it can.</summary>
+    public string? ReadOnlyReason { get; init; }
+    /// <summary>A local native result adopted into this program and not yet rebuilt.</summary>
+    public CadProceduralLocalAdoption? LocalAdoption { get; init; }
+    /// <summary>The adoption an earlier evaluation of the same program came from.</summary>
+    public CadProceduralLocalAdoption? LocalOrigin { get; set; }
+}
+
+/// <summary>
+/// Fingerprints of the program, geometry and ownership a local native result was adopted against.
+/// </summary>
+public sealed record CadProceduralLocalAdoption(
+    int Version,
+    string ProgramFingerprint,
+    string GeometryFingerprint,
+    string OwnershipFingerprint);
+
+/// <summary>
+/// What one feature node changed in the document when it last ran, with the output names and
+/// workplane it left behind.
+/// </summary>
+public sealed record CadFeatureCache(
+    string NodeId,
+    string InputFingerprint,
+    IReadOnlyList<CadObject> ChangedObjects,
+    IReadOnlyList<Guid> RemovedObjectIds,
+    IReadOnlyList<CadGroup> ChangedGroups,
+    IReadOnlyList<Guid> RemovedGroupIds,
+    IReadOnlyDictionary<string, Guid> References,
+    CadWorkplane Workplane)
+{
+    public IReadOnlyDictionary<Guid, IReadOnlyDictionary<string, string>>? SourceProperties { get; init; }
 }

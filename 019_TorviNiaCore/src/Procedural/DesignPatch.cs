@@ -79,6 +79,6 @@ public static class CadDesignPatchFactory
         var owner = new CadEditAuthorization("human", document.Objects.Select(x => x.Id).Except(locked).ToArray(), document.Procedural?.Program.Nodes.Select(x => x.Id).ToArray() ?? [], locked, [], CadAssistedOutputValidator.ParameterOperations.ToArray(), false);
         var affected = CadDesignPatchExecutor.AffectedScope(document, changes);
         return new("2.0", Guid.NewGuid().ToString("N"), CadDesignHashes.Snapshot(snapshot), CadCanonicalJson.Hash("goal-set", new CadGoalSet(1, [])),
-            CadDesignRecordService.AssumptionsHash(document), CadCapabilityNegotiation.Digest(capability), owner, [.. changes], affected.FeatureIds, affected.ObjectIds, reason);
+            CadDesignRecordService.AssumptionsHash(document), CadCapabilityNegotiation.Digest(capability), owner, [.. changes], affected.Features, affected.Objects, reason);
     }
 }

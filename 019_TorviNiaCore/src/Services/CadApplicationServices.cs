@@ -34,7 +34,7 @@ internal sealed class SelritiaxDesignAssetConverter(SelritiaxResourceContext con
     {
         writer.WriteStartObject();
         writer.WriteString("hash", value.Hash); writer.WriteString("mediaType", value.MediaType);
-        string path = value.MediaType == "application/vnd.brinelor.checkpoint+json" ? _context.Store(value.Content.Length, "checkpoint", "selritia-json-v6", stream => _context.WriteBytes(stream, value.Content)) : _context.Store(value.Content.Length, "image", "original", stream => _context.WriteBytes(stream, value.Content), describe: _context.DescribeImage(value.Content));
+        string path = value.MediaType == "application/vnd.brinelor.checkpoint+json" ? _context.Store(value.Content.Length, "checkpoint", "selritia-json-v6", stream => _context.WriteBytes(stream, value.Content)) : _context.Store(value.Content.Length, "image", "original", stream => _context.WriteBytes(stream, value.Content), image: _context.DescribeImage(value.Content));
         writer.WriteString("content", path); writer.WriteEndObject();
     }
 }

@@ -125,7 +125,7 @@ public static class CadDesignRecordValidator
                 {
                     // Token counts are limited to the int range even if the field is wider. The
                     // Estimated flag must agree with the Usage kind, in both directions.
-                    if (task.Usage.Length > 1 || task.Usage.Any(x => x is null || x.CallId is "" or null
+                    if (task.Usage.Length > 1 || task.Usage.Any(x => x is null || x.ModelCallId is "" or null
                             || x.InputTokens is < 0 or > int.MaxValue || x.OutputTokens is < 0 or > int.MaxValue
                             || x.DurationMs is < 0 or null || x.Usage is not ("exact" or "estimated" or "unavailable")
                             || x.Estimated != (x.Usage == "estimated")))

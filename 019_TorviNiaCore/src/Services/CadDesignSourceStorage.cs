@@ -19,7 +19,7 @@ public static class CadDesignSourceStorage
             // The limited stream caps growth while writing. The length check after the save still
             // rejects output that reaches the limit.
             using var limited = new CadProjectSerializer.ProjectSizeLimitedWriteStream(output, MaximumBytes(mobile));
-            CadProjectArchive.SaveResourceSourceAsync(snapshot, limited, CadProjectResourceBudget.Default with { MobileDesignAssets = mobile }).GetAwaiter().GetResult();
+            CadProjectArchive.SaveResourceSourceAsync(snapshot, limited, CadProjectResourceBudget.Default with { MobileDesignAssets = mobile }, CancellationToken.None).GetAwaiter().GetResult();
             return output.Length <= MaximumBytes(mobile) ? output.ToArray() : throw new InvalidDataException("RESOURCE_LIMIT");
         }
         // Chooses the envelope by priority: operations source first, then CadQuery, then the v6
@@ -44,8 +44,8 @@ public static class CadDesignSourceStorage
         // A missing "version" property throws.
         return document.RootElement.GetProperty("version").GetInt32() switch
         {
-            7 => CadQueryProjectContract.Read(bytes, budget),
-            8 => CadOperationsProjectContract.Read(bytes, budget),
+            7 => CadQueryProjectContract.Read(bytes, budget, CancellationToken.None),
+            8 => CadOperationsProjectContract.Read(bytes, budget, CancellationToken.None),
             _ => CadProjectV6Contract.Read(bytes, mobile)
         };
     }

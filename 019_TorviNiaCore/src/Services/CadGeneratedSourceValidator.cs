@@ -31,7 +31,7 @@ public static class CadGeneratedSourceValidator
         }
         // Any kind other than SystemText must be FreehandScribble with a scribble document. A
         // mismatched pairing throws.
-        if (source.Kind != CadGeneratedSourceKind.FreehandScribble || source.Scribble is null)
+        if (source.Kind != CadGeneratedSourceKind.Scribble || source.Scribble is null)
             throw new InvalidDataException("手绘生成源缺少手绘文档。");
         Validate(source.Scribble);
     }

@@ -189,7 +189,7 @@ public static class CadProjectArchive
         // A stream that keeps yielding bytes after the directory length has been read means the
         // entry does not match its directory record, so the read is rejected instead of truncated.
         if (input.ReadByte() != -1) throw new InvalidDataException("工程元数据实际长度与目录不符。");
-        CadProjectSerializer.ReserveLegacyJson(bytes, context.Allocations, token, strictKeys: false);
+        CadProjectSerializer.ReserveLegacyJson(bytes, context.Allocations, token);
         return bytes;
     }
 

@@ -71,7 +71,7 @@ internal sealed record CadProjectV1Object
     public string ColorHex { get; init; } = "#27C6D9";
     public CadMaterialData? MaterialData { get; init; }
     public string Text { get; init; } = "LEO";
-    public CadTextFontFamily TextFontFamily { get; init; } = CadTextFontFamily.Arial;
+    public CadTextFontFamily TextFontFamily { get; init; } = CadTextFontFamily.NotoSansMonoCjkScBold;
     public CadMeshData? MeshData { get; init; }
     public bool IsVisible { get; init; } = true;
     public bool IsLocked { get; init; }

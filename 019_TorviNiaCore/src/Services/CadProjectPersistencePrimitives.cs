@@ -86,7 +86,7 @@ public static class CadProjectPersistencePrimitives
             };
             document = document with
             {
-                Procedural = CadProceduralCacheInputs.ForRuntime(procedural, editPermitted: false)
+                Procedural = CadProceduralCacheInputs.ForRuntime(procedural)
             };
             // The rebuilt procedural state is checked again against the rebound document, because
             // the first validation only covered the original snapshot.

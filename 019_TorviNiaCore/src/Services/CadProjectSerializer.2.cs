@@ -260,7 +260,7 @@ public static class CadProjectSerializer
     {
         using var incrementalHash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
         using var hashStream = new CadHashWriteStream(incrementalHash);
-        var resourceHashContext = new CadDesignMeshHashContext(ownsResourceIdentity: true);
+        var resourceHashContext = new CadDesignMeshHashContext(summarizeBytes: true);
         var envelope = CadProjectV4Contract.FromDomain(snapshot);
         // Objects are sorted by id and reduced to id and item id, so neither their order nor their
         // other fields affect the digest.
@@ -391,7 +391,7 @@ public static class CadProjectSerializer
             return snapshot.Document.Procedural is null
                 ? CreateV4Envelope(snapshot)
                 : CadProjectV5Contract.FromDomain(snapshot);
-        return CadProjectV6Contract.FromDomain(snapshot, requestedSourceVersion: true);
+        return CadProjectV6Contract.FromDomain(snapshot);
     }
 
     /// <summary>

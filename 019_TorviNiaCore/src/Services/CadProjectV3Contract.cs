@@ -24,13 +24,13 @@ internal static class CadProjectV3Contract
                 };
                 // Only scribble sources are written; any other generated source kind is saved as
                 // null and does not survive a round trip.
-                item.GeneratedSource = domain.GeneratedSource?.Kind == CadGeneratedSourceKind.Scribble
+                item = item with { GeneratedSource = domain.GeneratedSource?.Kind == CadGeneratedSourceKind.Scribble
                     ? FromDomain(domain.GeneratedSource)
-                    : null;
-                item.BakedSource = domain.BakedSource;
-                item.PrimitiveParameters = domain.PrimitiveParameters is null
+                    : null };
+                item = item with { BakedSource = domain.BakedSource };
+                item = item with { PrimitiveParameters = domain.PrimitiveParameters is null
                     ? null
-                    : FromDomain(domain.PrimitiveParameters);
+                    : FromDomain(domain.PrimitiveParameters) };
                 return item;
             }).ToArray();
         return new CadProjectV3Envelope(
@@ -88,8 +88,8 @@ internal static class CadProjectV3Contract
             new CadProjectV2Document
             {
                 Objects = envelope.Document.Objects.Select(static item =>
-                    item.Data is { } data && data.ShapeKind > (int)CadShapeKind.Star
-                        ? data with { ShapeKind = (int)CadShapeKind.Star }
+                    item.Data is { } data && data.ShapeKind > (int)CadShapeKind.StarPrism
+                        ? data with { ShapeKind = (int)CadShapeKind.StarPrism }
                         : item.Data!).ToArray(),
                 SelectedObjectIds = envelope.Document.SelectedObjectIds,
                 Groups = envelope.Document.Groups

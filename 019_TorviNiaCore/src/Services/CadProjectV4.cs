@@ -81,7 +81,7 @@ internal static class CadProjectV4Contract
             ValidateDimension(ws.Depth, "深度");
             ValidateDimension(ws.Height, "高度");
             // Brinelor and third-party profile workspaces also need a non-blank source id.
-            if (ws.Mode is CadReferenceWorkspaceMode.BrinelorV1 or CadReferenceWorkspaceMode.ThirdPartyProfile
+            if (ws.Mode is CadReferenceWorkspaceMode.PrinterProfile
                 && string.IsNullOrWhiteSpace(ws.SourceId))
                 throw new InvalidDataException("打印机参考工作区缺少稳定来源 ID。");
         }

@@ -37,7 +37,7 @@ internal static class CadQueryProjectContract
             source.IsNative
                 ? "cadquery_python_v1"
                 : "cadquery",
-            source, source.InputHash, snapshot.Document.Revision, CadProjectV6Contract.FromDomain(core, temporaryMesh: true));
+            source, source.InputHash, snapshot.Document.Revision, CadProjectV6Contract.FromDomain(core));
     }
 
     internal static CadProjectSnapshot Read(byte[] bytes, CadProjectResourceBudget budget, CancellationToken token,

@@ -195,7 +195,7 @@ public sealed class CustomShapeStore
             var hydrated = group with { Id = groupIds[group.Id], ParentGroupId = group.ParentGroupId is { } id ? groupIds[id] : null };
             // MemberObjectIds is assigned after the with-expression. A with copy would otherwise
             // keep referring to the original member ids.
-            hydrated.MemberObjectIds = group.MemberObjectIds.Select(id => objectIds[id]).ToArray();
+            hydrated = hydrated with { MemberObjectIds = group.MemberObjectIds.Select(id => objectIds[id]).ToArray() };
             return hydrated;
         }).ToArray();
         var hydratedDocument = new CadDocument(
@@ -204,7 +204,7 @@ public sealed class CustomShapeStore
             groups);
         // A fresh AI context keeps only KnownLimitations from the source. Other fields are reset
         // to empty or initial values.
-        hydratedDocument.DesignData = snapshot.DesignData is null ? null : new CadDesignArchiveData
+        hydratedDocument = hydratedDocument with { DesignData = snapshot.DesignData is null ? null : new CadDesignArchiveData
         {
             SchemaVersion = 2,
             AiContext = snapshot.DesignData.AiContext is { } aiContext
@@ -244,7 +244,7 @@ public sealed class CustomShapeStore
                     })
                     .ToArray()
             }
-        };
+        } };
         return hydratedDocument;
     }
 

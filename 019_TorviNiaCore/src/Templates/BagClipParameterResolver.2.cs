@@ -2,7 +2,7 @@ namespace TorviNia.Core.Templates;
 
 using System.Globalization;
 using System.Security.Cryptography;
-using TorviNia.Ai.Contracts;
+using TorviNia.AiServer.Contracts;
 using TorviNia.Core.Models;
 
 public static partial class BagClipParameterResolver

@@ -79,7 +79,7 @@ public static partial class BagClipParameterResolver
                 if (hw >= 4 && m.Style == "S03") Add("Fix.C-BGC-HFREE-SHORT", [R(hw, 2)], ("e.W", hw));
                 // Also clamps l.ry so the lever still fits within the new width minus half l.rw
                 // and a 1 margin. It never raises l.ry.
-                if (hw >= 4 && m.Style == "S02") Add("Fix.C-BGC-HFREE-SHORT.2", [R(hw, 2)], ("b.bw", hw), ("l.ry", Math.Min(Val(values, "l.ry"), Down(hw - Val(values, "l.rw") / 2 - 1))));
+                if (hw >= 4 && m.Style == "S02") Add("Fix.C-BGC-HFREE-SHORT.2", [R(hw, 2)], ("b.bw", hw), ("l.ry", Math.Min(N(values, "l.ry"), Down(hw - N(values, "l.rw") / 2 - 1))));
                 break;
             case "wrapBlock":
             case "rodBig":
@@ -98,11 +98,11 @@ public static partial class BagClipParameterResolver
                 Add("Fix.C-BGC-SLIT-TIGHT", [R(slTight, 1)], ("s.ws", slTight));
                 break;
             case "slitWide":
-                var slWd = Down(Val(values, "r.d") - 1 - 0.2);
+                var slWd = Down(N(values, "r.d") - 1 - 0.2);
                 Add("Fix.C-BGC-SET", [Label("s.ws"), R(slWd, 1)], ("s.ws", slWd));
                 break;
             case "shoulderSmall":
-                var rdw = Up(Val(values, "r.d") + Val(values, "s.k") + 1.6 + 0.4, 1);
+                var rdw = Up(N(values, "r.d") + N(values, "s.k") + 1.6 + 0.4, 1);
                 Add("Fix.C-BGC-SET", [Label("r.ds"), R(rdw, 2)], ("r.ds", rdw));
                 break;
             case "sleeveThin":
@@ -112,16 +112,16 @@ public static partial class BagClipParameterResolver
                 Add("Fix.C-BGC-SET", [Label(field), R(1.2, 2)], (field, 1.2));
                 break;
             case "flangeSmall":
-                var fwd = Up(Val(values, "r.d") + Val(values, "s.k") + 2 * Val(values, "s.t") + 2, 1);
+                var fwd = Up(N(values, "r.d") + N(values, "s.k") + 2 * N(values, "s.t") + 2, 1);
                 Add("Fix.C-BGC-SET", [Label("s.fw"), R(fwd, 2)], ("s.fw", fwd));
                 break;
             case "edgeR":
                 var ra = field switch
                 {
-                    "s.r" => Val(values, "s.t") / 2,
-                    "r.hr" => Math.Min(Val(values, "r.hw"), Val(values, "r.hh")) / 2,
-                    "l.r" => Val(values, "l.ta") / 2,
-                    "b.rb" => Val(values, "b.tb") / 2,
+                    "s.r" => N(values, "s.t") / 2,
+                    "r.hr" => Math.Min(N(values, "r.hw"), N(values, "r.hh")) / 2,
+                    "l.r" => N(values, "l.ta") / 2,
+                    "b.rb" => N(values, "b.tb") / 2,
                     _ => (double?)null
                 };
                 if (ra is not { } rv) break;
@@ -138,7 +138,7 @@ public static partial class BagClipParameterResolver
                 break;
             case "detent":
                 Add("Fix.C-BGC-DETENT.2", [], ("l.hb", 0));
-                Add("Fix.C-BGC-DETENT", [R(Down(Val(values, "l.cg") / 2, 100), 2)], ("l.hb", Down(Val(values, "l.cg") / 2, 100)));
+                Add("Fix.C-BGC-DETENT", [R(Down(N(values, "l.cg") / 2, 100), 2)], ("l.hb", Down(N(values, "l.cg") / 2, 100)));
                 break;
             case "openShort":
                 var open = m.Open;
@@ -147,8 +147,8 @@ public static partial class BagClipParameterResolver
                 Add("Fix.C-BGC-OPEN-SHORT.2", [R(oGo, 1)], ("e.go", oGo));
                 // Extra gap is scaled by where the opening sits between the loop centre and the
                 // jaw end, so a point halfway along needs half the shortfall in e.go.
-                var wdx = Math.Max(0, open.Need - Val(values, "e.go")) * (oat.X - m.LoopCenter) / (m.JawEnd - m.LoopCenter);
-                var g0x = Up(Val(values, "e.g0") + wdx + 0.01, 100);
+                var wdx = Math.Max(0, open.Need - N(values, "e.go")) * (oat.X - m.LoopCenter) / (m.JawEnd - m.LoopCenter);
+                var g0x = Up(N(values, "e.g0") + wdx + 0.01, 100);
                 Add("Fix.C-BGC-OPEN-SHORT", [R(g0x, 2), EndName(oat.End), R(wdx, 3)], ("e.g0", g0x));
                 var g0f = Up(bag.T - 0.05, 100);
                 Add("Fix.C-BGC-OPEN-SHORT.3", [R(g0f, 2)], ("e.g0", g0f));
@@ -156,7 +156,7 @@ public static partial class BagClipParameterResolver
             case "loopSmall":
                 // Loop diameter: twice the summed half-gap, half-toe, and thicknesses, plus 4,
                 // rounded up to a whole number.
-                var lp = Up(2 * (Val(values, "e.g0") / 2 + Val(values, "e.toe") / 2 + Val(values, "e.ta") + Val(values, "e.rr") + Val(values, "e.tl")) + 4, 1);
+                var lp = Up(2 * (N(values, "e.g0") / 2 + N(values, "e.toe") / 2 + N(values, "e.ta") + N(values, "e.rr") + N(values, "e.tl")) + 4, 1);
                 Add("Fix.C-BGC-SET", [Label("e.Dl"), R(lp, 2)], ("e.Dl", lp));
                 break;
         }

@@ -306,20 +306,20 @@ public static class BagClipTemplateDefinition
     /// LayoutPolicyVersion or GeometryVersion, so raising one does not raise the other.
     /// </summary>
     public static ParametricTemplateDefinition Definition { get; } = new(
-        primaryCategory: "builtin",
-        templateId: TemplateId,
-        templateVersion: 1,
-        generatorId: GeneratorId,
-        generatorVersion: 1,
-        layoutPolicyVersion: 1,
-        name: "袋口夹",
-        summary: "插杆式、滑动夹与弹性夹设计候选三款同一参数体系；按袋口平放宽、折法与叠层核对覆盖、配合与完整开合路径，弹性夹体材料与开合未验证",
-        kind: TemplateResultKind.Structural,
-        state: TemplateLifecycleState.Active,
-        source: TemplateSourceKind.Builtin,
-        usageCategories: new[] { "kitchen-bath", "lifestyle" },
-        searchAliases: new[] { "bag-clip", "chip-clip" },
-        parameters: Parameters().ToList(),
+        "builtin",
+        TemplateId,
+        1,
+        GeneratorId,
+        1,
+        1,
+        "袋口夹",
+        "插杆式、滑动夹与弹性夹设计候选三款同一参数体系；按袋口平放宽、折法与叠层核对覆盖、配合与完整开合路径，弹性夹体材料与开合未验证",
+        new[] { "kitchen-bath", "lifestyle" },
+        new[] { "bag-clip", "chip-clip" },
+        TemplateResultKind.GeneratedMesh,
+        TemplateLifecycleState.Stable,
+        TemplateSourceKind.BuiltIn,
+        Parameters().ToList(),
         "Pp.Brush.Brand.Surface",
         "template.bag-clip",
         "Proprietary",
@@ -472,7 +472,7 @@ public static class BagClipTemplateDefinition
     }
 
     static TemplateParameterDescriptor Choice(string id, string label, string value, string[] choices) =>
-        new(id, TemplateParameterKind.Choice, label, label, new TemplateEnumValue(value), null, default, default, default, 1, choices);
+        new(id, TemplateParameterKind.Enum, label, label, new TemplateEnumValue(value), null, default, default, default, 1, choices);
 
     static TemplateParameterDescriptor Flag(string id, string label, bool value) =>
         new(id, TemplateParameterKind.Boolean, label, label, new TemplateBooleanValue(value), null, default, default, default, 1);

@@ -1,4 +1,3 @@
-using TorviNia.Core.Interface;
 
 namespace TorviNia.Core.Templates;
 

@@ -10,7 +10,7 @@ namespace TorviNia.Core.Templates;
 /// <param name="CheckRule">The rule revision that decided `built` — null for any other kind.</param>
 public sealed record BearingHousingEvidence(string Kind, string State,
     IReadOnlyList<BearingHousingEvidenceChange> Changes,
-    IReadOnlyList<(string Kind, string Identifier, string Why)> Missing,
+    IReadOnlyList<(string Key, string Name, string Group)> Missing,
     string? Broken, int Version, int? CheckRule);
 
 /// <summary>One version of one record: found whole, by the record's own kind.</summary>

@@ -1,7 +1,7 @@
 using System.Globalization;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using TorviNia.Ai.Contracts.Geometry;
+using TorviNia.AiServer.Contracts;
 
 namespace TorviNia.Core.Templates;
 
@@ -157,7 +157,7 @@ public static partial class BearingHousingParameterResolver {
     if (evidence.Changes.Count > 0) {
       var groups = string.Join("；", evidence.Changes.GroupBy(c => c.Group).Select(g =>
           Phrase("ev.group", g.Key,
-              string.Join("、", g.Select(c => c.Name + (c.SubDiff is null ? "" : "的 " + c.SubDiff))))));
+              string.Join("、", g.Select(c => c.Name + (c.Detail is null ? "" : "的 " + c.Detail))))));
       // When there are changes, the broken text is left out of the explanation and only the
       // missing names are appended.
       return Phrase("ev.changes", groups) + (evidence.Missing.Count > 0

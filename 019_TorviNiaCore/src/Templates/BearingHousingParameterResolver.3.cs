@@ -130,8 +130,8 @@ public static partial class BearingHousingParameterResolver
         put("form", split ? "split" : "cyl");
         put("L", JsNumber(c.L));
         put("sh", new List<object?> { JsNumber(c.ShoulderR), JsNumber(c.ShoulderChamfer), JsNumber(c.ShoulderT) });
-        put("cr", Side(bg.Rear));
-        put("cf", Side(bg.Front));
+        put("cr", FaceRow(bg.Rear, bg));
+        put("cf", FaceRow(bg.Front, bg));
         put("mode", spec.FitMode);
         var procArr = new List<object?> { mat, dev, JsNumber(lh) };
         put("proc", procArr);
@@ -171,32 +171,32 @@ public static partial class BearingHousingParameterResolver
         var v = BearingHousingFitCondition.Parse(json);
         if (v is null) return Phrase("fit.none");
         if (key == "sh" && v is List<object?> sh && sh.Count >= 3)
-            return Phrase("fit.sh", R(2 * N(sh[0]), 3), T(sh[1]), T(sh[2]));
+            return Phrase("fit.sh", R(2 * AsNumber(sh[0]), 3), DisplayText(sh[1]), DisplayText(sh[2]));
         if (key is "cr" or "cf" && v is List<object?> side && side.Count >= 4)
-            return Phrase("fit.face", T(side[0]), T(side[1]), T(side[2]),
-                          Phrase(T(side[3]) == "forbid" ? "fit.forbid" : "fit.unk"));
+            return Phrase("fit.face", DisplayText(side[0]), DisplayText(side[1]), DisplayText(side[2]),
+                          Phrase(DisplayText(side[3]) == "forbid" ? "fit.forbid" : "fit.unk"));
         if (key == "entry" && v is List<object?> en && en.Count >= 3)
-            return Phrase("fit.entry", T(en[0]), T(en[1]))
+            return Phrase("fit.entry", DisplayText(en[0]), DisplayText(en[1]))
                  + (en[2] is List<object?> lip
                         ? Phrase("fit.lip", BearingHousingFitCondition.Write(lip))
                         : Phrase("fit.noLip"));
         if (key == "front" && v is List<object?> fr && fr.Count >= 1)
         {
-            var kind = T(fr[0]);
+            var kind = DisplayText(fr[0]);
             if (kind == "none") return Phrase("fit.front.none");
             if (kind == "ret" && fr.Count >= 5)
-                return Phrase("fit.front.ret", R(2 * N(fr[1]), 3), T(fr[2]), T(fr[3]), T(fr[4]));
+                return Phrase("fit.front.ret", R(2 * AsNumber(fr[1]), 3), DisplayText(fr[2]), DisplayText(fr[3]), DisplayText(fr[4]));
             // Any front kind other than "none" or "ret" that has at least five slots is shown as a
             // split half.
             if (fr.Count >= 5)
-                return Phrase("fit.front.half", R(2 * N(fr[1]), 3), T(fr[2]), T(fr[3]), T(fr[4]));
+                return Phrase("fit.front.half", R(2 * AsNumber(fr[1]), 3), DisplayText(fr[2]), DisplayText(fr[3]), DisplayText(fr[4]));
         }
         if (key == "proc" && v is List<object?> pr)
-            return string.Join(" / ", pr.Select(T));
-        if (key == "dir") return BearingHousingTemplateDefinition.DirectionName(T(v));
-        if (key == "mode") return T(v) is "clear" or "zero" or "press"
-            ? BearingHousingTemplateDefinition.FitModeName(T(v)) : T(v);
-        return T(v);
+            return string.Join(" / ", pr.Select(DisplayText));
+        if (key == "dir") return BearingHousingTemplateDefinition.DirectionName(DisplayText(v));
+        if (key == "mode") return DisplayText(v) is "clear" or "zero" or "press"
+            ? BearingHousingTemplateDefinition.FitModeName(DisplayText(v)) : DisplayText(v);
+        return DisplayText(v);
     }
 
     /// <summary>
@@ -239,6 +239,11 @@ public static partial class BearingHousingParameterResolver
         // before the profile is looked at.
         var reff = (reference ?? "").Trim();
         var svc = !service.Connected;
+        BearingHousingJ03Result sim(BearingHousingJ03State state, string why, BearingHousingFitCondition? current,
+            IReadOnlyList<string>? diffs, IReadOnlyList<string>? processDiffs, IReadOnlyList<string>? missing,
+            IReadOnlyList<string>? unchecked0, IReadOnlyList<string>? checkedKeys, bool formatUnknown, bool deviceUnknown) =>
+            new(state, reff, profile!, current!, diffs ?? [], processDiffs ?? [], missing ?? [], unchecked0 ?? [],
+                checkedKeys ?? [], formatUnknown, deviceUnknown, svc, service.Why, why);
         if (reff.Length == 0)
             return sim(BearingHousingJ03State.None, Phrase("j03.why.none"), null, null, null, null, null, null, false, false);
         // With no profile, the state depends on whether the service could read. A readable service
@@ -269,7 +274,7 @@ public static partial class BearingHousingParameterResolver
         // are never compared. Only keys present on both sides go into checkd.
         var missing = written.Where(k => !stored.Has(k)).ToList().Select(BearingHousingFitCondition.KeyName).ToList();
         var checkd = written.Where(stored.Has).ToList();
-        var fixable = checkd.Select(BearingHousingFitCondition.FixableKey).ToList();
+        var fixable = checkd.Select(BearingHousingFitCondition.KeyName).ToList();
         var geometry = new List<string>();
         var process2 = new List<string>();
         var unchecked1 = new List<string>();
@@ -284,10 +289,10 @@ public static partial class BearingHousingParameterResolver
                 var a0 = BearingHousingFitCondition.ParseArray(stored[k]) ?? System.Array.Empty<object?>();
                 var b0 = BearingHousingFitCondition.ParseArray(cond[k]) ?? System.Array.Empty<object?>();
                 var diffs = new List<string>();
-                if (Slot(a0, 0) != Slot(b0, 0)) diffs.Add(Phrase("j03.procMat", Numeric(a0, 0), Numeric(b0, 0)));
-                if (Slot(a0, 2) != Slot(b0, 2)) diffs.Add(Phrase("j03.procLh", Numeric(a0, 2), Numeric(b0, 2)));
+                if (JsonAt(a0, 0) != JsonAt(b0, 0)) diffs.Add(Phrase("j03.procMat", TextAt(a0, 0), TextAt(b0, 0)));
+                if (JsonAt(a0, 2) != JsonAt(b0, 2)) diffs.Add(Phrase("j03.procLh", TextAt(a0, 2), TextAt(b0, 2)));
                 if (diffs.Count > 0) process2.Add(Phrase("j03.procDiff", string.Join("、", diffs)));
-                unchecked1.Add(Phrase("j03.devUnchecked", Numeric(a0, 1), process!.DeviceWhy));
+                unchecked1.Add(Phrase("j03.devUnchecked", TextAt(a0, 1), process!.DeviceWhy));
                 continue;
             }
             // Rows are compared as serialized text, so two values count as equal only when their

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using TorviNia.Ai.Contracts;
+using TorviNia.AiServer.Contracts;
 using TorviNia.Core.Models;
 using TorviNia.Core.Templates.Engineering;
 
@@ -126,7 +126,7 @@ public static partial class BearingHousingParameterResolver
             "id.why.unknownRule" => Phrase("id.why.unknownRule", BearingHousingTemplateDefinition.GeometryRuleName(state.Rule)),
             "id.why.sig.invalid" => Phrase("id.why.sig.invalid", who, (saved ?? "").Length <= 24 ? saved ?? "" : saved![..24]),
             "id.why.sig.missing" or "id.why.sig.null" or "id.why.sig.empty" => Phrase(state.Reason, who),
-            "id.why.mismatch" => Phrase("id.why.mismatch", who, SignatureExcerpt(role is null ? null : state.Saved.GetValueOrDefault(role)), SignatureExcerpt(role is null ? null : state.Rebuilt?.GetValueOrDefault(role))),
+            "id.why.mismatch" => Phrase("id.why.mismatch", who, ShortId(role is null ? null : state.Saved.GetValueOrDefault(role)), ShortId(role is null ? null : state.Rebuilt?.GetValueOrDefault(role))),
             "id.why.pending" => Phrase("id.why.pending", GeometryRuleChange(state.Rule, BearingHousingGeometryRules.Current)),
             _ => Phrase(state.Reason),
         };
@@ -141,7 +141,7 @@ public static partial class BearingHousingParameterResolver
         ArgumentNullException.ThrowIfNull(values);
         BearingHousingFaceData Face(string side)
         {
-            var st = T(values, "brg." + side + ".src"); return new(st.Length == 0 ? "unrec" : st, Value(values, "brg." + side + ".ri", raw), Value(values, "brg." + side + ".ro", raw), T(values, "brg." + side + ".out") == "forbid" ? BearingHousingOutsideBand.Forbidden : BearingHousingOutsideBand.Exclusive);
+            var st = T(values, "brg." + side + ".src"); return new(st.Length == 0 ? "unrec" : st, Value(values, "brg." + side + ".ri", raw), Value(values, "brg." + side + ".ro", raw), T(values, "brg." + side + ".out") == "forbid" ? BearingHousingOutsideBand.Forbid : BearingHousingOutsideBand.Unknown);
         }
         double? Err(string key) => Known(values, key, raw) ? Value(values, key, raw) : (double?)null;
         if (SpecMode(values))
@@ -184,12 +184,12 @@ public static partial class BearingHousingParameterResolver
             ToolKnown = T(values, "hw.tool") != "unk",
             FitDeltaD = V("fit.dD"), SeatL = V("seat.L"), SeatWall = V("seat.w"), SeatChamferA = V("seat.cA"), SeatChamferR = V("seat.cR"),
             LipH = V("seat.lip.h"), LipL = V("seat.lip.L"),
-            ShoulderT = V("sh.t"), ShoulderOpening = V(StepKeys.O), ShoulderChamfer = V("sh.ch"),
-            FrontShoulderT = V("fs.t"), FrontShoulderOpening = V(StepKeys.F), FrontShoulderChamfer = V("fs.ch"),
+            ShoulderT = V("sh.t"), ShoulderOpening = V("sh.dO"), ShoulderChamfer = V("sh.ch"),
+            FrontShoulderT = V("fs.t"), FrontShoulderOpening = V("fs.dO"), FrontShoulderChamfer = V("fs.ch"),
             RetT = V("ret.t"), RetOpening = V("ret.dO"), RetChamfer = V("ret.ch"), RetGFace = V("ret.gF"), RetNose = V("ret.pN"), RetNoseD = V("ret.dN"),
             RetX = V("ret.x"), RetEarR = V("ret.r"), RetHoleD = V("ret.hd"), RetScrewL = V("ret.L"), RetPocket = V("ret.pk"), RetPocketClear = V("ret.pc"),
             BaseHc = V("base.Hc"), BaseW = V("base.W"), BaseD = V("base.D"), BaseT = V("base.T"), BaseYc = V("base.yc"), BaseWeb = V("base.web"), BaseRootFillet = V("base.rf"),
-            MountPx = V(CookieCutterTemplateDefinition.Mt), MountPy = V("mnt.py"), FlangeW = V("fl.W"), FlangeH = V("fl.H"), FlangeT = V("fl.t"), FlangeRc = V("fl.rc"), FlangePx = V("fl.px"), FlangePz = V("fl.pz"),
+            MountPx = V("mnt.px"), MountPy = V("mnt.py"), FlangeW = V("fl.W"), FlangeH = V("fl.H"), FlangeT = V("fl.t"), FlangeRc = V("fl.rc"), FlangePx = V("fl.px"), FlangePz = V("fl.pz"),
             MountHoleD = V("mnt.hd"), MountCbD = V("mnt.cb"), MountCbH = V("mnt.ch"), MountScrewL = V("m.L"),
             SplitGap = V("sp.g"), SplitEarH = V("sp.h"), SplitXo = V("sp.xo"), SplitXh = V("sp.xh"), SplitHoleD = V("sp.hd"), SplitScrewL = V("sp.L"),
         };

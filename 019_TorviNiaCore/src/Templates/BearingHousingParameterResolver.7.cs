@@ -17,7 +17,7 @@ public static partial class BearingHousingParameterResolver
         => BearingHousingFitCondition.R9(v);
     private static object? FaceRow(BearingHousingFaceData f, BearingHousingBearing bearing)
         => bearing.Unresolved ? null
-        : new List<object?> { f.Source, RoundedNumber(f.Ri), RoundedNumber(f.Ro), (f.Outside == BearingHousingBearingOutside.Forbidden ? "forbid" : "unk") };
+        : new List<object?> { f.Source, RoundedNumber(f.Ri), RoundedNumber(f.Ro), (f.Outside == BearingHousingOutsideBand.Forbid ? "forbid" : "unk") };
     private static void AddRow(string key, object? value, List<KeyValuePair<string, string>> rows)
         => rows.Add(new(key, BearingHousingFitCondition.Write(value)));
     internal static string DisplayText(object? x)

@@ -466,7 +466,7 @@ public static partial class BearingHousingParameterResolver
     }
 
     /// <summary>当前工作态下 <paramref name="kind"/> 的全部记录条件（键, 证据串）。</summary>
-    public static IReadOnlyList<(string, string)> RecordCurrent(
+    public static IReadOnlyList<(string Key, string Digest)> RecordCurrent(
         IReadOnlyDictionary<string, TemplateParameterValue> values,
         BearingHousingRecordFacts facts,
         string kind,
@@ -495,7 +495,7 @@ public static partial class BearingHousingParameterResolver
     }
 
     /// <summary>记录快照 — 读 <c>kind.cond</c>；格式不符回 null。</summary>
-    public static IReadOnlyList<(string, string)>? RecordSnapshot(IReadOnlyDictionary<string, TemplateParameterValue> values, string kind)
+    public static IReadOnlyList<(string Key, string Digest)>? RecordSnapshot(IReadOnlyDictionary<string, TemplateParameterValue> values, string kind)
     {
         ArgumentNullException.ThrowIfNull(values);
         return ParseCond(T(values, kind + ".cond"));

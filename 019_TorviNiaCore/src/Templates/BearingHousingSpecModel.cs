@@ -18,7 +18,7 @@ public sealed record BearingHousingPose(string Id, string Name, IReadOnlyList<do
 /// In() matches kind case-sensitively, so "CK" or any unknown kind returns false.
 /// </summary>
 public sealed record BearingHousingRecordCondition(
-    string Key, string Name, string Group, bool Ck, bool Pr, bool As, bool Us, string AppliesWhen)
+    string Key, string Name, string Group, bool Ck, bool Pr, bool As, bool Us, string AppliesWhen = "")
 {
     /// Whether this record is expected in the named native check list: ck | pr | as | us.
     public bool In(string kind) => kind switch
@@ -34,7 +34,7 @@ public sealed record BearingHousingRecordCondition(
 public sealed record BearingHousingIssueSpec(
     string Code, string NativeCode, string Tag, string Level,
     IReadOnlyList<string> Levels, IReadOnlyList<string> Layers, IReadOnlyList<string> Checks,
-    string Tab, string Group, IReadOnlyList<string> ObservedLocations, bool Triggered)
+    string Tab, string Group, IReadOnlyList<string>? ObservedLocations = null, bool Triggered = true)
 {
     /// <summary>
     /// Level is compared exactly, so "Error" sets neither IsError nor IsCheckResult.

@@ -68,6 +68,6 @@ public sealed record BearingHousingSpecSnapshot(
             return new BearingHousingSpecFace(double.NaN, double.NaN, BearingHousingOutsideBand.Unknown);
         return new BearingHousingSpecFace(
             Num(e, "ri"), Num(e, "ro"),
-            Str(e, "out") == "forbid" ? BearingHousingOutsideBand.Forbidden : BearingHousingOutsideBand.Permitted);
+            Str(e, "out") == "forbid" ? BearingHousingOutsideBand.Forbid : BearingHousingOutsideBand.Unknown);
     }
 }

@@ -512,8 +512,8 @@ public static class BearingHousingTemplateDefinition
         + "与装入／紧固路径，成品、每个打印件与输出姿态执行 E/J 产品 100 mm 硬上限；"
         + "轴承、螺钉、螺母是另备件，不输出。全部尺寸是本模板候选与 DEMO 虚拟数据，压装、转动、"
         + "保持、承载、寿命与紧固未经实物验证",
-        CategoryIds, new[] { "bearing-housing" }, TemplateResultKind.PrintableOrAssemblyPart,
-        TemplateLifecycleState.Active, TemplateSourceKind.Builtin, Parameters().ToArray(),
+        CategoryIds, new[] { "bearing-housing" }, TemplateResultKind.GeneratedMesh,
+        TemplateLifecycleState.Stable, TemplateSourceKind.BuiltIn, Parameters().ToArray(),
         "Pp.Brush.Brand.Surface", "template.bearing-housing", "Proprietary"));
 
     public static ParametricTemplateDefinition Definition => LazyDefinition.Value;
@@ -527,7 +527,7 @@ public static class BearingHousingTemplateDefinition
             // marked optional, and CreateBase keeps them out of new value sets.
             yield return new(field.Key, TemplateParameterKind.Number, field.Label, field.Label,
                 new TemplateNumberValue(field.Default.GetValueOrDefault()), field.Unit, field.Min, field.Max,
-                field.Step, 4, Required: !field.Optional);
+                field.Step, 4, IsRequired: !field.Optional);
         }
         foreach (var parameter in SnapshotDescriptors()) yield return parameter;
         foreach (var parameter in RecordDescriptors()) yield return parameter;
@@ -542,7 +542,7 @@ public static class BearingHousingTemplateDefinition
 
     private static TemplateParameterDescriptor Text(string id, string label, int? max, string value = "")
         => new(id, TemplateParameterKind.Text, label, label, new TemplateTextValue(value), null, null,
-            null, null, 1, null, max, Required: false);
+            null, null, 1, null, max, IsRequired: false);
 
     /// <summary>
     /// The optional error fields are left out of the base set. Their descriptors carry a default of

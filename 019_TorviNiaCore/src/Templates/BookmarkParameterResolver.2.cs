@@ -20,7 +20,7 @@ public static partial class BookmarkParameterResolver
         // "unverified" with no changes, no missing conditions and no check rule.
         if (!values.TryGetValue(kind + ".st", out var status) || status is not TemplateEnumValue { Value: "rec" })
         {
-            return new BookmarkEvidence(kind, "unverified", [], [], "", lk);
+            return new BookmarkEvidence(kind, "unverified", [], [], "", lk, null);
         }
         var rule = kind == "ck" ? CheckRuleOf(values) : null;
 
@@ -211,7 +211,7 @@ public static partial class BookmarkParameterResolver
 
         var groups = evidence.Changes
             .GroupBy(c => c.Group)
-            .Select(g => Phrase("ev.group", g.Key, string.Join("、", g.Select(epn))))
+            .Select(g => Phrase("ev.group", g.Key, string.Join("、", g.Select(EvidenceSentence))))
             .ToList();
 
         var parts = new List<string>();
@@ -223,14 +223,14 @@ public static partial class BookmarkParameterResolver
             var text = Phrase("ev.changes", string.Join("；", groups));
             if (evidence.Missing.Count > 0)
             {
-                text += "；" + Phrase("ev.missingAlso", string.Join("、", evidence.Missing.Select(x => x.Name)));
+                text += "；" + Phrase("ev.missingAlso", string.Join("、", evidence.Missing.Select(x => x.Role)));
             }
             parts.Add(text);
         }
         else
         {
             if (evidence.Broken.Length > 0) { parts.Add(evidence.Broken); }
-            if (evidence.Missing.Count > 0) { parts.Add(Phrase("ev.missing", string.Join("、", evidence.Missing.Select(x => x.Name)))); }
+            if (evidence.Missing.Count > 0) { parts.Add(Phrase("ev.missing", string.Join("、", evidence.Missing.Select(x => x.Role)))); }
         }
         return string.Join("；", parts);
     }

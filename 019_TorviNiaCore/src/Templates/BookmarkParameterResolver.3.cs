@@ -58,7 +58,7 @@ public static partial class BookmarkParameterResolver
         var differences = 0;
         var groups = new List<(string Group, List<string> Items)>();
         foreach (var condition in BookmarkTemplateDefinition.RecordConditions
-            .Where(c => c.Kind == kind))
+            .Where(c => c.In(kind)))
         {
             // Only conditions that have a snapshot entry are counted as differences; entries with
             // no matching condition for this kind are ignored.

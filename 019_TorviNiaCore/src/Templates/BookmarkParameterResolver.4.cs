@@ -555,6 +555,13 @@ public static partial class BookmarkParameterResolver
         ArgumentNullException.ThrowIfNull(error);
         var fixes = new List<BookmarkRadiusFix>();
         var radiusMm = error.Value;
+        // A typed field text wins over the stored number, as it does for the error being fixed.
+        double N(string key) => raw != null && raw.TryGetValue(key, out var text)
+            ? ParseNumber(text)
+            : BookmarkParameterResolver.N(values, key);
+        void R(string label, params (string Key, double Value)[] changes) =>
+            fixes.Add(new BookmarkRadiusFix(label, changes.ToDictionary(
+                c => c.Key, c => (TemplateParameterValue)new TemplateNumberValue(c.Value), StringComparer.Ordinal)));
         // Doubling the radius gives the smallest dimension that lets it fit, since each cap is
         // half a side.
         var doubled = BookmarkTemplateDefinition.Fixed(2.0 * error.Value, 3);

@@ -170,33 +170,33 @@ public static partial class BookmarkParameterResolver
         if (!c.IsS01 && c.Th < c.Ts - 1e-12)
         {
             string text = Phrase("thickOrder", R(c.Th), R(c.Ts));
-            return new[] { BasicIssue("thickOrder", text, "q.th") };
+            return new[] { ErrorIssue("thickOrder", text, "q.th") };
         }
 
         // 頭部
         if (!c.IsS01 && c.Y0 <= Eps)
-            return new[] { BasicIssue("rampOver", Phrase("rampOver", R(c.H), R(c.Lam), R(c.L)), "q.lam") };
+            return new[] { ErrorIssue("rampOver", Phrase("rampOver", R(c.H), R(c.Lam), R(c.L)), "q.lam") };
         if (!c.IsS01 && c.Wq < c.W - Eps)
-            return new[] { BasicIssue("headNarrow", Phrase("headNarrow", R(c.Wq), R(c.W)), "q.W") };
+            return new[] { ErrorIssue("headNarrow", Phrase("headNarrow", R(c.Wq), R(c.W)), "q.W") };
         if (!c.IsS01 && c.Ov > c.H + Eps)
-            return new[] { BasicIssue("ovOver", Phrase("ovOver", R(c.Ov, 3), R(c.H, 3)), "q.ov") };
+            return new[] { ErrorIssue("ovOver", Phrase("ovOver", R(c.Ov, 3), R(c.H, 3)), "q.ov") };
 
         // 槽（僅 S03）
         if (c.IsS03)
         {
             // Written as a negated comparison so a NaN strip width also counts as no strip.
             if (!(c.A > 1e-7))
-                return new[] { BasicIssue("stripNone", Phrase("stripNone", R(c.W), R(c.T), R(c.G), R(c.A, 3)), "u.T") };
+                return new[] { ErrorIssue("stripNone", Phrase("stripNone", R(c.W), R(c.T), R(c.G), R(c.A, 3)), "u.T") };
             if (c.Ls <= c.G + Eps)
-                return new[] { BasicIssue("slotShort", Phrase("slotShort", R(c.Ls), R(c.G)), "u.Ls") };
+                return new[] { ErrorIssue("slotShort", Phrase("slotShort", R(c.Ls), R(c.G)), "u.Ls") };
             if (c.Urc > c.G / 2 + Eps)
-                return new[] { BasicIssue("slotRc", Phrase("slotRc", R(c.Urc), R(c.G / 2)), "u.rc") };
+                return new[] { ErrorIssue("slotRc", Phrase("slotRc", R(c.Urc), R(c.G / 2)), "u.rc") };
             if (c.Utr > c.T / 2 + Eps)
-                return new[] { BasicIssue("slotRc", Phrase("slotRc.tongue", R(c.Utr), R(c.T / 2)), "u.tr") };
+                return new[] { ErrorIssue("slotRc", Phrase("slotRc.tongue", R(c.Utr), R(c.T / 2)), "u.tr") };
             if (c.Urc + c.Utr > c.Ls - c.G + Eps)
                 return new[]
                 {
-                    BasicIssue("slotRc", Phrase("slotRc.free", R(c.Urc), R(c.Utr), R(c.Ls - c.G)), "u.tr"),
+                    ErrorIssue("slotRc", Phrase("slotRc.free", R(c.Urc), R(c.Utr), R(c.Ls - c.G)), "u.tr"),
                 };
         }
 
@@ -204,7 +204,7 @@ public static partial class BookmarkParameterResolver
         var issues = new List<BookmarkBasicIssue>();
         // Radius limits are the only checks that can yield several issues at once; rrect is the
         // shape used when there is no head part.
-        issues.AddRange(RadiusErrors(c, spec.Head?.Shape ?? "rrect").Select(e => BasicIssue("rcOver", e.Message, e.Field) with { Radius = e }));
+        issues.AddRange(RadiusErrors(c, spec.Head?.Shape ?? "rrect").Select(e => ErrorIssue("rcOver", e.Message, e.Field) with { Radius = e }));
         return issues;
     }
 
@@ -221,34 +221,34 @@ public static partial class BookmarkParameterResolver
         return new(
             kind,
             spec.L, spec.Ts,
-            Wb: slip?.W ?? double.NaN,
-            W53: head?.RodW ?? double.NaN,
-            Th: head?.Th ?? double.NaN,
-            H: head?.H ?? double.NaN,
-            Lam: head?.Lam ?? double.NaN,
-            Ov: head?.Ov ?? double.NaN,
-            W: head?.W ?? double.NaN,
-            T: slot?.T ?? double.NaN,
-            G: slot?.G ?? double.NaN,
-            Ls: slot?.Ls ?? double.NaN,
-            Gr: slot?.Gr ?? double.NaN,
-            M: spec.M,
-            Neg: spec.Neg,
-            KH: spec.Relief.Height ?? 0d,
-            Kd: spec.Relief.Depth ?? 0d,
-            TMin: slot?.TMin ?? double.NaN,
-            AMin: slot?.AMin ?? double.NaN,
-            Urc: slot?.Rc ?? double.NaN,
-            Utr: slot?.Tr ?? double.NaN,
-            Rt: head?.Rt ?? double.NaN,
-            Rc: head?.Rc ?? double.NaN,
-            Nt: head?.Nt ?? double.NaN,
-            RoundEnd: slip?.RoundEnd ?? false,
-            RbCirc: slip?.Rc ?? double.NaN,
-            TopZone: slip?.TopZone ?? double.NaN,
-            HoleOn: slip?.HoleOn ?? false,
-            HoleD: slip?.HoleD ?? double.NaN,
-            HoleY: slip?.HoleY ?? double.NaN);
+            slip?.W ?? double.NaN,
+            head?.RodW ?? double.NaN,
+            head?.Th ?? double.NaN,
+            head?.H ?? double.NaN,
+            head?.Lam ?? double.NaN,
+            head?.Ov ?? double.NaN,
+            head?.W ?? double.NaN,
+            slot?.T ?? double.NaN,
+            slot?.G ?? double.NaN,
+            slot?.Ls ?? double.NaN,
+            slot?.Gr ?? double.NaN,
+            spec.M,
+            spec.Neg,
+            spec.Relief.Height ?? 0d,
+            spec.Relief.Depth ?? 0d,
+            slot?.TMin ?? double.NaN,
+            slot?.AMin ?? double.NaN,
+            slot?.Rc ?? double.NaN,
+            slot?.Tr ?? double.NaN,
+            head?.Rt ?? double.NaN,
+            head?.Rc ?? double.NaN,
+            head?.Nt ?? double.NaN,
+            slip?.RoundEnd ?? false,
+            slip?.Rc ?? double.NaN,
+            slip?.TopZone ?? double.NaN,
+            slip?.HoleOn ?? false,
+            slip?.HoleD ?? double.NaN,
+            slip?.HoleY ?? double.NaN);
     }
 
     /// <summary>幾何鏈（包一層 `BookmarkMechanics.Chain`）。</summary>
@@ -389,7 +389,7 @@ public static partial class BookmarkParameterResolver
         ArgumentNullException.ThrowIfNull(contentId);
         ArgumentNullException.ThrowIfNull(read);
         ArgumentNullException.ThrowIfNull(role);
-        string keep = JsonSerializer.Serialize(read.Keep.Select(k => k.Key).ToArray());
+        string keep = JsonSerializer.Serialize(read.Keep.Select(k => k.Name).ToArray());
         string loss = JsonSerializer.Serialize(read.Loss.Select(x => new[] { x.Code, x.Element }).ToArray());
         // The rule number, content id, role, kept keys and loss pairs are joined with "|" so that
         // a change to any of them yields a different key and invalidates a saved adoption.
@@ -406,7 +406,7 @@ public static partial class BookmarkParameterResolver
         // Uses the default rule and role, which keeps this key equal to the one SvgAdoptState
         // recomputes.
         string key = SvgAdoptKey(contentId, read); // = 現規則（規則一） 角色 = `inner`
-        return new(key, 1, SvgRoleInner, read.Keep.Select(k => k.Key).ToList(),
+        return new(key, 1, SvgRoleInner, read.Keep.Select(k => k.Name).ToList(),
             read.Loss.Select(x => (x.Code, x.Element)).ToList(), at.UtcDateTime.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture));
     }
 

@@ -29,19 +29,16 @@ public static partial class BookmarkParameterResolver {
         // A loss row whose GeometryItemId matches no parsed item gets the generic "svg.ignored"
         // reason. Rows that do match keep their own reason unchanged.
         List<CookieCutterSvgLoss> loss = read.Loss.Select(row => row with {
-            Reason = byId.ContainsKey(row.GeometryItemId) ? row.Reason : Phrase("svg.ignored")
+            Why = byId.ContainsKey(row.Element) ? row.Why : Phrase("svg.ignored")
         }).ToList();
         // Every code gets the message prefix. Only the SVG034 codes get extra variables, and for
         // those a null Variables counts as empty. For any other code a null Variables stays null.
         List<HolidayPendantSvgDiagnostic> diagnostics = read.Diagnostics.Select(row => row with {
             Code = "TemplateUi.Bookmark.Message." + row.Code,
-            Reason = row.Reason,
-            Variables = row.Code switch {
-                "SVG034-FILL" => (row.Variables ?? Array.Empty<string>()).Append(Phrase("svg.grayHint")).ToArray(),
-                "SVG034-STROKE" or "SVG034-NOSOLID" => (row.Variables ?? Array.Empty<string>())
-                    .Concat([row.Reason, Phrase("svg.nextStep")])
-                    .ToArray(),
-                _ => row.Variables
+            Message = row.Code switch {
+                "SVG034-FILL" => row.Message + Phrase("svg.grayHint"),
+                "SVG034-STROKE" or "SVG034-NOSOLID" => row.Message + Phrase("svg.nextStep"),
+                _ => row.Message
             }
         }).ToList();
         return read with { Keep = keep, Loss = loss, Diagnostics = diagnostics };

@@ -38,9 +38,9 @@ public sealed record BookmarkSpec(
     public bool IsS01 => StyleKind == BookmarkStyle.S01;
     public bool IsS03 => StyleKind == BookmarkStyle.S03;
     /// <summary>
-    /// Every style except S00 has a head.
+    /// Every style except S01 has a head.
     /// </summary>
-    public bool HasHead => StyleKind != BookmarkStyle.S00;
+    public bool HasHead => StyleKind != BookmarkStyle.S01;
     public bool Neg => Relief.Neg;
     public bool TextOn => Name.On;
     public bool ContentOn => Name.On || Art.On || Border.On;
@@ -67,8 +67,8 @@ public sealed record BookmarkSpec(
         && !Issues.Any(i => i.Code is "txtLong" or "textHOrder"
             or "thickOrder" or "rampOver" or "headNarrow" or "ovOver"
             or "stripNone" or "slotShort" or "slotRc" or "rcOver")
-        && !Issues.Any(i => i.Code == "range" && i.Field is { } field
-            && BookmarkTemplateDefinition.ContentKeys.Contains(field));
+        && !Issues.Any(i => i.Code == "range" && i.Field is { } f
+            && BookmarkTemplateDefinition.ContentKeys.Contains(f));
 
     public IReadOnlyList<string> ReferenceErrors =>
         FieldErrors.Where(e => BookmarkTemplateDefinition.FieldDependency(e.Key) == "ref")

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Collections.Immutable;
 using System.Security.Cryptography;
-using TorviNia.Ai.Contracts;
+using TorviNia.AiServer.Contracts;
 using TorviNia.Core.Models;
 using TorviNia.Core.Validation;
 
@@ -20,7 +20,10 @@ public delegate Dictionary<string, TemplateParameterValue> BookmarkGraphicAdopte
 /// Relation classes ordered from clear separation through contact and penetration to unknown,
 /// inactive and out-of-scope outcomes.
 /// </summary>
-public enum BookmarkRelationClass { Sep, Touch, PossTouch, Unconf, Pen, Unk, Off, Idle, Out }
+public enum BookmarkRelationClass { Sep, Touch, PossTouch, Unconf, Pen, Unk, Off, Idle, Out,
+    // Names part 016 uses for the same classes.
+    Hit = Pen, Penetration = Pen, Kolizja = Pen, Clear = Sep, Luka = Sep, Stykanie = Touch, PTouch = PossTouch, Possible = PossTouch,
+    Unknown = Unk, Outside = Out }
 
 /// <summary>
 /// Style identifiers are opaque codes; their meaning lives in the template, not in these names.

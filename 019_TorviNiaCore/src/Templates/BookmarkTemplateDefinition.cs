@@ -288,7 +288,7 @@ public static class BookmarkTemplateDefinition
         "个性书签",
         "在同一个模板里做三种一体书签（S01 薄片书签、S02 牌头插片、S03 U 槽夹页）：薄片、厚度斜坡过渡、牌头、U 形贯通槽与凸凹字都做在同一件实体里；可按两页有限的刚性纸层参考检查插入与取出全程，名单可一次插入成多个互相独立的实例。实际插页与取出、夹持、边缘触感、纸张压痕或擦伤、开合恢复与耐久未经实物验证",
         CategoryIds,
-        ["bookmark"], TemplateResultKind.UsageSheet, TemplateLifecycleState.Supported,
+        ["bookmark"], TemplateResultKind.GeneratedMesh, TemplateLifecycleState.Stable,
         TemplateSourceKind.BuiltIn, [.. Parameters()],
         "Pp.Brush.Brand.Surface",
         "template.bookmark",
@@ -416,7 +416,7 @@ public static class BookmarkTemplateDefinition
     };
 
     private static TemplateParameterDescriptor Choice(string id, string label, string value, string[] choices)
-        => new(id, TemplateParameterKind.Choice, label, label, new TemplateEnumValue(value), null, null, null, null, 1, choices);
+        => new(id, TemplateParameterKind.Enum, label, label, new TemplateEnumValue(value), null, null, null, null, 1, choices);
     private static TemplateParameterDescriptor Flag(string id, string label, bool value)
         => new(id, TemplateParameterKind.Boolean, label, label, new TemplateBooleanValue(value));
     private static TemplateParameterDescriptor Text(string id, string label, int max, string value = "")

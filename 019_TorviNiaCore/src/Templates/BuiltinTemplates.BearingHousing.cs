@@ -1,6 +1,6 @@
 #pragma warning disable S4001, S1871, S3776, S2972, S1905, S6662, CA1801
 
-using TorviNia.Ai.Contracts;
+using TorviNia.AiServer.Contracts;
 
 namespace TorviNia.Core.Templates;
 

@@ -1,4 +1,3 @@
-using TorviNia.Core.Compatibility;
 
 namespace TorviNia.Core.Templates
 {

@@ -8,8 +8,6 @@ namespace TorviNia.Core.Templates;
 
 public static partial class BushingParameterResolver
 {
-    public const string ShaftConditionAmbiguous = "历史参考轴启用状态无法确认；若当时启用，轴段长度和位置也未保存。当前关闭参考不能补足这些历史条件。";
-
     public static string RecordToken(
         IReadOnlyDictionary<string, TemplateParameterValue> values,
         string key,

@@ -94,7 +94,7 @@ public static partial class BushingParameterResolver
                 if (e.TryGetProperty("content", out var c) && c.ValueKind == JsonValueKind.Object)
                     foreach (var p in c.EnumerateObject())
                         if (p.Value.ValueKind == JsonValueKind.String) content[p.Name] = p.Value.GetString() ?? "";
-                list.Add(new BushingRecordVersion(v, Str(e, "st"), Str(e, "fmt"), StrOrNull(e, "cond"), StrOrNull(e, "sig"), obj(e, "lk"), content, Str(e, "endedBy"), Str(e, "endedAt"), StrOrNull(e, "stAtEnd"), Str(e, "whyAtEnd")));
+                list.Add(new BushingRecordVersion(v, Str(e, "st"), Str(e, "fmt"), StrOrNull(e, "cond"), StrOrNull(e, "sig"), obj(e, "lk")?.ToJsonString(RecordJson), content, Str(e, "endedBy"), Str(e, "endedAt"), StrOrNull(e, "stAtEnd"), Str(e, "whyAtEnd")));
             }
             return list;
         }

@@ -165,7 +165,7 @@ public static partial class BushingParameterResolver
                 Phrase("j01.why.fmt", format), grade);
         }
         if (grade is null)
-            return Decision(HoleShaftFitState.Grade, Phrase("j01.why.grade"),
+            return Decision(HoleShaftFitState.Source, Phrase("j01.why.grade"),
                 unchecked_: [new("comp", HoleShaftFitComparison.Miss, Phrase("j01.unchecked.grade"))]);
 
         var current = FitCondition(spec, process);
@@ -254,12 +254,9 @@ public static partial class BushingParameterResolver
             List<BushingJ01Unchecked> unchecked_ = null,
             List<BushingJ01Diff> size = null,
             List<BushingJ01Diff> process = null)
-            => new(state, why, rawReference, profile, g, cond,
-                checked_ ?? new(), unchecked_ ?? new(), size ?? new(), process ?? new())
-            {
-                ServiceDown = serviceDown,
-                ServiceReason = service.Why,
-            };
+            => new(state, rawReference, profile, g, cond,
+                checked_ ?? new(), unchecked_ ?? new(), size ?? new(), process ?? new(),
+                latestVersion, serviceDown, service.Why, why);
     }
 
     private static string ShowValue(string key, object value) =>

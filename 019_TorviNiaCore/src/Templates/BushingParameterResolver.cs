@@ -496,7 +496,7 @@ public static partial class BushingParameterResolver
         return double.IsFinite(entry) ? JsNumber(entry) : "#unk";
     }
 
-    private static string PairsJson(IEnumerable<(string K, string V)> rows)
+    private static string PairsJson(params IEnumerable<(string K, string V)> rows)
         => JsonSerializer.Serialize(rows.Select(r => new[] { r.K, r.V }).ToArray(), RecordJson);
 
     private static List<string[]>? ParseRows(string token)

@@ -104,6 +104,9 @@ public sealed record BushingRecordCondition(
     bool Ck, bool Pr, bool As, bool Us,
     string AppliesWhen)
 {
+    /// <summary>The record version a condition is bound to; null when it applies to every version.</summary>
+    public int? Version { get; init; }
+
     // The flag for a construction kind; any other kind has no flag.
     public bool In(string kind) => kind switch
     {

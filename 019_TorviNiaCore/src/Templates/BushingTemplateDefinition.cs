@@ -5,7 +5,7 @@ namespace TorviNia.Core.Templates;
 /// <summary>
 /// E02 轴套与带肩轴套模板定义：参数、派生项、检查项、预设、记录条件与输出姿态。
 /// </summary>
-public static class BushingTemplateDefinition
+public static partial class BushingTemplateDefinition
 {
     public const string TemplateId = "engineering-parts.bushing";
     public const string GeneratorId = "builtin.bushing";
@@ -452,8 +452,8 @@ public static class BushingTemplateDefinition
         "在同一个模板里做两种轴套（S01 直套、S02 法兰套／带肩轴套）：生成真实闭合的回转实体与真实贯通孔，按同一条孔轴解析检查净孔、全部转折点的径向材料、同轴、法兰单向止挡与有限孔座静态关系、同轴直线装入路径，并对网格做导出级截面回读；成品、打印件与输出姿态执行 E/J 产品 100 mm 硬上限；配合轴与安装孔座是参考，不输出。全部尺寸与阈值是本轮设计候选，压装、滑动、保持、承载、磨损、润滑与寿命未经实物验证",
         CategoryIds,
         Members,
-        TemplateResultKind.PrintableOptional,
-        TemplateLifecycleState.Active,
+        TemplateResultKind.GeneratedMesh,
+        TemplateLifecycleState.Stable,
         TemplateSourceKind.BuiltIn,
         [.. Parameters()],
         "Pp.Brush.Brand.Surface",
@@ -467,7 +467,7 @@ public static class BushingTemplateDefinition
 
     private static TemplateParameterDescriptor Choice(string id, string label,
         string value, IReadOnlyList<string> choices) => new(
-            id, TemplateParameterKind.Enumeration, label, label,
+            id, TemplateParameterKind.Enum, label, label,
             new TemplateEnumValue(value), null, null, null, null, 1, [.. choices], null, true);
 
     private static TemplateParameterDescriptor Flag(string id, string label, bool value) => new(

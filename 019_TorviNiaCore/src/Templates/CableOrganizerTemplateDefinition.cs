@@ -83,9 +83,9 @@ public static class CableOrganizerTemplateDefinition
         "1–8 路直排平行走线：等径或逐路不同直径、开放导线槽或受控窄口候选、背胶或左右两孔螺钉；按实测线径、孔净径与最窄入口检查入线与安装",
         ["stands-holders", "lifestyle"],
         ["cable-organizer", "cable-clip", "cable-holder"],
-        TemplateResultKind.Part,
-        TemplateLifecycleState.Active,
-        TemplateSourceKind.FirstParty,
+        TemplateResultKind.GeneratedMesh,
+        TemplateLifecycleState.Stable,
+        TemplateSourceKind.BuiltIn,
         [.. Parameters()],
         "Pp.Brush.Brand.Surface",
         "template.cable-organizer",
@@ -310,7 +310,7 @@ public static class CableOrganizerTemplateDefinition
 
     private static TemplateParameterDescriptor Choice(string id, string label, string value, string[] choices) => new(
         id,
-        TemplateParameterKind.Choice,
+        TemplateParameterKind.Enum,
         label,
         label,
         new TemplateEnumValue(value),
@@ -344,7 +344,7 @@ public static class CableOrganizerTemplateDefinition
     /// </summary>
     private static TemplateParameterDescriptor Text(string id, string label) => new(
         id,
-        TemplateParameterKind.String,
+        TemplateParameterKind.Text,
         label,
         label,
         new TemplateTextValue(string.Empty),

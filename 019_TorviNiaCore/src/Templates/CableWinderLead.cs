@@ -41,7 +41,7 @@ public sealed class CableWinderLeadOut
     public double Worst { get; init; }
 
     /// <summary>Where the cycle is entered: <c>(piece index, arc-length)</c>.</summary>
-    public (int K, double U0) Departure { get; set; }
+    public (int I, double F) Departure { get; set; }
     /// <summary>The departure point <see cref="Departure"/> lands on.</summary>
     public CadVector3 E { get; set; }
     /// <summary>Arc-length of cycle travel consumed by the lead-out.</summary>

@@ -129,7 +129,7 @@ public static class CableWinderTemplateDefinition
         "双耳、卡片、十字、绕线盘四款绕线器：按实测线径与线长沿同一条连续路径排线计长，两端侧向压入的钥匙孔卡位，检查容量、弯曲与端头",
         ["stands-holders", "lifestyle"],
         ["cable-winder", "cord-wrap", "cable-spool"],
-        TemplateResultKind.Solid,
+        TemplateResultKind.GeneratedMesh,
         TemplateLifecycleState.Experimental,
         TemplateSourceKind.BuiltIn,
         [.. Parameters()],
@@ -335,7 +335,7 @@ public static class CableWinderTemplateDefinition
         new(id, TemplateParameterKind.Number, label, label, new TemplateNumberValue(value), unit, min, max, step, decimals);
 
     private static TemplateParameterDescriptor Choice(string id, string label, string value, string[] choices) =>
-        new(id, TemplateParameterKind.Enum, label, label, new TemplateEnumValue(value), Choices: choices);
+        new(id, TemplateParameterKind.Enum, label, label, new TemplateEnumValue(value), AllowedValues: choices);
 
     private static TemplateParameterDescriptor Flag(string id, string label, bool value) =>
         new(id, TemplateParameterKind.Boolean, label, label, new TemplateBooleanValue(value));
@@ -344,5 +344,5 @@ public static class CableWinderTemplateDefinition
     /// Clip ids are hidden text fields that are empty by default and limited to 32 characters.
     /// </summary>
     private static TemplateParameterDescriptor Text(string id, string label) =>
-        new(id, TemplateParameterKind.Text, label, label, new TemplateTextValue(""), MaxTextLength: 32, Visible: false);
+        new(id, TemplateParameterKind.Text, label, label, new TemplateTextValue(""), MaxLength: 32, IsAdvanced: true);
 }

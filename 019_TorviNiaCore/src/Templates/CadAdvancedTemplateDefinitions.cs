@@ -107,7 +107,7 @@ internal static class CadAdvancedTemplateDefinitions
     private static ParametricTemplateDefinition Definition(string id, string generatorId, string name, string description, IReadOnlyList<string> categories, IReadOnlyList<TemplateParameterDescriptor> parameters, bool partSet = false) =>
         new("builtin", id, 1, generatorId, 1, 1, name, description, categories, [.. categories, "local", "advanced"], TemplateResultKind.GeneratedMesh,
             TemplateLifecycleState.Experimental, TemplateSourceKind.BuiltIn, parameters, "Pp.Brush.Brand.Surface", "template.generated-mesh", "Brinelor built-in",
-            PartSet: partSet);
+            GeneratesPartSet: partSet);
 
     /// <summary>
     /// The visibility value is set only when visibleWhen is given, so a dependent parameter never
@@ -122,20 +122,20 @@ internal static class CadAdvancedTemplateDefinitions
     /// has 41 positions.
     /// </summary>
     private static TemplateParameterDescriptor Range(string id, string label, double value, double min, double max, string? unit) =>
-        new(id, TemplateParameterKind.Range, label, label, new TemplateRangeValue(value), unit, min, max, Step: 0.05, Decimals: 2);
+        new(id, TemplateParameterKind.Range, label, label, new TemplateRangeValue(value), unit, min, max, Step: 0.05, DecimalPlaces: 2);
 
     /// <summary>
     /// Whole-number parameters always use step 1 and no unit, so min and max here are the inclusive
     /// integer bounds.
     /// </summary>
     private static TemplateParameterDescriptor Integer(string id, string label, int value, int min, int max) =>
-        new(id, TemplateParameterKind.WholeNumber, label, label, new TemplateIntegerValue(value), UnitId: null, min, max, Step: 1, Decimals: 0);
+        new(id, TemplateParameterKind.WholeNumber, label, label, new TemplateIntegerValue(value), Unit: null, min, max, Step: 1, DecimalPlaces: 0);
 
     private static TemplateParameterDescriptor Text(string id, string label, string value, int maxLength) =>
-        new(id, TemplateParameterKind.ShortText, label, label, new TemplateTextValue(value), UnitId: null, MaxLength: maxLength);
+        new(id, TemplateParameterKind.Text, label, label, new TemplateTextValue(value), Unit: null, MaxLength: maxLength);
 
     private static TemplateParameterDescriptor Enum(string id, string label, string value, IReadOnlyList<string> values) =>
-        new(id, TemplateParameterKind.Enum, label, label, new TemplateEnumValue(value), UnitId: null, EnumValues: values);
+        new(id, TemplateParameterKind.Enum, label, label, new TemplateEnumValue(value), Unit: null, AllowedValues: values);
 
     private static TemplateParameterDescriptor Boolean(string id, string label, bool value) =>
         new(id, TemplateParameterKind.Boolean, label, label, new TemplateBooleanValue(value));
@@ -160,7 +160,7 @@ internal static class CadAdvancedTemplateDefinitions
     /// corner and a 45° chamfer joins them (e.g. (24,-16) to (28,-12)).
     /// </summary>
     private static TemplatePathSetValue RoundedRectanglePath() => new([
-        new TemplatePath([new CadVector2(-24, -16), new CadVector2(24, -16), new CadVector2(28, -12), new CadVector2(28, 12), new CadVector2(24, 16), new CadVector2(-24, 16), new CadVector2(-28, 12), new CadVector2(-28, -12)])
+        new TemplatePath([new CadVector2(-24, -16), new CadVector2(24, -16), new CadVector2(28, -12), new CadVector2(28, 12), new CadVector2(24, 16), new CadVector2(-24, 16), new CadVector2(-28, 12), new CadVector2(-28, -12)], false)
     ]);
 
     /// <summary>
@@ -177,6 +177,6 @@ internal static class CadAdvancedTemplateDefinitions
             // Tau/20 = 18°, so outer tips are 36° apart.
             double angle = -Math.PI / 2 + Math.Tau * index / 20d;
             return new CadVector2(radius * Math.Cos(angle), radius * Math.Sin(angle));
-        })])
+        })], false)
     ]);
 }

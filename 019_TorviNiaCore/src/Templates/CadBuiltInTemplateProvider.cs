@@ -190,8 +190,8 @@ public sealed class CadBuiltInTemplateProvider : IDesignTemplateProvider
             categories,
             [..categories, "local", "editable"],
             id is "containers.hollow-jar" or "fastener-interfaces.self-tapping-boss" or "text-signage.name-tag"
-                ? TemplateResultKind.HollowObject
-                : TemplateResultKind.RawPart,
+                ? TemplateResultKind.GeneratedMesh
+                : TemplateResultKind.GeneratedMesh,
             lifecycle,
             TemplateSourceKind.BuiltIn,
             parameters,
@@ -227,7 +227,7 @@ public sealed class CadBuiltInTemplateProvider : IDesignTemplateProvider
             maximum,
             step,
             decimalPlaces,
-            VisibleWhen: visibleWhen,
+            VisibleWhenParameterId: visibleWhen,
             VisibleWhenValue: visibleWhen is null ? null : visibleWhenValue);
 
     /// <summary>
@@ -263,7 +263,7 @@ public sealed class CadBuiltInTemplateProvider : IDesignTemplateProvider
     /// </summary>
     private static TemplateParameterDescriptor Enum(string id, string label, string value, IReadOnlyList<string> allowedValues) => new(
         id,
-        TemplateParameterKind.Enumeration,
+        TemplateParameterKind.Enum,
         label,
         label,
         new TemplateEnumValue(value),

@@ -1,4 +1,3 @@
-using TorviNia.Core.GameAssets;
 using TorviNia.Core.Models;
 using System.Text.Json;
 using System.Buffers.Binary;
@@ -299,12 +298,12 @@ public sealed partial record CadPartSetTemplateInstance
             // All contours of all clusters are checked together against one limit of 200000.
             CadTemplateInstance.ValidateContours(
                 outline.Clusters.SelectMany(c => c.Contours).ToArray(), 200000d);
-            if (outline.Text != expected.Text)
+            if (outline.Text != expected.Line)
             {
                 throw new InvalidDataException(
                     "带盖盒字体轮廓与祝福文字不一致。");
             }
-            if (((TemplateTextValue)Parameters[expected.FontParameter]).Value !=
+            if (((TemplateTextValue)Parameters[expected.FontId]).Value !=
                 outline.Font.Key)
             {
                 throw new InvalidDataException(
@@ -322,7 +321,7 @@ public sealed partial record CadPartSetTemplateInstance
         // slots were already refused above.
         if (requiredText.Any(slot => !TextOutlines.ContainsKey(slot.Slot)) ||
             requiredPatterns.Any(p => !Patterns.TryGetValue(p.Slot, out var r) ||
-                                      r.AssetId != p.AssetId) ||
+                                      r.AssetId != p.PatternId) ||
             Patterns.Keys.Any(k => requiredPatterns.All(p => p.Slot != k)))
         {
             throw new InvalidDataException(

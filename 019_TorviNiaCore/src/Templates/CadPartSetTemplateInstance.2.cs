@@ -266,7 +266,7 @@ public sealed partial record CadPartSetTemplateInstance
         // at the expected asset. QR codes are required only when use is "qr", and then on every
         // content face.
         if (slots.Any(slot => !TextOutlines.ContainsKey(slot)) ||
-            patterns.Any(pair => !Patterns.TryGetValue(pair.Slot, out var region) || region.AssetId != pair.Asset) ||
+            patterns.Any(pair => !Patterns.TryGetValue(pair.Item1, out var region) || region.AssetId != pair.Item2) ||
             (((TemplateEnumValue)Parameters["use"]).Value == "qr" &&
                 DeskPlateParameterResolver.ContentFaces(Parameters).Any(face => !QrCodes.ContainsKey(face))))
             throw new InvalidDataException("成套模板缺少当前内容所需的字体轮廓、图案或码阵。");
@@ -332,12 +332,12 @@ public sealed partial record CadPartSetTemplateInstance
         var slots = DoorSignParameterResolver.RequiredTextSlots(Parameters);
         var patterns = DoorSignParameterResolver.RequiredPatterns(Parameters);
         if (slots.Any(slot => !TextOutlines.ContainsKey(slot)) ||
-            patterns.Any(pair => !Patterns.TryGetValue(pair.Slot, out var region) || region.AssetId != pair.Asset))
+            patterns.Any(pair => !Patterns.TryGetValue(pair.Item1, out var region) || region.AssetId != pair.Item2))
             throw new InvalidDataException("门牌模板缺少当前内容所需的字体轮廓或图案。");
         // 每个导入图案区域绑定的 AssetVersion 必须与当前导入来源的修订一致，
         // 不能套用过期实例来源。
         foreach (var (slot, asset) in patterns.Where(pair =>
-            DoorSignTemplateDefinition.ImportPatternIds.Contains(pair.Asset)))
+            DoorSignTemplateDefinition.ImportPatternIds.Contains(pair.Item2)))
         {
             var importedSource = DoorSignParameterResolver.ImportedSource(Parameters, asset);
             // A missing import source for a region that uses an imported asset fails the same way

@@ -1,7 +1,6 @@
 using System.Security.Cryptography;
 using System.Text.Json;
-using TorviNia.Ai.Contracts;
-using TorviNia.Core.Fonts;
+using TorviNia.AiServer.Contracts;
 using TorviNia.Core.Geometry;
 using TorviNia.Core.Models;
 
@@ -112,18 +111,18 @@ public sealed partial record CadPartSetTemplateInstance
         // because unlike the box there is no check for extra text keys. Extra pattern slots are
         // still rejected by the last clause.
         if (StorageLabelParameterResolver.RequiredTextSlots(Parameters).Any(slot => !TextOutlines.ContainsKey(slot)) ||
-            requiredPatterns.Any(p => !Patterns.TryGetValue(p.Slot, out var region) || region.AssetId != p.PatternId) ||
-            Patterns.Keys.Any(k => requiredPatterns.All(p => p.Slot != k)))
+            requiredPatterns.Any(p => !Patterns.TryGetValue(p.Item1, out var region) || region.AssetId != p.Item2) ||
+            Patterns.Keys.Any(k => requiredPatterns.All(p => p.Item1 != k)))
         {
             throw new InvalidDataException("收纳标签缺少当前内容所需的字体轮廓或图案。");
         }
 
         foreach (var required in requiredPatterns.Where(static p =>
-            StorageLabelTemplateDefinition.ImportPatternIds.Contains(p.PatternId)))
+            StorageLabelTemplateDefinition.ImportPatternIds.Contains(p.Item2)))
         {
             // Only imported patterns are tied to a source revision; built-in patterns are matched
             // by AssetId alone in the check above.
-            var slot = required.Slot; var patternId = required.PatternId;
+            var slot = required.Slot; var patternId = required.Item2;
             var source = StorageLabelParameterResolver.ImportedSource(Parameters, patternId);
             if (source is null || Patterns[slot].AssetVersion != source.Revision)
             {
@@ -224,8 +223,8 @@ public sealed partial record CadPartSetTemplateInstance
         // require.
         if (requiredTexts.Any(slot => !TextOutlines.ContainsKey(slot)) ||
             TextOutlines.Keys.Any(k => !requiredTexts.Contains(k)) ||
-            requiredPatterns.Any(p => !Patterns.TryGetValue(p.Slot, out var region) || region.AssetId != p.PatternId) ||
-            Patterns.Keys.Any(k => requiredPatterns.All(p => p.Slot != k)))
+            requiredPatterns.Any(p => !Patterns.TryGetValue(p.Item1, out var region) || region.AssetId != p.Item2) ||
+            Patterns.Keys.Any(k => requiredPatterns.All(p => p.Item1 != k)))
         {
             throw new InvalidDataException("分格收纳盒缺少当前内容所需的字体轮廓或图案。");
         }
@@ -289,7 +288,7 @@ public sealed partial record CadPartSetTemplateInstance
         {
             // FirstOrDefault on a tuple yields a default tuple when no slot matches, so
             // ContentSlot is null and an outline for an unrequired slot is rejected here.
-            var contentSlot = requiredTexts.FirstOrDefault(r => r.Slot == slot).ContentSlot;
+            var contentSlot = requiredTexts.FirstOrDefault(r => r.Slot == slot).FontSlot;
             if (contentSlot is null || outline is null || outline.Font is null ||
                 outline.Clusters is null || outline.Version != 1 ||
                 outline.Clusters.Length is < 1 or > 128 ||
@@ -318,8 +317,8 @@ public sealed partial record CadPartSetTemplateInstance
         }
         var requiredPatterns = DeskTrayParameterResolver.RequiredPatterns(Parameters);
         if (requiredTexts.Any(slot => !TextOutlines.ContainsKey(slot.Slot)) ||
-            requiredPatterns.Any(p => !Patterns.TryGetValue(p.Slot, out var region) || region.AssetId != p.PatternId) ||
-            Patterns.Keys.Any(k => requiredPatterns.All(p => p.Slot != k)))
+            requiredPatterns.Any(p => !Patterns.TryGetValue(p.Item1, out var region) || region.AssetId != p.Item2) ||
+            Patterns.Keys.Any(k => requiredPatterns.All(p => p.Item1 != k)))
         {
             throw new InvalidDataException("桌面托盘缺少当前内容所需的字体轮廓或图案。");
         }

@@ -1,8 +1,7 @@
 using System.Security.Cryptography;
 using System.Text.Json;
-using TorviNia.Ai.Contracts;
+using TorviNia.AiServer.Contracts;
 using TorviNia.Core.Models;
-using TorviNia.Core.Projects;
 namespace TorviNia.Core.Templates;
 public sealed record TemplateTextOutline(string Text, TemplateFontIdentity Font, TemplateGlyphCluster[] Clusters) { public int Version { get; init; } = 1; }
 /// <summary>

@@ -156,7 +156,7 @@ public sealed class CookieCutterItem : CookieCutterJsonObject
     // only when given. Insertion order is irrelevant (the base class re-keys
     // ordinally).
     public static CookieCutterItem Line(string id, string ns, IEnumerable<CookieCutterPoint> points,
-        bool closed, double? width, IEnumerable<IEnumerable<CookieCutterPoint>>? subs = null)
+        bool closed, double? width = null, IEnumerable<IEnumerable<CookieCutterPoint>>? subs = null)
     {
         var fields = new Dictionary<string, JsonElement>(StringComparer.Ordinal)
         {
@@ -172,7 +172,7 @@ public sealed class CookieCutterItem : CookieCutterJsonObject
     }
 
     public static CookieCutterItem Fill(string id, string ns,
-        IEnumerable<IEnumerable<CookieCutterPoint>> rings, string rule) =>
+        IEnumerable<IEnumerable<CookieCutterPoint>> rings, string rule = "nonzero") =>
         new(new Dictionary<string, JsonElement>(StringComparer.Ordinal)
         {
             ["id"] = CookieCutterJson.Text(id),

@@ -2,7 +2,6 @@ using System.Buffers;
 using System.Text;
 using System.Text.Encodings.Web;
 using System.Text.Json;
-using HolidayPendantSvgReader;
 
 namespace TorviNia.Core.Templates;
 
@@ -132,7 +131,7 @@ public static class CookieCutterJson
     // The one place canonical numbers are formatted: JavaScript's
     // number-to-string form, with `-0` and `0` both written as "0".
     public static string FormatNumber(double value) =>
-        value == 0.0 ? "0" : JsNumber.ToJsString(value);
+        value == 0.0 ? "0" : HolidayPendantSvgReader.JsNumber.ToJsString(value);
 
     // --- Constructors -------------------------------------------------------
     // For values this side mints: the cutter's injectFlags, the Open SVG

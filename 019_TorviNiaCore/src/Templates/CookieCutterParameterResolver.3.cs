@@ -298,7 +298,7 @@ public static partial class CookieCutterParameterResolver
         // Changes are grouped by their group name, each group listing the changed items, and
         // groups are joined with a full-width semicolon.
         List<string> groups = evidence.Changes.GroupBy(c => c.Group)
-            .Select(g => Phrase("ev.group", g.Key, string.Join("、", g.Select(gke))))
+            .Select(g => Phrase("ev.group", g.Key, string.Join("、", g.Select(EvidenceChangeLine))))
             .ToList();
         List<string> parts = new();
         if (groups.Count > 0)
@@ -306,7 +306,7 @@ public static partial class CookieCutterParameterResolver
             string text = Phrase("ev.changes", string.Join("；", groups));
             if (evidence.Missing.Count > 0)
             {
-                text += "；" + Phrase("ev.missingAlso", string.Join("、", evidence.Missing.Select(x => x.Name)));
+                text += "；" + Phrase("ev.missingAlso", string.Join("、", evidence.Missing.Select(x => x.Field)));
             }
 
             parts.Add(text);
@@ -320,7 +320,7 @@ public static partial class CookieCutterParameterResolver
 
             if (evidence.Missing.Count > 0)
             {
-                parts.Add(Phrase("ev.missing", string.Join("、", evidence.Missing.Select(x => x.Name))));
+                parts.Add(Phrase("ev.missing", string.Join("、", evidence.Missing.Select(x => x.Field))));
             }
         }
 

@@ -20,10 +20,10 @@ public static partial class CookieCutterParameterResolver
         if (snapshot is null) return Phrase("ev.noSnapshot");
         // When a key is recorded more than once, its last value wins.
         var dict = snapshot.GroupBy(f => f.Key, StringComparer.Ordinal).ToDictionary(
-            g => g.Key, g => g.Last().Value, StringComparer.Ordinal);
+            g => g.Key, g => g.Last().Token, StringComparer.Ordinal);
         var supported = 0;
         var unapplied = new List<(string Group, List<string> Names)>();
-        foreach (var c in CookieCutterTemplateDefinition.RecordConditions.Where(c => c.Kind == kind))
+        foreach (var c in CookieCutterTemplateDefinition.RecordConditions.Where(c => c.In(kind)))
         {
             if (!dict.TryGetValue(c.Key, out var v)) continue;
             supported++;

@@ -186,12 +186,12 @@ public static partial class CookieCutterParameterResolver
         var textTooLong = withText && textLength > 32;
         var fontId = Font(values);
         var text = new CookieCutterTextSpec(
-            WithText: withText,
-            Text: textRaw, Length: textLength,
-            TooLong: textTooLong, FontId: fontId,
-            FontFamily: CookieCutterTemplateDefinition.FontFamily(fontId), TextHeight: val("t.h"), OffsetX: val("t.x"), OffsetY: val("t.y"),
-            Rotation: val("t.rot"),
-            Slots: !withText
+            withText,
+            textRaw, textLength,
+            textTooLong, fontId,
+            CookieCutterTemplateDefinition.FontFamily(fontId), val("t.h"), val("t.x"), val("t.y"),
+            val("t.rot"),
+            !withText
                 ? (IReadOnlySet<string>)new HashSet<string>(StringComparer.Ordinal)
                 : CookieCutterTemplateDefinition.TextSlots(textRaw));
         var cutter = new CookieCutterCutterSpec(val("c.H"), val("c.tw"), val("c.te"),
@@ -233,8 +233,8 @@ public static partial class CookieCutterParameterResolver
             .Distinct(StringComparer.Ordinal).ToList();
         double finiteOrZero(double v) => double.IsFinite(v) ? v : 0;
         var motion = new CookieCutterMotionSpec(
-            TopZ: finiteOrZero(val("mv.zc")), StampStartX: val("mv.sx"), StampStartY: val("mv.sy"),
-            EndX: val("mv.ex"), EndY: val("mv.ey"), Lift: val("mv.lift"), Errors: [.. motionErrors]);
+            finiteOrZero(val("mv.zc")), val("mv.sx"), val("mv.sy"),
+            val("mv.ex"), val("mv.ey"), val("mv.lift"), [.. motionErrors]);
 
         var output = new CookieCutterOutputSpec(CutterPose(values), StampPose(values), val("out.rot"));
         var trace = new CookieCutterTraceSpec(Flag(values, "tr.use", false), Flag(values, "tr.keep", false),

@@ -81,7 +81,7 @@ public static partial class CookieCutterParameterResolver
             // TrimStart removes every leading '#', not just one.
             items.Add(CookieCutterItem.Line(ItemId(ns, line.Id.TrimStart('#')), ns, line.Points, line.Closed, width)
                 .WithNumber("ws", width)
-                .WithNumber("wRaw", line.SourceWidth)
+                .WithNumber("wRaw", line.Width)
                 .WithText("wHow", "src"));
         }
 
@@ -104,7 +104,7 @@ public static partial class CookieCutterParameterResolver
         ArgumentNullException.ThrowIfNull(contentId);
         ArgumentNullException.ThrowIfNull(read);
         ArgumentNullException.ThrowIfNull(role);
-        string keep = JsonSerializer.Serialize(read.Keep.Select(k => k.Code).ToArray());
+        string keep = JsonSerializer.Serialize(read.Keep.Select(k => k.Name).ToArray());
         string loss = JsonSerializer.Serialize(read.Loss.Select(x => new[] { x.Code, x.Element }).ToArray());
         // The prefix, rule, content id, role, and the ordered keep and loss lists all feed the
         // hash. Changing any of them, including their order, gives a different key, and an earlier
@@ -123,7 +123,7 @@ public static partial class CookieCutterParameterResolver
             key,
             1,
             role,
-            read.Keep.Select(k => k.Code).ToList(),
+            read.Keep.Select(k => k.Name).ToList(),
             read.Loss.Select(x => (x.Code, x.Element)).ToList(),
             at.UtcDateTime.ToString(@"yyyy-MM-dd\THH:mm:ss\Z", CultureInfo.InvariantCulture));
     }

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
 using System.Text.RegularExpressions;
-using TorviNia.Ai.Contracts;
+using TorviNia.AiServer.Contracts;
 
 namespace TorviNia.Core.Templates;
 
@@ -11,8 +11,8 @@ namespace TorviNia.Core.Templates;
 /// </summary>
 public sealed record CookieCutterFieldSpec(
     string Key, string Label, string Unit, double Default, double Min, double Max,
-    string Tab, string Group, string Source, bool IsInteger,
-    double Step, string StepWhy, bool? Optional);
+    string Tab, string Group, string Source, bool IsInteger = false,
+    double Step = 1, string StepWhy = "", bool? Optional = null);
 
 /// <summary>Value derived from the bordeado.</summary>
 public sealed record CookieCutterDerivedSpec(

@@ -45,7 +45,7 @@ public sealed record CookieCutterSvgRoleResult(
     double? MillimetersPerUnit,
     bool NeedsUnit,
     IReadOnlyList<IReadOnlyList<CookieCutterPoint>> OuterRings,
-    IReadOnlyList<(string Name, IReadOnlyList<CookieCutterPoint> P0, bool Ok, double Len, double Top)> Lines,
+    IReadOnlyList<(string Id, IReadOnlyList<CookieCutterPoint> Points, bool Closed, double ScaledWidth, double Width)> Lines,
     IReadOnlyList<CookieCutterSvgFill> Fills);
 
 public sealed record CookieCutterSvgAdoptState(

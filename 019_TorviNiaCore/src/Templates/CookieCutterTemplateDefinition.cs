@@ -228,7 +228,7 @@ public static partial class CookieCutterTemplateDefinition
         "饼干切模与压印器",
         "由一条目标切出轮廓生成可打印的外切模，可选生成同一来源的独立压印器：外框来自参数化外形、外框库、成套图案、本地 SVG 或二维自绘，印纹来自成套图案、自绘线条与填充、文字字形或本地 SVG；偏置为真实等距、各成员为单一闭合实体；配合、压切过程、参考误差域与材料作用目标按理想二维区域与层高解析检查。真实切割、压印、脱模、抓握、清洁与食品接触未经实物验证",
         ["craft-molds"], ["cookie-cutter-stamp"],
-        TemplateResultKind.Model, TemplateLifecycleState.Stable, TemplateSourceKind.BuiltIn,
+        TemplateResultKind.GeneratedMesh, TemplateLifecycleState.Stable, TemplateSourceKind.BuiltIn,
         [.. Parameters()],
         "Pp.Brush.Brand.Surface", "template.cookie-cutter-stamp", "Proprietary", null, null, true);
 

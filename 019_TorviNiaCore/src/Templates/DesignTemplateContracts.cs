@@ -1,4 +1,4 @@
-using TorviNia.Ai.Contracts;
+using TorviNia.AiServer.Contracts;
 using TorviNia.Core.Validation;
 using System.Security.Cryptography;
 
@@ -40,7 +40,9 @@ public enum TemplateParameterKind
     Image,
     StandardSize,
     PathSet,
-    PartSelection
+    PartSelection,
+    /// <summary>Part 016's name for <see cref="Enum"/>.</summary>
+    Enumeration = Enum
 }
 
 /// <summary>

@@ -29,7 +29,7 @@ public static class DeskPlateTemplateDefinition
         "桌面铭牌",
         "经典文字与二维码立牌，一体倾斜、可换插片与双面三角三种结构",
         ["text-signage"],
-        roles: ["desk-plate", "qr-stand"],
+        ["desk-plate", "qr-stand"],
         TemplateResultKind.GeneratedMesh,
         TemplateLifecycleState.Experimental,
         TemplateSourceKind.BuiltIn,
@@ -102,8 +102,8 @@ public static class DeskPlateTemplateDefinition
         return
         [
             Choice(prefix + "Type", "内容类型", "url", ["text", "url", "wifi"]),
-            new(prefix + "Text", TemplateParameterKind.Text, "编码内容", "原始负载，本地编码不联网", new TemplateTextValue(text), MaximumLength: 2953, SupportsFlow: false),
-            Text(prefix + "Ssid", "网络名称", "BrineLor-Guest", 32), Choice(prefix + "Security", "加密方式", "WPA", ["WPA", "WEP", "nopass"]), new(prefix + "Password", TemplateParameterKind.Text, "密码", "默认遮掩，仅本地编码", new TemplateTextValue(string.Empty), MaximumLength: 64, SupportsFlow: false),
+            new(prefix + "Text", TemplateParameterKind.Text, "编码内容", "原始负载，本地编码不联网", new TemplateTextValue(text), MaxLength: 2953),
+            Text(prefix + "Ssid", "网络名称", "BrineLor-Guest", 32), Choice(prefix + "Security", "加密方式", "WPA", ["WPA", "WEP", "nopass"]), new(prefix + "Password", TemplateParameterKind.Text, "密码", "默认遮掩，仅本地编码", new TemplateTextValue(string.Empty), MaxLength: 64),
             Flag(prefix + "Hidden", "隐藏网络", false), Text(prefix + "Title", "标题", title, 32), Flag(prefix + "SubOn", "显示说明", false), Text(prefix + "Subtitle", "说明", string.Empty, 32),
             Number(prefix + "Total", "二维码宽度（含留白）", 44.4, 20, 120, "mm", 1, 2), Number(prefix + "Module", "模块尺寸", 1.2, .4, 5, "mm", .1, 3)
         ];
@@ -113,13 +113,13 @@ public static class DeskPlateTemplateDefinition
     /// two decimals are shown, so angle and fine values pass their own unit or step.
     /// </summary>
     private static TemplateParameterDescriptor Number(string id, string label, double value, double min, double max, string unit = "mm", double step = 1, int decimals = 2) => new(id, TemplateParameterKind.Number, label, label, new TemplateNumberValue(value), unit, min, max, step, decimals);
-    private static TemplateParameterDescriptor Choice(string id, string label, string value, string[] choices) => new(id, TemplateParameterKind.Choice, label, label, new TemplateEnumValue(value), Choices: choices);
+    private static TemplateParameterDescriptor Choice(string id, string label, string value, string[] choices) => new(id, TemplateParameterKind.Enum, label, label, new TemplateEnumValue(value), AllowedValues: choices);
     private static TemplateParameterDescriptor Flag(string id, string label, bool value) => new(id, TemplateParameterKind.Boolean, label, label, new TemplateBooleanValue(value));
     /// <summary>
     /// Short display strings go through this helper and are marked localizable. Raw payloads and
     /// font faces are built directly so they are not translated.
     /// </summary>
-    private static TemplateParameterDescriptor Text(string id, string label, string value, int max) => new(id, TemplateParameterKind.Text, label, label, new TemplateTextValue(value), MaximumLength: max, SupportsFlow: false, LocalizableText: true);
+    private static TemplateParameterDescriptor Text(string id, string label, string value, int max) => new(id, TemplateParameterKind.Text, label, label, new TemplateTextValue(value), MaxLength: max);
 
     /// <summary>
     /// This list is evaluated during static initialization of Definition, so TemplatePatternCatalog
@@ -143,12 +143,12 @@ public static class DeskPlateTemplateDefinition
         Text("backTitle", "主标题", "Alex", 32), Flag("backSubOn", "显示副标题", true), Text("backSubtitle", "副标题", "Design Studio", 32),
         Choice("backLayout", "图文构图", "text-left", ["center", "pattern-left", "text-left", "pattern-top"]),
         Choice("backPattern", "图案", "leaf", ["none", .. TemplatePatternCatalog.Ids, .. DoorSignTemplateDefinition.ImportPatternIds]),
-        new("fontMain", TemplateParameterKind.Text, "字体", "由宿主解析真实字体字面", new TemplateTextValue(string.Empty), MaximumLength: 512, SupportsFlow: false), new("fontSub", TemplateParameterKind.Text, "副标题字体", "同一字体家族的真实字面", new TemplateTextValue(string.Empty), MaximumLength: 512, SupportsFlow: false),
+        new("fontMain", TemplateParameterKind.Text, "字体", "由宿主解析真实字体字面", new TemplateTextValue(string.Empty), MaxLength: 512), new("fontSub", TemplateParameterKind.Text, "副标题字体", "同一字体家族的真实字面", new TemplateTextValue(string.Empty), MaxLength: 512),
         Choice("sizeMode", "字高方式", "auto", ["auto", "custom"]), Number("titleHeight", "主标题字高", 12, 3, 40), Number("subtitleHeight", "副标题字高", 6.6, 3, 40), Choice("alignment", "文字对齐", "center", ["center", "left", "right"]), Number("tracking", "字距", 0, -2, 10, "mm", .1, 2), Number("lineGap", "净行距", 2, 1, 8),
         Number("textX", "文字组 X", 0, -60, 60), Number("textY", "文字组 Y", 0, -30, 30), Number("textRaise", "文字凸起高度", .8, .4, 2, "mm", .1, 2), Number("patternSize", "图案长边", 18, 3, 60), Number("patternRaise", "图案凸起高度", .8, .4, 2, "mm", .1, 2),
         Choice("border", "边框", "rounded", ["none", "flat", "rounded", "double"]), Number("borderWidth", "边框宽", 1.2, .8, 3, "mm", .1, 2), Number("borderHeight", "边框高", .6, .4, 2, "mm", .1, 2),
         Choice("qrLink", "两面内容关系", "front", ["front", "same", "samecode", "separate"]),
-        .. QrFace("qrFront", "https://example.com/brinelor", "BrineLor"), .. QrFace("qrBack", "https://example.com/brinelor", "BrineLor"), Flag("qrBackInitialized", "背面二维码已初始化", false), Choice("qrSizeMode", "尺寸输入方式", "total", ["total", "module"]), new("qrQuietZone", TemplateParameterKind.Integer, "静区（每侧模块）", "静区（每侧模块）", new TemplateIntegerValue(4), "模块", 4, 8, 1, 0),
+        .. QrFace("qrFront", "https://example.com/brinelor", "BrineLor"), .. QrFace("qrBack", "https://example.com/brinelor", "BrineLor"), Flag("qrBackInitialized", "背面二维码已初始化", false), Choice("qrSizeMode", "尺寸输入方式", "total", ["total", "module"]), new("qrQuietZone", TemplateParameterKind.WholeNumber, "静区（每侧模块）", "静区（每侧模块）", new TemplateIntegerValue(4), "模块", 4, 8, 1, 0),
         Choice("qrErrorCorrection", "纠错等级", "M", ["L", "M", "Q", "H"]), Choice("qrLayout", "版式", "top", ["top", "left", "right"]), Number("qrOffsetX", "码区 X 偏移", 0, -60, 60), Number("qrOffsetY", "码区 Y 偏移", 0, -60, 60),
         Choice("qrIcon", "码外图标", "none", ["none", "title", "bottom"]), Choice("qrIconPattern", "图标图案", "star", TemplatePatternCatalog.Ids.ToArray()), Number("qrIconSize", "图标长边", 8, 4, 30), Choice("qrRelief", "码点表面", "raise", ["raise", "engrave"]), Number("qrRaise", "码点凸起高度", .8, .4, 2, "mm", .1, 2), Number("qrDepth", "凹刻深度", .6, .3, 1.2, "mm", .1, 2), Number("qrGap", "静区外内容间距", 2, 1, 8), Choice("qrTitleMode", "标题字高", "auto", ["auto", "custom"]), Number("qrTitleHeight", "标题字高", 6, 3, 20), Choice("qrTarget", "目标打印配置", "none", ["none", "nozzle-0.2", "nozzle-0.4", "nozzle-0.6", "nozzle-0.8"])
     ];

@@ -1,6 +1,6 @@
 using System;
 using System.Text.Json;
-using TorviNia.Ai.Contracts;
+using TorviNia.AiServer.Contracts;
 
 namespace TorviNia.Core.Templates;
 

@@ -246,8 +246,8 @@ public static class DeskTrayTemplateDefinition
         string label,
         string value,
         string[] choices) => new(
-            id, TemplateParameterKind.Choice, label, label, new TemplateEnumValue(value),
-            Choices: choices);
+            id, TemplateParameterKind.Enum, label, label, new TemplateEnumValue(value),
+            AllowedValues: choices);
 
     private static TemplateParameterDescriptor Flag(string id, string label, bool value) => new(
         id, TemplateParameterKind.Boolean, label, label, new TemplateBooleanValue(value));

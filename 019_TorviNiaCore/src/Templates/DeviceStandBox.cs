@@ -51,4 +51,18 @@ public sealed record DeviceStandBox(
     /// (0,0,1) and the other axes horizontal, the result is 5.
     /// </summary>
     public double MinZ() => Vertices().Min(v => v.Z);
+
+    /// <summary>A box from its center, half sizes and its three axes.</summary>
+    public DeviceStandBox(CadVector3 center, CadVector3 half, CadVector3 a0, CadVector3 a1, CadVector3 a2)
+        : this(center, half, new[] { a0, a1, a2 }) { }
+
+    /// <summary>
+    /// The box of a connector given relative to the base top (z measured from <paramref name="zb"/>
+    /// down): placed in the stand's local frame by lifting it by the base height. The device slab
+    /// thickness and tilt are already in the relative coordinates.
+    /// </summary>
+    public DeviceStandBox ToSolid(double t, double ca, double sa, double zb) => Translate(0, 0, zb);
+
+    /// <summary>The Y of every corner: the range the box spans across the stand's depth.</summary>
+    public IEnumerable<double> WRange() => Vertices().Select(v => v.Y);
 }

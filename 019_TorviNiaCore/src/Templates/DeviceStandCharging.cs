@@ -1,4 +1,4 @@
-using TorviNia.Ai.Contracts.CadGeneration;
+using TorviNia.AiServer.Contracts;
 using TorviNia.Core.Models;
 
 namespace TorviNia.Core.Templates;

@@ -29,7 +29,7 @@ public sealed record DeviceStandPart
     // The physical solid for this part: the World outline swept over the
     // transverse range W0/W1, as an X prism or a Z prism depending on Kind.
     public DeviceStandSolid WorldSolid()
-        => Kind == DeviceStandSolidKind.XPrism
+        => Kind == DeviceStandSolidKind.Xp
             ? DeviceStandSolid.XPrism(World, W0, W1)
             : DeviceStandSolid.ZPrism(World, W0, W1);
 }

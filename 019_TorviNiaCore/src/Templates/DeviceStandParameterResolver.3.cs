@@ -65,12 +65,12 @@ public static partial class DeviceStandParameterResolver
         w.DeviceEnvelope = new[] { w.Dp.X, w.Dp.S * w.Ca + w.T * w.Sa, w.Dp.S * w.Sa + w.T * w.Ca };
 
         // 90 mm is the default print volume edge; 1e-9 absorbs floating-point noise at exactly 90.
-        w.WithinDefault = w.Envelope.Size.All(x => x <= 90.0 + 1e-9)
+        w.WithinDefault = w.Envelope!.Value.Size.All(x => x <= 90.0 + 1e-9)
             && w.MemberDims.Values.All(d => d.All(x => x <= 90.0 + 1e-9));
         if (!w.WithinDefault)
         {
             w.Note(w.S == "S02" ? "cc" : "Ws", "N-STAND-DEF90",
-                Phrase("N-STAND-DEF90", string.Join("×", w.Envelope.Size.Select(x => R(x, 1))), F(90)));
+                Phrase("N-STAND-DEF90", string.Join("×", w.Envelope!.Value.Size.Select(x => R(x, 1))), F(90)));
         }
 
         // Tablet footprint comparison.
@@ -230,7 +230,7 @@ public static partial class DeviceStandParameterResolver
             // Type, unknown, allowlist and required failures always block; a range failure on an
             // inactive control of any kind other than rational millimeter also blocks, and only
             // dormant rational-millimeter controls become notes.
-            if (issue.Code is "type" or "unknown" or "allowlist" or "required" || active.Contains(issue.ParameterId) || d?.Kind != DeviceStandControlKind.RationalMillimeter)
+            if (issue.Code is "type" or "unknown" or "allowlist" or "required" || active.Contains(issue.ParameterId) || !(d?.Kind == TemplateParameterKind.Number && d.Unit == "mm"))
             {
                 invalid.Add(issue.ParameterId);
                 w.Issue(issue.ParameterId, "C-FIELD", "「" + Label(issue.ParameterId) + "」" + issue.Message);
@@ -251,8 +251,8 @@ public static partial class DeviceStandParameterResolver
         // Screen pair cross-checks: both screen dimensions must be positive.
         bool scrOn = B(values, "scr.on");
         var scrCombo = DeviceStandFrames.ScreenCombo(N(values, "dW"), N(values, "dH"), N(values, "scr.b"), N(values, "scr.t"), N(values, "scr.s"));
-        var scrW = scrCombo.Width;
-        var scrH = scrCombo.Height;
+        var scrW = scrCombo.W;
+        var scrH = scrCombo.H;
         // The cross-check runs only when none of the screen controls already failed, so one bad
         // field does not raise two issues.
         if (scrOn && !ScreenFields.Any(invalid.Contains))

@@ -258,13 +258,13 @@ public static partial class DeviceStandParameterResolver
             foreach (DeviceStandPart part in model.MemberParts(member))
             {
                 if (member == "plate" && part.Rect is { } rect) records.Add(part.Tag + ":"
-                    + hnf(part.A0) + "," + hnf(part.A1) + ":" + hnf(rect.N0) + "," + hnf(rect.N1)
-                    + "," + hnf(rect.S0) + "," + hnf(rect.S1));
-                else if (part.Kind == MetaKind.Rect) records.Add(part.Tag + ":"
-                    + hnf(part.A0) + "," + hnf(part.A1) + ":" + string.Join(";", part.Local.Select(v => hnf(v.X) + "," + hnf(v.Y))));
-                else records.Add(part.Tag + ":" + hnf(part.A0) + "," + hnf(part.A1) + ":"
-                    + string.Join(";", part.Local.Select(v => hnf(v.X) + "," + hnf(v.Y)))
-                    + (part.Pockets.Count > 0 ? "|槽:" + string.Join(";", part.Pockets.Select(k => hnf(k.X) + "," + hnf(k.Y) + "," + hnf(k.R) + "," + hnf(k.S))) : ""));
+                    + MilliText(part.A0) + "," + MilliText(part.A1) + ":" + MilliText(rect.N0) + "," + MilliText(rect.N1)
+                    + "," + MilliText(rect.S0) + "," + MilliText(rect.S1));
+                else if (part.Kind == DeviceStandSolidKind.Xp) records.Add(part.Tag + ":"
+                    + MilliText(part.A0) + "," + MilliText(part.A1) + ":" + string.Join(";", part.Local.Select(v => MilliText(v.X) + "," + MilliText(v.Y))));
+                else records.Add(part.Tag + ":" + MilliText(part.A0) + "," + MilliText(part.A1) + ":"
+                    + string.Join(";", part.Local.Select(v => MilliText(v.X) + "," + MilliText(v.Y)))
+                    + (part.Pockets.Count > 0 ? "|槽:" + string.Join(";", part.Pockets.Select(k => MilliText(k.X) + "," + MilliText(k.Y) + "," + MilliText(k.R) + "," + MilliText(k.S))) : ""));
             }
             // The records are sorted so that the signature does not depend on the order of the
             // parts.

@@ -1,5 +1,4 @@
 using TorviNia.Core.Models;
-using TorviNia.Core.ParametricModeling;
 
 namespace TorviNia.Core.Templates;
 
@@ -182,7 +181,7 @@ public static partial class DeviceStandParameterResolver
             foreach (var p in plate)
             {
                 var ring = p.World.Select(q => PosePoint(probe, q, theta, c, t)).ToArray();
-                var solid = new DeviceStandSolid(p.Kind, p.Tag, ring, p.W0, p.W1, p.Half, p.Name);
+                var solid = p.Kind == DeviceStandSolidKind.Xp ? DeviceStandSolid.XPrism(ring, p.W0, p.W1) : DeviceStandSolid.ZPrism(ring, p.W0, p.W1);
                 foreach (var b in baseSolids)
                 {
                     double depth = DeviceStandConvex.Penetration(solid, b.Solid);
@@ -197,7 +196,7 @@ public static partial class DeviceStandParameterResolver
                     {
                         // ??= keeps only the earliest colliding sample in path order; break moves
                         // on to the next plate part, so later collisions never replace it.
-                        j.FirstHit ??= new DeviceStandHit { Phase = phase, Pair = p.Key + "|" + b.Part.Key, Overlap = inside, Penetration = depth, Theta = theta, C = c, T = t };
+                        j.FirstHit ??= new DeviceStandInsertStep(phase, t, c, theta / Rad, depth, p.Key + "|" + b.Part.Key);
                         break;
                     }
                 }

@@ -338,7 +338,7 @@ public static partial class DeviceStandParameterResolver
         public double BendLowZ;
         public double CableYEnd;
         public (double A, double B, double? C)? BaseCut;
-        public List<(string Id, DeviceStandBox Box)> Env { get; } = new();
+        public List<(string Tag, DeviceStandBox Box)> Env { get; } = new();
         public List<CadVector3> BendPoints { get; } = new();
         public List<DeviceStandChargeHit> Hits { get; } = new();
     }
@@ -394,7 +394,7 @@ public static partial class DeviceStandParameterResolver
             Back = new List<DeviceStandSegment>();
             Ledge = new List<DeviceStandSegment>();
             Lip = new List<DeviceStandSegment>();
-            DevicePen = new List<(string Id, double Depth)>();
+            DevicePen = new List<(string Part, double Pen)>();
             Connectivity = new Dictionary<string, IReadOnlyList<IReadOnlyList<string>>>(StringComparer.Ordinal);
             MemberEnvelopes = new Dictionary<string, DeviceStandEnvelope>(StringComparer.Ordinal);
             MemberDims = new Dictionary<string, double[]>(StringComparer.Ordinal);
@@ -438,7 +438,7 @@ public static partial class DeviceStandParameterResolver
         internal (double Width, double Height)? BeamWork;
         internal List<(string, double, double, double, double)> BaseRects = new();
         internal List<DeviceStandPocket> Pockets = new();
-        internal List<(double A, double B, string Side)> Bands = new();
+        internal List<(double X0, double X1, string Label)> Bands = new();
         internal DeviceStandBox DeviceBox, CamBox;
         internal DeviceStandRect? Screen;
         internal DeviceStandCam? Cam;
@@ -452,7 +452,7 @@ public static partial class DeviceStandParameterResolver
         internal Dictionary<string, IReadOnlyList<IReadOnlyList<string>>> Connectivity = new(StringComparer.Ordinal);
         internal Dictionary<string, DeviceStandEnvelope> MemberEnvelopes = new(StringComparer.Ordinal);
         internal Dictionary<string, double[]> MemberDims = new(StringComparer.Ordinal);
-        internal List<(string Id, double Depth)> DevicePen = new();
+        internal List<(string Part, double Pen)> DevicePen = new();
         internal bool WithinDefault;
         internal bool? TabletWithin;
         internal string ChargingState = "off";

@@ -4,7 +4,11 @@ public static partial class DeviceStandParameterResolver
 {
 }
 
-public sealed record DeviceStandSwitchLine(string Code, IReadOnlyList<string> Args);
+public sealed record DeviceStandSwitchLine(string Code, IReadOnlyList<string> Args)
+{
+    /// <summary>A line from its code and the arguments of its phrase.</summary>
+    public DeviceStandSwitchLine(string code, params string[] args) : this(code, (IReadOnlyList<string>)args) { }
+}
 public sealed record DeviceStandSwitchOption(string Code, IReadOnlyList<string> Args, Dictionary<string, TemplateParameterValue> Values);
 
 public sealed record DeviceStandSwitch(

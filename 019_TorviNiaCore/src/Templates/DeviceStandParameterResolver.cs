@@ -13,9 +13,9 @@ public static partial class DeviceStandParameterResolver
     private static void SetupCharging(DeviceStandParameterResolver.Work w)
     {
         var v = w.V;
-        var width = N(v, nameof(DeviceStandParameterNames.CHG_WIDTH));
+        var width = N(v, "chg.w");
         var port = DeviceStandFrames.Port(w.Dp, E(v, "chg.edge"),
-            N(v, nameof(DeviceStandParameterNames.CHG_X)), width);
+            N(v, "chg.pos"), width);
         var ax = new CadVector3(port.Dx, port.Ds * w.Ca, port.Ds * w.Sa);
         var along = Math.Abs(port.Ds) > 0.5;
         var aAx = along ? new CadVector3(1, 0, 0) : new CadVector3(0, w.Ca, w.Sa);
@@ -25,21 +25,21 @@ public static partial class DeviceStandParameterResolver
             new(new CadVector3(p0.X + (ax.X * (t0 + t1) / 2), p0.Y + (ax.Y * (t0 + t1) / 2), p0.Z + (ax.Z * (t0 + t1) / 2)),
                 new CadVector3((t1 - t0) / 2, width / 2, thick / 2), ax, aAx, nAx);
 
-        var thick = N(v, nameof(DeviceStandParameterNames.CHG_THICK));
-        var length = N(v, nameof(DeviceStandParameterNames.CHG_LEN));
-        var trav = N(v, nameof(DeviceStandParameterNames.CHG_TRAVEL));
-        var cable = N(v, nameof(DeviceStandParameterNames.CHG_CABLE));
+        var thick = N(v, "chg.t");
+        var length = N(v, "chg.L");
+        var trav = N(v, "chg.s");
+        var cable = N(v, "chg.d");
         var boot = B(v, "chg.bootOn");
-        var bootLen = N(v, nameof(DeviceStandParameterNames.CHG_BOOT_LEN));
-        var bootDia = N(v, nameof(DeviceStandParameterNames.CHG_BOOT_DIA));
-        var bend = N(v, nameof(DeviceStandParameterNames.CHG_BEND_R));
+        var bootLen = N(v, "chg.bL");
+        var bootDia = N(v, "chg.bD");
+        var bend = N(v, "chg.bR");
         var seated = Box(0, length, width, thick);
         var travel = Box(0, length + trav, width, thick);
         var bootBox = boot && bootLen > 0 ? Box(length, length + bootLen, bootDia, bootDia) : null;
         var bootSweep = bootBox is not null ? Box(length, length + bootLen + trav, bootDia, bootDia) : null;
         var c = new DeviceStandParameterResolver.ChargeWork { Port = port, Width = width, Thickness = thick,
             Length = length, Travel = trav, Cable = cable,
-            Clearance = N(v, nameof(DeviceStandParameterNames.CHG_MIN_CLR)), Desk = N(v, nameof(DeviceStandParameterNames.CHG_DESK)),
+            Clearance = N(v, "chg.chc"), Desk = N(v, "chg.desk"),
             BootOn = boot, BootLength = bootLen, BootDiameter = bootDia, BendRadius = bend,
             Exit = E(v, "chg.exit") == "back" ? "back" : "front",
             Axis = ax, Along = along, PortRel = p0, SeatedRel = seated, TravelRel = travel, BootRel = bootBox, BootSweepRel = bootSweep };
@@ -116,14 +116,14 @@ public static partial class DeviceStandParameterResolver
         {
             var ls = part.LocalSolid();
             if (!env.Any(s => DeviceStandConvex.Penetration(ls, s.Solid) > 0.01)
-                && !(c.Along && part.Tag == "lip" && part.Kind == DeviceStandPartKind.Box && Math.Min(part.A1, xc + halfWidth) - Math.Max(part.A0, xc - halfWidth) > 1e-6))
+                && !(c.Along && part.Tag == "lip" && part.Kind == DeviceStandSolidKind.Box && Math.Min(part.A1, xc + halfWidth) - Math.Max(part.A0, xc - halfWidth) > 1e-6))
             {
                 out_.Add(part);
                 continue;
             }
 
             if (!c.Along || Protect(part.Tag)) { out_.Add(part); continue; }
-            if (part.Kind == DeviceStandPartKind.Box)
+            if (part.Kind == DeviceStandSolidKind.Box)
             {
                 var cutA = xc - halfWidth;
                 var cutB = xc + halfWidth;
@@ -178,20 +178,20 @@ public static partial class DeviceStandParameterResolver
                 "C-STAND-CHARGE-HIT",
                 Phrase(c.Along ? "C-STAND-CHARGE-HIT.2" : "C-STAND-CHARGE-HIT",
                     string.Join(ItemSeparator, c.Hits.Select(h => Phrase("item.hit", Fragments[h.What], Fragments[h.Part], R(h.Penetration, 2))))),
-                new DeviceStandIssueContext(null, value: c.Hits.Max(h => h.Penetration), domain: "chgHit"));
+                new DeviceStandIssueContext(null, Value: c.Hits.Max(h => h.Penetration), FixGen: "chgHit"));
         }
 
         if (!c.Port.OnEdge)
         {
             w.Issue("chg.pos", "C-STAND-PORT-OFF",
-                Phrase("C-STAND-PORT-OFF", F(N(v, nameof(DeviceStandParameterNames.CHG_X))), R(c.Width / 2, 2), R(c.Port.EdgeLength / 2, 2)));
+                Phrase("C-STAND-PORT-OFF", F(N(v, "chg.pos")), R(c.Width / 2, 2), R(c.Port.EdgeLength / 2, 2)));
         }
 
-        if (c.Exit == "back" && w.S == nameof(DeviceStandSubtype.S03))
+        if (c.Exit == "back" && w.S == "S03")
         {
             w.Issue("chg.chc", "C-STAND-CHARGE-BACK",
                 Phrase("C-STAND-CHARGE-BACK"),
-                new DeviceStandIssueContext(null, domain: "chgBack"));
+                new DeviceStandIssueContext(null, FixGen: "chgBack"));
         }
     }
 }

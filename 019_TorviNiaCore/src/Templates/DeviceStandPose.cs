@@ -7,6 +7,6 @@ public sealed record DeviceStandPose(double W,double H,double T,bool Landscape)
 {
     public double X=>Landscape?H:W;
     public double S=>Landscape?W:H;
-    public (double U,double V) Map(double u,double v)=>Landscape?(H/2-v,u):(u-W/2,v);
+    public (double X,double S) Map(double u,double v)=>Landscape?(H/2-v,u):(u-W/2,v);
     public (double DU,double DV) MapDirection(double du,double dv)=>Landscape?(-dv,du):(du,dv);
 }

@@ -180,7 +180,7 @@ public static class DeviceStandTemplateDefinition
         "轻量三角一体、双侧支撑与两片插接便携；按带壳厚度与设备尺寸适配，可选边充边用通道与底板脚垫槽",
         ["stands-holders", "lifestyle"],
         ["device-stand", "phone-stand", "tablet-stand"],
-        TemplateResultKind.Solid,
+        TemplateResultKind.GeneratedMesh,
         TemplateLifecycleState.Stable,
         TemplateSourceKind.BuiltIn,
         [.. Parameters()],
@@ -368,11 +368,11 @@ public static class DeviceStandTemplateDefinition
         string id, string label, double value, double min, double max,
         string unit = "mm", double step = 1.0, int decimals = 2)
         => new(id, TemplateParameterKind.Number, label, label,
-            new TemplateNumberValue(value), unit, min, max, step, Decimals: decimals);
+            new TemplateNumberValue(value), unit, min, max, step, DecimalPlaces: decimals);
 
     private static TemplateParameterDescriptor Choice(string id, string label, string value, string[] choices)
-        => new(id, TemplateParameterKind.Choice, label, label,
-            new TemplateEnumValue(value), EnumChoices: choices);
+        => new(id, TemplateParameterKind.Enum, label, label,
+            new TemplateEnumValue(value), AllowedValues: choices);
 
     private static TemplateParameterDescriptor Flag(string id, string label, bool value)
         => new(id, TemplateParameterKind.Boolean, label, label, new TemplateBooleanValue(value));

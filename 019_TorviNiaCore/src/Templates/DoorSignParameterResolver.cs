@@ -42,7 +42,7 @@ public static class DoorSignParameterResolver
         return slots.Distinct(StringComparer.Ordinal).ToArray();
     }
     public static IReadOnlyList<(string Field,string Resource)> RequiredPatterns(IReadOnlyDictionary<string,TemplateParameterValue> values)
-        => ContentFaces(values).Select(f=>Face(values,f)).Where(f=>f.HasPattern).Select(f=>(f.PatternField,f.Pattern)).DistinctBy(x=>x.Field).ToArray();
+        => ContentFaces(values).Select(f=>Face(values,f)).Where(f=>f.HasPattern).Select(f=>(f.PatternField,f.Pattern)).DistinctBy(x=>x.PatternField).ToArray();
     /// <summary>
     /// Swaps the first three characters of the resource id for "import" and assumes the id has at
     /// least three characters.

@@ -79,7 +79,7 @@ public static partial class EmbossToolParameterResolver // 小工具两真相三
         }
 
         var groups = evidence.Changes.GroupBy(c => c.Group).Select(g =>
-            Phrase("ev.group", g.Key, string.Join("、", g.Select(c => Phrase("ev.change", c.Label, SubDiff(c.Key, c.From, c.To) is { } d ? Phrase("ev.subdiff", d) : (c.From.StartsWith("#", StringComparison.Ordinal) ? Phrase("ev.notSaved") : RecordShow(c.Key, c.From)), c.Key))))).ToList();
+            Phrase("ev.group", g.Key, string.Join("、", g.Select(c => Phrase("ev.change", c.Name, SubDiff(c.Key, c.From, c.To) is { } d ? Phrase("ev.subdiff", d) : (c.From.StartsWith("#", StringComparison.Ordinal) ? Phrase("ev.notSaved") : RecordShow(c.Key, c.From)), c.Key))))).ToList();
         var parts = new List<string>();
         if (groups.Count > 0)
         {
@@ -88,7 +88,7 @@ public static partial class EmbossToolParameterResolver // 小工具两真相三
             // Without changes, the broken text and the missing list each form their own part.
             if (evidence.Missing.Count > 0)
             {
-                s += "；" + Phrase("ev.missingAlso", string.Join("、", evidence.Missing.Select(x => x.Label)));
+                s += "；" + Phrase("ev.missingAlso", string.Join("、", evidence.Missing.Select(x => x.Name)));
             }
 
             parts.Add(s);
@@ -102,7 +102,7 @@ public static partial class EmbossToolParameterResolver // 小工具两真相三
 
             if (evidence.Missing.Count > 0)
             {
-                parts.Add(Phrase("ev.missing", string.Join("、", evidence.Missing.Select(x => x.Label))));
+                parts.Add(Phrase("ev.missing", string.Join("、", evidence.Missing.Select(x => x.Name))));
             }
         }
 
@@ -282,7 +282,7 @@ public static partial class EmbossToolParameterResolver // 小工具两真相三
         var same = 0;
         var diffParts = new List<(string Group, List<string> Items)>();
         // Conditions without a kind list apply to every kind.
-        foreach (var c in EmbossToolTemplateDefinition.RecordConditions.Where(c => c.Kinds is null || c.Kinds.Contains(kind, StringComparer.Ordinal)))
+        foreach (var c in EmbossToolTemplateDefinition.RecordConditions.Where(c => c.In(kind)))
         {
             if (!nowMap.TryGetValue(c.Key, out var w))
             {

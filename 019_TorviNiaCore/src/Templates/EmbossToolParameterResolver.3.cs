@@ -224,7 +224,7 @@ public static partial class EmbossToolParameterResolver
 	/// <see cref="EmbossToolTemplateDefinition.FieldPlace"/> key when it has one, otherwise
 	/// derived from the key's family.
 	/// </summary>
-	public static (string Tab, string Focus) PlaceOf(string key)
+	public static (string Page, string Section) PlaceOf(string key)
 
 		=> EmbossToolTemplateDefinition.FieldPlace(key)
 

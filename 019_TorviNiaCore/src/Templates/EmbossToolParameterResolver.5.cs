@@ -91,11 +91,9 @@ public static partial class EmbossToolParameterResolver
         var loss = read.Loss.Select(x => x with
         {
             Element = x.Element.Length > 0 ? x.Element : Phrase("svg.fileEl"),
-            Action = string.Equals(x.Action, "已转曲线", StringComparison.Ordinal) ? Phrase("svg.actTurn") : Phrase("svg.actSkip"),
-            Fate = string.Equals(x.Fate, "继续进入源身份 / 校核", StringComparison.Ordinal) ? Phrase("svg.fateMove") : Phrase("svg.fateLeft"),
             Why = SvgLossWhy(x.Code)
         }).ToList();
-        var diagnostics = read.Diagnostics.Select(d => d with { Text = Phrase("diag." + d.Code, d.Tag.Length > 0 ? d.Tag : Phrase("svg.fileEl")) }).ToList();
+        var diagnostics = read.Diagnostics.Select(d => d with { Message = Phrase("diag." + d.Code, d.Element is { Length: > 0 } el ? el : Phrase("svg.fileEl")) }).ToList();
         return read with { Keep = keep, Loss = loss, Diagnostics = diagnostics };
     }
 

@@ -1,8 +1,6 @@
 using System.Globalization;
 using System.Text.RegularExpressions;
 using TorviNia.Core.Models;
-using TorviNia.Core.Templates.Layouts;
-using TorviNia.Core.Units;
 
 namespace TorviNia.Core.Templates;
 

@@ -235,7 +235,7 @@ public static partial class EmbossToolParameterResolver
         if (!values.TryGetValue(kind + ".st", out var status) || status is not TemplateEnumValue { Value: "rec" })
         {
             return new EmbossToolEvidence(kind, "unverified", Array.Empty<EmbossToolEvidenceChange>(),
-                Array.Empty<(string, string, string)>(), "", linkValue);
+                Array.Empty<(string, string, string)>(), "", linkValue, null);
         }
 
         var checkRule = kind == "ck" ? CheckRuleOf(values) : null;

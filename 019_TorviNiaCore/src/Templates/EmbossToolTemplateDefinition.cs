@@ -487,8 +487,8 @@ public static partial class EmbossToolTemplateDefinition
         + "是同一条周期边。轴、垫片与锁紧件另备，不打印；配合、转动、压入、滚压与障碍按名义"
         + "几何解析检查。实际压痕深度、无滑移、纹理转印、粘附脱模、转动顺滑、叉架变形、"
         + "螺纹锁紧与耐久未经实物验证",
-        new[] { "craft-molds" }, new[] { "emboss-tool" }, TemplateResultKind.Generated,
-        TemplateLifecycleState.Trial, TemplateSourceKind.Builtin, Parameters().ToArray(),
+        new[] { "craft-molds" }, new[] { "emboss-tool" }, TemplateResultKind.GeneratedMesh,
+        TemplateLifecycleState.Experimental, TemplateSourceKind.BuiltIn, Parameters().ToArray(),
         "Pp.Brush.Brand.Surface", "template.emboss-tool", "Proprietary", null, null, true);
 
     private static IEnumerable<TemplateParameterDescriptor> Parameters()
@@ -626,7 +626,7 @@ public static partial class EmbossToolTemplateDefinition
 
     private static TemplateParameterDescriptor Choice(
         string id, string label, string value, string[] choices) => new(
-        id, TemplateParameterKind.MultipleChoice, label, label, new TemplateEnumValue(value),
+        id, TemplateParameterKind.Enum, label, label, new TemplateEnumValue(value),
         null, null, null, null, 1, choices, null, true, false, true, null, null, null, null,
         true, false);
 
@@ -1136,7 +1136,7 @@ public static partial class EmbossToolTemplateDefinition
     /// Gives the tab and group where an issue is shown. A second-line text field moves a text1
     /// issue to text2. With the roller flag set, "shape" issues go to the roller group.
     /// </summary>
-    public static (string, string) IssuePlace(string code, string? field, bool roller = false)
+    public static (string Page, string Section) IssuePlace(string code, string? field, bool roller = false)
     {
         var issue = Issue(code);
         // The "range" code is deliberately placed by its field rather than by its own row, so an

@@ -14,4 +14,4 @@ public sealed record FlowerFrogMigration(
   int RuleTo,
   int InstanceFrom,
   int InstanceTo,
-  IReadOnlyDictionary<string, (string Has, string Needs, bool Added, int Have, int Need)> Members);
+  IReadOnlyDictionary<string, (string From, string To, bool Same, int Floor, int Instance)> Members);

@@ -239,23 +239,23 @@ public static class FlowerFrogTemplateDefinition
     /// constants) must be declared above this property, or it will still be null when read.
     /// </summary>
     public static ParametricTemplateDefinition Definition { get; } = new(
-        Catalog: "builtin",
-        Id: TemplateId,
-        Revision: 1,
-        GeneratorId: GeneratorId,
-        PolicyVersion: 1,
-        BindingVersion: 1,
-        NameKey: "插花定位盘",
-        PurposeKey: "圆形 / 方形 × 均布孔 / 分区孔同一参数体系；带孔盘体承放在瓶口上，可选一体下定位圈限制横向移动，可选孔口 45° 倒角；瓶口支撑、定位圈配合、花茎穿入与安装／取出全过程按理想几何检查；承载、抗倾覆、抗滑、花茎保护与耐水未经实物验证",
-        Categories: ["garden", "lifestyle"],
-        SearchTokens: ["flower frog", "flower grid lid"],
-        ResultKind: TemplateResultKind.Brush,
-        LifecycleState: TemplateLifecycleState.Libraried,
-        SourceKind: TemplateSourceKind.Builtin,
-        Parameters: [.. Parameters()],
-        ImportPermission: "Pp.Brush.Brand.Surface",
-        OnlineIdentifier: "template.flower-frog",
-        License: "Proprietary");
+        "builtin",
+        TemplateId,
+        1,
+        GeneratorId,
+        1,
+        1,
+        "插花定位盘",
+        "圆形 / 方形 × 均布孔 / 分区孔同一参数体系；带孔盘体承放在瓶口上，可选一体下定位圈限制横向移动，可选孔口 45° 倒角；瓶口支撑、定位圈配合、花茎穿入与安装／取出全过程按理想几何检查；承载、抗倾覆、抗滑、花茎保护与耐水未经实物验证",
+        ["garden", "lifestyle"],
+        ["flower frog", "flower grid lid"],
+        TemplateResultKind.GeneratedMesh,
+        TemplateLifecycleState.Stable,
+        TemplateSourceKind.BuiltIn,
+        [.. Parameters()],
+        "Pp.Brush.Brand.Surface",
+        "template.flower-frog",
+        "Proprietary");
 
     public static double FieldStep(string key)
     {
@@ -537,7 +537,7 @@ public static class FlowerFrogTemplateDefinition
     }
 
     private static TemplateParameterDescriptor Choice(string id, string label, string value, string[] choices) =>
-        new(id, TemplateParameterKind.Enum, label, label, new TemplateEnumValue(value), Choices: choices);
+        new(id, TemplateParameterKind.Enum, label, label, new TemplateEnumValue(value), AllowedValues: choices);
     private static TemplateParameterDescriptor Flag(string id, string label, bool value) =>
         new(id, TemplateParameterKind.Boolean, label, label, new TemplateBooleanValue(value));
     /// <summary>
@@ -545,5 +545,5 @@ public static class FlowerFrogTemplateDefinition
     /// string unless one is given.
     /// </summary>
     private static TemplateParameterDescriptor Text(string id, string label, int max, string value = "") =>
-        new(id, TemplateParameterKind.Text, label, label, new TemplateTextValue(value), MaximumLength: max, Writable: false);
+        new(id, TemplateParameterKind.Text, label, label, new TemplateTextValue(value), MaxLength: max);
 }

@@ -178,7 +178,7 @@ public static partial class HandStampParameterResolver
         // Only a status of exactly "rec" is checked. Anything else, including a missing status, is
         // "unverified" with empty lists and no rule.
         if (!values.TryGetValue(kind + ".st", out var st) || st is not TemplateEnumValue { Value: "rec" })
-            return new HandStampEvidence(kind, "unverified", Array.Empty<HandStampEvidenceChange>(), Array.Empty<(string, string, string)>(), "", lk);
+            return new HandStampEvidence(kind, "unverified", Array.Empty<HandStampEvidenceChange>(), Array.Empty<(string, string, string)>(), "", lk, null);
 
         var rule = kind == "ck" ? CheckRuleOf(values) : null;
         var current = RecordCurrent(values, facts, kind, raw, official, officialHandle);

@@ -191,7 +191,7 @@ namespace TorviNia.Core.Templates
             // record is frozen from it.
             if (!facts.Valid || (raw != null && raw.Count > 0)) return null;
             var cur = RecordCurrent(values, facts, kind, null, official, officialHandle);
-            var body = cur.FirstOrDefault(c => c.Key == "geo.body").Value ?? "";
+            var body = cur.FirstOrDefault(c => c.Key == "geo.body").Token ?? "";
             // Only the first 16 characters of the body digest go into the link. For a 40-character
             // digest the link gets characters 0 to 15. A body starting with '#' is kept whole.
             var digest = body.Length > 16 && !body.StartsWith('#') ?
@@ -306,11 +306,11 @@ namespace TorviNia.Core.Templates
             if (snap == null) return Phrase("ev.noSnapshot");
             // If the snapshot repeats a key, the last value wins.
             var frozen = snap.GroupBy(h => h.Key, StringComparer.Ordinal)
-                .ToDictionary(g => g.Key, g => g.Last().Value, StringComparer.Ordinal);
+                .ToDictionary(g => g.Key, g => g.Last().Token, StringComparer.Ordinal);
             int checkedCount = 0;
             var groups = new List<(string Name, List<string> Items)>();
             foreach (var c in HandStampTemplateDefinition.RecordConditions.Where(
-                d => d.Kind == null || d.Kind == kind))
+                d => d.In(kind)))
             {
                 if (!frozen.TryGetValue(c.Key, out var t)) continue;
                 checkedCount++;

@@ -179,14 +179,14 @@ public static partial class HandStampParameterResolver {
             var list = new List<HandStampMigration>();
             foreach (var item in doc.RootElement.EnumerateArray()) {
                 if (item.ValueKind != System.Text.Json.JsonValueKind.Object) return ([], false);
-                var at = JsonString(item, "at"); var how = JsonString(item, "how");
+                var at = ReadString(item, "at"); var how = ReadString(item, "how");
                 // Any record missing a required field rejects the whole log rather than skipping
                 // the record; r0 alone may be null.
                 if (at is null || how is null || I(item, "r1") is not { } r1 || I(item, "v0") is not { } v0 || I(item, "v1") is not { } v1 ||
                     !item.TryGetProperty("m", out var o) || o.ValueKind != System.Text.Json.JsonValueKind.Object) return ([], false);
                 var members = new Dictionary<string, (string, string, bool, int, int)>(StringComparer.Ordinal);
                 foreach (var prop in o.EnumerateObject()) {
-                    if (prop.Value.ValueKind != System.Text.Json.JsonValueKind.Object || JsonString(prop.Value, "g0") is not { } g0 || JsonString(prop.Value, "g1") is not { } g1 ||
+                    if (prop.Value.ValueKind != System.Text.Json.JsonValueKind.Object || ReadString(prop.Value, "g0") is not { } g0 || ReadString(prop.Value, "g1") is not { } g1 ||
                         Bo(prop.Value, "same") is not { } same || I(prop.Value, "b0") is not { } b0 || I(prop.Value, "b1") is not { } b1) return ([], false);
                     members[prop.Name] = (g0, g1, same, b0, b1);
                 }
@@ -237,8 +237,8 @@ public static partial class HandStampParameterResolver {
             "" => Phrase("id.state.normal"),
             "id.why.unknownRule" => Phrase("id.why.unknownRule", state.Rule),
             "id.why.sig.invalid" => Phrase("id.why.sig.invalid", (savedSig ?? "").Length <= 24 ? savedSig ?? "" : savedSig![..24]),
-            "id.why.mismatch" => Phrase("id.why.mismatch", Display(focus is { } f ? state.Saved.GetValueOrDefault(f) : null),
-                Display(focus is not null && state.Rebuilt is { } r ? r.GetValueOrDefault(focus) : null)),
+            "id.why.mismatch" => Phrase("id.why.mismatch", Head8(focus is { } f ? state.Saved.GetValueOrDefault(f) : null),
+                Head8(focus is not null && state.Rebuilt is { } r ? r.GetValueOrDefault(focus) : null)),
             "id.why.pending" => Phrase("id.why.pending", state.Rule, HandStampGeometryRules.Current),
             _ => Phrase(state.Reason),
         };

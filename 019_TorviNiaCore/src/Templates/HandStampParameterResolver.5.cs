@@ -29,6 +29,11 @@ public static partial class HandStampParameterResolver
         var fieldErrors = FieldErrors(values, activeKeys, raw);
         var dormant = DormantErrors(values, raw);
         var contentErrors = ContentErrors(values);
+        double Wc(string key) => Value(values, key, raw);
+        bool Wm(string key) => Filled(values, key) && double.IsFinite(Wc(key));
+        double Wu(string key) => Wm(key) ? Wc(key) : double.NaN;
+        bool WorstRange(IReadOnlyDictionary<string, TemplateParameterValue> _, string reference) =>
+            fieldErrors.Any(e => e.Key.StartsWith(reference + ".", StringComparison.Ordinal));
 
         var libKey = OuterLibraryKey(values);
         var ownShape = OuterSource(values) == "lib" ? HandStampTemplateDefinition.ParamShape(libKey) : null;
@@ -37,49 +42,55 @@ public static partial class HandStampParameterResolver
         // A circle's height is its width; a library circle carries no rotation of its own.
         var outer = new HandStampOuterSpec(
             Source: OuterSource(values),
-            Library: libKey,
-            OwnShape: ownShape,
-            Width: Wc("o.W"),
-            Height: libKey == "circle" ? Wc("o.W") : Wc("o.H"),
-            Corner: Wc("o.rc"),
-            Length: Wc("o.L"),
+            LibraryKey: libKey,
+            Shape: ownShape,
+            W: Wc("o.W"),
+            H: libKey == "circle" ? Wc("o.W") : Wc("o.H"),
+            CornerRadius: Wc("o.rc"),
+            L: Wc("o.L"),
             Rotation: libKey == "circle" && OuterSource(values) == "lib" ? 0d : Wc("o.rot"),
             Drawing: drawing,
             DrawIds: DrawIds(drawing),
-            SvgOutline: SvgOutline(values));
+            Svg: SvgOutline(values));
 
         var face = new HandStampFaceSpec(
-            Polarity: Polarity(values), Material: Wc("k.m"), BorderOn: BorderOn(values),
-            BorderWidth: Wc("b.w"), BorderCorner: Wc("b.c"),
+            Polarity: Polarity(values), Margin: Wc("k.m"), BorderOn: BorderOn(values),
+            BorderWidth: Wc("b.w"), BorderGap: Wc("b.c"),
             Blank: Blank(values));
 
         var itemsList = Items(values);
         var art = new HandStampArtSpec(
             On: ArtOn(values),
             Source: ArtSource(values),
-            Graphic: GraphicKey(values), LibraryItem: HandStampTemplateDefinition.Graphic(GraphicKey(values)),
+            GraphicKey: GraphicKey(values), Graphic: HandStampTemplateDefinition.Graphic(GraphicKey(values)),
             Items: itemsList ?? Array.Empty<CookieCutterItem>(),
-            ItemsReadable: itemsList != null, SvgReference: SvgReference(values),
-            OffsetX: Wc("i.dx"), OffsetY: Wc("i.dy"), Scale: Wc("i.sc"),
+            ItemsReadable: itemsList != null, Svg: SvgReference(values),
+            Dx: Wc("i.dx"), Dy: Wc("i.dy"), ScalePercent: Wc("i.sc"),
             Rotation: Wc("i.rot"),
-            LineWidth: Wc("k.w"));
+            Width: Wc("k.w"));
 
         var lines = HandStampTemplateDefinition.TextLines.Select(line =>
         {
-            var text = TextNfc(values, line);
+            var text = LineText(values, line).Normalize(NormalizationForm.FormC);
+            var enabled = LineEnabled(values, line);
+            var length = ScalarLength(text);
+            var font = LineFont(values, line);
+            double L(string field) => Wc(HandStampTemplateDefinition.LineKey(line, field));
             return new HandStampTextLineSpec(
-                Line: line,
-                StateKey: HandStampTemplateDefinition.LineKey(line, "s"),
+                Line: line, Enabled: enabled, On: enabled && length > 0,
                 Text: text,
-                Font: Text(values, HandStampTemplateDefinition.LineKey(line, "t")),
-                Counts: StringCounts(text),
-                ScalarLength: HandStampTemplateDefinition.CharCount(text));
+                ScalarLength: length, TooLong: enabled && length > 32,
+                Font: font, FontFamily: HandStampTemplateDefinition.FontFamily(font),
+                FontStyleIndex: HandStampTemplateDefinition.FontStyleIndex(font),
+                Height: L("h"), X: L("x"), Y: L("y"), Rotation: L("rot"), Spacing: L("sp"),
+                Align: LineAlign(values, line),
+                Slots: enabled && length > 0 ? HandStampTemplateDefinition.LineSlots(line, text) : new HashSet<string>(StringComparer.Ordinal));
         }).ToList();
 
         var body = new HandStampBodySpec(
-            Thickness: Wc("k.t"), Overhang: Wc("k.h"), HandleOn: HandleOn(values),
-            SimpleWidth: Wc("hl.hg"), Diameter: Wc("hl.dr"), ClearDiameter: Wc("hl.de"),
-            X: Wc("hl.x"), Y: Wc("hl.y")){Split=Split(values), FlangeDiameter=Wc("hl.fd"),
+            T: Wc("k.t"), H: Wc("k.h"), HandleOn: HandleOn(values),
+            HandleHeight: Wc("hl.hg"), RootDiameter: Wc("hl.dr"), GripDiameter: Wc("hl.de"),
+            HandleX: Wc("hl.x"), HandleY: Wc("hl.y")){Split=Split(values), FlangeDiameter=Wc("hl.fd"),
             FlangeThickness=Wc("hl.ft"), ThreadClearance=Wc("hl.cr")};
 
         var paperRef = RefOn(values, "pp");
@@ -88,11 +99,11 @@ public static partial class HandStampParameterResolver
         var paperError = !paperRef || paperExact ? null
             : WorstRange(values, "pp") ? "paper.why.bad" : "paper.why.unk";
         var paper = new HandStampPaperSpec(
-            On: paperRef,
-            Source: paperSource, Exact: paperExact,
-            OffsetX: Wc("pp.x"), OffsetY: Wc("pp.y"), Width: Wc("pp.w"), Depth: Wc("pp.d"),
-            Zenith: Wc("pp.z"), ExtraZenith: paperExact ? Or0(Wc("pp.ez")) : 0d,
-            ErrorKey: paperError);
+            Use: paperRef,
+            Source: paperSource, Known: paperExact,
+            X: Wc("pp.x"), Y: Wc("pp.y"), W: Wc("pp.w"), D: Wc("pp.d"),
+            Z: Wc("pp.z"), ErrorZ: paperExact ? Or0(Wc("pp.ez")) : 0d,
+            UnknownReason: paperError ?? "");
 
         // The obstacle is exact only when its source is known, its fields are in range
         // and all three box sizes are given.
@@ -106,20 +117,20 @@ public static partial class HandStampParameterResolver
             : WorstRange(values, "ob") ? "refUnk.bad"
             : "refUnk.size";
         var obstacle = new HandStampObstacleSpec(
-            On: obstacleRef,
-            Source: obstacleSource, Exact: obstacleExact,
-            OffsetX: Wc("ob.x"), OffsetY: Wc("ob.y"), OffsetZ: Wc("ob.z"),
-            Width: Wu("ob.w"), Height: Wu("ob.h"), Depth: Wu("ob.d"),
-            ExtraX: Or0(Wc("ob.ex")), ExtraY: Or0(Wc("ob.ey")), ExtraZ: Or0(Wc("ob.ez")),
-            ErrorKey: obstacleError);
+            Use: obstacleRef,
+            Source: obstacleSource, Known: obstacleExact,
+            X: Wc("ob.x"), Y: Wc("ob.y"), Z: Wc("ob.z"),
+            W: Wu("ob.w"), Height: Wu("ob.h"), Depth: Wu("ob.d"),
+            ErrorX: Or0(Wc("ob.ex")), ErrorY: Or0(Wc("ob.ey")), ErrorZ: Or0(Wc("ob.ez")),
+            UnknownReason: obstacleError ?? "");
 
         // ---- motion section ------------------------
         // The keys of the motion fields that carry a range error.
         var motionErrors = fieldErrors.Select(e => e.Item1)
             .Where(k => k.StartsWith("mv.", StringComparison.Ordinal)).Distinct(StringComparer.Ordinal).ToList();
         var motion = new HandStampMotionSpec(
-            Wc(""),
-            Wc(""),
+            Wc("mv.d0"),
+            Wc("mv.d1"),
             Or0(Wc("mv.x")),
             Or0(Wc("mv.y")),
             motionErrors);
@@ -139,7 +150,7 @@ public static partial class HandStampParameterResolver
             var (state, above) = PlaceOf(key);
             issues.Add(new("range", "error",
                 Phrase("range", HandStampTemplateDefinition.FieldLabel(key), detail),
-                key, state, AboveKey: above));
+                key, state, Group: above));
         }
 
         // Content errors count only where the field they concern is in use.
@@ -156,7 +167,7 @@ public static partial class HandStampParameterResolver
                 issues.Add(new("range", "error",
                     Phrase("range", HandStampTemplateDefinition.FieldLabel(key),
                         key == "i.items" ? Phrase("content.unreadableItems") : detail),
-                    key, state, AboveKey: above));
+                    key, state, Group: above));
             }
         }
 
@@ -175,12 +186,12 @@ public static partial class HandStampParameterResolver
             Values: values,
             Raw: raw,
             Preset: T(values, "preset"), Members: HandStampTemplateDefinition.MembersOf(values),
-            Outer: outer, Face: face, Art: art, TextLines: lines, Body: body,
+            Outer: outer, Face: face, Art: art, Lines: lines, Body: body,
             Paper: paper, Obstacle: obstacle,
-            Holes: Flag(values, "hn.use", false),
+            HandUse: Flag(values, "hn.use", false),
             Motion: motion, Output: output, Trace: trace,
-            StageDormant: dormantIds, FieldErrors: fieldErrors, DormantErrors: dormant,
-            ContentErrors: contentErrors, BasicIssues: issues);
+            ActiveKeys: dormantIds, FieldErrors: fieldErrors, DormantErrors: dormant,
+            ContentErrors: contentErrors, Issues: issues);
     }
 
     // ---- the sidebar mirror strings -------------
@@ -329,7 +340,7 @@ public static partial class HandStampParameterResolver
         ArgumentNullException.ThrowIfNull(role);
         // A JSON array, not string.Concat(",").
         var material = "F30adopt|" + rule.ToString(CultureInfo.InvariantCulture) + "|" + contentId + "|" + role
-            + "|" + JsonSerializer.Serialize(read.Keep.Select(k => k.Key).ToArray())
+            + "|" + JsonSerializer.Serialize(read.Keep.Select(k => k.Name).ToArray())
             + "|" + JsonSerializer.Serialize(read.Loss.Select(x => new[] { x.Code, x.Element }).ToArray());
         return Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(material)));
     }
@@ -340,8 +351,8 @@ public static partial class HandStampParameterResolver
         ArgumentNullException.ThrowIfNull(read);
         var key = SvgAdoptKey(contentId, read, role, 1);
         return new CookieCutterSvgAdoption(key, 1, role,
-            Keep: read.Keep.Select(k => k.Key).ToList(),
-            Loss: read.Loss.Select(x => (x.Code, x.Element)).ToList(),
+            Keep: read.Keep.Select(k => k.Name).ToList(),
+            Drop: read.Loss.Select(x => (x.Code, x.Element)).ToList(),
             At: at.UtcDateTime.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture));
     }
 
@@ -353,10 +364,10 @@ public static partial class HandStampParameterResolver
     {
         ArgumentNullException.ThrowIfNull(read);
         if (read.Loss.Count == 0)
-            return new CookieCutterSvgAdoptState(PatternNeeded: false, Current: true, Stale: false, Key: null);
+            return new CookieCutterSvgAdoptState(Need: false, Ok: true, Stale: false, Key: null);
         var key = SvgAdoptKey(contentId, read, role, 1);
         var matching = saved != null && saved.Key == key && saved.Rule == 1 && saved.Role == role;
-        return new CookieCutterSvgAdoptState(PatternNeeded: true, Current: matching,
+        return new CookieCutterSvgAdoptState(Need: true, Ok: matching,
             Stale: saved != null && !matching, Key: key);
     }
 

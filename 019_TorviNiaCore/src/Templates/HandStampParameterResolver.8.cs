@@ -2,8 +2,7 @@ using System.Collections.Frozen;
 using System.Data;
 using System.Text.Json;
 using System.Text.RegularExpressions;
-using TorviNia.Ai.Contracts;
-using TorviNia.Core.Enums;
+using TorviNia.AiServer.Contracts;
 
 namespace TorviNia.Core.Templates;
 

@@ -1,4 +1,4 @@
-using TorviNia.Ai.Contracts;
+using TorviNia.AiServer.Contracts;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Serialization;

@@ -110,7 +110,7 @@ public sealed class HeadphoneStandModel
         var s = path.Segments;
         // Progress 0 to 50 runs along segment 1 from B to A, and 50 to 100 runs along segment 0
         // from B to A; at 50 the pose is segment 0's B. Assumes at least two segments.
-        return progress >= 50 ? (s[0].B.X + (s[0].A.X - s[0].B.X) * ((progress - 50) / 50), s[0].B.Y + (s[0].A.Y - s[0].B.Y) * ((progress - 50) / 50)) : (s[1].B.X + (s[1].A.X - s[1].B.X) * (progress / 50), s[1].B.Y + (s[1].A.Y - s[1].B.Y) * (progress / 50));
+        return progress >= 50 ? (s[0].From.X + (s[0].To.X - s[0].From.X) * ((progress - 50) / 50), s[0].From.Y + (s[0].To.Y - s[0].From.Y) * ((progress - 50) / 50)) : (s[1].From.X + (s[1].To.X - s[1].From.X) * (progress / 50), s[1].From.Y + (s[1].To.Y - s[1].From.Y) * (progress / 50));
     }
     public string PickPhase(double progress)
     {

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
-using TorviNia.Ai.Contracts;
+using TorviNia.AiServer.Contracts;
 using TorviNia.Core.Models;
 
 namespace TorviNia.Core.Templates
@@ -470,7 +470,7 @@ namespace TorviNia.Core.Templates
                 if (depth > Ct)
                 {
                     installHits.Add(new HeadphoneStandInstallHit(
-                        "nut", null, t, TRow("nut", t), "螺母", "螺母座层", depth));
+                        "nut", null, t, InstallProgress("nut", t), "螺母", "螺母座层", depth));
                 }
             }
 
@@ -512,7 +512,7 @@ namespace TorviNia.Core.Templates
                 if (worst.HasValue)
                 {
                     installHits.Add(new HeadphoneStandInstallHit(
-                        "slide", null, t, TRow("slide", t),
+                        "slide", null, t, InstallProgress("slide", t),
                         worst.Value.Mover, worst.Value.Obstacle, worst.Value.Depth));
                 }
             }
@@ -598,7 +598,7 @@ namespace TorviNia.Core.Templates
                 if (hit.HasValue && t < 1 - 1e-9)
                 {
                     installHits.Add(new HeadphoneStandInstallHit(
-                        "turn", null, t, TRow("turn", t), hit.Value.Mover, hit.Value.Obstacle, hit.Value.Depth));
+                        "turn", null, t, InstallProgress("turn", t), hit.Value.Mover, hit.Value.Obstacle, hit.Value.Depth));
                 }
                 var drop = retract * (1 - t);
                 var turners = new (string Id, HeadphoneStandSolid Solid)[] { ("螺杆", rodSolid), ("手柄", knobSolid) };
@@ -614,7 +614,7 @@ namespace TorviNia.Core.Templates
                         if (interference > Ct)
                         {
                             installHits.Add(new HeadphoneStandInstallHit(
-                                "turn", null, t, TRow("turn", t), mid, oid, interference));
+                                "turn", null, t, InstallProgress("turn", t), mid, oid, interference));
                         }
                     }
                 }

@@ -26,7 +26,7 @@ public static partial class HeadphoneStandParameterResolver
             Holes = [.. holes.Select(HeadphoneStandPlanar.Clockwise)],
             A0 = a0,
             A1 = a1,
-            Pieces = pieces ?? [HeadphoneStandSolid.Prism(axis == 'y' ? HeadphoneStandSolidKind.Ribs : axis == 'x' ? HeadphoneStandSolidKind.Yoke : HeadphoneStandSolidKind.Barrel, loop, a0, a1)],
+            Pieces = pieces ?? [HeadphoneStandSolid.Prism(axis == 'y' ? HeadphoneStandSolidKind.Yp : axis == 'x' ? HeadphoneStandSolidKind.Xp : HeadphoneStandSolidKind.Zp, loop, a0, a1)],
             Group = group,
             Holed = holed,
             NutLayer = nutLayer,

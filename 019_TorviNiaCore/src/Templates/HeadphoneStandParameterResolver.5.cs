@@ -99,7 +99,7 @@ public static partial class HeadphoneStandParameterResolver
                 string msg = margin < 0
                     ? Phrase("C-HPH-HP-LOW.2", R(t, 1), R(m.Zr, 1), R(doll, 2), d, R(margin, 1), R(required, 2), R(m.Hp + (required - margin), 1))
                     : Phrase("C-HPH-HP-LOW", R(t, 1), R(m.Zr, 1), R(doll, 2), d, R(margin, 1), R(required, 2), R(m.Hp + (required - margin), 1));
-                g.Error("C-HPH-HP-LOW", msg, "d.Hp", new HeadphoneStandIssueContext(Repair: new[] { "hp.L" }, RepairKind: "hpLow", RepairValue: m.Hp + (required - margin)));
+                g.Error("C-HPH-HP-LOW", msg, "d.Hp", new HeadphoneStandIssueContext(Also: new[] { "hp.L" }, FixGen: "hpLow", Need: m.Hp + (required - margin)));
             }
         }
 
@@ -117,7 +117,7 @@ public static partial class HeadphoneStandParameterResolver
             g.Error("C-HPH-HP-HIT", where.Length + more.Length == 0
                     ? Phrase("C-HPH-HP-HIT", worst.Part, worst.Obstacle, R(worst.Penetration, 2))
                     : Phrase("C-HPH-HP-HIT.2", worst.Part, worst.Obstacle, R(worst.Penetration, 2), where + more), iwHp,
-                new HeadphoneStandIssueContext(RepairKind: "hpHit", Breakdown: worst));
+                new HeadphoneStandIssueContext(FixGen: "hpHit", Hit: worst));
         }
         else if (cupsKnown)
         {
@@ -131,8 +131,8 @@ public static partial class HeadphoneStandParameterResolver
                     ? Phrase("C-HPH-HP-GAP", worst.Part, worst.Obstacle, R(worst.Separation, 2), R(reqS, 2))
                     : Phrase("C-HPH-HP-GAP.2", worst.Part, worst.Obstacle, R(worst.Separation, 2), where, R(reqS, 2)),
                     style == "S02" ? "c.Dy" : style == "S03" ? "w.Dw" : "req.s",
-                    new HeadphoneStandIssueContext(RepairKind: "hpGap", RepairValue: reqS - worst.Separation,
-                        Breakdown: new HeadphoneStandHit(worst.Part, worst.Obstacle, worst.Kind, -worst.Separation, worst.Shift)));
+                    new HeadphoneStandIssueContext(FixGen: "hpGap", Need: reqS - worst.Separation,
+                        Hit: new HeadphoneStandHit(worst.Part, worst.Obstacle, worst.Kind, -worst.Separation, worst.Shift)));
             }
         }
         token.ThrowIfCancellationRequested();
@@ -201,7 +201,7 @@ public static partial class HeadphoneStandParameterResolver
             g.Error("C-HPH-PATH-HIT", Phrase("C-HPH-PATH-HIT",
                 Fragment(pathHit.Segment == 0 ? "path.lift" : style == "S01" ? "path.up" : "path.out"),
                 R(pathHit.U * 100, 0), pathHit.Hit.Part, pathHit.Hit.Obstacle, R(pathHit.Hit.Penetration, 2)), "sd.h",
-                new HeadphoneStandIssueContext(Breakdown: pathHit.Hit));
+                new HeadphoneStandIssueContext(Hit: pathHit.Hit));
 
         // ---- 手伸位（posture.md §5.10）----
         double y2 = m.Ys0, handBottom = m.Zr + thickness + 2.0;
@@ -321,7 +321,7 @@ public static partial class HeadphoneStandParameterResolver
             g.Error("C-HPH-ARM-WIDE", Phrase("C-HPH-ARM-WIDE", R(wa, 2), R(Wp, 2)), "w.wa");
 
         if (y2Plate > -tp + Eps)
-            g.Error("C-HPH-SAD-WALL", Phrase("C-HPH-SAD-WALL", R(Dw, 2), R(-y2Plate, 2)), "w.Dw", new HeadphoneStandIssueContext(RepairKind: "sadWall"));
+            g.Error("C-HPH-SAD-WALL", Phrase("C-HPH-SAD-WALL", R(Dw, 2), R(-y2Plate, 2)), "w.Dw", new HeadphoneStandIssueContext(FixGen: "sadWall"));
         // In the fixed basis the upper hole moves with z1, so z1 is the field for both holes, and
         // sH is the spacing field.
         string zLo = fixedBasis ? "w.z1" : "w.eB", zHi = fixedBasis ? "w.z1" : "w.eT", zGap = fixedBasis ? "w.sH" : "w.eT";
@@ -340,7 +340,7 @@ public static partial class HeadphoneStandParameterResolver
             // An outside centre is reported as a negative distance. The required margin is the
             // allowance plus 1.
             if (!inside || d < req - Eps)
-                g.Error("C-HPH-HOLE-EDGE", headKnown ? Phrase("C-HPH-HOLE-EDGE", idx == 1 ? Fragment("hole.upper") : Fragment("hole.lower"), R(inside ? d : -d, 2), R(gOf, 2), R(1.0, 2)) : Phrase("C-HPH-HOLE-EDGE.2", idx == 1 ? Fragment("hole.upper") : Fragment("hole.lower"), R(inside ? d : -d, 2), R(1.0, 2)), idx == 1 ? zHi : zLo, new HeadphoneStandIssueContext(RepairKind: "holeEdge"));
+                g.Error("C-HPH-HOLE-EDGE", headKnown ? Phrase("C-HPH-HOLE-EDGE", idx == 1 ? Fragment("hole.upper") : Fragment("hole.lower"), R(inside ? d : -d, 2), R(gOf, 2), R(1.0, 2)) : Phrase("C-HPH-HOLE-EDGE.2", idx == 1 ? Fragment("hole.upper") : Fragment("hole.lower"), R(inside ? d : -d, 2), R(1.0, 2)), idx == 1 ? zHi : zLo, new HeadphoneStandIssueContext(FixGen: "holeEdge"));
             // The margin past the allowance is negative when the hole breaks the edge.
             mg.Add(d - gOf);
         }
@@ -353,14 +353,14 @@ public static partial class HeadphoneStandParameterResolver
             if (g2 < 2.0 * 0.4 - Eps)
                 g.Error("C-HPH-HEAD-SEAT", g2 <= 0
                     ? Phrase("C-HPH-HEAD-SEAT", R(dk, 2), R(dh, 2))
-                    : Phrase("C-HPH-HEAD-SEAT.2", R(dk, 2), R(dh, 2), R(g2, 2), R(2 * 0.4, 2)), "w.dh", new HeadphoneStandIssueContext(Repair: new[] { "w.dk" }));
+                    : Phrase("C-HPH-HEAD-SEAT.2", R(dk, 2), R(dh, 2), R(g2, 2), R(2 * 0.4, 2)), "w.dh", new HeadphoneStandIssueContext(Also: new[] { "w.dk" }));
         }
         else g.Info("N-HPH-HEAD-UNKNOWN", Phrase("N-HPH-HEAD-UNKNOWN"), "w.dk");
         // The tool radius covers the larger of the head and the tool, plus 1 of play.
         double rT = Math.Max(headKnown ? dk : 0, tool) / 2 + 1.0;
         foreach (var (z, idx) in new[] { (z1, 0), (z2, 1) })
             if (Math.Abs(z - za) < ta / 2 + gOf && wa / 2 + gOf > 0)
-                g.Error("C-HPH-HOLE-ARM", Phrase("C-HPH-HOLE-ARM", idx == 1 ? Fragment("hole.upper") : Fragment("hole.lower"), R(z, 2), R(za - ta / 2, 2), R(za + ta / 2, 2)), idx == 1 ? zHi : zLo, new HeadphoneStandIssueContext(Repair: new[] { "w.za" }, RepairKind: "toolPath"));
+                g.Error("C-HPH-HOLE-ARM", Phrase("C-HPH-HOLE-ARM", idx == 1 ? Fragment("hole.upper") : Fragment("hole.lower"), R(z, 2), R(za - ta / 2, 2), R(za + ta / 2, 2)), idx == 1 ? zHi : zLo, new HeadphoneStandIssueContext(Also: new[] { "w.za" }, FixGen: "toolPath"));
 
         var wall = new HeadphoneStandWall
         {
@@ -388,9 +388,9 @@ public static partial class HeadphoneStandParameterResolver
         // Overlapping heads are reported first. The tool-clearance error appears only when the
         // heads themselves fit.
         if (headKnown && gd < dk - Eps)
-            g.Error("C-HPH-HEADS-OVERLAP", Phrase("C-HPH-HEADS-OVERLAP", R(dk, 2), R(gd, 2), R(dk - gd, 2), wb), zGap, new HeadphoneStandIssueContext(Repair: new[] { "w.dk" }, RepairKind: "headsGap", RepairValue: rT + dk / 2));
+            g.Error("C-HPH-HEADS-OVERLAP", Phrase("C-HPH-HEADS-OVERLAP", R(dk, 2), R(gd, 2), R(dk - gd, 2), wb), zGap, new HeadphoneStandIssueContext(Also: new[] { "w.dk" }, FixGen: "headsGap", Need: rT + dk / 2));
         else if (headKnown && gd < rT + dk / 2 - Eps)
-            g.Error("C-HPH-TOOL-HEAD", Phrase("C-HPH-TOOL-HEAD", R(2 * rT, 1), R(1.0, 2), R(gd, 2), R(rT + dk / 2, 2), wb), zGap, new HeadphoneStandIssueContext(Repair: new[] { "w.dk", "w.tool" }, RepairKind: "headsGap", RepairValue: rT + dk / 2));
+            g.Error("C-HPH-TOOL-HEAD", Phrase("C-HPH-TOOL-HEAD", R(2 * rT, 1), R(1.0, 2), R(gd, 2), R(rT + dk / 2, 2), wb), zGap, new HeadphoneStandIssueContext(Also: new[] { "w.dk", "w.tool" }, FixGen: "headsGap", Need: rT + dk / 2));
         if (headKnown && heightKnown)
         {
             foreach (var (z, idx) in new[] { (z1, 0), (z2, 1) })
@@ -426,7 +426,7 @@ public static partial class HeadphoneStandParameterResolver
             if (first is not null && !g.Has("C-HPH-HOLE-ARM"))
                 g.Error("C-HPH-TOOL-PATH", Phrase("C-HPH-TOOL-PATH",
                     Fragment(i == 1 ? "hole.upper" : "hole.lower"), R(2 * w.ToolRadius, 1), first.Name),
-                    fixedBasis ? "w.z1" : (i == 1 ? "w.eT" : "w.eB"), new HeadphoneStandIssueContext(Repair: new[] { "w.za" }, RepairKind: "toolPath"));
+                    fixedBasis ? "w.z1" : (i == 1 ? "w.eT" : "w.eB"), new HeadphoneStandIssueContext(Also: new[] { "w.za" }, FixGen: "toolPath"));
         }
     }
 }

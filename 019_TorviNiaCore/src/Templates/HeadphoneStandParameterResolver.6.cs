@@ -17,7 +17,7 @@ public static partial class HeadphoneStandParameterResolver
     /// key will point at a node the list no longer holds. Key comparison is ordinal, so keys that
     /// differ only in case are separate entries.
     /// </summary>
-    private static readonly Dictionary<string, LinkedListNode<(string, HeadphoneStandModel)>> CacheIndex = new(StringComparer.Ordinal);
+    private static readonly Dictionary<string, LinkedListNode<(string Key, HeadphoneStandModel Model)>> CacheIndex = new(StringComparer.Ordinal);
     private static readonly string[] FitKeys = ["hb.b", "hb.t", "hp.L", "hp.Sx", "hp.Cx", "hp.Cy", "hp.Cz"];
 
     /// <summary>按问题代码查找的界面文案。</summary>
@@ -223,7 +223,11 @@ public static partial class HeadphoneStandParameterResolver
         return a + (b - a) * u;
     }
 
-    private sealed partial record Build(IReadOnlyDictionary<string, TemplateParameterValue> Values, HeadphoneStandModel Model,
+    /// <summary>
+    /// Holds the resolved values, model and collector together so one rebuild pass shares a single
+    /// input set.
+    /// </summary>
+    private sealed record Build(IReadOnlyDictionary<string, TemplateParameterValue> Values, HeadphoneStandModel Model,
         Collector W, string Form, double Sc, double SR, double St, double Sre, double Sw, double Sh, double Slt)
     {
         /// <summary>

@@ -117,12 +117,12 @@ public static partial class HeadphoneStandParameterResolver
         // The style, form, posture and accessory toggle are always visible; the other keys depend
         // on those choices.
         var keys = new HashSet<string>(ActiveKeys(values), StringComparer.Ordinal) { "style", "form", "posture", "acc.on" };
-        if (Bool(values, "acc.on"))
+        if (B(values, "acc.on"))
         {
             keys.UnionWith(["acc.side", "acc.dir"]);
         }
 
-        switch (Choice(values, "style"))
+        switch (E(values, "style"))
         {
             case "S01": keys.Add("d.feet"); break;
             case "S02": keys.UnionWith(["k.edge", "k.ob", "k.pUon", "k.pLon", "k.side", "k.padIn"]); break;

@@ -178,7 +178,7 @@ public static class HeadphoneStandTemplateDefinition
     public static ParametricTemplateDefinition Definition { get; } = new(
         "builtin", TemplateId, 1, GeneratorId, 1, 1, "耳机支架", "桌边夹持、两孔壁挂与桌面独立三款同一参数体系；按实测头梁与耳机包络检查承托、净空、取放与安装过程",
         ["stands-holders", "lifestyle"], ["headphone-stand", "headset-hanger"],
-        TemplateResultKind.UprightObject, TemplateLifecycleState.Open, TemplateSourceKind.BuiltIn,
+        TemplateResultKind.GeneratedMesh, TemplateLifecycleState.Stable, TemplateSourceKind.BuiltIn,
         [.. Parameters()],
         "Pp.Brush.Brand.Surface", "template.headphone-stand", "Proprietary", null, null, true);
 
@@ -275,7 +275,7 @@ public static class HeadphoneStandTemplateDefinition
         => Definition.Parameters.ToDictionary(p => p.Id, p => p.DefaultValue, StringComparer.Ordinal);
 
     private static TemplateParameterDescriptor Choice(string id, string label, string value, string[] choices)
-        => new(id, TemplateParameterKind.Choice, label, label, new TemplateEnumValue(value), Choices: choices);
+        => new(id, TemplateParameterKind.Enum, label, label, new TemplateEnumValue(value), AllowedValues: choices);
 
     private static TemplateParameterDescriptor Flag(string id, string label, bool value)
         => new(id, TemplateParameterKind.Boolean, label, label, new TemplateBooleanValue(value));

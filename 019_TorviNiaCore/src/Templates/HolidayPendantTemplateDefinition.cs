@@ -12,7 +12,7 @@ namespace TorviNia.Core.Templates;
 /// 真实字形文字统一为资产角色（图案方式 / 文字方式：凹刻 / 凸起 / 贯穿 / 实体）——
 /// 区别仅是内置 / 本地 SVG 图案资产与真实字形矢量文字；任一图案或文字可独立关闭。
 /// </summary>
-public static class HolidayPendantTemplateDefinition
+public static partial class HolidayPendantTemplateDefinition
 {
     /// <summary>布局策略版本（预设→结构→语义图层→最终 CadSolid 的转换规则）。</summary>
     public const int LayoutPolicyVersion = 1;
@@ -477,26 +477,26 @@ public static class HolidayPendantTemplateDefinition
     /// below would leave it null when this runs.
     /// </summary>
     public static ParametricTemplateDefinition Definition { get; } = new(
-        CatalogOrigin: "builtin",
-        TemplateId: TemplateId,
-        DefinitionRevision: 1,
-        GeneratorId: GeneratorId,
-        MinimumApplicationVersion: 1,
-        MaximumApplicationFormat: 1,
-        DisplayFamily: "节日与个性挂件",
-        Description: "实心底片 / 镂空连片 × 生日、节日、家庭装饰、个性姓名同一参数体系；一个打印本体，图案与真实字形文字可凹刻、凸起、贯穿或作实体，连接桥跨过贯穿区；连通、孔边保留材料、连接颈与剩余底厚按理想几何检查，绳与端头穿入／退出按区间解析；承载、绳结保持、儿童安全、户外耐候与寿命未经实物验证",
-        EnvironmentalApplicability: ["decor", "lifestyle"],
-        ExpressionPatterns: ["ornament", "pendant", "name tag charm"],
-        ResultKind: TemplateResultKind.OneOffCamDerived,
-        LifecycleState: TemplateLifecycleState.Fit,
-        SourceKind: TemplateSourceKind.Vendored,
-        Parameters: [.. Parameters()],
-        GeometryContract: "Pp.Brush.Brand.Surface",
-        SemanticIntent: "template.holiday-pendant",
-        GeometryLicense: "Proprietary",
+        "builtin",
+        TemplateId,
+        1,
+        GeneratorId,
+        1,
+        1,
+        "节日与个性挂件",
+        "实心底片 / 镂空连片 × 生日、节日、家庭装饰、个性姓名同一参数体系；一个打印本体，图案与真实字形文字可凹刻、凸起、贯穿或作实体，连接桥跨过贯穿区；连通、孔边保留材料、连接颈与剩余底厚按理想几何检查，绳与端头穿入／退出按区间解析；承载、绳结保持、儿童安全、户外耐候与寿命未经实物验证",
+        ["decor", "lifestyle"],
+        ["ornament", "pendant", "name tag charm"],
+        TemplateResultKind.GeneratedMesh,
+        TemplateLifecycleState.Stable,
+        TemplateSourceKind.BuiltIn,
+        [.. Parameters()],
+        "Pp.Brush.Brand.Surface",
+        "template.holiday-pendant",
+        "Proprietary",
         null,
-        ExecutionDescriptor: null,
-        AllowPostCreateExtension: true);
+        null,
+        true);
 
     /// <summary>滚轮 / 微调按钮与界面显示（含折算单位，例如 °、条）的特别步进；
     /// 默认为 1。</summary>
@@ -939,7 +939,7 @@ public static class HolidayPendantTemplateDefinition
     /// A choice descriptor carries its allowed values. The label doubles as the label key.
     /// </summary>
     private static TemplateParameterDescriptor Choice(string id, string label, string value, string[] choices)
-        => new(id, TemplateParameterKind.Choice, label, label, new TemplateEnumValue(value), Choices: choices);
+        => new(id, TemplateParameterKind.Enum, label, label, new TemplateEnumValue(value), AllowedValues: choices);
 
     private static TemplateParameterDescriptor Flag(string id, string label, bool value)
         => new(id, TemplateParameterKind.Boolean, label, label, new TemplateBooleanValue(value));

@@ -15,14 +15,14 @@ namespace TorviNia.Core.Templates
         /// Holds the cache entries in order. Each node carries its own key so that an entry taken
         /// from the list can also be removed from CacheIndex without a reverse search.
         /// </summary>
-        private static readonly LinkedList<(string Key, KnobPullModel Value)> CacheOrder = new();
+        private static readonly LinkedList<(string Key, KnobPullModel Model)> CacheOrder = new();
         /// <summary>
         /// Maps each key to its node in CacheOrder so that finding, moving or removing an entry
         /// does not scan the list. The rule is that the two collections always hold the same keys.
         /// A node dropped from one but not the other leaves a stale index entry or an orphaned list
         /// entry. Keys are compared ordinally, so keys differing only in case are separate entries.
         /// </summary>
-        private static readonly Dictionary<string, LinkedListNode<(string Key, KnobPullModel Value)>> CacheIndex =
+        private static readonly Dictionary<string, LinkedListNode<(string Key, KnobPullModel Model)>> CacheIndex =
             new(StringComparer.Ordinal);
 
         /// <summary>

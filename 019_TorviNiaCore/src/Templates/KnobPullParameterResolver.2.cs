@@ -284,7 +284,7 @@ public static partial class KnobPullParameterResolver
                 w.Error("C-KNP-BOARD-FLUSH",
                         PosPhrase(at, "C-KNP-BOARD-FLUSH", "C-KNP-BOARD-FLUSH.2", R(m.Board.Dh, 2), R(m.Pocket.Dc, 2)),
                         m.Knob ? "k.dn" : "u.fx",
-                        new(["b.Dh"], null, "flush:" + p.Id, PositionId: p.Id));
+                        new(["b.Dh"], null, "flush:" + p.Id, Position: p.Id));
             }
             else if (c.Area / c.Full < 0.30)
             {

@@ -2,7 +2,6 @@ using System.Collections;
 using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
-using TorviNia.Core.Projects;
 
 namespace TorviNia.Core.Templates;
 
@@ -122,7 +121,7 @@ public static partial class KnobPullParameterResolver
                     t.W is double ww
                         ? PosPhrase(pos, "C-KNP-TOOL-AXIAL.2", "C-KNP-TOOL-AXIAL.4", R(have, 1), R(t.Need!.Value, 1), R(ww, 1), R(t.K, 1), R(t.L1, 1), R(t.L2, 1))
                         : PosPhrase(pos, "C-KNP-TOOL-AXIAL", "C-KNP-TOOL-AXIAL.3", R(have, 1), R(t.NeedLow, 1), R(t.K, 1), R(t.L1, 1), R(t.L2, 1)),
-                    "e.Sb", new KnobPullIssueContext(["t.l2"], ToolObstacleId: t.Id, ToolSelector: "toolAx:" + t.Id));
+                    "e.Sb", new KnobPullIssueContext(["t.l2"], Position: t.Id, PathKey: "toolAx:" + t.Id));
             }
             // A side reaches "bad" only after both Xo and R were known, so the null-forgiving
             // reads below hold.
@@ -135,7 +134,7 @@ public static partial class KnobPullParameterResolver
                     m.Environment.Depth is double dd
                         ? PosPhrase(pos, "C-KNP-TOOL-SIDE", "C-KNP-TOOL-SIDE.3", which, R(2 * s.R!.Value, 1), R(s.Xo!.Value, 1), R(s.R!.Value, 2), R(dd, 1))
                         : PosPhrase(pos, "C-KNP-TOOL-SIDE.2", "C-KNP-TOOL-SIDE.4", which, R(2 * s.R!.Value, 1), R(s.Xo!.Value, 1), R(s.R!.Value, 2)),
-                    t.XKey, new KnobPullIssueContext([s.What == "chuck" ? "t.d2" : "t.d1"], ToolObstacleId: t.Id, ToolSelector: key));
+                    t.XKey, new KnobPullIssueContext([s.What == "chuck" ? "t.d2" : "t.d1"], Position: t.Id, PathKey: key));
             }
         }
     }

@@ -419,7 +419,7 @@ public static partial class KnobPullParameterResolver
             return [];
         // Candidates are passed to Verify, which receives the issue code, parameter and path key
         // for ranking.
-        return Verify(values, model, issue.Code, issue.ParameterId, ctx.FixGen, ctx.PathKey, ctx.Position, noteMode: false, token);
+        return Verify(values, model, issue.Code, issue.ParameterId, ctx.FixGen, ctx.PathKey, ctx.Position, warning: false, token);
     }
 
     /// <summary>Ranked parameter-change candidates that resolve a bilge-drift info note (highest node first).</summary>
@@ -431,6 +431,6 @@ public static partial class KnobPullParameterResolver
         if (noteIndex < 0 || noteIndex >= model.Notes.Count || model.Notes[noteIndex].FixGen is not { } fixGen)
             return [];
         var note = model.Notes[noteIndex];
-        return Verify(values, model, note.Code, note.Field, fixGen, pathKey: null, note.Position, noteMode: true, token);
+        return Verify(values, model, note.Code, note.Field, fixGen, pathKey: null, note.Position, warning: true, token);
     }
 }

@@ -25,6 +25,11 @@ public static partial class KnobPullParameterResolver
         if (m.Tools.Count > 0 && m.Tools.Any(t => t.Xo == null)) ne.Add(Phrase("pu.side", string.Join("、", m.Tools.Where(t => t.Xo == null).Select(t => t.Name))));
         if (m.Tools.Count > 0 && obstacles.Count > 0 && env.Limit == null) ne.Add(Phrase("pu.depth"));
         if (!m.FingerUse) ne.Add(Phrase("pu.finger"));
+        var scan = new PathScan { knob = knob, hk = hk, hits = hits, m = m, mk = mk, maybes = maybes, close = close };
+        void Hit(string key, double t, string msg, string part, string field, string? fix = null) => AddHit(key, t, msg, part, field, fix, ref scan);
+        void Maybe(string key, double t, string msg, string with, string field) => AddMaybe(key, t, msg, with, field, ref scan);
+        void Mini(double t, double gap, string what, string field) => NoteClose(t, gap, what, field, ref scan);
+        string HName(string id) => SidePhrase(id, ref scan);
 
         var samples = PathSamples(m);
         foreach (var t in samples)
@@ -226,7 +231,7 @@ public static partial class KnobPullParameterResolver
             void_.Add((t, st));
         }
 
-        return new KnobPullPath(samples.Count, hits, maybes, close, void_, ne, PathBreaks(m), samples);
+        return new KnobPullPath(samples.Count, hits, maybes, scan.close!, void_, ne, PathBreaks(m), samples);
     }
 
     /// <summary>Runtime 路径状态 — 中心轨迹当前采样点(默认态标态用)。</summary>

@@ -102,7 +102,7 @@ public static partial class KnobPullParameterResolver
         {
             if (!m.HardwareUse)
             {
-                w.Error("C-KNP-POCKET-NEED-HW", Phrase("C-KNP-POCKET-NEED-HW"), "n.gf", new KnobPullIssueContext(input: "pocketNeedHw"));
+                w.Error("C-KNP-POCKET-NEED-HW", Phrase("C-KNP-POCKET-NEED-HW"), "n.gf", new KnobPullIssueContext(FixGen: "pocketNeedHw"));
                 return false;
             }
 
@@ -123,7 +123,7 @@ public static partial class KnobPullParameterResolver
 
         if (outer <= 0.2)
         {
-            w.Error("C-KNP-SLOT-SHAPE", Phrase("C-KNP-SLOT-SHAPE", R(outer, 2), R(width, 2), R(dw, 2)), "n.dw", new KnobPullIssueContext(input: "slotShape"));
+            w.Error("C-KNP-SLOT-SHAPE", Phrase("C-KNP-SLOT-SHAPE", R(outer, 2), R(width, 2), R(dw, 2)), "n.dw", new KnobPullIssueContext(FixGen: "slotShape"));
             return false;
         }
 
@@ -163,29 +163,31 @@ public static partial class KnobPullParameterResolver
             // curvature below has no valid shape, so the build returns at once.
             if (m.Style == "S02" && m.Dm <= m.Dv + 0.0005)
             {
-                w.Error("C-KNP-PETAL-FLAT", Phrase("C-KNP-PETAL-FLAT", R(m.Dm, 2), R(m.Dv, 2)), "k.Dm", new KnobPullIssueContext(["k.Dv"], input: "petalFlat"));
+                w.Error("C-KNP-PETAL-FLAT", Phrase("C-KNP-PETAL-FLAT", R(m.Dm, 2), R(m.Dv, 2)), "k.Dm", new KnobPullIssueContext(["k.Dv"], FixGen: "petalFlat"));
                 return false;
             }
             // The edge round can't exceed half the head thickness, or the top and bottom rounds
             // would overlap.
             if (m.Re > m.Th / 2 + Eps)
             {
-                w.Error("C-KNP-EDGE-ROUND", Phrase("C-KNP-EDGE-ROUND", R(m.Re, 2), R(m.Th / 2, 2)), "k.re", new KnobPullIssueContext(["k.th"], input: "edgeRound"));
+                w.Error("C-KNP-EDGE-ROUND", Phrase("C-KNP-EDGE-ROUND", R(m.Re, 2), R(m.Th / 2, 2)), "k.re", new KnobPullIssueContext(["k.th"], FixGen: "edgeRound"));
             }
 
             if (m.Style == "S02")
             {
                 var curvature = KnobPullPolygons.PetalCurvature(m.Dm, m.Dv, m.N);
                 m.Curvature = curvature;
+                // The largest edge round the petal takes: the tip's radius, and the valley's unless the valley is concave.
+                var maxRound = curvature.cutIsB ? curvature.ra : Math.Min(curvature.ra, curvature.rb);
                 // The petal check replaces the general curvature limit. The thin-edge warning only
                 // shows when the round itself fits.
-                if (m.Re > curvature.MaxRound + Eps)
+                if (m.Re > maxRound + Eps)
                 {
-                    w.Error("C-KNP-PETAL-ROUND", Phrase("C-KNP-PETAL-ROUND", R(m.Re, 2), R(curvature.MaxRound, 3)), "k.re", new KnobPullIssueContext(["k.Dm", "k.Dv", "k.n"], "petalRound"));
+                    w.Error("C-KNP-PETAL-ROUND", Phrase("C-KNP-PETAL-ROUND", R(m.Re, 2), R(maxRound, 3)), "k.re", new KnobPullIssueContext(["k.Dm", "k.Dv", "k.n"], "petalRound"));
                 }
-                else if (curvature.MaxRound < 1.5 - Eps)
+                else if (maxRound < 1.5 - Eps)
                 {
-                    w.Warn("N-KNP-THIN-EDGE", Phrase("N-KNP-THIN-EDGE", R(curvature.MaxRound, 2), R(1.5, 2)), "k.n");
+                    w.Warn("N-KNP-THIN-EDGE", Phrase("N-KNP-THIN-EDGE", R(maxRound, 2), R(1.5, 2)), "k.n");
                 }
             }
 
@@ -212,7 +214,7 @@ public static partial class KnobPullParameterResolver
             m.Top = m.Hb + m.Th;
             if (p.B >= m.Top - Eps)
             {
-                w.Error("C-KNP-BLIND-DEEP", Phrase("C-KNP-BLIND-DEEP", R(p.B, 2), R(m.Top, 2)), "n.b", new KnobPullIssueContext(input: "blindDeep"));
+                w.Error("C-KNP-BLIND-DEEP", Phrase("C-KNP-BLIND-DEEP", R(p.B, 2), R(m.Top, 2)), "n.b", new KnobPullIssueContext(FixGen: "blindDeep"));
             }
 
             // Errors collected above don't return early one by one, so all of them get reported.
@@ -244,7 +246,7 @@ public static partial class KnobPullParameterResolver
             m.HoleBasis = E(values, "u.by");
             if (m.HoleBasis == "match" && !m.BoardUse)
             {
-                w.Error("C-KNP-MATCH-NEED-BOARD", Phrase("C-KNP-MATCH-NEED-BOARD", R(N(values, "b.P0"), 2)), "b.P0", new KnobPullIssueContext(input: "matchNeedBoard"));
+                w.Error("C-KNP-MATCH-NEED-BOARD", Phrase("C-KNP-MATCH-NEED-BOARD", R(N(values, "b.P0"), 2)), "b.P0", new KnobPullIssueContext(FixGen: "matchNeedBoard"));
                 return false;
             }
 
@@ -252,7 +254,7 @@ public static partial class KnobPullParameterResolver
             m.P = m.HoleBasis == "match" ? N(values, "b.P0") : N(values, "u.P");
             if (m.Fr > Math.Min(m.Fx, m.Fz) / 2 + Eps)
             {
-                w.Error("C-KNP-FOOT-ROUND", Phrase("C-KNP-FOOT-ROUND", R(m.Fr, 2), R(Math.Min(m.Fx, m.Fz) / 2, 2)), "u.fr", new KnobPullIssueContext(input: "footRound"));
+                w.Error("C-KNP-FOOT-ROUND", Phrase("C-KNP-FOOT-ROUND", R(m.Fr, 2), R(Math.Min(m.Fx, m.Fz) / 2, 2)), "u.fr", new KnobPullIssueContext(FixGen: "footRound"));
             }
 
             if (m.Bz > m.Fz - 2 * m.Fr + Eps)
@@ -301,7 +303,7 @@ public static partial class KnobPullParameterResolver
             // profile.
             if (!m.SidesSame)
             {
-                w.Error("C-KNP-SIDES-DIFF", Phrase("C-KNP-SIDES-DIFF"), "h.same", new KnobPullIssueContext(input: "sidesDiff"));
+                w.Error("C-KNP-SIDES-DIFF", Phrase("C-KNP-SIDES-DIFF"), "h.same", new KnobPullIssueContext(FixGen: "sidesDiff"));
             }
 
             m.BridgeProfile = BridgeProfile(m);
@@ -342,7 +344,7 @@ public static partial class KnobPullParameterResolver
             // neck radius.
             var bounds = KnobPullPolygons.Bounds(KnobPullPolygons.HeadPolygon(m.Style, m.D, m.Dm, m.Dv, m.N, 0));
             double hb = m.Dn / 2;
-            return new KnobPullEnvelope(Math.Min(bounds.MinX, -hb), Math.Max(bounds.MaxX, hb), 0, m.Hb + m.Th, Math.Min(bounds.MinZ, -hb), Math.Max(bounds.MaxZ, hb));
+            return new KnobPullEnvelope(Math.Min(bounds.uLo, -hb), Math.Max(bounds.uHi, hb), 0, m.Hb + m.Th, Math.Min(bounds.vLo, -hb), Math.Max(bounds.vHi, hb));
         }
 
         return new KnobPullEnvelope(-m.Length / 2, m.Length / 2, 0, m.Yu + m.Bt, -m.Fz / 2, m.Fz / 2);
@@ -353,18 +355,18 @@ public static partial class KnobPullParameterResolver
         var p = m.Pocket;
         if (p.S < 2 - Eps)
         {
-            w.Error("C-KNP-END-THIN", Phrase(p.S < Eps ? "C-KNP-END-THIN" : "C-KNP-END-THIN.2", R(p.S, 2), R(2, 2)), "n.s", new KnobPullIssueContext(input: "endThin"));
+            w.Error("C-KNP-END-THIN", Phrase(p.S < Eps ? "C-KNP-END-THIN" : "C-KNP-END-THIN.2", R(p.S, 2), R(2, 2)), "n.s", new KnobPullIssueContext(FixGen: "endThin"));
         }
 
         if (p.B < p.Top - Eps)
         {
-            w.Error("C-KNP-BLIND-SHORT", Phrase("C-KNP-BLIND-SHORT", R(p.B, 2), R(p.Top, 2)), "n.b", new KnobPullIssueContext(input: "blindShort"));
+            w.Error("C-KNP-BLIND-SHORT", Phrase("C-KNP-BLIND-SHORT", R(p.B, 2), R(p.Top, 2)), "n.b", new KnobPullIssueContext(FixGen: "blindShort"));
         }
 
         // Skipped if a blind-depth error already exists, so the same problem isn't reported twice.
         if (m.Top - p.B < 2 - Eps && !m.Issues.Any(i => i.Code == "C-KNP-BLIND-DEEP"))
         {
-            w.Error("C-KNP-BLIND-DEEP", Phrase("C-KNP-BLIND-DEEP.3", R(m.Top - p.B, 2), R(2, 2)), "n.b", new KnobPullIssueContext(input: "blindDeep"));
+            w.Error("C-KNP-BLIND-DEEP", Phrase("C-KNP-BLIND-DEEP.3", R(m.Top - p.B, 2), R(2, 2)), "n.b", new KnobPullIssueContext(FixGen: "blindDeep"));
         }
     }
 

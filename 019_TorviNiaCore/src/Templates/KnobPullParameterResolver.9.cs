@@ -18,7 +18,7 @@ public static partial class KnobPullParameterResolver
         // Structure is "bad" whenever any fit, chain, path or grip code appears, even one that is
         // only a warning. Drawable, by contrast, looks only at error severity.
         bool knownBad=set.Any(i=>any.Contains(i.Code));
-        string envS=knownBad?"bad":"ok";m.Drawable=!set.Any(i=>i.Severity=="error");
+        string envS=knownBad?"bad":"ok";m.Drawable=!set.Any();
         // fit
         string fitS;List<string> fitW=new();
         if(m.HardwareUse)

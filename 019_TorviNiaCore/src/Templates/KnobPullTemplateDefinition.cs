@@ -278,26 +278,26 @@ public static class KnobPullTemplateDefinition
     };
 
     public static ParametricTemplateDefinition Definition { get; } = new(
-        provider: "builtin",
-        templateId: TemplateId,
-        version: 1,
-        generatorVersion: GeneratorId,
-        layoutPolicyVersion: LayoutPolicyVersion,
-        evidenceFormat: EvidenceFormat,
-        displayName: "家具旋钮与拉手",
-        usage: "圆钮、花瓣钮与双孔拉手三款同一参数体系；侧装六角螺母、螺钉从家具板背面穿入，按原孔、五金与板厚核对孔槽、尺寸链、承托与完整安装路径，实际紧固未验证",
-        scenarioTags: ["home-hardware", "lifestyle"],
-        presetTags: ["furniture-knob-pull", "knob", "pull"],
-        resultKind: TemplateResultKind.Body,
-        lifecycleState: TemplateLifecycleState.Preview,
-        sourceKind: TemplateSourceKind.BuiltIn,
-        parameters: [.. Parameters()],
-        commercialAssetUri: "Pp.Brush.Brand.Surface",
-        hostModelUri: "template.furniture-knob-pull",
-        licenseTerms: "Proprietary",
-        defaultInstanceIds: null,
-        onlineExecution: null,
-        reconstructEditableTransformStages: true);
+        "builtin",
+        TemplateId,
+        1,
+        GeneratorId,
+        LayoutPolicyVersion,
+        EvidenceFormat,
+        "家具旋钮与拉手",
+        "圆钮、花瓣钮与双孔拉手三款同一参数体系；侧装六角螺母、螺钉从家具板背面穿入，按原孔、五金与板厚核对孔槽、尺寸链、承托与完整安装路径，实际紧固未验证",
+        ["home-hardware", "lifestyle"],
+        ["furniture-knob-pull", "knob", "pull"],
+        TemplateResultKind.GeneratedMesh,
+        TemplateLifecycleState.Experimental,
+        TemplateSourceKind.BuiltIn,
+        [.. Parameters()],
+        "Pp.Brush.Brand.Surface",
+        "template.furniture-knob-pull",
+        "Proprietary",
+        null,
+        null,
+        true);
 
     /// <summary>
     /// Order matters: the explicit keys win before the prefix rule. For example "n.s" and "n.b"
@@ -346,7 +346,7 @@ public static class KnobPullTemplateDefinition
                     field.Id, TemplateParameterKind.WholeNumber, field.Label, field.Label,
                     new TemplateIntegerValue((int)field.Default), field.Unit,
                     field.Minimum, field.Maximum, 1, 0,
-                    effectAffecting: true);
+                    AffectsTopology: true);
             }
             else
             {
@@ -355,7 +355,7 @@ public static class KnobPullTemplateDefinition
                     field.Id, TemplateParameterKind.Number, field.Label, field.Label,
                     new TemplateNumberValue(field.Default), field.Unit,
                     field.Minimum, field.Maximum, StepOf(field.Id), 3,
-                    effectAffecting: true);
+                    AffectsTopology: true);
             }
 
             if (field.Optional is bool isSet)
@@ -558,16 +558,16 @@ public static class KnobPullTemplateDefinition
     }
 
     private static TemplateParameterDescriptor Choice(string id, string label, string value, string[] choices) =>
-        new(id, TemplateParameterKind.Choice, label, label, new TemplateEnumValue(value),
-            enumerationValues: choices, effectAffecting: true);
+        new(id, TemplateParameterKind.Enum, label, label, new TemplateEnumValue(value),
+            AllowedValues: choices, AffectsTopology: true);
 
     private static TemplateParameterDescriptor Flag(string id, string label, bool value) =>
         new(id, TemplateParameterKind.Boolean, label, label, new TemplateBooleanValue(value),
-            effectAffecting: true);
+            AffectsTopology: true);
 
     private static TemplateParameterDescriptor Text(string id, string label, int max, string value = "") =>
-        new(id, TemplateParameterKind.ShortText, label, label, new TemplateTextValue(value),
-            maximumLength: max, effectAffecting: false);
+        new(id, TemplateParameterKind.Text, label, label, new TemplateTextValue(value),
+            MaxLength: max, AffectsTopology: false);
 
     /// <summary>
     /// "geo" is not a parameter id; it stands for the body geometry as a whole. The third item

@@ -36,16 +36,16 @@ public sealed class KnobPullPathPlan
     /// </summary>
     public double HeadTop(double y) => HeadTopBase - y;
     /// <summary>
-    /// Screw paths are keyed by name, and each list holds one sample per path point. It stays
-    /// empty, never null, when nothing is set.
+    /// Screw ramps are keyed by position: each runs from progress S to E, moving the tip from Y0 to Y1.
+    /// It stays empty, never null, when nothing is set.
     /// </summary>
-    public IReadOnlyDictionary<string, IReadOnlyList<(double Path, double X, double Dy, double HeadTop)>> Screw { get; init; } =
-        new Dictionary<string, IReadOnlyList<(double Path, double X, double Dy, double HeadTop)>>();
+    public IReadOnlyDictionary<string, IReadOnlyList<(double S, double E, double Y0, double Y1)>> Screw { get; init; } =
+        new Dictionary<string, IReadOnlyList<(double S, double E, double Y0, double Y1)>>();
     /// <summary>
-    /// Tool samples follow the path. The default is empty, so readers can loop over it without a
+    /// Tool segments from progress S to E: mode, the position acted on, and for a move the X from/to. The default is empty, so readers can loop over it without a
     /// null check.
     /// </summary>
-    public IReadOnlyList<(double Path, double X, string Mode, string From, double D, double Off)> Tool { get; init; } =
+    public IReadOnlyList<(double S, double E, string Mode, string A, double X0, double X1)> Tool { get; init; } =
         Array.Empty<(double, double, string, string, double, double)>();
 }
 

@@ -34,7 +34,7 @@ public sealed record LiddedBoxTop
     /// Initialised to null! only to satisfy nullability; a top must be built with a zone set, or
     /// readers dereference null.
     /// </summary>
-    public LiddedBoxZone TextZone { get; init; } = null!;
+    public LiddedBoxZone TextZone { get; init; }
     public IReadOnlyList<LiddedBoxBlock> Blocks { get; init; } = [];
     /// <summary>
     /// Same as TextZone: the initializer must supply a ribbon.

@@ -22,13 +22,26 @@ public static partial class LiddedBoxParameterResolver
         // one-to-one; a missing context becomes an empty one.
         void Issue(string field, string code, string message, LiddedBoxIssueContext? context = null)
         {
-            issues.Add(new TemplateValidationIssue(field, code, message,
-                isError: true, expectedType: string.Empty, nearestValues: Array.Empty<string>()));
+            issues.Add(new TemplateValidationIssue(field, code, message));
             contexts.Add(context ?? new LiddedBoxIssueContext());
         }
 
         void Note(string field, string code, string message)
             => notes.Add(new LiddedBoxNote(field, code, message));
+
+        // An outer size converted from inner inputs must still lie in the outer field's range;
+        // the issue is raised on the inner input that produced it.
+        void Outer(double value, string outerKey, string field)
+        {
+            var p = LiddedBoxTemplateDefinition.Definition.Parameters.First(d => d.Id == outerKey);
+            double min = p.Minimum ?? double.MinValue, max = p.Maximum ?? double.MaxValue;
+            if (value >= min - Eps && value <= max + Eps) return;
+            var limit = value > max ? max : min;
+            Issue(field, "C-LID-RANGE",
+                $"由「{Label(field)}」换算的{Label(outerKey)} {F(value)} mm 超出范围 {F(min)}–{F(max)} mm。",
+                new LiddedBoxIssueContext(Target: outerKey, Value: value, Limit: limit));
+        }
+
 
         var usage = E(values, "usage");
         var shape = E(values, "shape");
@@ -37,6 +50,12 @@ public static partial class LiddedBoxParameterResolver
         var tw = N(values, "tw");
         var tf = N(values, "tf");
         var model = ModelKeys(values);
+
+        // Every return goes through here: the issues, contexts and notes are attached to the
+        // solved geometry, or to a bare model of the chosen usage, shape, lid and basis.
+        LiddedBoxModel Failure(List<TemplateValidationIssue> found, List<LiddedBoxIssueContext> foundContexts, List<LiddedBoxNote> foundNotes, LiddedBoxModel? solved) =>
+            (solved ?? new LiddedBoxModel { Usage = usage, Shape = shape, Lid = lid, Basis = basis })
+                with { Issues = found.ToArray(), Contexts = foundContexts.ToArray(), Notes = foundNotes.ToArray() };
 
         // -------------------------- 阶段 C01：字段校验 --------------------------
         var typeIssues = TemplateParameterValidator.Validate(
@@ -76,8 +95,8 @@ public static partial class LiddedBoxParameterResolver
                 var cell = issue.ParameterId[^2..];
                 Issue(issue.ParameterId, "C-LID-CELL-LOCK-SMALL",
                     $"{cell} 锁定净宽 {L3(lockValue.Value)} mm 低于 F08 最小格净宽 {F(12)} mm（锁定格不豁免）。输入已保留：改为 ≥ {F(12)}，或解除锁定。",
-                    new LiddedBoxIssueContext(Area: cell,
-                        Measured: lockValue.Value, Threshold: 12));
+                    new LiddedBoxIssueContext(Region: cell,
+                        Value: lockValue.Value, Limit: 12));
                 continue;
             }
 
@@ -102,14 +121,14 @@ public static partial class LiddedBoxParameterResolver
             {
                 Issue(textId, "C-LID-TEXT-LEN",
                     $"{LiddedBoxTemplateDefinition.TargetName(target)}祝福共 {length} 个字（不含换行）> {160}。",
-                    new LiddedBoxIssueContext(Target: target, Measured: length, Threshold: 160));
+                    new LiddedBoxIssueContext(Target: target, Value: length, Limit: 160));
             }
             else if (E(values, LiddedBoxTemplateDefinition.TextId(target, "wrap")) == "manual"
                      && Paragraphs(text).Count > 4)
             {
                 Issue(textId, "C-LID-TEXT-LINES",
                     $"{LiddedBoxTemplateDefinition.TargetName(target)}手动换行 {Paragraphs(text).Count} 行 > {4} 行。",
-                    new LiddedBoxIssueContext(Target: target, Measured: Paragraphs(text).Count, Threshold: 4));
+                    new LiddedBoxIssueContext(Target: target, Value: Paragraphs(text).Count, Limit: 4));
             }
         }
 
@@ -154,8 +173,8 @@ public static partial class LiddedBoxParameterResolver
         {
             Issue("r", "C-LID-CORNER",
                 $"外圆角 {F(corner)} mm 超过上限 {F(Math.Min(width, depth) / 2.0 - 0.01)} mm（min(外宽, 外深)/2 − 0.01）。",
-                new LiddedBoxIssueContext(Measured: corner,
-                    Threshold: Math.Min(width, depth) / 2.0 - 0.01));
+                new LiddedBoxIssueContext(Value: corner,
+                    Limit: Math.Min(width, depth) / 2.0 - 0.01));
         }
 
         if (issues.Count > 0) return Failure(issues, contexts, notes, null);
@@ -210,7 +229,7 @@ public static partial class LiddedBoxParameterResolver
             Issue(shape == "heart" ? "HK" : "tw",
                 "C-LID-COLLAPSE",
                 $"{path}（{(offset >= 0 ? Fragments["dir.in"] : Fragments["dir.out"])}偏移 {F(Math.Abs(offset))} mm）{reason}：不缩放冒充等厚、不生成碎片。",
-                new LiddedBoxIssueContext(Measured: offset));
+                new LiddedBoxIssueContext(Value: offset));
             // The first offset that collapses the contour ends evaluation, and the outline is
             // cleared so no partial geometry is used.
             return Failure(issues, contexts, notes, geometry with { Outline = null });
@@ -223,7 +242,7 @@ public static partial class LiddedBoxParameterResolver
         {
             Issue("tw", "C-LID-COLLAPSE",
                 $"壁厚 {F(tw)} mm 后内腔只剩 {F(Math.Round(cavity.Width, 2))}×{F(Math.Round(cavity.Depth, 2))} mm（任一方向需 ≥ {F(15)}）。",
-                new LiddedBoxIssueContext(Measured: tw));
+                new LiddedBoxIssueContext(Value: tw));
             return Failure(issues, contexts, notes, geometry with { Outline = null });
         }
         geometry = geometry with
@@ -247,7 +266,7 @@ public static partial class LiddedBoxParameterResolver
         if (geometry.NetConservative < 5.0 - Eps)
             Issue(HeightField(basis), "C-LID-NET-LOW",
                 $"闭盖保守净高只剩 {F(geometry.NetConservative)} mm（口高 {F(height)} − 底 {F(tf)}{(intrusion > 0 ? $" − 内塞插入 {F(intrusion)}" : "")}）< {F(5)}。",
-                new LiddedBoxIssueContext(Measured: geometry.NetConservative, Threshold: 5));
+                new LiddedBoxIssueContext(Value: geometry.NetConservative, Limit: 5));
 
         // Layout and support checks run only on a geometry with no fit, partition or height
         // issues.
@@ -276,7 +295,7 @@ public static partial class LiddedBoxParameterResolver
             // plug lid, and on Lo otherwise.
             Issue(lid == "C03" ? LiddedBoxTemplateDefinition.DecoId("top", "kind") : (lid == "C02" ? "Li" : "Lo"),
                 "C-LID-PATH", pathCheck.Reason,
-                new LiddedBoxIssueContext(Measured: pathCheck.Measured, Threshold: pathCheck.Threshold));
+                new LiddedBoxIssueContext(Value: pathCheck.Measured, Limit: pathCheck.Threshold));
         }
 
         geometry = Envelopes(values, geometry);
@@ -335,7 +354,7 @@ public static partial class LiddedBoxParameterResolver
                 if (lo > h - 2 + Eps)
                     issue("Lo", "C-LID-OVERLAP-LONG",
                         $"外套搭接 {F(lo)} mm 太长：盖裙下沿离桌面不足 {F(2)} mm（盒口高 {F(h)}）。",
-                        new LiddedBoxIssueContext(Measured: lo, Threshold: h - 2));
+                        new LiddedBoxIssueContext(Value: lo, Limit: h - 2));
                 LiddedBoxNotch? flatNotch = null;
                 if (grip == "flat")
                 {
@@ -348,7 +367,7 @@ public static partial class LiddedBoxParameterResolver
                     if (depth < 2 - Eps)
                         issue("nH", "C-LID-NOTCH-HIGH",
                             $"取盖缺口高只剩 {F(depth)} mm（搭接 {F(lo)} − {F(2)}）。",
-                            new LiddedBoxIssueContext(Measured: depth, Threshold: 2));
+                            new LiddedBoxIssueContext(Value: depth, Limit: 2));
                 }
                 return model with
                 {
@@ -377,7 +396,7 @@ public static partial class LiddedBoxParameterResolver
                 if (h - li < tf + 1 - Eps)
                     issue("Li", "C-LID-PLUG-DEEP",
                         $"内塞裙边下端（z＝{F(h - li)}）离内底不足 1 mm：会碰底。",
-                        new LiddedBoxIssueContext(Measured: h - li, Threshold: tf + 1));
+                        new LiddedBoxIssueContext(Value: h - li, Limit: tf + 1));
                 var crescent = grip == "flat"
                     ? CrescentNotch(values, model, outline, tw, c, note)
                     : null;
@@ -441,17 +460,17 @@ public static partial class LiddedBoxParameterResolver
                 if (engagement < 1 - Eps)
                     issue("cl", "C-LID-RAIL-ENGAGE",
                         $"滑片侧边在压边下只剩 {F(engagement)} mm（壁 {F(tw)} ＋ 外扩 {F(tro)} − 立柱 {F(tp)} − 侧向间隙 {F(cl)}）< {F(1)}：会从导轨脱出。",
-                        new LiddedBoxIssueContext(Measured: engagement, Threshold: 1));
+                        new LiddedBoxIssueContext(Value: engagement, Limit: 1));
                 // The half-width is compared with safe, so the full tab must fit within 2 × safe
                 // between the lips.
                 if (grip == "tab" && N(values, "tabW") / 2 > safe + Eps)
                     issue("tabW", "C-LID-TAB-WIDE",
                         $"拉耳宽 {F(N(values, "tabW"))} 超出两侧压边之间的通道 {F(2 * safe)}。",
-                        new LiddedBoxIssueContext(Measured: N(values, "tabW"), Threshold: 2 * safe));
+                        new LiddedBoxIssueContext(Value: N(values, "tabW"), Limit: 2 * safe));
                 if (grip == "slot" && N(values, "slotW") / 2 > safe + Eps)
                     issue("slotW", "C-LID-TAB-WIDE",
                         $"取片槽宽 {F(N(values, "slotW"))} 超出两侧压边之间的通道 {F(2 * safe)}。",
-                        new LiddedBoxIssueContext(Measured: N(values, "slotW"), Threshold: 2 * safe));
+                        new LiddedBoxIssueContext(Value: N(values, "slotW"), Limit: 2 * safe));
                 return model with
                 {
                     Slide = slide,
@@ -477,21 +496,21 @@ public static partial class LiddedBoxParameterResolver
                 if (layout.Flat < 0.3 - Eps)
                     issue("thd", "C-LID-THREAD-FLAT",
                         $"螺距 {F(layout.P)} 与牙深 {F(layout.Hd)} 组合使牙顶 / 牙底平台只剩 {F(layout.Flat)} mm（45° 牙侧：(P−2h)/2 ≥ {F(0.3)}）。",
-                        new LiddedBoxIssueContext(Measured: layout.Flat, Threshold: 0.3));
+                        new LiddedBoxIssueContext(Value: layout.Flat, Limit: 0.3));
                 else if (layout.CrestIn < 0.2 - Eps)
                     issue("cf", "C-LID-THREAD-CREST",
                         $"盖内牙顶平台只剩 {L3(layout.CrestIn)} mm（外牙底平台 {F(layout.Flat)} ＋ 2×径向 {F(layout.Cr)} − 2×牙侧 {F(layout.Cf)}）< {F(0.2)}。",
-                        new LiddedBoxIssueContext(Measured: layout.CrestIn, Threshold: 0.2));
+                        new LiddedBoxIssueContext(Value: layout.CrestIn, Limit: 0.2));
                 else if (layout.RootIn < 0.2 - Eps)
                     issue("cr", "C-LID-THREAD-ROOT",
                         $"盖内牙底平台只剩 {L3(layout.RootIn)} mm（外牙顶平台 {F(layout.Flat)} − 2×径向 {F(layout.Cr)} ＋ 2×牙侧 {F(layout.Cf)}）< {F(0.2)}：外牙顶会顶到内牙底。",
-                        new LiddedBoxIssueContext(Measured: layout.RootIn, Threshold: 0.2));
+                        new LiddedBoxIssueContext(Value: layout.RootIn, Limit: 0.2));
                 // The shoulder must sit at least 4 mm above the floor thickness, or the body is
                 // too short for the threaded neck.
                 if (layout.ZShoulder < tf + 4 - Eps)
                     issue("H", "C-LID-THREAD-NECK",
                         $"罐身太矮：螺纹颈部 {F(layout.Neck)} mm 后，肩部离底只剩 {F(layout.ZShoulder)} mm（需 ≥ 底厚＋{F(4)}）。",
-                        new LiddedBoxIssueContext(Measured: layout.ZShoulder, Threshold: tf + 4));
+                        new LiddedBoxIssueContext(Value: layout.ZShoulder, Limit: tf + 4));
                 // This note fires only when the crest diameter exceeds the body diameter by more
                 // than 2 mm.
                 if (layout.Dc / 2 > model.W / 2 + 1)
@@ -505,11 +524,11 @@ public static partial class LiddedBoxParameterResolver
                 if (gap.Status == "fail")
                     issue("cf", "C-LID-THREAD-GAP",
                         $"旋盖配合未通过：内外牙闭合截面最小径向间隙 {L3(gap.Minimum)} mm（≤ 0，牙面相交）。",
-                        new LiddedBoxIssueContext(Measured: gap.Minimum, Threshold: 0));
+                        new LiddedBoxIssueContext(Value: gap.Minimum, Limit: 0));
                 else if (gap.Status == "unverified")
                     issue("cf", "C-LID-THREAD-VERIFY",
                         $"旋盖配合尚未确认：解析间隙 {L3(gap.Minimum)} mm，按 {gap.Segments} 段/圈扣除计算精度 {L3(gap.Sag)} 后余量 {L3(gap.Margin)} < {F(0.05)}（计算精度不足以确认，不是判定结构不合法；可加大径向 / 牙侧间隙或减小罐径）。",
-                        new LiddedBoxIssueContext(Measured: gap.Margin, Threshold: 0.05));
+                        new LiddedBoxIssueContext(Value: gap.Margin, Limit: 0.05));
 
                 var threadRibP = N(values, "gRibP");
                 // The rib count follows the lid circumference divided by the rib pitch, rounded

@@ -2,7 +2,6 @@ namespace TorviNia.Core.Templates;
 
 using TorviNia.Core.Geometry;
 using TorviNia.Core.Models;
-using TorviNia.Core.Templates.LiddedBox;
 
 /// <summary>收口规定 §六 — 参数解析 / 联锁 / 格子切分。</summary>
 public static partial class LiddedBoxParameterResolver
@@ -31,18 +30,18 @@ public static partial class LiddedBoxParameterResolver
         var n = ids.Count;
         // 中线弦长扣除隔板厚度 = 可分配宽；柔性格均摊余量，锁定格照旧
         var chordY = PenHolderPlanar.ChordY(normed, 0);
-        var ym = (chordY.Lo + chordY.Hi) / 2;
+        var ym = (chordY.Min + chordY.Max) / 2;
         var chord = PenHolderPlanar.ChordX(normed, ym);
         // Usable width is the chord minus the dividers between cells. For example, a 100 mm chord
         // with n = 3 and td = 2 gives 100 − 2×2 = 96 mm to share.
-        var avail = chord.Hi - chord.Lo - (n - 1) * td;
-        var locked = ids.Where(IsLocked(values)).ToArray();
+        var avail = chord.Max - chord.Min - (n - 1) * td;
+        var locked = ids.Where(cell => IsLocked(values, cell)).ToArray();
         var lockedSum = locked.Sum(CellValue(values));
         var flex = n - locked.Length;
         // free is null only when every cell is locked. Each flexible cell then gets an equal share
         // of what the locked cells leave.
         var free = flex > 0 ? (avail - lockedSum) / flex : (double?)null;
-        var part = new LiddedBoxPartition(alongY ? "y" : "x", chord.Hi - chord.Lo, avail, lockedSum, free);
+        var part = new LiddedBoxPartition(alongY ? "y" : "x", chord.Max - chord.Min, avail, lockedSum, free);
 
         // 锁定值过小
         foreach (var l in locked)
@@ -51,18 +50,18 @@ public static partial class LiddedBoxParameterResolver
             if (lw < 12 - Eps)
                 issue.Invoke(LiddedBoxTemplateDefinition.LockId(l), "C-LID-CELL-LOCK-SMALL",
                     $"{l} 锁定净宽 {L3(lw)} mm 低于 F08 最小格净宽 {F(12)} mm（锁定格不豁免）。输入已保留：改为 ≥ {F(12)}，或解除锁定。",
-                    new LiddedBoxIssueContext(CellId: l, Actual: lw, Limit: 12));
+                    new LiddedBoxIssueContext(Region: l, Value: lw, Limit: 12));
         }
 
         // 锁定和 ≠ 可分配 = 用户输入问题
         if (flex == 0 && Math.Abs(avail - lockedSum) > Eps)
             issue.Invoke(LiddedBoxTemplateDefinition.LockId(locked[^1]), "C-LID-CELL-LOCK-ALL",
                 $"全部 {n} 格都已锁定，合计 {L3(lockedSum)} ≠ 可分配 {L3(avail)} mm：至少留一格不锁定吸收差值。",
-                new LiddedBoxIssueContext(CellId: locked[^1], Actual: lockedSum, Limit: avail));
+                new LiddedBoxIssueContext(Region: locked[^1], Value: lockedSum, Limit: avail));
         else if (free is double f && f < 12 - Eps)
             issue.Invoke(locked.Length > 0 ? LiddedBoxTemplateDefinition.LockId(locked[0]) : "part.n", "C-LID-CELL-SMALL",
                 $"剩余格净宽 {L3(f)} mm < F08 最小格 {F(12)} mm（可分配 {F(Math.Round(avail, 2))}）：不缩锁定值、不减薄隔板。",
-                new LiddedBoxIssueContext(CellId: ids.First(x => !locked.Contains(x)), Actual: f, Limit: 12));
+                new LiddedBoxIssueContext(Region: ids.First(x => !locked.Contains(x)), Value: f, Limit: 12));
 
         // 切格：第 i 格区间 = [上一格末 + td, 本格末]，首尾格不设外侧界。全部锁定时差值归最后一格。
         if (free <= 0.5 || locked.Any(l => CellValue(values)(l) < 0.5))
@@ -78,7 +77,7 @@ public static partial class LiddedBoxParameterResolver
         if (flex == 0) lens[^1] += avail - lockedSum;
         var cells = new List<LiddedBoxCell>();
         var dividers = new List<LiddedBoxDivider>();
-        var lo = chord.Lo;
+        var lo = chord.Min;
         for (var i = 0; i < n; i++)
         {
             var a = lo;
@@ -88,14 +87,14 @@ public static partial class LiddedBoxParameterResolver
             var band = PenHolderPlanar.Clean(PenHolderPlanar.XBand(normed, i > 0 ? a : null, i < n - 1 ? b : null));
             var mC = (a + b) / 2;
             var cy = PenHolderPlanar.ChordY(normed, mC);
-            var d = cy.Hi - cy.Lo;
-            var dc = new CadVector2(mC, (cy.Lo + cy.Hi) / 2);
+            var d = cy.Max - cy.Min;
+            var dc = new CadVector2(mC, (cy.Min + cy.Max) / 2);
             // Centres are computed in the normalised frame and converted back only when the
             // dividers run along Y.
             cells.Add(new LiddedBoxCell(ids[i], ConvToModel(band), lens[i], d, locked.Contains(ids[i]), alongY ? Conv(dc) : dc));
             if (d < 12 - Eps)
                 issue.Invoke("r", "C-LID-CELL-SHALLOW", $"{ids[i]} 中心线净深 {L3(d)} mm < {F(12)} mm。",
-                    new LiddedBoxIssueContext(CellId: ids[i], Actual: d, Limit: 12));
+                    new LiddedBoxIssueContext(Region: ids[i], Value: d, Limit: 12));
             if (i < n - 1)
             {
                 // The divider centre sits half a thickness past the cell's end, so it fills
@@ -116,9 +115,20 @@ public static partial class LiddedBoxParameterResolver
         if (model.DividerTop < model.Tf + 3 - Eps)
             issue.Invoke(model.Lid == "C02" ? "Li" : "H", "C-LID-DIVIDER-LOW",
                 $"隔板顶只能到 z＝{F(model.DividerTop)}（{(model.Lid == "C02" ? $"内塞裙边下端 {F(model.H - N(values, "Li"))}" : "盖底")} − 留隙 {F(0.5)}），离内底不足 {F(3)} mm。",
-                new LiddedBoxIssueContext(Actual: model.DividerTop, Limit: model.Tf + 3));
+                new LiddedBoxIssueContext(Value: model.DividerTop, Limit: model.Tf + 3));
 
         return model with { Partition = part, Cells = cells, Dividers = dividers };
+
+        // The partition works in a frame where the dividers cut across X: with dividers along Y
+        // the axes are swapped (and the ring reversed to keep its winding); swapping again maps
+        // back to the model.
+        CadVector2[] Norm(IReadOnlyList<CadVector2> polygon) => alongY ? [.. polygon.Reverse().Select(Conv)] : [.. polygon];
+        CadVector2[] ConvToModel(IReadOnlyList<CadVector2> polygon) => Norm(polygon);
+        CadVector2 Conv(CadVector2 p) => new(p.Y, p.X);
+        // A locked cell keeps its locked width; the flexible cells share what the locked ones leave.
+        Func<string, double> CellValue(IReadOnlyDictionary<string, TemplateParameterValue> v) => cell =>
+            IsLocked(v, cell) ? N(v, LiddedBoxTemplateDefinition.LockId(cell))
+                : (avail - locked.Sum(c => N(v, LiddedBoxTemplateDefinition.LockId(c)))) / (n - locked.Length);
     }
 
     /// <summary>顶外轮廓（模型坐标）at 收给定侧壁。</summary>

@@ -31,7 +31,7 @@ public static partial class LiddedBoxParameterResolver
             new LiddedBoxIssueContext("top", null, bad.Sum(b => b.Area), 0, bad));
     }
 
-    public static (bool Ok, string Ids, double MaxOver, double Taper) PathCheck(LiddedBoxModel model, IReadOnlyList<LiddedBoxFeature> features)
+    public static (bool Ok, string Reason, double Measured, double Threshold) PathCheck(LiddedBoxModel model, IReadOnlyList<LiddedBoxFeature> features)
     {
         if (model.Lid == "C03")
         {
@@ -127,7 +127,7 @@ public static partial class LiddedBoxParameterResolver
         {
             // Front features grow only the -Y side. DefaultIfEmpty keeps Max from throwing when no
             // block is visible.
-            double grow = model.Front.Blocks.Where(b => b.Visible).Select(b => b.H).DefaultIfEmpty(0).Max();
+            double grow = model.Front.Blocks.Where(b => b.Raised).Select(b => b.Height).DefaultIfEmpty(0).Max();
             if (model.Front.TextActive && E(values, LiddedBoxTemplateDefinition.TextId("front","relief")) == "raised") { grow = Math.Max(grow, N(values, LiddedBoxTemplateDefinition.TextId("front","rel"))); }
             yMin = Math.Min(yMin, model.Front.YPlane - grow);
         }

@@ -111,14 +111,14 @@ public static partial class LiddedBoxParameterResolver
 
         // Visibility is only ever set, never cleared, so a field shown by any earlier call stays
         // shown, as with tT, which both C01 and C02 reveal.
-        void Visible(bool visible, params string[] ids) { if (!visible) return; foreach (var id in ids) fields[id] = fields[id] with { Visible = true }; }
+        void Visible(bool visible, params string[] ids) { if (!visible) return; foreach (var id in ids) fields[id] = fields[id] with { IsActive = true }; }
         void SetRange(string id, double? minimum, double? maximum)
         {
             var descriptor = definition.Parameters.First(n => n.Id == id);
             var field = fields[id];
             // When the clamped lower bound would exceed the upper bound, the minimum drops to the
             // upper bound, so a field never reports Minimum above Maximum.
-            fields[id] = field with { Minimum = Math.Max(descriptor.Minimum, minimum ?? descriptor.Minimum) is var lower && maximum is { } upper && lower > upper ? upper : Math.Max(descriptor.Minimum, minimum ?? descriptor.Minimum), Maximum = Math.Min(descriptor.Maximum, maximum ?? descriptor.Maximum) };
+            fields[id] = field with { Minimum = Math.Max(descriptor.Minimum!.Value, minimum ?? descriptor.Minimum!.Value) is var lower && maximum is { } upper && lower > upper ? upper : Math.Max(descriptor.Minimum!.Value, minimum ?? descriptor.Minimum!.Value), Maximum = Math.Min(descriptor.Maximum!.Value, maximum ?? descriptor.Maximum!.Value) };
         }
     }
 

@@ -1,7 +1,6 @@
 using System.Globalization;
 using System.Linq;
 using System.Text;
-using TorviNia.Core.Kernel;
 using TorviNia.Core.Models;
 
 namespace TorviNia.Core.Templates;

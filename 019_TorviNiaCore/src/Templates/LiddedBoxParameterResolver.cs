@@ -6,7 +6,7 @@ namespace TorviNia.Core.Templates;
 /// sdd §数据结构.1.3 模型域解析 + 参数/文字工具 —— 纯逻辑/无状态（sdd §数据结构.1.6）。
 /// 活参数集按 盒形×尺寸基准×盖型×把手 解析；其余参数保留但不计入模型签名（r1 D6）。
 /// </summary>
-public static class LiddedBoxParameterResolver
+public static partial class LiddedBoxParameterResolver
 {
     private const double Epsilon = 0.000000001;
 

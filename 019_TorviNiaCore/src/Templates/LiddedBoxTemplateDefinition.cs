@@ -267,9 +267,9 @@ public static class LiddedBoxTemplateDefinition
         "外套盖、内塞盖、平推滑盖与圆罐旋盖；盒体与盖子两件同源，矩形类单轴 2–4 格固定分隔，多行祝福、缎带、蝴蝶结与边框",
         ["containers", "lifestyle"],
         ["lidded-box", "gift-box", "jar", "storage-box"],
-        TemplateResultKind.Model,
-        TemplateLifecycleState.Active,
-        TemplateSourceKind.Bundled,
+        TemplateResultKind.GeneratedMesh,
+        TemplateLifecycleState.Stable,
+        TemplateSourceKind.BuiltIn,
         [.. Parameters()],
         "Pp.Brush.Brand.Surface",
         "template.lidded-box",
@@ -525,7 +525,7 @@ public static class LiddedBoxTemplateDefinition
             decimals);
 
     private static TemplateParameterDescriptor Choice(string id, string label, string value, string[] choices)
-        => new(id, TemplateParameterKind.Enum, label, label, new TemplateEnumValue(value), Choices: choices);
+        => new(id, TemplateParameterKind.Enum, label, label, new TemplateEnumValue(value), AllowedValues: choices);
 
     private static TemplateParameterDescriptor Flag(string id, string label, bool value)
         => new(id, TemplateParameterKind.Boolean, label, label, new TemplateBooleanValue(value));
@@ -537,10 +537,7 @@ public static class LiddedBoxTemplateDefinition
             label,
             label,
             new TemplateTextValue(value),
-            MaximumLength: max,
-            CaptureInTemplateBindings: false,
-            PreserveExactWhitespace: true,
-            TrimIsPresentationOnly: true);
+            MaxLength: max);
 
     /// <summary>
     /// Kept as free text so the host can resolve the real font face; it starts empty and is not
@@ -553,6 +550,5 @@ public static class LiddedBoxTemplateDefinition
             label,
             "由宿主解析真实字体字面",
             new TemplateTextValue(string.Empty),
-            MaximumLength: 512,
-            CaptureInTemplateBindings: false);
+            MaxLength: 512);
 }

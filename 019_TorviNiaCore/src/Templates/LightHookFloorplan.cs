@@ -178,7 +178,7 @@ public sealed class LightHookSolid
             }
             // Edge directions are kept with duplicates and in both senses, and only the first 24
             // are used, which bounds the cross-product tests in PenetrationGeneral to 24 × 24.
-            return _axes = (planes.Select(f => f.Normal).ToArray(), seen.Take(24).ToArray());
+            return (_axes = (planes.Select(f => f.Normal).ToArray(), seen.Take(24).ToArray())).Value;
         }
     }
 

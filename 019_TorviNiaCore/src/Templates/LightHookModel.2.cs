@@ -127,6 +127,9 @@ public sealed class LightHookBody
     /// or plate is above the pipe, else <c>rest</c> / <c>rail</c> / <c>pipe</c>.
     /// </summary>
     public string? Hit { get; internal set; }
+
+    /// <summary>All four sizes are given, so the body box can be checked.</summary>
+    public bool Known => Width is not null && Thickness is not null && Drop is not null && Height is not null;
 }
 
 /// <summary>A confirmed path hit (closed sketch-15: gates the request, never emits G-code).</summary>

@@ -13,9 +13,9 @@ public sealed record LightHookMaterial(
     string Key,
     string Name,
     bool Unknown,
-    string Field,
-    double[] Box,
-    Func<CadVector3, double> Distance);
+    string Group,
+    double[]? Search,
+    Func<CadVector3, double> Dist);
 /// <summary>
 /// Unknown has this record's own type, so clearances can chain; it may need to be null to end the
 /// chain.
@@ -32,11 +32,11 @@ public sealed record LightHookBoardShape(
     string Name,
     string Key,
     string Field,
-    string Fix,
-    bool Unknown);
+    string? Fix = null,
+    bool Unknown = false);
 public sealed record LightHookObstacle(
     CadVector2[] Outline,
     string Name,
     string Key,
     string Field,
-    bool Unknown);
+    bool Unknown = false);

@@ -6,13 +6,13 @@ namespace TorviNia.Core.Templates;
 public static partial class LightHookParameterResolver
 {
     /// <summary>값을 1/1000 격자의 정수로 반올림합니다(중간값은 0에서 먼 쪽으로).</summary>
-    internal static long Quantize(double v) => (long)Math.Round(v * 1000, MidpointRounding.AwayFromZero);
+    internal static long QuantizeGrid(double v) => (long)Math.Round(v * 1000, MidpointRounding.AwayFromZero);
 
     /// <summary>2D 폴리곤의 정규 문자열 — 격자로 반올림하고, 연속 중복과 일직선 꼭짓점을 지운 뒤 반시계 방향으로 맞추고, (X, Y)가 가장 작은 꼭짓점부터 나열합니다.</summary>
     internal static string PolygonKey(IEnumerable<CadVector2> poly)
     {
         // 반올림으로 같아진 연속 꼭짓점은 하나로 접습니다.
-        var l = poly.Select(v => (Quantize(v.X), Quantize(v.Y))).ToList();
+        var l = poly.Select(v => (QuantizeGrid(v.X), QuantizeGrid(v.Y))).ToList();
         // Folds runs of equal points, including the last and first point; if every point rounds to
         // the same spot the list ends up empty and the key is an empty string.
         l = l.Where((v, i) => v != l[(i + l.Count - 1) % l.Count]).ToList();

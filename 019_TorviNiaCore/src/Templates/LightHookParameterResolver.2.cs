@@ -23,6 +23,10 @@ public static partial class LightHookParameterResolver
         var c = new List<(string Code, string[] Fields, Dictionary<string, TemplateParameterValue> Candidate)>();
         var style = P(p, "style");
         var edge = P(p, "s.by") == "edge";
+        var cs = new CandidateScope { p = p, c = c, edge = edge };
+        double Num(string k) => Param(k, ref cs);
+        void Fix(string code, Dictionary<string, TemplateParameterValue> set, params string[] args) => AddCandidate(code, set, args, ref cs);
+        void HolePair(double sp, string pitchCode, string edgeCode, params string[] extra) => AddSpacing(sp, pitchCode, edgeCode, extra, ref cs);
         switch (fixGen)
         {
             case "hookThin":

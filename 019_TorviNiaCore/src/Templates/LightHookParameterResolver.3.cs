@@ -141,7 +141,7 @@ public static partial class LightHookParameterResolver
                 "C-LHK-HOOK-THIN",
                 Phrase("C-LHK-HOOK-THIN", R(m.T, 2), R(2.0, 2)),
                 "h.t",
-                new LightHookIssueContext(CodecKind: "hookThin"));
+                new LightHookIssueContext(FixGen: "hookThin"));
         }
 
         var innerHalfWidth = Math.Min(m.B, m.T) / 2;
@@ -151,7 +151,7 @@ public static partial class LightHookParameterResolver
                 "C-LHK-EDGE-R",
                 Phrase("C-LHK-EDGE-R", R(m.Re, 2), R(innerHalfWidth, 2)),
                 "h.re",
-                new LightHookIssueContext(CodecKind: "edgeR"));
+                new LightHookIssueContext(FixGen: "edgeR"));
         }
 
         if (m.Rt > m.T / 2 + Eps)
@@ -160,7 +160,7 @@ public static partial class LightHookParameterResolver
                 "C-LHK-TIP-R",
                 Phrase("C-LHK-TIP-R", R(m.Rt, 2), R(m.T / 2, 2)),
                 "h.rt",
-                new LightHookIssueContext(CodecKind: "tipR"));
+                new LightHookIssueContext(FixGen: "tipR"));
         }
 
         if (m.Flat < -1e-9)
@@ -169,7 +169,7 @@ public static partial class LightHookParameterResolver
                 "C-LHK-CRADLE-NONE",
                 Phrase("C-LHK-CRADLE-NONE", R(m.Rr, 2), R(m.Rb, 2), R(m.O, 2)),
                 "h.rb",
-                new LightHookIssueContext(["h.rr", "h.o"], CodecKind: "cradleNone"));
+                new LightHookIssueContext(["h.rr", "h.o"], FixGen: "cradleNone"));
         }
 
         // The tip must rise above the bend radius by the usable tip radius plus a 0.5 margin. For
@@ -181,7 +181,7 @@ public static partial class LightHookParameterResolver
                 "C-LHK-TIP-LOW",
                 Phrase("C-LHK-TIP-LOW", R(m.U, 2), R(m.Rb, 2), R(needed, 2)),
                 "h.u",
-                new LightHookIssueContext(CodecKind: "tipLow"));
+                new LightHookIssueContext(FixGen: "tipLow"));
         }
 
         return !w.Any;
@@ -327,6 +327,8 @@ public static partial class LightHookParameterResolver
             else mi.Add(new(o, u0));
             var ty = new List<CadVector2> { new(rr0, 0), new(e0, 0) };
             var segs = new List<(CadVector2, CadVector2)>();
+            var sa = new SegmentScope { segs = segs };
+            void AppendMap(IReadOnlyList<CadVector2> l, List<(CadVector2, CadVector2)> _) => AddSegments(l, ref sa);
             // The first plate point is the high start and is skipped. Only the fillet (or the
             // corner) and below go into the contact segments, along with the floor and the inner
             // hook line.

@@ -43,10 +43,10 @@ public static partial class LightHookParameterResolver
                     Group: part.Tag == "frame" ? "h.o" :
                         part.Tag == "fillet" ? "h.rr" : "h.rk",
                     Search: [part.A0, part.A1,
-                        LightHookPolygons.Bounds(part.Outline).MinX,
-                        LightHookPolygons.Bounds(part.Outline).MaxX,
-                        LightHookPolygons.Bounds(part.Outline).MinY,
-                        LightHookPolygons.Bounds(part.Outline).MaxY],
+                        LightHookPolygons.Bounds(part.Outline).MinU,
+                        LightHookPolygons.Bounds(part.Outline).MaxU,
+                        LightHookPolygons.Bounds(part.Outline).MinV,
+                        LightHookPolygons.Bounds(part.Outline).MaxV],
                     Dist: p => PrismDistance(part, p)));
             }
 

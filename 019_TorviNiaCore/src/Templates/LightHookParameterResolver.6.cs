@@ -13,12 +13,12 @@ public static partial class LightHookParameterResolver
         System.Collections.Generic.IReadOnlyDictionary<string, TemplateParameterValue> values,
         LightHookModel m, Collector w)
     {
-        static double N(System.Collections.Generic.IReadOnlyDictionary<string, TemplateParameterValue> v, string k) => ((NumberParameterValue)v[k]).Value;
+        static double N(System.Collections.Generic.IReadOnlyDictionary<string, TemplateParameterValue> v, string k) => ((TemplateNumberValue)v[k]).Value;
 
-        static string? E(System.Collections.Generic.IReadOnlyDictionary<string, TemplateParameterValue> v, string k) => ((EnumParameterValue)v[k]).Value;
+        static string? E(System.Collections.Generic.IReadOnlyDictionary<string, TemplateParameterValue> v, string k) => ((TemplateEnumValue)v[k]).Value;
 
         static double? Opt(System.Collections.Generic.IReadOnlyDictionary<string, TemplateParameterValue> v, string k) =>
-            v[k] is OptionalNumberParameterValue o ? (o.Present ? o.Value : null) : null;
+            Known(v, k) ? ((TemplateNumberValue)v[k]).Value : null;
 
         var T = N(values, "c.T");
         var byNet = E(values, "c.by") == "net";
@@ -210,7 +210,7 @@ public static partial class LightHookParameterResolver
         double end = style == "S03" ? 92 : 100;
         // ItemPhases fractions are scaled into [start, end]. Example: S02 with p = 0.5 maps to 16
         // + 84 × 0.5 = 58.
-        var list = lead.Concat(ItemPhases.Select(p => (start + (end - start) * p.A, start + (end - start) * p.B))).ToList();
+        var list = lead.Concat(ItemPhases.Select(p => (start + (end - start) * p.Lo, start + (end - start) * p.Hi))).ToList();
         if (style == "S03") list.Add((92, 100));
         return list;
     }
@@ -336,6 +336,8 @@ public static partial class LightHookParameterResolver
             var altit = m.U + 2 + drH;
             var avert = safe + ring.Ro + 8; // 桌下侧高于扣管
             var drift = -m.T / 2 - rest2.Zr;
+            var arc = new ArcScope { dh = drift, cy = center, rcl = cross, cz = outer };
+            (double, double, double) KeyframeM(double s) => ArcPoint(s, ref arc);
             double iy, iz;
             double alp = 90;
             var style = "h";
@@ -461,14 +463,14 @@ public static partial class LightHookParameterResolver
             if (m.FarLedgeOut is { } bpE)
                 list.Add(new LightHookBoardShape([new(-T - bpE, -bdE - 3), new(-T, -bdE - 3), new(-T, -bdE), new(-T - bpE, -bdE)], Phrase("part.ledgeFar"), "seat", "e.bd", "seatNone"));
             else
-                list.Add(new LightHookBoardShape([new(-T - 6, -bdE - 3), new(-T, -bdE - 3), new(-T, -bdE), new(-T - 6, -bdE)], Phrase("part.ledgeFarUnknown"), "ledgeB", "e.bp", hatch: true));
+                list.Add(new LightHookBoardShape([new(-T - 6, -bdE - 3), new(-T, -bdE - 3), new(-T, -bdE), new(-T - 6, -bdE)], Phrase("part.ledgeFarUnknown"), "ledgeB", "e.bp", Unknown: true));
         }
         if (m.NearLedgeDepth is { } afE)
         {
             if (m.NearLedgeOut is { } apE)
                 list.Add(new LightHookBoardShape([new(0, -afE - 3), new(apE, -afE - 3), new(apE, -afE), new(0, -afE)], Phrase("part.ledgeNear"), "seat", "e.fd", "seatNone"));
             else
-                list.Add(new LightHookBoardShape([new(0, -afE - 3), new(6, -afE - 3), new(6, -afE), new(0, -afE)], Phrase("part.ledgeNearUnknown"), "ledgeF", "e.fp", hatch: true));
+                list.Add(new LightHookBoardShape([new(0, -afE - 3), new(6, -afE - 3), new(6, -afE), new(0, -afE)], Phrase("part.ledgeNearUnknown"), "ledgeF", "e.fp", Unknown: true));
         }
         return list;
     }

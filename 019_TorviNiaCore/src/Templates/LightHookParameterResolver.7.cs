@@ -256,7 +256,7 @@ public static partial class LightHookParameterResolver
                     {
                         var h = new CadVector3(0, m.YF + pos.Y, m.ZC + pos.Z);
                         var nrm = pos.Normal;
-                        var ge = RingClear(m, h, nrm, ring2.Di, ring2.Dr, skip: null, skipPart: null);
+                        var ge = RingClear(m, h, nrm, ring2.Di, ring2.Dr, skip: null);
                         if (ge.Gap < -0.005)
                         {
                             state = "hit";
@@ -295,7 +295,7 @@ public static partial class LightHookParameterResolver
                 if (m.Body is { Known: true } body)
                 {
                     var bk = BodyHitKey(m, body, pos.Ay, pos.Az);
-                    if (bk is {} kb) { state = "hit"; Hit("body", k, Phrase("path.body", pos.Label, kb.Name), false, PairKey("body",kb.Key), "it.bt"); }
+                    if (bk is {} kb) { state = "hit"; Hit("body", k, Phrase("path.body", pos.Label, kb.name), false, PairKey("body",kb.key), "it.bt"); }
                 }
                 var lift = ItemTop(m, pos) - m.U;
                 if (lift > topMax) topMax = lift;
@@ -313,19 +313,19 @@ public static partial class LightHookParameterResolver
         {
             // Gaps of 5e-4 or less are ignored, and so are the first two and last two samples, so
             // start and end contact never becomes the closest pass.
-            if (gap > 5e-4 && (close is null || gap < close.Gap) && k is >= 2 and <= LightHookPath.Samples - 3)
-                close = new LightHookPathClose(k, LightHookPath.PhaseNames[k], margin, gap, field);
+            if (gap > 5e-4 && (close is null || gap < close.Gap) && k is >= 2 and <= 101 - 3)
+                close = new LightHookPathClose(k, PhaseName(s, PhaseOf(s, k), m.Item?.Kind == "ring"), gap, margin, field ?? "");
         }
 
-        void Mb(string key, int k, string m, string want, string field)
+        void Mb(string key, int k, string msg, string want, string field)
         {
-            maybes.Add(new LightHookPathMaybe(k, LightHookPath.PhaseNames[k], m, want, key, field));
+            maybes.Add(new LightHookPathMaybe(key, k, PhaseName(s, PhaseOf(s, k), m.Item?.Kind == "ring"), msg, want, field));
             mk.Add(key);
         }
 
-        void Hit(string key, int k, string m, bool minor, string? pair, string field, string? fix = null)
+        void Hit(string key, int k, string msg, bool minor, string? pair, string field, string? fix = null)
         {
-            hits.Add(new LightHookPathHit(key, k, LightHookPath.PhaseNames[k], m, minor, pair, field, fix));
+            hits.Add(new LightHookPathHit(key, k, PhaseName(s, PhaseOf(s, k), m.Item?.Kind == "ring"), msg, pair ?? "", field, fix ?? ""));
             hk.Add(key);
         }
 

@@ -1,4 +1,3 @@
-using TorviNia.Core.Text;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

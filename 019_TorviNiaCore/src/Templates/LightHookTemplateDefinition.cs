@@ -376,9 +376,9 @@ public static class LightHookTemplateDefinition
         "粘贴底座、螺钉固定与板边挂钩三款同一参数体系；按挂物、胶贴、两孔或板材核对钩口、最窄通道、承托与完整取放路径，实际承载、粘接与紧固未验证",
         ["home-hardware", "lifestyle"],
         ["light-hook", "hook"],
-        TemplateResultKind.Parametric,
-        TemplateLifecycleState.Preview,
-        TemplateSourceKind.AiAssist,
+        TemplateResultKind.GeneratedMesh,
+        TemplateLifecycleState.Experimental,
+        TemplateSourceKind.BuiltIn,
         [.. Parameters()],
         "Pp.Brush.Brand.Surface",
         "template.light-hook",
@@ -419,11 +419,11 @@ public static class LightHookTemplateDefinition
                 field.Label,
                 field.Label,
                 new TemplateNumberValue(field.Default),
-                unit: field.Unit,
-                min: field.Minimum,
-                max: field.Maximum,
-                step: StepOf(field.Key),
-                maximumFractionDigits: 3);
+                Unit: field.Unit,
+                Minimum: field.Minimum,
+                Maximum: field.Maximum,
+                Step: StepOf(field.Key),
+                DecimalPlaces: 3);
 
             // The flag's default is the field's Optional value itself. The screw-head and tool
             // fields start enabled; the item, weight and clearance fields start disabled. Fields
@@ -621,7 +621,7 @@ public static class LightHookTemplateDefinition
             label,
             label,
             new TemplateEnumValue(value),
-            enumerationValues: choices);
+            AllowedValues: choices);
     }
 
     private static TemplateParameterDescriptor Flag(string id, string label, bool value)
@@ -638,7 +638,7 @@ public static class LightHookTemplateDefinition
     {
         return new TemplateParameterDescriptor(
             id,
-            TemplateParameterKind.String,
+            TemplateParameterKind.Text,
             label,
             label,
             new TemplateTextValue(""),

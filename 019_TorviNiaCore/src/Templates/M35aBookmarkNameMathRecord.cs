@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using TorviNia.Core.Material;
 namespace TorviNia.Core.Templates;
 /// <summary>
 /// Positional record, so equality compares every field; Slots is compared by reference, not by

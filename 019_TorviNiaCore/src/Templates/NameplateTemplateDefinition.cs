@@ -10,12 +10,12 @@ public static class NameplateTemplateDefinition
     public const double MinimumResidual = 1.2d;
 
     public static ParametricTemplateDefinition Definition { get; } = new(
-        ProviderId: "builtin", DefinitionId: "text-signage.nameplate", DefinitionVersion: 1,
+        ProviderId: "builtin", Id: "text-signage.nameplate", Version: 1,
         "builtin.nameplate", 1, 1,
-            DisplayName: "姓名挂牌", Description: "可持续编辑的姓名挂牌",
-            RequiredCapabilities: ["text-signage"],
-            RequiredCommands: ["nameplate"],
-        ResultKind: TemplateResultKind.GeneratedMesh, LifecycleState: TemplateLifecycleState.Experimental, SourceKind: TemplateSourceKind.BuiltIn,
+            DisplayNameKey: "姓名挂牌", DescriptionKey: "可持续编辑的姓名挂牌",
+            CategoryIds: ["text-signage"],
+            Tags: ["nameplate"],
+        ResultKind: TemplateResultKind.GeneratedMesh, LifecycleState: TemplateLifecycleState.Experimental, Source: TemplateSourceKind.BuiltIn,
         Parameters:
         [
             Choice("shape", "外形", "capsule", ["rounded-rectangle", "capsule", "ellipse", "circle", "chamfered", "arch", "heart", "bone"]),
@@ -27,13 +27,13 @@ public static class NameplateTemplateDefinition
             Choice("holePosition", "孔位置", "left", ["left", "right", "top", "both"]), Number("holeDiameter", "孔径", 5d, 3d, 10d), Number("holeMargin", "实体余量", 2d, 2d, 5d, step: 0.5d),
             new(
                 Id: "text", Kind: TemplateParameterKind.Text,
-                Name: "姓名", Description: "单行，最多 32 个字",
+                LabelKey: "姓名", HelpKey: "单行，最多 32 个字",
                 DefaultValue: new TemplateTextValue("Alex"),
                 null, null, null, null, 1, null, 32, true, false, true, null, null, null, null, false, true
             ),
             new(
                 Id: "fontIdentity", Kind: TemplateParameterKind.Text,
-                Name: "字体", Description: "由宿主解析真实字体身份",
+                LabelKey: "字体", HelpKey: "由宿主解析真实字体身份",
                 DefaultValue: new TemplateTextValue(string.Empty),
                 null, null, null, null, 1, null, 512, true, false, true, null, null, null, null, false, false
             ),
@@ -104,7 +104,7 @@ public static class NameplateTemplateDefinition
     private static TemplateParameterDescriptor Number(string id, string label, double value, double min, double max, string unit = "mm", double step = 1)
         => new(id, TemplateParameterKind.Number, label, label, new TemplateNumberValue(value), unit, min, max, step, 2);
     private static TemplateParameterDescriptor Choice(string id, string label, string value, string[] choices)
-        => new(id, TemplateParameterKind.Choice, label, label, new TemplateEnumValue(value), Choices: choices);
+        => new(id, TemplateParameterKind.Enum, label, label, new TemplateEnumValue(value), AllowedValues: choices);
     private static TemplateParameterDescriptor Flag(string id, string label, bool value)
         => new(id, TemplateParameterKind.Boolean, label, label, new TemplateBooleanValue(value));
 }

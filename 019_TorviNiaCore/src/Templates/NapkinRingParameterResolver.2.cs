@@ -2,7 +2,7 @@ using System.Globalization;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.RegularExpressions;
-using TorviNia.Ai.Contracts;
+using TorviNia.AiServer.Contracts;
 
 namespace TorviNia.Core.Templates;
 
@@ -42,7 +42,7 @@ public static partial class NapkinRingParameterResolver
                 // With no readable snapshot, every condition that currently applies counts as
                 // missing; those reporting EvidenceNotApplied are left out, since nothing would
                 // have been saved for them.
-                if (current.First(x => x.Key == c.Key).Value != EvidenceNotApplied)
+                if (current.First(x => x.Key == c.Key).Token != EvidenceNotApplied)
                 {
                     missing.Add((c.Key, c.Name, c.Group));
                 }
@@ -62,10 +62,10 @@ public static partial class NapkinRingParameterResolver
             // Duplicate keys in the snapshot keep their first value, so a repeated key cannot
             // override an earlier one.
             var snap = snapshot.GroupBy(p => p.Key, StringComparer.Ordinal)
-                .ToDictionary(g => g.Key, g => g.First().Value, StringComparer.Ordinal);
+                .ToDictionary(g => g.Key, g => g.First().Token, StringComparer.Ordinal);
             foreach (var c in conds)
             {
-                var cur = current.First(x => x.Key == c.Key).Value;
+                var cur = current.First(x => x.Key == c.Key).Token;
                 // A condition absent from the snapshot is only missing when it applies now; one
                 // that is still not applied is simply skipped rather than treated as changed.
                 if (!snap.TryGetValue(c.Key, out var saved))
@@ -392,7 +392,7 @@ public static partial class NapkinRingParameterResolver
         }
 
         var cond = RecordCurrent(values, facts, kind, null, official);
-        var geo = cond.FirstOrDefault(c => c.Key == "geo.body").Value ?? "";
+        var geo = cond.FirstOrDefault(c => c.Key == "geo.body").Token ?? "";
         // Geometry values beginning with '#' are kept whole; others are cut to 16 characters for
         // the link text.
         var geoShort = geo.Length <= 16 || geo.StartsWith('#') ? geo : geo[..16];

@@ -60,10 +60,10 @@ public static partial class NapkinRingParameterResolver
         var snapshot = RecordSnapshot(values, kind);
         if (snapshot is null) return Phrase("ev.noSnapshot");
         // If the snapshot repeats a name, the last entry wins.
-        var saved = snapshot.GroupBy(item => item.name, StringComparer.Ordinal).ToDictionary(g => g.Key, g => g.Last().value, StringComparer.Ordinal);
+        var saved = snapshot.GroupBy(item => item.Key, StringComparer.Ordinal).ToDictionary(g => g.Key, g => g.Last().Token, StringComparer.Ordinal);
         int checks = 0;
         var groups = new List<(string Name, List<string> Items)>();
-        foreach (var condition in NapkinRingTemplateDefinition.RecordConditions.Where(c => c.Kind == kind))
+        foreach (var condition in NapkinRingTemplateDefinition.RecordConditions.Where(c => c.In(kind)))
         {
             // Conditions that are absent from the snapshot are neither counted nor listed.
             if (!saved.TryGetValue(condition.Key, out var was)) continue;

@@ -3,7 +3,7 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
-using TorviNia.Ai;
+using TorviNia.AiServer.Contracts;
 
 namespace TorviNia.Core.Templates;
 
@@ -175,6 +175,7 @@ public static partial class NapkinRingParameterResolver
 
         int? I(JsonElement d, string name) => d.TryGetProperty(name, out var e) && e.ValueKind == JsonValueKind.Number && e.TryGetInt32(out var v) ? v : null;
         bool? Bo(JsonElement d, string name) => d.TryGetProperty(name, out var e) && e.ValueKind is JsonValueKind.True or JsonValueKind.False ? e.GetBoolean() : null;
+        string? StringProperty(JsonElement d, string name) => d.TryGetProperty(name, out var e) && e.ValueKind == JsonValueKind.String ? e.GetString() : null;
     }
 
     /// <summary>Returns the stored log with one record appended, keeping the last eight entries and
@@ -302,7 +303,7 @@ public static partial class NapkinRingParameterResolver
                 mm = SvgFitFactor * fit / (span > 0 ? span : 1);
             }
         }
-        var result = CookieCutterParameterResolver.SvgForRole(text, SvgRoleInner, new CookieCutterSvgRoleOptions(FallbackSide: 70, MillimetersPerUnit: mm));
+        var result = CookieCutterParameterResolver.SvgForRole(text, SvgRoleInner, new CookieCutterSvgRoleOptions(TargetLongSide: 70, MillimetersPerUnit: mm));
         // Only the read findings are localized. The geometry of the result is passed through
         // unchanged.
         return result with { Read = Localize(result.Read) };
@@ -330,7 +331,7 @@ public static partial class NapkinRingParameterResolver
         ArgumentNullException.ThrowIfNull(contentId);
         ArgumentNullException.ThrowIfNull(read);
         ArgumentNullException.ThrowIfNull(role);
-        var keep = JsonSerializer.Serialize(read.Keep.Select(k => k.Unit).ToArray());
+        var keep = JsonSerializer.Serialize(read.Keep.Select(k => k.Name).ToArray());
         var loss = JsonSerializer.Serialize(read.Loss.Select(x => new[] { x.Code, x.Element }).ToArray());
         // The rule and role are part of the hashed text, so the same graphic adopted under another
         // rule or role gets a different key. Keep units and losses keep their order in the

@@ -1,6 +1,6 @@
 using System.Globalization;
 using System.Text.RegularExpressions;
-using TorviNia.Ai.Contracts;
+using TorviNia.AiServer.Contracts;
 using TorviNia.Core;
 
 namespace TorviNia.Core.Templates;
@@ -21,18 +21,18 @@ public static partial class NapkinRingParameterResolver
         {
             // Keys must be unique across all four phrase groups; a duplicate fails at first access
             // rather than silently overwriting a phrase.
-            if (dict.ContainsKey(p.key)) throw new InvalidOperationException("F33 句式键重复：" + p.key);
-            dict[p.key] = p.text;
+            if (dict.ContainsKey(p.Key)) throw new InvalidOperationException("F33 句式键重复：" + p.Key);
+            dict[p.Key] = p.Value;
         }
         // Issue phrases also get a "head." entry holding their leading part, added only when the
         // head differs from the full text and still has words once "{n}" placeholders are removed.
         foreach (var p in IssuePhrases)
         {
-            var head = Head(p.text);
-            if (head != p.text && head.Length > 0 &&
+            var head = Head(p.Value);
+            if (head != p.Value && head.Length > 0 &&
                 Regex.Replace(head, @"\{\d+\}", "").Trim().Length > 0)
             {
-                dict["head." + p.key] = head;
+                dict["head." + p.Key] = head;
             }
         }
         return dict;
@@ -138,7 +138,7 @@ public static partial class NapkinRingParameterResolver
 
         var loss = read.Loss.Select(x =>
         {
-            return new CookieCutterSvgLoss(x.Code, x.Element);
+            return new CookieCutterSvgLoss(x.Code, x.Element, x.Why, x.Message);
         }).ToList();
 
         var diagnostics = read.Diagnostics.Select(d => d with { Message = d.Message }).ToList();

@@ -56,8 +56,8 @@ public sealed record NapkinRingSpec(
             i.Code is "txtLong" or "ellSwap" or "ellExtreme" or "filBig") &&
         !Issues.Any(i =>
             i.Code == "range" &&
-            i.Field is { } field &&
-            NapkinRingTemplateDefinition.ContentKeys.Contains(field));
+            i.Field is { } f &&
+            NapkinRingTemplateDefinition.ContentKeys.Contains(f));
 
     /// <summary>
     /// Only keys are returned, in FieldErrors order; a key with two errors appears twice.

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Collections.Immutable;
 using System.Security.Cryptography;
-using TorviNia.Ai.Contracts;
+using TorviNia.AiServer.Contracts;
 using TorviNia.Core.Models;
 using TorviNia.Core.Validation;
 
@@ -18,7 +18,3 @@ public enum NapkinRingEvidenceRole { Condition, Geometry, Excluded, Record }
 /// </summary>
 public delegate Dictionary<string, TemplateParameterValue> NapkinRingGraphicAdopter(IReadOnlyDictionary<string, TemplateParameterValue> values, string graphicKey);
 
-/// <summary>
-/// Same nine relation classes as the bookmark template, declared separately per product.
-/// </summary>
-public enum NapkinRingRelationClass { Sep, Touch, PossTouch, Unconf, Pen, Unk, Off, Idle, Out }

@@ -329,7 +329,7 @@ public static class NapkinRingTemplateDefinition
     public static double FieldStep(string key) => Field(key)?.Step ?? 1.0;
 
     private static TemplateParameterDescriptor Choice(string id, string label, string value, string[] choices) =>
-        new(id, TemplateParameterKind.Choice, label, label, new TemplateEnumValue(value), Choices: choices);
+        new(id, TemplateParameterKind.Enum, label, label, new TemplateEnumValue(value), AllowedValues: choices);
 
     private static TemplateParameterDescriptor Flag(string id, string label, bool value) =>
         new(id, TemplateParameterKind.Boolean, label, label, new TemplateBooleanValue(value));
@@ -436,9 +436,9 @@ public static class NapkinRingTemplateDefinition
         "在同一个模板里做四款一体餐巾环（云朵、花形、票券牌头与素环，圆孔或椭圆孔）：闭合环、根部、牌头与凸凹字真实融合成一件；按声明的刚性餐巾束包络检查穿入，名单可一次插入成多个互相独立的实例。实际餐巾穿入、夹紧、不滑脱、不勾丝、根部强度、清洗耐久、耐热与卫生用途未经实物验证",
         ["kitchen-bath"],
         ["napkin-ring"],
-        TemplateResultKind.Source,
+        TemplateResultKind.GeneratedMesh,
         TemplateLifecycleState.Stable,
-        TemplateSourceKind.BuiltInComputable,
+        TemplateSourceKind.BuiltIn,
         Parameters().ToList(),
         "Pp.Brush.Brand.Surface",
         "template.napkin-ring",

@@ -1,43 +1,7 @@
 namespace TorviNia.Core.Templates;
 
 using System.Text.RegularExpressions;
-using TorviNia.Core.Kernel;
 using TorviNia.Core.Models;
-
-public sealed record TemplateParameterDescriptor(
-    string Id,
-    string DisplayName,
-    TemplateParameterKind Kind,
-    double? Minimum,
-    double? Maximum,
-    int? MaxLength,
-    IReadOnlyList<string>? AllowedValues = null,
-    IReadOnlyList<TemplateEnumOption>? EnumOptions = null,
-    IReadOnlyList<TemplateSizeFamily>? SizeFamilies = null,
-    bool IsRequired = false,
-    string? VisibleWhenParameterId = null,
-    string? VisibleWhenValue = null,
-    bool CountUnicodeScalars = false,
-    bool ValidateWhenHidden = false,
-    IReadOnlyDictionary<string, IReadOnlyList<string>>? SelectionGroups = null);
-
-
-public sealed record ParametricTemplateDefinition(
-    string Id,
-    string DisplayName,
-    IReadOnlyList<TemplateParameterDescriptor> Parameters,
-    bool SupportsSavedGeometryContinuation);
-
-public sealed record TemplateValidationIssue(
-    string ParameterId,
-    string Code,
-    string Message);
-
-public sealed record TemplateValidationResult(
-    IReadOnlyList<TemplateValidationIssue> Issues)
-{
-    public bool IsValid => Issues.Count == 0;
-}
 
 public static class TemplateParameterValidator
 {

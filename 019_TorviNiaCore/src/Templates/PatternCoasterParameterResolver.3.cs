@@ -103,7 +103,7 @@ public static partial class PatternCoasterParameterResolver
         // no link is made.
         if (!facts.Valid || (raw is { Count: > 0 })) return null;
         var list = RecordCurrent(values, facts, kind, null, official);
-        var geo = list.FirstOrDefault(c => c.Key == "geo.body").Value ?? "";
+        var geo = list.FirstOrDefault(c => c.Key == "geo.body").Cond ?? "";
         // The geometry token is cut to 16 characters unless it starts with '#'; such values are
         // kept whole.
         var g = geo is { Length: > 16 } && !geo.StartsWith('#') ? geo[..16] : geo;
@@ -205,10 +205,10 @@ public static partial class PatternCoasterParameterResolver
         if (snapshot is null) return Phrase("ev.noSnapshot");
         // Duplicate keys in the snapshot collapse to the last value written.
         var map = snapshot.GroupBy(c => c.Key, StringComparer.Ordinal)
-            .ToDictionary(g => g.Key, g => g.Last().Value, StringComparer.Ordinal);
+            .ToDictionary(g => g.Key, g => g.Last().Cond, StringComparer.Ordinal);
         var total = 0;
         var changed = new List<(string Group, List<string> Texts)>();
-        foreach (var (key, _, group, _, _, _, _) in PatternCoasterTemplateDefinition.RecordConditions.Where(x => !x.Control))
+        foreach (var (key, _, group, _, _, _, _) in PatternCoasterTemplateDefinition.RecordConditions.Where(x => PatternCoasterTemplateDefinition.ConditionIn(x, kind)))
         {
             if (!map.TryGetValue(key, out var stored)) continue;
             total++;
@@ -333,6 +333,9 @@ public static partial class PatternCoasterParameterResolver
         static bool? BoolOf(JsonElement element, string name)
             => element.TryGetProperty(name, out var value) && value.ValueKind is JsonValueKind.True or JsonValueKind.False
                 ? value.GetBoolean() : null;
+
+        static string? StringOf(JsonElement element, string name)
+            => element.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String ? value.GetString() : null;
 
         ArgumentNullException.ThrowIfNull(values);
         var text = values.TryGetValue("id.log", out var raw) && raw is TemplateTextValue t ? t.Value : "";

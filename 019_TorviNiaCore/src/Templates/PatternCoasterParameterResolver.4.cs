@@ -17,7 +17,7 @@ public static partial class PatternCoasterParameterResolver
         ArgumentNullException.ThrowIfNull(record);
         // Only the newest eight records survive before the size check; a stored log already at
         // eight loses its oldest entry on every append.
-        var log = MigrationLog(values).Log.Append(record).TakeLast(8).ToList();
+        var log = MigrationLog(values).Items.Append(record).TakeLast(8).ToList();
         // Each pass re-serializes the whole trimmed log, so the 8000 limit is checked against the
         // exact text that will be stored.
         while (true)
@@ -42,9 +42,9 @@ public static partial class PatternCoasterParameterResolver
                 foreach (var (member, change) in item.Members.OrderBy(p => p.Key, StringComparer.Ordinal))
                 {
                     json.WriteStartObject(member);
-                    json.WriteString("g0", change.GetOld); json.WriteString("g1", change.GetNew);
-                    json.WriteBoolean("same", change.Same);
-                    json.WriteNumber("b0", change.BeforeFrom); json.WriteNumber("b1", change.BeforeTo);
+                    json.WriteString("g0", change.From); json.WriteString("g1", change.To);
+                    json.WriteBoolean("same", change.Recomputed);
+                    json.WriteNumber("b0", change.RuleFrom); json.WriteNumber("b1", change.RuleTo);
                     json.WriteEndObject();
                 }
                 json.WriteEndObject();
@@ -165,7 +165,7 @@ public static partial class PatternCoasterParameterResolver
                 .Append(",\"keep\":[")
                 .Append(string.Join(",", adopt.Keep.Select(k => JsonSerializer.Serialize(k))))
                 .Append("],\"drop\":[")
-                .Append(string.Join(",", adopt.Drop.Select(d => "[" + JsonSerializer.Serialize(d.Code) + "," + JsonSerializer.Serialize(d.Element) + "]")))
+                .Append(string.Join(",", adopt.Drop.Select(d => "[" + JsonSerializer.Serialize(d.Part) + "," + JsonSerializer.Serialize(d.Name) + "]")))
                 .Append("],\"at\":").Append(JsonSerializer.Serialize(adopt.At))
                 .Append('}');
         }

@@ -286,23 +286,23 @@ public static class PatternCoasterTemplateDefinition
     public const int IdentityLogMaximum = 8;
 
     public static ParametricTemplateDefinition Definition { get; } = new(
-        category: "builtin",
-        sequencePrefix: TemplateId,
-        version: 1,
-        generatorId: GeneratorId,
-        stlAdapterVersion: 1,
-        subdivisionPolicyVersion: 1,
-        serviceName: "图案杯垫",
-        svgProfile: "圆形 / 圆角矩形 × 平面 / 浅槽 × 内区 / 边框 × 无 / 凹刻 / 凸起四个维度同一参数体系；一个打印本体，同心水波、珠纹、四瓣花与本地 SVG 图案；剩余底厚、连续边沿、宿主区与连通按理想几何检查，杯底参考的材料关系、目标落位、正面积接触、名义竖向支承与竖直放置过程按真实数值解析；吸水、防漏、防滑、隔热、耐热、食品接触、洗碗机适用与承载未经实物验证",
-        semanticTags: ["decor", "lifestyle"],
-        categories: ["coaster"],
-        resultKind: TemplateResultKind.BlueprintMember,
-        lifecycle: TemplateLifecycleState.Candidate,
-        sourceKind: TemplateSourceKind.BuiltIn,
-        parameters: [.. Parameters()],
-        brandKey: "Pp.Brush.Brand.Surface",
-        titleSource: "template.pattern-coaster",
-        license: "Proprietary");
+        ProviderId: "builtin",
+        Id: TemplateId,
+        Version: 1,
+        GeneratorId: GeneratorId,
+        GeneratorVersion: 1,
+        ParameterSchemaVersion: 1,
+        DisplayNameKey: "图案杯垫",
+        DescriptionKey: "圆形 / 圆角矩形 × 平面 / 浅槽 × 内区 / 边框 × 无 / 凹刻 / 凸起四个维度同一参数体系；一个打印本体，同心水波、珠纹、四瓣花与本地 SVG 图案；剩余底厚、连续边沿、宿主区与连通按理想几何检查，杯底参考的材料关系、目标落位、正面积接触、名义竖向支承与竖直放置过程按真实数值解析；吸水、防漏、防滑、隔热、耐热、食品接触、洗碗机适用与承载未经实物验证",
+        CategoryIds: ["decor", "lifestyle"],
+        Tags: ["coaster"],
+        ResultKind: TemplateResultKind.GeneratedMesh,
+        LifecycleState: TemplateLifecycleState.Experimental,
+        Source: TemplateSourceKind.BuiltIn,
+        Parameters: [.. Parameters()],
+        AccentToken: "Pp.Brush.Brand.Surface",
+        IconKey: "template.pattern-coaster",
+        License: "Proprietary");
 
     /// <summary>
     /// An unknown key has a null Key in the default tuple and gets a step of 1. A ".set" id is
@@ -727,8 +727,8 @@ public static class PatternCoasterTemplateDefinition
 
     private static TemplateParameterDescriptor Choice(string id, string label, string value,
         string[] choices) =>
-        new(id, TemplateParameterKind.Choice, label, label, new TemplateEnumValue(value),
-            choices: choices);
+        new(id, TemplateParameterKind.Enum, label, label, new TemplateEnumValue(value),
+            AllowedValues: choices);
 
     private static TemplateParameterDescriptor Flag(string id, string label, bool value) =>
         new(id, TemplateParameterKind.Boolean, label, label, new TemplateBooleanValue(value));

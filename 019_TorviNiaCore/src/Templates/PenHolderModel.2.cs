@@ -18,8 +18,8 @@ public sealed record PenHolderModel
     public double Tw { get; init; }
     public double Tf { get; init; }
     public double Td { get; init; }
-    public DeskTrayBounds Outer { get; init; } = null!;
-    public DeskTrayBounds Cavity { get; init; } = null!;
+    public DeskTrayBounds Outer { get; init; }
+    public DeskTrayBounds Cavity { get; init; }
     public CadVector2[] CavityRing { get; init; } = Array.Empty<CadVector2>();
     public IReadOnlyList<PenHolderCell> Cells { get; init; } = Array.Empty<PenHolderCell>();
     public IReadOnlyList<PenHolderDivider> Dividers { get; init; } = Array.Empty<PenHolderDivider>();

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using TorviNia.Ai.Contracts;
+using TorviNia.AiServer.Contracts;
 
 namespace TorviNia.Core.Templates;
 
@@ -213,20 +213,20 @@ public static class PenHolderTemplateDefinition
     /// or CreateDefaults' ToDictionary throws on the duplicate key.
     /// </summary>
     public static ParametricTemplateDefinition Definition { get; } = new(
-        providerKind: "builtin",
-        templateId: TemplateId,
-        semanticVersion: 1,
-        identity: "builtin.pen-holder",
-        layoutPolicyVersion: 1,
-        revision: 1,
-        displayName: "笔筒与多格文具架",
-        description: "单筒、并排多格、前低后高与后筒＋前托盘；逐格前缘高、共用墙取较高，竖筋、圆润口沿与平面标识区",
-        categories: new[] { "containers", "lifestyle" },
-        tags: new[] { "pen-holder", "pencil-cup", "desk-organizer", "stationery" },
-        resultKind: TemplateResultKind.GeneratedSearchPart,
-        lifecycleState: TemplateLifecycleState.Active,
-        sourceKind: TemplateSourceKind.Builtin,
-        parameters: Parameters().ToList(),
+        ProviderId: "builtin",
+        Id: TemplateId,
+        Version: 1,
+        GeneratorId: "builtin.pen-holder",
+        GeneratorVersion: 1,
+        ParameterSchemaVersion: 1,
+        DisplayNameKey: "笔筒与多格文具架",
+        DescriptionKey: "单筒、并排多格、前低后高与后筒＋前托盘；逐格前缘高、共用墙取较高，竖筋、圆润口沿与平面标识区",
+        CategoryIds: new[] { "containers", "lifestyle" },
+        Tags: new[] { "pen-holder", "pencil-cup", "desk-organizer", "stationery" },
+        ResultKind: TemplateResultKind.GeneratedMesh,
+        LifecycleState: TemplateLifecycleState.Stable,
+        Source: TemplateSourceKind.BuiltIn,
+        Parameters: Parameters().ToList(),
         "Pp.Brush.Brand.Surface",
         "template.pen-holder",
         "Proprietary",
@@ -528,11 +528,11 @@ public static class PenHolderTemplateDefinition
     private static TemplateParameterDescriptor Choice(string id, string label, string value, params string[] choices)
         => new(
             id,
-            TemplateParameterKind.Enumeration,
+            TemplateParameterKind.Enum,
             label,
             label,
             new TemplateEnumValue(value),
-            choices: choices);
+            AllowedValues: choices);
 
     private static TemplateParameterDescriptor Flag(string id, string label, bool value)
         => new(

@@ -314,14 +314,14 @@ public static class PhotoPlaqueImageSampler
             || !(wiN > 0) || !(hiN > 0) || !(pitchN > 0))
         {
             error = new PhotoPlaqueFieldError("range",
-                "图像区或采样节距不是正的有限数：原值保留，不进入生成", Grid: null, MinPitch: null);
+                "图像区或采样节距不是正的有限数：原值保留，不进入生成", Grid: null, SuggestedPitch: null);
             return null;
         }
         var map = PhotoPlaqueImageMapping.PixelMap(image, settings);
         var crop = PhotoPlaqueImageMapping.CropPlan(map.Width, map.Height, settings);
         if (!crop.Ok)
         {
-            error = new PhotoPlaqueFieldError("cropOut", crop.Error ?? "", Grid: null, MinPitch: null, Crop: crop);
+            error = new PhotoPlaqueFieldError("cropOut", crop.Error ?? "", Grid: null, SuggestedPitch: null, Crop: crop);
             return null;
         }
         var grid = Grid(wiN, hiN, pitchN);

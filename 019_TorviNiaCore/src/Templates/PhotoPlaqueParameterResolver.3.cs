@@ -35,9 +35,9 @@ public static partial class PhotoPlaqueParameterResolver
         // Conditions of other kinds are ignored, and a condition missing from the snapshot adds
         // nothing to the count.
         foreach (var condition in PhotoPlaqueTemplateDefinition.RecordConditions
-            .Where(c => c.kind == kind))
+            .Where(c => PhotoPlaqueTemplateDefinition.ConditionIn(c, kind)))
         {
-            if (!stated.TryGetValue(condition.key, out var value))
+            if (!stated.TryGetValue(condition.Family, out var value))
             {
                 continue;
             }
@@ -47,21 +47,21 @@ public static partial class PhotoPlaqueParameterResolver
             if (value == EvidenceNotApplied
                 || PhotoPlaqueTemplateDefinition.EvidenceKinds
                     .Any(k => value == $"{k}.absent")
-                || condition.key.EndsWith(".use", StringComparison.Ordinal))
+                || condition.Family.EndsWith(".use", StringComparison.Ordinal))
             {
                 continue; // 没有更详细的文字：统一写统计
             }
             // A tuple default has null Texts, which marks that no group exists yet for this
             // segment; groups keep first-seen order.
-            var group = groups.FirstOrDefault(g => g.Seg == condition.placeSeg);
+            var group = groups.FirstOrDefault(g => g.Seg == condition.Group);
             if (group.Texts is null)
             {
-                group = (condition.placeSeg, new List<string>());
+                group = (condition.Group, new List<string>());
                 groups.Add(group);
             }
             group.Texts.Add(
-                $"{Phrase("ev.short." + condition.key)} "
-                + RecordShow(condition.key, value));
+                $"{Phrase("ev.short." + condition.Family)} "
+                + RecordShow(condition.Family, value));
         }
         // Only the segment names are joined into the text; a group's collected texts do not appear
         // in the result.
@@ -528,7 +528,7 @@ public static partial class PhotoPlaqueParameterResolver
         if (!structureValid)
         {
             return new PhotoPlaqueIdentityState(
-                "invalid", rule, "id.why.invalid", Deformed: true,
+                "invalid", rule, "id.why.invalid", StructureInvalid: true,
                 saved, null, null);
         }
         // An empty saved set, or any saved value that is not a 64-digit hex fingerprint, cannot be
@@ -537,7 +537,7 @@ public static partial class PhotoPlaqueParameterResolver
                 static s => !IsFingerprint(s)))
         {
             return new PhotoPlaqueIdentityState(
-                "unknown", rule, "id.why.savedMissing", Deformed: false,
+                "unknown", rule, "id.why.savedMissing", StructureInvalid: false,
                 saved, null, rebuild(PhotoPlaqueGeometryRules.Current));
         }
         // The stored rule is rebuilt for comparison; the current rule is rebuilt only when it
@@ -553,17 +553,17 @@ public static partial class PhotoPlaqueParameterResolver
             || rebuilt.Keys.Any(k => !saved.ContainsKey(k)))
         {
             return new PhotoPlaqueIdentityState(
-                "unknown", rule, "id.why.mismatch", Deformed: false,
+                "unknown", rule, "id.why.mismatch", StructureInvalid: false,
                 saved, rebuilt, certified);
         }
         // The fingerprints match, but under an older known rule, so the state is pending instead
         // of normal.
         return rule != PhotoPlaqueGeometryRules.Current
             ? new PhotoPlaqueIdentityState(
-                "pending", rule, "id.why.pending", Deformed: false,
+                "pending", rule, "id.why.pending", StructureInvalid: false,
                 saved, rebuilt, certified)
             : new PhotoPlaqueIdentityState(
-                "normal", rule, "", Deformed: false,
+                "normal", rule, "", StructureInvalid: false,
                 saved, rebuilt, certified);
     }
 

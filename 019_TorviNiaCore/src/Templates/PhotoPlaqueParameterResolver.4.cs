@@ -131,11 +131,11 @@ public static partial class PhotoPlaqueParameterResolver
                     .OrderBy(p => p.Key, StringComparer.Ordinal))
                 {
                     writer.WriteStartObject(key);
-                    writer.WriteString("g0", diff.BeforeGroup);
-                    writer.WriteString("g1", diff.AfterGroup);
-                    writer.WriteBoolean("same", diff.Same);
-                    writer.WriteNumber("b0", diff.BeforeSize);
-                    writer.WriteNumber("b1", diff.AfterSize);
+                    writer.WriteString("g0", diff.From);
+                    writer.WriteString("g1", diff.To);
+                    writer.WriteBoolean("same", diff.Admitted);
+                    writer.WriteNumber("b0", diff.SigV);
+                    writer.WriteNumber("b1", diff.CompV);
                     writer.WriteEndObject();
                 }
                 writer.WriteEndObject();

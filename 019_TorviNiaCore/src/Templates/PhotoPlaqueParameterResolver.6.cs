@@ -1,5 +1,4 @@
-using TorviNia.Ai.Contracts;
-using TorviNia.Ai.Contracts.Parameters;
+using TorviNia.AiServer.Contracts;
 using System.Text;
 using System.Text.Json;
 

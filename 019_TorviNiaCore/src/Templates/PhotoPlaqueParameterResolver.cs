@@ -426,7 +426,7 @@ public static partial class PhotoPlaqueParameterResolver
       _ => EvidenceUnknown }; }
 
   //  Every record token, in the fixed order of RecordKeys.
-  public static IReadOnlyList<(string, string)> RecordCurrent(IReadOnlyDictionary<string, TemplateParameterValue> values, PhotoPlaqueRecordFacts facts, string kind, IReadOnlyDictionary<string, string>? raw = null, (string panel, string support)? official = null) {
+  public static IReadOnlyList<(string Key, string State)> RecordCurrent(IReadOnlyDictionary<string, TemplateParameterValue> values, PhotoPlaqueRecordFacts facts, string kind, IReadOnlyDictionary<string, string>? raw = null, (string panel, string support)? official = null) {
     ArgumentNullException.ThrowIfNull(values);
     ArgumentNullException.ThrowIfNull(facts);
     // The tokens follow the order of RecordKeys(kind), which the hash depends on.

@@ -29,6 +29,85 @@ public static class PhotoPlaquePngCodec
     }
 
     /// <summary>
+    /// Decodes a parsed PNG into R8G8B8A8 pixels: IDAT is inflated to exactly the size the header
+    /// implies, each row unfiltered, and every sample scaled to 8 bits; palette and tRNS
+    /// transparency apply, and Adam7 passes are scattered to their pixel positions.
+    /// </summary>
+    public static PhotoPlaqueDecodedImage Decode(PhotoPlaquePngHeader header, CancellationToken cancellationToken)
+    {
+        ArgumentNullException.ThrowIfNull(header);
+        if (header.Reject is { } reject) throw new PhotoPlaqueImageException(reject, header.Why ?? reject);
+        long width = header.Width, height = header.Height;
+        int bd = header.BitDepth, ch = header.Channels, max = (1 << Math.Min(bd, 16)) - 1;
+        var passes = header.Interlace == 1 ? Adam7 : new[] { new[] { 0, 0, 1, 1 } };
+        long expected = 0;
+        foreach (var pass in passes)
+        {
+            long pw = PassSize(width, pass[0], pass[2]), ph = PassSize(height, pass[1], pass[3]);
+            if (pw > 0 && ph > 0) expected += ph * (1 + Stride(pw, bd, ch));
+        }
+        var data = Inflate(header.ImageData, expected, out var length, cancellationToken);
+        if (length < expected) throw new PhotoPlaqueImageException("corrupt", "图像数据不完整");
+        var rgba = new byte[width * height * 4];
+        var palette = header.Palette;
+        var trns = header.Transparency;
+        // For grey and truecolour images tRNS names one transparent sample value per channel.
+        int[]? key = trns is null || header.ColorType is 3 or 4 or 6 ? null
+            : Enumerable.Range(0, trns.Length / 2).Select(i => (trns[2 * i] << 8) | trns[2 * i + 1]).ToArray();
+        int bpp = Math.Max(1, bd * ch / 8);
+        long offset = 0;
+        foreach (var pass in passes)
+        {
+            long pw = PassSize(width, pass[0], pass[2]), ph = PassSize(height, pass[1], pass[3]);
+            if (pw == 0 || ph == 0) continue;
+            var stride = (int)Stride(pw, bd, ch);
+            var prev = new byte[stride];
+            var cur = new byte[stride];
+            for (long y = 0; y < ph; y++)
+            {
+                cancellationToken.ThrowIfCancellationRequested();
+                int ft = data[offset];
+                Array.Copy(data, offset + 1, cur, 0, stride);
+                offset += 1 + stride;
+                Unfilter(ft, cur, prev, bpp);
+                long py = pass[1] + y * pass[3];
+                for (long x = 0; x < pw; x++)
+                {
+                    long o = ((py * width) + pass[0] + x * pass[2]) * 4;
+                    int idx = (int)(x * ch);
+                    byte r, g, b, a = 255;
+                    switch (header.ColorType)
+                    {
+                        case 3:
+                            var pi = Sample(cur, idx, bd, max);
+                            if (pi * 3 + 2 >= palette!.Length) throw new PhotoPlaqueImageException("corrupt", "调色板索引越界");
+                            r = palette[pi * 3]; g = palette[pi * 3 + 1]; b = palette[pi * 3 + 2];
+                            if (trns is not null && pi < trns.Length) a = trns[pi];
+                            break;
+                        case 0:
+                        case 4:
+                            var v = Sample(cur, idx, bd, max);
+                            r = g = b = To8(v, bd, max);
+                            if (header.ColorType == 4) a = To8(Sample(cur, idx + 1, bd, max), bd, max);
+                            else if (key is { Length: >= 1 } && v == key[0]) a = 0;
+                            break;
+                        default:
+                            int sr = Sample(cur, idx, bd, max), sg = Sample(cur, idx + 1, bd, max), sb = Sample(cur, idx + 2, bd, max);
+                            r = To8(sr, bd, max); g = To8(sg, bd, max); b = To8(sb, bd, max);
+                            if (header.ColorType == 6) a = To8(Sample(cur, idx + 3, bd, max), bd, max);
+                            else if (key is { Length: >= 3 } && sr == key[0] && sg == key[1] && sb == key[2]) a = 0;
+                            break;
+                    }
+                    rgba[o] = r; rgba[o + 1] = g; rgba[o + 2] = b; rgba[o + 3] = a;
+                }
+                (prev, cur) = (cur, prev);
+            }
+        }
+        var note = $"PNG 解码（{bd} 位，{(header.Interlace == 1 ? "Adam7 隔行" : "逐行")}，不做色彩管理，按编码值）";
+        return new PhotoPlaqueDecodedImage((int)width, (int)height, rgba, header.Orientation, note);
+    }
+
+    /// <summary>
     /// Counts pixels in one Adam7 pass along an axis, e.g. size 10, start 4, step 8 gives 1; zero
     /// when the pass starts beyond the image.
     /// </summary>

@@ -380,9 +380,9 @@ public static class PhotoPlaqueTemplateDefinition
             "从本地 PNG／JPEG 图片生成可打印的灰度高度／厚度实体：浮雕牌（亮高暗低）或平面灯片（暗厚亮薄），可选直槽底座或开放 U 形框座；图片只在本机读取、按内容身份保存到工程，不上传、不做 AI 识别；落座、配合、装入／取出过程、参考误差域与名义支承按理想几何解析；图像层次、透光表现、保持力与持续使用未经实物验证",
             new[] { "decor", "lifestyle" },
             new[] { "photo-plaque" },
-            TemplateResultKind.Decorative,
+            TemplateResultKind.GeneratedMesh,
             TemplateLifecycleState.Experimental,
-            TemplateSourceKind.NativeDeclarative,
+            TemplateSourceKind.BuiltIn,
             Parameters().ToList(),
             "Pp.Brush.Brand.Surface",
             "template.photo-plaque",
@@ -742,7 +742,7 @@ public static class PhotoPlaqueTemplateDefinition
     private static TemplateParameterDescriptor Choice(string id, string label, string value, string[] choices) =>
         new(
             id,
-            TemplateParameterKind.Choice,
+            TemplateParameterKind.Enum,
             label,
             label,
             new TemplateEnumValue(value),

@@ -9,7 +9,7 @@ public sealed record PictureFrameEvidence(
     string Kind,
     string State,
     IReadOnlyList<PictureFrameEvidenceChange> Changes,
-    IReadOnlyList<(string, string, string)> Missing,
+    IReadOnlyList<(string Key, string Name, string Group)> Missing,
     string? Broken,
     string? Link,
     int? CheckRule);

@@ -1,6 +1,6 @@
 using System.Collections.Immutable;
 using System.Security.Cryptography;
-using TorviNia.Ai.Contracts;
+using TorviNia.AiServer.Contracts;
 using TorviNia.Core.Models;
 using TorviNia.Core.Validation;
 

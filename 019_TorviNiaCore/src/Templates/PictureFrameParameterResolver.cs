@@ -1,7 +1,7 @@
 using System.Collections;
 using System.Globalization;
 using System.Text.Json;
-using TorviNia.Ai.Contracts;
+using TorviNia.AiServer.Contracts;
 
 namespace TorviNia.Core.Templates;
 
@@ -221,8 +221,8 @@ public static class PictureFrameParameterResolver {
             var range = PictureFrameTemplateDefinition.FieldRange(key);
             // Ranges are inclusive with Eps slack. The message shows the limits to 3 decimals and
             // the stored value is left unchanged.
-            if (value < range.Min - Eps || value > range.Max + Eps) {
-                result.Add((key, Phrase("field.range", R(range.Min, 3), R(range.Max, 3), PictureFrameTemplateDefinition.FieldUnit(key))));
+            if (value < range.Minimum - Eps || value > range.Maximum + Eps) {
+                result.Add((key, Phrase("field.range", R(range.Minimum, 3), R(range.Maximum, 3), PictureFrameTemplateDefinition.FieldUnit(key))));
             }
         }
         return result;

@@ -406,8 +406,8 @@ public static class PictureFrameTemplateDefinition
             + "照片保持、桌放稳定与壁挂承载未经实物验证",
         ["decor", "lifestyle"],
         ["picture frame", "photo frame"],
-        TemplateResultKind.Standard,
-        TemplateLifecycleState.Active,
+        TemplateResultKind.GeneratedMesh,
+        TemplateLifecycleState.Stable,
         TemplateSourceKind.BuiltIn,
         [.. Parameters()],
         "Pp.Brush.Brand.Surface",
@@ -562,7 +562,7 @@ public static class PictureFrameTemplateDefinition
     /// Label and description keys take the same text.
     /// </summary>
     private static TemplateParameterDescriptor Choice(string id, string label, string value, string[] choices) =>
-        new(id, TemplateParameterKind.Choice, label, label, new TemplateEnumValue(value), Choices: choices);
+        new(id, TemplateParameterKind.Enum, label, label, new TemplateEnumValue(value), AllowedValues: choices);
 
     /// <summary>
     /// Label and description keys take the same text.
@@ -575,7 +575,7 @@ public static class PictureFrameTemplateDefinition
     /// do not take part in the geometry checks.
     /// </summary>
     private static TemplateParameterDescriptor Text(string id, string label, int max, string value = "") =>
-        new(id, TemplateParameterKind.Text, label, label, new TemplateTextValue(value), MaximumLength: max, IncludedInAnalysis: false);
+        new(id, TemplateParameterKind.Text, label, label, new TemplateTextValue(value), MaxLength: max, AffectsTopology: false);
 
     /// <summary>新建样本的默认值（F25-A 桌面）。</summary>
     public static Dictionary<string, TemplateParameterValue> CreateDefaults() => CreatePreset("F25-A");
@@ -719,7 +719,7 @@ public static class PictureFrameTemplateDefinition
     }
 
     /// <summary>条件键表：键、标签、分组，及其是否属于检查、打印、装配、使用记录。</summary>
-    public static IReadOnlyList<(string Key, string Label, string Section, bool Check, bool Print, bool Assembly, bool Use)> RecordConditions { get; } = [
+    public static IReadOnlyList<(string Key, string Name, string Group, bool Check, bool Print, bool Assembly, bool Use)> RecordConditions { get; } = [
         ("geo.frame", "前框几何", "几何身份", true, true, true, true),
         ("geo.back", "背板几何", "几何身份", true, true, true, true),
         ("geo.keep", "封条几何", "几何身份", true, true, true, true),
@@ -767,7 +767,7 @@ public static class PictureFrameTemplateDefinition
     ];
 
     /// <summary>条件键是否属于指定记录集。</summary>
-    public static bool ConditionIn((string Key, string Label, string Section, bool Check, bool Print, bool Assembly, bool Use) row, string kind) => kind switch
+    public static bool ConditionIn((string Key, string Name, string Group, bool Check, bool Print, bool Assembly, bool Use) row, string kind) => kind switch
     {
         "ck" => row.Check,
         "pr" => row.Print,

@@ -1,5 +1,5 @@
 using System.Text.Json;
-using TorviNia.Ai.Contracts;
+using TorviNia.AiServer.Contracts;
 using TorviNia.Core.Models;
 
 namespace TorviNia.Core.Templates;

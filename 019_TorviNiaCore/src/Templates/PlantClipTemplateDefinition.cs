@@ -289,9 +289,9 @@ public static class PlantClipTemplateDefinition
         "环形、双孔与固定绑带孔式三方向同一参数体系；真实植物腔、支杆腔或鞍口、贯通穿带槽与支杆窗口，主体与闭合件按止挡真实接触闭合；植物净空间、支杆适配、绑带回路与安装／取下全过程按理想几何检查；夹持、抗滑、防伤茎、闭合保持与耐候未经实物验证",
         new[] { "garden", "lifestyle" },
         new[] { "plant clip", "plant support clip" },
-        TemplateResultKind.Part,
-        TemplateLifecycleState.Production,
-        TemplateSourceKind.Builtin,
+        TemplateResultKind.GeneratedMesh,
+        TemplateLifecycleState.Stable,
+        TemplateSourceKind.BuiltIn,
         Parameters().ToArray(),
         "Pp.Brush.Brand.Surface",
         "template.plant-clip",
@@ -344,8 +344,7 @@ public static class PlantClipTemplateDefinition
             yield return new TemplateParameterDescriptor(
                 f.Key, TemplateParameterKind.Number, f.Label, f.Label,
                 new TemplateNumberValue(f.Default),
-                f.Unit, f.Minimum, f.Maximum, f.Item8.Step, 4,
-                visible: true, sensitive: false);
+                f.Unit, f.Minimum, f.Maximum, f.Item8.Step, 4);
             // The ".set" flag follows its numeric descriptor directly, so each optional number and
             // its flag stay adjacent in the parameter order.
             if (needsSet is { } provided)
@@ -675,14 +674,13 @@ public static class PlantClipTemplateDefinition
     }
 
     private static TemplateParameterDescriptor Choice(string id, string label, string value, string[] choices) =>
-        new(id, TemplateParameterKind.Choice, label, label, new TemplateEnumValue(value),
-            choices: choices, visible: true, sensitive: false);
+        new(id, TemplateParameterKind.Enum, label, label, new TemplateEnumValue(value),
+            AllowedValues: choices);
 
     private static TemplateParameterDescriptor Flag(string id, string label, bool value) =>
-        new(id, TemplateParameterKind.Boolean, label, label, new TemplateBooleanValue(value),
-            visible: true, sensitive: false);
+        new(id, TemplateParameterKind.Boolean, label, label, new TemplateBooleanValue(value));
 
     private static TemplateParameterDescriptor Text(string id, string label, int max, string value = "") =>
         new(id, TemplateParameterKind.Text, label, label, new TemplateTextValue(value),
-            maximumCharacters: max, visible: false, sensitive: false);
+            MaxLength: max);
 }

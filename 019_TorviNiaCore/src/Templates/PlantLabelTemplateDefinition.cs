@@ -191,7 +191,7 @@ public static class PlantLabelTemplateDefinition
         "直插牌、箭头牌与可换插片三款同一参数体系；真实字形凸出或凹刻、插杆与牌头连续实体、可换插片共用一份插片尺寸与配合，按真实材料层检查装入、插土与盆底；土中保持、换片、阅读与耐候未经实物验证",
         ["garden", "lifestyle"],
         ["plant-label", "plant", "label"],
-        TemplateResultKind.MultiPart,
+        TemplateResultKind.GeneratedMesh,
         TemplateLifecycleState.Experimental,
         TemplateSourceKind.BuiltIn,
         [.. Parameters()],

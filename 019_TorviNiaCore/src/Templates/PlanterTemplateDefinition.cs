@@ -196,7 +196,7 @@ namespace TorviNia.Core.Templates
             "builtin", TemplateId, 1, GeneratorId, LayoutPolicyVersion, 1, "花盆与底托",
             "直筒、锥形、方盆与独立托盘四款同一参数体系；真实盆腔、贯通排水孔、与盆底真实求并的一体支脚，底托按托壁高度内最大真实截面偏置推导；落座接触、竖直放入路径、排水连通与集水容量按真实几何检查；配合放取、承托、排水、防漏与耐候未经实物验证",
             new[] { "garden", "lifestyle" }, new[] { "planter", PotRole, "saucer" },
-            TemplateResultKind.PolyKernel, TemplateLifecycleState.Active, TemplateSourceKind.Builtin, [.. Parameters()], "Pp.Brush.Brand.Surface", "template.planter", "Proprietary", null, null, true);
+            TemplateResultKind.GeneratedMesh, TemplateLifecycleState.Stable, TemplateSourceKind.BuiltIn, [.. Parameters()], "Pp.Brush.Brand.Surface", "template.planter", "Proprietary", null, null, true);
         /// <summary>
         /// For an unknown key FirstOrDefault returns the default tuple with a null Id, so the step
         /// falls back to 1.

@@ -13,7 +13,7 @@ public sealed record ShimWedgeCell(string Kind, IReadOnlyList<CadVector2> Polygo
     public double ZAt(double x, double y) => A + Bx * x + By * y;
 }
 
-public sealed record ShimWedgeGrooveLayout(int Count, IReadOnlyList<(double Center, double X0, double X1)> Slots,
+public sealed record ShimWedgeGrooveLayout(int Count, IReadOnlyList<(double X1, double X2, double Center)> Slots,
     double Available, double Span, double EndMargin, double Length, double Rib)
 {
     public IReadOnlyList<double> Residuals { get; init; } = Array.Empty<double>();
@@ -30,7 +30,7 @@ public sealed record ShimWedgeGrooveLayout(int Count, IReadOnlyList<(double Cent
 
 /// <summary>Entradas dimensionales del cuerpo; la superficie inclinada se deriva.</summary>
 public sealed record ShimWedgeBodyInput(double L, double W, double H0, double H1, double C, string Side,
-    (double Position, double Width, double Depth, double Rib, double EndMargin)? Grooves);
+    (double GW, double GP, double D, double GE, double GB)? Grooves);
 
 /// <summary>
 /// Geometría de la cuña: planta y cuerpo sólido.

@@ -24,7 +24,7 @@ public sealed class ShimWedgeContact
     public string? NearMode { get; internal set; }
     public string? NearKind { get; internal set; }
     /// <summary>Кольцо и индекс вершины минимального зазора.</summary>
-    public (string Ring, int Index, CadVector2 Vertex)? MinAt { get; internal set; }
+    public (string Kind, int Groove, CadVector2 At)? MinAt { get; internal set; }
     public double Penetration { get; internal set; }
     public double PenetrationIn { get; internal set; }
     public double Gap { get; internal set; }
@@ -85,7 +85,7 @@ public sealed class ShimWedgePathPlan
     public IReadOnlyList<double> Events { get; init; } = [];
     public double? FootLeft { get; init; }
     public double? FootRight { get; init; }
-    public (double S, double ZLeft, double ZRight)? Obstacle { get; init; }
+    public (double X0, double X1, double Y)? Obstacle { get; init; }
     public bool Ready { get; init; }
 
     /// <summary>

@@ -255,7 +255,7 @@ public static partial class ShimWedgeParameterResolver
         var def = ShimWedgeTemplateDefinition.RecordConditions.FirstOrDefault(c => c.Key == key);
         // A key not found in RecordConditions gives a default entry whose Key is null, so unknown
         // keys are never applicable; kind "pr" checks OnPr, any other kind checks OnSf.
-        if (def.Key is null || (kind == "pr" ? !def.OnPr : !def.OnSf))
+        if (def.Key is null || (kind == "pr" ? !def.Print : !def.Use))
             return false;
         var f = B(values, "f.use");
         // The branches are order-sensitive: "g.on" must be tested before the general "g." prefix,

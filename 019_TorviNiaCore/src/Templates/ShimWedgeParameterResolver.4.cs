@@ -15,10 +15,15 @@ public static partial class ShimWedgeParameterResolver
     private static List<(string Field, string[] Phrase, Dictionary<string, TemplateParameterValue> Changes)> Candidates(
         IReadOnlyDictionary<string, TemplateParameterValue> values, ShimWedgeModel m, string gen, string code)
     {
+        double Rw(string k) => N(values, k);
         var list = new List<(string Field, string[] Phrase, Dictionary<string, TemplateParameterValue> Changes)>();
         bool wedge = m.Wedge;
         bool h = E(values, "k.by") == "dir";
         var ft = m.Foot;
+        void Add(string key, string[] args, params (string Key, TemplateParameterValue Value)[] changes) =>
+            list.Add((key, args, changes.ToDictionary(p => p.Key, p => p.Value, StringComparer.Ordinal)));
+        // The current direct-field values, quoted by the fixes that switch back to direct sizes.
+        string Direct() => wedge ? Phrase("direct.wedge", R(Rw("k.h0"), 4), R(Rw("k.h1"), 4)) : Phrase("direct.flat", R(Rw("k.h"), 4));
         switch (gen)
         {
             // Target thickness ↔ end thickness
@@ -28,10 +33,10 @@ public static partial class ShimWedgeParameterResolver
                     Add("Fix.C-SHW-TGT-NEED", [], ("f.use", new TemplateBooleanValue(true)));
                 }
 
-                Add("Fix.C-SHW-TGT-NEED.2", [Phrase()], ("k.by", new TemplateEnumValue("dir")));
+                Add("Fix.C-SHW-TGT-NEED.2", [Direct()], ("k.by", new TemplateEnumValue("dir")));
                 break;
             case "tgtX0":
-                Add("Fix.C-SHW-TGT-X0", [Phrase()], ("k.by", new TemplateEnumValue("dir")));
+                Add("Fix.C-SHW-TGT-X0", [Direct()], ("k.by", new TemplateEnumValue("dir")));
                 break;
 
             // Rule

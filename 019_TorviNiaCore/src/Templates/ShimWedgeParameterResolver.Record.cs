@@ -35,7 +35,7 @@ public static partial class ShimWedgeParameterResolver
             {
                 // First() requires every listed condition key to be present in the current values;
                 // a condition missing from RecordCurrent throws here.
-                if (cur.First(x => x.Key == cond.Key).Value != EvidenceNotApplied)
+                if (cur.First(x => x.Key == cond.Key).Cur != EvidenceNotApplied)
                 {
                     missing.Add((cond.Key, cond.Name, cond.Group));
                 }
@@ -52,10 +52,10 @@ public static partial class ShimWedgeParameterResolver
 
             // Duplicate keys in a snapshot keep their first value, so a repeated condition never
             // throws and later copies are ignored.
-            var stored2 = snapshot.GroupBy(p => p.Key, StringComparer.Ordinal).ToDictionary(g => g.Key, g => g.First().Value, StringComparer.Ordinal);
+            var stored2 = snapshot.GroupBy(p => p.Key, StringComparer.Ordinal).ToDictionary(g => g.Key, g => g.First().Cur, StringComparer.Ordinal);
             foreach (var cond in conds)
             {
-                var now = cur.First(x => x.Key == cond.Key).Value;
+                var now = cur.First(x => x.Key == cond.Key).Cur;
                 if (!stored2.TryGetValue(cond.Key, out var old))
                 {
                     // A condition absent from the snapshot counts as missing only when it applies
@@ -204,7 +204,7 @@ public static partial class ShimWedgeParameterResolver
         var cond = RecordCurrent(values, m, kind, geometry: geometry);
         // The first current condition is used as the geometry digest; the link text keeps at most
         // its first 16 characters.
-        var digest = cond[0].Value;
+        var digest = cond[0].Cur;
         // Example link text: "fmt=1;geo=<16 chars>;n=23;info"; LinkPatch cuts the whole string to
         // 400 characters.
         var lk = "fmt=" + 1.ToString(CultureInfo.InvariantCulture) + ";geo=" + (digest.Length > 16 ? digest[..16] : digest) + ";n=" + cond.Count.ToString(CultureInfo.InvariantCulture) + (info.Length > 0 ? ";" + info : "");
@@ -289,7 +289,7 @@ public static partial class ShimWedgeParameterResolver
             return Phrase("ev.noSnapshot");
         }
 
-        var now = snapshot.GroupBy(p => p.Key, StringComparer.Ordinal).ToDictionary(g => g.Key, g => g.First().Value, StringComparer.Ordinal);
+        var now = snapshot.GroupBy(p => p.Key, StringComparer.Ordinal).ToDictionary(g => g.Key, g => g.First().Cur, StringComparer.Ordinal);
         var n = 0;
         var parts = new List<(string Group, List<string> Rows)>();
         foreach (var cond in ShimWedgeTemplateDefinition.RecordConditions.Where(c => kind == "pr" ? c.Print : c.Use))

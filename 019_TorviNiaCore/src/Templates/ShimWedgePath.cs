@@ -3,19 +3,6 @@ using System.Collections.Generic;
 namespace TorviNia.Core.Templates;
 
 /// <summary>
-/// One recognised finding on the wedge path; At and On are null when the finding has no position.
-/// </summary>
-public sealed record ShimWedgePathHit(
-    string Key,
-    string Name,
-    string Value,
-    string Group,
-    string Kind,
-    double? At,
-    double? On,
-    string Reference);
-
-/// <summary>
 /// An uncertain finding, kept apart from hits, with the Progress at which it arose.
 /// </summary>
 public sealed record ShimWedgePathMaybe(
@@ -35,7 +22,7 @@ public sealed record ShimWedgePath(
     IReadOnlyList<ShimWedgePathHit> Hits,
     IReadOnlyList<ShimWedgePathMaybe> Maybes,
     IReadOnlyList<string> Unknown,
-    IReadOnlyList<(double Progress, string Value)> Series,
+    IReadOnlyList<(double Progress, string Key)> Series,
     IReadOnlyList<double> Breaks,
     IReadOnlyList<double> Samples);
 

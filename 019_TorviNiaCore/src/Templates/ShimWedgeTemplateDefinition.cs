@@ -1,5 +1,4 @@
 using TorviNia.Core.Models;
-using TorviNia.Core.Payload;
 
 namespace TorviNia.Core.Templates;
 
@@ -428,11 +427,11 @@ public static class ShimWedgeTemplateDefinition
         "builtin", TemplateId, 1, GeneratorId, 1, 1, "轻载垫块与找平楔",
         "平垫、斜楔、带防滑槽三款同一参数体系；补偿高度、坡长与真实槽结构实际生效，按真实上表面核对与被支承物脚底的接触类型、接触面积与插入过程；实物防滑、承载与变形未验证",
         ["home-hardware", "lifestyle"], ["shim-wedge", "shim", "wedge"],
-        TemplateResultKind.Solid, TemplateLifecycleState.Active, TemplateSourceKind.BuiltIn,
+        TemplateResultKind.GeneratedMesh, TemplateLifecycleState.Stable, TemplateSourceKind.BuiltIn,
         [.. Parameters()], "Pp.Brush.Brand.Surface", "template.shim-wedge", "Proprietary");
 
     /// <summary>条件字段：编号 / 中文名 / 分组 / 是否属于生成身份 / 是否涉及安全。</summary>
-    public static IReadOnlyList<(string Id, string Label, string Group, bool Identity, bool Safety)> RecordConditions { get; } = [
+    public static IReadOnlyList<(string Key, string Name, string Group, bool Print, bool Use)> RecordConditions { get; } = [
         ("geo", "本体几何（制造签名）", "几何身份", true, true),
         ("style", "款式", "款式与形状", true, true),
         ("x.base", "实际基础形状", "款式与形状", true, true),
@@ -485,8 +484,8 @@ public static class ShimWedgeTemplateDefinition
     /// </summary>
     public static IReadOnlyList<string> RecordKeys(string kind) =>
         kind == "pr"
-            ? [.. RecordConditions.Where(c => c.Identity).Select(c => c.Id)]
-            : [.. RecordConditions.Where(c => c.Safety).Select(c => c.Id)];
+            ? [.. RecordConditions.Where(c => c.Print).Select(c => c.Key)]
+            : [.. RecordConditions.Where(c => c.Use).Select(c => c.Key)];
     /// <summary>
     /// Order matters: condition ids win first, then status, hidden and log keys count as record
     /// fields, then k.by and record content are excluded, and anything left, including unknown ids,
@@ -495,7 +494,7 @@ public static class ShimWedgeTemplateDefinition
     public static ShimWedgeEvidenceRole EvidenceRole(string id)
     {
         var key = BaseOf(id);
-        if (RecordConditions.Any(c => c.Id == key)) return ShimWedgeEvidenceRole.Condition;
+        if (RecordConditions.Any(c => c.Key == key)) return ShimWedgeEvidenceRole.Condition;
         // Set-flag ids are reduced to their field id first, so "f.x.set" takes the role of "f.x".
         if (key is "pr.st" or "ev.st" or "id.log" || RecordHiddenSuffixes.Any(s => key == "pr." + s || key == "ev." + s)) return ShimWedgeEvidenceRole.Record;
         if (key == "k.by" || RecordContentKeys.Contains(key)) return ShimWedgeEvidenceRole.Excluded;
@@ -503,11 +502,11 @@ public static class ShimWedgeTemplateDefinition
     }
 
     static TemplateParameterDescriptor Choice(string id, string label, string value, string[] choices) =>
-        new(id, TemplateParameterKind.Choice, label, label, new TemplateEnumValue(value), null, null, null, null, 1, choices);
+        new(id, TemplateParameterKind.Enum, label, label, new TemplateEnumValue(value), null, null, null, null, 1, choices);
 
     static TemplateParameterDescriptor Flag(string id, string label, bool value) =>
         new(id, TemplateParameterKind.Boolean, label, label, new TemplateBooleanValue(value), null, null, null, null, 1);
 
     static TemplateParameterDescriptor Text(string id, string label, int max, string value = "") =>
-        new(id, TemplateParameterKind.ShortText, label, label, new TemplateTextValue(value), null, null, null, null, 1, null, max, false);
+        new(id, TemplateParameterKind.Text, label, label, new TemplateTextValue(value), null, null, null, null, 1, null, max, false);
 }

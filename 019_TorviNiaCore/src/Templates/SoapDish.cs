@@ -65,3 +65,9 @@ public sealed record SoapDishRingPolygon(
 public sealed record SoapDishRing(
     IReadOnlyList<SoapDishRingPolygon> Polygons,
     IReadOnlyList<CadVector2[]> Pieces);
+
+/// <summary>
+/// The ring a part was built from: half width <see cref="Hw"/>, half depth <see cref="Hd"/>,
+/// corner radius <see cref="R"/>, wall thickness <see cref="T"/> and the gaps left open in it.
+/// </summary>
+public sealed record SoapDishRingSpec(double Hw, double Hd, double R, double T, IReadOnlyList<SoapDishRingGap> Gaps);

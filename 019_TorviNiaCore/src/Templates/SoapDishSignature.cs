@@ -1,6 +1,5 @@
 using System.Globalization;
 using System.Numerics;
-using TorviNia.Core.Extensions;
 using TorviNia.Core.Models;
 
 namespace TorviNia.Core.Templates;

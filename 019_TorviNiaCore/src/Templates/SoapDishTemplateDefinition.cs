@@ -262,10 +262,10 @@ public static class SoapDishTemplateDefinition
     public static ParametricTemplateDefinition Definition { get; } = new(
         "builtin", TemplateId, GeometryVersion, GeneratorId, 1, LayoutPolicyVersion,
         "沥水皂盒", "格栅＋接水盘、可拆双层外排与一体斜排水三款同一参数体系；按实测肥皂检查承托、排水或接水容量、落座与拆洗路径",
-        FamilyAliases: ["kitchen-bath", "lifestyle"], FunctionTags: ["soap-dish", "soap-holder"],
-        ResultKind: TemplateResultKind.Accessory, Lifecycle: TemplateLifecycleState.Stable,
+        CategoryIds: ["kitchen-bath", "lifestyle"], Tags: ["soap-dish", "soap-holder"],
+        ResultKind: TemplateResultKind.GeneratedMesh, LifecycleState: TemplateLifecycleState.Stable,
         Source: TemplateSourceKind.BuiltIn, Parameters: [.. Parameters()],
-        ContractProfile: "Pp.Brush.Brand.Surface", TemplateCode: "template.soap-dish", CompanyName: "Proprietary");
+        AccentToken: "Pp.Brush.Brand.Surface", IconKey: "template.soap-dish", License: "Proprietary");
 
     /// <summary>
     /// Non-mm units, and mm fields whose range spans at most 5, keep the 0.5 step; wider mm ranges
@@ -306,7 +306,7 @@ public static class SoapDishTemplateDefinition
 
     private static TemplateParameterDescriptor Choice(
         string id, string label, string value, string[] choices) =>
-        new(id, TemplateParameterKind.Choice, label, label, new TemplateEnumValue(value), Choices: choices);
+        new(id, TemplateParameterKind.Enum, label, label, new TemplateEnumValue(value), AllowedValues: choices);
 
     private static TemplateParameterDescriptor Flag(string id, string label, bool value) =>
         new(id, TemplateParameterKind.Boolean, label, label, new TemplateBooleanValue(value));

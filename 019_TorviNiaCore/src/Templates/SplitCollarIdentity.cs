@@ -13,8 +13,8 @@ public sealed record SplitCollarIdentityState(
     bool StructureInvalid,
     IReadOnlyList<SplitCollarIdConflict> Conflicts,
     IReadOnlyDictionary<string, string> Saved,
-    IReadOnlyDictionary<string, string> Rebuilt,
-    IReadOnlyDictionary<string, string> Current)
+    IReadOnlyDictionary<string, string> Rebuilt = null,
+    IReadOnlyDictionary<string, string> Current = null)
 {
     /// <summary>
     /// This is not a constructor parameter, so it is set only in an object initializer or a

@@ -2,19 +2,6 @@ using System.Globalization;
 
 namespace TorviNia.Core.Templates;
 
-/// <summary>E03 编号池纳管的编号持有方种类（spec §2.5）。</summary>
-public enum SplitCollarIdOwnerKind
-{
-    /// <summary>零件实体编号（根零件 / 副本 / 自动件等）。</summary>
-    Item,
-    /// <summary>阵列实际份额的成员编号（<c>m00</c> 自有 Guid / 各 tile 稳定种子）。</summary>
-    ArrayMember,
-    /// <summary>阵列声明本身的实例 Guid。</summary>
-    ArrayInstance,
-    /// <summary>购件型阵列成员（图库外观引用：引脚 / 垫圈 / 螺母），<b>不得</b>进放置编号池。</summary>
-    PurchasedMember,
-}
-
 /// <summary>E03 编号池一条占用记录：哪个编号被哪个持有方（key + 种类 + 人话描述）登记。</summary>
 public sealed record SplitCollarIdClaim(Guid Id, string ObjectKey, SplitCollarIdOwnerKind Kind, string Description);
 

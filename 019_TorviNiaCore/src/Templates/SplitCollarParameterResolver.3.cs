@@ -109,10 +109,10 @@ namespace TorviNia.Core.Templates
             if (format != 1.ToString(CultureInfo.InvariantCulture))
                 return Phrase("ev.formatUnknown", format.Length == 0 ? "—" : format);
             // When a condition key repeats, the last occurrence wins.
-            var map = parsed.GroupBy(p => p.Key, StringComparer.Ordinal).ToDictionary(g => g.Key, g => g.Last().V, StringComparer.Ordinal);
+            var map = parsed.GroupBy(p => p.Key, StringComparer.Ordinal).ToDictionary(g => g.Key, g => g.Last().Token, StringComparer.Ordinal);
             int count = 0;
             var groups = new List<(string Group, List<string> Items)>();
-            foreach (var d in SplitCollarTemplateDefinition.RecordConditions.Where(d => d.Kind == kind))
+            foreach (var d in SplitCollarTemplateDefinition.RecordConditions.Where(d => d.In(kind)))
             {
                 if (!map.TryGetValue(d.Key, out var v)) continue;
                 // The count covers every condition found for this kind, including "#na" entries

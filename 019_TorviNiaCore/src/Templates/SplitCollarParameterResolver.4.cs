@@ -23,9 +23,9 @@ public static partial class SplitCollarParameterResolver
         ArgumentNullException.ThrowIfNull(before);
         ArgumentNullException.ThrowIfNull(after);
         Dictionary<string, string> b = CanonicalRows(before, rawBefore).ToDictionary(
-            r => r.Key, r => r.Value, StringComparer.Ordinal);
+            r => r.Key, r => r.Text, StringComparer.Ordinal);
         Dictionary<string, string> a = CanonicalRows(after, rawAfter).ToDictionary(
-            r => r.Key, r => r.Value, StringComparer.Ordinal);
+            r => r.Key, r => r.Text, StringComparer.Ordinal);
         // Raw rows are folded into their parameter name before Distinct. A parameter whose raw and
         // canonical rows both changed is therefore listed once. The result is sorted ordinally so
         // the key list is stable.
@@ -133,27 +133,27 @@ public static partial class SplitCollarParameterResolver
         if (conf.Count > 0)
             return new SplitCollarIdentityState(
                 "invalid", rule, cur, "id.why.conflict", firstKind?.Kind,
-                RecipeInvalid: !structureValid, Conflicts: conf, Saved: saved) {
+                StructureInvalid: !structureValid, Conflicts: conf, Saved: saved) {
                 SignatureRole = firstKind?.Role };
         // Without an isKnown callback every rule counts as unknown. A rule of zero or below is
         // reported as missing rather than as an unknown rule.
         if (!(isKnown ?? (_ => false))(rule))
             return new SplitCollarIdentityState(
                 "unknown", rule, cur, rule <= 0 ? "id.why.missing" : "id.why.unknownRule",
-                firstKind?.Kind, RecipeInvalid: !structureValid, Conflicts: conf, Saved: saved,
-                CurrentRecipes: structureValid ? rebuild(cur) : null) {
+                firstKind?.Kind, StructureInvalid: !structureValid, Conflicts: conf, Saved: saved,
+                Current: structureValid ? rebuild(cur) : null) {
                 SignatureRole = firstKind?.Role };
         if (firstKind is { } fk)
             return new SplitCollarIdentityState(
                 "unknown", rule, cur, "id.why.sig." + fk.Kind, fk.Kind,
-                RecipeInvalid: !structureValid, Conflicts: conf, Saved: saved,
-                CurrentRecipes: structureValid ? rebuild(cur) : null) { SignatureRole = fk.Role };
+                StructureInvalid: !structureValid, Conflicts: conf, Saved: saved,
+                Current: structureValid ? rebuild(cur) : null) { SignatureRole = fk.Role };
         // Recipes are only rebuilt from a valid structure. Past this point rebuild is called only
         // with a valid structure.
         if (!structureValid)
             return new SplitCollarIdentityState(
                 "invalid", rule, cur, "id.why.invalid", null,
-                RecipeInvalid: true, Conflicts: conf, Saved: saved);
+                StructureInvalid: true, Conflicts: conf, Saved: saved);
         IReadOnlyDictionary<string, string>? rebuilt = rebuild(rule);
         // When the saved rule is already current, the same rebuild is reused instead of running a
         // second one.
@@ -170,19 +170,19 @@ public static partial class SplitCollarParameterResolver
         if (mismatch != null)
             return new SplitCollarIdentityState(
                 "unknown", rule, cur, "id.why.mismatch", null,
-                RecipeInvalid: false, Conflicts: conf, Saved: saved, Rebuilt: rebuilt,
-                CurrentRecipes: current) { MismatchRole = mismatch };
+                StructureInvalid: false, Conflicts: conf, Saved: saved, Rebuilt: rebuilt,
+                Current: current) { MismatchRole = mismatch };
         // Only an older rule whose rebuilt recipes still match every saved signature reaches
         // pending.
         if (rule != cur)
             return new SplitCollarIdentityState(
                 "pending", rule, cur, "id.why.pending", null,
-                RecipeInvalid: false, Conflicts: conf, Saved: saved, Rebuilt: rebuilt,
-                CurrentRecipes: current);
+                StructureInvalid: false, Conflicts: conf, Saved: saved, Rebuilt: rebuilt,
+                Current: current);
         return new SplitCollarIdentityState(
             "normal", rule, cur, "", null,
-            RecipeInvalid: false, Conflicts: conf, Saved: saved, Rebuilt: rebuilt,
-            CurrentRecipes: current);
+            StructureInvalid: false, Conflicts: conf, Saved: saved, Rebuilt: rebuilt,
+            Current: current);
     }
 
     // ------------------------------------------------------------------ member version plan

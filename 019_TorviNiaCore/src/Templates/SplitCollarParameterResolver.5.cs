@@ -191,7 +191,7 @@ public static partial class SplitCollarParameterResolver
     {
         ArgumentNullException.ThrowIfNull(values);
         ArgumentNullException.ThrowIfNull(to);
-        var draft = Apply(values, new(StringComparer.Ordinal)
+        var draft = Apply(values, new Dictionary<string, TemplateParameterValue>(StringComparer.Ordinal)
         {
             ["structure"] = new TemplateEnumValue(to)
         });

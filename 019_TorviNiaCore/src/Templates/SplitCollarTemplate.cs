@@ -1,6 +1,6 @@
 using System.Collections.Immutable;
 using System.Security.Cryptography;
-using TorviNia.Ai.Contracts;
+using TorviNia.AiServer.Contracts;
 using TorviNia.Core.Models;
 using TorviNia.Core.Validation;
 
@@ -36,7 +36,10 @@ public enum SplitCollarSourceConditionStatus
 {
     Ok,
     Missing,
-    Unreadable
+    Unreadable,
+    // Names other parts use for the same states.
+    Present = Ok,
+    Absent = Missing,
 }
 
 public enum SplitCollarStructure

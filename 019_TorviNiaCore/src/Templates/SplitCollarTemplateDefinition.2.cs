@@ -35,7 +35,7 @@ public sealed record SplitCollarRecordCondition(
     bool Pr,
     bool As,
     bool Us,
-    string AppliesWhen)
+    string AppliesWhen = "")
 {
     /// <summary>Whether the condition prints the given line kind (<c>ck</c>, <c>pr</c>, <c>as</c>, <c>us</c>).</summary>
     public bool In(string kind)

@@ -23,6 +23,8 @@ public static class SplitCollarTemplateDefinition
     public const int TemplateVersion = 1;
     public const int GeneratorVersion = 1;
     public const int GeometryRule = 1;
+    // The name other parts use for the same rule.
+    public const int GeometryRuleVersion = GeometryRule;
     public const int LayoutPolicyVersion = 1;
     public const int CheckRuleVersion = 1;
     public const int PrototypeCheckRule = 2;
@@ -859,8 +861,8 @@ public static class SplitCollarTemplateDefinition
                     " 硬上限。全部尺寸与阈值是本轮设计候选，夹紧力、预紧、扭矩、轴向保持与寿命未经实物验证",
        CategoryIds,
        new[] { "split-collar" },
-       TemplateResultKind.BuiltinMesh,
-       TemplateLifecycleState.Enabled,
+       TemplateResultKind.GeneratedMesh,
+       TemplateLifecycleState.Stable,
        TemplateSourceKind.BuiltIn,
        EnumDescriptors().Concat(SpecDescriptors()).Concat(FieldTable.Select(f => new TemplateParameterDescriptor(
            f.Key, TemplateParameterKind.Number, f.Label, f.Label, new TemplateNumberValue(f.Default),
@@ -882,7 +884,7 @@ public static class SplitCollarTemplateDefinition
     /// cannot change it.
     /// </summary>
     private static TemplateParameterDescriptor Choice(string id, string label, string value, IReadOnlyList<string> choices) =>
-  new(id, TemplateParameterKind.Choice, label, label, new TemplateEnumValue(value), null, null, null, null,
+  new(id, TemplateParameterKind.Enum, label, label, new TemplateEnumValue(value), null, null, null, null,
       1, choices.ToArray(), null, true);
 
     private static TemplateParameterDescriptor Flag(string id, string label, bool value) =>

@@ -241,7 +241,7 @@ namespace TorviNia.Core.Templates
 
         public static string Label(string id) => SpongeRackTemplateDefinition.Definition.Parameters.FirstOrDefault(p => p.Id == id)?.LabelKey ?? id;
 
-        public static (double Längd, double Höjd, double Djup) SpongePose(IReadOnlyDictionary<string, TemplateParameterValue> values)
+        public static (double SizeX, double SizeY, double SizeZ) SpongePose(IReadOnlyDictionary<string, TemplateParameterValue> values)
         {
             double l = N(values, "s.L"), w = N(values, "s.W"), th = N(values, "s.T");
             return E(values, "s.or") == "W" ? (w, th, l) : (l, th, w);

@@ -105,8 +105,8 @@ return c;}
 static double Max(string key)=>SpongeRackTemplateDefinition.Definition.Parameters.First(p=>p.Id==key).Maximum!.Value;
 static double Min(string key)=>SpongeRackTemplateDefinition.Definition.Parameters.First(p=>p.Id==key).Minimum!.Value;
 static SpongeRackPart AddPart(SpongeRackModel m,string tag,string name,char axis,IReadOnlyList<CadVector2> outer,IReadOnlyList<CadVector2[]> holes,double a0,double a1,int index=-1)
-{var outerArr=SpongeRackPolygons.CounterClockwise(outer);var part=new SpongeRackPart{Tag=tag,Name=name,Axis=axis,Outer=outerArr,Holes=new(holes.Select(h=>SpongeRackPolygons.Clockwise(h)))};part.A0=a0;part.A1=a1;part.Pieces=new(SpongeRackSolid.Prism(axis=='y'?SpongeRackSolidKind.End:axis=='x'?SpongeRackSolidKind.Side:SpongeRackSolidKind.Wall,outerArr,a0,a1));part.Index=index;m.Parts.Add(part);return part;}
-static void AddConvex(SpongeRackModel m,string tag,string name,SpongeRackSolid convex,int index=-1,char side='\0')=>m.Parts.Add(new SpongeRackPart{Tag=tag,Name=name,Axis='c',Outer=[],Convex=convex,Pieces=new(convex),Index=index,Side=side});
+{var outerArr=SpongeRackPolygons.CounterClockwise(outer);var part=new SpongeRackPart{Tag=tag,Name=name,Axis=axis,Outer=outerArr,Holes=[..holes.Select(h=>SpongeRackPolygons.Clockwise(h))],A0=a0,A1=a1,Pieces=[SpongeRackSolid.Prism(axis=='y'?SpongeRackSolidKind.Yp:axis=='x'?SpongeRackSolidKind.Xp:SpongeRackSolidKind.Zp,outerArr,a0,a1)],Index=index};m.Parts.Add(part);return part;}
+static void AddConvex(SpongeRackModel m,string tag,string name,SpongeRackSolid convex,int index=-1,char side='\0')=>m.Parts.Add(new SpongeRackPart{Tag=tag,Name=name,Axis='c',Outer=[],Convex=convex,Pieces=[convex],Index=index,Side=side});
 static CadVector2[] Rect(double x0,double x1,double y0,double y1)=>[new(x0,y0),new(x1,y0),new(x1,y1),new(x0,y1)];
 static SpongeRackSolid Box(double x0,double x1,double y0,double y1,double z0,double z1)=>SpongeRackSolid.Vertical(Rect(x0,x1,y0,y1),z0,z1);
 /// <summary>

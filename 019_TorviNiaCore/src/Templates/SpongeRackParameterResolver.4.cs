@@ -9,6 +9,7 @@ public static partial class SpongeRackParameterResolver
     /// </summary>
     private static IReadOnlyList<SpongeRackFix> FixesFor(IReadOnlyDictionary<string, TemplateParameterValue> values, SpongeRackModel g, string code, string field, string gen, CancellationToken token)
     {
+        double Ncm(string k) => N(values, k);
         // Each entry holds a message key, the display arguments and the parameter changes. Entries
         // keep the order they were added in.
         var pend = new List<(string, string[], Dictionary<string, TemplateParameterValue>)>();
@@ -19,8 +20,8 @@ public static partial class SpongeRackParameterResolver
         var fix = E(values, "k.gm") == "fixed";
         // A positive size from the built model takes precedence; the resolved dimensions are used
         // only when the model reports zero or less.
-        var wsz = g.W > 0 ? g.W : ResolveDims(values).Width;
-        var dsz = g.D > 0 ? g.D : ResolveDims(values).Depth;
+        var wsz = g.W > 0 ? g.W : ResolveDims(values).W;
+        var dsz = g.D > 0 ? g.D : ResolveDims(values).D;
         switch (gen)
         {
             case "spongeBig":

@@ -47,6 +47,7 @@ public static partial class SpongeRackParameterResolver
     // 構造（全タイプ共通）。
     private static void BuildStructure(IReadOnlyDictionary<string, TemplateParameterValue> values, SpongeRackModel m, Collector w, Ctx c)
     {
+        double Num(string k) => N(values, k);
         var style = m.Style;
         var isS01 = style == "S01";
         var hw = c.Hw;
@@ -342,5 +343,34 @@ public static partial class SpongeRackParameterResolver
             var lw = HalfWidth(-hd + tw - 0.6, -hd + tw + lip);
             AddPart(m, "lip", Fragment("part.lip"), 'z', Rect(-lw, lw, -hd + tw - 0.6, -hd + tw + lip), [], ztop - 1.6, ztop);
         }
+
+        // Slot field centred on x = 0: a bar, then slot, bar, slot... so slot i sits at
+        // -Field/2 + Bw + Ws/2 + i*Pitch; each slot is a stadium of length Sl across the floor.
+        double SlotCenter(int i) => -c.Field / 2 + c.Bw + c.Ws / 2 + i * c.Pitch;
+        CadVector2[] SlotPolygon(double x) => SpongeRackPolygons.Stadium(x, 0, c.Sl, c.Ws, false);
+        // Ribs reach 0.6 into the drain slab so they fuse with it instead of only touching.
+        double RibBottom(double x, double y) => c.DrainAt(y) - 0.6;
+        double WallTop(double x, double y) => m.TopAt(y);
+        double WindowBottom(double x, double y) => win!.Zw0;
+        double WindowTop(double x, double y) => win!.Zt0 + (y - win.Y0) / (win.Y1 - win.Y0) * (win.Zt1 - win.Zt0);
+        string SideName(char side) => Fragment(side switch
+        {
+            'f' => isS01 ? "part.frontWall" : "part.front",
+            'b' => "part.back",
+            'r' => "part.sideR",
+            'l' => "part.sideL",
+            _ => "part.corner",
+        });
+        void AddWall(CadVector2[] quad, Func<double, double, double> bottom, Func<double, double, double> top, char side, string name) =>
+            AddConvex(m, "wall", name, SpongeRackSolid.Slab(quad, bottom, top), -1, side);
+        // Half the outline's width over [y0, y1] (the narrower end, the outline being convex), less
+        // half a wall, so a cross piece ends inside the side walls.
+        double HalfWidth(double y0, double y1) =>
+            Math.Min(SpongeRackPolygons.WidthAt(m.Outline, y0), SpongeRackPolygons.WidthAt(m.Outline, y1)) / 2 - tw / 2;
+        double DrainTop(double x, double y) => c.DrainAt(y);
+        double SillTop(double x, double y) => zSill;
+        // Outside the front wall the drain surface keeps falling from the sill at the slope.
+        double SpoutWallAt(double y) => zSill - (c.YF0 - y) * c.Slope.Tan;
+        double SpoutTop(double x, double y) => SpoutWallAt(Math.Min(y, c.YF0));
     }
 }

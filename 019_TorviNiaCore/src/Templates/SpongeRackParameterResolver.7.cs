@@ -1,4 +1,4 @@
-using TorviNia.Ai.Contracts;
+using TorviNia.AiServer.Contracts;
 
 namespace TorviNia.Core.Templates;
 
@@ -14,14 +14,14 @@ public static partial class SpongeRackParameterResolver
     /// Recency order of cached models, each node paired with the key it was stored under, so a node
     /// reached through the list can also be removed from CacheIndex.
     /// </summary>
-    private static readonly LinkedList<(string, SpongeRackModel)> CacheOrder = new();
+    private static readonly LinkedList<(string Key, SpongeRackModel Model)> CacheOrder = new();
     /// <summary>
     /// Maps a key straight to its node in CacheOrder, so a lookup or a move to either end needs no
     /// list walk. The two collections describe the same entries and must be changed together while
     /// CacheGate is held. Ordinal comparison means keys that differ only in case or culture-equal
     /// forms are separate entries.
     /// </summary>
-    private static readonly Dictionary<string, LinkedListNode<(string, SpongeRackModel)>> CacheIndex = new(StringComparer.Ordinal);
+    private static readonly Dictionary<string, LinkedListNode<(string Key, SpongeRackModel Model)>> CacheIndex = new(StringComparer.Ordinal);
 
     /// <summary>
     /// Codes raised by the sponge fit, support and take-out path checks. All have entries in

@@ -328,7 +328,7 @@ public sealed class SpongeRackSolid
 
             // Directions are not deduplicated, and each edge is counted from both adjacent faces,
             // so the first 24 can be largely repeats.
-            return _axes = (normals, edges.Take(24).ToArray());
+            return (_axes = (normals, edges.Take(24).ToArray())).Value;
         }
     }
 

@@ -3,7 +3,7 @@ namespace TorviNia.Core.Templates;
 /// <summary>A single form-driven stencil parameter.</summary>
 public sealed record StencilFieldSpec(
     string Key, string Label, string Unit, double Default, double Min, double Max,
-    string Tab, string Group, string Source, double Step, string StepWhy, bool? Optional);
+    string Tab, string Group, string Source = "用户设计值", double Step = 1, string StepWhy = "", bool? Optional = null);
 
 /// <summary>Which palette element a UI field belongs to.</summary>
 public sealed record StencilElementKey(string Group, string Id, string Field, string? Pattern);

@@ -41,7 +41,7 @@ public sealed record StencilEvidence(
     string Kind,
     string State,
     IReadOnlyList<StencilEvidenceChange> Changes,
-    IReadOnlyList<(string Role, string Type, string Anchor)> Missing,
-    string Broken,
-    string Link,
-    int? CheckRule);
+    IReadOnlyList<(string Key, string Name, string Group)> Missing,
+    string Broken = "",
+    string Link = "",
+    int? CheckRule = null);

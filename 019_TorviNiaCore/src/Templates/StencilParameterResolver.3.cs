@@ -98,7 +98,7 @@ public static partial class StencilParameterResolver
         {
             why = Phrase("ev.unreadable");
             foreach (var c in sections)
-                if (cur.First(x => x.Key == c.Key).Value != EvidenceNotApplied) missing.Add((c.Key, c.Name, c.Group));
+                if (cur.First(x => x.Key == c.Key).Token != EvidenceNotApplied) missing.Add((c.Key, c.Name, c.Group));
         }
         else
         {
@@ -111,7 +111,7 @@ public static partial class StencilParameterResolver
             var old = snap.GroupBy(static p => p.Key, StringComparer.Ordinal).ToDictionary(static g => g.Key, static g => g.First().Value, StringComparer.Ordinal);
             foreach (var c in sections)
             {
-                var now = cur.First(x => x.Key == c.Key).Value;
+                var now = cur.First(x => x.Key == c.Key).Token;
                 if (!old.TryGetValue(c.Key, out var was))
                 {
                     if (now != EvidenceNotApplied) missing.Add((c.Key, c.Name, c.Group));
@@ -251,9 +251,6 @@ public static partial class StencilParameterResolver
         }
         return string.Join("；", head);
     }
-
-    /// <summary>長い値を先頭8字に切る。</summary>
-    private static string Short8(string token) => token.Length <= 8 ? token : token[..8];
 
     /// <summary>検査法則の名。ないときはその旨の文言。</summary>
     private static string RuleName(int? rule) => rule is { } n ? Phrase("ev.ruleName", n) : Phrase("ev.ckRuleMissing");

@@ -22,7 +22,7 @@ public static partial class StencilParameterResolver
         // match what the user sees; the caller gets null and must not write anything.
         if (!facts.Valid || raw is { Count: > 0 }) { return null; }
         var cur = RecordCurrent(values, facts, kind, null, official);
-        var geo = cur.FirstOrDefault(static c => c.Key == "geo.body").Value ?? "";
+        var geo = cur.FirstOrDefault(static c => c.Key == "geo.body").Token ?? "";
         // Only the first 16 characters of geo.body are kept in the info, unless it starts with
         // '#', which keeps the full text. For example, a 40-character body is cut to 16
         // characters, while "#abc…" is kept whole.
@@ -114,7 +114,7 @@ public static partial class StencilParameterResolver
         var byKey = snap.GroupBy(static c => c.Key, StringComparer.Ordinal).ToDictionary(static g => g.Key, static g => g.Last().Value, StringComparer.Ordinal);
         var covered = 0;
         var parts = new List<(string Group, List<string> Items)>();
-        foreach (var rec in StencilTemplateDefinition.RecordConditions.Where(c => c.Kind == kind))
+        foreach (var rec in StencilTemplateDefinition.RecordConditions.Where(c => c.In(kind)))
         {
             // Conditions missing from the snapshot are neither counted nor listed. Conditions that
             // are counted but skipped below (not applied, .st, .prev, .use) still add to covered.

@@ -172,6 +172,7 @@ public static partial class StencilParameterResolver
     /// </summary>
     public static string IdentityWhy(StencilIdentityState state)
     {
+        static string neo(string? s) => string.IsNullOrEmpty(s) ? "—" : s;
         ArgumentNullException.ThrowIfNull(state);
         var signature = state.SignatureRole is { } signatureRole ? state.Saved.GetValueOrDefault(signatureRole) : null;
         var role = state.MismatchRole ?? state.SignatureRole;
@@ -262,6 +263,7 @@ public static partial class StencilParameterResolver
     public static (IReadOnlyList<StencilMigration> Log, bool Readable) MigrationLog(
         IReadOnlyDictionary<string, TemplateParameterValue> values)
     {
+        static string? nel(JsonElement e, string name) => e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String && v.GetString() is { Length: > 0 } s ? s : null;
         // Non-integer or out-of-range numbers read as null, so they reject the record.
         static int? Int(JsonElement element, string name)
             => element.TryGetProperty(name, out var property)

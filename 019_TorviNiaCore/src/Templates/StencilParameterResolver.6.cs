@@ -28,12 +28,38 @@ public static partial class StencilParameterResolver
         IReadOnlyDictionary<string, TemplateParameterValue> values,
         IReadOnlyDictionary<string, string>? raw = null)
     {
+        double Number(string k) => N(values, k);
         ArgumentNullException.ThrowIfNull(values);
         raw ??= NoRaw;
         IReadOnlyList<string> active = ActiveKeys(values);
         IReadOnlyList<(string Key, string Reason)> fieldErrors = FieldErrors(values, active, raw);
         List<(string Key, string Reason)> dormant = DormantErrors(values, raw);
         IReadOnlyList<(string Key, string Reason)> contentErrors = ContentErrors(values);
+        // A count stored as a number; an unreadable one counts as zero.
+        int CountOf(string k) => double.IsFinite(Number(k)) ? (int)Number(k) : 0;
+        // Editor text for a slot replaces the stored value; blank text leaves the slot unfilled.
+        bool IsFilled(string k) => raw.TryGetValue(k, out var t) ? !IsBlank(t) : double.IsFinite(Number(k));
+        double Dimension(string k) => IsFilled(k) ? Number(k) : 0;
+        // A reference's detail is invalid when any of its own fields has an error.
+        bool DetailInvalid(string reference) => fieldErrors.Any(e => e.Key.StartsWith(reference + ".", StringComparison.Ordinal));
+        StencilBridge ResolveBridge(StencilBridge b) => WithRaw(b, raw);
+        StencilHole ResolveHole(StencilHole h) => WithRaw(h, raw);
+        StencilTextLineSpec TextLine(int line)
+        {
+            var text = LineText(values, line).Normalize(NormalizationForm.FormC);
+            var enabled = LineEnabled(values, line);
+            var length = ScalarLength(text);
+            var font = LineFont(values, line);
+            double L(string field) => Number(StencilTemplateDefinition.LineKey(line, field));
+            return new StencilTextLineSpec(
+                Line: line, Enabled: enabled, On: enabled && length > 0, Text: text,
+                ScalarLength: length, TooLong: enabled && length > 32,
+                Font: font, FontFamily: StencilTemplateDefinition.FontFamily(font),
+                FontStyleIndex: StencilTemplateDefinition.FontStyleIndex(font),
+                Height: L("h"), X: L("x"), Y: L("y"), Rotation: L("rot"), Spacing: L("sp"),
+                Align: LineAlign(values, line),
+                Slots: enabled && length > 0 ? StencilTemplateDefinition.LineSlots(line, text) : new HashSet<string>(StringComparer.Ordinal));
+        }
 
         // ---- Outer --------------------------------------------------------------------
         var outerSource = OuterSource(values);
@@ -44,22 +70,22 @@ public static partial class StencilParameterResolver
         double ow = Number("o.W");
         var outer = new StencilOuterSpec(
             outerSource, outerLib, shape,
-            OW: ow, OH: outerLib == "circle" ? ow : Number("o.H"), ORC: Number("o.rc"),
-            OL: Number("o.L"), Rot: outerLib == "circle" && outerSource == "lib" ? 0.0 : Number("o.rot"),
-            Drawing: drawing, DrawingIds: DrawIds(drawing), Svg: SvgOutline(values));
+            W: ow, H: outerLib == "circle" ? ow : Number("o.H"), CornerRadius: Number("o.rc"),
+            L: Number("o.L"), Rotation: outerLib == "circle" && outerSource == "lib" ? 0.0 : Number("o.rot"),
+            Drawing: drawing, DrawIds: DrawIds(drawing), Svg: SvgOutline(values));
 
         // ---- Wall ---------------------------------------------------------------------
-        var plate = new StencilPlateSpec(IT: Number("k.t"), Margin: Number("k.m"), Web: Number("k.web"), Bmin: Number("k.bmin"));
+        var plate = new StencilPlateSpec(T: Number("k.t"), Margin: Number("k.m"), Web: Number("k.web"), MinBridge: Number("k.bmin"));
 
         // ---- Art ----------------------------------------------------------------------
         IReadOnlyList<CookieCutterItem>? articles = Items(values);
         string artSource = ArtSource(values);
         string artGraphic = GraphicKey(values);
         var art = new StencilArtSpec(
-            On: ArtOn(values), Source: artSource, Graphic: artGraphic, Shape: StencilTemplateDefinition.Graphic(artGraphic),
-            Items: articles ?? [], ArticlesValid: articles is not null,
-            SvgReference: SvgReference(values), SvgDx: Number("i.dx"), SvgDy: Number("i.dy"),
-            SvgScale: Number("i.sc"), SvgRot: Number("i.rot"), KW: Number("k.w"));
+            On: ArtOn(values), Source: artSource, GraphicKey: artGraphic, Graphic: StencilTemplateDefinition.Graphic(artGraphic),
+            Items: articles ?? [], ItemsReadable: articles is not null,
+            Svg: SvgReference(values), Dx: Number("i.dx"), Dy: Number("i.dy"),
+            ScalePercent: Number("i.sc"), Rotation: Number("i.rot"), Width: Number("k.w"));
 
         // ---- Text lines ---------------------------------------------------------------
         var lines = StencilTemplateDefinition.TextLines
@@ -87,9 +113,9 @@ public static partial class StencilParameterResolver
         // and its detail is valid. Any other shape keeps it visible even when it is requested.
         bool penCanHide = penOn && SourceKnown(penSource) && penShape == "round" && !penDetailBad;
         var pen = new StencilPenSpec(
-            Requested: penOn, Source: penSource, Enabled: penCanHide, Shape: penShape, Shoulder: PenShoulder(values),
-            D0: Number("pn.d0"), LC: Number("pn.lc"), DC: Number("pn.dc"), UK: Number("pn.uk"), US: Number("pn.us"), DSH: Number("pn.dsh"),
-            ED: Or0(Number("pn.ed")), EX: Or0(Number("pn.exy")), EZ: Or0(Number("pn.ez")), PaperDetailPre: penDetailBad);
+            Use: penOn, Source: penSource, Known: penCanHide, Shape: penShape, Shoulder: PenShoulder(values),
+            D0: Number("pn.d0"), ConeLength: Number("pn.lc"), ConeDiameter: Number("pn.dc"), KnownLength: Number("pn.uk"), ShoulderStart: Number("pn.us"), ShoulderDiameter: Number("pn.dsh"),
+            DiameterError: Or0(Number("pn.ed")), AxisError: Or0(Number("pn.exy")), HeightError: Or0(Number("pn.ez")), FieldBad: penDetailBad);
 
         bool paperOn = RefOn(values, "pp");
         string paperSource = Source(values, "pp");
@@ -101,9 +127,9 @@ public static partial class StencilParameterResolver
 
         IReadOnlyList<(double Lo, double Hi)>? split = PathSplit(values);
         StencilPathSpec path = new(
-            Use: RefOn(values, "pa"), Kind: PathKind(values), Ref: PathReference(values), Target: PathTarget(values),
+            Use: RefOn(values, "pa"), Kind: PathKind(values), Reference: PathReference(values), Target: PathTarget(values),
             X0: Number("pa.x0"), Y0: Number("pa.y0"), X1: Number("pa.x1"), Y1: Number("pa.y1"),
-            Split: split ?? [], SplitValid: split is not null);
+            Split: split ?? [], SplitReadable: split is not null);
 
         bool obsOn = RefOn(values, "ob");
         string obsSource = Source(values, "ob");
@@ -115,9 +141,9 @@ public static partial class StencilParameterResolver
         string? obsWhy = !obsOn || obsHasRef ? null : obsSource == "unrec" ? "refUnk.unrec" :
             !SourceKnown(obsSource) ? "refUnk.unk" : DetailInvalid("ob") ? "refUnk.bad" : "refUnk.size";
         var obstacle = new StencilObstacleSpec(
-            ObRequested: obsOn, ObSource: obsSource, ObHasBox: obsHasRef, ObFX: Number("ob.x"), ObFY: Number("ob.y"), ObFZ: Number("ob.z"),
-            ObW: Dimension("ob.w"), ObH: Dimension("ob.h"), ObD: Dimension("ob.d"),
-            ObEX: Or0(Number("ob.ex")), ObEY: Or0(Number("ob.ey")), ObEZ: Or0(Number("ob.ez")), ObReason: obsWhy);
+            Use: obsOn, Source: obsSource, Known: obsHasRef, X: Number("ob.x"), Y: Number("ob.y"), Z: Number("ob.z"),
+            W: Dimension("ob.w"), Height: Dimension("ob.h"), Depth: Dimension("ob.d"),
+            ErrorX: Or0(Number("ob.ex")), ErrorY: Or0(Number("ob.ey")), ErrorZ: Or0(Number("ob.ez")), UnknownReason: obsWhy);
 
         // Motion errors are the distinct "mv." keys among the field errors. The ordinal prefix
         // match means that only lowercase "mv." keys qualify.
@@ -128,7 +154,7 @@ public static partial class StencilParameterResolver
 
         var output = new StencilOutputSpec(Pose(values), Number("out.rot"));
         var trace = new StencilTraceSpec(
-            Use: Flag(values, "tr.use"), PromoteToObstacle: Flag(values, "tr.keep"), Text: Trace(values));
+            Use: Flag(values, "tr.use"), Keep: Flag(values, "tr.keep"), Reference: Trace(values));
 
         var issues = new List<StencilBasicIssue>();
         foreach ((string Key, string Text) e in fieldErrors)
@@ -184,10 +210,10 @@ public static partial class StencilParameterResolver
             Values: values, Raw: raw, Preset: T(values, "preset"),
             Members: StencilTemplateDefinition.MembersOf(values),
             Outer: outer, Plate: plate, Art: art, Lines: lines,
-            Bridges: bridges, Holes: holes, Pen: pen, Paper: paper, Path: path, Obstacle: obstacle,
+            BridgeList: bridges, HoleList: holes, Pen: pen, Paper: paper, Path: path, Obstacle: obstacle,
             Motion: motion, Output: output, Trace: trace,
             ActiveKeys: active, FieldErrors: fieldErrors, DormantErrors: dormant,
-            ContentErrors: contentErrors, BasicIssues: issues);
+            ContentErrors: contentErrors, Issues: issues);
     }
 
     private static StencilBridge WithRaw(StencilBridge b, IReadOnlyDictionary<string, string> raw)

@@ -1,7 +1,5 @@
 using System.Globalization;
 using System.Text.Json;
-using TorviNia.Core.ProjectModel;
-using TorviNia.Core.Workflows;
 
 namespace TorviNia.Core.Templates;
 

@@ -1,5 +1,4 @@
-using TorviNia.Ai.Contracts;
-using TorviNia.Core.Imports;
+using TorviNia.AiServer.Contracts;
 
 namespace TorviNia.Core.Templates;
 

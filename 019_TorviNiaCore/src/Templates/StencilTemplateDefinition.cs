@@ -1,7 +1,6 @@
 using System.Globalization;
 using System.Text;
 using System.Text.Json;
-using TorviNia.Core.Fonts;
 using TorviNia.Core.Models;
 namespace TorviNia.Core.Templates;
 
@@ -279,7 +278,7 @@ public static partial class StencilTemplateDefinition
     public static ParametricTemplateDefinition Definition { get; } = new("builtin", TemplateId, 1, GeneratorId, 1, 1,
         "描画模板",
         "生成一块可打印的描画模板板：板外形、描画开口（字母、数字、轮廓图案、线条通槽）、把字腔孤岛接回外板的连接桥与可选定位孔，融合成一个贯通全厚、正宽度连通的封闭实体；编辑的就是从操作者一侧看的正读内容，不镜像。偏置为真实等距，连通按正宽度判断；笔具按直立圆截面的有限分段，与有限纸面、参考障碍和放置—描画—取下过程一起按理想二维区域与板厚解析检查。模板平整度、桥条强度与寿命、笔具实际进入、实际线宽与墨水渗边未经实物验证",
-        ["craft-molds"], ["stencil"], TemplateResultKind.Mesh, TemplateLifecycleState.Stable, TemplateSourceKind.BuiltIn,
+        ["craft-molds"], ["stencil"], TemplateResultKind.GeneratedMesh, TemplateLifecycleState.Stable, TemplateSourceKind.BuiltIn,
         [.. Parameters()], "Pp.Brush.Brand.Surface", "template.stencil", "Proprietary", null, null, true);
     /// <summary>
     /// Yield order matters: choices and texts come first, then per-line text settings, bridge and
@@ -386,7 +385,7 @@ public static partial class StencilTemplateDefinition
     private static TemplateParameterDescriptor Flag(string id, string label, bool value) => new(id,
         TemplateParameterKind.Boolean, label, label, new TemplateBooleanValue(value), null, null, null, null);
     private static TemplateParameterDescriptor Text(string id, string label, int max,
-        string value = "") => new(id, TemplateParameterKind.LocalText, label, label,
+        string value = "") => new(id, TemplateParameterKind.Text, label, label,
             new TemplateTextValue(value), null, null, null, null, 1, null, max, false);
     private static TemplateParameterDescriptor Counter(string id, string label, int value) => new(id,
         TemplateParameterKind.WholeNumber, label, label, new TemplateIntegerValue(value), null, 0,
@@ -753,7 +752,7 @@ public static partial class StencilTemplateDefinition
     /// place and follows the field instead. An unknown code with no placed field falls back to the
     /// status group.
     /// </summary>
-    public static (string Tab, string Group) IssuePlace(string code, string? field)
+    public static (string Tab, string Group) IssuePlace(string code, string? field = null)
     {
         var i = Issue(code);
         if (i is not null && i.Code != "range")

@@ -93,7 +93,7 @@ public static class StorageBoxTemplateDefinition
         new(id, TemplateParameterKind.WholeNumber, label, label, new TemplateIntegerValue(value), null, min, max, 1, 0);
 
     private static TemplateParameterDescriptor Choice(string id, string label, string value, string[] choices) =>
-        new(id, TemplateParameterKind.Enumeration, label, label, new TemplateEnumValue(value), null, null, null, null, 1, choices);
+        new(id, TemplateParameterKind.Enum, label, label, new TemplateEnumValue(value), null, null, null, null, 1, choices);
 
     private static TemplateParameterDescriptor Flag(string id, string label, bool value) =>
         new(id, TemplateParameterKind.Boolean, label, label, new TemplateBooleanValue(value));
@@ -200,7 +200,7 @@ public static class StorageBoxTemplateDefinition
             Choice("side5","长格位置","front",["front","back","left","right"]),Number("Ld","长格净跨",30,MinimumCell,250),Whole("m5","小格行数",2,1,6),Whole("n5","小格列数",2,1,6),
             Whole("n6","沿宽格数",3,1,4),
             Number("hfO","前外高",20,MinimumCell,BodyMaximumHeight),Number("hfI","前端可用高",17.6,MinimumUsableHeight,138.4),
-            Flag("lbOn","前壁文字 / 图案",false),Choice("lbLay","内容","text",["text","patText","pat"]),Text("lbText","前壁文字","电子配件",12),new("font",TemplateParameterKind.Text,"字体","由宿主解析真实字体字面",new TemplateTextValue(string.Empty),maximumLength:512,affectsGeometry:false),
+            Flag("lbOn","前壁文字 / 图案",false),Choice("lbLay","内容","text",["text","patText","pat"]),Text("lbText","前壁文字","电子配件",12),new("font",TemplateParameterKind.Text,"字体","由宿主解析真实字体字面",new TemplateTextValue(string.Empty),MaxLength:512,AffectsTopology:false),
             Choice("lbPat","图案","tools",PatternIds.Prepend("none").ToArray()),Choice("lbHm","字高","auto",["auto","custom"]),Number("lbTh","自定义字高",8,MinimumTextHeight,40),Number("lbRel","文字/图案凸起高度",.8,.4,2,step:.1),Choice("lbPos","位置","center",["center","left"]),Number("lbX","标签距前壁左外边",8,0,BodyMaximumSpan-4),
             Flag("hoOn","前壁圆孔",false),Number("hoD","孔径 φ",5,3,12),Number("hoX","孔心距前壁左外边",12,0,BodyMaximumSpan),Number("hoZ","孔心距外底面",15,0,BodyMaximumHeight),
             Flag("ntOn","取物缺口",false),Number("ntW","缺口宽",16,6,250),Number("ntD","缺口深（自前壁上缘）",6,2,BodyMaximumHeight-5),

@@ -193,10 +193,10 @@ public static class StorageLabelTemplateDefinition
     private static TemplateParameterDescriptor Number(string id, string label, double value, double min, double max,
         string unit = "mm", double step = 1, int decimals = 2) =>
         new(id, TemplateParameterKind.Number, label, label, new TemplateNumberValue(value), Minimum: min, Maximum: max,
-            Step: step, Unit: unit, Decimals: decimals);
+            Step: step, Unit: unit, DecimalPlaces: decimals);
 
     private static TemplateParameterDescriptor Choice(string id, string label, string value, params string[] choices) =>
-        new(id, TemplateParameterKind.Choice, label, label, new TemplateEnumValue(value), Choices: choices);
+        new(id, TemplateParameterKind.Enum, label, label, new TemplateEnumValue(value), AllowedValues: choices);
 
     private static TemplateParameterDescriptor Flag(string id, string label, bool value) =>
         new(id, TemplateParameterKind.Boolean, label, label, new TemplateBooleanValue(value));

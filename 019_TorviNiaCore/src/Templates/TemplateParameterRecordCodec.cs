@@ -27,9 +27,9 @@ public static class TemplateParameterRecordCodec
             or TemplateParameterKind.StandardSize
             or TemplateParameterKind.Boolean
             or TemplateParameterKind.Color => true,
-        TemplateParameterKind.Path
+        TemplateParameterKind.PathSet
             or TemplateParameterKind.Image
-            or TemplateParameterKind.Part
+            or TemplateParameterKind.PartSelection
             or TemplateParameterKind.File => false,
         _ => false,
     };
@@ -111,9 +111,9 @@ public static class TemplateParameterRecordCodec
                 };
             case TemplateParameterKind.Color:
                 return new TemplateColorValue(text);
-            case TemplateParameterKind.Path:
+            case TemplateParameterKind.PathSet:
             case TemplateParameterKind.Image:
-            case TemplateParameterKind.Part:
+            case TemplateParameterKind.PartSelection:
             case TemplateParameterKind.File:
                 // Non-scalar kinds are never reconstructed from recorded text.
                 return null;

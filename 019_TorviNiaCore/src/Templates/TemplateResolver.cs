@@ -1,4 +1,3 @@
-using TorviNia.Core.Documents;
 
 namespace TorviNia.Core.Templates
 {

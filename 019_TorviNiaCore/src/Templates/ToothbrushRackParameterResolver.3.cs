@@ -375,11 +375,6 @@ public static partial class ToothbrushRackParameterResolver
         : why == "extrap" ? Phrase("env.extrap") : Phrase("env.other");
     // ---- 参数集：键名、类型、取值读取、派生量 ----
 
-    public static IReadOnlyList<string> PassCodes { get; } = ["ok", "tight", "bad"];
-    public static IReadOnlyList<string> HeadCodes { get; } = ["head", "length", "high", "ok"];
-    public static IReadOnlyList<string> WaterCodes { get; } = ["strong", "need", "ok", "weak"];
-    public static IReadOnlyList<string> FitCodes { get; } = ["tight", "ok", "loose", "bad"];
-
     public static string E(IReadOnlyDictionary<string, TemplateParameterValue> values, string id) => ((TemplateEnumValue)values[id]).Value;
     /// <summary>
     /// Integer values are widened to double; any other type throws with the key as message.

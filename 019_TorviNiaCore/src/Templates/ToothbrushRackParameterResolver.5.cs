@@ -1,4 +1,4 @@
-using TorviNia.Ai.Contracts;
+using TorviNia.AiServer.Contracts;
 using TorviNia.Core.Models;
 
 namespace TorviNia.Core.Templates;
@@ -8,6 +8,7 @@ public static partial class ToothbrushRackParameterResolver
     private static void BuildStructure(IReadOnlyDictionary<string, TemplateParameterValue> values,
         ToothbrushRackModel m, Collector w, Ctx c)
     {
+        double A(string k) => N(values, k);
         var hw = c.Hw; var hd = c.Hd; var r = c.R; var tw = c.Tw; var zBase = c.ZBase;
         var zT = zBase + c.Tb; var rack = c.Rack; var center = c.Lay.Points;
         var outline = ToothbrushRackPolygons.RoundedRectangle(hw, hd, r);

@@ -92,8 +92,6 @@ public static partial class ToothbrushRackParameterResolver
 
 // ---------------------------------------------------------------- 切换策略
 
-    public static IReadOnlyDictionary<string, string> SwitchPhrases { get; }
-    public static IReadOnlyList<string> DerivedKeys { get; }
     public static string SwitchPhrase(string key, params object[] args) => string.Format(CultureInfo.InvariantCulture, SwitchPhrases[key], args);
 
     /// <summary>
@@ -389,6 +387,3 @@ public static partial class ToothbrushRackParameterResolver
     }
 }
 
-public sealed record ToothbrushRackStyleChange(IReadOnlyDictionary<string, TemplateParameterValue> Values, string From, string To, IReadOnlyList<string> FromMembers, IReadOnlyList<string> ToMembers, IReadOnlyList<string> Dropped, IReadOnlyList<string> Appended, IReadOnlyList<string> DroppedFeatures, bool NewIsValid, double[]? FromEnvelope, double[]? ToEnvelope, IReadOnlyList<TemplateValidationIssue> Issues);
-public sealed record ToothbrushRackFormChange(IReadOnlyDictionary<string, TemplateParameterValue> Values, string From, string To, double? Width, double? Depth, bool NewIsValid, double[]? FromEnvelope, double[]? ToEnvelope, IReadOnlyList<TemplateValidationIssue> Issues);
-public sealed record ToothbrushRackBasisChange(bool Applied, IReadOnlyDictionary<string, TemplateParameterValue> Changes, string NoteKey, IReadOnlyList<string> Args);

@@ -142,22 +142,6 @@ public static partial class ToothbrushRackParameterResolver
         return new ToothbrushRackPerChange(changes, to, src, merged, effective);
     }
 
-    public static IReadOnlyDictionary<string, string> Phrases { get; } = new Dictionary<string, string>
-    {
-        ["clean.step0"] = "S1 Rack goes under the brushes ( {0}%)",
-        ["clean.step1"] = "S2 Rack rises {0} mm; flaps turn ({1}°) ",
-        ["clean.step2"] = "Brushes move up through the openings",
-        ["clean.step3"] = "Bristles are cleaned in the water",
-        ["pull.base"] = "free the{0} Rinse {1}mm, close flaps",
-        ["pull.step0"] = "Rack rises {0} mm; held {1} mm by {2} ",
-        ["pull.step1"] = "Brushes pull out ({0} mm held by {1}) Rinse {2} mm",
-        ["pull.step1.2"] = "Brushes released ({0} mm held by {1}) Rinse {2} mm",
-        ["pull.topFrame"] = " upper frame",
-        ["pull.topGuide"] = " guide holes",
-        ["pull.topLip"] = " flap lip",
-        ["brush.common"] = "Brush (all, {0})",
-    };
-
     /// <summary>
     /// Invariant culture keeps decimal separators fixed. An unknown key throws from the dictionary
     /// lookup.

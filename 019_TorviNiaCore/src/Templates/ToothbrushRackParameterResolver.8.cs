@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using TorviNia.Ai.Contracts;
+using TorviNia.AiServer.Contracts;
 
 namespace TorviNia.Core.Templates;
 
@@ -120,7 +120,7 @@ public static partial class ToothbrushRackParameterResolver
     /// converted values could not be shown the same way in the new mode. The placeholders follow
     /// the same composite format rules as FixPhrases.
     /// </summary>
-    static readonly IReadOnlyDictionary<string, string> SwitchPhrases = new Dictionary<string, string>(StringComparer.Ordinal)
+    public static readonly IReadOnlyDictionary<string, string> SwitchPhrases = new Dictionary<string, string>(StringComparer.Ordinal)
     {
         ["S-TBR-LAY-OUTER"] = "已换算：外宽 {0}、外深 {1}（孔心不动）",
         ["S-TBR-LAY-PITCH"] = "已换算：孔心距 {0}、排距 {1}（外形与孔心不变）",
@@ -160,7 +160,7 @@ public static partial class ToothbrushRackParameterResolver
     /// itself uses. The count is 4 + 4 × the number of scopes, for example 28 when there are six
     /// scopes. Outer fields come first, then each scope's four keys, in scope order.
     /// </summary>
-    static readonly IReadOnlyList<string> DerivedKeys =
+    public static readonly IReadOnlyList<string> DerivedKeys =
     [
         "W", "D", "h.px", "h.py",
         .. ToothbrushRackTemplateDefinition.Scopes.SelectMany(
@@ -181,7 +181,7 @@ public static partial class ToothbrushRackParameterResolver
     /// "N-TBR-RING-LOOSE.3" lists {2} before {1}. Composite format fills slots by index, so
     /// reordering the arguments to match the text would swap the values shown.
     /// </summary>
-    static readonly IReadOnlyDictionary<string, string> Phrases = new Dictionary<string, string>(StringComparer.Ordinal)
+    public static readonly IReadOnlyDictionary<string, string> Phrases = new Dictionary<string, string>(StringComparer.Ordinal)
     {
         ["field.nan"] = "请输入数字",
         ["field.int"] = "请输入整数",

@@ -9,13 +9,8 @@ using System.Globalization;
 public static partial class ToothbrushRackParameterResolver
 {
     public const int EvaluationCacheCapacity = 32;
-    static readonly object CacheGate = new();
-    static readonly LinkedList<(string Key, ToothbrushRackModel Model)> CacheOrder = new();
-    static readonly Dictionary<string, LinkedListNode<(string Key, ToothbrushRackModel Model)>> CacheIndex = new(StringComparer.Ordinal);
     const double Eps = 1e-09;
     const double Rad = 0.017453292519943295;
-    static readonly HashSet<string> DrawableStructure;
-    static readonly Dictionary<string, TemplateParameterDescriptor> Descriptors;
     public const int MaximumFixes = 3;
 
     public static string InputKey(IReadOnlyDictionary<string, TemplateParameterValue> values)

@@ -339,26 +339,26 @@ public static class ToothbrushRackTemplateDefinition
 
     public static ParametricTemplateDefinition Definition { get; } = new
         (
-            Namespace: "builtin",
+            ProviderId: "builtin",
             Id: TemplateId,
             Version: 1,
-            BehaviorCode: GeneratorId,
-            BehaviorVersion: 1,
-            GeometryVersion: 1,
-            Name: "牙刷收纳架",
-            Description: "立式孔架、分隔架与可拆底盘三款同一参数体系；按每位实测牙刷检查整段通过、尾端承托与下定位区、刷头与取刷路径，可拆底盘款核对接水与拆洗",
-            Tags: ["kitchen-bath", "lifestyle"],
-            Keywords: ["toothbrush-rack", "toothbrush-holder"],
-            ResultKind: TemplateResultKind.AssemblyTemplate,
-            Lifecycle: TemplateLifecycleState.Active,
-            Source: TemplateSourceKind.Builtin,
+            GeneratorId: GeneratorId,
+            GeneratorVersion: 1,
+            ParameterSchemaVersion: 1,
+            DisplayNameKey: "牙刷收纳架",
+            DescriptionKey: "立式孔架、分隔架与可拆底盘三款同一参数体系；按每位实测牙刷检查整段通过、尾端承托与下定位区、刷头与取刷路径，可拆底盘款核对接水与拆洗",
+            CategoryIds: ["kitchen-bath", "lifestyle"],
+            Tags: ["toothbrush-rack", "toothbrush-holder"],
+            ResultKind: TemplateResultKind.GeneratedMesh,
+            LifecycleState: TemplateLifecycleState.Stable,
+            Source: TemplateSourceKind.BuiltIn,
             Parameters: [.. Parameters()],
-            Brand: "Pp.Brush.Brand.Surface",
-            MappingCode: "template.toothbrush-rack",
-            Provenance: "Proprietary",
-            ReferenceRequirements: null,
+            AccentToken: "Pp.Brush.Brand.Surface",
+            IconKey: "template.toothbrush-rack",
+            License: "Proprietary",
+            LegacyIds: null,
             OnlineExecution: null,
-            ExceptionStatusP0: true);
+            GeneratesPartSet: true);
 
     /// <summary>
     /// A range of at most 5 mm is stepped in 0.5. So is "t.dd" (0–6), which sits just outside that
@@ -394,10 +394,10 @@ public static class ToothbrushRackTemplateDefinition
         foreach (var (id, label, unit, value, min, max, flag, integer) in GlobalFields)
         {
             if (integer)
-                yield return new(id, TemplateParameterKind.Integer, label, label,
+                yield return new(id, TemplateParameterKind.WholeNumber, label, label,
                     new TemplateIntegerValue((int)value), unit, min, max, 1, 0);
             else
-                yield return new(id, TemplateParameterKind.NaturalNumber, label, label,
+                yield return new(id, TemplateParameterKind.WholeNumber, label, label,
                     new TemplateNumberValue(value), unit, min, max,
                     KeepsFineStep(id, min, max) ? 0.5 : 1, 2);
             // The flag's default is the tuple's Optional value. Here both optional globals,
@@ -420,7 +420,7 @@ public static class ToothbrushRackTemplateDefinition
             foreach (var (field, label, unit, value, min, max, flag) in BrushFields)
             {
                 var id = BrushId(scope, field);
-                yield return new(id, TemplateParameterKind.NaturalNumber, label,
+                yield return new(id, TemplateParameterKind.WholeNumber, label,
                     label, new TemplateNumberValue(value), unit, min, max,
                     KeepsFineBrushStep(field, min, max) ? 0.5 : 1, 2);
                 // Fields marked true, such as "L" and the head envelope, start as entered. Fields
@@ -533,7 +533,7 @@ public static class ToothbrushRackTemplateDefinition
 
     private static TemplateParameterDescriptor Choice(string id, string label, string value,
         string[] choices) =>
-        new(id, TemplateParameterKind.EnumText, label, label,
+        new(id, TemplateParameterKind.Enum, label, label,
             new TemplateEnumValue(value), null, null, null, null, 1, choices);
     private static TemplateParameterDescriptor Flag(string id, string label, bool value) =>
         new(id, TemplateParameterKind.Boolean, label, label, new TemplateBooleanValue(value));

@@ -290,8 +290,8 @@ public static partial class TubeCapParameterResolver
       w.Error("C-TCAP-END-THIN",
           Phrase("C-TCAP-END-THIN", R(m.Tb, 2), R(1.2, 2), Phrase(m.Cap ? "part.top" : "part.plate")),
           "k.tb", new TubeCapIssueContext(null, "endThin", null, "shape", "main"));
-    if (m.Lead.On && m.Lead.Len >= m.L - Eps)
-      w.Error("C-TCAP-LEAD-LONG", Phrase("C-TCAP-LEAD-LONG", R(m.Lead.Len, 2), R(m.L, 2)), "ld.a",
+    if (m.Lead.On && m.Lead.A >= m.L - Eps)
+      w.Error("C-TCAP-LEAD-LONG", Phrase("C-TCAP-LEAD-LONG", R(m.Lead.A, 2), R(m.L, 2)), "ld.a",
           new TubeCapIssueContext(new List<string> { "k.L" }, "leadLong", null, "shape", "detail"));
 
     if (m.Cap)
@@ -409,7 +409,7 @@ public static partial class TubeCapParameterResolver
       // The lip left after the lead-in must be at least 0.8; negative values are shown as 0.
       if (lip == null || m.Lip.Value < 0.8 - 1e-9)
         w.Error("C-TCAP-LEAD-THIN",
-            Phrase("C-TCAP-LEAD-THIN", R(Math.Max(m.Lip.Value, 0), 2), R(m.W, 2), R(m.Lead.Lim, 2),
+            Phrase("C-TCAP-LEAD-THIN", R(Math.Max(m.Lip.Value, 0), 2), R(m.W, 2), R(m.Lead.R, 2),
                 Phrase(AtKey(m.Lip.At)), R(0.8, 2)),
             "ld.r", new TubeCapIssueContext(new List<string> { "k.w" }, "leadThin", null, "shape", "detail"));
     }

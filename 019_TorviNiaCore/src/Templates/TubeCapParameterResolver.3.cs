@@ -57,7 +57,7 @@ public static partial class TubeCapParameterResolver
           w.Error("C-TCAP-NOT-SEATED", TubeCapParameterResolver.Phrase("C-TCAP-NOT-SEATED", (object) TubeCapParameterResolver.R(m.L, 2), (object) TubeCapParameterResolver.R(straight, 2), (object) part, (object) TubeCapParameterResolver.R(depth.ShortBy, 2), (object) TubeCapParameterResolver.Phrase(TubeCapParameterResolver.SourceKey(m.Tube.Source))), "k.L", new TubeCapIssueContext(new string[1]
           {
             "t.ls"
-          }, "notSeated", "stop", subject: "main"));
+          }, "notSeated", "stop", Group: "main"));
         }
         else if (depth.End == "unk")
         {
@@ -162,13 +162,13 @@ public static partial class TubeCapParameterResolver
     Add("L", m.L);
     Add("tb", m.Tb);
     Add("er", m.Er);
-    sb.Append("|ld=").Append(m.Lead.on ? "1" : "0");
+    sb.Append("|ld=").Append(m.Lead.On ? "1" : "0");
     // Lead angle and radius count only while the lead is on, so editing them with the lead off
     // leaves the signature unchanged.
-    if (m.Lead.on)
+    if (m.Lead.On)
     {
-      Add("la", m.Lead.a);
-      Add("lr", m.Lead.r);
+      Add("la", m.Lead.A);
+      Add("lr", m.Lead.R);
     }
     // Plate profile and Ch affect only inserts; caps ignore them.
     if (!m.Cap)

@@ -168,6 +168,7 @@ public static partial class TubeCapParameterResolver
     private static List<(string Gen, string[] Args, Dictionary<string, TemplateParameterValue> Patch)>
         Candidates(IReadOnlyDictionary<string, TemplateParameterValue> values, TubeCapModel m, string gen, string field)
     {
+        double F(string k) => N(values, k);
         var list = new List<(string, string[], Dictionary<string, TemplateParameterValue>)>();
         var style = m.Style;
         bool cap = m.Cap, squared = m.Squared;
@@ -191,6 +192,15 @@ public static partial class TubeCapParameterResolver
 
             return increasing ? hi : lo;
         }
+        // Join margin of a plug (CheckJoin's N): the hollow's clearance inside the chamfered seat
+        // plate and inside the fit, for chamfer ch, wall w and plate p.
+        double Lb(double ch, double w, TubeCapProfile p)
+        {
+            if (fp?.Offset(-w) is not { } hollow || p.Offset(-ch) is not { } seat) return double.NegativeInfinity;
+            return Math.Min(TubeCapGeometry2D.Clearance(hollow, seat).Value, TubeCapGeometry2D.Clearance(hollow, fp).Value);
+        }
+        // The same margin for a seat plate reaching d beyond the tube's outside, current wall.
+        double La(double d) => tube.Out?.Offset(d) is { } seat ? Lb(0, m.W, seat) : double.NegativeInfinity;
         switch (gen)
         {
             case "cNeg":

@@ -229,14 +229,14 @@ public static partial class TubeCapParameterResolver
     /// Keeps cached models in list order. Each node stores its own signature, so when a node is
     /// removed from the list its key in CacheIndex is available without a reverse search.
     /// </summary>
-    private static readonly LinkedList<(string Signature, TubeCapModel Value)> CacheOrder = new();
+    private static readonly LinkedList<(string Key, TubeCapModel Model)> CacheOrder = new();
     /// <summary>
     /// Maps a signature to its list node, so one entry can be found, moved or unlinked in constant
     /// time without walking CacheOrder. Ordinal comparison means two signatures match only if they
     /// are identical character for character, so the signature text has to be built the same way
     /// every time.
     /// </summary>
-    private static readonly Dictionary<string, LinkedListNode<(string Signature, TubeCapModel Value)>> CacheIndex = new(StringComparer.Ordinal);
+    private static readonly Dictionary<string, LinkedListNode<(string Key, TubeCapModel Model)>> CacheIndex = new(StringComparer.Ordinal);
     /// <summary>
     /// AsyncLocal gives each async call flow its own value. A value set in one evaluation is not
     /// seen by evaluations running at the same time, but it does flow into awaited continuations

@@ -404,10 +404,10 @@ public static partial class TubeCapParameterResolver
         var f=m.Fit;if(f is null)return null;
         // With no lead-in, or at or past the lead length, the plain fit profile is returned
         // unchanged. The 1e-12 slack treats u that lands just short of the end as the end.
-        if(!m.Lead.On||u>=m.Lead.Length-1e-12)return f;
+        if(!m.Lead.On||u>=m.Lead.A-1e-12)return f;
         // The offset falls linearly from Radial at u ≤ 0 to zero at Length. Example: Radial 0.2,
         // Length 2, u 0.5 gives 0.2 × 0.75 = 0.15. A cap is offset outward (+e) and other styles
         // inward (−e).
-        var e=m.Lead.Radial*(1-Math.Max(0,u)/m.Lead.Length);return f.Offset(m.Cap?e:-e);
+        var e=m.Lead.R*(1-Math.Max(0,u)/m.Lead.A);return f.Offset(m.Cap?e:-e);
     }
 }

@@ -254,25 +254,25 @@ public static class TubeCapTemplateDefinition
     };
 
     public static ParametricTemplateDefinition Definition { get; } = new(
-        LibraryId: "builtin",
-        TemplateId: TemplateId,
-        DefinitionVersion: 1,
+        ProviderId: "builtin",
+        Id: TemplateId,
+        Version: 1,
         GeneratorId: GeneratorId,
         GeneratorVersion: 1,
-        LayoutPolicyVersion: 1,
-        Title: "端盖与保护帽",
-        Summary: "圆管、方管、外套式、内塞式四款同一参数体系；管件测量与设计参数分开，"
+        ParameterSchemaVersion: 1,
+        DisplayNameKey: "端盖与保护帽",
+        DescriptionKey: "圆管、方管、外套式、内塞式四款同一参数体系；管件测量与设计参数分开，"
             + "按真实轮廓核对净距、承托、到位与插拔过程，另有短试配片；"
             + "实物保持与密封未验证",
-        Categories: ["home-hardware", "lifestyle"],
+        CategoryIds: ["home-hardware", "lifestyle"],
         Tags: ["tube-end-cap", "cap", "plug"],
-        ResultKind: TemplateResultKind.ModelReady,
-        LifecycleState: TemplateLifecycleState.Supported,
-        SourceKind: TemplateSourceKind.Builtin,
+        ResultKind: TemplateResultKind.GeneratedMesh,
+        LifecycleState: TemplateLifecycleState.Stable,
+        Source: TemplateSourceKind.BuiltIn,
         Parameters: [.. Parameters()],
-        BrandTokenKey: "Pp.Brush.Brand.Surface",
-        MaterialPresetKey: "template.tube-end-cap",
-        MaterialFamilyConstraint: "Proprietary");
+        AccentToken: "Pp.Brush.Brand.Surface",
+        IconKey: "template.tube-end-cap",
+        License: "Proprietary");
 
     /// <summary>
     /// The lookup returns a default tuple with a null Key when nothing matches, so an unknown key
@@ -553,7 +553,7 @@ public static class TubeCapTemplateDefinition
     private static TemplateParameterDescriptor Choice(string id, string label,
         string value, string[] choices) =>
         new(id, TemplateParameterKind.Enum, label, label,
-            new TemplateEnumValue(value), choices: choices);
+            new TemplateEnumValue(value), AllowedValues: choices);
 
     private static TemplateParameterDescriptor Flag(string id, string label, bool value) =>
         new(id, TemplateParameterKind.Boolean, label, label,

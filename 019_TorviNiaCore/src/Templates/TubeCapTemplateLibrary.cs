@@ -117,12 +117,12 @@ public static class TubeCapGeometry2D
         // exact area.
         if (Clearance(a, b).Value >= -1e-12) return (a.Area, true);
         if (Clearance(b, a).Value >= -1e-12) return (b.Area, true);
-        var subject = a.CleanPolygon(384, 96), clip = b.CleanPolygon(384, 96);
+        CadVector2[] subject = a.CleanPolygon(384, 96), clip = b.CleanPolygon(384, 96);
         // Both outlines are convex, which is what edge-by-edge clipping requires. Finer sampling
         // keeps the polygon area close to the exact area.
         return (ClipConvex(subject, clip) is { Length: >= 3 } pts ? Math.Abs(Area(pts)) : 0, false);
     }
-    public static (double Value, CadVector2 Point) RingMinimum(TubeCapProfile s, TubeCapProfile outer, TubeCapProfile inner)
+    public static (double Ring, CadVector2 At) RingMinimum(TubeCapProfile s, TubeCapProfile outer, TubeCapProfile inner)
     {
         double best = double.PositiveInfinity; CadVector2 bestPoint = CadVector2.Zero;
         foreach (var v in inner.CleanPolygon(512, 128))

@@ -30,7 +30,7 @@ public sealed class TubeCapModel
     public bool Drawable { get; internal set; }
     public double Ch { get; internal set; }
     /// Lead records whether Lead exists and its base/start endpoints.
-    public (bool Available, double Base, double Start) Lead { get; internal set; }
+    public (bool On, double A, double R) Lead { get; internal set; }
     public TubeCapProfile? Fit { get; internal set; }
     public double? C { get; internal set; }
     public TubeCapClearance? Clearance { get; internal set; }

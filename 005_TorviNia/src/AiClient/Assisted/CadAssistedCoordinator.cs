@@ -1,13 +1,7 @@
 using System;
 using System.Collections.Generic;
-using TorviNia.AiClient.Guidance;
-using TorviNia.AiClient.Host;
-using TorviNia.AiClient.Preview;
-using TorviNia.AiClient.Reconstruct;
-using TorviNia.AiClient.Tasks;
 using TorviNia.AiServer.Contracts;
 using TorviNia.Core.Models;
-using TorviNia.Core.Serialization;
 
 namespace TorviNia.AiClient.Assisted;
 

@@ -43,7 +43,7 @@ public static class CadAssistedSubmissionFactory
         var goals=document.DesignData?.DesignSemantics.Requirements
             .Where(x=>x.Active&&(active is null||active.RequirementIds.Contains(x.Id,StringComparer.Ordinal)))
             .Select(x=>new CadTaskGoal(x.Id,x.Id,x.SourceInputId,x.Text,x.Kind??"acceptance",
-                x.Priority??50,x.VerificationPolicyId??"human_review"))
+                x.Priority??50,x.VerificationPolicyId??"human_review",null,null,null,null))
             .ToArray()??[];
         // Image bytes are copied into a new ordinal-keyed dictionary, and the origin project id
         // always comes from the caller's snapshot, not a newly created document.

@@ -71,7 +71,7 @@ public sealed class CadAssistedWorkspace
                 CadAssistedIntentPolicy.ValidatePatch(prepare.Instruction, baseline.Document, patch);
                 CadDesignPatchResult applied = await CadDesignPatchExecutor.ExecuteWithActorAsync(baseline, patch, context.Authorization, context.Capability, action.GoalSetHash, action.AssumptionSetHash, "ai", executors, cancellationToken).ConfigureAwait(false);
                 result = baseline with { Document = applied.Document };
-                receipt = new CadBuildReceipt(action.ActionId, job.JobId, action.CandidateId, action.ExecutionBinding, action.ParametersHash, "succeeded", "generated", applied.Changes.Any(x => x.EffectStatus == "masked_by_override") ? "unmet" : "unknown", "not_performed", CadDesignArchiveContract.DesignContentHash(result), applied.GeometryChanged, applied.GeometryHashBefore, applied.GeometryHashAfter, applied.Changes, applied.OutputBindings, applied.ChangedDependencies);
+                receipt = new CadBuildReceipt(action.ActionId, job.JobId, action.CandidateId, action.ExecutionBinding, action.ParametersHash, "succeeded", "generated", applied.Changes.Any(x => x.EffectStatus == "masked_by_override") ? "unmet" : "unknown", "not_performed", CadDesignArchiveContract.DesignContentHash(result), applied.GeometryChanged, applied.GeometryHashBefore, applied.GeometryHashAfter, applied.Changes, applied.OutputBindings, applied.ChangedDependencies, null);
             }
             else
             {
@@ -80,7 +80,7 @@ public sealed class CadAssistedWorkspace
                 string before = CadDesignHashes.Geometry(baseline), after = CadDesignHashes.Geometry(result);
                 receipt = new CadBuildReceipt(action.ActionId, job.JobId, action.CandidateId, action.ExecutionBinding, action.ParametersHash, "succeeded", "generated", "unknown", "not_performed", CadDesignArchiveContract.DesignContentHash(result),
                     before != after, before, after, Array.Empty<CadParameterReceipt>(),
-                    result.Document.Procedural?.OutputBindings.ToDictionary(x => x.Key, x => x.Value, StringComparer.Ordinal) ?? new(), result.Document.Procedural?.Program.Nodes.Select(x => x.Id).ToArray() ?? Array.Empty<string>());
+                    result.Document.Procedural?.OutputBindings.ToDictionary(x => x.Key, x => x.Value, StringComparer.Ordinal) ?? new(), result.Document.Procedural?.Program.Nodes.Select(x => x.Id).ToArray() ?? Array.Empty<string>(), null);
             }
             CadAssistedIntentPolicy.RequireEditableSource(baseline.Document, result.Document);
             CadAssistedIntentPolicy.ValidateResult(prepare.Instruction, result.Document, action.Patch, receipt.Changes);
@@ -123,7 +123,7 @@ public sealed class CadAssistedWorkspace
         Journal state = await ReadAsync(delivery.JobId, cancellationToken).ConfigureAwait(false);
         Entry entry = state.Entries.SingleOrDefault(x => x.JobId == delivery.JobId) ?? throw new InvalidDataException("ACTION_MISSING");
         CheckBinding(entry, delivery.ExecutionBinding);
-        if (entry.Receipt is not { ExecutionStatus: "succeeded" } receipt || receipt.CandidateId != delivery.CandidateId || receipt.CandidateContentHash != delivery.CandidateContentHash) throw new InvalidDataException("DELIVERY_MISMATCH");
+        if (entry.Receipt is not { ExecutionStatus: "succeeded" } built || built.CandidateId != delivery.CandidateId || built.CandidateContentHash != delivery.CandidateContentHash) throw new InvalidDataException("DELIVERY_MISMATCH");
         if (entry.Delivery is { } existing && existing with { ExecutionBinding = delivery.ExecutionBinding } != delivery) throw new InvalidDataException("DELIVERY_ID_CONFLICT");
         if (entry.DeliveryReceipt is { } durable) { CadDeliveryReceipt done = durable with { ExecutionBinding = delivery.ExecutionBinding }; return new CadAssistedDeliveryResult(done, entry.ResultFile is null ? null : Path.Combine(_root, entry.ResultFile)); }
         if (entry.CommitSequence is null)
@@ -238,7 +238,7 @@ public sealed class CadAssistedWorkspace
         {
             ReferenceAssets = [.. data.AiContext.ReferenceAssets, .. context.ReferenceArtifacts.Select(x => new CadDesignReferenceAsset(
                 $"task-reference:{job.JobId}:{x.LocalInputId}", x.ContentHash, x.MediaType, x.Bytes,
-                "user_reference", null, null, "embedded"))],
+                "user_reference", null, null, "embedded", null))],
         } };
         document = document with { DesignData = data };
         document = CadDesignSemanticsProducer.Capture(document, "ai");

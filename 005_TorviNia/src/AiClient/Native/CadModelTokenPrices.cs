@@ -3,7 +3,6 @@ namespace TorviNia.AiClient.Native;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using TorviNia.Ai.Contracts;
 using TorviNia.AiServer.Contracts;
 
 /// <summary>

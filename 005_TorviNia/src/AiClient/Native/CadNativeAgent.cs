@@ -1,7 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using TorviNia.AiServer.Contracts;
-using TorviNia.Core.Intent;
 using TorviNia.Core.Procedural;
 
 namespace TorviNia.AiClient.Native;

@@ -58,7 +58,7 @@ public sealed class CadOfficialModelTurnProvider : ICadModelTurnProvider
     {
         // A turn is refused unless the protocol, configuration id and validated base address all
         // match the values given at construction and authentication is enabled.
-        if (configuration.Protocol != CadModelServiceProtocol.OfficialEncryptedBackend ||
+        if (configuration.Protocol != CadModelProtocol.Official ||
             configuration.Id != _configurationId ||
             configuration.ValidateBaseUri() != _trustedBaseUri ||
             configuration.NoAuthentication)
@@ -158,7 +158,7 @@ public sealed class CadModelTurnRouter(
         CancellationToken cancellationToken = default) =>
         (configuration.Protocol switch
         {
-            CadModelServiceProtocol.OfficialEncryptedBackend => official,
+            CadModelProtocol.Official => official,
             _ => custom
         }).CompleteAsync(configuration, instructions, messages, tools, cancellationToken);
 }

@@ -14,7 +14,7 @@ public sealed partial class CadOssDownloader:IDisposable
  internal string ExpectedHost => useHongKong() ? HongKongHost : DomesticHost;
  // diagnostic receives phase, byte count, and a bounded ordinal only; no URL,
  // hash, object name, filename, or credential value may be passed.
- public CadOssDownloader(Action<string,long,int>? diagnostic = null):this(diagnostic,null,false,null)
+ public CadOssDownloader(Action<string,long,int>? diagnostic = null):this(WrapTransport(null),diagnostic,null,false,null)
  { }
  static HttpMessageHandler WrapTransport(Func<HttpMessageHandler,HttpMessageHandler>? wrap)
  {
@@ -114,4 +114,4 @@ public sealed partial class CadOssDownloader:IDisposable
  }
  public void Dispose()=>transport.Dispose();
 }
-public sealed class CadUnifiedException(string code,int status):IOException(code) { public string Code{get;}=code;public int Status{get;}=status; }
+public sealed partial class CadUnifiedException(string code,int status):IOException(code) { public string Code{get;}=code;public int Status{get;}=status; }

@@ -104,7 +104,7 @@ public sealed class AiModelingCoordinator : IDisposable
             document,
             printer,
             scope,
-            requestedSchemaVersion: 3,
+            schemaVersion: 3,
             options.Workplane,
             options.GridStepMm);
         // Only operations both sides support, compared ordinally, are sent. EnsureCapabilities

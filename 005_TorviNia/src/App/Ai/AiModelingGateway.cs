@@ -31,7 +31,7 @@ public interface IAiModelingGateway
 /// Carries a service error code plus optional HTTP status and retry delay, so callers can choose
 /// whether and when to retry.
 /// </summary>
-public sealed class AiGatewayException(string errorCode, string message, System.Net.HttpStatusCode? statusCode = null, TimeSpan? retryAfter = null, Exception? innerException = null) : Exception(message, innerException)
+public sealed class AiGatewayException(string errorCode, string message, System.Net.HttpStatusCode? statusCode = null, TimeSpan? retryAfter = null, Exception? exception = null) : Exception(message, exception)
 {
     public string ErrorCode { get; } = errorCode;
     public System.Net.HttpStatusCode? StatusCode { get; } = statusCode;

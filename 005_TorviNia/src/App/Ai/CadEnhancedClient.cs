@@ -305,7 +305,7 @@ public sealed partial class CadEnhancedClient : IDisposable
     private static CadEnhancedReceipt ApplyReceipt(CadEnhancedClientState state, CadEnhancedJob job)
         => new(Guid.NewGuid(), job.JobId, job.Candidate.CandidateId, job.Candidate.Payload.ContentHash,
             job.Binding, "apply", "applied", state.LocalSequence + 1L,
-            state.AppliedContentHash ?? state.CandidateContentHash);
+            state.AppliedContentHash ?? state.CandidateContentHash, null);
     private static CadProjectSnapshot ArchiveGeneratedSource(CadProjectSnapshot snapshot, CadEnhancedClientState state, CadEnhancedCandidate candidate)
     {
         // Keep the complete natural-language/provenance chain in the
@@ -345,7 +345,7 @@ public sealed partial class CadEnhancedClient : IDisposable
             candidate.Validation.ValidatorVersion,content,nextRevision,"pass","program",
             [candidate.Payload.ContentHash,candidate.Validation.InputHash])]};
         snapshot=snapshot with{Document=snapshot.Document with{DesignData=old}};
-        CadDesignArchiveContract.Validate(snapshot.Document,allowCurrentSchemaOnly:true);
+        CadDesignArchiveContract.Validate(snapshot.Document);
         return snapshot;
     }
     public async Task CancelAsync(Guid requestId, CancellationToken token = default)
@@ -372,7 +372,7 @@ public sealed partial class CadEnhancedClient : IDisposable
         finally { _gate.Release(); }
     }
     private static CadEnhancedReceipt CancelReceipt(CadEnhancedClientState state, CadEnhancedJob job)
-        => new(Guid.NewGuid(),job.JobId,job.Candidate.CandidateId,job.Candidate.Payload.ContentHash,job.Binding,"apply","cancelled",state.LocalSequence+1L);
+        => new(Guid.NewGuid(),job.JobId,job.Candidate.CandidateId,job.Candidate.Payload.ContentHash,job.Binding,"apply","cancelled",state.LocalSequence+1L,null,null);
     public Task ApplyAsync(Guid requestId, CadDocument current, Action<CadProjectSnapshot> commit, CancellationToken token = default)
         => ApplyHostAsync(requestId,current,(snapshot,_)=>{commit(snapshot);return Task.CompletedTask;},token);
     public async Task ApplyHostAsync(Guid requestId, CadDocument current, Func<CadProjectSnapshot,CancellationToken,Task> commit, CancellationToken token = default)

@@ -82,7 +82,7 @@ public static partial class CadEnhancedRequirementLedger
             && body.ShapeKind == CadShapeKind.Box
             && body.MeshData is null
             && body.GeneratedSource is null
-            && body.Role == CadObjectRole.Normal
+            && body.Role == CadObjectRole.Solid
             && !body.IsLocked
             && !source.Groups.Any(group => group.MemberObjectIds.Contains(body.Id)))
         {

@@ -207,7 +207,7 @@ public class CameraAnimation : Animation<ICamera>
         CameraAnimatedProperties.UpDirection,
     };
 
-    internal CameraAnimation(ICamera targetCamera, string name) : base(name)
+    internal CameraAnimation(ICamera targetCamera, string? name = null) : base(name)
     {
         if (targetCamera == null)
             throw new ArgumentNullException(nameof(targetCamera));

@@ -97,7 +97,7 @@ public class SkeletonNode : SceneNode
         if (dumpMatrices)
         {
             indentText += "    ";
-            var matrixText = this.CurrentNodeMatrix.GetFormattedMatrixText(prefix: "", separatorText:")(", decimalPlaces: 2);
+            var matrixText = this.CurrentNodeMatrix.GetFormattedMatrixText(indentText: "", newlineText:")(", numberOfDecimals: 2);
             if (indent > 0)
                 matrixText = indentText + matrixText.Replace(")(", ")(" + indentText);
 

@@ -263,7 +263,7 @@ public class TransformationAnimation : SceneNodeTargetsAnimation
         CheckIsRunning();
         CheckAnimatedProperty(animatedProperty);
 
-        if (animatedProperty == TransformationAnimatedProperties.Undefined)
+        if (animatedProperty == TransformationAnimatedProperties.None)
             return;
 
         if (!_animatedProperties.TryGetValue(animatedProperty, out var keyFrames))

@@ -115,7 +115,7 @@ public abstract class Camera : ICamera, IPerspectiveCamera, IOrthographicCamera,
     /// event should be raised after the modification (the <see cref="OnCameraChanged"/> method can be used).
     /// </para>
     /// </remarks>
-    public (Matrix4x4 viewMatrix, Matrix4x4 projectionMatrix) GetCameraMatrices(bool updateIfDirty = true)
+    public (Matrix4x4 ViewMatrix, Matrix4x4 ProjectionMatrix) GetCameraMatrices(bool updateIfDirty = true)
     {
         if (updateIfDirty && isMatrixDirty)
             Update();
@@ -697,7 +697,7 @@ public abstract class Camera : ICamera, IPerspectiveCamera, IOrthographicCamera,
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     public void GetCameraPlaneOrientation(out Vector3 planeNormalVector, out Vector3 widthVector, out Vector3 heightVector)
     {
-        Matrix4x4 value = GetCameraMatrices().viewMatrix;
+        Matrix4x4 value = GetCameraMatrices().ViewMatrix;
         widthVector = new(value.M11, value.M21, value.M31);
         heightVector = new(value.M12, value.M22, value.M32);
         planeNormalVector = new(value.M13, value.M23, value.M33);

@@ -165,7 +165,7 @@ public class FirstPersonCamera : SphericalCamera, ICameraPositionCamera
 
         Matrix4x4 projectionMatrix;
 
-        if (this.ProjectionType == CameraProjectionTypes.Perspective)
+        if (this.ProjectionType == ProjectionTypes.Perspective)
         {
             float aspectRatio = this.AspectRatio;
 

@@ -6,7 +6,6 @@ using System.Text.Json.Serialization;
 using Telrabex.SharpEngine.Animation;
 using Telrabex.SharpEngine.Common;
 using Telrabex.SharpEngine.Lights;
-using Telrabex.SharpEngine.Rendering;
 using Telrabex.SharpEngine.SceneNodes;
 
 namespace Telrabex.SharpEngine.Cameras;

@@ -169,7 +169,7 @@ public class MatrixCamera : ICamera
     }
 
     /// <inheritdoc />
-    public (Matrix4x4 CameraViewMatrix, Matrix4x4 ProjectionMatrix) GetCameraMatrices(bool updateIfDirty = false)
+    public (Matrix4x4 ViewMatrix, Matrix4x4 ProjectionMatrix) GetCameraMatrices(bool updateIfDirty = false)
     {
         return (_view, _projection);
     }

@@ -1,4 +1,3 @@
-using Telrabex.SharpEngine.Rendering;
 using Telrabex.Vulkan;
 
 namespace Telrabex.SharpEngine.Common;

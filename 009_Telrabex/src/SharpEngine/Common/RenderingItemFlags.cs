@@ -23,6 +23,16 @@ public enum RenderingItemFlags
     /// Indicates whether object's back face Material should be used instead of the Material.
     /// </summary>
     IsBackFaceMaterial = 1 << 1, // use BackFaceMaterial instead of Material
+
+    /// <summary>
+    /// Indicates that the effect has already set up the shadow rendering for this item.
+    /// </summary>
+    HasSetupEffectShadow = 1 << 2,
+
+    /// <summary>
+    /// Indicates that the default material descriptor sets are used instead of the item's own.
+    /// </summary>
+    UseDefaultMaterialDescriptorSets = 1 << 3,
     
     /// <summary>
     /// Indicates that the object's DrawCall contain its own Effect with its own PipelineLayout - the current PipelineLayout is not used (used by CanvasEffects)

@@ -2,10 +2,10 @@ using Telrabex.SharpEngine.Core;
 using Telrabex.SharpEngine.Vulkan;
 using Telrabex.Vulkan;
 using System.Runtime.InteropServices;
-using Buffer = Telrabex.SharpEngine.Core.Buffer;
+using Buffer = Telrabex.Vulkan.Buffer;
 using DeviceMemory = Telrabex.Vulkan.DeviceMemory;
-using Image = Telrabex.SharpEngine.Core.Image;
-using Semaphore = Telrabex.SharpEngine.Core.Semaphore;
+using Image = Telrabex.Vulkan.Image;
+using Semaphore = Telrabex.Vulkan.Semaphore;
 
 namespace Telrabex.SharpEngine.Common;
 

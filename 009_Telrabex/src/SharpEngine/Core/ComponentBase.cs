@@ -87,7 +87,7 @@ public abstract class ComponentBase : IComponentBase
         {
             EngineRuntimeOptions.WarningActionLevel warningActionLevel = EngineRuntimeOptions.DisposeObjectFromFinalizer;
 
-            if (warningActionLevel != EngineRuntimeOptions.WarningActionLevel.None)
+            if (warningActionLevel != EngineRuntimeOptions.WarningActionLevel.NoAction)
             {
                 if (this is not InitializedSceneComponent initializedSceneComponent || initializedSceneComponent.IsInitialized)
                 {

@@ -339,7 +339,7 @@ public unsafe class GpuImage : GpuDeviceComponent, IDisposable
         imageLayout = initialImageLayout;
         stageFlags  = PipelineStageFlags.TopOfPipe;
 
-        ImageMemory = vulkanDevice.AllocateMemory(image, memoryProperties, isDedicatedAllocation: isDedicatedAllocation, externalMemoryHandleType: ExternalMemoryHandleTypeFlags.None, memorySizeAlignment: memorySizeAlignment, source: Name);
+        ImageMemory = vulkanDevice.AllocateMemory(image, memoryProperties, isDedicatedAllocation: isDedicatedAllocation, exportMemoryHandleType: ExternalMemoryHandleTypeFlags.None, memorySizeAlignment: memorySizeAlignment, name: Name);
         ImageMemory.GpuMemory.BindImageMemory(image, ImageMemory.MemoryOffset, false);
 
 
@@ -698,7 +698,7 @@ public unsafe class GpuImage : GpuDeviceComponent, IDisposable
             gpuDevice.FreeMemoryBlockOnMainThreadAfterFrameRendered(ImageMemory);
             ImageMemory.MarkDisposed(); // mark it as disposed
 
-            ImageMemory = gpuDevice.AllocateMemory(image, MemoryProperties, isDedicatedAllocation: IsDedicatedAllocation, externalMemoryHandleType: _externalMemoryHandleTypeFlags, memorySizeAlignment: _mipsCount, source: Name);
+            ImageMemory = gpuDevice.AllocateMemory(image, MemoryProperties, isDedicatedAllocation: IsDedicatedAllocation, exportMemoryHandleType: _externalMemoryHandleTypeFlags, memorySizeAlignment: _mipsCount, name: Name);
         }
 
         ImageMemory.GpuMemory.BindImageMemory(image, ImageMemory.MemoryOffset, IsDedicatedAllocation);

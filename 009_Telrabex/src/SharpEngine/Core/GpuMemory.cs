@@ -48,6 +48,16 @@ public partial class GpuMemory : GpuDeviceComponent, IDisposable
         return TryAllocate(gpuDevice, in memoryAllocateInfo, isMemoryTypeBitsIncludeDisable: true, memoryProperties, isImage, isDedicatedAllocation, memoryTypeBits, name, out result);
     }
 
+    private static unsafe GpuMemory TryAllocate(VulkanDevice gpuDevice, in MemoryAllocateInfo memoryAllocateInfo, bool isMemoryTypeBitsIncludeDisable, MemoryPropertyFlags memoryProperties,
+                                                bool isImage, bool isDedicatedAllocation, uint memoryTypeBits, string name, out Result result)
+    {
+        var allocateInfo = memoryAllocateInfo;
+        Telrabex.Vulkan.DeviceMemory vkDeviceMemory;
+        result = gpuDevice.Vk.AllocateMemory(gpuDevice.Device, &allocateInfo, null, &vkDeviceMemory).LogResult(_logSource);
+
+        return result == Result.Success ? new GpuMemory(gpuDevice, vkDeviceMemory, allocateInfo, name) : null;
+    }
+
     public unsafe void* MapMemory(ulong offset, ulong size)
     {
         if (_limitMapMemoryAccess)
@@ -159,7 +169,7 @@ public partial class GpuMemory : GpuDeviceComponent, IDisposable
                 MemoryOffset = 0
             };
 
-            result = GpuDevice.Vk.BindImageMemory2(GpuDevice.Device, bindImageMemoryInfoCount: 1, &bindImageMemoryInfo).LogResult(_logSource);
+            result = GpuDevice.Vk.BindImageMemory2(GpuDevice.Device, bindInfoCount: 1, &bindImageMemoryInfo).LogResult(_logSource);
         }
         else
         {
@@ -220,6 +230,6 @@ public partial class GpuMemory : GpuDeviceComponent, IDisposable
 
     public void Dispose()
     {
-        CheckAndDispose(explicitDisposing: true);
+        CheckAndDispose(disposing: true);
     }
 }

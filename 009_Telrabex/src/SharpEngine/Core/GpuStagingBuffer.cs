@@ -63,14 +63,14 @@ public class GpuStagingBuffer : GpuBuffer
     /// <exception cref="ArgumentException">Thrown when QueueFlags different from QueueFlags.Graphics and QueueFlags.Transfer are specified.</exception>
     public GpuStagingBuffer(VulkanDevice gpuDevice, CommandBuffer commandBuffer, int size = 1 * 1024 * 1024, QueueFlags queueFlags = QueueFlags.Graphics, string name = "GpuStagingBuffer")
         : base(gpuDevice,
-            size: size,
+            bufferSize: size,
             BufferUsageFlags.TransferSrc,
-            queueFlags: queueFlags,
+            queueFamilies: queueFlags,
             MemoryPropertyFlags.HostVisible | MemoryPropertyFlags.HostCoherent | MemoryPropertyFlags.HostCached,
-            bufferItemSystemSizeInBytes: typeof(byte),
-            bufferItemsCountHint: size,
-            isDynamicBuffer: true,
-            writeToStagingBufferBeforeGpu: true,
+            itemType: typeof(byte),
+            itemsCount: size,
+            isPersistentlyMapped: true,
+            isDedicatedAllocation: true,
             name: name)
     {
         if (queueFlags != QueueFlags.Graphics && queueFlags != QueueFlags.Transfer)

@@ -3,6 +3,7 @@ using Telrabex.Vulkan;
 using Telrabex.SharpEngine.Common;
 using Telrabex.SharpEngine.Utilities;
 using Telrabex.SharpEngine.Vulkan;
+using Semaphore = Telrabex.Vulkan.Semaphore;
 
 namespace Telrabex.SharpEngine.Core;
 
@@ -141,7 +142,7 @@ public class GpuSwapChain : GpuDeviceComponent
                                                  true,                              // useLinearSampler
                                                  1,                                 // layersCount
                                                  false,                             // isCubeMap
-                                                 imageName: gpuImageName + "_Image" + i.ToString()); // imageName
+                                                 name: gpuImageName + "_Image" + i.ToString()); // imageName
                 this.GpuImages[i].IsPreMultipliedAlpha = true;
             }
         }
@@ -161,9 +162,9 @@ public class GpuSwapChain : GpuDeviceComponent
                                                                                               ImageTiling.Optimal,
                                                                                               usage,
                                                                                               handleType,
-                                                                                              exportable: true,
+                                                                                              isDedicatedMemoryOnly: true,
                                                                                               imageCreateFlags,
-                                                                                              imageName: gpuImageName + "_Image" + i.ToString());
+                                                                                              name: gpuImageName + "_Image" + i.ToString());
 
                 if (sharedGpuImage == null)
                     throw new InvalidOperationException("CreateSharedGpuImage returned null");
@@ -317,7 +318,7 @@ public class GpuSwapChain : GpuDeviceComponent
 
     private void DisposeFunc()
     {
-        CheckAndDispose(manualDispose: true);
+        CheckAndDispose(disposing: true);
     }
         
         
@@ -365,7 +366,7 @@ public class GpuSwapChain : GpuDeviceComponent
                 for (var i = 0; i < this.GpuImages.Length; i++)
                 {
                     var gpuImage = this.GpuImages[i];
-                    gpuImage.Resize(width, height, useClearValues: false);
+                    gpuImage.Resize(width, height, forceReallocateMemory: false);
                     this.Images[i] = gpuImage.Image;
                     this.ImageViews[i] = gpuImage.ImageView;
                 }
@@ -450,7 +451,7 @@ public class GpuSwapChain : GpuDeviceComponent
         GpuDevice.CopyImage(sourceSwapChainImage, currentImageLayout,
                             sourceImageCurrentAccessMask, sourceImageCurrentStageFlags,
                             targetImage, (int)Size.Width, (int)Size.Height,
-                            targetImageAccessMask, targetImageLayout, targetImageStageMask, updateRenderingLayout: true, targetImageFinalLayout, 1,
+                            targetImageAccessMask, targetImageLayout, targetImageStageMask, restoreSourceImageLayout: true, targetImageFinalLayout, 1,
                             waitSemaphore, signalSemaphore);
     }
     
@@ -528,7 +529,7 @@ public class GpuSwapChain : GpuDeviceComponent
                                        sourceImageCurrentLayout, sourceImageCurrentAccessMask, sourceImageCurrentStageFlags,
                                        targetImage,
                                        (int)this.Size.Width, (int)this.Size.Height,
-                                       targetImageAccessMask, targetImageLayout, targetImageStageMask, updateRenderingLayout: true,
+                                       targetImageAccessMask, targetImageLayout, targetImageStageMask, restoreSourceImageLayout: true,
                                        targetImageFinalLayout);
     }
 

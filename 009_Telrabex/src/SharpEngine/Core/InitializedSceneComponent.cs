@@ -85,7 +85,7 @@ public abstract class InitializedSceneComponent : ComponentBase, IInitializedSce
         if (EngineRuntimeOptions.IsMeshValidationActive && EngineRuntimeOptions.ValidationTime.HasFlag(EngineRuntimeOptions.ValidationTimeTypes.AfterInitializeResources))
         {
             // The scene resources should be initialized by now, so we can validate them to check if they are initialized correctly.
-            scene.sceneContext.LogResourceValidation("After scene resources are initialized");
+            scene.sceneContext.Validate("After scene resources are initialized");
         }
 
         OnResourcesInitialized();

@@ -5,11 +5,9 @@ using System.Runtime.CompilerServices;
 using Telrabex.SharpEngine.Cameras;
 using Telrabex.SharpEngine.Common;
 using Telrabex.SharpEngine.RenderingSteps;
-using Telrabex.SharpEngine.RenderingSteps.PostProcessingSteps;
 using Telrabex.SharpEngine.Utilities;
 using Telrabex.SharpEngine.Vulkan;
 using Telrabex.Vulkan;
-using Telrabex.Vulkan.Utilities;
 using Buffer = Telrabex.Vulkan.Buffer;
 
 namespace Telrabex.SharpEngine.Core;

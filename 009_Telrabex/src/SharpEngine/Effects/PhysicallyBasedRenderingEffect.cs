@@ -128,7 +128,7 @@ public class PhysicallyBasedRenderingEffect : CommonEffect<StandardEffectTechniq
             DescriptorType.CombinedImageSampler, // binding = 7, ShadowTexture
         };
 
-        _pbrDescriptorSetLayout = gpuDevice.CreateDescriptorSetLayout(_pbrDescriptorSetTypes, ShaderStageFlags.Fragment, debugNameSuffix: "- SubMaterial");
+        _pbrDescriptorSetLayout = gpuDevice.CreateDescriptorSetLayout(_pbrDescriptorSetTypes, ShaderStageFlags.Fragment, name: "- SubMaterial");
 
         (_pbrDescriptorSetPoolManager, _pbrDescriptorSetPoolManagerDisposeToken) = DescriptorSetPool.Create(gpuDevice, _pbrDescriptorSetTypes, _pbrDescriptorSetLayout,
                                                                                                            maxDescriptorSets, "PBR DescriptorSetPool");
@@ -413,7 +413,7 @@ public class PhysicallyBasedRenderingEffect : CommonEffect<StandardEffectTechniq
 
     public override void DisposeMaterial(Material material)
     {
-        DisposeMaterial(material, _materialsDataBlockPool, descriptorSetsCache: null);
+        DisposeMaterial(material, _materialsDataBlockPool, textureDescriptorSetsCache: null);
 
         DescriptorSet[]? materialDescriptorSets = null;
 
@@ -587,7 +587,7 @@ public class PhysicallyBasedRenderingEffect : CommonEffect<StandardEffectTechniq
                 var sampler = texture.TextureSampler;
                 if (sampler == null)
                 {
-                    if (texture.TextureSamplerType == TextureSamplerTypes.Default)
+                    if (texture.TextureSamplerType == CommonSamplerTypes.Mirror)
                         continue;
 
                     sampler = gpuDevice.SamplerFactory.GetSampler(texture.TextureSamplerType);

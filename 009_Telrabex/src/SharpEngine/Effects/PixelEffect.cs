@@ -135,7 +135,7 @@ public class PixelEffect : CommonEffect<StandardEffectTechnique>, IEffectConstru
 
 
         // Create material descriptor set layout
-        _materialsDataGpuBufferDescriptorSetLayout = gpuDevice.CreateDescriptorSetLayout(descriptorType: DescriptorType.StorageBuffer, shaderStages: ShaderStageFlags.Vertex, "PixelEffect StorageBuffer DescriptorSetLayout");
+        _materialsDataGpuBufferDescriptorSetLayout = gpuDevice.CreateDescriptorSetLayout(descriptorType: DescriptorType.StorageBuffer, stageFlags: ShaderStageFlags.Vertex, "PixelEffect StorageBuffer DescriptorSetLayout");
 
 
         // Create DescriptorSetsFactory
@@ -143,7 +143,7 @@ public class PixelEffect : CommonEffect<StandardEffectTechnique>, IEffectConstru
         (_materialDescriptorSets, _materialDescriptorSetsDisposeAction) = VulkanDescriptorSetFactory.Create(gpuDevice,
             descriptorType: DescriptorType.StorageBuffer,
             _materialsDataGpuBufferDescriptorSetLayout,
-            descriptorSetsToAllocatePerPool: descriptorSetsToAllocatePerPool,
+            poolCapacity: descriptorSetsToAllocatePerPool,
             "PixelEffect DescriptorSetFactory");
 
 
@@ -158,9 +158,9 @@ public class PixelEffect : CommonEffect<StandardEffectTechnique>, IEffectConstru
             Scene.AllWorldMatricesDescriptorSetLayout, // 2: All world matrices
             _materialsDataGpuBufferDescriptorSetLayout // 3: _materialsDataGpuBufferDescriptorSet
         ],
-        propertyValuesBufferSize: 8, // RenderTechniqueIndex (int) and renderOrder (int)
+        vertexPushConstantsSize: 8, // RenderTechniqueIndex (int) and renderOrder (int)
         sizeof(float), // material index (as float) (we need this to get MaterialsData in fragment shader)
-        pushConstantsSize: -1, // set later
+        fragmentPushConstantsOffset: -1, // set later
         "PointEffect PipelineLayout");
 
 
@@ -193,7 +193,7 @@ public class PixelEffect : CommonEffect<StandardEffectTechnique>, IEffectConstru
             gpuDevice.secondaryDescriptorCache = new DescriptorSetsCache(gpuDevice,
                 descriptorTypes: [DescriptorType.StorageBuffer, DescriptorType.CombinedImageSampler],
                 ShaderStageFlags.Vertex | ShaderStageFlags.Fragment, 0,
-                64, descriptorSetsPerPool: 512, "DescriptorSetsWithImages for PixelEffect");
+                64, maxPoolCapacity: 512, "DescriptorSetsWithImages for PixelEffect");
 
         _mainWitTexturePipelineLayout = gpuDevice.CreatePipelineLayout(
         [
@@ -202,9 +202,9 @@ public class PixelEffect : CommonEffect<StandardEffectTechnique>, IEffectConstru
             Scene.AllWorldMatricesDescriptorSetLayout, // 2: All world matrices
             gpuDevice.secondaryDescriptorCache.DescriptorSetLayout // 3: _materialsDataGpuBuffer + _diffuseTexture + _diffuseTextureSampler
         ],
-        propertyValuesBufferSize: 8, // RenderTechniqueIndex (int) and renderOrder (int)
+        vertexPushConstantsSize: 8, // RenderTechniqueIndex (int) and renderOrder (int)
         sizeof(float), // material index (as float) (we need this to get MaterialsData in fragment shader)
-        pushConstantsSize: -1, // set later
+        fragmentPushConstantsOffset: -1, // set later
         "PointEffect PipelineLayout with Texture");
     }
 
@@ -219,7 +219,7 @@ public class PixelEffect : CommonEffect<StandardEffectTechnique>, IEffectConstru
         if (Scene == null)
             throw new SharpEngineException($"Scene is null; PointEffect must be created with a Scene object");
 
-        (_materialsDataBlockPool, _materialsDataBlockPoolDisposeAction) = GpuDynamicMemoryBlockPool<PixelBlockData>.Create(Scene, maxMemoryBlockItemsCount: 32, _inFlightFramesCount, "PointEffect GpuMemoryBlockPool<PointEffectMemoryBlockData>");
+        (_materialsDataBlockPool, _materialsDataBlockPoolDisposeAction) = GpuDynamicMemoryBlockPool<PixelBlockData>.Create(Scene, itemSizeInBytes: 32, _inFlightFramesCount, "PointEffect GpuMemoryBlockPool<PointEffectMemoryBlockData>");
         _materialsDataBlockPool.CreateDescriptorSetsAction = CreateDescriptorSets;
         _materialsDataBlockPool.FreeDescriptorSetsAction = FreeDescriptorSets;
     }
@@ -375,7 +375,7 @@ public class PixelEffect : CommonEffect<StandardEffectTechnique>, IEffectConstru
                 diffuseTextureSampler = pointMaterial.DiffuseTextureSampler;
 
                 // If no TextureSampler is set on the material, try to get sampler by using TextureSamplerType
-                if (diffuseTextureSampler == null && pointMaterial.DiffuseTextureSamplerType != TextureSamplerType.None)
+                if (diffuseTextureSampler == null && pointMaterial.DiffuseTextureSamplerType != CommonSamplerTypes.Mirror)
                     diffuseTextureSampler = gpuDevice.SamplerFactory.GetSampler(pointMaterial.DiffuseTextureSamplerType);
 
                 alphaClipThreshold = pointMaterial.AlphaClipThreshold;
@@ -502,7 +502,7 @@ public class PixelEffect : CommonEffect<StandardEffectTechnique>, IEffectConstru
             {
                 if (vertexSizes is float[] vertexSizes2)
                 {
-                    vertexSizeBuffer = gpuDevice.CreateBuffer(vertexSizes2, BufferUsageFlags.VertexBuffer, copyData: true, addBufferDataAddress: true);
+                    vertexSizeBuffer = gpuDevice.CreateBuffer(vertexSizes2, BufferUsageFlags.VertexBuffer, isDeviceLocal: true, canUseBatchStagingDataUpload: true);
                     mesh.SetDataChannelGpuBuffer(MeshDataChannelTypes.PixelSizes, vertexSizeBuffer);
                 }
                 else

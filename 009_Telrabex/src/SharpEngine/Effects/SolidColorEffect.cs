@@ -111,7 +111,7 @@ public class SolidColorEffect : CommonEffect<StandardEffectTechnique>, IEffectCo
 
         var vertexShaderStage = gpuDevice.ShadersManager.GetOrCreatePipelineShaderStage("VertexShader",
                                                                                         ShaderStageFlags.Vertex,
-                                                                                        ShaderResourcePrefix);
+                                                                                        "main");
 
         // Specialization constants are switched off, so ShaderSpecializationInfo is null.
         standardPipelineShaderStages =
@@ -148,7 +148,7 @@ public class SolidColorEffect : CommonEffect<StandardEffectTechnique>, IEffectCo
 
         var vertexShaderStage = gpuDevice.ShadersManager.GetOrCreatePipelineShaderStage("PositionShader", // vertex shader with only position input,
                                                                                         ShaderStageFlags.Vertex,
-                                                                                        ShaderResourcePrefix);
+                                                                                        "main");
 
         positionOnlyPipelineShaderStages =
         [
@@ -165,7 +165,7 @@ public class SolidColorEffect : CommonEffect<StandardEffectTechnique>, IEffectCo
 
         var vertexShaderStage = gpuDevice.ShadersManager.GetOrCreatePipelineShaderStage("PositionTextureShader", // vertex shader with Position and Texture input
                                                                                         ShaderStageFlags.Vertex,
-                                                                                        ShaderResourcePrefix);
+                                                                                        "main");
 
         texturedPositionTexturePipelineShaderStages =
         [
@@ -195,7 +195,7 @@ public class SolidColorEffect : CommonEffect<StandardEffectTechnique>, IEffectCo
 
         var vertexShaderStage = gpuDevice.ShadersManager.GetOrCreatePipelineShaderStage("PositionShader", // vertex shader with only position input,
                                                                                         ShaderStageFlags.Vertex,
-                                                                                        ShaderResourcePrefix);
+                                                                                        "main");
 
         primitiveIdColorPositionOnlyPipelineShaderStages =
         [
@@ -213,7 +213,7 @@ public class SolidColorEffect : CommonEffect<StandardEffectTechnique>, IEffectCo
 
         var fragmentShaderStage = device.ShadersManager.GetOrCreatePipelineShaderStage("FragmentShader#" + specializationKey,
                                                                                        ShaderStageFlags.Fragment,
-                                                                                       ShaderResourcePrefix);
+                                                                                       "main");
 
         if (hasDiffuseTexture)
         {
@@ -316,7 +316,7 @@ public class SolidColorEffect : CommonEffect<StandardEffectTechnique>, IEffectCo
             materialTexture = standardMaterial.DiffuseTexture;
             materialDiffuseTextureSampler = standardMaterial.DiffuseTextureSampler;
 
-            if (materialDiffuseTextureSampler == null && standardMaterial.DiffuseTextureSamplerType != BuiltInSamplerType.None)
+            if (materialDiffuseTextureSampler == null && standardMaterial.DiffuseTextureSamplerType != CommonSamplerTypes.Mirror)
                 materialDiffuseTextureSampler = gpuDevice.SamplerFactory.GetSampler(standardMaterial.DiffuseTextureSamplerType);
 
             hasTransparency = standardMaterial.HasTransparency;
@@ -341,7 +341,7 @@ public class SolidColorEffect : CommonEffect<StandardEffectTechnique>, IEffectCo
                 materialTexture = diffuseTextureMaterial.DiffuseTexture;
                 materialDiffuseTextureSampler = diffuseTextureMaterial.DiffuseTextureSampler;
 
-                if (materialDiffuseTextureSampler == null && diffuseTextureMaterial.DiffuseTextureSamplerType != BuiltInSamplerType.None)
+                if (materialDiffuseTextureSampler == null && diffuseTextureMaterial.DiffuseTextureSamplerType != CommonSamplerTypes.Mirror)
                     materialDiffuseTextureSampler = gpuDevice.SamplerFactory.GetSampler(diffuseTextureMaterial.DiffuseTextureSamplerType);
             }
             else

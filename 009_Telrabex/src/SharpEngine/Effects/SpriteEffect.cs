@@ -71,8 +71,8 @@ public class SpriteEffect : CommonEffect<StandardEffectTechnique>, IEffectConstr
     protected override void OnInitializeDeviceResources(VulkanDevice gpuDevice)
     {
         var shadersManager = gpuDevice.ShadersManager;
-        var vertexShaderStage = shadersManager.GetOrCreatePipelineShaderStage(ResourceNames.OpaqueVertexFragment_VS_Positions3_Colors3Textures2_Vert, ShaderStageFlags.Vertex, ShadersResourcesPath);
-        var fragmentShaderStage = shadersManager.GetOrCreatePipelineShaderStage(ResourceNames.Sprite_FS_Colors3Alpha1Textures2_Frag, ShaderStageFlags.Fragment, ShadersResourcesPath);
+        var vertexShaderStage = shadersManager.GetOrCreatePipelineShaderStage(ResourceNames.OpaqueVertexFragment_VS_Positions3_Colors3Textures2_Vert, ShaderStageFlags.Vertex, "main");
+        var fragmentShaderStage = shadersManager.GetOrCreatePipelineShaderStage(ResourceNames.Sprite_FS_Colors3Alpha1Textures2_Frag, ShaderStageFlags.Fragment, "main");
 
         // We need DescriptorSetsCache that handles the texture descriptors
         if (gpuDevice.fragmentSamplerCache == null)
@@ -257,7 +257,7 @@ public class SpriteEffect : CommonEffect<StandardEffectTechnique>, IEffectConstr
 
             if (sampler is null)
             {
-                if (samplerType == TextureSamplerType.Unknown)
+                if (samplerType == CommonSamplerTypes.Mirror)
                     sampler = renderingContext.GpuDevice.SamplerFactory.MirrorSampler;
                 else
                     sampler = renderingContext.GpuDevice.SamplerFactory.GetSampler(spriteMaterial.DiffuseTextureSamplerType);

@@ -110,8 +110,8 @@ public class StandardEffect : CommonEffect<StandardEffectTechnique>, IEffectCons
     inFlightFramesCount = Scene.InFlightFramesCount;
 
     standardDescriptorSetLayout = gpuDevice.CreateDescriptorSetLayout(DescriptorType.StorageBuffer,
-      shaderStageFlags: ShaderStageFlags.Fragment,
-      resourceName: $"{ShaderResourcePrefix}StandardDescriptorSetLayout");
+      stageFlags: ShaderStageFlags.Fragment,
+      name: $"{ShaderResourcePrefix}StandardDescriptorSetLayout");
 
     int maxDescriptorSetsCount = Math.Max(16, 8 * inFlightFramesCount); // more descriptor sets are allocated as needed
 
@@ -119,7 +119,7 @@ public class StandardEffect : CommonEffect<StandardEffectTechnique>, IEffectCons
       DescriptorType.StorageBuffer,
       standardDescriptorSetLayout,
       maxDescriptorSetsCount,
-      resourceName: ShaderResourcePrefix + "StandardDescriptorSetPool");
+      name: ShaderResourcePrefix + "StandardDescriptorSetPool");
 
 
     vertexBufferDescription = gpuDevice.VertexBufferDescriptionsManager.GetPositionNormalTextureVertexBufferDescription();
@@ -130,7 +130,7 @@ public class StandardEffect : CommonEffect<StandardEffectTechnique>, IEffectCons
       "StandardPipelineLayout");
 
 
-    var vertexShaderStage = gpuDevice.ShadersManager.GetOrCreatePipelineShaderStage($"{ShaderResourcePrefix}vert_non_instanced", ShaderStageFlags.Vertex, "StandardTechnique - Vertex shader");
+    var vertexShaderStage = gpuDevice.ShadersManager.GetOrCreatePipelineShaderStage($"{ShaderResourcePrefix}vert_non_instanced", ShaderStageFlags.Vertex, "main");
 
     standardPipelineShaderStages = new PipelineShaderStageCreateInfo[]
     {
@@ -200,7 +200,7 @@ public class StandardEffect : CommonEffect<StandardEffectTechnique>, IEffectCons
 
     shadowPipelineShaderStages = new PipelineShaderStageCreateInfo[]
     {
-      vulkanDevice.ShadersManager.GetOrCreatePipelineShaderStage($"{ShaderResourcePrefix}vert_non_instanced_shadow", ShaderStageFlags.Vertex, $"{nameof(StandardEffect)} - Vertex - with shadow"),
+      vulkanDevice.ShadersManager.GetOrCreatePipelineShaderStage($"{ShaderResourcePrefix}vert_non_instanced_shadow", ShaderStageFlags.Vertex, "main"),
       CreateFragmentShaderStage(vulkanDevice, isTextured: false, isInstanced: false, receiveShadow: true),
     };
   }
@@ -231,7 +231,7 @@ public class StandardEffect : CommonEffect<StandardEffectTechnique>, IEffectCons
 
     shadowWithTexturePipelineShaderStages = new PipelineShaderStageCreateInfo[]
     {
-      vulkanDevice.ShadersManager.GetOrCreatePipelineShaderStage($"{ShaderResourcePrefix}vert_non_instanced_textured_shadow", ShaderStageFlags.Vertex, $"{nameof(StandardEffect)} - Vertex - Textured - with shadow"),
+      vulkanDevice.ShadersManager.GetOrCreatePipelineShaderStage($"{ShaderResourcePrefix}vert_non_instanced_textured_shadow", ShaderStageFlags.Vertex, "main"),
       CreateFragmentShaderStage(vulkanDevice, isTextured: true, isInstanced: false, receiveShadow: true),
     };
   }
@@ -359,8 +359,8 @@ public class StandardEffect : CommonEffect<StandardEffectTechnique>, IEffectCons
     if (instancedPipelineShaderStages == null)
     {
       var shaderManager = vulkanDevice.ShadersManager;
-      var vertexShaderStage = shaderManager.GetOrCreatePipelineShaderStage($"{ShaderResourcePrefix}vert_instanced", ShaderStageFlags.Vertex, $"{nameof(StandardEffect)} - Instanced shader");
-      var fragmentShaderStage = shaderManager.GetOrCreatePipelineShaderStage($"{ShaderResourcePrefix}frag", ShaderStageFlags.Fragment, $"{nameof(StandardEffect)} - Instanced shader");
+      var vertexShaderStage = shaderManager.GetOrCreatePipelineShaderStage($"{ShaderResourcePrefix}vert_instanced", ShaderStageFlags.Vertex, "main");
+      var fragmentShaderStage = shaderManager.GetOrCreatePipelineShaderStage($"{ShaderResourcePrefix}frag", ShaderStageFlags.Fragment, "main");
 
       instancedPipelineShaderStages = [vertexShaderStage, fragmentShaderStage];
     }
@@ -391,7 +391,7 @@ public class StandardEffect : CommonEffect<StandardEffectTechnique>, IEffectCons
 
     shaderResourceName += ".spv";
 
-    var fragmentShaderStage = vulkanDevice.ShadersManager.GetOrCreatePipelineShaderStage(ShaderResourcePrefix + shaderResourceName, ShaderStageFlags.Fragment, "StandardEffect fragment shader");
+    var fragmentShaderStage = vulkanDevice.ShadersManager.GetOrCreatePipelineShaderStage(ShaderResourcePrefix + shaderResourceName, ShaderStageFlags.Fragment, "main");
 
     if (isTextured)
     {
@@ -501,7 +501,7 @@ public class StandardEffect : CommonEffect<StandardEffectTechnique>, IEffectCons
       var diffuseTextureSampler = standardMaterial.DiffuseTextureSampler;
 
       // If sampler is still not set, get a default sampler based on DiffuseTextureSamplerType value.
-      if (diffuseTextureSampler == null && standardMaterial.DiffuseTextureSamplerType != SamplerType.Default && Scene.GpuDevice != null)
+      if (diffuseTextureSampler == null && standardMaterial.DiffuseTextureSamplerType != CommonSamplerTypes.Mirror && Scene.GpuDevice != null)
         diffuseTextureSampler = Scene.GpuDevice.SamplerFactory.GetSampler(standardMaterial.DiffuseTextureSamplerType);
 
       if (diffuseTextureSampler != null) // if sampler is still not set, we cannot set the texture
@@ -624,7 +624,7 @@ public class StandardEffect : CommonEffect<StandardEffectTechnique>, IEffectCons
         var diffuseTextureSampler = textureMaterial.DiffuseTextureSampler;
 
         // If sampler is still not set, get a default sampler based on DiffuseTextureSamplerType value.
-        if (diffuseTextureSampler == null && textureMaterial.DiffuseTextureSamplerType != SamplerType.Default && Scene.GpuDevice != null)
+        if (diffuseTextureSampler == null && textureMaterial.DiffuseTextureSamplerType != CommonSamplerTypes.Mirror && Scene.GpuDevice != null)
           diffuseTextureSampler = Scene.GpuDevice.SamplerFactory.GetSampler(textureMaterial.DiffuseTextureSamplerType);
 
         if (diffuseTextureSampler != null) // if sampler is still not set, we cannot set the texture
@@ -680,7 +680,7 @@ public class StandardEffect : CommonEffect<StandardEffectTechnique>, IEffectCons
       diffuseTexture = standardMaterial.DiffuseTexture;
       diffuseTextureSampler = standardMaterial.DiffuseTextureSampler;
 
-      if (diffuseTextureSampler == null && standardMaterial.DiffuseTextureSamplerType != SamplerType.Default)
+      if (diffuseTextureSampler == null && standardMaterial.DiffuseTextureSamplerType != CommonSamplerTypes.Mirror)
         diffuseTextureSampler = vulkanDevice.SamplerFactory.GetSampler(standardMaterial.DiffuseTextureSamplerType);
 
       hasTransparency = standardMaterial.HasTransparency;
@@ -714,7 +714,7 @@ public class StandardEffect : CommonEffect<StandardEffectTechnique>, IEffectCons
           isPreMultipliedAlphaColor = diffuseTexture.IsPreMultipliedAlpha;
 
           diffuseTextureSampler = textureMaterial.DiffuseTextureSampler;
-          if (diffuseTextureSampler == null && textureMaterial.DiffuseTextureSamplerType != SamplerType.Default)
+          if (diffuseTextureSampler == null && textureMaterial.DiffuseTextureSamplerType != CommonSamplerTypes.Mirror)
             diffuseTextureSampler = vulkanDevice.SamplerFactory.GetSampler(textureMaterial.DiffuseTextureSamplerType);
         }
         else
@@ -865,7 +865,7 @@ public class StandardEffect : CommonEffect<StandardEffectTechnique>, IEffectCons
     {
       standardSampleCount = renderingContext.MultisampleCount;
 
-      standardTechnique = new StandardEffectTechnique(Scene, name: ShaderResourcePrefix + "StandardPipeline - " + currentSampleCountText + " non-transparent")
+      standardTechnique = new StandardEffectTechnique(Scene, debugName: ShaderResourcePrefix + "StandardPipeline - " + currentSampleCountText + " non-transparent")
       {
         VertexInputStatePtr = vertexBufferDescription.PipelineVertexInputStateCreateInfoPtr,
         ShaderStages = standardPipelineShaderStages,
@@ -995,7 +995,7 @@ public class StandardEffect : CommonEffect<StandardEffectTechnique>, IEffectCons
           else
             CheckAndCreateInstancedVertexBufferDescriptionAndPipelineShaders(renderingContext.GpuDevice);
 
-          newEffectTechnique = new StandardEffectTechnique(Scene, name: ShaderResourcePrefix + "StandardPipeline - " + techniqueName)
+          newEffectTechnique = new StandardEffectTechnique(Scene, debugName: ShaderResourcePrefix + "StandardPipeline - " + techniqueName)
           {
             VertexInputStatePtr = _instancedVertexBufferDescription.PipelineVertexInputStateCreateInfoPtr,
             ShaderStages = isTextured ? texturedInstancedPipelineShaderStages : instancedPipelineShaderStages,
@@ -1007,7 +1007,7 @@ public class StandardEffect : CommonEffect<StandardEffectTechnique>, IEffectCons
         }
         else
         {
-          newEffectTechnique = new StandardEffectTechnique(Scene, name: ShaderResourcePrefix + "StandardPipeline - " + techniqueName)
+          newEffectTechnique = new StandardEffectTechnique(Scene, debugName: ShaderResourcePrefix + "StandardPipeline - " + techniqueName)
           {
             VertexInputStatePtr = vertexBufferDescription.PipelineVertexInputStateCreateInfoPtr,
             ShaderStages = fragmentAndTexturedPipelineShaderStages,
@@ -1046,7 +1046,7 @@ public class StandardEffect : CommonEffect<StandardEffectTechnique>, IEffectCons
     }
 
     if (newEffectTechnique.Pipeline.IsNull())
-      newEffectTechnique.CreateDerivativePipeline(renderingContext, PipelineCreateFlags.Derivative, baseTechniquePipeline: standardTechnique.Pipeline, name: newEffectTechnique.Name);
+      newEffectTechnique.CreateDerivativePipeline(renderingContext, PipelineCreateFlags.Derivative, basePipeline: standardTechnique.Pipeline, debugName: newEffectTechnique.Name);
 
     return newEffectTechnique;
   }

@@ -166,7 +166,7 @@ public class VertexColorEffect : CommonEffect<StandardEffectTechnique>, IEffectC
 
         _solidColorPipelineShaderStages = [vertexShaderStageInfo, fragmentShaderStageInfo];
 
-        _solidColorPipelineLayout = vulkanDevice.CreatePipelineLayout(setLayouts:
+        _solidColorPipelineLayout = vulkanDevice.CreatePipelineLayout(descriptorSetLayout:
                                                                       [
                                                                           scene.SceneDescriptorSetLayout,
                                                                           scene.AllLightsDescriptorSetLayout,
@@ -174,7 +174,7 @@ public class VertexColorEffect : CommonEffect<StandardEffectTechnique>, IEffectC
                                                                       ],
                                                                       vertexPushConstantsSize: 16, // Push constants for vertex shader
                                                                       fragmentPushConstantsSize: 4 * 4, // Shader will use the 4 floats to get solid color
-                                                                      debugName: "VertexColorPositionEffect");
+                                                                      name: "VertexColorPositionEffect");
     }
 
     [MemberNotNull(nameof(_shadedPipelineShaderStages))]
@@ -611,7 +611,7 @@ public class VertexColorEffect : CommonEffect<StandardEffectTechnique>, IEffectC
         if (pipeline.IsNull())
         {
             // We can use the standard effect's pipeline as derivative
-            effect.CreateDerivativePipeline(renderingContext, PipelineCreateFlags.Derivative, baseDirectives: _shadedEffectTechnique!.Pipeline, debugName: effect.Name);
+            effect.CreateDerivativePipeline(renderingContext, PipelineCreateFlags.Derivative, basePipeline: _shadedEffectTechnique!.Pipeline, debugName: effect.Name);
         }
 
         return effect;

@@ -110,7 +110,7 @@ public class VolumeRenderingEffect : CommonEffect<StandardEffectTechnique>, IEff
             Scene.AllLightsDescriptorSetLayout,
             Scene.AllWorldMatricesDescriptorSetLayout,
             textureLayoutHandle,
-        ], pushConstantsDataSize: 8, fragmentPushConstantsDataSize: 8);
+        ], vertexPushConstantsSize: 8, fragmentPushConstantsSize: 8);
 
         GetOrCreateUnitFrontRenderingCube_VertexBufferDescription(gpuDevice);
 

@@ -10,7 +10,7 @@ namespace Telrabex.SharpEngine.Lights;
 /// A simple representation of a camera light. The direction of this light is updated from the camera each time the camera position or orientation changes.
 /// The light is assigned and updated through the camera (CameraBase.CameraLight).
 /// </summary>
-public class CameraLight : Light, IDirectionalLight
+public class CameraLight : Light, IDirectionalLight, ISpecularColorLight
 {
     /// <summary>
     /// Gets a reference to the Camera or DefaultCamera that are defining the direction of this CameraLight

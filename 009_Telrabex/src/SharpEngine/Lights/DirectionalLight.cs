@@ -8,7 +8,7 @@ namespace Telrabex.SharpEngine.Lights;
 /// <summary>
 /// A simple representation of a directional light.
 /// </summary>
-public class DirectionalLight : Light, IDirectionalLight, IShadowCastingLight
+public class DirectionalLight : Light, IDirectionalLight, IShadowCastingLight, ISpecularColorLight
 {
     private Vector3 _direction;
     private Vector3 _normalizedDirection; // Stored in a field to improve the performance

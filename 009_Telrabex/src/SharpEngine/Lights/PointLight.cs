@@ -8,7 +8,7 @@ namespace Telrabex.SharpEngine.Lights;
 /// A simple representation of a point light.
 /// Point light shines in all directions from a specific point.
 /// </summary>
-public class PointLight : Light, IPointLight
+public class PointLight : Light, IPointLight, ISpecularColorLight
 {
     private Color3 _specularColor;
     private Vector3 _position;

@@ -153,7 +153,7 @@ public abstract class LineBaseMaterial : Material, ILineMaterial, ITransparentMa
             _startLineCap = value;
             // Recomputed from both caps, so clearing one cap keeps hasCaps true while the other is
             // still set.
-            hasCaps = value != LineCap.None || _endLineCap != LineCap.None;
+            hasCaps = value != LineCap.Flat || _endLineCap != LineCap.Flat;
 
             // Without an effect and a scene the cap materials are not built here.
             // OnInitializeSceneResources builds them later when hasCaps is set.
@@ -180,7 +180,7 @@ public abstract class LineBaseMaterial : Material, ILineMaterial, ITransparentMa
                 return;
 
             _endLineCap = value;
-            hasCaps = value != LineCap.None || _startLineCap != LineCap.None;
+            hasCaps = value != LineCap.Flat || _startLineCap != LineCap.Flat;
 
             if (this.Effect != null && this.Scene != null)
             {
@@ -285,11 +285,11 @@ public abstract class LineBaseMaterial : Material, ILineMaterial, ITransparentMa
 
         // hasCaps guarantees that at least one cap is not None here, so exactly one of these three
         // branches runs.
-        if (_startLineCap != LineCap.None && _endLineCap == LineCap.None)
+        if (_startLineCap != LineCap.Flat && _endLineCap == LineCap.Flat)
             startCapRasterizer = GeometryShaderLineCapRasterizer.CreateLineMaterial(_startLineCap, this, 0f, 0f, false, 1f);
-        else if (_endLineCap != LineCap.None && _startLineCap == LineCap.None)
+        else if (_endLineCap != LineCap.Flat && _startLineCap == LineCap.Flat)
             endCapRasterizer = GeometryShaderLineCapRasterizer.CreateLineMaterial(_endLineCap, this, 1f, 1f, false, 1f);
-        else if (_startLineCap != LineCap.None && _endLineCap != LineCap.None)
+        else if (_startLineCap != LineCap.Flat && _endLineCap != LineCap.Flat)
         {
             startCapRasterizer = GeometryShaderLineCapRasterizer.CreateLineMaterial(_startLineCap, this, 0f, 0.5f, false, 2f);
             endCapRasterizer = GeometryShaderLineCapRasterizer.CreateLineMaterial(_endLineCap, this, 1f, 0.5f, true, 2f);
@@ -322,9 +322,9 @@ public abstract class LineBaseMaterial : Material, ILineMaterial, ITransparentMa
 
         sb.AppendFormat(" LineThickness: {0:0.0}; LineColor: {1}", LineThickness, LineColor.ToKnownColorString());
 
-        if (_startLineCap != LineCap.None)
+        if (_startLineCap != LineCap.Flat)
             sb.Append("; StartLineCap: ").Append(_startLineCap);
-        if (_endLineCap != LineCap.None)
+        if (_endLineCap != LineCap.Flat)
             sb.Append("; EndLineCap: ").Append(_endLineCap);
 
         if (_isHiddenLine)

@@ -418,7 +418,7 @@ public class PhysicallyBasedMaterial : Material, IPhysicallyBasedMaterial
         }
 
         // Create a new GpuImage from the loaded bitmap
-        var texture = new GpuImage(Scene.GpuDevice, rawImageData, autoDispose: true, resourceName: textureResourceName);
+        var texture = new GpuImage(Scene.GpuDevice, rawImageData, generateMipMaps: true, imageSource: textureResourceName);
         SetTextureMap(mapType, texture, samplerType);
     }
 
@@ -483,7 +483,7 @@ public class PhysicallyBasedMaterial : Material, IPhysicallyBasedMaterial
                 {
                     newTextureMapInfo = new TextureMapInfo(mapType, newTexture, textureSamperToUse);
                 }
-                else if (samplerType != CommonSamplerTypes.None)
+                else if (samplerType != CommonSamplerTypes.Other)
                 {
                     newTextureMapInfo = new TextureMapInfo(mapType, newTexture, textureMapInfo.TextureSamplerType);
                 }
@@ -693,7 +693,7 @@ public class PhysicallyBasedMaterial : Material, IPhysicallyBasedMaterial
 
                 // The merged image gets mip maps and is left in shader-read layout for the
                 // fragment shader.
-                var metalnessRoughnessTexture = new Core.GpuImage(gpuDevice, metalnessRoughnessImageData, autoDispose: true, autoGenerateMipMaps: true, ImageUsageFlags.TransferSrc | ImageUsageFlags.TransferDst | ImageUsageFlags.Sampled, AccessFlags.ShaderRead, ImageLayout.ShaderReadOnlyOptimal, PipelineStageFlags.FragmentShader, resourceName: "MetalnessRoughness");
+                var metalnessRoughnessTexture = new Core.GpuImage(gpuDevice, metalnessRoughnessImageData, generateMipMaps: true, createImageView: true, ImageUsageFlags.TransferSrc | ImageUsageFlags.TransferDst | ImageUsageFlags.Sampled, AccessFlags.ShaderRead, ImageLayout.ShaderReadOnlyOptimal, PipelineStageFlags.FragmentShader, imageSource: "MetalnessRoughness");
 
                 // Remove both Metalness and Roughness texture maps
                 if (metalnessIndex > roughnessIndex)
@@ -743,7 +743,7 @@ public class PhysicallyBasedMaterial : Material, IPhysicallyBasedMaterial
 
             if (lazyLoadedTextureInfo.RawImageData != null)
             {
-                texture = new GpuImage(gpuDevice, lazyLoadedTextureInfo.RawImageData, autoDispose: true, resourceName: lazyLoadedTextureInfo.TextureFileName);
+                texture = new GpuImage(gpuDevice, lazyLoadedTextureInfo.RawImageData, generateMipMaps: true, imageSource: lazyLoadedTextureInfo.TextureFileName);
 
                 if (!_hasTransparencyWasSet && isDiffuseMap)
                     HasTransparency |= texture.HasTransparentPixels;
@@ -808,19 +808,19 @@ public class PhysicallyBasedMaterial : Material, IPhysicallyBasedMaterial
             if (useSceneCache && scene != null)
             {
                 // Uses bitmapIO to load the Bitmap instead of default textureLoader
-                texture = TextureLoader.CreateTexture(textureFileStream, textureFileNameWithPath, scene, bitmapIO, useOneBitmapCache: true, copyBitmapBeforeUsingItWithOtherGraphicsBackend: true, loadOptions);
+                texture = TextureLoader.CreateTexture(textureFileStream, textureFileNameWithPath, scene, bitmapIO, generateMipMaps: true, useSceneCache: true, loadOptions);
             }
             else
             {
-                texture = TextureLoader.CreateTexture(textureFileStream, textureFileNameWithPath, gpuDevice, bitmapIO, autoGenerateMipMaps: true, useDeviceCache: useGpuDeviceCache, loadOptions);
+                texture = TextureLoader.CreateTexture(textureFileStream, textureFileNameWithPath, gpuDevice, bitmapIO, generateMipMaps: true, useGpuDeviceCache: useGpuDeviceCache, loadOptions);
             }
         }
         else if (textureFileNameWithPath != null)
         {
             if (useSceneCache && scene != null)
-                texture = TextureLoader.CreateTexture(textureFileNameWithPath, scene, bitmapIO, autoGenerateMipMaps: true, copyBitmapBeforeUsingItWithOtherGraphicsBackend: true, loadOptions);
+                texture = TextureLoader.CreateTexture(textureFileNameWithPath, scene, bitmapIO, generateMipMaps: true, useSceneCache: true, loadOptions);
             else
-                texture = TextureLoader.CreateTexture(textureFileNameWithPath, gpuDevice, bitmapIO, autoGenerateMipMaps: true, useDeviceCache: useGpuDeviceCache, loadOptions);
+                texture = TextureLoader.CreateTexture(textureFileNameWithPath, gpuDevice, bitmapIO, generateMipMaps: true, useGpuDeviceCache: useGpuDeviceCache, loadOptions);
         }
         else
         {
@@ -862,7 +862,7 @@ public class PhysicallyBasedMaterial : Material, IPhysicallyBasedMaterial
         }
 
         // The result takes width, height, stride and format from the metalness image.
-        return new RawImageData(metalnessImage.Width, metalnessImage.Height, metalnessImage.Stride, metalnessImage.Format, metalnessRoughnessImageData, invertYAxis: false);
+        return new RawImageData(metalnessImage.Width, metalnessImage.Height, metalnessImage.Stride, metalnessImage.Format, metalnessRoughnessImageData, checkTransparency: false);
     }
 
 

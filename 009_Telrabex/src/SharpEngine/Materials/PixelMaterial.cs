@@ -553,7 +553,7 @@ public class PixelMaterial : Material, IPixelMaterial, IVertexColorMaterial, ITr
             return;
         
         // One Color4 per point.
-        VertexColorsBuffer = Scene.GpuDevice.CreateBuffer<Color4>(_pixelColors, BufferUsageFlags.VertexBuffer, persistentlyMapped: true, isDeviceLocal: true,
+        VertexColorsBuffer = Scene.GpuDevice.CreateBuffer<Color4>(_pixelColors, BufferUsageFlags.VertexBuffer, isDeviceLocal: true, canUseBatchStagingDataUpload: true,
                                                                   "PixelMaterial-VertexColorsBuffer");
     }
 
@@ -568,7 +568,7 @@ public class PixelMaterial : Material, IPixelMaterial, IVertexColorMaterial, ITr
             return;
 
         // One float size per point.
-        VertexScaleBuffer = Scene.GpuDevice.CreateBuffer<float>(_pixelsScales, BufferUsageFlags.VertexBuffer, persistentlyMapped: true, isDeviceLocal: true,
+        VertexScaleBuffer = Scene.GpuDevice.CreateBuffer<float>(_pixelsScales, BufferUsageFlags.VertexBuffer, isDeviceLocal: true, canUseBatchStagingDataUpload: true,
                                                                 "PixelMaterial-VertexSizesBuffer");
     }
 

@@ -156,7 +156,7 @@ public class PositionColoredLineMaterial : LineMaterial, IVertexColorMaterial, I
         if (_positionColors == null || _positionColors.Length == 0 || Scene!.GpuDevice == null)
             return;
 
-        VertexColorsBuffer = Scene.GpuDevice.CreateBuffer<Color4>(_positionColors, BufferUsageFlags.VertexBuffer, persistentlyMapped: true, isDeviceLocal: true,
+        VertexColorsBuffer = Scene.GpuDevice.CreateBuffer<Color4>(_positionColors, BufferUsageFlags.VertexBuffer, isDeviceLocal: true, canUseBatchStagingDataUpload: true,
                                                                   "PositionColoredLineMaterial-VertexBuffer");
     }
 

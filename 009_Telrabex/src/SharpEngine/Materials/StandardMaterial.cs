@@ -149,7 +149,7 @@ public class StandardMaterial : StandardMaterialBase, ISpecularMaterial, IEmissi
         // With loadInBackground the texture may arrive after the constructor returns.
         LoadDiffuseTexture(textureFileName: textureFileName,
                            bitmapIO: bitmapIO,
-                           samplerMode: samplerType,
+                           samplerType: samplerType,
                            alphaClipThreshold: alphaClipThreshold,
                            useSceneCache: UseSceneCacheForTextures,
                            useGpuDeviceCache: UseGpuDeviceCacheForTextures,

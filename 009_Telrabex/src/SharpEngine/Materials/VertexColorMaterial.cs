@@ -341,7 +341,7 @@ public class VertexColorMaterial : Material, ITransparentMaterial, IVertexColorM
 
         // One Color4 per mesh position. Changes to the array after this call are only picked up by
         // another UpdatePositionColors.
-        VertexColorsBuffer = Scene.GpuDevice.CreateBuffer(_positionColors, Telrabex.Vulkan.BufferUsageFlags.VertexBuffer, isDataRequestedOnCpu: true, useRingBuffer: true, "VertexColorsMaterial-VertexBuffer");
+        VertexColorsBuffer = Scene.GpuDevice.CreateBuffer(_positionColors, Telrabex.Vulkan.BufferUsageFlags.VertexBuffer, isDeviceLocal: true, canUseBatchStagingDataUpload: true, "VertexColorsMaterial-VertexBuffer");
     }
 
     /// <summary>

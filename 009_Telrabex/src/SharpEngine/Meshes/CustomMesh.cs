@@ -1,6 +1,7 @@
 using System.Numerics;
 using System.Text;
 using Telrabex.SharpEngine.Common;
+using Telrabex.SharpEngine.Core;
 using Telrabex.SharpEngine.Utilities;
 using Telrabex.Vulkan;
 

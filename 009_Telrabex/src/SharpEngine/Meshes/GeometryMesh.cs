@@ -319,7 +319,7 @@ public class GeometryMesh : StandardMesh
         {
             // If no Positions or empty array, then clear the vertex values
 
-            SetVertices(vertices: (PositionNormalTextureVertex[]?)null, createBuffers: false, autoUpdateBoundVolumes: false, autoFreeze: false);
+            SetVertices(newVertices: (PositionNormalTextureVertex[]?)null, updateVertexBuffer: false, updateBoundingBox: false, notifyMeshChange: false);
 
             if (Normals != null)
                 AvailableDataChannels |= MeshDataChannelTypes.Normals;
@@ -342,7 +342,7 @@ public class GeometryMesh : StandardMesh
                                                                    TextureCoordinates, 
                                                                    out var boundingBox);
 
-            SetVertices(vertices, createBuffers: false, autoUpdateBoundVolumes: false, autoFreeze: false);
+            SetVertices(vertices, updateVertexBuffer: false, updateBoundingBox: false, notifyMeshChange: false);
 
             if (Normals == null)
                 AvailableDataChannels &= ~MeshDataChannelTypes.Normals;

@@ -1097,7 +1097,7 @@ public abstract class Mesh : InitializedSceneComponent, IDisposable
             sb.Append($"IndexOffset: {IndexOffset}; ");
         
         if (showBondingBox) 
-            sb.Append($"BoundingBox: {MatrixFormatter.FormatBoundingBox(BoundingBox)}; ");
+            sb.Append($"BoundingBox: {MatrixFormatter.BoundingBoxToString(BoundingBox)}; ");
 
         if (showPrimitiveTopology && PrimitiveTopology != PrimitiveTopology.TriangleList)
             sb.Append("PrimitiveTopology: " + PrimitiveTopology.ToString() + "; ");

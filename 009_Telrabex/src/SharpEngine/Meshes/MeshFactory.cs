@@ -1043,7 +1043,7 @@ public static class MeshFactory
 
         textCoordsArr[13] = new Vector2(0f, 1.0f); textCoordsArr[14] = new Vector2(0f, 1.0f); textCoordsArr[15] = new Vector2(0f, 1.0f);
 
-        var normalsArr = MeshUtils.CalculateNormals(verticesArr, indicesArr, preferSpeed: true);
+        var normalsArr = MeshUtils.CalculateNormals(verticesArr, indicesArr, normalize: true);
         var verticesArray = PositionNormalTextureVertex.CreateArray(verticesArr, normalsArr, textCoordsArr);
 
         var boundingBox = new BoundingBox(new Vector3(bottomCenterPosition.X - halfSizeX, bottomCenterPosition.Y, bottomCenterPosition.Z - halfSizeZ),
@@ -1215,7 +1215,7 @@ public static class MeshFactory
             triangleIndices = ReverseTriangleIndices(in triangleIndices); // reverse triangle order so that normal vectors are correctly calculated
         }
 
-        var normalVectors = MeshUtils.CalculateNormals(vertices, triangleIndices, preferSpeed: true);
+        var normalVectors = MeshUtils.CalculateNormals(vertices, triangleIndices, normalize: true);
 
         var verticesArray = PositionNormalTextureVertex.CreateArray(vertices, normalVectors, textureCoordinates);
         var boundingBox = BoundingBox.FromPoints(vertices);
@@ -2184,7 +2184,7 @@ public static class MeshFactory
         }
 
         
-        var normalVectors = MeshUtils.CalculateNormals(vertices.ToArray(), indices.ToArray(), preferSpeed: true);
+        var normalVectors = MeshUtils.CalculateNormals(vertices.ToArray(), indices.ToArray(), normalize: true);
 
         // The vertices that were added for the texture coordinate = 1 have the same position as the previous vertex.
         // Use the average normal of both vertices so that there is no visible seam.
@@ -2966,7 +2966,7 @@ public static class MeshFactory
         var arrVertices = verticesList.ToArray();
         var arrIndices = indicesList.ToArray();
 
-        var normalVectors = MeshUtils.CalculateNormals(arrVertices, arrIndices, preferSpeed: true);
+        var normalVectors = MeshUtils.CalculateNormals(arrVertices, arrIndices, normalize: true);
         var boundingBox = BoundingBox.FromPoints(arrVertices);
 
         Vector2[]? textureCoordinates;
@@ -3455,7 +3455,7 @@ public static class MeshFactory
         var arrVertices = vertices.ToArray();
         var arrIndices = indices.ToArray();
 
-        var normalVectors = MeshUtils.CalculateNormals(arrVertices, arrIndices, preferSpeed: true);
+        var normalVectors = MeshUtils.CalculateNormals(arrVertices, arrIndices, normalize: true);
         var boundingBox = BoundingBox.FromPoints(arrVertices);
 
 
@@ -5015,7 +5015,7 @@ public static class MeshFactory
             offset += 6;
         }
 
-        tempVerticesArr = MeshUtils.CalculateNormals(textVerticesArr, textTrianglesIndices, preferSpeed: true);
+        tempVerticesArr = MeshUtils.CalculateNormals(textVerticesArr, textTrianglesIndices, normalize: true);
         var localVerticesArray = PositionNormalTextureVertex.CreateArray(textVerticesArr, tempVerticesArr, null);
         var boundingBox = BoundingBox.FromPoints(textVerticesArr);
 

@@ -116,7 +116,7 @@ public class PositionsMesh : Mesh
         UpdateVertexBuffer(updateBoundingBox);
 
         if (EngineRuntimeOptions.IsMeshValidationActive && Scene != null && EngineRuntimeOptions.ValidationTime.HasFlag(EngineRuntimeOptions.ValidationTimeTypes.AfterMeshUpdate))
-            Scene.sceneContext.ValidateResources("After Update and RecreateMesh");
+            Scene.sceneContext.Validate("After Update and RecreateMesh");
 
         base.OnUpdateMesh(updateBoundingBox);
     }
@@ -142,8 +142,8 @@ public class PositionsMesh : Mesh
 
             var vertexGpuBuffer = Scene.GpuDevice.CreateBuffer<Vector3>(_positions,
                 BufferUsageFlags.VertexBuffer,
-                copyToStagingBufferImmediately: true,
-                disposeFromStagingBuffer: true,
+                isDeviceLocal: true,
+                canUseBatchStagingDataUpload: true,
                 name: vertexBufferName);
 
             SetVertexBuffer(vertexGpuBuffer, _positions.Length);

@@ -638,8 +638,8 @@ namespace Telrabex.SharpEngine.Meshes
 
 
             // The vertex and index buffers are created concurrently.
-            var resultVertexBufferTask   = gpuDevice.CreateBufferAsync(Vertices, BufferUsageFlags.VertexBuffer, useHiddenHostVisibleBuffer: true);
-            var resultIndexBufferTask    = gpuDevice.CreateBufferAsync(TriangleIndices, BufferUsageFlags.IndexBuffer,  useHiddenHostVisibleBuffer: true);
+            var resultVertexBufferTask   = gpuDevice.CreateBufferAsync(Vertices, BufferUsageFlags.VertexBuffer, canUseDeviceLocalHostVisibleMemory: true);
+            var resultIndexBufferTask    = gpuDevice.CreateBufferAsync(TriangleIndices, BufferUsageFlags.IndexBuffer,  canUseDeviceLocalHostVisibleMemory: true);
 
             // The continuation runs even when a buffer task fails. In that case, reading Result
             // throws and the returned Task ends faulted.
@@ -804,7 +804,7 @@ namespace Telrabex.SharpEngine.Meshes
             // This validation runs only when mesh validation is active, the mesh has a scene, and
             // validation is requested after mesh updates.
             if (EngineRuntimeOptions.IsMeshValidationActive && this.Scene != null && EngineRuntimeOptions.ValidationTime.HasFlag(EngineRuntimeOptions.ValidationTimeTypes.AfterMeshUpdate))
-                this.Scene.sceneContext.CheckInvalidatedBuffers("After Update and RecreateMesh");
+                this.Scene.sceneContext.Validate("After Update and RecreateMesh");
 
 
             // The base update runs after the buffers and octree are rebuilt.

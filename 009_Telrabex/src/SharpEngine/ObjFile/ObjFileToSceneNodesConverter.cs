@@ -293,7 +293,7 @@ namespace Telrabex.SharpEngine.ObjFile
             }
 
             if (normalsToUse == null)
-                normalsToUse = MeshUtils.CalculateNormals(sortedUniquePositions, faceIndexes!, normalizeVectors: true);
+                normalsToUse = MeshUtils.CalculateNormals(sortedUniquePositions, faceIndexes!, normalize: true);
 
             var mesh = new GeometryMesh(sortedUniquePositions, normalsToUse, textureCoordinatesToUse, faceIndexes, group.Name);
             group.Mesh = mesh;
@@ -517,7 +517,7 @@ namespace Telrabex.SharpEngine.ObjFile
                         if (textureImageData != null)
                         {
                             if (_gpuDevice != null)
-                                gpuImage = new GpuImage(_gpuDevice, textureImageData, generateMipMaps:true, name:textureFileName)
+                                gpuImage = new GpuImage(_gpuDevice, textureImageData, generateMipMaps:true, imageSource:textureFileName)
                                 {
                                     IsPreMultipliedAlpha = textureImageData.IsPreMultipliedAlpha ?? false,
                                     HasTransparentPixels = textureImageData.HasTransparentPixels ?? false
@@ -555,8 +555,8 @@ namespace Telrabex.SharpEngine.ObjFile
                     _diffuseTexturesCache[textureFileName] = gpuImage;
                 }
 
-                if (standardMaterial.DiffuseColor == Color4.Black)
-                    standardMaterial.DiffuseColor = Color4.White;
+                if (standardMaterial.DiffuseColor == Color3.Black)
+                    standardMaterial.DiffuseColor = Color3.White;
             }
         }
 

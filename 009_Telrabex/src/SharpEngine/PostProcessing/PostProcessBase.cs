@@ -94,6 +94,6 @@ public abstract class PostProcessBase : ComponentBase
 
     public void Dispose()
     {
-        base.CheckAndDispose(isDisposing: true);
+        base.CheckAndDispose(disposing: true);
     }
 }

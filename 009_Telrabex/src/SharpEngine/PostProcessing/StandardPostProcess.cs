@@ -151,7 +151,7 @@ public abstract partial class StandardPostProcess : PostProcessBase
 
         // Viewport and ScissorRect for this post process
         var viewport = new Viewport(targetOffsetX, targetOffsetY, (float)targetSizeWidth, (float)targetSizeHeight, 0.0f, 1.0f);
-        gpuDevice.SetViewport(renderingContext, vkCommandBuffer, in viewport, restoreViewportOnRenderPassEnd: !IsFullScreenPostProcess);
+        gpuDevice.SetViewport(renderingContext, vkCommandBuffer, viewport, checkIsYAxisUpInClipSpace: !IsFullScreenPostProcess);
 
         var scissor = new Rect2D(new Offset2D(targetOffsetX, targetOffsetY), new Extent2D((uint)targetSizeWidth, (uint)targetSizeHeight));
         vk.CmdSetScissor(vkCommandBuffer, firstScissor: 0, scissorCount: 1, &scissor);
@@ -234,7 +234,7 @@ public abstract partial class StandardPostProcess : PostProcessBase
         if (IsFullScreenPostProcess)
             return MeshFactory.GetSharedFullScreenQuad(scene);
         else
-            return MeshFactory.CreateViewportQuad(ViewportOffset, ViewportSize, shareMeshInTheScene: true, key: null, cameraName: null);
+            return MeshFactory.CreateViewportQuad(ViewportOffset, ViewportSize, isFrontCounterClockwise: true, name: null);
     }
 
     private Pipeline GetOrCreatePipeline(VulkanDevice gpuDevice, PipelineLayout pipelineLayout, RenderPass currentRenderPass, int targetWidth, int targetHeight)
@@ -288,12 +288,12 @@ public abstract partial class StandardPostProcess : PostProcessBase
         {
             var descriptorTypes = new[] { DescriptorType.CombinedImageSampler };
 
-            (_inputTextureDescriptorSetFactory, _inputTextureDisposeToken) = VulkanDynamicDescriptorSetFactory.Create(gpuDevice, descriptorTypes, _descriptorSetLayout, initialSetsCountForEachSwapChainImage: 4, reservedSetsCountForEachSwapChainImageWhenAdditionalSetsAreNeeded: 512);
+            (_inputTextureDescriptorSetFactory, _inputTextureDisposeToken) = VulkanDynamicDescriptorSetFactory.Create(gpuDevice, descriptorTypes, _descriptorSetLayout, initialPoolCapacity: 4, maxPoolCapacity: 512);
         }
 
         if (this._inputTextureDescriptorSets == null)
         {
-            (DescriptorSet[]? inputTextureDescriptorSets, int inputTextureDescriptorSetIndex) = _inputTextureDescriptorSetFactory.GetDescriptorSets(renderingContext.SwapChainImagesCount, debugResourceName: "PP Input texture");
+            (DescriptorSet[]? inputTextureDescriptorSets, int inputTextureDescriptorSetIndex) = _inputTextureDescriptorSetFactory.GetDescriptorSets(renderingContext.SwapChainImagesCount, name: "PP Input texture");
 
             this._inputTextureDescriptorSets = inputTextureDescriptorSets;
             this._inputTextureDescriptorSetIndex = inputTextureDescriptorSetIndex;
@@ -347,7 +347,7 @@ public abstract partial class StandardPostProcess : PostProcessBase
     {
         var shaderCode = IsFullScreenPostProcess ? "FullScreen.vert.spv" : "Viewport.vert.spv"; // Do not cache IsFullScreenPostProcess here as it can change WITHOUT destroying gpu resources (only recreating the post process will cache the shader correctly
 
-        return gpuDevice.ShadersManager.GetOrCreatePipelineShaderStage(ShaderResourcePrefix + "TexturePostProcess." + shaderCode, ShaderStageFlags.Vertex, nameof(GetVertexShader));
+        return gpuDevice.ShadersManager.GetOrCreatePipelineShaderStage(ShaderResourcePrefix + "TexturePostProcess." + shaderCode, ShaderStageFlags.Vertex, "main");
     }
 
     protected abstract PipelineShaderStageCreateInfo GetFragmentShader(VulkanDevice gpuDevice);
@@ -367,7 +367,7 @@ public abstract partial class StandardPostProcess : PostProcessBase
         {
             var descriptorTypes = new DescriptorType[] { DescriptorType.CombinedImageSampler };
 
-            _descriptorSetLayout = gpuDevice.CreateDescriptorSetLayout(descriptorTypes, ShaderStageFlags.Fragment, bindingStart: 0, name: Name + "_DescriptorSetLayout");
+            _descriptorSetLayout = gpuDevice.CreateDescriptorSetLayout(descriptorTypes, ShaderStageFlags.Fragment, startBinding: 0, name: Name + "_DescriptorSetLayout");
         }
 
         if (_pipelineLayout.IsNull() && SceneView != null)

@@ -117,7 +117,7 @@ public sealed class BeginRenderPassRenderingStep : RenderingStep
     /// <param name="sceneView">SceneView</param>
     /// <param name="name">Rendering step name</param>
     /// <param name="description">Optional description</param>
-    public BeginRenderPassRenderingStep(SceneView sceneView, string name, string? description = null)
+    public BeginRenderPassRenderingStep(SceneView sceneView, string name = "BeginRenderPassRenderingStep", string? description = null)
         : base(sceneView, name, description)
     {
     }

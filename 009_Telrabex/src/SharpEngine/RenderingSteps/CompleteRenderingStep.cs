@@ -64,7 +64,7 @@ public sealed class CompleteRenderingStep : RenderingStep
     }
 
     
-    public CompleteRenderingStep(SceneView sceneView, string name, string? description = null)
+    public CompleteRenderingStep(SceneView sceneView, string name = "CompleteRenderingStep", string? description = null)
         : base(sceneView, name, description)
     {
     }
@@ -162,7 +162,7 @@ public sealed class CompleteRenderingStep : RenderingStep
 
 
             if (copyCommandBuffer.IsNotNull()) // command buffer was started locally
-                vulkanDevice.EndGraphicsCommands(submitCommandBuffer: false, waitUntilExecuted: false);
+                vulkanDevice.EndGraphicsCommands(submit: false, waitIdle: false);
         }
 
         if (!sceneView.isFirstFrame)

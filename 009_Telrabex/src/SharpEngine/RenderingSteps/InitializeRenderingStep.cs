@@ -11,7 +11,7 @@ public class InitializeRenderingStep : RenderingStep
 
     public bool IsInitializingFromSceneView { get; set; } = true;
 
-    public InitializeRenderingStep(SceneView sceneView, string name, string? description = null)
+    public InitializeRenderingStep(SceneView sceneView, string name = "InitializeRenderingStep", string? description = null)
         : base(sceneView, name, description)
     {
     }

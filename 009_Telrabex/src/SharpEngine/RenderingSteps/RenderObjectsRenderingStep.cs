@@ -72,7 +72,7 @@ public sealed unsafe class RenderObjectsRenderingStep : FillCommandBufferRenderi
     private static readonly string ClassNameStr = typeof(RenderObjectsRenderingStep).FullName;
 
 
-    public RenderObjectsRenderingStep(SceneView sceneView, string name, string? description = null) 
+    public RenderObjectsRenderingStep(SceneView sceneView, string name = "RenderObjectsRenderingStep", string? description = null) 
         : base(sceneView, name, description) 
     {
 

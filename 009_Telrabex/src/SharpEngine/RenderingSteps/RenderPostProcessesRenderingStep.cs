@@ -94,7 +94,7 @@ public class RenderPostProcessesRenderingStep : RenderingStep
             // Create _postProcessImage1 that will be used as target for PostProcesses rendering
             _previousPostProcessImage = new GpuImage(device, width, height, swapChainFormat,
                                                      ImageUsageFlags.TransferDst | ImageUsageFlags.Sampled | ImageUsageFlags.ColorAttachment,
-                                                     MemoryPropertyFlags.DeviceLocal, mipLevelCount: 1)
+                                                     MemoryPropertyFlags.DeviceLocal, mipsCount: 1)
             {
                 IsPreMultipliedAlpha = true // We always use PreMultipliedAlpha
             };
@@ -156,7 +156,7 @@ public class RenderPostProcessesRenderingStep : RenderingStep
             }
             else
             {
-                _postProcessRenderPass1 = new GpuRenderPass(device, _previousPostProcessImage, ImageLayout.ShaderReadOnlyOptimal, useDepthBuffer: true, useFlippedViewport: false);
+                _postProcessRenderPass1 = new GpuRenderPass(device, _previousPostProcessImage, ImageLayout.ShaderReadOnlyOptimal, isForPostProcessing: true, hasPresentToSurface: false);
             }
 
             // We need second _postProcessRenderPass only when there are more than 2 post processes
@@ -169,7 +169,7 @@ public class RenderPostProcessesRenderingStep : RenderingStep
                 }
                 else
                 {
-                    _postProcessRenderPass2 = new GpuRenderPass(device, swapChain, ImageLayout.ShaderReadOnlyOptimal, useDepthBuffer: true, useFlippedViewport: false);
+                    _postProcessRenderPass2 = new GpuRenderPass(device, swapChain, ImageLayout.ShaderReadOnlyOptimal, isForPostProcessing: true, hasPresentToSurface: false);
                 }
             }
             else if (_postProcessRenderPass2 is not null)
@@ -202,7 +202,7 @@ public class RenderPostProcessesRenderingStep : RenderingStep
         
         if (_finalPostProcessRenderPass is null)
         {            
-            _finalPostProcessRenderPass = new GpuRenderPass(device, swapChain, finalSourceImageLayout, useDepthBuffer: true, useFlippedViewport: false);
+            _finalPostProcessRenderPass = new GpuRenderPass(device, swapChain, finalSourceImageLayout, isForPostProcessing: true, hasPresentToSurface: false);
 
             // Update meta data
             _previousFinalPassImageLayout = finalSourceImageLayout;

@@ -68,7 +68,7 @@ public unsafe class RenderShadowMapRenderingStep : RenderingStep
     }
 
 
-    public RenderShadowMapRenderingStep(SceneView sceneView, string name, string? description = null) 
+    public RenderShadowMapRenderingStep(SceneView sceneView, string name = "RenderShadowMapRenderingStep", string? description = null) 
         : base(sceneView, name, description) 
     {
         

@@ -64,7 +64,7 @@ public class RenderingStepsGroup : RenderingStep
 
     protected override void Dispose(bool disposing)
     {
-        Children.ForEach(renderingStep => renderingStep.ReleaseResources(), keepListItems: false);
+        Children.ForEach(renderingStep => renderingStep.ReleaseResources(), executeForAllChildrenLevels: false);
         base.Dispose(disposing);
     }
 }

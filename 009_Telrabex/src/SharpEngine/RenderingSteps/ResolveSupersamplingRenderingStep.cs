@@ -34,7 +34,7 @@ public class ResolveSupersamplingRenderingStep : RenderingStep
 
     private readonly PostProcessRenderingContext _postProcessRenderingContext;
 
-    public ResolveSupersamplingRenderingStep(SceneView sceneView, string name, string description)
+    public ResolveSupersamplingRenderingStep(SceneView sceneView, string name = "ResolveSupersamplingRenderingStep", string description = "")
         : base(sceneView, name, description)
     {
         _postProcessRenderingContext = new PostProcessRenderingContext();

@@ -820,12 +820,12 @@ public class AxesBoxNode : GroupNode
 
         Add(_bottomRectangleLineNode);
 
-        _wireBoxLinesNode = new MultiLineNode(Array.Empty<Vector3>(), isStrip: false, Colors.Black, 2.0f); // Pass Array.Empty<Vector3>(). Positions will be set in CreateWireBoxLinesNode
+        _wireBoxLinesNode = new MultiLineNode(Array.Empty<Vector3>(), isLineStrip: false, Colors.Black, 2.0f); // Pass Array.Empty<Vector3>(). Positions will be set in CreateWireBoxLinesNode
         _wireBoxLinesNode.Name = "AxesBoxNode-WireBox";
 
         Add(_wireBoxLinesNode);
 
-        _backConnectionLinesNode = new MultiLineNode(Array.Empty<Vector3>(), isStrip: false, Colors.Gray, 1.0f); // Pass Array.Empty<Vector3>(). Positions will be set in UpdateBackConnectionLinesNode
+        _backConnectionLinesNode = new MultiLineNode(Array.Empty<Vector3>(), isLineStrip: false, Colors.Gray, 1.0f); // Pass Array.Empty<Vector3>(). Positions will be set in UpdateBackConnectionLinesNode
         _backConnectionLinesNode.Name = "BackConnectionLines-WireBox";
 
         Add(_backConnectionLinesNode);

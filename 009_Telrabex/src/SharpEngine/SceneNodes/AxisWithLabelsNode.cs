@@ -586,20 +586,20 @@ public class AxisWithLabelsNode : AxisWithLabelsBaseNode
                     // Create a TextNode with specified values and add it to _valueLabelItemNodes and ValueLabelsGroupNode
                     var valueLabelItemNode = bitmapTextCreator.CreateTextNode(text: valueText,
                                                                                position: labelPosition,
-                                                                               textPositionType: textPositionType,
-                                                                               labelDirectionVector: labelDirectionVector,
-                                                                               labelLookDirection: labelLookDir,
+                                                                               positionType: textPositionType,
+                                                                               textDirection: labelDirectionVector,
+                                                                               upDirection: labelLookDir,
                                                                                fontSize: valueLabelsFontSize,
                                                                                textColor: valueTextColor,
-                                                                               createBaseline: true,
+                                                                               isSolidColorMaterial: true,
                                                                                name: this.AxisTitle + "ValueLabel-" + i);
 
 
                     // Save the max value label width
                     var textNodeSize = bitmapTextCreator.GetTextSize(text: valueText,
                                                                       fontSize: valueLabelsFontSize,
-                                                                      offset: 0,
-                                                                      length: 1);
+                                                                      maxWidth: 0,
+                                                                      fontStretch: 1);
 
                     if (maxValueLabelWidth < textNodeSize.X)
                         maxValueLabelWidth = textNodeSize.X;
@@ -755,13 +755,13 @@ public class AxisWithLabelsNode : AxisWithLabelsBaseNode
         // Text is built at the local origin, so its placement comes only from the transform.
         AxisTitleTextNode = bitmapTextCreator.CreateTextNode(AxisTitle,
                                                               position: Vector3.Zero,
-                                                              textPositionType: PositionTypes.Center,
-                                                              labelDirectionVector: upDirectionVector,
-                                                              labelLookDirection: labelLookDir,
+                                                              positionType: PositionTypes.Center,
+                                                              textDirection: upDirectionVector,
+                                                              upDirection: labelLookDir,
                                                               AxisTitleFontSize,
                                                               AxisTitleColor,
-                                                              createBaseline: true,
-                                                              name: null);
+                                                              isSolidColorMaterial: true,
+                                                              maxWidth: null);
         AxisTitleTextNode.Transform = axisTitleTransform; // restore the transform
         this.Add(AxisTitleTextNode);
 
@@ -982,10 +982,10 @@ public class AxisWithLabelsNode : AxisWithLabelsBaseNode
 
             // Children include the value label group and the title node, and their materials and
             // meshes are disposed with them.
-            DisposeAllChildren(alsoDisposeMaterials: true,
-                               alsoDisposeMeshes: true,
-                               alsoDisposeDXResources: false,
-                               alsoDisposeCustomBuffers: false);
+            DisposeAllChildren(disposeMeshes: true,
+                               disposeMaterials: true,
+                               disposeTextures: false,
+                               runSceneCleanup: false);
 
             _titleBitmapTextCreator = null;
             _labelsBitmapTextCreator = null;

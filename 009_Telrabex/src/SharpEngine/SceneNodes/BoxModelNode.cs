@@ -389,9 +389,9 @@ public class BoxModelNode : ModelNode
                 var meshTransform = new MatrixTransform(ref scaleMatrix);
 
                 this.SetMesh(mesh: sharedMesh,
-                              useMeshBoundingBox: false, // MeshTransformation already takes care of bounding box changes
+                              isMeshCreatedHere: false, // MeshTransformation already takes care of bounding box changes
                               meshTransform: meshTransform,
-                              calculateBoundingBoxIfNull: true); // just in case SharedMesh.BoundingBox is null then CalculateBoundingBox would return null
+                              notifyChange: true); // just in case SharedMesh.BoundingBox is null then CalculateBoundingBox would return null
             }
         }
         else
@@ -402,9 +402,9 @@ public class BoxModelNode : ModelNode
             // used and bounds come from the mesh.
             var newCustomMesh = MeshFactory.CreateBoxMesh(centerPosition, _size, _xSegmentsCount, _ySegmentsCount, _zSegmentsCount, meshName);
             SetMesh(mesh: newCustomMesh,
-                     useMeshBoundingBox: true,
+                     isMeshCreatedHere: true,
                      meshTransform: null,
-                     calculateBoundingBoxIfNull: true); // calculate bounding box from mesh
+                     notifyChange: true); // calculate bounding box from mesh
         }
     }
     #endregion

@@ -174,8 +174,8 @@ public class CircleLineNode : PolyLineBaseNode
             }
 
             this.SetMesh(mesh: null,
-                         useMeshBoundingBox: true,
-                         freezeFinalBoundingBox: true);
+                         notifyChange: true,
+                         clearMeshDirtyFlag: true);
 
             return;
         }

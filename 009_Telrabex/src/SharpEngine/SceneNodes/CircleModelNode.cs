@@ -346,7 +346,7 @@ public class CircleModelNode : ModelNode
         // empty mesh instead of a call into MeshFactory.
         if (!MathUtils.IsFinite(_centerPosition) || !MathUtils.IsFinite(_normal) || !MathUtils.IsFinite(_upDirection))
         {
-            ClearMesh(isMeshModified: true);
+            ClearMesh(notifyChange: true);
             return;
         }
 
@@ -365,9 +365,9 @@ public class CircleModelNode : ModelNode
 
         // The mesh is kept in both local and GPU memory.
         SetMesh(circleMesh,
-            isMeshModified: true,
-            textureCoordinates: null,
-            isStoredInLocalMemory: true,
-            isStoredInGpuMemory: true);
+            isMeshCreatedHere: true,
+            meshTransform: null,
+            notifyChange: true,
+            clearMeshDirtyFlag: true);
     }
 }

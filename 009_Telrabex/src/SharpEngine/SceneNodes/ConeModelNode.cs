@@ -211,7 +211,7 @@ public class ConeModelNode : ModelNode
         // instead of building one.
         if (!MathUtils.IsFinite(_bottomCenterPosition))
         {
-            ClearMesh(isMeshModified: true);
+            ClearMesh(notifyChange: true);
             return;
         }
         
@@ -224,9 +224,9 @@ public class ConeModelNode : ModelNode
 
         // The mesh is kept in both local and GPU memory.
         SetMesh(coneMesh,
-            isMeshModified: true,
-            textureCoordinates: null,
-            isStoredInLocalMemory: true,
-            isStoredInGpuMemory: true);
+            isMeshCreatedHere: true,
+            meshTransform: null,
+            notifyChange: true,
+            clearMeshDirtyFlag: true);
     }
 }

@@ -140,7 +140,7 @@ public class CornerWireBoxNode : WireBoxNode
                 NotifyChange(SceneNodeDirtyFlags.LocalBoundingBoxChanged);
             }
 
-            SetMesh(null, isMeshModified: true, isGeometryCompact: true);
+            SetMesh(null, notifyChange: true, clearMeshDirtyFlag: true);
             return;
         }
         

@@ -380,7 +380,7 @@ public class CurveLineNode : PolyLineBaseNode
                 NotifyChange(SceneNodeDirtyFlags.LocalBoundingBoxChanged);
             }
 
-            SetMesh(null, isMeshModified: true, isGeometryCompact: true);
+            SetMesh(null, notifyChange: true, clearMeshDirtyFlag: true);
             return;
         }
 
@@ -392,7 +392,7 @@ public class CurveLineNode : PolyLineBaseNode
                 if (_generationAlgorithm == CurveGenerationAlgorithms.AngleBased)
                     newPositions = BezierCurve.CreateBezierCurvePositions(
                                         _controlPoints, 
-                                        angleThreshold: _angleThreshold, 
+                                        angleThresholdDegrees: _angleThreshold, 
                                         minSegmentLength: _minSegmentLength, 
                                         maxSubdivisionsCount: _maxSubdivisionsCount);
                 else
@@ -407,7 +407,7 @@ public class CurveLineNode : PolyLineBaseNode
                 if (_generationAlgorithm == CurveGenerationAlgorithms.AngleBased)
                     newPositions = BezierCurve.CreateBezierCurvePositionsThroughPoints(
                                         _controlPoints, 
-                                        angleThreshold: _angleThreshold, 
+                                        angleThresholdDegrees: _angleThreshold, 
                                         minSegmentLength: _minSegmentLength, 
                                         maxSubdivisionsCount: _maxSubdivisionsCount);
 
@@ -420,7 +420,7 @@ public class CurveLineNode : PolyLineBaseNode
                 if (_generationAlgorithm == CurveGenerationAlgorithms.AngleBased)
                     newPositions = BSpline.CreateBSplinePositions(
                                         _controlPoints, 
-                                        angleThreshold: _angleThreshold, 
+                                        angleThresholdDegrees: _angleThreshold, 
                                         minSegmentLength: _minSegmentLength, 
                                         maxSubdivisionsCount: _maxSubdivisionsCount);
                 
@@ -436,7 +436,7 @@ public class CurveLineNode : PolyLineBaseNode
                     if (_weights == null)
                         newPositions = BSpline.CreateBSplinePositions(
                                             _controlPoints, 
-                                            angleThreshold: _angleThreshold, 
+                                            angleThresholdDegrees: _angleThreshold, 
                                             minSegmentLength: _minSegmentLength, 
                                             maxSubdivisionsCount: _maxSubdivisionsCount);
 
@@ -444,7 +444,7 @@ public class CurveLineNode : PolyLineBaseNode
                         newPositions = BSpline.CreateNURBSCurvePositions(
                                             _controlPoints,
                                             _weights,
-                                            angleThreshold: _angleThreshold,
+                                            angleThresholdDegrees: _angleThreshold,
                                             minSegmentLength: _minSegmentLength,
                                             maxSubdivisionsCount: _maxSubdivisionsCount);
                 }

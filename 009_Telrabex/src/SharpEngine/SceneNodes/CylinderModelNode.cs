@@ -188,7 +188,7 @@ public class CylinderModelNode : ModelNode
         // the mesh. The height is passed to the factory as is.
         if (!MathUtils.IsFinite(_bottomCenterPosition) || !float.IsFinite(_radius) || MathUtils.IsZero(_radius))
         {
-            ClearMesh(isMeshModified: true);
+            ClearMesh(notifyChange: true);
             return;
         }
         
@@ -201,9 +201,9 @@ public class CylinderModelNode : ModelNode
 
         // The mesh is kept in both local and GPU memory.
         SetMesh(cylinderMesh,
-            isMeshModified: true,
-            textureCoordinates: null,
-            isStoredInLocalMemory: true,
-            isStoredInGpuMemory: true);
+            isMeshCreatedHere: true,
+            meshTransform: null,
+            notifyChange: true,
+            clearMeshDirtyFlag: true);
     }
 }

@@ -241,7 +241,7 @@ public class EllipseLineNode : PolyLineBaseNode
                 NotifyChange(SceneNodeDirtyFlags.LocalBoundingBoxChanged);
             }
 
-            SetMesh(null, isMeshModified: true, isGeometryCompact: true);
+            SetMesh(null, notifyChange: true, clearMeshDirtyFlag: true);
             return;
         }
         

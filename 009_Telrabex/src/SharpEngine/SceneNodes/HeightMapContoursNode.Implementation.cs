@@ -326,7 +326,7 @@ public partial class HeightMapContoursNode
                 // return null.
                 if (minorVectorsList.Count > 0)
                 {
-                    var minorLineNodes = new MultiLineNode(minorVectorsList.ToArray(), isClosed: false, name: "MinorContourLinesNode")
+                    var minorLineNodes = new MultiLineNode(minorVectorsList.ToArray(), isLineStrip: false, name: "MinorContourLinesNode")
                     {
                         LineThickness = _minorLineThickness,
                         LineColor = _minorLineColor,
@@ -337,7 +337,7 @@ public partial class HeightMapContoursNode
 
                 if (majorVectorsList.Count > 0)
                 { 
-                    var majorLineNodes = new MultiLineNode(majorVectorsList.ToArray(), isClosed: false, name: "MajorContourLinesNode")
+                    var majorLineNodes = new MultiLineNode(majorVectorsList.ToArray(), isLineStrip: false, name: "MajorContourLinesNode")
                     {
                         LineThickness = _majorLineThickness,
                         LineColor = _majorLineColor,
@@ -395,7 +395,7 @@ public partial class HeightMapContoursNode
                                 : _minorLineColor;
                         }
 
-                        var contourLineNode = new MultiLineNode(currentContourVectors.ToArray(), isClosed: false, name: $"Contour line #{h}: {normalizedHeight:F2}")
+                        var contourLineNode = new MultiLineNode(currentContourVectors.ToArray(), isLineStrip: false, name: $"Contour line #{h}: {normalizedHeight:F2}")
                         {
                             LineThickness = lineThickness,
                             LineColor     = lineColor,

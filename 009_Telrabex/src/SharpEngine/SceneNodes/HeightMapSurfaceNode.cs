@@ -617,7 +617,7 @@ public class HeightMapSurfaceNode : ModelNode
         {
             // Null height data gives a flat plane with one segment per side, facing +Y, at the
             // center.
-            heightMapSurfaceMeshData = MeshFactory.CreatePlaneMesh(_centerPosition, upDirection: new Vector3(0, 1, 0), backDirection: new Vector3(0, 0, -1), _size.X, _size.Z, 1, 1, name: "FlatHeightMapPlaneMesh");
+            heightMapSurfaceMeshData = MeshFactory.CreatePlaneMesh(_centerPosition, planeNormal: new Vector3(0, 1, 0), planeHeightDirection: new Vector3(0, 0, -1), _size.X, _size.Z, 1, 1, name: "FlatHeightMapPlaneMesh");
         }
         else
         {

@@ -506,8 +506,8 @@ public class InstancedMeshNode : RenderedNode, IInstancedNode, IRayHitTestedObje
         // this buffer.
         _instancesDataBuffer = Scene.GpuDevice.CreateBuffer(_instancesData,
             BufferUsageFlags.VertexBuffer,
-            useStagingBuffer: true,
-            optimizeBufferLocationForGpu: true,
+            isDeviceLocal: true,
+            canUseBatchStagingDataUpload: true,
             name: Name + "_InstanceData");
 
         // Instance World matrices may have changed, so the cached ray-test boxes must be rebuilt.

@@ -396,6 +396,27 @@ namespace Telrabex.SharpEngine.SceneNodes
             base.UpdateLocalBoundingBox();
         }
 
+        /// <summary>
+        /// Returns the center of the bounding box of all texts (transformed by this node's Transform when applyTransformation is true).
+        /// </summary>
+        public override Vector3 GetCenterPosition(bool applyTransformation = true, bool updateIfDirty = true)
+        {
+            var textsBoundingBox = BoundingBox.Undefined;
+
+            foreach (var text in _instancedTexts)
+                textsBoundingBox.Add(text.GetBoundingBox());
+
+            if (textsBoundingBox.IsUndefined)
+                return Vector3.Zero;
+
+            var centerPosition = textsBoundingBox.GetCenterPosition();
+
+            if (applyTransformation && Transform != null && !Transform.IsIdentity)
+                centerPosition = Vector3.Transform(centerPosition, Transform.Value);
+
+            return centerPosition;
+        }
+
         private void RemoveCharacters(InstancedText instancedText)
         {
             instancedText.GetIndices(out var texturePageIndices, out var indexInTexturPage);
@@ -834,13 +855,13 @@ namespace Telrabex.SharpEngine.SceneNodes
                 Name = "InstancedTextTexture-FontPage-" + pageTextureIndex
             };
             diffuseDiffuseTextureMaterial.DiffuseTexture = gpuImage;
-            diffuseDiffuseTextureMaterial.DiffuseColor = Colors.White;
+            diffuseDiffuseTextureMaterial.DiffuseColor = Colors.White.ToColor3();
 
             // We will not render the text with the material, but we need to initialize it so that we get the MaterialIndex which is used in CollectRenderingItems.
             diffuseDiffuseTextureMaterial.InitializeSceneResources(scene);
 
             if (_standardEffect != null)
-                _standardEffect.SetMaterialInstanceData(diffuseDiffuseTextureMaterial, _isSolidColorMaterial, shiftBitangentToDisplayBackTexture: false);
+                _standardEffect.SetMaterialInstanceData(diffuseDiffuseTextureMaterial, _isSolidColorMaterial, isSingleInstanceColor: false);
 
             // Cached here so that UpdateStandardEffectMaterial, the AlphaClipThreshold setter and
             // Dispose can reach every page material.
@@ -860,7 +881,7 @@ namespace Telrabex.SharpEngine.SceneNodes
             foreach (var material in _fontPageMaterials)
             {
                 if (material is StandardMaterial standardMaterial)
-                    _standardEffect.SetMaterialInstanceData(standardMaterial, isSolidColorMaterial, shiftBitangentToDisplayBackTexture: false);
+                    _standardEffect.SetMaterialInstanceData(standardMaterial, isSolidColorMaterial, isSingleInstanceColor: false);
             }
         }
 

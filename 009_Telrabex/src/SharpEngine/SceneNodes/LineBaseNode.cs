@@ -12,6 +12,7 @@ using Telrabex.SharpEngine.RenderingLayers;
 using Telrabex.SharpEngine.Utilities;
 using Telrabex.SharpEngine.Vulkan;
 using Telrabex.Vulkan;
+using Buffer = Telrabex.Vulkan.Buffer;
 
 namespace Telrabex.SharpEngine.SceneNodes;
 
@@ -242,7 +243,7 @@ public abstract class LineBaseNode : RenderedNode, IMaterialNode
 
     protected LineBaseNode(string? name = null) : base(name)
     {
-        Material = new LineMaterial(Color3.Black, lineThickness: 1f, materialName: CreateMaterialName(name));
+        Material = new LineMaterial(Color3.Black, lineThickness: 1f, name: CreateMaterialName(name));
         // This must come after the Material assignment. The init accessor calls
         // DisconnectMaterial, which clears disposeMaterial, so setting it earlier would be lost.
         // Only constructors that create their own material set it, so a material passed in by the
@@ -260,13 +261,13 @@ public abstract class LineBaseNode : RenderedNode, IMaterialNode
 
     protected LineBaseNode(Color4 lineColor, float lineThickness, string? name = null) : base(name)
     {
-        Material = new LineMaterial(lineColor, lineThickness: lineThickness, materialName: CreateMaterialName(name));
+        Material = new LineMaterial(lineColor, lineThickness: lineThickness, name: CreateMaterialName(name));
         disposeMaterial = true;
     }
 
     protected LineBaseNode(Color3 lineColor, float lineThickness, string? name = null) : base(name)
     {
-        Material = new LineMaterial(lineColor.ToColor4(), lineThickness: lineThickness, materialName: CreateMaterialName(name));
+        Material = new LineMaterial(lineColor.ToColor4(), lineThickness: lineThickness, name: CreateMaterialName(name));
         disposeMaterial = true;
     }
 
@@ -882,7 +883,7 @@ public abstract class LineBaseNode : RenderedNode, IMaterialNode
         if (showMeshInfo && _mesh != null)
         {
             sb.Append("  Mesh: ");
-            _mesh.GetOverviewText(sb, showMeshName: true, showBoundingBox: true, showVertexCount: true, showDataCount: showGpuHandles, showMemorySize: true);
+            _mesh.GetOverviewText(sb, showCounts: true, showBondingBox: true, showPrimitiveTopology: true, showGpuHandles: showGpuHandles, showFlags: true);
         }
 
         if (showMaterialInfo)

@@ -248,7 +248,7 @@ public class LineNode : LineBaseNode
         if (!MathUtils.IsFinite(startPosition) || !MathUtils.IsFinite(endPosition) || startPosition == endPosition)
         {
             // There is no valid line - set mesh to null
-            SetMesh(null, forceReinitialize: true, disposeMesh: false);
+            SetMesh(null, notifyChange: true, clearMeshDirtyFlag: false);
             return;
         }
 
@@ -275,9 +275,9 @@ public class LineNode : LineBaseNode
             // mesh unnamed.
             string? meshName = string.IsNullOrEmpty(Name) ? null : Name + "-mesh";
 
-            positionsMesh = new PositionsMesh(_lineVertexPositions, PrimitiveTopology.LineList, localLineBoundingBox, meshName: meshName);
+            positionsMesh = new PositionsMesh(_lineVertexPositions, PrimitiveTopology.LineList, localLineBoundingBox, name: meshName);
             // A newly created mesh is owned by this node, so disposeMesh is true.
-            SetMesh(positionsMesh, forceReinitialize: true, disposeMesh: true);
+            SetMesh(positionsMesh, notifyChange: true, clearMeshDirtyFlag: true);
             return;
         }
 

@@ -1107,7 +1107,7 @@ public abstract class ModelNode : RenderedNode, IRayHitTestedObject, IMaterialNo
         {
             sb.Append("  Mesh: ");
             if (useMesh is not null)
-                useMesh.GetOverviewText(sb, includeId: true, includeBoundingBox: true, includeGeometry: true, includeVertexBuffer: showGpuHandles, includeIndexBuffer: true);
+                useMesh.GetOverviewText(sb, showCounts: true, showBondingBox: true, showPrimitiveTopology: true, showGpuHandles: showGpuHandles, showFlags: true);
             else
                 sb.Append("<null> ");
         }
@@ -1117,7 +1117,7 @@ public abstract class ModelNode : RenderedNode, IRayHitTestedObject, IMaterialNo
         {
             sb.Append("  Material: ");
             if (Material is not null)
-                Material.GetDetailsText(sb, includeId: false, useProperties: false, includeGpuHandles: showGpuHandles);
+                Material.GetDetailsText(sb, showDirtyFlags: false, showVersion: false, showGpuHandles: showGpuHandles);
             else
                 sb.Append("<null>");
 
@@ -1127,7 +1127,7 @@ public abstract class ModelNode : RenderedNode, IRayHitTestedObject, IMaterialNo
             {
                 sb.Append("  BackMaterial: ");
                 if (BackMaterial is not null)
-                    BackMaterial.GetDetailsText(sb, includeId: false, useProperties: false, includeGpuHandles: showGpuHandles);
+                    BackMaterial.GetDetailsText(sb, showDirtyFlags: false, showVersion: false, showGpuHandles: showGpuHandles);
                 else
                     sb.Append("<null>");
 

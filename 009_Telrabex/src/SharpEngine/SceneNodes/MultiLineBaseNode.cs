@@ -468,7 +468,7 @@ public abstract class MultiLineBaseNode : LineBaseNode
         // and Length - 2. So the node drops its mesh and both cap meshes instead.
         if (_positions == null || _positions.Length < 2)
         {
-            SetMesh(null, disposeExistingMesh: true, disconnectNode: true);
+            SetMesh(null, notifyChange: true, clearMeshDirtyFlag: true);
 
             DisposeStartLineCapData();
             DisposeEndLineCapData();
@@ -606,7 +606,7 @@ public abstract class MultiLineBaseNode : LineBaseNode
         // Null or empty positions remove the mesh instead of creating an empty one.
         if (positions == null || positions.Length == 0)
         {
-            SetMesh(null, disposeExistingMesh: true, disconnectNode: true);
+            SetMesh(null, notifyChange: true, clearMeshDirtyFlag: true);
         }
         else
         {
@@ -620,7 +620,7 @@ public abstract class MultiLineBaseNode : LineBaseNode
                 // contents, is updated in place below.
                 if (positionsMesh != null && positionsMesh.Positions != positions)
                 {
-                    DisconnectMesh(releaseReference: true, disconnectingForDispose: false);
+                    DisconnectMesh(disposeMesh: true, disposeLineCapData: false);
                     existingMesh = null;
                 }
             }
@@ -632,7 +632,7 @@ public abstract class MultiLineBaseNode : LineBaseNode
                 // because we can also use LineList that does not use next point as last point
                 var newMesh = new PositionsMesh(positions, primitiveTopology, _positionsBoundingBox, meshName);
 
-                SetMesh(newMesh, disposeExistingMesh: true, disconnectNode: true);
+                SetMesh(newMesh, notifyChange: true, clearMeshDirtyFlag: true);
             }
             else
             {

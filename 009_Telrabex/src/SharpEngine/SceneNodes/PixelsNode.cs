@@ -1053,7 +1053,7 @@ namespace Telrabex.SharpEngine.SceneNodes
             // buffer, material and layer data are refreshed on each collect.
             if (renderingItem == null)
             {
-                renderingItem = RenderingItem.CreateFromPool(owner: this);
+                renderingItem = RenderingItem.CreateFromPool(sceneNode: this);
                 renderingItem.WorldBoundingBox = WorldBoundingBox;
                 renderingItem.IsVisible = IsVisible;
 
@@ -1189,8 +1189,8 @@ namespace Telrabex.SharpEngine.SceneNodes
                 
                 pixelColorsBuffer = Scene.GpuDevice.CreateBuffer<Color4>(pixelColors, 
                                                                          Telrabex.Vulkan.BufferUsageFlags.VertexBuffer,
-                                                                         autoDispose: true,
-                                                                         forceDedicatedMemory: true, 
+                                                                         isDeviceLocal: true,
+                                                                         canUseBatchStagingDataUpload: true, 
                                                                          name: pixelColorsBufferName);
 
 
@@ -1248,8 +1248,8 @@ namespace Telrabex.SharpEngine.SceneNodes
 
                 pixelSizesBuffer = Scene.GpuDevice.CreateBuffer<float>(pixelSizes, 
                                                                        Telrabex.Vulkan.BufferUsageFlags.VertexBuffer,
-                                                                       autoDispose: true,
-                                                                       forceDedicatedMemory: true, 
+                                                                       isDeviceLocal: true,
+                                                                       canUseBatchStagingDataUpload: true, 
                                                                        name: pixelSizesBufferName);
             }
             else

@@ -349,7 +349,7 @@ public class PlaneModelNode : ModelNode
             // Unusable input leaves the node without a mesh instead of throwing. This covers
             // non-finite values, Normal equal to HeightDirection (no width direction) and a
             // segment count of 0 or less.
-            ClearMesh(disposeOldMesh: true);
+            ClearMesh(notifyChange: true);
             return;
         }
 
@@ -399,7 +399,7 @@ public class PlaneModelNode : ModelNode
                 // A new MatrixTransform is created only when switching to the shared mesh; after
                 // that SetMeshTransform updates it.
                 var transform = new MatrixTransform(ref transformMatrix);
-                SetMesh(newMesh, disposeOldMesh: false, meshTransform: transform, overwriteWireframe: true, keepRenderingItems: true);
+                SetMesh(newMesh, isMeshCreatedHere: false, meshTransform: transform, notifyChange: true, clearMeshDirtyFlag: true);
             }
         }
         else
@@ -409,7 +409,7 @@ public class PlaneModelNode : ModelNode
             var newMesh = MeshFactory.CreatePlaneMesh(centerPosition, normalizedNormal, normalizedHeightDirection, _size.X, _size.Y, _widthSegmentsCount, _heightSegmentsCount, meshName);
             // Each node owns this mesh, so the previous one is disposed. Position and orientation
             // are in the vertices, so no mesh transform is passed.
-            SetMesh(newMesh, disposeOldMesh: true, overwriteWireframe: true, keepRenderingItems: true);
+            SetMesh(newMesh, isMeshCreatedHere: true, notifyChange: true, clearMeshDirtyFlag: true);
         }
     }
 }

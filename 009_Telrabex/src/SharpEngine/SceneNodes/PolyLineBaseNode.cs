@@ -69,7 +69,7 @@ namespace Telrabex.SharpEngine.SceneNodes
         /// </summary>
         /// <param name="name"></param>
         protected PolyLineBaseNode(string? name = null)
-            : base(isJoinedPositions: true, material: new PolyLineMaterial(Color4.Black, 1f), name: name)
+            : base(isLineStrip: true, material: new PolyLineMaterial(Color4.Black, 1f), name: name)
         {
             // The material created here belongs to this node. Constructors that take a caller's
             // material do not set this flag.
@@ -83,7 +83,7 @@ namespace Telrabex.SharpEngine.SceneNodes
         /// <param name="lineThickness">Line thickness in pixels</param>
         /// <param name="name"></param>
         protected PolyLineBaseNode(Color3 lineColor, float lineThickness, string? name = null)
-            : base(isJoinedPositions: true, material: new PolyLineMaterial(lineColor, lineThickness), name: name)
+            : base(isLineStrip: true, material: new PolyLineMaterial(lineColor, lineThickness), name: name)
         {
             disposeMaterial = true;
         }
@@ -95,7 +95,7 @@ namespace Telrabex.SharpEngine.SceneNodes
         /// <param name="lineThickness">Line thickness in pixels</param>
         /// <param name="name"></param>
         protected PolyLineBaseNode(Color4 lineColor, float lineThickness, string? name = null)
-            : base(isJoinedPositions: true, material: new PolyLineMaterial(lineColor, lineThickness), name: name)
+            : base(isLineStrip: true, material: new PolyLineMaterial(lineColor, lineThickness), name: name)
         {
             disposeMaterial = true;
         }
@@ -108,7 +108,7 @@ namespace Telrabex.SharpEngine.SceneNodes
         /// <param name="lineThickness">Line thickness in pixels</param>
         /// <param name="name"></param>
         protected PolyLineBaseNode(Vector3[] positions, Color3 lineColor, float lineThickness, string? name = null)
-            : base(positions, isJoinedPositions: true, material: new PolyLineMaterial(lineColor, lineThickness), name: name)
+            : base(positions, isLineStrip: true, material: new PolyLineMaterial(lineColor, lineThickness), name: name)
         {
             disposeMaterial = true;
         }
@@ -119,7 +119,7 @@ namespace Telrabex.SharpEngine.SceneNodes
         /// <param name="material">PolyLineMaterial to use for line drawing</param>
         /// <param name="name"></param>
         protected PolyLineBaseNode(IPolyLineMaterial material, string? name = null)
-            : base(isJoinedPositions: true, material: (Material)material, name: name)
+            : base(isLineStrip: true, material: (Material)material, name: name)
         {
         }
 
@@ -130,7 +130,7 @@ namespace Telrabex.SharpEngine.SceneNodes
         /// <param name="material">PolyLineMaterial to use for line drawing</param>
         /// <param name="name"></param>
         protected PolyLineBaseNode(Vector3[] positions, IPolyLineMaterial material, string? name = null) 
-            : base(positions, isJoinedPositions: true, material: (Material)material, name: name)
+            : base(positions, isLineStrip: true, material: (Material)material, name: name)
         {
         }
 
@@ -142,7 +142,7 @@ namespace Telrabex.SharpEngine.SceneNodes
         /// <param name="lineThickness">Line thickness in pixels</param>
         /// <param name="name"></param>
         protected PolyLineBaseNode(Vector3[] positions, Color4 lineColor, float lineThickness, string? name = null)
-            : base(positions, isJoinedPositions: true, material: new PolyLineMaterial(lineColor, lineThickness), name: name)
+            : base(positions, isLineStrip: true, material: new PolyLineMaterial(lineColor, lineThickness), name: name)
         {
             disposeMaterial = true;
         }
@@ -156,7 +156,7 @@ namespace Telrabex.SharpEngine.SceneNodes
         /// <param name="lineThickness">Line thickness in pixels</param>
         /// <param name="name"></param>
         protected PolyLineBaseNode(Vector3[] positions, BoundingBox positionsBoundingBox, Color4 lineColor, float lineThickness, string? name = null)
-            : base(positions, isJoinedPositions: true, positionsBoundingBox: positionsBoundingBox, material: new PolyLineMaterial(lineColor, lineThickness), name: name)
+            : base(positions, isLineStrip: true, positionsBoundingBox: positionsBoundingBox, material: new PolyLineMaterial(lineColor, lineThickness), name: name)
         {
             disposeMaterial = true;
         }
@@ -169,7 +169,7 @@ namespace Telrabex.SharpEngine.SceneNodes
         /// <param name="material">PolyLineMaterial to use for line drawing</param>
         /// <param name="name"></param>
         protected PolyLineBaseNode(Vector3[] positions, BoundingBox positionsBoundingBox, IPolyLineMaterial material, string? name = null)
-            : base(positions, isJoinedPositions: true, positionsBoundingBox: positionsBoundingBox, material: (Material)material, name: name)
+            : base(positions, isLineStrip: true, positionsBoundingBox: positionsBoundingBox, material: (Material)material, name: name)
         {
         }
 

@@ -42,7 +42,7 @@ public abstract class SceneNode : InitializedSceneComponent, IDisposable
     internal int MatrixIndex;
     internal int MatrixBlockIndex = -1;
 
-    internal Vulkan.DescriptorSet[] DescriptorSets;
+    internal Telrabex.Vulkan.DescriptorSet[] DescriptorSets;
     private bool _isInScenesSceneNodeList;
 
     private GroupNode _parent;
@@ -73,7 +73,10 @@ public abstract class SceneNode : InitializedSceneComponent, IDisposable
         HasInvertedWorldMatrix     = 1 << 6,
 
         HasCustomMinLineArrowLength = 1 << 7,
-        HasCustomMaxLineArrowLength = 1 << 8
+        HasCustomMaxLineArrowLength = 1 << 8,
+
+        IsWorldMatrixAffine3DKnown = 1 << 9,
+        IsWorldMatrixAffine3D      = 1 << 10
     }
 
     /// <summary>
@@ -154,7 +157,7 @@ public abstract class SceneNode : InitializedSceneComponent, IDisposable
 
                 // If child is inside a group, do the same for all it's child scene nodes.
                 if (this is GroupNode childGroup)
-                    childGroup.NotifyAllChildSceneNodesChange(SceneNodeDirtyFlags.ParentWorldMatrixChanged, alsoNotifyOnSourceObject: true, updateOnlyUntilSetFlag: false);
+                    childGroup.NotifyAllChildSceneNodesChange(SceneNodeDirtyFlags.ParentWorldMatrixChanged, updateOnlyUntilSetFlag: true, updateTopLevelChildrenOnly: false);
             }
             else
             {
@@ -650,7 +653,7 @@ public abstract class SceneNode : InitializedSceneComponent, IDisposable
 
         // If child is inside a group, do the same for all it's child scene nodes.
         if (this is GroupNode childGroup)
-            childGroup.NotifyAllChildSceneNodesChange(SceneNodeDirtyFlags.ParentWorldMatrixChanged, alsoNotifyOnSourceObject: true, updateOnlyUntilSetFlag: false);
+            childGroup.NotifyAllChildSceneNodesChange(SceneNodeDirtyFlags.ParentWorldMatrixChanged, updateOnlyUntilSetFlag: true, updateTopLevelChildrenOnly: false);
 
         // The local box is recomputed right away, not only during the next Update.
         UpdateLocalBoundingBox();
@@ -993,13 +996,13 @@ public abstract class SceneNode : InitializedSceneComponent, IDisposable
         if (showWorldBoundingBox)
         {
             sb.Append(" WorldBoundingBox: ");
-            MatrixFormatter.AppendToStringBuilder(WorldBoundingBox, sb);
+            MatrixFormatter.BoundingBoxToString(WorldBoundingBox, sb);
         }
 
         if (showLocalBoundingBox)
         {
             sb.Append(" LocalBoundingBox: ");
-            MatrixFormatter.AppendToStringBuilder(localBoundingBox, sb);
+            MatrixFormatter.BoundingBoxToString(localBoundingBox, sb);
         }
 
         if (showMatrixIndex)

@@ -211,7 +211,7 @@ public class SphereModelNode : ModelNode
         // than we should clear the mesh.
         if (!MathUtils.IsFinite(_centerPosition))
         {
-            ClearMesh(clearBoundingBox: true, releaseGpuResources: false);
+            ClearMesh(notifyChange: true, clearMeshDirtyFlag: false);
             return;
         }
 
@@ -259,7 +259,7 @@ public class SphereModelNode : ModelNode
             sphereMeshTransform = new MatrixTransform(ref sphereMeshTransformMatrix);
 
             // Call SetMesh with storeMeshObjectReference = false, shouldCloneMesh = true, freezeMesh = true)
-            SetMesh(sphereMesh, shouldStoreMeshObjectReference: false, meshTransform: sphereMeshTransform, shouldCloneMesh: true, freezeMesh: true);
+            SetMesh(sphereMesh, isMeshCreatedHere: false, meshTransform: sphereMeshTransform, notifyChange: true, clearMeshDirtyFlag: true);
         }
         else
         {
@@ -271,7 +271,7 @@ public class SphereModelNode : ModelNode
             // vertices.
             StandardMesh newSphereMesh = MeshFactory.CreateSphereMesh(_centerPosition, _radius, _segments, newMeshName);
 
-            SetMesh(newSphereMesh, shouldStoreMeshObjectReference: true, meshTransform: null, shouldCloneMesh: true, freezeMesh: true);
+            SetMesh(newSphereMesh, isMeshCreatedHere: true, meshTransform: null, notifyChange: true, clearMeshDirtyFlag: true);
         }
     }
 }

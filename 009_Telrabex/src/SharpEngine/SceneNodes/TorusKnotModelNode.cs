@@ -313,7 +313,7 @@ public class TorusKnotModelNode : ModelNode
         {
             // Any non-finite center or radius clears the mesh and its bounding box instead of
             // reaching the factory. GPU resources are kept.
-            ClearMesh(clearBoundingBox: true, releaseGpuResources: false);
+            ClearMesh(notifyChange: true, clearMeshDirtyFlag: false);
             return;
         }
 
@@ -327,6 +327,6 @@ public class TorusKnotModelNode : ModelNode
 
         // The center is baked into the vertices, so no mesh transform is used. Every change builds
         // a new mesh.
-        SetMesh(newTorusKnotMesh, shouldStoreMeshObjectReference: true, meshTransform: null, shouldCloneMesh: true, freezeMesh: true);
+        SetMesh(newTorusKnotMesh, isMeshCreatedHere: true, meshTransform: null, notifyChange: true, clearMeshDirtyFlag: true);
     }
 }

@@ -250,7 +250,7 @@ public class TrapezoidModelNode : ModelNode
             // Only the two center positions are tested; sizes and direction vectors reach the
             // factory as they are. A non-finite center clears the mesh and bounding box but keeps
             // GPU resources.
-            ClearMesh(clearBoundingBox: true, releaseGpuResources: false);
+            ClearMesh(notifyChange: true, clearMeshDirtyFlag: false);
             return;
         }
 
@@ -262,6 +262,6 @@ public class TrapezoidModelNode : ModelNode
                                                             newMeshName);
 
         // Each change builds a fresh mesh; nothing is reused from the previous one.
-        SetMesh(newBoxMesh, shouldStoreMeshObjectReference: true, meshTransform: null, shouldCloneMesh: true, freezeMesh: true);
+        SetMesh(newBoxMesh, isMeshCreatedHere: true, meshTransform: null, notifyChange: true, clearMeshDirtyFlag: true);
     }
 }

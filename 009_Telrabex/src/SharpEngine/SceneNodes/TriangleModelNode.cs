@@ -537,7 +537,7 @@ public class TriangleModelNode : ModelNode
             string? newMeshName = string.IsNullOrEmpty(Name) ? null : Name + "-mesh";
             currentStandardMesh = new StandardMesh(standardMeshVertices, standardMeshIndices, newMeshName);
 
-            SetMesh(currentStandardMesh, shouldStoreMeshObjectReference: true, meshTransform: null, shouldCloneMesh: true, freezeMesh: true);
+            SetMesh(currentStandardMesh, isMeshCreatedHere: true, meshTransform: null, notifyChange: true, clearMeshDirtyFlag: true);
         }
         else
         {

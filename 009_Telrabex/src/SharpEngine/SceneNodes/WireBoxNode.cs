@@ -167,7 +167,7 @@ public class WireBoxNode : MultiLineBaseNode
 
             // The mesh and the positions array are dropped together, so no stale box remains
             // visible.
-            SetMesh(null, updatePositionsArray: true, disposePositions: true);
+            SetMesh(null, notifyChange: true, clearMeshDirtyFlag: true);
             return;
         }
 

@@ -219,7 +219,7 @@ public class WireCrossNode : MultiLineBaseNode
                 NotifyChange(SceneNodeDirtyFlags.LocalBoundingBoxChanged);
             }
 
-            SetMesh(null, updatePositionsArray: true, disposePositions: true);
+            SetMesh(null, notifyChange: true, clearMeshDirtyFlag: true);
             return;
         }
 

@@ -245,7 +245,7 @@ public class MatrixTransform : Transform
         if (transformMatrix.IsIdentity)
             return "MatrixTransform: Identity";
 
-        var matrixString = MatrixFormatter.GetMatrixString(transformMatrix, 1);
+        var matrixString = MatrixFormatter.MatrixToString(transformMatrix, 1);
         return "MatrixTransform: " + matrixString;
     }
 }

@@ -358,7 +358,7 @@ public class BitmapTextCreator : IDisposable
                     }
                 }
 
-                var rawImageData = new RawImageData(width, height, pixelSizeInBytes, format, rawPixelData, disposeData: false);
+                var rawImageData = new RawImageData(width, height, pixelSizeInBytes, format, rawPixelData, checkTransparency: false);
                 rawImageData.HasTransparentPixels = true;
                 rawImageData.IsPreMultipliedAlpha = true;
 

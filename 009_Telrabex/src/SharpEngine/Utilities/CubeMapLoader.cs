@@ -253,9 +253,9 @@ public static class CubeMapLoader
         for (int i = 0; i < 6; i++)
         {
             images[i] = cubeMapImage.CopyWithNewImageView(ImageViewType.View2D,
-                arrayIndex: i,
-                arrayLayers: 1,
-                newName: $"{cubeMapImage.Name}_FaceView{i}");
+                baseArrayLayer: i,
+                layerCount: 1,
+                name: $"{cubeMapImage.Name}_FaceView{i}");
         }
 
         return images;

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Numerics;
 using System.Runtime.CompilerServices;
+using Telrabex.SharpEngine.Common;
 using Telrabex.SharpEngine.Meshes;
 using Telrabex.SharpEngine.SceneNodes;
 using Telrabex.SharpEngine.Transformations;
@@ -121,7 +122,7 @@ public class EdgeLinesFactory
     /// </summary>
     public void AddEdgeLines(SceneNode sceneNode, float edgeStartAngleInDegrees, List<Vector3> linePositions, Transform? parentTransform = null)
     {
-        var combinedTransform = TransformationUtils.CombineTransformations(parentTransform, sceneNode.Transform, saveToNewTransform: true);
+        var combinedTransform = TransformationUtils.CombineTransformations(parentTransform, sceneNode.Transform, updateExistingTransform: true);
 
         // A missing or identity transform skips the per-position transform below.
         bool hasTransformation = combinedTransform != null && !combinedTransform.IsIdentity;
@@ -349,10 +350,10 @@ public class EdgeLinesFactory
 
 
         if (_indexLineEdgePool == null)
-            _indexLineEdgePool = new ObjectPool<RotationState>(trianglePositionsLength, null, useThreadStaticPool: true);
+            _indexLineEdgePool = new ObjectPool<RotationState>(trianglePositionsLength, null, resetOnReturn: true);
 
         if (_indexLineEdgeListsPool == null)
-            _indexLineEdgeListsPool = new ObjectPool<List<RotationState>>(trianglePositionsLength, clearList => clearList.Clear(), useThreadStaticPool: true);
+            _indexLineEdgeListsPool = new ObjectPool<List<RotationState>>(trianglePositionsLength, clearList => clearList.Clear(), resetOnReturn: true);
 
 
         var notUniqueTrianglesCount = 0;
@@ -482,7 +483,7 @@ public class EdgeLinesFactory
                 _notSharedIndexLines = new List<EdgeLineCandidate>();
 
             if (_indexLinePool == null)
-                _indexLinePool = new ObjectPool<EdgeLineCandidate>(64, null, useThreadStaticPool: true);
+                _indexLinePool = new ObjectPool<EdgeLineCandidate>(64, null, resetOnReturn: true);
         }
 
         var notSharedLines = outerEdgeLines ? _notSharedIndexLines : null;
@@ -570,7 +571,7 @@ public class EdgeLinesFactory
                     _sharedIndexLinesByCenterPositionKey = new Dictionary<EdgeGroupKey, List<EdgeLineCandidate>>(256);
 
                 if (_indexLineListsPool == null)
-                    _indexLineListsPool = new ObjectPool<List<EdgeLineCandidate>>(notSharedLinesCount, lineLists => lineLists.Clear(), useThreadStaticPool: true);
+                    _indexLineListsPool = new ObjectPool<List<EdgeLineCandidate>>(notSharedLinesCount, lineLists => lineLists.Clear(), resetOnReturn: true);
 
                 var sharedIndexLinesByCenterPositionKey = _sharedIndexLinesByCenterPositionKey;
 

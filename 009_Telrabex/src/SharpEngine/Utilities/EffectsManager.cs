@@ -121,7 +121,7 @@ public partial class EffectsManager : SceneComponent
 
     private void DisposeManagerWhenSceneIsDisposing()
     {
-        CheckAndDispose(disposeByScene: true);
+        CheckAndDispose(disposing: true);
     }
 
 
@@ -535,10 +535,45 @@ public partial class EffectsManager : SceneComponent
     }
 
 
+    // Creates an effect of type T with its (Scene, string) constructor and registers it.
+    // Default effects are kept in _subEffects so that GetDefault returns the same instance later.
+    private (T, DisposeToken) CreateNewEffectImpl<T>(string effectName, bool isDefaultEffect, bool useLock)
+        where T : Effect
+    {
+        var constructor = typeof(T).GetConstructor(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic,
+                                                   binder: null, _standardEffectContructorParameterTypes, modifiers: null);
+        if (constructor == null)
+            throw new InvalidOperationException($"Cannot create {typeof(T).Name} because it does not have a constructor with (Scene scene, string name) parameters.");
+
+        var newEffect = (T)constructor.Invoke(new object[] { Scene, effectName });
+        RegisterEffectInternal(newEffect, useLock);
+
+        var disposeToken = new DisposeToken(newEffect.CheckAndDisposeInternal);
+
+        if (isDefaultEffect)
+        {
+            var registration = new EffectRegistration(typeof(T)) { EffectInstance = newEffect, Token = disposeToken };
+            if (useLock)
+            {
+                lock (this)
+                    _subEffects.Add(registration);
+            }
+            else
+            {
+                _subEffects.Add(registration);
+            }
+        }
+
+        return (newEffect, disposeToken);
+    }
+
     //
     // Fields and classes
     //
     #region Private fields and classes
+
+    /// <summary>Name of the StandardEffect that the EffectsManager creates.</summary>
+    public const string DefaultStandardEffectName = "DefaultStandardEffect";
 
     private static readonly Type[] _standardEffectContructorParameterTypes = new Type[] { typeof(Scene), typeof(string) };
 

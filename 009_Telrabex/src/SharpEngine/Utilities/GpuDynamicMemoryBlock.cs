@@ -140,7 +140,7 @@ public class GpuDynamicMemoryBlock<T> : GpuDeviceComponent, IGpuDynamicMemoryBlo
 		_memoryBlock = new DynamicMemoryBlock<T>(capacity, name);
 
 		GpuBuffers = vulkanDevice.CreateBuffers(_memoryBlock.MemorySize, buffersCount, BufferUsageFlags.StorageBuffer,
-			dataType: typeof(T), arrayLength: capacity, useDeviceLocalHostVisibleMemoryType, name ?? "GpuDynamicMemoryBlock buffer");
+			itemType: typeof(T), itemsCount: capacity, useDeviceLocalHostVisibleMemoryType, name ?? "GpuDynamicMemoryBlock buffer");
 
 
 		_synchronizedGpuBuffers = new bool[buffersCount];
@@ -206,7 +206,7 @@ public class GpuDynamicMemoryBlock<T> : GpuDeviceComponent, IGpuDynamicMemoryBlo
 	public void AddNewGpuBuffer()
 	{
 		var buffers = GpuDevice.CreateBuffers(_memoryBlock.MemorySize, 1, BufferUsageFlags.StorageBuffer,
-			dataType: typeof(T), arrayLength: ItemsCapacity, name: Name ?? "GpuDynamicMemoryBlock buffer");
+			itemType: typeof(T), itemsCount: ItemsCapacity, name: Name ?? "GpuDynamicMemoryBlock buffer");
 
 		var newBuffers = GpuBuffers;
 		Array.Resize(ref newBuffers, newBuffers.Length + 1);

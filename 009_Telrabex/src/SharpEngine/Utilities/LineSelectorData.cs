@@ -299,7 +299,7 @@ public class LineSelectorData
         var gotWorldToView     = SceneView.GetWorldToViewportMatrix(out var worldToViewMatrix, false);
         if (!gotWorldToView && SceneView.Camera != null)
         {
-            SceneView.Camera.Update(ignoreIsCameraChanged: false);
+            SceneView.Camera.Update(forceMatrixUpdate: false);
 
             // Try getting matrix again
             gotWorldToView = SceneView.GetWorldToViewportMatrix(out worldToViewMatrix, true);

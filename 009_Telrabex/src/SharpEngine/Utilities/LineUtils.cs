@@ -840,14 +840,14 @@ public static class LineUtils
                                        if (child is ModelNode modelNode)
                                        {
                                            Mesh? mesh = modelNode.GetMesh();
-                                           mesh?.RemoveDataChannel(MeshDataChannelTypes.EdgeLineIndices, clearOnlySharedValues: true);
+                                           mesh?.RemoveDataChannel(MeshDataChannelTypes.EdgeLineIndices, disposeGpuBuffer: true);
                                        }
                                    });
         }
         else if (sceneNode is ModelNode modelNode)
         {
             Mesh? mesh = modelNode.GetMesh();
-            mesh?.RemoveDataChannel(MeshDataChannelTypes.EdgeLineIndices, clearOnlySharedValues: true);
+            mesh?.RemoveDataChannel(MeshDataChannelTypes.EdgeLineIndices, disposeGpuBuffer: true);
         }
     }
 

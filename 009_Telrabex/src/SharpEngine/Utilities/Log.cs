@@ -594,7 +594,7 @@ public static class Log
             case EngineRuntimeOptions.WarningActionLevel.ThrowException:
                 logLevel = LogLevels.Fatal;
                 break;
-            case EngineRuntimeOptions.WarningActionLevel.None:
+            case EngineRuntimeOptions.WarningActionLevel.NoAction:
                 logLevel = LogLevels.None;
                 break;
             default:

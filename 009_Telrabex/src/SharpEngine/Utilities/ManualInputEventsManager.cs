@@ -453,7 +453,7 @@ public class ManualInputEventsManager : IDisposable
 
 		lastRayHitResult = null;
 
-		var ray = this.SceneView.GetRayFromCamera(currentPointerPosition.X, currentPointerPosition.Y, startRayOnNearPlane: true);
+		var ray = this.SceneView.GetRayFromCamera(currentPointerPosition.X, currentPointerPosition.Y, adjustForDpiScale: true);
 		if (!ray.IsValid)
 			return false;
 
@@ -568,7 +568,7 @@ public class ManualInputEventsManager : IDisposable
 
 		if (excludedSceneNodes == null)
 		{
-			rayHitTestResult = this.SceneView.GetClosestHitObject(pointerPosition.X, pointerPosition.Y, startRayOnNearPlane: true, null);
+			rayHitTestResult = this.SceneView.GetClosestHitObject(pointerPosition.X, pointerPosition.Y, adjustForDpiScale: true, null);
 		}
 		else
 		{
@@ -582,7 +582,7 @@ public class ManualInputEventsManager : IDisposable
 				};
 			}
 
-			rayHitTestResult = this.SceneView.GetClosestHitObject(pointerPosition.X, pointerPosition.Y, startRayOnNearPlane: true, _excludeHitTestOptions);
+			rayHitTestResult = this.SceneView.GetClosestHitObject(pointerPosition.X, pointerPosition.Y, adjustForDpiScale: true, _excludeHitTestOptions);
 		}
 
 		if (rayHitTestResult == null)

@@ -46,7 +46,7 @@ namespace Telrabex.SharpEngine.Utilities
         /// Gets or sets a value that determines when the camera will be quick-zoomed (dollied).
         /// The camera can be quick-zoomed only when the specified mouse button and keyboard conditions are met.
         /// <para>
-        /// Default value is PointerAndKeyboardConditions.None (which is int value 0), which means that the camera is not zoomed when pointer moves up and down.
+        /// Default value is PointerAndKeyboardConditions.Disabled (which is int value 0), which means that the camera is not zoomed when pointer moves up and down.
         /// </para>
         /// </summary>
         public PointerAndKeyboardConditions QuickZoomConditions
@@ -54,7 +54,7 @@ namespace Telrabex.SharpEngine.Utilities
             get { return quickZoomConditions; }
             set { quickZoomConditions = value; }
         }
-        private PointerAndKeyboardConditions quickZoomConditions = PointerAndKeyboardConditions.None;
+        private PointerAndKeyboardConditions quickZoomConditions = PointerAndKeyboardConditions.Disabled;
 
 
         private bool canProcessCameraOperation;
@@ -98,7 +98,7 @@ namespace Telrabex.SharpEngine.Utilities
         /// <returns><c>true</c> if the pointer button conditions are satisfied; otherwise, <c>false</c>.</returns>
         protected virtual bool IsPointerButtonsConditionTrue(PointerAndKeyboardConditions pointerAndKeyboardConditions, PointerButtons pressedPointerButton)
         {
-            if (pointerAndKeyboardConditions == PointerAndKeyboardConditions.None)
+            if (pointerAndKeyboardConditions == PointerAndKeyboardConditions.Disabled)
                 return false; // always return false if pointerAndKeyboardConditions is default value: None
 
             return ((int)pointerAndKeyboardConditions & PointerButtonsMask) == (int)pressedPointerButton;
@@ -112,7 +112,7 @@ namespace Telrabex.SharpEngine.Utilities
         /// <returns><c>true</c> if the keyboard condition is satisfied; otherwise, <c>false</c>.</returns>
         protected virtual bool IsKeyboardConditionTrue(PointerAndKeyboardConditions pointerAndKeyboardConditions, KeyboardModifiers pressedKeyboardModifiers)
         {
-            if (pointerAndKeyboardConditions == PointerAndKeyboardConditions.None)
+            if (pointerAndKeyboardConditions == PointerAndKeyboardConditions.Disabled)
                 return false; // always return false if pointerAndKeyboardConditions is default value: None
 
             return ((int)pointerAndKeyboardConditions >> KeyboardConditionsBitOffset) == (int)pressedKeyboardModifiers;
@@ -258,7 +258,7 @@ namespace Telrabex.SharpEngine.Utilities
                 if ((now - lastZoomTime).TotalMilliseconds > mouseZoomStopDetectionTime ||
                     (lastZoomPointerPosition - pointerPosition).LengthSquared() > 25)
                 {
-                    if (!UpdateRotationCenterPosition(pointerPosition, updateCameraTarget: true))
+                    if (!UpdateRotationCenterPosition(pointerPosition, calculatePositionWhenNoObjectIsHit: true))
                         throw new NotSupportedException("Setting the rotation center position is not supported when using a camera that is not based on MatrixCamera (or ProjectionCamera)");
 
                     lastZoomPointerPosition = pointerPosition;
@@ -280,7 +280,7 @@ namespace Telrabex.SharpEngine.Utilities
             else
                 wheelDistanceChangeFactor = 1f / PointerWheelDistanceChangeFactor; // zoom in
 
-            ChangeCameraDistance(wheelDistanceChangeFactor, isZoomSmoothing: zoomMode != CameraZoomMode.Simple);
+            ChangeCameraDistance(wheelDistanceChangeFactor, isZoomSmoothing: zoomMode != CameraZoomMode.ViewCenter);
 
             if (isCenterPositionChanged)
                 SetCameraRotationCenterPosition(prevCenterPosition);

@@ -87,7 +87,7 @@ public static class MeshBooleanOperations
         if (mesh == null || mesh.Vertices == null || mesh.TriangleIndices == null) // if we transform the whole mesh than return the this
             return groupNode;
 
-        BoundingBox groupBoundingBox = groupNode.GetLocalBoundingBox(includeChildren: true);
+        BoundingBox groupBoundingBox = groupNode.GetLocalBoundingBox(updateIfDirty: true);
 
         if (parentTransform != null)
         {
@@ -178,7 +178,7 @@ public static class MeshBooleanOperations
         if (combinedTransform != null)
         {
             if (!combinedTransform.Value.IsIdentity)
-                sourceMesh = MeshUtils.TransformMesh(sourceMesh, combinedTransform, useCenterPosition: false);// we don't need center position
+                sourceMesh = MeshUtils.TransformMesh(sourceMesh, combinedTransform, transformNormals: false);// we don't need center position
         }
 
 
@@ -247,7 +247,7 @@ public static class MeshBooleanOperations
             {
                 // split the current mesh on two meshes - each mesh has part of the triangles into safe mesh and the other part to intersecting mesh
 
-                MeshUtils.SplitMeshByIndexesOfTriangles(mesh1, intersectingTriangleIndexes, useCenterPosition: false, out var intersectingMesh, out var safeMesh);
+                MeshUtils.SplitMeshByIndexesOfTriangles(mesh1, intersectingTriangleIndexes, preserveOriginalVerticesArray: false, out var intersectingMesh, out var safeMesh);
 
                 var subtractedMesh = MeshSubtractSimple(intersectingMesh, mesh2, generateInnerTriangles);
                 if (subtractedMesh == null)
@@ -339,7 +339,7 @@ public static class MeshBooleanOperations
             {
                 // split the current mesh on two meshes - each mesh has part of the triangles into safe mesh and the other part to intersecting mesh
 
-                MeshUtils.SplitMeshByIndexesOfTriangles(mesh1, intersectingTriangleIndexes, useCenterPosition: false, out var intersectingMesh, out var safeMesh);
+                MeshUtils.SplitMeshByIndexesOfTriangles(mesh1, intersectingTriangleIndexes, preserveOriginalVerticesArray: false, out var intersectingMesh, out var safeMesh);
 
                 var subtractedMesh = MeshUnionSimple(intersectingMesh, mesh2);
 
@@ -427,7 +427,7 @@ public static class MeshBooleanOperations
             {
                 // split the current mesh on two meshes - each mesh has part of the triangles into safe mesh and the other part to intersecting mesh
 
-                MeshUtils.SplitMeshByIndexesOfTriangles(mesh1, intersectingTriangleIndexes, useCenterPosition: false, out var intersectingMesh, out _);
+                MeshUtils.SplitMeshByIndexesOfTriangles(mesh1, intersectingTriangleIndexes, preserveOriginalVerticesArray: false, out var intersectingMesh, out _);
 
                 var intersectsMesh = MeshIntersectSimple(intersectingMesh, mesh2);
 

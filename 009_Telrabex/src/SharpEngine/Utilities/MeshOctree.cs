@@ -103,7 +103,7 @@ public partial class MeshOctree
         if (boundingBox.IsUndefined)
             boundingBox = Telrabex.SharpEngine.Common.PositionNormalTextureVertex.CalculateBoundingBox(vertexBufferArray);
 
-        this.RootNode = new MeshOctreeNode(this, level: 1, boundingBox);
+        this.RootNode = new MeshOctreeNode(this, nodeLevel: 1, boundingBox);
 
         if (indicesArray == null || indicesArray.Length == 0)
         {
@@ -170,7 +170,7 @@ public partial class MeshOctree
 
 
         // optimize the tree
-        RootNode.Optimize(optimizeThisNode: true, collectEmptyNodesList: true);
+        RootNode.Optimize(removeEmptyChildNodes: true, moveSingleChildToParent: true);
     }
 
     /// <summary>
@@ -237,7 +237,7 @@ public partial class MeshOctree
         if (boundingBox.IsUndefined)
             boundingBox = Telrabex.SharpEngine.Common.BoundingBox.FromPoints(positionsArray);
 
-        this.RootNode = new MeshOctreeNode(this, level: 1, boundingBox);
+        this.RootNode = new MeshOctreeNode(this, nodeLevel: 1, boundingBox);
 
         if (indicesArray == null || indicesArray.Length == 0)
         {
@@ -299,7 +299,7 @@ public partial class MeshOctree
 
 
         // optimize the tree
-        RootNode.Optimize(optimizeThisNode: true, collectEmptyNodesList: true);
+        RootNode.Optimize(removeEmptyChildNodes: true, moveSingleChildToParent: true);
     }
 
     /// <summary>

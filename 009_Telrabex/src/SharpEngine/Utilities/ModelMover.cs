@@ -887,7 +887,7 @@ public class ModelMover : IDisposable
 	public void Dispose()
 	{
 		UnsubscribeEvents();
-		ModelMoverGroupNode.DisposeWithAllChildren(disposeModels: true, disposeModelNodeMeshes: true, disposeModelNodeMaterials: true);
+		ModelMoverGroupNode.DisposeWithAllChildren(disposeMeshes: true, disposeMaterials: true, disposeTextures: true);
 		_isEnabled = false;
 	}
 

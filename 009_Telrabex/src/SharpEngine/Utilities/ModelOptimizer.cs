@@ -222,7 +222,7 @@ public static class ModelOptimizer
                 var mesh = _meshes[meshIndex];
                 var meshTransform = _transforms[meshIndex];
                 
-                var meshVertices = MeshUtils.GetStandardVerticesArray(mesh, generateBackVertices: true);
+                var meshVertices = MeshUtils.GetStandardVerticesArray(mesh, calculateMissingNormals: true);
                 if (meshVertices == null || meshVertices.Length == 0)
                     continue;
 

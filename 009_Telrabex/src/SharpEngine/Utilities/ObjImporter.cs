@@ -336,7 +336,7 @@ namespace Telrabex.SharpEngine.Utilities
                         {
                             Task loadMeshTask;
                             if (_scene != null)
-                                loadMeshTask = geometryMesh.CreateGpuBuffersAsync(localScene, doCpuFrustumCulling: true, wireframeRealtimeGeneration: true);
+                                loadMeshTask = geometryMesh.CreateGpuBuffersAsync(localScene, updateBoundingBox: true, updateOctTree: true);
                             else if (_gpuDevice != null)
                                 loadMeshTask = geometryMesh.CreateGpuBuffersAsync(_gpuDevice);
                             else
@@ -449,7 +449,7 @@ namespace Telrabex.SharpEngine.Utilities
         {
             var tokenizer = new ObjLineParser();
 
-            _currentObjFileData = new ObjFileData(capacity: 10);
+            _currentObjFileData = new ObjFileData(initialCollectionsCapacity: 10);
 
             Errors.Clear();
 
@@ -471,25 +471,25 @@ namespace Telrabex.SharpEngine.Utilities
 
                     switch (tokenizer.Kind)
                     {
-                        case ObjLineParser.LineKind.V:
+                        case ObjLineParser.LineKind.Vertex:
                             _currentObjFileData.Positions.Add(tokenizer.ReadVector3());
                             break;
-                        case ObjLineParser.LineKind.Vt:
+                        case ObjLineParser.LineKind.TextureCoordinate:
                             _currentObjFileData.TextureCoordinates.Add(tokenizer.ReadVector2());
                             break;
-                        case ObjLineParser.LineKind.Vn:
+                        case ObjLineParser.LineKind.Normal:
                             _currentObjFileData.Normals.Add(tokenizer.ReadNormal());
                             break;
-                        case ObjLineParser.LineKind.F:
+                        case ObjLineParser.LineKind.Face:
                             ProcessFace(tokenizer);
                             break;
-                        case ObjLineParser.LineKind.L:
+                        case ObjLineParser.LineKind.Line:
                             ProcessLine(tokenizer);
                             break;
-                        case ObjLineParser.LineKind.Mtllib:
+                        case ObjLineParser.LineKind.MaterialLibrary:
                             ProcessMaterialLibrary(tokenizer.GetRest());
                             break;
-                        case ObjLineParser.LineKind.G:
+                        case ObjLineParser.LineKind.Group:
                             string groupName = tokenizer.GetRest();
                             // When the previous group isn't populated, avoid creating a new one, just assign the name.
                             if (_currentMesh == null)
@@ -504,7 +504,7 @@ namespace Telrabex.SharpEngine.Utilities
                             }
                             _currentMeshGroup.Name = groupName;
                             break;
-                        case ObjLineParser.LineKind.O:
+                        case ObjLineParser.LineKind.Object:
                             string objectName = tokenizer.GetRest();
                             if (_currentObjFileData.Positions.Count > 0)
                             {
@@ -515,7 +515,7 @@ namespace Telrabex.SharpEngine.Utilities
                                 _currentMesh.Name = objectName;
                             }
                             break;
-                        case ObjLineParser.LineKind.Usemtl:
+                        case ObjLineParser.LineKind.UseMaterial:
                             string materialName = tokenizer.GetRest();
                             if (!String.IsNullOrEmpty(materialName))
                             {
@@ -551,7 +551,7 @@ namespace Telrabex.SharpEngine.Utilities
                                 _currentMaterial = material;
                             }
                             break;
-                        case ObjLineParser.LineKind.Unknown:
+                        case ObjLineParser.LineKind.None:
                             ProcessError(string.Format("Invalid file format, ignored line at {0}", lineNumber));
                             break;
                     }
@@ -755,7 +755,7 @@ namespace Telrabex.SharpEngine.Utilities
 
                     switch (tokenizer.Kind)
                     {
-                        case ObjLineParser.LineKind.Newmtl:
+                        case ObjLineParser.LineKind.NewMaterial:
                             string? name = tokenizer.GetRest();
 
                             if (name == null)
@@ -765,44 +765,44 @@ namespace Telrabex.SharpEngine.Utilities
                             _currentObjFileData.MaterialLibrary[name] = material;
                             break;
 
-                        case ObjLineParser.LineKind.Kd:
+                        case ObjLineParser.LineKind.DiffuseColor:
                             material?.DiffuseColor = tokenizer.ReadColor4();
                             break;
 
-                        case ObjLineParser.LineKind.MapKd:
+                        case ObjLineParser.LineKind.DiffuseTexture:
                             material?.DiffuseTexture = tokenizer.GetRest();
                             break;
 
-                        case ObjLineParser.LineKind.Ks:
+                        case ObjLineParser.LineKind.SpecularColor:
                             material?.SpecularColor = tokenizer.ReadColor3();
                             break;
 
-                        case ObjLineParser.LineKind.MapKs:
+                        case ObjLineParser.LineKind.SpecularTexture:
                             material?.SpecularTexture = tokenizer.GetRest();
                             break;
 
-                        case ObjLineParser.LineKind.Ns:
+                        case ObjLineParser.LineKind.SpecularPower:
                             material?.SpecularPower = tokenizer.NextFloat();
                             break;
 
-                        case ObjLineParser.LineKind.Ke:
+                        case ObjLineParser.LineKind.EmissiveColor:
                             material?.EmissiveColor = tokenizer.ReadColor3();
                             break;
 
-                        case ObjLineParser.LineKind.D:
+                        case ObjLineParser.LineKind.Dissolve:
                             material?.Alpha = tokenizer.NextFloat();
                             break;
 
-                        case ObjLineParser.LineKind.Tr:
+                        case ObjLineParser.LineKind.Transparency:
                             if (material is not null)
                                 material.Alpha = 1 - tokenizer.NextFloat();
                             break;
 
-                        case ObjLineParser.LineKind.BumpMap:
+                        case ObjLineParser.LineKind.BumpTexture:
                             material?.BumpTexture = tokenizer.GetRest();
                             break;  
 
-                        case ObjLineParser.LineKind.Ka:
+                        case ObjLineParser.LineKind.AmbientColor:
                             material?.AmbientColor = tokenizer.ReadColor3();
                             break;
                     }

@@ -498,7 +498,7 @@ public class PngBitmapIO : IBitmapIO
     {
         byte[] resultData;
 
-        if (pngImageData.PngImage.RawPixels == ToggleState.On)
+        if (pngImageData.PngImage.RawPixels == ToggleState.Enabled)
         {
             resultData = pngImageData.Content.PixelBytes;
         }

@@ -25,7 +25,7 @@ public sealed unsafe class ShadersManager : GpuDeviceComponent
     {
         _shaderModuleByResourceName = new Dictionary<string, ShaderModule>();
 
-        _mainEntryPointName = vulkanDevice.memoryTracker.StringToBytePointer("main");
+        _mainEntryPointName = vulkanDevice.memoryTracker.InternAscii("main");
     }
 
     static ShadersManager()
@@ -48,7 +48,7 @@ public sealed unsafe class ShadersManager : GpuDeviceComponent
         CheckAndDispose(true);
     }
 
-    public PipelineShaderStageCreateInfo GetOrCreatePipelineShaderStage(string shaderResourceName, ShaderStageFlags shaderStage, string entryPointName)
+    public PipelineShaderStageCreateInfo GetOrCreatePipelineShaderStage(string shaderResourceName, ShaderStageFlags shaderStage, string entryPointName = "main")
     {
         var shaderModule = GetOrCreateShaderModule(shaderResourceName);
         nint entryPointPointer;
@@ -56,7 +56,7 @@ public sealed unsafe class ShadersManager : GpuDeviceComponent
         if (entryPointName.Equals("main", StringComparison.Ordinal))
             entryPointPointer = _mainEntryPointName;
         else
-            entryPointPointer = GpuDevice.memoryTracker.StringToBytePointer(entryPointName);
+            entryPointPointer = GpuDevice.memoryTracker.InternAscii(entryPointName);
 
 
         var shaderPipelineStageDefinition =

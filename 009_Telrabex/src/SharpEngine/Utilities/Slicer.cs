@@ -343,7 +343,7 @@ public class Slicer
                     var pointOnPlane = MathUtils.GetPointOnPlane(in _plane);
 
                     // Calculate required distance traveled along the line to the plane intersection point:
-                    if (MathUtils.RayPlaneIntersection(in vertex, in edgeIntersectVector, in planeNormal, in pointOnPlane, out var intersectPoint))
+                    if (MathUtils.RayPlaneIntersection(in vertex, in edgeIntersectVector, in pointOnPlane, in planeNormal, out var intersectPoint))
                     {
                         // Add newly calculated splitting point to both lists
                         if (frontPositions != null)

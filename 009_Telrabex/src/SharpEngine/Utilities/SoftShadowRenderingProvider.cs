@@ -372,7 +372,7 @@ public class SoftShadowRenderingProvider : SceneComponent, IDisposable
         // End render pass first
         vulkanDevice.Vk.CmdEndRenderPass(commandBuffer);
 
-        vulkanDevice.EndCommandBuffer(commandBuffer, vulkanDevice.GraphicsQueue, waitUntilFinished: false, doNotReuseTheCommandBuffer: false);
+        vulkanDevice.EndCommandBuffer(commandBuffer, vulkanDevice.GraphicsQueue, submit: false, waitIdle: false);
 
         // The subpass dependency takes care of the needed layout transition
         _caughtShadowDepthImage?.ReportRenderPassFinished(ImageLayout.DepthStencilReadOnlyOptimal, 
@@ -520,7 +520,7 @@ public class SoftShadowRenderingProvider : SceneComponent, IDisposable
         }
 
 
-        var sceneBounds = scene.RootNode.GetLocalBoundingBox(includeChildren: true);
+        var sceneBounds = scene.RootNode.GetLocalBoundingBox(updateIfDirty: true);
 
         // Make sure the light position is safe distance away from the scene bounds
         Vector3 lightPosition;
@@ -759,7 +759,7 @@ public class SoftShadowRenderingProvider : SceneComponent, IDisposable
         {
             _commandBuffers = new CommandBuffer[_initializedInFlightValue];
 
-            gpuDevice.CreateCommandBuffers(_commandPool, _commandBuffers, isSecondaryLevel: true, debugName: "ShadowRenderingProvider CommandBuffer");
+            gpuDevice.CreateCommandBuffers(_commandPool, _commandBuffers, isPrimary: true, name: "ShadowRenderingProvider CommandBuffer");
         }
     }
 
@@ -815,18 +815,18 @@ public class SoftShadowRenderingProvider : SceneComponent, IDisposable
                                                     height: height,
                                                     format: _depthFormat,
                                                     usage: ImageUsageFlags.Sampled | ImageUsageFlags.DepthStencilAttachment,
-                                                    memoryProperty: shadowDepthMemoryProperty,
-                                                    mipLevels: 1,
+                                                    memoryProperties: shadowDepthMemoryProperty,
+                                                    mipsCount: 1,
                                                     sampleCount: SampleCountFlags.SampleCount1,
                                                     tiling: ImageTiling.Optimal,
-                                                    initialLayout: ImageLayout.Undefined,
-                                                    aspectFlags: ImageAspectFlags.None,
-                                                    isMutable: true,
-                                                    createFlags: 0,
-                                                    autoCreateImageView: true,
-                                                    arrayLayers: 1,
-                                                    isLinear: false,
-                                                    debugName: "ShadowDepthImage");
+                                                    initialImageLayout: ImageLayout.Undefined,
+                                                    aspectMask: ImageAspectFlags.None,
+                                                    createImageView: true,
+                                                    memorySizeAlignment: 0,
+                                                    isDedicatedAllocation: true,
+                                                    imageDepth: 1,
+                                                    isCubeMap: false,
+                                                    name: "ShadowDepthImage");
 
             SetImageLayout(_caughtShadowDepthImage); // Set initial layout
 
@@ -855,7 +855,7 @@ public class SoftShadowRenderingProvider : SceneComponent, IDisposable
                                            gpuImage.accessFlags, AccessFlags.ShaderRead,
                                            gpuImage.imageLayout, ImageLayout.DepthStencilReadOnlyOptimal,
                                            gpuImage.stageFlags, PipelineStageFlags.FragmentShader,
-                                           subresourceRange: new ImageSubresourceRange(ImageAspectFlags.Depth, 0, 1, 0, 1));
+                                           subResourceRange: new ImageSubresourceRange(ImageAspectFlags.Depth, 0, 1, 0, 1));
 
         gpuDevice.EndGraphicsCommands();
 
@@ -880,11 +880,11 @@ public class SoftShadowRenderingProvider : SceneComponent, IDisposable
 
         if (_descriptorPool.IsNull())
         {
-            _descriptorPool = gpuDevice.CreateDescriptorPool(DescriptorType.UniformBuffer, imagesCount, skipPartiallyBoundBit: false, "SceneUboDescriptorPool");
+            _descriptorPool = gpuDevice.CreateDescriptorPool(DescriptorType.UniformBuffer, imagesCount, allowFreeDescriptorSet: false, "SceneUboDescriptorPool");
         }
 
 
-        _uboBuffers = gpuDevice.CreateUniformBuffers(304, instancesCount: imagesCount, typeof(Scene.ObjectConstants), "SceneUBO");
+        _uboBuffers = gpuDevice.CreateUniformBuffers(304, buffersCount: imagesCount, typeof(Scene.ObjectConstants), "SceneUBO");
         _uboDescriptorSets = gpuDevice.CreateDescriptorSets(scene.SceneDescriptorSetLayout, _descriptorPool, imagesCount, "SceneUboDescriptorSet");
 
         gpuDevice.UpdateDescriptorSets(_uboDescriptorSets, _uboBuffers, DescriptorType.UniformBuffer);
@@ -963,7 +963,7 @@ public class SoftShadowRenderingProvider : SceneComponent, IDisposable
 
         dependencies[0] = new SubpassDependency
         {
-            SrcSubpass = VK.SubpassExternal,
+            SrcSubpass = Vk.SubpassExternal,
             DstSubpass = 0,
             SrcStageMask = PipelineStageFlags.FragmentShader,
             DstStageMask = PipelineStageFlags.EarlyFragmentTests,
@@ -975,7 +975,7 @@ public class SoftShadowRenderingProvider : SceneComponent, IDisposable
         dependencies[1] = new SubpassDependency
         {
             SrcSubpass = 0,
-            DstSubpass = VK.SubpassExternal,
+            DstSubpass = Vk.SubpassExternal,
             SrcStageMask = PipelineStageFlags.LateFragmentTests,
             DstStageMask = PipelineStageFlags.FragmentShader,
             SrcAccessMask = AccessFlags.DepthStencilAttachmentWrite,

@@ -134,7 +134,7 @@ public class StlExporter
         if (meshTransform is { IsIdentity: false })
         {
             if (mesh is StandardMesh standardMesh)
-                mesh = MeshUtils.TransformMesh(standardMesh, meshTransform, copyPositionsOnly: true);
+                mesh = MeshUtils.TransformMesh(standardMesh, meshTransform, transformNormals: true);
         }
 
         Export(stream, mesh);

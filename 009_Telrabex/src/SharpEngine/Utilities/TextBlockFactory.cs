@@ -185,7 +185,7 @@ public class TextBlockFactory: IDisposable
 
         var groupNode = new GroupNode(name == null ? "TextBlock GroupNode" : name + " GroupNode");
 
-        var textSize = _bitmapTextCreator.GetTextSize(text, fontSize: FontSize, spaceBetweenLetters: 0, lineHeightRatio: 1);
+        var textSize = _bitmapTextCreator.GetTextSize(text, fontSize: FontSize, maxWidth: 0, fontStretch: 1);
 
         var centerPosition = MathUtils.GetCenterPosition(in position, positionType, in textDirection, in upDirection, textSize);
 
@@ -253,8 +253,8 @@ public class TextBlockFactory: IDisposable
             // Create text
             var textNode = _bitmapTextCreator.CreateTextNode(text, position, positionType: positionType,
                 textDirection: textDirection, upDirection: upDirection, fontSize: this.FontSize, textColor: this.TextColor,
-                useSolidColorMaterial: this.IsSolidColorMaterial, 
-                spaceBetweenLetters: 0, lineHeightRatio: 1,
+                isSolidColorMaterial: this.IsSolidColorMaterial, 
+                maxWidth: 0, fontStretch: 1,
                 name: name == null ? "Text" : name + " Text");
 
             groupNode.Add(textNode);

@@ -40,7 +40,7 @@ public static class TextureFactory
         bytesRgba[2] = (byte)(255 * color.Red);
         bytesRgba[3] = (byte)(255 * color.Alpha);
 
-        var rawImageData = new RawImageData(width: 1, height: 1, bytesPerRow: 4, pixelFormat: StandardBitmapFormats.Bgra, pixelData: bytesRgba, isGammaCorrected: false);
+        var rawImageData = new RawImageData(width: 1, height: 1, stride: 4, format: StandardBitmapFormats.Bgra, data: bytesRgba, checkTransparency: false);
 
         var hasTransparentPixels = color.Alpha < 1.0f;
         rawImageData.HasTransparentPixels = hasTransparentPixels;
@@ -84,7 +84,7 @@ public static class TextureFactory
         var rawImageData = Create1x1RawImageData(color);
 
         // Create texture with the data - basically this will copy the "memory" with colors to the texture memory that is used for the texture creation.
-        var texture = new GpuImage(gpuDevice, rawImageData, isGammaCorrection: false, name: name)
+        var texture = new GpuImage(gpuDevice, rawImageData, generateMipMaps: false, imageSource: name)
         {
             IsPreMultipliedAlpha = true
         };
@@ -169,7 +169,7 @@ public static class TextureFactory
             height = textureSize;
         }
 
-        return new RawImageData(width, height, bytesPerRow: 4 * width, pixelFormat: pixelFormat, pixelData: bytesRgba, isGammaCorrected: false)
+        return new RawImageData(width, height, stride: 4 * width, format: pixelFormat, data: bytesRgba, checkTransparency: false)
         {
             HasTransparentPixels = hasTransparentPixels
         };
@@ -207,7 +207,7 @@ public static class TextureFactory
         var rawImageData = CreateGradientRawImageData(startColor, endColor, textureSize, isHorizontal);
 
         // Create texture with the data - basically this will copy the "memory" with colors to the texture memory that is used for the texture creation.
-        var texture = new GpuImage(gpuDevice, rawImageData, isGammaCorrection: false, name: name)
+        var texture = new GpuImage(gpuDevice, rawImageData, generateMipMaps: false, imageSource: name)
         {
             IsPreMultipliedAlpha = true
         };
@@ -334,7 +334,7 @@ public static class TextureFactory
 
         var pixelFormat = StandardBitmapFormats.Bgra;
 
-        return new RawImageData(width, height, bytesPerRow: 4 * width, pixelFormat: pixelFormat, pixelData: pixels, isGammaCorrected: false)
+        return new RawImageData(width, height, stride: 4 * width, format: pixelFormat, data: pixels, checkTransparency: false)
         {
             HasTransparentPixels = hasTransparentPixels
         };
@@ -355,7 +355,7 @@ public static class TextureFactory
         var rawImageData = CreateGradientRawImageData(gradientStops, textureSize, isHorizontal, isColorAlphaPremultiplied);
 
         // Create texture with the data - basically this will copy the "memory" with colors to the texture memory that is used for the texture creation.
-        var texture = new GpuImage(gpuDevice, rawImageData, isGammaCorrection: false, name: name)
+        var texture = new GpuImage(gpuDevice, rawImageData, generateMipMaps: false, imageSource: name)
         {
             IsPreMultipliedAlpha = true
         };
@@ -455,7 +455,7 @@ public static class TextureFactory
         // Our gradient color is BGRA (not RGBA)
         var pixelFormat = StandardBitmapFormats.Bgra;
 
-        return new RawImageData(width, height, bytesPerRow: 4 * width, pixelFormat: pixelFormat, pixelData: pixels, isGammaCorrected: false)
+        return new RawImageData(width, height, stride: 4 * width, format: pixelFormat, data: pixels, checkTransparency: false)
         {
             HasTransparentPixels = hasTransparentPixels
         };
@@ -506,7 +506,7 @@ public static class TextureFactory
         var rawImageData = CreateHeightRawImageData(data, minValue, maxValue, gradientStops, isColorAlphaPremultiplied);
 
         // Create texture with the data - basically this will copy the "memory" with colors to the texture memory that is used for the texture creation.
-        var texture = new GpuImage(gpuDevice, rawImageData, isGammaCorrection: false, name: name)
+        var texture = new GpuImage(gpuDevice, rawImageData, generateMipMaps: false, imageSource: name)
         {
             IsPreMultipliedAlpha = true
         };

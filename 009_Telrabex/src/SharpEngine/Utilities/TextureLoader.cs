@@ -316,13 +316,13 @@ public static class TextureLoader
             throw new InvalidOperationException("Loading image failed");
 
         var newGpuImage = new GpuImage(gpuDevice, imageData.Width, imageData.Height, imageData.Format, // use the format from the imageData because it might be changed from BitmapIO
-            imageUsageFlags: ImageUsageFlags.Sampled | ImageUsageFlags.TransferDst | (generateMipMaps ? ImageUsageFlags.TransferSrc : 0),
+            usage: ImageUsageFlags.Sampled | ImageUsageFlags.TransferDst | (generateMipMaps ? ImageUsageFlags.TransferSrc : 0),
             memoryProperties: MemoryPropertyFlags.DeviceLocal,
-            mipLevels: generateMipMaps ? 0 : 1, // 0 marks mipMapLevels to be computed from size
-            samples: SampleCountFlags.SampleCount1, tiling: ImageTiling.Optimal,
-            layout: generateMipMaps ? ImageLayout.Preinitialized : ImageLayout.Undefined, // must be Undefined or Preinitialized
-            aspectFlags: ImageAspectFlags.None,
-            flags: 0, allocate: false, layerCount: 1, cubeCompatible: false, name: String.IsNullOrEmpty(fileName) ? "" : Path.GetFileName(fileName)) { Source = fileName };
+            mipsCount: generateMipMaps ? 0 : 1, // 0 marks mipMapLevels to be computed from size
+            sampleCount: SampleCountFlags.SampleCount1, tiling: ImageTiling.Optimal,
+            initialImageLayout: generateMipMaps ? ImageLayout.Preinitialized : ImageLayout.Undefined, // must be Undefined or Preinitialized
+            aspectMask: ImageAspectFlags.None,
+            memorySizeAlignment: 0, isDedicatedAllocation: false, imageDepth: 1, isCubeMap: false, name: String.IsNullOrEmpty(fileName) ? "" : Path.GetFileName(fileName)) { Source = fileName };
 
         newGpuImage.HasTransparentPixels = imageData.HasTransparentPixels ?? false;
         newGpuImage.IsPreMultipliedAlpha = imageData.IsPreMultipliedAlpha ?? false;
@@ -542,13 +542,13 @@ public static class TextureLoader
         gpuDevice.CheckIsOnMainThread(nameof(CreateTextureAsync));
 
         var newGpuImage = new GpuImage(gpuDevice, imageData.Width, imageData.Height, imageData.Format, // use the format from the imageData because it might be changed from BitmapIO
-            imageUsageFlags: ImageUsageFlags.Sampled | ImageUsageFlags.TransferDst | (generateMipMaps ? ImageUsageFlags.TransferSrc : 0),
+            usage: ImageUsageFlags.Sampled | ImageUsageFlags.TransferDst | (generateMipMaps ? ImageUsageFlags.TransferSrc : 0),
             memoryProperties: MemoryPropertyFlags.DeviceLocal,
-            mipLevels: generateMipMaps ? 0 : 1, // 0 marks mipMapLevels to be computed from size
-            samples: SampleCountFlags.SampleCount1, tiling: ImageTiling.Optimal,
-            layout: generateMipMaps ? ImageLayout.Preinitialized : ImageLayout.Undefined, // must be Undefined or Preinitialized
-            aspectFlags: ImageAspectFlags.None,
-            flags: 0, allocate: false, layerCount: 1, cubeCompatible: false, name: name);
+            mipsCount: generateMipMaps ? 0 : 1, // 0 marks mipMapLevels to be computed from size
+            sampleCount: SampleCountFlags.SampleCount1, tiling: ImageTiling.Optimal,
+            initialImageLayout: generateMipMaps ? ImageLayout.Preinitialized : ImageLayout.Undefined, // must be Undefined or Preinitialized
+            aspectMask: ImageAspectFlags.None,
+            memorySizeAlignment: 0, isDedicatedAllocation: false, imageDepth: 1, isCubeMap: false, name: name);
 
         newGpuImage.HasTransparentPixels = imageData.HasTransparentPixels ?? false;
         newGpuImage.IsPreMultipliedAlpha = imageData.IsPreMultipliedAlpha ?? false;

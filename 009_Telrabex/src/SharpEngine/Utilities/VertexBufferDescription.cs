@@ -33,7 +33,7 @@ public class VertexBufferDescription : GpuDeviceComponent
         _vertexInputAttributeDescription = vertexInputAttributeDescription;
 
         // bindings
-        _vertexInputBindingDescriptionPtr = vulkanDevice.memoryTracker.AllocateUnmanagedArray<VertexInputBindingDescription>(vertexInputBindingDescription.Length, clear: true, name + " VertexInputBindingDescriptions");
+        _vertexInputBindingDescriptionPtr = vulkanDevice.memoryTracker.AllocBlock<VertexInputBindingDescription>(vertexInputBindingDescription.Length, zeroMemory: true, name: name + " VertexInputBindingDescriptions");
 
         var bindingsPtr = new Span<VertexInputBindingDescription>(_vertexInputBindingDescriptionPtr.ToPointer(), vertexInputBindingDescription.Length);
 
@@ -45,7 +45,7 @@ public class VertexBufferDescription : GpuDeviceComponent
         }
 
         // attributes
-        _vertexInputAttributeDescriptionPtr = vulkanDevice.memoryTracker.AllocateUnmanagedArray<VertexInputAttributeDescription>(vertexInputAttributeDescription.Length, clear: true, name + " VertexInputAttributeDescriptions");
+        _vertexInputAttributeDescriptionPtr = vulkanDevice.memoryTracker.AllocBlock<VertexInputAttributeDescription>(vertexInputAttributeDescription.Length, zeroMemory: true, name: name + " VertexInputAttributeDescriptions");
 
         var attributesPtr = new Span<VertexInputAttributeDescription>(_vertexInputAttributeDescriptionPtr.ToPointer(), vertexInputAttributeDescription.Length);
 
@@ -68,11 +68,11 @@ public class VertexBufferDescription : GpuDeviceComponent
             PNext                           = null,
         };
         
-        _pipelineVertexInputStateCreateInfoPtr = vulkanDevice.memoryTracker.AllocateUnmanagedArray<PipelineVertexInputStateCreateInfo>(1, clear: true, null);
+        _pipelineVertexInputStateCreateInfoPtr = vulkanDevice.memoryTracker.AllocBlock<PipelineVertexInputStateCreateInfo>(1, zeroMemory: true, name: null);
 		System.Runtime.InteropServices.Marshal.StructureToPtr(pipelineVertexInputStateCreateInfo, _pipelineVertexInputStateCreateInfoPtr, fDeleteOld: false);
     }
 
-    public static (VertexBufferDescription, DisposeToken) Create(VulkanDevice vulkanDevice, VertexInputBindingDescription[] vertexInputBindingDescription, VertexInputAttributeDescription[] vertexInputAttributeDescription, string? name)
+    public static (VertexBufferDescription, DisposeToken) Create(VulkanDevice vulkanDevice, VertexInputBindingDescription[] vertexInputBindingDescription, VertexInputAttributeDescription[] vertexInputAttributeDescription, string? name = null)
     {
         var vertexBufferDescription = new VertexBufferDescription(vulkanDevice, vertexInputBindingDescription, vertexInputAttributeDescription, name);
 
@@ -92,19 +92,19 @@ public class VertexBufferDescription : GpuDeviceComponent
 	{
 		if (PipelineVertexInputStateCreateInfoPtr != IntPtr.Zero)
 		{
-			GpuDevice.memoryTracker.FreeMemory(PipelineVertexInputStateCreateInfoPtr);
+			GpuDevice.memoryTracker.Free(PipelineVertexInputStateCreateInfoPtr);
 			_pipelineVertexInputStateCreateInfoPtr = IntPtr.Zero;
 		}
 
 		if (_vertexInputAttributeDescriptionPtr != IntPtr.Zero)
 		{
-			GpuDevice.memoryTracker.FreeMemory(_vertexInputAttributeDescriptionPtr);
+			GpuDevice.memoryTracker.Free(_vertexInputAttributeDescriptionPtr);
 			_vertexInputAttributeDescriptionPtr = IntPtr.Zero;
 		}
 
 		if (_vertexInputBindingDescriptionPtr != IntPtr.Zero)
 		{
-			GpuDevice.memoryTracker.FreeMemory(_vertexInputBindingDescriptionPtr);
+			GpuDevice.memoryTracker.Free(_vertexInputBindingDescriptionPtr);
 			_vertexInputBindingDescriptionPtr = IntPtr.Zero;
 		}
 	}

@@ -40,7 +40,7 @@ public class VulkanDescriptorSetFactory : GpuDeviceComponent
 
         NextAllocatedPoolCapacity = poolCapacity;
 
-        _currentPool = vulkanDevice.CreateDescriptorPool(descriptorType, poolCapacity, freeFlag: false, name: name);
+        _currentPool = vulkanDevice.CreateDescriptorPool(descriptorType, poolCapacity, allowFreeDescriptorSet: false, name: name);
 
         _currentRemaining = poolCapacity;
     }
@@ -49,7 +49,7 @@ public class VulkanDescriptorSetFactory : GpuDeviceComponent
     {
         var vulkanDescriptorSetFactory = new VulkanDescriptorSetFactory(vulkanDevice, descriptorType,  descriptorSetLayout,  poolCapacity, name);
 
-        var disposeToken = new DisposeToken(onDisposedAction: vulkanDescriptorSetFactory.Dispose);
+        var disposeToken = new DisposeToken(disposeAction: vulkanDescriptorSetFactory.Dispose);
 
         return (vulkanDescriptorSetFactory, disposeToken);
     }
@@ -147,7 +147,7 @@ public class VulkanDescriptorSetFactory : GpuDeviceComponent
 
         _existingPools.Add(_currentPool);
 
-        _currentPool     = GpuDevice!.CreateDescriptorPool(_descriptorType, NextAllocatedPoolCapacity, freeFlag: false);
+        _currentPool     = GpuDevice!.CreateDescriptorPool(_descriptorType, NextAllocatedPoolCapacity, allowFreeDescriptorSet: false);
         _currentRemaining = NextAllocatedPoolCapacity - requiredCount;
 
         return _currentPool;

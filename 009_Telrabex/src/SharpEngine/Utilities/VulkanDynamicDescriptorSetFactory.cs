@@ -47,7 +47,7 @@ public class VulkanDynamicDescriptorSetFactory : GpuDeviceComponent
     {
         var vulkanDescriptorSetFactory = new VulkanDynamicDescriptorSetFactory(vulkanDevice, descriptorTypes, descriptorSetLayout, initialPoolCapacity, maxPoolCapacity, name);
 
-        var disposeToken = new DisposeToken(onDisposedAction: vulkanDescriptorSetFactory.Dispose);
+        var disposeToken = new DisposeToken(disposeAction: vulkanDescriptorSetFactory.Dispose);
 
         return (vulkanDescriptorSetFactory, disposeToken);
     }
@@ -179,7 +179,7 @@ public class VulkanDynamicDescriptorSetFactory : GpuDeviceComponent
 
             string poolName = Name + " - AllocatedCount: " + (existingDescriptorPoolsCount + 1).ToString();
 
-            var newExistingPool = GpuDevice!.CreateDescriptorPool(_descriptorTypes, _nextDescriptorPoolCapacity, freeFlag: true, poolName);
+            var newExistingPool = GpuDevice!.CreateDescriptorPool(_descriptorTypes, _nextDescriptorPoolCapacity, allowFreeDescriptorSet: true, poolName);
             
             resultExistingPoolEx = new PoolInfo(existingDescriptorPoolsCount, newExistingPool, _nextDescriptorPoolCapacity);
 

@@ -310,7 +310,7 @@ public partial class VulkanMemoryAllocator : Core.GpuDeviceComponent, IVulkanMem
 
             if (memoryBlockDatasList.Allocator == null) // dedicated memory allocation
             {
-                vulkanMemoryInfo = new VulkanMemoryInfo(this, memoryBlockDatasListIndex, memoryBlockDatasList.Memory, offset: 0,
+                vulkanMemoryInfo = new VulkanMemoryInfo(this, memoryBlockDatasListIndex, memoryBlockDatasList.Memory, memoryOffset: 0,
                                                         size: memoryBlockDatasList.Size, memoryTypeIndex: (int)memoryTypeIndex, name);
             }
             else // suballocatd memory
@@ -536,8 +536,8 @@ public partial class VulkanMemoryAllocator : Core.GpuDeviceComponent, IVulkanMem
                 var fallbackIndex = GpuDevice.PhysicalDeviceDetails.FindMemoryTypeIndex(
                                                                                          memoryTypeBits, // avaliableMemoryType:
                                                                                          MemoryPropertyFlags.HostVisible | MemoryPropertyFlags.HostCoherent, // desiredProperties:
-                                                                                         throwException: false,
-                                                                                         isRequestedMemoryPropertiesRequired: false // isRequiredPropertiesRequired
+                                                                                         requireExactMemoryType: false,
+                                                                                         throwExceptionWhenNotFound: false // isRequiredPropertiesRequired
                                                                                         );
 
                 if (fallbackIndex != -1)
@@ -643,7 +643,7 @@ public partial class VulkanMemoryAllocator : Core.GpuDeviceComponent, IVulkanMem
     /// </summary>
     private int getMemoryTypeIndex(uint memoryTypeBits, MemoryPropertyFlags memoryProperties, ref uint allocationSize)
     {
-        var memTypeIndex = _physicalDeviceDetails.FindMemoryTypeIndex(memoryTypeBits, memoryProperties, throwException: false, isRequestedMemoryPropertiesRequired: true);
+        var memTypeIndex = _physicalDeviceDetails.FindMemoryTypeIndex(memoryTypeBits, memoryProperties, requireExactMemoryType: false, throwExceptionWhenNotFound: true);
 
         if (memTypeIndex >= 0)
         {
@@ -1104,6 +1104,43 @@ public partial class VulkanMemoryAllocator : Core.GpuDeviceComponent, IVulkanMem
     }
 
     /// <summary>
+    /// Returns a report of the allocated memory blocks (dedicated and shared) and optionally of the allocations in each block.
+    /// </summary>
+    public string GetReportString(bool dumpAllActiveAllocations, bool dumpBlockUsageTable = true, bool listIndividualAllocations = true)
+    {
+        var sb = new StringBuilder();
+
+        sb.AppendLine($"VulkanMemoryAllocator: total allocated: {ValueFormatter.FormatValue(_totalAllocatedMemory, true, 0)}, peak: {ValueFormatter.FormatValue(_peakAllocatedMemory, true, 0)}, allocations: {_totalAllocationsCount}, shared blocks: {_sharedMemoryBlocksCount}, dedicated blocks: {_dedicatedMemoryBlocksCount}");
+
+        lock (this)
+        {
+            sb.AppendLine("Shared memory blocks:");
+            dumpMemoryAllocations(sb, _sharedMemoryBlockDatas);
+
+            if (dumpAllActiveAllocations)
+            {
+                for (var i = 0; i < _sharedMemoryBlockDatas.Count; i++)
+                {
+                    var memoryBlock = _sharedMemoryBlockDatas[i];
+                    if (memoryBlock?.Allocator == null)
+                        continue;
+
+                    if (dumpBlockUsageTable)
+                        sb.Append('#').Append(i).Append(": ").Append(memoryBlock.Allocator.TotalUsedSize).Append(" of ").Append(memoryBlock.Size).AppendLine(" bytes used");
+
+                    if (listIndividualAllocations)
+                        sb.Append('#').Append(i).Append(" allocations: ").AppendLine(memoryBlock.Allocator.GetUsedBlockNames(showUnNamedBlocks: true, showBlockSize: true));
+                }
+            }
+
+            sb.AppendLine("Dedicated memory blocks:");
+            dumpMemoryAllocations(sb, _dedicatedMemoryBlockDatas);
+        }
+
+        return sb.ToString();
+    }
+
+    /// <summary>
     /// Dump the memory allocations to the standard log output
     /// </summary>
     /// <param name="dumpAllActiveAllocations"></param>
@@ -1165,7 +1202,7 @@ public partial class VulkanMemoryAllocator : Core.GpuDeviceComponent, IVulkanMem
                     {
                         var message = $"Found not freed allocation \"{memoryBlockDatasList.Name ?? ""}\" - there are still {memoryBlockDatasList.Allocator.UsedBlocksCount} used memory blocks.";
                         if (memoryBlockDatasList.Allocator.UsedBlocksCount < 10)
-                            message += ": " + memoryBlockDatasList.Allocator.GetUsedBlockNames(addCurlyBrackets: true, addIsImage: false);
+                            message += ": " + memoryBlockDatasList.Allocator.GetUsedBlockNames(showUnNamedBlocks: true, showBlockSize: false);
 
                         Log.Warn?.Write(SourceName, Id, message);
                     }

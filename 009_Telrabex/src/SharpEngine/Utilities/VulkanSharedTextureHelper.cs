@@ -3,6 +3,7 @@ using Telrabex.SharpEngine.Common;
 using Telrabex.SharpEngine.Core;
 using Telrabex.SharpEngine.Vulkan;
 using Telrabex.Vulkan;
+using Semaphore = Telrabex.Vulkan.Semaphore;
 
 namespace Telrabex.SharpEngine.Utilities
 {
@@ -96,10 +97,10 @@ namespace Telrabex.SharpEngine.Utilities
 
             var gpuImage = new GpuImage(gpuDevice, vkTexture, imageView, vulkanMemory,
                                         width: imageWidth, height: imageHeight, format, 
-                                        aspectFlags: ImageAspectFlags.Color, imageUsage, 
-                                        mipLevels: 1, samples: SampleCountFlags.SampleCount1, 
-                                        ImageTiling.Optimal, currentImageLayout: imageLayout, currentImageAccess: imageAccess, currentPipelineTaskInfo: pipelineTask,
-                                        handleType: handleType,
+                                        imageAspectFlags: ImageAspectFlags.Color, imageUsage, 
+                                        mipsCount: 1, sampleCount: SampleCountFlags.SampleCount1, 
+                                        ImageTiling.Optimal, currentImageLayout: imageLayout, currentImageAccessMask: imageAccess, currentImageStageMask: pipelineTask,
+                                        externalMemoryHandleTypeFlags: handleType,
                                         name: name)
             {
                 IsDedicatedAllocation = isDedicatedMemoryOnly,
@@ -266,7 +267,7 @@ namespace Telrabex.SharpEngine.Utilities
             }
 
             var desiredMemoryFlags = MemoryPropertyFlags.DeviceLocal;
-            var memoryTypeIndex = vulkanDevice.PhysicalDeviceDetails.FindMemoryTypeIndex(memoryTypeBits: memoryTypeBits, desiredMemoryFlags, prefereSmallerMemoryCost: false, canBeDeviceMemory: true);
+            var memoryTypeIndex = vulkanDevice.PhysicalDeviceDetails.FindMemoryTypeIndex(typeFilter: memoryTypeBits, desiredMemoryFlags, requireExactMemoryType: false, throwExceptionWhenNotFound: true);
 
             // Allocate physical memory and bind
             var importMemoryInfo = new ImportMemoryWin32HandleInfoKHR()
@@ -313,7 +314,7 @@ namespace Telrabex.SharpEngine.Utilities
             
 
             Result importMemoryResult;
-            sharedGpuMemory = GpuMemory.TryAllocate(vulkanDevice, memoryAllocateInfo, desiredMemoryFlags, tryToAllocateInDeviceMemory: true, isNonSpecificImageMemory: true, requirementsMemoryTypeBits: memoryTypeBits, "CreateVulkanTextureFromSharedHandle", out importMemoryResult); 
+            sharedGpuMemory = GpuMemory.TryAllocate(vulkanDevice, memoryAllocateInfo, desiredMemoryFlags, isImage: true, isDedicatedAllocation: true, memoryTypeBits: memoryTypeBits, "CreateVulkanTextureFromSharedHandle", out importMemoryResult); 
                  
             if (sharedGpuMemory == null)
             {

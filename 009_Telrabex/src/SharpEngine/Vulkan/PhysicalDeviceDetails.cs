@@ -196,6 +196,40 @@ public partial class PhysicalDeviceDetails : IDisposable
         }
     }
 
+    // Reads vkGetPhysicalDeviceProperties and the arrays of its limits.
+    // The device LUID and UUID come only from VkPhysicalDeviceIDProperties (vkGetPhysicalDeviceProperties2), which the binding does not load: they stay unset.
+    private unsafe void LoadDeviceProperties()
+    {
+        PhysicalDeviceProperties deviceProperties;
+        VulkanInstance.Vk!.GetPhysicalDeviceProperties(PhysicalDevice, &deviceProperties);
+
+        _deviceProperties = deviceProperties;
+
+        var limits = deviceProperties.Limits;
+
+        _limits = new PhysicalDeviceLimitsArrays
+        {
+            MaxComputeWorkGroupCount = ToArray(&limits.MaxComputeWorkGroupCount.FixedElementField, 3),
+            MaxComputeWorkGroupSize = ToArray(&limits.MaxComputeWorkGroupSize.FixedElementField, 3),
+            MaxViewportDimensions = ToArray(&limits.MaxViewportDimensions.FixedElementField, 2),
+            ViewportBoundsRange = ToArray(&limits.ViewportBoundsRange.FixedElementField, 2),
+            PointSizeRange = ToArray(&limits.PointSizeRange.FixedElementField, 2),
+            LineWidthRange = ToArray(&limits.LineWidthRange.FixedElementField, 2)
+        };
+
+        uint driverVersion = deviceProperties.DriverVersion;
+        _driverInfo = $"Driver version: {driverVersion >> 22}.{(driverVersion >> 12) & 0x3FF}.{driverVersion & 0xFFF} (0x{driverVersion:X}); VendorID: 0x{deviceProperties.VendorID:X}; DeviceID: 0x{deviceProperties.DeviceID:X}; {deviceProperties.DeviceType}";
+    }
+
+    private static unsafe T[] ToArray<T>(T* values, int count) where T : unmanaged
+    {
+        var array = new T[count];
+        for (int i = 0; i < count; i++)
+            array[i] = values[i];
+
+        return array;
+    }
+
     public SampleCountFlags GetMaxSupportedMultiSamplingCount(int preferredMultiSampleCount)
     {
         var deviceProperties = DeviceProperties;

@@ -22,7 +22,7 @@ public partial class VulkanDevice : ComponentBase, IDisposable
                                                                T[] data)
 	where T : unmanaged
     {
-        return await CreateBuffer<T>(bufferSize, bufferUsage1, isDestinationBufferOnGpu, useBufferPool, isSystemMemory: false, gpuBufferName: gpuBufferName).WriteToBufferAsync(data);
+        return await CreateBuffer<T>(bufferSize, bufferUsage1, isDestinationBufferOnGpu, useBufferPool, canUseBatchStagingDataUpload: false, name: gpuBufferName).WriteToBufferAsync(data);
     }
 
 }

@@ -432,7 +432,7 @@ public partial class VulkanDevice : ComponentBase, IDisposable
 
             gpuBuffer = new GpuBuffer(this, bufferSize, usage, QueueFlags.Graphics,
                                     memoryProperties,
-                                    dataItemType: typeof(T), dataItemsCount, dynamic: false, persistent: false, name: name);
+                                    itemType: typeof(T), dataItemsCount, isPersistentlyMapped: false, isDedicatedAllocation: false, name: name);
 
             gpuBuffer.WriteToBuffer(data, dataItemsCount);
 
@@ -443,7 +443,7 @@ public partial class VulkanDevice : ComponentBase, IDisposable
         {
             gpuBuffer = new GpuBuffer(this, bufferSize, BufferUsageFlags.TransferDst | usage, QueueFlags.Graphics | QueueFlags.Transfer,
                                   MemoryPropertyFlags.DeviceLocal,
-                                  dataItemType: typeof(T), dataItemsCount, dynamic: false, persistent: false, name: name);
+                                  itemType: typeof(T), dataItemsCount, isPersistentlyMapped: false, isDedicatedAllocation: false, name: name);
 
             if (canUseBatchStagingDataUpload == false || StagingGpuBuffer == null || (ulong)bufferSize > StagingGpuBuffer.BufferSize)
             {
@@ -490,7 +490,7 @@ public partial class VulkanDevice : ComponentBase, IDisposable
 
             gpuBuffer = new GpuBuffer(this, bufferSize, usage, QueueFlags.Graphics,
                                     memoryProperties,
-                                    dataItemType: typeof(T), dataItemsCount, dynamic: false, persistent: false, name: name);
+                                    itemType: typeof(T), dataItemsCount, isPersistentlyMapped: false, isDedicatedAllocation: false, name: name);
         }
         else
         {
@@ -500,7 +500,7 @@ public partial class VulkanDevice : ComponentBase, IDisposable
 
             gpuBuffer = new GpuBuffer(this, bufferSize, BufferUsageFlags.TransferDst | usage, queueFamilies,
                                   MemoryPropertyFlags.DeviceLocal,
-                                  dataItemType: typeof(T), dataItemsCount, dynamic: false, persistent: false, name: name);
+                                  itemType: typeof(T), dataItemsCount, isPersistentlyMapped: false, isDedicatedAllocation: false, name: name);
         }
 
         return gpuBuffer;
@@ -510,7 +510,7 @@ public partial class VulkanDevice : ComponentBase, IDisposable
     {
         var bufferSize = Unsafe.SizeOf<T>() * data.Length;
 
-        var gpuBuffer = new GpuBuffer(this, bufferSize, usage, queueFamilies, memoryProperties, dataItemType: typeof(T), dataItemsCount: data.Length, dynamic: false, persistent: false, name: name);
+        var gpuBuffer = new GpuBuffer(this, bufferSize, usage, queueFamilies, memoryProperties, itemType: typeof(T), itemsCount: data.Length, isPersistentlyMapped: false, isDedicatedAllocation: false, name: name);
 
         gpuBuffer.WriteToBuffer(data);
 
@@ -521,7 +521,7 @@ public partial class VulkanDevice : ComponentBase, IDisposable
     {
         var bufferSize = dataItemsCount * Unsafe.SizeOf<T>();
 
-        var gpuBuffer = new GpuBuffer(this, bufferSize, usage, queueFamilies, memoryProperties, dataItemType: typeof(T), dataItemsCount: dataItemsCount, dynamic: false, persistent: false, name: name);
+        var gpuBuffer = new GpuBuffer(this, bufferSize, usage, queueFamilies, memoryProperties, itemType: typeof(T), itemsCount: dataItemsCount, isPersistentlyMapped: false, isDedicatedAllocation: false, name: name);
 
         gpuBuffer.WriteToBuffer(data, dataItemsCount);
 
@@ -556,7 +556,7 @@ public partial class VulkanDevice : ComponentBase, IDisposable
 
             gpuBuffer = new GpuBuffer(this, bufferSize, usage, QueueFlags.Graphics,
                        memoryProperties,
-                       dataItemType: typeof(T), data.Length, dynamic: false, persistent: false, name: name);
+                       itemType: typeof(T), data.Length, isPersistentlyMapped: false, isDedicatedAllocation: false, name: name);
 
             gpuBuffer.WriteToBuffer(data);
 
@@ -569,7 +569,7 @@ public partial class VulkanDevice : ComponentBase, IDisposable
 
             gpuBuffer = new GpuBuffer(this, bufferSize, BufferUsageFlags.TransferDst | usage, queueFamilies,
                        MemoryPropertyFlags.DeviceLocal,
-                       dataItemType: typeof(T), data.Length, dynamic: false, persistent: false, name: name);
+                       itemType: typeof(T), data.Length, isPersistentlyMapped: false, isDedicatedAllocation: false, name: name);
 
             if (canUseBatchStagingDataUpload == false || StagingGpuBuffer == null || (ulong)bufferSize > StagingGpuBuffer.BufferSize)
             {
@@ -589,14 +589,14 @@ public partial class VulkanDevice : ComponentBase, IDisposable
 
     public GpuBuffer CreateBuffer<T>(Span<T> data, BufferCreateInfo bufferCreateInfo, MemoryPropertyFlags memoryProperties, string? name = null) where T : unmanaged
     {
-        var gpuBuffer = new GpuBuffer(this, bufferCreateInfo, memoryProperties, dataItemType: typeof(T), dataItemsCount: data.Length, dynamic: false, persistent: false, name: name);
+        var gpuBuffer = new GpuBuffer(this, bufferCreateInfo, memoryProperties, itemType: typeof(T), itemsCount: data.Length, isPersistentlyMapped: false, isDedicatedAllocation: false, name: name);
         gpuBuffer.WriteToBuffer(data);
         return gpuBuffer;
     }
 
     public GpuBuffer CreateBuffer<T>(ReadOnlySpan<T> data, BufferCreateInfo bufferCreateInfo, MemoryPropertyFlags memoryProperties, string? name = null) where T : unmanaged
     {
-        var gpuBuffer = new GpuBuffer(this, bufferCreateInfo, memoryProperties, dataItemType: typeof(T), dataItemsCount: data.Length, dynamic: false, persistent: false, name: name);
+        var gpuBuffer = new GpuBuffer(this, bufferCreateInfo, memoryProperties, itemType: typeof(T), itemsCount: data.Length, isPersistentlyMapped: false, isDedicatedAllocation: false, name: name);
         gpuBuffer.WriteToBuffer(data);
         return gpuBuffer;
     }

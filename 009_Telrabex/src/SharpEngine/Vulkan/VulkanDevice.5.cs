@@ -36,13 +36,13 @@ namespace Telrabex.SharpEngine.Vulkan
 
             var stagingBuffer = new GpuBuffer(this,
                                               bufferSize,
-                                              bufferUsageFlags: isTransferSource ? BufferUsageFlags.TransferSrc : BufferUsageFlags.TransferDst,
+                                              usage: isTransferSource ? BufferUsageFlags.TransferSrc : BufferUsageFlags.TransferDst,
                                               queueFamilies: queueFamilies,
-                                              memoryPropertyflags: MemoryPropertyFlags.HostVisible | MemoryPropertyFlags.HostCoherent,
-                                              dataType: typeof(T),
-                                              dataItemsCount: dataItemsCount,
-                                              useBufferCache: false,
-                                              enableDynamicBufferUsage: false,
+                                              memoryProperties: MemoryPropertyFlags.HostVisible | MemoryPropertyFlags.HostCoherent,
+                                              itemType: typeof(T),
+                                              itemsCount: dataItemsCount,
+                                              isPersistentlyMapped: false,
+                                              isDedicatedAllocation: false,
                                               name: name);
 
             return stagingBuffer;
@@ -190,11 +190,11 @@ namespace Telrabex.SharpEngine.Vulkan
                                               requiredBufferSize,
                                               BufferUsageFlags.TransferSrc,
                                               QueueFlags.Graphics,
-                                              memoryPropertyflags: MemoryPropertyFlags.HostVisible | MemoryPropertyFlags.HostCoherent,
-                                              dataType: typeof(T),
-                                              dataItemsCount: data.Length,
-                                              useBufferCache: false,
-                                              enableDynamicBufferUsage: false,
+                                              memoryProperties: MemoryPropertyFlags.HostVisible | MemoryPropertyFlags.HostCoherent,
+                                              itemType: typeof(T),
+                                              itemsCount: data.Length,
+                                              isPersistentlyMapped: false,
+                                              isDedicatedAllocation: false,
                                               name: "VulkanDevice#TmpStagingBuffer");
 
                 stagingBuffer.WriteToBuffer<T>(data);
@@ -233,11 +233,11 @@ namespace Telrabex.SharpEngine.Vulkan
                                               requiredBufferSize,
                                               BufferUsageFlags.TransferDst,
                                               QueueFlags.Graphics,
-                                              memoryPropertyflags: MemoryPropertyFlags.HostVisible | MemoryPropertyFlags.HostCached, // HostCached for reading
-                                              dataType: typeof(T),
-                                              dataItemsCount: data.Length,
-                                              useBufferCache: false,
-                                              enableDynamicBufferUsage: false,
+                                              memoryProperties: MemoryPropertyFlags.HostVisible | MemoryPropertyFlags.HostCached, // HostCached for reading
+                                              itemType: typeof(T),
+                                              itemsCount: data.Length,
+                                              isPersistentlyMapped: false,
+                                              isDedicatedAllocation: false,
                                               name: "VulkanDevice#TmpStagingBuffer");
 
                 isTmpBuffer = true;
@@ -259,7 +259,7 @@ namespace Telrabex.SharpEngine.Vulkan
         /// <param name="waitUntilFinished">waitUntilFinished</param>
         public void FlushStagingCommandBuffers(bool waitUntilFinished)
         {
-            StagingGpuBuffer?.WriteToGpu(waitUntilFinished, waitUntilAllFinished: true);
+            StagingGpuBuffer?.WriteToGpu(waitUntilFinished, beginEndCommandBuffer: true);
         }
 
         /// <summary>

@@ -143,7 +143,7 @@ public partial class VulkanDevice : ComponentBase, IDisposable
                         imageDepth: imageDepth);
 
         // Next normalize and submit the recorded commands. Then wait for the work to be complete before continuing.
-        EndGraphicsCommands(waitForCompletition: true, true);
+        EndGraphicsCommands(submit: true, true);
     }
 
     public unsafe void CopyDataToImage(CommandBuffer commandBuffer,
@@ -477,7 +477,7 @@ public partial class VulkanDevice : ComponentBase, IDisposable
                                targetImageStageMask);
 
         // Next normalize and submit the recorded commands. Then wait for the work to be complete before continuing.
-        EndGraphicsCommands(waitForCompletition: true, true);
+        EndGraphicsCommands(submit: true, true);
     }
 
     //

@@ -5,7 +5,6 @@ using System.Text;
 using Telrabex.SharpEngine.Cameras;
 using Telrabex.SharpEngine.Common;
 using Telrabex.SharpEngine.Core;
-using Telrabex.SharpEngine.Extensions;
 using Telrabex.SharpEngine.Utilities;
 using Telrabex.Vulkan;
 using static Telrabex.SharpEngine.Utilities.Log;
@@ -268,7 +267,7 @@ public partial class VulkanDevice : ComponentBase, IDisposable
 
         for (var i = 0; i < memoryHeapBudgets.Count; i++)
         {
-            sb.Append($"Heap[{i}]: budget: {MatrixFormatter.GetReadableByteSize(memoryHeapBudgets[i].Budget, false, spacesCount)}, used: {MatrixFormatter.GetReadableByteSize(memoryHeapBudgets[i].Used, false, spacesCount)}, free: {MatrixFormatter.GetReadableByteSize(memoryHeapBudgets[i].Available, false, spacesCount)}");
+            sb.Append($"Heap[{i}]: budget: {MatrixFormatter.ByteValueToString(memoryHeapBudgets[i].Budget, false, spacesCount)}, used: {MatrixFormatter.ByteValueToString(memoryHeapBudgets[i].Used, false, spacesCount)}, free: {MatrixFormatter.ByteValueToString(memoryHeapBudgets[i].Available, false, spacesCount)}");
 
             if (writeMemoryProperties)
             {
@@ -409,8 +408,8 @@ public partial class VulkanDevice : ComponentBase, IDisposable
                                              memoryPropertiesFlags,
                                              itemType,
                                              itemsCount,
-                                             isStagingBuffer: false,
-                                             useContinuouslyUpdatedData: false,
+                                             isPersistentlyMapped: false,
+                                             isDedicatedAllocation: false,
                                              name: bufferName);
 
             gpuBuffers[i] = vulkanBuffer;

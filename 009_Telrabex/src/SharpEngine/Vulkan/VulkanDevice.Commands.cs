@@ -10,6 +10,7 @@ using System.Linq;
 using Telrabex.SharpEngine.Core;
 using Telrabex.SharpEngine.Meshes;
 using Telrabex.SharpEngine.Common;
+using Semaphore = Telrabex.Vulkan.Semaphore;
 
 namespace Telrabex.SharpEngine.Vulkan
 {
@@ -251,8 +252,8 @@ namespace Telrabex.SharpEngine.Vulkan
         }
 
 
-        public unsafe void InsertImageMemoryBarrier(CommandBuffer commandBuffer, Image image, AccessFlags srcAccessMask, AccessFlags dstAccessMask, ImageLayout oldImageLayout, ImageLayout newImageLayout,
-            PipelineStageFlags srcStageMask, PipelineStageFlags dstStageMask, ImageSubresourceRange subresourceRange,
+        public unsafe void InsertImageMemoryBarrier(CommandBuffer commandBuffer, Image image, AccessFlags sourceAccessMask, AccessFlags destinationAccessMask, ImageLayout oldLayout, ImageLayout destinationImageLayout,
+            PipelineStageFlags sourceStageMask, PipelineStageFlags destinationStageMask, ImageSubresourceRange subResourceRange,
             uint srcQueueFamilyIndex = uint.MaxValue, uint dstQueueFamilyIndex = uint.MaxValue)
         {
             var imageMemoryBarrier = new ImageMemoryBarrier
@@ -260,17 +261,17 @@ namespace Telrabex.SharpEngine.Vulkan
                 SType = StructureType.ImageMemoryBarrier,
                 SrcQueueFamilyIndex = srcQueueFamilyIndex,
                 DstQueueFamilyIndex = dstQueueFamilyIndex,
-                SrcAccessMask = srcAccessMask,
-                DstAccessMask = dstAccessMask,
-                OldLayout = oldImageLayout,
-                NewLayout = newImageLayout,
+                SrcAccessMask = sourceAccessMask,
+                DstAccessMask = destinationAccessMask,
+                OldLayout = oldLayout,
+                NewLayout = destinationImageLayout,
                 Image = image,
-                SubresourceRange = subresourceRange
+                SubresourceRange = subResourceRange
             };
 
             Vk.CmdPipelineBarrier(commandBuffer,
-                srcStageMask,
-                dstStageMask,
+                sourceStageMask,
+                destinationStageMask,
                 DependencyFlags.None,
                 0, null,
                 0, null,

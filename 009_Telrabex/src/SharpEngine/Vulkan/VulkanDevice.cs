@@ -331,7 +331,7 @@ public partial class VulkanDevice : ComponentBase, IDisposable
 
         pendingActions = new List<Action>();
         disposalBag = new ConcurrentBag<FrameFenceTracker>();
-        objectPool = new ObjectPool<FenceTracker>(4, onMoveObjectToPool: null, isThreadSafe: false, isAutoExpandEnabled: true);
+        objectPool = new ObjectPool<FenceTracker>(4, resetObjectAction: null, resetOnReturn: false, resetOnlyReusedObjects: true);
         currentFrame = FrameFenceTracker.Create(this);
         currentFrame.AllFencesSignaled = true;
             

@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using Telrabex.SharpEngine.Common;
 using Telrabex.Vulkan;
-using Telrabex.Vulkan.Utilities;
 
 namespace Telrabex.SharpEngine.Vulkan;
 
@@ -76,7 +75,7 @@ public class VulkanSurfaceProvider : IDisposable
         var requiredInstanceExtensions = new System.Collections.Generic.List<string>();
 
         // always add vk debug utils extension (for labled objects in validation messages)
-        requiredInstanceExtensions.Add(ExtensionNames.ExtDebugUtils);
+        requiredInstanceExtensions.Add(SupportedInstanceExtensionNames.ExtDebugUtils);
 
         if (OperatingSystem.IsWindows())
         {

@@ -392,7 +392,7 @@ public static class CadAdvancedSurfaceBuilder
         // coordinates. Two points that round to the same key make ToDictionary throw. A triangle
         // vertex that has no key makes the lookup below throw.
         var points = contours.SelectMany(ring => ring).ToDictionary(p => ((long)Math.Round(p.X * Scale), (long)Math.Round(p.Y * Scale)));
-        if (Clipper.Triangulate(new Paths64(contours.Select(ring => new Path64(ring.Select(p => new Point64((long)Math.Round(p.X * Scale), (long)Math.Round(p.Y * Scale)))))), out var triangles, true) != TriangulateResult.Success)
+        if (Clipper.Triangulate(new Paths64(contours.Select(ring => new Path64(ring.Select(p => new Point64((long)Math.Round(p.X * Scale), (long)Math.Round(p.Y * Scale)))))), out var triangles, true) != TriangulateResult.success)
             throw new InvalidDataException("截面无法三角化。");
         foreach (var path in triangles)
         {

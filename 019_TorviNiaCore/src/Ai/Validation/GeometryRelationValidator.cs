@@ -102,7 +102,7 @@ public static class GeometryRelationValidator
         {
             // Without a mesh only a cube is accepted, and the hole must sit strictly inside its X
             // and Y half-extents, e.g. a 10-wide cube takes a 4 mm hole only with |x| < 3.
-            return item.ShapeKind == CadShapeKind.Cube
+            return item.ShapeKind == CadShapeKind.Box
                 && Math.Abs(x) + diameter / 2 < item.Transform.Size.X / 2
                 && Math.Abs(y) + diameter / 2 < item.Transform.Size.Y / 2
                 ? new Dictionary<string, double>

@@ -414,7 +414,7 @@ public static class GeometryRequirementValidator
             token.ThrowIfCancellationRequested();
             // Each object is compiled alone, with groups, selection and procedural state removed,
             // so that the unit is measured by itself.
-            var mesh = await compile(document with { Objects=[item], Groups=[], SelectedObjectIds=[], Procedural=null }, token).ConfigureAwait(false);
+            var mesh = await compile(document with { Objects=[item], Groups=[], SelectedObjectIds=new HashSet<Guid>(), Procedural=null }, token).ConfigureAwait(false);
             var local = GeometryMeshMeasurements.Measure(mesh, token);
             var min = local.Bbox.Minimum;
             var max = local.Bbox.Maximum;
@@ -455,7 +455,7 @@ public static class GeometryRequirementValidator
         var outputs=new List<CadPrintUnitOutput>();
         foreach(var item in document.Objects)
         {
-            var mesh=await compile(document with{Objects=[item],Groups=[],SelectedObjectIds=[],Procedural=null},token).ConfigureAwait(false);
+            var mesh=await compile(document with{Objects=[item],Groups=[],SelectedObjectIds=new HashSet<Guid>(),Procedural=null},token).ConfigureAwait(false);
             var measured=GeometryMeshMeasurements.Measure(mesh,token);
             var min=measured.Bbox.Minimum;var max=measured.Bbox.Maximum;
             // The shift centers the unit's bounding box in the region's X and Y span and drops its
@@ -823,7 +823,7 @@ public static class GeometryRequirementValidator
         var localSection=GeometryMeshMeasurements.Section(mesh,surface-inset,token);
         RequireComplete(localSection);
         // Wells are round holes off the center. A hole on the axis is excluded.
-        var wells=localSection.Contours.Where(x=>x.IsHole&&x.Circle is {FlatOffset:null}&&Radius(x.Center)>NumericError).ToArray();
+        var wells=localSection.Contours.Where(x=>x.IsHole&&x.Circle is {FlatOffset:null}&&Radius(x.Circle!.Center)>NumericError).ToArray();
         var circles=wells.Select(x=>x.Circle!).ToArray();
         if(requirement.Measure=="top_dimple_count")return Compare(requirement,circles.Length,0);
         if(circles.Length==0)return Check(requirement,"fail",null,"SURFACE_OPENING_NOT_FOUND");

@@ -1,0 +1,14 @@
+namespace TorviNia.Core.Templates;
+
+/// <summary>
+/// One entry of the bookmark migration log: where and how, the rule and instance versions before
+/// and after, and per member the geometry signatures, whether they matched, and the body versions.
+/// </summary>
+public sealed record BookmarkMigration(
+    string At,
+    string How,
+    int? RuleFrom,
+    int RuleTo,
+    int InstanceFrom,
+    int InstanceTo,
+    IReadOnlyDictionary<string, (string G0, string G1, bool Same, int B0, int B1)> Members);

@@ -1,0 +1,85 @@
+using System.Numerics;
+using Telrabex.SharpEngine.Common;
+using Telrabex.SharpEngine.Meshes;
+using Telrabex.SharpEngine.Utilities;
+
+namespace Telrabex.SharpEngine.Tests;
+
+public class MathAndMeshTests
+{
+    [Fact]
+    public void BoxMesh_has_closed_outward_faces_and_its_bounds()
+    {
+        var mesh = MeshFactory.CreateBoxMesh(new Vector3(1, 2, 3), new Vector3(2, 4, 6));
+
+        Assert.Equal(new Vector3(0, 0, 0), mesh.BoundingBox.Minimum);
+        Assert.Equal(new Vector3(2, 4, 6), mesh.BoundingBox.Maximum);
+
+        var vertices = mesh.Vertices!;
+        var indices = mesh.TriangleIndices!;
+        Assert.Equal(36, indices.Length);
+
+        // Every triangle faces away from the box center (counter-clockwise front faces).
+        var center = new Vector3(1, 2, 3);
+        for (int i = 0; i < indices.Length; i += 3)
+        {
+            var p1 = vertices[indices[i]].Position;
+            var p2 = vertices[indices[i + 1]].Position;
+            var p3 = vertices[indices[i + 2]].Position;
+            var normal = Vector3.Cross(p2 - p1, p3 - p1);
+            Assert.True(Vector3.Dot(normal, (p1 + p2 + p3) / 3 - center) > 0);
+        }
+    }
+
+    [Fact]
+    public void Triangulator_covers_a_concave_polygon_exactly()
+    {
+        // L shape, area 3
+        var points = new[] { new Vector2(0, 0), new Vector2(2, 0), new Vector2(2, 1), new Vector2(1, 1), new Vector2(1, 2), new Vector2(0, 2) };
+
+        var indices = Triangulator.Triangulate(points);
+
+        Assert.Equal((points.Length - 2) * 3, indices.Count);
+        float area = 0;
+        for (int i = 0; i < indices.Count; i += 3)
+        {
+            var a = points[indices[i]];
+            var b = points[indices[i + 1]];
+            var c = points[indices[i + 2]];
+            area += MathF.Abs((b.X - a.X) * (c.Y - a.Y) - (c.X - a.X) * (b.Y - a.Y)) / 2;
+        }
+        Assert.Equal(3f, area, 4);
+    }
+
+    [Theory]
+    [InlineData(1f, 0f, 0f)]
+    [InlineData(0.2f, 0.7f, 0.37f)]
+    [InlineData(0.5f, 0.5f, 0.5f)]
+    public void Hsv_conversion_round_trips(float red, float green, float blue)
+    {
+        var hsv = Color3.ConvertRgbToHsv(new Color3(red, green, blue));
+        var rgb = Color3.FromHsv(hsv.X, hsv.Y, hsv.Z);
+
+        Assert.True(MathUtils.IsSame(new Color3(red, green, blue), rgb));
+    }
+
+    [Fact]
+    public void Hsv_interpolation_takes_the_shorter_hue_way()
+    {
+        var hsv = Color3.InterpolateHsvColor(new Vector3(350, 1, 1), new Vector3(10, 1, 1), 0.5f);
+
+        Assert.Equal(0f, hsv.X % 360, 3);
+    }
+
+    [Theory]
+    [InlineData(1f, MathUtils.PlaneIntersectionType.Front)]
+    [InlineData(-3f, MathUtils.PlaneIntersectionType.Back)]
+    [InlineData(-0.5f, MathUtils.PlaneIntersectionType.Spanning)]
+    public void Plane_intersection_of_a_box(float boxOffset, MathUtils.PlaneIntersectionType expected)
+    {
+        var box = new BoundingBox(new Vector3(-1, boxOffset, -1), new Vector3(1, boxOffset + 1, 1));
+        var plane = new Plane(Vector3.UnitY, 0); // y = 0
+
+        Assert.Equal(expected, MathUtils.GetPlaneIntersection(plane, box));
+    }
+}
