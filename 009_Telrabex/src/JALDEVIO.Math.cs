@@ -9,4 +9,5 @@ internal interface IPointMapper
     void Push(Vector2 vector);
     void Reset();
     Vector3 Map(Vector2 point);
+    bool IsHighlighted { get; set; }
 }

@@ -66,6 +66,11 @@ internal class LineCapMaterial : Material, ILineMaterial, IHiddenLineMaterial
         }
     }
 
+    /// <summary>
+    /// Gets or sets the miter limit used for the cap mesh.
+    /// </summary>
+    public float MiterLimit { get; set; }
+
     public bool IsHiddenLine
     {
         // A parent that is not an IHiddenLineMaterial always reports false. Setting the value then

@@ -80,7 +80,7 @@ internal class LineStyleRenderer : SceneComponent
         _effect = scene.EffectsManager.GetDefault<StandardEffect>();
         _effect.InitializeMaterial(_defaultMaterial);
 
-        _operationalPipelineLayout = _effect.GetOperationalPipelineLayout();
+        _operationalPipelineLayout = _effect.GetStandardPipelineLayout();
 
         _positionVertexBufferDescription = gpuDevice.VertexBufferDescriptionsManager.GetPositionVertexBufferDescription();
         _positionNormalTextureVertexBufferDescription = gpuDevice.VertexBufferDescriptionsManager.GetPositionNormalTextureVertexBufferDescription();
@@ -340,7 +340,7 @@ internal class LineStyleRenderer : SceneComponent
                 InitializeMaterial(material);
             }
 
-            renderingItem.MaterialDescriptorSets = _effect.GetMaterialDescriptorSets(material);
+            renderingItem.MaterialDescriptorSets = _effect.GetTexturedDescriptorSets(material);
         }
 
         // Sorting of rendering items is done by the renderingItem.StateSortValue value

@@ -812,7 +812,7 @@ internal class ThickLineComponent : SceneComponent
 
         if (disposing && _materialsPool != null)
         {
-            _gpuBufferPoolDisposeToken!.Dispose(); // this will dispose _materialsPool
+            _gpuBufferPoolDisposeToken?.Dispose(); // this will dispose _materialsPool
         }
 
 
@@ -849,7 +849,7 @@ internal class ThickLineComponent : SceneComponent
             _materialDescriptorSetLayout = DescriptorSetLayout.Null;
         }
 
-        _materialDescriptorsFactoryDisposeToken!.Dispose();
+        _materialDescriptorsFactoryDisposeToken?.Dispose();
 
 
         _standardTechniqueVertexBufferDescriptionShared = null;

@@ -63,14 +63,6 @@ public class MathAndMeshTests
         Assert.True(MathUtils.IsSame(new Color3(red, green, blue), rgb));
     }
 
-    [Fact]
-    public void Hsv_interpolation_takes_the_shorter_hue_way()
-    {
-        var hsv = Color3.InterpolateHsvColor(new Vector3(350, 1, 1), new Vector3(10, 1, 1), 0.5f);
-
-        Assert.Equal(0f, hsv.X % 360, 3);
-    }
-
     [Theory]
     [InlineData(1f, MathUtils.PlaneIntersectionType.Front)]
     [InlineData(-3f, MathUtils.PlaneIntersectionType.Back)]

@@ -489,4 +489,23 @@ public static class Extensions
         vulkanDevice.DebugUtils?.SetName(ObjectType.DescriptorUpdateTemplate, vulkanObject.Handle, name);
     }
     #endregion
+
+    /// <summary>Returns the vector as "(x, y, z)" with invariant formatting (used in info and dump strings).</summary>
+    public static string ToInfoString(this Vector3 vector, int numberOfDecimals = 2)
+    {
+        var format = "F" + numberOfDecimals.ToString(CultureInfo.InvariantCulture);
+        return $"({vector.X.ToString(format, CultureInfo.InvariantCulture)}, {vector.Y.ToString(format, CultureInfo.InvariantCulture)}, {vector.Z.ToString(format, CultureInfo.InvariantCulture)})";
+    }
+
+    /// <summary>Returns the value for the key; when there is none, the value from createValue is added and returned.</summary>
+    public static TValue GetOrAdd<TKey, TValue>(this Dictionary<TKey, TValue> dictionary, TKey key, Func<TValue> createValue) where TKey : notnull
+    {
+        if (!dictionary.TryGetValue(key, out var value))
+        {
+            value = createValue();
+            dictionary.Add(key, value);
+        }
+
+        return value;
+    }
 }

@@ -632,6 +632,34 @@ public partial class Scene : ComponentBase, ICacheProvider
 
     #region Get....Info methods
     /// <summary>
+    /// Returns a text with the scene's memory (world matrices and effect material blocks) and, when the scene is initialized,
+    /// the GPU memory allocations, cached objects and memory budget of its VulkanDevice.
+    /// </summary>
+    public string GetFullMemoryUsageInfo(bool dumpAllActiveAllocations = true, bool dumpBlockUsageTable = true, bool listIndividualAllocations = true, bool showSceneCachedObjects = true, bool showDeviceCachedObjects = true, bool showMemoryBudget = true, bool showMemoryTypes = true, bool showHeapsAndBlocks = true)
+    {
+        var sb = new StringBuilder();
+
+        sb.AppendLine($"Scene '{Name}' memory usage:");
+        if (showSceneCachedObjects || showHeapsAndBlocks)
+            sb.AppendLine(GetSceneMemoryInfo(dumpBlockUsageTable));
+
+        var gpuDevice = GpuDevice;
+        if (gpuDevice == null)
+            return sb.ToString();
+
+        if (showHeapsAndBlocks)
+            sb.AppendLine(gpuDevice.MemoryAllocator.GetReportString(dumpAllActiveAllocations, dumpBlockUsageTable, listIndividualAllocations));
+
+        if (showDeviceCachedObjects)
+            sb.AppendLine(gpuDevice.GetCachedObjectsReportString());
+
+        if (showMemoryBudget)
+            sb.AppendLine(gpuDevice.GetMemoryBudgetInfo(useMultipleLines: true, writeMemoryProperties: showMemoryTypes));
+
+        return sb.ToString();
+    }
+
+    /// <summary>
     /// This method returns a text that contains the complete scene node hierarchy.
     /// </summary>
     public string GetSceneNodesInfo(bool  showChildNodeIndex      = false,
@@ -752,7 +780,7 @@ public partial class Scene : ComponentBase, ICacheProvider
         void GroupByMaterial(SceneNode renderedNode)
         {
             var frontMaterial = (renderedNode as ModelNode)?.Material;
-            var backMaterial  = (renderedNode as MultiMaterialModelNode)?.BackMaterial;
+            var backMaterial  = (renderedNode as IBackMaterialNode)?.BackMaterial;
 
             void AddMaterial(Material? material)
             {

@@ -341,7 +341,7 @@ public partial class Scene : Core.ComponentBase, Common.ICacheProvider, IDisposa
         CreateMatrixBlockPool(GpuDevice);
 
         // Recreate the effects for the new in-flight frames count
-        EffectsManager.RecreateEffects(newInFlightFrameCount);
+        EffectsManager.NotifyInFlightFramesCountChanged(newInFlightFrameCount);
 
         // This will forces recreating pipelines after this
         NotifyChange(SceneDirtyFlags.MaterialComplexChange);

@@ -47,7 +47,7 @@ namespace Telrabex.SharpEngine
                 else
                 {
                     // new node - add new spot in matricesBlock and store the world matrix
-                    (memoryBlockIndex, memoryBlockDataOffset) = matrixBlockPool.AddNewDataOnFreePlace();
+                    (memoryBlockIndex, memoryBlockDataOffset) = matrixBlockPool.GetNextFreeIndex();
 
                     allWorldMatricesBlock = matrixBlockPool.GetMemoryBlock(memoryBlockIndex, memoryBlockDataOffset);
 
@@ -69,7 +69,7 @@ namespace Telrabex.SharpEngine
                 if (memoryBlockDataOffset == 0 && memoryBlockIndex == 0 && !isWorldMatrixIdentity)
                 {
                     // when changing from Identity to some other matrix, we cannot use the "default" identity matrix and we need to get a new memory spot from allWorldMatricesBlock
-                    (memoryBlockIndex, memoryBlockDataOffset) = matrixBlockPool.AddNewDataOnFreePlace();
+                    (memoryBlockIndex, memoryBlockDataOffset) = matrixBlockPool.GetNextFreeIndex();
 
                     allWorldMatricesBlock = matrixBlockPool.GetMemoryBlock(memoryBlockIndex, memoryBlockDataOffset);
 
@@ -185,7 +185,7 @@ namespace Telrabex.SharpEngine
             // update WorldMatrices
             this.matrixBlockPool.UpdateDataBlocks(currentInFlightFrameIndex);
 
-            this.FrameDataVersion++;
+            this.frameDataVersion++;
         }
 
 
@@ -995,13 +995,13 @@ namespace Telrabex.SharpEngine
 
                     if (renderingState != null)
                     {
-                        renderingState.ReleaseResources(disposing);
+                        renderingState.DisposeChecked(disposing);
                         renderingState = null;
                     }
 
                     if (materialSorter != null)
                     {
-                        materialSorter.ReleaseResources(disposing);
+                        materialSorter.DisposeWhen(disposing);
                         materialSorter = null;
                     }
 

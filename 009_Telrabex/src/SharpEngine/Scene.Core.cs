@@ -106,4 +106,27 @@ public partial class Scene
         get => shadowRenderingProvider;
         private set => shadowRenderingProvider = value;
     }
+
+    /// <summary>
+    /// Incremented each time the scene's command buffer for the current frame is recorded.
+    /// </summary>
+    internal int SceneCommandBufferVersion { get; private set; }
+
+    /// <summary>
+    /// Returns true when the objects are first rendered to the depth buffer only. The first commit has
+    /// no depth pre-pass rendering step, so this is false.
+    /// </summary>
+    internal bool IsDepthPrePassEnabled() => false;
+
+    /// <summary>
+    /// Removes the SoftShadowRenderingProvider from the scene (called when the provider is disposed);
+    /// when callOnShadowRenderingSettingsChanged is true, the pipelines are recreated without shadows.
+    /// </summary>
+    internal void RemoveShadowRenderingProvider(bool callOnShadowRenderingSettingsChanged)
+    {
+        ShadowRenderingProvider = null;
+
+        if (callOnShadowRenderingSettingsChanged)
+            NotifyChange(SceneDirtyFlags.PipelineRecreated);
+    }
 }

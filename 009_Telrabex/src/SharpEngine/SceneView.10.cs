@@ -145,7 +145,7 @@ public partial class SceneView
                     readBytesData.Length / (readGpuImage.Width * readGpuImage.Height),
                     VulkanDevice.GetStandardFormat(readGpuImage.ImageCreateInfo.Format),
                     readBytesData,
-                    isPreMultipliedRgba: true);
+                    checkTransparency: true);
 
             });
         });
@@ -420,6 +420,40 @@ public partial class SceneView
         {
             spriteBuffer.Dispose();
             spriteBuffer = null;
+        }
+    }
+
+    // The staging buffer and image are filled by a submit that waits until the device is idle
+    // (EndGraphicsCommands with waitIdle: true), so they can be read at once.
+    private static void AsyncBeginReadGpuBuffer(GpuBuffer gpuBuffer, Action<GpuBuffer> readAction) => readAction(gpuBuffer);
+
+    private static void AsyncBeginReadGpuImage(GpuImage gpuImage, Action<GpuImage> readAction) => readAction(gpuImage);
+
+    // Reads the whole staging buffer; null when it cannot be read (for example when it was disposed).
+    private static byte[]? TryReadGpuMemoryForGpuBuffer(GpuBuffer gpuBuffer)
+    {
+        try
+        {
+            var data = new byte[gpuBuffer.BufferSize];
+            gpuBuffer.ReadFromBuffer(data);
+            return data;
+        }
+        catch (Exception ex) when (ex is InvalidOperationException or ObjectDisposedException)
+        {
+            return null;
+        }
+    }
+
+    // Reads the pixels of the staging image; null when the image cannot be read.
+    private static byte[]? TryReadGpuMemoryForGpuImage(GpuImage gpuImage)
+    {
+        try
+        {
+            return gpuImage.CopyDataFromImage()?.Data;
+        }
+        catch (Exception ex) when (ex is InvalidOperationException or ObjectDisposedException)
+        {
+            return null;
         }
     }
 }

@@ -272,8 +272,8 @@ public unsafe partial class SceneView : SceneComponent, IDisposable
           MipLevel = 0
         },
         ImageOffset = new Offset3D(x: 0, y: 0, z: 0),
-        ImageExtent = new Extent3D(width: gpuSwapChain.Size.Width,
-                                   height: gpuSwapChain.Size.Height,
+        ImageExtent = new Extent3D(width: (uint)gpuSwapChain.Size.Width,
+                                   height: (uint)gpuSwapChain.Size.Height,
                                    depth: 1)
       };
 

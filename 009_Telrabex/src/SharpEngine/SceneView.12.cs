@@ -272,6 +272,27 @@ public partial class SceneView : SceneComponent, IDisposable
         DebugLogger.WriteDebugLine(GetRenderingStatisticsInfo());
     }
 
+    /// <summary>
+    /// Returns a text with the rendering statistics of the last frame (or a note when Statistics are not collected).
+    /// </summary>
+    public string GetRenderingStatisticsInfo()
+    {
+        var statistics = Statistics;
+        if (statistics == null)
+            return "Rendering statistics are not collected (SceneView.Statistics is null).";
+
+        var sb = new StringBuilder();
+        sb.AppendLine($"Frame {statistics.FrameNumber}: total {statistics.TotalRenderTimeMs:0.00} ms");
+        sb.AppendLine($"  Update: {statistics.UpdateTimeMs:0.00} ms, prepare: {statistics.PrepareRenderTimeMs:0.00} ms, command buffers: {statistics.CommandBuffersRecordingTimeMs:0.00} ms, complete: {statistics.CompleteRenderTimeMs:0.00} ms, wait: {statistics.WaitUntilRenderedTimeMs:0.00} ms");
+        sb.AppendLine($"  Draw calls: {statistics.DrawCallsCount}, indices: {statistics.DrawnIndicesCount}, vertices: {statistics.DrawnVerticesCount}");
+        sb.AppendLine($"  Changes: pipelines: {statistics.PipelineChangesCount}, descriptor sets: {statistics.DescriptorSetChangesCount}, push constants: {statistics.PushConstantsChangesCount}, vertex buffers: {statistics.VertexBuffersChangesCount}, index buffers: {statistics.IndexBuffersChangesCount}");
+        sb.AppendLine($"  Command buffers recorded: {statistics.CommandBuffersRecordedCount}, updated buffers: {statistics.UpdatedBuffersCount} ({statistics.UpdatedBuffersBytes} bytes)");
+        foreach (var other in statistics.Other)
+            sb.AppendLine($"  {other.Key}: {other.Value:0.00}");
+
+        return sb.ToString();
+    }
+
 
     public override string ToString()
     {
@@ -479,7 +500,7 @@ public partial class SceneView : SceneComponent, IDisposable
                 var fence = graphicsFencesPerImage[i];
                 if (fence.IsNotNull())
                 {
-                    Scene.so(fence);
+                    Scene.RemoveFrameFence(fence);
 
                     VulkanInstance.Vk.DestroyFence(device, fence, null);
                     graphicsFencesPerImage[i] = Fence.Null;
@@ -534,7 +555,7 @@ public partial class SceneView : SceneComponent, IDisposable
         {
             if (disposing)
             {
-                Scene.qs(this);
+                Scene.UnregisterSceneView(this);
             }
 
             if (GpuDevice is not null && GpuDevice.IsDisposed)

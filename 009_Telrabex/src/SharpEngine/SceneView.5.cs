@@ -581,7 +581,7 @@ public partial class SceneView : SceneComponent, IDisposable
             if (this.Scene.InFlightFramesCount > 0 && this.Scene.GpuDevice != null)
                 inFlightFramesCount = this.Scene.InFlightFramesCount;
             else
-                inFlightFramesCount = this.Scene.CalculateInFlightFramesCount(vulkanDevice, swapChainImagesCount);
+                inFlightFramesCount = this.Scene.GetInFlightFramesCountForImages(vulkanDevice, swapChainImagesCount);
         }
         else
         {
@@ -729,7 +729,7 @@ public partial class SceneView : SceneComponent, IDisposable
         CreateRenderPasses(vulkanDevice, SwapChain);
 
         if (SSAAResolveRenderPass != null)
-            SSAAResolveRenderPass.CustomRenderArea = new Rect2D(new Offset2D(0, 0), new Extent2D(width, height));
+            SSAAResolveRenderPass.CustomRenderArea = new Rect2D(new Offset2D(0, 0), new Extent2D((uint)width, (uint)height));
 
         if (RenderingContext == null)
         {

@@ -530,7 +530,7 @@ public partial class SceneView : SceneComponent, IDisposable
             return true;
         }
 
-        _ = Extensions.CheckResult(result);
+        Extensions.CheckResult(result);
 
         return false;
     }

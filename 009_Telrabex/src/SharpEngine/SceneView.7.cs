@@ -77,7 +77,7 @@ public partial class SceneView : SceneComponent, IDisposable
         }
 
         if (isBackBufferReady || isOutOfDate || isResizePendingC)
-            Resize(-1, -1);
+            Resize(-1, -1, true);
 
         if (Width == 0 || Height == 0)
         {

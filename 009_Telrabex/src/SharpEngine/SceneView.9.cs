@@ -635,7 +635,7 @@ public partial class SceneView : SceneComponent, IDisposable
     public void RenderToRawImageData(RawImageData rawImageData, bool renderNewFrame = true, bool preserveGpuBuffer = false, StandardBitmapFormats format = StandardBitmapFormats.Undefined)
     {
         if (format == StandardBitmapFormats.Undefined)
-            format = rawImageData.Format == Telrabex.Vulkan.Format.R8G8B8A8Unorm ? StandardBitmapFormats.ColorsRgba : StandardBitmapFormats.ColorsBgra; // by default use RGBA
+            format = rawImageData.Format == Telrabex.Vulkan.Format.R8G8B8A8Unorm ? StandardBitmapFormats.Rgba : StandardBitmapFormats.Bgra; // by default use RGBA
 
         GetRawImageFromBuffer(rawImageData, renderNewFrame, preserveGpuBuffer, format);
     }

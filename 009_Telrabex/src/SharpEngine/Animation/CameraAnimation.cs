@@ -443,7 +443,7 @@ public class CameraAnimation : Animation<ICamera>
             animationTracks.Add(propertySetTargetAction);
         }
 
-        TemporallyScaleAnimationTracks(animationTracks, GetDelay(TargetCamera), GetDuration(TargetCamera), GetEndDelay(TargetCamera));
+        TemporallyScaleAnimationTracks(animationTracks, GetDelay(TargetCamera, 0, 1), GetDuration(TargetCamera, 0, 1), GetEndDelay(TargetCamera, 0, 1));
         
     }
 

@@ -901,6 +901,27 @@ public partial class PolygonAnalyzer
     }
 
     /// <summary>
+    /// Returns a text with the polygon data and one line for each vertex on the doubly linked list.
+    /// </summary>
+    public string GetDumpString()
+    {
+        var sb = new System.Text.StringBuilder();
+        sb.AppendLine($"PolygonAnalyzer: PointsCount: {_pointsCount}, IsClosed: {_isClosed}, IsClockwise: {_isClockwise}, IsConvex: {_isPolygonConvex}, Area: {_polygonArea}");
+
+        var vertex = _firstVertex;
+        if (vertex == null)
+            return sb.ToString();
+
+        do
+        {
+            sb.AppendLine($"  [{vertex.Index}] {vertex.Point.X}, {vertex.Point.Y} (original index: {vertex.OriginalPointIndex}, convex: {vertex.IsConvex}, ear: {vertex.IsEar})");
+            vertex = vertex.Next;
+        } while (vertex != null && vertex != _firstVertex);
+
+        return sb.ToString();
+    }
+
+    /// <summary>
     /// Internal function to check validity of the data
     /// </summary>
     [Conditional("CHECK_INTEGRITY")]

@@ -112,7 +112,7 @@ public class RawImageData
     /// <param name="checkTransparency"></param>
     /// <exception cref="System.ArgumentNullException">Thrown when null is supplied as data</exception>
     /// <exception cref="System.ArgumentException">Thrown when data length is smaller than stride * height</exception>
-    public RawImageData(int width, int height, int stride, Format format, byte[] data, bool checkTransparency)
+    public RawImageData(int width, int height, int stride, Format format, byte[] data, bool checkTransparency = false)
     {
         if (data == null)
             throw new ArgumentNullException("data");

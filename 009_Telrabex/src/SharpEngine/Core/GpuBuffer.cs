@@ -749,7 +749,7 @@ public unsafe class GpuBuffer : GpuDeviceComponent, IDisposable
 
         var gpuBufferAddDataAction = new BufferUploadOperation(GCHandle.Alloc(data, GCHandleType.Pinned), dataSize, this, null, bufferDataUploadedCallback);
         IsDataWritePostponed = true;
-        GpuDevice.AddGpuBufferDataAction(gpuBufferAddDataAction);
+        GpuDevice.UploadBackgroundResource(gpuBufferAddDataAction);
     }
 
     /// <summary>

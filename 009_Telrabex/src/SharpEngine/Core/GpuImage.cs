@@ -100,7 +100,7 @@ public unsafe class GpuImage : GpuDeviceComponent, IDisposable
     public bool HasTransparentPixels 
     {
         get => _imageBoolProperties.HasFlag(ProcessingOptions.HasTransparentPixels);
-        init
+        internal set
         {
             if (value) 
                 _imageBoolProperties |= ProcessingOptions.HasTransparentPixels; 
@@ -115,7 +115,7 @@ public unsafe class GpuImage : GpuDeviceComponent, IDisposable
     public bool IsPreMultipliedAlpha
     {
         get => _imageBoolProperties.HasFlag(ProcessingOptions.IsPreMultipliedAlpha);
-        init
+        internal set
         {
             if (value) 
                 _imageBoolProperties |= ProcessingOptions.IsPreMultipliedAlpha; 
@@ -1316,9 +1316,9 @@ public unsafe class GpuImage : GpuDeviceComponent, IDisposable
     /// </summary>
     /// <exception cref="ObjectDisposedException">GpuImage is disposed</exception>
     /// <exception cref="ArgumentException">Mipmaps array length does not match length required by Width and Height of the image</exception>
-    public async Task<GpuImage> CopyDataToImageAsync(RawImageData imageData, bool transitionImageToShaderReadOnlyOptimalLayout)
+    public Task<GpuImage> CopyDataToImageAsync(RawImageData imageData, bool transitionImageToShaderReadOnlyOptimalLayout)
     {
-        return await CopyDataToImageAsync(imageData, 
+        return CopyDataToImageAsync(imageData, 
                                           transitionImageToShaderReadOnlyOptimalLayout ? ImageLayout.ShaderReadOnlyOptimal : ImageLayout.TransferSrcOptimal, 
                                           transitionImageToShaderReadOnlyOptimalLayout ? AccessFlags.ShaderRead : AccessFlags.TransferRead,
                                           transitionImageToShaderReadOnlyOptimalLayout ? PipelineStageFlags.FragmentShader : PipelineStageFlags.Transfer);
@@ -1357,13 +1357,13 @@ public unsafe class GpuImage : GpuDeviceComponent, IDisposable
     /// </summary>
     /// <exception cref="ObjectDisposedException">GpuImage is disposed</exception>
     /// <exception cref="ArgumentException">Mipmaps array length does not match length required by Width and Height of the image</exception>
-    public async Task<GpuImage> CopyDataToImageAsync(RawImageData imageData, ImageLayout newLayout, AccessFlags newAccessFlags, PipelineStageFlags newStageFlags)
+    public Task<GpuImage> CopyDataToImageAsync(RawImageData imageData, ImageLayout newLayout, AccessFlags newAccessFlags, PipelineStageFlags newStageFlags)
     {
         var taskCompletionSource = new TaskCompletionSource<GpuImage>();
 
         CopyDataToImage(imageData, newLayout, newAccessFlags, newStageFlags, (gpuImage) => taskCompletionSource.SetResult(gpuImage));
 
-        return await taskCompletionSource.Task;
+        return taskCompletionSource.Task;
     }
 
     /// <summary>

@@ -474,7 +474,7 @@ public class GpuRenderPass : GpuDeviceComponent, IDisposable
     /// <param name="msaaColorAttachment">GpuImage with ColorAttachment usage flag (this GpuImage must be a multisampled image)</param>
     /// <param name="depthStencilAttachment">GpuImage with DepthStencilAttachment usage flag</param>
     [MemberNotNull(nameof(FrameBuffers))]
-    public void RecreateFrameBuffers(GpuSwapChain gpuSwapChain, GpuImage? msaaColorAttachment, GpuImage? depthStencilAttachment)
+    public void RecreateFrameBuffers(GpuSwapChain gpuSwapChain, GpuImage? msaaColorAttachment = null, GpuImage? depthStencilAttachment = null)
     {
         CheckIfDisposed();
 

@@ -213,7 +213,7 @@ public class GpuSwapChain : GpuDeviceComponent
     {
         var swapChain = new GpuSwapChain(gpuDevice, images, name);
 
-        DisposeToken? swapChainDisposeToken = new DisposeToken(swapChain.DisposeFunc);
+        var swapChainDisposeToken = new DisposeToken(swapChain.DisposeFunc);
         return (swapChain, swapChainDisposeToken);
     }
 
@@ -236,7 +236,7 @@ public class GpuSwapChain : GpuDeviceComponent
     {
         var gpuSwapChain = new GpuSwapChain(gpuDevice, swapChain, images, imageViews, size, surfaceFormat, presentMode, imageLayout, swapChainPreTransform, name);
 
-        DisposeToken? swapChainDisposeToken = new DisposeToken(gpuSwapChain.DisposeFunc);
+        var swapChainDisposeToken = new DisposeToken(gpuSwapChain.DisposeFunc);
         return (gpuSwapChain, swapChainDisposeToken);
     }
 
@@ -258,7 +258,7 @@ public class GpuSwapChain : GpuDeviceComponent
     {
         var gpuSwapChain = new GpuSwapChain(gpuDevice, imagesCount, width, height, format, usage, handleType, name);
 
-        DisposeToken? swapChainDisposeToken = new DisposeToken(gpuSwapChain.DisposeFunc);
+        var swapChainDisposeToken = new DisposeToken(gpuSwapChain.DisposeFunc);
         return (gpuSwapChain, swapChainDisposeToken);
     }
 
@@ -311,7 +311,7 @@ public class GpuSwapChain : GpuDeviceComponent
         if (swapchainImages.Length > 0 && swapchainImages.Length > imagesCount)
             gpuSwapChain.AdditionallyCreatedImages = swapchainImages.Length - imagesCount;
 
-        DisposeToken? swapChainDisposeToken = new DisposeToken(gpuSwapChain.DisposeFunc);
+        var swapChainDisposeToken = new DisposeToken(gpuSwapChain.DisposeFunc);
         return (gpuSwapChain, swapChainDisposeToken);
     }
 

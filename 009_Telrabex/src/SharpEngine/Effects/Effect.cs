@@ -241,7 +241,7 @@ public abstract class Effect : SceneComponent
             var diffuseTexture = diffuseTextureMaterial.DiffuseTexture;
             var sampler = diffuseTextureMaterial.DiffuseTextureSampler;
 
-            if (sampler == null && diffuseTextureMaterial.DiffuseTextureSamplerType != SamplerType.None)
+            if (sampler == null && diffuseTextureMaterial.DiffuseTextureSamplerType != CommonSamplerTypes.Other)
             {
                 // Get a sampler from the specified DiffuseTextureSamplerType if there is no DiffuseTextureSampler specified
                 // We need to get the sampler here (and use exactly the same code in RenderingItem) so that the returned sampler instance is the same (because the Sampler instance are cached in GpuSamplerFactory and we need to get exactly the same instance as when we created the pipeline and registered the texture to the descriptor set)

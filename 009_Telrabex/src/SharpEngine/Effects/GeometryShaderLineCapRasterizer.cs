@@ -167,7 +167,7 @@ public class GeometryShaderLineCapRasterizer : SceneComponent
 
         LineCapAltasShape entry = LineCapAltasShape.Bounds[index];
 
-        return new LineCapMaterial(material, cap, entry.Thickness, depthBias, miterLimit, width, entry.Length, new SplitFloatHandler(entry.ShapeData), null)
+        return new LineCapMaterial(material, cap, scaleToSide, miterLimit, width, depthBias, entry.Vertices, new SplitFloatHandler(entry.ShapeData), null)
         {
             LineColor = material.LineColor,
             LineThickness = material.LineThickness,

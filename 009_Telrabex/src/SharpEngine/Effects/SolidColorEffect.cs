@@ -103,7 +103,7 @@ public class SolidColorEffect : CommonEffect<StandardEffectTechnique>, IEffectCo
     protected override void OnInitializeDeviceResources(VulkanDevice gpuDevice)
     {
         standardEffect = this.Scene.EffectsManager.GetDefault<StandardEffect>();
-        standardPipelineLayout = standardEffect.CreatePipelineLayout(); // we use the same pipeline layout as the one from StandardEffect
+        standardPipelineLayout = standardEffect.GetStandardPipelineLayout(); // we use the same pipeline layout as the one from StandardEffect
 
         positionNormalTextureVertexBufferDescription = gpuDevice.VertexBufferDescriptionsManager.GetPositionNormalTextureVertexBufferDescription();
         positionVertexBufferDescription = gpuDevice.VertexBufferDescriptionsManager.GetPositionVertexBufferDescription();
@@ -406,7 +406,7 @@ public class SolidColorEffect : CommonEffect<StandardEffectTechnique>, IEffectCo
         }
         else
         {
-            materialDescriptorSets = standardEffect.CreateColorMaterialDescriptorSet(materialToRender);
+            materialDescriptorSets = standardEffect.GetTexturedDescriptorSets(materialToRender)!;
         }
 
         renderingItem.EffectTechnique = stateTechnique;
@@ -575,7 +575,7 @@ public class SolidColorEffect : CommonEffect<StandardEffectTechnique>, IEffectCo
                 if (useTexture)
                 {
                     if (texturedPipelineLayout.IsNull())
-                        texturedPipelineLayout = standardEffect!.CreateTexturedPipelineLayout();
+                        texturedPipelineLayout = standardEffect!.GetTexturedPipelineLayout();
 
                     stateStandardPipelineLayout = texturedPipelineLayout;
                 }

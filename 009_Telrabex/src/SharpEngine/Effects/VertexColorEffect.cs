@@ -190,7 +190,7 @@ public class VertexColorEffect : CommonEffect<StandardEffectTechnique>, IEffectC
 
         _shadedPipelineShaderStages = [vertexShaderStageInfo, fragmentShaderStageInfo];
 
-        _shadedPipelineLayout = _standardEffect!.GetShadedPipelineLayout();
+        _shadedPipelineLayout = _standardEffect!.GetStandardPipelineLayout();
     }
 
     [MemberNotNull(nameof(_positionNormalTexture_vertexBufferDescription))]
@@ -357,7 +357,7 @@ public class VertexColorEffect : CommonEffect<StandardEffectTechnique>, IEffectC
             // Need to apply some descriptor sets:
             renderingItem.Flags &= ~RenderingItemFlags.NoMaterialDescriptorSets; // Clear the flags
             renderingItem.MaterialIndex = material.MaterialIndex;
-            renderingItem.MaterialDescriptorSets = _standardEffect.GetMaterialDescriptorSets(material);
+            renderingItem.MaterialDescriptorSets = _standardEffect.GetTexturedDescriptorSets(material);
         }
         else
         {

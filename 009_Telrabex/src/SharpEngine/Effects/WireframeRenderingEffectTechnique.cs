@@ -297,6 +297,14 @@ namespace Telrabex.SharpEngine.Effects
                 isInUse = true;
             }
 
+            protected virtual bool PrintMembers(StringBuilder builder)
+            {
+                builder.Append("bufferOffset = ").Append(bufferOffset);
+                builder.Append(", materialIndex = ").Append(materialIndex);
+                builder.Append(", isInUse = ").Append(isInUse);
+                return true;
+            }
+
             public override string ToString()
             {
                 var builder = new StringBuilder();

@@ -67,6 +67,12 @@ public abstract class LineBaseMaterial : Material, ILineMaterial, ITransparentMa
     }
 
     /// <summary>
+    /// Gets a value that is true when the lines of this material are rendered by the geometry shader
+    /// (Scene.LineRasterizationMode is LineRasterizationModes.GeometryShader).
+    /// </summary>
+    public bool UseGeometryShader => this.Scene != null && this.Scene.LineRasterizationMode == LineRasterizationModes.GeometryShader;
+
+    /// <summary>
     /// Gets or sets the line thickness in pixels.
     /// </summary>
     /// <remarks>

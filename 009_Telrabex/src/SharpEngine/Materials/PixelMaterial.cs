@@ -217,7 +217,7 @@ public class PixelMaterial : Material, IPixelMaterial, IVertexColorMaterial, ITr
                     {
                         _diffuseTexture = null; // undo _diffuseTexture assignment
 
-                        throw new ArgumentException($"Cannot use {nameof(GpuImage)} because it was created by a different {nameof(GpuDevice)} that is used by this Material.");
+                        throw new ArgumentException($"Cannot use {nameof(GpuImage)} because it was created by a different GpuDevice that is used by this Material.");
                     }
 
                     if (Scene != null && Scene.GpuDevice != null)

@@ -59,4 +59,48 @@ public class StandardMesh : TriangleMesh<PositionNormalTextureVertex>
         var meshInitializationCode = GetMeshInitializationCode(numberFormatString, addIndexAsComment);
         DebugLogger.WriteDebugLine(meshInitializationCode);
     }
+
+    /// <summary>
+    /// Returns C# code that creates this mesh: the vertices array, the triangle indices array and the StandardMesh constructor call.
+    /// </summary>
+    /// <param name="numberFormatString">number format string (default is "0.########")</param>
+    /// <param name="addIndexAsComment">When set to true, the code also defines an index (e.g. //[0] Sphere3D-Mesh) for each vertex and triangle.</param>
+    public string GetMeshInitializationCode(string numberFormatString = "0.########", bool addIndexAsComment = true)
+    {
+        var culture = System.Globalization.CultureInfo.InvariantCulture;
+        string F(float value) => value.ToString(numberFormatString, culture) + "f";
+
+        var sb = new System.Text.StringBuilder();
+        var vertices = Vertices ?? Array.Empty<PositionNormalTextureVertex>();
+        var triangleIndices = TriangleIndices ?? Array.Empty<int>();
+
+        sb.AppendLine("var vertices = new PositionNormalTextureVertex[]");
+        sb.AppendLine("{");
+        for (int i = 0; i < vertices.Length; i++)
+        {
+            var v = vertices[i];
+            sb.Append($"    new PositionNormalTextureVertex(new Vector3({F(v.Position.X)}, {F(v.Position.Y)}, {F(v.Position.Z)}), new Vector3({F(v.Normal.X)}, {F(v.Normal.Y)}, {F(v.Normal.Z)}), new Vector2({F(v.TextureCoordinate.X)}, {F(v.TextureCoordinate.Y)})),");
+            if (addIndexAsComment)
+                sb.Append($" //[{i}] {Name}");
+            sb.AppendLine();
+        }
+        sb.AppendLine("};");
+        sb.AppendLine();
+
+        sb.AppendLine("var triangleIndices = new int[]");
+        sb.AppendLine("{");
+        for (int i = 0; i + 2 < triangleIndices.Length; i += 3)
+        {
+            sb.Append($"    {triangleIndices[i]}, {triangleIndices[i + 1]}, {triangleIndices[i + 2]},");
+            if (addIndexAsComment)
+                sb.Append($" //[{i / 3}]");
+            sb.AppendLine();
+        }
+        sb.AppendLine("};");
+        sb.AppendLine();
+
+        sb.AppendLine($"var mesh = new StandardMesh(vertices, triangleIndices, {(Name == null ? "null" : "\"" + Name + "\"")});");
+
+        return sb.ToString();
+    }
 }

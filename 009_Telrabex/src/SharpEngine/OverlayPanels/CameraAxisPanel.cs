@@ -365,7 +365,8 @@ public class CameraAxisPanel : IDisposable
             supersamplingFact = 1;
         }
 
-        _axisModelScene = new Scene(_gpuDevice, "CameraAxisPanel.Scene");
+        _axisModelScene = new Scene("CameraAxisPanel.Scene");
+        _axisModelScene.Initialize(_gpuDevice);
 
         if (_ambientLightIntensity > 0)
             _axisModelScene.SetAmbientLight(_ambientLightIntensity);

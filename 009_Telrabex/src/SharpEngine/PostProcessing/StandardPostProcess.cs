@@ -258,6 +258,32 @@ public abstract partial class StandardPostProcess : PostProcessBase
         return newPipeline;
     }
 
+    // Creates the post process pipeline: full screen / viewport quad (PositionTexture vertices), no culling, no depth test,
+    // opaque blending, dynamic viewport and scissor (set in Render), the vertex and fragment shaders of this post process.
+    private Pipeline CreatePipeline(VulkanDevice gpuDevice, PipelineLayout pipelineLayout, RenderPass renderPass, int targetWidth, int targetHeight)
+    {
+        var scene = SceneView?.Scene ?? throw new InvalidOperationException("Post process is not added to a SceneView");
+
+        var technique = new Telrabex.SharpEngine.Effects.StandardEffectTechnique(scene, GetType().Name)
+        {
+            ShaderStages        = [GetVertexShader(gpuDevice), GetFragmentShader(gpuDevice)],
+            VertexInputStatePtr = gpuDevice.VertexBufferDescriptionsManager.GetPositionTextureVertexBufferDescription().PipelineVertexInputStateCreateInfoPtr,
+            RasterizationState  = CommonStatesManager.CullNone,
+            DepthStencilState   = CommonStatesManager.DepthNone,
+            PipelineLayout      = pipelineLayout,
+        };
+
+        try
+        {
+            // width and height 0: viewport and scissor are dynamic states
+            return technique.CreatePipeline(renderPass, width: 0, height: 0, SampleCountFlags.SampleCount1, GetType().Name);
+        }
+        finally
+        {
+            technique.Dispose();
+        }
+    }
+
     protected virtual unsafe void BindDescriptorSets(PostProcessRenderingContext postProcessRenderingContext, PipelineLayout pipelineLayout)
     {
         RenderingContext? renderingContext = postProcessRenderingContext.RenderingContext;

@@ -10,4 +10,5 @@ public interface ISortedRenderingLayer
     bool IsSortOrderDirty { get; }
     bool IsSortingEnabled { get; }
     ReadOnlyCollection<RenderingItem> GetUnsortedItems();
+    bool Sort(RenderingContext renderingContext, Telrabex.SharpEngine.Cameras.ICamera usedCamera, bool forceSorting);
 }

@@ -177,7 +177,7 @@ public sealed class BeginRenderPassRenderingStep : RenderingStep
         if (CustomRenderPass != RenderPass.Null && CustomFramebuffer != Framebuffer.Null)
         {
             // Custom render pass (and custom frame buffer)
-            bool isMultiSampling = renderingContext.MultisampleCount > 1;
+            bool isMultiSampling = renderingContext.MultisampleCount > SampleCountFlags.SampleCount1;
 
             var clearPixelAttachmentsCount = isMultiSampling ? 3 : 2;
             var clearValues = stackalloc ClearValue[clearPixelAttachmentsCount];

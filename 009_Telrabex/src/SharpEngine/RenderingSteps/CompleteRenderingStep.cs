@@ -291,7 +291,7 @@ public sealed class CompleteRenderingStep : RenderingStep
             result.CheckResult();
 
             if (!IsWaitingUntilRendered)
-                renderingContext.Scene.ExecuteFinishedActions(renderingContext.CurrentInFlightFrameIndex, inFlightFence);
+                renderingContext.Scene.AddFrameFence(renderingContext.CurrentInFlightFrameIndex, inFlightFence);
 
 
             LastSubmittedFrameNumber = frameNumber;

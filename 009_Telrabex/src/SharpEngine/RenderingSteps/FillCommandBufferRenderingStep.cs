@@ -217,7 +217,7 @@ public abstract class FillCommandBufferRenderingStep : RenderingStep
 
         var renderArea = new ClearRect()
                          {
-                             Rect = new Rect2D(new Offset2D(0, 0), new Extent2D(depthStencilImage.Width, depthStencilImage.Height)),
+                             Rect = new Rect2D(new Offset2D(0, 0), new Extent2D((uint)depthStencilImage.Width, (uint)depthStencilImage.Height)),
                              BaseArrayLayer = 0,
                              LayerCount = 1
                          };

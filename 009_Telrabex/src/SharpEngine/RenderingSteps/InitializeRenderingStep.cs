@@ -80,7 +80,7 @@ public class InitializeRenderingStep : RenderingStep
 
         // Get fence for frame
         var fence = sceneView.GetFenceForFrame(frameNumber);
-        renderingContext.GpuDevice.RemoveTemporaryBuffersForFrameNumber(sceneView, frameNumber, fence);
+        renderingContext.GpuDevice.AddSubmittedFrame(sceneView, frameNumber, fence);
 
         if (renderingContext.SceneView.customEffectTechniques != null)
         {

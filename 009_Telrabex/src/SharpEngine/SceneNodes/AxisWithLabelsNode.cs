@@ -761,7 +761,7 @@ public class AxisWithLabelsNode : AxisWithLabelsBaseNode
                                                               AxisTitleFontSize,
                                                               AxisTitleColor,
                                                               isSolidColorMaterial: true,
-                                                              maxWidth: null);
+                                                              maxWidth: 0);
         AxisTitleTextNode.Transform = axisTitleTransform; // restore the transform
         this.Add(AxisTitleTextNode);
 

@@ -684,7 +684,7 @@ public class InstancedMeshNode : RenderedNode, IInstancedNode, IRayHitTestedObje
         var localPosition = _instancesDataBoundingBox.GetCenterPosition();
 
         if (applyTransformation && Transform != null && !Transform.IsIdentity)
-            localPosition = Vector3.Transform(localPosition, Transform.ToMatrix());
+            localPosition = Vector3.Transform(localPosition, Transform.Value);
 
         return localPosition;
     }
@@ -925,7 +925,7 @@ public class InstancedMeshNode : RenderedNode, IInstancedNode, IRayHitTestedObje
             // Instance bounds are in the node's model space. The node Transform is applied on top
             // to give the local bounding box.
             if (transformation != null && !transformation.IsIdentity)
-                newBoundingBox.Transform(transformation.ToMatrix()); // This node has a transformation, so apply it to the bounding box
+                newBoundingBox.Transform(transformation.Value); // This node has a transformation, so apply it to the bounding box
         }
 
         // LocalBoundingBoxChanged is raised only on a real change, to avoid needless dirty

@@ -263,7 +263,7 @@ public abstract class ModelNode : RenderedNode, IRayHitTestedObject, IMaterialNo
     /// <param name="meshTransform">Optional Transform that will be applied to the Mesh (before the Transformation of this ModelNode).</param>
     /// <param name="notifyChange">if true then NotifyChange(ModelNodeChange.MeshChanged) is automatically called.</param>
     /// <param name="clearMeshDirtyFlag">if true then ClearMeshDirtyFlag() method is automatically called.</param>
-    protected internal void SetMesh(Mesh? mesh, bool isMeshCreatedHere, Transform? meshTransform = null, bool notifyChange = true, bool clearMeshDirtyFlag = false)
+    protected internal void SetMesh(Mesh? mesh, bool isMeshCreatedHere = false, Transform? meshTransform = null, bool notifyChange = true, bool clearMeshDirtyFlag = false)
     {
         bool hasMeshChanged = mesh != useMesh;
 

@@ -73,7 +73,7 @@ public class MultiLineNode : MultiLineBaseNode
         // The material is checked only after the base constructor has run, so a rejected material
         // has already been passed to the base class before the exception is thrown.
         if (material is IPolyLineMaterial)
-            throw new ArgumentException($"{nameof(MultiLineNode)} does not support line material that implement {nameof(IPolyLineMaterial)}. Please use {nameof(PolyLineNode)} or {nameof(MultiPolyLineNode)} instead.");
+            throw new ArgumentException($"{nameof(MultiLineNode)} does not support line material that implement {nameof(IPolyLineMaterial)}. Please use {nameof(PolyLineNode)} or MultiPolyLineNode instead.");
     }
 
     /// <summary>
@@ -114,7 +114,7 @@ public class MultiLineNode : MultiLineBaseNode
         // As above, but here the base constructor has also stored the positions and run
         // UpdatePositions before the check can throw.
         if (material is IPolyLineMaterial)
-            throw new ArgumentException($"{nameof(MultiLineNode)} does not support line material that implement {nameof(IPolyLineMaterial)}. Please use {nameof(PolyLineNode)} or {nameof(MultiPolyLineNode)} instead.");
+            throw new ArgumentException($"{nameof(MultiLineNode)} does not support line material that implement {nameof(IPolyLineMaterial)}. Please use {nameof(PolyLineNode)} or MultiPolyLineNode instead.");
     }
 
     /// <summary>
@@ -223,7 +223,7 @@ public class MultiLineNode : MultiLineBaseNode
         // As in the other material overloads, the positions and the given bounding box are already
         // applied by the base constructor when this check throws.
         if (material is IPolyLineMaterial)
-            throw new ArgumentException($"{nameof(MultiLineNode)} does not support line material that implement {nameof(IPolyLineMaterial)}. Please use {nameof(PolyLineNode)} or {nameof(MultiPolyLineNode)} instead.");
+            throw new ArgumentException($"{nameof(MultiLineNode)} does not support line material that implement {nameof(IPolyLineMaterial)}. Please use {nameof(PolyLineNode)} or MultiPolyLineNode instead.");
     }
 
     /// <summary>
@@ -243,7 +243,7 @@ public class MultiLineNode : MultiLineBaseNode
     {
         // The isLineStrip value is stored by the base constructor before the material is checked.
         if (material is IPolyLineMaterial)
-            throw new ArgumentException($"{nameof(MultiLineNode)} does not support line material that implement {nameof(IPolyLineMaterial)}. Please use {nameof(PolyLineNode)} or {nameof(MultiPolyLineNode)} instead.");
+            throw new ArgumentException($"{nameof(MultiLineNode)} does not support line material that implement {nameof(IPolyLineMaterial)}. Please use {nameof(PolyLineNode)} or MultiPolyLineNode instead.");
     }
 
 

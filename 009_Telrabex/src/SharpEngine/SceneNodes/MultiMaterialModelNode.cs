@@ -727,7 +727,7 @@ public class MultiMaterialModelNode : RenderedNode, IRayHitTestedObject
         var center = boundingBox.GetCenterPosition();
 
         if (applyTransformation && Transform is { IsIdentity: false })
-            center = Vector3.Transform(center, Transform.TransformMatrix);
+            center = Vector3.Transform(center, Transform.Value);
 
         return center;
     }
@@ -838,7 +838,7 @@ public class MultiMaterialModelNode : RenderedNode, IRayHitTestedObject
         {
             // The local box includes the node Transform when it is not identity.
             if (Transform is { IsIdentity: false })
-                newLocalBoundingBox.Transform(Transform.TransformMatrix);
+                newLocalBoundingBox.Transform(Transform.Value);
         }
 
         // Change notification is raised only when the box really differs.

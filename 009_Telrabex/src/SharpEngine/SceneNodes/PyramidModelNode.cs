@@ -110,7 +110,7 @@ public class PyramidModelNode : ModelNode
     {
         // A NaN or infinite component in either vector clears the mesh instead of building
         // geometry from it.
-        if (!bottomCenterPosition.IsFinite() || !size.IsFinite())
+        if (!MathUtils.IsFinite(bottomCenterPosition) || !MathUtils.IsFinite(size))
         {
             ClearMesh(true);
             return;

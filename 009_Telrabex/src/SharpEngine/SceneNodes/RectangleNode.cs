@@ -196,7 +196,7 @@ public class RectangleNode : PolyLineBaseNode
         var actualCenterPosition = MathUtils.GetCenterPosition(position, positionType, widthDirection, heightDirection, Size);
         // A non-finite center leaves no valid outline: the bounding box becomes undefined and the
         // mesh is removed. The change is notified only if the box was not already undefined.
-        if (!actualCenterPosition.IsFinite())
+        if (!MathUtils.IsFinite(actualCenterPosition))
         {
             if (!this.localBoundingBox.IsUndefined)
             {

@@ -42,6 +42,16 @@ public abstract class SceneNode : InitializedSceneComponent, IDisposable
     internal int MatrixIndex;
     internal int MatrixBlockIndex = -1;
 
+    /// <summary>
+    /// Forgets the node's slot in the scene's world matrices memory block (after the block pool is recreated),
+    /// so the next update stores the world matrix in a new slot.
+    /// </summary>
+    internal void ClearModelMemoryBlock()
+    {
+        MatrixBlockIndex = -1;
+        MatrixIndex = 0;
+    }
+
     internal Telrabex.Vulkan.DescriptorSet[] DescriptorSets;
     private bool _isInScenesSceneNodeList;
 

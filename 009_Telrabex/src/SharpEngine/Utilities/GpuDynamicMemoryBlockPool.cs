@@ -179,6 +179,24 @@ public class GpuDynamicMemoryBlockPool<T> : ComponentBase, IGpuDynamicMemoryBloc
     }
 
     /// <summary>
+    /// Appends the number of memory blocks and the report of each block (with its usage table when dumpBlockUsageTable is true) to the StringBuilder.
+    /// </summary>
+    public void AddMemoryBlocksInfo(System.Text.StringBuilder sb, bool dumpBlockUsageTable)
+    {
+        sb.AppendLine($"{GetType().Name} '{Name}': {MemoryBlocksCount} memory blocks");
+
+        for (int i = 0; i < MemoryBlocksCount; i++)
+        {
+            var dataBlock = _dataBlocks[i].DynamicMemoryBlock;
+            sb.Append($"[{i}] ");
+            if (dataBlock.IsDisposed)
+                sb.AppendLine("disposed");
+            else
+                sb.Append(dataBlock.MemoryBlock.GetReportString(dumpBlockUsageTable, false));
+        }
+    }
+
+    /// <summary>
     /// Get next free memory block slot (a memory block index and an offset inside the block)
     /// </summary>
     /// <returns></returns>

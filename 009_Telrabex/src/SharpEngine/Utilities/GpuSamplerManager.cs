@@ -275,7 +275,7 @@ public class GpuSamplerManager : GpuDeviceComponent
 
             if(_postProcessInputTextureSampler != null)
             {
-                _postProcessInputTextureDisposeToken!.Dispose();
+                _postProcessInputTextureDisposeToken?.Dispose();
                 // Sampler is disposed via PostProcessInputTextureDisposeToken
                 _postProcessInputTextureSampler = null;
             }

@@ -807,6 +807,73 @@ public partial class HeapAllocator
         DebugLogger.WriteDebugLine(reportString);
     }
 
+    /// <summary>
+    /// Returns a text with the allocator's counts and sizes; with dumpUsageTable a table (tableRowsCount x tableColumnsCount cells
+    /// over the whole size, '#' used, '.' free); with dumpAllBlocks the list of used blocks (with their offsets when writeOffsetForEachBlock).
+    /// </summary>
+    public string GetReportString(int tableRowsCount, int tableColumnsCount, bool dumpUsageTable, bool dumpBlocksCountTable, bool dumpAllBlocks, bool writeOffsetForEachBlock, int indent)
+    {
+        var indentText = new string(' ', indent);
+        var sb = new StringBuilder();
+
+        sb.AppendLine($"{indentText}HeapAllocator '{_namePath}': used: {_totalUsedSize} bytes in {_usedBlocksCount} blocks, free blocks: {_freeBlocksCount}, max free block: {MaxFreeBlockSize} bytes");
+
+        var usedBlocks = new List<Block>();
+        for (var block = _allocatedMemoryBlocksBegin; block != null && usedBlocks.Count <= _usedBlocksCount; block = block.Next)
+            usedBlocks.Add(block);
+
+        uint totalSize = 0;
+        foreach (var block in usedBlocks)
+            totalSize = Math.Max(totalSize, block.Offset + block.Size2);
+        for (var block = _freeMemoryBlocksBegin; block != null; block = block.Next)
+            totalSize = Math.Max(totalSize, block.Offset + block.Size2);
+
+        if ((dumpUsageTable || dumpBlocksCountTable) && tableRowsCount > 0 && tableColumnsCount > 0 && totalSize > 0)
+        {
+            var cellsCount = tableRowsCount * tableColumnsCount;
+            var cellSize = Math.Max(1.0, (double)totalSize / cellsCount);
+            var blocksInCell = new int[cellsCount];
+
+            foreach (var block in usedBlocks)
+            {
+                var first = (int)(block.Offset / cellSize);
+                var last = (int)((block.Offset + Math.Max(1, block.Size2) - 1) / cellSize);
+                for (int i = first; i <= last && i < cellsCount; i++)
+                    blocksInCell[i]++;
+            }
+
+            for (int row = 0; row < tableRowsCount; row++)
+            {
+                sb.Append(indentText);
+                for (int column = 0; column < tableColumnsCount; column++)
+                {
+                    var count = blocksInCell[row * tableColumnsCount + column];
+                    if (dumpBlocksCountTable)
+                        sb.Append(count == 0 ? '.' : count < 10 ? (char)('0' + count) : '+');
+                    else
+                        sb.Append(count == 0 ? '.' : '#');
+                }
+                sb.AppendLine();
+            }
+        }
+
+        if (dumpAllBlocks)
+        {
+            foreach (var block in usedBlocks)
+            {
+                sb.Append(indentText).Append("  ");
+                if (writeOffsetForEachBlock)
+                    sb.Append(block.Offset).Append(": ");
+                sb.Append(block.Size2).Append(" bytes");
+                if (!string.IsNullOrEmpty(block.Name2))
+                    sb.Append(" (").Append(block.Name2).Append(')');
+                sb.AppendLine();
+            }
+        }
+
+        return sb.ToString();
+    }
+
 
     private class Block
     {

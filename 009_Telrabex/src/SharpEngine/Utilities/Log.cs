@@ -611,7 +611,7 @@ public static class Log
     /// LogResult method logs the result value and returns the passed result value.
     /// </summary>
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
-    public static Result LogResult(this Result result, string logArea, string vulkanMethodName)
+    public static Result LogResult(this Result result, string logArea, [CallerArgumentExpression(nameof(result))] string vulkanMethodName = "")
     {
         return result;
     }
@@ -641,7 +641,7 @@ public static class Log
     /// LogAndCheckResult methods logs the result value and if it is not "Result.Success" a new VulkanException is thrown.<br />
     /// </summary>
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
-    public static void LogAndCheckResult(this Result result, string logArea, string vulkanMethodName)
+    public static void LogAndCheckResult(this Result result, string logArea, [CallerArgumentExpression(nameof(result))] string vulkanMethodName = "")
     {
         if (result != Result.Success)
             throw new VulkanException(result, vulkanMethodName + @" returned an error");
@@ -651,7 +651,7 @@ public static class Log
     /// LogInfoAndCheckResult methods logs the result value to info log and if it is not "Result.Success" a new VulkanException is thrown.<br />
     /// </summary>
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
-    public static void LogInfoAndCheckResult(this Result result, string logArea, string vulkanMethodName)
+    public static void LogInfoAndCheckResult(this Result result, string logArea, [CallerArgumentExpression(nameof(result))] string vulkanMethodName = "")
     {
         if (result != Result.Success)
             throw new VulkanException(result, vulkanMethodName + " returned an error");

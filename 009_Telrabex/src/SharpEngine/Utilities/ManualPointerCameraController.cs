@@ -280,7 +280,7 @@ namespace Telrabex.SharpEngine.Utilities
             else
                 wheelDistanceChangeFactor = 1f / PointerWheelDistanceChangeFactor; // zoom in
 
-            ChangeCameraDistance(wheelDistanceChangeFactor, isZoomSmoothing: zoomMode != CameraZoomMode.ViewCenter);
+            ChangeCameraDistance(wheelDistanceChangeFactor, zoomToRotationCenterPosition: zoomMode != CameraZoomMode.ViewCenter);
 
             if (isCenterPositionChanged)
                 SetCameraRotationCenterPosition(prevCenterPosition);

@@ -32,7 +32,7 @@ public static class MathUtils
     }
 
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
-    public static bool IsZero(float value) => MathF.Abs(value) < Epsilon;
+    public static bool IsZero(this float value) => MathF.Abs(value) < Epsilon;
 
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     public static bool IsZero(double value) => Math.Abs(value) < DoubleEpsilon;
@@ -40,16 +40,24 @@ public static class MathUtils
     public static bool IsZero(in Vector3 value) => IsZero(value.X) && IsZero(value.Y) && IsZero(value.Z);
 
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
-    public static bool IsNotZero(float value) => !IsZero(value);
+    public static bool IsNotZero(this float value) => !IsZero(value);
 
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
-    public static bool IsOne(float value) => IsZero(value - 1f);
+    public static bool IsOne(this float value) => IsZero(value - 1f);
 
     /// <summary>Returns true when the value is bigger than zero (and not treated as zero) and is finite.</summary>
-    public static bool IsNonZeroPositive(float value) => value > 0 && !IsZero(value) && float.IsFinite(value);
+    public static bool IsNonZeroPositive(this float value) => value > 0 && !IsZero(value) && float.IsFinite(value);
+
+    public static bool IsNonZeroPositive(Vector2 value) => IsNonZeroPositive(value.X) && IsNonZeroPositive(value.Y);
+
+    public static bool IsNonZeroPositive(Vector3 value) => IsNonZeroPositive(value.X) && IsNonZeroPositive(value.Y) && IsNonZeroPositive(value.Z);
 
     /// <summary>Returns true when the value is zero or positive and is finite.</summary>
     public static bool IsPositiveOrZero(float value) => (value >= 0 || IsZero(value)) && float.IsFinite(value);
+
+    public static bool IsPositiveOrZero(Vector2 value) => IsPositiveOrZero(value.X) && IsPositiveOrZero(value.Y);
+
+    public static bool IsPositiveOrZero(Vector3 value) => IsPositiveOrZero(value.X) && IsPositiveOrZero(value.Y) && IsPositiveOrZero(value.Z);
 
     /// <summary>Returns true when the value is bigger than zero or is treated as zero.</summary>
     public static bool IsZeroOrBigger(float value) => value >= 0 || IsZero(value);

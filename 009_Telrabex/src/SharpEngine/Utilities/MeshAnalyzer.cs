@@ -898,5 +898,37 @@ namespace Telrabex.SharpEngine.Utilities
         {
             DebugLogger.WriteDebugLine(GetMeshAnalyzerInfo(dumpPositions, dumpPolygons, dumpEdges, true));
         }
+
+        /// <summary>
+        /// Returns a text with the positions, polygons and edges counts and, when requested, their lists.
+        /// </summary>
+        public string GetMeshAnalyzerInfo(bool showPositions, bool showPolygons, bool showEdges, bool showIndexes)
+        {
+            var sb = new System.Text.StringBuilder();
+            sb.AppendLine($"MeshAnalyzer: Positions: {Positions?.Count ?? 0}, Polygons: {Polygons?.Count ?? 0}, Edges: {Edges?.Count ?? 0}");
+
+            if (showPositions && Positions != null)
+            {
+                sb.AppendLine("Positions:");
+                for (int i = 0; i < Positions.Count; i++)
+                    sb.AppendLine(showIndexes ? $"  [{i}] {Positions[i]}" : $"  {Positions[i]}");
+            }
+
+            if (showPolygons && Polygons != null)
+            {
+                sb.AppendLine("Polygons:");
+                for (int i = 0; i < Polygons.Count; i++)
+                    sb.AppendLine(showIndexes ? $"  [{i}] {Polygons[i]}" : $"  {Polygons[i]}");
+            }
+
+            if (showEdges && Edges != null)
+            {
+                sb.AppendLine("Edges:");
+                for (int i = 0; i < Edges.Count; i++)
+                    sb.AppendLine(showIndexes ? $"  [{i}] {Edges[i]}" : $"  {Edges[i]}");
+            }
+
+            return sb.ToString();
+        }
     }
 }

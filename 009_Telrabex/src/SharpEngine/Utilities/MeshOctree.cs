@@ -484,4 +484,18 @@ public partial class MeshOctree
     {
         DebugLog.WriteLine(GetNodeStatistics());
     }
+
+    /// <summary>
+    /// Returns a text with the number of nodes and triangles on each node level.
+    /// </summary>
+    public string GetNodeStatistics()
+    {
+        var sb = new System.Text.StringBuilder();
+        sb.AppendLine($"MeshOctree: MaxNodeLevel: {MaxNodeLevel}");
+
+        for (int level = 1; level <= MaxNodeLevel; level++)
+            sb.AppendLine($"  Level {level}: nodes: {GetNodesCountInLevel(level)}, triangles: {GetTrianglesCountInLevel(level)}");
+
+        return sb.ToString();
+    }
 }

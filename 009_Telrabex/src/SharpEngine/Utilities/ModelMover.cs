@@ -707,7 +707,7 @@ public class ModelMover : IDisposable
 						OnAxesSelected(coordinateAxes);
 					}
 				}
-				selectableModel.IsSelected = true;
+				selectableModel.IsHighlighted = true;
 			}
 		}
 	}
@@ -724,7 +724,7 @@ public class ModelMover : IDisposable
 					OnAxesDeselected(coordinateAxes);
 				}
 			}
-			_selectedHandle.IsSelected = false;
+			_selectedHandle.IsHighlighted = false;
 			_selectedHandle = null;
 		}
 	}
@@ -764,7 +764,7 @@ public class ModelMover : IDisposable
 			{
 				continue;
 			}
-			RayHitTestResult closestHitObject = scene.GetClosestHitObject(in rayFromCamera, arrowHandle.Model, hitTestOptions);
+			RayHitTestResult closestHitObject = scene.GetClosestHitObject(rayFromCamera, arrowHandle.Model, hitTestOptions);
 			if (closestHitObject != null && (rayHitTestResult == null || rayHitTestResult.DistanceToRayOrigin > closestHitObject.DistanceToRayOrigin))
 			{
 				rayHitTestResult = closestHitObject;
@@ -778,7 +778,7 @@ public class ModelMover : IDisposable
 			{
 				continue;
 			}
-			RayHitTestResult closestHitObject2 = scene.GetClosestHitObject(in rayFromCamera, planeHandle.Group, hitTestOptions);
+			RayHitTestResult closestHitObject2 = scene.GetClosestHitObject(rayFromCamera, planeHandle.Group, hitTestOptions);
 			if (closestHitObject2 != null && (rayHitTestResult == null || rayHitTestResult.DistanceToRayOrigin > closestHitObject2.DistanceToRayOrigin))
 			{
 				rayHitTestResult = closestHitObject2;

@@ -705,7 +705,7 @@ public class ModelRotator : IDisposable
                 }
             }
 
-            newUnderMousePointerCircle.IsUnderMousePointer = true;
+            newUnderMousePointerCircle.IsHighlighted = true;
         }
     }
 
@@ -725,7 +725,7 @@ public class ModelRotator : IDisposable
             }
         }
 
-        this.underMousePointerCircle.IsUnderMousePointer = false; // reset IsUnderMousePointer state of the previous circle under mouse
+        this.underMousePointerCircle.IsHighlighted = false; // reset IsUnderMousePointer state of the previous circle under mouse
 
         this.underMousePointerCircle = null;
     }
@@ -829,7 +829,7 @@ public class ModelRotator : IDisposable
     /// </summary>
     protected void OnModelRotated(in Vector3 rotateVector)
     {
-        this.modelRotatedEventArgs.SetRotation(rotateVector);
+        this.modelRotatedEventArgs.SetRotation(rotateVector.X, rotateVector.Y, rotateVector.Z);
         this.modelRotated?.Invoke(this, modelRotatedEventArgs);
     }
 

@@ -1166,7 +1166,7 @@ public class SoftShadowRenderingProvider : SceneComponent, IDisposable
                 new VertexInputBindingDescription
                 {
                     Binding = 0,
-                    Stride = VertexPosition3NormalTexture.Size,
+                    Stride = PositionNormalTextureVertex.SizeInBytes,
                     InputRate = VertexInputRate.Vertex
                 },
                 new VertexInputBindingDescription
@@ -1250,7 +1250,7 @@ public class SoftShadowRenderingProvider : SceneComponent, IDisposable
                 RenderPass = _shadowRenderPass,
                 ClearValueCount = 1,
                 PClearValues = pClear,
-                RenderArea = new Rect2D(new Offset2D(0, 0), new Extent2D(shadowDepthBufferSize, shadowDepthBufferSize))
+                RenderArea = new Rect2D(new Offset2D(0, 0), new Extent2D((uint)shadowDepthBufferSize, (uint)shadowDepthBufferSize))
             };
 
             renderingContext.GpuDevice.Vk.CmdBeginRenderPass(commandBuffer, &renderPassInfo, SubpassContents.Inline);

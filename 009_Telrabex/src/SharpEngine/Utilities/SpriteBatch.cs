@@ -528,6 +528,180 @@ public class SpriteBatch : IDisposable
     }
 
 
+    /// <summary>
+    /// Creates the RenderingItems for the commands recorded between Begin and End and adds them to the RenderingLayer.
+    /// Meshes and materials made for the previous commands are reused when they fit, the rest are disposed.
+    /// </summary>
+    internal void CollectRenderingItems(RenderingContext renderingContext)
+    {
+        var scene = GetSceneIfExists();
+        if (_spriteCommands == null || scene == null || scene.GpuDevice == null)
+            return;
+
+        if (_renderingItemsForScenePreparation != null)
+        {
+            foreach (var renderingItem in _renderingItemsForScenePreparation)
+                scene.RenderingItemsPool.ReturnObject(renderingItem);
+            _renderingItemsForScenePreparation.Clear();
+        }
+        else
+        {
+            _renderingItemsForScenePreparation = new List<RenderingItem>();
+        }
+
+        _removed3DMeshes = _created3DMeshes ?? new List<TriangleMesh<PositionTextureColorVertex>>();
+        _created3DMeshes = new List<TriangleMesh<PositionTextureColorVertex>>();
+        _removed3DMaterials = _created3DMaterials ?? new List<StandardMaterial>();
+        _created3DMaterials = new List<StandardMaterial>();
+
+        _dpiScaleX = _sceneView?.DpiScaleX ?? 1f;
+        _dpiScaleY = _sceneView?.DpiScaleY ?? 1f;
+        _hasChangedPositions = true;
+        _absoluteModeStartMatrix = Matrix3x2.Identity;
+
+        var positionOffset = Vector2.Zero;
+        var positionFactor = Vector2.One;
+        var transform = Matrix3x2.Identity;
+        GpuImage? spriteTexture = null;
+
+        foreach (var command in _spriteCommands)
+        {
+            switch (command)
+            {
+                case CoordinateCenterInfo2 coordinateCenter:
+                    positionOffset = coordinateCenter.Offset;
+                    positionFactor = coordinateCenter.Factor;
+                    break;
+
+                case SpriteTransformInfo2 transformInfo:
+                    transform = transformInfo.transformMatrix;
+                    break;
+
+                case SetSpriteTextureInfo2 textureInfo:
+                    spriteTexture = textureInfo.spriteTexture;
+                    break;
+
+                case DrawTextInfo2 textInfo:
+                    CreateSpriteMeshAndRenderingItem(renderingContext, textInfo, positionOffset, positionFactor);
+                    break;
+
+                case DrawSpriteInfo2 spriteInfo when spriteTexture != null:
+                    var spriteSize = spriteInfo.size;
+                    if (spriteSize.X <= 0 || spriteSize.Y <= 0)
+                        spriteSize = new Vector2(spriteTexture.Width, spriteTexture.Height);
+                    spriteSize *= new Vector2(spriteInfo.scaleX, spriteInfo.scaleY);
+
+                    AddQuadRenderingItem(renderingContext, scene, spriteInfo.destinationPosition, spriteSize, spriteInfo.rotationAngleDegrees, spriteInfo.useAbsoluteCoordinatesFlag,
+                                         spriteInfo.colorMask, CreateOrGetStandardMaterial(spriteTexture), transform, positionOffset, positionFactor);
+                    break;
+
+                case DrawRectangleInfo2 rectangleInfo:
+                    AddQuadRenderingItem(renderingContext, scene, rectangleInfo.position, rectangleInfo.size, rectangleInfo.rotationAngleDegrees, rectangleInfo.useAbsoluteCoordinatesFlag,
+                                         rectangleInfo.color, CreateOrGetStandardMaterial(scene.GpuDevice), transform, positionOffset, positionFactor);
+                    break;
+            }
+        }
+
+        foreach (var removedMesh in _removed3DMeshes)
+            removedMesh?.Dispose();
+        _removed3DMeshes.Clear();
+
+        foreach (var removedMaterial in _removed3DMaterials)
+            removedMaterial?.Dispose();
+        _removed3DMaterials.Clear();
+
+        _shouldFinishCommitUnchangedObjects = false;
+    }
+
+    // Adds a quad (top-left position and size in pixels when useAbsoluteCoordinates, else relative to the view size)
+    // rotated around its center, colored by color and textured by the material's texture.
+    private void AddQuadRenderingItem(RenderingContext renderingContext, Scene scene, Vector2 topLeftPosition, Vector2 size, float rotationAngleDegrees, bool useAbsoluteCoordinates,
+                                      Color4 color, StandardMaterial material, Matrix3x2 transform, Vector2 positionOffset, Vector2 positionFactor)
+    {
+        var viewSize = new Vector2(renderingContext.FinalWidth, renderingContext.FinalHeight);
+        if (viewSize.X <= 0 || viewSize.Y <= 0)
+            return;
+
+        Vector2 pixelPosition, pixelSize;
+        if (useAbsoluteCoordinates)
+        {
+            var dpiScale = new Vector2(_dpiScaleX, _dpiScaleY);
+            pixelPosition = topLeftPosition * dpiScale;
+            pixelSize = size * dpiScale;
+            _hasChangedAbsoluteCoordianteByViewSize |= positionOffset != Vector2.Zero;
+        }
+        else
+        {
+            pixelPosition = topLeftPosition * viewSize;
+            pixelSize = size * viewSize;
+            _hasChangedAbsoluteCoordianteByViewSize = true;
+        }
+
+        pixelPosition = pixelPosition * positionFactor + positionOffset * viewSize;
+
+        var center = pixelPosition + pixelSize * 0.5f;
+        var quadTransform = Matrix3x2.CreateTranslation(-pixelSize * 0.5f) *
+                            Matrix3x2.CreateRotation(MathUtils.DegreesToRadians(rotationAngleDegrees)) *
+                            Matrix3x2.CreateTranslation(center) *
+                            transform;
+
+        Vector3 ToClipSpace(Vector2 corner)
+        {
+            var pixel = Vector2.Transform(corner, quadTransform);
+            return new Vector3(pixel.X / viewSize.X * 2 - 1, 1 - pixel.Y / viewSize.Y * 2, 0);
+        }
+
+        var vertices = new[]
+        {
+            new PositionTextureColorVertex(ToClipSpace(new Vector2(0, 0)), new Vector2(0, 0), color),
+            new PositionTextureColorVertex(ToClipSpace(new Vector2(pixelSize.X, 0)), new Vector2(1, 0), color),
+            new PositionTextureColorVertex(ToClipSpace(new Vector2(0, pixelSize.Y)), new Vector2(0, 1), color),
+            new PositionTextureColorVertex(ToClipSpace(pixelSize), new Vector2(1, 1), color),
+        };
+
+        TriangleMesh<PositionTextureColorVertex>? quadMesh = null;
+        for (int i = 0; _removed3DMeshes != null && i < _removed3DMeshes.Count; i++)
+        {
+            var removedMesh = _removed3DMeshes[i];
+            if (removedMesh?.Vertices != null && removedMesh.Vertices.Length == 4)
+            {
+                quadMesh = removedMesh;
+                _removed3DMeshes[i] = null!;
+                Array.Copy(vertices, quadMesh.Vertices, 4);
+                quadMesh.UpdateMesh();
+                break;
+            }
+        }
+
+        if (quadMesh == null)
+        {
+            quadMesh = new TriangleMesh<PositionTextureColorVertex>(vertices, new[] { 0, 1, 2, 2, 1, 3 }, Name is null ? null : Name + "_Quad");
+            quadMesh.InitializeSceneResources(scene);
+        }
+
+        _created3DMeshes?.Add(quadMesh);
+
+        if (quadMesh.VertexBuffer == null || quadMesh.IndexBuffer == null)
+            return;
+
+        var spriteEffect = renderingContext.EffectsManager.GetDefault<SpriteEffect>();
+
+        var renderingItem = RenderingItem.CreateFromSpriteBatch(this, scene);
+        renderingItem.MatricesDescriptorSets = scene.GetMemoryBlockDescriptorSets();
+        renderingItem.IndexBuffer = quadMesh.IndexBuffer.Buffer;
+        renderingItem.IndexCount = 6;
+        renderingItem.VertexBuffer = quadMesh.VertexBuffer.Buffer;
+        renderingItem.VertexBufferDescription = quadMesh.VertexBufferDescription;
+        renderingItem.VertexCount = 4;
+        renderingItem.InstanceCount = 1;
+        renderingItem.PrimitiveTopology = PrimitiveTopology.TriangleList;
+
+        spriteEffect.ApplyRenderingItemMaterial(renderingItem, material, renderingContext);
+
+        RenderingLayer.Add(renderingItem, spriteEffect);
+        _renderingItemsForScenePreparation?.Add(renderingItem);
+    }
+
     StandardMaterial CreateOrGetStandardMaterial(GpuImage texture)
     {
         StandardMaterial standardMaterial;

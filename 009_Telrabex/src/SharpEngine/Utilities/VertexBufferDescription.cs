@@ -72,7 +72,7 @@ public class VertexBufferDescription : GpuDeviceComponent
 		System.Runtime.InteropServices.Marshal.StructureToPtr(pipelineVertexInputStateCreateInfo, _pipelineVertexInputStateCreateInfoPtr, fDeleteOld: false);
     }
 
-    public static (VertexBufferDescription, DisposeToken) Create(VulkanDevice vulkanDevice, VertexInputBindingDescription[] vertexInputBindingDescription, VertexInputAttributeDescription[] vertexInputAttributeDescription, string? name = null)
+    public static (VertexBufferDescription, DisposeToken) Create(VulkanDevice vulkanDevice, VertexInputBindingDescription[] vertexInputBindingDescription, VertexInputAttributeDescription[] vertexInputAttributeDescription, string name = nameof(VertexBufferDescription))
     {
         var vertexBufferDescription = new VertexBufferDescription(vulkanDevice, vertexInputBindingDescription, vertexInputAttributeDescription, name);
 

@@ -382,7 +382,7 @@ public partial class VulkanMemoryAllocator : Core.GpuDeviceComponent, IVulkanMem
         var memoryTypeBits = imageMemoryRequirements.MemoryTypeBits;
 
         if (memorySizeAlignment > 0)
-            allocationSize = MathUtils.Align(allocationSize, memorySizeAlignment);
+            allocationSize = (uint)MathUtils.Align(allocationSize, memorySizeAlignment);
 
         var resMemoryTypeIdx = getMemoryTypeIndex(memoryTypeBits, memoryProperties, ref allocationSize);
 
@@ -905,7 +905,7 @@ public partial class VulkanMemoryAllocator : Core.GpuDeviceComponent, IVulkanMem
         if (requestedSize > newMemoryBlocksSize)
         {
             // Increase bestBlockSize. Make it aligned (to InitialBufferMemoryBlockSize).
-            newMemoryBlocksSize = MathUtils.Align(requestedSize, InitialBufferMemoryBlockSize);
+            newMemoryBlocksSize = (uint)MathUtils.Align(requestedSize, InitialBufferMemoryBlockSize);
 
             if (newMemoryBlocksSize > MaxAllocatedMemoryBlockSize)
                 newMemoryBlocksSize = requestedSize; // We reached MaxAllocatedMemoryBlockSize - so make the memory block size equal to allocated size

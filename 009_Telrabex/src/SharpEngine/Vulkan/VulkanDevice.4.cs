@@ -382,6 +382,19 @@ public partial class VulkanDevice : ComponentBase, IDisposable
         }
     }
 
+    /// <summary>
+    /// Returns the StandardBitmapFormats for the Vulkan format (Undefined for formats other than B8G8R8A8Unorm and R8G8B8A8Unorm).
+    /// </summary>
+    public static StandardBitmapFormats GetStandardFormat(Format format)
+    {
+        return format switch
+        {
+            Format.B8G8R8A8Unorm => StandardBitmapFormats.Bgra,
+            Format.R8G8B8A8Unorm => StandardBitmapFormats.Rgba,
+            _ => StandardBitmapFormats.Undefined
+        };
+    }
+
     public static Format GetVulkanFormat(StandardBitmapFormats format)
     {
         Format vulkanFormat;

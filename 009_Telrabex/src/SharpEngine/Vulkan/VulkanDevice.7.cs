@@ -146,7 +146,7 @@ public partial class VulkanDevice : ComponentBase, IDisposable
             {
                 foreach (var requiredExtensionName in requiredExtensionNames)
                 {
-                    if (instanceExtensions.Any(instanceExtensionProperties => instanceExtensionProperties.ExtensionName == requiredExtensionName))
+                    if (instanceExtensions.Any(instanceExtensionProperties => instanceExtensionProperties.GetExtensionName() == requiredExtensionName))
                         foundNeededExtensionsCount++;
                 }
             }
@@ -382,7 +382,7 @@ public partial class VulkanDevice : ComponentBase, IDisposable
                 Log.LogAndCheckResult(VulkanInstance.Vk.GetDeviceFaultInfo(Device, &faultCounts, &faultInfo), logCategory, "vkGetDeviceFaultInfoEXT");
 
                 // get fault description from fixed element string buffer
-                var faultDescription = UnmanagedMemoryPool.PtrToUtf8String(&faultInfo.Description.FixedElementField, 256);
+                var faultDescription = UnmanagedMemoryPool.PtrToUtf8String(faultInfo.Description, 256);
 
                 if (!string.IsNullOrEmpty(faultDescription))
                     additionalInformationBuilder.AppendLine("Description: " + faultDescription + ".");
@@ -394,7 +394,7 @@ public partial class VulkanDevice : ComponentBase, IDisposable
                     {
                         // get VendorInfo description from fixed element string buffer
                         var vendorInfo = vendorInfos[i];
-                        var faultVendorDescription = UnmanagedMemoryPool.PtrToUtf8String(&vendorInfo.Description.FixedElementField, 256);
+                        var faultVendorDescription = UnmanagedMemoryPool.PtrToUtf8String(vendorInfo.Description, 256);
 
                         additionalInformationBuilder
                             .Append("Vendor fault info [")

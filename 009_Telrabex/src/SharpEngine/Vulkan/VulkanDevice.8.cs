@@ -609,7 +609,7 @@ public partial class VulkanDevice : ComponentBase, IDisposable
 
         var createDescription = $"vkCreateSwapchainKHR (size: {swapChainSize.Width}x{swapChainSize.Height}, format: {surfaceFormat.Format}, presentMode: {presentMode}, imagesCount: {imagesCount})";
 
-        LogInfoAndCheckResult(result, logCategory, createDescription);
+        Log.LogInfoAndCheckResult(result, logCategory, createDescription);
 
         if (name != null)
             newSwapChain.SetName(this, name);

@@ -97,7 +97,7 @@ public partial class VulkanDevice
 
         var extensionNamePointers = stackalloc byte*[Math.Max(1, extensionNames.Count)];
         for (int i = 0; i < extensionNames.Count; i++)
-            extensionNamePointers[i] = (byte*)memoryTracker.StringToBytePointer(extensionNames[i]);
+            extensionNamePointers[i] = (byte*)memoryTracker.InternAscii(extensionNames[i]);
 
         var deviceCreateInfo = new DeviceCreateInfo
         {
