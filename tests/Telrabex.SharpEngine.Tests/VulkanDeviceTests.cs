@@ -1,3 +1,8 @@
+using System.Numerics;
+using Telrabex.SharpEngine.Cameras;
+using Telrabex.SharpEngine.Common;
+using Telrabex.SharpEngine.Materials;
+using Telrabex.SharpEngine.SceneNodes;
 using Telrabex.SharpEngine.Vulkan;
 
 namespace Telrabex.SharpEngine.Tests;
@@ -10,5 +15,22 @@ public class VulkanDeviceTests
         using var device = VulkanDevice.Create();
         Assert.NotEqual(0, device.Device.Handle.ToInt64());
         Assert.False(string.IsNullOrEmpty(device.PhysicalDeviceDetails.DeviceName));
+    }
+
+    [Fact] // builds the StandardEffect pipeline from the embedded shaders; scene objects are drawn only under a licence (LicenseManager), the background always
+    public void Scene_with_a_box_renders_to_an_image()
+    {
+        using var device = VulkanDevice.Create();
+        using var scene = new Scene("scene");
+        using var view = new SceneView(scene, "view");
+        view.Initialize(device, 32, 32);
+        view.BackgroundColor = new Color4(0.2f, 0.4f, 0.6f, 1f);
+        scene.RootNode.Add(new BoxModelNode(Vector3.Zero, new Vector3(10, 10, 10), "box") { Material = StandardMaterials.Red });
+        view.Camera = new TargetPositionCamera { TargetPosition = Vector3.Zero, Distance = 50, Heading = 30, Attitude = -20 };
+
+        var image = view.RenderToRawImageData(format: StandardBitmapFormats.Rgba);
+
+        Assert.Equal((32, 32), (image.Width, image.Height));
+        Assert.Equal(new byte[] { 0x33, 0x66, 0x99, 0xFF }, image.Data[..4]); // top-left pixel: the background
     }
 }

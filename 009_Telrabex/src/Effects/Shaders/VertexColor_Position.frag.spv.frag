@@ -1,0 +1,5 @@
+#version 450
+#extension GL_GOOGLE_include_directive : require
+#define FRAGMENT
+#define PUSHED_COLOR
+#include "solid_color.glsl"
