@@ -9,7 +9,7 @@ internal static class AiCadBuildSpaces
     {
         // Validate before use, so an invalid build space never becomes a reference workspace.
         space.Validate();
-        return new(CadReferenceWorkspaceMode.Preview, space.Name, space.Width, space.Depth, space.Height, null, null);
+        return new(CadReferenceWorkspaceMode.PrinterProfile, space.Name, space.Width, space.Depth, space.Height, null, null);
     }
 
     public static CadBuildSpace? FromSnapshot(CadProjectSnapshot? snapshot)

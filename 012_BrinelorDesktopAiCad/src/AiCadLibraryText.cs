@@ -1,4 +1,3 @@
-using Brinelor.Desktop.AiCad.UI;
 using TorviNia.AiClient.Unified;
 
 namespace Brinelor.Desktop.AiCad;

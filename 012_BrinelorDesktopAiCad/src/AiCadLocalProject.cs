@@ -78,7 +78,7 @@ public sealed record AiCadLocalProject(
     /// <summary>
     /// Without a measured count, a model whose type is None counts as 0 objects and any other as 1.
     /// </summary>
-    public int ObjectCount => ActualObjectCount ?? (Spec.Type is Models.AiCadObjectType.None ? 0 : 1);
+    public int ObjectCount => ActualObjectCount ?? (Spec.Type is Models.AiCadShapeType.Empty ? 0 : 1);
 }
 
 public sealed record AiCadSavedProjectLink(string DesignId, int? Version);

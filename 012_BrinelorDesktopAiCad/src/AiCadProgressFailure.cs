@@ -16,7 +16,7 @@ internal static class AiCadProgressFailure
     internal static AiCadSyncIssue Describe(
         Exception error,
         string phase,
-        DateTimeOffset? lastSuccess)
+        DateTimeOffset? lastSuccess = null)
     {
         // Order matters: the 401, 403 and 429 patterns must come before the general
         // CadUnifiedException case. Unmatched exceptions, including IOException, become "io".

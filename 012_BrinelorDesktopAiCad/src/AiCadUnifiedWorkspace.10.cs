@@ -1,16 +1,8 @@
 using Brinelor.Desktop.Accounts;
 using Brinelor.Desktop.AiCad.Models;
-using Brinelor.Desktop.Resources.Models;
-using Brinelor.Desktop.Resources.Services;
-using Brinelor.Desktop.Resources.Studio;
-using TorviNia.Ai.Contracts;
-using TorviNia.AiClient.Omniverse;
 using TorviNia.AiClient.Unified;
 using TorviNia.AiServer.Contracts;
-using TorviNia.Core.Exchange;
-using TorviNia.Core.Omniverse;
 using TorviNia.Core.Printing;
-using TorviNia.Core.Windows;
 
 namespace Brinelor.Desktop.AiCad;
 
@@ -123,10 +115,10 @@ public sealed partial class AiCadUnifiedWorkspace : IDisposable
             // replaces the message with the same server id, if there is one.
             if (response.Reply is { Length: > 0 } reply
                 && !record.Messages.Any(m => m.Text == reply))
-                record.Messages.Add(new(AiCadMessageRole.Assistant, reply, DateTimeOffset.UtcNow, response.Id.ToString("D")));
+                record.Messages.Add(new(AiCadMessageRole.Ai, reply, DateTimeOffset.UtcNow, response.Id.ToString("D")));
             else if (response.Reply is { Length: > 0 } replacement
-                && record.Messages.FindIndex(m => m.ServerMessageId == response.Id.ToString("D")) is { } index and >= 0)
-                record.Messages[index] = new(AiCadMessageRole.Assistant, replacement,
+                && record.Messages.FindIndex(m => m.CommandId == response.Id.ToString("D")) is { } index and >= 0)
+                record.Messages[index] = new(AiCadMessageRole.Ai, replacement,
                     DateTimeOffset.UtcNow, response.Id.ToString("D"));
         }
         if (record.Job is not null)

@@ -8,13 +8,9 @@ using System.Threading;
 using Brinelor.Desktop.Accounts;
 using Brinelor.Desktop.AiCad.Models;
 using Brinelor.Desktop.Resources;
-using TorviNia.Ai.Contracts;
 using TorviNia.AiClient;
-using TorviNia.AiRuntime;
-using TorviNia.AiRuntime.Authoring;
 using TorviNia.AiServer.Contracts;
 using TorviNia.Core.Ai;
-using TorviNia.Core.Ai.Models;
 using TorviNia.Core.Models;
 using TorviNia.Core.Services;
 
@@ -91,7 +87,7 @@ public sealed partial class AiCadUnifiedWorkspace : IDisposable
                 Job = job,
                 RestoredFile = true,
                 JobRequest = source is not null || (query is not null && query.IsNative)
-                    ? new(Guid.Empty, SourcePayload(loaded.Document), PlanHash: source is not null ? null : query!.PlanHash)
+                    ? new(Guid.Empty, SourcePayload(loaded.Document))
                     : null,
                 CandidateVersion = 1,
                 ProjectId = folder,
@@ -99,7 +95,7 @@ public sealed partial class AiCadUnifiedWorkspace : IDisposable
                 SavedAt = DateTimeOffset.UtcNow
             };
             await Save(restored, token);
-            var local = new AiCadLocalProject(folder, file.FileName, new AiCadModelSpec(), null, DateTimeOffset.UtcNow, null, AiCadDirtyReason.None, sessionId, 1, null)
+            var local = new AiCadLocalProject(folder, file.FileName, new AiCadModelSpec(AiCadShapeType.Empty), null, DateTimeOffset.UtcNow, null, AiCadDirtyReason.None, sessionId, 1, null)
             {
                 CloudFileHead = head.FileId == fileId ? head : null
             };
@@ -110,25 +106,6 @@ public sealed partial class AiCadUnifiedWorkspace : IDisposable
         finally
         {
             gate.Release();
-        }
-    }
-
-    /// <summary>
-    /// On any failure the record is marked at an unsafe point before rethrowing; success requires
-    /// delivery confirmation after submit.
-    /// </summary>
-    private async Task<T> Preserve<T>(Record record, CancellationToken token, Func<Task<T>> submit)
-    {
-        try
-        {
-            var result = await submit();
-            await ConfirmDelivery(token);
-            return result;
-        }
-        catch
-        {
-            await RecordUnsafePoint(record, token);
-            throw;
         }
     }
 

@@ -27,7 +27,7 @@ namespace Brinelor.Desktop.AiCad;
 public sealed partial class AiCadUnifiedWorkspace : IDisposable
 {
     /// <summary>读取仍在等待的公开命令副本，只用于界面即时反馈。</summary>
-    public IReadOnlyList<Brinelor.Desktop.AiCad.Models.AiCadOutboxItem> Outbox(string id)
+    public IReadOnlyList<AiCadOutboxItem> Outbox(string id)
     {
         return pendingViews.TryGetValue(Account + ":" + id, out var item) ? [item] : [];
     }
@@ -119,52 +119,31 @@ public sealed partial class AiCadUnifiedWorkspace : IDisposable
 
     public async Task<AiCadCommandReceipt> SendAsync(AiCadCommandType type, string id, AiCadCommandPayload payload, CancellationToken token)
     {
-        // The enum name must equal the payload class name with "Command" removed. For example,
-        // UpdateSettings pairs only with UpdateSettingsCommand, and an ordinal comparison means
-        // case must match too.
-        if (!string.Equals(type.ToString(), payload.GetType().Name.Replace("Command", ""), StringComparison.Ordinal)) throw new ArgumentException("命令类型与负载不匹配。");
-        AiCadCommandIdempotency.Validate(payload.IdempotencyKey);
         await gate.WaitAsync(token);
         try
         {
             requestAccount = Account;
             var record = await Load(id, token, true);
             Check(record);
-            var key = AiCadCommandIdempotency.Parse(payload.IdempotencyKey);
-            var text = type.ToString();
-            if (type == AiCadCommandType.UpdateSettings && record.Session is null) throw new InvalidOperationException("AI还没有可更新的会话原料。");
-            if (payload is UpdateSettingsCommand settings) record.SessionCommand = record.SessionCommand with { Quality = settings.Quality, Contract = settings.WithAiContract(record.SessionCommand.Contract) };
-            var payloadType = payload.GetType().Name;
-            var candidateType =
-                payloadType is nameof(GenerateCommand) or nameof(ModifyCommand)
-                || (payload is RevertCommand revert && record.GenerationFor(revert.TargetVersion) is not null)
-                ? CandidateProcessType.AiModel
-                : CandidateProcessType.Deterministic;
-            // This is the process type of the current candidate. It comes from the finished
-            // generation with that version, or, while the live job still carries that version, it
-            // is assumed to match the requested type. It is null when there is no candidate
-            // (CandidateVersion 0).
-            CandidateProcessType? existingCandidateType =
-                record.PreviousGenerations.SingleOrDefault(generation =>
-                    record.CandidateVersion > 0 && generation.Version == record.CandidateVersion)?.Job.ProcessType
-                ?? (record.Job is { Version: var liveVersion } && liveVersion == record.CandidateVersion && liveVersion > 0 ? candidateType : null);
+            // The cloud takes three kinds of command: a cancel, a job for a confirmed plan, and a
+            // message turn for every other command.
+            var text = type switch
+            {
+                AiCadCommandType.Cancel => "cancel_job",
+                AiCadCommandType.Confirm => "create_job",
+                _ => "send_message"
+            };
+            var key = Guid.NewGuid();
             // A record holds at most one undelivered command. Repeating the same type and
             // idempotency key only retries delivery; any other command is rejected until it lands.
             if (record.PendingCommand is not null)
             {
-                if (record.PendingType == text && record.PendingCommand == key) { await Deliver(record, true, token); return ToReceipt(record); }
-                throw new AiCadCommandConflictException("已有命令尚未送达云端。");
+                if (record.PendingType == text) { await Deliver(record, true, token); return ToReceipt(record); }
+                throw new InvalidOperationException("已有命令尚未送达云端。");
             }
-            if (type == AiCadCommandType.ConfirmCandidate)
+            if (record.CandidateVersion > 0 && record.Job is null)
             {
-                // A candidate can only be confirmed when one exists and its process type matches
-                // the kind this confirm implies, so an AI model result is not confirmed as a
-                // deterministic one or the reverse.
-                if (record.CandidateVersion == 0 || existingCandidateType != candidateType) throw new AiCadCommandConflictException("候选类型与当前网络状态不一致。");
-            }
-            else if (record.CandidateVersion > 0 && record.Job is null)
-            {
-                throw new AiCadCommandConflictException(record.DeliveryRejection ?? "AI候选结果已进入账号原料库；请先确认或放弃当前候选。");
+                throw new InvalidOperationException(record.DeliveryRejection ?? "AI候选结果已进入账号原料库；请先确认或放弃当前候选。");
             }
             if (record.Session is null)
             {
@@ -174,8 +153,8 @@ public sealed partial class AiCadUnifiedWorkspace : IDisposable
             // The pending command is saved before delivery starts, so if the process dies
             // mid-request, the next Resend or refresh finds it and retries with the same key.
             record.PendingCommand = key;record.PendingType=text;
-            if (type == AiCadCommandType.SendMessage) record.PendingMessage = new(record.Session!.Id, record.Session.Version, CadEnhancedExecution.MessageKind(payload), payload);
-            else if (type == AiCadCommandType.CreateJob) record.JobRequest = new(record.Session!.Id, record.Session.Version, CadEnhancedExecution.JobModelProfile(payload), payload);
+            if (text == "send_message") { record.PendingMessage = new(payload.Text ?? string.Empty, record.Session!.Version, Printer: CurrentPrinter(record)); record.MessageVersionFrozen = false; }
+            else if (text == "create_job" && record.JobRequest is null) throw new InvalidOperationException("AI还没有可确认的方案。");
             record.DeliveryRejection = null; record.Updated = DateTimeOffset.UtcNow; await Save(record, token); await Deliver(record, true, token); return ToReceipt(record);
         }
         finally { gate.Release(); }
@@ -258,9 +237,9 @@ public sealed partial class AiCadUnifiedWorkspace : IDisposable
         try { return await submit(); }
         catch (HttpRequestException exception) when (exception.StatusCode == System.Net.HttpStatusCode.Gone)
         {
-            var status = await gateway.GetTaskStatusAsync(record.Session!.Id, token);
+            var status = await gateway.SessionAsync(record.Session!.Id, token);
             record.CloudClosedReason ??= "DELETED"; record.CloudClosedTitle = "已删除"; record.CloudClosedMessage = "云端设计已被删除，本机原料不会自动推送。"; record.PendingCommand = null; record.PendingType = null; record.DeliveryRejection = "DELETED";
-            record.Session = record.Session with { CurrentState = "deleted", Version = status.Version }; record.Interaction = null; record.Job = null; record.JobRequest = null;
+            record.Session = record.Session with { State = "deleted", Version = status.Version }; record.Interaction = null; record.Job = null; record.JobRequest = null;
             record.CandidateVersion = 0; record.SourceMovedAt = null; record.SourceMovedRevision = null; record.LocalSourceChanged = false;
             record.Updated = DateTimeOffset.UtcNow; await Save(record, token);
             throw new CadUnifiedException("AGENT_SESSION_GONE", 410);
@@ -271,7 +250,7 @@ public sealed partial class AiCadUnifiedWorkspace : IDisposable
     private async Task Refresh(Record record, CancellationToken token)
     {
         try { await Deliver(record, false, token); }
-        catch (CadUnifiedException exception) when (CadUnifiedGateway.IsAuthenticationFailure(exception.Code))
+        catch (CadUnifiedException exception) when (IsAuthenticationFailure(exception))
         {
             AiCadLog.Warning("[Unified CAD] 刷新鉴权失败 {DiagnosticCode} id={DesignId} status={Status}", $"cloud:{exception.Code}", record.Id, exception.Status);
             record.DeliveryRejection = ClassifyCloudDelivery(exception);
@@ -288,14 +267,14 @@ public sealed partial class AiCadUnifiedWorkspace : IDisposable
             record.Job is { State: not ("queued" or "running") }) return false;
         // This is a snapshot of the fields delivery can change. The method returns true only when
         // one of them differs afterwards.
-        var previous = (record.Session.Version, record.Job?.Version, record.TaskId, record.TaskQueue?.Version, record.DeliveryRejection, record.Updated);
+        var previous = (record.Session.Version, record.Job?.Version, record.TaskId, record.TaskQueue?.StateVersion, record.DeliveryRejection, record.Updated);
         try { await Deliver(record, false, token); }
-        catch (CadUnifiedException exception) when (CadUnifiedGateway.IsAuthenticationFailure(exception.Code))
+        catch (CadUnifiedException exception) when (IsAuthenticationFailure(exception))
         {
             AiCadLog.Warning("[Unified CAD] 读取刷新鉴权失败 {DiagnosticCode} id={DesignId} status={Status}", $"cloud:{exception.Code}", record.Id, exception.Status);
             record.DeliveryRejection = ClassifyCloudDelivery(exception);
         }
-        return previous != (record.Session.Version, record.Job?.Version, record.TaskId, record.TaskQueue?.Version, record.DeliveryRejection, record.Updated);
+        return previous != (record.Session.Version, record.Job?.Version, record.TaskId, record.TaskQueue?.StateVersion, record.DeliveryRejection, record.Updated);
     }
     public async Task<AiCadDesignView> ReadAsync(string id, CancellationToken token)
     {
@@ -350,7 +329,7 @@ public sealed partial class AiCadUnifiedWorkspace : IDisposable
                         view.Title,
                         view.Stage,
                         view.UpdatedAt,
-                        TargetPrinter: null,
+                        ThumbnailUrl: null,
                         view.ProjectId,
                         null));
                 }
@@ -407,7 +386,7 @@ public sealed partial class AiCadUnifiedWorkspace : IDisposable
             artifacts.Add(artifact.GetProperty("file").GetString()!, await gateway.DownloadAsync(job.Id, artifact, token));
             Check(record);
         }
-        var document = CadPythonSource.IsNative(executionGraph) ? CadPythonBuildImporter.Apply(record.Baseline.Document, CadPythonSource.Read(executionGraph), manifest, artifacts, job.Id) : CadOperationsBuildImporter.Apply(record.Baseline.Document, executionGraph, manifest, artifacts, modelMode: true, featurePlan: null);
+        var document = CadPythonSource.IsNative(executionGraph) ? CadPythonBuildImporter.Apply(record.Baseline.Document, CadPythonSource.Read(executionGraph), manifest, artifacts, job.Id) : CadOperationsBuildImporter.Apply(record.Baseline.Document, executionGraph, manifest, artifacts, confirmedStructureChange: true, featurePlan: null);
         // The candidate is one revision above the baseline, for example 7 becomes 8. The checked
         // addition throws on overflow instead of wrapping.
         var result = record.Baseline with { Document = document with { Revision = checked(record.Baseline.Document.Revision + 1) } };

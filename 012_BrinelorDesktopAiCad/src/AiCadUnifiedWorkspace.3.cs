@@ -45,20 +45,6 @@ public sealed partial class AiCadUnifiedWorkspace : IDisposable
         while(!token.IsCancellationRequested&&account==Account){var backoff=false;if(LoginRequired){await Task.Delay(TimeSpan.FromSeconds(15),token);continue;}try{long cursor=0;string key="";bool snapshotChangedTarget=false;bool closed=false;(string Stream,Guid SubjectId)? target;Record record;await gate.WaitAsync(token);try{if(account!=Account)break;requestAccount=account;record=await Load(id,token,true);backoff=!await RefreshReadSnapshot(record,token);Check(record);closed=record.CloudClosedReason!=null;target=EventTarget(record);}finally{gate.Release();}if(closed){await Notify();break;}if(target is {} selected){var marker=await observer.EventMarkerAsync(selected.Stream,selected.SubjectId,token);await gate.WaitAsync(token);try{if(account!=Account)break;requestAccount=account;record=await Load(id,token,true);var read=await RefreshReadSnapshot(record,token);Check(record);backoff|=!read;var current=EventTarget(record);snapshotChangedTarget=!current.HasValue||current.Value.Stream!=selected.Stream||current.Value.SubjectId!=selected.SubjectId;key=host.CurrentServiceBaseAddress.AbsoluteUri+"|"+marker.StreamId;cursor=record.EventCursors.TryGetValue(key,out var stored)?stored:read?marker.NextSequence:0;if(read){record.EventCursors[key]=cursor;await Save(record,token);}}finally{gate.Release();}}if(target is {} selected2){var failedBeforeWait=backoff;backoff=failedBeforeWait|!await Notify();token.ThrowIfCancellationRequested();if(snapshotChangedTarget||backoff){if(backoff)await Task.Delay(TimeSpan.FromSeconds(15),token);continue;}using var cycle=CancellationTokenSource.CreateLinkedTokenSource(token);cycle.CancelAfter(TimeSpan.FromSeconds(15));var receivedNotice=false;try{await foreach(var notice in observer.ObserveEventsAsync(selected2.Stream,selected2.SubjectId,cursor,cycle.Token)){receivedNotice=true;await gate.WaitAsync(token);bool snapshotRead=false;try{if(account!=Account)return;requestAccount=account;record=await Load(id,token,true);var after=EventTarget(record);snapshotChangedTarget=!after.HasValue||after.Value.Stream!=selected2.Stream||after.Value.SubjectId!=selected2.SubjectId;if(!snapshotChangedTarget){var markerAfterNotice=notice.ResyncRequired?await observer.EventMarkerAsync(selected2.Stream,selected2.SubjectId,token):null;snapshotRead=await RefreshReadSnapshot(record,token);Check(record);var afterFresh=EventTarget(record);snapshotChangedTarget=!afterFresh.HasValue||afterFresh.Value.Stream!=selected2.Stream||afterFresh.Value.SubjectId!=selected2.SubjectId;if(snapshotRead){record.EventCursors[key]=markerAfterNotice?.NextSequence??notice.Sequence;await Save(record,token);AiCadLog.Information("[Unified CAD] 事件快照同步 id={DesignId} stream={Stream} sequence={Sequence} resync={Resync}",id,selected2.Stream,record.EventCursors[key],notice.ResyncRequired);}}}finally{gate.Release();}var snapshotBackoff=backoff;backoff=snapshotBackoff|!await Notify();if(snapshotChangedTarget||!snapshotRead||backoff){backoff|=!snapshotRead;break;}}}catch(OperationCanceledException)when(!token.IsCancellationRequested&&cycle.IsCancellationRequested){}backoff|=!receivedNotice&&!cycle.IsCancellationRequested;}else backoff=true;}catch(OperationCanceledException)when(token.IsCancellationRequested||account!=Account){break;}catch(Exception error)when(AiCadProgressFailure.IsReadFailure(error)){var issue=AiCadProgressFailure.Describe(error,"event_notification");AiCadLog.Warning("[Unified CAD] 通知通道待恢复 id={DesignId} kind={Kind} code={Code} status={Status}",id,issue.Kind,issue.Code,issue.HttpStatus);if(account!=Account)return;await Notify();backoff=true;}if(backoff)await Task.Delay(TimeSpan.FromSeconds(15),token);}
     }
 
-    public async Task<AiCadLocalProject> ForkFileAsync(Guid upload,CancellationToken token=default)
-    {
-        await gate.WaitAsync(token);
-        try
-        {
-            CheckFileOwner(Account);
-            requestAccount=Account;
-            // Single throws if no transfer or more than one has this upload id; transfer paths are
-            // named by upload id, so duplicates cannot be read back.
-            var p=(await ReadTransfers(Account,token)).Single(x=>x.Request.UploadId==upload);
-            if(p.Request.ProjectId==default)throw new InvalidDataException("本机待处理请求缺少账号工程归属。");
-            return await ApplyForkAsync(p,(await TryGetRecord(p.Request.ProjectId,token))?.Record,token);
-        }finally{gate.Release();}
-    }
     private string TransferPath(string owner, Guid id) => Path.Combine(RootFor(owner), "files", id.ToString("N") + ".json");
     /// <summary>
     /// The guest account never owns transfer files, and a mismatch means the account changed while
@@ -119,7 +105,7 @@ public sealed partial class AiCadUnifiedWorkspace : IDisposable
             var pending=transfers.SingleOrDefault(p=>p.LocalProject==projectId&&p.Accepted==null&&!p.Retired);
             if(pending!=null)return await DeliverFile(pending,token);
             var project=projects.Find(projectId)??throw new InvalidOperationException("本机工程不存在。");
-            if(project.Dirty!=AiCadDirtyState.Clean||project.SavedAt is not {} modified||project.SavedLocationToken==null)throw new InvalidOperationException("请先在编辑器中保存完整工程，再上传。");
+            if(project.Dirty!=AiCadDirtyReason.None||project.SavedAt is not {} modified||project.SavedLocationToken==null)throw new InvalidOperationException("请先在编辑器中保存完整工程，再上传。");
             string location=project.CloudFileToken??throw new InvalidOperationException("此工程没有可上传的共享格式文件，请重新保存。");
             byte[] bytes=await ReadSavedBytes(location,token);CheckFileOwner(owner);
             // Empty files and files over 52,428,800 bytes (50 × 1024 × 1024) are refused before
@@ -209,7 +195,7 @@ public sealed partial class AiCadUnifiedWorkspace : IDisposable
             // The project counts as newer when it is clean and its current shared file hash
             // differs from the bytes that were accepted, meaning it was saved again during the
             // upload.
-            newer=latest!=null&&latest.Dirty==AiCadDirtyState.Clean&&latest.CloudFileToken is {} location&&original.Accepted!=null&&CadCanonicalJson.ResourceHash(await ReadSavedBytes(location,token))!=original.Request.Sha256;CheckFileOwner(owner);
+            newer=latest!=null&&latest.Dirty==AiCadDirtyReason.None&&latest.CloudFileToken is {} location&&original.Accepted!=null&&CadCanonicalJson.ResourceHash(await ReadSavedBytes(location,token))!=original.Request.Sha256;CheckFileOwner(owner);
             // The accepted head becomes the project's baseline only if the project is unchanged
             // since lookup and still on the upload's baseline, so the follow-up upload builds on
             // the accepted version.

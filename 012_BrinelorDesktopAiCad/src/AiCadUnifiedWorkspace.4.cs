@@ -175,7 +175,7 @@ public sealed partial class AiCadUnifiedWorkspace : IDisposable
         // local project is still clean and still based on the same baseline.
         var current = projects.Find(pending.LocalProject);
         if (current is not null && current.CloudFileToken == pending.Location
-            && current.Dirty == CadProjectDirtyState.Clean)
+            && current.Dirty == AiCadDirtyReason.None)
         {
             // With no cloud head yet, the upload counts as the base only if it was made against
             // baseline version 1. Otherwise the stored head must equal the baseline exactly.
@@ -269,12 +269,12 @@ public sealed partial class AiCadUnifiedWorkspace : IDisposable
     }
 
     public Task<AiCadLocalProject> RestoreFileAsync(Guid projectId, Guid fileId, CancellationToken token = default)
-        => RestoreFileCore(projectId, fileId, false, token);
+        => RestoreRemoteProjectAsync(projectId, token, false, fileId);
 
     // Historical restore is not a head transition. It can also lack the original
     // accepted request's idempotency key, so never replay that head accept command.
     public Task<AiCadLocalProject> RestoreHistoricalFileAsync(Guid projectId, Guid fileId, CancellationToken token = default)
-        => RestoreFileCore(projectId, fileId, true, token);
+        => RestoreRemoteProjectAsync(projectId, token, true, fileId);
 
     public async Task<AiCadCloudFilePage> FileHistoryAsync(Guid projectId, Guid? before = null, CancellationToken token = default)
     {

@@ -7,7 +7,6 @@ using System.Text.Json.Serialization;
 using TorviNia.AiClient.Unified;
 using TorviNia.AiServer.Contracts;
 using TorviNia.Core.Ai;
-using TorviNia.Core.Compensation;
 using TorviNia.Core.Models;
 using TorviNia.Core.Services;
 using Brinelor.Desktop.AiCad.Models;
@@ -193,7 +192,7 @@ public sealed partial class AiCadUnifiedWorkspace : IDisposable {
             try{
                 record.Capabilities=await gateway.CapabilitiesAsync(delivery.Token);
                 Check(record);await Save(record,token);
-            }catch(Exception error) when(RestException.IsRuntime(error)){
+            }catch(Exception error) when(AiCadProgressFailure.IsReadFailure(error)){
                 Check(record);return;
             }
             if(!record.Capabilities.Value.TryGetProperty("clientReceipts",out supported)||
@@ -211,7 +210,7 @@ public sealed partial class AiCadUnifiedWorkspace : IDisposable {
                     throw new InvalidDataException("RECEIPT_RESPONSE_MISMATCH");
                 }
                 pending.Delivered=true;pending.Error=null;await Save(record,token);
-            }catch(Exception error) when(RestException.IsRuntime(error)){
+            }catch(Exception error) when(AiCadProgressFailure.IsReadFailure(error)){
                 // Delivery stops at the first failure so later receipts keep their order; the
                 // error code is saved for display and retry.
                 pending.Error=error is CadUnifiedException unified?unified.Code:
@@ -303,7 +302,7 @@ public sealed partial class AiCadUnifiedWorkspace : IDisposable {
             var record=await RecoverActiveDesign(token);
             if(record is null){return null;}
             var view=View(record);
-            return new(view.DesignId,view.Title,view.Stage,view.UpdatedAt,null,view.ProjectId);
+            return new(view.DesignId,view.Title,view.Stage,view.UpdatedAt,null,view.ProjectId,null);
         }finally{gate.Release();}
     }
 

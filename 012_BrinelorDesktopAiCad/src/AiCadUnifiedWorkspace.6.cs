@@ -54,6 +54,10 @@ public sealed partial class AiCadUnifiedWorkspace : IDisposable
         public bool MessageVersionFrozen { get; set; }
         public string DeliveryRejection { get; set; } = null!;
         public string CloudClosedReason { get; set; } = null!;
+        public string CloudClosedTitle { get; set; } = null!;
+        public string CloudClosedMessage { get; set; } = null!;
+        public DateTimeOffset? SourceMovedAt { get; set; }
+        public long? SourceMovedRevision { get; set; }
         public string SourcePreparationRejection { get; set; } = null!;
         public List<PreviousGeneration> PreviousGenerations { get; set; } = [];
         /// <summary>

@@ -1,7 +1,6 @@
 using System.Text;
 using System.Text.Json;
 using TorviNia.AiServer.Contracts;
-using TorviNia.Ai.Contracts;
 using TorviNia.Core.Models;
 using TorviNia.Core.Services;
 using Brinelor.Desktop.AiCad.Models;

@@ -4,12 +4,9 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using TorviNia.AiClient;
 using TorviNia.AiServer.Contracts;
-using TorviNia.Core.Project;
 using Brinelor.Desktop.AiCad.Models;
 using Brinelor.Desktop.Accounts;
-using TorviNia.Core.ParametricModel;
 using TorviNia.Core.Services;
-using TorviNia.HostServices;
 
 namespace Brinelor.Desktop.AiCad;
 
@@ -19,7 +16,7 @@ public sealed partial class AiCadUnifiedWorkspace : IDisposable
     /// Streams saved design summaries in batches of at most five. Empty batches are never yielded,
     /// so a consumer may receive nothing at all.
     /// </summary>
-    public IAsyncEnumerable<IReadOnlyList<AiCadDesignSummary>> ListAsync(CancellationToken token)
+    public IAsyncEnumerable<IReadOnlyList<AiCadDesignSummary>> ListPagesAsync(CancellationToken token)
     {
         return ListBackground(token);
         async IAsyncEnumerable<IReadOnlyList<AiCadDesignSummary>> ListBackground([EnumeratorCancellation] CancellationToken token)

@@ -20,7 +20,7 @@ public sealed partial class AiCadUnifiedWorkspace : IDisposable {
         await gate.WaitAsync(token);
         try {
             requestAccount = Account;
-            Record record = await Load(id, token, requireReady: true);
+            Record record = await Load(id, token, true);
             // Prefers the project this record already points at, then the most recently saved or
             // created one.
             var existing = projects.All.Where(p => p.DesignId == id && p.FromVersion == version)
@@ -57,7 +57,7 @@ public sealed partial class AiCadUnifiedWorkspace : IDisposable {
             // switched during an await fails the apply instead of saving geometry checked against
             // another device.
             if (checkedPrinter != CurrentPrinter()) throw new InvalidOperationException("应用期间打印机发生变化，请重新检查。");
-            candidate = await AcceptCloudCandidate(record, candidate, toNewProject, token, g.Job);
+            candidate = await SaveCloudAcceptedAsync(record, candidate, toNewProject, g.Job, token);
             Check(record);
             if (source != null) await RequireCurrentBaseline(record, source, token);
             if (checkedPrinter != CurrentPrinter()) throw new InvalidOperationException("应用期间打印机发生变化，请重新检查。");
@@ -187,7 +187,7 @@ public sealed partial class AiCadUnifiedWorkspace : IDisposable {
         // An interaction is only looked up for designs this account owns. It is dropped when a job
         // is given, because the job takes precedence as the key.
         if (designId != null && Owns(designId)) {
-            interaction = (await Load(designId, token, requireReady: true)).Interaction?.Id;
+            interaction = (await Load(designId, token, true)).Interaction?.Id;
             if (job != null) interaction = null;
         }
         string key = job?.ToString("D") ?? interaction?.ToString("D") ?? null;
@@ -240,7 +240,7 @@ public sealed partial class AiCadUnifiedWorkspace : IDisposable {
     /// A cloud-closed record has no event target. A queued or running interaction follows its
     /// session. Otherwise the job is preferred, then the session, else null.
     /// </summary>
-    static (string Kind, Guid Id)? EventTarget(Record record) => record.CloudClosedReason != null ? null :
+    static (string Stream, Guid SubjectId)? EventTarget(Record record) => record.CloudClosedReason != null ? null :
         record.Interaction?.State is "queued" or "running" && record.Session != null ? ("session", record.Session.Id) :
         record.Job != null ? ("job", record.Job.Id) : record.Session == null ? null : ("session", record.Session.Id);
 }

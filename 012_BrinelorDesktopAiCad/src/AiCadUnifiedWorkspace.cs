@@ -9,11 +9,8 @@ using Brinelor.Desktop.AiCad.Models;
 using TorviNia.AiClient;
 using TorviNia.AiClient.Unified;
 using TorviNia.AiServer.Contracts;
-using TorviNia.Ai.Contracts;
-using TorviNia.Core.Mesh;
 using TorviNia.Core.Models;
 using TorviNia.Core.Printing;
-using TorviNia.Core.Serialization;
 using TorviNia.Core.Services;
 using TorviNia.HostContracts;
 using SkiaSharp;
@@ -88,16 +85,15 @@ public sealed partial class AiCadUnifiedWorkspace : IDisposable
         { BaseAddress = options.UnifiedBaseAddress, Timeout = TimeSpan.FromMinutes(3) };
         // OSS downloads are object content, never Unified protocol traffic.
         // Global Cloud owns this optimization; other modes keep the control-plane byte stream.
-        if (objectDownloads && !allowLocalDevelopment) ossDownloads = new((result, bytes, attempt) => AiCadLog.Information("CAD OSS download {Result} bytes={Bytes} attempt={Attempt}", result, bytes, attempt), isGlobal: () =>
-            host.CurrentServiceBaseAddress == DesktopAiCadOptions.GlobalUnifiedBaseAddress);
+        if (objectDownloads && !allowLocalDevelopment) ossDownloads = new((result, bytes, attempt) => AiCadLog.Information("CAD OSS download {Result} bytes={Bytes} attempt={Attempt}", result, bytes, attempt));
         gateway = new(http, cancellation =>
         {
             // Token requests fail once the account differs from the one the request began under,
             // so one account's token is never used for another account's request.
             if (requestAccount != Account) throw new OperationCanceledException("账号已切换。");
             return host.GetTokenAsync(cancellation);
-        }, fileHttp, autoDiscovery: true, allowLocalDevelopment: options.AllowUnifiedLocalDevelopment,
-            authorizedSend: allowLocalDevelopment ? null : SharedAuthorizedSend, ossDownloader: ossDownloads);
+        }, fileHttp, designDefaults: true, allowLocalDevelopment: options.AllowUnifiedLocalDevelopment,
+            authorizedSend: allowLocalDevelopment ? null : SharedAuthorizedSend, ossDownloads: ossDownloads);
     }
 
     internal AiCadUnifiedWorkspace(
@@ -117,7 +113,7 @@ public sealed partial class AiCadUnifiedWorkspace : IDisposable
         if (printer is null) return null;
         // SafetyPolicy is a concrete checked fact, not publicly writable. Only the create-time
         // on-computer alias may be enriched; a later different current policy must reject.
-        return printer.Value with
+        return printer with
         {
             SafetyPolicy = (record.CheckedPrinter ?? record.FrozenPrinter)?.SafetyPolicy,
             BuildSpace = (record.CheckedPrinter ?? record.FrozenPrinter)?.BuildSpace
@@ -268,7 +264,7 @@ public sealed partial class AiCadUnifiedWorkspace : IDisposable
         foreach (var text in recovery.UserMessages ?? [])
             record.Messages.Add(new AiCadMessage(AiCadMessageRole.User, text, DateTimeOffset.UtcNow));
         if (record.Interaction?.Reply is { Length: > 0 } reply && (record.Job is null || record.Job.Id == record.Interaction.DraftJobId))
-            record.Messages.Add(new AiCadMessage(AiCadMessageRole.Assistant, reply, DateTimeOffset.UtcNow, record.Interaction.Id.ToString("D")));
+            record.Messages.Add(new AiCadMessage(AiCadMessageRole.Ai, reply, DateTimeOffset.UtcNow, record.Interaction.Id.ToString("D")));
         if (recovery.Context is { } context)
         {
             record.BaselineProjectId = context.ProjectId; record.BaselineRevision = context.Revision;
@@ -330,7 +326,7 @@ public sealed partial class AiCadUnifiedWorkspace : IDisposable
             var uploadId = record.BaselineUpload ?? Guid.NewGuid();
             record.BaselineUpload = uploadId; await Save(record, token);
             transfer = new() { Account = record.Account, LocalProject = record.Id, RecoverySourceOnly = true,
-                Baseline = new CadCloudFileHead(context.ProjectId, 1) { },
+                Baseline = new CadCloudFileHead(context.ProjectId, 1, null, null),
                 Request = new(uploadId, context.ProjectId, revision, sourceHead.Version, "design-source.selritia", bytes.LongLength,
                     CadCanonicalJson.ResourceHash(bytes)) };
             await WritePrivate(record.Account, TransferPath(record.Account, uploadId) + ".selritia", bytes, token);

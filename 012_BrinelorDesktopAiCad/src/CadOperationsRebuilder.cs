@@ -50,8 +50,7 @@ public sealed class CadOperationsRebuilder : IDisposable
         if (objectDownloads && !options.AllowUnifiedLocalDevelopment)
             ossDownloads = new CadOssDownloader((result, bytes, attempt) =>
                 AiCadLog.Information("CAD OSS rebuild download {Result} bytes={Bytes} attempt={Attempt}",
-                    result, bytes, attempt), requireOssApi: () =>
-                        host.CurrentServiceBaseAddress == DesktopAiCadOptions.GlobalUnifiedBaseAddress);
+                    result, bytes, attempt));
         gateway = new CadUnifiedGateway(
             http,
             cancellation =>
@@ -845,7 +844,7 @@ public sealed class CadOperationsRebuilder : IDisposable
             var source = nativeRequest
                 ? CadPythonBuildImporter.Apply(
                     baseline, CadPythonSource.Read(pending.Request.Graph), manifest, downloads,
-                    pending.Job.Id, acceptCloudNative: true)
+                    pending.Job.Id, protectBaseline: false)
                 : CadOperationsBuildImporter.Apply(
                     baseline, pending.Request.Graph, manifest, downloads, false, pending.Request.FeaturePlan);
             if (!nativeRequest)

@@ -37,7 +37,7 @@ public sealed class DesktopAiCadHost : IDesktopAiCadHost
             if (!isAccountMode()) return GuestScope;
             var snapshot = session.Snapshot;
             var userId = session.GetUserId();
-            if (!snapshot.IsAuthenticated || string.IsNullOrWhiteSpace(userId) || snapshot.Region is not (DesktopAccountRegion.Official or DesktopAccountRegion.Global)) return GuestScope;
+            if (!snapshot.IsAuthenticated || string.IsNullOrWhiteSpace(userId) || snapshot.Region is not (DesktopAccountRegion.China or DesktopAccountRegion.Global)) return GuestScope;
             // Global scopes also bind the service endpoint; Official scopes bind only region and account.
             var regionSalt = snapshot.Region == DesktopAccountRegion.Global ? ":" + Options.ResolveBaseAddress(snapshot.Region.Value).AbsoluteUri : "";
             // The scope is the lowercase hex SHA-256 of "Region:userId", with the Global endpoint

@@ -47,7 +47,7 @@ public sealed class DesktopAiCadOptions
             throw new NotSupportedException("Online AI CAD is unavailable in this distribution.");
         return region switch
         {
-            Accounts.DesktopAccountRegion.International =>
+            Accounts.DesktopAccountRegion.China =>
                 AllowUnifiedLocalDevelopment ? LocalDevelopmentBaseAddress : OfficialUnifiedBaseAddress,
             Accounts.DesktopAccountRegion.Global =>
                 AllowUnifiedLocalDevelopment ? LocalDevelopmentBaseAddress : GlobalUnifiedBaseAddress,

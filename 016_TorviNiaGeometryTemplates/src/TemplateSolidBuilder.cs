@@ -68,7 +68,7 @@ internal static class TemplateSolidBuilder
             if (vertices[o1].Position != vertices[n1].Position) indices.AddRange([o0, o1, n1]);
             if (vertices[o0].Position != vertices[n0].Position) indices.AddRange([o0, n1, n0]);
         }
-        return CadMeshNormalBuilder.Rebuild(new CadMeshData(vertices, indices.ToArray()), normalTolerance: 30);
+        return CadMeshNormalBuilder.Rebuild(new CadMeshData(vertices, indices.ToArray()), creaseAngleDegrees: 30);
     }
 
     internal static CadMeshData Jar(double x, double y, double height, double wall, double bottom, double rimHeight, double rimThickness)
@@ -106,6 +106,6 @@ internal static class TemplateSolidBuilder
             if (layer != 0) indices.AddRange([a, b, c]);
             if (layer != layers.Length - 2) indices.AddRange([a, c, d]);
         }
-        return CadMeshNormalBuilder.Rebuild(new CadMeshData(vertices.ToArray(), indices.ToArray()), normalTolerance: 30);
+        return CadMeshNormalBuilder.Rebuild(new CadMeshData(vertices.ToArray(), indices.ToArray()), creaseAngleDegrees: 30);
     }
 }

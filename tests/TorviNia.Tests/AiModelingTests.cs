@@ -129,10 +129,7 @@ public sealed class AiModelingTests : IDisposable
         }
     }
 
-    private sealed class Factory(HttpMessageHandler server, Uri address) : IHttpClientFactory
-    {
-        public HttpClient CreateClient(string name) => new(server, false) { BaseAddress = address };
-    }
+    private sealed class Factory(HttpMessageHandler server, Uri address) : IHttpClientFactory { public HttpClient CreateClient(string name) => new(server, false) { BaseAddress = address }; }
 
     private sealed class Identity : IAiClientIdentityProvider
     {
@@ -140,10 +137,7 @@ public sealed class AiModelingTests : IDisposable
             Task.FromResult(new AiClientIdentity("install-1", "desktop", "linux", "test", "test", "1.0", BearerToken: "token"));
     }
 
-    private sealed class Outbox(string root) : IAiOutboxPathProvider
-    {
-        public string GetOutboxPath() => Path.Combine(root, "outbox");
-    }
+    private sealed class Outbox(string root) : IAiOutboxPathProvider { public string GetOutboxPath() => Path.Combine(root, "outbox"); }
 
     private sealed class Alias : IAiProjectAliasProvider
     {

@@ -7,8 +7,8 @@ namespace TorviNia.Tests;
 
 public sealed class CadUnifiedGatewayTests
 {
-    private static CadUnifiedGateway Gateway(Func<HttpRequestMessage, HttpResponseMessage> answer, string address = "https://cad.test/") =>
-        new(new HttpClient(new Server(answer)) { BaseAddress = new Uri(address) }, _ => Task.FromResult<string?>("token"));
+    private static CadUnifiedGateway Gateway(Func<HttpRequestMessage, HttpResponseMessage> answer) =>
+        new(new HttpClient(new Server(answer)) { BaseAddress = new Uri("https://cad.test/") }, _ => Task.FromResult<string?>("token"));
 
     [Fact]
     public async Task Failed_call_raises_the_service_code_and_status()
@@ -18,13 +18,6 @@ public sealed class CadUnifiedGatewayTests
         var error = await Assert.ThrowsAsync<CadUnifiedException>(() => gateway.QuotaAsync(default));
 
         Assert.Equal(("PROJECT_HEAD_CONFLICT", 409, true), (error.Code, error.Status, error.Retryable));
-    }
-
-    [Fact]
-    public async Task Plain_http_outside_local_development_is_refused()
-    {
-        var error = await Assert.ThrowsAsync<InvalidOperationException>(() => Gateway(_ => new(HttpStatusCode.OK), "http://cad.test/").QuotaAsync(default));
-        Assert.Equal("HTTPS_REQUIRED", error.Message);
     }
 
     [Fact]

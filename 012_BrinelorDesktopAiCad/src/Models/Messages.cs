@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using TorviNia.Ai.Contracts;
 
 namespace Brinelor.Desktop.AiCad.Models;
 

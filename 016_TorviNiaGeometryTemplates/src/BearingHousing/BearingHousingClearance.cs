@@ -131,7 +131,7 @@ public sealed class BearingHousingClearanceCell(
     public string Part { get; } = part ?? throw new ArgumentNullException(nameof(part));
 
     /// <summary>The motion axis of the cell field: Y for Tangential, Z for Radial.</summary>
-    public BearingHousingMotionAxis MotionAxis => Axis == BearingHousingCellAxis.Tangential
+    public BearingHousingMotionAxis MotionAxis => Axis == BearingHousingCellAxis.Y
         ? BearingHousingMotionAxis.Y
         : BearingHousingMotionAxis.Z;
 
@@ -183,7 +183,7 @@ public sealed class BearingHousingClearanceCell(
             // keeps (u, v) in X and Y and puts the interval in Z, matching MotionAxis. For
             // example, Bounds x 0..2, y 1..3 with A0 5 and A1 7 gives Tangential (0, 2, 5, 7, 1,
             // 3) and Radial (0, 2, 1, 3, 5, 7).
-            return Axis == BearingHousingCellAxis.Tangential
+            return Axis == BearingHousingCellAxis.Y
                 ? new HandStampBox3(b.X0, b.X1, A0, A1, b.Y0, b.Y1)
                 : new HandStampBox3(b.X0, b.X1, b.Y0, b.Y1, A0, A1);
         }

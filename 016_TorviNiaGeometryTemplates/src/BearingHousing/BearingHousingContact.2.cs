@@ -104,7 +104,7 @@ public static class BearingHousingContact
             // Only a nose ring wider than 1e-9 bounds the outer edge. Without one, the outer edge
             // is 1e9, which means it is unbounded and later clamped to c.R.
             double chamfer = Math.Min(c.RetChamfer, ringNose ? c.RetNose : c.RetT); // 對齊建模：倒角以 min(倒角參數, 實際可倒厚度)夾住
-            fs.Add(new(BearingHousingStopFace.Retainer,
+            fs.Add(new(BearingHousingStopFace.Front,
                 BearingHousingGeometryText.T("bhk.side.ret"),
                 ri: c.RetR + chamfer, ro: ringNose ? c.RetNoseR : 1e9, c.Bearing.Front, touching: frontTouching,
                 gap: 0d, splitGap: c.Lstop ?? double.NaN, gAxial: c.GAxial));

@@ -57,7 +57,7 @@ public static class BearingHousingIssueCodes
         var location = BearingHousingTemplateDefinition.LocationOf(code, field);
         // When layer is null it becomes "G". Path issues pass "P" and check rows pass their own
         // layer name.
-        return new BearingHousingIssue(code, level, message, field, layer ?? "G", location.Tab, location.Group);
+        return new BearingHousingIssue(code, level, message, field, layer ?? "G", location.tab, location.group);
     }
 
     /// <summary>检查行的 Fail／Warn／Info 记录（Unknown 标出"未得出"而非"尺寸不合适"）。</summary>

@@ -305,10 +305,10 @@ public static class BearingHousingPath
                     : h.Key;
             steps.Add(new BearingHousingPathStep(
                 h.Key,
-                BearingHousingGeometryText.T("bhp.step.screw", h.Name, h.Axis == BearingHousingCellAxis.X ? "Y" : "Z"),
+                BearingHousingGeometryText.T("bhp.step.screw", h.Name, h.Axis == BearingHousingCellAxis.Y ? "Y" : "Z"),
                 BearingHousingPathStepKind.Screw,
                 BearingHousingCoaxial.None,
-                h.Axis == BearingHousingCellAxis.X ? BearingHousingMotionAxis.Y : BearingHousingMotionAxis.Z,
+                h.Axis == BearingHousingCellAxis.Y ? BearingHousingMotionAxis.Y : BearingHousingMotionAxis.Z,
                 -h.Sign,
                 BearingHousingHardwareLayout.CellsOf(h),
                 obs,
@@ -706,7 +706,7 @@ public static class BearingHousingPath
     static double[] Box(BearingHousingClearanceCell q) =>
         q.Box3 is { } p
             ? new[] { p.X0, p.X1, p.Y0, p.Y1, p.Z0, p.Z1 }
-            : q.Axis == BearingHousingCellAxis.X
+            : q.Axis == BearingHousingCellAxis.Y
                 ? new[] { double.PositiveInfinity, double.NegativeInfinity, q.A0, q.A1, double.PositiveInfinity, double.NegativeInfinity }
                 : new[] { double.PositiveInfinity, double.NegativeInfinity, double.PositiveInfinity, double.NegativeInfinity, q.A0, q.A1 };
 

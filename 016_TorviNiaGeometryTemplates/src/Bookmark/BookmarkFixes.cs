@@ -45,7 +45,7 @@ public static class BookmarkFixes
         if (c.IsS01 || V("pg.D") <= c.Y0)
         {
             var ts = BookmarkTemplateDefinition.Fixed(g0, 3);
-            if (ts >= BookmarkTemplateDefinition.FieldRange("b.ts").min && ts < c.Ts)
+            if (ts >= BookmarkTemplateDefinition.FieldRange("b.ts").Min && ts < c.Ts)
                 return new BookmarkGapSuggestion(
                     BookmarkStatusText.T("bmf.gap.ts", BookmarkParameterResolver.R(ts, 2),
                         BookmarkParameterResolver.R(a, 2)),

@@ -23,7 +23,7 @@ public static class BookmarkGenerator
         IReadOnlyDictionary<string, TemplateTextOutline> outlines)
     {
         ArgumentNullException.ThrowIfNull(parameters);
-        return BookmarkInputs.FromOutlines(parameters, glyphOutlines: outlines);
+        return BookmarkInputs.FromOutlines(parameters, raw: null!, outlines: outlines);
     }
 
     public static CadMeshData BuildMember(BookmarkModel model, CancellationToken token = default)
@@ -192,7 +192,7 @@ public static class BookmarkGenerator
     public static BookmarkInputs Inputs(BookmarkGenerationRequest request)
     {
         ArgumentNullException.ThrowIfNull(request);
-        return BookmarkInputs.FromOutlines(request.Parameters, glyphOutlines: request.TextOutlines);
+        return BookmarkInputs.FromOutlines(request.Parameters, raw: null!, outlines: request.TextOutlines);
     }
 
     public static CadPartSetTemplateInstance Generate(
@@ -293,7 +293,7 @@ public static class BookmarkGenerator
                         // A prior output with no revision counts as revision 1.
                         ["body"] = (priorOutput.Revision ?? 1, codeChanged, true),
                     })
-                .Members["body"].Version;
+                .Members["body"].To;
         }
 
         var displayName = request.Name is { Length: > 0 } given && !string.IsNullOrWhiteSpace(given) ? given : BookmarkTemplateDefinition.RoleName("body");
@@ -392,7 +392,7 @@ public static class BookmarkGenerator
         ArgumentNullException.ThrowIfNull(instance);
         var saved = instance.Outputs.ToDictionary(item => item.Role, item => item.GeometryFingerprint, StringComparer.Ordinal);
         var present = savedPresent ?? saved.Where(pair => pair.Value != null).Select(pair => pair.Key).ToList();
-        var inputs = BookmarkInputs.FromOutlines(instance.Parameters, glyphOutlines: instance.TextOutlines);
+        var inputs = BookmarkInputs.FromOutlines(instance.Parameters, raw: null!, outlines: instance.TextOutlines);
         var key = IdentityKey(instance, inputs, saved, present);
         // Under a test override the evaluation may answer differently within one
         // process, so never serve a memoized identity there.
@@ -432,7 +432,7 @@ public static class BookmarkGenerator
     public static BookmarkRecheck? Recheck(CadPartSetTemplateInstance instance)
     {
         ArgumentNullException.ThrowIfNull(instance);
-        var result = SavedEvaluation(BookmarkInputs.FromOutlines(instance.Parameters, glyphOutlines: instance.TextOutlines));
+        var result = SavedEvaluation(BookmarkInputs.FromOutlines(instance.Parameters, raw: null!, outlines: instance.TextOutlines));
         // A saved instance that still evaluates as valid needs no recheck result.
         if (result is { IsValid: true })
             return null;

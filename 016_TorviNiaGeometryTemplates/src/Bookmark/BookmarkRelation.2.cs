@@ -75,7 +75,7 @@ public sealed record BookmarkRootResult(
     /// is. Raising RootMinUsed moves both the threshold and this slack.
     /// </summary>
     public bool Narrow =>
-        Connection == BookmarkRootConnection.Overlap && NeckWidth < RootMinUsed - 0.05;
+        Connection == BookmarkRootConnection.Fused && NeckWidth < RootMinUsed - 0.05;
 
     /// <summary>The relation issue-catalog key this result maps to,
     /// or null for a clean result (no issue); any other connection than

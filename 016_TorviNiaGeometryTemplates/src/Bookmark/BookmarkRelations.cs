@@ -132,7 +132,7 @@ public static class BookmarkRelations
         // The order sets precedence: Damage, then Potential (unknown rows count here), then
         // Possible. With no rows at all the result is Unknown, and Seal is reached only when every
         // row's worst class is Seal.
-        var conclusion = damage ? BookmarkPathConclusion.Damage : potential ? BookmarkPathConclusion.Potential : possible ? BookmarkPathConclusion.PossibleTouch : rows.Count == 0 ? BookmarkPathConclusion.Unknown : clear ? BookmarkPathConclusion.Ok : BookmarkPathConclusion.Seal;
+        var conclusion = damage ? BookmarkPathConclusion.Hit : potential ? BookmarkPathConclusion.Potential : possible ? BookmarkPathConclusion.PossibleTouch : rows.Count == 0 ? BookmarkPathConclusion.Unknown : clear ? BookmarkPathConclusion.Ok : BookmarkPathConclusion.Seal;
         // Worst starts at Seal and only moves up by classifier rank, so an empty row list reports
         // Seal here even though the conclusion is Unknown.
         var worst = BookmarkRelationClass.Seal;

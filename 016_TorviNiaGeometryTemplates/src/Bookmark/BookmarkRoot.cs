@@ -52,10 +52,10 @@ public static class BookmarkRoot
         // Free means no join and no overlap Ov. No join or more than one outline piece means None.
         // Anything else is Attached.
         BookmarkRootConnection connection = joinArea <= 1e-6 && chain.Ov <= 1e-7
-            ? BookmarkRootConnection.Free
+            ? BookmarkRootConnection.Gap
             : joinArea <= 1e-6 || domains.OutlinePieces != 1
                 ? BookmarkRootConnection.None
-                : BookmarkRootConnection.Attached;
+                : BookmarkRootConnection.Fused;
 
         return new BookmarkRootResult(
             connection,

@@ -170,7 +170,7 @@ public static class BushingChecks
         // Checks are skipped entirely when any field they read was already rejected, so the screen
         // never reports derived faults on top of an input error.
         if (GeometryKeys(s02).Any(invalidKeys.Contains))
-            return new(Array.Empty<BushingCheckRow>(), Complete: false, Wall: null);
+            return new(Array.Empty<BushingCheckRow>(), GeometryOk: false, Wall: null);
 
         double eps = 1e-9;
         var rows = new List<BushingCheckRow>();
@@ -256,7 +256,7 @@ public static class BushingChecks
         // rows are returned and Complete stays false.
         bool modelBroken = rows.Any(r => r.Hard);
         if (modelBroken)
-            return new(rows, Complete: false, Wall: null);
+            return new(rows, GeometryOk: false, Wall: null);
 
         // A null minimum adds no wall row, and Wall in the result stays null.
         var wm = BushingMechanics.WallMin(c);
@@ -347,7 +347,7 @@ public static class BushingChecks
                 gate: true));
         }
 
-        return new(rows, Complete: true, Wall: wm);
+        return new(rows, GeometryOk: true, Wall: wm);
     }
 
     /// <summary>Names the profile location of a wall point.</summary>

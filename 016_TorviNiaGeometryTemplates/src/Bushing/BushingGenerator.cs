@@ -103,8 +103,8 @@ public static class BushingGenerator
             // surfaceChanged is always passed as true here, so only bytesChanged and the migration
             // flag vary the plan. Revision stays 1 when there is no previous output.
             revision = BushingParameterResolver.VersionPlan(
-                request.Previous!.ResultVersion, previous.Revision ?? 1, surfaceChanged: true,
-                bytesChanged, migration: request.MigrationHow is not null && request.Previous is not null).MemberTo;
+                request.Previous!.ResultVersion, previous.Revision ?? 1, parametersChanged: true,
+                bytesChanged, migrationConfirmed: request.MigrationHow is not null && request.Previous is not null).MemberTo;
         }
 
         // A blank or whitespace request name falls back to the evaluated member name.

@@ -75,7 +75,7 @@ public static partial class BushingOutput
     {
         ArgumentNullException.ThrowIfNull(pose);
 
-        return Of(new TorviNia.Core.Templates.BushingPose(pose.Id, pose.Name, pose.Matrix, AutoFace: false));
+        return Of(new TorviNia.Core.Templates.BushingPose(pose.Id, pose.Name, pose.Matrix, Recommended: false));
     }
 
     /// <summary>取姿态的变换：矩阵不合规时不给矩阵并带上原因，转角记 0；没有补计算。</summary>
@@ -344,7 +344,7 @@ public static partial class BushingOutput
         var tests = testPoses.ToList();
         return Advice(
             mesh,
-            [.. TorviNia.Core.Templates.BushingTemplateDefinition.Poses, .. tests.Select(t => new TorviNia.Core.Templates.BushingPose(t.Id, t.Name, t.Matrix, AutoFace: false))],
+            [.. TorviNia.Core.Templates.BushingTemplateDefinition.Poses, .. tests.Select(t => new TorviNia.Core.Templates.BushingPose(t.Id, t.Name, t.Matrix, Recommended: false))],
             new HashSet<string>(tests.Select(t => t.Id), StringComparer.Ordinal));
     }
 

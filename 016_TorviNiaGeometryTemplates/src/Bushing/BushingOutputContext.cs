@@ -265,7 +265,7 @@ public sealed record BushingOutputContext
                 : null,
             ProjectPoseFingerprint = BushingParameterResolver.PoseFingerprint(spec, signature),
             ProjectFitFingerprint = BushingParameterResolver.FitFingerprint(spec),
-            ProjectJ01 = BushingParameterResolver.J01State(spec, available, service, condition: null),
+            ProjectJ01 = BushingParameterResolver.J01State(spec, available, service, process: null),
         };
     }
 

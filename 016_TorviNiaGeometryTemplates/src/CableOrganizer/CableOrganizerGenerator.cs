@@ -7,7 +7,7 @@ using TorviNia.Geometry.Templates.DeskPlate;
 
 namespace TorviNia.Geometry.Templates.CableOrganizer;
 
-public sealed class CableOrganizerGenerationException(string field, string code, string message, string? correction,
+public sealed class CableOrganizerGenerationException(string field, string code, string message, string? correction = null,
     IReadOnlyList<string>? corrections = null) : InvalidOperationException(message)
 {
     public string Field { get; } = field;

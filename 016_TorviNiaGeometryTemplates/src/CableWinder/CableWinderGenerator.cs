@@ -50,7 +50,7 @@ public sealed class CableWinderGenerator(DeskPlateBooleanKernel kernel) {
         // Print dimensions are measured after applying the chosen pose's frame, so they can differ
         // from the envelope axes.
         var printBounds = DeskPlateGeometryKit.Bounds(DeskPlateGeometryKit.Transform(mesh, chosen.Frame));
-        facts["print.x"] = printBounds.Maximum.X - printBounds.Minimum.X; facts["print.y"] = printBounds.Maximum.Y - printBounds.Minimum.Y; facts["print.z"] = printBounds.Maximum.Z - printBounds.Minimum.Z;
+        facts["print.x"] = printBounds.Max.X - printBounds.Min.X; facts["print.y"] = printBounds.Max.Y - printBounds.Min.Y; facts["print.z"] = printBounds.Max.Z - printBounds.Min.Z;
         var output = new CadPartSetTemplateOutput("body", request.ItemId, request.Name, mesh, chosen.Frame, CadTemplateInstance.Hash(mesh)) {
             PrintPose = chosen.Id, GeometryFingerprint = localFingerprint, Revision = Revision(request.Previous?.Output("body"), localFingerprint, CadTemplateInstance.Hash(mesh))};
         // These four note codes are dropped from the instance. The remaining messages are
@@ -92,7 +92,7 @@ public sealed class CableWinderGenerator(DeskPlateBooleanKernel kernel) {
         // All gate failures are reported against one field, so the interface clears and flags one
         // spot. Flat bodies use the style's ".L" key and all others use "s4.Df".
         string field = model.Flat ? CableWinderTemplateDefinition.StyleKey(model.Style) + ".L" : "s4.Df";
-        var topology = StlMeshAdvancedRepair.AnalyzeReadOnly(mesh, token: token);
+        var topology = StlMeshAdvancedRepair.AnalyzeReadOnly(mesh, cancellationToken: token);
         // A validator failure is turned into a flag so that it is reported through the same
         // B-WIND-MESH code as the topology checks.
         bool valid = true; try { StlMeshValidator.Validate(mesh); } catch (InvalidDataException) { valid = false; }

@@ -176,11 +176,11 @@ public static class CookieCutterEvaluator
             // issue carrying label and reason; every other basic issue is copied as it stands with
             // no details.
             string? field = basic.Code == "range" ? basic.Field : null;
-            var fieldError = field == null ? default : spec.FieldErrors.FirstOrDefault(e => e.Field == field);
-            result.Issues.Add(fieldError.Field == null
+            var fieldError = field == null ? default : spec.FieldErrors.FirstOrDefault(e => e.Key == field);
+            result.Issues.Add(fieldError.Key == null
                 ? new CookieCutterIssue(basic.Code, CookieCutterTemplateDefinition.NativeCode(basic.Code, basic.Level), basic.Level,
                     basic.Tab, basic.Group, basic.Field, basic.Code, Array.Empty<string>(), basic.Message)
-                : CookieCutterIssue.Create("range", tab: fieldError.Field, details: [CookieCutterTemplateDefinition.FieldLabel(fieldError.Field), fieldError.Reason],
+                : CookieCutterIssue.Create("range", tab: fieldError.Key, details: [CookieCutterTemplateDefinition.FieldLabel(fieldError.Key), fieldError.Code],
                     location: (basic.Tab, basic.Group)));
         }
         if (!spec.GeometryReady) { Finish(result, inputs); return result; }

@@ -47,7 +47,7 @@ public static class CookieCutterGenerator
             // A first appearance is revision 1. Otherwise a change is judged on the stored
             // geometry fingerprint when there is one, and only falls back to the mesh hash for
             // outputs saved without it.
-            var fp = CadTemplateInstance.Hash(final); var prior = request.Previous?.Output(role); var revision = prior is null ? 1 : CookieCutterParameterResolver.VersionPlan(1, false, revised, new Dictionary<string, (int? PriorRevision, bool OutputChanged, bool RealizationChanged)>(StringComparer.Ordinal) { [role] = (prior.Revision ?? 1, prior.GeometryFingerprint is { } g ? g != localFingerprint : prior.MeshFingerprint != fp, true) }).Members[role].Revision;
+            var fp = CadTemplateInstance.Hash(final); var prior = request.Previous?.Output(role); var revision = prior is null ? 1 : CookieCutterParameterResolver.VersionPlan(1, false, revised, new Dictionary<string, (int? PriorRevision, bool OutputChanged, bool RealizationChanged)>(StringComparer.Ordinal) { [role] = (prior.Revision ?? 1, prior.GeometryFingerprint is { } g ? g != localFingerprint : prior.MeshFingerprint != fp, true) }).Members[role].To;
             // Version entries go into the migration record only when a migration was requested and
             // this role existed before.
             if (revised && prior is not null) versions[role] = (prior.GeometryFingerprint ?? "", localFingerprint, prior.GeometryFingerprint == localFingerprint, prior.Revision ?? 1, revision);
@@ -83,7 +83,7 @@ public static class CookieCutterGenerator
     {
         // Moves the envelope so its X and Y centre sits at the origin and its lowest point at Z =
         // 0; a box from 10 to 30 in X gets an X origin of -20.
-        ArgumentNullException.ThrowIfNull(result); var box = result.EnvelopeBox; return CadRigidPose.Identity with { Origin = new(-(box.X0 + box.X1) / 2, -(box.Y0 + box.Y1) / 2, -box.Z0) };
+        ArgumentNullException.ThrowIfNull(result); var box = result.EnvelopeBox!.Value; return CadRigidPose.Identity with { Origin = new(-(box.X0 + box.X1) / 2, -(box.Y0 + box.Y1) / 2, -box.Z0) };
     }
     public static CadRigidPose TemplateFrame(CookieCutterEvaluation result, string role)
     {

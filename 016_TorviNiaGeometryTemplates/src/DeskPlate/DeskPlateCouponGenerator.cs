@@ -64,7 +64,7 @@ public static class DeskPlateCouponGenerator
         var slot = kernel.Subtract(DeskPlateGeometryKit.Box(-slotWidth / 2, -baseDepth / 2, 0, slotWidth / 2, baseDepth / 2, baseHeight, token), [cutter], token);
         foreach (var mesh in new[] { tongue, slot })
         {
-            var report = StlMeshAdvancedRepair.AnalyzeReadOnly(mesh, token: token);
+            var report = StlMeshAdvancedRepair.AnalyzeReadOnly(mesh, cancellationToken: token);
             // Collects every issue into one exception: the first error supplies the primary
             // fields, and each later error adds its own issue and its Others.
             if (!report.IsWatertight || report.ConnectedComponentCount != 1 || report.SignedVolume <= 0)

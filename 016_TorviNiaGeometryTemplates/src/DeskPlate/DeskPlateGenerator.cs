@@ -295,7 +295,7 @@ public sealed class DeskPlateGenerator(DeskPlateBooleanKernel kernel)
         // A supplied pattern region counts only if its asset id matches the one the parameters
         // require. A stale region is treated as missing.
         var patterns = DeskPlateParameterResolver.RequiredPatterns(values).ToDictionary(
-            p => p.SlotId, p => request.Patterns.TryGetValue(p.SlotId, out var region) && region.AssetId == p.AssetId ? region : throw new DeskPlateGenerationException(p.SlotId == "qrIcon" ? "qrIconPattern" : p.SlotId, "W-PATTERN-MISSING", "图案素材缺失，请重新选择图案。", null), StringComparer.Ordinal);
+            p => p.Field, p => request.Patterns.TryGetValue(p.Field, out var region) && region.AssetId == p.Pattern ? region : throw new DeskPlateGenerationException(p.Field == "qrIcon" ? "qrIconPattern" : p.Field, "W-PATTERN-MISSING", "图案素材缺失，请重新选择图案。", null), StringComparer.Ordinal);
         var features = new Dictionary<string, double>(StringComparer.Ordinal);
         var notes = new List<string>();
         double width = N(values, "width"), height = N(values, "height"), thickness = N(values, "thickness");

@@ -66,7 +66,7 @@ public sealed class DeviceStandGenerator
         IReadOnlyDictionary<string,TemplateTextOutline> outlines=new Dictionary<string,TemplateTextOutline>(StringComparer.Ordinal);
         var vectors=new Dictionary<string,TemplateVectorRegion>(StringComparer.Ordinal);var qrs=new Dictionary<string,TemplateQrCodeSnapshot>(StringComparer.Ordinal);
         IReadOnlyList<CadPartSetTemplateOutput> members=outputs;
-        var result=new CadPartSetTemplateInstance(request.InstanceId,"stands-holders.device-stand",1,1,1,dictionary,outlines,vectors,qrs,members,request.Origin,measures,notes,request.SuiteName,CadPartSetTemplateInstance.ComputeInputFingerprint("stands-holders.device-stand",dictionary,outlines,vectors,qrs,members.Select(x=>(x.Role,x.ItemId)),request.Origin),1){ResultVersion=request.ResultVersion};
+        var result=new CadPartSetTemplateInstance(request.InstanceId,"stands-holders.device-stand",1,1,1,dictionary,outlines,vectors,qrs,members,request.Origin,measures,notes,request.SuiteName,CadPartSetTemplateInstance.ComputeInputFingerprint("stands-holders.device-stand",dictionary,outlines,vectors,qrs,members.Select(x=>(x.Role,x.ItemId)),request.Origin,1)){ResultVersion=request.ResultVersion};
         result.Validate();return result;
     }
     static void Gate(DeviceStandModel model,string role,CadMeshData mesh,CancellationToken token)
@@ -114,4 +114,4 @@ catch(Exception exception) when(exception is InvalidDataException or InvalidOper
 return(local,CadTemplateInstance.Hash(local));
 }
 }
-public sealed class DeviceStandGenerationException:InvalidOperationException{public string Field{get;}public string Code{get;}public string Correction{get;}public IReadOnlyList<string>Corrections{get;}}
+public sealed class DeviceStandGenerationException(string field,string code,string message,string? correction=null,IReadOnlyList<string>? corrections=null):InvalidOperationException(message){public string Field{get;}=field;public string Code{get;}=code;public string? Correction{get;}=correction;public IReadOnlyList<string>Corrections{get;}=corrections??[];}

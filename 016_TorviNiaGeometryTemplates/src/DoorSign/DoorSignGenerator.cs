@@ -194,7 +194,7 @@ public sealed class DoorSignGenerator(Kernel kernel)
         }
 
         token.ThrowIfCancellationRequested();
-        var report = StlMeshAdvancedRepair.AnalyzeReadOnly(merged, token: token);
+        var report = StlMeshAdvancedRepair.AnalyzeReadOnly(merged, cancellationToken: token);
         // The validator signals failure by throwing InvalidDataException, which is turned into a
         // flag so that all conditions are judged together.
         var analyzer = true;

@@ -22,7 +22,7 @@ public static class EmbossToolGenerator {
     /// <summary>Returns identity inputs for an exact request; it never evaluates impressions.</summary>
     public static EmbossToolInputs Inputs(EmbossToolGenerationRequest request) {
         ArgumentNullException.ThrowIfNull(request);
-        return EmbossToolInputs.FromOutlines(request.Parameters, textOutlines: request.TextOutlines);
+        return EmbossToolInputs.FromOutlines(request.Parameters, raw: null, outlines: request.TextOutlines);
     }
 
     /// <summary>Generates a committed multi-output craft template from a current valid evaluation.</summary>
@@ -96,7 +96,7 @@ public static class EmbossToolGenerator {
                             previousOutput.GeometryFingerprint is not null
                                 ? previousOutput.GeometryFingerprint != localFingerprint
                                 : previousOutput.MeshFingerprint != worldHash, true),
-                    }).Members[role].Version
+                    }).Members[role].To
                 : 1;
             // The notice is recorded only when migrating and the role had a saved output. Roles
             // new to this instance get no fingerprint entry.
@@ -168,7 +168,7 @@ public static class EmbossToolGenerator {
     /// <summary>Returns the pose that centers the envelope in X and Y and rests its bottom on Z=0.</summary>
     public static CadRigidPose Placement(EmbossToolEvaluation result) {
         ArgumentNullException.ThrowIfNull(result);
-        var box = result.EnvelopeBox;
+        var box = result.EnvelopeBox!.Value;
         return CadRigidPose.Identity with {
             Origin = new(-(box.X0 + box.X1) / 2, -(box.Y0 + box.Y1) / 2, -box.Z0),
         };
@@ -269,7 +269,7 @@ public static class EmbossToolGenerator {
         EmbossToolEvaluation? evaluation = null;
         try {
             evaluation = EmbossToolEvaluator.EvaluateCached(EmbossToolInputs.FromOutlines(
-                instance.Parameters, textOutlines: instance.TextOutlines), null);
+                instance.Parameters, raw: null, outlines: instance.TextOutlines), null);
         } catch (Exception ex) when (ex is InvalidCastException or KeyNotFoundException) {
             // Malformed parameters or evidence envelopes prove nothing; the validity check fails.
         }

@@ -370,7 +370,7 @@ public static class EmbossToolRelations
 			{
 				var tag = EmbossToolRelationText.T("rel.hole.gap", dh, hh.HoleName,
 					EmbossToolParameterResolver.G(hh.Diameter), EmbossToolParameterResolver.G(hh.Margin));
-				rows.Add(Make(hh.Id, hh.Name, EmbossToolRowKind.Axial, EmbossToolRelationText.T("rel.basis.coax"), s => HoleAt(hh, tag, s),
+				rows.Add(Make(hh.Id, hh.Name, EmbossToolRowKind.Hole, EmbossToolRelationText.T("rel.basis.coax"), s => HoleAt(hh, tag, s),
 					[.. Bounds(chain.Head.Lo, chain.Head.Hi, hh.X0, hh.X1), .15, .85]));
 			}
 		}
@@ -661,11 +661,11 @@ public static class EmbossToolRelations
 			// The verdict checks in order: any bad row, then partial collision or unknown, then
 			// machine risk, then all rows off, then contact. Only rows marked Collision take part,
 			// except in the all-off test.
-			var conclusion = withunk.Any(r => r.Bad) ? EmbossToolPathConclusion.Bad
+			var conclusion = withunk.Any(r => r.Bad) ? EmbossToolPathConclusion.Hit
 				: withunk.Any(r => r.Worst == EmbossToolRelationClass.PartialCollide || r.Unknown) ? EmbossToolPathConclusion.Unknown
-				: withunk.Any(r => r.Worst is EmbossToolRelationClass.PartialContact or EmbossToolRelationClass.CornerCollide) ? EmbossToolPathConclusion.MachineRisk
+				: withunk.Any(r => r.Worst is EmbossToolRelationClass.PartialContact or EmbossToolRelationClass.CornerCollide) ? EmbossToolPathConclusion.PossibleTouch
 				: !rows.Any(r => !r.Off) ? EmbossToolPathConclusion.Off
-				: withunk.Any(r => r.Worst == EmbossToolRelationClass.Contact) ? EmbossToolPathConclusion.PartialClear : EmbossToolPathConclusion.Legal;
+				: withunk.Any(r => r.Worst == EmbossToolRelationClass.Contact) ? EmbossToolPathConclusion.Touch : EmbossToolPathConclusion.Ok;
 			return Result(process, rows, segs, position,
 				EmbossToolAssembly.WorstOf(withunk.Select(r => r.Worst)), conclusion,
 				poseOf, depthOf, assembly, spin, coverage, absent);

@@ -5,7 +5,7 @@ namespace TorviNia.Geometry.Templates.EmbossTool;
 /// <summary>
 /// Azimuth intervals (radians) at which the roller relief reaches the height Yb.
 /// </summary>
-public sealed record EmbossToolSpinBlocks(double Yb, double Rt, double Rc, bool All, IReadOnlyList<(double, double)> Hit, IReadOnlyList<(double, double)> Touch, double Gap, double Core)
+public sealed record EmbossToolSpinBlocks(double Yb, double Rt, double Rc, bool All, IReadOnlyList<(double T0, double T1)> Hit, IReadOnlyList<(double T0, double T1)> Touch, double Gap, double Core)
 {
     public IReadOnlyList<(double, double)> HitRaw { get; init; } = Array.Empty<(double, double)>();
 }

@@ -119,7 +119,7 @@ public sealed class FlowerFrogGenerator(DeskPlateBooleanKernel kernel)
                                 ? previousFingerprint != localFingerprint
                                 : previousOutput.MeshFingerprint != meshFingerprint),
                     });
-                memberRevision = versionPlan.Members[role].Revision;
+                memberRevision = versionPlan.Members[role].To;
             }
             if (secondMigration && previousOutput is not null)
             {

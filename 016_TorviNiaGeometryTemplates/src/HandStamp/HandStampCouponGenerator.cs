@@ -93,12 +93,12 @@ public sealed class HandStampCouponGenerator
 					Axis, spec.ChamferRadiusAt(position)))));
 		}
 		layers.Add(new HandStampLayer(HandStampLayerKind.BaseHole, -1,
-			spec.ChamferZ.B, spec.HoleZ.B, CookieCutterPlanar.Difference(
+			spec.ChamferZ.ChamferZTo, spec.HoleZ.HoleZTo, CookieCutterPlanar.Difference(
 				outline, HandStampLayers.Disc(Axis, spec.HoleRadius))));
 		// The internal thread starts at the bottom of the hole (HoleZ.A) and uses the ring's own
 		// clearance level.
 		var thread = HandStampThread.Internal(HandStampThread.Layout(level, null), null,
-			holeZ: spec.HoleZ.A);
+			holeZ: spec.HoleZ.HoleZFrom);
 		return new HandStampCoupon("ring", level, notches,
 			Finish(kernel, layers, thread, token), "open-down",
 			HandStampTemplateDefinition.ThreadCoupon.FitValues(level));

@@ -392,18 +392,18 @@ public static class HandStampEvaluator
         {
             // A field error takes precedence over a content error for the same field. A range
             // issue that matches neither falls through to the plain conversion.
-            var field = spec.FieldErrors.FirstOrDefault(e => e.Tab == f);
-            if (field.Tab is not null)
+            var field = spec.FieldErrors.FirstOrDefault(e => e.Field == f);
+            if (field.Field is not null)
                 return HandStampIssue.Create(basic.Code, null, f,
-                    [HandStampTemplateDefinition.FieldLabel(f), field.Problem],
+                    [HandStampTemplateDefinition.FieldLabel(f), field.Message],
                     basic.Level, (basic.Tab, basic.Group));
-            var content = spec.ContentErrors.FirstOrDefault(e => e.Tab == f);
-            if (content.Tab is not null)
+            var content = spec.ContentErrors.FirstOrDefault(e => e.Field == f);
+            if (content.Field is not null)
                 return HandStampIssue.Create(basic.Code, null, f,
                     [HandStampTemplateDefinition.FieldLabel(f),
                         f == "i.items"
                             ? HandStampParameterResolver.Phrase("content.unreadableItems")
-                            : content.Problem], basic.Level, (basic.Tab, basic.Group));
+                            : content.Message], basic.Level, (basic.Tab, basic.Group));
         }
         if (basic.Code == "txtLong" && basic.Field is { } tf)
         {

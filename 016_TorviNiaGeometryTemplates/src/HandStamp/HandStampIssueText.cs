@@ -233,7 +233,7 @@ public static class HandStampIssueText
                     CookieCutterIntervals.Text(pp.Row?.Hit ?? []),
                     pp.Coverage is HandStampPaperCoverage.Partial or HandStampPaperCoverage.Edge ? HandStampParameterResolver.Phrase("pressThrough.offFace", partNames) : ""]) with
                 {
-                    FaceOver = pp.Coverage is HandStampPaperCoverage.Unpaper or HandStampPaperCoverage.None,
+                    FaceOver = pp.Coverage is HandStampPaperCoverage.Off or HandStampPaperCoverage.None,
                 };
             }
             case "contactUnconf":

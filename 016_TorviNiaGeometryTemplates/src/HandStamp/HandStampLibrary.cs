@@ -50,6 +50,10 @@ public static class HandStampTestFixtures
     public static double Raise => RaiseValue.Value ?? 0;
     public static int EdgeBudget => EdgeBudgetValue.Value ?? 60000;
 
+    /// <summary>True while any fixture override is active in this async flow.</summary>
+    public static bool HasOverride =>
+        RaiseValue.Value is not null || ThrowMessage.Value is not null || EdgeBudgetValue.Value is not null;
+
     public static string Key
     {
         get

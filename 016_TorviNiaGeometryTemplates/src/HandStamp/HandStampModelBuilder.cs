@@ -171,7 +171,7 @@ public static class HandStampModelBuilder
         if (!outer.IsValid)
         {
             return new HandStampModel(key, outer, null, null, null, emptyCut, null, diags.AsReadOnly(),
-                baseThickness, negative, spec.Face.BorderOn, joint: spec.Body);
+                baseThickness, negative, spec.Face.BorderOn, body: spec.Body);
         }
 
         // Cancellation is checked between stages, so a cancelled build throws instead of returning
@@ -182,7 +182,7 @@ public static class HandStampModelBuilder
         if (!face.IsValid)
         {
             return new HandStampModel(key, outer, face, null, null, emptyCut, null, diags.AsReadOnly(),
-                baseThickness, negative, spec.Face.BorderOn, joint: spec.Body);
+                baseThickness, negative, spec.Face.BorderOn, body: spec.Body);
         }
 
         token.ThrowIfCancellationRequested();
@@ -309,7 +309,7 @@ public static class HandStampModelBuilder
         if (content.TextPending || threadSkip)
         {
             return new HandStampModel(key, outer, face, content, handle, emptyCut, null, diags.AsReadOnly(),
-                baseThickness, negative, spec.Face.BorderOn, joint: body, flange: flange, thread: thread);
+                baseThickness, negative, spec.Face.BorderOn, body: body, flange: flange, thread: thread);
         }
 
         token.ThrowIfCancellationRequested();
@@ -336,7 +336,7 @@ public static class HandStampModelBuilder
         }
 
         return new HandStampModel(key, outer, face, content, handle, layers, top, diags.AsReadOnly(),
-            baseThickness, negative, spec.Face.BorderOn, joint: body, flange: flange, members: members,
+            baseThickness, negative, spec.Face.BorderOn, body: body, flange: flange, members: members,
             thread: thread);
     }
 

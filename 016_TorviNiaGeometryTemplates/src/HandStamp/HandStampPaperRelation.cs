@@ -49,6 +49,6 @@ public sealed class HandStampPaperRelation
     /// <summary>
     /// True for Inside, Same or Part coverage; any other coverage counts as not over the face.
     /// </summary>
-    public bool FaceOver => Coverage is HandStampPaperCoverage.Inside or HandStampPaperCoverage.Same
-        or HandStampPaperCoverage.Part;
+    public bool FaceOver => Coverage is HandStampPaperCoverage.Full
+        or HandStampPaperCoverage.Partial;
 }

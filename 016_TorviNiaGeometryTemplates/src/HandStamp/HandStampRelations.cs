@@ -124,7 +124,7 @@ public static class HandStampRelations
                     HandStampRelationObject.Paper, paper.MaterialWho));
             else if (paper.Material == HandStampGapClass.Separated && paper.FaceOver)
                 issues.Add(new HandStampRelationIssue("noContact", "mv.d1", HandStampRelationObject.Paper, noParts));
-            if (paper.Coverage is HandStampPaperCoverage.Not or HandStampPaperCoverage.MintOff)
+            if (paper.Coverage is HandStampPaperCoverage.None or HandStampPaperCoverage.Off)
                 issues.Add(new HandStampRelationIssue("notOnPaper", "mv.x",
                     HandStampRelationObject.Paper, paper.MaterialWho));
             else
@@ -135,7 +135,7 @@ public static class HandStampRelations
                     issues.Add(new HandStampRelationIssue("edgeContact", "pp.x", HandStampRelationObject.Paper, noParts));
                 if (paper.Class == HandStampGapClass.Touch &&
                     paper.Material == HandStampGapClass.Touch &&
-                    paper.Coverage is HandStampPaperCoverage.Nominal or HandStampPaperCoverage.Partial)
+                    paper.Coverage is HandStampPaperCoverage.Full or HandStampPaperCoverage.Partial)
                     issues.Add(new HandStampRelationIssue("contactNominal", null, HandStampRelationObject.Paper,
                         paper.MaterialWho));
             }
@@ -201,7 +201,7 @@ public static class HandStampRelations
             // reported as ConcreteInput. Paper that is simply not yet known is reported as
             // ProcessInput, and Issues stays silent about that case.
             var why = pin.Invalid || (pin.Known && !paperDefined)
-                ? HandStampUnknownWhy.ConcreteInput : HandStampUnknownWhy.ProcessInput;
+                ? HandStampUnknownWhy.InvalidValue : HandStampUnknownWhy.ProcessInput;
             paper = new HandStampPaperRelation(HandStampReferenceScope.Unknown, why);
             rows.Add(new HandStampProcessRow(HandStampRelationObject.Paper, null, why));
         }
@@ -233,7 +233,7 @@ public static class HandStampRelations
         else if (useObstacle && !obstacleUsable)
         {
             var why = obstacle.Invalid || (obstacle.Known && !obstacleDefined)
-                ? HandStampUnknownWhy.ConcreteInput : HandStampUnknownWhy.ProcessInput;
+                ? HandStampUnknownWhy.InvalidValue : HandStampUnknownWhy.ProcessInput;
             rows.Add(new HandStampProcessRow(HandStampRelationObject.Obstacle, null, why));
         }
 
@@ -303,14 +303,14 @@ public static class HandStampRelations
             : BoundaryDistance(macroRect, CookieCutterEdgeIndex.Build(contact));
         // Coverage is Nominal when the overlap equals the contact area within a relative tolerance
         // of 1e-6. For example, a contact area of 200 allows overlap down to 199.9998.
-        var coverage = contactArea <= 0 ? HandStampPaperCoverage.MintOff :
-            overlap >= contactArea - 1e-6 * Math.Max(1, contactArea) ? HandStampPaperCoverage.Nominal :
+        var coverage = contactArea <= 0 ? HandStampPaperCoverage.Off :
+            overlap >= contactArea - 1e-6 * Math.Max(1, contactArea) ? HandStampPaperCoverage.Full :
             overlap > aeps ? HandStampPaperCoverage.Partial :
-            boundary <= eps ? HandStampPaperCoverage.Edge : HandStampPaperCoverage.Not;
+            boundary <= eps ? HandStampPaperCoverage.Edge : HandStampPaperCoverage.None;
 
         var gap = d1 - pz;
         var pclass = GapClass(gap, pezErr);
-        var inkArea = pclass == HandStampGapClass.Touch && coverage is HandStampPaperCoverage.Nominal or HandStampPaperCoverage.Partial
+        var inkArea = pclass == HandStampGapClass.Touch && coverage is HandStampPaperCoverage.Full or HandStampPaperCoverage.Partial
             ? overlap : 0d;
 
         // Material verdict at travel 0: the strongest relation kind present there.

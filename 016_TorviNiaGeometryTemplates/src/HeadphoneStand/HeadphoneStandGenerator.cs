@@ -170,7 +170,7 @@ public sealed class HeadphoneStandGenerator(DeskPlateBooleanKernel kernel)
 
     private static void Gate(HeadphoneStandModel model, string role, CadMeshData mesh, CancellationToken token)
     {
-        var topology = StlMeshAdvancedRepair.AnalyzeReadOnly(mesh, token: token);
+        var topology = StlMeshAdvancedRepair.AnalyzeReadOnly(mesh, cancellationToken: token);
         var valid = true;
         try { StlMeshValidator.Validate(mesh); }
         catch (InvalidDataException) { valid = false; }

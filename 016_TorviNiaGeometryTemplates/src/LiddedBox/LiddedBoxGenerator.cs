@@ -52,16 +52,16 @@ public sealed class LiddedBoxGenerator
         // Each required slot needs a supplied outline whose text matches exactly. The first
         // mismatch throws against the owning field.
         var suppliedTexts = required.ToDictionary(
-            slot => slot.Field,
-            slot => request.Texts.TryGetValue(slot.Field, out var text) && text.Text == slot.Content
+            slot => slot.Slot,
+            slot => request.Texts.TryGetValue(slot.Slot, out var text) && text.Text == slot.Line
                 ? text
-                : throw new LiddedBoxGenerationException(slot.OwnerField, "W-FONT-MISSING",
+                : throw new LiddedBoxGenerationException(slot.FontId, "W-FONT-MISSING",
                     "缺少祝福文字的字形轮廓，请选择本机可用字体。"),
             StringComparer.Ordinal);
-        var patterns = LiddedBoxParameterResolver.RequiredPatterns(raw).ToDictionary(p => p.Field,
-            p => request.Patterns.TryGetValue(p.Field, out var pattern) && pattern.AssetId == p.AssetId
+        var patterns = LiddedBoxParameterResolver.RequiredPatterns(raw).ToDictionary(p => p.Slot,
+            p => request.Patterns.TryGetValue(p.Slot, out var pattern) && pattern.AssetId == p.PatternId
                 ? pattern
-                : throw new LiddedBoxGenerationException(p.Field, "W-PATTERN-MISSING",
+                : throw new LiddedBoxGenerationException(p.Slot, "W-PATTERN-MISSING",
                     "图案素材缺失，请重新选择图案。"), StringComparer.Ordinal);
 
         // 每份文字轮廓至少要有一条字形轮廓。
@@ -133,7 +133,7 @@ public sealed class LiddedBoxGenerator
             token.ThrowIfCancellationRequested();
             // 固化验证：同一份网格既做只读结构分析，也做网格校验。
             var finalMesh = member.Mesh;
-            var structure = StlMeshAdvancedRepair.AnalyzeReadOnly(finalMesh, token: token);
+            var structure = StlMeshAdvancedRepair.AnalyzeReadOnly(finalMesh, cancellationToken: token);
             var accepted = true;
             // The validator signals rejection with InvalidDataException, and that is turned into a
             // structure failure.
@@ -683,8 +683,8 @@ public sealed class LiddedBoxGenerator
                 Add(LiddedBoxGeometry.Prism(LiddedBoxParameterResolver.SlidePlate(slide, 0),
                     slide.ZPlate, slide.ZPlate + slide.Ts, token));
                 if (slide.Tab is { } tab)
-                    Add(DeskPlateGeometryKit.Box(-tab.Width / 2, slide.YF - tab.YB, slide.ZPlate,
-                        tab.Width / 2, slide.YF + 0.3, slide.ZPlate + slide.Ts, token));
+                    Add(DeskPlateGeometryKit.Box(-tab.Item1 / 2, slide.YF - tab.Item2, slide.ZPlate,
+                        tab.Item1 / 2, slide.YF + 0.3, slide.ZPlate + slide.Ts, token));
                 break;
             }
             default: // C04 螺纹盖

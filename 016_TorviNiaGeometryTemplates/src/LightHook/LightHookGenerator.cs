@@ -278,7 +278,7 @@ public sealed class LightHookGenerator
 
     private static void Gate(LightHookModel model, CadMeshData mesh, CancellationToken token)
     {
-        var report = StlMeshAdvancedRepair.AnalyzeReadOnly(mesh, token: token);
+        var report = StlMeshAdvancedRepair.AnalyzeReadOnly(mesh, cancellationToken: token);
         bool valid = true;
         try { StlMeshValidator.Validate(mesh); }
         catch (InvalidDataException) { valid = false; }

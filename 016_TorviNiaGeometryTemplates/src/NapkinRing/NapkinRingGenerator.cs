@@ -253,10 +253,10 @@ public static class NapkinRingGenerator {
             // value leaves its key out instead of storing a placeholder.
             if (value is { } v && double.IsFinite(v)) measures[key] = v;
         }
-        Put("ring.x", ringDims?.Outer.X);
-        Put("ring.y", ringDims?.Outer.Y);
-        Put("net.x", ringDims?.Bore.X);
-        Put("net.y", ringDims?.Bore.Y);
+        Put("ring.x", ringDims?.Outer.MajorMm);
+        Put("ring.y", ringDims?.Outer.MinorMm);
+        Put("net.x", ringDims?.Bore.MajorMm);
+        Put("net.y", ringDims?.Bore.MinorMm);
         Put("neck", ringDims?.Neck);
         Put("resid", ringDims?.Residual);
         Put("text.h", ringDims?.ActualHeight);
@@ -280,7 +280,7 @@ public static class NapkinRingGenerator {
                     // A prior output with no recorded revision counts as revision 1.
                     ["body"] = (priorOut.Revision ?? 1, changed, true),
                 });
-            bodyRevision = plan.Members["body"].Next;
+            bodyRevision = plan.Members["body"].To;
         }
         // A canonically empty host name resolves to the one roleName source.
         var debugName = request.Name is { Length: > 0 } declared

@@ -416,7 +416,7 @@ public static class NapkinRingRelations
             : !inRange ? NapkinRingTargetState.Uncovered
             : !goodEnv ? NapkinRingTargetState.Maybe
             : partial ? NapkinRingTargetState.Maybe
-            : NapkinRingTargetState.Can;
+            : NapkinRingTargetState.Ok;
         return new NapkinRingTarget(goodNominal, goodEnv, outside, inRange, margin, zc, dom.Any, state);
     }
 

@@ -186,14 +186,14 @@ namespace TorviNia.Geometry.Templates.PatternCoaster
             var rangeErrs = PatternCoasterParameterResolver.FieldErrors(v, raw: inputs.Raw, svgUnitKnown: svgBroken);
             // Only errors on fields that depend on geometry stop the build. Other field errors are
             // kept as range issues and are handed on as reference fields.
-            var geoBad = rangeErrs.Where(e => PatternCoasterTemplateDefinition.FieldDependency(e.Field) == "geo").Select(e => e.Field).ToList();
+            var geoBad = rangeErrs.Where(e => PatternCoasterTemplateDefinition.FieldDependency(e.Key) == "geo").Select(e => e.Field).ToList();
             // §D.1.2 参照子层（cu.x/cu.ex/q.src）失真隔离：只消费值机失真集合，不持有 geoBad 定义权。
-            model.ReferenceFieldsBad = [.. rangeErrs.Select(e => e.Field).Where(k => !geoBad.Contains(k))];
+            model.ReferenceFieldsBad = [.. rangeErrs.Select(e => e.Key).Where(k => !geoBad.Contains(k))];
             foreach (var e in rangeErrs)
             {
-                var (tab, grp) = PatternCoasterParameterResolver.PlaceOf(e.Field);
-                ctx.Add("error", "range", e.Field, tab, grp, "C-CST-RANGE",
-                    PatternCoasterParameterResolver.Label(e.Field), e.Detail);
+                var (tab, grp) = PatternCoasterParameterResolver.PlaceOf(e.Key);
+                ctx.Add("error", "range", e.Key, tab, grp, "C-CST-RANGE",
+                    PatternCoasterParameterResolver.Label(e.Key), e.Message);
             }
 
             var dormant = PatternCoasterParameterResolver.DormantErrors(v, inputs.Raw, svgBroken);

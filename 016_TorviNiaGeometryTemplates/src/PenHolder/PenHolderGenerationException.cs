@@ -2,8 +2,8 @@ namespace TorviNia.Geometry.Templates.PenHolder;
 
 // Raised by the generation pipeline when a preset cannot be produced as asked. The exception carries the limiting field and a
 // correction so the caller can answer with a resolution instead of a stack.
-public sealed class PenHolderGenerationException(string field, string code, string? correction = null, IReadOnlyList<string>? corrections = null)
-    : InvalidOperationException(correction is null ? code : $"{code}: {correction}")
+public sealed class PenHolderGenerationException(string field, string code, string message, string? correction = null, IReadOnlyList<string>? corrections = null)
+    : InvalidOperationException(message)
 {
     /// <summary>
     /// The field that limited generation, kept apart from the message so a caller can point at it

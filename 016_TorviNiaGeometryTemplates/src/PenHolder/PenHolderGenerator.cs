@@ -37,12 +37,12 @@ public sealed class PenHolderGenerator(DeskPlateBooleanKernel kernel)
         // An outline drawn for older text counts as missing, so the geometry never uses stale
         // outlines.
         var texts = requiredText.ToDictionary(
-            slot => slot.Slot,
-            slot => request.Texts.TryGetValue(slot.Slot, out var value)
-                && value.Text == PenHolderParameterResolver.T(values, slot.Slot)
+            slot => slot.TextId,
+            slot => request.Texts.TryGetValue(slot.TextId, out var value)
+                && value.Text == PenHolderParameterResolver.T(values, slot.TextId)
                 ? value
                 : throw new PenHolderGenerationException(
-                    slot.ParameterId,
+                    slot.FontId,
                     "W-FONT-MISSING",
                     "缺少文字轮廓，请选择本机可用字体。"),
             StringComparer.Ordinal);
@@ -50,12 +50,12 @@ public sealed class PenHolderGenerator(DeskPlateBooleanKernel kernel)
         // Pattern regions must carry the same asset id as the parameter. A region left over from a
         // different asset is rejected instead of being drawn.
         var patterns = requiredPatterns.ToDictionary(
-            pattern => pattern.Slot,
-            pattern => request.Patterns.TryGetValue(pattern.Slot, out var region)
-                && region.AssetId == pattern.AssetId
+            pattern => pattern.PatternId,
+            pattern => request.Patterns.TryGetValue(pattern.PatternId, out var region)
+                && region.AssetId == pattern.DisplayName
                 ? region
                 : throw new PenHolderGenerationException(
-                    pattern.Slot,
+                    pattern.PatternId,
                     "W-PATTERN-MISSING",
                     "图案素材缺失，请重新选择图案。"),
             StringComparer.Ordinal);
@@ -109,7 +109,7 @@ public sealed class PenHolderGenerator(DeskPlateBooleanKernel kernel)
         }
 
         var body = Build(model, labels, ribs, token);
-        var analysis = StlMeshAdvancedRepair.AnalyzeReadOnly(body, token: token);
+        var analysis = StlMeshAdvancedRepair.AnalyzeReadOnly(body, cancellationToken: token);
         bool stlReady = true;
         try
         {

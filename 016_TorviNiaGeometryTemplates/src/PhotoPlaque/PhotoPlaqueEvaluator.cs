@@ -162,11 +162,11 @@ public static class PhotoPlaqueEvaluator
         // Geometry fields are validated only when the source is editable; a non-editable source
         // keeps its stored shape.
         var errors = PhotoPlaqueParameterResolver.FieldErrors(values, raw: inputs.Raw, includeGeometry: editable);
-        var geometryBad = errors.Where(e => PhotoPlaqueTemplateDefinition.FieldDependency(e.Field) == "geo")
+        var geometryBad = errors.Where(e => PhotoPlaqueTemplateDefinition.FieldDependency(e.Key) == "geo")
             .Select(e => e.Field).ToList();
         result.GeometryFieldsBad = geometryBad.Count > 0;
         result.ReferenceFieldsBad = [.. errors.Where(e =>
-            PhotoPlaqueTemplateDefinition.FieldDependency(e.Field) == "ref").Select(e => e.Field)];
+            PhotoPlaqueTemplateDefinition.FieldDependency(e.Key) == "ref").Select(e => e.Field)];
 
         foreach (var (field, raw) in errors)
         {

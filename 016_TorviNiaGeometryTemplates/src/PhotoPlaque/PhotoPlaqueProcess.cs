@@ -119,8 +119,8 @@ public static class PhotoPlaqueProcess
         var bs = new List<PathObject>();
 
         double num(string key) => PhotoPlaqueParameterResolver.N(values, key);
-        bool nearAxis(PathObject b) => b.Box.Value.X1 > -m.Wp / 2 + 1e-12 && b.Box.Value.X0 < m.Wp / 2 - 1e-12;
-        double footTop(PathObject b) => b.Box.Value.Y1 - m.Seat;
+        bool nearAxis(PathObject b) => b.Box!.X1 > -m.Wp / 2 + 1e-12 && b.Box!.X0 < m.Wp / 2 - 1e-12;
+        double footTop(PathObject b) => b.Box!.Y1 - m.Seat;
         double depthOf(PathObject b) => PhotoPlaqueFit.DepthBox(pc, PhotoPlaqueFit.ToLocal(b.Box.Value, m.Seat + lift)).S;
 
         if (sup is not null)

@@ -176,7 +176,7 @@ public static partial class PhotoPlaqueStatusBuilder {
             var m = d.IsRelief
                 ? PhotoPlaqueParameterResolver.Phrase("sw.map.R", PhotoPlaqueParameterResolver.R(d.Tb), PhotoPlaqueParameterResolver.R(d.Tb + d.A))
                 : PhotoPlaqueParameterResolver.Phrase("sw.map.L", PhotoPlaqueParameterResolver.R(d.Tmin), PhotoPlaqueParameterResolver.R(d.Tmax));
-            if (r.ZActual is { } actual) m += PhotoPlaqueParameterResolver.Phrase("sw.map.actual", PhotoPlaqueParameterResolver.G(actual.tpMin), PhotoPlaqueParameterResolver.G(actual.tpMax));
+            if (r.ZActual is { } actual) m += PhotoPlaqueParameterResolver.Phrase("sw.map.actual", PhotoPlaqueParameterResolver.G(actual.Min), PhotoPlaqueParameterResolver.G(actual.Max));
             m += PhotoPlaqueParameterResolver.Phrase("sw.map.band", PhotoPlaqueParameterResolver.R(d.Tm));
             if (d.Invert) m += PhotoPlaqueParameterResolver.Phrase("sw.map.inv");
             Set(st, "map", "ok", m);

@@ -127,7 +127,7 @@ public sealed class PictureFrameGenerator
                             previous.GeometryFingerprint != null
                                 ? previous.GeometryFingerprint != geometry
                                 : previous.MeshFingerprint != meshFingerprint),
-                    }).Members[role].ResultVersion;
+                    }).Members[role].TagTo;
             if (migrating && previous != null)
             {
                 // With no stored geometry fingerprint the first field is empty, so

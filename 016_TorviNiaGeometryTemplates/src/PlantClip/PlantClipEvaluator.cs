@@ -1777,7 +1777,7 @@ public static class PlantClipEvaluator
             ? PlantClipParameterResolver
                 .Phrase("kz.plant",
                     PlantClipReferences.ZText(
-                        z.zb, z.zt))
+                        z.Z0, z.Z1))
             : pl.Known
                 ? PlantClipParameterResolver
                     .Phrase("kz.plantBad")
@@ -1788,8 +1788,8 @@ public static class PlantClipEvaluator
             ? PlantClipParameterResolver
                 .Phrase("kz.withNode", head,
                     PlantClipReferences
-                        .ZText(sz.zb,
-                            sz.zt))
+                        .ZText(sz.Z0,
+                            sz.Z1))
             : PlantClipParameterResolver
                 .Phrase("kz.only", head);
     }
@@ -1802,7 +1802,7 @@ public static class PlantClipEvaluator
             ? PlantClipParameterResolver
                 .Phrase("kz.stake",
                     PlantClipReferences.ZText(
-                        z.zb, z.zt))
+                        z.Z0, z.Z1))
             : sk.Known
                 ? PlantClipParameterResolver
                     .Phrase("kz.stakeBad")
@@ -1816,8 +1816,8 @@ public static class PlantClipEvaluator
             ? PlantClipParameterResolver
                 .Phrase("kz.withCap", head,
                     PlantClipReferences
-                        .ZText(sz.zb,
-                            sz.zt))
+                        .ZText(sz.Z0,
+                            sz.Z1))
             : PlantClipParameterResolver
                 .Phrase("kz.only", head);
     }
@@ -2677,7 +2677,7 @@ public static class PlantClipEvaluator
                     {
                         } ob
                 && PlantClipReferences
-                    .Overlaps((ob.z0, ob.z1),
+                    .Overlaps((ob.ZMin, ob.ZMax),
                         lp.Zb.Item1,
                         lp.Zb.Item2))
             {
@@ -2694,11 +2694,11 @@ public static class PlantClipEvaluator
                 var box = new Planter
                     .PlanterRegion(Planter
                         .PlanterPlanar.Rect(
-                            ob.x0, ob.y0,
-                            ob.x1, ob.y1),
+                            ob.Min, ob.YMin,
+                            ob.Max, ob.YMax),
                     [],
-                    (ob.x1 - ob.x0) *
-                    (ob.y1 - ob.y0));
+                    (ob.Max - ob.Min) *
+                    (ob.YMax - ob.YMin));
                 if (PlantClipPlanar.Overlap(
                         PlantClipPlanar.ToRegions(
                             outer),

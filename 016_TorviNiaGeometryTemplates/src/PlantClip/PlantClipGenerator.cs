@@ -99,7 +99,7 @@ public sealed class PlantClipGenerator
                 : PlantClipParameterResolver.VersionPlan(1, false, migration,
                         new Dictionary<string, (int? Revision, bool Content)>(StringComparer.Ordinal)
                         { [role] = (old.Revision ?? 1, old.GeometryFingerprint is not null ? old.GeometryFingerprint != fp : old.MeshFingerprint != mesh) })
-                    .Members[role].Version;
+                    .Members[role].BodyTo;
             // The migration plan only lists members that existed in the previous instance; members
             // added in this run get no entry.
             if (migration && old is not null)

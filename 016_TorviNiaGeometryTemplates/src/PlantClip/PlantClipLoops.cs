@@ -233,7 +233,7 @@ public static class PlantClipLoops
         foreach (var r in new[] { refs.Plant, refs.Stake })
         {
             if (!r.Use || r.C is not { } c) continue;
-            var segs = r.Segments(b.Z.A, b.Z.B);
+            var segs = r.Segments(b.Z.Zmin, b.Z.Zmax);
             var hit = segs.Segments.Where(q => Inside(c, q.R)).ToList();
 
             var nm = PlantClipParameterResolver.Phrase("ref." + r.Kind);
@@ -242,13 +242,13 @@ public static class PlantClipLoops
                 PlantClipParameterResolver.R(q.D), PlantClipReferences.ZText(q.Z0, q.Z1)))));
             else if ((segs.Cover != "full" || segs.UnknownSpec != null) && l.Wraps.Contains(r.Kind))
                 l.HeadUnknown.Add(segs.UnknownSpec != null
-                    ? PlantClipParameterResolver.Phrase("hu.spec." + r.Kind + "." + segs.UnknownSpec.Why, PlantClipReferences.ZText(b.Z.A, b.Z.B))
+                    ? PlantClipParameterResolver.Phrase("hu.spec." + r.Kind + "." + segs.UnknownSpec.Why, PlantClipReferences.ZText(b.Z.Zmin, b.Z.Zmax))
                     : PlantClipParameterResolver.Phrase("hu.part." + r.Kind,
-                        PlantClipReferences.ZText(b.Z.A, b.Z.B), PlantClipReferences.IntervalsText(segs.Segments.Select(q => (q.Z0, q.Z1)))));
+                        PlantClipReferences.ZText(b.Z.Zmin, b.Z.Zmax), PlantClipReferences.IntervalsText(segs.Segments.Select(q => (q.Z0, q.Z1)))));
         }
         if (refs.Obstacle.Box is { } ob
-            && PlantClipReferences.Overlaps((ob.Z0, ob.Z1), b.Z.A, b.Z.B)
-            && ob.X0 < rect.Item2 - 1e-7 && ob.X1 > rect.Item1 + 1e-7 && ob.Y0 < rect.Item4 - 1e-7 && ob.Y1 > rect.Item3 + 1e-7)
+            && PlantClipReferences.Overlaps((ob.ZMin, ob.ZMax), b.Z.Zmin, b.Z.Zmax)
+            && ob.Min < rect.Item2 - 1e-7 && ob.Max > rect.Item1 + 1e-7 && ob.YMin < rect.Item4 - 1e-7 && ob.YMax > rect.Item3 + 1e-7)
             l.HeadHits.Add(PlantClipParameterResolver.Phrase("ref.ob"));
         // The box is passed as a region with no holes, and its area is the width times the height.
         var boxP = new List<PlanterRegion> { new(PlanterPlanar.Rect(rect.Item1, rect.Item3, rect.Item2, rect.Item4), [], (rect.Item2 - rect.Item1) * (rect.Item4 - rect.Item3)) };

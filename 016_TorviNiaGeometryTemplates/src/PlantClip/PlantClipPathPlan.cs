@@ -128,7 +128,7 @@ public sealed class PlantClipPathPlan
                 // Interval ends are open by 1e-7 so that a part resting exactly on an end is not
                 // reported as a hit. The exception is an interval starting at 0, which still
                 // counts when x is 0.
-                if (rr.Intervals.Any(i => ((x > i.a + 1e-7) || ((i.a <= 1e-7) && (x <= 1e-7))) && (x < i.b - 1e-7))
+                if (rr.Intervals.Any(i => ((x > i.D0 + 1e-7) || ((i.D0 <= 1e-7) && (x <= 1e-7))) && (x < i.D1 - 1e-7))
                     || ((rr.Final) && (x <= 1e-7)))
                 {
                     s = "hit";

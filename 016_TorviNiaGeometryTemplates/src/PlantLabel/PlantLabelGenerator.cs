@@ -209,7 +209,7 @@ public sealed class PlantLabelGenerator(DeskPlateBooleanKernel kernel)
         ArgumentNullException.ThrowIfNull(mesh);
         try { StlMeshValidator.Validate(mesh); }
         catch (InvalidDataException) { return false; }
-        var report = StlMeshAdvancedRepair.AnalyzeReadOnly(mesh, token: token);
+        var report = StlMeshAdvancedRepair.AnalyzeReadOnly(mesh, cancellationToken: token);
         // A mesh with zero or negative signed volume fails even if it is watertight, which rejects
         // inside-out shells.
         return report.ConnectedComponentCount <= 1 && report.IsWatertight && report.SignedVolume > 0;

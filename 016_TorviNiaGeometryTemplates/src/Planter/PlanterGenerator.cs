@@ -482,7 +482,7 @@ public sealed class PlanterGenerator
         {
             return false;
         }
-        StlMeshTopologyReport report = StlMeshAdvancedRepair.AnalyzeReadOnly(mesh, token: token);
+        StlMeshTopologyReport report = StlMeshAdvancedRepair.AnalyzeReadOnly(mesh, cancellationToken: token);
         // Zero components also pass the component check; positive signed volume requires
         // outward-facing triangles.
         return report.ConnectedComponentCount <= 1 && report.IsWatertight && report.SignedVolume > 0;

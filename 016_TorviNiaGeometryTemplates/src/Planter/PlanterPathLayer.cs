@@ -10,5 +10,5 @@ public sealed record PlanterPathLayer(
     double Za,
     double Zb,
     Func<double, IReadOnlyList<(double X, double Y)>> Section,
-    Func<double, IReadOnlyList<(double X, double Y)>>? Inner,
-    IReadOnlyList<IReadOnlyList<(double X, double Y)>>? Holes);
+    Func<double, IReadOnlyList<(double X, double Y)>>? Inner = null,
+    IReadOnlyList<IReadOnlyList<(double X, double Y)>>? Holes = null);

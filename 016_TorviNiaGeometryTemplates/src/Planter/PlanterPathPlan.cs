@@ -6,9 +6,9 @@ namespace TorviNia.Geometry.Templates.Planter;
 
 /// <summary>One fixed z layer in planter-local coordinates.</summary>
 public sealed record PlanterFixedBody(string Name, double Z0, double Z1,
-    IReadOnlyList<(double X, double Y)> Convex,
-    IReadOnlyList<(double X, double Y)> Ring,
-    bool External, bool Floor);
+    IReadOnlyList<(double X, double Y)>? Convex = null,
+    IReadOnlyList<(double X, double Y)>? Ring = null,
+    bool External = false, bool Floor = false);
 
 /// <summary>One intersection interval along the test line.</summary>
 public sealed record PlanterHit(string Part, string With, bool External, bool Floor,

@@ -36,7 +36,7 @@ public sealed class PlanterStatus
     /// </summary>
     public PlanterStatusLayer this[string key] => _layers.TryGetValue(key, out var layer) ? layer : new PlanterStatusLayer("unknown", "", "");
 
-    internal void Set(string key, string state, string why, string lim = "") =>
+    internal void Set(string key, string state, string why = "", string lim = "") =>
         _layers[key] = new PlanterStatusLayer(state, why, lim);
 
     public string Word(string key)

@@ -231,7 +231,7 @@ public static class SplitCollarGenerator
             return SplitCollarParameterResolver.VersionPlan(
                 request.Previous!.ResultVersion, false, confirm,
                 new Dictionary<string, (int? Saved, bool Changed, bool Present)>(StringComparer.Ordinal) { [role] = (previous.Revision ?? 1, changed, true) })
-                .Members[role].Revision;
+                .Members[role].To;
         }
         // A role with no saved output keeps its dormant version only when a previous instance also
         // exists. Otherwise it starts again at revision 1.
@@ -244,7 +244,7 @@ public static class SplitCollarGenerator
                 request.Previous!.ResultVersion, false, confirm,
                 new Dictionary<string, (int? Saved, bool Changed, bool Present)>(StringComparer.Ordinal) { [role] = (dormant.Version, changed, true) },
                 null,
-                [role]).Members[role].Revision;
+                [role]).Members[role].To;
         }
         return 1;
     }

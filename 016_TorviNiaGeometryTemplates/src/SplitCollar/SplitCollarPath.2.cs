@@ -451,7 +451,7 @@ public static class SplitCollarPath
             ? SplitCollarPathState.Off
             : unresolved.Count > 0
                 ? SplitCollarPathState.Unresolved
-                : (off.Count > 0 || incomplete.Count > 0 ? SplitCollarPathState.OffUnres : SplitCollarPathState.Full);
+                : (off.Count > 0 || incomplete.Count > 0 ? SplitCollarPathState.Partial : SplitCollarPathState.Full);
         return new SplitCollarPathExecution(
             state,
             rows.Count,

@@ -217,7 +217,7 @@ public static class SplitCollarRelations {
                 Add(
                     fastener.Head, member.Block,
                     isOwnUpper
-                        ? SplitCollarRelationKind.SeatContact
+                        ? SplitCollarRelationKind.Bear
                         : SplitCollarRelationKind.Forbid,
                     fastener.Tag, HeadPart, member.Role, member.Key);
                 // The shank passes through the holes of its own lugs, so a penetration there is
@@ -232,7 +232,7 @@ public static class SplitCollarRelations {
                 Add(
                     fastener.Nut, member.Block,
                     isOwnLower
-                        ? SplitCollarRelationKind.SeatContact
+                        ? SplitCollarRelationKind.Bear
                         : SplitCollarRelationKind.Forbid,
                     fastener.Tag, NutPart, member.Role, member.Key);
             }

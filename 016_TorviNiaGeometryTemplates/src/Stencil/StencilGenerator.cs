@@ -176,7 +176,7 @@ public static class StencilGenerator
     {
         ArgumentNullException.ThrowIfNull(result);
         if (result.Solid is null) return CadRigidPose.Identity;
-        var b = result.EnvelopeBox;
+        var b = result.EnvelopeBox!.Value;
         return CadRigidPose.Identity with
         {
             Origin = new CadVector3(-(b.X0 + b.X1) / 2d, -(b.Y0 + b.Y1) / 2d, -b.Z0)

@@ -432,7 +432,7 @@ public static class StencilPenPath
         return (
             target is null || opening.Parts.Contains(target) || opening.Key == target
                 ? StencilPathAlign.Ok
-                : StencilPathAlign.WrongOpening,
+                : StencilPathAlign.Other,
             opening.Key);
     }
 

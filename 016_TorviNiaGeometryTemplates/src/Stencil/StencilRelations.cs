@@ -148,8 +148,8 @@ public static class StencilRelations
         var penOk = profile.Ok && !badPen;
         var penScope = !pen.Use ? StencilScope.Off : profile.Ok && !badPen ? StencilScope.Known : StencilScope.Unknown;
         var pathScope = !input.Path.Use ? StencilPathScope.Off
-            : !pg.Ok ? StencilPathScope.Invalid
-            : pen.Use ? StencilPathScope.Known : StencilPathScope.Stale;
+            : !pg.Ok ? StencilPathScope.Unknown
+            : pen.Use ? StencilPathScope.Known : StencilPathScope.NoPen;
 
         // With no material there is no distance index, so the whole pen-path analysis below is
         // skipped, even when the pen and path are both usable.

@@ -26,6 +26,7 @@ public sealed record CadDesignInput(string Id, string Text, string[] AssetHashes
 {
     public string? Kind { get; init; }
     public string? ParentInputId { get; init; }
+    public string? JobId { get; init; }
 }
 
 public sealed record CadDesignAsset(string Hash, string MediaType, byte[] Content);

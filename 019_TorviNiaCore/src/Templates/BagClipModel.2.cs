@@ -5,7 +5,7 @@ using System.Collections.Generic;
 using System.Linq;
 using TorviNia.Core.Models;
 
-public sealed class BagClipModel
+public sealed partial class BagClipModel
 {
     public required string Style { get; init; }
     /// <summary>

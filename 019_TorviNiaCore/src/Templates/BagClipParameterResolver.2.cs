@@ -312,8 +312,8 @@ public static partial class BagClipParameterResolver
                 if (BagClipSolid.OverlapVolume(sa, sb) is {} ov && sa.Kind == 0)
                 {
                     t.Volume += ov.Volume;
-                    t.X0 = Math.Min(t.X0, ov.X0);
-                    t.X1 = Math.Max(t.X1, ov.X1);
+                    t.X0 = Math.Min(t.X0, ov.Lo);
+                    t.X1 = Math.Max(t.X1, ov.Hi);
                 }
 
                 seen[k] = t;
@@ -321,7 +321,7 @@ public static partial class BagClipParameterResolver
         }
 
         var o = new List<BagClipCross>();
-        o.AddRange(undirected.Select(u => new BagClipCross { K = u.K, A = u.A, B = u.B, Depth = seen[u.K].Depth, Volume = seen[u.K].Volume, X0 = seen[u.K].X0, X1 = seen[u.K].X1 }));
+        o.AddRange(undirected.Select(u => new BagClipCross(u.A, u.B, seen[u.K].Depth, seen[u.K].Volume, seen[u.K].X0, seen[u.K].X1)));
         return o;
     }
 
@@ -499,7 +499,7 @@ public static partial class BagClipParameterResolver
         return o;
     }
 
-    public static double Max(string key, string unit = "mm") => BagClipTemplateDefinition.FieldRange(key, unit).Hi;
+    public static double Max(string key, string unit = "mm") => BagClipTemplateDefinition.FieldRange(key, unit).Max;
 
-    public static double Min(string key, string unit = "mm") => BagClipTemplateDefinition.FieldRange(key, unit).Lo;
+    public static double Min(string key, string unit = "mm") => BagClipTemplateDefinition.FieldRange(key, unit).Min;
 }

@@ -75,7 +75,7 @@ public static partial class BagClipParameterResolver
                 break;
             case "hfreeShort":
                 if (m.Hfree is not { } hf) break;
-                var hw = Down(hf.W - 2, 1);
+                var hw = Down(hf.neutral - 2, 1);
                 if (hw >= 4 && m.Style == "S03") Add("Fix.C-BGC-HFREE-SHORT", [R(hw, 2)], ("e.W", hw));
                 // Also clamps l.ry so the lever still fits within the new width minus half l.rw
                 // and a 1 margin. It never raises l.ry.
@@ -248,9 +248,7 @@ public static partial class BagClipParameterResolver
                 // Each id and step pair is reported once across all poses, but state still updates
                 // on repeats.
                 if (!hk.Add(k)) return;
-                hits.Add(new BagClipPathHit(new BagClipPathLocation(id, step), msg, hardB, part, param, fGen));
-                var (x, z) = m.PathXZ(step);
-                press.Add(new BagClipPathPress(step, x, z, m.ProjRadius(ps, step), ps.Gamma, hardB ? st : "maybe"));
+                hits.Add(new BagClipPathHit(id, step, ps.Phase, msg, hardB, part, param, fGen!));
                 pk.Add("h" + k);
             }
             void Rxz(string id, int step, string msg, string field, string part)
@@ -259,9 +257,21 @@ public static partial class BagClipParameterResolver
                 if (st == "ok") st = "maybe";
                 var k = id + "|" + step;
                 if (!mk.Add(k)) return;
-                maybes.Add(new BagClipPathMaybe(new BagClipPathLocation(id, step), msg, field, part));
+                maybes.Add(new BagClipPathMaybe(id, step, ps.Phase, msg, field, part));
                 pk.Add("m" + k);
             }
+            void Rya(string id, int step, double depth, string? kind)
+            {
+                // A bag layer pressed by the clamp: recorded once per id and step.
+                if (pk.Add("p" + id + "|" + step)) press.Add(new BagClipPathPress(id, step, depth, kind ?? id));
+            }
+            void Ryb(int step, double gap, string what, string? field)
+            {
+                // The closest pass under 0.1 is kept; N-BGC-PATH-CLOSE reports it when nothing hits.
+                if (gap < 0.1 && (close is null || gap < close.Gap)) close = new BagClipPathClose(step, ps.Phase, gap, what, field ?? "");
+            }
+            string Ryc(string kind, double? t) => FeatureName(new BagClipFeature(0, 0, t, kind), bag);
+            (double, double) OpenAt(double x) => (x, m.GAt(x, ps.A));
             if (style == "S01" && m.Radii is { } rp)
             {
                 PathRod(m, rp, ps, t, Rxy, Rxz, Ryb, Ryc);
@@ -275,7 +285,7 @@ public static partial class BagClipParameterResolver
                 if (bag.Use && m.BagSpan is { } spanD && m.Open is { } bgo)
                 {
                     var te = ps.Yc + m.JawWidth;
-                    var span = (spanD.Zs, spanD.Z);
+                    var span = (Zs: spanD.x0, Z: spanD.x1);
                     // Jaw-over-bag checks run only in the pose windows 21..50 and 75..89, and only
                     // once the jaw edge is past zero.
                     if (te > 0 && ((t > 20 && t <= 50) || (t >= 75 && t < 90)))
@@ -344,14 +354,14 @@ public static partial class BagClipParameterResolver
             Add(Math.Round(x, 4));
         }
         var list = new List<double>(rp.Cuts);
-        list.AddRange(rp.Bores.SelectMany(b => new[] { xs + b.Zs, xs + b.Z }));
+        list.AddRange(rp.Bores.SelectMany(b => new[] { xs + b.X0, xs + b.X1 }));
         if (m.BagSpan is { } span)
         {
-            list.Add(span.Zs);
-            list.Add(span.Z);
+            list.Add(span.x0);
+            list.Add(span.x1);
             if (bag.Use)
             {
-                list.AddRange(bag.Zones.SelectMany(z => new[] { span.Zs + z.Z0, span.Zs + z.Z1 }));
+                list.AddRange(bag.Zones.SelectMany(z => new[] { span.x0 + z.U0, span.x0 + z.U1 }));
             }
         }
         foreach (var y in list)
@@ -399,11 +409,11 @@ public static partial class BagClipParameterResolver
             }
             // Bag wrap checks apply only while the bag is wrapped and the sample lies within the
             // bag span, with Eps tolerance.
-            if (!bag.Use || ps.Bag != "wrap" || m.BagSpan is not { } sp || x < sp.Zs - Eps || x > sp.Z + Eps)
+            if (!bag.Use || ps.Bag != "wrap" || m.BagSpan is not { } sp || x < sp.x0 - Eps || x > sp.x1 + Eps)
             {
                 continue;
             }
-            var (dB, zn, role) = bag.At(x - sp.Zs);
+            var (dB, zn, role) = bag.At(x - sp.x0);
             var ctrOuter = m.D + 2 * dB;
             var gapOut = 2 * dw - ctrOuter;
             var rpn = role == "band" ? "bag" : role;

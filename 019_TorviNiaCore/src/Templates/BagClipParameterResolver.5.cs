@@ -128,7 +128,7 @@ public static partial class BagClipParameterResolver
         {
             m.Conflicts.Add(new BagClipConflict("path", null, null, h.Key));
             // A hit is worded differently when a maybe exists for the same part and placement.
-            bool reaches = ph.Maybes.Any(mb => mb.Part == h.Part && mb.Placement == h.Placement);
+            bool reaches = ph.Maybes.Any(mb => mb.Progress <= h.Progress);
             w.Error("C-BGC-PATH-HIT", Phrase(reaches ? "C-BGC-PATH-HIT" : "C-BGC-PATH-HIT.2", h.Progress, PhaseName(m.Style, h.Phase), h.Message), h.Field, new BagClipIssueContext(null, h.Fix, h.Key, h.Progress));
         }
         foreach (BagClipPathMaybe x in ph.Maybes.Take(2))
@@ -154,13 +154,13 @@ public static partial class BagClipParameterResolver
         IReadOnlyList<TorviNia.Core.Models.CadVector2[]>? pieces = null, bool moving = false,
         double radiusOut = double.NaN, double radiusIn = double.NaN, int index = 0)
     {
-        BagClipPart p = new() { Role = role, Tag = tag, Axis = 'x', Outline = BagClipPolygons.CounterClockwise(outline), A0 = a0, A1 = a1 };
-        p.Pieces = [.. (pieces ?? [outline]).Select(
-            piece => BagClipSolid.AlongX(piece, a0, a1))];
-        p.Moving = moving;
-        p.RadiusOut = radiusOut;
-        p.RadiusIn = radiusIn;
-        p.Index = index;
+        BagClipPart p = new() { Role = role, Tag = tag, Axis = 'x', Outline = BagClipPolygons.CounterClockwise(outline), A0 = a0, A1 = a1,
+        Pieces = [.. (pieces ?? [outline]).Select(
+            piece => BagClipSolid.AlongX(piece, a0, a1))],
+        Moving = moving,
+        RadiusOut = radiusOut,
+        RadiusIn = radiusIn,
+        Index = index };
         return p;
     }
 
@@ -185,11 +185,11 @@ public static partial class BagClipParameterResolver
         string role, string tag, TorviNia.Core.Models.CadVector2[] outline, double a0, double a1,
         IReadOnlyList<TorviNia.Core.Models.CadVector2[]>? pieces = null, bool moving = false, int index = 0)
     {
-        BagClipPart p = new() { Role = role, Tag = tag, Axis = 'y', Outline = BagClipPolygons.CounterClockwise(outline), A0 = a0, A1 = a1 };
-        p.Pieces = [.. (pieces ?? [outline]).Select(
-            piece => BagClipSolid.AlongY(piece, a0, a1))];
-        p.Moving = moving;
-        p.Index = index;
+        BagClipPart p = new() { Role = role, Tag = tag, Axis = 'y', Outline = BagClipPolygons.CounterClockwise(outline), A0 = a0, A1 = a1,
+        Pieces = [.. (pieces ?? [outline]).Select(
+            piece => BagClipSolid.AlongY(piece, a0, a1))],
+        Moving = moving,
+        Index = index };
         return p;
     }
 
@@ -298,7 +298,7 @@ public static partial class BagClipParameterResolver
         }
 
         // ─── overall span ───
-        m.Space = new BagClipSpace(hl + ls + (L + lt) + 2 + Le, "rod");
+        m.Space = new BagClipSpace(hl + ls + (L + lt) + 2 + Le, "rod", null);
 
         // ─── parts ───
         const double setback = 0.3;
@@ -346,7 +346,8 @@ public static partial class BagClipParameterResolver
 
         void Seg(string tag, double ri, double ro, double x0e, double x1e, int idx = 0)
         {
-            m.Parts.Add(PartX("sleeve", tag, BagClipPolygons.Ring(ro, ri, EvaluationCacheCapacity), x0e, x1e, null, false, ro, ri, idx));
+            var ring = BagClipPolygons.CRing(ri, ro, ws, sr, EvaluationCacheCapacity);
+            m.Parts.Add(PartX("sleeve", tag, ring.Outline, x0e, x1e, ring.Pieces, false, ro, ri, idx));
         }
     }
 

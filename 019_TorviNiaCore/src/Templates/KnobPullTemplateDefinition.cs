@@ -567,7 +567,7 @@ public static class KnobPullTemplateDefinition
 
     private static TemplateParameterDescriptor Text(string id, string label, int max, string value = "") =>
         new(id, TemplateParameterKind.Text, label, label, new TemplateTextValue(value),
-            MaxLength: max, AffectsTopology: false);
+            MaxLength: max, IsRequired: false, AffectsTopology: false);
 
     /// <summary>
     /// "geo" is not a parameter id; it stands for the body geometry as a whole. The third item

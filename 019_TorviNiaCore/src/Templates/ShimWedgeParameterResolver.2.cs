@@ -310,7 +310,7 @@ public static partial class ShimWedgeParameterResolver
                 // Remaining material under each slot is groove depth minus the lower end height,
                 // plus the part of the chamfer drop at that slot, clamped to [0, c]. The smallest
                 // value decides the result.
-                var deltas = layout.Slots.Select(slot => grooveInput.depth - Math.Min(h0, h1) + (c > 1e-12 ? ShimWedgePlanar.Clamp(slot.Top - m.HeightAt(slot.OffsetX), 0, c) : 0)).ToArray();
+                var deltas = layout.Slots.Select(slot => m.HeightAt(slot.X1) - grooveInput.depth).ToArray();
                 var residual = deltas.Min();
                 var worst = Array.IndexOf(deltas, residual);
                 var slot2 = layout.Slots[worst];
@@ -318,11 +318,11 @@ public static partial class ShimWedgeParameterResolver
                 // under 0.6 it only warns about a thin floor.
                 if (residual < -0.0005)
                 {
-                    w.Error("C-SHW-GROOVE-THROUGH", Phrase("C-SHW-GROOVE-THROUGH", worst + 1, R(slot2.Top, 2), R(grooveInput.depth, 2), R(m.HeightAt(slot2.OffsetX), 3), R(-residual, 3)), "g.g", new([heightKey], "grooveDeep", null, "groove", "groove"));
+                    w.Error("C-SHW-GROOVE-THROUGH", Phrase("C-SHW-GROOVE-THROUGH", worst + 1, R(slot2.Center, 2), R(grooveInput.depth, 2), R(m.HeightAt(slot2.X1), 3), R(-residual, 3)), "g.g", new([heightKey], "grooveDeep", null, "groove", "groove"));
                 }
                 else if (residual <= 0.0005)
                 {
-                    w.Error("C-SHW-GROOVE-BOTTOM", Phrase("C-SHW-GROOVE-BOTTOM", worst + 1, R(slot2.Top, 2)), "g.g", new([heightKey], "grooveDeep", null, "groove", "groove"));
+                    w.Error("C-SHW-GROOVE-BOTTOM", Phrase("C-SHW-GROOVE-BOTTOM", worst + 1, R(slot2.Center, 2)), "g.g", new([heightKey], "grooveDeep", null, "groove", "groove"));
                 }
                 else if (residual < 0.6 - 1e-9)
                 {

@@ -24,6 +24,9 @@ public static partial class ShimWedgeParameterResolver
             list.Add((key, args, changes.ToDictionary(p => p.Key, p => p.Value, StringComparer.Ordinal)));
         // The current direct-field values, quoted by the fixes that switch back to direct sizes.
         string Direct() => wedge ? Phrase("direct.wedge", R(Rw("k.h0"), 4), R(Rw("k.h1"), 4)) : Phrase("direct.flat", R(Rw("k.h"), 4));
+        // Foot bottom height at x, and the thick-end height whose top line from (0, h0) meets it there.
+        double AtPfl(double x) => ShimWedgeContacts.FootZ(ft, x);
+        double TaperThick(double x) => m.H0 + ((AtPfl(x) - m.H0) * m.L / x);
         switch (gen)
         {
             // Target thickness ↔ end thickness
@@ -126,7 +129,7 @@ public static partial class ShimWedgeParameterResolver
                         var lay = ShimWedgeBodyBuilder.Layout(m.L, m.W, gi.Item1, gi.Item2, gi.Item4, gi.Item5);
                         if (lay.Count > 0)
                         {
-                            thRef = lay.Slots.Min(s => s.GX);
+                            thRef = lay.Slots.Min(s => m.HeightAt(s.X1));
                         }
                     }
 
@@ -264,7 +267,7 @@ public static partial class ShimWedgeParameterResolver
             // The usable width is the miter value rounded down to 0.001, or the field maximum when
             // the miter reaches it.
             double wMax = m.Miter >= ShimWedgeTemplateDefinition.FieldRange("k.W").Max ? ShimWedgeTemplateDefinition.FieldRange("k.W").Max : Dn(m.Miter, 1e3);
-            double range = ShimWedgeTemplateDefinition.FieldRange("k.h").Min, fallback = double.IsFinite(b.Y0) ? Up(b.Y0, 1e3) : range;
+            double range = ShimWedgeTemplateDefinition.FieldRange("k.h").Min, fallback = double.IsFinite(m.Y0) ? Up(m.Y0, 1e3) : range;
             foreach (var c in ShimWedgeContacts.FootPolygon(ft))
             {
                 // Width is measured from the edge of the usable strip, so a body wider than that

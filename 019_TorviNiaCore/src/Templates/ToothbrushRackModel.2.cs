@@ -82,7 +82,7 @@ public sealed class ToothbrushRackModel
 
     public static IReadOnlyList<double> PullProgresses { get; } = Enumerable.Range(0, 101).Select(i => (double)i).ToList();
 
-    public ToothbrushRackPullPlan PullPlan(string id, double? rise)
+    public ToothbrushRackPullPlan PullPlan(string id, double? rise = null)
     {
         ToothbrushRackPoint? cell = PointOf(id);
         if (cell is null || !Slots.TryGetValue(id, out ToothbrushRackSlot? slot) || Levels is null)

@@ -12,10 +12,10 @@ public static partial class ToothbrushRackParameterResolver
         string F = l.Form;
         bool same = E(values, "per") == "same";
         if (F == "cells" && n > 4)
-            w.Error("C-TBR-COUNT-MAX", Phrase("C-TBR-COUNT-MAX", n), "n", new() { R = "countMax" });
+            w.Error("C-TBR-COUNT-MAX", Phrase("C-TBR-COUNT-MAX", n), "n", new(FixGen: "countMax"));
         if (F == "holes" && E(values, "lay") == "two" && n < 2)
-            w.Error("C-TBR-ROWS-NEED-TWO", Phrase("C-TBR-ROWS-NEED-TWO", n), "n", new() { R = "rowsNeedTwo" });
-        var slots = ids.Select(id => new ToothbrushRackSlot(id)).ToList();
+            w.Error("C-TBR-ROWS-NEED-TWO", Phrase("C-TBR-ROWS-NEED-TWO", n), "n", new(FixGen: "rowsNeedTwo"));
+        var slots = ids.Select(id => SlotOf(values, id, PositionLabel(values, id), l)).ToList();
         foreach (var s in slots) m.Slots[s.Id] = s;
 
         var ctx = new Ctx { L = l, Slots = slots, Lay = new() { Kind = F, Points = [] }, Same = same, N = n, F = F, Two = l.Two };
@@ -32,28 +32,28 @@ public static partial class ToothbrushRackParameterResolver
                 {
                     switch (se.Code)
                     {
-                        case "segPair": w.Error("C-TBR-SEG-PAIR", Phrase("C-TBR-SEG-PAIR", who, se.Index), N("z" + se.Index), new() { Params = [N("d" + se.Index)], Field = s.Id }); break;
-                        case "segOrder": w.Error("C-TBR-SEG-ORDER", Phrase("C-TBR-SEG-ORDER", who, se.Index, R(se.B, 2), R(se.A, 2)), N("z" + se.Index), new() { Field = s.Id }); break;
-                        case "tailSegPair": w.Error("C-TBR-TAIL-SEG-PAIR", Phrase("C-TBR-TAIL-SEG-PAIR", who), N("zL"), new() { Params = [N("dL")], Field = s.Id }); break;
-                        default: w.Error("C-TBR-TAIL-SEG-ORDER", Phrase("C-TBR-TAIL-SEG-ORDER", who, R(se.A, 2), R(se.B, 2)), N("zL"), new() { Params = [N("cov")], Field = s.Id }); break;
+                        case "segPair": w.Error("C-TBR-SEG-PAIR", Phrase("C-TBR-SEG-PAIR", who, se.Index), N("z" + se.Index), new(Also: [N("d" + se.Index)], Position: s.Id)); break;
+                        case "segOrder": w.Error("C-TBR-SEG-ORDER", Phrase("C-TBR-SEG-ORDER", who, se.Index, R(se.B, 2), R(se.A, 2)), N("z" + se.Index), new(Position: s.Id)); break;
+                        case "tailSegPair": w.Error("C-TBR-TAIL-SEG-PAIR", Phrase("C-TBR-TAIL-SEG-PAIR", who), N("zL"), new(Also: [N("dL")], Position: s.Id)); break;
+                        default: w.Error("C-TBR-TAIL-SEG-ORDER", Phrase("C-TBR-TAIL-SEG-ORDER", who, R(se.A, 2), R(se.B, 2)), N("zL"), new(Also: [N("cov")], Position: s.Id)); break;
                     }
                 }
                 if (s.Handle.Tail is { } tp && s.Handle.Segments.Count > 1 && double.IsFinite(s.Handle.Segments[1].Diameter) && tp.Item2 > s.Handle.Segments[1].Diameter + Eps)
-                    w.Error("C-TBR-TAIL-SEG-BIG", Phrase("C-TBR-TAIL-SEG-BIG", who, R(tp.Item2, 2), R(s.Handle.Segments[1].Diameter, 2)), N("dL"), new() { Params = [N(s.Handle.Rect != null ? "ra" : "dP")], Field = s.Id });
+                    w.Error("C-TBR-TAIL-SEG-BIG", Phrase("C-TBR-TAIL-SEG-BIG", who, R(tp.Item2, 2), R(s.Handle.Segments[1].Diameter, 2)), N("dL"), new(Also: [N(s.Handle.Rect != null ? "ra" : "dP")], Position: s.Id));
                 if (s.Handle.Rect is { } sec && sec.Corner > Math.Min(sec.A, sec.B) / 2 + Eps)
-                    w.Error("C-TBR-SEC-CORNER", Phrase("C-TBR-SEC-CORNER", who, R(sec.Corner, 2), R(Math.Min(sec.A, sec.B) / 2, 2)), N("rr"), new() { R = "measOff", Field = s.Id });
+                    w.Error("C-TBR-SEC-CORNER", Phrase("C-TBR-SEC-CORNER", who, R(sec.Corner, 2), R(Math.Min(sec.A, sec.B) / 2, 2)), N("rr"), new(FixGen: "measOff", Position: s.Id));
                 if (s.MeasureMode != "seg" && double.IsFinite(s.Need.Diameter) && s.Guide.Diameter > s.Need.Diameter + Eps)
-                    w.Error("C-TBR-GUIDE-BIG", Phrase("C-TBR-GUIDE-BIG", who, R(s.Guide.Diameter, 2), R(s.Need.Diameter, 2)), N("dG"), new() { Params = [N("dP")], Field = s.Id });
+                    w.Error("C-TBR-GUIDE-BIG", Phrase("C-TBR-GUIDE-BIG", who, R(s.Guide.Diameter, 2), R(s.Need.Diameter, 2)), N("dG"), new(Also: [N("dP")], Position: s.Id));
                 double tailMax = MaxOver(s.Handle, 0, 0.5).Diameter;
                 if (double.IsFinite(tailMax) && s.TailContact > tailMax + Eps)
-                    w.Error("C-TBR-TAIL-BIG", Phrase("C-TBR-TAIL-BIG", who, R(s.TailContact, 2), R(tailMax, 2)), N("dT"), new() { Field = s.Id });
+                    w.Error("C-TBR-TAIL-BIG", Phrase("C-TBR-TAIL-BIG", who, R(s.TailContact, 2), R(tailMax, 2)), N("dT"), new(Position: s.Id));
             }
             else
             {
                 w.Info("N-TBR-MEAS-OFF", Phrase("N-TBR-MEAS-OFF", who), N("dP"), s.Id);
             }
             if (!s.Manual && !s.Use)
-                w.Error("C-TBR-HOLE-NEED-MEASURE", Phrase(F == "holes" ? "C-TBR-HOLE-NEED-MEASURE" : "C-TBR-HOLE-NEED-MEASURE.2", who), N("dd"), new() { R = "holeNeedMeasure", Field = s.Id });
+                w.Error("C-TBR-HOLE-NEED-MEASURE", Phrase(F == "holes" ? "C-TBR-HOLE-NEED-MEASURE" : "C-TBR-HOLE-NEED-MEASURE.2", who), N("dd"), new(FixGen: "holeNeedMeasure", Position: s.Id));
         }
 
         // Layout is skipped only when handle measurements themselves failed, because their
@@ -80,40 +80,40 @@ public static partial class ToothbrushRackParameterResolver
         // The negated comparison also catches a NaN pitch, which comes from too many columns for
         // the given outer size.
         if (F == "holes" && byOuter && lay.Columns > 1 && !(lay.Pitch > 0))
-            w.Error("C-TBR-LAY-NO-ROOM", Phrase("C-TBR-LAY-NO-ROOM", R(W, 2), lay.Columns, R(lay.Pitch, 2)), "W", new() { R = "layNoRoom" });
+            w.Error("C-TBR-LAY-NO-ROOM", Phrase("C-TBR-LAY-NO-ROOM", R(W, 2), lay.Columns, R(lay.Pitch, 2)), "W", new(FixGen: "layNoRoom"));
         if (F == "holes" && lay.Two && byOuter && !(lay.RowPitch > 0))
-            w.Error("C-TBR-LAY-NO-ROOM", Phrase("C-TBR-LAY-NO-ROOM.2", R(D, 2), R(lay.RowPitch, 2)), "D", new() { R = "layNoRoom" });
+            w.Error("C-TBR-LAY-NO-ROOM", Phrase("C-TBR-LAY-NO-ROOM.2", R(D, 2), R(lay.RowPitch, 2)), "D", new(FixGen: "layNoRoom"));
         if ((F == "holes" && !byOuter || F == "cells" && E(values, "c.by") == "each") &&
             (W > Max("W") + Eps || D > Max("D") + Eps))
             w.Error("C-TBR-DIM-DERIVED", Phrase("C-TBR-DIM-DERIVED", R(W, 2), R(D, 2)), F == "holes" ? "h.px" : "W", null);
 
-        double r = ctx.Num("r"), tw = ctx.Num("tw"), H = ctx.Num("H"), tB = ctx.Num("tB");
+        double r = N(values, "r"), tw = N(values, "tw"), H = N(values, "H"), tB = N(values, "tB");
         m.H = H; m.R = r; m.Tw = tw; m.Tb = tB;
         m.ZRest = l.ZRest; m.ZBase = l.ZBase;
         if (r > Math.Min(hw, hd) + Eps)
-            w.Error("C-TBR-R-BIG", Phrase("C-TBR-R-BIG", R(r, 2), R(Math.Min(hw, hd), 2)), "r", new() { R = "rBig" });
+            w.Error("C-TBR-R-BIG", Phrase("C-TBR-R-BIG", R(r, 2), R(Math.Min(hw, hd), 2)), "r", new(FixGen: "rBig"));
         // 1.6 is the minimum printable thickness shared by the wall, bar, ring and divider checks.
         // The 1e-9 tolerance lets values entered as exactly 1.6 pass.
         if (tw < 1.6 - 1e-9) w.Error("C-TBR-WALL-THIN", Phrase("C-TBR-WALL-THIN", R(tw, 2), R(1.6, 2)), "tw");
-        double bc = ctx.Num("t.bc"), hl = ctx.Num("t.hl"), rw = ctx.Num("t.rw"), sw = ctx.Num("d.sw");
+        double bc = N(values, "t.bc"), hl = N(values, "t.hl"), rw = N(values, "t.rw"), sw = N(values, "d.sw");
         m.Bar = bc; m.RingHeight = hl; m.RingWall = rw;
         if (bc < 1.6 - 1e-9) w.Error("C-TBR-BAR-THIN", Phrase("C-TBR-BAR-THIN", R(bc, 2), R(1.6, 2)), "t.bc");
         if (rw < 1.6 - 1e-9) w.Error("C-TBR-RING-THIN", Phrase("C-TBR-RING-THIN", R(rw, 2), R(1.6, 2)), "t.rw");
-        if (!l.Two && ctx.Num("hFt") < 2 - 1e-9)
-            w.Error("C-TBR-DRAIN-BLOCKED", Phrase("C-TBR-DRAIN-BLOCKED", R(ctx.Num("hFt"), 2), R(2, 2)), "hFt", new() { R = "drainBlocked" });
+        if (!l.Two && N(values, "hFt") < 2 - 1e-9)
+            w.Error("C-TBR-DRAIN-BLOCKED", Phrase("C-TBR-DRAIN-BLOCKED", R(N(values, "hFt"), 2), R(2, 2)), "hFt", new(FixGen: "drainBlocked"));
         if (F == "holes")
         {
             if (l.Guide < 2.4 - 1e-9) w.Error("C-TBR-PLATE-THIN", Phrase("C-TBR-PLATE-THIN", R(l.Guide, 2), R(2.4, 2)), "h.tg");
             // The guide plate must clear the top of the rest ring by at least 1. The message,
             // however, reports the ring top without that margin.
             if (l.ZGuideBottom < l.ZRest + hl + 1 - Eps)
-                w.Error("C-TBR-GUIDE-LOW", Phrase("C-TBR-GUIDE-LOW", R(l.ZGuideBottom, 2), R(l.ZRest + hl, 2)), "H", new() { R = "guideLow" });
+                w.Error("C-TBR-GUIDE-LOW", Phrase("C-TBR-GUIDE-LOW", R(l.ZGuideBottom, 2), R(l.ZRest + hl, 2)), "H", new(FixGen: "guideLow"));
         }
         else
         {
-            if (ctx.Num("c.td") < 1.6 - 1e-9) w.Error("C-TBR-DIV-THIN", Phrase("C-TBR-DIV-THIN", R(ctx.Num("c.td"), 2), R(1.6, 2)), "c.td");
-            if (l.ZRest + ctx.Num("c.lf") > H + Eps)
-                w.Error("C-TBR-LIP-HIGH", Phrase("C-TBR-LIP-HIGH", R(l.ZRest + ctx.Num("c.lf"), 2), R(H, 2)), "c.lf");
+            if (N(values, "c.td") < 1.6 - 1e-9) w.Error("C-TBR-DIV-THIN", Phrase("C-TBR-DIV-THIN", R(N(values, "c.td"), 2), R(1.6, 2)), "c.td");
+            if (l.ZRest + N(values, "c.lf") > H + Eps)
+                w.Error("C-TBR-LIP-HIGH", Phrase("C-TBR-LIP-HIGH", R(l.ZRest + N(values, "c.lf"), 2), R(H, 2)), "c.lf");
         }
 
         var P = new Ctx { L = l, Slots = slots, Lay = lay, Hw = hw, Hd = hd, R = r, Tw = tw, H = H, Tb = tB, ZRest = l.ZRest, ZBase = l.ZBase, Bc = bc, Hl = hl, Rw = rw, Sw = sw, Same = same, Two = l.Two, N = n, F = F, Rack = l.Two ? "rack" : "body" };
@@ -253,7 +253,7 @@ public static partial class ToothbrushRackParameterResolver
                     // closer to the edge, scaled by the half-size.
                     w.Error("C-TBR-HOLE-EDGE", Phrase("C-TBR-HOLE-EDGE", sl.Label, R(sl.Dtop, 2), R(sd, 2), R(2, 2)),
                         Math.Abs(p.Y) / c.Hd > Math.Abs(p.X) / c.Hw ? "h.ey" : "h.ex",
-                        new() { R = "holeEdge", Field = p.Id });
+                        new(FixGen: "holeEdge", Position: p.Id));
                 }
                 // The wall gap is measured only along X, against the inner face of the side wall.
                 double wall = c.Hw - c.Tw - (Math.Abs(p.X) + dh);
@@ -261,7 +261,7 @@ public static partial class ToothbrushRackParameterResolver
                 if (wall < 2 - 1e-9)
                 {
                     m.Conflicts.Add(new("wall"));
-                    w.Error("C-TBR-HOLE-WALL", Phrase("C-TBR-HOLE-WALL", sl.Label, R(wall, 2), R(2, 2)), "h.ex", new() { R = "holeEdge", Field = p.Id });
+                    w.Error("C-TBR-HOLE-WALL", Phrase("C-TBR-HOLE-WALL", sl.Label, R(wall, 2), R(2, 2)), "h.ex", new(FixGen: "holeEdge", Position: p.Id));
                 }
             }
         }
@@ -284,7 +284,7 @@ public static partial class ToothbrushRackParameterResolver
                     if (sep < 2 - 1e-9)
                     {
                         bad = true;
-                        m.Conflicts.Add(new("guide", Params: [a.Id, b.Id]));
+                        m.Conflicts.Add(new("guide", Holes: [a.Id, b.Id]));
                         // The messages differ for overlapping holes, holes that just touch within
                         // 1e-6, and holes whose web is merely thinner than 2.
                         string msg = sep < -1e-6 ? Phrase("C-TBR-HOLE-WEB", sa.Label, sb.Label, R(d, 2), R(gap, 2), R(2, 2))
@@ -319,7 +319,7 @@ public static partial class ToothbrushRackParameterResolver
             string where = each ? BrushKey(values, p.Id, "cw") : "W";
             // The negated test also catches a NaN width. A width of zero or less means the
             // dividers and walls already use up W.
-            if (!(p.CellWidth > 0)) w.Error("C-TBR-CELL-NARROW", Phrase("C-TBR-CELL-NARROW.3", sl.Label, R(p.CellWidth, 2), c.N), where, new() { R = "cellNarrow", Field = p.Id });
+            if (!(p.CellWidth > 0)) w.Error("C-TBR-CELL-NARROW", Phrase("C-TBR-CELL-NARROW.3", sl.Label, R(p.CellWidth, 2), c.N), where, new(FixGen: "cellNarrow", Position: p.Id));
             else if (fit > Math.Min(p.CellWidth, hmax) + Eps)
             {
                 // Only a measured, non-manual handle whose lowest point is wider than the tail
@@ -328,7 +328,7 @@ public static partial class ToothbrushRackParameterResolver
                 m.Conflicts.Add(new("ring", p.Id));
                 string msg = !tip ? Phrase("C-TBR-RING-FIT.3", sl.Label, R(fit, 2), R(p.CellWidth, 2), R(hmax, 2))
                     : Phrase(sl.MeasureMode == "seg" ? "C-TBR-RING-FIT.2" : "C-TBR-RING-FIT", sl.Label, R(fit, 2), R(p.CellWidth, 2), R(hmax, 2), SegmentText(sl.Low.At));
-                w.Error("C-TBR-RING-FIT", msg, where, new() { R = "cellNarrow", Field = p.Id });
+                w.Error("C-TBR-RING-FIT", msg, where, new(FixGen: "cellNarrow", Position: p.Id));
             }
         }
     }

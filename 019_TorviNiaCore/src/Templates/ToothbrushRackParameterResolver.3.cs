@@ -33,7 +33,7 @@ public static partial class ToothbrushRackParameterResolver
                     ? Phrase("C-TBR-TAIL-TIGHT", who, R(s.Dt, 2), R(s.RingHeight, 2), segText)
                     : Phrase("C-TBR-TAIL-TIGHT.2", who, R(s.Dt, 2), R(s.TailContact, 2));
                 w.Error("C-TBR-TAIL-TIGHT", msg, s.Manual ? fk("Dt") : "t.dd",
-                    new ToothbrushRackIssueContext(seg != null ? ["t.hl"] : null, Kind: "tailTight", Target: s.Id));
+                    new ToothbrushRackIssueContext(seg != null ? ["t.hl"] : null, FixGen: "tailTight", Position: s.Id));
             }
             else if (s.Use && seg != null && (s.Dt - s.TailContact) / 2 > 2 + Eps && !w.Has("C-TBR-RING-FIT") && !w.Has("C-TBR-TAIL-WEB"))
             {
@@ -53,10 +53,10 @@ public static partial class ToothbrushRackParameterResolver
             {
                 m.Conflicts.Add(new ToothbrushRackConflict("bar"));
                 w.Error("C-TBR-TAIL-FALL", Phrase("C-TBR-TAIL-FALL", who, R(w2, 2), R(s.TailContact, 2)), "t.bc",
-                    new ToothbrushRackIssueContext([fk("dT")], Target: s.Id));
+                    new ToothbrushRackIssueContext([fk("dT")], Position: s.Id));
             }
             if (w2 < 2 - Eps)
-                w.Warn("N-TBR-DRAIN-SMALL", Phrase("N-TBR-DRAIN-SMALL", who, R(w2, 2), R(2, 2)), "t.bc", Target: s.Id);
+                w.Warn("N-TBR-DRAIN-SMALL", Phrase("N-TBR-DRAIN-SMALL", who, R(w2, 2), R(2, 2)), "t.bc", position: s.Id);
         }
         w.Mute = false;
     }
@@ -99,7 +99,7 @@ public static partial class ToothbrushRackParameterResolver
                 else if (double.IsFinite(n.Diameter) && s.D - n.Diameter < 0.3 - Eps)
                 {
                     w.Warn("N-TBR-PASS-SNUG", Phrase("N-TBR-PASS-SNUG", who, R(n.Diameter, 2), R(s.D - n.Diameter, 2), R(0.3, 2)),
-                        s.Manual ? fk("D") : fk("dd"), Target: s.Id);
+                        s.Manual ? fk("D") : fk("dd"), position: s.Id);
                     state = "tight";
                 }
                 p = new ToothbrushRackPass(state, n.Diameter, n.Covered, n.At, s.D, s.D - n.Diameter,
@@ -135,7 +135,7 @@ public static partial class ToothbrushRackParameterResolver
                         ? Phrase("C-TBR-CELL-NARROW", who, R(r.A, 2), R(r.B, 2), R(pt.CellWidth, 2), R(innerD, 2), R(0.3, 2))
                         : Phrase("C-TBR-CELL-NARROW.2", who, R(n.Diameter, 2), R(pt.CellWidth, 2), R(innerD, 2), R(0.3, 2));
                     w.Error("C-TBR-CELL-NARROW", msg, target,
-                        new ToothbrushRackIssueContext(Kind: "cellNarrow", Target: s.Id));
+                        new ToothbrushRackIssueContext(FixGen: "cellNarrow", Position: s.Id));
                     state = "bad";
                 }
                 p = new ToothbrushRackPass(state, n.Diameter, n.Covered, n.At,
@@ -146,7 +146,7 @@ public static partial class ToothbrushRackParameterResolver
             if (!n.Covered && p.State != "bad")
             {
                 w.Warn("N-TBR-PASS-COVER", Phrase("N-TBR-PASS-COVER", who, R(s.Handle.Cover, 2), R(c.L.MustPass, 2)),
-                    s.MeasureMode == "seg" ? fk("z" + Math.Max(1, s.Handle.Segments.Count)) : fk("cov"), Target: s.Id);
+                    s.MeasureMode == "seg" ? fk("z" + Math.Max(1, s.Handle.Segments.Count)) : fk("cov"), position: s.Id);
                 p = p with { State = "partial" };
             }
             m.Pass[s.Id] = p;
@@ -184,7 +184,7 @@ public static partial class ToothbrushRackParameterResolver
                 m.Lean[s.Id] = new ToothbrushRackLean(maxLean, span, guideR, halfR, double.NaN, double.NaN, double.NaN);
                 if (span < 40 - Eps && !w.Has("C-TBR-GUIDE-LOW"))
                     w.Warn("N-TBR-SPAN-SHORT", Phrase("N-TBR-SPAN-SHORT", who, R(span, 1), R(40, 2)),
-                        "H", Target: s.Id);
+                        "H", position: s.Id);
             }
             else
             {
@@ -206,7 +206,7 @@ public static partial class ToothbrushRackParameterResolver
             }
             if (maxLean > 25 + Eps)
                 w.Warn("N-TBR-LEAN-BIG", Phrase(c.F == "holes" ? "N-TBR-LEAN-BIG" : "N-TBR-LEAN-BIG.2", who, R(maxLean, 1), R(25, 2)),
-                    c.F == "holes" ? ToothbrushRackTemplateDefinition.BrushId(s.Scope, s.Manual ? "D" : "dd") : "c.lf", Target: s.Id);
+                    c.F == "holes" ? ToothbrushRackTemplateDefinition.BrushId(s.Scope, s.Manual ? "D" : "dd") : "c.lf", position: s.Id);
         }
         w.Mute = false;
     }
@@ -272,61 +272,19 @@ public static partial class ToothbrushRackParameterResolver
             var res = new List<ToothbrushRackPair>();
             if (ha is { State: not "unknown", Poly: { } pa2 } && hb is { State: not "unknown", Poly: { } pb2})
             {
-                if (HeadGap(ha.Z0, ha.Z1, pa2, hb.Z0, hb.Z1, pb2) is { } hg)
+                if (OverlapGap(ha.Z0, ha.Z1, pa2, hb.Z0, hb.Z1, pb2) is { } hg)
                     res.Add(new ToothbrushRackPair(a1.Id, b1.Id, "head-head", null, hg.Item1, hg.Item2, false, null, double.NaN));
             }
             void PairReach(ToothbrushRackHeadState? hm, ToothbrushRackSlot slx, ToothbrushRackSlot sly, ToothbrushRackPoint pt2)
             {
-                if (hm is { State: not "unknown", Poly: { } hp } && slx.Brush is { } sb && sly.Brush is { } sc
-                    && hm.Z0 > slx.Dt + 1 - Eps && hm.Z1 > slx.TailContact + 0.5 + 1 - Eps)
-                {
-                    // Width the moved handle may sweep: the gap between the pass track and Nd,
-                    // plus 2. Example: track 14 and Nd 11 give 5.
-                    double wAdv = Math.Abs(m.Pass[slx.Id].Track - slx.Nd) + 2;
-                    double clr = ToothbrushRackJudge.HandleGuideDry(hp, sb, pt2.X, pt2.Y,
-                        ToothbrushRackPolygons.InscribedPolygon(sc, pt2.X, pt2.Y, 0.2, 1), wAdv, (double)integrationTolMm, (double)rayStepMm * 5);
-                    int angle = -1;
-                    var (cpMax, _) = ToothbrushRackJudge.CpChamferMust(pt2.CellWidth);
-                    // When the head fails to clear the straight guide, it is tried once more
-                    // against the corner QuadCorner picks, within rMax. The corner index is kept
-                    // in angle only when that second try clears.
-                    if (clr == null)
-                    {
-                        double rMax = wAdv - slx.Nd;
-                        if (ToothbrushRackPolygons.QuadCorner(sb, new CadVector2(pt2.X + slx.Nd, pt2.Y + slx.Nd), rMax, cpMax / pt2.CellWidth) is (int ai, _))
-                        {
-                            var clrA = ToothbrushRackJudge.HandleGuideDry(hp, sb, pt2.X, pt2.Y,
-                                ToothbrushRackPolygons.QuadInscribedFrom(sc, ai, slx.Nd, pt2.X, pt2.Y, 0.2, 1), wAdv, (double)integrationTolMm, (double)rayStepMm * 5);
-                            if (clrA != null) { clr = clrA; angle = ai; }
-                        }
-                    }
-                    if (clr != null)
-                    {
-                        m.Pass[slx.Id] = m.Pass[slx.Id] with { FlipReach = clr.Value };
-                        var (hh, hi) = ToothbrushRackJudge.HandleNeedReach(hp, sb, pt2.X, pt2.Y,
-                            sc, pt2.X, pt2.Y + sly.Nd, slx.Dt, slx.Nd, slx.TailContact + 0.5, cpMax, wAdv, (double)integrationTolMm, (double)rayStepMm * 5);
-                        if (hi is { Gap: > 0 } g2 && hi.WhyMover == "stc")
-                            res.Add(new ToothbrushRackPair(slx.Id, sly.Id, "handle-handle", slx.Id, g2.Z0, g2.Z1, false, "stc", double.NaN));
-                        if (hh is { Gap: > 0 } g3 && (hi == null || hh.Clearance < hi.Clearance - Eps))
-                            res.Add(new ToothbrushRackPair(slx.Id, sly.Id, "handle-handle", slx.Id, g3.Z0, g3.Z1, false, "stc-handle", double.NaN));
-                        // The outside reach test runs only when neither inner result has a
-                        // positive gap, and only when a corner angle was found above.
-                        if (hi is not { Gap: > 0 } && (hh == null || hh.Gap <= 0) && angle >= 0)
-                        {
-                            var (am, hmn) = ToothbrushRackJudge.HandleNeedReachOutside(hp, sb, pt2.X, pt2.Y,
-                                sc, slx.Nd, slx.Dt, slx.Nd, slx.TailContact + 0.5, wAdv, angle, (double)integrationTolMm, (double)rayStepMm * 5);
-                            if (hmn is { Gap: > 0 } || am is { Gap: > 0 })
-                            {
-                                // hmn wins over am when both have a positive gap. The ! is backed
-                                // by the condition above, since am must have a gap whenever hmn
-                                // does not.
-                                var b2 = hmn is { Gap: > 0 } ? hmn : am!;
-                                string mv = hmn is { Gap: > 0 } ? "stc-outside" : "stc-outside-circ";
-                                res.Add(new ToothbrushRackPair(sly.Id, slx.Id, "handle-handle", sly.Id, b2.Z0, b2.Z1, false, mv, double.NaN));
-                            }
-                        }
-                    }
-                }
+                // slx's head against the handle of sly standing at pt2; the nearest handle section
+                // is kept. Envelope sections (rotating rectangle or extrapolated) only give a maybe.
+                if (hm is not { State: not "unknown", Poly: { } hp }) return;
+                ToothbrushRackPair? best = null;
+                foreach (var sec in HandleSections(sly, HandleTop(sly, c.ZRest) - c.ZRest))
+                    if (OverlapGap(hm.Z0, hm.Z1, hp, c.ZRest + sec.Z0, c.ZRest + sec.Z1, ShapePolygon(sec.Shape, pt2.X, pt2.Y)) is { } g && (best is null || g.Gap < best.Gap))
+                        best = new ToothbrushRackPair(slx.Id, sly.Id, "head-handle", slx.Id, g.Gap, g.Overlap, sec.IsEnvelope, sec.Extrapolated ? "extrap" : "rot", 2 * sec.Shape.Radius);
+                if (best is not null) res.Add(best);
             }
             // PairReach is called both ways round, so each head is tested against the other slot's
             // handle and the order of the pair does not matter.
@@ -347,7 +305,7 @@ public static partial class ToothbrushRackParameterResolver
                 {
                     m.Conflicts.Add(new ToothbrushRackConflict("headRef", a1.Id, b1.Id));
                     w.Error("C-TBR-HEADS-HIT", Phrase(c.F == "holes" ? "C-TBR-HEADS-HIT" : "C-TBR-HEADS-HIT.2", a1.Label, b1.Label, kind, R(-x.Gap, 2)), n,
-                        new ToothbrushRackIssueContext([ToothbrushRackTemplateDefinition.BrushId(a1.Scope, "hw")], "headsHit", PairSlots: [a1.Id, b1.Id]));
+                        new ToothbrushRackIssueContext([ToothbrushRackTemplateDefinition.BrushId(a1.Scope, "hw")], "headsHit", Pair: [a1.Id, b1.Id]));
                 }
                 else if (x.Gap < 2 - Eps)
                     w.Warn("N-TBR-HEADS-CLOSE", Phrase("N-TBR-HEADS-CLOSE", a1.Label, b1.Label, kind, R(x.Gap, 2), R(2, 2)), n);
@@ -450,14 +408,19 @@ public static partial class ToothbrushRackParameterResolver
 
     private static IEnumerable<string> BrushActiveKeys(IReadOnlyDictionary<string, TemplateParameterValue> values, string id)
     {
-        bool slide = E(values, "c.by") == "each";
-        return new[] { "Dm", "dP" }
-            .Concat(E(values, "style") != "S03" ? ["dV"] : [])
-            .Concat(ToothbrushRackTemplateDefinition.LowDiameterNeeded(values, id)
-                ? (E(values, "tail") == "l" ? ["hl", "da", "dT"] : ["dT"]) : [])
-            .Concat(Form(values) == "holes" ? ToothbrushRackTemplateDefinition.GuideMeasureKeys(values) : [])
-            .Concat(Form(values) == "holes" ? ["dx", "lc", "L", "S", "hh", "hw"] : (slide ? ["cw", "L2"] : ["W", "D", "S", "hh"]))
-            .Concat(E(values, "style") == "S03" ? ["r1", "xh", "yh"] : ToothbrushRackTemplateDefinition.TaperKeys(values, id));
+        string K(string f) => BrushKey(values, id, f);
+        bool holes = Form(values) == "holes", seg = E(values, K("mm")) == "seg";
+        var keys = new List<string> { K("dT") };
+        if (B(values, K("use")))
+        {
+            keys.AddRange(seg ? [K("z1"), K("d1"), K("z2"), K("d2"), K("z3"), K("d3")]
+                : E(values, K("sec")) == "rect" ? [K("ra"), K("rb"), K("rr"), K("cov"), K("zL"), K("dL"), K("dG")] : [K("dP"), K("cov"), K("zL"), K("dL"), K("dG")]);
+            keys.AddRange([K("L"), K("hw"), K("ht"), K("hh")]);
+        }
+        if (E(values, K("hm")) == "manual") keys.AddRange(holes ? [K("D"), K("Dt")] : [K("Dt")]);
+        else if (holes) keys.Add(K("dd"));
+        if (!holes && E(values, "c.by") == "each") keys.Add(K("cw"));
+        return keys;
     }
 
     /// <summary>按 Per、Mode、style 判断某参数是否出现在标注、校验和 JSON 中。</summary>

@@ -9,6 +9,10 @@ public static partial class ToothbrushRackParameterResolver
         ToothbrushRackModel m, Collector w, Ctx c)
     {
         double A(string k) => N(values, k);
+        // Half-depth of the rounded outline at |x|.
+        double UsableHalfDepth(double x) { double u = Math.Abs(x) - (c.Hw - c.R); return u <= 0 ? c.Hd : u >= c.R ? 0 : c.Hd - c.R + Math.Sqrt(c.R * c.R - u * u); }
+        CadVector2[] CenterComb(ToothbrushRackPoint p) => ToothbrushRackPolygons.Circle(p.X, p.Y, m.Slots[p.Id].D / 2);
+        CadVector2[] HookComb(ToothbrushRackPoint p) => ToothbrushRackPolygons.Circle(p.X, p.Y, m.Slots[p.Id].Dtop / 2);
         var hw = c.Hw; var hd = c.Hd; var r = c.R; var tw = c.Tw; var zBase = c.ZBase;
         var zT = zBase + c.Tb; var rack = c.Rack; var center = c.Lay.Points;
         var outline = ToothbrushRackPolygons.RoundedRectangle(hw, hd, r);
@@ -65,7 +69,7 @@ public static partial class ToothbrushRackParameterResolver
             if (tr.SkirtHw - tr.St < 2 || tr.SkirtHd - tr.St < 2)
                 w.Error("C-TBR-SKIRT-NEG", Phrase("C-TBR-SKIRT-NEG", R(2 * tr.SkirtHw, 1), R(2 * tr.SkirtHd, 1)),
                     field: "tr.sx",
-                    value: new ToothbrushRackIssueContext(AffectedPartIds: ["tr.sy"]));
+                    context: new ToothbrushRackIssueContext(Also: ["tr.sy"]));
             if (tr.St < 1.6 - 1e-9)
                 w.Error("C-TBR-SKIRT-THIN", Phrase("C-TBR-SKIRT-THIN", R(tr.St, 2), R(1.6, 2)),
                     field: "tr.st");
@@ -83,8 +87,8 @@ public static partial class ToothbrushRackParameterResolver
                 m.Conflicts.Add(new ToothbrushRackConflict("skirt", null, null, null, false));
                 w.Error("C-TBR-FIT-NONE", Phrase("C-TBR-FIT-NONE", R(tr.C, 2)),
                     field: "tr.c",
-                    value: new ToothbrushRackIssueContext(
-                        Clause: "fitNone"));
+                    context: new ToothbrushRackIssueContext(
+                        FixGen: "fitNone"));
             }
             else if (tr.C < 0.15 - 1e-9)
                 w.Warn("N-TBR-FIT-TIGHT", Phrase("N-TBR-FIT-TIGHT", R(tr.C, 2), R(0.15, 2)), field: "tr.c");
@@ -103,7 +107,7 @@ public static partial class ToothbrushRackParameterResolver
                     Phrase("C-TBR-SEAT-SHORT", R(tr.Band, 2), R(tr.BandX, 2),
                         R(tr.BandY, 2), R(1.6, 2)),
                     field: tr.BandX < tr.BandY ? "tr.sx" : "tr.sy",
-                    value: new ToothbrushRackIssueContext(["tr.tw"],
+                    context: new ToothbrushRackIssueContext(["tr.tw"],
                         "seatShort"));
             }
             // The skirt's lower edge must stay at least 1 mm above the tray floor; the short-skirt
@@ -116,7 +120,7 @@ public static partial class ToothbrushRackParameterResolver
                     Phrase("C-TBR-SKIRT-FLOOR", R(tr.ZSkirt, 2), R(tr.Floor, 2),
                         R(tr.ZSkirt - tr.Floor, 2), R(1.0, 2)),
                     field: "tr.sd",
-                    value: new ToothbrushRackIssueContext(["tr.hT"],
+                    context: new ToothbrushRackIssueContext(["tr.hT"],
                         "skirtFloor"));
             }
             else if (tr.Sd < 2 - 1e-9)
@@ -173,11 +177,11 @@ public static partial class ToothbrushRackParameterResolver
                     // A slot shorter than sw + 2 would be little more than a round hole, so it is
                     // left out entirely and never recorded as a drain slot.
                     if (yTop < sw + 2) continue;
-                    var poly = ToothbrushRackPolygons.Stadium(xc, 0, yTop, sw);
+                    var poly = ToothbrushRackPolygons.Stadium(xc, 0, yTop, sw, false);
                     // A slot is kept but marked skipped when it would cut into a hole's circle,
                     // reach past the end wall or foot band less 1.6 mm, or, on a two-piece rack,
                     // reach past the skirt opening less 1 mm.
-                    bool sealed_ = center.Any(p => Overlaps(poly, ToothbrushRackPolygons.Circle(p.X, p.Y, p.R)))
+                    bool sealed_ = center.Any(p => Overlaps(poly, ToothbrushRackPolygons.Circle(p.X, p.Y, m.Slots[p.Id].Dt / 2 + c.Rw + 1.6)))
                         || Math.Abs(xc) + sw / 2 > hw - Math.Max(tw, c.Two ? 0 : 4) - 1.6 + Eps
                         || (c.Two && tr is not null && Math.Abs(xc) + sw / 2 > tr.SkirtInHw - 1.0 + Eps);
                     if (sealed_)
@@ -216,7 +220,7 @@ public static partial class ToothbrushRackParameterResolver
                             m.Conflicts.Add(new ToothbrushRackConflict("base", q.Id, null, null, false));
                             w.Error("C-TBR-CELL-SEALED",
                                 Phrase("C-TBR-CELL-SEALED", s.Label, R(span, 2)),
-                                field: "D", value: new ToothbrushRackIssueContext(["d.sw"],
+                                field: "D", context: new ToothbrushRackIssueContext(["d.sw"],
                                     "cellSealed", q.Id));
                         }
                         else
@@ -230,8 +234,8 @@ public static partial class ToothbrushRackParameterResolver
                                 m.Conflicts.Add(new ToothbrushRackConflict("base", q.Id, null, null, false));
                                 w.Error("C-TBR-CELL-SEALED",
                                     Phrase("C-TBR-CELL-SEALED.2", s.Label, R(q.X, 1)),
-                                    field: "tr.sx", value: new ToothbrushRackIssueContext(
-                                        Clause: "dripOut", OffendingId: q.Id));
+                                    field: "tr.sx", context: new ToothbrushRackIssueContext(
+                                        FixGen: "dripOut", Position: q.Id));
                             }
                             else
                             {
@@ -253,14 +257,14 @@ public static partial class ToothbrushRackParameterResolver
                 m.Conflicts.Add(new ToothbrushRackConflict("base", null, null, null, false));
                 w.Error("C-TBR-CELL-SEALED",
                     Phrase("C-TBR-CELL-SEALED.3", m.Slots[q.Id].Label), field: "d.sw",
-                    value: new ToothbrushRackIssueContext(
-                        Clause: "cellSealed", OffendingId: q.Id));
+                    context: new ToothbrushRackIssueContext(
+                        FixGen: "cellSealed", Position: q.Id));
             }
         }
 
         // ---- solids (derived from the outline and the slot table — never hand-drawn) ----
         AddPart(m, rack, "base", Phrase("part.base"), outline,
-            new List<CadVector2[]>(m.Openings.Select(o => o.Poly)), zBase, zT, unclipped: true); // openings are product holes
+            new List<CadVector2[]>(m.Openings.Select(o => o.Poly)), zBase, zT, plate: true); // openings are product holes
         foreach (var p in center)
         {
             var s = m.Slots[p.Id];
@@ -269,9 +273,9 @@ public static partial class ToothbrushRackParameterResolver
             double ch = c.Bc;
             // X-spanning bar, then the orthogonal one along Y.
             AddPart(m, rack, "bar", Phrase("part.bar", s.Label),
-                Rect(p.X - l, p.X + l, p.Y - ch / 2, p.Y + ch / 2), null, zBase, zT, idx: p.Id);
+                Rect(p.X - l, p.X + l, p.Y - ch / 2, p.Y + ch / 2), null, zBase, zT, position: p.Id);
             AddPart(m, rack, "bar", Phrase("part.bar", s.Label),
-                Rect(p.X - ch / 2, p.X + ch / 2, p.Y - l, p.Y + l), null, zBase, zT, idx: p.Id, bi: 1);
+                Rect(p.X - ch / 2, p.X + ch / 2, p.Y - l, p.Y + l), null, zBase, zT, position: p.Id, index: 1);
             // The ring starts 0.5 mm below the base top so it overlaps the base.
             AddAnnulus(m, rack, s, p, c.Rw, zT - 0.5, zT + c.Hl);
         }
@@ -287,7 +291,7 @@ public static partial class ToothbrushRackParameterResolver
                 if (poly.Length < 3) continue;
                 // Rises from the bed to half a millimetre into the body.
                 AddPart(m, rack, "foot", Phrase(side > 0 ? "part.footR" : "part.footL"),
-                    poly, null, 0, zBase + 0.5, idx: side);
+                    poly, null, 0, zBase + 0.5, index: side);
             }
 
         if (c.F == "holes")
@@ -300,18 +304,18 @@ public static partial class ToothbrushRackParameterResolver
                 var poly = ToothbrushRackPolygons.ClipConvex(band, outline);
                 if (poly.Length >= 3)
                     AddPart(m, rack, "wall", Phrase(side > 0 ? "part.wallR" : "part.wallL"),
-                        poly, null, zT - 0.5, c.L.ZGuideBottom + 0.5, idx: side);
+                        poly, null, zT - 0.5, c.L.ZGuideBottom + 0.5, index: side);
             }
             var chBar = N(values, "h.ch");
             var cc = center.Select(CenterComb).ToArray();
             var hc = center.Select(HookComb).ToArray();
             AddPart(m, rack, "guide", Phrase("part.guide"), outline, cc, c.L.ZGuideBottom, c.L.ZGuideTop - chBar,
-                unclipped: true);
+                plate: true);
             // The guide top is built only when h.ch is positive; it starts 0.5 mm below the guide
             // so the two overlap.
             if (chBar > 1e-6)
                 AddPart(m, rack, "guideTop", Phrase("part.guideTop"), outline, hc, c.L.ZGuideTop - chBar - 0.5, c.L.ZGuideTop,
-                    unclipped: true);
+                    plate: true);
             m.CleanOpen = c.L.ZGuideBottom - (zT + c.Hl);   // final gap
             // The tight-opening warning is suppressed when the low-guide error has already been
             // raised.
@@ -335,7 +339,7 @@ public static partial class ToothbrushRackParameterResolver
             {
                 double dx = c.Lay.Dividers[i], dt = c.Lay.Divider;
                 AddPart(m, rack, "divider", Phrase("part.divider", i + 1),
-                    Rect(dx - dt / 2, dx + dt / 2, -hd + tw - 0.5, hd - tw + 0.5), null, zB, c.H, idx: i + 1);
+                    Rect(dx - dt / 2, dx + dt / 2, -hd + tw - 0.5, hd - tw + 0.5), null, zB, c.H, index: i + 1);
             }
             // Clean opening: the narrowest cell.
             m.CleanOpen = center.Count == 0 ? double.NaN : center.Min(q => q.CellWidth);
@@ -355,7 +359,7 @@ public static partial class ToothbrushRackParameterResolver
             // Floor + wall close the overflow volume and overlap at z = Floor − ½.
             AddPart(m, "dripTray", "trayFloor", Phrase("part.trayFloor"),
                 ToothbrushRackPolygons.RoundedRectangle(tr.OutHw, tr.OutHd, tr.OutR), null, 0, tr.Floor,
-                unclipped: true);
+                plate: true);
             AddRing(m, "dripTray", "trayWall", Phrase("part.trayWall"), tr.OutHw, tr.OutHd, tr.OutR,
                 tr.Wall, tr.Floor - 0.5, tr.HT);
 
@@ -370,10 +374,10 @@ public static partial class ToothbrushRackParameterResolver
             if (dripOut.Count > 0)
             {
                 m.Conflicts.Add(new ToothbrushRackConflict("skirt", null, null, null, false));
-                string ids = string.Join("、", dripOut.Take(3).Select(o => o.Id));
+                string ids = string.Join("、", dripOut.Take(3).Select(o => o.Kind == "tail" ? Phrase("drip.tail", m.Slots[o.Position].Label) : Phrase("drip.slot")));
                 w.Error("C-TBR-DRIP-OUT",
                     Phrase("C-TBR-DRIP-OUT", dripOut.Count, ids),
-                    field: "tr.sx", value: new ToothbrushRackIssueContext(["tr.sy"],
+                    field: "tr.sx", context: new ToothbrushRackIssueContext(["tr.sy"],
                         "dripOut"));
             }
 
@@ -395,7 +399,7 @@ public static partial class ToothbrushRackParameterResolver
                     Phrase("C-TBR-TRAY-SHALLOW", R(tr.ZRecommended, 2), R(tr.ZOverflow, 2),
                         R(c.ZRest, 2), R(tr.ZFloor, 2)),
                     field: "tr.hT",
-                    value: new ToothbrushRackIssueContext(["tr.top", "tr.dry"],
+                    context: new ToothbrushRackIssueContext(["tr.top", "tr.dry"],
                         "trayShallow"));
             }
             tr.VolumeRecommended = tr.Volume(tr.ZRecommended);
@@ -432,7 +436,7 @@ public static partial class ToothbrushRackParameterResolver
                 {
                     w.Error("C-TBR-DRIP-MISS",
                         Phrase("C-TBR-DRIP-MISS", R(A("dst.w"), 2), R(A("dst.d"), 2), R(m.W, 1), R(m.D, 1)),
-                        field: "dst.w", value: new ToothbrushRackIssueContext(["dst.d"]));
+                        field: "dst.w", context: new ToothbrushRackIssueContext(["dst.d"]));
                     // This return skips the rest of the method, so any steps added later must go
                     // above it.
                     return;     // blocks export entirely (§1)
@@ -472,6 +476,6 @@ public static partial class ToothbrushRackParameterResolver
         AddPart(m, role, "ring", Phrase("part.ring", s.Label),
             ToothbrushRackPolygons.Circle(q.X, q.Y, r1, EvaluationCacheCapacity),
             [ToothbrushRackPolygons.Circle(q.X, q.Y, r0, EvaluationCacheCapacity)],
-            z0, z1, extra: cap, open: true, idx: q.Id);
+            z0, z1, pieces: cap, ring: true, position: q.Id);
     }
 }

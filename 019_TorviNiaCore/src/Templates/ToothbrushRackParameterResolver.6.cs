@@ -39,7 +39,16 @@ public static partial class ToothbrushRackParameterResolver
                 {
                     if (Math.Min(pl.Z1, pc.A1) - Math.Max(pl.Z0, pc.A0) < 0.499999) { return false; }
 
-                    return pc.Polygon.Any(pt => ToothbrushRackPolygons.InMaterial(pt, pl.Outer, pl.Holes));
+                    // Corners are tested ContactTolerance in towards the piece's centre, so a piece
+                    // clipped to the plate outline (corners exactly on it) does not pass or fail
+                    // by rounding, while a piece only touching the outline from outside stays apart.
+                    double cx = pc.Polygon.Average(q => q.X), cy = pc.Polygon.Average(q => q.Y);
+                    return pc.Polygon.Any(pt =>
+                    {
+                        double len = Math.Max(Math.Sqrt((cx - pt.X) * (cx - pt.X) + (cy - pt.Y) * (cy - pt.Y)), ContactTolerance);
+                        var inward = new CadVector2(pt.X + (cx - pt.X) * ContactTolerance / len, pt.Y + (cy - pt.Y) * ContactTolerance / len);
+                        return ToothbrushRackPolygons.InMaterial(inward, pl.Outer, pl.Holes);
+                    });
                 });
             }
 
@@ -110,6 +119,7 @@ public static partial class ToothbrushRackParameterResolver
         ArgumentNullException.ThrowIfNull(values);
         // Ordinal keys, so ids match exactly and do not depend on culture.
         var next = new Dictionary<string, TemplateParameterValue>(values, StringComparer.Ordinal);
+        void Set(string key, double v) => next[key] = new TemplateNumberValue(Q10(v));
         try
         {
             // If order is missing or does not parse, values are returned unsynced.

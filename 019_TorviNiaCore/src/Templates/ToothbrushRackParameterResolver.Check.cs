@@ -20,14 +20,6 @@ public static partial class ToothbrushRackParameterResolver
             : m.Parts.Where(p => p.Role == "frame").SelectMany(
                 q => q.Pieces.Select(p => (Solid: p, Part: q))).ToList();
         double plateZ0 = c.L.ZGuideBottom, plateZ1 = c.L.ZGuideTop;
-        var holesC = holes ? c.Slots.Where(s => s.Use)
-            .Select(s => (P: c.Pt(s.Id), Z0: s.ExactTop - s.ExactLength, Z1: s.ExactTop))
-            .ToList() : new();
-        var rings = c.Slots
-            .Where(s => s.Use)
-            .Select(s => new PathRing(s.Id, s.Label, s.Cav,
-                c.Walk(s.Id, s.Via, token).Centers, c.RIds(s)))
-            .ToList();
         double chamber = holes ? c.L.ZGuideTop : c.H;
         foreach (var s in c.Slots)
         {
@@ -63,35 +55,10 @@ public static partial class ToothbrushRackParameterResolver
             // sampling is cancelled or throws.
             m.Pull[s.Id] = new ToothbrushRackPull("sampling", double.NaN, double.NaN, -1,
                 0, own, 0);
-            var others = c.Slots.Where(o => o.Use && o != s)
-                .Select(o => (O: o, T: c.Walk(o.Id, o.Via, token)))
-                .ToList();
             // Plate tests are skipped when the slot already failed its pass check or its head is
             // bad, since the result would be meaningless.
             bool plateSkip = (m.Pass.TryGetValue(s.Id, out var sp) && sp.State == "bad")
                 || head?.State == "bad";
-            bool ringSkip = m.Conflicts.Any(q => q.Kind == "ring");
-            (bool H, bool V, bool Dw) PreAny(bool level)
-            {
-                if (plateSkip) return default;
-                // A slot whose bottom sits at the rest height tests from the plate bottom;
-                // otherwise only the plate top range is used.
-                bool base_ = p.Bottom1 < c.ZRest + Eps;
-                bool d1 = HeadOver(op => ListTest(plateZ0, plateZ1, op,
-                    p.Centers, p.Smooth, head, level));
-                bool d2 = HeadOver(op => ListTest(base_ ? plateZ0 : plateZ1, plateZ1,
-                    op, p.Centers, p.Smooth, head, level));
-                bool ex = s.Army == NTBRandomBrushArmy.Half
-                    && c.Slots.Where(o => o.Use && o.Scope == s.Scope).Max(o => o.Length) > s.Length + Eps;
-                // H means the head overlaps in both plate ranges, V only in the extended range, Dw
-                // the V case for a half-army brush that is shorter than the longest brush in its
-                // scope.
-                return (d2 && d1, d2 && !d1, d2 && !d1 && ex);
-            }
-            var preAny = PreAny(true);
-            var preDef = PreAny(false);
-            var gapCache = new Dictionary<(int, int, int), double>();
-            var plateCache = new Dictionary<int, double>();
             var fitsInto = new List<double> { baseRise };
             // Candidate rises: the planned base rise, enough to lift the head clear of the chamber
             // top plus 5, and enough to lift the whole brush clear; e.g. chamber 80, ZRest 10
@@ -105,10 +72,7 @@ public static partial class ToothbrushRackParameterResolver
                 .OrderBy(v => v).ToList();
             (ToothbrushRackPathHit Hit, ToothbrushRackPathHit Sink, ToothbrushRackPathHit Miss, int Dir, double Away) Result(double hz)
             {
-                var r = RaiseResult(
-                    op => ListTest(plateZ0, plateZ1, op, p.Centers, p.Smooth, head, true),
-                    op => ListTest(plateZ0, plateZ1, op, p.Centers, p.Smooth, head, false),
-                    hz, brushTop, token);
+                var r = RaiseResult(m, c, s, p, head, plateSkip, hz, token);
                 return (r.Hit, r.Sink, r.Miss, r.D, r.A);
             }
             var x = new List<double>();

@@ -397,7 +397,7 @@ public static class ToothbrushRackTemplateDefinition
                 yield return new(id, TemplateParameterKind.WholeNumber, label, label,
                     new TemplateIntegerValue((int)value), unit, min, max, 1, 0);
             else
-                yield return new(id, TemplateParameterKind.WholeNumber, label, label,
+                yield return new(id, TemplateParameterKind.Number, label, label,
                     new TemplateNumberValue(value), unit, min, max,
                     KeepsFineStep(id, min, max) ? 0.5 : 1, 2);
             // The flag's default is the tuple's Optional value. Here both optional globals,
@@ -420,7 +420,7 @@ public static class ToothbrushRackTemplateDefinition
             foreach (var (field, label, unit, value, min, max, flag) in BrushFields)
             {
                 var id = BrushId(scope, field);
-                yield return new(id, TemplateParameterKind.WholeNumber, label,
+                yield return new(id, TemplateParameterKind.Number, label,
                     label, new TemplateNumberValue(value), unit, min, max,
                     KeepsFineBrushStep(field, min, max) ? 0.5 : 1, 2);
                 // Fields marked true, such as "L" and the head envelope, start as entered. Fields

@@ -163,7 +163,7 @@ public class InputEventsManager : Utilities.ManualInputEventsManager
         var wheelDelta = isHorizontal ? (float)e.Delta.X : (float)e.Delta.Y;
 
         GetPositionAndPointerButtons(e, out var position, out var y, out var pointerButtons);
-        ProcessPointerWheelChanged(new Vector2(position, y), pointerButtons, wheelDelta: wheelDelta, isHorizontalWheel: isHorizontal);
+        ProcessPointerWheelChanged(new Vector2(position, y), pointerButtons, mouseWheelDelta: wheelDelta, isHorizontalWheel: isHorizontal);
     }
 
     private void EventsSourceElement_PointerEntered(object? sender, PointerEventArgs e)

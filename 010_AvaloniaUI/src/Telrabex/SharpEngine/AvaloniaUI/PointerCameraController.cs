@@ -202,16 +202,16 @@ public class PointerCameraController : Utilities.ManualPointerCameraController
         var sharpEngineModifiers = Common.KeyboardModifiers.None;
 
         if ((keyboardModifiers & Avalonia.Input.KeyModifiers.Alt) != 0)
-            sharpEngineModifiers |= Common.KeyboardModifiers.Alt;
+            sharpEngineModifiers |= Common.KeyboardModifiers.AltKey;
         
         if ((keyboardModifiers & Avalonia.Input.KeyModifiers.Control) != 0)
-            sharpEngineModifiers |= Common.KeyboardModifiers.Control;
+            sharpEngineModifiers |= Common.KeyboardModifiers.ControlKey;
         
         if ((keyboardModifiers & Avalonia.Input.KeyModifiers.Shift) != 0)
-            sharpEngineModifiers |= Common.KeyboardModifiers.Shift;
+            sharpEngineModifiers |= Common.KeyboardModifiers.ShiftKey;
         
         if ((keyboardModifiers & Avalonia.Input.KeyModifiers.Meta) != 0)
-            sharpEngineModifiers |= Common.KeyboardModifiers.OS;
+            sharpEngineModifiers |= Common.KeyboardModifiers.SuperKey;
 
         return sharpEngineModifiers;
     }

@@ -38,7 +38,7 @@ public class SharpEngineSceneView : Control, IDisposable, IAsyncDisposable, ISha
     const StandardBitmapFormats SharedTextureBitmapFormatDefault = StandardBitmapFormats.Rgba;
 
 
-    public static readonly StyledProperty<Avalonia.Media.Color> BackgroundColorProperty = AvaloniaProperty.Register<SharpEngineSceneView, Avalonia.Media.Color>(nameof(BackgroundColor), Colors.Transparent);
+    public static readonly StyledProperty<Avalonia.Media.Color> BackgroundColorProperty = AvaloniaProperty.Register<SharpEngineSceneView, Avalonia.Media.Color>(nameof(BackgroundColor), Avalonia.Media.Colors.Transparent);
 
     private static readonly string ClassName = typeof(SharpEngineSceneView).FullName!;
 
@@ -233,7 +233,7 @@ public class SharpEngineSceneView : Control, IDisposable, IAsyncDisposable, ISha
 
             // After the back buffers exist, only a switch to Disabled is allowed. The swap chain
             // was created for the previous type.
-            if (_sceneView != null && _sceneView.BackBuffersInitialized && value != PresentationTypes.Disabled)
+            if (_sceneView != null && _sceneView.BackBuffersInitialized && value != PresentationTypes.None)
                 throw new InvalidOperationException("It is not allowed to change PresentationType after the SceneView in SharpEngineSceneView was already initialized.");
 
             if (IsPresentationTypeAllowed(value))
@@ -592,12 +592,12 @@ public class SharpEngineSceneView : Control, IDisposable, IAsyncDisposable, ISha
         // Only the default FirstFound selection is replaced. An explicit selection type or a
         // custom selection function from the user is kept. Selecting the adapter Avalonia uses
         // lets SharedTexture pass the adapter check.
-        if (CreateOptions.DeviceSelectionType == EngineCreateOptions.DeviceSelectionTypes.FirstFound && CreateOptions.CustomDeviceSelectionFunc == null)
+        if (CreateOptions.DeviceSelectionType == EngineCreateOptions.DeviceSelectionTypes.DefaultDevice && CreateOptions.CustomDeviceSelectionFunc == null)
         {
             // When Avalonia reports the graphics adapter, select the Vulkan device that matches it
             if (_gpuInteropAdapterLuid != 0 || _gpuInteropAdapterUuid != null)
             {
-                CreateOptions.DeviceSelectionType = EngineCreateOptions.DeviceSelectionTypes.Custom;
+                CreateOptions.DeviceSelectionType = EngineCreateOptions.DeviceSelectionTypes.CustomDeviceSelectionFunc;
                 CreateOptions.CustomDeviceSelectionFunc = SelectCustomDevice;
             }
         }
@@ -744,7 +744,7 @@ public class SharpEngineSceneView : Control, IDisposable, IAsyncDisposable, ISha
 
     public static bool IsPresentationTypePossible(PresentationTypes presentationType)
     {
-        if (presentationType == PresentationTypes.WriteableBitmap || presentationType == PresentationTypes.Disabled)
+        if (presentationType == PresentationTypes.WriteableBitmap || presentationType == PresentationTypes.None)
             return true;
 
         if (presentationType == PresentationTypes.SharedTexture)
@@ -1010,7 +1010,7 @@ public class SharpEngineSceneView : Control, IDisposable, IAsyncDisposable, ISha
         Log.Trace?.Write(ClassName, Id, $"Avalonia.Render (PresentationType: {presentationType})");
 
         if (Design.IsDesignMode || !SceneView.BackBuffersInitialized)
-            presentationType = PresentationTypes.Disabled;
+            presentationType = PresentationTypes.None;
 
         try
         {
@@ -1063,7 +1063,7 @@ public class SharpEngineSceneView : Control, IDisposable, IAsyncDisposable, ISha
                         context.DrawImage(WriteableBitmap, new Rect(WriteableBitmap.Size), new Rect(Bounds.Size));
                     break;
 
-                case PresentationTypes.Disabled:
+                case PresentationTypes.None:
                     if (_backgroundBrush == null)
                         _backgroundBrush = new SolidColorBrush(BackgroundColor);
                     else
@@ -1353,7 +1353,7 @@ public class SharpEngineSceneView : Control, IDisposable, IAsyncDisposable, ISha
         {
             var elapsedUploadTimeMs = _watch.Elapsed.TotalMilliseconds;
             Log.Trace?.Write(ClassName, Id, $"WriteableBitmap WritePixels time: {elapsedUploadTimeMs:F2} ms");
-            SceneView.Statistics.ReportFrameCopyTime(elapsedUploadTimeMs);
+            SceneView.Statistics.FrameCopyTimeMs += elapsedUploadTimeMs;
         }
 
         return true;
@@ -1367,7 +1367,7 @@ public class SharpEngineSceneView : Control, IDisposable, IAsyncDisposable, ISha
 
         // Unknown lets the SceneView keep its own format. UpdateWriteableBitmap receives the
         // mapped buffer.
-        SceneView.RenderToGpuBuffer(forceRender, true, StandardBitmapFormats.Unknown, UpdateWriteableBitmap);
+        SceneView.RenderToGpuBuffer(forceRender, true, StandardBitmapFormats.Undefined, UpdateWriteableBitmap);
 
         if (requestInvalidate)
         {
@@ -1471,7 +1471,7 @@ public class SharpEngineSceneView : Control, IDisposable, IAsyncDisposable, ISha
                 GpuDevice = null;
             }
 
-            _presentationType = PresentationTypes.Disabled;
+            _presentationType = PresentationTypes.None;
             _memoryCopyBuffer = null;
         }
 
@@ -1552,8 +1552,8 @@ public class SharpEngineSceneView : Control, IDisposable, IAsyncDisposable, ISha
             var gotSystemInterop = false;
             IsVulkanBackend = false;
 
-            var externalMemoryHandleFlags = ExternalMemoryHandleTypeFlags.ExternalMemoryHandleTypeNone;
-            var externalSemaphoreHandleFlags = ExternalSemaphoreHandleTypeFlags.ExternalSemaphoreHandleTypeNone;
+            var externalMemoryHandleFlags = ExternalMemoryHandleTypeFlags.None;
+            var externalSemaphoreHandleFlags = ExternalSemaphoreHandleTypeFlags.None;
 
             // On Windows, the listed handle types show the backend: D3D11 handle names mean a
             // D3D11 backend, and the Vulkan NT handle name means a Vulkan backend. If both appear,
@@ -1573,12 +1573,12 @@ public class SharpEngineSceneView : Control, IDisposable, IAsyncDisposable, ISha
                         case "VulkanOpaqueNtHandle":
                             IsVulkanBackend = true;
 
-                            externalMemoryHandleFlags = ExternalMemoryHandleTypeFlags.ExternalMemoryHandleTypeOpaqueWin32Bit;
+                            externalMemoryHandleFlags = ExternalMemoryHandleTypeFlags.OpaqueWin32;
                             // External semaphores are requested only when the renderer does not
                             // wait for each frame. When they stay at None,
                             // CopySharedSwapChainImageToAvalonia uses the CPU wait path.
                             if (!WaitForSharpEngineToFinishRendering)
-                                externalSemaphoreHandleFlags = ExternalSemaphoreHandleTypeFlags.ExternalSemaphoreHandleTypeOpaqueWin32Bit;
+                                externalSemaphoreHandleFlags = ExternalSemaphoreHandleTypeFlags.OpaqueWin32;
 
                             break;
                     }
@@ -1641,8 +1641,8 @@ public class SharpEngineSceneView : Control, IDisposable, IAsyncDisposable, ISha
                     return;
                 }
 
-                externalMemoryHandleFlags = ExternalMemoryHandleTypeFlags.ExternalMemoryHandleTypeOpaqueFileDescriptorBit;
-                externalSemaphoreHandleFlags = ExternalSemaphoreHandleTypeFlags.ExternalSemaphoreHandleTypeOpaqueFileDescriptorBit;
+                externalMemoryHandleFlags = ExternalMemoryHandleTypeFlags.OpaqueFd;
+                externalSemaphoreHandleFlags = ExternalSemaphoreHandleTypeFlags.OpaqueFd;
             }
 
 
@@ -1864,12 +1864,12 @@ public class SharpEngineSceneView : Control, IDisposable, IAsyncDisposable, ISha
 
         if (IsVulkanBackend && OperatingSystem.IsWindows())
         {
-            externalMemoryHandleType = ExternalMemoryHandleTypeFlags.ExternalMemoryHandleTypeOpaqueWin32Bit;
+            externalMemoryHandleType = ExternalMemoryHandleTypeFlags.OpaqueWin32;
             avaloniaExternalImageType = "VulkanOpaqueNtHandle";
         }
         else
         {
-            externalMemoryHandleType = ExternalMemoryHandleTypeFlags.ExternalMemoryHandleTypeOpaqueFileDescriptorBit;
+            externalMemoryHandleType = ExternalMemoryHandleTypeFlags.OpaqueFd;
             avaloniaExternalImageType = "VulkanOpaquePosixFileDescriptor";
         }
 
@@ -1889,15 +1889,15 @@ public class SharpEngineSceneView : Control, IDisposable, IAsyncDisposable, ISha
         if (_sharedVulkanImage.IsNull() && width > 0 && height > 0)
         {
             var imageCreateFlags = default(ImageCreateFlags);
-            var imageUsageFlags = ImageUsageFlags.ImageUsageTransferSrcBit | ImageUsageFlags.ImageUsageTransferDstBit | ImageUsageFlags.ImageUsageSampledBit;
+            var imageUsageFlags = ImageUsageFlags.TransferSrc | ImageUsageFlags.TransferDst | ImageUsageFlags.Sampled;
 
             // For this vendor ID the image also gets the mutable-format flag and the color
             // attachment usage, as the existing comment marks.
             if (gpuDevice.PhysicalDeviceDetails.DeviceProperties.VendorID == 0x8086)
             {
                 // Intel GPU
-                imageCreateFlags = ImageCreateFlags.ImageCreateMutableFormatBit;
-                imageUsageFlags |= ImageUsageFlags.ImageUsageColorAttachmentBit;
+                imageCreateFlags = ImageCreateFlags.MutableFormat;
+                imageUsageFlags |= ImageUsageFlags.ColorAttachment;
             }
 
             SharedHandle sharedHandle;
@@ -1932,7 +1932,7 @@ public class SharpEngineSceneView : Control, IDisposable, IAsyncDisposable, ISha
             _sharedTextureHeight = height;
             _isFirstFrameToShare = true;
 
-            if (externalMemoryHandleType == ExternalMemoryHandleTypeFlags.ExternalMemoryHandleTypeOpaqueFileDescriptorBit)
+            if (externalMemoryHandleType == ExternalMemoryHandleTypeFlags.OpaqueFd)
                 sharedHandle = SharedFdHandle.Create(gpuDevice, _sharedVulkanTextureInfo.DeviceMemory);
             else
                 sharedHandle = SharedWin32Handle.Create(gpuDevice, _sharedVulkanTextureInfo.DeviceMemory);
@@ -1971,20 +1971,20 @@ public class SharpEngineSceneView : Control, IDisposable, IAsyncDisposable, ISha
             if (_isFirstFrameToShare)
             {
                 imageLayout = ImageLayout.Undefined;
-                imageAccessFlags = AccessFlags.AccessNone;
-                imagePipelineStage = PipelineStageFlags.PipelineStageTopOfPipeBit;
+                imageAccessFlags = AccessFlags.None;
+                imagePipelineStage = PipelineStageFlags.TopOfPipe;
             }
             else
             {
                 imageLayout = ImageLayout.TransferSrcOptimal;
-                imageAccessFlags = AccessFlags.AccessTransferReadBit;
-                imagePipelineStage = PipelineStageFlags.PipelineStageTransferBit;
+                imageAccessFlags = AccessFlags.TransferRead;
+                imagePipelineStage = PipelineStageFlags.Transfer;
             }
 
             if (_commandPool.IsNull())
             {
                 Log.Trace?.Write(ClassName, Id, "Creating CommandPool to copy to shared image");
-                _commandPool = gpuDevice.CreateCommandPool(gpuDevice.QueueFamilyIndices.GraphicsFamily, "CopyToSharedTextureCommandPool", CommandPoolCreateFlags.CommandPoolCreateTransientBit | CommandPoolCreateFlags.CommandPoolCreateResetCommandBufferBit);
+                _commandPool = gpuDevice.CreateCommandPool(gpuDevice.QueueFamilyIndices.GraphicsFamily, "CopyToSharedTextureCommandPool", CommandPoolCreateFlags.Transient | CommandPoolCreateFlags.ResetCommandBuffer);
             }
 
             var commandBuffer = gpuDevice.CreateCommandBuffer(_commandPool, "CopyToSharedTextureCommandBuffer", CommandBufferLevel.Primary);
@@ -2000,7 +2000,7 @@ public class SharpEngineSceneView : Control, IDisposable, IAsyncDisposable, ISha
                     return;
             }
 
-            gpuDevice.BeginCommandsBuffer(commandBuffer, CommandBufferUsageFlags.CommandBufferUsageOneTimeSubmitBit);
+            gpuDevice.BeginCommandsBuffer(commandBuffer, CommandBufferUsageFlags.OneTimeSubmit);
 
             SceneView.SwapChain.AddCopyImageCommands(commandBuffer, SceneView.RenderingContext.CurrentSwapChainImageIndex, _sharedVulkanImage,
                 imageLayout, imageAccessFlags, imagePipelineStage,  // Original image layout
@@ -2040,7 +2040,7 @@ public class SharpEngineSceneView : Control, IDisposable, IAsyncDisposable, ISha
             if (SceneView.Statistics != null)
             {
                 var renderTime = _watch.Elapsed.TotalMilliseconds;
-                SceneView.Statistics.ReportFrameCopyTime(renderTime);
+                SceneView.Statistics.FrameCopyTimeMs += renderTime;
             }
 
             // Import shared image to Avalonia
@@ -2206,13 +2206,13 @@ public class SharpEngineSceneView : Control, IDisposable, IAsyncDisposable, ISha
             }
         }
 
-        var externalSemaphoreHandleType = externalMemoryHandleType == ExternalMemoryHandleTypeFlags.ExternalMemoryHandleTypeOpaqueFileDescriptorBit ? ExternalSemaphoreHandleTypeFlags.ExternalSemaphoreHandleTypeOpaqueFileDescriptorBit : ExternalSemaphoreHandleTypeFlags.ExternalSemaphoreHandleTypeOpaqueWin32Bit;
+        var externalSemaphoreHandleType = externalMemoryHandleType == ExternalMemoryHandleTypeFlags.OpaqueFd ? ExternalSemaphoreHandleTypeFlags.OpaqueFd : ExternalSemaphoreHandleTypeFlags.OpaqueWin32;
 
         // Semaphores can only be used when an external semaphore handle type was negotiated in
         // InitializeAvaloniaGpuInterop. Without one, the code falls back to a CPU wait on the
         // previous frame through SwitchSharedHandle.
         bool waitForPreviousFrame = WaitForSharpEngineToFinishRendering;
-        if (!waitForPreviousFrame && _externalSemaphoreHandleType == ExternalSemaphoreHandleTypeFlags.ExternalSemaphoreHandleTypeNone)
+        if (!waitForPreviousFrame && _externalSemaphoreHandleType == ExternalSemaphoreHandleTypeFlags.None)
             waitForPreviousFrame = true;
 
         bool areSemaphoresCreated = false;
@@ -2221,7 +2221,7 @@ public class SharpEngineSceneView : Control, IDisposable, IAsyncDisposable, ISha
         // handed to Avalonia. The SceneView can then render the next frame while the compositor
         // still reads this one. SetBeforeSubmitTask below delays the SceneView's next submission
         // until the composition update task has been created.
-        if (!waitForPreviousFrame && _externalSemaphoreHandleType != ExternalSemaphoreHandleTypeFlags.ExternalSemaphoreHandleTypeNone)
+        if (!waitForPreviousFrame && _externalSemaphoreHandleType != ExternalSemaphoreHandleTypeFlags.None)
         {
             // Use the same semaphores as SceneView
             SceneView.SetImageAvailableSemaphoreFrameNumber(swapChainIndex, SceneView.FrameNumber);
@@ -2243,7 +2243,7 @@ public class SharpEngineSceneView : Control, IDisposable, IAsyncDisposable, ISha
             if (_commandPool.IsNull())
             {
                 Log.Trace?.Write(ClassName, Id, "Creating CommandPool to copy to shared image");
-                _commandPool = gpuDevice.CreateCommandPool(gpuDevice.QueueFamilyIndices.GraphicsFamily, "TransitionSwapChainImageLayoutCommandPool", CommandPoolCreateFlags.CommandPoolCreateTransientBit | CommandPoolCreateFlags.CommandPoolCreateResetCommandBufferBit);
+                _commandPool = gpuDevice.CreateCommandPool(gpuDevice.QueueFamilyIndices.GraphicsFamily, "TransitionSwapChainImageLayoutCommandPool", CommandPoolCreateFlags.Transient | CommandPoolCreateFlags.ResetCommandBuffer);
             }
 
             // SwitchSharedHandle runs only in wait mode. In semaphore mode the layout transition
@@ -2264,7 +2264,7 @@ public class SharpEngineSceneView : Control, IDisposable, IAsyncDisposable, ISha
                     TopLeftOrigin = true
                 };
 
-                var avaloniaExternalImageType = externalMemoryHandleType == ExternalMemoryHandleTypeFlags.ExternalMemoryHandleTypeOpaqueFileDescriptorBit ? "VulkanOpaquePosixFileDescriptor" : "VulkanOpaqueNtHandle";
+                var avaloniaExternalImageType = externalMemoryHandleType == ExternalMemoryHandleTypeFlags.OpaqueFd ? "VulkanOpaquePosixFileDescriptor" : "VulkanOpaqueNtHandle";
                 var nativeHandle = new PlatformHandle(imageSlot.sharedHandle.Handle, avaloniaExternalImageType);
 
                 importedSharedImage = _gpuInterop.ImportImage(nativeHandle, avaloniaImageProperties);
@@ -2339,7 +2339,7 @@ public class SharpEngineSceneView : Control, IDisposable, IAsyncDisposable, ISha
         commandBuffer = gpuDevice.CreateCommandBuffer(_commandPool, "TransitionSwapChainImageLayoutCommandBuffer", CommandBufferLevel.Primary);
         Log.Trace?.Write(ClassName, Id, $"Start transition SwapChain Image to TransferSrcOptimal layout; gpuInteropResourceIndex: {swapChainIndex}");
 
-        gpuDevice.BeginCommandsBuffer(commandBuffer, CommandBufferUsageFlags.CommandBufferUsageOneTimeSubmitBit);
+        gpuDevice.BeginCommandsBuffer(commandBuffer, CommandBufferUsageFlags.OneTimeSubmit);
 
         swapChain.InsertImageMemoryBarrier(commandBuffer, backbufferIndex, ImageLayout.TransferSrcOptimal);
 
@@ -2383,7 +2383,7 @@ public class SharpEngineSceneView : Control, IDisposable, IAsyncDisposable, ISha
         if (SceneView.Statistics != null)
         {
             var renderTime = _watch.Elapsed.TotalMilliseconds;
-            SceneView.Statistics.ReportFrameCopyTime(renderTime);
+            SceneView.Statistics.FrameCopyTimeMs += renderTime;
         }
 
         return false;
@@ -2431,7 +2431,7 @@ public class SharpEngineSceneView : Control, IDisposable, IAsyncDisposable, ISha
         SharedHandle sharedHandle;
         string avaloniaExternalHandleType;
 
-        if (externalMemoryHandleType == ExternalMemoryHandleTypeFlags.ExternalMemoryHandleTypeOpaqueFileDescriptorBit)
+        if (externalMemoryHandleType == ExternalMemoryHandleTypeFlags.OpaqueFd)
         {
             avaloniaExternalHandleType = "VulkanOpaquePosixFileDescriptor";
             sharedHandle = SharedFdHandle.Create(gpuDevice, semaphore);
@@ -2480,15 +2480,15 @@ public class SharpEngineSceneView : Control, IDisposable, IAsyncDisposable, ISha
                 }
 
                 imageLayout = ImageLayout.Undefined;
-                imageAccessFlags = AccessFlags.AccessNone;
-                imagePipelineStage = PipelineStageFlags.PipelineStageTopOfPipeBit;
+                imageAccessFlags = AccessFlags.None;
+                imagePipelineStage = PipelineStageFlags.TopOfPipe;
             }
             else
             {
                 vkImage = swapchainImage.VulkanImage;
                 imageLayout = ImageLayout.TransferSrcOptimal;
-                imageAccessFlags = AccessFlags.AccessTransferReadBit;
-                imagePipelineStage = PipelineStageFlags.PipelineStageTransferBit;
+                imageAccessFlags = AccessFlags.TransferRead;
+                imagePipelineStage = PipelineStageFlags.Transfer;
             }
 
             SceneView.SwapChain.CopyToImage(SceneView.RenderingContext.CurrentSwapChainImageIndex, vkImage,
@@ -2508,7 +2508,7 @@ public class SharpEngineSceneView : Control, IDisposable, IAsyncDisposable, ISha
         if (SceneView.Statistics != null)
         {
             var renderTime = _watch.Elapsed.TotalMilliseconds;
-            SceneView.Statistics.ReportFrameCopyTime(renderTime);
+            SceneView.Statistics.FrameCopyTimeMs += renderTime;
         }
     }
 
@@ -2752,7 +2752,7 @@ public class SharpEngineSceneView : Control, IDisposable, IAsyncDisposable, ISha
 
         // File-descriptor handles of the swap chain are released here. This method does not
         // dispose Win32 handles of the swap chain.
-        if (swapChain != null && swapChain.SharedHandleType == ExternalMemoryHandleTypeFlags.ExternalMemoryHandleTypeOpaqueFileDescriptorBit)
+        if (swapChain != null && swapChain.SharedHandleType == ExternalMemoryHandleTypeFlags.OpaqueFd)
             swapChain.DisposeSharedHandles();
 
         if (d3D11ImagePool != null && clearFrameCopier)
@@ -2927,7 +2927,7 @@ public class SharpEngineSceneView : Control, IDisposable, IAsyncDisposable, ISha
                 if (throwExceptions)
                     throw new SharpEngineException(errorMessage, ex);
 
-                _presentationType = PresentationTypes.Disabled;
+                _presentationType = PresentationTypes.None;
                 OnPresentationTypeChanged(errorMessage);
             }
         }
@@ -2980,7 +2980,7 @@ public class SharpEngineSceneView : Control, IDisposable, IAsyncDisposable, ISha
             return;
         }
 
-        if (_presentationType == PresentationTypes.Disabled)
+        if (_presentationType == PresentationTypes.None)
             InitializeDisabledPresentation();
     }
 
@@ -3018,7 +3018,7 @@ public class SharpEngineSceneView : Control, IDisposable, IAsyncDisposable, ISha
 
             Log.Error?.Write(ClassName, Id, errorMessage, ex);
 
-            PresentationType = PresentationTypes.Disabled;
+            PresentationType = PresentationTypes.None;
 
             if (!OnGpuDeviceCreationFailed(ex))
                 ShowDeviceCreationErrorInfo(ex);
@@ -3179,7 +3179,7 @@ public class SharpEngineSceneView : Control, IDisposable, IAsyncDisposable, ISha
     /// </summary>
     private void InitializeSceneView(VulkanSurfaceProvider? surfaceProvider)
     {
-        if (_presentationType == PresentationTypes.Disabled)
+        if (_presentationType == PresentationTypes.None)
             return;
 
         if (_presentationType == PresentationTypes.OverlayTexture && surfaceProvider == null)
@@ -3217,7 +3217,7 @@ public class SharpEngineSceneView : Control, IDisposable, IAsyncDisposable, ISha
                         // With a shared handle type, a swap chain of 2 images is created. This
                         // lets one image be shown while the next one is rendered. Without one, a
                         // single image is created, and frames are copied out of it.
-                        int imagesCount = _externalMemoryHandleType != ExternalMemoryHandleTypeFlags.ExternalMemoryHandleTypeNone ? 2 : 1;
+                        int imagesCount = _externalMemoryHandleType != ExternalMemoryHandleTypeFlags.None ? 2 : 1;
                         SceneView.Initialize(renderWidth, renderHeight, _dpiScaleX, _dpiScaleY, multisampleCount, supersamplingCount, _externalMemoryHandleType, _externalSemaphoreHandleType, imagesCount);
                     }
                 }
@@ -3227,7 +3227,7 @@ public class SharpEngineSceneView : Control, IDisposable, IAsyncDisposable, ISha
                 Log.Error?.Write(ClassName, Id, "Error initializing SceneView: " + ex.Message, ex);
                 // The property setter is used on purpose here, so the usual checks and the
                 // PresentationTypeChanged event run.
-                PresentationType = PresentationTypes.Disabled;
+                PresentationType = PresentationTypes.None;
                 return;
             }
 
@@ -3510,7 +3510,7 @@ public class SharpEngineSceneView : Control, IDisposable, IAsyncDisposable, ISha
         if (_sceneView.Statistics != null)
         {
             var copyTime = _watch.Elapsed.TotalMilliseconds;
-            _sceneView.Statistics.ReportFrameCopyTime(copyTime);
+            _sceneView.Statistics.FrameCopyTimeMs += copyTime;
         }
     }
 
