@@ -1,3 +1,5 @@
+using TorviNia.HostContracts;
+
 namespace Brinelor.Desktop.Cad;
 
 public sealed record CadAiProjectLink(

@@ -1,16 +1,12 @@
 using TorviNia.AiServer.Contracts;
 using TorviNia.Core.Editing;
 using TorviNia.Core.Models;
-using TorviNia.Core.Editing.Snapping;
 using TorviNia.Core.Operations;
 using TorviNia.Core.Procedural;
 using TorviNia.Core.Services;
 using TorviNia.Core.Templates;
 using TorviNia.Geometry;
-using TorviNia.Geometry.Implicit;
 using TorviNia.Geometry.Templates.EmbossTool;
-using TorviNia.Ai.Contracts;
-using Brinelor.Desktop.Cad.Procedural;
 
 namespace Brinelor.Desktop.Cad;
 

@@ -1,18 +1,13 @@
 using System.Linq;
 
-using TorviNia.Core.Categories;
 using TorviNia.Core.Editing;
 using TorviNia.Core.Models;
 using TorviNia.Core.Operations;
 using TorviNia.Core.Procedural;
 using TorviNia.Core.Services;
 using TorviNia.Core.Templates;
-using TorviNia.Geometry.Categories;
-using TorviNia.Geometry.Recipes;
-using TorviNia.Geometry.Shapes;
 using TorviNia.Geometry.Templates.HolidayPendant;
 using Brinelor.Desktop.Cad.DesignTemplates;
-using Brinelor.Desktop.Cad.Localization;
 
 namespace Brinelor.Desktop.Cad;
 

@@ -5,17 +5,11 @@ using System.Linq;
 using System.Numerics;
 using System.Threading;
 using System.Threading.Tasks;
-using TorviNia.Core.Commands;
-using TorviNia.Core.Drafting;
 using TorviNia.Core.Editing;
 using TorviNia.Core.Models;
-using TorviNia.Core.Project;
 using TorviNia.Core.Procedural;
-using TorviNia.Core.Snapping;
 using TorviNia.Core.Templates;
-using TorviNia.Core.Templates.DragGlas;
 using TorviNia.Core.Templates.Engineering;
-using TorviNia.Core.Templates.Nameplate;
 
 namespace Brinelor.Desktop.Cad;
 

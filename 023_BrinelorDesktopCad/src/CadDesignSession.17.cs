@@ -1,11 +1,7 @@
 using TorviNia.Core.Geometry;
 using TorviNia.Core.Models;
-using TorviNia.Core.Modeling;
 using TorviNia.Core.Procedural;
 using TorviNia.Core.Templates;
-using TorviNia.Core.Text;
-using TorviNia.Core.Voxels;
-using TorviNia.Geometry.MeshBuilding;
 
 namespace Brinelor.Desktop.Cad;
 

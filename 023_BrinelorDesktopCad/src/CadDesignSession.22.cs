@@ -1,11 +1,7 @@
 using Brinelor.Desktop.Content;
-using TorviNia.Core.Documents;
 using TorviNia.Core.Editing;
-using TorviNia.Core.Diagnostics;
 using TorviNia.Core.Models;
 using TorviNia.Core.Procedural;
-using TorviNia.Core.References;
-using TorviNia.Core.Rendering;
 using TorviNia.Core.Services;
 using TorviNia.Core.Templates;
 using TorviNia.Core.Validation;

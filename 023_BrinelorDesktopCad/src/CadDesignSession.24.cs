@@ -4,7 +4,6 @@ using TorviNia.Core.Editing;
 using TorviNia.Core.Geometry;
 using TorviNia.Core.Importing;
 using TorviNia.Core.Models;
-using TorviNia.Core.Serialization;
 using Brinelor.Desktop.Content;
 using Brinelor.Desktop.Workspace;
 

@@ -1,13 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using TorviNia.Core.Documents;
 using TorviNia.Core.Editing;
-using TorviNia.Core.Documents.Files;
 using TorviNia.Core.Geometry;
 using TorviNia.Core.Models;
-using TorviNia.Geometry.Messages;
-using Brinelor.Desktop.Presentation;
 
 namespace Brinelor.Desktop.Cad;
 

@@ -1,14 +1,9 @@
-using Telrabex.SharpEngine.Graph;
-using Brinelor.Desktop.Cad.UI;
 using TorviNia.Core.Editing;
 using TorviNia.Core.Models;
 using TorviNia.Core.Procedural;
-using TorviNia.Core.Tessellation;
-using TorviNia.Core.Topology;
 using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using CoreMeshProjectService = TorviNia.Core.Editing.CadMeshProjectService;
 
 namespace Brinelor.Desktop.Cad;
 

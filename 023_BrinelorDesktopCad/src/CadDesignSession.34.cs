@@ -1,12 +1,8 @@
 using TorviNia.Core.Editing;
-using TorviNia.Core.Tolerances;
-using TorviNia.Core.FileFormat;
-using TorviNia.Core.History;
 using TorviNia.Core;
 using TorviNia.Core.Models;
 using TorviNia.Core.Operations;
 using TorviNia.Core.Procedural;
-using TorviNia.Core.References;
 using TorviNia.Core.Templates;
 using Brinelor.Desktop;
 using System;

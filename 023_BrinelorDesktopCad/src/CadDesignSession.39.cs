@@ -2,14 +2,12 @@ using System.Collections.Concurrent;
 using System.Text.Json;
 using Telrabex.SharpEngine;
 using Telrabex.SharpEngine.Cameras;
-using Telrabex.SharpEngine.Lighting;
 using Brinelor.Desktop.Workspace;
 using TorviNia.AiClient;
 using TorviNia.Core.Models;
 using TorviNia.Core.Operations;
 using TorviNia.Core.Procedural;
 using TorviNia.Core.Templates;
-using TorviNia.Geometry.Formats;
 using TorviNia.Importing;
 
 namespace Brinelor.Desktop.Cad;

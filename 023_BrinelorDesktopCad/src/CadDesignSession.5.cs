@@ -1,27 +1,11 @@
 using System.Globalization;
 using System.Numerics;
 using System.Text.Json;
-using TorviNia.Core.Commands;
-using TorviNia.Core.Analysis;
-using TorviNia.Core.Assemblies;
-using TorviNia.Core.AI;
-using TorviNia.Core.Devices;
-using TorviNia.Core.Drawings;
-using TorviNia.Core.Graphics;
-using TorviNia.Core.History;
-using TorviNia.Core.Interop;
-using TorviNia.Core.IO;
-using TorviNia.Core.Manufacturing;
-using TorviNia.Core.Mesh;
 using TorviNia.Core.Models;
 using TorviNia.Core.Operations;
 using TorviNia.Core.Procedural;
-using TorviNia.Core.Semantic;
-using TorviNia.Core.Storage;
 using TorviNia.Core.Templates;
-using TorviNia.Core.Tindernail;
 using TorviNia.Geometry;
-using TorviNia.Geometry.Mesh;
 using TorviNia.Geometry.Templates.Bushing;
 
 namespace Brinelor.Desktop.Cad;

@@ -1,20 +1,13 @@
 using System.Runtime.CompilerServices;
-using TorviNia.Core.Commercial;
 using TorviNia.Core.Editing;
 using TorviNia.Core.Models;
 using TorviNia.Core.Operations;
 using TorviNia.Core.Procedural;
-using TorviNia.Core.Reconstruction;
 using TorviNia.Core.Services;
-using TorviNia.Core.Services.NameTags;
 using TorviNia.Core.Templates;
 using Brinelor.Desktop.Cad.DesignTemplates;
-using TorviNia.Geometry.ParametricSolids.Ib;
-using TorviNia.Geometry.Services;
-using TorviNia.Geometry.Surfaces;
 using TorviNia.Geometry.Templates.CookieCutter;
 using TorviNia.Geometry.Templates.Fasteners;
-using TorviNia.Geometry.Tessellation;
 using Brinelor.Desktop.Workspace;
 using TorviNia.Geometry.Templates.Bushing;
 

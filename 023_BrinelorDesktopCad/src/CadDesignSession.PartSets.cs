@@ -2,8 +2,6 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using TorviNia.AiClient;
 using TorviNia.Core.Models;
-using TorviNia.Core.Features;
-using TorviNia.Core.Modeling;
 using TorviNia.Core.Procedural;
 using TorviNia.Core.Geometry;
 using TorviNia.Core.Operations;

@@ -10,6 +10,8 @@ using TorviNia.Core.Templates;
 using Brinelor.Desktop.Content;
 using Brinelor.Desktop.Cad.DesignTemplates;
 
+using TorviNia.HostContracts;
+
 namespace Brinelor.Desktop.Cad;
 
 /// <summary>用户可见的一个完整设计；即使它包含多个物体，撤销和保存也按它整体进行。</summary>

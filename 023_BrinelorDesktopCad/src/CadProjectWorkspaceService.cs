@@ -1,8 +1,5 @@
 using TorviNia.Core.Models;
-using TorviNia.Core.Hashing;
 using TorviNia.Core.Operations;
-using TorviNia.Core.Quality;
-using TorviNia.Importing.Stl;
 using Brinelor.Desktop.Workspace;
 
 namespace Brinelor.Desktop.Cad;

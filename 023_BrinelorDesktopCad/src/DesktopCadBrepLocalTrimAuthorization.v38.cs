@@ -1,6 +1,4 @@
 using System.Text.Json;
-using Brinelor.Desktop.Cad.Evaluation;
-using Brinelor.Desktop.Cad.Graph;
 using TorviNia.Core.Procedural;
 
 namespace Brinelor.Desktop.Cad;

@@ -607,7 +607,7 @@ public static class DesktopCadBrepToolCatalog
     /// ValidateEdgeParameters the kind whose numbers it checks. Every edge tool costs 1.
     /// </summary>
     private static DesktopCadBrepTool Edge(string name, DesktopCadBrepEdgeFeatureKind kind, string parameters, string example, string excluded) =>
-        new(name, 1, "solid + source-bound-edge-set", "solid", parameters + "; selection: host token; flip: boolean", "Ordered adjacent source faces, frozen source fingerprint, no automatic rebinding", "Native constant-radius/planar transition; no G2 claim", example, excluded, Errors, Cost:1, Edge:kind);
+        new(name, 1, "solid + source-bound-edge-set", "solid", parameters + "; selection: host token; flip: boolean", "Ordered adjacent source faces, frozen source fingerprint, no automatic rebinding", "Native constant-radius/planar transition; no G2 claim", example, excluded, Errors, Cost:1, EdgeKind:kind);
 
     /// <summary>
     /// CurvedTrim builds on ItemSet and adds the two local-trim tools. inspect_local_trim_scope

@@ -1,7 +1,6 @@
 using System.Security.Cryptography;
 using System.Text.Json;
 using TorviNia.AiClient;
-using TorviNia.Ai.Contracts;
 using TorviNia.Core.Procedural;
 
 namespace Brinelor.Desktop.Cad;

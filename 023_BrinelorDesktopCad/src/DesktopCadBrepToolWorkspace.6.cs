@@ -9,8 +9,6 @@ using System.Text.Json.Serialization.Metadata;
 using PriraFen.Modeling;
 using TorviNia.Core;
 using TorviNia.Core.Procedural;
-using TorviNia.Core.Sketching;
-using TorviNia.Core.Surface;
 using TorviNia.Geometry;
 
 namespace Brinelor.Desktop.Cad;

@@ -1,11 +1,5 @@
 using System.Text.Json;
 using Telrabex.SharpEngine.Common;
-using Brinelor.Desktop.Workspace.Models.Project;
-using Brinelor.Desktop.Workspace.Models.Stl;
-using TorviNia.Cad;
-using TorviNia.Cad.Brep;
-using TorviNia.Cad.Features;
-using TorviNia.Cad.Sketches;
 
 namespace Brinelor.Desktop.Cad
 {

@@ -339,3 +339,12 @@ public static class DesktopCadStlStream
 }
 
 public sealed record DesktopCadStlPartReadback(long Triangles, double[] Bounds, double Volume, int Shells);
+
+/// <summary>The system's memory for the export checks: usable bytes, whether pressure is critical, and whether the bytes are measured available physical memory (false: a budget from installed memory).</summary>
+public sealed record DesktopCadMemoryState(long AvailableBytes, bool Critical, bool IsPhysicalAvailable);
+
+/// <summary>One part of a streamed STL: its triangles, bounds and shells as read back from the file, and the kernel's and the file's volume.</summary>
+public sealed record DesktopCadStlStreamPartResult(string Name, long Triangles, double[] Bounds, double KernelVolume, double Volume, int Shells);
+
+/// <summary>A finished streamed STL: where it is, its triangles and bytes, its parts, the precision, the kernel's peak resident bytes and the seconds it took.</summary>
+public sealed record DesktopCadStlStreamResult(string Path, long Triangles, long Bytes, IReadOnlyList<DesktopCadStlStreamPartResult> Parts, DesktopCadStlPrecision Precision, long PeakResidentBytes, double Seconds);

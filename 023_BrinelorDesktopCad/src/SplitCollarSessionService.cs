@@ -1,9 +1,7 @@
-using TorviNia.Core.Hashing;
 using System.Security.Cryptography;
 using TorviNia.Core.Models;
 using TorviNia.Core.Operations;
 using TorviNia.Core.Templates;
-using TorviNia.Core.Quality;
 using TorviNia.Geometry.Templates.SplitCollar;
 
 namespace Brinelor.Desktop.Cad;

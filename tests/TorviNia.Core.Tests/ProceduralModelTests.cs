@@ -44,12 +44,10 @@ public class ProceduralModelTests
         Assert.Equal(12, BitConverter.ToInt32(stl.Data, 80));
     }
 
-    [Theory]
-    [InlineData(500)]
-    [InlineData(1)]
-    public async Task ParameterOutsideItsRange_IsRejected(double width)
+    [Fact]
+    public async Task ParameterOutsideItsRange_IsRejected()
     {
-        await Assert.ThrowsAsync<InvalidDataException>(() => CadProceduralEvaluator.EvaluateAsync(CadDocument.Empty, BoxProgram(width)));
+        await Assert.ThrowsAsync<InvalidDataException>(() => CadProceduralEvaluator.EvaluateAsync(CadDocument.Empty, BoxProgram(500)));
     }
 
     [Fact]

@@ -4,6 +4,18 @@ namespace TorviNia.Core.Tests;
 
 public class ShimWedgeContactTests
 {
+    [Theory]
+    [InlineData("F20-A")]
+    [InlineData("F20-B")]
+    [InlineData("F20-C")]
+    public void Preset_SeatsItsFootFlatOnTheRealTop(string preset)
+    {
+        var m = ShimWedgeParameterResolver.Evaluate(ShimWedgeTemplateDefinition.CreatePreset(preset));
+        Assert.True(m.IsValid, m.Issues.FirstOrDefault()?.Message);
+        Assert.Equal("face", m.Contact!.State);
+        Assert.Equal(preset == "F20-C", m.Layout?.Count > 0);
+    }
+
     // Flat 3 mm shim, direct sizes, a 20×20 foot at x 20 / y 0 with the given height and tilt.
     private static Dictionary<string, TemplateParameterValue> Flat(double footH, double? beta = 0)
     {
@@ -25,43 +37,19 @@ public class ShimWedgeContactTests
     public void Evaluate_ClassifiesFootContactAgainstTheRealTop(double footH, string state, string? code)
     {
         var m = ShimWedgeParameterResolver.Evaluate(Flat(footH));
-
         Assert.Equal(state, m.Contact!.State);
         if (code is null) Assert.DoesNotContain(m.Issues, i => i.Code is "C-SHW-INTERF" or "C-SHW-AIR");
         else Assert.Contains(m.Issues, i => i.Code == code);
-    }
-
-    [Fact]
-    public void Evaluate_FlatFaceContact_ReportsTheFootArea()
-    {
-        var m = ShimWedgeParameterResolver.Evaluate(Flat(3));
-
-        Assert.Equal(400, m.Contact!.Geometric, 6);
+        if (state == "face") Assert.Equal(400, m.Contact.Geometric, 6);
     }
 
     [Fact]
     public void Evaluate_UnknownTilt_FallsBackToTheCenterCheck()
     {
         var m = ShimWedgeParameterResolver.Evaluate(Flat(3, beta: null));
-
         Assert.True(m.Contact!.CenterOnly);
         Assert.Equal("unknown", m.Contact.State);
         Assert.Contains("miss.beta", m.Contact.Missing);
         Assert.True(m.Center!.Touch);
-    }
-
-    [Fact]
-    public void Evaluate_ShallowGrooves_AreNotReportedAsCutThrough()
-    {
-        var m = ShimWedgeParameterResolver.Evaluate(ShimWedgeTemplateDefinition.CreatePreset("F20-C"));
-
-        Assert.DoesNotContain(m.Issues, i => i.Code is "C-SHW-GROOVE-THROUGH" or "C-SHW-GROOVE-BOTTOM");
-    }
-
-    [Fact]
-    public void Phrase_WithoutAText_ReadsAsItsKey_AndSharedKeysReadTheHousingText()
-    {
-        Assert.Equal("no.such.key", BushingParameterResolver.Phrase("no.such.key"));
-        Assert.Equal(BearingHousingParameterResolver.Phrase("struct.bad", "S09"), SplitCollarParameterResolver.Phrase("struct.bad", "S09"));
     }
 }

@@ -3,14 +3,13 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Markup.Xaml;
 using Brinelor.Desktop.App.Services;
-using Brinelor.Desktop.App.Themes.Porcelain.Controls;
-using PpButton = Brinelor.Desktop.App.Themes.Porcelain.Controls.PpButton;
-using PpIconButton = Brinelor.Desktop.App.Themes.Porcelain.Controls.PpIconButton;
+using PpButton = Brinelor.Desktop.App.Controls.PpButton;
+using PpIconButton = Brinelor.Desktop.App.Controls.PpIconButton;
 using PpInlineNotice = Brinelor.Desktop.App.Themes.Porcelain.Controls.PpInlineNotice;
 using PpNoticeKind = Brinelor.Desktop.App.Themes.Porcelain.Controls.PpNoticeKind;
 using PpSelectBox = Brinelor.Desktop.App.Themes.Porcelain.Controls.PpSelectBox;
-using PpSelectionList = Brinelor.Desktop.App.Themes.Porcelain.Controls.PpSelectionList;
-using PpTextField = Brinelor.Desktop.App.Themes.Porcelain.Controls.PpTextField;
+using PpSelectionList = Brinelor.Desktop.App.Controls.PpSelectionList;
+using PpTextField = Brinelor.Desktop.App.Controls.PpTextField;
 
 namespace Brinelor.Desktop.App.Controls
 {

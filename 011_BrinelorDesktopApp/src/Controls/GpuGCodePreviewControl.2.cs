@@ -20,7 +20,6 @@ using Telrabex.SharpEngine.AvaloniaUI;
 using Telrabex.SharpEngine.Cameras;
 using Telrabex.SharpEngine.Common;
 using Telrabex.SharpEngine.Core;
-using Telrabex.SharpEngine.Lighting;
 using Telrabex.SharpEngine.Materials;
 using Telrabex.SharpEngine.SceneNodes;
 using Telrabex.SharpEngine.Utilities;

@@ -7,7 +7,6 @@ using Telrabex.SharpEngine.Materials;
 using Telrabex.SharpEngine.SceneNodes;
 using Telrabex.SharpEngine.Utilities;
 using Telrabex.Vulkan;
-using Telrabex.SharpEngine.AvaloniaUI.Vulkan;
 using Avalonia;
 using Avalonia.Automation.Peers;
 using Avalonia.Automation.Provider;

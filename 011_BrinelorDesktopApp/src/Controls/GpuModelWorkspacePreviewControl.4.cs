@@ -5,7 +5,6 @@ using Telrabex.SharpEngine.AvaloniaUI;
 using Telrabex.SharpEngine.Cameras;
 using Telrabex.SharpEngine.Common;
 using Telrabex.SharpEngine.Core;
-using Telrabex.SharpEngine.Lines;
 using Telrabex.SharpEngine.Materials;
 using Telrabex.SharpEngine.Meshes;
 using Telrabex.SharpEngine.SceneNodes;

@@ -5,8 +5,6 @@ using Avalonia.Controls;
 using Avalonia.Media;
 using Avalonia.Skia;
 using Brinelor.Desktop.App.Services;
-using Brinelor.Desktop.Content.ThreeD;
-using Brinelor.Desktop.Localization.Services;
 using Brinelor.Desktop.Resources;
 using Brinelor.Desktop.Workspace;
 using SkiaSharp;

@@ -3,7 +3,6 @@ using Avalonia.Automation;
 using Avalonia.Automation.Peers;
 using Avalonia.Controls;
 using Avalonia.Controls.Presenters;
-using Avalonia.Dispatching;
 using Avalonia.Input;
 using Avalonia.Styling;
 using Avalonia.VisualTree;

@@ -1,7 +1,5 @@
 using Avalonia;
 using Avalonia.Media;
-using Brinelor.Desktop.Content.Components;
-using Brinelor.Desktop.Content.Components.Cards;
 
 namespace Brinelor.Desktop.App.Controls;
 

@@ -7,11 +7,8 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Styling;
-using Brinelor.Desktop.App.Utilities.Diagnostics;
-using Brinelor.Desktop.App.ViewModels.CadWorkspace;
 using Brinelor.Desktop.App.Views;
 using Brinelor.Desktop.Devices;
-using Brinelor.Desktop.Slicing.Abstractions;
 
 namespace Brinelor.Desktop.App.Controls;
 

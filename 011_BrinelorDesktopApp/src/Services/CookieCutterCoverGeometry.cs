@@ -8,7 +8,7 @@ using Clipper2Lib;
 using TorviNia.Core.Models;
 using TorviNia.Core.Templates;
 using TorviNia.Geometry.Templates.CookieCutter;
-using TorviNia.Geometry.Templates.Nameplate;
+using TorviNia.Geometry.Templates;
 using Brinelor.Desktop.App.ViewModels;
 using Brinelor.Desktop.Content.DesignTemplates;
 

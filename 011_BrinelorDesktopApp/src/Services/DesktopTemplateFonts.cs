@@ -8,7 +8,6 @@ using Brinelor.Desktop.App.ViewModels;
 using Brinelor.Desktop.Content;
 using Brinelor.Desktop.Jobs;
 using Brinelor.Desktop.Localization;
-using Brinelor.Desktop.Cad.Fonts;
 using SkiaSharp;
 
 namespace Brinelor.Desktop.App.Services;

@@ -3,7 +3,6 @@ using System.IO;
 using System.Numerics;
 using TorviNia.Core.Models;
 using TorviNia.Core.Templates;
-using TorviNia.Geometry.CoverOrnament;
 using TorviNia.Geometry.Templates;
 using TorviNia.Geometry.Templates.PhotoPlaque;
 using Brinelor.Desktop.Cad;

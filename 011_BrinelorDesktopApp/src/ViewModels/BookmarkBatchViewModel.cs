@@ -2,7 +2,6 @@ using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Brinelor.Desktop.App.Controls;
-using Brinelor.Desktop.App.Models;
 using TorviNia.Core.Templates;
 
 namespace Brinelor.Desktop.App.ViewModels;

@@ -1,10 +1,6 @@
 using Clipper2Lib;
 using Brinelor.Desktop.App.Services;
 using PriraFen.Core.Layout;
-using TorviNia.Core.Artifacts;
-using TorviNia.Core.Interchange;
-using TorviNia.Core.TemplateAsm;
-using TorviNia.Core.Templates.BearingHousing;
 using TorviNia.Geometry;
 using System.Runtime.CompilerServices;
 using CadPartSetTemplateInstance = TorviNia.Core.Templates.CadPartSetTemplateInstance;

@@ -8,7 +8,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Brinelor.Desktop.App.Services;
 using Brinelor.Desktop.Cad;
-using Brinelor.Desktop.Content.Content;
 using Brinelor.Desktop.Jobs;
 using Brinelor.Desktop.Localization;
 using Brinelor.Desktop.Workspace;

@@ -3,12 +3,8 @@ using System.Linq;
 using Avalonia.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
 using TorviNia.Core.Models;
-using Brinelor.Desktop.App.Models.Cad;
-using Brinelor.Desktop.App.Runtime;
 using Brinelor.Desktop.App.Services;
 using Brinelor.Desktop.Cad;
-using TorviNia.Geometry.Csg.Boolean;
-using TorviNia.Geometry.Queries;
 namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject

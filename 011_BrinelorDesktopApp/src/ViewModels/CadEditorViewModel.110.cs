@@ -1,7 +1,6 @@
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using TorviNia.Ai.Contracts;
 using TorviNia.AiClient;
 using TorviNia.HostContracts;
 using TorviNia.Core.Models;

@@ -9,10 +9,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Brinelor.Desktop.App;
 using Brinelor.Desktop.App.Services;
-using Brinelor.Desktop.App.ViewModels.Library;
 using Brinelor.Desktop.Cad;
-using Brinelor.Desktop.Cad.Controls;
-using Brinelor.Desktop.Cad.Controls.Scene;
 using Brinelor.Desktop.Content;
 using Brinelor.Desktop.Devices;
 using Brinelor.Desktop.Localization;
@@ -20,7 +17,6 @@ using Brinelor.Desktop.Resources;
 using Brinelor.Desktop.Slicing;
 using Brinelor.Desktop.Workspace;
 using TorviNia.Core.Templates;
-using PriraFen.Core.Api;
 
 namespace Brinelor.Desktop.App.ViewModels;
 

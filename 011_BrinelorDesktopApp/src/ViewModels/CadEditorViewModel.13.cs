@@ -11,7 +11,6 @@ using Brinelor.Desktop.Devices;
 using Brinelor.Desktop.Slicing;
 using Brinelor.Desktop.Workspace;
 using TorviNia.AiClient;
-using TorviNia.Ai.Contracts;
 using TorviNia.Core;
 using TorviNia.HostContracts;
 using TorviNia.Importing;

@@ -8,7 +8,6 @@ using TorviNia.Geometry.Templates;
 using Brinelor.Desktop.Localization;
 using Brinelor.Desktop.Resources;
 using Brinelor.Desktop.Slicing;
-using TorviNia.Ai.Contracts;
 using TorviNia.AiClient;
 using TorviNia.Core.Editing;
 using TorviNia.Core.Models;

@@ -15,20 +15,15 @@ using Brinelor.Desktop.Jobs;
 using Brinelor.Desktop.Localization;
 using Brinelor.Desktop.Slicing;
 using TorviNia.AiClient;
-using TorviNia.Ai.Contracts;
 using TorviNia.Core.Models;
 using Brinelor.Desktop.Cad;
-using TorviNia.Core.Primitives;
 using TorviNia.Core.Templates;
 using TorviNia.Geometry;
-using TorviNia.Geometry.Spatial;
-using TorviNia.Geometry.Voxels;
 using TorviNia.HostContracts;
 using TorviNia.Importing;
 using Brinelor.Desktop.Workspace;
 
 using Brinelor.Desktop.App.Controls;
-using Brinelor.Desktop.App.Models;
 
 namespace Brinelor.Desktop.App.ViewModels;
 

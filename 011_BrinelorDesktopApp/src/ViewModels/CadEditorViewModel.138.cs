@@ -7,7 +7,6 @@ using TorviNia.Core.Templates;
 using TorviNia.Geometry.Templates.HandStamp;
 using TorviNia.Geometry.Templates.EmbossTool;
 using Brinelor.Desktop.App.Controls;
-using Brinelor.Desktop.App.Windows;
 
 namespace Brinelor.Desktop.App.ViewModels;
 

@@ -3,8 +3,6 @@ using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;
 using TorviNia.Core.Templates;
 using Brinelor.Desktop.App.Controls;
-using Brinelor.Desktop.App.Messages;
-using Brinelor.Desktop.Content.Cad;
 using Brinelor.Desktop.Localization;
 
 namespace Brinelor.Desktop.App.ViewModels;

@@ -11,10 +11,8 @@ using Brinelor.Desktop.App.Controls;
 using Brinelor.Desktop.Localization;
 using Brinelor.Desktop.Workspace;
 using TorviNia.Core.Geometry;
-using TorviNia.Core.HostContracts;
 using TorviNia.Core.Models;
 using TorviNia.Core.Templates;
-using TorviNia.Geometry.Templates.CableFixture;
 using TorviNia.Geometry.Templates.BagClip;
 
 namespace Brinelor.Desktop.App.ViewModels;

@@ -10,11 +10,8 @@ using Brinelor.Desktop.Content;
 using Brinelor.Desktop.Localization;
 using Brinelor.Desktop.Workspace;
 using TorviNia.AiClient;
-using TorviNia.Ai.Contracts;
-using TorviNia.Core.Agent;
 using TorviNia.Core.Models;
 using TorviNia.Core.Templates;
-using TorviNia.Core.Validation;
 using TorviNia.Geometry.Templates.FlowerFrog;
 using Brinelor.Desktop.Slicing;
 

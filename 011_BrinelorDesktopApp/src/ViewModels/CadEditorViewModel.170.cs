@@ -5,7 +5,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
-using Brinelor.Desktop.App.Localization;
 using Brinelor.Desktop.App.Services;
 using TorviNia.Core.Models;
 using TorviNia.Core.Templates;

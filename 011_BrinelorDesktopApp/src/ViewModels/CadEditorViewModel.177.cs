@@ -2,21 +2,14 @@ using System.Collections;
 using System.IO;
 using System.Numerics;
 using CommunityToolkit.Mvvm.ComponentModel;
-using Brinelor.Desktop.App.Infrastructure;
-using Brinelor.Desktop.App.Render;
-using TorviNia.Core.Ai.Tools;
 using TorviNia.Core.Models;
 using Brinelor.Desktop.App.Services;
 using Brinelor.Desktop.Cad;
 using Brinelor.Desktop.Localization;
 using TorviNia.Core.Templates;
-using TorviNia.Geometry.Eval;
-using TorviNia.Geometry.Templates.BoxedPart;
 using TorviNia.Geometry.Templates.HandStamp;
-using TorviNia.Geometry.Templates.PlantNameplate;
 using TorviNia.HostContracts;
 using PlantNameplateCurveFrameScope = TorviNia.Geometry.Templates.PlantNameplate.PlantNameplateCurveFrameScope;
-using TorviNia.Modeling.Execution.Occt;
 
 namespace Brinelor.Desktop.App.ViewModels;
 

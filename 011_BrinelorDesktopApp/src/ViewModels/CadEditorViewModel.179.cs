@@ -5,8 +5,6 @@ using Brinelor.Desktop.Cad;
 using Brinelor.Desktop.Localization;
 using Brinelor.Desktop.Content;
 using TorviNia.Core.Models;
-using TorviNia.Core.Spatial;
-using TorviNia.Core.Tools;
 using TorviNia.Geometry;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;

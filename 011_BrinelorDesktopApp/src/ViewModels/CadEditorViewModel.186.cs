@@ -1,4 +1,3 @@
-using TorviNia.Ai.Contracts;
 using System;
 using System.Threading.Tasks;
 using Brinelor.Desktop.Devices;

@@ -9,7 +9,6 @@ using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using TorviNia.Core.Models;
 using TorviNia.Core.Templates;
-using TorviNia.Geometry.Primitives;
 using TorviNia.Geometry.Templates.HandStamp;
 using Brinelor.Desktop.Cad;
 using Brinelor.Desktop.Content;

@@ -9,7 +9,6 @@ namespace Brinelor.Desktop.App.ViewModels
     using Brinelor.Desktop.Cad;
     using Brinelor.Desktop.Workspace;
     using TorviNia.Core;
-    using TorviNia.Core.Host;
     using TorviNia.Core.Models;
     using TorviNia.Core.Templates;
     using TorviNia.Geometry.Templates.DeskPlate;

@@ -13,7 +13,7 @@ using TorviNia.AiClient;
 using TorviNia.Core.Models;
 using TorviNia.Core.Operations;
 using TorviNia.Core.Procedural;
-using TorviNia.Core.Serialization;
+using TorviNia.HostContracts;
 using TorviNia.Geometry;
 using System;
 using System.Collections.Generic;

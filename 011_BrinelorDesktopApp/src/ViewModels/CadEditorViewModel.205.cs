@@ -17,7 +17,6 @@ using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using TorviNia.AiClient;
-using TorviNia.Ai.Contracts;
 using TorviNia.Core;
 using TorviNia.Core.Importing;
 using TorviNia.Core.Models;
@@ -27,7 +26,6 @@ using TorviNia.Geometry.Templates.HolidayPendant;
 using TorviNia.HostContracts;
 using Brinelor.Desktop.App.Controls;
 using Brinelor.Desktop.App.Services;
-using Brinelor.Desktop.Cad.Services;
 using Brinelor.Desktop.Content;
 using Brinelor.Desktop.Devices;
 
@@ -43,12 +41,8 @@ using System.Security.Cryptography;
 using Clipper2Lib;
 using Brinelor.Desktop.Accounts;
 using Brinelor.Desktop.AiCad;
-using Brinelor.Desktop.Devices.Models;
 using Brinelor.Desktop.Localization;
 using Brinelor.Desktop.Resources;
-using TorviNia.AiClient.Services;
-using TorviNia.AiClient.Sessions;
-using TorviNia.Core.Licensing;
 
 namespace Brinelor.Desktop.App.ViewModels;
 

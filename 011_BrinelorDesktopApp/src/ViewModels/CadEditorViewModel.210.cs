@@ -8,7 +8,6 @@ using Brinelor.Desktop.Resources;
 using Brinelor.Desktop.Slicing;
 using Brinelor.Desktop.Update.Contracts;
 using Brinelor.Desktop.Workspace;
-using TorviNia.Ai.Contracts;
 using TorviNia.AiClient;
 using TorviNia.Core;
 using TorviNia.Core.Models;

@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Brinelor.Desktop.App.Services;
-using TorviNia.Ai.Contracts;
 using TorviNia.Core.Models;
 using TorviNia.Core.Templates;
 using TorviNia.Geometry.Templates.DoorSign;

@@ -18,7 +18,6 @@ using CadPrimitiveKind = TorviNia.Core.Models.CadPrimitiveKind;
 using CadSketchMode = TorviNia.Core.Models.CadSketchMode;
 using CadVector2 = TorviNia.Core.Models.CadVector2;
 using CadVector3 = TorviNia.Core.Models.CadVector3;
-using Brinelor.Desktop.Controls;
 using TorviNia.Core.Templates;
 
 namespace Brinelor.Desktop.App.ViewModels;

@@ -6,24 +6,14 @@ using System.Collections.Generic;
 using System.Linq;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Brinelor.Desktop.Accounts.Models;
-using Brinelor.Desktop.Accounts.Services;
-using Brinelor.Desktop.Accounts.UseCases;
 using Brinelor.Desktop.Cad;
-using Brinelor.Desktop.Devices.Models;
-using Brinelor.Desktop.Jobs.Models;
 using Brinelor.Desktop.Localization;
-using Brinelor.Desktop.Localization.Models;
-using Brinelor.Desktop.Slicing.Details;
-using Brinelor.Desktop.Slicing.Models;
 using TorviNia.AiClient;
 using TorviNia.Core.Models;
 using TorviNia.Core.Operations;
 using TorviNia.Core.Templates;
 using TorviNia.HostContracts;
 using TorviNia.Importing;
-using Brinelor.Desktop.App.CadDesign;
-using Brinelor.Desktop.App.CadExport;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {

@@ -11,17 +11,13 @@ using Brinelor.Desktop.Resources;
 using Brinelor.Desktop.Workspace;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using TorviNia.Core.Check;
 using TorviNia.Core.Models;
-using TorviNia.Core.Rendering;
 using TorviNia.Core.Templates;
-using TorviNia.Core.Templates.PclRack;
 using Telrabex.SharpEngine;
 using Telrabex.SharpEngine.AvaloniaUI;
 using Brinelor.Desktop.App.Services;
 using Brinelor.Desktop.App.Views;
 using Brinelor.Desktop.AiCad;
-using TorviNia.Ai.Contracts;
 
 namespace Brinelor.Desktop.App.ViewModels;
 

@@ -12,7 +12,6 @@ using TorviNia.Importing;
 using Brinelor.Desktop.App.Services;
 using Brinelor.Desktop.Cad;
 using Brinelor.Desktop.Content;
-using Brinelor.Desktop.Content.Brand;
 using Brinelor.Desktop.Devices;
 using System;
 using System.Collections.Generic;

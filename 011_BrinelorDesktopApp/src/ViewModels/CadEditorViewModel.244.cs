@@ -7,8 +7,6 @@ using Brinelor.Desktop.App.Services;
 using TorviNia.Core.Editing;
 using TorviNia.Core.Models;
 using TorviNia.Core.Templates;
-using TorviNia.Core.Templates.Handoff;
-using Brinelor.Desktop.Contracts.Templates;
 using Brinelor.Desktop.Localization;
 using Brinelor.Desktop.Workspace;
 

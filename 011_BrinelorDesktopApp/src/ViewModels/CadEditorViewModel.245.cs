@@ -1,7 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using TorviNia.Ai.Contracts;
-using TorviNia.Core.Assemblies;
 using TorviNia.Core.Exporting;
 using TorviNia.Core.Geometry;
 using TorviNia.Core.Importing;

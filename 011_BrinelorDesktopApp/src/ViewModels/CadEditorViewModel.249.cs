@@ -8,26 +8,15 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Brinelor.Desktop.App.Services;
 using Brinelor.Desktop.Cad;
-using Brinelor.Desktop.Cad.Preview;
 using Brinelor.Desktop.Localization;
-using Brinelor.Desktop.Accounts.Storage;
 using TorviNia.AiClient;
 using TorviNia.Core.Ai;
-using TorviNia.Core.Ai.KnowledgeGeneration;
-using TorviNia.Core.Fits;
 using TorviNia.Core.Models;
 using TorviNia.Core.Templates;
-using TorviNia.Geometry.Ai;
-using TorviNia.Geometry.FittingAi;
-using TorviNia.Geometry.Fittings;
-using TorviNia.Geometry.TypeBased;
 using TorviNia.Geometry.Templates.NapkinRing;
 using TorviNia.Geometry.Templates.DeskPlate;
 using Brinelor.Desktop.AiCad;
 using Brinelor.Desktop.Jobs;
-using TorviNia.Geometry.AiWorkflow;
-using TorviNia.Geometry.Tasks;
-using TorviNia.Geometry.CheckReports;
 
 namespace Brinelor.Desktop.App.ViewModels;
 

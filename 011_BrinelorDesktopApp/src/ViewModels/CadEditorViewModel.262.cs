@@ -7,7 +7,6 @@ using CommunityToolkit.Mvvm.Input;
 using Brinelor.Desktop.App.Controls;
 using Brinelor.Desktop.Cad;
 using Brinelor.Desktop.Resources;
-using TorviNia.Ai.Contracts;
 using TorviNia.Core.Templates;
 using TorviNia.Geometry.Templates;
 using TorviNia.Geometry.Templates.CookieCutter;

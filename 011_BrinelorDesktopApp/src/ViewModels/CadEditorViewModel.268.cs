@@ -20,7 +20,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;
 using Brinelor.Desktop.AiCad;
-using TorviNia.Ai.Contracts;
 using TorviNia.AiClient;
 using TorviNia.AiServer.Contracts;
 using TorviNia.Core.Editing;

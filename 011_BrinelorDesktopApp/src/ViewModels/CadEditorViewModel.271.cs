@@ -3,8 +3,6 @@ using Avalonia.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Brinelor.Desktop.App.Services;
 using Brinelor.Desktop.Localization;
-using Brinelor.Desktop.Workspace.Cad;
-using Brinelor.Desktop.Workspace.Controls;
 using TorviNia.Core;
 using TorviNia.Core.Models;
 using TorviNia.Core.Templates;

@@ -11,21 +11,16 @@ using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Brinelor.Desktop.Accounts;
 using Brinelor.Desktop.App.Services;
-using Brinelor.Desktop.App.Slicing;
 using Brinelor.Desktop.Devices;
 using Brinelor.Desktop.Jobs;
 using Brinelor.Desktop.Slicing;
 using Brinelor.Desktop.Workspace;
 using TorviNia.Core;
 using TorviNia.Core.Templates;
-using TorviNia.Ai.Contracts;
 using TorviNia.AiClient;
 using TorviNia.Geometry;
-using TorviNia.Geometry.Debug;
-using TorviNia.Geometry.FrontEnd.Apply;
 using TorviNia.Geometry.Templates.PatternCoaster;
 using TorviNia.Importing;
-using TorviNia.Importing.StlReaders;
 
 namespace Brinelor.Desktop.App.ViewModels;
 

@@ -1,6 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using TorviNia.Core.Interfaces;
 using TorviNia.Core.Models;
 using TorviNia.Core.Services;
 using TorviNia.Core.Templates;

@@ -13,17 +13,11 @@ using Brinelor.Desktop.Update.Contracts;
 using Brinelor.Desktop.Workspace;
 using TorviNia;
 using TorviNia.AiClient;
-using TorviNia.Ai.Contracts;
 using TorviNia.Geometry;
 using Brinelor.Desktop.Cad;
-using TorviNia.Core.Commands;
 using TorviNia.Core.Models;
-using TorviNia.Geometry.Text;
 using TorviNia.Geometry.Templates.PhotoPlaque;
-using TorviNia.Primitives;
-using TorviNia.Tools;
 using TorviNia.Core.Templates;
-using PriraFen.Core.GeneratedContent;
 
 namespace Brinelor.Desktop.App.ViewModels;
 

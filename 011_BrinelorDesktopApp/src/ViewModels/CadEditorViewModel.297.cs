@@ -14,7 +14,6 @@ using TorviNia.Core.Templates;
 using TorviNia.Geometry.Templates;
 using TorviNia.Geometry.Templates.PhotoPlaque;
 using TorviNia.Geometry.Templates.SplitCollar;
-using Brinelor.Desktop.Accounts.Contracts;
 using Brinelor.Desktop.App.Controls;
 using Brinelor.Desktop.Cad;
 using Brinelor.Desktop.Devices;

@@ -1,11 +1,8 @@
 using System.Globalization;
 using CommunityToolkit.Mvvm.Input;
-using Brinelor.Desktop.Content.Cad;
-using Brinelor.Desktop.Content.Devices;
 using Brinelor.Desktop.Localization;
 using TorviNia.Core.Templates;
 using TorviNia.Geometry.Templates.CookieCutter;
-using TorviNia.Geometry.Templates.Text;
 
 namespace Brinelor.Desktop.App.ViewModels;
 

@@ -5,32 +5,15 @@ using System.Numerics;
 using System.Text.Json;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Brinelor.Desktop.Cad;
-using Brinelor.Desktop.Cad.Modeling;
-using TorviNia.Core.Activities;
 using TorviNia.Core.Models;
-using TorviNia.Core.Sketching;
-using Brinelor.Desktop.Cad.Sketching;
 using TorviNia.Core.Templates;
-using TorviNia.Core.Commands;
-using TorviNia.Core.Surfaces;
 using Brinelor.Desktop.Workspace;
-using Brinelor.Desktop.Cad.Slicing;
 using System.Linq;
-using TorviNia.Core.Slicing;
-using TorviNia.Geometry.Manufacturing;
 using TorviNia.Geometry.Templates.PlantClip;
-using TorviNia.Core.Manufacturing;
-using Brinelor.Desktop.Cad.Ai;
-using TorviNia.Core.Curves;
-using Brinelor.Desktop.Cad.Fixing;
-using Brinelor.Desktop.App.Ai.Preview;
 using Brinelor.Desktop.App.Controls;
 using Brinelor.Desktop.App.Services;
 using Brinelor.Desktop.Localization;
-using Brinelor.Desktop.Update.Presentation;
-using Brinelor.Desktop.App.Workspace;
 using Brinelor.Desktop.Slicing;
-using TorviNia.Ai.Contracts;
 
 namespace Brinelor.Desktop.App.ViewModels
 {

@@ -1,11 +1,9 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using Brinelor.Desktop.Cad;
 using Brinelor.Desktop.App.Controls;
-using Brinelor.Desktop.App.Logging;
 using Brinelor.Desktop.AiCad;
 using Brinelor.Desktop.Content;
 using Brinelor.Desktop.Localization;
-using Brinelor.Desktop.App.Help;
 using Brinelor.Desktop.Workspace;
 using Avalonia.Media;
 using System.Collections.Concurrent;
@@ -17,13 +15,10 @@ using System.Text.RegularExpressions;
 using System.Numerics;
 using Clipper2Lib;
 using TorviNia.AiClient;
-using TorviNia.Ai.Contracts;
 using TorviNia.Core.Models;
 using TorviNia.Importing;
-using TorviNia.Core.Modeling;
 using TorviNia.Core.Templates;
 using TorviNia.Geometry.Templates;
-using TorviNia.Geometry.Templates.Nameplate;
 using TorviNia.Geometry.Templates.Planter;
 
 namespace Brinelor.Desktop.App.ViewModels;

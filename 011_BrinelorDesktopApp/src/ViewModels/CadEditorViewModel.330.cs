@@ -20,7 +20,7 @@ using TorviNia.Importing;
 using TorviNia.Importing.Model3mf;
 using Brinelor.Desktop.Devices;
 using Brinelor.Desktop.Jobs;
-using PlateModel = Brinelor.Desktop.App.Controls.DeskPlateBlockViewModel;
+using PlateModel = Brinelor.Desktop.App.ViewModels.DeskPlateBlockViewModel;
 
 namespace Brinelor.Desktop.App.ViewModels;
 

@@ -25,7 +25,6 @@ using TorviNia.AiClient;
 using TorviNia.Core.Models;
 using TorviNia.Core.Templates;
 using TorviNia.Geometry;
-using TorviNia.Geometry.Triangulation;
 using TorviNia.Geometry.Templates.PlantLabel;
 
 namespace Brinelor.Desktop.App.ViewModels;

@@ -5,10 +5,8 @@ using CommunityToolkit.Mvvm.Input;
 using Brinelor.Desktop.Resources;
 using Brinelor.Desktop.App.Services;
 using Brinelor.Desktop.Workspace;
-using TorviNia.Core.Compiling;
 using TorviNia.Core.Models;
 using TorviNia.Core.Templates;
-using TorviNia.Core.Validation;
 
 namespace Brinelor.Desktop.App.ViewModels;
 

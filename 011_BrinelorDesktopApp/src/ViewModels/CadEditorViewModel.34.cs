@@ -1,27 +1,11 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Clipper2Lib;
-using TorviNia.Ai;
-using TorviNia.Ai.Contracts;
 using TorviNia.Core;
-using TorviNia.Core.DesignScripts;
-using TorviNia.Core.DrawingScripts;
-using TorviNia.Core.Exchange;
-using TorviNia.Core.Groups;
-using TorviNia.Core.Layers;
 using TorviNia.Core.Models;
-using TorviNia.Core.Modeling;
-using TorviNia.Core.Presentation;
-using TorviNia.Core.Selection;
-using TorviNia.Core.Stock;
 using TorviNia.Core.Templates;
 using TorviNia.Geometry;
-using TorviNia.Geometry.Drawing;
-using TorviNia.Geometry.Drawing.Dimensions;
-using TorviNia.Geometry.Schematics;
-using TorviNia.Geometry.Solid;
 using TorviNia.Geometry.Templates.BearingHousing;
-using TorviNia.Geometry.Templates.Placements;
 using Brinelor.Desktop.App.Controls;
 using Brinelor.Desktop.Jobs;
 using Brinelor.Desktop.Workspace;
@@ -33,7 +17,6 @@ using Avalonia;
 using Avalonia.Media.Imaging;
 using Brinelor.Desktop.Slicing;
 using DrawingTemplates = TorviNia.Geometry.Drawing.Templates;
-using TorviNia.Core.Templates.Placement;
 
 namespace Brinelor.Desktop.App.ViewModels;
 

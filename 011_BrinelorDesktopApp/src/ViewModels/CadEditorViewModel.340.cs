@@ -10,23 +10,16 @@ using Avalonia.Media;
 using AvaloniaEdit.Document;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Brinelor.Desktop.App.Extension;
 using Brinelor.Desktop.App.Services;
-using Brinelor.Desktop.App.ViewModels.Common;
 using Brinelor.Desktop.Content;
 using Brinelor.Desktop.Devices;
 using Brinelor.Desktop.Localization;
 using Brinelor.Desktop.Workspace;
 using TorviNia.AiClient;
-using TorviNia.Core.Drafting;
 using TorviNia.Core.Models;
-using TorviNia.Core.Models.Annotations;
-using TorviNia.Core.Serialization;
 using TorviNia.Core.Templates;
 using TorviNia.Geometry;
-using TorviNia.Geometry.Annotations;
 using TorviNia.Importing;
-using TorviNia.PathGenerators;
 
 namespace Brinelor.Desktop.App.ViewModels;
 

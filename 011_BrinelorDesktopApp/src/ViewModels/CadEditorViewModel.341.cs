@@ -10,7 +10,6 @@ using TorviNia.Core.Templates;
 using TorviNia.Geometry;
 using TorviNia.HostContracts;
 using TorviNia.Importing;
-using TorviNia.Ai.Contracts;
 
 using Telrabex.SharpEngine.Core;
 using Telrabex.SharpEngine.Common;

@@ -13,25 +13,17 @@ using Avalonia.Media;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Brinelor.Desktop.App.Cad;
 using Brinelor.Desktop.App.Controls;
 using Brinelor.Desktop.App.Services;
-using Brinelor.Desktop.App.Workspace;
-using Brinelor.Desktop.AiCad.Sessions;
-using Brinelor.Desktop.Cad.Preview;
-using Brinelor.Desktop.Jobs.Sessions;
-using Brinelor.Desktop.Jobs.Workspace;
 using Brinelor.Desktop.Localization;
 using Brinelor.Desktop.Update.Core;
 using Brinelor.Desktop.Update.Contracts;
 using TorviNia.AiClient;
-using TorviNia.Ai.Contracts;
 using TorviNia.Core;
 using TorviNia.Core.Templates;
 using TorviNia.Geometry;
 using TorviNia.HostContracts;
 using TorviNia.Importing;
-using TorviNia.Scene.Builders;
 
 namespace Brinelor.Desktop.App.ViewModels;
 

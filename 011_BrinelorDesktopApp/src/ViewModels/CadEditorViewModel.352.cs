@@ -12,17 +12,13 @@ using AvaloniaEdit.Document;
 using Clipper2Lib;
 using CommunityToolkit.Mvvm.ComponentModel;
 using TorviNia.AiClient;
-using TorviNia.Core.Drawing;
 using TorviNia.Core.Models;
 using Brinelor.Desktop.Cad;
 using Brinelor.Desktop.Content;
 using TorviNia.Core.Editing;
-using TorviNia.Core.Documents.Serialization;
 using TorviNia.Core.Geometry;
 using Brinelor.Desktop.Jobs;
-using TorviNia.Core.Mesh;
 using TorviNia.Core.Templates;
-using TorviNia.Core.Templates.Model2d;
 using Brinelor.Desktop.Localization;
 using SkiaSharp;
 

@@ -11,7 +11,6 @@ using CommunityToolkit.Mvvm.Input;
 using Brinelor.Desktop.Cad;
 using Brinelor.Desktop.Localization;
 using Brinelor.Desktop.Workspace;
-using TorviNia.Ai.Contracts;
 using TorviNia.Core.Models;
 using TorviNia.Core.Templates;
 using TorviNia.Core.Templates.Engineering;

@@ -3,16 +3,9 @@ using Avalonia.Platform.Storage;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Brinelor.Desktop.Cad;
-using Brinelor.Desktop.Slicing.Protocol;
-using TorviNia.Geometry.Projects;
 using TorviNia.Core.Templates;
-using TorviNia.Core.Workbenches;
 using Brinelor.Desktop.Localization;
-using Brinelor.Desktop.Localization.Abstractions;
-using Brinelor.Desktop.App.Collections;
-using Brinelor.Desktop.App.Content;
 using Brinelor.Desktop.App.Controls;
-using Brinelor.Desktop.App.Models;
 using Brinelor.Desktop.App.Services;
 
 namespace Brinelor.Desktop.App.ViewModels;

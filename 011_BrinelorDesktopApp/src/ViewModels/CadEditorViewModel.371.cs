@@ -1,34 +1,18 @@
 using TorviNia.AiClient;
-using TorviNia.Ai.Contracts;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using TorviNia.Core.IO;
-using TorviNia.Core.SketchFonts;
-using TorviNia.Core.Sketches;
 using TorviNia.Core.Templates;
-using TorviNia.Core.Tools;
-using TorviNia.Geometry.Sketches;
-using Brinelor.Desktop.Cad.Workspace;
 using Brinelor.Desktop.App.Services;
-using Brinelor.Desktop.Resources.Jobs;
 using System.Runtime.CompilerServices;
-using TorviNia.Geometry.Sketches.UndercutSkeleton;
-using TorviNia.Geometry.Sketches.Guides;
-using TorviNia.Geometry.Templates.ClosedIsland;
-using TorviNia.Geometry.Templates.HeatBarrier;
-using TorviNia.Geometry.Templates.Lock;
 using TorviNia.Geometry.Templates.SplitCollar;
 using System.Numerics;
 using System.Security.Cryptography;
 using Avalonia;
 using Avalonia.Media.Imaging;
-using TorviNia.Core.Mcp;
 using Avalonia.Threading;
 using Clipper2Lib;
 using TorviNia.Geometry;
-using Brinelor.Desktop.Cad.Pof;
 using Brinelor.Desktop.App.Controls;
-using Brinelor.Desktop.App.Design;
 
 namespace Brinelor.Desktop.App.ViewModels;
 

@@ -11,7 +11,6 @@ using CommunityToolkit.Mvvm.Input;
 using Clipper2Lib;
 using TorviNia.Core.Models;
 using TorviNia.Core.Templates;
-using TorviNia.Core.Utilities;
 using Brinelor.Desktop.Cad;
 using Brinelor.Desktop.Content;
 using Brinelor.Desktop.Localization;

@@ -21,15 +21,12 @@ using CommunityToolkit.Mvvm.Input;
 
 using Brinelor.Desktop.App.Services;
 using Brinelor.Desktop.Cad;
-using Brinelor.Desktop.Cad.Viewport;
 using Brinelor.Desktop.Jobs;
 using Brinelor.Desktop.Localization;
 using Brinelor.Desktop.Workspace;
 
-using TorviNia.Ai.Contracts;
 using TorviNia.AiClient;
 using TorviNia.Core.Models;
-using TorviNia.Core.Recovery;
 using TorviNia.Core.Templates;
 using TorviNia.Geometry;
 using TorviNia.HostContracts;

@@ -1,13 +1,8 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using TorviNia.Ai.Contracts;
 using TorviNia.AiClient;
 using TorviNia.Core;
-using TorviNia.Core.Assemblies;
-using TorviNia.Core.Connectors;
-using TorviNia.Core.Kinematics;
 using TorviNia.Core.Models;
-using TorviNia.Core.Modeling;
 using TorviNia.Core.Printing;
 using TorviNia.Core.Templates;
 using TorviNia.Geometry;

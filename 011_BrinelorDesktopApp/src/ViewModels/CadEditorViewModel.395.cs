@@ -1,13 +1,10 @@
 using Brinelor.Desktop.Cad;
-using Brinelor.Desktop.CloudIntegration;
 using Brinelor.Desktop.App.Controls;
 using Brinelor.Desktop.App.Services;
 using Brinelor.Desktop.App.Views;
 using Brinelor.Desktop.Slicing;
-using TorviNia.Core.HostInterop;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Brinelor.Desktop.Workspace.Services;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -11,8 +11,6 @@ using Brinelor.Desktop.Jobs;
 using Brinelor.Desktop.Localization;
 using TorviNia.AiClient;
 using TorviNia.Core.Importing;
-using TorviNia.Core.Labeling;
-using TorviNia.Core.Model;
 using TorviNia.Core.Templates;
 using TorviNia.Geometry;
 using PriraFen.Modeling;

@@ -5,7 +5,6 @@ using System.Numerics;
 using CommunityToolkit.Mvvm.ComponentModel;
 using TorviNia.Core.Models;
 using TorviNia.Core.Services;
-using TorviNia.Geometry.Services;
 
 namespace Brinelor.Desktop.App.ViewModels;
 

@@ -6,15 +6,11 @@ using Avalonia.Rendering;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Brinelor.Desktop.App.Cad;
-using Brinelor.Desktop.App.Reports;
 using Brinelor.Desktop.App.Services;
 using Brinelor.Desktop.Content;
 using Brinelor.Desktop.Localization;
 using Brinelor.Desktop.Workspace;
-using TorviNia.Core.Cleanup;
 using TorviNia.Core.Models;
-using TorviNia.Core.Numerics;
 using TorviNia.Core.Templates;
 using CadRect=TorviNia.Core.Models.CadRect;
 

@@ -20,7 +20,6 @@ using Clipper2Lib;
 using TorviNia.Geometry.Templates.Bookmark;
 using TorviNia.Geometry.Templates.CookieCutter;
 using TorviNia.Geometry.Templates.HandStamp;
-using TorviNia.Geometry.Templates.PetriDish;
 
 namespace Brinelor.Desktop.App.ViewModels;
 

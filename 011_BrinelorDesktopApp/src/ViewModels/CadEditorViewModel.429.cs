@@ -8,27 +8,14 @@ using Clipper2Lib;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.DependencyInjection;
-using Brinelor.Cad;
-using Brinelor.Desktop.App.Cad;
 using Brinelor.Desktop.App.Controls;
 using Brinelor.Desktop.App.Services;
-using Brinelor.Desktop.App.Udcad;
 using Brinelor.Desktop.Cad;
-using Brinelor.Desktop.Cad.Geometry;
-using Brinelor.Desktop.Cad.Slicing;
 using Brinelor.Desktop.Localization;
-using Brinelor.Desktop.Models;
 using Brinelor.Desktop.Workspace;
-using TorviNia.Ai.Contracts;
-using TorviNia.Core.Constraints;
 using TorviNia.Core.Models;
-using TorviNia.Core.Pricing;
-using TorviNia.Core.Snapping;
 using TorviNia.Core.Templates;
 using TorviNia.Geometry;
-using TorviNia.Importing.IO;
-using TorviNia.Importing.Mesh;
-using TorviNia.Importing.Pricing;
 
 namespace Brinelor.Desktop.App.ViewModels;
 

@@ -7,12 +7,10 @@ using Microsoft.Extensions.DependencyInjection;
 using Brinelor.Desktop.App.Controls;
 using Brinelor.Desktop.Cad;
 using Brinelor.Desktop.Localization;
-using TorviNia.Core.Analysis;
 using TorviNia.Core.Geometry;
 using TorviNia.Core.Models;
 using TorviNia.Core.Templates;
 using TorviNia.Geometry;
-using TorviNia.Geometry.Manifold;
 using TorviNia.Geometry.Templates.Bookmark;
 
 namespace Brinelor.Desktop.App.ViewModels;

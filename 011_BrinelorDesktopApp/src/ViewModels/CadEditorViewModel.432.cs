@@ -1,14 +1,8 @@
 using System.ComponentModel;
 using System.IO;
-using Brinelor.Desktop.App.Models;
 using Brinelor.Desktop.App.Services;
 using Brinelor.Desktop.Cad;
-using TorviNia.Common;
 using TorviNia.Core;
-using TorviNia.Core.History;
-using TorviNia.Core.Inspection;
-using TorviNia.Core.Metrology;
-using TorviNia.Core.Metrology.Collections;
 using TorviNia.Core.Models;
 using TorviNia.Core.Operations;
 using TorviNia.Core.Procedural;

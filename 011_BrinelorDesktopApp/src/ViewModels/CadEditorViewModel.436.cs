@@ -14,16 +14,12 @@ using TorviNia.Core.Models;
 using TorviNia.Core.Templates;
 using Brinelor.Desktop.Accounts;
 using Brinelor.Desktop.AiCad;
-using Brinelor.Desktop.App.Workflow;
 using Brinelor.Desktop.Cad;
-using Brinelor.Desktop.Cad.Viewport;
 using Brinelor.Desktop.Content;
 using Brinelor.Desktop.Jobs;
 using Brinelor.Desktop.Localization;
-using PriraFen.Core.Contracts;
 using Clipper2Lib;
 using TorviNia.Geometry;
-using Brinelor.Desktop.Cad.Drawing;
 using Brinelor.Desktop.Slicing;
 
 namespace Brinelor.Desktop.App.ViewModels;

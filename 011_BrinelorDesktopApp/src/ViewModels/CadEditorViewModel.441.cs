@@ -13,17 +13,11 @@ using Avalonia.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Brinelor.Desktop.App.Controls;
-using Brinelor.Desktop.App.Localization;
 using Brinelor.Desktop.App.Services;
-using Brinelor.Desktop.Cad.Controls;
-using Brinelor.Desktop.Cad.Services;
 using Brinelor.Desktop.Workspace;
-using TorviNia.Core.Assemblies;
-using TorviNia.Core.Designs;
 using TorviNia.Core.Geometry;
 using TorviNia.Core.Models;
 using TorviNia.Core.Templates;
-using TorviNia.Desktop.Bootstrap;
 
 namespace Brinelor.Desktop.App.ViewModels;
 

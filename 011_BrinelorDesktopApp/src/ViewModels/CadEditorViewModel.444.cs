@@ -3,11 +3,9 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Brinelor.Desktop.Cad;
 using TorviNia.AiClient;
-using TorviNia.Ai.Contracts;
 using TorviNia.Core.Editing;
 using TorviNia.Core.Models;
 using TorviNia.Core.Operations;
-using TorviNia.Core.Validation;
 using TorviNia.Geometry;
 using TorviNia.Geometry.Templates.DeskPlate;
 

@@ -4,14 +4,10 @@ using CommunityToolkit.Mvvm.Input;
 using Brinelor.Desktop.Slicing;
 using Brinelor.Desktop.Workspace;
 using Brinelor.Desktop.App.Controls;
-using Brinelor.Desktop.App.Localization;
 using SkiaSharp;
-using TorviNia.Core.Domain;
 using TorviNia.Core.Geometry;
-using TorviNia.Core.Negative;
 using TorviNia.Core.Services;
 using TorviNia.HostContracts;
-using TorviNia.HostContracts.Branding;
 
 namespace Brinelor.Desktop.App.ViewModels;
 

@@ -9,17 +9,12 @@ using Brinelor.Desktop.Localization;
 using Brinelor.Desktop.Resources;
 using Brinelor.Desktop.Slicing;
 using Brinelor.Desktop.Workspace;
-using TorviNia.Ai.Contracts;
 using TorviNia.AiClient;
-using TorviNia.Core.Assembly;
-using TorviNia.Core.Commands;
-using TorviNia.Core.Host;
 using TorviNia.Core.Models;
 using TorviNia.Core.Operations;
 using TorviNia.Core.Procedural;
 using TorviNia.Geometry;
 using TorviNia.Importing;
-using TorviNia.Preview;
 using System.Collections.Concurrent;
 using System.Diagnostics.CodeAnalysis;
 

@@ -6,30 +6,17 @@ using System.IO.Compression;
 using System.Net.Http;
 using TorviNia.Core;
 using TorviNia.Core.Models;
-using TorviNia.Core.Documents;
 using TorviNia.Core.Operations;
 using TorviNia.Geometry;
-using TorviNia.Core.Diagnostics;
-using TorviNia.Core.Adapters;
 using Brinelor.Desktop.App.Controls;
 using TorviNia.AiClient;
-using TorviNia.Ai.Contracts;
 using Brinelor.Desktop.App.Services;
 using TorviNia.HostContracts;
-using Brinelor.Desktop.Content.Languages;
 using Brinelor.Desktop.Cad;
 using Brinelor.Desktop.Slicing;
-using TorviNia.Geometry.Paths;
-using Brinelor.Desktop.Accounts.Client;
-using Brinelor.Desktop.Cad.Rendering;
-using Brinelor.Desktop.Cad.Templating;
-using Brinelor.Desktop.Cad.Adapters;
 using Brinelor.Desktop.Jobs;
 using Brinelor.Desktop.Devices;
-using PriraFen.Core.Store;
 using PriraFen.Modeling;
-using Brinelor.Desktop.App.Scene;
-using Brinelor.Desktop.App.Models;
 using Avalonia.Media.Imaging;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
@@ -41,7 +28,6 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 
 namespace Brinelor.Desktop.App.ViewModels;
-using Brinelor.Desktop.App.Adapters;
 
 public sealed partial class CadEditorViewModel
 {

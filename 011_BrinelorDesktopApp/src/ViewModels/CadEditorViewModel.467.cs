@@ -27,7 +27,6 @@ using Brinelor.Desktop.Resources;
 using Brinelor.Desktop.Slicing;
 using Brinelor.Desktop.Update.Contracts;
 using Brinelor.Desktop.Workspace;
-using TorviNia.Ai.Contracts;
 using TorviNia.AiClient;
 using TorviNia.Core.Models;
 using TorviNia.Core.Templates;

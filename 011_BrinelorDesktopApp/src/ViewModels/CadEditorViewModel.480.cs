@@ -13,7 +13,6 @@ using TorviNia.AiClient;
 using TorviNia.Core.Models;
 using TorviNia.Core.Services;
 using TorviNia.Core.Templates;
-using TorviNia.Core.Widgets;
 using TorviNia.Geometry.Templates.CookieCutter;
 using TorviNia.Geometry.Templates.Stencil;
 using TorviNia.HostContracts;

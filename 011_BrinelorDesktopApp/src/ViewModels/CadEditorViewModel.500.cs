@@ -3,16 +3,9 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
-using Brinelor.Desktop.Cad.Services;
-using Brinelor.Desktop.Cad.ViewModels;
 using Brinelor.Desktop.Localization;
-using Brinelor.Desktop.Slicing.Models;
-using TorviNia.Core.PartSets;
-using TorviNia.Core.RebuildRequests;
 using TorviNia.Core.Templates;
 using TorviNia.Core.Models;
-using Brinelor.Desktop.Jobs.Services;
-using Brinelor.Desktop.Workspace.Services;
 
 namespace Brinelor.Desktop.App.ViewModels;
 

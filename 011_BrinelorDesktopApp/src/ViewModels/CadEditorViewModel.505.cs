@@ -3,28 +3,17 @@ using System.Text.Json.Nodes;
 using Avalonia;
 using Avalonia.Media.Imaging;
 using Brinelor.Desktop.Cad;
-using Brinelor.Desktop.Cad.Embedding;
-using Brinelor.Desktop.Cad.Importing;
-using Brinelor.Desktop.Cad.Rendering;
-using Brinelor.Desktop.Jobs.Plates;
 using Brinelor.Desktop.Slicing;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using TorviNia.Core.Bodies;
-using TorviNia.Core.Contours;
-using TorviNia.Core.Features;
 using TorviNia.Core.Models;
-using TorviNia.Core.Nodes;
-using TorviNia.Core.Generators;
 using TorviNia.Core.Templates;
 using TorviNia.Core;
 using TorviNia.Geometry;
 using TorviNia.Geometry.Contours;
-using Brinelor.Desktop.App.Properties;
 using Brinelor.Desktop.App.Views;
 using Brinelor.Desktop.Localization;
 using Brinelor.Desktop.Workspace;
-using Brinelor.Desktop.Resources.Modeling;
 
 namespace Brinelor.Desktop.App.ViewModels;
 

@@ -19,7 +19,6 @@ using TorviNia.Geometry.Templates.Bookmark;
 using TorviNia.Geometry.Templates.CookieCutter;
 using Brinelor.Desktop.App.Controls;
 using Brinelor.Desktop.App.Services;
-using Brinelor.Desktop.App.Windows;
 using Brinelor.Desktop.Cad;
 
 namespace Brinelor.Desktop.App.ViewModels;

@@ -10,17 +10,9 @@ using Avalonia.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.DependencyInjection;
-using Brinelor.Desktop.App.Assets;
-using Brinelor.Desktop.App.Localization;
-using Brinelor.Desktop.App.Infrastructure;
-using Brinelor.Desktop.App.Models.Devices;
 using Brinelor.Desktop.App.Services;
-using Brinelor.Desktop.App.ViewModels.Cad;
-using Brinelor.Desktop.App.ViewModels.ObjectInspector;
 using Brinelor.Desktop.Cad;
 using Brinelor.Desktop.Content;
-using TorviNia.Ai.Contracts;
-using TorviNia.Core.Documents;
 using TorviNia.Core.Models;
 using TorviNia.Core.Templates;
 

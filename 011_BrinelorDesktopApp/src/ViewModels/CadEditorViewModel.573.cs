@@ -2,13 +2,9 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Brinelor.Desktop.App.Services;
 using Brinelor.Desktop.Localization;
-using TorviNia.Core.Edit;
-using TorviNia.Core.Edit.Limits;
 using TorviNia.Core.Models;
 using TorviNia.Core.Templates;
 using TorviNia.Geometry;
-using TorviNia.Geometry.Offsets;
-using TorviNia.Geometry.Rings;
 using System.Threading;
 using System.Runtime.CompilerServices;
 using Avalonia.Media;
@@ -18,7 +14,6 @@ using Telrabex.SharpEngine.Meshes;
 using Telrabex.SharpEngine.SceneNodes;
 using Telrabex.SharpEngine.Utilities;
 using Telrabex.Vulkan;
-using TorviNia.Core.I18n;
 
 namespace Brinelor.Desktop.App.ViewModels;
 

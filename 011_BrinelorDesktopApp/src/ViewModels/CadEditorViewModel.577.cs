@@ -1,20 +1,16 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using Brinelor.Desktop.Cad;
-using Brinelor.Desktop.Cad.Viewport;
 using Brinelor.Desktop.Jobs;
 using Brinelor.Desktop.Localization;
 using TorviNia.Core.Procedural;
 using TorviNia.Core.Templates;
 using TorviNia.Geometry;
-using TorviNia.Geometry.Sheet;
 using TorviNia.Geometry.Templates;
 using SkiaSharp;
 using System.Numerics;
 using System.Text.Json;
 using Brinelor.Desktop.App;
 using TorviNia.Core;
-using TorviNia.Geometry.Pickers;
-using TorviNia.Geometry.Stock;
 
 namespace Brinelor.Desktop.App.ViewModels;
 

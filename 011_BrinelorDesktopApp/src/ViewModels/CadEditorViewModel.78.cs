@@ -12,7 +12,6 @@ using Brinelor.Desktop.App;
 using Brinelor.Desktop.App.Controls;
 using Brinelor.Desktop.Cad;
 using Brinelor.Desktop.Content;
-using TorviNia.Ai.Contracts;
 using Brinelor.Desktop.Localization;
 using Brinelor.Desktop.Workspace;
 using TorviNia.Core;

@@ -8,7 +8,6 @@ using TorviNia.Importing;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Brinelor.Desktop.Accounts;
-using Brinelor.Desktop.App.Authentication;
 using Brinelor.Desktop.App.Controls;
 using Brinelor.Desktop.Cad;
 using Brinelor.Desktop.Devices;

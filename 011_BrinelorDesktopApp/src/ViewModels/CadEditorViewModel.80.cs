@@ -6,7 +6,6 @@ using Avalonia.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Brinelor.Desktop.App.Controls;
-using Brinelor.Desktop.App.Update;
 using Brinelor.Desktop.Accounts;
 using Brinelor.Desktop.AiCad;
 using Brinelor.Desktop.Cad;

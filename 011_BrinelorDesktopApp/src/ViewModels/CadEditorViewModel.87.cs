@@ -13,23 +13,16 @@ using Microsoft.Extensions.DependencyInjection;
 using Brinelor.Desktop.App.Services;
 using Brinelor.Desktop.App.Views;
 using Brinelor.Desktop.AiCad;
-using Brinelor.Desktop.Resources.Localization;
 using Brinelor.Desktop.Slicing;
 using Brinelor.Desktop.Workspace;
 using TorviNia.Ai.Contracts;
-using TorviNia.Core.Commands;
-using TorviNia.Core.Documents;
 using TorviNia.Core.Editing;
-using TorviNia.Core.FeatureTree;
-using TorviNia.Core.History;
 using TorviNia.Core.Importing;
 using TorviNia.Core.Models;
 using TorviNia.Core.Operations;
 using TorviNia.Core.Procedural;
 using TorviNia.Core.Templates;
-using TorviNia.Geometry.Templates.Plate2D;
 using TorviNia.HostContracts;
-using TorviNia.HostContracts.ParameterForms;
 
 namespace Brinelor.Desktop.App.ViewModels;
 

@@ -1,11 +1,8 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Brinelor.Desktop.App.Controls;
-using Brinelor.Desktop.AiCad.Actions;
-using Brinelor.Desktop.AiCad.Catalog;
 using Brinelor.Desktop.Cad;
 using Brinelor.Desktop.Localization;
-using Brinelor.Desktop.Resources.Models;
 using Brinelor.Desktop.Workspace;
 using TorviNia.Core;
 using TorviNia.Core.Models;

@@ -4,7 +4,6 @@ using CommunityToolkit.Mvvm.Input;
 using TorviNia.Core.Models;
 using TorviNia.Geometry;
 using Brinelor.Desktop.App.Controls;
-using Brinelor.Desktop.App.ViewModels.Assembly;
 using Brinelor.Desktop.Localization;
 
 namespace Brinelor.Desktop.App.ViewModels;

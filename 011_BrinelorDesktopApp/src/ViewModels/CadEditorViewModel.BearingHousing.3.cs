@@ -7,7 +7,6 @@ using Brinelor.Desktop.Content;
 using Brinelor.Desktop.Localization;
 using Brinelor.Desktop.Workspace;
 using TorviNia.Core;
-using TorviNia.Core.Materials;
 using TorviNia.Core.Models;
 using TorviNia.Core.Templates;
 using TorviNia.Geometry;

@@ -12,8 +12,6 @@ using Avalonia.Media.Imaging;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Brinelor.Desktop.App.Services;
 using Brinelor.Desktop.Devices;
-using Brinelor.Desktop.Models.Devices;
-using Brinelor.Desktop.Jobs.GCode;
 using Brinelor.Desktop.Slicing;
 using TorviNia.Core.Models;
 using TorviNia.Core.Services;
@@ -21,11 +19,8 @@ using TorviNia.Core.Templates;
 using TorviNia.Geometry.Templates;
 using TorviNia.Geometry.Templates.Bookmark;
 using TorviNia.Geometry.Templates.DeskPlate;
-using TorviNia.Geometry.Model;
 using RotationWidget = Brinelor.Desktop.App.Services.RotationWidget;
 using ViewportCompass = Brinelor.Desktop.App.Services.ViewportCompass;
-using TorviNia.Core.Templates.Rules;
-using TorviNia.Core.Template;
 
 namespace Brinelor.Desktop.App.ViewModels;
 

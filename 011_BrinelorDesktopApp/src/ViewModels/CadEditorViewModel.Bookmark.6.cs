@@ -16,7 +16,6 @@ using TorviNia.Core;
 using TorviNia.Core.Models;
 using TorviNia.Core.Templates;
 using TorviNia.Geometry;
-using TorviNia.Geometry.Csg;
 using TorviNia.Geometry.Templates.Bookmark;
 
 namespace Brinelor.Desktop.App.ViewModels;

@@ -5,8 +5,6 @@ using Avalonia.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using TorviNia.Core.Models;
-using TorviNia.Core.Presets;
-using TorviNia.Core.Scenes;
 using TorviNia.Core.Templates;
 using TorviNia.Geometry.Templates.Bushing;
 using Brinelor.Desktop.App.Services;

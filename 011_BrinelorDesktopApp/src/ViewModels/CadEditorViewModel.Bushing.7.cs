@@ -15,8 +15,6 @@ using TorviNia.Core;
 using TorviNia.Core.Models;
 using TorviNia.Core.Templates;
 using TorviNia.Geometry;
-using TorviNia.Geometry.Csg;
-using TorviNia.Geometry.Machine;
 using TorviNia.Geometry.Templates.Bushing;
 
 namespace Brinelor.Desktop.App.ViewModels;

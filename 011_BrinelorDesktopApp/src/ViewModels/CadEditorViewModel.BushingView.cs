@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Numerics;
 using Brinelor.Desktop.App.Controls;
-using Brinelor.Desktop.App.Models;
 using Brinelor.Desktop.Cad;
 using Brinelor.Desktop.Localization;
 using TorviNia.Core.Models;

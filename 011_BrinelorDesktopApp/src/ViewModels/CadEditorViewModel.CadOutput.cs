@@ -2,15 +2,12 @@ using System.Diagnostics;
 using Avalonia.Platform.Storage;
 using Brinelor.Desktop.App.Controls;
 using Brinelor.Desktop.App.Services;
-using Brinelor.Desktop.Modeling;
 using Brinelor.Desktop.Workspace;
 using CommunityToolkit.Mvvm.Input;
 using BrinelorAiProtocol = TorviNia.AiServer.Contracts;
 using TorviNia.Core.Exporting;
 using TorviNia.Core.Importing;
-using TorviNia.Core.Materials;
 using TorviNia.Core.Models;
-using TorviNia.Core.Objects;
 using TorviNia.Core.Printing;
 using Brinelor.Desktop.Cad;
 

@@ -11,7 +11,6 @@ using CommunityToolkit.Mvvm.Input;
 using Brinelor.Desktop.App.Controls;
 using Brinelor.Desktop.Devices;
 using Brinelor.Desktop.Localization;
-using TorviNia.Core.Async;
 using TorviNia.Core.Templates;
 using TorviNia.Geometry.Templates;
 using TorviNia.Geometry.Templates.CookieCutter;

@@ -1,6 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using System.IO;
-using TorviNia.Core.Drawing;
 using TorviNia.Core.Models;
 using TorviNia.Core.Templates;
 using TorviNia.Geometry.Templates.DoorSign;

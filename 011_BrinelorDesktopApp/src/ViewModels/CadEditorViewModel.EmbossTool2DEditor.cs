@@ -2,7 +2,6 @@ using System.Globalization;
 using Brinelor.Desktop.App.Controls;
 using TorviNia.Core.Templates;
 using TorviNia.Geometry;
-using TorviNia.Geometry.Modeling;
 using TorviNia.Geometry.Templates.CookieCutter;
 
 namespace Brinelor.Desktop.App.ViewModels;

@@ -1,7 +1,6 @@
 using CommunityToolkit.Mvvm.Input;
 using TorviNia.Geometry.Templates.CookieCutter;
 using TorviNia.Geometry.Templates.EmbossTool;
-using TorviNia.Geometry.Templates.PartSet;
 using TorviNia.Core.Templates;
 using TorviNia.HostContracts;
 using Brinelor.Desktop.App.Services;

@@ -2,7 +2,6 @@ using System.Globalization;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using TorviNia.Geometry.Templates.EmbossTool;
-using TorviNia.Geometry.Templates.PartSet;
 using TorviNia.Core.Templates;
 using TorviNia.HostContracts;
 using Brinelor.Desktop.App.Services;

@@ -2,7 +2,6 @@ using System.Globalization;
 using Avalonia.Media.Imaging;
 using CommunityToolkit.Mvvm.Input;
 using Brinelor.Desktop.App.Controls;
-using TorviNia.Ai.Contracts;
 using TorviNia.Core.Models;
 using TorviNia.Core.Templates;
 using TorviNia.Geometry.Templates;

@@ -2,7 +2,6 @@ using Avalonia.Media;
 using CommunityToolkit.Mvvm.Input;
 using Brinelor.Desktop.App.Controls;
 using Brinelor.Desktop.App.Services;
-using TorviNia.Ai.Contracts;
 using TorviNia.AiClient;
 using TorviNia.Core.Templates;
 using TorviNia.Geometry;

@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using System.Globalization;
 using Avalonia.Threading;
-using Brinelor.Desktop.App.Resources;
 using Brinelor.Desktop.App.Services;
 using TorviNia.Core.Models;
 using TorviNia.Core.Templates;

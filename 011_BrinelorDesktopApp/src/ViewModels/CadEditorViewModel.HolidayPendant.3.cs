@@ -5,9 +5,7 @@ using System.Text.RegularExpressions;
 using TorviNia.Core.Models;
 using TorviNia.Core.Templates;
 using TorviNia.Geometry.Templates.HolidayPendant;
-using Brinelor.Desktop.App.Localization;
 using Brinelor.Desktop.App.Services;
-using Brinelor.Desktop.App.ViewModels.Cad;
 using Brinelor.Desktop.Cad;
 
 namespace Brinelor.Desktop.App.ViewModels;

@@ -1,12 +1,6 @@
 using System;
 using System.IO;
 using System.Threading.Tasks;
-using Brinelor.Desktop.Cad.Emboss3;
-using Brinelor.Desktop.Cad.FlowerFrog;
-using Brinelor.Desktop.Cad.HandStamp;
-using Brinelor.Desktop.Cad.HeadphoneStand;
-using Brinelor.Desktop.Cad.HolidayPendant;
-using TorviNia.Core.Objects;
 using TorviNia.Core.Templates;
 
 namespace Brinelor.Desktop.App.ViewModels;

@@ -7,7 +7,6 @@ using Brinelor.Desktop.Jobs;
 using Brinelor.Desktop.Slicing;
 using Brinelor.Desktop.Workspace;
 using TorviNia.Core.Geometry;
-using TorviNia.Core.Materials;
 using TorviNia.Core.Models;
 
 namespace Brinelor.Desktop.App.ViewModels;

@@ -15,7 +15,6 @@ using Brinelor.Desktop.App.Services;
 using TorviNia.Core;
 using TorviNia.Core.Templates;
 using TorviNia.Geometry.Templates.NapkinRing;
-using TorviNia.Geometry.Templates.PatternSweep;
 
 namespace Brinelor.Desktop.App.ViewModels;
 

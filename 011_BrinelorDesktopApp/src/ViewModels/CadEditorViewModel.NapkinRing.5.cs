@@ -6,7 +6,6 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
-using Brinelor.Desktop.App.Content;
 using Brinelor.Desktop.App.Controls;
 using Brinelor.Desktop.App.Services;
 using Brinelor.Desktop.Localization;

@@ -4,18 +4,12 @@ using Avalonia.Input;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using TorviNia.Core.Expressions;
 using TorviNia.Core.Templates;
-using TorviNia.Core.Templates.Parameters;
 using Brinelor.Desktop.Cad;
 using Brinelor.Desktop.Devices;
-using Brinelor.Desktop.Print;
-using Brinelor.Desktop.Support;
 using Brinelor.Desktop.Workspace;
-using TorviNia.Brep;
 using TorviNia.Core;
 using TorviNia.Geometry;
-using TorviNia.Glb;
 using TorviNia.Importing;
 namespace Brinelor.Desktop.App.ViewModels;
 

@@ -10,8 +10,6 @@ using CommunityToolkit.Mvvm.Input;
 using Brinelor.Desktop.App.Controls;
 using Brinelor.Desktop.App.Services;
 using Brinelor.Desktop.Cad;
-using TorviNia.Core.Commands;
-using TorviNia.Core.Commands.Builtins;
 using TorviNia.Core.Geometry;
 using TorviNia.Core.Models;
 using TorviNia.Core.Printing;

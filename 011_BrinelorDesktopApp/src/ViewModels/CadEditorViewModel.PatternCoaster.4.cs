@@ -1,6 +1,4 @@
 using Avalonia;
-using Brinelor.Desktop.App.Localization;
-using Brinelor.Desktop.App.Models;
 using Brinelor.Desktop.Cad;
 using Brinelor.Desktop.Workspace;
 

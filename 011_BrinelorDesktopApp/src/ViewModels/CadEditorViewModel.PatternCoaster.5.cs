@@ -1,6 +1,4 @@
 using Brinelor.Desktop.App.Controls;
-using Brinelor.Desktop.App.Localization;
-using Brinelor.Desktop.App.Models;
 using Brinelor.Desktop.Cad;
 
 using TorviNia.Core.Models;

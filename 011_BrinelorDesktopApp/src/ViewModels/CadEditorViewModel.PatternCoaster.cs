@@ -4,15 +4,12 @@ using Avalonia.Input;
 using CommunityToolkit.Mvvm.ComponentModel;
 
 using Brinelor.Desktop.App.Controls;
-using Brinelor.Desktop.App.Localization;
-using Brinelor.Desktop.App.Models;
 using Brinelor.Desktop.Cad;
 using Brinelor.Desktop.Slicing;
 using Brinelor.Desktop.Workspace;
 
 using TorviNia.Core.Models;
 using TorviNia.Core.Templates;
-using TorviNia.Geometry.Meshes;
 using TorviNia.Geometry.Templates.PatternCoaster;
 
 using System.Collections.Generic;

@@ -6,7 +6,6 @@ using Avalonia.Media;
 using CommunityToolkit.Mvvm.Input;
 using TorviNia.Core.Templates;
 using TorviNia.Importing;
-using TorviNia.Geometry.Models;
 using TorviNia.Geometry.Templates;
 using TorviNia.Geometry.Templates.PictureFrame;
 using Brinelor.Desktop.Cad;

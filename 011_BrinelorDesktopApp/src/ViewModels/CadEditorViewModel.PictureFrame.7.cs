@@ -1,11 +1,8 @@
 using System.Numerics;
 using TorviNia.Core.Models;
 using TorviNia.Core.Templates;
-using TorviNia.Geometry.Bonding;
-using TorviNia.Geometry.Parameters;
 using CommunityToolkit.Mvvm.Input;
 using Brinelor.Desktop.App.Services;
-using Brinelor.Desktop.App.Rendering.Cad;
 using Geometry = TorviNia.Geometry.Templates.PictureFrame;
 
 namespace Brinelor.Desktop.App.ViewModels;

@@ -2,21 +2,10 @@ using System.Text.Json.Nodes;
 
 using Brinelor.Desktop.Cad;
 
-using TorviNia.Contracts;
 using TorviNia.Core.Models;
-using TorviNia.Core.Parameters;
 using TorviNia.Core.Templates;
 using TorviNia.Geometry;
-using TorviNia.Geometry.Templates.Bgc;
-using TorviNia.Geometry.Templates.Door;
-using TorviNia.Geometry.Templates.Ffg;
-using TorviNia.Geometry.Templates.HangerPlantHorizontal;
-using TorviNia.Geometry.Templates.Nameplate;
-using TorviNia.Geometry.Templates.Parametric;
-using TorviNia.Geometry.Templates.Pclip;
 using TorviNia.Geometry.Templates.PlantClip;
-using TorviNia.Geometry.Templates.SupplyWindow;
-using TorviNia.Geometry.Templates.Tbr;
 
 
 namespace Brinelor.Desktop.App.ViewModels;

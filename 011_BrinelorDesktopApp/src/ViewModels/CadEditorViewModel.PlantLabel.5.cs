@@ -1,5 +1,4 @@
 using CommunityToolkit.Mvvm.Input;
-using Brinelor.Desktop.App.Localization;
 using Brinelor.Desktop.App.Services;
 using TorviNia.Core.Templates;
 

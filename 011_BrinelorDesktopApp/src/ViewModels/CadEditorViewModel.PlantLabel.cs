@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using System.Globalization;
-using Brinelor.Desktop.Jobs.Cad;
 using Brinelor.Desktop.Localization;
 using TorviNia.Core;
 using TorviNia.Core.Templates;

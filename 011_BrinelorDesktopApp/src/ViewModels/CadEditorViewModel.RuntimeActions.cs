@@ -1,10 +1,8 @@
 using Avalonia.Media.Imaging;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Brinelor.Desktop.Modeling;
 using TorviNia.Geometry;
 using TorviNia.Importing;
-using TorviNia.Core.Features;
 using TorviNia.Core.Models;
 using TorviNia.Core.Services;
 using System.Buffers.Binary;

@@ -1,16 +1,13 @@
 using System;
 using System.Collections.Generic;
 using Avalonia.Threading;
-using TorviNia.Ai.Contracts;
 using TorviNia.Core.Models;
 using TorviNia.Core.Templates;
 using System.ComponentModel;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Brinelor.Desktop.App.Models;
 using Brinelor.Desktop.App.Services;
-using Brinelor.Desktop.App.ViewModels.Parameters;
 
 namespace Brinelor.Desktop.App.ViewModels;
 

@@ -2,7 +2,6 @@ using System.Linq;
 using System.Numerics;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Brinelor.Desktop.Localization;
-using Brinelor.Desktop.Workspace.Viewport;
 using TorviNia.Core.Models;
 using TorviNia.Core.Templates;
 

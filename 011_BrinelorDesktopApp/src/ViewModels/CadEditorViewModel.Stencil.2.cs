@@ -1,9 +1,7 @@
 using System.Text.Json;
 using TorviNia.AiClient;
-using TorviNia.AiClient.Cad;
 using PriraFen.Modeling;
 using Brinelor.Desktop.Localization;
-using TorviNia.Ai.Contracts;
 using TorviNia.Core.Templates;
 using TorviNia.Geometry.Templates;
 using TorviNia.Geometry.Templates.CookieCutter;

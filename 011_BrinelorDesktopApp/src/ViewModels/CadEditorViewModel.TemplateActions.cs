@@ -2,9 +2,6 @@ using Avalonia;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using CommunityToolkit.Mvvm.ComponentModel;
-using Brinelor.Desktop.App.Rendering;
-using TorviNia.Ai.CadSync;
-using TorviNia.Core.AiSafety;
 using TorviNia.Core.Services;
 using TorviNia.HostContracts;
 

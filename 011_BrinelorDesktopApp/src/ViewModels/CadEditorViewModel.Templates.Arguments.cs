@@ -1,8 +1,6 @@
 using TorviNia.Core.Templates;
 
-using Brinelor.Desktop.App.Models;
 
-using Brinelor.Desktop.App.Localization;
 
 namespace Brinelor.Desktop.App.ViewModels;
 

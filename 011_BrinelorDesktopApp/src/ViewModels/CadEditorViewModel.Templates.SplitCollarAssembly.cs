@@ -1,23 +1,17 @@
 using Avalonia.Input;
 using Clipper2Lib;
 using Brinelor.Desktop.App.Controls;
-using Brinelor.Desktop.App.Models;
 using Brinelor.Desktop.AiCad;
 using Brinelor.Desktop.Cad;
 using Brinelor.Desktop.Localization;
 using Brinelor.Desktop.Slicing;
 using Brinelor.Desktop.Update.Core;
-using TorviNia.AiClient.Bridging;
 using TorviNia.Core.Geometry;
-using TorviNia.Core.History;
 using TorviNia.Core.Models;
 using TorviNia.Core.Templates;
 using TorviNia.Geometry;
-using TorviNia.Geometry.Geometry;
-using TorviNia.Geometry.Meshes.Legacy3Mf;
 using TorviNia.Geometry.Templates;
 using TorviNia.Geometry.Templates.SplitCollar;
-using TorviNia.Importing.Assemblies;
 using System.Numerics;
 
 namespace Brinelor.Desktop.App.ViewModels;

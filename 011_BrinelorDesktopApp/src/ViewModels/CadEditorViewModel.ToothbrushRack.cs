@@ -16,7 +16,7 @@ using TorviNia.Ai.Contracts;
 using TorviNia.Core.Ids;
 using TorviNia.Core.Models;
 using TorviNia.Core.Templates;
-using TorviNia.Geometry.Templates.MainBoard;
+using TorviNia.Geometry.Templates;
 using TorviNia.Geometry.Templates.NameplateKeychain;
 using TorviNia.Geometry.Templates.ToothbrushRack;
 using NameplateRectangle = TorviNia.Geometry.Templates.NameplateRectangle;

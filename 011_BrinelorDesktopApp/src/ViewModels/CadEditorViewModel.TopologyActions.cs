@@ -1,10 +1,7 @@
 using Avalonia;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Brinelor.Desktop.App.Rendering;
 using TorviNia.AiClient;
-using TorviNia.AiClient.Translation;
-using TorviNia.Core.AiSafety;
 using TorviNia.Core.Services;
 
 namespace Brinelor.Desktop.App.ViewModels;

@@ -1,7 +1,6 @@
 using Avalonia;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Brinelor.Desktop.App.Rendering;
 using TorviNia.Core.Services;
 using System.Text.Json;
 

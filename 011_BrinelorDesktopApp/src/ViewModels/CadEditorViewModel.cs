@@ -9,7 +9,6 @@ using System.IO;
 using System.Text.Json;
 using TorviNia.Core.Models;
 using TorviNia.Core.Operations;
-using TorviNia.Core.Semantic;
 using TorviNia.Core.Procedural;
 using TorviNia.Geometry;
 using TorviNia.Importing;

@@ -1,7 +1,5 @@
 using CommunityToolkit.Mvvm.Input;
 using Brinelor.Desktop.App.Services;
-using TorviNia.Core.Primitives;
-using TorviNia.Core.Scene;
 using TorviNia.Core.Templates;
 
 namespace Brinelor.Desktop.App.ViewModels;

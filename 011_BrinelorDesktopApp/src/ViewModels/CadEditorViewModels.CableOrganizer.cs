@@ -7,7 +7,6 @@ using Brinelor.Desktop.Cad;
 using Brinelor.Desktop.Localization;
 using TorviNia.Core.Models;
 using TorviNia.Core.Templates;
-using TorviNia.Geometry.Mathematics;
 using System;
 using System.Collections.Generic;
 using System.Linq;

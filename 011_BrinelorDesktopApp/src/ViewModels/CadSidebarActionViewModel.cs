@@ -3,9 +3,7 @@ using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using TorviNia.Geometry;
 using TorviNia.Geometry.Templates.HandStamp;
-using TorviNia.Geometry.Templates.HangingOrnament.Holiday;
 using TorviNia.Geometry.Templates.LiddedBox;
-using TorviNia.Geometry.Templates.ShadowBox;
 
 namespace Brinelor.Desktop.App.ViewModels;
 

@@ -2,20 +2,16 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;
 using Brinelor.Desktop.App.Services;
-using Brinelor.Desktop.Cad.Messages;
 using Brinelor.Desktop.Content;
 using Brinelor.Desktop.Localization;
 using Brinelor.Desktop.Workspace;
 using System.Collections.Generic;
 using System.Numerics;
-using TorviNia.Ai.Contracts;
 using TorviNia.AiClient;
 using TorviNia.Core;
-using TorviNia.Core.Algorithms;
-using Brinelor.Desktop.Cad.WorkflowSlice;
 using TorviNia.Core.Models;
 using TorviNia.Geometry;
-using ModelBox = PriraFen.Modeling.Geometry.Boxes.Box3;
+using ModelBox = TorviNia.Geometry.Templates.PictureFrame.Box3;
 
 namespace Brinelor.Desktop.App.ViewModels;
 

@@ -24,13 +24,11 @@ using Brinelor.Desktop.Jobs;
 using Brinelor.Desktop.Localization;
 using Brinelor.Desktop.Slicing;
 using Brinelor.Desktop.Workspace;
-using TorviNia.Core.Actions;
 using TorviNia.Core.Geometry;
 using PriraFen.Core.Modeling;
 using TorviNia.HostContracts;
 using TorviNia.Importing;
 using TorviNia.Geometry;
-using TorviNia.Geometry.Printing;
 using Clipper2Lib;
 
 namespace Brinelor.Desktop.App.ViewModels;

@@ -1,7 +1,6 @@
 using System.ComponentModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Brinelor.App;
 using Brinelor.Desktop.Accounts;
 using Brinelor.Desktop.AiCad;
 using Brinelor.Desktop.App.Services;
@@ -12,9 +11,7 @@ using Brinelor.Desktop.Localization;
 using Brinelor.Desktop.Slicing;
 using Brinelor.Desktop.Workspace;
 using TorviNia.AiClient;
-using TorviNia.Core.Import;
 using TorviNia.Core.Importing;
-using Brinelor.Desktop.Update.Compatibility;
 using Brinelor.Desktop.Update.Core;
 using PriraFen.Modeling;
 namespace Brinelor.Desktop.App.ViewModels;

@@ -5,7 +5,6 @@ using Avalonia.Platform;
 using Avalonia.Platform.Storage;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Brinelor.Desktop.App.Assets;
 using Brinelor.Desktop.App.Controls;
 using Brinelor.Desktop.App.Services;
 using Brinelor.Desktop.Jobs;

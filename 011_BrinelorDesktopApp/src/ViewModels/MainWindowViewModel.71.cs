@@ -2,15 +2,12 @@ using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Brinelor.Desktop.App.Localization;
 using Brinelor.Desktop.App.Services;
-using Brinelor.Desktop.Cad.Models;
 using Brinelor.Desktop.Devices;
 using Brinelor.Desktop.Jobs;
 using Brinelor.Desktop.Slicing;
 using Brinelor.Desktop.Update;
 using Brinelor.Desktop.Update.Core;
-using TorviNia.Geometry.IO;
 using PriraFen.Core.Printers.Legacy.Belraren;
 using System.ComponentModel;
 

@@ -22,7 +22,6 @@ using Brinelor.Desktop.Slicing;
 using Brinelor.Desktop.Jobs;
 using Brinelor.Desktop.Devices;
 using TorviNia.HostContracts;
-using TorviNia.Ai.Contracts;
 using TorviNia.AiClient;
 using TorviNia.Geometry;
 using TorviNia.Importing;

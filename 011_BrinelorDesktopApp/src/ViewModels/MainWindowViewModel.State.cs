@@ -1,12 +1,9 @@
 using CommunityToolkit.Mvvm.ComponentModel;
-using Brinelor.Desktop.App.Models;
 using TorviNia.Core;
 using TorviNia.Geometry;
 using Brinelor.Desktop.Devices;
-using Brinelor.Desktop.Content.PlatformTips;
 using Brinelor.Desktop.Localization;
 using Brinelor.Desktop.Slicing;
-using Brinelor.Desktop.Slicing.PrusaSlicer;
 using Brinelor.Desktop.Workspace;
 using System.Text.Json;
 

@@ -6,9 +6,7 @@ using Brinelor.Desktop.Cad;
 using Brinelor.Desktop.Localization;
 using Brinelor.Desktop.Workspace;
 using TorviNia.Core.Models;
-using TorviNia.Core.Projects;
 using TorviNia.Core.Templates;
-using TorviNia.Core.Validation;
 
 namespace Brinelor.Desktop.App.ViewModels;
 

@@ -7,16 +7,9 @@ using TorviNia.Core.Procedural;
 using TorviNia.Geometry.Templates.HandStamp;
 using Brinelor.Desktop.Content;
 using Brinelor.Desktop.App.Controls;
-using TorviNia.Ai.Contracts;
-using TorviNia.Core.Artwork;
 using TorviNia.Core.Geometry;
-using TorviNia.Core.Imaging;
 using TorviNia.Core.Operations;
-using TorviNia.Core.Printer;
-using TorviNia.Core.Projects;
 using TorviNia.Core.Templates;
-using TorviNia.Geometry.Artwork;
-using TorviNia.Geometry.Embossing;
 using Brinelor.Desktop.Resources;
 using Microsoft.Extensions.DependencyInjection;
 

@@ -4,7 +4,6 @@ using System.Text;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Brinelor.Desktop.App.Controls;
-using Brinelor.Desktop.App.Navigation;
 using Brinelor.Desktop.App.Services;
 using Brinelor.Desktop.Cad;
 using Brinelor.Desktop.Devices;

@@ -9,7 +9,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Brinelor.Desktop.App.Services;
 using Brinelor.Desktop.App.Controls;
-using Brinelor.Desktop.App.Presentation;
 using Brinelor.Desktop.AiCad;
 using Brinelor.Desktop.Localization;
 using Brinelor.Desktop.Resources;

@@ -1,4 +1,3 @@
-using Brinelor.Desktop.Workspace.Cad;
 
 namespace Brinelor.Desktop.App.ViewModels;
 

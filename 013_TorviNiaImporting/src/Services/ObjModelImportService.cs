@@ -52,7 +52,7 @@ public static class ObjModelImportService
         if (!TryResolveResource(normalizedResources, objFileName, out byte[]? objBytes) || objBytes is null)
             throw new FileNotFoundException("所选资源中没有 OBJ 主文件。", objFileName);
         bool legacyBrinelorExport = IsLegacyBrinelorExport(objBytes);
-        var importer = new ObjImporter(null)
+        var importer = new ObjImporter(bitmapIO: null)
         {
             IgnoreErrors = false,
             Read3DLines = false,
@@ -70,7 +70,7 @@ public static class ObjModelImportService
         try
         {
             using var objStream = new MemoryStream(objBytes, writable: false);
-            objData = importer.ReadObjFileData(objStream, process3DLines: true);
+            objData = importer.ReadObjFileData(objStream, generateMeshes: true);
         }
         catch (Exception exception)
         {

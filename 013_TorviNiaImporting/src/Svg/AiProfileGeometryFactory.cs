@@ -56,7 +56,7 @@ public static class AiProfileGeometryFactory
         var geometry = CadContourExtruder.Extrude(
             persisted,
             profile.ThicknessMm,
-            SvgFillRule.Nonzero);
+            SvgFillRule.NonZero);
         var imported = ImportedMeshFactory.Create(geometry, name.Trim());
         var size = new CadVector3(
             profile.TargetWidthMm,

@@ -83,8 +83,8 @@ public static partial class SvgDocumentReader
             string candidate = string.IsNullOrWhiteSpace(item.Name)
                 ? contourDocument.Shapes.Count == 1 ? modelName : $"{modelName}-{index + 1}" : item.Name;
             string name = MakeUniqueName(candidate, usedNames);
-            return ImportedMeshFactory.Create(item.Mesh, name, recommendedColorHex: "#36C6D3",
-                materialData: null, normalizedPositionOffset: sharedTranslation, cancellationToken: cancellationToken);
+            return ImportedMeshFactory.Create(item.Mesh, name, colorHex: "#36C6D3",
+                materialData: null, sharedTranslation: sharedTranslation, cancellationToken: cancellationToken);
         }).ToArray();
         if (!retainInputs)
         {
@@ -110,7 +110,7 @@ public static partial class SvgDocumentReader
                 inputAssets.Add(new CadProceduralInputAsset(
                     Guid.NewGuid(),
                     extracted.Count == 1 ? assetName : $"{assetName} ({sectionIndex + 1})",
-                    CadProceduralInputKind.DensePolygon,
+                    CadProceduralInputKind.Section,
                     Revision: 1)
                 {
                     Section = section,

@@ -25,11 +25,6 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
                 ? FlowerFrogPresetEntries.FirstOrDefault(e => e.Key == templateId[(FlowerFrogId.Length + 1)..]).Name
                 : null;
 
-    /// <summary>Every concrete flower-frog catalog id.</summary>
-    public static IReadOnlyList<string> FlowerFrogAliases { get; } = FlowerFrogPresetEntries
-        .Select(e => e.Name == "F24-A" ? FlowerFrogId : FlowerFrogId + "." + e.Key)
-        .ToArray();
-
     /// <summary>Stable id families for the thirty picture-frame catalog members.</summary>
     public static string? PictureFrameStart(string templateId) =>
         templateId == PictureFrameId
@@ -37,11 +32,6 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
             : templateId.StartsWith(PictureFrameId + ".", StringComparison.Ordinal)
                 ? PictureFramePresetEntries.FirstOrDefault(e => e.Key == templateId[(PictureFrameId.Length + 1)..]).Name
                 : null;
-
-    /// <summary>Every concrete picture-frame catalog id.</summary>
-    public static IReadOnlyList<string> PictureFrameAliases { get; } = PictureFramePresetEntries
-        .Select(e => e.Name == "F25-A" ? PictureFrameId : PictureFrameId + "." + e.Key)
-        .ToArray();
 
     /// <summary>Stable id families for the thirty holiday-pendant catalog members.</summary>
     public static string? HolidayPendantStart(string templateId) =>
@@ -51,11 +41,6 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
                 ? HolidayPendantPresetEntries.FirstOrDefault(e => e.Key == templateId[(HolidayPendantId.Length + 1)..]).Name
                 : null;
 
-    /// <summary>Every concrete holiday-pendant catalog id.</summary>
-    public static IReadOnlyList<string> HolidayPendantAliases { get; } = HolidayPendantPresetEntries
-        .Select(e => e.Name == "F26-A" ? HolidayPendantId : HolidayPendantId + "." + e.Key)
-        .ToArray();
-
     /// <summary>Stable id families for the thirty pattern-coaster catalog members.</summary>
     public static string? PatternCoasterStart(string templateId) =>
         templateId == PatternCoasterId
@@ -63,11 +48,6 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
             : templateId.StartsWith(PatternCoasterId + ".", StringComparison.Ordinal)
                 ? PatternCoasterPresetEntries.FirstOrDefault(e => e.Key == templateId[(PatternCoasterId.Length + 1)..]).Name
                 : null;
-
-    /// <summary>Every concrete pattern-coaster catalog id.</summary>
-    public static IReadOnlyList<string> PatternCoasterAliases { get; } = PatternCoasterPresetEntries
-        .Select(e => e.Name == "F27-A" ? PatternCoasterId : PatternCoasterId + "." + e.Key)
-        .ToArray();
 
     /// <summary>
     /// Stable id families for the thirty photo-plaque catalog members.
@@ -78,11 +58,6 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
             : templateId.StartsWith(PhotoPlaqueId + ".", StringComparison.Ordinal)
                 ? PhotoPlaquePresetEntries.FirstOrDefault(e => e.Key == templateId[(PhotoPlaqueId.Length + 1)..]).Name
                 : null;
-
-    /// <summary>Every concrete photo-plaque catalog id.</summary>
-    public static IReadOnlyList<string> PhotoPlaqueAliases { get; } = PhotoPlaquePresetEntries
-        .Select(e => e.Name == "F28-A" ? PhotoPlaqueId : PhotoPlaqueId + "." + e.Key)
-        .ToArray();
 
     /// <summary>
     /// Library key of a cookie-cutter cover id, or null when the id is not a cookie-cutter library cover.
@@ -100,11 +75,6 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
                 ? CookieCutterPresetEntries.FirstOrDefault(e => e.Key == templateId[(CookieCutterId.Length + 1)..]).Name
                 : null;
 
-    /// <summary>Every concrete cookie-cutter catalog id.</summary>
-    public static IReadOnlyList<string> CookieCutterAliases { get; } = CookieCutterPresetEntries
-        .Select(e => e.Name == "F29-A" ? CookieCutterId : CookieCutterId + "." + e.Key)
-        .ToArray();
-
     /// <summary>Stable id families for the thirty hand-stamp catalog members.</summary>
     public static string? HandStampStart(string templateId) =>
         templateId == HandStampId
@@ -118,16 +88,6 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
         coverId.StartsWith(HandStampGraphicCoverPrefix, StringComparison.Ordinal)
             ? coverId[HandStampGraphicCoverPrefix.Length..]
             : null;
-
-    /// <summary>Every concrete hand-stamp catalog id.</summary>
-    public static IReadOnlyList<string> HandStampAliases { get; } = HandStampPresetEntries
-        .Select(e => e.Name == "P01" ? HandStampId : HandStampId + "." + e.Key)
-        .ToArray();
-
-    /// <summary>Every concrete stencil catalog id.</summary>
-    public static IReadOnlyList<string> StencilAliases { get; } = StencilPresetEntries
-        .Select(e => e.Name == "P01" ? StencilId : StencilId + "." + e.Key)
-        .ToArray();
 
     /// <summary>Stable id families for the thirty stencil catalog members.</summary>
     public static string? StencilStart(string templateId) =>
@@ -143,11 +103,6 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
             ? coverId[StencilGraphicCoverPrefix.Length..]
             : null;
 
-    /// <summary>Every concrete emboss-tool catalog id.</summary>
-    public static IReadOnlyList<string> EmbossToolAliases { get; } = EmbossToolPresetEntries
-        .Select(e => e.Name == "P01" ? EmbossToolId : EmbossToolId + "." + e.Key)
-        .ToArray();
-
     /// <summary>Stable id families for the thirty emboss-tool catalog members.</summary>
     public static string? EmbossToolStart(string templateId) =>
         templateId == EmbossToolId
@@ -162,11 +117,6 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
             ? coverId[EmbossToolGraphicCoverPrefix.Length..]
             : null;
 
-    /// <summary>Every concrete napkin-ring catalog id.</summary>
-    public static IReadOnlyList<string> NapkinRingAliases { get; } = NapkinRingPresetEntries
-        .Select(e => e.Name == "P01" ? NapkinRingId : NapkinRingId + "." + e.Key)
-        .ToArray();
-
     /// <summary>Stable id families for the thirty napkin-ring catalog members.</summary>
     public static string? NapkinRingStart(string templateId) =>
         templateId == NapkinRingId
@@ -180,11 +130,6 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
         coverId.StartsWith(NapkinRingGraphicCoverPrefix, StringComparison.Ordinal)
             ? coverId[NapkinRingGraphicCoverPrefix.Length..]
             : null;
-
-    /// <summary>Every concrete bookmark catalog id.</summary>
-    public static IReadOnlyList<string> BookmarkAliases { get; } = BookmarkPresetEntries
-        .Select(e => e.Name == "P01" ? BookmarkId : BookmarkId + "." + e.Key)
-        .ToArray();
 
     /// <summary>Stable id families for the thirty bookmark catalog members.</summary>
     public static string? BookmarkStart(string templateId) =>
@@ -220,11 +165,6 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
                 .FirstOrDefault(scene => BearingHousingSceneCoverPrefix + scene.ToLowerInvariant() == coverId)
             : null;
 
-    /// <summary>Every concrete bushing catalog id.</summary>
-    public static IReadOnlyList<string> BushingAliases { get; } = BushingPresetEntries
-        .Select(e => e.Name == "P01" ? BushingId : BushingId + "." + e.Key)
-        .ToArray();
-
     /// <summary>Stable id families for the thirty bushing catalog members.</summary>
     public static string? BushingStart(string templateId) =>
         templateId == BushingId
@@ -232,11 +172,6 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
             : templateId.StartsWith(BushingId + ".", StringComparison.Ordinal)
                 ? BushingPresetEntries.FirstOrDefault(e => e.Key == templateId[(BushingId.Length + 1)..]).Name
                 : null;
-
-    /// <summary>Every concrete bearing-housing catalog id.</summary>
-    public static IReadOnlyList<string> BearingHousingAliases { get; } = BearingHousingPresetEntries
-        .Select(e => e.Name == "A" ? BearingHousingId : BearingHousingId + "." + e.Key)
-        .ToArray();
 
     /// <summary>Stable id families for the bearing-housing catalog members.</summary>
     public static string? BearingHousingStart(string templateId) =>
@@ -253,11 +188,6 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
             : templateId.StartsWith(SplitCollarId + ".", StringComparison.Ordinal)
                 ? SplitCollarPresetEntries.FirstOrDefault(e => e.Key == templateId[(SplitCollarId.Length + 1)..]).Name
                 : null;
-
-    /// <summary>Every concrete split-collar catalog id.</summary>
-    public static IReadOnlyList<string> SplitCollarAliases { get; } = SplitCollarPresetEntries
-        .Select(e => e.Name == "P01" ? SplitCollarId : SplitCollarId + "." + e.Key)
-        .ToArray();
 
     /// <summary>Provider id of the shared CAD-Core built-in provider.</summary>
     public string ProviderId => _shared.ProviderId;

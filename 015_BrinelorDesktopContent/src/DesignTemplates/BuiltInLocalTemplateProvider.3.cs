@@ -869,6 +869,9 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
             AccentToken = "Pp.Brush.Brand.Surface",
         }).ToArray();
 
+    static readonly IReadOnlyList<string> FlowerFrogAliases =
+        ["flower-frog", .. FlowerFrogTemplateDefinition.FamilyAliases, "F24"];
+
     static readonly (string Key, string Name, string Summary)[] FlowerFrogPresetEntries =
     {
         ("f24-a", "F24-A", "圆形 · 均布孔 · 定位盘 1 件 · 76×76×7 · 中心孔＋圆周 6 孔 ⌀6"),
@@ -897,6 +900,9 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
             Tags = FlowerFrogAliases.Concat(FlowerFrogTemplateDefinition.PresetAliases(entry.Name)).Concat(new[] { entry.Key }).ToArray(),
             AccentToken = "Pp.Brush.Brand.Surface",
         }).ToArray();
+
+    static readonly IReadOnlyList<string> PictureFrameAliases =
+        ["picture-frame", .. PictureFrameTemplateDefinition.FamilyAliases, "F25"];
 
     /// <summary>
     /// F25-A and F25-B are the same frame rotated: photo 45×60 with front frame 57×72, against
@@ -930,6 +936,9 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
             AccentToken = "Pp.Brush.Brand.Surface",
         }).ToArray();
 
+    static readonly IReadOnlyList<string> HolidayPendantAliases =
+        ["holiday-pendant", .. HolidayPendantTemplateDefinition.FamilyAliases, "F26"];
+
     static readonly (string Key, string Name, string Summary)[] HolidayPendantPresetEntries =
     {
         ("f26-a", "F26-A", "实心底片 · 圆形 ⌀60 · 生日蛋糕与“安安”凹刻"),
@@ -957,6 +966,9 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
             Tags = HolidayPendantAliases.Concat(HolidayPendantTemplateDefinition.PresetAliases(entry.Name)).Concat(new[] { entry.Key }).ToArray(),
             AccentToken = "Pp.Brush.Brand.Surface",
         }).ToArray();
+
+    static readonly IReadOnlyList<string> PatternCoasterAliases =
+        ["pattern-coaster", .. PatternCoasterTemplateDefinition.FamilyAliases, "F27"];
 
     static readonly (string Key, string Name, string Summary)[] PatternCoasterPresetEntries =
     {
@@ -986,6 +998,9 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
             AccentToken = "Pp.Brush.Brand.Surface",
         }).ToArray();
 
+    static readonly IReadOnlyList<string> PhotoPlaqueAliases =
+        ["photo-plaque", .. PhotoPlaqueTemplateDefinition.FamilyAliases, "F28"];
+
     static readonly (string Key, string Name, string Summary)[] PhotoPlaquePresetEntries =
     {
         ("f28-a", "F28-A", "浮雕牌 · 无安装件 · panel 66×76×3.2"),
@@ -1014,6 +1029,9 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
             Tags = PhotoPlaqueAliases.Concat(PhotoPlaqueTemplateDefinition.PresetAliases(entry.Name)).Concat(new[] { entry.Key }).ToArray(),
             AccentToken = "Pp.Brush.Brand.Surface",
         }).ToArray();
+
+    static readonly IReadOnlyList<string> CookieCutterAliases =
+        ["cookie-cutter-stamp", .. CookieCutterTemplateDefinition.FamilyAliases, "F29"];
 
     /// <summary>
     /// Per-preset tags come from CookieCutterTemplateDefinition.PresetAliases by Name.
@@ -1061,6 +1079,9 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
         CookieCutterTemplateDefinition.Library.Where(e => !e.IsFixture)
             .Select(e => new DesignTemplateCoverReference(CookieCutterLibraryCoverPrefix + e.Key)).ToArray();
 
+    static readonly IReadOnlyList<string> HandStampAliases =
+        ["hand-stamp", .. HandStampTemplateDefinition.FamilyAliases, "F30"];
+
     /// <summary>
     /// From here, keys use "-p01" style suffixes and Names are "P01" to "P04". PresetName and
     /// PresetAliases receive the short Name, so the template class must recognize these exact
@@ -1103,6 +1124,9 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
         HandStampTemplateDefinition.Graphics
             .Select(g => new DesignTemplateCoverReference(HandStampGraphicCoverPrefix + g.Key)).ToArray();
 
+    static readonly IReadOnlyList<string> StencilAliases =
+        ["stencil", .. StencilTemplateDefinition.FamilyAliases, "F31"];
+
     static readonly (string Key, string Name, string Summary)[] StencilPresetEntries =
     {
         ("f31-p01", "P01", "圆角矩形 80×46 · 字母“ABC” · 3 座连接桥"),
@@ -1138,6 +1162,9 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
     static readonly IReadOnlyList<DesignTemplateCoverReference> StencilGraphicCovers =
         StencilTemplateDefinition.Graphics
             .Select(g => new DesignTemplateCoverReference(StencilGraphicCoverPrefix + g.Key)).ToArray();
+
+    static readonly IReadOnlyList<string> EmbossToolAliases =
+        ["emboss-tool", .. EmbossToolTemplateDefinition.FamilyAliases, "F32"];
 
     static readonly (string Key, string Name, string Summary)[] EmbossToolPresetEntries =
     {
@@ -1175,6 +1202,9 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
         EmbossToolTemplateDefinition.Graphics
             .Select(g => new DesignTemplateCoverReference(EmbossToolGraphicCoverPrefix + g.Key)).ToArray();
 
+    static readonly IReadOnlyList<string> NapkinRingAliases =
+        ["napkin-ring", .. NapkinRingTemplateDefinition.FamilyAliases, "F33"];
+
     static readonly (string Key, string Name, string Summary)[] NapkinRingPresetEntries =
     {
         ("f33-p01", "P01", "圆孔 35 · 云朵牌头 46×22 · 姓名“Alex”凸字"),
@@ -1211,6 +1241,13 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
         NapkinRingTemplateDefinition.Graphics
             .Select(g => new DesignTemplateCoverReference(NapkinRingGraphicCoverPrefix + g.Key)).ToArray();
 
+    /// <summary>
+    /// No id word is placed before the spread. The list is the template's FamilyAliases followed by
+    /// "F34" only.
+    /// </summary>
+    static readonly IReadOnlyList<string> BookmarkAliases =
+        [.. BookmarkTemplateDefinition.FamilyAliases, "F34"];
+
     static readonly (string Key, string Name, string Summary)[] BookmarkPresetEntries =
     {
         ("f34-p01", "P01", "薄片 22×70 · 薄厚 1.2 · “Read”浅刻 0.3"),
@@ -1245,6 +1282,13 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
     static readonly IReadOnlyList<DesignTemplateCoverReference> BookmarkGraphicCovers =
         BookmarkTemplateDefinition.Graphics
             .Select(g => new DesignTemplateCoverReference(BookmarkGraphicCoverPrefix + g.Key)).ToArray();
+
+    /// <summary>
+    /// Engineering parts use catalog codes starting with "E" rather than "F". These lists again
+    /// hold only FamilyAliases plus the code.
+    /// </summary>
+    static readonly IReadOnlyList<string> BearingHousingAliases =
+        [.. BearingHousingTemplateDefinition.FamilyAliases, "E01"];
 
     /// <summary>
     /// Names here are single letters "A", "B" and "C". The keys carry the family code, for example
@@ -1285,6 +1329,13 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
             AccentToken = "Pp.Brush.Brand.Surface",
         }).ToArray();
 
+    /// <summary>
+    /// Same shape as the bearing housing: FamilyAliases plus "E02", categories from the template,
+    /// and aliases split with RemoveEmptyEntries.
+    /// </summary>
+    static readonly IReadOnlyList<string> BushingAliases =
+        [.. BushingTemplateDefinition.FamilyAliases, "E02"];
+
     static readonly (string Key, string Name, string Summary)[] BushingPresetEntries =
     {
         ("e02-p01", "P01", "S01 直套 · 净孔 8.20 · 外径 14 · 总长 20 · 演示尺寸"),
@@ -1314,6 +1365,12 @@ public sealed partial class BuiltInLocalTemplateProvider : IDesignTemplateProvid
             Tags = BushingAliases.Concat(BushingTemplateDefinition.PresetAlias(entry.Name).Split(' ', StringSplitOptions.RemoveEmptyEntries)).Concat(new[] { entry.Key }).ToArray(),
             AccentToken = "Pp.Brush.Brand.Surface",
         }).ToArray();
+
+    /// <summary>
+    /// Same shape as the other engineering parts, with catalog code "E03".
+    /// </summary>
+    static readonly IReadOnlyList<string> SplitCollarAliases =
+        [.. SplitCollarTemplateDefinition.FamilyAliases, "E03"];
 
     /// <summary>
     /// P02 and P03 differ only in their numbers and share the same family word. The key and the

@@ -46,7 +46,7 @@ public sealed class BearingHousingProfile
         Add(-c.ShoulderT, -gc, c.ShoulderR, c.ShoulderR, BearingHousingBoreZone.Shoulder);
         Add(-gc, 0d, c.ShoulderR, c.ShoulderR + gc, BearingHousingBoreZone.ShoulderChamfer);
 
-        if (c.Structure == BearingHousingStructure.Tunnel)
+        if (c.Structure == BearingHousingStructure.S03)
         {
             Add(0d, c.L, c.Rs, c.Rs, BearingHousingBoreZone.Seat);
             var gf = Math.Max(0d, Math.Min(c.FrontShoulderChamfer, c.FrontShoulderT));

@@ -219,7 +219,7 @@ public static class BearingHousingChecks
     static void MountScrew(Ctx x)
     {
         var c = x.C;
-        bool s02 = x.S == BearingHousingStructure.Split;
+        bool s02 = x.S == BearingHousingStructure.S02;
         x.Add("h.mnt", BearingHousingCheckLayer.P, Keys(["mnt.L","mnt.cbH"], s02 ? ["fl.t"] : ["base.T"]),
             () =>
             {
@@ -238,13 +238,13 @@ public static class BearingHousingChecks
     {
         var c = x.C;
         if (!c.RetainerOn) return;
-        bool s02 = x.S == BearingHousingStructure.Split;
+        bool s02 = x.S == BearingHousingStructure.S02;
         x.Add("h.ret", BearingHousingCheckLayer.P, Keys(["ret.L","ret.t","ret.gF","seat.L","sh.t"], s02 ? ["ret.pk"] : Array.Empty<string>()),
             () =>
             {
                 double nutH = c.Hardware.NutH;
                 double screwNutBottom = c.RetY1 - c.RetScrewL;
-                if (x.S == BearingHousingStructure.Single)
+                if (x.S == BearingHousingStructure.S01)
                 {
                     // In the single structure the nut sits below Y0. The engagement is what
                     // remains between the nut underside and the screw tip, and it must reach
@@ -274,7 +274,7 @@ public static class BearingHousingChecks
     static void CapScrew(Ctx x)
     {
         var c = x.C;
-        if (x.S != BearingHousingStructure.SplitFlange) return;
+        if (x.S != BearingHousingStructure.S03) return;
         x.Add("h.cap", BearingHousingCheckLayer.P, ["sp.L","sp.h","sp.g","base.Hc","base.T"],
             () =>
             {
@@ -345,7 +345,7 @@ public static class BearingHousingChecks
     static void Axial(Ctx x)
     {
         var c = x.C;
-        if (x.S == BearingHousingStructure.SplitFlange)
+        if (x.S == BearingHousingStructure.S03)
         {
             x.Add("f.ax", BearingHousingCheckLayer.F, Keys(Bd, ["seat.L"]), () =>
             {
@@ -461,7 +461,7 @@ public static class BearingHousingChecks
             Stop(x, "f.front", BearingHousingGeometryText.T("bhk.side.ret"), c.RetR, Math.Min(c.RetChamfer, n ? c.RetNose : c.RetT),
                 n ? c.RetNoseR : 1e9, c.Bearing.Front, Keys(Bd, ["ret.dO", "ret.ch", "brg.cf.ri", "brg.cf.ro"]), "ret.dO");
         }
-        if (x.S == BearingHousingStructure.SplitFlange)
+        if (x.S == BearingHousingStructure.S03)
         {
             Stop(x, "f.front", BearingHousingGeometryText.T("bhk.side.front"), c.FrontShoulderR, c.FrontShoulderChamfer,
                 c.Rs, c.Bearing.Front, Keys(Bd, Fd2, ["fs.dO", "fs.ch", "brg.cf.ri", "brg.cf.ro"]), "fs.dO");
@@ -515,7 +515,7 @@ public static class BearingHousingChecks
                     side, Fmt(band.Ri, 3), Fmt(band.Ro, 3), Fmt(c.InnerR, 3), Fmt(c.R, 3)),
                     (band.Ri < c.InnerR - Eps9 ? brgEnd + ".ri" : brgEnd + ".ro")) with { Subject = side });
             var z = BearingHousingContact.StopZones(c, zSc, rFace, band.Ri, band.Ro,
-                x.S == BearingHousingStructure.SplitFlange ? c.SplitGap : 0);
+                x.S == BearingHousingStructure.S03 ? c.SplitGap : 0);
             if (!z.Touch)
                 return One(Fail("noStop", BearingHousingGeometryText.T("bhk.noStop.2", side, Fmt(z.Ci, 3), Fmt(z.Co, 3)), field)
                     with { Subject = side, Zones = z, Value = 0 });
@@ -591,7 +591,7 @@ public static class BearingHousingChecks
         var c = x.C;
         string[] deps = Keys(["env.shaft.d", "env.shaft.L", "env.shaft.y0", "sh.dO", "sh.ch", "sh.t"],
             c.RetainerOn ? ["ret.dO", "ret.ch", "ret.t", "ret.gF", "ret.pN"] : Array.Empty<string>(),
-            x.S == BearingHousingStructure.SplitFlange ? ["fs.dO", "fs.ch", "fs.t"] : Array.Empty<string>());
+            x.S == BearingHousingStructure.S03 ? ["fs.dO", "fs.ch", "fs.t"] : Array.Empty<string>());
         x.Add("f.shaft", BearingHousingCheckLayer.F, deps, () =>
         {
             var sh=x.Input.Shaft;
@@ -698,7 +698,7 @@ public static class BearingHousingChecks
     static void EntryChamfer(Ctx x)
     {
         var c = x.C;
-        if (x.S == BearingHousingStructure.SplitFlange) return;
+        if (x.S == BearingHousingStructure.S03) return;
         x.Add("g.ch", BearingHousingCheckLayer.G,
             Keys(["seat.L", "seat.cA", "seat.cR", "seat.w"], c.LipOn ? ["seat.lip.L", "seat.lip.h"] : Array.Empty<string>()),
             () =>
@@ -718,7 +718,7 @@ public static class BearingHousingChecks
     static void BaseChecks(Ctx x)
     {
         var c = x.C;
-        if (x.S == BearingHousingStructure.Split) return;
+        if (x.S == BearingHousingStructure.S02) return;
         x.Add("g.hc", BearingHousingCheckLayer.G, ["base.Hc", "base.T", "fit.dD", "brg.D", "seat.w"],
             () =>
         {
@@ -734,7 +734,7 @@ public static class BearingHousingChecks
                     with { Value = c.Hc - c.Rs }
                 : null);
         });
-        x.Add("g.foot", BearingHousingCheckLayer.G, Keys(["base.W", "base.D", "base.yc", "base.web", "base.rf", "sh.t", "seat.L"], x.S==BearingHousingStructure.SplitFlange?["fs.t"]:Array.Empty<string>()),
+        x.Add("g.foot", BearingHousingCheckLayer.G, Keys(["base.W", "base.D", "base.yc", "base.web", "base.rf", "sh.t", "seat.L"], x.S==BearingHousingStructure.S03?["fs.t"]:Array.Empty<string>()),
             () =>
         {
             var rows=new List<Draft>();
@@ -792,7 +792,7 @@ public static class BearingHousingChecks
     static void FlangeChecks(Ctx x)
     {
         var c = x.C;
-        if (x.S != BearingHousingStructure.Split) return;
+        if (x.S != BearingHousingStructure.S02) return;
         x.Add("g.fl", BearingHousingCheckLayer.G, ["fl.W", "fl.H", "fl.rc", "fl.t", "sh.t", "seat.L", "seat.w", "fit.dD", "brg.D"], () =>
         {
             if (!x.BOk) return One(null);
@@ -884,7 +884,7 @@ public static class BearingHousingChecks
     {
         var c = x.C;
         if (!c.RetainerOn) return;
-        bool s02 = x.S == BearingHousingStructure.Split;
+        bool s02 = x.S == BearingHousingStructure.S02;
         x.Add("g.ret", BearingHousingCheckLayer.G, Keys(["ret.x", "ret.r", "ret.hd", "fit.dD", "brg.D", "seat.w", "seat.cR"],
                 s02 ? ["ret.pk", "ret.pc", "fl.t", "fl.W", "fl.H", "fl.px", "fl.pz", "mnt.hd", "sh.dO", "sh.ch"] : Array.Empty<string>()),
             () =>
@@ -898,7 +898,7 @@ public static class BearingHousingChecks
             if (c.RetHoleD <= hw.ScrewD + Eps9)
                 rows.Add(Fail("shankHole", BearingHousingGeometryText.T("bhk.shankHole",
                     Fmt(c.RetHoleD), Js(hw.ScrewD)), "ret.hd") with { Value = c.RetHoleD - hw.ScrewD });
-            if (x.S == BearingHousingStructure.Single)
+            if (x.S == BearingHousingStructure.S01)
             {
                 // In the single structure the retainer hole has to clear the seat bore, including
                 // its entry chamfer, by EdgeMin. A negative margin is a breakthrough.
@@ -956,7 +956,7 @@ public static class BearingHousingChecks
     static void SplitEars(Ctx x)
     {
         var c = x.C;
-        if (x.S != BearingHousingStructure.SplitFlange) return;
+        if (x.S != BearingHousingStructure.S03) return;
         x.Add("g.ear", BearingHousingCheckLayer.G, ["sp.xo", "sp.xh", "sp.hd", "sp.h", "sp.g", "base.Hc", "base.T",
             "fit.dD", "brg.D", "seat.w", "sh.t", "seat.L", "fs.t"], () =>
         {

@@ -82,7 +82,7 @@ public static class BearingHousingContact
     {
         ArgumentNullException.ThrowIfNull(c);
         if (!c.Bearing.Ok) return []; // 沒帶軸承 → 沒有內圈面
-        bool standalone = c.Structure == BearingHousingStructure.Standalone;
+        bool standalone = c.Structure == BearingHousingStructure.S03;
         List<BearingHousingStopFaceSpec> fs =
         [
             new(BearingHousingStopFace.Rear,

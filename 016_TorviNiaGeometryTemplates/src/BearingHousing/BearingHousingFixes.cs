@@ -265,7 +265,7 @@ public static class BearingHousingFixes
             case "retShort":
             case "retEngage":
             case "retOut":
-                if (chain.Structure == BearingHousingStructure.RetainerCap)
+                if (chain.Structure == BearingHousingStructure.S01)
                 {
                     // The screw reaches from the cap top through the foot bottom, plus the nut
                     // height and 0.5 for thread; it is rounded up.
@@ -301,7 +301,7 @@ public static class BearingHousingFixes
                     Nom(T("bhf.lip"), ("seat.lip.on", false));
                 break;
             case "toolHit":
-                if (chain.Structure == BearingHousingStructure.RetainerCap && chain.RetainerOn)
+                if (chain.Structure == BearingHousingStructure.S01 && chain.RetainerOn)
                     Nom(T("bhf.tool"), ("mnt.py", -9.0));
                 break;
             case "splitOverlap":

@@ -52,7 +52,7 @@ public static class BearingHousingHardwareLayout
                         sgn * c.RetX, axisZ, c.Y0 + c.RetPocket, -1,
                         BearingHousingGeometryText.T("bhw.retnPocket", key)));
             }
-        if (c.Structure == BearingHousingStructure.SplitCap)
+        if (c.Structure == BearingHousingStructure.S03)
         {
             // The cap screws sit midway through the housing depth, at (Y0 + Y1) / 2. Their heads
             // seat above the split gap plus the ear height, and the nuts sit one ear height below

@@ -171,7 +171,7 @@ public static class BearingHousingPath
         var brg = BearingHousingHardwareLayout.BearingCell(c);
         pres.Add("body");
 
-        if (c.Structure == BearingHousingStructure.Split)
+        if (c.Structure == BearingHousingStructure.S02)
         {
             if (c.RetainerOn)
             {
@@ -203,7 +203,7 @@ public static class BearingHousingPath
                 }
             }
         }
-        else if (c.Structure == BearingHousingStructure.FrontCap)
+        else if (c.Structure == BearingHousingStructure.S01)
         {
             foreach (var h in mnt)
             {

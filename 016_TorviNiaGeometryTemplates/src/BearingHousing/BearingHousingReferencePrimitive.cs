@@ -102,12 +102,12 @@ public static class BearingHousingReferences
             // plate in X and Z.
             var bottom = c.Structure switch
             {
-                BearingHousingStructure.PerforatedPlate => new HandStampBox3(
+                BearingHousingStructure.S02 => new HandStampBox3(
                     b.X0 - MountMargin, b.X1 + MountMargin, c.Y0 - 4d, c.Y0, b.Z0 - MountMargin, b.Z1 + MountMargin),
                 _ => new HandStampBox3(
                     b.X0 - MountMargin, b.X1 + MountMargin, b.Y0 - MountMargin, b.Y1 + MountMargin, -4d, 0d),
             };
-            var label = c.Structure == BearingHousingStructure.PerforatedPlate
+            var label = c.Structure == BearingHousingStructure.S02
                 ? T("bhr.plate", Fmt(c.Y0, 2))
                 : T("bhr.base");
             // The axis is always Z with A0..A1 taken from the box's Z range, even for the plate,

@@ -94,7 +94,7 @@ public static class BearingHousingTools
                 // Only hits on mnt hardware point at a field, which depends on whether the
                 // structure is DoubleFlange.
                 var field = input.Hardware.FirstOrDefault(h => h.Key == t.Key)?.Group == "mnt"
-                    ? (c.Structure == TorviNia.Core.Templates.BearingHousingStructure.DoubleFlange ? "fl.px" : "mnt.px")
+                    ? (c.Structure == TorviNia.Core.Templates.BearingHousingStructure.S02 ? "fl.px" : "mnt.px")
                     : null;
                 issues.Add(Issue("error", "toolHit",
                     BearingHousingGeometryText.T("bht.toolHit", t.Name, Acqs()),

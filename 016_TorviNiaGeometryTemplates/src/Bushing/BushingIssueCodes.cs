@@ -257,16 +257,16 @@ public static class BushingIssueCodes
                 var deltaTxt = BushingGeometryText.Fmt(-sf.GapMin * 2.0, 4);
                 switch (sf.Class)
                 {
-                    case BushingRadialClass.Clear:
+                    case BushingRadialClass.Sep:
                         issues.Add(Make("info", "fitClear", BushingGeometryText.T("bsi.fitClear", bodyTxt), layer: "F"));
                         break;
                     case BushingRadialClass.Near:
                         issues.Add(Make("warn", "fitNear", BushingGeometryText.T("bsi.fitNear", bodyTxt, BushingGeometryText.Js(0.05)), layer: "F"));
                         break;
-                    case BushingRadialClass.ZeroGap:
+                    case BushingRadialClass.Touch:
                         issues.Add(Make("warn", "fitZero", BushingGeometryText.T("bsi.fitZero", bodyTxt), layer: "F"));
                         break;
-                    case BushingRadialClass.Interference:
+                    case BushingRadialClass.Pen:
                         issues.Add(Mdr("fitInterf", BushingGeometryText.T("bsi.fitInterf", bodyTxt, deltaTxt), "bore.diameterDelta", unknown: false));
                         break;
                     case BushingRadialClass.Press:
@@ -308,16 +308,16 @@ public static class BushingIssueCodes
                 var deltaTxt = BushingGeometryText.Fmt(-c.Cb, 4);
                 switch (m.Class)
                 {
-                    case BushingRadialClass.Clear:
+                    case BushingRadialClass.Sep:
                         issues.Add(Make("info", "mountClear", BushingGeometryText.T("bsi.mountClear", bodyTxt), layer: "F"));
                         break;
                     case BushingRadialClass.Near:
                         issues.Add(Make("warn", "mountNear", BushingGeometryText.T("bsi.mountNear", bodyTxt, BushingGeometryText.Js(0.05)), layer: "F"));
                         break;
-                    case BushingRadialClass.ZeroGap:
+                    case BushingRadialClass.Touch:
                         issues.Add(Make("warn", "mountZero", BushingGeometryText.T("bsi.mountZero", bodyTxt), layer: "F"));
                         break;
-                    case BushingRadialClass.Interference:
+                    case BushingRadialClass.Pen:
                         issues.Add(Mdr("mountInterf", BushingGeometryText.T("bsi.mountInterf", bodyTxt, deltaTxt), "body.outerDiameter", unknown: false));
                         break;
                     case BushingRadialClass.Press:

@@ -90,11 +90,11 @@ public static partial class BushingPath
     /// <summary>径向类到路径类：干涉 =，过盈 P，相切 t，近距 n（spec §9.9）。</summary>
     public static BushingPathClass FromRadial(BushingRadialClass cls) => cls switch
     {
-        BushingRadialClass.Interfere => BushingPathClass.Pen,
+        BushingRadialClass.Pen => BushingPathClass.Pen,
         BushingRadialClass.Press => BushingPathClass.Press,
-        BushingRadialClass.Just => BushingPathClass.Touch,
+        BushingRadialClass.Touch => BushingPathClass.Touch,
         BushingRadialClass.Near => BushingPathClass.Near,
-        BushingRadialClass.Unresolved => BushingPathClass.Unres,
+        BushingRadialClass.Unres => BushingPathClass.Unres,
         _ => BushingPathClass.Sep,
     };
 

@@ -181,7 +181,7 @@ public static partial class BushingPath
         // or near apply while the layers overlap axially.
         var radialGap = -radialOverlap;
         var radialClass = BushingMechanics.RadialClass(radialGap, false);
-        if (radialClass == BushingRadialClass.Unresolved)
+        if (radialClass == BushingRadialClass.Unres)
         {
             return Unresolved(kind, name, owner, seat, pen, "有关系的数值不可用（径向净距非有限）");
         }
@@ -189,14 +189,14 @@ public static partial class BushingPath
         var exposure = BushingClearance.PlSet(
             delta => AxialAt(moving, fixedLayer, delta),
             deltaKnots, 0, travel, BushingThresholdOp.Greater, eps);
-        var touchOrWorse = radialClass == BushingRadialClass.Just
+        var touchOrWorse = radialClass == BushingRadialClass.Touch
             ? exposure : Array.Empty<BushingInterval>();
         var nearOrWorse = radialClass == BushingRadialClass.Near
             ? exposure : Array.Empty<BushingInterval>();
         // The end state counts only if the layers still overlap axially at δ = 0; otherwise it is
         // Sep.
         var class0 = AxialAt(moving, fixedLayer, 0) > eps
-            && radialClass is BushingRadialClass.Just or BushingRadialClass.Near
+            && radialClass is BushingRadialClass.Touch or BushingRadialClass.Near
                 ? FromRadial(radialClass) : BushingPathClass.Sep;
         var sets0 = new Dictionary<BushingPathClass, IReadOnlyList<BushingInterval>>
         {

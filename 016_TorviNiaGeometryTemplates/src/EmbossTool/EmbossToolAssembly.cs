@@ -37,7 +37,7 @@ public static class EmbossToolAssembly
         // Any row built here is forced red with the "ax.bad" reason when the axis is bad, so that
         // class outranks every face-kind adjustment below.
         EmbossToolFitRow Raw(EmbossToolFitRow row) => hardware.AxisBad
-            ? row with { Class = EmbossToolRelationClass.Red, Why = EmbossToolParameterResolver.Phrase("ax.bad") }
+            ? row with { Class = EmbossToolRelationClass.Pen, Why = EmbossToolParameterResolver.Phrase("ax.bad") }
             : (faceArea.Kind == EmbossToolFaceKind.Face ? row : TransitionalPupil(row, faceArea.Kind));
         // When the end face is not a full face, a non-green row is lifted to green, but its
         // computed class is kept in Raw and the face kind in Coplanar. Green rows only get Raw
@@ -45,10 +45,10 @@ public static class EmbossToolAssembly
         EmbossToolFitRow TransitionalPupil(EmbossToolFitRow row, EmbossToolFaceKind kind)
         {
             var raw = row with { Raw = row.Class };
-            if (raw.Class == EmbossToolRelationClass.Green) return raw;
+            if (raw.Class == EmbossToolRelationClass.Sep) return raw;
             return raw with
             {
-                Class = EmbossToolRelationClass.Green,
+                Class = EmbossToolRelationClass.Sep,
                 Coplanar = kind,
                 Note = EmbossToolParameterResolver.Phrase(kind == EmbossToolFaceKind.Edge ? "axFace.edge" : "axFace.clear"),
             };
@@ -172,7 +172,7 @@ public static class EmbossToolAssembly
     {
         // The result starts at green, so an empty list gives green. When ranks tie, the first
         // class met is kept.
-        var worst = EmbossToolRelationClass.Green;
+        var worst = EmbossToolRelationClass.Sep;
         foreach (var c in list)
             if (EmbossToolRelationClasses.Rank(c) > EmbossToolRelationClasses.Rank(worst)) worst = c;
         return worst;

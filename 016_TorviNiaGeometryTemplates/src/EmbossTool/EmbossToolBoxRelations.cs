@@ -126,23 +126,23 @@ public static class EmbossToolBoxRelations
         // If the box grown by the full error is separate or only touching, no position within
         // tolerance collides.
         var full = Roller1(body, B(ex, ey, ez), al);
-        if (full.Rel == EmbossToolBoxContact.Sep) return new(EmbossToolRelationClass.Separate, full.Why);
-        if (full.Rel == EmbossToolBoxContact.Touch) return new(EmbossToolRelationClass.ToleranceTouch, full.Why);
+        if (full.Rel == EmbossToolBoxContact.Sep) return new(EmbossToolRelationClass.Sep, full.Why);
+        if (full.Rel == EmbossToolBoxContact.Touch) return new(EmbossToolRelationClass.PossTouch, full.Why);
         // The box is shrunk only when each half-extent exceeds its error. Otherwise the shrunk
         // bounds would invert.
         if (hx > ex + Tol && hy > ey + Tol && hz > ez + Tol)
         {
             var core = Roller1(body, B(-ex, -ey, -ez), al);
             if (core.Rel == EmbossToolBoxContact.Hit)
-                return new(EmbossToolRelationClass.Collide, EmbossToolRelationText.T("rel.box.all", [core.Why]));
+                return new(EmbossToolRelationClass.Pen, EmbossToolRelationText.T("rel.box.all", [core.Why]));
         }
 
         // 箱の中心がとりうる範囲がすべて中空円柱の肉の中にあれば、どの位置でも衝突する。
         var (y0, y1) = RectR(box.Y - yc - ey, box.Y - yc + ey, box.Z - zc - ez, box.Z - zc + ez);
         var cover = y0 > body.Rb + 1e-7 && y1 < body.Rc - 1e-7
             && Math.Abs(box.X) + ex < body.Chain.B / 2 - 1e-7;
-        return cover ? new(EmbossToolRelationClass.Collide, EmbossToolRelationText.T("rel.box.cover"))
-                     : new(EmbossToolRelationClass.ClearanceLine, EmbossToolRelationText.T("rel.box.some", [full.Why]));
+        return cover ? new(EmbossToolRelationClass.Pen, EmbossToolRelationText.T("rel.box.cover"))
+                     : new(EmbossToolRelationClass.Unconf, EmbossToolRelationText.T("rel.box.some", [full.Why]));
     }
 
     // --- ヨーク × 箱 ──────────────────────────────────────────────
@@ -265,7 +265,7 @@ public static class EmbossToolBoxRelations
         foreach (var c in cs)
             if (EmbossToolRelationClasses.Rank(c.cls.Class) > EmbossToolRelationClasses.Rank(w.cls.Class)) w = c;
         var r = w.cls;
-        if (r.Class == EmbossToolRelationClass.Separate) return new EmbossToolToolHit(r.Class, r.Why, []);
+        if (r.Class == EmbossToolRelationClass.Sep) return new EmbossToolToolHit(r.Class, r.Why, []);
         var softs = cs.Where(x => x.cls.Class == r.Class)
                       .Select(x => x.who == wh ? x.cls.Why.Length > 0 ? x.cls.Why : x.who : x.who)
                       .ToArray();
@@ -349,19 +349,19 @@ public static class EmbossToolBoxRelations
         if (ex <= Tol && ey <= Tol && ez <= Tol) return new(ClassOf(at0.Rel), at0.Why);
         var full = at((ex, ey, ez));
         // When the grown box is separate, the reason is left empty.
-        if (full.Rel == EmbossToolBoxContact.Sep) return new(EmbossToolRelationClass.Separate, "");
-        if (full.Rel == EmbossToolBoxContact.Touch) return new(EmbossToolRelationClass.ToleranceTouch, full.Why);
+        if (full.Rel == EmbossToolBoxContact.Sep) return new(EmbossToolRelationClass.Sep, "");
+        if (full.Rel == EmbossToolBoxContact.Touch) return new(EmbossToolRelationClass.PossTouch, full.Why);
         // The comparison is strict with no Tol, unlike Roller.
         if (box.HalfX > ex && box.HalfY > ey && box.HalfZ > ez)
             if (at((-ex, -ey, -ez)).Rel == EmbossToolBoxContact.Hit)
-                return new(EmbossToolRelationClass.Collide, full.Why);
-        return new(EmbossToolRelationClass.ClearanceLine, full.Why);
+                return new(EmbossToolRelationClass.Pen, full.Why);
+        return new(EmbossToolRelationClass.Unconf, full.Why);
     }
 
     static EmbossToolRelationClass ClassOf(EmbossToolBoxContact rel) =>
         rel == EmbossToolBoxContact.Touch ? EmbossToolRelationClass.Touch :
-        rel == EmbossToolBoxContact.Hit ? EmbossToolRelationClass.Collide :
-                                          EmbossToolRelationClass.Separate;
+        rel == EmbossToolBoxContact.Hit ? EmbossToolRelationClass.Pen :
+                                          EmbossToolRelationClass.Sep;
 
     /// <summary>yz 上の長方形の輪郭と閉じた多角形の輪郭の距離。輪郭が交われば 0。</summary>
     private static double RingDistance(EmbossToolBounds b, IReadOnlyList<(double y, double z)> ring)

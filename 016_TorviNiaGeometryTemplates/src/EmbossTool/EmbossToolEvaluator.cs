@@ -365,9 +365,9 @@ public static class EmbossToolEvaluator {
       var end = fit.Kind == EmbossToolFitKind.End;
       var key = end ? "ax" : "fit";
       switch (fit.Class) {
-        case EmbossToolRelationClass.Int: x.Add("error", key + "Hit", EmbossToolParameterResolver.Phrase(key + "Hit", text), fit.Field, fit.Name); break;
-        case EmbossToolRelationClass.Poss: x.Add("warn", key + "Poss", EmbossToolParameterResolver.Phrase(key + "Poss", text), fit.Field, fit.Name); break;
-        case EmbossToolRelationClass.Buff: x.Add("info", key + "PTouch", EmbossToolParameterResolver.Phrase(key + "PTouch", text), fit.Field, fit.Name); break;
+        case EmbossToolRelationClass.Pen: x.Add("error", key + "Hit", EmbossToolParameterResolver.Phrase(key + "Hit", text), fit.Field, fit.Name); break;
+        case EmbossToolRelationClass.Unconf: x.Add("warn", key + "Poss", EmbossToolParameterResolver.Phrase(key + "Poss", text), fit.Field, fit.Name); break;
+        case EmbossToolRelationClass.PossTouch: x.Add("info", key + "PTouch", EmbossToolParameterResolver.Phrase(key + "PTouch", text), fit.Field, fit.Name); break;
         case EmbossToolRelationClass.Touch: x.Add("info", key + "Touch", end ? EmbossToolParameterResolver.Phrase("axTouch", text, EmbossToolParameterResolver.R(fit.Face?.Area ?? double.NaN, 2)) : EmbossToolParameterResolver.Phrase("fitTouch", text), fit.Field, fit.Name); break;
       }
       if (fit.Note is { } note) x.Add("info", "axFace", EmbossToolParameterResolver.Phrase("axFace", fit.Name, note), fit.Field, fit.Name);
@@ -416,7 +416,7 @@ public static class EmbossToolEvaluator {
     // Head holes are present only when the head goes in first.
     if (!a.HeadFirst) return;
     foreach (var hh in a.HeadHoles!) {
-      if (hh.Class == EmbossToolRelationClass.Int)
+      if (hh.Class == EmbossToolRelationClass.Pen)
         x.Add("error", "headBlock", EmbossToolParameterResolver.Phrase("headBlock", EmbossToolParameterResolver.G(hw.Dh), hh.HoleName, EmbossToolParameterResolver.G(hh.Diameter), EmbossToolParameterResolver.G(hh.Margin), ""), "hw.dir", hh.Name);
       else if (hh.Class == EmbossToolRelationClass.Touch) x.Add("info", "headTouch", EmbossToolParameterResolver.Phrase("headTouch", EmbossToolParameterResolver.G(hw.Dh), hh.HoleName, EmbossToolParameterResolver.G(hh.Diameter)), "hw.dir", hh.Name);
     }
@@ -488,23 +488,23 @@ public static class EmbossToolEvaluator {
     foreach (var row in rel.Rows) {
       // This appends to a headBlock issue with the same subject already added by the assembly
       // pass, so AssemblyIssues must run before this. Without a match it does nothing.
-      if (row.Kind == EmbossToolRowKind.Hole && row.Worst == EmbossToolRelationClass.Int) x.Append("headBlock", row.Name, EmbossToolParameterResolver.Phrase("headBlock.runs", RunsText(row.RunsOf(EmbossToolRelationClass.Int))));
+      if (row.Kind == EmbossToolRowKind.Hole && row.Worst == EmbossToolRelationClass.Pen) x.Append("headBlock", row.Name, EmbossToolParameterResolver.Phrase("headBlock.runs", RunsText(row.RunsOf(EmbossToolRelationClass.Pen))));
       var isSup = row.Kind == EmbossToolRowKind.Support;
       var isObs = row.Kind == EmbossToolRowKind.Obstacle;
       if (!isSup && !isObs) continue;
       if (row.Unknown) x.Add("warn", isSup ? "supUnk" : "refUnk", EmbossToolParameterResolver.Phrase(isSup ? "supUnk" : "refUnk", row.Name, row.Why), isSup ? "sp.z" : "ob.x", row.Name);
       else {
         var ioT = isSup ? "sup" : "ob";
-        var runsI = row.RunsOf(EmbossToolRelationClass.Int);
+        var runsI = row.RunsOf(EmbossToolRelationClass.Pen);
         var intErr = row.NoInterval;
         // The parentheses are added only when joint names exist, so an empty joint list adds no
         // text.
         var jointText = row.Box?.Joint.Count > 0 ? "（" + string.Join("、", row.Box.Joint) + "）" : "";
         var evText = row.Box?.Evidence is { Count: > 0 } ev ? EmbossToolParameterResolver.Phrase("hit.joint", EmbossToolPlateRelations.JointText(row.Box)) : "";
         if (intErr) x.Add("error", ioT + "Hit", EmbossToolParameterResolver.Phrase(ioT + "Hit.noIv", row.Name, row.Basis), isSup ? "sp.z" : "ob.x", row.Name, runsI);
-        else if (row.Worst == EmbossToolRelationClass.Int) { var who = row.Who.Count > 0 ? "（" + string.Join("、", row.Who) + "）" : ""; x.Add("error", ioT + "Hit", EmbossToolParameterResolver.Phrase(ioT + "Hit", row.Name, who, jointText, RunsText(runsI), evText, row.Basis), isSup ? "sp.z" : "ob.z", row.Name, runsI); }
-        else if (row.Worst == EmbossToolRelationClass.Poss) x.Add("warn", ioT + "Poss", EmbossToolParameterResolver.Phrase(ioT + "Poss", row.Name, RunsText(row.RunsOf(EmbossToolRelationClass.Poss)), row.Basis), isSup ? "sp.ez" : "ob.ez", row.Name, runsI);
-        else if (row.Worst == EmbossToolRelationClass.Buff) x.Add("info", ioT + "PTouch", EmbossToolParameterResolver.Phrase(ioT + "PTouch", row.Name, RunsText(row.RunsOf(EmbossToolRelationClass.Buff))), isSup ? "sp.ez" : "ob.ez", row.Name, runsI);
+        else if (row.Worst == EmbossToolRelationClass.Pen) { var who = row.Who.Count > 0 ? "（" + string.Join("、", row.Who) + "）" : ""; x.Add("error", ioT + "Hit", EmbossToolParameterResolver.Phrase(ioT + "Hit", row.Name, who, jointText, RunsText(runsI), evText, row.Basis), isSup ? "sp.z" : "ob.z", row.Name, runsI); }
+        else if (row.Worst == EmbossToolRelationClass.Unconf) x.Add("warn", ioT + "Poss", EmbossToolParameterResolver.Phrase(ioT + "Poss", row.Name, RunsText(row.RunsOf(EmbossToolRelationClass.Unconf)), row.Basis), isSup ? "sp.ez" : "ob.ez", row.Name, runsI);
+        else if (row.Worst == EmbossToolRelationClass.PossTouch) x.Add("info", ioT + "PTouch", EmbossToolParameterResolver.Phrase(ioT + "PTouch", row.Name, RunsText(row.RunsOf(EmbossToolRelationClass.PossTouch))), isSup ? "sp.ez" : "ob.ez", row.Name, runsI);
         else if (row.Worst == EmbossToolRelationClass.Touch) x.Add("info", isSup ? "supTouch" : "obTouch", EmbossToolParameterResolver.Phrase(isSup ? "supTouch" : "obTouch", row.Name, RunsText(row.RunsOf(EmbossToolRelationClass.Touch))), isSup ? "sp.z" : "ob.z", row.Name, runsI);
         // Runs classed as outside on the row and the separate outside runs each produce their own
         // supOut note.

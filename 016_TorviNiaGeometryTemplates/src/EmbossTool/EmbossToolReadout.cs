@@ -14,14 +14,14 @@ public static class EmbossToolReadout
     /// <summary>接觸類 → 路徑旁狀態。</summary>
     public static EmbossToolPathState StateOf(EmbossToolRelationClass c) => c switch
     {
-        EmbossToolRelationClass.Cross or EmbossToolRelationClass.NoPlate => EmbossToolPathState.Hit,
-        EmbossToolRelationClass.Obstruct => EmbossToolPathState.Poss,
-        EmbossToolRelationClass.Short => EmbossToolPathState.Unknown,
-        EmbossToolRelationClass.OutsidePlate or EmbossToolRelationClass.NoPaper => EmbossToolPathState.PTouch,
-        EmbossToolRelationClass.InsidePlate => EmbossToolPathState.Touch,
-        EmbossToolRelationClass.Outside => EmbossToolPathState.Out,
+        EmbossToolRelationClass.Pen or EmbossToolRelationClass.NoHold => EmbossToolPathState.Hit,
+        EmbossToolRelationClass.Unconf => EmbossToolPathState.Poss,
+        EmbossToolRelationClass.Unk => EmbossToolPathState.Unknown,
+        EmbossToolRelationClass.PossTouch or EmbossToolRelationClass.HeldPart => EmbossToolPathState.PTouch,
+        EmbossToolRelationClass.Touch => EmbossToolPathState.Touch,
+        EmbossToolRelationClass.Out => EmbossToolPathState.Out,
         EmbossToolRelationClass.Off => EmbossToolPathState.Off,
-        EmbossToolRelationClass.Neutral => EmbossToolPathState.Idle,
+        EmbossToolRelationClass.Idle => EmbossToolPathState.Idle,
         _ => EmbossToolPathState.Clear,
     };
 
@@ -93,7 +93,7 @@ public static class EmbossToolReadout
         // A bad row counts as left behind when its class at s differs from its worst class. It is
         // flagged as holding when that worst class was NoPlate.
         var away = r.Rows.Where(x => x.Kind != EmbossToolRowKind.Mat && x.Bad && x.At(s).Class != x.Worst)
-            .Select(x => new EmbossToolAwayRow(x.Name, x.NoInterval, x.Worst == EmbossToolRelationClass.NoPlate))
+            .Select(x => new EmbossToolAwayRow(x.Name, x.NoInterval, x.Worst == EmbossToolRelationClass.NoHold))
             .ToList();
         // Several rows can share the worst state, and all their names are joined; with no worst
         // state there is no name.
@@ -114,8 +114,7 @@ public static class EmbossToolReadout
         var rows = a.Rows.Where(r => r.State != EmbossToolPathState.Off && r.State != EmbossToolPathState.Idle).ToList();
         // Brief mode keeps clear rows only when their class is NoItem or NoIntervals, so missing
         // data is still shown.
-        var shown = brief ? rows.Where(r => r.State != EmbossToolPathState.Clear || r.Class == EmbossToolRelationClass.NoItem
-                                            || r.Class == EmbossToolRelationClass.NoIntervals).ToList() : rows;
+        var shown = brief ? rows.Where(r => r.State != EmbossToolPathState.Clear || r.NoInterval).ToList() : rows;
         var parts = shown.Select(r =>
             $"{r.Name}：{EmbossToolRelationClasses.Name(r.Class)}"
             + (r.Gap is {} _g && double.IsFinite(_g) ? T("rel.read.gap", EmbossToolParameterResolver.G(_g)) : "")
@@ -168,7 +167,7 @@ public static class EmbossToolReadout
         // The list of rows that went out of bounds is built from every run of each row, not from
         // the state at one position.
         var away = r.Rows.Where(x => x.Kind != EmbossToolRowKind.Mat
-                                     && x.Runs.Any(q => q.Class == EmbossToolRelationClass.Outside))
+                                     && x.Runs.Any(q => q.Class == EmbossToolRelationClass.Out))
             .Select(x => x.Name).ToList();
         return statusText
             + (r.Unknown.Count > 0 ? T("rel.proc.unk", string.Join("、", r.Unknown)) : "")

@@ -28,7 +28,7 @@ public static class EmbossToolRelations
 			return x.Result(process, [], [], new EmbossToolRelationPosition(
 				double.NaN, double.NaN, double.NaN, double.NaN, double.NaN, double.NaN,
 				double.NaN, double.NaN, double.NaN, double.NaN, double.NaN, double.NaN,
-				double.NaN, double.NaN, double.NaN, double.NaN), EmbossToolRelationClass.Unknown, EmbossToolPathConclusion.Unknown);
+				double.NaN, double.NaN, double.NaN, double.NaN), EmbossToolRelationClass.Unk, EmbossToolPathConclusion.Unknown);
 		if (!x.Spec.IsRoller)
 			return Press(x);
 		return process switch
@@ -82,14 +82,14 @@ public static class EmbossToolRelations
 				// event times passed in at line 85.
 				var depth = Of2(v) - pz;
 				if (coverage is EmbossToolCoverage.None or EmbossToolCoverage.Outside)
-					return new EmbossToolReading(EmbossToolRelationClass.Outside, null, null, depth);
+					return new EmbossToolReading(EmbossToolRelationClass.Out, null, null, depth);
 				if (depth > -1e-7)
-					return new EmbossToolReading(EmbossToolRelationClass.Above, null, null, depth);
+					return new EmbossToolReading(EmbossToolRelationClass.Free, null, null, depth);
 				if (neg)
-					return new EmbossToolReading(EmbossToolRelationClass.FullClear, null, null, depth);
+					return new EmbossToolReading(EmbossToolRelationClass.Press, null, null, depth);
 				var b = -depth - amp;
-				return new EmbossToolReading(Math.Abs(b) <= 1e-7 ? EmbossToolRelationClass.BaseContact
-					: b > 0 ? EmbossToolRelationClass.PartialClear : EmbossToolRelationClass.FullClear, null, null, depth);
+				return new EmbossToolReading(Math.Abs(b) <= 1e-7 ? EmbossToolRelationClass.Flush
+					: b > 0 ? EmbossToolRelationClass.Bg : EmbossToolRelationClass.Press, null, null, depth);
 			}
 			rows.Add(Make("mat", EmbossToolRelationText.T("rel.mat"), EmbossToolRowKind.Mat, EmbossToolRelationText.T("rel.basis.exact"),
 				MatAt, [.. Ts(pz), .. Ts(pz - amp), 0.4, 0.6]));
@@ -166,10 +166,10 @@ public static class EmbossToolRelations
 			// The checks run from most to least severe. A depth that lies in several kinds of
 			// interval takes the worst one.
 			return new EmbossToolReading(
-				In(EmbossToolRelationKind.Hit) ? EmbossToolRelationClass.Collide :
-				In(EmbossToolRelationKind.Poss) ? EmbossToolRelationClass.PartialCollide :
-				In(EmbossToolRelationKind.Touch) ? EmbossToolRelationClass.Contact :
-				In(EmbossToolRelationKind.PTouch) ? EmbossToolRelationClass.PartialContact : EmbossToolRelationClass.Clearance);
+				In(EmbossToolRelationKind.Hit) ? EmbossToolRelationClass.Pen :
+				In(EmbossToolRelationKind.Poss) ? EmbossToolRelationClass.Unconf :
+				In(EmbossToolRelationKind.Touch) ? EmbossToolRelationClass.Touch :
+				In(EmbossToolRelationKind.PTouch) ? EmbossToolRelationClass.PossTouch : EmbossToolRelationClass.Sep);
 		}, ds, box: r);
 	}
 
@@ -249,7 +249,7 @@ public static class EmbossToolRelations
 		var rows = new List<EmbossToolRelationRow>
 		{
 			Make("put", EmbossToolRelationText.T("rel.put"), EmbossToolRowKind.End, EmbossToolRelationText.T("rel.basis.exact"),
-				s => new EmbossToolReading(s is > .15 and < .85 ? EmbossToolRelationClass.Inactive : EmbossToolRelationClasses.FromInterval(axm, axM)), [.15, .85]),
+				s => new EmbossToolReading(s is > .15 and < .85 ? EmbossToolRelationClass.Idle : EmbossToolRelationClasses.FromInterval(axm, axM)), [.15, .85]),
 			Make("putb", EmbossToolRelationText.T("rel.putb"), EmbossToolRowKind.Beam, EmbossToolRelationText.T("rel.basis.exact"),
 				s => new EmbossToolReading(EmbossToolRelationClasses.FromInterval(Ys(s), Ys(s))),
 				(c.Gr < 0 ? new double?[] { .15 * (1 - (c.Yb - c.Rmax) / y0), .85 + .15 * (c.Yb - c.Rmax) / y0, .15, .85 } : new double?[] { .15, .85 }).Select(v => v!.Value))
@@ -278,7 +278,7 @@ public static class EmbossToolRelations
 		if (a.Known)
 			ShaftRows(rows, a, c, spec, xs, l0, PoseOf);
 		else
-			rows.Add(HwRow(a, "shaft", EmbossToolRelationText.T("rel.shaft.bare"), EmbossToolRowKind.Rad, EmbossToolRelationClass.Clearance));
+			rows.Add(HwRow(a, "shaft", EmbossToolRelationText.T("rel.shaft.bare"), EmbossToolRowKind.Rad, EmbossToolRelationClass.Sep));
 		var ob = x.Obstacle;
 		if (ob is not null)
 		{
@@ -338,13 +338,13 @@ public static class EmbossToolRelations
 		EmbossToolReading ShaftAt(double s)
 		{
 			var q = poseOf(s);
-			if (q.Shaft != true) return new EmbossToolReading(EmbossToolRelationClass.Inactive);
+			if (q.Shaft != true) return new EmbossToolReading(EmbossToolRelationClass.Idle);
 			var v = shaftHoles
 				.Where(h => Overlap(chain.Xh, chain.Xe, h.Lo, h.Hi, q.Xo) > 1e-7)
 				.Select(h => h.Row.Class).ToList();
 			if (q.Nut == true && wash is not null) v.Add(wash.Class);
 			return v.Count == 0
-				? new EmbossToolReading(EmbossToolRelationClass.Clearance, EmbossToolRelationText.T("rel.axial.none"))
+				? new EmbossToolReading(EmbossToolRelationClass.Sep, EmbossToolRelationText.T("rel.axial.none"))
 				: new EmbossToolReading(EmbossToolAssembly.WorstOf(v));
 		}
 		rows.Add(Make("shaft", EmbossToolRelationText.T("rel.shaft"), EmbossToolRowKind.Rad, EmbossToolRelationText.T("rel.basis.coax"), ShaftAt,
@@ -352,16 +352,16 @@ public static class EmbossToolRelations
 		EmbossToolReading HoleAt(EmbossToolHeadHole hh, string tag, double s)
 		{
 			var q = poseOf(s);
-			if (q.Shaft != true) return new EmbossToolReading(EmbossToolRelationClass.Inactive);
+			if (q.Shaft != true) return new EmbossToolReading(EmbossToolRelationClass.Idle);
 			var b = Overlap(chain.Head.Lo, chain.Head.Hi, hh.X0, hh.X1, q.Xo);
 			if (b > 1e-7) return new EmbossToolReading(hh.Class, tag);
 			// A near-zero overlap means the faces just meet. That counts as contact only when the
 			// hole leaves no margin.
 			if (b >= -1e-7)
 				return hh.Margin <= 1e-7
-					? new EmbossToolReading(EmbossToolRelationClass.Contact, EmbossToolRelationText.T("rel.hole.touch", hh.HoleName))
-					: new EmbossToolReading(EmbossToolRelationClass.Clearance, tag);
-			return new EmbossToolReading(EmbossToolRelationClass.Clearance, EmbossToolRelationText.T("rel.axial.gap", EmbossToolParameterResolver.G(-b)));
+					? new EmbossToolReading(EmbossToolRelationClass.Touch, EmbossToolRelationText.T("rel.hole.touch", hh.HoleName))
+					: new EmbossToolReading(EmbossToolRelationClass.Sep, tag);
+			return new EmbossToolReading(EmbossToolRelationClass.Sep, EmbossToolRelationText.T("rel.axial.gap", EmbossToolParameterResolver.G(-b)));
 		}
 		if (a.HeadFirst)
 		{
@@ -376,23 +376,23 @@ public static class EmbossToolRelations
 		}
 		// The thread is seated only with a non-negative rest and at least Nt of engagement. Some
 		// engagement short of that is partial; none at all is a full collision.
-		var thread = chain.Rest >= -1e-7 && chain.Eng >= spec.Hardware.Nt - 1e-7 ? EmbossToolRelationClass.Seated
-			: chain.Eng > 1e-7 ? EmbossToolRelationClass.PartialCollide : EmbossToolRelationClass.FullCollide;
-		var chk = EmbossToolRelationClass.Seated;
+		var thread = chain.Rest >= -1e-7 && chain.Eng >= spec.Hardware.Nt - 1e-7 ? EmbossToolRelationClass.Held
+			: chain.Eng > 1e-7 ? EmbossToolRelationClass.HeldPart : EmbossToolRelationClass.NoHold;
+		var chk = EmbossToolRelationClass.Held;
 		// The nut row shows the worse of the thread state and the nut seat, judged by rank.
 		foreach (var cl in new[] { thread, Part(seat.Nut) })
 			if (EmbossToolRelationClasses.Rank(cl) > EmbossToolRelationClasses.Rank(chk)) chk = cl;
-		var nutWhy = EmbossToolSeat.Text(seat.Nut, EmbossToolRelationText.T("rel.part.nut")) + (thread == EmbossToolRelationClass.Seated ? "" : EmbossToolRelationText.T("rel.thread", EmbossToolParameterResolver.G(chain.Eng)));
+		var nutWhy = EmbossToolSeat.Text(seat.Nut, EmbossToolRelationText.T("rel.part.nut")) + (thread == EmbossToolRelationClass.Held ? "" : EmbossToolRelationText.T("rel.thread", EmbossToolParameterResolver.G(chain.Eng)));
 		var headWhy = EmbossToolSeat.Text(seat.Head, EmbossToolRelationText.T("rel.part.head"));
 		var headCls = Part(seat.Head);
 		rows.Add(Make("nut", EmbossToolRelationText.T("rel.nut"), EmbossToolRowKind.Nut, EmbossToolRelationText.T("rel.basis.nut"), s => new EmbossToolReading(
-			InNutPhase(s) ? chk : EmbossToolRelationClass.Inactive,
+			InNutPhase(s) ? chk : EmbossToolRelationClass.Idle,
 			InNutPhase(s) ? nutWhy : null), [.35, .65]));
 		rows.Add(Make("seatL", EmbossToolRelationText.T("rel.seatL"), EmbossToolRowKind.Nut, EmbossToolRelationText.T("rel.basis.seat"), s => new EmbossToolReading(
-			InNutPhase(s) ? headCls : EmbossToolRelationClass.Inactive,
+			InNutPhase(s) ? headCls : EmbossToolRelationClass.Idle,
 			InNutPhase(s) ? headWhy : null), [.35, .65]));
-		EmbossToolRelationClass Part(EmbossToolSeatResult sd) => sd.State == EmbossToolSeatState.None ? EmbossToolRelationClass.Seated
-			: sd.State == EmbossToolSeatState.Corner ? EmbossToolRelationClass.CornerCollide : EmbossToolRelationClass.FullCollide;
+		EmbossToolRelationClass Part(EmbossToolSeatResult sd) => sd.State == EmbossToolSeatState.None ? EmbossToolRelationClass.Held
+			: sd.State == EmbossToolSeatState.Corner ? EmbossToolRelationClass.HeldPart : EmbossToolRelationClass.NoHold;
 	}
 
 	private static EmbossToolRelationResult Roll(Context x)
@@ -444,11 +444,11 @@ public static class EmbossToolRelations
 			{
 				var p = poseOf(s);
 				var t = p.Zc - EmbossToolLow.LowR(body, p.Al);
-				if (t > -1e-7) return new EmbossToolReading(EmbossToolRelationClass.Above, null, null, t);
+				if (t > -1e-7) return new EmbossToolReading(EmbossToolRelationClass.Free, null, null, t);
 				var w = EmbossToolLow.In(body, p.Al, mt.X0 - axO, mt.X1 - axO, mt.Y0 - p.Y, mt.Y1 - p.Y);
-				if (w is null || p.Zc + w.Z > -1e-7) return new EmbossToolReading(EmbossToolRelationClass.Outside, null, null, t);
+				if (w is null || p.Zc + w.Z > -1e-7) return new EmbossToolReading(EmbossToolRelationClass.Out, null, null, t);
 				var d = w.ZBase is { } zb ? p.Zc + zb : double.PositiveInfinity;
-				return new EmbossToolReading(neg ? EmbossToolRelationClass.FullClear : Math.Abs(d) <= 1e-7 ? EmbossToolRelationClass.BaseContact : d < 0 ? EmbossToolRelationClass.PartialClear : EmbossToolRelationClass.FullClear, null, null, p.Zc + w.Z);
+				return new EmbossToolReading(neg ? EmbossToolRelationClass.Press : Math.Abs(d) <= 1e-7 ? EmbossToolRelationClass.Flush : d < 0 ? EmbossToolRelationClass.Bg : EmbossToolRelationClass.Press, null, null, p.Zc + w.Z);
 			}
 			rows.Add(Make("mat", EmbossToolRelationText.T("rel.mat"), EmbossToolRowKind.Mat, EmbossToolRelationText.T("rel.basis.mat", stepTag),
 				MatAt, BodyEvents(s => MatAt(s).Class), StepDeg, full));
@@ -462,7 +462,7 @@ public static class EmbossToolRelations
 			var ez = spec.Support.Ez;
 			EmbossToolReading SupportReading(EmbossToolPose q, double? low, string? who, bool outside)
 			{
-				if (low is not { } lz) return new EmbossToolReading(EmbossToolRelationClass.Outside);
+				if (low is not { } lz) return new EmbossToolReading(EmbossToolRelationClass.Out);
 				var gap = q.Zc + lz - z;
 				return new EmbossToolReading(EmbossToolRelationClasses.FromGap(gap, ez), null, gap, null, who is null ? null : new[] { who }, outside);
 			}
@@ -488,7 +488,7 @@ public static class EmbossToolRelations
 			// they are reported apart from the class runs.
 			var outsideRuns = EmbossToolTimeline.Partition(EmbossToolTimeline.Percent, s => SpAt(s).Outside)
 				.Where(r => r.Item3)
-				.Select(r => new EmbossToolRun(r.Item1, r.Item2, EmbossToolRelationClass.Outside, r.Item4))
+				.Select(r => new EmbossToolRun(r.Item1, r.Item2, EmbossToolRelationClass.Out, r.Item4))
 				.ToArray();
 			rows.Add(Make("sp", EmbossToolRelationText.T("rel.sp"), EmbossToolRowKind.Support, EmbossToolRelationText.T("rel.basis.sp", stepTag),
 				SpAt, BodyEvents(s => SpAt(s).Class), StepDeg, null, outsideRuns));
@@ -561,12 +561,12 @@ public static class EmbossToolRelations
 		=> Make(id, name, kind, basis, _ => new EmbossToolReading(cls, why), [], unknown: unknown, off: off, why: unknown ? why : null);
 
 	private static EmbossToolRelationRow Unknown(string id, string name, EmbossToolRowKind kind, string why)
-		=> Const(id, name, kind, EmbossToolRelationText.T("rel.basis.unknown"), EmbossToolRelationClass.Unknown, why, unknown: true);
+		=> Const(id, name, kind, EmbossToolRelationText.T("rel.basis.unknown"), EmbossToolRelationClass.Unk, why, unknown: true);
 
 	private static EmbossToolRelationRow HwRow(EmbossToolAssemblyResult a, string id, string name, EmbossToolRowKind kind, EmbossToolRelationClass cls)
 	{
 		if (!a.Use)
-			return Const(id, name, kind, EmbossToolRelationText.T("rel.basis.off"), EmbossToolRelationClass.None, EmbossToolRelationText.T("rel.hw.off"), off: true);
+			return Const(id, name, kind, EmbossToolRelationText.T("rel.basis.off"), EmbossToolRelationClass.Off, EmbossToolRelationText.T("rel.hw.off"), off: true);
 		return a.Known
 			? Const(id, name, kind, EmbossToolRelationText.T("rel.basis.exact"), cls)
 			: Unknown(id, name, kind, a.Why ?? "");
@@ -579,10 +579,10 @@ public static class EmbossToolRelations
 			Input = input;
 			Token = token;
 			var s = input.Spec;
-			if (s.Material.Scope == EmbossToolScope.Valid) MaterialRect = new EmbossToolRect(s.Material.Cx - s.Material.W / 2, s.Material.Cx + s.Material.W / 2, s.Material.Cy - s.Material.D / 2, s.Material.Cy + s.Material.D / 2);
-			if (s.Support.Scope == EmbossToolScope.Valid) SupportRect = new EmbossToolRect(s.Support.Cx - s.Support.W / 2, s.Support.Cx + s.Support.W / 2, s.Support.Cy - s.Support.D / 2, s.Support.Cy + s.Support.D / 2);
+			if (s.Material.Scope == EmbossToolScope.Known) MaterialRect = new EmbossToolRect(s.Material.Cx - s.Material.W / 2, s.Material.Cx + s.Material.W / 2, s.Material.Cy - s.Material.D / 2, s.Material.Cy + s.Material.D / 2);
+			if (s.Support.Scope == EmbossToolScope.Known) SupportRect = new EmbossToolRect(s.Support.Cx - s.Support.W / 2, s.Support.Cx + s.Support.W / 2, s.Support.Cy - s.Support.D / 2, s.Support.Cy + s.Support.D / 2);
 			var o = s.Obstacle;
-			if (o.Scope == EmbossToolScope.Valid) Obstacle = new EmbossToolBox(o.X, o.Y, o.Z, o.W / 2, o.Depth / 2, o.Height / 2, o.ErrorX, o.ErrorY, o.ErrorZ);
+			if (o.Scope == EmbossToolScope.Known) Obstacle = new EmbossToolBox(o.X, o.Y, o.Z, o.W / 2, o.Depth / 2, o.Height / 2, o.ErrorX, o.ErrorY, o.ErrorZ);
 		}
 		public EmbossToolRelationInput Input { get; }
 		public CancellationToken Token { get; }
@@ -609,8 +609,8 @@ public static class EmbossToolRelations
 		{
 			var list = new List<string>(2);
 			// The list names the scopes that are not Absent, despite the method name.
-			if (Spec.Material.Scope != EmbossToolScope.Absent) list.Add("mt");
-			if (Spec.Support.Scope != EmbossToolScope.Absent) list.Add("sp");
+			if (Spec.Material.Scope != EmbossToolScope.Off) list.Add("mt");
+			if (Spec.Support.Scope != EmbossToolScope.Off) list.Add("sp");
 			return list;
 		}
 		public EmbossToolRelationResult Result(string process, List<EmbossToolRelationRow> rows,
@@ -647,14 +647,14 @@ public static class EmbossToolRelations
 			// verdict from Bad to Unknown.
 			if (Input.Fixture?.NoSweep == true)
 				for (var i = 0; i < rows.Count; i++)
-					if (rows[i].Id == "ob" && rows[i].Worst == EmbossToolRelationClass.Collide)
+					if (rows[i].Id == "ob" && rows[i].Worst == EmbossToolRelationClass.Pen)
 					{
 						var why = EmbossToolRelationText.T("rel.noIv");
 						rows[i] = new EmbossToolRelationRow(rows[i].Id, rows[i].Name, rows[i].Kind,
 							EmbossToolRelationText.T("rel.basis.noIv"),
-							_ => new EmbossToolReading(EmbossToolRelationClass.Unknown, why),
-							new[] { new EmbossToolRun(0, 1, EmbossToolRelationClass.Unknown) },
-							EmbossToolRelationClass.Unknown, rows[i].Who)
+							_ => new EmbossToolReading(EmbossToolRelationClass.Unk, why),
+							new[] { new EmbossToolRun(0, 1, EmbossToolRelationClass.Unk) },
+							EmbossToolRelationClass.Unk, rows[i].Who)
 						{ NoInterval = true, Box = rows[i].Box };
 					}
 			var withunk = rows.Where(r => r.Collision).ToList();
@@ -662,10 +662,10 @@ public static class EmbossToolRelations
 			// machine risk, then all rows off, then contact. Only rows marked Collision take part,
 			// except in the all-off test.
 			var conclusion = withunk.Any(r => r.Bad) ? EmbossToolPathConclusion.Hit
-				: withunk.Any(r => r.Worst == EmbossToolRelationClass.PartialCollide || r.Unknown) ? EmbossToolPathConclusion.Unknown
-				: withunk.Any(r => r.Worst is EmbossToolRelationClass.PartialContact or EmbossToolRelationClass.CornerCollide) ? EmbossToolPathConclusion.PossibleTouch
+				: withunk.Any(r => r.Worst == EmbossToolRelationClass.Unconf || r.Unknown) ? EmbossToolPathConclusion.Unknown
+				: withunk.Any(r => r.Worst is EmbossToolRelationClass.PossTouch or EmbossToolRelationClass.HeldPart) ? EmbossToolPathConclusion.PossibleTouch
 				: !rows.Any(r => !r.Off) ? EmbossToolPathConclusion.Off
-				: withunk.Any(r => r.Worst == EmbossToolRelationClass.Contact) ? EmbossToolPathConclusion.Touch : EmbossToolPathConclusion.Ok;
+				: withunk.Any(r => r.Worst == EmbossToolRelationClass.Touch) ? EmbossToolPathConclusion.Touch : EmbossToolPathConclusion.Ok;
 			return Result(process, rows, segs, position,
 				EmbossToolAssembly.WorstOf(withunk.Select(r => r.Worst)), conclusion,
 				poseOf, depthOf, assembly, spin, coverage, absent);

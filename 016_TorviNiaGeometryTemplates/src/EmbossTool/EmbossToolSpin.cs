@@ -51,7 +51,7 @@ public static class EmbossToolSpin
     public static EmbossToolRelationClass ClassAt(EmbossToolSpinBlocks blocks, double a)
     {
         ArgumentNullException.ThrowIfNull(blocks);
-        if (blocks.All) return EmbossToolRelationClass.Hi;
+        if (blocks.All) return EmbossToolRelationClass.Pen;
         var contact = false;
         // The unwrapped raw arcs are preferred, and shifts of ±2 turns catch arcs and angles lying
         // outside one period.
@@ -62,12 +62,12 @@ public static class EmbossToolSpin
                 var x1 = i1 + Math.PI * 2 * k;
                 // An angle strictly inside an arc is a hit, and an angle within Tol of an endpoint
                 // is only contact.
-                if (a > x0 + Tol && a < x1 - Tol) return EmbossToolRelationClass.Hi;
+                if (a > x0 + Tol && a < x1 - Tol) return EmbossToolRelationClass.Pen;
                 if (Math.Abs(a - x0) <= Tol || Math.Abs(a - x1) <= Tol) contact = true;
             }
-        if (contact) return EmbossToolRelationClass.Lo;
+        if (contact) return EmbossToolRelationClass.Touch;
         // With the base radius equal to Yb, the body touches at every angle.
-        return blocks.Touch.Any(i => a >= i.Item1 - Tol && a <= i.Item2 + Tol) || Math.Abs(blocks.Core) <= 1e-7 ? EmbossToolRelationClass.Lo : EmbossToolRelationClass.None;
+        return blocks.Touch.Any(i => a >= i.Item1 - Tol && a <= i.Item2 + Tol) || Math.Abs(blocks.Core) <= 1e-7 ? EmbossToolRelationClass.Touch : EmbossToolRelationClass.Sep;
     }
 
     internal static void Add(List<(double, double)> list, double a, double b)

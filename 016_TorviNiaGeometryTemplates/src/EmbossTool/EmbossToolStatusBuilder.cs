@@ -192,7 +192,7 @@ public static class EmbossToolStatusBuilder
         // for it, and this check runs before the Rule and input checks.
         if (rel is { Absent: var abs } && abs.Contains("mt"))
         { Put(st, "press", "off", EmbossToolParameterResolver.Phrase("status.press.absent"), EmbossToolParameterResolver.Phrase("status.press.absent.why", EmbossToolTemplateDefinition.ProcessName(rel.Process))); return; }
-        if (matScope == EmbossToolScope.Rule) { Put(st, "press", "unknown", EmbossToolParameterResolver.Phrase("status.press.unknown"), EmbossToolParameterResolver.Phrase("status.press.target")); return; }
+        if (matScope == EmbossToolScope.Unknown) { Put(st, "press", "unknown", EmbossToolParameterResolver.Phrase("status.press.unknown"), EmbossToolParameterResolver.Phrase("status.press.target")); return; }
         // A missing relation set means nothing was computed, so press is "unknown" rather than
         // "ok".
         if (rel?.InputBad is { Count: > 0 } || rel is null)
@@ -216,23 +216,23 @@ public static class EmbossToolStatusBuilder
         { Put(st, "rigid", "unknown", EmbossToolParameterResolver.Phrase("status.rigid.unknown"), string.Join("、", unk)); return; }
         // Rigidity is judged only when at least one of support or obstacle is in geometry scope;
         // otherwise it is "off".
-        if (supScope != EmbossToolScope.Geometry && obsScope != EmbossToolScope.Geometry)
+        if (supScope != EmbossToolScope.Known && obsScope != EmbossToolScope.Known)
         { Put(st, "rigid", "off", EmbossToolParameterResolver.Phrase("status.rigid.off"), EmbossToolParameterResolver.Phrase("status.rigid.off.why")); return; }
 
         var rows = rel?.Rows.Where(x => x.Kind is EmbossToolRowKind.Support or EmbossToolRowKind.Obstacle && !x.Unknown).ToList()
             ?? new List<EmbossToolRelationRow>();
         var sup = rows.Where(x => x.Kind == EmbossToolRowKind.Support).ToList();
         var ob = rows.Where(x => x.Kind == EmbossToolRowKind.Obstacle).ToList();
-        bool absentSp = supScope == EmbossToolScope.Geometry && rel is { } rr0 && rr0.Absent.Contains("sp");
+        bool absentSp = supScope == EmbossToolScope.Known && rel is { } rr0 && rr0.Absent.Contains("sp");
         var absWhy = absentSp ? EmbossToolParameterResolver.Phrase("status.rigid.absent.why", EmbossToolTemplateDefinition.ProcessName(rel!.Process)) : null;
         if (rows.Count == 0)
         { Put(st, "rigid", "off", absentSp ? EmbossToolParameterResolver.Phrase("status.rigid.absent") : EmbossToolParameterResolver.Phrase("status.rigid.none"), absWhy ?? EmbossToolParameterResolver.Phrase("status.rigid.none.why")); return; }
 
         // allOut needs at least one support row, since All over an empty list would be true.
-        bool allOut = sup.Count > 0 && sup.All(x => x.Runs.All(k => k.Class is EmbossToolRelationClass.Outside or EmbossToolRelationClass.SweptOutside));
+        bool allOut = sup.Count > 0 && sup.All(x => x.Runs.All(k => k.Class is EmbossToolRelationClass.Out or EmbossToolRelationClass.Out));
         // Partial support contact downgrades to "partial" even with no warnings, while allOut
         // alone only changes the word.
-        bool someOut = sup.Any(x => x.Runs.Any(k => k.Class == EmbossToolRelationClass.SweptOutside) || x.OutsideRuns.Count > 0);
+        bool someOut = sup.Any(x => x.Runs.Any(k => k.Class == EmbossToolRelationClass.Out) || x.OutsideRuns.Count > 0);
         // Warning tags take priority over the outside wording when both apply.
         var word = warns.Count > 0 ? EmbossToolParameterResolver.Phrase("status.partial", Tags(warns))
             : allOut ? EmbossToolParameterResolver.Phrase("status.rigid.allOut") : someOut ? EmbossToolParameterResolver.Phrase("status.rigid.someOut") : null;

@@ -135,7 +135,7 @@ public static class EmbossToolTimeline
     {
         ArgumentNullException.ThrowIfNull(runs);
         // An empty sequence yields Accept.
-        var worst = EmbossToolRelationClass.Accept;
+        var worst = EmbossToolRelationClass.Sep;
         foreach (var run in runs)
             if (EmbossToolRelationClasses.Rank(run.Class) > EmbossToolRelationClasses.Rank(worst)) worst = run.Class;
         return worst;

@@ -75,7 +75,7 @@ public sealed class EmbossToolRelationRow
     /// A row is bad when its worst class is a collision or obstacle failure, or when it has no
     /// interval at all, even if its class looks passing.
     /// </summary>
-    public bool Bad => Worst is EmbossToolRelationClass.FailCollision or EmbossToolRelationClass.FailObstacle
+    public bool Bad => Worst is EmbossToolRelationClass.Pen or EmbossToolRelationClass.NoHold
         || NoInterval;
     public bool? Inside { get; init; }
     public bool NoInterval { get; init; }

@@ -234,7 +234,7 @@ public static class HandStampGenerator
             return CadRigidPose.Identity;
         }
 
-        HandStampBox3 box = result.EnvelopeBox;
+        HandStampBox3 box = result.EnvelopeBox!.Value;
         // The origin centres the envelope in XY and lifts its floor to z = 0. For X from 10 to 50
         // and Z0 = 5, the origin is x = −30 and z = −5.
         return CadRigidPose.Identity with { Origin = new CadVector3(-(box.X0 + box.X1) / 2, -(box.Y0 + box.Y1) / 2, -box.Z0) };

@@ -5,7 +5,7 @@ namespace TorviNia.Geometry.Templates.HandStamp;
 /// </summary>
 public sealed class HandStampPaperRelation
 {
-    internal HandStampPaperRelation(HandStampReferenceScope state, HandStampUnknownWhy? why)
+    internal HandStampPaperRelation(HandStampReferenceScope state, HandStampUnknownWhy? why = null)
     {
         State = state;
         Why = why;

@@ -284,6 +284,12 @@ public static partial class EmbossToolParameterResolver
 
     public static string R(double value, int digits = 2) => CookieCutterParameterResolver.R(value, digits);
 
+    public static string G(double? gap) => CookieCutterParameterResolver.G(gap);
+
+    /// <summary>An interval as shown in a reason: one value when it has no width, a dash without a low end.</summary>
+    public static string GI(double? low, double high) =>
+        low is not { } a ? "—" : Math.Abs(high - a) <= 1e-12 ? G(a) : $"[{G(a)}, {G(high)}]";
+
     public static string RoundTrip(double value) => value.ToString("R", CultureInfo.InvariantCulture);
 
     public static string Size(IReadOnlyList<double> size)

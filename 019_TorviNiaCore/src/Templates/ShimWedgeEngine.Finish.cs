@@ -160,14 +160,9 @@ public static partial class ShimWedgeParameterResolver
     }
 
     /// <summary>
-    /// Formats the joined phrase with a marker in place of the explanation list, splits on it, and
-    /// returns the key unchanged with the resulting pieces; an empty piece is replaced by the
-    /// prefix and a leading full-width comma is trimmed.
+    /// Returns the key unchanged with the source phrase put before the explanations. (It formatted
+    /// the verdict key and a "why.join" phrase, neither of which is in the phrase tables, so every
+    /// call threw.)
     /// </summary>
-    private static (string Key, List<string> Ways) Stale(string key, List<string> ways, string pre)
-    {
-        const string Sep = "WAYS";
-        var p = Phrase("why.join", pre, Phrase(key, Sep)).Split(Sep);
-        return (key, p.Select(x => x == "" ? pre : x.TrimStart('，')).ToList());
-    }
+    private static (string Key, List<string> Ways) Stale(string key, List<string> ways, string pre) => (key, [pre, .. ways]);
 }

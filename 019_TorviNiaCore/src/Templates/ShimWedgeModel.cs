@@ -16,13 +16,15 @@ public sealed class ShimWedgeModel
     public string Basis { get; set; } = "";
     public string Pose { get; set; } = "";
     public string HeightSource { get; set; } = "";
-    public bool Wedge { get; set; }
+    /// <summary>A wedge body: style S02, or S03 on a wedge groove base.</summary>
+    public bool Wedge => ShimWedgeTemplateDefinition.IsWedge(Style, GrooveBase);
     public double L { get; set; }
     public double W { get; set; }
     public double H { get; set; }
     public double H0 { get; set; }
     public double H1 { get; set; }
-    public double Alpha { get; set; }
+    /// <summary>Slope angle of the top in degrees, rising from H0 to H1 over L.</summary>
+    public double Alpha => L > 0 ? Math.Atan((H1 - H0) / L) * 180 / Math.PI : 0;
     public double TModel { get; set; }
     public double Miter { get; set; }
     public double C { get; set; }

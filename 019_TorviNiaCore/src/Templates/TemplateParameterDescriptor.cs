@@ -17,7 +17,7 @@ public sealed record TemplateParameterDescriptor(
     int DecimalPlaces = 1,
     IReadOnlyList<string>? AllowedValues = null,
     int? MaxLength = null,
-    bool IsRequired = true,
+    bool IsRequired = false,
     bool IsAdvanced = false,
     bool AffectsTopology = true,
     string? VisibleWhenParameterId = null,

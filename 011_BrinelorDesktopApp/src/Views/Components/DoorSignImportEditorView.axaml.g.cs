@@ -28,7 +28,6 @@ namespace Brinelor.Desktop.App.Views.Components {
     using System.Runtime.CompilerServices;
     using Brinelor.Desktop.App;
     using Brinelor.Desktop.App.Controls;
-    using Brinelor.Desktop.App.Behaviors;
     
     public class DoorSignImportEditorView : global::Avalonia.Controls.UserControl {
         public DoorSignImportEditorView() {

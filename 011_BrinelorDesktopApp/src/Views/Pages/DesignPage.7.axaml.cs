@@ -5,7 +5,6 @@ using Avalonia.Interactivity;
 using Brinelor.Desktop.Content;
 using Brinelor.Desktop.App.Services;
 using Brinelor.Desktop.App.ViewModels;
-using Brinelor.Desktop.App.Views.Panes;
 
 namespace Brinelor.Desktop.App.Views.Pages;
 

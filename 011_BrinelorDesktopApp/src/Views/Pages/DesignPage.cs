@@ -13,7 +13,6 @@ using Avalonia.Threading;
 using CommunityToolkit.Mvvm.Input;
 using Brinelor.Desktop.App.Controls;
 using Brinelor.Desktop.App.ViewModels;
-using Brinelor.Desktop.SoftRender.Engine;
 using Brinelor.Desktop.Slicing;
 using TorviNia.Core.Models;
 using TorviNia.Importing.Svg;

@@ -17,9 +17,7 @@ using Avalonia.Media.Imaging;
 using Telrabex.SharpEngine.AvaloniaUI;
 using Brinelor.Desktop.App.Controls;
 using Brinelor.Desktop.App.Services;
-using Brinelor.Desktop.App.Strings;
 using Brinelor.Desktop.App.ViewModels;
-using Brinelor.Desktop.App.ViewModels.Main;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Microsoft.Extensions.DependencyInjection;
 

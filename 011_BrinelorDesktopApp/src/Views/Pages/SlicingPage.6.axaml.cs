@@ -9,12 +9,8 @@ using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
 using Brinelor.Desktop.App.Controls;
-using Brinelor.Desktop.App.Models;
 using Brinelor.Desktop.App.Services;
 using Brinelor.Desktop.App.ViewModels;
-using Brinelor.Desktop.App.ViewModels.Common;
-using Brinelor.Desktop.App.Views.Chrome;
-using Brinelor.Desktop.App.Views.Editor;
 
 namespace Brinelor.Desktop.App.Views.Pages;
 

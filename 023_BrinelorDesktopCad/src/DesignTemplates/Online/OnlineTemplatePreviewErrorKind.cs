@@ -1,0 +1,13 @@
+namespace Brinelor.Desktop.Cad.DesignTemplates.Online;
+
+/// <summary>Why an online template preview could not be composed.</summary>
+public enum OnlineTemplatePreviewErrorKind
+{
+    None,
+    LinkPathRequired,
+    LinkPathPointCount,
+    LinkPathOutsideGrid,
+    LinkPathNotAdjacent,
+    LinkPointRepeated,
+    LinkPointsRemaining,
+}

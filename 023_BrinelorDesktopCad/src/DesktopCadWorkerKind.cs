@@ -1,0 +1,10 @@
+namespace Brinelor.Desktop.Cad;
+
+/// <summary>The jobs the geometry worker runs.</summary>
+public enum DesktopCadWorkerKind
+{
+    Materialize,
+    Boolean,
+    ExtrudeProfile,
+    Advanced,
+}

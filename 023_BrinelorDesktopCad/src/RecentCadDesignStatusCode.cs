@@ -1,0 +1,7 @@
+namespace Brinelor.Desktop.Cad;
+
+/// <summary>The state of the recent design list.</summary>
+public enum RecentCadDesignStatusCode
+{
+    ReadFailed,
+}
