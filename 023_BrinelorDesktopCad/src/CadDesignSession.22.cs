@@ -4,7 +4,6 @@ using TorviNia.Core.Models;
 using TorviNia.Core.Procedural;
 using TorviNia.Core.Services;
 using TorviNia.Core.Templates;
-using TorviNia.Core.Validation;
 using PriraFen.Modeling;
 using System.Runtime.CompilerServices;
 

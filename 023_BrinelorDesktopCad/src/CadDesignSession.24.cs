@@ -44,6 +44,11 @@ public sealed partial class CadDesignSession
         string GeneratedName,
         string Stem);
 
+    /// <summary>
+    /// Holds everything needed to restore a set-aside design exactly: editor state, contents,
+    /// location, flags, automatic naming data and undo/redo history. The undo and redo context
+    /// arrays are kept alongside their depth counts.
+    /// </summary>
     private sealed partial record SuspendedDesign(
         CadEditor.SuspendedState Editor,
         CadProjectSnapshot Snapshot,
@@ -61,10 +66,4 @@ public sealed partial class CadDesignSession
         int RedoDepth,
         CadCoordinateFrameUndoEntry[] UndoContexts,
         CadCoordinateFrameUndoEntry[] RedoContexts);
-
-    public sealed partial record CadBrepBatchUpdate(
-        Guid ObjectId,
-        string ExpectedSourceFingerprint,
-        string SourceJson,
-        DesktopCadBrepResult Result);
 }

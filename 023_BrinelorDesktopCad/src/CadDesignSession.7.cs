@@ -69,7 +69,7 @@ public sealed partial class CadDesignSession
         SessionChanged?.Invoke(this, EventArgs.Empty);
     }
 
-    public CadNativeDraft BeginNativeDraft(CadNativeScope scope, CadNativeBudget? budget = null, CadOperationAdvancedExecutor? advancedExecutor = null, CadNativeTimingMode timingMode = CadNativeTimingMode.Batch, Func<CadNativeStage, CancellationToken, Task>? presentStage = null, IDesktopCadBrepEvaluator? brepEvaluator = null)
+    public CadNativeDraft BeginNativeDraft(CadNativeScope scope, CadNativeBudget? budget = null, CadOperationAdvancedExecutor? advancedExecutor = null, CadNativeTimingMode timingMode = CadNativeTimingMode.Continuous, Func<CadNativeStage, CancellationToken, Task>? presentStage = null, IDesktopCadBrepEvaluator? brepEvaluator = null)
     {
         EnsureWritable();
         // Only one kind of pending preview or edit may exist at a time: command draft, native

@@ -14,7 +14,7 @@ namespace Brinelor.Desktop.Cad;
 /// <summary>桌面 CAD 当前项目的人类编辑、撤销与保存状态。</summary>
 public sealed partial class CadDesignSession
 {
-    public CadObject AddShape(CadShapeKind shapeKind, CadObjectRole role = CadObjectRole.Normal)
+    public CadObject AddShape(CadShapeKind shapeKind, CadObjectRole role = CadObjectRole.Solid)
     {
         // Any pending command candidate is cleared first and the selection restored, so the new
         // shape is added to the real document rather than a preview.
@@ -57,17 +57,17 @@ public sealed partial class CadDesignSession
         return Document.GetRequiredObject(shape.Id);
     }
 
-    public CadObject AddShape(string definitionId, CadObjectRole role = CadObjectRole.Normal) =>
+    public CadObject AddShape(string definitionId, CadObjectRole role = CadObjectRole.Solid) =>
         AddShape(definitionId, null, role);
 
-    public CadObject AddShape(string definitionId, string? displayName, CadObjectRole role = CadObjectRole.Normal)
+    public CadObject AddShape(string definitionId, string? displayName, CadObjectRole role = CadObjectRole.Solid)
     {
         var shape = CreateCatalogShape(definitionId, displayName, role);
         CommitActive(EditableDocument.Add(shape));
         return EditableDocument.GetRequiredObject(shape.Id);
     }
 
-    public CadOperation CreateShapeOperation(string definitionId, string? displayName = null, CadObjectRole role = CadObjectRole.Normal)
+    public CadOperation CreateShapeOperation(string definitionId, string? displayName = null, CadObjectRole role = CadObjectRole.Solid)
     {
         var shape = CreateCatalogShape(definitionId, displayName, role);
         // A command draft keys the automatic type name by (name, definition id) rather than object

@@ -8,7 +8,6 @@ public sealed partial class DesktopCadBrepToolWorkspace
     /// Private request records that hold parsed tool inputs for this partial workspace; values are
     /// stored as given, with no validation or normalization in these declarations.
     /// </summary>
-    private sealed record Edge(string Selection, double First, double? Second, bool Flip);
     /// <summary>
     /// Origin and Size are arrays, so records compare by reference, not by element values.
     /// </summary>

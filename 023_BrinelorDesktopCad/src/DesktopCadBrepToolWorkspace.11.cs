@@ -18,7 +18,6 @@ namespace Brinelor.Desktop.Cad;
 
 public sealed partial class DesktopCadBrepToolWorkspace
 {
-    private sealed partial record EdgeBox;
     /// <summary>
     /// Plain pair of bounds; nothing here enforces Min not exceeding Max or says whether the ends
     /// are inclusive.
@@ -54,5 +53,4 @@ public sealed partial class DesktopCadBrepToolWorkspace
     /// Poles is kept unparsed as JSON rather than as typed points.
     /// </summary>
     private sealed record LocalRegionControlNet(JsonElement Poles);
-    private sealed partial record LocalRegionRationalDefinition(JsonElement Weights);
 }

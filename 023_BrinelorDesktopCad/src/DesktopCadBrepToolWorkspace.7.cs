@@ -5,8 +5,6 @@ namespace Brinelor.Desktop.Cad
 {
     public sealed partial class DesktopCadBrepToolWorkspace
     {
-        private sealed partial record PatchPoints(string Node, IReadOnlyList<DesktopCadBrepPatchEdit> Points);
-
         private sealed record PathSweepDefinition(string Node, DesktopCadBrepAuthorParameters.PathSweep Parameters);
 
         private sealed record NurbsSurfaceDefinition(string Node, DesktopCadBrepAuthorParameters.NurbsSurface Parameters);

@@ -85,3 +85,68 @@ internal sealed record DesktopGroupV1(
     Guid? ParentGroupId,
     bool IsBooleanDisabled
 );
+
+/// <summary>
+/// Save-file shape of the document in model.json. Items and the active item are written only when
+/// the document has items (container version 5 and later).
+/// </summary>
+internal sealed record DesktopDocumentV1(
+    Guid ProjectId,
+    long Revision,
+    CadObject[] Objects,
+    Guid[] SelectedObjectIds,
+    CadGroup[] Groups)
+{
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
+    public CadDesignItem[]? Items { get; init; }
+
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
+    public Guid? ActiveItemId { get; init; }
+
+    internal static DesktopDocumentV1 FromDomain(CadDocument document) => new(
+        document.ProjectId,
+        document.Revision,
+        [.. document.Objects],
+        [.. document.SelectedObjectIds.Order()],
+        [.. document.Groups])
+    {
+        Items = document.Items?.ToArray(),
+        ActiveItemId = document.ActiveItemId
+    };
+
+    internal CadDocument ToDomain()
+    {
+        // Missing JSON arrays read as null even where the type says otherwise.
+        if (Objects is null || SelectedObjectIds is null || Groups is null)
+            throw new System.Text.Json.JsonException("桌面文档缺少集合。");
+        return new CadDocument(Objects, SelectedObjectIds.ToHashSet(), Groups)
+        {
+            ProjectId = ProjectId,
+            Revision = Revision,
+            Items = Items,
+            ActiveItemId = ActiveItemId
+        };
+    }
+}
+
+/// <summary>
+/// Save-file shape of model.json: the container version and everything of the snapshot that is not
+/// stored as a resource or design part. Optional members are left out of the JSON when null.
+/// </summary>
+internal sealed record DesktopModelV1(
+    int Version,
+    DesktopDocumentV1 Document,
+    CadProjectAuthoringContext AuthoringContext,
+    TorviNia.Core.Procedural.CadProceduralState? Procedural,
+    [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
+    CadProjectBusinessMetadata? Metadata = null,
+    [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
+    CadDesignArchiveData? DesignData = null,
+    [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
+    CadAssembly? Assembly = null,
+    [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
+    System.Text.Json.JsonElement? OperationsSource = null,
+    [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
+    System.Text.Json.JsonElement? CadQuery = null,
+    [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
+    TorviNia.Core.Procedural.CadBrepDocumentState? Brep = null);

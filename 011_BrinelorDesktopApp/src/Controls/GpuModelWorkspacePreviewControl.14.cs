@@ -17,7 +17,6 @@ using TorviNia.Core.Models;
 using Brinelor.Desktop.Localization;
 using Brinelor.Desktop.Resources;
 using Brinelor.Desktop.Workspace;
-using CoreColor = TorviNia.Core.Models.Color;
 using SharpMesh = Telrabex.SharpEngine.Meshes.StandardMesh;
 using Vector3 = System.Numerics.Vector3;
 using Vector4 = System.Numerics.Vector4;

@@ -26,7 +26,6 @@ using ChromiumColors = Avalonia.Media.Colors;
 using SkiaPaint = SkiaSharp.SKPaint;
 using SkiaPoint = SkiaSharp.SKPoint;
 using SkiaRect = SkiaSharp.SKRect;
-using TelrabexColor = global::Telrabex.SharpEngine.Common.Color;
 
 namespace Brinelor.Desktop.App.Controls;
 

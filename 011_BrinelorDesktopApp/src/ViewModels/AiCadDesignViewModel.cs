@@ -701,7 +701,7 @@ public sealed partial class AiCadDesignViewModel : ObservableObject
         string progress = _text.T("Phase.InProgress");
         PhaseSteps = labels.Select((label, i) => new PpStepIndicatorItem(
             i + 1, label,
-            i < current ? PpWizardStepState.Completed : i == current ? PpWizardStepState.InProgress : PpWizardStepState.Pending,
+            i < current ? PpWizardStepState.Completed : i == current ? PpWizardStepState.Current : PpWizardStepState.Upcoming,
             i == current ? progress : string.Empty, "Design.AiCad.Phase." + i)).ToArray();
     }
 

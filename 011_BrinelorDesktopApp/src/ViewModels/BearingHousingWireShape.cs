@@ -15,7 +15,6 @@ using System.Numerics;
 using System.Text.Json;
 using Avalonia;
 using Avalonia.Media;
-using ModelBox = TorviNia.Geometry.Templates.PictureFrame.Box3;
 
 namespace Brinelor.Desktop.App.ViewModels;
 

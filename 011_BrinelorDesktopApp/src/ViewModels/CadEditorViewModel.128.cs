@@ -22,7 +22,6 @@ using TorviNia.Core.Importing;
 using Telrabex.SharpEngine.Core;
 using Microsoft.Win32;
 using SkiaSharp;
-using AbTriangleMesh = Telrabex.SharpEngine.Meshes.TriangleMesh<Telrabex.SharpEngine.Core.VertexPosition>;
 using AbSceneNode = Telrabex.SharpEngine.SceneNodes.SceneNode;
 using AbTransform = Telrabex.SharpEngine.Transformations.Transform;
 

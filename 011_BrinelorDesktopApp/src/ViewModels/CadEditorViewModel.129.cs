@@ -174,7 +174,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         openings.Lines = openingLines;
         openings.Notices = new[]
         {
-            new DeskPlateNotice(source.ScreenCheck == "cover" ? PpNoticeKind.Error : PpNoticeKind.Info,
+            new DeskPlateNotice(source.ScreenCheck == "cover" ? PpNoticeKind.Danger : PpNoticeKind.Info,
                 CadTexts["DeviceStand.Panel.ScreenCheck." + source.ScreenCheck],
                 "Design.DeviceStand.Screen.State")
         };

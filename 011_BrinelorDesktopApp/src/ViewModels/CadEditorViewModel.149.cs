@@ -16,8 +16,6 @@ using TorviNia.Core.Templates;
 using TorviNia.HostContracts;
 using TorviNia.Importing;
 using PriraFen.Modeling;
-using AiTemplateSettingsRecord = TorviNia.Ai.Contracts.TemplateSettingsRecord;
-using AiTemplateParameterRecord = TorviNia.Ai.Contracts.TemplateParameterRecord;
 
 namespace Brinelor.Desktop.App.ViewModels;
 

@@ -26,11 +26,8 @@ using TorviNia.Geometry.Templates.PenHolder;
 using TorviNia.HostContracts;
 using Brinelor.Desktop.Jobs;
 using PriraFen.Modeling;
-using HostWorkspaceContext = Brinelor.Desktop.Content.WorkspaceContext;
-using AppModels = Brinelor.Desktop.App.Models;
 using File = System.IO.File;
 using MathF = System.MathF;
-using ModelProject = Brinelor.Desktop.App.Models.Project;
 
 namespace Brinelor.Desktop.App.ViewModels
 {

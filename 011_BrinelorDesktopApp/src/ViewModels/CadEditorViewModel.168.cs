@@ -10,7 +10,6 @@ using Brinelor.Desktop.App.Controls;
 using Brinelor.Desktop.Cad;
 using Brinelor.Desktop.Localization;
 using PriraFen.Core.Modeling;
-using CadSketch = TorviNia.Core.Sketching.Sketch;
 using Brinelor.Desktop.Devices;
 using Brinelor.Desktop.Jobs;
 using Brinelor.Desktop.Resources;

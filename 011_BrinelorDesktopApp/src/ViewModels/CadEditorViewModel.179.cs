@@ -75,7 +75,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         {
             notices.Add(new DeskPlateNotice(
                 identity.State == "invalid"
-                    ? PpNoticeKind.Error : PpNoticeKind.Warning,
+                    ? PpNoticeKind.Danger : PpNoticeKind.Warning,
                 HandStampCurrentProblemText(instance) is { } problem
                     ? problem : HandStampIdentityText(identity),
                 "Design.HandStamp.Card.Identity"));

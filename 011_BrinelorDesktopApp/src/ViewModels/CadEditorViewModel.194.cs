@@ -27,7 +27,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // when the new model is invalid.
         if (shown is not null && !HeadphoneStandSameInput(values, shown))
         {
-            var kind = model is { IsValid: true } || pending ? PpNoticeKind.Info : PpNoticeKind.Attention;
+            var kind = model is { IsValid: true } || pending ? PpNoticeKind.Info : PpNoticeKind.Warning;
             // The size and result version are added only when the new model is valid, has geometry
             // and an envelope, and no rebuild is pending.
             notices.Add(new DeskPlateNotice(kind, CadTexts[model is { IsValid: false } && !pending

@@ -13,7 +13,7 @@ using TorviNia.AiClient;
 using TorviNia.Core.Models;
 using TorviNia.Core.Operations;
 using TorviNia.Core.Procedural;
-using TorviNia.HostContracts;
+using CadAiDirtyReason = TorviNia.HostContracts.CadAiDirtyReason;
 using TorviNia.Geometry;
 using System;
 using System.Collections.Generic;

@@ -24,7 +24,6 @@ using TorviNia.Geometry;
 using TorviNia.Core.Models;
 using TorviNia.Core.Templates;
 using VisualNode = Telrabex.SharpEngine.SceneNodes.SceneNode;
-using MoveGizmo = Brinelor.Desktop.App.Views.CADRuler.MoveGizmoSceneNode;
 using GridNode = Telrabex.SharpEngine.SceneNodes.LineNode;
 using Brinelor.Desktop.AiCad;
 using TorviNia.AiClient;

@@ -285,7 +285,7 @@ public sealed partial class CadEditorViewModel
             // In path mode, "hit" is an error while "unk" and "touch" are warnings. Outside path
             // mode, only a blocked overall path is reported.
             if (_hpdViewMode == "path" && HolidayPendantPaths.At(model.Path!, _hpdProgress) is { State: "hit" or "unk" or "touch" } state)
-                notices.Add(new(state.State == "hit" ? PpNoticeKind.Error : PpNoticeKind.Warning, CadTexts[$"HolidayPendant.View.PathState.{state.State}"], "Design.HolidayPendant.View.PathState"));
+                notices.Add(new(state.State == "hit" ? PpNoticeKind.Danger : PpNoticeKind.Warning, CadTexts[$"HolidayPendant.View.PathState.{state.State}"], "Design.HolidayPendant.View.PathState"));
             else if (_hpdViewMode != "path" && HolidayPendantPaths.View(model.Path!, model.Rope).Item1 == "hit")
                 notices.Add(new(PpNoticeKind.Warning, HolidayPendantArgumentText(HolidayPendantPaths.GroupSummary(model.Path!)), "Design.HolidayPendant.View.Blocked"));
         }

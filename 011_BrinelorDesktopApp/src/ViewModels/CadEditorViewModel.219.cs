@@ -30,7 +30,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // Shown as a warning while pending or valid, and as an error only for a settled
             // invalid model; the expected size is appended only when it is valid, settled and
             // three-sided.
-            notices.Add(new DeskPlateNotice(model is { IsValid: true } || pending ? PpNoticeKind.Warning : PpNoticeKind.Error,
+            notices.Add(new DeskPlateNotice(model is { IsValid: true } || pending ? PpNoticeKind.Warning : PpNoticeKind.Danger,
                 (model is { IsValid: false } && !pending ? CadTexts["PenHolder.Panel.Expected.Conflict"] : CadTexts["PenHolder.Panel.Expected.Pending"]) +
                 (model is { HasGeometry: true, IsValid: true, EnvelopeSize.Length: 3 } && !pending
                     ? CadTexts.Format("PenHolder.Panel.Expected.Value", KpT3(model.EnvelopeSize), shown.ResultVersion)

@@ -28,11 +28,7 @@ using TorviNia.Geometry.Templates.HandStamp;
 using TorviNia.Importing;
 using static Brinelor.Desktop.Localization.UiText;
 using EditorTemplateParameters = System.Collections.Generic.IReadOnlyDictionary<string, TorviNia.Core.Templates.TemplateParameterValue>;
-using SlicerHost = Brinelor.Desktop.Slicing.ISlicerHost;
-using SlicerProfileGroup = Brinelor.Desktop.Slicing.SlicerProfilePresetGroup;
 using SlicerProfilePreset = Brinelor.Desktop.Slicing.SlicerProfilePreset;
-using SlicingChecks = Brinelor.Desktop.Slicing.SlicerValidationChecks;
-using SlicingException = Brinelor.Desktop.Slicing.SlicerHostException;
 using SlicerRunResult = Brinelor.Desktop.Slicing.SlicerRunResult;
 
 namespace Brinelor.Desktop.App.ViewModels;

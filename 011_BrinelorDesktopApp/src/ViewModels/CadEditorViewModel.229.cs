@@ -72,7 +72,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // shown result. It is an error when the model is invalid, and the expected outer size is
         // appended only when the model is both valid and has geometry.
         if (shown is not null && !LiddedBoxSameInput(values, shown))
-            snotices.Add(new DeskPlateNotice(model.IsValid ? Controls.PpNoticeKind.Info : Controls.PpNoticeKind.Error, CadTexts[model.IsValid ? "PenHolder.Panel.Expected.Pending" : "PenHolder.Panel.Expected.Conflict"] + (model.HasGeometry && model.IsValid ? CadTexts.Format("PenHolder.Panel.Expected.Value", LidT3(model.Closed.Width, model.Closed.Depth, model.Closed.Height), shown.ResultVersion) : ""), "Design.LiddedBox.Summary.Expected"));
+            snotices.Add(new DeskPlateNotice(model.IsValid ? Controls.PpNoticeKind.Info : Controls.PpNoticeKind.Danger, CadTexts[model.IsValid ? "PenHolder.Panel.Expected.Pending" : "PenHolder.Panel.Expected.Conflict"] + (model.HasGeometry && model.IsValid ? CadTexts.Format("PenHolder.Panel.Expected.Value", LidT3(model.Closed.Width, model.Closed.Depth, model.Closed.Height), shown.ResultVersion) : ""), "Design.LiddedBox.Summary.Expected"));
         // The default-rule notice always appears, even with nothing shown.
         snotices.Add(new DeskPlateNotice(Controls.PpNoticeKind.Info, CadTexts.Format("PenHolder.Panel.DefaultRule", LiddedBoxParameterResolver.F(90)), "Design.LiddedBox.Summary.DefaultRule"));
         if (LiddedBoxParameterResolver.E(values, "refKind") != "none")

@@ -421,7 +421,7 @@ namespace Brinelor.Desktop.App.ViewModels
             {
                 new DeskPlateNotice(
                     identity.State == "invalid" || identity.Ready
-                        ? PpNoticeKind.Invalid : PpNoticeKind.Warning,
+                        ? PpNoticeKind.Danger : PpNoticeKind.Warning,
                     problem, "Design.BearingHousing.Identity.Banner"),
                 new DeskPlateNotice(
                     PpNoticeKind.Info,

@@ -32,9 +32,7 @@ using System.IO.Compression;
 using TorviNia.Geometry.Stencil;
 using TorviNia.Geometry.Stencil2D;
 using TorviNia.Core.Stencil2D;
-using CDS = TorviNia.Core.Stencil2D.CadStencil2DDocumentState;
 using TorviNia.Core.Features.PanelHole;
-using HptParams = TorviNia.Core.Features.PanelHole.CadProceduralPanelHoleParametersExtensions;
 using AppViewModels = Brinelor.Desktop.App.ViewModels;
 namespace Brinelor.Desktop.App.ViewModels;
 

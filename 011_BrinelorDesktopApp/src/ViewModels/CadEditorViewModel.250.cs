@@ -21,13 +21,6 @@ using Brinelor.Desktop.Localization;
 using Brinelor.Desktop.Slicing;
 using Brinelor.Desktop.Workspace;
 using PriraFen.Modeling;
-using CadMesh = Telrabex.SharpEngine.Meshes.Mesh;
-using CadMeshGroup = TorviNia.Core.MeshGroup;
-using CadMeshStatistics = TorviNia.Core.MeshStatistics;
-using CadObject = TorviNia.Core.ModelObject;
-using CadProject = TorviNia.Core.Project;
-using CadSelectionState = TorviNia.Core.SelectionState;
-using CadVector3 = TorviNia.Geometry.Vector3;
 
 namespace Brinelor.Desktop.App.ViewModels;
 

@@ -66,7 +66,7 @@ public sealed partial class CadEditorViewModel
         if (blocked is not null)
             notices.Add(new(PpNoticeKind.Warning, blocked, "Design.NapkinRing.Card.Blocked"));
         if (!state.Ready)
-            notices.Add(new(state.State == "invalid" ? PpNoticeKind.Error : PpNoticeKind.Warning,
+            notices.Add(new(state.State == "invalid" ? PpNoticeKind.Danger : PpNoticeKind.Warning,
                 NapkinRingCurrentProblemText(instance) ?? NapkinRingIdentityText(state), "Design.NapkinRing.Card.Identity"));
         notices.Add(new(PpNoticeKind.Info, NapkinRingPhraseText("realUnverified"), "Design.NapkinRing.Card.RealUnverified"));
         notices.Add(new(PpNoticeKind.Info, NkrT("Design.NapkinRing.Card.Layer"), "Design.NapkinRing.Card.Layer"));

@@ -25,12 +25,6 @@ using TorviNia.Geometry.Templates.CookieCutter;
 using TorviNia.Geometry.Templates.NapkinRing;
 using TorviNia.Importing;
 using SkiaSharp;
-using CoreTransform = TorviNia.Core.Structs.plTransform;
-using RoomQuality = TorviNia.Core.Structs.plRoomAnalysisQuality;
-using RotationQuality = TorviNia.Core.Structs.plRotationQuality;
-using VectorDocument = TorviNia.Core.Structs.plVectorDocument;
-using VectorTransform = TorviNia.Core.Structs.plVectorTransform;
-using CadArgumentException = TorviNia.Core.Structs.plArgumentException;
 
 namespace Brinelor.Desktop.App.ViewModels;
 

@@ -334,7 +334,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         PcoClear(block);
         block.Notices =
         [
-            new(state.State == "invalid" ? PpNoticeKind.Danger : PpNoticeKind.Action,
+            new(state.State == "invalid" ? PpNoticeKind.Danger : PpNoticeKind.Warning,
                 PatternCoasterIdentityText(state),
                 "Design.PatternCoaster.Identity.Banner"),
             new(PpNoticeKind.Info, CadTexts["PatternCoaster.Identity.BannerRule"],

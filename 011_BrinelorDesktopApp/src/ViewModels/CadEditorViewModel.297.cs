@@ -20,7 +20,6 @@ using Brinelor.Desktop.Devices;
 using Brinelor.Desktop.Jobs;
 using Brinelor.Desktop.Localization;
 using Brinelor.Desktop.Slicing;
-using GeoVec2 = TorviNia.Geometry.Vec2;
 
 namespace Brinelor.Desktop.App.ViewModels;
 

@@ -31,8 +31,6 @@ using Brinelor.Desktop.Content;
 using Brinelor.Desktop.Localization;
 using Brinelor.Desktop.Resources;
 using Brinelor.Desktop.Workspace;
-using HostGeometryEdge = TorviNia.Geometry.Selection.GeometryEdge;
-using Bp = Brinelor.Desktop.Content.BlueprintClientModels;
 
 namespace Brinelor.Desktop.App.ViewModels;
 

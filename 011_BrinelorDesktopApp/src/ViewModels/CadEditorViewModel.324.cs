@@ -16,9 +16,6 @@ using TorviNia.Core.Templates;
 using TorviNia.Geometry;
 using TorviNia.Geometry.Templates.PenHolder;
 using TorviNia.Geometry.Templates.Planter;
-using TmplParam = TorviNia.Core.Templates.ParameterDefinition;
-using TmplPart = TorviNia.Core.Templates.TemplatePart;
-using TmplApply = TorviNia.Core.Templates.TemplateValueService;
 
 namespace Brinelor.Desktop.App.ViewModels;
 

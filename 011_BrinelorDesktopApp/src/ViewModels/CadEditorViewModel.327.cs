@@ -17,7 +17,6 @@ using TorviNia.Geometry.Templates;
 using TorviNia.Geometry.Templates.PlantLabel;
 using Avalonia.Input;
 using Avalonia.Layout;
-using PP = TorviNia.Geometry.Placement.CadPlacementMath;
 
 namespace Brinelor.Desktop.App.ViewModels;
 

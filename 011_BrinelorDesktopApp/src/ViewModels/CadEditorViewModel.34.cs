@@ -16,7 +16,6 @@ using System.Text.Json;
 using Avalonia;
 using Avalonia.Media.Imaging;
 using Brinelor.Desktop.Slicing;
-using DrawingTemplates = TorviNia.Geometry.Drawing.Templates;
 
 namespace Brinelor.Desktop.App.ViewModels;
 
@@ -48,7 +47,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         List<DeskPlateNotice> issues = new();
         if (source is not null)
             foreach (BearingHousingIssue issue in source.Issues.Where(i => i.Layer == "P").Take(4))
-                issues.Add(new DeskPlateNotice(issue.IsError ? PpNoticeKind.Error : issue.IsWarning ? PpNoticeKind.Warning : PpNoticeKind.Note, BearingHousingIssueText(issue), "Design.BearingHousing.Path.Issue." + issue.Code));
+                issues.Add(new DeskPlateNotice(issue.IsError ? PpNoticeKind.Danger : issue.IsWarning ? PpNoticeKind.Warning : PpNoticeKind.Info, BearingHousingIssueText(issue), "Design.BearingHousing.Path.Issue." + issue.Code));
         _brhBlockIssues = issues;
 
         RefreshBearingHousingProcessBlock(vm, source);

@@ -15,7 +15,6 @@ using TorviNia.Core.Models;
 using TorviNia.Core.Templates;
 using TorviNia.Geometry.Templates;
 using System.Text.RegularExpressions;
-using TemplatesMath = TorviNia.Core.Templates.Math;
 
 namespace Brinelor.Desktop.App.ViewModels;
 

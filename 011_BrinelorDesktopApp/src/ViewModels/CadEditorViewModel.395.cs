@@ -68,7 +68,7 @@ public sealed partial class CadEditorViewModel : CommunityToolkit.Mvvm.Component
         {
             // An invalid identity is shown as a problem, any other not-ready state as a warning; a
             // current problem text takes priority over the generic identity text.
-            notices.Add(new DeskPlateNotice(identityState.State == "invalid" ? Controls.PpNoticeKind.Problem : Controls.PpNoticeKind.Warning, StencilCurrentProblemText(instance) ?? StencilIdentityText(identityState), "Design.Stencil.Card.Identity"));
+            notices.Add(new DeskPlateNotice(identityState.State == "invalid" ? Controls.PpNoticeKind.Danger : Controls.PpNoticeKind.Warning, StencilCurrentProblemText(instance) ?? StencilIdentityText(identityState), "Design.Stencil.Card.Identity"));
         }
         notices.Add(new DeskPlateNotice(Controls.PpNoticeKind.Info, StencilPhraseText("realUnverified"), "Design.Stencil.Card.RealUnverified"));
         var primary = new System.Collections.Generic.List<DeskPlateAction>

@@ -248,7 +248,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // The expected-result notice appears only when the shown instance was built from different
         // inputs than the current values.
         if (shown != null && !StencilSameInput(values, shown))
-        notices.Add(new(model?.IsValid == true || pending ? Brinelor.Desktop.App.Controls.PpNoticeKind.Info : Brinelor.Desktop.App.Controls.PpNoticeKind.Warn,
+        notices.Add(new(model?.IsValid == true || pending ? Brinelor.Desktop.App.Controls.PpNoticeKind.Info : Brinelor.Desktop.App.Controls.PpNoticeKind.Warning,
                 CadTexts[model != null && !model.IsValid && !pending ? "PenHolder.Panel.Expected.Conflict" : "PenHolder.Panel.Expected.Pending"] +
                 (model?.IsValid == true && model.EnvelopeSize.Count == 3 && !pending ? CadTexts.Format("PenHolder.Panel.Expected.Value", StcT3(model.EnvelopeSize), shown.ResultVersion) : ""),
                 "Design.Stencil.Summary.Expected"));

@@ -215,7 +215,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             : adopt != null
                 ? () => CadTexts.Format("Design.Stencil.Import.Adopted", roleName, name, dropped) + widths
                 : () => CadTexts.Format("Design.Stencil.Import.Valid", roleName, name) + widths;
-        _stcImportNote = (valid ? PpNoticeKind.Success : PpNoticeKind.Error, note, role);
+        _stcImportNote = (valid ? PpNoticeKind.Success : PpNoticeKind.Danger, note, role);
         _stcNote = note;
         // The note is kept only when the write goes through; a refused write must not leave a
         // success or error message for content that never landed.

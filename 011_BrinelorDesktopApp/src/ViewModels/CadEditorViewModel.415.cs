@@ -35,7 +35,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // With no panel, the null fallback selects the error and conflict text.
         if (expectedChanged)
             notices.Add(new DeskPlateNotice(_labelPanel?.Resolution.IsValid ?? false
-                ? PpNoticeKind.Warning : PpNoticeKind.Error,
+                ? PpNoticeKind.Warning : PpNoticeKind.Danger,
                 CadTexts.Format(_labelPanel?.Resolution.IsValid ?? false
                     ? "Template.Host.ExpectedShort.Pending" : "Template.Host.ExpectedShort.Conflict",
                     shown!.ResultVersion), "Design.StorageLabel.Summary.Expected"));

@@ -22,7 +22,6 @@ using TorviNia.Importing;
 using TorviNia.AiClient;
 using Avalonia.Platform.Storage;
 using CommunityToolkit.Mvvm.ComponentModel;
-using ClipperLib2 = TorviNia.Core.Geometry2D.Clipper2;
 using System.IO;
 using System.Net.Http;
 using System.Text.Json;

@@ -132,7 +132,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         TcapClear(block);
         block.Notices = new[]
         {
-            new DeskPlateNotice(identity.State == "invalid" ? PpNoticeKind.Error : PpNoticeKind.Warning,
+            new DeskPlateNotice(identity.State == "invalid" ? PpNoticeKind.Danger : PpNoticeKind.Warning,
                 TubeCapIdentityText(identity), "Design.TubeCap.Identity.Banner"),
             new DeskPlateNotice(PpNoticeKind.Info, CadTexts["TubeCap.Identity.BannerRule"], "Design.TubeCap.Identity.Rule"),
         };
@@ -220,7 +220,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         }
         if (!identity.Ready)
         {
-            notices.Add(new DeskPlateNotice(identity.State == "invalid" ? PpNoticeKind.Error : PpNoticeKind.Warning,
+            notices.Add(new DeskPlateNotice(identity.State == "invalid" ? PpNoticeKind.Danger : PpNoticeKind.Warning,
                 TubeCapIdentityText(identity), "Design.TubeCap.Card.Identity"));
         }
         var primary = new List<DeskPlateAction>

@@ -19,7 +19,6 @@ using TorviNia.Core.Templates;
 using Avalonia.Media;
 using AvaloniaGeometry = Avalonia.Media.Geometry;
 using VectorPath = TorviNia.Core.Geometry.VectorPath;
-using CorePoint = TorviNia.Core.Geometry.Point2;
 
 namespace Brinelor.Desktop.App.ViewModels;
 

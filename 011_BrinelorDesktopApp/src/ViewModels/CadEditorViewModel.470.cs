@@ -19,7 +19,6 @@ using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Text.Json.Serialization.Metadata;
-using Build = TorviNia.Core.Models.CadBuildStep;
 using Color = System.Drawing.Color;
 
 namespace Brinelor.Desktop.App.ViewModels;

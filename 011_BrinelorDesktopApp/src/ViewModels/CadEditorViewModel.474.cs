@@ -148,7 +148,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         /// <summary>
         /// Only the level "warn" maps to a warning; every other level is shown as an error.
         /// </summary>
-        internal DeskPlateNotice ToNotice(TorviNia.Geometry.Templates.PictureFrame.PictureFrameIssue n) => new DeskPlateNotice(n.Level == "warn" ? Brinelor.Desktop.App.Controls.PpNoticeKind.Warning : Brinelor.Desktop.App.Controls.PpNoticeKind.Error, this.owner.PictureFrameTipText(n, this.model), "Design.PictureFrame.Tip." + n.Code);
+        internal DeskPlateNotice ToNotice(TorviNia.Geometry.Templates.PictureFrame.PictureFrameIssue n) => new DeskPlateNotice(n.Level == "warn" ? Brinelor.Desktop.App.Controls.PpNoticeKind.Warning : Brinelor.Desktop.App.Controls.PpNoticeKind.Danger, this.owner.PictureFrameTipText(n, this.model), "Design.PictureFrame.Tip." + n.Code);
     }
 
     private sealed class PictureFrameFixScope

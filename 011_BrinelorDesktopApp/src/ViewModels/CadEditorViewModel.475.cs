@@ -540,7 +540,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         internal DeskPlateNotice Notice(PlantClipIssue n)
         {
             // Any level other than "warn" is shown as an error.
-            return new DeskPlateNotice((n.Level != "warn") ? PpNoticeKind.Error : PpNoticeKind.Warning, owner.PlantClipTipText(n, model), "Design.PlantClip.Tip." + n.Code);
+            return new DeskPlateNotice((n.Level != "warn") ? PpNoticeKind.Danger : PpNoticeKind.Warning, owner.PlantClipTipText(n, model), "Design.PlantClip.Tip." + n.Code);
         }
     }
 

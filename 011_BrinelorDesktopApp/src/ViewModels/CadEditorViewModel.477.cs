@@ -365,7 +365,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         internal DeskPlateNotice NoticeOf(PlantLabelNote n)
         {
             // Any level other than "warn" is shown as an Ok notice.
-            return new DeskPlateNotice(n.Level == "warn" ? PpNoticeKind.Warn : PpNoticeKind.Ok, owner.PlantLabelTipText(n, model), $"Design.PlantLabel.Tip.{n.Code}");
+            return new DeskPlateNotice(n.Level == "warn" ? PpNoticeKind.Warning : PpNoticeKind.Info, owner.PlantLabelTipText(n, model), $"Design.PlantLabel.Tip.{n.Code}");
         }
     }
 

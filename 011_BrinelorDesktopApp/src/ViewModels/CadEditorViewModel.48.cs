@@ -19,7 +19,6 @@ using TorviNia.Importing;
 using Brinelor.Desktop.Slicing;
 using Brinelor.Desktop.Devices;
 using Brinelor.Desktop.Workspace;
-using AppFonts = Brinelor.Desktop.App.Controls.FontFamilies;
 using Brinelor.Desktop.Content;
 using Avalonia;
 using Avalonia.Controls;

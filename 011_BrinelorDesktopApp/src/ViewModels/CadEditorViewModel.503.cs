@@ -9,7 +9,6 @@ using PriraFen.Modeling;
 using Avalonia.Media;
 using TorviNia.AiClient;
 using CommunityToolkit.Mvvm.ComponentModel;
-using PartInformationContracts = TorviNia.AiClient.PartInformation;
 using TorviNia.Core.Models;
 using TorviNia.Core.Operations;
 using TorviNia.Core.Procedural;

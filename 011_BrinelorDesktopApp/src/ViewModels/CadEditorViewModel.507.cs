@@ -29,7 +29,6 @@ using TorviNia.Core.Primitives;
 using TorviNia.Core.Templates;
 using TorviNia.Core.Templates.HybridPartSet;
 using SkiaSharp;
-using CadBBox = TorviNia.Core.Geometry.BoundingBox3D;
 
 namespace Brinelor.Desktop.App.ViewModels
 {

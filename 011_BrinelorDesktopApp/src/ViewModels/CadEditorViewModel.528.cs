@@ -22,7 +22,6 @@ using Brinelor.Desktop.App.HostServices;
 using Brinelor.Desktop.App.Services;
 using Brinelor.Desktop.App.Views;
 using Brinelor.Desktop.Cad;
-using OfficialPartWizard = Brinelor.Desktop.App.Services.OfficialPartWizardService;
 using TorviNia.Geometry.Templates.Common;
 using TorviNia.Geometry.Templates.DeviceStand;
 using TorviNia.Geometry.Templates.GearTestPart;

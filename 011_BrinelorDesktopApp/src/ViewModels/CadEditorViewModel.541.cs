@@ -26,8 +26,6 @@ using TorviNia.HostContracts.Ui;
 using TorviNia.Importing.Obj;
 using PriraFen.Core.Files;
 using TorviNia.Importing.Assembly;
-using AssemblyLoader = TorviNia.Importing.Assembly.CadAssemblyExchange;
-using AssemblyEntry = TorviNia.Importing.Assembly.CadAssemblyComponentEntry;
 
 namespace Brinelor.Desktop.App.ViewModels;
 

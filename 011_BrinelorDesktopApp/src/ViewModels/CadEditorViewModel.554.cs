@@ -21,7 +21,6 @@ using Telrabex.SharpEngine.Vulkan;
 using Avalonia.Threading;
 using TorviNia.Rendering;
 using IOPath = System.IO.Path;
-using CT = Brinelor.Desktop.Localization.CadModelCommandText;
 
 namespace Brinelor.Desktop.App.ViewModels;
 

@@ -21,7 +21,6 @@ using DeviceEntryOption = TorviNia.Geometry.Templates.Devices.DeviceEntryOption;
 using TorviNia.AiClient;
 using PriraFen.Modeling.Catalog;
 using AvaloniaColor = Avalonia.Media.Color;
-using ContractExportFormat = TorviNia.HostContracts.ModelExportFormat;
 
 namespace Brinelor.Desktop.App.ViewModels;
 

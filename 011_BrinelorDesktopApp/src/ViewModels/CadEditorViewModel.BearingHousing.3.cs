@@ -12,11 +12,6 @@ using TorviNia.Core.Templates;
 using TorviNia.Geometry;
 using TorviNia.Geometry.Templates;
 using TorviNia.Geometry.Templates.BearingHousing;
-using DeliveryContent = TorviNia.Core.DesignContent;
-using DeliveryContentValue = TorviNia.Core.DesignContentValue;
-using HostPart = PriraFen.Modeling.CloudPart;
-using HostProject = PriraFen.Modeling.CloudProject;
-using UiLang = Brinelor.Desktop.Localization.UiLanguage;
 
 namespace Brinelor.Desktop.App.ViewModels;
 
@@ -186,7 +181,7 @@ public sealed partial class CadEditorViewModel
         if (contact.Outside <= SplitCollarAxisRotationTolerance)
             return null;
         var forbid = contact.Spec.Band.Outside == BearingHousingOutsideBand.Forbid;
-        return new DeskPlateNotice(forbid ? PpNoticeKind.Error : PpNoticeKind.Warning,
+        return new DeskPlateNotice(forbid ? PpNoticeKind.Danger : PpNoticeKind.Warning,
             BrhF(forbid ? "Design.BearingHousing.Fit.OutsideForbid" : "Design.BearingHousing.Fit.OutsideUnknown",
                 BearingHousingArgumentText(contact.Spec.Name), BrhMm3(contact.Outside)),
             automationId);

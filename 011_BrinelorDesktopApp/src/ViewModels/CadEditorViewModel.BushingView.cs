@@ -137,7 +137,7 @@ public sealed partial class CadEditorViewModel
             foreach (var issue in source.Issues.Where(i => i.Layer == "P").Take(4))
             {
                 issues.Add(new(
-                    issue.IsError ? PpNoticeKind.Error : issue.IsWarning ? PpNoticeKind.Warning : PpNoticeKind.Info,
+                    issue.IsError ? PpNoticeKind.Danger : issue.IsWarning ? PpNoticeKind.Warning : PpNoticeKind.Info,
                     BushingIssueText(issue),
                     "Design.Bushing.Path.Issue." + issue.Code));
             }

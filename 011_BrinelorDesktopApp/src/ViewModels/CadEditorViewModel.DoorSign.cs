@@ -9,7 +9,6 @@ using CommunityToolkit.Mvvm.Input;
 using Brinelor.Desktop.Cad;
 using TorviNia.Geometry.Modeling;
 using TorviNia.Geometry.Templates.DoorSign;
-using PmPoint3 = TorviNia.Core.Geometry.CadPoint3;
 
 namespace Brinelor.Desktop.App.ViewModels;
 

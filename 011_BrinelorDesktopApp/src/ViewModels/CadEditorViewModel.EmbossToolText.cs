@@ -6,7 +6,6 @@ using TorviNia.Core.Templates;
 using TorviNia.HostContracts;
 using Brinelor.Desktop.App.Services;
 using Brinelor.Desktop.App.Controls;
-using DeskTemplateFieldType = TorviNia.Core.Templates.TemplateFieldType;
 
 namespace Brinelor.Desktop.App.ViewModels;
 

@@ -84,7 +84,7 @@ public sealed partial class CadEditorViewModel
         if (!identity.Ready)
         {
             // An "invalid" identity is an error; any other state that is not ready is a warning.
-            notices.Add(new(identity.State == "invalid" ? PpNoticeKind.Error : PpNoticeKind.Warning,
+            notices.Add(new(identity.State == "invalid" ? PpNoticeKind.Danger : PpNoticeKind.Warning,
                 FlowerFrogIdentityText(identity), "Design.FlowerFrog.Card.Identity"));
         }
         var primary = new List<DeskPlateAction>

@@ -173,7 +173,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             : adopt is not null
                 ? () => CadTexts.Format("Design.HandStamp.Import.Adopted", roleName, name, dropped) + widths
                 : () => CadTexts.Format("Design.HandStamp.Import.Valid", roleName, name) + widths;
-        _hstImportNote = (valid ? PpNoticeKind.Info : PpNoticeKind.Error, text, role);
+        _hstImportNote = (valid ? PpNoticeKind.Info : PpNoticeKind.Danger, text, role);
         _hstNote = text;
         // When the write is rejected, the inline note is cleared, but _hstImportNote keeps the
         // outcome for the import feedback.

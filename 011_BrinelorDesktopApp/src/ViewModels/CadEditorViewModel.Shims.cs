@@ -117,7 +117,7 @@ public sealed partial class CadEditorViewModel
         ShwClear(block);
         block.Notices =
         [
-            new DeskPlateNotice(identity.State == "invalid" ? PpNoticeKind.Error : PpNoticeKind.Warning, ShimWedgeIdentityText(identity), "Design.ShimWedge.Identity.Banner"),
+            new DeskPlateNotice(identity.State == "invalid" ? PpNoticeKind.Danger : PpNoticeKind.Warning, ShimWedgeIdentityText(identity), "Design.ShimWedge.Identity.Banner"),
             new DeskPlateNotice(PpNoticeKind.Info, CadTexts["ShimWedge.Identity.BannerRule"], "Design.ShimWedge.Identity.Rule")
         ];
         if (_shwAwait != null) { block.Notices = block.Notices.Concat([new DeskPlateNotice(PpNoticeKind.Info, CadTexts["ShimWedge.Identity.DraftAwaiting"], "Design.ShimWedge.Identity.Draft")]).ToArray(); }
@@ -183,7 +183,7 @@ public sealed partial class CadEditorViewModel
         if (blocked != null) { notices.Add(new DeskPlateNotice(PpNoticeKind.Warning, blocked, "Design.ShimWedge.Card.Blocked")); }
         if (!identity.Ready)
         {
-            notices.Add(new DeskPlateNotice(identity.State == "invalid" ? PpNoticeKind.Error : PpNoticeKind.Warning,
+            notices.Add(new DeskPlateNotice(identity.State == "invalid" ? PpNoticeKind.Danger : PpNoticeKind.Warning,
                 ShimWedgeIdentityText(identity), "Design.ShimWedge.Card.Identity"));
         }
         var primary = new List<DeskPlateAction>

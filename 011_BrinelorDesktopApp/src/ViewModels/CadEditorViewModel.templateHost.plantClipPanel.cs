@@ -164,7 +164,7 @@ public sealed partial class CadEditorViewModel
                 .Where(n => n.Level == "warn")
                 .Concat(model.Notes.Where(n => n.Level == "info" && n.Code != "N-PCL-DORMANT"))
                 .DistinctBy(n => n.Code + "|" + n.Message)
-                .Select(n => new DeskPlateNotice(n.Level == "warn" ? PpNoticeKind.Warning : PpNoticeKind.Accent,
+                .Select(n => new DeskPlateNotice(n.Level == "warn" ? PpNoticeKind.Warning : PpNoticeKind.Info,
                     PlantClipTipText(n, model), "Design.PlantClip.Tip." + n.Code))]
             : Array.Empty<DeskPlateNotice>();
         if (tips.Length == 0)

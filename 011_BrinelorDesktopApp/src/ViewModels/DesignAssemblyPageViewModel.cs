@@ -8,7 +8,6 @@ using Brinelor.Desktop.Localization;
 using Brinelor.Desktop.Workspace;
 using TorviNia.Core.Models;
 using TorviNia.Geometry;
-using ModelBox = TorviNia.Geometry.Templates.PictureFrame.Box3;
 
 namespace Brinelor.Desktop.App.ViewModels;
 

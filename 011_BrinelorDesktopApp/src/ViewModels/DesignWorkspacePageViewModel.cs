@@ -11,7 +11,6 @@ using TorviNia.AiClient;
 using TorviNia.Core;
 using TorviNia.Core.Models;
 using TorviNia.Geometry;
-using ModelBox = TorviNia.Geometry.Templates.PictureFrame.Box3;
 
 namespace Brinelor.Desktop.App.ViewModels;
 

@@ -32,7 +32,6 @@ using AvalonColor = Avalonia.Media.Color;
 using AvalonPoint = Avalonia.Point;
 using AvalonVector = Avalonia.Vector;
 using AvalonWindow = Avalonia.Controls.Window;
-using AvalonKeyboardShortcut = Avalonia.Input.KeyboardShortcut;
 using Brinelor.Desktop.App.Services;
 using Brinelor.Desktop.Cad;
 using Brinelor.Desktop.Devices;

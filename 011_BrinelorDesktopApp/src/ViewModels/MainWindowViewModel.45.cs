@@ -1,4 +1,3 @@
-using AiModels = TorviNia.Ai.Contracts.Models;
 using Avalonia;
 using Avalonia.Input.Platform;
 using Avalonia.Platform;

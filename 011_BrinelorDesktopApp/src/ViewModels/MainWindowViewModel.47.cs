@@ -31,7 +31,6 @@ using Avalonia.Interactivity;
 using Telrabex.SharpEngine.AvaloniaUI;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using CoreMaterial = Telrabex.SharpEngine.Materials.Material;
 using Brinelor.Desktop.Content;
 using Brinelor.Desktop.Accounts;
 using Brinelor.Desktop.Workspace;

@@ -27,7 +27,6 @@ using TorviNia.Geometry;
 using TorviNia.HostContracts;
 using TorviNia.Core;
 using TorviNia.Importing;
-using AICommand = TorviNia.Ai.Contracts.AiApplicationCommand;
 
 namespace Brinelor.Desktop.App.ViewModels;
 

@@ -29,7 +29,6 @@ using Brinelor.Desktop.Localization;
 using Brinelor.Desktop.Slicing;
 using Brinelor.Desktop.Workspace.Stl;
 using Brinelor.Desktop.Workspace.Tutorial;
-using WorkspaceResources = Brinelor.Desktop.Resources.ProjectWorkspaceResources;
 
 namespace Brinelor.Desktop.App.ViewModels;
 

@@ -25,7 +25,6 @@ using Brinelor.Desktop.Localization;
 using Brinelor.Desktop.Update.Core;
 using Brinelor.Desktop.Update.Contracts;
 using Brinelor.Desktop.Workspace;
-using StudioApp = Brinelor.Desktop.App.Studio.StudioApplicationHost;
 using TorviNia.Geometry;
 
 namespace Brinelor.Desktop.App.ViewModels;

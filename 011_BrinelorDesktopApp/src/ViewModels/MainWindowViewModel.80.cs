@@ -45,7 +45,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
 		DesktopLoginPassword = string.Empty;
 		// Local mode is entered even when SignOut reports failure; the message then tells the user
 		// cleanup did not complete.
-		SetDesktopLoginMessage(DesktopDisplayMessage.Resource(signedOut ? "Account.Runtime.SignOutComplete" : "Account.Runtime.SignOutCleanupFailed"), signedOut ? PpLoginNoticeKind.Information : PpLoginNoticeKind.Error);
+		SetDesktopLoginMessage(DesktopDisplayMessage.Resource(signedOut ? "Account.Runtime.SignOutComplete" : "Account.Runtime.SignOutCleanupFailed"), signedOut ? PpLoginNoticeKind.Info : PpLoginNoticeKind.Danger);
 		RefreshDesktopAccountPresentation();
 		InvalidateGalleryAccountState();
 		ClearProfileData();

@@ -9,7 +9,6 @@ using PriraFen.Modeling;
 using Brinelor.Desktop.Slicing;
 using Brinelor.Desktop.Cad;
 using PrinterScreenKind = Brinelor.Desktop.Devices.PrinterScreenKind;
-using SplitCollarEditorTratamento = Brinelor.Desktop.Cad.SplitCollarStepEditMeaningTreatment;
 using System.Numerics;
 using Brinelor.Desktop.Localization;
 using Brinelor.Desktop.AiCad;

@@ -268,7 +268,7 @@ public static class BearingHousingCells
         {
             var cyl = new List<BearingHousingLoftRing>();
             foreach (var p in q.StartSection) cyl.Add(new BearingHousingLoftRing(p, p));
-            return (new BearingHousingLoft(cyl, isCylinder: true), null);
+            return (new BearingHousingLoft(cyl, similar: true), null);
         }
         var a = Math.Min(q.R0, q.R1);
         // 两端半径都是 0：按筒处理
@@ -277,7 +277,7 @@ public static class BearingHousingCells
         {
             var cyl = new List<BearingHousingLoftRing>();
             foreach (var p in q.StartSection) cyl.Add(new BearingHousingLoftRing(p, p));
-            return (new BearingHousingLoft(cyl, isCylinder: true), null);
+            return (new BearingHousingLoft(cyl, similar: true), null);
         }
         // The smaller radius is zero while the larger one is not, so the cone would close to a
         // point; this is rejected.
@@ -291,7 +291,7 @@ public static class BearingHousingCells
         {
             var cyl = q.Rw.Select(p => new BearingHousingLoftRing(p, p)).ToList();
             cyl.Add(new BearingHousingLoftRing(BoreRing(q, q.R0), BoreRing(q, q.R1)));
-            return (new BearingHousingLoft(cyl, isCylinder: true), null);
+            return (new BearingHousingLoft(cyl, similar: true), null);
         }
         var st = q.StartSection;
         var en = q.EndSection;
@@ -355,7 +355,7 @@ public static class BearingHousingCells
             }
             pairs.Add(new BearingHousingLoftRing(i, mv));
         }
-        return (new BearingHousingLoft(pairs, isCylinder: false), null);
+        return (new BearingHousingLoft(pairs, similar: false), null);
     }
 
     private static Path64 BoreRing(BearingHousingYSegment q, double r)

@@ -87,8 +87,8 @@ public static class BearingHousingContact
         [
             new(BearingHousingStopFace.Rear,
                 BearingHousingGeometryText.T("bhk.side.rear"),
-                ri: c.ShoulderR + c.ShoulderChamfer, ro: c.Rs, c.Bearing.Rear, touching: true,
-                gap: standalone ? c.SplitGap : 0d, splitGap: 0d, gAxial: null)
+                InnerEdge: c.ShoulderR + c.ShoulderChamfer, OuterEdge: c.Rs, c.Bearing.Rear, Touching: true,
+                SplitGap: standalone ? c.SplitGap : 0d, PlaneY: 0d, Gap: null)
         ];
         // The front face counts as touching only when the axial gap is known and is within NumEps
         // of zero. A null GAxial counts as not touching.
@@ -96,8 +96,8 @@ public static class BearingHousingContact
         if (standalone)
             fs.Add(new(BearingHousingStopFace.Front,
                 BearingHousingGeometryText.T("bhk.side.front"),
-                ri: c.FrontShoulderR + c.FrontShoulderChamfer, ro: c.Rs, c.Bearing.Front, touching: frontTouching,
-                gap: c.SplitGap, splitGap: c.L, gAxial: c.GAxial));
+                InnerEdge: c.FrontShoulderR + c.FrontShoulderChamfer, OuterEdge: c.Rs, c.Bearing.Front, Touching: frontTouching,
+                SplitGap: c.SplitGap, PlaneY: c.L, Gap: c.GAxial));
         else if (c.RetainerOn)
         {
             bool ringNose = c.RetNose > 1e-9;
@@ -106,8 +106,8 @@ public static class BearingHousingContact
             double chamfer = Math.Min(c.RetChamfer, ringNose ? c.RetNose : c.RetT); // 對齊建模：倒角以 min(倒角參數, 實際可倒厚度)夾住
             fs.Add(new(BearingHousingStopFace.Front,
                 BearingHousingGeometryText.T("bhk.side.ret"),
-                ri: c.RetR + chamfer, ro: ringNose ? c.RetNoseR : 1e9, c.Bearing.Front, touching: frontTouching,
-                gap: 0d, splitGap: c.Lstop ?? double.NaN, gAxial: c.GAxial));
+                InnerEdge: c.RetR + chamfer, OuterEdge: ringNose ? c.RetNoseR : 1e9, c.Bearing.Front, Touching: frontTouching,
+                SplitGap: 0d, PlaneY: c.Lstop ?? double.NaN, Gap: c.GAxial));
         }
         return fs;
     }
@@ -165,10 +165,10 @@ public static class BearingHousingContact
         // within 1e-9 means the edges just meet. Anything else, including a face that is not
         // touching, is air.
         BearingHousingContactKind kind = f.Touching
-            ? (zz.Co > zz.Ci + 1e-9 ? BearingHousingContactKind.Interfere
-                : Math.Abs(zz.Co - zz.Ci) <= 1e-9 ? BearingHousingContactKind.Flush
-                : BearingHousingContactKind.GapAir)
-            : BearingHousingContactKind.GapAir;
+            ? (zz.Co > zz.Ci + 1e-9 ? BearingHousingContactKind.Face
+                : Math.Abs(zz.Co - zz.Ci) <= 1e-9 ? BearingHousingContactKind.Line
+                : BearingHousingContactKind.None)
+            : BearingHousingContactKind.None;
         string formula = BearingHousingGeometryText.T(
             "bhc.formula",
             CP.Fmt(zz.Co, 3),

@@ -240,7 +240,7 @@ public static class BearingHousingEvaluator {
         token.ThrowIfCancellationRequested();
         // Mounting with the workpiece is passed in inverted.
         IReadOnlyList<BearingHousingHardwareItem> hardware = BearingHousingHardwareLayout.Of(chain, !spec.MountWithWorkpiece);
-        BearingHousingEnvelopePart[] parts = BearingHousingHardwareLayout.EnvelopeParts(chain, hardware,
+        IReadOnlyList<BearingHousingEnvelopePart> parts = BearingHousingHardwareLayout.EnvelopeParts(chain, hardware,
             BearingHousingEnvelope.Shaft(spec));
         BearingHousingProductEnvelope product = BearingHousingEnvelope.Product(spec, solids, parts);
         List<BearingHousingMemberEnvelope> memberEnvelopes = members.Select(r => BearingHousingEnvelope.Member(spec, solids[r])).ToList();
@@ -295,7 +295,7 @@ public static class BearingHousingEvaluator {
         if (!core.Early) {
             // Stale, Savant, Due and Manual states are warnings; every other state is
             // informational.
-            issues.Add(BearingHousingIssueCodes.Make(j03.State is BearingHousingJ03State.Stale or BearingHousingJ03State.Savant or BearingHousingJ03State.Due or BearingHousingJ03State.Manual ? "warn" : "info",
+            issues.Add(BearingHousingIssueCodes.Make(j03.State is BearingHousingJ03State.Unfit or BearingHousingJ03State.Geometry or BearingHousingJ03State.Process or BearingHousingJ03State.Condition ? "warn" : "info",
                 "j03", BearingHousingIssueCodes.T("bhi.j03",
                     BearingHousingParameterResolver.J03StateName(j03.State), j03.Why), null, "J"));
             if (j03.ServiceUnconnected)

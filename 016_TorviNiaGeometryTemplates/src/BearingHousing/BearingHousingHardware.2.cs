@@ -185,7 +185,7 @@ public static class BearingHousingHardwareLayout
             double rr = sh.D / 2;
             parts.Add(new BearingHousingEnvelopePart(ShaftKey,
                 BearingHousingGeometryText.T("bhw.shaft", sh.Product ? BearingHousingGeometryText.T("bhw.shaft.product") : BearingHousingGeometryText.T("bhw.shaft.env")),
-                sh.Product ? CadPartPurpose.Standard : CadPartPurpose.Fixture,
+                sh.Product ? CadPartPurpose.Standard : CadPartPurpose.Reference,
                 new HandStampBox3(c.AxisX - rr, c.AxisX + rr, sh.Y0, sh.Y0 + sh.L,
                                   c.AxisZ - rr, c.AxisZ + rr),
                 sh.Product, null));

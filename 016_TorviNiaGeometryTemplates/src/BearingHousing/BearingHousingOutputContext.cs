@@ -86,7 +86,7 @@ public sealed record BearingHousingOutputContext
             // Size is null when the policy does not apply to this template, and SizeOk counts a
             // null size as passing.
             var size = EngineeringSizePolicy.AppliesTo("engineering-parts.bearing-housing")
-                ? EngineeringSizePolicy.Check(EngineeringSizeScope.OutputInstance, role, placement.Envelope)
+                ? EngineeringSizePolicy.Check(EngineeringSizeScope.Member, role, placement.Envelope)
                 : null;
             members.Add(new BearingHousingOutputMember(
                 role, BearingHousingTemplateDefinition.RoleName(role, spec.Structure),
@@ -192,7 +192,7 @@ public sealed record BearingHousingOutputContext
             : T("bho.note.same");
         var outJ03 = T("bho.outJ03", c.Device ?? BearingHousingParameterResolver.Phrase("out.devUnk"),
             T("bho.bodyDir." + (c.Direction == "V" ? "V" : "H")), J03Label(context.J03))
-            + (context.J03.State != BearingHousingJ03State.Clear ? T("bho.why", context.J03.Why) : string.Empty)
+            + (context.J03.State != BearingHousingJ03State.None ? T("bho.why", context.J03.Why) : string.Empty)
             + (context.J03.State != context.ProjectJ03.State ? T("bho.outJ03.differs") : string.Empty);
         var records = string.Join(" · ", BearingHousingTemplateDefinition.RecordKinds.Select(k =>
             T("bho.record", BearingHousingTemplateDefinition.RecordName(k),
@@ -294,7 +294,7 @@ public sealed record BearingHousingOutputContext
             .Select(i => i.Message.Split("——")[0]).ToList();
         // J03 lines are added only when the project J03 state is not Clear; the output-condition
         // line also needs a context, and it comes before the project line.
-        if (projectJ03.State != BearingHousingJ03State.Clear)
+        if (projectJ03.State != BearingHousingJ03State.None)
         {
             if (context is not null)
                 issues.Add(T("bho.bom.j03.out", context.Condition.Device ?? BearingHousingParameterResolver.Phrase("out.devUnk"),

@@ -13,7 +13,7 @@ public sealed record BearingHousingPathStep(
     BearingHousingCoaxial Coax, BearingHousingMotionAxis Axis, int Sign,
     IReadOnlyList<BearingHousingClearanceCell> Movers,
     IReadOnlyList<string> Obstacles, IReadOnlyList<string> Seat,
-    IReadOnlyList<string> Mate, bool Required, string? WorkKey, bool Pre);
+    IReadOnlyList<string> Mate, bool Required, string? WorkKey = null, bool Pre = false);
 
 /// <summary>One maximal run of depths sharing a class.</summary>
 public readonly record struct BearingHousingPathRun(

@@ -261,10 +261,10 @@ public static class BearingHousingStatusBuilder
         // "bad".
         string value = j.State switch
         {
-            BearingHousingJ03State.Pass => j.Fixture ? "partial" : "ok",
-            BearingHousingJ03State.NotApplicable => "off",
-            BearingHousingJ03State.NotVerified => "unverified",
-            BearingHousingJ03State.HostMissing or BearingHousingJ03State.HostPartial => "unknown",
+            BearingHousingJ03State.Match => j.Fixture ? "partial" : "ok",
+            BearingHousingJ03State.None => "off",
+            BearingHousingJ03State.Unfit => "unverified",
+            BearingHousingJ03State.Service or BearingHousingJ03State.Missing => "unknown",
             _ => "bad",
         };
         string st_ = BearingHousingParameterResolver.J03StateName(j.State);

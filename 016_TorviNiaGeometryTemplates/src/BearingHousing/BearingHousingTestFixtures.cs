@@ -252,8 +252,8 @@ public static class BearingHousingTestFixtures
 
     /// <summary>测试专用：一个声明为夹具（非生产）且不可用的 J03 配合试片服务状态。</summary>
     public static BearingHousingFitServiceStatus FixtureService { get; } = new(
-        Available: false,
-        Fixture: true,
-        ServiceName: "J03 配合试片服务（K05a）",
-        UnavailableReason: "真实 J03 生成器、档位读写与试片尚未接入：当前版本只在测试中使用标明\u201c测试夹具\u201d的记录");
+        Connected: false,
+        FixtureOnly: true,
+        Name: "J03 配合试片服务（K05a）",
+        Why: "真实 J03 生成器、档位读写与试片尚未接入：当前版本只在测试中使用标明\u201c测试夹具\u201d的记录");
 }

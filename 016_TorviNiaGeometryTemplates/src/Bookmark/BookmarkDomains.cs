@@ -67,12 +67,12 @@ public static class BookmarkDomains
             // Signed distance from the hole centre to the slip outline, less the hole radius.
             double edge = BookmarkPlanar.SignedDistance(slip, center.Item1, center.Item2) - chain.Hd / 2.0;
             token.ThrowIfCancellationRequested();
-            Paths64 region = CookieCutterPlanar.Difference(slip, hole);
-            return new(chain, "", slip, region, empty, empty, empty, empty, hole)
+            Paths64 slipRegion = CookieCutterPlanar.Difference(slip, hole);
+            return new(chain, "", slip, slipRegion, empty, empty, empty, empty, hole)
             {
                 HoleCenter = center, HoleEdge = edge,
                 OutlinePieces = CookieCutterPlanar.Pieces(slip).Count,
-                RegionPieces = CookieCutterPlanar.Pieces(region).Count
+                RegionPieces = CookieCutterPlanar.Pieces(slipRegion).Count
             };
         }
         // An S03 chain needs a positive A, as the slot cut depends on it; zero or negative is

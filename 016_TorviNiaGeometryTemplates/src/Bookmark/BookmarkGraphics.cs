@@ -199,7 +199,7 @@ public static class BookmarkGraphics
         var domains = BookmarkContent.FaceDomains(art);
         // A graphic is fitted to the engrave domain only when the face domains resolve a non-empty
         // one. Otherwise DefaultBox is used.
-        var allowed = domains.Valid && domains.Engrave.Count > 0 ? domains.Engrave : null;
+        var allowed = domains.Ok && domains.Allowed.Count > 0 ? domains.Allowed : null;
         var adopt = Adopt(graphicKey, allowed, art.Layout, store);
         if (!adopt.Ok)
         {

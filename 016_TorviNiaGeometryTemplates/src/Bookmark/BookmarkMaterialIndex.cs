@@ -132,7 +132,7 @@ internal sealed class BookmarkMaterialIndex
                     y = topMarked;
                     // A marked top gets no zone lookup; its part comes from the chain's sign
                     // alone.
-                    part = chain.Neg ? BookmarkPart.Cleft : BookmarkPart.Panel;
+                    part = chain.Neg ? BookmarkPart.EngraveFloor : BookmarkPart.Relief;
                 }
             }
             result = new BookmarkTop(areaPlain + areaMarked, z, y, part)

@@ -19,13 +19,13 @@ public static class BookmarkReadout
     public static BookmarkPathState StateOf(BookmarkRelationClass c) => c switch
     {
         BookmarkRelationClass.Hit => BookmarkPathState.Hit,
-        BookmarkRelationClass.Possible => BookmarkPathState.Poss,
+        BookmarkRelationClass.Unconf => BookmarkPathState.Poss,
         BookmarkRelationClass.Unknown => BookmarkPathState.Unknown,
         BookmarkRelationClass.PTouch => BookmarkPathState.PTouch,
         BookmarkRelationClass.Touch => BookmarkPathState.Touch,
         BookmarkRelationClass.Clear => BookmarkPathState.Clear,
         BookmarkRelationClass.Outside => BookmarkPathState.Out,
-        BookmarkRelationClass.NotOn => BookmarkPathState.Idle,
+        BookmarkRelationClass.Idle => BookmarkPathState.Idle,
         BookmarkRelationClass.Off => BookmarkPathState.Off,
         _ => BookmarkPathState.Unknown,
     };
@@ -166,7 +166,7 @@ public static class BookmarkReadout
         // are no rows, so the order does not matter.
         if (r.Rows.Count == 0) return BookmarkRelationText.T("bmr.proc.off");
         var unk = rows.Where(x => x.Unknown).Select(x => BookmarkRelationText.T("bmr.proc.unkItem", x.Name, x.Why ?? "")).ToList();
-        var poss = rows.Where(x => x.Worst == BookmarkRelationClass.Possible).Select(x => x.Name).ToList();
+        var poss = rows.Where(x => x.Worst == BookmarkRelationClass.Unconf).Select(x => x.Name).ToList();
         var ptouch = rows.Where(x => x.Worst == BookmarkRelationClass.PTouch).Select(x => x.Name).ToList();
         var touch = rows.Where(x => x.Worst == BookmarkRelationClass.Touch).Select(x => x.Name).ToList();
         // Only the strongest non-Hit level is named; weaker levels that are also present are left
@@ -204,7 +204,7 @@ public static class BookmarkReadout
             {
                 // Point runs and states that mean no contact are skipped, so only visible contact
                 // or uncertainty windows are checked for being too narrow.
-                if (run.Point || (run.Class is BookmarkRelationClass.Clear or BookmarkRelationClass.Off or BookmarkRelationClass.NotOn or BookmarkRelationClass.Outside)) continue;
+                if (run.Point || (run.Class is BookmarkRelationClass.Clear or BookmarkRelationClass.Off or BookmarkRelationClass.Idle or BookmarkRelationClass.Outside)) continue;
                 // Width in pixels is the fraction of the track times the track width. Example: a
                 // 0.002 run on a 1200 px track is 2.4 px, which is under the default 3 and so
                 // counts as narrow.

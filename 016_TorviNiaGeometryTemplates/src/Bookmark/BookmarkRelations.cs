@@ -116,7 +116,7 @@ public static class BookmarkRelations
         var reading = BookmarkPageRelation.Read(field, page, side, BookmarkTimeline.PoseOf(page, gap, s).Depth);
         // A row names the part it reached unless the class is Seal. Sealed readings carry no part
         // name.
-        return new BookmarkRelationReading(reading.Class, null, reading.Margin, reading.Lo, reading.Hi, reading.Part, reading.Class != BookmarkRelationClass.Seal ? new[] { BookmarkPartNames.Name(reading.Part) } : Array.Empty<string>(), reading.Domain, reading.PenWitness, reading.SepWitness, reading.Top, reading.Dc, reading.InWindow, reading.Face);
+        return new BookmarkRelationReading(reading.Class, null, reading.Margin, reading.Lo, reading.Hi, reading.Part, reading.Class != BookmarkRelationClass.Sep ? new[] { BookmarkPartNames.Name(reading.Part) } : Array.Empty<string>(), reading.Domain, reading.PenWitness, reading.SepWitness, reading.Top, reading.Dc, reading.InWindow, reading.Face);
     }
     private static BookmarkRelationRow UnknownRow(string id, string name, string why)
     {
@@ -125,17 +125,17 @@ public static class BookmarkRelations
     }
     private static BookmarkRelationResult Finish(BookmarkRelationInput input, List<BookmarkRelationRow> rows, BookmarkScope scope, IReadOnlyList<string>? missing = null, IReadOnlyList<string>? inputBad = null, bool rangeInvalid = false, BookmarkPageReference? page = null, BookmarkProcessPosition? position = null, BookmarkTarget? target = null)
     {
-        bool damage = rows.Any(x => x.Worst == BookmarkRelationClass.Damage);
-        bool potential = rows.Any(x => x.Worst == BookmarkRelationClass.Potential || x.Unknown);
+        bool damage = rows.Any(x => x.Worst == BookmarkRelationClass.Pen);
+        bool potential = rows.Any(x => x.Worst == BookmarkRelationClass.Unconf || x.Unknown);
         bool possible = rows.Any(x => x.Worst == BookmarkRelationClass.Possible);
-        bool clear = rows.Any(x => x.Worst == BookmarkRelationClass.Clear);
+        bool clear = rows.Any(x => x.Worst == BookmarkRelationClass.Touch);
         // The order sets precedence: Damage, then Potential (unknown rows count here), then
         // Possible. With no rows at all the result is Unknown, and Seal is reached only when every
         // row's worst class is Seal.
-        var conclusion = damage ? BookmarkPathConclusion.Hit : potential ? BookmarkPathConclusion.Potential : possible ? BookmarkPathConclusion.PossibleTouch : rows.Count == 0 ? BookmarkPathConclusion.Unknown : clear ? BookmarkPathConclusion.Ok : BookmarkPathConclusion.Seal;
+        var conclusion = damage ? BookmarkPathConclusion.Hit : potential ? BookmarkPathConclusion.Unknown : possible ? BookmarkPathConclusion.PossibleTouch : rows.Count == 0 ? BookmarkPathConclusion.Unknown : clear ? BookmarkPathConclusion.Touch : BookmarkPathConclusion.Ok;
         // Worst starts at Seal and only moves up by classifier rank, so an empty row list reports
         // Seal here even though the conclusion is Unknown.
-        var worst = BookmarkRelationClass.Seal;
+        var worst = BookmarkRelationClass.Sep;
         foreach (var row in rows)
         {
             if (BookmarkRelationClassifier.Rank(row.Worst) > BookmarkRelationClassifier.Rank(worst))
@@ -177,16 +177,16 @@ public static class BookmarkRelations
             if (row.Unknown) { Add(o, "pgPart", "warn", "pg.x0", "pgPart", new[] { row.Name, row.Why ?? "" }, row); continue; }
             // The union row is skipped unless it is the only source of damage, so the same hit is
             // not reported twice.
-            if (row.Kind == BookmarkRowKind.All && (row.Worst != BookmarkRelationClass.Damage || r.Rows.Any(x => !ReferenceEquals(x, row) && x.Worst == BookmarkRelationClass.Damage))) continue;
+            if (row.Kind == BookmarkRowKind.All && (row.Worst != BookmarkRelationClass.Pen || r.Rows.Any(x => !ReferenceEquals(x, row) && x.Worst == BookmarkRelationClass.Pen))) continue;
             var runs = row.RunsOf(row.Worst);
             string win = BookmarkReadout.RunsText(runs);
-            if (row.Worst == BookmarkRelationClass.Damage)
+            if (row.Worst == BookmarkRelationClass.Pen)
             {
                 string who = row.Who.Count > 0 ? BookmarkRelationText.T("bmr.issue.who", string.Join("、", row.Who)) : "";
                 Add(o, "pgHit", "error", row.Kind == BookmarkRowKind.Lo ? "pg.zb" : "pg.Gz", "pgHit", new[] { row.Name, who, win, row.Basis }, row, runs);
                 continue;
             }
-            if (row.Worst == BookmarkRelationClass.Potential)
+            if (row.Worst == BookmarkRelationClass.Unconf)
             {
                 // The witness is read at the midpoint of the first run.
                 string wit = runs.Count > 0 ? BookmarkReadout.WitnessText(row.At((runs[0].T0 + runs[0].T1) / 2.0)) : "";
@@ -198,12 +198,12 @@ public static class BookmarkRelations
                 continue;
             }
             if (row.Worst == BookmarkRelationClass.Possible) { Add(o, "pgPTouch", "info", page.ErrG > 0 ? "pg.eG" : "pg.ez", "pgPTouch", new[] { row.Name, win }, row, runs); continue; }
-            if (row.Worst == BookmarkRelationClass.Clear) { Add(o, "pgTouch", "info", "pg.Gz", "pgTouch", new[] { row.Name, win }, row, runs); continue; }
+            if (row.Worst == BookmarkRelationClass.Touch) { Add(o, "pgTouch", "info", "pg.Gz", "pgTouch", new[] { row.Name, win }, row, runs); continue; }
         }
         if (r.Target is { } t)
         {
             // The Off wording depends on whether any row already recorded damage.
-            if (t.State == BookmarkTargetState.Off) Add(o, "pgPos", "warn", "pg.dx", "pgPos", new[] { BookmarkParameterResolver.Phrase(r.Rows.Any(x => x.Worst == BookmarkRelationClass.Damage) ? "pgPos.pen" : "pgPos.none") });
+            if (t.State == BookmarkTargetState.Off) Add(o, "pgPos", "warn", "pg.dx", "pgPos", new[] { BookmarkParameterResolver.Phrase(r.Rows.Any(x => x.Worst == BookmarkRelationClass.Pen) ? "pgPos.pen" : "pgPos.none") });
             else if (t.State == BookmarkTargetState.Shallow) Add(o, "pgShort", "warn", "pg.D", "pgShort", new[] { BookmarkParameterResolver.R(t.Depth, 2) });
             else if (t.State == BookmarkTargetState.Maybe) Add(o, "pgPos", "warn", "pg.ex", "pgPos.maybe", Array.Empty<string>());
         }

@@ -52,9 +52,9 @@ public static class BookmarkRoot
         // Free means no join and no overlap Ov. No join or more than one outline piece means None.
         // Anything else is Attached.
         BookmarkRootConnection connection = joinArea <= 1e-6 && chain.Ov <= 1e-7
-            ? BookmarkRootConnection.Gap
+            ? BookmarkRootConnection.Tangent
             : joinArea <= 1e-6 || domains.OutlinePieces != 1
-                ? BookmarkRootConnection.None
+                ? BookmarkRootConnection.Gap
                 : BookmarkRootConnection.Fused;
 
         return new BookmarkRootResult(
@@ -88,12 +88,12 @@ public static class BookmarkRoot
         // A strip EntryBand deep just below Yj, spanning the rod width, finds the X range where
         // the region actually meets the crossing.
         Paths64 engagement = CookieCutterPlanar.Region(
-            [
+            [[
                 new CookieCutterPoint(-half, chain.Yj - EntryBand),
                 new CookieCutterPoint(half, chain.Yj - EntryBand),
                 new CookieCutterPoint(half, chain.Yj),
                 new CookieCutterPoint(-half, chain.Yj),
-            ],
+            ]],
             FillRule.NonZero);
         CookieCutterBounds? engaged = CookieCutterPlanar.Bounds(CookieCutterPlanar.Intersect(domains.Region, engagement));
         if (engaged is not { Width: > 0 })
@@ -104,12 +104,12 @@ public static class BookmarkRoot
         // Adds a column W deep below Yj over that X range, so the returned root at (0, Yj - W/2)
         // lies inside the measured region.
         Paths64 column = CookieCutterPlanar.Region(
-            [
+            [[
                 new CookieCutterPoint(engaged.Value.X0, chain.Yj - chain.W),
                 new CookieCutterPoint(engaged.Value.X1, chain.Yj - chain.W),
                 new CookieCutterPoint(engaged.Value.X1, chain.Yj),
                 new CookieCutterPoint(engaged.Value.X0, chain.Yj),
-            ],
+            ]],
             FillRule.NonZero);
         return (CookieCutterPlanar.Union(domains.Region, column), (0, chain.Yj - half));
     }

@@ -329,7 +329,7 @@ public static class BookmarkTimeline
     {
         ArgumentNullException.ThrowIfNull(runs);
         // The loop starts from this class, so an empty sequence returns it.
-        TorviNia.Core.Templates.BookmarkRelationClass worst = TorviNia.Core.Templates.BookmarkRelationClass.NoTouchingMaterialOrCrossesPlanes;
+        TorviNia.Core.Templates.BookmarkRelationClass worst = TorviNia.Core.Templates.BookmarkRelationClass.Sep;
         foreach (BookmarkRun run in runs)
             if (TorviNia.Core.Templates.BookmarkRelationClassifier.Rank(run.Class) > TorviNia.Core.Templates.BookmarkRelationClassifier.Rank(worst))
                 worst = run.Class;

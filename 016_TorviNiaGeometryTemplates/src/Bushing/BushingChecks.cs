@@ -59,7 +59,7 @@ public static class BushingChecks
         // against Rs 5.00 gives 0.02.
         double delta = rin.R - shaft.Rs;
         var cls = BushingMechanics.RadialClass(delta, c.PressIntent);
-        string scope = ov.Kind == BushingOverlapKind.SpansBushing ? "轴段贯穿轴套全长"
+        string scope = ov.Kind == BushingOverlapKind.Through ? "轴段贯穿轴套全长"
             : $"部分重叠 {FitFmt(ov.Length, 3)} mm（Z {FitFmt(ov.Z0, 3)}…{FitFmt(ov.Z1, 3)}）";
         return new(
             ov,
@@ -98,7 +98,7 @@ public static class BushingChecks
                 mount.FaceZ,
                 mount.Z1,
                 ov,
-                BushingRadialClass.BoreTolerance,
+                BushingRadialClass.Unres,
                 BushingPath.MountRingInvalid(mount),
                 "套筒与孔座的轴向重叠数值不可用：外圆配合未确认");
 
@@ -272,11 +272,11 @@ public static class BushingChecks
                 // chamfered start or end mouth points at that chamfer, a stop point whose inner
                 // radius exceeds Rh sits in the start chamfer, and every other point falls back to
                 // the outer diameter.
-                string field = wm.At.Tag == BushingWallTag.Start && c.ChamferA > ChamferPresentEps
+                string field = wm.At.Tag == BushingWallTag.StartMouth && c.ChamferA > ChamferPresentEps
                     ? "bore.chamferStart"
-                    : wm.At.Tag == BushingWallTag.End && c.ChamferB > ChamferPresentEps
+                    : wm.At.Tag == BushingWallTag.EndMouth && c.ChamferB > ChamferPresentEps
                         ? "bore.chamferEnd"
-                        : wm.At.Tag == BushingWallTag.Stop && wm.At.Rin > c.Rh + ChamferPresentEps
+                        : wm.At.Tag == BushingWallTag.Shoulder && wm.At.Rin > c.Rh + ChamferPresentEps
                             ? "bore.chamferStart"
                             : "body.outerDiameter";
                 rows.Add(Fail(
@@ -365,7 +365,7 @@ public static class BushingChecks
         // mouth also lying at 0 is named as the shoulder.
         if (c.IsS02 && Math.Abs(z) <= tol)
         {
-            if (e.Side == BushingProfileSide.Flange)
+            if (e.Side == BushingProfileSide.Minus)
                 return BushingGeometryText.T("bsw.shoulderFlange", at);
             // An inner radius above Rh means the shoulder point sits inside a chamfer.
             return e.Rin > c.Rh + ChamferPresentEps

@@ -332,4 +332,4 @@ public sealed record BushingRecheck(
 
 /// <summary>Immutable generated-body facts: the physical solid, its readback and the readback verdict.</summary>
 public sealed record BushingGeometry(
-    BushingSolidResult Solid, BushingReadbackResult Readback, BushingReadbackVerdict Verdict);
+    BushingSolidResult Solid, BushingReadbackResult? Readback = null, BushingReadbackVerdict? Verdict = null);

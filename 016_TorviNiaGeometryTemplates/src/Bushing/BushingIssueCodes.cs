@@ -247,7 +247,7 @@ public static class BushingIssueCodes
                 issues.Add(Mdr("shaftNoOverlap", sf.Why, "shaftRef.startZ", unknown: !inst));
             else
             {
-                if (sf.Overlap.Kind == BushingOverlapKind.CylindricalPartial)
+                if (sf.Overlap.Kind == BushingOverlapKind.Partial)
                     issues.Add(Make("info", "shaftPartial", BushingGeometryText.T("bsi.shaftPartial", sf.Why), "shaftRef.startZ", "F"));
                 var bodyTxt = BushingGeometryText.T("bsi.shaftBase",
                     BushingGeometryText.Fmt(c.Dh, 4), BushingGeometryText.Fmt(c.Shaft.Ds, 4),
@@ -433,7 +433,7 @@ public static class BushingIssueCodes
         ArgumentNullException.ThrowIfNull(service);
         // Only the two confirmed states count as passing; every other state, unknown ones
         // included, is shown as a warning.
-        var ok = j01.State is HoleShaftFitState.Confirmed or HoleShaftFitState.ConfirmedMinimum;
+        var ok = j01.State is HoleShaftFitState.Match;
         var lv = ok ? "info" : "warn";
         var issues = new List<BushingIssue>
         {

@@ -318,7 +318,7 @@ public static partial class BushingOutput
         // and Why stays empty.
         var verdict = TorviNia.Core.Templates.Engineering.EngineeringSizePolicy.AppliesTo("engineering-parts.bushing")
             ? TorviNia.Core.Templates.Engineering.EngineeringSizePolicy.Check(
-                TorviNia.Core.Templates.Engineering.EngineeringSizeScope.Bushing, transform.PoseId, size)
+                TorviNia.Core.Templates.Engineering.EngineeringSizeScope.Pose, transform.PoseId, size)
             : null; // 合同没落地：不臆造合同数值，也不回退用户尺寸
         var over = verdict is null ? System.Array.Empty<TorviNia.Core.Templates.Engineering.EngineeringAxisExtent>()
             : [.. verdict.Over.Concat(verdict.NonPositive).OrderBy(a => a.Axis)];

@@ -31,20 +31,20 @@ public static class BushingReferences
         {
             bool p = s.InProduct;
             // A shaft that is in the product counts as a Body; otherwise it is display-only.
-            r.Add(Ring("shaft", BushingReferenceShape.Cylinder, p ? CadPartPurpose.Body : CadPartPurpose.Visual,
+            r.Add(Ring("shaft", BushingReferenceShape.Cylinder, p ? CadPartPurpose.Body : CadPartPurpose.Reference,
                 BushingGeometryText.T(p ? "bsr.shaftProd" : "bsr.shaft"), 0, s.Rs, s.Zs, s.Z1));
         }
         var m = c.Mount;
         if (m.On && double.IsFinite(m.Rb) && double.IsFinite(m.Rsup) && double.IsFinite(m.FaceZ) && double.IsFinite(m.Z1)
             && m.Rsup > m.Rb && m.T > 0)
         {
-            r.Add(Ring("mount", BushingReferenceShape.Tube, CadPartPurpose.Visual, BushingGeometryText.T("bsr.mount"), m.Rb, m.Rsup, m.FaceZ, m.Z1));
+            r.Add(Ring("mount", BushingReferenceShape.Tube, CadPartPurpose.Reference, BushingGeometryText.T("bsr.mount"), m.Rb, m.Rsup, m.FaceZ, m.Z1));
         }
         var k = e.Stop;
         // The contact ring is centred on Z=0 and is 2·0.06 = 0.12 thick.
         if (k is { Kind: BushingStopKind.Contact } && double.IsFinite(k.Rin) && double.IsFinite(k.Rout))
         {
-            r.Add(Ring("contact", BushingReferenceShape.Tube, CadPartPurpose.Visual, BushingGeometryText.T("bsr.contact"),
+            r.Add(Ring("contact", BushingReferenceShape.Tube, CadPartPurpose.Reference, BushingGeometryText.T("bsr.contact"),
                 k.Rin, k.Rout, -ContactHalfThickness, ContactHalfThickness));
         }
         foreach (var w in e.Path)
@@ -54,7 +54,7 @@ public static class BushingReferences
             // below its tip; for example, tip 5 and Travel 3 span Z 2 to 5.
             double tip = w.Key == "shaft" ? s.Zs : c.ZA;
             if (!double.IsFinite(tip)) continue;
-            r.Add(Ring("path." + w.Key, BushingReferenceShape.AxisLine, CadPartPurpose.Visual, BushingGeometryText.T("bsr.path"),
+            r.Add(Ring("path." + w.Key, BushingReferenceShape.AxisLine, CadPartPurpose.Reference, BushingGeometryText.T("bsr.path"),
                 0, 0, tip - w.Travel, tip));
         }
         return r;
@@ -110,7 +110,7 @@ public static class BushingSection
         const double eps = 5e-7;
         // The plane is pushed off the exact thinnest Z toward the side given by the wall point:
         // down for Inner, up otherwise.
-        double v = w.At.Z + (w.At.Side == BushingProfileSide.Inner ? -eps : eps);
+        double v = w.At.Z + (w.At.Side == BushingProfileSide.Minus ? -eps : eps);
         // Clamping keeps the plane strictly inside the part. If ZB−ZA is 2·eps or less, the second
         // check runs last and the result is ZA+eps.
         if (v >= chain.ZB) v = chain.ZB - eps;

@@ -200,7 +200,7 @@ public static class BushingStatusBuilder
         bool fits = device.Fits(e.PoseSize);
         st.Set("D", fits ? "ok" : "out",
             why: BushingGeometryText.T("bss.D.why"),
-            body: BushingGeometryText.T(fits ? "bss.D.fits" : "bss.D.out", device.Name));
+            word: BushingGeometryText.T(fits ? "bss.D.fits" : "bss.D.out", device.Name));
     }
 
     // ——— J 配合灯 ———
@@ -210,16 +210,16 @@ public static class BushingStatusBuilder
         // unknown.
         string color = j.State switch
         {
-            HoleShaftFitState.ValidPair => j.Fixture ? "partial" : "ok",
-            HoleShaftFitState.NotSelected => "off",
-            HoleShaftFitState.ContractViolation or HoleShaftFitState.IllegalPair => "bad",
+            HoleShaftFitState.Match => j.Fixture ? "partial" : "ok",
+            HoleShaftFitState.None => "off",
+            HoleShaftFitState.Size or HoleShaftFitState.Process => "bad",
             _ => "unknown"
         };
         // 配合词:带夹具时套一层,服务未连接时再套一层
         string word = BushingParameterResolver.J01StateName(j.State);
         string state = j.Fixture ? BushingGeometryText.T("bss.J.withFixture", word) : word;
         string body = j.ServiceUnconnected ? BushingGeometryText.T("bss.J.svc", state) : state;
-        st.Set("J", color, why: j.Why ?? "", body: body);
+        st.Set("J", color, why: j.Why ?? "", word: body);
     }
 
     // ——— R 证据三件档 ———
@@ -247,7 +247,7 @@ public static class BushingStatusBuilder
         string ckState = ck is null || ck.State == "unverified" ? "none" : ck.State == "record" ? "record" : "partial";
         string ckBody = ck is not null && ck.State != "unverified"
             ? BushingTemplateDefinition.RecordStateName("ck", ck.State) : BushingGeometryText.T("bss.ck.none");
-        st.Set("ck", ckState, body: ckBody);
+        st.Set("ck", ckState, word: ckBody);
     }
 
     // ——— 安装包的固定结果句:把整块设计的状态读一遍,落到一句终局话;灯与弹窗同源(同一 e.Status)———

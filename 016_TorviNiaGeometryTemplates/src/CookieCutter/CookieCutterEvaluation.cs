@@ -104,7 +104,7 @@ public sealed class CookieCutterEvaluation
         = new Dictionary<string, CookieCutterMemberResult>(StringComparer.Ordinal);
     /// <summary>P: the legacy CC-R connection outcome (CC-R15, CC8, CC-T34): approved contacts or a
     /// fatal gap violation, baked into the package or pending reapproval. Not connected by default.</summary>
-    public CookieCutterRelationOutcome Relations { get; internal set; } = CookieCutterRelationOutcome.NotConnected();
+    public CookieCutterRelationOutcome Relations { get; internal set; } = CookieCutterRelationOutcome.NotConnected(false);
 
     /// <summary>P: the result visibility/status (CC-S). The same object every bind is derived from.</summary>
     public CookieCutterStatus Status { get; } = new();

@@ -375,7 +375,7 @@ public static class CookieCutterEvaluator
                 if (fit != null)
                 {
                     var poss = fit.PossibleLayers;
-                    var range = poss.Count > 0 ? poss[0].Range : null;
+                    var range = poss.Count > 0 ? poss[0].Range : (CookieCutterSignRange?)null;
                     // The witness is only shown when both a positive and a negative sample exist;
                     // the negative sample's value is negated for display.
                     string witness = range is { Positive: { } p, Negative: { } n }
@@ -446,7 +446,7 @@ public static class CookieCutterEvaluator
     }
 
     private static string RowTag(CookieCutterPathRow r)
-        => Phrase("path.tag", Phrase("path." + (r.Phase == CookieCutterPhaseKind.Cut ? "cut" : "stamp")),
+        => Phrase("path.tag", Phrase("path." + (r.Phase == CookieCutterPhaseId.Cut ? "cut" : "stamp")),
             ObjectName(r), MemberName(r));
 
     private static string RowName(CookieCutterPathRow r) => ObjectName(r) + "·" + MemberName(r);

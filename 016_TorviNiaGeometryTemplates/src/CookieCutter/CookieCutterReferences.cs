@@ -276,8 +276,8 @@ public static class CookieCutterReferences
         // of the ±width dead zone, and Unknown otherwise; with no error, a gap inside the dead
         // zone counts as True.
         CookieCutterSupportClass cls = ez > Tol
-            ? (g - ez > width ? CookieCutterSupportClass.Present : g + ez < -width ? CookieCutterSupportClass.Absent : CookieCutterSupportClass.Unknown)
-            : (g > width ? CookieCutterSupportClass.Present : g < -width ? CookieCutterSupportClass.Absent : CookieCutterSupportClass.True);
+            ? (g - ez > width ? CookieCutterSupportClass.Separated : g + ez < -width ? CookieCutterSupportClass.Hit : CookieCutterSupportClass.Unknown)
+            : (g > width ? CookieCutterSupportClass.Separated : g < -width ? CookieCutterSupportClass.Hit : CookieCutterSupportClass.Touch);
         return new CookieCutterSupportStatic(cls, g, ez, null);
     }
 

@@ -463,7 +463,7 @@ public static class DeskPlateFaceLayout
         double s = height / span;
         // Tracking adds index × tracking to every point of each cluster, spreading clusters apart
         // without changing their shapes.
-        return outline.Clusters.SelectMany((c, index) => c.Contours.Select(r => r.Select(p => new Vector2((float)(p.X * s + index * tracking), (float)((p.Y - minY) * s)))).ToArray()).ToArray();
+        return outline.Clusters.SelectMany((c, index) => c.Contours.Select(r => r.Select(p => new Vector2((float)(p.X * s + index * tracking), (float)((p.Y - minY) * s))).ToArray()).ToArray()).ToArray();
     }
 
     private static (double Left, double Right) LineSpan(TemplateTextOutline outline, double height, double tracking)

@@ -391,7 +391,7 @@ public static class EmbossToolRelations
 		rows.Add(Make("seatL", EmbossToolRelationText.T("rel.seatL"), EmbossToolRowKind.Nut, EmbossToolRelationText.T("rel.basis.seat"), s => new EmbossToolReading(
 			InNutPhase(s) ? headCls : EmbossToolRelationClass.Idle,
 			InNutPhase(s) ? headWhy : null), [.35, .65]));
-		EmbossToolRelationClass Part(EmbossToolSeatResult sd) => sd.State == EmbossToolSeatState.None ? EmbossToolRelationClass.Held
+		EmbossToolRelationClass Part(EmbossToolSeatResult sd) => sd.State == EmbossToolSeatState.Ok ? EmbossToolRelationClass.Held
 			: sd.State == EmbossToolSeatState.Corner ? EmbossToolRelationClass.HeldPart : EmbossToolRelationClass.NoHold;
 	}
 

@@ -28,8 +28,63 @@ public static class EmbossToolSeat
         // as Tip, not None.
         bool full = Math.Abs(ro - chain.Df / 2.0) <= 1e-7;
         // Any area above 1e-6 counts as Face, whatever the radius.
-        return new EmbossToolFaceArea(face, face > 1e-6 ? EmbossToolFaceKind.Face : full ? EmbossToolFaceKind.Tip : EmbossToolFaceKind.None);
+        return new EmbossToolFaceArea(face, face > 1e-6 ? EmbossToolFaceKind.Face : full ? EmbossToolFaceKind.Edge : EmbossToolFaceKind.None);
     }
+
+    /// <summary>
+    /// Seat of one fastener end (round head or hex nut) on its washer and, through the washer, on the
+    /// fork arm. Places are x positions along the bolt: the fastener face, the washer's outer and inner
+    /// faces and the arm's outer face. The state reads: Ok a full ring through the washer, Corner only
+    /// the corners on the washer, Gap the fastener has not reached a stop yet, None no bearing area at all.
+    /// </summary>
+    public static EmbossToolSeatResult Of(EmbossToolChain chain, EmbossToolFastener fastener, double ds, double wi, double wd, EmbossToolSeatPlaces places)
+    {
+        ArgumentNullException.ThrowIfNull(chain);
+        var a = (hex: fastener.Hex is not null, nf: fastener.Hex ?? 0.0, d: fastener.Diameter ?? 0.0);
+        double rOut = a.hex ? a.nf / Math.Sqrt(3.0) : a.d / 2.0;
+        double rFlat = a.hex ? a.nf / 2.0 : a.d / 2.0;
+        double rHole = wi / 2.0;
+        // Face of the fastener on the washer ring [wi/2, wd/2].
+        double washerArea = Math.Max(0.0, SeatArea(wd / 2.0, ref a) - SeatArea(rHole, ref a));
+        var washerKind = Projection(rFlat, rOut, rHole, washerArea);
+        var onArm = FaceArea(chain, rHole, wd / 2.0);
+        // What the fastener face would cover on the arm if it reached the arm plane.
+        Paths64 shape = a.hex ? [HexPath(a.nf)] : [Circle(Math.Max(a.d / 2.0, 1e-6))];
+        Paths64 armRegion = CookieCutterPlanar.Difference(Rect(chain), [Circle(chain.Df / 2.0)]);
+        double armArea = CookieCutterPlanar.Area(CookieCutterPlanar.Intersect(shape, armRegion));
+        var armKind = Projection(rFlat, rOut, chain.Df / 2.0, armArea);
+        // Gaps are measured toward the arm, so the head (left of its washer) and the nut (right of
+        // its washer) both read a positive gap before they reach it.
+        double dir = places.Arm >= places.Face ? 1.0 : -1.0;
+        double gapWasher = (places.Wash - places.Face) * dir;
+        double gapArm = (places.Arm - places.Face) * dir;
+        bool onWasher = Math.Abs(gapWasher) <= 1e-7 && washerArea > 1e-6;
+        bool washerHeld = onArm.Area > 1e-6 && Math.Abs(places.WashIn - places.Arm) <= 1e-7;
+        bool contactWasher = onWasher;
+        bool armReached = Math.Abs(gapArm) <= 1e-7 && armArea > 1e-6;
+        bool reach = (contactWasher && washerHeld) || armReached;
+        var nominal = washerArea > 1e-6 && onArm.Area > 1e-6
+            ? (washerKind == EmbossToolProjectionKind.Ring ? EmbossToolNominalSeat.Ring : EmbossToolNominalSeat.Corner)
+            : EmbossToolNominalSeat.None;
+        var state = contactWasher && washerHeld
+                ? (washerKind == EmbossToolProjectionKind.Ring ? EmbossToolSeatState.Ok : EmbossToolSeatState.Corner)
+            : armReached ? (armKind == EmbossToolProjectionKind.Ring ? EmbossToolSeatState.Ok : EmbossToolSeatState.Corner)
+            : armArea > 1e-6 || (washerArea > 1e-6 && onArm.Area > 1e-6) ? EmbossToolSeatState.Gap
+            : EmbossToolSeatState.None;
+        return new EmbossToolSeatResult(ds / 2.0, rOut, rHole, washerArea, washerKind, onArm.Area, onArm.Kind,
+            armArea, armKind, places.Face, places.Arm, gapWasher, gapArm, onWasher,
+            contactWasher ? washerArea : 0.0, contactWasher, reach, nominal, state);
+    }
+
+    /// <summary>
+    /// How a fastener outline of flat radius rFlat and corner radius rOut lies over a hole of radius
+    /// rHole: all round it (Ring), only its corners (Corner), just tangent (Edge) or inside (Clear).
+    /// </summary>
+    private static EmbossToolProjectionKind Projection(double rFlat, double rOut, double rHole, double area) =>
+        area > 1e-6 && rFlat > rHole + 1e-7 ? EmbossToolProjectionKind.Ring
+        : area > 1e-6 ? EmbossToolProjectionKind.Corner
+        : Math.Abs(rOut - rHole) <= 1e-7 ? EmbossToolProjectionKind.Edge
+        : EmbossToolProjectionKind.Clear;
 
     /// <summary>
     /// For nf = 10 this gives about 86.60.

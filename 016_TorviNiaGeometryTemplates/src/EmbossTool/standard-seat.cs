@@ -53,6 +53,6 @@ namespace TorviNia.Geometry.Templates.EmbossTool {
         public bool Verified { get; init; }
 
         /// <summary>Рычаг у колодки или на ней — без зазора.</summary>
-        public bool Held => (uint)State <= (uint)EmbossToolSeatState.Bearing;
+        public bool Held => (uint)State <= (uint)EmbossToolSeatState.Corner;
     }
 }

@@ -74,7 +74,7 @@ public sealed class HandStampCouponGenerator
 		// The notch count encodes the clearance level on the printed ring, so each ring can be
 		// told apart after printing.
 		int notches = HandStampTemplateDefinition.ThreadCoupon.NotchCount(level);
-		var spec = new HandStampBodySpec(underCut: 5.5, spin: 0, split: true)
+		var spec = new HandStampBodySpec(T: 5.5, H: 0, HandleOn: false, HandleHeight: 0, RootDiameter: 0, GripDiameter: 0, HandleX: 0, HandleY: 0)
 		{
 			Split = true,
 			ThreadClearance = level,
@@ -98,7 +98,7 @@ public sealed class HandStampCouponGenerator
 		// The internal thread starts at the bottom of the hole (HoleZ.A) and uses the ring's own
 		// clearance level.
 		var thread = HandStampThread.Internal(HandStampThread.Layout(level, null), null,
-			holeZ: spec.HoleZ.HoleZFrom);
+			z0: spec.HoleZ.HoleZFrom);
 		return new HandStampCoupon("ring", level, notches,
 			Finish(kernel, layers, thread, token), "open-down",
 			HandStampTemplateDefinition.ThreadCoupon.FitValues(level));

@@ -353,7 +353,7 @@ public static class HandStampModelBuilder
         ArgumentNullException.ThrowIfNull(border);
         // Only layers of kind Same or Shallower count as raised material. With none, a zero face
         // is returned with Matches false, and it is not reported as a mismatch.
-        var raised = layers.Where(l => l.Kind is HandStampLayerKind.Same or HandStampLayerKind.Shallower).ToArray();
+        var raised = layers.Where(l => l.Kind is HandStampLayerKind.WorkFace or HandStampLayerKind.FixtureRaise).ToArray();
         if (raised.Length == 0)
         {
             return new HandStampTopFace(0, new Paths64(), 0, 0, false);

@@ -89,7 +89,7 @@ public static class HandStampSolid
             layers.Select(l => PlanterLayerPart.Prism(
                 HandStampLayers.PartKey(l.Kind) + l.Step.ToString(CultureInfo.InvariantCulture),
                 HandStampLayers.PartKey(l.Kind),
-                l.Z0, l.Z1, l.Region)).ToList(), validate: true, token: token);
+                l.Z0, l.Z1, l.Region)).ToList(), terminating: true, token: token);
         var problems = new List<string>(source.Problems);
         // The builder can report invalid with no message. One key is then chosen in order of
         // precedence: open, duplicate, volume.

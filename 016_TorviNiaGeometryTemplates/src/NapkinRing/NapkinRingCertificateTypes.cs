@@ -46,6 +46,6 @@ public sealed record NapkinRingPoseNominal(NapkinRingRingClearance Ring, double 
 /// sign margins, and an explicit CapReached flag (a driver cap is never Infeasible).</summary>
 public sealed record NapkinRingPoseBounds(
     double FrontZ, double BackZ,
-    NapkinRingBounds Ring, NapkinRingBounds Plaque, NapkinRingBounds Union,
+    NapkinRingBounds Ring, NapkinRingBounds? Plaque, NapkinRingBounds? Union,
     NapkinRingPoseNominal Nominal,
     bool CapReached);

@@ -549,7 +549,7 @@ public static class NapkinRingRelations
         // fallback.
         var para = rows.Any(r => r.Worst == NapkinRingRelationClass.Hit) ? NapkinRingPathConclusion.Hit
             : rows.Any(r => r.Worst == NapkinRingRelationClass.Possible || r.Unknown) ? NapkinRingPathConclusion.PossibleTouch
-            : rows.Any(r => r.Worst == NapkinRingRelationClass.Till) ? NapkinRingPathConclusion.PathTill
+            : rows.Any(r => r.Worst == NapkinRingRelationClass.Till) ? NapkinRingPathConclusion.PossibleTouch
             : rows.Count == 0 ? NapkinRingPathConclusion.Unknown
             : rows.Any(r => r.Worst == NapkinRingRelationClass.Touch) ? NapkinRingPathConclusion.Touch
             : NapkinRingPathConclusion.Ok;

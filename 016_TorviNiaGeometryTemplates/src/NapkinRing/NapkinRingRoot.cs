@@ -89,14 +89,14 @@ public sealed record NapkinRingRootResult(
     /// The neck is narrower than the root floor by more than <c>0.05 mm</c>.
     /// </summary>
     public bool Narrow =>
-        RootMinUsed is var m && Connection == NapkinRingRootConnection.Narrow && NeckWidth < m - 0.05;
+        RootMinUsed is var m && Connection == NapkinRingRootConnection.Fused && NeckWidth < m - 0.05;
 
     /// <summary>
     /// The neck is narrower than the root width by more than <c>0.05 mm</c>,
     /// without already being <see cref="Narrow"/>.
     /// </summary>
     public bool Thin =>
-        Connection == NapkinRingRootConnection.Narrow && !Narrow && NeckWidth < RootWidthUsed - 0.05;
+        Connection == NapkinRingRootConnection.Fused && !Narrow && NeckWidth < RootWidthUsed - 0.05;
 
     /// <summary>The surface neck is narrower than the root floor — a flag on its own.</summary>
     public bool Cut => SurfaceNeckWidth is { } surface
@@ -142,7 +142,7 @@ public sealed record NapkinRingRootResult(
                 case NapkinRingRootConnection.Tangent:
                     issues.Add("rootTangent");
                     break;
-                case NapkinRingRootConnection.Narrow:
+                case NapkinRingRootConnection.Fused:
                     // Narrow and Thin exclude each other by construction, so the harsher key wins;
                     // with RootMinUsed 4 and RootWidthUsed 6, a 3.9 mm neck is within tolerance of
                     // the floor and reports rootThin, while 3.9 against a 4.5 floor reports

@@ -59,7 +59,7 @@ public static class NapkinRingSolid
                 if (Math.Abs(p - z) <= PlaneMerge) return;
             planes.Add(z);
         }
-        foreach (var band in bands) Plane(band.Start);
+        foreach (var band in bands) Plane(band.Rho);
         var bodyCover = new List<double> { 0d, length };
         if (hasPlaque) bodyCover.Add(plaqueThickness);
         if (relief) bodyCover.Add(plaqueThickness + reliefHeight);

@@ -186,7 +186,7 @@ namespace TorviNia.Geometry.Templates.PatternCoaster
             var rangeErrs = PatternCoasterParameterResolver.FieldErrors(v, raw: inputs.Raw, svgUnitKnown: svgBroken);
             // Only errors on fields that depend on geometry stop the build. Other field errors are
             // kept as range issues and are handed on as reference fields.
-            var geoBad = rangeErrs.Where(e => PatternCoasterTemplateDefinition.FieldDependency(e.Key) == "geo").Select(e => e.Field).ToList();
+            var geoBad = rangeErrs.Where(e => PatternCoasterTemplateDefinition.FieldDependency(e.Key) == "geo").Select(e => e.Key).ToList();
             // §D.1.2 参照子层（cu.x/cu.ex/q.src）失真隔离：只消费值机失真集合，不持有 geoBad 定义权。
             model.ReferenceFieldsBad = [.. rangeErrs.Select(e => e.Key).Where(k => !geoBad.Contains(k))];
             foreach (var e in rangeErrs)

@@ -721,7 +721,7 @@ public static class PatternCoasterRegion
 
     /// <summary>Polygonal boundary rings of s with about n segments per full circle; asVoid enlarges
     /// the curved parts so that the polygon covers the shape.</summary>
-    public static List<(double,double)[]> Rings(PcShape s,bool asVoid,int n=128)
+    public static List<(double X,double Y)[]> Rings(PcShape s,bool asVoid,int n=128)
     {
         switch (s.Kind)
         {

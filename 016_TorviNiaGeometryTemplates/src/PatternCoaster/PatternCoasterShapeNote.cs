@@ -7,4 +7,4 @@ public sealed record PatternCoasterShapeNote(
     string Level,
     string Proto,
     string Phrase,
-    object[] Args);
+    params object[] Args);

@@ -163,10 +163,10 @@ public static class PhotoPlaqueEvaluator
         // keeps its stored shape.
         var errors = PhotoPlaqueParameterResolver.FieldErrors(values, raw: inputs.Raw, includeGeometry: editable);
         var geometryBad = errors.Where(e => PhotoPlaqueTemplateDefinition.FieldDependency(e.Key) == "geo")
-            .Select(e => e.Field).ToList();
+            .Select(e => e.Key).ToList();
         result.GeometryFieldsBad = geometryBad.Count > 0;
         result.ReferenceFieldsBad = [.. errors.Where(e =>
-            PhotoPlaqueTemplateDefinition.FieldDependency(e.Key) == "ref").Select(e => e.Field)];
+            PhotoPlaqueTemplateDefinition.FieldDependency(e.Key) == "ref").Select(e => e.Key)];
 
         foreach (var (field, raw) in errors)
         {

@@ -2574,7 +2574,7 @@ public static class PlantClipEvaluator
                 {
                     // Inside the hull section the gap is measured from the hull itself; outside
                     // it, the strap thickness is subtracted as well.
-                    var d1 = hull.InSection
+                    var d1 = hull.Inside
                         ? hull.Distance
                           - seg.R
                         : hull.Distance -
@@ -2599,7 +2599,7 @@ public static class PlantClipEvaluator
                                     .Code(
                                         "error",
                                         gapKey) +
-                                (hull.InSection
+                                (hull.Inside
                                     ? ""
                                     : ".2"),
                                 lp.Name,

@@ -191,7 +191,7 @@ public sealed class PlantClipModel
         // State and touched ids are computed against the same shape the build reads, so the
         // simulator never disagrees with the findings.
         var (state, ids) = plan.StateAt(p, shape);
-        return new PlantClipPathPose(p, body, closure, strap, act, sequence[segment].Phase, segment, state, ids);
+        return new PlantClipPathPose(p, body, closure, strap, act, sequence[segment].key, segment, state, ids);
     }
 
     public PlantClipTestFixture? Fixture { get; internal set; }

@@ -40,8 +40,8 @@ public static class PlanterPaths
             if (m.Ring is { } ring)
                 layers.Add(new PlanterPathLayer(PlanterParameterResolver.Phrase("part.ring"),
                     -m.E, 0,
-                    Section: _ => PlanterPlanar.Circle(0, 0, ring.Outer),
-                    Inner: _ => PlanterPlanar.Circle(0, 0, ring.Inner)));
+                    Section: _ => PlanterPlanar.Circle(0, 0, ring.Outer, 96),
+                    Inner: _ => PlanterPlanar.Circle(0, 0, ring.Inner, 96)));
             else
                 foreach (var f in m.Feet)
                 {

@@ -150,7 +150,7 @@ public static class SplitCollarProfile
     /// Wraps k into 0..3 so negative quadrant indices work: k = -1 gives (−1 % 4 + 4) % 4 = 3, the
     /// point (0, -radius).
     /// </summary>
-    private static CadVector2 QuadrantPoint(double radius, int k) => (k % 4 + 4) % 4 switch
+    private static CadVector2 QuadrantPoint(double radius, int k) => ((k % 4 + 4) % 4) switch
     {
         0 => new CadVector2(radius, 0),
         1 => new CadVector2(0, radius),

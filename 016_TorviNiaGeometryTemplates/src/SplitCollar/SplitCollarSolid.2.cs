@@ -459,6 +459,37 @@ public static partial class SplitCollarSolid
         }
 
         /// <summary>
+        /// The section outline on the integer grid with the hole mark of each edge (edge i runs from
+        /// point i to point i + 1; null where no hole pierces it). A point that matches the one
+        /// before it is welded away, and the merged point keeps the mark of the edge leaving it, so a
+        /// marked edge of zero length disappears with it.
+        /// </summary>
+        private (List<(long, long)>, List<SplitCollarEdgeMark?>) WeldSection()
+        {
+            var pts = new List<(long, long)>(_section.Points.Count);
+            var marks = new List<SplitCollarEdgeMark?>(_section.Points.Count);
+            for (var i = 0; i < _section.Points.Count; i++)
+            {
+                var p = (CookieCutterPlanar.Q(_section.Points[i].X), CookieCutterPlanar.Q(_section.Points[i].Y));
+                SplitCollarEdgeMark? mark = i < _section.Marks.Count && _section.Marks[i].Hole >= 0 ? _section.Marks[i] : null;
+                if (pts.Count > 0 && Same(pts[^1], p))
+                {
+                    marks[^1] = mark;
+                    continue;
+                }
+                pts.Add(p);
+                marks.Add(mark);
+            }
+            // The closing edge runs from the last point back to the first.
+            while (pts.Count > 1 && Same(pts[^1], pts[0]))
+            {
+                pts.RemoveAt(pts.Count - 1);
+                marks.RemoveAt(marks.Count - 1);
+            }
+            return (pts, marks);
+        }
+
+        /// <summary>
         /// Points match if they are equal on the integer grid or fall in the same 1e-6 mm export
         /// cell.
         /// </summary>

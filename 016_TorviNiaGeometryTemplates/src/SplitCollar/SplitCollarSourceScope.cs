@@ -213,7 +213,7 @@ public static class SplitCollarSourceScope {
             box = SplitCollarEnvelope.Union(box, item.Box);
         // comp always holds at least the printed part, so the union is never null here.
         var extent = box!.Value.Size;
-        var r = EngineeringSizePolicy.Check(EngineeringSizeScope.ThreeDimensionalPart, "source", extent);
+        var r = EngineeringSizePolicy.Check(EngineeringSizeScope.Product, "source", extent);
         // Zero or negative extents are reported along with oversized ones, ordered by axis, so
         // every failing axis lists its parts.
         var over = r.Over.Concat(r.NonPositive).OrderBy(a => a.Axis).Select(a =>

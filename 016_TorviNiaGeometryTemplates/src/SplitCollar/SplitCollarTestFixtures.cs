@@ -250,7 +250,7 @@ public static class SplitCollarTestFixtures
         var list = rows.ToList();
         // Only the first matching row is rewritten; any later head→ringUp separated rows keep
         // their original class.
-        int i = list.FindIndex(x => x.Kind == SplitCollarRelationKind.OnlySeparated
+        int i = list.FindIndex(x => x.Kind == SplitCollarRelationKind.Forbid
             && x.Class == SplitCollarRelationClass.Sep
             && x.Part == "head" && x.PieceKey == "ringUp");
         // The row and its relation are replaced by copies via with-expressions, so the caller's

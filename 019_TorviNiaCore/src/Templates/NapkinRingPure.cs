@@ -22,7 +22,7 @@ public enum NapkinRingRelationClass
     /// <summary>已知范围内未相遇（范围外未核对）。</summary>
     Out,
     // Names other parts use for the same classes.
-    Clear = Sep, Empty = Sep, Till = Touch, PTouch = PossTouch, Poss = Unconf, Possible = Unconf,
+    Clear = Sep, Empty = Sep, Till = PossTouch, PTouch = PossTouch, Poss = Unconf, Possible = Unconf,
     Hit = Pen, Bad = Pen, Unknown = Unk,
 }
 

@@ -2,7 +2,6 @@ using Avalonia.Controls;
 using Avalonia.Markup.Xaml;
 using Avalonia.Interactivity;
 using Brinelor.Desktop.App.Services;
-using PrimitiveKind = Brinelor.Desktop.Cad.Solid.SolidPrimitiveKind;
 using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls.Templates;

@@ -14,7 +14,6 @@ using Brinelor.Desktop.Cad;
 using Brinelor.Desktop.Content;
 using Brinelor.Desktop.Localization;
 using AvaRectangle = Avalonia.Controls.Shapes.Rectangle;
-using DesignRectangle = Brinelor.Desktop.Cad.Rectangle;
 
 namespace Brinelor.Desktop.App.Views.Pages;
 

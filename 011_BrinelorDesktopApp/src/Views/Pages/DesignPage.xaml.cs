@@ -33,7 +33,6 @@ using Brinelor.Desktop.Localization;
 using Brinelor.Desktop.Slicing;
 using Brinelor.Desktop.Workspace;
 using Avalonia.Platform.Storage;
-using Cloud = PriraFen.Core.Models;
 using CadGeometry = TorviNia.Geometry;
 using TorviNia.Core.Models;
 

@@ -26,7 +26,7 @@ public static class CadMeshFactory
         CadShapeKind shapeKind,
         ICadTypefaceProvider typefaceProvider,
         string text = "LEO",
-        CadTextFontFamily textFontFamily = CadTextFontFamily.Default,
+        CadTextFontFamily textFontFamily = CadTextFontFamily.NotoSansMonoCjkScBold,
         CadPrimitiveParameters? primitiveParameters = null)
     {
         CadPrimitiveParameters parameters = primitiveParameters ?? CadPrimitiveParameters.ForShape(shapeKind);
