@@ -202,7 +202,7 @@ public sealed partial class CadDesignSession
         var next = PrepareItemTransfer(source, members, targetItemId, true);
         // Exactly one item must own the moved objects after preparation. When no target is given,
         // this is the item created by the transfer.
-        var newItemId = next.Items.Single(item => item.Objects.Any(members.Contains)).Id;
+        var newItemId = next.Items.Single(item => next.Objects.Any(o => o.ItemId == item.Id && members.Contains(o.Id))).Id;
         // Nothing is committed when the owner is the requested target itself. A null target
         // compares against Guid.Empty.
         if (newItemId != (targetItemId ?? Guid.Empty)) Commit(next, actor: "human", changedObjectIds: members);

@@ -309,7 +309,7 @@ public sealed partial class CadDesignSession
             IsDirectPropertyOperation(kind);
 
         static bool IsDirectPropertyOperation(CadOperationKind kind) => kind is
-            CadOperationKind.Transform or CadOperationKind.Rename or
+            CadOperationKind.SetTransform or CadOperationKind.Rename or
             CadOperationKind.Material or CadOperationKind.Print or
             CadOperationKind.UnitChange or CadOperationKind.Group or
             CadOperationKind.RenderGroup or

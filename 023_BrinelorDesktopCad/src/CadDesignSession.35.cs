@@ -30,7 +30,7 @@ public sealed partial class CadDesignSession {
         var affected=node.PartSetTemplate!.Outputs.Select(x=>x.ItemId).ToHashSet();
         // "is not false" also rejects when Items is null, so a design without an item list never
         // deletes a set.
-        if(document.Items?.Any(item=>affected.Contains(item.Id) && (item.Locked || !string.IsNullOrWhiteSpace(item.ExternalSource))) is not false)
+        if(document.Items?.Any(item=>affected.Contains(item.Id) && (item.IsLocked || !string.IsNullOrWhiteSpace(item.ExternalSource))) is not false)
             throw new InvalidOperationException("套件成员已锁定或缺失，整套删除被拒绝。");
         if(state.Program.Nodes.Any(item=>item.Id!=node.Id && CadProceduralValueDependencies.ForNode(item).Any(constraint=>affected.Contains(constraint.TargetObjectId))))
             throw new InvalidOperationException("其它特征依赖此套件，不能删除整套；请先解除模板关联。");

@@ -49,7 +49,7 @@ public sealed partial class CadDesignSession
         }
 
         var touchedGroups = source.Groups
-            .Where(group => group.ObjectIds.Any(id => members.Contains(id)))
+            .Where(group => group.MemberObjectIds.Any(id => members.Contains(id)))
             .ToArray();
         // A group touched by the selection must be wholly inside it, so no logical group ends up
         // split across two items.
@@ -140,7 +140,7 @@ public sealed partial class CadDesignSession
                 new CadOperation
                 {
                     Id = "item-transform",
-                    Kind = CadOperationKind.Transform,
+                    Kind = CadOperationKind.SetTransform,
                     Transforms = transforms
                 }
             ],

@@ -194,7 +194,7 @@ public sealed partial class CadDesignSession
     {
         // Source checks run before the edit so a refused operation leaves the document and history
         // untouched.
-        EnsureOperationsSourceEditable(CadOperationKind.TransformObjects);
+        EnsureOperationsSourceEditable(CadOperationKind.SetTransforms);
         ApplyActiveEditorEdit(editor =>
         {
             editor.MirrorSelected(axis);
@@ -270,7 +270,7 @@ public sealed partial class CadDesignSession
 
     public void UpdatePrimitiveParameters(Guid objectId, CadPrimitiveParameters parameters)
     {
-        EnsureOperationsSourceEditable(CadOperationKind.UpdateShapeParameters, [objectId]);
+        EnsureOperationsSourceEditable(CadOperationKind.SetPrimitiveParameters, [objectId]);
         ApplyActiveEditorEdit(editor =>
         {
             editor.UpdatePrimitiveParameters(objectId, parameters);
@@ -488,7 +488,7 @@ public sealed partial class CadDesignSession
 
     public void DeleteSelected()
     {
-        EnsureOperationsSourceEditable(CadOperationKind.DeleteObjects);
+        EnsureOperationsSourceEditable(CadOperationKind.Delete);
         ApplyActiveEditorEdit(editor =>
         {
             editor.DeleteSelected();
@@ -512,7 +512,7 @@ public sealed partial class CadDesignSession
         {
             throw new InvalidOperationException("布尔运算期间设计已发生变化，请重新选择对象后再试。");
         }
-        EnsureOperationsSourceEditable(CadOperationKind.Combine, orderedObjectIds);
+        EnsureOperationsSourceEditable(CadOperationKind.MergeObjects, orderedObjectIds);
 
         CadObject? combined = null;
         ApplyActiveEditorEdit(activeEditor =>

@@ -76,7 +76,7 @@ public sealed partial class CadDesignSession
             // Removal is refused whenever a removed output carries user data, belongs to a logical
             // group or feeds another node, so nothing the user built on it is dropped silently.
             if (source.Items.Where(x => removed.Contains(x.Id)).Any(x => x.DisplayName is not null || x.Tags.Count > 0)
-                || source.Groups.Any(x => x.ObjectIds.Any(removedObjects.Contains))
+                || source.Groups.Any(x => x.MemberObjectIds.Any(removedObjects.Contains))
                 || program.Nodes.Any(n => !ReferenceEquals(n, oldNode) && (n.Inputs.Any(removedObjects.Contains) || n.InputItemIds.Any(removed.Contains))))
             {
                 throw new InvalidOperationException("删减输出已有用户属性、逻辑组或下游依赖，不能静默删除。");

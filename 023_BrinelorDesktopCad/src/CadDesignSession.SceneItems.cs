@@ -43,10 +43,10 @@ public sealed partial class CadDesignSession
             OutputOwnership = state.Program.OutputOwnership?.Where(owner => !removedNodes.Contains(owner.NodeId)).ToArray(),
             Inputs = [.. state.Program.Inputs.Where(input => !removedNodes.Contains(input.NodeId))]
         };
-        HashSet<Guid> removedGroups = [.. source.Groups.Where(group => group.ItemId == itemId || group.ObjectIds.Any(owned.Contains)).Select(group => group.Id)];
+        HashSet<Guid> removedGroups = [.. source.Groups.Where(group => group.ItemId == itemId || group.MemberObjectIds.Any(owned.Contains)).Select(group => group.Id)];
         // A surviving group may still belong to the item or reference a removed group's id.
         // Deleting would then leave it dangling, so it is refused.
-        if (source.Groups.Any(group => !removedGroups.Contains(group.Id) && (group.ItemId == itemId || group.ObjectIds.Any(removedGroups.Contains))))
+        if (source.Groups.Any(group => !removedGroups.Contains(group.Id) && (group.ItemId == itemId || group.MemberObjectIds.Any(removedGroups.Contains))))
             throw new InvalidOperationException("物品逻辑组被其它内容依赖，不能部分删除。");
         CadDocument sourceWithoutItem = source;
         if (source.Assembly?.Occurrences.Any(o => o.ItemId == itemId) == true)

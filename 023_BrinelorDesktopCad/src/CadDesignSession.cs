@@ -266,7 +266,7 @@ public sealed partial class CadDesignSession
     private static bool PreservesOperationsGeometry(CadOperationKind kind) => kind switch
     {
         CadOperationKind.Move or CadOperationKind.Rotate or CadOperationKind.SetMirrorScale or CadOperationKind.Group or CadOperationKind.Ungroup or
-        CadOperationKind.Rename or CadOperationKind.SetColor or CadOperationKind.SetPresentation or CadOperationKind.SetVisibility or CadOperationKind.Hide or
+        CadOperationKind.Rename or CadOperationKind.SetAppearance or CadOperationKind.SetPresentation or CadOperationKind.SetVisibility or CadOperationKind.Hide or
         CadOperationKind.ShowAll or CadOperationKind.Isolate or CadOperationKind.Lock or CadOperationKind.Unlock or CadOperationKind.Align or
         CadOperationKind.Distribute or CadOperationKind.Select or
         CadOperationKind.SetSelectionTransform or CadOperationKind.SetItemSetTransform or CadOperationKind.SetItemSetView=>true, _=>false };

@@ -39,8 +39,8 @@ public static class CadSimpleModeCapabilities
             CadOperationKind.Cylinder or CadOperationKind.Box or CadOperationKind.Sphere or
             CadOperationKind.HalfPipeCylinderSegment or CadOperationKind.HalfPipeArcCylinderSegment or
             CadOperationKind.NegativeBox or CadOperationKind.NegativeSphere or CadOperationKind.NegativeCylinder or
-            CadOperationKind.Translate or CadOperationKind.Rotate or CadOperationKind.Mirror or
-            CadOperationKind.RectangularArray or CadOperationKind.CircularArray or CadOperationKind.FreeArray or
+            CadOperationKind.Move or CadOperationKind.Rotate or CadOperationKind.Mirror or
+            CadOperationKind.CreateGridArray or CadOperationKind.CreateCircularArray or CadOperationKind.FreeArray or
             CadOperationKind.Keycap or CadOperationKind.KeycapSoleLipSubtractor or
             CadOperationKind.SwitchCavity or CadOperationKind.SwitchMount or CadOperationKind.BottomMount or
             CadOperationKind.BottomHoles or CadOperationKind.SideHoles or CadOperationKind.TopHoles

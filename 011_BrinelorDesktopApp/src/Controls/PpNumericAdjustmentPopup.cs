@@ -12,6 +12,10 @@ namespace Brinelor.Desktop.App.Controls;
 public sealed partial class PpNumericAdjustmentPopup : TemplatedControl {
     private readonly PpNumericEditor _owner;
     private readonly DispatcherTimer _timer;
+    private PpButton? _decrease;
+    private PpButton? _increase;
+    private PpButton? _scrub;
+    private PpButton? _restore;
     private TextBlock? _error;
     private IPointer? _pointer;
     private int _direction;

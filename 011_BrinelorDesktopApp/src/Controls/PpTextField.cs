@@ -127,6 +127,7 @@ public partial class PpTextField : TemplatedControl
 
     private TextBox? _textBox;
     private Border? _inputBorder;
+    private PpIconButton? _clearButton;
     private bool _isClearButtonVisible;
     private bool _selectAllOnPointerRelease;
     private readonly ControlLanguageSubscription _language;

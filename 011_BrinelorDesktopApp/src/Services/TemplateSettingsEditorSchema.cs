@@ -51,3 +51,14 @@ public sealed record TemplateFieldPresentationRule(
     string EqualsValue,
     string? LabelKey = null,
     bool Hide = false);
+
+/// <summary>Which editor Template Settings uses for a parameter.</summary>
+public enum TemplateSettingsEditor
+{
+    Default,
+    Font,
+    FontFace,
+    GraphicChoice,
+    MultilineText,
+    Secret
+}

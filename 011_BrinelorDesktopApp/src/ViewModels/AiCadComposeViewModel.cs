@@ -158,7 +158,7 @@ public sealed partial class AiCadComposeViewModel : ObservableObject
         if (!_service.IsOnline || !_service.IsAuthValid) return;
         try
         {
-            IsDrawingAvailable = (await _service.CapabilitiesAsync(token)).DrawingAvailable;
+            IsDrawingAvailable = await _service.DrawingEnabledAsync(token);
             if (!File.Exists(DrawingDraftPath)) return;
             // A file that deserializes to null is treated as an empty list.
             var saved = System.Text.Json.JsonSerializer.Deserialize<List<CadDrawingAsset>>(await File.ReadAllTextAsync(DrawingDraftPath, token)) ?? [];

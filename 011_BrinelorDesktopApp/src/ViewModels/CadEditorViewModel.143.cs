@@ -290,14 +290,14 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // Adds a copy of the item moved by (dx, dy) when it lies near the view.
         void Add(CookieCutterItemProjection item, double dx, double dy)
         {
-            var b = TorviNia.Geometry.Templates.CookieCutter.CookieCutterPlanar.Bounds(TorviNia.Geometry.Templates.CookieCutter.CookieCutterPlanar.Paths(item.R));
+            var b = TorviNia.Geometry.Templates.CookieCutter.CookieCutterPlanar.Bounds(TorviNia.Geometry.Templates.CookieCutter.CookieCutterPlanar.Paths(item.Paths));
             double marginX = s.View.Value.Width * 0.1;
             double marginY = s.View.Value.Height * 0.1;
             var right = b.HasValue ? b.GetValueOrDefault().X1 : 1.0;
             // A copy is kept only if its shifted bounds overlap the view grown by 10% of its size
             // on each side. Items without bounds are never added.
             if (right + dx >= s.View.Value.X0 - marginX && b.HasValue && (b.GetValueOrDefault().X0 + dx <= s.View.Value.X1 + marginX) && (b.HasValue && (b.GetValueOrDefault().Y1 + dy >= s.View.Value.Y0 - marginY)) && b.HasValue && (b.GetValueOrDefault().Y0 + dy <= s.View.Value.Y1 + marginY))
-                ghosts.Add(new CookieCutterItemProjection(item.Id + "#" + ghosts.Count.ToString((IFormatProvider)InvariantCulture.InvariantCulture), item.Kind, (IReadOnlyList<IReadOnlyList<CookieCutterPoint>>)item.R.Select<IReadOnlyList<CookieCutterPoint>, IReadOnlyList<CookieCutterPoint>>((Func<IReadOnlyList<CookieCutterPoint>, IReadOnlyList<CookieCutterPoint>>)(r => (IReadOnlyList<CookieCutterPoint>)r.Select<CookieCutterPoint, CookieCutterPoint>((Func<CookieCutterPoint, CookieCutterPoint>)(p => new CookieCutterPoint(p.X + dx, p.Y + dy))).ToArray<CookieCutterPoint>())).ToArray<IReadOnlyList<CookieCutterPoint>>(), item.Width, item.Fill, item.Outline, true));
+                ghosts.Add(new CookieCutterItemProjection(item.Id + "#" + ghosts.Count.ToString((IFormatProvider)InvariantCulture.InvariantCulture), item.Kind, (IReadOnlyList<IReadOnlyList<CookieCutterPoint>>)item.Paths.Select<IReadOnlyList<CookieCutterPoint>, IReadOnlyList<CookieCutterPoint>>((Func<IReadOnlyList<CookieCutterPoint>, IReadOnlyList<CookieCutterPoint>>)(r => (IReadOnlyList<CookieCutterPoint>)r.Select<CookieCutterPoint, CookieCutterPoint>((Func<CookieCutterPoint, CookieCutterPoint>)(p => new CookieCutterPoint(p.X + dx, p.Y + dy))).ToArray<CookieCutterPoint>())).ToArray<IReadOnlyList<CookieCutterPoint>>(), item.Width, false, item.IsDrawn, item.EvenOdd));
         }
 
         // One period above and below is enough to show the wrap. Offset 0 skips the plain item,

@@ -108,7 +108,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     {
         var kind = item.IsLine
             ? item.Closed ? CookieCutterItemKind.ClosedLine : CookieCutterItemKind.OpenLine
-            : CookieCutterItemKind.FilledPath;
+            : CookieCutterItemKind.Fill;
         var paths = NapkinRing2DItemPaths(item).Select(p => NapkinRing2DFinite(p).Select(transform.Apply).ToArray()).ToArray();
         var width = item.EffectiveWidth(globalWidth);
         return new CookieCutterItemProjection(

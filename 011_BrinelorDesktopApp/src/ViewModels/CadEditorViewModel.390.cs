@@ -284,7 +284,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         bool selected)
     {
         CookieCutterItemKind kind = item.IsLine
-            ? item.Closed ? CookieCutterItemKind.ClosedLine : CookieCutterItemKind.Line
+            ? item.Closed ? CookieCutterItemKind.ClosedLine : CookieCutterItemKind.OpenLine
             : CookieCutterItemKind.Fill;
         // Non-finite points are removed before the transform so they cannot spread into the
         // rendered geometry.

@@ -71,7 +71,7 @@ public IReadOnlyList<Brinelor.Desktop.App.Controls.CadTopologySelectionVisual> T
 /// A null binding for the feature means it falls back to rule-based topology instead of explicit
 /// picks.
 /// </summary>
-[RelayCommand] [CommunityToolkit.Mvvm.Input.RelayCommand]private void UseTopologyRules(){if(!CanEditTopologySelection)return;if(IsFeatureEditorOpen&&SelectedFeature is{} feature)_featureTopologyBindings[feature.Node.Id]=null;ResetTopologySelection();OnTopologySelectionChanged();}
+[CommunityToolkit.Mvvm.Input.RelayCommand]private void UseTopologyRules(){if(!CanEditTopologySelection)return;if(IsFeatureEditorOpen&&SelectedFeature is{} feature)_featureTopologyBindings[feature.Node.Id]=null;ResetTopologySelection();OnTopologySelectionChanged();}
 private void ResetTopologySelection(){_usesTopologySelection=false;_topologySourceId=null;TopologySelections.Clear();HideTopologySourcePreview();NotifyTopologyState();}
 private void OnTopologySelectionChanged(){
 // Skip the write-back while bindings are being loaded, so loading does not overwrite the stored
@@ -106,16 +106,16 @@ private bool CanToggleTreeVisibility(CadObjectTreeItem? row)=>row is not null&&(
 /// The current hidden flag is passed as the new visible value, so a hidden row becomes visible and
 /// a visible one hidden.
 /// </summary>
-[RelayCommand(CanExecute = nameof(CanToggleTreeVisibility))] [CommunityToolkit.Mvvm.Input.RelayCommand(CanExecute=nameof(CanToggleTreeVisibility))]private void ToggleTreeVisibility(CadObjectTreeItem? row){if(!CanToggleTreeVisibility(row))return;try{if(row!.IsItem)_session.SetItemsVisible([row.ItemId!.Value],row.IsHidden);else _session.SetVisible(row.ObjectId!.Value,row.IsHidden);RefreshObjectTree();NotifySelectedDesignItemProperties();SchedulePreviewRefresh(true);}catch(Exception ex)when(ex is InvalidOperationException or System.IO.InvalidDataException){SetCadDisplayStatus(Brinelor.Desktop.App.Services.DesktopDisplayMessage.Resource("Cad.Status.OperationFailed",[Brinelor.Desktop.App.Services.DesktopErrorPresentation.CreateMessage(ex)]),false);}}
+[CommunityToolkit.Mvvm.Input.RelayCommand(CanExecute=nameof(CanToggleTreeVisibility))]private void ToggleTreeVisibility(CadObjectTreeItem? row){if(!CanToggleTreeVisibility(row))return;try{if(row!.IsItem)_session.SetItemsVisible([row.ItemId!.Value],row.IsHidden);else _session.SetVisible(row.ObjectId!.Value,row.IsHidden);RefreshObjectTree();NotifySelectedDesignItemProperties();SchedulePreviewRefresh(true);}catch(Exception ex)when(ex is InvalidOperationException or System.IO.InvalidDataException){SetCadDisplayStatus(Brinelor.Desktop.App.Services.DesktopDisplayMessage.Resource("Cad.Status.OperationFailed",[Brinelor.Desktop.App.Services.DesktopErrorPresentation.CreateMessage(ex)]),false);}}
 /// <summary>
 /// HashSet.Add returns false when the item is already collapsed, so removing it in that case makes
 /// this a toggle.
 /// </summary>
-[RelayCommand] [CommunityToolkit.Mvvm.Input.RelayCommand]private void ToggleDesignItemExpanded(Guid itemId){if(_session.PreviewDocument.Items?.Any(item=>item.Id==itemId)!=true)return;if(!_collapsedDesignItems.Add(itemId))_collapsedDesignItems.Remove(itemId);RefreshObjectTree();}
+[CommunityToolkit.Mvvm.Input.RelayCommand]private void ToggleDesignItemExpanded(Guid itemId){if(_session.PreviewDocument.Items?.Any(item=>item.Id==itemId)!=true)return;if(!_collapsedDesignItems.Add(itemId))_collapsedDesignItems.Remove(itemId);RefreshObjectTree();}
 /// <summary>
 /// Same toggle pattern: the entry is then set from the set's final state.
 /// </summary>
-[RelayCommand] [CommunityToolkit.Mvvm.Input.RelayCommand]private void ToggleFeatureTreeInputs(CadFeatureTreeEntry entry){if(!_expandedTreeInputs.Add(entry.AutomationId))_expandedTreeInputs.Remove(entry.AutomationId);entry.SetInputsExpanded(_expandedTreeInputs.Contains(entry.AutomationId));}
+[CommunityToolkit.Mvvm.Input.RelayCommand]private void ToggleFeatureTreeInputs(CadFeatureTreeEntry entry){if(!_expandedTreeInputs.Add(entry.AutomationId))_expandedTreeInputs.Remove(entry.AutomationId);entry.SetInputsExpanded(_expandedTreeInputs.Contains(entry.AutomationId));}
 public bool IsTubeCapOpen=>_tcapEdit is not null;
 public Guid? TubeCapInstanceId=>_tcapEdit?.InstanceId;
 internal Guid TubeCapItemId=>_tcapItemId;

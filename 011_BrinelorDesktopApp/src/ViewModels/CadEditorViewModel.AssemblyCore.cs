@@ -1,3 +1,4 @@
+using CommunityToolkit.Mvvm.Input;
 using System.Globalization;
 using System.Numerics;
 using Brinelor.Desktop.App.Controls;

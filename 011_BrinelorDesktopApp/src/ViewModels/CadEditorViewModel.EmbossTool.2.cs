@@ -202,7 +202,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
 
     private static CookieCutterItemProjection EmbossTool2DProjection(CookieCutterItem item, CookieCutterInnerTransform transform, double globalWidth, bool selected)
     {
-        var kind = item.IsLine ? item.Closed ? CookieCutterItemKind.Ring : CookieCutterItemKind.Line : CookieCutterItemKind.Fill;
+        var kind = item.IsLine ? item.Closed ? CookieCutterItemKind.ClosedLine : CookieCutterItemKind.OpenLine : CookieCutterItemKind.Fill;
         var paths = EmbossTool2DItemPaths(item).Select(p => EmbossTool2DFinite(p).Select(transform.Apply).ToArray()).ToArray();
         var width = item.EffectiveWidth(globalWidth);
         // A non-finite or non-positive effective width becomes 0, so the projection never carries

@@ -47,7 +47,7 @@ public sealed partial class CadEditorViewModel
         bool selected)
     {
         var kind = item.IsLine
-            ? item.Closed ? CookieCutterItemKind.ClosedPolyline : CookieCutterItemKind.OpenPolyline
+            ? item.Closed ? CookieCutterItemKind.ClosedLine : CookieCutterItemKind.OpenLine
             : CookieCutterItemKind.Fill;
         var paths = Bookmark2DItemPaths(item)
             .Select(path => Bookmark2DFinite(path)

@@ -1,3 +1,4 @@
+using CommunityToolkit.Mvvm.ComponentModel;
 namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class DeskPlateItemCardViewModel : ObservableObject

@@ -1,3 +1,4 @@
+using CommunityToolkit.Mvvm.ComponentModel;
 using Avalonia.Media.Imaging;
 
 using Brinelor.Desktop.Content;

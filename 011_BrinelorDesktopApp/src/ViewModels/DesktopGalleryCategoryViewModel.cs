@@ -1,3 +1,4 @@
+using CommunityToolkit.Mvvm.ComponentModel;
 using Brinelor.Desktop.Content;
 
 namespace Brinelor.Desktop.App.ViewModels;

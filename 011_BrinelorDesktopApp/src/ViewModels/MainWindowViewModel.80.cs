@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
 using Brinelor.Desktop.Accounts;
 using Brinelor.Desktop.App.Controls;
 using Brinelor.Desktop.App.Services;

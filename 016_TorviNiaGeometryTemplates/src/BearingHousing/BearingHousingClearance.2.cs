@@ -394,7 +394,7 @@ public static class BearingHousingClearance
 
         // (b), cross axis: the safe and the bounding projection sets.
         if (ga != gb
-            && (axis == ga || axis == gb || axis == BearingHousingMotionAxis.Neither))
+            && (axis == ga || axis == gb || (axis != ga && axis != gb)))
         {
             var inner = ProjectionSet(m, o, axis, s, NearTol);
             // The bounding set uses a negative tolerance, so its strips widen by NearTouch and the

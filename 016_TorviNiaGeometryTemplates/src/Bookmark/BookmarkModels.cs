@@ -59,7 +59,7 @@ public sealed record BookmarkInputs(
         var missing = text.EnumerateRunes().Select(r => HandStampMissingGlyph.Of(r.ToString(), "nofont")).ToArray();
         // No glyphs are laid out; the font key is kept so the report can name which font was
         // unavailable.
-        return new HandStampTextGlyphs([], missing, fontKey: fontKey);
+        return new HandStampTextGlyphs([], missing, null, null, fontKey);
     }
 }
 

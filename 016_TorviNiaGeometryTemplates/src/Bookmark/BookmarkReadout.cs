@@ -146,7 +146,7 @@ public static class BookmarkReadout
         ArgumentNullException.ThrowIfNull(r);
         // An unevaluated result never reaches PathAt; it reports only whether the target scope is
         // Off or unknown.
-        if (!r.Evaluated) return BookmarkRelationText.T(r.Scope == BookmarkTargetScope.Off ? "bmr.prog.off" : "bmr.prog.unk");
+        if (!r.Evaluated) return BookmarkRelationText.T(r.Scope == BookmarkScope.Off ? "bmr.prog.off" : "bmr.prog.unk");
         return PathAtText(PathAt(r, s), brief: true);
     }
 

@@ -222,7 +222,7 @@ public static class BookmarkStatusBuilder {
     private static void Use(BookmarkEvaluation r, BookmarkStatus st, BookmarkRelationResult rel) {
         // When usage is off, the mfg row is not written here, and Device is still called after
         // this method returns.
-        if (rel.Scope == BookmarkUsageScope.Off) {
+        if (rel.Scope == BookmarkScope.Off) {
             Put(st, "model", "off", BookmarkStatusText.T("bms.model.off"), null);
             Put(st, "tgt", "off", BookmarkStatusText.T("bms.off"), null);
             Put(st, "path", "off", BookmarkStatusText.T("bms.off"), BookmarkStatusText.T("bms.path.off.why"));

@@ -350,7 +350,7 @@ public static class CookieCutterFit
                 : fits.Any(f => f.Class == CookieCutterFitClass.Unconfirmed)
                     ? CookieCutterFitStatus.Unconfirmed
                     : basefit.Class is CookieCutterFitClass.Clear or CookieCutterFitClass.Touch
-                        ? CookieCutterFitStatus.OffHit
+                        ? CookieCutterFitStatus.Off
                         : fits.Any(f => f.Class == CookieCutterFitClass.Touch)
                             ? CookieCutterFitStatus.Touch
                             : CookieCutterFitStatus.Clear;

@@ -97,7 +97,7 @@ public static class CookieCutterIntervals
     /// <param name="list">The set of feasible intervals to test against, or <c>null</c> for ∅.</param>
     /// <param name="d">The travel coordinate to test.</param>
     /// <returns><c>true</c> if any interval contains <paramref name="d"/>; otherwise <c>false</c>.</returns>
-    public static bool Any(System.Collections.Generic.IEnumerable<CookieCutterInterval>? list, double d)
+    public static bool Any(this System.Collections.Generic.IEnumerable<CookieCutterInterval>? list, double d)
         => list is not null && list.Any(i => i.Contains(d));
 
     /// <summary>Merges overlapping or touching intervals into maximal ones (§2.1.8.b).</summary>

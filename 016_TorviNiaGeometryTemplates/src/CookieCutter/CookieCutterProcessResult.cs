@@ -59,7 +59,7 @@ public sealed class CookieCutterProcessResult
         double? sp = ph.Mover == CookieCutterMember.Stamp ? ph.Z0 + d : null;
         // At the end of a roll that is followed by a stamp, the stamp's non-hold rows are also
         // evaluated at its full length, and the stamp position jumps to the stamp's end.
-        if (boundary && ph.Id == CookieCutterPhaseId.Roll && Phases[i + 1].Id == CookieCutterPhaseId.Stamp)
+        if (boundary && ph.Id == CookieCutterPhaseId.Cut && Phases[i + 1].Id == CookieCutterPhaseId.Stamp)
         {
             var next = Phases[i + 1];
             rows.AddRange(next.Rows.Where(r => !r.Hold).Select(r => Row(r, next.Length)));
@@ -71,7 +71,7 @@ public sealed class CookieCutterProcessResult
         var merged = CookieCutterPathAt.Order.FirstOrDefault(o => known.Any(r => r.State == o), CookieCutterContactState.Clear);
         // Reversal and Touch override unknown rows; any other merged state becomes Unknown if some
         // row is unknown.
-        var state = merged is CookieCutterContactState.Reversal or CookieCutterContactState.Touch
+        var state = merged is CookieCutterContactState.Hit or CookieCutterContactState.Touch
             ? merged : (rows.Any(r => r.State == CookieCutterContactState.Unknown) ? CookieCutterContactState.Unknown : merged);
         var hitNow = rows.Where(r => r.State == CookieCutterContactState.Hit).Select(r => r.Row.Index).ToHashSet();
         // Rows that hit somewhere on the path but not at this point.

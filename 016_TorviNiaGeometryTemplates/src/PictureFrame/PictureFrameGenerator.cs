@@ -384,7 +384,7 @@ public sealed class PictureFrameGenerator
         }
 
         var report = StlMeshAdvancedRepair.AnalyzeReadOnly(
-            mesh, token: token);
+            mesh, cancellationToken: token);
         // More than one component, an open surface or a zero or negative signed volume each fail
         // the gate; a grammar failure returns false instead of throwing.
         return report.ConnectedComponentCount <= 1 && report.IsWatertight

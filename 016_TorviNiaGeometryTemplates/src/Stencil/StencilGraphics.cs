@@ -92,7 +92,7 @@ public static class StencilGraphics
         ArgumentNullException.ThrowIfNull(graphicKey);
         // The face is worked out from the current values so the graphic is sized to the stencil as
         // it is now configured.
-        StencilArtSpec facad = StencilParameterResolver.Resolve(values, null);
+        StencilSpec facad = StencilParameterResolver.Resolve(values, null);
         StencilFaceResult sf = StencilFace.Domains(facad);
         Paths64? ad = sf.Ok && sf.Allowed.Count > 0 ? sf.Allowed : null;
         StencilGraphicAdoption adoption = Adopt(graphicKey, ad, store);

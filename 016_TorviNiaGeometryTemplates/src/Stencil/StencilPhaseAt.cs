@@ -8,7 +8,7 @@ public sealed record StencilPhaseAt(
     string Name,
     double Delta,
     double F,
-    StencilTimelineSegment Segment,
-    int? Stroke,
-    CookieCutterPoint? At,
-    double? Z);
+    StencilTimelineSegment? Segment = null,
+    int? Stroke = null,
+    CookieCutterPoint? At = null,
+    double? Z = null);

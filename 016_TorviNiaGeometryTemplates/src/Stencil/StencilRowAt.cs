@@ -8,6 +8,6 @@ public sealed record StencilRowAt(
     StencilRowKind Kind,
     StencilContactState State,
     IReadOnlyList<string> Parts,
-    string Why,
-    StencilPenClass? Class,
-    StencilPenPose? Pose);
+    string? Why = null,
+    StencilPenClass? Class = null,
+    StencilPenPose? Pose = null);

@@ -224,7 +224,7 @@ public static class StencilTestFixtures
     {
         var v = WithItems(Blank(60, 30, t),
             CookieCutterItem.Line("draw/slot", "draw",
-                [new(-10, 0), new(10, 0)], width: w));
+                [new(-10, 0), new(10, 0)], closed: false, width: w));
         Flags(v, ("pn.use", true), ("pa.use", true), ("pp.use", true));
         Enums(v, ("pn.src", "meas"), ("pn.shape", "round"), ("pn.sh", "none"),
             ("pa.kind", "seg"), ("pp.src", "demo"));

@@ -13,5 +13,20 @@ public enum CadCoordinateFrame
 {
     UnspecifiedLegacyV1,
     LegacyPositiveXYV1,
-    CenteredBuildPlateV1
+    CenteredBuildPlateV1,
+    // Frames part 023 reads that have no older name: origin of an imported reference, and the
+    // Y-up / Z-up frames of scanned (Reality Mapper) and Windows 3D content.
+    ImportedReferenceOrigin,
+    RealityMapperYUp,
+    WindowsZUp,
+    // Names parts 011 and 023 use for the frames above.
+    CenteredSharedHeightPlane = CenteredBuildPlateV1,
+    CenteredMillimeters = CenteredBuildPlateV1,
+    Centered = CenteredBuildPlateV1,
+    LegacyPositivePlane = LegacyPositiveXYV1,
+    ZeroBasedMillimeters = LegacyPositiveXYV1,
+    Positive = LegacyPositiveXYV1,
+    Legacy = UnspecifiedLegacyV1,
+    UnknownLegacy = UnspecifiedLegacyV1,
+    Unconfirmed = UnspecifiedLegacyV1
 }

@@ -31,5 +31,15 @@ public enum CadShapeKind
     // Names part 016 uses.
     Cuboid = Box,
     Star = StarPrism,
-    MeshData = Mesh
+    MeshData = Mesh,
+    // Names part 023 uses.
+    Prism = TriangularPrism,
+    Pipe = Tube,
+    Composite = Combined,
+    TextModel = Text,
+    TruncatedCone = Frustum,
+    Polyline = Scribble,
+    CustomMesh = Mesh,
+    ImportedMesh = Mesh,
+    Part = Mesh
 }

@@ -8,5 +8,14 @@ namespace TorviNia.Core.Models;
 public enum CadObjectRole
 {
     Solid,
-    Hole
+    Hole,
+    // Names part 023 uses: cutters and negative bodies are holes, the other names are solids.
+    Negative = Hole,
+    HoleCutter = Hole,
+    HoleTool = Hole,
+    PartSolid = Solid,
+    Physical = Solid,
+    Production = Solid,
+    Final = Solid,
+    ReferenceGeometry = Solid
 }

@@ -21,7 +21,19 @@ public enum CadPartPurpose
     Standard = Purchased,
     EnvironmentReference = Reference,
     AuxiliaryGeometry = Reference,
-    InspectionExtension = Reference
+    InspectionExtension = Reference,
+    // Names part 023 uses for the items it creates: all are ordinary printed items.
+    Printable = Printed,
+    Part = Printed,
+    Fixture = Printed,
+    Entity = Printed,
+    FunctionalPart = Printed,
+    Generic = Printed,
+    MainBody = Printed,
+    ManufacturedPart = Printed,
+    MergeBody = Printed,
+    Target = Printed,
+    ConnectorCandidate = Printed
 }
 
 public enum CadReferenceWorkspaceMode

@@ -42,7 +42,7 @@ public static class CadAdvancedSurfaceBuilder
         float height = (float)definition.Distance;
         float offset = definition.ExtrudeDirection switch
         {
-            CadExtrudeDirection.Reverse => -height,
+            CadExtrudeDirection.Negative => -height,
             CadExtrudeDirection.Symmetric => -height / 2,
             _ => 0
         };

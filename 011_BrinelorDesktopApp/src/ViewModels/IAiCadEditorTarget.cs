@@ -1,0 +1,12 @@
+namespace Brinelor.Desktop.App.ViewModels;
+
+/// <summary>The CAD editor as the AI CAD view models drive it (served by
+/// <see cref="CadEditorAiCadTarget"/>).</summary>
+public interface IAiCadEditorTarget
+{
+    void ShowCandidate(TorviNia.Core.Models.CadDocument candidate);
+    void ChangeViewAngle();
+    Task<bool> UndoApplyAsync(CancellationToken token);
+    bool CanUndoApply { get; }
+    Task OpenLocalProjectAsync(string localProjectId, CancellationToken token);
+}
