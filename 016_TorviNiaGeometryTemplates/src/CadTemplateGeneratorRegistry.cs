@@ -431,10 +431,10 @@ public sealed class CadTemplateGeneratorRegistry
     /// 250,000 triangles.
     /// </summary>
     private static readonly TemplateGenerationCapabilities DefaultCapabilities = new(
-        IsDeterministicOffline: true,
-        SupportsCancellation: true,
+        SupportsPreview: true,
+        ProducesEditableObjects: true,
         MaximumObjectCount: 32,
-        MaximumEstimatedTriangles: 250_000);
+        MaximumTriangleCount: 250_000);
 
     private readonly Dictionary<string, ILocalTemplateGenerator> _generators;
     private readonly FastenerStandardCatalog _fasteners;
@@ -689,8 +689,8 @@ public sealed class CadTemplateGeneratorRegistry
 
     private static CadTextFontFamily Font(string value) => value switch
     {
-        "sans" => CadTextFontFamily.SansSerif,
-        "serif" => CadTextFontFamily.Serif,
+        "sans" => CadTextFontFamily.NotoSansMonoCjkScBold,
+        "serif" => CadTextFontFamily.NotoSerifCjkScRegular,
         _ => throw new ArgumentException("不支持的字体选项：" + value + "。")
     };
     private static IReadOnlyList<CadObject> CreateThroughHoleBlock(GenerationState s)

@@ -235,7 +235,7 @@ public sealed class NameplateGenerator(
         var tagged = TemplateAccentTagger.TagParts(mesh, plannerFaces, token);
         result = result with
         {
-            AccentTriangles = TemplateAccentTriangles.Encode(tagged.Accent),
+            AccentTriangles = TemplateAccentTriangles.Encode(tagged.Raised),
             AccentPlanes = TemplateAccentTagger.Planes(plannerFaces),
             AccentEngraved = TemplateAccentTagger.Engraved(plannerFaces),
             AccentEngravedTriangles = TemplateAccentTriangles.EncodeSubset(tagged.Engraved)

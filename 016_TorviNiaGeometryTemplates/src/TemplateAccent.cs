@@ -43,7 +43,7 @@ public static class TemplateAccentTagger
     /// <summary>One pass over the mesh: the first array holds every triangle owned by a declared
     /// face (raised and engraved), the second only those owned through an engraving. A triangle is
     /// owned by the first face that claims it.</summary>
-    public static (int[] Raised, int[] Depressed) TagParts(
+    public static (int[] Raised, int[] Engraved) TagParts(
         CadMeshData mesh, IReadOnlyList<TemplateAccentFace> faces, CancellationToken token = default)
     {
         ArgumentNullException.ThrowIfNull(mesh);

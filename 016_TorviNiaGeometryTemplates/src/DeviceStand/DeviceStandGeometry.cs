@@ -77,14 +77,14 @@ public static class DeviceStandGeometry
         bool plate = role == "plate";
         foreach (DeviceStandPart part in model.MemberParts(role))
         {
-            if (part.Kind == DeviceStandSolidKind.Plane && part.Rect is { } local)
+            if (part.Kind == DeviceStandSolidKind.Xp && part.Rect is { } local)
             {
                 DeviceStandLocalRect rect = Extend(part.Tag, local);
                 if (plate) solids.Add(XPrism([new(rect.S0, rect.N0), new(rect.S1, rect.N0), new(rect.S1, rect.N1), new(rect.S0, rect.N1)], part.A0, part.A1));
                 else solids.Add(XPrism([
                     Support(model, rect.N0, rect.S0), Support(model, rect.N1, rect.S0), Support(model, rect.N1, rect.S1), Support(model, rect.N0, rect.S1)], part.A0, part.A1));
             }
-            else if (part.Kind == DeviceStandSolidKind.Plane)
+            else if (part.Kind == DeviceStandSolidKind.Xp)
             {
                 // Slot walls and bottoms also grow along x so they overlap neighbouring pieces at
                 // both ends.
@@ -174,7 +174,7 @@ public static class DeviceStandGeometry
     {
         ArgumentNullException.ThrowIfNull(model);
         // Zero when no base prism exists.
-        return model.Parts.Where(p => p.Kind == DeviceStandSolidKind.Prism && p.Tag == "base").Select(p => p.A1).DefaultIfEmpty().Max();
+        return model.Parts.Where(p => p.Kind == DeviceStandSolidKind.Zp && p.Tag == "base").Select(p => p.A1).DefaultIfEmpty().Max();
     }
 
     public static CadVector2 Support(DeviceStandModel model, double n, double s)

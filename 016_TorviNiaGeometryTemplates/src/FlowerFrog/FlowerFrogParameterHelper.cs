@@ -31,4 +31,4 @@ public sealed record FlowerFrogStyleSwitch(string Title, IReadOnlyList<string> L
 
 /// <summary>对一个风险项问「这一项怎么贴像参考图」时得到的建议（§34i）：应该怎么调、为什么，是建议不是要求。</summary>
 public sealed record FlowerFrogSuggestion(bool Ok, IReadOnlyDictionary<string, TemplateParameterValue> Changes,
-    IReadOnlyList<string> Lines, IReadOnlyDictionary<string, TemplateParameterValue> Draft);
+    IReadOnlyList<string> Lines, IReadOnlyDictionary<string, TemplateParameterValue>? Draft = null);

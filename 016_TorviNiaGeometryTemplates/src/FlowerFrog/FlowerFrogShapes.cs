@@ -471,7 +471,7 @@ public static class FlowerFrogShapes
     /// <c>outP</c> with the distance when the box lies outside the plate, else
     /// <c>body</c> with no distance.
     /// </summary>
-    public static (double? Surface, string Kind, string Hole) BoxBody(
+    public static (double? Gap, string Relation, string Hole) BoxBody(
         FlowerFrogBox b, FlowerFrogShape plate, IReadOnlyList<(string Name, double Hx, double Hy, double R)> holes)
     {
         var corners = new[] { (b.X0, b.Y0), (b.X1, b.Y0), (b.X1, b.Y1), (b.X0, b.Y1) };
@@ -512,7 +512,7 @@ public static class FlowerFrogShapes
     /// <paramref name="outer"/> and the distance outside <paramref name="inner"/>, minus
     /// <paramref name="r"/>, with <c>OnPlate</c> set when the point is not inside the outer profile.
     /// </summary>
-    public static (double Gap, bool Stopped, bool OnPlate) WallGap(
+    public static (double G, bool On, bool Outs) WallGap(
         FlowerFrogShape inner, FlowerFrogShape? outer, double x, double y, double r)
     {
         double dIn = Sd(inner, x, y);

@@ -110,7 +110,7 @@ public sealed class HeadphoneStandGenerator(DeskPlateBooleanKernel kernel)
             "stands-holders.headphone-stand", 1,
             1, 1,
             values2, text, vector, qr, outputs, request.Origin, metrics, notes,
-            request.SuiteName, inputFingerprint, 1) { ResultVersion = request.ResultVersion };
+            request.SuiteName, inputFingerprint) { Version = 1, ResultVersion = request.ResultVersion };
         // Validate runs on the finished instance, so a generation that is inconsistent throws
         // instead of being returned.
         instance.Validate();

@@ -398,7 +398,7 @@ namespace TorviNia.Geometry.Templates.PatternCoaster
             var layers = slabs.Select(l => PlanterLayer.Prism(l.Tag, l.Tag, l.Z0, l.Z1, l.Paths)).ToList();
             // requireVolume asks the solid builder for a closed volume. Its Problems list feeds
             // the mesh health check below.
-            var typed = PlanterSolid.Build(layers, requireVolume: true, token);
+            var typed = PlanterSolid.Build(layers, terminating: true, token);
             model.Solid = typed;
             var bodyForm = PatternCoasterGeometryRules.Variant(model.Rule, "body", typed.Mesh);
             model.Mesh = bodyForm; model.Drawable = bodyForm.TriangleIndices.Length > 0;

@@ -15,7 +15,7 @@ public sealed class PatternCoasterProcessResult
     public required IReadOnlyList<PatternCoasterProcSeg> Segs { get; init; }
     public required IReadOnlyList<PatternCoasterInterval> Iv { get; init; }
     public required IReadOnlyList<PatternCoasterProcPoint> Singles { get; init; }
-    public required IReadOnlyList<(string D, bool StillOpen)> Premise { get; init; }
+    public required IReadOnlyList<(string Text, bool Ok)> Premise { get; init; }
     public bool Ok { get; init; }
     public required string St { get; init; }
     public required PatternCoasterProcPoint Final { get; init; }

@@ -124,7 +124,7 @@ public static class PhotoPlaqueEvaluator
                 Values = inputs.Values,
                 Raw = inputs.Raw,
                 Device = device ?? PhotoPlaqueDevice.Default,
-                Source = inputs.Source ?? PhotoPlaqueSource.Missing(),
+                Source = inputs.Source ?? PhotoPlaqueSource.Missing(null),
             };
             new Ctx(internalFailure).Add("error", "internal", null, [ex.Message]);
             PhotoPlaqueStatusBuilder.Build(internalFailure);
@@ -161,7 +161,7 @@ public static class PhotoPlaqueEvaluator
         var editable = source.Editable;
         // Geometry fields are validated only when the source is editable; a non-editable source
         // keeps its stored shape.
-        var errors = PhotoPlaqueParameterResolver.FieldErrors(values, raw: inputs.Raw, includeGeometry: editable);
+        var errors = PhotoPlaqueParameterResolver.FieldErrors(values, raw: inputs.Raw, sourceEditable: editable);
         var geometryBad = errors.Where(e => PhotoPlaqueTemplateDefinition.FieldDependency(e.Key) == "geo")
             .Select(e => e.Key).ToList();
         result.GeometryFieldsBad = geometryBad.Count > 0;
@@ -173,7 +173,7 @@ public static class PhotoPlaqueEvaluator
             c.Add("error", "range", field, [PhotoPlaqueTemplateDefinition.FieldLabel(field), raw]);
         }
 
-        var dormant = PhotoPlaqueParameterResolver.DormantErrors(values, inputs.Raw, includeGeometry: editable);
+        var dormant = PhotoPlaqueParameterResolver.DormantErrors(values, inputs.Raw, sourceEditable: editable);
         if (dormant.Count > 0)
         {
             c.Add("info", "dormant", null, [string.Join("、", dormant.Select(PhotoPlaqueTemplateDefinition.FieldLabel))]);

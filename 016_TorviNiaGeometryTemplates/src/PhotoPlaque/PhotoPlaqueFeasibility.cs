@@ -32,5 +32,5 @@ public sealed record PhotoPlaqueOcclusion(
     double Front,
     double Back,
     double Img,
-    double? Win,
-    double? Side);
+    double? Win = null,
+    double? Side = null);

@@ -63,7 +63,7 @@ public sealed class PhotoPlaquePathResult
     {
         // The key uses round-trip "R" formatting with invariant culture, so boxes differing in any
         // bit get separate entries regardless of the thread culture.
-        var key = string.Join(",", b.ToArray().Select(v => v.ToString("R", CultureInfo.InvariantCulture)))
+        var key = string.Join(",", new[] { b.X0, b.X1, b.Y0, b.Y1, b.Z0, b.Z1 }.Select(v => v.ToString("R", CultureInfo.InvariantCulture)))
             + "@" + d.ToString("R", CultureInfo.InvariantCulture);
         lock (_lock)
         {

@@ -121,7 +121,7 @@ public static class PhotoPlaqueProcess
         double num(string key) => PhotoPlaqueParameterResolver.N(values, key);
         bool nearAxis(PathObject b) => b.Box!.X1 > -m.Wp / 2 + 1e-12 && b.Box!.X0 < m.Wp / 2 - 1e-12;
         double footTop(PathObject b) => b.Box!.Y1 - m.Seat;
-        double depthOf(PathObject b) => PhotoPlaqueFit.DepthBox(pc, PhotoPlaqueFit.ToLocal(b.Box.Value, m.Seat + lift)).S;
+        double depthOf(PathObject b) => PhotoPlaqueFit.DepthBox(pc, PhotoPlaqueFit.ToLocal(b.Box!, m.Seat + lift)).S;
 
         if (sup is not null)
         {
@@ -154,7 +154,7 @@ public static class PhotoPlaqueProcess
         {
             PhotoPlaqueBox? bo = b.Kind == "sup" ? null : b.Box;
             if (b.Unknown) { rs.Add(new(b.Name, b.Kind, b.PartId, null, true, b.Why, [], [], [], [], [], false, false, null, null, null)); unk.Add(b.Name); continue; }
-            var bp = b.Box.Value;
+            var bp = b.Box!;
             List<PhotoPlaqueInterval> hit, poss, ptouch, touch;
             PhotoPlaqueNominalPath? nom = null;
             PhotoPlaqueCertificate? cert = null;

@@ -143,7 +143,7 @@ public sealed class PlantLabelGenerator(DeskPlateBooleanKernel kernel)
         if (role != "insert") return placement;
         // shown selects the insert's displayed position, which diagnostics use. The default is the
         // insert's assembled position.
-        var normal = shown ? model.InsertShown : model.InsertPosition;
+        var normal = (shown ? model.InsertShown : model.InsertPosition).GetValueOrDefault();
         return placement.Compose(new CadRigidPose(normal, new(1, 0, 0), new(0, 1, 0), new(0, 0, 1)));
     }
 

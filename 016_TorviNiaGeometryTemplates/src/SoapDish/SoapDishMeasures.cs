@@ -119,6 +119,6 @@ public static class SoapDishMeasures
         // Support is optional; without it only the tray is carved from the basin box.
         IReadOnlyList<CadMeshData> negative=support is null ? [tray] : [tray,support];
         // The remaining volume of basin minus parts is the cavity that holds water up to height h.
-        return Core.Exporting.StlMeshAdvancedRepair.AnalyzeReadOnly(kernel.Subtract(basin,negative,token),token:token).SignedVolume;
+        return Core.Exporting.StlMeshAdvancedRepair.AnalyzeReadOnly(kernel.Subtract(basin,negative,token),cancellationToken:token).SignedVolume;
     }
 }

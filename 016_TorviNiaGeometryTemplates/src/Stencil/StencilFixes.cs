@@ -236,7 +236,7 @@ public static class StencilFixes
                 var runs = new List<(double S0, double S1)>();
                 foreach (var stroke in strokes)
                     foreach (var run in stroke.Runs.Runs)
-                        if ((run.Class == StencilPenClass.Penetrating || run.Class == StencilPenClass.PenElbow) && run.S1 - run.S0 > 0.5)
+                        if ((run.Class == StencilPenClass.Penetrating || run.Class == StencilPenClass.Unconfirmed) && run.S1 - run.S0 > 0.5)
                             runs.Add((Round(run.S0 + 0.05, 4), Round(run.S1 - 0.05, 4)));
                 // A split is offered for two or more runs, or for one run when there is only one
                 // stroke. Each run is pulled in by 0.05 at both ends, so 2.0–5.0 becomes

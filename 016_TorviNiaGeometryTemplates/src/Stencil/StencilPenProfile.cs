@@ -8,6 +8,12 @@ public sealed record StencilPenEnvelope(
     string? Unknown, bool Top, bool Above)
 {
     /// <summary>
+    /// The reach is a plain section extent with no end face standing out beyond it (Rc = R), so
+    /// the radial outline over the run is a rectangle; a sample with an end face is not.
+    /// </summary>
+    public bool Rectangle => R is not null && Face is null;
+
+    /// <summary>
     /// Reports the widest radial reach of the pen when its tip sits at zTip; a tip above T yields
     /// an empty envelope flagged Above.
     /// </summary>

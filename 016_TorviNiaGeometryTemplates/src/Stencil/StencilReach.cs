@@ -47,7 +47,7 @@ public static class StencilReach
         ArgumentNullException.ThrowIfNull(profile);
         ArgumentNullException.ThrowIfNull(openings);
 
-        var domain = StencilPenDomain.At(profile, 0, shelfFree: false);
+        var domain = StencilPenDomain.At(profile, 0, insertion: false);
         var envelope = StencilPenEnvelope.At(profile, 0);
         var tip = profile.TipDiameter / 2;
         var list = new List<StencilReachOpening>(openings.Count);
