@@ -325,6 +325,9 @@ public sealed partial class GpuModelWorkspacePreviewControl : UserControl
         internal Point Offset(Point point) => new Point(point.X - left, point.Y - top);
     }
 
+    private bool IsCloseAssemblyAnchorHit(AssemblyAnchorVisual anchor, Point point, double tolerance, SurfaceHit? hit) =>
+        new AssemblyAnchorHitTest { owner = this, point = point, tolerance = tolerance, hit = hit }.IsHit(anchor);
+
     private sealed class AssemblyAnchorHitTest
     {
         public GpuModelWorkspacePreviewControl.SurfaceHit? hit;

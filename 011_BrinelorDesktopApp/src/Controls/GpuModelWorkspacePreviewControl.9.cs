@@ -8,6 +8,7 @@ using Avalonia.Threading;
 using TorviNia.Core.Models;
 using Brinelor.Desktop.App.Services;
 using Brinelor.Desktop.Workspace;
+using Brinelor.Desktop.App.Editor;
 
 namespace Brinelor.Desktop.App.Controls;
 

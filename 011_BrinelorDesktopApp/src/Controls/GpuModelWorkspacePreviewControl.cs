@@ -28,6 +28,7 @@ using TorviNia.Core.Models;
 using Brinelor.Desktop.App.Services;
 using Brinelor.Desktop.Resources;
 using Brinelor.Desktop.Workspace;
+using Brinelor.Desktop.App.Editor;
 
 namespace Brinelor.Desktop.App.Controls;
 

@@ -23,6 +23,7 @@ using Brinelor.Desktop.Localization;
 using Brinelor.Desktop.Workspace;
 using SkiaSharp;
 using Vector = Avalonia.Vector;
+using Brinelor.Desktop.App.Editor;
 
 namespace Brinelor.Desktop.App.Controls;
 

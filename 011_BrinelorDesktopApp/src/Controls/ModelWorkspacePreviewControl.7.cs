@@ -6,6 +6,7 @@ using Brinelor.Desktop.Workspace;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Brinelor.Desktop.App.Editor;
 
 namespace Brinelor.Desktop.App.Controls;
 

@@ -1,10 +1,16 @@
 namespace Brinelor.Desktop.App.Controls;
 
-/// <summary>A numeric value that is not a number: None means the snapshot holds a plain number.</summary>
+/// <summary>
+/// A numeric value that is not a number: None means the snapshot holds a plain number; Empty,
+/// Automatic and Inherited are what blank text means when the editor allows it.
+/// </summary>
 public enum NumericSpecialValue
 {
     None,
-    Mixed
+    Mixed,
+    Empty,
+    Automatic,
+    Inherited
 }
 
 /// <summary>Why a numeric draft was refused by NumericEditSession.</summary>
@@ -45,4 +51,20 @@ public interface IPpNumericEditor
     bool ValidateDraft();
 
     bool TryCommit();
+
+    void CancelEdit();
+}
+
+/// <summary>Where a numeric editor shows its restore-original action.</summary>
+public enum NumericRestoreLayout
+{
+    PopupRow,
+    Inline
+}
+
+/// <summary>Where the adjustment popup sits: below the field, or beside it on the left when it fits.</summary>
+public enum NumericAdjustmentPlacement
+{
+    Below,
+    Beside
 }

@@ -8,6 +8,7 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Brinelor.Desktop.Localization;
 using Brinelor.Desktop.Workspace;
+using Brinelor.Desktop.App.Editor;
 
 namespace Brinelor.Desktop.App.Controls;
 

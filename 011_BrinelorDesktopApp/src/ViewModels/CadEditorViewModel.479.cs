@@ -30,7 +30,6 @@ using TorviNia.Core.Templates.Engineering;
 using TorviNia.Geometry.Templates.SplitCollar;
 using Brinelor.Desktop.Resources;
 using Brinelor.Desktop.SplitCollar;
-using Countly;
 
 namespace Brinelor.Desktop.App.ViewModels;
 

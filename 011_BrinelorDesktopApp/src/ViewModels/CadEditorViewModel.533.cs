@@ -11,7 +11,6 @@ using Telrabex.SharpEngine.Utilities;
 using Telrabex.Vulkan;
 using Avalonia.Platform.Storage;
 using CommunityToolkit.Mvvm.ComponentModel;
-using Countly;
 using Brinelor.Desktop.App.Services;
 using Brinelor.Desktop.App.Services.Printers;
 using Brinelor.Desktop.Cad;

@@ -197,7 +197,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     [NotifyPropertyChangedFor(nameof(CurrentMaterialDiameterDescription))]
     [NotifyPropertyChangedFor(nameof(CurrentMaterialNozzleDescription))]
     [NotifyPropertyChangedFor(nameof(CurrentMaterialTempDescription))]
-    private MaterialDefinition? _selectedMaterial;
+    private SlicerPresetOption? _selectedMaterial;
 
     partial void OnLibrarySearchChanged(string value) => ApplyLibraryFilter();
 

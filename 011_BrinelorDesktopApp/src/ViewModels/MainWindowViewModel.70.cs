@@ -74,7 +74,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     private double _workspaceArrayAngleRange = 90;
 
     [ObservableProperty]
-    private WorkspaceArrayChoice<Axis> _selectedWorkspaceArrayRotationAxisChoice;
+    private WorkspaceArrayChoice<TransformAxis> _selectedWorkspaceArrayRotationAxisChoice;
 
     [ObservableProperty]
     private double _workspaceArrayDistanceX = 20;

@@ -89,7 +89,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         _selectedModelFromDisk = HomeLatestModelPath;
         // The display name comes from a recent-model entry whose path matches ignoring case.
         // Without a match, the file name without its extension is used.
-        SelectedModelDisplayName = HomeRecentModels.FirstOrDefault(item => string.Equals(item.Path, HomeLatestModelPath, StringComparison.OrdinalIgnoreCase))?.DisplayName
+        SelectedModelDisplayName = HomeRecentModels.FirstOrDefault(item => string.Equals(item.Path, HomeLatestModelPath, StringComparison.OrdinalIgnoreCase))?.Name
             ?? Path.GetFileNameWithoutExtension(HomeLatestModelPath);
         UpdateSelectedModelVisualPreview();
         CloseQuickPrintSelectorPopover();

@@ -526,7 +526,7 @@ public sealed partial class MainWindow : Window
                 + $"|source={eventArgs.Source?.GetType().Name}|handled={eventArgs.Handled}");
         }
         if (eventArgs.Handled
-            || EditorShortcutPolicy.Current.Match(eventArgs.Key, eventArgs.KeyModifiers) == EditorShortcutAction.None
+            || EditorShortcutPolicy.Current.Match(eventArgs.Key, eventArgs.KeyModifiers) == EditorShortcut.None
             || EditorShortcutRouter.IsTextOrLocalInput(eventArgs.Source))
         {
             return;

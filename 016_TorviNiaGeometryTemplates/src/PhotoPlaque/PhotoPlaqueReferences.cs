@@ -7,7 +7,7 @@ namespace TorviNia.Geometry.Templates.PhotoPlaque;
 /// class are the same algorithm as the pattern coaster's, so they delegate to
 /// <see cref="PatternCoasterRegion"/>.
 /// </summary>
-public static class PhotoPlaqueReferences
+public static partial class PhotoPlaqueReferences
 {
     /// <summary>Two-sided bounds of the minimum and maximum of f over the box dims
     /// (<see cref="PatternCoasterRegion.CertRange"/>).</summary>

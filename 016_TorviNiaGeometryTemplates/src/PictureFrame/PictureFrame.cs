@@ -312,6 +312,71 @@ public static class PictureFrameShapes
         };
     }
 
+    /// Corner fit of a w×h photo with corner radius pr in the pocket's rounded bottom corner (radius
+    /// Rc): seated on the bottom stop and centred (Seat), and centred in the pocket (Nominal). The
+    /// clearance is Rc less the farthest photo point from the arc centre inside the corner
+    /// quadrant; negative is intrusion. Off without a pocket radius, when the relief covers it or
+    /// when the photo corner is at least as round.
+    public static PictureFrameCornerFit CornerFit(
+        PictureFrameDims m,
+        double w,
+        double h,
+        double pr)
+    {
+        ArgumentNullException.ThrowIfNull(m);
+        var rc = Math.Max(0, Math.Min(m.Rc, Math.Min(m.Sw / 2, m.Sh / 2)));
+        var reliefOk = m.Rel && m.Rr >= rc - E;
+        pr = Math.Max(0, Math.Min(pr, Math.Min(w / 2, h / 2)));
+        (double X, double Y) c = (m.Sw / 2 - rc, m.YP0 + rc);
+        (double X, double Y) nominal = (w / 2 - pr, (m.YP0 + m.YP1) / 2 - h / 2 + pr);
+        (double X, double Y) seat = (w / 2 - pr, m.YP0 + pr);
+        var on = rc > E && !reliefOk && pr < rc - E;
+        double Dist((double X, double Y) p) => Math.Sqrt(Math.Pow(p.X - c.X, 2) + Math.Pow(p.Y - c.Y, 2));
+        double? Clear((double X, double Y) p)
+        {
+            if (!on)
+            {
+                return null;
+            }
+
+            // The farthest photo point in the quadrant x ≥ c.X, y ≤ c.Y lies on the photo's
+            // lower right arc or on the ends of its two straight sides clipped to the quadrant.
+            var far = double.NegativeInfinity;
+            void Take(double x, double y)
+            {
+                if (x >= c.X - Tol && y <= c.Y + Tol)
+                {
+                    far = Math.Max(far, Math.Sqrt(Math.Pow(x - c.X, 2) + Math.Pow(y - c.Y, 2)));
+                }
+            }
+
+            const int n = 4000;
+            for (var i = 0; i <= n; i++)
+            {
+                var a = -Math.PI / 2 + Math.PI / 2 * i / n;
+                Take(p.X + pr * Math.Cos(a), p.Y + pr * Math.Sin(a));
+            }
+
+            // The ray from the arc centre through the photo corner centre gives the exact farthest
+            // arc point when it falls in the arc's range.
+            var dx = p.X - c.X;
+            var dy = p.Y - c.Y;
+            var d = Math.Sqrt(dx * dx + dy * dy);
+            if (d > Tol && dx >= 0 && dy <= 0)
+            {
+                Take(p.X + pr * dx / d, p.Y + pr * dy / d);
+            }
+
+            var bottom = p.Y - pr;
+            var right = p.X + pr;
+            Take(Math.Min(p.X, Math.Max(c.X, -w / 2)), bottom);
+            Take(right, Math.Max(p.Y, Math.Min(c.Y, p.Y + h - 2 * pr)));
+            return double.IsNegativeInfinity(far) ? rc : rc - far;
+        }
+
+        return new PictureFrameCornerFit(rc, reliefOk, Clear(nominal), Clear(seat), c, nominal, seat, Dist(nominal), Dist(seat), on);
+    }
+
     /// Three-decimal formatting of a case parameter.
     private static string S4(double v)
         => PictureFrameParameterResolver.R(v, 3);

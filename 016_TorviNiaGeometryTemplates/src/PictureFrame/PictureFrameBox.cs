@@ -22,7 +22,7 @@ public sealed record PictureFrameBox(
     /// <summary>
     /// Null when the box has no raised top; otherwise holds an X value paired with a Top value.
     /// </summary>
-    public (double X, double Top)? Top { get; init; }
+    public (double Z0, double Sl)? Top { get; init; }
 
     /// <summary>
     /// The bounding coordinate along each axis, 0 being X.

@@ -23,9 +23,9 @@ public sealed record PictureFrameCentreCheck(
 public sealed class PictureFrameMount
 {
     public List<PictureFrameItem> Items { get; } = [];
-    public (double X, double Y) Depth { get; set; }
+    public (double Near, double Far) Depth { get; set; }
     public double Play { get; set; }
-    public (double X, double Y) Tilt { get; set; }
+    public (double Near, double Far) Tilt { get; set; }
     /// <summary>
     /// Contact, Centre and Screw are declared non-null but start as null, so each must be assigned
     /// before it is read.
@@ -46,6 +46,6 @@ public sealed class PictureFrameMount
         = Array.Empty<(string Id, string Reason, double ExtensionMm)>();
     public string WallState { get; set; } = "ok";
     public string WallWhy { get; set; } = "";
-    public (double X, double Y)? Cover { get; set; }
+    public (double A, double B)? Cover { get; set; }
     public double ContactArea { get; set; }
 }

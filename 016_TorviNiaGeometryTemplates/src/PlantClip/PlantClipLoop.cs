@@ -63,7 +63,7 @@ public sealed class PlantClipLoop
     public IReadOnlyDictionary<string, double> Wrap         { get; init; }
         = new Dictionary<string, double>();
     /// <summary>Hull-contacting catalogue span rows.</summary>
-    public IReadOnlyList<(string, string, bool, double)> Contact { get; init; } = [];
+    public IReadOnlyList<(string Wrap, string At, bool Mixed, double Own)> Contact { get; init; } = [];
     /// <summary>Head-box candidates that were detected.</summary>
     public List<string> HeadHits { get; } = [];
     /// <summary>Head-box candidates that failed to evaluate.</summary>

@@ -253,7 +253,7 @@ public static class PlantClipLoops
         // The box is passed as a region with no holes, and its area is the width times the height.
         var boxP = new List<PlanterRegion> { new(PlanterPlanar.Rect(rect.Item1, rect.Item3, rect.Item2, rect.Item4), [], (rect.Item2 - rect.Item1) * (rect.Item4 - rect.Item3)) };
         foreach (var mem in m.Members)
-            if (PlantClipPlanar.Overlap(m.Rings(mem), boxP))
+            if (PlantClipPlanar.Overlap(m.Rings(mem, "full"), boxP))
                 l.HeadHits.Add(PlantClipTemplateDefinition.RoleName(mem, style));
     }
 }

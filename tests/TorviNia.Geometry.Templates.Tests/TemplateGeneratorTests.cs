@@ -1,0 +1,51 @@
+using TorviNia.Core.Exporting;
+using TorviNia.Core.Models;
+using TorviNia.Core.Templates;
+using TorviNia.Geometry.Templates.Bushing;
+using TorviNia.Geometry.Templates.DeskPlate;
+using TorviNia.Geometry.Templates.ShimWedge;
+using TorviNia.Geometry.Templates.TubeCap;
+
+namespace TorviNia.Geometry.Templates.Tests;
+
+public class TemplateGeneratorTests
+{
+    // None of these bodies is built with a boolean; the kernel must stay unused.
+    static readonly DeskPlateBooleanKernel NoBoolean = new(
+        (_, _) => throw new InvalidOperationException("boolean"), (_, _, _) => throw new InvalidOperationException("boolean"));
+
+    static CadPartSetTemplateInstance Generate(string template, Dictionary<string, TemplateParameterValue>? values = null)
+    {
+        CadVector3 o = new(0, 0, 0);
+        return template switch
+        {
+            "tube-cap" => new TubeCapGenerator(NoBoolean).Generate(new(Guid.NewGuid(), values ?? TubeCapTemplateDefinition.CreateDefaults(), Guid.NewGuid(), "cap", o, "suite", 1)),
+            "shim-wedge" => ShimWedgeGenerator.Generate(new(Guid.NewGuid(), values ?? ShimWedgeTemplateDefinition.CreateDefaults(), Guid.NewGuid(), "wedge", o, "suite", 1)),
+            "bushing" => BushingGenerator.Generate(new(Guid.NewGuid(), values ?? BushingTemplateDefinition.CreateDefaults(), Guid.NewGuid(), "bushing", o, "suite", 1)),
+            _ => throw new ArgumentOutOfRangeException(nameof(template)),
+        };
+    }
+
+    [Theory]
+    [InlineData("tube-cap")]
+    [InlineData("shim-wedge")]
+    [InlineData("bushing")]
+    public void DefaultParametersBuildClosedSolid(string template)
+    {
+        var instance = Generate(template);
+        var output = Assert.Single(instance.Outputs);
+        var report = StlMeshAdvancedRepair.AnalyzeReadOnly(output.Mesh);
+        Assert.True(report.IsWatertight);
+        Assert.Equal(1, report.ConnectedComponentCount);
+        Assert.True(report.SignedVolume > 0);
+    }
+
+    [Fact]
+    public void WallBelowItsMinimumIsRejectedNamingTheField()
+    {
+        var values = TubeCapTemplateDefinition.CreateDefaults();
+        values["k.w"] = new TemplateNumberValue(0.1);
+        var ex = Assert.Throws<TubeCapGenerationException>(() => Generate("tube-cap", values));
+        Assert.Equal("k.w", ex.Field);
+    }
+}
