@@ -123,3 +123,8 @@ public sealed record BearingHousingTicket(
     Guid InstanceId,
     long InputRevision,
     string MemberMap);
+
+/// <summary>
+/// Thrown when a bearing housing result no longer matches the current project, input or members.
+/// </summary>
+public sealed class BearingHousingStaleResultException(string message) : InvalidOperationException(message);

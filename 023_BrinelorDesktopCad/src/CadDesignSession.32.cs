@@ -509,10 +509,10 @@ public sealed partial class CadDesignSession
                 : null;
         }
 
-        static CadPartDefinition AddCopy(CadPartDefinition d, CadPartOccurrence source, Guid copy, CadPose pose) =>
-            d.Id == source.DefinitionId ? d with { Outputs = [.. d.Outputs, copy], Poses = [.. d.Poses, new CadAssemblyPoseMapping(copy, pose)] } : d;
+        static CadPartDefinition AddCopy(CadPartDefinition d, CadPartOccurrence source, Guid copy, CadRigidPose pose) =>
+            d.Id == source.DefinitionId ? d with { OutputIds = [.. d.OutputIds, copy] } : d;
 
-        static CadPartOccurrence PlaceCopy(CadPartOccurrence occurrence, CadPose pose)
+        static CadPartOccurrence PlaceCopy(CadPartOccurrence occurrence, CadRigidPose pose)
             => occurrence with { Pose = pose };
     }
 }

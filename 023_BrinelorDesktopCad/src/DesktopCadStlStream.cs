@@ -348,3 +348,13 @@ public sealed record DesktopCadStlStreamPartResult(string Name, long Triangles, 
 
 /// <summary>A finished streamed STL: where it is, its triangles and bytes, its parts, the precision, the kernel's peak resident bytes and the seconds it took.</summary>
 public sealed record DesktopCadStlStreamResult(string Path, long Triangles, long Bytes, IReadOnlyList<DesktopCadStlStreamPartResult> Parts, DesktopCadStlPrecision Precision, long PeakResidentBytes, double Seconds);
+
+/// <summary>A manufacturing STL export that stopped: a code (EXPORT_DISK_SPACE, EXPORT_MEMORY, ...) the app maps to a message, the bytes needed and available where a resource ran short, and the triangle count where the in-memory limit was passed.</summary>
+public sealed class DesktopCadStlExportException(string code, string message, long neededBytes = 0, long availableBytes = 0)
+    : Exception(message)
+{
+    public string Code { get; } = code;
+    public long NeededBytes { get; } = neededBytes;
+    public long AvailableBytes { get; } = availableBytes;
+    public long? Triangles { get; init; }
+}

@@ -1,6 +1,7 @@
 using System;
 using System.Text.Json.Serialization;
 using TorviNia.Core.Models;
+using TorviNia.Core.Procedural;
 
 namespace Brinelor.Desktop.Cad;
 
@@ -150,3 +151,12 @@ internal sealed record DesktopModelV1(
     System.Text.Json.JsonElement? CadQuery = null,
     [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     TorviNia.Core.Procedural.CadBrepDocumentState? Brep = null);
+
+/// <summary>
+/// Save-file shape of a procedural state (the shape of 019's SelritiaxProceduralV1 plus the local
+/// adoption and origin). DirectEdits is null when the state has none.
+/// </summary>
+internal sealed record DesktopProceduralV1(CadProceduralProgram Program, CadDocument BaseDocument, CadFeatureCache[] Caches,
+    Dictionary<string, Guid> OutputBindings, string ResultFingerprint, int CacheFingerprintVersion, string EnvironmentFingerprint,
+    CadProceduralPresentationState Presentation, CadDirectObjectEdit[]? DirectEdits,
+    CadProceduralLocalAdoption? LocalAdoption, CadProceduralLocalAdoption? LocalOrigin);
