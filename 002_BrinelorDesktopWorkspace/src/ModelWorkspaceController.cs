@@ -43,6 +43,7 @@ public enum WorkspaceGizmoMode
     ErasePaint,
     Measure,
     LayOnFace,
+    Workplane,
 }
 
 /// <summary>

@@ -640,9 +640,9 @@ public sealed class App : Application
         services.AddSingleton<IPrintTransportAdapterFactory>(provider =>
             new DefaultPrintTransportAdapterFactory(
                 provider.GetRequiredService<HttpClient>(),
-                remotePrinterTransport:
+                remoteGateway:
                     provider.GetRequiredService<IRemotePrinterTransportGateway>(),
-                uploadDiagnostics: provider.GetRequiredService<ILegacyHttpUploadDiagnosticSink>()));
+                legacyHttpUploadDiagnosticSink: provider.GetRequiredService<ILegacyHttpUploadDiagnosticSink>()));
         services.AddSingleton<PrinterStatusService>();
         services.AddSingleton<PrinterControlService>();
         services.AddSingleton<PrintDispatchService>();

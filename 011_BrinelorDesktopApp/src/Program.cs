@@ -168,7 +168,7 @@ internal static partial class Program
         // Retries for at most 8 seconds and passes along any startup project path, so the running
         // copy can open it.
         return new UpdatePipeClient().TryPostWithRetryAsync(
-            UpdatePipeCommand.ActivateMainWindow,
+            UpdatePipeCommand.ActivateWindow,
             TimeSpan.FromSeconds(8),
             App.GetStartupProjectPath(arguments));
     }

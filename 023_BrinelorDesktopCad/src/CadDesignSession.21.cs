@@ -36,7 +36,7 @@ public sealed partial class CadDesignSession
             instance, conflicts: conflicts.Count > 0 ? conflicts : null);
         // Identity and conflicts are computed even for an invalid table, so the "invalid" report
         // still carries them for display.
-        if (read.Status != SplitCollarMemberTableStatus.Valid)
+        if (read.Status != SplitCollarMemberTableStatus.Ok)
         {
             return new SplitCollarIdentityReport("invalid", identity, read, conflicts,
                 SplitCollarSessionText.T("ses.id.table", read.Problem!));
@@ -121,7 +121,7 @@ public sealed partial class CadDesignSession
         // Purchased IDs are checked only when the member table reads as Valid. A broken table is
         // reported by the identity gate instead, not here.
         IReadOnlyList<string>? missingPurchased =
-            read is { Status: TorviNia.Core.Templates.SplitCollarMemberTableStatus.Valid, Table: { } table }
+            read is { Status: TorviNia.Core.Templates.SplitCollarMemberTableStatus.Ok, Table: { } table }
                 ? TorviNia.Core.Templates.SplitCollarParameterResolver.MissingPurchased(structure, table)
                 : null;
         return missingPurchased is { Count: > 0 }
@@ -165,7 +165,7 @@ public sealed partial class CadDesignSession
             }
             TorviNia.Core.Templates.SplitCollarMemberTableRead read =
                 TorviNia.Core.Templates.SplitCollarMemberTables.Read(template.Parameters);
-            if (read.Status != TorviNia.Core.Templates.SplitCollarMemberTableStatus.Valid)
+            if (read.Status != TorviNia.Core.Templates.SplitCollarMemberTableStatus.Ok)
             {
                 return (SplitCollarIdentityBlockCode, SplitCollarSessionText.T("ses.save.identity",
                     template.SuiteName, SplitCollarSessionText.T("ses.id.state.table"), SplitCollarSessionText.T("ses.id.table", read.Problem!)));
@@ -205,7 +205,7 @@ public sealed partial class CadDesignSession
             TorviNia.Core.Templates.SplitCollarMemberTables.Read(source.Parameters);
         // Table validity and conflicts are both checked before anything is reserved, so a blocked
         // copy consumes no IDs.
-        if (read.Status != TorviNia.Core.Templates.SplitCollarMemberTableStatus.Valid)
+        if (read.Status != TorviNia.Core.Templates.SplitCollarMemberTableStatus.Ok)
         {
             throw new PartSetBlockedException(SplitCollarIdentityBlockCode,
                 SplitCollarSessionText.T("ses.id.blocked", source.SuiteName, SplitCollarSessionText.T("ses.id.state.table"),

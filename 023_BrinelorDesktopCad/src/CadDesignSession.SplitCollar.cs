@@ -228,7 +228,7 @@ public sealed partial class CadDesignSession
                 // damaged table adds nothing here.
                 if (part.TemplateId == "engineering-parts.split-collar"
                     && SplitCollarMemberTables.Read(part.Parameters) is
-                    { Status: SplitCollarMemberTableStatus.Valid } reading && reading.Table is { } table)
+                    { Status: SplitCollarMemberTableStatus.Ok } reading && reading.Table is { } table)
                     foreach (Guid id in table.AllIds) ids.Add(id);
             }
         }
@@ -242,7 +242,7 @@ public sealed partial class CadDesignSession
             IReadOnlyDictionary<string, string>? recorded = item.FrozenTemplate?.SourceConditions;
             if (recorded is { Count: > 0 }
                 && SplitCollarSourceCondition.Read(recorded, ref condition)
-                    == SplitCollarSourceConditionStatus.Valid
+                    == SplitCollarSourceConditionStatus.Ok
                 && Guid.TryParseExact(condition.Identity.SourceInstance, "N", out Guid owner))
                 ids.Add(owner);
         }
@@ -260,11 +260,11 @@ public sealed partial class CadDesignSession
         {
             if (node.Template is { } instance)
                 claims.Add(new(instance.InstanceId, SplitCollarIdentityPool.InstanceKey(instance.InstanceId),
-                    SplitCollarIdOwnerKind.Round, SplitCollarParameterResolver.Phrase("claim.instance", node.Name)));
+                    SplitCollarIdOwnerKind.Instance, SplitCollarParameterResolver.Phrase("claim.instance", node.Name)));
             if (node.MultiTemplate is { } multi)
             {
                 claims.Add(new(multi.InstanceId, SplitCollarIdentityPool.InstanceKey(multi.InstanceId),
-                    SplitCollarIdOwnerKind.Round, SplitCollarParameterResolver.Phrase("claim.instance", node.Name)));
+                    SplitCollarIdOwnerKind.Instance, SplitCollarParameterResolver.Phrase("claim.instance", node.Name)));
                 foreach (CadMultiTemplateOutput output in multi.Outputs)
                     claims.Add(new(output.ItemId, SplitCollarIdentityPool.ItemKey(output.ItemId),
                         SplitCollarIdOwnerKind.Item, SplitCollarSessionText.T("ses.claim.item", output.Key)));
@@ -275,7 +275,7 @@ public sealed partial class CadDesignSession
             if (part.TemplateId != "engineering-parts.split-collar")
             {
                 claims.Add(new(part.InstanceId, SplitCollarIdentityPool.InstanceKey(part.InstanceId),
-                    SplitCollarIdOwnerKind.Round, SplitCollarParameterResolver.Phrase("claim.instance", part.SuiteName)));
+                    SplitCollarIdOwnerKind.Instance, SplitCollarParameterResolver.Phrase("claim.instance", part.SuiteName)));
                 foreach (CadPartSetTemplateOutput output in part.Outputs)
                     claims.Add(new(output.ItemId, SplitCollarIdentityPool.ItemKey(output.ItemId),
                         SplitCollarIdOwnerKind.Item, SplitCollarSessionText.T("ses.claim.item", output.Name)));
@@ -304,7 +304,7 @@ public sealed partial class CadDesignSession
             // report the clash.
             if (trace.TryGetValue(item.Id, out List<(string Key, string Path)>? owners))
                 foreach ((string key, string path) in owners)
-                    claims.Add(new(item.Id, key, SplitCollarIdOwnerKind.MemberTrace, path));
+                    claims.Add(new(item.Id, key, SplitCollarIdOwnerKind.PrintMember, path));
             else claims.Add(new(item.Id, SplitCollarIdentityPool.ItemKey(item.Id),
                 SplitCollarIdOwnerKind.Item, SplitCollarSessionText.T("ses.claim.item", item.Name)));
         }

@@ -43,7 +43,7 @@ public sealed partial class CadDesignSession
             // An existing instance whose member table is missing or unreadable is blocked, because
             // its member identities cannot be planned from it.
             SplitCollarMemberTableRead table = SplitCollarMemberTables.Read(previous.Parameters);
-            if (table.Status != SplitCollarMemberTableStatus.Present)
+            if (table.Status != SplitCollarMemberTableStatus.Ok)
             {
                 throw new PartSetBlockedException(
                     SplitCollarIdentityBlockCode,

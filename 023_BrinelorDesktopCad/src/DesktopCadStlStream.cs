@@ -341,7 +341,11 @@ public static class DesktopCadStlStream
 public sealed record DesktopCadStlPartReadback(long Triangles, double[] Bounds, double Volume, int Shells);
 
 /// <summary>The system's memory for the export checks: usable bytes, whether pressure is critical, and whether the bytes are measured available physical memory (false: a budget from installed memory).</summary>
-public sealed record DesktopCadMemoryState(long AvailableBytes, bool Critical, bool IsPhysicalAvailable);
+public sealed record DesktopCadMemoryState(long AvailableBytes, bool Critical, bool IsPhysicalAvailable)
+{
+    /// <summary>Only measured available memory stops the export below the reserve; a budget from installed memory stops it only on critical pressure.</summary>
+    public bool StopBelowReserve => IsPhysicalAvailable;
+}
 
 /// <summary>One part of a streamed STL: its triangles, bounds and shells as read back from the file, and the kernel's and the file's volume.</summary>
 public sealed record DesktopCadStlStreamPartResult(string Name, long Triangles, double[] Bounds, double KernelVolume, double Volume, int Shells);
@@ -357,4 +361,67 @@ public sealed class DesktopCadStlExportException(string code, string message, lo
     public long NeededBytes { get; } = neededBytes;
     public long AvailableBytes { get; } = availableBytes;
     public long? Triangles { get; init; }
+}
+
+/// <summary>
+/// Reads back a finished binary STL: the header count must match the file length and the parts'
+/// ranges, every coordinate must be finite; per part it gives the triangle count, the bounds
+/// (min x, y, z, max x, y, z), the enclosed volume and the number of shells (triangles joined
+/// through shared vertex positions).
+/// </summary>
+internal static class DesktopCadStlStreamValidator
+{
+    public static IReadOnlyList<DesktopCadStlPartReadback> Validate(string path, IReadOnlyList<(long First, long Count)> ranges, IProgress<long>? progress, CancellationToken token)
+    {
+        using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 1 << 20);
+        using var reader = new BinaryReader(stream);
+        if (stream.Length < 84) throw new InvalidDataException("the STL file is shorter than its header");
+        stream.Position = 80;
+        long count = reader.ReadUInt32();
+        if (stream.Length != 84 + count * 50) throw new InvalidDataException($"the STL file holds {(stream.Length - 84) / 50d:0.#} triangle records but its header says {count}");
+        if (ranges.Sum(r => r.Count) != count) throw new InvalidDataException($"the parts list {ranges.Sum(r => r.Count)} triangles but the file has {count}");
+        var result = new List<DesktopCadStlPartReadback>(ranges.Count);
+        long done = 0;
+        foreach (var (first, partCount) in ranges)
+        {
+            if (first < 0 || first + partCount > count) throw new InvalidDataException("a part's triangle range lies outside the file");
+            stream.Position = 84 + first * 50;
+            double[] bounds = [double.MaxValue, double.MaxValue, double.MaxValue, double.MinValue, double.MinValue, double.MinValue];
+            double volume = 0;
+            var vertexIds = new Dictionary<(float, float, float), int>();
+            var parent = new List<int>();
+            int Find(int x) { while (parent[x] != x) x = parent[x] = parent[parent[x]]; return x; }
+            var corner = new (float X, float Y, float Z)[3];
+            for (long t = 0; t < partCount; t++)
+            {
+                if ((t & 0xFFFF) == 0) { token.ThrowIfCancellationRequested(); progress?.Report(done + t); }
+                stream.Position += 12;
+                int root = -1;
+                for (int k = 0; k < 3; k++)
+                {
+                    corner[k] = (reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle());
+                    float[] c = [corner[k].X, corner[k].Y, corner[k].Z];
+                    for (int axis = 0; axis < 3; axis++)
+                    {
+                        if (!float.IsFinite(c[axis])) throw new InvalidDataException($"triangle {first + t} has a non-finite coordinate");
+                        bounds[axis] = Math.Min(bounds[axis], c[axis]);
+                        bounds[axis + 3] = Math.Max(bounds[axis + 3], c[axis]);
+                    }
+                    if (!vertexIds.TryGetValue(corner[k], out var id)) { id = parent.Count; parent.Add(id); vertexIds.Add(corner[k], id); }
+                    id = Find(id);
+                    if (root < 0) root = id; else if (id != root) parent[id] = root;
+                }
+                stream.Position += 2;
+                var (a, b, c3) = (corner[0], corner[1], corner[2]);
+                volume += ((double)a.X * ((double)b.Y * c3.Z - (double)b.Z * c3.Y)
+                    - (double)a.Y * ((double)b.X * c3.Z - (double)b.Z * c3.X)
+                    + (double)a.Z * ((double)b.X * c3.Y - (double)b.Y * c3.X)) / 6d;
+            }
+            done += partCount;
+            int shells = Enumerable.Range(0, parent.Count).Count(i => Find(i) == i);
+            result.Add(new DesktopCadStlPartReadback(partCount, partCount == 0 ? new double[6] : bounds, volume, shells));
+        }
+        progress?.Report(done);
+        return result;
+    }
 }

@@ -97,7 +97,7 @@ public static partial class DesktopMobileProjectConverter
                 // keep only their geometry.
                 var retained = lockedIds.Contains(item.Id) ? item with { IsLocked = true } : item;
                 return retained with { ItemId = null,
-                    GeneratedSource = item.GeneratedSource?.Kind == CadGeneratedSourceKind.SystemTextShape
+                    GeneratedSource = item.GeneratedSource?.Kind == CadGeneratedSourceKind.SystemText
                         ? null : item.GeneratedSource };
             }).ToArray(),
             Groups = document.Groups
@@ -130,7 +130,7 @@ public static partial class DesktopMobileProjectConverter
             converted.Add("设计语义、输入、参考资产、模板来源、历史、验证与谱系 / Design semantics, inputs, assets, template sources, history, validation and lineage");
         if (source.BusinessMetadata is not null)
             converted.Add("工程业务资料 / Project business metadata");
-        if (source.Document.Objects.Any(item => item.GeneratedSource?.Kind == CadGeneratedSourceKind.SystemTextShape))
+        if (source.Document.Objects.Any(item => item.GeneratedSource?.Kind == CadGeneratedSourceKind.SystemText))
             converted.Add("系统字体文字的字体与排版（只保留几何，不能再改字） / System font text font and layout (geometry kept, text no longer editable)");
         var report = new DesktopMobileConversionReport(bake ? 0 : document.Objects.Count, bake,
             flattened, counter.Length, 52_428_800) { Losses = converted };

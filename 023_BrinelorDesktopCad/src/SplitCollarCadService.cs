@@ -56,13 +56,13 @@ public sealed record SplitCollarMemberSet(
             // neither layout.
             var roles = ActivePrint.Keys.OrderBy(r => r, StringComparer.Ordinal).ToList();
             if (roles.SequenceEqual(
-                SplitCollarTemplateDefinition.PrintRoles(SplitCollarStructure.TwoPart)
+                SplitCollarTemplateDefinition.PrintRoles(SplitCollarStructure.S02)
                     .OrderBy(r => r, StringComparer.Ordinal), StringComparer.Ordinal))
-                return SplitCollarStructure.TwoPart;
+                return SplitCollarStructure.S02;
             if (roles.SequenceEqual(
-                SplitCollarTemplateDefinition.PrintRoles(SplitCollarStructure.ThreePart)
+                SplitCollarTemplateDefinition.PrintRoles(SplitCollarStructure.S01)
                     .OrderBy(r => r, StringComparer.Ordinal), StringComparer.Ordinal))
-                return SplitCollarStructure.ThreePart;
+                return SplitCollarStructure.S01;
             return null;
         }
     }

@@ -67,7 +67,7 @@ public sealed record SplitCollarIdentityReport(
     /// A single conflicting id is enough to mark the report conflicted, whatever the state says.
     /// </summary>
     public bool Conflicted => Conflicts.Count > 0;
-    public bool MemberTableReadable => MemberTable.Status == SplitCollarMemberTableStatus.Readable;
+    public bool MemberTableReadable => MemberTable.Status == SplitCollarMemberTableStatus.Ok;
 
     /// <summary>
     /// An unreadable member table hides the geometry state name, since that name would rest on the

@@ -248,12 +248,12 @@ public sealed partial class GpuGCodePreviewControl : UserControl
 		{
 			case GCodePreviewColorMode.Feature:
 				return GetFeatureColor(segment.Feature);
-			case GCodePreviewColorMode.LogicalLayer when settings.LayerColors is not null:
+			case GCodePreviewColorMode.Tool when settings.LayerColors is not null:
 			{
 				var block = settings.LayerColors.ColorFor(layer.Index);
 				return new(block.R, block.G, block.B);
 			}
-			case GCodePreviewColorMode.LogicalLayer:
+			case GCodePreviewColorMode.Tool:
 				// Math.Abs keeps a negative tool index inside the palette.
 				return ToolColors[Math.Abs(segment.ToolIndex) % ToolColors.Length];
 		}
@@ -269,7 +269,7 @@ public sealed partial class GpuGCodePreviewControl : UserControl
 		// 0.35.
 		var t = Math.Round((range <= 0.000001
 			? 0.5 : Math.Clamp((metric.Value - minimumMetric) / range, 0, 1)) * 20.0) / 20.0;
-		if (settings.ColorMode == GCodePreviewColorMode.PrintSpeed)
+		if (settings.ColorMode == GCodePreviewColorMode.Speed)
 		{
 			return Interpolate(new(113, 129, 152), new(32, 167, 160), t);
 		}

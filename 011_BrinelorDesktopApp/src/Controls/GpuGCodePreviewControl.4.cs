@@ -28,7 +28,7 @@ public sealed partial class GpuGCodePreviewControl : UserControl
     public static readonly StyledProperty<bool> ShowSeamsProperty = AvaloniaProperty.Register<GpuGCodePreviewControl, bool>(nameof(ShowSeams), false);
     public static readonly StyledProperty<IReadOnlySet<GCodeFeatureKind>?> HiddenFeaturesProperty = AvaloniaProperty.Register<GpuGCodePreviewControl, IReadOnlySet<GCodeFeatureKind>?>(nameof(HiddenFeatures));
     public static readonly StyledProperty<bool> ShowExtrusionGeometryProperty = AvaloniaProperty.Register<GpuGCodePreviewControl, bool>(nameof(ShowExtrusionGeometry), true);
-    public static readonly StyledProperty<GCodePreviewColorMode> ColorModeProperty = AvaloniaProperty.Register<GpuGCodePreviewControl, GCodePreviewColorMode>(nameof(ColorMode), GCodePreviewColorMode.FeatureType);
+    public static readonly StyledProperty<GCodePreviewColorMode> ColorModeProperty = AvaloniaProperty.Register<GpuGCodePreviewControl, GCodePreviewColorMode>(nameof(ColorMode), GCodePreviewColorMode.Feature);
     public static readonly StyledProperty<GCodePreviewLayerColors?> LayerColorsProperty = AvaloniaProperty.Register<GpuGCodePreviewControl, GCodePreviewLayerColors?>(nameof(LayerColors));
     public static readonly StyledProperty<IReadOnlyDictionary<int, double>?> FilamentDiametersProperty = AvaloniaProperty.Register<GpuGCodePreviewControl, IReadOnlyDictionary<int, double>?>(nameof(FilamentDiameters));
     public static readonly StyledProperty<GCodePreviewClipPlane?> ClipPlaneProperty = AvaloniaProperty.Register<GpuGCodePreviewControl, GCodePreviewClipPlane?>(nameof(ClipPlane));

@@ -22,7 +22,7 @@ public sealed partial class GpuModelWorkspacePreviewControl : UserControl
             _axisYMaterial is null ||
             _axisZMaterial is null ||
             _selectionMaterial is null ||
-            GizmoMode is not (WorkspaceGizmoMode.Translate or WorkspaceGizmoMode.Rotate or WorkspaceGizmoMode.Scale))
+            GizmoMode is not (WorkspaceGizmoMode.Move or WorkspaceGizmoMode.Rotate or WorkspaceGizmoMode.Scale))
         {
             return;
         }

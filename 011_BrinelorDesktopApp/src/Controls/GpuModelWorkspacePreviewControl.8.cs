@@ -255,9 +255,9 @@ public sealed partial class GpuModelWorkspacePreviewControl : UserControl
                 hit.TriangleIndex));
             // These modes pick a single point, so Started and Completed go out together and no
             // capture or drag follows.
-            if (_dragMode is WorkspaceGizmoMode.MeasureEdge or
-                WorkspaceGizmoMode.CreateCutPlane or
-                WorkspaceGizmoMode.DrawTopologyLine)
+            if (_dragMode is WorkspaceGizmoMode.Measure or
+                WorkspaceGizmoMode.LayOnFace or
+                WorkspaceGizmoMode.Workplane)
             {
                 SurfacePaint?.Invoke(this, new WorkspaceSurfacePaintEventArgs(
                     WorkspaceGizmoGesturePhase.Completed,
@@ -498,7 +498,7 @@ public sealed partial class GpuModelWorkspacePreviewControl : UserControl
             // Deltas are always taken from the press point, not the last move, so each Updated
             // event carries the total offset and dropped or merged frames cannot accumulate error.
             var delta = position - _dragStart;
-            var (worldDx, worldDy) = _dragMode == WorkspaceGizmoMode.MoveObject && _dragAxis is not WorkspaceTransformAxis.Z
+            var (worldDx, worldDy) = _dragMode == WorkspaceGizmoMode.Move && _dragAxis is not WorkspaceTransformAxis.Z
                 ? CalculateMoveDelta(position)
                 : (0d, 0d);
             // World-per-pixel must come from the current continuous zoom.
@@ -511,7 +511,7 @@ public sealed partial class GpuModelWorkspacePreviewControl : UserControl
             // 按拖拽模式和轴计算增量
             var (dx, dy) = _dragMode switch
             {
-                WorkspaceGizmoMode.MoveObject => _dragAxis switch
+                WorkspaceGizmoMode.Move => _dragAxis switch
                 {
                     WorkspaceTransformAxis.X => (worldDx, 0),
                     WorkspaceTransformAxis.Y => (worldDy, 0),
@@ -520,8 +520,8 @@ public sealed partial class GpuModelWorkspacePreviewControl : UserControl
                     WorkspaceTransformAxis.YZ => (worldDy, -delta.Y * verticalWorldPerPixel),
                     _ => (worldDx, worldDy)
                 },
-                WorkspaceGizmoMode.RotateObject => CalculatePlanarRotationDelta(position),
-                WorkspaceGizmoMode.ScaleObject => (OrcaViewportInteractionPolicy.CalculateScaleFactor(
+                WorkspaceGizmoMode.Rotate => CalculatePlanarRotationDelta(position),
+                WorkspaceGizmoMode.Scale => (OrcaViewportInteractionPolicy.CalculateScaleFactor(
                     (delta.X * _scaleDragDirection.X) + (delta.Y * _scaleDragDirection.Y),
                     _scaleDragSpan), 0),
                 _ => (0d, 0d)
@@ -529,7 +529,7 @@ public sealed partial class GpuModelWorkspacePreviewControl : UserControl
 
             // The host may remap the raw scale factor, for example to snap it, and that only
             // applies to scale drags.
-            if (_dragMode == WorkspaceGizmoMode.ScaleObject && _resolveDragScaleFactor is not null)
+            if (_dragMode == WorkspaceGizmoMode.Scale && _resolveDragScaleFactor is not null)
             {
                 dx = _resolveDragScaleFactor(dx);
             }
@@ -540,7 +540,7 @@ public sealed partial class GpuModelWorkspacePreviewControl : UserControl
                 _dragObjectId,
                 dx,
                 dy,
-                _dragMode == WorkspaceGizmoMode.ScaleObject && _dragUsesUniformScale
+                _dragMode == WorkspaceGizmoMode.Scale && _dragUsesUniformScale
                     ? WorkspaceTransformAxis.Uniform
                     : _dragAxis));
             _automationGizmoTrace += FormattableString.Invariant($";updated={dx:0.###},{dy:0.###}");

@@ -604,10 +604,10 @@ public sealed partial class GpuModelWorkspacePreviewControl
     private static float ToRadians(double degrees) => (float)(degrees * Math.PI / 180.0);
 
     private static bool IsSurfacePaintMode(WorkspaceGizmoMode mode) => mode is
-        WorkspaceGizmoMode.SupportPaint or WorkspaceGizmoMode.SeamPaint or
-        WorkspaceGizmoMode.BlockerPaint or WorkspaceGizmoMode.MaterialPaint or
-        WorkspaceGizmoMode.FuzzyPaint or WorkspaceGizmoMode.ColorPaint or
-        WorkspaceGizmoMode.FilamentSpoolGroupMapping;
+        WorkspaceGizmoMode.SupportEnforcerPaint or WorkspaceGizmoMode.SeamPaint or
+        WorkspaceGizmoMode.SupportBlockerPaint or WorkspaceGizmoMode.MaterialPaint or
+        WorkspaceGizmoMode.ErasePaint or WorkspaceGizmoMode.Measure or
+        WorkspaceGizmoMode.LayOnFace or WorkspaceGizmoMode.Workplane;
 
     private static double Distance(Point first, Point second)
     {

@@ -58,7 +58,7 @@ public sealed partial class ModelWorkspacePreviewControl : Control
 
     private SurfaceHit? HitTestSurface(ModelWorkspaceSnapshot snapshot, Projection projection, Point point)
     {
-        if (IsSurfacePaintMode(GizmoMode) || GizmoMode is WorkspaceGizmoMode.MeasureDistance or WorkspaceGizmoMode.MeasureHole)
+        if (IsSurfacePaintMode(GizmoMode) || GizmoMode is WorkspaceGizmoMode.Measure or WorkspaceGizmoMode.LayOnFace)
         {
             // Precise painting and measuring need the exact query structure of the selected mesh.
             // While it is not ready, a build is requested and the click picks nothing, rather than
@@ -242,13 +242,14 @@ public sealed partial class ModelWorkspacePreviewControl : Control
     }
 
     private static bool IsSurfacePaintMode(WorkspaceGizmoMode mode) =>
-        mode is WorkspaceGizmoMode.PaintSupportEnforce or
-            WorkspaceGizmoMode.PaintSupportBlock or
-            WorkspaceGizmoMode.PaintSupportNone or
-            WorkspaceGizmoMode.PaintSeam or
-            WorkspaceGizmoMode.PaintSeamEnforce or
-            WorkspaceGizmoMode.PaintSeamBlock or
-            WorkspaceGizmoMode.PaintSeamNone;
+        mode is WorkspaceGizmoMode.SupportEnforcerPaint or
+            WorkspaceGizmoMode.SupportBlockerPaint or
+            WorkspaceGizmoMode.ErasePaint or
+            WorkspaceGizmoMode.SeamPaint or
+            WorkspaceGizmoMode.MaterialPaint or
+            WorkspaceGizmoMode.Measure or
+            WorkspaceGizmoMode.LayOnFace or
+            WorkspaceGizmoMode.Workplane;
 
     private static double DistanceOnScreen(Point first, Point second)
     {

@@ -54,20 +54,20 @@ public sealed partial class ModelWorkspacePreviewControl : Control
 
         var color = mode switch
         {
-            WorkspaceGizmoMode.PaintSupports => Color.Parse("#2AA66D"),
-            WorkspaceGizmoMode.EraseSupports => Color.Parse("#D75B5B"),
-            WorkspaceGizmoMode.PaintSeams => Color.Parse("#B64BD6"),
-            WorkspaceGizmoMode.PlaceCutPin => Color.Parse("#F29B38"),
-            WorkspaceGizmoMode.PaintAvoidance => Color.Parse("#64748B"),
-            WorkspaceGizmoMode.PlaceCutConnector => Color.Parse("#2F7CF6"),
-            WorkspaceGizmoMode.AddCutMarker => Color.Parse("#8A67E8"),
+            WorkspaceGizmoMode.SupportEnforcerPaint => Color.Parse("#2AA66D"),
+            WorkspaceGizmoMode.SupportBlockerPaint => Color.Parse("#D75B5B"),
+            WorkspaceGizmoMode.MaterialPaint => Color.Parse("#B64BD6"),
+            WorkspaceGizmoMode.Measure => Color.Parse("#F29B38"),
+            WorkspaceGizmoMode.ErasePaint => Color.Parse("#64748B"),
+            WorkspaceGizmoMode.LayOnFace => Color.Parse("#2F7CF6"),
+            WorkspaceGizmoMode.Workplane => Color.Parse("#8A67E8"),
             _ => Color.Parse("#2F7CF6")
         };
         var center = projection.ToScreen(projection.Project(value));
         // Placement tools use a fixed 8 px marker. Brushes scale with zoom, limited to 5..28 px so
         // they stay visible and never swamp the view.
-        var radius = mode is WorkspaceGizmoMode.PlaceCutPin or WorkspaceGizmoMode.AddCutMarker
-            or WorkspaceGizmoMode.PlaceCutConnector
+        var radius = mode is WorkspaceGizmoMode.Measure or WorkspaceGizmoMode.Workplane
+            or WorkspaceGizmoMode.LayOnFace
             ? 8
             : Math.Clamp(brushRadius * projection.Scale * 0.55, 5, 28);
         var pen = new Pen(new SolidColorBrush(color), 2, DashStyle.Dash);

@@ -295,7 +295,7 @@ public sealed partial class ModelWorkspacePreviewControl : Control
 
         // Box selection needs Ctrl or Meta and is only offered while no gizmo mode is active. With
         // a gizmo or paint tool active, the press falls through to the tools below.
-        if (GizmoMode == WorkspaceGizmoMode.None &&
+        if (GizmoMode == WorkspaceGizmoMode.Select &&
             (eventArgs.KeyModifiers & (KeyModifiers.Control | KeyModifiers.Meta)) != 0)
         {
             _isBoxSelecting = true;
@@ -432,7 +432,7 @@ public sealed partial class ModelWorkspacePreviewControl : Control
             // Measure, Collect and Modify act on a single click, so Started and Completed are
             // raised together. The pointer is not captured and no drag is started.
             if (_dragMode is WorkspaceGizmoMode.Measure or
-                WorkspaceGizmoMode.Collect or WorkspaceGizmoMode.Modify)
+                WorkspaceGizmoMode.LayOnFace or WorkspaceGizmoMode.Workplane)
             {
                 SurfacePaint?.Invoke(
                     this,

@@ -38,8 +38,8 @@ internal static class OrcaViewportInteractionPolicy
             || snapshot.SelectedObjectId == objectId);
 
     public static WorkspaceGizmoMode ResolveObjectDragMode(WorkspaceGizmoMode mode) =>
-        mode == WorkspaceGizmoMode.None
-            ? WorkspaceGizmoMode.Translation
+        mode == WorkspaceGizmoMode.Select
+            ? WorkspaceGizmoMode.Move
             : mode;
 
     public static bool CanStartObjectDrag(bool toggleSelection) => !toggleSelection;
@@ -106,7 +106,7 @@ internal static class OrcaViewportInteractionPolicy
         }
 
         Matrix4x4 deltaTransform;
-        if (mode == WorkspaceGizmoMode.Translation)
+        if (mode == WorkspaceGizmoMode.Move)
         {
             // Plane translations use primary for the first named axis and secondary for the
             // second; the default case is the XY plane, taking primary on X and secondary on Y.
@@ -122,7 +122,7 @@ internal static class OrcaViewportInteractionPolicy
             return Matrix4x4.CreateTranslation((float)x, (float)y, (float)z);
         }
 
-        if (mode == WorkspaceGizmoMode.Rotation)
+        if (mode == WorkspaceGizmoMode.Rotate)
         {
             var radians = (float)(primary * Math.PI / 180d);
             deltaTransform = axis switch

@@ -34,8 +34,8 @@ public static class AccountRuntimeDiagnostics
             return true;
         }
         DesktopDoorOptionsResolver resolver = new();
-        DesktopDoorOptions global = resolver.Resolve(DesktopAccountRegion.InternationalOversea);
-        DesktopDoorOptions china = resolver.Resolve(DesktopAccountRegion.DomesticChina);
+        DesktopDoorOptions global = resolver.Resolve(DesktopAccountRegion.Global);
+        DesktopDoorOptions china = resolver.Resolve(DesktopAccountRegion.China);
         DesktopGalleryOptions gallery = DesktopGalleryOptions.CreateDefault(Path.Combine(Path.GetTempPath(), "brinelor-desktop-account-diagnostic"));
         // No credential store is passed, so the session state reported below comes only from what
         // this process holds in memory.

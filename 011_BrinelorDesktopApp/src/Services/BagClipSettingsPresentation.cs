@@ -19,8 +19,8 @@ public static class BagClipSettingsPresentation
     /// </summary>
     private static IEnumerable<TemplateSettingsField> Optional(string key) =>
     [
-        new(key, TemplateSettingsEditor.Default, enabler: TorviNia.Core.Templates.BagClipTemplateDefinition.SetId(key)),
-        new(TorviNia.Core.Templates.BagClipTemplateDefinition.SetId(key), TemplateSettingsEditor.Default, hiddenInQuietMode: true),
+        new(key, TemplateSettingsEditor.Default, OptionalFlag: TorviNia.Core.Templates.BagClipTemplateDefinition.SetId(key)),
+        new(TorviNia.Core.Templates.BagClipTemplateDefinition.SetId(key), TemplateSettingsEditor.Default, IsHidden: true),
     ];
     /// <summary>
     /// Uses the same positional arguments that len.Le and len.Lt spell out inline, so these fields
@@ -127,23 +127,23 @@ public static class BagClipSettingsPresentation
                 new TemplateSettingsGroup("tips-bag", "提示（不阻止）",
                     [], chrome: "tips", isChrome: true),
                 new TemplateSettingsGroup("style", "款式",
-                    [new TemplateSettingsField("style", TemplateSettingsEditor.GraphicChoice, 3, options: StyleLabels)],
+                    [new TemplateSettingsField("style", TemplateSettingsEditor.GraphicChoice, 3, ChoiceLabels: StyleLabels)],
                     chrome: "style-note", isChrome: false),
                 new TemplateSettingsGroup("bag", "袋口测量（参考，不打印）",
                 [
                     new TemplateSettingsField("bag.use"),
                     new TemplateSettingsField("bag.w"),
                     ..Optional("bag.h"),
-                    new TemplateSettingsField("bag.fold", options: FoldLabels),
+                    new TemplateSettingsField("bag.fold", ChoiceLabels: FoldLabels),
                     new TemplateSettingsField("bag.sf"),
                     new TemplateSettingsField("bag.hf"),
                 ], chrome: "bag-readout"),
                 new TemplateSettingsGroup("stack", "叠层（夹持处整叠厚度）",
                 [
-                    new TemplateSettingsField("bag.by", options: StackLabels),
-                    Thin("bag.T"), new TemplateSettingsField("bag.tu", options: UnitLabels),
+                    new TemplateSettingsField("bag.by", ChoiceLabels: StackLabels),
+                    Thin("bag.T"), new TemplateSettingsField("bag.tu", ChoiceLabels: UnitLabels),
                     // bag.tu 选 um 时，这里的单位显示为 μm。
-                    new TemplateSettingsField("bag.t", TemplateSettingsEditor.Default, 4, null, false, null, false, false, 4, 3, unitRule: new TemplateFieldUnitRule("bag.tu", "um", "μm")),
+                    new TemplateSettingsField("bag.t", TemplateSettingsEditor.Default, 4, null, false, null, false, false, 4, 3, UnitRule: new TemplateFieldUnitRule("bag.tu", "um", "μm")),
                     new TemplateSettingsField("bag.n"),
                 ], chrome: "stack-figure"),
                 new TemplateSettingsGroup("edge", "更多：局部厚边（封边、拉链/压条）",
@@ -155,7 +155,7 @@ public static class BagClipSettingsPresentation
                 ], startsCollapsed: true),
                 new TemplateSettingsGroup("len", "夹持长度与主要尺寸",
                 [
-                    new TemplateSettingsField("len.by", options: LengthLabels),
+                    new TemplateSettingsField("len.by", ChoiceLabels: LengthLabels),
                     new TemplateSettingsField("len.Le", TemplateSettingsEditor.Default, 4, null, false, null, false, false, 3, 3), new TemplateSettingsField("len.Lt", TemplateSettingsEditor.Default, 4, null, false, null, false, false, 3, 3),
                 ], chrome: "size-readout"),
                 new TemplateSettingsGroup("observe", "观察与参考",
@@ -222,22 +222,22 @@ public static class BagClipSettingsPresentation
                 new TemplateSettingsGroup("path", "开合动作与全过程检查",
                     [..Optional("env.s")], chrome: "path-readout"),
                 new TemplateSettingsGroup("open", "张开需求（只报位移）",
-                    [new TemplateSettingsField("e.go", decimals: 3)], chrome: "open-readout"),
+                    [new TemplateSettingsField("e.go", DisplayDecimals: 3)], chrome: "open-readout"),
                 new TemplateSettingsGroup("deform", "变形需求（只报几何量，不算力）",
                     [], chrome: "deform-readout"),
                 new TemplateSettingsGroup("checks", "检查状态（分开报告）",
                     [], chrome: "status-readout"),
                 new TemplateSettingsGroup("ev", "弹性验证记录（可选链接）",
                 [
-                    new TemplateSettingsField("ev.mat", options: MaterialLabels),
-                    new TemplateSettingsField("ev.dir", options: DirectionLabels),
+                    new TemplateSettingsField("ev.mat", ChoiceLabels: MaterialLabels),
+                    new TemplateSettingsField("ev.dir", ChoiceLabels: DirectionLabels),
                     new TemplateSettingsField("ev.bag", TemplateSettingsEditor.MultilineText),
                     new TemplateSettingsField("ev.act", TemplateSettingsEditor.MultilineText),
                     new TemplateSettingsField("ev.obs", TemplateSettingsEditor.MultilineText),
                     new TemplateSettingsField("ev.lim", TemplateSettingsEditor.MultilineText),
-                    new TemplateSettingsField("ev.st", hiddenInQuietMode: true),
-                    new TemplateSettingsField("ev.sig", hiddenInQuietMode: true),
-                    new TemplateSettingsField("ev.geo", hiddenInQuietMode: true),
+                    new TemplateSettingsField("ev.st", IsHidden: true),
+                    new TemplateSettingsField("ev.sig", IsHidden: true),
+                    new TemplateSettingsField("ev.geo", IsHidden: true),
                 ], chrome: "evidence"),
                 new TemplateSettingsGroup("summary-check", "成品摘要",
                     [], chrome: "summary", isChrome: true),

@@ -72,7 +72,7 @@ public static class BearingHousingSettingsPresentation
 	private static TemplateSettingsField Choice(string key, IReadOnlyDictionary<string, string> labels) =>
 		new(key, TemplateSettingsEditor.Default, 4, labels, true);
 
-	private static TemplateSettingsField Hidden(string key) => new(key, Hidden: true);
+	private static TemplateSettingsField Hidden(string key) => new(key, IsHidden: true);
 
 	/// <summary>
 	/// Builds one record section in a fixed order: hidden link state, then the visible text keys
@@ -82,7 +82,7 @@ public static class BearingHousingSettingsPresentation
 	{
 		List<TemplateSettingsField> fields =
 		[
-			new(kind + ".st", ValueLabels: RecordStateLabels, Hidden: true),
+			new(kind + ".st", ChoiceLabels: RecordStateLabels, IsHidden: true),
 		];
 		// The match uses the kind followed by a dot, so "ck" picks up "ck.note" but not a key such
 		// as "ckx.note".

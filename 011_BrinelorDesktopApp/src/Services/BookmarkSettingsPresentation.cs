@@ -26,7 +26,7 @@ public static class BookmarkSettingsPresentation
     /// Multiline text field for a record content key. Only the editor and flags are set, and every
     /// other argument keeps its default.
     /// </summary>
-    private static TemplateSettingsField Multi(string key) => new(key, editor: TemplateSettingsEditor.MultilineText, flags: 4);
+    private static TemplateSettingsField Multi(string key) => new(key, Editor: TemplateSettingsEditor.MultilineText, ChoiceColumns: 4);
 
     /// <summary>
     /// Builds one record section's fields for a record kind prefix such as "ck", "pr", "fit" or
@@ -38,7 +38,7 @@ public static class BookmarkSettingsPresentation
         var list = new System.Collections.Generic.List<TemplateSettingsField>();
         // Only the print record ("pr") gets the material choice, and it is placed before its text
         // fields. Every other kind adds nothing here.
-        list.AddRange(kind == "pr" ? new[] { new TemplateSettingsField("pr.mat", valueLabels: MaterialLabels) } : Array.Empty<TemplateSettingsField>());
+        list.AddRange(kind == "pr" ? new[] { new TemplateSettingsField("pr.mat", ChoiceLabels: MaterialLabels) } : Array.Empty<TemplateSettingsField>());
         // Keys are picked by the prefix kind plus a dot, compared ordinally, so "pr" matches
         // "pr.x" but not a key such as "prx.y". Fields keep the order of RecordTextKeys. Keys that
         // are also in RecordContentKeys get the multiline editor, and all other keys get the
@@ -101,7 +101,7 @@ public static class BookmarkSettingsPresentation
             new("sum","成品摘要 · 状态分开",Array.Empty<TemplateSettingsField>(),false,"summary",true)}).ToArray()),
             new("art", "文字与图案", Top("art").Concat(new TemplateSettingsGroup[]{
             new("name","姓名／短句（真实字形轮廓）",new[]{new TemplateSettingsField("t1.on"),new TemplateSettingsField("t1.s"),new TemplateSettingsField("t1.f",TemplateSettingsEditor.Default,4,FontLabels,true),new TemplateSettingsField("t1.am",TemplateSettingsEditor.Default,4,HeightLabels,true),new TemplateSettingsField("t1.h"),new TemplateSettingsField("t1.hmin"),new TemplateSettingsField("t1.hcap"),new TemplateSettingsField("t1.sp"),new TemplateSettingsField("batch.src",TemplateSettingsEditor.Default,4,null,false,null,false,true)},false,"name-readout",false),
-            new("lay","方向与构图",new[]{new TemplateSettingsField("t1.dir",valueLabels:DirectionLabels),new TemplateSettingsField("b.tz"),new TemplateSettingsField("lay",TemplateSettingsEditor.Default,4,LayoutLabels,true),new TemplateSettingsField("t1.dx"),new TemplateSettingsField("t1.dy")},true,"lay-readout",false),
+            new("lay","方向与构图",new[]{new TemplateSettingsField("t1.dir",ChoiceLabels:DirectionLabels),new TemplateSettingsField("b.tz"),new TemplateSettingsField("lay",TemplateSettingsEditor.Default,4,LayoutLabels,true),new TemplateSettingsField("t1.dx"),new TemplateSettingsField("t1.dy")},true,"lay-readout",false),
             new("pat","图案（基础图案／自绘／导入 SVG 可以混用）",new[]{new TemplateSettingsField("i.on"),new TemplateSettingsField("i.src",TemplateSettingsEditor.Default,4,ArtSourceLabels,true),new TemplateSettingsField("i.lib",TemplateSettingsEditor.Default,4,null,false,null,false,true),new TemplateSettingsField("i.items",TemplateSettingsEditor.Default,4,null,false,null,false,true),new TemplateSettingsField("i.svg",TemplateSettingsEditor.Default,4,null,false,null,false,true),new TemplateSettingsField("i.dx"),new TemplateSettingsField("i.dy"),new TemplateSettingsField("i.sc"),new TemplateSettingsField("i.rot"),new TemplateSettingsField("k.w")},true,"art-source",false),
             new("batch","批量名单（一行一个独立书签实例）",Array.Empty<TemplateSettingsField>(),true,"batch",true),
             new("trace","描摹参考图（位图只作描摹底图，不进入制造几何）",new[]{new TemplateSettingsField("tr.use"),new TemplateSettingsField("tr.keep"),new TemplateSettingsField("tr",TemplateSettingsEditor.Default,4,null,false,null,false,true)},true,"trace-readout",false),
@@ -112,7 +112,7 @@ public static class BookmarkSettingsPresentation
             new("slot","U 槽与中心舌（U 槽是平面内的侧向缝，不是可夹纸厚）",new[]{new TemplateSettingsField("u.T"),new TemplateSettingsField("u.G"),new TemplateSettingsField("u.Ls"),new TemplateSettingsField("u.gr"),new TemplateSettingsField("u.rc"),new TemplateSettingsField("u.tr"),new TemplateSettingsField("u.amin"),new TemplateSettingsField("u.tmin")},true,"slot-readout",false),
             new("hole","可选顶孔（S01）",new[]{new TemplateSettingsField("hl.on"),new TemplateSettingsField("hl.d"),new TemplateSettingsField("hl.y")},true,"hole-readout",false),
             new("relief","凸／凹字与边框（真实切除或加高）",new[]{new TemplateSettingsField("k.pol",TemplateSettingsEditor.Default,4,PolarityLabels,true),new TemplateSettingsField("k.h"),new TemplateSettingsField("k.d"),new TemplateSettingsField("k.rmin"),new TemplateSettingsField("q.m"),new TemplateSettingsField("bd.on"),new TemplateSettingsField("bd.w"),new TemplateSettingsField("bd.i")},true,"relief-readout",false),
-            new("ref","页面参考（有限矩形纸层；刚性局部模型，不是书本仿真）",new[]{new TemplateSettingsField("pg.use"),new TemplateSettingsField("pg.show"),new TemplateSettingsField("pg.src",valueLabels:SourceLabels),new TemplateSettingsField("pg.Gz"),new TemplateSettingsField("pg.D"),new TemplateSettingsField("pg.zb"),new TemplateSettingsField("pg.dx"),new TemplateSettingsField("pg.pu"),new TemplateSettingsField("pg.pl"),new TemplateSettingsField("pg.x0"),new TemplateSettingsField("pg.x1"),new TemplateSettingsField("pg.y0"),new TemplateSettingsField("pg.E"),new TemplateSettingsField("pg.eG"),new TemplateSettingsField("pg.ez"),new TemplateSettingsField("pg.ed"),new TemplateSettingsField("pg.ex")},true,"ref-readout",false),
+            new("ref","页面参考（有限矩形纸层；刚性局部模型，不是书本仿真）",new[]{new TemplateSettingsField("pg.use"),new TemplateSettingsField("pg.show"),new TemplateSettingsField("pg.src",ChoiceLabels:SourceLabels),new TemplateSettingsField("pg.Gz"),new TemplateSettingsField("pg.D"),new TemplateSettingsField("pg.zb"),new TemplateSettingsField("pg.dx"),new TemplateSettingsField("pg.pu"),new TemplateSettingsField("pg.pl"),new TemplateSettingsField("pg.x0"),new TemplateSettingsField("pg.x1"),new TemplateSettingsField("pg.y0"),new TemplateSettingsField("pg.E"),new TemplateSettingsField("pg.eG"),new TemplateSettingsField("pg.ez"),new TemplateSettingsField("pg.ed"),new TemplateSettingsField("pg.ex")},true,"ref-readout",false),
             new("proc","插入过程（进度 0—40 接近、40—60 到位保持、60—100 退出）",new[]{new TemplateSettingsField("mv.g")},true,"proc-readout",false),
             new("status","软件结构检查（自动；分层报告，不合成总绿灯）",new[]{new TemplateSettingsField("id.log",TemplateSettingsEditor.Default,4,null,false,null,false,true),new TemplateSettingsField("res.lost",TemplateSettingsEditor.Default,4,null,false,null,false,true)},false,"status-readout",false),
             new("out","本次输出姿态与设备（推荐姿态是候选，待切片确认）",new[]{new TemplateSettingsField("out.pose",TemplateSettingsEditor.Default,4,PoseLabels,true),new TemplateSettingsField("out.rot")},true,"pose-readout",false),

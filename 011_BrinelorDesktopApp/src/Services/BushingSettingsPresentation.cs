@@ -91,7 +91,7 @@ public static class BushingSettingsPresentation
         string key, IReadOnlyDictionary<string, string> labels)
         => new(key, TemplateSettingsEditor.Default, 4, labels, true);
 
-    private static TemplateSettingsField Hidden(string key) => new(key, Hidden: true);
+    private static TemplateSettingsField Hidden(string key) => new(key, IsHidden: true);
 
     /// <summary>
     /// Builds one record section: a hidden state choice, the text fields for this kind, the hidden
@@ -101,7 +101,7 @@ public static class BushingSettingsPresentation
     {
         var fields = new List<TemplateSettingsField>
         {
-            new($"{kind}.st", Choice: RecordStateLabels, Hidden: true),
+            new($"{kind}.st", ChoiceLabels: RecordStateLabels, IsHidden: true),
         };
         // The prefix match includes the dot, so kind "ck" matches "ck.x" but not "ckx.y". Keys
         // ending ".obs" or ".lim" get a multiline editor.
@@ -150,7 +150,7 @@ public static class BushingSettingsPresentation
             [
                 new("bore.nominalDiameter"),
                 Choice("fit.deltaView", DeltaViewLabels),
-                new("bore.diameterDelta", Presentation: new("fit.deltaView", "rad", null, true)),
+                new("bore.diameterDelta", PresentationRule: new("fit.deltaView", "rad", null, true)),
             ], false, "bore-readout"),
             new("body", "外径与总长（总长 L 恒含法兰）", [.. Numbers("dim", "body")],
                 false, "body-readout"),

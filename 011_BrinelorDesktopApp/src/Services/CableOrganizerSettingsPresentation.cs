@@ -26,7 +26,7 @@ public static class CableOrganizerSettingsPresentation
     /// given as the offset.
     /// </summary>
     private static TemplateSettingsField Hole(string id, string diameterId) =>
-        new(id, TemplateSettingsEditor.Default, Min: 3, MaxDecimals: 3, FieldMirror: new TemplateFieldMirror(
+        new(id, TemplateSettingsEditor.Default, DisplayDecimals: 3, RangeDecimals: 3, Mirror: new TemplateFieldMirror(
             "expr", "dd", 0d, "CableOrganizer.Ui.Delta") { OffsetParameter = diameterId });
 
     private static IEnumerable<TemplateSettingsField> SlotFields(params string[] fields)
@@ -45,9 +45,9 @@ public static class CableOrganizerSettingsPresentation
                 {
                     "id" or "own" => new(id, TemplateSettingsEditor.Default, 4, null, false, null, false, true),
                     "D" => Hole(id, CableOrganizerTemplateDefinition.SlotId(k, "d")),
-                    _ => new(id, TemplateSettingsEditor.Default, GridSpan: 4,
-                        Min: field is "d" or "wo" or "wn" ? 3 : -1,
-                        MaxDecimals: field is "d" or "wo" or "wn" ? 3 : 2)
+                    _ => new(id, TemplateSettingsEditor.Default, ChoiceColumns: 4,
+                        DisplayDecimals: field is "d" or "wo" or "wn" ? 3 : -1,
+                        RangeDecimals: field is "d" or "wo" or "wn" ? 3 : 2)
                 };
             }
         }
@@ -67,22 +67,22 @@ public static class CableOrganizerSettingsPresentation
                     false, "issues", true),
                 new TemplateSettingsGroup("org", "线径组织与路线", new TemplateSettingsField[]
                     {
-                        new("dmode", TemplateSettingsEditor.Default, Options: DModeLabels),
+                        new("dmode", TemplateSettingsEditor.Default, ChoiceLabels: DModeLabels),
                         new("n", TemplateSettingsEditor.Default)
                     }
                     .Concat(SlotFields("id", "own")).ToArray(), false, "routes"),
                 new TemplateSettingsGroup("route", "线径与孔净径", new TemplateSettingsField[]
                     {
-                        new("expr", TemplateSettingsEditor.Default, Options: ExprLabels),
-                        new("eq.d", TemplateSettingsEditor.Default, GridSpan: 4, Min: 3, MaxDecimals: 3),
+                        new("expr", TemplateSettingsEditor.Default, ChoiceLabels: ExprLabels),
+                        new("eq.d", TemplateSettingsEditor.Default, ChoiceColumns: 4, DisplayDecimals: 3, RangeDecimals: 3),
                         Hole("eq.D", "eq.d")
                     }
                     .Concat(SlotFields("d", "D")).ToArray(), false, "route-derived"),
                 new TemplateSettingsGroup("entry", "入口", new TemplateSettingsField[]
                     {
-                        new("entry", TemplateSettingsEditor.Default, Options: EntryLabels),
-                        new("eq.wo", TemplateSettingsEditor.Default, GridSpan: 4, Min: 3, MaxDecimals: 3),
-                        new("eq.wn", TemplateSettingsEditor.Default, GridSpan: 4, Min: 3, MaxDecimals: 3)
+                        new("entry", TemplateSettingsEditor.Default, ChoiceLabels: EntryLabels),
+                        new("eq.wo", TemplateSettingsEditor.Default, ChoiceColumns: 4, DisplayDecimals: 3, RangeDecimals: 3),
+                        new("eq.wn", TemplateSettingsEditor.Default, ChoiceColumns: 4, DisplayDecimals: 3, RangeDecimals: 3)
                     }
                     .Concat(SlotFields("wo", "wn"))
                     .Concat(new[]
@@ -103,8 +103,8 @@ public static class CableOrganizerSettingsPresentation
                     false, "issues", true),
                 new TemplateSettingsGroup("base", "底座", new[]
                     {
-                        new TemplateSettingsField("lenMode", TemplateSettingsEditor.Default, Options: LenLabels),
-                        new TemplateSettingsField("W", TemplateSettingsEditor.Default, GridSpan: 4, Min: 3, MaxDecimals: 3),
+                        new TemplateSettingsField("lenMode", TemplateSettingsEditor.Default, ChoiceLabels: LenLabels),
+                        new TemplateSettingsField("W", TemplateSettingsEditor.Default, ChoiceColumns: 4, DisplayDecimals: 3, RangeDecimals: 3),
                         new TemplateSettingsField("Dp"),
                         new TemplateSettingsField("H"),
                         new TemplateSettingsField("rb")
@@ -114,8 +114,8 @@ public static class CableOrganizerSettingsPresentation
                         new TemplateSettingsField("tb"),
                         new TemplateSettingsField("b"),
                         new TemplateSettingsField("e"),
-                        new TemplateSettingsField("bs", TemplateSettingsEditor.Default, GridSpan: 4, Min: 3, MaxDecimals: 3),
-                        new TemplateSettingsField("es", TemplateSettingsEditor.Default, GridSpan: 4, Min: 3, MaxDecimals: 3)
+                        new TemplateSettingsField("bs", TemplateSettingsEditor.Default, ChoiceColumns: 4, DisplayDecimals: 3, RangeDecimals: 3),
+                        new TemplateSettingsField("es", TemplateSettingsEditor.Default, ChoiceColumns: 4, DisplayDecimals: 3, RangeDecimals: 3)
                     }, false, "arrange-figure"),
                 new TemplateSettingsGroup("summary-layout", "成品摘要", System.Array.Empty<TemplateSettingsField>(),
                     false, "summary", true),
@@ -126,7 +126,7 @@ public static class CableOrganizerSettingsPresentation
                     false, "issues", true),
                 new TemplateSettingsGroup("method", "安装方式", new TemplateSettingsField[]
                     {
-                        new("mount", TemplateSettingsEditor.Default, Options: MountLabels)
+                        new("mount", TemplateSettingsEditor.Default, ChoiceLabels: MountLabels)
                     }, false, "mount-note"),
                 new TemplateSettingsGroup("pad", "背胶", new[]
                     {
@@ -137,10 +137,10 @@ public static class CableOrganizerSettingsPresentation
                     }, false, "pad-note"),
                 new TemplateSettingsGroup("screw", "螺钉", new[]
                     {
-                        new TemplateSettingsField("mpos", TemplateSettingsEditor.Default, Options: MposLabels),
+                        new TemplateSettingsField("mpos", TemplateSettingsEditor.Default, ChoiceLabels: MposLabels),
                         new TemplateSettingsField("mh"),
-                        new TemplateSettingsField("ms", TemplateSettingsEditor.Default, GridSpan: 4, Min: 3, MaxDecimals: 3),
-                        new TemplateSettingsField("mo", TemplateSettingsEditor.Default, GridSpan: 4, Min: 3, MaxDecimals: 3),
+                        new TemplateSettingsField("ms", TemplateSettingsEditor.Default, ChoiceColumns: 4, DisplayDecimals: 3, RangeDecimals: 3),
+                        new TemplateSettingsField("mo", TemplateSettingsEditor.Default, ChoiceColumns: 4, DisplayDecimals: 3, RangeDecimals: 3),
                         new TemplateSettingsField("mi"),
                         new TemplateSettingsField("te"),
                         new TemplateSettingsField("me"),

@@ -69,7 +69,7 @@ public static class CableWinderSettingsPresentation
     private static IEnumerable<TemplateSettingsField> EndFields(string end)
     {
         yield return new TemplateSettingsField($"{end}.on");
-        yield return new TemplateSettingsField($"{end}.type", labels: TypeLabels);
+        yield return new TemplateSettingsField($"{end}.type", ChoiceLabels: TypeLabels);
         // These three fields share identical positional settings. The cable "d" field uses the
         // same values but leaves off the final argument.
         yield return new TemplateSettingsField($"{end}.dl", TemplateSettingsEditor.Default, 4, null, false, null, false, false, 3, 3);
@@ -95,7 +95,7 @@ public static class CableWinderSettingsPresentation
                 var key = $"{CableWinderTemplateDefinition.StyleKey(style)}.p{c}";
                 // Each style gets its own site choice list, so a site offered by one style cannot
                 // be picked under another.
-                yield return new TemplateSettingsField($"{key}.site", labels: SiteLabels(style));
+                yield return new TemplateSettingsField($"{key}.site", ChoiceLabels: SiteLabels(style));
                 // Flat styles are placed by "s", and all other styles by angle "ang". The field
                 // "c" exists in both branches.
                 if (CableWinderTemplateDefinition.IsFlat(style))
@@ -129,11 +129,11 @@ public static class CableWinderSettingsPresentation
                         new[]
                         {
                             new TemplateSettingsField("d", TemplateSettingsEditor.Default, 4, null, false, null, false, false, 3),
-                            new TemplateSettingsField("unit", labels: UnitLabels),
+                            new TemplateSettingsField("unit", ChoiceLabels: UnitLabels),
                         }, role: "cable-note"),
                     new TemplateSettingsGroup("len", "长度口径与长度台账", new[]
                     {
-                        new TemplateSettingsField("lexp", labels: LexpLabels),
+                        new TemplateSettingsField("lexp", ChoiceLabels: LexpLabels),
                         new TemplateSettingsField("Lt"),
                         new TemplateSettingsField("Lw"),
                         new TemplateSettingsField("LA"),
@@ -145,7 +145,7 @@ public static class CableWinderSettingsPresentation
                     }, role: "capacity"),
                     new TemplateSettingsGroup("bend", "弯曲（线中心线半径）", new[]
                     {
-                        new TemplateSettingsField("bsrc", labels: BendLabels),
+                        new TemplateSettingsField("bsrc", ChoiceLabels: BendLabels),
                         new TemplateSettingsField("Rb"),
                     }, role: "bend"),
                     new TemplateSettingsGroup("conn", "端头接头（选填）", new[]
@@ -188,7 +188,7 @@ public static class CableWinderSettingsPresentation
                         new("s2.rf"), new("s2.rxy"), new("s2.rn"),
                         new("s3.L"), new("s3.Wa"), new("s3.T"), new("s3.nd"), new("s3.nw"),
                         new("s3.rt"), new("s3.rh"), new("s3.lr"), new("s3.rn"),
-                        new("s3.order", labels: OrderLabels),
+                        new("s3.order", ChoiceLabels: OrderLabels),
                         new("s4.Df"), new("s4.Dd"), new("s4.Win"), new("s4.tf"), new("s4.rr"),
                     }, role: "shape-note"),
                     new TemplateSettingsGroup("wind", "绕法与排线空间", new[]
@@ -209,7 +209,7 @@ public static class CableWinderSettingsPresentation
                         Array.Empty<TemplateSettingsField>(), role: "issues", locked: true),
                     new TemplateSettingsGroup("ends", "两端卡位", new TemplateSettingsField[]
                     {
-                        new("A.id", locked: true), new("B.id", locked: true),
+                        new("A.id", IsHidden: true), new("B.id", IsHidden: true),
                     }, role: "ends", locked: true),
                     new TemplateSettingsGroup("end", "当前端卡位",
                         EndFields("A").Concat(EndFields("B")).Concat(new[] { new TemplateSettingsField("ci") }).Concat(Positions()).ToArray(),

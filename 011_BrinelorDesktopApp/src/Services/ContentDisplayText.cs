@@ -60,7 +60,7 @@ internal static class ContentDisplayText
             item.IsCloud ? "Content.FileKind.Cloud" :
             item.Kind switch
             {
-                DesktopLibraryItemKind.ProjectFolder => "Content.FileKind.Project",
+                DesktopLibraryItemKind.Project => "Content.FileKind.Project",
                 DesktopLibraryItemKind.Model => "Content.FileKind.Model",
                 DesktopLibraryItemKind.GeneratedModel => "Content.FileKind.GeneratedModel",
                 DesktopLibraryItemKind.GCode => "Content.FileKind.GCode",

@@ -94,7 +94,7 @@ public static class CookieCutterSettingsPresentation
         {
             new TemplateSettingsField(key, TemplateSettingsEditor.Default, 4, null, false, null, false, false, -1, 2, null,
                 CookieCutterTemplateDefinition.SetId(key)),
-            new TemplateSettingsField(CookieCutterTemplateDefinition.SetId(key), TemplateSettingsEditor.Default, Hidden: true),
+            new TemplateSettingsField(CookieCutterTemplateDefinition.SetId(key), TemplateSettingsEditor.Default, IsHidden: true),
         };
     }
 
@@ -111,11 +111,11 @@ public static class CookieCutterSettingsPresentation
         // The ".st" field always comes first, ahead of the shared hidden suffixes. For example, a
         // kind of "ck" starts with ck.st and then has one ck.<suffix> for each entry in
         // RecordHiddenSuffixes.
-        var fields = new System.Collections.Generic.List<TemplateSettingsField> { new(kind + ".st", TemplateSettingsEditor.Default, Hidden: true) };
+        var fields = new System.Collections.Generic.List<TemplateSettingsField> { new(kind + ".st", TemplateSettingsEditor.Default, IsHidden: true) };
         // The suffix list is shared by every record kind, so a suffix added there appears as a
         // hidden field under ck, pr, as and ev alike.
         fields.AddRange(CookieCutterTemplateDefinition.RecordHiddenSuffixes.Select(s => new TemplateSettingsField(
-            kind + "." + s, TemplateSettingsEditor.Default, Hidden: true)));
+            kind + "." + s, TemplateSettingsEditor.Default, IsHidden: true)));
         return fields;
     }
 
@@ -124,7 +124,7 @@ public static class CookieCutterSettingsPresentation
     {
         // Record content keys use a multiline editor with at least four lines. Other record text
         // keys use the default editor.
-        return new TemplateSettingsField(key, TemplateSettingsEditor.MultilineText, MinLines: 4);
+        return new TemplateSettingsField(key, TemplateSettingsEditor.MultilineText, ChoiceColumns: 4);
     }
 
     /// <summary>
@@ -138,8 +138,8 @@ public static class CookieCutterSettingsPresentation
         // text fields. Member choice has a default; material has none, so it can stay unset.
         if (kind == "pr")
         {
-            fields.Add(new TemplateSettingsField("pr.who", TemplateSettingsEditor.Default, Labels: PrintedLabels, HasDefault: true));
-            fields.Add(new TemplateSettingsField("pr.mat", TemplateSettingsEditor.Default, Labels: MaterialLabels));
+            fields.Add(new TemplateSettingsField("pr.who", TemplateSettingsEditor.Default, ChoiceLabels: PrintedLabels, CompactChoices: true));
+            fields.Add(new TemplateSettingsField("pr.mat", TemplateSettingsEditor.Default, ChoiceLabels: MaterialLabels));
         }
         // The prefix test uses kind plus a dot under ordinal comparison. Without the dot, "pr"
         // would also claim any key beginning with "pr", not just "pr.". Keys keep the order they
@@ -189,15 +189,15 @@ public static class CookieCutterSettingsPresentation
         {
             new("style", "候选预设与结构", new[]
             {
-                new TemplateSettingsField("preset", TemplateSettingsEditor.Default, Hidden: true),
-                new TemplateSettingsField("mt", TemplateSettingsEditor.Default, Labels: StructureLabels, HasDefault: true),
+                new TemplateSettingsField("preset", TemplateSettingsEditor.Default, IsHidden: true),
+                new TemplateSettingsField("mt", TemplateSettingsEditor.Default, ChoiceLabels: StructureLabels, CompactChoices: true),
             }, false, "preset", true),
             new("src", "外框来源", new[]
             {
-                new TemplateSettingsField("o.src", TemplateSettingsEditor.Default, Labels: OuterSourceLabels, HasDefault: true),
-                new TemplateSettingsField("o.lib", TemplateSettingsEditor.Default, Hidden: true),
-                new TemplateSettingsField("o.draw", TemplateSettingsEditor.Default, Hidden: true),
-                new TemplateSettingsField("o.svg", TemplateSettingsEditor.Default, Hidden: true),
+                new TemplateSettingsField("o.src", TemplateSettingsEditor.Default, ChoiceLabels: OuterSourceLabels, CompactChoices: true),
+                new TemplateSettingsField("o.lib", TemplateSettingsEditor.Default, IsHidden: true),
+                new TemplateSettingsField("o.draw", TemplateSettingsEditor.Default, IsHidden: true),
+                new TemplateSettingsField("o.svg", TemplateSettingsEditor.Default, IsHidden: true),
             }, false, "outer-source", false),
             new("size", "目标切出尺寸", new[]
             {
@@ -215,10 +215,10 @@ public static class CookieCutterSettingsPresentation
         {
             new("inner", "印纹来源与内容", new[]
             {
-                new TemplateSettingsField("i.src", TemplateSettingsEditor.Default, Labels: InnerSourceLabels, HasDefault: true),
-                new TemplateSettingsField("i.set", TemplateSettingsEditor.Default, Hidden: true),
-                new TemplateSettingsField("i.items", TemplateSettingsEditor.Default, Hidden: true),
-                new TemplateSettingsField("i.svg", TemplateSettingsEditor.Default, Hidden: true),
+                new TemplateSettingsField("i.src", TemplateSettingsEditor.Default, ChoiceLabels: InnerSourceLabels, CompactChoices: true),
+                new TemplateSettingsField("i.set", TemplateSettingsEditor.Default, IsHidden: true),
+                new TemplateSettingsField("i.items", TemplateSettingsEditor.Default, IsHidden: true),
+                new TemplateSettingsField("i.svg", TemplateSettingsEditor.Default, IsHidden: true),
             }, false, "inner-source", false),
             new("place", "印纹整体位置与缩放", new[]
             {
@@ -230,7 +230,7 @@ public static class CookieCutterSettingsPresentation
             new("text", "文字", new[]
             {
                 new TemplateSettingsField("t.s", TemplateSettingsEditor.Default),
-                new TemplateSettingsField("t.f", TemplateSettingsEditor.Default, Labels: FontLabels, HasDefault: true),
+                new TemplateSettingsField("t.f", TemplateSettingsEditor.Default, ChoiceLabels: FontLabels, CompactChoices: true),
                 new TemplateSettingsField("t.h", TemplateSettingsEditor.Default),
                 new TemplateSettingsField("t.x", TemplateSettingsEditor.Default),
                 new TemplateSettingsField("t.y", TemplateSettingsEditor.Default),
@@ -246,7 +246,7 @@ public static class CookieCutterSettingsPresentation
             {
                 new TemplateSettingsField("tr.use", TemplateSettingsEditor.Default),
                 new TemplateSettingsField("tr.keep", TemplateSettingsEditor.Default),
-                new TemplateSettingsField("tr", TemplateSettingsEditor.Default, Hidden: true),
+                new TemplateSettingsField("tr", TemplateSettingsEditor.Default, IsHidden: true),
             }, true, "trace-readout", false),
             new("imprint", "印迹预览与工作面", System.Array.Empty<TemplateSettingsField>(), false, "imprint-readout", false),
             new("summary-art", "成品摘要", System.Array.Empty<TemplateSettingsField>(), false, "summary", true),
@@ -273,7 +273,7 @@ public static class CookieCutterSettingsPresentation
             new("mat", "目标材料与诊断位置（参考，不打印）", new[]
             {
                 new TemplateSettingsField("m.use", TemplateSettingsEditor.Default),
-                new TemplateSettingsField("m.src", TemplateSettingsEditor.Default, Labels: SourceLabels),
+                new TemplateSettingsField("m.src", TemplateSettingsEditor.Default, ChoiceLabels: SourceLabels),
                 new TemplateSettingsField("m.D", TemplateSettingsEditor.Default),
                 new TemplateSettingsField("m.eD", TemplateSettingsEditor.Default),
                 new TemplateSettingsField("m.Bauto", TemplateSettingsEditor.Default),
@@ -282,7 +282,7 @@ public static class CookieCutterSettingsPresentation
             new("sup", "承托面（参考，不打印）", new[]
             {
                 new TemplateSettingsField("sp.use", TemplateSettingsEditor.Default),
-                new TemplateSettingsField("sp.src", TemplateSettingsEditor.Default, Labels: SourceLabels),
+                new TemplateSettingsField("sp.src", TemplateSettingsEditor.Default, ChoiceLabels: SourceLabels),
                 new TemplateSettingsField("sp.z", TemplateSettingsEditor.Default),
                 new TemplateSettingsField("sp.ez", TemplateSettingsEditor.Default),
             }, false, null, false),
@@ -298,7 +298,7 @@ public static class CookieCutterSettingsPresentation
             new("obs", "刚性障碍与手部占位（参考，不打印）", new[]
             {
                 new TemplateSettingsField("ob.use", TemplateSettingsEditor.Default),
-                new TemplateSettingsField("ob.src", TemplateSettingsEditor.Default, Labels: SourceLabels),
+                new TemplateSettingsField("ob.src", TemplateSettingsEditor.Default, ChoiceLabels: SourceLabels),
                 new TemplateSettingsField("ob.x", TemplateSettingsEditor.Default),
                 new TemplateSettingsField("ob.y", TemplateSettingsEditor.Default),
                 new TemplateSettingsField("ob.z", TemplateSettingsEditor.Default),
@@ -312,14 +312,14 @@ public static class CookieCutterSettingsPresentation
             }).ToArray(), true, "refs-readout", false),
             new("status", "软件几何检查（自动；八层分开报告，不合成总绿灯）", new[]
             {
-                new TemplateSettingsField("id.log", TemplateSettingsEditor.Default, Hidden: true),
-                new TemplateSettingsField("res.lost", TemplateSettingsEditor.Default, Hidden: true),
+                new TemplateSettingsField("id.log", TemplateSettingsEditor.Default, IsHidden: true),
+                new TemplateSettingsField("res.lost", TemplateSettingsEditor.Default, IsHidden: true),
             }, false, "status-readout", false),
             new("sec", "剖面（真实材料截面）", System.Array.Empty<TemplateSettingsField>(), true, "section-readout", false),
             new("out", "输出（打印）姿态与设备", new[]
             {
-                new TemplateSettingsField("out.cpose", TemplateSettingsEditor.Default, Labels: CutterPoseLabels, HasDefault: true),
-                new TemplateSettingsField("out.spose", TemplateSettingsEditor.Default, Labels: StampPoseLabels, HasDefault: true),
+                new TemplateSettingsField("out.cpose", TemplateSettingsEditor.Default, ChoiceLabels: CutterPoseLabels, CompactChoices: true),
+                new TemplateSettingsField("out.spose", TemplateSettingsEditor.Default, ChoiceLabels: StampPoseLabels, CompactChoices: true),
                 new TemplateSettingsField("out.rot", TemplateSettingsEditor.Default),
             }, true, "pose-readout", false),
             new("ck", "软件检查记录（可选链接）", Record("ck").ToArray(), true, "ck-record", false),

@@ -71,7 +71,7 @@ public static class DeskPlateSettingsPresentation
             ]),
             new TemplateSettingsTab("content", "文字与图案", [
                 new TemplateSettingsGroup("face", "两面内容", [
-                    new TemplateSettingsField("faceMode", Options: new Dictionary<string, string>
+                    new TemplateSettingsField("faceMode", ChoiceLabels: new Dictionary<string, string>
                     {
                         ["front"] = "只显示正面",
                         ["same"] = "两面同内容",
@@ -93,7 +93,7 @@ public static class DeskPlateSettingsPresentation
                     new TemplateSettingsField("fontSub", TemplateSettingsEditor.FontFace)
                 ], Note: "font-note"),
                 new TemplateSettingsGroup("size-mode", "字高", [
-                    new TemplateSettingsField("sizeMode", Options: new Dictionary<string, string>
+                    new TemplateSettingsField("sizeMode", ChoiceLabels: new Dictionary<string, string>
                     {
                         ["auto"] = "自动适应",
                         ["custom"] = "自定义字高"
@@ -118,7 +118,7 @@ public static class DeskPlateSettingsPresentation
                     new TemplateSettingsField("border", TemplateSettingsEditor.GraphicChoice, 2)
                 ], Note: "border-note"),
                 new TemplateSettingsGroup("more-text", "更多设置", [
-                    new TemplateSettingsField("alignment", Options: new Dictionary<string, string>
+                    new TemplateSettingsField("alignment", ChoiceLabels: new Dictionary<string, string>
                     {
                         ["center"] = "居中",
                         ["left"] = "左对齐",
@@ -137,7 +137,7 @@ public static class DeskPlateSettingsPresentation
             ], new TemplateFieldPresentationRule("use", "classic")),
             new TemplateSettingsTab("qr", "二维码与内容", [
                 new TemplateSettingsGroup("qr-link", "两面内容关系", [
-                    new TemplateSettingsField("qrLink", Options: new Dictionary<string, string>
+                    new TemplateSettingsField("qrLink", ChoiceLabels: new Dictionary<string, string>
                     {
                         ["front"] = "只正面有码",
                         ["same"] = "两面同码同内容",
@@ -146,13 +146,13 @@ public static class DeskPlateSettingsPresentation
                     })
                 ], Note: "face-target", FaceRelevant: true),
                 new TemplateSettingsGroup("qr-type", "内容类型", [
-                    new TemplateSettingsField("qrFrontType", Options: new Dictionary<string, string>
+                    new TemplateSettingsField("qrFrontType", ChoiceLabels: new Dictionary<string, string>
                     {
                         ["text"] = "文本",
                         ["url"] = "网址",
                         ["wifi"] = "Wi-Fi（受限）"
                     }),
-                    new TemplateSettingsField("qrBackType", Options: new Dictionary<string, string>
+                    new TemplateSettingsField("qrBackType", ChoiceLabels: new Dictionary<string, string>
                     {
                         ["text"] = "文本",
                         ["url"] = "网址",
@@ -162,7 +162,7 @@ public static class DeskPlateSettingsPresentation
                 new TemplateSettingsGroup("qr-payload", "编码内容", [
                     new TemplateSettingsField("qrFrontText", TemplateSettingsEditor.MultilineText),
                     new TemplateSettingsField("qrFrontSsid"),
-                    new TemplateSettingsField("qrFrontSecurity", Options: new Dictionary<string, string>
+                    new TemplateSettingsField("qrFrontSecurity", ChoiceLabels: new Dictionary<string, string>
                     {
                         ["WPA"] = "WPA/WPA2",
                         ["WEP"] = "WEP",
@@ -172,7 +172,7 @@ public static class DeskPlateSettingsPresentation
                     new TemplateSettingsField("qrFrontHidden"),
                     new TemplateSettingsField("qrBackText", TemplateSettingsEditor.MultilineText),
                     new TemplateSettingsField("qrBackSsid"),
-                    new TemplateSettingsField("qrBackSecurity", Options: new Dictionary<string, string>
+                    new TemplateSettingsField("qrBackSecurity", ChoiceLabels: new Dictionary<string, string>
                     {
                         ["WPA"] = "WPA/WPA2",
                         ["WEP"] = "WEP",
@@ -188,8 +188,8 @@ public static class DeskPlateSettingsPresentation
                     new TemplateSettingsField("qrBackTitle"),
                     new TemplateSettingsField("qrBackSubOn"),
                     new TemplateSettingsField("qrBackSubtitle"),
-                    new TemplateSettingsField("fontMain", TemplateSettingsEditor.Font, AvailableInQrMode: true),
-                    new TemplateSettingsField("fontSub", TemplateSettingsEditor.FontFace, AvailableInQrMode: true)
+                    new TemplateSettingsField("fontMain", TemplateSettingsEditor.Font, IsReference: true),
+                    new TemplateSettingsField("fontSub", TemplateSettingsEditor.FontFace, IsReference: true)
                 ]),
                 new TemplateSettingsGroup("qr-size", "二维码大小", [
                     new TemplateSettingsField("qrFrontTotal"),
@@ -204,7 +204,7 @@ public static class DeskPlateSettingsPresentation
                         ["left"] = "码左文右",
                         ["right"] = "码右文左"
                     }),
-                    new TemplateSettingsField("qrIcon", Options: new Dictionary<string, string>
+                    new TemplateSettingsField("qrIcon", ChoiceLabels: new Dictionary<string, string>
                     {
                         ["none"] = "无",
                         ["title"] = "标题旁",
@@ -218,26 +218,26 @@ public static class DeskPlateSettingsPresentation
                 new TemplateSettingsGroup("qr-preview", "码图预览", [], Note: "qr-preview"),
                 new TemplateSettingsGroup("qr-status", "分层状态", [], Note: "qr-status"),
                 new TemplateSettingsGroup("qr-more", "更多二维码设置", [
-                    new TemplateSettingsField("qrSizeMode", Options: new Dictionary<string, string>
+                    new TemplateSettingsField("qrSizeMode", ChoiceLabels: new Dictionary<string, string>
                     {
                         ["total"] = "二维码宽度（含留白）",
                         ["module"] = "模块尺寸"
                     }),
-                    new TemplateSettingsField("qrErrorCorrection", Options: new Dictionary<string, string>
+                    new TemplateSettingsField("qrErrorCorrection", ChoiceLabels: new Dictionary<string, string>
                     {
                         ["L"] = "L（约 7%）",
                         ["M"] = "M（约 15%）",
                         ["Q"] = "Q（约 25%）",
                         ["H"] = "H（约 30%）"
                     }),
-                    new TemplateSettingsField("qrRelief", Options: new Dictionary<string, string>
+                    new TemplateSettingsField("qrRelief", ChoiceLabels: new Dictionary<string, string>
                     {
                         ["raise"] = "凸起码点",
                         ["engrave"] = "凹刻码点"
                     }),
                     new TemplateSettingsField("qrRaise"),
                     new TemplateSettingsField("qrDepth"),
-                    new TemplateSettingsField("qrTitleMode", Options: new Dictionary<string, string>
+                    new TemplateSettingsField("qrTitleMode", ChoiceLabels: new Dictionary<string, string>
                     {
                         ["auto"] = "自动",
                         ["custom"] = "自定义"
@@ -245,7 +245,7 @@ public static class DeskPlateSettingsPresentation
                     new TemplateSettingsField("qrTitleHeight"),
                     new TemplateSettingsField("qrQuietZone"),
                     new TemplateSettingsField("qrGap"),
-                    new TemplateSettingsField("qrTarget", Options: new Dictionary<string, string>
+                    new TemplateSettingsField("qrTarget", ChoiceLabels: new Dictionary<string, string>
                     {
                         ["none"] = "未选择（不判断）",
                         ["nozzle-0.2"] = "0.2 mm 喷嘴",
@@ -253,12 +253,12 @@ public static class DeskPlateSettingsPresentation
                         ["nozzle-0.6"] = "0.6 mm 喷嘴",
                         ["nozzle-0.8"] = "0.8 mm 喷嘴"
                     }),
-                    new TemplateSettingsField("border", TemplateSettingsEditor.GraphicChoice, 2, AvailableInQrMode: true),
-                    new TemplateSettingsField("borderWidth", AvailableInQrMode: true),
-                    new TemplateSettingsField("borderHeight", AvailableInQrMode: true),
-                    new TemplateSettingsField("textRaise", AvailableInQrMode: true),
-                    new TemplateSettingsField("patternRaise", AvailableInQrMode: true),
-                    new TemplateSettingsField("tracking", AvailableInQrMode: true)
+                    new TemplateSettingsField("border", TemplateSettingsEditor.GraphicChoice, 2, IsReference: true),
+                    new TemplateSettingsField("borderWidth", IsReference: true),
+                    new TemplateSettingsField("borderHeight", IsReference: true),
+                    new TemplateSettingsField("textRaise", IsReference: true),
+                    new TemplateSettingsField("patternRaise", IsReference: true),
+                    new TemplateSettingsField("tracking", IsReference: true)
                 ], true),
                 new TemplateSettingsGroup("qr-manufacturing", "制造说明", [], Note: "qr-manufacturing")
             ], new TemplateFieldPresentationRule("use", "qr")),

@@ -33,7 +33,7 @@ internal sealed class DesktopApplicationSettingsSaveQueue
         {
             AutoSaveSlicingProjects = values.AutoSaveSlicingProjects,
             AutoOpenRecentSlicingProject = values.AutoOpenRecentSlicingProject,
-            DebugGpuRenderingEnabled = values.RenderingMode == DesktopRenderingModePreference.Gpu,
+            DebugGpuRenderingEnabled = values.RenderingMode == DesktopRenderingModePreference.Automatic,
             RenderingMode = values.RenderingMode,
             InvertViewportHorizontalRotation = values.InvertViewportHorizontalRotation,
             InvertViewportVerticalRotation = values.InvertViewportVerticalRotation,
@@ -54,7 +54,7 @@ internal sealed class DesktopApplicationSettingsSaveQueue
     {
         // Unrecognised enum values are dropped without writing and return an already completed
         // task.
-        var valid = mode is DesktopCadEditorModePreference.Basic or DesktopCadEditorModePreference.Professional;
+        var valid = mode is DesktopCadEditorModePreference.Simple or DesktopCadEditorModePreference.Professional;
         return valid
             ? QueueUpdateAsync(settings => settings with { EditorMode = mode })
             : Task.CompletedTask;

@@ -20,7 +20,7 @@ internal static class DesktopRenderingPolicy
         get
         {
             return Volatile.Read(in s_renderingMode)
-                == (int)DesktopRenderingModePreference.Software
+                == (int)DesktopRenderingModePreference.SoftwareCompatibility
                 || IsEnvironmentSoftwareRenderingForced();
         }
     }

@@ -52,7 +52,7 @@ internal sealed class DesktopUpdatePipeHost : IAsyncDisposable
     {
         // Resolve auxiliary activation records off the UI thread before entering the UI critical section.
         ActivatedSlicingEnvironment? environment = null;
-        if (request.Command == UpdatePipeCommand.Reload)
+        if (request.Command == UpdatePipeCommand.ReloadSlicingEnvironment)
         {
             // A missing, zero or negative activation sequence is rejected before any store lookup.
             if (request.ActivationSequence is not > 0)
@@ -79,7 +79,7 @@ internal sealed class DesktopUpdatePipeHost : IAsyncDisposable
         var model = _viewModel;
         switch (request.Command)
         {
-            case UpdatePipeCommand.Hello:
+            case UpdatePipeCommand.GetApplicationIdentity:
                 // Success and state follow the same rule: Idle or Prepared when activation can be
                 // prepared or already is, otherwise Busy.
                 return new UpdatePipeResponse(request.RequestId, model.CanPrepareUpdateActivation || model.IsUpdateActivationPrepared,
@@ -87,24 +87,24 @@ internal sealed class DesktopUpdatePipeHost : IAsyncDisposable
                         ? model.IsUpdateActivationPrepared ? "Prepared" : "Idle"
                         : "Busy",
                     ProcessId: Environment.ProcessId,
-                    InstallRoot: _activationStore.InstallationRoot,
-                    DesktopVersion: DesktopBuildInfo.DisplayVersionText);
-            case UpdatePipeCommand.BeginActivation:
+                    InstallationRoot: _activationStore.InstallationRoot,
+                    AppVersion: DesktopBuildInfo.DisplayVersionText);
+            case UpdatePipeCommand.BeginComponentActivation:
                 // The owner process id lets the view model tie the activation lock to one updater
                 // process; begin and end use the same id.
                 return ActivationResponse(request, model.TryBeginUpdateActivation(request.OwnerProcessId), "Prepared");
-            case UpdatePipeCommand.EndActivation:
+            case UpdatePipeCommand.EndComponentActivation:
                 return ActivationResponse(request, model.EndUpdateActivation(request.OwnerProcessId), "Released");
-            case UpdatePipeCommand.Status:
+            case UpdatePipeCommand.GetActivityState:
                 return new UpdatePipeResponse(request.RequestId, model.CanPrepareUpdateActivation, model.CanPrepareUpdateActivation ? "Idle" : "Busy");
-            case UpdatePipeCommand.PrepareActivation:
+            case UpdatePipeCommand.PrepareComponentActivation:
                 // Prepare only reports readiness; it takes no lock, unlike BeginActivation.
                 return new UpdatePipeResponse(request.RequestId, model.CanPrepareUpdateActivation, model.CanPrepareUpdateActivation ? "Prepared" : "Busy");
-            case UpdatePipeCommand.Reload:
+            case UpdatePipeCommand.ReloadSlicingEnvironment:
                 return Reload(request, model, environment);
-            case UpdatePipeCommand.RequestExit:
+            case UpdatePipeCommand.RequestSafeExit:
                 return RequestExit(request, model);
-            case UpdatePipeCommand.Activate:
+            case UpdatePipeCommand.ActivateWindow:
                 return ActivateWindow(request);
             default:
                 return new UpdatePipeResponse(request.RequestId, false, "Unsupported", "该命令不由主程序处理。");

@@ -63,8 +63,8 @@ public static class DeviceStandSettingsPresentation
                         "用途与放置方向",
                         new[]
                         {
-                            new TemplateSettingsField("usage", TemplateSettingsEditor.GraphicChoice, 2, labels: UsageLabels),
-                            new TemplateSettingsField("orient", TemplateSettingsEditor.GraphicChoice, 2, labels: OrientLabels),
+                            new TemplateSettingsField("usage", TemplateSettingsEditor.GraphicChoice, 2, ChoiceLabels: UsageLabels),
+                            new TemplateSettingsField("orient", TemplateSettingsEditor.GraphicChoice, 2, ChoiceLabels: OrientLabels),
                         },
                         note: "usage-note"),
                     new TemplateSettingsGroup(
@@ -72,9 +72,9 @@ public static class DeviceStandSettingsPresentation
                         "参考设备（不打印）",
                         new[]
                         {
-                            new TemplateSettingsField("dW", steps: 4, integer: false),
-                            new TemplateSettingsField("dH", steps: 4, integer: false),
-                            new TemplateSettingsField("dT", steps: 4, integer: false),
+                            new TemplateSettingsField("dW", ChoiceColumns: 4, CompactChoices: false),
+                            new TemplateSettingsField("dH", ChoiceColumns: 4, CompactChoices: false),
+                            new TemplateSettingsField("dT", ChoiceColumns: 4, CompactChoices: false),
                         },
                         note: "device-figure"),
                     new TemplateSettingsGroup(
@@ -82,24 +82,24 @@ public static class DeviceStandSettingsPresentation
                         "角度",
                         new[]
                         {
-                            new TemplateSettingsField("angMode", labels: AngleLabels),
+                            new TemplateSettingsField("angMode", ChoiceLabels: AngleLabels),
                             new TemplateSettingsField(
                                 "ang",
-                                integer: false,
-                                decimalPlaces: 2,
-                                mirror: new TemplateFieldMirror("angMode", "vert", 90d, "DeviceStand.Ui.Beta")),
+                                CompactChoices: false,
+                                RangeDecimals: 2,
+                                Mirror: new TemplateFieldMirror("angMode", "vert", 90d, "DeviceStand.Ui.Beta")),
                         },
                         note: "angle-figure"),
-                    new TemplateSettingsGroup("fit", "设备容纳", new TemplateSettingsField[] { new("gap", steps: 4, integer: false) }, note: "fit-note"),
+                    new TemplateSettingsGroup("fit", "设备容纳", new TemplateSettingsField[] { new("gap", ChoiceColumns: 4, CompactChoices: false) }, note: "fit-note"),
                     new TemplateSettingsGroup(
                         "screen",
                         "有效屏幕区（选填）",
                         new[]
                         {
                             new TemplateSettingsField("scr.on"),
-                            new TemplateSettingsField("scr.b", steps: 4, integer: false),
-                            new TemplateSettingsField("scr.t", steps: 4, integer: false),
-                            new TemplateSettingsField("scr.s", steps: 4, integer: false),
+                            new TemplateSettingsField("scr.b", ChoiceColumns: 4, CompactChoices: false),
+                            new TemplateSettingsField("scr.t", ChoiceColumns: 4, CompactChoices: false),
+                            new TemplateSettingsField("scr.s", ChoiceColumns: 4, CompactChoices: false),
                         },
                         note: "screen-note"),
                     new TemplateSettingsGroup(
@@ -108,17 +108,17 @@ public static class DeviceStandSettingsPresentation
                         new[]
                         {
                             new TemplateSettingsField("cam.on"),
-                            new TemplateSettingsField("cam.x", steps: 4, integer: false),
-                            new TemplateSettingsField("cam.y", steps: 4, integer: false),
-                            new TemplateSettingsField("cam.w", steps: 4, integer: false),
-                            new TemplateSettingsField("cam.h", steps: 4, integer: false),
-                            new TemplateSettingsField("cam.p", steps: 4, integer: false),
+                            new TemplateSettingsField("cam.x", ChoiceColumns: 4, CompactChoices: false),
+                            new TemplateSettingsField("cam.y", ChoiceColumns: 4, CompactChoices: false),
+                            new TemplateSettingsField("cam.w", ChoiceColumns: 4, CompactChoices: false),
+                            new TemplateSettingsField("cam.h", ChoiceColumns: 4, CompactChoices: false),
+                            new TemplateSettingsField("cam.p", ChoiceColumns: 4, CompactChoices: false),
                         },
                         note: "cam-note"),
                     new TemplateSettingsGroup(
                         "more",
                         "更多：外形圆角与质量",
-                        new[] { new TemplateSettingsField("dR", steps: 4, integer: false), new TemplateSettingsField("dM", steps: 4, integer: false) },
+                        new[] { new TemplateSettingsField("dR", ChoiceColumns: 4, CompactChoices: false), new TemplateSettingsField("dM", ChoiceColumns: 4, CompactChoices: false) },
                         defaultExpanded: true),
                 }),
             new TemplateSettingsTab(
@@ -130,14 +130,14 @@ public static class DeviceStandSettingsPresentation
                     new TemplateSettingsGroup(
                         "struct",
                         "结构",
-                        new[] { new TemplateSettingsField("struct", TemplateSettingsEditor.GraphicChoice, rows: 3, labels: StructLabels) },
+                        new[] { new TemplateSettingsField("struct", TemplateSettingsEditor.GraphicChoice, ChoiceColumns: 3, ChoiceLabels: StructLabels) },
                         note: "struct-note"),
                     new TemplateSettingsGroup(
                         "sizing",
                         "支承规格",
-                        new[] { new TemplateSettingsField("sizing", TemplateSettingsEditor.GraphicChoice, 2, labels: SizingLabels) }
+                        new[] { new TemplateSettingsField("sizing", TemplateSettingsEditor.GraphicChoice, 2, ChoiceLabels: SizingLabels) }
                             .Concat(DeviceStandTemplateDefinition.SizingKeys
-                                .Select(k => new TemplateSettingsField(DeviceStandTemplateDefinition.ManualId(k), steps: 4, integer: false, manualOnly: true)))
+                                .Select(k => new TemplateSettingsField(DeviceStandTemplateDefinition.ManualId(k), ChoiceColumns: 4, CompactChoices: false, IsHidden: true)))
                             .ToArray(),
                         note: "sizing-note"),
                     new TemplateSettingsGroup(
@@ -145,15 +145,15 @@ public static class DeviceStandSettingsPresentation
                         "底座",
                         new[]
                         {
-                            new TemplateSettingsField("Ws", steps: 4, integer: false),
-                            new TemplateSettingsField("cc", steps: 4, integer: false),
-                            new TemplateSettingsField("ws2", steps: 4, integer: false),
-                            new TemplateSettingsField("DbMode", labels: ModeLabels),
-                            new TemplateSettingsField("Db", steps: 4, integer: false, decimalPlaces: 2),
-                            new TemplateSettingsField("mr", steps: 4, integer: false),
-                            new TemplateSettingsField("mf", steps: 4, integer: false),
-                            new TemplateSettingsField("tb", steps: 4, integer: false),
-                            new TemplateSettingsField("rb", steps: 4, integer: false),
+                            new TemplateSettingsField("Ws", ChoiceColumns: 4, CompactChoices: false),
+                            new TemplateSettingsField("cc", ChoiceColumns: 4, CompactChoices: false),
+                            new TemplateSettingsField("ws2", ChoiceColumns: 4, CompactChoices: false),
+                            new TemplateSettingsField("DbMode", ChoiceLabels: ModeLabels),
+                            new TemplateSettingsField("Db", ChoiceColumns: 4, CompactChoices: false, RangeDecimals: 2),
+                            new TemplateSettingsField("mr", ChoiceColumns: 4, CompactChoices: false),
+                            new TemplateSettingsField("mf", ChoiceColumns: 4, CompactChoices: false),
+                            new TemplateSettingsField("tb", ChoiceColumns: 4, CompactChoices: false),
+                            new TemplateSettingsField("rb", ChoiceColumns: 4, CompactChoices: false),
                         },
                         note: "base-derived"),
                     new TemplateSettingsGroup(
@@ -161,13 +161,13 @@ public static class DeviceStandSettingsPresentation
                         "承托、托台与前挡",
                         new[]
                         {
-                            new TemplateSettingsField("Ls", steps: 4, integer: false),
-                            new TemplateSettingsField("ts", steps: 4, integer: false),
-                            new TemplateSettingsField("tl", steps: 4, integer: false),
-                            new TemplateSettingsField("hl", steps: 4, integer: false),
-                            new TemplateSettingsField("tlip", steps: 4, integer: false),
-                            new TemplateSettingsField("liftMode", labels: ModeLabels),
-                            new TemplateSettingsField("lift", steps: 4, integer: false, decimalPlaces: 2),
+                            new TemplateSettingsField("Ls", ChoiceColumns: 4, CompactChoices: false),
+                            new TemplateSettingsField("ts", ChoiceColumns: 4, CompactChoices: false),
+                            new TemplateSettingsField("tl", ChoiceColumns: 4, CompactChoices: false),
+                            new TemplateSettingsField("hl", ChoiceColumns: 4, CompactChoices: false),
+                            new TemplateSettingsField("tlip", ChoiceColumns: 4, CompactChoices: false),
+                            new TemplateSettingsField("liftMode", ChoiceLabels: ModeLabels),
+                            new TemplateSettingsField("lift", ChoiceColumns: 4, CompactChoices: false, RangeDecimals: 2),
                         },
                         note: "support-figure"),
                     new TemplateSettingsGroup(
@@ -175,9 +175,9 @@ public static class DeviceStandSettingsPresentation
                         "后撑与横梁",
                         new[]
                         {
-                            new TemplateSettingsField("tr", steps: 4, integer: false),
-                            new TemplateSettingsField("ra", steps: 4, integer: false),
-                            new TemplateSettingsField("tx", steps: 4, integer: false),
+                            new TemplateSettingsField("tr", ChoiceColumns: 4, CompactChoices: false),
+                            new TemplateSettingsField("ra", ChoiceColumns: 4, CompactChoices: false),
+                            new TemplateSettingsField("tx", ChoiceColumns: 4, CompactChoices: false),
                         },
                         note: "strut-note"),
                     new TemplateSettingsGroup(
@@ -185,15 +185,15 @@ public static class DeviceStandSettingsPresentation
                         "插接（两片配合）",
                         new[]
                         {
-                            new TemplateSettingsField("tp", steps: 4, integer: false),
-                            new TemplateSettingsField("dj", steps: 4, integer: false),
-                            new TemplateSettingsField("Lins", steps: 4, integer: false),
-                            new TemplateSettingsField("eEnd", steps: 4, integer: false),
-                            new TemplateSettingsField("wt", steps: 4, integer: false),
-                            new TemplateSettingsField("ct", steps: 4, integer: false),
-                            new TemplateSettingsField("dx", steps: 4, integer: false),
-                            new TemplateSettingsField("wb", steps: 4, integer: false),
-                            new TemplateSettingsField("bh", steps: 4, integer: false),
+                            new TemplateSettingsField("tp", ChoiceColumns: 4, CompactChoices: false),
+                            new TemplateSettingsField("dj", ChoiceColumns: 4, CompactChoices: false),
+                            new TemplateSettingsField("Lins", ChoiceColumns: 4, CompactChoices: false),
+                            new TemplateSettingsField("eEnd", ChoiceColumns: 4, CompactChoices: false),
+                            new TemplateSettingsField("wt", ChoiceColumns: 4, CompactChoices: false),
+                            new TemplateSettingsField("ct", ChoiceColumns: 4, CompactChoices: false),
+                            new TemplateSettingsField("dx", ChoiceColumns: 4, CompactChoices: false),
+                            new TemplateSettingsField("wb", ChoiceColumns: 4, CompactChoices: false),
+                            new TemplateSettingsField("bh", ChoiceColumns: 4, CompactChoices: false),
                         },
                         note: "joint-figure"),
                     new TemplateSettingsGroup("insert", "装入轨迹与观察", Array.Empty<TemplateSettingsField>(), note: "insert-figure"),
@@ -203,10 +203,10 @@ public static class DeviceStandSettingsPresentation
                         new[]
                         {
                             new TemplateSettingsField("pad.on"),
-                            new TemplateSettingsField("pad.d", steps: 4, integer: false),
-                            new TemplateSettingsField("pad.s", steps: 4, integer: false),
-                            new TemplateSettingsField("pad.t", steps: 4, integer: false),
-                            new TemplateSettingsField("pad.m", steps: 4, integer: false),
+                            new TemplateSettingsField("pad.d", ChoiceColumns: 4, CompactChoices: false),
+                            new TemplateSettingsField("pad.s", ChoiceColumns: 4, CompactChoices: false),
+                            new TemplateSettingsField("pad.t", ChoiceColumns: 4, CompactChoices: false),
+                            new TemplateSettingsField("pad.m", ChoiceColumns: 4, CompactChoices: false),
                             new TemplateSettingsField("pad.use"),
                         },
                         note: "pad-figure"),
@@ -224,8 +224,8 @@ public static class DeviceStandSettingsPresentation
                         new[]
                         {
                             new TemplateSettingsField("chg.on"),
-                            new TemplateSettingsField("chg.edge", labels: EdgeLabels),
-                            new TemplateSettingsField("chg.pos", steps: 4, integer: false),
+                            new TemplateSettingsField("chg.edge", ChoiceLabels: EdgeLabels),
+                            new TemplateSettingsField("chg.pos", ChoiceColumns: 4, CompactChoices: false),
                         },
                         note: "port-note"),
                     new TemplateSettingsGroup(
@@ -233,11 +233,11 @@ public static class DeviceStandSettingsPresentation
                         "接头包络",
                         new[]
                         {
-                            new TemplateSettingsField("chg.w", steps: 4, integer: false),
-                            new TemplateSettingsField("chg.t", steps: 4, integer: false),
-                            new TemplateSettingsField("chg.L", steps: 4, integer: false),
-                            new TemplateSettingsField("chg.s", steps: 4, integer: false),
-                            new TemplateSettingsField("chg.d", steps: 4, integer: false),
+                            new TemplateSettingsField("chg.w", ChoiceColumns: 4, CompactChoices: false),
+                            new TemplateSettingsField("chg.t", ChoiceColumns: 4, CompactChoices: false),
+                            new TemplateSettingsField("chg.L", ChoiceColumns: 4, CompactChoices: false),
+                            new TemplateSettingsField("chg.s", ChoiceColumns: 4, CompactChoices: false),
+                            new TemplateSettingsField("chg.d", ChoiceColumns: 4, CompactChoices: false),
                         },
                         note: "plug-note"),
                     new TemplateSettingsGroup(
@@ -246,18 +246,18 @@ public static class DeviceStandSettingsPresentation
                         new[]
                         {
                             new TemplateSettingsField("chg.bootOn"),
-                            new TemplateSettingsField("chg.bL", steps: 4, integer: false),
-                            new TemplateSettingsField("chg.bD", steps: 4, integer: false),
-                            new TemplateSettingsField("chg.bR", steps: 4, integer: false),
+                            new TemplateSettingsField("chg.bL", ChoiceColumns: 4, CompactChoices: false),
+                            new TemplateSettingsField("chg.bD", ChoiceColumns: 4, CompactChoices: false),
+                            new TemplateSettingsField("chg.bR", ChoiceColumns: 4, CompactChoices: false),
                         }),
                     new TemplateSettingsGroup(
                         "channel",
                         "通道与出线",
                         new[]
                         {
-                            new TemplateSettingsField("chg.exit", labels: ExitLabels),
-                            new TemplateSettingsField("chg.chc", steps: 4, integer: false),
-                            new TemplateSettingsField("chg.desk", steps: 4, integer: false),
+                            new TemplateSettingsField("chg.exit", ChoiceLabels: ExitLabels),
+                            new TemplateSettingsField("chg.chc", ChoiceColumns: 4, CompactChoices: false),
+                            new TemplateSettingsField("chg.desk", ChoiceColumns: 4, CompactChoices: false),
                         },
                         note: "charge-figure"),
                     new TemplateSettingsGroup("summary-charging", "成品摘要", Array.Empty<TemplateSettingsField>(), false, "summary", true),

@@ -137,8 +137,8 @@ public static class EmbossToolSettingsPresentation
     /// </summary>
     private static IEnumerable<TemplateSettingsField> Optional(string key) =>
     [
-        new TemplateSettingsField(key, SetKey: EmbossToolTemplateDefinition.SetId(key)),
-        new TemplateSettingsField(EmbossToolTemplateDefinition.SetId(key), Hidden: true),
+        new TemplateSettingsField(key, OptionalFlag: EmbossToolTemplateDefinition.SetId(key)),
+        new TemplateSettingsField(EmbossToolTemplateDefinition.SetId(key), IsHidden: true),
     ];
     /// <summary>
     /// Applies Optional to each key in order, so "ob.w", "ob.h", "ob.d" yield six fields, each
@@ -152,8 +152,8 @@ public static class EmbossToolSettingsPresentation
     /// </summary>
     private static IEnumerable<TemplateSettingsField> Hidden(string kind) =>
     [
-        new(kind + ".st", Hidden: true),
-        ..EmbossToolTemplateDefinition.RecordHiddenSuffixes.Select(s => new TemplateSettingsField(kind + "." + s, Hidden: true)),
+        new(kind + ".st", IsHidden: true),
+        ..EmbossToolTemplateDefinition.RecordHiddenSuffixes.Select(s => new TemplateSettingsField(kind + "." + s, IsHidden: true)),
     ];
 
     /// <summary>
@@ -173,7 +173,7 @@ public static class EmbossToolSettingsPresentation
         ..kind == "pr"
             ? new TemplateSettingsField[]
             {
-                new(kind + ".mat", Labels: MaterialLabels),
+                new(kind + ".mat", ChoiceLabels: MaterialLabels),
             }
             : [],
         ..EmbossToolTemplateDefinition.RecordTextKeys
@@ -190,8 +190,8 @@ public static class EmbossToolSettingsPresentation
     [
         new(EmbossToolTemplateDefinition.LineKey(n, "on")),
         new(EmbossToolTemplateDefinition.LineKey(n, "s")),
-        new(EmbossToolTemplateDefinition.LineKey(n, "f"), Labels: FontLabels, RequiresReview: true),
-        new(EmbossToolTemplateDefinition.LineKey(n, "al"), Labels: AlignLabels, RequiresReview: true),
+        new(EmbossToolTemplateDefinition.LineKey(n, "f"), ChoiceLabels: FontLabels, CompactChoices: true),
+        new(EmbossToolTemplateDefinition.LineKey(n, "al"), ChoiceLabels: AlignLabels, CompactChoices: true),
         new(EmbossToolTemplateDefinition.LineKey(n, "h")),
         new(EmbossToolTemplateDefinition.LineKey(n, "x")),
         new(EmbossToolTemplateDefinition.LineKey(n, "y")),
@@ -226,16 +226,16 @@ public static class EmbossToolSettingsPresentation
 
             new("style", "候选预设与内容入口",
             [
-                new TemplateSettingsField("preset", Hidden: true),
-                new TemplateSettingsField("style", Labels: StyleLabels, RequiresReview: true),
+                new TemplateSettingsField("preset", IsHidden: true),
+                new TemplateSettingsField("style", ChoiceLabels: StyleLabels, CompactChoices: true),
             ], FollowsParent: false, Role: "preset", RestoreAll: true),
 
             new("shape", "工具结构与板形",
             [
-                new TemplateSettingsField("o.src", Labels: OuterSourceLabels, RequiresReview: true),
-                new TemplateSettingsField("o.lib", Hidden: true),
-                new TemplateSettingsField("o.draw", Hidden: true),
-                new TemplateSettingsField("o.svg", Hidden: true),
+                new TemplateSettingsField("o.src", ChoiceLabels: OuterSourceLabels, CompactChoices: true),
+                new TemplateSettingsField("o.lib", IsHidden: true),
+                new TemplateSettingsField("o.draw", IsHidden: true),
+                new TemplateSettingsField("o.svg", IsHidden: true),
                 new TemplateSettingsField("o.W"),
                 new TemplateSettingsField("o.H"),
                 new TemplateSettingsField("o.rc"),
@@ -251,7 +251,7 @@ public static class EmbossToolSettingsPresentation
             ], FollowsParent: false, Role: "roller-readout"),
             new("pol", "工具极性与深度",
             [
-                new TemplateSettingsField("k.pol", Labels: PolarityLabels, RequiresReview: true),
+                new TemplateSettingsField("k.pol", ChoiceLabels: PolarityLabels, CompactChoices: true),
                 new TemplateSettingsField("k.a"),
             ], FollowsParent: false, Role: "pol-readout"),
             new("margin", "内容安全边距与检查条件",
@@ -263,10 +263,10 @@ public static class EmbossToolSettingsPresentation
             new("src", "纹理内容来源",
             [
                 new TemplateSettingsField("i.on"),
-                new TemplateSettingsField("i.src", Labels: ArtSourceLabels, RequiresReview: true),
-                new TemplateSettingsField("i.lib", Hidden: true),
-                new TemplateSettingsField("i.items", Hidden: true),
-                new TemplateSettingsField("i.svg", Hidden: true),
+                new TemplateSettingsField("i.src", ChoiceLabels: ArtSourceLabels, CompactChoices: true),
+                new TemplateSettingsField("i.lib", IsHidden: true),
+                new TemplateSettingsField("i.items", IsHidden: true),
+                new TemplateSettingsField("i.svg", IsHidden: true),
             ], FollowsParent: false, Role: "art-source", RestoreAll: true),
             new("place", "图案布局",
             [
@@ -288,7 +288,7 @@ public static class EmbossToolSettingsPresentation
             [
                 new TemplateSettingsField("tr.use"),
                 new TemplateSettingsField("tr.keep"),
-                new TemplateSettingsField("tr", Hidden: true),
+                new TemplateSettingsField("tr", IsHidden: true),
             ], true, "trace-readout"),
 
             new("observe", "观察与参考", [], FollowsParent: false, Role: "observe"),
@@ -309,7 +309,7 @@ public static class EmbossToolSettingsPresentation
                 new TemplateSettingsField("ar.py"),
                 new TemplateSettingsField("ar.ox"),
                 new TemplateSettingsField("ar.oy"),
-                new TemplateSettingsField("ar.clip", Labels: ClipLabels, RequiresReview: true),
+                new TemplateSettingsField("ar.clip", ChoiceLabels: ClipLabels, CompactChoices: true),
             ], FollowsParent: false, Role: "array-readout"),
             new("cyl", "圆周周期",
                 [
@@ -351,8 +351,8 @@ public static class EmbossToolSettingsPresentation
             [
                 new TemplateSettingsField("hw.use"),
                 new TemplateSettingsField("hw.show"),
-                new TemplateSettingsField("hw.src", Labels: SourceLabels),
-                new TemplateSettingsField("hw.dir", Labels: DirectionLabels, RequiresReview: true),
+                new TemplateSettingsField("hw.src", ChoiceLabels: SourceLabels),
+                new TemplateSettingsField("hw.dir", ChoiceLabels: DirectionLabels, CompactChoices: true),
                 new TemplateSettingsField("hw.ds"),
                 new TemplateSettingsField("hw.L"),
                 new TemplateSettingsField("hw.Ls"),
@@ -374,7 +374,7 @@ public static class EmbossToolSettingsPresentation
             [
                 new TemplateSettingsField("mt.use"),
                 new TemplateSettingsField("mt.show"),
-                new TemplateSettingsField("mt.src", Labels: SourceLabels),
+                new TemplateSettingsField("mt.src", ChoiceLabels: SourceLabels),
                 new TemplateSettingsField("mt.cx"),
                 new TemplateSettingsField("mt.cy"),
                 new TemplateSettingsField("mt.w"),
@@ -385,7 +385,7 @@ public static class EmbossToolSettingsPresentation
             [
                 new TemplateSettingsField("sp.use"),
                 new TemplateSettingsField("sp.show"),
-                new TemplateSettingsField("sp.src", Labels: SourceLabels),
+                new TemplateSettingsField("sp.src", ChoiceLabels: SourceLabels),
                 new TemplateSettingsField("sp.cx"),
                 new TemplateSettingsField("sp.cy"),
                 new TemplateSettingsField("sp.w"),
@@ -395,12 +395,12 @@ public static class EmbossToolSettingsPresentation
             ], FollowsParent: false, Role: "sup-readout"),
             new("proc", "过程（每段有起点、终点、运动对象和固定对象）",
             [
-                new TemplateSettingsField("mv.proc", Hidden: true),
+                new TemplateSettingsField("mv.proc", IsHidden: true),
                 new TemplateSettingsField("mv.p"),
                 new TemplateSettingsField("mv.d0"),
                 new TemplateSettingsField("mv.y0"),
                 new TemplateSettingsField("mv.n"),
-                new TemplateSettingsField("mv.rkm", Labels: RadiusLabels, RequiresReview: true),
+                new TemplateSettingsField("mv.rkm", ChoiceLabels: RadiusLabels, CompactChoices: true),
                 new TemplateSettingsField("mv.rk"),
             ], FollowsParent: false, Role: "proc-readout"),
             new("proc-zoom", "当前段放大", [], FollowsParent: false, Role: "path-zoom"),
@@ -408,7 +408,7 @@ public static class EmbossToolSettingsPresentation
             [
                 new TemplateSettingsField("ob.use"),
                 new TemplateSettingsField("ob.show"),
-                new TemplateSettingsField("ob.src", Labels: SourceLabels),
+                new TemplateSettingsField("ob.src", ChoiceLabels: SourceLabels),
                 new TemplateSettingsField("ob.x"),
                 new TemplateSettingsField("ob.y"),
                 new TemplateSettingsField("ob.z"),
@@ -420,15 +420,15 @@ public static class EmbossToolSettingsPresentation
             // 检查结果字段不可见：`id.log`／`res.lost`。
             new("status", "软件几何检查（自动；九层分开报告，不合成总绿灯）",
             [
-                new TemplateSettingsField("id.log", Hidden: true),
-                new TemplateSettingsField("res.lost", Hidden: true),
+                new TemplateSettingsField("id.log", IsHidden: true),
+                new TemplateSettingsField("res.lost", IsHidden: true),
             ], FollowsParent: false, Role: "status-readout"),
             new("sec", "剖面（真实材料截面）", [], FollowsParent: true, Role: "section-readout"),
             new("out", "本次输出姿态与设备（推荐姿态是候选，待切片确认）",
             [
-                new TemplateSettingsField("out.pose", Labels: PlatePoseLabels, RequiresReview: true),
-                new TemplateSettingsField("out.rp", Labels: RollerPoseLabels, RequiresReview: true),
-                new TemplateSettingsField("out.yp", Labels: YokePoseLabels, RequiresReview: true),
+                new TemplateSettingsField("out.pose", ChoiceLabels: PlatePoseLabels, CompactChoices: true),
+                new TemplateSettingsField("out.rp", ChoiceLabels: RollerPoseLabels, CompactChoices: true),
+                new TemplateSettingsField("out.yp", ChoiceLabels: YokePoseLabels, CompactChoices: true),
                 new TemplateSettingsField("out.rot"),
             ], true, "pose-readout"),
 

@@ -78,9 +78,9 @@ public static class FlowerFrogSettingsPresentation
     private static IEnumerable<TemplateSettingsField> Optional(string key)
         => [
             new TemplateSettingsField(key, TemplateSettingsEditor.Default,
-                presenceId: FlowerFrogTemplateDefinition.SetId(key)),
+                OptionalFlag: FlowerFrogTemplateDefinition.SetId(key)),
             new TemplateSettingsField(FlowerFrogTemplateDefinition.SetId(key),
-                TemplateSettingsEditor.Default, isHidden: true)
+                TemplateSettingsEditor.Default, IsHidden: true)
         ];
 
     // 隐藏记录字段：状态字段 + 各记录后缀字段。
@@ -90,12 +90,12 @@ public static class FlowerFrogSettingsPresentation
         // has at least one hidden field.
         var list = new List<TemplateSettingsField>
         {
-            new(kind + ".st", TemplateSettingsEditor.Default, isHidden: true)
+            new(kind + ".st", TemplateSettingsEditor.Default, IsHidden: true)
         };
         // One hidden field is added per entry in RecordHiddenSuffixes, so every record group
         // shares the same suffix set; the ".st" state field always comes first.
         list.AddRange(FlowerFrogTemplateDefinition.RecordHiddenSuffixes.Select(s =>
-            new TemplateSettingsField(kind + "." + s, TemplateSettingsEditor.Default, isHidden: true)));
+            new TemplateSettingsField(kind + "." + s, TemplateSettingsEditor.Default, IsHidden: true)));
         return list;
     }
 
@@ -119,8 +119,8 @@ public static class FlowerFrogSettingsPresentation
             new TemplateSettingsTab("shape", "外形与孔位", [
                 .. Top("shape"),
                 new TemplateSettingsGroup("style", "外形与孔位布局", [
-                    new("sh", TemplateSettingsEditor.Default, optionLabels: ShapeLabels, isStructural: true),
-                    new("lay", TemplateSettingsEditor.Default, optionLabels: LayoutLabels, isStructural: true)
+                    new("sh", TemplateSettingsEditor.Default, ChoiceLabels: ShapeLabels, CompactChoices: true),
+                    new("lay", TemplateSettingsEditor.Default, ChoiceLabels: LayoutLabels, CompactChoices: true)
                 ], false, "style-note"),
                 new TemplateSettingsGroup("main", "盘体（外形与厚度）", [
                     new("p.D"), new("p.t"), new("p.R")
@@ -149,16 +149,16 @@ public static class FlowerFrogSettingsPresentation
             new TemplateSettingsTab("mount", "瓶口与花茎", [
                 .. Top("mount"),
                 new TemplateSettingsGroup("vase", "瓶口参考（使用环境，不打印）", [
-                    new("v.use"), new("v.src", TemplateSettingsEditor.Default, optionLabels: SourceLabels),
-                    new("v.sh", TemplateSettingsEditor.Default, optionLabels: VaseShapeLabels, isStructural: true),
+                    new("v.use"), new("v.src", TemplateSettingsEditor.Default, ChoiceLabels: SourceLabels),
+                    new("v.sh", TemplateSettingsEditor.Default, ChoiceLabels: VaseShapeLabels, CompactChoices: true),
                     new("v.Di"), new("v.Do"), new("v.Li"), new("v.Lo"), new("v.Ri"), new("v.Ro"),
                     .. Optional("v.Lk"), new("v.dx"), new("v.dy"), new("v.rot")
                 ], false, "vase-readout"),
                 new TemplateSettingsGroup("stem", "花茎参考（直花茎，沿 −Z 插入；不打印）", [
-                    new("s.use"), new("s.src", TemplateSettingsEditor.Default, optionLabels: SourceLabels),
-                    new("s.hole", TemplateSettingsEditor.Default, isHidden: true),
+                    new("s.use"), new("s.src", TemplateSettingsEditor.Default, ChoiceLabels: SourceLabels),
+                    new("s.hole", TemplateSettingsEditor.Default, IsHidden: true),
                     new("s.d"), new("s.ox"), new("s.oy"), new("s.dep"), new("s.L"),
-                    new("s.nn", TemplateSettingsEditor.Default, optionLabels: NodeLabels), new("s.Dn"),
+                    new("s.nn", TemplateSettingsEditor.Default, ChoiceLabels: NodeLabels), new("s.Dn"),
                     new("s.u0"), new("s.u1")
                 ], false, "stem-readout"),
                 new TemplateSettingsGroup("obst", "瓶内已知障碍（测量网格参考）", [
@@ -171,26 +171,26 @@ public static class FlowerFrogSettingsPresentation
             new TemplateSettingsTab("check", "检查与输出", [
                 .. Top("check"),
                 new TemplateSettingsGroup("status", "软件几何检查（自动；八层分开报告，不合成总绿灯）", [
-                    new("id.log", TemplateSettingsEditor.Default, isHidden: true)
+                    new("id.log", TemplateSettingsEditor.Default, IsHidden: true)
                 ], false, "status-readout"),
                 new TemplateSettingsGroup("sec", "剖面（真实截面）", [], true, "section-readout"),
                 new TemplateSettingsGroup("out", "输出（打印）姿态与设备", [
-                    new("o.pose", TemplateSettingsEditor.Default, optionLabels: PoseLabels),
+                    new("o.pose", TemplateSettingsEditor.Default, ChoiceLabels: PoseLabels),
                     new("o.rot")
                 ], true, "pose-readout"),
                 new TemplateSettingsGroup("ck", "软件检查记录（可选链接）", [
                     Multi("ck.note"), .. Hidden("ck")
                 ], true, "ck-record"),
                 new TemplateSettingsGroup("pr", "更多：实际打印记录（可选链接）", [
-                    new("pr.mat", TemplateSettingsEditor.Default, optionLabels: MaterialLabels), new("pr.dev"), new("pr.proc"),
+                    new("pr.mat", TemplateSettingsEditor.Default, ChoiceLabels: MaterialLabels), new("pr.dev"), new("pr.proc"),
                     Multi("pr.obs"), .. Hidden("pr")
                 ], true, "pr-record"),
                 new TemplateSettingsGroup("as", "更多：实物落位／插取记录（可选链接）", [
-                    new("as.mat", TemplateSettingsEditor.Default, optionLabels: MaterialLabels), new("as.dev"), new("as.proc"),
+                    new("as.mat", TemplateSettingsEditor.Default, ChoiceLabels: MaterialLabels), new("as.dev"), new("as.proc"),
                     Multi("as.vase"), new("as.cnt"), Multi("as.obs"), Multi("as.lim"), .. Hidden("as")
                 ], true, "as-record"),
                 new TemplateSettingsGroup("ev", "更多：实物使用记录（可选链接）", [
-                    new("ev.mat", TemplateSettingsEditor.Default, optionLabels: MaterialLabels), new("ev.dev"), new("ev.proc"),
+                    new("ev.mat", TemplateSettingsEditor.Default, ChoiceLabels: MaterialLabels), new("ev.dev"), new("ev.proc"),
                     Multi("ev.flower"), Multi("ev.place"), Multi("ev.test"), new("ev.when"),
                     Multi("ev.wobble"), Multi("ev.obs"), Multi("ev.lim"), .. Hidden("ev")
                 ], true, "ev-record"),

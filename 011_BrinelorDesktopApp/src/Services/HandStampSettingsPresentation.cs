@@ -37,8 +37,8 @@ public static class HandStampSettingsPresentation
     /// </summary>
     private static IEnumerable<TemplateSettingsField> Optional(string key) => new[]
     {
-        new TemplateSettingsField(key, PresenceKey: TorviNia.Core.Templates.HandStampTemplateDefinition.SetId(key)),
-        new TemplateSettingsField(TorviNia.Core.Templates.HandStampTemplateDefinition.SetId(key), Hidden: true),
+        new TemplateSettingsField(key, OptionalFlag: TorviNia.Core.Templates.HandStampTemplateDefinition.SetId(key)),
+        new TemplateSettingsField(TorviNia.Core.Templates.HandStampTemplateDefinition.SetId(key), IsHidden: true),
     };
 
     private static IEnumerable<TemplateSettingsField> Optionals(params string[] keys) =>
@@ -50,8 +50,8 @@ public static class HandStampSettingsPresentation
     /// plus each suffix.
     /// </summary>
     private static IEnumerable<TemplateSettingsField> Hidden(string kind) =>
-        new[] { new TemplateSettingsField(kind + ".st", Hidden: true) }
-        .Concat(TorviNia.Core.Templates.HandStampTemplateDefinition.RecordHiddenSuffixes.Select(s => new TemplateSettingsField(kind + "." + s, Hidden: true)));
+        new[] { new TemplateSettingsField(kind + ".st", IsHidden: true) }
+        .Concat(TorviNia.Core.Templates.HandStampTemplateDefinition.RecordHiddenSuffixes.Select(s => new TemplateSettingsField(kind + "." + s, IsHidden: true)));
 
     private static TemplateSettingsField Multi(string key) => new(key, Editor: TemplateSettingsEditor.MultilineText);
 
@@ -66,7 +66,7 @@ public static class HandStampSettingsPresentation
         // Only the print record ("pr") has a material picker. For every other kind this step adds
         // nothing.
         f.AddRange(kind == "pr"
-            ? new[] { new TemplateSettingsField("pr.mat", Options: MaterialLabels) }
+            ? new[] { new TemplateSettingsField("pr.mat", ChoiceLabels: MaterialLabels) }
             : Array.Empty<TemplateSettingsField>());
         // The match is an ordinal prefix test on kind + ".", so "ck" matches "ck.x" but not "ckx".
         // Keys keep the order they have in RecordTextKeys. A key also listed in RecordContentKeys
@@ -88,8 +88,8 @@ public static class HandStampSettingsPresentation
     {
         new TemplateSettingsField(TorviNia.Core.Templates.HandStampTemplateDefinition.LineKey(n, "on")),
         new TemplateSettingsField(TorviNia.Core.Templates.HandStampTemplateDefinition.LineKey(n, "s")),
-        new TemplateSettingsField(TorviNia.Core.Templates.HandStampTemplateDefinition.LineKey(n, "f"), Options: FontLabels, DiscreteWithCreativeOverride: true),
-        new TemplateSettingsField(TorviNia.Core.Templates.HandStampTemplateDefinition.LineKey(n, "al"), Options: AlignLabels, DiscreteWithCreativeOverride: true),
+        new TemplateSettingsField(TorviNia.Core.Templates.HandStampTemplateDefinition.LineKey(n, "f"), ChoiceLabels: FontLabels, CompactChoices: true),
+        new TemplateSettingsField(TorviNia.Core.Templates.HandStampTemplateDefinition.LineKey(n, "al"), ChoiceLabels: AlignLabels, CompactChoices: true),
         new TemplateSettingsField(TorviNia.Core.Templates.HandStampTemplateDefinition.LineKey(n, "h")),
         new TemplateSettingsField(TorviNia.Core.Templates.HandStampTemplateDefinition.LineKey(n, "x")),
         new TemplateSettingsField(TorviNia.Core.Templates.HandStampTemplateDefinition.LineKey(n, "y")),
@@ -121,14 +121,14 @@ public static class HandStampSettingsPresentation
             new TemplateSettingsTab("shape", "款式与印面",
             [
                 .. Top("shape"),
-                new TemplateSettingsGroup("style", "候选预设与内容入口", new[] { new TemplateSettingsField("preset", Hidden: true) }, Presentation: "preset", AlwaysVisible: true),
-                new TemplateSettingsGroup("pol", "阳文／阴文", new[] { new TemplateSettingsField("pol", Options: PolarityLabels, DiscreteWithCreativeOverride: true) }, Presentation: "pol-readout"),
+                new TemplateSettingsGroup("style", "候选预设与内容入口", new[] { new TemplateSettingsField("preset", IsHidden: true) }, Presentation: "preset", AlwaysVisible: true),
+                new TemplateSettingsGroup("pol", "阳文／阴文", new[] { new TemplateSettingsField("pol", ChoiceLabels: PolarityLabels, CompactChoices: true) }, Presentation: "pol-readout"),
                 new TemplateSettingsGroup("shape", "印面外形与尺寸", new[]
                 {
-                    new TemplateSettingsField("o.src", Options: OuterSourceLabels, DiscreteWithCreativeOverride: true),
-                    new TemplateSettingsField("o.lib", Hidden: true),
-                    new TemplateSettingsField("o.draw", Hidden: true),
-                    new TemplateSettingsField("o.svg", Hidden: true),
+                    new TemplateSettingsField("o.src", ChoiceLabels: OuterSourceLabels, CompactChoices: true),
+                    new TemplateSettingsField("o.lib", IsHidden: true),
+                    new TemplateSettingsField("o.draw", IsHidden: true),
+                    new TemplateSettingsField("o.svg", IsHidden: true),
                     new TemplateSettingsField("o.W"),
                     new TemplateSettingsField("o.H"),
                     new TemplateSettingsField("o.rc"),
@@ -145,10 +145,10 @@ public static class HandStampSettingsPresentation
                 new TemplateSettingsGroup("src", "内容来源", new[]
                 {
                     new TemplateSettingsField("i.on"),
-                    new TemplateSettingsField("i.src", Options: ArtSourceLabels, DiscreteWithCreativeOverride: true),
-                    new TemplateSettingsField("i.lib", Hidden: true),
-                    new TemplateSettingsField("i.items", Hidden: true),
-                    new TemplateSettingsField("i.svg", Hidden: true),
+                    new TemplateSettingsField("i.src", ChoiceLabels: ArtSourceLabels, CompactChoices: true),
+                    new TemplateSettingsField("i.lib", IsHidden: true),
+                    new TemplateSettingsField("i.items", IsHidden: true),
+                    new TemplateSettingsField("i.svg", IsHidden: true),
                     new TemplateSettingsField("blank"),
                 }, Presentation: "art-source", AlwaysVisible: true),
                 new TemplateSettingsGroup("place", "图案整体位置与缩放", new[]
@@ -171,7 +171,7 @@ public static class HandStampSettingsPresentation
                 {
                     new TemplateSettingsField("tr.use"),
                     new TemplateSettingsField("tr.keep"),
-                    new TemplateSettingsField("tr", Hidden: true),
+                    new TemplateSettingsField("tr", IsHidden: true),
                 }, Advanced: true, Presentation: "trace-readout"),
                 new TemplateSettingsGroup("imprint", "印迹预览、工作面与内容源", Array.Empty<TemplateSettingsField>(), Presentation: "imprint-readout"),
                 new TemplateSettingsGroup("summary-art", "成品摘要", Array.Empty<TemplateSettingsField>(), Presentation: "summary", AlwaysVisible: true),
@@ -183,7 +183,7 @@ public static class HandStampSettingsPresentation
                 new TemplateSettingsGroup("handle", "握柄与打印结构", new[]
                 {
                     new TemplateSettingsField("hl.on"),
-                    new TemplateSettingsField("hst.mode", Options: StructureLabels, DiscreteWithCreativeOverride: true),
+                    new TemplateSettingsField("hst.mode", ChoiceLabels: StructureLabels, CompactChoices: true),
                     new TemplateSettingsField("hl.hg"), new TemplateSettingsField("hl.dr"), new TemplateSettingsField("hl.de"),
                     new TemplateSettingsField("hl.x"), new TemplateSettingsField("hl.y"),
                     new TemplateSettingsField("hl.fd"), new TemplateSettingsField("hl.ft"), new TemplateSettingsField("hl.cr"),
@@ -191,7 +191,7 @@ public static class HandStampSettingsPresentation
                 new TemplateSettingsGroup("paper", "纸面参考（不打印）", new[]
                 {
                     new TemplateSettingsField("pp.use"),
-                    new TemplateSettingsField("pp.src", Options: SourceLabels),
+                    new TemplateSettingsField("pp.src", ChoiceLabels: SourceLabels),
                     new TemplateSettingsField("pp.x"), new TemplateSettingsField("pp.y"),
                     new TemplateSettingsField("pp.w"), new TemplateSettingsField("pp.d"),
                     new TemplateSettingsField("pp.z"), new TemplateSettingsField("pp.ez"),
@@ -203,7 +203,7 @@ public static class HandStampSettingsPresentation
                 }, Presentation: "path-readout"),
                 new TemplateSettingsGroup("obs", "测试障碍与手部占位（参考，不打印）",
                 [
-                    new TemplateSettingsField("ob.use"), new TemplateSettingsField("ob.src", Options: SourceLabels),
+                    new TemplateSettingsField("ob.use"), new TemplateSettingsField("ob.src", ChoiceLabels: SourceLabels),
                     new TemplateSettingsField("ob.x"), new TemplateSettingsField("ob.y"), new TemplateSettingsField("ob.z"),
                     .. Optionals("ob.w", "ob.h", "ob.d"),
                     new TemplateSettingsField("ob.ex"), new TemplateSettingsField("ob.ey"), new TemplateSettingsField("ob.ez"),
@@ -211,13 +211,13 @@ public static class HandStampSettingsPresentation
                 ], Presentation: "obs-readout", Advanced: true),
                 new TemplateSettingsGroup("status", "软件几何检查（自动；八层分开报告，不合成总绿灯）", new[]
                 {
-                    new TemplateSettingsField("id.log", Hidden: true),
-                    new TemplateSettingsField("res.lost", Hidden: true),
+                    new TemplateSettingsField("id.log", IsHidden: true),
+                    new TemplateSettingsField("res.lost", IsHidden: true),
                 }, Presentation: "status-readout"),
                 new TemplateSettingsGroup("sec", "剖面（真实材料截面）", Array.Empty<TemplateSettingsField>(), Advanced: true, Presentation: "section-readout"),
                 new TemplateSettingsGroup("out", "输出（打印）姿态与设备", new[]
                 {
-                    new TemplateSettingsField("out.pose", Options: PoseLabels, DiscreteWithCreativeOverride: true),
+                    new TemplateSettingsField("out.pose", ChoiceLabels: PoseLabels, CompactChoices: true),
                     new TemplateSettingsField("out.rot"),
                 }, Advanced: true, Presentation: "pose-readout"),
                 new TemplateSettingsGroup("ck", "软件检查记录（可选链接）", [.. Record("ck")], Advanced: true, Presentation: "ck-record"),

@@ -93,7 +93,7 @@ public static class HeadphoneStandSettingsPresentation
         return
         [
             new TemplateSettingsField(key, TemplateSettingsEditor.Default, 4, null, false, null, false, false, -1, 2, null, HeadphoneStandTemplateDefinition.SetId(key)),
-            new TemplateSettingsField(HeadphoneStandTemplateDefinition.SetId(key), showInTechnicalPanel: true)
+            new TemplateSettingsField(HeadphoneStandTemplateDefinition.SetId(key), IsHidden: true)
         ];
     }
 
@@ -113,7 +113,7 @@ public static class HeadphoneStandSettingsPresentation
                     new TemplateSettingsGroup("tips-hp", "提示（不阻止）", [], kind: "tips", alwaysVisible: true),
                     new TemplateSettingsGroup("posture", "测量对应姿态",
                         [
-                            new TemplateSettingsField("posture", columns: 2, labels: PostureLabels)
+                            new TemplateSettingsField("posture", ChoiceColumns: 2, ChoiceLabels: PostureLabels)
                         ],
                         false, "posture-note", false),
                     new TemplateSettingsGroup("band", "头梁测量",
@@ -134,11 +134,11 @@ public static class HeadphoneStandSettingsPresentation
                         false, "space-figure", false),
                     new TemplateSettingsGroup("acc", "随耳机移动的硬附件（选填）",
                         [
-                            new TemplateSettingsField("acc.on", columns: 2),
-                            new TemplateSettingsField("acc.side", columns: 2, labels: SideLabels),
-                            new TemplateSettingsField("acc.dir", columns: 2, labels: AccDirLabels),
-                            new TemplateSettingsField("acc.l", columns: 2),
-                            new TemplateSettingsField("acc.d", columns: 2)
+                            new TemplateSettingsField("acc.on", ChoiceColumns: 2),
+                            new TemplateSettingsField("acc.side", ChoiceColumns: 2, ChoiceLabels: SideLabels),
+                            new TemplateSettingsField("acc.dir", ChoiceColumns: 2, ChoiceLabels: AccDirLabels),
+                            new TemplateSettingsField("acc.l", ChoiceColumns: 2),
+                            new TemplateSettingsField("acc.d", ChoiceColumns: 2)
                         ],
                         true),
                     new TemplateSettingsGroup("mass", "耳机质量（选填）", [.. Optional("hp.m")], true),
@@ -146,19 +146,19 @@ public static class HeadphoneStandSettingsPresentation
                         [
                             new TemplateSettingsField(
                                 "form",
-                                columns: 2,
-                                labels: FormLabels),
-                            new TemplateSettingsField("sd.c", columns: 2),
-                            new TemplateSettingsField("sd.R", columns: 2),
-                            new TemplateSettingsField("sd.t", columns: 2),
-                            new TemplateSettingsField("sd.re", columns: 2)
+                                ChoiceColumns: 2,
+                                ChoiceLabels: FormLabels),
+                            new TemplateSettingsField("sd.c", ChoiceColumns: 2),
+                            new TemplateSettingsField("sd.R", ChoiceColumns: 2),
+                            new TemplateSettingsField("sd.t", ChoiceColumns: 2),
+                            new TemplateSettingsField("sd.re", ChoiceColumns: 2)
                         ],
                         false, "arc-figure", false),
                     new TemplateSettingsGroup("lip", "挡边与开口",
                         [
-                            new TemplateSettingsField("sd.w", columns: 2),
-                            new TemplateSettingsField("sd.h", columns: 2),
-                            new TemplateSettingsField("sd.lt", columns: 2)
+                            new TemplateSettingsField("sd.w", ChoiceColumns: 2),
+                            new TemplateSettingsField("sd.h", ChoiceColumns: 2),
+                            new TemplateSettingsField("sd.lt", ChoiceColumns: 2)
                         ],
                         false, "lip-readout", false),
                     new TemplateSettingsGroup("observe", "观察与参考", [], false, "observe", false),
@@ -181,52 +181,52 @@ public static class HeadphoneStandSettingsPresentation
                         false, "style-note", false),
                     new TemplateSettingsGroup("desk", "底座与立柱",
                         [
-                            new TemplateSettingsField("d.Hp", columns: 2),
-                            new TemplateSettingsField("d.Wb", columns: 2),
-                            new TemplateSettingsField("d.Db", columns: 2),
-                            new TemplateSettingsField("d.tb", columns: 2),
-                            new TemplateSettingsField("d.rb", columns: 2),
-                            new TemplateSettingsField("d.wc", columns: 2),
-                            new TemplateSettingsField("d.dc", columns: 2)
+                            new TemplateSettingsField("d.Hp", ChoiceColumns: 2),
+                            new TemplateSettingsField("d.Wb", ChoiceColumns: 2),
+                            new TemplateSettingsField("d.Db", ChoiceColumns: 2),
+                            new TemplateSettingsField("d.tb", ChoiceColumns: 2),
+                            new TemplateSettingsField("d.rb", ChoiceColumns: 2),
+                            new TemplateSettingsField("d.wc", ChoiceColumns: 2),
+                            new TemplateSettingsField("d.dc", ChoiceColumns: 2)
                         ]),
                     new TemplateSettingsGroup("deskMore", "更多：加强筋",
                         [
-                            new TemplateSettingsField("d.rh", columns: 2),
-                            new TemplateSettingsField("d.rl", columns: 2),
-                            new TemplateSettingsField("d.rt", columns: 2)
+                            new TemplateSettingsField("d.rh", ChoiceColumns: 2),
+                            new TemplateSettingsField("d.rl", ChoiceColumns: 2),
+                            new TemplateSettingsField("d.rt", ChoiceColumns: 2)
                         ],
                         true),
                     new TemplateSettingsGroup("clamp", "夹体与承托臂",
                         [
-                            new TemplateSettingsField("c.Dy", columns: 2),
-                            new TemplateSettingsField("c.wa", columns: 2),
-                            new TemplateSettingsField("c.ta", columns: 2),
-                            new TemplateSettingsField("c.W", columns: 2),
-                            new TemplateSettingsField("c.ws", columns: 2),
-                            new TemplateSettingsField("c.tu", columns: 2),
-                            new TemplateSettingsField("c.Dt", columns: 2),
-                            new TemplateSettingsField("c.G", columns: 2)
+                            new TemplateSettingsField("c.Dy", ChoiceColumns: 2),
+                            new TemplateSettingsField("c.wa", ChoiceColumns: 2),
+                            new TemplateSettingsField("c.ta", ChoiceColumns: 2),
+                            new TemplateSettingsField("c.W", ChoiceColumns: 2),
+                            new TemplateSettingsField("c.ws", ChoiceColumns: 2),
+                            new TemplateSettingsField("c.tu", ChoiceColumns: 2),
+                            new TemplateSettingsField("c.Dt", ChoiceColumns: 2),
+                            new TemplateSettingsField("c.G", ChoiceColumns: 2)
                         ]),
                     new TemplateSettingsGroup("clampMore", "更多：螺杆轴与螺母座",
                         [
-                            new TemplateSettingsField("c.gE", columns: 2),
-                            new TemplateSettingsField("c.ys", columns: 2),
-                            new TemplateSettingsField("c.wT", columns: 2),
-                            new TemplateSettingsField("c.wB", columns: 2),
-                            new TemplateSettingsField("k.side", columns: 2, labels: SideLabels)
+                            new TemplateSettingsField("c.gE", ChoiceColumns: 2),
+                            new TemplateSettingsField("c.ys", ChoiceColumns: 2),
+                            new TemplateSettingsField("c.wT", ChoiceColumns: 2),
+                            new TemplateSettingsField("c.wB", ChoiceColumns: 2),
+                            new TemplateSettingsField("k.side", ChoiceColumns: 2, ChoiceLabels: SideLabels)
                         ],
                         true),
                     new TemplateSettingsGroup("wall", "背板与悬臂",
                         [
-                            new TemplateSettingsField("w.Dw", columns: 2),
-                            new TemplateSettingsField("w.wa", columns: 2),
-                            new TemplateSettingsField("w.ta", columns: 2),
-                            new TemplateSettingsField("w.za", columns: 2),
-                            new TemplateSettingsField("w.Wp", columns: 2),
-                            new TemplateSettingsField("w.Hp", columns: 2),
-                            new TemplateSettingsField("w.tp", columns: 2)
+                            new TemplateSettingsField("w.Dw", ChoiceColumns: 2),
+                            new TemplateSettingsField("w.wa", ChoiceColumns: 2),
+                            new TemplateSettingsField("w.ta", ChoiceColumns: 2),
+                            new TemplateSettingsField("w.za", ChoiceColumns: 2),
+                            new TemplateSettingsField("w.Wp", ChoiceColumns: 2),
+                            new TemplateSettingsField("w.Hp", ChoiceColumns: 2),
+                            new TemplateSettingsField("w.tp", ChoiceColumns: 2)
                         ]),
-                    new TemplateSettingsGroup("wallMore", "更多：背板圆角", [new TemplateSettingsField("w.rp", columns: 2)], true),
+                    new TemplateSettingsGroup("wallMore", "更多：背板圆角", [new TemplateSettingsField("w.rp", ChoiceColumns: 2)], true),
                     new TemplateSettingsGroup("summary-style", "成品摘要", [], kind: "summary", alwaysVisible: true)
                 ]),
             new TemplateSettingsTab(
@@ -237,65 +237,65 @@ public static class HeadphoneStandSettingsPresentation
                     new TemplateSettingsGroup("tips-mount", "提示（不阻止）", [], kind: "tips", alwaysVisible: true),
                     new TemplateSettingsGroup("feet", "桌面接触",
                         [
-                            new TemplateSettingsField("d.feet", columns: 2, labels: FeetLabels),
-                            new TemplateSettingsField("d.pd", columns: 2),
-                            new TemplateSettingsField("d.pt", columns: 2),
-                            new TemplateSettingsField("d.pm", columns: 2)
+                            new TemplateSettingsField("d.feet", ChoiceColumns: 2, ChoiceLabels: FeetLabels),
+                            new TemplateSettingsField("d.pd", ChoiceColumns: 2),
+                            new TemplateSettingsField("d.pt", ChoiceColumns: 2),
+                            new TemplateSettingsField("d.pm", ChoiceColumns: 2)
                         ]),
                     new TemplateSettingsGroup("stab", "净空与静态稳定",
-                        [new TemplateSettingsField("req.e", columns: 2), .. Optional("d.m")],
+                        [new TemplateSettingsField("req.e", ChoiceColumns: 2), .. Optional("d.m")],
                         false, "stab-readout", false),
                     new TemplateSettingsGroup("deskboard", "桌板",
-                        [new TemplateSettingsField("k.T", columns: 2), .. Optional("k.Df"), new TemplateSettingsField("k.edge", columns: 2, labels: EdgeLabels)]),
+                        [new TemplateSettingsField("k.T", ChoiceColumns: 2), .. Optional("k.Df"), new TemplateSettingsField("k.edge", ChoiceColumns: 2, ChoiceLabels: EdgeLabels)]),
                     new TemplateSettingsGroup("obst", "桌底障碍",
                         [
-                            new TemplateSettingsField("k.ob", columns: 2),
-                            new TemplateSettingsField("k.yo", columns: 2),
-                            new TemplateSettingsField("k.zo", columns: 2)
+                            new TemplateSettingsField("k.ob", ChoiceColumns: 2),
+                            new TemplateSettingsField("k.yo", ChoiceColumns: 2),
+                            new TemplateSettingsField("k.zo", ChoiceColumns: 2)
                         ]),
                     new TemplateSettingsGroup("pads", "另备软垫",
                         [
-                            new TemplateSettingsField("k.pUon", columns: 2),
-                            new TemplateSettingsField("k.pU", columns: 2),
-                            new TemplateSettingsField("k.pLon", columns: 2),
-                            new TemplateSettingsField("k.pL", columns: 2)
+                            new TemplateSettingsField("k.pUon", ChoiceColumns: 2),
+                            new TemplateSettingsField("k.pU", ChoiceColumns: 2),
+                            new TemplateSettingsField("k.pLon", ChoiceColumns: 2),
+                            new TemplateSettingsField("k.pL", ChoiceColumns: 2)
                         ]),
                     new TemplateSettingsGroup("pad", "压脚",
                         [
-                            new TemplateSettingsField("k.dP", columns: 2),
-                            new TemplateSettingsField("k.tP", columns: 2),
-                            new TemplateSettingsField("k.dr", columns: 2),
-                            new TemplateSettingsField("k.hr", columns: 2),
-                            new TemplateSettingsField("k.padIn", columns: 2, labels: PadInLabels)
+                            new TemplateSettingsField("k.dP", ChoiceColumns: 2),
+                            new TemplateSettingsField("k.tP", ChoiceColumns: 2),
+                            new TemplateSettingsField("k.dr", ChoiceColumns: 2),
+                            new TemplateSettingsField("k.hr", ChoiceColumns: 2),
+                            new TemplateSettingsField("k.padIn", ChoiceColumns: 2, ChoiceLabels: PadInLabels)
                         ],
                         false, "pad-install", false),
                     new TemplateSettingsGroup("hw", "另备螺杆与螺母",
                         [
-                            new TemplateSettingsField("k.dS", columns: 2),
-                            new TemplateSettingsField("k.dh", columns: 2),
-                            new TemplateSettingsField("k.s", columns: 2),
-                            new TemplateSettingsField("k.m", columns: 2),
-                            new TemplateSettingsField("k.cn", columns: 2),
-                            new TemplateSettingsField("k.cm", columns: 2),
-                            new TemplateSettingsField("k.Ls", columns: 2),
-                            new TemplateSettingsField("k.dK", columns: 2),
-                            new TemplateSettingsField("k.hK", columns: 2)
+                            new TemplateSettingsField("k.dS", ChoiceColumns: 2),
+                            new TemplateSettingsField("k.dh", ChoiceColumns: 2),
+                            new TemplateSettingsField("k.s", ChoiceColumns: 2),
+                            new TemplateSettingsField("k.m", ChoiceColumns: 2),
+                            new TemplateSettingsField("k.cn", ChoiceColumns: 2),
+                            new TemplateSettingsField("k.cm", ChoiceColumns: 2),
+                            new TemplateSettingsField("k.Ls", ChoiceColumns: 2),
+                            new TemplateSettingsField("k.dK", ChoiceColumns: 2),
+                            new TemplateSettingsField("k.hK", ChoiceColumns: 2)
                         ],
                         false, "clamp-figure", false),
                     new TemplateSettingsGroup("holes", "两孔安装",
                         [
-                            new TemplateSettingsField("w.hb", columns: 2, labels: BasisLabels),
-                            new TemplateSettingsField("w.eB", columns: 2),
-                            new TemplateSettingsField("w.eT", columns: 2),
-                            new TemplateSettingsField("w.z1", columns: 2),
-                            new TemplateSettingsField("w.sH", columns: 2),
-                            new TemplateSettingsField("w.dh", columns: 2),
+                            new TemplateSettingsField("w.hb", ChoiceColumns: 2, ChoiceLabels: BasisLabels),
+                            new TemplateSettingsField("w.eB", ChoiceColumns: 2),
+                            new TemplateSettingsField("w.eT", ChoiceColumns: 2),
+                            new TemplateSettingsField("w.z1", ChoiceColumns: 2),
+                            new TemplateSettingsField("w.sH", ChoiceColumns: 2),
+                            new TemplateSettingsField("w.dh", ChoiceColumns: 2),
                             .. Optional("w.dk"),
                             .. Optional("w.hk"),
-                            new TemplateSettingsField("w.tool", columns: 2)
+                            new TemplateSettingsField("w.tool", ChoiceColumns: 2)
                         ],
                         false, "wall-figure", false),
-                    new TemplateSettingsGroup("req", "耳罩间隙要求", [new TemplateSettingsField("req.s", columns: 2)]),
+                    new TemplateSettingsGroup("req", "耳罩间隙要求", [new TemplateSettingsField("req.s", ChoiceColumns: 2)]),
                     new TemplateSettingsGroup("summary-mount", "成品摘要", [], kind: "summary", alwaysVisible: true)
                 ])
         ]);

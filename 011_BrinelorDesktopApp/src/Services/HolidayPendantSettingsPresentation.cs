@@ -128,18 +128,18 @@ public static class HolidayPendantSettingsPresentation
                             new TemplateSettingsField(
                                 "st",
                                 TemplateSettingsEditor.Default,
-                                Labels: StructureLabels,
-                                MirrorAcrossSides: true),
+                                ChoiceLabels: StructureLabels,
+                                CompactChoices: true),
                             new TemplateSettingsField(
                                 "theme",
                                 TemplateSettingsEditor.Default,
-                                Labels: ThemeLabels,
-                                MirrorAcrossSides: true),
+                                ChoiceLabels: ThemeLabels,
+                                CompactChoices: true),
                             new TemplateSettingsField(
                                 "b.sh",
                                 TemplateSettingsEditor.Default,
-                                Labels: ShapeLabels,
-                                MirrorAcrossSides: true),
+                                ChoiceLabels: ShapeLabels,
+                                CompactChoices: true),
                             new TemplateSettingsField("b.L"),
                             new TemplateSettingsField("b.W"),
                             new TemplateSettingsField("b.R"),
@@ -158,18 +158,18 @@ public static class HolidayPendantSettingsPresentation
                             new TemplateSettingsField(
                                 "pt.src",
                                 TemplateSettingsEditor.Default,
-                                Labels: PatternLabels),
-                            new TemplateSettingsField("pt.res", Suppressed: true),
+                                ChoiceLabels: PatternLabels),
+                            new TemplateSettingsField("pt.res", IsHidden: true),
                             new TemplateSettingsField(
                                 "pt.role",
                                 TemplateSettingsEditor.Default,
-                                Labels: RoleLabels,
-                                MirrorAcrossSides: true),
+                                ChoiceLabels: RoleLabels,
+                                CompactChoices: true),
                             new TemplateSettingsField(
                                 "pt.unit",
                                 TemplateSettingsEditor.Default,
-                                Labels: UnitLabels,
-                                MirrorAcrossSides: true),
+                                ChoiceLabels: UnitLabels,
+                                CompactChoices: true),
                             new TemplateSettingsField("pt.s"),
                             new TemplateSettingsField("pt.x"),
                             new TemplateSettingsField("pt.y"),
@@ -198,13 +198,13 @@ public static class HolidayPendantSettingsPresentation
                             new TemplateSettingsField(
                                 "tx.f",
                                 TemplateSettingsEditor.Default,
-                                Labels: FontLabels,
-                                MirrorAcrossSides: true),
+                                ChoiceLabels: FontLabels,
+                                CompactChoices: true),
                             new TemplateSettingsField(
                                 "tx.role",
                                 TemplateSettingsEditor.Default,
-                                Labels: RoleLabels,
-                                MirrorAcrossSides: true),
+                                ChoiceLabels: RoleLabels,
+                                CompactChoices: true),
                             new TemplateSettingsField("tx.h"),
                             new TemplateSettingsField("tx.sp"),
                             new TemplateSettingsField("tx.x"),
@@ -258,17 +258,17 @@ public static class HolidayPendantSettingsPresentation
                             new TemplateSettingsField(
                                 "r.src",
                                 TemplateSettingsEditor.Default,
-                                Labels: SourceLabels),
+                                ChoiceLabels: SourceLabels),
                             new TemplateSettingsField(
                                 "r.cap",
                                 TemplateSettingsEditor.Default,
-                                Labels: CapLabels,
-                                MirrorAcrossSides: true),
+                                ChoiceLabels: CapLabels,
+                                CompactChoices: true),
                             new TemplateSettingsField(
                                 "r.mode",
                                 TemplateSettingsEditor.Default,
-                                Labels: ModeLabels),
-                            new TemplateSettingsField("r.hole", Suppressed: true),
+                                ChoiceLabels: ModeLabels),
+                            new TemplateSettingsField("r.hole", IsHidden: true),
                             .. Optional("r.d"),
                             new TemplateSettingsField("r.eD"),
                             .. Optional("r.cD"),
@@ -294,7 +294,7 @@ public static class HolidayPendantSettingsPresentation
                     new TemplateSettingsGroup(
                         "status",
                         "软件几何检查（自动；六层分开报告，不合成总绿灯）",
-                        [new TemplateSettingsField("id.log", Suppressed: true)],
+                        [new TemplateSettingsField("id.log", IsHidden: true)],
                         ReadoutId: "status-readout"),
                     new TemplateSettingsGroup(
                         "sec",
@@ -309,8 +309,8 @@ public static class HolidayPendantSettingsPresentation
                             new TemplateSettingsField(
                                 "out.pose",
                                 TemplateSettingsEditor.Default,
-                                Labels: PoseLabels,
-                                MirrorAcrossSides: true),
+                                ChoiceLabels: PoseLabels,
+                                CompactChoices: true),
                             new TemplateSettingsField("out.rot")
                         ],
                         Collapsed: true,
@@ -328,7 +328,7 @@ public static class HolidayPendantSettingsPresentation
                             new TemplateSettingsField(
                                 "pr.mat",
                                 TemplateSettingsEditor.Default,
-                                Labels: MaterialLabels),
+                                ChoiceLabels: MaterialLabels),
                             new TemplateSettingsField("pr.dev"),
                             new TemplateSettingsField("pr.proc"),
                             Multi("pr.obs"),
@@ -343,7 +343,7 @@ public static class HolidayPendantSettingsPresentation
                             new TemplateSettingsField(
                                 "as.mat",
                                 TemplateSettingsEditor.Default,
-                                Labels: MaterialLabels),
+                                ChoiceLabels: MaterialLabels),
                             new TemplateSettingsField("as.dev"),
                             new TemplateSettingsField("as.proc"),
                             Multi("as.rope"),
@@ -361,7 +361,7 @@ public static class HolidayPendantSettingsPresentation
                             new TemplateSettingsField(
                                 "ev.mat",
                                 TemplateSettingsEditor.Default,
-                                Labels: MaterialLabels),
+                                ChoiceLabels: MaterialLabels),
                             new TemplateSettingsField("ev.dev"),
                             new TemplateSettingsField("ev.proc"),
                             Multi("ev.place"),
@@ -388,12 +388,12 @@ public static class HolidayPendantSettingsPresentation
         // Builds the user-facing field. SetFlagId links it to the companion flag yielded next.
         yield return new TemplateSettingsField(
             key,
-            SetFlagId: HolidayPendantTemplateDefinition.SetId(key));
+            OptionalFlag: HolidayPendantTemplateDefinition.SetId(key));
         // Builds the flag field itself. It is suppressed, so it is kept for bookkeeping and not
         // shown as an editor.
         yield return new TemplateSettingsField(
             HolidayPendantTemplateDefinition.SetId(key),
-            Suppressed: true);
+            IsHidden: true);
     }
 
     /// <summary>
@@ -405,9 +405,9 @@ public static class HolidayPendantSettingsPresentation
     private static IEnumerable<TemplateSettingsField> Hidden(string kind)
     {
         // The status field is always emitted, ahead of the shared suffixes.
-        yield return new TemplateSettingsField(kind + ".st", Suppressed: true);
+        yield return new TemplateSettingsField(kind + ".st", IsHidden: true);
         foreach (var suffix in HolidayPendantTemplateDefinition.RecordHiddenSuffixes)
-            yield return new TemplateSettingsField(kind + "." + suffix, Suppressed: true);
+            yield return new TemplateSettingsField(kind + "." + suffix, IsHidden: true);
     }
 
     /// <summary>
@@ -430,13 +430,13 @@ public static class HolidayPendantSettingsPresentation
             // Every field id for this slot is prefixed with the name that BridgeSlot returns for
             // i.
             var slot = HolidayPendantTemplateDefinition.BridgeSlot(i);
-            yield return new TemplateSettingsField(slot + ".on", Suppressed: true);
-            yield return new TemplateSettingsField(slot + ".id", Suppressed: true);
+            yield return new TemplateSettingsField(slot + ".on", IsHidden: true);
+            yield return new TemplateSettingsField(slot + ".id", IsHidden: true);
             foreach (var field in HolidayPendantTemplateDefinition.BridgeFields)
                 yield return new TemplateSettingsField(slot + "." + field.Item1);
         }
         // Emitted once, after the loop, rather than once per slot.
-        yield return new TemplateSettingsField("br.seq", Suppressed: true);
+        yield return new TemplateSettingsField("br.seq", IsHidden: true);
     }
 
     /// <summary>

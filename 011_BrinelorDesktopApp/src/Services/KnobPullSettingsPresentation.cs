@@ -82,7 +82,7 @@ public static class KnobPullSettingsPresentation
         new(key, TemplateSettingsEditor.Default, 4, null, false, null, false, false, -1, 2, null,
             TorviNia.Core.Templates.KnobPullTemplateDefinition.SetId(key)),
         new(TorviNia.Core.Templates.KnobPullTemplateDefinition.SetId(key), TemplateSettingsEditor.Default, 4,
-            IsOptionalCheckbox: true),
+            IsHidden: true),
     ];
 
     /// <summary>

@@ -75,11 +75,11 @@ public static class LiddedBoxSettingsPresentation
             // The text body uses the multiline editor, so line breaks the user types are kept. The
             // wrap field decides whether they are used or the text wraps automatically.
             yield return new TemplateSettingsField(LiddedBoxTemplateDefinition.TextId(t,"text"),TemplateSettingsEditor.MultilineText);
-            yield return new TemplateSettingsField(LiddedBoxTemplateDefinition.TextId(t,"wrap"),Discrete:WrapLabels);
-            yield return new TemplateSettingsField(LiddedBoxTemplateDefinition.TextId(t,"align"),Discrete:AlignLabels);
+            yield return new TemplateSettingsField(LiddedBoxTemplateDefinition.TextId(t,"wrap"),ChoiceLabels:WrapLabels);
+            yield return new TemplateSettingsField(LiddedBoxTemplateDefinition.TextId(t,"align"),ChoiceLabels:AlignLabels);
             yield return new TemplateSettingsField(LiddedBoxTemplateDefinition.TextId(t,"font"),TemplateSettingsEditor.Font);
-            yield return new TemplateSettingsField(LiddedBoxTemplateDefinition.TextId(t,"relief"),Discrete:ReliefLabels);
-            yield return new TemplateSettingsField(LiddedBoxTemplateDefinition.TextId(t,"hm"),Discrete:HeightLabels);
+            yield return new TemplateSettingsField(LiddedBoxTemplateDefinition.TextId(t,"relief"),ChoiceLabels:ReliefLabels);
+            yield return new TemplateSettingsField(LiddedBoxTemplateDefinition.TextId(t,"hm"),ChoiceLabels:HeightLabels);
             // These keys are passed through TextId like the ones above, so the same short suffixes
             // become a separate field id for each target.
             foreach (var d in new[]{"th","lg","ls","rel","dep","dx","dy"})
@@ -92,9 +92,9 @@ public static class LiddedBoxSettingsPresentation
     {
         // The kind field uses a graphic chooser without the column count that most other graphic
         // choices pass, so it takes the editor's default layout.
-        yield return new TemplateSettingsField(LiddedBoxTemplateDefinition.DecoId("top","kind"),TemplateSettingsEditor.GraphicChoice,Discrete:TopKindLabels);
-        yield return new TemplateSettingsField(LiddedBoxTemplateDefinition.DecoId("top","comp"),Discrete:CompositionLabels);
-        yield return new TemplateSettingsField(LiddedBoxTemplateDefinition.DecoId("top","ribAx"),Discrete:RibbonAxisLabels);
+        yield return new TemplateSettingsField(LiddedBoxTemplateDefinition.DecoId("top","kind"),TemplateSettingsEditor.GraphicChoice,ChoiceLabels:TopKindLabels);
+        yield return new TemplateSettingsField(LiddedBoxTemplateDefinition.DecoId("top","comp"),ChoiceLabels:CompositionLabels);
+        yield return new TemplateSettingsField(LiddedBoxTemplateDefinition.DecoId("top","ribAx"),ChoiceLabels:RibbonAxisLabels);
         yield return new TemplateSettingsField(LiddedBoxTemplateDefinition.DecoId("top","ribbonW"));
         yield return new TemplateSettingsField(LiddedBoxTemplateDefinition.DecoId("top","bowL"));
         yield return new TemplateSettingsField(LiddedBoxTemplateDefinition.DecoId("top","bowRib"));
@@ -109,12 +109,12 @@ public static class LiddedBoxSettingsPresentation
             // The graphic labels come from DoorSignSettingsPresentation.PatternLabels, so editing
             // that dictionary also changes the choices offered here.
             yield return new TemplateSettingsField(LiddedBoxTemplateDefinition.DecoId(t,"pat"),TemplateSettingsEditor.GraphicChoice,5,DoorSignSettingsPresentation.PatternLabels,true);
-            yield return new TemplateSettingsField(LiddedBoxTemplateDefinition.DecoId(t,"psz"),Discrete:SizeModeLabels);
+            yield return new TemplateSettingsField(LiddedBoxTemplateDefinition.DecoId(t,"psz"),ChoiceLabels:SizeModeLabels);
             yield return new TemplateSettingsField(LiddedBoxTemplateDefinition.DecoId(t,"ps"));
         }
         // This field sits after the loop and uses the "top" key only. It is emitted once, not once
         // per target.
-        yield return new TemplateSettingsField(LiddedBoxTemplateDefinition.DecoId("top","prelief"),Discrete:PatternReliefLabels);
+        yield return new TemplateSettingsField(LiddedBoxTemplateDefinition.DecoId("top","prelief"),ChoiceLabels:PatternReliefLabels);
     }
 
     private static IEnumerable<TemplateSettingsField> PartitionFields()
@@ -122,8 +122,8 @@ public static class LiddedBoxSettingsPresentation
         // These ids are literal strings and do not go through the definition's id helpers, so they
         // must match the Core template keys exactly.
         yield return new TemplateSettingsField("part.on");
-        yield return new TemplateSettingsField("part.ax",Discrete:AxisLabels);
-        yield return new TemplateSettingsField("part.n",Discrete:CountLabels);
+        yield return new TemplateSettingsField("part.ax",ChoiceLabels:AxisLabels);
+        yield return new TemplateSettingsField("part.n",ChoiceLabels:CountLabels);
         yield return new TemplateSettingsField("td");
         // The cell list is fixed at four entries whatever part.n holds. The largest key in
         // CountLabels is "4", so every selectable count has its cells.
@@ -177,7 +177,7 @@ public static class LiddedBoxSettingsPresentation
                         false),
                     new TemplateSettingsGroup("more","更多：外圆角",[new TemplateSettingsField("r",TemplateSettingsEditor.Default,4,null,false,null,false,false,2,2)],true,null,false),
                     new TemplateSettingsGroup("partition","内部分隔",[..PartitionFields()],false,"cell-map",false),
-                    new TemplateSettingsGroup("summary","成品摘要",[new TemplateSettingsField("refKind",Discrete:ReferenceLabels)],false,"summary",true),
+                    new TemplateSettingsGroup("summary","成品摘要",[new TemplateSettingsField("refKind",ChoiceLabels:ReferenceLabels)],false,"summary",true),
                 ],
                 null),
             new TemplateSettingsTab(
@@ -251,14 +251,14 @@ public static class LiddedBoxSettingsPresentation
                     new TemplateSettingsGroup(
                         "coupons","试配片与配合记录",
                         [
-                            new TemplateSettingsField("fitRec.on",Advanced:true),
-                            new TemplateSettingsField("fitRec.field",Advanced:true),
-                            new TemplateSettingsField("fitRec.value",Advanced:true),
-                            new TemplateSettingsField("fitRec.coupon",Advanced:true),
-                            new TemplateSettingsField("fitRec.mat",Advanced:true),
-                            new TemplateSettingsField("fitRec.dir",Advanced:true),
-                            new TemplateSettingsField("fitRec.baseFp",Advanced:true),
-                            new TemplateSettingsField("fitRec.date",Advanced:true),
+                            new TemplateSettingsField("fitRec.on",IsHidden:true),
+                            new TemplateSettingsField("fitRec.field",IsHidden:true),
+                            new TemplateSettingsField("fitRec.value",IsHidden:true),
+                            new TemplateSettingsField("fitRec.coupon",IsHidden:true),
+                            new TemplateSettingsField("fitRec.mat",IsHidden:true),
+                            new TemplateSettingsField("fitRec.dir",IsHidden:true),
+                            new TemplateSettingsField("fitRec.baseFp",IsHidden:true),
+                            new TemplateSettingsField("fitRec.date",IsHidden:true),
                         ],
                         false,
                         "coupon",
@@ -277,7 +277,7 @@ public static class LiddedBoxSettingsPresentation
                         "decoration","盖顶装饰",
                         [..TopDecorationFields(),
                          new TemplateSettingsField(LiddedBoxTemplateDefinition.DecoId("front","kind"),TemplateSettingsEditor.GraphicChoice,2,FrontKindLabels),
-                         new TemplateSettingsField(LiddedBoxTemplateDefinition.DecoId("front","lay"),Discrete:LayoutLabels)],
+                         new TemplateSettingsField(LiddedBoxTemplateDefinition.DecoId("front","lay"),ChoiceLabels:LayoutLabels)],
                         false,
                         "deco-note",
                         false),

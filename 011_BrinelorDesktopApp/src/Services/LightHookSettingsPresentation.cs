@@ -20,7 +20,7 @@ public static class LightHookSettingsPresentation
     {
         new TemplateSettingsField(key, TemplateSettingsEditor.Default, 4, null, false, null, false, false, -1, 2, null,
             LightHookTemplateDefinition.SetId(key)),
-        new TemplateSettingsField(LightHookTemplateDefinition.SetId(key), optional: true),
+        new TemplateSettingsField(LightHookTemplateDefinition.SetId(key), IsHidden: true),
     };
 
     /// <summary>
@@ -144,7 +144,7 @@ public static class LightHookSettingsPresentation
                     new TemplateSettingsGroup("item", "挂物参考（参考，不打印）", new[]
                     {
                         new TemplateSettingsField("it.use"),
-                        new TemplateSettingsField("it.k", labels: KindLabels),
+                        new TemplateSettingsField("it.k", ChoiceLabels: KindLabels),
                         new TemplateSettingsField("it.dc"),
                         new TemplateSettingsField("it.Di"),
                         new TemplateSettingsField("it.dr"),
@@ -210,7 +210,7 @@ public static class LightHookSettingsPresentation
                     }, reportGroup: "tape-figure"),
                     new TemplateSettingsGroup("hole", "两孔与螺钉（螺钉、工具另备）",
                     [
-                        new TemplateSettingsField("s.by", labels: HoleLabels),
+                        new TemplateSettingsField("s.by", ChoiceLabels: HoleLabels),
                         new TemplateSettingsField("s.d"),
                         new TemplateSettingsField("s.p"),
                         new TemplateSettingsField("s.e"),
@@ -219,7 +219,7 @@ public static class LightHookSettingsPresentation
                     ], reportGroup: "hole-figure"),
                     new TemplateSettingsGroup("board", "板材（参考，不打印）",
                     [
-                        new TemplateSettingsField("c.by", labels: SlotLabels),
+                        new TemplateSettingsField("c.by", ChoiceLabels: SlotLabels),
                         new TemplateSettingsField("c.T"),
                         Thin("c.d"),
                         Thin("c.G"),
@@ -264,16 +264,16 @@ public static class LightHookSettingsPresentation
                         Array.Empty<TemplateSettingsField>(), reportGroup: "status-readout"),
                     new TemplateSettingsGroup("ev", "用途验证记录（可选链接）", new[]
                     {
-                        new TemplateSettingsField("ev.mat", labels: MaterialLabels),
-                        new TemplateSettingsField("ev.dir", labels: DirectionLabels),
+                        new TemplateSettingsField("ev.mat", ChoiceLabels: MaterialLabels),
+                        new TemplateSettingsField("ev.dir", ChoiceLabels: DirectionLabels),
                         new TemplateSettingsField("ev.mnt", TemplateSettingsEditor.MultilineText),
                         new TemplateSettingsField("ev.sub", TemplateSettingsEditor.MultilineText),
                         new TemplateSettingsField("ev.load", TemplateSettingsEditor.MultilineText),
                         new TemplateSettingsField("ev.obs", TemplateSettingsEditor.MultilineText),
                         new TemplateSettingsField("ev.lim", TemplateSettingsEditor.MultilineText),
-                        new TemplateSettingsField("ev.st", optional: true),
-                        new TemplateSettingsField("ev.sig", optional: true),
-                        new TemplateSettingsField("ev.geo", optional: true),
+                        new TemplateSettingsField("ev.st", IsHidden: true),
+                        new TemplateSettingsField("ev.sig", IsHidden: true),
+                        new TemplateSettingsField("ev.geo", IsHidden: true),
                     }, reportGroup: "evidence"),
                     new TemplateSettingsGroup("summary-check", "成品摘要",
                         Array.Empty<TemplateSettingsField>(), reportGroup: "summary", isIssuesGroup: true),

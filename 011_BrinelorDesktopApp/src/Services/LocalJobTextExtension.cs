@@ -62,7 +62,7 @@ internal static class LocalJobPresentation
             LocalPrintJobState.Queued=>"Jobs.State.Queued",
             LocalPrintJobState.Submitting=>"Jobs.State.Submitting",
             LocalPrintJobState.Submitted=>"Jobs.State.Submitted",
-            LocalPrintJobState.Succeeded=>"UsbPrint.Stage.Completed",
+            LocalPrintJobState.Completed=>"UsbPrint.Stage.Completed",
             LocalPrintJobState.Cancelled=>"Jobs.State.Cancelled",
             _=>"Jobs.State.Failed"
         }];
@@ -166,7 +166,7 @@ public sealed class LocalJobTextExtension : MarkupExtension
                     LocalPrintJobState.Submitted=>texts["Jobs.State.Submitted"],
                     LocalPrintJobState.Failed=>texts["Jobs.State.Failed"],
                     LocalPrintJobState.Cancelled=>texts[job.MessageCode=="usb.stopped"?"UsbPrint.Stage.Stopped":"Jobs.State.Cancelled"],
-                    LocalPrintJobState.Succeeded=>texts["UsbPrint.Stage.Completed"],
+                    LocalPrintJobState.Completed=>texts["UsbPrint.Stage.Completed"],
                     _=>job.State.ToString()};
         }
     }

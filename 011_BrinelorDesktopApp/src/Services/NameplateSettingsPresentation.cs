@@ -27,92 +27,92 @@ public static class NameplateSettingsPresentation
             [
                 new("outline", "牌面外形",
                 [
-                    new("shape", TemplateSettingsEditor.GraphicChoice, ColumnSpan: 4)
+                    new("shape", TemplateSettingsEditor.GraphicChoice, ChoiceColumns: 4)
                 ]),
                 new("dimensions", "牌面尺寸",
                 [
-                    new("width", ColumnSpan: 4,
-                        Presentation: new TemplateFieldPresentationRule("shape", "circle", "Nameplate.Ui.Diameter")),
-                    new("height", ColumnSpan: 4,
-                        Presentation: new TemplateFieldPresentationRule("shape", "circle", HideWhenMatches: true)),
-                    new("thickness", ColumnSpan: 4),
-                    new("radius", ColumnSpan: 4),
-                    new("chamfer", ColumnSpan: 4)
+                    new("width", ChoiceColumns: 4,
+                        PresentationRule: new TemplateFieldPresentationRule("shape", "circle", "Nameplate.Ui.Diameter")),
+                    new("height", ChoiceColumns: 4,
+                        PresentationRule: new TemplateFieldPresentationRule("shape", "circle", HideWhenMatches: true)),
+                    new("thickness", ChoiceColumns: 4),
+                    new("radius", ChoiceColumns: 4),
+                    new("chamfer", ChoiceColumns: 4)
                 ]),
                 new("border", "边框样式",
                 [
-                    new("border", TemplateSettingsEditor.GraphicChoice, ColumnSpan: 2),
-                    new("raise", ColumnSpan: 4, RefreshPreview: true),
-                    new("borderWidth", ColumnSpan: 4),
-                    new("borderHeight", ColumnSpan: 4)
+                    new("border", TemplateSettingsEditor.GraphicChoice, ChoiceColumns: 2),
+                    new("raise", ChoiceColumns: 4, CompactChoices: true),
+                    new("borderWidth", ChoiceColumns: 4),
+                    new("borderHeight", ChoiceColumns: 4)
                 ]),
                 new("hole", "孔与挂耳",
                 [
-                    new("holeEnabled", ColumnSpan: 4),
-                    new("holeKind", ColumnSpan: 4, Options: new Dictionary<string, string>
+                    new("holeEnabled", ChoiceColumns: 4),
+                    new("holeKind", ChoiceColumns: 4, ChoiceLabels: new Dictionary<string, string>
                     {
                         ["ear"] = "外接挂耳",
                         ["internal"] = "牌内孔"
                     }),
-                    new("holePosition", ColumnSpan: 4, Options: new Dictionary<string, string>
+                    new("holePosition", ChoiceColumns: 4, ChoiceLabels: new Dictionary<string, string>
                     {
                         ["left"] = "左侧",
                         ["right"] = "右侧",
                         ["top"] = "顶部",
                         ["both"] = "左右两侧"
                     }),
-                    new("holeDiameter", ColumnSpan: 4),
-                    new("holeMargin", ColumnSpan: 4)
+                    new("holeDiameter", ChoiceColumns: 4),
+                    new("holeMargin", ChoiceColumns: 4)
                 ])
             ]),
             new("text", "文字",
             [
                 new("content", "文字与字体",
                 [
-                    new("text", ColumnSpan: 4),
-                    new("fontIdentity", TemplateSettingsEditor.Font, ColumnSpan: 4)
+                    new("text", ChoiceColumns: 4),
+                    new("fontIdentity", TemplateSettingsEditor.Font, ChoiceColumns: 4)
                 ]),
                 new("typography", "文字排版",
                 [
-                    new("textSizeMode", ColumnSpan: 4, Options: new Dictionary<string, string>
+                    new("textSizeMode", ChoiceColumns: 4, ChoiceLabels: new Dictionary<string, string>
                     {
                         ["auto"] = "自动适应",
                         ["custom"] = "自定义字高"
                     }),
-                    new("textSize", ColumnSpan: 4),
-                    new("tracking", ColumnSpan: 4),
-                    new("alignment", ColumnSpan: 4, Options: new Dictionary<string, string>
+                    new("textSize", ChoiceColumns: 4),
+                    new("tracking", ChoiceColumns: 4),
+                    new("alignment", ChoiceColumns: 4, ChoiceLabels: new Dictionary<string, string>
                     {
                         ["left"] = "左对齐",
                         ["center"] = "居中",
                         ["right"] = "右对齐"
                     }),
-                    new("textX", ColumnSpan: 4),
-                    new("textY", ColumnSpan: 4),
-                    new("textRelief", ColumnSpan: 4, Options: new Dictionary<string, string>
+                    new("textX", ChoiceColumns: 4),
+                    new("textY", ChoiceColumns: 4),
+                    new("textRelief", ChoiceColumns: 4, ChoiceLabels: new Dictionary<string, string>
                     {
                         ["emboss"] = "凸字",
                         ["engrave"] = "凹字"
                     }),
-                    new("textRaise", ColumnSpan: 4),
-                    new("textDepth", ColumnSpan: 4)
+                    new("textRaise", ChoiceColumns: 4),
+                    new("textDepth", ChoiceColumns: 4)
                 ])
             ]),
             new("pattern", "图案",
             [
                 new("artwork", "图案",
                 [
-                    new("pattern", TemplateSettingsEditor.GraphicChoice, ColumnSpan: 4, HasActions: true)
+                    new("pattern", TemplateSettingsEditor.GraphicChoice, ChoiceColumns: 4, CompactChoices: true)
                 ], false, "pattern-tools", true),
                 new("pattern-import", "导入与编辑平面图案", [], false, "import-editor", false),
                 new("placement", "图文布局",
                 [
-                    new("layout", TemplateSettingsEditor.GraphicChoice, ColumnSpan: 4, HasActions: true),
-                    new("patternSize", ColumnSpan: 4),
-                    new("patternRotation", ColumnSpan: 4),
-                    new("patternX", ColumnSpan: 4),
-                    new("patternY", ColumnSpan: 4),
-                    new("patternRaise", ColumnSpan: 4)
+                    new("layout", TemplateSettingsEditor.GraphicChoice, ChoiceColumns: 4, CompactChoices: true),
+                    new("patternSize", ChoiceColumns: 4),
+                    new("patternRotation", ChoiceColumns: 4),
+                    new("patternX", ChoiceColumns: 4),
+                    new("patternY", ChoiceColumns: 4),
+                    new("patternRaise", ChoiceColumns: 4)
                 ], Mode: "reset-position")
             ])
         ]);

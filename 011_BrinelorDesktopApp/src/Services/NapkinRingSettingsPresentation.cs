@@ -49,10 +49,10 @@ public static class NapkinRingSettingsPresentation
     {
         var result = new List<TemplateSettingsField>
         {
-            new(kind + ".st", TemplateSettingsEditor.Default, Hidden: true),
+            new(kind + ".st", TemplateSettingsEditor.Default, IsHidden: true),
         };
         result.AddRange(NapkinRingTemplateDefinition.RecordHiddenSuffixes.Select(s =>
-            new TemplateSettingsField(kind + "." + s, TemplateSettingsEditor.Default, Hidden: true)));
+            new TemplateSettingsField(kind + "." + s, TemplateSettingsEditor.Default, IsHidden: true)));
         return result;
     }
 
@@ -67,7 +67,7 @@ public static class NapkinRingSettingsPresentation
         var result = new List<TemplateSettingsField>();
         // Only the print record carries a material choice. For every other kind this adds nothing.
         result.AddRange(kind == "pr"
-            ? [new TemplateSettingsField("pr.mat", TemplateSettingsEditor.Default, Choices: MaterialLabels)]
+            ? [new TemplateSettingsField("pr.mat", TemplateSettingsEditor.Default, ChoiceLabels: MaterialLabels)]
             : []);
         // The prefix includes the dot so that a kind such as "pr" matches only keys like "pr.x"
         // and not keys whose first segment merely starts with "pr". StartsWith is ordinal, so case
@@ -101,10 +101,10 @@ public static class NapkinRingSettingsPresentation
         new TemplateSettingsTab("shape", "款式与尺寸",
         [
             ..Top("shape"),
-            new("style", "款式（四款同一模板；一个 body）", [new("style", TemplateSettingsEditor.Default, Choices: StyleLabels, Full: true)], false, "style-readout"),
+            new("style", "款式（四款同一模板；一个 body）", [new("style", TemplateSettingsEditor.Default, ChoiceLabels: StyleLabels, CompactChoices: true)], false, "style-readout"),
             new("bore", "环孔与环深", new[]
             {
-                new TemplateSettingsField("h.sh", TemplateSettingsEditor.Default, Choices: HoleLabels, Full: true),
+                new TemplateSettingsField("h.sh", TemplateSettingsEditor.Default, ChoiceLabels: HoleLabels, CompactChoices: true),
                 new TemplateSettingsField("h.D", TemplateSettingsEditor.Default),
                 new TemplateSettingsField("h.A", TemplateSettingsEditor.Default),
                 new TemplateSettingsField("h.B", TemplateSettingsEditor.Default),
@@ -115,7 +115,7 @@ public static class NapkinRingSettingsPresentation
                 new TemplateSettingsField("q.W", TemplateSettingsEditor.Default),
                 new TemplateSettingsField("q.H", TemplateSettingsEditor.Default),
             }, false, "plaque-readout"),
-            new("preset", "候选预设（换预设先列出变化）", [new("preset", TemplateSettingsEditor.Default, Hidden: true)], true, "preset", true),
+            new("preset", "候选预设（换预设先列出变化）", [new("preset", TemplateSettingsEditor.Default, IsHidden: true)], true, "preset", true),
             new("sum", "成品摘要 · 状态分开", [], false, "summary", true),
         ]),
         new TemplateSettingsTab("art", "姓名与图案",
@@ -125,26 +125,26 @@ public static class NapkinRingSettingsPresentation
             {
                 new TemplateSettingsField("t1.on", TemplateSettingsEditor.Default),
                 new TemplateSettingsField("t1.s", TemplateSettingsEditor.Default),
-                new TemplateSettingsField("t1.f", TemplateSettingsEditor.Default, Choices: FontLabels, Full: true),
-                new TemplateSettingsField("t1.am", TemplateSettingsEditor.Default, Choices: HeightLabels, Full: true),
+                new TemplateSettingsField("t1.f", TemplateSettingsEditor.Default, ChoiceLabels: FontLabels, CompactChoices: true),
+                new TemplateSettingsField("t1.am", TemplateSettingsEditor.Default, ChoiceLabels: HeightLabels, CompactChoices: true),
                 new TemplateSettingsField("t1.h", TemplateSettingsEditor.Default),
                 new TemplateSettingsField("t1.hmin", TemplateSettingsEditor.Default),
                 new TemplateSettingsField("t1.sp", TemplateSettingsEditor.Default),
-                new TemplateSettingsField("batch.src", TemplateSettingsEditor.Default, Hidden: true),
+                new TemplateSettingsField("batch.src", TemplateSettingsEditor.Default, IsHidden: true),
             }, false, "name-readout"),
             new("lay", "构图（字图可用区已扣边距、环外缘和根部安全区）", new[]
             {
-                new TemplateSettingsField("lay", TemplateSettingsEditor.Default, Choices: LayoutLabels, Full: true),
+                new TemplateSettingsField("lay", TemplateSettingsEditor.Default, ChoiceLabels: LayoutLabels, CompactChoices: true),
                 new TemplateSettingsField("t1.dx", TemplateSettingsEditor.Default),
                 new TemplateSettingsField("t1.dy", TemplateSettingsEditor.Default),
             }, false, "lay-readout"),
             new("pat", "图案（基础图案／自绘／导入 SVG 可以混用）", new[]
             {
                 new TemplateSettingsField("i.on", TemplateSettingsEditor.Default),
-                new TemplateSettingsField("i.src", TemplateSettingsEditor.Default, Choices: ArtSourceLabels, Full: true),
-                new TemplateSettingsField("i.lib", TemplateSettingsEditor.Default, Hidden: true),
-                new TemplateSettingsField("i.items", TemplateSettingsEditor.Default, Hidden: true),
-                new TemplateSettingsField("i.svg", TemplateSettingsEditor.Default, Hidden: true),
+                new TemplateSettingsField("i.src", TemplateSettingsEditor.Default, ChoiceLabels: ArtSourceLabels, CompactChoices: true),
+                new TemplateSettingsField("i.lib", TemplateSettingsEditor.Default, IsHidden: true),
+                new TemplateSettingsField("i.items", TemplateSettingsEditor.Default, IsHidden: true),
+                new TemplateSettingsField("i.svg", TemplateSettingsEditor.Default, IsHidden: true),
                 new TemplateSettingsField("i.dx"), new TemplateSettingsField("i.dy"), new TemplateSettingsField("i.sc"), new TemplateSettingsField("i.rot"),
                 new TemplateSettingsField("k.w"),
             }, false, "art-source"),
@@ -152,7 +152,7 @@ public static class NapkinRingSettingsPresentation
             new("trace", "描摹参考图（位图只作描摹底图，不进入制造几何）", new[]
             {
                 new TemplateSettingsField("tr.use", TemplateSettingsEditor.Default), new TemplateSettingsField("tr.keep", TemplateSettingsEditor.Default),
-                new TemplateSettingsField("tr", TemplateSettingsEditor.Default, Hidden: true),
+                new TemplateSettingsField("tr", TemplateSettingsEditor.Default, IsHidden: true),
             }, true, "trace-readout"),
             new("view", "牌面排版（解释图，不是打印件）", [], true, "art-view"),
             new("sum-art", "成品摘要 · 状态分开", [], true, "summary", true),
@@ -174,7 +174,7 @@ public static class NapkinRingSettingsPresentation
             }, false, "root-readout"),
             new("relief", "凸／凹字与边框（真实切除或加高）", new[]
             {
-                new TemplateSettingsField("k.pol", TemplateSettingsEditor.Default, Choices: PolarityLabels, Full: true),
+                new TemplateSettingsField("k.pol", TemplateSettingsEditor.Default, ChoiceLabels: PolarityLabels, CompactChoices: true),
                 new TemplateSettingsField("k.h", TemplateSettingsEditor.Default), new TemplateSettingsField("k.d", TemplateSettingsEditor.Default),
                 new TemplateSettingsField("k.rmin", TemplateSettingsEditor.Default), new TemplateSettingsField("q.m", TemplateSettingsEditor.Default),
                 new TemplateSettingsField("bd.on", TemplateSettingsEditor.Default), new TemplateSettingsField("bd.w", TemplateSettingsEditor.Default),
@@ -183,28 +183,28 @@ public static class NapkinRingSettingsPresentation
             new("ref", "穿入参考（折叠束刚性包络；不是布料仿真）", new[]
             {
                 new TemplateSettingsField("nk.use", TemplateSettingsEditor.Default), new TemplateSettingsField("nk.show", TemplateSettingsEditor.Default),
-                new TemplateSettingsField("nk.src", TemplateSettingsEditor.Default, Choices: SourceLabels),
-                new TemplateSettingsField("nk.sh", TemplateSettingsEditor.Default, Choices: SectionLabels, Full: true),
+                new TemplateSettingsField("nk.src", TemplateSettingsEditor.Default, ChoiceLabels: SourceLabels),
+                new TemplateSettingsField("nk.sh", TemplateSettingsEditor.Default, ChoiceLabels: SectionLabels, CompactChoices: true),
                 new TemplateSettingsField("nk.D"), new TemplateSettingsField("nk.A"), new TemplateSettingsField("nk.B"), new TemplateSettingsField("nk.ang"), new TemplateSettingsField("nk.L"),
                 new TemplateSettingsField("nk.x"), new TemplateSettingsField("nk.y"), new TemplateSettingsField("nk.eD"), new TemplateSettingsField("nk.ex"), new TemplateSettingsField("nk.ey"), new TemplateSettingsField("nk.ez"),
-                new TemplateSettingsField("nk.cov", TemplateSettingsEditor.Default, Choices: CoverageLabels, Full: true),
+                new TemplateSettingsField("nk.cov", TemplateSettingsEditor.Default, ChoiceLabels: CoverageLabels, CompactChoices: true),
                 new TemplateSettingsField("nk.s0"), new TemplateSettingsField("nk.s1"),
-                new TemplateSettingsField("nk.kn", TemplateSettingsEditor.Default, Choices: KnotLabels, Full: true),
+                new TemplateSettingsField("nk.kn", TemplateSettingsEditor.Default, ChoiceLabels: KnotLabels, CompactChoices: true),
                 new TemplateSettingsField("nk.kp"), new TemplateSettingsField("nk.kl"), new TemplateSettingsField("nk.kd"),
             }, false, "ref-readout"),
             new("proc", "穿入过程（进度 0—40 接近、40—60 保持、60—100 取出）", new[]
             {
                 new TemplateSettingsField("mv.g"),
-                new TemplateSettingsField("mv.zm", TemplateSettingsEditor.Default, Choices: TargetLabels, Full: true),
+                new TemplateSettingsField("mv.zm", TemplateSettingsEditor.Default, ChoiceLabels: TargetLabels, CompactChoices: true),
                 new TemplateSettingsField("mv.zc"),
             }, false, "proc-readout"),
             new("status", "软件几何检查（自动；分层报告，不合成总绿灯）", new[]
             {
-                new TemplateSettingsField("id.log", TemplateSettingsEditor.Default, Hidden: true), new TemplateSettingsField("res.lost", TemplateSettingsEditor.Default, Hidden: true),
+                new TemplateSettingsField("id.log", TemplateSettingsEditor.Default, IsHidden: true), new TemplateSettingsField("res.lost", TemplateSettingsEditor.Default, IsHidden: true),
             }, false, "status-readout"),
             new("out", "本次输出姿态与设备（推荐姿态是候选，待切片确认）", new[]
             {
-                new TemplateSettingsField("out.pose", TemplateSettingsEditor.Default, Choices: PoseLabels, Full: true),
+                new TemplateSettingsField("out.pose", TemplateSettingsEditor.Default, ChoiceLabels: PoseLabels, CompactChoices: true),
                 new TemplateSettingsField("out.rot"),
             }, true, "pose-readout"),
             new("ck", "软件几何／适配检查记录（当时的结论与条件快照）", Record("ck").ToArray(), true, "ck-record", false),

@@ -95,7 +95,7 @@ public static class PenHolderSettingsPresentation
             {
                 yield return new TemplateSettingsField(PenHolderTemplateDefinition.LockOnId(structure, cell), TemplateSettingsEditor.Default, 4);
                 // Lock values use a step of 3 with the same display scale.
-                yield return new TemplateSettingsField(PenHolderTemplateDefinition.LockId(structure, cell), TemplateSettingsEditor.Default, 4, Step: 3, DisplayScale: 3);
+                yield return new TemplateSettingsField(PenHolderTemplateDefinition.LockId(structure, cell), TemplateSettingsEditor.Default, 4, DisplayDecimals: 3, RangeDecimals: 3);
             }
         }
     }
@@ -136,14 +136,14 @@ public static class PenHolderSettingsPresentation
             new TemplateSettingsGroup("basis", "尺寸依据", new[] { new TemplateSettingsField("basis", TemplateSettingsEditor.GraphicChoice, 2, BasisLabels) }, false, "basis-note"),
             new TemplateSettingsGroup("dims", "外形与厚度", new[]
             {
-                new TemplateSettingsField("W", TemplateSettingsEditor.Default, 4, Step: 2, DisplayScale: 2),
-                new TemplateSettingsField("D", TemplateSettingsEditor.Default, 4, Step: 2, DisplayScale: 2),
-                new TemplateSettingsField("Dm", TemplateSettingsEditor.Default, 4, Step: 2, DisplayScale: 2),
-                new TemplateSettingsField("S", TemplateSettingsEditor.Default, 4, Step: 2, DisplayScale: 2),
-                new TemplateSettingsField("Wi", TemplateSettingsEditor.Default, 4, Step: 2, DisplayScale: 2),
-                new TemplateSettingsField("Di", TemplateSettingsEditor.Default, 4, Step: 2, DisplayScale: 2),
-                new TemplateSettingsField("Dmi", TemplateSettingsEditor.Default, 4, Step: 2, DisplayScale: 2),
-                new TemplateSettingsField("Si", TemplateSettingsEditor.Default, 4, Step: 2, DisplayScale: 2),
+                new TemplateSettingsField("W", TemplateSettingsEditor.Default, 4, DisplayDecimals: 2, RangeDecimals: 2),
+                new TemplateSettingsField("D", TemplateSettingsEditor.Default, 4, DisplayDecimals: 2, RangeDecimals: 2),
+                new TemplateSettingsField("Dm", TemplateSettingsEditor.Default, 4, DisplayDecimals: 2, RangeDecimals: 2),
+                new TemplateSettingsField("S", TemplateSettingsEditor.Default, 4, DisplayDecimals: 2, RangeDecimals: 2),
+                new TemplateSettingsField("Wi", TemplateSettingsEditor.Default, 4, DisplayDecimals: 2, RangeDecimals: 2),
+                new TemplateSettingsField("Di", TemplateSettingsEditor.Default, 4, DisplayDecimals: 2, RangeDecimals: 2),
+                new TemplateSettingsField("Dmi", TemplateSettingsEditor.Default, 4, DisplayDecimals: 2, RangeDecimals: 2),
+                new TemplateSettingsField("Si", TemplateSettingsEditor.Default, 4, DisplayDecimals: 2, RangeDecimals: 2),
                 new TemplateSettingsField("H1", TemplateSettingsEditor.Default, 4),
                 new TemplateSettingsField("tw", TemplateSettingsEditor.Default, 4),
                 new TemplateSettingsField("tf", TemplateSettingsEditor.Default, 4),
@@ -151,8 +151,8 @@ public static class PenHolderSettingsPresentation
             }, false, "dims-derived"),
             new TemplateSettingsGroup("more", "更多：圆角", new[]
             {
-                new TemplateSettingsField("r", TemplateSettingsEditor.Default, 4, Step: 2, DisplayScale: 2),
-                new TemplateSettingsField("ri", TemplateSettingsEditor.Default, 4, Step: 2, DisplayScale: 2)
+                new TemplateSettingsField("r", TemplateSettingsEditor.Default, 4, DisplayDecimals: 2, RangeDecimals: 2),
+                new TemplateSettingsField("ri", TemplateSettingsEditor.Default, 4, DisplayDecimals: 2, RangeDecimals: 2)
             }, true, null),
             new TemplateSettingsGroup("summary", "成品摘要", new[] { new TemplateSettingsField("refKind", TemplateSettingsEditor.Default, 4, new Dictionary<string, string> { ["none"] = "无", ["pens"] = "笔", ["mix3"] = "笔、直尺与剪刀", ["step"] = "笔与橡皮", ["tray"] = "便签与回形针盒" }) }, false, "summary", OnlyWhenVisible: true),
             new TemplateSettingsGroup("fit", "放入空间检查", new[]
@@ -175,11 +175,11 @@ public static class PenHolderSettingsPresentation
                 new TemplateSettingsField("s3.nB", TemplateSettingsEditor.Default, 4, CountLabels),
                 new TemplateSettingsField("s4.nB", TemplateSettingsEditor.Default, 4, CountLabels),
                 new TemplateSettingsField("s3.dm", TemplateSettingsEditor.Default, 4, DepthLabels("S03")),
-                new TemplateSettingsField("s3.pd", TemplateSettingsEditor.Default, 4, Step: 4, DisplayScale: 4),
-                new TemplateSettingsField("s3.dl", TemplateSettingsEditor.Default, 4, Step: 3, DisplayScale: 3),
+                new TemplateSettingsField("s3.pd", TemplateSettingsEditor.Default, 4, DisplayDecimals: 4, RangeDecimals: 4),
+                new TemplateSettingsField("s3.dl", TemplateSettingsEditor.Default, 4, DisplayDecimals: 3, RangeDecimals: 3),
                 new TemplateSettingsField("s4.dm", TemplateSettingsEditor.Default, 4, DepthLabels("S04")),
-                new TemplateSettingsField("s4.pd", TemplateSettingsEditor.Default, 4, Step: 4, DisplayScale: 4),
-                new TemplateSettingsField("s4.dl", TemplateSettingsEditor.Default, 4, Step: 3, DisplayScale: 3)
+                new TemplateSettingsField("s4.pd", TemplateSettingsEditor.Default, 4, DisplayDecimals: 4, RangeDecimals: 4),
+                new TemplateSettingsField("s4.dl", TemplateSettingsEditor.Default, 4, DisplayDecimals: 3, RangeDecimals: 3)
             }, false, "rows-note"),
             new TemplateSettingsGroup("map", "编号俯视图 · 侧视高度阶梯", Array.Empty<TemplateSettingsField>(), false, "cell-map"),
             new TemplateSettingsGroup("region", "当前区域", RegionFields().ToArray(), false, "region", OnlyWhenVisible: true),
@@ -204,7 +204,7 @@ public static class PenHolderSettingsPresentation
             }, false, "ribs-note"),
             new TemplateSettingsGroup("target", "标识目标", Array.Empty<TemplateSettingsField>(), false, "label-target"),
             new TemplateSettingsGroup("label", "标识内容", LabelFields().ToArray(), false, "label-figure"),
-            new TemplateSettingsGroup("label-pattern", "标识图案", PenHolderTemplateDefinition.LabelTargets.Select(t => new TemplateSettingsField(PenHolderTemplateDefinition.LabelId(t, "pat"), TemplateSettingsEditor.GraphicChoice, 5, DoorSignSettingsPresentation.PatternLabels, Wide: true)).ToArray(), false, "pattern-tools", true),
+            new TemplateSettingsGroup("label-pattern", "标识图案", PenHolderTemplateDefinition.LabelTargets.Select(t => new TemplateSettingsField(PenHolderTemplateDefinition.LabelId(t, "pat"), TemplateSettingsEditor.GraphicChoice, 5, DoorSignSettingsPresentation.PatternLabels, CompactChoices: true)).ToArray(), false, "pattern-tools", true),
             new TemplateSettingsGroup("rim", "口沿", new[]
             {
                 new TemplateSettingsField("rim", TemplateSettingsEditor.GraphicChoice, 2),

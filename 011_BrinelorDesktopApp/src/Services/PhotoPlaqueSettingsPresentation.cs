@@ -16,7 +16,7 @@ public static class PhotoPlaqueSettingsPresentation
     /// </summary>
     private static IEnumerable<TemplateSettingsField> Optional(string key) => [
         new(key, TemplateSettingsEditor.Default, 4, null, false, null, false, false, -1, 2, null, PhotoPlaqueTemplateDefinition.SetId(key)),
-        new(PhotoPlaqueTemplateDefinition.SetId(key), computed: true)];
+        new(PhotoPlaqueTemplateDefinition.SetId(key), IsHidden: true)];
 
     /// <summary>
     /// Keeps caller order and emits two fields per key. For example, ("dk.W", "dk.D") yields dk.W,
@@ -31,11 +31,11 @@ public static class PhotoPlaqueSettingsPresentation
     {
         // The record's state field "{kind}.st" comes first and is computed, so it is shown but
         // never edited.
-        var hidden = new List<TemplateSettingsField> { new($"{kind}.st", computed: true) };
+        var hidden = new List<TemplateSettingsField> { new($"{kind}.st", IsHidden: true) };
         // Each hidden suffix becomes its own computed field "{kind}.{suffix}", in the order of
         // RecordHiddenSuffixes. An empty suffix list leaves only the state field.
         hidden.AddRange(PhotoPlaqueTemplateDefinition.RecordHiddenSuffixes.Select(
-            s => new TemplateSettingsField($"{kind}.{s}", computed: true)));
+            s => new TemplateSettingsField($"{kind}.{s}", IsHidden: true)));
         return hidden;
     }
 
@@ -58,7 +58,7 @@ public static class PhotoPlaqueSettingsPresentation
         // Only kinds listed in MaterialKinds get a material picker. Other kinds start directly
         // with their text keys and have no "{kind}.mat" field.
         if (PhotoPlaqueTemplateDefinition.MaterialKinds.Contains(kind))
-            fields.Add(new($"{kind}.mat", labels: MaterialLabels));
+            fields.Add(new($"{kind}.mat", ChoiceLabels: MaterialLabels));
 
         // The filter uses the "{kind}." prefix with an ordinal comparison, so one kind's keys
         // never pick up another's merely because the names look alike. Keys in RecordContentKeys
@@ -149,23 +149,23 @@ public static class PhotoPlaqueSettingsPresentation
             ..Top("img"),
             new TemplateSettingsGroup("style", "代表款与结构",
             [
-                new TemplateSettingsField("mode", labels: ModeLabels, structural: true),
-                new TemplateSettingsField("mt", labels: MountLabels, structural: true),
+                new TemplateSettingsField("mode", ChoiceLabels: ModeLabels, CompactChoices: true),
+                new TemplateSettingsField("mt", ChoiceLabels: MountLabels, CompactChoices: true),
             ], false, "preset", true),
             new TemplateSettingsGroup("src", "图片",
             [
                 new TemplateSettingsField("im.keep"),
-                new TemplateSettingsField("im.res", computed: true),
-                new TemplateSettingsField("im.cropRes", computed: true),
-                new TemplateSettingsField("im.fld", computed: true),
-                new TemplateSettingsField("im.adopt", computed: true),
-                new TemplateSettingsField("res.lost", computed: true),
+                new TemplateSettingsField("im.res", IsHidden: true),
+                new TemplateSettingsField("im.cropRes", IsHidden: true),
+                new TemplateSettingsField("im.fld", IsHidden: true),
+                new TemplateSettingsField("im.adopt", IsHidden: true),
+                new TemplateSettingsField("res.lost", IsHidden: true),
             ], false, "image-readout", false),
             new TemplateSettingsGroup("crop", "构图与裁切",
             [
-                new TemplateSettingsField("im.fit", labels: FitLabels, structural: true),
-                new TemplateSettingsField("im.bg", labels: BackgroundLabels, structural: true),
-                new TemplateSettingsField("im.rot", labels: RotationLabels, structural: true),
+                new TemplateSettingsField("im.fit", ChoiceLabels: FitLabels, CompactChoices: true),
+                new TemplateSettingsField("im.bg", ChoiceLabels: BackgroundLabels, CompactChoices: true),
+                new TemplateSettingsField("im.rot", ChoiceLabels: RotationLabels, CompactChoices: true),
                 new TemplateSettingsField("im.mh"),
                 new TemplateSettingsField("im.mv"),
                 new TemplateSettingsField("im.cu"),
@@ -233,7 +233,7 @@ public static class PhotoPlaqueSettingsPresentation
             ], false, "path-readout", false),
             new TemplateSettingsGroup("desk", "桌面（参考，不打印）",
             [
-                new TemplateSettingsField("dk.use"), new TemplateSettingsField("dk.src", labels: SourceLabels),
+                new TemplateSettingsField("dk.use"), new TemplateSettingsField("dk.src", ChoiceLabels: SourceLabels),
                 ..Optionals("dk.W", "dk.D"),
                 new TemplateSettingsField("dk.x"), new TemplateSettingsField("dk.z"),
                 new TemplateSettingsField("dk.ex"), new TemplateSettingsField("dk.ez"),
@@ -241,12 +241,12 @@ public static class PhotoPlaqueSettingsPresentation
             ], false, "support-readout", false),
             new TemplateSettingsGroup("load", "合力投影",
             [
-                new TemplateSettingsField("q.src", labels: LoadLabels), new TemplateSettingsField("q.x"),
+                new TemplateSettingsField("q.src", ChoiceLabels: LoadLabels), new TemplateSettingsField("q.x"),
                 new TemplateSettingsField("q.z"), new TemplateSettingsField("q.e")
             ], true, null, false),
             new TemplateSettingsGroup("space", "安装空间（参考，不打印）",
             [
-                new TemplateSettingsField("sp.use"), new TemplateSettingsField("sp.src", labels: SourceLabels),
+                new TemplateSettingsField("sp.use"), new TemplateSettingsField("sp.src", ChoiceLabels: SourceLabels),
                 ..Optionals("sp.W", "sp.H", "sp.D"),
                 new TemplateSettingsField("sp.x"), new TemplateSettingsField("sp.z"), new TemplateSettingsField("sp.eW"),
                 new TemplateSettingsField("sp.eH"), new TemplateSettingsField("sp.eD"),
@@ -254,25 +254,25 @@ public static class PhotoPlaqueSettingsPresentation
             ], false, "refs-readout", false),
             new TemplateSettingsGroup("obs", "已知障碍（参考，不打印）",
             [
-                new TemplateSettingsField("ob.use"), new TemplateSettingsField("ob.src", labels: SourceLabels),
+                new TemplateSettingsField("ob.use"), new TemplateSettingsField("ob.src", ChoiceLabels: SourceLabels),
                 new TemplateSettingsField("ob.x"), new TemplateSettingsField("ob.y"), new TemplateSettingsField("ob.z"),
                 ..Optionals("ob.w", "ob.h", "ob.d"),
                 new TemplateSettingsField("ob.ex"), new TemplateSettingsField("ob.ey"), new TemplateSettingsField("ob.ez")
             ], true, null, false),
             new TemplateSettingsGroup("light", "光源占位（参考，不打印）",
             [
-                new TemplateSettingsField("lt.use"), new TemplateSettingsField("lt.src", labels: SourceLabels),
+                new TemplateSettingsField("lt.use"), new TemplateSettingsField("lt.src", ChoiceLabels: SourceLabels),
                 new TemplateSettingsField("lt.x"), new TemplateSettingsField("lt.y"), new TemplateSettingsField("lt.z"),
                 ..Optionals("lt.w", "lt.h", "lt.d"),
                 new TemplateSettingsField("lt.e")
             ], true, null, false),
             new TemplateSettingsGroup("status", "软件几何检查（自动；九层分开报告，不合成总绿灯）",
-            [new TemplateSettingsField("id.log", computed: true)], false, "status-readout", false),
+            [new TemplateSettingsField("id.log", IsHidden: true)], false, "status-readout", false),
             new TemplateSettingsGroup("sec", "剖面（真实截面）", [], true, "section-readout", false),
 
             // ── 输出（打印）姿态与转角 ──
             new TemplateSettingsGroup("out", "输出（打印）姿态与转角",
-            [new TemplateSettingsField("out.pose", labels: PoseLabels, structural: true),
+            [new TemplateSettingsField("out.pose", ChoiceLabels: PoseLabels, CompactChoices: true),
              new TemplateSettingsField("out.rot")], true, "pose-readout", false),
 
             // 实物记录: 折叠在 检查 页。

@@ -95,9 +95,9 @@ public static class PictureFrameSettingsPresentation
         => new TemplateSettingsField[]
         {
             // 可见项，由具名隐藏键镜像。
-            new(key, MirroredBy: PictureFrameTemplateDefinition.SetId(key)),
+            new(key, OptionalFlag: PictureFrameTemplateDefinition.SetId(key)),
             // 具名隐藏键。
-            new(PictureFrameTemplateDefinition.SetId(key), Hidden: true),
+            new(PictureFrameTemplateDefinition.SetId(key), IsHidden: true),
         };
 
     /// <summary>
@@ -113,9 +113,9 @@ public static class PictureFrameSettingsPresentation
     /// field is made.
     /// </summary>
     private static IEnumerable<TemplateSettingsField> Hidden(string kind)
-        => new TemplateSettingsField[] { new($"{kind}.st", Hidden: true) }
+        => new TemplateSettingsField[] { new($"{kind}.st", IsHidden: true) }
             .Concat(PictureFrameTemplateDefinition.RecordHiddenSuffixes
-                .Select(s => new TemplateSettingsField($"{kind}.{s}", Hidden: true)));
+                .Select(s => new TemplateSettingsField($"{kind}.{s}", IsHidden: true)));
 
     /// <summary>
     /// Only the editor kind changes; the field keeps its key and has no labels or menu. The record
@@ -147,7 +147,7 @@ public static class PictureFrameSettingsPresentation
             new("shape", "照片与相框",
             [
                 .. Top("shape"),
-                new("use", "使用方式与结构", [new("use", Labels: UseLabels, Menu: true)],
+                new("use", "使用方式与结构", [new("use", ChoiceLabels: UseLabels, CompactChoices: true)],
                     ReadoutKey: "style-note"),
                 new("photo", "设计照片（结构基准）",
                 [
@@ -195,7 +195,7 @@ public static class PictureFrameSettingsPresentation
                 new("hw", "紧固件参考（另备，不打印）",
                 [
                     new("hw.use"),
-                    new("hw.src", Labels: SourceLabels),
+                    new("hw.src", ChoiceLabels: SourceLabels),
                     .. Optionals("hw.sd", "hw.hD", "hw.hH", "hw.L", "hw.nA", "hw.nE", "hw.nM", "hw.td"),
                 ], Quiet: true),
                 new("desk", "桌面底座",
@@ -203,14 +203,14 @@ public static class PictureFrameSettingsPresentation
                     new("d.th"), new("d.L"), new("d.c"), new("d.ce"),
                     new("d.Ff"), new("d.Fr"),
                     new("d.we"), new("d.tb"),
-                    new("d.foot", Labels: FootLabels, Menu: true),
+                    new("d.foot", ChoiceLabels: FootLabels, CompactChoices: true),
                     new("d.fw"),
                 ], ReadoutKey: "desk-readout"),
                 new("deskref", "桌面与重心参考（不打印）",
                 [
                     new("dk.use"), new("dk.h"), new("dk.y0"),
                     new("dk.y1"),
-                    new("cg.use"), new("cg.src", Labels: CentreSourceLabels),
+                    new("cg.use"), new("cg.src", ChoiceLabels: CentreSourceLabels),
                     new("cg.y"), new("cg.z"),
                 ], Quiet: true),
                 new("wall", "壁挂挂孔",
@@ -222,7 +222,7 @@ public static class PictureFrameSettingsPresentation
                 new("wsref", "墙面螺钉与墙面参考（另备，不打印）",
                 [
                     new("ws.use"),
-                    new("ws.src", Labels: SourceLabels),
+                    new("ws.src", ChoiceLabels: SourceLabels),
                     .. Optionals("ws.sd", "ws.hD", "ws.hH", "ws.Lu", "ws.sx"),
                     new("ws.e"),
                     new("wall.use"),
@@ -230,13 +230,13 @@ public static class PictureFrameSettingsPresentation
                 new("pm", "照片实测（参考，不打印）",
                 [
                     new("pm.use"),
-                    new("pm.src", Labels: SourceLabels),
+                    new("pm.src", ChoiceLabels: SourceLabels),
                     .. Optionals("pm.w", "pm.h", "pm.t"), new("pm.e"),
                 ], ReadoutKey: "pm-readout"),
                 new("sv", "保护片（参考，可选）",
                 [
                     new("sv.use"),
-                    new("sv.src", Labels: SourceLabels),
+                    new("sv.src", ChoiceLabels: SourceLabels),
                     .. Optionals("sv.w", "sv.h", "sv.t"),
                 ], Quiet: true),
                 new("proc", "装配与换片过程",
@@ -249,26 +249,26 @@ public static class PictureFrameSettingsPresentation
             [
                 .. Top("check"),
                 new("status", "软件几何检查（自动；七层分开报告，不合成总绿灯）",
-                    [new("id.log", Hidden: true)], ReadoutKey: "status-readout"),
+                    [new("id.log", IsHidden: true)], ReadoutKey: "status-readout"),
                 new("sec", "剖面（真实截面）",
                     Array.Empty<TemplateSettingsField>(), Quiet: true, ReadoutKey: "section-readout"),
                 new("out", "输出（打印）姿态与设备",
                 [
-                    new("o.frame", Labels: FramePoseLabels, Menu: true),
-                    new("o.back", Hidden: true), new("o.keep", Hidden: true), new("o.base", Hidden: true),
+                    new("o.frame", ChoiceLabels: FramePoseLabels, CompactChoices: true),
+                    new("o.back", IsHidden: true), new("o.keep", IsHidden: true), new("o.base", IsHidden: true),
                 ], Quiet: true, ReadoutKey: "pose-readout"),
                 new("ck", "软件检查记录（可选链接）",
                     [Multi("ck.note"), .. Hidden("ck")], ReadoutKey: "ck-record", Quiet: true),
                 new("pr", "更多：实际打印记录（可选链接）",
                 [
-                    new("pr.mat", Labels: MaterialLabels),
+                    new("pr.mat", ChoiceLabels: MaterialLabels),
                     new("pr.dev"),
                     new("pr.proc"),
                     Multi("pr.obs"), .. Hidden("pr"),
                 ], ReadoutKey: "pr-record", Quiet: true),
                 new("as", "更多：实物装配／换片记录（可选链接）",
                 [
-                    new("as.mat", Labels: MaterialLabels),
+                    new("as.mat", ChoiceLabels: MaterialLabels),
                     new("as.dev"),
                     new("as.proc"),
                     Multi("as.photo"),
@@ -278,7 +278,7 @@ public static class PictureFrameSettingsPresentation
                 ], ReadoutKey: "as-record", Quiet: true),
                 new("ev", "更多：实物使用记录（桌放／壁挂，可选链接）",
                 [
-                    new("ev.mat", Labels: MaterialLabels),
+                    new("ev.mat", ChoiceLabels: MaterialLabels),
                     new("ev.dev"),
                     new("ev.proc"),
                     Multi("ev.place"),

@@ -96,7 +96,7 @@ public static class PlantLabelSettingsPresentation
     private static IEnumerable<TemplateSettingsField> Optional(string key) => new[]
     {
         new TemplateSettingsField(key, TemplateSettingsEditor.Default, 4, null, false, null, false, false, -1, 2, null, PlantLabelTemplateDefinition.SetId(key)),
-        new TemplateSettingsField(PlantLabelTemplateDefinition.SetId(key), hidden: true),
+        new TemplateSettingsField(PlantLabelTemplateDefinition.SetId(key), IsHidden: true),
     };
 
     /// <summary>
@@ -107,16 +107,16 @@ public static class PlantLabelSettingsPresentation
     /// </summary>
     private static IEnumerable<TemplateSettingsField> Hidden(string kind) => new[]
     {
-        new TemplateSettingsField(kind + ".st", hidden: true),
+        new TemplateSettingsField(kind + ".st", IsHidden: true),
     }.Concat(PlantLabelTemplateDefinition.RecordHiddenSuffixes
-        .Select(s => new TemplateSettingsField(kind + "." + s, hidden: true)));
+        .Select(s => new TemplateSettingsField(kind + "." + s, IsHidden: true)));
 
     /// <summary>
     /// Multi-line free-text field, used for the observation, limitation and field-use notes in the
     /// record groups.
     /// </summary>
     private static TemplateSettingsField Multi(string key) =>
-        new TemplateSettingsField(key, editor: TemplateSettingsEditor.MultilineText);
+        new TemplateSettingsField(key, Editor: TemplateSettingsEditor.MultilineText);
 
     /// <summary>
     /// Every tab starts with these three groups in the order issues, tips, identity. Their ids get
@@ -148,16 +148,16 @@ public static class PlantLabelSettingsPresentation
                     {
                         new TemplateSettingsField(
                             "style",
-                            editor: TemplateSettingsEditor.GraphicChoice,
-                            columns: 3,
-                            labels: StyleLabels),
-                        new TemplateSettingsField("ar.dir", labels: DirLabels),
+                            Editor: TemplateSettingsEditor.GraphicChoice,
+                            ChoiceColumns: 3,
+                            ChoiceLabels: StyleLabels),
+                        new TemplateSettingsField("ar.dir", ChoiceLabels: DirLabels),
                     }, kind: "style-note"),
                     new TemplateSettingsGroup("main", "主要尺寸", new[]
                     {
                         new TemplateSettingsField("h.W"), new TemplateSettingsField("h.H"), new TemplateSettingsField("h.t"),
                         new TemplateSettingsField("h.tip"), new TemplateSettingsField("i.W"), new TemplateSettingsField("i.H"),
-                        new TemplateSettingsField("i.T"), new TemplateSettingsField("s.L"), new TemplateSettingsField("tx.m", grouped: true),
+                        new TemplateSettingsField("i.T"), new TemplateSettingsField("s.L"), new TemplateSettingsField("tx.m", IsReference: true),
                     }, kind: "shape-readout"),
                     new TemplateSettingsGroup("more", "更多：插杆与边缘", new[]
                     {
@@ -175,16 +175,16 @@ public static class PlantLabelSettingsPresentation
                     {
                         new TemplateSettingsField("tx.on"),
                         new TemplateSettingsField("tx.m"),
-                        new TemplateSettingsField("tx.son"), new TemplateSettingsField("tx.s"), new TemplateSettingsField("tx.f", editor: TemplateSettingsEditor.Font, columns: 4), new TemplateSettingsField("tx.al", labels: AlignLabels),
+                        new TemplateSettingsField("tx.son"), new TemplateSettingsField("tx.s"), new TemplateSettingsField("tx.f", Editor: TemplateSettingsEditor.Font, ChoiceColumns: 4), new TemplateSettingsField("tx.al", ChoiceLabels: AlignLabels),
                     }, kind: "front-figure"),
                     new TemplateSettingsGroup("size", "字高与排版", new[]
                     {
-                        new TemplateSettingsField("tx.mode", labels: ModeLabels), new TemplateSettingsField("tx.h"),
+                        new TemplateSettingsField("tx.mode", ChoiceLabels: ModeLabels), new TemplateSettingsField("tx.h"),
                         new TemplateSettingsField("tx.sh"), new TemplateSettingsField("tx.g"), new TemplateSettingsField("tx.mg"),
                     }, kind: "text-readout"),
                     new TemplateSettingsGroup("relief", "凸字／凹字", new[]
                     {
-                        new TemplateSettingsField("tx.rel", labels: ReliefLabels), new TemplateSettingsField("tx.e"),
+                        new TemplateSettingsField("tx.rel", ChoiceLabels: ReliefLabels), new TemplateSettingsField("tx.e"),
                         new TemplateSettingsField("tx.d"),
                     }, kind: "relief-readout"),
                     new TemplateSettingsGroup("summary-text", "成品摘要", Array.Empty<TemplateSettingsField>(), kind: "summary", repeat: true),
@@ -201,7 +201,7 @@ public static class PlantLabelSettingsPresentation
                     }, kind: "fit-readout"),
                     new TemplateSettingsGroup("env", "插装环境（参考，不打印）", new[]
                     {
-                        new TemplateSettingsField("en.use"), new TemplateSettingsField("en.src", labels: SourceLabels),
+                        new TemplateSettingsField("en.use"), new TemplateSettingsField("en.src", ChoiceLabels: SourceLabels),
                     }.Concat(Optional("en.d")).Concat(new[]
                     {
                         new TemplateSettingsField("en.Duse"),
@@ -220,26 +220,26 @@ public static class PlantLabelSettingsPresentation
                     new TemplateSettingsGroup("section", "剖面", Array.Empty<TemplateSettingsField>(), expanded: true, kind: "section-readout"),
                     new TemplateSettingsGroup("checks", "软件几何检查（分开报告）", new[]
                     {
-                        new TemplateSettingsField("id.log", hidden: true),
+                        new TemplateSettingsField("id.log", IsHidden: true),
                     }, kind: "status-readout"),
                     new TemplateSettingsGroup("pose", "更多：输出姿态", new[]
                     {
-                        new TemplateSettingsField("o.pb", labels: BodyPoseLabels), new TemplateSettingsField("o.pi", labels: InsertPoseLabels),
+                        new TemplateSettingsField("o.pb", ChoiceLabels: BodyPoseLabels), new TemplateSettingsField("o.pi", ChoiceLabels: InsertPoseLabels),
                     }, expanded: true, kind: "pose-readout"),
                     new TemplateSettingsGroup("pr", "更多：实际打印记录（可选链接）", new[]
                     {
-                        new TemplateSettingsField("pr.mat", labels: MaterialLabels), new TemplateSettingsField("pr.dev"),
+                        new TemplateSettingsField("pr.mat", ChoiceLabels: MaterialLabels), new TemplateSettingsField("pr.dev"),
                         new TemplateSettingsField("pr.proc"), Multi("pr.obs"),
                     }.Concat(Hidden("pr")).ToArray(), expanded: true, kind: "pr-record"),
                     new TemplateSettingsGroup("as", "更多：实物装配／换片记录（可选链接）", new[]
                     {
-                        new TemplateSettingsField("as.mat", labels: MaterialLabels), new TemplateSettingsField("as.dev"),
+                        new TemplateSettingsField("as.mat", ChoiceLabels: MaterialLabels), new TemplateSettingsField("as.dev"),
                         new TemplateSettingsField("as.proc"), new TemplateSettingsField("as.cnt"),
                         Multi("as.obs"), Multi("as.lim"),
                     }.Concat(Hidden("as")).ToArray(), expanded: true, kind: "as-record"),
                     new TemplateSettingsGroup("ev", "更多：用途／阅读／耐候记录（可选链接）", new[]
                     {
-                        new TemplateSettingsField("ev.mat", labels: MaterialLabels), new TemplateSettingsField("ev.dev"),
+                        new TemplateSettingsField("ev.mat", ChoiceLabels: MaterialLabels), new TemplateSettingsField("ev.dev"),
                         new TemplateSettingsField("ev.proc"), Multi("ev.plant"), Multi("ev.place"), Multi("ev.test"),
                         new TemplateSettingsField("ev.when"), Multi("ev.read"), Multi("ev.weather"), Multi("ev.hold"),
                         Multi("ev.obs"), Multi("ev.lim"),

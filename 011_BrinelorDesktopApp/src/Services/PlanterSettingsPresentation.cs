@@ -138,7 +138,7 @@ public static class PlanterSettingsPresentation
             ]).ToList(), null),
             new TemplateSettingsTab("check", "检查与输出", Top("check").Concat(
             [
-                new TemplateSettingsGroup("status", "软件几何检查（分开报告）", new[] { new TemplateSettingsField("id.log", optional: true) }, false, "status-readout"),
+                new TemplateSettingsGroup("status", "软件几何检查（分开报告）", new[] { new TemplateSettingsField("id.log", IsHidden: true) }, false, "status-readout"),
                 new TemplateSettingsGroup("path", "放入／取出过程", System.Array.Empty<TemplateSettingsField>(), false, "path-readout"),
                 new TemplateSettingsGroup("section", "剖面", System.Array.Empty<TemplateSettingsField>(), true, "section-readout"),
                 new TemplateSettingsGroup("out", "输出姿态与设备", new[] { new TemplateSettingsField("o.pp", TemplateSettingsEditor.Default, 4, PotPoseLabels), new TemplateSettingsField("o.pt", TemplateSettingsEditor.Default, 4, TrayPoseLabels) }, true, "pose-readout"),
@@ -161,7 +161,7 @@ public static class PlanterSettingsPresentation
         yield return new TemplateSettingsField(key, TemplateSettingsEditor.Default, 4, null, false, null, false, false, -1, 2, null, PlanterTemplateDefinition.SetId(key), null);
         // The switch field is optional, so a layer that never sets it still matches this
         // presentation.
-        yield return new TemplateSettingsField(PlanterTemplateDefinition.SetId(key), optional: true);
+        yield return new TemplateSettingsField(PlanterTemplateDefinition.SetId(key), IsHidden: true);
     }
 
     private static IEnumerable<TemplateSettingsField> Hidden(string kind)
@@ -169,10 +169,10 @@ public static class PlanterSettingsPresentation
         // The ".st" row comes before the hidden suffix rows, so each record group ends with ".st"
         // followed by the suffixes in the order of RecordHiddenSuffixes. All of them are optional,
         // so a record that lacks them is still accepted.
-        var rows = new List<TemplateSettingsField> { new(kind + ".st", optional: true) };
+        var rows = new List<TemplateSettingsField> { new(kind + ".st", IsHidden: true) };
         // Each kind gets its own copy of the suffix rows. For example, kind "pr" with suffixes a
         // and b yields "pr.st", "pr.a", "pr.b".
-        rows.AddRange(PlanterTemplateDefinition.RecordHiddenSuffixes.Select(s => new TemplateSettingsField(kind + "." + s, optional: true)));
+        rows.AddRange(PlanterTemplateDefinition.RecordHiddenSuffixes.Select(s => new TemplateSettingsField(kind + "." + s, IsHidden: true)));
         return rows;
     }
 

@@ -14,7 +14,7 @@ public static class ShimWedgeSettingsPresentation
     {
         new TemplateSettingsField(key, TemplateSettingsEditor.Default, 4, null, false, null, false, false, -1, 2, null,
             ShimWedgeTemplateDefinition.SetId(key)),
-        new TemplateSettingsField(ShimWedgeTemplateDefinition.SetId(key), IsUnset: true)
+        new TemplateSettingsField(ShimWedgeTemplateDefinition.SetId(key), IsHidden: true)
     };
 
     /// <summary>
@@ -23,7 +23,7 @@ public static class ShimWedgeSettingsPresentation
     /// </summary>
     private static IEnumerable<TemplateSettingsField> Hidden(string kind) =>
         ShimWedgeTemplateDefinition.RecordHiddenSuffixes
-            .Select(s => new TemplateSettingsField(kind + "." + s, IsUnset: true));
+            .Select(s => new TemplateSettingsField(kind + "." + s, IsHidden: true));
 
     private static TemplateSettingsField Multi(string key) =>
         new(key, Editor: TemplateSettingsEditor.MultilineText);
@@ -94,12 +94,12 @@ public static class ShimWedgeSettingsPresentation
             new TemplateSettingsGroup("identity-shape", "生成身份", Array.Empty<TemplateSettingsField>(), false, "identity", true),
             new TemplateSettingsGroup("style", "款式", new[]
             {
-                new TemplateSettingsField("style", TemplateSettingsEditor.GraphicChoice, 3, Labels: StyleLabels),
-                new TemplateSettingsField("g.base", Labels: BaseLabels)
+                new TemplateSettingsField("style", TemplateSettingsEditor.GraphicChoice, 3, ChoiceLabels: StyleLabels),
+                new TemplateSettingsField("g.base", ChoiceLabels: BaseLabels)
             }, ReadoutId: "style-note"),
             new TemplateSettingsGroup("main", "长度、宽度与补偿高度", new[]
             {
-                new TemplateSettingsField("k.by", Labels: BasisLabels),
+                new TemplateSettingsField("k.by", ChoiceLabels: BasisLabels),
                 new TemplateSettingsField("k.L"), new TemplateSettingsField("k.W"),
                 new TemplateSettingsField("k.h"), new TemplateSettingsField("k.h0"),
                 new TemplateSettingsField("k.h1")
@@ -107,7 +107,7 @@ public static class ShimWedgeSettingsPresentation
             new TemplateSettingsGroup("detail", "更多：边缘倒角", new[]
             {
                 new TemplateSettingsField("e.c"),
-                new TemplateSettingsField("e.side", Labels: SideLabels)
+                new TemplateSettingsField("e.side", ChoiceLabels: SideLabels)
             }, true, "edge-readout"),
             new TemplateSettingsGroup("observe", "观察与参考", Array.Empty<TemplateSettingsField>(), false, "observe", false),
             new TemplateSettingsGroup("summary-shape", "成品摘要", Array.Empty<TemplateSettingsField>(), false, "summary", true)
@@ -120,8 +120,8 @@ public static class ShimWedgeSettingsPresentation
             new TemplateSettingsGroup("foot", "支承参考（被支承物脚底，不打印）",
             [
                 new TemplateSettingsField("f.use"),
-                new TemplateSettingsField("f.src", Labels: SourceLabels),
-                new TemplateSettingsField("f.shape", Labels: ShapeLabels),
+                new TemplateSettingsField("f.src", ChoiceLabels: SourceLabels),
+                new TemplateSettingsField("f.shape", ChoiceLabels: ShapeLabels),
                 ..Optional("f.a"), ..Optional("f.b"), ..Optional("f.d"),
                 ..Optional("f.x"), ..Optional("f.H"), ..Optional("f.beta")
             ], ReadoutId: "contact-readout"),
@@ -132,7 +132,7 @@ public static class ShimWedgeSettingsPresentation
             new TemplateSettingsGroup("ground", "更多：局部地面（下表面）",
             [
                 new TemplateSettingsField("gd.use"),
-                new TemplateSettingsField("gd.type", Labels: GroundLabels)
+                new TemplateSettingsField("gd.type", ChoiceLabels: GroundLabels)
             ], true, "ground-readout"),
             new TemplateSettingsGroup("path", "更多：安装路径与已知障碍",
             [
@@ -142,7 +142,7 @@ public static class ShimWedgeSettingsPresentation
             ], true, "path-readout"),
             new TemplateSettingsGroup("pose", "更多：输出姿态", new[]
             {
-                new TemplateSettingsField("o.pose", Labels: PoseLabels)
+                new TemplateSettingsField("o.pose", ChoiceLabels: PoseLabels)
             }, true, "pose-readout"),
             new TemplateSettingsGroup("summary-support", "成品摘要", Array.Empty<TemplateSettingsField>(), false, "summary", true)
         ]),
@@ -159,26 +159,26 @@ public static class ShimWedgeSettingsPresentation
             ], ReadoutId: "groove-readout"),
             new TemplateSettingsGroup("checks", "检查状态（分开报告）", new[]
             {
-                new TemplateSettingsField("id.log", IsUnset: true)
+                new TemplateSettingsField("id.log", IsHidden: true)
             }, ReadoutId: "status-readout"),
             new TemplateSettingsGroup("section", "更多：局部剖面", Array.Empty<TemplateSettingsField>(), true, "section-readout"),
             new TemplateSettingsGroup("pr", "更多：实际打印记录（可选链接）",
             [
-                new TemplateSettingsField("pr.mat", Labels: MaterialLabels),
+                new TemplateSettingsField("pr.mat", ChoiceLabels: MaterialLabels),
                 new TemplateSettingsField("pr.dev"), new TemplateSettingsField("pr.proc"),
                 Multi("pr.obs"),
-                new TemplateSettingsField("pr.st", IsUnset: true),
+                new TemplateSettingsField("pr.st", IsHidden: true),
                 ..Hidden("pr")
             ], true, "pr-record"),
             new TemplateSettingsGroup("ev", "更多：实物用途记录（可选链接）",
             [
-                new TemplateSettingsField("ev.mat", Labels: MaterialLabels),
+                new TemplateSettingsField("ev.mat", ChoiceLabels: MaterialLabels),
                 new TemplateSettingsField("ev.dev"), new TemplateSettingsField("ev.proc"),
                 Multi("ev.obj"), Multi("ev.load"), Multi("ev.test"),
                 new TemplateSettingsField("ev.when"),
                 Multi("ev.slip"), Multi("ev.dent"), Multi("ev.def"),
                 Multi("ev.obs"), Multi("ev.lim"),
-                new TemplateSettingsField("ev.st", IsUnset: true),
+                new TemplateSettingsField("ev.st", IsHidden: true),
                 ..Hidden("ev")
             ], true, "ev-record"),
             new TemplateSettingsGroup("summary-groove", "成品摘要", Array.Empty<TemplateSettingsField>(), false, "summary", true)

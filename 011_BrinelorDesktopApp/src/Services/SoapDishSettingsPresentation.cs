@@ -15,7 +15,7 @@ public static class SoapDishSettingsPresentation
         // The flag's key is derived from the value key through SoapDishTemplateDefinition.SetId,
         // the same call used for the first field's last argument, so the two stay linked if that
         // naming rule changes.
-        yield return new TemplateSettingsField(SoapDishTemplateDefinition.SetId(key), TemplateSettingsEditor.Default, 4, RequiresOptionalSet: true);
+        yield return new TemplateSettingsField(SoapDishTemplateDefinition.SetId(key), TemplateSettingsEditor.Default, 4, IsHidden: true);
     }
 
     /// <summary>
@@ -109,8 +109,8 @@ public static class SoapDishSettingsPresentation
                     new TemplateSettingsField("s.L", TemplateSettingsEditor.Default, 4),
                     new TemplateSettingsField("s.W", TemplateSettingsEditor.Default, 4),
                     new TemplateSettingsField("s.T", TemplateSettingsEditor.Default, 4),
-                    new TemplateSettingsField("s.shape", TemplateSettingsEditor.Default, 4, EnumLabels: ShapeLabels),
-                    new TemplateSettingsField("s.rot", TemplateSettingsEditor.Default, 4, EnumLabels: RotLabels),
+                    new TemplateSettingsField("s.shape", TemplateSettingsEditor.Default, 4, ChoiceLabels: ShapeLabels),
+                    new TemplateSettingsField("s.rot", TemplateSettingsEditor.Default, 4, ChoiceLabels: RotLabels),
                 }, Summary: "soap-readout", ShowStatus: false),
                 new TemplateSettingsGroup(
                     "soapMore",
@@ -122,7 +122,7 @@ public static class SoapDishSettingsPresentation
                     Collapsed: true),
                 new TemplateSettingsGroup("size", "主体尺寸", new[]
                 {
-                    new TemplateSettingsField("dimBy", TemplateSettingsEditor.Default, 4, EnumLabels: DimByLabels),
+                    new TemplateSettingsField("dimBy", TemplateSettingsEditor.Default, 4, ChoiceLabels: DimByLabels),
                     new TemplateSettingsField("W", TemplateSettingsEditor.Default, 4),
                     new TemplateSettingsField("D", TemplateSettingsEditor.Default, 4),
                     new TemplateSettingsField("ex", TemplateSettingsEditor.Default, 4),
@@ -168,8 +168,8 @@ public static class SoapDishSettingsPresentation
                     Collapsed: true),
                 new TemplateSettingsGroup("drain", "排水方向与坡面", new[]
                 {
-                    new TemplateSettingsField("dr.dir", TemplateSettingsEditor.Default, 4, EnumLabels: DirLabels),
-                    new TemplateSettingsField("dr.by", TemplateSettingsEditor.Default, 4, EnumLabels: SlopeByLabels),
+                    new TemplateSettingsField("dr.dir", TemplateSettingsEditor.Default, 4, ChoiceLabels: DirLabels),
+                    new TemplateSettingsField("dr.by", TemplateSettingsEditor.Default, 4, ChoiceLabels: SlopeByLabels),
                     new TemplateSettingsField("dr.a", TemplateSettingsEditor.Default, 4),
                     new TemplateSettingsField("dr.dh", TemplateSettingsEditor.Default, 4),
                 }, Summary: "drain-figure", ShowStatus: false),
@@ -184,7 +184,7 @@ public static class SoapDishSettingsPresentation
                 }, Summary: "outlet-readout", ShowStatus: false),
                 new TemplateSettingsGroup("env", "出口外去向", new[]
                 {
-                    new TemplateSettingsField("env.mode", TemplateSettingsEditor.Default, 4, EnumLabels: EnvLabels),
+                    new TemplateSettingsField("env.mode", TemplateSettingsEditor.Default, 4, ChoiceLabels: EnvLabels),
                     new TemplateSettingsField("env.x", TemplateSettingsEditor.Default, 4),
                     new TemplateSettingsField("env.h", TemplateSettingsEditor.Default, 4),
                     new TemplateSettingsField("env.t", TemplateSettingsEditor.Default, 4),
@@ -212,7 +212,7 @@ public static class SoapDishSettingsPresentation
                     Collapsed: true),
                 new TemplateSettingsGroup("feet", "皂托支脚", new[]
                 {
-                    new TemplateSettingsField("t.feet", TemplateSettingsEditor.Default, 4, EnumLabels: FeetLabels),
+                    new TemplateSettingsField("t.feet", TemplateSettingsEditor.Default, 4, ChoiceLabels: FeetLabels),
                     new TemplateSettingsField("t.fd", TemplateSettingsEditor.Default, 4),
                     new TemplateSettingsField("t.fi", TemplateSettingsEditor.Default, 4),
                 }, Summary: "feet-readout", ShowStatus: false),

@@ -96,9 +96,9 @@ public static class SplitCollarSettingsPresentation
     /// Marks the field as choice typed so the labels act as a fixed choice list, not as free text.
     /// </summary>
     private static TemplateSettingsField Choice(string key, IReadOnlyDictionary<string, string> labels) =>
-        new(key, Labels: labels, ChoiceTyped: true);
+        new(key, ChoiceLabels: labels, CompactChoices: true);
 
-    private static TemplateSettingsField Hidden(string key) => new(key, Hidden: true);
+    private static TemplateSettingsField Hidden(string key) => new(key, IsHidden: true);
 
     /// <summary>规格快照字段：来源与确认时间可见，其余隐藏。</summary>
     private static IEnumerable<TemplateSettingsField> Spec() => SplitCollarTemplateDefinition.SpecKeys.Select(k =>
@@ -111,7 +111,7 @@ public static class SplitCollarSettingsPresentation
         // The link state field is added first and hidden, so it carries RecordStateLabels without
         // ever showing as an editable choice. Every record section starts with this one field even
         // when no text keys match the kind.
-        var fields = new List<TemplateSettingsField> { new(kind + ".st", Labels: RecordStateLabels, Hidden: true) };
+        var fields = new List<TemplateSettingsField> { new(kind + ".st", ChoiceLabels: RecordStateLabels, IsHidden: true) };
         // The prefix test uses kind plus a dot, so a kind such as "pr" picks up "pr.obs" but not a
         // key that merely starts with "pr". Only keys ending in ".obs" or ".lim" get the multiline
         // editor; every other text key stays single line.
@@ -155,8 +155,8 @@ public static class SplitCollarSettingsPresentation
                 new TemplateSettingsGroup("bore", "内孔与补偿（最终净孔 Dh＝d0＋ΔD；补偿只有一份权威值 ΔD）", new[]
                 {
                     new TemplateSettingsField("bore.nominalDiameter"),
-                    new TemplateSettingsField("fit.deltaView", Labels: DeltaViewLabels, Hidden: true),
-                    new TemplateSettingsField("bore.diameterDelta", Presentation: new TemplateFieldPresentationRule("fit.deltaView", "rad", null, true)),
+                    new TemplateSettingsField("fit.deltaView", ChoiceLabels: DeltaViewLabels, IsHidden: true),
+                    new TemplateSettingsField("bore.diameterDelta", PresentationRule: new TemplateFieldPresentationRule("fit.deltaView", "rad", null, true)),
                 }, IssueRegion: "bore-readout"),
                 new TemplateSettingsGroup("body", "外径与环宽（不含耳）", Numbers("dim", "body").ToList(), IssueRegion: "body-readout"),
                 new TemplateSettingsGroup("split", "自由缝（真实切缝宽度，不是弹性压缩量）", Numbers("dim", "split").ToList(), IssueRegion: "split-readout"),

@@ -110,8 +110,8 @@ public static class StencilSettingsPresentation
     /// </summary>
     private static IEnumerable<TemplateSettingsField> Optional(string key) => new[]
     {
-        new TemplateSettingsField(key, setId: StencilTemplateDefinition.SetId(key)),
-        new TemplateSettingsField(StencilTemplateDefinition.SetId(key), utilityReadout: true),
+        new TemplateSettingsField(key, OptionalFlag: StencilTemplateDefinition.SetId(key)),
+        new TemplateSettingsField(StencilTemplateDefinition.SetId(key), IsHidden: true),
     };
 
     /// <summary>
@@ -126,16 +126,16 @@ public static class StencilSettingsPresentation
     /// </summary>
     private static IEnumerable<TemplateSettingsField> Hidden(string kind) => new List<TemplateSettingsField>
     {
-        new(kind + ".st", utilityReadout: true),
+        new(kind + ".st", IsHidden: true),
     }.Concat(StencilTemplateDefinition.RecordHiddenSuffixes.Select(
-        s => new TemplateSettingsField(kind + "." + s, utilityReadout: true)));
+        s => new TemplateSettingsField(kind + "." + s, IsHidden: true)));
 
     /// <summary>
     /// Keys listed in RecordContentKeys get a multi-line editor. All other record text keys use the
     /// default editor.
     /// </summary>
     private static TemplateSettingsField Multi(string key)
-        => new(key, editor: TemplateSettingsEditor.MultilineText);
+        => new(key, Editor: TemplateSettingsEditor.MultilineText);
 
     /// <summary>
     /// Builds one record group for the given kind. Order is the material choice (only for "pr"),
@@ -153,7 +153,7 @@ public static class StencilSettingsPresentation
         {
             fields.Add(new(
                 "pr.mat",
-                presentationChoice: MaterialLabels));
+                ChoiceLabels: MaterialLabels));
         }
 
         // The trailing "." in the prefix test keeps one kind from picking up keys of another kind
@@ -178,8 +178,8 @@ public static class StencilSettingsPresentation
     {
         new TemplateSettingsField(StencilTemplateDefinition.LineKey(n, "on")),
         new TemplateSettingsField(StencilTemplateDefinition.LineKey(n, "s")),
-        new TemplateSettingsField(StencilTemplateDefinition.LineKey(n, "f"), presentationChoice: FontLabels, ordering: true),
-        new TemplateSettingsField(StencilTemplateDefinition.LineKey(n, "al"), presentationChoice: AlignLabels, ordering: true),
+        new TemplateSettingsField(StencilTemplateDefinition.LineKey(n, "f"), ChoiceLabels: FontLabels, CompactChoices: true),
+        new TemplateSettingsField(StencilTemplateDefinition.LineKey(n, "al"), ChoiceLabels: AlignLabels, CompactChoices: true),
         new TemplateSettingsField(StencilTemplateDefinition.LineKey(n, "h")),
         new TemplateSettingsField(StencilTemplateDefinition.LineKey(n, "x")),
         new TemplateSettingsField(StencilTemplateDefinition.LineKey(n, "y")),
@@ -222,13 +222,13 @@ public static class StencilSettingsPresentation
             new TemplateSettingsTab("shape", "模板与内容",
             [
                 .. Top("shape"),
-                new TemplateSettingsGroup("style", "候选预设与内容入口", new[] { new TemplateSettingsField("preset", utilityReadout: true) }, summary: "preset", alwaysPresent: true),
+                new TemplateSettingsGroup("style", "候选预设与内容入口", new[] { new TemplateSettingsField("preset", IsHidden: true) }, summary: "preset", alwaysPresent: true),
                 new TemplateSettingsGroup("shape", "板外形与尺寸", new[]
                 {
-                    new TemplateSettingsField("o.src", presentationChoice: OuterSourceLabels, ordering: true),
-                    new TemplateSettingsField("o.lib", utilityReadout: true),
-                    new TemplateSettingsField("o.draw", utilityReadout: true),
-                    new TemplateSettingsField("o.svg", utilityReadout: true),
+                    new TemplateSettingsField("o.src", ChoiceLabels: OuterSourceLabels, CompactChoices: true),
+                    new TemplateSettingsField("o.lib", IsHidden: true),
+                    new TemplateSettingsField("o.draw", IsHidden: true),
+                    new TemplateSettingsField("o.svg", IsHidden: true),
                     new TemplateSettingsField("o.W"),
                     new TemplateSettingsField("o.H"),
                     new TemplateSettingsField("o.rc"),
@@ -240,10 +240,10 @@ public static class StencilSettingsPresentation
                 new TemplateSettingsGroup("src", "开口来源", new[]
                 {
                     new TemplateSettingsField("i.on"),
-                    new TemplateSettingsField("i.src", presentationChoice: ArtSourceLabels, ordering: true),
-                    new TemplateSettingsField("i.lib", utilityReadout: true),
-                    new TemplateSettingsField("i.items", utilityReadout: true),
-                    new TemplateSettingsField("i.svg", utilityReadout: true),
+                    new TemplateSettingsField("i.src", ChoiceLabels: ArtSourceLabels, CompactChoices: true),
+                    new TemplateSettingsField("i.lib", IsHidden: true),
+                    new TemplateSettingsField("i.items", IsHidden: true),
+                    new TemplateSettingsField("i.svg", IsHidden: true),
                 }, summary: "art-source", alwaysPresent: true),
                 new TemplateSettingsGroup("place", "图案整体位置与缩放", new[]
                 {
@@ -262,7 +262,7 @@ public static class StencilSettingsPresentation
                 {
                     new TemplateSettingsField("tr.use"),
                     new TemplateSettingsField("tr.keep"),
-                    new TemplateSettingsField("tr", utilityReadout: true),
+                    new TemplateSettingsField("tr", IsHidden: true),
                 }, preferredInMoldTab: true, summary: "trace-readout"),
                 new TemplateSettingsGroup("draw", "描画示意（源图、最终开口、可达范围、选定笔路）", Array.Empty<TemplateSettingsField>(), summary: "draw-readout"),
                 new TemplateSettingsGroup("observe", "观察与参考", Array.Empty<TemplateSettingsField>(), summary: "observe"),
@@ -275,8 +275,8 @@ public static class StencilSettingsPresentation
                 new TemplateSettingsGroup("bridge", "连接桥", new[]
                 {
                     new TemplateSettingsField("br.w"),
-                    new TemplateSettingsField("br.items", utilityReadout: true),
-                    new TemplateSettingsField("br.n", utilityReadout: true),
+                    new TemplateSettingsField("br.items", IsHidden: true),
+                    new TemplateSettingsField("br.n", IsHidden: true),
                 }, summary: "bridge-readout"),
                 new TemplateSettingsGroup("web", "结构检查条件（本模板候选）", new[]
                 {
@@ -286,8 +286,8 @@ public static class StencilSettingsPresentation
                 new TemplateSettingsGroup("holes", "定位孔", new[]
                 {
                     new TemplateSettingsField("hole.on"),
-                    new TemplateSettingsField("hole.items", utilityReadout: true),
-                    new TemplateSettingsField("hole.n", utilityReadout: true),
+                    new TemplateSettingsField("hole.items", IsHidden: true),
+                    new TemplateSettingsField("hole.n", IsHidden: true),
                 }, summary: "holes-readout"),
                 new TemplateSettingsGroup("summary-art", "成品摘要", Array.Empty<TemplateSettingsField>(), summary: "summary", alwaysPresent: true),
             ]),
@@ -297,13 +297,13 @@ public static class StencilSettingsPresentation
                 new TemplateSettingsGroup("pen", "笔具（参考，不打印）", new[]
                 {
                     new TemplateSettingsField("pn.use"),
-                    new TemplateSettingsField("pn.src", presentationChoice: PenSourceLabels),
-                    new TemplateSettingsField("pn.shape", presentationChoice: PenShapeLabels),
+                    new TemplateSettingsField("pn.src", ChoiceLabels: PenSourceLabels),
+                    new TemplateSettingsField("pn.shape", ChoiceLabels: PenShapeLabels),
                     new TemplateSettingsField("pn.d0"),
                     new TemplateSettingsField("pn.lc"),
                     new TemplateSettingsField("pn.dc"),
                     new TemplateSettingsField("pn.uk"),
-                    new TemplateSettingsField("pn.sh", presentationChoice: ShoulderLabels),
+                    new TemplateSettingsField("pn.sh", ChoiceLabels: ShoulderLabels),
                     new TemplateSettingsField("pn.us"),
                     new TemplateSettingsField("pn.dsh"),
                     new TemplateSettingsField("pn.ed"),
@@ -314,19 +314,19 @@ public static class StencilSettingsPresentation
                 new TemplateSettingsGroup("path", "选定笔路（参考，不打印）", new[]
                 {
                     new TemplateSettingsField("pa.use"),
-                    new TemplateSettingsField("pa.kind", presentationChoice: PathKindLabels, ordering: true),
+                    new TemplateSettingsField("pa.kind", ChoiceLabels: PathKindLabels, CompactChoices: true),
                     new TemplateSettingsField("pa.x0"),
                     new TemplateSettingsField("pa.y0"),
                     new TemplateSettingsField("pa.x1"),
                     new TemplateSettingsField("pa.y1"),
-                    new TemplateSettingsField("pa.ref", utilityReadout: true),
-                    new TemplateSettingsField("pa.tgt", utilityReadout: true),
-                    new TemplateSettingsField("pa.split", utilityReadout: true),
+                    new TemplateSettingsField("pa.ref", IsHidden: true),
+                    new TemplateSettingsField("pa.tgt", IsHidden: true),
+                    new TemplateSettingsField("pa.split", IsHidden: true),
                 }, summary: "path-readout"),
                 new TemplateSettingsGroup("paper", "纸面参考（不打印）", new[]
                 {
                     new TemplateSettingsField("pp.use"),
-                    new TemplateSettingsField("pp.src", presentationChoice: SourceLabels),
+                    new TemplateSettingsField("pp.src", ChoiceLabels: SourceLabels),
                     new TemplateSettingsField("pp.x"),
                     new TemplateSettingsField("pp.y"),
                     new TemplateSettingsField("pp.w"),
@@ -342,7 +342,7 @@ public static class StencilSettingsPresentation
                 new TemplateSettingsGroup("obs", "参考障碍（测试夹具性质，不打印）",
                 [
                     new TemplateSettingsField("ob.use"),
-                    new TemplateSettingsField("ob.src", presentationChoice: SourceLabels),
+                    new TemplateSettingsField("ob.src", ChoiceLabels: SourceLabels),
                     new TemplateSettingsField("ob.x"),
                     new TemplateSettingsField("ob.y"),
                     new TemplateSettingsField("ob.z"),
@@ -353,13 +353,13 @@ public static class StencilSettingsPresentation
                 ], preferredInMoldTab: true, summary: "obs-readout"),
                 new TemplateSettingsGroup("status", "软件几何检查（自动；九层分开报告，不合成总绿灯）", new[]
                 {
-                    new TemplateSettingsField("id.log", utilityReadout: true),
-                    new TemplateSettingsField("res.lost", utilityReadout: true),
+                    new TemplateSettingsField("id.log", IsHidden: true),
+                    new TemplateSettingsField("res.lost", IsHidden: true),
                 }, summary: "status-readout"),
                 new TemplateSettingsGroup("sec", "剖面（真实材料截面）", Array.Empty<TemplateSettingsField>(), preferredInMoldTab: true, summary: "section-readout"),
                 new TemplateSettingsGroup("out", "输出（打印）姿态与设备", new[]
                 {
-                    new TemplateSettingsField("out.pose", presentationChoice: PoseLabels, ordering: true),
+                    new TemplateSettingsField("out.pose", ChoiceLabels: PoseLabels, CompactChoices: true),
                     new TemplateSettingsField("out.rot"),
                 }, preferredInMoldTab: true, summary: "pose-readout"),
                 new TemplateSettingsGroup("ck", "软件检查记录（可选链接）", [.. Record("ck")], preferredInMoldTab: true, summary: "ck-record"),

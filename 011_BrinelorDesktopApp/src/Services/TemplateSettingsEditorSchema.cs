@@ -62,3 +62,13 @@ public enum TemplateSettingsEditor
     MultilineText,
     Secret
 }
+
+/// <summary>Editor kinds as Template Settings' schema check reads them.</summary>
+public static class TemplateSettingsEditorExtensions
+{
+    /// <summary>
+    /// Whether the editor edits a number. None does: numeric parameters use
+    /// <see cref="TemplateSettingsEditor.Default"/>, which serves every parameter kind.
+    /// </summary>
+    public static bool IsNumeric(this TemplateSettingsEditor editor) => false;
+}

@@ -65,7 +65,7 @@ public sealed record TemplateSettingsPresentation(
             // parameter; undefined enum values cast in from outside are rejected too.
             bool mismatch = !Enum.IsDefined(field.Editor) ||
                                field.Editor == TemplateSettingsEditor.GraphicChoice &&
-                               parameter.Kind != TorviNia.Core.Templates.TemplateParameterKind.Integer ||
+                               parameter.Kind != TorviNia.Core.Templates.TemplateParameterKind.Enum ||
                                field.Editor.IsNumeric() && parameter.Kind != TorviNia.Core.Templates.TemplateParameterKind.Number;
             if (mismatch) throw new ArgumentException("编辑器与共享字段类型不匹配。");
         }

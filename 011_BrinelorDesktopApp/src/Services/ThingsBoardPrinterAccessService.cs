@@ -845,7 +845,7 @@ public sealed class ThingsBoardPrinterAccessService :
             return null;
         var stateResult = FirmwareStateParser.Parse(
             ReadAttributeText(attributes, "fw_update_state"), string.Empty);
-        if (stateResult.Kind == FirmwareStateParseKind.Unknown) return null;
+        if (stateResult.Kind == FirmwareStateParseKind.NoState) return null;
         var channel = ReadAttributeText(attributes, "fw_update_channel");
         var cloudRequestId = string.IsNullOrWhiteSpace(reported) ? request.RequestId : reported;
         var releaseChannel = channel.Equals("wifi", StringComparison.OrdinalIgnoreCase)
@@ -865,7 +865,7 @@ public sealed class ThingsBoardPrinterAccessService :
             state,
             stage,
             Math.Clamp(progress, 0, 100),
-            stateResult.Kind == FirmwareStateParseKind.KnownError
+            stateResult.Kind == FirmwareStateParseKind.Invalid
                 ? stateResult.ErrorCode
                 : ReadAttributeText(attributes, "fw_update_error"),
             FirstNotEmpty([ReadAttributeText(attributes, "fw_update_target_version"),
@@ -1458,7 +1458,7 @@ public sealed class ThingsBoardPrinterAccessService :
             "success" => SemanticCalibrationStatus.Success,
             "failed" => SemanticCalibrationStatus.Failed,
             "cancelled" => SemanticCalibrationStatus.Cancelled,
-            _ => SemanticCalibrationStatus.Running
+            _ => SemanticCalibrationStatus.Progress
         };
 
     private static double? ReadElementPropertyDouble(JsonElement element, string name) =>
@@ -1505,19 +1505,19 @@ public sealed class ThingsBoardPrinterAccessService :
     private static Uri ResolveBaseAddress(DesktopAccountRegion region)
     {
         const string legacySignIn = "http://203.0.113.10/iot-service/";
-        var variable = region == DesktopAccountRegion.AsiaPacific
+        var variable = region == DesktopAccountRegion.China
             ? "BRINELOR_DESKTOP_CN_IOT_BASE_URL"
             : "BRINELOR_DESKTOP_GLOBAL_IOT_BASE_URL";
         var value = Environment.GetEnvironmentVariable(variable)?.Trim()
             ?? region switch
             {
-                DesktopAccountRegion.AsiaPacific => legacySignIn,
+                DesktopAccountRegion.China => legacySignIn,
                 _ => "https://iot.printer-cloud.example/hk/iot-service/"
             };
         if (!Uri.TryCreate(value, UriKind.Absolute, out var uri) || !string.IsNullOrEmpty(uri.UserInfo) ||
             !string.IsNullOrEmpty(uri.Query) || !string.IsNullOrEmpty(uri.Fragment) ||
             ((uri.Scheme != Uri.UriSchemeHttps) &&
-             (region != DesktopAccountRegion.AsiaPacific || uri.Scheme != Uri.UriSchemeHttp ||
+             (region != DesktopAccountRegion.China || uri.Scheme != Uri.UriSchemeHttp ||
               uri.Host != "203.0.113.10" || uri.AbsolutePath.TrimEnd('/') != "/iot-service")))
             throw new InvalidOperationException("ThingsBoard 地址不受允许。");
         return new Uri(uri.AbsoluteUri.TrimEnd('/') + "/");

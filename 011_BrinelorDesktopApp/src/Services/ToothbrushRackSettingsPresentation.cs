@@ -94,7 +94,7 @@ public static class ToothbrushRackSettingsPresentation
     private static IEnumerable<TemplateSettingsField> Optional(string key) => new TemplateSettingsField[]
     {
         new(key, TemplateSettingsEditor.Default, 4, null, false, null, false, false, -1, 2, null, ToothbrushRackTemplateDefinition.SetId(key)),
-        new(ToothbrushRackTemplateDefinition.SetId(key), recommended: true),
+        new(ToothbrushRackTemplateDefinition.SetId(key), IsHidden: true),
     };
 
     /// <summary>
@@ -123,13 +123,13 @@ public static class ToothbrushRackSettingsPresentation
 
                 yield return field switch
                 {
-                    "mm" => new TemplateSettingsField(id, labels: MeasureLabels),
-                    "sec" => new TemplateSettingsField(id, labels: SectionLabels),
-                    "ho" => new TemplateSettingsField(id, labels: HeadLabels),
-                    "hm" => new TemplateSettingsField(id, labels: HoleModeLabels),
+                    "mm" => new TemplateSettingsField(id, ChoiceLabels: MeasureLabels),
+                    "sec" => new TemplateSettingsField(id, ChoiceLabels: SectionLabels),
+                    "ho" => new TemplateSettingsField(id, ChoiceLabels: HeadLabels),
+                    "hm" => new TemplateSettingsField(id, ChoiceLabels: HoleModeLabels),
                     _ => new TemplateSettingsField(
                         id,
-                        minimumDecimals: field is "D" or "Dt" or "cw" or "dd" ? 3 : -1),
+                        DisplayDecimals: field is "D" or "Dt" or "cw" or "dd" ? 3 : -1),
                 };
             }
         }
@@ -157,8 +157,8 @@ public static class ToothbrushRackSettingsPresentation
                             "style",
                             TemplateSettingsEditor.GraphicChoice,
                             3,
-                            labels: StyleLabels),
-                        new("rk.form", labels: FormLabels),
+                            ChoiceLabels: StyleLabels),
+                        new("rk.form", ChoiceLabels: FormLabels),
                     },
                     customRole: "style-note"),
                 new(
@@ -167,8 +167,8 @@ public static class ToothbrushRackSettingsPresentation
                     new TemplateSettingsField[]
                     {
                         new("n"),
-                        new("per", labels: PerLabels),
-                        new("order", recommended: true),
+                        new("per", ChoiceLabels: PerLabels),
+                        new("order", IsHidden: true),
                     },
                     customRole: "positions"),
                 new(
@@ -199,7 +199,7 @@ public static class ToothbrushRackSettingsPresentation
                     "架体主要尺寸",
                     new TemplateSettingsField[]
                     {
-                        new("layBy", labels: LayByLabels),
+                        new("layBy", ChoiceLabels: LayByLabels),
                         new("W", TemplateSettingsEditor.Default, 4, null, false, null, false, false, 3, 3),
                         new("D", TemplateSettingsEditor.Default, 4, null, false, null, false, false, 3, 3),
                         new("H"),
@@ -231,7 +231,7 @@ public static class ToothbrushRackSettingsPresentation
                     "孔位与排布",
                     new TemplateSettingsField[]
                     {
-                        new("lay", labels: LayLabels),
+                        new("lay", ChoiceLabels: LayLabels),
                         new("h.px", TemplateSettingsEditor.Default, 4, null, false, null, false, false, 3, 3),
                         new("h.py", TemplateSettingsEditor.Default, 4, null, false, null, false, false, 3, 3),
                         new("h.ex"),
@@ -258,7 +258,7 @@ public static class ToothbrushRackSettingsPresentation
                     "分格",
                     new[]
                     {
-                        new TemplateSettingsField("c.by", labels: CellByLabels),
+                        new TemplateSettingsField("c.by", ChoiceLabels: CellByLabels),
                         new TemplateSettingsField("c.td"),
                         new TemplateSettingsField("c.lf"),
                     }.Concat(Brush("cw")).ToArray(),
@@ -341,7 +341,7 @@ public static class ToothbrushRackSettingsPresentation
                     "排水去向",
                     new[]
                     {
-                        new TemplateSettingsField("dst.mode", labels: DripLabels),
+                        new TemplateSettingsField("dst.mode", ChoiceLabels: DripLabels),
                         new TemplateSettingsField("dst.w"),
                         new TemplateSettingsField("dst.d"),
                     },

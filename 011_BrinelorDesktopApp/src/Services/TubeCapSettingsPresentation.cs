@@ -139,18 +139,18 @@ public static class TubeCapSettingsPresentation
             new TemplateSettingsGroup("identity-shape", "生成身份", System.Array.Empty<TemplateSettingsField>(), Flow: "identity", SummaryParticipant: true),
             new("style", "款式", new[]
             {
-                new TemplateSettingsField("style", TemplateSettingsEditor.GraphicChoice, GraphicColumns: 2, Labels: StyleLabels),
+                new TemplateSettingsField("style", TemplateSettingsEditor.GraphicChoice, ChoiceColumns: 2, ChoiceLabels: StyleLabels),
             }, SummaryParticipant: false, Flow: "style-note"),
             new("main", "配合与主尺寸", new[]
             {
-                new TemplateSettingsField("fit.by", TemplateSettingsEditor.Default, Labels: FitLabels),
+                new TemplateSettingsField("fit.by", TemplateSettingsEditor.Default, ChoiceLabels: FitLabels),
                 Thin("k.c"),
                 new TemplateSettingsField("fc.D"), new TemplateSettingsField("fc.A"),
                 new TemplateSettingsField("fc.R"),
                 new TemplateSettingsField("fp.d"), new TemplateSettingsField("fp.a"),
                 new TemplateSettingsField("fp.r"),
                 new TemplateSettingsField("k.L"), new TemplateSettingsField("k.w"), new TemplateSettingsField("k.tb"),
-                new TemplateSettingsField("pl.by", TemplateSettingsEditor.Default, Labels: PlateLabels),
+                new TemplateSettingsField("pl.by", TemplateSettingsEditor.Default, ChoiceLabels: PlateLabels),
                 new TemplateSettingsField("pl.e"), new TemplateSettingsField("pl.D"), new TemplateSettingsField("pl.A"),
                 new TemplateSettingsField("pl.R"),
             }, SummaryParticipant: false, Flow: "fit-readout"),
@@ -172,7 +172,7 @@ public static class TubeCapSettingsPresentation
             new("tube", "管件参考（不打印）", new List<TemplateSettingsField>
             {
                 new TemplateSettingsField("t.use"),
-                new TemplateSettingsField("t.src", TemplateSettingsEditor.Default, Labels: SourceLabels),
+                new TemplateSettingsField("t.src", TemplateSettingsEditor.Default, ChoiceLabels: SourceLabels),
             }
             .Concat(Optional("t.D"))
             .Concat(Optional("t.d"))
@@ -183,7 +183,7 @@ public static class TubeCapSettingsPresentation
             .Concat(new[]
             {
                 new TemplateSettingsField("t.sec"),
-                new TemplateSettingsField("t.end", TemplateSettingsEditor.Default, Labels: EndLabels),
+                new TemplateSettingsField("t.end", TemplateSettingsEditor.Default, ChoiceLabels: EndLabels),
             })
             .ToArray(), Flow: "tube-readout", SummaryParticipant: false),
             new("depth", "深度与障碍", new List<TemplateSettingsField>()
@@ -192,7 +192,7 @@ public static class TubeCapSettingsPresentation
             .Concat(Optional("t.ls"))
             .Concat(new[]
             {
-                new TemplateSettingsField("t.lsEnd", TemplateSettingsEditor.Default, Labels: StraightLabels),
+                new TemplateSettingsField("t.lsEnd", TemplateSettingsEditor.Default, ChoiceLabels: StraightLabels),
                 Thin("k.ax"),
             })
             .ToArray(), Flow: "depth-readout", SummaryParticipant: false),
@@ -208,23 +208,23 @@ public static class TubeCapSettingsPresentation
             new TemplateSettingsGroup("identity-trial", "生成身份", System.Array.Empty<TemplateSettingsField>(), Flow: "identity", SummaryParticipant: true),
             new("trial", "试配片（短段，独立辅助物品）", new[]
             {
-                new TemplateSettingsField("tr.n", TemplateSettingsEditor.Default, Labels: CountLabels),
+                new TemplateSettingsField("tr.n", TemplateSettingsEditor.Default, ChoiceLabels: CountLabels),
                 new TemplateSettingsField("tr.L"),
                 new TemplateSettingsField("tr.t"),
             }, Flow: "trial-readout", SummaryParticipant: false),
             new("ft", "截面试配记录（可选链接试配片）", new List<TemplateSettingsField>
             {
-                new TemplateSettingsField("ft.res", TemplateSettingsEditor.Default, Labels: ResultLabels),
-                new TemplateSettingsField("ft.mat", TemplateSettingsEditor.Default, Labels: MaterialLabels),
-                new TemplateSettingsField("ft.dir", TemplateSettingsEditor.Default, Labels: DirectionLabels),
+                new TemplateSettingsField("ft.res", TemplateSettingsEditor.Default, ChoiceLabels: ResultLabels),
+                new TemplateSettingsField("ft.mat", TemplateSettingsEditor.Default, ChoiceLabels: MaterialLabels),
+                new TemplateSettingsField("ft.dir", TemplateSettingsEditor.Default, ChoiceLabels: DirectionLabels),
                 new TemplateSettingsField("ft.obs", TemplateSettingsEditor.MultilineText),
                 new TemplateSettingsField("ft.st", TemplateSettingsEditor.Default, 4, null, false, null, false, true),
                 new TemplateSettingsField("ft.trial", TemplateSettingsEditor.Default, 4, null, false, null, false, true),
             }.Concat(Hidden("ft")).ToArray(), Flow: "ft-record", SummaryParticipant: false),
             new("ev", "完整用途记录（可选链接）", new List<TemplateSettingsField>
             {
-                new TemplateSettingsField("ev.mat", TemplateSettingsEditor.Default, Labels: MaterialLabels),
-                new TemplateSettingsField("ev.dir", TemplateSettingsEditor.Default, Labels: DirectionLabels),
+                new TemplateSettingsField("ev.mat", TemplateSettingsEditor.Default, ChoiceLabels: MaterialLabels),
+                new TemplateSettingsField("ev.dir", TemplateSettingsEditor.Default, ChoiceLabels: DirectionLabels),
                 new TemplateSettingsField("ev.tube", TemplateSettingsEditor.MultilineText),
                 new TemplateSettingsField("ev.use", TemplateSettingsEditor.MultilineText),
                 new TemplateSettingsField("ev.cyc", TemplateSettingsEditor.MultilineText),

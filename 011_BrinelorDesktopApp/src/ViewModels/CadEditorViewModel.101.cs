@@ -236,7 +236,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         ? CadTexts["Cad.Font.PreviewSample"]
         : TextContent;
 
-    public FontFamily SelectedFontPreviewFamily => SelectedFont == CadTextFontFamily.NotoSerif
+    public FontFamily SelectedFontPreviewFamily => SelectedFont == CadTextFontFamily.NotoSerifCjkScRegular
         ? s_notoSerifPreviewFont
         : s_notoSansMonoPreviewFont;
 
@@ -287,7 +287,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     public bool IsMoveToolActive => GizmoMode is WorkspaceGizmoMode.Move;
     public bool IsRotateToolActive => GizmoMode is WorkspaceGizmoMode.Rotate;
     public bool IsScaleToolActive => GizmoMode is WorkspaceGizmoMode.Scale;
-    public bool IsWorkplaneToolActive => GizmoMode is WorkspaceGizmoMode.RotateWorkplane;
+    public bool IsWorkplaneToolActive => GizmoMode is WorkspaceGizmoMode.Workplane;
 
     /// <summary>
     /// Session history counts only while the document or assembly can be edited; each 2D tool's own

@@ -60,7 +60,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             _convertedProgramId = null;
             // 这是唯一的入口模式绑定。普通设计默认 UI，取消切到高级同样只是
             // 编辑器偏好；不得把样本文件类别当成能力。
-            SetEditorModeCore(IsAssemblyEditor ? DesktopCadEditorModePreference.Assembly : IsSimpleEditor ? DesktopCadEditorModePreference.Simple : DesktopCadEditorModePreference.Advanced, _session.FormatReadOnlyReason != null);
+            SetEditorModeCore(IsAssemblyEditor ? DesktopCadEditorModePreference.Assembly : IsSimpleEditor ? DesktopCadEditorModePreference.Simple : DesktopCadEditorModePreference.Professional, _session.FormatReadOnlyReason != null);
             SelectTemplateInsertMode(CadTemplateInsertMode.Replace);
             ClearTemplatePresentationContext();
             ClearTemplateReedit();

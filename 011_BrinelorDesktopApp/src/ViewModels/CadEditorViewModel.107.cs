@@ -791,7 +791,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         await PreviewManualCommandAsync(new CadOperation
         {
             Id = "array",
-            Kind = CadOperationKind.CircularArray,
+            Kind = CadOperationKind.CreateCircularArray,
             Axis = TransformAxis.Z,
             Count = checked((int)Math.Round(ArrayCount)),
             AngleDegrees = 360 / Math.Max(2, Math.Round(ArrayCount)),
@@ -805,7 +805,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         await PreviewManualCommandAsync(new CadOperation
         {
             Id = "array",
-            Kind = CadOperationKind.RectangularArray,
+            Kind = CadOperationKind.CreateGridArray,
             Count = checked((int)Math.Round(ArrayCountX)),
             CountY = checked((int)Math.Round(ArrayCountY)),
             Spacing = ArraySpacingX,
@@ -835,7 +835,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         }
 
         _session.SetWorkplane(CadWorkplaneService.Create(position, normal));
-        GizmoMode = WorkspaceGizmoMode.None;
+        GizmoMode = WorkspaceGizmoMode.Select;
         // Moves the array center to the picked point, so circular arrays made afterwards revolve
         // around the new workplane origin.
         SetArrayCenter(position);
@@ -852,7 +852,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         }
 
         _session.ResetWorkplane();
-        GizmoMode = WorkspaceGizmoMode.None;
+        GizmoMode = WorkspaceGizmoMode.Select;
         // Uses the session's workplane origin after the reset, so the array center follows the
         // default plane.
         SetArrayCenter(_session.Workplane.Origin);

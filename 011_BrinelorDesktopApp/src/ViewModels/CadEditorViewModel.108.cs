@@ -59,7 +59,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     [RelayCommand]
     private void UseCadSelectTool()
     {
-        GizmoMode = WorkspaceGizmoMode.None;
+        GizmoMode = WorkspaceGizmoMode.Select;
     }
 
     /// <summary>
@@ -93,8 +93,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
             SetAssemblyHint("Design.Assembly.Ui.Hint.ConnectCancelled");
             return true;
         }
-        if (GizmoMode == WorkspaceGizmoMode.None) return false;
-        GizmoMode = WorkspaceGizmoMode.None;
+        if (GizmoMode == WorkspaceGizmoMode.Select) return false;
+        GizmoMode = WorkspaceGizmoMode.Select;
         SetCadDisplayStatus(DesktopDisplayMessage.Resource("Cad.Status.SelectionMode"), isError: false);
         return true;
     }

@@ -416,7 +416,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             var operation = FeatureOperation;
             FeatureShape = ShapeOptions.FirstOrDefault(option => option.Value == operation?.ShapeKind);
             FeatureText = operation?.Text ?? "";
-            FeatureFont = operation?.TextFontFamily ?? CadTextFontFamily.UnifontCsg;
+            FeatureFont = operation?.TextFontFamily ?? CadTextFontFamily.NotoSansMonoCjkScBold;
             FeaturePrimitiveParameters = operation is { Kind: CadOperationKind.Shape, ShapeKind: { } shapeKind, Transform: { } transform }
                 ? CreatePrimitiveParameterItems(new CadObject
                     {

@@ -37,7 +37,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     item.Id.ToString("N")[..8], HandStampRoleName(instance, output.Role),
                     output.Revision ?? 1), "Design.HandStamp.Card.Role")
         };
-        if (HandStampParameterResolver.MigrationLog(instance.Parameters).Log is { Count: > 0 } log)
+        if (HandStampParameterResolver.MigrationLog(instance.Parameters).Records is { Count: > 0 } log)
         {
             // Only the most recent migration step is shown; a missing source rule is shown as rule
             // 0.

@@ -678,7 +678,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // Align and mirror work through the transform gizmo, so it is forced on for those modes.
         if (mode is CadViewportInteractionMode.Align or CadViewportInteractionMode.Mirror)
         {
-            GizmoMode = WorkspaceGizmoMode.Transform;
+            GizmoMode = WorkspaceGizmoMode.Move;
         }
 
         SetCadDisplayStatus(

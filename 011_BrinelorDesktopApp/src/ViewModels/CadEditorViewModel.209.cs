@@ -69,8 +69,8 @@ namespace Brinelor.Desktop.App.ViewModels
                 MarkInspectorDirty();
         }
 
-        public bool IsSimpleSansFont => SelectedFont == CadTextFontFamily.Sans;
-        public bool IsSimpleSerifFont => SelectedFont == CadTextFontFamily.Serif;
+        public bool IsSimpleSansFont => SelectedFont == CadTextFontFamily.NotoSansMonoCjkScBold;
+        public bool IsSimpleSerifFont => SelectedFont == CadTextFontFamily.NotoSerifCjkScRegular;
         private CadEditorLeftTab ResolveLeftTab() => SelectedLeftTabOption.Value is CadEditorLeftTab value ? value : CadEditorLeftTab.Shapes;
         private CadInspectorTab ResolveInspectorTab() => SelectedInspectorTabOption.Value is CadInspectorTab value ? value : CadInspectorTab.Edit;
         private CadArrayMode ResolveArrayMode() => SelectedArrayModeOption.Value is CadArrayMode value ? value : CadArrayMode.X;

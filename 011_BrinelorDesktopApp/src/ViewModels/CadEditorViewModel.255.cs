@@ -40,7 +40,7 @@ public sealed partial class CadEditorViewModel
                     output.Revision ?? 1),
                 "Design.NapkinRing.Card.Role")
         };
-        var migration = NRP.MigrationLog(instance.Parameters).Log;
+        var migration = NRP.MigrationLog(instance.Parameters).Entries;
         if (migration is { Count: > 0 })
         {
             // Only the most recent migration step is shown on the card.

@@ -547,13 +547,13 @@ public sealed partial class CadEditorViewModel : ObservableObject
     public bool IsInspectorCommand => _inspectorCommandSource is not null;
     public bool CanEditInspector => IsActualSizeReady &&
         (CanEditSelected || (IsInspectorCommand && CanPreviewManualCommand));
-    public bool UsesSimpleDirectEditing => IsSimpleEditor && _session.CanApplySimpleOperation(CadOperationKind.UpdateShapeParameters);
+    public bool UsesSimpleDirectEditing => IsSimpleEditor && _session.CanApplySimpleOperation(CadOperationKind.SetPrimitiveParameters);
     /// <summary>
     /// Without inspector-command mode, the button reads Apply when edits apply directly; otherwise
     /// the edit goes through a command preview and it reads Preview.
     /// </summary>
     public string InspectorActionKey => IsInspectorCommand || !UsesSimpleDirectEditing &&
-        !_session.CanApplyDirectEdit(CadOperationKind.UpdateShapeParameters)
+        !_session.CanApplyDirectEdit(CadOperationKind.SetPrimitiveParameters)
         ? "Slice.Preview" : "Design.Inspector.Apply";
     public string InspectorActionLabel => CadTexts[InspectorActionKey];
     /// <summary>

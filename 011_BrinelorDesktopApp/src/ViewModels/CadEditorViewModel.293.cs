@@ -292,7 +292,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             new(CadTexts["DeskPlate.Card.Role"], CadTexts.Format("PhotoPlaque.Card.RoleValue",
                 item.Id.ToString("N")[..8], PhotoPlaqueRoleName(output.Role, style), output.Revision ?? 1), "Design.PhotoPlaque.Card.Role")
         };
-        if (PhotoPlaqueParameterResolver.MigrationLog(instance.Parameters).Items is { Count: >= 1 } log)
+        if (PhotoPlaqueParameterResolver.MigrationLog(instance.Parameters).Item1 is { Count: >= 1 } log)
         {
             // Only the most recent migration is summarised on the card.
             PhotoPlaqueMigration last = log[^1];

@@ -104,15 +104,15 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // branch on the same Desk flag, so at most one of the two mount blocks has content.
         if (d is not null && d.Desk && source!.Mount is { } dk)
         {
-            mntLines.Add(new DeskPlateLine(CadTexts["PictureFrame.Desk.Depth"], CadTexts.Format("PictureFrame.Desk.DepthValue", PfgMm(dk.Depth.lo), PfgMm(dk.Depth.hi))!, "Design.PictureFrame.Desk.Depth"));
-            mntLines.Add(new DeskPlateLine(CadTexts["PictureFrame.Desk.Tilt"], CadTexts.Format("PictureFrame.Desk.TiltValue", PfgMm(d.Th), PfgMm3(dk.Tilt.lo), PfgMm3(dk.Tilt.hi))!, "Design.PictureFrame.Desk.Tilt"));
+            mntLines.Add(new DeskPlateLine(CadTexts["PictureFrame.Desk.Depth"], CadTexts.Format("PictureFrame.Desk.DepthValue", PfgMm(dk.Depth.Near), PfgMm(dk.Depth.Far))!, "Design.PictureFrame.Desk.Depth"));
+            mntLines.Add(new DeskPlateLine(CadTexts["PictureFrame.Desk.Tilt"], CadTexts.Format("PictureFrame.Desk.TiltValue", PfgMm(d.Th), PfgMm3(dk.Tilt.Near), PfgMm3(dk.Tilt.Far))!, "Design.PictureFrame.Desk.Tilt"));
             if (dk.Contact is { } cs)
             {
                 // A lifted contact reports only its angle. Any kind other than "feet" or "line" is
                 // shown with the "full" text, so an unexpected kind still gets a readable line.
                 var ct = cs.Kind == "lifted"
                     ? CadTexts.Format("PictureFrame.Desk.ContactLifted", PfgMm3(cs.Alpha))!
-                    : CadTexts.Format("PictureFrame.Desk.Contact." + (cs.Kind is "feet" or "line" ? cs.Kind : "full"), PfgArea(cs.Area), PfgMm(cs.Span.hi - cs.Span.lo))!;
+                    : CadTexts.Format("PictureFrame.Desk.Contact." + (cs.Kind is "feet" or "line" ? cs.Kind : "full"), PfgArea(cs.Area), PfgMm(cs.Span.Y - cs.Span.X))!;
                 // Only the first non-null clause is shown, in this order: unknown, bump, then why.
                 var cc = cs.Unknown ?? cs.Bump ?? cs.Why;
                 if (cc is { Length: > 0 })

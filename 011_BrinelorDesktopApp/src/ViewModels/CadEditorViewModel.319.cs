@@ -234,7 +234,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     item.Id.ToString("N")[..8], PlanterRoleName(output.Role, style), output.Revision ?? 1), "Design.Planter.Card.Role"), // role + id + version in one line
         };
         // Only the latest migration entry is shown. A missing log adds no line.
-        var migration = PlanterParameterResolver.MigrationLog(instance.Parameters).Log?.LastOrDefault();
+        var migration = PlanterParameterResolver.MigrationLog(instance.Parameters).log?.LastOrDefault();
         if (migration is not null)
         {
             lines.Add(new(CadTexts["Planter.Card.Migration"],

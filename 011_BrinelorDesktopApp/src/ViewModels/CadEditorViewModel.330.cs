@@ -200,7 +200,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 PlantLabelRuleName(last.RuleTo), last.InstanceFrom, last.InstanceTo,
                 string.Join(CadTexts["Template.Host.ListSeparator"], last.Members.Select(
                     m => CadTexts.Format("PlantLabel.Card.MigrationMember",
-                        PlantLabelRoleName(m.Key, style), m.Value.MeshFrom, m.Value.MeshTo)))),
+                        PlantLabelRoleName(m.Key, style), m.Value.From, m.Value.To)))),
                 "Design.PlantLabel.Card.Migration"));
         }
         PlantLabelModel? model = PlantLabelSavedModel(instance);

@@ -172,7 +172,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 "Design.TubeCap.Card.Role"),
         };
         // Only the newest migration entry is shown. A missing source rule is shown as rule 0.
-        if (TubeCapParameterResolver.MigrationLog(instance.Parameters).Log is { Count: > 0 } migrations)
+        if (TubeCapParameterResolver.MigrationLog(instance.Parameters).Item1 is { Count: > 0 } migrations)
         {
             var last = migrations[^1];
             lines.Add(new DeskPlateLine(CadTexts["TubeCap.Card.Migration"],

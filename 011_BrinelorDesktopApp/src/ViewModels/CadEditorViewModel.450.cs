@@ -241,7 +241,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // Leaving a tab drops every in-progress gesture, mate, step draft and pending child
         // connection, rewinds the explosion to time zero and turns the gizmo off, so nothing from
         // the old tab acts on the new one.
-        CancelAssemblyMate(); ClearAssemblyFaces(); CancelAssemblyStepDraft(); AssemblyExplosionTime = 0; GizmoMode = WorkspaceGizmoMode.None; _assemblyChildToConnect = null;
+        CancelAssemblyMate(); ClearAssemblyFaces(); CancelAssemblyStepDraft(); AssemblyExplosionTime = 0; GizmoMode = WorkspaceGizmoMode.Select; _assemblyChildToConnect = null;
         foreach (var property in new[] { nameof(AssemblyPartsSection), nameof(AssemblyPlacementSection), nameof(AssemblyInspectionSection),
             nameof(AssemblyDisplaySection), nameof(AssemblyPrintSection), nameof(AssemblyParametersSection),
             nameof(AssemblyAvailableActions), nameof(AssemblyShowName), nameof(AssemblyNameLabel), nameof(CanRegisterAssembly) }) OnPropertyChanged(property);

@@ -345,7 +345,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     partial void OnTextContentChanged(string value) => MarkInspectorDirty();
 
     [ObservableProperty]
-    private CadTextFontFamily selectedFont = CadTextFontFamily.SimpleSans;
+    private CadTextFontFamily selectedFont = CadTextFontFamily.NotoSansMonoCjkScBold;
 
     partial void OnSelectedFontChanged(CadTextFontFamily value)
     {

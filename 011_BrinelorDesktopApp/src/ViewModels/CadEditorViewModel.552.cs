@@ -93,7 +93,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             try
             {
                 var model = await Task.Run(
-                    () => TubeCapTemplateDefinition.Generator.Generate(values, token),
+                    () => TubeCapParameterResolver.EvaluateCached(values, token),
                     token);
                 // The last model is recorded only while the same panel is open, so a replaced
                 // panel never resolves against a stale model.

@@ -67,7 +67,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             await YieldAsync("parse");
             if (!Current()) { Abandon(); return; }
             var r = await Task.Run(() =>
-                BookmarkParameterResolver.ReadSvgShape(text, unit: null));
+                BookmarkParameterResolver.SvgForRole(text, options: null));
             if (!Current()) { Abandon(); return; }
             if (r.NeedsUnit)
             {
@@ -89,11 +89,11 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 // "fit" scales the drawing to the bookmark's fit side; any other key must match an
                 // entry in SvgUnitChoices, because First throws otherwise.
                 var options = chosenUnit == "fit"
-                    ? new BookmarkSvgOptions(Side: BookmarkFitSide(BookmarkValues()))
+                    ? new BookmarkSvgOptions(FitShortSide: BookmarkFitSide(BookmarkValues()))
                     : new BookmarkSvgOptions(
-                        Unit: BookmarkParameterResolver.SvgUnitChoices
-                            .First(c => c.key == chosenUnit).unit);
-                r = await Task.Run(() => BookmarkParameterResolver.ReadSvgShape(text, options));
+                        MillimetersPerUnit: BookmarkParameterResolver.SvgUnitChoices
+                            .First(c => c.Unit == chosenUnit).PerUnit);
+                r = await Task.Run(() => BookmarkParameterResolver.SvgForRole(text, options));
                 if (!Current()) { Abandon(); return; }
             }
             // A failed read lists the dropped elements and the fatal messages; when nothing was

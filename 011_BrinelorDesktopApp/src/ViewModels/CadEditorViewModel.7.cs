@@ -269,7 +269,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         var step = _session.Document.Assembly.ExplosionSteps.Single(x => x.Id == RequireStep());
         CancelAssemblyStepDraft();
         PauseAssembly();
-        GizmoMode = WorkspaceGizmoMode.None;
+        GizmoMode = WorkspaceGizmoMode.Select;
         AssemblyAction = AssemblyActions.Single(x => x.Id == (step.Operation == CadExplosionOperation.Translate ? "translate-step" : "rotate-step"));
         // 继续展示数值字段，避免“缺少这些参数入口”被误认为只能拖动。
         AssemblyStepParametersOpen = true;

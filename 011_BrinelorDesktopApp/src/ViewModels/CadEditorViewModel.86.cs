@@ -248,7 +248,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     }
 
     public bool IsBatchImportPending => _manualImportBatchFragments is not null &&
-        _session.CommandDraft?.GetSnapshot().State == CadCommandDraftState.Previewed;
+        _session.CommandDraft?.GetSnapshot().State == CadCommandDraftState.Ready;
 
     public string BatchImportSummary =>
         string.Join(", ", _manualImportBatchFileNames.Take(5)) + (_manualImportBatchFileNames.Count > 5 ? "…" : string.Empty);
@@ -267,7 +267,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         !IsBusy
         && !IsBooleanRunning
         && (IsFeatureEditorOpen || (IsAdvancedCommandOpen && _session.CommandDraft is null)
-            || _session.CommandDraft?.GetSnapshot().State is CadCommandDraftState.Draft or CadCommandDraftState.Previewed);
+            || _session.CommandDraft?.GetSnapshot().State is CadCommandDraftState.Editing or CadCommandDraftState.Ready);
     public bool CanApplyManualCommand => CanPreviewManualCommand &&
         _manualInputSignature is not null && _manualInputSignature == CurrentManualInputSignature() &&
         _session.CanApplyCommand;

@@ -208,7 +208,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         ];
         // Only the latest migration step is shown. A missing source rule falls back to the default
         // value.
-        if (CookieCutterParameterResolver.MigrationLog(instance.Parameters).Log is { Count: >= 1 } log)
+        if (CookieCutterParameterResolver.MigrationLog(instance.Parameters).Item1 is { Count: >= 1 } log)
         {
             var last = log[^1];
             lines.Add(new(CadTexts["Design.CookieCutter.Card.Migration"],

@@ -97,7 +97,7 @@ public sealed partial class CadEditorViewModel
         {
             CancelAssemblyMate();
             AssemblyAction = AssemblyPlacementSection ? AssemblyActions.Single(x => x.Id == "move") : null;
-            GizmoMode = WorkspaceGizmoMode.None;
+            GizmoMode = WorkspaceGizmoMode.Select;
             NotifyAssemblyCompact();
             return;
         }
@@ -105,7 +105,7 @@ public sealed partial class CadEditorViewModel
         {
             if (SelectedAssemblyPart is null) { AssemblyError = CadTexts["Design.Assembly.Ui.Error.SelectChildBeforeFix"]; return; }
             _assemblyChildToConnect = SelectedAssemblyPart.Id;
-            GizmoMode = WorkspaceGizmoMode.None;
+            GizmoMode = WorkspaceGizmoMode.Select;
             SetAssemblyHint("Design.Assembly.Ui.Hint.PickParent");
             return;
         }
@@ -118,14 +118,14 @@ public sealed partial class CadEditorViewModel
             // Placement moves are made at explosion time zero, while step tools jump to the full
             // duration so a new step is appended after existing ones.
             AssemblyExplosionTime = 0;
-            GizmoMode = tool == "move" ? WorkspaceGizmoMode.Translate : WorkspaceGizmoMode.Rotate;
+            GizmoMode = tool == "move" ? WorkspaceGizmoMode.Move : WorkspaceGizmoMode.Rotate;
             SetAssemblyHint("Design.Assembly.Ui.Hint.Move");
             return;
         }
         if (tool is "translate-step" or "rotate-step")
         {
             AssemblyExplosionTime = AssemblyExplosionDuration;
-            GizmoMode = tool == "translate-step" ? WorkspaceGizmoMode.Translate : WorkspaceGizmoMode.Rotate;
+            GizmoMode = tool == "translate-step" ? WorkspaceGizmoMode.Move : WorkspaceGizmoMode.Rotate;
             AssemblyName = CadTexts.Format("Design.Assembly.Ui.NewStepName", AssemblySteps.Count + 1);
             AssemblyStepParametersOpen = true;
             SetAssemblyHint("Design.Assembly.Ui.Hint.AppendStep");
@@ -134,7 +134,7 @@ public sealed partial class CadEditorViewModel
         // These tools act immediately on the current selection and leave the previous gizmo mode
         // untouched.
         if (tool is "ground" or "free" or "disconnect") { ApplyAssemblyActionCommand.Execute(null); return; }
-        GizmoMode = WorkspaceGizmoMode.None;
+        GizmoMode = WorkspaceGizmoMode.Select;
         if (tool == "anchor") LoadAssemblyFacesCommand.Execute(null);
         if (tool == "mate") SetAssemblyHint("Design.Assembly.Ui.Hint.PickAnchors");
     }
@@ -181,7 +181,7 @@ public sealed partial class CadEditorViewModel
         // The pose is always evaluated from the document captured at gesture start, so each update
         // applies the full cumulative delta rather than adding onto the previous frame's result.
         var pose = CadAssemblyPlacement.Evaluate(document.Assembly!)[_assemblyGesturePart];
-        if (mode == WorkspaceGizmoMode.Translate)
+        if (mode == WorkspaceGizmoMode.Move)
             pose = pose with { Origin = pose.Origin + CreateMoveDelta(axis, primary, secondary) };
         else if (mode == WorkspaceGizmoMode.Rotate)
         {

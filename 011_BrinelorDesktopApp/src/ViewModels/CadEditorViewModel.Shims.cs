@@ -145,7 +145,7 @@ public sealed partial class CadEditorViewModel
         lines.Add(new(CadTexts["DeskPlate.Card.Role"],
             CadTexts.Format("ShimWedge.Card.RoleValue", output.ItemId.ToString("N")[..8], ShimWedgeRoleName(instance.Parameters),
                 output.Revision ?? 1), "Design.ShimWedge.Card.Role"));
-        if (ShimWedgeParameterResolver.MigrationLog(instance.Parameters).Log is { Count: > 0 } log)
+        if (ShimWedgeParameterResolver.MigrationLog(instance.Parameters).Records is { Count: > 0 } log)
         {
             // Only the most recent migration entry is shown. A missing source rule becomes 0,
             // which is displayed as the rule-missing text.

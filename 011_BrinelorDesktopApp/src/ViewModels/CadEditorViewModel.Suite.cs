@@ -39,7 +39,7 @@ public sealed partial class CadEditorViewModel
                     item.Id.ToString("N")[..8], BookmarkRoleName(output.Role), output.Revision ?? 1),
                 "Design.Bookmark.Card.Role")
         };
-        var migration = BookmarkParameterResolver.MigrationLog(instance.Parameters).Entries;
+        var migration = BookmarkParameterResolver.MigrationLog(instance.Parameters).Migrations;
         if (migration is { Count: > 0 })
         {
             var last = migration[^1];

@@ -1267,7 +1267,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         // BasicSolid maps to option index 1 and every other mode to index 0.
         // DefaultCadEditorModeOptions needs at least two entries.
         _defaultCadEditorModeOption = DefaultCadEditorModeOptions[
-            settings.EditorMode == DesktopCadEditorModePreference.BasicSolid ? 1 : 0];
+            settings.EditorMode == DesktopCadEditorModePreference.Professional ? 1 : 0];
         // Attached after the editor mode is applied for the same reason as the handlers above.
         CadEditor.EditorModeChanged += PersistCadEditorMode;
         RestoreLayoutPreferences(settings);

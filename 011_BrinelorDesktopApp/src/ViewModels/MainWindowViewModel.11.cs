@@ -118,7 +118,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     {
         get
         {
-            if (SelectedPrinter?.Engine != SlicerEngineKind.BambuOrca ||
+            if (SelectedPrinter?.Engine != SlicerEngineKind.Orca ||
                 !IsMultiMaterialPrinter ||
                 !GetEffectiveBoolean("enable_prime_tower", false))
             {

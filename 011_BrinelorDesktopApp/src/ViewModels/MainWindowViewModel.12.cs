@@ -137,7 +137,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         !IsUsbPrintActive && (SendDialogPhase is SendDialogPhase.Success or SendDialogPhase.Failure
             || CanStartPrint && !IsPrinterConnecting);
 
-    public bool IsSendAndStartSelected => !IsSaveToQueueSelected && SelectedPrintSubmissionMode == PrintSubmissionMode.StartPrint;
+    public bool IsSendAndStartSelected => !IsSaveToQueueSelected && SelectedPrintSubmissionMode == PrintSubmissionMode.UploadAndStart;
 
     public bool IsSendOnlySelected => !IsSaveToQueueSelected && SelectedPrintSubmissionMode == PrintSubmissionMode.UploadOnly;
 

@@ -148,7 +148,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         IsGlobalSettingsScope &&
         !IsBusy;
     public bool SupportsObjectSettingsScope =>
-        SelectedPrinter?.Engine is SlicerEngineKind.Cura or SlicerEngineKind.OrcaSlicer;
+        SelectedPrinter?.Engine is SlicerEngineKind.Cura or SlicerEngineKind.Orca;
 
     public bool CanOpenObjectPanel => SupportsObjectSettingsScope && !IsBusy;
 
@@ -157,7 +157,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     /// an object is focused.
     /// </summary>
     public bool CanUseObjectSettings =>
-        SelectedPrinter?.Engine is SlicerEngineKind.Cura or SlicerEngineKind.OrcaSlicer &&
+        SelectedPrinter?.Engine is SlicerEngineKind.Cura or SlicerEngineKind.Orca &&
         SelectedWorkspaceObject is not null &&
         WorkspaceSnapshot?.SelectedObjectIds.Count == 1;
 
@@ -206,11 +206,11 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         WorkspaceGizmoMode.Move => Texts["Workspace.Inspector.Title.Move"],
         WorkspaceGizmoMode.Rotate => Texts["Workspace.Inspector.Title.Rotate"],
         WorkspaceGizmoMode.Scale => Texts["Workspace.Inspector.Title.Scale"],
-        WorkspaceGizmoMode.LayFlat => Texts["Workspace.Inspector.Title.LayOnFace"],
-        WorkspaceGizmoMode.ForceSupportPaint => Texts["Slice.Paint.Inspector.Enforcer"],
-        WorkspaceGizmoMode.DenySupportPaint => Texts["Slice.Paint.Inspector.Blocker"],
-        WorkspaceGizmoMode.MaterialRegionPaint => Texts["Slice.Paint.Inspector.Material"],
-        WorkspaceGizmoMode.EraseSurfacePaint => Texts["Slice.Paint.Inspector.Eraser"],
+        WorkspaceGizmoMode.LayOnFace => Texts["Workspace.Inspector.Title.LayOnFace"],
+        WorkspaceGizmoMode.SupportEnforcerPaint => Texts["Slice.Paint.Inspector.Enforcer"],
+        WorkspaceGizmoMode.SupportBlockerPaint => Texts["Slice.Paint.Inspector.Blocker"],
+        WorkspaceGizmoMode.MaterialPaint => Texts["Slice.Paint.Inspector.Material"],
+        WorkspaceGizmoMode.ErasePaint => Texts["Slice.Paint.Inspector.Eraser"],
         _ => Texts["Workspace.Inspector.Title.Object"]
     };
 
@@ -219,11 +219,11 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         WorkspaceGizmoMode.Move => Texts["Workspace.Inspector.Description.Move"],
         WorkspaceGizmoMode.Rotate => Texts["Workspace.Inspector.Description.Rotate"],
         WorkspaceGizmoMode.Scale => Texts["Workspace.Inspector.Description.Scale"],
-        WorkspaceGizmoMode.LayFlat => Texts["Workspace.Inspector.Description.LayOnFace"],
-        WorkspaceGizmoMode.ForceSupportPaint or
-        WorkspaceGizmoMode.DenySupportPaint or
-        WorkspaceGizmoMode.MaterialRegionPaint or
-        WorkspaceGizmoMode.EraseSurfacePaint => SurfacePaintInstruction,
+        WorkspaceGizmoMode.LayOnFace => Texts["Workspace.Inspector.Description.LayOnFace"],
+        WorkspaceGizmoMode.SupportEnforcerPaint or
+        WorkspaceGizmoMode.SupportBlockerPaint or
+        WorkspaceGizmoMode.MaterialPaint or
+        WorkspaceGizmoMode.ErasePaint => SurfacePaintInstruction,
         _ => Texts["Workspace.Inspector.Description.Object"]
     };
 
@@ -323,10 +323,10 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         SlicerEngineKind.Cura when SelectedWorkspaceObject is not null => HasMultipleWorkspaceSelection
             ? Texts["Workspace.Scope.Object.Multi"]
             : Texts.Format("Workspace.Scope.Object.Cura", SelectedWorkspaceObject.Name),
-        SlicerEngineKind.OrcaSlicer when SelectedWorkspaceObject is not null => HasMultipleWorkspaceSelection
+        SlicerEngineKind.Orca when SelectedWorkspaceObject is not null => HasMultipleWorkspaceSelection
             ? Texts["Workspace.Scope.Object.Multi"]
             : Texts.Format("Workspace.Scope.Object.Orca", SelectedWorkspaceObject.Name),
-        SlicerEngineKind.Cura or SlicerEngineKind.OrcaSlicer => Texts["Workspace.Scope.Object.None"],
+        SlicerEngineKind.Cura or SlicerEngineKind.Orca => Texts["Workspace.Scope.Object.None"],
         _ => Texts["Workspace.Scope.Object.Unsupported"]
     };
 
@@ -344,7 +344,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             Texts["Workspace.Scope.Modifier.WrongRole"],
         SlicerEngineKind.Cura =>
             Texts["Workspace.Scope.Modifier.Create"],
-        SlicerEngineKind.OrcaSlicer =>
+        SlicerEngineKind.Orca =>
             Texts["Workspace.Scope.Modifier.OrcaUnsupported"],
         _ => Texts["Workspace.Scope.Modifier.SelectCura"]
     };
@@ -360,12 +360,12 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         WorkspaceSnapshot?.SelectedObjectIds.Count == 1 &&
         !IsBusy;
     public bool CanUseSupportPainting =>
-        SelectedPrinter?.Engine is SlicerEngineKind.Cura or SlicerEngineKind.OrcaSlicer &&
+        SelectedPrinter?.Engine is SlicerEngineKind.Cura or SlicerEngineKind.Orca &&
         SelectedWorkspaceObject is not null &&
         WorkspaceSnapshot?.SelectedObjectIds.Count == 1 &&
         !IsBusy;
     public bool CanUseMaterialPaint =>
-        SelectedPrinter?.Engine is SlicerEngineKind.Cura or SlicerEngineKind.OrcaSlicer &&
+        SelectedPrinter?.Engine is SlicerEngineKind.Cura or SlicerEngineKind.Orca &&
         SelectedPrinter.MaterialSlotCount > 1 &&
         SelectedWorkspaceObject is not null &&
         WorkspaceSnapshot?.SelectedObjectIds.Count == 1 &&
@@ -393,7 +393,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     {
         { Engine: SlicerEngineKind.Cura, ExtruderCount: > 1 } => Texts["Slice.Paint.Capability.CuraDual"],
         { Engine: SlicerEngineKind.Cura } => Texts["Slice.Paint.Capability.CuraSingle"],
-        { Engine: SlicerEngineKind.OrcaSlicer, MaterialSlotCount: > 1 } => Texts["Slice.Paint.Capability.OrcaMulti"],
+        { Engine: SlicerEngineKind.Orca, MaterialSlotCount: > 1 } => Texts["Slice.Paint.Capability.OrcaMulti"],
         _ => Texts["Slice.Paint.Capability.OrcaStandard"]
     };
 

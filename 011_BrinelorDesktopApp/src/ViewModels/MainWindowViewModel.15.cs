@@ -211,7 +211,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             return false;
         }
 
-        SlicerRuntimeDescriptor? selectedOrca = catalog.Resolve(SlicerEngineKind.OrcaSlicer, settings.OrcaRuntimeId);
+        SlicerRuntimeDescriptor? selectedOrca = catalog.Resolve(SlicerEngineKind.Orca, settings.OrcaRuntimeId);
         if (selectedOrca is null || !registry.TryCreateInstallation(configuredExecutablePath: null, selectedOrca.RuntimeId, out LocalSlicerInstallation? installation) || installation is null)
         {
             if (candidateRegistry is null)
@@ -240,7 +240,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         _runtimeCatalog = catalog;
         _installation = installation;
         OrcaRuntimeOptions.Clear();
-        foreach (SlicerRuntimeDescriptor runtime in catalog.GetRuntimes(SlicerEngineKind.OrcaSlicer))
+        foreach (SlicerRuntimeDescriptor runtime in catalog.GetRuntimes(SlicerEngineKind.Orca))
         {
             OrcaRuntimeOptions.Add(runtime);
         }
@@ -561,16 +561,16 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     public string WorkspaceToolModeText => WorkspaceGizmoMode switch
     {
         WorkspaceGizmoMode.Select => Texts["Workspace.Tool.Select"],
-        WorkspaceGizmoMode.Translation => WorkspaceTransformAxis is > WorkspaceTransformAxis.ZAxis and <= WorkspaceTransformAxis.Uniform
+        WorkspaceGizmoMode.Move => WorkspaceTransformAxis is > WorkspaceTransformAxis.ZAxis and <= WorkspaceTransformAxis.Uniform
             ? Texts.Format("Workspace.Tool.MovePlane", WorkspaceTransformAxis == WorkspaceTransformAxis.Uniform ? "XY" : WorkspaceTransformAxis.ToString())
             : Texts.Format("Workspace.Tool.MoveAxis", LocalizedWorkspaceAxis),
-        WorkspaceGizmoMode.Rotation => Texts.Format("Workspace.Tool.RotateAxis", LocalizedWorkspaceAxis),
+        WorkspaceGizmoMode.Rotate => Texts.Format("Workspace.Tool.RotateAxis", LocalizedWorkspaceAxis),
         WorkspaceGizmoMode.Scale => WorkspaceTransformAxis == WorkspaceTransformAxis.Uniform ? Texts["Workspace.Tool.ScaleUniform"] : Texts.Format("Workspace.Tool.ScaleAxis", LocalizedWorkspaceAxis),
-        WorkspaceGizmoMode.Enforcer => Texts["Slice.Paint.Tool.Enforcer"],
-        WorkspaceGizmoMode.Blocker => Texts["Slice.Paint.Tool.Blocker"],
-        WorkspaceGizmoMode.Material => Texts.Format("Slice.Paint.Tool.Material", SelectedMaterialSlotNumber),
-        WorkspaceGizmoMode.Seam => Texts["Slice.Paint.Tool.Seam"],
-        WorkspaceGizmoMode.Eraser => Texts["Slice.Paint.Tool.Eraser"],
+        WorkspaceGizmoMode.SupportEnforcerPaint => Texts["Slice.Paint.Tool.Enforcer"],
+        WorkspaceGizmoMode.SupportBlockerPaint => Texts["Slice.Paint.Tool.Blocker"],
+        WorkspaceGizmoMode.MaterialPaint => Texts.Format("Slice.Paint.Tool.Material", SelectedMaterialSlotNumber),
+        WorkspaceGizmoMode.SeamPaint => Texts["Slice.Paint.Tool.Seam"],
+        WorkspaceGizmoMode.ErasePaint => Texts["Slice.Paint.Tool.Eraser"],
         WorkspaceGizmoMode.Measure => Texts["Workspace.Tool.Measure"],
         WorkspaceGizmoMode.LayOnFace => Texts["Workspace.Tool.LayOnFace"],
         _ => WorkspaceGizmoMode.ToString()
@@ -588,27 +588,27 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     };
     public bool IsSelectGizmoActive => WorkspaceGizmoMode == WorkspaceGizmoMode.Select;
     public bool IsMacPlatform => OperatingSystem.IsMacOS();
-    public bool IsWorkspaceBasicToolGuideVisible => WorkspaceGizmoMode is WorkspaceGizmoMode.Select or WorkspaceGizmoMode.Translation or WorkspaceGizmoMode.Rotation or WorkspaceGizmoMode.Scale;
+    public bool IsWorkspaceBasicToolGuideVisible => WorkspaceGizmoMode is WorkspaceGizmoMode.Select or WorkspaceGizmoMode.Move or WorkspaceGizmoMode.Rotate or WorkspaceGizmoMode.Scale;
 
-    public bool IsMoveGizmoActive => WorkspaceGizmoMode == WorkspaceGizmoMode.Translation;
-    public bool IsRotateGizmoActive => WorkspaceGizmoMode == WorkspaceGizmoMode.Rotation;
+    public bool IsMoveGizmoActive => WorkspaceGizmoMode == WorkspaceGizmoMode.Move;
+    public bool IsRotateGizmoActive => WorkspaceGizmoMode == WorkspaceGizmoMode.Rotate;
     public bool IsScaleGizmoActive => WorkspaceGizmoMode == WorkspaceGizmoMode.Scale;
     public bool IsLayOnFaceGizmoActive => WorkspaceGizmoMode == WorkspaceGizmoMode.LayOnFace;
-    public bool IsSurfacePaintGizmoActive => WorkspaceGizmoMode is WorkspaceGizmoMode.Enforcer or WorkspaceGizmoMode.Blocker or WorkspaceGizmoMode.Material or WorkspaceGizmoMode.Eraser;
-    public bool IsSupportPaintGizmoActive => WorkspaceGizmoMode is WorkspaceGizmoMode.Enforcer or WorkspaceGizmoMode.Blocker;
-    public bool IsMaterialPaintGizmoActive => WorkspaceGizmoMode == WorkspaceGizmoMode.Material;
+    public bool IsSurfacePaintGizmoActive => WorkspaceGizmoMode is WorkspaceGizmoMode.SupportEnforcerPaint or WorkspaceGizmoMode.SupportBlockerPaint or WorkspaceGizmoMode.MaterialPaint or WorkspaceGizmoMode.ErasePaint;
+    public bool IsSupportPaintGizmoActive => WorkspaceGizmoMode is WorkspaceGizmoMode.SupportEnforcerPaint or WorkspaceGizmoMode.SupportBlockerPaint;
+    public bool IsMaterialPaintGizmoActive => WorkspaceGizmoMode == WorkspaceGizmoMode.MaterialPaint;
     public string SurfaceBrushRadiusText => $"{SurfaceBrushRadius:0.#} mm";
     public string SurfaceHeightRangeText => $"{SurfaceHeightRange:0.##} mm";
     public bool IsHeightRangeSelectionMode => FaceSelectionMode == WorkspaceFaceSelectionMode.HeightRange;
     public string MaterialPaintSectionViewText => $"{MaterialPaintSectionViewPercent:0.#}%";
     public string SurfacePaintInstruction => WorkspaceGizmoMode switch
     {
-        WorkspaceGizmoMode.Enforcer => Texts["Slice.Paint.Instruction.Enforcer"],
-        WorkspaceGizmoMode.Blocker => Texts["Slice.Paint.Instruction.Blocker"],
-        WorkspaceGizmoMode.Material => SelectedMaterialSlotNumber == 1
+        WorkspaceGizmoMode.SupportEnforcerPaint => Texts["Slice.Paint.Instruction.Enforcer"],
+        WorkspaceGizmoMode.SupportBlockerPaint => Texts["Slice.Paint.Instruction.Blocker"],
+        WorkspaceGizmoMode.MaterialPaint => SelectedMaterialSlotNumber == 1
             ? Texts.Format("Slice.Paint.Instruction.MaterialBase", MaterialPaintOrientationInstruction)
             : Texts.Format("Slice.Paint.Instruction.MaterialSlot", SelectedMaterialSlotNumber, MaterialPaintOrientationInstruction),
-        WorkspaceGizmoMode.Eraser => Texts["Slice.Paint.Instruction.Eraser"],
+        WorkspaceGizmoMode.ErasePaint => Texts["Slice.Paint.Instruction.Eraser"],
         _ => ""
     };
     private string MaterialPaintOrientationInstruction

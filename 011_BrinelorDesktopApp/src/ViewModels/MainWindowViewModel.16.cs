@@ -271,7 +271,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
 
         // The paint tool is entered for every engine. Only the setting promotion above depends on
         // Orca.
-        WorkspaceGizmoMode = WorkspaceGizmoMode.PaintSupportEnforcer;
+        WorkspaceGizmoMode = WorkspaceGizmoMode.SupportEnforcerPaint;
     }
 
     [RelayCommand]
@@ -307,7 +307,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             return;
         }
 
-        WorkspaceGizmoMode = WorkspaceGizmoMode.PaintSupportBlocker;
+        WorkspaceGizmoMode = WorkspaceGizmoMode.SupportBlockerPaint;
         SetLocalizedStatus("Slice.Paint.Status.BlockerEnabled");
     }
 
@@ -378,7 +378,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             SelectedFilamentSlot = initialSlot;
         }
 
-        WorkspaceGizmoMode = WorkspaceGizmoMode.PaintMaterial;
+        WorkspaceGizmoMode = WorkspaceGizmoMode.MaterialPaint;
         // Slot number 1 is the base material, which gets its own status text instead of the
         // slot-number one.
         if (SelectedMaterialSlotNumber == 1)

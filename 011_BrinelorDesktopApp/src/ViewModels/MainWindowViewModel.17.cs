@@ -92,7 +92,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
 
         // Transform mode is rotation. The delta goes straight to the service as a world rotation
         // about the axis, and the position and scale math below is skipped.
-        if (mode == WorkspaceGizmoMode.Transform)
+        if (mode == WorkspaceGizmoMode.Rotate)
         {
             _workspaceService.SetSelectedWorldRotationInteractive(axis, primaryDelta);
             _isBundledDemoWorkspace = false;
@@ -118,7 +118,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         };
 
         // Transform mode has already returned above, so the flag is true only for Scale.
-        _workspaceService.SetSelectedTransformInteractive(transform, mode is WorkspaceGizmoMode.Transform or WorkspaceGizmoMode.Scale);
+        _workspaceService.SetSelectedTransformInteractive(transform, mode is WorkspaceGizmoMode.Rotate or WorkspaceGizmoMode.Scale);
         _isBundledDemoWorkspace = false;
         RefreshInteractiveWorkspaceSnapshot();
     }
@@ -207,7 +207,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     {
         // Grounding happens only for rotate or scale drags that actually began. It runs before
         // CommitInteractiveEdit, so the drop is part of the same committed edit.
-        bool grounded = (mode is WorkspaceGizmoMode.Transform or WorkspaceGizmoMode.Scale) &&
+        bool grounded = (mode is WorkspaceGizmoMode.Rotate or WorkspaceGizmoMode.Scale) &&
                         _gizmoStartTransform is not null &&
                         _workspaceService.DropSelectedToBedInteractive();
         bool changed = _workspaceService.CommitInteractiveEdit();
@@ -227,7 +227,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         // bed. Because grounding requires Transform or Scale, a Move never reaches them.
         SetLocalizedStatus(changed
             ? grounded
-                ? mode == WorkspaceGizmoMode.Transform
+                ? mode == WorkspaceGizmoMode.Rotate
                     ? "Workspace.Gizmo.RotationApplied"
                     : "Workspace.Gizmo.ScaleApplied"
                 : "Workspace.Gizmo.Applied"
@@ -393,19 +393,19 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
 
         bool changed = mode switch
         {
-            WorkspaceGizmoMode.Inspect => ApplyFaceAndCompatibilityMark(
+            WorkspaceGizmoMode.SupportEnforcerPaint => ApplyFaceAndCompatibilityMark(
                 WorkspaceFacePaintKind.Support,
                 WorkspaceSurfaceMarkKind.SupportEnforcer,
                 triangleIndex,
                 position,
                 radius),
-            WorkspaceGizmoMode.FrontAlign => ApplyFaceAndCompatibilityMark(
+            WorkspaceGizmoMode.SupportBlockerPaint => ApplyFaceAndCompatibilityMark(
                 WorkspaceFacePaintKind.Blocker,
                 WorkspaceSurfaceMarkKind.SupportBlocker,
                 triangleIndex,
                 position,
                 radius),
-            WorkspaceGizmoMode.AlignPrintedParts => selectedMaterialSlot == 0
+            WorkspaceGizmoMode.MaterialPaint => selectedMaterialSlot == 0
                 ? _workspaceService.EraseMaterialFacePaintInteractive(
                     triangleIndex,
                     position,
@@ -415,8 +415,8 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
                     MaterialPaintVerticalFacesOnly,
                     MaterialPaintHorizontalFacesOnly)
                 : ApplyMaterialFacePaint(triangleIndex, position, radius, selectedMaterialSlot),
-            WorkspaceGizmoMode.Seam => ApplySurfaceSeam(position, triangleIndex, radius),
-            WorkspaceGizmoMode.Dimensions => EraseSurfacePaint(position, radius, triangleIndex),
+            WorkspaceGizmoMode.SeamPaint => ApplySurfaceSeam(position, triangleIndex, radius),
+            WorkspaceGizmoMode.ErasePaint => EraseSurfacePaint(position, radius, triangleIndex),
             _ => false
         };
 
@@ -427,7 +427,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
 
         // Material painting skips the full refresh. Only face paints are pushed into the snapshot
         // through the throttled preview, because a full refresh on every pointer move is heavier.
-        if (mode == WorkspaceGizmoMode.AlignPrintedParts)
+        if (mode == WorkspaceGizmoMode.MaterialPaint)
         {
             ScheduleMaterialPaintPreview();
             return;
@@ -478,9 +478,9 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
 
     private static WorkspaceFacePaintKind? ResolveFacePaintKind(WorkspaceGizmoMode mode) => mode switch
     {
-        WorkspaceGizmoMode.Inspect => WorkspaceFacePaintKind.Support,
-        WorkspaceGizmoMode.FrontAlign => WorkspaceFacePaintKind.Blocker,
-        WorkspaceGizmoMode.AlignPrintedParts => WorkspaceFacePaintKind.Material,
+        WorkspaceGizmoMode.SupportEnforcerPaint => WorkspaceFacePaintKind.Support,
+        WorkspaceGizmoMode.SupportBlockerPaint => WorkspaceFacePaintKind.Blocker,
+        WorkspaceGizmoMode.MaterialPaint => WorkspaceFacePaintKind.Material,
         _ => null
     };
 
@@ -572,7 +572,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
                 MaterialPaintHorizontalFacesOnly);
         // With OrcaSlicer selected no color surface mark is added. `&&` short-circuits, so the
         // service is not called at all.
-        bool compatibilityChanged = SelectedPrinter?.Engine != SlicerEngineKind.OrcaSlicer &&
+        bool compatibilityChanged = SelectedPrinter?.Engine != SlicerEngineKind.Orca &&
                                     _workspaceService.AddSurfaceMarkInteractive(
                 WorkspaceSurfaceMarkKind.Color,
                 position,

@@ -27,7 +27,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         SendDialogPhase = SendDialogPhase.Compose;
         IsSaveToQueueSelected = false;
         IsQueueSaveCompleted = false;
-        SelectedPrintSubmissionMode = PrintSubmissionMode.PrintOnly;
+        SelectedPrintSubmissionMode = PrintSubmissionMode.UploadAndStart;
         IsSendConnectionChooserVisible = LockedPrintTarget is null;
         UpdateSendDialogTargetPresentation(LockedPrintTarget);
         await RefreshSendPreflightAsync(cancellationToken);
@@ -155,11 +155,11 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             DesktopDisplayMessage.Resource("Workspace.Loading.Stage.PrepareFile", item.Name),
             cancellationToken);
         switch (item.Kind) {
-            case DesktopLibraryItemKind.ProjectArchive:
+            case DesktopLibraryItemKind.Project:
                 await LoadWorkspaceProjectAsync(item.FullPath, cancellationToken);
                 break;
-            case DesktopLibraryItemKind.Model3Mf:
-            case DesktopLibraryItemKind.LegacyStl:
+            case DesktopLibraryItemKind.GeneratedModel:
+            case DesktopLibraryItemKind.Model:
                 await LoadModelsAsync([item.FullPath], cancellationToken);
                 break;
             case DesktopLibraryItemKind.GCode:
@@ -424,7 +424,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
                 AutomaticMeshDiagnosisEnabled = AutomaticMeshDiagnosisEnabled,
                 AutomaticLocalDeviceDiscoveryEnabled = AutomaticLocalDeviceDiscoveryEnabled,
                 PrintQueueEnabled = PrintQueueEnabled,
-                DebugGpuRenderingEnabled = RenderingMode == DesktopRenderingModePreference.ForceGpu,
+                DebugGpuRenderingEnabled = RenderingMode == DesktopRenderingModePreference.Automatic,
                 RenderingMode = RenderingMode,
                 InvertViewportHorizontalRotation = InvertViewportHorizontalRotation,
                 InvertViewportVerticalRotation = InvertViewportVerticalRotation,

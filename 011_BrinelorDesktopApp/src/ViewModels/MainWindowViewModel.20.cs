@@ -44,7 +44,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
                     AutomaticLocalDeviceDiscoveryEnabled = true,
                     PrintQueueEnabled = true,
                     DebugGpuRenderingEnabled = true,
-                    RenderingMode = DesktopRenderingModePreference.HardwarePreferred,
+                    RenderingMode = DesktopRenderingModePreference.Automatic,
                     InvertViewportHorizontalRotation = false,
                     InvertViewportVerticalRotation = false,
                     InvertViewportWheelZoom = false

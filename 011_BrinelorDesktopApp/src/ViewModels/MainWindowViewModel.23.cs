@@ -53,7 +53,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             || snapshot.SurfaceMarks.Any(mark => mark.Kind == WorkspaceSurfaceMarkKind.Colour
                 && !objectsWithMaterialFacePaint.Contains(mark.ParentObjectId))
             || snapshot.FacePaints.Any(paint => paint.Kind == WorkspaceFacePaintKind.HeightRange);
-        if (context.Printer.Engine == SlicerEngineKind.OrcaSlicer && unsupportedByOrcaV4)
+        if (context.Printer.Engine == SlicerEngineKind.Orca && unsupportedByOrcaV4)
             throw new InvalidOperationException($"Plate“{target.PlateName}”包含 Orca Job 3MF 尚未适配的修改器或表面标记。");
         var requiredSlot = snapshot.SurfaceMarks
                 .Where(mark => mark.Kind == WorkspaceSurfaceMarkKind.Colour)
@@ -85,18 +85,18 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             DesktopMultiItemOutput.SafeFileName(modelSource,
                 $"-P{target.PlateNumber:D2}-{DesktopMultiItemOutput.SafeFileComponent(safePlateName, 48)}-{plateIdentity}.stl"));
         // Orca consumes the project directly. Legacy engines still receive the exact STL snapshot exported by WorkspaceService.
-        if (context.Printer.Engine != SlicerEngineKind.OrcaSlicer)
+        if (context.Printer.Engine != SlicerEngineKind.Orca)
             await _workspaceService.ExportPlateSliceInputAsync(target.PlateId, preparedModelTargetPath, cancellationToken);
         IReadOnlyList<SliceObjectInput>? objectInputs = null;
-        if (context.Printer.Engine is SlicerEngineKind.PrusaSlicer or SlicerEngineKind.OrcaSlicer)
+        if (context.Printer.Engine is SlicerEngineKind.PrusaSlicer or SlicerEngineKind.Orca)
         {
             var preparedObjectRoot = Path.Combine(preparedDirectory, "objects");
             var snapshotInputs = await _workspaceService.ExportPlateSliceObjectsAsync(
                 target.PlateId, preparedObjectRoot, cancellationToken,
-                sourceOnlyMeshes: context.Printer.Engine == SlicerEngineKind.OrcaSlicer,
-                filamentRelativeMeshes: context.Printer.Engine == SlicerEngineKind.OrcaSlicer);
+                sourceOnlyMeshes: context.Printer.Engine == SlicerEngineKind.Orca,
+                filamentRelativeMeshes: context.Printer.Engine == SlicerEngineKind.Orca);
             // Orca receives only source meshes; the other engines get every exported object.
-            var plateInputs = context.Printer.Engine != SlicerEngineKind.OrcaSlicer
+            var plateInputs = context.Printer.Engine != SlicerEngineKind.Orca
                 ? snapshotInputs
                 : snapshotInputs.Where(input => input.Role == WorkspaceMeshRole.Source);
             objectInputs = plateInputs.Select(input =>
@@ -105,11 +105,11 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
                     IReadOnlyList<SliceSupportFacet>? facets = null;
                     // Support and material facets are passed only to Orca; the other engines get
                     // null for both.
-                    if (context.Printer.Engine == SlicerEngineKind.OrcaSlicer && input.SupportFacePaints is { } support)
+                    if (context.Printer.Engine == SlicerEngineKind.Orca && input.SupportFacePaints is { } support)
                         facets = support.Select(paint => new SliceSupportFacet(paint.TriangleIndex, paint.Kind == WorkspaceFacePaintKind.SupportEnforcement
                             ? SliceSupportFacetKind.Enforce : SliceSupportFacetKind.Block)).ToArray();
                     IReadOnlyList<SliceMaterialFacet>? materialFacets = null;
-                    if (context.Printer.Engine == SlicerEngineKind.OrcaSlicer
+                    if (context.Printer.Engine == SlicerEngineKind.Orca
                         && input.MaterialFacePaints is { } material)
                         materialFacets = material.Select(paint => new SliceMaterialFacet(
                             paint.TriangleIndex, paint.ExtruderIndex, paint.SubdivisionPath,
@@ -121,7 +121,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
 
         // For Orca the first source object's mesh stands in as the model path. This relies on the
         // plate exporting at least one source object.
-        var sliceModelPath = context.Printer.Engine == SlicerEngineKind.OrcaSlicer ? objectInputs!.First().ModelPath : preparedModelTargetPath;
+        var sliceModelPath = context.Printer.Engine == SlicerEngineKind.Orca ? objectInputs!.First().ModelPath : preparedModelTargetPath;
         var outputPath = _sliceOutputPathFactory.Create(
             context.ModelDisplayName, context.Printer.DisplayName,
             $"P{target.PlateNumber:D2}-{safePlateName}",
@@ -222,9 +222,9 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         }
         return overrides;
     }
-    public bool CanEditOrcaProfiles => SelectedPrinter?.Engine == SlicerEngineKind.OrcaSlicer
+    public bool CanEditOrcaProfiles => SelectedPrinter?.Engine == SlicerEngineKind.Orca
         && _installation is not null && SelectedMaterial is not null;
-    public bool IsOrcaPrinterSelected => SelectedPrinter?.Engine == SlicerEngineKind.OrcaSlicer;
+    public bool IsOrcaPrinterSelected => SelectedPrinter?.Engine == SlicerEngineKind.Orca;
     public bool IsV4BuildPlateSelectionVisible => IsOrcaPrinterSelected
         && OrcaFilamentBedTemperature.SupportsSelection(SelectedPrinter?.Printer);
     public string SimpleRaftStatusText

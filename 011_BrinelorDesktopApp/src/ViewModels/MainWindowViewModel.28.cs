@@ -136,7 +136,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         IReadOnlyDictionary<string, string> values,
         (double Infill, bool Support, bool Brim) fallback)
     {
-        var infillKey = engine == SlicerEngineKind.OrcaSlicer ? "sparse_infill_density" : "infill_sparse_density";
+        var infillKey = engine == SlicerEngineKind.Orca ? "sparse_infill_density" : "infill_sparse_density";
         // Infill text may carry a trailing percent sign and spaces, so " 15% " parses as 15;
         // parsed values are clamped to 0..100, so "150" reads as 100, and unparseable text falls
         // back.
@@ -144,14 +144,14 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             && double.TryParse(infillText.Trim().TrimEnd('%'), NumberStyles.Float, CultureInfo.InvariantCulture, out var parsedInfill)
                 ? Math.Clamp(parsedInfill, 0, 100)
                 : fallback.Infill;
-        var supportKey = engine == SlicerEngineKind.OrcaSlicer ? "enable_support" : "support_enable";
+        var supportKey = engine == SlicerEngineKind.Orca ? "enable_support" : "support_enable";
         // Only "1", "true" and "True" count as enabled; any other present value, including "TRUE"
         // or "yes", reads as disabled rather than falling back.
         var support = values.TryGetValue(supportKey, out var supportText)
             ? supportText == "1" || supportText == "true" || supportText == "True"
             : fallback.Support;
         bool brim;
-        if (engine == SlicerEngineKind.OrcaSlicer)
+        if (engine == SlicerEngineKind.Orca)
         {
             var width = 0d;
             var hasBrimWidth = values.TryGetValue("brim_width", out var brimWidth)
@@ -226,7 +226,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
 
     private void RefreshOrcaBedTypes()
     {
-        if (_installation is null || SelectedPrinter?.Engine != SlicerEngineKind.OrcaSlicer || SelectedMaterial is null)
+        if (_installation is null || SelectedPrinter?.Engine != SlicerEngineKind.Orca || SelectedMaterial is null)
         {
             return;
         }
@@ -243,7 +243,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         IReadOnlyDictionary<string, string> filamentOverrides,
         IReadOnlyDictionary<string, string> printerOverrides)
     {
-        if (_installation is null || SelectedPrinter?.Engine != SlicerEngineKind.OrcaSlicer || material is null)
+        if (_installation is null || SelectedPrinter?.Engine != SlicerEngineKind.Orca || material is null)
         {
             return Array.Empty<SlicerPresetOption>();
         }
@@ -382,7 +382,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
                      .Select(setting => new EditableEngineSetting(
                          setting,
                          currentOverrides,
-                         SelectedPrinter?.Engine ?? SlicerEngineKind.BambuStudio,
+                         SelectedPrinter?.Engine ?? SlicerEngineKind.Orca,
                          IsSimplifiedSettingControlledByToggle,
                          IsPlateSettingControlledByPlateOne,
                          invalidDrafts,
@@ -411,7 +411,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
 
     private void RefreshRaftDefaults()
     {
-        if (SelectedPrinter is not { Engine: SlicerEngineKind.OrcaSlicer } || _resolvedSettings.Count == 0)
+        if (SelectedPrinter is not { Engine: SlicerEngineKind.Orca } || _resolvedSettings.Count == 0)
         {
             return;
         }

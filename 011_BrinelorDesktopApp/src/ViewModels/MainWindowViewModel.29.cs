@@ -239,7 +239,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     {
         // Only Orca printers evaluate dependencies. With any other engine, or with no printer
         // selected, every setting is marked applicable.
-        if (SelectedPrinter?.Engine != SlicerEngineKind.OrcaSlicer)
+        if (SelectedPrinter?.Engine != SlicerEngineKind.Orca)
         {
             foreach (var setting in Settings)
             {
@@ -454,7 +454,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
                 new Dictionary<string, string>(StringComparer.Ordinal);
             IReadOnlyDictionary<string, string> filamentOverrides =
                 new Dictionary<string, string>(StringComparer.Ordinal);
-            if (printer.Engine == SlicerEngineKind.OrcaSlicer)
+            if (printer.Engine == SlicerEngineKind.Orca)
             {
                 var profileDirectory = ResolvePrinterProfileDirectory(
                     _installation.OrcaProfilesDirectory,

@@ -251,7 +251,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
 
         // Orca printer and filament overrides are replaced only for OrcaSlicer with a material and
         // an installation; otherwise their previous contents are kept.
-        if (SelectedPrinter?.Engine == SlicerEngineKind.OrcaSlicer &&
+        if (SelectedPrinter?.Engine == SlicerEngineKind.Orca &&
             SelectedMaterial is not null &&
             _installation is not null)
         {
@@ -330,7 +330,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     /// Only OrcaSlicer printers expose more than one slot; at least one slot is always reported.
     /// </summary>
     private int CadAccentSlotCount =>
-        SelectedPrinter is { Engine: SlicerEngineKind.OrcaSlicer } printer
+        SelectedPrinter is { Engine: SlicerEngineKind.Orca } printer
             ? Math.Max(1, printer.MaterialSlotCount)
             : 1;
 
@@ -432,7 +432,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     {
         // Non-OrcaSlicer printers, or a missing installation, use the given process settings only.
         // Any IO or parse errors from loading the Orca printer profile go to the caller.
-        if (printer.Engine != SlicerEngineKind.OrcaSlicer || _installation is null)
+        if (printer.Engine != SlicerEngineKind.Orca || _installation is null)
         {
             return ResolveBuildVolume(processSettings);
         }

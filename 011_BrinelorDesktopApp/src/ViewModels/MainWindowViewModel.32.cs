@@ -270,7 +270,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
                 : string.Join(" / ", statistics.Tools.Select(tool => $"T{tool}"));
             PreviewSpeedText = FormatLayerMetric(
                 statistics,
-                GCodePreviewColorMode.FeedRate,
+                GCodePreviewColorMode.Speed,
                 "0.#",
                 " mm/s",
                 divisor: 60);
@@ -281,7 +281,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
                 " °C");
             PreviewFanText = FormatLayerMetric(
                 statistics,
-                GCodePreviewColorMode.FanSpeed,
+                GCodePreviewColorMode.Fan,
                 "0.#",
                 "%");
             PreviewVolumetricFlowText = FormatLayerMetric(
@@ -584,7 +584,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
                 result.CanStart
                     ? HasSendWarningChecks
                         ? "Send.Runtime.Dispatch.Warning"
-                        : SelectedPrintSubmissionMode == PrintSubmissionMode.SendOnly
+                        : SelectedPrintSubmissionMode == PrintSubmissionMode.UploadOnly
                             ? "Send.Runtime.Dispatch.SendOnlyReady"
                             : "Send.Runtime.Dispatch.StartReady"
                     : "Send.Runtime.Dispatch.Blocked");

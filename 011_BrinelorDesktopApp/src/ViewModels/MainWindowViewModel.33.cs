@@ -191,7 +191,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         // send-only compose mode for the debug target.
         IsSaveToQueueSelected = false;
         IsExternalArtifactSendFlow = false;
-        SelectedPrintSubmissionMode = PrintSubmissionMode.SendOnly;
+        SelectedPrintSubmissionMode = PrintSubmissionMode.UploadOnly;
         CanSelectSendOnly = true;
         SendDialogPhase = SendDialogPhase.Compose;
         IsSendConnectionChooserVisible = false;
@@ -364,7 +364,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
                 SelectedHistoryJob = failedDebugJob;
                 var previewingDebugJob = QueueJobs[0] with
                 {
-                    State = LocalPrintJobState.Previewing,
+                    State = LocalPrintJobState.Submitting,
                     MessageCode = "jobs.preflight",
                     Message = "正在执行发送前检查"
                 };

@@ -519,7 +519,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             "debug-ready-file");
         SetSendFailureTechnicalDetailsRaw(string.Empty);
         SetSendPresentationContext("TINA2C", "TINA2C", "LegacyOctoLikeHttp");
-        SelectedPrintSubmissionMode = PrintSubmissionMode.SendOnly;
+        SelectedPrintSubmissionMode = PrintSubmissionMode.UploadOnly;
         CanSelectSendOnly = true;
         // All check collections are cleared first so a reopened dialog does not mix checks from a
         // previous state.
@@ -549,13 +549,13 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
 
         var readyChecks = new[]
         {
-            new PrintPreflightCheck("artifact.ready", true, PrintPreflightSeverity.Info, string.Empty),
-            new PrintPreflightCheck("artifact.exists", true, PrintPreflightSeverity.Info, string.Empty),
-            new PrintPreflightCheck("artifact.hash", true, PrintPreflightSeverity.Info, string.Empty),
-            new PrintPreflightCheck("protocol.locked", true, PrintPreflightSeverity.Info, string.Empty),
-            new PrintPreflightCheck("identity.confirmed", true, PrintPreflightSeverity.Info, string.Empty),
-            new PrintPreflightCheck("profile.machine", true, PrintPreflightSeverity.Info, string.Empty),
-            new PrintPreflightCheck("legacy.approved", true, PrintPreflightSeverity.Info, string.Empty)
+            new PrintPreflightCheck("artifact.ready", true, PrintPreflightSeverity.Information, string.Empty),
+            new PrintPreflightCheck("artifact.exists", true, PrintPreflightSeverity.Information, string.Empty),
+            new PrintPreflightCheck("artifact.hash", true, PrintPreflightSeverity.Information, string.Empty),
+            new PrintPreflightCheck("protocol.locked", true, PrintPreflightSeverity.Information, string.Empty),
+            new PrintPreflightCheck("identity.confirmed", true, PrintPreflightSeverity.Information, string.Empty),
+            new PrintPreflightCheck("profile.machine", true, PrintPreflightSeverity.Information, string.Empty),
+            new PrintPreflightCheck("legacy.approved", true, PrintPreflightSeverity.Information, string.Empty)
         };
         foreach (var check in readyChecks)
         {

@@ -384,7 +384,7 @@ public sealed partial class MainWindowViewModel
             new string('B', 64),
             "storage-box.stl",
             "TINA2S",
-            LocalPrintJobState.Sent,
+            LocalPrintJobState.Submitted,
             now.AddHours(-2),
             now.AddHours(-1),
             "车间 1 号机",

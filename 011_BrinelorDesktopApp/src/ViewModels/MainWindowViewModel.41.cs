@@ -80,7 +80,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
                 // Monitoring ends at restart confirmation; the request is cleared and the catalog
                 // is re-read so availability and channel summaries reflect the printer after
                 // flashing.
-                if (snapshot.State == FirmwareUpdateState.RestartConfirmationRequired)
+                if (snapshot.State == FirmwareUpdateState.AwaitingPrinterConfirmation)
                 {
                     _activePrinterFirmwareRequest = null;
                     var refreshed = await _printerManager.CheckFirmwareUpdatesAsync(operationToken);

@@ -618,12 +618,12 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
 
     private static string MeshOptimizationStageKey(WorkspaceMeshOptimizationStage stage) => stage switch
     {
-        WorkspaceMeshOptimizationStage.Reading => "Mesh.Optimization.Stage.Reading",
-        WorkspaceMeshOptimizationStage.Merging => "Mesh.Optimization.Stage.Merging",
-        WorkspaceMeshOptimizationStage.Calculating => "Mesh.Optimization.Stage.Calculating",
-        WorkspaceMeshOptimizationStage.Removing => "Mesh.Optimization.Stage.Removing",
-        WorkspaceMeshOptimizationStage.Compacting => "Mesh.Optimization.Stage.Compacting",
-        WorkspaceMeshOptimizationStage.Generated => "Mesh.Optimization.Stage.Generated",
+        WorkspaceMeshOptimizationStage.ReadingSource => "Mesh.Optimization.Stage.Reading",
+        WorkspaceMeshOptimizationStage.MergingVertices => "Mesh.Optimization.Stage.Merging",
+        WorkspaceMeshOptimizationStage.CalculatingRepresentatives => "Mesh.Optimization.Stage.Calculating",
+        WorkspaceMeshOptimizationStage.RemovingTriangles => "Mesh.Optimization.Stage.Removing",
+        WorkspaceMeshOptimizationStage.CompactingVertices => "Mesh.Optimization.Stage.Compacting",
+        WorkspaceMeshOptimizationStage.CandidateReady => "Mesh.Optimization.Stage.Generated",
         _ => "Mesh.Optimization.Stage.Running"
     };
 

@@ -412,7 +412,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         if (SelectedPrinter is null) return;
         // Orca needs its own support overrides written and saved as well; other engines only need
         // the support switch.
-        if (SelectedPrinter.Engine == SlicerEngineKind.OrcaSlicer)
+        if (SelectedPrinter.Engine == SlicerEngineKind.Orca)
         {
             ApplyOrcaAutomaticSupportOverrides();
             UpdateOverrideSummary();
@@ -424,7 +424,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         // Turning on support changes the slice result, so any existing artifact is marked stale.
         MarkArtifactStale(DesktopDisplayMessage.Resource("Slice.Readiness.Support.Artifact"), true);
         SetLocalizedStatus(
-            SelectedPrinter.Engine == SlicerEngineKind.OrcaSlicer
+            SelectedPrinter.Engine == SlicerEngineKind.Orca
                 ? "Slice.Readiness.Support.EnabledOrca"
                 : "Slice.Readiness.Support.Enabled");
         SchedulePrintPreparationCheck();
@@ -433,7 +433,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     private void ApplyOrcaAutomaticSupportOverrides()
     {
         foreach (var (key, value) in Brinelor.Desktop.Slicing.SimplifiedSlicerOverrideMapper.CreateRecommendedSupport(
-                     SlicerEngineKind.OrcaSlicer))
+                     SlicerEngineKind.Orca))
             _settingOverrides[key] = value;
         QueueCurrentParameterPersistence();
     }
@@ -443,7 +443,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         if (!SupportEnabled) return false;
         // On engines other than Orca, support being on is enough; Orca also needs auto tree
         // supports that are not restricted to the build plate.
-        if (SelectedPrinter?.Engine != SlicerEngineKind.OrcaSlicer) return true;
+        if (SelectedPrinter?.Engine != SlicerEngineKind.Orca) return true;
         return string.Equals(GetEffectiveSettingValue("support_type"), "tree(auto)", StringComparison.OrdinalIgnoreCase) &&
                !GetEffectiveBoolean("support_on_build_plate_only", fallback: false);
     }

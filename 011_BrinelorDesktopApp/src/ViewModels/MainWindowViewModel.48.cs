@@ -137,7 +137,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
                 }
 
                 _printPreparationResourceFailure = budgetException;
-                _workspaceCheckStatus = WorkspaceCheckStatus.ResourceLimited;
+                _workspaceCheckStatus = WorkspaceCheckStatus.ResourceInsufficient;
                 WorkspaceSnapshot = snapshot with
                 {
                     CheckStatus = _workspaceCheckStatus,
@@ -203,7 +203,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
                     && item.Bounds.MaxY <= snapshot.BuildVolume.Depth + 0.001
                     && item.Bounds.MaxZ <= snapshot.BuildVolume.Height + 0.001
             )
-            && snapshot.CheckStatus != WorkspaceCheckStatus.CollisionConflict;
+            && snapshot.CheckStatus != WorkspaceCheckStatus.Failed;
         PrintPreparationChecks.Add(
             new SlicingReadinessItem(
                 SlicingReadinessKind.BuildVolume,
@@ -216,7 +216,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
                         snapshot.BuildVolume.Depth,
                         snapshot.BuildVolume.Height
                     )
-                    : snapshot.CheckStatus == WorkspaceCheckStatus.CollisionConflict
+                    : snapshot.CheckStatus == WorkspaceCheckStatus.Failed
                         ? snapshot.ObjectOverlaps.Count > 0
                             ? Texts.Format(
                                 "Slice.Workspace.Overlap",
@@ -492,7 +492,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
                     ? messageKey
                     : $"Workspace.Check.{_workspaceCheckStatus}"
             ],
-            _workspaceCheckStatus == WorkspaceCheckStatus.NotChecked
+            _workspaceCheckStatus == WorkspaceCheckStatus.Pending
                 ? PpSemanticTone.Neutral
                 : _workspaceCheckStatus == WorkspaceCheckStatus.Checking
                     ? PpSemanticTone.Info
@@ -502,7 +502,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             string.Empty,
             null,
             _workspaceCheckStatus == WorkspaceCheckStatus.Checking,
-            _workspaceCheckStatus == WorkspaceCheckStatus.NotChecked
+            _workspaceCheckStatus == WorkspaceCheckStatus.Pending
         );
 
     private void RefreshPrintPreparationTextPresentation()
@@ -536,7 +536,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         _printPreparationGeometryRevision = -1;
         _lastWorkspaceValidation = null;
         _scheduledValidationIdentity = null;
-        _workspaceCheckStatus = WorkspaceCheckStatus.NotChecked;
+        _workspaceCheckStatus = WorkspaceCheckStatus.Pending;
         PrintPreparationChecks.Clear();
         IsPrintPreparationAdjusting = false;
         IsPrintPreparationChecking = false;

@@ -163,7 +163,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         // Only the OrcaSlicer engine is checked here: modifiers, seam anchors, seam face paint,
         // and multi-material marks on objects without material face paint all block slicing for
         // it.
-        var usesUnsupportedModifiersOrSeamFacePaint = SelectedPrinter?.Engine == SlicerEngineKind.OrcaSlicer
+        var usesUnsupportedModifiersOrSeamFacePaint = SelectedPrinter?.Engine == SlicerEngineKind.Orca
             && (workspace.Modifiers.Count > 0
                 || workspace.SeamAnchors.Count > 0
                 || workspace.SurfaceMarks.Any(mark =>

@@ -52,7 +52,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         var draft = CreatePrintJobDraft() ?? throw new InvalidOperationException("Missing print job draft.");
         var activeJobId = _activeQueueJobId;
         var policy = ResolvePrintPreflightPolicy();
-        var submissionMode = IsSendDialogOpen ? SelectedPrintSubmissionMode : PrintSubmissionMode.Immediate;
+        var submissionMode = IsSendDialogOpen ? SelectedPrintSubmissionMode : PrintSubmissionMode.UploadAndStart;
         var quick = IsQuickPrintSendStep && !IsSendDialogOpen;
         // A quick print that the wizard refuses to enter submitting for is dropped before any USB
         // state is touched.
@@ -643,11 +643,11 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         {
             // If face tools are not available after a cancel or failure, the gizmo falls back to
             // Translate so no mode is left active that depends on them.
-            WorkspaceGizmoMode = Brinelor.Desktop.Workspace.WorkspaceGizmoMode.Translate;
+            WorkspaceGizmoMode = Brinelor.Desktop.Workspace.WorkspaceGizmoMode.Move;
         }
         catch (Exception exception)
         {
-            WorkspaceGizmoMode = Brinelor.Desktop.Workspace.WorkspaceGizmoMode.Translate;
+            WorkspaceGizmoMode = Brinelor.Desktop.Workspace.WorkspaceGizmoMode.Move;
             SetLocalizedStatus("Notification.Failure.SurfaceTool", true, DesktopErrorPresentation.CreateMessage(exception));
         }
         finally

@@ -47,7 +47,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     /// Grab is the starting gizmo mode before the user picks another.
     /// </summary>
     [ObservableProperty]
-    private WorkspaceGizmoMode _workspaceGizmoMode = WorkspaceGizmoMode.Grab;
+    private WorkspaceGizmoMode _workspaceGizmoMode = WorkspaceGizmoMode.Select;
 
     /// <summary>
     /// This stays null until a measurement is assigned.

@@ -30,7 +30,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     /// Defaults to direct G-code submission, so that mode applies until another one is picked.
     /// </summary>
     [ObservableProperty]
-    private PrintSubmissionMode _selectedPrintSubmissionMode = PrintSubmissionMode.DirectGCode;
+    private PrintSubmissionMode _selectedPrintSubmissionMode = PrintSubmissionMode.UploadAndStart;
 
     /// <summary>
     /// Infill begins at 15 percent. The field is a double, so fractional values such as 12.5 can be

@@ -88,20 +88,20 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         // dropped to Idle and the user is told why.
         if (WorkspaceGizmoMode == WorkspaceGizmoMode.MaterialPaint && !CanUseMaterialPaint)
         {
-            WorkspaceGizmoMode = WorkspaceGizmoMode.Idle;
+            WorkspaceGizmoMode = WorkspaceGizmoMode.Select;
             SetLocalizedStatus("Slice.Paint.Status.UnsupportedMaterialExited");
         }
-        else if (WorkspaceGizmoMode is WorkspaceGizmoMode.SupportEnforcer or WorkspaceGizmoMode.SupportBlocker
+        else if (WorkspaceGizmoMode is WorkspaceGizmoMode.SupportEnforcerPaint or WorkspaceGizmoMode.SupportBlockerPaint
                  && !CanUseSupportPainting)
         {
-            WorkspaceGizmoMode = WorkspaceGizmoMode.Idle;
+            WorkspaceGizmoMode = WorkspaceGizmoMode.Select;
             SetLocalizedStatus("Slice.Paint.Status.UnsupportedSupportExited");
         }
         // Object scope stays valid only for the Orca and Anycubic engines, and modifier scope only
         // for Orca. Any other engine, or no printer at all, falls back to global scope.
         if (IsObjectSettingsScope
-                && value?.Engine is not SlicerEngineKind.OrcaOpenSource and not SlicerEngineKind.AnycubicOpenSource
-            || IsModifierSettingsScope && value?.Engine != SlicerEngineKind.OrcaOpenSource)
+                && value?.Engine is not SlicerEngineKind.Orca and not SlicerEngineKind.AnycubicOpenSource
+            || IsModifierSettingsScope && value?.Engine != SlicerEngineKind.Orca)
         {
             IsObjectSettingsScope = false;
             IsModifierSettingsScope = false;

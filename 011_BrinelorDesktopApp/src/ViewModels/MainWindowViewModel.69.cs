@@ -579,7 +579,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         {
             IsSaveToQueueSelected = false;
             IsQueueSaveCompleted = false;
-            SelectedPrintSubmissionMode = PrintSubmissionMode.SendNow;
+            SelectedPrintSubmissionMode = PrintSubmissionMode.UploadAndStart;
         }
 
         if (!value)

@@ -214,14 +214,14 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         UpdateWorkspaceRotationGuide(null);
         OnPropertyChanged(nameof(WorkspaceToolGestureHint));
         OnPropertyChanged(nameof(WorkspaceToolOperationGuide));
-        if (value == WorkspaceGizmoMode.Materials)
+        if (value == WorkspaceGizmoMode.MaterialPaint)
         {
             IsFilamentSlotPanelExpanded = true;
         }
 
         // Paint, measure and section tools need face data for the selected object. It is prepared
         // without awaiting, so switching tools never blocks the UI thread.
-        if ((IsSurfacePaintGizmoActive || value is WorkspaceGizmoMode.Measure or WorkspaceGizmoMode.SectionView) &&
+        if ((IsSurfacePaintGizmoActive || value is WorkspaceGizmoMode.Measure or WorkspaceGizmoMode.LayOnFace) &&
             WorkspaceSnapshot?.SelectedObjectId is Guid selectedObjectId)
         {
             _ = PrepareWorkspaceFaceToolsAsync(selectedObjectId);

@@ -184,12 +184,12 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         _printerManager.Bind(value);
         UpdateSendDialogTargetPresentation(value);
         CanSelectSendOnly = value is not null
-            && PrintSubmissionModePolicy.Supports(value.Selection.Protocol, PrintSubmissionMode.SendOnly);
+            && PrintSubmissionModePolicy.Supports(value.Selection.Protocol, PrintSubmissionMode.UploadOnly);
         // A target that cannot do send-only falls back to starting immediately, so the selected
         // mode is always one the protocol supports.
-        if (!CanSelectSendOnly && SelectedPrintSubmissionMode == PrintSubmissionMode.SendOnly)
+        if (!CanSelectSendOnly && SelectedPrintSubmissionMode == PrintSubmissionMode.UploadOnly)
         {
-            SelectedPrintSubmissionMode = PrintSubmissionMode.StartImmediately;
+            SelectedPrintSubmissionMode = PrintSubmissionMode.UploadAndStart;
         }
 
         if (value is null)

@@ -264,10 +264,10 @@ public sealed partial class MainWindowViewModel
             userId,
             DesktopGalleryCategoryKind.All,
             CategoryId: null,
-            Search: null,
+            SearchText: null,
             PageIndex: 0,
             PageSize: GalleryPageSize,
-            Language: language);
+            LanguageCode: language);
         var recommendation = await _galleryService.BrowseAsync(0, GalleryPageSize, cancellationToken: cancellationToken, language: language);
         await SaveCacheSafelyAsync(() => _cloudCacheStore.SaveGalleryPageAsync(
             recommendationQuery,

@@ -86,7 +86,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             // preset.
             IReadOnlyDictionary<string, string> orcaPrinterOverrides = new Dictionary<string, string>();
             IReadOnlyDictionary<string, string> orcaFilamentOverrides = new Dictionary<string, string>();
-            if (SelectedPrinter.Engine == SlicerEngineKind.OrcaSlicer && _installation is not null)
+            if (SelectedPrinter.Engine == SlicerEngineKind.Orca && _installation is not null)
             {
                 var profileDirectory = ResolvePrinterProfileDirectory(_installation.OrcaProfilesDirectory, SelectedPrinter);
                 orcaPrinterOverrides = _settingOverrideCompiler.Compile(
@@ -429,7 +429,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         IsExternalArtifactSendFlow = false;
         // The dialog state is reset the same way as in OpenSendDialogAsync, so nothing from an
         // earlier send carries over.
-        SelectedPrintSubmissionMode = PrintSubmissionMode.Immediate;
+        SelectedPrintSubmissionMode = PrintSubmissionMode.UploadAndStart;
         IsSaveToQueueSelected = false;
         IsQueueSaveCompleted = false;
         SendDialogPhase = SendDialogPhase.Compose;
@@ -540,7 +540,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         _activeQueueJobId = null;
         IsQueueJobSendFlow = false;
         IsExternalArtifactSendFlow = false;
-        SelectedPrintSubmissionMode = PrintSubmissionMode.Immediate;
+        SelectedPrintSubmissionMode = PrintSubmissionMode.UploadAndStart;
         IsSaveToQueueSelected = false;
         IsQueueSaveCompleted = false;
         SendDialogPhase = SendDialogPhase.Compose;
@@ -586,7 +586,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         _activeQueueJobId = null;
         IsQueueJobSendFlow = false;
         IsExternalArtifactSendFlow = true;
-        SelectedPrintSubmissionMode = PrintSubmissionMode.Immediate;
+        SelectedPrintSubmissionMode = PrintSubmissionMode.UploadAndStart;
         IsSaveToQueueSelected = false;
         IsQueueSaveCompleted = false;
         SendDialogPhase = SendDialogPhase.Compose;
@@ -669,7 +669,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         SendDialogPhase = SendDialogPhase.Compose;
         IsSaveToQueueSelected = false;
         IsQueueSaveCompleted = false;
-        SelectedPrintSubmissionMode = PrintSubmissionMode.Immediate;
+        SelectedPrintSubmissionMode = PrintSubmissionMode.UploadAndStart;
         IsSendConnectionChooserVisible = LockedPrintTarget is null;
         UpdateSendDialogTargetPresentation(LockedPrintTarget);
         await RefreshSendPreflightAsync(cancellationToken);

@@ -551,7 +551,7 @@ public sealed partial class MainWindowViewModel
     /// </summary>
     private bool WriteSimplifiedToggleToOverrides(SimplifiedToggle toggle)
     {
-        if (SelectedPrinter?.Engine != SlicerEngineKind.OrcaSlicer || _resolvedSettings.Count == 0)
+        if (SelectedPrinter?.Engine != SlicerEngineKind.Orca || _resolvedSettings.Count == 0)
         {
             return false;
         }

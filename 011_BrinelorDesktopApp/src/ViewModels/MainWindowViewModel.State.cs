@@ -59,7 +59,7 @@ public sealed partial class MainWindowViewModel
     /// be changed together.
     /// </summary>
     [ObservableProperty]
-    private GCodePreviewColorMode _previewColorMode = GCodePreviewColorMode.Colors;
+    private GCodePreviewColorMode _previewColorMode = GCodePreviewColorMode.Feature;
 
     [ObservableProperty]
     private string _previewSpeedText = "Print speed -";

@@ -64,7 +64,7 @@ internal static class PrinterFirmwarePresentation
                 DesktopDisplayMessage.Resource("Device.Firmware.Runtime.Catalog.NotPublished"),
             FirmwareCatalogStatus.Incompatible =>
                 DesktopDisplayMessage.Resource("Device.Firmware.Runtime.Catalog.Incompatible"),
-            FirmwareCatalogStatus.UnknownVersion =>
+            FirmwareCatalogStatus.UnknownCurrentVersion =>
                 DesktopDisplayMessage.Resource("Device.Firmware.Runtime.Catalog.UnknownVersion"),
             _ => DesktopDisplayMessage.Resource(
                 "Device.Firmware.Runtime.Catalog.Incomplete",
@@ -89,7 +89,7 @@ internal static class PrinterFirmwarePresentation
                     Math.Clamp(snapshot.Progress, 0, 100)),
             FirmwareUpdateState.AwaitingReconnect =>
                 DesktopDisplayMessage.Resource("Device.Firmware.Runtime.Monitor.AwaitingReconnect"),
-            FirmwareUpdateState.AwaitingConfirmation =>
+            FirmwareUpdateState.AwaitingPrinterConfirmation =>
                 DesktopDisplayMessage.Resource("Device.Firmware.Runtime.Monitor.AwaitingConfirmation"),
             FirmwareUpdateState.Completed =>
                 DesktopDisplayMessage.Resource("Device.Firmware.Runtime.Monitor.Completed"),

@@ -70,8 +70,8 @@ public sealed partial class SimpleDesignInspector : UserControl
         if (DataContext is CadEditorViewModel context && sender is PpButton button)
         {
             context.SelectedFont = button.Tag as string == "Serif"
-                ? TorviNia.Core.Models.CadTextFontFamily.Serif
-                : TorviNia.Core.Models.CadTextFontFamily.Sans;
+                ? TorviNia.Core.Models.CadTextFontFamily.NotoSerifCjkScRegular
+                : TorviNia.Core.Models.CadTextFontFamily.NotoSansMonoCjkScBold;
             DirectField_OnSubmitted(sender, e);
         }
     }

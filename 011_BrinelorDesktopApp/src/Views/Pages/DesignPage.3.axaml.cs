@@ -243,8 +243,8 @@ public sealed partial class DesignPage : ContentPage
 
     private void CadPreview_OnSurfacePaint(object? sender, WorkspaceSurfacePaintEventArgs eventArgs)
     {
-        if (eventArgs.Mode != WorkspaceGizmoMode.PlaceFace
-            || eventArgs.Phase != WorkspaceSurfacePaintPhase.Preview
+        if (eventArgs.Mode != WorkspaceGizmoMode.Workplane
+            || eventArgs.Phase != WorkspaceGizmoGesturePhase.Completed
             || eventArgs.Normal is not { } workplaneNormal
             || Workspace is not { } viewModel)
         {

@@ -108,7 +108,7 @@ public sealed partial class DesignPage : ContentPage
             // The assembly panel and the gizmo are hidden while capturing, so they do not appear
             // in the images.
             vm.IsAssemblyOpen = false;
-            vm.GizmoMode = WorkspaceGizmoMode.None;
+            vm.GizmoMode = WorkspaceGizmoMode.Select;
             // With all, the frame times are cumulative step durations starting at zero, giving one
             // more frame than there are steps. For example, durations 1.5 and 2 give frames at 0,
             // 1.5 and 3.5. Without all, the only frame is the current explosion time.

@@ -257,7 +257,7 @@ public sealed partial class SlicingPage : ContentPage
 
         // OrcaSlicer presets export as native .json process files. Presets from any other engine
         // use .polopreset. The suggested name and the filter follow that choice.
-        var isNativeOrcaProcess = selectedPreset.Engine == SlicerEngineKind.OrcaSlicer;
+        var isNativeOrcaProcess = selectedPreset.Engine == SlicerEngineKind.Orca;
         var extension = isNativeOrcaProcess ? "json" : "polopreset";
         var suggestedName = DesktopMultiItemOutput.SafeFileName(selectedPreset.Name, $".{extension}");
         var storageProvider = StorageProvider;

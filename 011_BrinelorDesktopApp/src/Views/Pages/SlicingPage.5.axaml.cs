@@ -63,7 +63,7 @@ public sealed partial class SlicingPage : ContentPage
                 DesktopLibraryItemKind.GCode,
                 sourceInfo.Length,
                 sourceInfo.LastWriteTimeUtc,
-                DesktopLibraryItemSource.LocalFile));
+                DesktopLibraryItemSource.Local));
 
         int previewLayerIndex = Array.FindIndex(
             commandLineArguments,

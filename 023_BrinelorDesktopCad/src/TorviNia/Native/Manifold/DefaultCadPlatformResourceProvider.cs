@@ -11,23 +11,23 @@ public sealed class DefaultCadPlatformResourceProvider : ICadPlatformResourcePro
 {
     public CadDeviceProfile GetDeviceProfile()
     {
-        // Only Android and iOS count as mobile; every other platform is reported as the Extreme
+        // Only Android and iOS count as mobile; every other platform is reported as the Desktop
         // tier.
         bool isLikelyMobileDevice = OperatingSystem.IsAndroid() || OperatingSystem.IsIOS();
 
         // The floor is 256 MiB, so a zero or tiny reading from the runtime never reaches the
         // profile as available memory.
         return new CadDeviceProfile(
-            availableNativeMemoryBytes: Math.Max(
+            TotalMemoryBytes: Math.Max(
                 GC.GetGCMemoryInfo().TotalAvailableMemoryBytes,
                 256L * 1024L * 1024L),
-            logicalProcessorCount: Environment.ProcessorCount,
-            performanceTier: isLikelyMobileDevice
+            CpuLogicalCores: Environment.ProcessorCount,
+            PerformanceTier: isLikelyMobileDevice
                 ? Environment.ProcessorCount >= 8
-                    ? CadPerformanceTier.Fast
-                    : CadPerformanceTier.Balanced
-                : CadPerformanceTier.Extreme,
-            isMobileDevice: isLikelyMobileDevice);
+                    ? CadPerformanceTier.High
+                    : CadPerformanceTier.Medium
+                : CadPerformanceTier.Desktop,
+            IsMobile: isLikelyMobileDevice);
     }
 
     public CadRuntimeResourceSnapshot CaptureRuntimeSnapshot()
@@ -49,12 +49,12 @@ public sealed class DefaultCadPlatformResourceProvider : ICadPlatformResourcePro
         // Native memory is left null and the low-memory warning is always false, because this
         // provider measures neither.
         return new CadRuntimeResourceSnapshot(
-            availableNativeMemoryBytes: null,
-            approximateAvailableMemoryBytes:
+            ProcessAllocationHeadroomBytes: null,
+            SystemAvailableMemoryBytes:
                 approximateAvailableBytes,
-            processWorkingSetBytes: processWorkingSet,
-            managedHeapBytes: managedHeapBytes,
-            isLowMemoryWarning: false,
-            capturedAt: DateTimeOffset.UtcNow);
+            ProcessFootprintBytes: processWorkingSet,
+            ManagedHeapBytes: managedHeapBytes,
+            IsSystemLowMemory: false,
+            CapturedAtUtc: DateTimeOffset.UtcNow);
     }
 }

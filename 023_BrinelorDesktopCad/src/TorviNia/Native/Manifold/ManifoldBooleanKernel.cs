@@ -131,7 +131,7 @@ public sealed class ManifoldBooleanKernel : ICadBooleanKernel
 
         {
 
-            telemetry.Outcome = CadBooleanTelemetryOutcome.KernelUnavailable;
+            telemetry.Outcome = CadBooleanTelemetryOutcome.NativeUnavailable;
 
             telemetry.ErrorCode = "native-unavailable";
 
@@ -146,7 +146,7 @@ public sealed class ManifoldBooleanKernel : ICadBooleanKernel
             // Which telemetry outcome is recorded depends on the stage at throw time. Only the
             // preflight check throws while Stage is ResourcePreflight. Later resource errors come
             // from native status codes or from the extraction limit.
-            telemetry.Outcome = telemetry.Stage == CadBooleanTelemetryStage.ResourcePreflight
+            telemetry.Outcome = telemetry.Stage == CadBooleanTelemetryStage.Preflight
                 ? CadBooleanTelemetryOutcome.PreflightDenied
                 : CadBooleanTelemetryOutcome.ResourceDenied;
 
@@ -174,7 +174,7 @@ public sealed class ManifoldBooleanKernel : ICadBooleanKernel
 
         {
 
-            telemetry.Outcome = CadBooleanTelemetryOutcome.Cancelled;
+            telemetry.Outcome = CadBooleanTelemetryOutcome.UserCancelled;
 
             telemetry.ErrorCode = "user-cancelled";
 
@@ -210,7 +210,7 @@ public sealed class ManifoldBooleanKernel : ICadBooleanKernel
 
         {
 
-            telemetry.Outcome = CadBooleanTelemetryOutcome.NativeFailure;
+            telemetry.Outcome = CadBooleanTelemetryOutcome.NativeError;
 
             telemetry.ErrorCode = "native-error";
 
@@ -258,7 +258,7 @@ public sealed class ManifoldBooleanKernel : ICadBooleanKernel
 
         EnsureNativeAbi();
 
-        telemetry.Stage = CadBooleanTelemetryStage.ResourcePreflight;
+        telemetry.Stage = CadBooleanTelemetryStage.Preflight;
 
         // Difference and intersection are estimated at 2.5× the input heap and union at 2×. This
         // factor feeds only the preflight estimate.
@@ -272,7 +272,7 @@ public sealed class ManifoldBooleanKernel : ICadBooleanKernel
 
         telemetry.EstimatedPeakBytes = preflight.EstimatedPeakBytes;
 
-        if (preflight.Decision == CadOperationDecision.Deny)
+        if (preflight.Decision == CadOperationDecision.Denied)
 
         {
 
@@ -282,7 +282,7 @@ public sealed class ManifoldBooleanKernel : ICadBooleanKernel
 
 
 
-        telemetry.Stage = CadBooleanTelemetryStage.ContextCreate;
+        telemetry.Stage = CadBooleanTelemetryStage.Ingest;
 
         ThrowIfFailed(NativeMethods.pm_context_create(out var contextPtr), null);
 
@@ -365,7 +365,7 @@ public sealed class ManifoldBooleanKernel : ICadBooleanKernel
 
                 {
 
-                    telemetry.Stage = CadBooleanTelemetryStage.BooleanExecute;
+                    telemetry.Stage = CadBooleanTelemetryStage.Evaluation;
 
                     status = NativeMethods.pm_boolean_many(context.DangerousGetHandle(), ToNativeOperation(operation), pointer, (nuint)handles.Length, out resultPtr);
 
@@ -400,7 +400,7 @@ public sealed class ManifoldBooleanKernel : ICadBooleanKernel
 
             using var result = new ManifoldMeshHandle(resultPtr);
 
-            telemetry.Stage = CadBooleanTelemetryStage.ResultExtractionCount;
+            telemetry.Stage = CadBooleanTelemetryStage.ResultInspection;
 
             ThrowIfFailed(NativeMethods.pm_mesh_get_counts(result.DangerousGetHandle(), out var outputVertices, out var outputTriangles), context);
 
@@ -410,7 +410,7 @@ public sealed class ManifoldBooleanKernel : ICadBooleanKernel
 
             // The extraction limit is checked against the native counts before any managed result
             // arrays are allocated.
-            telemetry.Stage = CadBooleanTelemetryStage.ResultExtractionCopy;
+            telemetry.Stage = CadBooleanTelemetryStage.ResultExtraction;
 
             _resources.EnsureResultExtractionAllowed(outputVertices, outputTriangles);
 
@@ -653,7 +653,7 @@ public sealed class ManifoldBooleanKernel : ICadBooleanKernel
             catch (Exception ex) when (ex is DllNotFoundException or EntryPointNotFoundException or BadImageFormatException)
             {
                 throw new CadBooleanKernelUnavailableException(
-                    CadBooleanKernelUnavailableReason.NativeLibraryMissing,
+                    CadBooleanKernelUnavailableReason.NativeLibraryUnavailable,
                     "Manifold 原生布尔内核不可用。",
                     ex);
             }
@@ -868,7 +868,7 @@ public sealed class ManifoldBooleanKernel : ICadBooleanKernel
 
                 source,
 
-                new StlMeshAdvancedRepairOptions(AutomaticNonManifoldRepair: false, RepairToleranceMultiplier: 10, RemoveDegenerateTriangles: true),
+                new StlMeshAdvancedRepairOptions(FillPlanarHoles: false),
 
                 token)
 
@@ -1010,9 +1010,9 @@ public sealed class ManifoldBooleanKernel : ICadBooleanKernel
 
         BooleanOperationKind.Union => PmBooleanOperation.Union,
 
-        BooleanOperationKind.Difference => PmBooleanOperation.Difference,
+        BooleanOperationKind.Subtract => PmBooleanOperation.Difference,
 
-        BooleanOperationKind.Intersection => PmBooleanOperation.Intersection,
+        BooleanOperationKind.Intersect => PmBooleanOperation.Intersection,
 
         _ => throw new ArgumentOutOfRangeException(nameof(operation)),
 
@@ -1173,7 +1173,7 @@ public sealed class ManifoldBooleanKernel : ICadBooleanKernel
         /// <summary>
         /// Stays NativeFailure unless a handler or the success path overwrites it.
         /// </summary>
-        public CadBooleanTelemetryOutcome Outcome { get; set; } = CadBooleanTelemetryOutcome.NativeFailure;
+        public CadBooleanTelemetryOutcome Outcome { get; set; } = CadBooleanTelemetryOutcome.NativeError;
 
 
 

@@ -57,7 +57,7 @@ public static class ManifoldCadMeshBoolean
         CadBooleanExecutionOptions? options = null)
     {
         return Engine.Execute(
-            BooleanOperationKind.Intersection,
+            BooleanOperationKind.Intersect,
             new[] { first, second },
             options);
     }
@@ -66,6 +66,6 @@ public static class ManifoldCadMeshBoolean
         IReadOnlyList<CadMeshData> meshes,
         CadBooleanExecutionOptions? options = null)
     {
-        return Engine.Execute(BooleanOperationKind.Intersection, meshes, options);
+        return Engine.Execute(BooleanOperationKind.Intersect, meshes, options);
     }
 }
