@@ -58,7 +58,7 @@ public sealed partial class CadDesignSession
       // saved design reads clean. A null saved fingerprint, after an import or a recovery, keeps
       // the project dirty until it is saved.
       IsDirty = _savedDesignFingerprint is null
-          || DesignFingerprint(Document, authoringContext: null) != _savedDesignFingerprint
+          || DesignFingerprint(Document, context: null) != _savedDesignFingerprint
           || ProjectName != _savedProjectName || _metadataDirty;
     }
     SessionChanged?.Invoke(this, EventArgs.Empty);
@@ -69,36 +69,15 @@ public sealed partial class CadDesignSession
     string path,
     CancellationToken cancellationToken = default)
   {
-    // This default is always overwritten before use.
-    var lineage = DesignLineageUpdate.Preserved;
     var projectPath = Path.GetFullPath(path);
-    var workArchive = DesignArchiveProvider?.Invoke()
-      ?? throw new InvalidOperationException("保存必须来自有效后台工作区。");
-    lineage = await DesktopProjectSaveService
-      .ResolveLineageAsync(projectPath, cancellationToken)
-      .ConfigureAwait(false);
-    var beforeHash = await workArchive
-      .CurrentDesignHashAsync(cancellationToken)
-      .ConfigureAwait(false);
-    // Metadata of any existing file at the target path is read before it is overwritten, so
-    // prepared metadata can build on it.
-    var compatibility = await DesktopProjectFileService.TryReadCadxCompatibilityAsync(
-      projectPath, cancellationToken).ConfigureAwait(false);
+    // Metadata held in memory is the base; the work-archive pipeline (existing file's metadata,
+    // lineage, worker package) exists nowhere, so the desktop atomic save writes the snapshot.
     var snapshot = CreateProjectSnapshot() with
     {
-      BusinessMetadata = PrepareMetadata(path, compatibility.Metadata)
+      BusinessMetadata = PrepareMetadata(path, _projectBusinessMetadata)
     };
-    var cadPackage = await DesktopWorkArchive.CreateSelritiaPackageAsync(
-      workArchive, projectPath, snapshot, beforeHash, lineage,
-      new DesktopProjectRecoveryStore(),
-      new DesktopCadWorkerClient(), _projectBudget,
-      cancellationToken).ConfigureAwait(false);
-    LastSaveCleanupDiagnostic = await DesktopProjectSaveService.CommitAsync(
-      projectPath,
-      cadPackage,
-      snapshot,
-      new DesktopCadWorkerClient(),
-      cancellationToken).ConfigureAwait(false);
+    LastSaveCleanupDiagnostic = (await DesktopProjectFileService.SaveAtomicAsync(
+      snapshot, projectPath, _projectBudget, null, cancellationToken).ConfigureAwait(false)).CleanupDiagnostic;
     // Session state changes only after the commit returns. A failed or cancelled save leaves path,
     // name and dirty state untouched.
     ProjectPath = projectPath;
@@ -118,6 +97,19 @@ public sealed partial class CadDesignSession
 
   public bool RequiresDesktopMigration { get; private set; }
 
+  public DateTime? ProjectLastSavedUtc { get; private set; }
+
+  // Save metadata: the held (or new) metadata named after the saved file.
+  private static CadProjectBusinessMetadata PrepareMetadata(string path, CadProjectBusinessMetadata? baseMetadata) =>
+    (baseMetadata ?? new CadProjectBusinessMetadata(string.Empty, null)) with { Name = Path.GetFileNameWithoutExtension(path) };
+
+  // The written design becomes the clean baseline.
+  private void MarkClean()
+  {
+    _savedDesignFingerprint = DesignFingerprint(Document, null);
+    IsDirty = false;
+  }
+
   public DesktopProjectCleanupDiagnostic? LastSaveCleanupDiagnostic { get; private set; }
 
   public async Task<bool> SaveCompressedAsync(
@@ -125,36 +117,16 @@ public sealed partial class CadDesignSession
     Func<long, CancellationToken, Task<bool>> confirmLargeProject,
     CancellationToken cancellationToken = default)
   {
-    var lineage = DesignLineageUpdate.Preserved;
     var projectPath = Path.GetFullPath(path);
-    var workArchive = DesignArchiveProvider?.Invoke()
-      ?? throw new InvalidOperationException("保存必须来自有效后台工作区。");
-    lineage = await DesktopProjectSaveService
-      .ResolveLineageAsync(projectPath, cancellationToken)
-      .ConfigureAwait(false);
-    var beforeHash = await workArchive
-      .CurrentDesignHashAsync(cancellationToken)
-      .ConfigureAwait(false);
-    var baseMetadata = await DesktopProjectFileService
-      .ReadMetadataAsync(projectPath, cancellationToken)
-      .ConfigureAwait(false);
-    // Unlike SaveAsync, in-memory metadata wins here, and the file's metadata is used only when
-    // none is held.
     var snapshot = CreateProjectSnapshot() with
     {
-      BusinessMetadata = PrepareMetadata(path, _projectBusinessMetadata ?? baseMetadata)
+      BusinessMetadata = PrepareMetadata(path, _projectBusinessMetadata)
     };
-    var cadPackage = await DesktopWorkArchive.CreateSelritiaPackageAsync(
-      workArchive, projectPath, snapshot, beforeHash, lineage,
-      new DesktopProjectRecoveryStore(),
-      new DesktopCadWorkerClient(), _projectBudget,
-      cancellationToken).ConfigureAwait(false);
-    LastSaveCleanupDiagnostic = await DesktopProjectSaveService.CommitAsync(
-      projectPath,
-      cadPackage,
-      snapshot,
-      new DesktopCadWorkerClient(),
-      cancellationToken).ConfigureAwait(false);
+    var result = await DesktopProjectFileService.SaveAtomicAsync(
+      snapshot, projectPath, _projectBudget, confirmLargeProject, cancellationToken).ConfigureAwait(false);
+    LastSaveCleanupDiagnostic = result.CleanupDiagnostic;
+    // A declined large-project save returns false before touching saved state.
+    if (!result.Saved) return false;
     ProjectPath = projectPath;
     ProjectName = Path.GetFileNameWithoutExtension(path);
     _projectBusinessMetadata = snapshot.BusinessMetadata!;
@@ -210,7 +182,7 @@ public sealed partial class CadDesignSession
       {
         Document = independent,
         BusinessMetadata = new(Path.GetFileNameWithoutExtension(fullPath),
-          SourceProjectId: snapshot.Document.ProjectId)
+          OriginProjectId: snapshot.Document.ProjectId)
       };
     }
     // Evaluation version 0 is refused only when hole tools are present. Otherwise it loads and is
@@ -262,7 +234,7 @@ public sealed partial class CadDesignSession
       || !Path.GetExtension(fullPath).Equals(".selritiax", StringComparison.OrdinalIgnoreCase);
     IsDirty = importCopy || recover;
     // With no saved fingerprint, the project stays dirty until the first save.
-    _savedDesignFingerprint = IsDirty ? null : DesignFingerprint(Document, authoringContext: null);
+    _savedDesignFingerprint = IsDirty ? null : DesignFingerprint(Document, context: null);
     _undoDepth = 0;
     _redoDepth = 0;
     _undoAuthoringContexts.Clear();

@@ -76,7 +76,7 @@ public sealed partial class CadDesignSession
         var clone = HolidayPendantGenerator.Generate(
             new HolidayPendantGenerationRequest(
                 copy.InstanceId, copy.Parameters, oldIds, oldNames,
-                copy.Origin, copy.SuiteName, Revision: 1)
+                copy.Origin, copy.SuiteName, ResultVersion: 1)
             {
                 SvgSource = inputs.SvgSource,
                 Text = inputs.Text,

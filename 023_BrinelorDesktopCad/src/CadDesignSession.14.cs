@@ -185,7 +185,7 @@ public sealed partial class CadDesignSession
             || source.Groups.Any(item => subtree.Contains(item.Id) && (item.IsLocked || item.MemberObjectIds.Any(id => !members.Contains(id))))
             || source.Objects.Any(item => members.Contains(item.Id) && item.IsLocked)) throw new InvalidOperationException("根组缺少完整成员、仍被外部组引用或包含锁定内容。");
         var next = PrepareItemTransfer(source, members, targetItemId, false);
-        Commit(next, actor: "human", changedObjectIds: members);
+        Commit(next, changeSource: "human", transferredObjectIds: members);
     }
     public async Task<Guid> TransferContentToItemAsync(IEnumerable<Guid> objectIds, Guid? targetItemId, CancellationToken cancellationToken = default)
     {
@@ -205,7 +205,7 @@ public sealed partial class CadDesignSession
         var newItemId = next.Items.Single(item => next.Objects.Any(o => o.ItemId == item.Id && members.Contains(o.Id))).Id;
         // Nothing is committed when the owner is the requested target itself. A null target
         // compares against Guid.Empty.
-        if (newItemId != (targetItemId ?? Guid.Empty)) Commit(next, actor: "human", changedObjectIds: members);
+        if (newItemId != (targetItemId ?? Guid.Empty)) Commit(next, changeSource: "human", transferredObjectIds: members);
         return newItemId;
     }
 

@@ -141,7 +141,7 @@ public sealed partial class CadDesignSession
         var names = copy.Outputs.ToDictionary(o => o.Role, o => o.Name, StringComparer.Ordinal);
         // The copy is regenerated at generator version 1 from its own parameters and origin.
         var result = PlantClipGenerator.Generate(new(copy.InstanceId, copy.Parameters, itemIds, names,
-            copy.Origin, copy.SuiteName, GeneratorVersion: 1));
+            copy.Origin, copy.SuiteName, ResultVersion: 1));
         // Names the user gave survive regeneration, and every output starts again at revision 1.
         return result with
         {
@@ -183,7 +183,7 @@ public sealed partial class CadDesignSession
         var itemIds = copy.Outputs.ToDictionary(o => o.Role, o => o.ItemId, StringComparer.Ordinal);
         var names = copy.Outputs.ToDictionary(o => o.Role, o => o.Name, StringComparer.Ordinal);
         var result = PlanterGenerator.Generate(new(copy.InstanceId, copy.Parameters, itemIds, names,
-            copy.Origin, copy.SuiteName, GeneratorVersion: 1));
+            copy.Origin, copy.SuiteName, ResultVersion: 1));
         return result with
         {
             Outputs = [.. result.Outputs.Select(o => o with
@@ -227,8 +227,8 @@ public sealed partial class CadDesignSession
         var names = copy.Outputs.ToDictionary(o => o.Role, o => o.Name, StringComparer.Ordinal);
         // Label regeneration also carries the copy's text outlines and its saved text.
         var result = PlantLabelGenerator.Generate(new(copy.InstanceId, copy.Parameters, itemIds, names,
-            copy.Origin, copy.SuiteName, GeneratorVersion: 1,
-            TextOutlines: copy.TextOutlines,
+            copy.Origin, copy.SuiteName, ResultVersion: 1,
+            Texts: copy.TextOutlines,
             Text: PlantLabelGenerator.SavedText(copy, false, "")));
         return result with
         {

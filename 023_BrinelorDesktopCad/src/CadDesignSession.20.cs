@@ -200,7 +200,7 @@ public sealed partial class CadDesignSession
             EnsureNoCommandCandidate(true);
             Commit(
                 CadHumanDesignRecords.Review(CreateProjectSnapshot(), taskId, accepted),
-                humanActor: "human");
+                changeSource: "human");
         }
 
         public void EditDesignRecord(
@@ -221,7 +221,7 @@ public sealed partial class CadDesignSession
                 "context" => CadHumanDesignRecords.Context(Document, text),
                 _ => throw new InvalidDataException("INPUT_INVALID")
             };
-            Commit(document, humanActor: "human");
+            Commit(document, changeSource: "human");
         }
 
         public void MeasureDesignRequirement(
@@ -237,7 +237,7 @@ public sealed partial class CadDesignSession
             // Cancellation is checked once more after measuring, so a cancel arriving during the
             // measurement commits nothing.
             cancellationToken.ThrowIfCancellationRequested();
-            Commit(document, humanActor: "human");
+            Commit(document, changeSource: "human");
         }
 
         static string? ShimWedgeFreezeBlockDefault(CadPartSetTemplateInstance instance)
@@ -261,7 +261,7 @@ public sealed partial class CadDesignSession
                 ?? throw new InvalidDataException("「" + copy.SuiteName + "」没有本体，不能复制");
             var generated = ShimWedgeGenerator.Generate(new ShimWedgeGenerationRequest(
                 copy.InstanceId, copy.Parameters, oldBody.ItemId, oldBody.Name,
-                copy.Origin, copy.SuiteName, TemplateRevision: 1));
+                copy.Origin, copy.SuiteName, ResultVersion: 1));
             // The copy keeps the old body name and resets the first output to revision 1, matching
             // the TemplateRevision passed to the generator; only that first output survives.
             return generated with

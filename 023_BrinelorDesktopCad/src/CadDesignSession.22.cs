@@ -97,7 +97,7 @@ public sealed partial class CadDesignSession
             candidate.ProjectId != Document.ProjectId ||
             !candidate.Procedural.Program.Nodes.Any(n => ReferenceEquals(n.Template, instance) || (n.Template?.InputFingerprint == instance.InputFingerprint && n.Template.InstanceId == instance.InstanceId)))
             throw new InvalidOperationException("模板候选与当前输入不一致。");
-        Commit(candidate, requestedBy: "template", editIdentity: editIdentity);
+        Commit(candidate, changeSource: "template", continuousEdit: editIdentity);
     }
     public string? TemplateReeditRecordId => _templateProposal is null ? null : _templateReeditRecordId;
     public CadDesignTemplateSource? FindItemTemplateSource(Guid itemId)

@@ -130,7 +130,7 @@ public sealed partial class CadDesignSession
                     profile,
                     procedural.EnvironmentFingerprint,
                     advanced,
-                    token: token);
+                    cancellationToken: token);
                 // 评估完成后再次校验，防止后台生成把旧正式结果提交到已替换工程。
                 if (!ReferenceEquals(current, Document))
                 {

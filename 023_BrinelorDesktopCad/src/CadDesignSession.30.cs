@@ -91,7 +91,7 @@ public sealed partial class CadDesignSession
         {
             throw new InvalidOperationException("重建期间工程已改变，请重新打开特征编辑器。");
         }
-        Commit(evaluated.Document, historyKind: "human");
+        Commit(evaluated.Document, changeSource: "human");
         // The command draft is cleared only after a successful commit.
         if (draft is not null)
         {

@@ -63,7 +63,7 @@ public sealed partial class CadDesignSession {
         var newBase=state.BaseDocument with { Items=generatedItems, ActiveItemId=PreserveActiveItem(document,generatedItems), Assembly=null };
         await using var worker=new DesktopCadGeometryWorker.EvaluationScope(null,null);
         var executors=worker.Executors;
-        var evaluated=await CadProceduralEvaluator.EvaluateAsync(newBase,program,state,boolean:executors.Boolean is null?null:(document,step)=>executors.Boolean!.ExecuteAsync(new CadBooleanRequest(document,step.TargetObjectIds[0],step.TargetObjectIds[1],step.BooleanMode,Guid.Empty,step.PreserveInputs,step.StableIdentityPolicy)),profile:executors.Profile is null?null:(document,step)=>executors.Profile!.ExecuteAsync(step,document),advanced:executors.Advanced,environmentFingerprint:state.EnvironmentFingerprint,cancellationToken:token);
+        var evaluated=await CadProceduralEvaluator.EvaluateAsync(newBase,program,state,booleanExecutor:executors.Boolean is null?null:(document,step)=>executors.Boolean!.ExecuteAsync(new CadBooleanRequest(document,step.TargetObjectIds[0],step.TargetObjectIds[1],step.BooleanMode,Guid.Empty,step.PreserveInputs,step.StableIdentityPolicy)),profileExecutor:executors.Profile is null?null:(document,step)=>executors.Profile!.ExecuteAsync(step,document),advancedExecutor:executors.Advanced,environmentFingerprint:state.EnvironmentFingerprint,cancellationToken:token);
         token.ThrowIfCancellationRequested();
         // The evaluation awaits, so the session document may have been replaced meanwhile;
         // committing a result built from the captured snapshot would overwrite that newer change,

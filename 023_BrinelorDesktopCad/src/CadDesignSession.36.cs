@@ -93,7 +93,7 @@ public sealed partial class CadDesignSession
             source.Procedural, boolean, profile,
             source.Procedural?.EnvironmentFingerprint ?? "cad-managed-v1",
             execution.Advanced,
-            token: token).ConfigureAwait(false);
+            cancellationToken: token).ConfigureAwait(false);
         // Selection is drawn from the features in the list built here, so parts that existed
         // before the call are never selected.
         var selected = features.SelectMany(f => f.ProducedItemIds).ToHashSet();
@@ -166,7 +166,7 @@ public sealed partial class CadDesignSession
         var result = await CadProceduralEvaluator.EvaluateAsync(baseDocument, program,
             source.Procedural, boolean, profile,
             source.Procedural?.EnvironmentFingerprint ?? "cad-managed-v1",
-            execution.Advanced, token: token).ConfigureAwait(false);
+            execution.Advanced, cancellationToken: token).ConfigureAwait(false);
         var selected = suites.SelectMany(f => f.ProducedItemIds).ToHashSet();
         return (result.Document with
         {

@@ -178,7 +178,7 @@ public sealed partial class CadDesignSession
             Workplane,
             DesktopCadGeometryWorker.CreateExecutors(),
             creationMode: true,
-            namePrefix: _documentNames().ItemPrefix);
+            itemNamePrefix: _documentNames().ItemPrefix);
         _commandAuthoringContext = _authoringContext;
         _commandPreviewDocument = _commandDraft.GetSnapshot().Document;
         _commandDraft.Changed += OnCommandChanged;

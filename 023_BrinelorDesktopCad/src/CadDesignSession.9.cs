@@ -374,12 +374,12 @@ public sealed partial class CadDesignSession
 
     public bool CenterObjectsOnPlatform(IEnumerable<Guid> objectIds)
     {
-        return CommitPlatformPlacement(objectIds, centerWithinFootprint: true, placeIndividually: false);
+        return CommitPlatformPlacement(objectIds, center: true, individually: false);
     }
 
     public bool DropObjectsToPlatform(IEnumerable<Guid> objectIds)
     {
-        return CommitPlatformPlacement(objectIds, centerWithinFootprint: false, placeIndividually: false);
+        return CommitPlatformPlacement(objectIds, center: false, individually: false);
     }
 
     /// <summary>
@@ -388,7 +388,7 @@ public sealed partial class CadDesignSession
     /// </summary>
     public bool DropObjectsIndividuallyToPlatform(IEnumerable<Guid> objectIds)
     {
-        return CommitPlatformPlacement(objectIds, centerWithinFootprint: false, placeIndividually: true);
+        return CommitPlatformPlacement(objectIds, center: false, individually: true);
     }
 
     public void ApplyInspector(CadObjectInspectorEdit edit)
@@ -431,7 +431,7 @@ public sealed partial class CadDesignSession
     {
         if (EditableDocument.Procedural != null)
         {
-            CommitActive(CadProceduralPresentation.SetObject(EditableDocument, objectId, isVisible: isVisible));
+            CommitActive(CadProceduralPresentation.SetObject(EditableDocument, objectId, visible: isVisible));
             return;
         }
         ApplyActiveEditorEdit(editor =>
@@ -456,7 +456,7 @@ public sealed partial class CadDesignSession
         {
             updated = updated.Procedural == null
                 ? updated.Replace(obj with { IsVisible = true })
-                : CadProceduralPresentation.SetObject(updated, obj.Id, isVisible: true);
+                : CadProceduralPresentation.SetObject(updated, obj.Id, visible: true);
         }
         // Commits only when at least one object changed, so Show All with nothing hidden adds no
         // undo step.
@@ -467,7 +467,7 @@ public sealed partial class CadDesignSession
     {
         if (EditableDocument.Procedural != null)
         {
-            CommitActive(CadProceduralPresentation.SetObject(EditableDocument, objectId, isLocked: isLocked));
+            CommitActive(CadProceduralPresentation.SetObject(EditableDocument, objectId, locked: isLocked));
             return;
         }
         ApplyActiveEditorEdit(editor =>

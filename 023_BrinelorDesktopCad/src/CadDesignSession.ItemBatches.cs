@@ -63,7 +63,7 @@ public sealed partial class CadDesignSession
             EnsurePartSetReady(instanceId);
         }
         // Single commit for the whole batch, so the deletion is one step.
-        Commit(session.Document, assemblyPreset: "human");
+        Commit(session.Document, changeSource: "human");
     }
 
     private async Task DeleteProceduralItemAsync(Guid itemId, CadFeatureNode node, CadProceduralState state, CadDocument source,
@@ -153,6 +153,6 @@ public sealed partial class CadDesignSession
         }
         // Assembly comes from the unregistered copy and DesignData from the source snapshot, not
         // from the evaluated document.
-        Commit(raw with { Assembly = sourceBase.Assembly, DesignData = source.DesignData }, assemblyPreset: "human");
+        Commit(raw with { Assembly = sourceBase.Assembly, DesignData = source.DesignData }, changeSource: "human");
     }
 }

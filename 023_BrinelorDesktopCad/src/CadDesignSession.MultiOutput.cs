@@ -133,7 +133,7 @@ public sealed partial class CadDesignSession
                         boolean,
                         profile,
                         environmentFingerprint: procedural?.EnvironmentFingerprint ?? "cad-managed-v1",
-                        advanced: executors.Advanced,
+                        advancedExecutor: executors.Advanced,
                         cancellationToken: cancellationToken);
             cancellationToken.ThrowIfCancellationRequested();
             // The evaluation awaited, so the document may have been replaced meanwhile; committing

@@ -48,7 +48,7 @@ public sealed partial class CadDesignSession
                 names,
                 copy.Origin,
                 copy.SuiteName,
-                RegenerationIndex: 1)
+                ResultVersion: 1)
             { SvgSource = stored.SvgSource });
 
         // Every output restarts at revision 1, and a stored name wins over the generated one; the
@@ -162,7 +162,7 @@ public sealed partial class CadDesignSession
                 names,
                 copy.Origin,
                 copy.SuiteName,
-                RegenerationIndex: 1)
+                ResultVersion: 1)
             { Source = PhotoPlaqueGenerator.SourceFromInstance(copy) });
 
         var result = fresh with

@@ -75,7 +75,7 @@ public static class DesktopItemExchangeOutput
             string temporaryFile = full + "." + Guid.NewGuid().ToString("N") + ".tmp";
             try
             {
-                await File.WriteAllBytesAsync(temporaryFile, file.Content, cancellationToken);
+                await File.WriteAllBytesAsync(temporaryFile, file.Data, cancellationToken);
                 cancellationToken.ThrowIfCancellationRequested();
                 // The first file takes the validated path; companion files keep their own names in
                 // the same folder. Existing files are overwritten.

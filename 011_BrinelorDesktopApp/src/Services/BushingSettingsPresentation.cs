@@ -232,6 +232,6 @@ public static class BushingSettingsPresentation
     /// Both lookups go through Definition.Locate, so a parameter missing from the tree depends on
     /// how Locate handles it.
     /// </summary>
-    public static string TabOf(string parameterId) => Definition.Locate(parameterId).Tab;
-    public static string GroupOf(string parameterId) => Definition.Locate(parameterId).Group;
+    public static string TabOf(string parameterId) => Definition.Locate(parameterId).TabId;
+    public static string GroupOf(string parameterId) => Definition.Locate(parameterId).GroupId;
 }

@@ -162,5 +162,5 @@ public static class CableOrganizerSettingsPresentation
     /// matching location.
     /// </summary>
     public static string TabOf(string parameterId) =>
-        CableOrganizerSettingsPresentation.Definition.Locate(parameterId).Tab;
+        CableOrganizerSettingsPresentation.Definition.Locate(parameterId).TabId;
 }

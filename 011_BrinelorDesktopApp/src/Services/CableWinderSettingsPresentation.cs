@@ -120,17 +120,17 @@ public static class CableWinderSettingsPresentation
         {
             new TemplateSettingsTab(
                 Id: "cable",
-                Title: "线材与收纳量",
+                Label: "线材与收纳量",
                 Groups: new[]
                 {
                     new TemplateSettingsGroup("issues-cable", "需要处理",
-                        Array.Empty<TemplateSettingsField>(), role: "issues", locked: true),
+                        Array.Empty<TemplateSettingsField>(), BlockId: "issues", BlockFirst: true),
                     new TemplateSettingsGroup("cable", "线材",
                         new[]
                         {
                             new TemplateSettingsField("d", TemplateSettingsEditor.Default, 4, null, false, null, false, false, 3),
                             new TemplateSettingsField("unit", ChoiceLabels: UnitLabels),
-                        }, role: "cable-note"),
+                        }, BlockId: "cable-note"),
                     new TemplateSettingsGroup("len", "长度口径与长度台账", new[]
                     {
                         new TemplateSettingsField("lexp", ChoiceLabels: LexpLabels),
@@ -138,16 +138,16 @@ public static class CableWinderSettingsPresentation
                         new TemplateSettingsField("Lw"),
                         new TemplateSettingsField("LA"),
                         new TemplateSettingsField("LB"),
-                    }, role: "ledger"),
+                    }, BlockId: "ledger"),
                     new TemplateSettingsGroup("fit", "收纳量（按真实绕法）", new[]
                     {
                         new TemplateSettingsField("fit"),
-                    }, role: "capacity"),
+                    }, BlockId: "capacity"),
                     new TemplateSettingsGroup("bend", "弯曲（线中心线半径）", new[]
                     {
                         new TemplateSettingsField("bsrc", ChoiceLabels: BendLabels),
                         new TemplateSettingsField("Rb"),
-                    }, role: "bend"),
+                    }, BlockId: "bend"),
                     new TemplateSettingsGroup("conn", "端头接头（选填）", new[]
                     {
                         new TemplateSettingsField("jA.on"),
@@ -166,20 +166,20 @@ public static class CableWinderSettingsPresentation
                         new TemplateSettingsField("st.h"),
                     }, true, "store-note"),
                     new TemplateSettingsGroup("observe", "观察与参考", Array.Empty<TemplateSettingsField>(),
-                        role: "observe")
+                        BlockId: "observe")
                 }),
             new TemplateSettingsTab(
                 Id: "style",
-                Title: "款式与绕线空间",
+                Label: "款式与绕线空间",
                 Groups: new[]
                 {
                     new TemplateSettingsGroup("issues-style", "需要处理",
-                        Array.Empty<TemplateSettingsField>(), role: "issues", locked: true),
+                        Array.Empty<TemplateSettingsField>(), BlockId: "issues", BlockFirst: true),
                     new TemplateSettingsGroup("style", "款式", new[]
                     {
                         new TemplateSettingsField("style", TemplateSettingsEditor.GraphicChoice, 2,
                             StyleLabels),
-                    }, role: "style-note"),
+                    }, BlockId: "style-note"),
                     new TemplateSettingsGroup("shape", "外形 · 当前款式", new TemplateSettingsField[]
                     {
                         new("s1.L"), new("s1.We"), new("s1.T"), new("s1.Le"), new("s1.Ww"),
@@ -190,34 +190,34 @@ public static class CableWinderSettingsPresentation
                         new("s3.rt"), new("s3.rh"), new("s3.lr"), new("s3.rn"),
                         new("s3.order", ChoiceLabels: OrderLabels),
                         new("s4.Df"), new("s4.Dd"), new("s4.Win"), new("s4.tf"), new("s4.rr"),
-                    }, role: "shape-note"),
+                    }, BlockId: "shape-note"),
                     new TemplateSettingsGroup("wind", "绕法与排线空间", new[]
                     {
                         new TemplateSettingsField("g"),
                         new TemplateSettingsField("me"),
                         new TemplateSettingsField("mx"),
-                    }, role: "wind-figure"),
+                    }, BlockId: "wind-figure"),
                     new TemplateSettingsGroup("summary-style", "成品摘要", Array.Empty<TemplateSettingsField>(),
-                        role: "summary", locked: true),
+                        BlockId: "summary", BlockFirst: true),
                 }),
             new TemplateSettingsTab(
                 Id: "clip",
-                Title: "端头卡位与检查",
+                Label: "端头卡位与检查",
                 Groups: new[]
                 {
                     new TemplateSettingsGroup("issues-clip", "需要处理",
-                        Array.Empty<TemplateSettingsField>(), role: "issues", locked: true),
+                        Array.Empty<TemplateSettingsField>(), BlockId: "issues", BlockFirst: true),
                     new TemplateSettingsGroup("ends", "两端卡位", new TemplateSettingsField[]
                     {
                         new("A.id", IsHidden: true), new("B.id", IsHidden: true),
-                    }, role: "ends", locked: true),
+                    }, BlockId: "ends", BlockFirst: true),
                     new TemplateSettingsGroup("end", "当前端卡位",
                         EndFields("A").Concat(EndFields("B")).Concat(new[] { new TemplateSettingsField("ci") }).Concat(Positions()).ToArray(),
-                        role: "clip-figure"),
-                    new TemplateSettingsGroup("checks", "检查（按层分开）", Array.Empty<TemplateSettingsField>(), role: "checks"),
+                        BlockId: "clip-figure"),
+                    new TemplateSettingsGroup("checks", "检查（按层分开）", Array.Empty<TemplateSettingsField>(), BlockId: "checks"),
                     new TemplateSettingsGroup("sequence", "使用顺序", Array.Empty<TemplateSettingsField>(), true, "sequence"),
                     new TemplateSettingsGroup("summary-clip", "成品摘要", Array.Empty<TemplateSettingsField>(),
-                        role: "summary", locked: true),
+                        BlockId: "summary", BlockFirst: true),
                 }),
         });
 }

@@ -38,7 +38,7 @@ public static class DeskPlateSettingsPresentation
                         ["classic"] = "经典文字",
                         ["qr"] = "二维码立牌"
                     })
-                ], Note: "use-note"),
+                ], BlockId: "use-note"),
                 new TemplateSettingsGroup("structure", "结构款式", [
                     new TemplateSettingsField("structure", TemplateSettingsEditor.GraphicChoice, 3, new Dictionary<string, string>
                     {
@@ -46,7 +46,7 @@ public static class DeskPlateSettingsPresentation
                         ["S02"] = "可换插片",
                         ["S03"] = "双面三角"
                     })
-                ], Note: "structure-note"),
+                ], BlockId: "structure-note"),
                 new TemplateSettingsGroup("outline", "牌面外形", [
                     new TemplateSettingsField("shape", TemplateSettingsEditor.GraphicChoice, 3, new Dictionary<string, string>
                     {
@@ -54,20 +54,20 @@ public static class DeskPlateSettingsPresentation
                         ["chamfer"] = "切角",
                         ["arch"] = "拱顶"
                     })
-                ], Note: "shape-note"),
+                ], BlockId: "shape-note"),
                 new TemplateSettingsGroup("dimensions", "牌面尺寸与角度", [
                     new TemplateSettingsField("width"),
                     new TemplateSettingsField("height"),
                     new TemplateSettingsField("angle")
                 ]),
-                new TemplateSettingsGroup("summary", "成品外包络（上次有效结果）", [], Note: "summary"),
+                new TemplateSettingsGroup("summary", "成品外包络（上次有效结果）", [], BlockId: "summary"),
                 new TemplateSettingsGroup("more-structure", "更多结构设置", [
                     new TemplateSettingsField("thickness"),
                     new TemplateSettingsField("corner"),
                     new TemplateSettingsField("chamfer"),
                     new TemplateSettingsField("backInitialized"),
                     new TemplateSettingsField("qrBackInitialized")
-                ], AdvancedDisclosure: true)
+                ], Collapsed: true)
             ]),
             new TemplateSettingsTab("content", "文字与图案", [
                 new TemplateSettingsGroup("face", "两面内容", [
@@ -77,7 +77,7 @@ public static class DeskPlateSettingsPresentation
                         ["same"] = "两面同内容",
                         ["separate"] = "正反面分别编辑"
                     })
-                ], Note: "face-target", FaceRelevant: true),
+                ], BlockId: "face-target", BlockFirst: true),
                 new TemplateSettingsGroup("front-title", "标题", [
                     new TemplateSettingsField("frontTitle"),
                     new TemplateSettingsField("frontSubOn"),
@@ -91,7 +91,7 @@ public static class DeskPlateSettingsPresentation
                 new TemplateSettingsGroup("font", "字体", [
                     new TemplateSettingsField("fontMain", TemplateSettingsEditor.Font),
                     new TemplateSettingsField("fontSub", TemplateSettingsEditor.FontFace)
-                ], Note: "font-note"),
+                ], BlockId: "font-note"),
                 new TemplateSettingsGroup("size-mode", "字高", [
                     new TemplateSettingsField("sizeMode", ChoiceLabels: new Dictionary<string, string>
                     {
@@ -100,23 +100,23 @@ public static class DeskPlateSettingsPresentation
                     }),
                     new TemplateSettingsField("titleHeight"),
                     new TemplateSettingsField("subtitleHeight")
-                ], Note: "text-height"),
+                ], BlockId: "text-height"),
                 new TemplateSettingsGroup("front-layout", "图文构图", [
                     new TemplateSettingsField("frontLayout", TemplateSettingsEditor.GraphicChoice, 4, LayoutLabels, true)
                 ]),
                 new TemplateSettingsGroup("front-pattern", "图案", [
                     new TemplateSettingsField("frontPattern", TemplateSettingsEditor.GraphicChoice, 4, PatternLabels, true)
-                ], Note: "pattern-tools", FaceRelevant: true),
+                ], BlockId: "pattern-tools", BlockFirst: true),
                 new TemplateSettingsGroup("back-layout", "背面图文构图", [
                     new TemplateSettingsField("backLayout", TemplateSettingsEditor.GraphicChoice, 4, LayoutLabels, true)
                 ]),
                 new TemplateSettingsGroup("back-pattern", "背面图案", [
                     new TemplateSettingsField("backPattern", TemplateSettingsEditor.GraphicChoice, 4, PatternLabels, true)
-                ], Note: "pattern-tools-back", FaceRelevant: true),
-                new TemplateSettingsGroup("pattern-import", "导入与编辑平面图案", [], Note: "import-editor"),
+                ], BlockId: "pattern-tools-back", BlockFirst: true),
+                new TemplateSettingsGroup("pattern-import", "导入与编辑平面图案", [], BlockId: "import-editor"),
                 new TemplateSettingsGroup("border", "边框", [
                     new TemplateSettingsField("border", TemplateSettingsEditor.GraphicChoice, 2)
-                ], Note: "border-note"),
+                ], BlockId: "border-note"),
                 new TemplateSettingsGroup("more-text", "更多设置", [
                     new TemplateSettingsField("alignment", ChoiceLabels: new Dictionary<string, string>
                     {
@@ -144,7 +144,7 @@ public static class DeskPlateSettingsPresentation
                         ["samecode"] = "同码不同标题",
                         ["separate"] = "两面独立内容"
                     })
-                ], Note: "face-target", FaceRelevant: true),
+                ], BlockId: "face-target", BlockFirst: true),
                 new TemplateSettingsGroup("qr-type", "内容类型", [
                     new TemplateSettingsField("qrFrontType", ChoiceLabels: new Dictionary<string, string>
                     {
@@ -180,7 +180,7 @@ public static class DeskPlateSettingsPresentation
                     }),
                     new TemplateSettingsField("qrBackPassword", TemplateSettingsEditor.Secret),
                     new TemplateSettingsField("qrBackHidden")
-                ], Note: "qr-payload-note"),
+                ], BlockId: "qr-payload-note"),
                 new TemplateSettingsGroup("qr-title", "标题 / 说明", [
                     new TemplateSettingsField("qrFrontTitle"),
                     new TemplateSettingsField("qrFrontSubOn"),
@@ -196,7 +196,7 @@ public static class DeskPlateSettingsPresentation
                     new TemplateSettingsField("qrFrontModule"),
                     new TemplateSettingsField("qrBackTotal"),
                     new TemplateSettingsField("qrBackModule")
-                ], Note: "qr-derived"),
+                ], BlockId: "qr-derived"),
                 new TemplateSettingsGroup("qr-layout", "版式与码外图标", [
                     new TemplateSettingsField("qrLayout", TemplateSettingsEditor.GraphicChoice, 3, new Dictionary<string, string>
                     {
@@ -215,8 +215,8 @@ public static class DeskPlateSettingsPresentation
                     new TemplateSettingsField("qrOffsetX"),
                     new TemplateSettingsField("qrOffsetY")
                 ]),
-                new TemplateSettingsGroup("qr-preview", "码图预览", [], Note: "qr-preview"),
-                new TemplateSettingsGroup("qr-status", "分层状态", [], Note: "qr-status"),
+                new TemplateSettingsGroup("qr-preview", "码图预览", [], BlockId: "qr-preview"),
+                new TemplateSettingsGroup("qr-status", "分层状态", [], BlockId: "qr-status"),
                 new TemplateSettingsGroup("qr-more", "更多二维码设置", [
                     new TemplateSettingsField("qrSizeMode", ChoiceLabels: new Dictionary<string, string>
                     {
@@ -260,10 +260,10 @@ public static class DeskPlateSettingsPresentation
                     new TemplateSettingsField("patternRaise", IsReference: true),
                     new TemplateSettingsField("tracking", IsReference: true)
                 ], true),
-                new TemplateSettingsGroup("qr-manufacturing", "制造说明", [], Note: "qr-manufacturing")
+                new TemplateSettingsGroup("qr-manufacturing", "制造说明", [], BlockId: "qr-manufacturing")
             ], new TemplateFieldPresentationRule("use", "qr")),
             new TemplateSettingsTab("base", "底座与配合", [
-                new TemplateSettingsGroup("parts", "部件", [], Note: "parts"),
+                new TemplateSettingsGroup("parts", "部件", [], BlockId: "parts"),
                 new TemplateSettingsGroup("s01-base", "底座", [
                     new TemplateSettingsField("baseWidth"),
                     new TemplateSettingsField("baseDepth"),
@@ -277,12 +277,12 @@ public static class DeskPlateSettingsPresentation
                     }),
                     new TemplateSettingsField("supportThickness"),
                     new TemplateSettingsField("padGrooves")
-                ], Note: "support-note"),
+                ], BlockId: "support-note"),
                 new TemplateSettingsGroup("fit", "插片与配合", [
                     new TemplateSettingsField("insertDepth"),
                     new TemplateSettingsField("clearance"),
                     new TemplateSettingsField("tongueWidth")
-                ], Note: "fit"),
+                ], BlockId: "fit"),
                 new TemplateSettingsGroup("s02-base", "底座", [
                     new TemplateSettingsField("slotBaseWidth"),
                     new TemplateSettingsField("slotBaseDepth"),
@@ -290,8 +290,8 @@ public static class DeskPlateSettingsPresentation
                 ]),
                 new TemplateSettingsGroup("s03", "三角结构", [
                     new TemplateSettingsField("triBaseThickness")
-                ], Note: "s03-summary"),
-                new TemplateSettingsGroup("assembly", "装配与输出", [], Note: "assembly-output")
+                ], BlockId: "s03-summary"),
+                new TemplateSettingsGroup("assembly", "装配与输出", [], BlockId: "assembly-output")
             ])
         ]);
 }

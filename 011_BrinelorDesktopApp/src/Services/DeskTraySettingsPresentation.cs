@@ -131,8 +131,8 @@ public static class DeskTraySettingsPresentation
                         "issues-shape",
                         "需要处理",
                         Array.Empty<TemplateSettingsField>(),
-                        note: "issues",
-                        manageable: true),
+                        BlockId: "issues",
+                        BlockFirst: true),
                     new TemplateSettingsGroup(
                         "outline",
                         "外形",
@@ -141,7 +141,7 @@ public static class DeskTraySettingsPresentation
                             new TemplateSettingsField(
                                 "shape", TemplateSettingsEditor.GraphicChoice, 3, ShapeLabels),
                         },
-                        note: "shape-note"),
+                        BlockId: "shape-note"),
                     new TemplateSettingsGroup(
                         "basis",
                         "尺寸依据",
@@ -150,7 +150,7 @@ public static class DeskTraySettingsPresentation
                             new TemplateSettingsField(
                                 "basis", TemplateSettingsEditor.GraphicChoice, 2, BasisLabels),
                         },
-                        note: "basis-note"),
+                        BlockId: "basis-note"),
                     new TemplateSettingsGroup(
                         "dims",
                         "外形尺寸",
@@ -167,7 +167,7 @@ public static class DeskTraySettingsPresentation
                             new TemplateSettingsField("H"),
                             new TemplateSettingsField("t"),
                         },
-                        note: "dims-derived"),
+                        BlockId: "dims-derived"),
                     new TemplateSettingsGroup(
                         "summary",
                         "外形 · 上口 · 平底",
@@ -186,13 +186,13 @@ public static class DeskTraySettingsPresentation
                                     ["pencil"] = "短件",
                                 }),
                         },
-                        note: "summary"),
+                        BlockId: "summary"),
                     new TemplateSettingsGroup(
                         "measure",
                         "俯视测量示意",
                         Array.Empty<TemplateSettingsField>(),
-                        collapsible: true,
-                        note: "measure-figure"),
+                        Collapsed: true,
+                        BlockId: "measure-figure"),
                     new TemplateSettingsGroup(
                         "more",
                         "更多：壁厚与圆角",
@@ -205,7 +205,7 @@ public static class DeskTraySettingsPresentation
                             new TemplateSettingsField("rt"),
                             new TemplateSettingsField("rn"),
                         },
-                        collapsible: true),
+                        Collapsed: true),
                 }),
             new TemplateSettingsTab(
                 "zone",
@@ -216,8 +216,8 @@ public static class DeskTraySettingsPresentation
                         "issues-zone",
                         "需要处理",
                         Array.Empty<TemplateSettingsField>(),
-                        note: "issues",
-                        manageable: true),
+                        BlockId: "issues",
+                        BlockFirst: true),
                     new TemplateSettingsGroup(
                         "layout",
                         "分区",
@@ -226,7 +226,7 @@ public static class DeskTraySettingsPresentation
                             new TemplateSettingsField(
                                 "layout", TemplateSettingsEditor.GraphicChoice, 2, LayoutLabels),
                         },
-                        note: "layout-note"),
+                        BlockId: "layout-note"),
                     new TemplateSettingsGroup(
                         "layout-params",
                         "分区参数",
@@ -283,11 +283,11 @@ public static class DeskTraySettingsPresentation
                             new TemplateSettingsField("Ls"),
                             new TemplateSettingsField("td"),
                         },
-                        note: "layout-params-note"),
+                        BlockId: "layout-params-note"),
                     new TemplateSettingsGroup(
-                        "zones", "俯视分区与区域", Array.Empty<TemplateSettingsField>(), note: "zone-map"),
+                        "zones", "俯视分区与区域", Array.Empty<TemplateSettingsField>(), BlockId: "zone-map"),
                     new TemplateSettingsGroup(
-                        "region", "所选区域", Array.Empty<TemplateSettingsField>(), note: "region"),
+                        "region", "所选区域", Array.Empty<TemplateSettingsField>(), BlockId: "region"),
                     new TemplateSettingsGroup(
                         "rim",
                         "盘沿截面",
@@ -299,7 +299,7 @@ public static class DeskTraySettingsPresentation
                             new TemplateSettingsField("eo"),
                             new TemplateSettingsField("al"),
                         },
-                        note: "section-figure"),
+                        BlockId: "section-figure"),
                     new TemplateSettingsGroup(
                         "notch",
                         "取物缺口",
@@ -313,7 +313,7 @@ public static class DeskTraySettingsPresentation
                             new TemplateSettingsField(
                                 "ntZone", TemplateSettingsEditor.Default, 4, ZoneLabels, CompactChoices: true),
                         },
-                        note: "notch-note"),
+                        BlockId: "notch-note"),
                 }),
             new TemplateSettingsTab(
                 "deco",
@@ -324,10 +324,10 @@ public static class DeskTraySettingsPresentation
                         "issues-deco",
                         "需要处理",
                         Array.Empty<TemplateSettingsField>(),
-                        note: "issues",
-                        manageable: true),
+                        BlockId: "issues",
+                        BlockFirst: true),
                     new TemplateSettingsGroup(
-                        "target", "装饰目标", Array.Empty<TemplateSettingsField>(), note: "deco-target"),
+                        "target", "装饰目标", Array.Empty<TemplateSettingsField>(), BlockId: "deco-target"),
                     new TemplateSettingsGroup(
                         "floor",
                         "盘底装饰 · 凹刻",
@@ -355,7 +355,7 @@ public static class DeskTraySettingsPresentation
                                 }),
                             new TemplateSettingsField("flD"),
                         },
-                        note: "floor-note"),
+                        BlockId: "floor-note"),
                     new TemplateSettingsGroup(
                         "floor-pattern",
                         "盘底图案",
@@ -368,8 +368,8 @@ public static class DeskTraySettingsPresentation
                                 DoorSignSettingsPresentation.PatternLabels,
                                 CompactChoices: true),
                         },
-                        note: "floor-pattern-tools",
-                        manageable: true),
+                        BlockId: "floor-pattern-tools",
+                        BlockFirst: true),
                     new TemplateSettingsGroup(
                         "front",
                         "前侧标识区 · 凸起",
@@ -384,7 +384,7 @@ public static class DeskTraySettingsPresentation
                             new TemplateSettingsField("frDx"),
                             new TemplateSettingsField("frRel"),
                         },
-                        note: "front-elevation"),
+                        BlockId: "front-elevation"),
                     new TemplateSettingsGroup(
                         "front-pattern",
                         "前侧图案",
@@ -397,14 +397,14 @@ public static class DeskTraySettingsPresentation
                                 DoorSignSettingsPresentation.PatternLabels,
                                 CompactChoices: true),
                         },
-                        note: "front-pattern-tools",
-                        manageable: true),
+                        BlockId: "front-pattern-tools",
+                        BlockFirst: true),
                     new TemplateSettingsGroup(
                         "resources",
                         "资源与依赖",
                         Array.Empty<TemplateSettingsField>(),
-                        collapsible: true,
-                        note: "resources"),
+                        Collapsed: true,
+                        BlockId: "resources"),
                 }),
         });
 }

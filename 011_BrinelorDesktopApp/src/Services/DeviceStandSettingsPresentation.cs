@@ -66,7 +66,7 @@ public static class DeviceStandSettingsPresentation
                             new TemplateSettingsField("usage", TemplateSettingsEditor.GraphicChoice, 2, ChoiceLabels: UsageLabels),
                             new TemplateSettingsField("orient", TemplateSettingsEditor.GraphicChoice, 2, ChoiceLabels: OrientLabels),
                         },
-                        note: "usage-note"),
+                        BlockId: "usage-note"),
                     new TemplateSettingsGroup(
                         "device-size",
                         "参考设备（不打印）",
@@ -76,7 +76,7 @@ public static class DeviceStandSettingsPresentation
                             new TemplateSettingsField("dH", ChoiceColumns: 4, CompactChoices: false),
                             new TemplateSettingsField("dT", ChoiceColumns: 4, CompactChoices: false),
                         },
-                        note: "device-figure"),
+                        BlockId: "device-figure"),
                     new TemplateSettingsGroup(
                         "angle",
                         "角度",
@@ -89,8 +89,8 @@ public static class DeviceStandSettingsPresentation
                                 RangeDecimals: 2,
                                 Mirror: new TemplateFieldMirror("angMode", "vert", 90d, "DeviceStand.Ui.Beta")),
                         },
-                        note: "angle-figure"),
-                    new TemplateSettingsGroup("fit", "设备容纳", new TemplateSettingsField[] { new("gap", ChoiceColumns: 4, CompactChoices: false) }, note: "fit-note"),
+                        BlockId: "angle-figure"),
+                    new TemplateSettingsGroup("fit", "设备容纳", new TemplateSettingsField[] { new("gap", ChoiceColumns: 4, CompactChoices: false) }, BlockId: "fit-note"),
                     new TemplateSettingsGroup(
                         "screen",
                         "有效屏幕区（选填）",
@@ -101,7 +101,7 @@ public static class DeviceStandSettingsPresentation
                             new TemplateSettingsField("scr.t", ChoiceColumns: 4, CompactChoices: false),
                             new TemplateSettingsField("scr.s", ChoiceColumns: 4, CompactChoices: false),
                         },
-                        note: "screen-note"),
+                        BlockId: "screen-note"),
                     new TemplateSettingsGroup(
                         "cam",
                         "背面凸起 / 接触禁区（选填）",
@@ -114,12 +114,12 @@ public static class DeviceStandSettingsPresentation
                             new TemplateSettingsField("cam.h", ChoiceColumns: 4, CompactChoices: false),
                             new TemplateSettingsField("cam.p", ChoiceColumns: 4, CompactChoices: false),
                         },
-                        note: "cam-note"),
+                        BlockId: "cam-note"),
                     new TemplateSettingsGroup(
                         "more",
                         "更多：外形圆角与质量",
                         new[] { new TemplateSettingsField("dR", ChoiceColumns: 4, CompactChoices: false), new TemplateSettingsField("dM", ChoiceColumns: 4, CompactChoices: false) },
-                        defaultExpanded: true),
+                        Collapsed: true),
                 }),
             new TemplateSettingsTab(
                 "stand",
@@ -131,7 +131,7 @@ public static class DeviceStandSettingsPresentation
                         "struct",
                         "结构",
                         new[] { new TemplateSettingsField("struct", TemplateSettingsEditor.GraphicChoice, ChoiceColumns: 3, ChoiceLabels: StructLabels) },
-                        note: "struct-note"),
+                        BlockId: "struct-note"),
                     new TemplateSettingsGroup(
                         "sizing",
                         "支承规格",
@@ -139,7 +139,7 @@ public static class DeviceStandSettingsPresentation
                             .Concat(DeviceStandTemplateDefinition.SizingKeys
                                 .Select(k => new TemplateSettingsField(DeviceStandTemplateDefinition.ManualId(k), ChoiceColumns: 4, CompactChoices: false, IsHidden: true)))
                             .ToArray(),
-                        note: "sizing-note"),
+                        BlockId: "sizing-note"),
                     new TemplateSettingsGroup(
                         "base",
                         "底座",
@@ -155,7 +155,7 @@ public static class DeviceStandSettingsPresentation
                             new TemplateSettingsField("tb", ChoiceColumns: 4, CompactChoices: false),
                             new TemplateSettingsField("rb", ChoiceColumns: 4, CompactChoices: false),
                         },
-                        note: "base-derived"),
+                        BlockId: "base-derived"),
                     new TemplateSettingsGroup(
                         "support",
                         "承托、托台与前挡",
@@ -169,7 +169,7 @@ public static class DeviceStandSettingsPresentation
                             new TemplateSettingsField("liftMode", ChoiceLabels: ModeLabels),
                             new TemplateSettingsField("lift", ChoiceColumns: 4, CompactChoices: false, RangeDecimals: 2),
                         },
-                        note: "support-figure"),
+                        BlockId: "support-figure"),
                     new TemplateSettingsGroup(
                         "strut",
                         "后撑与横梁",
@@ -179,7 +179,7 @@ public static class DeviceStandSettingsPresentation
                             new TemplateSettingsField("ra", ChoiceColumns: 4, CompactChoices: false),
                             new TemplateSettingsField("tx", ChoiceColumns: 4, CompactChoices: false),
                         },
-                        note: "strut-note"),
+                        BlockId: "strut-note"),
                     new TemplateSettingsGroup(
                         "joint",
                         "插接（两片配合）",
@@ -195,8 +195,8 @@ public static class DeviceStandSettingsPresentation
                             new TemplateSettingsField("wb", ChoiceColumns: 4, CompactChoices: false),
                             new TemplateSettingsField("bh", ChoiceColumns: 4, CompactChoices: false),
                         },
-                        note: "joint-figure"),
-                    new TemplateSettingsGroup("insert", "装入轨迹与观察", Array.Empty<TemplateSettingsField>(), note: "insert-figure"),
+                        BlockId: "joint-figure"),
+                    new TemplateSettingsGroup("insert", "装入轨迹与观察", Array.Empty<TemplateSettingsField>(), BlockId: "insert-figure"),
                     new TemplateSettingsGroup(
                         "pads",
                         "脚垫槽与另备脚垫（选填）",
@@ -209,7 +209,7 @@ public static class DeviceStandSettingsPresentation
                             new TemplateSettingsField("pad.m", ChoiceColumns: 4, CompactChoices: false),
                             new TemplateSettingsField("pad.use"),
                         },
-                        note: "pad-figure"),
+                        BlockId: "pad-figure"),
                     new TemplateSettingsGroup("summary", "成品摘要", Array.Empty<TemplateSettingsField>(), false, "summary", true),
                 }),
             new TemplateSettingsTab(
@@ -227,7 +227,7 @@ public static class DeviceStandSettingsPresentation
                             new TemplateSettingsField("chg.edge", ChoiceLabels: EdgeLabels),
                             new TemplateSettingsField("chg.pos", ChoiceColumns: 4, CompactChoices: false),
                         },
-                        note: "port-note"),
+                        BlockId: "port-note"),
                     new TemplateSettingsGroup(
                         "plug",
                         "接头包络",
@@ -239,7 +239,7 @@ public static class DeviceStandSettingsPresentation
                             new TemplateSettingsField("chg.s", ChoiceColumns: 4, CompactChoices: false),
                             new TemplateSettingsField("chg.d", ChoiceColumns: 4, CompactChoices: false),
                         },
-                        note: "plug-note"),
+                        BlockId: "plug-note"),
                     new TemplateSettingsGroup(
                         "boot",
                         "护套与弯曲包络（候选）",
@@ -259,7 +259,7 @@ public static class DeviceStandSettingsPresentation
                             new TemplateSettingsField("chg.chc", ChoiceColumns: 4, CompactChoices: false),
                             new TemplateSettingsField("chg.desk", ChoiceColumns: 4, CompactChoices: false),
                         },
-                        note: "charge-figure"),
+                        BlockId: "charge-figure"),
                     new TemplateSettingsGroup("summary-charging", "成品摘要", Array.Empty<TemplateSettingsField>(), false, "summary", true),
                 }),
         });

@@ -206,9 +206,9 @@ public static class EmbossToolSettingsPresentation
     /// </summary>
     private static IEnumerable<TemplateSettingsGroup> Top(string tab) =>
     [
-        new("issues-" + tab, "需要处理", [], FollowsParent: false, Role: "issues", RestoreAll: true),
-        new("tips-" + tab, "提示（不阻止）", [], FollowsParent: false, Role: "tips", RestoreAll: true),
-        new("identity-" + tab, "生成身份", [], FollowsParent: false, Role: "identity", RestoreAll: true),
+        new("issues-" + tab, "需要处理", [], Collapsed: false, BlockId: "issues", BlockFirst: true),
+        new("tips-" + tab, "提示（不阻止）", [], Collapsed: false, BlockId: "tips", BlockFirst: true),
+        new("identity-" + tab, "生成身份", [], Collapsed: false, BlockId: "identity", BlockFirst: true),
     ];
 
     /// <summary>
@@ -228,7 +228,7 @@ public static class EmbossToolSettingsPresentation
             [
                 new TemplateSettingsField("preset", IsHidden: true),
                 new TemplateSettingsField("style", ChoiceLabels: StyleLabels, CompactChoices: true),
-            ], FollowsParent: false, Role: "preset", RestoreAll: true),
+            ], Collapsed: false, BlockId: "preset", BlockFirst: true),
 
             new("shape", "工具结构与板形",
             [
@@ -242,24 +242,24 @@ public static class EmbossToolSettingsPresentation
                 new TemplateSettingsField("o.L"),
                 new TemplateSettingsField("o.rot"),
                 new TemplateSettingsField("k.t"),
-            ], FollowsParent: false, Role: "outer-source", RestoreAll: true),
+            ], Collapsed: false, BlockId: "outer-source", BlockFirst: true),
             new("roller", "滚筒基体（等半径圆柱；另一结构的数据休眠保留）",
             [
                 new TemplateSettingsField("r.R0"),
                 new TemplateSettingsField("r.B"),
                 new TemplateSettingsField("r.band"),
-            ], FollowsParent: false, Role: "roller-readout"),
+            ], Collapsed: false, BlockId: "roller-readout"),
             new("pol", "工具极性与深度",
             [
                 new TemplateSettingsField("k.pol", ChoiceLabels: PolarityLabels, CompactChoices: true),
                 new TemplateSettingsField("k.a"),
-            ], FollowsParent: false, Role: "pol-readout"),
+            ], Collapsed: false, BlockId: "pol-readout"),
             new("margin", "内容安全边距与检查条件",
             [
                 new TemplateSettingsField("k.m"),
                 new TemplateSettingsField("k.rmin"),
                 new TemplateSettingsField("r.mw"),
-            ], FollowsParent: false, Role: "margin-readout"),
+            ], Collapsed: false, BlockId: "margin-readout"),
             new("src", "纹理内容来源",
             [
                 new TemplateSettingsField("i.on"),
@@ -267,22 +267,22 @@ public static class EmbossToolSettingsPresentation
                 new TemplateSettingsField("i.lib", IsHidden: true),
                 new TemplateSettingsField("i.items", IsHidden: true),
                 new TemplateSettingsField("i.svg", IsHidden: true),
-            ], FollowsParent: false, Role: "art-source", RestoreAll: true),
+            ], Collapsed: false, BlockId: "art-source", BlockFirst: true),
             new("place", "图案布局",
             [
                 new TemplateSettingsField("i.dx"),
                 new TemplateSettingsField("i.dy"),
                 new TemplateSettingsField("i.sc"),
                 new TemplateSettingsField("i.rot"),
-            ], FollowsParent: false, Role: "place-readout"),
-            new("stroke", "纹理线宽", [new TemplateSettingsField("k.w")], FollowsParent: false, Role: "stroke-readout"),
+            ], Collapsed: false, BlockId: "place-readout"),
+            new("stroke", "纹理线宽", [new TemplateSettingsField("k.w")], Collapsed: false, BlockId: "stroke-readout"),
 
             new("text1", "主行文字",
                 [.. Line(1)],
-                FollowsParent: false, Role: "text1-readout"),
+                Collapsed: false, BlockId: "text1-readout"),
             new("text2", "副行文字",
                 [.. Line(2)],
-                FollowsParent: true, Role: "text2-readout"),
+                Collapsed: true, BlockId: "text2-readout"),
 
             new("trace", "描摹参考图（只在 2D 画布显示，不进入制造路径）",
             [
@@ -291,8 +291,8 @@ public static class EmbossToolSettingsPresentation
                 new TemplateSettingsField("tr", IsHidden: true),
             ], true, "trace-readout"),
 
-            new("observe", "观察与参考", [], FollowsParent: false, Role: "observe"),
-            new("summary-shape", "成品摘要", [], FollowsParent: false, Role: "summary", RestoreAll: true),
+            new("observe", "观察与参考", [], Collapsed: false, BlockId: "observe"),
+            new("summary-shape", "成品摘要", [], Collapsed: false, BlockId: "summary", BlockFirst: true),
         ]),
 
         // ====== 重复与接缝 ======
@@ -310,7 +310,7 @@ public static class EmbossToolSettingsPresentation
                 new TemplateSettingsField("ar.ox"),
                 new TemplateSettingsField("ar.oy"),
                 new TemplateSettingsField("ar.clip", ChoiceLabels: ClipLabels, CompactChoices: true),
-            ], FollowsParent: false, Role: "array-readout"),
+            ], Collapsed: false, BlockId: "array-readout"),
             new("cyl", "圆周周期",
                 [
                     new TemplateSettingsField("cy.on"),
@@ -319,14 +319,14 @@ public static class EmbossToolSettingsPresentation
                     new TemplateSettingsField("cy.px"),
                     new TemplateSettingsField("cy.ox"),
                 .. Optional("cy.tpu"),
-                ], FollowsParent: false, Role: "cyl-readout"),
+                ], Collapsed: false, BlockId: "cyl-readout"),
             new("seam", "相位与接缝",
             [
                 new TemplateSettingsField("r.ph"),
                 new TemplateSettingsField("r.seam"),
-            ], FollowsParent: false, Role: "seam-readout"),
-            new("view", "展开与印迹（解释图，不是打印件）", [], FollowsParent: false, Role: "view-readout"),
-            new("summary-art", "成品摘要", [], FollowsParent: false, Role: "summary", RestoreAll: true),
+            ], Collapsed: false, BlockId: "seam-readout"),
+            new("view", "展开与印迹（解释图，不是打印件）", [], Collapsed: false, BlockId: "view-readout"),
+            new("summary-art", "成品摘要", [], Collapsed: false, BlockId: "summary", BlockFirst: true),
         ]),
 
         // ====== 装配与检查 ======
@@ -346,7 +346,7 @@ public static class EmbossToolSettingsPresentation
                 new TemplateSettingsField("y.yf"),
                 new TemplateSettingsField("y.hw"),
                 new TemplateSettingsField("y.hl"),
-            ], FollowsParent: false, Role: "yoke-readout"),
+            ], Collapsed: false, BlockId: "yoke-readout"),
             new("hw", "另备轴紧固组（参考，不打印；示例占位，非指定标准件）",
             [
                 new TemplateSettingsField("hw.use"),
@@ -363,13 +363,13 @@ public static class EmbossToolSettingsPresentation
                 new TemplateSettingsField("hw.wt"),
                 new TemplateSettingsField("hw.nt"),
                 new TemplateSettingsField("hw.nf"),
-            ], FollowsParent: false, Role: "hw-readout"),
+            ], Collapsed: false, BlockId: "hw-readout"),
             new("fit", "配合读数（单边径向、轴向端面逐对判定）",
             [
                 new TemplateSettingsField("hw.ed"),
                 new TemplateSettingsField("hw.ax"),
                 new TemplateSettingsField("hw.ea"),
-            ], FollowsParent: false, Role: "fit-readout"),
+            ], Collapsed: false, BlockId: "fit-readout"),
             new("mat", "材料试片（不打印、不计入包络）",
             [
                 new TemplateSettingsField("mt.use"),
@@ -380,7 +380,7 @@ public static class EmbossToolSettingsPresentation
                 new TemplateSettingsField("mt.w"),
                 new TemplateSettingsField("mt.d"),
                 new TemplateSettingsField("mt.D"),
-            ], FollowsParent: false, Role: "mat-readout"),
+            ], Collapsed: false, BlockId: "mat-readout"),
             new("sup", "刚性支承面（有限范围；不打印）",
             [
                 new TemplateSettingsField("sp.use"),
@@ -392,7 +392,7 @@ public static class EmbossToolSettingsPresentation
                 new TemplateSettingsField("sp.d"),
                 new TemplateSettingsField("sp.z"),
                 new TemplateSettingsField("sp.ez"),
-            ], FollowsParent: false, Role: "sup-readout"),
+            ], Collapsed: false, BlockId: "sup-readout"),
             new("proc", "过程（每段有起点、终点、运动对象和固定对象）",
             [
                 new TemplateSettingsField("mv.proc", IsHidden: true),
@@ -402,8 +402,8 @@ public static class EmbossToolSettingsPresentation
                 new TemplateSettingsField("mv.n"),
                 new TemplateSettingsField("mv.rkm", ChoiceLabels: RadiusLabels, CompactChoices: true),
                 new TemplateSettingsField("mv.rk"),
-            ], FollowsParent: false, Role: "proc-readout"),
-            new("proc-zoom", "当前段放大", [], FollowsParent: false, Role: "path-zoom"),
+            ], Collapsed: false, BlockId: "proc-readout"),
+            new("proc-zoom", "当前段放大", [], Collapsed: false, BlockId: "path-zoom"),
             new("obs", "参考障碍（刚性盒形测试夹具，不打印）",
             [
                 new TemplateSettingsField("ob.use"),
@@ -416,14 +416,14 @@ public static class EmbossToolSettingsPresentation
                 new TemplateSettingsField("ob.ex"),
                 new TemplateSettingsField("ob.ey"),
                 new TemplateSettingsField("ob.ez"),
-            ], FollowsParent: true, Role: "obs-readout"),
+            ], Collapsed: true, BlockId: "obs-readout"),
             // 检查结果字段不可见：`id.log`／`res.lost`。
             new("status", "软件几何检查（自动；九层分开报告，不合成总绿灯）",
             [
                 new TemplateSettingsField("id.log", IsHidden: true),
                 new TemplateSettingsField("res.lost", IsHidden: true),
-            ], FollowsParent: false, Role: "status-readout"),
-            new("sec", "剖面（真实材料截面）", [], FollowsParent: true, Role: "section-readout"),
+            ], Collapsed: false, BlockId: "status-readout"),
+            new("sec", "剖面（真实材料截面）", [], Collapsed: true, BlockId: "section-readout"),
             new("out", "本次输出姿态与设备（推荐姿态是候选，待切片确认）",
             [
                 new TemplateSettingsField("out.pose", ChoiceLabels: PlatePoseLabels, CompactChoices: true),
@@ -433,24 +433,24 @@ public static class EmbossToolSettingsPresentation
             ], true, "pose-readout"),
 
             new("ck", "软件检查记录（可选链接）", [.. Record("ck")],
-                FollowsParent: true, Role: "ck-record"),
+                Collapsed: true, BlockId: "ck-record"),
             new("pr", "更多：实际打印记录（可选链接）", [.. Record("pr")],
-                FollowsParent: true, Role: "pr-record"),
+                Collapsed: true, BlockId: "pr-record"),
             new("rfit", "更多：实物装配／转动记录（可选链接）", [.. Record("fit")],
-                FollowsParent: true, Role: "fit-record"),
+                Collapsed: true, BlockId: "fit-record"),
             new("us", "更多：实物压纹／脱模／持续使用记录（可选链接）", [.. Record("us")],
-                FollowsParent: true, Role: "us-record"),
-            new("summary-mold", "成品摘要", [], FollowsParent: false, Role: "summary", RestoreAll: true),
+                Collapsed: true, BlockId: "us-record"),
+            new("summary-mold", "成品摘要", [], Collapsed: false, BlockId: "summary", BlockFirst: true),
         ]),
     ]);
 
     /// <summary>返回该登记项所属的页签和组。</summary>
     public static string TabOf(string parameterId) =>
-        Definition.Locate(EmbossToolTemplateDefinition.BaseOf(parameterId)).Tab;
+        Definition.Locate(EmbossToolTemplateDefinition.BaseOf(parameterId)).TabId;
     /// <summary>
     /// Like TabOf, this resolves the id through BaseOf before the lookup, so a derived id lands in
     /// the group of its base parameter.
     /// </summary>
     public static string GroupOf(string parameterId) =>
-        Definition.Locate(EmbossToolTemplateDefinition.BaseOf(parameterId)).Group;
+        Definition.Locate(EmbossToolTemplateDefinition.BaseOf(parameterId)).GroupId;
 }

@@ -104,9 +104,9 @@ public static class HandStampSettingsPresentation
     /// </summary>
     private static IEnumerable<TemplateSettingsGroup> Top(string tab) => new[]
     {
-        new TemplateSettingsGroup("issues-" + tab, "需要处理", Array.Empty<TemplateSettingsField>(), Presentation: "issues", AlwaysVisible: true),
-        new TemplateSettingsGroup("tips-" + tab, "提示（不阻止）", Array.Empty<TemplateSettingsField>(), Presentation: "tips", AlwaysVisible: true),
-        new TemplateSettingsGroup("identity-" + tab, "生成身份", Array.Empty<TemplateSettingsField>(), Presentation: "identity", AlwaysVisible: true),
+        new TemplateSettingsGroup("issues-" + tab, "需要处理", Array.Empty<TemplateSettingsField>(), BlockId: "issues", BlockFirst: true),
+        new TemplateSettingsGroup("tips-" + tab, "提示（不阻止）", Array.Empty<TemplateSettingsField>(), BlockId: "tips", BlockFirst: true),
+        new TemplateSettingsGroup("identity-" + tab, "生成身份", Array.Empty<TemplateSettingsField>(), BlockId: "identity", BlockFirst: true),
     };
 
     /// <summary>
@@ -121,8 +121,8 @@ public static class HandStampSettingsPresentation
             new TemplateSettingsTab("shape", "款式与印面",
             [
                 .. Top("shape"),
-                new TemplateSettingsGroup("style", "候选预设与内容入口", new[] { new TemplateSettingsField("preset", IsHidden: true) }, Presentation: "preset", AlwaysVisible: true),
-                new TemplateSettingsGroup("pol", "阳文／阴文", new[] { new TemplateSettingsField("pol", ChoiceLabels: PolarityLabels, CompactChoices: true) }, Presentation: "pol-readout"),
+                new TemplateSettingsGroup("style", "候选预设与内容入口", new[] { new TemplateSettingsField("preset", IsHidden: true) }, BlockId: "preset", BlockFirst: true),
+                new TemplateSettingsGroup("pol", "阳文／阴文", new[] { new TemplateSettingsField("pol", ChoiceLabels: PolarityLabels, CompactChoices: true) }, BlockId: "pol-readout"),
                 new TemplateSettingsGroup("shape", "印面外形与尺寸", new[]
                 {
                     new TemplateSettingsField("o.src", ChoiceLabels: OuterSourceLabels, CompactChoices: true),
@@ -134,10 +134,10 @@ public static class HandStampSettingsPresentation
                     new TemplateSettingsField("o.rc"),
                     new TemplateSettingsField("o.L"),
                     new TemplateSettingsField("o.rot"),
-                }, Presentation: "outer-source", AlwaysVisible: true),
-                new TemplateSettingsGroup("margin", "非着墨外边距", new[] { new TemplateSettingsField("k.m") }, Presentation: "margin-readout"),
-                new TemplateSettingsGroup("observe", "观察与参考", Array.Empty<TemplateSettingsField>(), Presentation: "observe"),
-                new TemplateSettingsGroup("summary-shape", "成品摘要", Array.Empty<TemplateSettingsField>(), Presentation: "summary", AlwaysVisible: true),
+                }, BlockId: "outer-source", BlockFirst: true),
+                new TemplateSettingsGroup("margin", "非着墨外边距", new[] { new TemplateSettingsField("k.m") }, BlockId: "margin-readout"),
+                new TemplateSettingsGroup("observe", "观察与参考", Array.Empty<TemplateSettingsField>(), BlockId: "observe"),
+                new TemplateSettingsGroup("summary-shape", "成品摘要", Array.Empty<TemplateSettingsField>(), BlockId: "summary", BlockFirst: true),
             ]),
             new TemplateSettingsTab("art", "图案与文字",
             [
@@ -150,15 +150,15 @@ public static class HandStampSettingsPresentation
                     new TemplateSettingsField("i.items", IsHidden: true),
                     new TemplateSettingsField("i.svg", IsHidden: true),
                     new TemplateSettingsField("blank"),
-                }, Presentation: "art-source", AlwaysVisible: true),
+                }, BlockId: "art-source", BlockFirst: true),
                 new TemplateSettingsGroup("place", "图案整体位置与缩放", new[]
                 {
                     new TemplateSettingsField("i.dx"),
                     new TemplateSettingsField("i.dy"),
                     new TemplateSettingsField("i.sc"),
                     new TemplateSettingsField("i.rot"),
-                }, Presentation: "place-readout"),
-                new TemplateSettingsGroup("stroke", "笔画宽", new[] { new TemplateSettingsField("k.w") }, Presentation: "stroke-readout"),
+                }, BlockId: "place-readout"),
+                new TemplateSettingsGroup("stroke", "笔画宽", new[] { new TemplateSettingsField("k.w") }, BlockId: "stroke-readout"),
                 new TemplateSettingsGroup("text1", "主行文字", [.. Line(1)], false, "text1-readout"),
                 new TemplateSettingsGroup("text2", "副行文字", [.. Line(2)], true, "text2-readout"),
                 new TemplateSettingsGroup("border", "边框", new[]
@@ -166,20 +166,20 @@ public static class HandStampSettingsPresentation
                     new TemplateSettingsField("b.on"),
                     new TemplateSettingsField("b.w"),
                     new TemplateSettingsField("b.c"),
-                }, Presentation: "border-readout"),
+                }, BlockId: "border-readout"),
                 new TemplateSettingsGroup("trace", "描摹参考图（只在 2D 画布显示，不进入制造路径）", new[]
                 {
                     new TemplateSettingsField("tr.use"),
                     new TemplateSettingsField("tr.keep"),
                     new TemplateSettingsField("tr", IsHidden: true),
-                }, Advanced: true, Presentation: "trace-readout"),
-                new TemplateSettingsGroup("imprint", "印迹预览、工作面与内容源", Array.Empty<TemplateSettingsField>(), Presentation: "imprint-readout"),
-                new TemplateSettingsGroup("summary-art", "成品摘要", Array.Empty<TemplateSettingsField>(), Presentation: "summary", AlwaysVisible: true),
+                }, Collapsed: true, BlockId: "trace-readout"),
+                new TemplateSettingsGroup("imprint", "印迹预览、工作面与内容源", Array.Empty<TemplateSettingsField>(), BlockId: "imprint-readout"),
+                new TemplateSettingsGroup("summary-art", "成品摘要", Array.Empty<TemplateSettingsField>(), BlockId: "summary", BlockFirst: true),
             ]),
             new TemplateSettingsTab("mold", "章体与检查",
             [
                 .. Top("mold"),
-                new TemplateSettingsGroup("base", "保底厚度与印面高差", new[] { new TemplateSettingsField("k.t"), new TemplateSettingsField("k.h") }, Presentation: "base-readout"),
+                new TemplateSettingsGroup("base", "保底厚度与印面高差", new[] { new TemplateSettingsField("k.t"), new TemplateSettingsField("k.h") }, BlockId: "base-readout"),
                 new TemplateSettingsGroup("handle", "握柄与打印结构", new[]
                 {
                     new TemplateSettingsField("hl.on"),
@@ -187,7 +187,7 @@ public static class HandStampSettingsPresentation
                     new TemplateSettingsField("hl.hg"), new TemplateSettingsField("hl.dr"), new TemplateSettingsField("hl.de"),
                     new TemplateSettingsField("hl.x"), new TemplateSettingsField("hl.y"),
                     new TemplateSettingsField("hl.fd"), new TemplateSettingsField("hl.ft"), new TemplateSettingsField("hl.cr"),
-                }, Presentation: "handle-readout"),
+                }, BlockId: "handle-readout"),
                 new TemplateSettingsGroup("paper", "纸面参考（不打印）", new[]
                 {
                     new TemplateSettingsField("pp.use"),
@@ -195,12 +195,12 @@ public static class HandStampSettingsPresentation
                     new TemplateSettingsField("pp.x"), new TemplateSettingsField("pp.y"),
                     new TemplateSettingsField("pp.w"), new TemplateSettingsField("pp.d"),
                     new TemplateSettingsField("pp.z"), new TemplateSettingsField("pp.ez"),
-                }, Presentation: "paper-readout"),
+                }, BlockId: "paper-readout"),
                 new TemplateSettingsGroup("proc", "接近／保持／离开过程", new[]
                 {
                     new TemplateSettingsField("mv.d0"), new TemplateSettingsField("mv.d1"),
                     new TemplateSettingsField("mv.x"), new TemplateSettingsField("mv.y"),
-                }, Presentation: "path-readout"),
+                }, BlockId: "path-readout"),
                 new TemplateSettingsGroup("obs", "测试障碍与手部占位（参考，不打印）",
                 [
                     new TemplateSettingsField("ob.use"), new TemplateSettingsField("ob.src", ChoiceLabels: SourceLabels),
@@ -208,28 +208,28 @@ public static class HandStampSettingsPresentation
                     .. Optionals("ob.w", "ob.h", "ob.d"),
                     new TemplateSettingsField("ob.ex"), new TemplateSettingsField("ob.ey"), new TemplateSettingsField("ob.ez"),
                     new TemplateSettingsField("hn.use"),
-                ], Presentation: "obs-readout", Advanced: true),
+                ], BlockId: "obs-readout", Collapsed: true),
                 new TemplateSettingsGroup("status", "软件几何检查（自动；八层分开报告，不合成总绿灯）", new[]
                 {
                     new TemplateSettingsField("id.log", IsHidden: true),
                     new TemplateSettingsField("res.lost", IsHidden: true),
-                }, Presentation: "status-readout"),
-                new TemplateSettingsGroup("sec", "剖面（真实材料截面）", Array.Empty<TemplateSettingsField>(), Advanced: true, Presentation: "section-readout"),
+                }, BlockId: "status-readout"),
+                new TemplateSettingsGroup("sec", "剖面（真实材料截面）", Array.Empty<TemplateSettingsField>(), Collapsed: true, BlockId: "section-readout"),
                 new TemplateSettingsGroup("out", "输出（打印）姿态与设备", new[]
                 {
                     new TemplateSettingsField("out.pose", ChoiceLabels: PoseLabels, CompactChoices: true),
                     new TemplateSettingsField("out.rot"),
-                }, Advanced: true, Presentation: "pose-readout"),
-                new TemplateSettingsGroup("ck", "软件检查记录（可选链接）", [.. Record("ck")], Advanced: true, Presentation: "ck-record"),
-                new TemplateSettingsGroup("pr", "更多：实际打印记录（可选链接）", [.. Record("pr")], Advanced: true, Presentation: "pr-record"),
-                new TemplateSettingsGroup("ik", "更多：实物着墨／图案验证记录（可选链接）", [.. Record("ik")], Advanced: true, Presentation: "ik-record"),
-                new TemplateSettingsGroup("us", "更多：持续使用／清洁记录（可选链接）", [.. Record("us")], Advanced: true, Presentation: "us-record"),
-                new TemplateSettingsGroup("summary-mold", "成品摘要", Array.Empty<TemplateSettingsField>(), Presentation: "summary", AlwaysVisible: true),
+                }, Collapsed: true, BlockId: "pose-readout"),
+                new TemplateSettingsGroup("ck", "软件检查记录（可选链接）", [.. Record("ck")], Collapsed: true, BlockId: "ck-record"),
+                new TemplateSettingsGroup("pr", "更多：实际打印记录（可选链接）", [.. Record("pr")], Collapsed: true, BlockId: "pr-record"),
+                new TemplateSettingsGroup("ik", "更多：实物着墨／图案验证记录（可选链接）", [.. Record("ik")], Collapsed: true, BlockId: "ik-record"),
+                new TemplateSettingsGroup("us", "更多：持续使用／清洁记录（可选链接）", [.. Record("us")], Collapsed: true, BlockId: "us-record"),
+                new TemplateSettingsGroup("summary-mold", "成品摘要", Array.Empty<TemplateSettingsField>(), BlockId: "summary", BlockFirst: true),
             ]),
         });
 
     public static string TabOf(string parameterId) =>
-        Definition.Locate(TorviNia.Core.Templates.HandStampTemplateDefinition.BaseOf(parameterId)).TabKey;
+        Definition.Locate(TorviNia.Core.Templates.HandStampTemplateDefinition.BaseOf(parameterId)).TabId;
 
     /// <summary>
     /// Both lookups strip the parameter id with BaseOf before Locate, so any id that BaseOf maps
@@ -237,5 +237,5 @@ public static class HandStampSettingsPresentation
     /// lookup and differ only in which part of the result they return.
     /// </summary>
     public static string GroupOf(string parameterId) =>
-        Definition.Locate(TorviNia.Core.Templates.HandStampTemplateDefinition.BaseOf(parameterId)).GroupKey;
+        Definition.Locate(TorviNia.Core.Templates.HandStampTemplateDefinition.BaseOf(parameterId)).GroupId;
 }

@@ -109,8 +109,8 @@ public static class HeadphoneStandSettingsPresentation
                 "hp",
                 "耳机与承托",
                 [
-                    new TemplateSettingsGroup("issues-hp", "需要处理", [], kind: "issues", alwaysVisible: true),
-                    new TemplateSettingsGroup("tips-hp", "提示（不阻止）", [], kind: "tips", alwaysVisible: true),
+                    new TemplateSettingsGroup("issues-hp", "需要处理", [], BlockId: "issues", BlockFirst: true),
+                    new TemplateSettingsGroup("tips-hp", "提示（不阻止）", [], BlockId: "tips", BlockFirst: true),
                     new TemplateSettingsGroup("posture", "测量对应姿态",
                         [
                             new TemplateSettingsField("posture", ChoiceColumns: 2, ChoiceLabels: PostureLabels)
@@ -162,14 +162,14 @@ public static class HeadphoneStandSettingsPresentation
                         ],
                         false, "lip-readout", false),
                     new TemplateSettingsGroup("observe", "观察与参考", [], false, "observe", false),
-                    new TemplateSettingsGroup("summary-hp", "成品摘要", [], kind: "summary", alwaysVisible: true)
+                    new TemplateSettingsGroup("summary-hp", "成品摘要", [], BlockId: "summary", BlockFirst: true)
                 ]),
             new TemplateSettingsTab(
                 "style",
                 "款式与尺寸",
                 [
-                    new TemplateSettingsGroup("issues-style", "需要处理", [], kind: "issues", alwaysVisible: true),
-                    new TemplateSettingsGroup("tips-style", "提示（不阻止）", [], kind: "tips", alwaysVisible: true),
+                    new TemplateSettingsGroup("issues-style", "需要处理", [], BlockId: "issues", BlockFirst: true),
+                    new TemplateSettingsGroup("tips-style", "提示（不阻止）", [], BlockId: "tips", BlockFirst: true),
                     new TemplateSettingsGroup("style", "款式",
                         [
                             new TemplateSettingsField(
@@ -227,14 +227,14 @@ public static class HeadphoneStandSettingsPresentation
                             new TemplateSettingsField("w.tp", ChoiceColumns: 2)
                         ]),
                     new TemplateSettingsGroup("wallMore", "更多：背板圆角", [new TemplateSettingsField("w.rp", ChoiceColumns: 2)], true),
-                    new TemplateSettingsGroup("summary-style", "成品摘要", [], kind: "summary", alwaysVisible: true)
+                    new TemplateSettingsGroup("summary-style", "成品摘要", [], BlockId: "summary", BlockFirst: true)
                 ]),
             new TemplateSettingsTab(
                 "mount",
                 "安装与检查",
                 [
-                    new TemplateSettingsGroup("issues-mount", "需要处理", [], kind: "issues", alwaysVisible: true),
-                    new TemplateSettingsGroup("tips-mount", "提示（不阻止）", [], kind: "tips", alwaysVisible: true),
+                    new TemplateSettingsGroup("issues-mount", "需要处理", [], BlockId: "issues", BlockFirst: true),
+                    new TemplateSettingsGroup("tips-mount", "提示（不阻止）", [], BlockId: "tips", BlockFirst: true),
                     new TemplateSettingsGroup("feet", "桌面接触",
                         [
                             new TemplateSettingsField("d.feet", ChoiceColumns: 2, ChoiceLabels: FeetLabels),
@@ -296,7 +296,7 @@ public static class HeadphoneStandSettingsPresentation
                         ],
                         false, "wall-figure", false),
                     new TemplateSettingsGroup("req", "耳罩间隙要求", [new TemplateSettingsField("req.s", ChoiceColumns: 2)]),
-                    new TemplateSettingsGroup("summary-mount", "成品摘要", [], kind: "summary", alwaysVisible: true)
+                    new TemplateSettingsGroup("summary-mount", "成品摘要", [], BlockId: "summary", BlockFirst: true)
                 ])
         ]);
 
@@ -306,5 +306,5 @@ public static class HeadphoneStandSettingsPresentation
     /// layout: each base id should appear in exactly one tab, or Locate decides which match wins.
     /// </summary>
     public static string TabOf(string parameterId)
-        => Definition.Locate(HeadphoneStandTemplateDefinition.BaseOf(parameterId)).tabId;
+        => Definition.Locate(HeadphoneStandTemplateDefinition.BaseOf(parameterId)).TabId;
 }

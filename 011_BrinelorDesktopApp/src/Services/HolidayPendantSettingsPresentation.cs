@@ -146,7 +146,7 @@ public static class HolidayPendantSettingsPresentation
                             new TemplateSettingsField("b.lock"),
                             new TemplateSettingsField("b.t")
                         ],
-                        ReadoutId: "body-readout"),
+                        BlockId: "body-readout"),
                     new TemplateSettingsGroup(
                         "open",
                         "外环（镂空连片）",
@@ -177,7 +177,7 @@ public static class HolidayPendantSettingsPresentation
                             new TemplateSettingsField("pt.mir"),
                             new TemplateSettingsField("pt.lock")
                         ],
-                        ReadoutId: "pattern-readout"),
+                        BlockId: "pattern-readout"),
                     new TemplateSettingsGroup(
                         "snow",
                         "冬季六辐／窗花",
@@ -212,7 +212,7 @@ public static class HolidayPendantSettingsPresentation
                             new TemplateSettingsField("tx.rot"),
                             new TemplateSettingsField("tx.bw")
                         ],
-                        ReadoutId: "text-readout"),
+                        BlockId: "text-readout"),
                     new TemplateSettingsGroup(
                         "depth",
                         "凹刻深度与凸起高度",
@@ -220,20 +220,20 @@ public static class HolidayPendantSettingsPresentation
                             new TemplateSettingsField("c.dp"),
                             new TemplateSettingsField("c.hh")
                         ],
-                        ReadoutId: "depth-readout"),
+                        BlockId: "depth-readout"),
                     new TemplateSettingsGroup(
                         "bridge",
                         "连接桥",
                         [.. Bridges()],
-                        ReadoutId: "bridge-readout"),
+                        BlockId: "bridge-readout"),
                     new TemplateSettingsGroup(
                         "tech",
                         "图案来源与诊断详情（技术）",
                         [],
                         Collapsed: true,
-                        ReadoutId: "tech-readout"),
-                    new TemplateSettingsGroup("observe", "观察与参考", [], ReadoutId: "observe"),
-                    new TemplateSettingsGroup("summary-shape", "成品摘要", [], ReadoutId: "summary", ReadOnly: true)
+                        BlockId: "tech-readout"),
+                    new TemplateSettingsGroup("observe", "观察与参考", [], BlockId: "observe"),
+                    new TemplateSettingsGroup("summary-shape", "成品摘要", [], BlockId: "summary", BlockFirst: true)
                 ]),
             new TemplateSettingsTab(
                 "hang",
@@ -249,7 +249,7 @@ public static class HolidayPendantSettingsPresentation
                             new TemplateSettingsField("h.e"),
                             new TemplateSettingsField("h.dx")
                         ],
-                        ReadoutId: "hole-readout"),
+                        BlockId: "hole-readout"),
                     new TemplateSettingsGroup(
                         "rope",
                         "绳与端头参考（不打印）",
@@ -278,13 +278,13 @@ public static class HolidayPendantSettingsPresentation
                             new TemplateSettingsField("r.ox"),
                             new TemplateSettingsField("r.oy")
                         ],
-                        ReadoutId: "rope-readout"),
+                        BlockId: "rope-readout"),
                     new TemplateSettingsGroup(
                         "proc",
                         "穿入／退出过程",
                         [],
-                        ReadoutId: "path-readout"),
-                    new TemplateSettingsGroup("summary-hang", "成品摘要", [], ReadoutId: "summary", ReadOnly: true)
+                        BlockId: "path-readout"),
+                    new TemplateSettingsGroup("summary-hang", "成品摘要", [], BlockId: "summary", BlockFirst: true)
                 ]),
             new TemplateSettingsTab(
                 "check",
@@ -295,13 +295,13 @@ public static class HolidayPendantSettingsPresentation
                         "status",
                         "软件几何检查（自动；六层分开报告，不合成总绿灯）",
                         [new TemplateSettingsField("id.log", IsHidden: true)],
-                        ReadoutId: "status-readout"),
+                        BlockId: "status-readout"),
                     new TemplateSettingsGroup(
                         "sec",
                         "剖面（真实截面）",
                         [],
                         Collapsed: true,
-                        ReadoutId: "section-readout"),
+                        BlockId: "section-readout"),
                     new TemplateSettingsGroup(
                         "out",
                         "输出（打印）姿态与转角",
@@ -314,13 +314,13 @@ public static class HolidayPendantSettingsPresentation
                             new TemplateSettingsField("out.rot")
                         ],
                         Collapsed: true,
-                        ReadoutId: "pose-readout"),
+                        BlockId: "pose-readout"),
                     new TemplateSettingsGroup(
                         "ck",
                         "软件检查记录（可选链接）",
                         [Multi("ck.note"), .. Hidden("ck")],
                         Collapsed: true,
-                        ReadoutId: "ck-record"),
+                        BlockId: "ck-record"),
                     new TemplateSettingsGroup(
                         "pr",
                         "更多：实际打印记录（可选链接）",
@@ -335,7 +335,7 @@ public static class HolidayPendantSettingsPresentation
                             .. Hidden("pr")
                         ],
                         Collapsed: true,
-                        ReadoutId: "pr-record"),
+                        BlockId: "pr-record"),
                     new TemplateSettingsGroup(
                         "as",
                         "更多：穿绳／装配记录（可选链接）",
@@ -353,7 +353,7 @@ public static class HolidayPendantSettingsPresentation
                             .. Hidden("as")
                         ],
                         Collapsed: true,
-                        ReadoutId: "as-record"),
+                        BlockId: "as-record"),
                     new TemplateSettingsGroup(
                         "ev",
                         "更多：悬挂使用记录（可选链接）",
@@ -372,8 +372,8 @@ public static class HolidayPendantSettingsPresentation
                             .. Hidden("ev")
                         ],
                         Collapsed: true,
-                        ReadoutId: "ev-record"),
-                    new TemplateSettingsGroup("summary-check", "成品摘要", [], ReadoutId: "summary", ReadOnly: true)
+                        BlockId: "ev-record"),
+                    new TemplateSettingsGroup("summary-check", "成品摘要", [], BlockId: "summary", BlockFirst: true)
                 ])
         ]);
 
@@ -444,9 +444,9 @@ public static class HolidayPendantSettingsPresentation
     /// </summary>
     private static IEnumerable<TemplateSettingsGroup> Top(string tab) =>
     [
-        new TemplateSettingsGroup("issues-" + tab, "需要处理", [], ReadoutId: "issues", ReadOnly: true),
-        new TemplateSettingsGroup("tips-" + tab, "提示（不阻止）", [], ReadoutId: "tips", ReadOnly: true),
-        new TemplateSettingsGroup("identity-" + tab, "生成身份", [], ReadoutId: "identity", ReadOnly: true)
+        new TemplateSettingsGroup("issues-" + tab, "需要处理", [], BlockId: "issues", BlockFirst: true),
+        new TemplateSettingsGroup("tips-" + tab, "提示（不阻止）", [], BlockId: "tips", BlockFirst: true),
+        new TemplateSettingsGroup("identity-" + tab, "生成身份", [], BlockId: "identity", BlockFirst: true)
     ];
 
     /// <summary>

@@ -29,7 +29,7 @@ public static class LightHookSettingsPresentation
     /// Definition, so this layout stays the only place tab membership is declared.
     /// </summary>
     public static string TabOf(string parameterId) =>
-        Definition.Locate(LightHookTemplateDefinition.BaseOf(parameterId)).tab;
+        Definition.Locate(LightHookTemplateDefinition.BaseOf(parameterId)).TabId;
 
     /// <summary>
     /// Same reduction as TabOf, returning the group id instead. Group ids are not unique across the
@@ -38,7 +38,7 @@ public static class LightHookSettingsPresentation
     /// Locate can tell them apart.
     /// </summary>
     public static string GroupOf(string parameterId) =>
-        Definition.Locate(LightHookTemplateDefinition.BaseOf(parameterId)).group;
+        Definition.Locate(LightHookTemplateDefinition.BaseOf(parameterId)).GroupId;
 
     /// <summary>
     /// Keys are the stored values of the style parameter, and the values are the user-visible
@@ -135,12 +135,12 @@ public static class LightHookSettingsPresentation
                 new[]
                 {
                     new TemplateSettingsGroup("issues-item", "需要处理",
-                        Array.Empty<TemplateSettingsField>(), reportGroup: "issues", isIssuesGroup: true),
+                        Array.Empty<TemplateSettingsField>(), BlockId: "issues", BlockFirst: true),
                     new TemplateSettingsGroup("tips-item", "提示（不阻止）",
-                        Array.Empty<TemplateSettingsField>(), reportGroup: "tips", isIssuesGroup: true),
+                        Array.Empty<TemplateSettingsField>(), BlockId: "tips", BlockFirst: true),
                     new TemplateSettingsGroup("style", "安装方式",
                         new[] { new TemplateSettingsField("style", TemplateSettingsEditor.GraphicChoice, 3, StyleLabels) },
-                        reportGroup: "style-note"),
+                        BlockId: "style-note"),
                     new TemplateSettingsGroup("item", "挂物参考（参考，不打印）", new[]
                     {
                         new TemplateSettingsField("it.use"),
@@ -150,22 +150,22 @@ public static class LightHookSettingsPresentation
                         new TemplateSettingsField("it.dr"),
                         new TemplateSettingsField("it.ws"),
                         Thin("it.ts"),
-                    }, reportGroup: "item-readout"),
+                    }, BlockId: "item-readout"),
                     new TemplateSettingsGroup("open", "钩口与主要外形", new[]
                     {
                         new TemplateSettingsField("h.o"),
-                    }, reportGroup: "hook-figure"),
+                    }, BlockId: "hook-figure"),
                     new TemplateSettingsGroup("size", "完整打印外形",
-                        Array.Empty<TemplateSettingsField>(), reportGroup: "size-readout"),
+                        Array.Empty<TemplateSettingsField>(), BlockId: "size-readout"),
                     new TemplateSettingsGroup("body", "更多：被挂物主体（选填包络）",
                     [
                         .. Optional("it.bw"), .. Optional("it.bt"), .. Optional("it.bh"),
                         .. Optional("it.bH"), .. Optional("it.m"),
-                    ], moreOptions: true, reportGroup: "body-readout"),
+                    ], Collapsed: true, BlockId: "body-readout"),
                     new TemplateSettingsGroup("observe", "观察与参考",
-                        Array.Empty<TemplateSettingsField>(), reportGroup: "observe"),
+                        Array.Empty<TemplateSettingsField>(), BlockId: "observe"),
                     new TemplateSettingsGroup("summary-item", "成品摘要",
-                        Array.Empty<TemplateSettingsField>(), reportGroup: "summary", isIssuesGroup: true),
+                        Array.Empty<TemplateSettingsField>(), BlockId: "summary", BlockFirst: true),
                 }),
 
             // —— 钩体与安装 ——
@@ -173,9 +173,9 @@ public static class LightHookSettingsPresentation
                 new[]
                 {
                     new TemplateSettingsGroup("issues-hook", "需要处理",
-                        Array.Empty<TemplateSettingsField>(), reportGroup: "issues", isIssuesGroup: true),
+                        Array.Empty<TemplateSettingsField>(), BlockId: "issues", BlockFirst: true),
                     new TemplateSettingsGroup("tips-hook", "提示（不阻止）",
-                        Array.Empty<TemplateSettingsField>(), reportGroup: "tips", isIssuesGroup: true),
+                        Array.Empty<TemplateSettingsField>(), BlockId: "tips", BlockFirst: true),
                     new TemplateSettingsGroup("hook", "钩体（三款共用的固定上翘 J 形）", new[]
                     {
                         new TemplateSettingsField("h.b"),
@@ -183,14 +183,14 @@ public static class LightHookSettingsPresentation
                         new TemplateSettingsField("h.u"),
                         new TemplateSettingsField("h.rb"),
                         new TemplateSettingsField("h.z"),
-                    }, reportGroup: "hook-readout"),
+                    }, BlockId: "hook-readout"),
                     new TemplateSettingsGroup("hookMore", "更多：根部与圆润", new[]
                     {
                         new TemplateSettingsField("h.rr"),
                         new TemplateSettingsField("h.rk"),
                         new TemplateSettingsField("h.re"),
                         new TemplateSettingsField("h.rt"),
-                    }, moreOptions: true),
+                    }, Collapsed: true),
                     new TemplateSettingsGroup("plate", "背板", new[]
                     {
                         new TemplateSettingsField("p.w"),
@@ -207,7 +207,7 @@ public static class LightHookSettingsPresentation
                         new TemplateSettingsField("tp.rc"),
                         new TemplateSettingsField("tp.x"),
                         new TemplateSettingsField("tp.z"),
-                    }, reportGroup: "tape-figure"),
+                    }, BlockId: "tape-figure"),
                     new TemplateSettingsGroup("hole", "两孔与螺钉（螺钉、工具另备）",
                     [
                         new TemplateSettingsField("s.by", ChoiceLabels: HoleLabels),
@@ -216,7 +216,7 @@ public static class LightHookSettingsPresentation
                         new TemplateSettingsField("s.e"),
                         new TemplateSettingsField("s.z"),
                         .. Optional("s.hd"), .. Optional("s.hh"), .. Optional("s.td"),
-                    ], reportGroup: "hole-figure"),
+                    ], BlockId: "hole-figure"),
                     new TemplateSettingsGroup("board", "板材（参考，不打印）",
                     [
                         new TemplateSettingsField("c.by", ChoiceLabels: SlotLabels),
@@ -225,7 +225,7 @@ public static class LightHookSettingsPresentation
                         Thin("c.G"),
                         new TemplateSettingsField("c.rt"),
                         .. Optional("c.Tm"), .. Optional("c.hm"),
-                    ], reportGroup: "board-readout"),
+                    ], BlockId: "board-readout"),
                     new TemplateSettingsGroup("frame", "跨桥、挂片与回折臂", new[]
                     {
                         new TemplateSettingsField("c.w"),
@@ -235,9 +235,9 @@ public static class LightHookSettingsPresentation
                         new TemplateSettingsField("c.ra"),
                         new TemplateSettingsField("c.ri"),
                         new TemplateSettingsField("c.hz"),
-                    }, reportGroup: "frame-readout"),
+                    }, BlockId: "frame-readout"),
                     new TemplateSettingsGroup("summary-hook", "成品摘要",
-                        Array.Empty<TemplateSettingsField>(), reportGroup: "summary", isIssuesGroup: true),
+                        Array.Empty<TemplateSettingsField>(), BlockId: "summary", BlockFirst: true),
                 }),
 
             // —— 取放与检查 ——
@@ -245,23 +245,23 @@ public static class LightHookSettingsPresentation
                 new[]
                 {
                     new TemplateSettingsGroup("issues-check", "需要处理",
-                        Array.Empty<TemplateSettingsField>(), reportGroup: "issues", isIssuesGroup: true),
+                        Array.Empty<TemplateSettingsField>(), BlockId: "issues", BlockFirst: true),
                     new TemplateSettingsGroup("tips-check", "提示（不阻止）",
-                        Array.Empty<TemplateSettingsField>(), reportGroup: "tips", isIssuesGroup: true),
+                        Array.Empty<TemplateSettingsField>(), BlockId: "tips", BlockFirst: true),
                     new TemplateSettingsGroup("path", "安装与取放（同一顺序驱动动画与检查）",
                     [
                         .. Optional("e.it"),
-                    ], reportGroup: "path-readout"),
+                    ], BlockId: "path-readout"),
                     new TemplateSettingsGroup("section", "关键局部剖面与实际接触",
-                        Array.Empty<TemplateSettingsField>(), reportGroup: "section-readout"),
+                        Array.Empty<TemplateSettingsField>(), BlockId: "section-readout"),
                     new TemplateSettingsGroup("env", "板顶环境与未知条件",
                     [
                         .. Optional("e.up"),
                         .. Optional("e.bd"), .. Optional("e.bp"),
                         .. Optional("e.fd"), .. Optional("e.fp"),
-                    ], reportGroup: "env-readout"),
+                    ], BlockId: "env-readout"),
                     new TemplateSettingsGroup("checks", "检查状态（分开报告）",
-                        Array.Empty<TemplateSettingsField>(), reportGroup: "status-readout"),
+                        Array.Empty<TemplateSettingsField>(), BlockId: "status-readout"),
                     new TemplateSettingsGroup("ev", "用途验证记录（可选链接）", new[]
                     {
                         new TemplateSettingsField("ev.mat", ChoiceLabels: MaterialLabels),
@@ -274,9 +274,9 @@ public static class LightHookSettingsPresentation
                         new TemplateSettingsField("ev.st", IsHidden: true),
                         new TemplateSettingsField("ev.sig", IsHidden: true),
                         new TemplateSettingsField("ev.geo", IsHidden: true),
-                    }, reportGroup: "evidence"),
+                    }, BlockId: "evidence"),
                     new TemplateSettingsGroup("summary-check", "成品摘要",
-                        Array.Empty<TemplateSettingsField>(), reportGroup: "summary", isIssuesGroup: true),
+                        Array.Empty<TemplateSettingsField>(), BlockId: "summary", BlockFirst: true),
                 }),
         });
 }

@@ -34,7 +34,7 @@ public static class NameplateSettingsPresentation
                     new("width", ChoiceColumns: 4,
                         PresentationRule: new TemplateFieldPresentationRule("shape", "circle", "Nameplate.Ui.Diameter")),
                     new("height", ChoiceColumns: 4,
-                        PresentationRule: new TemplateFieldPresentationRule("shape", "circle", HideWhenMatches: true)),
+                        PresentationRule: new TemplateFieldPresentationRule("shape", "circle", Hide: true)),
                     new("thickness", ChoiceColumns: 4),
                     new("radius", ChoiceColumns: 4),
                     new("chamfer", ChoiceColumns: 4)
@@ -113,7 +113,7 @@ public static class NameplateSettingsPresentation
                     new("patternX", ChoiceColumns: 4),
                     new("patternY", ChoiceColumns: 4),
                     new("patternRaise", ChoiceColumns: 4)
-                ], Mode: "reset-position")
+                ], BlockId: "reset-position")
             ])
         ]);
 }

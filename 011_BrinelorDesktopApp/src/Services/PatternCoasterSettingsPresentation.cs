@@ -84,9 +84,9 @@ public static class PatternCoasterSettingsPresentation
         // only their kind distinguishes them.
         return new[]
         {
-            new TemplateSettingsGroup("issues-" + tab, "需要处理", Array.Empty<TemplateSettingsField>(), kind: "issues", compactHeader: true),
-            new TemplateSettingsGroup("tips-" + tab, "提示（不阻止）", Array.Empty<TemplateSettingsField>(), kind: "tips", compactHeader: true),
-            new TemplateSettingsGroup("identity-" + tab, "生成身份", Array.Empty<TemplateSettingsField>(), kind: "identity", compactHeader: true),
+            new TemplateSettingsGroup("issues-" + tab, "需要处理", Array.Empty<TemplateSettingsField>(), BlockId: "issues", BlockFirst: true),
+            new TemplateSettingsGroup("tips-" + tab, "提示（不阻止）", Array.Empty<TemplateSettingsField>(), BlockId: "tips", BlockFirst: true),
+            new TemplateSettingsGroup("identity-" + tab, "生成身份", Array.Empty<TemplateSettingsField>(), BlockId: "identity", BlockFirst: true),
         };
     }
 
@@ -107,7 +107,7 @@ public static class PatternCoasterSettingsPresentation
                 new TemplateSettingsField("sh", TemplateSettingsEditor.Default, 4, ShapeLabels, true),
                 new TemplateSettingsField("sec", TemplateSettingsEditor.Default, 4, SectionLabels, true),
                 new TemplateSettingsField("b.lock", TemplateSettingsEditor.Default, 4),
-            }, kind: "preset", compactHeader: true),
+            }, BlockId: "preset", BlockFirst: true),
             new TemplateSettingsGroup("body", "主体尺寸", new[]
             {
                 new TemplateSettingsField("b.D", TemplateSettingsEditor.Default, 4),
@@ -117,9 +117,9 @@ public static class PatternCoasterSettingsPresentation
                 new TemplateSettingsField("b.T", TemplateSettingsEditor.Default, 4),
                 new TemplateSettingsField("b.bw", TemplateSettingsEditor.Default, 4),
                 new TemplateSettingsField("b.H", TemplateSettingsEditor.Default, 4),
-            }, kind: "body-readout"),
-            new TemplateSettingsGroup("observe", "观察与参考", Array.Empty<TemplateSettingsField>(), kind: "observe"),
-            new TemplateSettingsGroup("summary-shape", "成品摘要", Array.Empty<TemplateSettingsField>(), kind: "summary", compactHeader: true),
+            }, BlockId: "body-readout"),
+            new TemplateSettingsGroup("observe", "观察与参考", Array.Empty<TemplateSettingsField>(), BlockId: "observe"),
+            new TemplateSettingsGroup("summary-shape", "成品摘要", Array.Empty<TemplateSettingsField>(), BlockId: "summary", BlockFirst: true),
         }).ToArray()),
         new TemplateSettingsTab("cup", "图案与杯底", Top("cup").Concat(new[]
         {
@@ -137,7 +137,7 @@ public static class PatternCoasterSettingsPresentation
                 new TemplateSettingsField("pt.x", TemplateSettingsEditor.Default, 4),
                 new TemplateSettingsField("pt.y", TemplateSettingsEditor.Default, 4),
                 new TemplateSettingsField("pt.rot", TemplateSettingsEditor.Default, 4),
-            }, kind: "pattern-readout"),
+            }, BlockId: "pattern-readout"),
             new TemplateSettingsGroup("wave", "同心水波", new[]
             {
                 new TemplateSettingsField("wv.n", TemplateSettingsEditor.Default, 4),
@@ -152,7 +152,7 @@ public static class PatternCoasterSettingsPresentation
                 new TemplateSettingsField("dt.rc", TemplateSettingsEditor.Default, 4),
                 new TemplateSettingsField("dt.a0", TemplateSettingsEditor.Default, 4),
             }),
-            new TemplateSettingsGroup("tech", "图案来源与诊断详情（技术）", Array.Empty<TemplateSettingsField>(), true, kind: "tech-readout"),
+            new TemplateSettingsGroup("tech", "图案来源与诊断详情（技术）", Array.Empty<TemplateSettingsField>(), true, BlockId: "tech-readout"),
             new TemplateSettingsGroup("cupref", "杯底参考（不打印）", new[]
             {
                 new TemplateSettingsField("cu.show", TemplateSettingsEditor.Default, 4),
@@ -162,7 +162,7 @@ public static class PatternCoasterSettingsPresentation
                 new TemplateSettingsField("cu.cav", TemplateSettingsEditor.Default, 4, CavityLabels, true),
             }.Concat(Optional("cu.Do")).Concat(Optional("cu.Di")).Concat(Optional("cu.d")).Concat(Optional("cu.Dd"))
                     .Concat(Optional("cu.w")).Concat(Optional("cu.l")).Concat(Optional("cu.rc"))
-                    .Append(new TemplateSettingsField("cu.Hr", TemplateSettingsEditor.Default, 4)).ToArray(), kind: "cup-readout"),
+                    .Append(new TemplateSettingsField("cu.Hr", TemplateSettingsEditor.Default, 4)).ToArray(), BlockId: "cup-readout"),
             new TemplateSettingsGroup("cuppos", "杯底位置", new[]
             {
                 new TemplateSettingsField("cu.x", TemplateSettingsEditor.Default, 4),
@@ -189,36 +189,36 @@ public static class PatternCoasterSettingsPresentation
                 new TemplateSettingsField("q.x", TemplateSettingsEditor.Default, 4),
                 new TemplateSettingsField("q.y", TemplateSettingsEditor.Default, 4),
                 new TemplateSettingsField("q.e", TemplateSettingsEditor.Default, 4),
-            }, kind: "support-readout"),
-            new TemplateSettingsGroup("proc", "放置过程（竖直下放／提起）", new[] { new TemplateSettingsField("mv.lift", TemplateSettingsEditor.Default, 4) }, kind: "path-readout"),
-            new TemplateSettingsGroup("summary-cup", "成品摘要", Array.Empty<TemplateSettingsField>(), kind: "summary", compactHeader: true),
+            }, BlockId: "support-readout"),
+            new TemplateSettingsGroup("proc", "放置过程（竖直下放／提起）", new[] { new TemplateSettingsField("mv.lift", TemplateSettingsEditor.Default, 4) }, BlockId: "path-readout"),
+            new TemplateSettingsGroup("summary-cup", "成品摘要", Array.Empty<TemplateSettingsField>(), BlockId: "summary", BlockFirst: true),
         }).ToArray()),
         new TemplateSettingsTab("check", "检查与输出", Top("check").Concat(new[]
         {
-            new TemplateSettingsGroup("status", "软件几何检查（自动；七层分开报告，不合成总绿灯）", new[] { new TemplateSettingsField("id.log", TemplateSettingsEditor.Default, 4, null, false, null, false, true) }, kind: "status-readout"),
-            new TemplateSettingsGroup("sec", "剖面（真实截面）", Array.Empty<TemplateSettingsField>(), true, kind: "section-readout"),
+            new TemplateSettingsGroup("status", "软件几何检查（自动；七层分开报告，不合成总绿灯）", new[] { new TemplateSettingsField("id.log", TemplateSettingsEditor.Default, 4, null, false, null, false, true) }, BlockId: "status-readout"),
+            new TemplateSettingsGroup("sec", "剖面（真实截面）", Array.Empty<TemplateSettingsField>(), true, BlockId: "section-readout"),
             // 输出姿态(平放/顶面贴床) + 转角。
             new TemplateSettingsGroup("out", "输出（打印）姿态与转角", new[]
             {
                 new TemplateSettingsField("out.pose", TemplateSettingsEditor.Default, 4, PoseLabels, true),
                 new TemplateSettingsField("out.rot", TemplateSettingsEditor.Default, 4),
-            }, true, kind: "pose-readout"),
+            }, true, BlockId: "pose-readout"),
             // 记录型分组置末尾。
-            new TemplateSettingsGroup("ck", "软件检查记录（可选链接）", new[] { Multi("ck.note") }.Concat(Hidden("ck")).ToArray(), true, kind: "ck-record"),
+            new TemplateSettingsGroup("ck", "软件检查记录（可选链接）", new[] { Multi("ck.note") }.Concat(Hidden("ck")).ToArray(), true, BlockId: "ck-record"),
             new TemplateSettingsGroup("pr", "更多：实际打印记录（可选链接）", new[]
             {
                 new TemplateSettingsField("pr.mat", TemplateSettingsEditor.Default, 4, MaterialLabels),
                 new TemplateSettingsField("pr.dev", TemplateSettingsEditor.Default, 4),
                 new TemplateSettingsField("pr.proc", TemplateSettingsEditor.Default, 4),
                 Multi("pr.obs"),
-            }.Concat(Hidden("pr")).ToArray(), true, kind: "pr-record"),
+            }.Concat(Hidden("pr")).ToArray(), true, BlockId: "pr-record"),
             new TemplateSettingsGroup("as", "更多：实际放置／适配记录（可选链接）", new[]
             {
                 new TemplateSettingsField("as.mat", TemplateSettingsEditor.Default, 4, MaterialLabels),
                 new TemplateSettingsField("as.dev", TemplateSettingsEditor.Default, 4),
                 new TemplateSettingsField("as.proc", TemplateSettingsEditor.Default, 4),
                 Multi("as.cup"), Multi("as.how"), Multi("as.obs"), Multi("as.lim"),
-            }.Concat(Hidden("as")).ToArray(), true, kind: "as-record"),
+            }.Concat(Hidden("as")).ToArray(), true, BlockId: "as-record"),
             new TemplateSettingsGroup("ev", "更多：实际使用记录（可选链接）", new[]
             {
                 new TemplateSettingsField("ev.mat", TemplateSettingsEditor.Default, 4, MaterialLabels),
@@ -230,8 +230,8 @@ public static class PatternCoasterSettingsPresentation
                 new TemplateSettingsField("ev.when", TemplateSettingsEditor.Default, 4),
                 Multi("ev.obs"),
                 Multi("ev.lim"),
-            }.Concat(Hidden("ev")).ToArray(), true, kind: "ev-record"),
-            new TemplateSettingsGroup("summary-check", "成品摘要", Array.Empty<TemplateSettingsField>(), kind: "summary", compactHeader: true),
+            }.Concat(Hidden("ev")).ToArray(), true, BlockId: "ev-record"),
+            new TemplateSettingsGroup("summary-check", "成品摘要", Array.Empty<TemplateSettingsField>(), BlockId: "summary", BlockFirst: true),
         }).ToArray()),
     });
 

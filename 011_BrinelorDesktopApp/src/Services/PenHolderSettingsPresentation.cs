@@ -130,7 +130,7 @@ public static class PenHolderSettingsPresentation
         {
         new TemplateSettingsTab("style", "款式与尺寸", new[]
         {
-            new TemplateSettingsGroup("issues-style", "需要处理", Array.Empty<TemplateSettingsField>(), false, "issues", OnlyWhenVisible: true),
+            new TemplateSettingsGroup("issues-style", "需要处理", Array.Empty<TemplateSettingsField>(), false, "issues", BlockFirst: true),
             new TemplateSettingsGroup("structure", "结构款式", new[] { new TemplateSettingsField("struct", TemplateSettingsEditor.GraphicChoice, 2, StructureLabels) }, false, "struct-note"),
             new TemplateSettingsGroup("shape", "单筒外形", new[] { new TemplateSettingsField("shape", TemplateSettingsEditor.GraphicChoice, 4, ShapeLabels) }, false, "shape-note"),
             new TemplateSettingsGroup("basis", "尺寸依据", new[] { new TemplateSettingsField("basis", TemplateSettingsEditor.GraphicChoice, 2, BasisLabels) }, false, "basis-note"),
@@ -154,7 +154,7 @@ public static class PenHolderSettingsPresentation
                 new TemplateSettingsField("r", TemplateSettingsEditor.Default, 4, DisplayDecimals: 2, RangeDecimals: 2),
                 new TemplateSettingsField("ri", TemplateSettingsEditor.Default, 4, DisplayDecimals: 2, RangeDecimals: 2)
             }, true, null),
-            new TemplateSettingsGroup("summary", "成品摘要", new[] { new TemplateSettingsField("refKind", TemplateSettingsEditor.Default, 4, new Dictionary<string, string> { ["none"] = "无", ["pens"] = "笔", ["mix3"] = "笔、直尺与剪刀", ["step"] = "笔与橡皮", ["tray"] = "便签与回形针盒" }) }, false, "summary", OnlyWhenVisible: true),
+            new TemplateSettingsGroup("summary", "成品摘要", new[] { new TemplateSettingsField("refKind", TemplateSettingsEditor.Default, 4, new Dictionary<string, string> { ["none"] = "无", ["pens"] = "笔", ["mix3"] = "笔、直尺与剪刀", ["step"] = "笔与橡皮", ["tray"] = "便签与回形针盒" }) }, false, "summary", BlockFirst: true),
             new TemplateSettingsGroup("fit", "放入空间检查", new[]
             {
                 new TemplateSettingsField("fitOn", TemplateSettingsEditor.Default, 4),
@@ -166,7 +166,7 @@ public static class PenHolderSettingsPresentation
         }),
         new TemplateSettingsTab("cells", "分区与高度", new[]
         {
-            new TemplateSettingsGroup("issues-cells", "需要处理", Array.Empty<TemplateSettingsField>(), false, "issues", OnlyWhenVisible: true),
+            new TemplateSettingsGroup("issues-cells", "需要处理", Array.Empty<TemplateSettingsField>(), false, "issues", BlockFirst: true),
             new TemplateSettingsGroup("single", "内腔 A1", Array.Empty<TemplateSettingsField>(), false, "single-note"),
             new TemplateSettingsGroup("layout", "格数与排布", new[]
             {
@@ -182,7 +182,7 @@ public static class PenHolderSettingsPresentation
                 new TemplateSettingsField("s4.dl", TemplateSettingsEditor.Default, 4, DisplayDecimals: 3, RangeDecimals: 3)
             }, false, "rows-note"),
             new TemplateSettingsGroup("map", "编号俯视图 · 侧视高度阶梯", Array.Empty<TemplateSettingsField>(), false, "cell-map"),
-            new TemplateSettingsGroup("region", "当前区域", RegionFields().ToArray(), false, "region", OnlyWhenVisible: true),
+            new TemplateSettingsGroup("region", "当前区域", RegionFields().ToArray(), false, "region", BlockFirst: true),
             new TemplateSettingsGroup("notch", "托盘取物缺口", new[]
             {
                 new TemplateSettingsField("s4.ntOn", TemplateSettingsEditor.Default, 4),
@@ -194,7 +194,7 @@ public static class PenHolderSettingsPresentation
         }),
         new TemplateSettingsTab("look", "标识与外观", new[]
         {
-            new TemplateSettingsGroup("issues-look", "需要处理", Array.Empty<TemplateSettingsField>(), false, "issues", OnlyWhenVisible: true),
+            new TemplateSettingsGroup("issues-look", "需要处理", Array.Empty<TemplateSettingsField>(), false, "issues", BlockFirst: true),
             new TemplateSettingsGroup("surface", "外表面", new[]
             {
                 new TemplateSettingsField("surf", TemplateSettingsEditor.GraphicChoice, 2),

@@ -18,11 +18,11 @@ public static class PictureFrameSettingsPresentation
     /// 只读镜像：当前参数 id 落在哪个分页。**直接取自 <see cref="Definition"/> 的 Locate**。
     /// </summary>
     public static string TabOf(string parameterId)
-        => Definition.Locate(PictureFrameTemplateDefinition.BaseOf(parameterId)).Tab;
+        => Definition.Locate(PictureFrameTemplateDefinition.BaseOf(parameterId)).TabId;
 
     /// <summary>同上：页内字段组。</summary>
     public static string GroupOf(string parameterId)
-        => Definition.Locate(PictureFrameTemplateDefinition.BaseOf(parameterId)).Group;
+        => Definition.Locate(PictureFrameTemplateDefinition.BaseOf(parameterId)).GroupId;
 
     // —— 值标签（这里只接显示） ————————
     private static readonly Dictionary<string, string> UseLabels = new()
@@ -128,11 +128,11 @@ public static class PictureFrameSettingsPresentation
     private static IEnumerable<TemplateSettingsGroup> Top(string tab) =>
     [
         new($"issues-{tab}", "需要处理", Array.Empty<TemplateSettingsField>(),
-            ReadoutKey: "issues", Always: true),
+            BlockId: "issues", BlockFirst: true),
         new($"tips-{tab}", "提示（不阻止）", Array.Empty<TemplateSettingsField>(),
-            ReadoutKey: "tips", Always: true),
+            BlockId: "tips", BlockFirst: true),
         new($"identity-{tab}", "生成身份", Array.Empty<TemplateSettingsField>(),
-            ReadoutKey: "identity", Always: true),
+            BlockId: "identity", BlockFirst: true),
     ];
 
     /// <summary>
@@ -148,28 +148,28 @@ public static class PictureFrameSettingsPresentation
             [
                 .. Top("shape"),
                 new("use", "使用方式与结构", [new("use", ChoiceLabels: UseLabels, CompactChoices: true)],
-                    ReadoutKey: "style-note"),
+                    BlockId: "style-note"),
                 new("photo", "设计照片（结构基准）",
                 [
                     new("ph.w"), new("ph.h"),
                     new("ph.t"), new("ph.cr"),
-                ], ReadoutKey: "photo-readout"),
+                ], BlockId: "photo-readout"),
                 new("mask", "窗口与压边",
                 [
                     new("k.same"), new("k.a"),
                     new("k.l"), new("k.r"), new("k.b"), new("k.t"),
                     new("f.rw"),
-                ], ReadoutKey: "mask-readout"),
+                ], BlockId: "mask-readout"),
                 new("frame", "外框", [new("f.e"), new("f.R"), new("f.tf")],
-                    ReadoutKey: "frame-readout"),
+                    BlockId: "frame-readout"),
                 new("slot", "照片空区",
                 [
                     new("s.cx"), new("s.cy"), new("s.d"),
                     new("s.rc"), new("s.rel"), new("s.rr"),
-                ], ReadoutKey: "slot-readout"),
-                new("observe", "观察与参考", Array.Empty<TemplateSettingsField>(), ReadoutKey: "observe"),
+                ], BlockId: "slot-readout"),
+                new("observe", "观察与参考", Array.Empty<TemplateSettingsField>(), BlockId: "observe"),
                 new("summary-shape", "成品摘要", Array.Empty<TemplateSettingsField>(),
-                    ReadoutKey: "summary", Always: true),
+                    BlockId: "summary", BlockFirst: true),
             ]),
 
             new("mount", "装配与支撑",
@@ -182,7 +182,7 @@ public static class PictureFrameSettingsPresentation
                     new("b.sh"), new("b.en"),
                     new("b.tr"), new("b.cv"),
                     new("b.gw"), new("b.gh"), new("b.gy"), new("b.gd"),
-                ], ReadoutKey: "back-readout"),
+                ], BlockId: "back-readout"),
                 new("rail", "后侧筋", [new("r.w"), new("r.d")]),
                 new("keep", "封条与紧固结构",
                 [
@@ -191,13 +191,13 @@ public static class PictureFrameSettingsPresentation
                     new("kp.nh"), new("kp.nd"),
                     new("kp.hb"),
                     new("kp.cb"), new("kp.cd"),
-                ], ReadoutKey: "fast-readout"),
+                ], BlockId: "fast-readout"),
                 new("hw", "紧固件参考（另备，不打印）",
                 [
                     new("hw.use"),
                     new("hw.src", ChoiceLabels: SourceLabels),
                     .. Optionals("hw.sd", "hw.hD", "hw.hH", "hw.L", "hw.nA", "hw.nE", "hw.nM", "hw.td"),
-                ], Quiet: true),
+                ], Collapsed: true),
                 new("desk", "桌面底座",
                 [
                     new("d.th"), new("d.L"), new("d.c"), new("d.ce"),
@@ -205,20 +205,20 @@ public static class PictureFrameSettingsPresentation
                     new("d.we"), new("d.tb"),
                     new("d.foot", ChoiceLabels: FootLabels, CompactChoices: true),
                     new("d.fw"),
-                ], ReadoutKey: "desk-readout"),
+                ], BlockId: "desk-readout"),
                 new("deskref", "桌面与重心参考（不打印）",
                 [
                     new("dk.use"), new("dk.h"), new("dk.y0"),
                     new("dk.y1"),
                     new("cg.use"), new("cg.src", ChoiceLabels: CentreSourceLabels),
                     new("cg.y"), new("cg.z"),
-                ], Quiet: true),
+                ], Collapsed: true),
                 new("wall", "壁挂挂孔",
                 [
                     new("w.sx"), new("w.y"),
                     new("w.Lk"), new("w.De"), new("w.ws"),
                     new("w.tl"), new("w.hp"), new("w.wp"),
-                ], ReadoutKey: "wall-readout"),
+                ], BlockId: "wall-readout"),
                 new("wsref", "墙面螺钉与墙面参考（另备，不打印）",
                 [
                     new("ws.use"),
@@ -232,40 +232,40 @@ public static class PictureFrameSettingsPresentation
                     new("pm.use"),
                     new("pm.src", ChoiceLabels: SourceLabels),
                     .. Optionals("pm.w", "pm.h", "pm.t"), new("pm.e"),
-                ], ReadoutKey: "pm-readout"),
+                ], BlockId: "pm-readout"),
                 new("sv", "保护片（参考，可选）",
                 [
                     new("sv.use"),
                     new("sv.src", ChoiceLabels: SourceLabels),
                     .. Optionals("sv.w", "sv.h", "sv.t"),
-                ], Quiet: true),
+                ], Collapsed: true),
                 new("proc", "装配与换片过程",
-                    Array.Empty<TemplateSettingsField>(), ReadoutKey: "path-readout"),
+                    Array.Empty<TemplateSettingsField>(), BlockId: "path-readout"),
                 new("summary-mount", "成品摘要", Array.Empty<TemplateSettingsField>(),
-                    ReadoutKey: "summary", Always: true),
+                    BlockId: "summary", BlockFirst: true),
             ]),
 
             new("check", "检查与输出",
             [
                 .. Top("check"),
                 new("status", "软件几何检查（自动；七层分开报告，不合成总绿灯）",
-                    [new("id.log", IsHidden: true)], ReadoutKey: "status-readout"),
+                    [new("id.log", IsHidden: true)], BlockId: "status-readout"),
                 new("sec", "剖面（真实截面）",
-                    Array.Empty<TemplateSettingsField>(), Quiet: true, ReadoutKey: "section-readout"),
+                    Array.Empty<TemplateSettingsField>(), Collapsed: true, BlockId: "section-readout"),
                 new("out", "输出（打印）姿态与设备",
                 [
                     new("o.frame", ChoiceLabels: FramePoseLabels, CompactChoices: true),
                     new("o.back", IsHidden: true), new("o.keep", IsHidden: true), new("o.base", IsHidden: true),
-                ], Quiet: true, ReadoutKey: "pose-readout"),
+                ], Collapsed: true, BlockId: "pose-readout"),
                 new("ck", "软件检查记录（可选链接）",
-                    [Multi("ck.note"), .. Hidden("ck")], ReadoutKey: "ck-record", Quiet: true),
+                    [Multi("ck.note"), .. Hidden("ck")], BlockId: "ck-record", Collapsed: true),
                 new("pr", "更多：实际打印记录（可选链接）",
                 [
                     new("pr.mat", ChoiceLabels: MaterialLabels),
                     new("pr.dev"),
                     new("pr.proc"),
                     Multi("pr.obs"), .. Hidden("pr"),
-                ], ReadoutKey: "pr-record", Quiet: true),
+                ], BlockId: "pr-record", Collapsed: true),
                 new("as", "更多：实物装配／换片记录（可选链接）",
                 [
                     new("as.mat", ChoiceLabels: MaterialLabels),
@@ -275,7 +275,7 @@ public static class PictureFrameSettingsPresentation
                     Multi("as.hw"),
                     new("as.cnt"),
                     Multi("as.obs"), Multi("as.lim"), .. Hidden("as"),
-                ], ReadoutKey: "as-record", Quiet: true),
+                ], BlockId: "as-record", Collapsed: true),
                 new("ev", "更多：实物使用记录（桌放／壁挂，可选链接）",
                 [
                     new("ev.mat", ChoiceLabels: MaterialLabels),
@@ -285,9 +285,9 @@ public static class PictureFrameSettingsPresentation
                     Multi("ev.test"),
                     new("ev.when"),
                     Multi("ev.obs"), Multi("ev.lim"), .. Hidden("ev"),
-                ], ReadoutKey: "ev-record", Quiet: true),
+                ], BlockId: "ev-record", Collapsed: true),
                 new("summary-check", "成品摘要", Array.Empty<TemplateSettingsField>(),
-                    ReadoutKey: "summary", Always: true),
+                    BlockId: "summary", BlockFirst: true),
             ]),
         ]);
 }

@@ -146,7 +146,7 @@ public static class PlantClipSettingsPresentation
             new TemplateSettingsGroup("style", "款式",
             [
                 new("style", TemplateSettingsEditor.GraphicChoice, ChoiceColumns: 3, ChoiceLabels: StyleLabels),
-            ], ContentHandle: "style-note"),
+            ], BlockId: "style-note"),
             new TemplateSettingsGroup("main", "关键尺寸（植物腔、支杆腔与中心距）",
             [
                 new("m.src", TemplateSettingsEditor.Default, ChoiceColumns: 4, ChoiceLabels: ModeLabels, CompactChoices: true),
@@ -157,27 +157,27 @@ public static class PlantClipSettingsPresentation
                 new("c.P", TemplateSettingsEditor.Default, ChoiceColumns: 4),
                 new("c.t", TemplateSettingsEditor.Default, ChoiceColumns: 4),
                 new("c.b", TemplateSettingsEditor.Default, ChoiceColumns: 4),
-            ], ContentHandle: "main-readout"),
+            ], BlockId: "main-readout"),
             new TemplateSettingsGroup("body", "贴合耳／连接桥／连接座",
             [
                 new("c.eh", TemplateSettingsEditor.Default, ChoiceColumns: 4),
                 new("c.wb", TemplateSettingsEditor.Default, ChoiceColumns: 4),
                 new("c.hs", TemplateSettingsEditor.Default, ChoiceColumns: 4),
                 new("c.ex", TemplateSettingsEditor.Default, ChoiceColumns: 4),
-            ], IsVisibleHandle: true, ContentHandle: "body-readout"),
+            ], Collapsed: true, BlockId: "body-readout"),
             new TemplateSettingsGroup("close", "闭合件与止挡",
             [
                 new("c.k", TemplateSettingsEditor.Default, ChoiceColumns: 4),
                 new("c.kw", TemplateSettingsEditor.Default, ChoiceColumns: 4),
-            ], IsVisibleHandle: true, ContentHandle: "close-readout"),
+            ], Collapsed: true, BlockId: "close-readout"),
             new TemplateSettingsGroup("slot", "穿带通道与残厚／支杆窗口",
             [
                 new("s.win", TemplateSettingsEditor.Default, ChoiceColumns: 4),
                 new("s.W", TemplateSettingsEditor.Default, ChoiceColumns: 4),
                 new("s.H", TemplateSettingsEditor.Default, ChoiceColumns: 4),
                 new("s.res", TemplateSettingsEditor.Default, ChoiceColumns: 4),
-            ], IsVisibleHandle: true, ContentHandle: "slot-readout"),
-            new TemplateSettingsGroup("observe", "观察与参考", [], ContentHandle: "observe"),
+            ], Collapsed: true, BlockId: "slot-readout"),
+            new TemplateSettingsGroup("observe", "观察与参考", [], BlockId: "observe"),
             new TemplateSettingsGroup("summary-shape", "成品摘要", [], false, "summary", true),
         ]),
         new TemplateSettingsTab("mount", "安装与植物",
@@ -197,7 +197,7 @@ public static class PlantClipSettingsPresentation
                 new("r.Dn", TemplateSettingsEditor.Default, ChoiceColumns: 4),
                 new("r.zn0", TemplateSettingsEditor.Default, ChoiceColumns: 4),
                 new("r.zn1", TemplateSettingsEditor.Default, ChoiceColumns: 4),
-            ], ContentHandle: "plant-readout"),
+            ], BlockId: "plant-readout"),
             new TemplateSettingsGroup("stake", "支杆参考（不打印）",
             [
                 new("k.use", TemplateSettingsEditor.Default, ChoiceColumns: 4),
@@ -211,7 +211,7 @@ public static class PlantClipSettingsPresentation
                 new("k.Dc", TemplateSettingsEditor.Default, ChoiceColumns: 4),
                 new("k.zc", TemplateSettingsEditor.Default, ChoiceColumns: 4),
                 new("k.hc", TemplateSettingsEditor.Default, ChoiceColumns: 4),
-            ], ContentHandle: "stake-readout"),
+            ], BlockId: "stake-readout"),
             new TemplateSettingsGroup("strap", "绑带与扣头（另备件，不打印）",
             [
                 new("t.use", TemplateSettingsEditor.Default, ChoiceColumns: 4),
@@ -226,7 +226,7 @@ public static class PlantClipSettingsPresentation
                 new("t.Lt", TemplateSettingsEditor.Default, ChoiceColumns: 4),
                 .. Optional("t.La"),
                 new("t.pm", TemplateSettingsEditor.Default, ChoiceColumns: 4, ChoiceLabels: LoopLabels),
-            ], ContentHandle: "strap-readout"),
+            ], BlockId: "strap-readout"),
             new TemplateSettingsGroup("obst", "枝叶占位（简单几何参考）",
             [
                 new("ob.use", TemplateSettingsEditor.Default, ChoiceColumns: 4),
@@ -236,8 +236,8 @@ public static class PlantClipSettingsPresentation
                 new("ob.y1", TemplateSettingsEditor.Default, ChoiceColumns: 4),
                 new("ob.z0", TemplateSettingsEditor.Default, ChoiceColumns: 4),
                 new("ob.z1", TemplateSettingsEditor.Default, ChoiceColumns: 4),
-            ], IsVisibleHandle: true, ContentHandle: "obst-readout"),
-            new TemplateSettingsGroup("proc", "安装与取下过程", [], ContentHandle: "path-readout"),
+            ], Collapsed: true, BlockId: "obst-readout"),
+            new TemplateSettingsGroup("proc", "安装与取下过程", [], BlockId: "path-readout"),
             new TemplateSettingsGroup("summary-mount", "成品摘要", [], false, "summary", true),
         ]),
         new TemplateSettingsTab("check", "检查与输出",
@@ -246,18 +246,18 @@ public static class PlantClipSettingsPresentation
             new TemplateSettingsGroup("status", "软件几何检查（九层分开报告）",
             [
                 new("id.log", TemplateSettingsEditor.Default, 4, null, false, null, false, true),
-            ], ContentHandle: "status-readout"),
-            new TemplateSettingsGroup("sec", "剖面（真实截面）", [], IsVisibleHandle: true, ContentHandle: "section-readout"),
+            ], BlockId: "status-readout"),
+            new TemplateSettingsGroup("sec", "剖面（真实截面）", [], Collapsed: true, BlockId: "section-readout"),
             new TemplateSettingsGroup("out", "输出姿态与设备（逐件）",
             [
                 new("o.pb", TemplateSettingsEditor.Default, ChoiceColumns: 4, ChoiceLabels: BodyPoseLabels),
                 new("o.pc", TemplateSettingsEditor.Default, ChoiceColumns: 4, ChoiceLabels: ClosurePoseLabels),
-            ], IsVisibleHandle: true, ContentHandle: "pose-readout"),
+            ], Collapsed: true, BlockId: "pose-readout"),
             new TemplateSettingsGroup("ck", "软件检查记录（可选链接）",
             [
                 Multi("ck.note"),
                 .. Hidden("ck"),
-            ], IsVisibleHandle: true, ContentHandle: "ck-record"),
+            ], Collapsed: true, BlockId: "ck-record"),
             new TemplateSettingsGroup("pr", "更多：实际打印记录（可选链接）",
             [
                 new("pr.mat", TemplateSettingsEditor.Default, ChoiceColumns: 4, ChoiceLabels: MaterialLabels),
@@ -265,7 +265,7 @@ public static class PlantClipSettingsPresentation
                 new("pr.proc", TemplateSettingsEditor.Default, ChoiceColumns: 4),
                 Multi("pr.obs"),
                 .. Hidden("pr"),
-            ], IsVisibleHandle: true, ContentHandle: "pr-record"),
+            ], Collapsed: true, BlockId: "pr-record"),
             new TemplateSettingsGroup("as", "更多：实物安装／取下记录（可选链接）",
             [
                 new("as.mat", TemplateSettingsEditor.Default, ChoiceColumns: 4, ChoiceLabels: MaterialLabels),
@@ -276,7 +276,7 @@ public static class PlantClipSettingsPresentation
                 Multi("as.obs"),
                 Multi("as.lim"),
                 .. Hidden("as"),
-            ], IsVisibleHandle: true, ContentHandle: "as-record"),
+            ], Collapsed: true, BlockId: "as-record"),
             new TemplateSettingsGroup("ev", "更多：实物保持／植物接触／持续使用记录（可选链接）",
             [
                 new("ev.mat", TemplateSettingsEditor.Default, ChoiceColumns: 4, ChoiceLabels: MaterialLabels),
@@ -291,7 +291,7 @@ public static class PlantClipSettingsPresentation
                 Multi("ev.obs"),
                 Multi("ev.lim"),
                 .. Hidden("ev"),
-            ], IsVisibleHandle: true, ContentHandle: "ev-record"),
+            ], Collapsed: true, BlockId: "ev-record"),
             new TemplateSettingsGroup("summary-check", "成品摘要", [], false, "summary", true),
         ]),
     ]);
@@ -301,11 +301,11 @@ public static class PlantClipSettingsPresentation
     /// so an id that BaseOf maps to one of the field keys above resolves to that field's tab. The
     /// id passed to Locate must therefore be a key defined in Definition.
     /// </summary>
-    public static string TabOf(string parameterId) => Definition.Locate(PlantClipTemplateDefinition.BaseOf(parameterId)).TabHandle;
+    public static string TabOf(string parameterId) => Definition.Locate(PlantClipTemplateDefinition.BaseOf(parameterId)).TabId;
 
     /// <summary>
     /// Same lookup as TabOf but returns the group handle; the two stay consistent only while both
     /// go through BaseOf before Locate.
     /// </summary>
-    public static string GroupOf(string parameterId) => Definition.Locate(PlantClipTemplateDefinition.BaseOf(parameterId)).GroupHandle;
+    public static string GroupOf(string parameterId) => Definition.Locate(PlantClipTemplateDefinition.BaseOf(parameterId)).GroupId;
 }

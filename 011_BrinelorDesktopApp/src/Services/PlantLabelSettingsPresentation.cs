@@ -125,9 +125,9 @@ public static class PlantLabelSettingsPresentation
     /// </summary>
     private static IEnumerable<TemplateSettingsGroup> Top(string tab) => new[]
     {
-        new TemplateSettingsGroup("issues-" + tab, "需要处理", Array.Empty<TemplateSettingsField>(), kind: "issues", repeat: true),
-        new TemplateSettingsGroup("tips-" + tab, "提示（不阻止）", Array.Empty<TemplateSettingsField>(), kind: "tips", repeat: true),
-        new TemplateSettingsGroup("identity-" + tab, "生成身份", Array.Empty<TemplateSettingsField>(), kind: "identity", repeat: true),
+        new TemplateSettingsGroup("issues-" + tab, "需要处理", Array.Empty<TemplateSettingsField>(), BlockId: "issues", BlockFirst: true),
+        new TemplateSettingsGroup("tips-" + tab, "提示（不阻止）", Array.Empty<TemplateSettingsField>(), BlockId: "tips", BlockFirst: true),
+        new TemplateSettingsGroup("identity-" + tab, "生成身份", Array.Empty<TemplateSettingsField>(), BlockId: "identity", BlockFirst: true),
     };
 
     /// <summary>
@@ -152,21 +152,21 @@ public static class PlantLabelSettingsPresentation
                             ChoiceColumns: 3,
                             ChoiceLabels: StyleLabels),
                         new TemplateSettingsField("ar.dir", ChoiceLabels: DirLabels),
-                    }, kind: "style-note"),
+                    }, BlockId: "style-note"),
                     new TemplateSettingsGroup("main", "主要尺寸", new[]
                     {
                         new TemplateSettingsField("h.W"), new TemplateSettingsField("h.H"), new TemplateSettingsField("h.t"),
                         new TemplateSettingsField("h.tip"), new TemplateSettingsField("i.W"), new TemplateSettingsField("i.H"),
                         new TemplateSettingsField("i.T"), new TemplateSettingsField("s.L"), new TemplateSettingsField("tx.m", IsReference: true),
-                    }, kind: "shape-readout"),
+                    }, BlockId: "shape-readout"),
                     new TemplateSettingsGroup("more", "更多：插杆与边缘", new[]
                     {
                         new TemplateSettingsField("s.w"), new TemplateSettingsField("s.tp"), new TemplateSettingsField("s.bt"),
                         new TemplateSettingsField("s.rf"), new TemplateSettingsField("h.r"), new TemplateSettingsField("h.tr"),
                         new TemplateSettingsField("s.t"),
-                    }, expanded: true, kind: "stem-readout"),
-                    new TemplateSettingsGroup("observe", "观察与参考", Array.Empty<TemplateSettingsField>(), kind: "observe"),
-                    new TemplateSettingsGroup("summary-shape", "成品摘要", Array.Empty<TemplateSettingsField>(), kind: "summary", repeat: true),
+                    }, Collapsed: true, BlockId: "stem-readout"),
+                    new TemplateSettingsGroup("observe", "观察与参考", Array.Empty<TemplateSettingsField>(), BlockId: "observe"),
+                    new TemplateSettingsGroup("summary-shape", "成品摘要", Array.Empty<TemplateSettingsField>(), BlockId: "summary", BlockFirst: true),
                 }).ToArray()),
             new TemplateSettingsTab("text", "文字与排版", Top("text").Concat(
                 new[]
@@ -176,18 +176,18 @@ public static class PlantLabelSettingsPresentation
                         new TemplateSettingsField("tx.on"),
                         new TemplateSettingsField("tx.m"),
                         new TemplateSettingsField("tx.son"), new TemplateSettingsField("tx.s"), new TemplateSettingsField("tx.f", Editor: TemplateSettingsEditor.Font, ChoiceColumns: 4), new TemplateSettingsField("tx.al", ChoiceLabels: AlignLabels),
-                    }, kind: "front-figure"),
+                    }, BlockId: "front-figure"),
                     new TemplateSettingsGroup("size", "字高与排版", new[]
                     {
                         new TemplateSettingsField("tx.mode", ChoiceLabels: ModeLabels), new TemplateSettingsField("tx.h"),
                         new TemplateSettingsField("tx.sh"), new TemplateSettingsField("tx.g"), new TemplateSettingsField("tx.mg"),
-                    }, kind: "text-readout"),
+                    }, BlockId: "text-readout"),
                     new TemplateSettingsGroup("relief", "凸字／凹字", new[]
                     {
                         new TemplateSettingsField("tx.rel", ChoiceLabels: ReliefLabels), new TemplateSettingsField("tx.e"),
                         new TemplateSettingsField("tx.d"),
-                    }, kind: "relief-readout"),
-                    new TemplateSettingsGroup("summary-text", "成品摘要", Array.Empty<TemplateSettingsField>(), kind: "summary", repeat: true),
+                    }, BlockId: "relief-readout"),
+                    new TemplateSettingsGroup("summary-text", "成品摘要", Array.Empty<TemplateSettingsField>(), BlockId: "summary", BlockFirst: true),
                 }).ToArray()),
             new TemplateSettingsTab("fit", "插装与检查", Top("fit").Concat(
                 new[]
@@ -198,7 +198,7 @@ public static class PlantLabelSettingsPresentation
                         new TemplateSettingsField("c.tb"), new TemplateSettingsField("c.tf"), new TemplateSettingsField("c.b"),
                         new TemplateSettingsField("c.u"), new TemplateSettingsField("c.p"), new TemplateSettingsField("c.l"),
                         new TemplateSettingsField("i.ew"), new TemplateSettingsField("i.eh"), new TemplateSettingsField("c.r"),
-                    }, kind: "fit-readout"),
+                    }, BlockId: "fit-readout"),
                     new TemplateSettingsGroup("env", "插装环境（参考，不打印）", new[]
                     {
                         new TemplateSettingsField("en.use"), new TemplateSettingsField("en.src", ChoiceLabels: SourceLabels),
@@ -210,41 +210,41 @@ public static class PlantLabelSettingsPresentation
                         new TemplateSettingsField("en.ob"),
                         new TemplateSettingsField("eo.x0"), new TemplateSettingsField("eo.x1"), new TemplateSettingsField("eo.d0"),
                         new TemplateSettingsField("eo.d1"), new TemplateSettingsField("eo.z0"), new TemplateSettingsField("eo.z1"),
-                    }).ToArray(), kind: "env-readout"),
+                    }).ToArray(), BlockId: "env-readout"),
                     new TemplateSettingsGroup("path", "装入／取出与插土过程", new[]
                     {
                         new TemplateSettingsField("io.use"), new TemplateSettingsField("io.x0"), new TemplateSettingsField("io.x1"),
                         new TemplateSettingsField("io.y0"), new TemplateSettingsField("io.y1"), new TemplateSettingsField("io.z0"),
                         new TemplateSettingsField("io.z1"),
-                    }, kind: "path-readout"),
-                    new TemplateSettingsGroup("section", "剖面", Array.Empty<TemplateSettingsField>(), expanded: true, kind: "section-readout"),
+                    }, BlockId: "path-readout"),
+                    new TemplateSettingsGroup("section", "剖面", Array.Empty<TemplateSettingsField>(), Collapsed: true, BlockId: "section-readout"),
                     new TemplateSettingsGroup("checks", "软件几何检查（分开报告）", new[]
                     {
                         new TemplateSettingsField("id.log", IsHidden: true),
-                    }, kind: "status-readout"),
+                    }, BlockId: "status-readout"),
                     new TemplateSettingsGroup("pose", "更多：输出姿态", new[]
                     {
                         new TemplateSettingsField("o.pb", ChoiceLabels: BodyPoseLabels), new TemplateSettingsField("o.pi", ChoiceLabels: InsertPoseLabels),
-                    }, expanded: true, kind: "pose-readout"),
+                    }, Collapsed: true, BlockId: "pose-readout"),
                     new TemplateSettingsGroup("pr", "更多：实际打印记录（可选链接）", new[]
                     {
                         new TemplateSettingsField("pr.mat", ChoiceLabels: MaterialLabels), new TemplateSettingsField("pr.dev"),
                         new TemplateSettingsField("pr.proc"), Multi("pr.obs"),
-                    }.Concat(Hidden("pr")).ToArray(), expanded: true, kind: "pr-record"),
+                    }.Concat(Hidden("pr")).ToArray(), Collapsed: true, BlockId: "pr-record"),
                     new TemplateSettingsGroup("as", "更多：实物装配／换片记录（可选链接）", new[]
                     {
                         new TemplateSettingsField("as.mat", ChoiceLabels: MaterialLabels), new TemplateSettingsField("as.dev"),
                         new TemplateSettingsField("as.proc"), new TemplateSettingsField("as.cnt"),
                         Multi("as.obs"), Multi("as.lim"),
-                    }.Concat(Hidden("as")).ToArray(), expanded: true, kind: "as-record"),
+                    }.Concat(Hidden("as")).ToArray(), Collapsed: true, BlockId: "as-record"),
                     new TemplateSettingsGroup("ev", "更多：用途／阅读／耐候记录（可选链接）", new[]
                     {
                         new TemplateSettingsField("ev.mat", ChoiceLabels: MaterialLabels), new TemplateSettingsField("ev.dev"),
                         new TemplateSettingsField("ev.proc"), Multi("ev.plant"), Multi("ev.place"), Multi("ev.test"),
                         new TemplateSettingsField("ev.when"), Multi("ev.read"), Multi("ev.weather"), Multi("ev.hold"),
                         Multi("ev.obs"), Multi("ev.lim"),
-                    }.Concat(Hidden("ev")).ToArray(), expanded: true, kind: "ev-record"),
-                    new TemplateSettingsGroup("summary-fit", "成品摘要", Array.Empty<TemplateSettingsField>(), kind: "summary", repeat: true),
+                    }.Concat(Hidden("ev")).ToArray(), Collapsed: true, BlockId: "ev-record"),
+                    new TemplateSettingsGroup("summary-fit", "成品摘要", Array.Empty<TemplateSettingsField>(), BlockId: "summary", BlockFirst: true),
                 }).ToArray()),
         });
 

@@ -106,7 +106,7 @@ public static class PlanterSettingsPresentation
                     new TemplateSettingsField("f.a0"), new TemplateSettingsField("f.c"),
                 }, true, "foot-readout"),
                 new TemplateSettingsGroup("observe", "观察与参考", System.Array.Empty<TemplateSettingsField>(), false, "observe"),
-                new TemplateSettingsGroup("summary-shape", "成品摘要", System.Array.Empty<TemplateSettingsField>(), false, "summary", showWhenEmpty: true),
+                new TemplateSettingsGroup("summary-shape", "成品摘要", System.Array.Empty<TemplateSettingsField>(), false, "summary", BlockFirst: true),
             ]).ToList(), null),
             new TemplateSettingsTab("drain", "排水与底托", Top("drain").Concat(
             [
@@ -134,7 +134,7 @@ public static class PlanterSettingsPresentation
                     new TemplateSettingsField("r.D"), new TemplateSettingsField("r.L"), new TemplateSettingsField("r.W"),
                     new TemplateSettingsField("r.R"),
                 }.Concat(Optional("r.hz")).ToList(), false, "ref-readout"),
-                new TemplateSettingsGroup("summary-drain", "成品摘要", System.Array.Empty<TemplateSettingsField>(), false, "summary", showWhenEmpty: true),
+                new TemplateSettingsGroup("summary-drain", "成品摘要", System.Array.Empty<TemplateSettingsField>(), false, "summary", BlockFirst: true),
             ]).ToList(), null),
             new TemplateSettingsTab("check", "检查与输出", Top("check").Concat(
             [
@@ -146,7 +146,7 @@ public static class PlanterSettingsPresentation
                 new TemplateSettingsGroup("pr", "更多：实际打印记录（可选链接）", new[] { new TemplateSettingsField("pr.mat", TemplateSettingsEditor.Default, 4, MaterialLabels), new TemplateSettingsField("pr.dev"), new TemplateSettingsField("pr.proc"), Multi("pr.obs") }.Concat(Hidden("pr")).ToList(), true, "pr-record"),
                 new TemplateSettingsGroup("as", "更多：实物配合／放取记录（可选链接）", new[] { new TemplateSettingsField("as.mat", TemplateSettingsEditor.Default, 4, MaterialLabels), new TemplateSettingsField("as.dev"), new TemplateSettingsField("as.proc"), new TemplateSettingsField("as.cnt"), Multi("as.obs"), Multi("as.lim") }.Concat(Hidden("as")).ToList(), true, "as-record"),
                 new TemplateSettingsGroup("ev", "更多：实物排水／防漏／用途记录（可选链接）", new[] { new TemplateSettingsField("ev.mat", TemplateSettingsEditor.Default, 4, MaterialLabels), new TemplateSettingsField("ev.dev"), new TemplateSettingsField("ev.proc"), Multi("ev.plant"), Multi("ev.place"), Multi("ev.test"), new TemplateSettingsField("ev.when"), Multi("ev.drain"), Multi("ev.leak"), Multi("ev.obs"), Multi("ev.lim") }.Concat(Hidden("ev")).ToList(), true, "ev-record"),
-                new TemplateSettingsGroup("summary-check", "成品摘要", System.Array.Empty<TemplateSettingsField>(), false, "summary", showWhenEmpty: true),
+                new TemplateSettingsGroup("summary-check", "成品摘要", System.Array.Empty<TemplateSettingsField>(), false, "summary", BlockFirst: true),
             ]).ToList(), null),
         ]);
 
@@ -189,9 +189,9 @@ public static class PlanterSettingsPresentation
     /// </summary>
     private static IEnumerable<TemplateSettingsGroup> Top(string tab) =>
     [
-        new TemplateSettingsGroup("issues-" + tab, "需要处理", System.Array.Empty<TemplateSettingsField>(), false, "issues", showWhenEmpty: true),
-        new TemplateSettingsGroup("tips-" + tab, "提示（不阻止）", System.Array.Empty<TemplateSettingsField>(), false, "tips", showWhenEmpty: true),
-        new TemplateSettingsGroup("identity-" + tab, "生成身份", System.Array.Empty<TemplateSettingsField>(), false, "identity", showWhenEmpty: true),
+        new TemplateSettingsGroup("issues-" + tab, "需要处理", System.Array.Empty<TemplateSettingsField>(), false, "issues", BlockFirst: true),
+        new TemplateSettingsGroup("tips-" + tab, "提示（不阻止）", System.Array.Empty<TemplateSettingsField>(), false, "tips", BlockFirst: true),
+        new TemplateSettingsGroup("identity-" + tab, "生成身份", System.Array.Empty<TemplateSettingsField>(), false, "identity", BlockFirst: true),
     ];
 
     /// <summary>某层参数属于哪个页签／分组。</summary>

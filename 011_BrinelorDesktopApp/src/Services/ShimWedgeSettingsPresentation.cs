@@ -96,14 +96,14 @@ public static class ShimWedgeSettingsPresentation
             {
                 new TemplateSettingsField("style", TemplateSettingsEditor.GraphicChoice, 3, ChoiceLabels: StyleLabels),
                 new TemplateSettingsField("g.base", ChoiceLabels: BaseLabels)
-            }, ReadoutId: "style-note"),
+            }, BlockId: "style-note"),
             new TemplateSettingsGroup("main", "长度、宽度与补偿高度", new[]
             {
                 new TemplateSettingsField("k.by", ChoiceLabels: BasisLabels),
                 new TemplateSettingsField("k.L"), new TemplateSettingsField("k.W"),
                 new TemplateSettingsField("k.h"), new TemplateSettingsField("k.h0"),
                 new TemplateSettingsField("k.h1")
-            }, ReadoutId: "height-readout"),
+            }, BlockId: "height-readout"),
             new TemplateSettingsGroup("detail", "更多：边缘倒角", new[]
             {
                 new TemplateSettingsField("e.c"),
@@ -124,7 +124,7 @@ public static class ShimWedgeSettingsPresentation
                 new TemplateSettingsField("f.shape", ChoiceLabels: ShapeLabels),
                 ..Optional("f.a"), ..Optional("f.b"), ..Optional("f.d"),
                 ..Optional("f.x"), ..Optional("f.H"), ..Optional("f.beta")
-            ], ReadoutId: "contact-readout"),
+            ], BlockId: "contact-readout"),
             new TemplateSettingsGroup("pos", "更多：位置 y* 与目标接触面积",
             [
                 ..Optional("f.y"), ..Optional("f.A")
@@ -156,11 +156,11 @@ public static class ShimWedgeSettingsPresentation
                 new TemplateSettingsField("g.on"), new TemplateSettingsField("g.w"),
                 new TemplateSettingsField("g.p"), new TemplateSettingsField("g.g"),
                 new TemplateSettingsField("g.e"), new TemplateSettingsField("g.b")
-            ], ReadoutId: "groove-readout"),
+            ], BlockId: "groove-readout"),
             new TemplateSettingsGroup("checks", "检查状态（分开报告）", new[]
             {
                 new TemplateSettingsField("id.log", IsHidden: true)
-            }, ReadoutId: "status-readout"),
+            }, BlockId: "status-readout"),
             new TemplateSettingsGroup("section", "更多：局部剖面", Array.Empty<TemplateSettingsField>(), true, "section-readout"),
             new TemplateSettingsGroup("pr", "更多：实际打印记录（可选链接）",
             [
@@ -190,12 +190,12 @@ public static class ShimWedgeSettingsPresentation
     /// come from. Locate's result for an unknown id is whatever that method returns.
     /// </summary>
     public static string TabOf(string parameterId)
-        => Definition.Locate(ShimWedgeTemplateDefinition.BaseOf(parameterId)).tab;
+        => Definition.Locate(ShimWedgeTemplateDefinition.BaseOf(parameterId)).TabId;
 
     /// <summary>
     /// Uses the same base reduction as TabOf, so a parameter and its derived ids always report the
     /// same group.
     /// </summary>
     public static string GroupOf(string parameterId)
-        => Definition.Locate(ShimWedgeTemplateDefinition.BaseOf(parameterId)).group;
+        => Definition.Locate(ShimWedgeTemplateDefinition.BaseOf(parameterId)).GroupId;
 }

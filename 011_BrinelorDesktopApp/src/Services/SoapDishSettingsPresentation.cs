@@ -98,12 +98,12 @@ public static class SoapDishSettingsPresentation
         {
             new TemplateSettingsTab("soap", "肥皂与尺寸", new[]
             {
-                new TemplateSettingsGroup("issues-soap", "需要处理", System.Array.Empty<TemplateSettingsField>(), Summary: "issues", ShowStatus: true),
-                new TemplateSettingsGroup("tips-soap", "提示（不阻止）", System.Array.Empty<TemplateSettingsField>(), Summary: "tips", ShowStatus: true),
+                new TemplateSettingsGroup("issues-soap", "需要处理", System.Array.Empty<TemplateSettingsField>(), BlockId: "issues", BlockFirst: true),
+                new TemplateSettingsGroup("tips-soap", "提示（不阻止）", System.Array.Empty<TemplateSettingsField>(), BlockId: "tips", BlockFirst: true),
                 new TemplateSettingsGroup("style", "使用预设", new[]
                 {
                     new TemplateSettingsField("style", TemplateSettingsEditor.GraphicChoice, 3, StyleLabels),
-                }, Summary: "style-note", ShowStatus: false),
+                }, BlockId: "style-note", BlockFirst: false),
                 new TemplateSettingsGroup("soapIn", "肥皂（实测，参考不打印）", new[]
                 {
                     new TemplateSettingsField("s.L", TemplateSettingsEditor.Default, 4),
@@ -111,7 +111,7 @@ public static class SoapDishSettingsPresentation
                     new TemplateSettingsField("s.T", TemplateSettingsEditor.Default, 4),
                     new TemplateSettingsField("s.shape", TemplateSettingsEditor.Default, 4, ChoiceLabels: ShapeLabels),
                     new TemplateSettingsField("s.rot", TemplateSettingsEditor.Default, 4, ChoiceLabels: RotLabels),
-                }, Summary: "soap-readout", ShowStatus: false),
+                }, BlockId: "soap-readout", BlockFirst: false),
                 new TemplateSettingsGroup(
                     "soapMore",
                     "更多：皂块圆角与最小残块",
@@ -129,19 +129,19 @@ public static class SoapDishSettingsPresentation
                     new TemplateSettingsField("ey", TemplateSettingsEditor.Default, 4),
                     new TemplateSettingsField("H", TemplateSettingsEditor.Default, 4),
                     new TemplateSettingsField("r", TemplateSettingsEditor.Default, 4),
-                }, Summary: "size-readout", ShowStatus: false),
+                }, BlockId: "size-readout", BlockFirst: false),
                 new TemplateSettingsGroup("sizeMore", "更多：壁厚与底厚", new[]
                 {
                     new TemplateSettingsField("tw", TemplateSettingsEditor.Default, 4),
                     new TemplateSettingsField("tb", TemplateSettingsEditor.Default, 4),
                 }, Collapsed: true),
-                new TemplateSettingsGroup("observe", "观察与参考", System.Array.Empty<TemplateSettingsField>(), Summary: "observe", ShowStatus: false),
-                new TemplateSettingsGroup("summary-soap", "成品摘要", System.Array.Empty<TemplateSettingsField>(), Summary: "summary", ShowStatus: true),
+                new TemplateSettingsGroup("observe", "观察与参考", System.Array.Empty<TemplateSettingsField>(), BlockId: "observe", BlockFirst: false),
+                new TemplateSettingsGroup("summary-soap", "成品摘要", System.Array.Empty<TemplateSettingsField>(), BlockId: "summary", BlockFirst: true),
             }),
             new TemplateSettingsTab("support", "承托与排水", new[]
             {
-                new TemplateSettingsGroup("issues-support", "需要处理", System.Array.Empty<TemplateSettingsField>(), Summary: "issues", ShowStatus: true),
-                new TemplateSettingsGroup("tips-support", "提示（不阻止）", System.Array.Empty<TemplateSettingsField>(), Summary: "tips", ShowStatus: true),
+                new TemplateSettingsGroup("issues-support", "需要处理", System.Array.Empty<TemplateSettingsField>(), BlockId: "issues", BlockFirst: true),
+                new TemplateSettingsGroup("tips-support", "提示（不阻止）", System.Array.Empty<TemplateSettingsField>(), BlockId: "tips", BlockFirst: true),
                 new TemplateSettingsGroup("ribs", "承托筋", new[]
                 {
                     new TemplateSettingsField("rb.n", TemplateSettingsEditor.Default, 4),
@@ -149,14 +149,14 @@ public static class SoapDishSettingsPresentation
                     new TemplateSettingsField("rb.p", TemplateSettingsEditor.Default, 4),
                     new TemplateSettingsField("rb.h", TemplateSettingsEditor.Default, 4),
                     new TemplateSettingsField("rb.g", TemplateSettingsEditor.Default, 4),
-                }, Summary: "rib-figure", ShowStatus: false),
+                }, BlockId: "rib-figure", BlockFirst: false),
                 new TemplateSettingsGroup("grid", "格栅皂托", new[]
                 {
                     new TemplateSettingsField("g.n", TemplateSettingsEditor.Default, 4),
                     new TemplateSettingsField("g.ws", TemplateSettingsEditor.Default, 4),
                     new TemplateSettingsField("g.bw", TemplateSettingsEditor.Default, 4),
                     new TemplateSettingsField("g.t", TemplateSettingsEditor.Default, 4),
-                }, Summary: "grid-figure", ShowStatus: false),
+                }, BlockId: "grid-figure", BlockFirst: false),
                 new TemplateSettingsGroup(
                     "gridMore",
                     "更多：外框与槽端留边",
@@ -172,7 +172,7 @@ public static class SoapDishSettingsPresentation
                     new TemplateSettingsField("dr.by", TemplateSettingsEditor.Default, 4, ChoiceLabels: SlopeByLabels),
                     new TemplateSettingsField("dr.a", TemplateSettingsEditor.Default, 4),
                     new TemplateSettingsField("dr.dh", TemplateSettingsEditor.Default, 4),
-                }, Summary: "drain-figure", ShowStatus: false),
+                }, BlockId: "drain-figure", BlockFirst: false),
                 new TemplateSettingsGroup("outlet", "出口与出水嘴", new[]
                 {
                     new TemplateSettingsField("dr.wo", TemplateSettingsEditor.Default, 4),
@@ -181,27 +181,27 @@ public static class SoapDishSettingsPresentation
                     new TemplateSettingsField("dr.keep", TemplateSettingsEditor.Default, 4),
                     new TemplateSettingsField("dr.ho", TemplateSettingsEditor.Default, 4),
                     new TemplateSettingsField("dr.ls", TemplateSettingsEditor.Default, 4),
-                }, Summary: "outlet-readout", ShowStatus: false),
+                }, BlockId: "outlet-readout", BlockFirst: false),
                 new TemplateSettingsGroup("env", "出口外去向", new[]
                 {
                     new TemplateSettingsField("env.mode", TemplateSettingsEditor.Default, 4, ChoiceLabels: EnvLabels),
                     new TemplateSettingsField("env.x", TemplateSettingsEditor.Default, 4),
                     new TemplateSettingsField("env.h", TemplateSettingsEditor.Default, 4),
                     new TemplateSettingsField("env.t", TemplateSettingsEditor.Default, 4),
-                }, Summary: "env-readout", ShowStatus: false),
-                new TemplateSettingsGroup("waterPath", "水路", System.Array.Empty<TemplateSettingsField>(), Summary: "waterpath-note", ShowStatus: false),
-                new TemplateSettingsGroup("summary-support", "成品摘要", System.Array.Empty<TemplateSettingsField>(), Summary: "summary", ShowStatus: true),
+                }, BlockId: "env-readout", BlockFirst: false),
+                new TemplateSettingsGroup("waterPath", "水路", System.Array.Empty<TemplateSettingsField>(), BlockId: "waterpath-note", BlockFirst: false),
+                new TemplateSettingsGroup("summary-support", "成品摘要", System.Array.Empty<TemplateSettingsField>(), BlockId: "summary", BlockFirst: true),
             }),
             new TemplateSettingsTab("tray", "接水与拆洗", new[]
             {
-                new TemplateSettingsGroup("issues-tray", "需要处理", System.Array.Empty<TemplateSettingsField>(), Summary: "issues", ShowStatus: true),
-                new TemplateSettingsGroup("tips-tray", "提示（不阻止）", System.Array.Empty<TemplateSettingsField>(), Summary: "tips", ShowStatus: true),
+                new TemplateSettingsGroup("issues-tray", "需要处理", System.Array.Empty<TemplateSettingsField>(), BlockId: "issues", BlockFirst: true),
+                new TemplateSettingsGroup("tips-tray", "提示（不阻止）", System.Array.Empty<TemplateSettingsField>(), BlockId: "tips", BlockFirst: true),
                 new TemplateSettingsGroup("fit", "落座与定位", new[]
                 {
                     new TemplateSettingsField("t.c", TemplateSettingsEditor.Default, 4),
                     new TemplateSettingsField("t.wl", TemplateSettingsEditor.Default, 4),
                     new TemplateSettingsField("t.hs", TemplateSettingsEditor.Default, 4),
-                }, Summary: "seat-figure", ShowStatus: false),
+                }, BlockId: "seat-figure", BlockFirst: false),
                 new TemplateSettingsGroup(
                     "fitMore",
                     "更多：防溅内沿",
@@ -215,13 +215,13 @@ public static class SoapDishSettingsPresentation
                     new TemplateSettingsField("t.feet", TemplateSettingsEditor.Default, 4, ChoiceLabels: FeetLabels),
                     new TemplateSettingsField("t.fd", TemplateSettingsEditor.Default, 4),
                     new TemplateSettingsField("t.fi", TemplateSettingsEditor.Default, 4),
-                }, Summary: "feet-readout", ShowStatus: false),
+                }, BlockId: "feet-readout", BlockFirst: false),
                 new TemplateSettingsGroup("pick", "提取与清理", new[]
                 {
                     new TemplateSettingsField("t.notch", TemplateSettingsEditor.Default, 4),
                     new TemplateSettingsField("t.nw", TemplateSettingsEditor.Default, 4),
                     new TemplateSettingsField("t.nd", TemplateSettingsEditor.Default, 4),
-                }, Summary: "clean-readout", ShowStatus: false),
+                }, BlockId: "clean-readout", BlockFirst: false),
                 new TemplateSettingsGroup(
                     "water",
                     "接水容量与液面",
@@ -230,9 +230,9 @@ public static class SoapDishSettingsPresentation
                         new("w.res", TemplateSettingsEditor.Default, 4),
                         new("w.dry", TemplateSettingsEditor.Default, 4),
                     }.Concat(Optional("w.lv")).Concat(Optional("w.tgt")).ToArray(),
-                    Summary: "level-figure"),
-                new TemplateSettingsGroup("cleanBody", "出口清理与使用去向", System.Array.Empty<TemplateSettingsField>(), Summary: "body-clean"),
-                new TemplateSettingsGroup("summary-tray", "成品摘要", System.Array.Empty<TemplateSettingsField>(), Summary: "summary", ShowStatus: true),
+                    BlockId: "level-figure"),
+                new TemplateSettingsGroup("cleanBody", "出口清理与使用去向", System.Array.Empty<TemplateSettingsField>(), BlockId: "body-clean"),
+                new TemplateSettingsGroup("summary-tray", "成品摘要", System.Array.Empty<TemplateSettingsField>(), BlockId: "summary", BlockFirst: true),
             }),
         });
 

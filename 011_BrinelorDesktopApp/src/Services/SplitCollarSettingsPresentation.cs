@@ -130,9 +130,9 @@ public static class SplitCollarSettingsPresentation
     /// <summary>每个分页顶部的需要处理、提示与生成身份三个区，仅在有内容时展开。</summary>
     private static IEnumerable<TemplateSettingsGroup> Top(string tab) => new[]
     {
-        new TemplateSettingsGroup("issues-" + tab, "需要处理", System.Array.Empty<TemplateSettingsField>(), IssueRegion: "issues", OpensOnlyWhenPresent: true),
-        new TemplateSettingsGroup("tips-" + tab, "提示（不阻止）", System.Array.Empty<TemplateSettingsField>(), IssueRegion: "tips", OpensOnlyWhenPresent: true),
-        new TemplateSettingsGroup("identity-" + tab, "生成身份", System.Array.Empty<TemplateSettingsField>(), IssueRegion: "identity", OpensOnlyWhenPresent: true),
+        new TemplateSettingsGroup("issues-" + tab, "需要处理", System.Array.Empty<TemplateSettingsField>(), BlockId: "issues", BlockFirst: true),
+        new TemplateSettingsGroup("tips-" + tab, "提示（不阻止）", System.Array.Empty<TemplateSettingsField>(), BlockId: "tips", BlockFirst: true),
+        new TemplateSettingsGroup("identity-" + tab, "生成身份", System.Array.Empty<TemplateSettingsField>(), BlockId: "identity", BlockFirst: true),
     };
 
     /// <summary>
@@ -151,59 +151,59 @@ public static class SplitCollarSettingsPresentation
                     Choice("structure", StructureLabels),
                     // 模板标识与版本随当前结构同步，不得手工修改。
                     Hidden("tpl"), Hidden("tplVer"), Hidden("mem.ids"),
-                }, IssueRegion: "style-readout"),
+                }, BlockId: "style-readout"),
                 new TemplateSettingsGroup("bore", "内孔与补偿（最终净孔 Dh＝d0＋ΔD；补偿只有一份权威值 ΔD）", new[]
                 {
                     new TemplateSettingsField("bore.nominalDiameter"),
                     new TemplateSettingsField("fit.deltaView", ChoiceLabels: DeltaViewLabels, IsHidden: true),
                     new TemplateSettingsField("bore.diameterDelta", PresentationRule: new TemplateFieldPresentationRule("fit.deltaView", "rad", null, true)),
-                }, IssueRegion: "bore-readout"),
-                new TemplateSettingsGroup("body", "外径与环宽（不含耳）", Numbers("dim", "body").ToList(), IssueRegion: "body-readout"),
-                new TemplateSettingsGroup("split", "自由缝（真实切缝宽度，不是弹性压缩量）", Numbers("dim", "split").ToList(), IssueRegion: "split-readout"),
-                new TemplateSettingsGroup("lug", "夹紧耳（耳根搭接、耳外伸、承压面半距）", Numbers("dim", "lug").ToList(), IssueRegion: "lug-readout"),
-                new TemplateSettingsGroup("hole", "螺钉位与通孔（只切耳，不钻入圆环）", Numbers("dim", "hole").ToList(), IssueRegion: "hole-readout"),
-                new TemplateSettingsGroup("material", "真实材料读数（解析与导出级回读并排）", System.Array.Empty<TemplateSettingsField>(), IssueRegion: "material-readout"),
-                new TemplateSettingsGroup("preset", "候选预设（先列出变化再确认）", new[] { Hidden("preset") }, Frequent: true, IssueRegion: "preset", OpensOnlyWhenPresent: true),
-                new TemplateSettingsGroup("sum", "结果摘要 · 状态分开", System.Array.Empty<TemplateSettingsField>(), IssueRegion: "summary", OpensOnlyWhenPresent: true),
+                }, BlockId: "bore-readout"),
+                new TemplateSettingsGroup("body", "外径与环宽（不含耳）", Numbers("dim", "body").ToList(), BlockId: "body-readout"),
+                new TemplateSettingsGroup("split", "自由缝（真实切缝宽度，不是弹性压缩量）", Numbers("dim", "split").ToList(), BlockId: "split-readout"),
+                new TemplateSettingsGroup("lug", "夹紧耳（耳根搭接、耳外伸、承压面半距）", Numbers("dim", "lug").ToList(), BlockId: "lug-readout"),
+                new TemplateSettingsGroup("hole", "螺钉位与通孔（只切耳，不钻入圆环）", Numbers("dim", "hole").ToList(), BlockId: "hole-readout"),
+                new TemplateSettingsGroup("material", "真实材料读数（解析与导出级回读并排）", System.Array.Empty<TemplateSettingsField>(), BlockId: "material-readout"),
+                new TemplateSettingsGroup("preset", "候选预设（先列出变化再确认）", new[] { Hidden("preset") }, Collapsed: true, BlockId: "preset", BlockFirst: true),
+                new TemplateSettingsGroup("sum", "结果摘要 · 状态分开", System.Array.Empty<TemplateSettingsField>(), BlockId: "summary", BlockFirst: true),
             }).ToList()),
 
             new TemplateSettingsTab("fit", "配合与安装", new[]
             {
-                new TemplateSettingsGroup("issues-fit", "需要处理", System.Array.Empty<TemplateSettingsField>(), IssueRegion: "issues", OpensOnlyWhenPresent: true),
-                new TemplateSettingsGroup("tips-fit", "提示（不阻止）", System.Array.Empty<TemplateSettingsField>(), IssueRegion: "tips", OpensOnlyWhenPresent: true),
-                new TemplateSettingsGroup("identity-fit", "生成身份", System.Array.Empty<TemplateSettingsField>(), IssueRegion: "identity", OpensOnlyWhenPresent: true),
+                new TemplateSettingsGroup("issues-fit", "需要处理", System.Array.Empty<TemplateSettingsField>(), BlockId: "issues", BlockFirst: true),
+                new TemplateSettingsGroup("tips-fit", "提示（不阻止）", System.Array.Empty<TemplateSettingsField>(), BlockId: "tips", BlockFirst: true),
+                new TemplateSettingsGroup("identity-fit", "生成身份", System.Array.Empty<TemplateSettingsField>(), BlockId: "identity", BlockFirst: true),
                 new TemplateSettingsGroup("shaft", "有限轴参考（开关、成品范围、来源、尺寸、覆盖；不输出）", new[]
                 {
                     new TemplateSettingsField("shaft.enabled"),
                     new TemplateSettingsField("shaft.inProduct"),
                     Choice("shaft.source", ShaftSourceLabels),
                     new TemplateSettingsField("shaft.note"),
-                }.Concat(Numbers("fit", "shaft")).ToList(), IssueRegion: "shaft-readout"),
-                new TemplateSettingsGroup("fast", "螺钉与螺母（尺寸、长度、杆孔、承压、有限三维关系）", Numbers("fit", "fast").ToList(), IssueRegion: "fast-readout"),
-                new TemplateSettingsGroup("spec", "紧固件来源与规格快照（不凭名称猜尺寸）", Spec().ToList(), IssueRegion: "spec-readout"),
-                new TemplateSettingsGroup("path", "装入顺序与通路（凸体平移全程；结论来自解析区间）", new[] { Choice("install.dir", DirectionLabels) }, IssueRegion: "path-readout"),
-                new TemplateSettingsGroup("target", "检查目标（必要条件逐项、本次结果）", new[] { Choice("evaluation.target", TargetLabels) }, IssueRegion: "target-readout"),
+                }.Concat(Numbers("fit", "shaft")).ToList(), BlockId: "shaft-readout"),
+                new TemplateSettingsGroup("fast", "螺钉与螺母（尺寸、长度、杆孔、承压、有限三维关系）", Numbers("fit", "fast").ToList(), BlockId: "fast-readout"),
+                new TemplateSettingsGroup("spec", "紧固件来源与规格快照（不凭名称猜尺寸）", Spec().ToList(), BlockId: "spec-readout"),
+                new TemplateSettingsGroup("path", "装入顺序与通路（凸体平移全程；结论来自解析区间）", new[] { Choice("install.dir", DirectionLabels) }, BlockId: "path-readout"),
+                new TemplateSettingsGroup("target", "检查目标（必要条件逐项、本次结果）", new[] { Choice("evaluation.target", TargetLabels) }, BlockId: "target-readout"),
                 new TemplateSettingsGroup("proc", "工程工艺条件（只进记录与本次条件；不改几何）", new[]
                 {
                     Choice("process.material", MaterialLabels),
                     Hidden("process.device"),
-                }.Concat(Numbers("fit", "proc")).ToList(), Frequent: true, IssueRegion: "proc-readout"),
-                new TemplateSettingsGroup("sum-fit", "结果摘要 · 状态分开", System.Array.Empty<TemplateSettingsField>(), Frequent: true, IssueRegion: "summary", OpensOnlyWhenPresent: true),
+                }.Concat(Numbers("fit", "proc")).ToList(), Collapsed: true, BlockId: "proc-readout"),
+                new TemplateSettingsGroup("sum-fit", "结果摘要 · 状态分开", System.Array.Empty<TemplateSettingsField>(), Collapsed: true, BlockId: "summary", BlockFirst: true),
             }),
 
             new TemplateSettingsTab("out", "检查与输出", new[]
             {
-                new TemplateSettingsGroup("issues-out", "需要处理", System.Array.Empty<TemplateSettingsField>(), IssueRegion: "issues", OpensOnlyWhenPresent: true),
-                new TemplateSettingsGroup("tips-out", "提示（不阻止）", System.Array.Empty<TemplateSettingsField>(), IssueRegion: "tips", OpensOnlyWhenPresent: true),
-                new TemplateSettingsGroup("identity-out", "生成身份", System.Array.Empty<TemplateSettingsField>(), IssueRegion: "identity", OpensOnlyWhenPresent: true),
-                new TemplateSettingsGroup("status", "分层检查与导出级回读（G F P S D J R；不合成总绿灯）", System.Array.Empty<TemplateSettingsField>(), IssueRegion: "status-readout"),
-                new TemplateSettingsGroup("bom", "成员与另备件清单（编号与停用编号）", System.Array.Empty<TemplateSettingsField>(), IssueRegion: "bom-readout"),
-                new TemplateSettingsGroup("out", "输出姿态与本次条件（每成员包络、排布、本次工艺身份）", new[] { Choice("output.pose", PoseLabels) }, IssueRegion: "pose-readout"),
-                new TemplateSettingsGroup("ck", "软件检查记录（当时的结论与条件快照）", Record("ck").ToList(), Frequent: true, IssueRegion: "ck-record"),
-                new TemplateSettingsGroup("pr", "实际打印记录（可选链接；只看打印成员几何与打印条件）", Record("pr").ToList(), Frequent: true, IssueRegion: "pr-record"),
-                new TemplateSettingsGroup("as", "实际装配／试配记录（可选链接）", Record("as").ToList(), Frequent: true, IssueRegion: "as-record"),
-                new TemplateSettingsGroup("us", "使用／保持观察（可选链接；不推导夹紧力、保持力或寿命）", Record("us").ToList(), Frequent: true, IssueRegion: "us-record"),
-                new TemplateSettingsGroup("sum-out", "结果摘要 · 状态分开", System.Array.Empty<TemplateSettingsField>(), Frequent: true, IssueRegion: "summary", OpensOnlyWhenPresent: true),
+                new TemplateSettingsGroup("issues-out", "需要处理", System.Array.Empty<TemplateSettingsField>(), BlockId: "issues", BlockFirst: true),
+                new TemplateSettingsGroup("tips-out", "提示（不阻止）", System.Array.Empty<TemplateSettingsField>(), BlockId: "tips", BlockFirst: true),
+                new TemplateSettingsGroup("identity-out", "生成身份", System.Array.Empty<TemplateSettingsField>(), BlockId: "identity", BlockFirst: true),
+                new TemplateSettingsGroup("status", "分层检查与导出级回读（G F P S D J R；不合成总绿灯）", System.Array.Empty<TemplateSettingsField>(), BlockId: "status-readout"),
+                new TemplateSettingsGroup("bom", "成员与另备件清单（编号与停用编号）", System.Array.Empty<TemplateSettingsField>(), BlockId: "bom-readout"),
+                new TemplateSettingsGroup("out", "输出姿态与本次条件（每成员包络、排布、本次工艺身份）", new[] { Choice("output.pose", PoseLabels) }, BlockId: "pose-readout"),
+                new TemplateSettingsGroup("ck", "软件检查记录（当时的结论与条件快照）", Record("ck").ToList(), Collapsed: true, BlockId: "ck-record"),
+                new TemplateSettingsGroup("pr", "实际打印记录（可选链接；只看打印成员几何与打印条件）", Record("pr").ToList(), Collapsed: true, BlockId: "pr-record"),
+                new TemplateSettingsGroup("as", "实际装配／试配记录（可选链接）", Record("as").ToList(), Collapsed: true, BlockId: "as-record"),
+                new TemplateSettingsGroup("us", "使用／保持观察（可选链接；不推导夹紧力、保持力或寿命）", Record("us").ToList(), Collapsed: true, BlockId: "us-record"),
+                new TemplateSettingsGroup("sum-out", "结果摘要 · 状态分开", System.Array.Empty<TemplateSettingsField>(), Collapsed: true, BlockId: "summary", BlockFirst: true),
             }),
         });
 

@@ -195,18 +195,21 @@ public static class StencilSettingsPresentation
         new TemplateSettingsGroup(
             "issues-" + tab,
             "需要处理",
-            summary: "issues",
-            alwaysPresent: true),
+            [],
+            BlockId: "issues",
+            BlockFirst: true),
         new TemplateSettingsGroup(
             "tips-" + tab,
             "提示（不阻止）",
-            summary: "tips",
-            alwaysPresent: true),
+            [],
+            BlockId: "tips",
+            BlockFirst: true),
         new TemplateSettingsGroup(
             "identity-" + tab,
             "生成身份",
-            summary: "identity",
-            alwaysPresent: true),
+            [],
+            BlockId: "identity",
+            BlockFirst: true),
     };
 
     /// <summary>
@@ -222,7 +225,7 @@ public static class StencilSettingsPresentation
             new TemplateSettingsTab("shape", "模板与内容",
             [
                 .. Top("shape"),
-                new TemplateSettingsGroup("style", "候选预设与内容入口", new[] { new TemplateSettingsField("preset", IsHidden: true) }, summary: "preset", alwaysPresent: true),
+                new TemplateSettingsGroup("style", "候选预设与内容入口", new[] { new TemplateSettingsField("preset", IsHidden: true) }, BlockId: "preset", BlockFirst: true),
                 new TemplateSettingsGroup("shape", "板外形与尺寸", new[]
                 {
                     new TemplateSettingsField("o.src", ChoiceLabels: OuterSourceLabels, CompactChoices: true),
@@ -235,8 +238,8 @@ public static class StencilSettingsPresentation
                     new TemplateSettingsField("o.L"),
                     new TemplateSettingsField("o.rot"),
                     new TemplateSettingsField("k.t"),
-                }, summary: "outer-source", alwaysPresent: true),
-                new TemplateSettingsGroup("margin", "内容安全边距（检查条件）", new[] { new TemplateSettingsField("k.m") }, summary: "margin-readout", alwaysPresent: false),
+                }, BlockId: "outer-source", BlockFirst: true),
+                new TemplateSettingsGroup("margin", "内容安全边距（检查条件）", new[] { new TemplateSettingsField("k.m") }, BlockId: "margin-readout", BlockFirst: false),
                 new TemplateSettingsGroup("src", "开口来源", new[]
                 {
                     new TemplateSettingsField("i.on"),
@@ -244,52 +247,52 @@ public static class StencilSettingsPresentation
                     new TemplateSettingsField("i.lib", IsHidden: true),
                     new TemplateSettingsField("i.items", IsHidden: true),
                     new TemplateSettingsField("i.svg", IsHidden: true),
-                }, summary: "art-source", alwaysPresent: true),
+                }, BlockId: "art-source", BlockFirst: true),
                 new TemplateSettingsGroup("place", "图案整体位置与缩放", new[]
                 {
                     new TemplateSettingsField("i.dx"),
                     new TemplateSettingsField("i.dy"),
                     new TemplateSettingsField("i.sc"),
                     new TemplateSettingsField("i.rot"),
-                }, summary: "place-readout"),
+                }, BlockId: "place-readout"),
                 new TemplateSettingsGroup("stroke", "线条通槽宽", new[]
                 {
                     new TemplateSettingsField("k.w"),
-                }, summary: "stroke-readout"),
-                new TemplateSettingsGroup("text1", "主行文字", [.. Line(1)], summary: "text1-readout"),
-                new TemplateSettingsGroup("text2", "副行文字", [.. Line(2)], preferredInMoldTab: true, summary: "text2-readout"),
+                }, BlockId: "stroke-readout"),
+                new TemplateSettingsGroup("text1", "主行文字", [.. Line(1)], BlockId: "text1-readout"),
+                new TemplateSettingsGroup("text2", "副行文字", [.. Line(2)], Collapsed: true, BlockId: "text2-readout"),
                 new TemplateSettingsGroup("trace", "描摹参考图（只在 2D 画布显示，不进入制造路径）", new[]
                 {
                     new TemplateSettingsField("tr.use"),
                     new TemplateSettingsField("tr.keep"),
                     new TemplateSettingsField("tr", IsHidden: true),
-                }, preferredInMoldTab: true, summary: "trace-readout"),
-                new TemplateSettingsGroup("draw", "描画示意（源图、最终开口、可达范围、选定笔路）", Array.Empty<TemplateSettingsField>(), summary: "draw-readout"),
-                new TemplateSettingsGroup("observe", "观察与参考", Array.Empty<TemplateSettingsField>(), summary: "observe"),
-                new TemplateSettingsGroup("summary-shape", "成品摘要", Array.Empty<TemplateSettingsField>(), summary: "summary", alwaysPresent: true),
+                }, Collapsed: true, BlockId: "trace-readout"),
+                new TemplateSettingsGroup("draw", "描画示意（源图、最终开口、可达范围、选定笔路）", Array.Empty<TemplateSettingsField>(), BlockId: "draw-readout"),
+                new TemplateSettingsGroup("observe", "观察与参考", Array.Empty<TemplateSettingsField>(), BlockId: "observe"),
+                new TemplateSettingsGroup("summary-shape", "成品摘要", Array.Empty<TemplateSettingsField>(), BlockId: "summary", BlockFirst: true),
             ]),
             new TemplateSettingsTab("art", "连接桥与定位",
             [
                 .. Top("art"),
-                new TemplateSettingsGroup("island", "孤岛与桥接建议", Array.Empty<TemplateSettingsField>(), summary: "island-readout"),
+                new TemplateSettingsGroup("island", "孤岛与桥接建议", Array.Empty<TemplateSettingsField>(), BlockId: "island-readout"),
                 new TemplateSettingsGroup("bridge", "连接桥", new[]
                 {
                     new TemplateSettingsField("br.w"),
                     new TemplateSettingsField("br.items", IsHidden: true),
                     new TemplateSettingsField("br.n", IsHidden: true),
-                }, summary: "bridge-readout"),
+                }, BlockId: "bridge-readout"),
                 new TemplateSettingsGroup("web", "结构检查条件（本模板候选）", new[]
                 {
                     new TemplateSettingsField("k.web"),
                     new TemplateSettingsField("k.bmin"),
-                }, summary: "web-readout"),
+                }, BlockId: "web-readout"),
                 new TemplateSettingsGroup("holes", "定位孔", new[]
                 {
                     new TemplateSettingsField("hole.on"),
                     new TemplateSettingsField("hole.items", IsHidden: true),
                     new TemplateSettingsField("hole.n", IsHidden: true),
-                }, summary: "holes-readout"),
-                new TemplateSettingsGroup("summary-art", "成品摘要", Array.Empty<TemplateSettingsField>(), summary: "summary", alwaysPresent: true),
+                }, BlockId: "holes-readout"),
+                new TemplateSettingsGroup("summary-art", "成品摘要", Array.Empty<TemplateSettingsField>(), BlockId: "summary", BlockFirst: true),
             ]),
             new TemplateSettingsTab("mold", "笔具与检查",
             [
@@ -309,8 +312,8 @@ public static class StencilSettingsPresentation
                     new TemplateSettingsField("pn.ed"),
                     new TemplateSettingsField("pn.exy"),
                     new TemplateSettingsField("pn.ez"),
-                }, summary: "pen-readout"),
-                new TemplateSettingsGroup("reach", "可达范围", Array.Empty<TemplateSettingsField>(), summary: "reach-readout"),
+                }, BlockId: "pen-readout"),
+                new TemplateSettingsGroup("reach", "可达范围", Array.Empty<TemplateSettingsField>(), BlockId: "reach-readout"),
                 new TemplateSettingsGroup("path", "选定笔路（参考，不打印）", new[]
                 {
                     new TemplateSettingsField("pa.use"),
@@ -322,7 +325,7 @@ public static class StencilSettingsPresentation
                     new TemplateSettingsField("pa.ref", IsHidden: true),
                     new TemplateSettingsField("pa.tgt", IsHidden: true),
                     new TemplateSettingsField("pa.split", IsHidden: true),
-                }, summary: "path-readout"),
+                }, BlockId: "path-readout"),
                 new TemplateSettingsGroup("paper", "纸面参考（不打印）", new[]
                 {
                     new TemplateSettingsField("pp.use"),
@@ -331,14 +334,14 @@ public static class StencilSettingsPresentation
                     new TemplateSettingsField("pp.y"),
                     new TemplateSettingsField("pp.w"),
                     new TemplateSettingsField("pp.d"),
-                }, summary: "paper-readout"),
+                }, BlockId: "paper-readout"),
                 new TemplateSettingsGroup("proc", "放置／描画／取下过程", new[]
                 {
                     new TemplateSettingsField("mv.lift"),
                     new TemplateSettingsField("mv.app"),
                     new TemplateSettingsField("mv.d0"),
-                }, summary: "proc-readout"),
-                new TemplateSettingsGroup("proc-zoom", "当前段放大", Array.Empty<TemplateSettingsField>(), summary: "path-zoom"),
+                }, BlockId: "proc-readout"),
+                new TemplateSettingsGroup("proc-zoom", "当前段放大", Array.Empty<TemplateSettingsField>(), BlockId: "path-zoom"),
                 new TemplateSettingsGroup("obs", "参考障碍（测试夹具性质，不打印）",
                 [
                     new TemplateSettingsField("ob.use"),
@@ -350,23 +353,23 @@ public static class StencilSettingsPresentation
                     new TemplateSettingsField("ob.ex"),
                     new TemplateSettingsField("ob.ey"),
                     new TemplateSettingsField("ob.ez"),
-                ], preferredInMoldTab: true, summary: "obs-readout"),
+                ], Collapsed: true, BlockId: "obs-readout"),
                 new TemplateSettingsGroup("status", "软件几何检查（自动；九层分开报告，不合成总绿灯）", new[]
                 {
                     new TemplateSettingsField("id.log", IsHidden: true),
                     new TemplateSettingsField("res.lost", IsHidden: true),
-                }, summary: "status-readout"),
-                new TemplateSettingsGroup("sec", "剖面（真实材料截面）", Array.Empty<TemplateSettingsField>(), preferredInMoldTab: true, summary: "section-readout"),
+                }, BlockId: "status-readout"),
+                new TemplateSettingsGroup("sec", "剖面（真实材料截面）", Array.Empty<TemplateSettingsField>(), Collapsed: true, BlockId: "section-readout"),
                 new TemplateSettingsGroup("out", "输出（打印）姿态与设备", new[]
                 {
                     new TemplateSettingsField("out.pose", ChoiceLabels: PoseLabels, CompactChoices: true),
                     new TemplateSettingsField("out.rot"),
-                }, preferredInMoldTab: true, summary: "pose-readout"),
-                new TemplateSettingsGroup("ck", "软件检查记录（可选链接）", [.. Record("ck")], preferredInMoldTab: true, summary: "ck-record"),
-                new TemplateSettingsGroup("pr", "更多：实际打印记录（可选链接）", [.. Record("pr")], preferredInMoldTab: true, summary: "pr-record"),
-                new TemplateSettingsGroup("fit", "更多：实物笔具与定位适配记录（可选链接）", [.. Record("fit")], preferredInMoldTab: true, summary: "fit-record"),
-                new TemplateSettingsGroup("us", "更多：实际描画与持续使用记录（可选链接）", [.. Record("us")], preferredInMoldTab: true, summary: "us-record"),
-                new TemplateSettingsGroup("summary-mold", "成品摘要", Array.Empty<TemplateSettingsField>(), summary: "summary", alwaysPresent: true),
+                }, Collapsed: true, BlockId: "pose-readout"),
+                new TemplateSettingsGroup("ck", "软件检查记录（可选链接）", [.. Record("ck")], Collapsed: true, BlockId: "ck-record"),
+                new TemplateSettingsGroup("pr", "更多：实际打印记录（可选链接）", [.. Record("pr")], Collapsed: true, BlockId: "pr-record"),
+                new TemplateSettingsGroup("fit", "更多：实物笔具与定位适配记录（可选链接）", [.. Record("fit")], Collapsed: true, BlockId: "fit-record"),
+                new TemplateSettingsGroup("us", "更多：实际描画与持续使用记录（可选链接）", [.. Record("us")], Collapsed: true, BlockId: "us-record"),
+                new TemplateSettingsGroup("summary-mold", "成品摘要", Array.Empty<TemplateSettingsField>(), BlockId: "summary", BlockFirst: true),
             ]),
         });
 

@@ -160,7 +160,7 @@ public static class ToothbrushRackSettingsPresentation
                             ChoiceLabels: StyleLabels),
                         new("rk.form", ChoiceLabels: FormLabels),
                     },
-                    customRole: "style-note"),
+                    BlockId: "style-note"),
                 new(
                     "count",
                     "牙刷位",
@@ -170,12 +170,12 @@ public static class ToothbrushRackSettingsPresentation
                         new("per", ChoiceLabels: PerLabels),
                         new("order", IsHidden: true),
                     },
-                    customRole: "positions"),
+                    BlockId: "positions"),
                 new(
                     "brushMain",
                     "牙刷测量（当前位，参考不打印）",
                     Brush("use", "mm", "sec", "dP", "cov", "dG", "dT").ToArray(),
-                    customRole: "measure-readout"),
+                    BlockId: "measure-readout"),
                 new(
                     "brushSeg",
                     "分段测量（自尾端起）",
@@ -188,12 +188,12 @@ public static class ToothbrushRackSettingsPresentation
                     "brushTail",
                     "更多：尾端段（选填）",
                     Brush("zL", "dL").ToArray(),
-                    advanced: true),
+                    Collapsed: true),
                 new(
                     "brushHead",
                     "更多：总长与刷头包络（选填）",
                     Brush("L", "hw", "ht", "hh", "ho").ToArray(),
-                    advanced: true),
+                    Collapsed: true),
                 new(
                     "size",
                     "架体主要尺寸",
@@ -205,7 +205,7 @@ public static class ToothbrushRackSettingsPresentation
                         new("H"),
                         new("r"),
                     },
-                    customRole: "size-readout"),
+                    BlockId: "size-readout"),
                 new(
                     "sizeMore",
                     "更多：壁厚",
@@ -213,8 +213,8 @@ public static class ToothbrushRackSettingsPresentation
                     {
                         new TemplateSettingsField("tw"),
                     },
-                    advanced: true),
-                new("observe", "观察与参考", System.Array.Empty<TemplateSettingsField>(), customRole: "observe"),
+                    Collapsed: true),
+                new("observe", "观察与参考", System.Array.Empty<TemplateSettingsField>(), BlockId: "observe"),
                 new("summary-brush", "成品摘要", System.Array.Empty<TemplateSettingsField>(), false, "summary", true),
             }),
             new TemplateSettingsTab("holes", "孔位与承托", new TemplateSettingsGroup[]
@@ -225,7 +225,7 @@ public static class ToothbrushRackSettingsPresentation
                     "hole",
                     "孔径（当前位）",
                     Brush("hm", "dd", "D").ToArray(),
-                    customRole: "hole-readout"),
+                    BlockId: "hole-readout"),
                 new(
                     "layout",
                     "孔位与排布",
@@ -237,7 +237,7 @@ public static class ToothbrushRackSettingsPresentation
                         new("h.ex"),
                         new("h.ey"),
                     },
-                    customRole: "plan-figure"),
+                    BlockId: "plan-figure"),
                 new(
                     "guide",
                     "导向板",
@@ -252,7 +252,7 @@ public static class ToothbrushRackSettingsPresentation
                     {
                         new TemplateSettingsField("h.ch"),
                     },
-                    advanced: true),
+                    Collapsed: true),
                 new(
                     "cells",
                     "分格",
@@ -262,7 +262,7 @@ public static class ToothbrushRackSettingsPresentation
                         new TemplateSettingsField("c.td"),
                         new TemplateSettingsField("c.lf"),
                     }.Concat(Brush("cw")).ToArray(),
-                    customRole: "cells-readout"),
+                    BlockId: "cells-readout"),
                 new(
                     "tail",
                     "尾端承托",
@@ -273,7 +273,7 @@ public static class ToothbrushRackSettingsPresentation
                         new TemplateSettingsField("tB"),
                         new TemplateSettingsField("hFt"),
                     }).ToArray(),
-                    customRole: "rest-figure"),
+                    BlockId: "rest-figure"),
                 new(
                     "tailMore",
                     "更多：定位环壁厚与承托条",
@@ -282,7 +282,7 @@ public static class ToothbrushRackSettingsPresentation
                         new TemplateSettingsField("t.rw"),
                         new TemplateSettingsField("t.bc"),
                     },
-                    advanced: true),
+                    Collapsed: true),
                 new(
                     "drainSlots",
                     "排水槽",
@@ -305,7 +305,7 @@ public static class ToothbrushRackSettingsPresentation
                         new TemplateSettingsField("tr.tw"),
                         new TemplateSettingsField("tr.tf"),
                     },
-                    customRole: "tray-figure"),
+                    BlockId: "tray-figure"),
                 new(
                     "fit",
                     "定位与落座",
@@ -323,7 +323,7 @@ public static class ToothbrushRackSettingsPresentation
                     {
                         new TemplateSettingsField("tr.st"),
                     },
-                    advanced: true),
+                    Collapsed: true),
                 new(
                     "water",
                     "离水与接水",
@@ -334,8 +334,8 @@ public static class ToothbrushRackSettingsPresentation
                     }
                         .Concat(Optional("tr.lv"))
                         .ToArray(),
-                    customRole: "water-readout"),
-                new("clean", "清理与拆洗顺序", System.Array.Empty<TemplateSettingsField>(), customRole: "clean-note"),
+                    BlockId: "water-readout"),
+                new("clean", "清理与拆洗顺序", System.Array.Empty<TemplateSettingsField>(), BlockId: "clean-note"),
                 new(
                     "dest",
                     "排水去向",
@@ -345,12 +345,12 @@ public static class ToothbrushRackSettingsPresentation
                         new TemplateSettingsField("dst.w"),
                         new TemplateSettingsField("dst.d"),
                     },
-                    customRole: "dest-readout"),
+                    BlockId: "dest-readout"),
                 new(
                     "env",
                     "取刷路径与上方净空",
                     Optional("env.top").ToArray(),
-                    customRole: "pull-figure"),
+                    BlockId: "pull-figure"),
                 new("summary-tray", "成品摘要", System.Array.Empty<TemplateSettingsField>(), false, "summary", true),
             }),
         });

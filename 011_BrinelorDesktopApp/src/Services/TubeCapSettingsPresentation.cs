@@ -134,13 +134,13 @@ public static class TubeCapSettingsPresentation
     {
         new("shape", "款式与尺寸", new[]
         {
-            new TemplateSettingsGroup("issues-shape", "需要处理", System.Array.Empty<TemplateSettingsField>(), Flow: "issues", SummaryParticipant: true),
-            new TemplateSettingsGroup("tips-shape", "提示（不阻止）", System.Array.Empty<TemplateSettingsField>(), Flow: "tips", SummaryParticipant: true),
-            new TemplateSettingsGroup("identity-shape", "生成身份", System.Array.Empty<TemplateSettingsField>(), Flow: "identity", SummaryParticipant: true),
+            new TemplateSettingsGroup("issues-shape", "需要处理", System.Array.Empty<TemplateSettingsField>(), BlockId: "issues", BlockFirst: true),
+            new TemplateSettingsGroup("tips-shape", "提示（不阻止）", System.Array.Empty<TemplateSettingsField>(), BlockId: "tips", BlockFirst: true),
+            new TemplateSettingsGroup("identity-shape", "生成身份", System.Array.Empty<TemplateSettingsField>(), BlockId: "identity", BlockFirst: true),
             new("style", "款式", new[]
             {
                 new TemplateSettingsField("style", TemplateSettingsEditor.GraphicChoice, ChoiceColumns: 2, ChoiceLabels: StyleLabels),
-            }, SummaryParticipant: false, Flow: "style-note"),
+            }, BlockFirst: false, BlockId: "style-note"),
             new("main", "配合与主尺寸", new[]
             {
                 new TemplateSettingsField("fit.by", TemplateSettingsEditor.Default, ChoiceLabels: FitLabels),
@@ -153,22 +153,22 @@ public static class TubeCapSettingsPresentation
                 new TemplateSettingsField("pl.by", TemplateSettingsEditor.Default, ChoiceLabels: PlateLabels),
                 new TemplateSettingsField("pl.e"), new TemplateSettingsField("pl.D"), new TemplateSettingsField("pl.A"),
                 new TemplateSettingsField("pl.R"),
-            }, SummaryParticipant: false, Flow: "fit-readout"),
+            }, BlockFirst: false, BlockId: "fit-readout"),
             new("detail", "更多：导入段、外缘圆润与下缘倒角", new[]
             {
                 new TemplateSettingsField("ld.on"),
                 new TemplateSettingsField("ld.a"), new TemplateSettingsField("ld.r"),
                 new TemplateSettingsField("k.er"),
                 new TemplateSettingsField("pl.ch"),
-            }, Advanced: true, Flow: "detail-readout", SummaryParticipant: false),
-            new TemplateSettingsGroup("observe", "观察与参考", System.Array.Empty<TemplateSettingsField>(), Flow: "observe", SummaryParticipant: false),
-            new TemplateSettingsGroup("summary-shape", "成品摘要", System.Array.Empty<TemplateSettingsField>(), Flow: "summary", SummaryParticipant: true),
+            }, Collapsed: true, BlockId: "detail-readout", BlockFirst: false),
+            new TemplateSettingsGroup("observe", "观察与参考", System.Array.Empty<TemplateSettingsField>(), BlockId: "observe", BlockFirst: false),
+            new TemplateSettingsGroup("summary-shape", "成品摘要", System.Array.Empty<TemplateSettingsField>(), BlockId: "summary", BlockFirst: true),
         }),
         new("fit", "配合与安装", new[]
         {
-            new TemplateSettingsGroup("issues-fit", "需要处理", System.Array.Empty<TemplateSettingsField>(), Flow: "issues", SummaryParticipant: true),
-            new TemplateSettingsGroup("tips-fit", "提示（不阻止）", System.Array.Empty<TemplateSettingsField>(), Flow: "tips", SummaryParticipant: true),
-            new TemplateSettingsGroup("identity-fit", "生成身份", System.Array.Empty<TemplateSettingsField>(), Flow: "identity", SummaryParticipant: true),
+            new TemplateSettingsGroup("issues-fit", "需要处理", System.Array.Empty<TemplateSettingsField>(), BlockId: "issues", BlockFirst: true),
+            new TemplateSettingsGroup("tips-fit", "提示（不阻止）", System.Array.Empty<TemplateSettingsField>(), BlockId: "tips", BlockFirst: true),
+            new TemplateSettingsGroup("identity-fit", "生成身份", System.Array.Empty<TemplateSettingsField>(), BlockId: "identity", BlockFirst: true),
             new("tube", "管件参考（不打印）", new List<TemplateSettingsField>
             {
                 new TemplateSettingsField("t.use"),
@@ -185,7 +185,7 @@ public static class TubeCapSettingsPresentation
                 new TemplateSettingsField("t.sec"),
                 new TemplateSettingsField("t.end", TemplateSettingsEditor.Default, ChoiceLabels: EndLabels),
             })
-            .ToArray(), Flow: "tube-readout", SummaryParticipant: false),
+            .ToArray(), BlockId: "tube-readout", BlockFirst: false),
             new("depth", "深度与障碍", new List<TemplateSettingsField>()
             {
             }
@@ -195,23 +195,23 @@ public static class TubeCapSettingsPresentation
                 new TemplateSettingsField("t.lsEnd", TemplateSettingsEditor.Default, ChoiceLabels: StraightLabels),
                 Thin("k.ax"),
             })
-            .ToArray(), Flow: "depth-readout", SummaryParticipant: false),
-            new TemplateSettingsGroup("seat", "落座与承托（真实材料）", System.Array.Empty<TemplateSettingsField>(), Flow: "seat-readout", SummaryParticipant: false),
-            new TemplateSettingsGroup("path", "插拔路径（同一函数驱动动画与检查）", System.Array.Empty<TemplateSettingsField>(), Flow: "path-readout", SummaryParticipant: false),
-            new TemplateSettingsGroup("section", "局部剖面", System.Array.Empty<TemplateSettingsField>(), Flow: "section-readout", SummaryParticipant: false),
-            new TemplateSettingsGroup("summary-fit", "成品摘要", System.Array.Empty<TemplateSettingsField>(), Flow: "summary", SummaryParticipant: true),
+            .ToArray(), BlockId: "depth-readout", BlockFirst: false),
+            new TemplateSettingsGroup("seat", "落座与承托（真实材料）", System.Array.Empty<TemplateSettingsField>(), BlockId: "seat-readout", BlockFirst: false),
+            new TemplateSettingsGroup("path", "插拔路径（同一函数驱动动画与检查）", System.Array.Empty<TemplateSettingsField>(), BlockId: "path-readout", BlockFirst: false),
+            new TemplateSettingsGroup("section", "局部剖面", System.Array.Empty<TemplateSettingsField>(), BlockId: "section-readout", BlockFirst: false),
+            new TemplateSettingsGroup("summary-fit", "成品摘要", System.Array.Empty<TemplateSettingsField>(), BlockId: "summary", BlockFirst: true),
         }),
         new("trial", "试配与检查", new[]
         {
-            new TemplateSettingsGroup("issues-trial", "需要处理", System.Array.Empty<TemplateSettingsField>(), Flow: "issues", SummaryParticipant: true),
-            new TemplateSettingsGroup("tips-trial", "提示（不阻止）", System.Array.Empty<TemplateSettingsField>(), Flow: "tips", SummaryParticipant: true),
-            new TemplateSettingsGroup("identity-trial", "生成身份", System.Array.Empty<TemplateSettingsField>(), Flow: "identity", SummaryParticipant: true),
+            new TemplateSettingsGroup("issues-trial", "需要处理", System.Array.Empty<TemplateSettingsField>(), BlockId: "issues", BlockFirst: true),
+            new TemplateSettingsGroup("tips-trial", "提示（不阻止）", System.Array.Empty<TemplateSettingsField>(), BlockId: "tips", BlockFirst: true),
+            new TemplateSettingsGroup("identity-trial", "生成身份", System.Array.Empty<TemplateSettingsField>(), BlockId: "identity", BlockFirst: true),
             new("trial", "试配片（短段，独立辅助物品）", new[]
             {
                 new TemplateSettingsField("tr.n", TemplateSettingsEditor.Default, ChoiceLabels: CountLabels),
                 new TemplateSettingsField("tr.L"),
                 new TemplateSettingsField("tr.t"),
-            }, Flow: "trial-readout", SummaryParticipant: false),
+            }, BlockId: "trial-readout", BlockFirst: false),
             new("ft", "截面试配记录（可选链接试配片）", new List<TemplateSettingsField>
             {
                 new TemplateSettingsField("ft.res", TemplateSettingsEditor.Default, ChoiceLabels: ResultLabels),
@@ -220,7 +220,7 @@ public static class TubeCapSettingsPresentation
                 new TemplateSettingsField("ft.obs", TemplateSettingsEditor.MultilineText),
                 new TemplateSettingsField("ft.st", TemplateSettingsEditor.Default, 4, null, false, null, false, true),
                 new TemplateSettingsField("ft.trial", TemplateSettingsEditor.Default, 4, null, false, null, false, true),
-            }.Concat(Hidden("ft")).ToArray(), Flow: "ft-record", SummaryParticipant: false),
+            }.Concat(Hidden("ft")).ToArray(), BlockId: "ft-record", BlockFirst: false),
             new("ev", "完整用途记录（可选链接）", new List<TemplateSettingsField>
             {
                 new TemplateSettingsField("ev.mat", TemplateSettingsEditor.Default, ChoiceLabels: MaterialLabels),
@@ -231,12 +231,12 @@ public static class TubeCapSettingsPresentation
                 new TemplateSettingsField("ev.obs", TemplateSettingsEditor.MultilineText),
                 new TemplateSettingsField("ev.lim", TemplateSettingsEditor.MultilineText),
                 new TemplateSettingsField("ev.st", TemplateSettingsEditor.Default, 4, null, false, null, false, true),
-            }.Concat(Hidden("ev")).ToArray(), Flow: "ev-record", SummaryParticipant: false),
+            }.Concat(Hidden("ev")).ToArray(), BlockId: "ev-record", BlockFirst: false),
             new("checks", "检查状态（分开报告）", new[]
             {
                 new TemplateSettingsField("id.log", TemplateSettingsEditor.Default, 4, null, false, null, false, true),
-            }, Flow: "status-readout", SummaryParticipant: false),
-            new TemplateSettingsGroup("summary-trial", "成品摘要", System.Array.Empty<TemplateSettingsField>(), Flow: "summary", SummaryParticipant: true),
+            }, BlockId: "status-readout", BlockFirst: false),
+            new TemplateSettingsGroup("summary-trial", "成品摘要", System.Array.Empty<TemplateSettingsField>(), BlockId: "summary", BlockFirst: true),
         }),
     });
 

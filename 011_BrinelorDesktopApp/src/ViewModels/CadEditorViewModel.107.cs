@@ -539,7 +539,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         }
 
         await PreviewOperationAsync(
-            new CadOperation { Id = "group", Kind = CadOperationKind.GroupObjects, Name = NextCadGroupName() },
+            new CadOperation { Id = "group", Kind = CadOperationKind.Group, Name = NextCadGroupName() },
             GetOrderedSelectedObjectIds(),
             cancellationToken);
     }
@@ -570,7 +570,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             return;
         }
 
-        await PreviewOperationAsync(new CadOperation { Id = "ungroup", Kind = CadOperationKind.UngroupObjects }, GetOrderedSelectedObjectIds(), cancellationToken);
+        await PreviewOperationAsync(new CadOperation { Id = "ungroup", Kind = CadOperationKind.Ungroup }, GetOrderedSelectedObjectIds(), cancellationToken);
     }
 
     [RelayCommand]
@@ -778,7 +778,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         await PreviewManualCommandAsync(new CadOperation
         {
             Id = "array",
-            Kind = CadOperationKind.LinearArray,
+            Kind = CadOperationKind.CreateLinearArray,
             Axis = axis,
             Count = checked((int)Math.Round(ArrayCount)),
             Spacing = ArraySpacing

@@ -393,10 +393,10 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private CadOperation? FeatureOperation => SelectedFeature?.Node.Blocks is
         [CadCodeOperationBlock { Template: { } operation }] ? operation : null;
 
-    public bool HasFeatureShape => FeatureOperation?.Kind is CadOperationKind.Shape;
+    public bool HasFeatureShape => FeatureOperation?.Kind is CadOperationKind.AddShape;
 
-    public bool HasFeatureText => FeatureOperation?.Kind is CadOperationKind.Text
-        || FeatureOperation is { Kind: CadOperationKind.Shape, ShapeKind: CadShapeKind.Text3D };
+    public bool HasFeatureText => FeatureOperation?.Kind is CadOperationKind.SetText
+        || FeatureOperation is { Kind: CadOperationKind.AddShape, ShapeKind: CadShapeKind.Text3D };
 
     public bool HasFeatureBoolean => FeatureOperation?.Kind is CadOperationKind.Boolean;
 
@@ -417,7 +417,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             FeatureShape = ShapeOptions.FirstOrDefault(option => option.Value == operation?.ShapeKind);
             FeatureText = operation?.Text ?? "";
             FeatureFont = operation?.TextFontFamily ?? CadTextFontFamily.NotoSansMonoCjkScBold;
-            FeaturePrimitiveParameters = operation is { Kind: CadOperationKind.Shape, ShapeKind: { } shapeKind, Transform: { } transform }
+            FeaturePrimitiveParameters = operation is { Kind: CadOperationKind.AddShape, ShapeKind: { } shapeKind, Transform: { } transform }
                 ? CreatePrimitiveParameterItems(new CadObject
                     {
                         Id = Guid.Empty,

@@ -69,7 +69,7 @@ public sealed partial class CadEditorViewModel
             if (group is null) return;
             await PreviewOperationAsync(new CadOperation
             {
-                Id = "groupBoolean", Kind = CadOperationKind.SetGroupBoolean, GroupId = group.Id,
+                Id = "groupBoolean", Kind = CadOperationKind.SetGroupBooleanEnabled, GroupId = group.Id,
                 GroupBooleanEnabled = group.IsBooleanDisabled
             }, group.MemberObjectIds, cancellationToken);
             return;

@@ -120,7 +120,7 @@ public sealed partial class CadEditorViewModel : CommunityToolkit.Mvvm.Component
             await PreviewOperationAsync(new CadOperation
             {
                 Id = "advanced",
-                Kind = CadOperationKind.AdvancedGeometryCommand,
+                Kind = CadOperationKind.AdvancedGeometry,
                 AdvancedGeometry = definition,
                 ResultRef = descriptor.MaximumTargets == 0 ? "generated" : null,
                 Name = SelectedAdvancedCommand.Label

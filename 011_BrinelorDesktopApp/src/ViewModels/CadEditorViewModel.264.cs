@@ -384,7 +384,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     {
         // Without a direct transform edit, while busy, or with an empty selection there is nothing
         // to restore, so null is returned.
-        if (!_session.CanApplyDirectEdit(CadOperationKind.TransformObject) || IsBusy || SelectedObjectIds.Count == 0)
+        if (!_session.CanApplyDirectEdit(CadOperationKind.SetTransform) || IsBusy || SelectedObjectIds.Count == 0)
             return null;
         // With an active group, all of its members are captured; otherwise the selection is
         // captured, sorted so the order does not depend on how it was selected.

@@ -283,18 +283,18 @@ public sealed partial class CadEditorViewModel : ObservableObject
 
     private CadOperation CurrentManualOperation() => _manualOperation?.Kind switch
     {
-        CadOperationKind.AlignSelection => _manualOperation with
+        CadOperationKind.Align => _manualOperation with
         {
             AlignSelectionBounds = !AlignToPrimary
         },
-        CadOperationKind.BooleanOperation => _manualOperation with
+        CadOperationKind.Boolean => _manualOperation with
         {
             BooleanOperation = SelectedBooleanOperationOption.Operation
         },
         _ => _manualOperation
     };
 
-    public bool IsManualBoolean => _manualOperation?.Kind == CadOperationKind.BooleanOperation;
+    public bool IsManualBoolean => _manualOperation?.Kind == CadOperationKind.Boolean;
     [RelayCommand]
     private Task RebuildManualOperationAsync(CancellationToken cancellationToken) =>
         IsAdvancedCommandOpen
