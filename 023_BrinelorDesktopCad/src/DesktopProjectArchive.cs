@@ -218,6 +218,42 @@ public static class DesktopProjectArchive
         cancellationToken.ThrowIfCancellationRequested();
     }, cancellationToken);
 
+    /// <summary>Writes the archive to path, checks its size against the budget, asks before keeping
+    /// one above warningBytes, runs the finalize hook and reads the file back. False when declined.</summary>
+    public static async Task<bool> SaveAsync(CadProjectSnapshot snapshot, string path,
+        CadProjectResourceBudget budget, Func<long, CancellationToken, Task<bool>>? confirmLargeProject,
+        long warningBytes, CancellationToken cancellationToken,
+        Func<string, Task>? finalizeBeforeReadbackAsync = null)
+    {
+        try
+        {
+            long length;
+            await using (var file = new FileStream(path, FileMode.CreateNew, FileAccess.ReadWrite, FileShare.None))
+            {
+                await SaveAsync(snapshot, file, budget, cancellationToken).ConfigureAwait(false);
+                file.Flush(flushToDisk: true);
+                length = file.Length;
+            }
+            if (length > budget.MaximumCompressedBytes) throw new InvalidDataException("桌面工程压缩输出超限。");
+            if (length > warningBytes && confirmLargeProject is not null &&
+                !await confirmLargeProject(length, cancellationToken).ConfigureAwait(false))
+            {
+                File.Delete(path);
+                return false;
+            }
+            if (finalizeBeforeReadbackAsync is not null) await finalizeBeforeReadbackAsync(path).ConfigureAwait(false);
+            await using (var readBack = File.OpenRead(path))
+                await LoadAsync(readBack, budget, cancellationToken).ConfigureAwait(false);
+            return true;
+        }
+        catch (Exception) when (!cancellationToken.IsCancellationRequested)
+        {
+            // The caller cleans up only after cancellation; any other failure removes the file here.
+            File.Delete(path);
+            throw;
+        }
+    }
+
     /// <summary>在有预算的情况下读取、校验清单并引用资源。</summary>
     public static Task<CadProjectSnapshot> LoadAsync(Stream source,
         CadProjectResourceBudget? budget = null, CancellationToken cancellationToken = default)

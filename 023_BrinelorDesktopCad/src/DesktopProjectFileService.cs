@@ -231,14 +231,18 @@ public static class DesktopProjectFileService
         {
             try
             {
-                await DesktopProjectArchive.SaveAsync(
+                if (!await DesktopProjectArchive.SaveAsync(
                     snapshot,
                     temporary,
                     budget,
                     confirmLargeProject,
                     warningBytes,
                     cancellationToken,
-                    finalizeBeforeReadbackAsync: beforeReadback).ConfigureAwait(false);
+                    finalizeBeforeReadbackAsync: beforeReadback).ConfigureAwait(false))
+                {
+                    // A declined large project leaves the target untouched.
+                    return new DesktopProjectSaveResult(false, null);
+                }
                 // Late cancellation is checked once more so a cancelled save never replaces the
                 // target.
                 cancellationToken.ThrowIfCancellationRequested();
