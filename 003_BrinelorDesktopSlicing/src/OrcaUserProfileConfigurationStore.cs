@@ -20,7 +20,7 @@ public sealed class OrcaUserProfileConfigurationStore
     /// different store paths; every public store method loads, changes and saves under it.
     /// </summary>
     private static readonly SemaphoreSlim Gate = new(1, 1);
-    private static readonly HashSet<string> MetadataKeys = new(StringComparer.Ordinal)
+    internal static readonly HashSet<string> MetadataKeys = new(StringComparer.Ordinal)
     {
         "type",
         "name",
@@ -554,7 +554,7 @@ public sealed class OrcaUserProfileConfigurationStore
         return value.GetString()!;
     }
 
-    private static string ToSettingValue(JsonElement value)
+    internal static string ToSettingValue(JsonElement value)
     {
         return value.ValueKind switch
         {
@@ -566,7 +566,7 @@ public sealed class OrcaUserProfileConfigurationStore
         };
     }
 
-    private static JsonNode ToJsonNode(string value)
+    internal static JsonNode ToJsonNode(string value)
     {
         if (string.Equals(value, "true", StringComparison.Ordinal))
         {

@@ -104,7 +104,7 @@ public sealed class App : Application
                 // The gallery always starts at the automatic theme and 100 % scale and ignores
                 // saved settings. The Resource lookups in the initializer depend on this call
                 // having already populated the theme dictionaries.
-                theme.Apply(DesktopThemePreference.Auto, DesktopUiScalePreference.Level100);
+                theme.Apply(DesktopThemePreference.System, DesktopUiScalePreference.Scale100);
                 desktop.MainWindow = new Window
                 {
                     Title = "Brinelor Design Gallery",
@@ -471,7 +471,7 @@ public sealed class App : Application
                 provider.GetRequiredService<DesktopAiCadOptions>(),
                 provider.GetRequiredService<IDesktopAccountSession>(),
                 provider.GetRequiredService<IDesktopDoorAccountService>(),
-                () => appMode.CurrentMode == DesktopAppMode.Professional)
+                () => appMode.CurrentMode == DesktopAppMode.Account)
             {
                 DesktopArchiveLoader = (stream, token) =>
                     DesktopProjectArchive.LoadAsync(stream, null, token)
@@ -498,7 +498,7 @@ public sealed class App : Application
             provider.GetRequiredService<AiCadDesignLibrary>(),
             provider.GetRequiredService<AiCadProjectStore>(),
             provider.GetRequiredService<IDesktopAccountSession>(),
-            () => appMode.CurrentMode == DesktopAppMode.Professional);
+            () => appMode.CurrentMode == DesktopAppMode.Account);
         });
         services.AddHttpClient("SoftwareClientTelemetry", client =>
         {

@@ -93,7 +93,7 @@ public static class CadAdvancedCommandInputs
             if (kind is CadAdvancedGeometryKind.Fillet) AddNumber(fields, kind, "segments", "4", "");
         }
         if (kind is CadAdvancedGeometryKind.Shell) { AddChoice(fields, "opening", "Top", Enum.GetNames<CadShellOpening>()); AddChoice(fields, "outward", "False", ["False", "True"]); }
-        if (kind is CadAdvancedGeometryKind.Triangulate) { AddNumber(fields, kind, "levels", "1", ""); AddChoice(fields, "preserveHardEdges", "True", ["True", "False"]); AddNumber(fields, kind, "hardEdgeAngle", "30", "°"); }
+        if (kind is CadAdvancedGeometryKind.Subdivide) { AddNumber(fields, kind, "levels", "1", ""); AddChoice(fields, "preserveHardEdges", "True", ["True", "False"]); AddNumber(fields, kind, "hardEdgeAngle", "30", "°"); }
         if (kind is CadAdvancedGeometryKind.Taper) AddNumber(fields, kind, "endScale", "50", "%");
         // The list order is the order in which the dialog receives the fields. Parse also counts
         // these fields against the entered values.

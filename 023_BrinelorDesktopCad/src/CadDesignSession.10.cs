@@ -176,7 +176,7 @@ public sealed partial class CadDesignSession
       {
         SchemaVersion = 2,
         Lineage = CadDesignLineageService.Create(
-          snapshot, independent, "selritiax", "source")
+          snapshot, independent, "selritiax", "source", [])
       } };
       snapshot = snapshot with
       {
@@ -454,13 +454,14 @@ public sealed partial class CadDesignSession
 
   public CadVector3 GetAbsolutePlacementCenter()
   {
-    // A legacy frame of unknown meaning cannot place objects. An imported origin frame centres at
-    // zero. Other frames need a bounded workspace, e.g. 200 x 180 gives (100, 90, 0).
+    // A legacy frame of unknown meaning cannot place objects. An imported origin frame and a centred
+    // build plate centre at zero. Other frames need a bounded workspace, e.g. 200 x 180 gives (100, 90, 0).
     switch (_authoringContext.CoordinateFrame)
     {
       case CadCoordinateFrame.UnknownLegacy:
         throw new InvalidOperationException("旧项目的坐标解释尚未确认，不能新增、导入或居中对象。");
       case CadCoordinateFrame.ImportedReferenceOrigin:
+      case CadCoordinateFrame.CenteredBuildPlateV1:
         return CadVector3.Zero;
     }
     var workspace = _authoringContext.ReferenceWorkspace;
@@ -479,7 +480,7 @@ public sealed partial class CadDesignSession
     ArgumentNullException.ThrowIfNull(referenceWorkspace);
     if (!Enum.IsDefined(referenceWorkspace.Mode) || string.IsNullOrWhiteSpace(referenceWorkspace.DisplayName))
       throw new ArgumentException("参考工作区模式或名称无效。", nameof(referenceWorkspace));
-    if (referenceWorkspace.Mode == CadReferenceWorkspaceMode.GeneralFreeSpace)
+    if (referenceWorkspace.Mode == CadReferenceWorkspaceMode.Generic)
     {
       if (referenceWorkspace.IsBounded)
         throw new ArgumentException("通用工作区不得携带有限尺寸。", nameof(referenceWorkspace));

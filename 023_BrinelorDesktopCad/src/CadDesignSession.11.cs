@@ -138,7 +138,7 @@ public sealed partial class CadDesignSession
         // change while capture runs.
         EnsureWritable();
         EnsureNoCommandCandidate(discardNativeDraft: true);
-        Commit(updated, historyLabel: null);
+        Commit(updated);
     }
 
     public async Task RestoreDesignCheckpointAsync(string id, CancellationToken cancellationToken = default)
@@ -214,7 +214,7 @@ public sealed partial class CadDesignSession
             executors.Advanced);
     }
 
-    public async Task<CadProceduralEvaluation?> ApplyFeatureProgramAsync(CadProceduralProgram program, CancellationToken cancellationToken = default) => await ApplyFeatureProgramCoreAsync(program, null, cancellationToken);
+    public async Task<CadProceduralEvaluation?> ApplyFeatureProgramAsync(CadProceduralProgram program, CancellationToken cancellationToken = default) => await ApplyFeatureEditAsync(program, cancellationToken);
     public Task<CadProceduralEvaluation?> ReplaceFeatureSourceAsync(string nodeId, CadObject replacement, CancellationToken cancellationToken = default, IReadOnlyList<CadProceduralInputAsset>? replacementInputs = null, bool keepReplacementSize = false)
     {
         EnsureNoCommandCandidate(discardNativeDraft: true);
@@ -266,6 +266,6 @@ public sealed partial class CadDesignSession
         }
         // The replacement goes into the base document and not the evaluated one, so the feature
         // program re-evaluates from the new source.
-        return ApplyFeatureProgramCoreAsync(program, state.BaseDocument.ReplaceObjects(state.BaseDocument.Objects.Select(item => item.Id == id ? updated : item)), cancellationToken);
+        return ApplyFeatureEditAsync(program, cancellationToken, state.BaseDocument.ReplaceObjects(state.BaseDocument.Objects.Select(item => item.Id == id ? updated : item)));
     }
 }

@@ -35,9 +35,8 @@ public sealed partial class CadDesignSession
             copy.Origin, copy.SuiteName, 1));
         // A `with` copy is made so Outputs can be reassigned without altering the generator's
         // returned payload.
-        var regenerated = payload with { };
-        regenerated.Outputs = [.. payload.Outputs.Select(o => o with
-            { Name = names.GetValueOrDefault(o.Role) ?? o.Name, Revision = 1 })];
+        var regenerated = payload with { Outputs = [.. payload.Outputs.Select(o => o with
+            { Name = names.GetValueOrDefault(o.Role) ?? o.Name, Revision = 1 })] };
         return regenerated;
     }
 
@@ -213,16 +212,13 @@ public sealed partial class CadDesignSession
             TextOutlines = copy.TextOutlines, PatternSources = copy.PatternSources, ImageSources = copy.ImageSources,
             Kernel = HandStampSessionKernel.Value,
         });
-        var regenerated = payload with { };
         // Generated names are replaced by the copy's member names where a role had one, and each
         // output restarts at revision 1.
         var outputs = new List<CadPartSetTemplateOutput>(payload.Outputs.Select(o => o with
             { Name = names.GetValueOrDefault(o.Role) ?? o.Name, Revision = 1 }));
-        regenerated.Outputs = [.. outputs];
-        // The pattern and image sources are set again after the `with` copy, so the result holds
+        // The pattern and image sources are set again in the `with` copy, so the result holds
         // the copy's own sources, not whatever the generator returned.
-        regenerated.PatternSources = copy.PatternSources;
-        regenerated.ImageSources = copy.ImageSources;
+        var regenerated = payload with { Outputs = [.. outputs], PatternSources = copy.PatternSources, ImageSources = copy.ImageSources };
         return regenerated;
     }
 

@@ -7,6 +7,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using TorviNia.Core.Editing;
 using TorviNia.Core.Models;
+using TorviNia.Core.Operations;
 using TorviNia.Core.Procedural;
 using TorviNia.Core.Templates;
 using TorviNia.Core.Templates.Engineering;
@@ -45,7 +46,7 @@ public sealed partial class CadDesignSession
             // Unregistering changes connections on both sides. Deletion is refused when any
             // connected item is locked.
             if (Items.Any(x => connected.Contains(x.Id) && x.IsLocked)) throw new InvalidOperationException("删除会改动已锁定物品的装配关系，请先解锁或解除连接。");
-            next = CadAssemblyService.Unregister(next, itemId, removeOccurrence: true);
+            next = CadAssemblyService.Unregister(next, itemId, removeReferences: true);
         }
         var removed = next.Objects.Where(x => x.ItemId == itemId).Select(x => x.Id).ToHashSet();
         // Deleting only part of a group's members would leave a group referring to objects that no
@@ -57,109 +58,47 @@ public sealed partial class CadDesignSession
         var items = Items.Where(x => x.Id != itemId).ToArray();
         // A document always keeps at least one item. Deleting the last one replaces it with a new
         // empty main-body item.
-        if (items.Length == 0) items = [new CadDesignItem(Guid.NewGuid(), NextItemName(), TorviNia.Core.Models.CadPartPurpose.MainBody, CadRigidPose.Identity)];
+        if (items.Length == 0) items = [new CadDesignItem(Guid.NewGuid(), NextItemName([]), TorviNia.Core.Models.CadPartPurpose.MainBody, CadRigidPose.Identity)];
         Commit(next with { Items = items, ActiveItemId = PreserveActiveItem(next, items),
             Brep = RemoveBrepSources(next.Brep, removed), Objects = next.Objects.Where(x => !removed.Contains(x.Id)).ToArray(), Groups = next.Groups.Where(x => !removedGroups.Contains(x.Id)).ToArray(), SelectedObjectIds = new HashSet<Guid>() });
     }
+    // Deletes one generated item: the program nodes whose outputs are the item's objects go, the
+    // program is re-evaluated on a base document without the item (the form DeleteInternalTwinBlockAsync
+    // uses). The first body of this method stands in CadDesignSession.14.Procedural.cs (left out).
     public async Task DeleteProceduralItemAsync(Guid itemId, CancellationToken cancellationToken = default)
     {
         EnsureNoCommandCandidate();
         var source = Document;
         if (source.Procedural is not { } state) throw new InvalidOperationException("当前文档不包含生成物品依赖。");
-        if (source.Items.Single(item => item.Id == itemId).IsLocked) throw new InvalidOperationException("锁定生成物品不能删除。");
+        if (Items.Single(item => item.Id == itemId).IsLocked) throw new InvalidOperationException("锁定生成物品不能删除。");
         // Unlike DeleteItem, this method never creates a replacement item, so deleting the last
         // item is refused.
         if (Items.Count <= 1) throw new InvalidOperationException("文档必须至少保留一个物品。");
-        if (state.Features.FirstOrDefault(feature => feature.ItemId == itemId) is not { } node) throw new InvalidOperationException("指定物品没有生成物品特征。");
-        if (IsItemnameplateItem(source, node))
-        {
-            await DeleteNameplateItemAsync(source, state, itemId, node, cancellationToken);
-            return;
-        }
-        if (IsDragGlasGlassItem(source, node))
-        {
-            UpdateDragGlasGlassInstance(source, state, itemId, glass: null, cancellationToken);
-            return;
-        }
-        if (IsCircularFlange3DItem(source, node))
-        {
-            UpdateCircularFlange3DInstance(source, state, itemId, flange: null, cancellationToken);
-            return;
-        }
-        // Bushing hosts and circular-flange hosts route their private features differently. Every
-        // other generated item is treated as a circular flange chain here.
-        var privateIds = (IsBushingHostItem(source, node) ? BushingRoutedFeatureIds(state, node.Id) : CircularFlangeRoutedFeatureIds(state, node.Id)).ToHashSet();
-        if (privateIds.Count == 0) throw new InvalidOperationException("指定物品没有模板私有依赖链。");
-        // A feature outside the private set that depends on a private feature would be left
-        // dangling. The deletion is refused and those feature ids are listed instead.
-        var sharedInputIds = state.Features.Where(feature => feature.Dependencies.Any(privateIds.Contains)).Select(feature => feature.Id).Except(privateIds).ToArray();
+        var owned = source.Objects.Concat(state.BaseDocument.Objects).Where(obj => obj.ItemId == itemId).Select(obj => obj.Id).ToHashSet();
+        var affected = CadProceduralItemOwnership.AffectedObjects(state);
+        var privateIds = affected.Where(pair => pair.Value.Overlaps(owned)).Select(pair => pair.Key).ToHashSet();
+        if (privateIds.Count == 0) throw new InvalidOperationException("指定物品没有生成物品特征。");
+        // A feature outside the private set that depends on a private feature, or a private feature
+        // that also changes other items, would be left dangling: refused, naming those features.
+        var sharedInputIds = state.Program.Nodes.Where(node => !privateIds.Contains(node.Id) && node.Dependencies.Any(privateIds.Contains)).Select(node => node.Id)
+            .Concat(privateIds.Where(id => !affected[id].IsSubsetOf(owned))).ToArray();
         if (sharedInputIds.Length > 0) throw new InvalidOperationException($"模板共享依赖仍被外部特征引用：{string.Join(", ", sharedInputIds)}。");
-        // Surviving features are renumbered from 1 in their old order. For example, orders 1, 3
-        // and 4 become 1, 2 and 3.
-        var kept = state.Features.Where(feature => !privateIds.Contains(feature.Id)).OrderBy(feature => feature.Order).Select((f, i) => f with { Order = i + 1 }).ToArray();
-        var remainingObjects = source.Objects.Where(obj => obj.ProceduralFeatureId is not { } gid || !privateIds.Contains(gid)).ToArray();
-        var remainingObjectIds = remainingObjects.Select(obj => obj.Id).ToHashSet();
-        // Groups are kept by matching their own Id against surviving object ids, so a group
-        // survives only when an object with the same Id also survives. Members are then trimmed to
-        // surviving objects.
-        var remainingGroups = source.Groups.Where(group => remainingObjectIds.Contains(group.Id)).Select(group => group with { MemberObjectIds = group.MemberObjectIds.Where(remainingObjectIds.Contains).ToArray() }).ToArray();
-        var remainingItems = source.Items.Where(item => item.Id != itemId).Select(item => item with
-        {
-            FeatureIds = item.FeatureIds.Where(id => !privateIds.Contains(id)).ToArray(),
-            GroupIds = item.GroupIds.Where(id => remainingGroups.Any(group => group.Id == id)).ToArray()
-        }).ToArray();
-        var newState = new CadProceduralState(state.Version, kept, state.RootFeatureIds.Where(id => !privateIds.Contains(id)).ToArray());
-        var request = source.ProceduralTemplateRequest is { } storedRequest ? InstantiationRequest(source, storedRequest, state, store: false) : null;
-        // The document is rebuilt from the pruned state before anything is committed. A failed or
-        // cancelled replay leaves the document unchanged.
-        var revision = await ReplayDocumentAsync(request, newState, remainingItems, remainingObjects, remainingGroups, cancellationToken);
-        CommitDeletion();
-        return;
-
-        void CommitDeletion() =>
-            Commit(Document with
-            {
-                RevisionId = revision.RevisionId,
-                Objects = revision.Objects,
-                Items = revision.Items,
-                Groups = revision.Groups,
-                ProceduralTemplate = revision.ProceduralTemplate,
-                ProceduralTemplateRequest = revision.ProceduralTemplateRequest,
-                Brep = revision.Brep,
-                Mesh = revision.Mesh,
-                ManufacturingValidation = revision.ManufacturingValidation,
-                ProceduralInvalidation = revision.ProceduralInvalidation,
-                Procedural = revision.Procedural,
-                ActiveItemId = remainingItems.Select(item => item.Id).Contains(ActiveItemId ?? itemId) ? (ActiveItemId == itemId ? remainingItems[0].Id : ActiveItemId) : remainingItems[0].Id,
-            });
-    }
-    private async Task DeleteNameplateItemAsync(CadDocument source, CadProceduralState state, Guid itemId, CadFeatureNode node, CancellationToken cancellationToken)
-    {
-        if (source.ProceduralTemplateRequest is not { } stored || NameplateInstance.TryRead(source.ProceduralTemplateRequest) is not { } current) throw new InvalidOperationException("文档缺少铭牌实例化元数据。");
-        // This has one entry per text item, in the same order as TextItemIds and Texts. Index i
-        // matches across all three arrays.
-        var textNodes = current.TextItemIds.Select((id, i) => state.Features.FirstOrDefault(feature => feature.ItemId == id)).ToArray();
-        if (textNodes.Any(n => n is null)) throw new InvalidOperationException("铭牌文字特征不完整。");
-        if (current.TextItemIds.Length <= 1) throw new InvalidOperationException("铭牌必须至少保留一个文字。");
-        // Texts is filtered by the position of each TextItemIds entry, so the two arrays must have
-        // equal length.
-        var texts = current.Texts.Where((_, i) => current.TextItemIds[i] != itemId).ToArray();
-        var parameters = new Dictionary<string, string>(current.Parameters, StringComparer.Ordinal) { ["text_count"] = texts.Length.ToString(CultureInfo.InvariantCulture) };
-        // Text parameters are renumbered from 1 with no gaps. Removing text 2 of 3 moves the old
-        // text 3 to text_2_*, and text_count becomes 2.
-        for (var i = 0; i < texts.Length; i++) { var n = i + 1; parameters[$"text_{n}_content"] = texts[i].Content; parameters[$"text_{n}_rotation"] = texts[i].Rotation.ToString(CultureInfo.InvariantCulture); parameters[$"text_{n}_scale"] = texts[i].Scale.ToString(CultureInfo.InvariantCulture); }
-        var ids = current.TextItemIds.Where(id => id != itemId).ToArray();
-        // The replay state holds only the features of the remaining texts, and its single root is
-        // the grid feature.
-        var privateState = new CadProceduralState(state.Version, state.Features.Where(feature => feature != node && textNodes.Any(text => text != node && text!.Id == feature.Id)).OrderBy(feature => feature.Order).Select((feature, i) => feature with { Order = i + 1 }).ToArray(), ["nameplate_text_grid"]);
-        var rebuildItems = source.Items.Where(item => item.ProceduralFeatureId == node.Id || ids.Contains(item.ProceduralFeatureId ?? item.Id)).ToArray();
-        var remainingItems = source.Items.Where(item => item.Id != itemId).Select(item => item with { FeatureIds = item.FeatureIds.Where(id => id != node.Id).ToArray() }).ToArray();
-        var remainingObjects = source.Objects.Where(obj => obj.ProceduralFeatureId != node.Id).ToArray();
-        var remainingGroups = source.Groups.Where(group => remainingObjects.Any(obj => obj.Id == group.Id)).Select(group => group with { MemberObjectIds = group.MemberObjectIds.Where(id => remainingObjects.Any(obj => obj.Id == id)).ToArray() }).ToArray();
-        var revision = await ReplayDocumentAsync(new InstantiationRequest(NameplateDefinition.TemplateId, NameplateDefinition.TemplateVersion, parameters, BuildNameplateReplayFonts(source, texts.Length)), privateState, remainingItems, remainingObjects, remainingGroups, cancellationToken, rebuildItems);
-        // If the deleted text item was active, activation moves to the first item of the rebuilt
-        // revision.
-        Commit(source with { RevisionId = revision.RevisionId, Objects = revision.Objects, Items = revision.Items, Groups = revision.Groups, ProceduralTemplate = revision.ProceduralTemplate, ProceduralTemplateRequest = revision.ProceduralTemplateRequest, Brep = revision.Brep, Mesh = revision.Mesh, ManufacturingValidation = revision.ManufacturingValidation, ProceduralInvalidation = revision.ProceduralInvalidation, Procedural = revision.Procedural, ActiveItemId = ActiveItemId == itemId ? revision.Items[0].Id : ActiveItemId });
+        var remainingItems = Items.Where(item => item.Id != itemId).ToArray();
+        var program = state.Program with { Nodes = state.Program.Nodes.Where(node => !privateIds.Contains(node.Id)).ToArray() };
+        var baseline = state.BaseDocument with { Items = remainingItems, ActiveItemId = PreserveActiveItem(source, remainingItems), SelectedObjectIds = new HashSet<Guid>(),
+            Objects = state.BaseDocument.Objects.Where(obj => !owned.Contains(obj.Id)).ToArray(),
+            Groups = state.BaseDocument.Groups.Where(group => !group.MemberObjectIds.Any(owned.Contains)).ToArray() };
+        await using var worker = new DesktopCadGeometryWorker.EvaluationScope(null, null);
+        var executors = worker.Executors;
+        var evaluated = await CadProceduralEvaluator.EvaluateAsync(baseline, program, state,
+            executors.Boolean is null ? null : new CadOperationBooleanExecutor((editor, operation, ids) => executors.Boolean(editor, operation, ids, cancellationToken)),
+            executors.Profile is null ? null : new CadOperationProfileExecutor((profile, name, role, transform) => executors.Profile(profile, name, role, transform, cancellationToken)),
+            state.EnvironmentFingerprint, executors.Advanced, cancellationToken: cancellationToken);
+        // A failed or cancelled replay, or a document changed meanwhile, leaves the document unchanged.
+        cancellationToken.ThrowIfCancellationRequested();
+        if (!ReferenceEquals(source, Document)) throw new InvalidOperationException("删除生成期间工程已改变。");
+        var assembly = source.Assembly?.Occurrences.Any(part => part.Id == itemId) == true ? CadAssemblyService.Unregister(source, itemId, true).Assembly : source.Assembly;
+        Commit(evaluated.Document with { Assembly = assembly, DesignData = source.DesignData }, null, "human", null, null, false);
     }
     public void TransferGroupToItem(Guid groupId, Guid targetItemId)
     {
@@ -195,11 +134,11 @@ public sealed partial class CadDesignSession
         var members = objectIds.ToHashSet();
         if (members.Count == 0 || !members.IsSubsetOf(source.Objects.Select(item => item.Id))) throw new ArgumentException("转移对象必须属于当前文档。", nameof(objectIds));
         if (source.Objects.Any(item => members.Contains(item.Id) && item.IsLocked)) throw new InvalidOperationException("锁定对象不能转移。");
-        var context = await EffectiveLockContextAsync(cancellationToken);
-        // This checks the lock state of items that hold the moved objects, using the current
-        // document rather than the snapshot taken before the await.
-        if (context.IsItemLocked(Document, item => members.Contains(item.Id))) throw new InvalidOperationException("包含锁定物体的物品不能接收转移。");
-        var next = PrepareItemTransfer(source, members, targetItemId, true);
+        // This checks the lock state of items that hold the moved objects.
+        if (Document.Items?.Any(item => item.IsLocked && Document.Objects.Any(o => o.ItemId == item.Id && members.Contains(o.Id))) == true) throw new InvalidOperationException("包含锁定物体的物品不能接收转移。");
+        // With no target, a new manufactured part at identity pose receives the content (as TransferObjectsToItemAsync does).
+        var newItem = targetItemId is null ? new CadDesignItem(Guid.NewGuid(), NextItemName(source.Items ?? []), CadPartPurpose.ManufacturedPart, CadRigidPose.Identity) : null;
+        var next = PrepareItemTransfer(newItem is null ? source : source with { Items = source.Items!.Append(newItem).ToArray() }, members, targetItemId ?? newItem!.Id, true);
         // Exactly one item must own the moved objects after preparation. When no target is given,
         // this is the item created by the transfer.
         var newItemId = next.Items.Single(item => next.Objects.Any(o => o.ItemId == item.Id && members.Contains(o.Id))).Id;

@@ -29,18 +29,22 @@ public sealed partial class CadDesignSession
         if (state is not null)
         {
             var affected = CadProceduralItemOwnership.AffectedObjects(state);
+            // The items a template node writes: its template object's item, or its outputs' items.
+            IEnumerable<Guid?> NodeItems(CadFeatureNode node) => node.Template is not null
+                ? [source.Objects.FirstOrDefault(o => o.Id == CadProceduralGraph.ObjectId(state.Program.Id, node.Id, "template_" + node.Id))?.ItemId]
+                : (node.MultiTemplate?.Outputs.Select(o => (Guid?)o.ItemId) ?? []).Concat(node.PartSetTemplate?.Outputs.Select(o => (Guid?)o.ItemId) ?? []);
             // Features whose affected objects overlap the moved members; any such feature means
             // generated content is involved.
             var related = affected.Where(kv => kv.Value.Overlaps(members)).Select(kv => kv.Key).ToHashSet();
             if (!allowFeatures && related.Count > 0) throw new InvalidOperationException("此内容含生成特征，请使用完整内容转移入口。");
             // Every template output must already point at the target item, otherwise part of the
             // moved content would still be driven by a template writing elsewhere.
-            if (state.Program.Nodes.Any(node => node.Template is not null && node.Template.OutputItemId != targetItemId)
+            if (state.Program.Nodes.Any(node => node.Template is not null && NodeItems(node).Any(id => id != targetItemId))
                 || state.Program.Nodes.Any(node => node.MultiTemplate is not null && node.MultiTemplate.Outputs.Any(output => output.ItemId != targetItemId)))
                 throw new InvalidOperationException("转移内容仍由模板控制或存在范围外特征依赖，不能拆分。");
             // Refuses when any feature controls the source item, so a template-owned item cannot
             // be emptied into another.
-            if (state.Program.Nodes.Any(node => CadProceduralItemOwnership.FeatureControlsItem(state, node.Id, sourceItem.Id)))
+            if (state.Program.Nodes.Any(node => NodeItems(node).Contains(sourceItem.Id)))
                 throw new InvalidOperationException("受控模板物品不能作为内容转移目标。");
         }
         // Maps from the source item's local frame to the target's: undo the source frame, apply
@@ -61,8 +65,7 @@ public sealed partial class CadDesignSession
             var proc = CadProceduralDirectEditing.Capture(source, result, members.ToArray());
             result = result with { Procedural = proc with { BaseDocument = proc.BaseDocument with { Items = source.Items, Objects = proc.BaseDocument.Objects.Select(item => item.ItemId == targetItemId
                     ? item : members.Contains(item.Id) ? item with { ItemId = targetItemId, Transform = ReframeTransform(item.Transform, reframe) } : item).ToArray() },
-                Caches = proc.Caches.Select(cache => members.Contains(cache.FeatureId) && result.Objects.Any(item => item.Id == cache.OutputObjectId && item.ItemId == targetItemId)
-                    ? cache with { OutputKind = CadFeatureOutputKind.Result } : cache).ToArray(), ResultFingerprint = CadProceduralEvaluator.DocumentFingerprint(result) } };
+                ResultFingerprint = CadProceduralEvaluator.DocumentFingerprint(result) } };
         }
         return result;
     }

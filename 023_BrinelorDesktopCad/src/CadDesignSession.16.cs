@@ -132,9 +132,9 @@ public sealed partial class CadDesignSession
     }
     public Task ResizeItemAsync(
         Guid itemId, TorviNia.Core.Models.CadVector3 size, CancellationToken cancellationToken = default)
-        => TransformItemGeometryAsync(itemId, size, null, cancellationToken);
+        => ResizeOrMirrorItemAsync(itemId, size, null!, cancellationToken);
     public Task MirrorItemAsync(Guid itemId, string axis, CancellationToken cancellationToken = default)
-        => TransformItemGeometryAsync(itemId, null, axis, cancellationToken);
+        => ResizeOrMirrorItemAsync(itemId, null, axis, cancellationToken);
     public async Task ScaleItemsInEditWorldAsync(IEnumerable<Guid> itemIds, TorviNia.Core.Models.CadVector3 factor, TorviNia.Core.Models.CadVector3 pivot, CancellationToken cancellationToken = default)
     {
         var ids = ValidateItemBatch(itemIds);

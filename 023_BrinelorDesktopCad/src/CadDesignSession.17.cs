@@ -19,19 +19,14 @@ public sealed partial class CadDesignSession
         var footprints = instances
             .Select(instance =>
             {
-                var point = instance.Parameters.NumberOrNull(NapkinRingTemplateDefinition.Param);
-                // With no stored key point the default size is used. Otherwise the point is
-                // inverted back into a size.
-                var size = point is null
-                    ? new NapkinRingSize(NapkinRingTemplateDefinition.Default)
-                    : new NapkinRingSize(NapkinRingTemplateDefinition.KeyPoint.Invert(point.Value)!.Value);
-                // The footprint is (minX, minY, maxX, maxY) relative to the instance origin. Its
-                // depth grows with the inner diameter.
+                // The footprint is (minX, minY, maxX, maxY) of the generated ring relative to the
+                // instance origin.
+                var bounds = MeasureInstanceBounds(instance);
                 return (
-                    -NapkinRingGeometry.BodyExtent,
-                    -NapkinRingGeometry.BodyExtent,
-                    NapkinRingGeometry.PlateWidth + NapkinRingGeometry.BodyExtent,
-                    NapkinRingGeometry.BodyExtent + size.RingInnerDiameter / 2.0 + NapkinRingGeometry.HalfRingThickness);
+                    bounds.Item1 - instance.Origin.X,
+                    bounds.Item2 - instance.Origin.Y,
+                    bounds.Item3 - instance.Origin.X,
+                    bounds.Item4 - instance.Origin.Y);
             })
             .ToArray();
         // Every pitch uses the largest footprint plus a 5mm gap, so rings of different sizes
@@ -60,7 +55,7 @@ public sealed partial class CadDesignSession
         // Items without a footprint are dropped by OfType. A document with no items gives no
         // obstacles.
         var others = reference.Items?
-            .Select(item => ItemsFootprint(reference, new(item.Id)))
+            .Select(item => ItemsFootprint(reference, [item.Id]))
             .OfType<(double, double, double, double)>()
             .ToArray() ?? [];
         var (dx, dy) = FreeBlockOffset(minX, minY, maxX, maxY, others);
@@ -114,6 +109,7 @@ public sealed partial class CadDesignSession
             || other.Item3 + 5.0 <= minX + x
             || maxY + y + 5.0 <= other.Item2
             || other.Item4 + 5.0 <= minY + y);
+        bool TileInsideCap(double x, double y) => FootprintOnPlatform(minX + x, minY + y, maxX + x, maxY + y);
         var (cx, cy) = GetPlatformCenter();
         var baseX = cx - (minX + maxX) / 2.0;
         var baseY = cy - (minY + maxY) / 2.0;
@@ -164,6 +160,15 @@ public sealed partial class CadDesignSession
 
         // The whole reachable cap is taken; start a new band past it.
         return (others.Max(o => o.Item3) + 5.0 - minX, baseY);
+    }
+
+    // True when the footprint lies on the platform: the workspace width and depth around the
+    // platform centre.
+    private bool FootprintOnPlatform(double minX, double minY, double maxX, double maxY)
+    {
+        var (cx, cy) = GetPlatformCenter();
+        return minX >= cx - _workspaceWidth / 2 && maxX <= cx + _workspaceWidth / 2
+            && minY >= cy - _workspaceDepth / 2 && maxY <= cy + _workspaceDepth / 2;
     }
 
     public CadVector3 PlatformOrigin

@@ -181,7 +181,7 @@ private static string? PatternCoasterFreezeBlockDefault(CadPartSetTemplateInstan
         var state = source.Procedural ?? throw new InvalidOperationException("工程没有生成程序。");
         var node = state.Program.Nodes.SingleOrDefault(n => n.Id == instanceId.ToString()) ?? throw new InvalidOperationException("模板套件已不存在。");
         // Locked outputs cannot be detached at all. This check runs before the costly bake.
-        if (node.PartSetTemplate.Outputs.Any(o => o.Locked)) throw new InvalidOperationException("套件成员已锁定，不能解除关联。");
+        if (node.PartSetTemplate.Outputs.Any(o => source.Items?.FirstOrDefault(i => i.Id == o.ItemId)?.IsLocked == true)) throw new InvalidOperationException("套件成员已锁定，不能解除关联。");
         EnsurePartSetFreezable(node.PartSetTemplate);
         // The worker scope is disposed when the method exits, including when the bake is
         // cancelled.
@@ -190,8 +190,8 @@ private static string? PatternCoasterFreezeBlockDefault(CadPartSetTemplateInstan
         var frozen = await CadProceduralEvaluator.BakeThroughAsync(
             source,
             node.Id,
-            executors.Boolean is null ? null : new CadOperationBooleanExecutor(r => executors.Boolean(r, token)),
-            executors.Profile is null ? null : new CadOperationProfileExecutor(r => executors.Profile(r, token)),
+            executors.Boolean is null ? null : new CadOperationBooleanExecutor((editor, operation, ids) => executors.Boolean(editor, operation, ids, token)),
+            executors.Profile is null ? null : new CadOperationProfileExecutor((profile, name, role, transform) => executors.Profile(profile, name, role, transform, token)),
             executors.Advanced,
             cancellationToken: token);
         // Cancellation is checked again after the bake, so a late cancel never commits a result.
@@ -204,28 +204,11 @@ private static string? PatternCoasterFreezeBlockDefault(CadPartSetTemplateInstan
         // from the pre-bake document. This keeps occurrences, connections and layouts exactly as
         // they were before detaching.
         CadDocument next = frozen.Document with { DesignData = source.DesignData, Assembly = source.Assembly };
-        // Each branch stamps the frozen state only on items whose category and type match that
-        // template, so items of other kinds in the document keep their extensions. A null
-        // Extensions becomes an empty dictionary before the key is set, so the stamp is written
-        // even when an item had no extensions.
-        if (node.PartSetTemplate.TemplateId == "home-hardware.shim-wedge") next = next with { Items = next.Items.Select(i => i.Category == DesignCategory.Home && i.Type == DesignType.ShimWedge ? i with { Extensions = (i.Extensions ?? new Dictionary<string, string>()).SetItem(ShimWedgeTemplate.ManagedStateExtensionKey, ShimWedgeTemplate.ManagedStateFrozen) } : i).ToArray() };
-        if (node.PartSetTemplate.TemplateId == "garden.plant-label") next = next with { Items = next.Items.Select(i => i.Category == DesignCategory.Garden && i.Type == DesignType.PlantLabel ? i with { Extensions = (i.Extensions ?? new Dictionary<string, string>()).SetItem(PlantLabelTemplate.ManagedStateExtensionKey, PlantLabelTemplate.ManagedStateFrozen) } : i).ToArray() };
-        if (node.PartSetTemplate.TemplateId == "garden.planter") next = next with { Items = next.Items.Select(i => i.Category == DesignCategory.Garden && i.Type == DesignType.Planter ? i with { Extensions = (i.Extensions ?? new Dictionary<string, string>()).SetItem(PlanterTemplate.ManagedStateExtensionKey, PlanterTemplate.ManagedStateFrozen) } : i).ToArray() };
-        if (node.PartSetTemplate.TemplateId == "garden.plant-clip") next = next with { Items = next.Items.Select(i => i.Category == DesignCategory.Garden && i.Type == DesignType.PlantClip ? i with { Extensions = (i.Extensions ?? new Dictionary<string, string>()).SetItem(PlantClipTemplate.ManagedStateExtensionKey, PlantClipTemplate.ManagedStateFrozen) } : i).ToArray() };
-        if (node.PartSetTemplate.TemplateId == "garden.flower-frog") next = next with { Items = next.Items.Select(i => i.Category == DesignCategory.Garden && i.Type == DesignType.FlowerFrog ? i with { Extensions = (i.Extensions ?? new Dictionary<string, string>()).SetItem(FlowerFrogTemplate.ManagedStateExtensionKey, FlowerFrogTemplate.ManagedStateFrozen) } : i).ToArray() };
-        if (node.PartSetTemplate.TemplateId == "decor.picture-frame") next = next with { Items = next.Items.Select(i => i.Category == DesignCategory.Home && i.Type == DesignType.PictureFrame ? i with { Extensions = (i.Extensions ?? new Dictionary<string, string>()).SetItem(PictureFrameTemplate.ManagedStateExtensionKey, PictureFrameTemplate.ManagedStateFrozen) } : i).ToArray() };
-        if (node.PartSetTemplate.TemplateId == "decor.holiday-pendant") next = next with { Items = next.Items.Select(i => i.Category == DesignCategory.Decor && i.Type == DesignType.HolidayPendant ? i with { Extensions = (i.Extensions ?? new Dictionary<string, string>()).SetItem(HolidayPendantTemplate.ManagedStateExtensionKey, HolidayPendantTemplate.ManagedStateFrozen) } : i).ToArray() };
-        if (node.PartSetTemplate.TemplateId == "decor.pattern-coaster") next = next with { Items = next.Items.Select(i => i.Category == DesignCategory.Home && i.Type == DesignType.Coaster ? i with { Extensions = (i.Extensions ?? new Dictionary<string, string>()).SetItem(PatternCoasterTemplate.ManagedStateExtensionKey, PatternCoasterTemplate.ManagedStateFrozen) } : i).ToArray() };
-        if (node.PartSetTemplate.TemplateId == "decor.photo-plaque") next = next with { Items = next.Items.Select(i => i.Category == DesignCategory.Decor && i.Type == DesignType.PhotoPlaque ? i with { Extensions = (i.Extensions ?? new Dictionary<string, string>()).SetItem(PhotoPlaqueTemplate.ManagedStateExtensionKey, PhotoPlaqueTemplate.ManagedStateFrozen) } : i).ToArray() };
-        if (node.PartSetTemplate.TemplateId == "craft.cookie-cutter-stamp") next = next with { Items = next.Items.Select(i => i.Category == DesignCategory.Craft && i.Type == DesignType.CookieCutterStamp ? i with { Extensions = (i.Extensions ?? new Dictionary<string, string>()).SetItem(CookieCutterStampTemplate.ManagedStateExtensionKey, CookieCutterStampTemplate.ManagedStateFrozen) } : i).ToArray() };
-        if (node.PartSetTemplate.TemplateId == "craft.hand-stamp") next = next with { Items = next.Items.Select(i => i.Category == DesignCategory.Craft && i.Type == DesignType.HandStamp ? i with { Extensions = (i.Extensions ?? new Dictionary<string, string>()).SetItem(HandStampTemplate.ManagedStateExtensionKey, HandStampTemplate.ManagedStateFrozen) } : i).ToArray() };
-        if (node.PartSetTemplate.TemplateId == "craft.stencil") next = next with { Items = next.Items.Select(i => i.Category == DesignCategory.Craft && i.Type == DesignType.Stencil ? i with { Extensions = (i.Extensions ?? new Dictionary<string, string>()).SetItem(StencilTemplate.ManagedStateExtensionKey, StencilTemplate.ManagedStateFrozen) } : i).ToArray() };
-        if (node.PartSetTemplate.TemplateId == "craft.emboss-tool") next = next with { Items = next.Items.Select(i => i.Category == DesignCategory.Craft && i.Type == DesignType.EmbossTool ? i with { Extensions = (i.Extensions ?? new Dictionary<string, string>()).SetItem(EmbossToolTemplate.ManagedStateExtensionKey, EmbossToolTemplate.ManagedStateFrozen) } : i).ToArray() };
-        if (node.PartSetTemplate.TemplateId == "kitchen-bath.napkin-ring") next = next with { Items = next.Items.Select(i => i.Category == DesignCategory.KitchenBathTools && i.Type == DesignType.NapkinRing ? i with { Extensions = (i.Extensions ?? new Dictionary<string, string>()).SetItem(NapkinRingTemplate.ManagedStateExtensionKey, NapkinRingTemplate.ManagedStateFrozen) } : i).ToArray() };
-        if (node.PartSetTemplate.TemplateId == "decor.bookmark") next = next with { Items = next.Items.Select(i => i.Category == DesignCategory.Decor && i.Type == DesignType.Bookmark ? i with { Extensions = (i.Extensions ?? new Dictionary<string, string>()).SetItem(BookmarkTemplate.ManagedStateExtensionKey, BookmarkTemplate.ManagedStateFrozen) } : i).ToArray() };
-        if (node.PartSetTemplate.TemplateId == "engineering-parts.bearing-housing") next = next with { Items = next.Items.Select(i => i.Category == DesignCategory.Engineering && i.Type == DesignType.BearingHousing ? i with { Extensions = (i.Extensions ?? new Dictionary<string, string>()).SetItem(BearingHousingTemplate.ManagedStateExtensionKey, BearingHousingTemplate.ManagedStateFrozen) } : i).ToArray() };
-        if (node.PartSetTemplate.TemplateId == "engineering-parts.bushing") next = next with { Items = next.Items.Select(i => i.Category == DesignCategory.Engineering && i.Type == DesignType.Bushing ? i with { Extensions = (i.Extensions ?? new Dictionary<string, string>()).SetItem(BushingTemplate.ManagedStateExtensionKey, BushingTemplate.ManagedStateFrozen) } : i).ToArray() };
-        if (node.PartSetTemplate.TemplateId == "engineering-parts.split-collar") next = next with { Items = next.Items.Select(i => i.Category == DesignCategory.Engineering && i.Type == DesignType.SplitCollar ? i with { Extensions = (i.Extensions ?? new Dictionary<string, string>()).SetItem(SplitCollarTemplate.ManagedStateExtensionKey, SplitCollarTemplate.ManagedStateFrozen) } : i).ToArray() };
+        // The items the detached node produced are stamped frozen (CadDesignItem.FrozenTemplate): template
+        // id and generator version from the node, role and geometry fingerprint from the output generated
+        // for that item. Items the node did not produce keep their state.
+        var template = node.PartSetTemplate;
+        next = next with { Items = next.Items?.Select(i => template.Outputs.FirstOrDefault(o => o.ItemId == i.Id) is { GeometryFingerprint: { } fingerprint } output ? i with { FrozenTemplate = new CadFrozenTemplateInfo(template.TemplateId, output.Role, template.GeneratorVersion, fingerprint) } : i).ToArray() };
         Commit(next, null, "human", null, null, false);
     }
 }

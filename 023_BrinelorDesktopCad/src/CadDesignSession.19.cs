@@ -41,6 +41,9 @@ public sealed partial class CadDesignSession
         static bool Overlaps2D((double MinX, double MinY, double MaxX, double MaxY) a, double aMinX, double aMinY, double aMaxX, double aMaxY, double tolerance)
             => Overlaps(aMinX, aMaxX, a.MinX + tolerance, a.MaxX - tolerance)
             && Overlaps(aMinY, aMaxY, a.MinY + tolerance, a.MaxY - tolerance);
+        // Footprints that only touch within this margin do not collide.
+        const double Tolerance = 1e-6;
+        bool WithinPlatform(double x, double y) => FootprintOnPlatform(minX + x, minY + y, maxX + x, maxY + y);
         bool Collides(double x, double y)
         {
             double aMinX = minX + x, aMaxX = maxX + x, aMinY = minY + y, aMaxY = maxY + y;

@@ -250,54 +250,15 @@ public sealed partial class CadDesignSession
         BearingHousingUpdate update,
         CancellationToken token = default)
     {
-        ArgumentNullException.ThrowIfNull(update);
-        var previous = PartSets.FirstOrDefault(x => x.Instance.InstanceId == update.InstanceId)?.Instance;
-        if (previous is null || previous.TemplateId != "engineering-parts.bearing-housing")
+        // The same job as PreviewBearingHousingAsync (CadDesignSession.37.cs), which builds the suite
+        // through the generator; only the candidate document is recorded here against the live
+        // Document, as IsBearingHousingCandidateCurrent needs, so a later reload or replace fails it.
+        var candidate = (await PreviewBearingHousingAsync(update, token).ConfigureAwait(true))!;
+        if (candidate.Document is not null)
         {
-            throw new InvalidOperationException("轴承座实例已不存在。");
+            _templateCandidateSources.AddOrUpdate(candidate.Document, Document);
         }
-
-        // Take one serialized snapshot and deserialize it twice. The build reads one copy, the
-        // candidate is written into the other, and neither is the live Document.
-        var base64 = CadApplicationProtocolService.Serialize(Document);
-        var sourceForBuild = CadApplicationProtocolService.Deserialize(base64);
-        // Capture the ticket before the background build, so that project, input or member changes
-        // made during the build are caught at commit.
-        var ticket = BearingHousingTicketFor(
-            previous.InstanceId,
-            update.InputRevision);
-        var build = await Task.Run(
-            () => PartSetTemplateService.BuildSuite(
-                sourceForBuild,
-                previous,
-                update.Parameters,
-                BearingHousingTemplateDefinition.Suite),
-            token).ConfigureAwait(false);
-        var target = CadApplicationProtocolService.Deserialize(base64);
-        var awaitingMigration = BearingHousingNeedsMigration(BearingHousingParameterResolver.Identity(
-            previous.Parameters,
-            PartSetTemplateService.SerializeParameters(update.Parameters),
-            build.Instance.Outputs.Select(o => o.Role)));
-        // Compare the untouched target against the same snapshot text. A pending migration always
-        // counts as a change, so it reaches the migration block at commit instead of being dropped
-        // as no-op.
-        var noChange = !awaitingMigration
-            && CadApplicationProtocolService.Serialize(target) == base64;
-        if (!noChange)
-        {
-            PartSetTemplateService.ApplyPreparedPart(target, build, previous.InstanceId);
-        }
-
-        // Record which live Document this candidate came from. IsBearingHousingCandidateCurrent
-        // needs this reference, and a later reload or replace makes it fail.
-        _templateCandidateSources.Add(target, Document);
-        return new BearingHousingCandidate(
-            target,
-            build.Instance,
-            previous,
-            ticket,
-            noChange,
-            awaitingMigration);
+        return candidate;
     }
 
     public bool CommitBearingHousing(
@@ -335,12 +296,12 @@ public sealed partial class CadDesignSession
         {
             throw new PartSetBlockedException(
                 BearingHousingIdentityBlockCode,
-                $"「{candidate.Previous.SuiteName}」生成身份不正常（{BearingHousingParameterResolver.IdentityWhy(TorviNia.Geometry.Templates.BearingHousing.BearingHousingGenerator.Identity(candidate.Previous))}）："
+                $"「{candidate.Previous!.SuiteName}」生成身份不正常（{BearingHousingParameterResolver.IdentityWhy(TorviNia.Geometry.Templates.BearingHousing.BearingHousingGenerator.Identity(candidate.Previous))}）："
                 + "本次结果只作隔离结果显示，确认迁移后才提交（不静默迁移）");
         }
         CommitPartSet(
             candidate.Instance,
-            candidate.Document,
+            candidate.Document!,
             editIdentity ?? Guid.NewGuid(),
             stillEligible ?? (() => true));
         return true;

@@ -83,6 +83,19 @@ public sealed partial class CadDesignSession
             var frames = document.Items?.ToDictionary(
                 x => x.Id,
                 x => x.EditPose.Compose(x.SourceFrame.Inverse()));
+            // The eight corners of an object's box in display space: its measured bounds when given,
+            // else its transform's rotated box placed by its item's frame.
+            CadVector3[] RenderLocalPoints(CadObject obj, IReadOnlyDictionary<Guid, DesktopItemBounds>? measured)
+            {
+                var t = obj.Transform;
+                var (min, max) = measured is not null && measured.TryGetValue(obj.Id, out var known) ? (known.Minimum, known.Maximum)
+                    : (new CadVector3(t.MinimumX, t.MinimumY, t.MinimumZ), new CadVector3(t.MaximumX, t.MaximumY, t.MaximumZ));
+                var corners = (from x in new[] { min.X, max.X } from y in new[] { min.Y, max.Y } from z in new[] { min.Z, max.Z } select new CadVector3(x, y, z)).ToArray();
+                return measured?.ContainsKey(obj.Id) == true || obj.ItemId is not { } item || frames?.TryGetValue(item, out var pose) != true
+                    ? corners : corners.Select(pose!.Point).ToArray();
+            }
+            // The points moved by the placement shift (display space, as the points are).
+            static CadVector3[] PlatformPoints(CadVector3[] points, Func<CadVector3, CadVector3> shift, CadRigidPose? frame) => points.Select(shift).ToArray();
             var bounds = selected.ToDictionary(
                 x => x.Id,
                 x => RenderLocalPoints(x, measuredBounds));
@@ -112,7 +125,7 @@ public sealed partial class CadDesignSession
                     // shift.
                     if (!individually)
                     {
-                        return obj.Transform.Compose(CreateCanonicalPlatformPlacement(common));
+                        return obj.Transform with { Position = obj.Transform.Position + common };
                     }
 
                     CadRigidPose? frame;
@@ -125,7 +138,7 @@ public sealed partial class CadDesignSession
 
                     var offset = PlatformPoints(
                         bounds[id],
-                        value => Add(common, value),
+                        value => common + value,
                         frame);
                     double dx;
                     double dy;
@@ -147,8 +160,7 @@ public sealed partial class CadDesignSession
                         dz = -offset.Min(p => p.Z);
                     }
 
-                    return obj.Transform.Compose(
-                        CreateCanonicalPlatformPlacement(new CadVector3(-dx, -dy, -dz)));
+                    return obj.Transform with { Position = obj.Transform.Position + new CadVector3(-dx, -dy, -dz) };
                 }).ToArray()
             };
         }
@@ -322,13 +334,13 @@ public sealed partial class CadDesignSession
             IReadOnlyList<CadOperation> operations,
             IReadOnlyList<Guid> targets,
             CancellationToken cancellationToken = default) =>
-            ApplyEditingOperationsAsync(operations, targets, false, cancellationToken);
+            ApplyDirectEditsWithOptimizedPathAsync(operations, targets, cancellationToken, false);
 
         public Task ApplyDirectOperationsAsync(
             IReadOnlyList<CadOperation> operations,
             IReadOnlyList<Guid> targets,
             CancellationToken cancellationToken = default) =>
-            ApplyEditingOperationsAsync(operations, targets, true, cancellationToken);
+            ApplyDirectEditsWithOptimizedPathAsync(operations, targets, cancellationToken, true);
 
         public static bool SplitCollarNeedsMigration(
             SplitCollarIdentityState state)

@@ -196,6 +196,30 @@ public sealed partial class CadDesignSession
         }
     }
 
+    /// <summary>
+    /// Regenerates a copied split collar from its own parameters, as the bearing housing copy
+    /// does: the source must have all members, the copy keeps its member ids and names and starts
+    /// at result version 1 with every output at revision 1.
+    /// </summary>
+    private CadPartSetTemplateInstance RegenerateSplitCollarCopy(CadPartSetTemplateInstance source, CadPartSetTemplateInstance copy)
+    {
+        if (SplitCollarMemberProblem(Document, source) is { } reason)
+            throw new PartSetBlockedException(SplitCollarMemberBlockCode, reason);
+        var itemIds = copy.Outputs.ToDictionary(o => o.Role, o => o.ItemId, StringComparer.Ordinal);
+        var names = copy.Outputs.ToDictionary(o => o.Role, o => o.Name, StringComparer.Ordinal);
+        var regenerated = SplitCollarGenerator.Generate(new SplitCollarGenerationRequest(
+            copy.InstanceId, copy.Parameters, itemIds, names, copy.Origin, copy.SuiteName, 1));
+        return regenerated with
+        {
+            ResultVersion = 1,
+            Outputs = [.. regenerated.Outputs.Select(output => output with
+            {
+                Name = names.GetValueOrDefault(output.Role) ?? output.Name,
+                Revision = 1,
+            })],
+        };
+    }
+
     /// <summary>复制实例的参数：成员表无效或 ID 冲突时阻断；否则沿用来源参数，
     /// 并为采购件重新分配 ID。</summary>
     private IReadOnlyDictionary<string, TorviNia.Core.Templates.TemplateParameterValue>

@@ -37,16 +37,14 @@ public sealed partial class CadDesignSession
         if (IsReadOnly || Document.Procedural is not { ReadOnlyReason: null }) return false;
         // SingleOrDefault throws if more than one template node claims the same instance id.
         var templateNode = Document.Procedural!.Program.Nodes.SingleOrDefault(n =>
-            n.Template?.InstanceId == instanceId &&
-            n.Operation is CadFeatureOperation.Template or CadFeatureOperation.TemplateFragment or CadFeatureOperation.TemplateGeometry);
+            n.Template?.InstanceId == instanceId);
         if (templateNode is null) return false;
         var id = CadProceduralGraph.ObjectId(Document.Procedural.Program.Id, templateNode.Id, "template_" + templateNode.Id);
         var obj = Document.Objects.SingleOrDefault(x => x.Id == id);
-        // An instance is editable only while its generated object is unlocked, visible, not used
-        // by any design item (directly or as a shape source), and not a member of any group, since
-        // regenerating it would otherwise change geometry that other parts depend on.
-        return obj is { IsLocked: false, IsVisible: true } &&
-            (Document.Items is null || !Document.Items.Any(i => i.ObjectId == id || (i is { GeometryKind: CadItemGeometryKind.Shape, ShapeObjectId: { } sid } && sid == id)))
+        // An instance is editable only while its generated object is unlocked, visible and not a
+        // member of any group, since regenerating it would otherwise change geometry that other
+        // parts depend on.
+        return obj is { IsLocked: false, IsVisible: true }
             && !Document.Groups.Any(g => g.MemberObjectIds.Contains(id));
     }
     private string DesignFingerprint(CadDocument document, CadProjectAuthoringContext? context = null) =>
@@ -64,12 +62,11 @@ public sealed partial class CadDesignSession
         CadVector3? newPlacement = null)
     {
         EnsureWritable();
-        if (ReadOnlyReason is not null)
+        if (Document.Procedural?.ReadOnlyReason is not null)
             throw new InvalidOperationException("工程为只读，不能修改模板实例。");
         var source = Document;
-        var (candidate, merged) = BuildEditedTemplateInstanceCandidate(source, instance, newPlacement);
-        candidate = await ReevaluateFragmentInsertionAsync(candidate, token);
-        CadDesignArchiveContract.ValidateForSave(new CadProjectSnapshot(candidate, _authoringContext));
+        var candidate = await PlaceTemplateInstanceAsync(instance, token, newPlacement);
+        CadDesignArchiveContract.Validate(candidate);
         // Remembers which document each candidate was built from, so CommitTemplateInstance can
         // reject candidates whose source is no longer the current document.
         _templateCandidateSources.AddOrUpdate(candidate, source);

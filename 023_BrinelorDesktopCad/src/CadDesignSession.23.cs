@@ -105,6 +105,12 @@ public sealed partial class CadDesignSession
             replacements.Take(overlap).ToDictionary(x => x.Id);
         CadObject[] extras = [.. replacements.Skip(overlap)];
         HashSet<Guid> recordIds = [.. record.ObjectIds];
+        // Replaced members keep their place, removed members are dropped and appended members go
+        // to the end; groups only lose the removed members.
+        CadObject[] Recompose(IEnumerable<CadObject> values) =>
+            [.. values.Where(x => !removedIds.Contains(x.Id)).Select(x => reused.GetValueOrDefault(x.Id, x)), .. extras];
+        IEnumerable<CadGroup> RecomposeGroups(IEnumerable<CadGroup> groups) =>
+            groups.Select(group => group with { MemberObjectIds = [.. group.MemberObjectIds.Where(id => !removedIds.Contains(id))] });
 
         // Recompose works from source.Objects, so objects outside this template keep their order
         // and values.
@@ -118,7 +124,7 @@ public sealed partial class CadDesignSession
                 !objects.Any(x => x.ItemId == id))];
             // Checked before any item is removed, so a part that an assembly still references is
             // never left without output.
-            if (emptied.Any(id => (source.Assembly?.References.Any(x => x.ItemId == id) ?? false)))
+            if (emptied.Any(id => (source.Assembly?.Occurrences.Any(x => x.Id == id) ?? false)))
                 throw new InvalidOperationException(
                     "重新生成后已登记装配的零件不再有输出，请先在装配中移除该零件。");
             // Emptied items are dropped only for part-set templates, and the active item is
@@ -144,7 +150,7 @@ public sealed partial class CadDesignSession
         // The regenerated members become the selection.
         CadDocument replacementDocument = source with
         {
-            Objects = objects, Groups = [.. Recompose(source.Groups)], Items = items?.ToArray(),
+            Objects = objects, Groups = [.. RecomposeGroups(source.Groups)], Items = items?.ToArray(),
             ActiveItemId = activeItemId,
             SelectedObjectIds = replacements.Select(x => x.Id).ToHashSet(),
             DesignData = archiveData with
@@ -167,10 +173,10 @@ public sealed partial class CadDesignSession
         if (source.Procedural is { } procedural)
         {
             HashSet<Guid> replacedIds = [.. replacements.Select(x => x.Id)];
-            // Direct edits on any replaced object or on the direct feature reference are dropped,
-            // because they target geometry that was regenerated.
+            // Direct edits on any replaced object are dropped, because they target geometry that
+            // was regenerated.
             CadDirectObjectEdit[] retained = [.. procedural.DirectEdits?.Where(x =>
-                x.ObjectId != record.DirectFeatureReference?.ObjectId && !replacedIds.Contains(x.ObjectId))
+                !replacedIds.Contains(x.ObjectId))
                 ?? []];
             // The procedural base document is kept in step with the new items and active item, so
             // replaying it does not bring back removed parts.
@@ -181,7 +187,7 @@ public sealed partial class CadDesignSession
                     BaseDocument = procedural.BaseDocument with
                     {
                         Objects = Recompose(procedural.BaseDocument.Objects),
-                        Groups = [.. Recompose(procedural.BaseDocument.Groups)],
+                        Groups = [.. RecomposeGroups(procedural.BaseDocument.Groups)],
                         Items = replacementDocument.Items,
                         ActiveItemId = replacementDocument.ActiveItemId,
                     },
@@ -208,38 +214,14 @@ public sealed partial class CadDesignSession
             || source.Assembly != target.Assembly ? null : source.Items[0];
     }
 
-    private async Task<CadDocument> PrepareOrdinaryTemplateTargetAsync(
+    /// <summary>
+    /// The preview target of an ordinary template: the same job as InsertTemplateInstanceAsync
+    /// (the source with the fragment inserted by mode), which it runs; a new part is a new item.
+    /// </summary>
+    private Task<CadDocument> PrepareOrdinaryTemplateTargetAsync(
         CadDocument fragment, CadTemplateInsertMode mode, CadDocument source,
         System.Threading.CancellationToken token, bool partSet = false)
-    {
-        // The SelectedParts guard assigns selected inside the switch, and the arm after it reads
-        // it.
-        CadDesignItem[] selected = [];
-        CadDocument? target = mode switch
-        {
-            CadTemplateInsertMode.NewPart =>
-                GetUnusedInitialTemplateItem(source) is { } reusable
-                    ? FilterDocument(source, [], [reusable.Id], null)
-                    : await StashDocumentAsync(source, token) with { Objects = [], Groups = [] },
-            // A part-set template always starts in a new part instead of joining the selected parts.
-            CadTemplateInsertMode.SelectedParts when partSet => await StashDocumentAsync(source, token) with { Objects = [], Groups = [] },
-            CadTemplateInsertMode.SelectedParts when (selected = source.SelectedItems).Length == 0 =>
-                throw new InvalidOperationException(
-                    "『選択済みパーツから追加』には対象を1つ以上先に選択してください。"),
-            CadTemplateInsertMode.SelectedParts => FilterDocument(
-                source, source.SelectedObjectIds, selected.Select(x => x.Id).ToArray(), null),
-            _ => null,
-        };
-        // Other modes insert into the current document without replacing it.
-        if (target is null)
-            return source;
-
-        ICadSceneService service = _services.CadScene;
-        await service.ReplaceDocumentAsync(target, token);
-        // The scene service's current document is returned, not target, so any changes it makes on
-        // replace are included.
-        return service.CurrentDocument;
-    }
+        => InsertTemplateInstanceAsync(source, mode == CadTemplateInsertMode.NewPart ? CadTemplateInsertMode.NewItem : mode, fragment, partSet, token);
 
     /// <summary>Returns why a tube end cap instance may not be detached or copied, or null when
     /// its generation identity is ready.</summary>

@@ -66,10 +66,10 @@ public sealed partial class CadDesignSession
                 source.SuiteName,
                 source.ResultVersion,
                 fitFingerprint,
-                Measurement("thickness"),
-                Measurement("clearance"),
-                Measurement("insertDepth"),
-                Measurement("angle"),
+                source.Measurements.GetValueOrDefault("thickness"),
+                source.Measurements.GetValueOrDefault("clearance"),
+                source.Measurements.GetValueOrDefault("insertDepth"),
+                source.Measurements.GetValueOrDefault("angle"),
                 orientation);
             var name = _documentNames().CreateFitCouponName(
                 source.SuiteName,
@@ -108,20 +108,10 @@ public sealed partial class CadDesignSession
             {
                 var executors = geometryScope.Executors;
                 var advanced = executors.Advanced;
-                // Each executor is built only when the worker scope supplies that kind. The
-                // previews finish synchronously but still honour cancellation.
-                var boolean = executors.Boolean is null ? null : new CadOperationBooleanExecutor(
-                    static (doc, operation, token) =>
-                    {
-                        token.ThrowIfCancellationRequested();
-                        return Task.FromResult(CadOperationFeatureResolver.TryPreviewPlannedBoolean(doc, operation, out _));
-                    });
-                var profile = executors.Profile is null ? null : new CadOperationProfileExecutor(
-                    static (doc, operation, token) =>
-                    {
-                        token.ThrowIfCancellationRequested();
-                        return Task.FromResult(CadOperationFeatureResolver.TryPreviewPlannedProfile(doc, operation, out _));
-                    });
+                // Each executor is built only when the worker scope supplies that kind; both honour
+                // cancellation through the token.
+                var boolean = executors.Boolean is null ? null : new CadOperationBooleanExecutor((editor, operation, ids) => executors.Boolean(editor, operation, ids, token));
+                var profile = executors.Profile is null ? null : new CadOperationProfileExecutor((profile, name, role, transform) => executors.Profile(profile, name, role, transform, token));
                 var evaluation = await CadProceduralEvaluator.EvaluateAsync(
                     baseDocument,
                     procedural.Program,

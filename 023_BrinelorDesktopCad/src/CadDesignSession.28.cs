@@ -21,7 +21,7 @@ public sealed partial class CadDesignSession
         if (pieces.Count == 0) throw new InvalidOperationException("当前结构没有配合试配片。");
         // Only the exact instance and result version that the pieces were generated from are
         // accepted.
-        if (PartSets.All(item => !(string.Equals(item.InstanceId, source.InstanceId, StringComparison.Ordinal) && string.Equals(item.ResultVersion, source.ResultVersion, StringComparison.Ordinal)))) throw new InvalidOperationException("来源套件已变化，请在当前有效结果上重新生成试配片。");
+        if (PartSets.All(item => !(item.Instance.InstanceId == source.InstanceId && item.Instance.ResultVersion == source.ResultVersion))) throw new InvalidOperationException("来源套件已变化，请在当前有效结果上重新生成试配片。");
         // The row sits below the source, half the envelope depth plus 30 units away. A missing
         // envelope depth counts as 20, giving an offset of -40.
         var origin = source.Origin + new CadVector3(0, -(source.Measurements.GetValueOrDefault("envelope.y", 20) / 2 + 30), 0);
@@ -57,16 +57,18 @@ public sealed partial class CadDesignSession
         var procedural = before.Procedural;
         if (procedural is not null)
         {
-            var target = procedural.BaseDocument with { };
-            target.Items = [.. procedural.BaseDocument.Items, .. created.Select(x => x.Item)];
-            target.Objects = [.. procedural.BaseDocument.Objects, .. created.Select(x => x.Object)];
+            var target = procedural.BaseDocument with
+            {
+                Items = [.. procedural.BaseDocument.Items, .. created.Select(x => x.Item)],
+                Objects = [.. procedural.BaseDocument.Objects, .. created.Select(x => x.Object)]
+            };
             // The error is held and rethrown only after the scope is disposed, so the evaluation
             // workers are released even when evaluation, the staleness check or the commit fails.
             CadDocument evaluationTarget = target; DesktopCadGeometryWorker.EvaluationScope? scope = new DesktopCadGeometryWorker.EvaluationScope(null, null); Exception? error = null;
             try
             {
                 var executors = scope.Executors;
-                var evaluation = await CadProceduralEvaluator.EvaluateAsync(evaluationTarget, procedural.Program, procedural, executors.Boolean is null ? null : new CadOperationBooleanExecutor(executors.Boolean), executors.Profile is null ? null : new CadOperationProfileExecutor(executors.Profile), procedural.EnvironmentFingerprint, executors.Advanced, cancellationToken: token);
+                var evaluation = await CadProceduralEvaluator.EvaluateAsync(evaluationTarget, procedural.Program, procedural, executors.Boolean is null ? null : new CadOperationBooleanExecutor((editor, operation, ids) => executors.Boolean(editor, operation, ids, token)), executors.Profile is null ? null : new CadOperationProfileExecutor((profile, name, role, transform) => executors.Profile(profile, name, role, transform, token)), procedural.EnvironmentFingerprint, executors.Advanced, cancellationToken: token);
                 // The evaluation awaits, so the document may have changed meanwhile. Committing
                 // then would overwrite those edits with a result built from the stale base, so the
                 // batch is rejected instead.

@@ -170,7 +170,8 @@ public sealed partial class CadDesignSession
             itemIds,
             names,
             copy.Origin,
-            copy.SuiteName));
+            copy.SuiteName,
+            1));
         // A copy starts its own history: result version 1 and every output at revision 1. Existing
         // member names are kept over the generator's default names.
         return regenerated with
@@ -284,7 +285,7 @@ public sealed partial class CadDesignSession
         if (body is null || copy.Outputs.Count != 1)
             throw new InvalidDataException($"「{copy.SuiteName}」成员不完整，不能复制");
         var regenerated = BookmarkGenerator.Generate(new BookmarkGenerationRequest(
-            copy.InstanceId, copy.Parameters, body.ItemId, body.Name, copy.Origin, copy.SuiteName)
+            copy.InstanceId, copy.Parameters, body.ItemId, body.Name, copy.Origin, copy.SuiteName, 1)
         {
             TextOutlines = copy.TextOutlines,
             PatternSources = copy.PatternSources,
@@ -359,7 +360,7 @@ public sealed partial class CadDesignSession
         // being swapped by reference on every commit.
         var basis = Document;
         var placed = PlaceBookmarkBatch(instances, PreviewDocument);
-        var target = await EvaluateBookmarkBatchAsync(basis, placed, token);
+        var target = await CreateEditableDocumentAsync(basis, placed, token);
         token.ThrowIfCancellationRequested();
         // Evaluation ran against the snapshot taken in basis. If anything committed in the
         // meantime replaced Document, writing target would throw away that change, so the whole

@@ -33,43 +33,18 @@ public sealed partial class CadDesignSession
 
         await using var geometryScope = new DesktopCadGeometryWorker.EvaluationScope(null, null);
         var executors = geometryScope.Executors;
-        // Values for names the stored program does not define are dropped here.
-        var values = program.Values.Where(x => state.Program.Values.ContainsKey(x.Key)).ToArray();
-        var sameSource = replacementBase is null && values.Length > 0
-            && CadCanonicalJson.Hash("feature-source", program with { Values = state.Program.Values }) == CadCanonicalJson.Hash("feature-source", state.Program);
-        // A value counts as changed only when it differs from the stored one by more than 1e-12,
-        // so a value of 2.0000000000001 against 2.0 is not treated as an edit.
-        var changes = values.SelectMany(x => state.Program.Values.TryGetValue(x.Key, out var old) && Math.Abs(old - x.Value) > 1e-12
-                ? new[] { new CadParameterChange(x.Key, old, x.Value) }
-                : Array.Empty<CadParameterChange>())
-            .ToArray();
+        // Re-evaluates the whole feature program. (A direct parameter-patch path and the
+        // measured ParameterChanges stood here; 019's design patches need guarded per-object
+        // changes and CadFeatureParameterEffects has no measurement, so neither is kept.)
         CadProceduralEvaluation evaluated;
-        // The direct patch path is taken only when the program differs from the stored one in
-        // parameter values alone, no replacement base is given, and every supplied value is a real
-        // change; otherwise the whole feature program is re-evaluated.
-        if (sameSource && values.All(x => changes.Any(change => change.Name == x.Key)))
-        {
-            var snapshot = CreateProjectSnapshot();
-            var candidateExecutors = DesignExecutors(geometryScope, cancellationToken);
-            var manifest = CadDesignCapabilities.Create("desktop-feature", "candidate", candidateExecutors, null);
-            var patch = CadDesignPatchFactory.ForHuman(snapshot, changes, manifest, "Professional feature parameter edit");
-            var direct = await CadDesignPatchExecutor.ExecuteAsync(snapshot, patch, patch.Authorization, manifest,
-                patch.GoalSetHash, patch.AssumptionSetHash, candidateExecutors, cancellationToken);
-            evaluated = new CadProceduralEvaluation(direct.Document, direct.ChangedDependencies, Array.Empty<string>(), 0) { ParameterChanges = direct.Changes };
-        }
-        else
         {
             var boolean = executors.Boolean;
             var profile = executors.Profile;
             evaluated = await CadProceduralEvaluator.EvaluateAsync(
-                replacementBase ?? state.BaseDocument, program, state, boolean is null ? null : boolean.ExecuteAsync, profile is null ? null : profile.ExecuteAsync,
+                replacementBase ?? state.BaseDocument, program, state,
+                boolean is null ? null : (editor, operation, ids) => boolean(editor, operation, ids, cancellationToken),
+                profile is null ? null : (profileDefinition, name, role, transform) => profile(profileDefinition, name, role, transform, cancellationToken),
                 state.EnvironmentFingerprint, executors.Advanced, cancellationToken: cancellationToken);
-            if (values.Length > 0)
-            {
-                var measured = evaluated with { };
-                measured.ParameterChanges = await CadFeatureParameterEffects.MeasureAsync(source, evaluated.Document, values.Select(x => x.Key).ToArray(), DesignExecutors(geometryScope, cancellationToken), cancellationToken);
-                evaluated = measured;
-            }
         }
         // Releases the geometry executors before mesh building and commit, rather than at the end
         // of the method.

@@ -19,9 +19,9 @@ public sealed partial class CadDesignSession
         var required = sourceItem is null
             ? definition.OutputIds.ToHashSet()
             : source.Objects.Where(x => x.ItemId == part.Id).Select(x => x.Id).ToHashSet();
-        var membership = CadGroupHierarchy.CreateDirectMembership(source);
-        foreach (var group in source.Groups.Where(g => membership[g.Id].OccurrenceId == part.Id))
-            required.UnionWith(source.Objects.Where(x => x.GroupId == group.Id).Select(x => x.Id));
+        // A group holding any of the part's objects is copied whole.
+        foreach (var group in source.Groups.Where(g => g.MemberObjectIds.Any(required.Contains)).ToArray())
+            required.UnionWith(group.MemberObjectIds);
         var names = new Dictionary<string, string>(StringComparer.Ordinal);
         var ids = new Dictionary<Guid, Guid>();
         CadDesignItem? generatedCopyItem = null;
@@ -33,7 +33,7 @@ public sealed partial class CadDesignSession
                 ids[id] = Guid.NewGuid();
 
             var copiedGroups = source.Groups
-                .Where(group => group.DefinitionId == definition.Id)
+                .Where(group => group.MemberObjectIds.Any(required.Contains))
                 .ToArray();
             foreach (var group in copiedGroups)
                 ids[group.Id] = Guid.NewGuid();
@@ -105,12 +105,11 @@ public sealed partial class CadDesignSession
                 .ToHashSet();
 
             var itemGroups = state.BaseDocument.Groups
-                .Where(g => itemBaseIds.Contains(g.RootObjectId))
+                .Where(g => g.MemberObjectIds.Any(itemBaseIds.Contains))
                 .ToArray();
 
-            // Groups were chosen by root being in itemBaseIds, so with this filter the check
-            // cannot trip; it only guards if that selection changes.
-            if (itemGroups.Any(g => !itemBaseIds.Contains(g.RootObjectId)))
+            // A base group that also holds objects of another item cannot be copied with this one.
+            if (itemGroups.Any(g => !g.MemberObjectIds.All(itemBaseIds.Contains)))
                 throw new InvalidOperationException("副本包含跨物品基础组依赖，未修改工程。");
 
             foreach (var item in itemBase)
@@ -193,7 +192,7 @@ public sealed partial class CadDesignSession
                     .ToDictionary(x => x.Key, x => x.Value),
                 Inputs = state.Program.Inputs.Concat(
                     state.Program.Inputs
-                        .Where(input => assets.Contains(input.AssetId))
+                        .Where(input => assets.Contains(input.Id))
                         .Select(ReplaceReferences)).ToArray()
             };
 
@@ -244,7 +243,7 @@ public sealed partial class CadDesignSession
                 throw new InvalidOperationException("副本依赖缺少稳定输出映射，未修改工程。");
 
             var directEdits = state.DirectEdits?
-                .Where(edit => itemBaseIds.Contains(edit.TargetId))
+                .Where(edit => itemBaseIds.Contains(edit.ObjectId))
                 .Select(ReplaceReferences)
                 .ToArray()
                 ?? [];
@@ -271,19 +270,11 @@ public sealed partial class CadDesignSession
                     !copied.Contains(obj.Id));
             }
 
-            Task<CadDocument> EvaluateAsync(CadProceduralState draftState)
-                => Task.Run(() => DesktopCadGeometryWorker.Evaluate(
-                        draftState with
-                        {
-                            BaseDocument = mergedBase,
-                            Program = program,
-                            Revision = NextProceduralRevision(),
-                            PreviousFeatureHashes =
-                                CadProceduralValidation.FeatureHashes(draftState)
-                        },
-                        null,
-                        null,
-                        cancellationToken, executors).Document);
+            async Task<CadDocument> EvaluateAsync(CadProceduralState draftState)
+                => (await CadProceduralEvaluator.EvaluateAsync(mergedBase, program, draftState,
+                    executors.Boolean is null ? null : (editor, operation, ids) => executors.Boolean(editor, operation, ids, cancellationToken),
+                    executors.Profile is null ? null : (profile, name, role, transform) => executors.Profile(profile, name, role, transform, cancellationToken),
+                    draftState.EnvironmentFingerprint, executors.Advanced, cancellationToken: cancellationToken)).Document;
         }
 
         cancellationToken.ThrowIfCancellationRequested();

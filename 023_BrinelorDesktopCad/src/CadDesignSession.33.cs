@@ -36,7 +36,7 @@ public sealed partial class CadDesignSession
         CancellationToken cancellationToken = default)
     {
         var document = Document;
-        var ids = ValidateItemBatch(itemIds, requireRootWhenSetExists: true);
+        var ids = ValidateItemBatch(itemIds);
         var session = CreateItemBatchSession(document);
         var mapping = new Dictionary<Guid, Guid>();
         var result = new List<Guid>();
@@ -69,7 +69,7 @@ public sealed partial class CadDesignSession
             var oldIds = session.Items.Select(item => item.Id).ToHashSet();
             Guid copiedId;
             if (session.Document.Assembly?.Occurrences.Any(
-                    occurrence => occurrence.PartDefinitionId == id) == true)
+                    occurrence => occurrence.Id == id) == true)
             {
                 copiedId = await session.CopyAssemblyPartAsync(id, cancellationToken);
             }
@@ -105,8 +105,8 @@ public sealed partial class CadDesignSession
             // Only connections whose parent and child roots were both copied are recreated; a
             // connection to an uncopied item is left behind.
             var connections = beforeAssembly.Connections.Where(
-                    connection => mapping.ContainsKey(connection.ParentRootId) &&
-                        mapping.ContainsKey(connection.ChildRootId))
+                    connection => mapping.ContainsKey(connection.ParentId) &&
+                        mapping.ContainsKey(connection.ChildId))
                 .ToArray();
             // Each anchor used by a kept connection gets one new id, shared when two connections
             // use the same anchor, so the copies point at the same copied anchor.
@@ -132,8 +132,8 @@ public sealed partial class CadDesignSession
                         connections.Select(connection => connection with
                         {
                             Id = Guid.NewGuid(),
-                            ParentRootId = mapping[connection.ParentRootId],
-                            ChildRootId = mapping[connection.ChildRootId],
+                            ParentId = mapping[connection.ParentId],
+                            ChildId = mapping[connection.ChildId],
                             ParentAnchorId = connection.ParentAnchorId is null
                                 ? null : anchorIds[connection.ParentAnchorId.Value],
                             ChildAnchorId = connection.ChildAnchorId is null

@@ -35,10 +35,9 @@ public sealed partial class CadDesignSession
 
         // The selected member supplies common metadata; only the item and its own bodies are copied.
         CadDesignItem sourceItem = Items.Single(item => item.Id == memberItemId);
-        // Only objects owned by this member that have a body are copied. Objects of other members
-        // and objects without a body stay behind.
+        // Only objects owned by this member are copied. Objects of other members stay behind.
         CadObject[] sourceObjects = before.Objects
-            .Where(candidate => candidate.OwnerItemId == memberItemId && candidate.Body is not null)
+            .Where(candidate => candidate.ItemId == memberItemId)
             .ToArray();
         // A member with no bodies would produce an empty item, so it fails instead.
         if (sourceObjects.Length == 0) throw new InvalidOperationException("成员没有可复制的有效几何。");
@@ -99,7 +98,7 @@ public sealed partial class CadDesignSession
         CadDesignItem newItem = copiedItem;
         // Each body gets a new id and is re-owned by the new item, so no id is shared with the
         // source.
-        CadObject[] copiedObjects = sourceObjects.Select(old => old with { Id = Guid.NewGuid(), OwnerItemId = newItem.Id }).ToArray();
+        CadObject[] copiedObjects = sourceObjects.Select(old => old with { Id = Guid.NewGuid(), ItemId = newItem.Id }).ToArray();
 
         // Yielding lets the caller resume before the evaluation starts. Cancellation is honoured
         // only from this point on, after all validation has passed.
@@ -127,8 +126,8 @@ public sealed partial class CadDesignSession
                 next,
                 procedural.Program,
                 procedural,
-                boolean is null ? null : (source, operation, definition, tolerance, resource, cancellation) => boolean(source, operation, definition, tolerance, resource, cancellation),
-                profile is null ? null : (source, request, tolerance, cancellation) => profile(source, request, tolerance, cancellation),
+                boolean is null ? null : (editor, operation, ids) => boolean(editor, operation, ids, token),
+                profile is null ? null : (profileDefinition, name, role, transform) => profile(profileDefinition, name, role, transform, token),
                 procedural.EnvironmentFingerprint,
                 executors.Advanced,
                 cancellationToken: token);
@@ -160,13 +159,13 @@ public sealed partial class CadDesignSession
         EnsureDslEditable();
         CadDocument original = Document;
         // With no Assembly this is false, so the item takes the plain copy path.
-        bool hasOccurrence = original.Assembly?.Occurrences.Any(o => o.ItemId == itemId) == true;
+        bool hasOccurrence = original.Assembly?.Occurrences.Any(o => o.Id == itemId) == true;
         if (!hasOccurrence || FindPartSetByItem(itemId) is not null) return await CopyAssemblyPartAsync(itemId, cancellationToken);
 
         CadDesignItem item = Items.Single(candidate => candidate.Id == itemId);
-        // True only when a program node has an output and that node is owned by this item.
-        bool isOutput = original.Procedural?.Program.Nodes.Any(node => node.Output is not null && node.OwnerId == itemId) == true;
-        if (isOutput) return await CopyInternalTwinOutputAsync(itemId, cancellationToken);
+        // True only when the item is an output of a multi-output (internal twin) template node.
+        bool isOutput = original.Procedural?.Program.Nodes.Any(node => node.MultiTemplate?.Outputs.Any(output => output.ItemId == itemId) == true) == true;
+        if (isOutput) return await AdvanceInternalMultiExampleAsync(itemId, cancellationToken);
 
         CadPartSetLocation? location = FindPartSetByItem(itemId);
         if (location is not null)
@@ -183,6 +182,6 @@ public sealed partial class CadDesignSession
         // The copy is made from the document that includes the new definition, not from the
         // original.
         CadDocument withDefinition = CadAssemblyService.Register(original, roots, item.Name, item.Purpose);
-        return await CopyAssemblyPartCoreAsync(withDefinition, itemId, false, cancellationToken);
+        return await DuplicateItemCoreAsync(withDefinition, itemId, false, cancellationToken);
     }
 }

@@ -30,29 +30,22 @@ public sealed partial class CadDesignSession {
         var affected=node.PartSetTemplate!.Outputs.Select(x=>x.ItemId).ToHashSet();
         // "is not false" also rejects when Items is null, so a design without an item list never
         // deletes a set.
-        if(document.Items?.Any(item=>affected.Contains(item.Id) && (item.IsLocked || !string.IsNullOrWhiteSpace(item.ExternalSource))) is not false)
+        if(document.Items?.Any(item=>affected.Contains(item.Id) && item.IsLocked) is not false)
             throw new InvalidOperationException("套件成员已锁定或缺失，整套删除被拒绝。");
-        if(state.Program.Nodes.Any(item=>item.Id!=node.Id && CadProceduralValueDependencies.ForNode(item).Any(constraint=>affected.Contains(constraint.TargetObjectId))))
+        if(state.Program.Nodes.Any(item=>item.Id!=node.Id && item.SourceObjectIds?.Any(affected.Contains)==true))
             throw new InvalidOperationException("其它特征依赖此套件，不能删除整套；请先解除模板关联。");
         var generatedIds=node.PartSetTemplate!.Outputs.Select(x=>x.ItemId).ToHashSet();
-        // Any direct edit that adds an assembly or a sketch blocks deletion even when it does not
-        // touch the set, because replaying history without the set could not place that content.
-        if(document.Objects.Any(item=>generatedIds.Contains(item.ItemId))
-           || document.Groups.Any(group=>generatedIds.Contains(group.ItemId))
-           || state.DirectEdits?.Any(edit=>generatedIds.Contains(edit.Change.TargetItemId)
-               || edit.Resolved.AddedObjects.Any(added=>generatedIds.Contains(added.ItemId))
-               || edit.Resolved.AddedGroups.Any(added=>generatedIds.Contains(added.ItemId))
-               || edit.Resolved.Assembly is not null
-               || edit.Change.AssemblyPartRemovals.Any(removal=>generatedIds.Contains(removal.ItemId))
-               || edit.Resolved.CreatedSketch is not null
-               || edit.Change.Sketch is not null)==true)
+        // User content on a member blocks deletion: an object of the base document (the set's
+        // own outputs are generated, not in the base) or a direct edit on an object of a member.
+        if(state.BaseDocument.Objects.Any(item=>item.ItemId is {} owner && generatedIds.Contains(owner))
+           || state.DirectEdits?.Any(edit=>document.Objects.Any(item=>item.Id==edit.ObjectId && item.ItemId is {} owner && generatedIds.Contains(owner)))==true)
             throw new InvalidOperationException("套件成员内已有用户加工或其它内容；请先解除模板关联后再删除。");
         var assembly=document.Assembly;
         // Each unregister works on the assembly left by the previous one, so removals accumulate;
         // ids with no occurrence are skipped.
         foreach(var id in affected) if(assembly?.Occurrences.Any(item=>item.Id==id)==true)
-            assembly=CadAssemblyService.Unregister(document with { Assembly=assembly },id,deleteDocuments:true).Assembly;
-        var generatedItems=document.Items!.Where(item=>generatedIds.Contains(item.Id)).ToArray();
+            assembly=CadAssemblyService.Unregister(document with { Assembly=assembly },id,removeReferences:true).Assembly;
+        var generatedItems=document.Items!.Where(item=>!generatedIds.Contains(item.Id)).ToArray();
         // The rebuilt base needs at least one item, so a fresh target item stands in when none of
         // the outputs still exists.
         if(generatedItems.Length==0)
@@ -63,7 +56,7 @@ public sealed partial class CadDesignSession {
         var newBase=state.BaseDocument with { Items=generatedItems, ActiveItemId=PreserveActiveItem(document,generatedItems), Assembly=null };
         await using var worker=new DesktopCadGeometryWorker.EvaluationScope(null,null);
         var executors=worker.Executors;
-        var evaluated=await CadProceduralEvaluator.EvaluateAsync(newBase,program,state,booleanExecutor:executors.Boolean is null?null:(document,step)=>executors.Boolean!.ExecuteAsync(new CadBooleanRequest(document,step.TargetObjectIds[0],step.TargetObjectIds[1],step.BooleanMode,Guid.Empty,step.PreserveInputs,step.StableIdentityPolicy)),profileExecutor:executors.Profile is null?null:(document,step)=>executors.Profile!.ExecuteAsync(step,document),advancedExecutor:executors.Advanced,environmentFingerprint:state.EnvironmentFingerprint,cancellationToken:token);
+        var evaluated=await CadProceduralEvaluator.EvaluateAsync(newBase,program,state,booleanExecutor:executors.Boolean is null?null:(editor,operation,ids)=>executors.Boolean!(editor,operation,ids,token),profileExecutor:executors.Profile is null?null:(profile,name,role,transform)=>executors.Profile!(profile,name,role,transform,token),advancedExecutor:executors.Advanced,environmentFingerprint:state.EnvironmentFingerprint,cancellationToken:token);
         token.ThrowIfCancellationRequested();
         // The evaluation awaits, so the session document may have been replaced meanwhile;
         // committing a result built from the captured snapshot would overwrite that newer change,

@@ -81,14 +81,10 @@ public sealed partial class CadDesignSession
         // passed on.
         CadOperationBooleanExecutor? boolean = execution.Boolean is null
             ? null
-            : (scene, id, ops, identity, booleanToken) => execution.Boolean(
-                scene, id, ops, identity, booleanToken);
+            : (editor, operation, ids) => execution.Boolean(editor, operation, ids, token);
         CadOperationProfileExecutor? profile = execution.Profile is null
             ? null
-            : (plane, profiles, point, normal, radius, sweepAngleRadians, start, axis, height, up, z,
-                point0FastText, point1FastText, profileToken) => execution.Profile(
-                    plane, profiles, point, normal, radius, sweepAngleRadians, start, axis, height, up, z,
-                    point0FastText, point1FastText, profileToken);
+            : (profileDefinition, name, role, transform) => execution.Profile(profileDefinition, name, role, transform, token);
         var result = await CadProceduralEvaluator.EvaluateAsync(baseDocument, program,
             source.Procedural, boolean, profile,
             source.Procedural?.EnvironmentFingerprint ?? "cad-managed-v1",
@@ -96,7 +92,7 @@ public sealed partial class CadDesignSession
             cancellationToken: token).ConfigureAwait(false);
         // Selection is drawn from the features in the list built here, so parts that existed
         // before the call are never selected.
-        var selected = features.SelectMany(f => f.ProducedItemIds).ToHashSet();
+        var selected = features.SelectMany(f => f.PartSetTemplate!.Outputs.Select(o => o.ItemId)).ToHashSet();
         // Design data and the assembly are taken from the source, so evaluation cannot replace
         // them.
         return (result.Document with
@@ -155,19 +151,15 @@ public sealed partial class CadDesignSession
         var execution = evaluation.Executors;
         CadOperationBooleanExecutor? boolean = execution.Boolean is null
             ? null
-            : (scene, id, ops, identity, booleanToken) => execution.Boolean(
-                scene, id, ops, identity, booleanToken);
+            : (editor, operation, ids) => execution.Boolean(editor, operation, ids, token);
         CadOperationProfileExecutor? profile = execution.Profile is null
             ? null
-            : (plane, profiles, point, normal, radius, sweepAngleRadians, start, axis, height, up, z,
-                point0FastText, point1FastText, profileToken) => execution.Profile(
-                    plane, profiles, point, normal, radius, sweepAngleRadians, start, axis, height, up, z,
-                    point0FastText, point1FastText, profileToken);
+            : (profileDefinition, name, role, transform) => execution.Profile(profileDefinition, name, role, transform, token);
         var result = await CadProceduralEvaluator.EvaluateAsync(baseDocument, program,
             source.Procedural, boolean, profile,
             source.Procedural?.EnvironmentFingerprint ?? "cad-managed-v1",
             execution.Advanced, cancellationToken: token).ConfigureAwait(false);
-        var selected = suites.SelectMany(f => f.ProducedItemIds).ToHashSet();
+        var selected = suites.SelectMany(f => f.PartSetTemplate!.Outputs.Select(o => o.ItemId)).ToHashSet();
         return (result.Document with
         {
             DesignData = source.DesignData,

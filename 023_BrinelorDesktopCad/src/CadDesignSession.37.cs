@@ -36,7 +36,7 @@ public sealed partial class CadDesignSession {
         // suite, origin and parameter semantics all match. A requested migration on an instance
         // that needs it always forces a rebuild.
         var noop = instance is not null && !(update.MigrationHow is not null && BearingHousingNeedsMigration(BearingHousingGenerator.Identity(instance))) && suite == instance.SuiteName
-            && origin == instance.Origin && BearingHousingParameterResolver.SameSemantics(instance.Parameters, parameters, raw: update.Raw);
+            && origin == instance.Origin && BearingHousingParameterResolver.SameSemantics(instance.Parameters, parameters, rawB: update.Raw);
         if (noop) {
             return Unchanged(ticket, instance!);
         }
@@ -57,7 +57,7 @@ public sealed partial class CadDesignSession {
             ?? new Dictionary<string, Guid>(StringComparer.Ordinal);
         var members = AssignBearingHousingMembers(previousMembers, roles);
         var structure = BearingHousingParameterResolver.Structure(parameters);
-        var materials = roles.ToDictionary(role => role, BearingHousingMemberMaterialName, StringComparer.Ordinal);
+        var materials = roles.ToDictionary(role => role, role => BearingHousingTemplateDefinition.RoleName(role, structure), StringComparer.Ordinal);
         // This flags an instance that needs migration when the caller has not chosen how to
         // migrate. The preview still goes ahead and reports the state on the candidate.
         var awaitingMigration = instance is not null && update.MigrationHow is null && BearingHousingNeedsMigration(BearingHousingGenerator.Identity(instance));
@@ -73,7 +73,7 @@ public sealed partial class CadDesignSession {
         };
         // The generator runs on the thread pool; ConfigureAwait(true) resumes on the captured
         // context, so the checks and document preparation below run on the calling thread.
-        var generation = await Task.Run(() => BearingHousingGenerator.Generate(request, inputs), token).ConfigureAwait(true);
+        var generation = await Task.Run(() => BearingHousingGenerator.Generate(request with { Result = BearingHousingEvaluator.Evaluate(inputs, token) }, token), token).ConfigureAwait(true);
         // Task.Run only observes the token before starting, so a cancellation that arrives during
         // generation is raised here instead of producing a preview.
         token.ThrowIfCancellationRequested();
@@ -81,10 +81,9 @@ public sealed partial class CadDesignSession {
         // while the parts were being built; a stale result must not become a candidate.
         EnsureBearingHousingTicket(ticket, update.InputRevision);
         var plan = BearingHousingPlan(instance, generation, update.MigrationHow is not null && instance is not null, update.VersionBase);
-        // Default ids from the generator are turned into null, so a member with no CAD member or
-        // geometry id carries no id at all. The identity hash follows PartGeometryId, not its own
-        // value, so a hash never outlives its geometry id.
-        var updated = generation with { ResultVersion = plan.InstanceTo, Outputs = new ReadOnlyCollection<CadPartSetTemplateOutput>(generation.Outputs.Select(o => o with { PartCadMemberId = default == o.PartCadMemberId ? null : o.PartCadMemberId, PartGeometryId = default == o.PartGeometryId ? null : o.PartGeometryId, PartGeometryIdentityHash = default == o.PartGeometryId ? null : o.PartGeometryIdentityHash }).ToList()) };
+        // The outputs are copied into a new read-only list, so the result does not share the
+        // generator's collection.
+        var updated = generation with { ResultVersion = plan.InstanceTo, Outputs = new ReadOnlyCollection<CadPartSetTemplateOutput>(generation.Outputs.ToList()) };
         // Different parameters can still produce identical parts. If the plan reports no change
         // and the fingerprint, suite and each output's role, id, name and mesh fingerprint match
         // in order, the existing instance is returned.
@@ -127,7 +126,7 @@ public sealed partial class CadDesignSession {
         var suite = update.SuiteName ?? instance?.SuiteName ?? throw new ArgumentException("新建轴套需要套件名。", nameof(update));
         var origin = update.Origin ?? instance?.Origin ?? PlatformOrigin;
         var noop = instance is not null && !(update.MigrationHow is not null && BushingNeedsMigration(BushingGenerator.Identity(instance))) && suite == instance.SuiteName
-            && origin == instance.Origin && BushingParameterResolver.SameSemantics(instance.Parameters, parameters, raw: update.Raw);
+            && origin == instance.Origin && BushingParameterResolver.SameSemantics(instance.Parameters, parameters, rawB: update.Raw);
         if (noop) {
             return Unchanged(ticket, instance!);
         }
@@ -159,8 +158,8 @@ public sealed partial class CadDesignSession {
         // Evaluation and generation run together off the interface thread on the same request and
         // inputs.
         var (evaluation, generation) = await Task.Run(() => {
-            var eval = BushingGenerator.Evaluate(request, inputs);
-            return (eval, BushingGenerator.Generate(request, inputs));
+            var eval = BushingEvaluator.Evaluate(inputs, token);
+            return (eval, BushingGenerator.Generate(request with { Result = eval }, token));
         }, token).ConfigureAwait(true);
         token.ThrowIfCancellationRequested();
         // The ticket is checked again after the await, as for housings, so a superseded bushing
@@ -190,5 +189,17 @@ public sealed partial class CadDesignSession {
         // an older revision cannot be committed.
         EnsureBushingTicket(ticket, update.InputRevision);
         return await PrepareBushingDocumentAsync(instance, ticket, update, token);
+    }
+
+    /// <summary>
+    /// Same steps as PrepareBushingDocumentAsync: the ticket and the member and identity checks,
+    /// then the generated instance goes into a candidate copy of the document.
+    /// </summary>
+    async Task<CadDocument> PrepareBearingHousingDocumentAsync(CadPartSetTemplateInstance instance, BearingHousingTicket ticket, BearingHousingUpdate update, CancellationToken token) {
+        EnsureWritable();
+        EnsureBearingHousingTicket(ticket, update.InputRevision);
+        if (BearingHousingMemberProblem(Document, instance) is { } member) throw new PartSetBlockedException(BearingHousingMemberBlockCode, member);
+        if (BearingHousingIdentityProblem(instance) is { } identity) throw new PartSetBlockedException(BearingHousingIdentityBlockCode, identity);
+        return await PreviewPartSetAsync(instance, update.FollowAutoNames, token).ConfigureAwait(true);
     }
 }

@@ -14,6 +14,10 @@ namespace Brinelor.Desktop.Cad;
 
 public sealed partial class CadDesignSession
 {
+    /// <summary>The name callers use for PreviewPartSetAsync (same candidate, same checks).</summary>
+    public Task<CadDocument> PreparePartSetAsync(CadPartSetTemplateInstance instance, CancellationToken token = default, bool followAutoNames = false)
+        => PreviewPartSetAsync(instance, followAutoNames, token);
+
     public async Task<CadDocument> PreviewPartSetAsync(
         CadPartSetTemplateInstance instance,
         bool followAutoNames,
@@ -99,21 +103,18 @@ public sealed partial class CadDesignSession
             ActiveItemId = PreserveActiveItem(source, currentItems),
             Assembly = null
         };
-        if (oldProgram is not null && previousNode?.PartSetTemplate is { } previousTemplate && instance.TemplateId == "decor.picture-frame" && previousTemplate.Outputs.Any(output => output.RoleId == "photo"))
+        if (oldProgram is not null && previousNode?.PartSetTemplate is { } previousTemplate && instance.TemplateId == "decor.picture-frame" && previousTemplate.Outputs.Any(output => output.Role == "photo"))
         {
-            // The copy drops the photo asset caches so they are rebuilt for the new instance,
-            // while the old program stays unchanged.
-            var retainedProgram = oldProgram with { };
-            retainedProgram.Caches = [.. oldProgram.Caches.Where(cache => cache.Kind != "picture-frame.photo-assets")];
+            // The copy drops the replaced node's caches (its photo assets) so they are rebuilt for
+            // the new instance, while the old program stays unchanged.
+            var retainedProgram = oldProgram with { Caches = [.. oldProgram.Caches.Where(cache => cache.NodeId != previousNode.Id)] };
             oldProgram = retainedProgram;
         }
         await using var executor = new DesktopCadGeometryWorker.EvaluationScope();
         var boolean = executor.Executors.Boolean;
-        var booleanExecutor = boolean is null ? null : new CadOperationBooleanExecutor((operation, document, elapsedMilliseconds) =>
-            boolean.Execute(new CadOperationBooleanExecutor.Request(operation, document, BooleanPreviewTimeout.TotalMilliseconds, AuthoringLimits.MaximumTriangles, elapsedMilliseconds, token)));
+        var booleanExecutor = boolean is null ? null : new CadOperationBooleanExecutor((editor, operation, ids) => boolean(editor, operation, ids, token));
         var profile = executor.Executors.Profile;
-        var profileExecutor = profile is null ? null : new CadOperationProfileExecutor((operation, document) =>
-            profile.Execute(new CadOperationProfileExecutor.Request(operation, document, ProfilePreviewTimeout.TotalMilliseconds, token)));
+        var profileExecutor = profile is null ? null : new CadOperationProfileExecutor((profileDefinition, name, role, transform) => profile(profileDefinition, name, role, transform, token));
         var advanced = executor.Executors.Advanced;
         var evaluation = await CadProceduralEvaluator.EvaluateAsync(baseDocument, previousProgram, oldProgram, booleanExecutor,
             profileExecutor, oldProgram?.EnvironmentFingerprint ?? "cad-managed-v1", advanced, cancellationToken: token);

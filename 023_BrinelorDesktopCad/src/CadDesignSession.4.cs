@@ -21,7 +21,7 @@ public sealed partial class CadDesignSession
         {
             return [];
         }
-        var bounds = instances.Select(RawInstanceBounds).ToArray();
+        var bounds = instances.Select(MeasureInstanceBounds).Select(b => (MinX: b.Item1, MinY: b.Item2, MaxX: b.Item3, MaxY: b.Item4)).ToArray();
         // Pitch is the widest and tallest instance plus a 5-unit margin; e.g. widest 40 and
         // tallest 30 give a 45 by 35 cell.
         var pitchX = bounds.Max(b => b.MaxX - b.MinX) + 5;
@@ -61,8 +61,8 @@ public sealed partial class CadDesignSession
             // Subtracting the bounds centre makes each instance's bounds centred on its cell
             // point; Z is kept unchanged.
             var newOrigin = new CadVector3(
-                offset.X + localPoints[i].X - (bound.MinX + bound.MaxX) / 2,
-                offset.Y + localPoints[i].Y - (bound.MinY + bound.MaxY) / 2,
+                offset.Item1 + localPoints[i].X - (bound.MinX + bound.MaxX) / 2,
+                offset.Item2 + localPoints[i].Y - (bound.MinY + bound.MaxY) / 2,
                 instance.Origin.Z);
             // An unmoved instance is returned as is; a moved one gets a recomputed fingerprint
             // because the origin is part of its inputs.

@@ -60,10 +60,7 @@ public sealed partial class CadDesignSession {
 
         // Note All: on an empty object list this is true, so a fresh design item is added and made
         // active to receive the nameplate.
-        var hasOwnedObject = Document.Objects.All(object_ =>
-            object_.Metadata.TryGetValue(
-                CadMetadataKeys.OwnerObjectId,
-                out var owner) && owner == objectId.ToString());
+        var hasOwnedObject = Document.Objects.All(object_ => object_.Id == objectId);
         var baseDocument = before?.BaseDocument ?? Document;
         if (hasOwnedObject && Document.Items is { } designItems) {
             var targetItem = new CadDesignItem(
@@ -85,10 +82,10 @@ public sealed partial class CadDesignSession {
             program,
             before,
             executors.Boolean is { } boolean
-                ? new CadOperationBooleanExecutor(boolean.Invoke)
+                ? new CadOperationBooleanExecutor((editor, operation, ids) => boolean(editor, operation, ids, token))
                 : null,
             executors.Profile is { } profile
-                ? new CadOperationProfileExecutor(profile.Invoke)
+                ? new CadOperationProfileExecutor((profileDefinition, name, role, transform) => profile(profileDefinition, name, role, transform, token))
                 : null,
             before?.EnvironmentFingerprint ?? "cad-managed-v1",
             executors.Advanced,
@@ -143,10 +140,10 @@ public sealed partial class CadDesignSession {
                 program,
                 placedState,
                 executors.Boolean is { } placementBoolean
-                    ? new CadOperationBooleanExecutor(placementBoolean.Invoke)
+                    ? new CadOperationBooleanExecutor((editor, operation, ids) => placementBoolean(editor, operation, ids, token))
                     : null,
                 executors.Profile is { } placementProfile
-                    ? new CadOperationProfileExecutor(placementProfile.Invoke)
+                    ? new CadOperationProfileExecutor((profileDefinition, name, role, transform) => placementProfile(profileDefinition, name, role, transform, token))
                     : null,
                 placedState.EnvironmentFingerprint,
                 executors.Advanced,
@@ -209,7 +206,7 @@ public sealed partial class CadDesignSession {
         var observedMetadataRevision = _metadataRevision;
         var snapshot = CreateProjectSnapshot() with {
             BusinessMetadata = (_projectBusinessMetadata
-                ?? new CadProjectBusinessMetadata()) with { Name = plannedName }
+                ?? new CadProjectBusinessMetadata(plannedName, null)) with { Name = plannedName }
         };
         await CadProjectFileService.SaveAtomicAsync(
                 snapshot,
@@ -275,7 +272,7 @@ public sealed partial class CadDesignSession {
         var observedMetadataRevision = _metadataRevision;
         var snapshot = CreateProjectSnapshot() with {
             BusinessMetadata = (_projectBusinessMetadata
-                ?? new CadProjectBusinessMetadata()) with { Name = plannedName }
+                ?? new CadProjectBusinessMetadata(plannedName, null)) with { Name = plannedName }
         };
         var document = await DesktopProjectFileService.SaveAtomicAsync(
                 snapshot,

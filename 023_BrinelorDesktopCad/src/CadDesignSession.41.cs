@@ -53,7 +53,7 @@ public sealed partial class CadDesignSession
             .ToArray();
         // A group touched by the selection must be wholly inside it, so no logical group ends up
         // split across two items.
-        if (touchedGroups.Any(group => group.ObjectIds.Any(id => !members.Contains(id))) ||
+        if (touchedGroups.Any(group => group.MemberObjectIds.Any(id => !members.Contains(id))) ||
             source.Objects.Any(candidate => members.Contains(candidate.Id) && candidate.IsLocked))
         {
             throw new InvalidOperationException("必须转移完整逻辑组，且不能包含锁定内容。");
@@ -132,7 +132,7 @@ public sealed partial class CadDesignSession
 
         var objects = source.Objects.Where(candidate => candidate.ItemId == itemId).ToArray();
         var transforms = objects
-            .Select(candidate => CreateWholeItemTransform(candidate, item, bounds, factor))
+            .Select(candidate => TransformItemSource(candidate.Transform, item.SourceFrame, bounds.Center, factor))
             .ToArray();
         var batch = CreateItemBatchSession(source);
         await batch.ApplyDirectOperationsAsync(

@@ -140,18 +140,9 @@ public bool IsBushingTicketCurrent(BushingTicket ticket,long inputRevision)
 }
 public async Task<BushingCandidate> PrepareBushingAsync(BushingUpdate update,CancellationToken token=default)
 {
-    ArgumentNullException.ThrowIfNull(update);
-    var formal=PartSets.FirstOrDefault(x=>x.Instance.InstanceId==update.InstanceId && x.Instance.TemplateId=="engineering-parts.bushing")?.Instance
-        ?? throw new InvalidOperationException("轴套实例已不存在。");
-    var ticket=BushingTicketFor(update.InstanceId,update.InputRevision);
-    var block=GetBushingLockBlock(update.InstanceId);
-    // Without a proposed unlock, a blocked instance gets a candidate with no document and a plan
-    // keeping the current version at revision 1.
-    if(block is not null&&!update.ProposeUnlock)return new BushingCandidate(ticket,formal,null,null,new BushingVersionPlan(formal.ResultVersion,formal.ResultVersion,1,1,false),Guid.Empty,block);
-    var document=await PrepareBushingDocumentAsync(formal,ticket,update,token).ConfigureAwait(true);
-    var plan=BushingPlan(formal,document.PartSetTemplates.Single(),update.MigrationConfirmed,update.VersionBase);
-    // A fresh item id is only allocated when the instance has no "bushing" output yet.
-    return new(ticket,formal,document.PartSetTemplates.Single(),document,plan,formal.Output("bushing")?.ItemId??Guid.NewGuid(),block);
+    // The same job as PreviewBushingAsync (CadDesignSession.37.cs), which generates the bushing and
+    // prepares its candidate document; it never returns null.
+    return (await PreviewBushingAsync(update,token).ConfigureAwait(true))!;
 }
 public bool CommitBushing(BushingCandidate candidate,long inputRevision,Func<bool>? stillEligible=null,Guid? editIdentity=null)
 {
@@ -161,7 +152,7 @@ public bool CommitBushing(BushingCandidate candidate,long inputRevision,Func<boo
     // member to be locked.
     if(candidate.Previous is not null&&GetBushingLockBlock(candidate.Instance.InstanceId) is {} block)throw LockBlocked(block);
     if(candidate.AwaitingMigration)throw new PartSetBlockedException(BushingIdentityBlockCode,$"「{candidate.Previous!.SuiteName}」生成身份不正常（{BushingParameterResolver.IdentityWhy(BushingGenerator.Identity(candidate.Previous))}）：本次结果只作隔离结果显示，确认迁移后才提交（不静默迁移）");
-    CommitPartSet(candidate.Instance,candidate.Document,editIdentity??Guid.NewGuid(),stillEligible??(()=>true));
+    CommitPartSet(candidate.Instance,candidate.Document!,editIdentity??Guid.NewGuid(),stillEligible??(()=>true));
     return true;
 }
 public bool IsBushingCandidateCurrent(BushingCandidate candidate)
@@ -218,13 +209,9 @@ async Task<CadDocument> PrepareBushingDocumentAsync(CadPartSetTemplateInstance i
     if(memberProblem is not null)throw new PartSetBlockedException(BushingMemberBlockCode,memberProblem);
     var identityProblem=BushingIdentityProblem(instance);
     if(identityProblem is not null)throw new PartSetBlockedException(BushingIdentityBlockCode,identityProblem);
-    // The snapshot is taken before generation so IsBushingCandidateCurrent can compare it with the
-    // live document later.
-    var source=Document.Clone();
-    // The callback rechecks the ticket and cancellation during generation so a stale or cancelled
-    // run stops early instead of finishing.
-    var generated=await Task.Run(()=>CadPartSetTemplateService.PreviewBushingUpdate(Document,instance.InstanceId,update.SourceParameters??instance.Parameters,update.ActiveVersions,update.ReturnVersions,update.SwapMembers,update.InputRevision,()=>{EnsureBushingTicket(ticket,update.InputRevision);token.ThrowIfCancellationRequested();},update.MigrationConfirmed,update.MigrationAssessmentFingerprint,update.StillCurrentForProject),token).ConfigureAwait(true);
-    _templateCandidateSources.Add(generated,source);
+    // The generated instance goes into a candidate copy of the document as a part-set node;
+    // PreviewPartSetAsync records the live Document it came from for IsBushingCandidateCurrent.
+    var generated=await PreviewPartSetAsync(instance,update.FollowAutoNames,token).ConfigureAwait(true);
     return generated;
 }
 static (string Code,string Problem)? BushingFreezeProblem(CadDocument document,CadPartSetTemplateInstance instance)
@@ -249,7 +236,7 @@ CadPartSetTemplateInstance RegenerateBushingCopy(CadPartSetTemplateInstance sour
     var problem=BushingMemberProblem(Document,source);
     if(problem is not null)throw new PartSetBlockedException(BushingMemberBlockCode,problem);
     if(copy.Outputs.Count != 1 || copy.Output("bushing") is not {} output)throw new InvalidDataException("「"+copy.SuiteName+"」成员不完整，不能复制");
-    var generated=BushingGenerator.Generate(new(copy.InstanceId,copy.Parameters,output.ItemId,output.Name,copy.Origin,copy.SuiteName));
+    var generated=BushingGenerator.Generate(new(copy.InstanceId,copy.Parameters,output.ItemId,output.Name,copy.Origin,copy.SuiteName,1));
     // A copy always starts over at result version 1 and revision 1, keeping the copied member name
     // rather than the generated one.
     return generated with{ResultVersion=1,Outputs=new List<CadPartSetTemplateOutput>(generated.Outputs.Select(o=>o with{Name=output.Name,Revision=1}))};

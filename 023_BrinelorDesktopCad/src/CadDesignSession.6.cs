@@ -34,7 +34,7 @@ public sealed partial class CadDesignSession
     /// <summary>当前项目名称。</summary>
     public string ProjectName { get; private set; } = "姓名挂牌";
 
-    private readonly Dictionary<Guid, (string Original, string Generated)> _automaticShapeNames = [];
+    private readonly Dictionary<Guid, (string GeneratedName, string TypeName)> _automaticShapeNames = [];
     private Guid[] _commandGestureTargets = [];
     private Dictionary<Guid, CadRigidPose> _commandGestureFrames = [];
     private readonly Stack<SuspendedDesign> _independentSources = [];
@@ -144,7 +144,7 @@ public sealed partial class CadDesignSession
             // document: same project, same revision, and the same authoring context captured when
             // the command began. Any commit or context switch since then makes the draft stale.
             return draft is not null
-                   && draft.GetSnapshot().State == CadCommandDraftState.PreviewReady
+                   && draft.GetSnapshot().State == CadCommandDraftState.Ready
                    && draft.ProjectId == Document.ProjectId
                    && draft.BaseDocumentRevision == Document.Revision
                    && _commandAuthoringContext == _authoringContext;
@@ -177,7 +177,6 @@ public sealed partial class CadDesignSession
             effectiveTargets,
             Workplane,
             DesktopCadGeometryWorker.CreateExecutors(),
-            creationMode: true,
             itemNamePrefix: _documentNames().ItemPrefix);
         _commandAuthoringContext = _authoringContext;
         _commandPreviewDocument = _commandDraft.GetSnapshot().Document;
@@ -294,7 +293,7 @@ public sealed partial class CadDesignSession
         }
 
         // The input stays hidden in the viewport while its archived flag is cleared.
-        CommitActive(CadProceduralPresentation.SetObject(EditableDocument, objectId, isHiddenInViewport: true, isArchivedInput: false), "human");
+        CommitActive(CadProceduralPresentation.SetObject(EditableDocument, objectId, visible: false, archived: false), "human");
     }
 
     private void OnCommandChanged(object? sender, EventArgs args)
@@ -321,11 +320,52 @@ public sealed partial class CadDesignSession
     }
 
     /// <summary>在写入编辑器前停止编辑者。</summary>
-    private void EnsureNoCommandCandidate(bool requireWritable = true)
+    // Caller flags: cancelCommand/restoreSelection drop the command candidate first (the formal
+    // document keeps its own selection); discardNativeDraft drops the native draft; clearIfEmpty drops
+    // a command that has no input yet; commitCandidatesAtStructureBoundary applies a ready command;
+    // armCanceledPreview makes a template preview still generating stale; requireNoPreview also
+    // blocks on a template proposal or preview; allowReadyConfirmation lets a ready command stand.
+    // allowBushing, allowProjectPreview and allowCompatibilityBooleanCandidate name states this check
+    // never blocks on; includePartSetTemplate (PreviewPartSetAsync) keeps the base check, since a
+    // part-set preview is re-prepared while the previous one is shown.
+    private void EnsureNoCommandCandidate(bool requireWritable = true, bool cancelCommand = false,
+        bool discardNativeDraft = false, bool clearIfEmpty = false, bool restoreSelection = false,
+        bool commitCandidatesAtStructureBoundary = false, bool armCanceledPreview = false,
+        bool requireNoPreview = false, bool includePartSetTemplate = false, bool allowReadyConfirmation = false,
+        bool allowBushing = false, bool allowProjectPreview = false, bool allowCompatibilityBooleanCandidate = false)
     {
         if (requireWritable)
         {
             EnsureWritable();
+        }
+        var commandState = _commandDraft?.GetSnapshot();
+        if (_commandDraft is not null && !_isCommandGesture && (cancelCommand || restoreSelection
+            || (clearIfEmpty && commandState!.State is CadCommandDraftState.InputRequired or CadCommandDraftState.Cancelled)))
+        {
+            if (commandState!.State != CadCommandDraftState.Cancelled) _commandDraft.Cancel();
+            ClearCommand();
+            SessionChanged?.Invoke(this, EventArgs.Empty);
+        }
+        else if (commitCandidatesAtStructureBoundary && commandState?.State == CadCommandDraftState.Ready && !_isCommandGesture)
+        {
+            ApplyCommand(commandState.PreviewRevision);
+        }
+        if (discardNativeDraft && _nativeDraft is not null)
+        {
+            DiscardNativeDraft();
+        }
+        if (armCanceledPreview)
+        {
+            _templatePreviewRequestVersion++;
+        }
+        if (requireNoPreview && (_templateProposal is not null || HasEditableTemplatePreview))
+        {
+            throw new InvalidOperationException("请先应用或放弃当前模板预览。");
+        }
+        if (allowReadyConfirmation && _commandDraft?.GetSnapshot().State == CadCommandDraftState.Ready
+            && _nativeDraft?.AllowsIndependentFormalEdits != false && !_isCommandGesture)
+        {
+            return;
         }
         // Unlike BeginCommand, this does not block on a template proposal, but it does block
         // during a command gesture.

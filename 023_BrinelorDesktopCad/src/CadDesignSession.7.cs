@@ -95,7 +95,7 @@ public sealed partial class CadDesignSession
         // The evaluation state payload limit is 1 MiB (1024 × 1024 bytes) without a B-rep
         // evaluator and 128 MiB with one.
         _nativeDraft = new(Document, scope, budget, geometryExecutors: advancedExecutor is null ? executors : executors with { Advanced = advancedExecutor }, initialWorkplane: Workplane,
-            maximumEvaluationStatePayloadBytes: brepEvaluator is null ? 1024L * 1024L : 128L * 1024L * 1024L,
+            maximumRequestBytes: brepEvaluator is null ? 1024 * 1024 : 128 * 1024 * 1024,
             timingMode: timingMode, presentStage: presentStage);
         // The context at draft start is remembered so that applying can tell whether the project's
         // authoring context changed since.
@@ -182,7 +182,7 @@ public sealed partial class CadDesignSession
     {
         cancellationToken.ThrowIfCancellationRequested();
         var program = Document.Procedural?.Program ?? throw new InvalidOperationException("当前工程没有生成关系。");
-        return await BeginCommand("EditProgram").PreviewBakeAsync(program, materialize: DesktopCadGeometryWorker.MaterializeDocumentAsync, cancellationToken: cancellationToken).ConfigureAwait(false);
+        return await BeginCommand("EditProgram").PreviewBakeAsync(program, throughNodeId: null, materialize: DesktopCadGeometryWorker.MaterializeDocumentAsync, cancellationToken: cancellationToken).ConfigureAwait(false);
     }
     public async Task SaveCompatibilityCopyAsync(string path, CancellationToken cancellationToken = default)
     {

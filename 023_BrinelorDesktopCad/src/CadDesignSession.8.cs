@@ -39,7 +39,7 @@ public sealed partial class CadDesignSession {
         var height = Math.Max(_authoringContext.ReferenceWorkspace.Height ?? 100d, 1d);
         // The workspace is configured without marking the project dirty.
         ConfigureReferenceWorkspace(new(
-            CadReferenceWorkspaceMode.Printer,
+            CadReferenceWorkspaceMode.Custom,
             $"自定义 {width:0.#} × {depth:0.#} × {height:0.#} mm",
             width, depth, height), markDirty: false);
     }
@@ -167,7 +167,7 @@ public sealed partial class CadDesignSession {
         else if (!extensions.Remove(key)) return;
         // An empty extension map is stored as null, not as an empty dictionary.
         _projectBusinessMetadata = (_projectBusinessMetadata ??
-            new CadProjectBusinessMetadata()) with {
+            new CadProjectBusinessMetadata(ProjectName, null)) with {
             Extensions = extensions.Count == 0 ? null : extensions
         };
         _metadataDirty = true; _metadataRevision++;
@@ -183,7 +183,7 @@ public sealed partial class CadDesignSession {
         _projectNameVersion++;
         _automaticProjectNamePending = false;
         _projectBusinessMetadata = (_projectBusinessMetadata ??
-            new CadProjectBusinessMetadata()) with { Name = ProjectName };
+            new CadProjectBusinessMetadata(ProjectName, null)) with { Name = ProjectName };
         IsDirty = true;
         SessionChanged?.Invoke(this, EventArgs.Empty);
     }
@@ -209,7 +209,7 @@ public sealed partial class CadDesignSession {
         // A part set's suite name takes precedence over item and geometry names. An unchanged
         // generated name is reduced to its stem.
         if (firstGeometry.ItemId is { } itemId &&
-            FindPartSetByItem(itemId, forWrite: false) is { } partSet) {
+            FindPartSetByItem(itemId) is { } partSet) {
             title = partSet.Instance.SuiteName;
             if (_automaticPartSetNames
                     .GetValueOrDefault(partSet.Instance.InstanceId) is { } partSetTemplateName &&
@@ -232,7 +232,7 @@ public sealed partial class CadDesignSession {
         // A plain shape is reduced to its stem only while it still carries its generated name.
         if (useGeometryTitle && _automaticShapeNames
                 .TryGetValue(firstGeometry.Id, out var shapeName) &&
-                shapeName.GeneratedName == title) title = shapeName.Stem;
+                shapeName.GeneratedName == title) title = shapeName.TypeName;
         // The name is the title followed by the local date as yyyyMMdd, for example "齿轮-" plus
         // eight digits.
         ProjectName = $"{title}-{_nameClock.GetLocalNow():yyyyMMdd}";
@@ -243,7 +243,7 @@ public sealed partial class CadDesignSession {
         // project.
         _automaticPartSetNames.Clear(); _automaticShapeNames.Clear();
         _projectBusinessMetadata = (_projectBusinessMetadata ??
-            new CadProjectBusinessMetadata()) with { Name = ProjectName };
+            new CadProjectBusinessMetadata(ProjectName, null)) with { Name = ProjectName };
     }
 
     private void LoadStarterDocument() {
@@ -251,17 +251,17 @@ public sealed partial class CadDesignSession {
         var (centerX, centerY) = GetPlatformCenter();
         var plate = CadObject.Create(CadShapeKind.Box, names.Plate) with {
             Transform = new CadTransform(new CadVector3(centerX, centerY, 2), CadVector3.Zero, new CadVector3(70, 28, 4)),
-            Appearance = new CadAppearance("#56C6D8")
+            Appearance = new CadAppearance("#56C6D8", 1d, null)
         };
         var label = CadObject.Create(CadShapeKind.Text, names.Text) with {
             Text = "LEO", Transform = new CadTransform(new CadVector3(centerX + 4, centerY, 5), CadVector3.Zero, new CadVector3(36, 12, 2)),
-            Appearance = new CadAppearance("#F5B544")
+            Appearance = new CadAppearance("#F5B544", 1d, null)
         };
         var hole = CadObject.Create(CadShapeKind.Cylinder, names.Hole) with {
             Role = CadObjectRole.Negative, Transform = new CadTransform(new CadVector3(centerX - 27, centerY, 3), CadVector3.Zero, new CadVector3(6, 6, 8)),
-            Appearance = new CadAppearance("#E95F66", .78)
+            Appearance = new CadAppearance("#E95F66", .78, null)
         };
-        var document = new CadDocument([plate, label, hole], [plate.Id]) {
+        var document = new CadDocument([plate, label, hole], new HashSet<Guid> { plate.Id }) {
             Groups = new[] { new CadGroup(Guid.NewGuid(), names.Project, new[] { plate.Id, label.Id, hole.Id }) }
         };
         LoadNewProjectDocument(document, names.Project);
@@ -307,7 +307,7 @@ public sealed partial class CadDesignSession {
         // An empty template would leave no object to select as the first id, so it is rejected.
         if (objects.Count == 0)
             throw new InvalidOperationException("模板没有生成可编辑对象。");
-        _editor.LoadDocument(CadDesignItemService.MigrateLegacy(new CadDocument(objects, [objects[0].Id])));
+        _editor.LoadDocument(CadDesignItemService.MigrateLegacy(new CadDocument(objects, new HashSet<Guid> { objects[0].Id })));
         ProjectLoadGeneration++;
         ClearTemplatePreviewEditor();
         ProjectName = templateName;

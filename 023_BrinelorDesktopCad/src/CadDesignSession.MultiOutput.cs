@@ -26,7 +26,7 @@ public sealed partial class CadDesignSession
         var procedural = source.Procedural;
         var program = procedural?.Program ?? new CadProceduralProgram(Guid.NewGuid(), [], new Dictionary<string, double>(), []);
         var id = instanceId ?? Guid.NewGuid();
-        var oldNode = program.Nodes.SingleOrDefault(n => n.MultiTemplate?.Id == id);
+        var oldNode = program.Nodes.SingleOrDefault(n => n.MultiTemplate?.InstanceId == id);
         if (instanceId is not null && oldNode is null)
         {
             throw new InvalidOperationException("多输出模板实例已不存在。");
@@ -49,7 +49,7 @@ public sealed partial class CadDesignSession
             ?? new Dictionary<string, Guid>(StringComparer.Ordinal);
         // Every role gets a fresh id here, but only roles missing from oldIds take new items
         // below; kept roles keep their existing items in baseItems.
-        var ids = roles.ToDictionary(x => x, _ => NewId(), StringComparer.Ordinal);
+        var ids = roles.ToDictionary(x => x, _ => Guid.NewGuid(), StringComparer.Ordinal);
         var value = CadMultiOutputTemplateInstance.Create(id, parameters, ids);
         // Same fingerprint means the inputs are unchanged, so nothing is evaluated or committed
         // and the existing id is returned.
@@ -72,12 +72,11 @@ public sealed partial class CadDesignSession
         var removed = oldIds.Where(x => !ids.ContainsKey(x.Key)).Select(x => x.Value).ToHashSet();
         if (removed.Count > 0)
         {
-            var removedObjects = source.Objects.Where(x => removed.Contains(x.AppearanceLayerId ?? Guid.Empty)).Select(x => x.Id).ToHashSet();
+            var removedObjects = source.Objects.Where(x => removed.Contains(x.ItemId ?? Guid.Empty)).Select(x => x.Id).ToHashSet();
             // Removal is refused whenever a removed output carries user data, belongs to a logical
             // group or feeds another node, so nothing the user built on it is dropped silently.
-            if (source.Items.Where(x => removed.Contains(x.Id)).Any(x => x.DisplayName is not null || x.Tags.Count > 0)
-                || source.Groups.Any(x => x.MemberObjectIds.Any(removedObjects.Contains))
-                || program.Nodes.Any(n => !ReferenceEquals(n, oldNode) && (n.Inputs.Any(removedObjects.Contains) || n.InputItemIds.Any(removed.Contains))))
+            if (source.Groups.Any(x => x.MemberObjectIds.Any(removedObjects.Contains))
+                || program.Nodes.Any(n => !ReferenceEquals(n, oldNode) && n.SourceObjectIds?.Any(removed.Contains) == true))
             {
                 throw new InvalidOperationException("删减输出已有用户属性、逻辑组或下游依赖，不能静默删除。");
             }
@@ -87,11 +86,11 @@ public sealed partial class CadDesignSession
                 throw new InvalidOperationException("删减的模板输出仍有装配身份，请先处理关系。");
             }
 
-            // Manual or native objects tied to a removed item by appearance layer or dimension
-            // also block removal, as do direct edits touching it.
+            // User objects of the base document owned by a removed item also block removal, as do
+            // direct edits touching its objects.
             if ((procedural is not null
-                    && procedural.DirectEdits?.Any(edit => edit.AffectedItemIds.Any(removed.Contains) || edit.AffectedObjectIds.Any(removedObjects.Contains)) == true)
-                || source.Objects.Any(x => (x.IsManual || x.NativeObject is not null) && (x.AppearanceLayerId is Guid layer && removed.Contains(layer) || x.DimensionOfItemId is Guid dim && removed.Contains(dim))))
+                    && procedural.DirectEdits?.Any(edit => removedObjects.Contains(edit.ObjectId)) == true)
+                || procedural?.BaseDocument.Objects.Any(x => x.ItemId is Guid owner && removed.Contains(owner)) == true)
             {
                 throw new InvalidOperationException("删减的输出存在用户修改或其它内容，不能静默删除。");
             }
@@ -124,8 +123,8 @@ public sealed partial class CadDesignSession
         await using (var scope = new DesktopCadGeometryWorker.EvaluationScope(null, null))
         {
             var executors = scope.Executors;
-            var boolean = executors.Boolean is null ? null : new CadOperationBooleanExecutor(executors.Boolean);
-            var profile = executors.Profile is null ? null : new CadOperationProfileExecutor(executors.Profile);
+            var boolean = executors.Boolean is null ? null : new CadOperationBooleanExecutor((editor, operation, ids) => executors.Boolean(editor, operation, ids, cancellationToken));
+            var profile = executors.Profile is null ? null : new CadOperationProfileExecutor((profile, name, role, transform) => executors.Profile(profile, name, role, transform, cancellationToken));
             var evaluation = await CadProceduralEvaluator.EvaluateAsync(
                         baseDocument,
                         program,

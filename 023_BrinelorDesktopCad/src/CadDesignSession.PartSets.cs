@@ -132,7 +132,7 @@ public sealed partial class CadDesignSession
         // Work is done on a staging session copy, so Document stays unchanged until Commit.
         var stage=CreateItemBatchSession(Document);
         var source=Document;
-        await stage.DeletePartSetCoreAsync(instanceId, token);
+        await stage.DeleteTemplateSetAsync(instanceId, token);
         // Document is replaced by any commit during the await. If that happened, the staged result
         // is dropped rather than committed over newer work.
         if(!ReferenceEquals(source,Document)) throw new InvalidOperationException("删除期间工程已变化，整套结果未提交。");
@@ -246,10 +246,8 @@ public sealed partial class CadDesignSession
         // +72.
         var xOffset=source.Measurements.GetValueOrDefault("envelope.x",60)+12;
         var origin=source.Origin+new CadVector3(xOffset,0,0);
-        // Every output gets fresh item, target and constraint identities so the copy shares no ids
-        // with the source. The copy also never claims the primary role.
-        var outputs=source.Outputs.Select(o=>o with{ItemId=Guid.NewGuid(),ProceduralTargetId=Guid.NewGuid(),
-            IsPrimary=false,Constraints=o.Constraints.Select(c=>c with{Identity=Guid.NewGuid()}).ToArray()}).ToArray();
+        // Every output gets a fresh item identity so the copy shares no ids with the source.
+        var outputs=source.Outputs.Select(o=>o with{ItemId=Guid.NewGuid()}).ToArray();
         // The copy is a new instance at result version 1. Its fingerprint is computed from the
         // renumbered parameters, the fresh outputs and the shifted origin, not copied from the
         // source.
@@ -257,7 +255,7 @@ public sealed partial class CadDesignSession
             SuiteName=suiteName,ResultVersion=1,Parameters=parameters,
             InputFingerprint=CadPartSetTemplateInstance.ComputeInputFingerprint(source.TemplateId,
                 parameters,source.TextOutlines,source.Patterns,source.QrCodes,
-                outputs.Select(o=>(o.ComponentRole,o.StableComponentId)),origin,source.LayoutPolicyVersion)};
+                outputs.Select(o=>(o.Role,o.ItemId)),origin,source.LayoutPolicyVersion)};
         // These templates rebuild derived data from the copied parameters before staging. Bearing
         // housing, bushing and split collar also read the source instance.
         if(copy.TemplateId=="home-hardware.tube-end-cap") copy=RegenerateTubeCapCopy(copy);
@@ -290,7 +288,7 @@ public sealed partial class CadDesignSession
             // Otherwise CommitPartSet would find no node whose fingerprint matches.
             copy=copy with{Origin=origin,InputFingerprint=CadPartSetTemplateInstance.ComputeInputFingerprint(
                 source.TemplateId,parameters,source.TextOutlines,source.Patterns,source.QrCodes,
-                outputs.Select(o=>(o.ComponentRole,o.StableComponentId)),origin,source.LayoutPolicyVersion)};
+                outputs.Select(o=>(o.Role,o.ItemId)),origin,source.LayoutPolicyVersion)};
             // Restage after the move, because the first candidate was built at the unshifted
             // origin and its geometry would not match the new Origin.
             staged=await PreparePartSetAsync(copy,token,false);

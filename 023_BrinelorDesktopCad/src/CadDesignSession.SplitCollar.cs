@@ -234,16 +234,15 @@ public sealed partial class CadDesignSession
         }
         foreach (CadPartOccurrence occurrence in document.Assembly?.Occurrences ?? [])
             ids.Add(occurrence.Id);
-        // One condition value is reused across items by reference; it counts only when Read
-        // reports Valid for that item.
-        SplitCollarSourceCondition condition = default;
+        // Read gives each item's condition; it counts only when Read reports Ok for that item.
+        SplitCollarSourceCondition? condition;
         foreach (CadDesignItem item in document.Items ?? [])
         {
             IReadOnlyDictionary<string, string>? recorded = item.FrozenTemplate?.SourceConditions;
             if (recorded is { Count: > 0 }
-                && SplitCollarSourceCondition.Read(recorded, ref condition)
+                && SplitCollarSourceCondition.Read(recorded, out condition)
                     == SplitCollarSourceConditionStatus.Ok
-                && Guid.TryParseExact(condition.Identity.SourceInstance, "N", out Guid owner))
+                && Guid.TryParseExact(condition!.Identity.SourceInstance, "N", out Guid owner))
                 ids.Add(owner);
         }
         // Guid.Empty is dropped so unset IDs never count as occupied.

@@ -16,7 +16,7 @@ public sealed partial class CadDesignSession
     /// unchanged when nothing would differ; throws instead of returning a partial candidate when
     /// identity, collision or lock checks fail.
     /// </summary>
-    private async Task<SplitCollarCandidate> EvaluateSplitCollarAsync(SplitCollarUpdate update, CancellationToken token)
+    public async Task<SplitCollarCandidate> PrepareSplitCollarAsync(SplitCollarUpdate update, CancellationToken token)
     {
         ArgumentNullException.ThrowIfNull(update);
         ArgumentNullException.ThrowIfNull(update.Parameters);
@@ -27,7 +27,7 @@ public sealed partial class CadDesignSession
         EnsureWritable();
         EnsureNoCommandCandidate(true);
         CadPartSetTemplateInstance previous = PartSets
-            .FirstOrDefault(value => value.InstanceId == update.InstanceId)?.Instance;
+            .FirstOrDefault(value => value.Instance.InstanceId == update.InstanceId)?.Instance;
         if (previous != null && previous.TemplateId != "engineering-parts.split-collar")
         {
             throw new InvalidOperationException(SplitCollarSessionText.T("ses.arg.notE03"));
@@ -135,7 +135,7 @@ public sealed partial class CadDesignSession
         parameters = SplitCollarMemberTables.Write(parameters, plan.Table);
         IReadOnlyDictionary<string, string> itemIds = roles.ToDictionary(
             role => role,
-            SplitCollarTemplateDefinition.PrintItemId,
+            SplitCollarTemplateDefinition.RoleName,
             StringComparer.Ordinal);
         bool identityMigration = previous != null
             && update.MigrationHow == null
@@ -158,7 +158,11 @@ public sealed partial class CadDesignSession
             MigrationHow = previous == null ? null : update.MigrationHow,
         };
         (SplitCollarEvaluation evaluation, CadPartSetTemplateInstance materialized) =
-            await Task.Run(() => (SplitCollarGenerator.Evaluate(inputs, request), SplitCollarTemplateInstance.Instantiate(request, inputs.Actual, inputs.Raw)), token).ConfigureAwait(true);
+            await Task.Run(() =>
+            {
+                SplitCollarEvaluation result = SplitCollarEvaluator.Evaluate(inputs, token);
+                return (result, SplitCollarGenerator.Generate(request with { Result = result }, token));
+            }, token).ConfigureAwait(true);
         // Task.Run only checks the token before starting, so a cancellation during generation
         // would otherwise go unnoticed and the result would still be used.
         token.ThrowIfCancellationRequested();
@@ -181,9 +185,9 @@ public sealed partial class CadDesignSession
         versionedOutputs.AddRange(materialized.Outputs.Select(
             output => output with
             {
-                ResultVersion = string.IsNullOrWhiteSpace(output.Role)
+                Revision = string.IsNullOrWhiteSpace(output.Role)
                     ? instance.ResultVersion
-                    : versionPlan.ResultVersion(output.Role, previous?.ResultVersion ?? 0),
+                    : versionPlan.Members.TryGetValue(output.Role, out var member) ? member.To : previous?.ResultVersion ?? 0,
             }));
         instance = instance with
         {
@@ -210,5 +214,18 @@ public sealed partial class CadDesignSession
             Evaluation = evaluation,
             Reserved = plan.Reserved,
         };
+    }
+
+    /// <summary>
+    /// Same steps as PrepareBushingDocumentAsync: the ticket and the member and identity checks,
+    /// then the generated instance goes into a candidate copy of the document.
+    /// </summary>
+    private async Task<CadDocument> PrepareSplitCollarDocumentAsync(CadPartSetTemplateInstance instance, SplitCollarTicket ticket, SplitCollarUpdate update, CancellationToken token)
+    {
+        EnsureWritable();
+        EnsureSplitCollarTicket(ticket, update.InputRevision, update.EditSession);
+        if (SplitCollarMemberProblem(Document, instance) is { } member) throw new PartSetBlockedException(SplitCollarMemberBlockCode, member);
+        if (SplitCollarIdentityProblem(Document, instance) is { } identity) throw new PartSetBlockedException(SplitCollarIdentityBlockCode, identity);
+        return await PreviewPartSetAsync(instance, update.FollowAutoNames, token).ConfigureAwait(true);
     }
 }

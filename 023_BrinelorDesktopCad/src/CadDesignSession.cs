@@ -36,7 +36,7 @@ public sealed partial class CadDesignSession
     private CadCommandDraft? _commandDraft;
     private CadDocument? _commandPreviewDocument;
     private CadProjectAuthoringContext? _commandAuthoringContext;
-    private (Guid, CadTransformDelta)? _lastConfirmedTransform;
+    private (Guid ProjectId, CadTransformDelta Delta)? _lastConfirmedTransform;
     private CadEditor? _templatePreviewEditor;
     private CadEditor? _gestureEditor;
     private CadDocument? _gestureStartDocument;
@@ -64,7 +64,7 @@ public sealed partial class CadDesignSession
     private readonly CadProjectResourceBudget _projectBudget;
     private bool _isCommandGesture;
     private CadProjectAuthoringContext? _commandGestureContext;
-    private (Guid, CadObject[], CadRigidPose, CadGroup[], CadMeshData)? _itemLocalGeometry;
+    private (Guid ItemId, CadObject[] Objects, CadRigidPose Frame, CadGroup[] Groups, CadMeshData Mesh)? _itemLocalGeometry;
     private long _cableRouteHighWater;
     private long _winderClipHighWater;
     private string? _savedDesignFingerprint;

@@ -165,18 +165,18 @@ public sealed partial class CadDesignSession
                 ResultVersion: 1)
             { Source = PhotoPlaqueGenerator.SourceFromInstance(copy) });
 
+        // Image sources and signal fields are not produced by the generator, so they are carried
+        // over from the copy after regeneration.
         var result = fresh with
         {
             Outputs = fresh.Outputs.Select(o => o with
             {
                 Name = names.GetValueOrDefault(o.Role) ?? o.Name,
                 Revision = 1
-            }).ToArray()
+            }).ToArray(),
+            ImageSources = copy.ImageSources,
+            SignalFields = copy.SignalFields
         };
-        // Image sources and signal fields are not produced by the generator, so they are carried
-        // over from the copy after regeneration.
-        result.ImageSources = copy.ImageSources;
-        result.SignalFields = copy.SignalFields;
         return result;
     }
 

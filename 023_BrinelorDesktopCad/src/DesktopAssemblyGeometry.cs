@@ -19,9 +19,8 @@ public static class DesktopAssemblyGeometry
             ?? throw new InvalidOperationException("所选零件已不存在，请重新选择。");
         if (selected.Purpose != CadPartPurpose.Printed || part.Purpose != CadPartPurpose.Printed || part.PartId != occurrenceId)
             throw new InvalidOperationException("请明确选择一个打印件；外购件和参考件不能制造输出。");
-        // A local 3MF platform skips the size check, and this path never calls ValidateBounds, so
-        // such a part is output without a plate-fit check.
-        if (platform.Mode != CadReferenceWorkspaceMode.LocalThreeMf) ValidatePlatform(platform);
+        // This path never calls ValidateBounds, so the part is output without a plate-fit check.
+        ValidatePlatform(platform);
         // The single part is always re-centred and dropped from its local mesh rather than taken
         // from any stored layout pose.
         var pose = CenterAndDrop(part.LocalMesh, CadRigidPose.Identity);
@@ -90,7 +89,7 @@ public static class DesktopAssemblyGeometry
     }
 
     public static CadMeshData Transform(CadMeshData mesh, CadRigidPose pose) =>
-        mesh with { Vertices = [.. mesh.Vertices.Select(v => { var next = v; next.Position = pose.Point(v.Position); next.Normal = pose.Direction(v.Normal); return next; })] };
+        mesh with { Vertices = [.. mesh.Vertices.Select(v => v with { Position = pose.Point(v.Position), Normal = pose.Direction(v.Normal) })] };
 
     public static CadDocument CreateLayout(
         CadDocument document,

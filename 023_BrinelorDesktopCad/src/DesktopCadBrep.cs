@@ -51,7 +51,7 @@ namespace Brinelor.Desktop.Cad
                 throw new InvalidOperationException("VARIABLE_FILLET_SINGLE_EDGE_REQUIRED");
             // The edge feature is built first as a plain fillet and then rewritten in place,
             // relying on it being appended as the last node.
-            var json = JsonNode.Parse(DesktopCadBrepEditing.AppendEdgeFeature(source, catalog, new(key), DesktopCadBrepEdgeFeatureKind.Fillet, 1)).AsObject();
+            var json = JsonNode.Parse(DesktopCadBrepEditing.AppendEdgeFeature(source, catalog, [key], DesktopCadBrepEdgeFeatureKind.Fillet, 1)).AsObject();
             var nodes = json["nodes"].AsArray(); var node = nodes[^1];
             // The constant radius gives way to per-station radii, and version 2 marks that
             // circular edges are allowed.

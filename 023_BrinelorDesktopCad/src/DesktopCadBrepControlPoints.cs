@@ -31,7 +31,7 @@ public static class DesktopCadBrepControlPoints
                 if (all.Count > 4096) throw new InvalidDataException("CONTROL_NET_LIMIT");
                 continue;
             }
-            if (node["kind"]!.GetValue<string>() == "nurbsFace") _ = TorviNia.Core.Procedural.CadNurbsSurfaceParameters.Validate(JsonSerializer.SerializeToElement(p, Json));
+            if (node["kind"]!.GetValue<string>() == "nurbsFace") TorviNia.Core.Procedural.CadNurbsSurfaceParameters.Validate(JsonSerializer.SerializeToElement(p, Json));
             // A bezierFace is accepted only when "poles" is its sole parameter.
             JsonArray? poles = p.Count == 1 || node["kind"]!.GetValue<string>() == "nurbsFace" ? p["poles"] as JsonArray : null;
             // Each surface net must be 2 to 16 rows of 2 to 16 points, so one surface adds at most
@@ -116,7 +116,7 @@ public static class DesktopCadBrepControlPoints
     {
         // The typed deserialize and Validate run only as a gate; editing uses the mutable node
         // tree parsed next.
-        _ = (JsonSerializer.Deserialize<TorviNia.Core.Procedural.CadBrepProgram>(source, Json) ?? throw new InvalidDataException("BREP_SOURCE_EMPTY")).Validate();
+        (JsonSerializer.Deserialize<TorviNia.Core.Procedural.CadBrepProgram>(source, Json) ?? throw new InvalidDataException("BREP_SOURCE_EMPTY")).Validate();
         return (JsonNode.Parse(source)?.AsObject()) ?? throw new InvalidDataException("BREP_SOURCE_EMPTY");
     }
     static double Coordinate(JsonNode? value)

@@ -23,7 +23,7 @@ public static class DesktopCadBrepGraphBudget
         program.Validate();
         var root = JsonSerializer.SerializeToNode(program, Json)!.AsObject();
         // The result is discarded; it runs only to make invalid control-point chains throw.
-        DesktopCadBrepControlPoints.List(root, includeIndependent: true, validateExactChains: true);
+        DesktopCadBrepControlPoints.List(root);
         // Faces count rows times columns of the pole grid, e.g. 4×5 poles gives 20; fixed-size
         // kinds add a set number; unknown kinds add nothing.
         return program.Nodes.Sum(node => node.Kind switch

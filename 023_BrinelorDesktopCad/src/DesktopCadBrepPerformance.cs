@@ -49,6 +49,17 @@ internal sealed class DesktopCadBrepPerformance
         }
     }
 
+    /// <summary>
+    /// Writes this request's record (measurement, exit, elapsed time and the kept diagnostic lines)
+    /// as one JSON file under the performance root.
+    /// </summary>
+    internal void Finish(int pid, int exitCode)
+    {
+        Directory.CreateDirectory(_root);
+        var record = new { requestId = _request, fingerprint = _fingerprint, pid, exitCode, elapsedSeconds = Stopwatch.GetElapsedTime(_start).TotalSeconds, measurement = _measurement, diagnostics = _diagnosticLines.ToArray() };
+        File.WriteAllText(Path.Combine(_root, _request.ToString("N") + ".json"), JsonSerializer.Serialize(record));
+    }
+
     internal const string NormalEntryPoint = "import sys,runpy;sys.path.insert(0,sys.argv[1]);runpy.run_module('brinelor_occt.worker',run_name='__main__')";
     /// <summary>
     /// Presentation wait time reported by the stage callback is subtracted from wall and CPU

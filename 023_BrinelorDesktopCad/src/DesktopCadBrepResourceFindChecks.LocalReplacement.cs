@@ -7,4 +7,7 @@ namespace Brinelor.Desktop.Cad;
 internal sealed class DesktopCadBrepLocalTrimTargetException : InvalidOperationException
 {
     public DesktopCadBrepLocalTrimMeasurement Measurement { get; }
+
+    public DesktopCadBrepLocalTrimTargetException(DesktopCadBrepLocalTrimMeasurement measurement)
+        : base(measurement.Reason ?? "LOCAL_TRIM_TARGET") => Measurement = measurement;
 }

@@ -13,4 +13,8 @@ public sealed record DesktopCadBrepTool(
     string NotApplicable,
     IReadOnlyList<string> Errors,
     int Cost = 0,
-    DesktopCadBrepEdgeFeatureKind? EdgeKind = null);
+    DesktopCadBrepEdgeFeatureKind? EdgeKind = null)
+{
+    /// <summary>What the tool keeps of surface continuity, where the catalog says so.</summary>
+    public string? Continuity { get; init; }
+}

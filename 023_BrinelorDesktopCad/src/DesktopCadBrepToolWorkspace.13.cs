@@ -14,8 +14,14 @@ namespace Brinelor.Desktop.Cad;
 /// <summary>Item-local BREP workspace.  Tool calls are typed, receipt-bound and committed sequentially.</summary>
 public sealed partial class DesktopCadBrepToolWorkspace
 {
+    /// <summary>The public form of a face reference: the owning node's name and the face role.</summary>
+    private static Face ToPublic(DesktopCadBrepFaceReference face, IReadOnlyDictionary<Guid, string> names) => new(names[face.Instance], face.Role);
+
     private sealed partial class aho
     {
+        internal Dictionary<Guid, string> names = new();
+        private Func<DesktopCadBrepFaceReference, Face>? ivb;
+
         internal object Describe(DesktopCadBrepEdge e)
         {
             return new
@@ -356,6 +362,49 @@ public sealed partial class DesktopCadBrepToolWorkspace
                 _localTrim = previousTrim;
                 throw;
             }
+            return receipt;
+        }
+        finally
+        {
+            _gate.Release();
+        }
+    }
+    /// <summary>
+    /// Runs one tool call given as JSON and returns its receipt. A call id already recorded
+    /// returns its stored receipt (the same id with another request is refused). The request must
+    /// name this catalog and a tool of it, and is made against the current source fingerprint.
+    /// As for a rollback, an interrupted receipt is persisted first and then replaced by the
+    /// dispatched result, or by a failed receipt carrying the error code.
+    /// </summary>
+    public async Task<DesktopCadBrepToolReceipt> ExecuteAsync(string requestJson, CancellationToken token)
+    {
+        ArgumentNullException.ThrowIfNull(requestJson);
+        using (var parsed = JsonDocument.Parse(requestJson)) CheckDuplicateProperties(parsed.RootElement);
+        var request = JsonSerializer.Deserialize<DesktopCadBrepToolRequest>(requestJson, Json) ?? throw new InvalidDataException("BREP_TOOL_ARGUMENTS");
+        string requestHash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(requestJson)));
+        await _gate.WaitAsync(token).ConfigureAwait(false);
+        try
+        {
+            EnsurePersistenceHealthy();
+            if (_calls.TryGetValue(request.CallId, out var stored))
+                return stored.RequestHash == requestHash ? stored.Receipt : throw new InvalidDataException("BREP_TOOL_RESULT_IDENTITY");
+            if (request.Catalog != CatalogVersion) throw new NotSupportedException("BREP_TOOL_VERSION");
+            var descriptor = DesktopCadBrepToolCatalog.Get(request.Tool, CatalogVersion);
+            _calls.Add(request.CallId, (requestHash, new DesktopCadBrepToolReceipt(request.CallId, "failed", "BREP_TOOL_INTERRUPTED", SourceFingerprint, null, JsonSerializer.SerializeToElement(new object()))));
+            await PersistCoreAsync().ConfigureAwait(false);
+            DesktopCadBrepToolReceipt receipt;
+            try
+            {
+                if (request.SourceFingerprint != SourceFingerprint) throw new InvalidOperationException("BREP_SELECTION_STALE");
+                var data = await DispatchAsync(request, descriptor, token).ConfigureAwait(false);
+                receipt = new DesktopCadBrepToolReceipt(request.CallId, "success", "OK", SourceFingerprint, null, JsonSerializer.SerializeToElement(data, Json));
+            }
+            catch (Exception error) when (error is InvalidOperationException or InvalidDataException or NotSupportedException or ArgumentException)
+            {
+                receipt = new DesktopCadBrepToolReceipt(request.CallId, "failed", error.Message, SourceFingerprint, null, JsonSerializer.SerializeToElement(new object()));
+            }
+            _calls[request.CallId] = (requestHash, receipt);
+            await PersistCoreAsync().ConfigureAwait(false);
             return receipt;
         }
         finally

@@ -52,7 +52,7 @@ public sealed partial class DesktopCadBrepToolWorkspace
             Arguments<Empty>(request);
             return new
             {
-                datums = program.Nodes.Where(node => node.Kind == CadBrepNodeKind.DatumPlane).Select(node => new { label = node.Label, instance = node.Instance, plane = Clone(node.DatumPlane!) }).ToArray(),
+                datums = program.Nodes.Where(node => node.Kind == "datumPlane").Select(node => new { label = node.Id, instance = node.Instance, plane = node.Parameters.Clone() }).ToArray(),
             };
         }
         if (request.Tool == "inspect_engineering")
@@ -76,7 +76,7 @@ public sealed partial class DesktopCadBrepToolWorkspace
             var edge = catalog.Edges.Single(candidate => candidate.Key == keys[0]);
             // ToDictionary throws if two nodes share an instance, so instances are expected to be
             // unique within a program.
-            var names = program.Nodes.ToDictionary(node => node.Instance, node => node.Label, EqualityComparer<Guid>.Default);
+            var names = program.Nodes.ToDictionary(node => node.Instance, node => node.Id, EqualityComparer<Guid>.Default);
             return new { faces = edge.VariableFilletStartFaces.Select(face => ToPublic(face, names)).ToArray(), };
         }
         if (request.Tool == "list_sketch_corners")
@@ -84,12 +84,7 @@ public sealed partial class DesktopCadBrepToolWorkspace
             Arguments<Empty>(request);
             return new
             {
-                corners = DesktopCadBrepSketchCorner.List(_source).Select(corner => new
-                {
-                    node = corner.Node,
-                    sketch = corner.Sketch,
-                    corner = corner.Corner,
-                }).ToArray(),
+                corners = DesktopCadBrepSketchCorner.List(_source).ToArray(),
             };
         }
         if (request.Tool == "list_nurbs_surfaces")
@@ -97,11 +92,11 @@ public sealed partial class DesktopCadBrepToolWorkspace
             Arguments<Empty>(request);
             return new
             {
-                nurbsSurfaces = program.Nodes.Where(node => node.NurbsSurface is not null)
+                nurbsSurfaces = program.Nodes.Where(node => node.Kind == "nurbsFace")
                     .Select(node => new
                     {
-                        output = node.Label,
-                        evaluation = (JsonElement)node.NurbsSurface!.Value,
+                        output = node.Id,
+                        evaluation = node.Parameters,
                     })
                     .ToArray(),
             };
@@ -131,7 +126,7 @@ public sealed partial class DesktopCadBrepToolWorkspace
             Arguments<Empty>(request);
             return new
             {
-                lofts = program.Nodes.Where(node => node.TransitionSurface is not null).Select(node => new { label = node.Label, sections = node.TransitionSurface!.SectionLabels }).ToArray(),
+                lofts = program.Nodes.Where(node => node.Kind == "sketchLoft").Select(node => new { label = node.Id, sections = node.Inputs }).ToArray(),
             };
         }
         if (request.Tool == "list_sketches")
@@ -186,12 +181,11 @@ public sealed partial class DesktopCadBrepToolWorkspace
             return new
             {
                 projections = program.Nodes
-                    .Where(node => node.Projection is not null)
+                    .Where(node => node.Kind == "projectTrim")
                     .Select(node => new
                     {
-                        output = node.Label,
-                        keep = node.Projection!.Keep,
-                        outerShape = node.Projection.OuterShape,
+                        output = node.Id,
+                        keep = node.Parameters.GetProperty("keep").GetString(),
                     })
                     .ToArray(),
             };
@@ -202,12 +196,11 @@ public sealed partial class DesktopCadBrepToolWorkspace
             return new
             {
                 pathSweeps = program.Nodes
-                    .Where(node => node.PathSweep is not null)
+                    .Where(node => node.Kind == "pathRectSweep")
                     .Select(node => new
                     {
-                        output = node.Label,
-                        path = (JsonElement)node.PathSweep!.Value,
-                        pathSection = node.PathSweep.PathSection,
+                        output = node.Id,
+                        path = node.Parameters,
                     })
                     .ToArray(),
             };
@@ -215,7 +208,7 @@ public sealed partial class DesktopCadBrepToolWorkspace
         if (request.Tool == "list_edges")
         {
             Arguments<Empty>(request);
-            var names = program.Nodes.ToDictionary(node => node.Instance, node => node.Label, EqualityComparer<Guid>.Default);
+            var names = program.Nodes.ToDictionary(node => node.Instance, node => node.Id, EqualityComparer<Guid>.Default);
             return new
             {
                 nativeEdgeCount = catalog.NativeEdgeCount,
@@ -225,7 +218,6 @@ public sealed partial class DesktopCadBrepToolWorkspace
                 {
                     faces = edge.Faces.Select(face => ToPublic(face, names)),
                     selectable = edge.Selectable,
-                    continuity = edge.Continuity,
                     measurement = edge.Measurement,
                 }).ToArray(),
             };
@@ -255,7 +247,7 @@ public sealed partial class DesktopCadBrepToolWorkspace
                 // An edge is matched by its two faces in role terms, compared with the Role
                 // comparer. Exactly one selectable edge must match, and the two faces must differ.
                 // Otherwise the reference has to be rebound.
-                var edges = catalog.Edges.Where(edge => edge.Faces.SequenceEqual([first, second], DesktopCadBrepFaceReferenceEqualityComparer.Role)).ToArray();
+                var edges = catalog.Edges.Where(edge => edge.Faces.SequenceEqual([first, second])).ToArray();
                 if (first == second || edges.Length != 1 || !edges[0].Selectable)
                 {
                     throw new InvalidOperationException("RequiresRebinding");
@@ -315,43 +307,9 @@ public sealed partial class DesktopCadBrepToolWorkspace
             {
                 sourceFingerprint = report.SourceFingerprint,
                 units = "source-mm",
-                valid = report.Edges.Any(edge => edge.Valid),
+                valid = report.Edges.Any(edge => edge.WholeEdge == TorviNia.Geometry.CadSurfaceCheckState.Pass),
                 samplesUsed = report.SamplesUsed,
-                edges = report.Edges.Select(edge => new
-                {
-                    key = edge.Key,
-                    continuity = edge.Continuity,
-                    valid = edge.Valid,
-                    reasonCode = edge.ReasonCode,
-                    defectKind = edge.DefectKind,
-                    parameterSupport = edge.ParameterSupport,
-                    samples = edge.Samples.Select(sample => new
-                    {
-                        first = new
-                        {
-                            x = sample.First.Position.X,
-                            y = sample.First.Position.Y,
-                            z = sample.First.Position.Z,
-                        },
-                        second = new
-                        {
-                            x = sample.Second.Position.X,
-                            y = sample.Second.Position.Y,
-                            z = sample.Second.Position.Z,
-                        },
-                        positionErrorMillimetres = sample.PositionErrorMillimetres,
-                        firstUnitNormal = sample.FirstUnitNormal is null
-                            ? null
-                            : new { x = sample.FirstUnitNormal.Value.X, y = sample.FirstUnitNormal.Value.Y, z = sample.FirstUnitNormal.Value.Z },
-                        secondUnitNormal = sample.SecondUnitNormal is null
-                            ? null
-                            : new { x = sample.SecondUnitNormal.Value.X, y = sample.SecondUnitNormal.Value.Y, z = sample.SecondUnitNormal.Value.Z },
-                        signedNormalAngleDegrees = sample.SignedNormalAngleDegrees,
-                        firstWeight = sample.FirstWeight,
-                        secondWeight = sample.SecondWeight,
-                        relativeCurvatureDifference = sample.RelativeCurvatureDifference,
-                    }).ToArray(),
-                }).ToArray(),
+                edges = report.Edges,
             };
         }
         string? createdSection = null;
@@ -483,7 +441,7 @@ public sealed partial class DesktopCadBrepToolWorkspace
             {
                 throw new InvalidDataException("SKETCH_DRIVING_POINT_INVALID");
             }
-            next = DesktopCadBrepSketches.ChangePoints(_source, input.Node, input.Points.ToDictionary(point => point.Index, point => point.Point), token);
+            next = DesktopCadBrepSketches.ChangePoints(_source, input.Node, input.Points.ToDictionary(point => point.Index, point => point.Position), token);
         }
         else if (request.Tool == "set_sketch_constraint")
         {
@@ -596,11 +554,9 @@ public sealed partial class DesktopCadBrepToolWorkspace
         {
             var replacementInstance = region.ReplacementInstance ?? throw new InvalidOperationException("LOCAL_REGION_LOCKED_FEATURE");
             DesktopCadBrepLocalRegionAuthor.ValidateOutside(region.Scope, next);
-            // The replacement label is read from the new source text. It runs from
-            // ReplacementReferenceStart up to the next newline, so the source must still have a
-            // newline after that offset. Single throws if no node, or more than one node, has that
-            // label.
-            var replacement = ReadProgram(next).Nodes.Single(node => node.Label == next[region.ReplacementReferenceStart..next.IndexOf('\n', region.ReplacementReferenceStart)]);
+            // The replacement is the node of the new source that carries the authorized instance;
+            // Single throws if there is none or more than one.
+            var replacement = ReadProgram(next).Nodes.Single(node => node.Instance == replacementInstance);
             if (replacement.Instance != replacementInstance)
             {
                 throw new InvalidOperationException("LOCAL_REGION_AUTHORIZATION_STALE");

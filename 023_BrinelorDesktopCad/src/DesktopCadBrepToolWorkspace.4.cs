@@ -91,7 +91,7 @@ public sealed partial class DesktopCadBrepToolWorkspace
             // The frozen scope must match the current catalog and source exactly. A scope built
             // against any other source is refused.
             if(frozen.Catalog!=CatalogVersion||frozen.SourceFingerprint!=SourceFingerprint||frozen.Source!=_source||_regionEvaluator is null)throw new InvalidOperationException("LOCAL_REGION_AUTHORIZATION_SCOPE");
-            _localRegion=new(frozen,false);await PersistCoreAsync().ConfigureAwait(false);
+            _localRegion=new(frozen,false,null,null);await PersistCoreAsync().ConfigureAwait(false);
         }finally{_gate.Release();}
     }
     private async Task<object> DispatchLocalRegionAsync(DesktopCadBrepToolRequest request,CancellationToken token)

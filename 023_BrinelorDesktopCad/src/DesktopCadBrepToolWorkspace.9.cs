@@ -7,14 +7,10 @@ public sealed partial class DesktopCadBrepToolWorkspace
     private sealed partial record LoftSections
     {
         /// <summary>
-        /// Backed by the field ilw, declared in another part of this partial record; init assigns
-        /// the array reference as given, so later changes to the caller's array show through.
+        /// Starts from the positional Sections; init assigns the array reference as given, so
+        /// later changes to the caller's array show through.
         /// </summary>
-        public string[] Sections
-        {
-            get => ilw;
-            init => ilw = value;
-        }
+        public string[] Sections { get; init; } = Sections!;
     }
 
     private sealed record LoftCopy(string Node, string Section, int Position, double[] Origin);

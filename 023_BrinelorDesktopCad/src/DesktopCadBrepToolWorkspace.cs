@@ -20,8 +20,8 @@ public sealed partial class DesktopCadBrepToolWorkspace
     private Func<DesktopCadBrepToolCheckpoint, Task>? _persist;
     private bool _persistenceFaulted;
     private readonly SemaphoreSlim _gate = new(1, 1);
-    private readonly Dictionary<string, (string Fingerprint, DesktopCadBrepToolReceipt Receipt)> _calls = new(StringComparer.Ordinal);
-    private readonly Dictionary<string, (string Fingerprint, string[] Ids)> _selections = new(StringComparer.Ordinal);
+    private readonly Dictionary<string, (string RequestHash, DesktopCadBrepToolReceipt Receipt)> _calls = new(StringComparer.Ordinal);
+    private readonly Dictionary<string, (string Source, string[] Keys)> _selections = new(StringComparer.Ordinal);
     /// <summary>
     /// The catalogue version gates which tools and initial kinds are accepted; newer shapes are
     /// only offered when the version is one of the listed ones.

@@ -26,7 +26,7 @@ public static class DesktopCadGeometryWorker
     public static async Task<CadDocument> MaterializeDocumentAsync(CadDocument document, CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(document); cancellationToken.ThrowIfCancellationRequested();
-        var snapshot = new TorviNia.Core.Procedural.CadNativeDraftSnapshot(Guid.NewGuid(), Guid.NewGuid(), document.ProjectId, document.Revision, 0, TorviNia.Core.Procedural.CadNativeDraftState.Pending, document, new Dictionary<string, Guid>(), 0, 0);
+        var snapshot = new TorviNia.Core.Procedural.CadNativeDraftSnapshot(Guid.NewGuid(), Guid.NewGuid(), document.ProjectId, document.Revision, 0, TorviNia.Core.Procedural.CadNativeDraftState.Editable, document, new Dictionary<string, Guid>(), 0, 0);
         CadObject[] materialized;
         if (IsConfigured) materialized = (await InspectOrRenderAsync(new(Guid.NewGuid(), new CadAdvancedGeometryDefinition(), null!, "Bake geometry", CadObjectRole.PartSolid) { Kind = DesktopCadWorkerKind.Materialize, Snapshot = DesktopCadWorkerSnapshot.From(snapshot) }, cancellationToken).ConfigureAwait(false)).MaterializedObjects ?? throw new InvalidDataException("CAD_WORKER_MISSING_MATERIALIZED_OBJECTS");
         else
@@ -82,16 +82,16 @@ public static class DesktopCadGeometryWorker
     }
     public static CadOperationFailure? CheckSupportDomain(CadAdvancedGeometryDefinition definition, CadObject source, CancellationToken token)
     {
-        if (definition.Kind is not (CadAdvancedGeometryKind.Shell or CadAdvancedGeometryKind.ExtendMesh or CadAdvancedGeometryKind.StitchMeshes)) return null;
+        if (definition.Kind is not CadAdvancedGeometryKind.Shell) return null;
         // The compiler is only initialized when the source is a boolean shape, since other kinds
         // compile without it.
-        using var compiler = new DesktopCadMeshCompiler(); if (source.ShapeKind is CadShapeKind.Boolean) compiler.InitializeAsync(token).GetAwaiter().GetResult();
+        using var compiler = new DesktopCadMeshCompiler(); if (source.ShapeKind is CadShapeKind.Combined) compiler.InitializeAsync(token).GetAwaiter().GetResult();
         return TorviNia.Geometry.CadAdvancedMeshModifier.CheckSupportDomain(source.MeshData is not null ? TorviNia.Geometry.CadAdvancedGeometryExecutor.ToWorld(source, token) : compiler.CompileObjectForOperation(source), definition, source.Transform, source.Id, token);
     }
     private static CadObject ExecuteAdvancedInline(CadAdvancedGeometryDefinition definition, CadObject? source, string name, CadObjectRole role, CancellationToken token)
     {
         token.ThrowIfCancellationRequested();
-        using var compiler = new DesktopCadMeshCompiler(); if (source?.ShapeKind is CadShapeKind.Boolean) compiler.InitializeAsync(token).GetAwaiter().GetResult();
+        using var compiler = new DesktopCadMeshCompiler(); if (source?.ShapeKind is CadShapeKind.Combined) compiler.InitializeAsync(token).GetAwaiter().GetResult();
         return TorviNia.Geometry.CadAdvancedGeometryExecutor.Execute(definition, source, name, role, compiler.CompileObjectForOperation, token);
     }
     public static CadObject ExecuteBoolean(TorviNia.Core.Editing.CadEditor editor, BooleanOperationKind operation, IReadOnlyList<Guid> ids, CancellationToken token)
@@ -100,7 +100,7 @@ public static class DesktopCadGeometryWorker
         if (!IsConfigured)
         {
             using var compiler = new DesktopCadMeshCompiler();
-            if (ids.Any(id => editor.Document.GetRequiredObject(id).ShapeKind is CadShapeKind.Boolean)) compiler.InitializeAsync(token).GetAwaiter().GetResult();
+            if (ids.Any(id => editor.Document.GetRequiredObject(id).ShapeKind is CadShapeKind.Combined)) compiler.InitializeAsync(token).GetAwaiter().GetResult();
             var result = compiler.ComputeBoolean(editor.Document, operation, ids, token); token.ThrowIfCancellationRequested();
             return editor.ReplaceWithCombinedResult(ids, result.Name, result.Transform, result.MeshData);
         }
@@ -321,7 +321,7 @@ public static class DesktopCadGeometryWorker
             if (request.Kind == DesktopCadWorkerKind.Advanced)
             {
                 using var compiler = new DesktopCadMeshCompiler();
-                if (request.Source?.ShapeKind is CadShapeKind.Boolean) await compiler.InitializeAsync(CancellationToken.None).ConfigureAwait(false);
+                if (request.Source?.ShapeKind is CadShapeKind.Combined) await compiler.InitializeAsync(CancellationToken.None).ConfigureAwait(false);
                 response = new(request.RequestId, "OK", TorviNia.Geometry.CadAdvancedGeometryExecutor.Execute(request.Definition, request.Source, request.Name, request.Role, compiler.CompileObjectForOperation, CancellationToken.None));
             }
             else if (request.Kind == DesktopCadWorkerKind.ExtrudeProfile)
@@ -332,7 +332,7 @@ public static class DesktopCadGeometryWorker
             {
                 using var compiler = new DesktopCadMeshCompiler();
                 var document = request.Snapshot!.ToSnapshot().Document;
-                if (request.TargetObjectIds!.Any(id => document.GetRequiredObject(id).ShapeKind is CadShapeKind.Boolean)) await compiler.InitializeAsync(CancellationToken.None).ConfigureAwait(false);
+                if (request.TargetObjectIds!.Any(id => document.GetRequiredObject(id).ShapeKind is CadShapeKind.Combined)) await compiler.InitializeAsync(CancellationToken.None).ConfigureAwait(false);
                 var result = compiler.ComputeBoolean(document, request.BooleanOperation!.Value, request.TargetObjectIds, CancellationToken.None);
                 var editor = new TorviNia.Core.Editing.CadEditor(); editor.LoadDocument(document);
                 response = new(request.RequestId, "OK", editor.ReplaceWithCombinedResult(request.TargetObjectIds, result.Name, result.Transform, result.MeshData));

@@ -26,16 +26,17 @@ public static class DesktopItemExchangeOutput
         CancellationToken cancellationToken = default,
         (string main, string accent)? accentParts = null)
     {
-        string full = DesktopItemOutputDestination.ValidateNew(scope, destination, projectName, prepared.Select(x => x.ItemId));
-        if (!DesktopItemOutputDestination.StartsWith(destination, full)) throw new InvalidOperationException("Export path does not match required extension.");
+        string full = Path.GetFullPath(destination);
+        if (!string.Equals(Path.GetExtension(full), "." + format, StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException("Export path does not match required extension.");
         TorviNia.Core.Models.CadRigidPose? translation = null;
         if (centerAndDrop)
         {
-            CadGeometryBounds? bounds = PriraFen.Modeling.DesktopMeshLaydown.Bounds(prepared.Select(x => x.Mesh));
-            DesktopBuildVolumeLayout.RequireItemFits(bounds, volume);
+            CadVector3[] points = [.. prepared.SelectMany(x => x.Mesh.Vertices).Select(v => v.Position)];
+            if (points.Max(p => p.X) - points.Min(p => p.X) > volume.Width || points.Max(p => p.Y) - points.Min(p => p.Y) > volume.Depth || points.Max(p => p.Z) - points.Min(p => p.Z) > volume.Height)
+                throw new InvalidOperationException("物品超出打印空间。");
             // Only Z moves: the pose lifts or lowers every item together so the shared bounds sit
             // on the plate.
-            translation = new(new(0, 0, DesktopBuildVolumeLayout.DropZ(bounds)));
+            translation = TorviNia.Core.Models.CadRigidPose.Identity with { Origin = new(0, 0, -points.Min(p => p.Z)) };
             // The visual meshes get the same pose so both output paths place geometry identically.
             visual = visual.Select(x => x with { Mesh = DesktopAssemblyGeometry.Transform(x.Mesh, translation) }).ToArray();
         }
@@ -54,16 +55,12 @@ public static class DesktopItemExchangeOutput
                         (AccentPartId(x.ItemId), x.Name + " · " + accentParts.Value.accent, DesktopAssemblyGeometry.Transform(split.Accent, translation))
                     };
             }).ToArray();
-            await Stl.WriteAsync(submitted, stillCurrent, destination, format);
+            await WorkspaceMeshExporter.Export3mfAsync(submitted, full, Guid.NewGuid(), projectName, volume, cancellationToken);
             // If the export went stale while writing, the file is removed but the path is still
             // returned.
             if (!stillCurrent()) File.Delete(destination);
             return destination;
         }
-        // Exchange formats require optimized meshes; the message names the item and the upper-case
-        // extension, e.g. "Cup before .GLB export".
-        foreach (DesktopDesignItemMesh item in prepared) DesktopMeshOptimization.ThrowIfNotExchangeOptimized(item.Mesh, item.Name + " before " + Path.GetExtension(destination).ToUpperInvariant() + " export");
-        foreach (CadExchangeMesh mesh in visual) DesktopMeshOptimization.ThrowIfNotExchangeOptimized(mesh.Mesh, mesh.Name + " before " + Path.GetExtension(destination).ToUpperInvariant() + " export");
         IReadOnlyList<CadExportFile> files = await Task.Run(() => format == "obj"
             ? CadObjExporter.Export(visual, Path.GetFileNameWithoutExtension(full)).AllFiles
             : new[] { CadGlbExporter.Export(visual, Path.GetFileNameWithoutExtension(full)) }, cancellationToken);

@@ -1,3 +1,4 @@
+using System.Security.Cryptography;
 using TorviNia.Core.Exporting;
 using TorviNia.Core.Models;
 
@@ -222,21 +223,19 @@ public static class DesktopMultiItemOutput
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 var stl = await Task.Run(() => StlMeshExporter.Export(item.Mesh), cancellationToken).ConfigureAwait(false);
-                // Relative-layout output is checked with the assembly validator; otherwise the
-                // plain STL payload check is used.
-                if (keepRelativeLayout) DesktopAssemblyGeometry.ValidateModelPayload(stl.Data, nameof(prepared));
-                else StlMeshValidator.ValidateModelPayload(stl.Data);
+                // The mesh written is checked with the exporter's own geometry check.
+                StlMeshValidator.Validate(item.Mesh);
                 var fileName = SafeFileName(item.Name, item.ItemId.ToString("N")[..8]);
                 // Case-insensitive names remain unique on macOS/Windows too.
                 if (!seenFiles.Add(fileName)) throw new InvalidOperationException("输出文件名发生不可接受的碰撞。");
                 await writeStagedFileAsync(Path.Combine(stage, fileName), stl.Data, cancellationToken).ConfigureAwait(false);
                 var accent = accents?.GetValueOrDefault(item.ItemId);
                 outputs.Add(new DesktopItemOutputFile(item.ItemId, item.Name, fileName,
-                    stl.TriangleCount, stl.Sha256)
+                    stl.TriangleCount, Convert.ToHexString(SHA256.HashData(stl.Data)))
                 {
-                    AccentTriangles = accent?.Triangles.IsDefaultOrEmpty == false ? accent.Triangles : null,
-                    AccentEngraved = accent?.Triangles.IsDefaultOrEmpty == false ? accent.Engraved : null,
-                    AccentEngravedTriangles = accent?.EngravedTriangles.IsDefaultOrEmpty == false
+                    AccentTriangles = accent?.Triangles is { Length: > 0 } ? accent.Triangles : null,
+                    AccentEngraved = accent?.Triangles is { Length: > 0 } ? accent.Engraved : null,
+                    AccentEngravedTriangles = accent?.EngravedTriangles is { Length: > 0 }
                         ? accent.EngravedTriangles : null
                 });
                 // Checking after each file stops the loop early instead of staging the rest from a

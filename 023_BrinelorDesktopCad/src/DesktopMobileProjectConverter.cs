@@ -34,7 +34,7 @@ public static partial class DesktopMobileProjectConverter
         copy = copy with
         {
             DesignData = data with { SchemaVersion = 2,
-                Lineage = CadDesignLineageService.Create(source, copy, "selritia-json-v6", "source") }
+                Lineage = CadDesignLineageService.Create(source, copy, "selritia-json-v6", "source", []) }
         };
         var snapshot = source with { Document = copy, SourceVersion = 6,
             SourceFormatFamily = "selritia", SourceEncoding = "json", SourceContainerVersion = null,
@@ -172,7 +172,7 @@ public static partial class DesktopMobileProjectConverter
                 + ".exchange.json";
             Directory.CreateDirectory(Path.GetDirectoryName(reportPath)!);
             var reportBytes = CadCanonicalJson.Write(report);
-            await WriteReportAsync(reportPath, reportBytes, cancellationToken).ConfigureAwait(false);
+            await File.WriteAllBytesAsync(reportPath, reportBytes, cancellationToken).ConfigureAwait(false);
         }
         await CadProjectFileService.SaveAtomicAsync(
             preview.Snapshot,

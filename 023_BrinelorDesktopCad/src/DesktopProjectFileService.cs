@@ -37,16 +37,15 @@ public static class DesktopProjectFileService
         CancellationToken cancellationToken = default)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(path);
+        var executors = DesktopCadGeometryWorker.CreateExecutors();
         // This copy of the budget always has MobileDesignAssets set to false, whatever the caller
         // passed.
         var projectBudget = (budget ?? CadProjectResourceBudget.Default) with
         {
             MobileDesignAssets = false,
-        };
-        var executors = DesktopCadGeometryWorker.CreateExecutors();
-        // The wrappers bind this load's cancellation token into the worker executors, so legacy
-        // cache work stops with the load. A null executor stays null.
-        projectBudget.LegacyCacheExecutors = new CadDesignExecutors(
+            // The wrappers bind this load's cancellation token into the worker executors, so
+            // legacy cache work stops with the load. A null executor stays null.
+            LegacyCacheExecutors = new CadDesignExecutors(
             executors.Boolean is null ? null :
             (editor, operation, ids) => executors.Boolean(
                 editor,
@@ -61,7 +60,8 @@ public static class DesktopProjectFileService
                     role,
                     transform,
                     cancellationToken),
-            executors.Advanced);
+            executors.Advanced)
+        };
         // Validation runs after the executors are attached, so it sees the final budget.
         projectBudget.Validate();
         // The shared lease is held for the whole read and released last, after the file is closed.

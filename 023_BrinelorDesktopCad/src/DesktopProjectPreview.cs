@@ -22,4 +22,4 @@ public sealed record DesktopProjectPreviewSummary(
 /// </summary>
 public sealed record DesktopProjectPreviewData(
     DesktopProjectPreviewSummary Summary,
-    byte[] Png);
+    byte[]? Png = null);

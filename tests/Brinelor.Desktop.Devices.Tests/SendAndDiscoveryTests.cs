@@ -82,4 +82,25 @@ public sealed class SendAndDiscoveryTests
         using var socket = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
         return ((IPEndPoint)socket.Client.LocalEndPoint!).Port;
     }
+
+    [Fact]
+    public async Task ExternalGCodeIsIdentifiedByHashAndHeaderMachineType()
+    {
+        var path = Path.Combine(Directory.CreateTempSubdirectory("external-gcode-").FullName, "part.gcode");
+        await File.WriteAllTextAsync(path, ";BRINELOR_FIRMWARE_METADATA_BEGIN\n;machine_type=TINA2S\nG28\n");
+
+        var prepared = await new ExternalGCodeArtifactService().PrepareAsync(path);
+
+        Assert.Equal("TINA2S", prepared.MachineType);
+        Assert.Equal(Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(File.ReadAllBytes(path))), prepared.Artifact.GCodeSha256);
+        var text = Path.ChangeExtension(path, ".txt");
+        File.Copy(path, text);
+        await Assert.ThrowsAsync<InvalidDataException>(() => new ExternalGCodeArtifactService().PrepareAsync(text));
+    }
+
+    [Theory]
+    [InlineData("FIRMWARE_NAME:Marlin MACHINE_TYPE:TINA2S UUID:ABC123 EXTRUDER_COUNT:1", "ABC123")]
+    [InlineData("FIRMWARE_NAME:Marlin MACHINE_TYPE:TINA2S", null)]
+    public void UsbIdentitySerialNumberIsTheM115Uuid(string reply, string? serial) =>
+        Assert.Equal(serial, new UsbPrinterIdentity("TINA2S", "Marlin", null, 0, reply).SerialNumber);
 }

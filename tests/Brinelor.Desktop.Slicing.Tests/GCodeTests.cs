@@ -119,4 +119,26 @@ public sealed class GCodeTests : IDisposable
             Assert.Equal(explicitWidth, size.HasExplicitWidth);
         }
     }
+
+    [Fact]
+    public async Task EditedGCodeBecomesAChildArtifactAndIsRemovedUncommitted()
+    {
+        var source = Write(Sample);
+        var inspection = new GCodeInspector().Inspect(source);
+        var manifest = new SliceArtifactManifest(1, "parent", DateTimeOffset.UtcNow, SliceArtifactState.Ready, SlicerEngineKind.Orca,
+            "rt", "", "", "1", "", "m.stl", "", "", "", "", Path.GetFileName(source), inspection.SourceIdentity!.Sha256.ToLowerInvariant(),
+            inspection.Summary, [], SliceArtifactManifestService.SafetyValidatorVersion) { RequiredMotionBlock = "", ModelDisplayName = "m" };
+        var result = new SliceResult(true, source, null, inspection.Summary, [], null)
+        {
+            ArtifactManifest = manifest,
+            ArtifactManifestPath = await new SliceArtifactManifestService().WriteAsync(manifest, source)
+        };
+        var service = new GCodeEditingService();
+
+        var candidate = await service.PrepareAsync(result, Sample.Replace("X20 Y20", "X21 Y20"), null, hasHeatedBed: true);
+        Assert.Equal(("parent", true), (candidate.Result.ArtifactManifest!.ParentArtifactId, candidate.Result.ArtifactManifest.IsManuallyEdited));
+        candidate.Dispose();
+        Assert.False(File.Exists(candidate.Result.OutputPath));
+        await Assert.ThrowsAsync<InvalidDataException>(() => service.PrepareAsync(result, Sample, null, hasHeatedBed: false));
+    }
 }

@@ -96,4 +96,21 @@ public sealed class ProfileAndJobTests : IDisposable
         using var reader = new StreamReader(objectModel.Open());
         Assert.Equal(4, reader.ReadToEnd().Split("<triangle ").Length - 1);
     }
+
+    [Theory]
+    [InlineData(SlicerEngineKind.Orca)]
+    [InlineData(SlicerEngineKind.Cura)]
+    public async Task PresetPackageRoundTripsWithoutLocalIdentity(SlicerEngineKind engine)
+    {
+        var preset = new SlicerParameterPreset(Guid.NewGuid(), "Fine", engine, "P1", "Generic PLA @P1", "0.20mm Q @P1",
+            new Dictionary<string, string> { ["layer_height"] = "0.18" }, DateTimeOffset.UtcNow);
+        var service = new SlicerParameterPresetPackageService();
+        var path = Path.Combine(_root, "fine.polopreset");
+
+        await service.ExportAsync(preset, path);
+        var draft = await service.ImportAsync(path, new SlicerParameterPresetImportContext("P1", "Generic PLA @P1", "0.20mm Q @P1"));
+
+        Assert.DoesNotContain(preset.Id.ToString(), File.ReadAllText(path), StringComparison.OrdinalIgnoreCase);
+        Assert.Equal((engine, "P1", "0.18"), (draft.Engine, draft.PrinterProfileDirectoryName, draft.Overrides["layer_height"]));
+    }
 }

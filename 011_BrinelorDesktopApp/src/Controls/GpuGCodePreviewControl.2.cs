@@ -84,10 +84,10 @@ public sealed partial class GpuGCodePreviewControl : UserControl
         {
             GCodePreviewGeometryBudget.EnsureLineResources(request.Ranges.Sum(range => (long)range.VisibleSegmentCount)
                 + (request.Settings.ShowRetractions
-                    ? request.Ranges.Where(range => range.IsCurrentLayer).Sum(range => (long)range.Layer.Retractions.Count)
+                    ? request.Ranges.Where(range => range.IsCurrentLayer).Sum(range => (long)range.Layer.RetractionMarkers.Count)
                     : 0)
                 + (request.Settings.ShowSeams
-                    ? request.Ranges.Sum(range => (long)range.Layer.Segments.Count(segment => segment.IsSeam))
+                    ? request.Ranges.Sum(range => (long)range.Layer.SeamMarkers.Count)
                     : 0));
         }
         var colorMode = request.Settings.ColorMode;
@@ -223,7 +223,7 @@ public sealed partial class GpuGCodePreviewControl : UserControl
             parts.Sum(part => part.ClippedOutLineCount),
             parts.Sum(part => part.PartiallyClippedLineCount),
             parts.Sum(part => part.RetractionMarkerCount),
-            parts.Sum(part => part.SeamMarkerCount));
+            parts.Sum(part => part.SeamMarkerCount), 0, 0, 0, 0, 0);
     }
 
     private async Task PublishSceneGeometryAsync(SceneRequest request, SceneGeometry geometry, CancellationToken token) =>

@@ -181,7 +181,7 @@ public sealed partial class GpuGCodePreviewControl : UserControl
 			// Each of the three arms is clipped on its own, so a marker cut by the plane can keep
 			// some arms.
 			if (clipPlane is null || GCodePreviewClipper.TryClipSegment(
-					start, end, clipPlane, ref start, ref end))
+					start, end, clipPlane, out start, out end))
 			{
 				positions.Add(ToGpuPosition(start));
 				positions.Add(ToGpuPosition(end));
@@ -310,9 +310,9 @@ public sealed partial class GpuGCodePreviewControl : UserControl
 			GCodeFeatureKind.InnerWall => new(246, 190, 74),
 			GCodeFeatureKind.Support => new(167, 116, 234),
 			GCodeFeatureKind.Infill => new(63, 158, 215),
-			GCodeFeatureKind.Skirt => new(113, 129, 152),
-			GCodeFeatureKind.Bridge => new(53, 185, 108),
-			GCodeFeatureKind.Wipe => new(233, 91, 203),
+			GCodeFeatureKind.Adhesion => new(113, 129, 152),
+			GCodeFeatureKind.SolidInfill => new(53, 185, 108),
+			GCodeFeatureKind.PrimeTower => new(233, 91, 203),
 			_ => new(47, 124, 246)
 		};
 	private static PreviewLineColor Interpolate(PreviewLineColor start, PreviewLineColor end, double amount)

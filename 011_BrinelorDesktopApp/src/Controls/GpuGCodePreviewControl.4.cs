@@ -86,7 +86,7 @@ public sealed partial class GpuGCodePreviewControl : UserControl
             {
                 // The control may be disposed between posting and running. This check stops a
                 // rebuild on a torn-down scene view.
-                if (!_disposed) SynchronizeScene(resetLODState: false);
+                if (!_disposed) SynchronizeScene(rebuildPlate: false);
             });
         }
         // The field is copied into a local once so that the null check, the comparison and the

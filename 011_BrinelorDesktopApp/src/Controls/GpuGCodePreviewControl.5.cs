@@ -33,43 +33,23 @@ public sealed partial class GpuGCodePreviewControl : UserControl
         /// Partial record: Ranges and Settings are declared in another part of this class, yet
         /// Deconstruct reads them alongside the properties here.
         /// </summary>
-        public HistoryGeometryKey HistoryKey
-        {
-            get => bqvm;
-            init => bqvm = value;
-        }
+        public HistoryGeometryKey HistoryKey { get; init; } = HistoryKey;
 
-        public GCodePreviewDocument Document
-        {
-            get => bqvn;
-            init => bqvn = value;
-        }
+        public GCodePreviewDocument Document { get; init; } = Document;
 
         /// <summary>
         /// Lease held for reading the document; the record only carries it, so whoever consumes the
         /// request decides when to dispose it.
         /// </summary>
-        public IDisposable ReadLease
-        {
-            get => bqvo;
-            init => bqvo = value;
-        }
+        public IDisposable ReadLease { get; init; } = ReadLease;
 
-        public ulong InputTimestamp
-        {
-            get => bqvp;
-            init => bqvp = value;
-        }
+        public ulong InputTimestamp { get; init; } = InputTimestamp;
 
         /// <summary>
         /// Chunks already built, keyed by layer span, so a rebuild can reuse them instead of
         /// regenerating matching history geometry.
         /// </summary>
-        public IReadOnlyDictionary<GeometryChunkKey, ToolpathGeometry> PublishedChunks
-        {
-            get => bqvq;
-            init => bqvq = value;
-        }
+        public IReadOnlyDictionary<GeometryChunkKey, ToolpathGeometry> PublishedChunks { get; init; }
 
         /// <summary>
         /// Deconstruct yields six values and leaves out PublishedChunks; callers that need the
@@ -127,6 +107,21 @@ public sealed partial class GpuGCodePreviewControl : UserControl
 
     private sealed partial record ToolpathGeometry
     {
+        public Dictionary<PreviewLineColor, Vector3[]> Lines { get; init; }
+        public List<PreparedMesh> Meshes { get; init; }
+        public int SkippedSegmentCount { get; init; }
+        public int DimensionFallbackCount { get; init; }
+        public int CappedFallbackCount { get; init; }
+        public int ClippedOutLineCount { get; init; }
+        public int PartiallyClippedLineCount { get; init; }
+        public int RetractionMarkerCount { get; init; }
+        public int SeamMarkerCount { get; init; }
+        public int SolidBuiltCount { get; init; }
+        public int SolidTriangleCount { get; init; }
+        public int SolidSourceTriangleCount { get; init; }
+        public int SolidSkippedCount { get; init; }
+        public int InstancedCount { get; init; }
+
         public ToolpathGeometry(
             Dictionary<PreviewLineColor, Vector3[]> Lines,
             List<PreparedMesh> Meshes,

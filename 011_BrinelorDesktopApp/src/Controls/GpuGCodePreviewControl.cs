@@ -92,7 +92,7 @@ namespace Brinelor.Desktop.App.Controls {
                 UsePointerPositionForMovementSpeed = false,
                 ZoomMode = CameraZoomMode.ViewCenter,
                 IsPointerWheelZoomEnabled = false,
-                CameraSmoothing = CameraController.CameraSmoothingPresets.None
+                CameraSmoothing = CameraController.CameraSmoothingPresets.Disabled
             };
         }
         private void OnPreviewPointerPressed(object? sender, PointerPressedEventArgs eventArgs) {
@@ -286,7 +286,7 @@ namespace Brinelor.Desktop.App.Controls {
             _sceneWorker.Submit(request with {
                 ReadLease = Document?.AcquireReadLease(),
                 PublishedChunks = ReferenceEquals(_publishedGeometrySettings, request.Settings)
-                    ? new(_publishedChunkKeys) : null
+                    ? new Dictionary<GeometryChunkKey, ToolpathGeometry>(_publishedChunkKeys) : null
             }, (historyKey, ranges.LastOrDefault()?.VisibleSegmentCount ?? 0, _layerInputTimestamp), settingsEpoch);
         }
 
@@ -321,7 +321,7 @@ namespace Brinelor.Desktop.App.Controls {
                 return false;
             }
             geometry = new(previous.ToArray(), currentGeometry, _publishedMetricMinimum,
-                           _publishedMetricMaximum, 0, Publish: true);
+                           _publishedMetricMaximum, 0, HistoryReused: true);
             return true;
         }
 

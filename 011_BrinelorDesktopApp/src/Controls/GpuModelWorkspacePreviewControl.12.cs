@@ -60,9 +60,9 @@ public sealed partial class GpuModelWorkspacePreviewControl : UserControl
             return;
         }
 
-        if (!TryFindResource("Pp.Brush.Brand.Primary", ActualThemeVariant, out var resource)
+        if (!this.TryFindResource("Pp.Brush.Brand.Primary", ActualThemeVariant, out var resource)
             || resource is not IBrush brush
-            || !TryFindResource("Pp.Border.Focus", ActualThemeVariant, out var borderResource)
+            || !this.TryFindResource("Pp.Border.Focus", ActualThemeVariant, out var borderResource)
             || borderResource is not Thickness strokeThickness)
         {
             return;
@@ -105,7 +105,7 @@ public sealed partial class GpuModelWorkspacePreviewControl : UserControl
             canvas.Children.Add(outline);
         }
 
-        if (AssemblyAnchorVisuals is null || !TryFindResource("Pp.Icon.SM", out object? iconSMResource) || iconSMResource is not double iconSM)
+        if (AssemblyAnchorVisuals is null || !this.TryFindResource("Pp.Icon.SM", out object? iconSMResource) || iconSMResource is not double iconSM)
         {
             return;
         }
@@ -146,7 +146,7 @@ public sealed partial class GpuModelWorkspacePreviewControl : UserControl
     private bool TryPickAssemblyAnchor(Point point)
     {
         if (AssemblyAnchorVisuals is not { Count: > 0 } anchors
-            || !TryFindResource("Pp.Icon.SM", out object? iconSMResource)
+            || !this.TryFindResource("Pp.Icon.SM", out object? iconSMResource)
             || iconSMResource is not double iconSM)
         {
             return false;
@@ -196,7 +196,7 @@ public sealed partial class GpuModelWorkspacePreviewControl : UserControl
         WorkspacePoint3? normal = hit?.Normal;
         if (normal is not { } surfaceNormal
             || TopologyVisuals is null
-            || !TryFindResource("Pp.Icon.SM", out object? iconSMResource)
+            || !this.TryFindResource("Pp.Icon.SM", out object? iconSMResource)
             || iconSMResource is not double iconSM)
             return;
 

@@ -79,7 +79,7 @@ public sealed partial class GpuModelWorkspacePreviewControl : UserControl
 
     public static readonly StyledProperty<WorkspaceTransformAxis> TransformAxisProperty =
         AvaloniaProperty.Register<GpuModelWorkspacePreviewControl, WorkspaceTransformAxis>(
-            nameof(TransformAxis), WorkspaceTransformAxis.Free);
+            nameof(TransformAxis), WorkspaceTransformAxis.Uniform);
 
     public static readonly StyledProperty<double> BrushRadiusProperty =
         AvaloniaProperty.Register<GpuModelWorkspacePreviewControl, double>(nameof(BrushRadius), 4d);

@@ -57,6 +57,12 @@ public sealed partial class GpuModelWorkspacePreviewControl : UserControl
     {
         private readonly GpuModelWorkspacePreviewControl _control;
 
+        public GpuModelWorkspacePreviewAutomationPeer(GpuModelWorkspacePreviewControl control)
+            : base(control)
+        {
+            _control = control;
+        }
+
         bool IValueProvider.IsReadOnly => true;
 
         string? IValueProvider.Value => _control.GetAutomationGizmoCoordinates();

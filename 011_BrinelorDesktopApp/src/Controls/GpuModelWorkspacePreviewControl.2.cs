@@ -18,14 +18,14 @@ public sealed partial class GpuModelWorkspacePreviewControl : UserControl
 {
     private T Token<T>(string key, T fallback)
     {
-        return TryFindResource(key, ActualThemeVariant, out var value) && value is T typed ? typed : fallback;
+        return this.TryFindResource(key, ActualThemeVariant, out var value) && value is T typed ? typed : fallback;
     }
 
     private double BrepPickTolerance()
     {
         // Tolerance is half the extra-small control height resource, or 12 px if that resource is
         // missing.
-        return TryFindResource("Pp.ControlHeight.XS", out var height) && height is double value ? value / 2d : 12d;
+        return this.TryFindResource("Pp.ControlHeight.XS", out var height) && height is double value ? value / 2d : 12d;
     }
 
     private IReadOnlyList<object> FindBrepPickCandidates(Point point)
@@ -321,15 +321,15 @@ public sealed partial class GpuModelWorkspacePreviewControl : UserControl
             return;
         }
         // Without a stroke brush and focus thickness no overlays are drawn at all.
-        if (!TryFindResource("Pp.Brush.Brand.Primary", ActualThemeVariant, out var strokeValue) || strokeValue is not IBrush stroke
-            || !TryFindResource("Pp.Border.Focus", ActualThemeVariant, out var thicknessValue) || thicknessValue is not Thickness thickness)
+        if (!this.TryFindResource("Pp.Brush.Brand.Primary", ActualThemeVariant, out var strokeValue) || strokeValue is not IBrush stroke
+            || !this.TryFindResource("Pp.Border.Focus", ActualThemeVariant, out var thicknessValue) || thicknessValue is not Thickness thickness)
         {
             return;
         }
-        var fill = TryFindResource("Pp.Brush.Brand.Surface", ActualThemeVariant, out var fillValue) && fillValue is IBrush brush ? brush : stroke;
-        var textBrush = TryFindResource("Pp.Brush.Text.OnPrimary", ActualThemeVariant, out var textValue) && textValue is IBrush textColor ? textColor : Brushes.White;
-        var numberSize = TryFindResource("Pp.Icon.MD", out var size) && size is double numberDiameter ? numberDiameter : 16;
-        var dashes = TryFindResource("Pp.FileDrop.DashArray", out var dashValue) && dashValue is Avalonia.Collections.AvaloniaList<double> dashArray
+        var fill = this.TryFindResource("Pp.Brush.Brand.Surface", ActualThemeVariant, out var fillValue) && fillValue is IBrush brush ? brush : stroke;
+        var textBrush = this.TryFindResource("Pp.Brush.Text.OnPrimary", ActualThemeVariant, out var textValue) && textValue is IBrush textColor ? textColor : Brushes.White;
+        var numberSize = this.TryFindResource("Pp.Icon.MD", out var size) && size is double numberDiameter ? numberDiameter : 16;
+        var dashes = this.TryFindResource("Pp.FileDrop.DashArray", out var dashValue) && dashValue is Avalonia.Collections.AvaloniaList<double> dashArray
             ? dashArray
             : new Avalonia.Collections.AvaloniaList<double> { 4, 3 };
 

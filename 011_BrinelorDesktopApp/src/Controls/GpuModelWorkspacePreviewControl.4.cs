@@ -113,7 +113,7 @@ public sealed partial class GpuModelWorkspacePreviewControl : UserControl
         // Recording the fitted content stops the next snapshot with the same objects from
         // triggering an automatic refit that would undo this focus.
         MarkCameraFitContent(Snapshot);
-        _sceneView?.RenderScene(forceRebuild: true);
+        _sceneView?.RenderScene(forceRender: true);
         return true;
     }
 
@@ -152,7 +152,7 @@ public sealed partial class GpuModelWorkspacePreviewControl : UserControl
         _camera.TargetPosition = request.Value.Target;
         _camera.Distance = (float)_cameraFitDistance;
         MarkCameraFitContent(Snapshot);
-        _sceneView?.RenderScene(forceRebuild: true);
+        _sceneView?.RenderScene(forceRender: true);
         return true;
     }
 
@@ -189,7 +189,7 @@ public sealed partial class GpuModelWorkspacePreviewControl : UserControl
         _cameraFitDistance = Math.Max(0.0001, request.Distance);
         _camera.TargetPosition = request.Target;
         _camera.Distance = (float)_cameraFitDistance;
-        _sceneView?.RenderScene(forceRebuild: true);
+        _sceneView?.RenderScene(forceRender: true);
     }
 
     public double BrushRadius
@@ -271,7 +271,7 @@ public sealed partial class GpuModelWorkspacePreviewControl : UserControl
             if (_synchronizedSnapshot is { } snapshot)
             {
                 SynchronizeFeatureEdges(snapshot);
-                if (_gpuReady) _sceneView?.RenderScene(forceRebuild: true);
+                if (_gpuReady) _sceneView?.RenderScene(forceRender: true);
             }
         }
 
@@ -318,7 +318,7 @@ public sealed partial class GpuModelWorkspacePreviewControl : UserControl
             }
 
             UpdateRotationPresentation();
-            if (_gpuReady) _sceneView?.RenderScene(forceRebuild: true);
+            if (_gpuReady) _sceneView?.RenderScene(forceRender: true);
         }
 
         if (change.Property == GizmoModeProperty
@@ -369,7 +369,7 @@ public sealed partial class GpuModelWorkspacePreviewControl : UserControl
             if (Snapshot is { } snapshot)
             {
                 UpdateBuildPlate(snapshot.BuildVolume, snapshot.CoordinateOriginMode);
-                if (_gpuReady) _sceneView?.RenderScene(forceRebuild: true);
+                if (_gpuReady) _sceneView?.RenderScene(forceRender: true);
             }
         }
 
@@ -390,7 +390,7 @@ public sealed partial class GpuModelWorkspacePreviewControl : UserControl
             if (Snapshot is { } snapshot)
             {
                 RebuildFeatures(snapshot);
-                if (_gpuReady) _sceneView?.RenderScene(forceRebuild: true);
+                if (_gpuReady) _sceneView?.RenderScene(forceRender: true);
             }
         }
 
@@ -414,7 +414,7 @@ public sealed partial class GpuModelWorkspacePreviewControl : UserControl
                 }
 
                 RebuildFeatures(snapshot);
-                if (_gpuReady) _sceneView?.RenderScene(forceRebuild: true);
+                if (_gpuReady) _sceneView?.RenderScene(forceRender: true);
             }
         }
     }
@@ -726,7 +726,7 @@ public sealed partial class GpuModelWorkspacePreviewControl : UserControl
             _pendingGizmoUpdate = null;
             // A pending drag has not moved anything yet, so the preview geometry is committed and
             // no cancel event is raised.
-            EndTransientGesturePreview(commitGeometry: true);
+            EndTransientGesturePreview(restore: false);
             _dragStartOnPlane = null;
             _dragRotationGeometry = null;
             _dragSelectionPivot = null;

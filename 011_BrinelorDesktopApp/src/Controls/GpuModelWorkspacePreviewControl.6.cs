@@ -115,9 +115,9 @@ public sealed partial class GpuModelWorkspacePreviewControl : UserControl
     private StandardMaterial FacePaintMaterial(WorkspaceFacePaintKind kind, int extruderIndex) =>
         kind switch
         {
-            WorkspaceFacePaintKind.Support => _supportMaterial!,
-            WorkspaceFacePaintKind.Blocker => _blockerMaterial!,
-            WorkspaceFacePaintKind.Filament => ResolveFilamentPaintMaterial(extruderIndex),
+            WorkspaceFacePaintKind.SupportEnforcer => _supportMaterial!,
+            WorkspaceFacePaintKind.SupportBlocker => _blockerMaterial!,
+            WorkspaceFacePaintKind.MaterialExtruder => ResolveFilamentPaintMaterial(extruderIndex),
             WorkspaceFacePaintKind.Seam => _seamMaterial!,
             _ => _blockerMaterial!,
         };
@@ -195,11 +195,11 @@ public sealed partial class GpuModelWorkspacePreviewControl : UserControl
     /// <summary>
     /// Ranks paint kinds: Filament is highest, then Blocker, Support and Seam. Unknown kinds get 0.
     /// </summary>
-    private static int FacePaintPriority(WorkspaceFacePaintKind kind) => kind switch
+    internal static int FacePaintPriority(WorkspaceFacePaintKind kind) => kind switch
     {
-        WorkspaceFacePaintKind.Filament => 4,
-        WorkspaceFacePaintKind.Blocker => 3,
-        WorkspaceFacePaintKind.Support => 2,
+        WorkspaceFacePaintKind.MaterialExtruder => 4,
+        WorkspaceFacePaintKind.SupportBlocker => 3,
+        WorkspaceFacePaintKind.SupportEnforcer => 2,
         WorkspaceFacePaintKind.Seam => 1,
         _ => 0,
     };

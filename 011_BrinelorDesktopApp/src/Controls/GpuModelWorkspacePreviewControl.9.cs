@@ -23,7 +23,7 @@ public sealed partial class GpuModelWorkspacePreviewControl
     {
         ReportRotationGuide(null, null);
         _gizmoFrameScheduler?.Cancel();
-        var endedGesture = _workspaceErrorGestureState.End(succeeded: !restore);
+        var endedGesture = _workspaceErrorGestureState.End(waitForFormalSnapshot: !restore);
         // Suppression is released when the gesture is restored or when the gesture state reports
         // it actually ended. A successful end that ended nothing keeps the highlights hidden until
         // a different committed snapshot arrives.
@@ -58,7 +58,7 @@ public sealed partial class GpuModelWorkspacePreviewControl
             {
                 // forceUpload makes the restored transforms reach the GPU even when nothing else
                 // changed.
-                _sceneView?.RenderScene(forceRender: true, forceUpload: true);
+                _sceneView?.RenderScene(forceRender: true, forceUpdate: true);
             }
         }
         // After this reset the next gesture starts from an identity post-transform and a zero
@@ -144,7 +144,7 @@ public sealed partial class GpuModelWorkspacePreviewControl
             // material is only reassigned, never disposed here.
             var previewMaterial = ResolveRenderMaterial(
                 renderMesh,
-                isSelected: false,
+                isOverlap: false,
                 out var ownedPreviewMaterial,
                 out _);
             entry.Node.Material = previewMaterial;
@@ -278,7 +278,7 @@ public sealed partial class GpuModelWorkspacePreviewControl
         RebuildFeatures(snapshot);
         if (_gpuReady)
         {
-            _sceneView.RenderScene(forceRender: true, forceUpload: true);
+            _sceneView.RenderScene(forceRender: true, forceUpdate: true);
         }
     }
 

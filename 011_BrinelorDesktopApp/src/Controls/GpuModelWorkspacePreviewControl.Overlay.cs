@@ -48,11 +48,11 @@ public sealed partial class GpuModelWorkspacePreviewControl
         // CONTRACT.DESIGN.md Surfaces — pick-session viewport chrome. The
         // tip is an inverse surface; geometry follows the pointer.
         IBrush Brush(string key, IBrush fallback)
-            => TryFindResource(key, ActualThemeVariant, out var raw) && raw is IBrush brush
+            => this.TryFindResource(key, ActualThemeVariant, out var raw) && raw is IBrush brush
                 ? brush : fallback;
         var background = Brush("Pp.Brush.Inverse.ToastBackground", Brushes.Black);
         var foreground = Brush("Pp.Brush.Text.OnPrimary", Brushes.White);
-        var padding = TryFindResource("Pp.Thickness.Tooltip", out var raw2) && raw2 is Thickness thickness
+        var padding = this.TryFindResource("Pp.Thickness.Tooltip", out var raw2) && raw2 is Thickness thickness
             ? thickness : new Thickness(8, 6);
         var offset = BrepPickTolerance() + Token("Pp.Space.4", 4d);
         Control overlay = new Border

@@ -29,6 +29,7 @@ using Brinelor.Desktop.App.Services;
 using Brinelor.Desktop.Resources;
 using Brinelor.Desktop.Workspace;
 using Brinelor.Desktop.App.Editor;
+using Brinelor.Desktop.App.ViewModels;
 
 namespace Brinelor.Desktop.App.Controls;
 
@@ -49,7 +50,7 @@ public sealed partial class GpuModelWorkspacePreviewControl : UserControl
     private Telrabex.SharpEngine.Vulkan.VulkanDevice _observedDevice;
     private bool _deviceLost;
 
-    private readonly WorkspaceRotationGuideTracker _rotationGuide = new(Rotation90Count);
+    private readonly WorkspaceRotationGuideTracker _rotationGuide = new();
     private RotationPlatePresentation _rotationPlatePresentation;
 
     private readonly SharpEngineSceneView _sceneView;
@@ -65,34 +66,34 @@ public sealed partial class GpuModelWorkspacePreviewControl : UserControl
     private readonly Border _gizmoCenterAnchor;
     private readonly Rectangle _boxSelectionRectangle;
     private readonly GroupNode _objectRoot = new("BrineLorObjects");
-    private readonly StandardMaterial _modelMaterial = CreateModelMaterial();
-    private readonly StandardMaterial _selectedMaterial = new(System.Drawing.Color.FromArgb(34, 197, 94));
-    private readonly StandardMaterial _overlapMaterial = new(System.Drawing.Color.FromArgb(220, 38, 38));
-    private readonly StandardMaterial _plateMaterial = new(System.Drawing.Color.FromArgb(175, 189, 204));
-    private readonly DirectionalLight _keyLight = new(new Vector3(-0.32f, -0.48f, -0.82f), System.Drawing.Color.FromArgb(247, 250, 255));
-    private readonly DirectionalLight _fillLight = new(new Vector3(0.62f, 0.28f, -0.74f), System.Drawing.Color.FromArgb(150, 176, 205));
-    private readonly DirectionalLight _studioHighlightLight = new(new Vector3(0.08f, 0.76f, -0.49f), System.Drawing.Color.FromArgb(255, 255, 255));
-    private readonly LineMaterial _gridMaterial = new(System.Drawing.Color.FromArgb(160, 170, 184));
-    private readonly LineMaterial _majorGridMaterial = new(System.Drawing.Color.FromArgb(138, 153, 172));
-    private readonly LineMaterial _buildVolumeCageMaterial = new(System.Drawing.Color.FromArgb(42, 112, 166));
-    private readonly LineMaterial _plateAxisXMaterial = new(System.Drawing.Color.FromArgb(214, 56, 56));
-    private readonly LineMaterial _plateAxisYMaterial = new(System.Drawing.Color.FromArgb(44, 145, 72));
-    private readonly StandardMaterial _modifierMaterial = new(System.Drawing.Color.FromArgb(28, 104, 168));
-    private readonly StandardMaterial _supportMaterial = new(System.Drawing.Color.FromArgb(214, 120, 24));
-    private readonly StandardMaterial _blockerMaterial = new(System.Drawing.Color.FromArgb(214, 62, 68));
-    private readonly StandardMaterial _materialPaintMaterial = new(System.Drawing.Color.FromArgb(178, 126, 42));
-    private readonly StandardMaterial _seamMaterial = new(System.Drawing.Color.FromArgb(130, 84, 36));
-    private readonly StandardMaterial _measurementMaterial = new(System.Drawing.Color.FromArgb(226, 126, 24));
-    private readonly StandardMaterial _cutPlaneMaterial = new(System.Drawing.Color.FromArgb(235, 170, 40));
-    private readonly StandardMaterial _plugConnectorMaterial = new(System.Drawing.Color.FromArgb(44, 194, 216));
-    private readonly StandardMaterial _dowelConnectorMaterial = new(System.Drawing.Color.FromArgb(180, 98, 42));
-    private readonly StandardMaterial _snapConnectorMaterial = new(System.Drawing.Color.FromArgb(162, 74, 196));
-    private readonly StandardMaterial _grooveMaterial = new(System.Drawing.Color.FromArgb(128, 72, 196));
-    private readonly StandardMaterial _axisXMaterial = new(System.Drawing.Color.FromArgb(214, 56, 56));
-    private readonly StandardMaterial _axisYMaterial = new(System.Drawing.Color.FromArgb(44, 145, 72));
-    private readonly StandardMaterial _axisZMaterial = new(System.Drawing.Color.FromArgb(44, 117, 209));
-    private readonly StandardMaterial _selectionMaterial = new(System.Drawing.Color.FromArgb(250, 204, 21));
-    private readonly StandardMaterial _primeTowerMaterial = new(System.Drawing.Color.FromArgb(255, 160, 64));
+    private readonly StandardMaterial _modelMaterial;
+    private readonly StandardMaterial _selectedMaterial = new(new Color3(34 / 255f, 197 / 255f, 94 / 255f));
+    private readonly StandardMaterial _overlapMaterial = new(new Color3(220 / 255f, 38 / 255f, 38 / 255f));
+    private readonly StandardMaterial _plateMaterial = new(new Color3(175 / 255f, 189 / 255f, 204 / 255f));
+    private readonly DirectionalLight _keyLight = new(new Vector3(-0.32f, -0.48f, -0.82f)) { Color = new Color3(247 / 255f, 250 / 255f, 255 / 255f) };
+    private readonly DirectionalLight _fillLight = new(new Vector3(0.62f, 0.28f, -0.74f)) { Color = new Color3(150 / 255f, 176 / 255f, 205 / 255f) };
+    private readonly DirectionalLight _studioHighlightLight = new(new Vector3(0.08f, 0.76f, -0.49f)) { Color = new Color3(255 / 255f, 255 / 255f, 255 / 255f) };
+    private readonly LineMaterial _gridMaterial = new(new Color3(160 / 255f, 170 / 255f, 184 / 255f));
+    private readonly LineMaterial _majorGridMaterial = new(new Color3(138 / 255f, 153 / 255f, 172 / 255f));
+    private readonly LineMaterial _buildVolumeCageMaterial = new(new Color3(42 / 255f, 112 / 255f, 166 / 255f));
+    private readonly LineMaterial _plateAxisXMaterial = new(new Color3(214 / 255f, 56 / 255f, 56 / 255f));
+    private readonly LineMaterial _plateAxisYMaterial = new(new Color3(44 / 255f, 145 / 255f, 72 / 255f));
+    private readonly StandardMaterial _modifierMaterial = new(new Color3(28 / 255f, 104 / 255f, 168 / 255f));
+    private readonly StandardMaterial _supportMaterial = new(new Color3(214 / 255f, 120 / 255f, 24 / 255f));
+    private readonly StandardMaterial _blockerMaterial = new(new Color3(214 / 255f, 62 / 255f, 68 / 255f));
+    private readonly StandardMaterial _materialPaintMaterial = new(new Color3(178 / 255f, 126 / 255f, 42 / 255f));
+    private readonly StandardMaterial _seamMaterial = new(new Color3(130 / 255f, 84 / 255f, 36 / 255f));
+    private readonly StandardMaterial _measurementMaterial = new(new Color3(226 / 255f, 126 / 255f, 24 / 255f));
+    private readonly StandardMaterial _cutPlaneMaterial = new(new Color3(235 / 255f, 170 / 255f, 40 / 255f));
+    private readonly StandardMaterial _plugConnectorMaterial = new(new Color3(44 / 255f, 194 / 255f, 216 / 255f));
+    private readonly StandardMaterial _dowelConnectorMaterial = new(new Color3(180 / 255f, 98 / 255f, 42 / 255f));
+    private readonly StandardMaterial _snapConnectorMaterial = new(new Color3(162 / 255f, 74 / 255f, 196 / 255f));
+    private readonly StandardMaterial _grooveMaterial = new(new Color3(128 / 255f, 72 / 255f, 196 / 255f));
+    private readonly StandardMaterial _axisXMaterial = new(new Color3(214 / 255f, 56 / 255f, 56 / 255f));
+    private readonly StandardMaterial _axisYMaterial = new(new Color3(44 / 255f, 145 / 255f, 72 / 255f));
+    private readonly StandardMaterial _axisZMaterial = new(new Color3(44 / 255f, 117 / 255f, 209 / 255f));
+    private readonly StandardMaterial _selectionMaterial = new(new Color3(250 / 255f, 204 / 255f, 21 / 255f));
+    private readonly StandardMaterial _primeTowerMaterial = new(new Color3(255 / 255f, 160 / 255f, 64 / 255f));
     private readonly Dictionary<Guid, RenderEntry> _renderEntries = [];
     private readonly Dictionary<(int ExtruderIndex, string FilamentColor), StandardMaterial> _filamentPaintMaterials = [];
     private readonly Dictionary<MeshModelNode, Guid> _nodeObjectIds = [];
@@ -154,7 +155,7 @@ public sealed partial class GpuModelWorkspacePreviewControl : UserControl
     private readonly List<StandardMesh> _gizmoMeshes = [];
     private readonly List<Polyline> _topologyOutlines = [];
     private readonly PpViewportDimensionLayer _dimensionLayer;
-    private readonly ViewportCameraInteractionController _cameraInteraction;
+    private readonly ViewportCameraInteractionController _cameraInteraction = new();
     private PointerCameraController _cameraController;
     private TargetPositionCamera _camera;
     private Canvas _overlayCanvas;
@@ -192,7 +193,7 @@ public sealed partial class GpuModelWorkspacePreviewControl : UserControl
     private readonly Dictionary<Guid, List<SceneNode>> _workspaceErrorNodes = [];
     private readonly Dictionary<Guid, WorkspaceErrorMaterialOverride> _workspaceErrorMaterialOverrides = [];
     private readonly HashSet<Guid> _suppressedWorkspaceErrorObjectIds = [];
-    private readonly TransientWorkspaceErrorSuppressionState _workspaceErrorGestureState;
+    private readonly TransientWorkspaceErrorSuppressionState _workspaceErrorGestureState = new();
     private ModelWorkspaceSnapshot _transientGestureSnapshot;
     private ModelWorkspaceSnapshot _workspaceErrorSuppressionSourceSnapshot;
     private WorkspacePoint3? _transientGesturePivot;
@@ -376,7 +377,7 @@ public sealed partial class GpuModelWorkspacePreviewControl : UserControl
                 // distance is measured to the segment and not the infinite line. For a segment
                 // from (0,0) to (10,0) and a pointer at (15,2), t = 1 and the miss is (5,2).
                 var t = Math.Clamp((offset.X * segment.X + offset.Y * segment.Y) / span, 0, 1);
-                var miss = point - (pointStart + segment * t);
+                Avalonia.Vector miss = point - (pointStart + segment * t);
                 var missDistance = miss.Length;
                 // Visibility is tested at the 3D point that corresponds to the closest screen
                 // point, lerped with the same t. An edge whose nearest part is hidden behind

@@ -85,31 +85,33 @@ public sealed partial class LoginDialogContent : TemplatedControl
         AvaloniaProperty.RegisterDirect<LoginDialogContent, PpNoticeKind>(
             nameof(EffectiveNoticeKind),
             control => control.EffectiveNoticeKind,
-            defaultValue: PpNoticeKind.Info);
+            unsetValue: PpNoticeKind.Info);
 
     /// <summary>同步密码是否隐藏的直接属性。</summary>
     public static readonly DirectProperty<LoginDialogContent, bool> IsPasswordHiddenProperty =
         AvaloniaProperty.RegisterDirect<LoginDialogContent, bool>(
             nameof(IsPasswordHidden),
             control => control.IsPasswordHidden,
-            defaultValue: false);
+            unsetValue: false);
 
     /// <summary>同步密码掩码字符的直接属性。</summary>
     public static readonly DirectProperty<LoginDialogContent, char> PasswordCharProperty =
         AvaloniaProperty.RegisterDirect<LoginDialogContent, char>(
             nameof(PasswordChar),
             control => control.PasswordChar,
-            defaultValue: '\0');
+            unsetValue: '\0');
 
     /// <summary>同步提交按钮视觉状态的直接属性。</summary>
     public static readonly DirectProperty<LoginDialogContent, bool> IsSubmitVisuallyEnabledProperty =
         AvaloniaProperty.RegisterDirect<LoginDialogContent, bool>(
             nameof(IsSubmitVisuallyEnabled),
             control => control.IsSubmitVisuallyEnabled,
-            defaultValue: false);
+            unsetValue: false);
 
     private TopLevel? _topLevel;
     private Border? _backdrop;
+    private PpButton? _signInButton;
+    private PpIconButton? _passwordToggle;
     private bool _hasNotice;
     private PpNoticeKind _effectiveNoticeKind;
     private bool _isPasswordHidden;

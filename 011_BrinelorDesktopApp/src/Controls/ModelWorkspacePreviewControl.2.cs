@@ -718,7 +718,7 @@ public sealed partial class ModelWorkspacePreviewControl : Control
     {
         ReportRotationGuide(null, null);
         var releaseErrorSuppression = _workspaceErrorGestureState.End(
-            terminal: !restore);
+            waitForFormalSnapshot: !restore);
         // Restoring always releases suppression. A completed gesture keeps it until the state
         // reports release, or until a new non-preview snapshot arrives.
         if (restore || releaseErrorSuppression)

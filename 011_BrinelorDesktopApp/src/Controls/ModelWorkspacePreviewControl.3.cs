@@ -48,7 +48,7 @@ public sealed partial class ModelWorkspacePreviewControl : Control
     {
         // Nothing is logged for a gesture that received no input and presented no frames.
         if (_transientInputEventCount == 0 && _transientPresentedFrameCount == 0) return;
-        GpuRuntimeDiagnostics.Report(FormattableString.Invariant(
+        GpuRuntimeDiagnostics.Report(string.Create(CultureInfo.InvariantCulture,
             $"MODEL_DIRECT_INTERACTION_SUMMARY|renderer=software|mode={_dragMode}|inputEvents={_transientInputEventCount}|" +
             $"previewFrames={_transientPresentedFrameCount}|maxFrameGapMs={_transientMaxFrameGapMilliseconds:0.###}|" +
             $"documentUpdates={_transientDocumentUpdateCount}|snapshotBuilds={_transientSnapshotBuildCount}|" +
@@ -301,7 +301,7 @@ public sealed partial class ModelWorkspacePreviewControl : Control
         if (axisHandles.Count == 0) axisHandles = gizmo.UniformScaleHandles;
         // The handle nearest the pointer sets the screen direction of the drag, so dragging away
         // from the centre grows the selection.
-        var vector = axisHandles.OrderBy(candidate => DistanceOnScreen(pointer, candidate)).First() - gizmo.Center;
+        Vector vector = axisHandles.OrderBy(candidate => DistanceOnScreen(pointer, candidate)).First() - gizmo.Center;
         // A span of at least 12 px keeps the scale factor from jumping when the handle sits almost
         // on the centre.
         _scaleDragSpan = Math.Max(12, vector.Length);
@@ -435,8 +435,8 @@ public sealed partial class ModelWorkspacePreviewControl : Control
                 WorkspaceTransformAxis.X => (horizontal, 0),
                 WorkspaceTransformAxis.Y => (vertical, 0),
                 WorkspaceTransformAxis.Z => (z, 0),
-                WorkspaceTransformAxis.PlanarXZ => (horizontal, z),
-                WorkspaceTransformAxis.PlanarYZ => (vertical, z),
+                WorkspaceTransformAxis.XZ => (horizontal, z),
+                WorkspaceTransformAxis.YZ => (vertical, z),
                 _ => (horizontal, vertical)
             },
             WorkspaceGizmoMode.Rotate => (0, 0),

@@ -108,15 +108,15 @@ public sealed partial class ModelWorkspacePreviewControl : Control
             _softwareOutlineSelection = (snapshot, false, selectionIndices);
         }
 
-        double selectionOuterWidth = ResourceDouble("Pp.Geometry.Selection.OuterExtent", 5d) / 2d * rasterScale;
-        double selectionInnerWidth = ResourceDouble("Pp.Geometry.Selection.InnerExtent", 3d) / 2d * rasterScale;
+        double selectionOuterWidth = Resource("Pp.Geometry.Selection.OuterExtent", 5d) / 2d * rasterScale;
+        double selectionInnerWidth = Resource("Pp.Geometry.Selection.InnerExtent", 3d) / 2d * rasterScale;
         return new(
             FeatureEdges,
             selectionIndices,
             selectionOuterWidth,
             selectionInnerWidth,
-            ResourceColor("Pp.Brush.Brand.Primary", Color.Parse("#2F6BFF")),
-            ResourceColor("Pp.Brush.Neutral.Surface", Avalonia.Media.Colors.White),
+            ColorResource("Pp.Brush.Brand.Primary", Color.Parse("#2F6BFF")),
+            ColorResource("Pp.Brush.Neutral.Surface", Avalonia.Media.Colors.White),
             rasterProjection.Scale,
             rasterScale >= 1.5,
             true);
@@ -192,7 +192,7 @@ public sealed partial class ModelWorkspacePreviewControl : Control
             // differs from the previously shown frame.
             if (!ReferenceEquals(previous?.Snapshot, request.Key.Snapshot)
                 || previous?.ForcedTransparency != request.Key.ForcedTransparency
-                || previous?.SectionViewPercent != request.Key.SectionViewPercent)
+                || previous?.Section != request.Key.Section)
             {
                 ObjectGeometryChanged?.Invoke();
             }

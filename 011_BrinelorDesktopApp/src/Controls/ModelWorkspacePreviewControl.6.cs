@@ -36,6 +36,9 @@ public sealed partial class ModelWorkspacePreviewControl : Control
         IReadOnlyList<WorkspacePreviewTriangle> triangles = key.Triangles;
 
         var stopwatch = Stopwatch.StartNew();
+        // Objects selected in the frame's transient gesture follow the frame's transient transform.
+        Brinelor.Desktop.Workspace.WorkspacePoint3 GetTransientPoint(Guid objectId, Brinelor.Desktop.Workspace.WorkspacePoint3 point) =>
+            transientSelection.Contains(objectId) ? OrcaViewportInteractionPolicy.TransformPoint(point, key.Transient) : point;
         // Guid.Empty marks a side of an overlap that should not be highlighted and is filtered
         // out. Suppressed objects never get the whole-object overlap color.
         HashSet<Guid> overlapObjects = snapshot.ObjectOverlaps
@@ -177,7 +180,7 @@ public sealed partial class ModelWorkspacePreviewControl : Control
                                  painterDepth, paints))
                     {
                         Avalonia.Media.Color leafColor = painted.Paint is null ||
-                            (painted.Paint.Kind == WorkspaceFacePaintKind.Base &&
+                            (painted.Paint.Kind == WorkspaceFacePaintKind.MaterialExtruder &&
                              painted.Paint.ExtruderIndex == 0)
                             ? color
                             : FacePaintColor(painted.Paint, key.Colors);
@@ -190,11 +193,11 @@ public sealed partial class ModelWorkspacePreviewControl : Control
                     continue;
                 }
                 WorkspaceFacePaint resolved = paints
-                    .OrderByDescending(paint => FacePaintPriority(paint.Kind))
+                    .OrderByDescending(paint => GpuModelWorkspacePreviewControl.FacePaintPriority(paint.Kind))
                     .First();
                 // Filament zero is the authored model color; treat base slot
                 // zero exactly like the no-paint path.
-                if (resolved.Kind != WorkspaceFacePaintKind.Base ||
+                if (resolved.Kind != WorkspaceFacePaintKind.MaterialExtruder ||
                     resolved.ExtruderIndex > 0)
                 {
                     color = FacePaintColor(resolved, key.Colors);

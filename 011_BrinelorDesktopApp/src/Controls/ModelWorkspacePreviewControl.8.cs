@@ -234,7 +234,7 @@ public sealed partial class ModelWorkspacePreviewControl : Control
         return DistanceOnScreen(point, new Point(start.X + num * t, start.Y + num2 * t));
     }
 
-    private static void DrawPolygon(DrawingContext context, IReadOnlyList<Point> points, IBrush brush, ImmutablePen pen)
+    private static void DrawPolygon(DrawingContext context, IReadOnlyList<Point> points, IBrush brush, IPen? pen)
     {
         var streamGeometry = new StreamGeometry();
         using (StreamGeometryContext streamGeometryContext = streamGeometry.Open())
@@ -359,6 +359,12 @@ public sealed partial class ModelWorkspacePreviewControl : Control
     private sealed class SoftwareViewportAutomationPeer : ControlAutomationPeer, IValueProvider
     {
         private ModelWorkspacePreviewControl _owner;
+
+        public SoftwareViewportAutomationPeer(ModelWorkspacePreviewControl owner)
+            : base(owner)
+        {
+            _owner = owner;
+        }
 
         /// <summary>
         /// The automation value is read-only, so SetValue always throws.

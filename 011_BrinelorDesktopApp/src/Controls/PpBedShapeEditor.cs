@@ -32,6 +32,8 @@ public sealed partial class PpBedShapeEditor : TemplatedControl
     private string _validationKey = string.Empty;
     private IReadOnlyList<Point> _validatedPoints = Array.Empty<Point>();
     private bool _isShapeValid;
+    private Button? _editButton;
+    private Button? _doneButton;
     private readonly ControlLanguageSubscription _language;
     private IDesktopLocalizationService Texts => _language.Texts;
 

@@ -48,6 +48,7 @@ public sealed partial class PpColorField : TemplatedControl
         AvaloniaProperty.RegisterDirect<PpColorField, IReadOnlyList<PpColorPaletteOption>>(nameof(PaletteOptions), field => field.PaletteOptions);
 
     private readonly Services.ControlLanguageSubscription _language;
+    private PpButton? _paletteButton;
 
     static PpColorField()
     {

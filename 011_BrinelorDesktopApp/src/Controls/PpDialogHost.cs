@@ -84,6 +84,9 @@ public sealed partial class PpDialogHost : TemplatedControl
         RoutedEvent.Register<PpDialogHost, RoutedEventArgs>(nameof(Closed), RoutingStrategies.Bubble);
 
     private Border? _backdrop;
+    private PpButton? _confirmButton;
+    private PpButton? _cancelButton;
+    private PpIconButton? _closeButton;
     private TopLevel? _topLevel;
     private readonly ControlLanguageSubscription _language;
 

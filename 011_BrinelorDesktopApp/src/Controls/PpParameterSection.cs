@@ -6,6 +6,8 @@ namespace Brinelor.Desktop.App.Controls;
 
 public sealed partial class PpParameterSection : HeaderedContentControl
 {
+    private PpButton? _sectionToggle;
+
     /// <summary>
     /// Sections start expanded.
     /// </summary>

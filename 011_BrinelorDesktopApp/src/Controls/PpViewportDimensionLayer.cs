@@ -1,6 +1,7 @@
 using System.Globalization;
 using System.Linq;
 using System.Numerics;
+using Vector = Avalonia.Vector;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Media;

@@ -1,4 +1,5 @@
 using Avalonia;
+using Avalonia.Controls;
 using Avalonia.Media;
 
 namespace Brinelor.Desktop.App.Controls;

@@ -117,8 +117,8 @@ public static class BagClipSettingsPresentation
     /// 不改任何模型值。
     /// </summary>
     public static TemplateSettingsPresentation Definition { get; } = new(
-        globalTokensHeader: "Design.BagClip",
-        tabs:
+        AutomationPrefix: "Design.BagClip",
+        Tabs:
         [
             new TemplateSettingsTab("bag", "袋口与尺寸",
             [

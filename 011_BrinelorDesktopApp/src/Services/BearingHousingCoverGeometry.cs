@@ -65,7 +65,7 @@ internal static class BearingHousingCoverGeometry
         // dropped.
         if (!double.IsFinite(chain.D) || chain.D <= 0 || !double.IsFinite(chain.AxisX) || !double.IsFinite(chain.AxisZ)) return null;
         var rimRadius = chain.D / 2;
-        var rim = BearingHousingCurves.CircleRing(chain.AxisX, chain.AxisZ, rimRadius, BearingHousingCurves.Segments(rimRadius)).Select(p => new Vector2((float)p.X, (float)p.Y)).ToArray();
+        var rim = BearingHousingCurves.CircleRing(chain.AxisX, chain.AxisZ, rimRadius, BearingHousingCurves.Segments(rimRadius, 0.01)).Select(p => new Vector2((float)p.X, (float)p.Y)).ToArray();
         return Cover(CookieCutterPlanar.Union(all), CookieCutterPlanar.Union(accent), rim);
     }
     internal static Paths64 AxialProjection(BearingHousingMemberCells cells)

@@ -41,7 +41,7 @@ public static class BleRuntimeDiagnostics
             result = new
             {
                 supported = scan.IsSupported,
-                available = scan.IsAvailable,
+                available = scan.IsAdapterAvailable,
                 candidateCount = scan.Candidates.Count,
                 potentialBrinelorCount = scan.Candidates.Count(
                     candidate => candidate.IsPotentialBrinelor),

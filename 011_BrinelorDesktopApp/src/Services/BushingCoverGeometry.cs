@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Numerics;
+using TorviNia.Geometry.Templates;
 using TorviNia.Core.Templates;
 using TorviNia.Geometry.Templates.Bushing;
 using Brinelor.Desktop.Content.DesignTemplates;

@@ -176,8 +176,8 @@ public static class CadDisplayText
                     ? "Design.Item.NoObjects"
                     : row.ItemPurpose switch
                     {
-                        CadPartPurpose.PurchasedPart => "Design.Item.Purpose.Purchased",
-                        CadPartPurpose.InspectionReference => "Design.Item.Purpose.Reference",
+                        CadPartPurpose.Purchased => "Design.Item.Purpose.Purchased",
+                        CadPartPurpose.Reference => "Design.Item.Purpose.Reference",
                         _ => "Design.Item.TreePurpose.Printed"
                     }];
         }
@@ -254,7 +254,7 @@ public static class CadDisplayText
         => texts[mode switch
         {
             CadReferenceWorkspaceMode.FollowSlicingTarget => "Cad.Reference.Follow",
-            CadReferenceWorkspaceMode.BuiltInSlicingProfile => "Cad.Reference.Profile",
+            CadReferenceWorkspaceMode.PrinterProfile => "Cad.Reference.Profile",
             CadReferenceWorkspaceMode.Custom => "Cad.Reference.Custom",
             CadReferenceWorkspaceMode.Generic => "Cad.Reference.Generic",
             _ => "Cad.Reference.Unknown"

@@ -683,8 +683,8 @@ internal static class DesignTemplateDisplayText
         // handling of missing keys.
         return texts[template.Contract.ResultKind switch
         {
-            TemplateResultKind.Editable => "Template.Result.Editable",
-            TemplateResultKind.ImportedMesh => "Template.Result.Mesh",
+            TemplateResultKind.EditableCadObjects => "Template.Result.Editable",
+            TemplateResultKind.GeneratedMesh => "Template.Result.Mesh",
             _ => "Template.Result.AiProposal"
         }];
     }

@@ -93,7 +93,7 @@ public sealed class DesignTextExtension : MarkupExtension
                 {
                     CadTemplateInsertMode.NewItem => "Template.Mode.NewItem",
                     CadTemplateInsertMode.ReplaceItem => "Template.Mode.ReplaceItem",
-                    CadTemplateInsertMode.AddItem => "Template.Mode.AddItem",
+                    CadTemplateInsertMode.AddToCurrent => "Template.Mode.AddItem",
                     _ => "Template.Mode.ReplaceProject"
                 }],
                 "CadShape" when values[0] is CadShapeOption shape =>

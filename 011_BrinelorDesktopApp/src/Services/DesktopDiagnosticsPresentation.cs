@@ -26,17 +26,17 @@ internal static class DesktopDiagnosticsPresentation
         var key = status.Code switch
         {
             DesktopApplicationSettingsStoreStatusCode.NotLoaded => "Diagnostics.Settings.NotLoaded",
-            DesktopApplicationSettingsStoreStatusCode.FirstRun => "Diagnostics.Settings.FirstRun",
-            DesktopApplicationSettingsStoreStatusCode.InvalidSize => "Diagnostics.Settings.InvalidSize",
-            DesktopApplicationSettingsStoreStatusCode.IncompatibleVersion =>
+            DesktopApplicationSettingsStoreStatusCode.FirstRunDefaults => "Diagnostics.Settings.FirstRun",
+            DesktopApplicationSettingsStoreStatusCode.InvalidSizeFallback => "Diagnostics.Settings.InvalidSize",
+            DesktopApplicationSettingsStoreStatusCode.IncompatibleVersionFallback =>
                 "Diagnostics.Settings.IncompatibleVersion",
-            DesktopApplicationSettingsStoreStatusCode.InvalidRuntime => "Diagnostics.Settings.InvalidRuntime",
-            DesktopApplicationSettingsStoreStatusCode.InvalidProfile => "Diagnostics.Settings.InvalidProfile",
+            DesktopApplicationSettingsStoreStatusCode.InvalidRuntimeFallback => "Diagnostics.Settings.InvalidRuntime",
+            DesktopApplicationSettingsStoreStatusCode.InvalidProfileFallback => "Diagnostics.Settings.InvalidProfile",
             DesktopApplicationSettingsStoreStatusCode.Migrated => "Diagnostics.Settings.MigratedUnknown",
             DesktopApplicationSettingsStoreStatusCode.Loaded => "Diagnostics.Settings.Loaded",
-            DesktopApplicationSettingsStoreStatusCode.Corrupt => "Diagnostics.Settings.Corrupt",
-            DesktopApplicationSettingsStoreStatusCode.Unreadable => "Diagnostics.Settings.Unreadable",
-            DesktopApplicationSettingsStoreStatusCode.NoPermission => "Diagnostics.Settings.NoPermission",
+            DesktopApplicationSettingsStoreStatusCode.CorruptFallback => "Diagnostics.Settings.Corrupt",
+            DesktopApplicationSettingsStoreStatusCode.IoFallback => "Diagnostics.Settings.Unreadable",
+            DesktopApplicationSettingsStoreStatusCode.PermissionFallback => "Diagnostics.Settings.NoPermission",
             DesktopApplicationSettingsStoreStatusCode.Saved => "Diagnostics.Settings.Saved",
             _ => "Diagnostics.Settings.NotLoaded"
         };

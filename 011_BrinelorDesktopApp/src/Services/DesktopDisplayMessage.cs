@@ -40,6 +40,8 @@ internal sealed class DesktopDisplayMessage
 
     internal string? Key { get; }
 
+    internal static DesktopDisplayMessage Empty { get; } = Raw(string.Empty);
+
     internal static DesktopDisplayMessage Raw(string text)
     {
         return new DesktopDisplayMessage(null, text, []);

@@ -115,6 +115,14 @@ public sealed record DesktopTemplateFontFace(
 /// <summary>A typed failure between the control and the font cache.</summary>
 public sealed class TemplateFontException : InvalidOperationException
 {
+    public TemplateFontException(TemplateFontFailure kind, string resourceKey)
+        : base(resourceKey)
+    {
+        Kind = kind;
+        ResourceKey = resourceKey;
+        Presentation = DesktopDisplayMessage.Resource(resourceKey);
+    }
+
     public TemplateFontFailure Kind { get; }
 
     public string ResourceKey { get; }

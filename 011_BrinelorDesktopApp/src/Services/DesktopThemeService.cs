@@ -14,7 +14,7 @@ namespace Brinelor.Desktop.App.Services
     public sealed class DesktopThemeService
     {
         public void Apply(DesktopThemePreference preference,
-                          DesktopUiScalePreference uiScale = DesktopUiScalePreference.P100)
+                          DesktopUiScalePreference uiScale = DesktopUiScalePreference.Scale100)
         {
             var application = Application.Current ??
                 throw new InvalidOperationException("Avalonia 应用尚未初始化。");
@@ -31,15 +31,15 @@ namespace Brinelor.Desktop.App.Services
             {
                 DesktopThemePreference.Light  => ThemeVariant.Light,
                 DesktopThemePreference.Dark    => ThemeVariant.Dark,
-                DesktopThemePreference.Default => ThemeVariant.Default,
+                DesktopThemePreference.System => ThemeVariant.Default,
                 _ => throw new ArgumentOutOfRangeException(nameof(preference)),
             };
             IResourceProvider profile = uiScale switch
             {
-                DesktopUiScalePreference.P100 => new PpScale100(),
-                DesktopUiScalePreference.P125 => new PpScale125(),
-                DesktopUiScalePreference.P150 => new PpScale150(),
-                DesktopUiScalePreference.P200 => new PpScale200(),
+                DesktopUiScalePreference.Scale100 => new PpScale100(),
+                DesktopUiScalePreference.Scale125 => new PpScale125(),
+                DesktopUiScalePreference.Scale150 => new PpScale150(),
+                DesktopUiScalePreference.Scale200 => new PpScale200(),
                 _ => throw new ArgumentOutOfRangeException(nameof(uiScale)),
             };
             // The scale profile is located by the marker key it defines, not by position, so the

@@ -36,12 +36,12 @@ public static class GalleryRuntimeDiagnostics
             http.DefaultRequestHeaders.UserAgent.ParseAdd("BrinelorDesktop/0.1");
             var gallery = new DesktopGalleryService(http, options);
             IReadOnlyList<DesktopGalleryCategory> categories = await gallery.GetCategoriesAsync(cancellationToken);
-            DesktopGalleryPage page = await gallery.BrowseAsync(pageIndex: 0, pageSize: 12, cancellationToken: cancellationToken);
+            DesktopGalleryPage page = await gallery.BrowseAsync(pageIndex: 0, perPage: 12, searchText: null, categoryId: null, cancellationToken: cancellationToken);
             // Loads two pages so that the distinct-id counts can show whether paging returns
             // overlapping items.
-            DesktopGalleryPage secondPage = await gallery.BrowseAsync(pageIndex: 1, pageSize: 12, cancellationToken: cancellationToken);
-            DesktopGalleryThemePage themePage = await gallery.BrowseFeaturedThemesAsync(pageIndex: 0, pageSize: 12, cancellationToken: cancellationToken);
-            DesktopGalleryThemePage secondThemePage = await gallery.BrowseFeaturedThemesAsync(pageIndex: 1, pageSize: 12, cancellationToken: cancellationToken);
+            DesktopGalleryPage secondPage = await gallery.BrowseAsync(pageIndex: 1, perPage: 12, searchText: null, categoryId: null, cancellationToken: cancellationToken);
+            DesktopGalleryThemePage themePage = await gallery.BrowseFeaturedThemesAsync(pageIndex: 0, perPage: 12, cancellationToken: cancellationToken);
+            DesktopGalleryThemePage secondThemePage = await gallery.BrowseFeaturedThemesAsync(pageIndex: 1, perPage: 12, cancellationToken: cancellationToken);
             byte[]? thumbnail = page.Items.Count > 0
                 ? await gallery.DownloadThumbnailAsync(page.Items[0], cancellationToken)
                 : null;

@@ -113,8 +113,8 @@ public static class HolidayPendantSettingsPresentation
     /// readout "summary" but keep distinct group ids.
     /// </summary>
     public static TemplateSettingsPresentation Definition { get; } = new(
-        driverId: "Design.HolidayPendant",
-        tabs:
+        AutomationPrefix: "Design.HolidayPendant",
+        Tabs:
         [
             new TemplateSettingsTab(
                 "shape",

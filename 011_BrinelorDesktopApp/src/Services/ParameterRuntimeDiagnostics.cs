@@ -33,14 +33,14 @@ public static class ParameterRuntimeDiagnostics
             var settings = catalog.LoadOrca(profileDirectory, "0.20mm Normal @TINA2S", "Generic PLA @TINA2S", "TINA2S");
             // With no filter criteria the full scope must equal the loaded setting count; the
             // success check relies on this.
-            var full = EngineSettingFilter.Apply(settings, new HashSet<string>(StringComparer.Ordinal), new HashSet<string>(StringComparer.Ordinal), new EngineSettingFilterCriteria(), null);
-            var objectScope = EngineSettingFilter.Apply(settings, new HashSet<string>(StringComparer.Ordinal), new HashSet<string>(StringComparer.Ordinal), new EngineSettingFilterCriteria(MeshOnly: true), null);
-            var search = EngineSettingFilter.Apply(settings, new HashSet<string>(StringComparer.Ordinal), new HashSet<string>(StringComparer.Ordinal), new EngineSettingFilterCriteria("wall line"), null);
+            var full = EngineSettingFilter.Apply(settings, new HashSet<string>(StringComparer.Ordinal), new HashSet<string>(StringComparer.Ordinal), new EngineSettingFilterCriteria(string.Empty, string.Empty, false, false), null);
+            var objectScope = EngineSettingFilter.Apply(settings, new HashSet<string>(StringComparer.Ordinal), new HashSet<string>(StringComparer.Ordinal), new EngineSettingFilterCriteria(string.Empty, string.Empty, false, PerMeshOnly: true), null);
+            var search = EngineSettingFilter.Apply(settings, new HashSet<string>(StringComparer.Ordinal), new HashSet<string>(StringComparer.Ordinal), new EngineSettingFilterCriteria("wall line", string.Empty, false, false), null);
             // The first per-mesh setting stands in as the user-modified key; with no per-mesh
             // settings the modified filter must return zero.
             var modifiedKey = objectScope.Settings.FirstOrDefault()?.NativeKey;
             var modifiedKeys = modifiedKey is null ? (IReadOnlySet<string>)new HashSet<string>(StringComparer.Ordinal) : new HashSet<string>([modifiedKey], StringComparer.Ordinal);
-            var modified = EngineSettingFilter.Apply(settings, modifiedKeys, new HashSet<string>(StringComparer.Ordinal), new EngineSettingFilterCriteria(ModifiedOnly: true, MeshOnly: true), null);
+            var modified = EngineSettingFilter.Apply(settings, modifiedKeys, new HashSet<string>(StringComparer.Ordinal), new EngineSettingFilterCriteria(string.Empty, string.Empty, ModifiedOnly: true, PerMeshOnly: true), null);
             Directory.CreateDirectory(temporaryDirectory);
             var multiFilament = new OrcaProfileCompiler().Compile(
                 profileDirectory,

@@ -137,7 +137,7 @@ internal static class PlantClipCoverGeometry
             return [];
         }
 
-        var source = band ? pair.Band : pair.Outer;
+        var source = band ? pair.Band : pair.Base;
         return source is null
             ? []
             : source.Select(r => r.Select(p => V(

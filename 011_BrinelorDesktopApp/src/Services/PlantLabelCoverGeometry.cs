@@ -68,7 +68,7 @@ internal static class PlantLabelCoverGeometry
         if (model.Insert is not null)
         {
             // Only the insert is shifted; the body stays at its own origin.
-            double dy = model.InsertShown.Y;
+            double dy = model.InsertShown?.Y ?? 0.0;
             foreach (var path in model.Insert.Solid.Layers[0].Region)
                 yield return path.Select(p => V(PlantLabelPlanar.U(p.X), PlantLabelPlanar.U(p.Y) + dy)).ToArray();
         }
@@ -79,7 +79,7 @@ internal static class PlantLabelCoverGeometry
     {
         ArgumentNullException.ThrowIfNull(model);
         if (model.Area.Count < 3) return [];
-        double dy = model.IsInsert ? model.InsertShown.Y : 0.0;
+        double dy = model.IsInsert ? model.InsertShown?.Y ?? 0.0 : 0.0;
         var region = model.Area.Select(p => V(p.X, p.Y + dy)).ToArray();
         // Offsetting inward by 0.6 and subtracting leaves a band 0.6 wide; an area narrower than
         // 1.2 across may lose its hole and stay filled.

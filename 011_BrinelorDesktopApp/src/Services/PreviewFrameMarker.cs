@@ -61,7 +61,7 @@ internal sealed class PreviewFrameMarker : IDisposable
         const int Cells = 52;
         // Pixel coordinates are truncated to whole values so cells land on pixel boundaries.
         var position = new Vector2((int)(_view.Width * 0.5), (int)(_view.Height * 0.9));
-        _sprites.Begin(duplicateUsedSpritesParts: true, expectedSpriteCount: Cells);
+        _sprites.Begin(useAbsoluteCoordinates: true, commandsCount: Cells);
         for (var cell = 0; cell < Cells; ++cell)
             _sprites.DrawRectangle(position + new Vector2(cell * 4f, 0f), new Vector2(4f, 8f),
                 CellColor(timestamp, cell), 0, false);

@@ -120,11 +120,11 @@ internal static class SendRuntimePresentation
     internal static DesktopDisplayMessage CreateProgressMessage(Brinelor.Desktop.Devices.PrintDispatchProgress progress) => progress.Stage switch
     {
         Brinelor.Desktop.Devices.PrintDispatchStage.Preflight => DesktopDisplayMessage.Resource("Send.Runtime.Progress.Preflight"),
-        Brinelor.Desktop.Devices.PrintDispatchStage.DeviceCheck => DesktopDisplayMessage.Resource("Send.Runtime.Progress.CheckingDevice"),
-        Brinelor.Desktop.Devices.PrintDispatchStage.Upload => DesktopDisplayMessage.Resource("Send.Runtime.Progress.Uploading", Math.Clamp(progress.Percent, 0, 100)),
-        Brinelor.Desktop.Devices.PrintDispatchStage.Verification => DesktopDisplayMessage.Resource("Send.Runtime.Progress.Verifying"),
-        Brinelor.Desktop.Devices.PrintDispatchStage.Start => DesktopDisplayMessage.Resource("Send.Runtime.Progress.Starting"),
-        Brinelor.Desktop.Devices.PrintDispatchStage.Confirmation => DesktopDisplayMessage.Resource("Send.Runtime.Progress.Confirming"),
+        Brinelor.Desktop.Devices.PrintDispatchStage.CheckingDevice => DesktopDisplayMessage.Resource("Send.Runtime.Progress.CheckingDevice"),
+        Brinelor.Desktop.Devices.PrintDispatchStage.Uploading => DesktopDisplayMessage.Resource("Send.Runtime.Progress.Uploading", Math.Clamp(progress.Percent, 0, 100)),
+        Brinelor.Desktop.Devices.PrintDispatchStage.Verifying => DesktopDisplayMessage.Resource("Send.Runtime.Progress.Verifying"),
+        Brinelor.Desktop.Devices.PrintDispatchStage.Starting => DesktopDisplayMessage.Resource("Send.Runtime.Progress.Starting"),
+        Brinelor.Desktop.Devices.PrintDispatchStage.Confirming => DesktopDisplayMessage.Resource("Send.Runtime.Progress.Confirming"),
         Brinelor.Desktop.Devices.PrintDispatchStage.Completed => DesktopDisplayMessage.Resource("Send.Runtime.Progress.Completed"),
         Brinelor.Desktop.Devices.PrintDispatchStage.Failed => DesktopDisplayMessage.Resource("Send.Runtime.Progress.Failed"),
         _ => DesktopDisplayMessage.Resource("Send.Runtime.Progress.Preflight")

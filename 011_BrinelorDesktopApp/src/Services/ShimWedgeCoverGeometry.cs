@@ -90,19 +90,19 @@ internal static class ShimWedgeCoverGeometry
             {
                 // Groove floors follow the wedge top line, measured down from zTop and scaled like
                 // the profile, so a slot whose ends sit at different heights gets a sloped floor.
-                double z0 = (model.HeightAt(slot.X0) - zTop) * ZScale;
-                double z1 = (model.HeightAt(slot.X1) - zTop) * ZScale;
+                double z0 = (model.HeightAt(slot.X1) - zTop) * ZScale;
+                double z1 = (model.HeightAt(slot.X2) - zTop) * ZScale;
                 // Each groove reaches one unit above the taller end, so the difference cuts clean
                 // through the top edge instead of leaving a thin sliver.
                 grooves.Add(
                 [
-                    V(slot.X0, z0), V(slot.X1, z1),
-                    V(slot.X1, Math.Max(model.H0, model.H1) * ZScale + 1),
-                    V(slot.X0, Math.Max(model.H0, model.H1) * ZScale + 1)
+                    V(slot.X1, z0), V(slot.X2, z1),
+                    V(slot.X2, Math.Max(model.H0, model.H1) * ZScale + 1),
+                    V(slot.X1, Math.Max(model.H0, model.H1) * ZScale + 1)
                 ]);
                 // Slot cut-outs are inset by offset from both long edges of the plan rectangle, so
                 // an offset of at least half the width leaves no cut-out.
-                plan.Add(Rect(planLeft + slot.X0, yOffset + offset, planLeft + slot.X1, yOffset + w - offset));
+                plan.Add(Rect(planLeft + slot.X1, yOffset + offset, planLeft + slot.X2, yOffset + w - offset));
             }
         }
 

@@ -49,7 +49,7 @@ internal static class SlicingOperationPresentation
         progress.Code switch
         {
             PlateBatchSliceProgressCode.Preparing => "Task.Slicing.Batch.Stage.Preparing",
-            PlateBatchSliceProgressCode.Slicing => progress.SliceStage switch
+            PlateBatchSliceProgressCode.SliceStage => progress.SliceStage switch
             {
                 SliceStage.Preparing => "Task.Slicing.Batch.Stage.Slice.Preparing",
                 SliceStage.Slicing => "Task.Slicing.Batch.Stage.Slice.Slicing",
@@ -62,7 +62,7 @@ internal static class SlicingOperationPresentation
             PlateBatchSliceProgressCode.EmptySkipped => "Task.Slicing.Batch.Stage.EmptySkipped",
             PlateBatchSliceProgressCode.Ready => "Task.Slicing.Batch.Stage.Ready",
             PlateBatchSliceProgressCode.Rejected => "Task.Slicing.Batch.Stage.Rejected",
-            PlateBatchSliceProgressCode.Failed => "Task.Slicing.Batch.Stage.Failed",
+            PlateBatchSliceProgressCode.FailedContinue => "Task.Slicing.Batch.Stage.Failed",
             _ => throw new ArgumentOutOfRangeException(nameof(progress), progress.Code, null)
         },
         progress.PlateNumber,

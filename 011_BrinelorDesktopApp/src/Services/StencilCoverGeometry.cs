@@ -150,7 +150,7 @@ internal static class StencilCoverGeometry
     private static TemplateTextOutline Shape(DesktopTemplateFontFace face, string text)
     {
         // Outlines are shaped at a fixed em size of 32.
-        const double emSize = 32;
+        const int emSize = 32;
         return Fonts.ShapeRunesAsync(face, text, emSize).GetAwaiter().GetResult();
     }
 

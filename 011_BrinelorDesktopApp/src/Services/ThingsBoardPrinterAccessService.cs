@@ -223,7 +223,7 @@ public sealed class ThingsBoardPrinterAccessService :
             : !string.IsNullOrWhiteSpace(rawState);
         var (completion, remaining, fileName, stateName) = ParseJobInfo(rawJob);
         return new PrinterRuntimeSnapshot(
-            BelrarenProtocolKind.Wpcp,
+            BelrarenProtocolKind.WpcpV2,
             online ? ParsePrinterState(stateName ?? rawState) : BelrarenPrinterState.Offline,
             online,
             NormalizeTemperature(nozzle),
@@ -309,7 +309,7 @@ public sealed class ThingsBoardPrinterAccessService :
             PrinterControlCommand.Pause => new { api = "job", command = "pause" },
             PrinterControlCommand.Resume => new { api = "job", command = "resume" },
             PrinterControlCommand.Cancel => new { api = "job", command = "cancel" },
-            PrinterControlCommand.SetNozzleTemperature => new { api = "printer", command = "heat", heater = "tool0", target = request.TargetTemperatureCelsius },
+            PrinterControlCommand.SetHotendTemperature => new { api = "printer", command = "heat", heater = "tool0", target = request.TargetTemperatureCelsius },
             PrinterControlCommand.SetBedTemperature => new { api = "printer", command = "heat", heater = "bed", target = request.TargetTemperatureCelsius },
             PrinterControlCommand.Jog => BuildRemoteJogPayload(request),
             PrinterControlCommand.Home => new { api = "printer", command = "home", axes = request.HomeAxes ?? ["x", "y", "z"] },
@@ -578,9 +578,9 @@ public sealed class ThingsBoardPrinterAccessService :
         ArgumentException.ThrowIfNullOrWhiteSpace(cloudDeviceId);
         var key = kind switch
         {
-            PrinterDeviceLogKind.BootEvent => "BootEvent",
-            PrinterDeviceLogKind.PrintingRecord => "PrintingRecord",
-            PrinterDeviceLogKind.ErrorRecord => "ErrorRecord",
+            PrinterDeviceLogKind.Boot => "BootEvent",
+            PrinterDeviceLogKind.Print => "PrintingRecord",
+            PrinterDeviceLogKind.Error => "ErrorRecord",
             _ => throw new ArgumentOutOfRangeException(nameof(kind), kind, null)
         };
         var (baseAddress, token) = RequireAuthenticatedContext();
@@ -599,7 +599,7 @@ public sealed class ThingsBoardPrinterAccessService :
             cancellationToken.ThrowIfCancellationRequested();
             var value = ReadString(item, "value") ?? string.Empty;
             WpcpV2FaultEvent? parsedFault =
-                kind == PrinterDeviceLogKind.ErrorRecord &&
+                kind == PrinterDeviceLogKind.Error &&
                 WpcpV2DiagnosticsParser.TryParseFaultHistoryRecord(value, out var fault)
                     ? fault
                     : null;
@@ -611,7 +611,7 @@ public sealed class ThingsBoardPrinterAccessService :
                     classificationText,
                     normalizedFault: null))
                 continue;
-            if (kind == PrinterDeviceLogKind.ErrorRecord &&
+            if (kind == PrinterDeviceLogKind.Error &&
                 PrinterLegacyErrorRecordPolicy.Classify(classificationText, parsedFault) ==
                     PrinterLegacyErrorRecordDisposition.Suppress)
                 continue;
@@ -634,9 +634,9 @@ public sealed class ThingsBoardPrinterAccessService :
         if (limit is < 1 or > 500) throw new ArgumentOutOfRangeException(nameof(limit));
         var reads = new[]
         {
-            ReadLogsAsync(cloudDeviceId, PrinterDeviceLogKind.BootEvent, cancellationToken),
-            ReadLogsAsync(cloudDeviceId, PrinterDeviceLogKind.PrintingRecord, cancellationToken),
-            ReadLogsAsync(cloudDeviceId, PrinterDeviceLogKind.ErrorRecord, cancellationToken)
+            ReadLogsAsync(cloudDeviceId, PrinterDeviceLogKind.Boot, cancellationToken),
+            ReadLogsAsync(cloudDeviceId, PrinterDeviceLogKind.Print, cancellationToken),
+            ReadLogsAsync(cloudDeviceId, PrinterDeviceLogKind.Error, cancellationToken)
         };
         var attributes = await ReadAttributesAsync(cloudDeviceId, [
             "log_summary_printbegincount", "log_summary_printendcount",
@@ -747,7 +747,7 @@ public sealed class ThingsBoardPrinterAccessService :
         CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(request);
-        if (request.Transport == FirmwareUpdateTransport.Http)
+        if (request.Transport == FirmwareUpdateTransport.LocalRest)
         {
             if (!Uri.TryCreate(request.Url, UriKind.Absolute, out var uri) ||
                 Path.GetFileName(uri.AbsolutePath) is not { } firmwareFileName ||
@@ -798,7 +798,7 @@ public sealed class ThingsBoardPrinterAccessService :
         CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(request);
-        if (request.Transport == FirmwareUpdateTransport.Http)
+        if (request.Transport == FirmwareUpdateTransport.LocalRest)
         {
             var downloadAttributes = await ReadAttributesAsync(
                 cloudDeviceId, ["httpdownload_state", "httpdownload_updated_at"], cancellationToken)
@@ -960,11 +960,11 @@ public sealed class ThingsBoardPrinterAccessService :
         var token = _accountSession.GetAccessToken() ?? string.Empty;
         if (!account.IsAuthenticated || token.Length == 0)
             return new ThingsBoardDeviceRegistrationResult(
-                false, false, "请先登录后再注册打印机");
+                false, false, "请先登录后再注册打印机", null);
         if (!PrinterSerialQrCodeParser.TryParse(serialOrQrCode, out var scanned) ||
             !scanned.Serial.StartsWith("WJ", StringComparison.OrdinalIgnoreCase))
             return new ThingsBoardDeviceRegistrationResult(
-                false, false, "TINA2C 序列号无效；必须是 WJ 开头的 14 位设备序列号");
+                false, false, "TINA2C 序列号无效；必须是 WJ 开头的 14 位设备序列号", null);
 
         var baseAddress = ResolveBaseAddress(_regionProvider());
         var user = await GetUserContextAsync(baseAddress, token, cancellationToken)
@@ -980,7 +980,7 @@ public sealed class ThingsBoardPrinterAccessService :
         if (!_accountSession.Snapshot.IsAuthenticated ||
             !string.Equals(_accountSession.GetAccessToken(), token, StringComparison.Ordinal))
             return new ThingsBoardDeviceRegistrationResult(
-                false, false, "登录会话已变化，已取消云注册");
+                false, false, "登录会话已变化，已取消云注册", null);
 
         var endpoint = BuildEndpoint(
             baseAddress, "api/device?accessToken=" + Uri.EscapeDataString(scanned.Serial));
@@ -1009,7 +1009,7 @@ public sealed class ThingsBoardPrinterAccessService :
             return new ThingsBoardDeviceRegistrationResult(
                 false,
                 false,
-                "云端已接受请求，但当前账号设备列表尚未回读到打印机");
+                "云端已接受请求，但当前账号设备列表尚未回读到打印机", null);
         return new ThingsBoardDeviceRegistrationResult(
             true, false, "TINA2C 已注册到当前登录账号并完成回读确认", confirmedId);
     }

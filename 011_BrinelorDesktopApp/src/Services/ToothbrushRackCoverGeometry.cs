@@ -36,7 +36,7 @@ internal static class ToothbrushRackCoverGeometry
             ToothbrushRackTemplateDefinition.CreatePreset(start));
         if (!model.IsValid || !model.HasGeometry) return null;
 
-        double xs = ToothbrushRackGenerator.SectionX(model);
+        double xs = ToothbrushRackGenerator.SectionX(model, null);
         var body = NameplatePlanarGeometry.Union(model.Parts.SelectMany(p => Section(model, p, xs)));
         var brusheas = NameplatePlanarGeometry.Union(BrushSection(model, xs));
         // With no body outline there is no cover, even when brush sections exist.
@@ -51,7 +51,7 @@ internal static class ToothbrushRackCoverGeometry
     {
         var model = ToothbrushRackParameterResolver.EvaluateCached(values);
         if (!model.IsValid || !model.HasGeometry) return [];
-        double section = ToothbrushRackGenerator.SectionX(model);
+        double section = ToothbrushRackGenerator.SectionX(model, null);
         var shapes = NameplatePlanarGeometry.Union(
             model.Parts.SelectMany(part => Section(model, part, section)));
         return shapes.Length == 0 ? [] : NameplatePlanarGeometry.ToDomain(shapes);

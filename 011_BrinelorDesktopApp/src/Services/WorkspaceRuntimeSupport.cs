@@ -65,9 +65,9 @@ internal static class WorkspacePresentation
     }
     private static string ModifierRoleKey(WorkspaceMeshRole role) => role switch
     {
-        WorkspaceMeshRole.Parameter => "Slice.Modifier.Role.Parameter",
-        WorkspaceMeshRole.Enforcer => "Slice.Modifier.Role.Enforcer",
-        WorkspaceMeshRole.Blocker => "Slice.Modifier.Role.Blocker",
+        WorkspaceMeshRole.ParameterModifier => "Slice.Modifier.Role.Parameter",
+        WorkspaceMeshRole.SupportEnforcer => "Slice.Modifier.Role.Enforcer",
+        WorkspaceMeshRole.SupportBlocker => "Slice.Modifier.Role.Blocker",
         _ => "Slice.Modifier.Role.Model"
     };
 }

@@ -50,7 +50,7 @@ public static class WorkspaceToolRuntimeDiagnostics
             ModelBounds loadedBounds = loadedSnapshot.SelectedObject.Bounds;
             WorkspaceSeamAnchor seamAnchor = mirrorWorkspace.SetSelectedSeamAnchor(
                 loadedBounds.MinX + loadedBounds.Width * 0.2, loadedBounds.MinY + loadedBounds.Depth * 0.35);
-            mirrorWorkspace.AddModifierBox(WorkspaceMeshRole.Modifier);
+            mirrorWorkspace.AddModifierBox(WorkspaceMeshRole.ParameterModifier);
             mirrorWorkspace.BeginInteractiveEdit();
             bool surfaceMarkAdded = mirrorWorkspace.AddSurfaceMarkInteractive(WorkspaceSurfaceMarkKind.SupportEnforcer,
                 new WorkspacePoint3(loadedBounds.MinX + loadedBounds.Width * 0.25, loadedBounds.MinY + loadedBounds.Depth * 0.4,
@@ -278,7 +278,7 @@ public static class WorkspaceToolRuntimeDiagnostics
             bool heightRangeRoundTrip = ModifierSemanticallyEquals(reloadedHeightRangeWorkspace.CreateSnapshot().Modifiers.Single(), originalModifier);
             IReadOnlyList<WorkspaceSliceObject> heightRangeObjects = await heightRangeWorkspace.ExportSliceObjectsAsync(
                 Path.Combine(workingDirectory, "height-range-objects"), cancellationToken, false, false);
-            bool heightRangeExported = heightRangeObjects.Any(input => input.Role == WorkspaceMeshRole.Modifier &&
+            bool heightRangeExported = heightRangeObjects.Any(input => input.Role == WorkspaceMeshRole.ParameterModifier &&
                 input.SlicingOverrides.TryGetValue("infill_mesh", out var infillMesh) && infillMesh == "true" &&
                 input.SlicingOverrides.TryGetValue("infill_sparse_density", out var density) && density == "35");
 
@@ -322,9 +322,9 @@ public static class WorkspaceToolRuntimeDiagnostics
             materialWorkspace.BeginInteractiveEdit();
             // Painting the material with index 1 is what later divides the export into two parts,
             // for extruders 0 and 1.
-            int paintedFaceCount = materialWorkspace.AddFacePaintInteractive(WorkspaceFacePaintKind.Material, materialTriangle.TriangleIndex,
+            int paintedFaceCount = materialWorkspace.AddFacePaintInteractive(WorkspaceFacePaintKind.MaterialExtruder, materialTriangle.TriangleIndex,
                 materialPoint, 3, 1, WorkspaceFaceSelectionMode.Brush, 30, false, false);
-            bool materialMarkAdded = materialWorkspace.AddSurfaceMarkInteractive(WorkspaceSurfaceMarkKind.Material,
+            bool materialMarkAdded = materialWorkspace.AddSurfaceMarkInteractive(WorkspaceSurfaceMarkKind.MaterialExtruder,
                 new WorkspacePoint3((materialBounds.MinX + materialBounds.MaxX) / 2, (materialBounds.MinY + materialBounds.MaxY) / 2,
                     materialBounds.MaxZ), 3, 1);
             // The face paint and the surface mark are committed as one interactive edit. That is
@@ -355,7 +355,7 @@ public static class WorkspaceToolRuntimeDiagnostics
             // paint in the selection workspace. Only their returned counts are checked.
             selectionWorkspace.CancelInteractiveEdit();
             selectionWorkspace.BeginInteractiveEdit();
-            int objectFillFaceCount = selectionWorkspace.AddFacePaintInteractive(WorkspaceFacePaintKind.Material,
+            int objectFillFaceCount = selectionWorkspace.AddFacePaintInteractive(WorkspaceFacePaintKind.MaterialExtruder,
                 selectionTriangle.TriangleIndex, selectionPoint, 1, 1, WorkspaceFaceSelectionMode.WholeObject, 30, false, false);
             selectionWorkspace.CancelInteractiveEdit();
 

@@ -28,6 +28,9 @@ public sealed partial class AiCadCloudFilesViewModel : ObservableObject
     private string _owner;
     private CadCloudFile? _deleteTarget;
 
+    /// <summary>A further page of versions exists while the last page returned a next cursor.</summary>
+    public bool HasMore => _next is not null;
+
     [ObservableProperty] private bool _isOpen;
     [ObservableProperty] private string _status;
     [ObservableProperty] private bool _isDeleteOpen;

@@ -313,7 +313,7 @@ public sealed partial class AiCadDesignViewModel : ObservableObject
                 _queueObservedTick = Stopwatch.GetTimestamp();
             }
             Design = design;
-            if (design.Stage == AiCadStage.Reviewing)
+            if (design.Stage == AiCadStage.Review)
             {
                 await LoadCandidatesAsync(design, () => IsCurrent(generation, owner, target),
                                           token).ConfigureAwait(true);
@@ -390,13 +390,13 @@ public sealed partial class AiCadDesignViewModel : ObservableObject
 
     /// <summary>段階ルールへ渡す表示側の文脈</summary>
     public AiCadStageContext Context(AiCadDesignView d) => new(
-        Online: _service.IsOnline, AuthValid: _service.IsAuthValid,
-        HasOutbox: _service.OutboxFor(d.DesignId).Count > 0, PollingBusy: false,
-        HasAnswer: !string.IsNullOrEmpty(AnswerValue()),
-        PrinterChanged: d.PrinterChanged, LocalSourceChanged: d.LocalSourceChanged,
-        PlanChanged: _viewingVersion is { } viewed && viewed != d.CurrentCandidate,
-        Late: d.Late is not null,
-        CanSaveAcceptedCopy: d.AllowedActions.Contains(AiCadCommandType.CreateNextRevision),
+        IsOnline: _service.IsOnline, IsAuthValid: _service.IsAuthValid,
+        HasUnsent: _service.OutboxFor(d.DesignId).Count > 0, IsVerifying: false,
+        AnswerReady: !string.IsNullOrEmpty(AnswerValue()),
+        PrinterChanged: d.PrinterChanged, LocalEditedDuringBuild: d.LocalSourceChanged,
+        ViewingOldVersion: _viewingVersion is { } viewed && viewed != d.CurrentCandidate,
+        HasLateResult: d.Late is not null,
+        RerunAllowed: d.AllowedActions.Contains(AiCadCommandType.Rerun),
         UnknownAttempts: d.UnknownCheck?.Attempts ?? 0)
     {
         // Editable drafts can only be saved once the current candidate's model has loaded; before
@@ -432,10 +432,10 @@ public sealed partial class AiCadDesignViewModel : ObservableObject
         StageTone = AiCadText.Tone(design.Stage);
         IsWorking = AiCadStageRules.IsWorking(design.Stage);
         Title = design.Title;
-        ModifyOfText = design.Kind == AiCadDesignKind.Modification && design.SourceProjectName is { } sourceName
+        ModifyOfText = design.Kind == AiCadDesignKind.ModifyProject && design.SourceProjectName is { } sourceName
             ? _text.F("Design.ModifyOf", sourceName) : string.Empty;
         bool hasOutbox = _service.OutboxFor(design.DesignId).Count > 0;
-        UpdatedAtText = hasOutbox || design.Stage is AiCadStage.Awaiting or AiCadStage.ServiceUnavailable or AiCadStage.Unknown
+        UpdatedAtText = hasOutbox || design.Stage is AiCadStage.AwaitingSource or AiCadStage.Service or AiCadStage.Unknown
             ? _text.F("Design.UpdatedAt", _text.When(design.UpdatedAt))
             : string.Empty;
         SyncText = design.SyncIssue is { } issue ? _text.T("SyncIssue.Title") + "：" + _text.Localize(issue.Message)
@@ -454,11 +454,11 @@ public sealed partial class AiCadDesignViewModel : ObservableObject
 
     private void RenderQuote(AiCadDesignView d)
     {
-        AiCadMessage? modifyRequest = d.Messages.LastOrDefault(m => m.Role == AiCadMessageRole.Requester);
+        AiCadMessage? modifyRequest = d.Messages.LastOrDefault(m => m.Role == AiCadMessageRole.User);
         AiCadMessage? aiMessage = d.Messages.LastOrDefault(m => m.Role == AiCadMessageRole.Ai);
-        bool modifyReply = modifyRequest?.Kind == AiCadCommandType.ReviseStructure;
-        HasQuote = d.Stage is not (AiCadStage.Awaiting or AiCadStage.Building or AiCadStage.Reviewing
-            or AiCadStage.Accepted or AiCadStage.Saved or AiCadStage.Cancelled);
+        bool modifyReply = modifyRequest?.Kind == AiCadCommandType.Revise;
+        HasQuote = d.Stage is not (AiCadStage.AwaitingSource or AiCadStage.Building or AiCadStage.Review
+            or AiCadStage.Applied or AiCadStage.Saved or AiCadStage.Cancelled);
         QuoteLabel = _text.T(modifyReply ? "Quote.Revision"
                                          : d.Stage is AiCadStage.Rejected or AiCadStage.Unsupported
                                              ? "Quote.Original" : "Quote.Requirement");
@@ -467,9 +467,9 @@ public sealed partial class AiCadDesignViewModel : ObservableObject
         string? noteText = d.Stage switch
         {
             // 質問中は AI の最後の発言を状況文として出す
-            AiCadStage.NeedsClarification => aiMessage?.Text ?? string.Empty,
-            AiCadStage.NeedsConfirmation => d.AiNote ?? aiMessage?.Text ?? string.Empty,
-            AiCadStage.Reviewing => string.IsNullOrEmpty(d.AiNote) ? string.Empty : d.AiNote,
+            AiCadStage.NeedsInfo => aiMessage?.Text ?? string.Empty,
+            AiCadStage.Confirm => d.AiNote ?? aiMessage?.Text ?? string.Empty,
+            AiCadStage.Review => string.IsNullOrEmpty(d.AiNote) ? string.Empty : d.AiNote,
             _ => string.Empty,
         };
         AiNoteText = noteText;
@@ -483,14 +483,14 @@ public sealed partial class AiCadDesignViewModel : ObservableObject
         AlternativeText = string.Empty;
         (NoticeTitle, NoticeText) = d.Stage switch
         {
-            AiCadStage.Awaiting => (_text.T("Await.NoticeTitle"), _text.T("Await.NoticeBody")),
+            AiCadStage.AwaitingSource => (_text.T("Await.NoticeTitle"), _text.T("Await.NoticeBody")),
             AiCadStage.Rejected when d.Verdict?.Type == AiCadVerdictType.Mixed => (_text.T("Reject.MixTitle"), _text.T("Reject.MixBody")),
             AiCadStage.Rejected => (_text.T("Reject.AppTitle"),
                                     (d.Verdict?.Note is { } note ? note + " " : string.Empty) + _text.T("Reject.AppBody")),
             AiCadStage.Unsupported => (_text.T("Unsup.Title"), d.Verdict?.Note ?? string.Empty),
             AiCadStage.SourceUnavailable => (_text.T("Stage.SourceUnavailable"), d.AiNote ?? string.Empty),
             // operations_v1 で fail_note があればそれを本文に出す
-            AiCadStage.ServiceUnavailable =>
+            AiCadStage.Service =>
                 (_text.T("Service.Title"),
                  d.CapabilityVersion == "operations_v1"
                      && d.FailNote is { Length: > 0 }
@@ -505,7 +505,7 @@ public sealed partial class AiCadDesignViewModel : ObservableObject
                                      _text.T("Cancelled.DomesticBody")),
             AiCadStage.Unknown => (_text.T("Unknown.Title"),
                                    d.AiNote ?? _text.T("Unknown.Body")),
-            AiCadStage.Accepted => (_text.F("Applied.Title", d.ProjectName ?? string.Empty),
+            AiCadStage.Applied => (_text.F("Applied.Title", d.ProjectName ?? string.Empty),
                                     _text.F("Applied.Body", d.Accepted?.Version ?? d.CurrentCandidate ?? 1)),
             _ => (string.Empty, string.Empty),
         };
@@ -532,7 +532,7 @@ public sealed partial class AiCadDesignViewModel : ObservableObject
     private void RenderQuestion(AiCadDesignView d)
     {
         QuestionOptions.Clear();
-        HasQuestion = d.Stage == AiCadStage.NeedsClarification && d.Question is not null;
+        HasQuestion = d.Stage == AiCadStage.NeedsInfo && d.Question is not null;
         if (!HasQuestion)
         {
             ShowAnswerInput = false;
@@ -652,7 +652,7 @@ public sealed partial class AiCadDesignViewModel : ObservableObject
 
     private void RenderPlan(AiCadDesignView d)
     {
-        HasPlan = d.Plan is not null && d.Stage is AiCadStage.NeedsConfirmation or AiCadStage.Awaiting
+        HasPlan = d.Plan is not null && d.Stage is AiCadStage.Confirm or AiCadStage.AwaitingSource
             or AiCadStage.Building or AiCadStage.Incomplete or AiCadStage.Cancelled;
         AiCadPlan? plan = d.Plan;
         if (plan is null || !HasPlan)
@@ -663,11 +663,11 @@ public sealed partial class AiCadDesignViewModel : ObservableObject
             return;
         }
         // 案確認のときだけ展開し、トレードオフと既定値を出す
-        bool confirmation = d.Stage == AiCadStage.NeedsConfirmation;
+        bool confirmation = d.Stage == AiCadStage.Confirm;
         PlanLabel = d.Stage switch
         {
-            AiCadStage.NeedsConfirmation => _text.F("Plan.Label", plan.Rev),
-            AiCadStage.Awaiting => _text.T("Await.Plan"),
+            AiCadStage.Confirm => _text.F("Plan.Label", plan.Rev),
+            AiCadStage.AwaitingSource => _text.T("Await.Plan"),
             AiCadStage.Building => _text.T("Build.Plan"),
             _ => _text.T("Plan.Original"),
         };
@@ -708,7 +708,7 @@ public sealed partial class AiCadDesignViewModel : ObservableObject
     private void RenderReview(AiCadDesignView d, AiCadActionPlan plan)
     {
         VersionPills.Clear();
-        HasReview = d.Stage == AiCadStage.Reviewing && d.Candidates.Count > 0;
+        HasReview = d.Stage == AiCadStage.Review && d.Candidates.Count > 0;
         if (!HasReview)
         {
             ShownVersion = null;
@@ -760,7 +760,7 @@ public sealed partial class AiCadDesignViewModel : ObservableObject
         Checks = candidate.Checks.Select(_text.Localize).ToArray();
         ChecksMeta = _text.T("Review.ChecksMeta");
         // The quota line only shows when revising is actually offered.
-        QuotaText = plan.Secondary.Contains(AiCadUiAction.RevisePlan) ? ReviewQuotaText() : string.Empty;
+        QuotaText = plan.Secondary.Contains(AiCadUiAction.OpenRevise) ? ReviewQuotaText() : string.Empty;
 
         if (_candidates.TryGetValue(candidate.Version, out CadProjectSnapshot? modelView))
         {
@@ -846,10 +846,10 @@ public sealed partial class AiCadDesignViewModel : ObservableObject
         {
             string? text = item switch
             {
-                AiCadUiAction.RevisePlan => d.Stage == AiCadStage.NeedsConfirmation ? _text.T("Confirm.Revise") : _text.T("Review.Revise"),
-                AiCadUiAction.Later => _text.T("Review.Later"),
-                AiCadUiAction.RerunDesign => _text.T("Rerun.Link"),
-                AiCadUiAction.OpenSavedSearch => _text.T("Saved.Continue"),
+                AiCadUiAction.OpenRevise => d.Stage == AiCadStage.Confirm ? _text.T("Confirm.Revise") : _text.T("Review.Revise"),
+                AiCadUiAction.LaterReview => _text.T("Review.Later"),
+                AiCadUiAction.OpenRerunSheet => _text.T("Rerun.Link"),
+                AiCadUiAction.ContinueModify => _text.T("Saved.Continue"),
                 _ => null,
             };
             if (text is not null)
@@ -869,7 +869,7 @@ public sealed partial class AiCadDesignViewModel : ObservableObject
                        && _service.ActiveDesignId == d.DesignId;
         foreach (AiCadUiAction menuAction in plan.MenuItems)
         {
-            if (menuAction == AiCadUiAction.RejectCandidate)
+            if (menuAction == AiCadUiAction.OpenRejectCandidate)
             {
                 menu.Add(new AiCadActionItem(_text.T("Menu.RejectCandidate"), "Design.AiCad.Menu.Reject",
                                              new RelayCommand(() =>
@@ -877,22 +877,22 @@ public sealed partial class AiCadDesignViewModel : ObservableObject
                     IsMenuOpen = false;
                     // The title falls back to version 1 when no candidate is marked current.
                     RejectTitle = _text.F("RejectCand.Title", d.CurrentCandidate ?? 1); IsRejectOpen = true;
-                }), dangerous: true));
+                }), IsDanger: true));
             }
-            else if (menuAction == AiCadUiAction.RerunVerification)
+            else if (menuAction == AiCadUiAction.Readapt)
             {
                 // メニューの動作確認やり直し
                 menu.Add(new AiCadActionItem(_text.T("Review.ReadaptCheck"), "Design.AiCad.Menu.Readapt",
-                                             new AsyncRelayCommand(() => RunActionAsync(AiCadUiAction.RerunVerification))));
+                                             new AsyncRelayCommand(() => RunActionAsync(AiCadUiAction.Readapt))));
             }
         }
         MenuItems = menu;
-        BottomHint = plan.Primary == AiCadUiAction.ConfirmConfirmation ? _text.T("Confirm.Hint") : d.Stage == AiCadStage.Unknown ? _text.T("Domestic.Unknown.Hint") : string.Empty;
+        BottomHint = plan.Primary == AiCadUiAction.ConfirmPlan ? _text.T("Confirm.Hint") : d.Stage == AiCadStage.Unknown ? _text.T("Domestic.Unknown.Hint") : string.Empty;
     }
 
     private string PrimaryText(AiCadDesignView d, AiCadUiAction action)
     {
-        if (d.CanRetryOriginalRequirement && action == AiCadUiAction.RevisePlan)
+        if (d.CanRetryOriginalRequirement && action == AiCadUiAction.OpenRevise)
         {
             // 同じ依頼を最初からやり直すのが主導線
             return _text.T("Action.RetryOriginal");
@@ -902,12 +902,12 @@ public sealed partial class AiCadDesignViewModel : ObservableObject
             // オフライン時は同じ文面の再送が主導線
             return _text.T("Action.ResendOffline");
         }
-        if (action == AiCadUiAction.OpenOriginalPreview)
+        if (action == AiCadUiAction.ViewCurrentCandidate)
         {
             return _text.F("Review.ViewCurrent", d.CurrentCandidate ?? 1);
         }
         // 現行候補が下書きなら採用ではなく下書きを開く
-        if (action is AiCadUiAction.AcceptConfirmation or AiCadUiAction.AcceptLatest
+        if (action is AiCadUiAction.Accept or AiCadUiAction.AcceptToNewProject
             && d.CurrentCandidate is { } current
             && _candidates.TryGetValue(current, out CadProjectSnapshot? draft)
             && draft.Document.OperationsSource is { } source
@@ -919,19 +919,19 @@ public sealed partial class AiCadDesignViewModel : ObservableObject
         {
             AiCadUiAction.SendAnswer => "Action.SendAnswer",
             AiCadUiAction.Resend => "Action.Resend",
-            AiCadUiAction.ConfirmConfirmation => "Confirm.Primary",
-            AiCadUiAction.Wait => "Await.Primary",
-            AiCadUiAction.AcceptConfirmation => "Review.Accept",
-            AiCadUiAction.AcceptLatest => "Review.AcceptNew",
-            AiCadUiAction.RerunVerification => d.CapabilityVersion == "operations_v1"
+            AiCadUiAction.ConfirmPlan => "Confirm.Primary",
+            AiCadUiAction.ResumeUpload => "Await.Primary",
+            AiCadUiAction.Accept => "Review.Accept",
+            AiCadUiAction.AcceptToNewProject => "Review.AcceptNew",
+            AiCadUiAction.Readapt => d.CapabilityVersion == "operations_v1"
                                                    ? "Review.ReadaptCheck" : "Review.Readapt",
-            AiCadUiAction.ReviseRequirement => "Action.EditRequirement",
-            AiCadUiAction.ConvertToStructure => "Action.ConvertStructure",
-            AiCadUiAction.RepairPrinterConnection => "Service.Primary",
-            AiCadUiAction.RevisePlan => "Action.RevisePlan",
-            AiCadUiAction.CheckAiStatus => "Unknown.Refresh",
-            AiCadUiAction.CreateNextRevision => "Applied.Primary",
-            AiCadUiAction.OpenSaved => "Saved.Open",
+            AiCadUiAction.OpenEditRequirement => "Action.EditRequirement",
+            AiCadUiAction.OpenConvertStructure => "Action.ConvertStructure",
+            AiCadUiAction.RetryService => "Service.Primary",
+            AiCadUiAction.OpenRevise => "Action.RevisePlan",
+            AiCadUiAction.RefreshUnknown => "Unknown.Refresh",
+            AiCadUiAction.OpenProjectToSave => "Applied.Primary",
+            AiCadUiAction.OpenProject => "Saved.Open",
             _ => "Action.Leave",
         });
     }
@@ -1031,7 +1031,7 @@ public sealed partial class AiCadDesignViewModel : ObservableObject
         ChatRows = d.Messages.Select(m => new AiCadChatRow(
             m.Text,
             AiCadTimeFormat.HourMinute(m.At),
-            m.Role == AiCadMessageRole.Requester,
+            m.Role == AiCadMessageRole.User,
             m.Role == AiCadMessageRole.System)).ToArray();
         OnPropertyChanged(nameof(ChatRows));
         OnPropertyChanged(nameof(ChatSubtitle));
@@ -1071,10 +1071,10 @@ public sealed partial class AiCadDesignViewModel : ObservableObject
 
     private void OpenRevise(AiCadDesignView d)
     {
-        bool measured = d.Stage is AiCadStage.Reviewing or AiCadStage.Accepted
+        bool measured = d.Stage is AiCadStage.Review or AiCadStage.Applied
             or AiCadStage.Saved;
-        ReviseTitle = _text.T(d.Stage == AiCadStage.Reviewing ? "Revise.TitleReview"
-                                                              : d.Stage == AiCadStage.NeedsConfirmation ? "Revise.TitleConfirm" : "Revise.TitlePlan");
+        ReviseTitle = _text.T(d.Stage == AiCadStage.Review ? "Revise.TitleReview"
+                                                              : d.Stage == AiCadStage.Confirm ? "Revise.TitleConfirm" : "Revise.TitlePlan");
         ReviseSubtitle = _text.T(measured ? "Revise.SubMeasured" : "Revise.SubConfirm");
         ReviseQuota = measured
             ? _quota?.Model is { } model
@@ -1141,8 +1141,8 @@ public sealed partial class AiCadDesignViewModel : ObservableObject
         IsReviseOpen = false;
         // The draft is cleared before sending; if the send fails the text is not restored.
         _service.SetDraft("revise." + d.DesignId, string.Empty);
-        await SendCommandAsync(AiCadCommandType.ReviseStructure,
-                               new AiCadCommandPayload(Text: text, ReplyToStage: stage));
+        await SendCommandAsync(AiCadCommandType.Revise,
+                               new AiCadCommandPayload(Text: text, FromStage: stage));
     }
 
     [RelayCommand]
@@ -1156,7 +1156,7 @@ public sealed partial class AiCadDesignViewModel : ObservableObject
         string text = EditText.Trim();
         IsEditOpen = false;
         _service.SetDraft("edit." + d.DesignId, string.Empty);
-        await SendCommandAsync(AiCadCommandType.RevisePlan, new AiCadCommandPayload(Text: text));
+        await SendCommandAsync(AiCadCommandType.Replace, new AiCadCommandPayload(Text: text));
     }
 
     [RelayCommand]
@@ -1171,7 +1171,7 @@ public sealed partial class AiCadDesignViewModel : ObservableObject
     private async Task ConfirmRerunAsync()
     {
         IsRerunOpen = false;
-        await SendCommandAsync(AiCadCommandType.CreateNextRevision, new AiCadCommandPayload());
+        await SendCommandAsync(AiCadCommandType.Rerun, new AiCadCommandPayload());
     }
 
     [RelayCommand]

@@ -110,7 +110,7 @@ public sealed partial class AiCadLibraryViewModel : ObservableObject
         {
             // Blank or whitespace-only search is sent as null so it means "no filter" rather than
             // a literal match.
-            await _service.ReadAsync(reset, string.IsNullOrWhiteSpace(Search) ? null : Search, IsHidden, _initialized);
+            await _service.ReadAsync(reset, string.IsNullOrWhiteSpace(Search) ? null : Search, IsHidden, _initialized, CancellationToken.None);
             // The owner is captured before the await; if the account changed while the read was in
             // flight, the results belong to the previous account and must not mark the list
             // initialized or touch the status.
@@ -167,7 +167,7 @@ public sealed partial class AiCadLibraryViewModel : ObservableObject
     {
         try
         {
-            var bytes = await _service.ThumbnailAsync(row.Entry);
+            var bytes = await _service.ThumbnailAsync(row.Entry, CancellationToken.None);
             if (bytes is not null)
             {
                 using var stream = new MemoryStream(bytes, writable: false);
@@ -196,15 +196,15 @@ public sealed partial class AiCadLibraryViewModel : ObservableObject
             }
             if (entry.Remote is { ProjectId: { } project, FileId: { } file })
             {
-                var local = await _service.RestoreFileAsync(project, file, entry.Remote.AcceptedFile);
+                var restored = await _service.RestoreFileAsync(project, file, entry.Remote.AcceptedFile, CancellationToken.None);
                 if (owner != _service.AccountScope) return;
-                await _editor.OpenLocalProjectAsync(local.ProjectId);
+                await _editor.OpenLocalProjectAsync(restored.ProjectId);
                 IsOpen = false;
                 return;
             }
             if (entry.Remote is { SessionId: { } _, TaskId: { } _ } remote)
             {
-                var plan = await _service.OpenTaskAsync(remote);
+                var plan = await _service.OpenTaskAsync(remote, CancellationToken.None);
                 if (owner != _service.AccountScope) return;
                 IsOpen = false;
                 DesignOpenRequested?.Invoke(this, plan);
@@ -229,7 +229,7 @@ public sealed partial class AiCadLibraryViewModel : ObservableObject
         var readFailed = false; var owner = _owner;
         try
         {
-            var association = await _service.ResolveAsync(entry);
+            var association = await _service.ResolveAsync(entry, CancellationToken.None);
             // A resolved item of null with state "unavailable" is shown as the saved-unavailable
             // notice rather than as a read failure.
             relation = association.Item; unavailable = association.State == "unavailable";
@@ -278,7 +278,7 @@ public sealed partial class AiCadLibraryViewModel : ObservableObject
             {
                 IsMenuOpen = false;
                 IsRemoveOpen = true;
-            }), IsDestructive: true, IsEnabled: relation?.Active != true && !readFailed));
+            }), IsDanger: true, IsEnabled: relation?.Active != true && !readFailed));
         }
 
         if (relation is { ProjectId: { } deletableProject })
@@ -291,7 +291,7 @@ public sealed partial class AiCadLibraryViewModel : ObservableObject
                 _deleteTarget = target;
                 IsMenuOpen = false;
                 IsDeleteCloudOpen = true;
-            }), IsDestructive: true, IsEnabled: true));
+            }), IsDanger: true, IsEnabled: true));
         }
 
         MenuItems = items;
@@ -320,7 +320,7 @@ public sealed partial class AiCadLibraryViewModel : ObservableObject
         {
             // A null title or null hidden flag leaves that field unchanged, so rename and hide or
             // unhide share this path.
-            await _service.EditAsync(entry, title, hidden);
+            await _service.EditAsync(entry, title, hidden, CancellationToken.None);
             IsRenameOpen = false; IsRemoveOpen = false; IsMenuOpen = false;
             Render();
         }
@@ -346,7 +346,7 @@ public sealed partial class AiCadLibraryViewModel : ObservableObject
         _busy = true;
         try
         {
-            await _service.DeleteCloudAsync(relation);
+            await _service.DeleteCloudAsync(relation, CancellationToken.None);
             IsDeleteCloudOpen = false; _deleteTarget = null;
             Message = _t.T("Library.CloudDeletedToast");
         }
@@ -366,7 +366,7 @@ public sealed partial class AiCadLibraryViewModel : ObservableObject
         OnPropertyChanged(nameof(StorageLines)); IsStorageOpen = true;
         try
         {
-            var storage = await _service.StorageAsync();
+            var storage = await _service.StorageAsync(CancellationToken.None);
             var lines = new List<string>();
             lines.Add(_t.F("Library.StorageUsed", AiCadText.Size(storage.UsedBytes),
                 storage.LimitBytes is { } limit ? AiCadText.Size(limit) : _t.T("Library.Unlimited")));

@@ -52,12 +52,12 @@ public sealed partial class AiCadText
     /// </summary>
     public static string StageKey(AiCadStage stage) => AiCadStageRules.LabelKey(stage, false).Replace('_', '.');
     /// <summary>Maps domain states only; it does not interpret context or execution evidence.</summary>
-    public static Brinelor.Desktop.App.Controls.PpSemanticTone Tone(AiCadStage stage) => AiCadStageRules.Tone(stage) switch { AiCadTone.Brand => Brinelor.Desktop.App.Controls.PpSemanticTone.Brand, AiCadTone.Warning => Brinelor.Desktop.App.Controls.PpSemanticTone.Warning, AiCadTone.Success => Brinelor.Desktop.App.Controls.PpSemanticTone.Success, AiCadTone.Danger => Brinelor.Desktop.App.Controls.PpSemanticTone.Danger, _ => Brinelor.Desktop.App.Controls.PpSemanticTone.Neutral };
+    public static Brinelor.Desktop.App.Controls.PpSemanticTone Tone(AiCadStage stage) => AiCadStageRules.Tone(stage) switch { AiCadTone.Blue => Brinelor.Desktop.App.Controls.PpSemanticTone.Brand, AiCadTone.Amber => Brinelor.Desktop.App.Controls.PpSemanticTone.Warning, AiCadTone.Green => Brinelor.Desktop.App.Controls.PpSemanticTone.Success, AiCadTone.Rose => Brinelor.Desktop.App.Controls.PpSemanticTone.Danger, _ => Brinelor.Desktop.App.Controls.PpSemanticTone.Neutral };
     /// <summary>
     /// The stage tone is read again for the second comparison; any tone other than Warning or
     /// Danger, including Success and Brand, shows as an Info notice.
     /// </summary>
-    public static Brinelor.Desktop.App.Controls.PpNoticeKind NoticeKind(AiCadStage stage) => AiCadStageRules.Tone(stage) == AiCadTone.Warning ? Brinelor.Desktop.App.Controls.PpNoticeKind.Warning : AiCadStageRules.Tone(stage) == AiCadTone.Danger ? Brinelor.Desktop.App.Controls.PpNoticeKind.Danger : Brinelor.Desktop.App.Controls.PpNoticeKind.Info;
+    public static Brinelor.Desktop.App.Controls.PpNoticeKind NoticeKind(AiCadStage stage) => AiCadStageRules.Tone(stage) == AiCadTone.Amber ? Brinelor.Desktop.App.Controls.PpNoticeKind.Warning : AiCadStageRules.Tone(stage) == AiCadTone.Rose ? Brinelor.Desktop.App.Controls.PpNoticeKind.Danger : Brinelor.Desktop.App.Controls.PpNoticeKind.Info;
     /// <summary>
     /// Order matters: a service error code or an exception message equal to a known code wins
     /// first, then a registered source sentence, then a stale-context data error, and anything else

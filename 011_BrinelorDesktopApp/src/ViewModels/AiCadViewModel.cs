@@ -12,7 +12,7 @@ namespace Brinelor.Desktop.App.ViewModels;
 /// <param name="Key">Visible row label.</param>
 /// <param name="Value">Visible row value.</param>
 /// <param name="Note">Optional small explanatory line under the row.</param>
-public sealed record AiCadKeyValueRow(string Key, string Value, string Note)
+public sealed record AiCadKeyValueRow(string Key, string Value, string Note = "")
 {
     /// <summary>True when the row has a non-blank note.</summary>
     public bool HasNote => !string.IsNullOrWhiteSpace(Note);

@@ -93,7 +93,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             snapshot = WorkspaceInteractionSnapshotTransformer.Apply(snapshot, transforms) with { IsInteractionPreview = false };
         // A draft counts as failed only with no diagnostic to show and no usable current result,
         // and then only if it reported errors or the session ended in the failed state.
-        var failed = !diagnostic.HasValue && !edit.CanUseCurrentResult && (edit.DraftErrors.Count > 0 || edit.State == TemplateEditState.Failed);
+        var failed = !diagnostic.HasValue && !edit.CanUseCurrentResult && (edit.DraftErrors.Count > 0 || edit.State == TemplateEditState.Invalid);
         // Parts turn translucent when the user asks for it or when the draft failed.
         if (!_pcoTranslucent && !failed) return snapshot;
         // Preview triangles refer to objects by position in the snapshot, so the instance's object

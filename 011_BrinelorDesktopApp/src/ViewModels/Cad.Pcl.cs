@@ -485,7 +485,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         OnPropertyChanged(nameof(PlantClipViewMode));
         OnPropertyChanged(nameof(PlantClipProgress));
         RefreshPlantClipObservation();
-        SchedulePreviewRefresh(forceCurrentView: true);
+        SchedulePreviewRefresh(true);
         RefreshViewportDimensions();
     }
 
@@ -510,7 +510,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         OnPropertyChanged(nameof(PlantClipViewMode));
         RefreshPlantClipObservation();
         RefreshPlantClipPanel();
-        SchedulePreviewRefresh(forceCurrentView: true);
+        SchedulePreviewRefresh(true);
         RefreshViewportDimensions();
     }
 
@@ -535,7 +535,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         OnPropertyChanged(nameof(PlantClipViewMode));
         RefreshPlantClipObservation();
         RefreshPlantClipPanel();
-        SchedulePreviewRefresh(forceCurrentView: true);
+        SchedulePreviewRefresh(true);
         RefreshViewportDimensions();
     }
 
@@ -564,7 +564,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         _pclTranslucent = on;
         OnPropertyChanged(nameof(IsPlantClipTranslucent));
         RefreshPlantClipObservation();
-        SchedulePreviewRefresh(forceCurrentView: true);
+        SchedulePreviewRefresh(true);
     }
 
     private static (string Tab, string Group)? PlantClipRegionGroup(string region)

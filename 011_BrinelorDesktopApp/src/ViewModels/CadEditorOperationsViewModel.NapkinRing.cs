@@ -32,13 +32,13 @@ public sealed partial class CadEditorViewModel : ObservableObject
     /// </summary>
     private bool NapkinRingCanFinishThenLeave(TemplateEditSession<CadPartSetTemplateInstance> edit) =>
         edit.IsApplied && _nkrPanel?.Resolution?.IsValid == true &&
-        edit.DraftErrors.Count == 0 && _nkrDeferredDrafts.Count == 0 && edit.State != TemplateEditState.Invalidated && !NapkinRingOutputPending;
+        edit.DraftErrors.Count == 0 && _nkrDeferredDrafts.Count == 0 && edit.State != TemplateEditState.Stale && !NapkinRingOutputPending;
 
     private void StopNapkinRingBuildForAsk(TemplateEditSession<CadPartSetTemplateInstance> edit)
     {
         // Only a build still pending is invalidated; a session in any other state is left as it
         // is.
-        if (edit.State != TemplateEditState.BuildPending) return;
+        if (edit.State != TemplateEditState.Building) return;
         // A queued-but-unstarted build must not mutate after the modal dialog appears.
         // Any started async commit reads this invalidation before it overwrites the
         // host, so Continue cannot return into a panel already holding build results.
@@ -59,7 +59,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             ClearDesignItemSelection();
         }
         RefreshObjectTree();
-        SchedulePreviewRefresh(immediate: true);
+        SchedulePreviewRefresh(forceImmediate: true);
     }
 
     /// Leaves the dialog. Lifecycle gates run first; incomplete work asks before
@@ -334,7 +334,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // When the project identity or revision moved during evaluation, the model is not
             // stored; clearing the key lets the next refresh start a fresh evaluation for the
             // current document.
-            if (owner.Id != current.Id || owner.Revision != current.Revision)
+            if (owner.Project != current.Project || owner.Generation != current.Generation)
             {
                 _nkrEvalKey = null;
                 RefreshNapkinRingPanel();
@@ -431,7 +431,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             var current = CadProjectOwner;
             // Like the evaluation, fixes found for a project revision that has since changed are
             // discarded and the panel refreshed so a new search can start.
-            if (owner.Id != current.Id || owner.Revision != current.Revision)
+            if (owner.Project != current.Project || owner.Generation != current.Generation)
             {
                 _nkrFixCancel = null;
                 _nkrFixKey = null;

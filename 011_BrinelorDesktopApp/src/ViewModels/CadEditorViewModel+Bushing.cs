@@ -33,7 +33,7 @@ public sealed partial class CadEditorViewModel
             ? BshF("Design.Bushing.Lock.Status",
                 BshF("Design.Bushing.Lock.Member", block.Name, block.Number))
             : BushingLockMessageText(block);
-        SetCadDisplayStatus(DesktopDisplayMessage.Raw(detail), isError: true);
+        SetCadDisplayStatus(DesktopDisplayMessage.Raw(detail), true);
         if (_bshPanel is { } settings)
         {
             settings.SetLocalizedStatus(() => detail);
@@ -84,7 +84,7 @@ public sealed partial class CadEditorViewModel
         }
         catch (Exception ex) when (ex is InvalidOperationException or ArgumentException)
         {
-            SetCadDisplayStatus(DesktopDisplayMessage.Raw(BushingArgumentText(ex.Message)), isError: true);
+            SetCadDisplayStatus(DesktopDisplayMessage.Raw(BushingArgumentText(ex.Message)), true);
             return false;
         }
         // The unlock call can end or replace the edit session; if so, only report the result and
@@ -108,7 +108,7 @@ public sealed partial class CadEditorViewModel
             ?? itemId.ToString("N")[..8];
         var text = BshF(after is null ? "Design.Bushing.Lock.UnlockedAll" : "Design.Bushing.Lock.UnlockedOne",
             name, itemId.ToString("N")[..8]);
-        SetCadDisplayStatus(DesktopDisplayMessage.Raw(text), isError: true);
+        SetCadDisplayStatus(DesktopDisplayMessage.Raw(text), true);
         if (_bshPanel is { } settings)
         {
             settings.SetLocalizedStatus(() => text);
@@ -154,7 +154,7 @@ public sealed partial class CadEditorViewModel
             block.Unlockable ? new AsyncRelayCommand(OpenBushingUnlockAsync) : null,
             "Design.Bushing.Unlock.Open",
             tone: "soft",
-            tooltip: BshT("Design.Bushing.Unlock.NotUnlockable"))
+            reason: BshT("Design.Bushing.Unlock.NotUnlockable"))
         {
             Note = note,
         };
@@ -223,7 +223,7 @@ public sealed partial class CadEditorViewModel
                     : new RelayCommand(() => UnlockBushingFromDialog(edit, itemId)),
                 "Design.Bushing.Unlock.Member.bushing",
                 tone: "soft",
-                tooltip: BshT("Design.Bushing.Unlock.NotUnlockable")));
+                reason: BshT("Design.Bushing.Unlock.NotUnlockable")));
         }
         BushingLockDialog.ShowUnlock(
             BshT("Design.Bushing.Unlock.Title"),

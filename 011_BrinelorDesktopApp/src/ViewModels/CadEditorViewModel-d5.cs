@@ -302,6 +302,34 @@ public sealed partial class CadEditorViewModel : ObservableObject
             done?.TrySetResult();
             edit.ReleaseStep(hold);
         }
+
+        // Waiting on the predecessors happens once per call. Later calls only recheck staleness.
+        async Task<bool> EndKnobPullUiGapAsync()
+        {
+            if (!registered)
+            {
+                registered = true;
+                if (earlier is not null) await earlier.ConfigureAwait(true);
+                if (priorCommit is not null) await priorCommit.ConfigureAwait(true);
+            }
+            return !KnobPullSuperseded();
+        }
+
+        // The step is stale once the session or panel is replaced or the queue generation moves on.
+        bool KnobPullSuperseded()
+            => !ReferenceEquals(_kplEdit, edit) || !ReferenceEquals(_kplPanel, vm) || _kplQueueGeneration != generation;
+
+        // The clicked field really moved from its value before the click.
+        bool KnobPullSwitchChanged()
+            => !before.TryGetValue(field, out var old) || !Equals(old, values[field]);
+
+        // Every switched value that differs from the panel's goes into the updates.
+        void KnobPullSwitchApply(IReadOnlyDictionary<string, TemplateParameterValue> changes,
+            Dictionary<string, TemplateParameterValue> updates)
+        {
+            foreach (var (key, value) in changes)
+                if (!values.TryGetValue(key, out var current) || !Equals(current, value)) updates[key] = value;
+        }
     }
 
     private IEnumerable<DeskPlateLine> KnobPullStyleDetails(KnobPullStyleChange change)

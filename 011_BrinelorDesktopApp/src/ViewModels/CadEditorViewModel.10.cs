@@ -174,7 +174,7 @@ public sealed partial class CadEditorViewModel
             // LocateBagClipOutputProblem.
             locatable = errors[0].Key is not null;
         }
-        else if (edit.State == TemplateEditState.Failed && _bgcFailure is (var failField, var failSummary, _))
+        else if (edit.State == TemplateEditState.Invalid && _bgcFailure is (var failField, var failSummary, _))
         {
             body = CadTexts.Format("Template.Host.OutputBlock.FailureFull",
                 CadTexts.Format("Template.Host.OutputBlock.FieldCause", TemplateFieldPlace(_bgcPanel, failField), TemplateTrimSentence(failSummary())));
@@ -192,7 +192,7 @@ public sealed partial class CadEditorViewModel
         if (group is not null) FocusBagClipRole(group);
         // Draft errors come first; the failure field is used only when the edit is in the Failed
         // state.
-        var field = edit.DraftErrors.Keys.FirstOrDefault() ?? (edit.State == TemplateEditState.Failed ? _bgcFailure?.Item1 : null);
+        var field = edit.DraftErrors.Keys.FirstOrDefault() ?? (edit.State == TemplateEditState.Invalid ? _bgcFailure?.Item1 : null);
         if (field is not null) BagClipLocate(field);
         return true;
     }
@@ -290,7 +290,7 @@ public sealed partial class CadEditorViewModel
     private async Task AskLeaveBagClipAsync(Guid[] targetItems)
     {
         if (await DeskPlateDialog.AskAsync(CadTexts["Template.Host.PendingTitle.BagClip"], CadTexts["BagClip.Host.SwitchBody"],
-            "continue", CadTexts["Template.Host.ContinueFix"], ("discard", CadTexts["Template.Host.DiscardSwitch"], "danger")) != "discard")
+            "continue", CadTexts["Template.Host.ContinueFix"], [("discard", CadTexts["Template.Host.DiscardSwitch"], "danger")]) != "discard")
             return;
         CloseBagClip();
         // Targets are selected only if every one still exists after closing; otherwise the
@@ -298,7 +298,7 @@ public sealed partial class CadEditorViewModel
         if (targetItems.Length != 0 && targetItems.All(id => _session.Items.Any(i => i.Id == id))) SelectDesignItems(targetItems);
         else ClearDesignItemSelection();
         RefreshObjectTree();
-        SchedulePreviewRefresh(replaceModel: true);
+        SchedulePreviewRefresh(true);
     }
 
     /// <summary>編集を抜ける前に、できていない変更を捨てるか確かめる。捨てるなら結果と出力は消える。離れてよければ true。</summary>
@@ -309,7 +309,7 @@ public sealed partial class CadEditorViewModel
             var body = CadTexts.Format("Template.Host.LeaveBody", _bgcName,
                 TemplatePendingText(edit), TemplateKeptText("Template.Host.Kept.BagClip", edit.Committed), target);
             var decision = await DeskPlateDialog.AskAsync(CadTexts["Template.Host.PendingTitle.BagClip"], body,
-                "continue", CadTexts["Template.Host.ContinueFix"], ("discard", CadTexts.Format("Template.Host.DiscardAnd", target), "danger"));
+                "continue", CadTexts["Template.Host.ContinueFix"], [("discard", CadTexts.Format("Template.Host.DiscardAnd", target), "danger")]);
             // 確認が返るあいだに確定や破棄で編集が変わっていたら、この確認の判断では離さない
             if (!ReferenceEquals(edit, _bgcEdit)) return _bgcEdit is null;
             if (decision != "discard") return false;
@@ -384,7 +384,7 @@ public sealed partial class CadEditorViewModel
             vm.RefreshResolution();
             RefreshBagClipPanel();
             RefreshViewportDimensions();
-            SchedulePreviewRefresh(replaceModel: true);
+            SchedulePreviewRefresh(true);
         }
         catch (OperationCanceledException) when (token.IsCancellationRequested)
         {

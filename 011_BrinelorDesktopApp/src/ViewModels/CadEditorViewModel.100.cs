@@ -115,6 +115,24 @@ public sealed partial class CadEditorViewModel : ObservableObject
     /// </summary>
     private readonly Stopwatch _assemblyPlaybackClock = new();
     private IReadOnlyList<CadTopologySelectionVisual> _assemblyFaceVisuals = Array.Empty<CadTopologySelectionVisual>();
+    private IReadOnlyList<AssemblyPartChoice>? _visibleAssemblyParts;
+    private Avalonia.Threading.DispatcherTimer? _assemblyPlayback;
+    private int _assemblyPlaybackDirection;
+    private double _assemblyPlaybackOrigin;
+    private CadDocument? _assemblyShapeBaseline;
+    private bool _assemblyShapeCopyConfirmed;
+    private CadDocument? _assemblyFaceSource;
+    private Guid? _assemblyFacePart;
+    private CancellationTokenSource? _assemblyImageCancellation;
+    private string? _assemblyImagePublishedPath;
+    private CancellationTokenSource? _assemblyInspectionCancellation;
+    private (Guid ProjectId, long Revision, IReadOnlyList<DesktopAssemblyPartMesh> Parts)? _assemblyInspectionGeometry;
+    private (Guid ProjectId, long Revision)? _assemblyInspectionSource;
+    private Guid? _assemblyInspectionProject;
+    private long? _assemblyInspectionRevision;
+    private bool _assemblyInspectionHooked;
+    private string _assemblyLastPreviewFailureDetail = "";
+    private CancellationTokenSource? _assemblyMeasureCancellation;
     /// <summary>
     /// Face frames and names are keyed by the same topology binding, so both maps must be filled
     /// and cleared together for a face to resolve.
@@ -255,7 +273,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     /// replayed or reversed later. The map-based tuple shape is shared by most templates;
     /// DeviceStand, LiddedBox and PenHolder queue single values instead.
     /// </summary>
-    private readonly List<(object, string, IReadOnlyDictionary<string, TemplateParameterValue>, IReadOnlyDictionary<string, TemplateParameterValue>)> _bgcQueuedSteps = new();
+    private readonly List<(object Token, string Field, IReadOnlyDictionary<string, TemplateParameterValue>, IReadOnlyDictionary<string, TemplateParameterValue>)> _bgcQueuedSteps = new();
     private readonly Dictionary<string, string> _bgcDeferredDrafts = new(StringComparer.Ordinal);
     private string _bgcLastFieldGroup = "bag";
     /// <summary>
@@ -267,14 +285,14 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private readonly Dictionary<string, DeskPlateBlockViewModel> _bgcBlocks = new(StringComparer.Ordinal);
     private string _bgcViewMode = "use";
     private int _bgcReference = 1;
-    private readonly Dictionary<string, (string, CadMeshData)> _bgcSectionCache = new(StringComparer.Ordinal);
-    private readonly List<(CadMeshData, double, CadMeshData)> _bgcElasticCache = new();
+    private readonly Dictionary<string, (string Fingerprint, CadMeshData Mesh)> _bgcSectionCache = new(StringComparer.Ordinal);
+    private readonly List<(CadMeshData Source, double Opening, CadMeshData Mesh)> _bgcElasticCache = new();
 
     private Dictionary<string, Guid> _brhItemIds = new(StringComparer.Ordinal);
     private string _brhName = "";
     private int _brhResultVersion = 1;
     private Dictionary<string, TemplateParameterValue> _brhExtras = new(StringComparer.Ordinal);
-    private readonly List<(object, string, IReadOnlyDictionary<string, TemplateParameterValue>, IReadOnlyDictionary<string, TemplateParameterValue>)> _brhQueuedSteps = new();
+    private readonly List<(object Token, string Field, IReadOnlyDictionary<string, TemplateParameterValue>, IReadOnlyDictionary<string, TemplateParameterValue>)> _brhQueuedSteps = new();
     private readonly Dictionary<string, string> _brhDeferredDrafts = new(StringComparer.Ordinal);
     private string _brhLastFieldGroup = "bore";
     private Task _brhEvaluation = Task.CompletedTask;
@@ -306,7 +324,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private Dictionary<string, Guid> _bmkItemIds = new(StringComparer.Ordinal);
     private string _bmkName = "";
     private int _bmkResultVersion = 1;
-    private readonly List<(object, string, IReadOnlyDictionary<string, TemplateParameterValue>, IReadOnlyDictionary<string, TemplateParameterValue>)> _bmkQueuedSteps = new();
+    private readonly List<(object Token, string Field, IReadOnlyDictionary<string, TemplateParameterValue>, IReadOnlyDictionary<string, TemplateParameterValue>)> _bmkQueuedSteps = new();
     private readonly Dictionary<string, string> _bmkDeferredDrafts = new(StringComparer.Ordinal);
     private string _bmkLastFieldGroup = "tool";
     private Task _bmkEvaluation = Task.CompletedTask;
@@ -350,7 +368,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     /// Face numbers are keyed by object id and face key together, so equal face keys on different
     /// objects do not collide.
     /// </summary>
-    private readonly Dictionary<(Guid, string), int> _brepOffsetFaceNumbers = new();
+    private readonly Dictionary<(Guid Instance, string Role), int> _brepOffsetFaceNumbers = new();
 
     private readonly List<NativeChoice<DesktopCadBrepFaceReference>> _brepEngineeringOuter = new();
     private readonly List<NativeChoice<DesktopCadBrepFaceReference>> _brepEngineeringInner = new();
@@ -476,7 +494,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private string _bshName = "";
     private int _bshResultVersion = 1;
     private Dictionary<string, TemplateParameterValue> _bshExtras = new(StringComparer.Ordinal);
-    private readonly List<(object, string, IReadOnlyDictionary<string, TemplateParameterValue>, IReadOnlyDictionary<string, TemplateParameterValue>)> _bshQueuedSteps = new();
+    private readonly List<(object Token, string Field, IReadOnlyDictionary<string, TemplateParameterValue>, IReadOnlyDictionary<string, TemplateParameterValue>)> _bshQueuedSteps = new();
     private readonly Dictionary<string, string> _bshDeferredDrafts = new(StringComparer.Ordinal);
     private string _bshLastFieldGroup = "bore";
     private Task _bshEvaluation = Task.CompletedTask;
@@ -505,7 +523,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private readonly CableOrganizerGenerator _clipGenerator = new(DeskPlateKernel);
     private string _clipName = "";
     private int _clipResultVersion = 1;
-    private readonly List<(object, string, IReadOnlyDictionary<string, TemplateParameterValue>, IReadOnlyDictionary<string, TemplateParameterValue>)> _clipQueuedSteps = new();
+    private readonly List<(object Token, string Field, IReadOnlyDictionary<string, TemplateParameterValue>, IReadOnlyDictionary<string, TemplateParameterValue>)> _clipQueuedSteps = new();
     private readonly Dictionary<string, string> _clipDeferredDrafts = new(StringComparer.Ordinal);
     private string _clipLastFieldGroup = "route";
     private int _clipSlot = 1;
@@ -522,7 +540,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private readonly CableWinderGenerator _windGenerator = new(DeskPlateKernel);
     private string _windName = "";
     private int _windResultVersion = 1;
-    private readonly List<(object, string, IReadOnlyDictionary<string, TemplateParameterValue>, IReadOnlyDictionary<string, TemplateParameterValue>)> _windQueuedSteps = new();
+    private readonly List<(object Token, string Field, IReadOnlyDictionary<string, TemplateParameterValue>, IReadOnlyDictionary<string, TemplateParameterValue> Output)> _windQueuedSteps = new();
     private readonly Dictionary<string, string> _windDeferredDrafts = new(StringComparer.Ordinal);
     private string _windLastFieldGroup = "wind";
     private string _windEnd = "A";
@@ -556,12 +574,53 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private readonly PpTabItem _localCodexTab = new("", null, true, "Design.LocalCodex.Tab", "LocalCodex");
     private IReadOnlyList<CadProceduralInputAsset> _manualImportAssets = Array.Empty<CadProceduralInputAsset>();
     private IReadOnlyList<string> _manualImportBatchFileNames = Array.Empty<string>();
+    private CadOperation? _manualOperation;
+    private IReadOnlyList<CadDocument>? _manualImportBatchFragments;
+    private CadDocument? _manualImportFragment;
+    private bool _manualImportCreateNewItem;
+    private Task<CadDocument>? _copyCadTask;
+    private CadDocument? _copiedObjects;
+    private int _cadPasteSequence;
+    private bool _isAiCadDockOpen;
+    [ObservableProperty]
+    private PpTabItem? _selectedCommandTab;
+    private CadObject? _inspectorCommandSource;
+    private string? _featureBakeTarget;
+    private string? _replacingFeatureSource;
+    private bool _loadingFeatureTopology;
+    private Guid? _topologySourceId;
+    private CancellationTokenSource? _topologyInspectionCancellation;
+    private ModelWorkspaceSnapshot? _topologySourcePreview;
+    private CadProceduralState? _booleanInputState;
+    private CadDocument? _designParameterDocument;
+    private string? _designParameterCulture;
+    private (Guid ProjectId, CadScribbleDocument Document)? _pendingGeneratedScribble;
+    private DesktopMobileProjectPreview? _mobileProjectPreview;
+    private CadDocument? _mobileProjectSource;
+    private bool _mobileProjectConfirmed, _mobileProjectPreservesSource;
+    private CancellationTokenSource? _brepRuntimeProbe;
+    private bool _brepRuntimeVerified;
+    private string? _brepElapsedStatus;
+    private Timer? _brepElapsedTimer;
+    private long _brepBusyStarted;
+    private long _brepEngineeringGeneration;
+    private string? _brepPreferredNode;
+    private string? _currentBrepOwnerId;
+    private string? _brepFilletSeed;
+    private bool _brepFilletClosed, _brepFilletPreview;
+    private CadBrepEditTicket? _brepLocalTrimTicket;
+    private string? _brepLocalTrimSource;
+    private DesktopCadBrepResult? _brepLocalTrimResult;
+    private ModelWorkspaceSnapshot? _brepLocalTrimSnapshot;
+    private DesktopCadBrepEngineeringInspection? _brepEngineeringInspection;
+    private DesktopCadBrepExportInspectionReport? _brepExportInspection;
+    private string? _brepExportInspectionBaseline;
 
     private Dictionary<string, Guid> _ccsItemIds = new(StringComparer.Ordinal);
     private string _ccsFocusRole = "cutter";
     private string _ccsName = "";
     private int _ccsResultVersion = 1;
-    private readonly List<(object, string, IReadOnlyDictionary<string, TemplateParameterValue>, IReadOnlyDictionary<string, TemplateParameterValue>)> _ccsQueuedSteps = new();
+    private readonly List<(object Token, string Field, IReadOnlyDictionary<string, TemplateParameterValue>, IReadOnlyDictionary<string, TemplateParameterValue>)> _ccsQueuedSteps = new();
     private readonly Dictionary<string, string> _ccsDeferredDrafts = new(StringComparer.Ordinal);
     private string _ccsLastFieldGroup = "outline";
     private Task _ccsEvaluation = Task.CompletedTask;
@@ -691,7 +750,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     /// Unlike the map-based queues of other templates, these steps carry one parameter value before
     /// and after.
     /// </summary>
-    private readonly List<(object, string, TemplateParameterValue, TemplateParameterValue)> _standQueuedSteps = new();
+    private readonly List<(object Token, string Field, TemplateParameterValue, TemplateParameterValue)> _standQueuedSteps = new();
     private readonly Dictionary<string, string> _standDeferredDrafts = new(StringComparer.Ordinal);
     private string _standLastFieldGroup = "overall";
     private readonly DeskPlateSuiteHeaderViewModel _standHeader = new();
@@ -726,7 +785,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private Dictionary<string, Guid> _emtItemIds = new(StringComparer.Ordinal);
     private string _emtName = "";
     private int _emtResultVersion = 1;
-    private readonly List<(object, string, IReadOnlyDictionary<string, TemplateParameterValue>, IReadOnlyDictionary<string, TemplateParameterValue>)> _emtQueuedSteps = new();
+    private readonly List<(object Token, string Field, IReadOnlyDictionary<string, TemplateParameterValue>, IReadOnlyDictionary<string, TemplateParameterValue>)> _emtQueuedSteps = new();
     private readonly Dictionary<string, string> _emtDeferredDrafts = new(StringComparer.Ordinal);
     private string _emtLastFieldGroup = "shape";
     private Task _emtEvaluation = Task.CompletedTask;
@@ -778,7 +837,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private string _ffgFocusRole = "body";
     private string _ffgName = "";
     private int _ffgResultVersion = 1;
-    private readonly List<(object, string, IReadOnlyDictionary<string, TemplateParameterValue>, IReadOnlyDictionary<string, TemplateParameterValue>)> _ffgQueuedSteps = new();
+    private readonly List<(object Token, string Field, IReadOnlyDictionary<string, TemplateParameterValue>, IReadOnlyDictionary<string, TemplateParameterValue>)> _ffgQueuedSteps = new();
     private readonly Dictionary<string, string> _ffgDeferredDrafts = new(StringComparer.Ordinal);
     private string _ffgLastFieldGroup = "overall";
     private Task _ffgEvaluation = Task.CompletedTask;
@@ -795,7 +854,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private string _hstFocusRole = "body";
     private string _hstName = "";
     private int _hstResultVersion = 1;
-    private readonly List<(object, string, IReadOnlyDictionary<string, TemplateParameterValue>, IReadOnlyDictionary<string, TemplateParameterValue>)> _hstQueuedSteps = new();
+    private readonly List<(object Token, string Field, IReadOnlyDictionary<string, TemplateParameterValue>, IReadOnlyDictionary<string, TemplateParameterValue> Values)> _hstQueuedSteps = new();
     private readonly Dictionary<string, string> _hstDeferredDrafts = new(StringComparer.Ordinal);
     private string _hstLastFieldGroup = "outline";
     private Task _hstEvaluation = Task.CompletedTask;
@@ -823,7 +882,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private string _hphFocusRole = "body";
     private string _hphName = "";
     private int _hphResultVersion = 1;
-    private readonly List<(object, string, IReadOnlyDictionary<string, TemplateParameterValue>, IReadOnlyDictionary<string, TemplateParameterValue>)> _hphQueuedSteps = new();
+    private readonly List<(object Token, string Field, IReadOnlyDictionary<string, TemplateParameterValue>, IReadOnlyDictionary<string, TemplateParameterValue>)> _hphQueuedSteps = new();
     private readonly Dictionary<string, string> _hphDeferredDrafts = new(StringComparer.Ordinal);
     private string _hphLastFieldGroup = "support";
     private Task _hphEvaluation = Task.CompletedTask;
@@ -841,7 +900,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private string _hpdFocusRole = "body";
     private string _hpdName = "";
     private int _hpdResultVersion = 1;
-    private readonly List<(object, string, IReadOnlyDictionary<string, TemplateParameterValue>, IReadOnlyDictionary<string, TemplateParameterValue>)> _hpdQueuedSteps = new();
+    private readonly List<(object Token, string Field, IReadOnlyDictionary<string, TemplateParameterValue>, IReadOnlyDictionary<string, TemplateParameterValue>)> _hpdQueuedSteps = new();
     private readonly Dictionary<string, string> _hpdDeferredDrafts = new(StringComparer.Ordinal);
     private string _hpdLastFieldGroup = "overall";
     private Task _hpdEvaluation = Task.CompletedTask;
@@ -919,7 +978,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private readonly KnobPullGenerator _kplGenerator = new(DeskPlateKernel);
     private string _kplName = "";
     private int _kplResultVersion = 1;
-    private readonly List<(object, string, IReadOnlyDictionary<string, TemplateParameterValue>, IReadOnlyDictionary<string, TemplateParameterValue>)> _kplQueuedSteps = new();
+    private readonly List<(object Token, string Field, IReadOnlyDictionary<string, TemplateParameterValue>, IReadOnlyDictionary<string, TemplateParameterValue>)> _kplQueuedSteps = new();
     private readonly Dictionary<string, string> _kplDeferredDrafts = new(StringComparer.Ordinal);
     private string _kplLastFieldGroup = "shape";
     private Task _kplEvaluation = Task.CompletedTask;
@@ -974,7 +1033,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private readonly LightHookGenerator _lhkGenerator = new(DeskPlateKernel);
     private string _lhkName = "";
     private int _lhkResultVersion = 1;
-    private readonly List<(object, string, IReadOnlyDictionary<string, TemplateParameterValue>, IReadOnlyDictionary<string, TemplateParameterValue>)> _lhkQueuedSteps = new();
+    private readonly List<(object Token, string Field, IReadOnlyDictionary<string, TemplateParameterValue>, IReadOnlyDictionary<string, TemplateParameterValue>)> _lhkQueuedSteps = new();
     private readonly Dictionary<string, string> _lhkDeferredDrafts = new(StringComparer.Ordinal);
     private string _lhkLastFieldGroup = "item";
     private Task _lhkEvaluation = Task.CompletedTask;
@@ -1056,7 +1115,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private Dictionary<string, Guid> _nkrItemIds = new(StringComparer.Ordinal);
     private string _nkrName = "";
     private int _nkrResultVersion = 1;
-    private readonly List<(object, string, IReadOnlyDictionary<string, TemplateParameterValue>, IReadOnlyDictionary<string, TemplateParameterValue>)> _nkrQueuedSteps = new();
+    private readonly List<(object Token, string Field, IReadOnlyDictionary<string, TemplateParameterValue>, IReadOnlyDictionary<string, TemplateParameterValue>)> _nkrQueuedSteps = new();
     private readonly Dictionary<string, string> _nkrDeferredDrafts = new(StringComparer.Ordinal);
     private string _nkrLastFieldGroup = "tool";
     private Task _nkrEvaluation = Task.CompletedTask;
@@ -1111,7 +1170,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private string _pcoFocusRole = "body";
     private string _pcoName = "";
     private int _pcoResultVersion = 1;
-    private readonly List<(object, string, IReadOnlyDictionary<string, TemplateParameterValue>, IReadOnlyDictionary<string, TemplateParameterValue>)> _pcoQueuedSteps = new();
+    private readonly List<(object Token, string Field, IReadOnlyDictionary<string, TemplateParameterValue>, IReadOnlyDictionary<string, TemplateParameterValue>)> _pcoQueuedSteps = new();
     private readonly Dictionary<string, string> _pcoDeferredDrafts = new(StringComparer.Ordinal);
     private string _pcoLastFieldGroup = "overall";
     private Task _pcoEvaluation = Task.CompletedTask;
@@ -1154,7 +1213,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private string _plqFocusRole = "panel";
     private string _plqName = "";
     private int _plqResultVersion = 1;
-    private readonly List<(object, string, IReadOnlyDictionary<string, TemplateParameterValue>, IReadOnlyDictionary<string, TemplateParameterValue>)> _plqQueuedSteps = new();
+    private readonly List<(object Token, string Field, IReadOnlyDictionary<string, TemplateParameterValue>, IReadOnlyDictionary<string, TemplateParameterValue>)> _plqQueuedSteps = new();
     private readonly Dictionary<string, string> _plqDeferredDrafts = new(StringComparer.Ordinal);
     private string _plqLastFieldGroup = "overall";
     private Task _plqEvaluation = Task.CompletedTask;
@@ -1177,7 +1236,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private Dictionary<string, Guid> _pfrStartIds = new(StringComparer.Ordinal);
     private string _pfrName = "";
     private int _pfrResultVersion = 1;
-    private readonly List<(object, string, IReadOnlyDictionary<string, TemplateParameterValue>, IReadOnlyDictionary<string, TemplateParameterValue>)> _pfrQueuedSteps = new();
+    private readonly List<(object Token, string Field, IReadOnlyDictionary<string, TemplateParameterValue>, IReadOnlyDictionary<string, TemplateParameterValue>)> _pfrQueuedSteps = new();
     private readonly Dictionary<string, string> _pfrDeferredDrafts = new(StringComparer.Ordinal);
     private string _pfrLastFieldGroup = "overall";
     private Task _pfrEvaluation = Task.CompletedTask;
@@ -1196,7 +1255,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private string _pclFocusRole = "closure";
     private string _pclName = "";
     private int _pclResultVersion = 1;
-    private readonly List<(object, string, IReadOnlyDictionary<string, TemplateParameterValue>, IReadOnlyDictionary<string, TemplateParameterValue>)> _pclQueuedSteps = new();
+    private readonly List<(object Token, string Field, IReadOnlyDictionary<string, TemplateParameterValue>, IReadOnlyDictionary<string, TemplateParameterValue>)> _pclQueuedSteps = new();
     private readonly Dictionary<string, string> _pclDeferredDrafts = new(StringComparer.Ordinal);
     private string _pclLastFieldGroup = "overall";
     private Task _pclEvaluation = Task.CompletedTask;
@@ -1213,7 +1272,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private string _plnFocusRole = "pot";
     private string _plnName = "";
     private int _plnResultVersion = 1;
-    private readonly List<(object, string, IReadOnlyDictionary<string, TemplateParameterValue>, IReadOnlyDictionary<string, TemplateParameterValue>)> _plnQueuedSteps = new();
+    private readonly List<(object Token, string Field, IReadOnlyDictionary<string, TemplateParameterValue>, IReadOnlyDictionary<string, TemplateParameterValue>)> _plnQueuedSteps = new();
     private readonly Dictionary<string, string> _plnDeferredDrafts = new(StringComparer.Ordinal);
     private string _plnLastFieldGroup = "overall";
     private Task _plnEvaluation = Task.CompletedTask;
@@ -1231,7 +1290,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private string _pltFocusRole = "body";
     private string _pltName = "";
     private int _pltResultVersion = 1;
-    private readonly List<(object, string, IReadOnlyDictionary<string, TemplateParameterValue>, IReadOnlyDictionary<string, TemplateParameterValue>)> _pltQueuedSteps = new();
+    private readonly List<(object Token, string Field, IReadOnlyDictionary<string, TemplateParameterValue>, IReadOnlyDictionary<string, TemplateParameterValue>)> _pltQueuedSteps = new();
     private readonly Dictionary<string, string> _pltDeferredDrafts = new(StringComparer.Ordinal);
     private string _pltLastFieldGroup = "overall";
     private Task _pltEvaluation = Task.CompletedTask;
@@ -1276,7 +1335,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private readonly ShimWedgeGenerator _shwGenerator = new(DeskPlateKernel);
     private string _shwName = "";
     private int _shwResultVersion = 1;
-    private readonly List<(object, string, IReadOnlyDictionary<string, TemplateParameterValue>, IReadOnlyDictionary<string, TemplateParameterValue>)> _shwQueuedSteps = new();
+    private readonly List<(object Token, string Field, IReadOnlyDictionary<string, TemplateParameterValue>, IReadOnlyDictionary<string, TemplateParameterValue>)> _shwQueuedSteps = new();
     private readonly Dictionary<string, string> _shwDeferredDrafts = new(StringComparer.Ordinal);
     private string _shwLastFieldGroup = "shape";
     private Task _shwEvaluation = Task.CompletedTask;
@@ -1295,7 +1354,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private string _sdhFocusRole = "soapSupport";
     private string _sdhName = "";
     private int _sdhResultVersion = 1;
-    private readonly List<(object, string, IReadOnlyDictionary<string, TemplateParameterValue>, IReadOnlyDictionary<string, TemplateParameterValue>)> _sdhQueuedSteps = new();
+    private readonly List<(object Token, string Field, IReadOnlyDictionary<string, TemplateParameterValue>, IReadOnlyDictionary<string, TemplateParameterValue>)> _sdhQueuedSteps = new();
     private readonly Dictionary<string, string> _sdhDeferredDrafts = new(StringComparer.Ordinal);
     private string _sdhLastFieldGroup = "support";
     private Task _sdhEvaluation = Task.CompletedTask;
@@ -1313,7 +1372,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private string _sclName = "";
     private int _sclResultVersion = 1;
     private Dictionary<string, TemplateParameterValue> _sclExtras = new(StringComparer.Ordinal);
-    private readonly List<(object, string, IReadOnlyDictionary<string, TemplateParameterValue>, IReadOnlyDictionary<string, TemplateParameterValue>)> _sclQueuedSteps = new();
+    private readonly List<(object Token, string Field, IReadOnlyDictionary<string, TemplateParameterValue>, IReadOnlyDictionary<string, TemplateParameterValue>)> _sclQueuedSteps = new();
     private readonly Dictionary<string, string> _sclDeferredDrafts = new(StringComparer.Ordinal);
     private string _sclLastFieldGroup = "bore";
     private Task _sclEvaluation = Task.CompletedTask;
@@ -1347,7 +1406,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private readonly SpongeRackGenerator _srkGenerator = new(DeskPlateKernel);
     private string _srkName = "";
     private int _srkResultVersion = 1;
-    private readonly List<(object, string, IReadOnlyDictionary<string, TemplateParameterValue>, IReadOnlyDictionary<string, TemplateParameterValue>)> _srkQueuedSteps = new();
+    private readonly List<(object Token, string Field, IReadOnlyDictionary<string, TemplateParameterValue> Clicked, IReadOnlyDictionary<string, TemplateParameterValue> IndependentDelta)> _srkQueuedSteps = new();
     private readonly Dictionary<string, string> _srkDeferredDrafts = new(StringComparer.Ordinal);
     private string _srkLastFieldGroup = "overall";
     private Task _srkEvaluation = Task.CompletedTask;
@@ -1360,7 +1419,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private Dictionary<string, Guid> _stcItemIds = new(StringComparer.Ordinal);
     private string _stcName = "";
     private int _stcResultVersion = 1;
-    private readonly List<(object, string, IReadOnlyDictionary<string, TemplateParameterValue>, IReadOnlyDictionary<string, TemplateParameterValue>)> _stcQueuedSteps = new();
+    private readonly List<(object Token, string Field, IReadOnlyDictionary<string, TemplateParameterValue>, IReadOnlyDictionary<string, TemplateParameterValue>)> _stcQueuedSteps = new();
     private readonly Dictionary<string, string> _stcDeferredDrafts = new(StringComparer.Ordinal);
     private string _stcLastFieldGroup = "plate";
     private Task _stcEvaluation = Task.CompletedTask;
@@ -1422,7 +1481,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private string _tbrPosition = "t1";
     private string _tbrName = "";
     private int _tbrResultVersion = 1;
-    private readonly List<(object, string, IReadOnlyDictionary<string, TemplateParameterValue>, IReadOnlyDictionary<string, TemplateParameterValue>)> _tbrQueuedSteps = new();
+    private readonly List<(object Token, string Field, IReadOnlyDictionary<string, TemplateParameterValue>, IReadOnlyDictionary<string, TemplateParameterValue>)> _tbrQueuedSteps = new();
     private readonly Dictionary<string, string> _tbrDeferredDrafts = new(StringComparer.Ordinal);
     private string _tbrLastFieldGroup = "fit";
     private Task _tbrEvaluation = Task.CompletedTask;
@@ -1440,7 +1499,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private readonly TubeCapGenerator _tcapGenerator = new(DeskPlateKernel);
     private string _tcapName = "";
     private int _tcapResultVersion = 1;
-    private readonly List<(object, string, IReadOnlyDictionary<string, TemplateParameterValue>, IReadOnlyDictionary<string, TemplateParameterValue>)> _tcapQueuedSteps = new();
+    private readonly List<(object Token, string Field, IReadOnlyDictionary<string, TemplateParameterValue>, IReadOnlyDictionary<string, TemplateParameterValue>)> _tcapQueuedSteps = new();
     private readonly Dictionary<string, string> _tcapDeferredDrafts = new(StringComparer.Ordinal);
     private string _tcapLastFieldGroup = "shape";
     private Task _tcapEvaluation = Task.CompletedTask;

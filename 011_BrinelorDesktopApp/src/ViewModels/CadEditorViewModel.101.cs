@@ -93,7 +93,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     public bool IsTemplateContextActive => !string.IsNullOrWhiteSpace(_activeTemplateName) && IsTemplatePreviewActive;
 
     public string TemplatePreviewBannerText => CadTexts.Format(
-        _session.TemplateInsertMode is CadTemplateInsertMode.AddToScene or CadTemplateInsertMode.AddUnion
+        _session.TemplateInsertMode is CadTemplateInsertMode.NewItem or CadTemplateInsertMode.AddToCurrent
             ? "Cad.Display.TemplatePreviewBannerAdd"
             : "Cad.Display.TemplatePreviewBannerReplace",
         TemplateContextName);

@@ -23,8 +23,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 SetCadDisplayStatus(
                         DesktopDisplayMessage.Resource(
                             "Cad.Status.OperationFailed",
-                            DesktopDisplayMessage.Resource("Cad.Status.TreeMixedSelection")),
-                        isError: false);
+                            DesktopDisplayMessage.Resource("Cad.Status.TreeMixedSelection")));
                 return;
             }
 
@@ -39,8 +38,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             SetCadDisplayStatus(
                 DesktopDisplayMessage.Resource(
                     "Cad.Status.OperationFailed",
-                    DesktopDisplayMessage.Resource("Cad.Status.ToolSingleItem")),
-                isError: false);
+                    DesktopDisplayMessage.Resource("Cad.Status.ToolSingleItem")));
             return;
         }
 

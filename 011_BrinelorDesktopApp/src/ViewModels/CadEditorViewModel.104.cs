@@ -61,7 +61,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // 这是唯一的入口模式绑定。普通设计默认 UI，取消切到高级同样只是
             // 编辑器偏好；不得把样本文件类别当成能力。
             SetEditorModeCore(IsAssemblyEditor ? DesktopCadEditorModePreference.Assembly : IsSimpleEditor ? DesktopCadEditorModePreference.Simple : DesktopCadEditorModePreference.Professional, _session.FormatReadOnlyReason != null);
-            SelectTemplateInsertMode(CadTemplateInsertMode.Replace);
+            SelectTemplateInsertMode(CadTemplateInsertMode.ReplaceCurrent);
             ClearTemplatePresentationContext();
             ClearTemplateReedit();
             KeepRestoredSelectionWithinActiveItem();
@@ -69,7 +69,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             RefreshObjectTree();
             // Presentation is rebuilt only after selection, reference and tree state have been
             // reset for the new design.
-            await RefreshPreviewAsync(cancellationToken, rebuildPresentation: true, confirmTemplateReplacement: true);
+            await RefreshPreviewAsync(cancellationToken, requestCameraFit: true, cancelScheduledRefresh: true);
             SetCadDisplayStatus(
                 DesktopDisplayMessage.Resource("Cad.Status.ProjectOpened",
                     DesktopDisplayMessage.Raw(_session.ProjectName)));
@@ -218,10 +218,10 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // current design; a failure here leaves the current design in place.
             await PreviewImportedFragmentAsync(
                 fragment.ReplaceObjects(CenterImportedObjects(fragment.Objects)), cancellationToken,
-                rebuildPresentation: true, confirmTemplateReplacement: false);
+                createNewItem: true, placeNewItemInFreeSpace: false);
             RefreshObjectTree();
-            await RefreshPreviewAsync(cancellationToken, rebuildPresentation: true,
-                confirmTemplateReplacement: true);
+            await RefreshPreviewAsync(cancellationToken, requestCameraFit: true,
+                cancelScheduledRefresh: true);
             // The simple editor shows the reader's notices joined by newlines; the other path
             // shows an object count.
             SetCadDisplayStatus(simpleResult is null
@@ -250,10 +250,10 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 mesh, Path.GetFileNameWithoutExtension(fileName), cancellationToken), cancellationToken);
             await PreviewImportedFragmentAsync(CadImportProvenance.Attach(
                 CadDocument.Empty.AddRange(CenterImportedObjects([item])), fileName, data),
-                cancellationToken, rebuildPresentation: true, confirmTemplateReplacement: false);
+                cancellationToken, createNewItem: true, placeNewItemInFreeSpace: false);
             RefreshObjectTree();
-            await RefreshPreviewAsync(cancellationToken, rebuildPresentation: true,
-                confirmTemplateReplacement: true);
+            await RefreshPreviewAsync(cancellationToken, requestCameraFit: true,
+                cancelScheduledRefresh: true);
             SetCadDisplayStatus(
                 DesktopDisplayMessage.Resource("Cad.Status.ImportedStl",
                     mesh.TriangleIndices.Length / 3));
@@ -510,18 +510,18 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 // rebuildPresentation is false here because the refresh below rebuilds the
                 // presentation once.
                 await PreviewImportedFragmentAsync(CadDocument.Empty.Add(item), cancellationToken, assets,
-                    rebuildPresentation: false, confirmTemplateReplacement: false);
+                    createNewItem: false, placeNewItemInFreeSpace: false);
             }
             else
             {
                 await PreviewImportedFragmentAsync(
                     CadDocument.Empty.AddRange(CenterImportedObjects([item])),
                     cancellationToken, assets,
-                    rebuildPresentation: false, confirmTemplateReplacement: false);
+                    createNewItem: false, placeNewItemInFreeSpace: false);
             }
             RefreshObjectTree();
-            await RefreshPreviewAsync(cancellationToken, rebuildPresentation: true,
-                confirmTemplateReplacement: true);
+            await RefreshPreviewAsync(cancellationToken, requestCameraFit: true,
+                cancelScheduledRefresh: true);
             SetCadDisplayStatus(
                 DesktopDisplayMessage.Resource("Cad.Status.ScribbleCreated",
                     mesh.TriangleIndices.Length / 3));
@@ -549,10 +549,10 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 cancellationToken), cancellationToken);
             await PreviewImportedFragmentAsync(CadImportProvenance.Attach(CadDocument.Empty.AddRange(
                 CenterImportedObjects(result.Objects)), fileName, data), cancellationToken,
-                result.Inputs, rebuildPresentation: false, confirmTemplateReplacement: false);
+                result.Inputs, createNewItem: false, placeNewItemInFreeSpace: false);
             RefreshObjectTree();
-            await RefreshPreviewAsync(cancellationToken, rebuildPresentation: true,
-                confirmTemplateReplacement: true);
+            await RefreshPreviewAsync(cancellationToken, requestCameraFit: true,
+                cancelScheduledRefresh: true);
             SetCadDisplayStatus(
                 DesktopDisplayMessage.Resource("Cad.Status.ImportedSvg",
                     result.Objects.Count));
@@ -583,10 +583,10 @@ public sealed partial class CadEditorViewModel : ObservableObject
             await PreviewImportedFragmentAsync(CadImportProvenance.Attach(
                 CadDocument.Empty.AddRange(CenterImportedObjects(normalized.Objects)),
                 objFileName, resources[objFileName]), cancellationToken,
-                rebuildPresentation: true, confirmTemplateReplacement: false);
+                createNewItem: true, placeNewItemInFreeSpace: false);
             RefreshObjectTree();
-            await RefreshPreviewAsync(cancellationToken, rebuildPresentation: true,
-                confirmTemplateReplacement: true);
+            await RefreshPreviewAsync(cancellationToken, requestCameraFit: true,
+                cancelScheduledRefresh: true);
             SetCadDisplayStatus(
                 DesktopDisplayMessage.Resource("Cad.Status.ImportedObj",
                     normalized.Objects.Count, imported.Warnings.Count));
@@ -615,10 +615,10 @@ public sealed partial class CadEditorViewModel : ObservableObject
             await PreviewImportedFragmentAsync(
                 result.Document.ReplaceObjects(CenterImportedObjects(result.Document.Objects)),
                 cancellationToken,
-                rebuildPresentation: true, confirmTemplateReplacement: false);
+                createNewItem: true, placeNewItemInFreeSpace: false);
             RefreshObjectTree();
-            await RefreshPreviewAsync(cancellationToken, rebuildPresentation: true,
-                confirmTemplateReplacement: true);
+            await RefreshPreviewAsync(cancellationToken, requestCameraFit: true,
+                cancelScheduledRefresh: true);
             SetCadDisplayStatus(
                 DesktopDisplayMessage.Resource("Cad.Status.ImportedGlb",
                     result.MeshCount, result.MaterialCount));

@@ -169,7 +169,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         var models = GetAssemblyShapeCopySelection(_session.EditableDocument);
         if (_session.ManufacturingRestrictedOwner(models) is { } restricted)
         {
-            ReportManufacturingRestrictedCopy(restricted.ModelName, restricted.DeviceNames.Count == 0);
+            ReportManufacturingRestrictedCopy(restricted.Name, restricted.Restrictions.Count == 0);
             return;
         }
         var snapshot = CustomShapeStore.CreateNormalizedSnapshot(_session.EditableDocument, models);
@@ -225,7 +225,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // The tree refresh and status update are skipped.
         if (IsAddItemTargetOpen) return;
         RefreshObjectTree();
-        await RefreshPreviewAsync(cancellationToken, inlineFirstLoad: true, scheduleHighDetailVerification: true);
+        await RefreshPreviewAsync(cancellationToken, requestCameraFit: true, cancelScheduledRefresh: true);
         SetCadDisplayStatus(DesktopDisplayMessage.Resource("Cad.Status.CustomShapeInserted", DesktopDisplayMessage.Raw(summary.Name)));
     }
 
@@ -350,9 +350,9 @@ public sealed partial class CadEditorViewModel : ObservableObject
         {
             return null;
         }
-        var uniform = axis == WorkspaceTransformAxis.All || GizmoUsesUniformScale;
+        var uniform = axis == WorkspaceTransformAxis.Uniform || GizmoUsesUniformScale;
         var localAxis = uniform
-            ? WorkspaceTransformAxis.All
+            ? WorkspaceTransformAxis.Uniform
             : MapScaleHandleToLocalAxis(_gizmoObjectIds[0], axis);
         var size = _session.PreviewDocument.GetRequiredObject(_gizmoObjectIds[0]).Transform.Size;
         var origin = GetAxisSize(size, ToCadScaleAxis(localAxis));
@@ -426,7 +426,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     // _lastGestureScale unchanged, so the next step still measures from the last
                     // applied scale.
                     if (axisSize <= 0) return;
-                    var allAxes = localAxis == WorkspaceTransformAxis.All || _gizmoSizeAspectLocked;
+                    var allAxes = localAxis == WorkspaceTransformAxis.Uniform || _gizmoSizeAspectLocked;
                     // The session takes a length delta, not a factor. An axis size of 40 with a
                     // factor of 1.25 passes +10.
                     _session.ScaleTransformGesture(cadAxis, axisSize * (factor - 1), allAxes);
@@ -478,7 +478,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // Any plane or All handle maps to uniform scaling, since only the single X, Y or Z handles
         // have a local axis.
         if (worldAxis is not (WorkspaceTransformAxis.X or WorkspaceTransformAxis.Y or WorkspaceTransformAxis.Z))
-            return WorkspaceTransformAxis.All;
+            return WorkspaceTransformAxis.Uniform;
         // If no rotation can be resolved, the world axis is used as it is.
         if (!TryGetViewportRotation(objectId, out var rotation))
             return worldAxis;
@@ -491,7 +491,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             _scaleAxisUnalignedNotified = true;
             SetCadDisplayStatus(DesktopDisplayMessage.Resource("Cad.Status.ScaleAxisUnaligned"));
         }
-        return WorkspaceTransformAxis.All;
+        return WorkspaceTransformAxis.Uniform;
     }
 
     /// <summary>

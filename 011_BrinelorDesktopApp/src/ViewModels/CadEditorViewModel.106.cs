@@ -77,14 +77,14 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // rethrown so the caller still sees it.
         if (cancellationToken.IsCancellationRequested)
         {
-            CompleteGizmoTransform(rollback: true);
+            CompleteGizmoTransform(cancel: true);
             if (rollbackSnapshot is not null) PreviewSnapshot = rollbackSnapshot with { IsInteractionPreview = false };
             cancellationToken.ThrowIfCancellationRequested();
         }
         try
         {
-            var operation = CompleteGizmoTransform(rollback: false);
-            if (operation is not null) await PreviewOperationAsync(operation.Value.Operation, operation.Value.Targets, cancellationToken, fitPreview: null, rollbackSnapshot);
+            var operation = CompleteGizmoTransform(cancel: false);
+            if (operation is not null) await PreviewOperationAsync(operation.Value.Operation, operation.Value.ObjectIds, cancellationToken, fitPreview: null, rollbackSnapshot);
         }
         catch (OperationCanceledException)
         {
@@ -98,7 +98,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     {
         if (_itemGestureSource is not null) { CancelItemGesture(); return; }
         if (IsAssemblyEditor) { CancelAssemblyGesture(); return; }
-        CompleteGizmoTransform(rollback: true);
+        CompleteGizmoTransform(cancel: true);
     }
 
     /// <summary>
@@ -125,7 +125,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         _session.NewEmptyProject(CadTexts["Cad.Display.EmptyProject"]);
         // A new empty project always starts in AddOrReplace mode, whatever mode the last template
         // used.
-        SelectTemplateInsertMode(CadTemplateInsertMode.AddOrReplace);
+        SelectTemplateInsertMode(CadTemplateInsertMode.NewItem);
         ClearTemplatePresentationContext();
         ClearTemplateReedit();
         RefreshObjectTree();
@@ -163,10 +163,10 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // A template that needs manual review on apply is always inserted with AddOrReplace.
         // Otherwise a PartSet replaces the design and every other kind uses AddOrReplace.
         var insertMode = compatibility.RequiresManualReviewOnApply
-            ? CadTemplateInsertMode.AddOrReplace
+            ? CadTemplateInsertMode.NewItem
             : template.Kind == DesignTemplateKind.PartSet
-                ? CadTemplateInsertMode.Replace
-                : CadTemplateInsertMode.AddOrReplace;
+                ? CadTemplateInsertMode.ReplaceCurrent
+                : CadTemplateInsertMode.NewItem;
         SelectTemplateInsertMode(insertMode);
         ClearTemplatePresentationContext();
         ClearTemplateReedit();
@@ -174,7 +174,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         await _session.PreviewDesignTemplateAsync(template,parameters,displayName,cancellationToken);
         // Every AddOrReplace preview, whether forced by the review rule or not, also marks the
         // session as needing manual review after apply.
-        if (insertMode == CadTemplateInsertMode.AddOrReplace)
+        if (insertMode == CadTemplateInsertMode.NewItem)
         {
             _session.RequireManualReviewAfterTemplateApply();
             SetCadDisplayStatus(DesktopDisplayMessage.Resource("Cad.Status.TemplateManualReview"));
@@ -190,7 +190,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     {
         cancellationToken.ThrowIfCancellationRequested();
         if (!string.Equals(template.ProductId, _session.ProductId, StringComparison.Ordinal)) throw new InvalidOperationException("当前模板或自定义设计不属于本工作区产品。");
-        SelectTemplateInsertMode(CadTemplateInsertMode.Replace);
+        SelectTemplateInsertMode(CadTemplateInsertMode.ReplaceCurrent);
         ClearTemplatePresentationContext();
         ClearTemplateReedit();
         // The proposal is built with CancellationToken.None, so the caller's token cannot stop it
@@ -500,7 +500,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // as an added design, and any other mode reports as a replacement.
         var modeKey = isReedit
             ? "Cad.Status.TemplateReeditApplied"
-            : insertMode is CadTemplateInsertMode.AddOrReplace or CadTemplateInsertMode.AddBeside ? "Cad.Status.TemplateAppliedAdd" : "Cad.Status.TemplateAppliedReplace";
+            : insertMode is CadTemplateInsertMode.NewItem or CadTemplateInsertMode.AddToCurrent ? "Cad.Status.TemplateAppliedAdd" : "Cad.Status.TemplateAppliedReplace";
         SetCadDisplayStatus(DesktopDisplayMessage.Resource(modeKey, DesktopDisplayMessage.Raw(projectName)));
     }
 

@@ -23,27 +23,27 @@ public sealed partial class CadEditorViewModel : ObservableObject
     {
         // These six template kinds keep their own 2D history; when one of them claims the step,
         // the CAD session's undo stack is left untouched and no draft confirmation runs.
-        if (RouteCookieCutterHistoryTo2D(isUndo: true))
+        if (RouteCookieCutterHistoryTo2D(undo: true))
         {
             return;
         }
-        if (RouteHandStampHistoryTo2D(isUndo: true))
+        if (RouteHandStampHistoryTo2D(undo: true))
         {
             return;
         }
-        if (RouteStencilHistoryTo2D(isUndo: true))
+        if (RouteStencilHistoryTo2D(undo: true))
         {
             return;
         }
-        if (RouteEmbossToolHistoryTo2D(isUndo: true))
+        if (RouteEmbossToolHistoryTo2D(undo: true))
         {
             return;
         }
-        if (RouteNapkinRingHistoryTo2D(isUndo: true))
+        if (RouteNapkinRingHistoryTo2D(undo: true))
         {
             return;
         }
-        if (RouteBookmarkHistoryTo2D(isUndo: true))
+        if (RouteBookmarkHistoryTo2D(undo: true))
         {
             return;
         }
@@ -57,151 +57,151 @@ public sealed partial class CadEditorViewModel : ObservableObject
 
         // Confirm in-flight case drafts before the session's undo stack
         // handles the step; a declined confirmation blocks the step.
-        if (!await ConfirmNameplateDraftBeforeHistoryAsync(isUndo: true))
+        if (!await ConfirmNameplateDraftBeforeHistoryAsync(undo: true))
         {
             return;
         }
-        if (!await ConfirmDeskPlateDraftBeforeHistoryAsync(isUndo: true))
+        if (!await ConfirmDeskPlateDraftBeforeHistoryAsync(undo: true))
         {
             return;
         }
-        if (!await ConfirmDoorSignDraftBeforeHistoryAsync(isUndo: true))
+        if (!await ConfirmDoorSignDraftBeforeHistoryAsync(undo: true))
         {
             return;
         }
-        if (!await ConfirmStorageLabelDraftBeforeHistoryAsync(isUndo: true))
+        if (!await ConfirmStorageLabelDraftBeforeHistoryAsync(undo: true))
         {
             return;
         }
-        if (!await ConfirmStorageBoxDraftBeforeHistoryAsync(isUndo: true))
+        if (!await ConfirmStorageBoxDraftBeforeHistoryAsync(undo: true))
         {
             return;
         }
-        if (!await ConfirmDeskTrayDraftBeforeHistoryAsync(isUndo: true))
+        if (!await ConfirmDeskTrayDraftBeforeHistoryAsync(undo: true))
         {
             return;
         }
-        if (!await ConfirmPenHolderDraftBeforeHistoryAsync(isUndo: true))
+        if (!await ConfirmPenHolderDraftBeforeHistoryAsync(undo: true))
         {
             return;
         }
-        if (!await ConfirmLiddedBoxDraftBeforeHistoryAsync(isUndo: true))
+        if (!await ConfirmLiddedBoxDraftBeforeHistoryAsync(undo: true))
         {
             return;
         }
-        if (!await ConfirmDeviceStandDraftBeforeHistoryAsync(isUndo: true))
+        if (!await ConfirmDeviceStandDraftBeforeHistoryAsync(undo: true))
         {
             return;
         }
-        if (!await ConfirmCableOrganizerDraftBeforeHistoryAsync(isUndo: true))
+        if (!await ConfirmCableOrganizerDraftBeforeHistoryAsync(undo: true))
         {
             return;
         }
-        if (!await ConfirmCableWinderDraftBeforeHistoryAsync(isUndo: true))
+        if (!await ConfirmCableWinderDraftBeforeHistoryAsync(undo: true))
         {
             return;
         }
-        if (!await ConfirmHeadphoneStandDraftBeforeHistoryAsync(isUndo: true))
+        if (!await ConfirmHeadphoneStandDraftBeforeHistoryAsync(undo: true))
         {
             return;
         }
-        if (!await ConfirmSoapDishDraftBeforeHistoryAsync(isUndo: true))
+        if (!await ConfirmSoapDishDraftBeforeHistoryAsync(undo: true))
         {
             return;
         }
-        if (!await ConfirmSpongeRackDraftBeforeHistoryAsync(isUndo: true))
+        if (!await ConfirmSpongeRackDraftBeforeHistoryAsync(undo: true))
         {
             return;
         }
-        if (!await ConfirmToothbrushRackDraftBeforeHistoryAsync(isUndo: true))
+        if (!await ConfirmToothbrushRackDraftBeforeHistoryAsync(undo: true))
         {
             return;
         }
-        if (!await ConfirmBagClipDraftBeforeHistoryAsync(isUndo: true))
+        if (!await ConfirmBagClipDraftBeforeHistoryAsync(undo: true))
         {
             return;
         }
-        if (!await ConfirmLightHookDraftBeforeHistoryAsync(isUndo: true))
+        if (!await ConfirmLightHookDraftBeforeHistoryAsync(undo: true))
         {
             return;
         }
-        if (!await ConfirmKnobPullDraftBeforeHistoryAsync(isUndo: true))
+        if (!await ConfirmKnobPullDraftBeforeHistoryAsync(undo: true))
         {
             return;
         }
-        if (!await ConfirmTubeCapDraftBeforeHistoryAsync(isUndo: true))
+        if (!await ConfirmTubeCapDraftBeforeHistoryAsync(undo: true))
         {
             return;
         }
-        if (!await ConfirmShimWedgeDraftBeforeHistoryAsync(isUndo: true))
+        if (!await ConfirmShimWedgeDraftBeforeHistoryAsync(undo: true))
         {
             return;
         }
-        if (!await ConfirmPlantLabelDraftBeforeHistoryAsync(isUndo: true))
+        if (!await ConfirmPlantLabelDraftBeforeHistoryAsync(undo: true))
         {
             return;
         }
-        if (!await ConfirmPlanterDraftBeforeHistoryAsync(isUndo: true))
+        if (!await ConfirmPlanterDraftBeforeHistoryAsync(undo: true))
         {
             return;
         }
-        if (!await ConfirmPlantClipDraftBeforeHistoryAsync(isUndo: true))
+        if (!await ConfirmPlantClipDraftBeforeHistoryAsync(undo: true))
         {
             return;
         }
-        if (!await ConfirmFlowerFrogDraftBeforeHistoryAsync(isUndo: true))
+        if (!await ConfirmFlowerFrogDraftBeforeHistoryAsync(undo: true))
         {
             return;
         }
-        if (!await ConfirmPictureFrameDraftBeforeHistoryAsync(isUndo: true))
+        if (!await ConfirmPictureFrameDraftBeforeHistoryAsync(undo: true))
         {
             return;
         }
-        if (!await ConfirmHolidayPendantDraftBeforeHistoryAsync(isUndo: true))
+        if (!await ConfirmHolidayPendantDraftBeforeHistoryAsync(undo: true))
         {
             return;
         }
-        if (!await ConfirmPatternCoasterDraftBeforeHistoryAsync(isUndo: true))
+        if (!await ConfirmPatternCoasterDraftBeforeHistoryAsync(undo: true))
         {
             return;
         }
-        if (!await ConfirmPhotoPlaqueDraftBeforeHistoryAsync(isUndo: true))
+        if (!await ConfirmPhotoPlaqueDraftBeforeHistoryAsync(undo: true))
         {
             return;
         }
-        if (!await ConfirmCookieCutterDraftBeforeHistoryAsync(isUndo: true))
+        if (!await ConfirmCookieCutterDraftBeforeHistoryAsync(undo: true))
         {
             return;
         }
-        if (!await ConfirmHandStampDraftBeforeHistoryAsync(isUndo: true))
+        if (!await ConfirmHandStampDraftBeforeHistoryAsync(undo: true))
         {
             return;
         }
-        if (!await ConfirmStencilDraftBeforeHistoryAsync(isUndo: true))
+        if (!await ConfirmStencilDraftBeforeHistoryAsync(undo: true))
         {
             return;
         }
-        if (!await ConfirmEmbossToolDraftBeforeHistoryAsync(isUndo: true))
+        if (!await ConfirmEmbossToolDraftBeforeHistoryAsync(undo: true))
         {
             return;
         }
-        if (!await ConfirmNapkinRingDraftBeforeHistoryAsync(isUndo: true))
+        if (!await ConfirmNapkinRingDraftBeforeHistoryAsync(undo: true))
         {
             return;
         }
-        if (!await ConfirmBookmarkDraftBeforeHistoryAsync(isUndo: true))
+        if (!await ConfirmBookmarkDraftBeforeHistoryAsync(undo: true))
         {
             return;
         }
-        if (!await ConfirmBearingHousingDraftBeforeHistoryAsync(isUndo: true))
+        if (!await ConfirmBearingHousingDraftBeforeHistoryAsync(undo: true))
         {
             return;
         }
-        if (!await ConfirmBushingDraftBeforeHistoryAsync(isUndo: true))
+        if (!await ConfirmBushingDraftBeforeHistoryAsync(undo: true))
         {
             return;
         }
-        if (!await ConfirmSplitCollarDraftBeforeHistoryAsync(isUndo: true))
+        if (!await ConfirmSplitCollarDraftBeforeHistoryAsync(undo: true))
         {
             return;
         }
@@ -237,27 +237,27 @@ public sealed partial class CadEditorViewModel : ObservableObject
     {
         // Same routing order as undo: the 2D template histories are tried before the CAD session's
         // redo stack.
-        if (RouteCookieCutterHistoryTo2D(isUndo: false))
+        if (RouteCookieCutterHistoryTo2D(undo: false))
         {
             return;
         }
-        if (RouteHandStampHistoryTo2D(isUndo: false))
+        if (RouteHandStampHistoryTo2D(undo: false))
         {
             return;
         }
-        if (RouteStencilHistoryTo2D(isUndo: false))
+        if (RouteStencilHistoryTo2D(undo: false))
         {
             return;
         }
-        if (RouteEmbossToolHistoryTo2D(isUndo: false))
+        if (RouteEmbossToolHistoryTo2D(undo: false))
         {
             return;
         }
-        if (RouteNapkinRingHistoryTo2D(isUndo: false))
+        if (RouteNapkinRingHistoryTo2D(undo: false))
         {
             return;
         }
-        if (RouteBookmarkHistoryTo2D(isUndo: false))
+        if (RouteBookmarkHistoryTo2D(undo: false))
         {
             return;
         }
@@ -271,151 +271,151 @@ public sealed partial class CadEditorViewModel : ObservableObject
 
         // Confirm in-flight case drafts before the session's redo stack
         // handles the step; a declined confirmation blocks the step.
-        if (!await ConfirmNameplateDraftBeforeHistoryAsync(isUndo: false))
+        if (!await ConfirmNameplateDraftBeforeHistoryAsync(undo: false))
         {
             return;
         }
-        if (!await ConfirmDeskPlateDraftBeforeHistoryAsync(isUndo: false))
+        if (!await ConfirmDeskPlateDraftBeforeHistoryAsync(undo: false))
         {
             return;
         }
-        if (!await ConfirmDoorSignDraftBeforeHistoryAsync(isUndo: false))
+        if (!await ConfirmDoorSignDraftBeforeHistoryAsync(undo: false))
         {
             return;
         }
-        if (!await ConfirmStorageLabelDraftBeforeHistoryAsync(isUndo: false))
+        if (!await ConfirmStorageLabelDraftBeforeHistoryAsync(undo: false))
         {
             return;
         }
-        if (!await ConfirmStorageBoxDraftBeforeHistoryAsync(isUndo: false))
+        if (!await ConfirmStorageBoxDraftBeforeHistoryAsync(undo: false))
         {
             return;
         }
-        if (!await ConfirmDeskTrayDraftBeforeHistoryAsync(isUndo: false))
+        if (!await ConfirmDeskTrayDraftBeforeHistoryAsync(undo: false))
         {
             return;
         }
-        if (!await ConfirmPenHolderDraftBeforeHistoryAsync(isUndo: false))
+        if (!await ConfirmPenHolderDraftBeforeHistoryAsync(undo: false))
         {
             return;
         }
-        if (!await ConfirmLiddedBoxDraftBeforeHistoryAsync(isUndo: false))
+        if (!await ConfirmLiddedBoxDraftBeforeHistoryAsync(undo: false))
         {
             return;
         }
-        if (!await ConfirmDeviceStandDraftBeforeHistoryAsync(isUndo: false))
+        if (!await ConfirmDeviceStandDraftBeforeHistoryAsync(undo: false))
         {
             return;
         }
-        if (!await ConfirmCableOrganizerDraftBeforeHistoryAsync(isUndo: false))
+        if (!await ConfirmCableOrganizerDraftBeforeHistoryAsync(undo: false))
         {
             return;
         }
-        if (!await ConfirmCableWinderDraftBeforeHistoryAsync(isUndo: false))
+        if (!await ConfirmCableWinderDraftBeforeHistoryAsync(undo: false))
         {
             return;
         }
-        if (!await ConfirmHeadphoneStandDraftBeforeHistoryAsync(isUndo: false))
+        if (!await ConfirmHeadphoneStandDraftBeforeHistoryAsync(undo: false))
         {
             return;
         }
-        if (!await ConfirmSoapDishDraftBeforeHistoryAsync(isUndo: false))
+        if (!await ConfirmSoapDishDraftBeforeHistoryAsync(undo: false))
         {
             return;
         }
-        if (!await ConfirmSpongeRackDraftBeforeHistoryAsync(isUndo: false))
+        if (!await ConfirmSpongeRackDraftBeforeHistoryAsync(undo: false))
         {
             return;
         }
-        if (!await ConfirmToothbrushRackDraftBeforeHistoryAsync(isUndo: false))
+        if (!await ConfirmToothbrushRackDraftBeforeHistoryAsync(undo: false))
         {
             return;
         }
-        if (!await ConfirmBagClipDraftBeforeHistoryAsync(isUndo: false))
+        if (!await ConfirmBagClipDraftBeforeHistoryAsync(undo: false))
         {
             return;
         }
-        if (!await ConfirmLightHookDraftBeforeHistoryAsync(isUndo: false))
+        if (!await ConfirmLightHookDraftBeforeHistoryAsync(undo: false))
         {
             return;
         }
-        if (!await ConfirmKnobPullDraftBeforeHistoryAsync(isUndo: false))
+        if (!await ConfirmKnobPullDraftBeforeHistoryAsync(undo: false))
         {
             return;
         }
-        if (!await ConfirmTubeCapDraftBeforeHistoryAsync(isUndo: false))
+        if (!await ConfirmTubeCapDraftBeforeHistoryAsync(undo: false))
         {
             return;
         }
-        if (!await ConfirmShimWedgeDraftBeforeHistoryAsync(isUndo: false))
+        if (!await ConfirmShimWedgeDraftBeforeHistoryAsync(undo: false))
         {
             return;
         }
-        if (!await ConfirmPlantLabelDraftBeforeHistoryAsync(isUndo: false))
+        if (!await ConfirmPlantLabelDraftBeforeHistoryAsync(undo: false))
         {
             return;
         }
-        if (!await ConfirmPlanterDraftBeforeHistoryAsync(isUndo: false))
+        if (!await ConfirmPlanterDraftBeforeHistoryAsync(undo: false))
         {
             return;
         }
-        if (!await ConfirmPlantClipDraftBeforeHistoryAsync(isUndo: false))
+        if (!await ConfirmPlantClipDraftBeforeHistoryAsync(undo: false))
         {
             return;
         }
-        if (!await ConfirmFlowerFrogDraftBeforeHistoryAsync(isUndo: false))
+        if (!await ConfirmFlowerFrogDraftBeforeHistoryAsync(undo: false))
         {
             return;
         }
-        if (!await ConfirmPictureFrameDraftBeforeHistoryAsync(isUndo: false))
+        if (!await ConfirmPictureFrameDraftBeforeHistoryAsync(undo: false))
         {
             return;
         }
-        if (!await ConfirmHolidayPendantDraftBeforeHistoryAsync(isUndo: false))
+        if (!await ConfirmHolidayPendantDraftBeforeHistoryAsync(undo: false))
         {
             return;
         }
-        if (!await ConfirmPatternCoasterDraftBeforeHistoryAsync(isUndo: false))
+        if (!await ConfirmPatternCoasterDraftBeforeHistoryAsync(undo: false))
         {
             return;
         }
-        if (!await ConfirmPhotoPlaqueDraftBeforeHistoryAsync(isUndo: false))
+        if (!await ConfirmPhotoPlaqueDraftBeforeHistoryAsync(undo: false))
         {
             return;
         }
-        if (!await ConfirmCookieCutterDraftBeforeHistoryAsync(isUndo: false))
+        if (!await ConfirmCookieCutterDraftBeforeHistoryAsync(undo: false))
         {
             return;
         }
-        if (!await ConfirmHandStampDraftBeforeHistoryAsync(isUndo: false))
+        if (!await ConfirmHandStampDraftBeforeHistoryAsync(undo: false))
         {
             return;
         }
-        if (!await ConfirmStencilDraftBeforeHistoryAsync(isUndo: false))
+        if (!await ConfirmStencilDraftBeforeHistoryAsync(undo: false))
         {
             return;
         }
-        if (!await ConfirmEmbossToolDraftBeforeHistoryAsync(isUndo: false))
+        if (!await ConfirmEmbossToolDraftBeforeHistoryAsync(undo: false))
         {
             return;
         }
-        if (!await ConfirmNapkinRingDraftBeforeHistoryAsync(isUndo: false))
+        if (!await ConfirmNapkinRingDraftBeforeHistoryAsync(undo: false))
         {
             return;
         }
-        if (!await ConfirmBookmarkDraftBeforeHistoryAsync(isUndo: false))
+        if (!await ConfirmBookmarkDraftBeforeHistoryAsync(undo: false))
         {
             return;
         }
-        if (!await ConfirmBearingHousingDraftBeforeHistoryAsync(isUndo: false))
+        if (!await ConfirmBearingHousingDraftBeforeHistoryAsync(undo: false))
         {
             return;
         }
-        if (!await ConfirmBushingDraftBeforeHistoryAsync(isUndo: false))
+        if (!await ConfirmBushingDraftBeforeHistoryAsync(undo: false))
         {
             return;
         }
-        if (!await ConfirmSplitCollarDraftBeforeHistoryAsync(isUndo: false))
+        if (!await ConfirmSplitCollarDraftBeforeHistoryAsync(undo: false))
         {
             return;
         }

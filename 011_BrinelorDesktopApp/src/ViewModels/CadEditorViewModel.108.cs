@@ -21,7 +21,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     {
         if (!CanArrangeSelection)
         {
-            SetCadDisplayStatus(DesktopDisplayMessage.Resource("Cad.Status.SelectUnlocked"), isError: false);
+            SetCadDisplayStatus(DesktopDisplayMessage.Resource("Cad.Status.SelectUnlocked"));
             return;
         }
         // Centering sets an absolute position, so it also needs placement permission. Dropping to
@@ -44,7 +44,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     {
         if (!CanArrangeSelection)
         {
-            SetCadDisplayStatus(DesktopDisplayMessage.Resource("Cad.Status.SelectUnlocked"), isError: false);
+            SetCadDisplayStatus(DesktopDisplayMessage.Resource("Cad.Status.SelectUnlocked"));
             return;
         }
         var selectedIds = GetArrangementObjectIds().ToArray();
@@ -95,7 +95,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         }
         if (GizmoMode == WorkspaceGizmoMode.Select) return false;
         GizmoMode = WorkspaceGizmoMode.Select;
-        SetCadDisplayStatus(DesktopDisplayMessage.Resource("Cad.Status.SelectionMode"), isError: false);
+        SetCadDisplayStatus(DesktopDisplayMessage.Resource("Cad.Status.SelectionMode"));
         return true;
     }
 
@@ -103,7 +103,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private void UseWorkplaneOriginAsArrayCenter()
     {
         SetArrayCenter(_session.Workplane.Origin);
-        SetCadDisplayStatus(DesktopDisplayMessage.Resource("Cad.Status.ArrayCenterAtWorkplane"), isError: false);
+        SetCadDisplayStatus(DesktopDisplayMessage.Resource("Cad.Status.ArrayCenterAtWorkplane"));
     }
 
     [RelayCommand] private void UseCadMoveTool() => GizmoMode = WorkspaceGizmoMode.Move;
@@ -127,8 +127,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         _primarySelectedObjectId = ids[(currentIndex + 1 + ids.Length) % ids.Length];
         RefreshObjectTree();
         SetCadDisplayStatus(
-            DesktopDisplayMessage.Resource("Cad.Boolean.Status.PrimarySelected", SelectedObject?.Name ?? string.Empty),
-            isError: false);
+            DesktopDisplayMessage.Resource("Cad.Boolean.Status.PrimarySelected", SelectedObject?.Name ?? string.Empty));
     }
 
     [RelayCommand]
@@ -178,7 +177,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             var key = IsAnyPreviewActive
                 ? "Cad.Output.Status.ResolvePreviewBeforeSend"
                 : "Cad.Output.Status.NoObjectToSend";
-            SetCadDisplayStatus(DesktopDisplayMessage.Resource(key), isError: false);
+            SetCadDisplayStatus(DesktopDisplayMessage.Resource(key));
             return;
         }
 
@@ -189,8 +188,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         catch (Exception exception) when (exception is not OperationCanceledException)
         {
             SetCadDisplayStatus(
-                DesktopDisplayMessage.Resource("Cad.Output.Status.SendFailed", GetCadFailureDetail(exception)),
-                isError: false);
+                DesktopDisplayMessage.Resource("Cad.Output.Status.SendFailed", GetCadFailureDetail(exception)));
         }
     }
 
@@ -263,7 +261,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             RefreshObjectTree();
             OnPropertyChanged(nameof(HasAssembly));
             if (IsAssemblyEditor) RefreshAssembly();
-            SchedulePreviewRefresh(clearManualCommandStatus: false);
+            SchedulePreviewRefresh(false);
         });
     }
 }

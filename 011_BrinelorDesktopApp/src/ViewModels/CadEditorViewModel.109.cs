@@ -518,7 +518,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     if (ObjectTreeItems[index]?.IsItem == true && ObjectTreeItems[index].ItemId is { } itemId && suiteNote.Value.Ids.Contains(itemId))
                         match = index;
                 if (match >= 0)
-                    ObjectTreeItems[match] = ObjectTreeItems[match] with { SuiteCandidateNote = suiteNote.Value.Note };
+                    ObjectTreeItems[match] = ObjectTreeItems[match] with { SuiteCandidateNote = suiteNote.Value.StatusText };
             }
             // Objects with no item and no group are added at the root, after all item rows.
             foreach (var item in document.Objects.Where(item => item.ItemId is null && item.GroupId is null))

@@ -144,8 +144,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             SetCadDisplayStatus(
                 Brinelor.Desktop.App.Services.DesktopDisplayMessage.Resource(
                     "Cad.Status.PreviewFailed",
-                    GetCadFailureDetail(exception)),
-                persist: false);
+                    GetCadFailureDetail(exception)));
         }
     }
 
@@ -331,8 +330,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             SetCadDisplayStatus(
                 Brinelor.Desktop.App.Services.DesktopDisplayMessage.Resource(
                     "Cad.Status.OperationFailed",
-                    GetCadFailureDetail(exception)),
-                persist: false);
+                    GetCadFailureDetail(exception)));
         }
         finally
         {
@@ -440,8 +438,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         {
             SetCadDisplayStatus(
                 Brinelor.Desktop.App.Services.DesktopDisplayMessage.Resource(
-                    "Cad.Status.EditBusy"),
-                persist: false);
+                    "Cad.Status.EditBusy"));
             return;
         }
 
@@ -450,15 +447,14 @@ public sealed partial class CadEditorViewModel : ObservableObject
             edit();
             RefreshObjectTree();
             await RefreshPreviewAsync(cancellationToken, requestCameraFit);
-            SetCadDisplayStatus(successMessage, persist: false);
+            SetCadDisplayStatus(successMessage);
         }
         catch (System.Exception exception) when (exception is not System.OperationCanceledException)
         {
             SetCadDisplayStatus(
                 Brinelor.Desktop.App.Services.DesktopDisplayMessage.Resource(
                     "Cad.Status.OperationFailed",
-                    GetCadFailureDetail(exception)),
-                persist: false);
+                    GetCadFailureDetail(exception)));
         }
     }
 
@@ -469,8 +465,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         {
             SetCadDisplayStatus(
                 Brinelor.Desktop.App.Services.DesktopDisplayMessage.Resource(
-                    "Cad.Status.EditBusy"),
-                persist: false);
+                    "Cad.Status.EditBusy"));
             return;
         }
 
@@ -479,21 +474,20 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // A false result means nothing changed, so the tree and preview are not refreshed.
             if (!edit())
             {
-                SetCadDisplayStatus(noChangeMessage, persist: false);
+                SetCadDisplayStatus(noChangeMessage);
                 return;
             }
 
             RefreshObjectTree();
             await RefreshPreviewAsync(cancellationToken);
-            SetCadDisplayStatus(successMessage, persist: false);
+            SetCadDisplayStatus(successMessage);
         }
         catch (System.Exception exception) when (exception is not System.OperationCanceledException)
         {
             SetCadDisplayStatus(
                 Brinelor.Desktop.App.Services.DesktopDisplayMessage.Resource(
                     "Cad.Status.OperationFailed",
-                    GetCadFailureDetail(exception)),
-                persist: false);
+                    GetCadFailureDetail(exception)));
         }
     }
 

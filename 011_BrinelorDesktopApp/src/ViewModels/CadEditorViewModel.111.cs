@@ -50,7 +50,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     ("wallThicknessRatio", "Wall thickness ratio", 0.01, 0.49, 2, "CadWallThicknessRatio"),
                     ("radialSegments", "Radial segments", 3, 128, 0, "CadRadialSegments"),
                     ("startAngleDegrees", "Start angle °", -180, 180, 1, "CadStartAngleDegrees")],
-                TorviNia.Core.Models.CadShapeKind.Text3d => [("bevelSize", "Text bevel ratio", 0, 0.49, 2, "CadBevelSize")],
+                TorviNia.Core.Models.CadShapeKind.Text => [("bevelSize", "Text bevel ratio", 0, 0.49, 2, "CadBevelSize")],
                 TorviNia.Core.Models.CadShapeKind.Wedge => [
                     ("slopeRatio", "Top retention ratio", 0, 1, 2, "CadSlopeRatio")],
                 TorviNia.Core.Models.CadShapeKind.Hemisphere => [
@@ -167,7 +167,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             TorviNia.Core.Models.CadShapeKind.RoundedBox => "Rounded Box",
             TorviNia.Core.Models.CadShapeKind.Torus => "Torus",
             TorviNia.Core.Models.CadShapeKind.Tube => "Tube",
-            TorviNia.Core.Models.CadShapeKind.Text3d => "Text",
+            TorviNia.Core.Models.CadShapeKind.Text => "Text",
             TorviNia.Core.Models.CadShapeKind.Wedge => "Wedge",
             TorviNia.Core.Models.CadShapeKind.Hemisphere => "Hemisphere",
             TorviNia.Core.Models.CadShapeKind.Capsule => "Capsule",
@@ -198,7 +198,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             TorviNia.Core.Models.CadShapeKind.RoundedBox => "CadAddRoundedBox",
             TorviNia.Core.Models.CadShapeKind.Torus => "CadAddTorus",
             TorviNia.Core.Models.CadShapeKind.Tube => "CadAddTube",
-            TorviNia.Core.Models.CadShapeKind.Text3d => "CadAddText",
+            TorviNia.Core.Models.CadShapeKind.Text => "CadAddText",
             TorviNia.Core.Models.CadShapeKind.Wedge => "CadAddWedge",
             TorviNia.Core.Models.CadShapeKind.Hemisphere => "CadAddHemisphere",
             TorviNia.Core.Models.CadShapeKind.Capsule => "CadAddCapsule",

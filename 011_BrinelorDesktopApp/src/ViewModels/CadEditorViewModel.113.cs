@@ -146,7 +146,7 @@ public sealed partial class CadEditorViewModel
 		// The "use" field is refused while any other field holds a draft error or the last build
 		// was rejected. The field is put back to its committed value, or to "classic" when nothing
 		// is committed.
-		if (field == "use" && (edit.DraftErrors.Keys.Any(k => k != "use") || edit.State == TemplateEditState.Rejected))
+		if (field == "use" && (edit.DraftErrors.Keys.Any(k => k != "use") || edit.State == TemplateEditState.Invalid))
 		{
 			SetDeskPlateValues(new Dictionary<string, TemplateParameterValue> { ["use"] = committed?["use"] ?? new TemplateEnumValue("classic") });
 			vm.SetStatusResource("DeskPlate.Host.UseBlocked");
@@ -301,7 +301,7 @@ public sealed partial class CadEditorViewModel
 	{
 		if (_deskEdit is not { } edit) return;
 		// Rebuilds on edit end only when no draft errors remain and the result is dirty or failed.
-		if (edit.DraftErrors.Count == 0 && edit.State is TemplateEditState.Dirty or TemplateEditState.BuildFailed)
+		if (edit.DraftErrors.Count == 0 && edit.State is TemplateEditState.Draft or TemplateEditState.Stale)
 			_ = RebuildDeskPlateAsync();
 		edit.EndEdit();
 	}

@@ -207,7 +207,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private void ApplyDeskPlate()
     {
         if (_deskCandidate == null || _deskTicket == null || _deskEdit == null) return;
-        var result = _deskEdit.RequireCurrentResult();
+        var result = _deskEdit.RequireCurrentResult(false);
         CommitDeskPlate(result, _deskCandidate, _deskTicket);
         TemplateSettings!.IsApplied = true;
         _deskEdit.EndEdit();
@@ -361,7 +361,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             vm.FinishLabel = CadTexts[vm.IsApplied ? "Template.Settings.CompleteEdit" : "Template.Settings.ApplyEnd"];
         }
         OnPropertyChanged(nameof(CanUseDocumentOutput)); OnPropertyChanged(nameof(CanSaveProject)); OnPropertyChanged(nameof(CanUseManufacturingOutput)); OnPropertyChanged(nameof(CanApplyTemplatePreview)); OnPropertyChanged(nameof(HasPendingTemplateChanges)); OnPropertyChanged(nameof(IsDeskPlateOpen));
-        var candidateNote = DeskPlateCandidateTreeNote()?.Note;
+        var candidateNote = DeskPlateCandidateTreeNote()?.StatusText;
         // The object tree is refreshed only when the candidate note actually changes.
         if (candidateNote != _deskCandidateTreeNote) { _deskCandidateTreeNote = candidateNote; RefreshObjectTree(); }
         RefreshViewportDimensions();

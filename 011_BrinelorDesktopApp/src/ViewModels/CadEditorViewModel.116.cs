@@ -136,9 +136,9 @@ public sealed partial class CadEditorViewModel : ObservableObject
         string stateText = CadTexts[_deskBlocked != null ? "DeskPlate.State.Blocked" : edit.State switch
         {
             TorviNia.Core.Templates.TemplateEditState.Building => "DeskPlate.State.Building",
-            TorviNia.Core.Templates.TemplateEditState.Conflict => "DeskPlate.State.Conflict",
-            TorviNia.Core.Templates.TemplateEditState.Uncommitted => edit.DraftErrors.Count > 0 ? "DeskPlate.State.Uncommitted" : "DeskPlate.State.Pending",
-            TorviNia.Core.Templates.TemplateEditState.DirtyPreview => "DeskPlate.State.Pending",
+            TorviNia.Core.Templates.TemplateEditState.Invalid => "DeskPlate.State.Conflict",
+            TorviNia.Core.Templates.TemplateEditState.Draft => edit.DraftErrors.Count > 0 ? "DeskPlate.State.Uncommitted" : "DeskPlate.State.Pending",
+            TorviNia.Core.Templates.TemplateEditState.Stale => "DeskPlate.State.Pending",
             _ => edit.CanUseCurrentResult ? "DeskPlate.State.Valid" : "DeskPlate.State.Failed",
         }];
         _deskHeader.Phase = CadTexts[applied ? "DeskPlate.Header.Formal" : "DeskPlate.Header.Preview"];
@@ -215,7 +215,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         {
             SelectDesignItems(new[] { item });
             RefreshObjectTree();
-            SchedulePreviewRefresh(restart: true);
+            SchedulePreviewRefresh(true);
         }
         RefreshDeskPlatePanel();
     }

@@ -402,9 +402,9 @@ public sealed partial class CadEditorViewModel : ObservableObject
                         // A member chip makes its member the only selection, then rebuilds the
                         // tree, preview visibility and this card. The card is refreshed last so it
                         // reads the new selection.
-                        SelectDesignItems(o.ItemId);
+                        SelectDesignItems([o.ItemId]);
                         RefreshObjectTree();
-                        SchedulePreviewRefresh(applyVisibilityModifiers: true);
+                        SchedulePreviewRefresh(true);
                         RefreshDeskPlateItemCard();
                     }),
                     o.ItemId == itemId)).ToArray()

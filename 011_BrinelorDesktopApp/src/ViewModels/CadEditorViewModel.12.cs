@@ -311,7 +311,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 {
                     // Selecting a chip moves the selection to that member, then refreshes the
                     // tree, the preview and this card in that order.
-                    SelectDesignItems(o.ItemId);
+                    SelectDesignItems([o.ItemId]);
                     RefreshObjectTree();
                     SchedulePreviewRefresh(true);
                     RefreshDeskPlateItemCard();
@@ -375,7 +375,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 case "copy":
                     var copy = await _session.CopyPartSetAsync(instance.InstanceId,
                         _session.NextPartSetName(CadTexts["Template.DefaultName.BagClip"]));
-                    SelectDesignItems(copy.Outputs[0].ItemId);
+                    SelectDesignItems([copy.Outputs[0].ItemId]);
                     SetCadDisplayStatus(DesktopDisplayMessage.Resource("BagClip.Host.Copied", copy.SuiteName));
                     break;
                 case "copy-geometry":
@@ -386,7 +386,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 case "detach":
                     if (await DeskPlateDialog.AskAsync(CadTexts["DeskPlate.Card.DetachTitle"],
                         CadTexts.Format("BagClip.Card.DetachBody", instance.SuiteName),
-                        "detach", CadTexts["Template.Card.DetachConfirm"]) != "detach")
+                        "detach", CadTexts["Template.Card.DetachConfirm"], []) != "detach")
                     {
                         return;
                     }
@@ -402,7 +402,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 case "delete":
                     if (await DeskPlateDialog.AskAsync(CadTexts["BagClip.Card.DeleteTitle"],
                         CadTexts.Format("BagClip.Card.DeleteBody", instance.SuiteName),
-                        "suite", CadTexts["BagClip.Card.DeleteSuite"]) != "suite")
+                        "suite", CadTexts["BagClip.Card.DeleteSuite"], []) != "suite")
                     {
                         return;
                     }
@@ -463,7 +463,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             var pick = whole
                 ? await DeskPlateDialog.AskAsync(CadTexts["BagClip.Card.DeleteTitle"],
                     CadTexts.Format("BagClip.Card.DeleteBody", suite.SuiteName),
-                    "suite", CadTexts["BagClip.Card.DeleteSuite"])
+                    "suite", CadTexts["BagClip.Card.DeleteSuite"], [])
                 : await DeskPlateDialog.AskAsync(CadTexts["BagClip.Card.DeleteMemberTitle"],
                     CadTexts.Format("BagClip.Card.DeleteMemberBody", suite.SuiteName, role),
                     "keep", CadTexts["DeskPlate.Card.Keep"],

@@ -79,7 +79,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             return;
         SelectDesignItems([itemId]);
         RefreshObjectTree();
-        SchedulePreviewRefresh(immediate: true);
+        SchedulePreviewRefresh(true);
     }
 
     private void NotifyDesignItemViewSelection()
@@ -93,7 +93,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         {
             _soloItemIds = [.. _selectedDesignItemIds];
             OnPropertyChanged(nameof(SoloSelectionText));
-            SchedulePreviewRefresh(immediate: true);
+            SchedulePreviewRefresh(true);
         }
     }
 
@@ -131,7 +131,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             else
             {
                 OnPropertyChanged(nameof(SoloSelectionText));
-                SchedulePreviewRefresh(immediate: false);
+                SchedulePreviewRefresh(false);
             }
         }
         if (IsPartsObservation && !CanObserveParts)

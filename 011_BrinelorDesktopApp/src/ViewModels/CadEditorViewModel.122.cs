@@ -62,7 +62,7 @@ namespace Brinelor.Desktop.App.ViewModels
                     case "detach":
                         if (await DeskPlateDialog.AskAsync(CadTexts["DoorSign.Card.DetachTitle"],
                                 CadTexts.Format("DeskTray.Card.DetachBody", instance.SuiteName),
-                                "detach", CadTexts["Template.Card.DetachConfirm"]) != "detach")
+                                "detach", CadTexts["Template.Card.DetachConfirm"], []) != "detach")
                             return;
                         // The open editor is closed before the session detaches the suite, so the
                         // panel never holds an edit session for an instance that is no longer a
@@ -78,7 +78,7 @@ namespace Brinelor.Desktop.App.ViewModels
                     case "delete":
                         if (await DeskPlateDialog.AskAsync(CadTexts["DeskTray.Card.DeleteTitle"],
                                 CadTexts.Format("DeskTray.Card.DeleteBody", instance.SuiteName),
-                                "delete", CadTexts["DeskTray.Card.DeleteTitle"]) != "delete")
+                                "delete", CadTexts["DeskTray.Card.DeleteTitle"], []) != "delete")
                             return;
                         // Same order as detach: the editor for this instance is closed before the
                         // suite is deleted.
@@ -217,10 +217,10 @@ namespace Brinelor.Desktop.App.ViewModels
                 : _trayEdit.State switch
                 {
                     TemplateEditState.Building => "DeskPlate.State.Building",
-                    TemplateEditState.UnknownFault => "Template.Host.State.Invalid",
-                    TemplateEditState.Reverted => _trayEdit.DraftErrors.Count > 0
+                    TemplateEditState.Invalid => "Template.Host.State.Invalid",
+                    TemplateEditState.Draft => _trayEdit.DraftErrors.Count > 0
                         ? "DeskPlate.State.Uncommitted" : "DeskPlate.State.Pending",
-                    TemplateEditState.Dirty => "DeskPlate.State.Pending",
+                    TemplateEditState.Stale => "DeskPlate.State.Pending",
                     _ => _trayEdit.CanUseCurrentResult ? "DeskPlate.State.Valid" : "DeskPlate.State.Failed"
                 }];
             // The header summary reads the outline exactly as the panel outline cell does.
@@ -281,7 +281,7 @@ namespace Brinelor.Desktop.App.ViewModels
             // The geometry failure is only shown when the resolver itself reports the model as
             // valid and the edit session is in the unknown-fault state, so it never duplicates a
             // resolver issue.
-            if (model.IsValid && _trayEdit?.State == TemplateEditState.UnknownFault && _trayFailure is { } failure)
+            if (model.IsValid && _trayEdit?.State == TemplateEditState.Invalid && _trayFailure is { } failure)
             {
                 notices.Add(new DeskPlateNotice(PpNoticeKind.Danger,
                     CadTexts.Format("Template.Host.OutputBlock.FieldCause",

@@ -329,7 +329,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // and the edit is seeded or applied.
         var stable = edit.DraftErrors.Count == 0 && _standDeferredDrafts.Count == 0
             && !DeviceStandQueueBusy && edit.State is
-                TemplateEditState.Seeded or TemplateEditState.Applied;
+                TemplateEditState.Draft or TemplateEditState.Stale;
         if (!stable)
             return;
         if (edit.IsApplied && RestoreCommittedIfUnchanged(edit, DeviceStandValues(),

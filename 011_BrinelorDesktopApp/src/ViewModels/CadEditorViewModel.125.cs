@@ -94,7 +94,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // A rebuild is started only when nothing is left unparsed and the session is still editing
         // or kept its committed result after a failure. EndEdit runs whether or not that happens.
         if (edit.DraftErrors.Count == 0
-            && edit.State is TemplateEditState.Editing or TemplateEditState.FailedKeepingCommitted)
+            && edit.State is TemplateEditState.Draft or TemplateEditState.Stale)
         {
             _ = RebuildDeviceStandAsync();
         }
@@ -223,7 +223,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             return;
         }
         // 提交先读 RequireCurrentResult 校验候选身份一致，再落定会话状态。
-        var result = edit.RequireCurrentResult();
+        var result = edit.RequireCurrentResult(false);
         CommitDeviceStand(result, _standCandidate, _standTicket, null);
         // The null-forgiving access relies on the panel existing whenever a session and ticket are
         // present.

@@ -154,10 +154,10 @@ TemplateOutputBlock? DeviceStandOutputBlock(Guid itemId)
             // field.
             committedError = draftErrors[0].Key is not null;
         }
-        else if (edit.State == TemplateEditState.Failed && _standFailure is { } failure)
+        else if (edit.State == TemplateEditState.Invalid && _standFailure is { } failure)
         {
-            detail = CadTexts.Format("Template.Host.OutputBlock.FailureFull", CadTexts.Format("Template.Host.OutputBlock.FieldCause", TemplateFieldPlace(_standPanel, failure.Field), TemplateTrimSentence(failure.Cause())));
-            committedError = failure.Field is not null;
+            detail = CadTexts.Format("Template.Host.OutputBlock.FailureFull", CadTexts.Format("Template.Host.OutputBlock.FieldCause", TemplateFieldPlace(_standPanel, failure.Resource), TemplateTrimSentence(failure.Detail())));
+            committedError = failure.Resource is not null;
         }
         else { detail = CadTexts[edit.State == TemplateEditState.Building ? "Template.Host.OutputBlock.Building" : "Template.Host.OutputBlock.NotGenerated"];  ; }
     return TemplateOutputBlockFor(itemId, objectName, "DeviceStand", edit.Committed?.ResultVersion, detail, detail, committedError);
@@ -238,7 +238,7 @@ bool LocateDeviceStandOutputProblem(Guid itemId)
     var role = _standItemIds.FirstOrDefault(pair => pair.Value == itemId).Key;
     if (role is null) return false;
     FocusDeviceStandRole(role, true);
-    var failureField = edit.State == TemplateEditState.Failed ? _standFailure?.Field : null;
+    var failureField = edit.State == TemplateEditState.Invalid ? _standFailure?.Resource : null;
     if ((edit.DraftErrors.Keys.FirstOrDefault() ?? failureField) is { } field) DeviceStandLocate(field);
     return true;
 }
@@ -323,7 +323,7 @@ bool LocateDeviceStandOutputProblem(Guid itemId)
         if (targetItems.Length > 0 && targetItems.All(id => _session.Items.Any(i => i.Id == id))) SelectDesignItems(targetItems);
         else ClearDesignItemSelection();
         RefreshObjectTree();
-        SchedulePreviewRefresh(keepCamera: true);
+        SchedulePreviewRefresh(true);
     }
 
     static string DsMm(double value) => DeviceStandParameterResolver.F(Math.Round(value, 2));

@@ -265,7 +265,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             Lines = lines,
             Members = [.. instance.Outputs.Select(o => new DeskPlateChip(DeviceStandRoleName(o.Role), "v" + (o.Revision ?? 1), "Design.DeviceStand.Card.Member." + o.Role, new RelayCommand(() =>
             {
-                SelectDesignItems(o.ItemId);
+                SelectDesignItems([o.ItemId]);
                 RefreshObjectTree();
                 SchedulePreviewRefresh(true);
                 RefreshDeskPlateItemCard();
@@ -292,7 +292,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             CadTexts.Format("DeviceStand.Card.NotReadyBody", action),
             "continue",
             CadTexts["Nameplate.Ui.HistoryDraft.Continue"],
-            ("revert", edit.Committed == null ? CadTexts["Template.Host.DiscardPreview"] : CadTexts.Format("DoorSign.Card.RevertAndContinue", edit.Committed.ResultVersion), "danger")) != "revert") return false;
+            [("revert", edit.Committed == null ? CadTexts["Template.Host.DiscardPreview"] : CadTexts.Format("DoorSign.Card.RevertAndContinue", edit.Committed.ResultVersion), "danger")]) != "revert") return false;
         // With no committed result there is nothing to revert to, so the only way out is closing
         // the edit, and the requested action is dropped rather than run.
         if (edit.Committed == null)
@@ -319,7 +319,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             {
                 case "copy":
                     var copy = await _session.CopyPartSetAsync(instance.InstanceId, _session.NextPartSetName(CadTexts["Template.DefaultName.DeviceStand"]));
-                    SelectDesignItems(copy.Outputs[0].ItemId);
+                    SelectDesignItems([copy.Outputs[0].ItemId]);
                     SetCadDisplayStatus(DesktopDisplayMessage.Resource("DeviceStand.Card.Copied", copy.SuiteName), false);
                     break;
                 case "copy-geometry":
@@ -328,7 +328,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     SetCadDisplayStatus(DesktopDisplayMessage.Resource("Template.Card.CopiedGeometry"), false);
                     break;
                 case "detach":
-                    if (await DeskPlateDialog.AskAsync(CadTexts["DeskPlate.Card.DetachTitle"], CadTexts.Format("DeviceStand.Card.DetachBody", instance.SuiteName), "detach", CadTexts["Template.Card.DetachConfirm"]) != "detach") return;
+                    if (await DeskPlateDialog.AskAsync(CadTexts["DeskPlate.Card.DetachTitle"], CadTexts.Format("DeviceStand.Card.DetachBody", instance.SuiteName), "detach", CadTexts["Template.Card.DetachConfirm"], []) != "detach") return;
                     // An open template edit for this instance is closed before the suite is
                     // detached, so the edit never outlives the part set it was editing.
                     if (_standEdit?.InstanceId == instance.InstanceId) CloseDeviceStand();
@@ -336,7 +336,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     SetCadDisplayStatus(DesktopDisplayMessage.Resource("DeskPlate.Card.Detached"), false);
                     break;
                 case "delete":
-                    if (await DeskPlateDialog.AskAsync(CadTexts["DeviceStand.Card.DeleteTitle"], CadTexts.Format("DeviceStand.Card.DeleteBody", instance.SuiteName), "suite", CadTexts["DeviceStand.Card.DeleteSuite"]) != "suite") return;
+                    if (await DeskPlateDialog.AskAsync(CadTexts["DeviceStand.Card.DeleteTitle"], CadTexts.Format("DeviceStand.Card.DeleteBody", instance.SuiteName), "suite", CadTexts["DeviceStand.Card.DeleteSuite"], []) != "suite") return;
                     // Same ordering as detach: close the open edit first, then delete the suite it
                     // belongs to.
                     if (_standEdit?.InstanceId == instance.InstanceId) CloseDeviceStand();

@@ -138,7 +138,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             : edit.State switch
             {
                 TemplateEditState.Building => "DeskPlate.State.Building",
-                TemplateEditState.Failed => "Template.Host.State.Invalid",
+                TemplateEditState.Invalid => "Template.Host.State.Invalid",
                 TemplateEditState.Draft => edit.DraftErrors.Count > 0 ? "DeskPlate.State.Uncommitted" : "DeskPlate.State.Pending",
                 TemplateEditState.Stale => "DeskPlate.State.Pending",
                 _ => edit.CanUseCurrentResult ? "DeskPlate.State.Valid" : "DeskPlate.State.Failed",
@@ -219,10 +219,10 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // The geometry failure is shown only when the parameters themselves are valid; with rule
         // issues present those issues explain the failure and the stored geometry fixes would be
         // stale.
-        if (model.IsValid && edit.State == TemplateEditState.Failed && _standFailure is { } failure)
+        if (model.IsValid && edit.State == TemplateEditState.Invalid && _standFailure is { } failure)
         {
-            notices.Add(new DeskPlateNotice(PpNoticeKind.Danger, CadTexts.Format("Template.Host.OutputBlock.FieldCause", TemplateFieldPlace(vm, failure.Field), failure.Message()), "Design.DeviceStand.Issue.Geometry"));
-            foreach (var geometryFix in failure.Fixes)
+            notices.Add(new DeskPlateNotice(PpNoticeKind.Danger, CadTexts.Format("Template.Host.OutputBlock.FieldCause", TemplateFieldPlace(vm, failure.Resource), failure.Detail()), "Design.DeviceStand.Issue.Geometry"));
+            foreach (var geometryFix in failure.Trace)
                 AddFix(DeviceStandFixLabel(geometryFix), geometryFix, "Design.DeviceStand.Fix.Geometry." + Id(geometryFix));
         }
 

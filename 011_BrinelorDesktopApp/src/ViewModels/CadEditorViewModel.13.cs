@@ -265,8 +265,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
             {
                 TemplateEditState.Building => "DeskPlate.State.Building",
                 TemplateEditState.Invalid => "Template.Host.State.Invalid",
-                TemplateEditState.Editing => edit.DraftErrors.Count > 0 ? "DeskPlate.State.Uncommitted" : "DeskPlate.State.Pending",
-                TemplateEditState.CleanupFailed => "DeskPlate.State.Pending",
+                TemplateEditState.Draft => edit.DraftErrors.Count > 0 ? "DeskPlate.State.Uncommitted" : "DeskPlate.State.Pending",
+                TemplateEditState.Stale => "DeskPlate.State.Pending",
                 _ => edit.CanUseCurrentResult ? "DeskPlate.State.Valid" : "DeskPlate.State.Failed"
             })];
         var members = BagClipTemplateDefinition.Members(style);

@@ -47,11 +47,11 @@ namespace Brinelor.Desktop.App.ViewModels
                         this.CadTexts["DeviceStand.Panel.Exit." +
                             (ch.Port.Current == "bottom" ? ch.Exit :
                              ch.Port.Current == "top" ? "up" : "side")]),
-                    MemberPath: "Design.DeviceStand.Port.Edge"),
+                    AutomationId: "Design.DeviceStand.Port.Edge"),
             ];
             port.Notices =
             [
-                new DeskPlateNotice(PpNoticeKind.Info, this.CadTexts["DeviceStand.Panel.PortRule"], MemberPath: "Design.DeviceStand.Port.Rule"),
+                new DeskPlateNotice(PpNoticeKind.Info, this.CadTexts["DeviceStand.Panel.PortRule"], AutomationId: "Design.DeviceStand.Port.Rule"),
             ];
             vm.SetBlock("port-note", port);
             vm.SetBlock("plug-note", this.StandNote("plug-note", PpNoticeKind.Info, this.CadTexts["DeviceStand.Panel.PlugRule"]));
@@ -66,22 +66,22 @@ namespace Brinelor.Desktop.App.ViewModels
                 new DeskPlateLine(
                     this.CadTexts["DeviceStand.Panel.Channel"],
                     this.CadTexts.Format("DeviceStand.Panel.ChannelValue", DsMm(ch.ChannelWidth), DsMm(ch.Clearance)),
-                    MemberPath: "Design.DeviceStand.Charge.Channel"),
+                    AutomationId: "Design.DeviceStand.Charge.Channel"),
                 new DeskPlateLine(
                     this.CadTexts["DeviceStand.Panel.LiftRequired"],
                     this.CadTexts.Format("DeviceStand.Panel.LiftValue", DsMm(source.LiftRequired),
                         DeviceStandChoiceName("liftMode", DeviceStandParameterResolver.E(values, "liftMode"))),
-                    MemberPath: "Design.DeviceStand.Charge.Lift"),
+                    AutomationId: "Design.DeviceStand.Charge.Lift"),
                 .. ch.Rigid.Select(r => new DeskPlateLine(
                     UiTexts["DeviceStand.Arg." + r.Key],
                     this.CadTexts.Format(r.Key == ch.LowKey ? "DeviceStand.Panel.LowDeciding" : "DeviceStand.Panel.LowValue", DsMm(r.Low)),
-                    MemberPath: "Design.DeviceStand.Charge.Low." + r.Key)),
+                    AutomationId: "Design.DeviceStand.Charge.Low." + r.Key)),
                 new DeskPlateLine(
                     this.CadTexts["DeviceStand.Panel.Protected"],
                     ch.Hits.Count == 0
                         ? this.CadTexts["DeviceStand.Panel.ProtectedOk"]
                         : string.Join(this.CadTexts["StorageLabel.Rules.NameSeparator"], ch.Hits.Select(h => UiTexts["DeviceStand.Arg." + h.Part])),
-                    MemberPath: "Design.DeviceStand.Charge.Protected"),
+                    AutomationId: "Design.DeviceStand.Charge.Protected"),
                 ];
                 figure.Figure = DeviceStandChargeFigure(source, out Avalonia.Media.Geometry? chargeMark);
                 figure.FigureAccent = chargeMark;
@@ -96,7 +96,7 @@ namespace Brinelor.Desktop.App.ViewModels
             }
             figure.Notices =
             [
-                new DeskPlateNotice(PpNoticeKind.Info, this.CadTexts["DeviceStand.Panel.ChargeRule"], MemberPath: "Design.DeviceStand.Charge.Rule"),
+                new DeskPlateNotice(PpNoticeKind.Info, this.CadTexts["DeviceStand.Panel.ChargeRule"], AutomationId: "Design.DeviceStand.Charge.Rule"),
             ];
             vm.SetBlock("charge-figure", figure);
         }
@@ -157,7 +157,7 @@ namespace Brinelor.Desktop.App.ViewModels
             {
                 // Прямоугольники основания и полоса у переднего края шириной устройства.
                 List<Vector2[]> profiles = model.BaseRects
-                    .Select(r => DsRect(r.X0, r.S0, r.X1, r.S1))
+                    .Select(r => DsRect(r.X0, r.Y0, r.X1, r.Y1))
                     .ToList();
                 if (model.Pose is { } pose)
                 {

@@ -85,7 +85,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             : _doorEdit.State == TorviNia.Core.Templates.TemplateEditState.Invalid ? "Template.Host.State.Invalid"
             : _doorEdit.State == TorviNia.Core.Templates.TemplateEditState.Draft
                 ? (_doorEdit.DraftErrors.Count > 0 ? "DeskPlate.State.Uncommitted" : "DeskPlate.State.Pending")
-            : _doorEdit.State == TorviNia.Core.Templates.TemplateEditState.DirtyAfterApply ? "DeskPlate.State.Pending"
+            : _doorEdit.State == TorviNia.Core.Templates.TemplateEditState.Stale ? "DeskPlate.State.Pending"
             : _doorEdit.CanUseCurrentResult ? "DeskPlate.State.Valid" : "DeskPlate.State.Failed";
         string stateText = CadTexts[state];
         var mount = TorviNia.Core.Templates.DoorSignParameterResolver.E(values, "mount");

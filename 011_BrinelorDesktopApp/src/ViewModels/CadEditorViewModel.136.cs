@@ -122,7 +122,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         if (newW < widthDefinition.Minimum || newW > widthDefinition.Maximum
             || newH < heightDefinition.Minimum || newH > heightDefinition.Maximum)
         {
-            _doorNote = () => CadTexts.Format("DoorSign.Rules.SwapOutOfRange", omx(newW), omx(newH), omx(widthDefinition.Minimum), omx(widthDefinition.Maximum), omx(heightDefinition.Minimum), omx(heightDefinition.Maximum));
+            _doorNote = () => CadTexts.Format("DoorSign.Rules.SwapOutOfRange", DoorSignParameterResolver.F(newW), DoorSignParameterResolver.F(newH), DoorSignParameterResolver.F(widthDefinition.Minimum), DoorSignParameterResolver.F(widthDefinition.Maximum), DoorSignParameterResolver.F(heightDefinition.Minimum), DoorSignParameterResolver.F(heightDefinition.Maximum));
             RefreshDoorSignPanel();
             return;
         }

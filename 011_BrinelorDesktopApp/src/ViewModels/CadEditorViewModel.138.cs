@@ -392,7 +392,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         if (edit.DraftErrors.Count == 0
             && _emtDeferredDrafts.Count == 0
             && !EmbossToolQueueBusy
-            && edit.State is TemplateEditState.Unresolved or TemplateEditState.BuildFailed)
+            && edit.State is TemplateEditState.Draft or TemplateEditState.Stale)
         {
             if (edit.IsApplied && (RestoreCommittedIfUnchanged(edit, EmbossToolValues(), edit.Committed?.Parameters)))
             {

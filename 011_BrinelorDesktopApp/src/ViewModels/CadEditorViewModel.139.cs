@@ -52,12 +52,12 @@ public sealed partial class CadEditorViewModel
     private void ApplyEmbossTool()
     {
         if (_emtCandidate is null || _emtTicket is null || _emtEdit is null) return;
-        var result = _emtEdit.RequireCurrentResult();
+        var result = _emtEdit.RequireCurrentResult(false);
         CommitEmbossTool(result, _emtCandidate, _emtTicket, null);
         _emtPanel!.IsApplied = true;
         _emtEdit.EndEdit();
         // The first output is selected after applying.
-        SelectDesignItems(result.Outputs[0].ItemId);
+        SelectDesignItems([result.Outputs[0].ItemId]);
         UpdateEmbossToolEligibility();
         RefreshEmbossToolPanel();
         RefreshViewportDimensions();

@@ -201,6 +201,7 @@ namespace Brinelor.Desktop.App.ViewModels
         {
             bool Stroke() => _emt2d is { Pts.Count: > 0 };
             bool Selected() => _emt2d is { } edit && EmbossTool2DTarget(edit) != null;
+            bool ong() => EmbossTool2DIsOpen;
 
             var view = new CookieCutter2DViewModel
             {

@@ -223,7 +223,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // These refreshes run after every action that reaches this point; early returns from
             // declined dialogs skip them.
             RefreshObjectTree();
-            SchedulePreviewRefresh(forceMesh: true);
+            SchedulePreviewRefresh(true);
             RefreshDeskPlateItemCard();
             RefreshViewportDimensions();
         }
@@ -272,7 +272,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             }
         }
         RefreshObjectTree();
-        SchedulePreviewRefresh(forceMesh: true);
+        SchedulePreviewRefresh(true);
         RefreshDeskPlateItemCard();
         return true;
     }

@@ -63,7 +63,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // The recommended pose is shown only for a single design item with recommended pose turned
         // on; otherwise the note names the pose actually in use and its source.
         var pose = UseRecommendedPrintPose
-                   && ItemOutputUse == DesktopItemOutputUse.OneDesignItem
+                   && ItemOutputUse == DesktopItemOutputUse.Manufacturing
             ? EmbossToolPoseText(part, output.Role)
             : EmtF("Design.EmbossTool.Pose.NotRecommended",
                 CadTexts[SelectedCadItemPoseSource?.Source == DesktopItemPoseSource.AssemblyInstance
@@ -117,7 +117,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             ? EmbossToolResolve(
                 EmbossToolParameterResolver.ResourceKey(cadFit.Fits ? "st.ok" : "st.out"),
                 EmbossToolParameterResolver.StateWord(cadFit.Fits ? "ok" : "out"))
-            : !UseRecommendedPrintPose || ItemOutputUse != DesktopItemOutputUse.OneDesignItem
+            : !UseRecommendedPrintPose || ItemOutputUse != DesktopItemOutputUse.Manufacturing
                 ? EmbossToolResolve(
                     EmbossToolParameterResolver.ResourceKey("st.unknown"),
                     EmbossToolParameterResolver.StateWord("unknown"))

@@ -18,6 +18,16 @@ namespace Brinelor.Desktop.App.ViewModels;
 public sealed partial class CadEditorViewModel : ObservableObject
 {
     private int _bgcProgress;
+    private long _bgcGeneration;
+    private CadVector3 _bgcOrigin;
+    private Func<string>? _bgcNote;
+    private CancellationTokenSource? _bgcEvalCancel, _bgcFixCancel;
+    private string? _bgcEvalKey, _bgcFixKey;
+    private BagClipModel? _bgcLastModel;
+    private (string Key, IReadOnlyList<BagClipFix> Fixes)? _bgcFixes;
+    private Task<string>? _bgcConfirmTask;
+    private long _bgcConfirmSerial, _bgcHoldSerial;
+    private bool _bgcConfirming;
 
     // ---------- Bag-clip check panels ----------
 
@@ -35,9 +45,9 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // Each action moves the progress to its own point in view mode, and its label comes from
         // the action id.
         actions.Actions = (TorviNia.Core.Templates.BagClipModel.Actions(style).Select(a => new DeskPlateAction(
-            CadTexts["BagClip.Action." + a.Id],
-            new RelayCommand(() => SetBagClipProgress(a.Progress, viewMode: true)),
-            "Design.BagClip.Action." + a.Id))).ToList();
+            CadTexts["BagClip.Action." + a.role],
+            new RelayCommand(() => SetBagClipProgress(a.progress, viewMode: true)),
+            "Design.BagClip.Action." + a.role))).ToList();
         BagClipPath? tlPath;
         if (source != null && source.HasGeometry && (tlPath = source.Path) != null)
         {

@@ -396,7 +396,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     public bool HasFeatureShape => FeatureOperation?.Kind is CadOperationKind.AddShape;
 
     public bool HasFeatureText => FeatureOperation?.Kind is CadOperationKind.SetText
-        || FeatureOperation is { Kind: CadOperationKind.AddShape, ShapeKind: CadShapeKind.Text3D };
+        || FeatureOperation is { Kind: CadOperationKind.AddShape, ShapeKind: CadShapeKind.Text };
 
     public bool HasFeatureBoolean => FeatureOperation?.Kind is CadOperationKind.Boolean;
 

@@ -134,7 +134,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     {
         // Any pending background rebuild is paused before the preview so the two cannot write to
         // the session at once.
-        await PauseFeatureRebuildAsync(updateDisplay: true);
+        await PauseFeatureRebuildAsync(manualPreview: true);
         if (!IsFeatureEditorOpen || !CanPreviewManualCommand) return;
         HideTopologySourcePreview();
         // Stops session change events from starting a second preview refresh while this one runs;
@@ -158,7 +158,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 cancellationToken);
             if (!receipt.Succeeded) throw receipt.ToException();
             RefreshObjectTree();
-            await RefreshPreviewAsync(cancellationToken, frameObjects: true, updateSavedState: true);
+            await RefreshPreviewAsync(cancellationToken, requestCameraFit: true, cancelScheduledRefresh: true);
             // The signature is recorded only after the preview has been refreshed, tying the shown
             // result to exactly this input.
             _manualInputSignature = signature;
@@ -184,7 +184,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     [RelayCommand]
     private async Task PreviewFeaturesAsync(CancellationToken cancellationToken)
     {
-        await PauseFeatureRebuildAsync(updateDisplay: true);
+        await PauseFeatureRebuildAsync(manualPreview: true);
         if (!IsFeatureEditorOpen || !CanPreviewManualCommand) return;
         // A feature that still exists with an empty face or edge binding list cannot be built, so
         // previewing stops and the input is marked unsettled.
@@ -206,7 +206,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             if (!receipt.Succeeded) throw receipt.ToException();
             _featureBuildFailure = null;
             RefreshObjectTree();
-            await RefreshPreviewAsync(cancellationToken, frameObjects: true, updateSavedState: true);
+            await RefreshPreviewAsync(cancellationToken, requestCameraFit: true, cancelScheduledRefresh: true);
             _manualInputSignature = signature;
             SetCadDisplayStatus(DesktopDisplayMessage.Resource("Modeling.Status.PreviewReady"));
         }
@@ -299,7 +299,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     public bool IsTopologySourcePreview => _topologySourcePreview is not null;
     private async Task LoadFeatureTopologyAsync(CancellationToken cancellationToken)
     {
-        await PauseFeatureRebuildAsync(updateDisplay: false);
+        await PauseFeatureRebuildAsync(manualPreview: false);
         if (SelectedFeature is not { } selected || FeatureTopologyDefinition is not { } definition) return;
         var input = _session.Document;
         var program = BuildFeatureInput();

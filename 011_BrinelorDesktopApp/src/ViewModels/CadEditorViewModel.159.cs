@@ -43,6 +43,12 @@ public sealed partial class CadEditorViewModel
     private Func<string>? _ffgNote;
     private (string Hash, Func<string> Note)? _ffgSwitchDraftNote;
     private Dictionary<string, TorviNia.Core.Templates.TemplateParameterValue>? _ffgPriorInput;
+    private long _ffgGeneration;
+    private CadVector3 _ffgOrigin;
+    private CancellationTokenSource? _ffgEvalCancel, _ffgFixCancel;
+    private string? _ffgEvalKey, _ffgFixKey;
+    private TorviNia.Geometry.Templates.FlowerFrog.FlowerFrogModel? _ffgLastModel;
+    private (string Key, IReadOnlyList<TorviNia.Geometry.Templates.FlowerFrog.FlowerFrogFix> Fixes)? _ffgFixes;
 
     [RelayCommand]
     private void OpenFeatureTreeNode(string nodeId)
@@ -181,7 +187,7 @@ public sealed partial class CadEditorViewModel
         catch (Exception exception) when (exception is InvalidOperationException or InvalidDataException or
             ArgumentException or NotSupportedException)
         {
-            _ffgPanel?.SetFailureStatus(exception, asDraft: false);
+            _ffgPanel?.SetFailureStatus(exception, false);
         }
     }
 
@@ -370,6 +376,32 @@ public sealed partial class CadEditorViewModel
             done?.TrySetResult();
             edit.ReleaseStep(hold);
         }
+
+        // Switches only ask on an applied edit; before that the click is a plain edit.
+        bool ConfirmFlowerFrogSwitch() => edit.IsApplied;
+
+        // A switch is measured against the input as it stood before this click.
+        Dictionary<string, TorviNia.Core.Templates.TemplateParameterValue> FlowerFrogSwitchBaseline() => before;
+
+        // True once the edit or panel was replaced or the queue was reset under this step.
+        bool ConfirmFlowerFrogSwitchContext() => !ReferenceEquals(edit, _ffgEdit) || !ReferenceEquals(vm, _ffgPanel)
+            || generation != _ffgQueueGeneration;
+
+        // The earlier queued step and the prior rebuild are awaited once; false when the step
+        // went stale meanwhile.
+        async Task<bool> PromoteFlowerFrogPreviewAsync()
+        {
+            if (!registered)
+            {
+                registered = true;
+                if (earlier is not null) await earlier.ConfigureAwait(true);
+                if (priorCommit is not null) await priorCommit.ConfigureAwait(true);
+            }
+            return !ConfirmFlowerFrogSwitchContext();
+        }
+
+        DeskPlateLine FlowerFrogPlateLine(string line, int index) => new(
+            CadTexts["FlowerFrog.StyleChange.Line"], FlowerFrogArgumentText(line), "Design.FlowerFrog.StyleChange." + index);
     }
 
     private async Task RestoreFlowerFrogFieldAsync(

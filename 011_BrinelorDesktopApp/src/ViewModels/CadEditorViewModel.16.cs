@@ -27,7 +27,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         var chips = new List<DeskPlateChip>();
         chips.AddRange(BagClipViewModes.Select(mode => new DeskPlateChip(BagClipViewName(mode, style), "", "Viewport.ObserveMode." + mode switch { "section" => "Section", "path" => "Path", "explode" => "Explode", "print" => "Print", _ => "Use" }, new RelayCommand(() => SetBagClipViewMode(mode)), mode == _bgcViewMode)));
         if (_bgcViewMode == "path")
-            chips.AddRange(BagClipModel.Actions(style).Select(a => new DeskPlateChip(CadTexts["BagClip.Action." + a.Chip], a.Progress + "%", "Design.BagClip.View.Step." + a.Chip, new RelayCommand(() => SetBagClipProgress(a.Progress, true)), _bgcProgress == a.Progress)));
+            chips.AddRange(BagClipModel.Actions(style).Select(a => new DeskPlateChip(CadTexts["BagClip.Action." + a.role], a.progress + "%", "Design.BagClip.View.Step." + a.role, new RelayCommand(() => SetBagClipProgress(a.progress, true)), _bgcProgress == a.progress)));
         chips.Add(new(CadTexts[_bgcReference switch { 0 => "BagClip.View.ReferenceHidden", 10 => "BagClip.View.ReferenceThick", _ => "BagClip.View.ReferenceReal" }], "", "Viewport.ReferenceOpacity", new RelayCommand(CycleBagClipReference), _bgcReference > 0));
         chips.Add(new(CadTexts["BagClip.View.Translucent"], "", "Design.BagClip.View.Translucent", new RelayCommand(() => SetBagClipTranslucent(!_bgcTranslucent)), _bgcTranslucent));
         block.Chips = chips;
@@ -184,7 +184,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         if (transforms.Count > 0) snapshot = WorkspaceInteractionSnapshotTransformer.Apply(snapshot, transforms) with { IsInteractionPreview = false };
         // When there is no usable result and no diagnostic, every member is dimmed, so stale
         // geometry is not read as current.
-        var diagnosticOnly = diagnostic is null && !_bgcEdit.CanUseCurrentResult && (_bgcEdit.DraftErrors.Count > 0 || _bgcEdit.State == TemplateEditState.Error);
+        var diagnosticOnly = diagnostic is null && !_bgcEdit.CanUseCurrentResult && (_bgcEdit.DraftErrors.Count > 0 || _bgcEdit.State == TemplateEditState.Invalid);
         if (!_bgcTranslucent && !diagnosticOnly) return snapshot;
         var faded = model?.Style switch { "S01" => "sleeve", "S02" => "slider", "S03" => "body", _ => null };
         // Three cases decide which members are faded. In diagnostic-only mode, or when the style

@@ -41,7 +41,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         if (edit.DraftErrors.Count == 0
             && _ffgDeferredDrafts.Count == 0
             && !FlowerFrogQueueBusy
-            && edit.State is TemplateEditState.Open or TemplateEditState.Settled)
+            && edit.State is TemplateEditState.Draft or TemplateEditState.Stale)
             if (edit.IsApplied && RestoreCommittedIfUnchanged(edit, FlowerFrogValues(), edit.Committed?.Parameters))
             {
                 panel.IsBuilding = false;
@@ -240,7 +240,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             if (!RestoreCommittedIfUnchanged(edit, FlowerFrogValues(), edit.Committed?.Parameters))
                 ScheduleFlowerFrogBuild();
             RefreshViewportDimensions();
-            SchedulePreviewRefresh(suppressItemPoseText: true);
+            SchedulePreviewRefresh(true);
         }
         UpdateFlowerFrogEligibility();
         RefreshFlowerFrogPanel();
@@ -252,7 +252,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         if (edit != _ffgEdit) return;
         DropFlowerFrogDiagnosticForRawInput();
         RefreshViewportDimensions();
-        SchedulePreviewRefresh(suppressItemPoseText: true);
+        SchedulePreviewRefresh(true);
     }
     private void DropFlowerFrogDiagnosticForRawInput()
     {
@@ -267,7 +267,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     {
         if (_ffgEdit is not { } edit) return;
         // The rebuild is started before EndEdit and is not awaited.
-        if (edit.DraftErrors.Count == 0 && edit.State is TemplateEditState.Open or TemplateEditState.Settled)
+        if (edit.DraftErrors.Count == 0 && edit.State is TemplateEditState.Draft or TemplateEditState.Stale)
             _ = RebuildFlowerFrogAsync();
         edit.EndEdit();
     }

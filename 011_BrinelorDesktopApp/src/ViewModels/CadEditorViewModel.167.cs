@@ -61,7 +61,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         OnPropertyChanged(nameof(FlowerFrogViewMode));
         OnPropertyChanged(nameof(FlowerFrogProgress));
         RefreshFlowerFrogObservation();
-        SchedulePreviewRefresh(immediate: true);
+        SchedulePreviewRefresh(true);
         RefreshViewportDimensions();
     }
 
@@ -77,7 +77,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         OnPropertyChanged(nameof(FlowerFrogProgress)); OnPropertyChanged(nameof(FlowerFrogViewMode));
         RefreshFlowerFrogObservation();
         RefreshFlowerFrogPanel();
-        SchedulePreviewRefresh(immediate: true);
+        SchedulePreviewRefresh(true);
         RefreshViewportDimensions();
     }
 
@@ -94,7 +94,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         OnPropertyChanged(nameof(FlowerFrogSection)); OnPropertyChanged(nameof(FlowerFrogViewMode));
         RefreshFlowerFrogObservation();
         RefreshFlowerFrogPanel();
-        SchedulePreviewRefresh(immediate: true);
+        SchedulePreviewRefresh(true);
         RefreshViewportDimensions();
     }
 
@@ -115,7 +115,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         _ffgTranslucent = on;
         OnPropertyChanged(nameof(IsFlowerFrogTranslucent));
         RefreshFlowerFrogObservation();
-        SchedulePreviewRefresh(immediate: true);
+        SchedulePreviewRefresh(true);
     }
 
     private static (string Tab, string Group)? FlowerFrogRegionGroup(string region) => region switch
@@ -226,7 +226,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // Cached sections are computed from the earlier model, so they are dropped.
         _ffgSectionCache.Clear();
         RefreshFlowerFrogObservation();
-        SchedulePreviewRefresh(immediate: true);
+        SchedulePreviewRefresh(true);
     }
 
     private void ResetFlowerFrogView()
@@ -293,7 +293,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 string.Join(UiTexts["FlowerFrog.Arg.ClauseSeparator"], changed)));
         if (evidence.Missing.Count > 0)
             parts.Add(UiTexts.Format("FlowerFrog.Evidence.Missing", string.Join(sep,
-                evidence.Missing.Select(m => UiTexts[FlowerFrogConditionKey(m.Key)]))));
+                evidence.Missing.Select(m => UiTexts[FlowerFrogConditionKey(m.Name)]))));
         if (evidence.Broken.Length > 0) parts.Add(FlowerFrogArgumentText(evidence.Broken));
         // Check evidence in record, stale or incomplete state is flagged when its check rule is
         // missing or differs from 1, the rule this code expects.

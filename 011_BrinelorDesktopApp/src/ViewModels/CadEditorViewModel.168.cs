@@ -202,7 +202,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // While a diagnostic result is held, the member matrix is computed from the diagnostic
             // mesh and pose for that role, so the print placement matches the mesh actually drawn.
             var rest = _ffgDiagnostic is { } rigid && rigid.Meshes.TryGetValue(output.Role, out var diagnosticMesh)
-                ? output with { Mesh = diagnosticMesh, PrintFrame = rigid.Poses[output.Role] }
+                ? output with { Mesh = diagnosticMesh, PrintFrame = rigid.Frames[output.Role] }
                 : output;
             if (FlowerFrogMemberMatrix(rest, model, _ffgViewMode, _ffgProgress) is not { } memberM) continue;
             var item = document.Items.FirstOrDefault(candidate => candidate.Id == output.ItemId);
@@ -259,7 +259,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         }
         // 草稿无法求解时，受影响的构件同样以半透明显示。
         var blocked = rigid is null && !edit.CanUseCurrentResult &&
-                      (edit.DraftErrors.Count > 0 || edit.State == TemplateEditState.NeedsConfiguration);
+                      (edit.DraftErrors.Count > 0 || edit.State == TemplateEditState.Invalid);
         if (!_ffgTranslucent && !blocked) return snapshot;
         // Preview triangles refer to objects by their snapshot index rather than by id, so
         // affected ids are turned into indices first.

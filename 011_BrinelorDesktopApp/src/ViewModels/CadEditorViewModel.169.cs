@@ -679,7 +679,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // While the last effect has neither applied nor been cancelled, the
         // committed part set must not be rebuilt.
         if (edit.DraftErrors.Count == 0 && _hstDeferredDrafts.Count == 0 && !HandStampQueueBusy && edit.State is
-            TemplateEditState.Applied or TemplateEditState.Failed)
+            TemplateEditState.Draft or TemplateEditState.Stale)
         {
             if (edit.IsApplied)
             {

@@ -65,7 +65,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 ScheduleHandStampBuild();
             }
             RefreshViewportDimensions();
-            SchedulePreviewRefresh(force: true);
+            SchedulePreviewRefresh(true);
         }
         UpdateHandStampEligibility();
         RefreshHandStampPanel();
@@ -86,7 +86,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             NormalizeHandStampView();
         }
         RefreshViewportDimensions();
-        SchedulePreviewRefresh(force: true);
+        SchedulePreviewRefresh(true);
     }
 
     // An edit without draft errors that still waits for a result gets its build started before
@@ -98,7 +98,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             return;
         }
         if (edit.DraftErrors.Count == 0
-            && edit.State is TemplateEditState.Awaiting or TemplateEditState.LastValid)
+            && edit.State is TemplateEditState.Draft or TemplateEditState.Stale)
         {
             // Started without awaiting; EndEdit below runs at once, without waiting for the build.
             RebuildHandStampAsync();
@@ -225,7 +225,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         {
             if (ReferenceEquals(edit, _hstEdit))
             {
-                _hstPanel?.SetFailureStatus(ex, migration: true);
+                _hstPanel?.SetFailureStatus(ex, true);
             }
         }
     }
@@ -249,7 +249,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         {
             return;
         }
-        var result = _hstEdit.RequireCurrentResult();
+        var result = _hstEdit.RequireCurrentResult(false);
         // The call passes three arguments against a four-parameter signature.
         CommitHandStamp(result, _hstCandidate, _hstTicket);
         // The panel is assumed present whenever a candidate and a ticket exist.
@@ -537,7 +537,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         }
         catch (Exception ex) when (ex is InvalidOperationException or InvalidDataException)
         {
-            _hstPanel?.SetFailureStatus(ex, migration: false);
+            _hstPanel?.SetFailureStatus(ex, false);
         }
     }
 
@@ -604,7 +604,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         if (edit.IsApplied && _hstAwait is { } awaiting
             && ReferenceEquals(edit.Candidate, awaiting.Instance))
         {
-            if (!await ConfirmHandStampMigrationAsync("edit", awaiting.Input)
+            if (!await ConfirmHandStampMigrationAsync("edit", awaiting.Parameters)
                 || !ReferenceEquals(edit, _hstEdit) || !edit.CanOutput)
             {
                 return;

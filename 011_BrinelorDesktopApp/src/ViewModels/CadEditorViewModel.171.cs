@@ -245,7 +245,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // off.
             locatable = draftErrors[0].Key is not null;
         }
-        else if (edit.State == TemplateEditState.Failed && _hstFailure is { } message)
+        else if (edit.State == TemplateEditState.Invalid && _hstFailure is { } message)
         {
             reason = CadTexts.Format("Template.Host.OutputBlock.FailureFull",
                 CadTexts.Format("Template.Host.OutputBlock.FieldCause", TemplateFieldPlace(_hstPanel, message.Field), TemplateTrimSentence(message.Cause())));
@@ -266,7 +266,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         if (_hstEdit is not { } edit || _hstPanel is null || !_hstItemIds.ContainsValue(itemId)) return false;
         // 草稿错误优先，其次是失败原因所在字段，最后是最近一次求值的首个错误
         var field = edit.DraftErrors.Keys.FirstOrDefault()
-            ?? (edit.State == TemplateEditState.Failed ? _hstFailure?.Field : null)
+            ?? (edit.State == TemplateEditState.Invalid ? _hstFailure?.Field : null)
             ?? (_hstLastModel?.Errors.FirstOrDefault() is { } issue ? HandStampIssueField(issue) : null);
         if (field is not null) CorrectHandStampLocateAsync(field);
         return true;
@@ -398,7 +398,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     {
         var answer = await DeskPlateDialog.AskAsync(CadTexts["Design.HandStamp.PendingTitle"],
             CadTexts["Design.HandStamp.Host.SwitchBody"],
-            "continue", CadTexts["Template.Host.ContinueFix"], ("discard", CadTexts["Template.Host.DiscardSwitch"], "danger"));
+            "continue", CadTexts["Template.Host.ContinueFix"], [("discard", CadTexts["Template.Host.DiscardSwitch"], "danger")]);
         // Any answer other than an explicit discard, including a cancelled dialog, keeps the
         // session.
         if (answer != "discard") return;
@@ -425,7 +425,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             var body = CadTexts.Format("Template.Host.LeaveBody",
                 _hstName, TemplatePendingText(edit), TemplateKeptText("Design.HandStamp.Kept", edit.Committed), target);
             var answer = await DeskPlateDialog.AskAsync(CadTexts["Design.HandStamp.PendingTitle"], body,
-                "continue", CadTexts["Template.Host.ContinueFix"], ("discard", CadTexts.Format("Template.Host.DiscardAnd", target), "danger"));
+                "continue", CadTexts["Template.Host.ContinueFix"], [("discard", CadTexts.Format("Template.Host.DiscardAnd", target), "danger")]);
             // If the session changed during the dialog, leaving succeeds only when no session
             // remains.
             if (!ReferenceEquals(edit, _hstEdit)) return _hstEdit is null;

@@ -33,7 +33,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             AutomationPrefix = HandStamp2DAutomationPrefix,
             SetToolCommand = new RelayCommand<string>(
                 tool => SetHandStamp2DTool(tool ?? "select"),
-                _ => IsEditingHandStamp2D()),
+                _ => HandStamp2DIsOpen),
             FinishStrokeCommand = new RelayCommand(HandStamp2DFinishStroke, () => _hs2d is { Pts.Count: > 0 }),
             UndoStrokeCommand = new RelayCommand(HandStamp2DUndoStroke, () => _hs2d is { Pts.Count: > 0 }),
             UndoCommand = new RelayCommand(
@@ -61,8 +61,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
             ConvertCommand = new RelayCommand(
                 HandStamp2DConvert,
                 () => _hs2d is { Mode: "outer", Ref: not null, Rings.Count: 0 }),
-            ApplyCommand = new RelayCommand(() => ApplyHandStamp2D(), () => IsEditingHandStamp2D()),
-            CancelCommand = new RelayCommand(CancelHandStamp2D, () => IsEditingHandStamp2D()),
+            ApplyCommand = new RelayCommand(() => ApplyHandStamp2D(), () => HandStamp2DIsOpen),
+            CancelCommand = new RelayCommand(CancelHandStamp2D, () => HandStamp2DIsOpen),
         };
         // The host's active content depends on whether the view shows an overlay, so that change
         // is forwarded.

@@ -175,7 +175,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         }
 
         var outcome = ApplyHandStamp2D();
-        if (outcome is HandStamp2DApplyOutcome.Blocked or HandStamp2DApplyOutcome.Unchanged)
+        if (outcome is HandStamp2DApplyOutcome.None or HandStamp2DApplyOutcome.Refused)
         {
             return false;
         }

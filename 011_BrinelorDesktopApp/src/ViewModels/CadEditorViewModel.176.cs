@@ -145,8 +145,8 @@ public sealed partial class CadEditorViewModel
         var box = HandStampParameterResolver.Bounds(paths.SelectMany(p => p));
         // When the bounds are empty or non-finite, the centre falls back to the origin, which
         // avoids returning NaN.
-        return double.IsFinite(box.MinX)
-            ? ((box.MinX + box.MaxX) / 2, (box.MinY + box.MaxY) / 2)
+        return double.IsFinite(box.X0)
+            ? ((box.X0 + box.X1) / 2, (box.Y0 + box.Y1) / 2)
             : (0, 0);
     }
 

@@ -95,7 +95,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // A prebuilt candidate is reused only when its input matches the draft canonically;
         // otherwise sizes and signatures show as pending until after the build.
         var newResult = draft is not null && _hstAwait is { } awaiting
-            && HandStampParameterResolver.Canonical(awaiting.Input) == HandStampParameterResolver.Canonical(draft)
+            && HandStampParameterResolver.Canonical(awaiting.Parameters) == HandStampParameterResolver.Canonical(draft)
                 ? awaiting.Instance : null;
         var input2 = draft ?? instance.Parameters;
         var members = HandStampTemplateDefinition.MembersOf(input2);

@@ -134,7 +134,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 "Design.HandStamp.Card.Member." + o.Role,
                 o.ItemId == item.Id
                     ? null
-                    : new RelayCommand(() => SelectDesignItems(o.ItemId)),
+                    : new RelayCommand(() => SelectDesignItems([o.ItemId])),
                 o.ItemId == item.Id))],
             Notices = notices,
             PrimaryActions = primaryActions,
@@ -210,7 +210,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                         _session.NextPartSetName(CadTexts["Design.HandStamp.DefaultName"]));
                     // The first output of the copy is selected so the new set is visible straight
                     // away.
-                    SelectDesignItems(copy.Outputs[0].ItemId);
+                    SelectDesignItems([copy.Outputs[0].ItemId]);
                     SetCadDisplayStatus(DesktopDisplayMessage.Resource(
                         "Design.HandStamp.Card.Copied", copy.SuiteName));
                     break;
@@ -229,7 +229,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     if (await DeskPlateDialog.AskAsync(
                             CadTexts["DeskPlate.Card.DetachTitle"],
                             CadTexts.Format("Design.HandStamp.Card.DetachBody", instance.SuiteName),
-                            "detach", CadTexts["Template.Card.DetachConfirm"]) != "detach")
+                            "detach", CadTexts["Template.Card.DetachConfirm"], []) != "detach")
                         return;
                     // The edit session is closed before detaching or deleting so it never outlives
                     // the part set it edits.
@@ -242,7 +242,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     if (await DeskPlateDialog.AskAsync(
                             CadTexts["Design.HandStamp.Card.DeleteTitle"],
                             CadTexts.Format("Design.HandStamp.Card.DeleteBody", instance.SuiteName),
-                            "suite", CadTexts["Design.HandStamp.Card.Delete"]) != "suite")
+                            "suite", CadTexts["Design.HandStamp.Card.Delete"], []) != "suite")
                         return;
                     // Same order as detach: close the session on this set before deleting it.
                     if (_hstEdit?.InstanceId == instance.InstanceId) CloseHandStamp();
@@ -253,7 +253,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     break;
             }
             RefreshObjectTree();
-            SchedulePreviewRefresh(replaceVisual: true);
+            SchedulePreviewRefresh(true);
             RefreshDeskPlateItemCard();
             RefreshViewportDimensions();
         }
@@ -292,7 +292,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             if (await DeskPlateDialog.AskAsync(
                     CadTexts["Design.HandStamp.Card.DeleteTitle"],
                     CadTexts.Format("Design.HandStamp.Card.DeleteBody", suite.SuiteName),
-                    "suite", CadTexts["Design.HandStamp.Card.Delete"]) != "suite") continue;
+                    "suite", CadTexts["Design.HandStamp.Card.Delete"], []) != "suite") continue;
             try
             {
                 if (_hstEdit?.InstanceId == suite.InstanceId) CloseHandStamp();
@@ -308,7 +308,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             }
         }
         RefreshObjectTree();
-        SchedulePreviewRefresh(replaceVisual: true);
+        SchedulePreviewRefresh(true);
         RefreshDeskPlateItemCard();
         // True even when every suite was declined, since the hand-stamp items must not fall
         // through to the caller's plain deletion.

@@ -13,6 +13,9 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private int _brhPlanning;
     private long _brhConfirmSerial;
     private Task<string?>? _brhConfirmTask;
+    private long _brhGeneration;
+    private (string Theme, IReadOnlyList<DeskPlateImage> Images)? _brhCardImages;
+    private Task? _brhCardTask;
     private (string Input, Func<string> Note)? _brhSwitchDraftNote;
 
     private async Task HandleBearingHousingFieldCoreAsync(
@@ -138,6 +141,23 @@ public sealed partial class CadEditorViewModel : ObservableObject
             done?.TrySetResult();
             edit.ReleaseStep(hold);
         }
+
+        // The earlier queued step and the given prior rebuild are awaited once; false when the
+        // step went stale meanwhile.
+        async Task<bool> AwaitHousingAsync(Task? prior)
+        {
+            if (!registered)
+            {
+                registered = true;
+                if (earlier is not null) await earlier.ConfigureAwait(true);
+                if (prior is not null) await prior.ConfigureAwait(true);
+            }
+            return !BearingHousingStepCompleted(registered);
+        }
+
+        // The step is over once its edit or panel was replaced or the queue was reset.
+        bool BearingHousingStepCompleted(bool waited) => !ReferenceEquals(edit, _brhEdit)
+            || !ReferenceEquals(vm, _brhPanel) || generation != _brhQueueGeneration;
     }
 
     private string BearingHousingSwitchNote(string field, string from, string to,
@@ -249,7 +269,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         var vm = _brhPanel;
         if (edit == null || vm == null) return;
         if (edit.DraftErrors.Count == 0 && _brhDeferredDrafts.Count == 0 && !BearingHousingQueueBusy &&
-            edit.State is TemplateEditState.Clean or TemplateEditState.Applied)
+            edit.State is TemplateEditState.Draft or TemplateEditState.Stale)
         {
             if (edit.IsApplied && edit.Committed is { } committed &&
                 BearingHousingSameInput(BearingHousingValues(), committed) &&

@@ -37,7 +37,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                      _cadOutputHandStampFits.Value.Fits.TryGetValue(itemId, out HandStampOutputFit f)
             ? HandStampResolve(HandStampParameterResolver.ResourceKey(f.Fits ? "st.ok" : "st.out"),
                 HandStampParameterResolver.StateWord(f.Fits ? "ok" : "out"))
-            : UseRecommendedPrintPose && ItemOutputUse == DesktopItemOutputUse.Mfg
+            : UseRecommendedPrintPose && ItemOutputUse == DesktopItemOutputUse.Manufacturing
                 ? HandStampStatusText(status, "mfg")
                 : HandStampResolve(HandStampParameterResolver.ResourceKey("st.unknown"), HandStampParameterResolver.StateWord("unknown"));
         return HandStampStatusLine(status, ["geom", "content", "dir", "face", "use"]) + UiTexts["Design.HandStamp.Arg.ReadingSeparator"] +

@@ -200,9 +200,9 @@ public sealed partial class CadEditorViewModel : ObservableObject
         imprint.Chips = [.. HandStampTemplateDefinition.Views.Select(v => new DeskPlateChip(
             CadTexts["Design.HandStamp.Imprint.View." + v],
             "",
-            key: "Design.HandStamp.Imprint.View." + v,
+            automationId: "Design.HandStamp.Imprint.View." + v,
             command: new RelayCommand(() => SetHandStampImprintView(v)),
-            selected: v == _hstImprintView))];
+            isSelected: v == _hstImprintView))];
 
         // Imprint preview.
         if (source is not null && source.Model is { } previewShape)

@@ -105,7 +105,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         SelectHandStampRegion(target);
     }
 
-    private void NormalizeHandStampView() { RefreshHandStampObservation(); SchedulePreviewRefresh(refit: true); }
+    private void NormalizeHandStampView() { RefreshHandStampObservation(); SchedulePreviewRefresh(true); }
 
     private void ResetHandStampView()
     {
@@ -145,7 +145,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         {
             _hstViewMode = "whole";
             OnPropertyChanged(nameof(HandStampViewMode));
-            SchedulePreviewRefresh(refit: true);
+            SchedulePreviewRefresh(true);
             RefreshViewportDimensions();
         }
         var block = HstBlock("observe");
@@ -153,7 +153,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         chips.AddRange(HandStampViewModes.Where(mode => HandStampViewAvailable(mode, model)).Select(mode => new DeskPlateChip(HandStampViewName(mode), "", $"Design.HandStamp.View.{mode}", new RelayCommand(() => SetHandStampViewMode(mode)), mode == _hstViewMode)));
         // Path step chips appear only in path mode and only when the model has relations; each
         // jumps to its step's progress percent.
-        if (_hstViewMode == "path" && model?.Relations is not null) chips.AddRange(HandStampPathActions.Select(a => new DeskPlateChip(CadTexts[$"Design.HandStamp.Step.{a.Mode}"], $"{a.Progress}%", $"Design.HandStamp.View.Step.{a.Mode}", new RelayCommand(() => SetHandStampProgress(a.Progress)), _hstProgress == a.Progress)));
+        if (_hstViewMode == "path" && model?.Relations is not null) chips.AddRange(HandStampPathActions.Select(a => new DeskPlateChip(CadTexts[$"Design.HandStamp.Step.{a.step}"], $"{a.dir}%", $"Design.HandStamp.View.Step.{a.step}", new RelayCommand(() => SetHandStampProgress(a.dir)), _hstProgress == a.dir)));
         // Reference level cycles with 0 hidden, 1 strong and any other value faint; the chip reads
         // active whenever the reference is shown.
         chips.Add(new DeskPlateChip(CadTexts[_hstReference switch { 0 => "Design.HandStamp.View.ReferenceHidden", 1 => "Design.HandStamp.View.ReferenceStrong", _ => "Design.HandStamp.View.ReferenceFaint" }], "", "Design.HandStamp.View.Reference", new RelayCommand(CycleHandStampReference), _hstReference > 0));

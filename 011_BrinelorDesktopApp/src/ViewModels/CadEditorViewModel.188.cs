@@ -193,7 +193,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             };
         // Ghosting is forced when there is no diagnostic result and the current result cannot be
         // used because of draft errors or a failed preview, so the stale geometry is shown dimmed.
-        bool flag = !diagnostic.HasValue && !hstEdit.CanUseCurrentResult && (hstEdit.DraftErrors.Count > 0 || hstEdit.State == TemplateEditState.PreviewFailed);
+        bool flag = !diagnostic.HasValue && !hstEdit.CanUseCurrentResult && (hstEdit.DraftErrors.Count > 0 || hstEdit.State == TemplateEditState.Invalid);
         if (!this._hstTranslucent && !flag)
             return snapshot;
         // Preview triangles refer to objects by index in snapshot.Objects rather than by id, so

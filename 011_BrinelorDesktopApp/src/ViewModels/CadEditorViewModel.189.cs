@@ -34,6 +34,9 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private Task<string>? _hphConfirmTask;
     private Func<string>? _hphNote;
     private Dictionary<string, TorviNia.Core.Templates.TemplateParameterValue>? _hphPriorInput;
+    private long _hphGeneration;
+    private TorviNia.Core.Models.CadVector3 _hphOrigin;
+    private Func<string>? _hphMembersNote;
 
     /// <summary>Prior and new values of the fields one step of a headphone-stand
     /// edit moves. A field that reveals other fields moves them all, an optional
@@ -129,7 +132,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 case "style":
                     if (_hphPanel is not null)
                     {
-                        var to = values.E("style");
+                        var to = TorviNia.Core.Templates.HeadphoneStandParameterResolver.E(values, "style");
                         var prior = HeadphoneStandValues();
                         // The style switch is resolved on a worker thread so the UI stays
                         // responsive while the draft and its envelopes are computed.
@@ -163,14 +166,14 @@ public sealed partial class CadEditorViewModel : ObservableObject
                             updates[entry.Key] = entry.Value;
                         // The status note is a delegate so its text is built when it is shown,
                         // reading the resolved style from the draft.
-                        _hphNote = () => CadTexts.Format("HeadphoneStand.StyleChange.Status", HeadphoneStandValueLabel("style", change.Draft.E("style")));
+                        _hphNote = () => CadTexts.Format("HeadphoneStand.StyleChange.Status", HeadphoneStandChoiceName("style", TorviNia.Core.Templates.HeadphoneStandParameterResolver.E(change.Draft, "style")));
                     }
                     break;
                 case "posture":
                     if (_hphPanel is not null)
                     {
-                        var from = HeadphoneStandValues().E("posture");
-                        var to = values.E("posture");
+                        var from = TorviNia.Core.Templates.HeadphoneStandParameterResolver.E(HeadphoneStandValues(), "posture");
+                        var to = TorviNia.Core.Templates.HeadphoneStandParameterResolver.E(values, "posture");
                         confirmed = !HeadphoneStandStale() && await AskHeadphoneStandAsync(
                             CadTexts.Format("HeadphoneStand.PostureChange.Title", HeadphoneStandChoiceName("posture", from), HeadphoneStandChoiceName("posture", to)),
                             CadTexts.Format("HeadphoneStand.PostureChange.Body", HeadphoneStandChoiceName("posture", to)),
@@ -194,21 +197,21 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 case "w.hb":
                     if (_hphPanel is not null)
                     {
-                        var to = values.E("w.hb");
+                        var to = TorviNia.Core.Templates.HeadphoneStandParameterResolver.E(values, "w.hb");
                         // The hole-basis switch needs no confirmation and is resolved inline.
                         var change = TorviNia.Core.Templates.HeadphoneStandParameterResolver.HoleBasisSwitch(HeadphoneStandValues(), to);
                         foreach (var entry in change.Draft)
                             updates[entry.Key] = entry.Value;
-                        _hphNote = () => CadTexts.Format("HeadphoneStand.HoleBasisChange.Status", HeadphoneStandValueLabel("holeBasis", change.Draft.E("w.hb")));
+                        _hphNote = () => CadTexts.Format("HeadphoneStand.HoleBasisChange.Status", HeadphoneStandChoiceName("holeBasis", TorviNia.Core.Templates.HeadphoneStandParameterResolver.E(change.Draft, "w.hb")));
                     }
                     break;
                 case "k.side":
                     if (_hphPanel is not null)
-                        _hphNote = () => CadTexts.Format("HeadphoneStand.LegSideChange.Status", HeadphoneStandValueLabel(field, values.E(field)));
+                        _hphNote = () => CadTexts.Format("HeadphoneStand.LegSideChange.Status", HeadphoneStandChoiceName(field, TorviNia.Core.Templates.HeadphoneStandParameterResolver.E(values, field)));
                     break;
                 case "k.pUon" or "k.pLon":
                     if (_hphPanel is not null)
-                        _hphNote = () => Trim(HeadphoneStandValueLabel("k.side", values.E("k.side"))) is "symmetric" ? CadTexts["HeadphoneStand.LegRelationChange.StatusSymmetric"] : CadTexts["HeadphoneStand.LegRelationChange.Status"];
+                        _hphNote = () => TorviNia.Core.Templates.HeadphoneStandParameterResolver.E(values, "k.side") is "symmetric" ? CadTexts["HeadphoneStand.LegRelationChange.StatusSymmetric"] : CadTexts["HeadphoneStand.LegRelationChange.Status"];
                     break;
                 case "k.padIn":
                     if (_hphPanel is not null)
@@ -238,13 +241,30 @@ public sealed partial class CadEditorViewModel : ObservableObject
             done?.TrySetResult();
             edit.ReleaseStep(hold);
         }
+
+        // A step is stale once its edit or panel was replaced or the queue was reset.
+        bool HeadphoneStandStale() => !ReferenceEquals(edit, _hphEdit) || !ReferenceEquals(vm, _hphPanel)
+            || generation != _hphQueueGeneration;
+
+        // The earlier queued step and the prior rebuild are awaited once; later calls only
+        // recheck staleness.
+        async Task<bool> AwaitHeadphoneStandTurnAsync()
+        {
+            if (!registered)
+            {
+                registered = true;
+                if (earlier is not null) await earlier.ConfigureAwait(true);
+                if (priorCommit is not null) await priorCommit.ConfigureAwait(true);
+            }
+            return !HeadphoneStandStale();
+        }
     }
 
     private IEnumerable<DeskPlateLine> HeadphoneStandStyleDetails(TorviNia.Core.Templates.HeadphoneStandStyleChange change)
     {
         yield return new(
             CadTexts["HeadphoneStand.StyleChange.Members"],
-            CadTexts.Format("HeadphoneStand.StyleChange.MembersValue", HeadphoneStandValueLabel(change.From), HeadphoneStandValueLabel(change.To)),
+            CadTexts.Format("HeadphoneStand.StyleChange.MembersValue", HeadphoneStandChoiceName("style", change.From), HeadphoneStandChoiceName("style", change.To)),
             "Design.HeadphoneStand.StyleChange.Members");
         foreach (var role in change.Added)
             yield return new(HeadphoneStandRoleName(role, change.To), CadTexts["HeadphoneStand.StyleChange.Added"], "Design.HeadphoneStand.StyleChange.Added." + role);
@@ -351,7 +371,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // refreshed.
         if (edit.DraftErrors.Count == 0 && _hphDeferredDrafts.Count == 0
             && !HeadphoneStandQueueBusy
-            && (edit.State is TorviNia.Core.Templates.TemplateEditState.Idle or TorviNia.Core.Templates.TemplateEditState.Editing))
+            && (edit.State is TorviNia.Core.Templates.TemplateEditState.Draft or TorviNia.Core.Templates.TemplateEditState.Stale))
         {
         if (edit.IsApplied && RestoreCommittedIfUnchanged(edit, HeadphoneStandValues(), edit.Committed?.Parameters))
         {
@@ -402,7 +422,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private void HeadphoneStandEditEnded(object? sender, EventArgs args)
     {
         if (_hphEdit is not { } edit) return;
-        if (edit.DraftErrors.Count == 0 && edit.State is TorviNia.Core.Templates.TemplateEditState.Idle or TorviNia.Core.Templates.TemplateEditState.Editing) RebuildHeadphoneStandAsync();
+        if (edit.DraftErrors.Count == 0 && edit.State is TorviNia.Core.Templates.TemplateEditState.Draft or TorviNia.Core.Templates.TemplateEditState.Stale) RebuildHeadphoneStandAsync();
         edit.EndEdit();
     }
 
@@ -492,7 +512,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // A failure keeps the existing preview and is reported only while the same edit is
             // open.
             if (_hphEdit == edit)
-                _hphPanel?.SetFailureStatus(ex, keepPreview: true);
+                _hphPanel?.SetFailureStatus(ex, true);
         }
     }
 
@@ -500,7 +520,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     {
         if (!(_hphCandidate != null && _hphTicket != null && _hphEdit != null)) return;
         // Drafts are not allowed here, so only a fully resolved result is committed.
-        var result = _hphEdit.RequireCurrentResult(allowDraft: false);
+        var result = _hphEdit.RequireCurrentResult(false);
         CommitHeadphoneStand(result, _hphCandidate, _hphTicket);
         _hphPanel!.IsApplied = true;
         _hphEdit.EndEdit();

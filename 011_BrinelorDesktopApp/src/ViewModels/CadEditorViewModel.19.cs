@@ -284,7 +284,7 @@ public sealed partial class CadEditorViewModel
         {
             // Parsing and format errors from the action are shown as a failure status without
             // keeping prior state; other exceptions propagate.
-            vm.SetFailureStatus(error, preserveState: false);
+            vm.SetFailureStatus(error, false);
         }
     }
 
@@ -472,7 +472,7 @@ public sealed partial class CadEditorViewModel
         }
         else
         {
-            if (edit.State == TemplateEditState.Failed && _brhFailure is { } failure)
+            if (edit.State == TemplateEditState.Invalid && _brhFailure is { } failure)
             {
                 reason = CadTexts.Format("Template.Host.OutputBlock.FailureFull",
                     CadTexts.Format("Template.Host.OutputBlock.FieldCause", TemplateFieldPlace(_brhPanel, failure.Item1), TemplateTrimSentence(failure.Item2())));
@@ -492,7 +492,7 @@ public sealed partial class CadEditorViewModel
         // Field choice follows the same priority as the output block: draft error, failed build
         // field, then the first evaluation error's field.
         var field = edit.DraftErrors.Keys.FirstOrDefault()
-            ?? (edit.State == TemplateEditState.Failed ? _brhFailure?.Item1 : null)
+            ?? (edit.State == TemplateEditState.Invalid ? _brhFailure?.Item1 : null)
             ?? (_brhLastEvaluation?.Errors.FirstOrDefault() is { } issue ? BearingHousingIssueField(issue) : null);
         // Returns true for any session item even when no field is found, so the generic fallback
         // does not run for it.

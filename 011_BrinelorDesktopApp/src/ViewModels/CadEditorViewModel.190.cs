@@ -206,7 +206,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             SetCadDisplayStatus(DesktopDisplayMessage.Resource("HeadphoneStand.Host.Copied", copy.SuiteName));
         }
         catch (Exception exception) when (exception is InvalidOperationException or InvalidDataException)
-        { _hphPanel?.SetFailureStatus(exception, evaluation: false); }
+        { _hphPanel?.SetFailureStatus(exception, false); }
     }
 
     private async Task FinishHeadphoneStandAsync()
@@ -279,7 +279,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 "correction", clickBefore);
         }
         catch (Exception exception) when (exception is NotSupportedException or FormatException or InvalidOperationException or ArgumentException)
-        { panel.SetFailureStatus(exception, evaluation: false); }
+        { panel.SetFailureStatus(exception, false); }
     }
 
     internal static Dictionary<string, TemplateParameterValue> HeadphoneStandCorrect(
@@ -427,10 +427,10 @@ public sealed partial class CadEditorViewModel : ObservableObject
         { cause = CadTexts["HeadphoneStand.Host.OutputNoSaved"]; }
         else if (errors.Length > 0)
         { cause = TemplateDraftCauses(_hphPanel, errors); field = errors[0].Key is not null; }
-        else if (edit.State == TemplateEditState.Failed && _hphFailure is { } failure)
+        else if (edit.State == TemplateEditState.Invalid && _hphFailure is { } failure)
         { cause = CadTexts.Format("Template.Host.OutputBlock.FailureFull",
             CadTexts.Format("Template.Host.OutputBlock.FieldCause", TemplateFieldPlace(_hphPanel, failure.Field),
-                TemplateTrimSentence(failure.Reason()))); field = failure.Field is not null; }
+                TemplateTrimSentence(failure.Why()))); field = failure.Field is not null; }
         else { cause = CadTexts[edit.State == TemplateEditState.Building
             ? "Template.Host.OutputBlock.Building" : "Template.Host.OutputBlock.NotGenerated"]; }
         // The block reports the committed version, or none when nothing was committed yet.
@@ -446,7 +446,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         FocusHeadphoneStandRole(role);
         // A draft error takes priority; a failure field is used only while the build is in the
         // failed state.
-        var field = edit.DraftErrors.Keys.FirstOrDefault() ?? (edit.State == TemplateEditState.Failed ? _hphFailure?.Field : null);
+        var field = edit.DraftErrors.Keys.FirstOrDefault() ?? (edit.State == TemplateEditState.Invalid ? _hphFailure?.Field : null);
         if (field is not null) { HeadphoneStandLocate(field); }
         return true;
     }

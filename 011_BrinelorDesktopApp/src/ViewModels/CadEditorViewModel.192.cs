@@ -116,8 +116,8 @@ namespace Brinelor.Desktop.App.ViewModels
                             // Clicking a chip moves the selection to that member and rebuilds the
                             // tree, preview and card.
                             SelectDesignItems([o.ItemId]);
-                            RefreshObjectTree(); SchedulePreviewRefresh(refreshObjects: true); RefreshDeskPlateItemCard();
-                        }), Selected: o.ItemId == item.Id))], Notices = notices, PrimaryActions = primary,
+                            RefreshObjectTree(); SchedulePreviewRefresh(true); RefreshDeskPlateItemCard();
+                        }), isSelected: o.ItemId == item.Id))], Notices = notices, PrimaryActions = primary,
                 SuiteActions = [
                     new(CadTexts["HeadphoneStand.Card.CopySuite"], CanModifyFormalDocument ? new AsyncRelayCommand(
                         () => RunHeadphoneStandActionAsync("copy", instance, item.Id)) : null, "Design.HeadphoneStand.Card.Copy", "ghost"),
@@ -142,7 +142,7 @@ namespace Brinelor.Desktop.App.ViewModels
             if (edit is null || edit.InstanceId != instanceId || edit.CanOutput) return true;
             if (await DeskPlateDialog.AskAsync(CadTexts["HeadphoneStand.Card.NotReadyTitle"],
                     CadTexts.Format("HeadphoneStand.Card.NotReadyBody", action), "continue", CadTexts["Nameplate.Ui.HistoryDraft.Continue"],
-                    ("revert", edit.Committed is null ? CadTexts["Template.Host.DiscardPreview"] : CadTexts.Format("DoorSign.Card.RevertAndContinue", edit.Committed.ResultVersion), "danger")) != "revert")
+                    [("revert", edit.Committed is null ? CadTexts["Template.Host.DiscardPreview"] : CadTexts.Format("DoorSign.Card.RevertAndContinue", edit.Committed.ResultVersion), "danger")]) != "revert")
                 return false;
             // With no committed result there is nothing to revert to. The preview is discarded and
             // the action stops.
@@ -176,39 +176,39 @@ namespace Brinelor.Desktop.App.ViewModels
                         var copy = await _session.CopyPartSetAsync(instance.InstanceId, _session.NextPartSetName(CadTexts["Template.DefaultName.HeadphoneStand"]));
                         // Selects the copy's first output only.
                         SelectDesignItems([copy.Outputs[0].ItemId]);
-                        SetCadDisplayStatus(DesktopDisplayMessage.Resource("HeadphoneStand.Card.Copied", copy.SuiteName), isError: false);
+                        SetCadDisplayStatus(DesktopDisplayMessage.Resource("HeadphoneStand.Card.Copied", copy.SuiteName));
                         break;
                     case "copy-geometry":
                         var detached = await _session.CopyPartSetMemberAsGeometryAsync(itemId);
                         SelectDesignItems([detached]);
-                        SetCadDisplayStatus(DesktopDisplayMessage.Resource("Template.Card.CopiedGeometry"), isError: false);
+                        SetCadDisplayStatus(DesktopDisplayMessage.Resource("Template.Card.CopiedGeometry"));
                         break;
                     case "detach":
                         if (await DeskPlateDialog.AskAsync(CadTexts["DeskPlate.Card.DetachTitle"],
                                 CadTexts.Format("HeadphoneStand.Card.DetachBody", instance.SuiteName), "detach",
-                                CadTexts["Template.Card.DetachConfirm"]) != "detach") return;
+                                CadTexts["Template.Card.DetachConfirm"], []) != "detach") return;
                         // Any edit session on this set is closed before it is detached or deleted.
                         if (_hphEdit?.InstanceId == instance.InstanceId) CloseHeadphoneStand();
                         await _session.DetachPartSetAsync(instance.InstanceId);
-                        SetCadDisplayStatus(DesktopDisplayMessage.Resource("DeskPlate.Card.Detached"), isError: false);
+                        SetCadDisplayStatus(DesktopDisplayMessage.Resource("DeskPlate.Card.Detached"));
                         break;
                     case "delete":
                         if (await DeskPlateDialog.AskAsync(CadTexts["HeadphoneStand.Card.DeleteTitle"],
                                 CadTexts.Format("HeadphoneStand.Card.DeleteBody", instance.SuiteName), "suite",
-                                CadTexts["HeadphoneStand.Card.DeleteSuite"]) != "suite") return;
+                                CadTexts["HeadphoneStand.Card.DeleteSuite"], []) != "suite") return;
                         if (_hphEdit?.InstanceId == instance.InstanceId) CloseHeadphoneStand();
                         await _session.DeletePartSetAsync(instance.InstanceId);
                         ClearDesignItemSelection();
-                        SetCadDisplayStatus(DesktopDisplayMessage.Resource("HeadphoneStand.Card.Deleted"), isError: false);
+                        SetCadDisplayStatus(DesktopDisplayMessage.Resource("HeadphoneStand.Card.Deleted"));
                         break;
                 }
                 // Runs only when the switch finished. The early returns for a declined dialog skip
                 // the refresh.
-                RefreshObjectTree(); SchedulePreviewRefresh(refreshObjects: true); RefreshDeskPlateItemCard(); RefreshViewportDimensions();
+                RefreshObjectTree(); SchedulePreviewRefresh(true); RefreshDeskPlateItemCard(); RefreshViewportDimensions();
             }
             catch (Exception exception) when (exception is InvalidOperationException or InvalidDataException or ArgumentException)
             {
-                SetCadDisplayStatus(DesktopDisplayMessage.Resource("Cad.Status.OperationFailed", DesktopErrorPresentation.CreateMessage(exception)), isError: false);
+                SetCadDisplayStatus(DesktopDisplayMessage.Resource("Cad.Status.OperationFailed", DesktopErrorPresentation.CreateMessage(exception)));
             }
         }
 
@@ -238,12 +238,12 @@ namespace Brinelor.Desktop.App.ViewModels
                 var choice = whole
                     ? await DeskPlateDialog.AskAsync(CadTexts["HeadphoneStand.Card.DeleteTitle"],
                         CadTexts.Format("HeadphoneStand.Card.DeleteBody", suite.SuiteName), "suite",
-                        CadTexts["HeadphoneStand.Card.DeleteSuite"])
+                        CadTexts["HeadphoneStand.Card.DeleteSuite"], [])
                     : await DeskPlateDialog.AskAsync(CadTexts["HeadphoneStand.Card.DeleteMemberTitle"],
                         CadTexts.Format("HeadphoneStand.Card.DeleteMemberBody", suite.SuiteName, member), "keep",
                         CadTexts["DeskPlate.Card.Keep"],
-                        ("suite", CadTexts["HeadphoneStand.Card.DeleteSuite"], "danger"),
-                        ("detach", CadTexts["HeadphoneStand.Card.DetachEllipsis"], "soft"));
+                        [("suite", CadTexts["HeadphoneStand.Card.DeleteSuite"], "danger"),
+                        ("detach", CadTexts["HeadphoneStand.Card.DetachEllipsis"], "soft")]);
                 try
                 {
                     if (choice == "suite")
@@ -251,16 +251,16 @@ namespace Brinelor.Desktop.App.ViewModels
                         if (_hphEdit?.InstanceId == suite.InstanceId) CloseHeadphoneStand();
                         await _session.DeletePartSetAsync(suite.InstanceId);
                         ClearDesignItemSelection();
-                        SetCadDisplayStatus(DesktopDisplayMessage.Resource("HeadphoneStand.Card.Deleted"), isError: false);
+                        SetCadDisplayStatus(DesktopDisplayMessage.Resource("HeadphoneStand.Card.Deleted"));
                     }
                     else if (choice == "detach") await RunHeadphoneStandActionAsync("detach", suite, itemIds.First(id => suite.Outputs.Any(o => o.ItemId == id)));
                 }
                 catch (Exception exception) when (exception is InvalidOperationException or InvalidDataException)
                 {
-                    SetCadDisplayStatus(DesktopDisplayMessage.Resource("Cad.Status.OperationFailed", DesktopErrorPresentation.CreateMessage(exception)), isError: false);
+                    SetCadDisplayStatus(DesktopDisplayMessage.Resource("Cad.Status.OperationFailed", DesktopErrorPresentation.CreateMessage(exception)));
                 }
             }
-            RefreshObjectTree(); SchedulePreviewRefresh(refreshObjects: true); RefreshDeskPlateItemCard();
+            RefreshObjectTree(); SchedulePreviewRefresh(true); RefreshDeskPlateItemCard();
             return true;
         }
 

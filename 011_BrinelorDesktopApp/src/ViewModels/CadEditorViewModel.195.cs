@@ -307,7 +307,7 @@ public sealed partial class CadEditorViewModel
                 case "r.hole":
                     if (!StillCurrent()) break;
                     string key = HolidayPendantParameterResolver.T(values, "r.hole");
-                    string? name = HolidayPendantHoleOptions(values).FirstOrDefault(i => i.Key == key).Label;
+                    string? name = HolidayPendantHoleOptions(values).FirstOrDefault(i => i.id == key).name;
                     _hpdNote = () => HolidayPendantText("HolidayPendant.Hole.Note", name ?? key,
                         HolidayPendantText("HolidayPendant.Common.Final"),
                         HolidayPendantText("HolidayPendant.Common.SampleEstimate"),
@@ -409,7 +409,7 @@ public sealed partial class CadEditorViewModel
         // refreshed.
         bool settled = _hpdDeferredDrafts.Count == 0 && !HolidayPendantQueueBusy &&
                        edit.DraftErrors.Count == 0 &&
-                       edit.State is TemplateEditState.Draft or TemplateEditState.Settled;
+                       edit.State is TemplateEditState.Draft or TemplateEditState.Stale;
         if (settled)
         {
             if (edit.IsApplied)

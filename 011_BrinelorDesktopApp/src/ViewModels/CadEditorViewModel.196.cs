@@ -501,7 +501,7 @@ namespace Brinelor.Desktop.App.ViewModels
                 cause = TemplateDraftCauses(_hpdPanel, drafts);
                 locatable = drafts[0].Key != null;
             }
-            else if (edit.State == TemplateEditState.Failed && _hpdFailure is { } failure)
+            else if (edit.State == TemplateEditState.Invalid && _hpdFailure is { } failure)
             {
                 cause = CadTexts.Format("Template.Host.OutputBlock.FailureFull", new object[]
                 {
@@ -524,7 +524,7 @@ namespace Brinelor.Desktop.App.ViewModels
                 return false;
             }
             var field = edit.DraftErrors.Keys.FirstOrDefault()
-                ?? (edit.State == TemplateEditState.Failed ? _hpdFailure?.Item1 : null);
+                ?? (edit.State == TemplateEditState.Invalid ? _hpdFailure?.Item1 : null);
             if (field is not null)
             {
                 HolidayPendantLocate(field);

@@ -50,7 +50,7 @@ public sealed partial class CadEditorViewModel : CommunityToolkit.Mvvm.Component
         if (_usesTopologySelection && !TopologySelections.Any(static item => item.IsSelected))
         {
             InvalidateManualCommandInput();
-            SetCadDisplayStatus(DesktopDisplayMessage.Resource("Advanced.Topology.Required"), isError: false);
+            SetCadDisplayStatus(DesktopDisplayMessage.Resource("Advanced.Topology.Required"));
             return;
         }
         try
@@ -71,7 +71,7 @@ public sealed partial class CadEditorViewModel : CommunityToolkit.Mvvm.Component
                 if (string.IsNullOrWhiteSpace(values["section1.contours"]))
                 {
                     InvalidateManualCommandInput();
-                    SetCadDisplayStatus(DesktopDisplayMessage.Resource("Advanced.Extrude.MissingContour"), isError: false);
+                    SetCadDisplayStatus(DesktopDisplayMessage.Resource("Advanced.Extrude.MissingContour"));
                     return;
                 }
                 // Snapshot the current Workplane into the input asset without
@@ -100,7 +100,7 @@ public sealed partial class CadEditorViewModel : CommunityToolkit.Mvvm.Component
             if (FindGroupMemberOutsideTargets(_session.Document, safeTargets) is { } modified)
             {
                 InvalidateManualCommandInput();
-                SetCadDisplayStatus(DesktopDisplayMessage.Resource("Cad.Error.GROUP_MEMBER_MODIFIER", modified.Name), isError: true);
+                SetCadDisplayStatus(DesktopDisplayMessage.Resource("Cad.Error.GROUP_MEMBER_MODIFIER", modified.Name));
                 return;
             }
             foreach (var id in safeTargets)
@@ -112,7 +112,7 @@ public sealed partial class CadEditorViewModel : CommunityToolkit.Mvvm.Component
                 if (failure != null)
                 {
                     InvalidateManualCommandInput();
-                    SetCadDisplayStatus(GetGeometryFailureMessage(failure.Code), isError: true);
+                    SetCadDisplayStatus(GetGeometryFailureMessage(failure.Code));
                     return;
                 }
             }
@@ -131,7 +131,7 @@ public sealed partial class CadEditorViewModel : CommunityToolkit.Mvvm.Component
         catch (Exception exception) when (exception is InvalidDataException or InvalidOperationException or ArgumentException)
         {
             InvalidateManualCommandInput();
-            SetCadDisplayStatus(DesktopDisplayMessage.Resource("Cad.Status.OperationFailed", GetCadFailureDetail(exception)), isError: false);
+            SetCadDisplayStatus(DesktopDisplayMessage.Resource("Cad.Status.OperationFailed", GetCadFailureDetail(exception)));
         }
     }
 
@@ -362,7 +362,7 @@ public sealed partial class CadEditorViewModel : CommunityToolkit.Mvvm.Component
             return true;
         var result = await DeskPlateDialog.AskAsync(
             CadTexts["Design.AiCad.Detach.Title"], CadTexts["Design.AiCad.Detach.Body"],
-            "detach", CadTexts["Design.AiCad.Detach.Confirm"]);
+            "detach", CadTexts["Design.AiCad.Detach.Confirm"], []);
         if (result != "detach") return false;
         // Re-check in case save/close happened while the dialog was open.
         if (_session.RequiresOperationsSourceDetach(kind, targets))
@@ -463,7 +463,7 @@ public sealed partial class CadEditorViewModel : CommunityToolkit.Mvvm.Component
             // auto-registered, and the count is reported.
             var repaired = _session.IsReadOnly ? 0 : _session.EnsureAssemblyItems();
             if (repaired > 0)
-                SetCadDisplayStatus(DesktopDisplayMessage.Resource("Design.Assembly.Ui.Status.AutoRegistered", repaired), isError: false);
+                SetCadDisplayStatus(DesktopDisplayMessage.Resource("Design.Assembly.Ui.Status.AutoRegistered", repaired));
         }
         catch (Exception ex) when (ex is InvalidOperationException or InvalidDataException or ArgumentException)
         {

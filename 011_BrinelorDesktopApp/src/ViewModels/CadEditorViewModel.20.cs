@@ -163,7 +163,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     /// </summary>
     private bool BearingHousingCanFinishThenLeave(TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance> edit)
         => edit.IsApplied && _brhPanel?.Resolution is { IsValid: true } && edit.DraftErrors.Count == 0
-           && _brhDeferredDrafts.Count == 0 && edit.State != TemplateEditState.Failed && _brhLockBlock is null;
+           && _brhDeferredDrafts.Count == 0 && edit.State != TemplateEditState.Invalid && _brhLockBlock is null;
 
     private void StopBearingHousingBuildForAsk(TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance> edit)
     {

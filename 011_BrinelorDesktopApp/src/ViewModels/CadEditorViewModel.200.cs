@@ -80,7 +80,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                         CadTexts["DeskPlate.Card.DetachTitle"],
                         CadTexts.Format("HolidayPendant.Card.DetachBody", instance.SuiteName),
                         "detach",
-                        CadTexts["Template.Card.DetachConfirm"]) != "detach") return;
+                        CadTexts["Template.Card.DetachConfirm"], []) != "detach") return;
                     // An open editor on this set is closed before it is detached, so it is not
                     // left pointing at an instance that is no longer a template.
                     if (_hpdEdit?.InstanceId == instance.InstanceId) CloseHolidayPendant();
@@ -92,7 +92,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                         CadTexts["HolidayPendant.Card.DeleteTitle"],
                         CadTexts.Format("HolidayPendant.Card.DeleteBody", instance.SuiteName),
                         "suite",
-                        CadTexts["HolidayPendant.Card.Delete"]) != "suite") return;
+                        CadTexts["HolidayPendant.Card.Delete"], []) != "suite") return;
                     // The editor is closed before deletion for the same reason as for detach.
                     if (_hpdEdit?.InstanceId == instance.InstanceId) CloseHolidayPendant();
                     await _session.DeletePartSetAsync(instance.InstanceId);
@@ -132,7 +132,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 CadTexts["HolidayPendant.Card.DeleteTitle"],
                 CadTexts.Format("HolidayPendant.Card.DeleteBody", suite.SuiteName),
                 "suite",
-                CadTexts["HolidayPendant.Card.Delete"]) != "suite")
+                CadTexts["HolidayPendant.Card.Delete"], []) != "suite")
                 continue;
             try
             {

@@ -59,9 +59,9 @@ public sealed partial class CadEditorViewModel
             : _hpdAwait is not null ? "HolidayPendant.State.AwaitMigration"
             : edit.State != TemplateEditState.Valid ? edit.State switch
             {
-                TemplateEditState.Editing => "DeskPlate.State.Building",
+                TemplateEditState.Building => "DeskPlate.State.Building",
                 TemplateEditState.Invalid => "Template.Host.State.Invalid",
-                TemplateEditState.Committed => edit.DraftErrors.Count > 0
+                TemplateEditState.Draft => edit.DraftErrors.Count > 0
                     ? "DeskPlate.State.Uncommitted" : "DeskPlate.State.Pending",
                 _ => "DeskPlate.State.Pending",
             }

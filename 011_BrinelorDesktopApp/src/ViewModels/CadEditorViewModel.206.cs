@@ -422,25 +422,25 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // is returned as unresolved only at the end.
         if (HolidayPendantFragmentKey(piece) is { } fragmentKey) return (UiTexts[fragmentKey], true);
         string? fallback = null;
-        var clauses = HolidayPendantJoinParts(HolidayPendantTopLevelSplit(piece, "；"), "；",
+        var clauses = ComposeHolidayPendantParts(HolidayPendantTopLevelSplit(piece, "；"), "；",
             p => string.Join(UiTexts["HolidayPendant.Arg.ClauseSeparator"], p), true, ref fallback);
         if (clauses is not null) return (clauses, true);
-        var readings = HolidayPendantJoinParts(HolidayPendantTopLevelSplit(piece, " · "), " · ",
+        var readings = ComposeHolidayPendantParts(HolidayPendantTopLevelSplit(piece, " · "), " · ",
             p => string.Join(UiTexts["HolidayPendant.Arg.ReadingSeparator"], p), true, ref fallback);
         if (readings is not null) return (readings, true);
-        var names = HolidayPendantJoinParts(HolidayPendantTopLevelSplit(piece, "、"), "、",
+        var names = ComposeHolidayPendantParts(HolidayPendantTopLevelSplit(piece, "、"), "、",
             p => string.Join(UiTexts["StorageLabel.Rules.NameSeparator"], p), true, ref fallback);
         if (names is not null) return (names, true);
         var pair = HolidayPendantTopLevelSplit(piece, HolidayPendantPairSeparator.Value);
         // The pair form applies only when the split yields exactly two parts.
-        var pairText = HolidayPendantJoinParts(pair is { Length: 2 } ? pair : null, null,
+        var pairText = ComposeHolidayPendantParts(pair is { Length: 2 } ? pair : null, null,
             p => UiTexts.Format("HolidayPendant.Arg.pair", p[0], p[1]), false, ref fallback);
         if (pairText is not null) return (pairText, true);
         var sub = HolidayPendantSubPhrase(piece);
         if (sub is { } subPhrase && subPhrase.Item2) return subPhrase;
         var sentence = HolidayPendantEmbeddedSentence(piece);
         if (sentence is not null) return (sentence, true);
-        var items = HolidayPendantJoinParts(
+        var items = ComposeHolidayPendantParts(
             HolidayPendantTopLevelSplit(piece, HolidayPendantParameterResolver.Phrase("st.itemSep")), null,
             p => string.Join(UiTexts["HolidayPendant.Arg.st.itemSep"], p), false, ref fallback);
         if (items is not null) return (items, true);

@@ -50,7 +50,7 @@ public sealed partial class CadEditorViewModel
         OnPropertyChanged(nameof(HolidayPendantViewMode));
         RefreshHolidayPendantObservation();
         RefreshHolidayPendantPanel();
-        SchedulePreviewRefresh(forceCamera: true);
+        SchedulePreviewRefresh(true);
         RefreshViewportDimensions();
     }
 
@@ -76,7 +76,7 @@ public sealed partial class CadEditorViewModel
         _hpdTranslucent = on;
         OnPropertyChanged(nameof(IsHolidayPendantTranslucent));
         RefreshHolidayPendantObservation();
-        SchedulePreviewRefresh(forceCamera: true);
+        SchedulePreviewRefresh(true);
     }
 
     // Region anchor (human view §13.12): vocabulary region -> parameter dialog group; unknown regions return null.
@@ -209,7 +209,7 @@ public sealed partial class CadEditorViewModel
         // and preview are rebuilt.
         _hpdSectionCache.Clear();
         RefreshHolidayPendantObservation();
-        SchedulePreviewRefresh(forceCamera: true);
+        SchedulePreviewRefresh(true);
     }
 
     private void ResetHolidayPendantView()

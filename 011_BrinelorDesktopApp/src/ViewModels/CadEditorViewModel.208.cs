@@ -11,7 +11,6 @@ using Brinelor.Desktop.Update.Core;
 using Brinelor.Desktop.Update.Contracts;
 using Brinelor.Desktop.Workspace;
 using Brinelor.Desktop.AiCad;
-using TorviNia.Ai.Contracts;
 using TorviNia.Core;
 using TorviNia.Core.Models;
 using TorviNia.Core.Services;
@@ -187,7 +186,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         var invalid = !diagnostic.HasValue &&
                       !edit.CanUseCurrentResult &&
                       (edit.DraftErrors.Count > 0 ||
-                       edit.State == TemplateEditState.Failed);
+                       edit.State == TemplateEditState.Invalid);
         if (!_hpdTranslucent && !invalid)
         {
             return snapshot;

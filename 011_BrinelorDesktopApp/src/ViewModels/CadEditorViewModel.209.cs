@@ -10,14 +10,12 @@ using Clipper2Lib;
 using TorviNia.AiClient;
 using TorviNia.Core.Models;
 using PriraFen.Modeling;
-using Brinelor.Desktop.App.ViewModels.Cad;
 using System.ComponentModel;
 using System.Globalization;
 using System.Numerics;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using SkiaSharp;
-using TorviNia.Ai.Contracts;
 namespace Brinelor.Desktop.App.ViewModels
 {
     public sealed partial class CadEditorViewModel

@@ -104,7 +104,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // started, or the project owner changed id or generation while awaiting; writing them
             // would show another design's model.
             if (token.IsCancellationRequested || !ReferenceEquals(vm, _brhPanel) || _brhEvalKey != key ||
-                (CadProjectOwner.Id, CadProjectOwner.Gen) != (owner.Id, owner.Gen))
+                (CadProjectOwner.Project, CadProjectOwner.Generation) != (owner.Project, owner.Generation))
                 return;
             // The cache key includes the resolved profile, unlike the key used to start the
             // evaluation, so the lookup in BearingHousingCachedEvaluation finds this entry on the
@@ -176,7 +176,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 return;
             // A changed project owner drops the stale finder state and
             // refreshes the panel.
-            if ((CadProjectOwner.Id, CadProjectOwner.Gen) != (owner.Id, owner.Gen))
+            if ((CadProjectOwner.Project, CadProjectOwner.Generation) != (owner.Project, owner.Generation))
             {
                 // Clearing the token source and key allows the next call to start a fresh search
                 // for the new owner instead of waiting on this one.

@@ -349,7 +349,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     {
         if (IsOrdinaryShapeBlocked)
         {
-            SetCadDisplayStatus(DesktopDisplayMessage.Resource("Cad.Shape.ExactProjectBlocked"), isError: true);
+            SetCadDisplayStatus(DesktopDisplayMessage.Resource("Cad.Shape.ExactProjectBlocked"), true);
             return;
         }
         if (!createNewItem)

@@ -15,10 +15,6 @@ using Brinelor.Desktop.Workspace;
 using TorviNia.Core.Geometry;
 using TorviNia.AiClient;
 using TorviNia.Importing;
-using static TorviNia.Core.HostContracts.HostAiModels;
-using CadSize = TorviNia.Core.Models.CadSize;
-using CadSizeEdit = TorviNia.Core.Models.CadSizeEdit;
-using CadMesh = TorviNia.Core.Models.CadMesh;
 
 namespace Brinelor.Desktop.App.ViewModels;
 
@@ -144,9 +140,9 @@ public sealed partial class CadEditorViewModel
         // The napkin ring and bookmark batch checks run before any template routing and pass this
         // method as their run callback, so a batch that takes over can call it again once its own
         // step is done.
-        if (InterceptForNapkinRingBatch(NkrT("Design.NapkinRing.Card.Action.Delete"), confirmNeeded: true,
+        if (InterceptForNapkinRingBatch(NkrT("Design.NapkinRing.Card.Action.Delete"), allowKeep: true,
             run: RequestDeleteDesignItem)) return;
-        if (InterceptForBookmarkBatch(BmkT("Design.Bookmark.Card.Action.Delete"), confirmNeeded: true,
+        if (InterceptForBookmarkBatch(BmkT("Design.Bookmark.Card.Action.Delete"), allowKeep: true,
             run: RequestDeleteDesignItem)) return;
         // A single selected item that belongs to a part set goes to that part set's own "delete"
         // action, which is started and not awaited. The result is discarded, so this method

@@ -40,7 +40,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         if (edit is null) return;
         // A clean draft on a committed or invalidated edit still needs one solve before the edit
         // is closed. Otherwise the last valid values would never be built.
-        if (edit.DraftErrors.Count == 0 && edit.State is TemplateEditState.Committed or TemplateEditState.Invalidated)
+        if (edit.DraftErrors.Count == 0 && edit.State is TemplateEditState.Draft or TemplateEditState.Stale)
         {
             _ = RebuildKnobPullAsync();
         }
@@ -119,7 +119,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             var source = _session.Document;
             try
             {
-                var prepared = await _session.PreparePartSetAsync(result, token, analyzeInteractions: true);
+                var prepared = await _session.PreparePartSetAsync(result, token, true);
                 // Up to three retries absorb edits made to the page document while candidate
                 // geometry was being prepared. A retry happens only when the document reference
                 // changed. After the fourth attempt the result is returned even if the base moved
@@ -151,7 +151,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         }
         catch (Exception exception) when (exception is InvalidOperationException or InvalidDataException)
         {
-            if (ReferenceEquals(edit, _kplEdit)) _kplPanel?.SetFailureStatus(exception, revealToast: true);
+            if (ReferenceEquals(edit, _kplEdit)) _kplPanel?.SetFailureStatus(exception, true);
         }
     }
 
@@ -160,7 +160,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private void ApplyKnobPull()
     {
         if (_kplCandidate is null || _kplTicket is null || _kplEdit is null) return;
-        var result = _kplEdit.RequireCurrentResult();
+        var result = _kplEdit.RequireCurrentResult(false);
         CommitKnobPull(result, _kplCandidate, _kplTicket, null);
         _kplPanel!.IsApplied = true;
         _kplEdit.EndEdit();
@@ -291,7 +291,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // A ticket is issued for the instance's own input fingerprint and accepted explicitly. The
         // reloaded instance then becomes the current committed result without a rebuild.
         var ticket = edit.BeginBuild(instance.InputFingerprint).Ticket;
-        edit.TryAccept(ticket, instance, explicitAccept: true,
+        edit.TryAccept(ticket, instance, checksPassed: true,
             new TemplateResultCapabilities(true, true));
         edit.ConfirmCommitted(instance);
         _kplResult = instance;
@@ -350,7 +350,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         }
         catch (Exception exception) when (exception is InvalidOperationException or InvalidDataException)
         {
-            _kplPanel?.SetFailureStatus(exception, revealToast: false);
+            _kplPanel?.SetFailureStatus(exception, false);
         }
     }
 
@@ -446,7 +446,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         catch (Exception exception) when (exception is NotSupportedException or FormatException
             or InvalidOperationException or ArgumentException)
         {
-            panel.SetFailureStatus(exception, revealToast: false);
+            panel.SetFailureStatus(exception, false);
         }
     }
 
@@ -489,6 +489,43 @@ public sealed partial class CadEditorViewModel : ObservableObject
             }
         }
         return KnobPullParameterResolver.SyncDerived(corrected);
+    }
+
+    private bool TryLeaveKnobPullForItems(IReadOnlyCollection<Guid> itemIds)
+    {
+        if (_kplEdit is not { } edit) return true;
+        // Selecting only the knob's own body keeps the edit open.
+        if (itemIds.Count > 0 && itemIds.All(id => id == _kplItemId)) return true;
+        // An unapplied preview cannot be left, because it has nothing in the document to fall back
+        // on.
+        if (!edit.IsApplied)
+        {
+            _kplPanel!.SetStatusResource("KnobPull.Host.PreviewSwitchBlocked");
+            return false;
+        }
+        if (edit.CanOutput)
+        {
+            CloseKnobPull();
+            return true;
+        }
+        // The dialog runs on its own; this call returns false at once and the asynchronous path
+        // closes and selects the targets if the user discards.
+        _ = AskLeaveKnobPullAsync(itemIds.ToArray());
+        return false;
+    }
+
+    private async Task AskLeaveKnobPullAsync(Guid[] targetItems)
+    {
+        var choice = await DeskPlateDialog.AskAsync(CadTexts["Template.Host.PendingTitle.KnobPull"],
+            CadTexts["KnobPull.Host.SwitchBody"],
+            "continue", CadTexts["Template.Host.ContinueFix"],
+            [("discard", CadTexts["Template.Host.DiscardSwitch"], "danger")]);
+        if (choice != "discard") return;
+        CloseKnobPull();
+        if (targetItems.Length != 0 && targetItems.All(id => _session.Items.Any(i => i.Id == id))) SelectDesignItems(targetItems);
+        else ClearDesignItemSelection();
+        RefreshObjectTree();
+        SchedulePreviewRefresh(true);
     }
 
     private void CloseKnobPull()

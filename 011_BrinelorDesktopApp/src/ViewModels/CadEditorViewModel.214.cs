@@ -66,6 +66,13 @@ public sealed partial class CadEditorViewModel : ObservableObject
         return string.Join('\n', layout);
     }
 
+    /// <summary>
+    /// Splits text into spans of leading whitespace plus the following word, e.g. "abc defgh ij"
+    /// gives "abc", " defgh" and " ij"; trailing whitespace is dropped.
+    /// </summary>
+    private static IEnumerable<string> SpacedSpans(string text)
+        => System.Text.RegularExpressions.Regex.Matches(text, @"\s*\S+").Select(match => match.Value);
+
     // The dimension overlay of the selected knob/pull template piece; null when the piece is
     // hidden or has no geometry. Points are mapped to world through the body matrix.
     internal static ViewportDimensionSet? BuildKnobPullDimensions(
@@ -104,7 +111,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         if (viewMode == "print" && (geometryMesh ?? instance.Output("body")?.Mesh) is { Vertices: { Length: > 0 } } printMesh)
         {
             var printTitle = UiTexts["KnobPull.Dim.Group.Print"];
-            var pts = printMesh.Vertices.Select(v => new System.Numerics.Vector3(v.X, v.Y, v.Z)).ToArray();
+            var pts = printMesh.Vertices.Select(v => new System.Numerics.Vector3((float)v.Position.X, (float)v.Position.Y, (float)v.Position.Z)).ToArray();
             // The bounds are axis-aligned in model space, taken before the body matrix is applied.
             var min = new System.Numerics.Vector3(pts.Min(p => p.X), pts.Min(p => p.Y), pts.Min(p => p.Z));
             var max = new System.Numerics.Vector3(pts.Max(p => p.X), pts.Max(p => p.Y), pts.Max(p => p.Z));
@@ -113,7 +120,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             Box("print.y", UiTexts["KnobPull.Dim.Y"], new(max.X, min.Y, min.Z), new(max.X, max.Y, min.Z), new(o, 0f, 0f));
             Box("print.z", UiTexts["KnobPull.Dim.Z"], new(min.X, max.Y, min.Z), new(min.X, max.Y, max.Z), new(-o, 0f, 0f));
             // Print view returns early with no reference overlays.
-            return new ViewportDimensionSet(itemId, group, printTitle, items, references);
+            return new ViewportDimensionSet(itemId, group, printTitle, items, references, null);
         }
         var origY = model.Top;
         var origZ = env.Z1;
@@ -273,21 +280,21 @@ public sealed partial class CadEditorViewModel : ObservableObject
         {
                 // On the front face or in a section, required reference items are left out.
                 if (!((frontFace || sectionPlane is not null) && item.Required))
-            references.Add(new ViewportReference(item.Points.Select(KnobPullPoint).Select(p => P(p.X, p.Y, p.Z)).ToArray(), item.Mirror, frontFace || item.Note == null ? null : KnobPullWrapLabel(item.Note, 40)) { Tone = item.Tone });
+            references.Add(new ViewportReference(item.Points.Select(p => P(p.X, p.Y, p.Z)).ToArray(), item.Closed, frontFace || item.Label == null ? null : KnobPullWrapLabel(item.Label, 40)) { Tone = item.Tone });
         }
         }
-        return new ViewportDimensionSet(itemId, group, groupTitle, items, references);
+        return new ViewportDimensionSet(itemId, group, groupTitle, items, references, null);
 
                 void Span(string id, string label, (double X, double Y, double Z) a, (double X, double Y, double Z) b, (double X, double Y, double Z) o, double value)
-                    => items.Add(new ViewportDimension(ViewportDimensionKind.LinearSpan, P(a.X, a.Y, a.Z), P(b.X, b.Y, b.Z), P(o.X, o.Y, o.Z), KnobPullWrapLabel(label), id, value));
+                    => items.Add(new ViewportDimension(ViewportDimensionKind.Linear, P(a.X, a.Y, a.Z), P(b.X, b.Y, b.Z), P(o.X, o.Y, o.Z), KnobPullWrapLabel($"{label} {KpMm(value)}"), id));
         void Pose(string id, (double X, double Y, double Z) a, (double X, double Y, double Z) o, string label)
-                    => items.Add(new ViewportDimension(ViewportDimensionKind.Leader, P(a.X, a.Y, a.Z), P(o.X, o.Y, o.Z), System.Numerics.Vector3.Zero, KnobPullWrapLabel(label), id));
+                    => items.Add(new ViewportDimension(ViewportDimensionKind.Diameter, P(a.X, a.Y, a.Z), P(o.X, o.Y, o.Z), System.Numerics.Vector3.Zero, KnobPullWrapLabel(label), id));
         // Model coordinates are narrowed to float, then mapped to world through the body matrix.
         System.Numerics.Vector3 P(double x, double y, double z)                => System.Numerics.Vector3.Transform(new System.Numerics.Vector3((float)x, (float)y, (float)z), own);
         // Box takes float vectors already computed from the print mesh and applies the same body
         // matrix.
         void Box(string id, string label, System.Numerics.Vector3 a, System.Numerics.Vector3 b, System.Numerics.Vector3 o)
-                    => items.Add(new ViewportDimension(ViewportDimensionKind.LinearSpan, System.Numerics.Vector3.Transform(a, own), System.Numerics.Vector3.Transform(b, own), System.Numerics.Vector3.Transform(o, own), KnobPullWrapLabel(label), id));
+                    => items.Add(new ViewportDimension(ViewportDimensionKind.Linear, System.Numerics.Vector3.Transform(a, own), System.Numerics.Vector3.Transform(b, own), System.Numerics.Vector3.Transform(o, own), KnobPullWrapLabel(label), id));
     }
 
     private void WarmKnobPull(

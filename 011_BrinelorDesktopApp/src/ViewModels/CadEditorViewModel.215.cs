@@ -32,7 +32,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         RefreshDeskPlateItemCard();
         // The refreshes run whether or not warming failed. The panel is rebuilt only when the
         // model actually landed in the cache.
-        if (_kplEdit is not null) SchedulePreviewRefresh(force: true);
+        if (_kplEdit is not null) SchedulePreviewRefresh(true);
         if (_kplEdit is not null && KnobPullParameterResolver.TryCached(parameters) is not null)
             RefreshKnobPullPanel();
     }
@@ -310,7 +310,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     break;
             }
             RefreshObjectTree();
-            SchedulePreviewRefresh(force: true);
+            SchedulePreviewRefresh(true);
             RefreshDeskPlateItemCard();
             RefreshViewportDimensions();
         }
@@ -360,7 +360,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             }
         }
         RefreshObjectTree();
-        SchedulePreviewRefresh(force: true);
+        SchedulePreviewRefresh(true);
         RefreshDeskPlateItemCard();
         return true;
     }

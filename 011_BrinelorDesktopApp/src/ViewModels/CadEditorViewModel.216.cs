@@ -23,7 +23,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         string s = KnobPullParameterResolver.E(values, "style");
 
         DeskPlateBlockViewModel rule = this.KplBlock("style-note");
-        this.KplClear(rule);
+        KplClear(rule);
         rule.Notices = new([
             new DeskPlateNotice(PpNoticeKind.Info, this.CadTexts["KnobPull.Panel.StyleRule." + (s == "S02" ? "S02" : s == "S03" ? "S03" : "S01")], "Design.KnobPull.Note.style"),
             new DeskPlateNotice(PpNoticeKind.Info, this.CadTexts["KnobPull.Panel.RealRule"], "Design.KnobPull.Note.real")]);
@@ -43,26 +43,26 @@ public sealed partial class CadEditorViewModel : ObservableObject
             {
                 KnobPullModel km = source;
                 DeskPlateBlockViewModel readout = this.KplBlock("head-readout");
-                this.KplClear(readout);
+                KplClear(readout);
                 List<DeskPlateLine> lines = new();
                 // Reach is Hb plus Th with both parts listed, so Hb 20 and Th 6 show as 26 from 20
                 // and 6.
-                lines.Add(new(this.CadTexts["KnobPull.Head.Reach"], this.CadTexts.Format("KnobPull.Head.ReachValue", this.KpMm(km.Hb + km.Th), this.KpMm(km.Hb), this.KpMm(km.Th)), "Design.KnobPull.Head.Reach"));
+                lines.Add(new(this.CadTexts["KnobPull.Head.Reach"], this.CadTexts.Format("KnobPull.Head.ReachValue", KpMm(km.Hb + km.Th), KpMm(km.Hb), KpMm(km.Th)), "Design.KnobPull.Head.Reach"));
                 // S02 shows two margins, the base one and the one at the tip, while other styles
                 // show only the base margin.
                 lines.Add(new(this.CadTexts["KnobPull.Head.Margin"], km.Style == "S02"
-                    ? this.CadTexts.Format("KnobPull.Head.MarginPetal", this.KpMm(hg.Margin), this.KpMm(hg.MarginTip))
-                    : this.CadTexts.Format("KnobPull.Head.MarginValue", this.KpMm(hg.Margin)), "Design.KnobPull.Head.Margin"));
-                lines.Add(new(this.CadTexts["KnobPull.Head.Back"], this.CadTexts.Format("KnobPull.Head.BackValue", this.KpMm(hg.BackClearance), this.KpMm(hg.BackAtFillet), this.KpMm(hg.Surround)), "Design.KnobPull.Head.Back"));
+                    ? this.CadTexts.Format("KnobPull.Head.MarginPetal", KpMm(hg.Margin), KpMm(hg.MarginTip))
+                    : this.CadTexts.Format("KnobPull.Head.MarginValue", KpMm(hg.Margin)), "Design.KnobPull.Head.Margin"));
+                lines.Add(new(this.CadTexts["KnobPull.Head.Back"], this.CadTexts.Format("KnobPull.Head.BackValue", KpMm(hg.BackClearance), KpMm(hg.BackAtFillet), KpMm(hg.Surround)), "Design.KnobPull.Head.Back"));
                 if (km.Style == "S02")
                 {
-                    lines.Add(new(this.CadTexts["KnobPull.Head.Span"], this.CadTexts.Format("KnobPull.Head.SpanValue", this.KpMm(hg.SpanX), this.KpMm(hg.SpanZ), this.KpMm(km.Dm), this.KpMm(km.Dv)), "Design.KnobPull.Head.Span"));
-                    lines.Add(new(this.CadTexts["KnobPull.Head.Petal"], this.CadTexts.Format("KnobPull.Head.PetalValue", this.KpInt(km.N), this.KpMm(hg.ValleyDepth), this.KpMm(hg.Chord)), "Design.KnobPull.Head.Petal"));
+                    lines.Add(new(this.CadTexts["KnobPull.Head.Span"], this.CadTexts.Format("KnobPull.Head.SpanValue", KpMm(hg.SpanX), KpMm(hg.SpanZ), KpMm(km.Dm), KpMm(km.Dv)), "Design.KnobPull.Head.Span"));
+                    lines.Add(new(this.CadTexts["KnobPull.Head.Petal"], this.CadTexts.Format("KnobPull.Head.PetalValue", KpInt(km.N), KpMm(hg.ValleyDepth), KpMm(hg.Chord)), "Design.KnobPull.Head.Petal"));
                     // Curvature is optional. Item3 picks the concave wording, and Item2 is shown
                     // as its absolute value, so the sign lives only in that flag.
                     if (km.Curvature is var cv && cv.HasValue)
                     {
-                        lines.Add(new(this.CadTexts["KnobPull.Head.Curvature"], this.CadTexts.Format(cv.Value.Item3 ? "KnobPull.Head.CurvatureConcave" : "KnobPull.Head.CurvatureValue", this.KpMm(cv.Value.Item1), this.KpMm(Math.Abs(cv.Value.Item2))), "Design.KnobPull.Head.Curvature"));
+                        lines.Add(new(this.CadTexts["KnobPull.Head.Curvature"], this.CadTexts.Format(cv.Value.Item3 ? "KnobPull.Head.CurvatureConcave" : "KnobPull.Head.CurvatureValue", KpMm(cv.Value.Item1), KpMm(Math.Abs(cv.Value.Item2))), "Design.KnobPull.Head.Curvature"));
                     }
                 }
                 readout.Lines = lines;
@@ -92,24 +92,24 @@ public sealed partial class CadEditorViewModel : ObservableObject
             {
                 KnobPullModel km = source;
                 DeskPlateBlockViewModel readout = this.KplBlock("pull-readout");
-                this.KplClear(readout);
+                KplClear(readout);
                 string srcName = KnobPullChoiceName("b.src", km.BoardSource);
                 List<DeskPlateLine> lines = new();
                 // With the match hole basis the pitch is shown together with the chosen board
                 // source name, and otherwise it is shown alone.
                 lines.Add(new(this.CadTexts["KnobPull.Pull.Pitch"], km.HoleBasis == "match"
-                    ? this.CadTexts.Format("KnobPull.Pull.PitchMatch", this.KpMm(km.P), srcName)
-                    : this.CadTexts.Format("KnobPull.Pull.PitchFree", this.KpMm(km.P)), "Design.KnobPull.Pull.Pitch"));
-                lines.Add(new(this.CadTexts["KnobPull.Pull.Length"], this.CadTexts.Format("KnobPull.Pull.LengthValue", this.KpMm(km.Length), this.KpMm(km.P), this.KpMm(km.Fx)), "Design.KnobPull.Pull.Length"));
-                lines.Add(new(this.CadTexts["KnobPull.Pull.Opening"], this.CadTexts.Format("KnobPull.Pull.OpeningValue", this.KpMm(hp.Opening), this.KpMm(hp.Straight)), "Design.KnobPull.Pull.Opening"));
-                lines.Add(new(this.CadTexts["KnobPull.Pull.Under"], this.CadTexts.Format("KnobPull.Pull.UnderValue", this.KpMm(hp.Under), this.KpMm(hp.UnderAtFillet)), "Design.KnobPull.Pull.Under"));
+                    ? this.CadTexts.Format("KnobPull.Pull.PitchMatch", KpMm(km.P), srcName)
+                    : this.CadTexts.Format("KnobPull.Pull.PitchFree", KpMm(km.P)), "Design.KnobPull.Pull.Pitch"));
+                lines.Add(new(this.CadTexts["KnobPull.Pull.Length"], this.CadTexts.Format("KnobPull.Pull.LengthValue", KpMm(km.Length), KpMm(km.P), KpMm(km.Fx)), "Design.KnobPull.Pull.Length"));
+                lines.Add(new(this.CadTexts["KnobPull.Pull.Opening"], this.CadTexts.Format("KnobPull.Pull.OpeningValue", KpMm(hp.Opening), KpMm(hp.Straight)), "Design.KnobPull.Pull.Opening"));
+                lines.Add(new(this.CadTexts["KnobPull.Pull.Under"], this.CadTexts.Format("KnobPull.Pull.UnderValue", KpMm(hp.Under), KpMm(hp.UnderAtFillet)), "Design.KnobPull.Pull.Under"));
                 foreach (KnobPullPosition pos in km.Positions)
                 {
                     // Only positions with a known outward edge distance get a line. Each is shown
                     // against a fixed 2 mm reference.
                     if (pos.EdgeOut is double eo)
                     {
-                        lines.Add(new(this.CadTexts.Format("KnobPull.Pull.Edge", this.CadTexts["KnobPull.Side." + pos.Id]), this.CadTexts.Format("KnobPull.Pull.EdgeValue", this.KpMm(eo), this.KpMm(2d)), "Design.KnobPull.Pull.Edge." + pos.Id));
+                        lines.Add(new(this.CadTexts.Format("KnobPull.Pull.Edge", this.CadTexts["KnobPull.Side." + pos.Id]), this.CadTexts.Format("KnobPull.Pull.EdgeValue", KpMm(eo), KpMm(2d)), "Design.KnobPull.Pull.Edge." + pos.Id));
                     }
                 }
                 readout.Lines = lines;

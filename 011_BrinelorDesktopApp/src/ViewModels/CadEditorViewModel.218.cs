@@ -103,12 +103,12 @@ void RefreshKnobPullCheckBlocks(TemplateSettingsViewModel vm, IReadOnlyDictionar
     if (source is { HasGeometry: true, Path: { } pathBuild })
     {
         var src = source;
-        var phaseName = KnobPullParameterResolver.Phases(src.Knob).Select(p => KnobPullArgumentText(KnobPullParameterResolver.Phrase(p.Key))).ToArray();
+        var phaseName = KnobPullParameterResolver.Phases(src.Knob).Select(p => KnobPullArgumentText(KnobPullParameterResolver.Phrase(p.Label))).ToArray();
         // Only the statuses "ok", "maybe" and "hit" are counted, so the three counts can sum to
         // less than the series count.
-        var okCount = pathBuild.Series.Count(s => s.Status == "ok");
-        var maybeCount = pathBuild.Series.Count(s => s.Status == "maybe");
-        var hitCount = pathBuild.Series.Count(s => s.Status == "hit");
+        var okCount = pathBuild.Series.Count(s => s.What == "ok");
+        var maybeCount = pathBuild.Series.Count(s => s.What == "maybe");
+        var hitCount = pathBuild.Series.Count(s => s.What == "hit");
         var lines = new List<DeskPlateLine>();
         lines.Add(new DeskPlateLine(CadTexts["KnobPull.Path.Order"], string.Join(CadTexts["KnobPull.Path.Arrow"], phaseName), "Design.KnobPull.Path.Order"));
         lines.Add(new DeskPlateLine(CadTexts["KnobPull.Path.Remove"], CadTexts["KnobPull.Path.RemoveValue"], "Design.KnobPull.Path.Remove"));
@@ -128,9 +128,9 @@ void RefreshKnobPullCheckBlocks(TemplateSettingsViewModel vm, IReadOnlyDictionar
         // Each action jumps to a fixed progress in mm taken from the resolver's action list for
         // knob or pull.
         path.Actions = [.. KnobPullParameterResolver.Actions(src.Knob).Select(a => new DeskPlateAction(
-            CadTexts.Format("KnobPull.Action.Label", KnobPullActionName(a.Key), a.Mm),
-            new RelayCommand(() => SetKnobPullProgress(a.Mm)),
-            "Design.KnobPull.Action." + a.Key))];
+            CadTexts.Format("KnobPull.Action.Label", KnobPullActionName(a.Target), a.At),
+            new RelayCommand(() => SetKnobPullProgress(a.At)),
+            "Design.KnobPull.Action." + a.Target))];
         path.Figure = KnobPullPathFigure(pathBuild, out var pathAccent);
         path.FigureAccent = pathAccent;
         path.FigureCaption = CadTexts["KnobPull.Path.FigureCaption"];
@@ -170,7 +170,7 @@ void RefreshKnobPullCheckBlocks(TemplateSettingsViewModel vm, IReadOnlyDictionar
     var evCur = evidence ?? new KnobPullEvidence(KnobPullParameterResolver.E(values, "ev.st") == "rec" ? "incomplete" : "unverified", Array.Empty<KnobPullEvidenceChange>(), Array.Empty<(string, string, string)>(), "", "");
     var evLines = new List<DeskPlateLine>
     {
-        new(CadTexts["KnobPull.Evidence.State"], KnobPullEvidenceText(evCur, translate: true), "Design.KnobPull.Evidence.State")
+        new(CadTexts["KnobPull.Evidence.State"], KnobPullEvidenceText(evCur, true), "Design.KnobPull.Evidence.State")
     };
     // The link text is shown only while the record is linked, even if ev.lk still holds a value.
     if (KnobPullParameterResolver.E(values, "ev.st") == "rec")

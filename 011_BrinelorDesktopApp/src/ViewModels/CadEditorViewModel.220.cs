@@ -313,7 +313,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         OnPropertyChanged(nameof(KnobPullViewMode));
         OnPropertyChanged(nameof(KnobPullProgress));
         RefreshKnobPullObservation();
-        SchedulePreviewRefresh(force: true);
+        SchedulePreviewRefresh(true);
         RefreshViewportDimensions();
     }
 
@@ -336,7 +336,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         OnPropertyChanged(nameof(KnobPullViewMode));
         RefreshKnobPullObservation();
         RefreshKnobPullPanel();
-        SchedulePreviewRefresh(force: true);
+        SchedulePreviewRefresh(true);
         RefreshViewportDimensions();
     }
 
@@ -372,7 +372,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         OnPropertyChanged(nameof(KnobPullViewMode));
         RefreshKnobPullObservation();
         RefreshKnobPullPanel();
-        SchedulePreviewRefresh(force: true);
+        SchedulePreviewRefresh(true);
         RefreshViewportDimensions();
     }
 
@@ -390,7 +390,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // the forced preview rebuild.
         if (_kplViewMode == "section" && _kplSection == "nut")
         {
-            SchedulePreviewRefresh(force: true);
+            SchedulePreviewRefresh(true);
         }
         RefreshViewportDimensions();
     }
@@ -424,7 +424,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         _kplTranslucent = on;
         OnPropertyChanged(nameof(IsKnobPullTranslucent));
         RefreshKnobPullObservation();
-        SchedulePreviewRefresh(force: true);
+        SchedulePreviewRefresh(true);
     }
 
     /// <summary>The panel tab and group that explain each marked-body region.</summary>
@@ -547,7 +547,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             }
         }
         RefreshKnobPullObservation();
-        SchedulePreviewRefresh(force: true);
+        SchedulePreviewRefresh(true);
     }
 
     private void ResetKnobPullView()

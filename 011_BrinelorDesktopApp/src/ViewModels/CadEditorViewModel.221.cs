@@ -15,7 +15,7 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 partial class CadEditorViewModel
 {
-    private (KnobPullModel Pulled, CadMeshData Mesh, CadRigidPose Frame)? _kplDiagnostic;
+    private (KnobPullModel Model, CadMeshData Mesh, CadRigidPose Frame)? _kplDiagnostic;
 
     private void RefreshKnobPullObservation()
     {
@@ -210,7 +210,7 @@ partial class CadEditorViewModel
             snapshot = WorkspaceInteractionSnapshotTransformer.Apply(snapshot, transforms) with { IsInteractionPreview = false };
         // Failed edit → greyed-out reference (intended design, not final geometry).
         bool bare = _kplDiagnostic is null && !_kplEdit.CanUseCurrentResult
-            && (_kplEdit.DraftErrors.Count > 0 || _kplEdit.State == TemplateEditState.Failed);
+            && (_kplEdit.DraftErrors.Count > 0 || _kplEdit.State == TemplateEditState.Invalid);
         if (!_kplTranslucent && !bare) return snapshot;
         // Preview triangles reference objects by index in the snapshot, not by id, so the matching
         // indices are gathered separately from the id set.
@@ -245,7 +245,7 @@ partial class CadEditorViewModel
         // therefore never reuses a stale section.
         string key = baseKey + string.Create(CultureInfo.InvariantCulture,
             $"|{plane.Id}|{plane.Position}|{plane.Normal.X:R},{plane.Normal.Y:R},{plane.Normal.Z:R}|{plane.D:R}");
-        if (_kplSectionCache is { } cache && cache.Key == key) return cache.Mesh;
+        if (_kplSectionCache is { } cache && cache.Fingerprint == key) return cache.Mesh;
         try
         {
             var section = _kplGenerator.BuildSection(model, plane, mesh);

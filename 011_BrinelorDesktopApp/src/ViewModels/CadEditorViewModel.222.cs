@@ -71,7 +71,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         {
             SelectDesignItems([id]);
             RefreshObjectTree();
-            SchedulePreviewRefresh(showBusy: true);
+            SchedulePreviewRefresh(true);
         }
 
         FocusLiddedBoxRole(role, switchTab: true);

@@ -276,6 +276,30 @@ public sealed partial class CadEditorViewModel : ObservableObject
             done?.TrySetResult();
             session.ReleaseStep(hold);
         }
+
+        // Earlier steps and the prior commit finish first; the step then goes on only while it
+        // is still current.
+        async Task<bool> MakeLiddedBoxReady(TemplateEditSession<CadPartSetTemplateInstance> edit, long stepGeneration)
+        {
+            if (earlier is not null) await earlier.ConfigureAwait(true);
+            if (priorCommit is not null) await priorCommit.ConfigureAwait(true);
+            return LiddedBoxFieldCurrent(edit, stepGeneration);
+        }
+
+        bool LiddedBoxFieldCurrent(TemplateEditSession<CadPartSetTemplateInstance> edit, long stepGeneration) =>
+            !IsStaleLiddedBoxRequest(edit, vm, stepGeneration);
+
+        // Only values that differ from the panel's current ones are staged.
+        void StageLiddedBoxUpdates(IReadOnlyDictionary<string, TemplateParameterValue> next,
+            Dictionary<string, TemplateParameterValue> staged)
+        {
+            var current = LiddedBoxValues();
+            foreach (var (key, value) in next)
+            {
+                if (!current.TryGetValue(key, out var now) || !Equals(now, value))
+                    staged[key] = value;
+            }
+        }
     }
 
     /// <summary>
@@ -347,7 +371,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // or failed.
         var settled = _lidEdit is { } v && _lidPanel is not null
             && v.DraftErrors.Count == 0 && _lidDeferredDrafts.Count == 0 && !LiddedBoxQueueBusy
-            && v.State is TemplateEditState.Unapplied or TemplateEditState.Failed;
+            && v.State is TemplateEditState.Draft or TemplateEditState.Stale;
         if (settled) ScheduleLiddedBoxBuild();
     }
 

@@ -145,7 +145,7 @@ public sealed partial class CadEditorViewModel : ObservableObject {
         if (_lidEdit is not { } edit) return;
         // A rebuild runs on edit end only when there are no draft errors and the session is clean
         // or applied. EndEdit runs whether or not a rebuild starts.
-        if (edit.DraftErrors.Count == 0 && edit.State is TemplateEditState.Clean or TemplateEditState.Applied) RebuildLiddedBoxAsync();
+        if (edit.DraftErrors.Count == 0 && edit.State is TemplateEditState.Draft or TemplateEditState.Stale) RebuildLiddedBoxAsync();
         edit.EndEdit();
     }
 

@@ -36,8 +36,8 @@ public sealed partial class CadEditorViewModel
         // saved", so draft errors never hide that state.
         if (edit.Committed == null || sets == null) detail = CadTexts["LiddedBox.Host.OutputNoSaved"];
         else if (causes.Length != 0) { detail = TemplateDraftCauses(_lidPanel, causes); failed = causes[0].Key != null; }
-        else if (edit.State == TemplateEditState.Failed && _lidFailure is { } f) { detail = CadTexts.Format("Template.Host.OutputBlock.FailureFull", CadTexts.Format("Template.Host.OutputBlock.FieldCause", TemplateFieldPlace(_lidPanel, f.Field), TemplateTrimSentence(f.Reason()))); failed = f.Field != null; }
-        else detail = CadTexts[edit.State == TemplateEditState.Editing ? "Template.Host.OutputBlock.Building" : "Template.Host.OutputBlock.NotGenerated"];
+        else if (edit.State == TemplateEditState.Invalid && _lidFailure is { } f) { detail = CadTexts.Format("Template.Host.OutputBlock.FailureFull", CadTexts.Format("Template.Host.OutputBlock.FieldCause", TemplateFieldPlace(_lidPanel, f.Field), TemplateTrimSentence(f.Reason()))); failed = f.Field != null; }
+        else detail = CadTexts[edit.State == TemplateEditState.Building ? "Template.Host.OutputBlock.Building" : "Template.Host.OutputBlock.NotGenerated"];
         return TemplateOutputBlockFor(itemId, name, "LiddedBox", edit.Committed?.ResultVersion, detail, detail, failed);
     }
 
@@ -139,7 +139,7 @@ public sealed partial class CadEditorViewModel
         var role = _lidItemIds.FirstOrDefault(pair => pair.Value == itemId).Key;
         if (role == null) return false;
         FocusLiddedBoxRole(role, true);
-        var field = edit.DraftErrors.Keys.FirstOrDefault() ?? (edit.State == TemplateEditState.Failed && _lidFailure is { } f ? f.Field : null);
+        var field = edit.DraftErrors.Keys.FirstOrDefault() ?? (edit.State == TemplateEditState.Invalid && _lidFailure is { } f ? f.Field : null);
         if (field != null) LiddedBoxLocate(field);
         return true;
     }
@@ -304,7 +304,7 @@ public sealed partial class CadEditorViewModel
         // A banner appears only when the current result cannot be used. Outside editing, the
         // committed version is named if there is one, otherwise the preview banner is shown, and
         // null is returned when there is neither.
-        if (edit.State != TemplateEditState.Editing) return edit.Committed is { } committed ? CadTexts.Format("LiddedBox.Dim.Banner.Committed", committed.ResultVersion) : _lidResult != null ? CadTexts["LiddedBox.Dim.Banner.Preview"] : null;
+        if (edit.State != TemplateEditState.Building) return edit.Committed is { } committed ? CadTexts.Format("LiddedBox.Dim.Banner.Committed", committed.ResultVersion) : _lidResult != null ? CadTexts["LiddedBox.Dim.Banner.Preview"] : null;
         return CadTexts["LiddedBox.Dim.Banner.Building"];
     }
 

@@ -374,6 +374,25 @@ public sealed partial class CadEditorViewModel : ObservableObject
         }
         return new ViewportDimensionSet(
             itemId, group, groupLabel, items, references, null);
+
+        Vector3 World((double X, double Y, double Z) point) => map.Point(point.X, point.Y, point.Z);
+
+        Vector3[] Contour(IEnumerable<(double X, double Y, double Z)> points) => points.Select(World).ToArray();
+
+        // A fixed value shows the nominal number; otherwise the measured world length is shown,
+        // with the nominal value appended when the item is scaled.
+        ViewportDimension Dim(string id, string label, (double X, double Y, double Z) a, (double X, double Y, double Z) b,
+            (double X, double Y, double Z) offset, double value, bool fixedValue = false)
+        {
+            var start = World(a);
+            var end = World(b);
+            return new ViewportDimension(ViewportDimensionKind.Linear, start, end, World((a.X + offset.X, a.Y + offset.Y, a.Z + offset.Z)) - start,
+                $"{label} {LidMm(fixedValue ? value : Vector3.Distance(start, end))} mm"
+                    + (scaled && !fixedValue ? UiTexts.Format("Template.Dim.ScaledSuffix", LidMm(value)) : ""), id);
+        }
+
+        ViewportDimension Note(string id, (double X, double Y, double Z) anchor, (double X, double Y, double Z) label, string text)
+            => new(ViewportDimensionKind.Diameter, World(anchor), World(label), Vector3.Zero, text, id);
     }
 
     private static IEnumerable<((double, double, double)[] Points, bool Closed, string? Label)> LiddedBoxReferences(
@@ -413,6 +432,17 @@ public sealed partial class CadEditorViewModel : ObservableObject
         foreach (var r in out2)
         {
             yield return r;
+        }
+
+        // A block of w x d x h centred on (x, y) and standing on the floor: its bottom and top
+        // outlines, only the first carrying the label.
+        IEnumerable<((double, double, double)[] Points, bool Closed, string? Label)> LiddedBoxBar(
+            double x, double y, double w, double d, double h, string? label)
+        {
+            (double, double, double)[] Rect(double z) =>
+                [(x - w / 2, y - d / 2, z), (x + w / 2, y - d / 2, z), (x + w / 2, y + d / 2, z), (x - w / 2, y + d / 2, z)];
+            yield return (Rect(t), true, label);
+            yield return (Rect(t + h), true, null);
         }
     }
 

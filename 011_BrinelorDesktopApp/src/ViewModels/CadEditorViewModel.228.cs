@@ -100,8 +100,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
         {
             TemplateEditState.Building => CadTexts["DeskPlate.State.Building"],
             TemplateEditState.Invalid => CadTexts["Template.Host.State.Invalid"],
-            TemplateEditState.UncommittedChanges => _lidEdit.DraftErrors.Count > 0 ? CadTexts["DeskPlate.State.Uncommitted"] : CadTexts["DeskPlate.State.Pending"],
-            TemplateEditState.Applying => CadTexts["DeskPlate.State.Pending"],
+            TemplateEditState.Draft => _lidEdit.DraftErrors.Count > 0 ? CadTexts["DeskPlate.State.Uncommitted"] : CadTexts["DeskPlate.State.Pending"],
+            TemplateEditState.Stale => CadTexts["DeskPlate.State.Pending"],
             _ => _lidEdit.CanUseCurrentResult ? CadTexts["DeskPlate.State.Valid"] : CadTexts["DeskPlate.State.Failed"],
         });
         var state = StateName();

@@ -105,8 +105,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
         }
         if (evaluated.Slide is { } sl)
             flines.Add(new DeskPlateLine(CadTexts["LiddedBox.Panel.Fit.Slide"], CadTexts.Format("LiddedBox.Panel.Fit.SlideValue", LidT2(sl.Wp, sl.Lp), LiddedBoxParameterResolver.F(sl.Ts), LidMm(sl.Slot), LidMm(sl.Engagement)), "Design.LiddedBox.Fit.Slide"));
-        if (evaluated.Thread is { } th)
-            flines.Add(new DeskPlateLine(CadTexts["LiddedBox.Panel.Fit.Thread"], CadTexts.Format("LiddedBox.Panel.Fit.ThreadValue", LidMm(th.Dma), LidMm(th.Dmi), LiddedBoxParameterResolver.F(th.P), LidMm(th.Dlid)), "Design.LiddedBox.Fit.Thread"));
+        if (evaluated.Thread is { } fitThread)
+            flines.Add(new DeskPlateLine(CadTexts["LiddedBox.Panel.Fit.Thread"], CadTexts.Format("LiddedBox.Panel.Fit.ThreadValue", LidMm(fitThread.Dma), LidMm(fitThread.Dmi), LiddedBoxParameterResolver.F(fitThread.P), LidMm(fitThread.Dlid)), "Design.LiddedBox.Fit.Thread"));
         // Shows the first eight characters of the fingerprint as a short identity for the fit;
         // anything shorter, including empty, shows a dash instead of throwing on the range slice.
         flines.Add(new DeskPlateLine(CadTexts["LiddedBox.Panel.Fit.Fingerprint"], evaluated.FitFingerprint.Length >= 8 ? evaluated.FitFingerprint[..8] : "—", "Design.LiddedBox.Fit.Fingerprint"));

@@ -348,11 +348,11 @@ namespace Brinelor.Desktop.App.ViewModels
                 BrhF("Design.BearingHousing.Identity.Confirm.VersionsValue",
                     versions.InstanceFrom, versions.InstanceTo,
                     string.Join(BrhT("Design.BearingHousing.Arg.ReadingSeparator"),
-                        versions.Members.Select(p => BrhF(p.Value.Identity
+                        versions.Members.Select(p => BrhF(p.Value.changed
                             ? "Design.BearingHousing.Identity.Confirm.MemberIdentity"
                             : "Design.BearingHousing.Identity.Confirm.MemberVersion",
                             BearingHousingRoleName(p.Key, parameters),
-                            p.Value.From, p.Value.To)))),
+                            p.Value.A, p.Value.B)))),
                 "Design.BearingHousing.Identity.Confirm.Versions")
                 { WrapLabel = true });
             changeRows.Add(new DeskPlateLine(

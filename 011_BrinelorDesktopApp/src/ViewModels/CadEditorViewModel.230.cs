@@ -11,11 +11,7 @@ using Brinelor.Desktop.Cad;
 using Brinelor.Desktop.Resources;
 using Brinelor.Desktop.Update.Contracts;
 using Brinelor.Desktop.Workspace;
-using CadDimensionKind = TorviNia.Core.Models.CadDimensionKind;
 using CadMeasurement = TorviNia.Core.Models.CadMeasurement;
-using CadPoint3 = TorviNia.Core.Models.CadPoint3;
-using CadPrimitiveKind = TorviNia.Core.Models.CadPrimitiveKind;
-using CadSketchMode = TorviNia.Core.Models.CadSketchMode;
 using CadVector2 = TorviNia.Core.Models.CadVector2;
 using CadVector3 = TorviNia.Core.Models.CadVector3;
 using TorviNia.Core.Templates;
@@ -250,7 +246,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // One surface can have several required text slots, so targets are made distinct to list
         // each surface's font once.
         var targets = TorviNia.Core.Templates.LiddedBoxParameterResolver.RequiredTextSlots(values)
-            .Select(s => LiddedTargetOf(s.Id)).Distinct().ToArray();
+            .Select(s => LiddedTargetOf(s.Slot)).Distinct().ToArray();
         var resLines = new List<DeskPlateLine>();
         resLines.AddRange(targets.Select(t => new DeskPlateLine(CadTexts.Format("LiddedBox.Panel.Resource.Font", UiTexts["LiddedBox.Target." + t]),
             _lidFaces.GetValueOrDefault(TorviNia.Core.Templates.LiddedBoxTemplateDefinition.TextId(t, "font"))?.DisplayName ?? CadTexts["PenHolder.Panel.Resource.Missing"], "Design.LiddedBox.Resource." + t)));
@@ -259,9 +255,9 @@ public sealed partial class CadEditorViewModel : ObservableObject
         if (targets.Length == 0)
             resLines.Add(new DeskPlateLine(CadTexts["PenHolder.Panel.Resource.Fonts"], CadTexts["PenHolder.Panel.Resource.NotNeeded"], "Design.LiddedBox.Resource.None"));
         resLines.AddRange(TorviNia.Core.Templates.LiddedBoxParameterResolver.RequiredPatterns(values)
-            .Select(p => new DeskPlateLine(CadTexts.Format("LiddedBox.Panel.Resource.Pattern", UiTexts["LiddedBox.Target." + LiddedTargetOf(p.Id)]),
-                TorviNia.Core.Templates.LiddedBoxTemplateDefinition.ImportPatternIds.Contains(p.Value)
-                    ? CadTexts["LiddedBox.Panel.Resource.Imported"] : TemplateGraphicText.PatternLabel(p.Value), "Design.LiddedBox.Resource.Pattern." + LiddedTargetOf(p.Id))));
+            .Select(p => new DeskPlateLine(CadTexts.Format("LiddedBox.Panel.Resource.Pattern", UiTexts["LiddedBox.Target." + LiddedTargetOf(p.Slot)]),
+                TorviNia.Core.Templates.LiddedBoxTemplateDefinition.ImportPatternIds.Contains(p.PatternId)
+                    ? CadTexts["LiddedBox.Panel.Resource.Imported"] : TemplateGraphicText.PatternLabel(p.PatternId), "Design.LiddedBox.Resource.Pattern." + LiddedTargetOf(p.Slot))));
         res.Lines = resLines;
         res.Notices = new[] { new DeskPlateNotice(Controls.PpNoticeKind.Info, CadTexts["LiddedBox.Panel.Resource.Rule"], "Design.LiddedBox.Resource.Rule") };
         vm.SetBlock("resources", res);

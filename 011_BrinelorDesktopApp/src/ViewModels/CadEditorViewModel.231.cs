@@ -218,7 +218,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         _lidViewMode = mode;
         OnPropertyChanged(nameof(LiddedBoxViewMode));
         RefreshLiddedBoxObservation();
-        SchedulePreviewRefresh(preserveCamera: true);
+        SchedulePreviewRefresh(true);
         RefreshViewportDimensions();
     }
     public void SetLiddedBoxOpenProgress(int progress)
@@ -233,7 +233,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         OnPropertyChanged(nameof(LiddedBoxOpenProgress));
         OnPropertyChanged(nameof(LiddedBoxViewMode));
         RefreshLiddedBoxObservation();
-        SchedulePreviewRefresh(preserveCamera: true);
+        SchedulePreviewRefresh(true);
         RefreshViewportDimensions();
     }
     public void SetLiddedBoxTranslucent(bool on)
@@ -242,7 +242,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         _lidTranslucent = on;
         OnPropertyChanged(nameof(IsLiddedBoxTranslucent));
         RefreshLiddedBoxObservation();
-        SchedulePreviewRefresh(preserveCamera: true);
+        SchedulePreviewRefresh(true);
     }
     private void ResetLiddedBoxView()
     {

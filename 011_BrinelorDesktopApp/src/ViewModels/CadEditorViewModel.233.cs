@@ -46,7 +46,7 @@ public sealed partial class CadEditorViewModel
         string key = LightHookParameterResolver.InputKey(values);
         if (_lhkFixes is { } cached && cached.Key == key)
         {
-            return (cached.Fixes, cached.NoteFixes, false);
+            return (cached.Fixes, cached.Exceptional, false);
         }
 
         // A new search starts only when none is pending or the pending one is for another key; the

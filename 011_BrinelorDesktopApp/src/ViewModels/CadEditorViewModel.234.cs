@@ -8,16 +8,8 @@ using Avalonia.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Brinelor.Desktop.Localization;
-using TorviNia.Core.Debugging;
-using TorviNia.Core.Discipline;
 using TorviNia.Core.Models;
-using TorviNia.Core.Sketches;
 using TorviNia.Core.Templates;
-using TorviNia.Geometry.Finishes;
-using TorviNia.Geometry.Generation;
-using TorviNia.Geometry.StructureJoints;
-using TorviNia.Geometry.StructureJoints.ItemFittings;
-using TorviNia.Geometry.Templates.HomeHardware;
 using TorviNia.Geometry.Templates.LightHook;
 
 namespace Brinelor.Desktop.App.ViewModels;
@@ -90,7 +82,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 var group2 = UiTexts["LightHook.Dim.Group.Print"];
                 // Min and max are taken over the raw mesh vertices, so X, Y and Z are the mesh's
                 // axis-aligned extents before Transform maps them into the document.
-                var lp = tally.Vertices.Select(v => new Vector3(v.Position.X, v.Position.Y, v.Position.Z)).ToArray();
+                var lp = tally.Vertices.Select(v => new Vector3((float)v.Position.X, (float)v.Position.Y, (float)v.Position.Z)).ToArray();
                 var lo = new Vector3(lp.Min(p => p.X), lp.Min(p => p.Y), lp.Min(p => p.Z));
                 var hi = new Vector3(lp.Max(p => p.X), lp.Max(p => p.Y), lp.Max(p => p.Z));
                 float off = (float)d;
@@ -154,7 +146,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 else if (model.Pass is { } pass)
                 {
                     var z = Zc + pass.Z;
-                    var xp = K + LightHookParameterResolver.SidePlate(model, pass.Z).Plate;
+                    var xp = K + LightHookParameterResolver.SidePlate(model, pass.Z).Height;
                     var xt = K + LightHookParameterResolver.SideTip(model, pass.Z);
                     // The pass width is drawn only when both the plate and tip positions at that
                     // height are finite; the margin note is still added, anchored at the tip
@@ -311,37 +303,28 @@ public sealed partial class CadEditorViewModel : ObservableObject
         {
             var ps = Transform(start.X, start.Y, start.Z);
             var pe = Transform(end.X, end.Y, end.Z);
-            items.Add(new(ViewportDimensionKind.Distance, ps, pe,
-                offset is { } o ? new Vector3((float)o.X, (float)o.Y, (float)o.Z) : Vector3.Zero, name, id)
-            {
+            items.Add(new(ViewportDimensionKind.Linear, ps, pe,
+                offset is { } o ? new Vector3((float)o.X, (float)o.Y, (float)o.Z) : Vector3.Zero,
                 // Without an explicit value, the shown value is the distance between the
                 // transformed points, so it includes any document or scene scaling; explicit
                 // values show model millimetres unchanged.
-                ValueText = show ? ViewportDimension.FormatMm(value ?? Vector3.Distance(ps, pe)) : null,
-            });
+                show ? $"{name} {LhkMm(value ?? Vector3.Distance(ps, pe))} mm" : name, id));
         }
 
         void AddDimension(string id, string name, Vector3 start, Vector3 end, Vector3 offset)
         {
             var ps = Transform(start.X, start.Y, start.Z);
             var pe = Transform(end.X, end.Y, end.Z);
-            items.Add(new(ViewportDimensionKind.Distance, ps, pe, offset, name, id)
-            {
-                ValueText = ViewportDimension.FormatMm(Vector3.Distance(ps, pe)),
-            });
+            items.Add(new(ViewportDimensionKind.Linear, ps, pe, offset, $"{name} {LhkMm(Vector3.Distance(ps, pe))} mm", id));
         }
 
-        // Every label point goes through the template-to-document mapping and, in assembly view,
-        // the scene transform, so dimensions land where the mesh is drawn.
+        // Every label point goes through the body's matrix and the template-to-world mapping,
+        // which in assembly view includes the assembly placement, so dimensions land where the
+        // mesh is drawn.
         Vector3 Transform(double x, double y, double z)
         {
-            var p = new MeshVertex(new(x, y, z), 0, 0, Rgba.White);
-            p = map.ToDocument(p);
-            if (assemblyView)
-            {
-                p = TemplateWorldMapping.ApplySceneTransform(p, WorkspaceModelTransform.FromScene(document.Scene));
-            }
-            return new(p.Position.X, p.Position.Y, p.Position.Z);
+            var p = TransformPoint(x, y, z, own);
+            return map.Point(p.X, p.Y, p.Z);
         }
     }
 
@@ -388,7 +371,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         {
             // While an edit session is open the preview waits for the model, which the cache may
             // now hold.
-            SchedulePreviewRefresh(waitForModel: true);
+            SchedulePreviewRefresh(true);
         }
         // The panel is refreshed only when the cache now holds a model for these exact parameters;
         // after a failed or superseded evaluation it is left as it was.

@@ -12,6 +12,10 @@ public sealed partial class CadEditorViewModel : ObservableObject
     /// is cleared and then stored again, even when there is no geometry, so a stale read-out never
     /// outlives a failed or pending resolve.
     /// </summary>
+    // One numeric parameter as a millimetre reading.
+    private static string LhkParam(IReadOnlyDictionary<string, TemplateParameterValue> values, string id) =>
+        LhkMm(LightHookParameterResolver.N(values, id));
+
     private void RefreshLightHookItemBlocks(TemplateSettingsViewModel vm, IReadOnlyDictionary<string, TemplateParameterValue> values,
         LightHookModel? current, bool pending, LightHookModel? source, CadPartSetTemplateInstance? shown)
     {

@@ -474,7 +474,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         OnPropertyChanged(nameof(LightHookViewMode));
         OnPropertyChanged(nameof(LightHookProgress));
         RefreshLightHookObservation();
-        SchedulePreviewRefresh(fitCamera: true);
+        SchedulePreviewRefresh(true);
         RefreshViewportDimensions();
     }
 
@@ -500,7 +500,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         OnPropertyChanged(nameof(LightHookViewMode));
         RefreshLightHookObservation();
         RefreshLightHookPanel();
-        SchedulePreviewRefresh(fitCamera: true);
+        SchedulePreviewRefresh(true);
         RefreshViewportDimensions();
     }
 
@@ -529,7 +529,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         OnPropertyChanged(nameof(LightHookViewMode));
         RefreshLightHookObservation();
         RefreshLightHookPanel();
-        SchedulePreviewRefresh(fitCamera: true);
+        SchedulePreviewRefresh(true);
         RefreshViewportDimensions();
     }
 
@@ -556,7 +556,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         _lhkTranslucent = on;
         OnPropertyChanged(nameof(IsLightHookTranslucent));
         RefreshLightHookObservation();
-        SchedulePreviewRefresh(fitCamera: true);
+        SchedulePreviewRefresh(true);
     }
 
     /// Region -> settings tab and group. `null` means the region is not a

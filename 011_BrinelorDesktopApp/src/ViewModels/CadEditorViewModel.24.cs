@@ -335,7 +335,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     }
                     if (await DeskPlateDialog.AskAsync(CadTexts["DeskPlate.Card.DetachTitle"],
                             BrhF("Design.BearingHousing.Card.DetachBody", instance.SuiteName),
-                            "detach", CadTexts["Template.Card.DetachConfirm"]) != "detach") return;
+                            "detach", CadTexts["Template.Card.DetachConfirm"], []) != "detach") return;
                     // The editor for this instance is closed before detaching or deleting, so no
                     // open session points at a part set that no longer exists.
                     if (_brhEdit?.InstanceId == instance.InstanceId) CloseBearingHousing();

@@ -16,6 +16,25 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
+    // What the last unblocked output preview stored for Confirm.
+    private IReadOnlyList<CadExchangeMesh>? _cadOutputPreparedVisualMeshes;
+    private string? _cadOutputPreparedPlacementKey;
+    private string? _cadOutputPreparedDeviceKey;
+    private bool _cadOutputPreparedLayoutFindings;
+    private TorviNia.Geometry.Templates.FlowerFrog.FlowerFrogDevice? _cadOutputPreparedFlowerFrogDevice;
+    private TorviNia.Geometry.Templates.PictureFrame.PictureFrameDevice? _cadOutputPreparedPictureFrameDevice;
+    private TorviNia.Geometry.Templates.HolidayPendant.HolidayPendantDevice? _cadOutputPreparedHolidayPendantDevice;
+    private TorviNia.Geometry.Templates.PatternCoaster.PatternCoasterDevice? _cadOutputPreparedPatternCoasterDevice;
+    private TorviNia.Geometry.Templates.PhotoPlaque.PhotoPlaqueDevice? _cadOutputPreparedPhotoPlaqueDevice;
+    private TorviNia.Geometry.Templates.CookieCutter.CookieCutterDevice? _cadOutputPreparedCookieCutterDevice;
+    private TorviNia.Geometry.Templates.HandStamp.HandStampDevice? _cadOutputPreparedHandStampDevice;
+    private TorviNia.Geometry.Templates.Stencil.StencilDevice? _cadOutputPreparedStencilDevice;
+    private TorviNia.Geometry.Templates.EmbossTool.EmbossToolDevice? _cadOutputPreparedEmbossToolDevice;
+    private TorviNia.Geometry.Templates.NapkinRing.NapkinRingDevice? _cadOutputPreparedNapkinRingDevice;
+    private TorviNia.Geometry.Templates.Bookmark.BookmarkDevice? _cadOutputPreparedBookmarkDevice;
+    private TorviNia.Geometry.Templates.Planter.PlanterDevice? _cadOutputPreparedPlanterDevice;
+    private TorviNia.Geometry.Templates.PlantClip.PlantClipDevice? _cadOutputPreparedPlantClipDevice;
+
     /// <summary>
     /// Builds the output preview for the selected items under the given intent. It snapshots the
     /// document, compiles and checks every item mesh, finds overlaps and template or build-volume

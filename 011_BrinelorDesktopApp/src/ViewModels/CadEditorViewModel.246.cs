@@ -20,7 +20,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // Only ids that still exist in the preview document are passed on; stale or unknown
             // ids in the selection are dropped, and an empty selection yields an empty array.
             var objects = selection.ToHashSet();
-            var keep = _session.PreviewDocument.Objects.Where(o => objects.Contains(o.ObjectId)).Select(o => o.ObjectId).Distinct().ToArray();
+            var keep = _session.PreviewDocument.Objects.Where(o => objects.Contains(o.Id)).Select(o => o.ItemId).OfType<Guid>().Distinct().ToArray();
             // Order matters only if more than one edit is open at once; the first non-null field
             // in this chain wins, and the split collar is the fallback because the guard above
             // proves at least one field is set.
@@ -106,7 +106,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // Closing the nameplate changes what the tree and transparency preview should show, so
         // both are refreshed even when nothing is reselected.
         RefreshObjectTree();
-        SchedulePreviewRefresh(rebuildTransparency: true);
+        SchedulePreviewRefresh(true);
     }
 
     /// <summary>

@@ -1,10 +1,6 @@
 using System;
-using TorviNia.Core.Sketching;
-using TorviNia.Core.Features;
 using TorviNia.Core.Procedural;
 using TorviNia.Core.Templates;
-using TorviNia.Core.Text;
-using TorviNia.Geometry.Text;
 using TorviNia.Geometry.Templates;
 using TorviNia.Geometry.Templates.DoorSign;
 using System.Collections.Generic;
@@ -23,16 +19,8 @@ using CommunityToolkit.Mvvm.Input;
 using Telrabex.SharpEngine.Common;
 using Telrabex.SharpEngine.Utilities;
 using TorviNia.Core.Models;
-using TorviNia.Geometry.Meshing;
-using TorviNia.Importing.FontImport;
-using TorviNia.Core.Cam;
-using TorviNia.Geometry.Cam;
 using Brinelor.Desktop.App.Services;
 using System.IO.Compression;
-using TorviNia.Geometry.Stencil;
-using TorviNia.Geometry.Stencil2D;
-using TorviNia.Core.Stencil2D;
-using TorviNia.Core.Features.PanelHole;
 using AppViewModels = Brinelor.Desktop.App.ViewModels;
 namespace Brinelor.Desktop.App.ViewModels;
 
@@ -235,7 +223,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private string? NameplateDimensionBanner()
     {
         var edit = _nameplateEdit;
-        if (edit is null || edit.CanUseCurrentResult || edit.State == TemplateEditState.DraftInvalid)
+        if (edit is null || edit.CanUseCurrentResult || edit.State == TemplateEditState.Building)
             return null;
         return edit.Committed is null
             ? CadTexts["Template.Dim.Banner.Preview"]
@@ -301,6 +289,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // example, if the step value is 0.1, a 100 by 40 plate gets a gap of 10.
         var gap = Math.Clamp(Math.Max(main.Width, main.Height) * Stencil2DBridgeWidthStep, 4, 12);
         var items = new List<ViewportDimension>();
+        var args = new NameplateDimensionArgs { v = p, map = map, items = items, layout = layout, main = main, t = t, gap = gap, instance = instance };
         string defaultGroup;
         switch (group)
         {
@@ -320,111 +309,12 @@ public sealed partial class CadEditorViewModel : ObservableObject
             defaultGroup, items, [], null);
         double Number(string id) => ((TemplateNumberValue)p[id]).Value;
         string Choice(string id) => ((TemplateEnumValue)p[id]).Value;
-        void Outline()
-        {
-            // For thickness spans the dimension runs along a at the midpoint of a and b; otherwise
-            // it runs along b at position at, or at the midpoint when at is omitted.
-            void Span(bool thickness, double z, double a, double b, string label, double? at = null,
-                double offset = 0) => items.Add(Files.NameplateOuterEdgeDimension(items.Count, map, label,
-                    z, thickness ? a : at ?? (a + b) / 2, thickness ? (a + b) / 2 + offset : b + offset));
-            Span(true, 0, 0, t, UiTexts["Template.Dim.Thickness"], 0, -gap);
-            // Chamfered shapes measure symmetric bounds only when they can be found, and otherwise
-            // fall back to the raw bounds.
-            if (p["shape"] is TemplateEnumValue { Value: "chamfered" }
-                && NameplateSymmetricDimensionBounds(main, 0.01) is { } chamferBounds)
-            {
-                Span(false, t, chamferBounds.MinX, chamferBounds.MaxX, UiTexts["Template.Dim.VisibleLength"],
-                    chamferBounds.MinY, -gap);
-                Span(false, t, chamferBounds.MinY, chamferBounds.MaxY, UiTexts["Template.Dim.VisibleWidth"],
-                    chamferBounds.MinX, -gap * 2);
-                items.Add(Files.NameplateChamferDimension(
-                    items.Count, map, 0, chamferBounds.MinX, chamferBounds.MaxY));
-            }
-            else
-            {
-                Span(false, t, main.MinX, main.MaxX, UiTexts["Template.Dim.VisibleLength"], main.MinY, -gap);
-                Span(false, t, main.MinY, main.MaxY, UiTexts["Template.Dim.VisibleWidth"], main.MinX, -gap * 2);
-            }
-        }
-        void Holes()
-        {
-            if (layout.Holes.Count == 0) return;
-            var panel = NameplatePlanarGeometry.Bounds(layout.Panel);
-            // Only the first hole is measured: its diameter across the top, then its margin from
-            // the right edge to the panel's right side.
-            var hole = NameplatePlanarGeometry.Bounds(layout.Holes[0]);
-            items.Add(Files.NameplateOuterEdgeDimension(items.Count, map,
-                UiTexts["Template.Dim.HoleDiameter"], t,
-                hole.MinX, hole.MaxY + gap, hole.MaxX, hole.MaxY + gap));
-            items.Add(Files.NameplateOuterEdgeDimension(items.Count, map,
-                UiTexts["Nameplate.Hole.Margin"], t,
-                hole.MaxX, hole.CenterY, panel.MaxX, hole.CenterY));
-        }
+        // The helpers share the parameter values, mapping, list, layout, main bounds, base
+        // thickness and gap through one argument block.
+        void Outline() => Base(ref args);
+        void Holes() => Hole(ref args);
         string ContentSuffix() => string.Empty;
-        void Content()
-        {
-            var front = t;
-            if (Choice("layout") == "split")
-            {
-                double w = Files.NameplateProfileWidth(layout.Main, main.CenterX), boundaryX = main.CenterX;
-                // Collar half-width is the profile half-width scaled by splitBoundaryRadius/50,
-                // kept within 0.5 to 0.95; for example, a value of 40 gives 0.8 of the profile
-                // width.
-                var collarHalfW = w * Math.Clamp(Number("splitBoundaryRadius") / 50, 0.5, 0.95);
-                var collarHalfH = Files.NameplateSplitCollarHalfHeight(layout.Main, boundaryX, main.CenterY, collarHalfW);
-                ViewportDimension collar;
-                // A collar too thin on either axis gets a plain straight diameter across the
-                // centre.
-                if (collarHalfW < SplitCollarAxisRotationTolerance || collarHalfH < SplitCollarAxisRotationTolerance)
-                    collar = Files.NameplateOuterEdgeDimension(items.Count, map,
-                        UiTexts["Nameplate.Dim.SplitBoundaryDiameter"], 0,
-                        boundaryX - collarHalfW, main.CenterY, boundaryX + collarHalfW, main.CenterY);
-                else
-                {
-                    var extents = (
-                        x: Files.NameplateSplitCollarExtent(layout.Main, main.CenterX, main.CenterY,
-                            collarHalfW, collarHalfH, vertical: true),
-                        y: Files.NameplateSplitCollarExtent(layout.Main, main.CenterX, main.CenterY,
-                            collarHalfW, collarHalfH, vertical: false));
-                    // The longer of the two crossing extents carries the dimension; with no clear
-                    // lane above the surface it falls back to the straight diameter.
-                    bool wide = extents.x.Length >= extents.y.Length;
-                    var extent = wide ? extents.x : extents.y;
-                    var lane = extent.SquaredSeparatedLane(t + SplitCollarChordLift);
-                    collar = lane is null
-                        ? Files.NameplateOuterEdgeDimension(items.Count, map,
-                            UiTexts["Nameplate.Dim.SplitBoundaryDiameter"], 0,
-                            boundaryX - collarHalfW, main.CenterY, boundaryX + collarHalfW, main.CenterY)
-                        : Files.NameplateSplitCollarDiameterDimension(items.Count, map,
-                            UiTexts["Nameplate.Dim.SplitBoundaryDiameter"], boundaryX, main.CenterY,
-                            collarHalfW, collarHalfH, extent.Major, wide, lane.Value);
-                }
-                items.Add(collar);
-                var rings = layout.Holes.FirstOrDefault();
-                if (rings is not null)
-                {
-                    var pocket = NameplatePlanarGeometry.Bounds(rings);
-                    items.Add(Files.NameplateOuterEdgeDimension(items.Count, map,
-                        UiTexts["Nameplate.Dim.RightPocketWidth"],
-                        front + Number("rightDepth"), pocket.MinX, main.MinY - gap * 2,
-                        pocket.MaxX, main.MinY - gap * 2));
-                }
-            }
-            if (layout.Text is not null)
-            {
-                var bounds = NameplatePlanarGeometry.Bounds(layout.Text);
-                items.Add(Files.NameplateOuterEdgeDimension(items.Count, map,
-                    UiTexts["Template.Dim.TextFrameWidth"], front + Number("textRaise"),
-                    bounds.MinX, bounds.CenterY, bounds.MaxX, bounds.CenterY));
-                items.Add(Files.NameplateOuterEdgeDimension(items.Count, map,
-                    UiTexts["Template.Dim.TextFrameHeight"], front + Number("textRaise"),
-                    bounds.CenterX, bounds.MinY, bounds.CenterX, bounds.MaxY));
-            }
-            if (layout.PatternStart is not null && layout.PatternEnd is not null)
-                items.Add(Files.NameplateRadialDimension(items.Count, map,
-                    UiTexts["Template.Dim.PatternLeadIn"], 0, layout.PatternCenter,
-                    layout.PatternStart.Value, layout.PatternEnd.Value));
-        }
+        void Content() => CadEditorViewModel.Content(ref args);
     }
 
     /// <summary>

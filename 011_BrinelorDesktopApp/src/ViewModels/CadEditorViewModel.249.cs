@@ -48,7 +48,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // A rebuild starts only for a draft without errors that is Dirty or Stale. The edit ends
         // either way.
         if (edit.DraftErrors.Count == 0 &&
-            edit.State is TemplateEditState.Dirty or TemplateEditState.Stale)
+            edit.State is TemplateEditState.Draft or TemplateEditState.Stale)
             _ = RebuildNapkinRingAsync();
         edit.EndEdit();
     }
@@ -234,7 +234,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private void ApplyNapkinRing()
     {
         if (_nkrCandidate is null || _nkrTicket is null || _nkrEdit is null) return;
-        var result = _nkrEdit.RequireCurrentResult();
+        var result = _nkrEdit.RequireCurrentResult(false);
         CommitNapkinRing(result, _nkrCandidate, _nkrTicket);
         // The panel is assumed to exist whenever an edit and a candidate exist.
         _nkrPanel!.IsApplied = true;
@@ -347,6 +347,109 @@ public sealed partial class CadEditorViewModel : ObservableObject
         else CloseNapkinRing();
     }
 
+    /// <summary>Ends the napkin-ring session before switching to other items; false means the
+    /// switch is blocked or waits for the user.</summary>
+    private bool TryLeaveNapkinRingForItems(IReadOnlyCollection<Guid> itemIds)
+    {
+        var edit = _nkrEdit;
+        if (edit is null) return true;
+        // Selecting only this ring's own items keeps the session open.
+        if (itemIds.Count > 0 && itemIds.All(_nkrItemIds.ContainsValue)) return true;
+        // Switching away is refused while only a preview exists.
+        if (!edit.IsApplied)
+        {
+            _nkrPanel.SetStatusResource("Design.NapkinRing.Host.PreviewSwitchBlocked");
+            return false;
+        }
+        if (NapkinRingLifecyclePending)
+        {
+            // Returns false right away; the asynchronous gate decides later and makes the
+            // selection itself.
+            _ = AskLeaveNapkinRingForLifecycleAsync(itemIds.ToArray());
+            return false;
+        }
+        if (edit.CanOutput)
+        {
+            CloseNapkinRing();
+            return true;
+        }
+        _ = AskLeaveNapkinRingAsync(itemIds.ToArray());
+        return false;
+    }
+
+    private async Task AskLeaveNapkinRingForLifecycleAsync(Guid[] targetItems)
+    {
+        var edit = _nkrEdit;
+        if (!await PassNapkinRingLifecycleGateAsync(NkrT("Design.NapkinRing.Target.Switch"))
+            || edit is null || !ReferenceEquals(edit, _nkrEdit)) return;
+        // Edits that still cannot be output need the discard prompt before leaving.
+        if (!edit.CanOutput) { await AskLeaveNapkinRingAsync(targetItems); return; }
+        CloseNapkinRing();
+        SelectAfterNapkinRingLeave(targetItems);
+    }
+
+    private async Task AskLeaveNapkinRingAsync(Guid[] targetItems)
+    {
+        var answer = await DeskPlateDialog.AskAsync(NkrT("Design.NapkinRing.PendingTitle"),
+            NkrT("Design.NapkinRing.Host.SwitchBody"),
+            "continue", CadTexts["Template.Host.ContinueFix"], [("discard", CadTexts["Template.Host.DiscardSwitch"], "danger")]);
+        // Any answer other than an explicit discard, including a cancelled dialog, keeps the
+        // session.
+        if (answer != "discard") return;
+        CloseNapkinRing();
+        SelectAfterNapkinRingLeave(targetItems);
+    }
+
+    private void CloseNapkinRing()
+    {
+        if (_nkrEdit is not null) _session.ForgetAutomaticTemplateName(_nkrEdit.InstanceId);
+        // Bumping the finish request and confirm serial lets pending async finishes and
+        // confirmations see that their session is gone and stop.
+        _nkrFinishRequest++;
+        _nkrFailure = null;
+        DropNapkinRingPendingSteps();
+        // The delay, evaluation and fix tokens are cancelled before the edit session is disposed,
+        // so no late evaluation writes into a closed session.
+        _nkrDelay?.Cancel(); _nkrDelay?.Dispose(); _nkrDelay = null;
+        _nkrEvalCancel?.Cancel(); _nkrEvalCancel = null; _nkrEvalKey = null;
+        _nkrFixCancel?.Cancel(); _nkrFixCancel = null;
+        InvalidateNapkinRingImport();
+        EndNapkinRing2DSession();
+        _nkrConfirmSerial++;
+        _nkrConfirming = false;
+        // An open confirmation dialog is cancelled, so awaiting code resumes and then finds the
+        // session cleared.
+        if (_nkrConfirmTask is { IsCompleted: false }) DeskPlateDialog.Cancel();
+        _nkrConfirmTask = null;
+        _nkrEdit?.Dispose(); _nkrEdit = null;
+        if (_nkrPanel is { } panel)
+        {
+            // Handlers are detached before the panel is disposed so its final events cannot reach
+            // this view model.
+            panel.FieldChanged -= NapkinRingFieldChanged;
+            panel.DraftChanged -= NapkinRingDraftChanged;
+            panel.EditEnded -= NapkinRingEditEnded;
+            panel.PropertyChanged -= NapkinRingPanelPropertyChanged;
+            panel.Dispose();
+        }
+        // Clears the shown settings only when they are still this session's panel; another
+        // template's panel is left alone.
+        if (ReferenceEquals(TemplateSettings, _nkrPanel)) TemplateSettings = null;
+        _nkrPanel = null!; _nkrCandidate = null; _nkrCandidateSource = null; _nkrTicket = null; _nkrResult = null;
+        _nkrMembersNote = null; _nkrFixes = null; _nkrDiagnostic = null; _nkrAwait = null; _nkrBlocked = null;
+        ClearNapkinRingResources();
+        ResetNapkinRingView();
+        _session.TemplateOutputEligibility = null;
+        _session.DiscardTemplateProposal();
+        OnPropertyChanged(nameof(IsNapkinRingOpen));
+        OnPropertyChanged(nameof(CanUseDocumentOutput));
+        OnPropertyChanged(nameof(CanUseManufacturingOutput));
+        OnPropertyChanged(nameof(HasPendingTemplateChanges));
+        RefreshDeskPlateItemCard();
+        RefreshViewportDimensions();
+        RefreshObjectTree();
+    }
+
     private void ReloadNapkinRingFrom(CadPartSetTemplateInstance instance,
         string statusResourceKey, bool keepImport = false)
     {
@@ -379,7 +482,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // A build ticket is opened and accepted for the committed instance itself. This makes the
         // session's current result match committed without running a rebuild.
         var ticket = edit.BeginBuild(instance.InputFingerprint).Ticket;
-        edit.TryAccept(ticket, instance, allowStale: true,
+        edit.TryAccept(ticket, instance, checksPassed: true,
             new TemplateResultCapabilities(true, true));
         edit.ConfirmCommitted(instance);
         _nkrResult = instance;

@@ -90,8 +90,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 ClearDesignItemSelection();
                 SetCadDisplayStatus(
                     DesktopDisplayMessage.Raw(
-                        BrhT("Design.BearingHousing.Card.Deleted")),
-                    isError: true);
+                        BrhT("Design.BearingHousing.Card.Deleted")));
             }
             catch (Exception error)
                 when (error is InvalidOperationException or InvalidDataException)
@@ -99,14 +98,13 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 SetCadDisplayStatus(
                     DesktopDisplayMessage.Resource(
                         "Cad.Status.OperationFailed",
-                        DesktopErrorPresentation.CreateMessage(error)),
-                    isError: true);
+                        DesktopErrorPresentation.CreateMessage(error)));
             }
         }
 
         // The refreshes run once after the loop, even when every suite was declined or failed.
         RefreshObjectTree();
-        SchedulePreviewRefresh(plateChanged: true);
+        SchedulePreviewRefresh(true);
         RefreshDeskPlateItemCard();
         return true;
     }
@@ -253,7 +251,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         {
             _brhLockBlock = null;
             const string message = "Design.BearingHousing.Unlock.None";
-            SetCadDisplayStatus(DesktopDisplayMessage.Raw(BrhT(message)), isError: true);
+            SetCadDisplayStatus(DesktopDisplayMessage.Raw(BrhT(message)));
             panel.SetLocalizedStatus(() => BrhT(message));
             RefreshBearingHousingFooter(panel);
             return;
@@ -339,7 +337,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 block.Members.Select(BearingHousingLockedName))
             : "—";
         var message = BrhF(key, unlocked);
-        SetCadDisplayStatus(DesktopDisplayMessage.Raw(message), isError: true);
+        SetCadDisplayStatus(DesktopDisplayMessage.Raw(message));
         panel.SetLocalizedStatus(() => message);
         RefreshBearingHousingFooter(panel);
     }
@@ -367,7 +365,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         var message = block.Members.Count == 0
             ? BearingHousingArgumentText(block.Message)
             : BrhF("Design.BearingHousing.Lock.Status", members);
-        SetCadDisplayStatus(DesktopDisplayMessage.Raw(message), isError: true);
+        SetCadDisplayStatus(DesktopDisplayMessage.Raw(message));
         _brhPanel?.SetLocalizedStatus(() => message);
         // Finish opens the explanatory block dialog and Footer opens the per-member unlock list.
         // Any other trigger only updates the status.
@@ -411,7 +409,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         catch (Exception error) when (error is InvalidOperationException or ArgumentException)
         {
             SetCadDisplayStatus(
-                DesktopDisplayMessage.Raw(BearingHousingArgumentText(error.Message)), isError: true);
+                DesktopDisplayMessage.Raw(BearingHousingArgumentText(error.Message)));
             return false;
         }
 
@@ -425,7 +423,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         _brhLockBlock = block;
         // Unlocking every member of a failed edit lifts the lock too: the failure is cleared and
         // the retained edit is invalidated so the form is not left stranded.
-        if (block is null && _brhBlocked is not null && edit.State == TemplateEditState.Failed)
+        if (block is null && _brhBlocked is not null && edit.State == TemplateEditState.Invalid)
         {
             _brhBlocked = null;
             _brhFailure = null;
@@ -444,7 +442,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             block is null ? "Design.BearingHousing.Lock.UnlockedAll"
                 : "Design.BearingHousing.Lock.UnlockedOne",
             member2, itemId.ToString("N")[..8]);
-        SetCadDisplayStatus(DesktopDisplayMessage.Raw(message), isError: true);
+        SetCadDisplayStatus(DesktopDisplayMessage.Raw(message));
         if (_brhPanel is { } panel)
         {
             panel.SetLocalizedStatus(() => message);
@@ -516,7 +514,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         {
             _brhLockBlock = null;
             SetCadDisplayStatus(
-                DesktopDisplayMessage.Raw(BrhT("Design.BearingHousing.Unlock.None")), isError: true);
+                DesktopDisplayMessage.Raw(BrhT("Design.BearingHousing.Unlock.None")));
             RefreshBearingHousingFooter(panel);
             return;
         }

@@ -42,6 +42,49 @@ public sealed partial class CadEditorViewModel : ObservableObject
     /// every undo and redo snapshot are remapped against the same old and new lists, so history
     /// stays consistent with the new base.
     /// </summary>
+    private void UpdateNapkinRingEligibility()
+    {
+        // Whenever output is disallowed, a new epoch is started so pending output work is
+        // cancelled; an open output preview whose items are blocked is marked stale.
+        if (_nkrEdit?.CanOutput == false)
+        {
+            _nameplateOutputEpoch.Cancel();
+            _nameplateOutputEpoch.Dispose();
+            _nameplateOutputEpoch = new CancellationTokenSource();
+            if (IsCadOutputPreviewOpen)
+            {
+                var erase = true;
+                if (_cadOutputItemIds is { Length: > 0 })
+                {
+                    try
+                    {
+                        EnsureSelectedTemplateDraftAllowed(_cadOutputItemIds.ToHashSet());
+                        erase = false;
+                    }
+                    catch (InvalidOperationException) { }
+                }
+                if (erase)
+                {
+                    MarkCadOutputStale();
+                    CanConfirmCadOutputPreview = false;
+                }
+            }
+        }
+        if (_nkrPanel is { } panel && _nkrEdit is { } session)
+        {
+            panel.CanApply = session.CanUseCurrentResult;
+            panel.CanDuplicate = session.CanOutput;
+            panel.CanFinish = panel.CanApply | panel.CanFinishAfterBuild(session);
+            panel.FinishLabel = CadTexts[panel.IsApplied ? "Template.Settings.CompleteEdit" : "Template.Settings.ApplyEnd"];
+            panel.RefreshDisplayStatus();
+        }
+        OnPropertyChanged(nameof(CanUseDocumentOutput));
+        OnPropertyChanged(nameof(CanSaveProject));
+        OnPropertyChanged(nameof(CanUseManufacturingOutput));
+        OnPropertyChanged(nameof(CanApplyTemplatePreview));
+        OnPropertyChanged(nameof(HasPendingTemplateChanges));
+    }
+
     private void MergeNapkinRing2DItems(NapkinRing2DSession s)
     {
         var values = NapkinRingValues();

@@ -44,7 +44,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         var block = NkrBlock("batch");
         // Rebuilds the batch block from scratch each refresh; a batch counts as pending only when
         // its Pending flag is true, and a null batch is treated the same as a finished one.
-        NkrClear(block, showSplit: false);
+        NkrClear(block, keepProgress: false);
         var pending = _nkrBatch?.Pending == true ? _nkrBatch : null;
         // The single action always runs the same command; only its caption switches between
         // opening the batch and going back to a pending one, while its key stays fixed.
@@ -220,7 +220,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         var own = NapkinRingBodyMatrix(evaluation, view) ?? Matrix4x4.Identity;
         var items = new List<ViewportDimension>();
         var envelope = evaluation.EnvelopeSize;
-        var eBox = evaluation.EnvelopeBox;
+        var eBox = evaluation.EnvelopeBox.GetValueOrDefault();
         // The note offset is 8% of the largest envelope side, clamped to 3..8: 50 gives 4, 20
         // gives 1.6 raised to 3, and 200 gives 16 cut to 8.
         var offset = Math.Clamp(Math.Max(envelope[0], Math.Max(envelope[1], envelope[2])) * 0.08, 3, 8);
@@ -281,5 +281,30 @@ public sealed partial class CadEditorViewModel : ObservableObject
         }
         return new ViewportDimensionSet(
             itemId, group, defaultGroup, items, referenceShapes, null);
+
+        // Chain points sit at the template frame's origin, go through the body's matrix for the
+        // view, then through the world mapping.
+        Vector3 ToViewport(CadVector3 p)
+        {
+            var local = TransformPoint(p.X + placement.X, p.Y + placement.Y, p.Z + placement.Z, own);
+            return map.Point(local.X, local.Y, local.Z);
+        }
+
+        // The label shows the measured length; when scaled it adds the nominal value.
+        void AddLinear(string id, string name, (double, double, double) a, (double, double, double) b, (double, double, double) offset, double nominal, int digits = 3)
+        {
+            var start = ToViewport(new CadVector3(a.Item1, a.Item2, a.Item3));
+            var end = ToViewport(new CadVector3(b.Item1, b.Item2, b.Item3));
+            var tip = ToViewport(new CadVector3(a.Item1 + offset.Item1, a.Item2 + offset.Item2, a.Item3 + offset.Item3));
+            items.Add(new ViewportDimension(ViewportDimensionKind.Linear, start, end, tip - start,
+                PlantLabelWrapLabel($"{name} {NapkinRingParameterResolver.R(Vector3.Distance(start, end), digits)} mm"
+                    + (scaled ? UiTexts.Format("Template.Dim.ScaledSuffix", NapkinRingParameterResolver.R(nominal, digits)) : ""), 40), id));
+        }
+
+        void AddNote(string id, (double, double, double) at, (double, double, double) toward, string text, string? tone = null)
+            => items.Add(new ViewportDimension(ViewportDimensionKind.Diameter, ToViewport(new CadVector3(at.Item1, at.Item2, at.Item3)),
+                ToViewport(new CadVector3(toward.Item1, toward.Item2, toward.Item3)), Vector3.Zero, PlantLabelWrapLabel(text, 40), id) { Tone = tone });
     }
+
+    private static bool IsNapkinRing2DView(string mode) => mode is "section" or "layout";
 }

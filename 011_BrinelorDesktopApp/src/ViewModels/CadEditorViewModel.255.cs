@@ -118,6 +118,84 @@ public sealed partial class CadEditorViewModel
         if (_nkrEdit?.InstanceId == instance.InstanceId) await ConfirmNapkinRingIdentityAsync();
     }
 
+    /// <summary>The card's own action buttons: the readiness gate first, then the action.</summary>
+    private async Task RunNapkinRingActionAsync(string action, CadPartSetTemplateInstance instance, Guid itemId)
+    {
+        try
+        {
+            if (!await EnsureNapkinRingReadyAsync(instance.InstanceId, action switch
+                {
+                    "delete" => NkrT("Design.NapkinRing.Card.Action.Delete"),
+                    "detach" => CadTexts["Template.Card.DetachConfirm"],
+                    _ => CadTexts["DeskPlate.Card.Action.Copy"]
+                }))
+                return;
+            // The readiness check can revert or close the session, so the action works on the set
+            // as it now stands, falling back to the card's copy if it is no longer listed.
+            instance = _session.PartSets.FirstOrDefault(x => x.Instance.InstanceId == instance.InstanceId)?.Instance ?? instance;
+            switch (action)
+            {
+                case "copy":
+                {
+                    var copy = await _session.CopyPartSetAsync(instance.InstanceId, _session.NextPartSetName(NkrT("Design.NapkinRing.DefaultName")));
+                    SelectDesignItems([copy.Outputs[0].ItemId]);
+                    SetCadDisplayStatus(DesktopDisplayMessage.Raw(NkrF("Design.NapkinRing.Card.Copied", copy.SuiteName)));
+                    break;
+                }
+                case "copy-geometry":
+                {
+                    // Copying geometry and detaching are refused while the freeze check reports a
+                    // reason; that reason is shown instead.
+                    var block = NapkinRingFreezeBlock(instance);
+                    if (block is not null) { SetCadDisplayStatus(DesktopDisplayMessage.Raw(block)); return; }
+                    var copy = await _session.CopyPartSetMemberAsGeometryAsync(itemId);
+                    SelectDesignItems([copy]);
+                    SetCadDisplayStatus(DesktopDisplayMessage.Resource("Template.Card.CopiedGeometry"));
+                    break;
+                }
+                case "detach":
+                {
+                    var block = NapkinRingFreezeBlock(instance);
+                    if (block is not null) { SetCadDisplayStatus(DesktopDisplayMessage.Raw(block)); return; }
+                    if (await DeskPlateDialog.AskAsync(CadTexts["DeskPlate.Card.DetachTitle"],
+                        NkrF("Design.NapkinRing.Card.DetachBody", instance.SuiteName),
+                        "detach", CadTexts["Template.Card.DetachConfirm"], [], details: NapkinRingDetachDetails()) != "detach")
+                        return;
+                    // The open edit on this set is closed before the session change so it is not
+                    // left holding a set that is gone.
+                    if (_nkrEdit?.InstanceId == instance.InstanceId) CloseNapkinRing();
+                    await _session.DetachPartSetAsync(instance.InstanceId);
+                    SetCadDisplayStatus(DesktopDisplayMessage.Resource("DeskPlate.Card.Detached"));
+                    break;
+                }
+                case "delete":
+                {
+                    if (await DeskPlateDialog.AskAsync(NkrT("Design.NapkinRing.Card.DeleteTitle"),
+                        NkrF("Design.NapkinRing.Card.DeleteBody", instance.SuiteName), "suite", NkrT("Design.NapkinRing.Card.Delete"),
+                        [], details: NapkinRingDeleteDetails(instance)) != "suite")
+                        return;
+                    if (_nkrEdit?.InstanceId == instance.InstanceId) CloseNapkinRing();
+                    await _session.DeletePartSetAsync(instance.InstanceId);
+                    ClearDesignItemSelection();
+                    SetCadDisplayStatus(DesktopDisplayMessage.Raw(NkrT("Design.NapkinRing.Card.Deleted")));
+                    break;
+                }
+            }
+            RefreshObjectTree();
+            SchedulePreviewRefresh(true);
+            RefreshDeskPlateItemCard();
+            RefreshViewportDimensions();
+        }
+        catch (PartSetBlockedException ex)
+        {
+            SetCadDisplayStatus(DesktopDisplayMessage.Raw(PartSetBlockText(ex.Message, ex.Code)));
+        }
+        catch (Exception ex) when (ex is InvalidOperationException or InvalidDataException or ArgumentException)
+        {
+            SetCadDisplayStatus(DesktopDisplayMessage.Resource("Cad.Status.OperationFailed", DesktopErrorPresentation.CreateMessage(ex)));
+        }
+    }
+
     private async Task<bool> EnsureNapkinRingReadyAsync(Guid instanceId, string action)
     {
         var edit = _nkrEdit;
@@ -170,7 +248,7 @@ public sealed partial class CadEditorViewModel
                 NkrT("Design.NapkinRing.Card.DeleteTitle"),
                 NkrF("Design.NapkinRing.Card.DeleteBody", suite.SuiteName),
                 "suite", NkrT("Design.NapkinRing.Card.Delete"),
-                details: NapkinRingDeleteDetails(suite));
+                [], NapkinRingDeleteDetails(suite));
             // Declining one suite skips only that suite; the loop moves on to the rest.
             if (choice != "suite") continue;
             try

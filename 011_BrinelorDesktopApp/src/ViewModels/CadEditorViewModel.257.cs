@@ -135,7 +135,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         IReadOnlyDictionary<string, TemplateParameterValue> values)
     {
         var block = NkrBlock("preset");
-        NkrClear(block, keepMembers: false);
+        NkrClear(block, keepProgress: false);
         var current = NapkinRingMatchingPreset(values);
         // Preset chips get a command only when the draft has no errors; otherwise they are shown
         // but inert.
@@ -338,9 +338,9 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     : _nkrAwait != null ? NkrT("Design.NapkinRing.State.AwaitMigration")
                     : CadTexts[edit.State == TemplateEditState.Building ? "DeskPlate.State.Building"
                         : edit.State == TemplateEditState.Invalid ? "Template.Host.State.Invalid"
-                        : edit.State == TemplateEditState.Uncommitted
+                        : edit.State == TemplateEditState.Draft
                             ? (edit.DraftErrors.Count > 0 ? "DeskPlate.State.Uncommitted" : "DeskPlate.State.Pending")
-                        : edit.State == TemplateEditState.Pending ? "DeskPlate.State.Pending"
+                        : edit.State == TemplateEditState.Stale ? "DeskPlate.State.Pending"
                         : edit.CanUseCurrentResult ? "DeskPlate.State.Valid"
                         : "DeskPlate.State.Failed"];
         _nkrHeader.Phase = CadTexts[edit.IsApplied

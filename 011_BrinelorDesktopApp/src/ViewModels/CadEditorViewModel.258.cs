@@ -89,7 +89,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         }
         // The stored geometry failure is shown only when the evaluation itself is valid and the
         // session is Ready. Otherwise the regular errors already describe the problem.
-        if (_nkrFailure is { } nb && model is { IsValid: true } && edit.State == TemplateEditState.Ready)
+        if (_nkrFailure is { } nb && model is { IsValid: true } && edit.State == TemplateEditState.Invalid)
             notices.Add(new DeskPlateNotice(PpNoticeKind.Danger,
                 CadTexts.Format("Template.Host.OutputBlock.FieldCause",
                     TemplateFieldPlace(vm, nb.Field), nb.Cause()),

@@ -67,11 +67,11 @@ public sealed partial class CadEditorViewModel : ObservableObject
             RefreshNapkinRingObservation();
             // No editor open — still refresh the 3D preview so the warmed member shows
             // without a manual update.
-            SchedulePreviewRefresh(selectPreview: true);
+            SchedulePreviewRefresh(true);
             return;
         }
 
-        SchedulePreviewRefresh(selectPreview: true);
+        SchedulePreviewRefresh(true);
         RefreshNapkinRingPanel();
     }
 

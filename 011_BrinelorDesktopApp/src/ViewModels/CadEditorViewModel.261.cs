@@ -28,7 +28,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         {
             new(PpNoticeKind.Info,
                 NkrT("Design.NapkinRing.Proc.Rule"),
-                Source: "Design.NapkinRing.Proc.Rule"),
+                AutomationId: "Design.NapkinRing.Proc.Rule"),
         };
         if (source is { Drawable: true, Relations: { } rel })
         {
@@ -132,14 +132,14 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 notices.Add(new DeskPlateNotice(
                     PpNoticeKind.Info,
                     NapkinRingArgumentText(brief.Full),
-                    Source: "Design.NapkinRing.Proc.NoPose"));
+                    AutomationId: "Design.NapkinRing.Proc.NoPose"));
             }
             if (reading?.Away is { Count: > 0 })
             {
                 notices.Add(new DeskPlateNotice(
                     PpNoticeKind.Warning,
                     NkrT("Design.NapkinRing.Proc.AwayHit"),
-                    Source: "Design.NapkinRing.Proc.AwayHit"));
+                    AutomationId: "Design.NapkinRing.Proc.AwayHit"));
             }
         }
         else
@@ -152,7 +152,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 notices.Add(new DeskPlateNotice(
                     PpNoticeKind.Info,
                     NkrT("Design.NapkinRing.Proc.None"),
-                    Source: "Design.NapkinRing.Proc.None"));
+                    AutomationId: "Design.NapkinRing.Proc.None"));
             }
         }
         // The reference-off notice does not depend on drawability. It needs only an open settings
@@ -163,7 +163,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             notices.Add(new DeskPlateNotice(
                 PpNoticeKind.Info,
                 NkrT("Design.NapkinRing.Ref.Off"),
-                Source: "Design.NapkinRing.Proc.RefOff"));
+                AutomationId: "Design.NapkinRing.Proc.RefOff"));
         }
         // The panel's own notices come first, followed by the read notices.
         rows.Notices = [..notices, .. NapkinRingReadNotices()];

@@ -333,7 +333,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private async Task<string?> AskNapkinRingSvgUnitAsync(string name)
     {
         var options = NapkinRingParameterResolver.SvgUnitChoices
-            .Select(u => ("unit:" + u.Key, NkrT("Design.NapkinRing.Import.Unit." + u.Key), "soft"))
+            .Select(u => ("unit:" + u.Unit, NkrT("Design.NapkinRing.Import.Unit." + u.Unit), "soft"))
             .Append(("unit:fit", NkrT("Design.NapkinRing.Import.Unit.fit"), "soft"))
             .ToArray();
         var answer = await AskNapkinRingAsync(NkrF("Design.NapkinRing.Import.UnitTitle", name),
@@ -348,7 +348,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         var unit = answer["unit:".Length..];
         // The answer is checked again against the known choices. "fit" is the one extra value that
         // is accepted.
-        return unit is "fit" || NapkinRingParameterResolver.SvgUnitChoices.Any(u => u.Key == unit) ? unit : null;
+        return unit is "fit" || NapkinRingParameterResolver.SvgUnitChoices.Any(u => u.Unit == unit) ? unit : null;
     }
 
     /// <summary>Asks to adopt the SVG, listing its unit, width and the items it keeps and drops.</summary>

@@ -8,16 +8,12 @@ using Brinelor.Desktop.App.Controls;
 using Brinelor.Desktop.App.Services;
 using Brinelor.Desktop.Cad;
 using Brinelor.Desktop.Workspace;
-using PriraFen.Jobs;
 using PriraFen.Modeling;
 using TorviNia.Core.Editing;
-using TorviNia.Core.Materials;
 using TorviNia.Core.Models;
 using TorviNia.Core.Operations;
 using TorviNia.Core.Procedural;
 using TorviNia.Core.Templates;
-using TorviNia.Geometry.Procedural;
-using TorviNia.Geometry.Text;
 using TorviNia.Geometry.Templates;
 using TorviNia.Geometry.Templates.NapkinRing;
 
@@ -177,6 +173,58 @@ public sealed partial class CadEditorViewModel : ObservableObject
     internal string NapkinRingViewMode => _nkrViewMode;
     internal int NapkinRingCurrentProgress => _nkrProgress;
 
+    // The edited instance as it stands in the document, else the last result; with no edit open,
+    // the napkin ring among the selected items.
+    private CadPartSetTemplateInstance? NapkinRingObservedInstance(CadDocument document)
+    {
+        var edit = _nkrEdit;
+        if (edit is not null)
+        {
+            return CadDesignSession.LocatePartSets(document)
+                .FirstOrDefault(x => x.Instance.InstanceId == edit.InstanceId)?.Instance ?? _nkrResult;
+        }
+        return CadDesignSession.LocatePartSets(document)
+            .FirstOrDefault(x => x.Instance.TemplateId == "kitchen-bath.napkin-ring"
+                && x.Instance.Outputs.Any(o => _selectedDesignItemIds.Contains(o.ItemId)))?.Instance;
+    }
+
+    public void SetNapkinRingViewMode(string mode)
+    {
+        if (_nkrViewMode == mode || !NapkinRingViewModes.Contains(mode))
+        {
+            return;
+        }
+        // Entering the thread view always restarts at progress 0.
+        if (mode == "thread")
+        {
+            _nkrProgress = 0;
+        }
+        _nkrViewMode = mode;
+        OnPropertyChanged(nameof(NapkinRingViewMode));
+        OnPropertyChanged(nameof(NapkinRingCurrentProgress));
+        RefreshNapkinRingObservation();
+        SchedulePreviewRefresh(true);
+        RefreshViewportDimensions();
+    }
+
+    public void SetNapkinRingProgress(int progress)
+    {
+        // Progress is a percentage kept in 0..100; any progress change also switches to the
+        // thread view.
+        int clamped = Math.Clamp(progress, 0, 100);
+        if (_nkrViewMode == "thread" && _nkrProgress == clamped)
+        {
+            return;
+        }
+        _nkrProgress = clamped;
+        _nkrViewMode = "thread";
+        OnPropertyChanged(nameof(NapkinRingCurrentProgress));
+        OnPropertyChanged(nameof(NapkinRingViewMode));
+        RefreshNapkinRingObservation();
+        SchedulePreviewRefresh(true);
+        RefreshViewportDimensions();
+    }
+
     private void ResetNapkinRingView()
     {
         // Resets to the defaults used while no member is observed; SyncNapkinRingObservation
@@ -289,10 +337,10 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 chips.AddRange(NapkinRingPathStops(relations).Select(a =>
                     new DeskPlateChip(
                         NapkinRingPhaseName(a.Phase),
-                        $"{a.Progress}%",
+                        $"{a.Percent}%",
                         "Design.NapkinRing.Card.Step." + a.Phase,
-                        new RelayCommand(() => SetNapkinRingProgress(a.Progress)),
-                        _nkrProgress == a.Progress)));
+                        new RelayCommand(() => SetNapkinRingProgress(a.Percent)),
+                        _nkrProgress == a.Percent)));
             }
         }
         if (NapkinRingParameterResolver.RefOn(instance.Parameters, "nk"))

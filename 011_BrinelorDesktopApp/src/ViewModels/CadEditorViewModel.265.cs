@@ -233,7 +233,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             var answer = await DeskPlateDialog.AskAsync(
                     CadTexts["Design.AiCad.Parameters.Unverified.Title"],
                     CadTexts["Design.AiCad.Parameters.Unverified.Body"],
-                    "use", CadTexts["Design.AiCad.Parameters.Unverified.Confirm"]);
+                    "use", CadTexts["Design.AiCad.Parameters.Unverified.Confirm"], []);
             token.ThrowIfCancellationRequested();
             if (answer != "use") throw new OperationCanceledException("未采用候选，原稿保留。");
         }

@@ -1,14 +1,9 @@
 using System.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Brinelor.Desktop.Cad.Editing;
-using Brinelor.Desktop.Cad.Navigation;
-using Brinelor.Desktop.Cad.Preview;
-using Brinelor.Desktop.Cad.Viewport;
 using Brinelor.Desktop.Localization;
 using TorviNia.Core.Models;
 using TorviNia.Core.Templates;
-using TorviNia.Geometry.Templates.PatternCaddy;
 using TorviNia.Geometry.Templates.PatternCoaster;
 
 namespace Brinelor.Desktop.App.ViewModels;
@@ -200,6 +195,20 @@ public sealed partial class CadEditorViewModel : ObservableObject
             done?.TrySetResult();
             edit.ReleaseStep(hold);
         }
+
+        // The earlier step and the prior commit finish first; the step goes on only while its
+        // edit and queue generation are still the current ones.
+        async Task<bool> PatternCoasterStepCurrentAsync(TemplateEditSession<CadPartSetTemplateInstance> stepEdit, string stepHold)
+        {
+            if (earlier is not null) await earlier.ConfigureAwait(true);
+            if (priorCommit is not null) await priorCommit.ConfigureAwait(true);
+            return ReferenceEquals(stepEdit, _pcoEdit) && generation == _pcoQueueGeneration;
+        }
+
+        // A replaced edit, a queue reset, or a newer click on the same field overtakes this step.
+        bool PatternCoasterFieldChanged(TemplateEditSession<CadPartSetTemplateInstance> stepEdit) =>
+            !ReferenceEquals(stepEdit, _pcoEdit) || generation != _pcoQueueGeneration
+            || _pcoQueuedSteps.SkipWhile(step => !ReferenceEquals(step.Token, token)).Skip(1).Any(step => step.Field == field);
     }
 
     private async Task RestorePatternCoasterFieldAsync(string field, IReadOnlyDictionary<string, TemplateParameterValue> before)
@@ -283,7 +292,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         if (edit.DraftErrors.Count == 0
             && _pcoDeferredDrafts.Count == 0
             && !PatternCoasterQueueBusy
-            && edit.State is TemplateEditState.Draft or TemplateEditState.Conflict)
+            && edit.State is TemplateEditState.Draft or TemplateEditState.Stale)
         {
             if (edit.IsApplied
                 && RestoreCommittedIfUnchanged(edit, PatternCoasterValues(), edit.Committed?.Parameters))
@@ -482,7 +491,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             }
 
             RefreshViewportDimensions();
-            SchedulePreviewRefresh(force: true);
+            SchedulePreviewRefresh(true);
         }
 
         UpdatePatternCoasterEligibility();
@@ -522,7 +531,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
 
         ShowPatternCoasterLastValidForRawInput(edit);
         RefreshViewportDimensions();
-        SchedulePreviewRefresh(force: true);
+        SchedulePreviewRefresh(true);
         RefreshPatternCoasterPanel();
         RefreshObjectTree();
     }
@@ -536,7 +545,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
 
         DropPatternCoasterDiagnosticForRawInput();
         RefreshViewportDimensions();
-        SchedulePreviewRefresh(force: true);
+        SchedulePreviewRefresh(true);
     }
 
     private void DropPatternCoasterDiagnosticForRawInput()
@@ -557,7 +566,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // A draft that parser preflight rejected before it begins must not change committed Body: there is no staged
         // refresh to pair, so PatternCoasterStepChanged's own refresh trigger never fires and checks stay green.
         if (edit.DraftErrors.Count == 0
-            && edit.State is TemplateEditState.Draft or TemplateEditState.Conflict)
+            && edit.State is TemplateEditState.Draft or TemplateEditState.Stale)
         {
             _ = RebuildPatternCoasterAsync();
         }

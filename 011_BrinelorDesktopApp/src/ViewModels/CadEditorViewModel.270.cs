@@ -289,7 +289,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // The committed instance is re-accepted through a new build ticket for its own input
         // fingerprint, so the session reports it as current and committed without rebuilding.
         var acceptedTicket = edit.BeginBuild(instance.InputFingerprint).Item1;
-        edit.TryAccept(acceptedTicket, instance, hadCurrentResult: true, new TemplateResultCapabilities(true, true));
+        edit.TryAccept(acceptedTicket, instance, checksPassed: true, new TemplateResultCapabilities(true, true));
         edit.ConfirmCommitted(instance);
         _pcoResult = instance;
         _pcoResultVersion = instance.ResultVersion;

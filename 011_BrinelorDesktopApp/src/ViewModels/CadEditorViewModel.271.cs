@@ -168,7 +168,7 @@ partial class CadEditorViewModel
             // A cause is only tied to a field when the first draft error carries a key.
             indict  = draft[0].Key is not null;
         }
-        else if (edit.State == TemplateEditState.Failed && _pcoFailure is (var cf, var ex, _))
+        else if (edit.State == TemplateEditState.Invalid && _pcoFailure is (var cf, var ex, _))
         {
             warning = CadTexts.Format("Template.Host.OutputBlock.FailureFull", CadTexts.Format(
                 "Template.Host.OutputBlock.FieldCause", TemplateFieldPlace(_pcoPanel, cf), TemplateTrimSentence(ex())));
@@ -188,7 +188,7 @@ partial class CadEditorViewModel
         if (edit is null || _pcoPanel is null || !_pcoItemIds.ContainsValue(itemId)) return false;
         // Draft errors take precedence over a stored build failure when picking the field to
         // focus.
-        var id = edit.DraftErrors.Keys.FirstOrDefault() ?? (edit.State == TemplateEditState.Failed ? _pcoFailure?.Item1 : null);
+        var id = edit.DraftErrors.Keys.FirstOrDefault() ?? (edit.State == TemplateEditState.Invalid ? _pcoFailure?.Item1 : null);
         if (id != null) PatternCoasterLocate(id);
         return true;
     }
@@ -264,13 +264,13 @@ partial class CadEditorViewModel
     async Task AskLeavePatternCoasterAsync(Guid[] targetItems)
     {
         var choice = await DeskPlateDialog.AskAsync(CadTexts["Template.Host.PendingTitle.PatternCoaster"], CadTexts["PatternCoaster.Host.SwitchBody"],
-            "continue", CadTexts["Template.Host.ContinueFix"], [("discard", CadTexts["Template.Host.DiscardSwitch"], "danger")], focusDefault: true);
+            "continue", CadTexts["Template.Host.ContinueFix"], [("discard", CadTexts["Template.Host.DiscardSwitch"], "danger")]);
         if (choice != "discard") return;
         ClosePatternCoaster();
         // Target items are reselected only if all still exist after closing.
         if (targetItems.Length > 0 && targetItems.All(id => _session.Items.Any(i => i.Id == id))) SelectDesignItems(targetItems);
         else ClearDesignItemSelection();
-        RefreshObjectTree(); SchedulePreviewRefresh(forceSettle: true);
+        RefreshObjectTree(); SchedulePreviewRefresh(true);
     }
 
     async Task<bool> LeavePatternCoasterAsync(string target)
@@ -280,7 +280,7 @@ partial class CadEditorViewModel
         {
             var body = CadTexts.Format("Template.Host.LeaveBody", _pcoName, TemplatePendingText(edit), TemplateKeptText("Template.Host.Kept.PatternCoaster", edit.Committed), target);
             var choice = await DeskPlateDialog.AskAsync(CadTexts["Template.Host.PendingTitle.PatternCoaster"], body,
-                "continue", CadTexts["Template.Host.ContinueFix"], [("discard", CadTexts.Format("Template.Host.DiscardAnd", target), "danger")], focusDefault: true);
+                "continue", CadTexts["Template.Host.ContinueFix"], [("discard", CadTexts.Format("Template.Host.DiscardAnd", target), "danger")]);
             // The dialog awaited while the edit could change; if another edit replaced it, leaving
             // is refused, and if it was closed meanwhile, leaving proceeds.
             if (!ReferenceEquals(edit, _pcoEdit)) return _pcoEdit is null;

@@ -52,7 +52,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // an error status on a newer panel.
             if (!ReferenceEquals(vm, _pcoPanel) || _pcoEvalKey != key) return;
             _pcoEvalKey = null;
-            vm.SetFailureStatus(e, localizedStatus: false);
+            vm.SetFailureStatus(e, false);
         }
     }
 

@@ -58,14 +58,13 @@ public sealed partial class CadEditorViewModel : ObservableObject
         }
         (CadVector3 envelopeMin, CadVector3 envelopeMax) = model.MeshEnvelope;
         bool scaled = map.IsScaled;
-        CadRigidTransform placement = model.Placement;
-        // Maps template-local millimetres into the item's frame. The pivot is subtracted only when
-        // the mapping is scaled, and x and y are divided by the placement scale, while z passes
-        // through unscaled before the rigid transform is applied.
+        CadRigidPose placement = model.Placement;
+        // Maps template-local millimetres through the model's placement into the item's frame,
+        // then through the world mapping.
         Vector3 own(double x, double y, double z)
         {
-            Vector3 local = new((float)((x - (scaled ? placement.Pivot.X : 0)) / placement.Scale), (float)((y - (scaled ? placement.Pivot.Y : 0)) / placement.Scale), (float)z);
-            return placement.Apply(local);
+            CadVector3 local = placement.Point(new CadVector3(x, y, z));
+            return map.Point(local.X, local.Y, local.Z);
         }
         List<ViewportDimension> items = new();
         List<ViewportReference> references = new();
@@ -75,21 +74,12 @@ public sealed partial class CadEditorViewModel : ObservableObject
         double inset = Math.Clamp(Math.Max(measured[0], Math.Max(measured[1], measured[2])) * 0.08, 3, 8);
         void dim(string id, string label, Vector3 a, Vector3 b, Vector3 outward, double value, bool resolved)
         {
-            items.Add(new ViewportDimension(id, ViewportDimension.Kind.Linear, new[] { a, b }, null, null, label, outward, value)
-            {
-                Inset = inset,
-                PartId = itemId,
-                Resolved = resolved
-            });
+            items.Add(new ViewportDimension(ViewportDimensionKind.Linear, a, b, outward, $"{label} {CstMm(value)}", id));
         }
         // Leader callouts carry text only, so their direction is zero and their value is 0.
         void hOut(string id, Vector3 anchor, Vector3 labelAt, string text)
         {
-            items.Add(new ViewportDimension(id, ViewportDimension.Kind.Leader, new[] { anchor, labelAt }, null, null, text, Vector3.Zero, 0)
-            {
-                Inset = inset,
-                PartId = itemId
-            });
+            items.Add(new ViewportDimension(ViewportDimensionKind.Diameter, anchor, labelAt, Vector3.Zero, text, id));
         }
         // Print view replaces every group with per-output bounding-box sizes and returns early, so
         // no group, path or reference dimensions are added in this mode.
@@ -108,22 +98,15 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 {
                     continue;
                 }
-                Vector3[] points = mesh.Vertices.Select(v => own(v.X, v.Y, v.Z)).ToArray();
+                Vector3[] points = mesh.Vertices.Select(v => own(v.Position.X, v.Position.Y, v.Position.Z)).ToArray();
                 Vector3 lo = new(points.Min(p => p.X), points.Min(p => p.Y), points.Min(p => p.Z));
                 Vector3 hi = new(points.Max(p => p.X), points.Max(p => p.Y), points.Max(p => p.Z));
                 var role = PatternCoasterRoleName(output.Role, "C");
                 void addOwn(string id, string label, Vector3 a, Vector3 b, Vector3 outward)
                 {
-                    items.Add(new ViewportDimension(id, ViewportDimension.Kind.Linear, new[] { a, b }, null, null, label, outward, 0)
-                    {
-                        // Each output gets its own fixed standoff and part tags, so dimensions of
-                        // different outputs can be told apart.
-                        Standoff = 26,
-                        Inset = inset,
-                        PartId = itemId,
-                        PartLabel = output.Label,
-                        PartRole = role
-                    });
+                    // Each output's dimensions carry its role, so dimensions of different outputs can
+                    // be told apart.
+                    items.Add(new ViewportDimension(ViewportDimensionKind.Linear, a, b, outward, $"{role} {label} {CstMm(Vector3.Distance(a, b))}", $"{output.Role}.{id}"));
                 }
                 // The three extents are laid along box edges on the bottom face (z = lo.Z). Each
                 // is pushed outward on a different side so the lines do not overlap.
@@ -131,7 +114,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 addOwn("print.y", UiTexts["PatternCoaster.Dim.Y"], new Vector3(hi.X, lo.Y, lo.Z), new Vector3(hi.X, hi.Y, lo.Z), new Vector3(standoff, 0, 0));
                 addOwn("print.z", UiTexts["PatternCoaster.Dim.Z"], new Vector3(lo.X, hi.Y, lo.Z), new Vector3(lo.X, hi.Y, hi.Z), new Vector3(-standoff, 0, 0));
             }
-            return new ViewportDimensionSet(itemId, group, printGroup, items, references);
+            return new ViewportDimensionSet(itemId, group, printGroup, items, references, null);
         }
         string groupLabel = UiTexts[group switch
         {
@@ -300,6 +283,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 references.Add(new ViewportReference(pts.Select(p => own(p.X, p.Y, p.Z)).ToArray(), path, full || wrap is null ? null : PatternCoasterWrapLabel(wrap)) { Tone = tone ?? (full ? null : "strong") });
             }
         }
-        return new ViewportDimensionSet(itemId, group, groupLabel, items, references);
+        return new ViewportDimensionSet(itemId, group, groupLabel, items, references, null);
     }
 }

@@ -413,7 +413,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                                 "PatternCoaster.Card.DetachBody",
                                 instance.SuiteName),
                             "detach",
-                            CadTexts["Template.Card.DetachConfirm"])
+                            CadTexts["Template.Card.DetachConfirm"], [])
                         != "detach")
                     {
                         return;
@@ -438,7 +438,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                                 "PatternCoaster.Card.DeleteBody",
                                 instance.SuiteName),
                             "suite",
-                            CadTexts["PatternCoaster.Card.Delete"])
+                            CadTexts["PatternCoaster.Card.Delete"], [])
                         != "suite")
                     {
                         return;
@@ -514,7 +514,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     CadTexts.Format(
                         "PatternCoaster.Card.DeleteBody", suite.SuiteName),
                     "suite",
-                    CadTexts["PatternCoaster.Card.Delete"])
+                    CadTexts["PatternCoaster.Card.Delete"], [])
                 != "suite")
             {
                 // Declining one set only skips that set; the remaining sets are still asked.

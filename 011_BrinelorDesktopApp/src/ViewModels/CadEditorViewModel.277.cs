@@ -232,7 +232,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                                    ? state
                                    : model!.Evidence.GetValueOrDefault(kind)
                                where record is not null
-                               select PatternCoasterEvidenceText(record, showCaption: true);
+                               select PatternCoasterEvidenceText(record, true);
                 detail = CadTexts.Format("PatternCoaster.Status.RealValue",
                     PatternCoasterStatusText(status, layer),
                     string.Join(CadTexts["PatternCoaster.Arg.ClauseSeparator"], evidence));
@@ -398,8 +398,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
             {
                 TemplateEditState.Building => "DeskPlate.State.Building",
                 TemplateEditState.Invalid => "Template.Host.State.Invalid",
-                TemplateEditState.Editing when edit.DraftErrors.Count > 0 => "DeskPlate.State.Uncommitted",
-                TemplateEditState.Editing or TemplateEditState.Applied => "DeskPlate.State.Pending",
+                TemplateEditState.Draft when edit.DraftErrors.Count > 0 => "DeskPlate.State.Uncommitted",
+                TemplateEditState.Draft or TemplateEditState.Stale => "DeskPlate.State.Pending",
                 _ => edit.CanUseCurrentResult ? "DeskPlate.State.Valid" : "DeskPlate.State.Failed",
             };
         // A block overrides every other state in the shown text.

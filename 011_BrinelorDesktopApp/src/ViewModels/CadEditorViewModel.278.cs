@@ -140,7 +140,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         }
         // 模型可读但未生成几何 → danger。
         if (model is not null && !pending && model.IsValid
-            && edit.State == TemplateEditState.Failed
+            && edit.State == TemplateEditState.Invalid
             && _pcoFailure is { } fail)
         {
             notices.Add(new DeskPlateNotice(PpNoticeKind.Danger,

@@ -16,7 +16,7 @@ namespace Brinelor.Desktop.App.ViewModels;
 public sealed partial class CadEditorViewModel : ObservableObject
 {
     private Brinelor.Desktop.Cad.BearingHousingLockBlock? _brhLockBlock;
-    private (Brinelor.Desktop.Cad.BearingHousingCandidate, TorviNia.Core.Templates.TemplateBuildTicket, IReadOnlyDictionary<string, TorviNia.Core.Templates.TemplateParameterValue>)? _brhAwait;
+    private (Brinelor.Desktop.Cad.BearingHousingCandidate Candidate, TorviNia.Core.Templates.TemplateBuildTicket Ticket, IReadOnlyDictionary<string, TorviNia.Core.Templates.TemplateParameterValue> Draft)? _brhAwait;
 
     private void RefreshBearingHousingPanel()
     {
@@ -41,8 +41,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
             : _brhAwait.HasValue ? BrhT("Design.BearingHousing.State.AwaitMigration")
             : CadTexts[edit.State == TemplateEditState.Building ? "DeskPlate.State.Building"
                 : edit.State == TemplateEditState.Invalid ? "Template.Host.State.Invalid"
-                : edit.State == TemplateEditState.Open ? edit.DraftErrors.Count > 0 ? "DeskPlate.State.Uncommitted" : "DeskPlate.State.Pending"
-                : edit.State == TemplateEditState.Changed ? "DeskPlate.State.Pending"
+                : edit.State == TemplateEditState.Draft ? edit.DraftErrors.Count > 0 ? "DeskPlate.State.Uncommitted" : "DeskPlate.State.Pending"
+                : edit.State == TemplateEditState.Stale ? "DeskPlate.State.Pending"
                 : edit.CanUseCurrentResult ? "DeskPlate.State.Valid" : "DeskPlate.State.Failed"];
         _brhHeader.Phase = CadTexts[edit.IsApplied ? "Template.Host.Phase.Editing" : "Template.Host.Phase.Preview"];
         _brhHeader.SuiteLine = BrhF("Design.BearingHousing.Panel.SuiteLine", _brhName, BearingHousingPresetOf(values),
@@ -216,14 +216,14 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 var location = shown == 1 ? BrhT("Design.BearingHousing.Panel.Locate")
                     : BrhF("Design.BearingHousing.Panel.LocateAt", TemplateFieldPlace(vm, BearingHousingIssueField(item)));
                 actions.Add(new DeskPlateAction(location, new AsyncRelayCommand(() => CorrectBearingHousingIssueAsync(item)),
-                    Unique(issue == 0 ? "Design.BearingHousing.Issue.Locate" : "Design.BearingHousing.Issue.Locate." + item.Code), Tone: "ghost"));
+                    Unique(issue == 0 ? "Design.BearingHousing.Issue.Locate" : "Design.BearingHousing.Issue.Locate." + item.Code), tone: "ghost"));
                 // Proposals are matched to errors by index, so this relies on the same ordering as
                 // errors. At most three fixes are shown per error.
                 foreach (var fix in proposals.Where(f => f.Item1 == issue).Select(f => f.Item2).Take(3))
                 {
                     actions.Add(new DeskPlateAction(BearingHousingFixLabel(fix),
                         new AsyncRelayCommand(() => ApplyBearingHousingFixAsync(fix)),
-                        Unique("Design.BearingHousing.Fix." + BearingHousingFixId(fix)), Tone: "soft"));
+                        Unique("Design.BearingHousing.Fix." + BearingHousingFixId(fix)), tone: "soft"));
                 }
             }
 
@@ -252,8 +252,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
                  && _brhFailure is { } bearingFailure)
         {
             notices.Add(new DeskPlateNotice(PpNoticeKind.Danger,
-                CadTexts.Format("Template.Host.OutputBlock.FieldCause", TemplateFieldPlace(vm, bearingFailure.Field),
-                    bearingFailure.Text()),
+                CadTexts.Format("Template.Host.OutputBlock.FieldCause", TemplateFieldPlace(vm, bearingFailure.Title),
+                    bearingFailure.Body()),
                 "Design.BearingHousing.Issue.Geometry"));
         }
 

@@ -175,7 +175,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     public void SelectPenHolderTarget(string target)
     {
         if (_penPanel is not { } panel || target is null
-            || !PenHolderParameterResolver.Targets(PenHolderValues()).Any(t => t.Target == target))
+            || !PenHolderParameterResolver.Targets(PenHolderValues()).Any(t => t.Id == target))
         {
             return;
         }
@@ -227,11 +227,11 @@ public sealed partial class CadEditorViewModel : ObservableObject
         }
 
         var targets = PenHolderParameterResolver.Targets(values);
-        if (_penTarget is null || targets.All(t => t.Target != _penTarget))
+        if (_penTarget is null || targets.All(t => t.Id != _penTarget))
         {
             // With no targets, FirstOrDefault yields the default element and its Target is stored
             // as-is.
-            _penTarget = targets.FirstOrDefault().Target;
+            _penTarget = targets.FirstOrDefault().Id;
         }
     }
 
@@ -320,7 +320,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // wins.
         foreach (var pending in _penQueuedSteps)
         {
-            begin[pending.Field] = pending.After;
+            begin[pending.Field] = pending.Value;
         }
         return begin;
     }

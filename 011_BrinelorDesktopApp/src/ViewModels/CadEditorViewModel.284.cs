@@ -1,11 +1,8 @@
 using System.Globalization;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Brinelor.Desktop.App;
-using Brinelor.Desktop.Cad.Ai;
 using Brinelor.Desktop.Localization;
 using TorviNia.AiClient;
-using TorviNia.Core.Draft;
-using TorviNia.Core.Drawing;
 using TorviNia.Core.Templates;
 using TorviNia.HostContracts;
 
@@ -453,6 +450,22 @@ public sealed partial class CadEditorViewModel
             done?.TrySetResult();
             edit.ReleaseStep(hold);
         }
+
+        // Earlier steps and the prior commit finish first; the step then goes on only while its
+        // edit, panel and queue generation are still the current ones.
+        async Task<bool> PenHolderStepStillCurrent(TemplateEditSession<CadPartSetTemplateInstance> stepEdit,
+            TemplateSettingsViewModel stepVm, string stepHold, long stepGeneration)
+        {
+            if (earlier is not null) await earlier.ConfigureAwait(true);
+            if (priorCommit is not null) await priorCommit.ConfigureAwait(true);
+            return ReferenceEquals(stepEdit, _penEdit) && ReferenceEquals(stepVm, _penPanel)
+                && stepGeneration == _penQueueGeneration;
+        }
+
+        // A click queued after this one on the same field owns that field now.
+        bool PenHolderHasNewer(string stepField, object stepToken) =>
+            _penQueuedSteps.SkipWhile(step => !ReferenceEquals(step.Token, stepToken)).Skip(1)
+                .Any(step => step.Field == stepField);
     }
 
 
@@ -547,8 +560,8 @@ public sealed partial class CadEditorViewModel
         var rebuild = edit != null && _penPanel != null && edit.DraftErrors.Count == 0 &&
                       _penDeferredDrafts.Count == 0 && !PenHolderQueueBusy &&
                       edit.State is
-                          TorviNia.Core.Templates.TemplateEditState.ModelReady or
-                          TorviNia.Core.Templates.TemplateEditState.Clean;
+                          TorviNia.Core.Templates.TemplateEditState.Draft or
+                          TorviNia.Core.Templates.TemplateEditState.Stale;
         if (rebuild)
         {
             SchedulePenHolderBuild();

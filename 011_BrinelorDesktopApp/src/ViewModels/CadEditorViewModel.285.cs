@@ -199,7 +199,7 @@ public sealed partial class CadEditorViewModel
         // The rebuild is started before EndEdit, while the session still reports the applied or
         // stepped state. A draft with errors skips the rebuild.
         if (edit.DraftErrors.Count == 0 &&
-            (edit.State is TemplateEditState.Applied or TemplateEditState.SteppedWhileEditing))
+            (edit.State is TemplateEditState.Draft or TemplateEditState.Stale))
         {
             RebuildPenHolderAsync();
         }
@@ -473,7 +473,7 @@ public sealed partial class CadEditorViewModel
 
         // The result is taken before commit so that selection and commit refer to the same
         // instance.
-        var result = edit.RequireCurrentResult();
+        var result = edit.RequireCurrentResult(false);
         CommitPenHolder(result, prepared, ticket);
         _penPanel!.IsApplied = true;
         edit.EndEdit();

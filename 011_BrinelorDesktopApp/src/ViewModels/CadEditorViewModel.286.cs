@@ -162,7 +162,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // the Failed state. The method still returns true without a key, because the item belongs
         // to this edit.
         var key = edit.DraftErrors.Keys.FirstOrDefault()
-            ?? (edit.State == TemplateEditState.Failed ? _penFailure?.Key : null);
+            ?? (edit.State == TemplateEditState.Invalid ? _penFailure?.Key : null);
         if (key != null)
             PenHolderLocate(key);
         return true;

@@ -9,7 +9,7 @@ namespace Brinelor.Desktop.App.ViewModels;
 public sealed partial class CadEditorViewModel : ObservableObject
 {
 
-    private static IDesktopLocalizationService UiTexts { get; } = App.GetRequiredService<IDesktopLocalizationService>();
+    private static IDesktopLocalizationService UiTexts { get; } = App.GetLanguageContext().Texts;
 
     /// <summary>
     /// Builds the pen-holder on-surface dimensions from the evaluated pen-holder
@@ -130,7 +130,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 caption = UiTexts["PenHolder.Dim.Group.Structure"];
                 // The wall note uses the mid-wall ring at half the wall thickness, so the anchor
                 // lies inside the wall material.
-                var (point, _) = PenSpan(outline.Ring(model.Tw / 2), longest: true);
+                var (point, _) = OutlineExtremes(outline.Ring(model.Tw / 2), true);
                 Note("structure.wall", (point.X - 6, point.Y, model.TopAt(point.X, point.Y)),
                     (point.X - 12, point.Y - 6, model.TopAt(point.X, point.Y) + 4),
                     UiTexts.Format("PenHolder.Dim.Wall", PenHolderParameterResolver.F(model.Tw)));
@@ -150,7 +150,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
 
                 if (model.Rim is { } rim)
                 {
-                    var (_, point2) = PenSpan(outline.Ring(0), longest: true);
+                    var (_, point2) = OutlineExtremes(outline.Ring(0), true);
                     Note("structure.rim", (point2.X, point2.Y, model.TopAt(point2.X, point2.Y) + rim.K),
                         (point2.X + 6, point2.Y + 6, model.TopAt(point2.X, point2.Y) + rim.K + 4),
                         UiTexts.Format("PenHolder.Dim.Rim", PenHolderParameterResolver.F(rim.K)));
@@ -165,7 +165,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 // A missing or zero rib count leaves out the rib note.
                 if (measurements.TryGetValue("ribs.count", out var ribs) && ribs > 0)
                 {
-                    var (_, point2) = PenSpan(outline.Ring(0), longest: false);
+                    var (_, point2) = OutlineExtremes(outline.Ring(0), false);
                     Note("structure.ribs", (point2.X, point2.Y, h * 0.45), (point2.X + 6, point2.Y - 6, (h * 0.45) + 4),
                         UiTexts.Format("PenHolder.Dim.Ribs",
                             PenHolderParameterResolver.F(PenHolderParameterResolver.N(instance.Parameters, "ribW")),
@@ -177,8 +177,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 if (model.Notch is { } notch)
                 {
                     Add("structure.notchW", UiTexts["PenHolder.Dim.NotchW"],
-                        (notch.Offset - (notch.Width / 2), outer.Y0, notch.TrayHeight),
-                        (notch.Offset + (notch.Width / 2), outer.Y0, notch.TrayHeight),
+                        (notch.Offset - (notch.Width / 2), outer.Y0, notch.Top),
+                        (notch.Offset + (notch.Width / 2), outer.Y0, notch.Top),
                         (0, -off * 0.5, 0), notch.Width, false);
                     var nx = notch.Offset + (notch.Width / 2) + 2;
                     // The notch depth caption shows the depth above the floor, notch bottom minus
@@ -186,7 +186,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     Add("structure.notchD",
                         UiTexts.Format("PenHolder.Dim.NotchD",
                             PenHolderParameterResolver.F(Math.Round(notch.Bottom - tf, 2))),
-                        (nx, outer.Y0, notch.Bottom), (nx, outer.Y0, notch.TrayHeight),
+                        (nx, outer.Y0, notch.Bottom), (nx, outer.Y0, notch.Top),
                         (off * 0.3, 0, 0), notch.Depth, false);
                 }
                 break;
@@ -240,8 +240,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
             {
                 caption = UiTexts["PenHolder.Dim.Group.Overall"];
                 var ring = outline.Ring(0);
-                var (p1, p2) = PenSpan(ring, longest: false);
-                var (q1, q2) = PenSpan(ring, longest: true);
+                var (p1, p2) = OutlineExtremes(ring, false);
+                var (q1, q2) = OutlineExtremes(ring, true);
                 // The front edge comes from the mesh when it was measured, so the width line
                 // clears parts that stick out past the outline.
                 var y = measurements.TryGetValue("mesh.minY", out var meshY) ? meshY : outer.Y0;
@@ -304,13 +304,30 @@ public sealed partial class CadEditorViewModel : ObservableObject
         refs.AddRange(PenHolderReferences(model, reference?.Invoke(instance.InstanceId) ??
             PenHolderParameterResolver.E(instance.Parameters, "refKind")).Select(r => new ViewportReference(
             Ring(r.Points), r.Closed, r.Name)));
-        return new ViewportDimensionSet(itemId, group, caption, items, refs);
+        return new ViewportDimensionSet(itemId, group, caption, items, refs, null);
 
+        // A fixed value shows the nominal number; otherwise the measured world length is shown,
+        // with the nominal value appended when the item is scaled.
         void Add(string suffix, string? name, (double, double, double) p0, (double, double, double) p1,
             (double, double, double)? labelOffset = null, double? value = null, bool fixedValue = false)
-            => items.Add(new ViewportDimension(itemId, group + "/" + suffix, name,
-                World(p0.Item1, p0.Item2, p0.Item3), World(p1.Item1, p1.Item2, p1.Item3),
-                labelOffset is { } o ? Knot(p0, o) : null, value, fixedValue, scaled));
+        {
+            var start = World(p0.Item1, p0.Item2, p0.Item3);
+            var end = World(p1.Item1, p1.Item2, p1.Item3);
+            var label = value is not { } nominal ? name ?? ""
+                : $"{name} {PenMm(fixedValue ? nominal : Vector3.Distance(start, end))} mm"
+                    + (scaled && !fixedValue ? UiTexts.Format("Template.Dim.ScaledSuffix", PenMm(nominal)) : "");
+            items.Add(new ViewportDimension(ViewportDimensionKind.Linear, start, end,
+                labelOffset is { } o ? Knot(p0, o) : Vector3.Zero, label, group + "/" + suffix));
+        }
+
+        Vector3 World(double x, double y, double z) => map.Point(x, y, z);
+
+        // The label offset is mapped like the points, so it follows the item's pose.
+        Vector3 Knot((double, double, double) at, (double, double, double) offset)
+            => World(at.Item1 + offset.Item1, at.Item2 + offset.Item2, at.Item3 + offset.Item3) - World(at.Item1, at.Item2, at.Item3);
+
+        Vector3[] Ring(IEnumerable<(double, double, double)> points)
+            => points.Select(p => World(p.Item1, p.Item2, p.Item3)).ToArray();
 
         // A note is a dimension from the anchor to the label point, with the text as its name and
         // no value.
@@ -395,6 +412,35 @@ public sealed partial class CadEditorViewModel : ObservableObject
         foreach (var reference in cells)
         {
             yield return reference;
+        }
+
+        // A cell's centre on the floor plane.
+        (double X, double Y) Point(PenHolderCell cell) => (cell.Xc, cell.Ym);
+
+        // Pens standing in a row across the cell: each is its 140 tall axis plus its 10 wide top
+        // ring; only the first pen of a labelled band carries the label.
+        IEnumerable<((double, double, double)[] Points, bool Closed, string Name)> Band(PenHolderCell cell, int count, bool labelled)
+        {
+            for (var i = 0; i < count; i++)
+            {
+                var x = cell.X0 + ((i + 1) * cell.Width / (count + 1));
+                yield return ([(x, cell.Ym, 0), (x, cell.Ym, 140)], false,
+                    labelled && i == 0 ? UiTexts["PenHolder.Dim.Reference.Pen"] : null!);
+                yield return (Enumerable.Range(0, 16).Select(k => (x + (5 * Math.Cos(k * Math.PI / 8)), cell.Ym + (5 * Math.Sin(k * Math.PI / 8)), 140d)).ToArray(), true, null!);
+            }
+        }
+
+        // A w x d x h box standing on the floor at (x, y): bottom and top rings plus the four
+        // vertical edges; the label goes on the bottom ring.
+        IEnumerable<((double, double, double)[] Points, bool Closed, string Name)> Box(double x, double y, double w, double d, double h, string label)
+        {
+            (double X, double Y)[] corners = [(x - (w / 2), y - (d / 2)), (x + (w / 2), y - (d / 2)), (x + (w / 2), y + (d / 2)), (x - (w / 2), y + (d / 2))];
+            yield return (corners.Select(c => (c.X, c.Y, 0d)).ToArray(), true, label);
+            yield return (corners.Select(c => (c.X, c.Y, h)).ToArray(), true, null!);
+            foreach (var c in corners)
+            {
+                yield return ([(c.X, c.Y, 0), (c.X, c.Y, h)], false, null!);
+            }
         }
 
         PenHolderCell? Cell(string region) =>

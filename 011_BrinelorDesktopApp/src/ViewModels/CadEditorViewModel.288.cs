@@ -64,7 +64,7 @@ namespace Brinelor.Desktop.App.ViewModels
 			// A geometry failure is shown only when the parameters themselves pass validation and
 			// the edit is in the error state. Otherwise the rule issues above already explain the
 			// problem.
-			if (model.IsValid && edit.State == TemplateEditState.Error && _penFailure is var tuple && tuple.HasValue)
+			if (model.IsValid && edit.State == TemplateEditState.Invalid && _penFailure is var tuple && tuple.HasValue)
 			{
 				// The cause is a delegate so its text is produced in the current language each
 				// time the panel refreshes.

@@ -198,6 +198,9 @@ public sealed partial class CadEditorViewModel : ObservableObject
 
         // The joint rule value is fixed at 0.6 and does not come from the parameters.
         vm.SetBlock("joints-note", structure == "S01" ? null : PenNote("joints-note", PpNoticeKind.Info, CadTexts.Format("PenHolder.Panel.JointsRule", PenHolderParameterResolver.F(0.6))));
+
+        // A ring as the map's flat x0, y0, x1, y1, ... list.
+        static double[] pdf(IEnumerable<TorviNia.Core.Models.CadVector2> ring) => ring.SelectMany(p => new[] { p.X, p.Y }).ToArray();
     }
 
     private static string PenCellTag(PenHolderCell cell) => UiTexts[cell.Kind switch { "whole" => "PenHolder.Panel.Tag.Whole", "lock" => "PenHolder.Panel.Tag.Locked", "tray" => "PenHolder.Panel.Tag.Tray", _ => "PenHolder.Panel.Tag.Rest" }];

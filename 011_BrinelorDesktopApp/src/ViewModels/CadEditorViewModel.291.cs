@@ -11,7 +11,6 @@ using Brinelor.Desktop.Workspace;
 using TorviNia.Core.Models;
 using TorviNia.Core.Templates;
 using TorviNia.Geometry.Templates.PhotoPlaque;
-using CadTexts = Brinelor.Desktop.Localization.Texts;
 
 namespace Brinelor.Desktop.App.ViewModels;
 

@@ -8,7 +8,6 @@ using TorviNia.Core.Models;
 using TorviNia.Core.Templates;
 using TorviNia.Geometry.Templates;
 using TorviNia.Geometry.Templates.PhotoPlaque;
-using TorviNia.Ai.Contracts;
 using Brinelor.Desktop.AiCad;
 using Brinelor.Desktop.Cad;
 using Brinelor.Desktop.Jobs;
@@ -111,13 +110,17 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // read it, so each new case must set it first.
         string groupLabel;
         static Vector3 V((double X, double Y, double Z) point) => new((float)point.X, (float)point.Y, (float)point.Z);
+        // Member-space points go through the member's pose, then the item's world mapping.
+        Vector3 W(string member, (double X, double Y, double Z) point) => M(Vector3.Transform(V(point), frames[member].Matrix));
+        Vector3 M(Vector3 point) => map.Point(point.X, point.Y, point.Z);
         void Dim(string key, string label, string member, (double X, double Y, double Z) from, (double X, double Y, double Z) to,
             (double X, double Y, double Z) offset, double value, bool precise) =>
-            items.Add(new ViewportDimension(itemId, group, $"{itemId}.{member}.{key}", groupLabel, label,
-                V(from), V(to), V(offset), PhotoPlaqueWrapLabel(label)) { Precise = precise });
+            items.Add(new ViewportDimension(ViewportDimensionKind.Linear, W(member, from), W(member, to),
+                W(member, (from.X + offset.X, from.Y + offset.Y, from.Z + offset.Z)) - W(member, from),
+                PhotoPlaqueWrapLabel($"{label} {(precise ? PlqMm3(value) : PlqMm(value))} mm"), $"{itemId}.{member}.{key}"));
         void Note(string key, string member, (double X, double Y, double Z) from, (double X, double Y, double Z) to, string text) =>
-            items.Add(new ViewportDimension(itemId, group, $"{itemId}.{member}.{key}", groupLabel, text,
-                V(from), V(to), null));
+            items.Add(new ViewportDimension(ViewportDimensionKind.Diameter, W(member, from), W(member, to), Vector3.Zero,
+                PhotoPlaqueWrapLabel(text), $"{itemId}.{member}.{key}"));
         // Print-style views ignore the group. They return one box per output and never add
         // references or the path note.
         if (viewMode is "print" or "flat" or "thick" or "back")
@@ -131,15 +134,15 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     // A missing member matrix falls back to identity, so the box is measured in
                     // the output's own space.
                     Matrix4x4 own = PhotoPlaqueMemberMatrix(output, model, viewMode, progress, outputs) ?? Matrix4x4.Identity;
-                    Vector3[] points = [.. output.Mesh.Vertices.Select(vertex => Vector3.Transform(vertex.Position, own))];
+                    Vector3[] points = [.. output.Mesh.Vertices.Select(vertex => Vector3.Transform(V((vertex.Position.X, vertex.Position.Y, vertex.Position.Z)), own))];
                     Vector3 min = new(points.Min(p => p.X), points.Min(p => p.Y), points.Min(p => p.Z));
                     Vector3 max = new(points.Max(p => p.X), points.Max(p => p.Y), points.Max(p => p.Z));
                     // The role string is part of the dimension key. Two outputs that map to the
                     // same role would produce duplicate keys.
                     string role = PhotoPlaqueRoleName(output.Role, "P");
                     void Roll(string key, string label, Vector3 from, Vector3 to, Vector3 offset) =>
-                        items.Add(new ViewportDimension(itemId, group, $"{itemId}.{role}.{key}", groupLabel, label,
-                            from, to, offset, PhotoPlaqueWrapLabel(label), Assembly: assemblyView, Role: role) { Precise = true });
+                        items.Add(new ViewportDimension(ViewportDimensionKind.Linear, M(from), M(to), M(from + offset) - M(from),
+                            PhotoPlaqueWrapLabel($"{role} {label} {PlqMm3(Vector3.Distance(from, to))} mm"), $"{itemId}.{role}.{key}"));
                     Roll("print.x", UiTexts["PhotoPlaque.Dim.X"], new Vector3(min.X, min.Y, min.Z), new Vector3(max.X, min.Y, min.Z), new Vector3(0, -printLocate, 0));
                     Roll("print.y", UiTexts["PhotoPlaque.Dim.Y"], new Vector3(max.X, min.Y, min.Z), new Vector3(max.X, max.Y, min.Z), new Vector3(printLocate, 0, 0));
                     Roll("print.z", UiTexts["PhotoPlaque.Dim.Z"], new Vector3(min.X, max.Y, min.Z), new Vector3(min.X, max.Y, max.Z), new Vector3(-printLocate, 0, 0));

@@ -48,7 +48,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         try { file = await PickTemplateImageFileAsync(); }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException or InvalidDataException)
         {
-            vm.SetFailureStatus(ex, error: false);
+            vm.SetFailureStatus(ex, false);
             return;
         }
         // Ownership is checked again after the picker returns, since the dialog may have stayed

@@ -311,7 +311,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             return;
         }
 
-        SchedulePreviewRefresh(selectVisible: true);
+        SchedulePreviewRefresh(true);
         RefreshPhotoPlaquePanel();
     }
 

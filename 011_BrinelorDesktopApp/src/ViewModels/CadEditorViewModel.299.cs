@@ -297,7 +297,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // errors.
         var invalid = !displayed.HasValue
                       && !edit.CanUseCurrentResult
-                      && (edit.DraftErrors.Count > 0 || edit.State == TemplateEditState.Broken);
+                      && (edit.DraftErrors.Count > 0 || edit.State == TemplateEditState.Invalid);
         if (!_plqTranslucent && !invalid)
             return snapshot;
         return snapshot with { RenderMeshes = render, PreviewTriangles = preview };

@@ -8,9 +8,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using TorviNia.Core.Models;
 using TorviNia.Core.Templates;
 using TorviNia.Geometry.Templates.PictureFrame;
-using Brinelor.Desktop.App.Cad;
-using Brinelor.Desktop.App.I18n;
-using Brinelor.Desktop.App.Shell;
 
 namespace Brinelor.Desktop.App.ViewModels;
 
@@ -27,7 +24,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // La demande intermediaire a ete coalescée: une seule evaluation ulterieure
         // doit representer l'etat retenu final.
         var final = edit.DraftErrors.Count == 0 && _pfrDeferredDrafts.Count == 0 && !PictureFrameQueueBusy &&
-            edit.State is TemplateEditState.Pristine or TemplateEditState.Unchanged;
+            edit.State is TemplateEditState.Draft or TemplateEditState.Stale;
         // Only a clean, settled state with no draft errors, no deferred drafts and an idle queue
         // counts as final. Anything else just refreshes the panel and leaves the build to whatever
         // is still pending.
@@ -77,7 +74,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         var device = PictureFrameCurrentDevice();
         PictureFrameSuggestion plan;
         try { plan = await Task.Run(() => PictureFrameServices.Suggest(_cadModelingService, before, device)); }
-        catch (Exception exc) when (exc is InvalidOperationException or ArgumentException) { vm.SetFailureStatus(exc, showConflict: false); return; }
+        catch (Exception exc) when (exc is InvalidOperationException or ArgumentException) { vm.SetFailureStatus(exc, false); return; }
         // The await can outlive the session or the panel; a result computed for a replaced edit is
         // dropped.
         if (!ReferenceEquals(edit, _pfrEdit) || !ReferenceEquals(vm, _pfrPanel)) return;
@@ -222,7 +219,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             edit.ResolveDraft(draft.Field);
             if (!RestoreCommittedIfUnchanged(edit, PictureFrameValues(), edit.Committed?.Parameters)) SchedulePictureFrameBuild();
             RefreshViewportDimensions();
-            SchedulePreviewRefresh(immediate: true);
+            SchedulePreviewRefresh(true);
         }
         UpdatePictureFrameEligibility();
         RefreshPictureFramePanel();
@@ -237,7 +234,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // Sans rafraichir l'instantane local, le quadrillage et l'elevation gardent
         // la precedente.
         RefreshViewportDimensions();
-        SchedulePreviewRefresh(immediate: true);
+        SchedulePreviewRefresh(true);
     }
 
     private void DropPictureFrameDiagnosticForRawInput()
@@ -253,7 +250,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     {
         if (_pfrEdit is not { } edit) return;
         // The rebuild starts before EndEdit and is not awaited.
-        if (edit.DraftErrors.Count == 0 && edit.State is TemplateEditState.Pristine or TemplateEditState.Unchanged)
+        if (edit.DraftErrors.Count == 0 && edit.State is TemplateEditState.Draft or TemplateEditState.Stale)
             _ = RebuildPictureFrameAsync();
         edit.EndEdit();
     }
@@ -330,7 +327,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private void ApplyPictureFrame()
     {
         if (_pfrCandidate is not { } candidate || _pfrTicket is not { } ticket || _pfrEdit is not { } edit) return;
-        var result = edit.RequireCurrentResult();
+        var result = edit.RequireCurrentResult(false);
         CommitPictureFrame(result, candidate, ticket, null);
         // When no output has the focus role, selection falls back to the first output, so Outputs
         // must not be empty.

@@ -306,7 +306,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         TemplateEditState.Invalid => "Template.Host.State.Invalid",
         TemplateEditState.Draft => edit.DraftErrors.Count > 0 ?
         "DeskPlate.State.Uncommitted" : "DeskPlate.State.Pending",
-        TemplateEditState.Applied => "DeskPlate.State.Pending",
+        TemplateEditState.Stale => "DeskPlate.State.Pending",
         _ => edit.CanUseCurrentResult ? "DeskPlate.State.Valid" :
         "DeskPlate.State.Failed"
       };

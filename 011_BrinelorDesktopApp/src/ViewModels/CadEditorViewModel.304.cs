@@ -53,7 +53,7 @@ private void RefreshPictureFrameIssues(TemplateSettingsViewModel vm,IReadOnlyDic
     }else if(pending)single.Add(new(PpNoticeKind.Info,CadTexts["PictureFrame.Panel.Evaluating"],"Design.PictureFrame.Issue.Evaluating"));
     // The geometry failure is shown only when the model is valid and the edit succeeded, so it
     // never sits alongside parameter errors that would explain the same failure.
-    if(model!=null&&!pending&&model.IsValid&&edit.State==TemplateEditState.Success&&_pfrFailure is {} shownFailure)
+    if(model!=null&&!pending&&model.IsValid&&edit.State==TemplateEditState.Invalid&&_pfrFailure is {} shownFailure)
         single.Add(new(PpNoticeKind.Danger,CadTexts.Format("Template.Host.OutputBlock.FieldCause",
             TemplateFieldPlace(vm,shownFailure.field),shownFailure.lines()),"Design.PictureFrame.Issue.Geometry"));
     // Warnings come before infos. The dormant note is left out here and shown in the issues block

@@ -6,7 +6,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 
 using Brinelor.Desktop.App.Controls;
-using Brinelor.Desktop.App.Ui;
 using Brinelor.Desktop.Localization;
 
 using TorviNia.Core.Templates;

@@ -126,6 +126,20 @@ namespace Brinelor.Desktop.App.ViewModels
             return subPhrase ?? (null, false);
         }
 
+        // Joins split parts when every part resolves: a merge over the separator wins first; a
+        // join whose parts are not all translations is kept only as the first fallback.
+        static string PictureFrameSentence(string[] parts, string separator, Func<string[], string> join, bool keepFallback, ref string fallback)
+        {
+            if (parts is null || parts.Length <= 1) return null;
+            if (separator is not null && PictureFrameMergedSplit(parts, separator) is { } merged) return join(merged);
+            var tagged = parts.Select(PictureFramePart).ToArray();
+            if (!tagged.All(i => i.Ok)) return null;
+            var composed = join(tagged.Select(i => i.Value).ToArray());
+            if (tagged.All(i => i.Translated)) return composed;
+            if (keepFallback && fallback is null) fallback = composed;
+            return null;
+        }
+
         static string[] PictureFrameMergedSplit(string[] parts, string separator)
         {
             var n = parts.Length;

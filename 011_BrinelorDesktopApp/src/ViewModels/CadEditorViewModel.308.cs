@@ -116,7 +116,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // panel must not receive another session's error.
             if (ReferenceEquals(edit, _pclEdit))
             {
-                _pclPanel?.SetFailureStatus(exception, shown: true);
+                _pclPanel?.SetFailureStatus(exception, true);
             }
         }
     }
@@ -129,7 +129,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         }
         // The commit must happen before the panel is marked applied and the edit is ended.
         // CommitPlantClip reads _pclEdit and calls ConfirmCommitted on it.
-        var result = _pclEdit.RequireCurrentResult();
+        var result = _pclEdit.RequireCurrentResult(false);
         CommitPlantClip(result, _pclCandidate, _pclTicket, null);
         _pclPanel!.IsApplied = true;
         _pclEdit.EndEdit();
@@ -157,7 +157,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // A different style, or a different set of output roles, counts as a member change.
             // The roles are sorted first, so the same roles in another order do not count.
             var membersChanged = previous is not null
-                && (PlantClipParameterResolver.EnumValue(previous.Parameters, "style") != PlantClipParameterResolver.EnumValue(result.Parameters, "style")
+                && (PlantClipParameterResolver.E(previous.Parameters, "style") != PlantClipParameterResolver.E(result.Parameters, "style")
                     || !previous.Outputs.Select(o => o.Role).Order().SequenceEqual(result.Outputs.Select(o => o.Role).Order()));
             // A new generator version or a different "id.log" value also forces a fresh edit
             // identity, the same as a member change.
@@ -190,8 +190,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
     internal static Func<string> PlantClipMembersNote(
         CadPartSetTemplateInstance before, CadPartSetTemplateInstance after)
     {
-        var style = PlantClipParameterResolver.EnumValue(after.Parameters, "style");
-        var retiredStyle = PlantClipParameterResolver.EnumValue(before.Parameters, "style");
+        var style = PlantClipParameterResolver.E(after.Parameters, "style");
+        var retiredStyle = PlantClipParameterResolver.E(before.Parameters, "style");
         var parts = new List<Func<string>>();
         foreach (var output in after.Outputs)
         {

@@ -193,7 +193,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
 			note = CadTexts["Template.Host.OutputBlock.Building"];
 			hasProblem = false;
 		}
-		else if (edit.State == TemplateEditState.Failed && _pclFailure is (var location, var message, _))
+		else if (edit.State == TemplateEditState.Invalid && _pclFailure is (var location, var message, _))
 		{
 			note = CadTexts.Format("Template.Host.OutputBlock.FailureFull", CadTexts.Format("Template.Host.OutputBlock.FieldCause", TemplateFieldPlace(_pclPanel, location), TemplateTrimSentence(message())));
 			hasProblem = location is not null;
@@ -219,7 +219,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
 		}
 		// The first draft error takes precedence; the failure location is used only when the state
 		// is Failed.
-		var location = edit.DraftErrors.Keys.FirstOrDefault() ?? (edit.State == TemplateEditState.Failed ? _pclFailure?.Location : null);
+		var location = edit.DraftErrors.Keys.FirstOrDefault() ?? (edit.State == TemplateEditState.Invalid ? _pclFailure?.Location : null);
 		if (location is not null)
 		{
 			PlantClipLocate(location);
@@ -333,7 +333,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
 
 	private async Task AskLeavePlantClipAsync(Guid[] targetItems)
 	{
-		var answer = await DeskPlateDialog.AskAsync(CadTexts["Template.Host.PendingTitle.PlantClip"], CadTexts["PlantClip.Host.SwitchBody"], "continue", CadTexts["Template.Host.ContinueFix"], destructive: ("discard", CadTexts["Template.Host.DiscardSwitch"], "danger"));
+		var answer = await DeskPlateDialog.AskAsync(CadTexts["Template.Host.PendingTitle.PlantClip"], CadTexts["PlantClip.Host.SwitchBody"], "continue", CadTexts["Template.Host.ContinueFix"], [("discard", CadTexts["Template.Host.DiscardSwitch"], "danger")]);
 		if (answer != "discard")
 		{
 			return;
@@ -365,7 +365,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
 				body,
 				"continue",
 				CadTexts["Template.Host.ContinueFix"],
-				destructive: ("discard", CadTexts.Format("Template.Host.DiscardAnd", target), "danger"));
+				[("discard", CadTexts.Format("Template.Host.DiscardAnd", target), "danger")]);
 			// Another flow may have replaced or closed the session while the dialog was open;
 			// leaving counts as done only if no session remains.
 			if (!ReferenceEquals(edit, _pclEdit))
@@ -562,7 +562,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
 			if (ReferenceEquals(vm, _pclPanel) && _pclEvalKey == key)
 			{
 				_pclEvalKey = null;
-				vm.SetFailureStatus(ex, showProblem: false);
+				vm.SetFailureStatus(ex, false);
 			}
 		}
 	}

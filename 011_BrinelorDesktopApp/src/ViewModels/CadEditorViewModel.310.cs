@@ -104,12 +104,17 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 var own = output.Role == "closure" ? ownClosure : ownBody;
                 // Vertices are moved into the owning member's frame before the bounds are taken,
                 // so each print span reads in that member's axes rather than in world space.
-                var local = mesh.Vertices.Select(v => Vector3.Transform(new Vector3(v.X, v.Y, v.Z), own)).ToArray();
+                var local = mesh.Vertices.Select(v => Vector3.Transform(new Vector3((float)v.Position.X, (float)v.Position.Y, (float)v.Position.Z), own)).ToArray();
                 var lo = new Vector3(local.Min(v => v.X), local.Min(v => v.Y), local.Min(v => v.Z));
                 var hi = new Vector3(local.Max(v => v.X), local.Max(v => v.Y), local.Max(v => v.Z));
                 var label = PlantClipRoleName(output.Role, model.Style);
-                void PrintSpan(string tail, string text, Vector3 a, Vector3 b, Vector3 vOff) => items.Add(new ViewportDimension{
-                        Id = "print." + tail, Label = text, Start = a, End = b, Parent = itemId, OwnerItemId = instance.ItemId, MemberRole = output.Role, OutputRole = output.Role, SortOrder = items.Count, LabelOffset = vOff, Axis = TemplateWorldMapping.Transform(TemplateWorldMapping.Normalize(b - a), map.Rotation), Labelled = scaled, GroupLabel = label, SelectableLabel = UiTexts.ReferenceFeatureLabel("PlantClipDimension", label, output.Description), SelectableNote = UiTexts.ReferenceFeatureNote("PlantClipDimension", output.Description), OutputFrame = TemplateWorldMapping.PoseMatrix(output.Frame), OutputMesh = output.Mesh });
+                void PrintSpan(string tail, string text, Vector3 a, Vector3 b, Vector3 vOff)
+                {
+                    var start = map.Point(a.X, a.Y, a.Z);
+                    var end = map.Point(b.X, b.Y, b.Z);
+                    items.Add(new ViewportDimension(ViewportDimensionKind.Linear, start, end, map.Point(a.X + vOff.X, a.Y + vOff.Y, a.Z + vOff.Z) - start,
+                        UiTexts.Format("PlantClip.Dim.PrintValue", label, text, PcMm(Vector3.Distance(start, end))), "print." + tail + "." + output.Role));
+                }
                 // The three spans share the low corner as a chain: X along the bottom, then Y up
                 // the high-X edge, then Z up from the high-Y edge. Each label is pushed outward on
                 // its own side.
@@ -117,7 +122,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 PrintSpan("y", UiTexts["PlantClip.Dim.Y"], new Vector3(hi.X, lo.Y, lo.Z), new Vector3(hi.X, hi.Y, lo.Z), new Vector3(print, 0, 0));
                 PrintSpan("z", UiTexts["PlantClip.Dim.Z"], new Vector3(lo.X, hi.Y, lo.Z), new Vector3(lo.X, hi.Y, hi.Z), new Vector3(-print, 0, 0));
             }
-            return new ViewportDimensionSet(itemId, group, name, items, refs);
+            return new ViewportDimensionSet(itemId, group, name, items, refs, null);
         }
 
         // The explode view always shows the overall group, whatever group was asked for.
@@ -130,18 +135,32 @@ public sealed partial class CadEditorViewModel : ObservableObject
         var zWeb = E.B;
         var zWind = E.B / 2;
         var refs3 = model.References;
+        // A point goes through its member frame (the body's by default) or, when measured locally,
+        // through the placement only, and then through the world mapping.
+        Vector3 W((double X, double Y, double Z) p, Matrix4x4? measuredFrame, bool measuredLocal)
+        {
+            if (measuredLocal)
+            {
+                var placed = placement.Point(new CadVector3(p.X, p.Y, p.Z));
+                return map.Point(placed.X, placed.Y, placed.Z);
+            }
+            var own = TransformPoint(p.X, p.Y, p.Z, measuredFrame ?? ownBody);
+            return map.Point(own.X, own.Y, own.Z);
+        }
+        // The label shows the measured distance; when scaled it adds the nominal value.
         void Span(string id, string text, (double X, double Y, double Z) a, (double X, double Y, double Z) b,
-            (double X, double Y, double Z) vOff, double measured, Matrix4x4? measuredFrame, bool measuredLocal) => items.Add(
-            new ViewportDimension{ Id = id, Label = text, Parent = itemId, OwnerItemId = instance.ItemId,
-                SortOrder = items.Count, Start = new(TemplateWorldMapping.Point(scaled, (float)a.X, (float)a.Y, (float)a.Z)),
-                End = new(TemplateWorldMapping.Point(scaled, (float)b.X, (float)b.Y, (float)b.Z)), LabelOffset = new(TemplateWorldMapping.Span(scaled, (float)vOff.X, (float)vOff.Y, (float)vOff.Z)),
-                Measured = measured, MeasuredFrame = measuredFrame, MeasuredLocal = measuredLocal,
-                Axis = Step(new((float)(b.X-a.X), (float)(b.Y-a.Y), (float)(b.Z-a.Z))), Labelled = scaled,
-                GroupLabel = title, SelectableLabel = UiTexts.ReferenceFeatureLabel("PlantClipDimension", title, text),
-                SelectableNote = UiTexts.ReferenceFeatureNote("PlantClipDimension", text) });
+            (double X, double Y, double Z) vOff, double measured, Matrix4x4? measuredFrame, bool measuredLocal)
+        {
+            var start = W(a, measuredFrame, measuredLocal);
+            var end = W(b, measuredFrame, measuredLocal);
+            items.Add(new ViewportDimension(ViewportDimensionKind.Linear, start, end, W((a.X + vOff.X, a.Y + vOff.Y, a.Z + vOff.Z), measuredFrame, measuredLocal) - start,
+                PlantClipWrapLabel(UiTexts.Format(measuredLocal ? "PlantClip.Dim.RefValue" : "PlantClip.Dim.Value", text, PcMm(Vector3.Distance(start, end)))
+                    + (scaled ? UiTexts.Format("Template.Dim.ScaledSuffix", PcMm(measured)) : "")), id));
+        }
         // A labelled leader from a point to its note, with no measured value.
         void Leader(string id, (double X, double Y, double Z) a, (double X, double Y, double Z) b, string text,
-            Matrix4x4? measuredFrame, bool measuredLocal) => Span(id, text, a, b, default, default, measuredFrame, measuredLocal);
+            Matrix4x4? measuredFrame, bool measuredLocal) => items.Add(new ViewportDimension(ViewportDimensionKind.Diameter,
+                W(a, measuredFrame, measuredLocal), W(b, measuredFrame, measuredLocal), Vector3.Zero, PlantClipWrapLabel(text), id));
 
         if (viewMode == "path" && model.Path is not null)
             Leader("path.state", (env3.Item2.X, env3.Item2.Y, env3.Item2.Z), (env3.Item2.X + offset, env3.Item2.Y + offset, env3.Item2.Z + offset),
@@ -248,12 +267,12 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // The path view reads the reference outlines at the drawn progress step. The other
             // views pass no step.
             int? cell = viewMode == "path" ? progress : null;
-            foreach (var (pts, measured, label, tone) in PlantClipReferenceShapes(z, cell))
-                refs.Add(new ViewportReference(pts.Select(v => new Vector3(v.X, v.Y, v.Z)).ToArray(), measured,
+            foreach (var (pts, measured, label, tone) in PlantClipObjects(z, cell))
+                refs.Add(new ViewportReference(pts.Select(v => W((v.X, v.Y, v.Z), null, true)).ToArray(), measured,
                     primary || label is null ? null : PlantClipWrapLabel(label)){ Tone = tone ?? (primary ? null : "strong") });
         }
 
-        return new ViewportDimensionSet(itemId, group, title, items, refs);
+        return new ViewportDimensionSet(itemId, group, title, items, refs, null);
     }
 
     // One box: top and bottom outlines solid, the vertical edges dashed.

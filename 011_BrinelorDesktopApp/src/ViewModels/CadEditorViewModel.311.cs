@@ -62,7 +62,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 case "detach":
                     // A freeze block note stops the detach before the user is asked to confirm.
                     if (PlantClipFreezeBlock(instance) is { } note) { SetCadDisplayStatus(DesktopDisplayMessage.Raw(note)); return; }
-                    if (await DeskPlateDialog.AskAsync(CadTexts["DeskPlate.Card.DetachTitle"], CadTexts.Format("PlantClip.Card.DetachBody", instance.SuiteName), "detach", CadTexts["Template.Card.DetachConfirm"]) != "detach") return;
+                    if (await DeskPlateDialog.AskAsync(CadTexts["DeskPlate.Card.DetachTitle"], CadTexts.Format("PlantClip.Card.DetachBody", instance.SuiteName), "detach", CadTexts["Template.Card.DetachConfirm"], []) != "detach") return;
                     // The editor is closed before the suite goes away, so no edit session is left
                     // pointing at a removed instance.
                     if (_pclEdit?.InstanceId == instance.InstanceId) ClosePlantClip();
@@ -70,7 +70,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     SetCadDisplayStatus(DesktopDisplayMessage.Resource("DeskPlate.Card.Detached"));
                     break;
                 case "delete":
-                    if (await DeskPlateDialog.AskAsync(CadTexts["PlantClip.Card.DeleteTitle"], CadTexts.Format("PlantClip.Card.DeleteBody", instance.SuiteName), "suite", CadTexts["PlantClip.Card.Delete"]) != "suite") return;
+                    if (await DeskPlateDialog.AskAsync(CadTexts["PlantClip.Card.DeleteTitle"], CadTexts.Format("PlantClip.Card.DeleteBody", instance.SuiteName), "suite", CadTexts["PlantClip.Card.Delete"], []) != "suite") return;
                     // Same as detach: close the editor first so the session does not outlive the
                     // suite.
                     if (_pclEdit?.InstanceId == instance.InstanceId) ClosePlantClip();
@@ -80,7 +80,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     break;
             }
             RefreshObjectTree();
-            SchedulePreviewRefresh(force: true);
+            SchedulePreviewRefresh(true);
             RefreshDeskPlateItemCard();
             RefreshViewportDimensions();
         }
@@ -143,7 +143,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             }
         }
         RefreshObjectTree();
-        SchedulePreviewRefresh(force: true);
+        SchedulePreviewRefresh(true);
         RefreshDeskPlateItemCard();
         return true;
     }

@@ -11,7 +11,6 @@ using Brinelor.Desktop.Update.Contracts;
 using TorviNia.AiClient;
 using TorviNia.Geometry.Templates.PlantClip;
 using TorviNia.Core.Templates;
-using DocumentSource = TorviNia.Core.Documents.DocumentSource;
 using TorviNia.Importing;
 
 namespace Brinelor.Desktop.App.ViewModels;

@@ -77,7 +77,7 @@ public sealed partial class CadEditorViewModel
         // cannot be used. It also needs draft errors or a closed session.
         var invalidDraft = diagnostic is null
             && !_pclEdit.CanUseCurrentResult
-            && (_pclEdit.DraftErrors.Count > 0 || _pclEdit.State == TorviNia.Core.Templates.TemplateEditState.Closed);
+            && (_pclEdit.DraftErrors.Count > 0 || _pclEdit.State == TorviNia.Core.Templates.TemplateEditState.Invalid);
         // Translucency applies either when the user asked for it or when the draft is invalid.
         // Missing colours fall back to a neutral grey.
         if (!_pclTranslucent && !invalidDraft) return snapshot;

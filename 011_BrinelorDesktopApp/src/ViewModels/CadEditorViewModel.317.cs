@@ -107,6 +107,23 @@ public sealed partial class CadEditorViewModel : ObservableObject
             done?.TrySetResult();
             edit.ReleaseStep(hold);
         }
+
+        // The earlier step and the prior commit finish first; the step goes on only while its
+        // queue generation still holds.
+        async Task<bool> AsyncSettled(Task? prior)
+        {
+            if (prior != null) await prior.ConfigureAwait(true);
+            if (priorCommit != null) await priorCommit.ConfigureAwait(true);
+            return generation == _plnQueueGeneration;
+        }
+
+        // A queue reset, a replaced edit or a step queued after this one overtakes it.
+        bool PlanterQueuedAfter(long stepGeneration) =>
+            stepGeneration != _plnQueueGeneration || edit != _plnEdit
+            || _plnQueuedSteps.SkipWhile(step => !ReferenceEquals(step.Token, token)).Skip(1).Any();
+
+        // The input the click is judged against, copied so later writes do not alter it.
+        Dictionary<string, TemplateParameterValue> IdentityPrior() => new(before, StringComparer.Ordinal);
     }
 
     private async Task RestorePlanterFieldAsync(string field, IReadOnlyDictionary<string, TemplateParameterValue> before)
@@ -172,7 +189,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // Restoring or rebuilding happens only when no drafts, deferred entries or queued steps
         // remain and the edit has settled as committed or failed.
         if (_plnEdit.DraftErrors.Count == 0 && _plnDeferredDrafts.Count == 0 && !PlanterQueueBusy
-            && _plnEdit.State is TemplateEditState.Committed or TemplateEditState.Failed)
+            && _plnEdit.State is TemplateEditState.Draft or TemplateEditState.Stale)
         {
             if (_plnEdit.IsApplied && RestoreCommittedIfUnchanged(_plnEdit, PlanterValues(), _plnEdit.Committed?.Parameters))
             {
@@ -340,7 +357,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private void PlanterEditEnded(object? sender, EventArgs args)
     {
         if (_plnEdit == null) return;
-        var leftCleanly = _plnEdit.DraftErrors.Count == 0 && _plnEdit.State is TemplateEditState.Committed or TemplateEditState.Failed;
+        var leftCleanly = _plnEdit.DraftErrors.Count == 0 && _plnEdit.State is TemplateEditState.Draft or TemplateEditState.Stale;
         // A rebuild on exit runs only when the edit left with no draft errors and a settled state;
         // it is not awaited before the edit ends.
         if (leftCleanly) _ = RebuildPlanterAsync();

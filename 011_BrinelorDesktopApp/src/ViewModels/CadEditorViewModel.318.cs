@@ -194,7 +194,7 @@ public sealed partial class CadEditorViewModel : ObservableObject {
         if (_plnAwait is not null) return CadTexts["Planter.Dim.Banner.Await"];
         if (e.CanUseCurrentResult) return null;
         if (_plnDiagnostic is not null) return CadTexts["Planter.Dim.Banner.Conflict"];
-        if (e.State != TemplateEditState.Committed) {
+        if (e.State != TemplateEditState.Building) {
             var c = e.Committed;
             // Without any committed result the preview banner shows only if a preview result
             // exists; otherwise the banner names the committed result version.

@@ -15,7 +15,6 @@ using TorviNia.AiClient;
 using Brinelor.Desktop.AiCad;
 using AvaloniaColor = Avalonia.Media.Color;
 using CadDocument = TorviNia.Core.Models.CadDocument;
-using CadViewport = TorviNia.Core.Models.CadViewport;
 using Brinelor.Desktop.Slicing;
 using Brinelor.Desktop.Workspace;
 using Brinelor.Desktop.Jobs;

@@ -65,7 +65,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
 
                     if (await DeskPlateDialog.AskAsync(CadTexts["DeskPlate.Card.DetachTitle"],
                             CadTexts.Format("Planter.Card.DetachBody", instance.SuiteName),
-                            "detach", CadTexts["Template.Card.DetachConfirm"]) != "detach")
+                            "detach", CadTexts["Template.Card.DetachConfirm"], []) != "detach")
                     {
                         return;
                     }
@@ -84,7 +84,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     // The whole suite goes, with every output it generated.
                     var choice = await DeskPlateDialog.AskAsync(CadTexts["Planter.Card.DeleteTitle"],
                         CadTexts.Format("Planter.Card.DeleteBody", instance.SuiteName),
-                        "suite", CadTexts["Planter.Card.Delete"]);
+                        "suite", CadTexts["Planter.Card.Delete"], []);
                     if (choice != "suite")
                     {
                         return;
@@ -105,7 +105,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // Runs after every action that got this far; the early returns skip it because nothing
             // changed.
             RefreshObjectTree();
-            SchedulePreviewRefresh(fit: true);
+            SchedulePreviewRefresh(true);
             RefreshDeskPlateItemCard();
             RefreshViewportDimensions();
         }
@@ -163,7 +163,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             var choice = whole
                 ? await DeskPlateDialog.AskAsync(CadTexts["Planter.Card.DeleteTitle"],
                     CadTexts.Format("Planter.Card.DeleteBody", suite.SuiteName),
-                    "suite", CadTexts["Planter.Card.Delete"])
+                    "suite", CadTexts["Planter.Card.Delete"], [])
                 : await DeskPlateDialog.AskAsync(
                     CadTexts["Planter.Card.DeleteMemberTitle"],
                     CadTexts.Format("Planter.Card.DeleteMemberBody", suite.SuiteName, member),
@@ -207,7 +207,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
 
         // Refreshes once after all suites have been asked, even when some of them failed.
         RefreshObjectTree();
-        SchedulePreviewRefresh(fit: true);
+        SchedulePreviewRefresh(true);
         RefreshDeskPlateItemCard();
         return true;
     }

@@ -58,9 +58,9 @@ public sealed partial class CadEditorViewModel : ObservableObject
             : edit.State switch
             {
                 TemplateEditState.Building => "DeskPlate.State.Building",
-                TemplateEditState.ErrorState => "Template.Host.State.Invalid",
-                TemplateEditState.Clean => edit.DraftErrors.Count > 0 ? "DeskPlate.State.Uncommitted" : "DeskPlate.State.Pending",
-                TemplateEditState.UiError => "DeskPlate.State.Pending",
+                TemplateEditState.Invalid => "Template.Host.State.Invalid",
+                TemplateEditState.Draft => edit.DraftErrors.Count > 0 ? "DeskPlate.State.Uncommitted" : "DeskPlate.State.Pending",
+                TemplateEditState.Stale => "DeskPlate.State.Pending",
                 _ => edit.CanUseCurrentResult ? "DeskPlate.State.Valid" : "DeskPlate.State.Failed"
             };
         var stateText = CadTexts[state];
@@ -184,7 +184,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 "Design.Planter.Issue.Evaluating"));
 
         // body geometry failure: only a still governed value can be named. An unsupported profile remains with its owner.
-        if (model is not null && !pending && model.IsValid && edit.State == TemplateEditState.ErrorState && _plnFailure is { } fail)
+        if (model is not null && !pending && model.IsValid && edit.State == TemplateEditState.Invalid && _plnFailure is { } fail)
             notices.Add(new DeskPlateNotice(Brinelor.Desktop.App.Controls.PpNoticeKind.Danger,
                 CadTexts.Format("Template.Host.OutputBlock.FieldCause", TemplateFieldPlace(vm, fail.Action), fail.Reason()), "Design.Planter.Issue.Geometry"));
         // Warnings come before infos. Dormant and real-unverified infos are excluded here because

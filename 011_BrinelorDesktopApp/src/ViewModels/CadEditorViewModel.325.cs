@@ -40,7 +40,7 @@ namespace Brinelor.Desktop.App.ViewModels
             if (IsCadOutputPreviewOpen && _cadOutputChoices.Any(c => instance.Outputs.Any(o => o.ItemId == c.Id))) RefreshCadOutputChoiceLabels();
             // The preview and panel are refreshed only while an edit session is open.
             if (_plnEdit == null) return;
-            SchedulePreviewRefresh(immediate: true);
+            SchedulePreviewRefresh(true);
             RefreshPlanterPanel();
         }
 

@@ -138,7 +138,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // A placeholder is drawn only when no draft result exists and the current result is
         // unusable because of draft errors or missing relations.
         var placeholder = diagnostic is null && !edit.CanUseCurrentResult &&
-            (edit.DraftErrors.Count > 0 || edit.State == TemplateEditState.MissingRelations);
+            (edit.DraftErrors.Count > 0 || edit.State == TemplateEditState.Invalid);
         if (!_plnTranslucent && !placeholder) return snapshot;
         // Preview triangles refer to objects by index, so the planter object ids are mapped to
         // their positions in the snapshot's object list.

@@ -101,7 +101,7 @@ public sealed partial class CadEditorViewModel
             if (!RestoreCommittedIfUnchanged(edit, PlantLabelValues(), edit.Committed?.Parameters))
                 SchedulePlantLabelBuild();
             RefreshViewportDimensions();
-            SchedulePreviewRefresh(immediate: true);
+            SchedulePreviewRefresh(true);
         }
         UpdatePlantLabelEligibility();
         RefreshPlantLabelPanel();
@@ -132,7 +132,7 @@ public sealed partial class CadEditorViewModel
         if (!ReferenceEquals(edit, _pltEdit)) return;
         DropPlantLabelDiagnosticForRawInput();
         RefreshViewportDimensions();
-        SchedulePreviewRefresh(immediate: true);
+        SchedulePreviewRefresh(true);
     }
 
     private void DropPlantLabelDiagnosticForRawInput()
@@ -152,7 +152,7 @@ public sealed partial class CadEditorViewModel
         // Applied or Fresh. It is started before EndEdit so it uses the state as it was during
         // editing.
         bool needsCommit = edit.DraftErrors.Count == 0
-            && edit.State is TemplateEditState.Applied or TemplateEditState.Fresh;
+            && edit.State is TemplateEditState.Draft or TemplateEditState.Stale;
         if (needsCommit) _ = RebuildPlantLabelAsync();
         edit.EndEdit();
     }
@@ -341,7 +341,7 @@ public sealed partial class CadEditorViewModel
         }
         catch (Exception ex) when (ex is InvalidOperationException or InvalidDataException)
         {
-            if (ReferenceEquals(edit, _pltEdit)) _pltPanel?.SetFailureStatus(ex, fallbackToEditor: true);
+            if (ReferenceEquals(edit, _pltEdit)) _pltPanel?.SetFailureStatus(ex, true);
         }
     }
 
@@ -486,7 +486,7 @@ public sealed partial class CadEditorViewModel
         // Building, accepting and confirming the committed instance makes it the current result
         // without running the generator.
         var (ticket, _) = edit.BeginBuild(instance.InputFingerprint);
-        edit.TryAccept(ticket, instance, current: true, new TemplateResultCapabilities(true, true));
+        edit.TryAccept(ticket, instance, checksPassed: true, new TemplateResultCapabilities(true, true));
         edit.ConfirmCommitted(instance);
         _pltResult = instance;
         _pltResultVersion = instance.ResultVersion;

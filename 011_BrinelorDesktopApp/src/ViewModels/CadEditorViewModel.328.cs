@@ -347,7 +347,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         }
         var rows = new List<string>();
         var row = new StringBuilder();
-        foreach (var element in Elements(text))
+        foreach (var element in SpacedSpans(text))
         {
             // An element that would overflow the current row closes it first; an empty row always
             // accepts the element, however long.

@@ -1,30 +1,22 @@
 using Telrabex.SharpEngine.Utilities;
 using Telrabex.SharpEngine.Vulkan;
-using Telrabex.SharpEngine.Utilities.Vma;
 using AvaloniaEdit;
 using AvaloniaEdit.Utils;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.DependencyInjection;
 using TorviNia.AiClient;
-using TorviNia.Ai.Contracts;
 using TorviNia.Core;
 using TorviNia.Core.Models;
-using TorviNia.Core.Parameterization;
-using TorviNia.Core.Tasks;
 using TorviNia.Core.Templates;
 using Brinelor.Desktop.App.Services;
-using Brinelor.Desktop.App.Services.Ai;
-using Brinelor.Desktop.App.Views.Cad;
 using Brinelor.Desktop.Jobs;
 using Brinelor.Desktop.Resources;
-using Brinelor.Desktop.Slicing.Services;
 using Brinelor.Desktop.App.Views;
 using Brinelor.Desktop.Content;
 using Brinelor.Desktop.Localization;
 using PriraFen.Core;
 using PriraFen.Modeling;
-using CadFileKind = TorviNia.Core.CadFileKind;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Presenters;
@@ -33,8 +25,6 @@ using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using System.Text.Json;
-using TorviNia.Core.Tools;
-using TorviNia.Core.Design;
 using System.Collections.Concurrent;
 using System;
 using System.Data;
@@ -48,7 +38,6 @@ using System.IO.Compression;
 using System.Xml.Serialization;
 using Brinelor.Desktop.App;
 using TorviNia.Importing;
-using Brinelor.Desktop.App.Views.Common;
 using System.IO;
 using System.Threading;
 using System.Security.Cryptography;
@@ -224,7 +213,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // A face without an identity key cannot be stored in "tx.f", so the picker is restored
             // to the current face and the change is abandoned.
             var key = await _nameplateFonts.IdentityKeyAsync(face);
-            if (Tab is null || request != _pltFontRequest)
+            if (_pltPanel is null || request != _pltFontRequest)
                 return;
             if (key is null)
             {
@@ -244,14 +233,14 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 // request check afterwards rather than by cancellation.
                 var oldText = await PlantLabelTextCoreAsync(before, _pltFace, CancellationToken.None);
                 var newText = await PlantLabelTextCoreAsync(draft, face, CancellationToken.None);
-                if (Tab is null || request != _pltFontRequest)
+                if (_pltPanel is null || request != _pltFontRequest)
                     return;
                 // Both models are evaluated off the UI thread. Their height and issues feed the
                 // confirmation lines.
                 var (oldModel, newModel) = await Task.Run(() => (
                     TorviNia.Geometry.Templates.PlantLabel.PlantLabelEvaluator.EvaluateCached(before, oldText.Input, default),
                     TorviNia.Geometry.Templates.PlantLabel.PlantLabelEvaluator.EvaluateCached(draft, newText.Input, default)));
-                if (Tab is null || request != _pltFontRequest)
+                if (_pltPanel is null || request != _pltFontRequest)
                     return;
                 // Only the first two issues are shown in the draft result line.
                 var issues = newModel.Issues.Take(2).ToArray();
@@ -264,7 +253,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 };
                 proceed = await AskPlantLabelAsync(
                     CadTexts["PlantLabel.FontChange.Title"], CadTexts.Format("PlantLabel.FontChange.Body", _pltName), "confirm", CadTexts["PlantLabel.FontChange.Confirm"], [], lines, detail: true) == "confirm";
-                if (Tab is null || request != _pltFontRequest)
+                if (_pltPanel is null || request != _pltFontRequest)
                     return;
             }
             if (!proceed)
@@ -272,7 +261,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 // The yield lets the picker finish handling the rejected selection before it is
                 // reset to the current face; otherwise the reset could be overwritten.
                 await Task.Yield();
-                if (Tab is not null && request == _pltFontRequest)
+                if (_pltPanel is not null && request == _pltFontRequest)
                     RefreshPlantLabelFontField(vm);
                 return;
             }
@@ -292,7 +281,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         {
             // On failure, the picker and status are touched only if this request is still current
             // and the tab is open.
-            if (Tab is not null && request == _pltFontRequest)
+            if (_pltPanel is not null && request == _pltFontRequest)
             {
                 RefreshPlantLabelFontField(vm);
                 vm.SetFailureStatus(ex);

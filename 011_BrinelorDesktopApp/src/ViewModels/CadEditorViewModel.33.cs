@@ -307,7 +307,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private BearingHousingEvaluation? BearingHousingDisplayedModel(CadPartSetTemplateInstance? instance)
     {
         // A diagnostic pass belongs to the draft it computed, not to whatever the intent holds by now.
-        var diagnostic = _brhDiagnostic?.Evaluation;
+        var diagnostic = _brhDiagnostic?.Model;
         // A diagnostic pass takes priority. Without one, a drawable draft preview is shown while
         // editing, and otherwise the saved model of the instance.
         if (diagnostic == null)
@@ -495,13 +495,13 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 : "Design.BearingHousing.View.Source.Draft");
         }
         // No note is given when the current result is usable, or while compiling.
-        if (edit.CanUseCurrentResult || edit.State == TemplateEditState.Compiling)
+        if (edit.CanUseCurrentResult || edit.State == TemplateEditState.Building)
         {
             return null;
         }
         // No note is given when the draft is clean and no build is pending. Otherwise the view is
         // stale and the note says whether a last valid version exists.
-        if (edit.DraftErrors.Count == 0 && edit.State != TemplateEditState.BuildRequired)
+        if (edit.DraftErrors.Count == 0 && edit.State != TemplateEditState.Invalid)
         {
             return null;
         }

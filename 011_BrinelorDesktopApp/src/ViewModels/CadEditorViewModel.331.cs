@@ -122,7 +122,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // Views are refreshed only after a completed action; every early return above leaves
             // them untouched.
             RefreshObjectTree();
-            SchedulePreviewRefresh(immediate: true);
+            SchedulePreviewRefresh(true);
             RefreshDeskPlateItemCard();
             RefreshViewportDimensions();
         }
@@ -211,7 +211,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         }
 
         RefreshObjectTree();
-        SchedulePreviewRefresh(immediate: true);
+        SchedulePreviewRefresh(true);
         RefreshDeskPlateItemCard();
         return true;
     }

@@ -104,9 +104,9 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     : edit.State switch
                     {
                         TemplateEditState.Building => "DeskPlate.State.Building",
-                        TemplateEditState.NoUsableResult => "Template.Host.State.Invalid",
-                        TemplateEditState.Stale => edit.DraftErrors.Count > 0 ? "DeskPlate.State.Uncommitted" : "DeskPlate.State.Pending",
-                        TemplateEditState.Deferred => "DeskPlate.State.Pending",
+                        TemplateEditState.Invalid => "Template.Host.State.Invalid",
+                        TemplateEditState.Draft => edit.DraftErrors.Count > 0 ? "DeskPlate.State.Uncommitted" : "DeskPlate.State.Pending",
+                        TemplateEditState.Stale => "DeskPlate.State.Pending",
                         _ => edit.CanUseCurrentResult ? "DeskPlate.State.Valid" : "DeskPlate.State.Failed"
                     };
         var chipState = CadTexts[state];
@@ -230,7 +230,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         }
 
         // 胶着失败的语义附着
-        if (model is not null && !pending && model.IsValid && edit.State == TemplateEditState.NoUsableResult && _pltFailure is { } failure)
+        if (model is not null && !pending && model.IsValid && edit.State == TemplateEditState.Invalid && _pltFailure is { } failure)
         {
             var field = TemplateFieldPlace(vm, failure.Id);
             notices.Add(new DeskPlateNotice(PpNoticeKind.Danger, CadTexts.Format("Template.Host.OutputBlock.FieldCause", field, failure.Message()), "Design.PlantLabel.Issue.Geometry"));

@@ -130,7 +130,7 @@ public sealed partial class CadEditorViewModel
         // The editor may have left the template while the worker ran. In that case only the
         // viewport and card are refreshed.
         if (_pltEdit is null) return; // Editor unterdessen ohne Vorlage
-        SchedulePreviewRefresh(force: true);
+        SchedulePreviewRefresh(true);
         RefreshPlantLabelPanel();
     }
 

@@ -360,7 +360,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 { IsInteractionPreview = false };
         // A failed draft with no diagnostic to show in its place fades the whole label.
         bool blocked = diagnostic is null && !edit.CanUseCurrentResult
-            && (edit.DraftErrors.Count > 0 || edit.State == TemplateEditState.Failed);
+            && (edit.DraftErrors.Count > 0 || edit.State == TemplateEditState.Invalid);
         if (!_pltTranslucent && !blocked) return snapshot;
         // Preview triangles point to objects by index rather than id, so the ids of the faded
         // objects are mapped to their positions in the snapshot.

@@ -370,7 +370,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         if (!CanModifyFormalDocument) return;
         _session.SetLegacyCoordinateInterpretation(CadCoordinateFrame.ReferenceCentered);
         UpdateReferencePresentation();
-        SchedulePreviewRefresh(forceRebuild: true);
+        SchedulePreviewRefresh(true);
         SetCadDisplayStatus(Brinelor.Desktop.App.Services.DesktopDisplayMessage.Resource("Cad.Reference.Status.CenteredSelected"), false);
     }
 
@@ -388,7 +388,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         _session.MigrateLegacyPositiveToCentered();
         IsCoordinateMigrationDialogOpen = false;
         UpdateReferencePresentation();
-        SchedulePreviewRefresh(forceRebuild: true);
+        SchedulePreviewRefresh(true);
         SetCadDisplayStatus(Brinelor.Desktop.App.Services.DesktopDisplayMessage.Resource("Cad.Reference.Status.Migrated"), false);
     }
 
@@ -415,7 +415,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // The event fires only for user-driven changes. Preferences restored at startup use
         // markDirty false, so they are not written back.
         if (markDirty) ReferencePreferenceChanged?.Invoke(this, new CadReferencePreferenceChangedEventArgs(snapshot));
-        SchedulePreviewRefresh(forceRebuild: true);
+        SchedulePreviewRefresh(true);
     }
 
     private void UpdateReferencePresentation()

@@ -18,10 +18,10 @@ public sealed partial class CadEditorViewModel : ObservableObject
     {
         var reference = _session.AuthoringContext.ReferenceWorkspace;
         var matchByModeOnly = reference.Mode is
-            CadReferenceWorkspaceMode.FollowSlicingTarget or CadReferenceWorkspaceMode.GenericReference;
+            CadReferenceWorkspaceMode.FollowSlicingTarget or CadReferenceWorkspaceMode.Generic;
         // Custom sizes match on exact width, depth and height among options that carry a width.
         // With no exact match, the option with no width (the free custom entry) is chosen instead.
-        var selected = reference.Mode is CadReferenceWorkspaceMode.CustomDimensions
+        var selected = reference.Mode is CadReferenceWorkspaceMode.Custom
             ? ReferenceWorkspaceOptions.FirstOrDefault(option =>
                 option.Mode == reference.Mode &&
                 option.Width is not null &&
@@ -29,7 +29,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 option.Depth == reference.Depth &&
                 option.Height == reference.Height)
               ?? ReferenceWorkspaceOptions.FirstOrDefault(option =>
-                option.Mode == CadReferenceWorkspaceMode.CustomDimensions && option.Width is null)
+                option.Mode == CadReferenceWorkspaceMode.Custom && option.Width is null)
             : ReferenceWorkspaceOptions.FirstOrDefault(option =>
                 option.Mode == reference.Mode &&
                 (matchByModeOnly || string.Equals(option.SourceId, reference.SourceId, StringComparison.Ordinal)));
@@ -44,7 +44,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     {
         // A generic reference always previews from the dimension reference back centre, whatever
         // coordinate frame is set.
-        if (_session.AuthoringContext.ReferenceWorkspace.Mode is CadReferenceWorkspaceMode.GenericReference)
+        if (_session.AuthoringContext.ReferenceWorkspace.Mode is CadReferenceWorkspaceMode.Generic)
         {
             return WorkspaceCoordinateOriginMode.DimensionReferenceBackCenter;
         }
@@ -64,7 +64,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
 
         // A generic reference keeps the session document as is. Other modes are converted to the
         // front-left-bottom frame for output.
-        var document = _session.AuthoringContext.ReferenceWorkspace.Mode is CadReferenceWorkspaceMode.GenericReference
+        var document = _session.AuthoringContext.ReferenceWorkspace.Mode is CadReferenceWorkspaceMode.Generic
             ? _session.Document
             : _session.CreateOutputDocument(CadCoordinateFrame.FrontLeftBottom);
         // The simple editor leaves loose holes out of the output document.
@@ -85,9 +85,9 @@ public sealed partial class CadEditorViewModel : ObservableObject
     {
         return reference.Mode switch
         {
-            CadReferenceWorkspaceMode.GenericReference => DesktopDisplayMessage.Resource(
+            CadReferenceWorkspaceMode.Generic => DesktopDisplayMessage.Resource(
                 "Cad.Reference.Generic"),
-            CadReferenceWorkspaceMode.CustomDimensions => CadReferenceStandardSizes.Match(
+            CadReferenceWorkspaceMode.Custom => CadReferenceStandardSizes.Match(
                 reference.Width,
                 reference.Depth,
                 reference.Height) is { } standardSize
@@ -115,11 +115,11 @@ public sealed partial class CadEditorViewModel : ObservableObject
             "follow-slicing-target" when option.Mode == CadReferenceWorkspaceMode.FollowSlicingTarget &&
                                          !option.IsAvailable =>
                 DesktopDisplayMessage.Resource("Cad.Reference.Follow"),
-            "generic" when option.Mode == CadReferenceWorkspaceMode.GenericReference =>
+            "generic" when option.Mode == CadReferenceWorkspaceMode.Generic =>
                 DesktopDisplayMessage.Resource("Cad.Reference.Generic"),
-            "custom" when option.Mode == CadReferenceWorkspaceMode.CustomDimensions =>
+            "custom" when option.Mode == CadReferenceWorkspaceMode.Custom =>
                 DesktopDisplayMessage.Resource("Cad.Reference.CustomSize"),
-            _ when option.Mode == CadReferenceWorkspaceMode.CustomDimensions =>
+            _ when option.Mode == CadReferenceWorkspaceMode.Custom =>
                 CadReferenceStandardSizes.Match(option.Width, option.Depth, option.Height) is { } standardSize
                     ? DesktopDisplayMessage.Resource(
                         "Cad.Reference.StandardSize",
@@ -134,7 +134,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         var reference = _session.AuthoringContext.ReferenceWorkspace;
         // The stored sizes are copied in only for a bounded custom reference. Otherwise the dialog
         // opens with whatever values the fields already hold.
-        if (reference is { Mode: CadReferenceWorkspaceMode.CustomDimensions, IsBounded: true })
+        if (reference is { Mode: CadReferenceWorkspaceMode.Custom, IsBounded: true })
         {
             CustomReferenceWidth = reference.Width!.Value;
             CustomReferenceDepth = reference.Depth!.Value;

@@ -66,7 +66,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             if (!RestoreCommittedIfUnchanged(edit, ShimWedgeValues(), edit.Committed?.Parameters))
                 ScheduleShimWedgeBuild();
             RefreshViewportDimensions();
-            SchedulePreviewRefresh(immediately: true);
+            SchedulePreviewRefresh(true);
         }
         UpdateShimWedgeEligibility();
         RefreshShimWedgePanel();
@@ -78,7 +78,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         if (edit != _shwEdit) return;
         DropShimWedgeDiagnosticForRawInput();
         RefreshViewportDimensions();
-        SchedulePreviewRefresh(immediately: true);
+        SchedulePreviewRefresh(true);
     }
 
     private void DropShimWedgeDiagnosticForRawInput()
@@ -93,7 +93,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         if (_shwEdit is not { } edit) return;
         // A rebuild is fired only when no field is in error and the edit is mid-build or applied.
         // EndEdit runs right after without waiting for it.
-        if (edit.DraftErrors.Count == 0 && edit.State is TemplateEditState.Building or TemplateEditState.Applied)
+        if (edit.DraftErrors.Count == 0 && edit.State is TemplateEditState.Draft or TemplateEditState.Stale)
             _ = RebuildShimWedgeAsync();
         edit.EndEdit();
     }

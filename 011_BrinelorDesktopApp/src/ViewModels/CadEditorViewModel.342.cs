@@ -19,7 +19,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         bool assemblyView, string viewMode, int progress, int reference, string section, ShimWedgeModel? draft = null,
         Action<IReadOnlyDictionary<string, TemplateParameterValue>>? warm = null, CadMeshData? draftMesh = null, CadRigidPose? draftFrame = null)
     {
-        TemplateWorldMapping.Map? map = TemplateWorldMapping.Create(document, itemId, assemblyView, "home-hardware.shim-wedge");
+        TemplateWorldMapping? map = TemplateWorldMapping.Create(document, itemId, assemblyView, "home-hardware.shim-wedge");
         // A part that cannot be mapped or is hidden gets no annotations.
         if (map?.Item.IsVisible != true) { return null; }
         CadPartSetTemplateInstance instance = map.Instance;
@@ -35,7 +35,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         bool scaled = map.IsScaled;
         // When no body matrix is available, the marks use the identity transform.
         Matrix4x4 own = ShimWedgeBodyMatrix(instance, model, viewMode, progress, draftMesh3, draftFrame3) ?? Matrix4x4.Identity;
-        ShimWedgePlacement placement = model.Placement;
+        CadRigidPose placement = model.Placement;
         List<ViewportDimension> items = new();
         List<ViewportReference> references = new();
         double[] env = model.EnvelopeSize;
@@ -62,7 +62,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             AddPrint("print.x", UiTexts["ShimWedge.Dim.X"], new Vector3(gMin.X, gMin.Y, gMin.Z), new Vector3(gMax.X, gMin.Y, gMin.Z), new Vector3(0f, -off, 0f));
             AddPrint("print.y", UiTexts["ShimWedge.Dim.Y"], new Vector3(gMax.X, gMin.Y, gMin.Z), new Vector3(gMax.X, gMax.Y, gMin.Z), new Vector3(off, 0f, 0f));
             AddPrint("print.z", UiTexts["ShimWedge.Dim.Z"], new Vector3(gMin.X, gMax.Y, gMin.Z), new Vector3(gMin.X, gMax.Y, gMax.Z), new Vector3(-off, 0f, 0f));
-            return new ViewportDimensionSet(itemId, group, groupText, items, references);
+            return new ViewportDimensionSet(itemId, group, groupText, items, references, null);
         }
         string groupLabel;
         switch (group)
@@ -216,8 +216,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 {
                     Note("path.print", new(l, hw, 0), new(l + step, hw + step, step * 0.5),
                         UiTexts.Format("ShimWedge.Dim.Print", UiTexts[ShimWedgeOutputPoseKey(instance)],
-                            SwT3(new ValueTriple<double>(new[] { instance.Measurements.GetValueOrDefault("body.x"), instance.Measurements.GetValueOrDefault("body.y"),
-                                instance.Measurements.GetValueOrDefault("body.z") }))));
+                            SwT3(new[] { instance.Measurements.GetValueOrDefault("body.x"), instance.Measurements.GetValueOrDefault("body.y"),
+                                instance.Measurements.GetValueOrDefault("body.z") })));
                 }
 
                 Note("path.lift", new(0, 0, model.H0), new(-step, 0, model.H0 + step), UiTexts.Format("ShimWedge.Dim.Lift", SwMm(model.Lift),
@@ -235,7 +235,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         {
             foreach ((CadVector3[] corners, bool ok) in ShimWedgeContactMarks(model, contact, lift))
             {
-                references.Add(new ViewportReference(corners.Select(Own).ToArray(), ok) { Tone = "contact" });
+                references.Add(new ViewportReference(corners.Select(Own).ToArray(), ok, null) { Tone = "contact" });
             }
         }
 
@@ -250,7 +250,26 @@ public sealed partial class CadEditorViewModel : ObservableObject
             }
         }
 
-        return new ViewportDimensionSet(itemId, group, groupLabel, items, references);
+        return new ViewportDimensionSet(itemId, group, groupLabel, items, references, null);
+
+        // Template-space points go through the body's own matrix, so the marks follow the shown pose,
+        // and then through the world mapping.
+        Vector3 Own(CadVector3 p)
+        {
+            var q = Vector3.Transform(new Vector3((float)p.X, (float)p.Y, (float)p.Z), own);
+            return map.Point(q.X, q.Y, q.Z);
+        }
+        Vector3 OwnVertex(CadMeshVertex v) => Own(v.Position);
+        // The top height under x, raised by the path lift.
+        double HeightAt(double x) => model.HeightAt(x) + lift;
+        void Add(string id, string label, CadVector3 a, CadVector3 b, CadVector3 offset, double value) =>
+            items.Add(new ViewportDimension(ViewportDimensionKind.Linear, Own(a), Own(b),
+                Own(a + offset) - Own(a), $"{label} {SwMm(value)}", id));
+        // Print marks are measured between points already in the shown orientation.
+        void AddPrint(string id, string label, Vector3 a, Vector3 b, Vector3 offset) =>
+            items.Add(new ViewportDimension(ViewportDimensionKind.Linear, a, b, offset, $"{label} {SwMm(Vector3.Distance(a, b))}", id));
+        void Note(string id, CadVector3 anchor, CadVector3 label, string text) =>
+            items.Add(new ViewportDimension(ViewportDimensionKind.Diameter, Own(anchor), Own(label), Vector3.Zero, text, id));
     }
 
     private void WarmShimWedge(IReadOnlyDictionary<string, TemplateParameterValue> parameters)

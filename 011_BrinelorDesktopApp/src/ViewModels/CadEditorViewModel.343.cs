@@ -35,7 +35,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             if (!await EnsureShimWedgeReadyAsync(suite.InstanceId, CadTexts["ShimWedge.Card.Action.Delete"])) return true;
             if (await DeskPlateDialog.AskAsync(CadTexts["ShimWedge.Card.DeleteTitle"],
                 CadTexts.Format("ShimWedge.Card.DeleteBody", suite.SuiteName),
-                "suite", CadTexts["ShimWedge.Card.Delete"]) != "suite") continue;
+                "suite", CadTexts["ShimWedge.Card.Delete"], []) != "suite") continue;
             try
             {
                 // An open editor for the set is closed before deletion so it does not keep editing
@@ -63,6 +63,32 @@ public sealed partial class CadEditorViewModel : ObservableObject
         return model.Style == "S03"
             ? CadTexts.Format("ShimWedge.Card.StyleGroove", label, ShimWedgeChoiceName("g.base", model.GrooveBase))
             : label;
+    }
+    internal static string ShimWedgeChoiceName(string field, string value)
+        => TemplateUiText.Resolve(TemplateUiText.ChoiceKey(ShimWedgeSettingsPresentation.Definition.AutomationPrefix, field, value), value);
+    private string ShimWedgeIssueText(string code, string message)
+    {
+        Func<string, string> localize = _shwPanel is { } panel ? panel.LocalizeArgument : ShimWedgeArgumentText;
+        return TemplateSharedText.Resolve(code, message, localize);
+    }
+    // Screen label of a path pose: its phase in the user's language.
+    private static string ShimWedgePathLabel(ShimWedgeModel model, int progress) =>
+        ShimWedgeArgumentText(ShimWedgeParameterResolver.PathPose(model, progress).PhaseText);
+    private static string SwMm(double value) => ShimWedgeParameterResolver.R(value, 2);
+    private static string SwMm3(double value) => ShimWedgeParameterResolver.R(value, 3);
+    private static string SwMm4(double value) => ShimWedgeParameterResolver.R(value, 4);
+    private static string SwArea(double value) => ShimWedgeParameterResolver.R(value, 1);
+    private static string SwT3(double x, double y, double z) => $"{SwMm(x)} × {SwMm(y)} × {SwMm(z)} mm";
+    private static string SwT3(IReadOnlyList<double> size) => size.Count >= 3 ? SwT3(size[0], size[1], size[2]) : "—";
+    private static string ShimWedgeArgumentText(string piece) => ShimWedgeArgument(piece) ?? piece;
+
+    /// <summary>The record's state label, with the reasons it is not current when full.</summary>
+    private string ShimWedgeEvidenceText(ShimWedgeEvidence evidence, bool full = true)
+    {
+        ArgumentNullException.ThrowIfNull(evidence);
+        var label = CadTexts[(evidence.Kind == "pr" ? "ShimWedge.PrintRecord.State." : "ShimWedge.Evidence.State.") + evidence.State];
+        var why = full ? ShimWedgeParameterResolver.RecordWhy(evidence) : "";
+        return why.Length > 0 ? CadTexts.Format("ShimWedge.Evidence.LabelWhy", label, ShimWedgeArgumentText(why)) : label;
     }
     internal static string ShimWedgeContactLine(ShimWedgeModel model, bool brief = false) =>
         string.Concat(ShimWedgeParameterResolver.ContactSummaryParts(model, brief).Select(ShimWedgeArgumentText));

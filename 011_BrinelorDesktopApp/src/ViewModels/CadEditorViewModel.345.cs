@@ -127,7 +127,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // «Построение не сошлось с данными»: все входы введены и проверены,
         // но построение геометрии не удалось.
         if (model != null && !pending && model.IsValid
-            && edit.State == TemplateEditState.Succeeded && _shwFailure is { } shwFail)
+            && edit.State == TemplateEditState.Invalid && _shwFailure is { } shwFail)
         {
             issueNotices.Add(new DeskPlateNotice(PpNoticeKind.Danger,
                 CadTexts.Format("Template.Host.OutputBlock.FieldCause",

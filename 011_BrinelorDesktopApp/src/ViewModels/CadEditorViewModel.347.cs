@@ -98,7 +98,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             var prefix = kind == "pr" ? "ShimWedge.PrintRecord." : "ShimWedge.Evidence.";
             var lines = new List<DeskPlateLine>
             {
-                new(CadTexts[prefix + "Label"], ShimWedgeEvidenceText(evidence, localizedOnly: true), "Design." + prefix + "State")
+                new(CadTexts[prefix + "Label"], ShimWedgeEvidenceText(evidence, true), "Design." + prefix + "State")
             };
             if (linked)
             {

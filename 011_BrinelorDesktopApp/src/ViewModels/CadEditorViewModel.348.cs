@@ -39,6 +39,10 @@ public sealed partial class CadEditorViewModel : ObservableObject
         _shwDiagnostic?.Model
         ?? (instance is null ? null : ShimWedgeParameterResolver.TryCached(instance.Parameters));
 
+    public string ShimWedgeViewMode => _shwEdit is null ? "use" : _shwViewMode;
+    public int ShimWedgeProgress => _shwProgress;
+    public int ShimWedgeReferenceLevel => _shwEdit is null ? 2 : _shwReference;
+
     public void SetShimWedgeViewMode(string mode)
     {
         if (_shwEdit is null || _shwViewMode == mode || !ShimWedgeViewModes.Contains(mode)) return;

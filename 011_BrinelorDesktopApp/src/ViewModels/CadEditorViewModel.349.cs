@@ -72,7 +72,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // so it can never be mistaken for a healthy part.
         var blocking = diagnostic is null
             && !edit.CanUseCurrentResult
-            && (edit.DraftErrors.Count > 0 || edit.State == TemplateEditState.Blocked);
+            && (edit.DraftErrors.Count > 0 || edit.State == TemplateEditState.Invalid);
         // With neither translucency requested nor a blocking draft, the snapshot keeps its normal
         // opacity.
         if (!_shwTranslucent && !blocking) return snapshot;

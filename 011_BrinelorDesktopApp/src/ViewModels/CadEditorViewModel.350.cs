@@ -269,7 +269,41 @@ public sealed partial class CadEditorViewModel : ObservableObject
             done?.TrySetResult();
             edit.ReleaseStep(hold);
         }
+
+        // Earlier clicks and the prior commit finish first; the click goes on only while its
+        // queue generation still holds.
+        async Task<bool> DrainSoapDishAsync()
+        {
+            if (earlier is not null) await earlier.ConfigureAwait(true);
+            if (priorCommit is not null) await priorCommit.ConfigureAwait(true);
+            return generation == _sdhQueueGeneration;
+        }
+
+        // A closed or replaced edit, a queue reset, or a newer click on the same field overtakes
+        // this click.
+        bool SoapDishClickSuperseded() =>
+            edit != _sdhEdit || vm != _sdhPanel || generation != _sdhQueueGeneration ||
+            _sdhQueuedSteps.SkipWhile(item => !ReferenceEquals(item.Token, token)).Skip(1).Any(item => item.Field == field);
+
+        bool PrepareSoapDishShapeSafely() => edit.IsApplied && !SoapDishClickSuperseded();
+
+        // The input the click is judged against, copied so later writes do not alter it.
+        Dictionary<string, TemplateParameterValue> SoapDishStableClickInput() => new(before, StringComparer.Ordinal);
+
+        // Every judged value that differs from the panel's goes into the updates.
+        void ApplySoapDish(IReadOnlyDictionary<string, TemplateParameterValue>? judged,
+            ref Dictionary<string, TemplateParameterValue> staged)
+        {
+            foreach (var (name, value) in judged ?? new Dictionary<string, TemplateParameterValue>())
+            {
+                if (!values.TryGetValue(name, out var current) || !Equals(current, value))
+                    staged[name] = value;
+            }
+        }
     }
+
+    private static string SoapDishMemberList(IReadOnlyList<string> roles) =>
+        string.Join(UiTexts["StorageLabel.Rules.NameSeparator"], roles.Select(SoapDishRoleName));
 
     private IEnumerable<DeskPlateLine> SoapDishStyleDetails(SoapDishStyleChange change)
     {
@@ -432,7 +466,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // the queue is idle, and the edit is idle or applied; otherwise the panel is just
         // refreshed.
         if (edit.DraftErrors.Count == 0 && _sdhDeferredDrafts.Count == 0 && !SoapDishQueueBusy
-            && edit.State is TemplateEditState.Idle or TemplateEditState.Applied)
+            && edit.State is TemplateEditState.Draft or TemplateEditState.Stale)
         {
             if (edit.IsApplied
                 && RestoreCommittedIfUnchanged(edit, SoapDishValues(), edit.Committed?.Parameters))
@@ -524,7 +558,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             return;
         }
         if (edit.DraftErrors.Count == 0
-            && edit.State is TemplateEditState.Idle or TemplateEditState.Applied)
+            && edit.State is TemplateEditState.Draft or TemplateEditState.Stale)
         {
             // A final rebuild runs only for clean input, before the edit is ended.
             RebuildSoapDishAsync();
@@ -602,7 +636,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             var source = _session.Document;
             try
             {
-                var candidate = await _session.PreparePartSetAsync(result, token, computeCenter: true);
+                var candidate = await _session.PreparePartSetAsync(result, token, true);
                 // A candidate is only trusted when the document it was built against is still
                 // current; otherwise the loop rebuilds against the newer snapshot.
                 if (ReferenceEquals(source, _session.Document) || attempt >= maximumAttempts)
@@ -645,7 +679,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         {
             if (ReferenceEquals(edit, _sdhEdit))
             {
-                _sdhPanel?.SetFailureStatus(exception, colorIssues: true);
+                _sdhPanel?.SetFailureStatus(exception, true);
             }
         }
     }

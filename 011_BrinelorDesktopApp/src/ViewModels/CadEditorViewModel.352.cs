@@ -88,7 +88,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             var group4 = UiTexts["SoapDish.Dim.Group.Print"];
             // Vertices are posed here, so Add below takes world points and must not go through
             // Point again.
-            var wp = printMesh.Vertices.Select(v => Vector3.Transform(new Vector3((float)v.X, (float)v.Y, (float)v.Z), printPose)).ToArray();
+            var wp = printMesh.Vertices.Select(v => Vector3.Transform(new Vector3((float)v.Position.X, (float)v.Position.Y, (float)v.Position.Z), printPose)).ToArray();
             var lo = new Vector3(wp.Min(q => q.X), wp.Min(q => q.Y), wp.Min(q => q.Z));
             var hi = new Vector3(wp.Max(q => q.X), wp.Max(q => q.Y), wp.Max(q => q.Z));
             float s4 = (float)span;

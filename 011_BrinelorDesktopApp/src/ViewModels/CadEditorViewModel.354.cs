@@ -59,7 +59,7 @@ public sealed partial class CadEditorViewModel : ObservableObject {
         }
         // The geometry failure is shown only when the model itself reports valid and the edit
         // session is ready, so it never duplicates or contradicts the model's own issue list.
-        if (model != null && !pending && model.IsValid && edit.State == TemplateEditState.Ready && _sdhFailure is { } sdhFailure) {
+        if (model != null && !pending && model.IsValid && edit.State == TemplateEditState.Invalid && _sdhFailure is { } sdhFailure) {
             findings.Add(new DeskPlateNotice(PpNoticeKind.Danger, CadTexts.Format("Template.Host.OutputBlock.FieldCause", TemplateFieldPlace(vm, sdhFailure.Field), sdhFailure.Cause()), "Design.SoapDish.Issue.Geometry"));
         }
         // Warnings with the same code and message are shown once, since the model can report the

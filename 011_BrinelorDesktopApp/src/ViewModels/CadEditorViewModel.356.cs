@@ -366,7 +366,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         _sdhViewMode = mode;
         OnPropertyChanged(nameof(SoapDishViewMode));
         RefreshSoapDishObservation();
-        SchedulePreviewRefresh(flushPlaybackActions: true);
+        SchedulePreviewRefresh(true);
         RefreshViewportDimensions();
     }
 
@@ -385,7 +385,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         OnPropertyChanged(nameof(SoapDishCleanProgress));
         OnPropertyChanged(nameof(SoapDishViewMode));
         RefreshSoapDishObservation();
-        SchedulePreviewRefresh(flushPlaybackActions: true);
+        SchedulePreviewRefresh(true);
         RefreshViewportDimensions();
     }
 
@@ -406,7 +406,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         _sdhTranslucent = on;
         OnPropertyChanged(nameof(IsSoapDishTranslucent));
         RefreshSoapDishObservation();
-        SchedulePreviewRefresh(flushPlaybackActions: true);
+        SchedulePreviewRefresh(true);
     }
 
     // Brings the view mode, the focused role and the section cache in line with what is shown.
@@ -430,7 +430,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // dictionary would throw.
         foreach (var stale in _sdhSectionCache.Keys.Where(r => shown?.Output(r) is null).ToArray())
             _sdhSectionCache.Remove(stale);
-        SchedulePreviewRefresh(flushPlaybackActions: true);
+        SchedulePreviewRefresh(true);
     }
 
     private void ResetSoapDishView()

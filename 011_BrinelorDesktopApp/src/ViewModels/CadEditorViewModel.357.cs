@@ -333,7 +333,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // already being displayed.
         var blocked = !diagnostic.HasValue && !_sdhEdit.CanUseCurrentResult
             && (_sdhEdit.DraftErrors.Count > 0
-                || _sdhEdit.State == TemplateEditState.CurrentBlockedByInput);
+                || _sdhEdit.State == TemplateEditState.Invalid);
         if (!_sdhTranslucent && !blocked)
         {
             return snapshot;

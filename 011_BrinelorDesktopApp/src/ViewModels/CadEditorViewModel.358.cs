@@ -58,7 +58,7 @@ public sealed partial class CadEditorViewModel
             // The command is completed only after a successful preview; a failed preview is thrown
             // as an exception and shown through the failure status.
             await CompleteHandCommandAsync(cancellationToken);
-            SetCadDisplayStatus(DesktopDisplayMessage.Resource("Feature.Source.Retained"), uiReady: false);
+            SetCadDisplayStatus(DesktopDisplayMessage.Resource("Feature.Source.Retained"), false);
         }
         catch (OperationCanceledException)
         {

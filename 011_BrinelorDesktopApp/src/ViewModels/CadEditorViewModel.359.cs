@@ -5,19 +5,11 @@ using System.Threading.Tasks;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Brinelor.Desktop.App.Brand;
 using Brinelor.Desktop.App.Controls;
 using Brinelor.Desktop.Cad;
-using Brinelor.Desktop.Accounts.Models;
-using Brinelor.Desktop.Accounts.Services;
 using TorviNia.Core;
-using TorviNia.Core.Notches;
 using TorviNia.Core.Templates;
-using TorviNia.Geometry.Notches;
 using TorviNia.Geometry.Templates.SplitCollar;
-using TorviNia.Importing.Mesh;
-using TorviNia.Importing.Mesh.Stl;
-using Brinelor.Desktop.Workspace.Infrastructure;
 using System.Collections.Generic;
 using System.Linq;
 
@@ -247,6 +239,15 @@ public sealed partial class CadEditorViewModel : ObservableObject
             done?.TrySetResult();
             edit.ReleaseStep(hold);
         }
+
+        // The earlier step and the prior commit finish first; the click goes on only while its
+        // edit is still the open one.
+        async Task<bool> WaitSplitCollarQueueAsync(TaskCompletionSource? own)
+        {
+            if (earlier is not null) await earlier.ConfigureAwait(true);
+            if (priorCommit is not null) await priorCommit.ConfigureAwait(true);
+            return ReferenceEquals(edit, _sclEdit);
+        }
     }
 
     private SplitCollarMemberSet? SplitCollarCurrentMembers()
@@ -399,7 +400,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         if (edit.DraftErrors.Count is 0
             && _sclDeferredDrafts.Count is 0
             && !SplitCollarQueueBusy
-            && edit.State is TemplateEditState.Empty or TemplateEditState.Applied)
+            && edit.State is TemplateEditState.Draft or TemplateEditState.Stale)
         {
             if (edit.IsApplied
                 && edit.Committed is { } committed

@@ -232,7 +232,7 @@ public sealed partial class CadEditorViewModel
             if (!ReferenceEquals(vm, _bmkPanel) || _bmkEvalKey != key)
                 return;
             _bmkEvalKey = null;
-            vm.SetFailureStatus(exception, isReadOnly: false);
+            vm.SetFailureStatus(exception, false);
         }
     }
 

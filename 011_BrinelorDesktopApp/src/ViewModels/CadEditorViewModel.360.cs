@@ -21,9 +21,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using TorviNia.Core.Models;
 using TorviNia.Core.Templates;
-using TorviNia.Core.Units;
-using TorviNia.Geometry.Text.Stroke;
-using TorviNia.Geometry.Operations;
 using TorviNia.Importing;
 using Telrabex.SharpEngine.AvaloniaUI;
 using Telrabex.SharpEngine.Cameras;
@@ -79,7 +76,7 @@ public sealed partial class CadEditorViewModel
                 !SplitCollarSameInput(SplitCollarValues(), committed) || !edit.TryRestoreCommitted())
                 ScheduleSplitCollarBuild();
             RefreshViewportDimensions();
-            SchedulePreviewRefresh(immediate: true);
+            SchedulePreviewRefresh(true);
         }
         UpdateSplitCollarEligibility();
         RefreshSplitCollarPanel();
@@ -103,7 +100,7 @@ public sealed partial class CadEditorViewModel
         RefreshSplitCollarPanel();
         RefreshObjectTree();
         RefreshViewportDimensions();
-        SchedulePreviewRefresh(immediate: true);
+        SchedulePreviewRefresh(true);
     }
 
     private void ShowSplitCollarLastValidForRawInput(TemplateEditSession<CadPartSetTemplateInstance> edit)
@@ -118,7 +115,7 @@ public sealed partial class CadEditorViewModel
             NormalizeSplitCollarView();
         }
         RefreshViewportDimensions();
-        SchedulePreviewRefresh(immediate: true);
+        SchedulePreviewRefresh(true);
     }
 
     private void SplitCollarEditEnded(object? sender, EventArgs args)
@@ -127,7 +124,7 @@ public sealed partial class CadEditorViewModel
         if (edit is null) return;
         // A rebuild starts only with no draft errors and a Clean or Building state. EndEdit runs
         // right after the rebuild is started, without waiting for it.
-        if (edit.DraftErrors.Count == 0 && edit.State is TemplateEditState.Clean or TemplateEditState.Building)
+        if (edit.DraftErrors.Count == 0 && edit.State is TemplateEditState.Draft or TemplateEditState.Stale)
             _ = RebuildSplitCollarAsync();
         edit.EndEdit();
     }
@@ -239,7 +236,7 @@ public sealed partial class CadEditorViewModel
                 if (_sclDiagnostic is not null) NormalizeSplitCollarView();
             }
             if (_sclPanel is { } generation) { generation.IsBuilding = false; generation.SetFailureStatus(full, true); }
-            RefreshViewportDimensions(); SchedulePreviewRefresh(immediate: true); RefreshDeskPlateItemCard(); return;
+            RefreshViewportDimensions(); SchedulePreviewRefresh(true); RefreshDeskPlateItemCard(); return;
         }
         finally { _sclRebuilding = false; }
         // The preview is published only while the part is still unapplied. _sclPriorInput records
@@ -415,7 +412,7 @@ public sealed partial class CadEditorViewModel
         // Apply goes ahead only when the edit's current result is exactly the shown candidate
         // instance.
         if (_sclCandidate is not { } candidate || _sclTicket is null || _sclEdit is not { } edit ||
-            edit.RequireCurrentResult() is not { } current || !ReferenceEquals(current, candidate.Instance)) return;
+            edit.RequireCurrentResult(false) is not { } current || !ReferenceEquals(current, candidate.Instance)) return;
         try { CommitSplitCollarCandidate(candidate, _sclTicket, null); }
         catch (SplitCollarStaleResultException) { RetrySplitCollarAfterReload(edit, _sclTicket); return; }
         catch (PartSetBlockedException blocked)

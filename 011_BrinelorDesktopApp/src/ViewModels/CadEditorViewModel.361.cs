@@ -378,7 +378,7 @@ public sealed partial class CadEditorViewModel
         else if (_sclLockBlock is { } block)
             // 被锁块拒绝的改动按锁块说明原样报出。
             cause = SplitCollarLockMessageText(block);
-        else if (edit.State == TemplateEditState.Failure && _sclFailure is (var field, var trigger, _))
+        else if (edit.State == TemplateEditState.Invalid && _sclFailure is (var field, var trigger, _))
         {
             cause = CadTexts.Format("Template.Host.OutputBlock.FailureFull",
                 CadTexts.Format("Template.Host.OutputBlock.FieldCause", TemplateFieldPlace(_sclPanel, field), TemplateTrimSentence(trigger())));
@@ -414,7 +414,7 @@ public sealed partial class CadEditorViewModel
         // Field choice order: a draft error, then the failure field, then the field of the first
         // matching evaluation issue.
         var field = edit.DraftErrors.Keys.FirstOrDefault()
-            ?? (edit.State == TemplateEditState.Failure ? _sclFailure?.Field : null)
+            ?? (edit.State == TemplateEditState.Invalid ? _sclFailure?.Field : null)
             ?? (issue is null ? null : SplitCollarIssueField(issue));
         if (field is not null) SplitCollarLocate(field);
         return true;

@@ -56,7 +56,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // A failure that arrives after the user has left this edit belongs to no visible
             // panel, so it is not reported.
             if (edit != _sclEdit) return;
-            _sclPanel?.SetFailureStatus(exception, applyHost: true);
+            _sclPanel?.SetFailureStatus(exception, true);
         }
     }
 
@@ -131,7 +131,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         && _sclPanel?.Resolution is { IsValid: true }
         && edit.DraftErrors.Count == 0
         && _sclDeferredDrafts.Count == 0
-        && edit.State != TemplateEditState.Failed
+        && edit.State != TemplateEditState.Invalid
         && _sclLockBlock is null;
 
     private void StopSplitCollarBuildForAsk(TemplateEditSession<CadPartSetTemplateInstance> edit)
@@ -150,7 +150,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         else
             ClearDesignItemSelection();
         RefreshObjectTree();
-        SchedulePreviewRefresh(force: true);
+        SchedulePreviewRefresh(true);
     }
 
     private async Task<bool> LeaveSplitCollarAsync(string target)
@@ -342,7 +342,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // same panel.
             if (vm != _sclPanel || _sclEvalKey != key) return;
             _sclEvalKey = null;
-            vm.SetFailureStatus(exception, applyHost: false);
+            vm.SetFailureStatus(exception, false);
         }
     }
 

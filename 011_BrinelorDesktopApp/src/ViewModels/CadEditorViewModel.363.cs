@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Numerics;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Brinelor.Desktop.AiCad;
 using Brinelor.Desktop.App.Services;
@@ -280,15 +281,47 @@ public sealed partial class CadEditorViewModel : ObservableObject
         foreach (var shape in SplitCollarReferenceShapes(model, mode, progress))
         {
             var points = shape.Points
-                .Select(map.PointVector)
+                .Select(p => W(p))
                 .ToArray();
             references.Add(
                 new ViewportReference(points, shape.Closed, shape.Label == null ? null : PlantLabelWrapLabel(SplitCollarArgumentText(shape.Label), 40))
                     { Tone = shape.Tone });
         }
 
-        return new ViewportDimensionSet(itemId, group, groupName, dimensions, references);
+        return new ViewportDimensionSet(itemId, group, groupName, dimensions, references, null);
+
+        // Chain coordinates sit at the assembly placement in the template's own space; the world
+        // mapping then follows the item's pose.
+        Vector3 W(Vector3 p) => map.Point(p.X + o.X, p.Y + o.Y, p.Z + o.Z);
+
+        // A "locked" note or dimension carries that tone, so the viewport marks it.
+        void AddWorldNote(string key, Vector3 anchor, Vector3 labelAt, string text, string? locked)
+            => dimensions.Add(new ViewportDimension(ViewportDimensionKind.Diameter, anchor, labelAt, Vector3.Zero,
+                PlantLabelWrapLabel(text, 40), key) { Tone = locked });
+
+        // A member's note moves with the member's shift in the apart and path views.
+        void AddNote(string key, string member, (double X, double Y, double Z) anchor, (double X, double Y, double Z) labelAt, string text, string? locked)
+        {
+            var shift = SplitCollarKeyPose(model, member, mode ?? "", progress).Shift;
+            AddWorldNote(key, W(new Vector3((float)anchor.X, (float)anchor.Y, (float)anchor.Z) + shift),
+                W(new Vector3((float)labelAt.X, (float)labelAt.Y, (float)labelAt.Z) + shift), text, locked);
+        }
+
+        // The label shows the measured length; when scaled it adds the nominal value.
+        void AddAxisDimension(string key, string textKey, (double X, double Y, double Z) a, (double X, double Y, double Z) b,
+            (double X, double Y, double Z) offset, double value, string? locked)
+        {
+            var start = W(new Vector3((float)a.X, (float)a.Y, (float)a.Z));
+            var end = W(new Vector3((float)b.X, (float)b.Y, (float)b.Z));
+            var tip = W(new Vector3((float)(a.X + offset.X), (float)(a.Y + offset.Y), (float)(a.Z + offset.Z)));
+            dimensions.Add(new ViewportDimension(ViewportDimensionKind.Linear, start, end, tip - start,
+                SclF(textKey, Fmt(Vector3.Distance(start, end), 3))
+                    + (scaled ? UiTexts.Format("Template.Dim.ScaledSuffix", Fmt(value, 3)) : ""), key) { Tone = locked });
+        }
     }
+
+    /// <summary>A size with fewer than three axes or any axis not above zero has nothing to print.</summary>
+    private static bool SplitCollarEmptySize(IReadOnlyList<double> size) => size.Count < 3 || size.Any(v => !(v > 0));
 
     internal static IReadOnlyList<SplitCollarWireShape> SplitCollarReferenceShapes(
         SplitCollarEvaluation model, string? mode, int progress)

@@ -105,7 +105,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         _sclLockBlock = block;
         // Only a session blocked by a lock is cleared and invalidated here, so it rebuilds now
         // that no member holds it back.
-        if (block is null && _sclBlocked is not null && edit.State == TemplateEditState.Blocked)
+        if (block is null && _sclBlocked is not null && edit.State == TemplateEditState.Invalid)
         {
             _sclBlocked = null;
             _sclFailure = null;

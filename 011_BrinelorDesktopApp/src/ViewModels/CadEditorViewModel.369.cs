@@ -96,7 +96,7 @@ private TorviNia.Core.Templates.CadPartSetTemplateInstance? _sclResult;
 				TorviNia.Core.Templates.TemplateEditState.Building => "DeskPlate.State.Building",
 				TorviNia.Core.Templates.TemplateEditState.Invalid => "Template.Host.State.Invalid",
 				TorviNia.Core.Templates.TemplateEditState.Draft => edit.DraftErrors.Count > 0 ? "DeskPlate.State.Uncommitted" : "DeskPlate.State.Pending",
-				TorviNia.Core.Templates.TemplateEditState.Baseline => "DeskPlate.State.Pending",
+				TorviNia.Core.Templates.TemplateEditState.Stale => "DeskPlate.State.Pending",
 				_ => edit.CanUseCurrentResult ? "DeskPlate.State.Valid" : "DeskPlate.State.Failed"
 			}];
 		        _sclHeader.Phase = CadTexts[edit.IsApplied ? "Template.Host.Phase.Editing" : "Template.Host.Phase.Preview"];

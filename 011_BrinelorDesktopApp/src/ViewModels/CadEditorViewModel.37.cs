@@ -26,7 +26,7 @@ public sealed partial class CadEditorViewModel
         {
             AutomationPrefix = Bookmark2DAutomationPrefix,
             SetToolCommand = new RelayCommand<string>(tool => SetBookmark2DTool(tool ?? "select"),
-                _ => Bookmark2DToolEnabled),
+                _ => Bookmark2DIsOpen),
             FinishStrokeCommand = new RelayCommand(Bookmark2DFinishStroke, () => _bmk2d?.Pts.Count > 0),
             UndoStrokeCommand = new RelayCommand(Bookmark2DUndoStroke, () => _bmk2d?.Pts.Count > 0),
             UndoCommand = new RelayCommand(Bookmark2DUndo, () => _bmk2d is { Hist.Count: > 0, Pts: [] }),
@@ -71,8 +71,8 @@ public sealed partial class CadEditorViewModel
                 () => _bmk2d is { } dnSession && Bookmark2DCanDeleteNode(dnSession)),
             ToggleCommand = new RelayCommand(Bookmark2DToggle,
                 () => _bmk2d is { } tgSession && Bookmark2DCanToggle(tgSession)),
-            ApplyCommand = new RelayCommand(() => { _ = ApplyBookmark2D(); }, () => Bookmark2DToolEnabled),
-            CancelCommand = new RelayCommand(CancelBookmark2D, () => Bookmark2DToolEnabled),
+            ApplyCommand = new RelayCommand(() => { _ = ApplyBookmark2D(); }, () => Bookmark2DIsOpen),
+            CancelCommand = new RelayCommand(CancelBookmark2D, () => Bookmark2DIsOpen),
         };
         view.PropertyChanged += (_, e) =>
         {

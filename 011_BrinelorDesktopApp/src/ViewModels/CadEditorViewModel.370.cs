@@ -75,7 +75,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // when no lock exists and the current result is final and completable.
         if (_sclLockBlock is { } lockBlock)
             notices.Insert(0, new DeskPlateNotice(PpNoticeKind.Danger, SplitCollarLockMessageText(lockBlock), "Design.SplitCollar.Issue.Locked"));
-        else if (model is not null && !pending && model.CanComplete && edit.State == TemplateEditState.CurrentResult && _sclFailure is { } failure)
+        else if (model is not null && !pending && model.CanComplete && edit.State == TemplateEditState.Invalid && _sclFailure is { } failure)
             notices.Add(new DeskPlateNotice(PpNoticeKind.Danger, CadTexts.Format("Template.Host.OutputBlock.FieldCause", TemplateFieldPlace(vm, failure.Item1), failure.Cause()),
                 "Design.SplitCollar.Issue.Geometry"));
         // Gated warnings are listed once here; the tip lane carries only the non-gating ones.

@@ -70,11 +70,11 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     SplitCollarCatalogText("shaftSrc." + src, SplitCollarTemplateDefinition.ShaftSourceName(src)),
                     SplitCollarCatalogText("shaftSrc." + src + ".sub",
                         SplitCollarTemplateDefinition.ShaftSourceSummary(src))),
-                key: "Design.SplitCollar.Shaft.Source") { WrapLabel = true });
+                AutomationId: "Design.SplitCollar.Shaft.Source") { WrapLabel = true });
             shaftLines.Add(new DeskPlateLine(SclT("Design.SplitCollar.Shaft.Scope"),
                 SclT(shaftIn ? "Design.SplitCollar.Shaft.ScopeIn"
                     : "Design.SplitCollar.Shaft.ScopeOut"),
-                key: "Design.SplitCollar.Shaft.Scope") { WrapLabel = true });
+                AutomationId: "Design.SplitCollar.Shaft.Scope") { WrapLabel = true });
             // Readings the evaluation lacks come back null and are dropped by OfType, so only
             // present readings show.
             shaftLines.AddRange(new[] {
@@ -89,11 +89,11 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 if (shaftFit.CoverageText.Length > 0)
                     shaftLines.Add(new DeskPlateLine(SclT("Design.SplitCollar.Shaft.Coverage"),
                         SplitCollarArgumentText(shaftFit.CoverageText),
-                        key: "Design.SplitCollar.Shaft.Coverage") { WrapLabel = true });
+                        AutomationId: "Design.SplitCollar.Shaft.Coverage") { WrapLabel = true });
                 if (shaftFit.Why.Length > 0)
                     shaftLines.Add(new DeskPlateLine(SclT("Design.SplitCollar.Shaft.Result"),
                         SplitCollarArgumentText(shaftFit.Why),
-                        key: "Design.SplitCollar.Shaft.Result") { WrapLabel = true });
+                        AutomationId: "Design.SplitCollar.Shaft.Result") { WrapLabel = true });
             }
         }
         // The collection expression keeps the shaft notices ahead of the source notice.
@@ -111,11 +111,11 @@ public sealed partial class CadEditorViewModel : ObservableObject
             if (fasteners.Hole.Why.Length > 0)
                 fastLines.Add(new DeskPlateLine(SclT("Design.SplitCollar.Fast.Hole"),
                     SplitCollarArgumentText(fasteners.Hole.Why),
-                    key: "Design.SplitCollar.Fast.Hole") { WrapLabel = true });
+                    AutomationId: "Design.SplitCollar.Fast.Hole") { WrapLabel = true });
             if (fasteners.Length.Why.Length > 0)
                 fastLines.Add(new DeskPlateLine(SclT("Design.SplitCollar.Fast.Length"),
                     SplitCollarArgumentText(fasteners.Length.Why),
-                    key: "Design.SplitCollar.Fast.Length") { WrapLabel = true });
+                    AutomationId: "Design.SplitCollar.Fast.Length") { WrapLabel = true });
             // Support always gets a line: one text when it passes, otherwise every violation
             // joined with the localized list separator.
             fastLines.Add(new DeskPlateLine(SclT("Design.SplitCollar.Fast.Support"),
@@ -123,12 +123,12 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     ? SclT("Design.SplitCollar.Fast.SupportOk")
                     : string.Join(SclT("Design.SplitCollar.Arg.ListSeparator"),
                         fasteners.Support.Violations.Select(SplitCollarArgumentText)),
-                key: "Design.SplitCollar.Fast.Support") { WrapLabel = true });
+                AutomationId: "Design.SplitCollar.Fast.Support") { WrapLabel = true });
             fastLines.Add(new DeskPlateLine(SclT("Design.SplitCollar.Fast.Bearing"),
                 SclT(fasteners.BearingComplete
                     ? "Design.SplitCollar.Fast.BearingFull"
                     : "Design.SplitCollar.Fast.BearingPartial"),
-                key: "Design.SplitCollar.Fast.Bearing") { WrapLabel = true });
+                AutomationId: "Design.SplitCollar.Fast.Bearing") { WrapLabel = true });
             foreach (SplitCollarBearingResult b in fasteners.Bearing) {
                 // Any positive side is +X, and zero or negative is −X. The same test picks the
                 // "pos" or "neg" key, so the label and key stay in step.
@@ -138,7 +138,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     SclF("Design.SplitCollar.Fast.BearingSideValue",
                         SplitCollarBearingPartText(b.Head, true),
                         SplitCollarBearingPartText(b.Nut, false)),
-                    key: "Design.SplitCollar.Fast.Bearing." + (b.Side > 0 ? "pos" : "neg")) { WrapLabel = true });
+                    AutomationId: "Design.SplitCollar.Fast.Bearing." + (b.Side > 0 ? "pos" : "neg")) { WrapLabel = true });
             }
         }
         // Relations are shown only from a real evaluation with at least one row, so an empty list
@@ -152,7 +152,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             fastLines.Add(new DeskPlateLine(SclT("Design.SplitCollar.Fast.Relations"),
                 SclF("Design.SplitCollar.Fast.RelationsValue",
                     real.Relations.Count, visible.Count),
-                key: "Design.SplitCollar.Fast.Relations") { WrapLabel = true });
+                AutomationId: "Design.SplitCollar.Fast.Relations") { WrapLabel = true });
             // Keys number the visible rows in order, so a row's key shifts when the filter or row
             // order changes.
             foreach ((SplitCollarRelationRow r, int i) in visible.Select((x, i) => (x, i))) {
@@ -162,7 +162,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                         SplitCollarArgumentText(SplitCollarRelations.Word(r)),
                         SplitCollarArgumentText(SplitCollarRelations.Distance(r)),
                         SplitCollarArgumentText(r.MethodText)),
-                    key: "Design.SplitCollar.Fast.Relation." + i.ToString(CultureInfo.InvariantCulture)) { WrapLabel = true });
+                    AutomationId: "Design.SplitCollar.Fast.Relation." + i.ToString(CultureInfo.InvariantCulture)) { WrapLabel = true });
             }
         }
         vm.SetBlock("fast-readout", SclReadout("fast-readout", fastLines,
@@ -179,7 +179,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     SplitCollarCatalogText("target." + target, SplitCollarTemplateDefinition.TargetName(target)),
                     SplitCollarCatalogText("target." + target + ".sub",
                         SplitCollarTemplateDefinition.TargetSummary(target))),
-                key: "Design.SplitCollar.Target.Policy") { WrapLabel = true },
+                AutomationId: "Design.SplitCollar.Target.Policy") { WrapLabel = true },
         };
         // Install needs and the overall result need an evaluation, so without one only the policy
         // line shows.
@@ -188,9 +188,9 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 targetLines.Add(new DeskPlateLine(SplitCollarArgumentText(n.Name),
                     SclF(n.Ok ? "Design.SplitCollar.Target.NeedOk" : "Design.SplitCollar.Target.NeedFail",
                         SplitCollarArgumentText(n.Why)),
-                    key: "Design.SplitCollar.Target.Need." + i.ToString(CultureInfo.InvariantCulture)) { WrapLabel = true });
+                    AutomationId: "Design.SplitCollar.Target.Need." + i.ToString(CultureInfo.InvariantCulture)) { WrapLabel = true });
             targetLines.Add(new DeskPlateLine(SclT("Design.SplitCollar.Target.Result"),
-                SplitCollarArgumentText(source.InstallResult), key: "Design.SplitCollar.Target.Result") {
+                SplitCollarArgumentText(source.InstallResult), AutomationId: "Design.SplitCollar.Target.Result") {
                     WrapLabel = true,
                 });
         }
@@ -225,7 +225,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             pair is not null ? SplitCollarCatalogText("pair." + spec.Pair, pair)
                 : (spec.Pair.Length > 0 ? spec.Pair
                     : SplitCollarCatalogText("pair.unrec", "未记录配套")),
-            key: "Design.SplitCollar.Spec.Pair") { WrapLabel = true });
+            AutomationId: "Design.SplitCollar.Spec.Pair") { WrapLabel = true });
         // A part's text translates only where it is the demo pair's own reading.
         foreach ((SplitCollarSpecPart part, string key) in new[] {
             (spec.Screw, "screw"), (spec.Nut, "nut") }) {
@@ -246,13 +246,13 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     SplitCollarCatalogText("specSrc." + part.SourceKind,
                         SplitCollarTemplateDefinition.SpecSourceKindName(part.SourceKind)),
                     shownValue),
-                key: "Design.SplitCollar.Spec." + key) { WrapLabel = true });
+                AutomationId: "Design.SplitCollar.Spec." + key) { WrapLabel = true });
             lines.Add(new(SclT("Design.SplitCollar.Spec." + key + "Id"),
                 SclF("Design.SplitCollar.Spec.IdValue",
                     part.Id.Length > 0 ? part.Id : SclT("Design.SplitCollar.Spec.Unrecorded"),
                     part.Version.Length > 0 ? part.Version : "—",
                     part.ConfirmedAt.Length > 0 ? part.ConfirmedAt : SclT("Design.SplitCollar.Spec.NotConfirmed")),
-                key: "Design.SplitCollar.Spec." + key + "Id") { WrapLabel = true });
+                AutomationId: "Design.SplitCollar.Spec." + key + "Id") { WrapLabel = true });
         }
         // The snapshot is listed in FastKeys order, and a missing or empty entry shows "—". The
         // edited or same suffix follows state.Differs, so it matches the Differs warning below.
@@ -264,7 +264,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     + SclT(state.Differs
                         ? "Design.SplitCollar.Spec.SnapshotEdited" : "Design.SplitCollar.Spec.SnapshotSame")
                 : SclT("Design.SplitCollar.Spec.SnapshotNone"),
-            key: "Design.SplitCollar.Spec.Snapshot") { WrapLabel = true });
+            AutomationId: "Design.SplitCollar.Spec.Snapshot") { WrapLabel = true });
         var specNotices = new List<DeskPlateNotice> {
             new(PpNoticeKind.Info, SclT("Design.SplitCollar.Spec.Rule"),
                 "Design.SplitCollar.Spec.Rule"),

@@ -22,7 +22,6 @@ using TorviNia.Geometry;
 using Brinelor.Desktop.Workspace;
 using PriraFen.Modeling;
 using TorviNia.Core;
-using MeshModel = PriraFen.Modeling.MeshModel;
 
 namespace Brinelor.Desktop.App.ViewModels;
 

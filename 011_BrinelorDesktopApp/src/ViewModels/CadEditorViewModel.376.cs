@@ -163,7 +163,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
 
         // Viewport refresh comes after the observation blocks are rebuilt, so the preview reads
         // the new mode and progress.
-        SchedulePreviewRefresh(importCameraIfNeeded: true);
+        SchedulePreviewRefresh(true);
         RefreshViewportDimensions();
     }
 
@@ -243,13 +243,13 @@ public sealed partial class CadEditorViewModel : ObservableObject
         }
 
         // A result that is current or being previewed needs no source note.
-        if (edit.CanUseCurrentResult || edit.State == TemplateEditState.PreviewingCurrent)
+        if (edit.CanUseCurrentResult || edit.State == TemplateEditState.Building)
         {
             return null;
         }
 
         // With no draft errors and no failed preview there is nothing to warn about.
-        if (edit.DraftErrors.Count == 0 && edit.State != TemplateEditState.FailedPreview)
+        if (edit.DraftErrors.Count == 0 && edit.State != TemplateEditState.Invalid)
         {
             return null;
         }

@@ -92,7 +92,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // Dimming happens only when the shown result is stale. That means a diagnostic result is
         // held, the edit draft has failed, or the draft has errors and cannot use its current
         // result. In every other case the snapshot is returned as it is.
-        if (diagnostic is null && draft?.State != TemplateEditState.Failed && (draft is null || draft.CanUseCurrentResult || draft.DraftErrors.Count == 0))
+        if (diagnostic is null && draft?.State != TemplateEditState.Invalid && (draft is null || draft.CanUseCurrentResult || draft.DraftErrors.Count == 0))
         {
             return snapshot;
         }
@@ -212,10 +212,10 @@ public sealed partial class CadEditorViewModel : ObservableObject
             && SplitCollarPathRows(model) is { Count: > 0 } rows)
         {
             chips.AddRange(SplitCollarStepStops(rows).Select(a => new DeskPlateChip(
-                SplitCollarArgumentText(rows[a.Step].Name), $"{a.Progress}%",
-                $"Design.SplitCollar.Card.Step.{a.Step.ToString(CultureInfo.InvariantCulture)}",
-                new RelayCommand(() => SetSplitCollarProgress(a.Progress)),
-                SplitCollarTimeline.At(rows, _sclProgress).StepIndex == a.Step)));
+                SplitCollarArgumentText(rows[a.From].Name), $"{a.Stop}%",
+                $"Design.SplitCollar.Card.Step.{a.From.ToString(CultureInfo.InvariantCulture)}",
+                new RelayCommand(() => SetSplitCollarProgress(a.Stop)),
+                SplitCollarTimeline.At(rows, _sclProgress).StepIndex == a.From)));
         }
         return chips;
     }
@@ -261,7 +261,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             _sclObservedModel = model;
             if (_sclViewMode is "apart" or "path" or "print")
             {
-                SchedulePreviewRefresh(immediate: true);
+                SchedulePreviewRefresh(true);
             }
         }
     }
@@ -284,7 +284,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             return;
         }
         ResetSplitCollarView();
-        SchedulePreviewRefresh(immediate: true);
+        SchedulePreviewRefresh(true);
         RefreshViewportDimensions();
     }
     internal ModelWorkspaceSnapshot? ApplySplitCollarObservation(CadDocument document, ModelWorkspaceSnapshot? snapshot)

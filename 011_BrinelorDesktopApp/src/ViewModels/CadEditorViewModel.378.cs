@@ -349,6 +349,37 @@ public sealed partial class CadEditorViewModel : ObservableObject
             done?.TrySetResult();
             edit.ReleaseStep(hold);
         }
+
+        // Earlier steps and the prior commit finish first; the step goes on only while its queue
+        // generation still holds.
+        async Task<bool> SettleStepBeforeConfirmAsync()
+        {
+            if (earlier is not null) await earlier.ConfigureAwait(true);
+            if (priorCommit is not null) await priorCommit.ConfigureAwait(true);
+            return generation == _srkQueueGeneration;
+        }
+
+        // A closed or replaced edit, a queue reset, or a newer click on the same field overtakes
+        // this step.
+        bool SpongeRackStepSuperseded() =>
+            edit != _srkEdit || vm != _srkPanel || generation != _srkQueueGeneration ||
+            _srkQueuedSteps.SkipWhile(step => !ReferenceEquals(step.Token, token)).Skip(1).Any(step => step.Field == field);
+
+        bool SpongeRackEditAllowed() => edit.IsApplied && !SpongeRackStepSuperseded();
+
+        // The input the click is judged against, copied so later writes do not alter it.
+        Dictionary<string, TemplateParameterValue> SpongeRackInputBook() => new(before, StringComparer.Ordinal);
+
+        // Every judged value that differs from the panel's goes into the delta.
+        void InstallJudged(IReadOnlyDictionary<string, TemplateParameterValue>? judged,
+            Dictionary<string, TemplateParameterValue> delta)
+        {
+            foreach ((string key, TemplateParameterValue value) in judged ?? new Dictionary<string, TemplateParameterValue>())
+            {
+                if (!values.TryGetValue(key, out TemplateParameterValue current) || !Equals(current, value))
+                    delta[key] = value;
+            }
+        }
     }
 
     // The style change receipt: members, shared values, dormant and enabled groups,
@@ -492,7 +523,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         if (edit.DraftErrors.Count == 0 &&
             _srkDeferredDrafts.Count == 0 &&
             !SpongeRackQueueBusy &&
-            edit.State is TemplateEditState.Valid or TemplateEditState.Applied)
+            edit.State is TemplateEditState.Draft or TemplateEditState.Stale)
         {
             // A valid draft equal to what is applied is not work.
             if (edit.IsApplied &&
@@ -552,7 +583,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             if (!RestoreCommittedIfUnchanged(edit, SpongeRackValues(), edit.Committed?.Parameters))
                 ScheduleSpongeRackBuild();
             RefreshViewportDimensions();
-            SchedulePreviewRefresh(force: true);
+            SchedulePreviewRefresh(true);
         }
         UpdateSpongeRackEligibility();
         RefreshSpongeRackPanel();
@@ -574,6 +605,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 ?? _srkResult ?? edit.Committed);
         }
         RefreshViewportDimensions();
-        SchedulePreviewRefresh(force: true);
+        SchedulePreviewRefresh(true);
     }
 }

@@ -55,7 +55,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // A rebuild is started only when the draft is free of errors and a build is still pending
         // or in progress; EndEdit runs after it is started either way.
         bool needsBuild = edit.DraftErrors.Count is 0
-            && edit.State is TemplateEditState.Debouncing or TemplateEditState.Building;
+            && edit.State is TemplateEditState.Draft or TemplateEditState.Stale;
         if (needsBuild)
         {
             _ = RebuildSpongeRackAsync();
@@ -195,7 +195,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             return;
         }
 
-        CadPartSetTemplateInstance result = _srkEdit.RequireCurrentResult();
+        CadPartSetTemplateInstance result = _srkEdit.RequireCurrentResult(false);
         CommitSpongeRack(result, _srkCandidate, _srkTicket, null);
         _srkPanel!.IsApplied = true;
         _srkEdit.EndEdit();
@@ -439,7 +439,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         }
         catch (Exception ex) when (ex is InvalidOperationException or InvalidDataException)
         {
-            _srkPanel?.SetFailureStatus(ex, clearGenerationIssues: false);
+            _srkPanel?.SetFailureStatus(ex, false);
         }
     }
 
@@ -559,7 +559,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             ex is NotSupportedException or FormatException
                 or InvalidOperationException or ArgumentException)
         {
-            vm.SetFailureStatus(ex, clearGenerationIssues: false);
+            vm.SetFailureStatus(ex, false);
         }
     }
     internal static Dictionary<string , TemplateParameterValue> SpongeRackCorrect(

@@ -77,7 +77,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
 
         var result = ApplyBookmark2D();
         // Only Applied or NoOp lets the gate continue; any other outcome blocks the action.
-        if (result is not (Bookmark2DApplyOutcome.Applied or Bookmark2DApplyOutcome.NoOp)) return false;
+        if (result is not (Bookmark2DApplyOutcome.Adopted or Bookmark2DApplyOutcome.Unchanged)) return false;
         Task? inflight;
         // Queued steps are awaited one by one until none is in flight; after each await the edit,
         // panel and project owner must be unchanged or the gate fails.
@@ -87,7 +87,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             if (!ReferenceEquals(edit, _bmkEdit) || !ReferenceEquals(panel, _bmkPanel)) return false;
             var owner2 = owner;
             var cur = CadProjectOwner;
-            if (owner2.Project != cur.Project || owner2.Mutation != cur.Mutation) return false;
+            if (owner2.Project != cur.Project || owner2.Generation != cur.Generation) return false;
         }
         // A rebuild runs only when the draft has no errors but the current result is unusable; a
         // draft with errors would not produce a usable result anyway.
@@ -95,7 +95,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // The identity checks are repeated because the rebuild awaits and the session or project
         // may have changed meanwhile.
         if (!ReferenceEquals(edit, _bmkEdit) || !ReferenceEquals(panel, _bmkPanel)
-            || owner.Project != CadProjectOwner.Project || owner.Mutation != CadProjectOwner.Mutation) return false;
+            || owner.Project != CadProjectOwner.Project || owner.Generation != CadProjectOwner.Generation) return false;
         if (edit.CanUseCurrentResult) return true;
         var errors = _bmkLastEvaluation?.Errors.ToList() ?? new List<BookmarkIssue>();
         // At least 1 is reported even when no evaluation errors are listed, so the message never

@@ -14,6 +14,27 @@ namespace Brinelor.Desktop.App.ViewModels;
 public sealed partial class CadEditorViewModel : ObservableObject
 {
 
+    private static string SrkT3(IReadOnlyList<double> size) => size.Count >= 3 ? $"{SrkMm(size[0])} × {SrkMm(size[1])} × {SrkMm(size[2])} mm" : "—";
+    private static string SpongeRackArgumentText(string piece) => SpongeRackArgument(piece) ?? piece;
+
+    internal static string SpongeRackChoiceName(string field, string value)
+        => TemplateUiText.Resolve(TemplateUiText.ChoiceKey(SpongeRackSettingsPresentation.Definition.AutomationPrefix, field, value), value);
+
+    internal static string SpongeRackRoleName(string role) => UiTexts["SpongeRack.Role." + role];
+
+    private string SpongeRackIssueText(string code, string message)
+    {
+        Func<string, string> localize = _srkPanel is { } panel ? panel.LocalizeArgument : SpongeRackArgumentText;
+        return TemplateSharedText.Resolve(code, message, localize);
+    }
+
+    private string SpongeRackIssueHead(string code, string message)
+    {
+        var text = SpongeRackIssueText(code, message);
+        var cut = text.IndexOfAny(['：', ':', '。']);
+        return cut <= 0 ? text : text[..cut];
+    }
+
     internal IReadOnlyList<DeskPlateLine> SpongeRackSummaryLines(CadPartSetTemplateInstance shown)
     {
         SpongeRackModel? model = SpongeRackParameterResolver.TryCached(shown.Parameters);

@@ -30,6 +30,19 @@ public sealed partial class CadEditorViewModel : ObservableObject
     /// starts with the committed body mesh fingerprint.</summary>
     private (string Fingerprint, CadMeshData Mesh)? _srkSectionCache;
 
+    /// <summary>
+    /// The instance the current edit is observed on: located in the document by its id, else the last result.
+    /// </summary>
+    private CadPartSetTemplateInstance? SpongeRackObservedInstance(CadDocument document)
+    {
+        if (_srkEdit is null)
+        {
+            return null;
+        }
+        return CadDesignSession.LocatePartSets(document).FirstOrDefault(x => x.Instance.InstanceId == _srkEdit.InstanceId)?.Instance
+            ?? _srkResult;
+    }
+
     /// <summary>Enters region focus — from a panel chip or a 3-D pick
     /// (<see cref="SelectSpongeRackRegionAt"/>). Focus reveals the
     /// owning tab + group on the panel (expanding collapsed groups)
@@ -196,7 +209,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         {
             _srkSectionCache = null;
         }
-        SchedulePreviewRefresh(rebuildConfigurator: true);
+        SchedulePreviewRefresh(true);
     }
 
     /// <summary>Host bind (session start): the session-only

@@ -77,7 +77,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // shown geometry, so session errors alone do not turn it translucent.
         var failed = diagnostic is null && !_srkEdit.CanUseCurrentResult
             && (_srkEdit.DraftErrors.Count > 0
-                || _srkEdit.State == TemplateEditState.NeedsRegeneration);
+                || _srkEdit.State == TemplateEditState.Invalid);
         if (!_srkTranslucent && !failed)
         {
             return snapshot;

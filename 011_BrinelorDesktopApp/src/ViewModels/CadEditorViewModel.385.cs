@@ -162,12 +162,27 @@ public sealed partial class CadEditorViewModel
             done?.TrySetResult();
             edit.ReleaseStep(hold);
         }
+
+        // The earlier step and then the prior commit finish first; the edit goes on only while
+        // its queue generation still holds.
+        async Task<bool> WaitForStencilStepAsync(Task? commit)
+        {
+            if (earlier is not null) await earlier.ConfigureAwait(true);
+            if (commit is not null) await commit.ConfigureAwait(true);
+            return generation == _stcQueueGeneration;
+        }
+
+        // The queue was reset, or the edit replaced, while this edit was suspended.
+        bool StencilQueueChanged(long stepGeneration, TemplateEditSession<CadPartSetTemplateInstance> stepEdit) =>
+            stepGeneration != _stcQueueGeneration || !ReferenceEquals(stepEdit, _stcEdit);
     }
 
     /// <summary>
     /// A missing field or any other value type yields "". A missing value is therefore not told
     /// apart from an empty text value.
     /// </summary>
+    static string StencilArgumentText(string piece) => StencilArgument(piece) ?? piece;
+
     static string StencilSwitchValue(
         IReadOnlyDictionary<string, TemplateParameterValue> values, string field)
         => !values.TryGetValue(field, out var value)
@@ -252,7 +267,7 @@ public sealed partial class CadEditorViewModel
         // drafts or queued steps are outstanding.
         if (edit.DraftErrors.Count == 0 && _stcDeferredDrafts.Count == 0
             && !StencilQueueBusy
-            && edit.State is TemplateEditState.Committing or TemplateEditState.Stale)
+            && edit.State is TemplateEditState.Draft or TemplateEditState.Stale)
         {
             if (edit.IsApplied && RestoreCommittedIfUnchanged(
                     edit, StencilValues(), edit.Committed?.Parameters))

@@ -218,7 +218,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // Only the first error decides whether a location can be offered.
             hasLocation = errors[0].Key is not null;
         }
-        else if (_stcEdit.State == TemplateEditState.Failed
+        else if (_stcEdit.State == TemplateEditState.Invalid
                  && _stcFailure is { } failure)
         {
             cause = CadTexts.Format("Template.Host.OutputBlock.FailureFull",
@@ -250,7 +250,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // The first draft error wins, then the failure field of a failed build, then the first
         // issue of the last model.
         var field = _stcEdit.DraftErrors.Keys.FirstOrDefault()
-            ?? (_stcEdit.State == TemplateEditState.Failed
+            ?? (_stcEdit.State == TemplateEditState.Invalid
                 ? _stcFailure?.Field
                 : null)
             ?? (_stcLastModel?.Errors.FirstOrDefault() is { } issue
@@ -448,7 +448,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             ClearDesignItemSelection();
         }
         RefreshObjectTree();
-        SchedulePreviewRefresh(force: true);
+        SchedulePreviewRefresh(true);
     }
 
     /// <summary>

@@ -279,6 +279,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     {
         // These predicates read the session each time the commands re-query, so they follow
         // whichever session is live rather than the one at construction.
+        bool CanDraw() => Stencil2DIsOpen;
         bool Stroke() => _stc2d?.Pts is { Count: > 0 };
         bool Selected() => _stc2d is { } s && Stencil2DTarget(s, null) is not null;
         bool SelectedShape() => _stc2d is { } s && Stencil2DTarget(s, null) is { Hole: null };

@@ -70,7 +70,13 @@ public sealed partial class CadEditorViewModel : ObservableObject
         if (viewMode is "draw" or "section") return null;
         bool scaled = map.IsScaled;
         CadRigidPose frame = StencilGenerator.TemplateFrame(model);
-        Func<(double X, double Y, double Z), System.Numerics.Vector3> observe = StencilBodyMatrix(model, frame, viewMode, progress);
+        System.Numerics.Matrix4x4 body = StencilBodyMatrix(model, frame, viewMode, progress) ?? System.Numerics.Matrix4x4.Identity;
+        // Template points go through the body's matrix for the view, then through the world mapping.
+        Func<(double X, double Y, double Z), System.Numerics.Vector3> observe = p =>
+        {
+            System.Numerics.Vector3 q = System.Numerics.Vector3.Transform(new((float)p.X, (float)p.Y, (float)p.Z), body);
+            return map.Point(q.X, q.Y, q.Z);
+        };
         System.Numerics.Vector3 origin = new((float)frame.Origin.X, (float)frame.Origin.Y, (float)frame.Origin.Z);
         List<ViewportDimension> items = [];
         List<ViewportReference> references = [];
@@ -78,7 +84,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // The leader length scales with the largest envelope side but stays between 3 and 8 mm; a
         // 50 mm part gives 4, a 200 mm part is capped at 8.
         double leg = Math.Clamp(Math.Max(all[0], Math.Max(all[1], all[2])) * 0.08, 3d, 8d);
-        StencilBox3 box = model.EnvelopeBox;
+        StencilBox3 box = model.EnvelopeBox.GetValueOrDefault();
         double z = box.Z1;
         string title;
         // Print view always shows the envelope's width and overall size, whatever group is
@@ -86,13 +92,13 @@ public sealed partial class CadEditorViewModel : ObservableObject
         if (viewMode == "print")
         {
             title = UiTexts["Design.Stencil.Dim.Group.Output"];
-            items.Add(ViewportDimension.Linear("print.x",
+            items.Add(Linear("print.x",
                 new(box.X0, box.Y0, box.Z0), new(box.X1, box.Y0, box.Z0),
                 UiTexts["Design.Stencil.Dim.X"], box.X1 - box.X0, (0d, -leg, 0d)));
-            items.Add(ViewportDimension.Linear("print.size",
+            items.Add(Linear("print.size",
                 new(box.X1, box.Y1, box.Z1), new(box.X1 + leg, box.Y1 + leg, box.Z1 + leg),
                 UiTexts.Format("Design.Stencil.Dim.OutputSize", StcT3(StencilOutput.Envelope(model)))));
-            return new ViewportDimensionSet(itemId, group, title, items, references);
+            return new ViewportDimensionSet(itemId, group, title, items, references, null);
         }
         CookieCutterBounds? plate; StencilRelationResult? relations; StencilPenOverview? pen;
         switch (group)
@@ -104,7 +110,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 foreach (StencilHoleState hole in stencil.Holes)
                 {
                     CookieCutterPoint center = hole.Center;
-                    items.Add(ViewportDimension.Linear($"hole.{hole.Id}",
+                    items.Add(Linear($"hole.{hole.Id}",
                         new(center.X, center.Y, z), new(center.X + leg / 2, center.Y + leg, z + leg / 2),
                         UiTexts.Format("Design.Stencil.Dim.HoleValue", hole.Id, StcMm(hole.Diameter))));
                 }
@@ -114,7 +120,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 {
                     CookieCutterPoint first = stencil.Holes[0].Center;
                     CookieCutterPoint second = stencil.Holes[1].Center;
-                    items.Add(ViewportDimension.Linear("hole.distance",
+                    items.Add(Linear("hole.distance",
                         new(first.X, first.Y, z), new(second.X, second.Y, z),
                         UiTexts["Design.Stencil.Dim.HoleDistance"], distance, (0d, leg, 0d)));
                 }
@@ -126,7 +132,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 foreach (StencilBridgeState bridge in stencil.LiveBridges.Where(item => item.Present))
                 {
                     CookieCutterPoint width = bridge.WidthAt;
-                    items.Add(ViewportDimension.Linear($"bridge.{bridge.Id}",
+                    items.Add(Linear($"bridge.{bridge.Id}",
                         new(width.X, width.Y, z), new(width.X + leg / 2, width.Y + leg, z + leg / 2),
                         UiTexts.Format("Design.Stencil.Dim.BridgeValue",
                             bridge.Id, StencilParameterResolver.R(bridge.EffectiveWidth, 3), StencilParameterResolver.R(bridge.Occlusion, 3))));
@@ -139,7 +145,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 // Without a measured narrowest point, the section marker sits at the envelope's
                 // centre in XY.
                 CookieCutterPoint cut = relations.PathMinAt is { } pathMinAt ? pathMinAt : new((box.X0 + box.X1) / 2, (box.Y0 + box.Y1) / 2);
-                items.Add(ViewportDimension.Linear("pen.section",
+                items.Add(Linear("pen.section",
                     new(cut.X, cut.Y, z), new(cut.X + leg / 2, cut.Y + leg, z + leg / 2),
                     UiTexts.Format("Design.Stencil.Dim.PenValue",
                         pen.Diameter is { } diameter ? StencilParameterResolver.G(diameter) : "—",
@@ -147,7 +153,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 break;
             case "output":
                 title = UiTexts["Design.Stencil.Dim.Group.Output"];
-                items.Add(ViewportDimension.Linear("output.size",
+                items.Add(Linear("output.size",
                     new(box.X1, box.Y1, z), new(box.X1 + leg, box.Y1 + leg, z + leg),
                     UiTexts.Format("Design.Stencil.Dim.OutputSize", StcT3(StencilOutput.Envelope(model)))));
                 break;
@@ -158,14 +164,14 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 // envelope label is always added.
                 if (plate is { } actualPlate)
                 {
-                    items.Add(ViewportDimension.Linear("plate.x",
+                    items.Add(Linear("plate.x",
                         new(actualPlate.X0, actualPlate.Y0, z), new(actualPlate.X1, actualPlate.Y0, z),
                         UiTexts["Design.Stencil.Dim.PlateX"], actualPlate.X1 - actualPlate.X0, (0d, -leg, 0d)));
-                    items.Add(ViewportDimension.Linear("plate.y",
+                    items.Add(Linear("plate.y",
                         new(actualPlate.X1, actualPlate.Y0, z), new(actualPlate.X1, actualPlate.Y1, z),
                         UiTexts["Design.Stencil.Dim.PlateY"], actualPlate.Y1 - actualPlate.Y0, (leg, 0d, 0d)));
                 }
-                items.Add(ViewportDimension.Linear("plate.envelope",
+                items.Add(Linear("plate.envelope",
                     new(box.X0, box.Y1, z), new(box.X0 - leg, box.Y1 + leg, z + leg),
                     UiTexts.Format("Design.Stencil.Dim.Envelope", StcT3(model.EnvelopeSize), StcMm(dims.T))));
                 break;
@@ -186,7 +192,19 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 { Tone = tone ?? (outlineOnly ? null : "strong") });
             }
         }
-        return new ViewportDimensionSet(itemId, group, title, items, references);
+        return new ViewportDimensionSet(itemId, group, title, items, references, null);
+
+        // With a value this is a measured span: the label shows the measured length, and when
+        // scaled also the nominal value. Without one it is a leader carrying its text.
+        ViewportDimension Linear(string id, CadVector3 a, CadVector3 b, string label, double? value = null, (double X, double Y, double Z) offset = default)
+        {
+            System.Numerics.Vector3 start = observe((a.X, a.Y, a.Z)), end = observe((b.X, b.Y, b.Z));
+            if (value is not { } nominal)
+                return new ViewportDimension(ViewportDimensionKind.Diameter, start, end, System.Numerics.Vector3.Zero, PlantLabelWrapLabel(label, 40), id);
+            return new ViewportDimension(ViewportDimensionKind.Linear, start, end, observe((a.X + offset.X, a.Y + offset.Y, a.Z + offset.Z)) - start,
+                $"{label} {StcMm(System.Numerics.Vector3.Distance(start, end))} mm"
+                    + (scaled ? UiTexts.Format("Template.Dim.ScaledSuffix", StcMm(nominal)) : ""), id);
+        }
     }
 
     /// <summary>
@@ -212,7 +230,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         {
             double width = StencilParameterResolver.N(values, "ob.w") / 2, length = StencilParameterResolver.N(values, "ob.h") / 2, height = StencilParameterResolver.N(values, "ob.d") / 2;
             double x = StencilParameterResolver.N(values, "ob.x"), y = StencilParameterResolver.N(values, "ob.y"), z = StencilParameterResolver.N(values, "ob.z");
-            foreach (var item in Box(x - width, x + width, y - length, y + length, z - height, z + height, UiTexts["Design.Stencil.Ref.Obstacle"], null))
+            foreach (var item in PlantClipBox(x - width, x + width, y - length, y + length, z - height, z + height, UiTexts["Design.Stencil.Ref.Obstacle"], null))
                 yield return item;
         }
         // The pen cursor needs a progress value and a measured pen relation; progress is a

@@ -186,10 +186,10 @@ public sealed partial class CadEditorViewModel : CommunityToolkit.Mvvm.Component
                 case "detach":
                     if (StencilFreezeBlock(instance) is { } blocked)
                     {
-                        SetCadDisplayStatus(DesktopDisplayMessage.Raw(blocked), forceLog: false);
+                        SetCadDisplayStatus(DesktopDisplayMessage.Raw(blocked), false);
                         return;
                     }
-                    if (await DeskPlateDialog.AskAsync(CadTexts["DeskPlate.Card.DetachTitle"], CadTexts.Format("Design.Stencil.Card.DetachBody", instance.SuiteName), "detach", CadTexts["Template.Card.DetachConfirm"]) != "detach")
+                    if (await DeskPlateDialog.AskAsync(CadTexts["DeskPlate.Card.DetachTitle"], CadTexts.Format("Design.Stencil.Card.DetachBody", instance.SuiteName), "detach", CadTexts["Template.Card.DetachConfirm"], []) != "detach")
                     {
                         return;
                     }
@@ -203,7 +203,7 @@ public sealed partial class CadEditorViewModel : CommunityToolkit.Mvvm.Component
                     SetCadDisplayStatus(DesktopDisplayMessage.Resource("DeskPlate.Card.Detached"), false);
                     break;
                 case "delete":
-                    if (await DeskPlateDialog.AskAsync(CadTexts["Design.Stencil.Card.DeleteTitle"], CadTexts.Format("Design.Stencil.Card.DeleteBody", instance.SuiteName), "suite", CadTexts["Design.Stencil.Card.Delete"]) != "suite")
+                    if (await DeskPlateDialog.AskAsync(CadTexts["Design.Stencil.Card.DeleteTitle"], CadTexts.Format("Design.Stencil.Card.DeleteBody", instance.SuiteName), "suite", CadTexts["Design.Stencil.Card.Delete"], []) != "suite")
                     {
                         return;
                     }
@@ -220,13 +220,13 @@ public sealed partial class CadEditorViewModel : CommunityToolkit.Mvvm.Component
             // Reached only when an action completed; every early return above skips these
             // refreshes.
             RefreshObjectTree();
-            SchedulePreviewRefresh(forcePooled: true);
+            SchedulePreviewRefresh(true);
             RefreshDeskPlateItemCard();
             RefreshViewportDimensions();
         }
         catch (Brinelor.Desktop.Cad.PartSetBlockedException exception)
         {
-            SetCadDisplayStatus(DesktopDisplayMessage.Raw(PartSetBlockText(exception.Message, exception.Code)), forceLog: false);
+            SetCadDisplayStatus(DesktopDisplayMessage.Raw(PartSetBlockText(exception.Message, exception.Code)), false);
         }
         catch (Exception exception) when (exception is InvalidOperationException or InvalidDataException or ArgumentException)
         {
@@ -251,7 +251,7 @@ public sealed partial class CadEditorViewModel : CommunityToolkit.Mvvm.Component
                 // itself even though this set was kept.
                 return true;
             }
-            if (await DeskPlateDialog.AskAsync(CadTexts["Design.Stencil.Card.DeleteTitle"], CadTexts.Format("Design.Stencil.Card.DeleteBody", suite.SuiteName), "suite", CadTexts["Design.Stencil.Card.Delete"]) != "suite")
+            if (await DeskPlateDialog.AskAsync(CadTexts["Design.Stencil.Card.DeleteTitle"], CadTexts.Format("Design.Stencil.Card.DeleteBody", suite.SuiteName), "suite", CadTexts["Design.Stencil.Card.Delete"], []) != "suite")
             {
                 // Declining one set only skips it; the remaining sets are still asked about.
                 continue;
@@ -272,7 +272,7 @@ public sealed partial class CadEditorViewModel : CommunityToolkit.Mvvm.Component
             }
         }
         RefreshObjectTree();
-        SchedulePreviewRefresh(forcePooled: true);
+        SchedulePreviewRefresh(true);
         RefreshDeskPlateItemCard();
         return true;
     }

@@ -132,7 +132,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         }
         // A geometry failure is shown only when the parameters themselves are valid, so it never
         // duplicates a parameter error.
-        if (model is not null && !pending && model.IsValid && edit.State is TorviNia.Core.Templates.TemplateEditState.ApplyFailed)
+        if (model is not null && !pending && model.IsValid && edit.State is TorviNia.Core.Templates.TemplateEditState.Invalid)
         {
             var failure = _stcFailure;
             if (failure is not null)
@@ -222,6 +222,9 @@ public sealed partial class CadEditorViewModel : ObservableObject
             return;
         }
         ApplyStencilSet(fix.Set);
+
+        // A reading with three decimals; a missing value shows a dash.
+        static string poe(double? value) => value is { } v ? StcMm3(v) : "—";
     }
 
     private void ApplyStencilSet(IReadOnlyDictionary<string, TorviNia.Core.Templates.TemplateParameterValue> set)
@@ -263,7 +266,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         }
         catch (Exception ex) when (ex is NotSupportedException or FormatException or InvalidOperationException or ArgumentException)
         {
-            vm.SetFailureStatus(ex, includeCause: false);
+            vm.SetFailureStatus(ex, false);
         }
     }
 

@@ -179,7 +179,7 @@ public sealed partial class CadEditorViewModel
                     // gives a non-finite component.
                     var normalized = ((a + b + c) / 3 - min) / (max - min);
                     var binding = new CadTopologySelectionBinding(publicPart.OutputIds[0],
-                        CadTopologyElementKind.PlanarFace, new(normalized.X, normalized.Y, normalized.Z),
+                        CadTopologyElementKind.Face, new(normalized.X, normalized.Y, normalized.Z),
                         new(normal.X, normal.Y, normal.Z));
                     // Each cylinder triangle gets its own binding but shares the cylinder's axis
                     // frame. Clicking any facet of the cylinder therefore yields the same anchor.
@@ -188,7 +188,7 @@ public sealed partial class CadEditorViewModel
                     visuals.Add(new(binding, [..triangle.Select(v => ToVector3(v))], true));
                 }
             }
-            foreach (var candidate in candidates.Where(c => c.Binding.Kind == CadTopologyElementKind.PlanarFace))
+            foreach (var candidate in candidates.Where(c => c.Binding.Kind == CadTopologyElementKind.Face))
             {
                 // Planar faces whose normal is perpendicular to a recognized cylinder axis are
                 // skipped. These are flat facets that lie along a cylinder's side.
@@ -198,21 +198,21 @@ public sealed partial class CadEditorViewModel
                 if (boundary.Count < 3) continue;
                 // Use the triangulated spatial area rather than the 2-D
                 // projection avoid center-of-gravity bias.
-                var o = ToNumericVector3(boundary[0]);
+                var o = ToNumericsVector(boundary[0]);
                 // This is a fan triangulation from boundary[0]. Each sub-triangle centroid is
                 // weighted by twice its area; the factor cancels in the division.
                 var centroid = Vector3.Zero; double area = 0;
                 for (int i = 1; i < boundary.Count - 1; i++)
                 {
-                    var b = ToNumericVector3(boundary[i]); var c = ToNumericVector3(boundary[i + 1]);
+                    var b = ToNumericsVector(boundary[i]); var c = ToNumericsVector(boundary[i + 1]);
                     var t = Vector3.Cross(b - o, c - o); var s = t.Length();
                     centroid += (o + b + c) / 3 * (float)s; area += s;
                 }
                 // Degenerate or collinear boundaries give almost no area, and dividing by it would
                 // blow up the centroid.
                 if (area < 1e-8) continue;
-                centroid /= (float)area; var normal = ToNumericVector3(candidate.Binding.Direction);
-                var edges = boundary.Select((p, i) => ToNumericVector3(boundary[(i + 1) % boundary.Count]) - ToNumericVector3(p)).ToArray();
+                centroid /= (float)area; var normal = ToNumericsVector(candidate.Binding.Direction);
+                var edges = boundary.Select((p, i) => ToNumericsVector(boundary[(i + 1) % boundary.Count]) - ToNumericsVector(p)).ToArray();
                 var longest = edges.Max(e => e.LengthSquared());
                 // Edges within 1e-5 of the longest squared length count as tied. For a square face
                 // all four tie, so no single edge can fix the transverse axis.
@@ -226,8 +226,8 @@ public sealed partial class CadEditorViewModel
                 else if (edge.X < -1e-6 || (MathF.Abs(edge.X) < 1e-6 && edge.Y < -1e-6)
                     || (MathF.Abs(edge.X) + MathF.Abs(edge.Y) < 1e-6 && edge.Z < 0)) edge = -edge;
                 var binding = candidate.Binding with { SourceObjectId = publicPart.OutputIds[0] };
-                _assemblyFaceFrames.Add(binding, CadRigidPose.FromAxes(ToPublicVector3(centroid),
-                    candidate.Binding.Direction, ToPublicVector3(edge)));
+                _assemblyFaceFrames.Add(binding, CadRigidPose.FromAxes(FromNumericsVector(centroid),
+                    candidate.Binding.Direction, FromNumericsVector(edge)));
                 _assemblyFaceNames.Add(binding, "平面中心");
                 visuals.Add(new(binding, [.. boundary.Select(p => ToVector3(p))], true));
             }

@@ -94,7 +94,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
 
             SetStage("decode");
             await Stage("decode");
-            var decoded = await System.Threading.Tasks.Task.Run(() => PhotoPlaqueDesktopImageDecoder.Decode(bytes));
+            var decoded = await System.Threading.Tasks.Task.Run(() => PhotoPlaqueImageDecoder.Decode(bytes, name));
             if (!Current())
             {
                 Withdraw();
@@ -168,6 +168,38 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 RefreshStencilImportState();
             }
         }
+
+        // True while this run still owns the import: no newer import, the same edit session and
+        // draft generation, and the same project.
+        bool Current() => serial == _stcImportSerial && ReferenceEquals(edit, _stcEdit)
+            && generation == _stcDraftGeneration && owner == CadProjectOwner;
+
+        // A superseded run releases its claim; a newer import keeps its own state.
+        void Withdraw()
+        {
+            if (serial != _stcImportSerial) return;
+            _stcImport = null;
+            _stcAdopt = null;
+            RefreshStencilImportState();
+        }
+
+        void SetStage(string stage)
+        {
+            if (_stcImport is not { } current || current.Serial != serial) return;
+            _stcImport = (serial, name, "trace", stage);
+            RefreshStencilImportState();
+        }
+
+        async Task Stage(string stage)
+            => await (StencilImportGateForTests?.Invoke(stage) ?? Task.CompletedTask).ConfigureAwait(true);
+
+        void Fail(Func<string> reason)
+        {
+            _stcImport = null;
+            _stcAdopt = null;
+            _stcImportNote = (PpNoticeKind.Danger, () => CadTexts.Format("Design.Stencil.Import.Rejected", name, reason()), "trace");
+            RefreshStencilImportState();
+        }
     }
 
     /// <summary>
@@ -231,7 +263,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         RefreshStencilObservation();
         // The item card shows the mode only when no draft panel is open.
         if (_stcEdit is null) RefreshDeskPlateItemCard();
-        SchedulePreviewRefresh(preserveCamera: true);
+        SchedulePreviewRefresh(true);
         RefreshViewportDimensions();
     }
 
@@ -250,7 +282,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         RefreshStencilObservation();
         RefreshStencilPanel();
         RefreshDeskPlateItemCard();
-        SchedulePreviewRefresh(preserveCamera: true);
+        SchedulePreviewRefresh(true);
         RefreshViewportDimensions();
     }
 
@@ -268,7 +300,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         OnPropertyChanged(nameof(StencilViewMode));
         RefreshStencilObservation();
         RefreshStencilPanel();
-        SchedulePreviewRefresh(preserveCamera: true);
+        SchedulePreviewRefresh(true);
         RefreshViewportDimensions();
     }
 
@@ -285,7 +317,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         OnPropertyChanged(nameof(StencilViewMode));
         RefreshStencilObservation();
         RefreshStencilPanel();
-        SchedulePreviewRefresh(preserveCamera: true);
+        SchedulePreviewRefresh(true);
         RefreshViewportDimensions();
     }
 
@@ -307,7 +339,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         _stcTranslucent = on;
         OnPropertyChanged(nameof(IsStencilTranslucent));
         RefreshStencilObservation();
-        SchedulePreviewRefresh(preserveCamera: true);
+        SchedulePreviewRefresh(true);
     }
 
     /// <summary>The 5.9 buttons own groups in the tab that explains the region, never a
@@ -424,7 +456,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private void NormalizeStencilView()
     {
         RefreshStencilObservation();
-        SchedulePreviewRefresh(preserveCamera: true);
+        SchedulePreviewRefresh(true);
     }
 
     private void ResetStencilView()

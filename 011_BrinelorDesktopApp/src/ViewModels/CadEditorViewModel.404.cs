@@ -244,7 +244,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
 		// This is an edit that has no diagnostic draft and cannot show its current result because
 		// of draft errors or an error state. Its bodies are dimmed just like the see-through
 		// toggle.
-		var unavailableEdit = !hasDraft && edit is not null && !edit.CanUseCurrentResult && (edit.DraftErrors.Count > 0 || edit.State == TemplateEditState.Error);
+		var unavailableEdit = !hasDraft && edit is not null && !edit.CanUseCurrentResult && (edit.DraftErrors.Count > 0 || edit.State == TemplateEditState.Invalid);
 		if (!_stcTranslucent && !unavailableEdit) return snapshot;
 		// Preview triangles refer to objects by their position in snapshot.Objects, so the ids are
 		// mapped to indices here.

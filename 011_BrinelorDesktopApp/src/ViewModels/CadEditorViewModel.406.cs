@@ -63,8 +63,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 var dirty = !edit.CanOutput;
                 CloseStorageBox();
                 SetCadDisplayStatus(DesktopDisplayMessage.Raw(
-                    dirty ? CadTexts["StorageBox.Host.RemovedPending"] : CadTexts["StorageBox.Host.Removed"]),
-                    showWarning: false);
+                    dirty ? CadTexts["StorageBox.Host.RemovedPending"] : CadTexts["StorageBox.Host.Removed"]));
             }
             else if (edit.Committed is { } committed
                      && instance.InputFingerprint == committed.InputFingerprint
@@ -137,7 +136,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         RefreshObjectTree();
         // Closing the session changes which result is shown, so downstream previews are
         // recomputed.
-        SchedulePreviewRefresh(recomputeDownstream: true);
+        SchedulePreviewRefresh(true);
     }
     private static ViewportDimensionGroupOption[] StorageBoxDimensionGroups =>
         DimensionGroups("storagebox",

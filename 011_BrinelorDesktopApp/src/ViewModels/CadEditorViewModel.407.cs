@@ -20,11 +20,8 @@ using TorviNia.AiClient;
 using TorviNia.Core.Editing;
 using TorviNia.Core.Geometry;
 using TorviNia.Core.Importing;
-using TorviNia.Core.Modeling;
 using TorviNia.Core.Models;
 using TorviNia.Core.Templates;
-using TorviNia.Geometry.Operations;
-using TorviNia.Geometry.Tessellation;
 using PriraFen.Modeling;
 using SkiaSharp;
 
@@ -71,6 +68,25 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // Offset grows with the larger footprint side but is held between 5 and 10 mm. Example: W
         // 80, D 60 gives 80 * 0.1 = 8; W 200 gives 10; W 30 gives 5.
         var dimensionOffset = Math.Clamp(Math.Max(W, D) * Stencil2DBridgeWidthStep, 5.0, 10.0);
+        // Linear dimension between two box-space points; the label reads the mapped length, plus
+        // the nominal value when the box is scaled. Locked/fixed spans are drawn strong.
+        void AddStorageBoxSegment(string id, string name, (double X, double Y, double Z) a, (double X, double Y, double Z) b,
+            (double X, double Y, double Z) offset, double nominal, bool strong)
+        {
+            var start = map.Point(a.X, a.Y, a.Z);
+            var end = map.Point(b.X, b.Y, b.Z);
+            items.Add(new ViewportDimension(ViewportDimensionKind.Linear, start, end,
+                map.Point(a.X + offset.X, a.Y + offset.Y, a.Z + offset.Z) - start,
+                name + " " + StorageBoxParameterResolver.F(Math.Round(Vector3.Distance(start, end), 2)) + " mm"
+                    + (scaled ? UiTexts.Format("Template.Dim.ScaledSuffix", StorageBoxParameterResolver.F(nominal)) : ""), id)
+            { Tone = strong ? "strong" : null });
+        }
+        // Outline of box-space points mapped into the view.
+        Vector3[] AddFrame((double X, double Y, double Z)[] points) => points.Select(p => map.Point(p.X, p.Y, p.Z)).ToArray();
+        // Leader note from a point toward its label position; an overrun is drawn as danger.
+        void AddStorageBoxX(string id, (double X, double Y, double Z) at, (double X, double Y, double Z) toward, string text, bool danger)
+            => items.Add(new ViewportDimension(ViewportDimensionKind.Diameter, map.Point(at.X, at.Y, at.Z),
+                map.Point(toward.X, toward.Y, toward.Z), Vector3.Zero, text, id) { Tone = danger ? "danger" : null });
         string label;
         // Unknown group names, including null-free typos, fall through to the outline view, so
         // every call gets some label and lines.

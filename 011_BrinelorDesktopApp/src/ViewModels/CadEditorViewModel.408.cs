@@ -75,12 +75,12 @@ public sealed partial class CadEditorViewModel : ObservableObject
                         instance.InstanceId,
                         _session.NextPartSetName(CadTexts["Template.DefaultName.StorageBox"]));
                     SelectDesignItems(copy.Outputs[0].ItemId);
-                    SetCadDisplayStatus(DesktopDisplayMessage.Resource("StorageBox.Card.Copied", copy.SuiteName), managed: false);
+                    SetCadDisplayStatus(DesktopDisplayMessage.Resource("StorageBox.Card.Copied", copy.SuiteName));
                     break;
                 case "copy-geometry":
                     var geometry = await _session.CopyPartSetMemberAsGeometryAsync(itemId);
                     SelectDesignItems(geometry);
-                    SetCadDisplayStatus(DesktopDisplayMessage.Resource("Template.Card.CopiedGeometry"), managed: false);
+                    SetCadDisplayStatus(DesktopDisplayMessage.Resource("Template.Card.CopiedGeometry"));
                     break;
                 case "detach":
                     if (await DeskPlateDialog.AskAsync(
@@ -98,7 +98,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                         CloseStorageBox();
                     }
                     await _session.DetachPartSetAsync(instance.InstanceId);
-                    SetCadDisplayStatus(DesktopDisplayMessage.Resource("StorageBox.Card.Detached"), managed: false);
+                    SetCadDisplayStatus(DesktopDisplayMessage.Resource("StorageBox.Card.Detached"));
                     break;
                 case "delete":
                     if (await DeskPlateDialog.AskAsync(
@@ -118,20 +118,20 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     }
                     await _session.DeletePartSetAsync(instance.InstanceId);
                     ClearDesignItemSelection();
-                    SetCadDisplayStatus(DesktopDisplayMessage.Resource("StorageBox.Card.Deleted"), managed: false);
+                    SetCadDisplayStatus(DesktopDisplayMessage.Resource("StorageBox.Card.Deleted"));
                     break;
             }
 
             // These refreshes run only after a successful action; a cancelled dialog returns early
             // and leaves the views untouched.
             RefreshObjectTree();
-            SchedulePreviewRefresh(clear: true);
+            SchedulePreviewRefresh(true);
             RefreshDeskPlateItemCard();
             RefreshViewportDimensions();
         }
         catch (Exception error) when (error is InvalidOperationException or InvalidDataException or ArgumentException)
         {
-            SetCadDisplayStatus(DesktopDisplayMessage.Resource("Cad.Status.OperationFailed", DesktopErrorPresentation.CreateMessage(error)), managed: false);
+            SetCadDisplayStatus(DesktopDisplayMessage.Resource("Cad.Status.OperationFailed", DesktopErrorPresentation.CreateMessage(error)));
         }
     }
 
@@ -234,7 +234,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             TemplateEditState.Building => "DeskPlate.State.Building",
             TemplateEditState.Invalid => "Template.Host.State.Invalid",
             TemplateEditState.Draft => edit.DraftErrors.Count > 0 ? "DeskPlate.State.Uncommitted" : "DeskPlate.State.Pending",
-            TemplateEditState.Failed => "DeskPlate.State.Pending",
+            TemplateEditState.Stale => "DeskPlate.State.Pending",
             _ => edit.CanUseCurrentResult ? "DeskPlate.State.Valid" : "DeskPlate.State.Failed"
         };
         var localizedState = CadTexts[state];

@@ -263,7 +263,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // Fixable only when the first error names a field to jump to.
             return (causes, causes, draftErrors[0].Key is not null);
         }
-        if (edit.State == TemplateEditState.Failed && _labelFailure is var (field, message))
+        if (edit.State == TemplateEditState.Invalid && _labelFailure is var (field, message))
         {
             var cause = CadTexts.Format("Template.Host.OutputBlock.FieldCause",
                 TemplateFieldPlace(_labelPanel, field), TemplateTrimSentence(message()));
@@ -291,7 +291,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // A draft error among the role's inputs wins; the stored failure field is used only while
         // the edit is in the Failed state.
         var target = edit.DraftErrors.Keys.FirstOrDefault(roleInputs.Contains)
-            ?? (edit.State == TemplateEditState.Failed ? _labelFailure?.Field : null);
+            ?? (edit.State == TemplateEditState.Invalid ? _labelFailure?.Field : null);
         // A target without a panel field is skipped, leaving the card on the role alone.
         if (target is not null && panel.Fields.ContainsKey(target))
             panel.LocateError(target);

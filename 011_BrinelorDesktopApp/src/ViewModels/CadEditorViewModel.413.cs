@@ -161,16 +161,16 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // When there is no front body and a lower section exists, the width line drops below
             // the base and hook. Its offset grows with base and hook heights so it clears the
             // lines drawn there.
-            Len("width", CadTexts["StorageLabel.Dim.LockingPlateExternalWidth"],
+            Len("width", UiTexts["StorageLabel.Dim.LockingPlateExternalWidth"],
                 Sc(-width / 2, 0, front == 0 && lh > 0 ? -base0 - hook : 0), Sc(width / 2, 0, front == 0 && lh > 0 ? -base0 - hook : 0),
                 width, -front == 0 && lh > 0 ? width / 2 + 26 + 6 * base0 + 8 * hook : width / 2 + 12);
-            Len("hook.width", CadTexts["StorageLabel.Dim.BroadInternalWidth"],
+            Len("hook.width", UiTexts["StorageLabel.Dim.BroadInternalWidth"],
                 (lowerHookHolder ? Sc(-(width / 2 - m["suite.hook.left.width"]), 0, -hook) : Sc(-width / 2, 0, -radius))
                 + xPlus * (float)(lowerHookHolder ? 0 : m["start.corner.external.width"]),
                 (lowerHookHolder ? Sc(-(width / 2 - m["suite.hook.left.width"]), 0, -hook) : Sc(-width / 2, 0, -radius))
                 + xPlus * (float)(lowerHookHolder ? m["suite.hook.left.width"]
                     : m["start.corner.external.width"] + m["suite.slot.width"]), lowerHookHolder ? m["suite.hook.left.width"] : slot, width / 2 + 27);
-            Len("clip", CadTexts["StorageLabel.Dim.InsertClipOpening"],
+            Len("clip", UiTexts["StorageLabel.Dim.InsertClipOpening"],
                 (lowerHookHolder ? Sc(-(width / 2 - m["suite.hook.left.width"]), 0, 0) : Sc(-width / 2, 0, -radius))
                 + xPlus * (float)((lowerHookHolder ? 0 : m["start.corner.external.width"]) + m["suite.gap.plus"]),
                 (lowerHookHolder ? Sc(-(width / 2 - m["suite.hook.left.width"]), 0, 0) : Sc(-width / 2, 0, -radius))
@@ -179,21 +179,21 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // The slot length is drawn only for the suite structure, not for other structures that
             // reach this layout.
             if (structure == StorageLabelParameterResolver.StructureSuite)
-                Len("slot.length", CadTexts["StorageLabel.Dim.SlotLength"],
+                Len("slot.length", UiTexts["StorageLabel.Dim.SlotLength"],
                     Sc(-width / 2, 0, -(front == 0 && lh > 0 ? base0 : 0) - hook), Sc(-width / 2, 0, -(front == 0 && lh > 0 ? base0 : 0) - hook + m["suite.slot.length"]),
                     m["suite.slot.length"], -width / 2 - 12 - (front == 0 && lh > 0 ? 6 * base0 + 4 * hook : 0));
             // Depth, radius and hook-lip lines are drawn only when the suite has at least two
             // flanges.
             if (flanges >= 2)
             {
-                Len("depth", CadTexts["StorageLabel.Dim.LockingPlateExternalDepth"],
+                Len("depth", UiTexts["StorageLabel.Dim.LockingPlateExternalDepth"],
                     Sc(width / 2 + 16, 0, 0), Sc(width / 2 + 16, 0, -radius), radius, width / 2 + 28);
                 // The radius line runs diagonally from the side to the bottom, but the value shown
                 // is radius / 2.
-                Len("radius", CadTexts["StorageLabel.Dim.SuiteBottomRadius"],
+                Len("radius", UiTexts["StorageLabel.Dim.SuiteBottomRadius"],
                     Sc(width / 2, 0, -radius / 2), Sc(width / 2 + radius / 2, 0, -radius),
                     radius / 2, width / 2 + 40);
-                Len("hook.lip", CadTexts.Format("StorageLabel.Dim.SharedHookLip", m["hook.lip"]),
+                Len("hook.lip", UiTexts.Format("StorageLabel.Dim.SharedHookLip", m["hook.lip"]),
                     Sc(lowerHookHolder ? -width / 2 + m["suite.hook.left.width"] : -width / 2,
                        0, -hook + m["suite.hook.lip.height"]),
                     Sc(lowerHookHolder ? -width / 2 + m["suite.hook.left.width"] : -width / 2,
@@ -202,10 +202,10 @@ public sealed partial class CadEditorViewModel : ObservableObject
             }
             if (front > 0)
             {
-                Len("height", CadTexts["StorageLabel.Dim.FrontOverallHeight"], Sc(-width / 2, 0, 0), Sc(-width / 2, 0, -labelH), labelH, -width / 2 - 6);
-                Len("main.height", CadTexts["StorageLabel.Dim.MainBodyHeight"], Sc(-width / 2, 0, 0), Sc(-width / 2, 0, -m["main.body.height"]), m["main.body.height"], -width / 2 - 18);
-                Len("front.height", CadTexts["StorageLabel.Dim.FrontBodyHeight"], Sc(-width / 2, 0, -m["main.body.height"]), Sc(-width / 2, 0, -m["main.body.height"] - front), front, -width / 2 - 30);
-                Len("left.height", CadTexts["StorageLabel.Dim.LeftIconHeight"],
+                Len("height", UiTexts["StorageLabel.Dim.FrontOverallHeight"], Sc(-width / 2, 0, 0), Sc(-width / 2, 0, -labelH), labelH, -width / 2 - 6);
+                Len("main.height", UiTexts["StorageLabel.Dim.MainBodyHeight"], Sc(-width / 2, 0, 0), Sc(-width / 2, 0, -m["main.body.height"]), m["main.body.height"], -width / 2 - 18);
+                Len("front.height", UiTexts["StorageLabel.Dim.FrontBodyHeight"], Sc(-width / 2, 0, -m["main.body.height"]), Sc(-width / 2, 0, -m["main.body.height"] - front), front, -width / 2 - 30);
+                Len("left.height", UiTexts["StorageLabel.Dim.LeftIconHeight"],
                     Sc(-width / 2, 0, -labelH + m["label.icon.bottom"] + m["label.icon.height"]),
                     Sc(-width / 2, 0, -labelH + m["label.icon.bottom"]),
                     m["label.icon.height"], -width / 2 - 42);
@@ -214,58 +214,58 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 const float fx = -128;
                 const float dx = -118;
                 const float ox = -136;
-                Len("width-face.width", CadTexts["StorageLabel.Dim.FrontFaceOverallWidth"],
+                Len("width-face.width", UiTexts["StorageLabel.Dim.FrontFaceOverallWidth"],
                     Sc((float)-width / 2, 0, -labelH + m["label.icon.bottom"]),
                     Sc((float)width / 2, 0, -labelH + m["label.icon.bottom"]), width, -22);
-                Len("width-face.icon", CadTexts["StorageLabel.Dim.FrontFaceIconWidth"],
+                Len("width-face.icon", UiTexts["StorageLabel.Dim.FrontFaceIconWidth"],
                     Sc(0, 0, -labelH + m["label.icon.bottom"]), Sc(mediaW, 0, -labelH + m["label.icon.bottom"]),
                     mediaW, -36);
-                Len("width-face.chamfer", CadTexts["StorageLabel.Dim.OuterUpperChamfer"], Sc(width / 2, 0, -labelH),
+                Len("width-face.chamfer", UiTexts["StorageLabel.Dim.OuterUpperChamfer"], Sc(width / 2, 0, -labelH),
                     Sc(width / 2 - m["label.upper.chamfer"], 0, -labelH),
                     m["label.upper.chamfer"], -48);
-                Len("depth-face.overall", CadTexts["StorageLabel.Dim.FrontFaceOverallDepth"],
+                Len("depth-face.overall", UiTexts["StorageLabel.Dim.FrontFaceOverallDepth"],
                     Sc(fx, 0, -labelH + m["label.icon.bottom"]), Sc(fx, -m.GetValueOrDefault("label.thickness"), -labelH + m["label.icon.bottom"]),
                     m.GetValueOrDefault("label.thickness"), ox);
-                Len("depth-face.icon", CadTexts["StorageLabel.Dim.FrontFaceIconDepth"],
+                Len("depth-face.icon", UiTexts["StorageLabel.Dim.FrontFaceIconDepth"],
                     Sc(fx, 0, -labelH + m["label.icon.bottom"]),
                     Sc(fx, -mediaD, -labelH + m["label.icon.bottom"]), mediaD, ox - 14);
-                Len("height-face.overall", CadTexts["StorageLabel.Dim.FrontFaceOverallHeight"],
+                Len("height-face.overall", UiTexts["StorageLabel.Dim.FrontFaceOverallHeight"],
                     Sc(dx, 0, 0), Sc(dx, 0, -labelH), labelH, ox);
-                Len("height-face.main", CadTexts["StorageLabel.Dim.FrontFaceMainHeight"],
+                Len("height-face.main", UiTexts["StorageLabel.Dim.FrontFaceMainHeight"],
                     Sc(dx, 0, 0), Sc(dx, 0, -m["main.body.height"]), m["main.body.height"], ox - 14);
-                Len("height-face.front", CadTexts["StorageLabel.Dim.FrontFaceFrontHeight"],
+                Len("height-face.front", UiTexts["StorageLabel.Dim.FrontFaceFrontHeight"],
                     Sc(dx, 0, -m["main.body.height"]),
                     Sc(dx, 0, -m["main.body.height"] - front), front, ox - 28);
                 // The corner chamfer is half the hook height. For example, a hook of 6 gives a
                 // chamfer of 3.
-                Len("height-face.bottom", CadTexts.Format("StorageLabel.Dim.CornerChamfer", hook / 2),
+                Len("height-face.bottom", UiTexts.Format("StorageLabel.Dim.CornerChamfer", hook / 2),
                     Sc(x: dx, 0, -m["main.body.height"] - front), Sc(dx, 0, -m["main.body.height"] - front - hook / 2),
                     hook / 2, ox - 42);
-                Len("height-face.left", CadTexts["StorageLabel.Dim.LeftIconHeight"],
+                Len("height-face.left", UiTexts["StorageLabel.Dim.LeftIconHeight"],
                     Sc(dx, 0, -labelH + m["label.icon.bottom"] + m["label.icon.height"]),
                     Sc(dx, 0, -labelH + m["label.icon.bottom"]),
                     m["label.icon.height"], ox - 56);
                 // Hole references carry a centre, a radius, a rounded count and a unit text. The
                 // last two numbers are passed through unchanged.
-                references.Add(new(ViewportDimensionKind.Hole, CadTexts["StorageLabel.Ref.HookTrough"],
-                    Sc(0, 0, 0), hook / 2, (int)Math.Round(m["hook.lip"]), CadTexts["StorageLabel.Unit.ConstantHoleDiameter"], 0, 0));
-                references.Add(new(ViewportDimensionKind.Hole, CadTexts["StorageLabel.Ref.FrontFaceIconVoid"],
+                references.Add(new(ViewportDimensionKind.Hole, UiTexts["StorageLabel.Ref.HookTrough"],
+                    Sc(0, 0, 0), hook / 2, (int)Math.Round(m["hook.lip"]), UiTexts["StorageLabel.Unit.ConstantHoleDiameter"], 0, 0));
+                references.Add(new(ViewportDimensionKind.Hole, UiTexts["StorageLabel.Ref.FrontFaceIconVoid"],
                     Sc(width / 2 - hook / 2, 0, -labelH + m["label.icon.bottom"] + hook / 2),
-                    hook / 2, (int)Math.Round(m["label.icon.width"]), CadTexts["StorageLabel.Unit.ConstantHoleDiameter"], 0, 1));
+                    hook / 2, (int)Math.Round(m["label.icon.width"]), UiTexts["StorageLabel.Unit.ConstantHoleDiameter"], 0, 1));
             }
             // From here, width means the label plate width, not the holder width used above.
             // Moving any holder line below this point would measure the wrong part.
             width = m["label.width"]; var depth = m["label.thickness"];
-            Len("plate.width", CadTexts["StorageLabel.Dim.BroadPlateOverallWidth"], Sc(-width / 2, 0, -(front == 0 && lh > 0 ? base0 : 0)), Sc(width / 2, 0, -(front == 0 && lh > 0 ? base0 : 0)),
+            Len("plate.width", UiTexts["StorageLabel.Dim.BroadPlateOverallWidth"], Sc(-width / 2, 0, -(front == 0 && lh > 0 ? base0 : 0)), Sc(width / 2, 0, -(front == 0 && lh > 0 ? base0 : 0)),
                 width, -width / 2 - 24);
-            Len("plate.height", CadTexts["StorageLabel.Dim.BroadPlateHeight"], Sc(-width / 2, 0, 0), Sc(-width / 2, 0, -labelH), labelH, -width / 2 - 36);
-            Len("base", CadTexts["StorageLabel.Dim.BroadBaseHeight"], Sc(-width / 2, 0, 0), Sc(-width / 2, 0, -base0), base0, -width / 2 - 48);
-            Len("upper", CadTexts["StorageLabel.Dim.BroadUpperBodyHeight"], Sc(-width / 2, 0, -base0), Sc(-width / 2, 0, -base0 - top), top, -width / 2 - 60);
-            Len("lower", CadTexts["StorageLabel.Dim.BroadLowerBodyHeight"], Sc(-width / 2, 0, -labelH + lh), Sc(-width / 2, 0, -labelH), lh, -width / 2 - 72);
-            Len("thickness", CadTexts["StorageLabel.Dim.BroadPlateThickness"], Sc(width / 2, 0, 0), Sc(width / 2, -depth, 0),
+            Len("plate.height", UiTexts["StorageLabel.Dim.BroadPlateHeight"], Sc(-width / 2, 0, 0), Sc(-width / 2, 0, -labelH), labelH, -width / 2 - 36);
+            Len("base", UiTexts["StorageLabel.Dim.BroadBaseHeight"], Sc(-width / 2, 0, 0), Sc(-width / 2, 0, -base0), base0, -width / 2 - 48);
+            Len("upper", UiTexts["StorageLabel.Dim.BroadUpperBodyHeight"], Sc(-width / 2, 0, -base0), Sc(-width / 2, 0, -base0 - top), top, -width / 2 - 60);
+            Len("lower", UiTexts["StorageLabel.Dim.BroadLowerBodyHeight"], Sc(-width / 2, 0, -labelH + lh), Sc(-width / 2, 0, -labelH), lh, -width / 2 - 72);
+            Len("thickness", UiTexts["StorageLabel.Dim.BroadPlateThickness"], Sc(width / 2, 0, 0), Sc(width / 2, -depth, 0),
                 depth, width / 2 + 24);
             // Fixed chamfer with 2 mm legs, so the shown length is the diagonal 2·√2 ≈ 2.83.
-            Len("lower.chamfer", CadTexts["StorageLabel.Dim.BroadLowerChamfer"], Sc(width / 2, 0, -labelH), Sc(width / 2 - 2, 0, -labelH + 2), 2 * MathF.Sqrt(2), width / 2 + 36);
+            Len("lower.chamfer", UiTexts["StorageLabel.Dim.BroadLowerChamfer"], Sc(width / 2, 0, -labelH), Sc(width / 2 - 2, 0, -labelH + 2), 2 * MathF.Sqrt(2), width / 2 + 36);
             var flexHeld = m["flex.held.count"];
             var flexCell = m.GetValueOrDefault("flex.unsupported.span");
             var flexSpace = m.GetValueOrDefault("flex.end.space");
@@ -275,30 +275,30 @@ public sealed partial class CadEditorViewModel : ObservableObject
             var flexFaceMax = m.GetValueOrDefault("flex.face.inset.max");
             // The frame hint height is twice the base plus the upper and lower heights. For
             // example, a base of 3, top of 20 and lower of 5 gives 31.
-            var hintParts = new List<string> { string.Format(CadTexts["StorageLabel.Dim.FrameHintBase"],
+            var hintParts = new List<string> { string.Format(UiTexts["StorageLabel.Dim.FrameHintBase"],
                 width, 2 * base0 + top + lh) };
             // With held points and a positive unsupported span, the hint lists the span count as
             // held + 1 (3 held points give 4 spans). With held points only, it reports a rigid
             // frame.
             if (flexHeld > 0 && flexCell > 0)
-                hintParts.Add(string.Format(CadTexts["StorageLabel.Dim.FrameHintSpans"],
+                hintParts.Add(string.Format(UiTexts["StorageLabel.Dim.FrameHintSpans"],
                     flexHeld + 1, flexCell, flexSpace, flexInner));
             else if (flexHeld > 0)
-                hintParts.Add(string.Format(CadTexts["StorageLabel.Dim.FrameHintRigid"], flexHeld));
+                hintParts.Add(string.Format(UiTexts["StorageLabel.Dim.FrameHintRigid"], flexHeld));
             if (flexCell > 0 && flexMid > 0)
-                hintParts.Add(string.Format(CadTexts["StorageLabel.Dim.FrameHintInsert"], flexMid));
+                hintParts.Add(string.Format(UiTexts["StorageLabel.Dim.FrameHintInsert"], flexMid));
             // Missing boundary keys default to 1, so the seam hint appears only when a boundary
             // measurement is present and not positive.
             if (m.GetValueOrDefault("flex.boundary.before", 1) <= 0
                 || m.GetValueOrDefault("flex.boundary.after", 1) <= 0)
-                hintParts.Add(string.Format(CadTexts["StorageLabel.Dim.FrameHintSeam"], flexCell));
+                hintParts.Add(string.Format(UiTexts["StorageLabel.Dim.FrameHintSeam"], flexCell));
             // Inset values within 1e-6 of each other are reported as a single constant inset.
             if (flexFaceMax > 0)
                 hintParts.Add(Math.Abs(flexFaceMax - flexFaceMin) > 1e-6
-                    ? string.Format(CadTexts["StorageLabel.Dim.FrameHintFaceVaries"], flexFaceMin, flexFaceMax)
-                    : string.Format(CadTexts["StorageLabel.Dim.FrameHintFace"], flexFaceMin));
+                    ? string.Format(UiTexts["StorageLabel.Dim.FrameHintFaceVaries"], flexFaceMin, flexFaceMax)
+                    : string.Format(UiTexts["StorageLabel.Dim.FrameHintFace"], flexFaceMin));
             if (m.GetValueOrDefault("flex.return.max") > 0 || m.GetValueOrDefault("flex.return.inner") > 0)
-                hintParts.Add(string.Format(CadTexts["StorageLabel.Dim.FrameHintReturn"],
+                hintParts.Add(string.Format(UiTexts["StorageLabel.Dim.FrameHintReturn"],
                     m.GetValueOrDefault("flex.return.max"), m.GetValueOrDefault("flex.return.inner"),
                     m.GetValueOrDefault("flex.return.min")));
             // Hint parts are joined by a period. A space follows the period except under Chinese
@@ -311,37 +311,37 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 items.Add(new(structure == StorageLabelParameterResolver.StructurePolo
                     ? "frame-polo" : "frame-label",
                     structure == StorageLabelParameterResolver.StructurePolo
-                        ? CadTexts["StorageLabel.Dim.FrameLabelPolo"]
-                        : CadTexts["StorageLabel.Dim.FrameLabelK2"],
+                        ? UiTexts["StorageLabel.Dim.FrameLabelPolo"]
+                        : UiTexts["StorageLabel.Dim.FrameLabelK2"],
                     Sc(-width / 2, 0, -labelH), Sc(-width / 2, 0, -labelH), 0, ViewportDimensionKind.Marker, -40,
                     frameHint));
             // The internal slot reference is drawn only when there is no unsupported span.
             if (flexCell <= 0)
-                references.Add(new(ViewportDimensionKind.Hole, CadTexts["StorageLabel.Ref.InternalSlot"],
+                references.Add(new(ViewportDimensionKind.Hole, UiTexts["StorageLabel.Ref.InternalSlot"],
                     Sc(0, 0, -(front == 0 && lh > 0 ? base0 : 0) - hook - 22), 12,
-                    (int)Math.Round(flexInner), CadTexts["StorageLabel.Unit.DiameterPerOpening"], 1, 2));
-            references.Add(new(ViewportDimensionKind.Hole, CadTexts["StorageLabel.Ref.InsertClip"],
+                    (int)Math.Round(flexInner), UiTexts["StorageLabel.Unit.DiameterPerOpening"], 1, 2));
+            references.Add(new(ViewportDimensionKind.Hole, UiTexts["StorageLabel.Ref.InsertClip"],
                 Sc(0, 0, -(front == 0 && lh > 0 ? base0 : 0) - hook + m["insert.clip.offset"] + m["insert.clip.height"] / 2),
                 m["insert.clip.height"] / 2, (int)Math.Round(m["insert.clip.gap"]),
-                CadTexts["StorageLabel.Unit.ReturnOpening"], 0, 3));
+                UiTexts["StorageLabel.Unit.ReturnOpening"], 0, 3));
             if (front > 0)
             {
-                references.Add(new(ViewportDimensionKind.Hole, CadTexts.Format("StorageLabel.Ref.HookTroughDepth", m["holder.width"]),
+                references.Add(new(ViewportDimensionKind.Hole, UiTexts.Format("StorageLabel.Ref.HookTroughDepth", m["holder.width"]),
                     Sc(0, -m["holder.width"] / 2, 0), hook / 2,
-                    (int)Math.Round(m["hook.lip"]), CadTexts["StorageLabel.Unit.ConstantHoleDiameter"], 0, 4));
-                references.Add(new(ViewportDimensionKind.Hole, CadTexts["StorageLabel.Ref.IconSlot"],
+                    (int)Math.Round(m["hook.lip"]), UiTexts["StorageLabel.Unit.ConstantHoleDiameter"], 0, 4));
+                references.Add(new(ViewportDimensionKind.Hole, UiTexts["StorageLabel.Ref.IconSlot"],
                     Sc(0, 0, -labelH + m["label.icon.bottom"] + hook / 2), hook / 2,
-                    (int)Math.Round(m["label.icon.width"]), CadTexts["StorageLabel.Unit.ConstantHoleDiameter"], 0, 1));
+                    (int)Math.Round(m["label.icon.width"]), UiTexts["StorageLabel.Unit.ConstantHoleDiameter"], 0, 1));
             }
             var arm = m["holder.arm.z"];
             // Each transverse window port on the holder gets its own hole reference at the arm
             // height.
             foreach (var window in instance.Output("holder").Ports.OfType<TransverseWindowPort>())
                 references.Add(new(ViewportDimensionKind.Hole,
-                    CadTexts["StorageLabel.Ref.LockingPlateWebWindow"],
+                    UiTexts["StorageLabel.Ref.LockingPlateWebWindow"],
                     Sc(window.Offset, 0, -arm), window.Width / 2,
-                    (int)Math.Round(window.Width), CadTexts["StorageLabel.Unit.OwnWidth"], 1, 2));
-            return CadTexts["StorageLabel.Dim.SetTitleSpanned"];
+                    (int)Math.Round(window.Width), UiTexts["StorageLabel.Unit.OwnWidth"], 1, 2));
+            return UiTexts["StorageLabel.Dim.SetTitleSpanned"];
         }
 
         string GlossaryDimensions()
@@ -350,42 +350,42 @@ public sealed partial class CadEditorViewModel : ObservableObject
             var width = m["label.width"];
             var depth = m["label.thickness"];
             var total = m["label.height"];
-            Len("height", CadTexts["StorageLabel.Dim.GlossaryOverallHeight"], Sc(-width / 2, 0, 0), Sc(-width / 2, 0, -total), total, -width / 2 - 12);
-            Len("width", CadTexts["StorageLabel.Dim.PlateOverallWidth"],
+            Len("height", UiTexts["StorageLabel.Dim.GlossaryOverallHeight"], Sc(-width / 2, 0, 0), Sc(-width / 2, 0, -total), total, -width / 2 - 12);
+            Len("width", UiTexts["StorageLabel.Dim.PlateOverallWidth"],
                 Sc(-width / 2, 0, 0), Sc(width / 2, 0, 0), width, -12);
-            Len("thickness", CadTexts["StorageLabel.Dim.PlateThickness"], Sc(width / 2, 0, 0), Sc(width / 2, -depth, 0),
+            Len("thickness", UiTexts["StorageLabel.Dim.PlateThickness"], Sc(width / 2, 0, 0), Sc(width / 2, -depth, 0),
                 depth, width / 2 + 12);
-            Len("base", CadTexts["StorageLabel.Dim.GlossaryBaseHeight"], Sc(-width / 2, 0, 0), Sc(-width / 2, 0, -m["label.base.height"]),
+            Len("base", UiTexts["StorageLabel.Dim.GlossaryBaseHeight"], Sc(-width / 2, 0, 0), Sc(-width / 2, 0, -m["label.base.height"]),
                 m["label.base.height"], width / 2 + 12);
-            Len("upper", CadTexts["StorageLabel.Dim.GlossaryUpperBodyHeight"], Sc(-width / 2, 0, -m["label.base.height"]),
+            Len("upper", UiTexts["StorageLabel.Dim.GlossaryUpperBodyHeight"], Sc(-width / 2, 0, -m["label.base.height"]),
                 Sc(-width / 2, 0, -m["label.base.height"] - m["label.body.height"]), m["label.body.height"],
                 width / 2 + 12);
-            Len("lower", CadTexts["StorageLabel.Dim.GlossaryLowerBodyHeight"], Sc(-width / 2, 0, -total + m["label.lower.height"]),
+            Len("lower", UiTexts["StorageLabel.Dim.GlossaryLowerBodyHeight"], Sc(-width / 2, 0, -total + m["label.lower.height"]),
                 Sc(-width / 2, 0, -total), m["label.lower.height"], width / 2 + 12);
-            Len("media.width", CadTexts["StorageLabel.Dim.MediaWidth"],
+            Len("media.width", UiTexts["StorageLabel.Dim.MediaWidth"],
                 Sc(-width / 2, 0, -total + m["label.icon.bottom"]), Sc(-width / 2 + m["label.icon.width"], 0, -total + m["label.icon.bottom"]),
                 m["label.icon.width"], -12);
-            Len("media.depth", CadTexts["StorageLabel.Dim.MediaDepth"],
+            Len("media.depth", UiTexts["StorageLabel.Dim.MediaDepth"],
                 Sc(-width / 2, 0, -total + m["label.icon.bottom"]),
                 Sc(-width / 2, -m["label.icon.depth"], -total + m["label.icon.bottom"]), m["label.icon.depth"], -24);
-            Len("media.height", CadTexts["StorageLabel.Dim.MediaHeight"],
+            Len("media.height", UiTexts["StorageLabel.Dim.MediaHeight"],
                 Sc(-width / 2, 0, -total + m["label.icon.bottom"]),
                 Sc(-width / 2, 0, -total + m["label.icon.bottom"] + m["label.icon.height"]), m["label.icon.height"], -36);
-            Len("media.bottom", CadTexts["StorageLabel.Dim.MediaBottom"], Sc(-width / 2, 0, -total),
+            Len("media.bottom", UiTexts["StorageLabel.Dim.MediaBottom"], Sc(-width / 2, 0, -total),
                 Sc(-width / 2, 0, -total + m["label.icon.bottom"]), m["label.icon.bottom"], -48);
             // The glossary frame marker also skips the Len filter. The lip hint is attached only
             // when the status lip is positive.
-            items.Add(new("frame", CadTexts.Format("StorageLabel.Dim.FrameHintSingle", m["label.width"]),
+            items.Add(new("frame", UiTexts.Format("StorageLabel.Dim.FrameHintSingle", m["label.width"]),
                 Sc(-width / 2, 0, -total), Sc(-width / 2, 0, 0), 0, ViewportDimensionKind.Marker, -36,
                 m["label.status.lip"] > 0
                 ? string.Format(
-                    CadTexts["StorageLabel.Dim.FrameHintSingleWithLip"],
+                    UiTexts["StorageLabel.Dim.FrameHintSingleWithLip"],
                     m["label.status.lip"])
                 : null));
-            references.Add(new(ViewportDimensionKind.Hole, CadTexts["StorageLabel.Ref.IconSlot"],
+            references.Add(new(ViewportDimensionKind.Hole, UiTexts["StorageLabel.Ref.IconSlot"],
                 Sc(width / 2 - m["label.icon.width"] / 2, 0, -total + m["label.icon.bottom"] + m["label.icon.height"] / 2),
-                m["label.icon.height"] / 2, (int)Math.Round(m["label.icon.width"]), CadTexts["StorageLabel.Unit.ConstantHoleDiameter"], 0, 0));
-            return CadTexts["StorageLabel.Dim.SetTitleGlossary"];
+                m["label.icon.height"] / 2, (int)Math.Round(m["label.icon.width"]), UiTexts["StorageLabel.Unit.ConstantHoleDiameter"], 0, 0));
+            return UiTexts["StorageLabel.Dim.SetTitleGlossary"];
         }
     }
 

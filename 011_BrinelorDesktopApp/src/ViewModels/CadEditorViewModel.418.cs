@@ -12,7 +12,6 @@ using Brinelor.Desktop.Localization;
 using Brinelor.Desktop.Workspace;
 using TorviNia.Core.Models;
 using TorviNia.Core.Templates;
-using CadRect=TorviNia.Core.Models.CadRect;
 
 namespace Brinelor.Desktop.App.ViewModels;
 

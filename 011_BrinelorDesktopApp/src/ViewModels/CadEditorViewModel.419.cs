@@ -206,7 +206,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         base.OnPropertyChanged(nameof(ToothbrushRackFocusRole));
         RefreshToothbrushRackPanel();
         RefreshViewportDimensions();
-        SchedulePreviewRefresh(allowAnotherPreview: true);
+        SchedulePreviewRefresh(true);
     }
 
     public void SelectToothbrushRackMember(string role)
@@ -229,7 +229,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         {
             SelectDesignItems(new[] { id });
             RefreshObjectTree();
-            SchedulePreviewRefresh(allowAnotherPreview: true);
+            SchedulePreviewRefresh(true);
         }
         FocusToothbrushRackRole(role);
     }
@@ -252,7 +252,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         panel.RefreshResolution();
         RefreshToothbrushRackPanel();
         RefreshViewportDimensions();
-        SchedulePreviewRefresh(allowAnotherPreview: true);
+        SchedulePreviewRefresh(true);
     }
 
     private void ToothbrushRackFieldChanged(object? sender, string field) =>
@@ -286,7 +286,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         }
         catch (Exception ex) when (ex is InvalidOperationException or InvalidDataException or ArgumentException or NotSupportedException)
         {
-            _tbrPanel?.SetFailureStatus(ex, hard: false);
+            _tbrPanel?.SetFailureStatus(ex, false);
         }
     }
 

@@ -296,6 +296,79 @@ namespace Brinelor.Desktop.App.ViewModels;
 			public System.Threading.Tasks.Task priorCommit;
 			public bool registered;
 			public string queuedField;
+
+			/// <summary>
+			/// The step is superseded once the edit session or panel was replaced, or the queue
+			/// generation moved on since it was created.
+			/// </summary>
+			internal bool Superseded() =>
+				!ReferenceEquals(edit, owner._tbrEdit) || !ReferenceEquals(vm, owner._tbrPanel) || generation != owner._tbrQueueGeneration;
+
+			/// <summary>
+			/// Waits for this step's turn in the queue and registers it once: after the earlier
+			/// commit and the earlier step, rebuilds on the folded queued values when needed, then
+			/// resolves the draft, ends a structural edit and releases the hold. False when
+			/// superseded while waiting.
+			/// </summary>
+			internal async System.Threading.Tasks.Task<bool> WaitTurnAsync()
+			{
+				if (registered) return true;
+				if (queued)
+				{
+					if (priorCommit is not null)
+					{
+						var prior = priorCommit; priorCommit = null; await prior;
+						if (Superseded()) return false;
+					}
+					if (earlier is not null && !earlier.IsCompleted)
+					{
+						var waiting = earlier; earlier = null; await waiting;
+						if (Superseded()) return false;
+					}
+					var merged = owner.ToothbrushRackValues();
+					var start = owner._tbrQueuedSteps.FindIndex(IsOwnEntry);
+					for (var q = owner._tbrQueuedSteps.Count - 1; q >= Math.Max(start, 0); q--)
+						foreach (var (key, value) in owner._tbrQueuedSteps[q].Item3) merged[key] = value;
+					if (start < 0 && !IsToothbrushRackMultiField(field) && before.TryGetValue(field, out var priorValue)) merged[field] = priorValue;
+					if ((start >= 0 || !IsToothbrushRackMultiField(field)) && NeedsToothbrushRackPriorCommit(edit, merged))
+					{
+						await owner.RebuildToothbrushRackAsync(merged);
+						if (Superseded()) return false;
+					}
+					values = owner.ToothbrushRackValues();
+				}
+				registered = true;
+				edit.ChangeDraft(draftField, null);
+				edit.ResolveDraft(draftField);
+				if (structural) edit.EndEdit();
+				owner._tbrLastStepStructural = structural;
+				edit.ReleaseStep(hold);
+				return true;
+			}
+
+			/// <summary>The switch field differs from its value before the click.</summary>
+			internal bool Changed() =>
+				before.TryGetValue(field, out var was) && values.TryGetValue(field, out var now) && !Equals(was, now);
+
+			/// <summary>The current values with this field put back to its value before the click.</summary>
+			internal Dictionary<string, TorviNia.Core.Templates.TemplateParameterValue> PriorValues()
+			{
+				var prior = values.ToDictionary(p => p.Key, p => p.Value, StringComparer.Ordinal);
+				if (before.TryGetValue(field, out var was)) prior[field] = was;
+				return prior;
+			}
+
+			/// <summary>Adds only keys that are new or differ from the current values.</summary>
+			internal void MergeInto(IReadOnlyDictionary<string, TorviNia.Core.Templates.TemplateParameterValue> changes,
+				Dictionary<string, TorviNia.Core.Templates.TemplateParameterValue> updates)
+			{
+				foreach (var (key, value) in changes)
+					if (!values.TryGetValue(key, out var current) || !Equals(current, value))
+						updates[key] = value;
+			}
+
+			internal bool IsOwnEntry((object Token, string Field, IReadOnlyDictionary<string, TorviNia.Core.Templates.TemplateParameterValue>, IReadOnlyDictionary<string, TorviNia.Core.Templates.TemplateParameterValue>) entry)
+				=> ReferenceEquals(entry.Token, token);
 		}
 
 		/// <summary>
@@ -307,8 +380,8 @@ namespace Brinelor.Desktop.App.ViewModels;
 			// Counts are shown only when they differ; otherwise only the member names are
 			// compared.
 			yield return new(CadTexts["ToothbrushRack.StyleChange.Members"], change.MembersFrom.Count != change.MembersTo.Count
-				? CadTexts.Format("ToothbrushRack.StyleChange.MembersCount", TbrN(change.MembersFrom), TbrN(change.MembersTo), change.MembersFrom.Count, change.MembersTo.Count)
-				: CadTexts.Format("ToothbrushRack.StyleChange.MembersValue", TbrN(change.MembersFrom), TbrN(change.MembersTo)), "Design.ToothbrushRack.StyleChange.Members");
+				? CadTexts.Format("ToothbrushRack.StyleChange.MembersCount", ToothbrushRackRoleNames(change.MembersFrom), ToothbrushRackRoleNames(change.MembersTo), change.MembersFrom.Count, change.MembersTo.Count)
+				: CadTexts.Format("ToothbrushRack.StyleChange.MembersValue", ToothbrushRackRoleNames(change.MembersFrom), ToothbrushRackRoleNames(change.MembersTo)), "Design.ToothbrushRack.StyleChange.Members");
 			foreach (var r in change.Retired) yield return new(ToothbrushRackRoleName(r), CadTexts["ToothbrushRack.StyleChange.Retired"], $"Design.ToothbrushRack.StyleChange.Retired.{r}");
 			foreach (var a in change.Added) yield return new(ToothbrushRackRoleName(a), CadTexts["ToothbrushRack.StyleChange.Added"], $"Design.ToothbrushRack.StyleChange.Added.{a}");
 			yield return new(CadTexts["ToothbrushRack.StyleChange.Shared"],

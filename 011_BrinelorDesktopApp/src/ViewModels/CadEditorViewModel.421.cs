@@ -206,7 +206,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 if (!RestoreCommittedIfUnchanged(edit, ToothbrushRackValues(), edit.Committed?.Parameters))
                     ScheduleToothbrushRackBuild();
                 RefreshViewportDimensions();
-                SchedulePreviewRefresh(flush: true);
+                SchedulePreviewRefresh(true);
             }
         }
         UpdateToothbrushRackEligibility();
@@ -228,7 +228,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 ToothbrushRackObservedInstance(_session.PreviewDocument) ?? _tbrResult ?? edit.Committed);
         }
         RefreshViewportDimensions();
-        SchedulePreviewRefresh(flush: true);
+        SchedulePreviewRefresh(true);
     }
 
     private void ToothbrushRackEditEnded(object? sender, EventArgs args)
@@ -350,7 +350,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         catch (Exception exception) when (exception is InvalidOperationException or InvalidDataException)
         {
             if (ReferenceEquals(edit, _tbrEdit) && _tbrPanel is not null)
-                _tbrPanel.SetFailureStatus(exception, preview: true);
+                _tbrPanel.SetFailureStatus(exception, true);
         }
     }
 

@@ -93,7 +93,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             CloseToothbrushRack();
             if (completedMessage is not null)
             {
-                SetCadDisplayStatus(DesktopDisplayMessage.Raw(completedMessage.Invoke()), isError: false);
+                SetCadDisplayStatus(DesktopDisplayMessage.Raw(completedMessage.Invoke()));
             }
         }
     }
@@ -334,7 +334,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // A draft key can be null, in which case there is nothing to locate.
             canLocate = drafts[0].Key is not null;
         }
-        else if (edit.State == TemplateEditState.Failed && _tbrFailure is { } failure)
+        else if (edit.State == TemplateEditState.Invalid && _tbrFailure is { } failure)
         {
             cause = CadTexts.Format("Template.Host.OutputBlock.FailureFull",
                 CadTexts.Format("Template.Host.OutputBlock.FieldCause",
@@ -359,7 +359,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         var role = _tbrItemIds.FirstOrDefault(pair => pair.Value == itemId).Key;
         if (role is not null) FocusToothbrushRackRole(role);
         var field = edit.DraftErrors.Keys.FirstOrDefault()
-            ?? (edit.State == TemplateEditState.Failed ? _tbrFailure?.field : null);
+            ?? (edit.State == TemplateEditState.Invalid ? _tbrFailure?.field : null);
         if (field is not null) ToothbrushRackLocate(field);
         return true;
     }
@@ -405,7 +405,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             SetCadDisplayStatus(
                 DesktopDisplayMessage.Raw(removedPending
                     ? CadTexts["ToothbrushRack.Host.RemovedPending"]
-                    : CadTexts["ToothbrushRack.Host.Removed"]), isError: false);
+                    : CadTexts["ToothbrushRack.Host.Removed"]));
             return;
         }
         // The session still matches the committed result, so refresh in place and keep the drafts.

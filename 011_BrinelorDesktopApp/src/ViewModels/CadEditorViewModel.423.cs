@@ -197,7 +197,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             RefreshViewportDimensions();
             // Order matters: resolution first, then panel and dimensions, which read the new
             // model, then a forced preview.
-            SchedulePreviewRefresh(force: true);
+            SchedulePreviewRefresh(true);
         }
         catch (OperationCanceledException) when (token.IsCancellationRequested)
         {

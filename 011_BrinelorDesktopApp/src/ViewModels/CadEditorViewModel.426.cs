@@ -141,10 +141,10 @@ public sealed partial class CadEditorViewModel : ObservableObject
         var _TbrRead = CadTexts[_tbrBlocked is not null ? "DeskPlate.State.Blocked" : evaluating ? "ToothbrushRack.State.Evaluating" : edit.State switch
         {
             TemplateEditState.Building => "DeskPlate.State.Building",
-            TemplateEditState.Error => "Template.Host.State.Invalid",
+            TemplateEditState.Invalid => "Template.Host.State.Invalid",
             TemplateEditState.Draft when edit.DraftErrors.Count > 0 => "DeskPlate.State.Uncommitted",
             TemplateEditState.Draft => "DeskPlate.State.Pending",
-            TemplateEditState.Committing => "DeskPlate.State.Pending",
+            TemplateEditState.Stale => "DeskPlate.State.Pending",
             _ => edit.CanUseCurrentResult ? "DeskPlate.State.Valid" : "DeskPlate.State.Failed",
         }];
         _tbrHeader.Phase = CadTexts[edit.IsApplied ? "Template.Host.Phase.Editing" : "Template.Host.Phase.Preview"];
@@ -287,7 +287,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         }
         // Geometry failure is reported only when the parameters themselves validate, so the error
         // must come from building the geometry.
-        if (model is not null && !pending && model.IsValid && edit.State == TemplateEditState.Error && _tbrFailure is { } failure)
+        if (model is not null && !pending && model.IsValid && edit.State == TemplateEditState.Invalid && _tbrFailure is { } failure)
         {
             notices.Add(new(Brinelor.Desktop.App.Controls.PpNoticeKind.Danger, CadTexts.Format("Template.Host.OutputBlock.FieldCause", ToothbrushRackFieldPlace(vm, failure.Key, values), failure.Reason()), "Design.ToothbrushRack.Issue.Geometry"));
         }

@@ -112,7 +112,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // Observation is refreshed before the immediate preview refresh, so the preview is built
         // from the new mode.
         RefreshToothbrushRackObservation();
-        SchedulePreviewRefresh(immediate: true);
+        SchedulePreviewRefresh(true);
         RefreshViewportDimensions();
     }
 
@@ -135,7 +135,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         OnPropertyChanged(nameof(ToothbrushRackProgress));
         OnPropertyChanged(nameof(ToothbrushRackViewMode));
         RefreshToothbrushRackObservation();
-        SchedulePreviewRefresh(immediate: true);
+        SchedulePreviewRefresh(true);
         RefreshViewportDimensions();
     }
 
@@ -162,7 +162,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         _tbrTranslucent = on;
         OnPropertyChanged(nameof(IsToothbrushRackTranslucent));
         RefreshToothbrushRackObservation();
-        SchedulePreviewRefresh(immediate: true);
+        SchedulePreviewRefresh(true);
     }
 
     private static Geometry? ToothbrushRackPullFigure(ToothbrushRackModel model, string position, out Geometry accent)

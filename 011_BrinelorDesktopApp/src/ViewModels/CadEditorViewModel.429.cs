@@ -142,7 +142,7 @@ private void NormalizeToothbrushRackView(CadPartSetTemplateInstance? shown)
             if (output is null || !_tbrSectionCache[role].Print.StartsWith(output.MeshFingerprint, StringComparison.Ordinal))
                 _tbrSectionCache.Remove(role);
         }
-        SchedulePreviewRefresh(updateSelection: true);
+        SchedulePreviewRefresh(true);
     }
 
     /// Back to the first view of a rack.

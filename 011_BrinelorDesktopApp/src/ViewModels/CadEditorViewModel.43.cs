@@ -81,7 +81,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         List<DeskPlateLine> lines =
         [
             new(BmkT("Design.Bookmark.Identity.Confirm.Rule"), BookmarkIdentityText(identity),
-                TextKey: "Design.Bookmark.Identity.Confirm.Rule")
+                AutomationId: "Design.Bookmark.Identity.Confirm.Rule")
         ];
         // "batch.src" is left out of the changed-parameter list. The list is sorted ordinally, so
         // the first name shown is stable. For example, two changed keys "width" and "height" show
@@ -94,7 +94,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         lines.Add(new DeskPlateLine(BmkT("Design.Bookmark.Identity.Confirm.Parameters"), changedParams.Length == 0
             ? BmkT("Design.Bookmark.Identity.Confirm.ParametersSame")
             : BmkF("Design.Bookmark.Identity.Confirm.ParametersChanged", BookmarkFieldLabel(changedParams[0]), changedParams.Length),
-            TextKey: "Design.Bookmark.Identity.Confirm.Parameters"));
+            AutomationId: "Design.Bookmark.Identity.Confirm.Parameters"));
         foreach (var role in roles)
         {
             var oldOut = committedInstance.Output(role);
@@ -108,7 +108,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     BookmarkShortFingerprint(oldOut.GeometryFingerprint),
                     newFp is null ? BmkT("Design.Bookmark.Identity.Confirm.AfterBuild") : BookmarkShortFingerprint(newFp));
             lines.Add(new DeskPlateLine(BmkF("Design.Bookmark.Identity.Confirm.SignatureOf", roleName), sigState,
-                TextKey: $"Design.Bookmark.Identity.Confirm.Signature.{role}"));
+                AutomationId: $"Design.Bookmark.Identity.Confirm.Signature.{role}"));
             var size = BookmarkSavedSize(committedInstance, role);
             var newSize = newResult is not null ? BookmarkSavedSize(newResult, role) : null;
             var oldShape = size is null ? BmkT("Design.Bookmark.Identity.Confirm.OldUnknown")
@@ -116,17 +116,17 @@ public sealed partial class CadEditorViewModel : ObservableObject
             var newShape = newSize is null ? BmkT("Design.Bookmark.Identity.Confirm.AfterBuild") : BmkT3(newSize);
             lines.Add(new DeskPlateLine(BmkF("Design.Bookmark.Identity.Confirm.ShapeOf", roleName),
                 BmkF("Design.Bookmark.Identity.Confirm.ShapeValue", oldShape, newShape),
-                TextKey: $"Design.Bookmark.Identity.Confirm.Shape.{role}"));
+                AutomationId: $"Design.Bookmark.Identity.Confirm.Shape.{role}"));
         }
         lines.Add(new DeskPlateLine(BmkT("Design.Bookmark.Identity.Confirm.Versions"),
             BmkF("Design.Bookmark.Identity.Confirm.VersionsValue", versionPlan.InstanceFrom, versionPlan.InstanceTo,
                 string.Join(BmkT("Design.Bookmark.Arg.ReadingSeparator"), versionPlan.Members.Select(p =>
                     BmkF(p.Value.identityCreated ? "Design.Bookmark.Identity.Confirm.MemberIdentity" : "Design.Bookmark.Identity.Confirm.MemberVersion",
                         BookmarkRoleName(p.Key), p.Value.from, p.Value.to)))),
-            TextKey: "Design.Bookmark.Identity.Confirm.Versions"));
+            AutomationId: "Design.Bookmark.Identity.Confirm.Versions"));
         lines.Add(new DeskPlateLine(BmkT("Design.Bookmark.Identity.Confirm.Records"),
             BmkT("Design.Bookmark.Identity.Confirm.RecordsValue"),
-            TextKey: "Design.Bookmark.Identity.Confirm.Records"));
+            AutomationId: "Design.Bookmark.Identity.Confirm.Records"));
         // These canonical inputs are captured just before the dialog, so edits made while it is
         // open can be detected afterwards.
         var inputAtAsk = BookmarkParameterResolver.Canonical(BookmarkValues(), null);
@@ -205,24 +205,24 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 identity.State == "invalid"
                     ? PpNoticeKind.Danger : PpNoticeKind.Info,
                 BookmarkCurrentProblemText(instance) ?? BookmarkIdentityText(identity),
-                TextKey: "Design.Bookmark.Identity.Banner"),
+                AutomationId: "Design.Bookmark.Identity.Banner"),
             new DeskPlateNotice(PpNoticeKind.Info,
                 BmkT(identity.State == "invalid"
                     ? "Design.Bookmark.Identity.CurrentRule" : "Design.Bookmark.Identity.BannerRule"),
-                TextKey: "Design.Bookmark.Identity.Rule"),
+                AutomationId: "Design.Bookmark.Identity.Rule"),
         };
         if (identity.SignatureMismatch)
         {
             notices.Add(new DeskPlateNotice(
                 PpNoticeKind.Warning,
                 BmkT("Design.Bookmark.Identity.SigMismatchNote"),
-                TextKey: "Design.Bookmark.Identity.SigMismatch"));
+                AutomationId: "Design.Bookmark.Identity.SigMismatch"));
         }
         if (_bmkAwait is not null)
         {
             notices.Add(new DeskPlateNotice(PpNoticeKind.Info,
                 BmkT("Design.Bookmark.Identity.DraftAwaiting"),
-                TextKey: "Design.Bookmark.Identity.Draft"));
+                AutomationId: "Design.Bookmark.Identity.Draft"));
         }
         block.Notices = notices;
         // Confirmation is offered when the identity is migratable, or when an awaited rebuild
@@ -233,7 +233,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 new DeskPlateAction(
                     BmkT("Design.Bookmark.Identity.ConfirmAction"),
                     new AsyncRelayCommand(ConfirmBookmarkIdentityAsync),
-                    TextKey: "Design.Bookmark.Identity.Confirm",
+                    AutomationId: "Design.Bookmark.Identity.Confirm",
                     ToneToken: "soft"),
             }
             : Array.Empty<DeskPlateAction>();
@@ -282,17 +282,17 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 new DeskPlateLine(CadTexts["DeskPlate.Card.Source"],
                     BmkF("Design.Bookmark.Frozen.SourceValue", BookmarkRuleName(info.GeneratorVersion),
                         info.GeometryFingerprint[..8]),
-                    TextKey: "Design.Bookmark.Frozen.Source"),
+                    AutomationId: "Design.Bookmark.Frozen.Source"),
                 new DeskPlateLine(BmkT("Design.Bookmark.Frozen.State"),
                     BmkT("Design.Bookmark.Tree.Tag.HistoricInvalid"),
-                    TextKey: "Design.Bookmark.Frozen.StateValue"),
+                    AutomationId: "Design.Bookmark.Frozen.StateValue"),
                 new DeskPlateLine(CadTexts["DeskPlate.Card.ItemId"], item.Id.ToString("N")[..8],
-                    TextKey: "Design.Bookmark.Frozen.ItemId"),
+                    AutomationId: "Design.Bookmark.Frozen.ItemId"),
             ],
             Notices =
             [
                 new DeskPlateNotice(PpNoticeKind.Danger, BookmarkHistoricText(),
-                    TextKey: "Design.Bookmark.Frozen.Notice"),
+                    AutomationId: "Design.Bookmark.Frozen.Notice"),
             ],
         };
     }

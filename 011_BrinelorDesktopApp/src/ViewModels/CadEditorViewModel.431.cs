@@ -142,7 +142,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         if (_tcapQueuedSteps.Count == 0) return fallback;
         var input = new Dictionary<string, TemplateParameterValue>(fallback, StringComparer.Ordinal);
         // 叠上队中待定各步的 after 值
-        foreach (var step in _tcapQueuedSteps) foreach (var (k, v) in step.After) input[k] = v;
+        foreach (var step in _tcapQueuedSteps) foreach (var (k, v) in step.Item4) input[k] = v;
         return input;
     }
 
@@ -234,6 +234,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         var priorCommit = queued && (earlier is null || earlier.IsCompleted)
             && NeedsTubeCapPriorCommit(edit, before)
             ? RebuildTubeCapAsync(before) : null;
+        var registered = false;
 
         try
         {
@@ -377,6 +378,63 @@ public sealed partial class CadEditorViewModel : ObservableObject
             _tcapQueuedSteps.RemoveAll(s => ReferenceEquals(s.Token, token));
             stepDone?.TrySetResult();
             edit.ReleaseStep(hold);
+        }
+
+        // Registers this step at most once. A queued step first waits for the prior commit and
+        // the earlier step, folds the queued values from the newest down to its own entry over
+        // the live ones and rebuilds when needed; then the draft is resolved, a structural step
+        // ends the edit and the hold is released. False once the edit moved on while waiting.
+        async Task<bool> WaitTubeCapEarlierAsync(Task? earlierStep)
+        {
+            if (registered) return true;
+            if (queued)
+            {
+                if (priorCommit is not null)
+                {
+                    var prior = priorCommit;
+                    priorCommit = null;
+                    await prior;
+                    if (IsTubeCapEditStale(edit, vm, generation)) return false;
+                }
+                if (earlierStep is not null && !earlierStep.IsCompleted)
+                {
+                    await earlierStep;
+                    if (IsTubeCapEditStale(edit, vm, generation)) return false;
+                }
+                var merged = TubeCapValues();
+                int index = _tcapQueuedSteps.FindIndex(s => ReferenceEquals(s.Token, token));
+                for (int i = _tcapQueuedSteps.Count - 1; i >= Math.Max(index, 0); i--)
+                    foreach (var (key, value) in _tcapQueuedSteps[i].Item3)
+                        merged[key] = value;
+                if (index < 0 && !IsTubeCapMultiField(field) && before.TryGetValue(field, out var committed))
+                    merged[field] = committed;
+                if ((index >= 0 || !IsTubeCapMultiField(field)) && NeedsTubeCapPriorCommit(edit, merged))
+                {
+                    await RebuildTubeCapAsync(merged);
+                    if (IsTubeCapEditStale(edit, vm, generation)) return false;
+                }
+                values = TubeCapValues();
+            }
+            registered = true;
+            edit.ChangeDraft(draftField, null);
+            edit.ResolveDraft(draftField);
+            if (structural) edit.EndEdit();
+            _tcapLastStepStructural = structural;
+            edit.ReleaseStep(hold);
+            return true;
+        }
+
+        // True only when the field has both a before and a live value and they differ.
+        static bool TubeCapSwitchApplies(string name, IReadOnlyDictionary<string, TemplateParameterValue> was,
+            IReadOnlyDictionary<string, TemplateParameterValue> now)
+            => was.TryGetValue(name, out var from) && now.TryGetValue(name, out var to) && !Equals(from, to);
+
+        // Adds only keys that are new or whose value differs from the live one.
+        void ApplyTubeCapValues(IReadOnlyDictionary<string, TemplateParameterValue> next, ref Dictionary<string, TemplateParameterValue> pending)
+        {
+            foreach (var (key, value) in next)
+                if (!values.TryGetValue(key, out var current) || !Equals(current, value))
+                    pending[key] = value;
         }
     }
 

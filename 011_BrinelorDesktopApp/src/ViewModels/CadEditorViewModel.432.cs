@@ -321,7 +321,7 @@ public sealed partial class CadEditorViewModel
             // A draft error with a field key can be jumped to; one without a key cannot.
             locatable = errors[0].Key != null;
         }
-        else if (edit.State == TemplateEditState.Failed && _tcapFailure is { } failure)
+        else if (edit.State == TemplateEditState.Invalid && _tcapFailure is { } failure)
         {
             reason = CadTexts.Format("Template.Host.OutputBlock.FailureFull",
                 CadTexts.Format("Template.Host.OutputBlock.FieldCause",
@@ -343,7 +343,7 @@ public sealed partial class CadEditorViewModel
         // Draft errors come first; the last failure's field is used only when the edit is in the
         // failed state.
         var field = edit.DraftErrors.Keys.FirstOrDefault()
-            ?? (edit.State == TemplateEditState.Failed ? _tcapFailure?.Field : null);
+            ?? (edit.State == TemplateEditState.Invalid ? _tcapFailure?.Field : null);
         if (field != null)
             TubeCapLocate(field);
         // True means the item belongs to this editor, even if there was no field to locate.

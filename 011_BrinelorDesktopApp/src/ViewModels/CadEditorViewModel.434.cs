@@ -428,7 +428,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             }
         }
         RefreshObjectTree();
-        SchedulePreviewRefresh(immediate: true);
+        SchedulePreviewRefresh(true);
         RefreshDeskPlateItemCard();
         return true;
     }
@@ -441,4 +441,42 @@ public sealed partial class CadEditorViewModel : ObservableObject
         return new[] { _session.Document.Items ?? System.Array.Empty<TorviNia.Core.Models.CadDesignItem>() }
             .SelectMany(x => x ?? Enumerable.Empty<CadDesignItem>()).Where(i => i.Auxiliary is { } a && a.SourceTemplateId == "home-hardware.tube-end-cap" && a.SourceInstanceId == instanceId).Select(i => (i, i.Auxiliary!)).ToArray();
     }
+
+    /// <summary>
+    /// Parts of other templates read as normal with no reason; tube caps get the generator's
+    /// read-only structure identity.
+    /// </summary>
+    internal TubeCapIdentityState TubeCapIdentityOf(CadPartSetTemplateInstance instance)
+        => instance.TemplateId != TubeCapTemplateDefinition.TemplateId
+            ? new TubeCapIdentityState("normal", instance.GeneratorVersion, "", false, null, null, null)
+            : _tcapGenerator.Identity(instance);
+
+    /// <summary>
+    /// Pending and unknown states always need migration; an invalid part only when its rule is
+    /// not the current one.
+    /// </summary>
+    internal static bool TubeCapNeedsMigration(TubeCapIdentityState state) =>
+        state.State is "pending" or "unknown" ||
+        (state.State is "invalid" && state.Rule != TubeCapGeometryRules.Current);
+
+    /// <summary>
+    /// A rule of zero or below is shown as missing, and a positive rule the rule table does not
+    /// know is shown as unknown rather than by number alone.
+    /// </summary>
+    private static string TubeCapRuleName(int rule) => rule switch
+    {
+        <= 0 => UiTexts["TubeCap.Identity.RuleMissing"],
+        _ when TubeCapGeometryRules.IsKnown(rule) => UiTexts.Format("TubeCap.Identity.Rule", rule),
+        _ => UiTexts.Format("TubeCap.Identity.RuleUnknown", rule),
+    };
+
+    /// <summary>Any state other than the three named ones reads as normal.</summary>
+    internal static string TubeCapIdentityStateName(TubeCapIdentityState state) =>
+        UiTexts["TubeCap.Identity.State." + state.State switch
+        {
+            "pending" => "pending",
+            "unknown" => "unknown",
+            "invalid" => "invalid",
+            _ => "normal",
+        }];
 }

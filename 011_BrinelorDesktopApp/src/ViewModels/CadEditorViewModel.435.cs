@@ -176,7 +176,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         var items = pieces.Select(p => (TubeCapParameterResolver.TrialPiece(TubeCapStyleOf(source)), TubeCapTrialLabel(p.Variant.FitValues), p.Mesh, "top-down", (IReadOnlyDictionary<string, double>)p.Variant.FitValues)).ToArray();
         await _session.AddTemplateCouponsAsync(source, items, content);
         RefreshObjectTree();
-        SchedulePreviewRefresh(refreshSelectedPreview: true);
+        SchedulePreviewRefresh(true);
         var done = CadTexts.Format("TubeCap.Trial.Generated", items.Length, source.SuiteName, source.ResultVersion)
             + (skipped.Count > 0 ? CadTexts.Format("TubeCap.Trial.GeneratedSkipped", skippedText) : "");
         if (_tcapPanel is not null && _tcapEdit?.InstanceId == source.InstanceId)

@@ -18,7 +18,6 @@ using TorviNia.Core.Models;
 using TorviNia.Core.Templates;
 using Avalonia.Media;
 using AvaloniaGeometry = Avalonia.Media.Geometry;
-using VectorPath = TorviNia.Core.Geometry.VectorPath;
 
 namespace Brinelor.Desktop.App.ViewModels;
 

@@ -144,7 +144,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         OnPropertyChanged(nameof(TubeCapProgress));
 
         RefreshTubeCapObservation();
-        SchedulePreviewRefresh(focusViewport: true);
+        SchedulePreviewRefresh(true);
         RefreshViewportDimensions();
     }
 
@@ -164,7 +164,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         OnPropertyChanged(nameof(TubeCapViewMode));
         RefreshTubeCapObservation();
         RefreshTubeCapPanel();
-        SchedulePreviewRefresh(focusViewport: true);
+        SchedulePreviewRefresh(true);
         RefreshViewportDimensions();
     }
 
@@ -192,7 +192,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         OnPropertyChanged(nameof(TubeCapViewMode));
         RefreshTubeCapObservation();
         RefreshTubeCapPanel();
-        SchedulePreviewRefresh(focusViewport: true);
+        SchedulePreviewRefresh(true);
         RefreshViewportDimensions();
     }
 
@@ -224,7 +224,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         _tcapTranslucent = on;
         OnPropertyChanged(nameof(IsTubeCapTranslucent));
         RefreshTubeCapObservation();
-        SchedulePreviewRefresh(focusViewport: true);
+        SchedulePreviewRefresh(true);
     }
 
     /// <summary>Pestaña y grupo del plato que gobiernan cada región.</summary>
@@ -529,7 +529,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             _tcapSectionCache = null;
 
         RefreshTubeCapObservation();
-        SchedulePreviewRefresh(focusViewport: true);
+        SchedulePreviewRefresh(true);
     }
 
     /// <summary>Vuelve la vista al estado de entrada: «use», recorrido en 0,

@@ -122,7 +122,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // diagnostic always suppresses the failure tint.
         bool failed = !diagnostic.HasValue
             && !edit.CanUseCurrentResult
-            && (edit.DraftErrors.Count > 0 || edit.State == TemplateEditState.Failed);
+            && (edit.DraftErrors.Count > 0 || edit.State == TemplateEditState.Invalid);
         // Neither translucent mode nor failure is active, so the snapshot is returned with only
         // the mesh swap and transforms applied.
         if (!_tcapTranslucent && !failed) { return snapshot; }
@@ -383,6 +383,12 @@ public sealed partial class CadEditorViewModel : ObservableObject
 
     public string DesignActiveItemName =>
         _session.Items.FirstOrDefault(item => item.Id == _session.Document.ActiveItemId)?.Name ?? string.Empty;
+
+    public bool IsDesignItemSelected => _selectedDesignItemIds.Length > 0;
+
+    /// <summary>An item is being edited (entered), not merely selected.</summary>
+    public bool HasActiveDesignItemContext =>
+        !IsItemSelectionContext && _session.Items.Any(item => item.Id == _session.Document.ActiveItemId);
 
     public bool IsDesignEmpty =>
         _session.PreviewDocument.Objects.Count == 0

@@ -41,8 +41,8 @@ public sealed partial class CadEditorViewModel : ObservableObject {
                 // a delegate before the call, giving the builder a callback it can invoke with an
                 // instance.
                 Action<CadPartSetTemplateInstance> warm = WarmCookieCutter;
-                var fill = _ccsDiagnostic?.FillPreview;
-                var pose = _ccsDiagnostic?.Pose;
+                var fill = _ccsDiagnostic?.Item2;
+                var pose = _ccsDiagnostic?.Item3;
                 return BuildCookieCutterDimensions(document, target, group, assembly,
                     viewMode, progress, reference, device, evaluation, warm, fill, pose);
             }),
@@ -126,10 +126,10 @@ public sealed partial class CadEditorViewModel : ObservableObject {
                 var device = PlanterCurrentDevice();
                 // Planter and the following templates pass the diagnostic Model where the cookie
                 // cutter passes Evaluation; the photo plaque passes Result instead.
-                var model = _plnDiagnostic?.Model;
+                var model = _plnDiagnostic?.Item1;
                 Action<CadPartSetTemplateInstance> warm = WarmPlanter;
-                var fill = _plnDiagnostic?.FillPreview;
-                var pose = _plnDiagnostic?.Pose;
+                var fill = _plnDiagnostic?.Item2;
+                var pose = _plnDiagnostic?.Item3;
                 return BuildPlanterDimensions(document, target, group, assembly,
                     viewMode, progress, reference, device, model, warm, fill, pose);
             }),
@@ -145,8 +145,8 @@ public sealed partial class CadEditorViewModel : ObservableObject {
                 var device = PlantClipCurrentDevice();
                 var model = _pclDiagnostic?.Model;
                 Action<CadPartSetTemplateInstance> warm = WarmPlantClip;
-                var fill = _pclDiagnostic?.FillPreview;
-                var pose = _pclDiagnostic?.Pose;
+                var fill = _pclDiagnostic?.Item2;
+                var pose = _pclDiagnostic?.Item3;
                 return BuildPlantClipDimensions(document, target, group, assembly,
                     viewMode, progress, reference, device, model, warm, fill, pose);
             }),
@@ -162,8 +162,8 @@ public sealed partial class CadEditorViewModel : ObservableObject {
                 var device = FlowerFrogCurrentDevice();
                 var model = _ffgDiagnostic?.Model;
                 Action<CadPartSetTemplateInstance> warm = WarmFlowerFrog;
-                var fill = _ffgDiagnostic?.FillPreview;
-                var pose = _ffgDiagnostic?.Pose;
+                var fill = _ffgDiagnostic?.Item2;
+                var pose = _ffgDiagnostic?.Item3;
                 return BuildFlowerFrogDimensions(document, target, group, assembly,
                     viewMode, progress, reference, device, model, warm, fill, pose);
             }),
@@ -179,8 +179,8 @@ public sealed partial class CadEditorViewModel : ObservableObject {
                 var device = PictureFrameCurrentDevice();
                 var model = _pfrDiagnostic?.Model;
                 Action<CadPartSetTemplateInstance> warm = WarmPictureFrame;
-                var fill = _pfrDiagnostic?.FillPreview;
-                var pose = _pfrDiagnostic?.Pose;
+                var fill = _pfrDiagnostic?.Item2;
+                var pose = _pfrDiagnostic?.Item3;
                 // The picture frame alone also passes _pfrSection, which is read at the time of
                 // the call, not captured when the provider was built.
                 return BuildPictureFrameDimensions(document, target, group, assembly,
@@ -199,8 +199,8 @@ public sealed partial class CadEditorViewModel : ObservableObject {
                 var device = HolidayPendantCurrentDevice();
                 var model = _hpdDiagnostic?.Model;
                 Action<CadPartSetTemplateInstance> warm = WarmHolidayPendant;
-                var fill = _hpdDiagnostic?.FillPreview;
-                var pose = _hpdDiagnostic?.Pose;
+                var fill = _hpdDiagnostic?.Item2;
+                var pose = _hpdDiagnostic?.Item3;
                 return BuildHolidayPendantDimensions(document, target, group, assembly,
                     viewMode, progress, reference, device, model, warm, fill, pose);
             }),
@@ -216,8 +216,8 @@ public sealed partial class CadEditorViewModel : ObservableObject {
                 var device = PatternCoasterCurrentDevice();
                 var model = _pcoDiagnostic?.Model;
                 Action<CadPartSetTemplateInstance> warm = WarmPatternCoaster;
-                var fill = _pcoDiagnostic?.FillPreview;
-                var pose = _pcoDiagnostic?.Pose;
+                var fill = _pcoDiagnostic?.Item2;
+                var pose = _pcoDiagnostic?.Item3;
                 return BuildPatternCoasterDimensions(document, target, group, assembly,
                     viewMode, progress, reference, device, model, warm, fill, pose);
             }),
@@ -233,10 +233,10 @@ public sealed partial class CadEditorViewModel : ObservableObject {
                 var device = PhotoPlaqueCurrentDevice();
                 // Here the diagnostic exposes Result rather than Model; it is passed in the same
                 // argument position that the other templates use for the model.
-                var model = _plqDiagnostic?.Result;
+                var model = _plqDiagnostic?.Item1;
                 Action<CadPartSetTemplateInstance> warm = WarmPhotoPlaque;
-                var fill = _plqDiagnostic?.FillPreview;
-                var pose = _plqDiagnostic?.Pose;
+                var fill = _plqDiagnostic?.Item2;
+                var pose = _plqDiagnostic?.Item3;
                 return BuildPhotoPlaqueDimensions(document, target, group, assembly,
                     viewMode, progress, reference, device, model, warm, fill, pose);
             }),
@@ -265,8 +265,8 @@ public sealed partial class CadEditorViewModel : ObservableObject {
                 // passed to the builder; model is only used to pick the path kind.
                 var currentModel = _pltDiagnostic?.Model;
                 Action<CadPartSetTemplateInstance> warm = WarmPlantLabel;
-                var fill = _pltDiagnostic?.FillPreview;
-                var pose = _pltDiagnostic?.Pose;
+                var fill = _pltDiagnostic?.Item2;
+                var pose = _pltDiagnostic?.Item3;
                 return BuildPlantLabelDimensions(document, target, group, assembly,
                     viewMode, pathKind, progress, reference, currentModel, warm, fill, pose);
             }),
@@ -280,12 +280,12 @@ public sealed partial class CadEditorViewModel : ObservableObject {
                 var progress = _shwProgress;
                 var reference = _shwEdit is null ? 2 : _shwReference;
                 var section = _shwSection;
-                var model = _shwDiagnostic?.Model;
+                var model = _shwDiagnostic?.Item1;
                 // From the shim wedge on, the warm callback takes a nullable parameter dictionary
                 // instead of a template instance, so a builder can warm from parameter values
                 // alone or with null.
                 Action<System.Collections.Generic.IReadOnlyDictionary<string, TemplateParameterValue>?> warm = WarmShimWedge;
-                var fill = _shwDiagnostic?.FillPreview;
+                var fill = _shwDiagnostic?.Item2;
                 var pose = _shwDiagnostic?.Pose;
                 return BuildShimWedgeDimensions(document, target, group, assembly,
                     viewMode, progress, reference, section, model, warm, fill, pose);
@@ -302,8 +302,8 @@ public sealed partial class CadEditorViewModel : ObservableObject {
                 var section = _tcapSection;
                 var model = _tcapDiagnostic?.Model;
                 Action<System.Collections.Generic.IReadOnlyDictionary<string, TemplateParameterValue>?> warm = WarmTubeCap;
-                var fill = _tcapDiagnostic?.FillPreview;
-                var pose = _tcapDiagnostic?.Pose;
+                var fill = _tcapDiagnostic?.Item2;
+                var pose = _tcapDiagnostic?.Item3;
                 return BuildTubeCapDimensions(document, target, group, assembly,
                     viewMode, progress, reference, section, model, warm, fill, pose);
             }),
@@ -322,8 +322,8 @@ public sealed partial class CadEditorViewModel : ObservableObject {
                 var side = _kplSide;
                 var model = _kplDiagnostic?.Model;
                 System.Action<System.Collections.Generic.IReadOnlyDictionary<string, TemplateParameterValue>?> warm = WarmKnobPull;
-                var fill = _kplDiagnostic?.FillPreview;
-                var pose = _kplDiagnostic?.Pose;
+                var fill = _kplDiagnostic?.Item2;
+                var pose = _kplDiagnostic?.Item3;
                 return BuildKnobPullDimensions(document, target, group, assembly,
                     viewMode, progress, reference, section, side, model, warm, fill, pose);
             }),
@@ -339,8 +339,8 @@ public sealed partial class CadEditorViewModel : ObservableObject {
                 var section = _lhkSection;
                 var model = _lhkDiagnostic?.Model;
                 System.Action<System.Collections.Generic.IReadOnlyDictionary<string, TemplateParameterValue>?> warm = WarmLightHook;
-                var fill = _lhkDiagnostic?.FillPreview;
-                var pose = _lhkDiagnostic?.Pose;
+                var fill = _lhkDiagnostic?.Item2;
+                var pose = _lhkDiagnostic?.Item3;
                 return BuildLightHookDimensions(document, target, group, assembly,
                     viewMode, progress, reference, section, model, warm, fill, pose);
             }),

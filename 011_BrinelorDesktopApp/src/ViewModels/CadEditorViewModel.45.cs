@@ -304,8 +304,8 @@ public partial class CadEditorViewModel
             {
                 TemplateEditState.Building => "DeskPlate.State.Building",
                 TemplateEditState.Invalid => "Template.Host.State.Invalid",
-                TemplateEditState.Uncommitted when _bmkEdit.DraftErrors.Count > 0 => "DeskPlate.State.Uncommitted",
-                TemplateEditState.Uncommitted or TemplateEditState.Dirty => "DeskPlate.State.Pending",
+                TemplateEditState.Draft when _bmkEdit.DraftErrors.Count > 0 => "DeskPlate.State.Uncommitted",
+                TemplateEditState.Draft or TemplateEditState.Stale => "DeskPlate.State.Pending",
                 _ when _bmkEdit.CanUseCurrentResult => "DeskPlate.State.Valid",
                 _ => "DeskPlate.State.Failed",
             }];

@@ -104,7 +104,7 @@ public sealed partial class CadEditorViewModel
         // 预览缓存只保存绘制指纹；切换开关后仍必须重新渲染可枚举的真实预览产物。
         _assemblySourcePreview = null;
         _assemblySourcePreviewDocument = null;
-        SchedulePreviewRefresh(renderNow: true);
+        SchedulePreviewRefresh(true);
     }
 
     partial void OnSelectedLeftTabOptionChanged(PpTabItem? value)
@@ -134,7 +134,7 @@ public sealed partial class CadEditorViewModel
         OnPropertyChanged(nameof(IsTemplateObservation));
         // 模板设置切换时对象身份不变但文字/参数集合会替换；重建分类树避免旧文字范围错绑。
         RefreshObjectTree();
-        SchedulePreviewRefresh(renderNow: true);
+        SchedulePreviewRefresh(true);
     }
 
     partial void OnTemplateSettingsChanged(TemplateSettingsViewModel? oldValue, TemplateSettingsViewModel? newValue)
@@ -251,7 +251,7 @@ public sealed partial class CadEditorViewModel
 
     partial void OnIsInsertProgressVisibleChanged(bool value)
     {
-        SchedulePreviewRefresh(renderNow: true);
+        SchedulePreviewRefresh(true);
         if (_labelPanel is not null)
         {
             RefreshStorageLabelPanel();
@@ -264,7 +264,7 @@ public sealed partial class CadEditorViewModel
         // Progress changes re-render the preview only while the progress is visible.
         if (IsInsertProgressVisible)
         {
-            SchedulePreviewRefresh(renderNow: true);
+            SchedulePreviewRefresh(true);
         }
     }
 

@@ -1,13 +1,8 @@
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using TorviNia.Core.Model;
-using TorviNia.Ai.Contracts;
 using TorviNia.AiClient;
 using Microsoft.Extensions.DependencyInjection;
-using TorviNia.Core.Cad;
-using TorviNia.Core.Cad.Operations;
-using TorviNia.Core.Cad.Serialization;
 using TorviNia.Geometry;
 using TorviNia.Importing;
 using TorviNia.HostContracts;

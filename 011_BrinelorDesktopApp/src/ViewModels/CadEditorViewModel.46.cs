@@ -142,7 +142,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         }
         // 值通過驗證但幾何建模失敗時，於診斷區塊顯示失敗原因。
         if (model is not null && !pending && model.IsValid
-            && edit.State == TemplateEditState.ModelingFailed)
+            && edit.State == TemplateEditState.Invalid)
         {
             if (_bmkFailure is { } fail)
             {
@@ -250,7 +250,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         }
         catch (Exception ex) when (ex is NotSupportedException or FormatException or InvalidOperationException or ArgumentException)
         {
-            vm.SetFailureStatus(ex, dispatcherThread: false);
+            vm.SetFailureStatus(ex, false);
         }
     }
 

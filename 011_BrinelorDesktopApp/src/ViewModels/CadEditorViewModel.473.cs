@@ -18,7 +18,7 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private sealed partial class PictureFrameStepScope
+    private sealed partial class StyleChangeScope
     {
         // Registers the queued parameter step once the earlier commits
         // have settled; returns false when the edit went stale meanwhile.
@@ -129,7 +129,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
 
         public PictureFrameStyleSwitch plan;
 
-        public PictureFrameStepScope scope;
+        public StyleChangeScope scope;
 
         internal string SwitchedText()
         {
@@ -147,7 +147,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     {
         public List<string> lines;
 
-        public PictureFrameStepScope scope;
+        public StyleChangeScope scope;
 
         internal string LinesText()
         {

@@ -18,7 +18,7 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private sealed partial class PlantClipStepScope
+    private sealed partial class PlantClipCommitScope
     {
         /// <summary>
         /// Commits this step's queued edit once; a second call only returns true. Returns false
@@ -124,7 +124,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
 
         public PlantClipStyleSwitch plan;
 
-        public PlantClipStepScope step;
+        public PlantClipCommitScope step;
 
         internal string SwitchedText()
         {
@@ -143,7 +143,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     {
         public PlantClipModeSwitch plan;
 
-        public PlantClipStepScope step;
+        public PlantClipCommitScope step;
 
         internal string LinesText()
         {
@@ -155,7 +155,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     {
         public List<string> lines;
 
-        public PlantClipStepScope step;
+        public PlantClipCommitScope step;
 
         internal string LinesText()
         {

@@ -17,6 +17,11 @@ public sealed partial class CadEditorViewModel : ObservableObject
 {
     private sealed partial class PlantClipStyleCardScope
     {
+        public Dictionary<string, Dictionary<string, TemplateParameterValue>> drafts = null!;
+        public PlantClipDevice? device;
+        public CadEditorViewModel owner = null!;
+        public TemplateSettingsFieldViewModel field = null!;
+
         internal TemplateSettingsGraphicOption Card(string style)
         {
             // When no cached model exists, the card still counts as drawable but has no thumbnail.

@@ -1,4 +1,5 @@
 #pragma warning disable IL2026, IL3050
+using System.Numerics;
 using Avalonia.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
 using TorviNia.Core.Models;
@@ -15,6 +16,35 @@ public sealed partial class CadEditorViewModel : ObservableObject
     // (outline, fit, thickness). Returns the caption of the group shown.
     private sealed partial class StorageLabelDimensionScope
     {
+        public TemplateWorldMapping map = null!;
+        public IReadOnlyDictionary<string, double> m = null!;
+        public IReadOnlyDictionary<string, TemplateParameterValue> v = null!;
+        public string group = "";
+        public string structure = "";
+        public string role = "";
+        public double gap;
+        public List<ViewportDimension> items = null!;
+        public List<ViewportReference> references = null!;
+
+        /// <summary>Linear dimension from a to b, offset to one side; the label adds the nominal value.</summary>
+        internal void ajkt(string id, string name, (double X, double Y, double Z) a, (double X, double Y, double Z) b,
+            (double X, double Y, double Z) offset, double nominal)
+        {
+            var start = map.Point(a.X, a.Y, a.Z);
+            items.Add(new ViewportDimension(ViewportDimensionKind.Linear, start, map.Point(b.X, b.Y, b.Z),
+                map.Point(a.X + offset.X, a.Y + offset.Y, a.Z + offset.Z) - start,
+                name + " " + StorageLabelParameterResolver.F(nominal) + " mm", id));
+        }
+
+        /// <summary>Leader note from a point toward its label position.</summary>
+        internal void ajku(string id, (double X, double Y, double Z) at, (double X, double Y, double Z) toward, string text)
+            => items.Add(new ViewportDimension(ViewportDimensionKind.Diameter, map.Point(at.X, at.Y, at.Z),
+                map.Point(toward.X, toward.Y, toward.Z), Vector3.Zero, text, id));
+
+        /// <summary>Reference outline of template-space points mapped into the view.</summary>
+        internal Vector3[] ajkv((double X, double Y, double Z)[] points)
+            => points.Select(p => map.Point(p.X, p.Y, p.Z)).ToArray();
+
         internal string BuildPlateDimensions()
         {
             var width = m["plate.w"];
@@ -419,8 +449,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 IsSolid = id != "border",
                 IsWide = settingsField.IsWideChoice,
                 LabelPresentation = option.ResolveLabel,
-                DescriptionPresentation = option.ajmj,
-                Description = option.ajmj(),
+                DescriptionPresentation = option.Description,
+                Description = option.Description(),
             };
         }
     }
@@ -450,5 +480,15 @@ public sealed partial class CadEditorViewModel : ObservableObject
         }
 
         internal bool MatchesChoice(TemplateParameterChoice choice) => choice.Value == value;
+
+        internal string Description() => fieldScope.owner.CadTexts[fieldScope.id == "border"
+            ? value switch
+            {
+                "none" => "Template.Border.Description.NoneSpace",
+                "flat" => "Template.Border.Description.FlatTop",
+                "round" => "Template.Border.Description.Rounded",
+                _ => "Template.Border.Description.Double",
+            }
+            : "StorageLabel.Panel.Choice." + fieldScope.id + "." + value];
     }
 }

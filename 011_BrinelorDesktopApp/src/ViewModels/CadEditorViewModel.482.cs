@@ -8,7 +8,6 @@ using Brinelor.Desktop.App.Services;
 using Brinelor.Desktop.App.Views;
 using Brinelor.Desktop.Cad;
 using TorviNia.AiClient;
-using TorviNia.Ai.Contracts;
 using TorviNia.Core.Templates;
 using TorviNia.Core;
 using TorviNia.Core.Models;
@@ -23,6 +22,25 @@ public sealed partial class CadEditorViewModel : ObservableObject
 {
     private sealed partial class cey
     {
+        public TemplateEditSession<CadPartSetTemplateInstance> edit = null!;
+        public CadEditorViewModel ajya = null!;
+        public TemplateSettingsViewModel vm = null!;
+        public long generation;
+        public bool registered;
+        public bool queued;
+        public Task? priorCommit;
+        public Task? earlier;
+        public object token = null!;
+        public string @field = null!;
+        public Dictionary<string, TemplateParameterValue> before = null!;
+        public Dictionary<string, TemplateParameterValue> values = null!;
+        public string? draftField;
+        public bool structural;
+        public string hold = null!;
+
+        internal bool ajyb() =>
+            !ReferenceEquals(edit, ajya._tcapEdit) || !ReferenceEquals(vm, ajya._tcapPanel) || generation != ajya._tcapQueueGeneration;
+
         /// <summary>
         /// Copy of the live values with this field put back to its value before the edit. The copy
         /// is ordinal-keyed, and if the field had no prior value the live value is kept.
@@ -50,10 +68,10 @@ public sealed partial class CadEditorViewModel : ObservableObject
         /// one, so equal values cause no rebuild. Later calls overwrite earlier entries for the
         /// same key.
         /// </summary>
-        internal void CollectUpdates(IReadOnlyDictionary<string, TemplateParameterValue> next, ref CadEditorViewModel.cfb pending) {
+        internal void CollectUpdates(IReadOnlyDictionary<string, TemplateParameterValue> next, Dictionary<string, TemplateParameterValue> updates) {
                 foreach (var (key, value) in next)
                     if (!values.TryGetValue(key, out var current) || !Equals(current, value))
-                        pending.updates[key] = value;
+                        updates[key] = value;
             }
 
         /// <summary>

@@ -10,6 +10,40 @@ public sealed partial class CadEditorViewModel
 {
     private sealed partial class DoorSignDimensionBuilder
     {
+        public TemplateWorldMapping map = null!;
+        public IReadOnlyDictionary<string, double> m = null!;
+        public IReadOnlyDictionary<string, TemplateParameterValue> v = null!;
+        public string mount = "";
+        public double zf, zb, pl, pr, pb, pt, el, eb, et, gap;
+        public List<ViewportDimension> items = null!;
+        public List<ViewportReference> references = null!;
+
+        internal Vector3 Point(double x, double y, double z) => map.Point(x, y, z);
+
+        /// <summary>Linear dimension from a to b; the offset gives the side the line is drawn on.</summary>
+        internal void AddLinear(string id, string name, (double X, double Y, double Z) a, (double X, double Y, double Z) b,
+            (double X, double Y, double Z) offset, string text)
+        {
+            var start = Point(a.X, a.Y, a.Z);
+            items.Add(new ViewportDimension(ViewportDimensionKind.Linear, start, Point(b.X, b.Y, b.Z),
+                Point(a.X + offset.X, a.Y + offset.Y, a.Z + offset.Z) - start, name + " " + text + " mm", id));
+        }
+
+        /// <summary>Diameter leader from the centre out to the rim at the given angle in degrees.</summary>
+        internal void AddRadial(string id, string name, double cx, double cy, double r, double angle)
+        {
+            var rad = angle * Math.PI / 180;
+            items.Add(new ViewportDimension(ViewportDimensionKind.Diameter, Point(cx, cy, zf),
+                Point(cx + r * Math.Cos(rad), cy + r * Math.Sin(rad), zf), Vector3.Zero,
+                name + DoorSignParameterResolver.F(2 * r), id));
+        }
+
+        internal static bool IsEngraved(string face, IReadOnlyDictionary<string, DoorSignFace> faces)
+            => faces.TryGetValue(face, out var f) && f.Engrave;
+
+        // Every sample of the ring is kept.
+        internal static bool CirclePointFilter(Vector2 point) => true;
+
         internal void AddMountDimensions()
         {
             if (mount == "screw")
@@ -303,7 +337,7 @@ public sealed partial class CadEditorViewModel
         internal bool MatchesExample(Brinelor.Desktop.Localization.DesktopLanguage language) =>
             IsUnchanged(Brinelor.Desktop.App.Services.TemplateExampleText.Localize(
                 start, Brinelor.Desktop.App.Services.TemplateExampleText.DoorSignTextIds,
-                new Brinelor.Desktop.Localization.DesktopLocalizationService(language.Code)));
+                new Brinelor.Desktop.Localization.DesktopLocalizationService(language.Culture)));
     }
 
     private sealed class FourBoltRuleDialog

@@ -350,7 +350,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private sealed partial class FlowerFrogCommitScope
     {
         public TemplateEditSession<CadPartSetTemplateInstance>? edit;
-        public CadEditorViewModel editor = null!;
+        public CadEditorViewModel host = null!;
         public TemplateSettingsViewModel vm = null!;
         public long generation;
         public bool registered;
@@ -365,7 +365,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         public bool structural;
         public string hold = null!;
         internal bool IsStale()
-        => !ReferenceEquals(this.edit, this.editor._ffgEdit) || !ReferenceEquals(this.vm, this.editor._ffgPanel) || this.generation != this.editor._ffgQueueGeneration;
+        => !ReferenceEquals(this.edit, this.host._ffgEdit) || !ReferenceEquals(this.vm, this.host._ffgPanel) || this.generation != this.host._ffgQueueGeneration;
         internal bool OwnsEntry((object Owner, string Field, IReadOnlyDictionary<string, TemplateParameterValue> Before, IReadOnlyDictionary<string, TemplateParameterValue> Values) s)
         => s.Owner == this.token;
         internal Dictionary<string, TemplateParameterValue> RestoredValues()
@@ -385,7 +385,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         internal bool HasChanged()
         => this.before.TryGetValue(this.field, out TemplateParameterValue a) && this.values.TryGetValue(this.field, out TemplateParameterValue b) && !Equals(a, b);
         internal DeskPlateLine StyleLine(string line, int i)
-        => new(this.editor.CadTexts["FlowerFrog.StyleChange.Line"], CadEditorViewModel.FlowerFrogArgumentText(line), "Design.FlowerFrog.StyleChange.Line." + i);
+        => new(this.host.CadTexts["FlowerFrog.StyleChange.Line"], CadEditorViewModel.FlowerFrogArgumentText(line), "Design.FlowerFrog.StyleChange.Line." + i);
         internal bool OwnsFirstEntry((object Owner, string Field, IReadOnlyDictionary<string, TemplateParameterValue> Before, IReadOnlyDictionary<string, TemplateParameterValue> Values) s)
         => s.Owner == this.token;
     }

@@ -10,7 +10,7 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private sealed partial class FlowerFrogStepScope
+    private sealed partial class FlowerFrogCommitScope
     {
         /// <summary>
         /// Completes a step once; a registered scope returns true again without touching the
@@ -45,11 +45,11 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 // newer one for the same name and the value for a name comes from the oldest
                 // queued edit at or after this step.
                 var latest = host.FlowerFrogValues();
-                var step = host._ffgQueuedSteps.FindIndex(item => item.Token == token);
+                var step = host._ffgQueuedSteps.FindIndex(item => item.Item1 == token);
                 // When the token is not queued, FindIndex gives -1 and Math.Max clamps the start
                 // to 0, so every queued edit is replayed.
                 for (var index = host._ffgQueuedSteps.Count - 1; index >= Math.Max(step, 0); index--)
-                    foreach (var (name, value) in host._ffgQueuedSteps[index].Edit) latest[name] = value;
+                    foreach (var (name, value) in host._ffgQueuedSteps[index].Item3) latest[name] = value;
                 // With no queue entry for this step, a single-valued field is pinned back to its
                 // value from before, so the replay does not carry a later change to it into the
                 // prior commit.
@@ -87,7 +87,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         public FlowerFrogStyleSwitch plan;
         public string from;
         public string to;
-        public FlowerFrogStepScope step;
+        public FlowerFrogCommitScope step;
 
         internal string StatusText() => step.host.CadTexts.Format(
             plan.ReferenceLost ? "FlowerFrog.Host.StyleSwitchedRefLost" : "FlowerFrog.Host.StyleSwitched",
@@ -105,7 +105,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private sealed class FlowerFrogLinesScope
     {
         public List<string> lines;
-        public FlowerFrogStepScope step;
+        public FlowerFrogCommitScope step;
 
         internal string JoinedText() => string.Join(step.host.CadTexts["FlowerFrog.Arg.ClauseSeparator"],
             lines.Select(CadEditorViewModel.FlowerFrogArgumentText));
@@ -115,7 +115,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     {
         public FlowerFrogHole? hole;
         public string key;
-        public FlowerFrogStepScope step;
+        public FlowerFrogCommitScope step;
 
         internal string TargetText() => step.host.CadTexts.Format("FlowerFrog.Host.TargetHole",
             hole == null

@@ -14,6 +14,25 @@ public sealed partial class CadEditorViewModel : ObservableObject
 {
     private sealed partial class KnobPullKeyboardStep
     {
+        public TemplateEditSession<CadPartSetTemplateInstance> edit = null!;
+        public CadEditorViewModel owner = null!;
+        public TemplateSettingsViewModel vm = null!;
+        public long generation;
+        public bool registered;
+        public bool queued;
+        public Task? priorCommit;
+        public Task? earlier;
+        public object token = null!;
+        public string field = null!;
+        public Dictionary<string, TemplateParameterValue> before = null!;
+        public Dictionary<string, TemplateParameterValue>? values;
+        public string draftField = null!;
+        public bool structural;
+        public string hold = null!;
+
+        internal bool IsSuperseded() =>
+            !ReferenceEquals(edit, owner._kplEdit) || !ReferenceEquals(vm, owner._kplPanel) || generation != owner._kplQueueGeneration;
+
         internal async Task<bool> DispatchKnobPullKeyboardEditAsync()
         {
             // A step registers at most once; repeat calls report success without resolving the
@@ -85,7 +104,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     owner.CadTexts["KnobPull.Basis.RejectTitle"], owner.KnobPullBasisText(change), "keep",
                     owner.CadTexts["KnobPull.Basis.Keep"], Array.Empty<(string, string, string)>(), null, true, null);
             // If settling fails, the field is left as it is.
-            if (!await SettleAsync()) return false;
+            if (!await DispatchKnobPullKeyboardEditAsync()) return false;
             if (!IsSuperseded()) await owner.RestoreKnobPullFieldAsync(field, before);
             return false;
         }

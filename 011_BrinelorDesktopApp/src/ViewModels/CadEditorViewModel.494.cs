@@ -19,6 +19,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private sealed partial class Choice
     {
         public TemplateSettingsFieldViewModel field;
+        public string id;
+        public CadEditorViewModel owner;
 
         /// <summary>
         /// The thumbnail shape is chosen by field id: "usage" maps "gift" to the heart shape and

@@ -10,8 +10,8 @@ using TorviNia.Core.Models;
 namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject {
-    private async Task<bool> TryApplyCookieCutterParametersAsync(
-        IReadOnlyDictionary<string, TemplateParameterValue>? draft, string how) {
+    private async Task<bool> ConfirmCookieCutterMigrationAsync(
+        string how, IReadOnlyDictionary<string, TemplateParameterValue>? draft) {
         // Captured once so every later step, including the checks after the dialog, compares
         // against the same edit session.
         var ccsEdit = _ccsEdit;
@@ -174,8 +174,8 @@ public sealed partial class CadEditorViewModel : ObservableObject {
                && CookieCutterIdentityOf(migrated).Ready;
     }
 
-    private async Task<bool> TryApplyFlowerFrogParametersAsync(
-        IReadOnlyDictionary<string, TemplateParameterValue>? draft, string how, bool asked) {
+    private async Task<bool> ConfirmFlowerFrogMigrationAsync(
+        string how, IReadOnlyDictionary<string, TemplateParameterValue>? draft, bool asked = false) {
         var ffgEdit = _ffgEdit;
         if (ffgEdit?.Committed is not { } committed
             || _ffgPanel is null) {

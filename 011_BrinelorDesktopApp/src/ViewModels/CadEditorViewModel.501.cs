@@ -5,7 +5,7 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private async Task<bool> ConfirmHolidayPendantMigrationAsync(IReadOnlyDictionary<string, TemplateParameterValue>? draft, bool asked, string how)
+    private async Task<bool> ConfirmHolidayPendantMigrationAsync(string how, IReadOnlyDictionary<string, TemplateParameterValue>? draft, bool asked = false)
     {
         var edit = _hpdEdit;
         var committed = edit?.Committed;

@@ -519,4 +519,13 @@ public sealed partial class CadEditorViewModel
         // declined gate above leaves it open.
         CloseCadOutputPreview();
     }
+
+    /// <summary>
+    /// The export stays current while no newer preflight has started and the frozen document, ids
+    /// and scope are still the ones it captured and still match a fresh preflight.
+    /// </summary>
+    private bool IsCadOutputExportStillCurrent(long generation, Guid[] ids, CadDocument document, DesktopItemOutputScope scope)
+        => generation == _cadOutputGeneration && ReferenceEquals(ids, _cadOutputItemIds)
+            && ReferenceEquals(document, _cadOutputItemDocument) && ReferenceEquals(scope, _cadOutputItemScope)
+            && IsFrozenItemOutputSourceCurrent();
 }

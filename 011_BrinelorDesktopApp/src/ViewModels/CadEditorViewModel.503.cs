@@ -26,7 +26,6 @@ using Brinelor.Desktop.Cad;
 using Brinelor.Desktop.Workspace;
 using System.Diagnostics.CodeAnalysis;
 using Brinelor.Desktop.AiCad;
-using static Brinelor.Desktop.App.ViewModels.CadWorkspaceModels;
 
 namespace Brinelor.Desktop.App.ViewModels;
 
@@ -60,10 +59,10 @@ public sealed partial class CadEditorViewModel : ObservableObject
         }
 
         /// <summary>Confirms and runs the pattern coaster identity migration; true only when the committed result is ready afterwards.</summary>
-        async Task<bool> EnsurePatternCoasterCurrentAsync(
-            IReadOnlyDictionary<string, TorviNia.Core.Templates.TemplateParameterValue>? draft,
+        async Task<bool> ConfirmPatternCoasterMigrationAsync(
             string how,
-            bool asked)
+            IReadOnlyDictionary<string, TorviNia.Core.Templates.TemplateParameterValue>? draft,
+            bool asked = false)
         {
             if (_pcoEdit is not { } edit || edit.Committed is null || _pcoPanel is null) return false;
             var identity = PatternCoasterIdentityOf(edit.Committed);

@@ -10,7 +10,7 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private async Task<bool> ConfirmPhotoPlaqueMigrationAsync(IReadOnlyDictionary<string, TemplateParameterValue> draft, bool asked, string how)
+    private async Task<bool> ConfirmPhotoPlaqueMigrationAsync(string how, IReadOnlyDictionary<string, TemplateParameterValue>? draft, bool asked = false)
     {
         TemplateEditSession<CadPartSetTemplateInstance> _plqEdit = this._plqEdit;
         CadPartSetTemplateInstance committed = _plqEdit?.Committed;

@@ -20,7 +20,7 @@ namespace Brinelor.Desktop.App.ViewModels;
 public sealed partial class CadEditorViewModel : ObservableObject
 {
     // Решение по подписи геометрии перед применением набора параметров к картинной рамке.
-    private async Task<bool> EnsurePictureFrameApplicableAsync(IReadOnlyDictionary<string, TemplateParameterValue>? draft, bool asked, string how)
+    private async Task<bool> ConfirmPictureFrameMigrationAsync(string how, IReadOnlyDictionary<string, TemplateParameterValue>? draft, bool asked = false)
     {
         var edit = _pfrEdit;
         var committed = edit?.Committed;

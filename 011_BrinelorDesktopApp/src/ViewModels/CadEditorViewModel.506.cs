@@ -41,7 +41,7 @@ public sealed partial class CadEditorViewModel
     /// or the state went stale. Returns true only if the same edit is still open afterwards and its
     /// new identity is ready.
     /// </summary>
-    private async Task<bool> ConfirmPlantClipParametersAsync(IReadOnlyDictionary<string, TemplateParameterValue>? draft, bool asked = false, string how = "changeParameters")
+    private async Task<bool> ConfirmPlantClipMigrationAsync(string how, IReadOnlyDictionary<string, TemplateParameterValue>? draft, bool asked = false)
     {
         var edit = _pclEdit;
         var committed = edit?.Committed;

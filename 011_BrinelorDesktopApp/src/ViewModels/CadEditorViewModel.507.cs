@@ -12,22 +12,14 @@ using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Microsoft.Extensions.DependencyInjection;
-using Brinelor.Desktop.App.Accounts;
-using Brinelor.Desktop.App.LocalJobLibrary;
 using Brinelor.Desktop.Content;
 using Brinelor.Desktop.Devices;
 using Brinelor.Desktop.Resources;
 using Brinelor.Desktop.Workspace;
 using TorviNia.AiClient;
-using TorviNia.Core.Constraints;
-using TorviNia.Core.Documents;
-using TorviNia.Core.Drawing;
 using TorviNia.Core.Geometry;
-using TorviNia.Core.Localization;
 using TorviNia.Core.Models;
-using TorviNia.Core.Primitives;
 using TorviNia.Core.Templates;
-using TorviNia.Core.Templates.HybridPartSet;
 using SkiaSharp;
 
 namespace Brinelor.Desktop.App.ViewModels
@@ -39,7 +31,7 @@ namespace Brinelor.Desktop.App.ViewModels
         /// its rule, signature, parameter, shape and version changes. When asked is true, the
         /// confirmation dialog is skipped. A null draft rebuilds from the committed parameters.
         /// </summary>
-        private async Task<bool> MigrateShimWedgeAsync(IReadOnlyDictionary<string, TemplateParameterValue>? draft, bool asked, string how)
+        private async Task<bool> ConfirmShimWedgeMigrationAsync(string how, IReadOnlyDictionary<string, TemplateParameterValue>? draft, bool asked = false)
         {
             // Fields are copied to locals so that later reference checks can detect whether the
             // session was replaced during the awaits.

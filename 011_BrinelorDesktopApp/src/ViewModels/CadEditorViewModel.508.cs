@@ -59,7 +59,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             var values = BagClipValues();
             // Queued steps are walked newest to oldest, so for a key set by several steps the
             // oldest queued value is the one left in the map, on top of the current panel values.
-            for (var i = _bgcQueuedSteps.Count - 1; i >= 0; i--) foreach (var (key, value) in _bgcQueuedSteps[i].Values) values[key] = value;
+            for (var i = _bgcQueuedSteps.Count - 1; i >= 0; i--) foreach (var (key, value) in _bgcQueuedSteps[i].Item3) values[key] = value;
             if (NeedsBagClipPriorCommit(edit, values)) await RebuildBagClipAsync(values);
             // A draft held back while the rebuild ran is applied only after it, and a pending
             // delayed build is cancelled so it cannot overwrite that draft.
@@ -78,7 +78,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             if (task is not null) await task;
             if (Stale()) return;
             var values = BearingHousingValues();
-            for (var i = _brhQueuedSteps.Count - 1; i >= 0; i--) foreach (var (key, value) in _brhQueuedSteps[i].Values) values[key] = value;
+            for (var i = _brhQueuedSteps.Count - 1; i >= 0; i--) foreach (var (key, value) in _brhQueuedSteps[i].Item3) values[key] = value;
             if (NeedsBearingHousingPriorCommit(edit, values)) await RebuildBearingHousingAsync(values);
             if (!Stale() && _brhDeferredDrafts.Remove(field, out var stored))
             { edit.ChangeDraft(field, stored); _brhDelay?.Cancel(); if (vm is not null) vm.IsBuilding = false; ShowBearingHousingLastValidForRawInput(edit); }
@@ -95,7 +95,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             if (task is not null) await task;
             if (Stale()) return;
             var values = BookmarkValues();
-            for (var i = _bmkQueuedSteps.Count - 1; i >= 0; i--) foreach (var (key, value) in _bmkQueuedSteps[i].Values) values[key] = value;
+            for (var i = _bmkQueuedSteps.Count - 1; i >= 0; i--) foreach (var (key, value) in _bmkQueuedSteps[i].Item3) values[key] = value;
             if (NeedsBookmarkPriorCommit(edit, values)) await RebuildBookmarkAsync(values);
             if (!Stale() && _bmkDeferredDrafts.Remove(field, out var stored))
             { edit.ChangeDraft(field, stored); _bmkDelay?.Cancel(); if (vm is not null) vm.IsBuilding = false; ShowBookmarkLastValidForRawInput(edit); }

@@ -177,9 +177,9 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 b.Chips =
                 [
                     .. BookmarkPathStops(rel).Select(s => new DeskPlateChip(
-                        BookmarkPhaseName(s.key), s.pct.ToString(CultureInfo.InvariantCulture) + "%", "Design.Bookmark.Proc.Step." + s.key,
-                        new RelayCommand(() => SetBookmarkProgress(s.pct)),
-                        _bmkViewMode == "path" && BookmarkRelationKeys.ToKey(st.Phase) == s.key)),
+                        BookmarkPhaseName(s.Key), s.Percent.ToString(CultureInfo.InvariantCulture) + "%", "Design.Bookmark.Proc.Step." + s.Key,
+                        new RelayCommand(() => SetBookmarkProgress(s.Percent)),
+                        _bmkViewMode == "path" && BookmarkRelationKeys.ToKey(st.Phase) == s.Key)),
                 ];
                 // Rows that are resting or already clear of the target are left out, so only rows
                 // with something to report are listed.

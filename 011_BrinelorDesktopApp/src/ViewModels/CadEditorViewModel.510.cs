@@ -83,7 +83,7 @@ namespace Brinelor.Desktop.App.ViewModels
             catch (Exception ex) when (ex is InvalidOperationException or InvalidDataException or ArgumentException or NotSupportedException)
             {
                 if (!isStale())
-                    vm?.SetFailureStatus(ex, cancel: false);
+                    vm?.SetFailureStatus(ex, false);
             }
             finally
             {
@@ -133,7 +133,7 @@ namespace Brinelor.Desktop.App.ViewModels
                 // Applies each step's value set from the last step back to the first, so where
                 // steps overlap on a key, the earliest step's value is the one that stays.
                 for (var i = _plqQueuedSteps.Count - 1; i >= 0; i--)
-                    foreach (var (key, value) in _plqQueuedSteps[i].Values)
+                    foreach (var (key, value) in _plqQueuedSteps[i].Item3)
                         values[key] = value;
 
                 if (!NeedsPhotoPlaquePriorCommit(edit, values))
@@ -165,7 +165,7 @@ namespace Brinelor.Desktop.App.ViewModels
             catch (Exception ex) when (ex is InvalidOperationException or InvalidDataException or ArgumentException or NotSupportedException)
             {
                 if (!isStale())
-                    vm?.SetFailureStatus(ex, cancel: false);
+                    vm?.SetFailureStatus(ex, false);
             }
             finally
             {
@@ -210,7 +210,7 @@ namespace Brinelor.Desktop.App.ViewModels
                 // value wins where keys repeat.
                 var values = PictureFrameValues();
                 for (var i = _pfrQueuedSteps.Count - 1; i >= 0; i--)
-                    foreach (var (key, value) in _pfrQueuedSteps[i].Values)
+                    foreach (var (key, value) in _pfrQueuedSteps[i].Item3)
                         values[key] = value;
 
                 if (!NeedsPictureFramePriorCommit(edit, values))
@@ -240,7 +240,7 @@ namespace Brinelor.Desktop.App.ViewModels
             catch (Exception ex) when (ex is InvalidOperationException or InvalidDataException or ArgumentException or NotSupportedException)
             {
                 if (!isStale())
-                    vm?.SetFailureStatus(ex, cancel: false);
+                    vm?.SetFailureStatus(ex, false);
             }
             finally
             {
@@ -285,7 +285,7 @@ namespace Brinelor.Desktop.App.ViewModels
                 // value wins where keys repeat.
                 var values = PlantClipValues();
                 for (var i = _pclQueuedSteps.Count - 1; i >= 0; i--)
-                    foreach (var (key, value) in _pclQueuedSteps[i].Values)
+                    foreach (var (key, value) in _pclQueuedSteps[i].Item3)
                         values[key] = value;
 
                 if (!NeedsPlantClipPriorCommit(edit, values))
@@ -315,7 +315,7 @@ namespace Brinelor.Desktop.App.ViewModels
             catch (Exception ex) when (ex is InvalidOperationException or InvalidDataException or ArgumentException or NotSupportedException)
             {
                 if (!isStale())
-                    vm?.SetFailureStatus(ex, cancel: false);
+                    vm?.SetFailureStatus(ex, false);
             }
             finally
             {
@@ -360,7 +360,7 @@ namespace Brinelor.Desktop.App.ViewModels
                 // value wins where keys repeat.
                 var values = PlantLabelValues();
                 for (var i = _pltQueuedSteps.Count - 1; i >= 0; i--)
-                    foreach (var (key, value) in _pltQueuedSteps[i].Values)
+                    foreach (var (key, value) in _pltQueuedSteps[i].Item3)
                         values[key] = value;
 
                 if (!NeedsPlantLabelPriorCommit(edit, values))
@@ -390,7 +390,7 @@ namespace Brinelor.Desktop.App.ViewModels
             catch (Exception ex) when (ex is InvalidOperationException or InvalidDataException or ArgumentException or NotSupportedException)
             {
                 if (!isStale())
-                    vm?.SetFailureStatus(ex, cancel: false);
+                    vm?.SetFailureStatus(ex, false);
             }
             finally
             {

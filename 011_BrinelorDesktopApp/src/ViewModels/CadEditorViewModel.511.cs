@@ -46,7 +46,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
 
                 // The edit may have been discarded while waiting. Return without touching it; the
                 // finally block still releases the hold and completes the queue task.
-                if (WasStepDiscarded(edit, eventPanel, generation))
+                if (IsStencilEditStale(edit, eventPanel, generation))
                 {
                     return;
                 }
@@ -72,7 +72,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 await RebuildStencilAsync(desired, null)
                     .ConfigureAwait(true);
 
-                if (WasStepDiscarded(edit, eventPanel, generation))
+                if (IsStencilEditStale(edit, eventPanel, generation))
                 {
                     return;
                 }
@@ -101,7 +101,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         {
             // Only the listed exception types are caught, and a failure from a discarded step is
             // not shown on the panel. Any other exception propagates after the finally block.
-            if (!WasStepDiscarded(edit, eventPanel, generation))
+            if (!IsStencilEditStale(edit, eventPanel, generation))
             {
                 eventPanel?.SetFailureStatus(ex, false);
             }
@@ -114,7 +114,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             edit.ReleaseStep(hold);
 
             // The refresh is skipped for a discarded step so a stale panel is not repainted.
-            if (!WasStepDiscarded(edit, eventPanel, generation))
+            if (!IsStencilEditStale(edit, eventPanel, generation))
             {
                 UpdateStencilEligibility();
                 RefreshStencilPanel();
@@ -149,7 +149,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             {
                 await queue.ConfigureAwait(true);
 
-                if (WasToothbrushRackStepDiscarded(edit, eventPanel, generation))
+                if (IsToothbrushRackEditStale(edit, eventPanel, generation))
                 {
                     return;
                 }
@@ -171,7 +171,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 await RebuildToothbrushRackAsync(desired)
                     .ConfigureAwait(true);
 
-                if (WasToothbrushRackStepDiscarded(edit, eventPanel, generation))
+                if (IsToothbrushRackEditStale(edit, eventPanel, generation))
                 {
                     return;
                 }
@@ -195,7 +195,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             when (ex is InvalidOperationException or System.IO.InvalidDataException or
                   ArgumentException or NotSupportedException)
         {
-            if (!WasToothbrushRackStepDiscarded(edit, eventPanel, generation))
+            if (!IsToothbrushRackEditStale(edit, eventPanel, generation))
             {
                 eventPanel?.SetFailureStatus(ex, false);
             }
@@ -205,7 +205,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             owned.TrySetResult();
             edit.ReleaseStep(hold);
 
-            if (!WasToothbrushRackStepDiscarded(edit, eventPanel, generation))
+            if (!IsToothbrushRackEditStale(edit, eventPanel, generation))
             {
                 UpdateToothbrushRackEligibility();
                 RefreshToothbrushRackPanel();
@@ -240,7 +240,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             {
                 await queue.ConfigureAwait(true);
 
-                if (WasTubeCapStepDiscarded(edit, eventPanel, generation))
+                if (IsTubeCapEditStale(edit, eventPanel, generation))
                 {
                     return;
                 }
@@ -261,7 +261,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             {
                 await RebuildTubeCapAsync(desired, null).ConfigureAwait(true);
 
-                if (WasTubeCapStepDiscarded(edit, eventPanel, generation))
+                if (IsTubeCapEditStale(edit, eventPanel, generation))
                 {
                     return;
                 }
@@ -287,7 +287,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 or ArgumentException
                 or NotSupportedException)
         {
-            if (!WasTubeCapStepDiscarded(edit, eventPanel, generation))
+            if (!IsTubeCapEditStale(edit, eventPanel, generation))
             {
                 eventPanel?.SetFailureStatus(ex, false);
             }
@@ -297,7 +297,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             owned.TrySetResult();
             edit.ReleaseStep(hold);
 
-            if (!WasTubeCapStepDiscarded(edit, eventPanel, generation))
+            if (!IsTubeCapEditStale(edit, eventPanel, generation))
             {
                 UpdateTubeCapEligibility();
                 RefreshTubeCapPanel();

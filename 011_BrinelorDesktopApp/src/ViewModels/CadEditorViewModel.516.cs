@@ -16,7 +16,6 @@ using Brinelor.Desktop.Resources;
 using Brinelor.Desktop.Slicing;
 using Brinelor.Desktop.Workspace;
 using TorviNia.Geometry;
-using TorviNia.Geometry.Sketches;
 using TorviNia.Geometry.Templates.NapkinRing;
 
 namespace Brinelor.Desktop.App.ViewModels;

@@ -8,7 +8,7 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel
 {
-    private async Task BagClipBuildAsync(
+    private async Task RebuildBagClipAsync(
         IReadOnlyDictionary<string, TemplateParameterValue>? input = null)
     {
         var vm = _bgcPanel;
@@ -111,7 +111,7 @@ public sealed partial class CadEditorViewModel
                         var editTarget = BagClipObservedInstance(_session.PreviewDocument)
                             ?? _bgcResult ?? edit.Committed;
                         NormalizeBagClipView(editTarget);
-                        SchedulePreviewRefresh(allowChainedRecord: true);
+                        SchedulePreviewRefresh(true);
                     }
                 }
                 else if (ReferenceEquals(edit, _bgcEdit))
@@ -120,7 +120,7 @@ public sealed partial class CadEditorViewModel
                     var viewTarget = BagClipObservedInstance(_session.PreviewDocument)
                         ?? _bgcResult ?? edit.Committed;
                     NormalizeBagClipView(viewTarget);
-                    SchedulePreviewRefresh(allowChainedRecord: true);
+                    SchedulePreviewRefresh(true);
                 }
 
                 // An invalid model is still reported as a failure after any preview, using its

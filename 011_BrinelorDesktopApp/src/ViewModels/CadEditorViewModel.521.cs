@@ -41,7 +41,7 @@ private async Task RebuildBearingHousingAsync(
         BearingHousingMembersFilesMigration? migration = null)
     {
         TemplateSettingsViewModel? vm = _brhPanel;
-        BearingHousingParameterState? state = _brhEdit;
+        var state = _brhEdit;
         if (vm is null || state is null || state.DraftErrors.Count > 0
             || _brhConfirming || input is null && BearingHousingPlanning(state)) return;
 
@@ -143,14 +143,14 @@ private async Task RebuildBearingHousingAsync(
                         // A null mesh set clears the diagnostic instead of keeping an older one.
                         _brhDiagnostic = meshes is null ? null : (model, meshes, poses);
                         NormalizeBearingHousingView();
-                        SchedulePreviewRefresh(requestCameraFrame: true);
+                        SchedulePreviewRefresh(true);
                     }
                 }
                 else if (ReferenceEquals(state, _brhEdit))
                 {
                     _brhDiagnostic = null;
                     NormalizeBearingHousingView();
-                    SchedulePreviewRefresh(requestCameraFrame: true);
+                    SchedulePreviewRefresh(true);
                 }
                 // The first validation issue names the failing field. Without one, a generic
                 // mesh-invalid issue is raised, and the catch below refuses to map that code to a

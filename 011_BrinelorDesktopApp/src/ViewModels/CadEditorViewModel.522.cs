@@ -21,10 +21,9 @@ public sealed partial class CadEditorViewModel
     /// migration decision, or reports the failure on the panel. It is async void, so every
     /// exception must be handled inside; the catch below is what keeps a failure from escaping.
     /// </summary>
-    private async void FinishBookmarkBuild(
-        TemplateSettingsViewModel? requested,
-        IReadOnlyDictionary<string, TemplateParameterValue>? input,
-        BookmarkThicknessMigration? migration)
+    private async Task RebuildBookmarkAsync(
+        IReadOnlyDictionary<string, TemplateParameterValue>? input = null,
+        BookmarkThicknessMigration? migration = null)
     {
         // Panel and draft are captured once so that each later await can check whether they were
         // replaced while this build was suspended.

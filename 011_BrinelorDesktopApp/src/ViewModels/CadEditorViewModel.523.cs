@@ -13,7 +13,7 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private async Task ConfirmBushingTemplateAsync(IReadOnlyDictionary<string, TemplateParameterValue>? input = null, string? migration = null)
+    private async Task RebuildBushingAsync(IReadOnlyDictionary<string, TemplateParameterValue>? input = null, string? migration = null)
     {
         var vm = _bshPanel;
         var edit = _bshEdit;

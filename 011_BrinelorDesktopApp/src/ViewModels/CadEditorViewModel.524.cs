@@ -19,8 +19,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
     /// result, and retention of the last valid published result when a build
     /// fails.
     /// </summary>
-    private async Task PublishCableOrganizerAsync(
-        IReadOnlyDictionary<string, TemplateParameterValue>? input)
+    private async Task RebuildCableOrganizerAsync(
+        IReadOnlyDictionary<string, TemplateParameterValue>? input = null)
     {
         var vm = _clipPanel;
         var edit = _clipEdit;

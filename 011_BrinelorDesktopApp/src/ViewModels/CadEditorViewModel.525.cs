@@ -1,14 +1,10 @@
 using Avalonia.Media;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
-using Brinelor.Desktop.App.Infrastructure;
-using Brinelor.Desktop.App.Localization;
 using Brinelor.Desktop.App.Services;
-using Brinelor.Desktop.App.Viewport;
 using Brinelor.Desktop.Cad;
 using TorviNia.Core.Models;
 using TorviNia.Core.Templates;
-using TorviNia.Geometry.Models;
 using TorviNia.Geometry.Templates;
 using TorviNia.Geometry.Templates.CableWinder;
 using System.Collections.Concurrent;
@@ -23,7 +19,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     /// snapshot; null reads the panel and first waits for queued steps. Returns early while draft
     /// errors exist or a confirmation is pending.
     /// </summary>
-    private async Task BuildCableWinderAsync(
+    private async Task RebuildCableWinderAsync(
         IReadOnlyDictionary<string, TemplateParameterValue>? input = null)
     {
         // Panel and edit are captured once, so every later await can check whether they are still

@@ -1,14 +1,8 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using Brinelor.Desktop.App.Services;
-using Brinelor.Desktop.App.Slicing;
-using TorviNia.Core.Features;
 using TorviNia.Core.Models;
-using TorviNia.Core.Profiles;
 using TorviNia.Core.Templates;
-using TorviNia.Core.Modeling;
 using TorviNia.Geometry;
-using TorviNia.Geometry.Evaluation;
-using TorviNia.Geometry.Import;
 using TorviNia.Geometry.Templates;
 using TorviNia.Geometry.Templates.CookieCutter;
 
@@ -20,7 +14,7 @@ namespace Brinelor.Desktop.App.ViewModels;
 public sealed partial class CadEditorViewModel
 {
     /// <summary>Builds the cookie cutter from the panel values (or the given input) and settles the result.</summary>
-    private async void CookieCutterChanged(
+    private async Task RebuildCookieCutterAsync(
         IReadOnlyDictionary<string, TemplateParameterValue>? input = null, string? migration = null)
     {
         // The panel and edit are captured once so every later await can tell whether a newer panel
@@ -104,14 +98,14 @@ public sealed partial class CadEditorViewModel
                         // than left showing an older model.
                         _ccsDiagnostic = modelMeshes == null ? null : (model, modelMeshes, modelPoses);
                         NormalizeCookieCutterView();
-                        SchedulePreviewRefresh(immediate: true);
+                        SchedulePreviewRefresh(true);
                     }
                 }
                 else if (ReferenceEquals(edit, _ccsEdit))
                 {
                     _ccsDiagnostic = null;
                     NormalizeCookieCutterView();
-                    SchedulePreviewRefresh(immediate: true);
+                    SchedulePreviewRefresh(true);
                 }
                 var issues = CookieCutterValidation(model);
                 // The first validation issue wins; with none, a pending model reports the pending

@@ -7,14 +7,13 @@ using TorviNia.AiClient;
 using TorviNia.Core.Geometry;
 using TorviNia.Core.Models;
 using TorviNia.Core.Templates;
-using TorviNia.Core.Templates.Parts;
 using TorviNia.Geometry.Templates.DeskPlate;
 
 namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel
 {
-    private async Task BuildDeskPlateAsync(CancellationTokenSource cts)
+    private async Task RebuildDeskPlateAsync()
     {
         var vm = _deskPanel;
         var edit = _deskEdit;

@@ -9,24 +9,16 @@ using System.Text.Json;
 using System.Linq;
 using CommunityToolkit.Mvvm.ComponentModel;
 using TorviNia.Core.Models;
-using TorviNia.Core.Recipes;
-using TorviNia.Core.Recipes.Yaml;
 using TorviNia.Core.Templates;
 using SkiaSharp;
 using Telrabex.SharpEngine.Common;
 using Telrabex.SharpEngine.Meshes;
 using Telrabex.SharpEngine.SceneNodes;
 using Telrabex.SharpEngine.Utilities;
-using Telrabex.Vectors;
-using Brinelor.Desktop.App.HostServices;
 using Brinelor.Desktop.App.Services;
 using Brinelor.Desktop.App.Views;
 using Brinelor.Desktop.Cad;
-using TorviNia.Geometry.Templates.Common;
 using TorviNia.Geometry.Templates.DeviceStand;
-using TorviNia.Geometry.Templates.GearTestPart;
-using TorviNia.Geometry.Templates.PlanetaryGearbox;
-using TorviNia.Geometry.Templates.Truss;
 using Brinelor.Desktop.Workspace;
 
 namespace Brinelor.Desktop.App.ViewModels;
@@ -37,7 +29,7 @@ public sealed partial class CadEditorViewModel
     /// One queued stand build. The queue is the mutex — task order, faults contained in-task. The task token makes a newer
     /// snapshot replace a stale one: a running generation is CPU-bound and cannot be interrupted.
     /// </summary>
-    private async Task RebuildDeviceStandUnqueuedAsync(
+    private async Task RebuildDeviceStandAsync(
         IReadOnlyDictionary<string, TemplateParameterValue>? input = null)
     {
         var vm = _standPanel;
@@ -189,7 +181,7 @@ public sealed partial class CadEditorViewModel
             var displayVersion = build.ResultVersion;
             var displayWasApplied = vm.IsApplied;
             vm.SetLocalizedStatus(() => string.Format(
-                CultureInfo.CurrentCulture, Loc.Shell.Template.Current[DeviceStandGenerationStatus.KeyFor(displayVersion)]));
+                CultureInfo.CurrentCulture, UiTexts[DeviceStandGenerationStatus.KeyFor(displayVersion)]));
             if (displayWasApplied)
             {
                 if (_standMembersNote is { } membersHost)
@@ -204,7 +196,7 @@ public sealed partial class CadEditorViewModel
             if (displayNotes.Length > 0)
             {
                 vm.AppendLocalizedStatus(() =>
-                    string.Join(Environment.NewLine, displayNotes.Select(Loc.Shell.Template.Current.Translate)));
+                    string.Join(Environment.NewLine, displayNotes.Select(note => UiTexts[note])));
             }
 
             if (_standNote is { } stepHost)
@@ -275,7 +267,7 @@ public sealed partial class CadEditorViewModel
             // Otherwise the text names the failed member.
             var wholeReason = exception is PartSetBlockedException || field is null;
             vm.SetLocalizedStatus(() => string.Format(CultureInfo.CurrentCulture,
-                Loc.Shell.Template.Current[
+                UiTexts[
                     wholeReason
                         ? keptVersion == CadTemplateInstance.DraftResultVersion
                             ? "Template.Host.MeshFailed.NoneApplied"

@@ -3,55 +3,21 @@ using Avalonia.Input;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Brinelor.Desktop.Accounts;
-using Brinelor.Desktop.App.Bootstrapping;
-using Brinelor.Desktop.App.Composition;
-using Brinelor.Desktop.App.Resources;
 using Brinelor.Desktop.App.Services;
-using Brinelor.Desktop.App.Views.Cad;
-using Brinelor.Desktop.App.Views.Viewport;
-using Brinelor.Desktop.App.Workspace;
 using Brinelor.Desktop.Cad;
-using Brinelor.Desktop.Cad.Services;
 using Brinelor.Desktop.Content;
 using Brinelor.Desktop.Content.Diagnostics;
-using Brinelor.Desktop.Content.Downloads;
-using Brinelor.Desktop.Content.Downloads.Installation;
-using Brinelor.Desktop.Content.Prerequisites;
-using Brinelor.Desktop.Content.Prerequisites.Platforms;
-using Brinelor.Desktop.Content.Remote;
-using Brinelor.Desktop.Content.Remote.Shopify;
-using Brinelor.Desktop.Content.Shapeshift.Models;
-using Brinelor.Desktop.Content.Shapeshift.Services;
 using Brinelor.Desktop.Devices;
-using Brinelor.Desktop.Devices.Bambu;
-using Brinelor.Desktop.Devices.Hardware;
-using Brinelor.Desktop.Devices.Hardware.Assets;
-using Brinelor.Desktop.Devices.Hardware.Catalog;
-using Brinelor.Desktop.Devices.Ip;
-using Brinelor.Desktop.Devices.Models;
-using Brinelor.Desktop.Devices.ThreeMf;
-using Brinelor.Desktop.Devices.Transforms;
 using Brinelor.Desktop.Localization;
 using Brinelor.Desktop.Slicing;
-using Brinelor.Desktop.Slicing.Models;
-using TorviNia.Ai.Contracts;
 using TorviNia.AiClient;
 using TorviNia.Core;
-using TorviNia.Core.Annotations;
-using TorviNia.Core.Diagnostics;
-using TorviNia.Core.Environment;
 using TorviNia.Core.Models;
-using TorviNia.Core.Sweeps;
 using TorviNia.Core.Templates;
-using TorviNia.Core.Vision;
-using TorviNia.Geometry.Probes;
-using TorviNia.Geometry.Reconstruction.Photogrammetry;
 using TorviNia.Geometry.Templates;
 using TorviNia.Geometry.Templates.DoorSign;
 using TorviNia.Geometry.Templates.EmbossTool;
-using TorviNia.Geometry.Templates.Shared;
 using TorviNia.HostContracts;
-using TorviNia.Importing.Meshing;
 using PriraFen.Core;
 using PriraFen.Modeling;
 using SkiaSharp;
@@ -66,7 +32,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     /// is applied, commits it. Failures are reported against one field where possible, otherwise
     /// against the whole template.
     /// </summary>
-    private async Task LoadDoorSignAsync()
+    private async Task RebuildDoorSignAsync()
     {
         // Does nothing while the panel or edit is missing, a draft field has errors, or a
         // confirmation is pending; otherwise any pending delayed rebuild is cancelled so it cannot
@@ -172,8 +138,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 // Values are captured now so the localized status stays correct if it is
                 // re-rendered after later changes.
                 vm.SetLocalizedStatus(() => !displayWasApplied
-                    ? Loc("Template.Host.Previewing.DoorSign")
-                    : Loc("Template.Host.Applied.DoorSign", displayVersion));
+                    ? CadTexts.Format("Template.Host.Previewing.DoorSign")
+                    : CadTexts.Format("Template.Host.Applied.DoorSign", displayVersion));
                 var displayNotes = result.Notes.ToArray();
                 if (displayNotes.Length > 0)
                     vm.AppendLocalizedStatus(() => DoorSignParameterResolver
@@ -225,8 +191,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // committed.
             var wholeReason = ex is PartSetBlockedException || field is null;
             vm.SetLocalizedStatus(() => wholeReason && keptVersion is { } version
-                ? Loc("Template.Host.NoChange.DoorSign", version)
-                : Loc(keptVersion is null ? "Cad.DoorSign.Status.WaitingForChanges" : "Template.Host.Failed.DoorSign"));
+                ? CadTexts.Format("Template.Host.NoChange.DoorSign", version)
+                : CadTexts.Format(keptVersion is null ? "Cad.DoorSign.Status.WaitingForChanges" : "Template.Host.Failed.DoorSign"));
         }
         finally
         {

@@ -14,7 +14,7 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel
 {
-    (long Serial, string Name, string Source, string Art)? _bmkImport;
+    (long Serial, string Name, string Art, string Stage)? _bmkImport;
     (long Serial, string Name, long Confirm)? _bmkAdopt;
     long _bmkImportCommittedSerial;
     (PpNoticeKind Kind, Func<string> Text, string Group)? _bmkImportNote;

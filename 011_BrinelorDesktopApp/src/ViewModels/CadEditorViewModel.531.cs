@@ -62,7 +62,7 @@ namespace Brinelor.Desktop.App.ViewModels;
 public sealed partial class CadEditorViewModel : ObservableObject
 {
 
-    private async Task ApplyHandStampAsync(IReadOnlyDictionary<string, TemplateParameterValue>? input, HandStampMigrationPreparation? migration)
+    private async Task RebuildHandStampAsync(IReadOnlyDictionary<string, TemplateParameterValue>? input = null, HandStampMigrationPreparation? migration = null)
     {
         if (_hstPanel is not { } panel || _hstEdit is not { } editor ||
             editor.DraftErrors.Count != 0 || _hstConfirming) return;
@@ -141,14 +141,14 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     {
                         _hstDiagnostic = bodies is null ? null : (evaluation, bodies, poses);
                         NormalizeHandStampView();
-                        SchedulePreviewRefresh(focusFit: true);
+                        SchedulePreviewRefresh(true);
                     }
                 }
                 else if (ReferenceEquals(editor, _hstEdit))
                 {
                     _hstDiagnostic = null;
                     NormalizeHandStampView();
-                    SchedulePreviewRefresh(focusFit: true);
+                    SchedulePreviewRefresh(true);
                 }
                 // The first validation issue is preferred; otherwise a pending evaluation reports
                 // a pending notice against t1.s, and anything else is reported as an invalid mesh
@@ -164,7 +164,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             var members = evaluation.Members;
             var spec = evaluation.Spec!;
             var thickness = spec.Body.Split;
-            var itemIds = members.ToDictionary(r => r, r => _hstOrigin.PartIdOf(r), StringComparer.Ordinal);
+            var itemIds = members.ToDictionary(r => r, r => _hstItemIds![r], StringComparer.Ordinal);
             var names = members.ToDictionary(r => r, HandStampMemberName, StringComparer.Ordinal);
             // The version is bumped only when the committed result carries an input fingerprint; a
             // first apply always starts at 1, which selects the GenOk status text below instead of

@@ -10,8 +10,8 @@ using TorviNia.Geometry.Templates.HeadphoneStand;
 namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject {
-	private async Task HeadphoneStandRefreshAsync(
-		IReadOnlyDictionary<string, TemplateParameterValue>? input) {
+	private async Task RebuildHeadphoneStandAsync(
+		IReadOnlyDictionary<string, TemplateParameterValue>? input = null) {
 		TemplateSettingsViewModel? vm = _hphPanel;
 		TemplateEditSession<CadPartSetTemplateInstance>? edit = _hphEdit;
 		if (vm == null || edit == null || edit.DraftErrors.Count != 0 || _hphConfirming) return;

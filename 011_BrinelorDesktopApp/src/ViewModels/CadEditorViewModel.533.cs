@@ -12,25 +12,15 @@ using Telrabex.Vulkan;
 using Avalonia.Platform.Storage;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Brinelor.Desktop.App.Services;
-using Brinelor.Desktop.App.Services.Printers;
 using Brinelor.Desktop.Cad;
 using Brinelor.Desktop.Jobs;
 using Brinelor.Desktop.Resources;
 using Brinelor.Desktop.Slicing;
 using Brinelor.Desktop.Workspace;
-using TorviNia.Core.Documents;
-using TorviNia.Core.History;
 using TorviNia.Core.Models;
 using TorviNia.Core.Templates;
-using TorviNia.Core.Tessellation;
-using TorviNia.Geometry.Curves;
-using TorviNia.Geometry.Primitives;
-using TorviNia.Geometry.Partition;
-using TorviNia.Geometry.Repair;
-using TorviNia.Geometry.Shell;
 using TorviNia.Geometry.Templates;
 using TorviNia.Geometry.Templates.HolidayPendant;
-using TorviNia.Geometry.Trimesh;
 using AgCadDocument = TorviNia.Core.Models.CadDocument;
 using AgCadMeshData = TorviNia.Core.Models.CadMeshData;
 
@@ -43,8 +33,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
 
     /// <summary>Debounce → build, up to two in flight: one running plus one pending
     /// carrying the newest edit (v0.23/Lode 9).</summary>
-    private async Task HolidayPendantDebouncedAsync(
-        IReadOnlyDictionary<string, TemplateParameterValue>? input, string? migration)
+    private async Task RebuildHolidayPendantAsync(
+        IReadOnlyDictionary<string, TemplateParameterValue>? input = null, string? migration = null)
     {
         var vm = _hpdPanel;
         var edit = _hpdEdit;
@@ -120,7 +110,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                             ? (model, meshes, roundPoses) : null;
                         NormalizeHolidayPendantView(HolidayPendantObservedInstance(_session.PreviewDocument)
                             ?? _hpdResult ?? edit.Committed);
-                        SchedulePreviewRefresh(immediate: true);
+                        SchedulePreviewRefresh(true);
                     }
                 }
                 else if (ReferenceEquals(edit, _hpdEdit))
@@ -128,7 +118,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     _hpdDiagnostic = null;
                     NormalizeHolidayPendantView(HolidayPendantObservedInstance(_session.PreviewDocument)
                         ?? _hpdResult ?? edit.Committed);
-                    SchedulePreviewRefresh(immediate: true);
+                    SchedulePreviewRefresh(true);
                 }
                 // If the model gives no validation issue, a generic mesh issue on "b.L" is used so
                 // the failure still carries a field, code and message.
@@ -214,9 +204,9 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     // In the rebind path the view stays on the committed object, because the new
                     // result is parked in _hpdAwait and not yet shown.
                     NormalizeHolidayPendantView(edit.Committed);
-                    vm.SetLocalizedStatus(() => LocalizationService.Format(
+                    vm.SetLocalizedStatus(() => CadTexts.Format(
                         "Template.Host.NeedsDisambiguate",
-                        LocalizationService.Get("Template.Display.HolidayPendant")));
+                        CadTexts["Template.Display.HolidayPendant"]));
                     if (_hpdNote is { } disambiguationNote)
                     {
                         vm.AppendLocalizedStatus(disambiguationNote);
@@ -263,9 +253,9 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 // now and not read then.
                 int displayVersion = result.ResultVersion;
                 bool displayWasApplied = vm.IsApplied;
-                vm.SetLocalizedStatus(() => LocalizationService.Format(
+                vm.SetLocalizedStatus(() => CadTexts.Format(
                     displayVersion == 1 ? "Template.Host.Created" : "Template.Host.Updated",
-                    LocalizationService.Get("Template.Display.HolidayPendant")));
+                    CadTexts["Template.Display.HolidayPendant"]));
                 if (displayWasApplied && _hpdMembersNote is { } memberNote)
                     vm.AppendLocalizedStatus(memberNote);
                 if (_hpdNote is { } note) { vm.AppendLocalizedStatus(note); _hpdNote = null; }
@@ -321,7 +311,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 bool wholeReason = ex is PartSetBlockedException || field == null;
                 vm.SetLocalizedStatus(() => wholeReason
                     ? HolidayPendantFailureReason(v: keptVersion, device: device)
-                    : LocalizationService.Format("Template.Host.NamedToo",
+                    : CadTexts.Format("Template.Host.NamedToo",
                         HolidayPendantFailureReason(v: keptVersion, device: device),
                         HolidayPendantParameterLabel(field!)));
                 // The draft note is added only if it was made for exactly these input values.

@@ -42,8 +42,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
     /// null, then previews it or commits it if the panel is already applied. A result is only kept
     /// while the same session and panel are still current.
     /// </summary>
-    private async Task ConfirmLiddedBoxAsync(
-        IReadOnlyDictionary<string, TemplateParameterValue>? input)
+    private async Task RebuildLiddedBoxAsync(
+        IReadOnlyDictionary<string, TemplateParameterValue>? input = null)
     {
         CadEditorLiddedBoxPanelViewModel? vm = _lidPanel;
         TemplateEditSession<CadPartSetTemplateInstance>? session = _lidEdit;
@@ -177,14 +177,14 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // The version and applied state are captured now because the status text is produced
             // lazily and may be re-rendered after these change.
             vm.SetLocalizedStatus(() => displayWasApplied
-                ? Strings.Format("Template.Host.Updated.LiddedBox", displayVersion)
-                : Strings.Format("Template.Host.Previewing.LiddedBox", displayVersion));
+                ? CadTexts.Format("Template.Host.Updated.LiddedBox", displayVersion)
+                : CadTexts.Format("Template.Host.Previewing.LiddedBox", displayVersion));
             if (displayWasApplied && _lidMembersNote is { } members)
                 vm.AppendLocalizedStatus(members);
             string[] displayNotes = produced.Notes.ToArray();
             if (displayNotes.Length > 0)
-                vm.AppendLocalizedStatus(() => Strings.Format(
-                    "Template.Host.Updated.LiddedBox.Notes", Strings.Join("; ", displayNotes)));
+                vm.AppendLocalizedStatus(() => CadTexts.Format(
+                    "Template.Host.Updated.LiddedBox.Notes", string.Join("; ", displayNotes)));
             if (_lidNote is { } note)
             {
                 vm.AppendLocalizedStatus(note);
@@ -235,8 +235,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // The "kept" message appears only when an earlier version survives and the failure
             // concerns a single field.
             vm.SetLocalizedStatus(() => wholeReason || keptVersion is null
-                ? Strings.Format("Template.Host.Failed.LiddedBox")
-                : Strings.Format("Template.Host.FailedKept.LiddedBox", keptVersion));
+                ? CadTexts.Format("Template.Host.Failed.LiddedBox")
+                : CadTexts.Format("Template.Host.FailedKept.LiddedBox", keptVersion));
         }
         finally
         {

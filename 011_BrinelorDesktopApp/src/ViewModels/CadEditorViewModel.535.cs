@@ -8,23 +8,10 @@ using AvaloniaEdit.Document;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using TorviNia.AiClient;
-using TorviNia.Ai.Contracts;
-using TorviNia.Core.Measurement;
-using TorviNia.Core.Geometry.Sketching;
-using TorviNia.Core.Hosting;
-using TorviNia.Core.Modeling;
 using TorviNia.Core.Models;
-using TorviNia.Core.Spatial;
 using TorviNia.Core.Templates;
-using TorviNia.Geometry.Common;
-using TorviNia.Geometry.Spatial;
-using TorviNia.Geometry.Templates.ArucoTile;
-using TorviNia.Geometry.Templates.Bench;
-using TorviNia.Geometry.Templates.DoubleMagnetPlate;
 using TorviNia.Geometry.Templates.LightHook;
-using TorviNia.Geometry.Templates.PowerStrip;
 using Brinelor.Desktop.Accounts;
-using Brinelor.Desktop.App.Localization;
 using Brinelor.Desktop.App.Services;
 using Brinelor.Desktop.Cad;
 using Brinelor.Desktop.Jobs;
@@ -36,7 +23,6 @@ using Avalonia.Rendering.SceneGraph;
 using Telrabex.SharpEngine.AvaloniaUI;
 using Telrabex.SharpEngine.Cameras;
 using Telrabex.SharpEngine.Common;
-using Telrabex.SharpEngine.Lighting;
 using Telrabex.SharpEngine.Materials;
 using Telrabex.SharpEngine.Meshes;
 using Telrabex.SharpEngine.SceneNodes;
@@ -50,8 +36,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
     /// Builds the wall-hook part from the given values, or from the panel's current values when
     /// input is null, then previews it or commits it depending on whether the panel is applied.
     /// </summary>
-    private async Task GenerateLightHookAsync(
-        IReadOnlyDictionary<string, TemplateParameterValue>? input)
+    private async Task RebuildLightHookAsync(
+        IReadOnlyDictionary<string, TemplateParameterValue>? input = null)
     {
         var vm = _lhkPanel;
         var edit = _lhkEdit;
@@ -219,7 +205,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             string? field = ex is TemplateHostFailureException th ? th.Field :
                 ex is LightHookGenerationException ge &&
                 !ge.Code.StartsWith("B-LHK-", StringComparison.Ordinal) ? ge.Field : null;
-            static string Detail(Exception e) => Desktop.Localization.LocalizedText.Format(
+            static string Detail(Exception e) => UiTexts.Format(
                 "Template.Host.MeshFailed.Detail", e.Message);
             var detail = Detail(ex);
             if (ex is PartSetBlockedException)
@@ -240,11 +226,11 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // failures with a kept version name that version; field failures prefer the fit
             // message.
             vm.SetLocalizedStatus(() => (kept, field) is (null, null)
-                ? LocalizedText.Get("Template.Host.MeshFailedWhole.LightHook")
-                : wholeReason ? LocalizedText.Format("Template.Host.MeshFailedKept.LightHook", kept!.Value)
+                ? UiTexts["Template.Host.MeshFailedWhole.LightHook"]
+                : wholeReason ? UiTexts.Format("Template.Host.MeshFailedKept.LightHook", kept!.Value)
                 : (kept is null
-                ? LocalizedText.Format("Template.Host.MeshFailed.Title.LightHook")
-                : DoesntFitMessage(field) ?? LocalizedText.Format("Template.Host.MeshFailedKept.LightHook", kept.Value)) + Detail(ex));
+                ? UiTexts.Format("Template.Host.MeshFailed.Title.LightHook")
+                : DoesntFitMessage(field) ?? UiTexts.Format("Template.Host.MeshFailedKept.LightHook", kept.Value)) + Detail(ex));
         }
         finally
         {

@@ -17,8 +17,8 @@ namespace Brinelor.Desktop.App.ViewModels;
 public sealed partial class CadEditorViewModel : ObservableObject
 {
     /// <summary>Runs one Napkin Ring build against the draft it started from.</summary>
-    private async Task RunNapkinRingBuildAsync(
-        IReadOnlyDictionary<string, TorviNia.Core.Templates.TemplateParameterValue>? input,
+    private async Task RebuildNapkinRingAsync(
+        IReadOnlyDictionary<string, TorviNia.Core.Templates.TemplateParameterValue>? input = null,
         string? migration = null)
     {
         // Captures the panel and draft once; every later step compares against these snapshots to
@@ -124,7 +124,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                         // A null mesh set clears the diagnostic rather than showing a partial one.
                         _nkrDiagnostic = diagnosticMeshes is null ? null : (result, diagnosticMeshes, diagnosticPoses);
                         NormalizeNapkinRingView();
-                        SchedulePreviewRefresh(immediate: true);
+                        SchedulePreviewRefresh(true);
                     }
                 }
                 else if (ReferenceEquals(draft, _nkrEdit))
@@ -132,7 +132,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     // No drawable model: the rejected build shows no diagnostic geometry.
                     _nkrDiagnostic = null;
                     NormalizeNapkinRingView();
-                    SchedulePreviewRefresh(immediate: true);
+                    SchedulePreviewRefresh(true);
                 }
                 // The validator's first issue wins. Without one, a pending generation is reported
                 // against "t1.s", and an invalid mesh against "h.A" for an ellipse or "h.D"

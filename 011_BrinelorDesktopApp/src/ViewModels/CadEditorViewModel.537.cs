@@ -44,7 +44,7 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private async Task ConfirmPatternCoasterAsync(IReadOnlyDictionary<string, TemplateParameterValue>? input = null, string? migration = null)
+    private async Task RebuildPatternCoasterAsync(IReadOnlyDictionary<string, TemplateParameterValue>? input = null, string? migration = null)
     {
         var vm = _pcoPanel;
         var edit = _pcoEdit;
@@ -118,14 +118,14 @@ public sealed partial class CadEditorViewModel : ObservableObject
                             ? (model, diagnosticMeshes, nominalRoles)
                             : null;
                         NormalizePatternCoasterView(PatternCoasterObservedInstance(_session.PreviewDocument) ?? _pcoResult ?? edit.Committed);
-                        SchedulePreviewRefresh(replaceDocument: true);
+                        SchedulePreviewRefresh(true);
                     }
                 }
                 else if (ReferenceEquals(edit, _pcoEdit))
                 {
                     _pcoDiagnostic = null;
                     NormalizePatternCoasterView(PatternCoasterObservedInstance(_session.PreviewDocument) ?? _pcoResult ?? edit.Committed);
-                    SchedulePreviewRefresh(replaceDocument: true);
+                    SchedulePreviewRefresh(true);
                 }
                 // An invalid model with no validation issue still fails, using a fixed mesh code
                 // so the catch block can tell it from field errors.
@@ -193,7 +193,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     result.Outputs.ToDictionary(output => output.Role, output => output.PrintFrame, StringComparer.Ordinal));
                 _pcoAwait = (result, pinned, ticket, values);
                 NormalizePatternCoasterView(edit.Committed);
-                vm.SetLocalizedStatus(() => Loc.Format("Template.Host.Applied", result.ResultVersion));
+                vm.SetLocalizedStatus(() => CadTexts.Format("Template.Host.Applied", result.ResultVersion));
                 if (_pcoNote is { } announced) { vm.AppendLocalizedStatus(announced); _pcoNote = null; }
                 vm.ClearGenerationIssues();
                 return;
@@ -232,7 +232,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // The applied flag and version are captured so the localized status lambda shows this
             // build even if the panel changes later.
             var displayWasApplied = vm.IsApplied;
-            vm.SetLocalizedStatus(() => Loc.Format(displayWasApplied ? "Template.Host.Applied" : "Template.Host.MeshInvalid", displayVersion));
+            vm.SetLocalizedStatus(() => CadTexts.Format(displayWasApplied ? "Template.Host.Applied" : "Template.Host.MeshInvalid", displayVersion));
             if (displayWasApplied && _pcoMembersNote is { } members) vm.AppendLocalizedStatus(members);
             if (_pcoNote is { } warning) { vm.AppendLocalizedStatus(warning); _pcoNote = null; }
             vm.ClearGenerationIssues();
@@ -284,9 +284,9 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 // A blocked part set or a failure with no field is reported against the whole
                 // template, not one field.
                 var wholeReason = exception is PartSetBlockedException || field is null;
-                vm.SetLocalizedStatus(() => Loc.Format(
+                vm.SetLocalizedStatus(() => CadTexts.Format(
                     wholeReason ? "Template.Host.KeptSettings" : "Template.Host.KeptSettingsField",
-                    keptVersion is { } kv ? Loc.Format("Template.Host.KeptVersion", kv) : Loc.Text("Template.Host.NoGeneratedPartSet"),
+                    keptVersion is { } kv ? CadTexts.Format("Template.Host.KeptVersion", kv) : CadTexts["Template.Host.NoGeneratedPartSet"],
                     failureText()));
                 // The switch-draft note is appended only when it was recorded for this same input
                 // hash.

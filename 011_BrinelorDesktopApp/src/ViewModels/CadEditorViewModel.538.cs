@@ -13,8 +13,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
     /// the given values are copied into a fresh ordinal dictionary. Builds are skipped while draft
     /// errors exist or a confirmation is pending.
     /// </summary>
-    private async Task SetViewportPenHolderValuesAsync(
-        IReadOnlyDictionary<string, TemplateParameterValue>? input, CancellationToken ct)
+    private async Task RebuildPenHolderAsync(
+        IReadOnlyDictionary<string, TemplateParameterValue>? input = null, CancellationToken ct = default)
     {
         var vm = _penPanel;
         var edit = _penEdit;
@@ -144,14 +144,14 @@ public sealed partial class CadEditorViewModel : ObservableObject
             var displayVersion = attached.ResultVersion;
             var displayApplied = vm.IsApplied;
             vm.SetLocalizedStatus(() => string.Format(
-                DesktopStrings.Localizer.CurrentCulture,
-                DesktopStrings.Localizer["Template.Host.Applied.PenHolder"],
-                displayApplied ? displayVersion : DesktopStrings.Localizer["Status.Generating"]));
+                System.Globalization.CultureInfo.CurrentCulture,
+                CadTexts["Template.Host.Applied.PenHolder"],
+                displayApplied ? displayVersion : CadTexts["Status.Generating"]));
             var notes = attached.Notes.ToArray();
             if (notes.Length > 0)
                 vm.AppendLocalizedStatus(() => string.Join(
                     Environment.NewLine,
-                    notes.Select(note => DesktopStrings.Localizer[note])));
+                    notes.Select(note => CadTexts[note])));
             if (_penNote is { } moveNote)
             {
                 vm.AppendLocalizedStatus(moveNote);
@@ -179,9 +179,9 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 _ => null
             };
             var field = Faulting(ex);
-            string Header() => ex is TemplateHostFailureException f1 ? (f1.Presentation ?? DesktopStrings.Localizer[f1.DescriptionKey, f1.Arguments])
-                : ex is TorviNia.Geometry.Templates.PenHolder.PenHolderGenerationException g1 ? DesktopStrings.Localizer[g1.Code, g1.Arguments]
-                : ex is Brinelor.Desktop.Cad.PartSetBlockedException b1 ? DesktopStrings.Localizer[b1.Code]
+            string Header() => ex is TemplateHostFailureException f1 ? (f1.Presentation ?? CadTexts[f1.DescriptionKey, f1.Arguments])
+                : ex is TorviNia.Geometry.Templates.PenHolder.PenHolderGenerationException g1 ? CadTexts[g1.Code, g1.Arguments]
+                : ex is Brinelor.Desktop.Cad.PartSetBlockedException b1 ? CadTexts[b1.Code]
                 : ex.Message;
             var header = Header();
             if (ex is Brinelor.Desktop.Cad.PartSetBlockedException)
@@ -208,12 +208,12 @@ public sealed partial class CadEditorViewModel : ObservableObject
             vm.SetLocalizedStatus(() =>
             {
                 var message = string.Format(
-                    DesktopStrings.Localizer.CurrentCulture,
-                    DesktopStrings.Localizer["Template.Host.Rejected.PenHolder"], Header());
+                    System.Globalization.CultureInfo.CurrentCulture,
+                    CadTexts["Template.Host.Rejected.PenHolder"], Header());
                 if (keptVersion is { } kept)
                     message += Environment.NewLine + string.Format(
-                        DesktopStrings.Localizer.CurrentCulture,
-                        DesktopStrings.Localizer[wholeReason
+                        System.Globalization.CultureInfo.CurrentCulture,
+                        CadTexts[wholeReason
                             ? "Template.Host.KeptOutput.PenHolder"
                             : "Template.Host.KeptOutput"],
                         kept);

@@ -1,14 +1,11 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using TorviNia.Core.Models;
 using TorviNia.Core.Templates;
-using TorviNia.Core.Tracing;
 using TorviNia.Geometry;
 using TorviNia.Geometry.Templates;
 using TorviNia.Geometry.Templates.PhotoPlaque;
 using Brinelor.Desktop.App.Services;
-using Brinelor.Desktop.App.ViewModels.Cad;
 using Brinelor.Desktop.Cad;
-using Brinelor.Desktop.Cad.Rendering;
 
 namespace Brinelor.Desktop.App.ViewModels;
 
@@ -20,7 +17,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     /// results from an older ticket are dropped by TryAccept, TryFail and the revision checks
     /// below.
     /// </summary>
-    public async Task SchedulePhotoPlaqueAsync(IReadOnlyDictionary<string, TemplateParameterValue>? input, string? migration = null)
+    public async Task RebuildPhotoPlaqueAsync(IReadOnlyDictionary<string, TemplateParameterValue>? input = null, string? migration = null)
     {
         if (_plqPanel is { } owner && _plqEdit is { } edit &&
             !edit.DraftErrors.Any() && !_plqConfirming)

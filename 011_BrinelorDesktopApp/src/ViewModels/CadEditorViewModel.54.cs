@@ -297,7 +297,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             snapshot = WorkspaceInteractionSnapshotTransformer.Apply(snapshot, matrices) with { IsInteractionPreview = false };
         // Приглушать только при ошибках черновика или нужной пересборке.
         if (diagnostic is not null || edit is null || edit.CanUseCurrentResult
-            || !(edit.DraftErrors.Count > 0 || edit.State == TemplateEditState.RebuildNeeded))
+            || !(edit.DraftErrors.Count > 0 || edit.State == TemplateEditState.Invalid))
             return snapshot;
         // Preview triangles refer to objects by index in the snapshot rather than by id, so
         // related ids are turned into indices first.

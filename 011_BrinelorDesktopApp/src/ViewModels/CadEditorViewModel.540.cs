@@ -33,7 +33,7 @@ public sealed partial class CadEditorViewModel
     /// Generates the picture frame part set from the panel's values. No-ops while the panel
     /// has draft errors or a confirmation is running.
     /// </summary>
-    private async Task RunPictureFrameGenerationAsync(
+    private async Task RebuildPictureFrameAsync(
         IReadOnlyDictionary<string, TemplateParameterValue>? input = null, HostMigration? migration = null)
     {
         var vm = _pfrPanel;
@@ -99,7 +99,7 @@ public sealed partial class CadEditorViewModel
                             : null;
                         NormalizePictureFrameView(
                             PictureFrameObservedInstance(_session.PreviewDocument) ?? _pfrResult ?? edit.Committed);
-                        SchedulePreviewRefresh(forceTopDown: true);
+                        SchedulePreviewRefresh(true);
                     }
                 }
                 else if (edit == _pfrEdit)
@@ -107,7 +107,7 @@ public sealed partial class CadEditorViewModel
                     _pfrDiagnostic = null;
                     NormalizePictureFrameView(
                         PictureFrameObservedInstance(_session.PreviewDocument) ?? _pfrResult ?? edit.Committed);
-                    SchedulePreviewRefresh(forceTopDown: true);
+                    SchedulePreviewRefresh(true);
                 }
                 // An invalid model without issues still fails, with a blocking B-PFR code so it is
                 // never shown as a field error.

@@ -22,7 +22,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     /// Regenerates the plant clip from the form, or from given values, then previews or commits it.
     /// A non-null migration skips the unchanged-input shortcut and is recorded on the request.
     /// </summary>
-    private async Task PlantClipUpdateAsync(IReadOnlyDictionary<string, TemplateParameterValue>? input, PlantClipEdit? migration = null)
+    private async Task RebuildPlantClipAsync(IReadOnlyDictionary<string, TemplateParameterValue>? input = null, PlantClipEdit? migration = null)
     {
         var vm = _pclPanel;
         var edit = _pclEdit;
@@ -83,14 +83,14 @@ public sealed partial class CadEditorViewModel : ObservableObject
                         _pclDiagnostic = meshes is not null && diag is not null
                             ? (model, meshes, diag) : null;
                         NormalizePlantClipView(PlantClipObservedInstance(_session.PreviewDocument) ?? _pclResult ?? edit.Committed);
-                        SchedulePreviewRefresh(resetView: true);
+                        SchedulePreviewRefresh(true);
                     }
                 }
                 else if (edit == _pclEdit)
                 {
                     _pclDiagnostic = null;
                     NormalizePlantClipView(PlantClipObservedInstance(_session.PreviewDocument) ?? _pclResult ?? edit.Committed);
-                    SchedulePreviewRefresh(resetView: true);
+                    SchedulePreviewRefresh(true);
                 }
                 // With no reported issue, a generic mesh issue is raised. Its B-PCL- code later
                 // keeps it from being pinned to a field.
@@ -147,7 +147,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     result.Outputs.ToDictionary(o => o.Role, o => o.PrintFrame, StringComparer.Ordinal));
                 _pclAwait = (result, candidateTemplate, ticket, values);
                 NormalizePlantClipView(edit.Committed);
-                vm.SetLocalizedStatus(() => string.Format(_localization.GetString("Status.PlantClip.Updated"),
+                vm.SetLocalizedStatus(() => string.Format(CadTexts["Status.PlantClip.Updated"],
                     edit.ResultVersion, CadTemplateInstance.Hash(values)[..8]));
                 if (_pclNote is { } normalized) { vm.AppendLocalizedStatus(normalized); _pclNote = null; }
                 vm.ClearGenerationIssues();
@@ -183,7 +183,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             vm.SetLocalizedStatus(() => displayWasApplied
                 ? string.Format(_localization.GetString(result.Origin is not null
                     ? "Status.PlantClip.Replaced" : "Status.PlantClip.Accepted"), displayVersion)
-                : string.Format(_localization.GetString("Status.PlantClip.Updated"), displayVersion,
+                : string.Format(CadTexts["Status.PlantClip.Updated"], displayVersion,
                     CadTemplateInstance.Hash(values)[..8]));
             if (displayWasApplied && _pclMembersNote is { } membersAdvisory)
                 vm.AppendLocalizedStatus(membersAdvisory);
@@ -226,9 +226,9 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // failure only keeps the last values.
             bool wholeReason = exception is PartSetBlockedException || field is null;
             vm.SetLocalizedStatus(() => wholeReason
-                ? string.Format(_localization.GetString("Status.PlantClip.KeptWhole"),
+                ? string.Format(CadTexts["Status.PlantClip.KeptWhole"],
                     keptVersion ?? 0, message() ?? _localization.GetString(CadFailureMessages.KeyRefitDefault))
-                : string.Format(_localization.GetString("Status.PlantClip.KeptLast"),
+                : string.Format(CadTexts["Status.PlantClip.KeptLast"],
                     message() ?? _localization.GetString(CadFailureMessages.KeyRefitDefault)));
             // The switch-draft note is only shown if it was made for these exact values.
             if (_pclSwitchDraftNote is { } draft && draft.Hash == CadTemplateInstance.Hash(values))

@@ -49,7 +49,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         PlantLabelIdentity? migration, CancellationToken migrationToken)
     {
         TemplateSettingsViewModel? vm = this._pltPanel;
-        PlantLabelEdit? edit = this._pltEdit;
+        var edit = this._pltEdit;
         // Nothing is built while the draft has errors, while a confirmation is pending, or when no
         // panel or edit is open.
         if (vm is null || edit is null || edit.DraftErrors.Count != 0 || this._pltConfirming)

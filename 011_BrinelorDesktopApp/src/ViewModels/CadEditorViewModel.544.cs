@@ -21,43 +21,26 @@ using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Brinelor.Desktop.App.Services;
-using Brinelor.Desktop.Accounts.Catalog;
-using Brinelor.Desktop.Accounts.Users;
 using Brinelor.Desktop.AiCad;
 using Brinelor.Desktop.Cad;
-using Brinelor.Desktop.Devices.Preview;
 using Brinelor.Desktop.Jobs;
 using Brinelor.Desktop.Localization;
 using Brinelor.Desktop.Resources;
 using Brinelor.Desktop.Slicing;
-using Brinelor.Desktop.Slicing.Core.Manifest;
-using Brinelor.Desktop.AiCad.Threads;
 using Brinelor.Desktop.Update.Contracts;
 using Brinelor.Desktop.Workspace;
-using TorviNia.Ai.Contracts;
 using TorviNia.AiClient;
 using TorviNia.Core.Models;
-using TorviNia.Geometry.Brep;
 using TorviNia.HostContracts;
-using TorviNia.Geometry.Templates.LegacyStand;
 using TorviNia.Core.Templates;
-using TorviNia.Geometry.Query;
 using TorviNia.Geometry.Templates;
-using TorviNia.Geometry.Templates.Frame;
-using TorviNia.Geometry.Templates.Panel;
-using TorviNia.Geometry.Templates.Hinge;
 using TorviNia.Geometry.Templates.Planter;
-using TorviNia.Geometry.Templates.Lever;
-using TorviNia.Geometry.Templates.Nut;
-using TorviNia.Geometry.Templates.Drawer;
-using TorviNia.Geometry.Templates.Box;
-using TorviNia.Geometry.Templates.PhoneStand;
 
 namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private async Task RefreshPlanterAsync(IReadOnlyDictionary<string, TemplateParameterValue>? input, CadPartSetTemplateInstance? migration)
+    private async Task RebuildPlanterAsync(IReadOnlyDictionary<string, TemplateParameterValue>? input = null, CadPartSetTemplateInstance? migration = null)
     {
         TemplateSettingsViewModel? vm;
         // Returns without building when there is no panel or edit session, the draft still has
@@ -130,7 +113,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                         // The view falls back from the shown preview to the last result and then
                         // to the committed instance, so some prior state stays framed.
                         NormalizePlanterView(PlanterObservedInstance(_session.PreviewDocument) ?? _plnResult ?? edit.Committed);
-                        SchedulePreviewRefresh(revealPreview: true);
+                        SchedulePreviewRefresh(true);
                     }
                 }
                 // Mirror the round-7 view rule: over the applied tray keep it; first
@@ -139,7 +122,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 {
                     _plnDiagnostic = null;
                     NormalizePlanterView(PlanterObservedInstance(_session.PreviewDocument) ?? _plnResult ?? edit.Committed);
-                    SchedulePreviewRefresh(revealPreview: true);
+                    SchedulePreviewRefresh(true);
                 }
                 // A model with no issues still yields a failure, reported against "p.H" with a
                 // "B-PLN-" code, which the catch block below does not map to a field.

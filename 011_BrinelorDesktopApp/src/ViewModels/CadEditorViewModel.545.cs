@@ -19,7 +19,7 @@ namespace Brinelor.Desktop.App.ViewModels
         /// non-null migration marks a confirmed migration build, which skips the migration check
         /// and stamps the request.
         /// </summary>
-        private async Task BuildShimWedgeAsync(IReadOnlyDictionary<string, TemplateParameterValue> input = null, string migration = null)
+        private async Task RebuildShimWedgeAsync(IReadOnlyDictionary<string, TemplateParameterValue> input = null, string migration = null)
         {
             var vm = _shwPanel;
             var edit = _shwEdit;

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Brinelor.Desktop.Cad;
-using Brinelor.Desktop.App.Diagnostics;
 using Brinelor.Desktop.App.Services;
 using Brinelor.Desktop.Localization;
 using TorviNia.Core.Templates;
@@ -15,7 +14,7 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    async Task SoapDishDebounceAsync(IReadOnlyDictionary<string, TemplateParameterValue>? input)
+    async Task RebuildSoapDishAsync(IReadOnlyDictionary<string, TemplateParameterValue>? input = null)
     {
         var vm = _sdhPanel;
         var edit = _sdhEdit;
@@ -209,14 +208,14 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // Field-specific failures show a shorter text that points at the kept version.
             var wholeReason = ex is Cad.PartSetBlockedException || field == null;
             vm.SetLocalizedStatus(() => _session.IsReadOnlyTemplateEditing
-                ? CadHostTextService.Text("Template.Host.ReadOnly")
+                ? CadTexts["Template.Host.ReadOnly"]
                 : wholeReason
                     ? (keptVersion == null
-                        ? CadHostTextService.Format("Template.Host.BuildFailedNoResult", CadTemplateErrors.Message(message, code))
-                        : CadHostTextService.Format("Template.Host.BuildFailedKept", CadTemplateErrors.Message(message, code), keptVersion.Value))
+                        ? CadTexts.Format("Template.Host.BuildFailedNoResult", CadTemplateErrors.Message(message, code))
+                        : CadTexts.Format("Template.Host.BuildFailedKept", CadTemplateErrors.Message(message, code), keptVersion.Value))
                     : keptVersion == null
-                        ? CadHostTextService.Text("Template.Host.NoTarget")
-                        : CadHostTextService.Format("Template.Host.Blocked", keptVersion.Value));
+                        ? CadTexts["Template.Host.NoTarget"]
+                        : CadTexts.Format("Template.Host.Blocked", keptVersion.Value));
         }
         finally
         {

@@ -20,7 +20,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     /// Rebuilds the sponge rack part from explicit input, or from the panel's current values when
     /// input is null, then validates, generates, places and previews or commits it.
     /// </summary>
-    private async Task RunSpongeRackTransitionAsync(IReadOnlyDictionary<string, TemplateParameterValue>? input)
+    private async Task RebuildSpongeRackAsync(IReadOnlyDictionary<string, TemplateParameterValue>? input = null)
     {
         TemplateSettingsViewModel? vm = _srkPanel;
         TemplateEditSession<CadPartSetTemplateInstance>? request = _srkEdit;
@@ -202,14 +202,14 @@ public sealed partial class CadEditorViewModel : ObservableObject
                         SpongeRackInputHashes(values),
                         SpongeRackInputHashes(SpongeRackValues()));
                     return body is null
-                        ? Loc.Vfmt("Template.Host.ModelResultStatus",
-                            displayVersion, summary, Loc.Text(displayWasApplied
+                        ? CadTexts.Format("Template.Host.ModelResultStatus",
+                            displayVersion, summary, CadTexts[displayWasApplied
                                 ? "Template.Host.Updated"
-                                : "Template.Host.Previewed"))
-                        : Loc.Vfmt("Template.Host.ModelResultMultiLine", displayVersion,
-                            summary, body, Loc.Text(displayWasApplied
+                                : "Template.Host.Previewed"])
+                        : CadTexts.Format("Template.Host.ModelResultMultiLine", displayVersion,
+                            summary, body, CadTexts[displayWasApplied
                                 ? "Template.Host.Updated"
-                                : "Template.Host.Previewed"));
+                                : "Template.Host.Previewed"]);
                 });
                 // The body note is shown only after a commit, while the one-time note is shown and
                 // cleared in both cases.
@@ -248,7 +248,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                       : null;
                 string FailureText() => exception is TemplateHostFailureException
                     failure && failure.Diagnostic is not null
-                    ? Loc.Vfmt(failure.Key, failure.Diagnostic.Arguments)
+                    ? CadTexts.Format(failure.Key, failure.Diagnostic.Arguments)
                     : exception.Message;
                 if (exception is PartSetBlockedException)
                     _srkBlocked = FailureText();
@@ -293,12 +293,12 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     field is null;
                 // The status text names the last committed version that stays in place, or says
                 // there is no confirmed result yet.
-                vm.SetLocalizedStatus(() => Loc.Text(wholeReason
+                vm.SetLocalizedStatus(() => CadTexts[wholeReason
                         ? "Template.Host.ModelInvalid"
-                        : "Template.Host.ModelInvalidField") +
-                    Loc.MultiLine("Template.Host.TemplateRemains",
+                        : "Template.Host.ModelInvalidField"] +
+                    CadTexts.Format("Template.Host.TemplateRemains",
                         keptVersion?.ToString(CultureInfo.CurrentCulture) ??
-                        Loc.Text("Template.Host.NoConfirmedResult")));
+                        CadTexts["Template.Host.NoConfirmedResult"]));
             }
         }
         finally

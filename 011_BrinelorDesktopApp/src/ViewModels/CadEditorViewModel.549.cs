@@ -2,12 +2,9 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using TorviNia.Core.Geometry;
 using TorviNia.Core.Models;
 using TorviNia.Core.Templates;
-using TorviNia.Core.Templates.Thing;
-using TorviNia.Geometry.Metadata;
 using TorviNia.Geometry.Templates.Stencil;
 using Brinelor.Desktop.Cad;
 using Brinelor.Desktop.App.Services;
-using Brinelor.Desktop.App.Services.CadCommands;
 using Brinelor.Desktop.App.Views;
 using Brinelor.Desktop.Workspace;
 
@@ -20,7 +17,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     /// or holds it for confirmation. Each await is followed by a check that the edit and panel are
     /// still the ones captured at the start, so a stale build never writes shared state.
     /// </summary>
-    private async Task StartStencilAsync(
+    private async Task RebuildStencilAsync(
         IReadOnlyDictionary<string, TemplateParameterValue>? input = null,
         string? migration = null)
     {
@@ -143,14 +140,14 @@ public sealed partial class CadEditorViewModel : ObservableObject
                         NormalizeStencilView();
 
                         // Repaint only the diagnostic overlay.
-                        SchedulePreviewRefresh(force: true);
+                        SchedulePreviewRefresh(true);
                     }
                 }
                 else if (ReferenceEquals(edit, _stcEdit))
                 {
                     _stcDiagnostic = null;
                     NormalizeStencilView();
-                    SchedulePreviewRefresh(force: true);
+                    SchedulePreviewRefresh(true);
                 }
 
                 // The first validation issue wins; with none, a pending model reports a notice and

@@ -40,7 +40,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     /// depending on whether the panel is applied. A result or failure is only used when its ticket
     /// still belongs to the current edit session.
     /// </summary>
-    private async Task ApplyStorageBoxAsync()
+    private async Task RebuildStorageBoxAsync()
     {
         // The fields are copied to locals so that every check after an await refers to the same
         // session and panel that started this build.
@@ -87,7 +87,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // These values are captured now because the localized status callbacks can run later,
             // after the fields have changed.
             int displayVersion = instance.ResultVersion; int displayOutputs = instance.Outputs.Count; bool displayWasApplied = panel.IsApplied;
-            panel.SetLocalizedStatus(() => displayWasApplied ? CadAppText.Template(CadAppText.Sr("Template.StorageBox.SizeUpdated"), displayVersion) : CadAppText.Template(CadAppText.Sr("Template.StorageBox.PreviewUpdated"), displayVersion));
+            panel.SetLocalizedStatus(() => displayWasApplied ? CadTexts.Format("Template.StorageBox.SizeUpdated", displayVersion) : CadTexts.Format("Template.StorageBox.PreviewUpdated", displayVersion));
             string[] displayNotes = instance.Notes.ToArray();
             if (displayNotes.Length != 0) panel.AppendLocalizedStatus(() => string.Join(Environment.NewLine, displayNotes.Select(note=>note.StartsWith("Template.", StringComparison.Ordinal)?App.Get<ITemplateText>().Text(note):note)));
             Func<string>? boxNote = _boxNote; if (boxNote is not null) { panel.AppendLocalizedStatus(boxNote); _boxNote = null; }
@@ -108,7 +108,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // When an earlier commit exists, the status names the kept version. A blocked or
             // field-less failure also says the values were not incorporated.
             var keptVersion=session.Committed?.ResultVersion; bool wholeReason=exception is PartSetBlockedException||field is null;
-            panel.SetLocalizedStatus(() => keptVersion is { } kept ? CadAppText.Template(CadAppText.Sr("Template.StorageBox.BuildFailedKept"), kept, Detail()) + (wholeReason ? " " + CadAppText.Sr("Template.StorageBox.TheseValuesNotIncorporated") : string.Empty) : CadAppText.Template(CadAppText.Sr("Template.StorageBox.BuildFailed"), Detail()));
+            panel.SetLocalizedStatus(() => keptVersion is { } kept ? CadTexts.Format("Template.StorageBox.BuildFailedKept", kept, Detail()) + (wholeReason ? " " + CadTexts["Template.StorageBox.TheseValuesNotIncorporated"] : string.Empty) : CadTexts.Format("Template.StorageBox.BuildFailed", Detail()));
         } finally { if (session == _boxEdit && session.Revision == ticket.Revision) panel.IsBuilding = false; UpdateStorageBoxEligibility(); RefreshStorageBoxPanel(); RefreshViewportDimensions(); if (session == _boxEdit && session.Revision == ticket.Revision && _boxRefusal is { } refusal) panel.SetLocalizedStatus(refusal); }
     }
 }

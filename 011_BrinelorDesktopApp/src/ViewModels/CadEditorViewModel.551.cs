@@ -10,16 +10,8 @@ using TorviNia.Core.Templates;
 using Brinelor.Desktop.App.Services;
 using Brinelor.Desktop.Resources;
 using TorviNia.Importing;
-using TorviNia.Geometry.Tessellation;
-using TorviNia.Geometry.Templates.BrushHolder;
 using TorviNia.Geometry.Templates.ToothbrushRack;
 using Brinelor.Desktop.Cad;
-using PriraFen.Core.Devices;
-using TorviNia.Core.Patching;
-using TorviNia.Core.Reliability;
-using TorviNia.Geometry.Mesh;
-using PriraFen.Core.Slicing;
-using Brinelor.Desktop.App.Jobs;
 using Brinelor.Desktop.Jobs;
 
 namespace Brinelor.Desktop.App.ViewModels;
@@ -31,8 +23,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
     // is already committed, builds in the background and publishes only while
     // the session and its revision are unchanged. A failure is reported against
     // its settings field where one can be named.
-    internal async Task StartToothbrushRackSessionAsync(
-        IReadOnlyDictionary<string, TemplateParameterValue>? input, string? migration = null)
+    internal async Task RebuildToothbrushRackAsync(
+        IReadOnlyDictionary<string, TemplateParameterValue>? input = null, string? migration = null)
     {
         if (_tbrPanel is { } vm && _tbrEdit is { } session
             && session.DraftErrors.Count == 0 && !_tbrConfirming)
@@ -189,8 +181,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     var displayVersion = candidate.ResultVersion;
                     var displayWasApplied = vm.IsApplied;
                     vm.SetLocalizedStatus(() => string.Join(" ",
-                        Strings.Format("Template.Host.Generated.ToothbrushRack", displayVersion),
-                        Strings.Format("Part.Fit.Summary", roles.Count)));
+                        CadTexts.Format("Template.Host.Generated.ToothbrushRack", displayVersion),
+                        CadTexts.Format("Part.Fit.Summary", roles.Count)));
                     if (displayWasApplied && _tbrMembersNote is { } membersNote)
                         vm.AppendLocalizedStatus(membersNote);
                     if (_tbrNote is { } note)
@@ -250,12 +242,12 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     // whole-design failure.
                     var wholeReason = exception is PartSetBlockedException || field is null;
                     vm.SetLocalizedStatus(() => string.Join(" ",
-                        wholeReason ? Strings.Text("Template.Host.Failed.ToothbrushRack")
-                            : Strings.Format("Template.Host.FieldFailed.ToothbrushRack",
+                        wholeReason ? CadTexts["Template.Host.Failed.ToothbrushRack"]
+                            : CadTexts.Format("Template.Host.FieldFailed.ToothbrushRack",
                                 FieldLabel(field!)),
                         keptVersion is null
-                            ? Strings.Text("Template.Host.FromDefaults.ToothbrushRack")
-                            : Strings.Format("Template.Host.KeptVersion", keptVersion)));
+                            ? CadTexts["Template.Host.FromDefaults.ToothbrushRack"]
+                            : CadTexts.Format("Template.Host.KeptVersion", keptVersion)));
                 }
             }
             finally

@@ -19,10 +19,8 @@ using Brinelor.Desktop.Slicing;
 using Brinelor.Desktop.Workspace;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using TorviNia.Ai.Contracts;
 using TorviNia.AiClient;
 using TorviNia.Core.Models;
-using TorviNia.Core.Projects;
 using TorviNia.Core.Templates;
 using TorviNia.Geometry;
 using TorviNia.Geometry.Templates;
@@ -30,14 +28,13 @@ using TorviNia.Geometry.Templates.TubeCap;
 using TorviNia.HostContracts;
 using TorviNia.Importing;
 using PriraFen.Core;
-using PriraFen.Core.Models;
 
 namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
     // [TEMPLATE:TUBECAP]
-    private async Task GenerateTubeCapAsync(
+    private async Task RebuildTubeCapAsync(
         IReadOnlyDictionary<string, TemplateParameterValue>? input = null, string? migration = null)
     {
         var vm = _tcapPanel;

@@ -57,7 +57,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             { Lose(reject); return; }
             D("digest");
             await YieldAsync("digest");
-            var text = await Task.Run(bytes.TryReadBookmarkSource);
+            var text = await Task.Run(() => DecodeBookmarkSvg(bytes));
             if (!Current()) { Abandon(); return; }
             // Decoding off the UI thread returns null when the bytes are not readable text.
             if (text == null)
@@ -151,6 +151,42 @@ public sealed partial class CadEditorViewModel : ObservableObject
             System.IO.InvalidDataException or ArgumentException or System.IO.IOException)
         { if (serial == _bmkImportSerial && edit == _bmkEdit)
           { _bmkImport = null; _bmkAdopt = null; vm.SetFailureStatus(ex, false); RefreshBookmarkImportState(); } }
+
+        // True while this run still owns the import: no newer import, the same edit session and
+        // the same owner (panel, project, draft generation).
+        bool Current() => serial == _bmkImportSerial && ReferenceEquals(edit, _bmkEdit) && BookmarkOwnerNow() == token;
+
+        // A superseded run releases its claim; a newer import keeps its own state.
+        void Abandon()
+        {
+            if (serial != _bmkImportSerial) return;
+            _bmkImport = null;
+            _bmkAdopt = null;
+            RefreshBookmarkImportState();
+        }
+
+        void D(string stage)
+        {
+            if (_bmkImport is not { } current || current.Serial != serial) return;
+            _bmkImport = (serial, name, "art", stage);
+            RefreshBookmarkImportState();
+        }
+
+        async Task YieldAsync(string stage) => await Task.Yield();
+
+        void Lose(Func<string> reason)
+        {
+            _bmkImport = null;
+            _bmkAdopt = null;
+            _bmkImportNote = (PpNoticeKind.Danger, () => BmkF("Design.Bookmark.Import.Rejected", name, reason()), "art");
+            RefreshBookmarkImportState();
+        }
+
+        // The user declined the unit or adoption question: the import ends with an info note.
+        void Wait()
+        {
+            if (serial == _bmkImportSerial) CancelBookmarkImport();
+        }
     }
 
     private async Task StepCableOrganizerRoutesAsync(string op)

@@ -34,12 +34,12 @@ public sealed partial class CadEditorViewModel
 
         // Current compares the captured serial, edit session, generation and owner with the live
         // ones; any mismatch means this import has been superseded.
-        bool Current() => EmbossToolImportIsCurrent(serial, edit, generation, owner);
-        void Stale() => EmbossToolImportStale(serial);
+        bool Current() => IsEmbossToolImportCurrent(edit, vm, owner, serial, generation);
+        void Stale() => MarkEmbossToolImportStale(edit, serial, name, role);
         void Stage(string stage) => SetEmbossToolImportStage(serial, name, role, stage);
         void Reject(Func<string> note) => RejectEmbossToolImport(serial, note);
         Task Step(string stage) => EmbossToolImportStepAsync(serial, stage);
-        void Cancel() => CancelEmbossToolImport(serial);
+        void Cancel() => CancelEmbossToolImport();
 
         try
         {
@@ -65,7 +65,7 @@ public sealed partial class CadEditorViewModel
             await Step("digest");
             // Decoding runs off the UI thread; a null result means the bytes are not usable text
             // and is rejected below.
-            string? source = await Task.Run(() => EmbossToolSvgSource(bytes));
+            string? source = await Task.Run(() => DecodeEmbossToolSvg(bytes));
             if (!Current())
             {
                 Stale();
@@ -88,7 +88,7 @@ public sealed partial class CadEditorViewModel
             double longSide = EmbossToolParameterResolver.N(EmbossToolValues(), "o.L");
             // A long side that is missing, NaN, infinite, zero or negative falls back to 80.
             var options = new EmbossToolSvgRoleOptions(double.IsFinite(longSide) && longSide > 0d ? longSide : 80d, null, null);
-            CookieCutterSvgRoleResult result = await Task.Run(() => EmbossToolSvgResolve(source, coreRole, options));
+            CookieCutterSvgRoleResult result = await Task.Run(() => EmbossToolParameterResolver.SvgForRole(source, coreRole, options));
             if (!Current())
             {
                 Stale();
@@ -129,7 +129,7 @@ public sealed partial class CadEditorViewModel
                 EmbossToolSvgRoleOptions chosen = unit == "fit"
                     ? options with { FitShortSide = EmbossToolFitSide(EmbossToolValues()) }
                     : options with { MillimetersPerUnit = EmbossToolParameterResolver.SvgUnitChoices.First(c => c.Item1 == unit).Item2 };
-                result = await Task.Run(() => EmbossToolSvgResolve(source, coreRole, chosen));
+                result = await Task.Run(() => EmbossToolParameterResolver.SvgForRole(source, coreRole, chosen));
                 if (!Current())
                 {
                     Stale();
@@ -144,7 +144,7 @@ public sealed partial class CadEditorViewModel
                 string dropped = string.Join(separator, described.Select(d =>
                     EmtF("Design.EmbossTool.Import.Adopt.Item", d.Item1, EmbossToolArgumentText(d.Item2))));
                 string fatal = string.Join(separator, result.Read.Fatal.Select(f => EmbossToolArgumentText(f.Message)));
-                Reject(() => EmbossToolSvgRejectText(dropped, fatal));
+                Reject(() => EmbossToolSvgRejectText(role, dropped, fatal));
                 return;
             }
 
@@ -218,4 +218,40 @@ public sealed partial class CadEditorViewModel
             }
         }
     }
+
+    private void SetEmbossToolImportStage(long serial, string name, string role, string stage)
+    {
+        if (_emtImport is not { } current || current.Serial != serial) return;
+        _emtImport = (serial, name, role, stage);
+        RefreshEmbossToolImportState();
+    }
+
+    private void RejectEmbossToolImport(long serial, Func<string> reason)
+    {
+        if (serial != _emtImportSerial) return;
+        var name = _emtImport?.Name ?? _emtAdopt?.Name ?? "";
+        var role = _emtImport?.Role ?? "art";
+        _emtImport = null;
+        _emtAdopt = null;
+        _emtImportNote = (Brinelor.Desktop.App.Controls.PpNoticeKind.Danger, () => EmtF("Design.EmbossTool.Import.Rejected", name, reason()), role);
+        RefreshEmbossToolImportState();
+    }
+
+    private async Task EmbossToolImportStepAsync(long serial, string stage)
+        => await (EmbossToolImportGateForTests?.Invoke(stage) ?? Task.CompletedTask).ConfigureAwait(true);
+
+    /// <summary>The edge count and the 60000 limit are both shown with invariant group separators.</summary>
+    private static string EmbossToolSvgTooComplexText(int edges)
+        => EmtF("Design.EmbossTool.Import.Reject.edges",
+            edges.ToString("N0", System.Globalization.CultureInfo.InvariantCulture),
+            60000.ToString("N0", System.Globalization.CultureInfo.InvariantCulture));
+
+    /// <summary>
+    /// The outer role gets its own message; with no dropped element names a generic "no elements"
+    /// text fills that slot, and the fatal clause is left out when there is no fatal text.
+    /// </summary>
+    private static string EmbossToolSvgRejectText(string role, string dropped, string fatal)
+        => EmtF(role == "outer" ? "Design.EmbossTool.Import.Reject.noContentOuter" : "Design.EmbossTool.Import.Reject.noContentArt",
+            dropped.Length > 0 ? dropped : EmtT("Design.EmbossTool.Import.Reject.noElements"),
+            fatal.Length > 0 ? EmtF("Design.EmbossTool.Import.Reject.fatal", fatal) : "");
 }

@@ -48,7 +48,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             await YieldNapkinRingImportAsync("digest");
             // Decoding runs off the UI thread; a null result means the bytes are not usable SVG
             // text.
-            string? source = await Task.Run(() => DecodeNapkinRingSvgText(bytes));
+            string? source = await Task.Run(() => DecodeNapkinRingSvg(bytes));
             if (!NapkinRingImportIsCurrent(serial, edit, owner))
             {
                 AbandonNapkinRingImport(serial);
@@ -69,7 +69,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 return;
             }
 
-            CookieCutterSvgRoleResult result = await Task.Run(() => ReadNapkinRingSvg(source));
+            CookieCutterSvgRoleResult result = await Task.Run(() => NapkinRingParameterResolver.SvgForRole(source));
             if (!NapkinRingImportIsCurrent(serial, edit, owner))
             {
                 AbandonNapkinRingImport(serial);
@@ -102,7 +102,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 _nkrAdopt = null;
                 if (unit == null)
                 {
-                    CancelNapkinRingImport(serial);
+                    CancelNapkinRingImport();
                     return;
                 }
 
@@ -113,7 +113,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     : new NapkinRingSvgOptions(null, NapkinRingFitSide(NapkinRingValues()));
                 // The file is parsed again with the chosen unit or fit side, replacing the result
                 // that asked for a unit.
-                result = await Task.Run(() => ReadNapkinRingSvg(source, chosen));
+                result = await Task.Run(() => NapkinRingParameterResolver.SvgForRole(source, chosen));
                 if (!NapkinRingImportIsCurrent(serial, edit, owner))
                 {
                     AbandonNapkinRingImport(serial);
@@ -174,7 +174,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 _nkrAdopt = null;
                 if (!adopted)
                 {
-                    CancelNapkinRingImport(serial);
+                    CancelNapkinRingImport();
                     return;
                 }
 
@@ -183,7 +183,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 // the import is cancelled rather than committed.
                 if (adoption.Key != adoptKey || adoption.Role != "inner")
                 {
-                    CancelNapkinRingImport(serial);
+                    CancelNapkinRingImport();
                     return;
                 }
             }
@@ -218,4 +218,41 @@ public sealed partial class CadEditorViewModel : ObservableObject
             }
         }
     }
+
+    /// <summary>
+    /// True while this run still owns the import: no newer import, the same edit session and the
+    /// same owner (panel, project, draft generation) as when it began.
+    /// </summary>
+    private bool NapkinRingImportIsCurrent(long serial, TemplateEditSession<CadPartSetTemplateInstance> edit, NapkinRingOwnerToken owner)
+        => serial == _nkrImportSerial && ReferenceEquals(edit, _nkrEdit) && NapkinRingOwnerNow() == owner;
+
+    /// <summary>A superseded run releases its claim; a newer import keeps its own state.</summary>
+    private void AbandonNapkinRingImport(long serial)
+    {
+        if (serial != _nkrImportSerial) return;
+        _nkrImport = null;
+        _nkrAdopt = null;
+        RefreshNapkinRingImportState();
+    }
+
+    private void SetNapkinRingImportStep(long serial, string name, string stage)
+    {
+        if (_nkrImport is not { } current || current.Generation != serial) return;
+        _nkrImport = (serial, name, current.Group, stage);
+        RefreshNapkinRingImportState();
+    }
+
+    private void RejectNapkinRingImport(long serial, Func<string> reason)
+    {
+        if (serial != _nkrImportSerial) return;
+        var name = _nkrImport?.File ?? "";
+        var group = _nkrImport?.Group ?? "art";
+        _nkrImport = null;
+        _nkrAdopt = null;
+        _nkrImportNote = (Brinelor.Desktop.App.Controls.PpNoticeKind.Danger, () => NkrF("Design.NapkinRing.Import.Rejected", name, reason()), group);
+        RefreshNapkinRingImportState();
+    }
+
+    private async Task YieldNapkinRingImportAsync(string stage)
+        => await (NapkinRingImportGateForTests?.Invoke(stage) ?? Task.CompletedTask).ConfigureAwait(true);
 }

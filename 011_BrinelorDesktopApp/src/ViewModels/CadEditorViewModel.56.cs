@@ -27,7 +27,7 @@ BookmarkView.ClearBar();
 private void NormalizeBookmarkView()
 {
 RefreshBookmarkObservation();
-SchedulePreviewRefresh(includeViewport:true);
+SchedulePreviewRefresh(true);
 }
 private void RefreshBookmarkObservation()
 {
@@ -45,14 +45,14 @@ private void SyncBookmarkObservation()
 // Observation is left untouched while an edit is active.
 if(_bmkEdit!=null)return;
 if(BookmarkObservedInstance(_session.Document)!=null)RefreshBookmarkObservation();
-else if(_bmkViewMode!="whole"||_bmkProgress!=0||BookmarkView.IsOverlay||BookmarkView.IsBar){ResetBookmarkView();SchedulePreviewRefresh(includeViewport:true);RefreshViewportDimensions();}
+else if(_bmkViewMode!="whole"||_bmkProgress!=0||BookmarkView.IsOverlay||BookmarkView.IsBar){ResetBookmarkView();SchedulePreviewRefresh(true);RefreshViewportDimensions();}
 }
 private void BookmarkShowChanged()
 {
 // Show values are copied into the prior input, so restoring that input keeps the current show
 // choices.
 var prior=_bmkPriorInput; if(prior!=null&&_bmkPanel!=null){ var values=BookmarkValues(); foreach(string key in BookmarkTemplateDefinition.ShowKeys) if(values.TryGetValue(key,out var v))prior[key]=v; }
-RefreshBookmarkObservation(); RefreshViewportDimensions(); SchedulePreviewRefresh(includeViewport:true); RefreshBookmarkPanel();
+RefreshBookmarkObservation(); RefreshViewportDimensions(); SchedulePreviewRefresh(true); RefreshBookmarkPanel();
 }
 private void RefreshBookmarkViewBlocks(TemplateSettingsViewModel vm, IReadOnlyDictionary<string,TemplateParameterValue> values,
     BookmarkEvaluation? current, bool pending, BookmarkEvaluation? source, CadPartSetTemplateInstance? shown)

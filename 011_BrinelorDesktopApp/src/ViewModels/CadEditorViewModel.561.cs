@@ -20,11 +20,11 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private async Task OpenBagClipAsync(
+    private async Task StartBagClipCoreAsync(
+        Dictionary<string, TemplateParameterValue>? initial,
         CadPartSetTemplateInstance? existing,
         string? role,
-        CancellationToken token,
-        Dictionary<string, TemplateParameterValue>? initial)
+        CancellationToken token)
     {
         if (existing is not null)
         {
@@ -192,10 +192,10 @@ public sealed partial class CadEditorViewModel : ObservableObject
         RefreshViewportDimensions();
     }
 
-    private async Task OpenBearingHousingAsync(
+    private async Task StartBearingHousingCoreAsync(
+        Dictionary<string, TemplateParameterValue>? initial,
         CadPartSetTemplateInstance? existing,
-        CancellationToken token,
-        Dictionary<string, TemplateParameterValue>? initial)
+        CancellationToken token)
     {
         if (existing is not null)
         {

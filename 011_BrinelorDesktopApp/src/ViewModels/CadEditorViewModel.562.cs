@@ -17,8 +17,10 @@ public sealed partial class CadEditorViewModel : ObservableObject
     /// returns without opening anything when the part is locked, when the same instance is already
     /// open, when the current template will not close, or when assembly mode cannot be left.
     /// </summary>
-    private async Task ShowCableOrganizerAsync(CadPartSetTemplateInstance? existing, CancellationToken token,
-        Dictionary<string, TemplateParameterValue>? initial = null)
+    private async Task StartCableOrganizerCoreAsync(
+        Dictionary<string, TemplateParameterValue>? initial,
+        CadPartSetTemplateInstance? existing,
+        CancellationToken token)
     {
         if (existing is not null)
         {
@@ -158,8 +160,10 @@ public sealed partial class CadEditorViewModel : ObservableObject
     /// Same flow as the cable organizer, for the cable winder. It differs in the preset, in the
     /// clip-id renumbering, in starting at end A, and in filling the style choices.
     /// </summary>
-    private async Task ShowCableWinderAsync(CadPartSetTemplateInstance? existing,
-        CancellationToken token, Dictionary<string, TemplateParameterValue>? initial = null)
+    private async Task StartCableWinderCoreAsync(
+        Dictionary<string, TemplateParameterValue>? initial,
+        CadPartSetTemplateInstance? existing,
+        CancellationToken token)
     {
         if (existing is not null)
         {

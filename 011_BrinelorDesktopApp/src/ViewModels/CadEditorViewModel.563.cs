@@ -33,7 +33,7 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel
 {
-    private async Task OpenDeskPlateBuilderAsync(CadPartSetTemplateInstance? existing, string? focusRole = null, Dictionary<string, TemplateParameterValue>? initialValues = null, string? preset = null, string? suitePrefix = null, CancellationToken token = default)
+    private async Task StartDeskPlateCoreAsync(string? preset, CadPartSetTemplateInstance? existing, string? focusRole, CancellationToken token, Dictionary<string, TemplateParameterValue>? initialValues = null, string? suitePrefix = null)
     {
         // Only a block reason that contains the read-only marker stops the open; other block
         // reasons still let the panel open.

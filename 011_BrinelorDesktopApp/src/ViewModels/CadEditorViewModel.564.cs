@@ -7,11 +7,11 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private async Task OpenDoorSignAsync(
-        string tab = "text",
-        CadPartSetTemplateInstance? existing = null,
-        Dictionary<string, TemplateParameterValue>? initial = null,
-        CancellationToken token = default)
+    private async Task StartDoorSignCoreAsync(
+        Dictionary<string, TemplateParameterValue>? initial,
+        CadPartSetTemplateInstance? existing,
+        string? tab,
+        CancellationToken token)
     {
         // Only a block reason containing this marker stops opening; other block reasons still let
         // the editor open.

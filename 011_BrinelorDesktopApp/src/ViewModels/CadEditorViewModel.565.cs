@@ -27,10 +27,10 @@ public sealed partial class CadEditorViewModel : ObservableObject
     /// read-only part set returns before any template session is touched, and reopening the
     /// instance already being edited is a no-op.
     /// </summary>
-    private async Task CreateEmbossToolAsync(
+    private async Task StartEmbossToolCoreAsync(
+        Dictionary<string, TemplateParameterValue>? initial,
         CadPartSetTemplateInstance? existing,
-        CancellationToken token,
-        Dictionary<string, TemplateParameterValue>? initial = null)
+        CancellationToken token)
     {
         // 编辑他人零件必须在改变模板会话前返回；不能先进入 A'。
         if (existing is not null)
@@ -41,8 +41,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             if (blocked is not null && blocked.Contains("只读", StringComparison.Ordinal))
             {
                 SetCadDisplayStatus(DesktopDisplayMessage.Raw(
-                    PartSetBlockText(blocked, "B-LOCKED-MEMBER")),
-                    persistent: false);
+                    PartSetBlockText(blocked, "B-LOCKED-MEMBER")));
                 return;
             }
         }
@@ -64,8 +63,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             {
                 SetCadDisplayStatus(DesktopDisplayMessage.Resource(
                     "Template.Host.AssemblyBusy",
-                    EmtT("Design.EmbossTool.Title")),
-                    persistent: false);
+                    EmtT("Design.EmbossTool.Title")));
                 return;
             }
             // Switching mode can still leave the editor in assembly mode, so the check is repeated
@@ -201,11 +199,11 @@ public sealed partial class CadEditorViewModel : ObservableObject
     /// Same flow as the emboss tool for a flower frog, with an optional role whose output gets
     /// focus.
     /// </summary>
-    private async Task CreateFlowerFrogAsync(
+    private async Task StartFlowerFrogCoreAsync(
+        Dictionary<string, TemplateParameterValue>? initial,
         CadPartSetTemplateInstance? existing,
-        CancellationToken token,
-        Dictionary<string, TemplateParameterValue>? initial = null,
-        string? role = null)
+        string? role,
+        CancellationToken token)
     {
         if (existing is not null)
         {
@@ -213,8 +211,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             if (blocked is not null && blocked.Contains("只读", StringComparison.Ordinal))
             {
                 SetCadDisplayStatus(DesktopDisplayMessage.Raw(
-                    PartSetBlockText(blocked, "B-LOCKED-MEMBER")),
-                    persistent: false);
+                    PartSetBlockText(blocked, "B-LOCKED-MEMBER")));
                 return;
             }
         }
@@ -238,8 +235,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             {
                 SetCadDisplayStatus(DesktopDisplayMessage.Resource(
                     "Template.Host.AssemblyBusy",
-                    CadTexts["Template.Title.FlowerFrog"]),
-                    persistent: false);
+                    CadTexts["Template.Title.FlowerFrog"]));
                 return;
             }
             SelectedEditorMode = EditorModeOptions[1];

@@ -46,11 +46,11 @@ public sealed partial class CadEditorViewModel : ObservableObject
     /// 打开圣诞吊饰模板：先经过共享的离开判定，再建编辑会话。
     /// 处于装配体编辑时先切换到单件模式；无法切换时给出提示。
     /// </summary>
-    private async Task OpenHolidayPendantIntoSessionAsync(
+    private async Task StartHolidayPendantCoreAsync(
+        Dictionary<string, TemplateParameterValue>? initial,
         CadPartSetTemplateInstance? existing,
-        string? role = null,
-        Dictionary<string, TemplateParameterValue>? initial = null,
-        CancellationToken token = default)
+        string? role,
+        CancellationToken token)
     {
         // Only a block reason that marks the part set as read-only stops the open. Any other block
         // reason lets editing continue.

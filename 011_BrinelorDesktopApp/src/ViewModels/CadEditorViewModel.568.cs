@@ -15,7 +15,6 @@ using ClipperClipType = Clipper2Lib.ClipType;
 using ClipperOffset = Clipper2Lib.ClipperOffset;
 using ClipperJoinType = Clipper2Lib.JoinType;
 using ClipperEndType = Clipper2Lib.EndType;
-using ClipperError = Clipper2Lib.ClipperError;
 using ClipperNative = Clipper2Lib.Clipper;
 using ClipperPolyTree64 = Clipper2Lib.PolyTree64;
 using ClipperPolyTreeD = Clipper2Lib.PolyTreeD;
@@ -44,10 +43,10 @@ public sealed partial class CadEditorViewModel : ObservableObject
     /// Opens the lidded-box editor for an existing instance or a new one; an early return leaves
     /// the current template and panel state untouched.
     /// </summary>
-    private async Task ApplyLiddedBoxPresetAsync(
-        CadPartSetTemplateInstance? existing,
-        string role,
+    private async Task StartLiddedBoxCoreAsync(
         Dictionary<string, TemplateParameterValue>? initial,
+        CadPartSetTemplateInstance? existing,
+        string? role,
         CancellationToken token)
     {
         // An instance whose block reason marks it read-only is not opened, and the reason is shown

@@ -12,8 +12,10 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private async Task OpenLightHookAsync(CadPartSetTemplateInstance? existing, CancellationToken token,
-        Dictionary<string, TemplateParameterValue>? initial = null)
+    private async Task StartLightHookCoreAsync(
+        Dictionary<string, TemplateParameterValue>? initial,
+        CadPartSetTemplateInstance? existing,
+        CancellationToken token)
     {
         if (existing is not null && _session.GetPartSetBlockReason(existing.InstanceId) is { } editBlocked &&
             editBlocked.Contains("只读", StringComparison.Ordinal))

@@ -12,7 +12,7 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    public async Task OpenNapkinRingAsync(CadPartSetTemplateInstance? existing, Dictionary<string, TemplateParameterValue>? initial = null, CancellationToken token = default)
+    private async Task StartNapkinRingCoreAsync(Dictionary<string, TemplateParameterValue>? initial, CadPartSetTemplateInstance? existing, CancellationToken token)
     {
         if (existing != null)
         {
@@ -165,7 +165,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         RefreshViewportDimensions();
     }
 
-    public async Task OpenPatternCoasterAsync(CadPartSetTemplateInstance? existing, Dictionary<string, TemplateParameterValue>? initial = null, string? role = null, CancellationToken token = default)
+    private async Task StartPatternCoasterCoreAsync(Dictionary<string, TemplateParameterValue>? initial, CadPartSetTemplateInstance? existing, string? role, CancellationToken token)
     {
         if (existing != null)
         {

@@ -12,10 +12,10 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private async Task OpenPenHolderAsync(
+    private async Task StartPenHolderCoreAsync(
+        Dictionary<string, TemplateParameterValue>? initial,
         CadPartSetTemplateInstance? existing,
         string? tab,
-        Dictionary<string, TemplateParameterValue>? initial,
         CancellationToken token)
     {
         // Only a block reason containing the read-only marker stops opening; other block reasons
@@ -27,8 +27,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         {
             SetCadDisplayStatus(
                 DesktopDisplayMessage.Raw(
-                    PartSetBlockText(reason, "B-LOCKED-MEMBER")),
-                failure: false);
+                    PartSetBlockText(reason, "B-LOCKED-MEMBER")));
             return;
         }
         // Reopening the instance already being edited just switches tab, keeping the live draft
@@ -55,8 +54,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 SetCadDisplayStatus(
                     DesktopDisplayMessage.Resource(
                         "Template.Host.AssemblyBusy",
-                        CadTexts["Template.Title.PenHolder"]),
-                    failure: false);
+                        CadTexts["Template.Title.PenHolder"]));
                 return;
             }
             // Switching mode may be refused or deferred, so the mode is checked again and opening

@@ -12,8 +12,8 @@ namespace Brinelor.Desktop.App.ViewModels;
 public sealed partial class CadEditorViewModel
 {
     /// <summary>新建或编辑插入灯主料模板实例。existing 为空时新建；否则恢复已保存结果进入编辑。</summary>
-    public async Task EditPlantClipAsync(CadPartSetTemplateInstance? existing, string? role = null,
-        CancellationToken token = default, Dictionary<string, TemplateParameterValue>? initial = null)
+    private async Task StartPlantClipCoreAsync(Dictionary<string, TemplateParameterValue>? initial,
+        CadPartSetTemplateInstance? existing, string? role, CancellationToken token)
     {
         if (existing != null && _session.GetPartSetBlockReason(existing.InstanceId) is string blockReason
             && blockReason.Contains("只读", StringComparison.Ordinal))

@@ -22,7 +22,7 @@ namespace Brinelor.Desktop.App.ViewModels;
 /// </summary>
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private async Task DoOpenPlanterAsync(CadPartSetTemplateInstance? existing, string? role, CancellationToken token, Dictionary<String, TemplateParameterValue>? initial)
+    private async Task StartPlanterCoreAsync(Dictionary<string, TemplateParameterValue>? initial, CadPartSetTemplateInstance? existing, string? role, CancellationToken token)
     {
         // Only a block reason that contains the read-only marker refuses the open; any other block
         // reason lets an existing part set be opened for editing.

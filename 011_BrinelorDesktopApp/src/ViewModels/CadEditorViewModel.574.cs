@@ -13,7 +13,7 @@ namespace Brinelor.Desktop.App.ViewModels;
 public sealed partial class CadEditorViewModel : ObservableObject
 {
     /// <summary>Open the sponge-rack template editor, new or for an existing part set.</summary>
-    private async Task OpenSpongeRackAsync(CadPartSetTemplateInstance? existing = null, CancellationToken token = default, Dictionary<string, TemplateParameterValue>? initial = null)
+    private async Task StartSpongeRackCoreAsync(Dictionary<string, TemplateParameterValue>? initial, CadPartSetTemplateInstance? existing, CancellationToken token)
     {
         // The lock check runs before anything else, so a blocked part leaves the active template
         // and editor state untouched.
@@ -147,7 +147,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     }
 
     /// <summary>Open the stencil template editor, new or for an existing part set.</summary>
-    private async Task OpenStencilAsync(CadPartSetTemplateInstance? existing = null, CancellationToken token = default, Dictionary<string, TemplateParameterValue>? initial = null)
+    private async Task StartStencilCoreAsync(Dictionary<string, TemplateParameterValue>? initial, CadPartSetTemplateInstance? existing, CancellationToken token)
     {
         if (existing is not null)
         {

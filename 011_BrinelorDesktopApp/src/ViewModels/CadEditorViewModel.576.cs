@@ -26,7 +26,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             var activated = await _session.TransferContentToItemAsync(ids, target.ItemId);
             _session.ActivateItem(activated);
             RefreshObjectTree();
-            SchedulePreviewRefresh(resetView: true);
+            SchedulePreviewRefresh(true);
         }
         catch (PartSetBlockedException exception) when (exception.Code == "B-FROZEN-RESTRICTION-TRANSFER")
         {
@@ -38,11 +38,11 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // engineering-restriction one is shown.
             var stage = item?.FrozenTemplate?.ManufacturingRestrictions?.Count > 0
                 ? "Cad.Status.FrozenRestrictionTransfer" : "Cad.Status.EngineeringRestrictedTransfer";
-            SetCadDisplayStatus(DesktopDisplayMessage.Resource("Cad.Status.OperationFailed", DesktopDisplayMessage.Resource(stage, itemName)), isError: true);
+            SetCadDisplayStatus(DesktopDisplayMessage.Resource("Cad.Status.OperationFailed", DesktopDisplayMessage.Resource(stage, itemName)));
         }
         catch (Exception exception) when (exception is InvalidOperationException or InvalidDataException or ArgumentException)
         {
-            SetCadDisplayStatus(DesktopDisplayMessage.Resource("Cad.Status.OperationFailed", DesktopErrorPresentation.CreateMessage(exception)), isError: false);
+            SetCadDisplayStatus(DesktopDisplayMessage.Resource("Cad.Status.OperationFailed", DesktopErrorPresentation.CreateMessage(exception)));
         }
     }
 }

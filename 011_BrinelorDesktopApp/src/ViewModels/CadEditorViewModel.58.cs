@@ -303,8 +303,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
             var samples = report.Edges.SelectMany(edge => edge.Samples).Select(point => point.Sample).ToArray();
             // Failed if any check on any sample failed, Proven only if every check on every sample
             // passed, otherwise Unknown.
-            var state = CadTexts[report.Edges.Any(edge => edge.Samples.Any(point => point.Sample.PositionState == CadSurfaceCheckState.Failed || point.Sample.TangentState == CadSurfaceCheckState.Failed || point.Sample.CurvatureState == CadSurfaceCheckState.Failed)) ? "Brep.Continuity.Failed"
-                : report.Edges.All(edge => edge.Samples.All(point => point.Sample.PositionState == CadSurfaceCheckState.Passed && point.Sample.TangentState == CadSurfaceCheckState.Passed && point.Sample.CurvatureState == CadSurfaceCheckState.Passed)) ? "Brep.Continuity.Proven" : "Brep.Continuity.Unknown"];
+            var state = CadTexts[report.Edges.Any(edge => edge.Samples.Any(point => point.Sample.PositionState == CadSurfaceCheckState.Fail || point.Sample.TangentState == CadSurfaceCheckState.Fail || point.Sample.CurvatureState == CadSurfaceCheckState.Fail)) ? "Brep.Continuity.Failed"
+                : report.Edges.All(edge => edge.Samples.All(point => point.Sample.PositionState == CadSurfaceCheckState.Pass && point.Sample.TangentState == CadSurfaceCheckState.Pass && point.Sample.CurvatureState == CadSurfaceCheckState.Pass)) ? "Brep.Continuity.Proven" : "Brep.Continuity.Unknown"];
             var summary = CadTexts.Format("Brep.Continuity.Summary",
                 report.SamplesUsed,
                 Bound(samples, sample => sample.PositionDeviationMillimeters),

@@ -332,4 +332,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 Threshold = BrepExportDeviationThreshold
             })
             : "";
+
+    private static string FormatBrepNumber(double value) => value.ToString("0.######", System.Globalization.CultureInfo.CurrentCulture);
 }

@@ -426,6 +426,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
     {
         // An absent or non-array parameter counts as 0.
         int Count(string name) => parameters?[name] is JsonArray values ? values.Count : 0;
+        // A missing number reads as blank; a non-number throws and is caught below.
+        string ocm(JsonNode? value) => value is null ? "" : FormatBrepNumber(value.GetValue<double>());
         try
         {
             return kind switch

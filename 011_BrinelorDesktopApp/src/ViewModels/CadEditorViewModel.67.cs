@@ -89,7 +89,7 @@ public sealed partial class CadEditorViewModel
         // A rebuild starts only with no draft errors while input is awaited or invalidated. It is
         // started before EndEdit and is not awaited.
         if (edit.DraftErrors.Count == 0
-            && edit.State is TemplateEditState.AwaitingInput or TemplateEditState.Invalidated)
+            && edit.State is TemplateEditState.Draft or TemplateEditState.Stale)
             _ = RebuildBushingAsync();
         edit.EndEdit();
     }
@@ -307,7 +307,7 @@ public sealed partial class CadEditorViewModel
         var candidate = _bshCandidate;
         if (candidate is null || _bshTicket is null || _bshEdit is not { } edit) return;
         // The candidate must still be the very instance the edit considers current.
-        if (!ReferenceEquals(edit.RequireCurrentResult(), candidate.Instance)) return;
+        if (!ReferenceEquals(edit.RequireCurrentResult(false), candidate.Instance)) return;
         // With no previous instance, the ticket's edit identity is kept and the version base
         // becomes this instance.
         try { CommitBushingCandidate(candidate, _bshTicket, previous: null); }
@@ -501,9 +501,9 @@ public sealed partial class CadEditorViewModel
             CloseBushing();
             if (warnOnly)
                 SetCadDisplayStatus(DesktopDisplayMessage.Raw(BshT(
-                    "Design.Bushing.Identity.UnchangedPending")), announce: true);
+                    "Design.Bushing.Identity.UnchangedPending")));
             else if (members is not null)
-                SetCadDisplayStatus(DesktopDisplayMessage.Raw(members()), announce: true);
+                SetCadDisplayStatus(DesktopDisplayMessage.Raw(members()));
         }
     }
 

@@ -326,13 +326,13 @@ public sealed partial class CadEditorViewModel : ObservableObject
         {
             text = BushingArgumentText(outputBlock.Message);
         }
-        else if (edit.State == TemplateEditState.Failed && _bshFailure is { } failure)
+        else if (edit.State == TemplateEditState.Invalid && _bshFailure is { } failure)
         {
             text = CadTexts.Format("Template.Host.OutputBlock.FailureFull",
                 CadTexts.Format("Template.Host.OutputBlock.FieldCause",
-                    TemplateFieldPlace(_bshPanel, failure.FieldId),
-                    TemplateTrimSentence(failure.Text())));
-            placeFirst = failure.FieldId is not null; // 值问题常不带地点
+                    TemplateFieldPlace(_bshPanel, failure.ParameterId),
+                    TemplateTrimSentence(failure.TitleKey())));
+            placeFirst = failure.ParameterId is not null; // 值问题常不带地点
         }
         else
         {
@@ -380,7 +380,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // A draft parse error takes priority. A build failure field is used only while the state
         // is Failed.
         var field = edit.DraftErrors.Keys.FirstOrDefault()
-            ?? (edit.State == TemplateEditState.Failed ? _bshFailure?.FieldId : null);
+            ?? (edit.State == TemplateEditState.Invalid ? _bshFailure?.ParameterId : null);
         if (field is null
             && (_bshLastEvaluation?.Errors.FirstOrDefault()
                 ?? _bshLastEvaluation?.OutputGate.FirstOrDefault()) is { } issue)
@@ -634,7 +634,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         {
             if (_bshPanel is { } panel
                 && panel.Resolution is { IsValid: true } && edit.DraftErrors.Count == 0
-                && _bshDeferredDrafts.Count == 0 && edit.State != TemplateEditState.Failed
+                && _bshDeferredDrafts.Count == 0 && edit.State != TemplateEditState.Invalid
                 && _bshLockBlock is null)
                 return true;
         }

@@ -26,6 +26,14 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private CancellationTokenSource? _bshFixCancel;
     private string? _bshFixKey;
     private int _bshProfileStamp;
+    private long _bshGeneration;
+    private BushingCandidate? _bshCandidate;
+    private TemplateBuildTicket? _bshTicket;
+    private CadDocument? _bshObservedDocument;
+    private Func<string>? _bshMembersNote;
+    private bool _bshLastStepStructural, _bshCommitting;
+    private TorviNia.Core.Models.CadVector3 _bshOrigin;
+    private DeskPlateProgress? _bshBarProgress;
 
     private async Task<bool> LeaveBushingAsync(string target)
     {

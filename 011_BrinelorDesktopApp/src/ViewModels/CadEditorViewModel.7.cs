@@ -270,12 +270,12 @@ public sealed partial class CadEditorViewModel : ObservableObject
         CancelAssemblyStepDraft();
         PauseAssembly();
         GizmoMode = WorkspaceGizmoMode.Select;
-        AssemblyAction = AssemblyActions.Single(x => x.Id == (step.Operation == CadExplosionOperation.Translate ? "translate-step" : "rotate-step"));
+        AssemblyAction = AssemblyActions.Single(x => x.Id == (step.Operation == CadExplosionOperation.Translation ? "translate-step" : "rotate-step"));
         // 继续展示数值字段，避免“缺少这些参数入口”被误认为只能拖动。
         AssemblyStepParametersOpen = true;
         // Translate steps fill X, Y and Z from the translation. Rotate steps fill them from the
         // axis origin. Fields with any other key keep their current value.
-        var p = step.Operation == CadExplosionOperation.Translate ? step.Translation : step.AxisOrigin;
+        var p = step.Operation == CadExplosionOperation.Translation ? step.Translation : step.AxisOrigin;
         foreach (var field in AssemblyValues) field.Value = field.Key switch
         {
             "X" => p.X, "Y" => p.Y, "Z" => p.Z, "AX" => step.AxisDirection.X, "AY" => step.AxisDirection.Y,

@@ -168,8 +168,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
             {
                 TemplateEditState.Building => "DeskPlate.State.Building",
                 TemplateEditState.Invalid => "Template.Host.State.Invalid",
-                TemplateEditState.Editing => c.DraftErrors.Count > 0 ? "DeskPlate.State.Uncommitted" : "DeskPlate.State.Pending",
-                TemplateEditState.Pending => "DeskPlate.State.Pending",
+                TemplateEditState.Draft => c.DraftErrors.Count > 0 ? "DeskPlate.State.Uncommitted" : "DeskPlate.State.Pending",
+                TemplateEditState.Stale => "DeskPlate.State.Pending",
                 _ => c.CanUseCurrentResult ? "DeskPlate.State.Valid" : "DeskPlate.State.Failed",
             }];
         _bshHeader.Phase = CadTexts[c.IsApplied ? "Template.Host.Phase.Editing" : "Template.Host.Phase.Preview"];

@@ -205,7 +205,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         {
             actions.Add(new(BshT(NS + "LinkAction"),
                             canLink ? new RelayCommand(() => LinkBushingRecord(captured)) : null,
-                            ns + "Link", ButtonRole: "soft", DisabledReason: reason));
+                            ns + "Link", tone: "soft", reason: reason));
         }
         else
         {
@@ -216,12 +216,12 @@ public sealed partial class CadEditorViewModel : ObservableObject
             {
                 actions.Add(new(BshT(NS + "Relink"),
                                 canLink ? new RelayCommand(() => LinkBushingRecord(captured)) : null,
-                                ns + "Relink", ButtonRole: "soft", DisabledReason: reason));
+                                ns + "Relink", tone: "soft", reason: reason));
             }
             actions.Add(new(BshT(NS + "Unlink"),
                             history is not null ? new RelayCommand(() => UnlinkBushingRecord(captured)) : null,
-                            ns + "Unlink", ButtonRole: "ghost",
-                            DisabledReason: history is null ? BshF(NS + "HistoryBroken", BushingRecordName(kind)) : string.Empty));
+                            ns + "Unlink", tone: "ghost",
+                            reason: history is null ? BshF(NS + "HistoryBroken", BushingRecordName(kind)) : string.Empty));
         }
 
         var block = BshBlock(kind + "-record");
@@ -471,12 +471,12 @@ public sealed partial class CadEditorViewModel : ObservableObject
                             _bshEdit is not null && BushingPendingInput(_bshEdit) is null
                                 ? new AsyncRelayCommand(() => AdoptBushingJ01Async(adoptProfile, adoptGrade))
                                 : null,
-                            NS + "Adopt", ButtonRole: "soft", DisabledReason: BshT(NS + "AdoptPending")));
+                            NS + "Adopt", tone: "soft", reason: BshT(NS + "AdoptPending")));
         }
         // The trial action has no guard, so it is offered in every state.
         actions.Add(new(BshT(NS + "TrialAction"),
                         new AsyncRelayCommand(ShowBushingJ01TrialAsync),
-                        NS + "Trial.Open", ButtonRole: "ghost"));
+                        NS + "Trial.Open", tone: "ghost"));
 
         var block = BshBlock("j01-readout");
         BushingFillBlock(block, lines, notices, actions);

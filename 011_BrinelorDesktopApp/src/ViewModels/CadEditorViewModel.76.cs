@@ -495,7 +495,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             return BshT(_bshAwait.HasValue ? "Design.Bushing.View.Source.Await" : "Design.Bushing.View.Source.Draft");
         if (edit.CanUseCurrentResult || edit.State == TemplateEditState.Building)
             return null;
-        if (edit.DraftErrors.Count == 0 && edit.State != TemplateEditState.Failed)
+        if (edit.DraftErrors.Count == 0 && edit.State != TemplateEditState.Invalid)
             return null;
         var committed = edit.Committed;
         if (committed is null)

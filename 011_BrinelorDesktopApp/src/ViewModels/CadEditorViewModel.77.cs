@@ -284,7 +284,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             else if (action == "detach")
             {
                 if (await DeskPlateDialog.AskAsync(CadTexts["DeskPlate.Card.DetachTitle"],
-                    CadTexts.Format("CableOrganizer.Card.DetachBody", instance.SuiteName), "detach", CadTexts["Template.Card.DetachConfirm"]) != "detach") return;
+                    CadTexts.Format("CableOrganizer.Card.DetachBody", instance.SuiteName), "detach", CadTexts["Template.Card.DetachConfirm"], []) != "detach") return;
                 // An open edit session on this instance is closed before detaching or deleting, so
                 // it does not hold a removed part set.
                 if (_clipEdit?.InstanceId == instance.InstanceId)
@@ -295,7 +295,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             else if (action == "delete")
             {
                 if (await DeskPlateDialog.AskAsync(CadTexts["CableOrganizer.Card.DeleteTitle"],
-                    CadTexts.Format("CableOrganizer.Card.DeleteBody", instance.SuiteName), "delete", CadTexts["CableOrganizer.Card.DeleteConfirm"]) != "delete") return;
+                    CadTexts.Format("CableOrganizer.Card.DeleteBody", instance.SuiteName), "delete", CadTexts["CableOrganizer.Card.DeleteConfirm"], []) != "delete") return;
                 if (_clipEdit?.InstanceId == instance.InstanceId) CloseCableOrganizer();
                 await _session.DeletePartSetAsync(instance.InstanceId);
                 ClearDesignItemSelection();
@@ -303,7 +303,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             }
             // All views are refreshed after any action, including when nothing matched.
             RefreshObjectTree();
-            SchedulePreviewRefresh(full: true);
+            SchedulePreviewRefresh(true);
             RefreshDeskPlateItemCard();
             RefreshViewportDimensions();
         }

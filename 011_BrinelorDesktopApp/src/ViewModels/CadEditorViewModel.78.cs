@@ -141,7 +141,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 ? CadTexts["DeskPlate.State.Blocked"]
                 : CableOrganizerCountPending
                     ? CadTexts["CableOrganizer.State.CountPending"]
-                    : CadTexts[edit.State switch { TemplateEditState.Building => "DeskPlate.State.Building", TemplateEditState.Invalid => "Template.Host.State.Invalid", TemplateEditState.Draft => edit.DraftErrors.Count == 0 ? "DeskPlate.State.Pending" : "DeskPlate.State.Uncommitted", TemplateEditState.BuildPending => "DeskPlate.State.Pending", _ => edit.CanUseCurrentResult ? "DeskPlate.State.Valid" : "DeskPlate.State.Failed" }];
+                    : CadTexts[edit.State switch { TemplateEditState.Building => "DeskPlate.State.Building", TemplateEditState.Invalid => "Template.Host.State.Invalid", TemplateEditState.Draft => edit.DraftErrors.Count == 0 ? "DeskPlate.State.Pending" : "DeskPlate.State.Uncommitted", TemplateEditState.Stale => "DeskPlate.State.Pending", _ => edit.CanUseCurrentResult ? "DeskPlate.State.Valid" : "DeskPlate.State.Failed" }];
         _clipHeader.Phase = CadTexts[edit.IsApplied ? "Template.Host.Phase.Editing" : "Template.Host.Phase.Preview"];
         _clipHeader.SuiteLine = CadTexts.Format("CableOrganizer.Panel.SuiteLine", _clipName, CableOrganizerRoutes.Count(values), CableOrganizerChoiceName("dmode", CableOrganizerParameterResolver.E(values, "dmode")), CableOrganizerChoiceName("entry", CableOrganizerParameterResolver.E(values, "entry")), CableOrganizerChoiceName("mount", CableOrganizerParameterResolver.E(values, "mount")));
         if (shown is null)

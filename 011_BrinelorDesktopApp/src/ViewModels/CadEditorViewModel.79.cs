@@ -212,7 +212,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         panel.RefreshResolution();
         RefreshCableOrganizerPanel();
         RefreshViewportDimensions();
-        SchedulePreviewRefresh(immediate: true);
+        SchedulePreviewRefresh(true);
     }
 
     private void SelectCableOrganizerRouteAt(Guid objectId, WorkspacePoint3 hit)

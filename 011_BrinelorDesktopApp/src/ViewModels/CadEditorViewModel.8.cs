@@ -30,7 +30,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         if (_assemblyStepDraftSource is null) return;
         // Any axis other than X or Y falls back to Z as the rotation axis.
         var a = axis switch { PpGestureAxis.X => new CadVector3(1, 0, 0), PpGestureAxis.Y => new CadVector3(0, 1, 0), _ => new CadVector3(0, 0, 1) };
-        SetAssemblyStepDraft(new(Guid.NewGuid(), AssemblyName, AssemblyStepDescription, _assemblyStepTargets, mode == PpGizmoMode.Move ? CadExplosionOperation.Translate : CadExplosionOperation.Rotate,
+        SetAssemblyStepDraft(new(Guid.NewGuid(), AssemblyName, AssemblyStepDescription, _assemblyStepTargets, mode == PpGizmoMode.Move ? CadExplosionOperation.Translation : CadExplosionOperation.Rotation,
             mode == PpGizmoMode.Move ? CreateMoveDelta(axis, primary, secondary) : CadVector3.Zero, _assemblyStepPivot, a, mode == PpGizmoMode.Rotate ? primary : 0, AssemblyStepDuration));
     }
 
@@ -72,7 +72,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         PauseAssembly();
         _assemblyEditingStepId = editingId;
         SetAssemblyStepDraft(new(_assemblyEditingStepId ?? Guid.NewGuid(), AssemblyName, AssemblyStepDescription, targets,
-            rotate ? CadExplosionOperation.Rotate : CadExplosionOperation.Translate,
+            rotate ? CadExplosionOperation.Rotation : CadExplosionOperation.Translation,
             rotate ? CadVector3.Zero : new(F("X"), F("Y"), F("Z")), rotate ? new(F("X"), F("Y"), F("Z")) : CadVector3.Zero,
             rotate ? new(F("AX"), F("AY"), F("AZ")) : new(0, 0, 1), rotate ? F("ANGLE") : 0, AssemblyStepDuration));
     }
@@ -91,7 +91,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // A new step with no effective motion is dropped instead of saved: its summed absolute
         // translation, or its absolute angle, is at most 1e-8. Edits to an existing step skip this
         // check, so an edited step may keep zero motion.
-        if (_assemblyEditingStepId is null && (step.Operation == CadExplosionOperation.Translate
+        if (_assemblyEditingStepId is null && (step.Operation == CadExplosionOperation.Translation
             ? Math.Abs(step.Translation.X) + Math.Abs(step.Translation.Y) + Math.Abs(step.Translation.Z) <= 1e-8
             : Math.Abs(step.AngleDegrees) <= 1e-8))
         { CancelAssemblyStepDraft(); return; }

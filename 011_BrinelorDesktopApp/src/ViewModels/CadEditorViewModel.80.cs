@@ -41,22 +41,22 @@ public sealed partial class CadEditorViewModel : ObservableObject
             CadTexts["CableOrganizer.View." + mode],
             "", "Viewport.ObserveMode." + (mode == "insert" ? "Insert" : mode == "section" ? "Section" : mode == "print" ? "Print" : "Assembled"),
             new RelayCommand(() => SetCableOrganizerViewMode(mode)),
-            Selected: mode == _clipViewMode)));
+            isSelected: mode == _clipViewMode)));
         chips.AddRange(CableOrganizerInsertSteps.Select(step => new DeskPlateChip(
             step + "%",
             "", "Design.CableOrganizer.View.Insert." + step,
             new RelayCommand(() => SetCableOrganizerInsertProgress(step)),
-            Selected: _clipViewMode == "insert" && _clipInsertProgress == step)));
+            isSelected: _clipViewMode == "insert" && _clipInsertProgress == step)));
         chips.Add(new DeskPlateChip(
             _clipReference > 0 ? CadTexts.Format("CableOrganizer.View.Reference", _clipReference) : CadTexts["CableOrganizer.View.ReferenceHidden"],
             "", "Viewport.ReferenceOpacity",
             new RelayCommand(CycleCableOrganizerReference),
-            Selected: _clipReference > 0));
+            isSelected: _clipReference > 0));
         chips.Add(new DeskPlateChip(
             CadTexts["CableOrganizer.View.Translucent"],
             "", "Design.CableOrganizer.View.Translucent",
             new RelayCommand(() => SetCableOrganizerTranslucent(!_clipTranslucent)),
-            Selected: _clipTranslucent));
+            isSelected: _clipTranslucent));
         block.Chips = chips;
         var instance = _clipResult ?? edit.Committed;
         var model = instance is null ? null : TorviNia.Core.Templates.CableOrganizerParameterResolver.Evaluate(instance.Parameters);

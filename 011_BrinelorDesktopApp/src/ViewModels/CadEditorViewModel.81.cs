@@ -23,6 +23,16 @@ public sealed partial class CadEditorViewModel
     private Func<string>? _windNote, _windRefusal, _windLastAppliedNote;
     private Dictionary<string, TemplateParameterValue>? _windPriorInput;
     private bool _windTailFocus;
+    private long _windGeneration;
+    private TorviNia.Core.Models.CadVector3 _windOrigin;
+    private TorviNia.Core.Models.CadDocument? _windCandidate, _windObservedDocument;
+    private TemplateBuildTicket? _windTicket;
+    private CancellationTokenSource? _windEvalCancel, _windFixCancel;
+    private string? _windEvalKey, _windFixKey;
+    private CableWinderModel? _windLastModel;
+    private (string Key, IReadOnlyList<CableWinderFix> Fixes)? _windFixes;
+    private Func<string>? _windMembersNote;
+    private bool _windCommitting;
 
     private void SetCableWinderValues(
         IReadOnlyDictionary<string, TemplateParameterValue> values)
@@ -235,6 +245,11 @@ public sealed partial class CadEditorViewModel
                 return;
             var updates = new Dictionary<string, TemplateParameterValue>(
                 StringComparer.Ordinal);
+            // An accepted switch draft joins the updates written below.
+            void Apply(IReadOnlyDictionary<string, TemplateParameterValue> draft)
+            {
+                foreach (var (key, value) in draft) updates[key] = value;
+            }
             switch (field)
             {
                 case "style" when BeginCableWinderConfirm():
@@ -243,7 +258,7 @@ public sealed partial class CadEditorViewModel
                     var change = await Task.Run(() => CableWinderParameterResolver.StyleSwitch(prior, to));
                     // Once the panel has started cancellation tracking, the dialog is never shown
                     // and the change counts as declined.
-                    var confirmed = !vm.IsCancellationTracked &&
+                    var confirmed = !CableWinderStepStale() &&
                         await AskCableWinderAsync(CadTexts.Format("CableWinder.StyleChange.Title", CableWinderChoiceName("style", to)),
                             CadTexts.Format("CableWinder.StyleChange.Body", _windName, CableWinderChoiceName("style", change.From)), "confirm", CadTexts["CableWinder.StyleChange.Confirm"], [], details: CableWinderStyleDetails(change)) == "confirm";
                     // The user may have answered after a long delay, so earlier steps are awaited
@@ -253,11 +268,11 @@ public sealed partial class CadEditorViewModel
                     {
                         // The field is restored only while the panel is not cancelling. A
                         // cancelling panel must not get its fields rewritten.
-                        if (!vm.IsCancellationTracked)
+                        if (!CableWinderStepStale())
                             await RestoreCableWinderFieldAsync(field, before);
                         return;
                     }
-                    if (vm.IsCancellationTracked) return;
+                    if (CableWinderStepStale()) return;
                     Apply(change.Draft);
                     _windNote = () => CadTexts.Format("CableWinder.StyleChanged", CableWinderChoiceName("style", change.From));
                     break;
@@ -269,12 +284,12 @@ public sealed partial class CadEditorViewModel
                     if (lengthChange.Blocked)
                     {
                         await AskCableWinderAsync(CadTexts["CableWinder.LengthChange.BlockedTitle"], CableWinderLengthBlockedBody(lengthChange), "", "", [], cancel: CadTexts["CableWinder.LengthChange.Close"], details: CableWinderLengthBlockedLines(lengthChange));
-                        if (vm.IsCancellationTracked) return;
+                        if (CableWinderStepStale()) return;
                         await RefuseCableWinderStepAsync(vm, field, before,
                             () => CadTexts.Format("CableWinder.LengthChange.Blocked", lengthChange.Diagnostics[0].Message));
                         return;
                     }
-                    if (!await RegisterCompletedAsync() || vm.IsCancellationTracked) return;
+                    if (!await RegisterCompletedAsync() || CableWinderStepStale()) return;
                     Apply(lengthChange.Draft);
                     _windNote = () => CadTexts.Format("CableWinder.LengthChanges", CableWinderLengthLineChanges(lengthChange));
                     break;
@@ -285,17 +300,17 @@ public sealed partial class CadEditorViewModel
                     to = CableWinderParameterResolver.E(values, field);
                     prior = CableWinderInputBeforeClick(values);
                     var typeChange = await Task.Run(() => CableWinderParameterResolver.ClipTypeSwitch(prior, end, to));
-                    confirmed = !vm.IsCancellationTracked &&
+                    confirmed = !CableWinderStepStale() &&
                         await AskCableWinderAsync(CadTexts.Format("CableWinder.TypeChange.Title", end, CableWinderChoiceName(field, to)),
                             CadTexts.Format("CableWinder.TypeChange.Body", _windName, end), "confirm", CadTexts["CableWinder.TypeChange.Confirm"], [], details: CableWinderTypeDetails(typeChange)) == "confirm";
                     if (!await RegisterCompletedAsync()) return;
                     if (!confirmed)
                     {
-                        if (!vm.IsCancellationTracked)
+                        if (!CableWinderStepStale())
                             await RestoreCableWinderFieldAsync(field, before);
                         return;
                     }
-                    if (vm.IsCancellationTracked) return;
+                    if (CableWinderStepStale()) return;
                     Apply(typeChange.Draft);
                     break;
                 case "A.on" or "B.on" when BeginCableWinderConfirm():
@@ -311,7 +326,7 @@ public sealed partial class CadEditorViewModel
             }
             // This runs for every field, including fields that confirmed nothing, so no panel
             // refresh or rebuild schedule runs ahead of an unfinished earlier step.
-            if (!await RegisterCompletedAsync() || vm.IsCancellationTracked) return;
+            if (!await RegisterCompletedAsync() || CableWinderStepStale()) return;
             if (updates.Count > 0) SetCableWinderValues(updates);
             // This records the new prior input. Later clicks measure their "before" from it.
             _windPriorInput = CableWinderValues();
@@ -329,6 +344,27 @@ public sealed partial class CadEditorViewModel
             label?.TrySetResult();
             edit.ReleaseStep(hold);
         }
+
+        // A step is stale once its edit or panel was replaced or the queue was reset.
+        bool CableWinderStepStale() => !ReferenceEquals(edit, _windEdit) || !ReferenceEquals(vm, _windPanel)
+            || generation != _windQueueGeneration;
+
+        // The earlier queued step and the prior rebuild are awaited once; false when the step
+        // went stale meanwhile.
+        async Task<bool> RegisterCompletedAsync()
+        {
+            if (!registered)
+            {
+                registered = true;
+                if (earlier is not null) await earlier.ConfigureAwait(true);
+                if (priorCommit is not null) await priorCommit.ConfigureAwait(true);
+            }
+            return !CableWinderStepStale();
+        }
+
+        // Switches only ask on an applied edit; before that the click is a plain edit.
+        bool BeginCableWinderConfirm() => edit.IsApplied;
+
     }
 
     private async Task RefuseCableWinderStepAsync(
@@ -416,7 +452,7 @@ public sealed partial class CadEditorViewModel
         // steps remain. Otherwise the step that is still pending will schedule the build.
         if (edit.DraftErrors.Count == 0 && _windDeferredDrafts.Count == 0 &&
             !CableWinderQueueBusy &&
-            edit.State is TemplateEditState.Idle or TemplateEditState.Ready)
+            edit.State is TemplateEditState.Draft or TemplateEditState.Stale)
         {
             if (edit.IsApplied && RestoreCommittedIfUnchanged(edit,
                 CableWinderValues(), edit.Committed?.Parameters))
@@ -478,7 +514,7 @@ public sealed partial class CadEditorViewModel
         // When editing ends, the part is rebuilt at once if the input is valid and the session is
         // settled, without waiting for the delay.
         if (edit.DraftErrors.Count == 0 && edit.State is
-            TemplateEditState.Idle or TemplateEditState.Ready)
+            TemplateEditState.Draft or TemplateEditState.Stale)
             _ = RebuildCableWinderAsync();
         edit.EndEdit();
     }

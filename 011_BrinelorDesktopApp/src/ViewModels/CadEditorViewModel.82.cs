@@ -77,7 +77,7 @@ public sealed partial class CadEditorViewModel
             // A failure from a replaced edit must not write into the panel of the current one.
             if (edit == _windEdit)
             {
-                _windPanel?.SetFailureStatus(ex, withCause: true);
+                _windPanel?.SetFailureStatus(ex, true);
             }
         }
     }
@@ -95,7 +95,7 @@ public sealed partial class CadEditorViewModel
         {
             return;
         }
-        var result = _windEdit.RequireCurrentResult();
+        var result = _windEdit.RequireCurrentResult(false);
         // Commit comes before the panel is marked applied and the edit ends, so a commit that
         // throws leaves the panel still showing an unapplied draft.
         CommitCableWinder(result, _windCandidate, _windTicket);
@@ -349,7 +349,7 @@ public sealed partial class CadEditorViewModel
         }
         catch (Exception ex) when (ex is InvalidOperationException or InvalidDataException)
         {
-            _windPanel?.SetFailureStatus(ex, withCause: false);
+            _windPanel?.SetFailureStatus(ex, false);
         }
     }
 
@@ -502,7 +502,7 @@ public sealed partial class CadEditorViewModel
         }
         catch (Exception ex) when (ex is NotSupportedException or FormatException or InvalidOperationException or ArgumentException)
         {
-            panel.SetFailureStatus(ex, withCause: false);
+            panel.SetFailureStatus(ex, false);
         }
     }
 
@@ -695,14 +695,14 @@ public sealed partial class CadEditorViewModel
             // The problem can be located only when the first error names a field.
             enterable = errors[0].Key != null;
         }
-        else if (edit.State == TemplateEditState.Failed && _windFailure is { } failure)
+        else if (edit.State == TemplateEditState.Invalid && _windFailure is { } failure)
         {
             // The field's place plus the failure's cause.
             nextStep = CadTexts.Format("Template.Host.OutputBlock.FailureFull",
                 CadTexts.Format("Template.Host.OutputBlock.FieldCause",
-                    TemplateFieldPlace(_windPanel!, failure.Field),
+                    TemplateFieldPlace(_windPanel!, failure.Issue),
                     TemplateTrimSentence(failure.Cause())));
-            enterable = failure.Field is not null;
+            enterable = failure.Issue is not null;
         }
         else
         {
@@ -724,7 +724,7 @@ public sealed partial class CadEditorViewModel
             return false;
         }
         string? firstError = edit.DraftErrors.Keys.FirstOrDefault()
-            ?? (edit.State == TemplateEditState.Failed ? _windFailure?.Field : null);
+            ?? (edit.State == TemplateEditState.Invalid ? _windFailure?.Issue : null);
         if (firstError is not null)
         {
             CableWinderLocate(firstError);

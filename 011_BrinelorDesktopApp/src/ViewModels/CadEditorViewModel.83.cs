@@ -258,7 +258,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // No banner appears when the current result is usable; a debounced edit reports building,
         // otherwise the committed version or the preview state.
         if (edit is null || edit.CanUseCurrentResult) return null;
-        if (edit.State != TemplateEditState.Debounced)
+        if (edit.State != TemplateEditState.Building)
         {
             if (edit.Committed is { } old) return CadTexts.Format(
                 "CableWinder.Dim.Banner.Committed", old.ResultVersion);

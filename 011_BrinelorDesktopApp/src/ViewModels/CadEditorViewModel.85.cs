@@ -173,7 +173,7 @@ return parts.All(i => i is not null) ? String.Join(UiTexts["Template.Host.ListSe
         OnPropertyChanged(nameof(CableWinderViewMode));
         OnPropertyChanged(nameof(CableWinderDemoProgress));
         RefreshCableWinderObservation();
-        SchedulePreviewRefresh(force: true);
+        SchedulePreviewRefresh(true);
         RefreshViewportDimensions();
     }
 
@@ -189,7 +189,7 @@ return parts.All(i => i is not null) ? String.Join(UiTexts["Template.Host.ListSe
         OnPropertyChanged(nameof(CableWinderDemoProgress));
         OnPropertyChanged(nameof(CableWinderViewMode));
         RefreshCableWinderObservation();
-        SchedulePreviewRefresh(force: true);
+        SchedulePreviewRefresh(true);
         RefreshViewportDimensions();
     }
 
@@ -211,7 +211,7 @@ return parts.All(i => i is not null) ? String.Join(UiTexts["Template.Host.ListSe
         _windTranslucent = on;
         OnPropertyChanged(nameof(IsCableWinderTranslucent));
         RefreshCableWinderObservation();
-        SchedulePreviewRefresh(force: true);
+        SchedulePreviewRefresh(true);
     }
 
     private void NormalizeCableWinderView(CadPartSetTemplateInstance shown)
@@ -224,7 +224,7 @@ return parts.All(i => i is not null) ? String.Join(UiTexts["Template.Host.ListSe
             OnPropertyChanged(nameof(CableWinderViewMode));
             OnPropertyChanged(nameof(CableWinderDemoProgress));
         }
-        SchedulePreviewRefresh(force: true);
+        SchedulePreviewRefresh(true);
     }
 
     private void ResetCableWinderView()

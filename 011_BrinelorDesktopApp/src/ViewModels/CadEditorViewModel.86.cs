@@ -337,7 +337,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             if (!receipt.Succeeded) throw receipt.ToException();
             _manualInputSignature = CurrentManualInputSignature();
             RefreshObjectTree();
-            await RefreshPreviewAsync(cancellationToken, movePointsOnly: true);
+            await RefreshPreviewAsync(cancellationToken, requestCameraFit: true);
             ready = true;
         }
         finally

@@ -313,6 +313,32 @@ public sealed partial class CadEditorViewModel
             done?.TrySetResult();
             edit.ReleaseStep(hold);
         }
+
+        // The earlier queued step and the prior rebuild are awaited once; later calls only
+        // recheck that this step is still live.
+        async Task<bool> WaitBagClipActionAsync(TaskCompletionSource? step)
+        {
+            if (step is not null && !registered)
+            {
+                registered = true;
+                if (earlier is not null) await earlier.ConfigureAwait(true);
+                if (priorCommit is not null) await priorCommit.ConfigureAwait(true);
+            }
+            return BagClipStepLive(edit, token, generation);
+        }
+
+        // A step is live while its edit and panel are current and the queue was not reset.
+        bool BagClipStepLive(TemplateEditSession<CadPartSetTemplateInstance> stepEdit, object step, long stepGeneration)
+            => ReferenceEquals(stepEdit, _bgcEdit) && ReferenceEquals(vm, _bgcPanel)
+                && stepGeneration == _bgcQueueGeneration && !BagClipQueuedStepCancelled(step);
+
+        // A queue reset (generation bump) or a closed edit withdraws the step.
+        bool BagClipQueuedStepCancelled(object step)
+            => generation != _bgcQueueGeneration || !ReferenceEquals(edit, _bgcEdit);
+
+        // Switches resolve from the input as it stood before this click, earlier queued steps included.
+        Dictionary<string, TemplateParameterValue> BagClipResolverValues(TemplateEditSession<CadPartSetTemplateInstance> stepEdit)
+            => new(before, StringComparer.Ordinal);
     }
 
     private IEnumerable<DeskPlateLine> BagClipStyleDetails(
@@ -441,7 +467,7 @@ public sealed partial class CadEditorViewModel
         // the queue is idle, and the state is Current or Stale. Otherwise the panel is just
         // refreshed.
         if (edit.DraftErrors.Count == 0 && _bgcDeferredDrafts.Count == 0 &&
-            !BagClipQueueBusy && edit.State is TemplateEditState.Current or TemplateEditState.Stale)
+            !BagClipQueueBusy && edit.State is TemplateEditState.Draft or TemplateEditState.Stale)
         {
             // When the input matches the committed parameters again, the committed result is kept
             // and no build is scheduled.

@@ -256,20 +256,20 @@ public sealed partial class CadEditorViewModel : ObservableObject
             Members = instance.Outputs.Select(o => new DeskPlateChip(
                 CookieCutterRoleName(o.Role), $"v{o.Revision ?? 1}", "Design.CookieCutter.Card.Member." + o.Role,
                 o.ItemId == item.Id ? null : new RelayCommand(() => SelectDesignItems([o.ItemId])),
-                Current: o.ItemId == item.Id)).ToArray(),
+                isSelected: o.ItemId == item.Id)).ToArray(),
             Notices = cardNotices,
             PrimaryActions = actions,
             SuiteActions =
             [
                 new(CadTexts["Design.CookieCutter.Card.Copy"],
                     CanModifyFormalDocument ? new AsyncRelayCommand(() => RunCookieCutterActionAsync("copy", instance, item.Id)) : null,
-                    "Design.CookieCutter.Card.Copy", Variant: "ghost"),
+                    "Design.CookieCutter.Card.Copy", tone: "ghost"),
                 new(CadTexts["DeskPlate.Card.Detach"],
                     CanModifyFormalDocument ? new AsyncRelayCommand(() => RunCookieCutterActionAsync("detach", instance, item.Id)) : null,
-                    "Design.CookieCutter.Card.Detach", Variant: "ghost"),
+                    "Design.CookieCutter.Card.Detach", tone: "ghost"),
                 new(CadTexts["Design.CookieCutter.Card.Delete"],
                     CanModifyFormalDocument ? new AsyncRelayCommand(() => RunCookieCutterActionAsync("delete", instance, item.Id)) : null,
-                    "Design.CookieCutter.Card.Delete", Variant: "danger"),
+                    "Design.CookieCutter.Card.Delete", tone: "danger"),
             ],
         };
     }
@@ -345,7 +345,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     }
                     if (await DeskPlateDialog.AskAsync(CadTexts["DeskPlate.Card.DetachTitle"],
                         CadTexts.Format("Design.CookieCutter.Card.DetachBody", instance.SuiteName), "detach",
-                        CadTexts["Template.Card.DetachConfirm"]) is not "detach") return;
+                        CadTexts["Template.Card.DetachConfirm"], []) is not "detach") return;
                     // Close the open editor first, so no edit session is left pointing at a set
                     // that is detached or deleted.
                     if (_ccsEdit?.InstanceId == instance.InstanceId) CloseCookieCutter();
@@ -355,7 +355,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 case "delete":
                     if (await DeskPlateDialog.AskAsync(CadTexts["Design.CookieCutter.Card.DeleteTitle"],
                         CadTexts.Format("Design.CookieCutter.Card.DeleteBody", instance.SuiteName), "suite",
-                        CadTexts["Design.CookieCutter.Card.Delete"]) is not "suite") return;
+                        CadTexts["Design.CookieCutter.Card.Delete"], []) is not "suite") return;
                     if (_ccsEdit?.InstanceId == instance.InstanceId) CloseCookieCutter();
                     await _session.DeletePartSetAsync(instance.InstanceId);
                     // The deleted items can no longer stay selected.
@@ -364,7 +364,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     break;
             }
             RefreshObjectTree();
-            SchedulePreviewRefresh(refreshFile: true);
+            SchedulePreviewRefresh(true);
             RefreshDeskPlateItemCard();
             RefreshViewportDimensions();
         }

@@ -138,7 +138,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         string pose;
         // When the recommended pose is off, or the item is not output for print, the note names
         // the pose actually used. The recommended pose is then mentioned only by name.
-        if (!UseRecommendedPrintPose || ItemOutputUse != DesktopItemOutputUse.Print)
+        if (!UseRecommendedPrintPose || ItemOutputUse != DesktopItemOutputUse.Manufacturing)
         {
             var sourceKey = SelectedCadItemPoseSource?.Source == DesktopItemPoseSource.Assembly
                 ? "Design.Item.Pose.Assembly"
@@ -184,7 +184,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             var key = fit.Fits ? "st.ok" : "st.out";
             manufacturing = CookieCutterResolve(CookieCutterParameterResolver.ResourceKey(key), CookieCutterParameterResolver.Phrase(key));
         }
-        else if (!UseRecommendedPrintPose || ItemOutputUse != DesktopItemOutputUse.Print)
+        else if (!UseRecommendedPrintPose || ItemOutputUse != DesktopItemOutputUse.Manufacturing)
         {
             manufacturing = CookieCutterResolve(CookieCutterParameterResolver.ResourceKey("st.unknown"), CookieCutterParameterResolver.Phrase("st.unknown"));
         }

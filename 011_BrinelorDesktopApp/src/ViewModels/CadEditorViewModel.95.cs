@@ -211,7 +211,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     }
 
     private bool CookieCutter2DHasContent =>
-        CookieCutter2DState is Cookie2DState.Drawing or Cookie2DState.Ready;
+        CookieCutter2DState is Cookie2DState.Stroke or Cookie2DState.Unadopted;
 
     private bool CookieCutterOutputPending => IsCookieCutterImportPending || CookieCutter2DHasContent;
 

@@ -238,7 +238,7 @@ public sealed partial class CadEditorViewModel
             {
                 var (_, dropped) = CookieCutterParameterResolver.SvgDescribe(result.Read);
                 var droppedText = string.Join(CadTexts["Design.CookieCutter.Arg.ClauseSeparator"],
-                    dropped.Select(entry => $"{entry.Key} {CadTexts["Design.CookieCutter.Import.Adopt.Dropped"]} {entry.Value}"));
+                    dropped.Select(entry => $"{entry.Element} {CadTexts["Design.CookieCutter.Import.Adopt.Dropped"]} {entry.Why}"));
                 var fatal = string.Join(CadTexts["Design.CookieCutter.Arg.ClauseSeparator"],
                     result.Read.Fatal.Select(f => CookieCutterArgumentText(f.Message)));
                 RejectCookieCutterSvgImport(() => string.IsNullOrWhiteSpace(droppedText)
@@ -315,13 +315,54 @@ public sealed partial class CadEditorViewModel
                 RefreshCookieCutterImportState();
             }
         }
+
+        // True while this run still owns the import: no newer import, same edit session, no draft
+        // edit since it began and the same project.
+        bool Stale() => serial == _ccsImportSerial && ReferenceEquals(edit, _ccsEdit)
+            && generation == _ccsDraftGeneration && project == _session.Document.ProjectId;
+
+        // A superseded run releases its claim; a newer import keeps its own state.
+        void StopCookieCutterImport()
+        {
+            if (serial != _ccsImportSerial) return;
+            _ccsImport = null;
+            _ccsAdopt = null;
+            RefreshCookieCutterImportState();
+        }
+
+        void BeginCookieCutterImportPhase(string phase)
+        {
+            if (_ccsImport is not { } current || current.Serial != serial) return;
+            _ccsImport = (serial, name, role, phase);
+            RefreshCookieCutterImportState();
+        }
+
+        async Task CookieCutterImportPhaseAsync(string phase)
+            => await (CookieCutterImportGateForTests?.Invoke(phase) ?? Task.CompletedTask).ConfigureAwait(true);
+
+        void RejectCookieCutterSvgImport(Func<string> reason)
+        {
+            _ccsImport = null;
+            _ccsAdopt = null;
+            _ccsImportNote = (PpNoticeKind.Danger, () => CadTexts.Format("Design.CookieCutter.Import.Rejected", name, reason()), role);
+            RefreshCookieCutterImportState();
+        }
+
+        // The user declined the unit or adoption question: the import ends with an info note.
+        void CookieCutterImportStopFor(string phase)
+        {
+            _ccsImport = null;
+            _ccsAdopt = null;
+            _ccsImportNote = (PpNoticeKind.Info, () => CadTexts.Format("Design.CookieCutter.Import.Cancelled", name), role);
+            RefreshCookieCutterImportState();
+        }
     }
 
     /// <summary>Ask for the length of one SVG user unit; null when cancelled.</summary>
     private async Task<double?> AskCookieCutterSvgUnitAsync(string name)
     {
         var choices = CookieCutterParameterResolver.SvgUnitChoices
-            .Select(unit => ($"unit:{unit.Value}", CadTexts["Design.CookieCutter.Import.Unit." + unit.Value], "soft"))
+            .Select(unit => ($"unit:{unit.Name}", CadTexts["Design.CookieCutter.Import.Unit." + unit.Name], "soft"))
             .ToArray();
         var picked = await AskCookieCutterAsync(
             CadTexts.Format("Design.CookieCutter.Import.UnitTitle", name),
@@ -331,8 +372,8 @@ public sealed partial class CadEditorViewModel
         // known choice, otherwise the result is null.
         if (picked is null || !picked.StartsWith("unit:", StringComparison.Ordinal)) return null;
         var unit = picked[5..];
-        var matched = CookieCutterParameterResolver.SvgUnitChoices.FirstOrDefault(u => u.Value == unit);
-        return string.IsNullOrEmpty(matched.Value) ? null : matched.Millimeters;
+        var matched = CookieCutterParameterResolver.SvgUnitChoices.FirstOrDefault(u => u.Name == unit);
+        return string.IsNullOrEmpty(matched.Name) ? null : matched.PerMm;
     }
 
     /// <summary>Visible, localized adoption accounting plus the explicit user continuation.</summary>
@@ -356,12 +397,12 @@ public sealed partial class CadEditorViewModel
         foreach (var (entry, index) in kept.Select((k, i) => (k, i)))
             plate.Add(new(CadTexts["Design.CookieCutter.Import.Adopt.Keep"],
                 CadTexts.Format("Design.CookieCutter.Import.Adopt.Item",
-                    entry.Key, CookieCutterArgumentText(entry.Value)),
+                    entry.Code, CookieCutterArgumentText(entry.Element)),
                 "Design.CookieCutter.Import.Adopt.Keep." + index));
         foreach (var (entry, index) in dropped.Select((d, i) => (d, i)))
             plate.Add(new(CadTexts["Design.CookieCutter.Import.Adopt.Drop"],
                 CadTexts.Format("Design.CookieCutter.Import.Adopt.Item",
-                    entry.Key, CookieCutterArgumentText(entry.Value)),
+                    entry.Element, CookieCutterArgumentText(entry.Why)),
                 "Design.CookieCutter.Import.Adopt.Drop." + index));
         var body = CadTexts.Format("Design.CookieCutter.Import.Adopt.Body",
             CadTexts["Design.CookieCutter.Import.Role." + role], result.Read.Loss.Count);

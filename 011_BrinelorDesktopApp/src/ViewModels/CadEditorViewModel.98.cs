@@ -42,7 +42,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             "",
             $"Design.{mode[..1].ToUpperInvariant()}{mode[1..]}.Title",
             new RelayCommand(() => this.SetCookieCutterViewMode(mode)),
-            active: this._ccsViewMode == mode)));
+            isSelected: this._ccsViewMode == mode)));
         var animating = this._ccsViewMode == "path";
         if (animating && model?.Relations.Detail is CookieCutterProcessResult)
             chips.AddRange(this.CookieCutterPathActions(stamped).Select(action => new DeskPlateChip(

@@ -64,7 +64,7 @@ public sealed partial class CadEditorViewModel
         // The draft counts as invalid only when no diagnostic result exists, the current result
         // can't be used, and there are draft errors or recovery is needed.
         var invalid = diag is null && !edit.CanUseCurrentResult
-            && (edit.DraftErrors.Count > 0 || edit.State == TemplateEditState.NeedsRecovery);
+            && (edit.DraftErrors.Count > 0 || edit.State == TemplateEditState.Invalid);
         if (!_ccsTranslucent && !invalid) return snapshot;
         // Preview triangles refer to objects by position in snapshot.Objects, so the matching
         // object ids are turned into indices first.

@@ -221,7 +221,7 @@ public sealed partial class CadEditorViewModel
                                 occurrenceId,
                                 AssemblyIncludeDescendants),
                             AssemblyAction.Id == "translate-step"
-                                ? CadExplosionOperation.Translate
+                                ? CadExplosionOperation.Translation
                                 : CadExplosionOperation.Rotate,
                             AssemblyAction.Id == "translate-step"
                                 ? RigidDelta()

@@ -126,7 +126,7 @@ public sealed partial class CadEditorViewModel
             return CreateApplicationOutputDocument();
         var selected = SelectedAssemblyPart ??
             throw new InvalidOperationException("请在装配模式中明确选择一个打印件。");
-        if (selected.Purpose != CadPartPurpose.Print)
+        if (selected.Purpose != CadPartPurpose.Printed)
             throw new InvalidOperationException("外购件和参考件不能制造输出，请选择打印件。");
         // Single throws if the occurrence or its definition is missing or duplicated, which the
         // caller sees as a failure rather than a wrong export.
@@ -205,7 +205,7 @@ public sealed partial class CadEditorViewModel
             .ToArray();
         var purpose = selected.Purpose switch
         {
-            CadPartPurpose.Print => DesktopDisplayMessage.Resource(
+            CadPartPurpose.Printed => DesktopDisplayMessage.Resource(
                 "Design.Assembly.Ui.Printed"),
             CadPartPurpose.Purchased => DesktopDisplayMessage.Resource(
                 "Design.Assembly.Ui.Purchased"),

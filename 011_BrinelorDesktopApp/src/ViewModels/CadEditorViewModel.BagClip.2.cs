@@ -338,8 +338,8 @@ namespace Brinelor.Desktop.App.ViewModels
             CadPartSetTemplateInstance instance) =>
             _bgcDiagnostic is { } d
                 ? TemplateDisplayedOutputs(
-                    instance, d.M.Members, d.S, d.R,
-                    role => d.M.Members.Count == 1
+                    instance, d.Model.Members, d.Meshes, d.Poses,
+                    role => d.Model.Members.Count == 1
                         ? _bgcName! : _bgcName! + " · " + BagClipRoleName(role))
                 : instance.Outputs;
 

@@ -155,7 +155,7 @@ public sealed partial class CadEditorViewModel
     {
         if (_bgcEdit is not { } edit) return;
         if (edit.DraftErrors.Count == 0 &&
-            edit.State is TemplateEditState.Dirty or TemplateEditState.Rebuilding)
+            edit.State is TemplateEditState.Draft or TemplateEditState.Stale)
             RebuildBagClipAsync();
         edit.EndEdit();
     }

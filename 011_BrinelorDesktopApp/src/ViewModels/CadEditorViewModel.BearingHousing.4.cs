@@ -423,12 +423,12 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 chips.AddRange(
                     BearingHousingStepStops(model.Path).Select(stop => new DeskPlateChip(
                         BearingHousingArgumentText(
-                            BearingHousingStepHead(model.Path[stop.Index].Name)
+                            BearingHousingStepHead(model.Path[stop.Step].Name)
                         ),
-                        $"{stop.Progress}%",
-                        $"Design.BearingHousing.Card.Step.{stop.Index.ToString(CultureInfo.InvariantCulture)}",
-                        new RelayCommand(() => SetBearingHousingProgress(stop.Progress)),
-                        BearingHousingTimeline.At(model.Path, _brhProgress).StepIndex == stop.Index
+                        $"{stop.Percent}%",
+                        $"Design.BearingHousing.Card.Step.{stop.Step.ToString(CultureInfo.InvariantCulture)}",
+                        new RelayCommand(() => SetBearingHousingProgress(stop.Percent)),
+                        BearingHousingTimeline.At(model.Path, _brhProgress).StepIndex == stop.Step
                     ))
                 );
         }

@@ -101,7 +101,7 @@ public sealed partial class CadEditorViewModel
                     && edit.TryRestoreCommitted()))
                     ScheduleBearingHousingBuild();
                 RefreshViewportDimensions();
-                SchedulePreviewRefresh(restoreView: true);
+                SchedulePreviewRefresh(true);
             }
             UpdateBearingHousingEligibility();
             RefreshBearingHousingPanel();
@@ -118,7 +118,7 @@ public sealed partial class CadEditorViewModel
         if (_brhDiagnostic is not null)
         { _brhDiagnostic = null; NormalizeBearingHousingView(); }
         RefreshViewportDimensions();
-        SchedulePreviewRefresh(restoreView: true);
+        SchedulePreviewRefresh(true);
     }
 
     private void BearingHousingEditEnded(object? sender, EventArgs args)

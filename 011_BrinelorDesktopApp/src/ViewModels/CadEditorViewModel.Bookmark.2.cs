@@ -278,7 +278,7 @@ public sealed partial class CadEditorViewModel
             // and no build is scheduled.
             if (!RestoreCommittedIfUnchanged(edit, BookmarkValues(), edit.Committed?.Parameters)) ScheduleBookmarkBuild();
             RefreshViewportDimensions();
-            SchedulePreviewRefresh(commitGeometryEdit: true);
+            SchedulePreviewRefresh(true);
         }
         UpdateBookmarkEligibility();
         RefreshBookmarkPanel();
@@ -295,7 +295,7 @@ public sealed partial class CadEditorViewModel
             NormalizeBookmarkView();
         }
         RefreshViewportDimensions();
-        SchedulePreviewRefresh(commitGeometryEdit: true);
+        SchedulePreviewRefresh(true);
     }
 
     // 离开页面时显式理解最后一次输入并重建，确保 Header/Preview 与交付体来自同一有效版本。

@@ -313,11 +313,11 @@ public sealed partial class CadEditorViewModel
             cause = TemplateDraftCauses(_bmkPanel, corrections);
             structural = true;
         }
-        else if (edit.State == TemplateEditState.Failed && _bmkFailure is { } failure)
+        else if (edit.State == TemplateEditState.Invalid && _bmkFailure is { } failure)
         {
             cause = CadTexts.Format("Template.Host.OutputBlock.FailureFull",
-                CadTexts.Format("Template.Host.OutputBlock.FieldCause", TemplateFieldPlace(_bmkPanel, failure.FieldKey), TemplateTrimSentence(failure.Report())));
-            structural = failure.FieldKey is not null;
+                CadTexts.Format("Template.Host.OutputBlock.FieldCause", TemplateFieldPlace(_bmkPanel, failure.Key), TemplateTrimSentence(failure.Arg())));
+            structural = failure.Key is not null;
         }
         else
         {
@@ -341,7 +341,7 @@ public sealed partial class CadEditorViewModel
         // error. When none of these gives a field, true is still returned because the item belongs
         // to the session.
         var field = edit.DraftErrors.Keys.FirstOrDefault()
-            ?? (edit.State == TemplateEditState.Failed && _bmkFailure is { } f ? f.FieldKey : null)
+            ?? (edit.State == TemplateEditState.Invalid && _bmkFailure is { } f ? f.Key : null)
             ?? (_bmkLastEvaluation?.Errors.FirstOrDefault() is { } issue ? BookmarkIssueField(issue) : null);
         if (field is not null)
         {
@@ -556,7 +556,7 @@ public sealed partial class CadEditorViewModel
             && p.Resolution is { IsValid: true }
             && edit.DraftErrors.Count == 0
             && _bmkDeferredDrafts.Count == 0
-            && edit.State != TemplateEditState.Failed
+            && edit.State != TemplateEditState.Invalid
             && !BookmarkOutputPending;
     }
 

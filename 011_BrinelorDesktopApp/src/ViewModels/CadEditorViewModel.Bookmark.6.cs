@@ -23,8 +23,8 @@ namespace Brinelor.Desktop.App.ViewModels;
 /// <summary>CAD 编辑器的书签（bookmark）模板编辑：离场判门 → 万能设置面板 → 恢复或重算。面板作为 <see cref="TemplateEditSession{TOutput}"/> 的拥有者，输出资格实时接到合成入口。</summary>
 public sealed partial class CadEditorViewModel
 {
-    private async Task BookmarkStartingAsync(CadPartSetTemplateInstance? existing,
-        Dictionary<string, TemplateParameterValue>? initial,
+    private async Task StartBookmarkCoreAsync(Dictionary<string, TemplateParameterValue>? initial,
+        CadPartSetTemplateInstance? existing,
         CancellationToken token)
     {
         if (existing is not null)

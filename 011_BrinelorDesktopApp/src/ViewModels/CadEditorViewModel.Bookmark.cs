@@ -191,6 +191,26 @@ public sealed partial class CadEditorViewModel
             done?.TrySetResult();
             edit.ReleaseStep(hold);
         }
+
+        // Waiting on the predecessors happens once per call. Later calls only recheck staleness.
+        async Task<bool> CleanBookmarkExchangeAsync()
+        {
+            if (!registered)
+            {
+                registered = true;
+                if (earlier is not null) await earlier.ConfigureAwait(true);
+                if (priorCommit is not null) await priorCommit.ConfigureAwait(true);
+            }
+            return !BookmarkStepStale();
+        }
+
+        // The step is stale once the session or panel is replaced or the queue generation moves on.
+        bool BookmarkStepStale()
+            => !ReferenceEquals(_bmkEdit, edit) || !ReferenceEquals(_bmkPanel, vm) || _bmkQueueGeneration != generation;
+
+        // The clicked field really moved from its value before the click.
+        bool BookmarkFieldChanged()
+            => !before.TryGetValue(field, out var old) || !Equals(old, values[field]);
     }
 
     private static string? BookmarkEmptySource(IReadOnlyDictionary<string, TemplateParameterValue> values, string field, string to)

@@ -236,6 +236,10 @@ public sealed partial class CadEditorViewModel : ObservableObject
             if (ReferenceEquals(_brepCancellation, cancellation)) { _brepCancellation = null; BrepBusy = false; }
             NotifyBrepEdges();
         }
+
+        // A result counts only while the source, face and both generations are still the ones queried.
+        bool StillCurrent(NativeChoice<DesktopCadBrepFaceReference> queried, long diagnosticGen, long inputGen)
+            => IsSurfaceDiagnosticCurrent(inputGen, diagnosticGen, source, queried);
     }
     [RelayCommand(CanExecute = nameof(CanClearBrepSurfaceDiagnostic))]
     private void ClearBrepSurfaceDiagnostic() => InvalidateBrepSurfaceDiagnostic();

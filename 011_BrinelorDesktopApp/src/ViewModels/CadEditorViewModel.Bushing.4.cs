@@ -112,8 +112,8 @@ public sealed partial class CadEditorViewModel
 				// even as the issue code changes.
 				actions.Add(new(locate, new AsyncRelayCommand(() => CorrectBushingIssueAsync(issue)), Unique(n == 0 ? "Design.Bushing.Issue.Locate" : "Design.Bushing.Issue.Locate." + issue.Code), Tone: "ghost"));
 				// Only fixes aimed at this issue index are listed, three at most per issue.
-				foreach (var fix in fixes.Where(f => f.Issue == n).Select(f => f.Fix).Take(3))
-					actions.Add(new(BushingFixLabel(fix), new AsyncRelayCommand(() => ApplyBushingFixAsync(fix)), Unique("Design.Bushing.Fix." + BushingFixId(fix)), Tone: "soft"));
+				foreach (var fix in fixes.Where(f => f.Index == n).Select(f => f.Fix).Take(3))
+					actions.Add(new(BushingFixLabel(fix), new AsyncRelayCommand(() => ApplyBushingFixAsync(fix)), Unique("Design.Bushing.Fix." + BushingFixId(fix)), tone: "soft"));
 			}
 			if (searching)
 				notices.Add(new(PpNoticeKind.Info, BshT("Design.Bushing.Panel.FixSearching"), "Design.Bushing.Issue.FixSearching"));
@@ -123,7 +123,7 @@ public sealed partial class CadEditorViewModel
 		// A lock message goes first and suppresses the geometry failure notice.
 		if (_bshLockBlock is { } locked)
 			notices.Insert(0, new(PpNoticeKind.Danger, BushingArgumentText(locked.Message), "Design.Bushing.Issue.Locked"));
-		else if (model is { CanComplete: true } && !pending && edit.State == TemplateEditState.Failed && _bshFailure is { } failure)
+		else if (model is { CanComplete: true } && !pending && edit.State == TemplateEditState.Invalid && _bshFailure is { } failure)
 			notices.Add(new(PpNoticeKind.Danger, CadTexts.Format("Template.Host.OutputBlock.FieldCause", TemplateFieldPlace(vm, failure.ParameterId), failure.TitleKey()), "Design.Bushing.Issue.Geometry"));
 		if (model is not null && !pending && model.OutputGate.Count > 0)
 			notices.Add(new(PpNoticeKind.Warning, BshF("Design.Bushing.Panel.OutputGate", string.Join(BshT("Design.Bushing.Arg.ClauseSeparator"), model.OutputGate.Select(BushingIssueText))), "Design.Bushing.Issue.OutputGate"));

@@ -23,8 +23,8 @@ namespace Brinelor.Desktop.App.ViewModels;
 public sealed partial class CadEditorViewModel
 {
     [SupportedOSPlatform("windows")]
-    private async Task BushingStartingAsync(CadPartSetTemplateInstance? existing,
-        Dictionary<string, TemplateParameterValue>? initial,
+    private async Task StartBushingCoreAsync(Dictionary<string, TemplateParameterValue>? initial,
+        CadPartSetTemplateInstance? existing,
         CancellationToken token)
     {
         if (existing is not null)

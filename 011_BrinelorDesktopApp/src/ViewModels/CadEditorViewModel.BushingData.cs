@@ -191,10 +191,10 @@ public sealed partial class CadEditorViewModel
         // Each stop chip jumps progress to its step's start; the chip is selected when the current
         // progress falls inside that step.
         chips.AddRange(BushingStepStops(model.Path).Select(a => new DeskPlateChip(
-            BushingArgumentText(model.Path[a.Step].Name), $"{a.Progress}%",
-            "Design.Bushing.Card.Step." + a.Step.ToString(System.Globalization.CultureInfo.InvariantCulture),
-            new CommunityToolkit.Mvvm.Input.RelayCommand(() => SetBushingProgress(a.Progress)),
-            Selected: BushingTimeline.At(model.Path, _bshProgress).StepIndex == a.Step)));
+            BushingArgumentText(model.Path[a.Index].Name), $"{a.Pct}%",
+            "Design.Bushing.Card.Step." + a.Index.ToString(System.Globalization.CultureInfo.InvariantCulture),
+            new CommunityToolkit.Mvvm.Input.RelayCommand(() => SetBushingProgress(a.Pct)),
+            Selected: BushingTimeline.At(model.Path, _bshProgress).StepIndex == a.Index)));
         return chips;
     }
 

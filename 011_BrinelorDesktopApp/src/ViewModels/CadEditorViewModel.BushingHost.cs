@@ -218,6 +218,26 @@ namespace Brinelor.Desktop.App.ViewModels
                 done?.TrySetResult();
                 edit.ReleaseStep(hold);
             }
+
+            // Waiting on the predecessors happens once per call. Later calls only recheck staleness.
+            async Task<bool> WaitBushingSettledAsync(TemplateEditSession<CadPartSetTemplateInstance> session, Task? ahead)
+            {
+                if (!registered)
+                {
+                    registered = true;
+                    if (ahead is not null) await ahead.ConfigureAwait(true);
+                    if (priorCommit is not null) await priorCommit.ConfigureAwait(true);
+                }
+                return ReferenceEquals(session, _bshEdit) && !BushingChangedSinceDispatch();
+            }
+
+            // The step is stale once the session or panel is replaced or the queue generation moves on.
+            bool BushingChangedSinceDispatch()
+                => !ReferenceEquals(_bshEdit, edit) || !ReferenceEquals(_bshPanel, vm) || _bshQueueGeneration != generation;
+
+            // The clicked field really moved from its value before the click.
+            bool BushingPartChanged()
+                => !before.TryGetValue(field, out var old) || !Equals(old, values[field]);
         }
 
         private string BushingSwitchNote(string field, string from, string to, IReadOnlyList<string> dormant)

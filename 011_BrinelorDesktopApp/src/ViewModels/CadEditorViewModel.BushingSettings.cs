@@ -428,7 +428,7 @@ public sealed partial class CadEditorViewModel
         }
         // The tree, preview and card are refreshed even when every prompt was cancelled.
         RefreshObjectTree();
-        SchedulePreviewRefresh(refitCamera: true);
+        SchedulePreviewRefresh(true);
         RefreshDeskPlateItemCard();
         return true;
     }

@@ -43,7 +43,7 @@ public sealed partial class CadEditorViewModel
         // drafts, no busy step queue, and no build already running. Otherwise the panel is only
         // refreshed.
         if (edit.DraftErrors.Count == 0 && _clipDeferredDrafts.Count == 0 && !CableOrganizerQueueBusy
-            && edit.State is TemplateEditState.Idle or TemplateEditState.Failed)
+            && edit.State is TemplateEditState.Draft or TemplateEditState.Invalid)
         {
             // If the inputs match the committed parameters again, the committed result is shown
             // with no build. Any other settled input gets a new debounced build.
@@ -85,7 +85,7 @@ public sealed partial class CadEditorViewModel
         if (edit is null) return;
         // Rebuild on edit end only when all inputs are valid and no build is running. EndEdit runs
         // in both cases.
-        if (edit.DraftErrors.Count == 0 && edit.State is TemplateEditState.Idle or TemplateEditState.Failed) _ = RebuildCableOrganizerAsync();
+        if (edit.DraftErrors.Count == 0 && edit.State is TemplateEditState.Draft or TemplateEditState.Invalid) _ = RebuildCableOrganizerAsync();
         edit.EndEdit();
     }
     private void ScheduleCableOrganizerBuild()
@@ -380,5 +380,24 @@ public sealed partial class CadEditorViewModel
         _session.TemplateOutputEligibility = null; _session.DiscardTemplateProposal(); OnPropertyChanged(nameof(IsCableOrganizerOpen));
         OnPropertyChanged(nameof(CableOrganizerSlot)); OnPropertyChanged(nameof(CanUseDocumentOutput));
         OnPropertyChanged(nameof(CanUseManufacturingOutput)); RefreshDeskPlateItemCard(); RefreshViewportDimensions(); RefreshObjectTree();
+    }
+
+    private async Task<bool> LeaveCableOrganizerAsync(string target)
+    {
+        if (_clipEdit is { CanOutput: false } edit && _clipPanel is not null)
+        {
+            var body = CadTexts.Format("Template.Host.LeaveBody", _clipName, TemplatePendingText(edit),
+                TemplateKeptText("Template.Host.Kept.CableOrganizer", edit.Committed), target);
+            var choice = await DeskPlateDialog.AskAsync(CadTexts["Template.Host.PendingTitle.CableOrganizer"], body, "continue", CadTexts["Template.Host.ContinueFix"],
+                [("discard", CadTexts.Format("Template.Host.DiscardAnd", target), "danger")]);
+            if (edit != _clipEdit)
+                return _clipEdit is null;
+            if (choice != "discard")
+                return false;
+            CloseCableOrganizer();
+            return true;
+        }
+        CloseCableOrganizer();
+        return true;
     }
 }

@@ -501,6 +501,35 @@ public sealed partial class CadEditorViewModel
             // The release is unconditional, even for a step that was never queued.
             edit.ReleaseStep(hold);
         }
+
+        // Waiting on the predecessors happens once per call. Later calls only recheck staleness.
+        async Task<bool> WaitLoggedInAsync()
+        {
+            if (!registered)
+            {
+                registered = true;
+                if (earlier is not null) await earlier.ConfigureAwait(true);
+                if (priorCommit is not null) await priorCommit.ConfigureAwait(true);
+            }
+            return !CableOrganizerQueueStale();
+        }
+
+        // The step is stale once the session or panel is replaced or the queue generation moves on.
+        bool CableOrganizerQueueStale()
+            => !ReferenceEquals(_clipEdit, edit) || !ReferenceEquals(_clipPanel, vm)
+                || _clipQueueGeneration != generation;
+
+        // The clicked field really moved from its value before the click.
+        bool CableOrganizerForegroundCurrent()
+            => !before.TryGetValue(field, out var old) || !Equals(old, values[field]);
+
+        // Every value of the option that differs from the panel's goes into the changes.
+        void CableOrganizerApplyOptionChange(IReadOnlyDictionary<string, TemplateParameterValue>? option,
+            Dictionary<string, TemplateParameterValue> changes)
+        {
+            foreach (var (key, value) in option ?? new Dictionary<string, TemplateParameterValue>())
+                if (!values.TryGetValue(key, out var current) || !Equals(current, value)) changes[key] = value;
+        }
     }
 
     private static void MarkCableOrganizerOwn(

@@ -103,7 +103,7 @@ public sealed partial class CadEditorViewModel
             }
 
             RefreshObjectTree();
-            SchedulePreviewRefresh(force: true);
+            SchedulePreviewRefresh(true);
             RefreshDeskPlateItemCard();
             RefreshViewportDimensions();
         }
@@ -306,8 +306,8 @@ public sealed partial class CadEditorViewModel
         // edit state. Evaluated with draft errors reads as uncommitted, not pending.
         var suite = _windBlocked is not null ? "DeskPlate.State.Blocked"
             : pending ? "CableWinder.State.Evaluating"
-            : _windEdit.State == TemplateEditState.Editing ? "DeskPlate.State.Building"
-            : _windEdit.State == TemplateEditState.Failed ? "Template.Host.State.Invalid"
+            : _windEdit.State == TemplateEditState.Building ? "DeskPlate.State.Building"
+            : _windEdit.State == TemplateEditState.Invalid ? "Template.Host.State.Invalid"
             : _windEdit.State == TemplateEditState.Evaluated ? (_windEdit.DraftErrors.Count > 0 ? "DeskPlate.State.Uncommitted" : "DeskPlate.State.Pending")
             : _windEdit.State == TemplateEditState.Comparing ? "DeskPlate.State.Pending"
             : _windEdit.CanUseCurrentResult ? "DeskPlate.State.Valid" : "DeskPlate.State.Failed";
@@ -395,7 +395,7 @@ public sealed partial class CadEditorViewModel
             notices.Add(new(PpNoticeKind.Info, CadTexts["CableWinder.Panel.Evaluating"], "Design.CableWinder.Issue.Evaluating"));
         // The stored geometry failure is shown only when the parameters themselves are valid but
         // the edit failed. This way it never doubles a parameter issue.
-        if (model is not null && !pending && model.IsValid && edit.State == TemplateEditState.Failed && _windFailure is { } failure)
+        if (model is not null && !pending && model.IsValid && edit.State == TemplateEditState.Invalid && _windFailure is { } failure)
             notices.Add(new(PpNoticeKind.Danger, CadTexts.Format("Template.Host.OutputBlock.FieldCause", TemplateFieldPlace(vm, failure.Issue), failure.Cause()), "Design.CableWinder.Issue.Geometry"));
         // Several dormant notes on the same field collapse into one label through Distinct.
         var dormant = model?.Notes.Where(n => n.Code == "N-WIND-DORMANT-FIELD").ToArray() ?? [];

@@ -147,7 +147,7 @@ public sealed partial class CadEditorViewModel
             var issues = CreatePrintCheckService()
                 .Check(resolvedDocument, bedSizeDeclared: !isGeneric)
                 .Issues
-                .Where(issue => !isGeneric || issue.Kind != PrintIssueKind.ExceedsBuildVolume)
+                .Where(issue => !isGeneric || issue.Kind != PrintIssueKind.OutOfBuildVolume)
                 .ToArray();
             var printCheckResult = new PrintCheckResult(issues);
             var findings = CadOutputPolicyEvaluator.Evaluate(intent, issues);
@@ -216,7 +216,7 @@ public sealed partial class CadEditorViewModel
             // issue, so overflow is counted as a warning kind here; warnings are counted by kind,
             // not by occurrence.
             if (!boundsFit)
-                warningKinds.Add(PrintIssueKind.ExceedsBuildVolume);
+                warningKinds.Add(PrintIssueKind.OutOfBuildVolume);
             var warningCount = warningKinds.Count;
             var hasBlocking = findings.Any(item => item.Severity == CadOutputFindingSeverity.Blocking);
             HasCadOutputPreviewWarning = warningCount > 0;

@@ -225,7 +225,7 @@ public sealed partial class CadEditorViewModel
         // confirming; a stale await record for an older candidate is ignored. The session and
         // output checks after the await catch a close or a history restore during the prompt.
         if (session.IsApplied && _ccsAwait is { } pending && ReferenceEquals(session.Candidate, pending.Candidate)
-            && (!await ConfirmCookieCutterMigrationAsync("edit", pending.Values) || !ReferenceEquals(session, _ccsEdit) || !session.CanOutput))
+            && (!await ConfirmCookieCutterMigrationAsync("edit", pending.Draft) || !ReferenceEquals(session, _ccsEdit) || !session.CanOutput))
         {
             return;
         }
@@ -537,14 +537,14 @@ public sealed partial class CadEditorViewModel
             message = TemplateDraftCauses(_ccsPanel, authorityPartial);
             fieldTrusted = authorityPartial[0].Key is not null;
         }
-        else if (session.State == TemplateEditState.Failed
+        else if (session.State == TemplateEditState.Invalid
             && _ccsFailure is { } failure)
         {
             message = CadTexts.Format("Template.Host.OutputBlock.FailureFull",
                 CadTexts.Format("Template.Host.OutputBlock.FieldCause",
-                    TemplateFieldPlace(_ccsPanel, failure.Field),
-                    TemplateTrimSentence(failure.Message())));
-            fieldTrusted = failure.Field is not null;
+                    TemplateFieldPlace(_ccsPanel, failure.Param),
+                    TemplateTrimSentence(failure.Build())));
+            fieldTrusted = failure.Param is not null;
         }
         else
         {
@@ -565,7 +565,7 @@ public sealed partial class CadEditorViewModel
         }
         // 优先定位首个草稿错误字段，否则定位失败所属字段。
         var field = session.DraftErrors.Keys.FirstOrDefault() ??
-            (session.State == TemplateEditState.Failed && _ccsFailure is { Field: { } failedField } ? failedField : null);
+            (session.State == TemplateEditState.Invalid && _ccsFailure is { Field: { } failedField } ? failedField : null);
         if (field is not null)
         {
             // Fire-and-forget: the 2D confirmation may prompt, and the click handler returns

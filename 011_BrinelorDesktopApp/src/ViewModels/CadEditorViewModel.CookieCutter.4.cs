@@ -81,7 +81,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 // An empty mesh would make Min/Max throw on the empty sequence, so it is skipped.
                 if (output.Mesh.Vertices.Length == 0) continue;
                 Matrix4x4 world = CookieCutterMemberMatrix(output, model, viewMode, progress, outputs) ?? Matrix4x4.Identity;
-                Vector3[] points = output.Mesh.Vertices.Select(p => Vector3.Transform(new Vector3(p.X, p.Y, p.Z), world)).ToArray();
+                Vector3[] points = output.Mesh.Vertices.Select(p => Vector3.Transform(new Vector3((float)p.Position.X, (float)p.Position.Y, (float)p.Position.Z), world)).ToArray();
                 Vector3 low = new(points.Min(p => p.X), points.Min(p => p.Y), points.Min(p => p.Z));
                 Vector3 high = new(points.Max(p => p.X), points.Max(p => p.Y), points.Max(p => p.Z));
                 string role = CookieCutterRoleName(output.Role);
@@ -260,6 +260,16 @@ public sealed partial class CadEditorViewModel : ObservableObject
             double hr = model.Spec.Stamp.Hd / 2 + 10, top = position.B + model.Spec.Stamp.Hh + 2;
             foreach (var shape in ohp(hand.Center.X - hr, hand.Center.X + hr, hand.Center.Y - hr, hand.Center.Y + hr, top, top + 25,
                 UiTexts["Design.CookieCutter.Ref.Hand"], null)) yield return shape;
+        }
+
+        // A reference box: its bottom and top rings joined by the four vertical edges.
+        static IEnumerable<(CadVector3[] Loop, bool Closed, string? ItemId, string? Tone)> ohp(
+            double x0, double x1, double y0, double y1, double z0, double z1, string? label, string? tone)
+        {
+            yield return ([new(x0, y0, z0), new(x1, y0, z0), new(x1, y1, z0), new(x0, y1, z0)], true, label, tone);
+            yield return ([new(x0, y0, z1), new(x1, y0, z1), new(x1, y1, z1), new(x0, y1, z1)], true, null, tone);
+            foreach (var (x, y) in new[] { (x0, y0), (x1, y0), (x1, y1), (x0, y1) })
+                yield return ([new(x, y, z0), new(x, y, z1)], false, null, tone);
         }
     }
 

@@ -120,11 +120,11 @@ public sealed partial class CadEditorViewModel
             block.Actions = [.. CookieCutterPathActions(s02).Select(a => new DeskPlateAction(
                 CadTexts.Format(
                     "Design.CookieCutter.Action.Label",
-                    CadTexts["Design.CookieCutter.Step." + a.LaneKey],
-                    a.Progress),
-                new RelayCommand(() => SetCookieCutterProgress(a.Progress)),
-                "Design.CookieCutter.Action." + a.LaneKey,
-                _ccsViewMode == "path" && _ccsProgress == a.Progress ? "soft" : "ghost",
+                    CadTexts["Design.CookieCutter.Step." + a.Phase],
+                    a.Percent),
+                new RelayCommand(() => SetCookieCutterProgress(a.Percent)),
+                "Design.CookieCutter.Action." + a.Phase,
+                _ccsViewMode == "path" && _ccsProgress == a.Percent ? "soft" : "ghost",
                 ""))];
             // The progress control is created once and reused, so later refreshes only update its
             // value and label.
@@ -321,7 +321,7 @@ public sealed partial class CadEditorViewModel
         {
             return;
         }
-        SchedulePreviewRefresh(forceOverlay: true);
+        SchedulePreviewRefresh(true);
         RefreshCookieCutterPanel();
     }
 

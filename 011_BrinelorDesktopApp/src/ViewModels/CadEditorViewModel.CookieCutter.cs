@@ -148,7 +148,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 ScheduleCookieCutterBuild();
             }
             RefreshViewportDimensions();
-            SchedulePreviewRefresh(refit: true);
+            SchedulePreviewRefresh(true);
         }
         UpdateCookieCutterEligibility();
         RefreshCookieCutterPanel();
@@ -165,7 +165,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             NormalizeCookieCutterView();
         }
         RefreshViewportDimensions();
-        SchedulePreviewRefresh(refit: true);
+        SchedulePreviewRefresh(true);
     }
 
     private void CookieCutterEditEnded(object? sender, EventArgs args)
@@ -443,4 +443,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
         else
             CloseCookieCutter();
     }
+
+    private void NormalizeCookieCutterView() { RefreshCookieCutterObservation(); SchedulePreviewRefresh(true); }
 }

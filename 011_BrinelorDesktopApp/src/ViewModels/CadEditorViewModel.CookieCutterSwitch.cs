@@ -228,6 +228,33 @@ public sealed partial class CadEditorViewModel
             done?.TrySetResult();
             edit.ReleaseStep(hold);
         }
+
+        // Waiting on the predecessors happens once per call. Later calls only recheck staleness.
+        async Task<bool> ReadyAfterPriorCommitAsync()
+        {
+            if (!registered)
+            {
+                registered = true;
+                if (earlier is not null) await earlier.ConfigureAwait(true);
+                if (priorCommit is not null) await priorCommit.ConfigureAwait(true);
+            }
+            return !CookieCutterStepSuperseded();
+        }
+
+        // The step is stale once the session or panel is replaced or the queue generation moves on.
+        bool CookieCutterStepSuperseded()
+            => !ReferenceEquals(_ccsEdit, edit) || !ReferenceEquals(_ccsPanel, vm) || _ccsQueueGeneration != generation;
+
+        // The clicked field really moved from its value before the click.
+        bool ApplyCookieCutterAllowed()
+            => !before.TryGetValue(field, out var old) || !Equals(old, values[field]);
+
+        // The input a switch is judged against: the last accepted input, else the fields now.
+        Dictionary<string, TemplateParameterValue> CookieCutterPriorInput(TemplateEditSession<CadPartSetTemplateInstance> session)
+            => _ccsPriorInput ?? CookieCutterValues();
+
+        DeskPlateLine CookieCutterSwitchLine(string line, int index)
+            => new(CadTexts["Design.CookieCutter.Switch.Line"], CookieCutterArgumentText(line), "Design.CookieCutter.Switch.Line." + index);
     }
 
     /// <summary>
@@ -341,7 +368,7 @@ public sealed partial class CadEditorViewModel
         if (edit.DraftErrors.Count == 0
             && _ccsDeferredDrafts.Count == 0
             && !CookieCutterQueueBusy
-            && edit.State is TemplateEditState.Idle or TemplateEditState.Stale)
+            && edit.State is TemplateEditState.Draft or TemplateEditState.Stale)
         {
             if (edit.IsApplied)
             {

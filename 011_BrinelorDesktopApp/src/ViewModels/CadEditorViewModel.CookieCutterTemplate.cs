@@ -17,10 +17,10 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel
 {
-    private async Task StartCookieCutterAsync(
+    private async Task StartCookieCutterCoreAsync(
+        Dictionary<string, TemplateParameterValue>? initial,
         CadPartSetTemplateInstance? existing,
         string? role,
-        Dictionary<string, TemplateParameterValue>? initial,
         CancellationToken token)
     {
         if (existing is not null)

@@ -1,6 +1,5 @@
 using Avalonia.Controls;
 using TorviNia.Core.Ai;
-using TorviNia.Core.Placement;
 using TorviNia.Core.Templates;
 
 namespace Brinelor.Desktop.App.ViewModels;
@@ -12,7 +11,7 @@ public sealed partial class CadEditorViewModel
     /// editing or discards, in which case the host body is closed. Returns <c>false</c> when the user keeps
     /// editing (nothing is closed). The <paramref name="target"/> is passed along to the prompt.
     /// </summary>
-    private async Task<bool> LeaveTemplateAsync(CadAssemblyTemplate? target = null)
+    private async Task<bool> LeaveActiveTemplateAsync(string target)
     {
         // The unified pattern editor's edits live in a draft: leaving the host body first offers
         // to keep editing or discard it.

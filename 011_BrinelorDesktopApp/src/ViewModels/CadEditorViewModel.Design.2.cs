@@ -165,15 +165,15 @@ public sealed partial class CadEditorViewModel : ObservableObject
             [
                 new DeskPlateAction(CadTexts["Design.SvgImport.AddCircle"],
                     new RelayCommand(() => AddPlainSvgShape("circle")),
-                    "Design.SvgImport.AddCircle", Variant: "ghost"),
+                    "Design.SvgImport.AddCircle", tone: "ghost"),
                 new DeskPlateAction(CadTexts["Design.SvgImport.AddRect"],
                     new RelayCommand(() => AddPlainSvgShape("rect")),
-                    "Design.SvgImport.AddRect", Variant: "ghost"),
+                    "Design.SvgImport.AddRect", tone: "ghost"),
                 new DeskPlateAction(CadTexts["Design.SvgImport.Apply"],
-                    new AsyncRelayCommand(ApplyPlainSvgAsync), "Design.SvgImport.Apply", Variant: "primary"),
+                    new AsyncRelayCommand(ApplyPlainSvgAsync), "Design.SvgImport.Apply", tone: "primary"),
                 new DeskPlateAction(CadTexts["Design.SvgImport.Cancel"],
                     new RelayCommand(() => { ClosePlainSvgEditor(); RefreshPlainSvgEditor(); }),
-                    "Design.SvgImport.Cancel", Variant: "ghost")
+                    "Design.SvgImport.Cancel", tone: "ghost")
             ];
         }
         // Resources and entry actions are cleared whether or not a draft exists; only the draft

@@ -33,7 +33,7 @@ public sealed partial class CadEditorViewModel
         }
         finally { _selectingAssembly = false; }
         RefreshObjectTree();
-        SchedulePreviewRefresh(reset: false);
+        SchedulePreviewRefresh(false);
     }
 
     private void SelectAssemblyObject(
@@ -213,7 +213,7 @@ public sealed partial class CadEditorViewModel
             // summed absolute components must exceed 1e-8, for a rotation the angle must; a click
             // without motion cancels the draft instead of adding an empty step.
             if (_assemblyStepDraft is { } delta
-                && (delta.Operation == CadExplosionOperation.Translate
+                && (delta.Operation == CadExplosionOperation.Translation
                     ? Math.Abs(delta.Translation.X) + Math.Abs(delta.Translation.Y) + Math.Abs(delta.Translation.Z) > 1e-8
                     : Math.Abs(delta.AngleDegrees) > 1e-8))
                 ConfirmAssemblyStepDraft();
@@ -235,7 +235,7 @@ public sealed partial class CadEditorViewModel
         {
             RunAssemblyEdit(() => _session.UpdateAssemblyPlacement(_ => result), resetPreview: false);
         }
-        SchedulePreviewRefresh(reset: false);
+        SchedulePreviewRefresh(false);
         NotifyStateProperties();
     }
 
@@ -255,7 +255,7 @@ public sealed partial class CadEditorViewModel
         _assemblyGestureSource = null;
         _assemblyGestureResult = null;
         _isGizmoTransformActive = false;
-        SchedulePreviewRefresh(reset: false);
+        SchedulePreviewRefresh(false);
         NotifyStateProperties();
     }
 

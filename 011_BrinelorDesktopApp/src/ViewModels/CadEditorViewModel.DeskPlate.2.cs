@@ -60,8 +60,8 @@ public sealed partial class CadEditorViewModel
         // never confirmed.
         if (!edit.CanUseCurrentResult) await RebuildPhotoPlaqueAsync(null, null);
         if (!ReferenceEquals(edit, _plqEdit) || _plqAwait is not { } wait ||
-            !ReferenceEquals(edit.Candidate, wait.Instance)) return;
-        await ConfirmPhotoPlaqueMigrationAsync("edit", wait.Draft);
+            !ReferenceEquals(edit.Candidate, wait.Committed)) return;
+        await ConfirmPhotoPlaqueMigrationAsync("edit", wait.Values);
     }
 
     /// <summary>

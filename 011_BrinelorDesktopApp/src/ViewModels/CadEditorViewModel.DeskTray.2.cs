@@ -28,7 +28,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // stale, so it is dropped.
         if (!ReferenceEquals(edit, _trayEdit) ||
             !ReferenceEquals(vm, _trayPanel) ||
-            !(_trayFontRequests.TryGetValue(slot, out var active) && active.Request == request) ||
+            !(_trayFontRequests.TryGetValue(slot, out var active) && active.Item1 == request) ||
             !ReferenceEquals(face, slot == "flFont"
                 ? _trayFloorFace
                 : _trayFrontFace))
@@ -591,7 +591,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             return;
         // Pending font lookups are awaited so that their values are part of the final build.
         if (_trayFontRequests.Count > 0)
-            await Task.WhenAll(_trayFontRequests.Values.Select(p => p.Task));
+            await Task.WhenAll(_trayFontRequests.Values.Select(p => p.Item2));
         if (!ReferenceEquals(edit, _trayEdit) || !ReferenceEquals(vm, _trayPanel))
             return;
         if (edit.DraftErrors.Count > 0)

@@ -15,10 +15,10 @@ public partial class CadEditorViewModel
     /// Opens the desk tray editor for a saved set, or for a new one when existing is null, and
     /// reuses the open panel when the same set is asked for again.
     /// </summary>
-    private async Task OpenDeskTrayAsync(
+    private async Task StartDeskTrayCoreAsync(
+        Dictionary<string, TemplateParameterValue>? initial,
         CadPartSetTemplateInstance? existing,
         string? tab,
-        Dictionary<string, TemplateParameterValue>? initial,
         CancellationToken token)
     {
         // Only a block reason containing the read-only marker stops the open here; any other block

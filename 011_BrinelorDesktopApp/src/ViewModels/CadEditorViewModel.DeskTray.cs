@@ -538,4 +538,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         var serial = ++_trayFontRequestSeed;
         _trayFontRequests[id] = (serial, ApplyDeskTrayFontAsync(id, face, vm, edit, serial));
     }
+
+    // An edit is cancelled once the desk tray session that started it is closed or replaced.
+    private bool CancelPendingEdit(TemplateEditSession<CadPartSetTemplateInstance> edit) => !ReferenceEquals(edit, _trayEdit);
 }

@@ -15,10 +15,16 @@ public partial class CadEditorViewModel
     /// Device stand counterpart of the desk tray open, with the focus set on one output role
     /// instead of a tab.
     /// </summary>
-    private async Task OpenDeviceStandAsync(
+    public Task StartDeviceStandAsync(string preset, CancellationToken token = default) =>
+        StartDeviceStandCoreAsync(DeviceStandTemplateDefinition.CreatePreset(preset), null, null, token);
+
+    public Task EditDeviceStandAsync(CadPartSetTemplateInstance instance, string? role = null, CancellationToken token = default) =>
+        StartDeviceStandCoreAsync(null, instance, role, token);
+
+    private async Task StartDeviceStandCoreAsync(
+        Dictionary<string, TemplateParameterValue>? initial,
         CadPartSetTemplateInstance? existing,
         string? role,
-        Dictionary<string, TemplateParameterValue>? initial,
         CancellationToken token)
     {
         // Only a read-only block reason stops the open; other block reasons still let the editor

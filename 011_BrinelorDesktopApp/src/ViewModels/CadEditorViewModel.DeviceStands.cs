@@ -51,8 +51,8 @@ public sealed partial class CadEditorViewModel
                     CadTexts["DeviceStand.Card.DeleteSuite"])
                 : await DeskPlateDialog.AskAsync(CadTexts["DeviceStand.Card.DeleteMemberTitle"],
                     CadTexts.Format("DeviceStand.Card.DeleteMemberBody", suite.SuiteName), "keep", CadTexts["DeskPlate.Card.Keep"],
-                    ("suite", CadTexts["DeviceStand.Card.DeleteSuite"], "danger"),
-                    ("detach", CadTexts["DeviceStand.Card.DetachEllipsis"], "soft"));
+                    [("suite", CadTexts["DeviceStand.Card.DeleteSuite"], "danger"),
+                    ("detach", CadTexts["DeviceStand.Card.DetachEllipsis"], "soft")]);
             try
             {
                 if (decision == "suite")
@@ -78,7 +78,7 @@ public sealed partial class CadEditorViewModel
         }
         // The tree, preview and card refresh once after all suites, not once per suite.
         RefreshObjectTree();
-        SchedulePreviewRefresh(immediate: true);
+        SchedulePreviewRefresh(true);
         RefreshDeskPlateItemCard();
         return true;
     }

@@ -21,7 +21,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         var edit = _doorEdit; if (edit == null) return;
         // A rebuild is started only when the draft has no field errors and the last build failed
         // or was superseded; otherwise the existing result is kept as it is.
-        if (edit.DraftErrors.Count == 0 && (edit.State == TemplateEditState.Failed || edit.State == TemplateEditState.Superseded))
+        if (edit.DraftErrors.Count == 0 && (edit.State == TemplateEditState.Invalid || edit.State == TemplateEditState.Superseded))
             _ = RebuildDoorSignAsync();
         edit.EndEdit();
     }

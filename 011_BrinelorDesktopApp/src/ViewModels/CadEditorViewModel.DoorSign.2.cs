@@ -254,9 +254,9 @@ public sealed partial class CadEditorViewModel : ObservableObject
             if (auto is null) { return true; }
             // The pitch spans both sides, so it is twice the solved offset. For example, an mx of
             // 35 gives a pitchX of 70.
-            updates["pitchX"] = new TorviNia.Core.Templates.TemplateNumberValue(2 * auto.Value.mx);
-            if (four) { updates["pitchY"] = new TorviNia.Core.Templates.TemplateNumberValue(2 * auto.Value.my); }
-            _doorNote = () => CadTexts.Format("DoorSign.Rules.HoleChanged", TorviNia.Core.Templates.DoorSignParameterResolver.F(2 * auto.Value.mx), four ? CadTexts.Format("DoorSign.Rules.VerticalChange", TorviNia.Core.Templates.DoorSignParameterResolver.F(2 * auto.Value.my)) : "");
+            updates["pitchX"] = new TorviNia.Core.Templates.TemplateNumberValue(2 * auto.Value.X);
+            if (four) { updates["pitchY"] = new TorviNia.Core.Templates.TemplateNumberValue(2 * auto.Value.Y); }
+            _doorNote = () => CadTexts.Format("DoorSign.Rules.HoleChanged", TorviNia.Core.Templates.DoorSignParameterResolver.F(2 * auto.Value.X), four ? CadTexts.Format("DoorSign.Rules.VerticalChange", TorviNia.Core.Templates.DoorSignParameterResolver.F(2 * auto.Value.Y)) : "");
             return true;
         }
         var px = TorviNia.Core.Templates.DoorSignParameterResolver.N(values, "pitchX");
@@ -269,14 +269,14 @@ public sealed partial class CadEditorViewModel : ObservableObject
         var inverse = TorviNia.Geometry.Templates.DoorSign.DoorSignGeometry.ReverseMargins(outline, four, radius, px, py);
         // These are margins worked back from the fixed pitch, so that switching to automatic
         // placement could keep the holes where they are.
-        var mx = inverse.mx;
-        var my = inverse.my;
+        var mx = inverse.X;
+        var my = inverse.Y;
         // The reverse margins are offered only when both lie between max(2, hole margin) and 20,
         // give or take the tolerance, and solving forward from them gives back the current pitch.
         // For example, with a hole margin of 3 and mx 2.5, the lower bound 3 fails.
         var keepable = mx >= Math.Max(2, edge) - SplitCollarAxisRotationTolerance && mx <= 20 && (!four || my >= Math.Max(2, edge) - SplitCollarAxisRotationTolerance && my <= 20) && SameDoorSignPitch(TorviNia.Geometry.Templates.DoorSign.DoorSignGeometry.SolveAuto(outline, four, radius, mx, four ? my : 0, edge), px, py);
         var options = new List<(string, string, string)>();
-        if (derived is { } automatic) { options.Add(("derived", CadTexts.Format("DoorSign.Rules.UseDerived", TorviNia.Core.Templates.DoorSignParameterResolver.F(px), TorviNia.Core.Templates.DoorSignParameterResolver.F(2 * automatic.mx), four ? CadTexts.Format("DoorSign.Rules.VerticalChange", TorviNia.Core.Templates.DoorSignParameterResolver.F(py), TorviNia.Core.Templates.DoorSignParameterResolver.F(2 * automatic.my)) : ""), "soft")); }
+        if (derived is { } automatic) { options.Add(("derived", CadTexts.Format("DoorSign.Rules.UseDerived", TorviNia.Core.Templates.DoorSignParameterResolver.F(px), TorviNia.Core.Templates.DoorSignParameterResolver.F(2 * automatic.X), four ? CadTexts.Format("DoorSign.Rules.VerticalChange", TorviNia.Core.Templates.DoorSignParameterResolver.F(py), TorviNia.Core.Templates.DoorSignParameterResolver.F(2 * automatic.Y)) : ""), "soft")); }
         else { options.Add(("derived", CadTexts["DoorSign.Rules.SwitchAnyway"], "soft")); }
         var lines = new List<DeskPlateLine>
         {

@@ -129,7 +129,7 @@ public sealed partial class CadEditorViewModel
         if (targetItems.Length > 0 && targetItems.All(id => _session.Items.Any(i => i.Id == id))) SelectDesignItems(targetItems);
         else ClearDesignItemSelection();
         RefreshObjectTree();
-        SchedulePreviewRefresh(updateDimensions: true);
+        SchedulePreviewRefresh(true);
     }
     private static ViewportDimensionGroupOption[] DoorSignDimensionGroups => DimensionGroups("doorsign",
         ("auto", "Template.Dim.Group.Auto"), ("main", "Template.Dim.Group.Main"), ("mount", "Template.Dim.Group.Mount"), ("deco", "Template.Dim.Group.Deco"), ("thickness", "Template.Dim.Group.Thickness"));
@@ -375,7 +375,7 @@ public sealed partial class CadEditorViewModel
             }
             // Runs only when the action got this far; the declined dialogs return earlier.
             RefreshObjectTree();
-            SchedulePreviewRefresh(updateDimensions: true);
+            SchedulePreviewRefresh(true);
             RefreshDeskPlateItemCard();
             RefreshViewportDimensions();
         }

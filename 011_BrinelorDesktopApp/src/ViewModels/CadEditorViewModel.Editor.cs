@@ -93,10 +93,10 @@ public sealed partial class CadEditorViewModel : ObservableObject
             : _ccsAwait is not null ? "Design.CookieCutter.State.AwaitMigration"
             : edit.State switch
             {
-                TemplateEditState.EditingDraft => "DeskPlate.State.Building",
-                TemplateEditState.NeedsUserFix => "Template.Host.State.Invalid",
-                TemplateEditState.NoValidResult => edit.DraftErrors.Count > 0 ? "DeskPlate.State.Uncommitted" : "DeskPlate.State.Pending",
-                TemplateEditState.Saved => "DeskPlate.State.Pending",
+                TemplateEditState.Building => "DeskPlate.State.Building",
+                TemplateEditState.Invalid => "Template.Host.State.Invalid",
+                TemplateEditState.Draft => edit.DraftErrors.Count > 0 ? "DeskPlate.State.Uncommitted" : "DeskPlate.State.Pending",
+                TemplateEditState.Stale => "DeskPlate.State.Pending",
                 _ => edit.CanUseCurrentResult ? "DeskPlate.State.Valid" : "DeskPlate.State.Failed",
             };
         var stateText = CadTexts[state];
@@ -319,5 +319,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // Fixes without an Ask apply at once. Asked fixes reach this only after a confirmed,
         // unchanged state.
         CorrectCookieCutter(action);
+
+        static string ohu(double? value) => value is { } v ? CookieCutterParameterResolver.R(v, 3) : "—";
     }
 }

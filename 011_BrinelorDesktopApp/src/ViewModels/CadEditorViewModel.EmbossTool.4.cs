@@ -45,7 +45,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // A stop chip is highlighted only in path view and when the current reading's phase
             // matches that stop.
             chips.AddRange(stops.Select((s, i) => new DeskPlateChip(EmbossToolPhaseName(s.Phase),
-                $"{s.Percent.ToString(CultureInfo.InvariantCulture)}%", $"Design.EmbossTool.Step.{s.Phase}", new RelayCommand(() => SetEmbossToolProgress(s.Percent)), _emtViewMode == "path" && at?.Phase == s.Phase)));
+                $"{s.PercentBasis.ToString(CultureInfo.InvariantCulture)}%", $"Design.EmbossTool.Step.{s.Phase}", new RelayCommand(() => SetEmbossToolProgress(s.PercentBasis)), _emtViewMode == "path" && at?.Phase == s.Phase)));
             block.Chips = chips;
             List<DeskPlateLine> lines = [
                 new(EmtT("Design.EmbossTool.Path.Overview"), EmbossToolArgumentText(source.ProcText()), "Design.EmbossTool.Path.Overview"),

@@ -11,7 +11,7 @@ using TorviNia.HostContracts;
 namespace Brinelor.Desktop.App.ViewModels;
 public sealed partial class CadEditorViewModel
 {
-	private async Task ConfirmEmbossToolAsync(IReadOnlyDictionary<string, TemplateParameterValue>? input = null, string? migration = null)
+	private async Task RebuildEmbossToolAsync(IReadOnlyDictionary<string, TemplateParameterValue>? input = null, string? migration = null)
 	{
 		var vm = _emtPanel; var edit = _emtEdit;
 		if (vm == null || edit == null || edit.DraftErrors.Count != 0 || _emtConfirming) return;
@@ -55,7 +55,7 @@ public sealed partial class CadEditorViewModel
 			var currentOwner = CadProjectOwner;
 			// A project reload or revision change during evaluation makes this result unusable;
 			// the build is retried against the reloaded project.
-			if (projectOwner.ProjectId != currentOwner.ProjectId || projectOwner.ProjectRevision != currentOwner.ProjectRevision)
+			if (projectOwner.Project != currentOwner.Project || projectOwner.Generation != currentOwner.Generation)
 			{
 				RetryEmbossToolAfterReload(edit, ticket);
 				return;
@@ -131,8 +131,8 @@ public sealed partial class CadEditorViewModel
 				Device = device,
 				Result = model,
 				TextOutlines = text?.Outlines,
-				PatternSources = source.Patterns,
-				ImageSources = source.Images
+				PatternSources = source.Svg,
+				ImageSources = source.Trace
 			};
 			// Checked before handing work to the pool so a cancelled build skips generation
 			// entirely.
@@ -152,7 +152,7 @@ public sealed partial class CadEditorViewModel
 				throw new TemplateHostFailureException(null, "Template.Host.ProjectChangedDuringBuild");
 			// Re-read because placement and preparation awaited again after the first owner check.
 			currentOwner = CadProjectOwner;
-			if (projectOwner.ProjectId != currentOwner.ProjectId || projectOwner.ProjectRevision != currentOwner.ProjectRevision)
+			if (projectOwner.Project != currentOwner.Project || projectOwner.Generation != currentOwner.Generation)
 			{
 				RetryEmbossToolAfterReload(edit, ticket);
 				return;
@@ -239,8 +239,8 @@ public sealed partial class CadEditorViewModel
 					: $"{_emtKeyPrefix}Host.KeptMember{(_emtEdit.IsApplied ? "Whole" : "Draft")}.v{kv}")
 				: $"{_emtKeyPrefix}Host.NothingToKeep"));
 			// A switch that just lost this build says what is still there to confirm, only while this build is the one it restaged.
-			if (_emtSwitchDraftNote is { } switchDraft && switchDraft.Source == CadTemplateInstance.Hash(values))
-				vm.AppendLocalizedStatus(switchDraft.KeepNote);
+			if (_emtSwitchDraftNote is { } switchDraft && switchDraft.Hash == CadTemplateInstance.Hash(values))
+				vm.AppendLocalizedStatus(switchDraft.Note);
 		}
 		finally {
 			// A newer build on the same edit keeps the busy flag set; only the latest clears it.

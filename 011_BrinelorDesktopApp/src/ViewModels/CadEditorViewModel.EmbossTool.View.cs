@@ -415,7 +415,7 @@ public sealed partial class CadEditorViewModel
         // being shown.
         var emphasized = _emtTranslucent || (displayed == null && edit != null
             && !edit.CanUseCurrentResult
-            && (edit.DraftErrors.Count > 0 || edit.State == TemplateEditState.Failed));
+            && (edit.DraftErrors.Count > 0 || edit.State == TemplateEditState.Invalid));
         if (!emphasized) return snapshot;
         // Preview triangles refer to objects by index, so the matching object indices are
         // collected first.
@@ -429,5 +429,72 @@ public sealed partial class CadEditorViewModel
             PreviewTriangles = snapshot.PreviewTriangles.Select(t => indices.Contains(t.ObjectIndex)
                 ? t with { Opacity = 0.40, BaseColorHex = t.BaseColorHex ?? "#9AA6B4" } : t).ToArray()
         };
+    }
+
+    /// <summary>
+    /// While editing, the edited part set (or the last result); otherwise the emboss tool part set
+    /// that holds every selected item.
+    /// </summary>
+    private CadPartSetTemplateInstance? EmbossToolObservedInstance(CadDocument document)
+    {
+        var edit = _emtEdit;
+        if (edit is not null)
+        {
+            return Brinelor.Desktop.Cad.CadDesignSession.LocatePartSets(document)
+                       .FirstOrDefault(x => x.Instance.InstanceId == edit.InstanceId)?.Instance
+                   ?? _emtResult;
+        }
+        if (_selectedDesignItemIds.Length == 0)
+            return null;
+        var selected = _selectedDesignItemIds;
+        var instance = Brinelor.Desktop.Cad.CadDesignSession.LocatePartSets(document)
+            .FirstOrDefault(x => x.Instance.TemplateId == "craft.emboss-tool" &&
+                                 x.Instance.Outputs.Any(o => o.ItemId == selected[0]))?.Instance;
+        if (instance is null || !selected.All(id => instance.Outputs.Any(o => o.ItemId == id)))
+            return null;
+        return instance;
+    }
+
+    /// <summary>
+    /// A pending diagnostic or the last drawable model during an edit comes first, then the saved
+    /// model (cache only).
+    /// </summary>
+    private EmbossToolEvaluation? EmbossToolDisplayedModel(CadPartSetTemplateInstance? instance)
+        => EmbossToolDraftModel ?? (instance is not null ? EmbossToolSavedModel(instance) : null);
+
+    // The section and trace views are drawn as 2D figures over the viewport.
+    private static bool IsEmbossTool2DView(string mode) => mode is "section" or "trace";
+
+    private void NormalizeEmbossToolView() { RefreshEmbossToolObservation(); SchedulePreviewRefresh(true); }
+
+    private bool EmbossToolObservable => _emtEdit is not null || EmbossToolObservedInstance(_session.Document) is not null;
+
+    public void SetEmbossToolViewMode(string mode)
+    {
+        if (!EmbossToolObservable || _emtViewMode == mode || !EmbossToolViewModes.Contains(mode))
+            return;
+        _emtViewMode = mode;
+        EmbossToolObservationChanged();
+    }
+
+    public void SetEmbossToolProgress(int progress)
+    {
+        if (!EmbossToolObservable)
+            return;
+        // Moving the progress always switches to path mode; progress is kept within 0 to 100.
+        var clamped = Math.Clamp(progress, 0, 100);
+        if (_emtViewMode == "path" && _emtProgress == clamped)
+            return;
+        _emtProgress = clamped;
+        _emtViewMode = "path";
+        EmbossToolObservationChanged();
+    }
+
+    private void EmbossToolObservationChanged()
+    {
+        RefreshEmbossToolObservation();
+        RefreshEmbossToolLiveBlocks();
+        SchedulePreviewRefresh(true);
+        RefreshViewportDimensions();
     }
 }

@@ -167,7 +167,7 @@ public sealed partial class CadEditorViewModel
             // to.
             action = diagnostics[0].Key is not null;
         }
-        else if (edit.State == TemplateEditState.Failed && _emtFailure is { } failure)
+        else if (edit.State == TemplateEditState.Invalid && _emtFailure is { } failure)
         {
             detail = CadTexts.Format("Template.Host.OutputBlock.FailureFull",
                 CadTexts.Format("Template.Host.OutputBlock.FieldCause",
@@ -185,7 +185,7 @@ public sealed partial class CadEditorViewModel
         // The field to locate comes from the first draft error, then the failure field (only in
         // the Failed state), then the first error of the last evaluation.
         var fields = edit.DraftErrors.Keys.FirstOrDefault() ??
-            (edit.State == TemplateEditState.Failed ? _emtFailure?.Field : null) ??
+            (edit.State == TemplateEditState.Invalid ? _emtFailure?.Field : null) ??
             (_emtLastModel?.Errors.FirstOrDefault() is { } error ? EmbossToolIssueField(error) : null);
         if (fields is not null)
         {
@@ -299,7 +299,7 @@ public sealed partial class CadEditorViewModel
     }
     bool EmbossToolCanFinishThenLeave(TemplateEditSession<CadPartSetTemplateInstance> edit) =>
         edit.IsApplied && _emtPanel is { Resolution.IsValid: true } && edit.DraftErrors.Count == 0 && _emtDeferredDrafts.Count == 0 &&
-        edit.State != TemplateEditState.Failed && !EmbossToolOutputPending;
+        edit.State != TemplateEditState.Invalid && !EmbossToolOutputPending;
     void StopEmbossToolBuildForAsk(TemplateEditSession<CadPartSetTemplateInstance> edit)
     {
         if (edit.State != TemplateEditState.Building) return;
@@ -310,7 +310,7 @@ public sealed partial class CadEditorViewModel
         // The targets are selected only when every one of them still exists; otherwise the
         // selection is cleared, so an item that was deleted is never selected.
         if (targetItems.Length > 0 && targetItems.All(id => _session.Items.Any(i => i.Id == id))) SelectDesignItems(targetItems); else ClearDesignItemSelection();
-        RefreshObjectTree(); SchedulePreviewRefresh(immediate: true);
+        RefreshObjectTree(); SchedulePreviewRefresh(true);
     }
     async Task<bool> LeaveEmbossToolAsync(string target)
     {

@@ -63,7 +63,7 @@ public sealed partial class CadEditorViewModel
     private async Task<string?> AskEmbossToolSvgUnitAsync(string name)
     {
         var choices = EmbossToolParameterResolver.SvgUnitChoices
-            .Select(u => ("unit:" + u.Unit, EmtT("Design.EmbossTool.Import.Unit." + u.Unit), "soft"))
+            .Select(u => ("unit:" + u.Value, EmtT("Design.EmbossTool.Import.Unit." + u.Value), "soft"))
             .Append(("unit:fit", EmtT("Design.EmbossTool.Import.Unit.fit"), "soft")).ToArray();
         var chosen = await AskEmbossToolAsync(EmtF("Design.EmbossTool.Import.UnitTitle", name),
             EmtT("Design.EmbossTool.Import.UnitBody"), "", "", choices, null, true, EmtT("Design.EmbossTool.Import.Adopt.Cancel"));
@@ -71,7 +71,7 @@ public sealed partial class CadEditorViewModel
         if (chosen is null || !chosen.StartsWith("unit:", StringComparison.Ordinal)) return null;
         var unit = chosen[5..];
         // Only "fit" or a listed unit is accepted; anything else returns null.
-        return unit == "fit" || EmbossToolParameterResolver.SvgUnitChoices.Any(u => u.Unit == unit) ? unit : null;
+        return unit == "fit" || EmbossToolParameterResolver.SvgUnitChoices.Any(u => u.Value == unit) ? unit : null;
     }
 
     private async Task<bool> AskEmbossToolSvgAdoptAsync(string name, string role, CookieCutterSvgRoleResult result)
@@ -90,14 +90,14 @@ public sealed partial class CadEditorViewModel
         if (width is not null)
             lines.Add(new DeskPlateLine(EmtT("Design.EmbossTool.Import.Adopt.Width"), width, "Design.EmbossTool.Import.Adopt.Width"));
         // Line ids carry their index so repeated keep or drop entries stay distinct.
-        foreach (var (line, i) in desc.Keeps.Select((k, i) => (k, i)))
+        foreach (var (line, i) in desc.Keep.Select((k, i) => (k, i)))
             lines.Add(new DeskPlateLine(EmtT("Design.EmbossTool.Import.Adopt.Keep"), EmtF("Design.EmbossTool.Import.Adopt.Item", line.Item1, EmbossToolArgumentText(line.Item2)), "Design.EmbossTool.Import.Adopt.Keep." + i));
-        foreach (var (line, i) in desc.Drops.Select((d, i) => (d, i)))
+        foreach (var (line, i) in desc.Loss.Select((d, i) => (d, i)))
             lines.Add(new DeskPlateLine(EmtT("Design.EmbossTool.Import.Adopt.Drop"), EmtF("Design.EmbossTool.Import.Adopt.Item", line.Item1, EmbossToolArgumentText(line.Item2)), "Design.EmbossTool.Import.Adopt.Drop." + i));
 
         var answer = await AskEmbossToolAsync(
             EmtF("Design.EmbossTool.Import.Adopt.Title", name),
-            EmtF("Design.EmbossTool.Import.Adopt.Body", EmbossToolRoleText(role), desc.Drops.Count),
+            EmtF("Design.EmbossTool.Import.Adopt.Body", EmbossToolRoleText(role), desc.Loss.Count),
             "adopt", EmtT("Design.EmbossTool.Import.Adopt.Confirm"), [], lines, true, EmtT("Design.EmbossTool.Import.Adopt.Cancel"));
         // Only the explicit "adopt" answer confirms; closing the dialog is a refusal.
         return answer == "adopt";

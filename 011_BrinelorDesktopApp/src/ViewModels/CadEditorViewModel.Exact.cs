@@ -110,7 +110,7 @@ public sealed partial class CadEditorViewModel
                 // request this snapshot was built from.
                 _brepToolPreviewShownKey = _brepToolPreviewRequestKey;
                 _brepToolPreviewFailure = "";
-                BrepToolPreviewState = BrepToolPreviewState.Current;
+                BrepToolPreviewState = BrepToolPreviewState.Ready;
             }
             else
             {
@@ -308,7 +308,7 @@ public sealed partial class CadEditorViewModel
         // Scope 'c' is for create tools, 'e' for tools that need an exact selection, and 'm' for
         // shape-only tools. The order of the checks gives the blocked mixed program priority over
         // the selection reasons.
-        string blocked = rule.Scope switch
+        string blocked = rule.Key switch
         {
             'c' => _session.IsBrepMixedProgramBlocked ? BrepMixedProgramReason : HasMeshSelection ? CadTexts["Brep.Tool.MeshSelected"] : "",
             'e' => _session.IsBrepMixedProgramBlocked ? BrepMixedProgramReason : HasMeshSelection ? CadTexts["Brep.Tool.MeshSelected"] : IsExactSelection ? "" : CadTexts["Brep.Tool.SelectExact"],

@@ -288,7 +288,7 @@ public sealed partial class CadEditorViewModel
             }
             // Refreshes run only after a case finishes; every early return above skips them.
             RefreshObjectTree();
-            SchedulePreviewRefresh(force: true);
+            SchedulePreviewRefresh(true);
             RefreshDeskPlateItemCard();
             RefreshViewportDimensions();
         }
@@ -353,7 +353,7 @@ public sealed partial class CadEditorViewModel
             }
         }
         RefreshObjectTree();
-        SchedulePreviewRefresh(force: true);
+        SchedulePreviewRefresh(true);
         RefreshDeskPlateItemCard();
         return true;
     }
@@ -427,7 +427,7 @@ public sealed partial class CadEditorViewModel
         // A measured fit result is used only when its key matches the current project, revision,
         // pose settings and build volume, and it holds an entry for this item. Otherwise the state
         // derived from the manufacturing layer stays.
-        if (_cadOutputFlowerFrogFits is { } fitCache && fitCache.Key == FlowerFrogOutputFitKey(document)
+        if (_cadOutputFlowerFrogFits is { } fitCache && fitCache.Signature == FlowerFrogOutputFitKey(document)
             && fitCache.Fits.TryGetValue(itemId, out var fit))
         {
             state = UiTexts[fit.Fits ? "FlowerFrog.Arg.state.ok" : "FlowerFrog.Arg.state.bad"];

@@ -126,10 +126,10 @@ public sealed partial class CadEditorViewModel
             : _ffgAwait is not null ? "FlowerFrog.State.AwaitMigration"
             : edit.State switch
             {
-                TemplateEditState.Running => "DeskPlate.State.Building",
+                TemplateEditState.Building => "DeskPlate.State.Building",
                 TemplateEditState.Invalid => "Template.Host.State.Invalid",
-                TemplateEditState.Pending => edit.DraftErrors.Count > 0 ? "DeskPlate.State.Uncommitted" : "DeskPlate.State.Pending",
-                TemplateEditState.Rebuilding => "DeskPlate.State.Pending",
+                TemplateEditState.Draft => edit.DraftErrors.Count > 0 ? "DeskPlate.State.Uncommitted" : "DeskPlate.State.Pending",
+                TemplateEditState.Stale => "DeskPlate.State.Pending",
                 _ => edit.CanUseCurrentResult ? "DeskPlate.State.Valid" : "DeskPlate.State.Failed",
             };
         var stateText = CadTexts[state];

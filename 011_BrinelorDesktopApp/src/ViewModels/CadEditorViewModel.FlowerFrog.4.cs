@@ -76,8 +76,8 @@ public sealed partial class CadEditorViewModel
                 CadTexts["FlowerFrog.Section." + p.Id],
                 new RelayCommand(() => SetFlowerFrogSection(p.Id)),
                 "Design.FlowerFrog.Section." + p.Id,
-                Variant: p.Id == _ffgSection && _ffgViewMode == "section" ? "soft" : "ghost",
-                DisabledReason: "")),
+                tone: p.Id == _ffgSection && _ffgViewMode == "section" ? "soft" : "ghost",
+                reason: "")),
             ];
             FlowerFrogSectionPlane picked = FlowerFrogCurrentPlane(model, _ffgSection);
             section.Lines =
@@ -206,8 +206,8 @@ public sealed partial class CadEditorViewModel
                     CadTexts["FlowerFrog.Record.LinkAction." + kind],
                     canWrite ? new RelayCommand(() => LinkFlowerFrogRecord(kind)) : null,
                     "Design.FlowerFrog.Record." + kind + ".Link",
-                    Variant: "soft",
-                    DisabledReason: CadTexts["FlowerFrog.Evidence.LinkDisabled"]));
+                    tone: "soft",
+                    reason: CadTexts["FlowerFrog.Evidence.LinkDisabled"]));
             }
             else if (evidence.State is "stale" or "incomplete")
             {
@@ -215,16 +215,16 @@ public sealed partial class CadEditorViewModel
                     CadTexts["FlowerFrog.Evidence.Relink"],
                     canWrite ? new RelayCommand(() => RelinkFlowerFrogRecord(kind)) : null,
                     "Design.FlowerFrog.Record." + kind + ".Relink",
-                    Variant: "soft",
-                    DisabledReason: CadTexts["FlowerFrog.Evidence.LinkDisabled"]));
+                    tone: "soft",
+                    reason: CadTexts["FlowerFrog.Evidence.LinkDisabled"]));
             }
 
             recordActions.Add(new DeskPlateAction(
                 CadTexts["FlowerFrog.Evidence.Unlink"],
                 linked ? new RelayCommand(() => UnlinkFlowerFrogRecord(kind)) : null,
                 "Design.FlowerFrog.Record." + kind + ".Unlink",
-                Variant: "ghost",
-                DisabledReason: CadTexts["FlowerFrog.Evidence.UnlinkDisabled"]));
+                tone: "ghost",
+                reason: CadTexts["FlowerFrog.Evidence.UnlinkDisabled"]));
 
             record.Actions = recordActions;
 

@@ -148,8 +148,8 @@ public sealed partial class CadEditorViewModel
         if (!edit.CanUseCurrentResult) return;
         // A pending migration on an applied candidate needs confirmation. Cancelling, or a session
         // that changed or can no longer output, ends the finish.
-        if (edit.IsApplied && _ffgAwait is { } pending && edit.Candidate == pending.Instance &&
-            (!await ConfirmFlowerFrogMigrationAsync("edit", pending.Values, false) || edit != _ffgEdit || !edit.CanOutput)) return;
+        if (edit.IsApplied && _ffgAwait is { } pending && edit.Candidate == pending.Candidate &&
+            (!await ConfirmFlowerFrogMigrationAsync("edit", pending.Draft, false) || edit != _ffgEdit || !edit.CanOutput)) return;
         if (!edit.IsApplied) ApplyFlowerFrog();
         if (edit.CanOutput)
         {
@@ -330,7 +330,7 @@ public sealed partial class CadEditorViewModel
             detail = TemplateDraftCauses(_ffgPanel, draftErrors);
             actionable = draftErrors[0].Key is not null;
         }
-        else if (edit.State == TemplateEditState.Failed && _ffgFailure is (var field, var reason, _))
+        else if (edit.State == TemplateEditState.Invalid && _ffgFailure is (var field, var reason, _))
         {
             detail = CadTexts.Format("Template.Host.OutputBlock.FailureFull", CadTexts.Format(
                 "Template.Host.OutputBlock.FieldCause", TemplateFieldPlace(_ffgPanel, field), TemplateTrimSentence(reason())));
@@ -343,7 +343,7 @@ public sealed partial class CadEditorViewModel
     {
         if (_ffgEdit is not { } edit || _ffgPanel is null || !_ffgItemIds.ContainsValue(itemId)) return false;
         var path = edit.DraftErrors.Keys.FirstOrDefault() ??
-            (edit.State == TemplateEditState.Failed ? _ffgFailure?.Field : null);
+            (edit.State == TemplateEditState.Invalid ? _ffgFailure?.Field : null);
         if (path is not null) FlowerFrogLocate(path);
         return true;
     }

@@ -379,4 +379,16 @@ public sealed partial class CadEditorViewModel
             }
         }
     }
+
+    // A held step is stale once the session or panel is replaced or the queue generation moves on.
+    private bool IsKnobPullHoldStale(TorviNia.Core.Templates.TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? edit, TemplateSettingsViewModel? vm, long generation)
+        => edit != _kplEdit || vm != _kplPanel || generation != _kplQueueGeneration;
+    private bool IsLiddedBoxHoldStale(TorviNia.Core.Templates.TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? edit, TemplateSettingsViewModel? vm, long generation)
+        => edit != _lidEdit || vm != _lidPanel || generation != _lidQueueGeneration;
+    private bool IsLightHookHoldStale(TorviNia.Core.Templates.TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? edit, TemplateSettingsViewModel? vm, long generation)
+        => edit != _lhkEdit || vm != _lhkPanel || generation != _lhkQueueGeneration;
+    private bool IsNapkinRingHoldStale(TorviNia.Core.Templates.TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? edit, TemplateSettingsViewModel? vm, long generation)
+        => edit != _nkrEdit || vm != _nkrPanel || generation != _nkrQueueGeneration;
+    private bool IsPatternCoasterHoldStale(TorviNia.Core.Templates.TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>? edit, TemplateSettingsViewModel? vm, long generation)
+        => edit != _pcoEdit || vm != _pcoPanel || generation != _pcoQueueGeneration;
 }

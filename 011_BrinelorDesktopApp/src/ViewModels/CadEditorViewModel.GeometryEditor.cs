@@ -242,6 +242,29 @@ public sealed partial class CadEditorViewModel : ObservableObject
             done?.TrySetResult();
             edit.ReleaseStep(hold);
         }
+
+        // A replaced session or panel, or a queue reset, overtakes this step.
+        bool ShimWedgeSuperseded(long generation) => IsShimWedgeEditStale(edit, vm, generation);
+
+        // The step waits for the one before it and for the prior commit, then checks it still holds.
+        async Task<bool> ShimWedgeTurnAsync(Task? earlier, Task? priorCommit, long generation)
+        {
+            if (earlier is not null) await earlier.ConfigureAwait(true);
+            if (priorCommit is not null) await priorCommit.ConfigureAwait(true);
+            return !ShimWedgeSuperseded(generation);
+        }
+
+        // The input a switch is judged against, copied so later writes do not alter it.
+        Dictionary<string, TemplateParameterValue> ShimWedgePriorInput(
+            IReadOnlyDictionary<string, TemplateParameterValue> prior) => new(prior, StringComparer.Ordinal);
+
+        // Every staged value that differs from the panel's goes into the updates.
+        void StageShimWedgeChanges(IReadOnlyDictionary<string, TemplateParameterValue> changes,
+            Dictionary<string, TemplateParameterValue> updates)
+        {
+            foreach (var (key, value) in changes)
+                if (!values.TryGetValue(key, out var current) || !Equals(current, value)) updates[key] = value;
+        }
     }
 
     /// <summary>
@@ -392,7 +415,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // The committed result is reused, or a build started, only when nothing is pending: no
         // draft errors, no deferred drafts, an empty queue, and an idle or stale state.
         if (edit.DraftErrors.Count == 0 && _shwDeferredDrafts.Count == 0 && !ShimWedgeQueueBusy
-            && edit.State is TemplateEditState.Idle or TemplateEditState.Stale)
+            && edit.State is TemplateEditState.Draft or TemplateEditState.Stale)
         {
             if (edit.IsApplied && RestoreCommittedIfUnchanged(edit, ShimWedgeValues(), edit.Committed?.Parameters))
             {
@@ -486,4 +509,14 @@ public sealed partial class CadEditorViewModel : ObservableObject
         _shwNote = () => CadTexts["ShimWedge.Host.EvidenceUnlinked"];
         ShimWedgeStepChanged("evidence", before);
     }
+
+    // The issue's head: its text up to the first colon or full stop.
+    private string ShimWedgeIssueHead(string code, string message)
+    {
+        var text = ShimWedgeIssueText(code, message);
+        var cut = text.IndexOfAny(['：', ':', '。']);
+        return cut <= 0 ? text : text[..cut];
+    }
+
+    private static string SwInt(int value) => value.ToString(System.Globalization.CultureInfo.InvariantCulture);
 }

@@ -68,7 +68,7 @@ public sealed partial class CadEditorViewModel
     {
         // Only one decoded image is cached. Switching to another id replaces it, and switching
         // back decodes again.
-        if (_hs2dTrace is var cached && cached is not null && cached.Value.Id == id)
+        if (_hs2dTrace is var cached && cached is not null && cached.Value.Item1 == id)
         {
             return cached;
         }
@@ -88,7 +88,7 @@ public sealed partial class CadEditorViewModel
             var source = PhotoPlaqueImagePreview.Source(
                 decoded,
                 new PhotoPlaqueImageSettings("contain", "white", 0, false, false, .5, .5, 1, 0, 1, 1, 60, 68, .3),
-                1024).Source;
+                1024).Raster;
             _hs2dTrace = (
                 id,
                 PhotoPlaqueBitmaps.Create(source),

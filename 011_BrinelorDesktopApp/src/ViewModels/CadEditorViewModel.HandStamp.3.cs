@@ -286,8 +286,8 @@ public sealed partial class CadEditorViewModel
         // Coupons are filtered to this instance, then reversed so DistinctBy keeps the last added
         // coupon for each descriptor, and finally sorted by level for display.
         foreach (var row in coupons
-            .Where(r => r.Auxiliary.SourceInstanceId == session.InstanceId)
-            .Reverse().DistinctBy(r => HandStampCouponDescriptor(r.Auxiliary.Name ?? string.Empty))
+            .Where(r => r.Coupon.SourceInstanceId == session.InstanceId)
+            .Reverse().DistinctBy(r => HandStampCouponDescriptor(r.Coupon.Name ?? string.Empty))
             .OrderBy(r => HandStampCouponLevel(r.Auxiliary)))
         {
             var item = row.Item;

@@ -42,7 +42,7 @@ public sealed partial class CadEditorViewModel
                 TemplateEditState.Building => "DeskPlate.State.Building",
                 TemplateEditState.Invalid => "Template.Host.State.Invalid",
                 TemplateEditState.Draft => edit.DraftErrors.Count > 0 ? "DeskPlate.State.Uncommitted" : "DeskPlate.State.Pending",
-                TemplateEditState.Ready => "DeskPlate.State.Pending",
+                TemplateEditState.Stale => "DeskPlate.State.Pending",
                 _ when edit.CanUseCurrentResult => "DeskPlate.State.Valid",
                 _ => "DeskPlate.State.Failed",
             };
@@ -197,7 +197,7 @@ public sealed partial class CadEditorViewModel
         // duplicates an evaluation error.
         if (model is not null && !pending && model.IsValid && edit.State == TemplateEditState.Invalid && _hstFailure is { } failure)
             notices.Add(new DeskPlateNotice(PpNoticeKind.Danger,
-                CadTexts.Format("Template.Host.OutputBlock.FieldCause", TemplateFieldPlace(vm, failure.Field), failure.Message()),
+                CadTexts.Format("Template.Host.OutputBlock.FieldCause", TemplateFieldPlace(vm, failure.Field), failure.Cause()),
                 "Design.HandStamp.Issue.Geometry"));
         // Warnings are listed before info notes; notes repeating both code and message appear
         // once.
@@ -286,5 +286,7 @@ public sealed partial class CadEditorViewModel
             }
         }
         CorrectHandStamp(action);
+
+        static string osc(double? value) => value is { } v ? HstMm3(v) : "—";
     }
 }

@@ -227,10 +227,10 @@ public sealed partial class CadEditorViewModel
             block.Lines = lines;
             block.Actions = HandStampPathActions.Select(a => new DeskPlateAction(
                 CadTexts.Format("Design.HandStamp.Action.Label",
-                    CadTexts["Design.HandStamp.Step." + a.Step], a.V),
-                new RelayCommand(() => SetHandStampProgress(a.V)),
-                "Design.HandStamp.Action." + a.Step,
-                _hstViewMode == "path" && _hstProgress == a.V ? "soft" : "ghost",
+                    CadTexts["Design.HandStamp.Step." + a.step], a.dir),
+                new RelayCommand(() => SetHandStampProgress(a.dir)),
+                "Design.HandStamp.Action." + a.step,
+                _hstViewMode == "path" && _hstProgress == a.dir ? "soft" : "ghost",
                 "")).ToList();
             // The progress control is made once and reused on every rebuild, so its callback and
             // state last from one refresh to the next.

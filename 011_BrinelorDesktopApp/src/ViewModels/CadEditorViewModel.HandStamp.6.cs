@@ -36,14 +36,14 @@ public sealed partial class CadEditorViewModel : ObservableObject
         {
             rows.Add(new(CadTexts["Design.HandStamp.Import.Adopt.Width"], widths, "Design.HandStamp.Import.Adopt.Width"));
         }
-        foreach (var (token, index) in parts.Kept.Select((token, index) => (token, index)))
+        foreach (var (token, index) in parts.Keep.Select((token, index) => (token, index)))
         {
             rows.Add(new(
                 CadTexts["Design.HandStamp.Import.Adopt.Keep"],
                 CadTexts.Format("Design.HandStamp.Import.Adopt.Item", token.Label, HandStampArgumentText(token.Text)),
                 "Design.HandStamp.Import.Adopt.Keep." + index));
         }
-        foreach (var (token, index) in parts.Dropped.Select((token, index) => (token, index)))
+        foreach (var (token, index) in parts.Lost.Select((token, index) => (token, index)))
         {
             rows.Add(new(
                 CadTexts["Design.HandStamp.Import.Adopt.Drop"],

@@ -101,7 +101,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         _hphViewMode = mode;
         OnPropertyChanged(nameof(HeadphoneStandViewMode));
         RefreshHeadphoneStandObservation();
-        SchedulePreviewRefresh(immediate: true);
+        SchedulePreviewRefresh(true);
         RefreshViewportDimensions();
     }
 
@@ -120,7 +120,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         OnPropertyChanged(nameof(HeadphoneStandPickProgress));
         OnPropertyChanged(nameof(HeadphoneStandViewMode));
         RefreshHeadphoneStandObservation();
-        SchedulePreviewRefresh(immediate: true);
+        SchedulePreviewRefresh(true);
         RefreshViewportDimensions();
     }
 
@@ -138,7 +138,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         OnPropertyChanged(nameof(HeadphoneStandInstallProgress));
         OnPropertyChanged(nameof(HeadphoneStandViewMode));
         RefreshHeadphoneStandObservation();
-        SchedulePreviewRefresh(immediate: true);
+        SchedulePreviewRefresh(true);
         RefreshViewportDimensions();
     }
 
@@ -161,7 +161,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // Cached sections for roles that are no longer produced are dropped, so the cache does not
         // grow with old members.
         foreach (var cached in _hphSectionCache.Keys.Where(r => shown.Output(r) == null).ToArray()) _hphSectionCache.Remove(cached);
-        SchedulePreviewRefresh(immediate: true);
+        SchedulePreviewRefresh(true);
     }
 
     private void ResetHeadphoneStandView()
@@ -207,14 +207,14 @@ public sealed partial class CadEditorViewModel : ObservableObject
         chips.AddRange(modes.Select(mode => new DeskPlateChip(
             CadTexts["HeadphoneStand.View." + mode], "", $"Viewport.ObserveMode.{(mode == "pick" ? "Pick" : mode == "install" ? "Install" : mode == "section" ? "Section" : mode == "print" ? "Print" : "Use")}",
             new CommunityToolkit.Mvvm.Input.RelayCommand(() => SetHeadphoneStandViewMode(mode)),
-            IsSelected: mode == _hphViewMode)));
+            isSelected: mode == _hphViewMode)));
         var isInstall = _hphViewMode == "install";
         var isMotion = isInstall || _hphViewMode == "pick";
         var current = isInstall ? _hphInstallProgress : _hphPickProgress;
         if (isMotion) chips.AddRange((isInstall ? HeadphoneStandInstallSteps : HeadphoneStandPickSteps).Select(step => new DeskPlateChip(
             step + "%", "", "Design.HeadphoneStand.View.Step." + step,
             new CommunityToolkit.Mvvm.Input.RelayCommand(() => SetHeadphoneStandProgress(step)),
-            IsSelected: current == step)));
+            isSelected: current == step)));
         chips.Add(new DeskPlateChip(
             _hphReference > 0
                 ? CadTexts[_hphReference == 70 ? "HeadphoneStand.View.ReferenceStrong" : "HeadphoneStand.View.ReferenceStandard"]

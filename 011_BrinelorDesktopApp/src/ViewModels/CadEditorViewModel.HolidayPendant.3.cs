@@ -401,7 +401,7 @@ public sealed partial class CadEditorViewModel
         OnPropertyChanged(nameof(HolidayPendantViewMode));
         OnPropertyChanged(nameof(HolidayPendantProgress));
         RefreshHolidayPendantObservation();
-        SchedulePreviewRefresh(resetCamera: true);
+        SchedulePreviewRefresh(true);
         RefreshViewportDimensions();
     }
 
@@ -420,7 +420,7 @@ public sealed partial class CadEditorViewModel
         OnPropertyChanged(nameof(HolidayPendantViewMode));
         RefreshHolidayPendantObservation();
         RefreshHolidayPendantPanel();
-        SchedulePreviewRefresh(resetCamera: true);
+        SchedulePreviewRefresh(true);
         RefreshViewportDimensions();
     }
 }

@@ -12,7 +12,7 @@ public sealed partial class CadEditorViewModel
     /// <summary>Input settle → derived sync → background resolve → generate → candidate preparation
     /// → ticketed accept → preview or commit. A failure discards the candidate and keeps the prior
     /// result untouched. <paramref name="input"/> optionally overrides the panel-derived parameter map.</summary>
-    private async Task ApplyKnobPullCoreAsync(IReadOnlyDictionary<string, TemplateParameterValue>? input = null)
+    private async Task RebuildKnobPullAsync(IReadOnlyDictionary<string, TemplateParameterValue>? input = null)
     {
         if (_kplPanel is not { } vm || _kplEdit is not { DraftErrors.Count: 0 } edit || _kplConfirming) return;
         if (input == null && KnobPullQueueBusy)
@@ -193,5 +193,24 @@ public sealed partial class CadEditorViewModel
             RefreshViewportDimensions();
             RefreshObjectTree();
         }
+    }
+
+    private async Task<bool> LeaveKnobPullAsync(string target)
+    {
+        if (_kplEdit is { CanOutput: false } edit && _kplPanel is not null)
+        {
+            var body = CadTexts.Format("Template.Host.LeaveBody", _kplName, TemplatePendingText(edit),
+                TemplateKeptText("Template.Host.Kept.KnobPull", edit.Committed), target);
+            var choice = await DeskPlateDialog.AskAsync(CadTexts["Template.Host.PendingTitle.KnobPull"], body, "continue", CadTexts["Template.Host.ContinueFix"],
+                [("discard", CadTexts.Format("Template.Host.DiscardAnd", target), "danger")]);
+            if (edit != _kplEdit)
+                return _kplEdit is null;
+            if (choice != "discard")
+                return false;
+            CloseKnobPull();
+            return true;
+        }
+        CloseKnobPull();
+        return true;
     }
 }

@@ -351,7 +351,7 @@ public sealed partial class CadEditorViewModel
             causes = TemplateDraftCauses(_lhkPanel, draftErrors);
             locatable = draftErrors[0].Key is not null;
         }
-        else if (edit.State == TemplateEditState.Failed && _lhkFailure is { } failure)
+        else if (edit.State == TemplateEditState.Invalid && _lhkFailure is { } failure)
         {
             causes = CadTexts.Format(
                 "Template.Host.OutputBlock.FailureFull",
@@ -375,7 +375,7 @@ public sealed partial class CadEditorViewModel
         if (_lhkEdit is not { } edit || _lhkPanel is null || itemId != _lhkItemId)
             return false;
         string? field = edit.DraftErrors.Keys.FirstOrDefault()
-            ?? (edit.State == TemplateEditState.Failed ? _lhkFailure?.Field : null);
+            ?? (edit.State == TemplateEditState.Invalid ? _lhkFailure?.Field : null);
         if (field is not null) LightHookLocate(field);
         return true;
     }

@@ -30,11 +30,11 @@ public sealed partial class CadEditorViewModel
         {
             new(CadTexts["DeskPlate.Card.Source"],
                 CadTexts.Format("LightHook.Card.SourceValue", LightHookDetail(instance)),
-                RoleProperty: "Design.LightHook.Card.Source"),
+                AutomationId: "Design.LightHook.Card.Source"),
             new(CadTexts["DeskPlate.Card.Role"],
                 CadTexts.Format("LightHook.Card.RoleValue",
                     LightHookRoleName(output.Role), output.Revision ?? 1),
-                RoleProperty: "Design.LightHook.Card.Role"),
+                AutomationId: "Design.LightHook.Card.Role"),
         };
         // warm the shared memo when it is still cold.
         var decoded = LightHookParameterResolver.TryCached(instance.Parameters);
@@ -45,31 +45,31 @@ public sealed partial class CadEditorViewModel
         lines.AddRange(LightHookSummaryLines(instance));
         lines.Add(new(CadTexts["DeskPlate.Card.ItemId"],
             item.Id.ToString("N")[..8],
-            RoleProperty: "Design.LightHook.Card.ItemId"));
+            AutomationId: "Design.LightHook.Card.ItemId"));
         // Edit needs both an unblocked suite and a closed template settings panel.
         bool allowed = detached is null && !IsTemplateSettingsOpen;
         List<DeskPlateNotice> notices = [];
         if (detached is not null)
             notices.Add(new(PpNoticeKind.Warning, detached,
-                RoleProperty: "Design.LightHook.Card.Blocked"));
+                AutomationId: "Design.LightHook.Card.Blocked"));
         // two verbs (Edit / Output).
         var editReason = detached ?? CadTexts["Template.Card.FinishSessionFirst"];
         // Output is gated only on CanModifyFormalDocument, so a blocked suite can still be output.
         List<DeskPlateAction> primary =
         [
             new(CadTexts["Template.Card.EditTemplate"],
-                Command: allowed
+                command: allowed
                     ? new AsyncRelayCommand(() => EditLightHookAsync(instance, default))
                     : null,
-                RoleProperty: "Design.LightHook.Card.EditTemplate",
-                Tone: "soft", DisabledReason: editReason),
+                automationId: "Design.LightHook.Card.EditTemplate",
+                tone: "soft", reason: editReason),
             new(CadTexts["LightHook.Card.Output"],
-                Command: CanModifyFormalDocument
+                command: CanModifyFormalDocument
                     ? new AsyncRelayCommand(() => OpenDeskPlateOutputAsync(
                         new[] { item.Id }, default))
                     : null,
-                RoleProperty: "Output.Pick.All",
-                Tone: "soft"),
+                automationId: "Output.Pick.All",
+                tone: "soft"),
         ];
         return new()
         {
@@ -78,29 +78,29 @@ public sealed partial class CadEditorViewModel
             Members = [.. instance.Outputs.Select(o => new DeskPlateChip(
                 LightHookRoleName(o.Role), "v" + (o.Revision ?? 1).ToString(),
                 "Design.LightHook.Card.Member." + o.Role,
-                IsCurrent: o.ItemId == item.Id))],
+                null, o.ItemId == item.Id))],
             Notices = notices,
             PrimaryActions = primary,
             SuiteActions =
             [
                 new(CadTexts["LightHook.Card.Copy"],
-                    Command: CanModifyFormalDocument
+                    command: CanModifyFormalDocument
                         ? new AsyncRelayCommand(() => RunLightHookActionAsync("copy", instance, item.Id))
                         : null,
-                    RoleProperty: "Design.LightHook.Card.Copy",
-                    Tone: "ghost"),
+                    automationId: "Design.LightHook.Card.Copy",
+                    tone: "ghost"),
                 new(CadTexts["DeskPlate.Card.Detach"],
-                    Command: CanModifyFormalDocument
+                    command: CanModifyFormalDocument
                         ? new AsyncRelayCommand(() => RunLightHookActionAsync("detach", instance, item.Id))
                         : null,
-                    RoleProperty: "Design.LightHook.Card.Detach",
-                    Tone: "ghost"),
+                    automationId: "Design.LightHook.Card.Detach",
+                    tone: "ghost"),
                 new(CadTexts["LightHook.Card.Delete"],
-                    Command: CanModifyFormalDocument
+                    command: CanModifyFormalDocument
                         ? new AsyncRelayCommand(() => RunLightHookActionAsync("delete", instance, item.Id))
                         : null,
-                    RoleProperty: "Design.LightHook.Card.Delete",
-                    Tone: "danger"),
+                    automationId: "Design.LightHook.Card.Delete",
+                    tone: "danger"),
             ],
         };
     }
@@ -303,13 +303,13 @@ public sealed partial class CadEditorViewModel
             : output.MeshFingerprint[..Math.Min(8, output.MeshFingerprint.Length)];
         // S02 and S03 have fixed mount texts. Every other style shows tape with its thickness
         // rounded to 3 places, or shows bare when tape is off.
-        var mount = LightHookParameterResolver.Choice(suite.Parameters, "style") switch
+        var mount = LightHookParameterResolver.E(suite.Parameters, "style") switch
         {
             "S02" => CadTexts["LightHook.Output.MountScrew"],
             "S03" => CadTexts["LightHook.Output.MountEdge"],
-            _ => LightHookParameterResolver.Flag(suite.Parameters, "tp.use")
+            _ => LightHookParameterResolver.B(suite.Parameters, "tp.use")
                 ? CadTexts.Format("LightHook.Output.MountTape",
-                      LightHookParameterResolver.Rounded(LightHookParameterResolver.Number(suite.Parameters, "tp.t"), 3))
+                      LightHookParameterResolver.R(LightHookParameterResolver.N(suite.Parameters, "tp.t"), 3))
                 : CadTexts["LightHook.Output.MountBare"],
         };
         return CadTexts.Format("LightHook.Output.Member", LightHookRoleName(output.Role),
@@ -342,7 +342,7 @@ public sealed partial class CadEditorViewModel
 
     internal static string LightHookDetail(CadPartSetTemplateInstance instance)
         => UiTexts.Format("LightHook.Card.Detail",
-            LightHookChoiceName("style", LightHookParameterResolver.Choice(instance.Parameters, "style")),
+            LightHookChoiceName("style", LightHookParameterResolver.E(instance.Parameters, "style")),
             instance.Outputs.Count, instance.ResultVersion);
 
     /// <summary>
@@ -353,7 +353,7 @@ public sealed partial class CadEditorViewModel
         CadPartSetTemplateOutput output)
         => output.PrintPose switch
         {
-            "side-down" => LightHookParameterResolver.Choice(
+            "side-down" => LightHookParameterResolver.E(
                 instance.Parameters, "style") == "S03"
                 ? "LightHook.Pose.SideFrame" : "LightHook.Pose.SideHook",
             "base-down" => "LightHook.Pose.Base",
@@ -372,7 +372,7 @@ public sealed partial class CadEditorViewModel
         // as 0. From 5 up, the rounded area is shown.
         return CadTexts[LightHookOutputPoseKey(instance, output)]
             + (area < 5 ? CadTexts["LightHook.Pose.Minor"]
-                : CadTexts.Format("LightHook.Pose.Area", LightHookParameterResolver.Rounded(area, 0)));
+                : CadTexts.Format("LightHook.Pose.Area", LightHookParameterResolver.R(area, 0)));
     }
 
     /// <summary>
@@ -402,7 +402,7 @@ public sealed partial class CadEditorViewModel
                 LhkT3(new[] { values.GetValueOrDefault("env.x"), values.GetValueOrDefault("env.y"),
                     values.GetValueOrDefault("env.z") }),
                 shown.Outputs.Count, shown.ResultVersion),
-                RoleProperty: "Design.LightHook.Summary.Printed"),
+                AutomationId: "Design.LightHook.Summary.Printed"),
         ];
         // size per member, not one envelope for the whole suite.
         foreach (var output in shown.Outputs)
@@ -418,7 +418,7 @@ public sealed partial class CadEditorViewModel
                         values.GetValueOrDefault(output.Role + ".z"),
                     }),
                     output.Revision ?? 1, LightHookPoseText(shown, output)),
-                RoleProperty: "Design.LightHook.Summary.Member." + output.Role));
+                AutomationId: "Design.LightHook.Summary.Member." + output.Role));
         }
         // Structure, fit, mount and path lines appear only when the memo already holds a decoded
         // model with a status.
@@ -426,20 +426,20 @@ public sealed partial class CadEditorViewModel
         {
             lines.Add(new(CadTexts["LightHook.Status.Structure"],
                 CadTexts["LightHook.Status.Structure." + status.Structure],
-                RoleProperty: "Design.LightHook.Status.Structure"));
+                AutomationId: "Design.LightHook.Status.Structure"));
             lines.Add(new(CadTexts["LightHook.Status.Fit"],
                 LightHookStatusText("Fit", status.Fit, status.FitWhy),
-                RoleProperty: "Design.LightHook.Status.Fit"));
+                AutomationId: "Design.LightHook.Status.Fit"));
             lines.Add(new(CadTexts["LightHook.Status.Mount"],
                 LightHookStatusText("Mount", status.Mount, status.MountWhy),
-                RoleProperty: "Design.LightHook.Status.Mount"));
+                AutomationId: "Design.LightHook.Status.Mount"));
             lines.Add(new(CadTexts["LightHook.Status.Path"],
                 LightHookStatusText("Path", status.Path, status.PathWhy),
-                RoleProperty: "Design.LightHook.Status.Path"));
+                AutomationId: "Design.LightHook.Status.Path"));
         }
         lines.Add(new(CadTexts["LightHook.Status.Print"],
             LightHookDeviceText(shown),
-            RoleProperty: "Design.LightHook.Status.Print"));
+            AutomationId: "Design.LightHook.Status.Print"));
         // Each envelope axis is checked against 90 with a 1e-6 tolerance. A missing axis reads as
         // 0 and counts as inside.
         var supportDefault = new[] { "env.x", "env.y", "env.z" }
@@ -447,12 +447,12 @@ public sealed partial class CadEditorViewModel
         lines.Add(new(CadTexts["PenHolder.Panel.Judge.Default"],
             supportDefault
                 ? CadTexts.Format("PenHolder.Panel.Judge.DefaultYes",
-                    LightHookParameterResolver.Rounded(90, 2))
+                    LightHookParameterResolver.R(90, 2))
                 : CadTexts.Format("PenHolder.Panel.Judge.DefaultOver",
-                    LightHookParameterResolver.Rounded(90, 2)),
-            RoleProperty: "Design.LightHook.Summary.Default"));
+                    LightHookParameterResolver.R(90, 2)),
+            AutomationId: "Design.LightHook.Summary.Default"));
         lines.Add(new(CadTexts["LightHook.Status.Real"], LightHookRealText(decoded),
-            RoleProperty: "Design.LightHook.Status.Real"));
+            AutomationId: "Design.LightHook.Status.Real"));
         return lines;
     }
 
@@ -518,8 +518,8 @@ public sealed partial class CadEditorViewModel
             }
         }
         return CadTexts.Format("LiddedBox.Panel.Judge.DeviceValue", PreviewPrinterDisplayName,
-            LightHookParameterResolver.Rounded(device.Width, 2), LightHookParameterResolver.Rounded(device.Depth, 2),
-            LightHookParameterResolver.Rounded(device.Height, 2),
+            LightHookParameterResolver.R(device.Width, 2), LightHookParameterResolver.R(device.Depth, 2),
+            LightHookParameterResolver.R(device.Height, 2),
             string.Join(CadTexts["Template.Host.ListSeparator"], members));
     }
 }

@@ -58,7 +58,7 @@ public sealed partial class CadEditorViewModel
             if (pm.ItemUse && double.IsFinite(pm.LiftUp))
                 pathLines.Add(new(CadTexts["LightHook.Path.Space"], pm.ItemSpace is { } space ? CadTexts.Format("LightHook.Path.SpaceKnown", LhkMm(pm.Lift), LhkMm(pm.LiftUp), LhkMm(pm.LiftUpPath ?? pm.LiftUp), LhkMm(space)) : CadTexts.Format("LightHook.Path.SpaceValue", LhkMm(pm.Lift), LhkMm(pm.LiftUp), LhkMm(pm.LiftUpPath ?? pm.LiftUp)), "Design.LightHook.Path.Space"));
             path.Lines = pathLines;
-            path.Actions = [.. LightHookParameterResolver.Actions(pm.Style).Select(a => new DeskPlateAction(CadTexts.Format("LightHook.Action.Label", LightHookActionName(a.Item1), a.Item2), new RelayCommand(() => SetLightHookProgress(a.Item2)), "Design.LightHook.Action." + a.Item1, Variant: "ghost"))];
+            path.Actions = [.. LightHookParameterResolver.Actions(pm.Style).Select(a => new DeskPlateAction(CadTexts.Format("LightHook.Action.Label", LightHookActionName(a.Item1), a.Item2), new RelayCommand(() => SetLightHookProgress(a.Item2)), "Design.LightHook.Action." + a.Item1, tone: "ghost"))];
             path.Figure = LightHookPathFigure(sourcePath, out Avalonia.Media.Geometry accent);
             path.FigureAccent = accent;
             path.FigureCaption = CadTexts["LightHook.Path.FigureCaption"];
@@ -92,7 +92,7 @@ public sealed partial class CadEditorViewModel
             section.Lines = sectionLines;
             // The section plane that matches _lhkSection is drawn with the "soft" variant to mark
             // it as the active cut; the rest use "ghost".
-            section.Actions = [.. LightHookGenerator.SectionPlanes(sm).Select(p => new DeskPlateAction(CadTexts[p.Id == "hole" ? "LightHook.Section.AtHole" : "LightHook.Section.AtHook"], new RelayCommand(() => SetLightHookSection(p.Id)), "Design.LightHook.Section." + p.Id, Variant: p.Id == _lhkSection ? "soft" : "ghost"))];
+            section.Actions = [.. LightHookGenerator.SectionPlanes(sm).Select(p => new DeskPlateAction(CadTexts[p.Id == "hole" ? "LightHook.Section.AtHole" : "LightHook.Section.AtHook"], new RelayCommand(() => SetLightHookSection(p.Id)), "Design.LightHook.Section." + p.Id, tone: p.Id == _lhkSection ? "soft" : "ghost"))];
         }
         section.Notices = [new(PpNoticeKind.Info, CadTexts["LightHook.Section.Rule"], "Design.LightHook.Section.Rule"), .. sourceNotices];
         vm.SetBlock("section-readout", section);
@@ -164,8 +164,8 @@ public sealed partial class CadEditorViewModel
         bool linked = LightHookParameterResolver.E(values, "ev.st") == "rec";
         evidence.Actions =
         [
-            new(CadTexts["LightHook.Evidence.Link"], source is { HasGeometry: true } ? new RelayCommand(LinkLightHookEvidence) : null, "Design.LightHook.Evidence.Link", Variant: "soft", DisabledReason: CadTexts["LightHook.Evidence.LinkDisabled"]),
-            new(CadTexts["LightHook.Evidence.Unlink"], linked ? new RelayCommand(UnlinkLightHookEvidence) : null, "Design.LightHook.Evidence.Unlink", Variant: "ghost", DisabledReason: CadTexts["LightHook.Evidence.UnlinkDisabled"])
+            new(CadTexts["LightHook.Evidence.Link"], source is { HasGeometry: true } ? new RelayCommand(LinkLightHookEvidence) : null, "Design.LightHook.Evidence.Link", tone: "soft", reason: CadTexts["LightHook.Evidence.LinkDisabled"]),
+            new(CadTexts["LightHook.Evidence.Unlink"], linked ? new RelayCommand(UnlinkLightHookEvidence) : null, "Design.LightHook.Evidence.Unlink", tone: "ghost", reason: CadTexts["LightHook.Evidence.UnlinkDisabled"])
         ];
         evidence.Notices = [new(PpNoticeKind.Info, CadTexts["LightHook.Evidence.Rule"], "Design.LightHook.Evidence.Rule")];
         vm.SetBlock("evidence", evidence);

@@ -251,7 +251,7 @@ public sealed partial class CadEditorViewModel
             if (!RestoreCommittedIfUnchanged(edit, LightHookValues(), edit.Committed?.Parameters))
                 ScheduleLightHookBuild();
             RefreshViewportDimensions();
-            SchedulePreviewRefresh(forceCamera: true);
+            SchedulePreviewRefresh(true);
         }
         UpdateLightHookEligibility();
         RefreshLightHookPanel();
@@ -266,7 +266,7 @@ public sealed partial class CadEditorViewModel
             return;
         DropLightHookDiagnosticForRawInput();
         RefreshViewportDimensions();
-        SchedulePreviewRefresh(forceCamera: true);
+        SchedulePreviewRefresh(true);
     }
 
     private void DropLightHookDiagnosticForRawInput()

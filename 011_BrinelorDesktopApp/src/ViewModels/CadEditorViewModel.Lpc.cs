@@ -318,7 +318,7 @@ public sealed partial class CadEditorViewModel
 
         // A translucent view, or a failed edit without a diagnostic mesh, draws the hook see-through.
         var suppressed = model is null && !edit.CanUseCurrentResult
-            && (edit.DraftErrors.Count > 0 || edit.State == TemplateEditState.Failed);
+            && (edit.DraftErrors.Count > 0 || edit.State == TemplateEditState.Invalid);
         if (!_lhkTranslucent && !suppressed) return snapshot;
 
         // Preview triangles refer to objects by their index in the snapshot, not by id, so indices

@@ -34,7 +34,7 @@ public sealed partial class CadEditorViewModel
         ClearDesignItemSelection();
         OnPropertyChanged(nameof(ActiveDesignItemSummary));
         RefreshObjectTree();
-        SchedulePreviewRefresh(forceFit: true);
+        SchedulePreviewRefresh(true);
     }
 
     public void CancelDeleteDesignItem()
@@ -56,7 +56,7 @@ public sealed partial class CadEditorViewModel
                 .Where(x => _selectedDesignItemIds.Contains(x.Id))
                 .All(x => x.IsVisible));
             NotifySelectedDesignItemProperties();
-            SchedulePreviewRefresh(forceFit: true);
+            SchedulePreviewRefresh(true);
             RefreshObjectTree();
         }
         catch (Exception exception) when (exception is InvalidOperationException or InvalidDataException)
@@ -135,7 +135,7 @@ public sealed partial class CadEditorViewModel
             SelectDesignItems([item.Id], null);
             RefreshObjectTree();
             RefreshUndoRedoState();
-            SchedulePreviewRefresh(forceFit: true);
+            SchedulePreviewRefresh(true);
             SetCadDisplayStatus(DesktopDisplayMessage.Resource(
                 "Cad.Group.TransferSucceeded", item.Name));
         }
@@ -275,7 +275,7 @@ public sealed partial class CadEditorViewModel
             if (SelectedDesignItemId == id) _session.Select([]);
             RefreshObjectTree();
             await RefreshDesignItemDimensionsAsync();
-            SchedulePreviewRefresh(forceFit: true);
+            SchedulePreviewRefresh(true);
         }
         catch (Exception exception) when (exception is
             InvalidOperationException or InvalidDataException or ArgumentException)
@@ -305,7 +305,7 @@ public sealed partial class CadEditorViewModel
             // would otherwise change the array being reselected.
             SelectDesignItems(ids);
             RefreshObjectTree();
-            SchedulePreviewRefresh(forceFit: true);
+            SchedulePreviewRefresh(true);
         }
         catch (Exception exception) when (exception is
             InvalidOperationException or InvalidDataException or ArgumentException)
@@ -318,4 +318,9 @@ public sealed partial class CadEditorViewModel
             IsDesignItemGeometryBusy = false;
         }
     }
+
+    // A field still showing the measured size was not edited, so the fresh measurement stands;
+    // an edited field keeps the typed size.
+    private static double Stabilized(double field, double? shown, double measured)
+        => shown is { } value && field == value ? measured : field;
 }

@@ -129,7 +129,7 @@ public sealed partial class CadEditorViewModel {
         finally { _boxUpdating = false; }
         // Open a build boundary with the committed fingerprint and accept the instance as its
         // result. The edit then matches the committed state without a rebuild.
-        var boundary = edit.BeginBuild(instance.InputFingerprint).Build;
+        var boundary = edit.BeginBuild(instance.InputFingerprint).Ticket;
         edit.TryAccept(boundary, instance, true, new(true, true));
         edit.ConfirmCommitted(instance);
         _boxResult = instance; _boxResultVersion = instance.ResultVersion; _boxSavedOutlines = instance.TextOutlines; _boxSavedPatterns = instance.Patterns;
@@ -274,7 +274,7 @@ public sealed partial class CadEditorViewModel {
         // building or not generated.
         if (edit.Committed is null || instance is null) cause = CadTexts["StorageBox.Host.OutputNoSaved"];
         else if (errors.Length > 0) { cause = TemplateDraftCauses(_boxPanel, errors); localizable = errors[0].Key is not null; }
-        else if (edit.State == TemplateEditState.Failure && _boxFailure is { } failure) { cause = CadTexts.Format("Template.Host.OutputBlock.FailureFull", CadTexts.Format("Template.Host.OutputBlock.FieldCause", StorageBoxFieldPlace(failure.Field), TemplateTrimSentence(failure.Refusal!.Invoke()))); localizable = failure.Field is not null; }
+        else if (edit.State == TemplateEditState.Invalid && _boxFailure is { } failure) { cause = CadTexts.Format("Template.Host.OutputBlock.FailureFull", CadTexts.Format("Template.Host.OutputBlock.FieldCause", StorageBoxFieldPlace(failure.Field), TemplateTrimSentence(failure.Message!.Invoke()))); localizable = failure.Field is not null; }
         else cause = CadTexts[edit.State == TemplateEditState.Building ? "Template.Host.OutputBlock.Building" : "Template.Host.OutputBlock.NotGenerated"];
         return TemplateOutputBlockFor(itemId, itemName, "StorageBox", edit.Committed?.ResultVersion, cause, cause, localizable);
     }
@@ -285,7 +285,7 @@ public sealed partial class CadEditorViewModel {
         if (_boxEdit is not { } edit || _boxPanel is not { } vm || itemId != _boxItemId) return false;
         // Draft errors take precedence. The failure field is used only while the edit is in the
         // failure state.
-        var field = edit.DraftErrors.Keys.FirstOrDefault() ?? (edit.State == TemplateEditState.Failure ? _boxFailure?.Field : null);
+        var field = edit.DraftErrors.Keys.FirstOrDefault() ?? (edit.State == TemplateEditState.Invalid ? _boxFailure?.Field : null);
         if (field is not null && vm.Fields.ContainsKey(field)) vm.LocateError(field);
         return true;
     }

@@ -34,8 +34,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 linear("net.depth", NkrT("Design.NapkinRing.Dim.Depth"), new(c.Xo, -c.Yo, 0), new(c.Xo, -c.Yo, c.L), new(gap, 0, 0), c.L, 3);
                 if (c.Round && c.R > 0)
                     note("net.entry", new(0, -(c.B + c.R), c.L), new(-gap, -(c.B + c.R) - gap, c.L + gap),
-                        c.Ellipse ? NkrF("Design.NapkinRing.Dim.EntryEllipse", NapkinRingParameterResolver.R(c.Entrance.A, 3), NapkinRingParameterResolver.R(c.Entrance.B, 3), NapkinRingParameterResolver.R(c.R, 2))
-                            : NkrF("Design.NapkinRing.Dim.EntryCircle", NapkinRingParameterResolver.R(c.Entrance.A, 3), NapkinRingParameterResolver.R(c.R, 2)));
+                        c.Ellipse ? NkrF("Design.NapkinRing.Dim.EntryEllipse", NapkinRingParameterResolver.R(c.Entrance.X, 3), NapkinRingParameterResolver.R(c.Entrance.Y, 3), NapkinRingParameterResolver.R(c.R, 2))
+                            : NkrF("Design.NapkinRing.Dim.EntryCircle", NapkinRingParameterResolver.R(c.Entrance.X, 3), NapkinRingParameterResolver.R(c.R, 2)));
                 // Net, out and the default tool group return their own group title; the other
                 // groups fall through to the shared lookup below.
                 return NkrT("Design.NapkinRing.Dim.Group.net");
@@ -189,7 +189,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     /// token from an earlier run does not count as in flight.
     /// </summary>
     bool NapkinRingMigrationInFlight(Guid instance, string token) =>
-        _nkrMigrationInFlight is { } flight && flight.Instance == instance && flight.Token == token;
+        _nkrMigrationInFlight is { } flight && flight.InstanceId == instance && flight.Token == token;
 
     /// <summary>
     /// Only napkin-ring instances are checked; any other template is reported as normal with its

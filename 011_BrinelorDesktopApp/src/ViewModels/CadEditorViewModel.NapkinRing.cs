@@ -82,6 +82,7 @@ public sealed partial class CadEditorViewModel
         // hold and release separately.
         var hold = field + "#" + (++_nkrHoldSerial);
         var generation = _nkrQueueGeneration;
+        var owner = NapkinRingOwnerNow();
         if (done is not null)
         {
             // The queue tail is replaced before any await, so a later change sees this step as the
@@ -185,6 +186,21 @@ public sealed partial class CadEditorViewModel
             done?.TrySetResult();
             edit.ReleaseStep(hold);
         }
+
+        // Waiting on the predecessors happens once per call. Later calls only recheck the queue.
+        async System.Threading.Tasks.Task<bool> AcceptNapkinRingStepAsync()
+        {
+            if (!registered)
+            {
+                registered = true;
+                if (earlier is not null) await earlier.ConfigureAwait(true);
+                if (priorCommit is not null) await priorCommit.ConfigureAwait(true);
+            }
+            return ReferenceEquals(_nkrEdit, edit) && ReferenceEquals(_nkrPanel, vm) && _nkrQueueGeneration == generation;
+        }
+
+        // The tab that owned the editor when this change was clicked.
+        NapkinRingOwnerToken CaptureNapkinRingOwner() => owner;
     }
 
     internal static System.Collections.Generic.IReadOnlyList<string> NapkinRingSwitchFields { get; } = ["nk.use", "tr.use", "nk.src", "graphic", "import"];

@@ -97,6 +97,7 @@ namespace Brinelor.Desktop.App.ViewModels
             // under an unfinished stroke.
             bool Stroke() => _nkr2d?.Pts is { Count: > 0 };
             bool Selected() => _nkr2d is { } session && NapkinRing2DTarget(session) != null;
+            bool pac() => NapkinRing2DIsOpen;
             CookieCutter2DViewModel view = new()
             {
                 AutomationPrefix = NapkinRing2DAutomationPrefix,
@@ -306,9 +307,9 @@ namespace Brinelor.Desktop.App.ViewModels
         {
             // Acts only when the pending ask matches the current confirm serial and the dialog is
             // open.
-            if (_nkr2dAsk is not { } a || a.A != _nkrConfirmSerial || !DeskPlateDialog.IsOpen) return;
+            if (_nkr2dAsk is not { } a || a.Serial != _nkrConfirmSerial || !DeskPlateDialog.IsOpen) return;
             // An ask raised by the still-open session, matched by its Ck token, is left alone.
-            if (_nkr2d is { } s && a.B == s.Ck) return;
+            if (_nkr2d is { } s && a.Key == s.Ck) return;
             DeskPlateDialog.Expire(
                 NkrT("Design.NapkinRing.2D.Gate.StaleBody"),
                 NkrT("Design.NapkinRing.2D.Gate.Close"));

@@ -125,9 +125,9 @@ public sealed partial class CadEditorViewModel : ObservableObject
         if (!edit.CanUseCurrentResult)
             await RebuildNapkinRingAsync();
         if (edit != _nkrEdit || _nkrAwait is not {} awaited ||
-            edit.Candidate != awaited.Instance)
+            edit.Candidate != awaited.Result)
             return;
-        await ConfirmNapkinRingMigrationAsync("edit", awaited.Inputs);
+        await ConfirmNapkinRingMigrationAsync("edit", awaited.Values);
     }
 
     /// <summary>
@@ -205,9 +205,9 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // the new geometry is unknown and is shown as "after build".
         var newResult = draft is not null &&
             _nkrAwait is {} work &&
-            NapkinRingParameterResolver.Canonical(work.Inputs, null) ==
+            NapkinRingParameterResolver.Canonical(work.Values, null) ==
                 NapkinRingParameterResolver.Canonical(draft, null)
-            ? work.Instance
+            ? work.Result
             : null;
 
         var members = NapkinRingParameterResolver.Members(

@@ -18,12 +18,12 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel
 {
-    private async Task OpenNameplateAsync(CadTemplateInstance? existing, string? preset, CancellationToken token)
+    public async Task StartNameplateAsync(CadTemplateInstance? existing, CancellationToken token = default, string? preset = null)
     {
         // Locked instances are refused before the active template is left, so a refusal leaves the
         // current panel open.
         if (existing is not null && !_session.CanEditTemplateInstance(existing.InstanceId))
-        { SetCadDisplayStatus(DesktopDisplayMessage.Resource("Cad.Status.SelectUnlocked"), useStatusMessage: false); return; }
+        { SetCadDisplayStatus(DesktopDisplayMessage.Resource("Cad.Status.SelectUnlocked"), false); return; }
         // Stops when the active template cannot be left, for example when the user keeps editing
         // it.
         if (!await LeaveActiveTemplateAsync(CadTexts["Template.Host.Target.OpenNameplate"])) return;
@@ -126,7 +126,7 @@ public sealed partial class CadEditorViewModel
             // under its own input fingerprint and marked committed, so opening it creates no
             // draft.
             var (ticket, _) = _nameplateEdit!.BeginBuild(existing.InputFingerprint);
-            _nameplateEdit.TryAccept(ticket, existing, requestedMissingFace: true,
+            _nameplateEdit.TryAccept(ticket, existing, true,
                 new(FaceResolved: _nameplateFace is not null, CanCommit: true));
             _nameplateEdit.ConfirmCommitted(existing);
             panel.SetStatusResource(_nameplateFace is null ? "Nameplate.Ui.MissingFontStatus" : "Nameplate.Ui.Restored");
@@ -138,7 +138,7 @@ public sealed partial class CadEditorViewModel
     private async Task OpenStackingAsync(CadPartSetTemplateInstance? existing, CancellationToken token, Dictionary<string, TemplateParameterValue>? initial)
     {
         if (existing is not null && !_session.CanEditTemplateInstance(existing.InstanceId))
-        { SetCadDisplayStatus(DesktopDisplayMessage.Resource("Cad.Status.SelectUnlocked"), useStatusMessage: false); return; }
+        { SetCadDisplayStatus(DesktopDisplayMessage.Resource("Cad.Status.SelectUnlocked"), false); return; }
         if (!await LeaveActiveTemplateAsync(CadTexts["Template.Host.Target.OpenStacking"])) return;
         var panel = new TemplateSettingsViewModel(
             DeskPartStackingTemplateDefinition.Definition,

@@ -36,7 +36,7 @@ public sealed partial class CadEditorViewModel
         // Progress is raised too because it may have been reset above.
         OnPropertyChanged(nameof(PatternCoasterProgress));
         RefreshPatternCoasterObservation();
-        SchedulePreviewRefresh(immediate: true);
+        SchedulePreviewRefresh(true);
         RefreshViewportDimensions();
     }
 
@@ -63,7 +63,7 @@ public sealed partial class CadEditorViewModel
         OnPropertyChanged(nameof(PatternCoasterViewMode));
         RefreshPatternCoasterObservation();
         RefreshPatternCoasterPanel();
-        SchedulePreviewRefresh(immediate: true);
+        SchedulePreviewRefresh(true);
         RefreshViewportDimensions();
     }
 
@@ -90,7 +90,7 @@ public sealed partial class CadEditorViewModel
         OnPropertyChanged(nameof(PatternCoasterViewMode));
         RefreshPatternCoasterObservation();
         RefreshPatternCoasterPanel();
-        SchedulePreviewRefresh(immediate: true);
+        SchedulePreviewRefresh(true);
         RefreshViewportDimensions();
     }
 
@@ -127,7 +127,7 @@ public sealed partial class CadEditorViewModel
         _pcoTranslucent = on;
         OnPropertyChanged(nameof(IsPatternCoasterTranslucent));
         RefreshPatternCoasterObservation();
-        SchedulePreviewRefresh(immediate: true);
+        SchedulePreviewRefresh(true);
     }
 
     /// <summary>The tab and the group a region is edited in.</summary>
@@ -300,7 +300,7 @@ public sealed partial class CadEditorViewModel
         // The section cache is cleared because the model may have changed with the values.
         _pcoSectionCache.Clear();
         RefreshPatternCoasterObservation();
-        SchedulePreviewRefresh(immediate: true);
+        SchedulePreviewRefresh(true);
     }
 
     /// <summary>Back to a new start: Use, progress at zero, the faint reference, translucency off, the mid-plane section, no region picked.</summary>

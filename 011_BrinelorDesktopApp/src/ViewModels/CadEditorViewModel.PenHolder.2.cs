@@ -130,7 +130,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
       // These refreshes run only after an action completes. Cancelled prompts return earlier and
       // leave the view untouched.
       RefreshObjectTree();
-      SchedulePreviewRefresh(clearCache: true);
+      SchedulePreviewRefresh(true);
       RefreshDeskPlateItemCard();
       RefreshViewportDimensions();
     }
@@ -243,7 +243,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
       TemplateEditState.Building => "DeskPlate.State.Building",
       TemplateEditState.Invalid => "Template.Host.State.Invalid",
       TemplateEditState.DraftReady => (edit.DraftErrors.Count > 0) ? "DeskPlate.State.Uncommitted" : "DeskPlate.State.Pending",
-      TemplateEditState.ResultReady => "DeskPlate.State.Pending",
+      TemplateEditState.Stale => "DeskPlate.State.Pending",
       _ => edit.CanUseCurrentResult ? "DeskPlate.State.Valid" : "DeskPlate.State.Failed"
     }];
     _penHeader.Phase = CadTexts[edit.IsApplied ? "Template.Host.Phase.Editing" : "Template.Host.Phase.Preview"];

@@ -180,13 +180,13 @@ public sealed partial class CadEditorViewModel
             .Select(slot =>
             {
                 string label = CadTexts.Format("PenHolder.Panel.Resource.Font",
-                    PenHolderTargetName(TargetOf(slot.Slot)));
+                    PenHolderTargetName(TargetOf(slot.TextId)));
                 // A family missing from the loaded faces shows the missing text rather than
                 // failing.
-                var face = _penFaces.GetValueOrDefault(slot.FamilyId);
+                var face = _penFaces.GetValueOrDefault(slot.FontId);
                 return new DeskPlateLine(label,
                     face?.DisplayName ?? CadTexts["PenHolder.Panel.Resource.Missing"],
-                    "Design.PenHolder.Resource." + TargetOf(slot.Slot));
+                    "Design.PenHolder.Resource." + TargetOf(slot.TextId));
             })
             .Concat(slots.Count == 0
                 ? [new DeskPlateLine(CadTexts["PenHolder.Panel.Resource.Fonts"],

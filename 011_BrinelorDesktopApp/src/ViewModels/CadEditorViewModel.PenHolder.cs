@@ -143,9 +143,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             ticket,
             instance,
             canDisplay: true,
-            new TemplateResultCapabilities(
-                CanUseCurrentResult: true,
-                CanOutput: true));
+            new TemplateResultCapabilities(true, true));
         edit.ConfirmCommitted(instance);
         _penResult = instance;
         _penResultVersion = instance.ResultVersion;
@@ -419,7 +417,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // glyphs must be covered.
         var slot = PenHolderTemplateDefinition.LabelId(
             _penFailure?.Field?.StartsWith("lab.", StringComparison.Ordinal) == true
-                ? TargetOf(_penFailure.Value.Field!)
+                ? TargetOf(_penFailure.Value.Key!)
                 : _penTarget ?? PenHolderTemplateDefinition.LabelTargets[0],
             "font");
         var face = await FindCoveringFontAsync(
@@ -427,7 +425,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 PenHolderValues(),
                 PenHolderTemplateDefinition.LabelId(
                     _penFailure?.Field?.StartsWith("lab.", StringComparison.Ordinal) == true
-                        ? TargetOf(_penFailure.Value.Field!)
+                        ? TargetOf(_penFailure.Value.Key!)
                         : _penTarget ?? PenHolderTemplateDefinition.LabelTargets[0],
                     "text")),
             _penFaces.GetValueOrDefault(slot));
@@ -669,16 +667,16 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // The jump is offered only when the first draft error names a field.
             canJump = draftErrors[0].Key is not null;
         }
-        else if (edit.State is TemplateEditState.Failed
+        else if (edit.State is TemplateEditState.Invalid
             && _penFailure is { } failure)
         {
             detail = CadTexts.Format(
                 "Template.Host.OutputBlock.FailureFull",
                 CadTexts.Format(
                     "Template.Host.OutputBlock.FieldCause",
-                    TemplateFieldPlace(_penPanel, failure.Field),
-                    TemplateTrimSentence(failure.Cause())));
-            canJump = failure.Field is not null;
+                    TemplateFieldPlace(_penPanel, failure.Key),
+                    TemplateTrimSentence(failure.Detail())));
+            canJump = failure.Key is not null;
         }
         else
         {

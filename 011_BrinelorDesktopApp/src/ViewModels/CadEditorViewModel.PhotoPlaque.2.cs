@@ -188,7 +188,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     {
         // A missing field hash is computed here so fields without one still share cached previews.
         var key = "sig|" + (field.Hash ?? PhotoPlaqueImageSampler.FieldHash(field)) + "|" + (invert ? 1 : 0);
-        if (_plqPreviews.TryGetValue(key, out var hit)) return hit.Image;
+        if (_plqPreviews.TryGetValue(key, out var hit)) return hit.Item1;
         var raster = PhotoPlaqueImagePreview.Signal(field, invert);
         return RememberPhotoPlaquePreview(key, (PhotoPlaqueBitmaps.Create(raster), raster.Width, raster.Height)).Image;
     }

@@ -116,7 +116,7 @@ public sealed partial class CadEditorViewModel
             // The tree, preview, card and dimensions refresh only after a completed action; every
             // early return skips them.
             RefreshObjectTree();
-            SchedulePreviewRefresh(immediate: true);
+            SchedulePreviewRefresh(true);
             RefreshDeskPlateItemCard();
             RefreshViewportDimensions();
         }
@@ -167,7 +167,7 @@ public sealed partial class CadEditorViewModel
             }
         }
         RefreshObjectTree();
-        SchedulePreviewRefresh(immediate: true);
+        SchedulePreviewRefresh(true);
         RefreshDeskPlateItemCard();
         return true;
     }
@@ -205,7 +205,7 @@ public sealed partial class CadEditorViewModel
                     .Where(r => r is not null)
                     .Select(r => PhotoPlaqueEvidenceText(r!, geometry: true)));
         var pose = UseRecommendedPrintPose &&
-                   ItemOutputUse == DesktopItemOutputUse.Manufacture
+                   ItemOutputUse == DesktopItemOutputUse.Manufacturing
             ? PhotoPlaquePoseText(instance, output)
             : CadTexts.Format("PhotoPlaque.Pose.NotRecommended",
                 CadTexts[SelectedCadItemPoseSource?.Source == DesktopItemPoseSource.Assembly
@@ -252,7 +252,7 @@ public sealed partial class CadEditorViewModel
                        cached.Entity == PhotoPlaqueOutputFitKey(document) &&
                        cached.Fits.TryGetValue(itemId, out var fit)
             ? UiTexts[fit.Fits ? "PhotoPlaque.Arg.st.ok" : "PhotoPlaque.Arg.st.bad"]
-            : UseRecommendedPrintPose && ItemOutputUse == DesktopItemOutputUse.Manufacture
+            : UseRecommendedPrintPose && ItemOutputUse == DesktopItemOutputUse.Manufacturing
                 ? PhotoPlaqueStatusText(status, "mfg")
                 : UiTexts["PhotoPlaque.Arg.st.unknown"];
         return PhotoPlaqueStatusLine(status, PhotoPlaqueOutputLineKeys) +

@@ -93,7 +93,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 TemplateEditState.Building => "DeskPlate.State.Building",
                 TemplateEditState.Invalid => "Template.Host.State.Invalid",
                 TemplateEditState.Draft => edit.DraftErrors.Count > 0 ? "DeskPlate.State.Uncommitted" : "DeskPlate.State.Pending",
-                TemplateEditState.Pending => "DeskPlate.State.Pending",
+                TemplateEditState.Stale => "DeskPlate.State.Pending",
                 _ => edit.CanUseCurrentResult ? "DeskPlate.State.Valid" : "DeskPlate.State.Failed",
             }];
 

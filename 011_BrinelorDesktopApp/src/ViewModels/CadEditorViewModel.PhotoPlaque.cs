@@ -137,8 +137,8 @@ public sealed partial class CadEditorViewModel
             // key.
             whole = errors[0].Key is not null;
         }
-        else if (edit.State == TemplateEditState.Failed && _plqFailure is var f && f is not null)
-            cause = CadTexts.Format("Template.Host.OutputBlock.FailureFull", CadTexts.Format("Template.Host.OutputBlock.FieldCause", TemplateFieldPlace(_plqPanel, f.Value.Field), TemplateTrimSentence(f.Value.Cause())));
+        else if (edit.State == TemplateEditState.Invalid && _plqFailure is var f && f is not null)
+            cause = CadTexts.Format("Template.Host.OutputBlock.FailureFull", CadTexts.Format("Template.Host.OutputBlock.FieldCause", TemplateFieldPlace(_plqPanel, f.Value.Id), TemplateTrimSentence(f.Value.The())));
         else cause = CadTexts[edit.State == TemplateEditState.Building ? "Template.Host.OutputBlock.Building" : "Template.Host.OutputBlock.NotGenerated"];
         return TemplateOutputBlockFor(itemId, name, "PhotoPlaque", edit.Committed?.ResultVersion, cause, cause, whole);
     }
@@ -148,7 +148,7 @@ public sealed partial class CadEditorViewModel
         if (edit is null || _plqPanel is null || !_plqItemIds.ContainsValue(itemId)) return false;
         // Draft errors take precedence over a failure field. When neither has a key, the item
         // still counts as handled and nothing is focused.
-        var key = edit.DraftErrors.Keys.FirstOrDefault() ?? (edit.State == TemplateEditState.Failed ? _plqFailure?.Field : null);
+        var key = edit.DraftErrors.Keys.FirstOrDefault() ?? (edit.State == TemplateEditState.Invalid ? _plqFailure?.Field : null);
         if (key is not null) PhotoPlaqueLocate(key);
         return true;
     }
@@ -230,7 +230,7 @@ public sealed partial class CadEditorViewModel
     }
     private async Task AskLeavePhotoPlaqueAsync(Guid[] targetItems)
     {
-        var answer = await DeskPlateDialog.AskAsync(CadTexts["Template.Host.PendingTitle.PhotoPlaque"], CadTexts["PhotoPlaque.Host.SwitchBody"], "continue", CadTexts["Template.Host.ContinueFix"], ("discard", CadTexts["Template.Host.DiscardSwitch"], "danger"));
+        var answer = await DeskPlateDialog.AskAsync(CadTexts["Template.Host.PendingTitle.PhotoPlaque"], CadTexts["PhotoPlaque.Host.SwitchBody"], "continue", CadTexts["Template.Host.ContinueFix"], [("discard", CadTexts["Template.Host.DiscardSwitch"], "danger")]);
         if (answer != "discard") return;
         ClosePhotoPlaque();
         SelectAfterPhotoPlaqueLeave(targetItems);
@@ -241,7 +241,7 @@ public sealed partial class CadEditorViewModel
         // is cleared.
         if (targetItems.Length > 0 && targetItems.All(id => _session.Items.Any(i => i.Id == id))) SelectDesignItems(targetItems);
         else ClearDesignItemSelection();
-        RefreshObjectTree(); SchedulePreviewRefresh(immediate: true);
+        RefreshObjectTree(); SchedulePreviewRefresh(true);
     }
     private async Task<bool> LeavePhotoPlaqueAsync(string target)
     {
@@ -250,7 +250,7 @@ public sealed partial class CadEditorViewModel
         if (edit is not null && !edit.CanOutput && _plqPanel is not null)
         {
             var body = CadTexts.Format("Template.Host.LeaveBody", _plqName, TemplatePendingText(edit), TemplateKeptText("Template.Host.Kept.PhotoPlaque", edit.Committed), target);
-            var answer = await DeskPlateDialog.AskAsync(CadTexts["Template.Host.PendingTitle.PhotoPlaque"], body, "continue", CadTexts["Template.Host.ContinueFix"], ("discard", CadTexts.Format("Template.Host.DiscardAnd", target), "danger"));
+            var answer = await DeskPlateDialog.AskAsync(CadTexts["Template.Host.PendingTitle.PhotoPlaque"], body, "continue", CadTexts["Template.Host.ContinueFix"], [("discard", CadTexts.Format("Template.Host.DiscardAnd", target), "danger")]);
             // A session that changed during the dialog counts as left only when none is open now.
             if (!ReferenceEquals(edit, _plqEdit)) return _plqEdit is null;
             if (answer != "discard") return false;

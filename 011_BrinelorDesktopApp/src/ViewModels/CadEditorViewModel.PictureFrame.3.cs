@@ -162,7 +162,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             || _pfrAwait is not { } awaited
             || !ReferenceEquals(edit.Candidate, awaited.Instance))
             return;
-        await ConfirmPictureFrameMigrationAsync("edit", awaited.Values, false);
+        await ConfirmPictureFrameMigrationAsync("edit", awaited.Typed, false);
     }
 
     private static IReadOnlyList<double> PictureFrameSavedSize(CadPartSetTemplateInstance instance, string role)

@@ -208,7 +208,7 @@ public sealed partial class CadEditorViewModel
         OnPropertyChanged(nameof(PictureFrameProgress));
         RefreshPictureFrameObservation();
         RefreshPictureFramePanel();
-        SchedulePreviewRefresh(fitView: true);
+        SchedulePreviewRefresh(true);
         RefreshViewportDimensions();
     }
 
@@ -235,7 +235,7 @@ public sealed partial class CadEditorViewModel
         OnPropertyChanged(nameof(PictureFrameViewMode));
         RefreshPictureFrameObservation();
         RefreshPictureFramePanel();
-        SchedulePreviewRefresh(fitView: true);
+        SchedulePreviewRefresh(true);
         RefreshViewportDimensions();
     }
 
@@ -261,7 +261,7 @@ public sealed partial class CadEditorViewModel
         OnPropertyChanged(nameof(PictureFrameViewMode));
         RefreshPictureFrameObservation();
         RefreshPictureFramePanel();
-        SchedulePreviewRefresh(fitView: true);
+        SchedulePreviewRefresh(true);
         RefreshViewportDimensions();
     }
 
@@ -292,7 +292,7 @@ public sealed partial class CadEditorViewModel
         _pfrTranslucent = on;
         OnPropertyChanged(nameof(IsPictureFrameTranslucent));
         RefreshPictureFrameObservation();
-        SchedulePreviewRefresh(fitView: true);
+        SchedulePreviewRefresh(true);
     }
 
     /// <summary>Maps an edit region to its settings location (tab id, group id).</summary>
@@ -479,7 +479,7 @@ public sealed partial class CadEditorViewModel
         // Cached sections belong to the previous geometry and must be rebuilt.
         _pfrSectionCache.Clear();
         RefreshPictureFrameObservation();
-        SchedulePreviewRefresh(fitView: true);
+        SchedulePreviewRefresh(true);
     }
 
     /// <summary>Resets the inspection state to its defaults.</summary>

@@ -14,11 +14,11 @@ public sealed partial class CadEditorViewModel
 /// the preset. Returns without changes when the member is read-only, the same instance is already
 /// open, leaving the current template is refused, or the editor cannot switch out of assembly mode.
 /// </summary>
-public async Task OpenPictureFrameAsync(
+private async Task StartPictureFrameCoreAsync(
+        Dictionary<string, TemplateParameterValue>? initial,
         CadPartSetTemplateInstance? existing,
-        string? role = null,
-        System.Threading.CancellationToken token = default,
-        Dictionary<string, TemplateParameterValue>? initial = null)
+        string? role,
+        System.Threading.CancellationToken token)
     {
         if (existing is not null)
         {
@@ -179,7 +179,7 @@ public async Task OpenPictureFrameAsync(
         if (existing is not null)
         {
             var acceptedTicket = _pfrEdit.BeginBuild(existing.InputFingerprint).Item1;
-            _pfrEdit.TryAccept(acceptedTicket, existing, visible: true,
+            _pfrEdit.TryAccept(acceptedTicket, existing, true,
                 new TemplateResultCapabilities(true, true));
             _pfrEdit.ConfirmCommitted(existing);
             panel.SetStatusResource("Template.Host.Restored", existing.SuiteName,

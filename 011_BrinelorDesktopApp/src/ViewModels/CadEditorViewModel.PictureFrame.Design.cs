@@ -169,4 +169,8 @@ public sealed partial class CadEditorViewModel
             }
         }
     }
+
+    // A frame point shifted by its part's move (the explode offset or the path pose).
+    private static CadVector3 PictureFramePoint(double x, double y, double z, (double, double, double) move)
+        => new(x + move.Item1, y + move.Item2, z + move.Item3);
 }

@@ -527,12 +527,12 @@ public sealed partial class CadEditorViewModel
             // A locate action is offered only when the first draft is tied to a field.
             action = drafts[0].Key is not null;
         }
-        else if (edit.State == TemplateEditState.Failed && _pfrFailure is { } failure)
+        else if (edit.State == TemplateEditState.Invalid && _pfrFailure is { } failure)
         {
             cause = CadTexts.Format("Template.Host.OutputBlock.FailureFull",
-                CadTexts.Format("Template.Host.OutputBlock.FieldCause", TemplateFieldPlace(_pfrPanel, failure.Field), TemplateTrimSentence(failure.Cause())));
+                CadTexts.Format("Template.Host.OutputBlock.FieldCause", TemplateFieldPlace(_pfrPanel, failure.field), TemplateTrimSentence(failure.lines())));
             // Failures without a field have nothing to locate.
-            action = failure.Field is not null;
+            action = failure.field is not null;
         }
         else
         {
@@ -556,8 +556,8 @@ public sealed partial class CadEditorViewModel
         {
             PictureFrameLocate(error);
         }
-        else if (edit.State == TemplateEditState.Failed && _pfrFailure is { } failure
-            && failure.Field is { } field)
+        else if (edit.State == TemplateEditState.Invalid && _pfrFailure is { } failure
+            && failure.field is { } field)
         {
             PictureFrameLocate(field);
         }

@@ -102,9 +102,9 @@ public sealed partial class CadEditorViewModel
         // candidate is the pending old instance keeps a stale result from being migrated.
         if (!ReferenceEquals(edit, _pclEdit)
             || _pclAwait is not { } pending
-            || !ReferenceEquals(edit.Candidate, pending.Old))
+            || !ReferenceEquals(edit.Candidate, pending.Last))
             return;
-        await ConfirmPlantClipMigrationAsync("edit", pending.Values);
+        await ConfirmPlantClipMigrationAsync("edit", pending.Params);
     }
 
     private static IReadOnlyList<double>? PlantClipSavedSize(CadPartSetTemplateInstance instance, string role)

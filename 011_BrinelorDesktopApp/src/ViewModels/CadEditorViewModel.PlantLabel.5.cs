@@ -7,8 +7,8 @@ namespace Brinelor.Desktop.App.ViewModels;
 public sealed partial class CadEditorViewModel
 {
     /// <summary>Open the plant-label settings panel for an existing part set, or for a new one seeded from the given values or the default preset.</summary>
-    public async Task EditPlantLabelAsync(CadPartSetTemplateInstance? existing, string? role = null, CancellationToken token = default,
-        Dictionary<string, TemplateParameterValue>? initial = null)
+    private async Task StartPlantLabelCoreAsync(Dictionary<string, TemplateParameterValue>? initial,
+        CadPartSetTemplateInstance? existing, string? role, CancellationToken token)
     {
         // Only a block reason containing the read-only marker stops the open; other block reasons
         // still allow editing.
@@ -117,7 +117,7 @@ public sealed partial class CadEditorViewModel
         {
             // A saved label is accepted as already built from its stored fingerprint, so opening
             // it shows the committed result without a rebuild.
-            var ticket = _pltEdit.BeginBuild(existing.InputFingerprint).ticket;
+            var ticket = _pltEdit.BeginBuild(existing.InputFingerprint).Ticket;
             _pltEdit.TryAccept(ticket, existing, true, new(true, true));
             _pltEdit.ConfirmCommitted(existing);
             // Missing-font status applies only when the label has text; a label without text needs

@@ -71,8 +71,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // The pending-identity message takes precedence over the members note; only one status
             // is shown.
             if (identityPending)
-                SetCadDisplayStatus(DesktopDisplayMessage.Resource("PlantLabel.Identity.UnchangedPending"), ephemeral: false);
-            else if (membersNote is not null) SetCadDisplayStatus(DesktopDisplayMessage.Raw(membersNote()), ephemeral: false);
+                SetCadDisplayStatus(DesktopDisplayMessage.Resource("PlantLabel.Identity.UnchangedPending"), false);
+            else if (membersNote is not null) SetCadDisplayStatus(DesktopDisplayMessage.Raw(membersNote()), false);
         }
     }
 
@@ -296,11 +296,11 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // A draft error with a null key has no field to jump to.
             locatable = draftErrors[0].Key is not null;
         }
-        else if (edit.State == TemplateEditState.Failure && _pltFailure is { } failure)
+        else if (edit.State == TemplateEditState.Invalid && _pltFailure is { } failure)
         {
             medium = CadTexts.Format("Template.Host.OutputBlock.FailureFull", CadTexts.Format(
-                "Template.Host.OutputBlock.FieldCause", TemplateFieldPlace(_pltPanel, failure.Field), TemplateTrimSentence(failure.Text())));
-            locatable = failure.Field is not null;
+                "Template.Host.OutputBlock.FieldCause", TemplateFieldPlace(_pltPanel, failure.Id), TemplateTrimSentence(failure.Message())));
+            locatable = failure.Id is not null;
         }
         else
         {
@@ -314,7 +314,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     {
         if (_pltEdit is not { } edit || _pltPanel is null || !_pltItemIds.ContainsValue(itemId)) return false;
         // Draft errors take precedence over a build failure when choosing where to jump.
-        var target = edit.DraftErrors.Keys.FirstOrDefault() ?? (edit.State == TemplateEditState.Failure ? _pltFailure?.Field : null);
+        var target = edit.DraftErrors.Keys.FirstOrDefault() ?? (edit.State == TemplateEditState.Invalid ? _pltFailure?.Field : null);
         if (target is not null) PlantLabelLocate(target);
         // True means the item belongs to this edit even when there is nothing to locate.
         return true;
@@ -418,7 +418,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         else
             ClearDesignItemSelection();
         RefreshObjectTree();
-        SchedulePreviewRefresh(immediate: true);
+        SchedulePreviewRefresh(true);
     }
 
     private async Task<bool> LeavePlantLabelAsync(string target)

@@ -188,6 +188,18 @@ public sealed partial class CadEditorViewModel
             // held.
             edit.ReleaseStep(hold);
         }
+
+        // The step waits for the one before it and for the prior commit, then checks it still holds.
+        async Task<bool> ConfirmPlantLabelSwitchAsync(string step, IReadOnlyDictionary<string, TemplateParameterValue> input)
+        {
+            if (earlier is not null) await earlier.ConfigureAwait(true);
+            if (priorCommit is not null) await priorCommit.ConfigureAwait(true);
+            return !PlantLabelSettlementPending(edit);
+        }
+
+        // A replaced session or panel, or a queue reset, settles the inputs elsewhere.
+        bool PlantLabelSettlementPending(TemplateEditSession<CadPartSetTemplateInstance> session)
+            => !ReferenceEquals(session, _pltEdit) || !ReferenceEquals(vm, _pltPanel) || generation != _pltQueueGeneration;
     }
 
     private async Task RestorePlantLabelFieldAsync(string field, IReadOnlyDictionary<string, TemplateParameterValue> before)

@@ -59,15 +59,15 @@ public sealed partial class CadEditorViewModel
             // The first draft error decides whether the problem can be located.
             locatable = checks[0].Key is not null;
         }
-        else if (edit.State == TemplateEditState.Failed && _plnFailure is { } failure)
+        else if (edit.State == TemplateEditState.Invalid && _plnFailure is { } failure)
         {
             cause = CadTexts.Format(
                 "Template.Host.OutputBlock.FailureFull",
                 CadTexts.Format(
                     "Template.Host.OutputBlock.FieldCause",
-                    TemplateFieldPlace(_plnPanel, failure.Field),
-                    TemplateTrimSentence(failure.Cause())));
-            locatable = failure.Field is not null;
+                    TemplateFieldPlace(_plnPanel, failure.Action),
+                    TemplateTrimSentence(failure.Reason())));
+            locatable = failure.Action is not null;
         }
         else
         {
@@ -88,7 +88,7 @@ public sealed partial class CadEditorViewModel
         // Draft errors are located before a recorded failure, and the failure only while the state
         // is Failed.
         var field = edit.DraftErrors.Keys.FirstOrDefault()
-            ?? (edit.State == TemplateEditState.Failed ? _plnFailure?.Field : null);
+            ?? (edit.State == TemplateEditState.Invalid ? _plnFailure?.Field : null);
         if (field is not null)
         {
             PlanterLocate(field);
@@ -282,7 +282,7 @@ public sealed partial class CadEditorViewModel
     {
         if (_plnPanel is null
             || !PlanterTemplateDefinition.Members(
-                PlanterParameterResolver.Enum(PlanterValues(), "style")).Contains(role)
+                PlanterParameterResolver.E(PlanterValues(), "style")).Contains(role)
             || _plnFocusRole == role)
         {
             return;

@@ -96,7 +96,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 // tray frame.
                 var own = output.Role == "pot" ? potOwn : ownTray;
                 var sourcePoints = materialMesh.Vertices
-                    .Select(vertex => new Vector3((float)vertex.X, (float)vertex.Y, (float)vertex.Z))
+                    .Select(vertex => new Vector3((float)vertex.Position.X, (float)vertex.Position.Y, (float)vertex.Position.Z))
                     .ToArray();
                 var min = new Vector3(sourcePoints.Min(point => point.X),
                     sourcePoints.Min(point => point.Y), sourcePoints.Min(point => point.Z));

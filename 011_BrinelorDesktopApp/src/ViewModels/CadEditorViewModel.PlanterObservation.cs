@@ -278,8 +278,8 @@ public sealed partial class CadEditorViewModel
         // zN −1, so "foot".
         string region = zN < -1e-6 ? "foot"
             : zN <= pot.Bottom + 1e-6
-              && pot.Holes.Any(h => Math.Sqrt((local.X - h.Center.x) * (local.X - h.Center.x)
-                                              + (local.Y - h.Center.y) * (local.Y - h.Center.y)) <= h.Radius + 0.5)
+              && pot.Holes.Any(h => Math.Sqrt((local.X - h.Center.X) * (local.X - h.Center.X)
+                                              + (local.Y - h.Center.Y) * (local.Y - h.Center.Y)) <= h.Radius + 0.5)
                 ? "hole" : "cavity";
         SelectPlanterRegion(region);
     }

@@ -77,8 +77,8 @@ public sealed partial class CadEditorViewModel
             // Changing the style or the set of roles replaces the geometry, so the commit
             // takes a new edit identity.
             var styleChanged = previous is not null
-                && (PlanterParameterResolver.EnumValue(previous.Parameters, "style")
-                        != PlanterParameterResolver.EnumValue(result.Parameters, "style")
+                && (PlanterParameterResolver.E(previous.Parameters, "style")
+                        != PlanterParameterResolver.E(result.Parameters, "style")
                     || !previous.Outputs.Select(o => o.Role).Order()
                         .SequenceEqual(result.Outputs.Select(o => o.Role).Order()));
             // A generator version change or a different "id.log" value also forces a fresh edit
@@ -118,8 +118,8 @@ public sealed partial class CadEditorViewModel
     internal static Func<string> PlanterMembersNote(
         CadPartSetTemplateInstance before, CadPartSetTemplateInstance after)
     {
-        var style = PlanterParameterResolver.EnumValue(after.Parameters, "style");
-        var beforeStyle = PlanterParameterResolver.EnumValue(before.Parameters, "style");
+        var style = PlanterParameterResolver.E(after.Parameters, "style");
+        var beforeStyle = PlanterParameterResolver.E(before.Parameters, "style");
         var parts = new List<Func<string>>();
         foreach (var output in after.Outputs)
         {

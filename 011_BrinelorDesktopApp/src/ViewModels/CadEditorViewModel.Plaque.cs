@@ -267,12 +267,12 @@ public sealed partial class CadEditorViewModel
         string? accepted = null, first = null;
         foreach (var rule in PhotoPlaqueSubPhrases.Value)
         {
-            var pattern = PhotoPlaquePhrasePatterns.GetOrAdd(rule.format, static format => new Regex("^" + string.Join("(.+?)", Regex.Split(format, @"\{\d+\}").Select(Regex.Escape)) + "$",
+            var pattern = PhotoPlaquePhrasePatterns.GetOrAdd(rule.Value, static format => new Regex("^" + string.Join("(.+?)", Regex.Split(format, @"\{\d+\}").Select(Regex.Escape)) + "$",
                 RegexOptions.Singleline | RegexOptions.CultureInvariant, TimeSpan.FromMilliseconds(200)));
             Match match; try { match = pattern.Match(piece); } catch (RegexMatchTimeoutException) { continue; }
             if (!match.Success) continue;
             var parts = match.Groups.Cast<Group>().Skip(1).Select(g => PhotoPlaquePart(g.Value)).ToArray();
-            var text = UiTexts.Format(PhotoPlaqueArgKey(rule.key), PhotoPlaqueSlotArguments(rule.format, parts));
+            var text = UiTexts.Format(PhotoPlaqueArgKey(rule.Key), PhotoPlaqueSlotArguments(rule.Value, parts));
             if (parts.All(p => p.phrase)) return (text, true);
             if (parts.All(p => p.ok)) accepted ??= text;
             first ??= text;
@@ -296,18 +296,18 @@ public sealed partial class CadEditorViewModel
     {
         foreach (var rule in PhotoPlaqueEmbeddedSentences.Value)
         {
-            if (!rule.format.Contains('{', StringComparison.Ordinal))
+            if (!rule.Value.Contains('{', StringComparison.Ordinal))
             {
-                if (rule.format == piece) return UiTexts["PhotoPlaque.Issue." + rule.key];
+                if (rule.Value == piece) return UiTexts["PhotoPlaque.Issue." + rule.Key];
                 continue;
             }
-            var pattern = PhotoPlaquePhrasePatterns.GetOrAdd(rule.format, static format => new Regex("^" + string.Join("(.+?)", Regex.Split(format, @"\{\d+\}").Select(Regex.Escape)) + "$",
+            var pattern = PhotoPlaquePhrasePatterns.GetOrAdd(rule.Value, static format => new Regex("^" + string.Join("(.+?)", Regex.Split(format, @"\{\d+\}").Select(Regex.Escape)) + "$",
                 RegexOptions.Singleline | RegexOptions.CultureInvariant, TimeSpan.FromMilliseconds(200)));
             Match match; try { match = pattern.Match(piece); } catch (RegexMatchTimeoutException) { continue; }
             if (!match.Success) continue;
             // Every captured value must read as a phrase before the sentence is localized.
             var captures = match.Groups.Cast<Group>().Skip(1).Select(g => PhotoPlaquePart(g.Value)).ToArray();
-            if (captures.All(p => p.phrase)) return UiTexts.Format("PhotoPlaque.Issue." + rule.key, PhotoPlaqueSlotArguments(rule.format, captures));
+            if (captures.All(p => p.phrase)) return UiTexts.Format("PhotoPlaque.Issue." + rule.Key, PhotoPlaqueSlotArguments(rule.Value, captures));
         }
         return null;
     }

@@ -232,7 +232,7 @@ public sealed partial class CadEditorViewModel
         // Only when nothing is pending is the model restored or rebuilt;
         // otherwise the panel is only refreshed.
         if (edit.DraftErrors.Count == 0 && _plqDeferredDrafts.Count == 0 && !PhotoPlaqueQueueBusy
-            && edit.State is TemplateEditState.Draft or TemplateEditState.Editing)
+            && edit.State is TemplateEditState.Draft or TemplateEditState.Stale)
         {
             // Input that matches the commit restores that commit's result version instead of
             // rebuilding it.
@@ -566,7 +566,7 @@ public sealed partial class CadEditorViewModel
     {
         if (_plqEdit is not { } edit) return;
         if (edit.DraftErrors.Count == 0
-            && edit.State is TemplateEditState.Draft or TemplateEditState.Editing)
+            && edit.State is TemplateEditState.Draft or TemplateEditState.Stale)
         {
             // The rebuild is not awaited; EndEdit runs right away.
             RebuildPhotoPlaqueAsync(null);

@@ -150,11 +150,11 @@ public sealed partial class CadEditorViewModel
             // The message is anchored to a field only when the first error carries a key.
             anchor = typed[0].Key is not null;
         }
-        else if (edit.State == TemplateEditState.Failed && _shwFailure is { } failure)
+        else if (edit.State == TemplateEditState.Invalid && _shwFailure is { } failure)
         {
             snap = CadTexts.Format("Template.Host.OutputBlock.FailureFull",
-                CadTexts.Format("Template.Host.OutputBlock.FieldCause", TemplateFieldPlace(_shwPanel, failure.FieldKey), TemplateTrimSentence(failure.Why())));
-            anchor = failure.FieldKey is not null;
+                CadTexts.Format("Template.Host.OutputBlock.FieldCause", TemplateFieldPlace(_shwPanel, failure.ParameterId), TemplateTrimSentence(failure.Text())));
+            anchor = failure.ParameterId is not null;
         }
         else
         {
@@ -175,7 +175,7 @@ public sealed partial class CadEditorViewModel
         // A draft error key wins over a failure field; the failure field is used only in the
         // Failed state.
         var field = edit.DraftErrors.Keys.FirstOrDefault() ??
-            (edit.State == TemplateEditState.Failed ? _shwFailure?.FieldKey : null);
+            (edit.State == TemplateEditState.Invalid ? _shwFailure?.FieldKey : null);
         if (field is not null) ShimWedgeLocate(field);
         return true;
     }
@@ -285,7 +285,7 @@ public sealed partial class CadEditorViewModel
             SelectDesignItems(targetItems);
         else ClearDesignItemSelection();
         RefreshObjectTree();
-        SchedulePreviewRefresh(overlayOnly: true);
+        SchedulePreviewRefresh(true);
     }
 
     async Task<bool> LeaveShimWedgeAsync(string target)

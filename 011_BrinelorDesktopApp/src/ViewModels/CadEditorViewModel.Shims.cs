@@ -314,4 +314,11 @@ public sealed partial class CadEditorViewModel
             SetCadDisplayStatus(DesktopDisplayMessage.Resource("Cad.Status.OperationFailed", DesktopErrorPresentation.CreateMessage(exception)), false);
         }
     }
+
+    // The shim has one member, the body; its name follows the style and groove base.
+    internal static string ShimWedgeRoleName(string style, string grooveBase)
+        => ShimWedgeTemplateDefinition.RoleName(ShimWedgeTemplateDefinition.BodyRole, style, grooveBase);
+
+    internal static string ShimWedgeRoleName(IReadOnlyDictionary<string, TemplateParameterValue> values)
+        => ShimWedgeRoleName(ShimWedgeParameterResolver.E(values, "style"), ShimWedgeParameterResolver.E(values, "g.base"));
 }

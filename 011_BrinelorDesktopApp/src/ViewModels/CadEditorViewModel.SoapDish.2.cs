@@ -72,7 +72,7 @@ public sealed partial class CadEditorViewModel
         {
             Title = CadTexts.Format("SoapDish.Card.Title", instance.SuiteName),
             Lines = lines,
-            Members = [.. instance.Outputs.Select(o => new DeskPlateChip(SoapDishRoleName(o.Role), "v" + (o.Revision ?? 1), "Design.SoapDish.Card.Member." + o.Role, new RelayCommand(() => { SelectDesignItems(o.ItemId); RefreshObjectTree(); SchedulePreviewRefresh(needsRebuild: true); RefreshDeskPlateItemCard(); }), o.ItemId == item.Id))],
+            Members = [.. instance.Outputs.Select(o => new DeskPlateChip(SoapDishRoleName(o.Role), "v" + (o.Revision ?? 1), "Design.SoapDish.Card.Member." + o.Role, new RelayCommand(() => { SelectDesignItems(o.ItemId); RefreshObjectTree(); SchedulePreviewRefresh(true); RefreshDeskPlateItemCard(); }), o.ItemId == item.Id))],
             Notices = notices,
             PrimaryActions = primaryActions,
             SuiteActions =
@@ -146,7 +146,7 @@ public sealed partial class CadEditorViewModel
             }
             // These refreshes run only when the action completed. A declined confirmation returns
             // earlier and leaves the view untouched.
-            RefreshObjectTree(); SchedulePreviewRefresh(needsRebuild: true); RefreshDeskPlateItemCard(); RefreshViewportDimensions();
+            RefreshObjectTree(); SchedulePreviewRefresh(true); RefreshDeskPlateItemCard(); RefreshViewportDimensions();
         }
         catch (Exception exception) when (exception is InvalidOperationException or InvalidDataException or ArgumentException) { SetCadDisplayStatus(DesktopDisplayMessage.Resource("Cad.Status.OperationFailed", DesktopErrorPresentation.CreateMessage(exception))); }
     }
@@ -187,7 +187,7 @@ public sealed partial class CadEditorViewModel
         }
         // Returning true after any soap-dish suite was found means the caller must not delete the
         // items itself. This holds even when the user chose to keep them.
-        RefreshObjectTree(); SchedulePreviewRefresh(needsRebuild: true); RefreshDeskPlateItemCard(); return true;
+        RefreshObjectTree(); SchedulePreviewRefresh(true); RefreshDeskPlateItemCard(); return true;
     }
 
     internal string? SoapDishOutputNote(CadDocument document, Guid itemId)

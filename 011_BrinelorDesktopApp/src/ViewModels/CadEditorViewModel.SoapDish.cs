@@ -547,9 +547,9 @@ public sealed partial class CadEditorViewModel
             label = draftCauses[0].Value;
             hasCause = true;
         }
-        else if (edit.State == TemplateEditState.Failed && _sdhFailure is { } failure)
+        else if (edit.State == TemplateEditState.Invalid && _sdhFailure is { } failure)
         {
-            var cause = failure.Message();
+            var cause = failure.Cause();
             label = CadTexts.Format("Template.Host.OutputBlock.FailureFull",
                 CadTexts.Format("Template.Host.OutputBlock.FieldCause",
                     TemplateFieldPlace(_sdhPanel, failure.Field), TemplateTrimSentence(cause)));

@@ -11,10 +11,10 @@ namespace Brinelor.Desktop.App.ViewModels;
 public sealed partial class CadEditorViewModel
 {
     /// <summary>分割カラーの設定パネルを開く（新規作成・既存の編集・復元）。</summary>
-    public async Task OpenSplitCollarEditorAsync(
-        TorviNia.Core.Templates.CadPartSetTemplateInstance? existing = null,
-        Dictionary<string, TorviNia.Core.Templates.TemplateParameterValue>? initial = null,
-        CancellationToken token = default)
+    private async Task StartSplitCollarCoreAsync(
+        Dictionary<string, TorviNia.Core.Templates.TemplateParameterValue>? initial,
+        TorviNia.Core.Templates.CadPartSetTemplateInstance? existing,
+        CancellationToken token)
     {
         // Only an existing part can be blocked. Editing still goes ahead when the lock block is
         // not project read-only or when no block reason is returned.
@@ -26,7 +26,7 @@ public sealed partial class CadEditorViewModel
                 var reason = _session.GetPartSetBlockReason(existing.InstanceId);
                 if (reason is not null)
                 {
-                    SetCadDisplayStatus(DesktopDisplayMessage.Raw(PartSetBlockText(SplitCollarArgumentText(reason), "B-LOCKED-MEMBER")), isStatusMessage: true);
+                    SetCadDisplayStatus(DesktopDisplayMessage.Raw(PartSetBlockText(SplitCollarArgumentText(reason), "B-LOCKED-MEMBER")), true);
                     return;
                 }
             }
@@ -50,7 +50,7 @@ public sealed partial class CadEditorViewModel
         {
             if (!CanSwitchEditorMode)
             {
-                SetCadDisplayStatus(DesktopDisplayMessage.Resource("Template.Host.AssemblyBusy", SclT("Design.SplitCollar.Title")), isStatusMessage: true);
+                SetCadDisplayStatus(DesktopDisplayMessage.Resource("Template.Host.AssemblyBusy", SclT("Design.SplitCollar.Title")), true);
                 return;
             }
             // Switching the mode can still leave the editor in assembly mode, so the flag is read
@@ -172,9 +172,7 @@ public sealed partial class CadEditorViewModel
                 ticket,
                 existing,
                 parametersResolved: true,
-                new TorviNia.Core.Templates.TemplateResultCapabilities(
-                    Editable: true,
-                    Migratable: true));
+                new TorviNia.Core.Templates.TemplateResultCapabilities(true, true));
             _sclEdit.ConfirmCommitted(existing);
             SclStatus(panel, "Template.Host.Restored", existing.SuiteName, existing.ResultVersion);
             RefreshSplitCollarPanel();

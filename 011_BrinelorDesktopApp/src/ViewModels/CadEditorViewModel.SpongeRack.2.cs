@@ -69,7 +69,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 heading = UiTexts["SpongeRack.Dim.Group.Print"];
                 // Vertices are transformed before taking min and max, so the box is aligned with
                 // the view axes, not with the model axes.
-                var points = printed.Vertices.Select(v => Point(v.X, v.Y, v.Z)).ToArray();
+                var points = printed.Vertices.Select(v => Point(v.Position.X, v.Position.Y, v.Position.Z)).ToArray();
                 var lo = new Vector3(points.Min(p => p.X), points.Min(p => p.Y), points.Min(p => p.Z));
                 var hi = new Vector3(points.Max(p => p.X), points.Max(p => p.Y), points.Max(p => p.Z));
                 var offset = (float)tick;
@@ -335,4 +335,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // its own snapshot and not the live instance map.
         WarmSpongeRackAsync(parameters.ToDictionary(p => p.Key, p => p.Value, StringComparer.Ordinal), key);
     }
+
+    private static string SrkMm(double value) => SpongeRackParameterResolver.R(value, 2);
+
+    private static string SrkMl(double mm3) => SpongeRackParameterResolver.R(mm3 / 1000, 3);
 }

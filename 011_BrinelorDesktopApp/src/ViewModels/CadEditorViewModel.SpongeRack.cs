@@ -22,7 +22,7 @@ public sealed partial class CadEditorViewModel
 
     private System.Nullable<ValueTuple<string, System.Collections.Generic.IReadOnlyList<SpongeRackFix>>> _srkFixes;
 
-    private System.Nullable<ValueTuple<SpongeRackModel, CadMeshData>> _srkDiagnostic;
+    private (SpongeRackModel Model, CadMeshData Mesh)? _srkDiagnostic;
 
     private System.Threading.CancellationTokenSource _srkFixCancel;
 
@@ -52,7 +52,7 @@ public sealed partial class CadEditorViewModel
             // A fix is offered only when the first draft error is tied to a field key.
             fix = pending[0].Key is not null;
         }
-        else if (edit.State == TemplateEditState.Failed && _srkFailure is (var fieldKey, var reason, _))
+        else if (edit.State == TemplateEditState.Invalid && _srkFailure is (var fieldKey, var reason, _))
         {
             latest = CadTexts.Format("Template.Host.OutputBlock.FailureFull", TemplateFieldPlace(_srkPanel, fieldKey), TemplateTrimSentence(reason()));
             fix = fieldKey is not null;
@@ -68,7 +68,7 @@ public sealed partial class CadEditorViewModel
         // Draft errors take precedence over a failure field. It returns true for the edited item
         // even when there is no field to locate.
         var field = edit.DraftErrors.Keys.FirstOrDefault()
-            ?? (edit.State == TemplateEditState.Failed && _srkFailure is (var fieldKey, _, _) ? fieldKey : null);
+            ?? (edit.State == TemplateEditState.Invalid && _srkFailure is (var fieldKey, _, _) ? fieldKey : null);
         if (field is not null) SpongeRackLocate(field);
         return true;
     }
@@ -145,14 +145,14 @@ public sealed partial class CadEditorViewModel
         if (await DeskPlateDialog.AskAsync(
                 CadTexts["Template.Host.PendingTitle.SpongeRack"], CadTexts["SpongeRack.Host.SwitchBody"],
                 "continue", CadTexts["Template.Host.ContinueFix"],
-                ("discard", CadTexts["Template.Host.DiscardSwitch"], "danger")) != "discard") return;
+                [("discard", CadTexts["Template.Host.DiscardSwitch"], "danger")]) != "discard") return;
         CloseSpongeRack();
         // The target items may have been removed while the dialog was open. Selection is restored
         // only when every target still exists.
         if (targetItems.Length > 0 && targetItems.All(id => _session.Items.Any(i => i.Id == id))) SelectDesignItems(targetItems);
         else ClearDesignItemSelection();
         RefreshObjectTree();
-        SchedulePreviewRefresh(resetFit: true);
+        SchedulePreviewRefresh(true);
     }
 
     private async Task<bool> LeaveSpongeRackAsync(string target)
@@ -166,7 +166,7 @@ public sealed partial class CadEditorViewModel
             var decision = await DeskPlateDialog.AskAsync(
                 CadTexts["Template.Host.PendingTitle.SpongeRack"], body,
                 "continue", CadTexts["Template.Host.ContinueFix"],
-                ("discard", CadTexts.Format("Template.Host.DiscardAnd", target), "danger"));
+                [("discard", CadTexts.Format("Template.Host.DiscardAnd", target), "danger")]);
             // The dialog is awaited, so the session may have been replaced or closed meanwhile. A
             // different session means this decision no longer applies, and leaving succeeds only
             // if no session remains.

@@ -297,7 +297,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 ScheduleStencilBuild();
             }
             RefreshViewportDimensions();
-            SchedulePreviewRefresh(diagnostic: true);
+            SchedulePreviewRefresh(true);
         }
         UpdateStencilEligibility();
         RefreshStencilPanel();
@@ -316,7 +316,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             NormalizeStencilView();
         }
         RefreshViewportDimensions();
-        SchedulePreviewRefresh(diagnostic: true);
+        SchedulePreviewRefresh(true);
     }
 
     private void StencilEditEnded(object? sender, EventArgs args)

@@ -14,7 +14,7 @@ public sealed partial class CadEditorViewModel
     /// (panel applied) or shows it as a preview. Results from a superseded build are dropped
     /// through the ticket checks.
     /// </summary>
-    private async Task UpdateStorageLabelPreviewAsync()
+    private async Task RebuildStorageLabelAsync()
     {
         // Skips the build while the draft still has field errors or a confirmation is pending,
         // because generating from those values would only produce a failure.

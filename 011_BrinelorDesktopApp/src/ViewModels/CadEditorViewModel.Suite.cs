@@ -263,7 +263,7 @@ public sealed partial class CadEditorViewModel
         // The tree, preview and card are refreshed once after all sets, even when some were
         // skipped or failed.
         RefreshObjectTree();
-        SchedulePreviewRefresh(refreshCurrentGeometry: true);
+        SchedulePreviewRefresh(true);
         RefreshDeskPlateItemCard();
         return true;
     }

@@ -327,8 +327,8 @@ public sealed partial class CadEditorViewModel
         if (!edit.CanUseCurrentResult) return;
         // When the accepted candidate is the awaited build, migration must be confirmed;
         // declining, or losing the session or output readiness, stops finishing.
-        if (edit.IsApplied && _plqAwait is { } awaitedBuild && ReferenceEquals(edit.Candidate, awaitedBuild.Result) &&
-            (!await ConfirmPhotoPlaqueMigrationAsync("edit", awaitedBuild.Input, false) ||
+        if (edit.IsApplied && _plqAwait is { } awaitedBuild && ReferenceEquals(edit.Candidate, awaitedBuild.Committed) &&
+            (!await ConfirmPhotoPlaqueMigrationAsync("edit", awaitedBuild.Values, false) ||
             !ReferenceEquals(edit, _plqEdit) || !edit.CanOutput)) return;
         if (!edit.IsApplied) ApplyPhotoPlaque();
         if (edit.CanOutput)

@@ -59,7 +59,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         }
         catch (Exception e) when (e is InvalidOperationException or InvalidDataException)
         {
-            if (ReferenceEquals(edit, _stcEdit)) _stcPanel?.SetFailureStatus(e, reportFailure: true);
+            if (ReferenceEquals(edit, _stcEdit)) _stcPanel?.SetFailureStatus(e, true);
         }
     }
     private async Task ApplyStencilAfterLifecycleAsync()
@@ -178,7 +178,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // Replays a build, accept and commit for the instance itself, so the edit treats it as
         // both current and committed without generating again.
         var ticket = edit.BeginBuild(instance.InputFingerprint).Ticket;
-        edit.TryAccept(ticket, instance, previewable: true, new TemplateResultCapabilities(true, true));
+        edit.TryAccept(ticket, instance, true, new TemplateResultCapabilities(true, true));
         edit.ConfirmCommitted(instance);
         _stcResult = instance;
         _stcResultVersion = instance.ResultVersion;
@@ -235,7 +235,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             SetCadDisplayStatus(Services.DesktopDisplayMessage.Resource("Design.Stencil.Host.Copied", copy.SuiteName), false);
         }
         catch (Exception e) when (e is InvalidOperationException or InvalidDataException)
-        { _stcPanel?.SetFailureStatus(e, reportFailure: false); }
+        { _stcPanel?.SetFailureStatus(e, false); }
     }
     private async Task FinishStencilAsync()
     {
@@ -271,8 +271,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // Asks for migration only when the applied edit's candidate is the very result still
         // awaiting confirmation. Declining, or losing the edit or its output during the dialog,
         // aborts the finish.
-        if (edit.IsApplied && _stcAwait is { } pending && ReferenceEquals(edit.Candidate, pending.Result) &&
-            (!await ConfirmStencilMigrationAsync("edit", pending.Input) ||
+        if (edit.IsApplied && _stcAwait is { } pending && ReferenceEquals(edit.Candidate, pending.Item1) &&
+            (!await ConfirmStencilMigrationAsync("edit", pending.Item4) ||
             !ReferenceEquals(edit, _stcEdit) || !edit.CanOutput)) return;
         if (!edit.IsApplied) ApplyStencil();
         if (edit.CanOutput)
@@ -354,7 +354,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             StencilStepChanged("correction", clickBefore);
         }
         catch (Exception e) when (e is NotSupportedException or FormatException or InvalidOperationException or ArgumentException)
-        { panel.SetFailureStatus(e, reportFailure: false); }
+        { panel.SetFailureStatus(e, false); }
     }
     internal static Dictionary<string, TemplateParameterValue> StencilCorrect(
         IReadOnlyDictionary<string, TemplateParameterValue> values, string action)

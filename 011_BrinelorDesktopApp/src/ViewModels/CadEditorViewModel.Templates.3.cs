@@ -99,7 +99,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // Focus is deferred until after the refresh because the preview objects for this instance
         // exist only once the preview document has been rebuilt.
         _focusPreviewInstanceAfterRefresh = instanceId;
-        SchedulePreviewRefresh(refreshIfActive: true);
+        SchedulePreviewRefresh(true);
     }
 
     void FocusPendingPreviewInstance()

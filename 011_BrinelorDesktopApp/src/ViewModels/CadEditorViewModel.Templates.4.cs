@@ -227,7 +227,7 @@ public sealed partial class CadEditorViewModel
                 ScheduleTubeCapBuild();
             }
             RefreshViewportDimensions();
-            SchedulePreviewRefresh(force: true);
+            SchedulePreviewRefresh(true);
         }
 
         UpdateTubeCapEligibility();
@@ -245,7 +245,7 @@ public sealed partial class CadEditorViewModel
         }
         DropTubeCapDiagnosticForRawInput();
         RefreshViewportDimensions();
-        SchedulePreviewRefresh(force: true);
+        SchedulePreviewRefresh(true);
     }
 
     private void DropTubeCapDiagnosticForRawInput()

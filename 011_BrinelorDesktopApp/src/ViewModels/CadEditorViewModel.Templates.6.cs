@@ -6,7 +6,7 @@ public sealed partial class CadEditorViewModel : CommunityToolkit.Mvvm.Component
     /// Builds the nameplate for the current edit and either previews or commits it; a result is
     /// kept only if this build still owns the edit and the document did not change while it ran.
     /// </summary>
-    async Task GenerateNameplateCoreAsync()
+    async Task RebuildNameplateAsync()
     {
         var settings = TemplateSettings; var edit = _nameplateEdit;
         if (settings is null || edit is null || edit.DraftErrors.Count > 0) return;
@@ -86,13 +86,13 @@ public sealed partial class CadEditorViewModel : CommunityToolkit.Mvvm.Component
                 else { _session.ShowTemplateInstancePreview(instance, candidate); FrameNewTemplatePreview(edit.InstanceId); }
                 timings["Commit"] = timer.Elapsed.TotalMilliseconds; LastTemplateBuildTimings = timings; settings.ClearGenerationIssues();
                 var displayTextHeight = instance.Measurements.TextHeight;
-                settings.SetLocalizedStatus(() => settings.IsApplied ? localizer.Format("Nameplate.Ui.Updated", outlineText.Length, displayTextHeight, NameplateMaterialTime()) : localizer.Format("Nameplate.Ui.Preview", outlineText.Length, displayTextHeight, NameplateMaterialTime()));
+                settings.SetLocalizedStatus(() => settings.IsApplied ? CadTexts.Format("Nameplate.Ui.Updated", outlineText.Length, displayTextHeight, NameplateMaterialTime()) : CadTexts.Format("Nameplate.Ui.Preview", outlineText.Length, displayTextHeight, NameplateMaterialTime()));
                 // The body size can differ from the generated measurements by more than 0.001, for
                 // example a 5 mm thickness coming out as 3 mm, and that is reported as a depth
                 // clamp.
                 var finalSize = candidate.Objects.Single(o => o.Id == "nameplate-body").Transform.Size;
                 if (Math.Abs(finalSize.X - instance.Measurements.Width) > 0.001 || Math.Abs(finalSize.Y - instance.Measurements.Height) > 0.001 || Math.Abs(finalSize.Z - instance.Measurements.Thickness) > 0.001)
-                    settings.AppendLocalizedStatus(() => settings.IsApplied ? localizer.Format("Nameplate.Ui.UpdatedDepthClamped", finalSize.Z, instance.Measurements.Thickness) : localizer.Format("Nameplate.Ui.PreviewDepthClamped", finalSize.Z, instance.Measurements.Thickness));
+                    settings.AppendLocalizedStatus(() => settings.IsApplied ? CadTexts.Format("Nameplate.Ui.UpdatedDepthClamped", finalSize.Z, instance.Measurements.Thickness) : CadTexts.Format("Nameplate.Ui.PreviewDepthClamped", finalSize.Z, instance.Measurements.Thickness));
             }
         }
         catch (OperationCanceledException) when (token.IsCancellationRequested) { }
@@ -103,7 +103,7 @@ public sealed partial class CadEditorViewModel : CommunityToolkit.Mvvm.Component
             if (ReferenceEquals(edit, _nameplateEdit) && edit.TryFail(ticket))
             {
                 Brinelor.Desktop.App.Services.CadFailureDiagnostics.ReportTemplateFailure("Nameplate", exception); var rawDiagnostic = exception.Message; var fallback = Brinelor.Desktop.App.Services.DesktopErrorPresentation.CreateMessage(exception);
-                settings.SetLocalizedStatus(() => localizer.Format("Nameplate.Ui.UpdateBlocked", Brinelor.Desktop.App.Services.DesktopErrorPresentation.Localize(exception, localizer, fallback)));
+                settings.SetLocalizedStatus(() => CadTexts.Format("Nameplate.Ui.UpdateBlocked", Brinelor.Desktop.App.Services.DesktopErrorPresentation.Localize(exception, CadTexts, fallback)));
                 // A generation failure names its field only when the settings have that field,
                 // otherwise the issue is reported with no field.
                 var field = exception is Brinelor.Desktop.App.Services.TemplateHostFailureException f ? f.Field : exception is TorviNia.Geometry.Templates.NameplateGenerationException g && settings.Fields.ContainsKey(g.Field) ? g.Field : null;

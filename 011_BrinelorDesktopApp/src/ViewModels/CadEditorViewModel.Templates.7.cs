@@ -13,11 +13,11 @@ namespace Brinelor.Desktop.App.ViewModels;
 public sealed partial class CadEditorViewModel
 {
     /// <summary>SoapDish の設定パネルを開く（新規作成・既存の編集・復元）。</summary>
-    public async Task OpenSoapDishEditorAsync(
-        TorviNia.Core.Templates.CadPartSetTemplateInstance? existing = null,
-        Dictionary<string, TorviNia.Core.Templates.TemplateParameterValue>? initial = null,
-        string? role = null,
-        CancellationToken token = default)
+    private async Task StartSoapDishCoreAsync(
+        Dictionary<string, TorviNia.Core.Templates.TemplateParameterValue>? initial,
+        TorviNia.Core.Templates.CadPartSetTemplateInstance? existing,
+        string? role,
+        CancellationToken token)
     {
         // 読み取り専用のパートセットでは開かない。
         if (existing is not null)
@@ -27,7 +27,7 @@ public sealed partial class CadEditorViewModel
             // lets editing continue.
             if (reason is not null && reason.Contains("只读", StringComparison.Ordinal))
             {
-                SetCadDisplayStatus(DesktopDisplayMessage.Raw(PartSetBlockText(reason, "B-LOCKED-MEMBER")), isStatusMessage: false);
+                SetCadDisplayStatus(DesktopDisplayMessage.Raw(PartSetBlockText(reason, "B-LOCKED-MEMBER")), false);
                 return;
             }
         }
@@ -54,7 +54,7 @@ public sealed partial class CadEditorViewModel
         {
             if (!CanSwitchEditorMode)
             {
-                SetCadDisplayStatus(DesktopDisplayMessage.Resource("Template.Host.AssemblyBusy", CadTexts["Template.Title.SoapDish"]), isStatusMessage: false);
+                SetCadDisplayStatus(DesktopDisplayMessage.Resource("Template.Host.AssemblyBusy", CadTexts["Template.Title.SoapDish"]), false);
                 return;
             }
             // The mode switch can fail to leave assembly mode, so the flag is checked again.
@@ -157,9 +157,7 @@ public sealed partial class CadEditorViewModel
                 ticket,
                 existing,
                 parametersResolved: true,
-                new TorviNia.Core.Templates.TemplateResultCapabilities(
-                    Editable: true,
-                    Migratable: true));
+                new TorviNia.Core.Templates.TemplateResultCapabilities(true, true));
             _sdhEdit.ConfirmCommitted(existing);
             panel.SetStatusResource("Template.Host.Restored", existing.SuiteName, existing.ResultVersion);
             RefreshSoapDishPanel();

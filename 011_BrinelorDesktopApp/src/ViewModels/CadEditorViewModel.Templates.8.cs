@@ -19,10 +19,10 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel
 {
-    async Task openToothbrushRackTemplateCoreAsync(
+    async Task StartToothbrushRackCoreAsync(
+        Dictionary<string, TemplateParameterValue>? initial,
         CadPartSetTemplateInstance? existing,
         string? role,
-        Dictionary<string, TemplateParameterValue>? initial,
         CancellationToken token)
     {
         if (existing is not null)
@@ -221,9 +221,9 @@ public sealed partial class CadEditorViewModel
         RefreshViewportDimensions();
     }
 
-    async Task openTubeCapTemplateCoreAsync(
-        CadPartSetTemplateInstance? existing,
+    async Task StartTubeCapCoreAsync(
         Dictionary<string, TemplateParameterValue>? initial,
+        CadPartSetTemplateInstance? existing,
         CancellationToken token)
     {
         if (existing is not null)

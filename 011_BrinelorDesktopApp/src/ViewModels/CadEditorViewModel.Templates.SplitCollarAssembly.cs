@@ -212,5 +212,5 @@ public sealed partial class CadEditorViewModel
     /// stale token never counts.
     /// </summary>
     private bool SplitCollarMigrationInFlight(Guid instance, string token)
-        => _sclMigrationInFlight is { } f && f.Instance == instance && f.Token == token;
+        => _sclMigrationInFlight is { } f && f.InstanceId == instance && f.Token == token;
 }

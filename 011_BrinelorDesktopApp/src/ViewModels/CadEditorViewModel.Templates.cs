@@ -47,9 +47,9 @@ public sealed partial class CadEditorViewModel : ObservableObject
             }
             // A position that no run covers counts as separate, so a relation with no runs is
             // always separate.
-            var cls = active?.Class ?? SplitCollarRelationClass.Separate;
+            var cls = active?.Class ?? SplitCollarRelationClass.Sep;
             // Separate pairs are counted rather than listed one by one.
-            if (cls == SplitCollarRelationClass.Separate) { separate++; continue; }
+            if (cls == SplitCollarRelationClass.Sep) { separate++; continue; }
             result.Add((SplitCollarArgumentText(relation.Pair), SclClassName(cls)));
         }
         return (result, separate);
@@ -117,10 +117,10 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 block.Chips =
                 [
                     .. SplitCollarStepStops(rows).Select(s => new DeskPlateChip(
-                        SplitCollarArgumentText(rows[s.Step].Name),
-                        s.Position + "%", "Design.SplitCollar.Process.Step." + s.Step,
-                        new RelayCommand(() => { SetSplitCollarProgress(s.Position); }),
-                        _sclViewMode == "path" && now_.StepIndex == s.Step)),
+                        SplitCollarArgumentText(rows[s.From].Name),
+                        s.Stop + "%", "Design.SplitCollar.Process.Step." + s.From,
+                        new RelayCommand(() => { SetSplitCollarProgress(s.Stop); }),
+                        _sclViewMode == "path" && now_.StepIndex == s.From)),
                 ];
                 SplitCollarPathFigure(rows, block);
                 block.FigureCaption = (narrow.Length > 0

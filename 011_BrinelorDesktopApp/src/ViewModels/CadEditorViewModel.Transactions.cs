@@ -41,7 +41,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         RefreshDeskPlateItemCard();
         if (_srkEdit is not null)
         {
-            SchedulePreviewRefresh(immediate: true);
+            SchedulePreviewRefresh(true);
         }
 
         // The panel is rebuilt only if the evaluation actually produced a cached result; a failed
@@ -354,7 +354,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // Shared refresh after a completed action; early returns from declined dialogs skip it
             // because nothing changed.
             RefreshObjectTree();
-            SchedulePreviewRefresh(immediate: true);
+            SchedulePreviewRefresh(true);
             RefreshDeskPlateItemCard();
             RefreshViewportDimensions();
         }
@@ -414,7 +414,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         }
 
         RefreshObjectTree();
-        SchedulePreviewRefresh(immediate: true);
+        SchedulePreviewRefresh(true);
         RefreshDeskPlateItemCard();
         return true;
     }

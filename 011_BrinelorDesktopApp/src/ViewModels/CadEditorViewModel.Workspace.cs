@@ -328,7 +328,7 @@ namespace Brinelor.Desktop.App.ViewModels
             // The tree, preview and card are refreshed once after all suites have been handled,
             // even if the user declined or a delete failed.
             RefreshObjectTree();
-            SchedulePreviewRefresh(immediate: true);
+            SchedulePreviewRefresh(true);
             RefreshDeskPlateItemCard();
             return true;
         }

@@ -26,9 +26,9 @@ public sealed partial class CadEditorViewModel
             // number, so route 0 becomes "Dormant.1".
             var lines = change.Dormant
                 .Select(p => new DeskPlateLine(
-                    CableOrganizerRouteName(p.Route),
-                    CableOrganizerValueList(p.Changes),
-                    "Design.CableOrganizer.DMode.Dormant." + (p.Route + 1).ToString(CultureInfo.InvariantCulture)))
+                    CableOrganizerRouteName(p.Index),
+                    CableOrganizerValueList(p.Values),
+                    "Design.CableOrganizer.DMode.Dormant." + (p.Index + 1).ToString(CultureInfo.InvariantCulture)))
                 .ToArray();
             return await AskCableOrganizerAsync(
                 CadTexts["CableOrganizer.DMode.ToMixedTitle"], CadTexts["CableOrganizer.DMode.ToMixedBody"],
@@ -51,24 +51,24 @@ public sealed partial class CadEditorViewModel
             // The opening shown follows the current entry mode: the narrow width under "narrow",
             // otherwise the open width.
             var opening = CableOrganizerParameterResolver.E(CableOrganizerValues(), "entry") == "narrow"
-                ? CableOrganizerMm(source.Wn) : CableOrganizerMm(source.Wo);
+                ? ClipMm(source.Wn) : ClipMm(source.Wo);
             // There are three wordings: no affected routes, affected routes that are all dormant
             // (no value changes), or a per-route list where dormant routes are named as such.
             var affected = o.Affected.Count == 0
                 ? CadTexts["CableOrganizer.DMode.AffectedNone"]
-                : o.Affected.All(a => a.Changes.Count == 0)
+                : o.Affected.All(a => a.Values.Count == 0)
                     ? CadTexts["CableOrganizer.DMode.AffectedDormantOnly"]
                     : CadTexts.Format("CableOrganizer.DMode.Affected",
-                        string.Join(CadTexts["Template.Host.ListSeparator"], o.Affected.Select(a => a.Changes.Count == 0
-                            ? CadTexts.Format("CableOrganizer.DMode.AffectedRouteDormant", CableOrganizerRouteName(a.Route))
-                            : CableOrganizerRouteName(a.Route) + "（" + CableOrganizerValueList(a.Changes) + "）")));
+                        string.Join(CadTexts["Template.Host.ListSeparator"], o.Affected.Select(a => a.Values.Count == 0
+                            ? CadTexts.Format("CableOrganizer.DMode.AffectedRouteDormant", CableOrganizerRouteName(a.Index))
+                            : CableOrganizerRouteName(a.Index) + "（" + CableOrganizerValueList(a.Values) + "）")));
             var pick = string.Join(CadTexts["StorageLabel.Rules.NameSeparator"], o.Indices.Select(CableOrganizerRouteName));
             // The row key is "adopt:" plus the first index, and the confirm text below cuts off
             // those six characters with row.Key[6..] to parse the route back. The prefix length
             // and this slice must change together.
             return new DeskPlatePickRow(
                 "adopt:" + o.Indices[0].ToString(CultureInfo.InvariantCulture),
-                CadTexts.Format("CableOrganizer.DMode.Adopt", pick, CableOrganizerMm(source.D), CableOrganizerMm(source.Hole), opening),
+                CadTexts.Format("CableOrganizer.DMode.Adopt", pick, ClipMm(source.D), ClipMm(source.Hole), opening),
                 affected, "Design.DeskPlate.Dialog.PickList." + (o.Indices[0] + 1).ToString(CultureInfo.InvariantCulture));
         }).ToArray();
         // The serial is bumped before the dialog opens so that EndCableOrganizerConfirm can tell

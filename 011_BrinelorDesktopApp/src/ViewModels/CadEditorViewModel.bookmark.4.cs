@@ -118,7 +118,7 @@ public sealed partial class CadEditorViewModel
                 image,
                 new PhotoPlaqueImageSettings("contain", "white", 0, false, false,
                     0.5, 0.5, 1, 0, 1, 1, 60, 68, 0.3),
-                1024).Source;
+                1024).Raster;
             // Width and height come from the oriented image, so the mm size follows the displayed
             // orientation rather than the stored raster.
             _bmk2dTrace = (id, PhotoPlaqueBitmaps.Create(source), image.OrientedWidth, image.OrientedHeight);

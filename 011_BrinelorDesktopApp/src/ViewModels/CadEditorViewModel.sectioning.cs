@@ -60,7 +60,7 @@ public sealed partial class CadEditorViewModel
         if (mode != "insert") _clipInsertProgress = 100;
         OnPropertyChanged(nameof(CableOrganizerViewMode));
         OnPropertyChanged(nameof(CableOrganizerInsertProgress));
-        RefreshCableOrganizerObservation(); SchedulePreviewRefresh(forceRebuild: true); RefreshViewportDimensions();
+        RefreshCableOrganizerObservation(); SchedulePreviewRefresh(true); RefreshViewportDimensions();
     }
 
     /// <summary>设定插入进度(限在 0–100),并切到插入模式;已在插入模式且进度相同时不动。</summary>
@@ -75,7 +75,7 @@ public sealed partial class CadEditorViewModel
         _clipViewMode = "insert";
         OnPropertyChanged(nameof(CableOrganizerInsertProgress));
         OnPropertyChanged(nameof(CableOrganizerViewMode));
-        RefreshCableOrganizerObservation(); SchedulePreviewRefresh(forceRebuild: true); RefreshViewportDimensions();
+        RefreshCableOrganizerObservation(); SchedulePreviewRefresh(true); RefreshViewportDimensions();
     }
 
     /// <summary>参考显示按一下换一档(35→70→0→35),其余值一律落回 35。</summary>
@@ -96,7 +96,7 @@ public sealed partial class CadEditorViewModel
         if (_clipEdit is null || _clipTranslucent == on) return;
         _clipTranslucent = on;
         OnPropertyChanged(nameof(IsCableOrganizerTranslucent));
-        RefreshCableOrganizerObservation(); SchedulePreviewRefresh(forceRebuild: true);
+        RefreshCableOrganizerObservation(); SchedulePreviewRefresh(true);
     }
 
     /// <summary>插槽号不超过这一件实有的路线数(至少 1),然后重建预览。</summary>
@@ -110,7 +110,7 @@ public sealed partial class CadEditorViewModel
             OnPropertyChanged(nameof(CableOrganizerSlot));
         }
 
-        SchedulePreviewRefresh(forceRebuild: true);
+        SchedulePreviewRefresh(true);
     }
 
     /// <summary>

@@ -45,9 +45,9 @@ public sealed partial class CadEditorViewModel
             : edit.State switch
             {
                 TemplateEditState.Building => "DeskPlate.State.Building",
-                TemplateEditState.ApplyFailed => "Template.Host.State.Invalid",
-                TemplateEditState.Editing => edit.DraftErrors.Count > 0 ? "DeskPlate.State.Uncommitted" : "DeskPlate.State.Pending",
-                TemplateEditState.Ready => "DeskPlate.State.Pending",
+                TemplateEditState.Invalid => "Template.Host.State.Invalid",
+                TemplateEditState.Draft => edit.DraftErrors.Count > 0 ? "DeskPlate.State.Uncommitted" : "DeskPlate.State.Pending",
+                TemplateEditState.Stale => "DeskPlate.State.Pending",
                 _ => edit.CanUseCurrentResult ? "DeskPlate.State.Valid" : "DeskPlate.State.Failed",
             }];
         _pclHeader.Phase = CadTexts[edit.IsApplied ? "Template.Host.Phase.Editing" : "Template.Host.Phase.Preview"];
@@ -156,7 +156,7 @@ public sealed partial class CadEditorViewModel
             && edit.State == TemplateEditState.ApplyFailed && _pclFailure is { } pf)
             lines.Add(new DeskPlateNotice(PpNoticeKind.Danger,
                 CadTexts.Format("Template.Host.OutputBlock.FieldCause",
-                    TemplateFieldPlace(vm, pf.Field), pf.Reason()), "Design.PlantClip.Issue.Geometry"));
+                    TemplateFieldPlace(vm, pf.Message), pf.Detail()), "Design.PlantClip.Issue.Geometry"));
         // EN: Tips are non-blocking and leave locating/fixes to their canonical rows; only the L-11 dormant exception renders.
         // 中文：提示非阻断，保留到其规范行的定位/修复；仅 L-11 休眠异常可渲染。
         var tips = model is not null && !pending

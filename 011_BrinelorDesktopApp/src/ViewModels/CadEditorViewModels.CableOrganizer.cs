@@ -115,12 +115,12 @@ public sealed partial class CadEditorViewModel
         {
             // A failure is reported only when one was recorded for the Failed state. Otherwise the
             // message falls back to the generic state text.
-            if (edit.State == TemplateEditState.Failed && _clipFailure is { } failure)
+            if (edit.State == TemplateEditState.Invalid && _clipFailure is { } failure)
             {
                 reason = CadTexts.Format("Template.Host.OutputBlock.FailureFull",
                     CadTexts.Format("Template.Host.OutputBlock.FieldCause",
-                        TemplateFieldPlace(_clipPanel, failure.Key), TemplateTrimSentence(failure.Reason())));
-                interactive = failure.Key is not null;
+                        TemplateFieldPlace(_clipPanel, failure.Parameter), TemplateTrimSentence(failure.Detail())));
+                interactive = failure.Parameter is not null;
             }
             else reason = CadTexts[edit.State == TemplateEditState.Building ? "Template.Host.OutputBlock.Building"
                 : "Template.Host.OutputBlock.NotGenerated"];
@@ -135,7 +135,7 @@ public sealed partial class CadEditorViewModel
         // treats the request as handled.
         if (edit is null || _clipPanel is null || itemId != _clipItemId) return false;
         var key = edit.DraftErrors.Keys.FirstOrDefault()
-            ?? (edit.State == TemplateEditState.Failed ? _clipFailure?.Key : null);
+            ?? (edit.State == TemplateEditState.Invalid ? _clipFailure?.Key : null);
         if (key is not null) CableOrganizerLocate(key);
         return true;
     }

@@ -90,9 +90,9 @@ public sealed partial class CadEditorViewModel
         // The rebuild awaited above can replace the session or the awaited result, hence the
         // reference checks before asking for confirmation.
         if (ReferenceEquals(edit, _sclEdit) && _sclAwait is { } awaiting
-            && ReferenceEquals(edit.Candidate, awaiting.Split.Instance))
+            && ReferenceEquals(edit.Candidate, awaiting.C.Instance))
         {
-            await ConfirmSplitCollarMigrationAsync("edit", awaiting.Parameters);
+            await ConfirmSplitCollarMigrationAsync("edit", awaiting.A);
         }
     }
 
@@ -135,8 +135,8 @@ public sealed partial class CadEditorViewModel
         // build.
         var candidate = draft is not null && _sclAwait is { } awaiting
             && SplitCollarParameterResolver.SameSemantics(
-                awaiting.Parameters, draft, null, null)
-            ? awaiting.Split.Instance : null;
+                awaiting.A, draft, null, null)
+            ? awaiting.C.Instance : null;
         var effective = draft ?? committed.Parameters;
         var tableOfCommitted = SplitCollarMemberTables.Read(committed.Parameters).Table
             ?? SplitCollarMemberTable.Empty;

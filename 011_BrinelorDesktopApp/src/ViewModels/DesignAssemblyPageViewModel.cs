@@ -66,7 +66,7 @@ public sealed partial class AssemblyStepRow : ObservableObject
     /// A single-field step always offers its field; a translation offers one only when exactly one
     /// axis is non-zero, e.g. (0, 25, 0) gives Y, while (10, 25, 0) or (0, 0, 0) gives none.
     /// </summary>
-    public AssemblyNumberField? QuickField => _fields.Count == 1 ? _fields[0] : _fields.Count(field => field.Value != 0) == 1 ? _fields.Single(field => field.Value != 0) : null;
+    public AssemblyNumberField? QuickField => _fields.Count == 1 ? _fields[0] : _fields.Count(item => item.Value != 0) == 1 ? _fields.Single(item => item.Value != 0) : null;
     public bool HasQuickField => QuickField is not null;
     /// <summary>
     /// Takes the text before the first '·' of the localized label, so it depends on the StepLabel

@@ -31,7 +31,7 @@ public partial class DesignTemplateFilterOption : ObservableObject
     /// </summary>
     public string Name => _texts is null
         ? _originalName
-        : App.Services.DesignTemplateDisplayText.Category(Id, _originalName, _texts);
+        : Brinelor.Desktop.App.Services.DesignTemplateDisplayText.Category(Id, _originalName, _texts);
 
     public void RefreshLocalizedText(IDesktopLocalizationService texts)
     {

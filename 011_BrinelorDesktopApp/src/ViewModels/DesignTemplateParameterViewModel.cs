@@ -241,10 +241,10 @@ public partial class DesignTemplateParameterViewModel : ObservableObject
     /// </summary>
     public string PathSetAutomationId => $"DesignTemplateFile_{TemplateId}_{Id}".Replace('.', '_');
     public string FileAutomationId => $"DesignTemplateFile_{TemplateId}_{Id}".Replace('.', '_');
-    public bool IsNumeric => Descriptor.Kind is TemplateParameterKind.Number or TemplateParameterKind.Integer
+    public bool IsNumeric => Descriptor.Kind is TemplateParameterKind.Number or TemplateParameterKind.WholeNumber
         or TemplateParameterKind.Range;
     public bool IsText => Descriptor.Kind is TemplateParameterKind.Text or TemplateParameterKind.Color;
-    public bool IsSelection => Descriptor.Kind is TemplateParameterKind.Enum or TemplateParameterKind.DynamicEnum;
+    public bool IsSelection => Descriptor.Kind is TemplateParameterKind.Enum;
     public bool IsBoolean => Descriptor.Kind == TemplateParameterKind.Boolean;
     public bool IsImage => Descriptor.Kind == TemplateParameterKind.Image;
     public bool IsPathSet => Descriptor.Kind == TemplateParameterKind.PathSet;
@@ -281,10 +281,10 @@ public partial class DesignTemplateParameterViewModel : ObservableObject
         Descriptor.Kind switch
         {
             TemplateParameterKind.Number => new TemplateNumberValue(NumericValue),
-            TemplateParameterKind.Integer => new TemplateIntegerValue(checked((int)Math.Round(NumericValue))),
+            TemplateParameterKind.WholeNumber => new TemplateIntegerValue(checked((int)Math.Round(NumericValue))),
             TemplateParameterKind.Range => new TemplateRangeValue(NumericValue),
             TemplateParameterKind.Text => new TemplateTextValue(TextValue),
-            TemplateParameterKind.Enum or TemplateParameterKind.DynamicEnum =>
+            TemplateParameterKind.Enum =>
                 new TemplateEnumValue(SelectedOption ?? string.Empty),
             TemplateParameterKind.Boolean => new TemplateBooleanValue(BooleanValue),
             TemplateParameterKind.Color => new TemplateColorValue(TextValue),

@@ -23,32 +23,32 @@ internal sealed record DesktopAccountResultPresentation(
     {
         var (key, notice, arguments) = result.Code switch
         {
-            DesktopAccountOperationCode.RuntimeUnavailable =>
+            DesktopAccountOperationCode.ConfigurationUnavailable =>
                 ("Account.Runtime.ServiceUnavailable", PpLoginNoticeKind.Warning, Array.Empty<object>()),
             DesktopAccountOperationCode.InvalidInput =>
                 ("Account.Runtime.InvalidInput", PpLoginNoticeKind.Danger, Array.Empty<object>()),
             DesktopAccountOperationCode.Superseded =>
                 ("Account.Runtime.Superseded", PpLoginNoticeKind.Info, Array.Empty<object>()),
-            DesktopAccountOperationCode.SignInSucceeded =>
+            DesktopAccountOperationCode.SignedIn =>
                 ("Account.Runtime.SignedIn", PpLoginNoticeKind.Info, new object[] { regionDisplayName }),
-            DesktopAccountOperationCode.SignInSucceededSaveFailed =>
+            DesktopAccountOperationCode.SignedInPersistenceFailed =>
                 ("Account.Runtime.SignedInSaveFailed", PpLoginNoticeKind.Warning, new object[] { regionDisplayName }),
-            DesktopAccountOperationCode.SignInSucceededSaveUnsupported =>
+            DesktopAccountOperationCode.SignedInPersistenceUnsupported =>
                 ("Account.Runtime.SignedInSaveUnsupported", PpLoginNoticeKind.Warning, new object[] { regionDisplayName }),
-            DesktopAccountOperationCode.SignInRejected =>
+            DesktopAccountOperationCode.AuthenticationRejected =>
                 ("Account.Runtime.AuthenticationRejected", PpLoginNoticeKind.Danger, Array.Empty<object>()),
-            DesktopAccountOperationCode.SignInUnavailable =>
+            DesktopAccountOperationCode.ServiceUnavailable =>
                 ("Account.Runtime.ServiceUnavailable", PpLoginNoticeKind.Warning, Array.Empty<object>()),
-            DesktopAccountOperationCode.SignInInvalidResponse =>
+            DesktopAccountOperationCode.InvalidResponse =>
                 ("Account.Runtime.InvalidResponse", PpLoginNoticeKind.Danger, Array.Empty<object>()),
-            DesktopAccountOperationCode.SignOutNoSession =>
+            DesktopAccountOperationCode.NotSignedIn =>
                 ("Account.Runtime.NotSignedIn", PpLoginNoticeKind.Info, Array.Empty<object>()),
             DesktopAccountOperationCode.SessionValid =>
                 ("Account.Runtime.SessionValid", PpLoginNoticeKind.Info, Array.Empty<object>()),
-            DesktopAccountOperationCode.SessionInvalid or
-            DesktopAccountOperationCode.RefreshRejected =>
+            DesktopAccountOperationCode.SessionExpired or
+            DesktopAccountOperationCode.CredentialsRejected =>
                 ("Account.Runtime.SessionExpired", PpLoginNoticeKind.Danger, Array.Empty<object>()),
-            DesktopAccountOperationCode.Refreshed =>
+            DesktopAccountOperationCode.SessionRefreshed =>
                 ("Account.Runtime.SessionRefreshed", PpLoginNoticeKind.Info, Array.Empty<object>()),
             DesktopAccountOperationCode.RefreshUnavailable =>
                 ("Account.Runtime.RefreshUnavailable", PpLoginNoticeKind.Warning, Array.Empty<object>()),

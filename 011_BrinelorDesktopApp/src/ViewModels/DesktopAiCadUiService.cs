@@ -81,6 +81,21 @@ public sealed class DesktopAiCadUiService(
         byte[] bytes,
         CancellationToken token) => session.UploadDrawingAsync(id, bytes, token);
     public string DrawingDraftDirectory => session.DrawingDraftDirectory;
+    /// <summary>
+    /// A drawing saved in the compose draft is reused only while the server still holds it (not
+    /// past ExpiresAt) and its uploaded image is still cached under the image hash.
+    /// </summary>
+    public Task<TorviNia.AiServer.Contracts.CadDrawingAsset> ResolveDrawingAsync(
+        TorviNia.AiServer.Contracts.CadDrawingAsset asset,
+        CancellationToken token)
+    {
+        token.ThrowIfCancellationRequested();
+        if (asset.ExpiresAt <= DateTimeOffset.UtcNow)
+            throw new InvalidDataException("DRAWING_EXPIRED");
+        if (!File.Exists(Path.Combine(DrawingDraftDirectory, asset.ImageHash + ".png")))
+            throw new FileNotFoundException("DRAWING_IMAGE_MISSING", asset.ImageHash + ".png");
+        return Task.FromResult(asset);
+    }
     public IReadOnlyList<AiCadLibraryEntry> Entries(string search, bool hidden) =>
         library.Entries(search, hidden);
     public string? Next => library.Next;

@@ -149,7 +149,7 @@ internal static class DiscoveredPrinterSelectionPolicy
             PrinterConnectionPreference.Local,
             selected,
             exactHardwareAlreadyManaged?.IsRemembered ?? false,
-            PrinterLocalConnectionKind.Wlan,
+            PrinterLocalConnectionKind.Lan,
             selected.RemoteAddress,
             null);
     }

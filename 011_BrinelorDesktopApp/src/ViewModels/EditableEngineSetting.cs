@@ -767,6 +767,8 @@ public partial class EditableEngineSetting : ObservableObject
             EditorValue = FormatExact(converted) + (value.Value == "percent" ? "%" : "");
         }
     }
+    /// <summary>The unit can be switched while the setting applies and the value converts to the other unit.</summary>
+    public bool CanSwitchUnit => IsDualUnit && IsApplicable && ConvertedNumber is not null;
     public string UnitModeAutomationId => AutomationId + "_UnitMode";
     public string ConvertedValueAutomationId => AutomationId + "_ConvertedValue";
     /// <summary>

@@ -16,10 +16,10 @@ public interface IAiCadDesignService
     event EventHandler AuthPromptRequested;
     Task<AiCadDesignView> ReadAsync(string designId, CancellationToken token);
     Task<AiCadCommandReceipt> SendAsync(AiCadCommandType type, string designId, AiCadCommandPayload payload,
-        CancellationToken token);
+        CancellationToken token = default);
     Task<AiCadQuotaReading> QuotaAsync(string designId, CancellationToken token);
     Task ObserveAsync(string designId, Func<CancellationToken, Task> changed, CancellationToken token);
-    Task EndDesignAsync(string designId, CancellationToken token);
+    Task EndDesignAsync(string designId, CancellationToken token = default);
     Task<TorviNia.Core.Models.CadProjectSnapshot> CandidateAsync(string designId, int version, CancellationToken token);
     IReadOnlyList<AiCadOutboxItem> OutboxFor(string designId);
     string? GetDraft(string key);
@@ -32,6 +32,8 @@ public interface IAiCadDesignService
     Task<AiCadDesignSummary?> ActiveSummaryAsync(CancellationToken token);
     Task<bool> DrawingEnabledAsync(CancellationToken token);
     Task<TorviNia.AiServer.Contracts.CadDrawingAsset> UploadDrawingAsync(Guid id, byte[] bytes, CancellationToken token);
+    Task<TorviNia.AiServer.Contracts.CadDrawingAsset> ResolveDrawingAsync(TorviNia.AiServer.Contracts.CadDrawingAsset asset,
+        CancellationToken token);
     string DrawingDraftDirectory { get; }
 }
 

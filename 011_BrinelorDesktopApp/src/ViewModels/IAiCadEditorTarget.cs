@@ -6,7 +6,7 @@ public interface IAiCadEditorTarget
 {
     void ShowCandidate(TorviNia.Core.Models.CadDocument candidate);
     void ChangeViewAngle();
-    Task<bool> UndoApplyAsync(CancellationToken token);
+    Task<bool> UndoApplyAsync(CancellationToken token = default);
     bool CanUndoApply { get; }
-    Task OpenLocalProjectAsync(string localProjectId, CancellationToken token);
+    Task OpenLocalProjectAsync(string localProjectId, CancellationToken token = default);
 }

@@ -129,7 +129,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     /// </summary>
     private PrinterManagerCapabilities _printerManagerCapabilities =
         new(
-            BelrarenProtocolKind.None,
+            BelrarenProtocolKind.Unsupported,
             false,
             false,
             false,
@@ -778,7 +778,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         new(
             DesktopUiTextKeys.DeviceFilamentLoad,
             DesktopUiTextKeys.DeviceFilamentLoadDescription,
-            FilamentOperationKind.PreheatAndLoad),
+            FilamentOperationKind.Load),
         new(
             DesktopUiTextKeys.DeviceFilamentUnload,
             DesktopUiTextKeys.DeviceFilamentUnloadDescription,

@@ -538,13 +538,13 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
 
     public bool IsUiScaleSelected(DesktopUiScalePreference value) => SelectedUiScaleOption?.Value == value;
 
-    public bool IsUiScale100Selected => IsUiScaleSelected(DesktopUiScalePreference.Percent100);
+    public bool IsUiScale100Selected => IsUiScaleSelected(DesktopUiScalePreference.Scale100);
 
-    public bool IsUiScale125Selected => IsUiScaleSelected(DesktopUiScalePreference.Percent125);
+    public bool IsUiScale125Selected => IsUiScaleSelected(DesktopUiScalePreference.Scale125);
 
-    public bool IsUiScale150Selected => IsUiScaleSelected(DesktopUiScalePreference.Percent150);
+    public bool IsUiScale150Selected => IsUiScaleSelected(DesktopUiScalePreference.Scale150);
 
-    public bool IsUiScale200Selected => IsUiScaleSelected(DesktopUiScalePreference.Percent200);
+    public bool IsUiScale200Selected => IsUiScaleSelected(DesktopUiScalePreference.Scale200);
 
     /// <summary>
     /// Only an IPv4 literal is accepted, after trimming. Hostnames and IPv6 addresses keep the add

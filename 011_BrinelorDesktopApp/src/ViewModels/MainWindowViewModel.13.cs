@@ -173,7 +173,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     /// </summary>
     public bool CanUseModifierSettings =>
         CanUseObjectSettings &&
-        SelectedWorkspaceModifier is { Role: WorkspaceMeshRole.Modifier } modifier &&
+        SelectedWorkspaceModifier is { Role: WorkspaceMeshRole.ParameterModifier } modifier &&
         modifier.ParentObjectId == SelectedWorkspaceObject?.Id;
 
     public bool HasMultipleWorkspaceSelection => WorkspaceSnapshot?.SelectedObjectIds.Count > 1;
@@ -275,7 +275,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     public bool CanApplyWorkspaceArray => IsWorkspaceArrayEditorOpen && CanOpenWorkspaceArray;
     public bool IsLinearWorkspaceArray => SelectedWorkspaceArrayKindChoice.Value == WorkspaceArrayKind.Linear;
     public bool IsCircularWorkspaceArray => SelectedWorkspaceArrayKindChoice.Value == WorkspaceArrayKind.Circular;
-    public bool IsGridWorkspaceArray => SelectedWorkspaceArrayKindChoice.Value == WorkspaceArrayKind.RectangularGrid;
+    public bool IsGridWorkspaceArray => SelectedWorkspaceArrayKindChoice.Value == WorkspaceArrayKind.Grid;
 
     public string WorkspaceArrayProjectedCountText
     {
@@ -337,7 +337,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     /// </summary>
     public string ModifierSettingsScopeHint => SelectedPrinter?.Engine switch
     {
-        SlicerEngineKind.Cura when SelectedWorkspaceModifier is { Role: WorkspaceMeshRole.Modifier } modifier &&
+        SlicerEngineKind.Cura when SelectedWorkspaceModifier is { Role: WorkspaceMeshRole.ParameterModifier } modifier &&
                                   modifier.ParentObjectId == SelectedWorkspaceObject?.Id =>
             Texts.Format("Workspace.Scope.Modifier.Selected", modifier.Name),
         SlicerEngineKind.Cura when SelectedWorkspaceModifier is not null =>
@@ -372,17 +372,17 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         !IsBusy;
     public int MaterialPaintMarkCount =>
         WorkspaceSnapshot?.FacePaints.Count(paint =>
-            paint.Kind == WorkspaceFacePaintKind.MaterialRegion && paint.ExtruderIndex > 0) ?? 0;
+            paint.Kind == WorkspaceFacePaintKind.MaterialExtruder && paint.ExtruderIndex > 0) ?? 0;
     public string FaceSelectionModeText => FaceSelectionMode switch
     {
         WorkspaceFaceSelectionMode.Brush => Texts["Slice.Paint.FaceMode.Brush"],
-        WorkspaceFaceSelectionMode.Triangle => Texts["Slice.Paint.FaceMode.Triangle"],
+        WorkspaceFaceSelectionMode.SingleTriangle => Texts["Slice.Paint.FaceMode.Triangle"],
         WorkspaceFaceSelectionMode.Sphere => Texts["Slice.Paint.FaceMode.Sphere"],
-        WorkspaceFaceSelectionMode.Height => Texts["Slice.Paint.FaceMode.Height"],
-        WorkspaceFaceSelectionMode.Angle => Texts.Format(
+        WorkspaceFaceSelectionMode.HeightRange => Texts["Slice.Paint.FaceMode.Height"],
+        WorkspaceFaceSelectionMode.FillByAngle => Texts.Format(
             "Slice.Paint.FaceMode.Angle",
             FaceFillAngleDegrees.ToString("0.#")),
-        WorkspaceFaceSelectionMode.Connected => Texts["Slice.Paint.FaceMode.Connected"],
+        WorkspaceFaceSelectionMode.FillConnected => Texts["Slice.Paint.FaceMode.Connected"],
         _ => Texts["Slice.Paint.FaceMode.Unknown"]
     };
     /// <summary>

@@ -525,7 +525,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             ShowPrepare();
             // When models are replaced, both placeholders show the total object count. When models
             // are added, the first placeholder shows how many files were added.
-            SetLocalizedStatus(replace ? "Workspace.Load.ModelsLoaded" : "Workspace.Load.ModelsAdded", replace ? objectCount : paths.Count, objectCount);
+            SetLocalizedStatus(replace ? "Workspace.Load.ModelsLoaded" : "Workspace.Load.ModelsAdded", false, replace ? objectCount : paths.Count, objectCount);
             AppendHighDensityMeshNotice();
             // The non-short-circuit & evaluates both operands. Both are plain bools, so the result
             // is the same as with &&.

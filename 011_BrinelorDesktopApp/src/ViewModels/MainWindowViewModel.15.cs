@@ -212,7 +212,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         }
 
         SlicerRuntimeDescriptor? selectedOrca = catalog.Resolve(SlicerEngineKind.Orca, settings.OrcaRuntimeId);
-        if (selectedOrca is null || !registry.TryCreateInstallation(configuredExecutablePath: null, selectedOrca.RuntimeId, out LocalSlicerInstallation? installation) || installation is null)
+        if (selectedOrca is null || !registry.TryCreateInstallation(curaRuntimeId: null, selectedOrca.RuntimeId, out LocalSlicerInstallation? installation) || installation is null)
         {
             if (candidateRegistry is null)
             {
@@ -285,7 +285,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
 
         // On failure the out parameter overwrites `_installation`, so a previous installation does
         // not survive a failed switch.
-        if (!_runtimeRegistry.TryCreateInstallation(configuredExecutablePath: null, SelectedOrcaRuntime.RuntimeId, out _installation))
+        if (!_runtimeRegistry.TryCreateInstallation(curaRuntimeId: null, SelectedOrcaRuntime.RuntimeId, out _installation))
         {
             RefreshSlicerRuntimeStatusPresentation(SlicerRuntimePresentationState.Unavailable);
             return;
@@ -561,7 +561,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     public string WorkspaceToolModeText => WorkspaceGizmoMode switch
     {
         WorkspaceGizmoMode.Select => Texts["Workspace.Tool.Select"],
-        WorkspaceGizmoMode.Move => WorkspaceTransformAxis is > WorkspaceTransformAxis.ZAxis and <= WorkspaceTransformAxis.Uniform
+        WorkspaceGizmoMode.Move => WorkspaceTransformAxis is > WorkspaceTransformAxis.Z and <= WorkspaceTransformAxis.Uniform
             ? Texts.Format("Workspace.Tool.MovePlane", WorkspaceTransformAxis == WorkspaceTransformAxis.Uniform ? "XY" : WorkspaceTransformAxis.ToString())
             : Texts.Format("Workspace.Tool.MoveAxis", LocalizedWorkspaceAxis),
         WorkspaceGizmoMode.Rotate => Texts.Format("Workspace.Tool.RotateAxis", LocalizedWorkspaceAxis),
@@ -581,9 +581,9 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     /// </summary>
     private string LocalizedWorkspaceAxis => WorkspaceTransformAxis switch
     {
-        WorkspaceTransformAxis.XAxis => Texts["Workspace.Axis.X"],
-        WorkspaceTransformAxis.YAxis => Texts["Workspace.Axis.Y"],
-        WorkspaceTransformAxis.ZAxis => Texts["Workspace.Axis.Z"],
+        WorkspaceTransformAxis.X => Texts["Workspace.Axis.X"],
+        WorkspaceTransformAxis.Y => Texts["Workspace.Axis.Y"],
+        WorkspaceTransformAxis.Z => Texts["Workspace.Axis.Z"],
         _ => Texts["Workspace.Tool.ScaleUniform"]
     };
     public bool IsSelectGizmoActive => WorkspaceGizmoMode == WorkspaceGizmoMode.Select;

@@ -116,7 +116,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         if (IsBusy || Volatile.Read(ref _sliceOperationActive) != 0)
         {
             SetLocalizedStatus("Workspace.Status.SlicingBusy");
-            ShowSliceStatusNotification(isAttention: true);
+            ShowSliceStatusNotification(reset: true);
             OnPropertyChanged(nameof(SliceWorkspaceModeIndex));
             return;
         }
@@ -127,7 +127,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         // the user is alerted and the tab is re-synced to the unchanged mode.
         if (PreviewDocument is null || !IsArtifactReady || IsArtifactStale)
         {
-            ShowSliceStatusNotification(isAttention: true);
+            ShowSliceStatusNotification(reset: true);
             OnPropertyChanged(nameof(SliceWorkspaceModeIndex));
         }
     }
@@ -341,21 +341,21 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         FaceSelectionMode = WorkspaceFaceSelectionMode.HeightRange;
         // This mode does not raise FaceSelectionModeText like the other face modes. The status
         // shows the current height range with up to two decimals.
-        SetLocalizedStatus("Slice.Paint.Status.Mode.Height", isAttention: false, SurfaceHeightRange.ToString("0.##"));
+        SetLocalizedStatus("Slice.Paint.Status.Mode.Height", isFailure: false, SurfaceHeightRange.ToString("0.##"));
     }
 
     [RelayCommand]
     private void UseFaceAngleFillSelection()
     {
-        FaceSelectionMode = WorkspaceFaceSelectionMode.AngleFill;
+        FaceSelectionMode = WorkspaceFaceSelectionMode.FillByAngle;
         OnPropertyChanged(nameof(FaceSelectionModeText));
-        SetLocalizedStatus("Slice.Paint.Status.Mode.Angle", isAttention: false, FaceFillAngleDegrees.ToString("0.#"));
+        SetLocalizedStatus("Slice.Paint.Status.Mode.Angle", isFailure: false, FaceFillAngleDegrees.ToString("0.#"));
     }
 
     [RelayCommand]
     private void UseFaceConnectedFillSelection()
     {
-        FaceSelectionMode = WorkspaceFaceSelectionMode.ConnectedFill;
+        FaceSelectionMode = WorkspaceFaceSelectionMode.FillConnected;
         OnPropertyChanged(nameof(FaceSelectionModeText));
         SetLocalizedStatus("Slice.Paint.Status.Mode.Connected");
     }
@@ -389,7 +389,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
 
         SetLocalizedStatus(
             "Slice.Paint.Status.MaterialSlotActive",
-            isAttention: false,
+            isFailure: false,
             SelectedMaterialSlotNumber);
     }
 
@@ -426,7 +426,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
 
         RefreshWorkspaceSnapshot();
         MarkArtifactStale(DesktopDisplayMessage.Resource("Slice.Paint.Artifact.Cleared"));
-        SetLocalizedStatus("Slice.Paint.Status.Cleared", isAttention: false, removed);
+        SetLocalizedStatus("Slice.Paint.Status.Cleared", isFailure: false, removed);
     }
 
     [RelayCommand]
@@ -455,13 +455,13 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         // A target of MMU slot 0 means the paints were moved back to the base material.
         if (targetMmuSlot == 0)
         {
-            SetLocalizedStatus("Slice.Paint.Status.RemappedBase", isAttention: false, removed);
+            SetLocalizedStatus("Slice.Paint.Status.RemappedBase", isFailure: false, removed);
             return;
         }
 
         SetLocalizedStatus(
             "Slice.Paint.Status.RemappedSlot",
-            isAttention: false,
+            isFailure: false,
             removed,
             SelectedFilamentSlot.SlotNumber);
     }
@@ -514,7 +514,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         }
 
         WorkspaceMeasurement = WorkspaceMeasurement.Complete(WorkspaceMeasurement.Start, position);
-        SetLocalizedStatus("Slice.Measurement.Completed", isAttention: false, WorkspaceMeasurement.Distance);
+        SetLocalizedStatus("Slice.Measurement.Completed", isFailure: false, WorkspaceMeasurement.Distance);
     }
 
     public void LayWorkspaceFaceOnBed(
@@ -530,7 +530,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         // Without a surface normal the face orientation is unknown, so the object is not rotated.
         if (normal is not { } resolvedNormal)
         {
-            SetLocalizedStatus("Workspace.Status.FaceNormalUnavailable", isAttention: true);
+            SetLocalizedStatus("Workspace.Status.FaceNormalUnavailable", isFailure: true);
             return;
         }
 
@@ -547,7 +547,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             MarkArtifactStale(DesktopDisplayMessage.Resource("Artifact.Stale.FaceAligned"));
             SetLocalizedStatus(
                 "Workspace.Status.FacePlacedDetailed",
-                isAttention: false,
+                isFailure: false,
                 result.RotationX,
                 result.RotationY,
                 result.RotationZ,
@@ -559,7 +559,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             // input handler. The snapshot and the artifact are left untouched.
             SetLocalizedStatus(
                 "Notification.Failure.FaceAlign",
-                isAttention: true,
+                isFailure: true,
                 DesktopErrorPresentation.CreateMessage(exception));
         }
     }
@@ -670,7 +670,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         }
         else
         {
-            SetLocalizedStatus("Workspace.Selection.BoxCount", isAttention: false, WorkspaceSnapshot?.SelectedObjectIds.Count ?? objectIds.Count);
+            SetLocalizedStatus("Workspace.Selection.BoxCount", isFailure: false, WorkspaceSnapshot?.SelectedObjectIds.Count ?? objectIds.Count);
         }
     }
 
@@ -717,7 +717,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             .FirstOrDefault(value => value.Id == objectId);
         if (workspaceObject is null)
         {
-            SetLocalizedStatus("Workspace.Status.ObjectMissing", isAttention: true);
+            SetLocalizedStatus("Workspace.Status.ObjectMissing", isFailure: true);
             return;
         }
 
@@ -734,7 +734,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         // the snapshot must be refreshed before deleting.
         if (!_workspaceService.Select(objectId))
         {
-            SetLocalizedStatus("Workspace.Status.ObjectMissing", isAttention: true);
+            SetLocalizedStatus("Workspace.Status.ObjectMissing", isFailure: true);
             return;
         }
 
@@ -775,7 +775,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         if (_workspaceService.SelectAllModels())
         {
             RefreshWorkspaceSnapshot();
-            SetLocalizedStatus("Workspace.Status.SelectedCount", isAttention: false, WorkspaceSnapshot?.SelectedObjectIds.Count ?? 0);
+            SetLocalizedStatus("Workspace.Status.SelectedCount", isFailure: false, WorkspaceSnapshot?.SelectedObjectIds.Count ?? 0);
         }
     }
 

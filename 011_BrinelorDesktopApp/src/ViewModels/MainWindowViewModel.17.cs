@@ -277,7 +277,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             // becomes an eraser for that kind for the whole stroke. Material strokes and misses (a
             // negative triangle index) never start in erase mode.
             _surfacePaintEraseKind = ResolveFacePaintKind(mode) is { } paintKind &&
-                                     paintKind != WorkspaceFacePaintKind.Material &&
+                                     paintKind != WorkspaceFacePaintKind.MaterialExtruder &&
                                      triangleIndex >= 0 &&
                                      _workspaceService.IsSelectedFacePainted(paintKind, triangleIndex)
                 ? paintKind
@@ -300,7 +300,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             RefreshWorkspaceSnapshot();
             SetLocalizedStatus(
                 "Notification.Failure.SurfaceTool",
-                isError: true,
+                isFailure: true,
                 DesktopErrorPresentation.CreateMessage(exception));
             return false;
         }
@@ -323,7 +323,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             // open.
             CancelSurfacePaint();
             Trace.TraceError("Interactive surface edit failed: {0}", exception);
-            SetLocalizedStatus("Workspace.Status.SurfaceFailed", isError: true);
+            SetLocalizedStatus("Workspace.Status.SurfaceFailed", isFailure: true);
         }
     }
 
@@ -371,7 +371,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     {
         // Fill-angle selection uses the height range clamped to 0.1..150. Brush strokes use the
         // radius clamped to 0.5..20.
-        double radius = FaceSelectionMode == WorkspaceFaceSelectionMode.FillAngle
+        double radius = FaceSelectionMode == WorkspaceFaceSelectionMode.FillByAngle
             ? Math.Clamp(SurfaceHeightRange, .1, 150)
             : Math.Clamp(brushRadius, .5, 20);
         // Slot numbers are one-based. Slot 1 or anything below maps to 0, which in material mode
@@ -383,7 +383,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         if (_surfacePaintEraseKind is { } eraseFaceKind && triangleIndex >= 0)
         {
             if (EraseFaceAndCompatibilityMark(eraseFaceKind, triangleIndex, position, radius,
-                    eraseFaceKind == WorkspaceFacePaintKind.Material ? selectedMaterialSlot : 0))
+                    eraseFaceKind == WorkspaceFacePaintKind.MaterialExtruder ? selectedMaterialSlot : 0))
             {
                 RefreshWorkspaceSnapshot();
             }
@@ -394,13 +394,13 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         bool changed = mode switch
         {
             WorkspaceGizmoMode.SupportEnforcerPaint => ApplyFaceAndCompatibilityMark(
-                WorkspaceFacePaintKind.Support,
+                WorkspaceFacePaintKind.SupportEnforcer,
                 WorkspaceSurfaceMarkKind.SupportEnforcer,
                 triangleIndex,
                 position,
                 radius),
             WorkspaceGizmoMode.SupportBlockerPaint => ApplyFaceAndCompatibilityMark(
-                WorkspaceFacePaintKind.Blocker,
+                WorkspaceFacePaintKind.SupportBlocker,
                 WorkspaceSurfaceMarkKind.SupportBlocker,
                 triangleIndex,
                 position,
@@ -478,9 +478,9 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
 
     private static WorkspaceFacePaintKind? ResolveFacePaintKind(WorkspaceGizmoMode mode) => mode switch
     {
-        WorkspaceGizmoMode.SupportEnforcerPaint => WorkspaceFacePaintKind.Support,
-        WorkspaceGizmoMode.SupportBlockerPaint => WorkspaceFacePaintKind.Blocker,
-        WorkspaceGizmoMode.MaterialPaint => WorkspaceFacePaintKind.Material,
+        WorkspaceGizmoMode.SupportEnforcerPaint => WorkspaceFacePaintKind.SupportEnforcer,
+        WorkspaceGizmoMode.SupportBlockerPaint => WorkspaceFacePaintKind.SupportBlocker,
+        WorkspaceGizmoMode.MaterialPaint => WorkspaceFacePaintKind.MaterialExtruder,
         _ => null
     };
 
@@ -499,9 +499,9 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         // it.
         WorkspaceSurfaceMarkKind compatibilityKind = faceKind switch
         {
-            WorkspaceFacePaintKind.Support => WorkspaceSurfaceMarkKind.SupportEnforcer,
-            WorkspaceFacePaintKind.Blocker => WorkspaceSurfaceMarkKind.SupportBlocker,
-            WorkspaceFacePaintKind.Material => WorkspaceSurfaceMarkKind.Color,
+            WorkspaceFacePaintKind.SupportEnforcer => WorkspaceSurfaceMarkKind.SupportEnforcer,
+            WorkspaceFacePaintKind.SupportBlocker => WorkspaceSurfaceMarkKind.SupportBlocker,
+            WorkspaceFacePaintKind.MaterialExtruder => WorkspaceSurfaceMarkKind.MaterialExtruder,
             _ => throw new ArgumentOutOfRangeException(nameof(faceKind))
         };
         bool faceChanged = _workspaceService.EraseFacePaintKindInteractive(
@@ -512,8 +512,8 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             extruderIndex,
             FaceSelectionMode,
             FaceFillAngleDegrees,
-            faceKind == WorkspaceFacePaintKind.Material && MaterialPaintVerticalFacesOnly,
-            faceKind == WorkspaceFacePaintKind.Material && MaterialPaintHorizontalFacesOnly);
+            faceKind == WorkspaceFacePaintKind.MaterialExtruder && MaterialPaintVerticalFacesOnly,
+            faceKind == WorkspaceFacePaintKind.MaterialExtruder && MaterialPaintHorizontalFacesOnly);
         bool compatibilityChanged = _workspaceService.EraseSurfaceMarkKindInteractive(
             compatibilityKind,
             position,
@@ -545,8 +545,8 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
                 extruderIndex,
                 FaceSelectionMode,
                 FaceFillAngleDegrees,
-                faceKind == WorkspaceFacePaintKind.Material && MaterialPaintVerticalFacesOnly,
-            faceKind == WorkspaceFacePaintKind.Material && MaterialPaintHorizontalFacesOnly);
+                faceKind == WorkspaceFacePaintKind.MaterialExtruder && MaterialPaintVerticalFacesOnly,
+            faceKind == WorkspaceFacePaintKind.MaterialExtruder && MaterialPaintHorizontalFacesOnly);
         bool compatibilityChanged = _workspaceService.AddSurfaceMarkInteractive(
             compatibilityKind,
             position,
@@ -561,7 +561,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         int removed = triangleIndex < 0
             ? 0
             : _workspaceService.AddFacePaintInteractive(
-                WorkspaceFacePaintKind.Material,
+                WorkspaceFacePaintKind.MaterialExtruder,
                 triangleIndex,
                 position,
                 radius,
@@ -574,7 +574,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         // service is not called at all.
         bool compatibilityChanged = SelectedPrinter?.Engine != SlicerEngineKind.Orca &&
                                     _workspaceService.AddSurfaceMarkInteractive(
-                WorkspaceSurfaceMarkKind.Color,
+                WorkspaceSurfaceMarkKind.MaterialExtruder,
                 position,
                 radius,
                 extruderIndex);
@@ -629,7 +629,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         // always reported.
         if (!Enum.TryParse(axis, true, out WorkspaceMirrorAxis mirrorAxis))
         {
-            SetLocalizedStatus("Workspace.Status.InvalidMirrorAxis", isError: true);
+            SetLocalizedStatus("Workspace.Status.InvalidMirrorAxis", isFailure: true);
             return;
         }
         if (IsBusy)
@@ -653,7 +653,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             DesktopDisplayMessage statusMessage = DesktopDisplayMessage.Resource(
                 "Workspace.Operation.Mirrored", mirrorAxis);
             MarkArtifactStale(statusMessage);
-            SetStatusMessage(statusMessage);
+            SetStatusMessage(statusMessage, false);
         }
         catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
         {
@@ -661,7 +661,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         }
         catch (Exception exception)
         {
-            SetLocalizedStatus("Notification.Failure.ModelOperation", isError: true,
+            SetLocalizedStatus("Notification.Failure.ModelOperation", isFailure: true,
                 DesktopErrorPresentation.CreateMessage(exception));
         }
         finally

@@ -189,7 +189,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             cancellationToken);
         await LoadModelsAsync(imported, cancellationToken);
         RefreshLocalLibrary();
-        SetLocalizedStatus("Workspace.Status.LibraryImported", parameters: imported.Count);
+        SetLocalizedStatus("Workspace.Status.LibraryImported", false, imported.Count);
     }
 
     public void SelectDesignTemplate(DesignTemplateDefinition template) {
@@ -228,9 +228,9 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         var replace = !append || _isBundledDemoWorkspace || !_workspaceService.HasActivePlateObjects;
         // A single expected hash becomes a one-element array that matches the single path; null
         // means no hash check.
-        await LoadModelsCoreAsync(paths, replaceWorkspace: replace, startPageLoading: false, cancellationToken, markDemoWorkspace: false, expectedInputSha256: expectedInputSha256 is null ? null : [expectedInputSha256]);
+        await LoadModelsCoreAsync(paths, replace: replace, startPageLoading: false, cancellationToken, markDemoWorkspace: false, expectedInputSha256: expectedInputSha256 is null ? null : [expectedInputSha256]);
         RefreshLocalLibrary();
-        SetLocalizedStatus("Workspace.Status.CadImported", parameters: Path.GetFileName(path));
+        SetLocalizedStatus("Workspace.Status.CadImported", false, Path.GetFileName(path));
     }
 
     private async Task LoadCadItemsIntoWorkspaceAsync(IReadOnlyList<CadSliceTransferItem> items, CancellationToken cancellationToken, bool append = false) {
@@ -239,7 +239,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         // index i in each refers to the same item.
         await LoadModelsCoreAsync(
             items.Select(static item => item.Path).ToArray(),
-            replaceWorkspace: !append || _isBundledDemoWorkspace || !_workspaceService.HasActivePlateObjects,
+            replace: !append || _isBundledDemoWorkspace || !_workspaceService.HasActivePlateObjects,
             startPageLoading: false,
             cancellationToken,
             markDemoWorkspace: false,

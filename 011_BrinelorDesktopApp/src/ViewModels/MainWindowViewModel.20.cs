@@ -31,7 +31,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
                 {
                     LanguageCode = null,
                     Theme = DesktopThemePreference.Light,
-                    UiScale = DesktopUiScalePreference.Percent100,
+                    UiScale = DesktopUiScalePreference.Scale100,
                     StartupPage = DesktopStartupPage.Home,
                     IsNavigationCollapsed = false,
                     SlicingPreparePanelWidthDip = 352d,

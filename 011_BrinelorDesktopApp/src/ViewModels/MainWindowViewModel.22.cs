@@ -24,15 +24,15 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
                 ? "Task.Slicing.Stage.Preflight"
                 : "Task.Slicing.Stage.PreparingJob");
         SetSlicingOperationStage(preflightStage);
-        SetStatusMessage(preflightStage);
+        SetStatusMessage(preflightStage, false);
         // Progress is never lowered here. After preflight it is reset to 0 once the slicing job
         // begins.
         ProgressPercent = Math.Max(ProgressPercent, 2);
-        if (!await RefreshPrintPreparationChecksAsync(forceAutomaticRefresh: true, cancellationToken))
+        if (!await RefreshPrintPreparationChecksAsync(force: true, cancellationToken))
         {
             if (_printPreparationResourceFailure is { } resourceFailure)
             {
-                PresentSlicingFailure(SlicerFailureTranslator.TranslateException(resourceFailure));
+                SetSlicingFailurePresentation(SlicerFailureTranslator.TranslateException(resourceFailure));
                 await SaveEarlySlicingFailureAsync(resourceFailure.ToString());
                 NotifyQuickPrintPresentation();
                 return;
@@ -40,7 +40,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
 
             var blockedItem = PrintPreparationChecks.FirstOrDefault(item =>
                 !item.IsPassed && !item.IsAdvisory && !item.IsChecking);
-            SetLocalizedStatus("Slice.Readiness.Block.PreparationStatus", isError: true);
+            SetLocalizedStatus("Slice.Readiness.Block.PreparationStatus", isFailure: true);
             SetLocalizedResultSummary("Slice.Readiness.Block.PreparationSummary",
                 blockedItem?.Message ?? Texts["Workspace.Check.Pending"]);
             await SaveEarlySlicingFailureAsync("PrintPreparation: " +
@@ -51,7 +51,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         var readiness = EvaluateCurrentSliceReadiness();
         if (!readiness.CanSlice)
         {
-            SetStatusMessage(readiness.BlockingStatus, isError: true);
+            SetStatusMessage(readiness.BlockingStatus, isFailure: true);
             SetResultMessage(readiness.BlockingSummary);
             await SaveEarlySlicingFailureAsync("Readiness: " + readiness.BlockingSummary.Format(Texts));
             NotifyQuickPrintPresentation();
@@ -115,7 +115,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
                 DesktopMultiItemOutput.SafeFileName(Path.GetFileNameWithoutExtension(ModelPath), ".stl"));
             var flatteningStage = DesktopDisplayMessage.Resource("Task.Slicing.Stage.FlattenBuildVolume");
             SetSlicingOperationStage(flatteningStage);
-            SetStatusMessage(flatteningStage);
+            SetStatusMessage(flatteningStage, false);
             // Orca takes its inputs from per-object files with simplification and raw inputs
             // preferred. Only the other engines get the single combined STL export.
             var simplifyPerMeshObjects = SelectedPrinter.Engine == SlicerEngineKind.Orca;
@@ -149,7 +149,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
                                 ? null
                                 : input.SupportFacePaints.Select(paint => new SliceSupportFacet(
                                     paint.TriangleIndex,
-                                    paint.Kind == WorkspaceFacePaintKind.Enforcer
+                                    paint.Kind == WorkspaceFacePaintKind.SupportEnforcer
                                         ? SliceSupportFacetKind.Enforcer
                                         : SliceSupportFacetKind.Blocker)).ToArray(),
                             MaterialFacets: SelectedPrinter.Engine != SlicerEngineKind.Orca || input.MaterialFacePaints is null
@@ -222,9 +222,9 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             {
                 ClearArtifact(DesktopDisplayMessage.Resource("Slice.Result.InputChanged"));
                 IsArtifactStale = true;
-                SetLocalizedStatus("Slice.Status.InputChanged", isError: true);
+                SetLocalizedStatus("Slice.Status.InputChanged", isFailure: true);
                 SetLocalizedResultSummary("Slice.Result.InputChanged");
-                ShowSliceStatusNotification(isError: true);
+                ShowSliceStatusNotification(reset: true);
                 return;
             }
             ReportSevereSlicingWarnings(result);
@@ -247,7 +247,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
                 // the text is derived from the process result, including the exit code.
                 var issue = result.Issues.FirstOrDefault(static issue =>
                     issue.Severity == SliceIssueSeverity.Error);
-                PresentSlicingFailure(issue is null
+                SetSlicingFailurePresentation(issue is null
                     ? SlicerFailureTranslator.TranslateProcessFailure(result.Process)
                     : new SlicerFailurePresentation(
                         issue.Code,
@@ -286,7 +286,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
                 {
                     ClearArtifact(DesktopDisplayMessage.Resource("Slice.Result.Reslice"));
                     IsArtifactStale = true;
-                    SetLocalizedStatus("Slice.Status.PreviewInputChanged", isError: true);
+                    SetLocalizedStatus("Slice.Status.PreviewInputChanged", isFailure: true);
                     SetLocalizedResultSummary("Slice.Result.Reslice");
                     RestoreGCodeFrame?.Invoke();
                     return;
@@ -349,7 +349,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         }
         catch (Exception exception)
         {
-            PresentSlicingFailure(SlicerFailureTranslator.TranslateException(exception));
+            SetSlicingFailurePresentation(SlicerFailureTranslator.TranslateException(exception));
             await ReportSlicingFailureAsync(CreateSlicingTelemetryReport(
                 telemetryAttemptId, telemetryStage, telemetryStartedAtUtc,
                 slicingEnvironment, workspace, telemetryRequest, null, exception));

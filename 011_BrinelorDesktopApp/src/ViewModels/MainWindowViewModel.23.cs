@@ -43,23 +43,23 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         // Collects the objects whose colour marks are covered by material face paint, which the
         // check below relies on.
         var objectsWithMaterialFacePaint = snapshot.FacePaints
-            .Where(paint => paint.Kind == WorkspaceFacePaintKind.Material)
+            .Where(paint => paint.Kind == WorkspaceFacePaintKind.MaterialExtruder)
             .Select(paint => paint.ParentObjectId).ToHashSet();
         // Colour surface marks are accepted for Orca only when the same object also carries
         // material face paint. Modifiers, seam anchors and height-range paints always block an
         // Orca plate.
         var unsupportedByOrcaV4 = snapshot.Modifiers.Count > 0
             || snapshot.SeamAnchors.Count > 0
-            || snapshot.SurfaceMarks.Any(mark => mark.Kind == WorkspaceSurfaceMarkKind.Colour
+            || snapshot.SurfaceMarks.Any(mark => mark.Kind == WorkspaceSurfaceMarkKind.MaterialExtruder
                 && !objectsWithMaterialFacePaint.Contains(mark.ParentObjectId))
             || snapshot.FacePaints.Any(paint => paint.Kind == WorkspaceFacePaintKind.HeightRange);
         if (context.Printer.Engine == SlicerEngineKind.Orca && unsupportedByOrcaV4)
             throw new InvalidOperationException($"Plate“{target.PlateName}”包含 Orca Job 3MF 尚未适配的修改器或表面标记。");
         var requiredSlot = snapshot.SurfaceMarks
-                .Where(mark => mark.Kind == WorkspaceSurfaceMarkKind.Colour)
+                .Where(mark => mark.Kind == WorkspaceSurfaceMarkKind.MaterialExtruder)
                 .Select(mark => mark.ExtruderIndex)
             .Concat(snapshot.FacePaints
-                .Where(paint => paint.Kind == WorkspaceFacePaintKind.Material)
+                .Where(paint => paint.Kind == WorkspaceFacePaintKind.MaterialExtruder)
                 .Select(paint => paint.ExtruderIndex))
             .DefaultIfEmpty(0).Max();
         // Slot indices are zero-based, so a plate needs at least requiredSlot + 1 channels.
@@ -98,7 +98,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             // Orca receives only source meshes; the other engines get every exported object.
             var plateInputs = context.Printer.Engine != SlicerEngineKind.Orca
                 ? snapshotInputs
-                : snapshotInputs.Where(input => input.Role == WorkspaceMeshRole.Source);
+                : snapshotInputs.Where(input => input.Role == WorkspaceMeshRole.Model);
             objectInputs = plateInputs.Select(input =>
                 {
                     var objectOverrides = _settingOverrideCompiler.Compile(context.PerMeshSettings, input.SlicingOverrides);
@@ -106,8 +106,8 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
                     // Support and material facets are passed only to Orca; the other engines get
                     // null for both.
                     if (context.Printer.Engine == SlicerEngineKind.Orca && input.SupportFacePaints is { } support)
-                        facets = support.Select(paint => new SliceSupportFacet(paint.TriangleIndex, paint.Kind == WorkspaceFacePaintKind.SupportEnforcement
-                            ? SliceSupportFacetKind.Enforce : SliceSupportFacetKind.Block)).ToArray();
+                        facets = support.Select(paint => new SliceSupportFacet(paint.TriangleIndex, paint.Kind == WorkspaceFacePaintKind.SupportEnforcer
+                            ? SliceSupportFacetKind.Enforcer : SliceSupportFacetKind.Blocker)).ToArray();
                     IReadOnlyList<SliceMaterialFacet>? materialFacets = null;
                     if (context.Printer.Engine == SlicerEngineKind.Orca
                         && input.MaterialFacePaints is { } material)

@@ -353,8 +353,8 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
                 : _printerManager.RefreshDeviceCatalogAsync(
                     TimeSpan.FromSeconds(7),
                     new PrinterDeviceCatalogRefreshOptions(
-                        IncludeLocal: true,
-                        IncludeAccount: IsAccountMode,
+                        IncludeLocalNetwork: true,
+                        IncludeCloudDevices: IsAccountMode,
                         IncludeMobile: false),
                     cancellationToken);
             var bleTask = _blePeripheralScanner.ScanAsync(
@@ -432,8 +432,8 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         var scan = _printerManager.RefreshDeviceCatalogAsync(
             includeLocal ? TimeSpan.FromSeconds(4) : TimeSpan.FromMilliseconds(1),
             new PrinterDeviceCatalogRefreshOptions(
-                IncludeLocal: includeLocal,
-                IncludeAccount: includeAccount,
+                IncludeLocalNetwork: includeLocal,
+                IncludeCloudDevices: includeAccount,
                 IncludeMobile: false),
             _automaticDeviceDiscoveryCancellation?.Token ?? CancellationToken.None);
         _automaticWifiScanTask = scan;
@@ -513,8 +513,8 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             var snapshot = await _printerManager.RefreshDeviceCatalogAsync(
                 TimeSpan.FromSeconds(7),
                 new PrinterDeviceCatalogRefreshOptions(
-                    IncludeLocal: true,
-                    IncludeAccount: IsAccountMode,
+                    IncludeLocalNetwork: true,
+                    IncludeCloudDevices: IsAccountMode,
                     IncludeMobile: false),
                 cancellationToken);
             ApplyManagedPrinterCatalog(snapshot);

@@ -82,7 +82,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             foreach (var candidate in snapshot.Candidates)
             {
                 LocalDeviceCandidates.Add(candidate);
-                if (candidate.ConnectionKind == PrinterLocalConnectionKind.LocalNetwork)
+                if (candidate.ConnectionKind == PrinterLocalConnectionKind.Lan)
                     LanDeviceCandidates.Add(candidate);
             }
             // The candidate selection always resets to the first LAN candidate, or null when there
@@ -96,8 +96,8 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             {
                 ManagedConnectionPreferenceIndex = selected?.ConnectionPreference switch
                 {
-                    PrinterConnectionPreference.PreferLocal => 1,
-                    PrinterConnectionPreference.CloudOnly => 2,
+                    PrinterConnectionPreference.Local => 1,
+                    PrinterConnectionPreference.Remote => 2,
                     _ => 0
                 };
             }
@@ -143,7 +143,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         // The status shows a count only when at least one managed device is reachable locally.
         // Otherwise it shows the "no local online" message.
         var localCount = snapshot.Devices.Count(device => device.IsLocalReachable);
-        var wifiCount = snapshot.Candidates.Count(candidate => candidate.ConnectionKind == PrinterLocalConnectionKind.Wifi);
+        var wifiCount = snapshot.Candidates.Count(candidate => candidate.ConnectionKind == PrinterLocalConnectionKind.Lan);
         if (localCount > 0)
             SetDeviceDiscoveryStatus("Device.LocalOnlineCount", localCount);
         else
@@ -164,7 +164,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     {
         // Wi-Fi candidates are counted from the full candidate list, because LanDeviceCandidates
         // holds only local-network entries.
-        var wpcpCount = LocalDeviceCandidates.Count(candidate => candidate.ConnectionKind == PrinterLocalConnectionKind.Wifi);
+        var wpcpCount = LocalDeviceCandidates.Count(candidate => candidate.ConnectionKind == PrinterLocalConnectionKind.Lan);
         var (key, values) = DeviceDiscoveryPresentation.CreateAddDeviceStatus(SelectedAddDeviceTab, LanDeviceCandidates.Count, wpcpCount, SerialPorts.Count, ProvisioningBlePeripherals.Count);
         SetAddDeviceDiscoveryStatus(key, values);
     }
@@ -308,8 +308,8 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     /// </summary>
     public bool CanProbeSelectedDevice =>
         !IsPrinterConnecting && SelectedManagedPrinter is { } selected &&
-        (selected.ConnectionPreference == PrinterConnectionPreference.PreferLocal ? selected.IsLocalReachable :
-         selected.ConnectionPreference == PrinterConnectionPreference.CloudOnly ? selected.IsRemoteOnline : selected.IsOnline) &&
+        (selected.ConnectionPreference == PrinterConnectionPreference.Local ? selected.IsLocalReachable :
+         selected.ConnectionPreference == PrinterConnectionPreference.Remote ? selected.IsRemoteOnline : selected.IsOnline) &&
         !IsDeviceOperationBusy && !IsDebugPresentationActive;
 
     public bool CanProbeSelectedLanDevice => !IsPrinterConnecting && SelectedDiscoveredPrinter is not null && !IsDeviceOperationBusy && !IsDebugPresentationActive;
@@ -450,7 +450,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     {
         // The state is applied only when the locked target uses WPCP. Otherwise the access change
         // is still reported as applied, but no local state is updated.
-        if (LockedPrintTarget is not { Selection.Protocol: BelrarenProtocolKind.Wpcp })
+        if (LockedPrintTarget is not { Selection.Protocol: BelrarenProtocolKind.WpcpV2 })
             return;
 
         // The manifest's access mode and the target's access code are replaced together, so later
@@ -502,10 +502,10 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
                 string.Empty,
                 address,
                 null,
-                IsOnline: true,
-                IsRemembered: false,
+                IsLocalReachable: true,
+                IsRemoteOnline: false,
                 DateTimeOffset.UtcNow,
-                PrinterConnectionPreference.PreferLocal,
+                PrinterConnectionPreference.Local,
                 existing);
             ManagedPrinters.Add(device);
         }

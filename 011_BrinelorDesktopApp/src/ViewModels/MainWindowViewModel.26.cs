@@ -235,7 +235,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             var page = await _printerManager.ListFilesAsync(0, cancellationToken);
             // The whole list is reloaded from page 0 and passed the name the device gave the
             // upload, which may differ from the local file name.
-            ReplaceDeviceFiles(page.Entries, receipt.RemoteName);
+            ReplaceDeviceFiles(page.Entries, [receipt.RemoteName]);
             _nextDeviceFilePage = 1;
             _hasMoreDeviceFiles = page.HasMore;
             SetDeviceFileStatus(uploadedStatusKey, receipt.RemoteName);

@@ -55,15 +55,15 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     /// </summary>
     public string DeviceRuntimeTemperatureSummary =>
         _lastDeviceRuntimeSnapshot is null ||
-        (_lastDeviceRuntimeSnapshot.HotendCurrentCelsius is null &&
-         _lastDeviceRuntimeSnapshot.HotendTargetCelsius is null &&
-         _lastDeviceRuntimeSnapshot.BedCurrentCelsius is null &&
-         _lastDeviceRuntimeSnapshot.BedTargetCelsius is null)
+        (_lastDeviceRuntimeSnapshot.HotendCurrent is null &&
+         _lastDeviceRuntimeSnapshot.HotendTarget is null &&
+         _lastDeviceRuntimeSnapshot.BedCurrent is null &&
+         _lastDeviceRuntimeSnapshot.BedTarget is null)
             ? Texts["Device.Runtime.TemperatureUnknown"]
             : Texts.Format(
                 "Device.Runtime.TemperatureSummary",
-                FormatTemperature("Device.Temperature.Hotend", _lastDeviceRuntimeSnapshot.HotendCurrentCelsius, _lastDeviceRuntimeSnapshot.HotendTargetCelsius),
-                FormatTemperature("Device.Temperature.Bed", _lastDeviceRuntimeSnapshot.BedCurrentCelsius, _lastDeviceRuntimeSnapshot.BedTargetCelsius));
+                FormatTemperature("Device.Temperature.Hotend", _lastDeviceRuntimeSnapshot.HotendCurrent, _lastDeviceRuntimeSnapshot.HotendTarget),
+                FormatTemperature("Device.Temperature.Bed", _lastDeviceRuntimeSnapshot.BedCurrent, _lastDeviceRuntimeSnapshot.BedTarget));
 
 
     /// <summary>
@@ -170,7 +170,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         // The timelapse hook fires only on an edge from an active job state (Printing,
         // PauseRequested, Paused, CancelRequested) to Idle or Stopped. Repeated idle snapshots do
         // not retrigger it.
-        if (previousState is BelrarenPrinterState.Printing or BelrarenPrinterState.PauseRequested or BelrarenPrinterState.Paused or BelrarenPrinterState.CancelRequested &&
+        if (previousState is BelrarenPrinterState.Printing or BelrarenPrinterState.PauseRequested or BelrarenPrinterState.Paused or BelrarenPrinterState.Cancelling &&
             snapshot.State is BelrarenPrinterState.Idle or BelrarenPrinterState.Stopped)
         {
             OnPrintEndedForTimelapse();
@@ -269,7 +269,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         IsStopPrinterConfirmationPending = false;
         await ExecuteDeviceControlAsync(new PrinterControlRequest(
                 CreateControlRequestId("cancel"),
-                PrinterControlCommand.CancelJob),
+                PrinterControlCommand.Cancel),
             cancellationToken);
     }
 
@@ -310,7 +310,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         ExecuteDeviceControlAsync(new PrinterControlRequest(
             CreateControlRequestId("hotend"),
             PrinterControlCommand.SetHotendTemperature,
-            TargetCelsius: DeviceHotendTargetCelsius), cancellationToken);
+            TargetTemperatureCelsius: DeviceHotendTargetCelsius), cancellationToken);
 
 
     [RelayCommand]
@@ -318,7 +318,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         ExecuteDeviceControlAsync(new PrinterControlRequest(
             CreateControlRequestId("bed"),
             PrinterControlCommand.SetBedTemperature,
-            TargetCelsius: DeviceBedTargetCelsius), cancellationToken);
+            TargetTemperatureCelsius: DeviceBedTargetCelsius), cancellationToken);
 
 
     [RelayCommand]
@@ -368,9 +368,9 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         return ExecuteDeviceControlAsync(new PrinterControlRequest(
             CreateControlRequestId("jog"),
             PrinterControlCommand.Jog,
-            XDeltaMillimeters: x,
-            YDeltaMillimeters: y,
-            ZDeltaMillimeters: z,
+            XMillimeters: x,
+            YMillimeters: y,
+            ZMillimeters: z,
             TimeoutMilliseconds: timeoutMilliseconds), cancellationToken);
     }
 
@@ -380,7 +380,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         ExecuteDeviceControlAsync(new PrinterControlRequest(
             CreateControlRequestId("home"),
             PrinterControlCommand.Home,
-            Axes: ["x", "y", "z"]), cancellationToken);
+            HomeAxes: ["x", "y", "z"]), cancellationToken);
 
 
     [RelayCommand]
@@ -437,7 +437,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             {
                 PrinterControlCommand.Pause => PrinterControlCapability.Pause,
                 PrinterControlCommand.Resume => PrinterControlCapability.Resume,
-                PrinterControlCommand.CancelJob => PrinterControlCapability.CancelJob,
+                PrinterControlCommand.Cancel => PrinterControlCapability.CancelJob,
                 PrinterControlCommand.SetHotendTemperature => PrinterControlCapability.HotendHeat,
                 PrinterControlCommand.SetBedTemperature => PrinterControlCapability.BedHeat,
                 PrinterControlCommand.Jog => PrinterControlCapability.Jog,
@@ -717,11 +717,11 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     }
 
 
-    private static bool IsIdleControlState(BelrarenPrinterState state) =>
+    private static bool IsIdleControlState(BelrarenPrinterState? state) =>
         state is BelrarenPrinterState.Idle or BelrarenPrinterState.Stopped;
 
 
-    private static bool CanSetTemperatureInState(BelrarenPrinterState state) =>
+    private static bool CanSetTemperatureInState(BelrarenPrinterState? state) =>
         IsIdleControlState(state)
         || state is BelrarenPrinterState.Printing or BelrarenPrinterState.PauseRequested;
 

@@ -219,7 +219,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         {
             SetLocalizedStatus(
                 "Notification.Failure.ProfileParametersRead",
-                isError: true,
+                isFailure: true,
                 DesktopErrorPresentation.CreateMessage(exception));
         }
     }

@@ -350,7 +350,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         // printing cannot start against a vanished port.
         if (LockedPrintTarget?.Selection is
             {
-                Protocol: BelrarenProtocolKind.UsbSerial
+                Protocol: BelrarenProtocolKind.LegacyRepRapUsb
             } usb &&
             !candidates.Any(port =>
                 string.Equals(port.PortName, usb.Endpoint, StringComparison.OrdinalIgnoreCase)))
@@ -787,7 +787,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             var message = DesktopDisplayMessage.Resource(statusKey, arguments);
             // A successful operation invalidates the sliced artifact and reports the same message.
             MarkArtifactStale(message);
-            SetStatusMessage(message);
+            SetStatusMessage(message, false);
         }
         catch (Exception exception)
         {
@@ -811,7 +811,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             RefreshWorkspaceSnapshot();
             var message = DesktopDisplayMessage.Resource(statusKey, arguments);
             MarkArtifactStale(message);
-            SetStatusMessage(message);
+            SetStatusMessage(message, false);
         }
         catch (Exception exception)
         {

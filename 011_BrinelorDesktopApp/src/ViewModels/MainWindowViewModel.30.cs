@@ -65,7 +65,7 @@ public sealed partial class MainWindowViewModel
         var type = SelectedCutConnectorTypeChoice.Value;
         // Only cylindrical connectors use the style choice. Every other type is stored as Standard
         // whatever the style picker shows.
-        var style = type != WorkspaceCutConnectorType.Cylindrical
+        var style = type != WorkspaceCutConnectorType.Dowel
             ? WorkspaceCutConnectorStyle.Standard
             : SelectedCutConnectorStyleChoice.Value;
         // Dovetail connectors are always triangular, so the shape picker is ignored for them.

@@ -66,7 +66,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             return;
         }
 
-        if (modifier is not null && modifier.Role == WorkspaceMeshRole.HeightRangeModifier)
+        if (modifier is not null && modifier.Role == WorkspaceMeshRole.ParameterModifier)
         {
             // Range values are relative to the parent's bottom. The end is clamped between the
             // start and the parent's height, so a modifier extending past the object is shown
@@ -400,13 +400,13 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             {
                 CadReferenceWorkspaceMode.None => DesktopCadReferenceModePreference.None,
                 CadReferenceWorkspaceMode.PrinterProfile => DesktopCadReferenceModePreference.PrinterProfile,
-                CadReferenceWorkspaceMode.ManualDimensions => DesktopCadReferenceModePreference.ManualDimensions,
+                CadReferenceWorkspaceMode.Custom => DesktopCadReferenceModePreference.Custom,
                 _ => DesktopCadReferenceModePreference.Object,
             };
             // Dimensions are stored only for the profile and manual modes. The other modes write
             // nulls, so stale sizes are not restored later.
             var persistDimensions = mode is DesktopCadReferenceModePreference.PrinterProfile or
-                DesktopCadReferenceModePreference.ManualDimensions;
+                DesktopCadReferenceModePreference.Custom;
             await _applicationSettingsStore.UpdateAsync(settings => settings with
             {
                 CadReferenceMode = mode,

@@ -508,13 +508,13 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         {
             return feature switch
             {
-                GCodeFeatureKind.ExternalPerimeter => (FeatureName("Slice.LegendOuterWall"), "#FF7628"),
-                GCodeFeatureKind.InternalPerimeter => (FeatureName("Slice.LegendInnerWall"), "#D8A52C"),
+                GCodeFeatureKind.OuterWall => (FeatureName("Slice.LegendOuterWall"), "#FF7628"),
+                GCodeFeatureKind.InnerWall => (FeatureName("Slice.LegendInnerWall"), "#D8A52C"),
                 GCodeFeatureKind.Infill => (FeatureName("Slice.LegendSparseInfill"), "#A774EA"),
-                GCodeFeatureKind.TopBottomSolid => (FeatureName("Slice.LegendTopBottom"), "#3F9ED7"),
-                GCodeFeatureKind.SupportMaterial => (FeatureName("Slice.LegendSupport"), "#718198"),
+                GCodeFeatureKind.SolidInfill => (FeatureName("Slice.LegendTopBottom"), "#3F9ED7"),
+                GCodeFeatureKind.Support => (FeatureName("Slice.LegendSupport"), "#718198"),
                 GCodeFeatureKind.Adhesion => (FeatureName("Slice.LegendAdhesion"), "#35B96C"),
-                GCodeFeatureKind.WipeTower => ("Prime Tower", "#E95BCB"),
+                GCodeFeatureKind.PrimeTower => ("Prime Tower", "#E95BCB"),
                 _ => (Texts["Preview.Feature.Other"], "#2F7CF6")
             };
         }

@@ -318,16 +318,16 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
                 IsLoginDialogOpen = true;
                 break;
             case "account-runtime-invalid":
-                ShowDebugAccountRuntimeState(DesktopAccountOperationCode.AuthenticationInvalid);
+                ShowDebugAccountRuntimeState(DesktopAccountOperationCode.AuthenticationRejected);
                 break;
             case "account-runtime-rejected":
-                ShowDebugAccountRuntimeState(DesktopAccountOperationCode.AccountRejected);
+                ShowDebugAccountRuntimeState(DesktopAccountOperationCode.CredentialsRejected);
                 break;
             case "account-runtime-refresh":
-                ShowDebugAccountRuntimeState(DesktopAccountOperationCode.SessionRefreshRequired);
+                ShowDebugAccountRuntimeState(DesktopAccountOperationCode.SessionExpired);
                 break;
             case "account-runtime-unavailable":
-                ShowDebugAccountRuntimeState(DesktopAccountOperationCode.AccountServiceUnavailable);
+                ShowDebugAccountRuntimeState(DesktopAccountOperationCode.ServiceUnavailable);
                 break;
             case "application-settings-ready":
                 ShowDebugApplicationSettingsState("ready");
@@ -592,7 +592,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
                 break;
             case "slice-failed":
                 ApplyNavigationState("slice");
-                SetLocalizedStatus("Notification.SlicingFailed", isError: true);
+                SetLocalizedStatus("Notification.SlicingFailed", isFailure: true);
                 SetLocalizedResultSummary("Notification.OutOfBoundsSummary");
                 SetSlicingFailureMessage(DesktopDisplayMessage.Resource("Notification.OutOfBoundsTitle"));
                 SetSlicingFailureDetails(DesktopDisplayMessage.Resource("Notification.DebugErrorDetails"));
@@ -748,7 +748,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         SetDesktopAccountOperationResult(new DesktopAccountOperationResult(
             false,
             code,
-            code == DesktopAccountOperationCode.AccountRejected ? 401 : null));
+            code == DesktopAccountOperationCode.CredentialsRejected ? 401 : null));
         IsLoginDialogOpen = true;
     }
 

@@ -438,7 +438,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         // severity, including unknown text, is shown as Failed.
         var state = severity.Equals("warning", StringComparison.OrdinalIgnoreCase)
             ? BelrarenPrinterState.Pausing
-            : BelrarenPrinterState.Failed;
+            : BelrarenPrinterState.Error;
         ShowDebugDeviceState(state, 38, "结构化故障");
         // The payload is cloned so the element stays usable after the parsed document goes out of
         // scope.

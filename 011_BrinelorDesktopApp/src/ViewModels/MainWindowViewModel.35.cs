@@ -49,7 +49,7 @@ public sealed partial class MainWindowViewModel
         // stay closed. ShowDebugDeviceFileDeleteState turns on CanDeleteFiles separately with a
         // with-expression.
         _printerManagerCapabilities = new PrinterManagerCapabilities(
-            BelrarenProtocolKind.Wpcp2_1,
+            BelrarenProtocolKind.WpcpV2,
             true,
             true,
             false,
@@ -82,7 +82,7 @@ public sealed partial class MainWindowViewModel
         DeviceRuntimeStatusText = "Debug 展示 · 设备空闲 · 只读状态已刷新";
         DeviceRuntimeFileName = null;
         _lastDeviceRuntimeSnapshot = new PrinterRuntimeSnapshot(
-            BelrarenProtocolKind.Wpcp2_1,
+            BelrarenProtocolKind.WpcpV2,
             BelrarenPrinterState.Idle,
             true,
             26,
@@ -154,7 +154,7 @@ public sealed partial class MainWindowViewModel
             "Local",
             null));
         DeviceLogs.Add(new PrinterDeviceLogEntry(
-            PrinterDeviceLogKind.Fault,
+            PrinterDeviceLogKind.Error,
             2,
             Texts["Printer.State.Finished"],
             "{\"file\":\"calibration-box.gcode\",\"result\":\"completed\"}",
@@ -298,7 +298,7 @@ public sealed partial class MainWindowViewModel
             true,
             false,
             now,
-            PrinterConnectionPreference.LocalLan,
+            PrinterConnectionPreference.Local,
             null,
             true,
             PrinterLocalConnectionKind.Lan,
@@ -314,7 +314,7 @@ public sealed partial class MainWindowViewModel
             true,
             false,
             now.AddMinutes(-1),
-            PrinterConnectionPreference.LocalLan,
+            PrinterConnectionPreference.Local,
             null,
             true,
             PrinterLocalConnectionKind.Lan,
@@ -464,7 +464,7 @@ public sealed partial class MainWindowViewModel
         // instead.
         _printerManagerCapabilities = _printerManager.GetManagerCapabilities();
         IsWpcpLocalAccessVisible = LockedPrintTarget?.Selection.Protocol
-            == BelrarenProtocolKind.Wpcp2_1;
+            == BelrarenProtocolKind.WpcpV2;
         _debugDeviceDocumentationSeeded = false;
     }
 

@@ -429,8 +429,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
                 if (ReferenceEquals(_onlineTemplatePhotoPreviewCancellation, cancellation))
                 {
                     SetOnlineTemplateResourceStatus(
-                        "图片预览生成失败，确认时将重新验证原图。",
-                        isError: true);
+                        "图片预览生成失败，确认时将重新验证原图。");
                 }
             });
         }

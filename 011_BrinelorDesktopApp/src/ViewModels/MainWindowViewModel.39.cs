@@ -267,7 +267,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
 
     public bool IsDeviceFaultCardVisible =>
         HasStructuredDeviceFault
-        || _deviceFaults?.StructuredAvailable != true && IsDeviceRuntimeAvailable && _lastDeviceRuntimeState == BelrarenPrinterState.Fault;
+        || _deviceFaults?.StructuredAvailable != true && IsDeviceRuntimeAvailable && _lastDeviceRuntimeState == BelrarenPrinterState.Error;
 
     public bool IsDeviceControlLockedByFault =>
         HasStructuredDeviceFault
@@ -446,7 +446,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     {
         if (_deviceFaults?.Primary is not { } fault) return;
         _deviceFaultResolutions[fault.EventId] =
-            PrinterFaultResolutionState.Unresolved;
+            PrinterFaultResolutionState.StillUnresolved;
         OnPropertyChanged(nameof(StructuredDeviceFaultResolutionText));
     }
 

@@ -26,8 +26,8 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     private async Task UpdatePrinterFirmwareAsync(string channel, CancellationToken cancellationToken)
     {
         var selectedChannel = string.Equals(channel, "wifi", StringComparison.OrdinalIgnoreCase)
-            ? FirmwareChannel.Esp32WifiFirmware
-            : FirmwareChannel.MainMotorFirmware;
+            ? FirmwareChannel.Wifi
+            : FirmwareChannel.Motor;
         if (!CanUpdatePrinterFirmware(selectedChannel) || _printerFirmwareContext is null)
         {
             SetPrinterFirmwareCatalogStatus(DesktopDisplayMessage.Resource("Device.Firmware.Runtime.UpdatePrerequisite"));
@@ -154,9 +154,9 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         _pendingPrinterFirmwareChannel = null;
         SetPrinterFirmwareCatalogStatus(DesktopDisplayMessage.Resource(
             _printerManagerCapabilities.CanCheckFirmwareUpdates ? "Device.Firmware.Runtime.Ready" : "Device.Firmware.Runtime.Unsupported"));
-        SetPrinterFirmwareChannelStatus(FirmwareChannel.MainMotorFirmware,
+        SetPrinterFirmwareChannelStatus(FirmwareChannel.Motor,
             DesktopDisplayMessage.Resource("Device.Firmware.Runtime.Channel.Unchecked"));
-        SetPrinterFirmwareChannelStatus(FirmwareChannel.Esp32WifiFirmware,
+        SetPrinterFirmwareChannelStatus(FirmwareChannel.Wifi,
             DesktopDisplayMessage.Resource("Device.Firmware.Runtime.Channel.Unchecked"));
         NotifyPrinterFirmwareState();
     }
@@ -164,8 +164,8 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     private void ApplyPrinterFirmwareContext(PrinterFirmwareCheckContext context)
     {
         _printerFirmwareContext = context;
-        SetPrinterFirmwareChannelStatus(FirmwareChannel.MainMotorFirmware, PrinterFirmwarePresentation.ChannelSummary(context, FirmwareChannel.MainMotorFirmware));
-        SetPrinterFirmwareChannelStatus(FirmwareChannel.Esp32WifiFirmware, PrinterFirmwarePresentation.ChannelSummary(context, FirmwareChannel.Esp32WifiFirmware));
+        SetPrinterFirmwareChannelStatus(FirmwareChannel.Motor, PrinterFirmwarePresentation.ChannelSummary(context, FirmwareChannel.Motor));
+        SetPrinterFirmwareChannelStatus(FirmwareChannel.Wifi, PrinterFirmwarePresentation.ChannelSummary(context, FirmwareChannel.Wifi));
         SetPrinterFirmwareCatalogStatus(PrinterFirmwarePresentation.CatalogStatus(context));
         NotifyPrinterFirmwareState();
     }
@@ -182,7 +182,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     private void SetPrinterFirmwareChannelStatus(FirmwareChannel channel, DesktopDisplayMessage message)
     {
         // Any channel other than the motor firmware is treated as the Wi-Fi channel.
-        if (channel == FirmwareChannel.MainMotorFirmware)
+        if (channel == FirmwareChannel.Motor)
         {
             _printerMotorFirmwareMessage = message;
             PrinterMotorFirmwareText = message.Format(Texts);

@@ -78,7 +78,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         catch (Exception ex)
         {
             SetGCodeExportStage("Export.Progress.Failed");
-            SetLocalizedStatus("Notification.GCodeExportFailed", isError: true);
+            SetLocalizedStatus("Notification.GCodeExportFailed", isFailure: true);
             SetResultMessage(GCodeExportFailurePresentation.CreateDisplayMessage(ex));
             // Only unexpected failures go to crash telemetry; ReportGCodeExportFailure returns
             // early for the cases the presentation treats as expected.

@@ -199,7 +199,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             return _lastDeviceRuntimeState switch
             {
                 BelrarenPrinterState.Printing => PpCurrentPrintState.Printing,
-                BelrarenPrinterState.Ready => PpCurrentPrintState.Paused,
+                BelrarenPrinterState.Idle => PpCurrentPrintState.Paused,
                 BelrarenPrinterState.FileError => PpCurrentPrintState.Offline,
                 _ when LockedPrintTarget is not null && !IsDeviceRuntimeAvailable => PpCurrentPrintState.Offline,
                 _ => PpCurrentPrintState.Idle

@@ -27,7 +27,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         // enabled, then the "All" category, then the first enabled one. The remembered id is used
         // once and then cleared.
         var selected = GalleryCategories.FirstOrDefault(item => item.Id == _languageGalleryCategoryId && item.IsEnabled)
-            ?? GalleryCategories.FirstOrDefault(item => item.Category.Kind == Brinelor.Desktop.Content.DesktopGalleryCategoryKind.All)
+            ?? GalleryCategories.FirstOrDefault(item => item.Category.Kind == Brinelor.Desktop.Content.DesktopGalleryCategoryKind.Recommendation)
             ?? GalleryCategories.FirstOrDefault(item => item.IsEnabled);
         SelectGalleryCategoryState(selected);
         _languageGalleryCategoryId = null;
@@ -632,19 +632,19 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     /// </summary>
     private static string MeshOptimizationBlockReasonKey(WorkspaceMeshOptimizationBlockReason reason) => reason switch
     {
-        WorkspaceMeshOptimizationBlockReason.RequiresExactlyOneSelectedObject => "Mesh.Optimization.Block.SelectOne",
-        WorkspaceMeshOptimizationBlockReason.BelowMinimumTriangleCount => "Mesh.Optimization.Block.TooSmall",
+        WorkspaceMeshOptimizationBlockReason.SelectOneObject => "Mesh.Optimization.Block.SelectOne",
+        WorkspaceMeshOptimizationBlockReason.TriangleCountTooLow => "Mesh.Optimization.Block.TooSmall",
         WorkspaceMeshOptimizationBlockReason.FaceMarksPresent => "Mesh.Optimization.Block.FaceMarks",
         _ => "Mesh.Optimization.Error.Generate"
     };
 
     private static string MeshDiagnosisStageKey(TorviNia.Core.Exporting.StlMeshTopologyAnalysisStage stage) => stage switch
     {
-        TorviNia.Core.Exporting.StlMeshTopologyAnalysisStage.Preparing => "Mesh.Diagnosis.Stage.Preparing",
-        TorviNia.Core.Exporting.StlMeshTopologyAnalysisStage.Edges => "Mesh.Diagnosis.Stage.Edges",
+        TorviNia.Core.Exporting.StlMeshTopologyAnalysisStage.PreparingVertexIndex => "Mesh.Diagnosis.Stage.Preparing",
+        TorviNia.Core.Exporting.StlMeshTopologyAnalysisStage.AnalyzingTriangleEdges => "Mesh.Diagnosis.Stage.Edges",
         TorviNia.Core.Exporting.StlMeshTopologyAnalysisStage.Topology => "Mesh.Diagnosis.Stage.Topology",
-        TorviNia.Core.Exporting.StlMeshTopologyAnalysisStage.Volume => "Mesh.Diagnosis.Stage.Volume",
-        TorviNia.Core.Exporting.StlMeshTopologyAnalysisStage.Summarizing => "Mesh.Diagnosis.Stage.Summarizing",
+        TorviNia.Core.Exporting.StlMeshTopologyAnalysisStage.CalculatingVolume => "Mesh.Diagnosis.Stage.Volume",
+        TorviNia.Core.Exporting.StlMeshTopologyAnalysisStage.SummarizingTopology => "Mesh.Diagnosis.Stage.Summarizing",
         _ => "Mesh.Diagnosis.Stage.Running"
     };
 }

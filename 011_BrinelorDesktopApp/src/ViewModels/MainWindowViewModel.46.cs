@@ -330,13 +330,13 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     [
         new("debug.v3.text-engrave", new TemplateParameterDescriptor("modelName", TemplateParameterKind.Text,
             "模型名称", "仅随已批准 HTTPS 任务提交", new TemplateTextValue(Texts["Template.Name.NameTag"]),
-            MaximumLength: 80, IsRequired: true), isRequired: true),
+            MaxLength: 80, IsRequired: true)),
         new("debug.v3.text-engrave", new TemplateParameterDescriptor("text", TemplateParameterKind.Text,
             "文字", "提交到已批准 HTTPS 建模服务的文字", new TemplateTextValue("BRINELOR"),
-            MaximumLength: 64, IsRequired: true), isRequired: true),
+            MaxLength: 64, IsRequired: true)),
         new("debug.v3.text-engrave", new TemplateParameterDescriptor("font", TemplateParameterKind.Enum,
             "字体", "服务端允许字体", new TemplateEnumValue("Noto Sans"),
-            AllowedValues: ["Noto Sans"], IsRequired: true), isRequired: true),
+            AllowedValues: ["Noto Sans"], IsRequired: true)),
     ];
     public string ParameterPresetStatus => _parameterPresetStatusMessage.Format(Texts);
     private void SetParameterPresetStatus(string key, params object[] arguments) => SetParameterPresetStatus(DesktopDisplayMessage.Resource(key, arguments));

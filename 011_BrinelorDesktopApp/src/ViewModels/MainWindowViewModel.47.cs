@@ -378,7 +378,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     {
         try
         {
-            await RefreshPrintPreparationChecksAsync(continueRequested: true, cancellationToken);
+            await RefreshPrintPreparationChecksAsync(force: true, cancellationToken);
         }
         catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
         {
@@ -386,15 +386,15 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             // again, so the user can try again.
             _workspaceCheckStatus = WorkspaceCheckStatus.Unknown;
             if (WorkspaceSnapshot is { } pending)
-                ApplyPrintPreparationChecks(pending, _printPreparationGeometry, includeExportGate: true);
+                ApplyPrintPreparationChecks(pending, _printPreparationGeometry, geometryPending: true);
         }
         catch (Exception exception)
         {
             Trace.TraceError($"Print preparation continuation failed: {exception.GetType().Name}");
-            SetLocalizedStatus("Slice.Readiness.CheckFailed", isError: true);
+            SetLocalizedStatus("Slice.Readiness.CheckFailed", isFailure: true);
             _workspaceCheckStatus = WorkspaceCheckStatus.PreviewFailed;
             if (WorkspaceSnapshot is { } failed)
-                ApplyPrintPreparationChecks(failed, _printPreparationGeometry, includeExportGate: false);
+                ApplyPrintPreparationChecks(failed, _printPreparationGeometry, geometryPending: false);
         }
     }
 
@@ -459,7 +459,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         {
             _workspaceCheckStatus = completed.Snapshot.CheckStatus;
             if (WorkspaceSnapshot is { } cached)
-                ApplyPrintPreparationChecks(cached, completed.Geometry, includeExportGate: false);
+                ApplyPrintPreparationChecks(cached, completed.Geometry, geometryPending: false);
             return;
         }
         // A check for this same identity is already queued or running; scheduling again would
@@ -490,7 +490,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         if (_gizmoStartTransform is not null)
         {
             IsPrintPreparationAdjusting = true;
-            ApplyPrintPreparationChecks(inspected, geometry: null, includeExportGate: true);
+            ApplyPrintPreparationChecks(inspected, analysis: null, geometryPending: true);
             return;
         }
 
@@ -518,7 +518,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             // Debounce: each new schedule cancels the previous source, so only the last change
             // within the delay reaches the full check.
             await Task.Delay(PrintPreparationDebounceMilliseconds, cancellation.Token);
-            await RefreshPrintPreparationChecksAsync(continueRequested: false, cancellation.Token);
+            await RefreshPrintPreparationChecksAsync(force: false, cancellation.Token);
         }
         catch (OperationCanceledException) when (cancellation.IsCancellationRequested)
         {
@@ -534,8 +534,8 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             {
                 _workspaceCheckStatus = WorkspaceCheckStatus.PreviewFailed;
                 WorkspaceSnapshot = inspected with { CheckStatus = _workspaceCheckStatus };
-                ApplyPrintPreparationChecks(WorkspaceSnapshot, _printPreparationGeometry, includeExportGate: false);
-                SetLocalizedStatus("Slice.Readiness.CheckFailed", isError: true);
+                ApplyPrintPreparationChecks(WorkspaceSnapshot, _printPreparationGeometry, geometryPending: false);
+                SetLocalizedStatus("Slice.Readiness.CheckFailed", isFailure: true);
             }
         }
         finally

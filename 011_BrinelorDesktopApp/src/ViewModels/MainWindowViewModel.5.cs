@@ -178,7 +178,7 @@ public sealed class CadFeatureInputItem
     /// identical text, not equal numbers written differently.
     /// </summary>
     public string Signature => JsonSerializer.Serialize(
-        Parameters.Select(field => new { field.Field.Id, field.Value }));
+        Parameters.Select(item => new { item.Field.Id, item.Value }));
     public bool HasChanges => Signature != _initialSignature;
     public CadProceduralInputAsset BuildReplacement()
     {

@@ -157,7 +157,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         // Objects carrying material face paint are collected first so that a multi-material
         // surface mark on the same object is not counted as unsupported below.
         var objectsWithMaterialFacePaint = workspace.FacePaints
-            .Where(paint => paint.Kind == WorkspaceFacePaintKind.Material)
+            .Where(paint => paint.Kind == WorkspaceFacePaintKind.MaterialExtruder)
             .Select(paint => paint.ParentObjectId)
             .ToHashSet();
         // Only the OrcaSlicer engine is checked here: modifiers, seam anchors, seam face paint,
@@ -167,16 +167,16 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             && (workspace.Modifiers.Count > 0
                 || workspace.SeamAnchors.Count > 0
                 || workspace.SurfaceMarks.Any(mark =>
-                    mark.Kind == WorkspaceSurfaceMarkKind.SingleExtruderMultiMaterial
+                    mark.Kind == WorkspaceSurfaceMarkKind.MaterialExtruder
                     && !objectsWithMaterialFacePaint.Contains(mark.ParentObjectId))
                 || workspace.FacePaints.Any(paint => paint.Kind == WorkspaceFacePaintKind.Seam));
         // Collects every material index asked for by single-extruder multi-material marks and
         // material face paint; with neither, DefaultIfEmpty makes the highest index 0, which
         // always fits one channel.
         var requestedMaterialChannelCount = workspace.SurfaceMarks
-                .Where(mark => mark.Kind == WorkspaceSurfaceMarkKind.SingleExtruderMultiMaterial)
+                .Where(mark => mark.Kind == WorkspaceSurfaceMarkKind.MaterialExtruder)
                 .Select(mark => mark.ExtruderIndex)
-                .Concat(workspace.FacePaints.Where(paint => paint.Kind == WorkspaceFacePaintKind.Material)
+                .Concat(workspace.FacePaints.Where(paint => paint.Kind == WorkspaceFacePaintKind.MaterialExtruder)
                     .Select(paint => paint.ExtruderIndex))
                 .DefaultIfEmpty(0)
                 .Max();

@@ -548,7 +548,7 @@ public sealed partial class MainWindowViewModel
                 64,
                 "Slicing with SlicingEngine V4...")
             {
-                Code = PlateBatchSliceProgressCode.V4Stage,
+                Code = PlateBatchSliceProgressCode.SliceStage,
                 SliceStage = SliceStage.Slicing
             })
             : SlicingOperationPresentation.Stage(SliceStage.ExportingGcode);

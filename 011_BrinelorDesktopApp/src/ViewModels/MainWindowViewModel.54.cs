@@ -415,7 +415,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
                     "Preview.ExternalLoadedWithIssues",
                     name,
                     inspection.Issues.Count);
-            SetStatusMessage(message);
+            SetStatusMessage(message, false);
             SetResultMessage(message);
         }
         catch (OperationCanceledException) when (cancellation.IsCancellationRequested && !committed)

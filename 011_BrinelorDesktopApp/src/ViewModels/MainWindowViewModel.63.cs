@@ -50,14 +50,14 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     private IReadOnlySet<GCodeFeatureKind> _hiddenPreviewFeatures =
         new HashSet<GCodeFeatureKind>
         {
-            GCodeFeatureKind.Skirt,
-            GCodeFeatureKind.Brim,
-            GCodeFeatureKind.Fill,
+            GCodeFeatureKind.Adhesion,
+            GCodeFeatureKind.Adhesion,
+            GCodeFeatureKind.Infill,
             GCodeFeatureKind.Infill,
             GCodeFeatureKind.Support,
-            GCodeFeatureKind.SupportInterface,
-            GCodeFeatureKind.Bridge,
-            GCodeFeatureKind.Wipe,
-            GCodeFeatureKind.NozzleCleaning
+            GCodeFeatureKind.Support,
+            GCodeFeatureKind.Other,
+            GCodeFeatureKind.Other,
+            GCodeFeatureKind.Other
         };
 }

@@ -29,7 +29,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
 {
 
     [ObservableProperty]
-    private WorkspaceTransformAxis _workspaceTransformAxis = WorkspaceTransformAxis.All;
+    private WorkspaceTransformAxis _workspaceTransformAxis = WorkspaceTransformAxis.Uniform;
 
     [ObservableProperty]
     private double _cutGrooveWidthTolerance = 0.25;
@@ -279,27 +279,27 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     /// </summary>
     partial void OnCutPlaneRotationXChanged(double value)
     {
-        UpdateCutPlanePreviewFromEditor(refreshSegments: true);
+        UpdateCutPlanePreviewFromEditor(recalculateLimits: true);
     }
 
     partial void OnCutPlaneRotationYChanged(double value)
     {
-        UpdateCutPlanePreviewFromEditor(refreshSegments: true);
+        UpdateCutPlanePreviewFromEditor(recalculateLimits: true);
     }
 
     partial void OnCutPlaneOffsetChanged(double value)
     {
-        UpdateCutPlanePreviewFromEditor(refreshSegments: false);
+        UpdateCutPlanePreviewFromEditor(recalculateLimits: false);
     }
 
     partial void OnCutPlaneKeepNegativeSideChanged(bool value)
     {
-        UpdateCutPlanePreviewFromEditor(refreshSegments: false);
+        UpdateCutPlanePreviewFromEditor(recalculateLimits: false);
     }
 
     partial void OnCutPlaneKeepPositiveSideChanged(bool value)
     {
-        UpdateCutPlanePreviewFromEditor(refreshSegments: false);
+        UpdateCutPlanePreviewFromEditor(recalculateLimits: false);
     }
 
     partial void OnSelectedCutModeChoiceChanged(WorkspaceCutConnectorChoice<WorkspaceCutMode> value)
@@ -324,24 +324,24 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         }
 
         NotifyCutConnectorState();
-        UpdateCutPlanePreviewFromEditor(refreshSegments: false);
+        UpdateCutPlanePreviewFromEditor(recalculateLimits: false);
     }
 
-    partial void OnCutGrooveWidthChanged(double value) => UpdateCutPlanePreviewFromEditor(refreshSegments: false);
+    partial void OnCutGrooveWidthChanged(double value) => UpdateCutPlanePreviewFromEditor(recalculateLimits: false);
 
-    partial void OnCutGrooveDepthChanged(double value) => UpdateCutPlanePreviewFromEditor(refreshSegments: false);
+    partial void OnCutGrooveDepthChanged(double value) => UpdateCutPlanePreviewFromEditor(recalculateLimits: false);
 
-    partial void OnCutGrooveFlapAngleChanged(double value) => UpdateCutPlanePreviewFromEditor(refreshSegments: false);
+    partial void OnCutGrooveFlapAngleChanged(double value) => UpdateCutPlanePreviewFromEditor(recalculateLimits: false);
 
-    partial void OnCutGrooveRotationChanged(double value) => UpdateCutPlanePreviewFromEditor(refreshSegments: false);
+    partial void OnCutGrooveRotationChanged(double value) => UpdateCutPlanePreviewFromEditor(recalculateLimits: false);
 
-    partial void OnCutGrooveWidthToleranceChanged(double value) => UpdateCutPlanePreviewFromEditor(refreshSegments: false);
+    partial void OnCutGrooveWidthToleranceChanged(double value) => UpdateCutPlanePreviewFromEditor(recalculateLimits: false);
 
-    partial void OnCutGrooveDepthToleranceChanged(double value) => UpdateCutPlanePreviewFromEditor(refreshSegments: false);
+    partial void OnCutGrooveDepthToleranceChanged(double value) => UpdateCutPlanePreviewFromEditor(recalculateLimits: false);
 
-    partial void OnCutGrooveCountChanged(int value) => UpdateCutPlanePreviewFromEditor(refreshSegments: false);
+    partial void OnCutGrooveCountChanged(int value) => UpdateCutPlanePreviewFromEditor(recalculateLimits: false);
 
-    partial void OnCutGrooveGapChanged(double value) => UpdateCutPlanePreviewFromEditor(refreshSegments: false);
+    partial void OnCutGrooveGapChanged(double value) => UpdateCutPlanePreviewFromEditor(recalculateLimits: false);
 
     partial void OnSelectedWorkspaceCutConnectorChanged(WorkspaceCutConnector? value)
     {

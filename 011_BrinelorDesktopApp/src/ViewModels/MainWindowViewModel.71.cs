@@ -208,7 +208,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         }
         OnPropertyChanged(nameof(CanRefreshDeviceStatus));
 
-        IsWpcpLocalAccessVisible = value?.Selection.Protocol == BelrarenProtocolKind.Wpcp;
+        IsWpcpLocalAccessVisible = value?.Selection.Protocol == BelrarenProtocolKind.WpcpV2;
         IsWpcpPrivateMode = string.Equals(value?.Manifest?.LocalAccessMode, "private", StringComparison.OrdinalIgnoreCase);
         SetWpcpLocalAccessStatus(IsWpcpLocalAccessVisible
             ? IsWpcpPrivateMode ? "Device.Access.PrivateLocal" : "Device.Access.PublicLocal"
@@ -270,7 +270,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             ? DesktopDisplayMessage.Resource("Device.Runtime.LockHint")
             : value.Selection.Protocol == BelrarenProtocolKind.DuxR1100
                 ? DesktopDisplayMessage.Resource("Device.Runtime.Reading", value.Selection.Protocol)
-                : DesktopDisplayMessage.Resource(value.Selection.Protocol == BelrarenProtocolKind.Cloud
+                : DesktopDisplayMessage.Resource(value.Selection.Protocol == BelrarenProtocolKind.CloudIot
                     ? "Device.Runtime.CloudLocked"
                     : value.Manifest?.IsKcSg2002 == true
                     ? "Device.Runtime.ProtocolLockedRealtime"
@@ -280,7 +280,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         // offered.
         SetDeviceControlStatus(value is null
             ? "Device.Control.LockHint"
-            : value.Selection.Protocol == BelrarenProtocolKind.Wpcp && value.UsbManagementVersion != 1
+            : value.Selection.Protocol == BelrarenProtocolKind.WpcpV2 && value.UsbManagementVersion != 1
                 ? "Device.Usb.ManagementUpdateRequired"
                 : "Device.Control.Ready");
         NotifyDeviceControlState();

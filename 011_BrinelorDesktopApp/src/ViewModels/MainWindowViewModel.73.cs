@@ -50,7 +50,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         var calibration = _printerCalibration.ConfirmInspection();
         _editorDevice = calibration.Apply(_editorDevice);
         SaveSharedLocalEditorDevice(_editorDevice);
-        PrinterCalibrationNotice = tr("Printer.Calibration.InspectionConfirmed", "Inspection confirmed; the current profile is routable.");
+        PrinterCalibrationNotice = L("Printer.Calibration.InspectionConfirmed", "Inspection confirmed; the current profile is routable.");
         RefreshDeviceViews();
         // The workspace device view model is rebuilt after RefreshDeviceViews so that it reflects
         // the device list that was just refreshed.
@@ -91,7 +91,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         // is saved, routed or queued, and only the notice changes.
         if (calibration.Profile is null || calibration.ExecutionJson is null)
         {
-            PrinterCalibrationNotice = tr("Printer.Calibration.NoMoveAvailable", "No machine motion tool is configured for this printer.");
+            PrinterCalibrationNotice = L("Printer.Calibration.NoMoveAvailable", "No machine motion tool is configured for this printer.");
             return;
         }
         // The profile is persisted, the device list refreshed, and the router told of the new
@@ -119,8 +119,8 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         // signed move. For example, a parsed X of 10 with direction "left" formats as "-10 mm".
         // The comparison is ordinal and case-sensitive, so "Left" keeps the positive sign.
         await QueueMachineCalibrationJobAsync(_editorDevice, calibration.ExecutionJson,
-            tr("Printer.Calibration.MoveJobType", "Printer calibration move"),
-            string.Format(tr("Printer.Calibration.MoveJob", "Calibration {0} {1:F0} mm"), axisLabel, direction == "left" || direction == "backward" ? -toolPath.X : toolPath.X), cancellationToken).ConfigureAwait(false);
+            L("Printer.Calibration.MoveJobType", "Printer calibration move"),
+            string.Format(L("Printer.Calibration.MoveJob", "Calibration {0} {1:F0} mm"), axisLabel, direction == "left" || direction == "backward" ? -toolPath.X : toolPath.X), cancellationToken).ConfigureAwait(false);
         // The notice from Move is set only after the job has been queued. If queueing throws or is
         // cancelled, the notice from before the move stays visible.
         PrinterCalibrationNotice = calibration.Notice;
@@ -134,7 +134,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         var calibration = _printerCalibration.Save();
         _editorDevice = calibration.Apply(_editorDevice);
         SaveSharedLocalEditorDevice(_editorDevice);
-        PrinterCalibrationNotice = tr("Printer.Calibration.Saved", "Origin saved and inspection required.");
+        PrinterCalibrationNotice = L("Printer.Calibration.Saved", "Origin saved and inspection required.");
         RefreshDeviceViews();
         SelectedWorkspaceDevice = BuildWorkspaceDeviceViewModel(null);
         _workspaceCommandRouter.Dispatch(WorkspaceCommand.SetDevice(_editorDevice));
@@ -146,8 +146,8 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     {
         IsFilamentSlotPanelVisible = !IsFilamentSlotPanelVisible;
         AddLog(IsFilamentSlotPanelVisible
-            ? tr("Prepare.FilamentSlotsShown", "Filament slot panel shown")
-            : tr("Prepare.FilamentSlotsHidden", "Filament slot panel hidden"));
+            ? L("Prepare.FilamentSlotsShown", "Filament slot panel shown")
+            : L("Prepare.FilamentSlotsHidden", "Filament slot panel hidden"));
     }
 
     [RelayCommand]
@@ -187,7 +187,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
                 LayerHeightMm = SelectedModifierHeightRangeLayerHeightMm.ToString(System.Globalization.CultureInfo.InvariantCulture),
                 WallCountOverride = SelectedModifierHeightRangeInnerWalls.ToString(System.Globalization.CultureInfo.InvariantCulture),
                 InfillRatioPercent = SelectedModifierHeightRangeInfill.ToString(System.Globalization.CultureInfo.InvariantCulture),
-                Name = $"{tr("PrintParameterModifier.HeightRange.DefaultPrefix", "Z")} {SelectedModifierHeightRangeLayerRangeText}",
+                Name = $"{L("PrintParameterModifier.HeightRange.DefaultPrefix", "Z")} {SelectedModifierHeightRangeLayerRangeText}",
             }));
     }
 
@@ -217,7 +217,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         }
         if (!CanApplyHoveredSeamPaint)
         {
-            AddLog(tr("Workspace.Seam.AnchorUnavailable", "Move the cursor over the selected model and repeat the click to pin the seam."));
+            AddLog(L("Workspace.Seam.AnchorUnavailable", "Move the cursor over the selected model and repeat the click to pin the seam."));
             return;
         }
         _workspaceCommandRouter.Dispatch(WorkspaceCommand.ApplyHoveredSeamAnchor());
@@ -228,7 +228,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     {
         if (!CanRemoveHoveredSeamPaint)
         {
-            AddLog(tr("Workspace.Seam.RemoveAnchorUnavailable", "Move the cursor over an existing pin before removing it."));
+            AddLog(L("Workspace.Seam.RemoveAnchorUnavailable", "Move the cursor over an existing pin before removing it."));
             return;
         }
         _workspaceCommandRouter.Dispatch(WorkspaceCommand.RemoveHoveredSeamAnchor());
@@ -237,6 +237,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     [RelayCommand]
     private void ClearAllWorkspaceSelection()
     {
-        ApplyWorkspaceCommand(WorkspaceCommand.ClearSelection(), tr("Workspace.Selection.AllCleared", "Object selection cleared"));
+        ApplyWorkspaceCommand(WorkspaceCommand.ClearSelection(), L("Workspace.Selection.AllCleared", "Object selection cleared"));
     }
 }

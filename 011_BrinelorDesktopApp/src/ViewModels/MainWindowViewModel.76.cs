@@ -82,7 +82,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     {
         if (string.IsNullOrWhiteSpace(HomeLatestModelPath) || !File.Exists(HomeLatestModelPath))
         {
-            StatusMessage = T("QuickPrint.NoLocalModel");
+            StatusText = T("QuickPrint.NoLocalModel");
             return;
         }
 
@@ -149,7 +149,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
                 SelectedModelDisplayName = SelectedModelLabel(installedPath);
                 UpdateSelectedModelVisualPreview();
                 CloseQuickPrintSelectorPopover();
-                StatusMessage = T("QuickPrint.ModelSelected");
+                StatusText = T("QuickPrint.ModelSelected");
                 LogService.Info($"Quick Print selected installed gallery model: {installedPath}");
                 await RunQuickPrintChecksAsync(cancellationToken);
                 return;
@@ -161,7 +161,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         if (!item.CanDownload || string.IsNullOrWhiteSpace(item.DownloadRequest?.DownloadUrl))
         {
             CloseQuickPrintSelectorPopover();
-            StatusMessage = item.ActionLabel;
+            StatusText = item.ActionLabel;
             return;
         }
 
@@ -178,7 +178,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         // The gallery page reloads after a download, before the popover closes.
         await LoadGalleryPageAsync();
         CloseQuickPrintSelectorPopover();
-        StatusMessage = T("QuickPrint.ModelSelected");
+        StatusText = T("QuickPrint.ModelSelected");
         LogService.Info($"Quick Print selected gallery model: {result.Path}");
         await RunQuickPrintChecksAsync(cancellationToken);
     }
@@ -197,7 +197,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         LastExecutionWeightGrams = 0;
         LastExecutionFilamentMeters = 0;
         ActiveModelPath = _selectedModelFromDisk;
-        StatusMessage = T("Design.Status.CheckingPreflight");
+        StatusText = T("Design.Status.CheckingPreflight");
         // The operation token is used for all later awaits, so CancelSlicingOperation can stop
         // this run as well as the caller's token.
         var operationToken = BeginSlicingOperation(cancellationToken);
@@ -252,7 +252,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             // The panel stays expanded only when preflight did not pass, so the user can see what
             // needs fixing.
             IsQuickPrintExpanded = !canStart;
-            StatusMessage = canStart ? QuickPrintResultSummary : T("Home.QuickPrint.FixRequired");
+            StatusText = canStart ? QuickPrintResultSummary : T("Home.QuickPrint.FixRequired");
             var passed = QuickPrintPreflightChecks.Count(check => check.IsPassed);
             // Progress counts one step per passed check: below a full pass it is 40 plus 12 per
             // passed check, capped at 100, and only a full pass reports 100 and completes. With 5
@@ -263,7 +263,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         catch (OperationCanceledException) when (operationToken.IsCancellationRequested)
         {
             EnqueueSlicingProgress(100, T("Design.Status.SliceCanceled"), complete: true);
-            StatusMessage = T("Design.Status.SliceCanceled");
+            StatusText = T("Design.Status.SliceCanceled");
         }
         finally
         {
@@ -300,7 +300,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         ExecutionWarningSummary = QuickPrintWarnings.FirstOrDefault() ?? string.Empty;
         QuickPrintResultSummary = BuildQuickPrintExecutionLog(canStart, printer is { SourceKind: HomePrinterSourceKind.Maintenance } ? T("QuickPrint.BasicMode") : null);
         IsQuickPrintExpanded = true;
-        StatusMessage = canStart ? T("HomePrintSurface.Preflight.Complete") : T("Home.QuickPrint.FixRequired");
+        StatusText = canStart ? T("HomePrintSurface.Preflight.Complete") : T("Home.QuickPrint.FixRequired");
     }
 
     [RelayCommand(CanExecute = nameof(CanCancelSlicingOperation))]
@@ -309,7 +309,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         LogService.Warning("Slicing cancellation requested.");
         _slicingOperationCancellationSource?.Cancel();
         EnqueueSlicingProgress(100, T("Design.Status.SliceCanceled"), complete: true);
-        StatusMessage = T("Design.Status.SliceCanceled");
+        StatusText = T("Design.Status.SliceCanceled");
     }
 
     [RelayCommand]
@@ -317,7 +317,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     {
         LogService.Warning("Timelapse download cancellation requested.");
         _timelapseDownloadCancellationSource?.Cancel();
-        StatusMessage = T("History.Timelapse.DownloadCanceled");
+        StatusText = T("History.Timelapse.DownloadCanceled");
     }
 
     [RelayCommand]
@@ -352,7 +352,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             RebuildTimelapseHotspots();
             NotifyTimelapseVideoSummaryChanged();
             HistoryActionStatus = T("History.Timelapse.DeleteDone", video.FileName);
-            StatusMessage = T("History.Timelapse.Status", ManagedTimelapseVideos.Count, TimelapseHotspotCount);
+            StatusText = T("History.Timelapse.Status", ManagedTimelapseVideos.Count, TimelapseHotspotCount);
         }
         catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
         {
@@ -361,12 +361,12 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         catch (HttpRequestException exception)
         {
             HistoryActionStatus = T("History.Timelapse.DeleteOffline", video.FileName, exception.Message);
-            StatusMessage = T("History.Timelapse.DeleteNeedsOnline");
+            StatusText = T("History.Timelapse.DeleteNeedsOnline");
         }
         catch (TimeoutException exception)
         {
             HistoryActionStatus = T("History.Timelapse.DeleteTimeout", video.FileName, exception.Message);
-            StatusMessage = T("History.Timelapse.DeleteNeedsOnline");
+            StatusText = T("History.Timelapse.DeleteNeedsOnline");
         }
     }
 
@@ -378,7 +378,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         Tina2cUiStatus = 2;
         RefreshTina2cDerivedState();
         Tina2cScanMessage = null;
-        StatusMessage = T("VisualRedesign.Tina2cPrepare.Scanning");
+        StatusText = T("VisualRedesign.Tina2cPrepare.Scanning");
 
         try
         {
@@ -424,7 +424,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             // the first listed. The argument is null when the list is empty.
             SelectTina2cNetwork(SelectedTina2cNetwork ?? Tina2cAvailableNetworks.FirstOrDefault(item => item.IsReachable) ?? Tina2cAvailableNetworks.FirstOrDefault());
             Tina2cScanMessage = T("VisualRedesign.Tina2cPrepare.Found") + $": {Tina2cAvailableNetworks.Count}";
-            StatusMessage = T("VisualRedesign.Tina2cPrepare.Found") + $": {Tina2cAvailableNetworks.Count}";
+            StatusText = T("VisualRedesign.Tina2cPrepare.Found") + $": {Tina2cAvailableNetworks.Count}";
         }
         catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
         {
@@ -460,7 +460,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         // properties follow the new gate.
         _updateGate = _updateGate.HideAsDismissedOrPostponed();
         SyncUpdateGateAliases();
-        StatusMessage = T("Update.Modal.Dismissed");
+        StatusText = T("Update.Modal.Dismissed");
     }
 
     [RelayCommand(CanExecute = nameof(CanUseDesktopUpdateActions))]
@@ -522,18 +522,18 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             }
             catch (Exception exception)
             {
-                StatusMessage = $"Print status unavailable: {exception.Message}";
+                StatusText = $"Print status unavailable: {exception.Message}";
             }
         }
 
         if (task is not null)
         {
             SelectPage("任务");
-            StatusMessage = T("QuickPrint.Dispatch.ViewStatusHint", task.State);
+            StatusText = T("QuickPrint.Dispatch.ViewStatusHint", task.State);
             return;
         }
 
-        StatusMessage = T("QuickPrint.Dispatch.ViewStatusHint", _usbPrintExecutionStatus);
+        StatusText = T("QuickPrint.Dispatch.ViewStatusHint", _usbPrintExecutionStatus);
     }
 
     [RelayCommand]
@@ -543,7 +543,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         // nor terminal.
         if (!IsUsbPrintRunning || UsbTaskStateCanBeAcknowledged(_usbPrintExecutionStatus) || IsDevicePrintTerminalState(_usbPrintExecutionStatus))
         {
-            StatusMessage = DeviceApiMessages.CurrentJobFallback;
+            StatusText = DeviceApiMessages.CurrentJobFallback;
             return;
         }
 
@@ -687,8 +687,8 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         // flow ends instead of reprinting.
         if (string.IsNullOrWhiteSpace(_slicedGcodeSavedPath) || !File.Exists(_slicedGcodeSavedPath))
         {
-            StatusMessage = T("UsbPrint.Status.NeedSlicedGcode");
-            QuickPrintResultSummary = StatusMessage;
+            StatusText = T("UsbPrint.Status.NeedSlicedGcode");
+            QuickPrintResultSummary = StatusText;
             FinishUsbPrintAfterResult();
             return;
         }
@@ -703,14 +703,14 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         // passed.
         SelectedQuickPrintPrinter = SelectHomePrinterForAutomaticHandoff(_printersLoaded ? _printers : [], skipCrealitySmartServices: false);
         BeginQuickPrintFlow();
-        StatusMessage = T("UsbPrint.Status.ResultReset");
+        StatusText = T("UsbPrint.Status.ResultReset");
     }
 
     private void ChangePrinterAfterUsbResult()
     {
         ClearUsbPrintDisconnectedRecoveryForrFreshStart();
         BeginQuickPrintFlow();
-        StatusMessage = T("UsbPrint.Status.ResultReset");
+        StatusText = T("UsbPrint.Status.ResultReset");
         OpenQuickPrintPrinterPopover();
         QuickPrintResultSummary = T("QuickPrint.SelectPrinter");
         ExecutionWarningSummary = T("QuickPrint.SelectPrinter");
@@ -724,7 +724,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         // was active when the stop began.
         if (string.IsNullOrWhiteSpace(stopTaskId) || !IsUsbPrintRunning)
         {
-            StatusMessage = DeviceApiMessages.CurrentJobFallback;
+            StatusText = DeviceApiMessages.CurrentJobFallback;
             return;
         }
 
@@ -745,7 +745,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         catch (Exception exception)
         {
             LogService.Info($"Task cancel failed: {exception.Message}");
-            StatusMessage = $"Task cancel failed: {exception.Message}";
+            StatusText = $"Task cancel failed: {exception.Message}";
         }
         finally
         {
@@ -765,7 +765,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         UsbPrintResultSummary = QuickPrintResultSummary;
         UsbPrintResultChoiceLabel = T("UsbPrint.Result.StopChoice");
         UsbPrintResultSecondaryChoiceLabel = string.Empty;
-        StatusMessage = T("UsbPrint.Status.Stopped");
+        StatusText = T("UsbPrint.Status.Stopped");
         MarkTaskStopped(stopTaskId, new UserRequestedTaskStopException());
         InvalidateCurrentDeviceTaskPoll();
         _ = RefreshOperationAuditPreviewAsync();

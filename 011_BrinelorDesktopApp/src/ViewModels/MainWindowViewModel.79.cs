@@ -332,7 +332,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
                 pageIndex,
                 GalleryPageSize,
                 LibrarySearch,
-                SelectedGalleryCategory?.Category.Kind == DesktopGalleryCategoryKind.Category
+                SelectedGalleryCategory?.Category.Kind == DesktopGalleryCategoryKind.Server
                     ? SelectedGalleryCategory.Id
                     : null,
                 cancellationToken,

@@ -35,7 +35,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
 
 		PrintDispatchTarget lockedTarget = LockedPrintTarget;
 		// Only a cloud target depends on the account, so a locked local target survives sign-out.
-		if (lockedTarget is not null && lockedTarget.Selection.Protocol == BelrarenProtocolKind.Cloud)
+		if (lockedTarget is not null && lockedTarget.Selection.Protocol == BelrarenProtocolKind.CloudIot)
 		{
 			LockedPrintTarget = null;
 			SetSendTargetSummaryText("Send.Runtime.Target.SignedOut");
@@ -214,7 +214,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
 		catch (Exception ex)
 		{
 			SlicerFailurePresentation failure = SlicerFailureTranslator.TranslateException(ex);
-			PresentSlicingFailure(failure);
+			SetSlicingFailurePresentation(failure);
 			SetPlateBatchStatus(_slicingFailureMessage);
 		}
 		finally

@@ -262,7 +262,7 @@ public sealed partial class MainWindowViewModel
         var recommendationQuery = new DesktopGalleryCacheQuery(
             region,
             userId,
-            DesktopGalleryCategoryKind.All,
+            DesktopGalleryCategoryKind.Recommendation,
             CategoryId: null,
             SearchText: null,
             PageIndex: 0,
@@ -319,7 +319,7 @@ public sealed partial class MainWindowViewModel
         {
             GalleryCategories.Add(new DesktopGalleryCategoryViewModel(
                 category,
-                category.Kind == DesktopGalleryCategoryKind.All));
+                category.Kind == DesktopGalleryCategoryKind.Recommendation));
         }
 
         // Reselects the previously chosen category after the list is rebuilt.
@@ -346,7 +346,7 @@ public sealed partial class MainWindowViewModel
         }
 
         GetGalleryCacheIdentity(out var region, out var userId);
-        if (category.Category.Kind == DesktopGalleryCategoryKind.Themes)
+        if (category.Category.Kind == DesktopGalleryCategoryKind.Featured)
         {
             var cachedThemes = await _cloudCacheStore.LoadThemePageAsync(
                 region,
@@ -471,8 +471,8 @@ public sealed partial class MainWindowViewModel
         return new DesktopGalleryCacheQuery(
             region,
             userId,
-            category?.Category.Kind ?? DesktopGalleryCategoryKind.All,
-            category?.Category.Kind == DesktopGalleryCategoryKind.Classification
+            category?.Category.Kind ?? DesktopGalleryCategoryKind.Recommendation,
+            category?.Category.Kind == DesktopGalleryCategoryKind.Server
                 ? category.Id
                 : null,
             string.IsNullOrWhiteSpace(LibrarySearch) ? null : LibrarySearch.Trim(),

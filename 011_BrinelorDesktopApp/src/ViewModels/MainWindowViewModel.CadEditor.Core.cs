@@ -107,7 +107,7 @@ public sealed partial class CadEditorViewModel : CommunityToolkit.Mvvm.Component
         {
             // The stored failure is used only while the edit is in the Failed state, so a failure
             // left over from an earlier build never explains a different state.
-            if (edit.State == TemplateEditState.Failed && _trayFailure is (var field, var failure))
+            if (edit.State == TemplateEditState.Invalid && _trayFailure is (var field, var failure))
             {
                 message = CadTexts.Format("Template.Host.OutputBlock.FailureFull", CadTexts.Format("Template.Host.OutputBlock.FieldCause", TemplateFieldPlace(_trayPanel!, field), TemplateTrimSentence(failure())));
                 focusTray = field != null;
@@ -142,7 +142,7 @@ public sealed partial class CadEditorViewModel : CommunityToolkit.Mvvm.Component
         // Draft errors win over a build failure. A field name is located only when the panel has
         // that field, yet true is still returned for the tray item so no other editor tries to
         // handle it.
-        if ((edit.DraftErrors.Keys.FirstOrDefault() ?? (edit.State == TemplateEditState.Failed ? _trayFailure?.Field : null))
+        if ((edit.DraftErrors.Keys.FirstOrDefault() ?? (edit.State == TemplateEditState.Invalid ? _trayFailure?.Field : null))
             is { } name && panel.Fields.ContainsKey(name))
             panel.LocateError(name);
         return true;

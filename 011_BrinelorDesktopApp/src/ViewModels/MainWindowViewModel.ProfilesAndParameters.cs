@@ -82,7 +82,7 @@ public sealed partial class MainWindowViewModel
             _refreshingProfileSelection = false;
             SetLocalizedStatus(
                 "Notification.Failure.ProfileOptionsRead",
-                destructive: true,
+                isFailure: true,
                 DesktopErrorPresentation.CreateMessage(exception));
         }
     }
@@ -431,9 +431,9 @@ public sealed partial class MainWindowViewModel
             (InfillPercent, SupportEnabled, BrimEnabled));
         // A 0.0001 tolerance keeps float noise from reporting a change, so 15 and 15.00001 compare
         // equal.
-        return Math.Abs(requested.InfillPercent - InfillPercent) > 0.0001
-            || requested.SupportEnabled != SupportEnabled
-            || requested.BrimEnabled != BrimEnabled;
+        return Math.Abs(requested.Infill - InfillPercent) > 0.0001
+            || requested.Support != SupportEnabled
+            || requested.Brim != BrimEnabled;
     }
 
     private void ApplySimplifiedSettings(
@@ -444,9 +444,9 @@ public sealed partial class MainWindowViewModel
             engine,
             values,
             (InfillPercent, SupportEnabled, BrimEnabled));
-        InfillPercent = settings.InfillPercent;
-        SupportEnabled = settings.SupportEnabled;
-        BrimEnabled = settings.BrimEnabled;
+        InfillPercent = settings.Infill;
+        SupportEnabled = settings.Support;
+        BrimEnabled = settings.Brim;
     }
 
     private Dictionary<string, string> BuildEffectiveGlobalSettingValues()

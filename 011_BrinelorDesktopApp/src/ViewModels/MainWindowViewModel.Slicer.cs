@@ -35,13 +35,13 @@ public sealed partial class MainWindowViewModel
         {
             if (IsBusy)
             {
-                SetLocalizedStatus("Slice.ColorPart.Status.Busy", error: true);
+                SetLocalizedStatus("Slice.ColorPart.Status.Busy", isFailure: true);
             }
             else
             {
                 SetLocalizedStatus(
                     "Slice.ColorPart.Status.InvalidSlot",
-                    error: true,
+                    isFailure: true,
                     Math.Max(1, FilamentSlots.Count));
             }
             // Refreshing after a refusal resets any row whose picker already shows the rejected
@@ -64,14 +64,14 @@ public sealed partial class MainWindowViewModel
             Trace.TraceWarning(
                 "Color part remap refused: {0}",
                 exception.Message);
-            SetLocalizedStatus("Slice.ColorPart.Status.Refused", error: true);
+            SetLocalizedStatus("Slice.ColorPart.Status.Refused", isFailure: true);
             RefreshColorParts();
             return false;
         }
 
         if (result == WorkspaceColorPartRemapResult.Capacity)
         {
-            SetLocalizedStatus("Slice.ColorPart.Status.Capacity", error: true);
+            SetLocalizedStatus("Slice.ColorPart.Status.Capacity", isFailure: true);
             RefreshColorParts();
             return false;
         }
@@ -87,7 +87,7 @@ public sealed partial class MainWindowViewModel
             DesktopDisplayMessage.Resource("Slice.Paint.Artifact.Remapped"));
         SetLocalizedStatus(
             "Slice.ColorPart.Status.Remapped",
-            error: false,
+            isFailure: false,
             ColorPartName(part),
             slotNumber);
         return true;

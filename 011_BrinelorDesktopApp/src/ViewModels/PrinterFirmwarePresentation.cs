@@ -13,7 +13,7 @@ internal static class PrinterFirmwarePresentation
     internal static DesktopDisplayMessage Channel(FirmwareChannel channel)
     {
         // Every channel other than Motion is labeled as the Wi-Fi firmware.
-        return DesktopDisplayMessage.Resource(channel == FirmwareChannel.Motion
+        return DesktopDisplayMessage.Resource(channel == FirmwareChannel.Motor
             ? "Device.MotionFirmware"
             : "Device.WifiFirmware");
     }
@@ -24,10 +24,10 @@ internal static class PrinterFirmwarePresentation
     {
         // Current version and hardware come from the matching inventory fields for the same
         // channel, so the summary never mixes channels.
-        var currentVersion = channel == FirmwareChannel.Motion
+        var currentVersion = channel == FirmwareChannel.Motor
             ? context.Inventory.MotorVersion
             : context.Inventory.WifiVersion;
-        var hardware = channel == FirmwareChannel.Motion
+        var hardware = channel == FirmwareChannel.Motor
             ? context.Inventory.MotorHardware
             : context.Inventory.WifiHardware;
         var release = context.GetRelease(channel);

@@ -382,18 +382,18 @@ internal static class PrinterParameterPresentation
     {
         return result.Outcome switch
         {
-            PrinterParameterWriteOutcome.Accepted => (
+            PrinterParameterWriteOutcome.Confirmed => (
                 PpNoticeKind.Info,
                 DesktopDisplayMessage.Resource(
                     "Device.Parameters.Applied",
                     label,
                     valueText)),
-            PrinterParameterWriteOutcome.SaveFailed => (
+            PrinterParameterWriteOutcome.AppliedNotSaved => (
                 PpNoticeKind.Warning,
                 DesktopDisplayMessage.Resource(
                     "Device.Parameters.Error.NotSaved",
                     label)),
-            PrinterParameterWriteOutcome.ReadbackMismatch => (
+            PrinterParameterWriteOutcome.NotConfirmed => (
                 PpNoticeKind.Warning,
                 DesktopDisplayMessage.Resource(
                     "Device.Parameters.NotConfirmed",

@@ -56,8 +56,8 @@ public sealed partial class CadFeatureParameterItem : ObservableObject
 
     public string Unit => DisplayScale == 100d ? "%" : Definition.Unit switch
     {
-        CadParameterUnit.Millimetre => "mm",
-        CadParameterUnit.Degree => "°",
+        CadParameterUnit.Length => "mm",
+        CadParameterUnit.Angle => "°",
         _ => ""
     };
 
@@ -65,7 +65,7 @@ public sealed partial class CadFeatureParameterItem : ObservableObject
     /// Only a Ratio parameter named "endScale" is shown as a percentage, so 0.85 in the core model
     /// appears as 85 with a "%" unit.
     /// </summary>
-    private double DisplayScale => Definition.Unit == CadParameterUnit.Ratio && Definition.Name == "endScale"
+    private double DisplayScale => Definition.Unit == CadParameterUnit.Scalar && Definition.Name == "endScale"
         ? 100d
         : 1d;
     public double Minimum => Definition.Minimum * DisplayScale;
@@ -99,13 +99,13 @@ public sealed partial class CadFeatureParameterItem : ObservableObject
             switch (Definition.Unit)
             {
                 // Percent steps go in whole points, which is 0.01 in core units.
-                case CadParameterUnit.Ratio when DisplayScale == 100d:
+                case CadParameterUnit.Scalar when DisplayScale == 100d:
                     return 1d;
-                case CadParameterUnit.Ratio:
+                case CadParameterUnit.Scalar:
                     // A narrow ratio range of 2 or less gets a finer step so the spinner can still
                     // reach useful values.
                     return Maximum - Minimum <= 2d ? 0.01d : 0.1d;
-                case CadParameterUnit.Degree:
+                case CadParameterUnit.Angle:
                 case CadParameterUnit.Count:
                     return 1d;
                 default:

@@ -213,8 +213,8 @@ public sealed partial class TemplateSettingsViewModel : ObservableObject, IDispo
         // runs the host command.
         if (_pendingDraftFields.Count > 0)
         {
-            var field = _pendingDraftFields.First();
-            LocateError(field);
+            var pending = _pendingDraftFields.First();
+            LocateError(pending);
             return;
         }
         // The location request is cleared in finally, so a failure reported after the command
@@ -321,8 +321,8 @@ public sealed partial class TemplateSettingsViewModel : ObservableObject, IDispo
         ArgumentNullException.ThrowIfNull(edit);
         // The `and` binds tighter than `or` inside the pattern, so the whole pattern is tested
         // first and then the draft and validity checks apply.
-        return edit.State is TemplateEditState.Committed or TemplateEditState.Building
-                                or TemplateEditState.Succeeded
+        return edit.State is TemplateEditState.Draft or TemplateEditState.Building
+                                or TemplateEditState.Valid
             && edit.DraftErrors.Keys.All(IsUncommittedInput) && Resolution.IsValid;
     }
 
@@ -332,9 +332,9 @@ public sealed partial class TemplateSettingsViewModel : ObservableObject, IDispo
     public bool CanFinishAfterCorrection(ITemplateEditGate edit)
     {
         ArgumentNullException.ThrowIfNull(edit);
-        return edit.State is TemplateEditState.Committed or TemplateEditState.Building
-                               or TemplateEditState.BuildFailed
-                               or TemplateEditState.Succeeded
+        return edit.State is TemplateEditState.Draft or TemplateEditState.Building
+                               or TemplateEditState.Invalid
+                               or TemplateEditState.Valid
             && edit.DraftErrors.Count > 0 && edit.DraftErrors.Keys.All(IsUncommittedInput);
     }
 
@@ -468,13 +468,15 @@ public sealed partial class TemplateSettingsViewModel : ObservableObject, IDispo
                         {
                             // Each option is copied before relabeling, so the originals keep their
                             // presentation delegates for the next switch.
-                            var localized = option with { };
-                            localized.Label = option.LabelPresentation?.Invoke()
-                                              ?? field.Parameter.DisplayChoices
-                                                   .FirstOrDefault(choice => choice.Value == option.Value)?.DisplayName
-                                              ?? option.Label;
-                            localized.Description = option.DescriptionPresentation?.Invoke()
-                                                    ?? option.Description;
+                            var localized = option with
+                            {
+                                Label = option.LabelPresentation?.Invoke()
+                                        ?? field.Parameter.DisplayChoices
+                                             .FirstOrDefault(choice => choice.Value == option.Value)?.DisplayName
+                                        ?? option.Label,
+                                Description = option.DescriptionPresentation?.Invoke()
+                                              ?? option.Description
+                            };
                             return localized;
                         })]);
                         field.RefreshResources();

@@ -1,3 +1,5 @@
+using TorviNia.Core.Templates;
+
 namespace TorviNia.Geometry.Templates.SplitCollar;
 
 /// <summary>
@@ -39,5 +41,27 @@ public static class SplitCollarOutput
         return det < 0
             ? new(false, SplitCollarGeometryText.T("sco.mat.mirror", SplitCollarGeometryText.Fmt(det, DeterminantDigits)))
             : new(true, string.Empty);
+    }
+
+    /// <summary>Output transform of <paramref name="role"/>: the recommended pose, the spec's chosen
+    /// pose (Print), or in Edit mode the given edit matrix.</summary>
+    public static SplitCollarOutputTransform Transform(SplitCollarSpec spec, string role, SplitCollarOutputMode mode,
+        IReadOnlyList<double>? editMatrix = null)
+    {
+        ArgumentNullException.ThrowIfNull(spec);
+        if (mode == SplitCollarOutputMode.Edit) return EditByMatrix(role, editMatrix);
+        var pose = SplitCollarTemplateDefinition.PoseDef(role,
+            mode == SplitCollarOutputMode.Recommended ? SplitCollarTemplateDefinition.RecommendedPoseId : spec.Pose,
+            spec.Structure);
+        return new(role, pose.Id, pose.Name, pose.Matrix, null, string.Empty);
+    }
+
+    /// <summary>Edit-pose transform from a row-major 3×3 matrix; a matrix that fails
+    /// <see cref="CheckMatrix"/> gives no matrix and the reason.</summary>
+    public static SplitCollarOutputTransform EditByMatrix(string role, IReadOnlyList<double>? matrix)
+    {
+        var check = CheckMatrix(matrix);
+        return new(role, SplitCollarTemplateDefinition.EditPoseId, SplitCollarGeometryText.T("sco.edit"),
+            check.Ok ? [.. matrix!] : null, null, check.Why);
     }
 }

@@ -10,5 +10,7 @@ public enum SplitCollarOutputMode
     /// Edit is the zero value, so an unset mode reads as Edit.
     /// </summary>
     Edit,
-    Recommended
+    Recommended,
+    /// <summary>The pose chosen in the spec (<c>output.pose</c>).</summary>
+    Print
 }

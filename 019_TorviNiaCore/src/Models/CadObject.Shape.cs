@@ -26,8 +26,9 @@ public enum CadShapeKind
     RoundedCylinder,
     StarPrism,
     Scribble,
-    /// <summary>A shape given as a triangle mesh.</summary>
-    Mesh,
+    /// <summary>A shape given as a triangle mesh: the combined-mesh kind (no primitive parameters,
+    /// shape definition GeneratedMesh); v3 files accept no kind past Scribble.</summary>
+    Mesh = Combined,
     // Names part 016 uses.
     Cuboid = Box,
     Star = StarPrism,

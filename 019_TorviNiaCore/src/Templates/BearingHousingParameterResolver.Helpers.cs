@@ -30,6 +30,29 @@ public static partial class BearingHousingParameterResolver
         return s.ToString();
     }
 
+    /// <summary>
+    /// A copied housing starts unlinked, with its record states, hidden record fields and history
+    /// emptied (same form as the bushing's), so copies never share a trail.
+    /// </summary>
+    public static Dictionary<string, TemplateParameterValue> RecordsForCopy()
+    {
+        var set = new Dictionary<string, TemplateParameterValue>(StringComparer.Ordinal);
+        foreach (var kind in BearingHousingTemplateDefinition.RecordKinds)
+        {
+            set[kind + ".st"] = new TemplateEnumValue("none");
+            foreach (var suffix in BearingHousingTemplateDefinition.RecordHiddenSuffixes)
+                set[kind + "." + suffix] = new TemplateTextValue("");
+            set[BearingHousingTemplateDefinition.RecordHistoryKey(kind)] = new TemplateTextValue("");
+        }
+        return set;
+    }
+
+    /// <summary>Equal canonical text of both sides, each with its own raw inputs.</summary>
+    public static bool SameSemantics(IReadOnlyDictionary<string, TemplateParameterValue> a,
+        IReadOnlyDictionary<string, TemplateParameterValue> b,
+        IReadOnlyDictionary<string, string>? rawA = null, IReadOnlyDictionary<string, string>? rawB = null)
+        => Canonical(a, rawA) == Canonical(b, rawB);
+
     /// <summary>Key of the parameter inputs: every pair sorted by key, with a type tag and the length-prefixed value text.</summary>
     public static string InputKey(IReadOnlyDictionary<string, TemplateParameterValue> values)
     {

@@ -38,6 +38,19 @@ public static partial class LightHookParameterResolver
         return sb.ToString();
     }
 
+    /// <summary>The cached model of exactly these values, or null when none is cached; evaluates nothing.</summary>
+    public static LightHookModel? TryCached(IReadOnlyDictionary<string, TemplateParameterValue> values)
+    {
+        var key = InputKey(values);
+        lock (CacheGate)
+        {
+            if (!CacheIndex.TryGetValue(key, out var hit)) return null;
+            CacheOrder.Remove(hit);
+            CacheOrder.AddFirst(hit);
+            return hit.Value.Item2;
+        }
+    }
+
     /// <summary>Evaluates through a bounded least-recently-used cache keyed by <see cref="InputKey"/>.</summary>
     public static LightHookModel EvaluateCached(IReadOnlyDictionary<string, TemplateParameterValue> values, CancellationToken token = default)
     {

@@ -25,6 +25,10 @@ public sealed class ShimWedgeModel
     public double H1 { get; set; }
     /// <summary>Slope angle of the top in degrees, rising from H0 to H1 over L.</summary>
     public double Alpha => L > 0 ? Math.Atan((H1 - H0) / L) * 180 / Math.PI : 0;
+    /// <summary>Height gained over the length: H1 - H0.</summary>
+    public double Rise => H1 - H0;
+    /// <summary>Length of the sloped top from x = 0 to x = L.</summary>
+    public double SlopeLength => Math.Sqrt(L * L + Rise * Rise);
     public double TModel { get; set; }
     public double Miter { get; set; }
     public double C { get; set; }

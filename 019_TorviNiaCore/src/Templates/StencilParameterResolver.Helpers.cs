@@ -5,11 +5,11 @@ public static partial class StencilParameterResolver
     /// <summary>Chinese wording table: issue phrases and status phrases, keyed by code.</summary>
     public static IReadOnlyDictionary<string, string> Phrases => LazyPhrases.Value;
 
-    /// <summary>Joins IssuePhrases and StatusPhrases into one ordinal table; a repeated key is a defect.</summary>
+    /// <summary>Joins BasePhrases, IssuePhrases and StatusPhrases into one ordinal table; a repeated key is a defect.</summary>
     private static Dictionary<string, string> BuildPhrases()
     {
         var table = new Dictionary<string, string>(StringComparer.Ordinal);
-        foreach (var (key, phrase) in IssuePhrases.Concat(StatusPhrases))
+        foreach (var (key, phrase) in BasePhrases.Concat(IssuePhrases).Concat(StatusPhrases))
             if (!table.TryAdd(key, phrase))
                 throw new InvalidOperationException("F31 词语键重复：" + key);
         return table;

@@ -1,7 +1,5 @@
-using System.Diagnostics.CodeAnalysis;
 using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Markup.Xaml;
 
 namespace Brinelor.Desktop.App.Views.Components;
 
@@ -9,23 +7,12 @@ namespace Brinelor.Desktop.App.Views.Components;
 /// Code-behind for the height colour-change panel; bindings resolve against the inherited
 /// DataContext.
 /// </summary>
-public class HeightColorChangeSettingsView : UserControl
+public partial class HeightColorChangeSettingsView : UserControl
 {
-    internal UserControl HeightColorChangeRoot;
-
+    // InitializeComponent and the HeightColorChangeRoot field are generated from the .axaml
+    // (x:Class, x:Name) by Avalonia's name generator.
     public HeightColorChangeSettingsView()
     {
         InitializeComponent();
-    }
-
-    [ExcludeFromCodeCoverage]
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-        {
-            AvaloniaXamlLoader.Load( this);
-        }
-        var nameScope = this.FindNameScope();
-        HeightColorChangeRoot = nameScope?.Find<UserControl>("HeightColorChangeRoot");
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Runtime.CompilerServices;
 using Avalonia;
+using Avalonia.Input;
 using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Data;

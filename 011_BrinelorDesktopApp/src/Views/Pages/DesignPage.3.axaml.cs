@@ -286,18 +286,18 @@ public sealed partial class DesignPage : ContentPage
         string header,
         System.Windows.Input.ICommand? command,
         bool isEnabled,
-        object? commandParameter,
-        string automationId)
+        object? commandParameter = null,
+        string automationId = "")
     {
         menu.Items.Add(CreateContextMenuItem(header, command, isEnabled, commandParameter, automationId));
     }
 
     private PpContextMenuItem CreateContextMenuItem(
         string header,
-        System.Windows.Input.ICommand? command,
-        bool isEnabled,
-        object? commandParameter,
-        string automationId)
+        System.Windows.Input.ICommand? command = null,
+        bool isEnabled = true,
+        object? commandParameter = null,
+        string automationId = "")
     {
         var item = new PpContextMenuItem { Theme = ResolveTheme("Pp.Theme.ContextMenu.Item"), Header = header, Command = command, CommandParameter = commandParameter, IsEnabled = isEnabled };
         item.InputGesture = automationId switch

@@ -88,7 +88,7 @@ public sealed partial class DesignPage : ContentPage
         var value = new DesignTextExtension(key).ProvideValue(serviceProvider);
         // A design text may arrive as a binding, such as a localized string that can change, or as
         // a plain value; each needs a different way to be applied.
-        if (value is IBinding binding)
+        if (value is BindingBase binding)
         {
             target.Bind(property, binding);
         }

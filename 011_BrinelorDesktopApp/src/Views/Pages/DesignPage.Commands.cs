@@ -254,7 +254,7 @@ public sealed partial class DesignPage
             });
         // Focus is moved into the editor only once the window is open, and SelectAllOnFocus lets
         // typing replace the whole old title.
-        dialog.Opened += (_, _) => input.FocusEditor();
+        dialog.Opened += (_, _) => input.FocusInput();
         // Awaits until the modal window closes, so shouldSave and input.Text hold their final
         // values when read below.
         await dialog.ShowDialog(DesktopPageDialogs.GetOwner(this));
@@ -338,7 +338,7 @@ public sealed partial class DesignPage
                     }
                 }
             });
-        dialog.Opened += (_, _) => input.FocusEditor();
+        dialog.Opened += (_, _) => input.FocusInput();
 
         await dialog.ShowDialog(DesktopPageDialogs.GetOwner(this));
         // Workspace is read again after the modal closes, and the rename is skipped if it became

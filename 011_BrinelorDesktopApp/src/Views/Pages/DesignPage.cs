@@ -123,19 +123,19 @@ public sealed partial class DesignPage : ContentPage
         {
             if (simple && Workspace is not null) Workspace.CadEditor.IsNativeLibraryExpanded = true;
             _simpleLayoutAttached = simple;
-            NativeTreeContent.Resources["Pp.Native.TreeRowHeight"] = FindResource(simple ? "Pp.Simple.ObjectRowHeight" : "Pp.Native.TreeRowHeight");
+            NativeTreeContent.Resources["Pp.Native.TreeRowHeight"] = this.FindResource(simple ? "Pp.Simple.ObjectRowHeight" : "Pp.Native.TreeRowHeight");
         }
-        bool compact = Bounds.Width < (double)FindResource("Pp.Native.CompactBreakpoint")!;
+        bool compact = Bounds.Width < (double)this.FindResource("Pp.Native.CompactBreakpoint")!;
         if (Workspace is not null) { Workspace.CadEditor.IsNativeCommandsCompact = compact; Workspace.CadEditor.IsSimpleToolsMinimal = compact; }
         string suffix = compact ? ".Compact" : string.Empty;
-        DesignHeaderContext.IsVisible = true; NativeDocumentTitle.MaxWidth = (double)FindResource("Pp.Native.DocumentMaxWidth" + suffix)!;
-        NativeCommandTabs.Resources["Pp.Native.TabPadding"] = FindResource("Pp.Native.TabPadding" + suffix);
+        DesignHeaderContext.IsVisible = true; NativeDocumentTitle.MaxWidth = (double)this.FindResource("Pp.Native.DocumentMaxWidth" + suffix)!;
+        NativeCommandTabs.Resources["Pp.Native.TabPadding"] = this.FindResource("Pp.Native.TabPadding" + suffix);
         SynchronizeProfessionalToolbar(compact);
-        NativeLeftDock.Width = (double)FindResource("Pp.Design.LeftWidth" + suffix)!; NativeRightDock.Width = (double)FindResource("Pp.Design.RightWidth" + suffix)!;
-        NativeObjectTreePanel.RowSpacing = (double)FindResource("Pp.Space.4")!;
+        NativeLeftDock.Width = (double)this.FindResource("Pp.Design.LeftWidth" + suffix)!; NativeRightDock.Width = (double)this.FindResource("Pp.Design.RightWidth" + suffix)!;
+        NativeObjectTreePanel.RowSpacing = (double)this.FindResource("Pp.Space.4")!;
         bool libraryExpanded = Workspace?.CadEditor.IsNativeLibraryExpanded == true;
-        NativeLeftDock.RowDefinitions[0].Height = new GridLength(1, GridUnitType.Star); NativeLeftDock.RowDefinitions[1].Height = libraryExpanded ? new GridLength((double)FindResource("Pp.Design.LibraryHeight" + suffix)!) : GridLength.Auto;
-        double dockRatio = (double)FindResource("Pp.Design.DockRatio" + suffix)!;
+        NativeLeftDock.RowDefinitions[0].Height = new GridLength(1, GridUnitType.Star); NativeLeftDock.RowDefinitions[1].Height = libraryExpanded ? new GridLength((double)this.FindResource("Pp.Design.LibraryHeight" + suffix)!) : GridLength.Auto;
+        double dockRatio = (double)this.FindResource("Pp.Design.DockRatio" + suffix)!;
         NativeRightDock.RowDefinitions[3].Height = GridLength.Auto;
         foreach (PpFloatingPanel panel in (ReadOnlySpan<PpFloatingPanel>)[CadBooleanPanel, CadArrayPanel, CadCommandReviewPanel]) panel.MaxHeight = Math.Max(0, NativeEditorBody.Bounds.Height * dockRatio);
         CadFeaturePanel.MaxHeight = Math.Max(0, NativeRightDock.Bounds.Height);

@@ -203,6 +203,8 @@ public sealed partial class DesignPage : ContentPage
 
     private static string UiText(string key) => ControlLanguageSubscription.ResolveTexts()[key];
 
+    private static string UiText(string key, params object[] arguments) => ControlLanguageSubscription.ResolveTexts().Format(key, arguments);
+
     private void DeferredEditor_OnContentCreated(object? sender, EventArgs eventArgs)
     {
         // The tunnel handler sees keys in the pattern library before its children do.

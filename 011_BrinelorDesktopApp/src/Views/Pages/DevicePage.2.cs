@@ -1,5 +1,6 @@
 using System;
 using Avalonia;
+using Avalonia.Input;
 using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Data;
@@ -135,7 +136,7 @@ namespace Brinelor.Desktop.App.Views.Pages
         /// </summary>
         private static void SetContent(ContentControl control, object? value)
         {
-            if (value is IBinding binding)
+            if (value is BindingBase binding)
                 control.Bind(ContentControl.ContentProperty, binding);
             else
                 control.Content = value;

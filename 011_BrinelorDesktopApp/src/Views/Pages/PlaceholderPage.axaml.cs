@@ -3,7 +3,7 @@ using Avalonia.Markup.Xaml;
 
 namespace Brinelor.Desktop.App.Views.Pages
 {
-    public partial class PlaceholderPage : UserControl
+    public partial class PlaceholderPage : ContentPage
     {
         /// <summary>
         /// Loads the page's markup; the page has no other logic.

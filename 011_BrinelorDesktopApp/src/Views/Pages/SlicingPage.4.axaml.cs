@@ -1,4 +1,5 @@
 using System.IO;
+using Path = System.IO.Path;
 using System.Threading.Tasks;
 using Brinelor.Desktop.App.Controls;
 using Brinelor.Desktop.App.Services;
@@ -310,7 +311,7 @@ public sealed partial class SlicingPage : ContentPage
             SidebarTooltip.SetText(item, file.Path);
             AutomationProperties.SetName(
                 item,
-                UiText("Workspace.LoadModelAutomation", file.FileName));
+                UiFormat("Workspace.LoadModelAutomation", file.FileName));
             AutomationProperties.SetAutomationId(
                 item,
                 SliceMenuButtonIdPrefix + file.IdPrefix);

@@ -97,7 +97,7 @@ public sealed partial class SlicingPage : ContentPage
                 file.Name,
                 null,
                 Workspace?.IsBusy == false,
-                telemetryName: file.Parameter,
+                automationId: file.Parameter,
                 shortcut: Services.EditorShortcut.None);
             AutomationProperties.SetHelpText(item, file.Path);
             Controls.PpToolTip.SetTip(item, file.Path);
@@ -141,7 +141,7 @@ public sealed partial class SlicingPage : ContentPage
                 UiText("Slice.RecentFiles.Empty"),
                 null,
                 false,
-                telemetryName: isProject ? "SliceRecentProjectsEmpty" : "SliceRecentModelsEmpty"));
+                automationId: isProject ? "SliceRecentProjectsEmpty" : "SliceRecentModelsEmpty"));
         }
     }
 
@@ -634,4 +634,6 @@ public sealed partial class SlicingPage : ContentPage
             : SoftwareModelWorkspacePreview.CameraAttitude);
         PrepareViewCube.UpdateCameraOrientation(heading, attitude);
     }
+
+    private System.Threading.Tasks.Task ShowErrorAsync(string title, string message) => DesktopPageDialogs.ShowErrorAsync(this, title, message);
 }

@@ -53,7 +53,7 @@ public static class CadAdvancedGeometryExecutor
     }
 
     /// <summary>把非退化的世界空间网格归一化到单位中心变换并写回变换项。</summary>
-    public static CadObject FromWorld(CadMeshData mesh, string name, CadObjectRole role,
+    public static CadObject FromWorld(CadMeshData mesh, string name, CadObjectRole role = CadObjectRole.Solid,
         CancellationToken cancellationToken = default)
     {
         mesh.Validate(cancellationToken);

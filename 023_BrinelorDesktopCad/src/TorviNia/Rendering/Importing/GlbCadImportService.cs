@@ -117,7 +117,7 @@ public static class GlbCadImportService
                 // glTF 的米到文档毫米换算，避免再次套用 Assimp Z-Up 轴覆盖。
                 var normalized = ImportedModelUnitNormalizer.ApplyExplicitUnit(
                     imported.Document.Objects,
-                    ImportedModelLengthUnit.Meters);
+                    ImportedModelLengthUnit.Meter);
                 var document = imported.Document.ReplaceObjects(normalized.Objects);
                 return imported with
                 {
@@ -130,7 +130,7 @@ public static class GlbCadImportService
             {
                 // GLB 常包含大量贴图位图。模型与文档转换结束后立即释放
                 // TELRABEX 中间节点，避免文件导入后出现无界非托管内存增长。
-                root?.DisposeWithAllChildren();
+                root?.DisposeWithAllChildren(disposeMeshes: true, disposeMaterials: true);
                 importer.Clear();
             }
         }, cancellationToken);
@@ -186,7 +186,7 @@ public static class GlbCadImportService
                 item.AppearanceColorHex,
                 item.Material,
                 // GLB 中的根容器或节点变换仍属于同一个导入模型，不能拆成各自原点。
-                localTranslation: sharedTranslation,
+                sharedTranslation: sharedTranslation,
                 cancellationToken: cancellationToken))
             .ToArray();
         var document = new CadDocument(

@@ -204,13 +204,12 @@ public static class CadMeshFactory
                 new Vector2(0.5f, -0.5f),
                 new Vector2(0.0f, 0.5f)
             },
-            closePath: false,
-            center: new Vector3(0.0f, -0.5f, 0.0f),
-            extrusionAxis: Vector3.UnitY,
-            generateNormals: true,
-            generateCapFrontFace: true,
-            generateCapBackFace: true,
-            "TriangularPrism");
+            isSmooth: false,
+            modelOffset: new Vector3(0.0f, -0.5f, 0.0f),
+            extrudeVector: Vector3.UnitY,
+            closeBottom: true,
+            closeTop: true,
+            name: "TriangularPrism");
     }
 
     private static StandardMesh CreateRoundedBox(
@@ -253,13 +252,12 @@ public static class CadMeshFactory
 
         return MeshFactory.CreateExtrudedMesh(
             profile.ToArray(),
-            closePath: true,
-            center: new Vector3(0.0f, -0.5f, 0.0f),
-            extrusionAxis: Vector3.UnitY,
-            generateNormals: true,
-            generateCapFrontFace: true,
-            generateCapBackFace: true,
-            "RoundedBox");
+            isSmooth: false,
+            modelOffset: new Vector3(0.0f, -0.5f, 0.0f),
+            extrudeVector: Vector3.UnitY,
+            closeBottom: true,
+            closeTop: true,
+            name: "RoundedBox");
     }
 
     private static StandardMesh CreateTorus(
@@ -283,11 +281,9 @@ public static class CadMeshFactory
         return MeshFactory.CreateTubeMeshAlongPath(
             path,
             tubeRadius,
-            isClosed: false,
-            closePath: true,
-            levelOfDetail: parameters.TubeSegments,
-            path2dOffsets: null,
-            normalAveragingType: false,
+            isTubeClosed: false,
+            isPathClosed: true,
+            segments: parameters.TubeSegments,
             name: "Torus");
     }
 

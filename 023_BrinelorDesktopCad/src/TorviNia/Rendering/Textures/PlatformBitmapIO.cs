@@ -62,7 +62,7 @@ internal static class PlatformBitmapIO
                 rgba.Width,
                 rgba.Height,
                 rgba.RowBytes,
-                StandardBitmapFormats.Rgba32,
+                StandardBitmapFormats.Rgba,
                 rgba.Bytes,
                 rgba.AlphaType == SKAlphaType.Premul);
         }

@@ -1,0 +1,10 @@
+using TorviNia.Core.Models;
+
+namespace Brinelor.Desktop.App.ViewModels;
+
+public sealed partial class CadEditorViewModel
+{
+    // Placement origin of the part set each template host is editing (set when the host opens,
+    // updated from the committed result).
+    private CadVector3 _hstOrigin, _deskOrigin, _stcOrigin, _srkOrigin, _penOrigin, _nkrOrigin, _lidOrigin, _lhkOrigin, _doorOrigin;
+}
