@@ -332,14 +332,14 @@ public sealed partial class ModelWorkspaceService
         Revision++;
     }
 
-    internal Func<WorkspaceTaskIdentity?>? CaptureTaskIdentity { get; set; }
+    public Func<WorkspaceTaskIdentity?>? CaptureTaskIdentity { get; set; }
     internal WorkspaceTaskIdentity? RestoredTaskIdentity { get; private set; }
 
     /// <summary>
     /// Both undo and redo entries that carry the previous identity are rewritten. Restoring one of
     /// them then reports the saved identity.
     /// </summary>
-    internal void RewriteHistoryTaskIdentity(WorkspaceTaskIdentity previous, WorkspaceTaskIdentity saved)
+    public void RewriteHistoryTaskIdentity(WorkspaceTaskIdentity previous, WorkspaceTaskIdentity saved)
     {
         ArgumentNullException.ThrowIfNull(previous);
         ArgumentNullException.ThrowIfNull(saved);

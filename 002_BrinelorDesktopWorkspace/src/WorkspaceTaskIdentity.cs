@@ -3,7 +3,7 @@ namespace Brinelor.Desktop.Workspace;
 /// <summary>
 /// Value equality over all fields, including the project paths and source JSON.
 /// </summary>
-internal sealed record WorkspaceTaskIdentity(
+public sealed record WorkspaceTaskIdentity(
     string TaskName,
     string ModelName,
     string ModelPath,

@@ -21,7 +21,7 @@ public sealed partial class CadDesignSession
     /// Turns one part-set member into a standalone item with copies of its bodies, placed beside
     /// the original, and returns the new item's id.
     /// </summary>
-    async Task<Guid> DuplicatePartSetAsync(Guid memberItemId, CancellationToken token)
+    public async Task<Guid> CopyPartSetMemberAsGeometryAsync(Guid memberItemId, CancellationToken token = default)
     {
         EnsureWritable();
         // Pending command candidates are committed first, because this operation changes the

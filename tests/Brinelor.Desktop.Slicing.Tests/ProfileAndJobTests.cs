@@ -113,4 +113,26 @@ public sealed class ProfileAndJobTests : IDisposable
         Assert.DoesNotContain(preset.Id.ToString(), File.ReadAllText(path), StringComparison.OrdinalIgnoreCase);
         Assert.Equal((engine, "P1", "0.18"), (draft.Engine, draft.PrinterProfileDirectoryName, draft.Overrides["layer_height"]));
     }
+
+    [Fact]
+    public void OutputPathIsAFreshReadyFolderNamedAfterTheTask()
+    {
+        var factory = new SliceOutputPathFactory(Path.Combine(_root, "ready"));
+
+        var first = factory.Create(SliceOutputPathFactory.GetEffectiveTaskName(@"C:\jobs\Part.3mf"), "TINA2S", "P01-Plate", "PLA");
+        var second = factory.Create(SliceOutputPathFactory.GetEffectiveTaskName(""), "TINA2S", null, "PLA");
+
+        Assert.Equal("Part-P01-Plate-TINA2S-PLA.gcode", Path.GetFileName(first));
+        Assert.Equal("model-TINA2S-PLA.gcode", Path.GetFileName(second));
+        Assert.NotEqual(Path.GetDirectoryName(first), Path.GetDirectoryName(second));
+        Assert.Equal(Path.Combine(_root, "ready"), Path.GetDirectoryName(Path.GetDirectoryName(first)));
+    }
+
+    [Theory]
+    [InlineData(SlicerEngineKind.PrusaSlicer)]
+    [InlineData(SlicerEngineKind.StandardMarlin)]
+    public void EnginesWithoutARunnerAreRefused(SlicerEngineKind engine)
+    {
+        Assert.Throws<ArgumentOutOfRangeException>(() => SimplifiedSlicerOverrideMapper.Create(engine, 20, false, false));
+    }
 }

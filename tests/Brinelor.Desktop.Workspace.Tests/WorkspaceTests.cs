@@ -148,4 +148,20 @@ public sealed class WorkspaceTests : IDisposable
 
         Assert.Single(workspace.CreateSnapshot().Objects);
     }
+
+    [Fact]
+    public async Task SavingRewritesTheTaskIdentityThatUndoRestores()
+    {
+        var workspace = new ModelWorkspaceService();
+        await workspace.LoadAsync([WriteBoxStl("box.stl", 10, 10, 10)]);
+        var unsaved = new WorkspaceTaskIdentity("Box", "box.stl", "box.stl", "", "", "", false);
+        var saved = unsaved with { ProjectPath = "box.3mf" };
+        workspace.CaptureTaskIdentity = () => unsaved;
+        workspace.CreateLinearArray(TransformAxis.X, 2, 15);
+
+        workspace.RewriteHistoryTaskIdentity(unsaved, saved);
+
+        Assert.True(workspace.Undo());
+        Assert.Equal(saved, workspace.RestoredTaskIdentity);
+    }
 }

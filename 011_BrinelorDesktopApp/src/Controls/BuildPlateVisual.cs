@@ -30,7 +30,7 @@ internal static class BuildPlateVisual
     internal static BuildPlateVisualDescriptor CreateDescriptor(
         BuildVolume volume,
         string? printerDisplayName,
-        WorkspaceCoordinateOriginMode coordinateOriginMode = WorkspaceCoordinateOriginMode.CoordinateOrigin)
+        WorkspaceCoordinateOriginMode coordinateOriginMode = WorkspaceCoordinateOriginMode.PositiveCorner)
     {
         // If any dimension is non-finite or not positive, the whole volume is replaced, so callers
         // never get a partly defaulted volume.
@@ -179,7 +179,7 @@ internal static class BuildPlateVisual
         => GetBuildVolumeCageLinePoints(CreateDescriptor(
             volume,
             null,
-            WorkspaceCoordinateOriginMode.CoordinateOrigin));
+            WorkspaceCoordinateOriginMode.PositiveCorner));
 
     internal static IReadOnlyList<WorkspacePoint3> GetBuildVolumeCageLinePoints(
         BuildPlateVisualDescriptor descriptor)
@@ -220,7 +220,7 @@ internal static class BuildPlateVisual
     internal static CameraFramingBounds GetCameraFramingBounds(
         BuildVolume volume,
         IEnumerable<ModelWorkspaceObject> objects,
-        WorkspaceCoordinateOriginMode coordinateOriginMode = WorkspaceCoordinateOriginMode.CoordinateOrigin)
+        WorkspaceCoordinateOriginMode coordinateOriginMode = WorkspaceCoordinateOriginMode.PositiveCorner)
     {
         ArgumentNullException.ThrowIfNull(objects);
         var descriptor = CreateDescriptor(volume, null, coordinateOriginMode);
@@ -254,7 +254,7 @@ internal static class BuildPlateVisual
     internal static GpuCameraFit GetGpuCameraFit(
         BuildVolume volume,
         IEnumerable<ModelWorkspaceObject> objects,
-        WorkspaceCoordinateOriginMode coordinateOriginMode = WorkspaceCoordinateOriginMode.CoordinateOrigin)
+        WorkspaceCoordinateOriginMode coordinateOriginMode = WorkspaceCoordinateOriginMode.PositiveCorner)
     {
         ArgumentNullException.ThrowIfNull(objects);
 
@@ -309,7 +309,7 @@ internal static class BuildPlateVisual
         var safeVolume = CreateDescriptor(
             volume,
             null,
-            WorkspaceCoordinateOriginMode.CoordinateOrigin).Volume;
+            WorkspaceCoordinateOriginMode.PositiveCorner).Volume;
         // Non-finite, inverted or below-floor toolpath extents fall back to framing the whole
         // build volume.
         if (!double.IsFinite(minX)

@@ -82,6 +82,7 @@ internal sealed class SoftwareDisplayQuality
 
     public SoftwareQualityBudget Budget => new(Tier == DisplayQualityTier.Fast ? 100_000 : 300_000);
 
+    /// <summary>A successful build keeps the tier: the budget that worked stays in use.</summary>
     public void ReportSucceeded()
     {
     }

@@ -142,6 +142,10 @@ public sealed partial class GpuGCodePreviewControl : UserControl
     private float _automaticSupersampling;
     private int _automaticMultisampling;
     private readonly AdaptiveDisplayQuality _displayQuality = new();
+    // Retained toolpath geometry is held to the solid-geometry budget of GCodePreviewGeometryBudget
+    // (256 MiB); coordinates beyond 1e6 mm are not rendered (the bound GCodeArcGeometry uses).
+    private const long MaximumRetainedGeometryBytes = GCodePreviewGeometryBudget.MaximumSolidBytes;
+    private const double MaximumSceneCoordinate = 1e6;
     private readonly Stopwatch _qualityClock = Stopwatch.StartNew();
     private TimeSpan _lastQualityWheel = TimeSpan.MinValue;
 

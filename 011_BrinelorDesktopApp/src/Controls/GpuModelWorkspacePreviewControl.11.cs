@@ -136,7 +136,7 @@ public sealed partial class GpuModelWorkspacePreviewControl : UserControl
                 // Zebra reflection needs a normal on every vertex, so one missing normal fails the
                 // whole overlay rather than shading it partially.
                 if(data.Zebra && sourceVertices.Any(v=>v.Normal is null)) throw new InvalidDataException("SURFACE_ZEBRA_NORMAL_MISSING");
-                var curvatures=sourceVertices.Select(bred).ToArray();
+                var curvatures=sourceVertices.Select(BrepCurvatureMagnitude).ToArray();
                 var finite=curvatures.Where(v=>v.HasValue).Select(v=>v!.Value).ToArray();
                 // With no finite curvature values, min and max both become 0, and normalisation
                 // then yields 0 for every vertex.
@@ -154,7 +154,7 @@ public sealed partial class GpuModelWorkspacePreviewControl : UserControl
                     // Each vertex is pushed 0.05 along its normal so the overlay sits just above
                     // the model surface; a zero normal leaves the position unchanged.
                     vertices[i]=new PositionNormalTextureVertex(TorviNia.Core.Models.CadCoordinateSystem.CadToYUp(cadPosition+normal*0.05f),TorviNia.Core.Models.CadCoordinateSystem.CadToYUp(normal),Vector2.Zero);
-                    colors[i]=curvatures[i] is {} curvature?bree(low,high,NormalizeDiagnosticCurvature(curvature,minimum,maximum)):bree(missing,missing,0f);
+                    colors[i]=curvatures[i] is {} curvature?Lerp(low,high,NormalizeDiagnosticCurvature(curvature,minimum,maximum)):Lerp(missing,missing,0f);
                 }
                 return (vertices,colors,data.Report.Indices.ToArray(),data.Zebra?SurfaceZebraEnvironment.Create(dark,light,token):null);
             },token);
@@ -168,9 +168,9 @@ public sealed partial class GpuModelWorkspacePreviewControl : UserControl
                 if(environment is not null)
                 {
                     var device=_sceneView?.GpuDevice ?? throw new InvalidOperationException("SURFACE_ZEBRA_GPU_MISSING");
-                    _surfaceDiagnosticEnvironment=Telrabex.SharpEngine.Utilities.CubeMapLoader.LoadCubeMap(bref(0,environment),bref(1,environment),bref(2,environment),bref(3,environment),bref(4,environment),bref(5,environment),device,"Surface diagnostic stripes");
+                    _surfaceDiagnosticEnvironment=Telrabex.SharpEngine.Utilities.CubeMapLoader.LoadCubeMap(CubeFace(0,environment),CubeFace(1,environment),CubeFace(2,environment),CubeFace(3,environment),CubeFace(4,environment),CubeFace(5,environment),device,"Surface diagnostic stripes");
                     var zebra=new Telrabex.SharpEngine.Materials.PhysicallyBasedMaterial(new Telrabex.SharpEngine.Common.Color4(1,1,1,1),1f,0f,"Source surface zebra"){DiffuseFactor=new Telrabex.SharpEngine.Common.Color4(0f,0f,0f,1f),SpecularFactor=new Telrabex.SharpEngine.Common.Color4(1f,1f,1f,1f)};
-                    zebra.SetTextureMap(Telrabex.SharpEngine.Materials.TextureMapTypes.Reflection,_surfaceDiagnosticEnvironment,Telrabex.SharpEngine.Common.CommonSamplerTypes.Clamp);
+                    zebra.SetTextureMap(Telrabex.SharpEngine.Common.TextureMapTypes.Reflection,_surfaceDiagnosticEnvironment,Telrabex.SharpEngine.Common.CommonSamplerTypes.Clamp);
                     _surfaceDiagnosticMaterial=zebra;
                 }
                 else _surfaceDiagnosticMaterial=new Telrabex.SharpEngine.Materials.VertexColorMaterial(prepared.Item2,"Source curvature colors"){IsSolidColor=true,IsTwoSided=true};

@@ -273,8 +273,8 @@ public sealed partial class GpuModelWorkspacePreviewControl : UserControl
     /// <summary>
     /// Each cube face is a 128 by 128 BGRA image; the 512-byte stride is 128 pixels times 4 bytes.
     /// </summary>
-    private static RawImageData CubeFace(int index, ref EnvironmentFaces faces) =>
-        new(128, 128, 512, StandardBitmapFormats.Bgra, faces.environment[index], false);
+    private static RawImageData CubeFace(int index, byte[][] environment) =>
+        new(128, 128, 512, StandardBitmapFormats.Bgra, environment[index], false);
 
     private sealed partial record FacePaintBatch(
         WorkspaceRenderMesh Source,

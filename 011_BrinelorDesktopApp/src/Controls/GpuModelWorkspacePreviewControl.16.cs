@@ -128,17 +128,17 @@ public sealed partial class GpuModelWorkspacePreviewControl : UserControl
                     if (owner._renderEntries.TryGetValue(input.ObjectId, out RenderEntry entry))
                         entry.Node.Visibility = SceneNodeVisibility.Visible;
                     owner.AddSurface(data.Orange, data.OrangeSources,
-                        owner.Color("Pp.Brush.Warning.Deep", owner.Number("Pp.Geometry.Hole.OrangeAlpha")), input.ObjectId);
+                        owner.ThemeColor("Pp.Brush.Warning.Deep", owner.Number("Pp.Geometry.Hole.OrangeAlpha")), input.ObjectId);
                     owner.AddSurface(data.White, data.WhiteSources,
-                        owner.Color("Pp.Brush.Neutral.Surface", owner.Number("Pp.Geometry.Hole.WhiteAlpha")), input.ObjectId);
+                        owner.ThemeColor("Pp.Brush.Neutral.Surface", owner.Number("Pp.Geometry.Hole.WhiteAlpha")), input.ObjectId);
                 }
                 if (job.showSelection && input.Selected)
                 {
                     // The selection outline is drawn twice: a wider primary-colour line, then a
                     // narrower surface-colour line on top, giving a two-tone border.
-                    owner.AddLines(data.Outline, owner.Color("Pp.Brush.Brand.Primary", 1f),
+                    owner.AddLines(data.Outline, owner.ThemeColor("Pp.Brush.Brand.Primary", 1f),
                         owner.Number("Pp.Geometry.Selection.OuterExtent"), input.ObjectId, false);
-                    owner.AddLines(data.Outline, owner.Color("Pp.Brush.Neutral.Surface", 1f),
+                    owner.AddLines(data.Outline, owner.ThemeColor("Pp.Brush.Neutral.Surface", 1f),
                         owner.Number("Pp.Geometry.Selection.InnerExtent"), input.ObjectId, true);
                 }
                 if (job.showHoles && (input.IsHoleGuide || input.IsLooseHole))
@@ -149,7 +149,7 @@ public sealed partial class GpuModelWorkspacePreviewControl : UserControl
                         CadGeometryVisualBuilder.Dash(data.Outline, job.projection, job.dpiX, job.dpiY,
                             owner.Number("Pp.Geometry.Hole.DashOn") * owner.Number("Pp.Geometry.Hole.BorderWidth"),
                             owner.Number("Pp.Geometry.Hole.DashOff") * owner.Number("Pp.Geometry.Hole.BorderWidth")),
-                        owner.Color("Pp.Brush.Warning.Deep", 1f),
+                        owner.ThemeColor("Pp.Brush.Warning.Deep", 1f),
                         owner.Number("Pp.Geometry.Hole.BorderWidth"), input.ObjectId, false);
                 }
             }
@@ -216,7 +216,7 @@ public sealed partial class GpuModelWorkspacePreviewControl : UserControl
                     0);
                 GpuMeshGeometry geometry = GpuMeshGeometryBuilder.Build(
                     display.Mesh,
-                    sharpAngleDegrees: 0f,
+                    normalOffset: 0f,
                     cancellation.Token);
                 // For a derived (detail-level) mesh every triangle maps to -1 because its
                 // triangles have no source triangle; for the original mesh an empty array is kept.

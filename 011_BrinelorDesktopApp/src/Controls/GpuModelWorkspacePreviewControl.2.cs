@@ -54,7 +54,7 @@ public sealed partial class GpuModelWorkspacePreviewControl : UserControl
                     // the edge point is treated as visible.
                     return true;
                 }
-                var ray = _sceneView.SceneView.GetRayFromCamera((float)projected.X, (float)projected.Y, clampAtNearPlane: true);
+                var ray = _sceneView.SceneView.GetRayFromCamera((float)projected.X, (float)projected.Y, true);
                 var pointToSegment = Vector3.Distance(CadCoordinateSystem.YUpToCad(ray.Position), position);
                 // Occlusion test in CAD space: the edge point counts as visible unless the surface
                 // hit under it is clearly nearer the camera. Slack is the larger of 0.5 and 0.5%

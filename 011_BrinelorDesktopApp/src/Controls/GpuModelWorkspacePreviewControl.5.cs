@@ -170,9 +170,9 @@ public sealed partial class GpuModelWorkspacePreviewControl : UserControl
             // Any mark kind not listed falls back to the blocker material.
             var material = mark.Kind switch
             {
-                WorkspaceSurfaceMarkKind.Support => _supportMaterial,
-                WorkspaceSurfaceMarkKind.Blocker => _blockerMaterial,
-                WorkspaceSurfaceMarkKind.MaterialPaint => _materialPaintMaterial,
+                WorkspaceSurfaceMarkKind.SupportEnforcer => _supportMaterial,
+                WorkspaceSurfaceMarkKind.SupportBlocker => _blockerMaterial,
+                WorkspaceSurfaceMarkKind.MaterialExtruder => _materialPaintMaterial,
                 _ => _blockerMaterial
             };
             _featureRoot.Add(new SphereModelNode(

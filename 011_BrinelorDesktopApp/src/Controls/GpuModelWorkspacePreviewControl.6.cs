@@ -894,7 +894,7 @@ public sealed partial class GpuModelWorkspacePreviewControl : UserControl
         return points;
     }
 
-    private static IReadOnlyList<WorkspacePoint3[]> CreateCutConnectorOutlines(WorkspaceCutConnectorPreview preview) =>
+    internal static IReadOnlyList<WorkspacePoint3[]> CreateCutConnectorOutlines(WorkspaceCutConnectorPreview preview) =>
         preview.Connector.Type == WorkspaceCutConnectorType.Snap
             ? CreateSnapCutConnectorOutlines(preview)
             : new[] { CreateCutConnectorOutline(preview) };

@@ -136,7 +136,7 @@ public sealed partial class GpuModelWorkspacePreviewControl : UserControl
             UsePointerPositionForMovementSpeed = false,
             ZoomMode = CameraZoomMode.ViewCenter,
             IsPointerWheelZoomEnabled = false,
-            CameraSmoothing = CameraController.CameraSmoothingPresets.None
+            CameraSmoothing = CameraController.CameraSmoothingPresets.Disabled
         };
     }
 

@@ -215,6 +215,17 @@ public sealed partial class ModelWorkspacePreviewControl : Control
     private ModelWorkspaceSnapshot? _failedSoftwareSource;
     private DisplayQualityTier? _completeSoftwareTier;
     private DisplayQualityTier? _pendingSoftwareTier;
+    private readonly SoftwareDisplayQuality _softwareQuality = new();
+    // Shading is reused during camera gestures from 100,000 triangles on (the software Fast budget).
+    private const int LargeShadingTriangleCount = 100_000;
+    // Object colour cycle: the G-code preview's six tool colours and two more (cyan, red).
+    private static readonly Avalonia.Media.Color[] ObjectColors =
+    [
+        Avalonia.Media.Color.FromRgb(0xFF, 0x76, 0x28), Avalonia.Media.Color.FromRgb(0x2F, 0x7C, 0xF6),
+        Avalonia.Media.Color.FromRgb(0xA7, 0x74, 0xEA), Avalonia.Media.Color.FromRgb(0x35, 0xB9, 0x6C),
+        Avalonia.Media.Color.FromRgb(0xE9, 0x5B, 0xCB), Avalonia.Media.Color.FromRgb(0xE0, 0xA1, 0x25),
+        Avalonia.Media.Color.FromRgb(0x2C, 0xB5, 0xC8), Avalonia.Media.Color.FromRgb(0xD9, 0x4F, 0x4F)
+    ];
     private long _softwareGeometryFailedAt;
     private CancellationTokenSource? _softwareGeometryCancellation;
     private Task _softwareGeometryTask = Task.CompletedTask;

@@ -115,8 +115,8 @@ internal static class OrcaViewportInteractionPolicy
                 WorkspaceTransformAxis.X => (primary, 0d, 0d),
                 WorkspaceTransformAxis.Y => (0d, primary, 0d),
                 WorkspaceTransformAxis.Z => (0d, 0d, primary),
-                WorkspaceTransformAxis.Xy => (primary, 0d, secondary),
-                WorkspaceTransformAxis.Yz => (0d, primary, secondary),
+                WorkspaceTransformAxis.XY => (primary, 0d, secondary),
+                WorkspaceTransformAxis.YZ => (0d, primary, secondary),
                 _ => (primary, secondary, 0d)
             };
             return Matrix4x4.CreateTranslation((float)x, (float)y, (float)z);

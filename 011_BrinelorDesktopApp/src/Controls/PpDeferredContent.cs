@@ -82,7 +82,7 @@ public sealed class PpDeferredContent : Decorator
 
         // Offset of this control's origin inside the scroll viewer; negating it puts the viewport
         // in this control's own coordinates for the range test.
-        var position = TranslatePoint(default, scroll);
+        var position = this.TranslatePoint(default, scroll);
         if (position is { } offset && IsInPrefetchRange(new Rect(-offset.X, -offset.Y, scroll.Viewport.Width, scroll.Viewport.Height), Bounds.Size))
         {
             EnsureContentCreated();

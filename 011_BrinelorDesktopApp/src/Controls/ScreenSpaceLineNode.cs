@@ -43,7 +43,7 @@ internal sealed class ScreenSpaceLineNode : Telrabex.SharpEngine.SceneNodes.Mesh
     {
         var worldToViewport = default(System.Numerics.Matrix4x4);
         if (_disposed || Parent is null || Visibility != Telrabex.SharpEngine.Common.SceneNodeVisibility.Visible ||
-            !_view.GetWorldToViewportMatrix(ref worldToViewport, ignoreBeyondFarZ: true)) return;
+            !_view.GetWorldToViewportMatrix(out worldToViewport)) return;
         var model = System.Numerics.Matrix4x4.Identity;
         for (Telrabex.SharpEngine.SceneNodes.SceneNode? node = this; node is not null; node = node.Parent)
             if (node.Transform is { } transform) model *= transform.Value;

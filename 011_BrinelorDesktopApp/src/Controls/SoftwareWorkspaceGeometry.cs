@@ -106,7 +106,7 @@ internal static class SoftwareWorkspaceGeometry
             .Concat(source.ObjectOverlaps.SelectMany(overlap =>
                 overlap.FirstTriangleIndices.Select(index => (overlap.FirstObjectId, index))
                     .Concat(overlap.SecondTriangleIndices.Select(index => (overlap.SecondObjectId, index)))))
-            .Where(face => derivedObjects.Contains(face.ParentObjectId))
+            .Where(face => derivedObjects.Contains(face.Item1))
             .Distinct()
             .ToArray();
         // With nothing to highlight, the input array itself is returned rather than a copy.

@@ -22,3 +22,9 @@ public sealed class WorkspacePrimeTowerMoveEventArgs(WorkspaceGizmoGesturePhase 
 
     public double Y { get; } = y;
 }
+
+/// <summary>A CAD topology element was picked in the GPU preview; the host toggles its selection.</summary>
+public sealed class CadTopologySelectionEventArgs(TorviNia.Core.Operations.CadTopologySelectionBinding binding) : EventArgs
+{
+    public TorviNia.Core.Operations.CadTopologySelectionBinding Binding { get; } = binding;
+}

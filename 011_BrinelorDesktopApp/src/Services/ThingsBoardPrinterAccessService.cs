@@ -521,7 +521,7 @@ public sealed class ThingsBoardPrinterAccessService :
             FilamentSessionControl.Confirm => "confirm",
             FilamentSessionControl.PurgeMore => "purge_more",
             FilamentSessionControl.Resume => "resume",
-            FilamentSessionControl.Synchronize => "sync",
+            FilamentSessionControl.Sync => "sync",
             _ => throw new ArgumentOutOfRangeException(nameof(request), request.Control, null)
         };
         using var response = await SendRpcAsync(request.DeviceId, new
@@ -1416,7 +1416,9 @@ public sealed class ThingsBoardPrinterAccessService :
             primary,
             ReadAttributeText(attributes, "fault_journal_cursor"),
             (int)Math.Clamp(ReadAttributeInt64(attributes, "fault_pending_upload_count") ?? 0L, 0, int.MaxValue),
-            DefaultText(ReadAttributeText(attributes, "health_status"), "unknown"));
+            DefaultText(ReadAttributeText(attributes, "health_status"), "unknown"),
+            false,
+            null);
     }
 
     private static string DefaultText(string value, string fallback) =>

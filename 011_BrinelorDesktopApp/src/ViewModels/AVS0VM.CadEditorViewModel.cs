@@ -263,7 +263,7 @@ namespace Brinelor.Desktop.App.ViewModels
             }
             else
             {
-                HandStampBox3 envelopeBox = model.EnvelopeBox;
+                HandStampBox3 envelopeBox = model.EnvelopeBox.GetValueOrDefault();
                 // Swaps Y and Z with a sign flip, turning the template frame so its Z axis points
                 // along world Y for the "use" view.
                 Matrix4x4 value = new Matrix4x4(1f, 0f, 0f, 0f, 0f, 0f, 1f, 0f, 0f, -1f, 0f, 0f, 0f, 0f, 0f, 1f);
@@ -367,7 +367,7 @@ namespace Brinelor.Desktop.App.ViewModels
             }
             // Counts as blocked only when no diagnostic is present and the edit session can
             // neither use its current result nor is free of draft errors or a blocked state.
-            bool blocked = !nkrDiagnostic.HasValue && nkrEdit != null && !nkrEdit.CanUseCurrentResult && (nkrEdit.DraftErrors.Count > 0 || nkrEdit.State == TemplateEditState.Blocked);
+            bool blocked = !nkrDiagnostic.HasValue && nkrEdit != null && !nkrEdit.CanUseCurrentResult && (nkrEdit.DraftErrors.Count > 0 || nkrEdit.State == TemplateEditState.Invalid);
             if (!_nkrTranslucent && !blocked)
             {
                 return snapshot;

@@ -3,7 +3,6 @@ using CommunityToolkit.Mvvm.Input;
 using TorviNia.AiServer.Contracts;
 using Brinelor.Desktop.AiCad;
 using Brinelor.Desktop.AiCad.Models;
-using Brinelor.Desktop.AiCad.Providers;
 
 namespace Brinelor.Desktop.App.ViewModels;
 

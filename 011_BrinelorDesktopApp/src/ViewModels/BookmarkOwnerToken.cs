@@ -4,7 +4,6 @@ using PriraFen.Core.Layout;
 using TorviNia.Geometry;
 using System.Runtime.CompilerServices;
 using CadPartSetTemplateInstance = TorviNia.Core.Templates.CadPartSetTemplateInstance;
-using CadPartSetTemplateProject = TorviNia.Core.Templates.CadPartSetTemplateProject;
 using TemplateEditSession = TorviNia.Core.Templates.TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>;
 
 namespace Brinelor.Desktop.App.ViewModels;

@@ -1,6 +1,5 @@
 using Avalonia.Controls;
 using Brinelor.Desktop.AiCad;
-using Brinelor.Desktop.AiCad.Providers;
 
 namespace Brinelor.Desktop.App.ViewModels;
 

@@ -63,7 +63,7 @@ public sealed partial class CadEditorViewModel
         {
             _bshLockBlock = null;
             SetCadDisplayStatus(
-                DesktopDisplayMessage.Raw(BshT("Design.Bushing.Unlock.None")), isError: true);
+                DesktopDisplayMessage.Raw(BshT("Design.Bushing.Unlock.None")));
             RefreshBushingFooter(vm);
             return;
         }
@@ -94,7 +94,7 @@ public sealed partial class CadEditorViewModel
         _bshLockBlock = after;
         // A build that was blocked only by the lock is released once no lock remains: the stored
         // block reason and failure are dropped and the edit is invalidated so it builds again.
-        if (after is null && _bshBlocked is not null && edit.State == TemplateEditState.Blocked)
+        if (after is null && _bshBlocked is not null && edit.State == TemplateEditState.Invalid)
         {
             _bshBlocked = null;
             _bshFailure = null;
@@ -171,8 +171,8 @@ public sealed partial class CadEditorViewModel
         if (_bshEdit is not { } edit) return;
         var lines = BushingLockLines(block)
             .Select((line, i) => new BearingHousingDialogLine(
-                line,
-                Id: "Design.Bushing.LockBlock.Body." + i.ToString(CultureInfo.InvariantCulture)))
+                line, false,
+                "Design.Bushing.LockBlock.Body." + i.ToString(CultureInfo.InvariantCulture)))
             .ToList();
         // When the block cannot be unlocked an emphasized line says so, along with the disabled
         // unlock button.
@@ -180,8 +180,8 @@ public sealed partial class CadEditorViewModel
         {
             lines.Add(new BearingHousingDialogLine(
                 BshT("Design.Bushing.Unlock.NotUnlockable"),
-                Emphasis: true,
-                Id: "Design.Bushing.LockBlock.Body.NotUnlockable"));
+                true,
+                "Design.Bushing.LockBlock.Body.NotUnlockable"));
         }
         BushingLockDialog.ShowBlock(
             BushingLockBlockTitle(block),
@@ -198,15 +198,15 @@ public sealed partial class CadEditorViewModel
         if (_bshEdit is not { } edit) return;
         var lines = new List<BearingHousingDialogLine>
         {
-            new(BshT("Design.Bushing.Unlock.Body"), Id: "Design.Bushing.Unlock.Body.Intro"),
+            new(BshT("Design.Bushing.Unlock.Body"), false, "Design.Bushing.Unlock.Body.Intro"),
             new(BshF(
                     block.ContentLocked
                         ? "Design.Bushing.Unlock.MemberContent"
                         : "Design.Bushing.Unlock.MemberLine",
                     block.Name,
                     block.Number),
-                Emphasis: true,
-                Id: "Design.Bushing.Unlock.Line.bushing"),
+                true,
+                "Design.Bushing.Unlock.Line.bushing"),
         };
         var actions = new List<DeskPlateAction>();
         // The unlock action exists only for a locked item; it is disabled when the project is

@@ -138,7 +138,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     // Runs off the UI thread. The values passed in are read before the work is
                     // handed over.
                     var change = await Task.Run(() => KnobPullParameterResolver.StyleSwitch(
-                        KnobPullValues(), KnobPullParameterResolver.E(values, "style"), prior));
+                        prior, KnobPullParameterResolver.E(values, "style")));
                     // No dialog is shown if a newer edit has already replaced this one. In that
                     // case the step counts as not confirmed.
                     var styleConfirmed = !KnobPullSuperseded()
@@ -438,7 +438,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         if (edit.DraftErrors.Count == 0
             && _kplDeferredDrafts.Count == 0
             && !KnobPullQueueBusy
-            && edit.State is TemplateEditState.ResultReady or TemplateEditState.Clean)
+            && edit.State is TemplateEditState.Draft or TemplateEditState.Stale)
         {
             if (edit.IsApplied
                 && RestoreCommittedIfUnchanged(edit, KnobPullValues(), edit.Committed?.Parameters))

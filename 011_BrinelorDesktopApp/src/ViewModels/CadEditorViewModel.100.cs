@@ -584,6 +584,10 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private bool _isAiCadDockOpen;
     [ObservableProperty]
     private PpTabItem? _selectedCommandTab;
+    [ObservableProperty]
+    private bool _isNativeLibraryExpanded;
+    [ObservableProperty]
+    private bool _isReferenceDetailsExpanded;
     private CadObject? _inspectorCommandSource;
     private string? _featureBakeTarget;
     private string? _replacingFeatureSource;
@@ -978,7 +982,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private readonly KnobPullGenerator _kplGenerator = new(DeskPlateKernel);
     private string _kplName = "";
     private int _kplResultVersion = 1;
-    private readonly List<(object Token, string Field, IReadOnlyDictionary<string, TemplateParameterValue>, IReadOnlyDictionary<string, TemplateParameterValue>)> _kplQueuedSteps = new();
+    private readonly List<(object Token, string Field, IReadOnlyDictionary<string, TemplateParameterValue> Before, IReadOnlyDictionary<string, TemplateParameterValue> After)> _kplQueuedSteps = new();
     private readonly Dictionary<string, string> _kplDeferredDrafts = new(StringComparer.Ordinal);
     private string _kplLastFieldGroup = "shape";
     private Task _kplEvaluation = Task.CompletedTask;
@@ -1302,7 +1306,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     /// </summary>
     private readonly object _pltTextGate = new();
     private readonly Dictionary<(DesktopTemplateFontFace, string), TemplateTextOutline> _pltOutlineCache = new();
-    private readonly Dictionary<string, (PlantLabelTextInput, IReadOnlyDictionary<string, TemplateTextOutline>)> _pltTextCache = new(StringComparer.Ordinal);
+    private readonly Dictionary<string, (PlantLabelTextInput Input, IReadOnlyDictionary<string, TemplateTextOutline> Outlines)> _pltTextCache = new(StringComparer.Ordinal);
     private Task _pltFontTask = Task.CompletedTask;
     private readonly DeskPlateSuiteHeaderViewModel _pltHeader = new();
     private readonly Dictionary<string, DeskPlateBlockViewModel> _pltBlocks = new(StringComparer.Ordinal);

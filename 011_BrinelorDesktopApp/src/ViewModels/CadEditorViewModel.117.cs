@@ -252,8 +252,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
         var floorPoints = new[] { (-baseDepth / 2, 0.0), (baseDepth / 2, 0.0), (baseDepth / 2, baseHeight), (-baseDepth / 2, baseHeight) };
         // The cutter runs from the insert depth below the origin to 30 units along the slot axis.
         // That is far enough to clear the top of the floor at any angle the figure draws.
-        var cutterPoints = new[] { SectionPoint(-insert, -half, sin, cos, origin), SectionPoint(-insert, half, sin, cos, origin),
-            SectionPoint(30, half, sin, cos, origin), SectionPoint(30, -half, sin, cos, origin) };
+        var cutterPoints = new[] { ToPlane(-insert, -half, origin, cos, sin), ToPlane(-insert, half, origin, cos, sin),
+            ToPlane(30, half, origin, cos, sin), ToPlane(30, -half, origin, cos, sin) };
         var clippedFloor = TorviNia.Geometry.Templates.NameplatePlanarGeometry.Difference(
             new[] { floorPoints.Select(p => new System.Numerics.Vector2((float)p.Item1, (float)p.Item2)).ToArray() },
             new[] { cutterPoints.Select(p => new System.Numerics.Vector2((float)p.Item1, (float)p.Item2)).ToArray() });
@@ -262,15 +262,15 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // The tongue is drawn at the bare panel thickness, without the clearance, so the gap
         // between tongue and slot walls shows in the figure. It is shifted along the axis by the
         // shoulder lift.
-        var tongueBase = new[] { SectionPoint(-tongueLength + lift, -thickness / 2, sin, cos, origin), SectionPoint(-tongueLength + lift, thickness / 2, sin, cos, origin),
-            SectionPoint(lift + 14, thickness / 2, sin, cos, origin), SectionPoint(lift + 14, -thickness / 2, sin, cos, origin) };
+        var tongueBase = new[] { ToPlane(-tongueLength + lift, -thickness / 2, origin, cos, sin), ToPlane(-tongueLength + lift, thickness / 2, origin, cos, sin),
+            ToPlane(lift + 14, thickness / 2, origin, cos, sin), ToPlane(lift + 14, -thickness / 2, origin, cos, sin) };
         var floor = clippedFloor.Select(r => r.Select(p => ((double)p.X, (double)p.Y)).ToArray()).ToArray();
         // The bounds take the floor and tongue points together, so neither shape is cropped and
         // both share one frame.
         var clip = floor.SelectMany(r => r).Concat(tongueBase).ToArray();
         var minY = clip.Min(p => p.Item1); var maxZ = clip.Max(p => p.Item2);
-        tongue = SectionGeometry(new[] { tongueBase }, minY, maxZ);
-        return SectionGeometry(floor, minY, maxZ);
+        tongue = BuildSideGeometry(new[] { tongueBase }, minY, maxZ);
+        return BuildSideGeometry(floor, minY, maxZ);
     }
 
     void FillDeskPlateChoices(TemplateSettingsViewModel vm)

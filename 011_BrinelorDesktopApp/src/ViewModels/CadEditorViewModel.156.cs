@@ -75,7 +75,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                         "yAxis" => section with { YAxis = ParseVector(text) },
                         "startFraction" => section with
                         {
-                            StartFraction = ParseDouble(text)
+                            StartFraction = ParseNumber(text)
                         },
                         _ => section
                     }).ToArray()
@@ -97,7 +97,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             "opening" => geometry with { Opening = Enum.Parse<CadShellOpening>(text) },
             "outward" => geometry with { Outward = bool.Parse(text) },
             "preserveHardEdges" => geometry with { PreserveHardEdges = bool.Parse(text) },
-            "hardEdgeAngle" => geometry with { HardEdgeAngleDegrees = ParseDouble(text) },
+            "hardEdgeAngle" => geometry with { HardEdgeAngleDegrees = ParseNumber(text) },
             "axisOrigin" => geometry with { AxisOrigin = ParseVector(text) },
             "axisDirection" => geometry with { AxisDirection = ParseVector(text) },
             "pathOrigin" when geometry.Path is { } path => geometry with

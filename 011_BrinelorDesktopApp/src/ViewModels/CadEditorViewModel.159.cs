@@ -337,10 +337,10 @@ public sealed partial class CadEditorViewModel
                     // keeps a draft note that is shown while the resolved form is invalid.
                     if (plan.Ok)
                     {
-                        _ffgNote = () => CadTexts.Format("FlowerFrog.StyleChange.Status", CadTexts.Local(Brinelor.Desktop.Resources.UiText.Value("FlowerFrog.StyleName", from)) + " / " + CadTexts.Local(Brinelor.Desktop.Resources.UiText.Value("FlowerFrog.StyleName", to)));
+                        _ffgNote = () => CadTexts.Format("FlowerFrog.StyleChange.Status", FlowerFrogStyleName(from) + " / " + FlowerFrogStyleName(to));
                         break;
                     }
-                    draftNote = () => CadTexts.Format("FlowerFrog.StyleChange.Limited", CadTexts.Local(Brinelor.Desktop.Resources.UiText.Value("FlowerFrog.StyleName", from)));
+                    draftNote = () => CadTexts.Format("FlowerFrog.StyleChange.Limited", FlowerFrogStyleName(from));
                     break;
                 // Silent switch: only a status note.
                 case "u.c" or "v.use" or "s.use" or "ob.use" or "g.on" or "c.on" when ConfirmFlowerFrogSwitch():
@@ -350,7 +350,7 @@ public sealed partial class CadEditorViewModel
                 case "s.hole" when ConfirmFlowerFrogSwitch():
                     var holeKey = FlowerFrogParameterResolver.T(values, "s.hole");
                     var hole = FlowerFrogHoles.ByKey(FlowerFrogHoles.Build(values), holeKey);
-                    _ffgNote = () => CadTexts.Format("FlowerFrog.SlotHoleSwitch.Status", CadTexts.Local(Brinelor.Desktop.Resources.UiText.Value("FlowerFrog.Hole." + holeKey))! + CadTexts.Format("FlowerFrog.Hole.Detail", hole.D, hole.Pitch));
+                    _ffgNote = () => CadTexts.Format("FlowerFrog.SlotHoleSwitch.Status", CadTexts["FlowerFrog.Hole." + holeKey] + CadTexts.Format("FlowerFrog.Hole.Detail", hole.D, hole.Pitch));
                     break;
             }
             // This last check covers the cases that never reached the dialog, such as silent

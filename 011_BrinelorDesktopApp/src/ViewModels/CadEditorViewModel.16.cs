@@ -248,4 +248,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         return realized;
     }
     public bool IsBearingHousingOpen => _brhEdit is not null;
+
+    /// <summary>Dimmed members draw at most at 40 % opacity, as the other hosts' dimmed members.</summary>
+    private static double BagClipDimmedOpacity(double opacity) => Math.Min(opacity, 0.4);
 }

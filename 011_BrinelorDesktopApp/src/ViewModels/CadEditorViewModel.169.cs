@@ -103,7 +103,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // built, coherent part set — an empty session must never count as built.
         if (!outcome.BuildSucceeded || host.Committed == null || host.Session == null)
         {
-            throw new InvalidOperationException(CadTexts.Get("Design.HandStamp.Host.Failed"));
+            throw new InvalidOperationException(CadTexts["Design.HandStamp.Host.Failed"]);
         }
 
         // Session and panel are assigned only after a successful build; until then the change
@@ -462,7 +462,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 var prior = HandStampPriorValues(edit, before);
                 var to = HandStampSwitchValue(values, field);
                 var plan = await HandStampSwitchPlanAsync(prior, field, to);
-                var confirmed = HandStampForceConfirmed ||
+                var confirmed = HandStampStale() ||
                     await AskHandStampAsync(
                         HandStampArgumentText(plan.Title),
                         CadTexts.Format("Design.HandStamp.Switch.Body", _hstName),
@@ -480,13 +480,13 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 {
                     // The step's build can still be running when the dialog is
                     // declined, so the restore settles behind it.
-                    if (!HandStampForceConfirmed)
+                    if (!HandStampStale())
                     {
                         await RestoreHandStampFieldAsync(field, before);
                     }
                     return;
                 }
-                if (HandStampForceConfirmed)
+                if (HandStampStale())
                 {
                     return;
                 }
@@ -521,7 +521,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 var lines = switched.Item2;
                 _hstNote = () => string.Join('\n', lines.Select(HandStampSwitchValueText));
             }
-            if (!await WaitForHandStampInputCommitAsync(priorCommit, earlier, edit, token, before) || HandStampForceConfirmed)
+            if (!await WaitForHandStampInputCommitAsync(priorCommit, earlier, edit, token, before) || HandStampStale())
             {
                 return;
             }
@@ -556,6 +556,30 @@ public sealed partial class CadEditorViewModel : ObservableObject
             done?.TrySetResult();
             edit.ReleaseStep(hold);
         }
+
+        // A step is stale once its edit or panel was replaced or the queue was reset.
+        bool HandStampStale() => !ReferenceEquals(edit, _hstEdit) || !ReferenceEquals(vm, _hstPanel)
+            || generation != _hstQueueGeneration;
+
+        // The earlier queued step and the prior input commit are awaited once; false when the
+        // step went stale meanwhile.
+        async Task<bool> WaitForHandStampInputCommitAsync(Task? commit, Task? previous,
+            TemplateEditSession<CadPartSetTemplateInstance> stepEdit, object stepToken,
+            IReadOnlyDictionary<string, TemplateParameterValue> stepBefore)
+        {
+            if (!registered)
+            {
+                registered = true;
+                if (previous is not null) await previous.ConfigureAwait(true);
+                if (commit is not null) await commit.ConfigureAwait(true);
+            }
+            return !HandStampStale();
+        }
+
+        // A switch only matters when the click really changed the field's value.
+        static bool HandStampSwitchChanged(string switchField, IReadOnlyDictionary<string, TemplateParameterValue> prior,
+            IReadOnlyDictionary<string, TemplateParameterValue> current)
+            => !prior.TryGetValue(switchField, out var old) || !current.TryGetValue(switchField, out var now) || !Equals(old, now);
     }
 
     private static string HandStampSwitchValue(IReadOnlyDictionary<string, TemplateParameterValue> values, string field)

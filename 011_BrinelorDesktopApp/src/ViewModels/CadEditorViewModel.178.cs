@@ -133,7 +133,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             lines.Add(new(CadTexts.Format("Design.HandStamp.Identity.Confirm.ShapeOf", name), CadTexts.Format("Design.HandStamp.Identity.Confirm.ShapeValue", from, to), "Design.HandStamp.Identity.Confirm.Shape." + r));
         }
         lines.Add(new(CadTexts["Design.HandStamp.Identity.Confirm.Versions"],
-            CadTexts.Format("Design.HandStamp.Identity.Confirm.VersionsValue", plan.InstanceFrom, plan.InstanceTo, string.Join(CadTexts["Design.HandStamp.Arg.ReadingSeparator"], plan.Members.Select(p => CadTexts.Format(p.Value.Changed ? "Design.HandStamp.Identity.Confirm.MemberIdentity" : "Design.HandStamp.Identity.Confirm.MemberVersion", HandStampRoleName(p.Key, split), p.Value.From, p.Value.To)))),
+            CadTexts.Format("Design.HandStamp.Identity.Confirm.VersionsValue", plan.InstanceFrom, plan.InstanceTo, string.Join(CadTexts["Design.HandStamp.Arg.ReadingSeparator"], plan.Members.Select(p => CadTexts.Format(p.Value.Closure ? "Design.HandStamp.Identity.Confirm.MemberIdentity" : "Design.HandStamp.Identity.Confirm.MemberVersion", HandStampRoleName(p.Key, split), p.Value.From, p.Value.To)))),
             "Design.HandStamp.Identity.Confirm.Versions"));
         lines.Add(new(CadTexts["Design.HandStamp.Identity.Confirm.Records"], CadTexts["Design.HandStamp.Identity.Confirm.RecordsValue"], "Design.HandStamp.Identity.Confirm.Records"));
         var choice = await AskHandStampAsync(CadTexts["Design.HandStamp.Identity.Confirm.Title"],

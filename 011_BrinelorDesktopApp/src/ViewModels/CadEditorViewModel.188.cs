@@ -178,7 +178,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 // Meshes are replaced only when a diagnostic result exists for that role. Outputs
                 // with no objects in the document are skipped entirely.
                 if (diagnostic.HasValue && diagnostic.Value.Meshes.TryGetValue(output.Role, out mesh))
-                    snapshot = this.ReplaceCableOrganizerMesh(snapshot, set, output.Mesh, mesh, handStampInstance.Origin);
+                    snapshot = ReplaceCableOrganizerMesh(snapshot, set, output.Mesh, mesh, handStampInstance.Origin);
             }
         }
         // If no object belongs to the instance, the snapshot is returned without transforms or

@@ -179,7 +179,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 .Where(r => r is not null && r.State != "na").Select(r => HolidayPendantEvidenceText(r!)));
         // The recommended pose is described only when it is enabled and the output is file-only.
         // In every other case the note states which pose source is actually used instead.
-        var pose = !UseRecommendedPrintPose || ItemOutputUse != DesktopItemOutputUse.FileOnly
+        var pose = !UseRecommendedPrintPose || ItemOutputUse != DesktopItemOutputUse.Manufacturing
             ? CadTexts.Format(
                 "HolidayPendant.Pose.NotRecommended",
                 (SelectedCadItemPoseSource?.Source == DesktopItemPoseSource.Assembly ? CadTexts["Design.Item.Pose.Assembly"] : CadTexts["Design.Item.Pose.Edit"]),
@@ -202,7 +202,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         var fits = _cadOutputHolidayPendantFits is { } cached && cached.Source == HolidayPendantOutputFitKey(document)
             && cached.Values.TryGetValue(itemId, out var fit) ? fit : null;
         var fitText = fits is { } f ? UiTexts[f.Fits ? "HolidayPendant.Arg.state.ok" : "HolidayPendant.Arg.state.bad"]
-            : !UseRecommendedPrintPose || ItemOutputUse != DesktopItemOutputUse.FileOnly ? UiTexts["HolidayPendant.Arg.state.unknown"]
+            : !UseRecommendedPrintPose || ItemOutputUse != DesktopItemOutputUse.Manufacturing ? UiTexts["HolidayPendant.Arg.state.unknown"]
             : HolidayPendantStatusText(status, "mfg");
         return HolidayPendantStatusLine(status, HolidayPendantOutputLineKeys)
             + UiTexts["HolidayPendant.Arg.ReadingSeparator"] + UiTexts.Format("HolidayPendant.Arg.status.item", UiTexts["HolidayPendant.Arg.layer.mfg"], fitText);
@@ -261,7 +261,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 reason = CadTexts.Format("HolidayPendant.Output.IdentityBlocked", HolidayPendantIdentityText(state));
             }
             foreach (var output in outputs) blocks.Add(TemplateOutputBlockFor(
-                output.ItemId, output.Name, "HolidayPendant", instance.ResultVersion, reason, reason));
+                output.ItemId, output.Name, "HolidayPendant", instance.ResultVersion, reason, reason, false));
         }
         return blocks;
     }

@@ -162,7 +162,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // A missing or non-numeric rotation is shown as 0.
         var rotation = instance.Parameters.TryGetValue("out.rot", out var r) && r is TemplateNumberValue number ? number.Value : 0.0;
         return CadTexts.Format("HolidayPendant.Pose.Value", CadTexts[HolidayPendantOutputPoseKey(instance, output.Role)],
-            HolidayPendantParameterResolver.R(rotation, 2), HpT3(m.GetValueOrDefault($"{output.Role}.print.x"), m.GetValueOrDefault($"{output.Role}.print.y"), m.GetValueOrDefault($"{output.Role}.print.z")));
+            HolidayPendantParameterResolver.R(rotation, 2), HpT3([m.GetValueOrDefault($"{output.Role}.print.x"), m.GetValueOrDefault($"{output.Role}.print.y"), m.GetValueOrDefault($"{output.Role}.print.z")]));
     }
 
     private HolidayPendantDevice HolidayPendantCurrentDevice()
@@ -211,7 +211,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         var m = shown.Measurements; var style = HolidayPendantStyleOf(shown);
         List<DeskPlateLine> lines =
         [
-            new DeskPlateLine(CadTexts["HolidayPendant.Summary.Printed"], CadTexts.Format("HolidayPendant.Summary.PrintedValue", HpT3(m.GetValueOrDefault("env.x"), m.GetValueOrDefault("env.y"), m.GetValueOrDefault("env.z")), shown.Outputs.Count, shown.ResultVersion), "Design.HolidayPendant.Summary.Printed"),
+            new DeskPlateLine(CadTexts["HolidayPendant.Summary.Printed"], CadTexts.Format("HolidayPendant.Summary.PrintedValue", HpT3([m.GetValueOrDefault("env.x"), m.GetValueOrDefault("env.y"), m.GetValueOrDefault("env.z")]), shown.Outputs.Count, shown.ResultVersion), "Design.HolidayPendant.Summary.Printed"),
         ];
         foreach (var output in shown.Outputs)
             lines.Add(new DeskPlateLine(HolidayPendantRoleName(output.Role, style), CadTexts.Format("HolidayPendant.Summary.MemberValue", output.Revision ?? 1, HolidayPendantPoseText(shown, output)), $"Design.HolidayPendant.Summary.Member.{output.Role}"));

@@ -141,9 +141,9 @@ public sealed partial class CadEditorViewModel
         // method as their run callback, so a batch that takes over can call it again once its own
         // step is done.
         if (InterceptForNapkinRingBatch(NkrT("Design.NapkinRing.Card.Action.Delete"), allowKeep: true,
-            run: RequestDeleteDesignItem)) return;
+            resume: RequestDeleteDesignItem)) return;
         if (InterceptForBookmarkBatch(BmkT("Design.Bookmark.Card.Action.Delete"), allowKeep: true,
-            run: RequestDeleteDesignItem)) return;
+            resume: RequestDeleteDesignItem)) return;
         // A single selected item that belongs to a part set goes to that part set's own "delete"
         // action, which is started and not awaited. The result is discarded, so this method
         // returns before that action finishes.

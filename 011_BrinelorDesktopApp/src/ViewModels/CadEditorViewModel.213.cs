@@ -164,7 +164,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         CommitKnobPull(result, _kplCandidate, _kplTicket, null);
         _kplPanel!.IsApplied = true;
         _kplEdit.EndEdit();
-        SelectDesignItems(result.Outputs[0].ItemId);
+        SelectDesignItems([result.Outputs[0].ItemId]);
         UpdateKnobPullEligibility();
         RefreshKnobPullPanel();
         RefreshViewportDimensions();

@@ -222,7 +222,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             Lines = lines,
             Members = instance.Outputs.Select(o => new DeskPlateChip(KnobPullRoleName(style),
                 "v" + (o.Revision ?? 1).ToString(), "Design.KnobPull.Card.Member." + o.Role,
-                IsCurrent: o.ItemId == item.Id)).ToArray(),
+                null, o.ItemId == item.Id)).ToArray(),
             Notices = notices,
             PrimaryActions = actions,
             SuiteActions =

@@ -72,9 +72,9 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // A style without a cached model, or whose model reports blocking issues, shows the
             // unavailable label, with a progress value only while its resolve is still pending.
             if (KnobPullParameterResolver.TryCached(draft) is not { } model || model.Blocking.Length > 0)
-                return new TemplateSettingsGraphicOption(style, CadTexts[KnobPullStyleChoiceUnavailableKey], "", progress: KnobPullParameterResolver.Resolve(draft) is { Pending: true, Progress: { } progress } ? progress : null);
+                return new TemplateSettingsGraphicOption(style, CadTexts[KnobPullStyleChoiceUnavailableKey], null, "");
             var figure = KnobPullFrontFigure(model, out var accent);
-            return new TemplateSettingsGraphicOption(style, KnobPullChoiceName("style", style), "", figure, accent);
+            return new TemplateSettingsGraphicOption(style, KnobPullChoiceName("style", style), figure, "") { BandGeometry = accent };
         })];
         field.RefreshResources();
     }

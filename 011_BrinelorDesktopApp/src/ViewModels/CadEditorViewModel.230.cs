@@ -291,10 +291,10 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 var descriptor = TorviNia.Core.Templates.LiddedBoxTemplateDefinition.Definition.Parameters.Single(p => p.Id == id);
                 var allowed = descriptor.AllowedValues.ToArray();
                 field.GraphicOptions = allowed.Select(c => new TemplateSettingsGraphicOption(
-                        LiddedBoxChoiceName(id, c),
+                        c, LiddedBoxChoiceName(id, c),
                         id.EndsWith(TorviNia.Core.Templates.LiddedBoxTemplateDefinition.LidTypeParameter, StringComparison.Ordinal)
                             ? LidTypeThumbnail(c) : LidShapeThumbnail(c),
-                        IsSelected: false))
+                        field.AutomationId + "." + c))
                     .ToArray();
                 field.RefreshResources();
             }

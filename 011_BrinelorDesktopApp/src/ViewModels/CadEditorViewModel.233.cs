@@ -223,7 +223,7 @@ public sealed partial class CadEditorViewModel
             && _deskEdit is null
             && _nameplateEdit is null
             && _selectedDesignItemIds is [{ } id]
-            && _session.FindPartSetByItem(id, forEditing: true)?.Instance.TemplateId
+            && _session.FindPartSetByItem(id, true)?.Instance.TemplateId
                 == "home-hardware.light-hook"
                 ? id
                 : null;

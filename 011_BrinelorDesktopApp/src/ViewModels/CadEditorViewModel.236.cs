@@ -61,7 +61,7 @@ public sealed partial class CadEditorViewModel : ObservableObject {
 		_lhkHeader.Members.Clear();
 		_lhkHeader.Members.Add(new(CadTexts.Format("LightHook.Panel.BodyChip", LightHookRoleName("body")),
 			shown?.Output("body") is { } b ? "v" + (b.Revision ?? 1).ToString(System.Globalization.CultureInfo.InvariantCulture) : CadTexts["LightHook.Panel.MemberNew"],
-			"Design.LightHook.Member.body"));
+			"Design.LightHook.Member.body", null, false));
 		_lhkHeader.NotifyMembers();
 		panel.HeaderContent = _lhkHeader;
 		RefreshLightHookIssues(panel, values, current, pending, edit);

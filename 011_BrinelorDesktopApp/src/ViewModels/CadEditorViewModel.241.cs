@@ -453,8 +453,7 @@ public sealed partial class CadEditorViewModel : ObservableObject {
             RefreshObjectTree();
             // Uses CancellationToken.None because the conversion is already committed; cancelling
             // the refresh would leave the view out of step with the document.
-            await RefreshPreviewAsync(System.Threading.CancellationToken.None,
-                forceRestagePreparation: true, restorePreparationCamera: true);
+            await RefreshPreviewAsync(System.Threading.CancellationToken.None);
             SetCadDisplayStatus(DesktopDisplayMessage.Resource("Design.Mode.Converted"));
         } catch (OperationCanceledException) {
             throw;
@@ -541,10 +540,10 @@ public sealed partial class CadEditorViewModel : ObservableObject {
         return DesktopDisplayMessage.Lines(blocking
             .GroupBy(f => f.Kind)
             .Select(group => group.Key switch {
-                PrintIssueKind.Floating =>
+                PrintIssueKind.FloatingObject =>
                     DesktopDisplayMessage.Resource(
                         "Cad.Output.Item.BlockedFloating"),
-                PrintIssueKind.OutOfVolume =>
+                PrintIssueKind.OutOfBuildVolume =>
                     DesktopDisplayMessage.Resource(
                         "Cad.Output.Item.BlockedOutOfVolume"),
                 _ => DesktopDisplayMessage.Raw(group.First().Message)

@@ -149,7 +149,7 @@ private TemplateSettingsViewModel? _nameplatePanel;
         {
             var poseSource = source.PoseSource switch
             {
-                "edit" => DesktopItemPoseSource.EditPreview,
+                "edit" => DesktopItemPoseSource.Edit,
                 "assembly" => DesktopItemPoseSource.Assembly,
                 _ => throw new InvalidDataException("切片来源摆放未知。")
             };

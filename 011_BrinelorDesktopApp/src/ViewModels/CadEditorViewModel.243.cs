@@ -604,7 +604,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // (false). The same selection can therefore pass for one use and block for the other.
         var bushingGateBlocked = BushingOutputGateBlocks(
             selected,
-            ItemOutputUse == DesktopItemOutputUse.Print);
+            ItemOutputUse == DesktopItemOutputUse.Manufacturing);
         if (bushingGateBlocked is not null && bushingGateBlocked.Count > 0)
         {
             throw new TemplateOutputBlockedException(bushingGateBlocked.ToArray());
@@ -639,7 +639,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // bushing gate.
         var splitCollarGateBlocked = SplitCollarOutputGateBlocks(
             selected,
-            ItemOutputUse == DesktopItemOutputUse.Print);
+            ItemOutputUse == DesktopItemOutputUse.Manufacturing);
         if (splitCollarGateBlocked is not null && splitCollarGateBlocked.Count > 0)
         {
             throw new TemplateOutputBlockedException(splitCollarGateBlocked.ToArray());

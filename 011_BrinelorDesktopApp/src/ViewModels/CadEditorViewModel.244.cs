@@ -68,7 +68,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     /// </summary>
     private DesktopItemOutputPlacement EffectiveOutputPlacement(CadDocument document, IReadOnlyList<Guid> ids, (bool GroundOnPlatform, bool AutoPose) options)
     {
-        var autoIds = options.GroundOnPlatform && ItemOutputUse == DesktopItemOutputUse.EmbeddedDevice
+        var autoIds = options.GroundOnPlatform && ItemOutputUse == DesktopItemOutputUse.Download
             ? ids.Where(id => RecommendedPrintPose(document, id) is not null).ToHashSet()
             : [];
         return new(autoIds, autoIds.Count > 0 || options.AutoPose);
@@ -100,7 +100,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     /// <summary>
     /// Printing and slicing produce a new artifact; every other intent is embedded-device output.
     /// </summary>
-    private DesktopItemOutputUse ItemOutputUse => CurrentCadOutputIntent is CadOutputIntent.PrintThisItem or CadOutputIntent.SendToSlice ? DesktopItemOutputUse.NewArtifact : DesktopItemOutputUse.EmbeddedDevice;
+    private DesktopItemOutputUse ItemOutputUse => CurrentCadOutputIntent is CadOutputIntent.PrintThisItem or CadOutputIntent.SendToSlice ? DesktopItemOutputUse.Manufacturing : DesktopItemOutputUse.Download;
 
     /// <summary>
     /// Invariant culture and round-trip ("R") formatting keep the key stable across locales and
@@ -135,8 +135,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 new("separate", CadTexts["Design.Item.Mode.Separate"]),
                 new("merged", CadTexts["Design.Item.Mode.Merged"])]);
             CadItemPoseSources = new([
-                new(DesktopItemPoseSource.EditSource, CadTexts["Design.Item.Pose.Edit"]),
-                new(DesktopItemPoseSource.AssemblyCurrent, CadTexts["Design.Item.Pose.Assembly"])]);
+                new(DesktopItemPoseSource.Edit, CadTexts["Design.Item.Pose.Edit"]),
+                new(DesktopItemPoseSource.Assembly, CadTexts["Design.Item.Pose.Assembly"])]);
             OnPropertyChanged(nameof(CadItemStlModes));
             OnPropertyChanged(nameof(CadItemPoseSources));
             if (mode is not null) SelectedCadItemStlMode = CadItemStlModes.Single(x => x.Key == mode);
@@ -262,7 +262,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private async void CadOutputChoiceChanged(object? sender, PropertyChangedEventArgs args)
     {
         if (_updatingCadOutputItems || args.PropertyName != nameof(CadOutputItemChoice.IsSelected) || !IsCadOutputPreviewOpen) return;
-        try { await PrepareCadOutputPreviewAsync(CurrentCadOutputIntent); }
+        try { await PrepareCadOutputPreviewAsync(CurrentCadOutputIntent.GetValueOrDefault()); }
         catch (Exception exception) { SetCadOutputPreviewErrorText(DesktopErrorPresentation.CreateMessage(exception)); }
     }
 }

@@ -147,7 +147,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // poses. Only assembly export keeps instance poses.
         if (canChangeChoice) SelectedCadItemPoseSource = CadItemPoseSources.Single(x =>
             x.Source == (intent == CadOutputIntent.SendToSlice || !IsAssemblyEditor || snapshot.Assembly is null
-                ? DesktopItemPoseSource.ObjectLocal : DesktopItemPoseSource.AssemblyInstance));
+                ? DesktopItemPoseSource.Edit : DesktopItemPoseSource.Assembly));
         _updatingCadOutputItems = false;
         OnPropertyChanged(nameof(IsMultiItemOutput));
         OnPropertyChanged(nameof(IsMultiItemStlExport));
@@ -198,7 +198,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         {
             checkingItem = id;
             token.ThrowIfCancellationRequested();
-            if (ItemOutputUse == DesktopItemOutputUse.Thingiverse)
+            if (ItemOutputUse == DesktopItemOutputUse.Download)
             {
                 var exchange = await _meshCompiler.CompileItemExchangeAsync(snapshot, id, poseSource, token);
                 visual.AddRange(exchange);
@@ -239,7 +239,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // not validated here.
         await Task.Run(() =>
         {
-            if (ItemOutputUse == DesktopItemOutputUse.Thingiverse) return;
+            if (ItemOutputUse == DesktopItemOutputUse.Download) return;
             if (separate || intent == CadOutputIntent.Export3mf)
                 foreach (var mesh in projected)
                     StlMeshValidator.Validate(mesh.Mesh);
@@ -256,9 +256,9 @@ public sealed partial class CadEditorViewModel : ObservableObject
         var generic = CadOutputPlatformIsGeneric;
         // On a generic platform there is no real build volume, so out-of-volume issues are dropped
         // and source checks are skipped.
-        var issues = CreatePrintCheckService().Check(previewDocument, device: null,
-            includeSource: !generic).Issues
-            .Where(x => !generic || x.Kind != PrintIssueKind.OutsideBuildVolume).ToArray();
+        var issues = CreatePrintCheckService().Check(previewDocument, printer: null,
+            checkBuildVolume: !generic).Issues
+            .Where(x => !generic || x.Kind != PrintIssueKind.OutOfBuildVolume).ToArray();
         ApplyDocumentChecks(new PrintCheckResult(issues), generic);
         documentChecksCompleted = true;
         _cadOutputFloatingObjectIds = Array.Empty<Guid>();
@@ -270,7 +270,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // slice jobs keep their normal severity.
         if (intent == CadOutputIntent.SendToSlice && !separateSlice)
             findings = findings.Select(finding => finding.Kind
-                is PrintIssueKind.ObjectsOverlap or PrintIssueKind.OutsideBuildVolume
+                is PrintIssueKind.ObjectsOverlap or PrintIssueKind.OutOfBuildVolume
                 ? finding with { Severity = CadOutputFindingSeverity.Blocking } : finding).ToArray();
         var layoutFindings = new List<CadOutputLayoutFinding>();
         // Every pair is checked once: n items give n(n-1)/2 checks, so 4 items give 6. Only
@@ -287,8 +287,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 }
         var snapshotModel = await _meshCompiler.CreatePreviewSnapshotAsync(previewDocument,
             CadOutputBuildVolume, token, generic
-                ? WorkspaceCoordinateOriginMode.Absolute
-                : WorkspaceCoordinateOriginMode.CenterFront);
+                ? WorkspaceCoordinateOriginMode.Generic
+                : WorkspaceCoordinateOriginMode.Centered);
         EnsureCadOutputGenerationCurrent(generation, snapshot);
         CadOutputLayoutFindings = layoutFindings.ToArray();
         OnPropertyChanged(nameof(CadOutputLayoutFindings));

@@ -582,7 +582,7 @@ public sealed partial class CadEditorViewModel
         // false.
         return await DeskPlateDialog.AskAsync(texts["Template.PatternDraft.Title"], texts[bodyKey],
             "continue", texts["Template.PatternDraft.Continue"],
-            ("discard", texts[discardKey], "danger")) == "discard";
+            [("discard", texts[discardKey], "danger")]) == "discard";
     }
 
     private void CloseNameplate()

@@ -161,7 +161,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             field.GraphicOptions = values
                 .Select(id => new TemplateSettingsGraphicOption(
                     id,
-                    NameplateChoiceLabel(id)))
+                    NameplateChoiceLabel(id), null, field.AutomationId + "." + id))
                 .ToArray();
             field.RefreshResources();
         }

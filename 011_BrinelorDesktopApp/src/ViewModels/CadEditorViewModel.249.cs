@@ -457,7 +457,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         _nkrDelay?.Cancel();
         edit.Invalidate();
         if (!keepImport) InvalidateNapkinRingImport();
-        LoadNapkinRingResources(instance, replaceParameterResources: true);
+        LoadNapkinRingResources(instance, keepSession: false);
         // Import-shown fields are read before the committed values overwrite them, then reapplied
         // on top.
         var importFields = NapkinRingTemplateDefinition.ShowKeys

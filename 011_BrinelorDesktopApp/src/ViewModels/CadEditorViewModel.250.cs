@@ -85,6 +85,17 @@ public sealed partial class CadEditorViewModel : ObservableObject
         OnPropertyChanged(nameof(HasPendingTemplateChanges));
     }
 
+    /// <summary>A document object of the current napkin-ring session: an output already issued or
+    /// a candidate awaiting review.</summary>
+    private bool IsNapkinRingSessionMember(Guid itemId)
+    {
+        if (_nkrEdit is not { } edit) return false;
+        var committed = _session.PartSets
+            .FirstOrDefault(x => x.Instance.InstanceId == edit.InstanceId)?.Instance;
+        return committed?.Outputs.Any(o => o.ItemId == itemId) == true
+            || _nkrItemIds.ContainsValue(itemId);
+    }
+
     private void MergeNapkinRing2DItems(NapkinRing2DSession s)
     {
         var values = NapkinRingValues();
@@ -94,9 +105,10 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // Identical item lists leave the session and its history untouched.
         if (old.SequenceEqual(items)) { return; }
         var gone = old.Select(i => i.Id).Except(items.Select(i => i.Id), StringComparer.Ordinal).ToHashSet(StringComparer.Ordinal);
-        s.Items = NapkinRing2DMergeItems(s.Items, old, items, gone);
-        for (var i = 0; i < s.Hist.Count; i++) { s.Hist[i] = NapkinRing2DMergeSnapshot(s.Hist[i], old, items, gone); }
-        for (var i = 0; i < s.Fut.Count; i++) { s.Fut[i] = NapkinRing2DMergeSnapshot(s.Fut[i], old, items, gone); }
+        var caps = new MotifCaps { old = old, items = items, gone = gone };
+        s.Items = MergeNapkinRingItems(s.Items, ref caps);
+        for (var i = 0; i < s.Hist.Count; i++) { s.Hist[i] = MergeNapkinRingSnapshot(s.Hist[i], ref caps); }
+        for (var i = 0; i < s.Fut.Count; i++) { s.Fut[i] = MergeNapkinRingSnapshot(s.Fut[i], ref caps); }
         s.SyncItems = items;
         s.Base = NapkinRingParameterResolver.CropKeyOf(values);
         // Drops the selection if the merge removed the selected item.
@@ -224,7 +236,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // Adopting can fail or be impossible; the gate then stays closed and the 2D session stays
         // open.
         var applyOutcome = ApplyNapkinRing2D();
-        if (applyOutcome is NapkinRing2DApplyOutcome.Unapplicable or NapkinRing2DApplyOutcome.Failed)
+        if (applyOutcome is NapkinRing2DApplyOutcome.None or NapkinRing2DApplyOutcome.Refused)
         {
             return false;
         }
@@ -237,10 +249,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             await queued;
             if (!ReferenceEquals(editSnapshot, _nkrEdit)
                 || !ReferenceEquals(panelSnapshot, _nkrPanel)
-                || taskOwnerSnapshot is not (var ownerProject, var ownerRevision)
-                || CadProjectOwner is not (var currentProject, var currentRevision)
-                || ownerProject != currentProject
-                || ownerRevision != currentRevision)
+                || taskOwnerSnapshot != CadProjectOwner)
             {
                 return false;
             }

@@ -151,11 +151,11 @@ public sealed partial class CadEditorViewModel : ObservableObject
         if (!_nkrTraceImages.TryGetValue(id, out var bytes)) return null;
         try
         {
-            var decoded = PhotoPlaqueImageDecoder.Decode(bytes).Image;
+            var decoded = PhotoPlaqueImageDecoder.Decode(bytes, null).Image;
             if (decoded is null) return null;
             // Decoding failures of the listed kinds show no photo instead of throwing into the
             // refresh.
-            var raster = PhotoPlaqueImagePreview.Source(decoded, new PhotoPlaqueImageSettings("contain", "white", 0, false, false, 0.5, 0.5, 1.0, 0, 1.0, 1.0, 60.0, 68.0, 0.3), 1024).Image;
+            var raster = PhotoPlaqueImagePreview.Source(decoded, new PhotoPlaqueImageSettings("contain", "white", 0, false, false, 0.5, 0.5, 1.0, 0, 1.0, 1.0, 60.0, 68.0, 0.3), 1024).Raster;
             return _nkr2dTrace = (id, Services.PhotoPlaqueBitmaps.Create(raster), decoded.OrientedWidth, decoded.OrientedHeight);
         }
         catch (Exception ex) when (ex is InvalidOperationException or InvalidDataException or ArgumentException or NotSupportedException)
@@ -210,7 +210,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
 
     internal bool NapkinRing2DIsOpen => NapkinRing2DCurrentState != NapkinRing2DState.None;
 
-    internal bool NapkinRing2DHasContent => NapkinRing2DCurrentState is NapkinRing2DState.Dirty or NapkinRing2DState.Stale;
+    internal bool NapkinRing2DHasContent => NapkinRing2DCurrentState is NapkinRing2DState.Unadopted or NapkinRing2DState.Stroke;
     internal Task<bool> PassNapkinRing2DGateAsync(string target)
         => PassNapkinRing2DGateAsync(target, target != NkrT("Design.NapkinRing.Target.Output") && target != NkrT("Design.NapkinRing.Target.Copy"));
     private void EndNapkinRing2DSession()
@@ -341,8 +341,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // Captured before the await so the answer can be matched to the import that was asked
         // about.
         var serial = _nkrImportSerial;
-        var name = _nkrImport?.Name ?? _nkrAdopt?.Path ?? "";
-        var role = _nkrImport?.Role ?? "art";
+        var name = _nkrImport?.File ?? _nkrAdopt?.source ?? "";
+        var role = _nkrImport?.Group ?? "art";
         var choice = await DeskPlateDialog.AskAsync(
             NkrT("Design.NapkinRing.Import.GateTitle"),
             NkrF("Design.NapkinRing.Import.GateBody", name, target),

@@ -202,7 +202,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     : null;
             // Each instance gets fresh Guids, so rebuilding the same row yields distinct parts.
             instances.Add(NapkinRingGenerator.Generate(new NapkinRingGenerationRequest(
-                Guid.NewGuid(), parameters, Guid.NewGuid(), suiteName, origin, suiteName)
+                Guid.NewGuid(), parameters, Guid.NewGuid(), suiteName, origin, suiteName, 1)
             {
                 Result = evaluation.Evaluation,
                 Device = device,
@@ -229,7 +229,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     return;
                 }
                 if (_nkrResult is not { } last || _nkrPanel is null) return;
-                var (current, candidate) = await PrepareNapkinRingCandidateAsync(last);
+                var (current, candidate) = await PrepareNapkinRingCandidateAsync(last, CancellationToken.None);
                 // After the await the edit, its applied state, the document and the last result
                 // must all be unchanged, or the prepared candidate belongs to an outdated state
                 // and is dropped.
@@ -242,7 +242,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 return;
             }
             if (_nkrAwait is not { } wait) return;
-            var (latest, followupDocument) = await PrepareNapkinRingCandidateAsync(wait.Result);
+            var (latest, followupDocument) = await PrepareNapkinRingCandidateAsync(wait.Result, CancellationToken.None);
             // Same check for an applied edit awaiting a candidate: only the same pending Apply
             // result gets the new source document.
             if (edit != _nkrEdit || !ReferenceEquals(latest, _session.Document)
@@ -297,7 +297,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 : "Design.NapkinRing.Batch.Line.Stale"));
         return lines;
 
-        void Line(string kind, string text) => lines.Add(new NapkinRingBatchLine(kind, text));
+        void Line(string kind, string text) => AddNapkinRingBatchInfo(lines, kind, text);
     }
 
     // Stav jednoho řádku — výsledek řádku nebo průběh generování.

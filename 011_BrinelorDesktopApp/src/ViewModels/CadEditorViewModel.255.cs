@@ -68,7 +68,7 @@ public sealed partial class CadEditorViewModel
         if (!state.Ready)
             notices.Add(new(state.State == "invalid" ? PpNoticeKind.Danger : PpNoticeKind.Warning,
                 NapkinRingCurrentProblemText(instance) ?? NapkinRingIdentityText(state), "Design.NapkinRing.Card.Identity"));
-        notices.Add(new(PpNoticeKind.Info, NapkinRingPhraseText("realUnverified"), "Design.NapkinRing.Card.RealUnverified"));
+        notices.Add(new(PpNoticeKind.Info, NapkinRingPhraseText("realUnverified", []), "Design.NapkinRing.Card.RealUnverified"));
         notices.Add(new(PpNoticeKind.Info, NkrT("Design.NapkinRing.Card.Layer"), "Design.NapkinRing.Card.Layer"));
         var primary = new List<DeskPlateAction>
         {
@@ -213,9 +213,9 @@ public sealed partial class CadEditorViewModel
             NkrT("Design.NapkinRing.Card.NotReadyTitle"),
             NkrF("Design.NapkinRing.Card.NotReadyBody", action),
             "continue", CadTexts["Nameplate.Ui.HistoryDraft.Continue"],
-            ("revert", edit.Committed is null
+            [("revert", edit.Committed is null
                 ? CadTexts["Template.Host.DiscardPreview"]
-                : CadTexts.Format("DoorSign.Card.RevertAndContinue", edit.Committed.ResultVersion), "danger"));
+                : CadTexts.Format("DoorSign.Card.RevertAndContinue", edit.Committed.ResultVersion), "danger")]);
         if (choice != "revert") return false;
         // With nothing committed, reverting means discarding the preview. The session is closed
         // and the action still stops.
@@ -310,7 +310,7 @@ public sealed partial class CadEditorViewModel
                 .Select(r => NapkinRingEvidenceText(r!, true)));
         // The recommended print pose is described only for asset output in that pose; otherwise
         // the note names the pose source actually in use next to the recommended pose.
-        var poseText = !UseRecommendedPrintPose || ItemOutputUse != DesktopItemOutputUse.Asset
+        var poseText = !UseRecommendedPrintPose || ItemOutputUse != DesktopItemOutputUse.Manufacturing
             ? NkrF(
                 "Design.NapkinRing.Pose.NotRecommended",
                 CadTexts[SelectedCadItemPoseSource?.Source == DesktopItemPoseSource.Assembly
@@ -350,7 +350,7 @@ public sealed partial class CadEditorViewModel
         var fit = _cadOutputNapkinRingFits is { } cached &&
             cached.Revision == NapkinRingOutputFitKey(document) && cached.Fits.TryGetValue(itemId, out var current)
             ? NapkinRingResolve(NRP.ResourceKey(current.Fits ? "st.ok" : "st.out"), NRP.StateWord(current.Fits ? "ok" : "out"))
-            : UseRecommendedPrintPose && ItemOutputUse == DesktopItemOutputUse.Asset
+            : UseRecommendedPrintPose && ItemOutputUse == DesktopItemOutputUse.Manufacturing
                 ? NapkinRingLayerValue(status, "mfg")
                 : NapkinRingResolve(NRP.ResourceKey("st.unknown"), NRP.StateWord("unknown"));
         return NapkinRingStatusLine(status, null) + NkrT("Design.NapkinRing.Arg.ReadingSeparator") +

@@ -49,7 +49,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         List<Vector2[]> bundleNone = new();
         if (plane.X is double sectionX)
         {
-            foreach (NapkinRingSectionCell cell in NapkinRingSection.Vertical(plan, sectionX))
+            foreach (NapkinRingSectionCell cell in NapkinRingSection.Vertical(plan, sectionX, 0, 0, 1))
             {
                 Vector2[] ring = cell.Polygon.Select(q => new Vector2((float)q.Item1, (float)q.Item2)).ToArray();
                 // Cells that include a conductive plaque part go to the accent layer; all others

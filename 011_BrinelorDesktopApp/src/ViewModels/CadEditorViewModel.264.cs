@@ -147,7 +147,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 // retried.
                 SetCadDisplayStatus(
                     DesktopDisplayMessage.Raw(PartSetBlockText(ex.Message, ex.Code)),
-                    isError: false);
+                    false);
                 return;
             }
             catch (Exception ex) when (
@@ -163,7 +163,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     DesktopDisplayMessage.Resource(
                         "Cad.Status.OperationFailed",
                         DesktopErrorPresentation.CreateMessage(ex)),
-                    isError: false);
+                    false);
                 return;
             }
         }
@@ -377,7 +377,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         }
         yield return new DeskPlateLine(
             NkrF("Design.NapkinRing.Card.Now", _nkrProgress),
-            NapkinRingArgumentText(model.PathAtText(_nkrProgress / 100d, zh: false)),
+            NapkinRingArgumentText(model.PathAtText(_nkrProgress / 100d, brief: false)),
             "Design.NapkinRing.Card.Now");
         yield return new DeskPlateLine(
             NkrT("Design.NapkinRing.Proc.Summary"),
@@ -425,7 +425,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             document, target, "tool", assembly,
             _nkrViewMode, _nkrProgress, _nkrReference,
             NapkinRingCurrentDevice(), NapkinRingDraftModel,
-            WarmNapkinRing, NapkinRingShownValues, tool: false);
+            WarmNapkinRing, NapkinRingShownValues, measures: false);
     }
 
     public INumericRestorePoint? CaptureNumericRestorePoint()
@@ -730,7 +730,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             if (!receipt.Succeeded) throw receipt.ToException();
             RefreshObjectTree();
             await RefreshPreviewAsync(
-                cancellationToken, showProgress: true, showPartialResult: true);
+                cancellationToken);
             _manualInputSignature = signature;
             SetCadDisplayStatus(DesktopDisplayMessage.Resource("Modeling.Status.PreviewReady"));
         }

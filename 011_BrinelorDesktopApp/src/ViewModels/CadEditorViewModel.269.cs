@@ -78,7 +78,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // A prior commit of the pre-click values is started only when no earlier step is still
         // running; a running step already owns the rebuild.
         Task? priorCommit = queued && (earlier is not { IsCompleted: false } && NeedsPatternCoasterPriorCommit(edit, before))
-            ? RebuildPatternCoasterAsync(restoreValues: before)
+            ? RebuildPatternCoasterAsync(input: before)
             : null;
         var registered = false;
         try
@@ -326,7 +326,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private async Task<PatternCoasterSwitchPlan> PatternCoasterSwitchPlanAsync(Dictionary<string, TemplateParameterValue> prior, string key, string to)
     {
         var device = PatternCoasterCurrentDevice();
-        var inputs = await PatternCoasterInputsAsync(prior);
+        var inputs = await PatternCoasterInputsAsync(prior, CancellationToken.None);
         return await Task.Run(() => PatternCoasterFixes.DimensionSwitch(prior, key, to, inputs.SvgSource, device));
     }
 
@@ -385,7 +385,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         var values = PatternCoasterValues();
         var model = PatternCoasterCurrentModel(values);
         if (model is null
-            || PatternCoasterParameterResolver.RecordLink(values, model.Facts, kind, PatternCoasterLinkInfo(), evidenceGeometry: PatternCoasterOfficialGeometry(), checkSummary: model.CheckSummary) is not { } changed)
+            || PatternCoasterParameterResolver.RecordLink(values, model.Facts, kind, PatternCoasterLinkInfo(), official: PatternCoasterOfficialGeometry(), summary: model.CheckSummary) is not { } changed)
         {
             vm.SetLocalizedStatus(() => CadTexts["PatternCoaster.Host.EvidenceNoGeometry"]);
             return;
@@ -413,7 +413,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         var values = PatternCoasterValues();
         var model = PatternCoasterCurrentModel(values);
         if (model is null
-            || PatternCoasterParameterResolver.RecordRelink(values, model.Facts, kind, PatternCoasterLinkInfo(), evidenceGeometry: PatternCoasterOfficialGeometry(), checkSummary: model.CheckSummary) is not { } changed)
+            || PatternCoasterParameterResolver.RecordRelink(values, model.Facts, kind, PatternCoasterLinkInfo(), official: PatternCoasterOfficialGeometry(), summary: model.CheckSummary) is not { } changed)
         {
             vm.SetLocalizedStatus(() => CadTexts["PatternCoaster.Host.EvidenceRelinkNone"]);
             return;

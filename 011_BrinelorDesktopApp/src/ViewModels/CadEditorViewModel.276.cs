@@ -91,7 +91,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     .Select(r => PatternCoasterEvidenceText(r!, true)));
         // Outside edit use or without the recommended pose, the panel names the pose actually used
         // next to the recommended one instead of claiming the recommended pose.
-        var poseText = !UseRecommendedPrintPose || ItemOutputUse is not DesktopItemOutputUse.Edit
+        var poseText = !UseRecommendedPrintPose || ItemOutputUse is not DesktopItemOutputUse.Manufacturing
             ? CadTexts.Format(
                 "PatternCoaster.Pose.NotRecommended",
                 CadTexts[SelectedCadItemPoseSource?.Source == DesktopItemPoseSource.Assembly
@@ -131,7 +131,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             && cachedFits.Key == PatternCoasterOutputFitKey(document)
             && cachedFits.Fits.TryGetValue(itemId, out var actual))
             state = UiTexts[actual.Fits ? "PatternCoaster.Arg.state.ok" : "PatternCoaster.Arg.state.bad"];
-        else if (!UseRecommendedPrintPose || ItemOutputUse is not DesktopItemOutputUse.Edit)
+        else if (!UseRecommendedPrintPose || ItemOutputUse is not DesktopItemOutputUse.Manufacturing)
             state = UiTexts["PatternCoaster.Arg.state.unknown"];
         else
             state = PatternCoasterStatusText(status, "mfg");

@@ -546,7 +546,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         if (evidence.State == "oldrule")
         {
             // For old-rule evidence, every other part of the explanation is skipped.
-            return UiTexts.Format("PatternCoaster.Evidence.OldRule", PatternCoasterRuleName(evidence.CheckRule), 1);
+            return UiTexts.Format("PatternCoaster.Evidence.OldRule", PatternCoasterRuleName(evidence.CheckRule ?? 0), 1);
         }
         var sep = UiTexts["StorageLabel.Rules.NameSeparator"];
         var lines = new List<string>();
@@ -590,7 +590,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // not 1, including a missing rule.
         if (evidence.Kind == "ck" && evidence.State is "stale" or "incomplete" && evidence.CheckRule != 1)
         {
-            parts.Add(UiTexts.Format("PatternCoaster.Evidence.CheckRuleNote", PatternCoasterRuleName(evidence.CheckRule)));
+            parts.Add(UiTexts.Format("PatternCoaster.Evidence.CheckRuleNote", PatternCoasterRuleName(evidence.CheckRule ?? 0)));
         }
         return string.Join(UiTexts["PatternCoaster.Arg.ClauseSeparator"], parts);
     }

@@ -131,7 +131,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             CadTexts.Format("PhotoPlaque.Adopt.Title", name),
             CadTexts["PhotoPlaque.Adopt.Body"], "adopt",
             CadTexts["PhotoPlaque.Adopt.Confirm"],
-            lines: items, images: images, cancelText: CadTexts["PhotoPlaque.Adopt.Cancel"]) == "adopt";
+            [], details: items, images: images, cancel: CadTexts["PhotoPlaque.Adopt.Cancel"]) == "adopt";
     }
 
     private async Task RunPhotoPlaqueImportAsync(TemplateEditSession<CadPartSetTemplateInstance> edit,

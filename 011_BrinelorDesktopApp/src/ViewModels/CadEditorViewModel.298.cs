@@ -230,7 +230,7 @@ public sealed partial class CadEditorViewModel
         {
             // Records under an old rule show only the rule note; changes, missing conditions and
             // broken text are not listed.
-            return UiTexts.Format("PhotoPlaque.Evidence.OldRule", PhotoPlaqueRuleName(evidence.CheckRule), 1);
+            return UiTexts.Format("PhotoPlaque.Evidence.OldRule", PhotoPlaqueRuleName(evidence.CheckRule ?? 0), 1);
         }
         string sep = UiTexts["StorageLabel.Rules.NameSeparator"];
         // One item per condition group.
@@ -286,7 +286,7 @@ public sealed partial class CadEditorViewModel
         {
             parts.Add(UiTexts.Format(
                 "PhotoPlaque.Evidence.CheckRuleNote",
-                PhotoPlaqueRuleName(evidence.CheckRule)));
+                PhotoPlaqueRuleName(evidence.CheckRule ?? 0)));
         }
         return string.Join(UiTexts["PhotoPlaque.Arg.ClauseSeparator"], parts);
     }

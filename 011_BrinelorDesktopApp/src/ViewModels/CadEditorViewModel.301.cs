@@ -130,7 +130,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // A missing cached model and a resolver returning null both end in the same "no geometry"
         // status.
         var next = model is null ? null : PictureFrameParameterResolver.RecordLink(values, model.Facts, kind, PictureFrameLinkInfo(),
-            checkSummary: model.CheckSummary, officialGeometry: PictureFrameOfficialGeometry());
+            summary: model.CheckSummary, official: PictureFrameOfficialGeometry());
         if (next is null) { vm.SetLocalizedStatus(() => CadTexts["PictureFrame.Host.EvidenceNoGeometry"]); return; }
         SetPictureFrameValues(next);
         vm.RefreshResolution();
@@ -150,7 +150,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         var values = PictureFrameValues();
         var model = PictureFrameCurrentModel(values);
         var next = model is null ? null : PictureFrameParameterResolver.RecordRelink(values, model.Facts, kind, PictureFrameLinkInfo(),
-            checkSummary: model.CheckSummary, officialGeometry: PictureFrameOfficialGeometry());
+            summary: model.CheckSummary, official: PictureFrameOfficialGeometry());
         if (next is null) { vm.SetLocalizedStatus(() => CadTexts["PictureFrame.Host.EvidenceRelinkNone"]); return; }
         SetPictureFrameValues(next);
         vm.RefreshResolution();

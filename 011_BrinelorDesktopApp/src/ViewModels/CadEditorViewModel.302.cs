@@ -41,7 +41,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             && readyFits.Key == PictureFrameOutputFitKey(document)
             && readyFits.Fits.TryGetValue(itemId, out var fit)
             ? UiTexts[fit.Fits ? "PictureFrame.Arg.state.ok" : "PictureFrame.Arg.state.bad"]
-            : UseRecommendedPrintPose && ItemOutputUse == DesktopItemOutputUse.Single
+            : UseRecommendedPrintPose && ItemOutputUse == DesktopItemOutputUse.Manufacturing
                 ? PictureFrameStatusText(status, "mfg")
                 : UiTexts["PictureFrame.Arg.state.unknown"];
         return PictureFrameStatusLine(status, PictureFrameOutputLineKeys)
@@ -306,7 +306,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         };
         // Items not sent in their recommended pose record the pose source the
         // send used.
-        var assemblyPose = pose == DesktopItemPoseSource.Current ? "assembly" : "edit";
+        var assemblyPose = pose == DesktopItemPoseSource.Edit ? "assembly" : "edit";
         var device_ = device.Name;
         foreach (var id in ids)
         {

@@ -536,7 +536,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
 		try
 		{
 			var model = await Task.Run(() =>
-				PlantClipEvaluator.EvaluateCached(values, device, ct: token), token);
+				PlantClipEvaluator.EvaluateCached(values, device, token: token), token);
 			// Several evaluations can be in flight; only the one whose key still matches, for the
 			// same settings card and without cancellation, may publish its model. An older run
 			// that finishes late is dropped.

@@ -32,7 +32,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         var choice = await DeskPlateDialog.AskAsync(CadTexts["PlantClip.Card.NotReadyTitle"],
             CadTexts.Format("PlantClip.Card.NotReadyBody", action),
             "continue", CadTexts["Nameplate.Ui.HistoryDraft.Continue"],
-            ("revert", edit.Committed == null ? CadTexts["Template.Host.DiscardPreview"] : CadTexts.Format("DoorSign.Card.RevertAndContinue", edit.Committed.ResultVersion), "danger"));
+            [("revert", edit.Committed == null ? CadTexts["Template.Host.DiscardPreview"] : CadTexts.Format("DoorSign.Card.RevertAndContinue", edit.Committed.ResultVersion), "danger")]);
         // Any answer but "revert", including closing the dialog, cancels the action.
         if (choice != "revert") return false;
         // With nothing committed, the draft is thrown away by closing the editor, and the action
@@ -56,7 +56,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             {
                 case "copy":
                     var copy = await _session.CopyPartSetAsync(instance.InstanceId, _session.NextPartSetName(CadTexts["Template.DefaultName.PlantClip"]));
-                    SelectDesignItems(copy.Outputs[0].ItemId);
+                    SelectDesignItems([copy.Outputs[0].ItemId]);
                     SetCadDisplayStatus(DesktopDisplayMessage.Resource("PlantClip.Card.Copied", copy.SuiteName));
                     break;
                 case "detach":
@@ -97,7 +97,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private async Task<bool> InterceptPlantClipMemberDeleteAsync(IReadOnlyCollection<Guid> itemIds)
     {
         // DISTINCT SUITES that any selected output sits in; each gets its own suite-or-member choice.
-        var suites = itemIds.Select(id => _session.FindPartSetByItem(id, raster: false)?.Instance)
+        var suites = itemIds.Select(id => _session.FindPartSetByItem(id, false)?.Instance)
             .OfType<CadPartSetTemplateInstance>().Where(i => i.TemplateId == "garden.plant-clip")
             .DistinctBy(i => i.InstanceId).ToArray();
         // False means no plant-clip suite is involved and the caller handles the delete itself.
@@ -114,12 +114,12 @@ public sealed partial class CadEditorViewModel : ObservableObject
             var roleName = PlantClipRoleName(suite.Outputs.First(o => itemIds.Contains(o.ItemId)).Role,
                 PlantClipStyleOf(suite));
             var choice = whole
-                ? await DeskPlateDialog.AskAsync(CadTexts["PlantClip.Card.DeleteTitle"], CadTexts.Format("PlantClip.Card.DeleteBody", suite.SuiteName), "suite", CadTexts["PlantClip.Card.Delete"])
+                ? await DeskPlateDialog.AskAsync(CadTexts["PlantClip.Card.DeleteTitle"], CadTexts.Format("PlantClip.Card.DeleteBody", suite.SuiteName), "suite", CadTexts["PlantClip.Card.Delete"], [])
                 : await DeskPlateDialog.AskAsync(CadTexts["PlantClip.Card.DeleteMemberTitle"],
                     CadTexts.Format("PlantClip.Card.DeleteMemberBody", suite.SuiteName, roleName),
                     "keep", CadTexts["DeskPlate.Card.Keep"],
-                    ("suite", CadTexts["PlantClip.Card.Delete"], "danger"),
-                    ("detach", CadTexts["PlantClip.Card.DetachEllipsis"], "soft"));
+                    [("suite", CadTexts["PlantClip.Card.Delete"], "danger"),
+                    ("detach", CadTexts["PlantClip.Card.DetachEllipsis"], "soft")]);
             // "keep" and a dismissed dialog fall through with no change, and the members stay
             // because true is still returned.
             try
@@ -174,11 +174,11 @@ public sealed partial class CadEditorViewModel : ObservableObject
             : string.Join(CadTexts["PlantClip.Arg.ClauseSeparator"], model.Loops.Select(PlantClipLoopText));
         var evidence = model == null ? pending : string.Join(CadTexts["PlantClip.Arg.ClauseSeparator"],
             PlantClipTemplateDefinition.EvidenceKinds.Select(k => model.Records.GetValueOrDefault(k))
-                .Where(r => r is { State: not "na" }).Select(r => PlantClipEvidenceText(r!, withName: true)));
-        var pose = UseRecommendedPrintPose && ItemOutputUse == DesktopItemOutputUse.Assembly
+                .Where(r => r is { State: not "na" }).Select(r => PlantClipEvidenceText(r!, full: true)));
+        var pose = UseRecommendedPrintPose && ItemOutputUse == DesktopItemOutputUse.Manufacturing
             ? PlantClipPoseText(instance, member)
             : CadTexts.Format("PlantClip.Pose.NotRecommended",
-                SelectedCadItemPoseSource?.Source == DesktopItemPoseSource.CurrentPose
+                SelectedCadItemPoseSource?.Source == DesktopItemPoseSource.Edit
                     ? CadTexts["Design.Item.Pose.Assembly"] : CadTexts["Design.Item.Pose.Edit"],
                 CadTexts[PlantClipOutputPoseKey(instance, member.Role)]);
         var body = CadTexts.Format("PlantClip.Output.Member",

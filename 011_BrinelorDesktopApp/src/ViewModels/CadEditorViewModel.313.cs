@@ -64,7 +64,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // Otherwise the block has no figure.
         if (source is not null && source.Drawable && source.Loops.Any(l => l.Built))
         {
-            strap.Figure = PlantClipCrossFigure(source, "band", out var sa, drawLen: true);
+            strap.Figure = PlantClipCrossFigure(source, "band", out var sa, loops: true);
             strap.FigureAccent = sa;
             strap.FigureCaption = CadTexts["PlantClip.Strap.FigureCaption"];
         }
@@ -180,7 +180,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // Horizontal planes reuse the cross figure without the length mark. Every other plane
             // gets the axial figure.
             section.Figure = cur.Horizontal
-                ? PlantClipCrossFigure(sEng, cur.Id, out sectionAccent, drawLen: false)
+                ? PlantClipCrossFigure(sEng, cur.Id, out sectionAccent, loops: false)
                 : PlantClipAxialFigure(sEng, out sectionAccent);
             section.FigureAccent = sectionAccent;
             section.FigureCaption = CadTexts["PlantClip.Section.FigureCaption"];

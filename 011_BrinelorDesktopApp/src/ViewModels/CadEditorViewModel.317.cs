@@ -62,7 +62,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 PlanterArgumentText(plan.Title), CadTexts.Format("Planter.StyleChange.Body", _plnName),
                 "confirm", CadTexts.Format("Planter.StyleChange.Confirm", PlanterChoiceName("style", to)),
                 Array.Empty<(string Text, string Key, string Kind)>(),
-                plan.Lines.Select(text => new DeskPlateLine(text)).ToArray()) == "confirm";
+                plan.Lines.Select((text, i) => new DeskPlateLine($"{i + 1}", PlanterArgumentText(text), "Design.Planter.StyleChange.Line" + i)).ToArray()) == "confirm";
             if (!await AsyncSettled(earlier)) return;
             // Cancel restores the click's value only if nothing was queued meanwhile; otherwise
             // the newer step owns the field.
@@ -251,7 +251,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
 
     public void LinkPlanterRecord(string kind)
     {
-        if (_plnEdit == null || _plnPanel == null || Array.IndexOf(PlanterTemplateDefinition.EvidenceKinds, kind) < 0) return;
+        if (_plnEdit == null || _plnPanel == null || !PlanterTemplateDefinition.EvidenceKinds.Contains(kind)) return;
         // Records link only to a valid input; while a typed entry is invalid the status explains
         // why and nothing changes.
         if (_plnEdit.DraftErrors.Count > 0) { _plnPanel.SetLocalizedStatus(() => CadTexts["Planter.Host.EvidenceDraft"]); return; }
@@ -272,7 +272,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     /// </summary>
     public void RelinkPlanterRecord(string kind)
     {
-        if (_plnEdit == null || _plnPanel == null || Array.IndexOf(PlanterTemplateDefinition.EvidenceKinds, kind) < 0) return;
+        if (_plnEdit == null || _plnPanel == null || !PlanterTemplateDefinition.EvidenceKinds.Contains(kind)) return;
         if (_plnEdit.DraftErrors.Count > 0) { _plnPanel.SetLocalizedStatus(() => CadTexts["Planter.Host.EvidenceDraft"]); return; }
         var values = PlanterValues();
         var model = PlanterCurrentModel(values);
@@ -286,7 +286,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     }
     public void UnlinkPlanterRecord(string kind)
     {
-        if (_plnEdit == null || _plnPanel == null || Array.IndexOf(PlanterTemplateDefinition.EvidenceKinds, kind) < 0) return;
+        if (_plnEdit == null || _plnPanel == null || !PlanterTemplateDefinition.EvidenceKinds.Contains(kind)) return;
         var before = PlanterValues();
         // Unlinking a kind already at "none" makes no step.
         if (PlanterParameterResolver.E(before, kind + ".st") == "none") return;

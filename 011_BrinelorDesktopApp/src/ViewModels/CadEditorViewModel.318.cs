@@ -91,7 +91,7 @@ public sealed partial class CadEditorViewModel : ObservableObject {
                     w.OutletHeight is { } oh && w.Relation is { } rel ? CadTexts.Format("Planter.Water.Outlet." + rel, PnMm(oh)) : "") : CadTexts["Planter.Water.Invalid"])
                 : CadTexts["Planter.Water.NotUsed"];
             var lines = new List<DeskPlateLine> { new(CadTexts["Planter.Water.Level"], watertext, "Design.Planter.Water.Level") };
-            lines.Add(new(CadTexts["Planter.Water.Outside"], PlanterCapacityText(m, occupied: false), "Design.Planter.Water.Outside"));
+            lines.Add(new(CadTexts["Planter.Water.Outside"], PlanterCapacityText(m, brief: false), "Design.Planter.Water.Outside"));
             var cap = m.Capacity;
             if (cap is not null && cap.Cavity is { } cav) lines.Add(new(CadTexts["Planter.Cap.Cavity"], CadTexts.Format("Planter.Cap.Volume", PnMl(cav.Analytic), PnMl(cav.Mesh)), "Design.Planter.Cap.Cavity"));
             if (cap is not null) {

@@ -211,7 +211,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // A document without items yields an empty list.
         blocks.AddRange((document.Items ?? [])
             .Where(i => selected.Contains(i.Id) && PlanterHistoricGeometryInvalid(document, i.Id))
-            .Select(i => TemplateOutputBlockFor(i.Id, i.Name, "Planter", cause: cause, title: cause)));
+            .Select(i => TemplateOutputBlockFor(i.Id, i.Name, "Planter", null, cause, cause, false)));
         return blocks;
     }
 

@@ -266,7 +266,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 .Select(record => PlanterEvidenceText(record!, true)));
         // The recommended print pose shows only when it is enabled and the output is used for
         // printing; otherwise the note names the current pose source next to the recommended pose.
-        var poseText = UseRecommendedPrintPose && ItemOutputUse == DesktopItemOutputUse.Printing
+        var poseText = UseRecommendedPrintPose && ItemOutputUse == DesktopItemOutputUse.Manufacturing
             ? PlanterPoseText(instance, output)
             : CadTexts.Format("Planter.Pose.NotRecommended",
                 CadTexts[SelectedCadItemPoseSource?.Source == DesktopItemPoseSource.Assembly

@@ -252,7 +252,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     new(CadTexts["PlantLabel.FontChange.Effect"], CadTexts[PlantLabelParameterResolver.IsInsert(before) ? "PlantLabel.FontChange.EffectInsert" : "PlantLabel.FontChange.EffectBody"], "Design.PlantLabel.FontChange.Effect"),
                 };
                 proceed = await AskPlantLabelAsync(
-                    CadTexts["PlantLabel.FontChange.Title"], CadTexts.Format("PlantLabel.FontChange.Body", _pltName), "confirm", CadTexts["PlantLabel.FontChange.Confirm"], [], lines, detail: true) == "confirm";
+                    CadTexts["PlantLabel.FontChange.Title"], CadTexts.Format("PlantLabel.FontChange.Body", _pltName), "confirm", CadTexts["PlantLabel.FontChange.Confirm"], [], lines) == "confirm";
                 if (_pltPanel is null || request != _pltFontRequest)
                     return;
             }

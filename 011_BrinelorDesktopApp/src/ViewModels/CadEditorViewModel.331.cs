@@ -256,11 +256,11 @@ public sealed partial class CadEditorViewModel : ObservableObject
             ? pending
             : string.Join(CadTexts["PlantLabel.Arg.ClauseSeparator"], new[] { saved.PrintRecord, saved.AssemblyRecord, saved.UseRecord }
                 .Where(r => r != null && r.State != "na")
-                .Select(r => PlantLabelEvidenceText(r!, glyph: true)));
+                .Select(r => PlantLabelEvidenceText(r!, full: true)));
         // The recommended pose is shown only when that option is on and the output use is the meta
         // model; otherwise the note names the pose source actually in use (assembly or edit) next
         // to the recommended one.
-        var pose = !UseRecommendedPrintPose || ItemOutputUse != DesktopItemOutputUse.MetaModel
+        var pose = !UseRecommendedPrintPose || ItemOutputUse != DesktopItemOutputUse.Manufacturing
             ? CadTexts.Format("PlantLabel.Pose.NotRecommended",
                 CadTexts[SelectedCadItemPoseSource?.Source == DesktopItemPoseSource.Assembly
                     ? "Design.Item.Pose.Assembly"

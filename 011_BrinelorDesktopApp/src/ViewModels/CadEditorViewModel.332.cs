@@ -24,7 +24,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         string time = DateTimeOffset.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture);
         // Any intent other than 3MF export or slicing is recorded as "stl".
         string used = intent==CadOutputIntent.Export3mf?"3mf":intent==CadOutputIntent.SendToSlice?"slice":"stl";
-        string generation = pose==DesktopItemPoseSource.ExactAssembly?"assembly":"edit";
+        string generation = pose==DesktopItemPoseSource.Assembly?"assembly":"edit";
         // Ids that belong to no plant-label instance are skipped. A recommended item records the
         // resolved pose parameter, "o.pi" for an insert and "o.pb" otherwise; any other item
         // records the generation source. Revision defaults to 1, and the geometry fingerprint
@@ -84,7 +84,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     // 取放姿态可读成"印体平铺 · 插入件直立"，只查目录里还认得的产物字段，不把字段名端给人。
     private string PlantLabelPoseText(CadPartSetTemplateInstance instance, CadPartSetTemplateOutput output)
     { var m = instance.Measurements; return CadTexts.Format("PlantLabel.Pose.Value", CadTexts[PlantLabelOutputPoseKey(instance, output.Role)],
-            PlT3(m.GetValueOrDefault(output.Role + ".print.x"), m.GetValueOrDefault(output.Role + ".print.y"), m.GetValueOrDefault(output.Role + ".print.z"))); }
+            PlT3([m.GetValueOrDefault(output.Role + ".print.x"), m.GetValueOrDefault(output.Role + ".print.y"), m.GetValueOrDefault(output.Role + ".print.z")])); }
     private static PlantLabelModel? PlantLabelSavedModel(CadPartSetTemplateInstance instance)
         => PlantLabelEvaluator.TryCached(instance.Parameters, PlantLabelGenerator.SavedText(instance, false));
     private static PlantLabelModel? PlantLabelSavedModelOrEvaluate(CadPartSetTemplateInstance instance)
@@ -144,10 +144,10 @@ public sealed partial class CadEditorViewModel : ObservableObject
         return
         [
             new(CadTexts[style == "S03" ? "PlantLabel.Summary.Assembly" : "PlantLabel.Summary.Printed"],
-                CadTexts.Format("PlantLabel.Summary.PrintedValue", PlT3(measurements.GetValueOrDefault("env.x"), measurements.GetValueOrDefault("env.y"), measurements.GetValueOrDefault("env.z")), shown.Outputs.Count, shown.ResultVersion), "Design.PlantLabel.Summary.Printed"),
+                CadTexts.Format("PlantLabel.Summary.PrintedValue", PlT3([measurements.GetValueOrDefault("env.x"), measurements.GetValueOrDefault("env.y"), measurements.GetValueOrDefault("env.z")]), shown.Outputs.Count, shown.ResultVersion), "Design.PlantLabel.Summary.Printed"),
             .. shown.Outputs.Select(output => new DeskPlateLine(
                 PlantLabelRoleName(output.Role, style),
-                CadTexts.Format("PlantLabel.Summary.MemberValue", PlT3(measurements.GetValueOrDefault(output.Role + ".x"), measurements.GetValueOrDefault(output.Role + ".y"), measurements.GetValueOrDefault(output.Role + ".z")), output.Revision ?? 1, PlantLabelPoseText(shown, output)), "Design.PlantLabel.Summary.Member." + output.Role)),
+                CadTexts.Format("PlantLabel.Summary.MemberValue", PlT3([measurements.GetValueOrDefault(output.Role + ".x"), measurements.GetValueOrDefault(output.Role + ".y"), measurements.GetValueOrDefault(output.Role + ".z")]), output.Revision ?? 1, PlantLabelPoseText(shown, output)), "Design.PlantLabel.Summary.Member." + output.Role)),
             .. model is null || style != "S03" ? Array.Empty<DeskPlateLine>()
                 : new DeskPlateLine[] { new(CadTexts["PlantLabel.Summary.Seat"], PlantLabelSeatLine(model), "Design.PlantLabel.Summary.Seat") },
             new(CadTexts["PlantLabel.Identity.Label"], PlantLabelIdentityText(PlantLabelIdentityOf(shown)), "Design.PlantLabel.Summary.Identity"),

@@ -285,8 +285,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private string PlantLabelTipText(PlantLabelNote note, PlantLabelModel? model) =>
         note.Code switch
         {
-            "N-PLT-EV-STALE" or "N-PLT-EV-INCOMPLETE" when model!.UseRecord is { } e => CadTexts.Format("PlantLabel.Evidence.Tip", PlantLabelEvidenceText(e, whole: true)),
-            "N-PLT-AS-STALE" or "N-PLT-AS-INCOMPLETE" when model!.AssemblyRecord is { } a => CadTexts.Format("PlantLabel.Evidence.Tip", PlantLabelEvidenceText(a, whole: true)),
+            "N-PLT-EV-STALE" or "N-PLT-EV-INCOMPLETE" when model!.UseRecord is { } e => CadTexts.Format("PlantLabel.Evidence.Tip", PlantLabelEvidenceText(e, full: true)),
+            "N-PLT-AS-STALE" or "N-PLT-AS-INCOMPLETE" when model!.AssemblyRecord is { } a => CadTexts.Format("PlantLabel.Evidence.Tip", PlantLabelEvidenceText(a, full: true)),
             _ => PlantLabelIssueText(note.Code, note.Message)
         };
 

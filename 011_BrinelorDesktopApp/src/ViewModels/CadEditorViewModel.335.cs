@@ -69,7 +69,7 @@ public sealed partial class CadEditorViewModel
         }
         // Options are rebuilt every time so that styles that have just been warmed pick up their
         // resources.
-        field.GraphicOptions = [.. TorviNia.Core.Templates.PlantLabelTemplateDefinition.Styles.Select(style => new TemplateSettingsGraphicOption(style, PlantLabelChoiceName("style", style)))];
+        field.GraphicOptions = [.. TorviNia.Core.Templates.PlantLabelTemplateDefinition.Styles.Select(style => new TemplateSettingsGraphicOption(style, PlantLabelChoiceName("style", style), null, field.AutomationId + "." + style))];
         field.RefreshResources();
     }
 
@@ -172,10 +172,10 @@ public sealed partial class CadEditorViewModel
         // Linienbreite nach Teilgröße, mindestens 0,12 mm
         double line = Math.Max(0.12, Math.Max(part.Size[0], part.Size[1]) / 220.0);
         if (withArea && model.Area.Count >= 3)
-            pik(model.Area);
+            pik(PlRing(model.Area));
         if (withArea && model.Chain is { } c)
-            pik(global::TorviNia.Geometry.Templates.PlantLabel.PlantLabelPlanar.Rect(
-                -c.WindowWidth / 2, c.WindowBottom - c.Stop, c.WindowWidth / 2, c.HeadHeight - c.Stop));
+            pik(PlRing(global::TorviNia.Geometry.Templates.PlantLabel.PlantLabelPlanar.Rect(
+                -c.WindowWidth / 2, c.WindowBottom - c.Stop, c.WindowWidth / 2, c.HeadHeight - c.Stop)));
         return PlFigure(tiles, marks, out accent);
         void pik(Vector2[] ring)
         {

@@ -46,12 +46,12 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // coordinate frame is set.
         if (_session.AuthoringContext.ReferenceWorkspace.Mode is CadReferenceWorkspaceMode.Generic)
         {
-            return WorkspaceCoordinateOriginMode.DimensionReferenceBackCenter;
+            return WorkspaceCoordinateOriginMode.Generic;
         }
 
-        return _session.AuthoringContext.CoordinateFrame == CadCoordinateFrame.BackCenterBottom
-            ? WorkspaceCoordinateOriginMode.BackCenterBottom
-            : WorkspaceCoordinateOriginMode.FrontLeftBottom;
+        return _session.AuthoringContext.CoordinateFrame == CadCoordinateFrame.Centered
+            ? WorkspaceCoordinateOriginMode.Centered
+            : WorkspaceCoordinateOriginMode.PositiveCorner;
     }
 
     private CadDocument CreateApplicationOutputDocument()
@@ -66,7 +66,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // front-left-bottom frame for output.
         var document = _session.AuthoringContext.ReferenceWorkspace.Mode is CadReferenceWorkspaceMode.Generic
             ? _session.Document
-            : _session.CreateOutputDocument(CadCoordinateFrame.FrontLeftBottom);
+            : _session.CreateOutputDocument(CadCoordinateFrame.Positive);
         // The simple editor leaves loose holes out of the output document.
         return IsSimpleEditor
             ? Brinelor.Desktop.Cad.CadSimpleOutputPolicy.ExcludeLooseHoles(document)

@@ -111,7 +111,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         string actual = shared?.UseRecord is { } use ? ShimWedgeEvidenceText(use, true) : CadTexts["ShimWedge.Output.EvidencePending"];
         // With the recommended printing pose on for item output the module's pose
         // is described; otherwise the member's own pose source is named.
-        string pose = UseRecommendedPrintPose && ItemOutputUse == DesktopItemOutputUse.Output
+        string pose = UseRecommendedPrintPose && ItemOutputUse == DesktopItemOutputUse.Manufacturing
             ? ShimWedgePoseText(instance, output)
             : CadTexts.Format("ShimWedge.Pose.NotRecommended",
                 CadTexts[SelectedCadItemPoseSource?.Source == DesktopItemPoseSource.Assembly ? "Design.Item.Pose.Assembly" : "Design.Item.Pose.Edit"],

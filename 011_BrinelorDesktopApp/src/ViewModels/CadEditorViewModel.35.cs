@@ -208,7 +208,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // against a stale base.
             if (this._bmkAwait is { } wait)
             {
-                (CadDocument Source, CadDocument Candidate) prepared0 = await this.PrepareBookmarkCandidateAsync(wait.Instance, System.Threading.CancellationToken.None);
+                (CadDocument Source, CadDocument Candidate) prepared0 = await this.PrepareBookmarkCandidateAsync(wait.Committed, System.Threading.CancellationToken.None);
                 CadDocument source = prepared0.Source;
                 CadDocument candidate = prepared0.Candidate;
                 if ((edit != this._bmkEdit) || !ReferenceEquals(source, this._session.Document))
@@ -219,12 +219,12 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 var refreshedWait = this._bmkAwait;
                 // The pending migration is only replaced when it still refers to the same
                 // instance. A newer wait set during the await is left untouched.
-                if (refreshedWait != null && ReferenceEquals(refreshedWait.Value.Instance, wait.Instance))
+                if (refreshedWait != null && ReferenceEquals(refreshedWait.Value.Committed, wait.Committed))
                 {
                     // The tuple is a value copy, so only the Document member changes. The
                     // instance, ticket and input stay as they were confirmed.
                     var migratedWait = wait;
-                    migratedWait.Document = candidate;
+                    migratedWait.Base = candidate;
                     this._bmkAwait = migratedWait;
                 }
             }
@@ -612,8 +612,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
 
         // If the candidate is the pending migration instance, the migration must be confirmed
         // before finishing. A refusal, or a session change during the dialog, stops the finish.
-        if (edit.IsApplied && this._bmkAwait is { } wait && ReferenceEquals(edit.Candidate, wait.Instance) &&
-            (!await this.ConfirmBookmarkMigrationAsync("edit", wait.Input) || !ReferenceEquals(edit, this._bmkEdit) || !edit.CanOutput))
+        if (edit.IsApplied && this._bmkAwait is { } wait && ReferenceEquals(edit.Candidate, wait.Committed) &&
+            (!await this.ConfirmBookmarkMigrationAsync("edit", wait.Values) || !ReferenceEquals(edit, this._bmkEdit) || !edit.CanOutput))
         {
             return;
         }
@@ -639,7 +639,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // session they belong to.
             Func<string>? note = this._bmkMembersNote;
             CadPartSetTemplateInstance? final = edit.Committed;
-            bool pendingNoop = final != null && this.BookmarkNeedsMigration(this.BookmarkIdentityOf(final));
+            bool pendingNoop = final != null && BookmarkNeedsMigration(this.BookmarkIdentityOf(final));
             this.CloseBookmark();
             // A pending migration takes priority over the member note, so only one status is
             // shown.

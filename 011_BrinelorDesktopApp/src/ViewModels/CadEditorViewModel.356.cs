@@ -33,7 +33,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // (never below 0) to 1 above H.
         var (minX, maxX) = (model.Phw - 6, model.Hw + 1);
         var (z0, z1) = (System.Math.Max(0, model.Zs - 5), model.H + 1);
-        var spokes = SdhCrop(NameplatePlanarGeometry.Union(model.Parts.SelectMany(p => SoapDishSectionUz(p))), minX, z0, maxX, z1);
+        var spokes = SdhCrop(NameplatePlanarGeometry.Union(model.Parts.SelectMany(p => SoapDishSectionUz(p, 0))), minX, z0, maxX, z1);
         // Mark thickness scales as 1/120 of the crop width with a 0.04 floor, so the level lines
         // stay visible on small dishes.
         var mark = System.Math.Max(0.04, (maxX - minX) / 120);

@@ -416,6 +416,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
         _session.Select(item.Id);
         RefreshObjectTree();
         await RefreshPreviewAsync(
-            cancellationToken, focusPreview: false, replaceEditor: true);
+            cancellationToken);
     }
 }

@@ -73,7 +73,7 @@ public sealed partial class CadEditorViewModel
         {
             SetCadDisplayStatus(
                 DesktopDisplayMessage.Resource("Cad.Status.OperationFailed", GetCadFailureDetail(exception)),
-                uiReady: false);
+                false);
             return;
         }
         finally

@@ -533,7 +533,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         {
             // Store is set to false so that trial evaluations while planning leave no stored
             // result.
-            var result = SplitCollarEvaluator.Evaluate(SplitCollarInputsFor(values) with { Store = false });
+            var result = SplitCollarEvaluator.Evaluate(SplitCollarInputsFor(values, null) with { Store = false });
             return new SplitCollarSwitchEvaluation(result.EnvelopeSize, result.Errors.Count());
         }
         catch (Exception e) when (e is InvalidOperationException or ArgumentException)

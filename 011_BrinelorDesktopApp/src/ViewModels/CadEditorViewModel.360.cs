@@ -515,7 +515,7 @@ public sealed partial class CadEditorViewModel
             var choice = await AskSplitCollarAsync(SclT("Design.SplitCollar.PendingTitle"),
                 CadTexts.Format(undo ? "Template.Host.HistoryBody.Undo" : "Template.Host.HistoryBody.Redo", _sclName, edit.Committed.ResultVersion), "continue",
                 CadTexts["Template.Host.ContinueFix"],
-                (undo ? "discard-undo" : "discard-redo", CadTexts[undo ? "Template.Host.HistoryDiscard.Undo" : "Template.Host.HistoryDiscard.Redo"], "danger"));
+                [(undo ? "discard-undo" : "discard-redo", CadTexts[undo ? "Template.Host.HistoryDiscard.Undo" : "Template.Host.HistoryDiscard.Redo"], "danger")]);
             // Any answer other than a discard choice cancels the undo or redo. A session replaced
             // while the dialog was open cancels it too.
             if ((choice != "discard-undo" && choice != "discard-redo") || !ReferenceEquals(edit, _sclEdit)) return false;

@@ -34,7 +34,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 Origin = _sclOrigin,
                 PreviewMembers = _sclMembers,
                 EditSession = _sclEditSession,
-            });
+            }, CancellationToken.None);
             // The awaited prepare may finish after the edit was closed, applied or replaced, or
             // after another refresh swapped _sclResult; any of those makes this result stale, so
             // it is dropped rather than shown over newer state.

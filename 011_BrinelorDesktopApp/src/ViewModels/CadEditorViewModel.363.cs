@@ -320,6 +320,46 @@ public sealed partial class CadEditorViewModel : ObservableObject
         }
     }
 
+    /// <summary>One reference's wireframe: a cylinder's or hex prism's end rings with their side
+    /// edges, a face's rectangle across its bounds, or a segment from its start to its end.</summary>
+    private static IEnumerable<(Vector3[] Points, bool Closed)> SplitCollarWireframe(SplitCollarReferencePrimitive p)
+    {
+        Vector3 V(CadVector3 v) => new((float)v.X, (float)v.Y, (float)v.Z);
+        switch (p.Shape)
+        {
+            case SplitCollarReferenceShape.Segment:
+                yield return ([V(p.From), V(p.To)], false);
+                break;
+            case SplitCollarReferenceShape.FaceY:
+            {
+                var b = p.Bounds;
+                var y = (float)p.From.Y;
+                yield return ([new((float)b.X0, y, (float)b.Z0), new((float)b.X1, y, (float)b.Z0), new((float)b.X1, y, (float)b.Z1), new((float)b.X0, y, (float)b.Z1)], true);
+                break;
+            }
+            default:
+            {
+                // Rings lie across the axis (Z for CylinderZ, Y otherwise); a hex prism has six
+                // corners, a cylinder 24 points, and every sixth (or every) point gets a side edge.
+                var count = p.Shape == SplitCollarReferenceShape.HexPrismY ? 6 : 24;
+                var step = count == 6 ? 1 : 6;
+                Vector3 Ring(CadVector3 center, int i)
+                {
+                    var a = 2 * Math.PI * i / count;
+                    var (u, w) = (p.Radius * Math.Cos(a), p.Radius * Math.Sin(a));
+                    return p.Shape == SplitCollarReferenceShape.CylinderZ
+                        ? new((float)(center.X + u), (float)(center.Y + w), (float)center.Z)
+                        : new((float)(center.X + u), (float)center.Y, (float)(center.Z + w));
+                }
+                yield return ([.. Enumerable.Range(0, count).Select(i => Ring(p.From, i))], true);
+                yield return ([.. Enumerable.Range(0, count).Select(i => Ring(p.To, i))], true);
+                for (var i = 0; i < count; i += step)
+                    yield return ([Ring(p.From, i), Ring(p.To, i)], false);
+                break;
+            }
+        }
+    }
+
     /// <summary>A size with fewer than three axes or any axis not above zero has nothing to print.</summary>
     private static bool SplitCollarEmptySize(IReadOnlyList<double> size) => size.Count < 3 || size.Any(v => !(v > 0));
 

@@ -38,7 +38,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // instance parameters, with Store off so this evaluation is not kept.
             TorviNia.Geometry.Templates.SplitCollar.SplitCollarEvaluation model = SplitCollarSavedModel(instance)
                 ?? TorviNia.Geometry.Templates.SplitCollar.SplitCollarEvaluator.Evaluate(
-                    SplitCollarInputsFor(instance.Parameters) with { Store = false });
+                    SplitCollarInputsFor(instance.Parameters, null) with { Store = false });
             // Instances that cannot be drawn, or that have no envelope size, are left out
             // completely. None of their members are recorded, even if they were selected.
             if (!model.Drawable || model.EnvelopeSize is null) continue;

@@ -374,7 +374,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             : SclT("Design.SplitCollar.Output.EvidencePending");
         // The recommended pose is named only when it is switched on and the output is for CAD
         // preparation; otherwise the edit pose is shown, flagged as not recommended.
-        var pose = UseRecommendedPrintPose && ItemOutputUse == DesktopItemOutputUse.CadPrepare
+        var pose = UseRecommendedPrintPose && ItemOutputUse == DesktopItemOutputUse.Manufacturing
             ? SplitCollarArgumentText(SplitCollarTemplateDefinition.PoseName(
                 SplitCollarParameterResolver.Pose(suite.Parameters)))
             : SclF("Design.SplitCollar.Pose.NotRecommended",
@@ -478,7 +478,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             .OfType<TemplateOutputBlock>()
             .Concat(SplitCollarIdentityOutputBlocks(idSet))
             .Concat(SplitCollarFrozenOutputBlocks(idSet))
-            .Concat(SplitCollarOutputGateBlocks(idSet, ItemOutputUse == DesktopItemOutputUse.CadPrepare))
+            .Concat(SplitCollarOutputGateBlocks(idSet, ItemOutputUse == DesktopItemOutputUse.Manufacturing))
             .ToList();
         blocks.AddRange(SplitCollarSizeOutputBlocks(document, prepared, recommendedItems));
         blocks.AddRange(SplitCollarConditionConfirmBlocks(ids, _session.Document));

@@ -269,7 +269,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     {
         if (instance.Outputs.FirstOrDefault(o => o.ItemId == itemId) is null
             || SplitCollarSavedModel(instance) is not { Drawable: true } model) return null;
-        bool recommended = UseRecommendedPrintPose && ItemOutputUse == DesktopItemOutputUse.Production;
+        bool recommended = UseRecommendedPrintPose && ItemOutputUse == DesktopItemOutputUse.Manufacturing;
         // A device prepared for the current output takes precedence over the configured output
         // device.
         var device = _cadOutputPreparedSplitCollarDevice ?? SplitCollarOutputDevice();

@@ -46,7 +46,7 @@ private TorviNia.Core.Templates.CadPartSetTemplateInstance? _sclResult;
 			OnPropertyChanged(nameof(SplitCollarSelectedRole));
 			// The item is selected only after apply, only if it still exists, and only when it is
 			// not already the sole selection, which avoids a redundant reselection.
-			if (edit.IsApplied && _sclItemIds!.TryGetValue(role, out var id) && _session.Items.Any(i => i.Id == id) && (_selectedDesignItemIds is not [var only] || only != id)) SelectDesignItems(id);
+			if (edit.IsApplied && _sclItemIds!.TryGetValue(role, out var id) && _session.Items.Any(i => i.Id == id) && (_selectedDesignItemIds is not [var only] || only != id)) SelectDesignItems([id]);
 			RefreshSplitCollarPanel();
 		}
 		private void RevealSplitCollarGroup(string tabId, string groupId)

@@ -152,8 +152,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // The edit session or panel may have changed while the dialog was open.
         if (await AskSplitCollarAsync(SclT("Design.SplitCollar.Fix.Title"),
             SclF("Design.SplitCollar.Fix.Body", label),
-            "confirm", SclT("Design.SplitCollar.Fix.Confirm"), Array.Empty<(string Id, string Label, string Tone)>(), details,
-            showModelPart: true) != "confirm"
+            "confirm", SclT("Design.SplitCollar.Fix.Confirm"), Array.Empty<(string Id, string Label, string Tone)>(), details) != "confirm"
             || !ReferenceEquals(edit, _sclEdit) || !ReferenceEquals(vm, _sclPanel)) return;
         // Same semantics = same geometry, even when the raw text changed: the
         // disciplined comparison decides staleness, not parameter equality.
@@ -253,7 +252,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     {
         // The key joins the parameters, result version and instance id, so a new result or a
         // different instance warms again even when the parameters match.
-        var key = SplitCollarEvalKey(instance.Parameters) + "|" + instance.ResultVersion + "|" + instance.InstanceId.ToString("N");
+        var key = SplitCollarEvalKey(instance.Parameters, null) + "|" + instance.ResultVersion + "|" + instance.InstanceId.ToString("N");
         if (key == _sclWarmKey) return;
         _sclWarmKey = key;
         // Fire and forget: the call returns at once and the result is picked up from the
@@ -269,8 +268,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
         var ok = true;
         try
         {
-            var model = await TorviNia.Geometry.Templates.SplitCollar.SplitCollarEvaluator.EvaluateAsync(SplitCollarInputsFor(instance.Parameters));
-            RememberSplitCollarEvaluation(SplitCollarEvalKey(instance.Parameters), model);
+            var model = await TorviNia.Geometry.Templates.SplitCollar.SplitCollarEvaluator.EvaluateAsync(SplitCollarInputsFor(instance.Parameters, null));
+            RememberSplitCollarEvaluation(SplitCollarEvalKey(instance.Parameters, null), model);
         }
         catch (Exception ex) when (ex is InvalidOperationException or InvalidDataException or ArgumentException)
         {
@@ -293,8 +292,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
 
     internal async Task WarmSplitCollarForTestAsync(TorviNia.Core.Templates.CadPartSetTemplateInstance instance)
     {
-        var model = await TorviNia.Geometry.Templates.SplitCollar.SplitCollarEvaluator.EvaluateAsync(SplitCollarInputsFor(instance.Parameters));
-        RememberSplitCollarEvaluation(SplitCollarEvalKey(instance.Parameters), model);
+        var model = await TorviNia.Geometry.Templates.SplitCollar.SplitCollarEvaluator.EvaluateAsync(SplitCollarInputsFor(instance.Parameters, null));
+        RememberSplitCollarEvaluation(SplitCollarEvalKey(instance.Parameters, null), model);
     }
 
     /// <summary>

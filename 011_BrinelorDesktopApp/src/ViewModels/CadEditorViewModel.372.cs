@@ -211,7 +211,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         SplitCollarEvaluation? source) {
         // The block is fetched by id and cleared before refilling, so lines, notices and chips
         // from the last pass do not linger.
-        DeskPlateBlockViewModel block = SclBlock("spec-readout"); SclClear(block, spec: true);
+        DeskPlateBlockViewModel block = SclBlock("spec-readout"); SclClear(block);
         // The spec's state comes from the desk reading when present, else from the values alone.
         SplitCollarSpecState state = source?.Spec.SpecState
             ?? SplitCollarTemplateDefinition.SpecState(
@@ -292,10 +292,10 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     SclT("Design.SplitCollar.Spec." + x.key),
                     SplitCollarCatalogText("specSrc." + kind,
                         SplitCollarTemplateDefinition.SpecSourceKindName(kind))),
-                href: "",
-                id: SplitCollarSpecSourceChipId(x.key, kind),
+                detail: "",
+                automationId: SplitCollarSpecSourceChipId(x.key, kind),
                 command: new RelayCommand(() => SetSplitCollarSpecSource(x.key, kind)),
-                active: (x.part.SourceKind.Length > 0 ? x.part.SourceKind : "unrec") == kind)))];
+                isSelected: (x.part.SourceKind.Length > 0 ? x.part.SourceKind : "unrec") == kind)))];
         // Demo and clear actions get a command only when the draft has no errors. A missing
         // session also counts as not ready, so the actions are shown without a command and with
         // the draft-first hint.

@@ -19,7 +19,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         ArgumentNullException.ThrowIfNull(block);
         string sep = SclT("Design.SplitCollar.Arg.ListSeparator");
         string Listed(IEnumerable<SplitCollarLockedMember> members) => string.Join(sep,
-            members.Select(m => SplitCollarPhraseFormat("ses.lock.member", SplitCollarRoleName(m.Role), m.Number)));
+            members.Select(m => SplitCollarPhraseFormat("ses.lock.member", [SplitCollarRoleName(m.Role), m.Number])));
         string role = string.Join(SclT("Design.SplitCollar.Arg.PlusSeparator"), block.MembersAfter.Select(SplitCollarRoleName));
         var lines = new List<string>();
         foreach ((string key, object[] args) in block.LineKeys)

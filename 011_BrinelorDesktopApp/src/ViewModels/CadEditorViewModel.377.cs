@@ -297,7 +297,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private ViewportDimensionSet BuildSplitCollarDimensionSet(CadDocument document, Guid target, string group, bool assembly)
     {
         return BuildSplitCollarDimensions(document, target, group, assembly, _sclViewMode, _sclProgress,
-            SplitCollarDraftModel, SplitCollarSavedModel, WarmSplitCollar, editable: true);
+            SplitCollarDraftModel, SplitCollarSavedModel, WarmSplitCollar, measures: true);
     }
     internal string? SplitCollarFrozenBanner()
         => _selectedDesignItemIds is { Length: 1 } ids
@@ -307,7 +307,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private ViewportDimensionSet BuildSplitCollarReferenceSet(CadDocument document, Guid target, bool assembly)
     {
         return BuildSplitCollarDimensions(document, target, "dim", assembly, _sclViewMode, _sclProgress,
-            SplitCollarDraftModel, SplitCollarSavedModel, WarmSplitCollar, editable: false);
+            SplitCollarDraftModel, SplitCollarSavedModel, WarmSplitCollar, measures: false);
     }
     private TemplateSettingsViewModel? _srkPanel;
     private bool _srkUpdating;

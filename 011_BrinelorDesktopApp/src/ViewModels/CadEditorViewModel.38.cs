@@ -87,7 +87,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             if (!ReferenceEquals(edit, _bmkEdit) || !ReferenceEquals(panel, _bmkPanel)) return false;
             var owner2 = owner;
             var cur = CadProjectOwner;
-            if (owner2.Project != cur.Project || owner2.Generation != cur.Generation) return false;
+            if (owner2.Item1 != cur.Project || owner2.Item2 != cur.Generation) return false;
         }
         // A rebuild runs only when the draft has no errors but the current result is unusable; a
         // draft with errors would not produce a usable result anyway.
@@ -95,7 +95,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // The identity checks are repeated because the rebuild awaits and the session or project
         // may have changed meanwhile.
         if (!ReferenceEquals(edit, _bmkEdit) || !ReferenceEquals(panel, _bmkPanel)
-            || owner.Project != CadProjectOwner.Project || owner.Generation != CadProjectOwner.Generation) return false;
+            || owner.Item1 != CadProjectOwner.Project || owner.Item2 != CadProjectOwner.Generation) return false;
         if (edit.CanUseCurrentResult) return true;
         var errors = _bmkLastEvaluation?.Errors.ToList() ?? new List<BookmarkIssue>();
         // At least 1 is reported even when no evaluation errors are listed, so the message never

@@ -437,7 +437,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // stays where it is.
             if (source.Mesh.Vertices.Length != 0)
             {
-                return DeviceStandPrintMatrix(source);
+                return DeviceStandPrintMatrix(source, 0);
             }
         }
         return null;

@@ -183,6 +183,16 @@ public sealed partial class CadEditorViewModel
     /// </summary>
     static string StencilArgumentText(string piece) => StencilArgument(piece) ?? piece;
 
+    /// <summary>The record's state label, with the reasons it is not current when full.</summary>
+    internal static string StencilEvidenceText(StencilEvidence evidence, bool full = true)
+    {
+        ArgumentNullException.ThrowIfNull(evidence);
+        var label = StencilResolve(StencilParameterResolver.ResourceKey("rec." + evidence.Kind + "." + evidence.State),
+            StencilParameterResolver.RecordLabel(evidence, false));
+        var why = full ? StencilParameterResolver.RecordWhy(evidence) : "";
+        return why.Length > 0 ? UiTexts.Format("Design.Stencil.Evidence.LabelWhy", label, StencilArgumentText(why)) : label;
+    }
+
     static string StencilSwitchValue(
         IReadOnlyDictionary<string, TemplateParameterValue> values, string field)
         => !values.TryGetValue(field, out var value)

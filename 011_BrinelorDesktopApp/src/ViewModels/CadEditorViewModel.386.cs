@@ -423,8 +423,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             CadTexts["Design.Stencil.PendingTitle"],
             CadTexts["Design.Stencil.Host.SwitchBody"],
             "continue", CadTexts["Template.Host.ContinueFix"],
-            [("discard", CadTexts["Template.Host.DiscardSwitch"], "danger")],
-            cancel: true);
+            [("discard", CadTexts["Template.Host.DiscardSwitch"], "danger")]);
         // Anything other than discard, including cancel, leaves the session open.
         if (action != "discard")
         {
@@ -468,8 +467,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 TemplatePendingText(edit), TemplateKeptText("Design.Stencil.Kept", edit.Committed), target);
             var action = await DeskPlateDialog.AskAsync(CadTexts["Design.Stencil.PendingTitle"], body,
                 "continue", CadTexts["Template.Host.ContinueFix"],
-                [("discard", CadTexts.Format("Template.Host.DiscardAnd", target), "danger")],
-                cancel: true);
+                [("discard", CadTexts.Format("Template.Host.DiscardAnd", target), "danger")]);
             // If the session changed while the dialog was open, leaving succeeds only when no
             // session remains.
             if (!ReferenceEquals(edit, _stcEdit))

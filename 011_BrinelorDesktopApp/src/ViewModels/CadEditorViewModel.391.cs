@@ -67,7 +67,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             return null;
         try
         {
-            var decoded = PhotoPlaqueImageDecoder.Decode(bytes);
+            var decoded = PhotoPlaqueImageDecoder.Decode(bytes, null);
             if (decoded.Image == null)
                 return null;
             var raster = PhotoPlaqueImagePreview.Source(decoded.Image,

@@ -88,7 +88,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                         StcMm3(st.Area), string.Join(CadTexts["Design.Stencil.Arg.ListSeparator"], st.Via)),
                     "Design.Stencil.Island." + st.Index.ToString(CultureInfo.InvariantCulture)));
             }
-            islandBlock.Chips = [.. model.Islands.Select(i => new DeskPlateChip(StencilArgumentText(i.Name), i.Name))];
+            islandBlock.Chips = [.. model.Islands.Select(i => new DeskPlateChip(StencilArgumentText(i.Name), "", i.Name, null, false))];
             // A "none" line is added so an empty island list is not mistaken for missing analysis.
             // This applies only when a model exists.
             if (model.Islands.Count == 0)
@@ -166,7 +166,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             bridgeLines.Add(new DeskPlateLine(b.Id, value, $"Design.Stencil.Bridge.{b.Id}.Line"));
         }
         bridgeBlock.Lines = bridgeLines;
-        bridgeBlock.Chips = [.. bridges.Select(b => new DeskPlateChip(b.Id, b.Id))];
+        bridgeBlock.Chips = [.. bridges.Select(b => new DeskPlateChip(b.Id, "", b.Id, null, false))];
         var actions = new List<DeskPlateAction> { new(CadTexts["Design.Stencil.Bridge.Edit2D"], access ? new RelayCommand(() => MakeRewriter(_stcEdit!.Instance, output: "bridge")) : null, "Design.Stencil.Edit2D.Bridge", "soft", busy) };
         IReadOnlyList<DeskPlateNumber> numbers = [];
         if (bridges.FirstOrDefault(x => x.Id == pickedId) is { } pickedBridge)
@@ -248,7 +248,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         }
         holeBlock.Lines = holeLines;
         holeBlock.Chips = holesOn
-            ? [.. holes.Select(h => new DeskPlateChip(TorviNia.Core.Templates.StencilParameterResolver.HoleName(h), h.Id))]
+            ? [.. holes.Select(h => new DeskPlateChip(TorviNia.Core.Templates.StencilParameterResolver.HoleName(h), "", h.Id, null, false))]
             : [];
         IReadOnlyList<DeskPlateNumber> selNums = [];
         // pickedHole may be null or stale, and in either case no hole matches and the number list

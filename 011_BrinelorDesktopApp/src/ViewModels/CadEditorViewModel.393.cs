@@ -299,7 +299,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         return state.State == "pending"
             // The preview phase's own description, after the clause separator.
             && StencilParameterResolver.Phrases.ContainsKey("id.preview")
-                ? text + UiTexts["Design.Stencil.Arg.ClauseSeparator"] + StencilPhraseText("id.preview") : text;
+                ? text + UiTexts["Design.Stencil.Arg.ClauseSeparator"] + StencilPhraseText("id.preview", []) : text;
     }
     /// <summary>
     /// The saved instance's current geometry problem, when it has one. For an invalid
@@ -357,7 +357,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // Draft errors are resolved first by moving focus to the first one; nothing is migrated.
         if (edit.DraftErrors.Count > 0) { StencilLocate(edit.DraftErrors.Keys.First()); return; }
         // Same candidate as the saved result: confirm it directly.
-        if (StencilSameInput(StencilValues(), committed)) { await ConfirmStencilMigrationAsync("confirm"); return; }
+        if (StencilSameInput(StencilValues(), committed)) { await ConfirmStencilMigrationAsync("confirm", null); return; }
         if (!edit.CanUseCurrentResult) await RebuildStencilAsync();
         // The rebuild is awaited, so the edit session or the candidate may have changed meanwhile;
         // the step stops unless the same edit still awaits the same candidate.

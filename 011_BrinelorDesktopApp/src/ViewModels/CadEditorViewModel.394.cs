@@ -190,7 +190,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         if (identity.Ready) { vm.SetBlock("identity", null); return; }
 
         var block = StcBlock("identity");
-        StcClear(block, refreshPanel: false);
+        StcClear(block, keepProgress: false);
         var notices = new List<DeskPlateNotice>
         {
             new(identity.State == "invalid" ? PpNoticeKind.Danger : PpNoticeKind.Warning,

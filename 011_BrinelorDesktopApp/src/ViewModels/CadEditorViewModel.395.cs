@@ -70,7 +70,7 @@ public sealed partial class CadEditorViewModel : CommunityToolkit.Mvvm.Component
             // current problem text takes priority over the generic identity text.
             notices.Add(new DeskPlateNotice(identityState.State == "invalid" ? Controls.PpNoticeKind.Danger : Controls.PpNoticeKind.Warning, StencilCurrentProblemText(instance) ?? StencilIdentityText(identityState), "Design.Stencil.Card.Identity"));
         }
-        notices.Add(new DeskPlateNotice(Controls.PpNoticeKind.Info, StencilPhraseText("realUnverified"), "Design.Stencil.Card.RealUnverified"));
+        notices.Add(new DeskPlateNotice(Controls.PpNoticeKind.Info, StencilPhraseText("realUnverified", []), "Design.Stencil.Card.RealUnverified"));
         var primary = new System.Collections.Generic.List<DeskPlateAction>
         {
             new(CadTexts["Template.Card.EditTemplate"], editEnabled ? new AsyncRelayCommand(() => EditStencilAsync(instance, default)) : null, "Design.Stencil.Card.EditTemplate", "soft", memberBlock ?? CadTexts["Template.Card.FinishSessionFirst"]),
@@ -179,7 +179,7 @@ public sealed partial class CadEditorViewModel : CommunityToolkit.Mvvm.Component
                 case "copy":
                 {
                     var copy = await _session.CopyPartSetAsync(instance.InstanceId, _session.NextPartSetName(CadTexts["Design.Stencil.DefaultName"]));
-                    SelectDesignItems(copy.Outputs[0].ItemId);
+                    SelectDesignItems([copy.Outputs[0].ItemId]);
                     SetCadDisplayStatus(DesktopDisplayMessage.Resource("Design.Stencil.Card.Copied", copy.SuiteName), false);
                     break;
                 }
@@ -321,7 +321,7 @@ public sealed partial class CadEditorViewModel : CommunityToolkit.Mvvm.Component
         var rules = model is null ? evidence : string.Join(CadTexts["Design.Stencil.Arg.ClauseSeparator"], TorviNia.Core.Templates.StencilTemplateDefinition.EvidenceKinds.Select(k => model.Evidence.GetValueOrDefault(k)).Where(r => r is not null).Select(r => StencilEvidenceText(r)));
         // The recommended pose is written only for part-set saves that use it; otherwise the note
         // names the pose in use and still mentions the recommended one.
-        var pose = UseRecommendedPrintPose && ItemOutputUse == Brinelor.Desktop.Cad.DesktopItemOutputUse.PartSetSave
+        var pose = UseRecommendedPrintPose && ItemOutputUse == Brinelor.Desktop.Cad.DesktopItemOutputUse.Manufacturing
             ? StencilPoseText(instance, member.Role)
             : CadTexts.Format("Design.Stencil.Pose.NotRecommended", CadTexts[SelectedCadItemPoseSource?.Source == Brinelor.Desktop.Cad.DesktopItemPoseSource.Assembly ? "Design.Item.Pose.Assembly" : "Design.Item.Pose.Edit"], StencilPoseName(StencilMemberPose(instance, member.Role)));
         var text = CadTexts.Format("Design.Stencil.Output.Member", StencilRoleName(member.Role), member.Revision ?? 1, mesh, StencilRuleName(instance.GeneratorVersion), pose, status, rules);

@@ -24,7 +24,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
 		StencilEvaluation? source, DeskPlateNotice[] readOnly)
 	{
 		var block = StcBlock("path-readout");
-		StcClear(block, clearSelectors: false);
+		StcClear(block, false);
 		var lines = new List<DeskPlateLine>();
 		var rel = source?.Relations;
 		if (rel is not null)
@@ -108,13 +108,13 @@ public sealed partial class CadEditorViewModel : ObservableObject
 	{
 		var block = StcBlock("proc-readout");
 		// Unlike the route block, this block also clears its selectors.
-		StcClear(block, clearSelectors: true);
+		StcClear(block, true);
 		var notices = new List<DeskPlateNotice>
 		{
 			new(PpNoticeKind.Info, CadTexts["Design.Stencil.Path.Rule"], "Design.Stencil.Path.Rule")
 		};
 		var zoom = StcBlock("path-zoom");
-		StcClear(zoom, clearSelectors: false);
+		StcClear(zoom, false);
 		if (source?.Relations is { } rel)
 		{
 			// Progress is an integer percent, converted to t in 0..1.
@@ -126,9 +126,9 @@ public sealed partial class CadEditorViewModel : ObservableObject
 				new(CadTexts["Design.Stencil.Path.Pose"], StencilPoseNow(at), "Design.Stencil.Path.Pose"),
 			];
 			block.Actions = [.. StencilPathActions(rel).Select(a => new DeskPlateAction(
-				CadTexts.Format("Design.Stencil.Action.Label", CadTexts["Design.Stencil.Step." + a.Key], a.Stop),
-				new RelayCommand(() => SetStencilProgress(a.Stop)), "Design.Stencil.Action." + a.Key,
-				_stcViewMode == "path" && _stcProgress == a.Stop ? "soft" : "ghost", ""))];
+				CadTexts.Format("Design.Stencil.Action.Label", CadTexts["Design.Stencil.Step." + a.Key], a.Percent),
+				new RelayCommand(() => SetStencilProgress(a.Percent)), "Design.Stencil.Action." + a.Key,
+				_stcViewMode == "path" && _stcProgress == a.Percent ? "soft" : "ghost", ""))];
 			_stcPathProgress ??= new DeskPlateProgress("Design.Stencil.Path.Progress", SetStencilProgress);
 			_stcPathProgress.Show(_stcProgress, CadTexts.Format("Design.Stencil.Path.ProgressLabel", _stcProgress));
 			block.Progress = _stcPathProgress;
@@ -232,12 +232,12 @@ public sealed partial class CadEditorViewModel : ObservableObject
 		// The frame spans -1..101 so that bars at 0 and 100 and the cursor are not clipped at the
 		// edges.
 		var f = StcFrame([StcRect(-1, -5.4, 101, 4.8)]);
-		block.Figure = FigureGeometry([.. layers[0]], f.Scale, f.OffsetY);
-		block.FigureAccent = FigureGeometry(cursor, f.Scale, f.OffsetY);
+		block.Figure = FigureGeometry([.. layers[0]], f.Left, f.Top);
+		block.FigureAccent = FigureGeometry(cursor, f.Left, f.Top);
 		// Empty highlight layers become null rather than empty geometry.
-		block.FigureDanger = layers[3].Count > 0 ? FigureGeometry(layers[3], f.Scale, f.OffsetY) : null;
-		block.FigureWarning = layers[2].Count > 0 ? FigureGeometry(layers[2], f.Scale, f.OffsetY) : null;
-		block.FigureNotice = layers[1].Count > 0 ? FigureGeometry(layers[1], f.Scale, f.OffsetY) : null;
+		block.FigureDanger = layers[3].Count > 0 ? FigureGeometry(layers[3], f.Left, f.Top) : null;
+		block.FigureWarning = layers[2].Count > 0 ? FigureGeometry(layers[2], f.Left, f.Top) : null;
+		block.FigureNotice = layers[1].Count > 0 ? FigureGeometry(layers[1], f.Left, f.Top) : null;
 		block.FigureMuted = null;
 	}
 
@@ -278,11 +278,11 @@ public sealed partial class CadEditorViewModel : ObservableObject
 		}
 		var zf = StcFrame([StcRect(-1, -1, 101, 5)]);
 		double cx = X(t);
-		block.Figure = FigureGeometry([.. layers[0]], zf.Scale, zf.OffsetY);
-		block.FigureAccent = FigureGeometry([StcRect(cx - 0.25, -0.8, cx + 0.25, 3.8)], zf.Scale, zf.OffsetY);
-		block.FigureDanger = layers[3].Count > 0 ? FigureGeometry(layers[3], zf.Scale, zf.OffsetY) : null;
-		block.FigureWarning = layers[2].Count > 0 ? FigureGeometry(layers[2], zf.Scale, zf.OffsetY) : null;
-		block.FigureNotice = layers[1].Count > 0 ? FigureGeometry(layers[1], zf.Scale, zf.OffsetY) : null;
+		block.Figure = FigureGeometry([.. layers[0]], zf.Left, zf.Top);
+		block.FigureAccent = FigureGeometry([StcRect(cx - 0.25, -0.8, cx + 0.25, 3.8)], zf.Left, zf.Top);
+		block.FigureDanger = layers[3].Count > 0 ? FigureGeometry(layers[3], zf.Left, zf.Top) : null;
+		block.FigureWarning = layers[2].Count > 0 ? FigureGeometry(layers[2], zf.Left, zf.Top) : null;
+		block.FigureNotice = layers[1].Count > 0 ? FigureGeometry(layers[1], zf.Left, zf.Top) : null;
 		block.FigureCaption = CadTexts["Design.Stencil.Zoom.Caption"];
 		block.Lines = lines;
 	}

@@ -187,8 +187,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
             return false;
         }
         var serial = _stcImportSerial;
-        var subject = _stcImport?.Target ?? _stcAdopt?.Target ?? "";
-        var role = _stcImport?.Group ?? "art";
+        var subject = _stcImport?.Name ?? _stcAdopt?.Name ?? "";
+        var role = _stcImport?.Mode ?? "art";
         var choice = await DeskPlateDialog.AskAsync(
             CadTexts["Design.Stencil.Import.GateTitle"],
             CadTexts.Format("Design.Stencil.Import.GateBody", subject, target),
@@ -230,8 +230,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
     {
         if (!IsStencilImportPending) return;
         // The name and role are read before the request is dropped, because dropping clears them.
-        var name = _stcImport?.Target ?? _stcAdopt?.Target ?? "";
-        var role = _stcImport?.Group ?? "art";
+        var name = _stcImport?.Name ?? _stcAdopt?.Name ?? "";
+        var role = _stcImport?.Mode ?? "art";
         DropStencilImportRequest();
         _stcImportNote = (PpNoticeKind.Info, () => CadTexts.Format("Design.Stencil.Import.Cancelled", name), role);
         RefreshStencilImportState();
@@ -262,10 +262,10 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private IEnumerable<DeskPlateNotice> StencilImportNotices(string group)
     {
         var notices = new List<DeskPlateNotice>();
-        if (_stcImport is { } job && job.Group == group)
+        if (_stcImport is { } job && job.Mode == group)
         {
             var stage = CadTexts["Design.Stencil.Import.Stage." + job.Stage];
-            notices.Add(new DeskPlateNotice(PpNoticeKind.Info, CadTexts.Format("Design.Stencil.Import.Busy", job.Target, stage), "Design.Stencil.Import.Busy." + group));
+            notices.Add(new DeskPlateNotice(PpNoticeKind.Info, CadTexts.Format("Design.Stencil.Import.Busy", job.Name, stage), "Design.Stencil.Import.Busy." + group));
         }
         if (_stcImportNote is { } note && note.Group == group)
             notices.Add(new DeskPlateNotice(note.Kind, note.Text(), "Design.Stencil.Import.Note." + group));
@@ -277,7 +277,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private IEnumerable<DeskPlateAction> StencilImportActions(string group, IReadOnlyDictionary<string, TemplateParameterValue> values)
     {
         var actions = new List<DeskPlateAction>();
-        if (_stcImport is { } job && job.Group == group)
+        if (_stcImport is { } job && job.Mode == group)
             actions.Add(new DeskPlateAction(CadTexts["Design.Stencil.Import.Cancel"],
                 new RelayCommand(CancelStencilImport), "Design.Stencil.Import.Cancel." + group, "ghost"));
         // Trace imports have no keep toggle, only the cancel action.

@@ -32,6 +32,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private (PpNoticeKind Kind, Func<string?> Text, string Group)? _stcImportNote;
     /// <summary>In-flight inline preparation; legible before the first job status arrives.</summary>
     private (PpNoticeKind Kind, Func<string?> Text, string Group)? _stcWaitNote;
+    private (long Serial, string Target, string Group)? _stcImportWait;
     private bool _stcTranslucent;
     private string? _stcRegion;
 

@@ -53,10 +53,10 @@ public sealed partial class CadEditorViewModel : ObservableObject
 		var path = _stcViewMode == "path";
 		if (path && model?.Relations is { } relations) chips.AddRange(StencilPathActions(relations).Select(action => new DeskPlateChip(
 			CadTexts[$"Design.Stencil.Step.{action.Key}"],
-			$"{action.Value}%",
+			$"{action.Percent}%",
 			$"Design.Stencil.View.Step.{action.Key}",
-			new RelayCommand(() => SetStencilProgress(action.Value)),
-			_stcProgress == action.Value)));
+			new RelayCommand(() => SetStencilProgress(action.Percent)),
+			_stcProgress == action.Percent)));
 		chips.Add(new DeskPlateChip(
 			CadTexts[_stcReference switch {
 				0 => "Design.Stencil.View.ReferenceHidden",

@@ -562,7 +562,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         }
         // A rebuild starts only when there are no draft errors and the edit is idle or stale, so
         // it never overlaps a build that is already running.
-        if (edit.DraftErrors.Count == 0 && edit.State is TemplateEditState.Idle or TemplateEditState.Stale)
+        if (edit.DraftErrors.Count == 0 && edit.State is TemplateEditState.Draft or TemplateEditState.Stale)
         {
             RebuildStorageBoxAsync();
         }

@@ -122,7 +122,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             CadTexts["Template.Host.PendingTitle.StorageBox"],
             CadTexts["StorageBox.Host.SwitchBody"], "continue",
             CadTexts["Template.Host.ContinueFix"],
-            ("discard", CadTexts["Template.Host.DiscardSwitch"], "danger"));
+            [("discard", CadTexts["Template.Host.DiscardSwitch"], "danger")]);
         if (choice != "discard")
             return;
         CloseStorageBox();

@@ -32,7 +32,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             CadTexts.Format("StorageBox.Card.NotReadyBody", action),
             "continue",
             CadTexts["Nameplate.Ui.HistoryDraft.Continue"],
-            ("revert", current.Committed is null ? CadTexts["Template.Host.DiscardPreview"] : CadTexts.Format("DoorSign.Card.RevertAndContinue", current.Committed.ResultVersion), "danger"));
+            [("revert", current.Committed is null ? CadTexts["Template.Host.DiscardPreview"] : CadTexts.Format("DoorSign.Card.RevertAndContinue", current.Committed.ResultVersion), "danger")]);
         // Any answer other than "revert", including dismissing the dialog, cancels the card
         // action.
         if (choice != "revert")
@@ -74,7 +74,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     var copy = await _session.CopyPartSetAsync(
                         instance.InstanceId,
                         _session.NextPartSetName(CadTexts["Template.DefaultName.StorageBox"]));
-                    SelectDesignItems(copy.Outputs[0].ItemId);
+                    SelectDesignItems([copy.Outputs[0].ItemId]);
                     SetCadDisplayStatus(DesktopDisplayMessage.Resource("StorageBox.Card.Copied", copy.SuiteName));
                     break;
                 case "copy-geometry":
@@ -87,7 +87,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                             CadTexts["DoorSign.Card.DetachTitle"],
                             CadTexts.Format("StorageBox.Card.DetachBody", instance.SuiteName),
                             "detach",
-                            CadTexts["Template.Card.DetachConfirm"]) != "detach")
+                            CadTexts["Template.Card.DetachConfirm"], []) != "detach")
                     {
                         return;
                     }
@@ -105,7 +105,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                             CadTexts["StorageBox.Card.DeleteTitle"],
                             CadTexts.Format("StorageBox.Card.DeleteBody", instance.SuiteName),
                             "delete",
-                            CadTexts["StorageBox.Card.DeleteTitle"]) != "delete")
+                            CadTexts["StorageBox.Card.DeleteTitle"], []) != "delete")
                     {
                         return;
                     }

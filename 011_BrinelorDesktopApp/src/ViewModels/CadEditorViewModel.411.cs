@@ -395,7 +395,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         if (edit == null) return;
         // A rebuild runs only when there are no draft errors and the state is Committed or
         // Discarded.
-        if (edit.DraftErrors.Count == 0 && edit.State is TemplateEditState.Committed or TemplateEditState.Discarded)
+        if (edit.DraftErrors.Count == 0 && edit.State is TemplateEditState.Draft or TemplateEditState.Stale)
             _ = RebuildStorageLabelAsync();
         edit.EndEdit();
     }

@@ -269,7 +269,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 TemplateFieldPlace(_labelPanel, field), TemplateTrimSentence(message()));
             return (cause, CadTexts.Format("Template.Host.OutputBlock.FailureFull", cause), field is not null);
         }
-        return edit.State != TemplateEditState.Generating
+        return edit.State != TemplateEditState.Building
             ? (CadTexts["Template.Host.OutputBlock.NotGeneratedShort"], CadTexts["Template.Host.OutputBlock.NotGenerated"], false)
             : (CadTexts["Template.Host.OutputBlock.BuildingShort"], CadTexts["Template.Host.OutputBlock.Building"], false);
     }

@@ -80,7 +80,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private string? StorageLabelDimensionBanner()
     {
         var edit = _labelEdit;
-        if (edit is null || edit.CanUseCurrentResult || edit.State == TemplateEditState.Ready) return null;
+        if (edit is null || edit.CanUseCurrentResult || edit.State == TemplateEditState.Valid) return null;
         // With no committed version, the preview banner appears only if a preview result exists.
         if (edit.Committed is not { } committed)
             return _labelResult is null ? null : CadTexts["Template.Dim.Banner.Preview"];
@@ -654,9 +654,9 @@ public sealed partial class CadEditorViewModel : ObservableObject
         if (edit is null || edit.InstanceId != instanceId || edit.CanOutput) return true;
         if (await DeskPlateDialog.AskAsync(CadTexts["StorageLabel.Card.NotReadyTitle"],
             CadTexts.Format("StorageLabel.Card.NotReadyBody", action), "continue",
-            CadTexts["Nameplate.Ui.HistoryDraft.Continue"], ("revert", edit.Committed is null
+            CadTexts["Nameplate.Ui.HistoryDraft.Continue"], [("revert", edit.Committed is null
                 ? CadTexts["Template.Host.DiscardPreview"]
-                : CadTexts.Format("DoorSign.Card.RevertAndContinue", edit.Committed.ResultVersion), "danger")) != "revert")
+                : CadTexts.Format("DoorSign.Card.RevertAndContinue", edit.Committed.ResultVersion), "danger")]) != "revert")
             return false;
         // Reverting a never-committed preview closes the editor, and the action does not run.
         if (edit.Committed is null) { CloseStorageLabel(); return false; }
@@ -674,7 +674,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // Copy runs only when the dialog returns a mode. The copy is limited to the AI
             // selection scope only when that scope is enabled and has a context.
             case "copy" when await DeskPlateDialog.AskAsync(CadTexts["StorageLabel.Card.CopyTitle"], CadTexts.Format("StorageLabel.Card.CopyBody", instance.SuiteName),
-                "copy", CadTexts["DeskPlate.Card.Copy"]) is { } mode:
+                "copy", CadTexts["DeskPlate.Card.Copy"], []) is { } mode:
                 if (OpenStorageLabel(_session.CopyPartSet(instance.InstanceId, itemId,
                     _aiSelectionScopeEnabled && AiSelectionContext is not null)))
                     SetStatus(UiTexts.Format("Design.Label.Copied3", mode == "copy" ? UiTexts["Design.Label.FitMode.Copy"] : UiTexts["Design.Label.FitMode.Track"], instance.SuiteName));
@@ -685,7 +685,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // The dialog must confirm "detach" and the session must report success; only then are
             // the preview and card refreshed.
             case "detach" when await DeskPlateDialog.AskAsync(CadTexts["StorageLabel.Card.DetachTitle"], CadTexts.Format("StorageLabel.Card.DetachBody", instance.SuiteName),
-                "detach", CadTexts["DeskPlate.Card.Detach"]) == "detach" && _session.DetachPartSet(instance.InstanceId):
+                "detach", CadTexts["DeskPlate.Card.Detach"], []) == "detach" && _session.DetachPartSet(instance.InstanceId):
                 { SchedulePreviewRefresh(true); RefreshDeskPlateItemCard(); SetStatus(UiTexts["Design.Label.Detached"]); }
                 break;
             // The coupon action requires at least one piece and a chosen piece. The inspector id
@@ -693,7 +693,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // newer version produces a different payload.
             case "coupon" when StorageLabelCouponGenerator.Pieces(instance.Parameters) is { Count: > 0 } pieces && await DeskPlateDialog.AskAsync(
                 CadTexts["StorageLabel.Card.CouponTitle"], CadTexts.Format("StorageLabel.Card.CouponBody", instance.SuiteName),
-                "create", CadTexts["StorageLabel.Card.Coupon"], size: DeskPlateDialogSize.Narrow,
+                "create", CadTexts["StorageLabel.Card.Coupon"],
                 options: pieces.Select(p => (p, CouponPieceName(p), (string?)null)).ToArray()) is { } piece:
                 OpenInspector("task-storagelabel-coupon-" + instance.InstanceId + "-" + piece,
                     $"{instance.InstanceId}|{instance.ResultVersion}|{piece}", (_, _) =>
@@ -715,7 +715,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // Any choice other than "cancel", or no choice, deletes. The status reports how many
             // items the session removed.
             case "delete" when await DeskPlateDialog.AskAsync(CadTexts["StorageLabel.Card.DeleteTitle"], CadTexts.Format("StorageLabel.Card.DeleteBody", instance.SuiteName),
-                "delete", CadTexts["Common.Delete"], ("delete-item", CadTexts["StorageLabel.Card.DeleteSingle"], "ghost"), kind: "danger") is { } choice && choice != "cancel":
+                "delete", CadTexts["Common.Delete"], [("delete-item", CadTexts["StorageLabel.Card.DeleteSingle"], "ghost")]) is { } choice && choice != "cancel":
                 var removed = _session.DeletePartSet(instance.InstanceId, choice == "delete-set");
                 _session.ClearSelection(); RefreshObjectTree(); SchedulePreviewRefresh(true);
                 SetStatus(string.Format(CultureInfo.InvariantCulture,

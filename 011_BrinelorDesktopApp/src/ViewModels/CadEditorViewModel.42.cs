@@ -114,7 +114,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             new CookieCutterPoint(x1, y1), new CookieCutterPoint(x0, y1) };
 
     private bool BookmarkMigrationInFlight(Guid instance, string token)
-        => _bmkMigrationInFlight is { } live && live.Instance == instance && live.Token == token;
+        => _bmkMigrationInFlight is { } live && live.InstanceId == instance && live.Token == token;
 
     internal BookmarkIdentityState BookmarkIdentityOf(CadPartSetTemplateInstance instance)
         => instance.TemplateId != "decor.bookmark"
@@ -214,8 +214,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
             return;
         }
         if (!edit.CanUseCurrentResult) await RebuildBookmarkAsync();
-        if (edit != _bmkEdit || _bmkAwait is not { } awaited || edit.Candidate != awaited.Candidate) return;
-        await ConfirmBookmarkMigrationAsync("edit", awaited.BuildParams);
+        if (edit != _bmkEdit || _bmkAwait is not { } awaited || edit.Candidate != awaited.Committed) return;
+        await ConfirmBookmarkMigrationAsync("edit", awaited.Values);
     }
 
     private static IReadOnlyList<double>? BookmarkSavedSize(CadPartSetTemplateInstance instance, string role)

@@ -360,7 +360,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             return;
         // This throws if the edit has no usable current result, even when a candidate and ticket
         // exist.
-        var result = _tbrEdit.RequireCurrentResult();
+        var result = _tbrEdit.RequireCurrentResult(false);
         CommitToothbrushRack(result, _tbrCandidate, _tbrTicket, null);
         _tbrPanel!.IsApplied = true;
         _tbrEdit.EndEdit();

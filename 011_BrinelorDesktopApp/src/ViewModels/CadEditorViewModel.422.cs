@@ -338,9 +338,9 @@ public sealed partial class CadEditorViewModel : ObservableObject
         {
             cause = CadTexts.Format("Template.Host.OutputBlock.FailureFull",
                 CadTexts.Format("Template.Host.OutputBlock.FieldCause",
-                    TemplateFieldPlace(_tbrPanel, failure.field),
-                    TemplateTrimSentence(failure.cause())));
-            canLocate = failure.field is not null;
+                    TemplateFieldPlace(_tbrPanel, failure.Title),
+                    TemplateTrimSentence(failure.Detail())));
+            canLocate = failure.Title is not null;
         }
         else
         {
@@ -359,7 +359,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         var role = _tbrItemIds.FirstOrDefault(pair => pair.Value == itemId).Key;
         if (role is not null) FocusToothbrushRackRole(role);
         var field = edit.DraftErrors.Keys.FirstOrDefault()
-            ?? (edit.State == TemplateEditState.Invalid ? _tbrFailure?.field : null);
+            ?? (edit.State == TemplateEditState.Invalid ? _tbrFailure?.Title : null);
         if (field is not null) ToothbrushRackLocate(field);
         return true;
     }
@@ -461,8 +461,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             CadTexts["Template.Host.PendingTitle.ToothbrushRack"],
             CadTexts["ToothbrushRack.Host.SwitchBody"],
             continueKey, CadTexts["Template.Host.ContinueFix"],
-            [(discardKey, CadTexts["Template.Host.DiscardSwitch"], "danger")],
-            allowCancel: true);
+            [(discardKey, CadTexts["Template.Host.DiscardSwitch"], "danger")]);
         if (answer != discardKey) return;
         CloseToothbrushRack();
         // Target items may have been removed while the dialog was open. In that case clear the
@@ -495,8 +494,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         var answer = await DeskPlateDialog.AskAsync(
             CadTexts["Template.Host.PendingTitle.ToothbrushRack"], body,
             continueKey, CadTexts["Template.Host.ContinueFix"],
-            [(discardKey, CadTexts.Format("Template.Host.DiscardAnd", target), "danger")],
-            allowCancel: true);
+            [(discardKey, CadTexts.Format("Template.Host.DiscardAnd", target), "danger")]);
         // The edit changed while the dialog was open. Report success only if it has since been
         // closed.
         if (!ReferenceEquals(edit, _tbrEdit)) return _tbrEdit is null;

@@ -64,7 +64,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         var lead = Math.Clamp(Math.Max(envelope.Size[0], Math.Max(envelope.Size[1], envelope.Size[2])) * Stencil2DBridgeWidthStep, 5, 10);
         string groupTitle;
 
-        var printMesh = displayedOutputs.FirstOrDefault(o => string.Equals(o.RoleId, role, StringComparison.Ordinal))?.Mesh;
+        var printMesh = displayedOutputs.FirstOrDefault(o => string.Equals(o.Role, role, StringComparison.Ordinal))?.Mesh;
         // In print view the extents come from the printed part's own mesh vertices rather than the
         // family's envelope, and the three axes are measured from the mesh's minimum corner.
         if (viewMode == "print" && printMesh is { Vertices.Length: > 0 })

@@ -63,7 +63,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         suiteActions.Add(new(CadTexts["ToothbrushRack.Card.DeleteSuite"], CanModifyFormalDocument ? new AsyncRelayCommand(() => RunToothbrushRackActionAsync("delete", instance, item.Id)) : null, "Design.ToothbrushRack.Card.Delete", "danger"));
         // Member chips only select their item when the set is a pair. The chip for the item this
         // card is showing is marked current.
-        return new DeskPlateItemCardViewModel { Title = CadTexts.Format("ToothbrushRack.Card.Title", instance.SuiteName), Lines = lines, Members = [.. instance.Outputs.Select(o => new DeskPlateChip(ToothbrushRackRoleName(o.Role), "v" + (o.Revision ?? 1), "Design.ToothbrushRack.Card.Member." + o.Role, pair ? new RelayCommand(() => { SelectDesignItems(o.ItemId); RefreshObjectTree(); SchedulePreviewRefresh(true); RefreshDeskPlateItemCard(); }) : null, o.ItemId == item.Id))], Notices = notices, PrimaryActions = actions, SuiteActions = suiteActions };
+        return new DeskPlateItemCardViewModel { Title = CadTexts.Format("ToothbrushRack.Card.Title", instance.SuiteName), Lines = lines, Members = [.. instance.Outputs.Select(o => new DeskPlateChip(ToothbrushRackRoleName(o.Role), "v" + (o.Revision ?? 1), "Design.ToothbrushRack.Card.Member." + o.Role, pair ? new RelayCommand(() => { SelectDesignItems([o.ItemId]); RefreshObjectTree(); SchedulePreviewRefresh(true); RefreshDeskPlateItemCard(); }) : null, o.ItemId == item.Id))], Notices = notices, PrimaryActions = actions, SuiteActions = suiteActions };
     }
 
     // 履约前必经门（规范 1.3.5）：尊重未提交编辑，不沉默改变——复制/删除/分离与导出须循此门
@@ -74,7 +74,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // set, or when it can already be output; the action then proceeds without asking.
         if (edit is null || edit.InstanceId != instanceId || edit.CanOutput) return true;
         var choice = await DeskPlateDialog.AskAsync(CadTexts["ToothbrushRack.Card.NotReadyTitle"], CadTexts.Format("ToothbrushRack.Card.NotReadyBody", action), "continue", CadTexts["Nameplate.Ui.HistoryDraft.Continue"],
-            ("revert", edit.Committed is null ? CadTexts["Template.Host.DiscardPreview"] : CadTexts.Format("DoorSign.Card.RevertAndContinue", edit.Committed.ResultVersion), "danger"));
+            [("revert", edit.Committed is null ? CadTexts["Template.Host.DiscardPreview"] : CadTexts.Format("DoorSign.Card.RevertAndContinue", edit.Committed.ResultVersion), "danger")]);
         if (choice != "revert") return false;
         // With no committed result there is nothing to revert to, so the edit is closed and the
         // action is still cancelled; the user has to start it again.
@@ -101,7 +101,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     var copy = await _session.CopyPartSetAsync(instance.InstanceId, _session.NextPartSetName(CadTexts["Template.DefaultName.ToothbrushRack"]));
                     // Selects the copy's first output; CopyPartSetAsync is relied on to return at
                     // least one.
-                    SelectDesignItems(copy.Outputs[0].ItemId);
+                    SelectDesignItems([copy.Outputs[0].ItemId]);
                     SetCadDisplayStatus(DesktopDisplayMessage.Resource("ToothbrushRack.Host.Copied", copy.SuiteName), false);
                     break;
                 }
@@ -114,7 +114,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 }
                 case "detach":
                 {
-                    var choice = await DeskPlateDialog.AskAsync(CadTexts["DeskPlate.Card.DetachTitle"], CadTexts.Format("ToothbrushRack.Card.DetachBody", instance.SuiteName), "detach", CadTexts["Template.Card.DetachConfirm"]);
+                    var choice = await DeskPlateDialog.AskAsync(CadTexts["DeskPlate.Card.DetachTitle"], CadTexts.Format("ToothbrushRack.Card.DetachBody", instance.SuiteName), "detach", CadTexts["Template.Card.DetachConfirm"], []);
                     if (choice != "detach") return;
                     // Close an open edit of this set before detaching or deleting, so the edit
                     // session does not keep pointing at a set that no longer exists.
@@ -125,7 +125,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 }
                 case "delete":
                 {
-                    var choice = await DeskPlateDialog.AskAsync(CadTexts["ToothbrushRack.Card.DeleteTitle"], CadTexts.Format("ToothbrushRack.Card.DeleteBody", instance.SuiteName), "suite", CadTexts["ToothbrushRack.Card.DeleteSuite"]);
+                    var choice = await DeskPlateDialog.AskAsync(CadTexts["ToothbrushRack.Card.DeleteTitle"], CadTexts.Format("ToothbrushRack.Card.DeleteBody", instance.SuiteName), "suite", CadTexts["ToothbrushRack.Card.DeleteSuite"], []);
                     if (choice != "suite") return;
                     if (_tbrEdit?.InstanceId == instance.InstanceId) CloseToothbrushRack();
                     await _session.DeletePartSetAsync(instance.InstanceId);
@@ -162,9 +162,9 @@ public sealed partial class CadEditorViewModel : ObservableObject
             if (!await EnsureToothbrushRackReadyAsync(suite.InstanceId, CadTexts["ToothbrushRack.Card.Action.Delete"])) return true;
             var roleName = ToothbrushRackRoleName(suite.Outputs.First(o => itemIds.Contains(o.ItemId)).Role);
             var choice = whole
-                ? await DeskPlateDialog.AskAsync(CadTexts["ToothbrushRack.Card.DeleteTitle"], CadTexts.Format("ToothbrushRack.Card.DeleteBody", suite.SuiteName), "suite", CadTexts["ToothbrushRack.Card.DeleteSuite"])
+                ? await DeskPlateDialog.AskAsync(CadTexts["ToothbrushRack.Card.DeleteTitle"], CadTexts.Format("ToothbrushRack.Card.DeleteBody", suite.SuiteName), "suite", CadTexts["ToothbrushRack.Card.DeleteSuite"], [])
                 : await DeskPlateDialog.AskAsync(CadTexts["ToothbrushRack.Card.DeleteMemberTitle"], CadTexts.Format("ToothbrushRack.Card.DeleteMemberBody", suite.SuiteName, roleName), "keep", CadTexts["DeskPlate.Card.Keep"],
-                    ("suite", CadTexts["ToothbrushRack.Card.DeleteSuite"], "danger"), ("detach", CadTexts["ToothbrushRack.Card.DetachEllipsis"], "soft"));
+                    [("suite", CadTexts["ToothbrushRack.Card.DeleteSuite"], "danger"), ("detach", CadTexts["ToothbrushRack.Card.DetachEllipsis"], "soft")]);
             try
             {
                 if (choice == "suite")

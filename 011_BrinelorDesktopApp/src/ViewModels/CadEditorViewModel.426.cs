@@ -289,7 +289,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // must come from building the geometry.
         if (model is not null && !pending && model.IsValid && edit.State == TemplateEditState.Invalid && _tbrFailure is { } failure)
         {
-            notices.Add(new(Brinelor.Desktop.App.Controls.PpNoticeKind.Danger, CadTexts.Format("Template.Host.OutputBlock.FieldCause", ToothbrushRackFieldPlace(vm, failure.Key, values), failure.Reason()), "Design.ToothbrushRack.Issue.Geometry"));
+            notices.Add(new(Brinelor.Desktop.App.Controls.PpNoticeKind.Danger, CadTexts.Format("Template.Host.OutputBlock.FieldCause", ToothbrushRackFieldPlace(vm, failure.Title, values), failure.Detail()), "Design.ToothbrushRack.Issue.Geometry"));
         }
         var tips = model is not null && !pending
             ? model.Notes.Where(n => n.Level == "warn").DistinctBy(n => n.Code + "|" + n.Message)

@@ -63,9 +63,9 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // A pending rebuild is shown as the "new" side only for the draft it was built from.
         // Otherwise the new fingerprints and sizes show as "after build".
         var newResult = draft is not null && awaitSnapshot is { } awaiting
-            && BookmarkParameterResolver.Canonical(awaiting.Inputs, null)
+            && BookmarkParameterResolver.Canonical(awaiting.Values, null)
                 == BookmarkParameterResolver.Canonical(draft, null)
-            ? awaiting.Result : null;
+            ? awaiting.Committed : null;
         var roles = BookmarkParameterResolver.Members(draft ?? committedInstance.Parameters);
         var inputsChanged = draft is not null && !BookmarkSameInput(draft, committedInstance);
         var versionPlan = BookmarkParameterResolver.VersionPlan(
@@ -121,8 +121,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
         lines.Add(new DeskPlateLine(BmkT("Design.Bookmark.Identity.Confirm.Versions"),
             BmkF("Design.Bookmark.Identity.Confirm.VersionsValue", versionPlan.InstanceFrom, versionPlan.InstanceTo,
                 string.Join(BmkT("Design.Bookmark.Arg.ReadingSeparator"), versionPlan.Members.Select(p =>
-                    BmkF(p.Value.identityCreated ? "Design.Bookmark.Identity.Confirm.MemberIdentity" : "Design.Bookmark.Identity.Confirm.MemberVersion",
-                        BookmarkRoleName(p.Key), p.Value.from, p.Value.to)))),
+                    BmkF(p.Value.Confirmed ? "Design.Bookmark.Identity.Confirm.MemberIdentity" : "Design.Bookmark.Identity.Confirm.MemberVersion",
+                        BookmarkRoleName(p.Key), p.Value.From, p.Value.To)))),
             AutomationId: "Design.Bookmark.Identity.Confirm.Versions"));
         lines.Add(new DeskPlateLine(BmkT("Design.Bookmark.Identity.Confirm.Records"),
             BmkT("Design.Bookmark.Identity.Confirm.RecordsValue"),

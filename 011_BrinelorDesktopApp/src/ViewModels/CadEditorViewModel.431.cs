@@ -276,7 +276,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                         if (_tcapBusy) return;
                         ApplyTubeCapValues(change.Draft, ref updates);
                         var firstIssues = string.Join(CadTexts["TubeCap.Arg.ClauseSeparator"],
-                            change.FirstIssues.Select(i => TubeCapIssueHead(i)));
+                            change.FirstIssues.Select(i => TubeCapIssueHead(i.Code, i.Message)));
                         // The note is built lazily from captured values; firstIssues is already
                         // joined above. For example, with no first issues it shows the "Done"
                         // text; otherwise it shows the "DoneDraft" text with the joined issue
@@ -435,6 +435,18 @@ public sealed partial class CadEditorViewModel : ObservableObject
             foreach (var (key, value) in next)
                 if (!values.TryGetValue(key, out var current) || !Equals(current, value))
                     pending[key] = value;
+        }
+
+        // A rejected switch never goes through: the message shows while the edit is current, and
+        // the field is restored once this step has registered and the edit is still current.
+        async Task RejectTubeCapSwitchAsync(TubeCapBasisChange change)
+        {
+            if (!IsTubeCapEditStale(edit, vm, generation))
+                await AskTubeCapAsync(CadTexts["TubeCap.Basis.RejectTitle"], TubeCapBasisText(change),
+                    "keep", CadTexts["TubeCap.Basis.Keep"], []);
+            if (!await WaitTubeCapEarlierAsync(earlier)) return;
+            if (!IsTubeCapEditStale(edit, vm, generation))
+                await RestoreTubeCapFieldAsync(field, before);
         }
     }
 

@@ -253,7 +253,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // confirmation.
         if (!model.IsValid) lines.Add(new(CadTexts["TubeCap.TrialCard.ApplyIssues"], TubeCapIssueText(model.Issues[0].Code, model.Issues[0].Message), "Design.TubeCap.Apply.Issues"));
         var answer = await AskTubeCapAsync(CadTexts["TubeCap.TrialCard.ApplyTitle"], CadTexts.Format("TubeCap.TrialCard.ApplyBody", _tcapName),
-            "apply", CadTexts["TubeCap.TrialCard.ApplyConfirm"], exportMode: true, lines: lines);
+            "apply", CadTexts["TubeCap.TrialCard.ApplyConfirm"], [], lines);
         if (answer != "apply" || edit != _tcapEdit) return;
         // The dialog awaits user input, so the fields may have been edited meanwhile; applying
         // "next" over them would silently discard those edits, so any difference from the snapshot

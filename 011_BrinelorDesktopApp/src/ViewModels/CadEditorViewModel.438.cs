@@ -293,9 +293,9 @@ public sealed partial class CadEditorViewModel
             // The counts group samples by state, where "ok" means the tube has started, "maybe"
             // means it may have started, and "hit" means it has ended. Samples in any other state
             // fall into none of the three counts.
-            var tubeStart = path.Series.Count(s => s.State == "ok");
-            var mayStart = path.Series.Count(s => s.State == "maybe");
-            var endCount = path.Series.Count(s => s.State == "hit");
+            var tubeStart = path.Series.Count(s => s.Phase == "ok");
+            var mayStart = path.Series.Count(s => s.Phase == "maybe");
+            var endCount = path.Series.Count(s => s.Phase == "hit");
             var pathLines = new List<DeskPlateLine>
             {
                 new(CadTexts["TubeCap.Path.Order"], CadTexts["TubeCap.Path.OrderValue"], "Design.TubeCap.Path.Order"),

@@ -10,6 +10,10 @@ public sealed partial class CadEditorViewModel : ObservableObject
 {
     private sealed partial class RingPointsScope
     {
+        public double x;
+        public double y;
+        public double r;
+        public (double, double, double) d;
         /// <summary>
         /// Builds a ring of 24 points spaced 15 degrees apart (PI / 12), for example point 6 lies
         /// at angle 90 degrees, offset by the d tuple on all three axes.

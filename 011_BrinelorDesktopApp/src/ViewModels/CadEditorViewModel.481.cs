@@ -449,8 +449,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 IsSolid = id != "border",
                 IsWide = settingsField.IsWideChoice,
                 LabelPresentation = option.ResolveLabel,
-                DescriptionPresentation = option.Description,
-                Description = option.Description(),
+                DescriptionPresentation = option.ChoiceDescription,
+                Description = option.ChoiceDescription(),
             };
         }
     }
@@ -481,7 +481,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
 
         internal bool MatchesChoice(TemplateParameterChoice choice) => choice.Value == value;
 
-        internal string Description() => fieldScope.owner.CadTexts[fieldScope.id == "border"
+        internal string ChoiceDescription() => fieldScope.owner.CadTexts[fieldScope.id == "border"
             ? value switch
             {
                 "none" => "Template.Border.Description.NoneSpace",

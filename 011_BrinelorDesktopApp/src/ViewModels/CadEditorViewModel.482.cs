@@ -38,9 +38,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
         public bool structural;
         public string hold = null!;
 
-        internal bool ajyb() =>
-            !ReferenceEquals(edit, ajya._tcapEdit) || !ReferenceEquals(vm, ajya._tcapPanel) || generation != ajya._tcapQueueGeneration;
-
         /// <summary>
         /// Copy of the live values with this field put back to its value before the edit. The copy
         /// is ordinal-keyed, and if the field had no prior value the live value is kept.
@@ -53,117 +50,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 return prior;
             }
 
-        /// <summary>
-        /// True only when the field has both a before and a live value and they differ. A field
-        /// missing from either side counts as unchanged.
-        /// </summary>
-        internal bool FieldChanged() {
-                return before.TryGetValue(@field, out TemplateParameterValue was)
-                          && values.TryGetValue(@field, out TemplateParameterValue live)
-                          && !Equals(was, live);
-            }
-
-        /// <summary>
-        /// Adds to the pending updates only keys that are new or whose value differs from the live
-        /// one, so equal values cause no rebuild. Later calls overwrite earlier entries for the
-        /// same key.
-        /// </summary>
-        internal void CollectUpdates(IReadOnlyDictionary<string, TemplateParameterValue> next, Dictionary<string, TemplateParameterValue> updates) {
-                foreach (var (key, value) in next)
-                    if (!values.TryGetValue(key, out var current) || !Equals(current, value))
-                        updates[key] = value;
-            }
-
-        /// <summary>
-        /// Commits this step at most once: after the first success, later calls return true at
-        /// once. A queued step first waits for the earlier commit and the earlier task. After each
-        /// wait it rechecks ajyb and returns false when that reports true, leaving the step
-        /// unregistered.
-        /// </summary>
-        internal async Task<bool> ajyc()
-        {
-            if (registered) return true;
-            if (queued)
-            {
-                if (priorCommit != null)
-                {
-                    // The field is cleared before the await, so a second call does not wait on the
-                    // same commit again.
-                    var prior = priorCommit;
-                    priorCommit = null;
-                    await prior;
-                    if (ajyb()) return false;
-                }
-                if (earlier != null && !earlier.IsCompleted)
-                {
-                    var waiting = earlier;
-                    earlier = null;
-                    await waiting;
-                    if (ajyb()) return false;
-                }
-                var merged = ajya.TubeCapValues();
-                // Layers every queued step from the newest down to this one over the current
-                // values. The loop runs in reverse, so where two steps set the same key, this
-                // step's value ends up winning. With no match, index -1 is clamped to 0 and all
-                // queued steps are merged.
-                int index = ajya._tcapQueuedSteps.FindIndex(s => s.Item1 == token);
-                for (int i = ajya._tcapQueuedSteps.Count - 1; i >= Math.Max(index, 0); i--)
-                    foreach (var (key, value) in ajya._tcapQueuedSteps[i].Item3)
-                        merged[key] = value;
-                // A single-field step that is no longer queued falls back to the committed
-                // before-value, so the rebuild does not keep a newer draft value for it.
-                if (index < 0 && !CadEditorViewModel.IsTubeCapMultiField(@field) && before.TryGetValue(@field, out var committed))
-                    merged[@field] = committed;
-                // Multi-field steps that are no longer queued skip the rebuild. Other steps
-                // rebuild only when NeedsTubeCapPriorCommit asks for it.
-                if ((index >= 0 || !CadEditorViewModel.IsTubeCapMultiField(@field)) && CadEditorViewModel.NeedsTubeCapPriorCommit(edit, merged))
-                {
-                    await ajya.RebuildTubeCapAsync(merged);
-                    if (ajyb()) return false;
-                }
-                // Refreshes values after any rebuild, so later FieldChanged and CollectUpdates
-                // calls compare against what is now live.
-                values = ajya.TubeCapValues();
-            }
-            registered = true;
-            // The draft is cleared and resolved before the step is released. A structural step
-            // also ends the edit, and its flag is recorded so the next step can see it.
-            edit.ChangeDraft(draftField!, null);
-            edit.ResolveDraft(draftField!);
-            if (structural)
-                edit.EndEdit();
-            ajya._tcapLastStepStructural = structural;
-            edit.ReleaseStep(hold);
-            return true;
-        }
-
-        /// <summary>
-        /// Always returns false, so the basis change never goes through. The message is shown only
-        /// while ajyb is false. The field is restored only if the commit succeeded and ajyb is
-        /// still false.
-        /// </summary>
-        internal async Task<bool> RejectBasisChangeAsync(TubeCapBasisChange change)
-        {
-            if (!ajyb())
-                await ajya.AskTubeCapAsync(
-                    ajya.CadTexts["TubeCap.Basis.RejectTitle"], ajya.TubeCapBasisText(change),
-                    "keep", ajya.CadTexts["TubeCap.Basis.Keep"], Array.Empty<(string, string, string)>());
-            if (!await ajyc()) return false;
-            if (!ajyb())
-                await ajya.RestoreTubeCapFieldAsync(@field, before);
-            return false;
-        }
-
-        internal string IssueHead(TemplateValidationIssue i) {
-                return ajya.TubeCapIssueHead(i.Code, i.Message);
-            }
-
-        /// <summary>
-        /// Steps are matched by reference equality on the token object.
-        /// </summary>
-        internal bool IsOwnStep((object, string, IReadOnlyDictionary<string, TemplateParameterValue>, IReadOnlyDictionary<string, TemplateParameterValue>) s) {
-                return s.Item1 == token;
-            }
     }
     private sealed class StyleSwitchClosure
     {

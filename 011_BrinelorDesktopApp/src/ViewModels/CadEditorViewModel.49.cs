@@ -205,7 +205,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             var relief = new List<DeskPlateLine>
             {
                 new(BmkT("Design.Bookmark.Relief.Polarity"),
-                    this.BookmarkChoiceName("k.pol", BookmarkParameterResolver.Polarity(values)),
+                    BookmarkChoiceName("k.pol", BookmarkParameterResolver.Polarity(values)),
                     "Design.Bookmark.Relief.Polarity"),
             };
             // The residual floor line applies only to negative polarity. Positive polarity shows
@@ -245,7 +245,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     continue;
                 }
 
-                var detail = this.BookmarkStatusDetail(referenceStatus, lead);
+                var detail = BookmarkStatusDetail(referenceStatus, lead);
                 // Only the target layer gets cover text appended, and only when it has a top
                 // surface and the cover text is not empty.
                 if (lead == "tgt"
@@ -256,11 +256,11 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     if (!string.IsNullOrEmpty(coverText))
                     {
                         detail = BmkF("Design.Bookmark.Ref.TargetCover", detail,
-                            this.BookmarkArgumentText(coverText));
+                            BookmarkArgumentText(coverText));
                     }
                 }
 
-                reference.Add(new(this.BookmarkLayerName(lead), detail,
+                reference.Add(new(BookmarkLayerName(lead), detail,
                     "Design.Bookmark.Ref." + lead)
                 {
                     WrapLabel = true,
@@ -284,15 +284,15 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 // BookmarkCurrentProgress is taken as a percentage and scaled to the 0 to 1 range
                 // the path lookup expects, so 50 becomes 0.5.
                 reference.Add(new(BmkT("Design.Bookmark.Ref.Now"),
-                    this.BookmarkArgumentText(
+                    BookmarkArgumentText(
                         source.PathAtText(this.BookmarkCurrentProgress / 100.0)),
                     "Design.Bookmark.Ref.Now"));
             }
 
             if (referenceStatus.Has("path"))
             {
-                reference.Add(new(this.BookmarkLayerName("path"),
-                    this.BookmarkStatusDetail(referenceStatus, "path"),
+                reference.Add(new(BookmarkLayerName("path"),
+                    BookmarkStatusDetail(referenceStatus, "path"),
                     "Design.Bookmark.Ref.path")
                 {
                     WrapLabel = true,
@@ -301,8 +301,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
 
             if (referenceStatus.Has("real"))
             {
-                reference.Add(new(this.BookmarkLayerName("real"),
-                    this.BookmarkStatusDetail(referenceStatus, "real"),
+                reference.Add(new(BookmarkLayerName("real"),
+                    BookmarkStatusDetail(referenceStatus, "real"),
                     "Design.Bookmark.Ref.real")
                 {
                     WrapLabel = true,
@@ -399,8 +399,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
             foreach (var advice in BookmarkOutput.Advice(source))
             {
                 poses.Add(new(
-                    (advice.Recommended ? "★ " : "") + this.BookmarkPoseName(advice.Pose),
-                    this.BookmarkArgumentText(BookmarkOutput.AdviceRow(advice)),
+                    (advice.Recommended ? "★ " : "") + BookmarkPoseName(advice.Pose),
+                    BookmarkArgumentText(BookmarkOutput.AdviceRow(advice)),
                     "Design.Bookmark.Pose.Advice." + advice.Pose));
             }
 
@@ -416,7 +416,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                         BookmarkParameterResolver.N(values, "out.rot"))
                     ? "Design.Bookmark.Pose.EnvelopeFits"
                     : "Design.Bookmark.Pose.EnvelopeOut",
-                    this.BmkT3(env), device.Id),
+                    BmkT3(env), device.Id),
                 "Design.Bookmark.Pose.Envelope"));
         }
 
@@ -425,7 +425,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             poses,
             [
                 new DeskPlateNotice(PpNoticeKind.Info,
-                    this.BookmarkArgumentText(
+                    BookmarkArgumentText(
                         BookmarkStatusText.T("bmo.note")),
                     "Design.Bookmark.Pose.Rule"),
                 .. currentNotices,
@@ -437,16 +437,16 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // Evidence can be absent per kind. The state line is then omitted, but the record
             // lines and actions still appear.
             var ev2 = source?.Evidence.GetValueOrDefault(k);
-            var state = this.ChoiceText(values, k + ".st");
+            var state = ChoiceText(values, k + ".st");
             var lines = new List<DeskPlateLine>();
             if (ev2 is not null)
             {
                 lines.Add(new(BmkT("Design.Bookmark.Record.State"),
-                    this.BookmarkEvidenceText(ev2, true),
+                    BookmarkEvidenceText(ev2, true),
                     "Design.Bookmark.Record." + k + ".State"));
             }
 
-            lines.AddRange(this.BookmarkRecordLines(values, k));
+            lines.AddRange(BookmarkRecordLines(values, k));
             var recordBlock = BmkReadout(
                 k + "-record",
                 lines,

@@ -30,6 +30,11 @@ public sealed partial class CadEditorViewModel : ObservableObject
 {
     private sealed partial class dzq
     {
+        public CadEditorViewModel aocd = null!;
+        public long serial;
+        public string name = null!;
+        public string role = null!;
+        public string coreRole = null!;
         internal void ReportStage(string stage)
         {
             // A stage report is applied only while the running import still carries this scope's

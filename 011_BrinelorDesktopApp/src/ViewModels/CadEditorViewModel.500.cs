@@ -41,9 +41,9 @@ public sealed partial class CadEditorViewModel : ObservableObject {
         // otherwise the dialog shows after-build placeholders rather than values from other
         // parameters.
         var newResult = draft is not null && _ccsAwait is { } awaited
-            && CookieCutterParameterResolver.Canonical(awaited.Deltas, null)
+            && CookieCutterParameterResolver.Canonical(awaited.Draft, null)
                 == CookieCutterParameterResolver.Canonical(draft, null)
-            ? awaited.Result : null;
+            ? awaited.Candidate : null;
         var roles = CookieCutterTemplateDefinition.MembersOf(
             CookieCutterParameterResolver.Structure(draft ?? committed.Parameters));
         // True when a draft exists and differs from the committed input, which is how VersionPlan
@@ -195,8 +195,8 @@ public sealed partial class CadEditorViewModel : ObservableObject {
             return false;
         }
         var newResult = draft is not null && _ffgAwait is { } awaited
-            && FlowerFrogSameValues(awaited.Deltas, draft)
-            ? awaited.Result : null;
+            && FlowerFrogSameValues(awaited.Draft, draft)
+            ? awaited.Candidate : null;
         var style = FlowerFrogParameterResolver.Style(draft ?? committed.Parameters);
         var roles = FlowerFrogTemplateDefinition.Members(style);
         // Same meaning as in the cookie-cutter path: true only when a draft differs from the

@@ -42,8 +42,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // the draft is new only when the panel holds different values.
         var newResult = draft is not null
             && _pfrAwait is { } wait
-            && PictureFrameSameValues(wait.Data, draft)
-            ? wait.Result
+            && PictureFrameSameValues(wait.Typed, draft)
+            ? wait.Instance
             : null;
         var style = PictureFrameParameterResolver.Style(draft ?? committed.Parameters);
         var members = PictureFrameTemplateDefinition.Members(style);
@@ -104,8 +104,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 string.Join(CadTexts["PictureFrame.Arg.ReadingSeparator"], plan.Members.Select(kv =>
                     CadTexts.Format("PictureFrame.Identity.Confirm.VersionEntry",
                         PictureFrameRoleName(kv.Key, style),
-                        kv.Value.Old > 0 ? kv.Value.Old.ToString() : CadTexts["PictureFrame.Identity.Confirm.VersionNew"],
-                        kv.Value.New,
+                        kv.Value.TagFrom > 0 ? kv.Value.TagFrom.ToString() : CadTexts["PictureFrame.Identity.Confirm.VersionNew"],
+                        kv.Value.TagTo,
                         CadTexts[kv.Value.Changes ? "PictureFrame.Identity.Confirm.VersionChanges" : "PictureFrame.Identity.Confirm.VersionSame"])))),
             "Design.PictureFrame.Identity.Confirm.Versions"));
         lines.Add(new DeskPlateLine(CadTexts["PictureFrame.Identity.Confirm.Records"], CadTexts["PictureFrame.Identity.Confirm.RecordsValue"], "Design.PictureFrame.Identity.Confirm.Records"));

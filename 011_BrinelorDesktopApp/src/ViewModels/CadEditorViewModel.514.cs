@@ -40,7 +40,7 @@ public sealed partial class CadEditorViewModel
         // Hits whose phase is at or before the current install progress are marked; the small
         // tolerance keeps a hit exactly at the current step from being dropped by rounding.
         var sweepHits = installPose != null && model.Install != null
-            ? model.Install.Hits.Where(h => h.Phase <= installProgress + 0.0001).Select(h => h.Who).ToHashSet()
+            ? model.Install.Hits.Where(h => h.Progress <= installProgress + 0.0001).Select(h => h.Mover).ToHashSet()
             : new HashSet<string>();
         var clamp = model.Clamp;
         if (clamp != null)
@@ -144,8 +144,8 @@ public sealed partial class CadEditorViewModel
         // Pick and install test the moved headphone along its path; rest view reuses the
         // precomputed rest hits.
         var hits = viewMode is "pick" or "install"
-            ? model.Collide(headphone, "path").Select(h => h.Who).ToHashSet()
-            : model.RestHits.Select(h => h.Who).ToHashSet();
+            ? model.Collide(headphone, "path").Select(h => h.Part).ToHashSet()
+            : model.RestHits.Select(h => h.Part).ToHashSet();
         var bandLine = headphone.BandLine;
         if (bandLine != null && bandLine.Count > 1)
         {

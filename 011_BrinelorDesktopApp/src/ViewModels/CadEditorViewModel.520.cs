@@ -255,7 +255,7 @@ public sealed partial class CadEditorViewModel
                                 ?? (ex as PartSetBlockedException)?.Code
                         }
                     },
-                    replaceIssueList: true);
+                    true);
                 vm.SetLocalizedStatus(() => BagClipErrorText(ex));
             }
         }

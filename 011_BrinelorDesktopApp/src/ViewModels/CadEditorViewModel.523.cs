@@ -257,7 +257,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 new TemplateGenerationIssueReport(field, exception.Message,
                     corrections.FirstOrDefault(), BushingFailureKey)
                 { Code = (exception as BushingGenerationException)?.Code ?? (exception as PartSetBlockedException)?.Code, PresentationMessage = (exception as TemplateHostFailureException)?.Presentation }
-            }, blockCreate: true);
+            }, true);
             // 부품 세트 차단을 값 검증 실패로 번역해 필드를 짚으면 붉은 줄과 배지가 사유와 어긋나고, 없는 필드는 '확인할 값 없음'이 된다.
             var keptVersion = edit.Committed?.ResultVersion;
             // Blocked part sets and failures without a field show one overall reason rather than a

@@ -297,7 +297,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                                 .PartSetBlockedException)?.Code,
                     }
                 ],
-                    replaceExisting: true);
+                    true);
                 // Null when nothing was ever committed. The status then reports the unchanged
                 // version without a number.
                 var kept = edit.Committed?.ResultVersion;

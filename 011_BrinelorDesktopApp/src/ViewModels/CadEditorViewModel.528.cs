@@ -259,7 +259,7 @@ public sealed partial class CadEditorViewModel
                 new TemplateGenerationIssueReport(field, exception.Message, corrections.FirstOrDefault(),
                     "Template.Host.MeshFailed.DeviceStand") { PresentationMessage = (exception as TemplateHostFailureException)?.Presentation,
                     Code = (exception as DeviceStandGenerationException)?.Code ?? (exception as PartSetBlockedException)?.Code }
-            }, clearOthers: true);
+            }, true);
             // A failed member leaves the prior wholly applied when every member rode on it; a failed same-instance member
             // keeps its predecessor mesh, and the title says exactly that.
             var keptVersion = edit.Committed?.ResultVersion;

@@ -180,8 +180,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 MigrationHow = previous is null ? null : migration,
                 Device = device,
                 TextOutlines = text?.Outlines,
-                PatternSources = storage.PatternSources,
-                ImageSources = storage.ImageSources,
+                PatternSources = storage.Sources,
+                ImageSources = storage.Images,
                 Kernel = unionKey,
                 Result = evaluation,
                 MigrationAt = migration is null ? null
@@ -292,7 +292,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 {
                     PresentationMessage = (ex as TemplateHostFailureException)?.Presentation,
                     Code = (ex as HandStampGenerationException)?.Code ?? (ex as PartSetBlockedException)?.Code
-                } }, replaceExisting: true);
+                } }, true);
                 var keptVersion = editor.Committed?.ResultVersion;
                 var wholeReason = ex is PartSetBlockedException || field is null;
                 // The status text is built by a delegate so it follows a language change; it tells
@@ -304,7 +304,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     : CadTexts.Format(HandStampTemplateDefinition.GenFailedField, keptVersion, FieldLabel(field!)));
                 // The switch-away note belongs to this input; when its generation fails the
                 // edits are still in the draft, so the note is repeated.
-                if (_hstSwitchDraftNote is { } draftNote && draftNote.Token == CadTemplateInstance.Hash(values))
+                if (_hstSwitchDraftNote is { } draftNote && draftNote.Hash == CadTemplateInstance.Hash(values))
                     panel.AppendLocalizedStatus(draftNote.Note);
             }
         }

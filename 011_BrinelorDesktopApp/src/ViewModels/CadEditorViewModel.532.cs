@@ -203,7 +203,7 @@ public sealed partial class CadEditorViewModel : ObservableObject {
 				PresentationMessage = (exception as TemplateHostFailureException)?.Presentation,
 				Code = (exception as HeadphoneStandGenerationException)?.Code
 					?? (exception as PartSetBlockedException)?.Code,
-			}], affectsProjectValidity: true);
+			}], true);
 			int? keptVersion = edit.Committed?.ResultVersion;
 			bool wholeReason = exception is PartSetBlockedException || field == null;
 			vm.SetLocalizedStatus(() => TemplateHostStrings.GenerationFailed(

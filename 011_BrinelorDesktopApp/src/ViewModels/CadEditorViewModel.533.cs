@@ -316,8 +316,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
                         HolidayPendantParameterLabel(field!)));
                 // The draft note is added only if it was made for exactly these input values.
                 if (_hpdSwitchDraftNote is { } draftNote
-                    && draftNote.Fingerprint == CadTemplateInstance.Hash(values))
-                    vm.AppendLocalizedStatus(draftNote.Separator);
+                    && draftNote.Hash == CadTemplateInstance.Hash(values))
+                    vm.AppendLocalizedStatus(draftNote.Note);
             }
         }
         finally

@@ -45,7 +45,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private async Task RebuildLiddedBoxAsync(
         IReadOnlyDictionary<string, TemplateParameterValue>? input = null)
     {
-        CadEditorLiddedBoxPanelViewModel? vm = _lidPanel;
+        TemplateSettingsViewModel? vm = _lidPanel;
         TemplateEditSession<CadPartSetTemplateInstance>? session = _lidEdit;
         if (vm is null || session is null || session.DraftErrors.Count > 0
             || _lidConfirming) return;

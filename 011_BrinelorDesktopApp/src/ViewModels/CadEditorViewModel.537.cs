@@ -291,7 +291,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 // The switch-draft note is appended only when it was recorded for this same input
                 // hash.
                 if (_pcoSwitchDraftNote is { } drafted && drafted.input == CadTemplateInstance.Hash(values))
-                    vm.AppendLocalizedStatus(drafted.text);
+                    vm.AppendLocalizedStatus(drafted.Text);
             }
         }
         finally

@@ -220,7 +220,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 "Template.Host.MeshFailed.PlantClip")
             { PresentationMessage = (exception as TemplateHostFailureException)?.Presentation,
               Code = (exception as PlantClipGenerationException)?.Code
-                ?? (exception as PartSetBlockedException)?.Code } }, transcript: true);
+                ?? (exception as PartSetBlockedException)?.Code } }, true);
             var keptVersion = edit.Committed?.ResultVersion;
             // A blocked part set or a fieldless failure keeps the whole last version. A field
             // failure only keeps the last values.

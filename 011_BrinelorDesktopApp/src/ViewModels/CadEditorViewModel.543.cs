@@ -309,7 +309,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             vm.ReportGenerationIssues([new TemplateGenerationIssueReport(field, ex.Message, correction,
                 "Template.Host.MeshFailed.PlantLabel") { PresentationMessage = (ex as TemplateHostFailureException)?.Presentation,
                 Code = (ex as PlantLabelGenerationException)?.Code ?? (ex as PartSetBlockedException)?.Code }],
-                replaceLatest: true);
+                true);
             long? keptVersion = edit.Committed?.ResultVersion;
             // Blocked builds and failures without a field affect the whole label rather than a
             // single value.

@@ -267,14 +267,14 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 _stcAwait = (result, diagnosticDocument, ticket, values);
                 NormalizeStencilView();
                 mine.SetLocalizedStatus(() =>
-                    CadText.Format(mine.IsApplied
+                    CadTexts.Format(mine.IsApplied
                         ? "Design.Stencil.Host.CommittedVersion"
                         : "Design.Stencil.Host.Candidate",
                         PartSetKey.Compute(values),
                         PartSetKey.Compute(StencilValues()),
                         model.FormatVersion == StencilMath.FormatVersion
                             ? CadText.Translate(_stcSelected, "Design.Stencil.Member.BaseModel")
-                            : CadText.Format("Design.Stencil.Member.E12",
+                            : CadTexts.Format("Design.Stencil.Member.E12",
                                 CadText.Translate(_stcSelected, "Design.Stencil.Member.BaseModel"), model.FormatVersion)));
                 if (_stcNote is { } saveReason)
                 {
@@ -330,7 +330,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // fields change.
             var displayVersion = result.ResultVersion;
             var displayWasApplied = mine.IsApplied;
-            mine.SetLocalizedStatus(() => CadText.Format(
+            mine.SetLocalizedStatus(() => CadTexts.Format(
                 displayWasApplied
                     ? "Design.Stencil.Host.AppliedVersion"
                     : "Design.Stencil.Host.Candidate",
@@ -338,7 +338,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 PartSetKey.Compute(StencilValues()),
                 displayVersion == StencilMath.FormatVersion
                     ? CadText.Translate(_stcSelected, "Design.Stencil.Member.BaseModel")
-                    : CadText.Format("Design.Stencil.Member.E12",
+                    : CadTexts.Format("Design.Stencil.Member.E12",
                         CadText.Translate(_stcSelected, "Design.Stencil.Member.BaseModel"), displayVersion)));
             if (displayWasApplied && _stcMembersNote is { } memberShares)
             {
@@ -420,10 +420,10 @@ public sealed partial class CadEditorViewModel : ObservableObject
             var wholeReason =
                 exception is PartSetBlockedException || field == null;
             mine.SetLocalizedStatus(() => keptVersion == null
-                ? CadText.Format(wholeReason
+                ? CadTexts.Format(wholeReason
                     ? "Design.Stencil.Host.Blocked"
                     : "Design.Stencil.Host.MeshBlocked", reason())
-                : CadText.Format(wholeReason
+                : CadTexts.Format(wholeReason
                     ? "Design.Stencil.Host.BlockedKept"
                     : "Design.Stencil.Host.MeshBlockedKept", reason(),
                     _session.ResultName, keptVersion));

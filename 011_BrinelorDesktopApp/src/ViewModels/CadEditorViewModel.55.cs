@@ -142,14 +142,14 @@ public sealed partial class CadEditorViewModel : ObservableObject
             parts.Add(BmkF("Design.Bookmark.Section.TitleZ", BmkMm(z), label));
             if (CookieCutterPlanar.Bounds(sliced) is { } bounds)
             {
-                parts.Add(BmkF("Design.Bookmark.Section.OuterBox", BmkMm(bounds.X1 - bounds.X0), BmkMm(bounds.Y1 - bounds.Y0), CookieCutterPlanar.Area(sliced).R(1)));
+                parts.Add(BmkF("Design.Bookmark.Section.OuterBox", BmkMm(bounds.X1 - bounds.X0), BmkMm(bounds.Y1 - bounds.Y0), BookmarkParameterResolver.R(CookieCutterPlanar.Area(sliced), 1)));
             }
         }
         else if (plane.Y is { } y)
         {
             var columns = BookmarkSection.ProfileY(field!, y);
             var span = columns.Count > 0 ? columns[columns.Count - 1].X1 - columns[0].X0 : c.W;
-            parts.Add(BmkF("Design.Bookmark.Section.TitleY", BmkMm(y), label, BookmarkZScale(span, tick, 6.0).R(1)));
+            parts.Add(BmkF("Design.Bookmark.Section.TitleY", BmkMm(y), label, BookmarkParameterResolver.R(BookmarkZScale(span, tick, 6.0), 1)));
             if (columns.Count > 0)
             {
                 parts.Add(BmkF("Design.Bookmark.Section.Solids", string.Join(BmkT("Design.Bookmark.Arg.ListSeparator"), columns.Select(q => BmkMm(q.X1 - q.X0)))));
@@ -163,7 +163,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         }
         else if (plane.X is { } x)
         {
-            parts.Add(BmkF("Design.Bookmark.Section.TitleX", BmkMm(x), label, BookmarkZScale(c.L, tick, 6.0).R(1)));
+            parts.Add(BmkF("Design.Bookmark.Section.TitleX", BmkMm(x), label, BookmarkParameterResolver.R(BookmarkZScale(c.L, tick, 6.0), 1)));
             parts.Add(BmkF("Design.Bookmark.Section.Thin", BmkMm(c.Ts)));
             if (!c.IsS01)
             {
@@ -380,7 +380,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 {
                     var tick = Math.Max(c.TopThickness, model.Dims.ZTop ?? 0);
                     var parts = new List<string>();
-                    parts.Add(BmkF("Design.Bookmark.Layout.CaptionSide", BookmarkZScale(c.L, tick, 8.0).R(1), BmkMm(model.Dims.ZTop ?? tick)));
+                    parts.Add(BmkF("Design.Bookmark.Layout.CaptionSide", BookmarkParameterResolver.R(BookmarkZScale(c.L, tick, 8.0), 1), BmkMm(model.Dims.ZTop ?? tick)));
                     parts.Add(BmkF("Design.Bookmark.Section.Thin", BmkMm(c.Ts)));
                     if (!c.IsS01)
                     {

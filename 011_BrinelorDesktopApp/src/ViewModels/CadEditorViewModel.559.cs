@@ -13,344 +13,102 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private sealed partial class hhd : IEnumerable<(CadVector3[] Points,bool Closed,string? Label,bool Warning)>, IEnumerable, IEnumerator<(CadVector3[] Points,bool Closed,string? Label,bool Warning)>, IEnumerator, IDisposable
+    /// <summary>
+    /// The soap dish guide outlines: soap top, soap bottom, four soap edges, counter, curb bottom
+    /// and top, section flow, water level, feet, then conflicting parts. Any step is skipped when
+    /// its data is missing.
+    /// </summary>
+    private static IEnumerable<(CadVector3[] Points, bool Closed, string? Label, bool Warning)> SoapDishReferences(
+        SoapDishModel model, string viewMode, double cleanProgress)
     {
-        /// <summary>
-        /// Each call resumes from the state in bfmc and produces one outline in bfmd: soap top,
-        /// soap bottom, four soap edges, counter, curb bottom and top, section flow, water level,
-        /// feet, then conflicting parts. Any step may skip ahead when its data is missing, so later
-        /// states are reached by falling through helper calls, not by the switch.
-        /// </summary>
-        bool IEnumerator.MoveNext()
+        // The print view shows no guide outlines at all, so the sequence is empty.
+        if (viewMode == "print") yield break;
+        // A soap pose exists only in the clean view and only when model.Two holds; every other
+        // view draws the soap at the origin with no offset.
+        var pose = viewMode == "clean" && model.Two ? model.CleanPose(cleanProgress) : null;
+        CadVector3 soap = pose?.Soap ?? new CadVector3(0.0, 0.0, 0.0);
+        var soapHit = pose != null ? model.CleanCheck?.SoapHit : null;
+        // The soap outline is flagged as a warning when the clean check hit the soap within 1.5 of
+        // the current clean progress; for example, a hit at 40 warns for progress from 38.5
+        // through 41.5.
+        bool soapWarning = soapHit != null && Math.Abs(soapHit.Progress - cleanProgress) <= 1.5;
+        CadVector2[] polygon = model.SoapPolygon(soap.X, soap.Y);
+        // z1 is z0 plus the soap thickness, so the top and bottom outlines stay SoapT apart at
+        // any pose.
+        double z0 = model.SoapBottom + soap.Z;
+        double z1 = z0 + model.SoapT;
+        yield return (polygon.Select(p => new CadVector3(p.X, p.Y, z0)).ToArray(), Closed: true, UiTexts["SoapDish.Ref.Soap"], soapWarning);
+        yield return (polygon.Select(p => new CadVector3(p.X, p.Y, z1)).ToArray(), Closed: true, null, soapWarning);
+        // Samples four evenly spaced points of the soap polygon as vertical edges; with 40 points
+        // they are indices 0, 10, 20 and 30. A polygon with fewer than four points repeats some
+        // of them.
+        for (int edge = 0; edge < 4; edge++)
         {
-            try
-            {
-                switch (bfmc)
-                {
-                default:
-                    return false;
-                case 0:
-                    {
-                        bfmc = -1;
-                        bfmi = new bfw();
-                        // The print view shows no guide outlines at all, so the sequence is empty.
-                        if (viewMode == "print")
-                        {
-                            return false;
-                        }
-                        // A soap pose exists only in the clean view and only when model.Two holds;
-                        // every other view draws the soap at the origin with no offset.
-                        bfmo = ((viewMode == "clean" && model.Two) ? model.CleanPose(cleanProgress) : null);
-                        CadVector3 soap = bfmo?.Soap ?? new CadVector3(0.0, 0.0, 0.0);
-                        var soapHit = bfmo != null ? model.CleanCheck?.SoapHit : null;
-                        // The soap outline is flagged as a warning when the clean check hit the
-                        // soap within 1.5 of the current clean progress; for example, a hit at 40
-                        // warns for progress from 38.5 through 41.5.
-                        bfmp = soapHit != null && Math.Abs(soapHit.Progress - cleanProgress) <= 1.5;
-                        bfmq = model.SoapPolygon(soap.X, soap.Y);
-                        // z1 is z0 plus the soap thickness, so the top and bottom outlines stay
-                        // SoapT apart at any pose.
-                        bfmi.z0 = model.SoapBottom + soap.Z;
-                        bfmi.z1 = bfmi.z0 + model.SoapT;
-                        bfmd = (bfmq.Select(bfmi.ahpd).ToArray(), Closed: true, UiTexts["SoapDish.Ref.Soap"], bfmp);
-                        bfmc = 1;
-                        return true;
-                    }
-                case 1:
-                    bfmc = -1;
-                    bfmd = (bfmq.Select(bfmi.ahpe).ToArray(), Closed: true, null, bfmp);
-                    bfmc = 2;
-                    return true;
-                case 2:
-                    bfmc = -1;
-                    bfmr = 0;
-                    return YieldSoapEdge();
-                case 3:
-                    bfmc = -1;
-                    bfmr++;
-                    return YieldSoapEdge();
-                case 4:
-                    {
-                        bfmc = -1;
-                        SoapDishSite site = model.Site;
-                        // Without a site, or with a curb height of zero or less, both curb
-                        // outlines are skipped and the sequence goes on to the section flow.
-                        if (site == null || !(site.CurbHeight > 0.0))
-                        {
-                            return YieldSectionFlow();
-                        }
-                        bfmk.c0 = site.VEdge;
-                        bfmk.c1 = site.VEdge + site.CurbThickness;
-                        bfms = site.CurbHeight;
-                        // The curb reuses the counter's u range from bfmj, so the counter step has
-                        // to run first and fill it.
-                        bfmd = (pjt(0.0, ref bfmj, ref bfmk), Closed: true, UiTexts["SoapDish.Ref.Curb"], Warning: false);
-                        bfmc = 5;
-                        return true;
-                    }
-                case 5:
-                    bfmc = -1;
-                    bfmd = (pjt(bfms, ref bfmj, ref bfmk), Closed: true, null, Warning: false);
-                    bfmc = 6;
-                    return true;
-                case 6:
-                    bfmc = -1;
-                    return YieldSectionFlow();
-                case 7:
-                    bfmc = -1;
-                    return YieldCapacity();
-                case 8:
-                    bfmc = -1;
-                    // The foot filter delegate is created once and cached on bfml, so later runs
-                    // reuse it.
-                    bfmt = model.Feet.Where(bfml.ahpf ?? (bfml.ahpf = bfml.ahpi)).GetEnumerator();
-                    // State -3 marks that the foot enumerator is open and has to be disposed if
-                    // the sequence stops early.
-                    bfmc = -3;
-                    return YieldFoot();
-                case 9:
-                    bfmc = -3;
-                    return YieldFoot();
-                case 10:
-                    // State -5 marks that the part enumerator of a conflict is open; states 10 and
-                    // 11 resume inside that loop.
-                    bfmc = -5;
-                    bfmd = (bfmn.part.Outer.Select(bfmn.ahpn).ToArray(), Closed: true, null, Warning: true);
-                    bfmc = 11;
-                    return true;
-                case 11:
-                    bfmc = -5;
-                    bfmn = null;
-                    return YieldConflictPart();
-                }
-            }
-            catch
-            {
-                ((IDisposable)this).Dispose();
-                // Disposing before rethrowing releases any open foot, conflict or part enumerator,
-                // so a failed step leaks none of them.
-                throw;
-            }
+            CadVector2 cadVector = polygon[edge * polygon.Length / 4];
+            yield return ([new CadVector3(cadVector.X, cadVector.Y, z0), new CadVector3(cadVector.X, cadVector.Y, z1)], Closed: false, null, soapWarning);
         }
-
-        private bool YieldSoapEdge()
+        if (model.Drain)
         {
-            if (bfmr < 4)
-            {
-                // Samples four evenly spaced points of the soap polygon as vertical edges; with 40
-                // points they are indices 0, 10, 20 and 30. A polygon with fewer than four points
-                // repeats some of them.
-                CadVector2 cadVector = bfmq[bfmr * bfmq.Length / 4];
-                bfmd = (new CadVector3[2]
-                {
-                    new CadVector3(cadVector.X, cadVector.Y, bfmi.z0),
-                    new CadVector3(cadVector.X, cadVector.Y, bfmi.z1)
-                }, Closed: false, null, bfmp);
-                bfmc = 3;
-                return true;
-            }
-            return YieldDrainCounter();
-        }
-
-        private bool YieldDrainCounter()
-        {
-            if (!model.Drain)
-            {
-                return YieldCapacity();
-            }
             // The counter extends 10 past the half width on both sides and 10 past Hd at the back.
-            bfmj.u0 = 0.0 - model.Hw - 10.0;
-            bfmj.u1 = model.Hw + 10.0;
+            double u0 = 0.0 - model.Hw - 10.0;
+            double u1 = model.Hw + 10.0;
             // Without a site the front edge is placed past the spout: for example Hd 50 and a
             // spout length of 12 give -87. A negative spout length counts as zero.
             double num2 = model.Site?.VEdge ?? (0.0 - model.Hd - Math.Max(model.SpoutLength, 0.0) - 25.0);
-            bfmd = (new CadVector3[4]
+            yield return ([new CadVector3(u0, num2, 0.0), new CadVector3(u1, num2, 0.0), new CadVector3(u1, model.Hd + 10.0, 0.0), new CadVector3(u0, model.Hd + 10.0, 0.0)],
+                Closed: true, UiTexts["SoapDish.Ref.Counter"], Warning: false);
+            SoapDishSite? site = model.Site;
+            // Without a site, or with a curb height of zero or less, both curb outlines are
+            // skipped and the sequence goes on to the section flow. The curb reuses the counter's
+            // u range.
+            if (site != null && site.CurbHeight > 0.0)
             {
-                new CadVector3(bfmj.u0, num2, 0.0),
-                new CadVector3(bfmj.u1, num2, 0.0),
-                new CadVector3(bfmj.u1, model.Hd + 10.0, 0.0),
-                new CadVector3(bfmj.u0, model.Hd + 10.0, 0.0)
-            }, Closed: true, UiTexts["SoapDish.Ref.Counter"], Warning: false);
-            bfmc = 4;
-            return true;
+                double c0 = site.VEdge, c1 = site.VEdge + site.CurbThickness;
+                yield return (Curb(0.0), Closed: true, UiTexts["SoapDish.Ref.Curb"], Warning: false);
+                yield return (Curb(site.CurbHeight), Closed: true, null, Warning: false);
+                CadVector3[] Curb(double z) => [new(u0, c0, z), new(u1, c0, z), new(u1, c1, z), new(u0, c1, z)];
+            }
+            // The flow line is drawn only in the section view.
+            if (viewMode == "section")
+            {
+                double length = model.Slope.Length;
+                // Each flow point sits 0.3 above the floor or sill it follows and runs from the
+                // back of the slope, through the front and the sill, to the spout tip when there
+                // is one.
+                List<CadVector3> flow =
+                [
+                    new CadVector3(model.Uo, length / 2.0, model.FloorAt(length / 2.0) + 0.3),
+                    new CadVector3(model.Uo, (0.0 - length) / 2.0, model.FloorAt((0.0 - length) / 2.0) + 0.3),
+                    new CadVector3(model.Uo, 0.0 - model.Hd, model.ZSill + 0.3)
+                ];
+                if (model.Spout is { } spout)
+                    flow.Add(new CadVector3(model.Uo, spout.VTip, spout.ZTip + 0.3));
+                yield return (flow.ToArray(), Closed: false, UiTexts["SoapDish.Ref.Flow"], Warning: false);
+            }
         }
-
-        private bool YieldSectionFlow()
+        // A cavity outline needs at least three points to form a closed water surface; with fewer
+        // the water and feet steps are skipped.
+        if (model.Capacity is { } capacity && model.Level is double level && model.CavityOutline.Length > 2)
         {
-            // The flow line is drawn only in the section view; every other view skips straight to
-            // capacity.
-            if (!(viewMode == "section"))
-            {
-                return YieldCapacity();
-            }
-            double length = model.Slope.Length;
-            // Each flow point sits 0.3 above the floor or sill it follows and runs from the back
-            // of the slope, through the front and the sill, to the spout tip when there is one.
-            List<CadVector3> flow = new List<CadVector3>
-            {
-                new CadVector3(model.Uo, length / 2.0, model.FloorAt(length / 2.0) + 0.3),
-                new CadVector3(model.Uo, (0.0 - length) / 2.0, model.FloorAt((0.0 - length) / 2.0) + 0.3),
-                new CadVector3(model.Uo, 0.0 - model.Hd, model.ZSill + 0.3)
-            };
-            SoapDishSpout spout = model.Spout;
-            if (spout != null)
-            {
-                flow.Add(new CadVector3(model.Uo, spout.VTip, spout.ZTip + 0.3));
-            }
-            bfmd = (flow.ToArray(), Closed: false, UiTexts["SoapDish.Ref.Flow"], Warning: false);
-            bfmc = 7;
-            return true;
-        }
-
-        private bool YieldCapacity()
-        {
-            SoapDishCapacity soapDishCapacity = model.Capacity;
-            if (soapDishCapacity == null)
-            {
-                return BeginConflicts();
-            }
-            double? level = model.Level;
-            if (!level.HasValue)
-            {
-                return BeginConflicts();
-            }
-            double value = level.GetValueOrDefault();
-            // A cavity outline needs at least three points to form a closed water surface; with
-            // fewer the water step is skipped.
-            if (model.CavityOutline.Length <= 2)
-            {
-                return BeginConflicts();
-            }
-            bfml = new bfz();
             // The water is drawn no higher than the overflow height, and the outline is flagged as
             // a warning when the level goes above it.
-            bfml.z = Math.Min(value, soapDishCapacity.OverflowZ);
-            bfmd = (model.CavityOutline.Select(bfml.ahph).ToArray(), Closed: true, UiTexts["SoapDish.Ref.Water"], value > soapDishCapacity.OverflowZ);
-            bfmc = 8;
-            return true;
+            double z = Math.Min(level, capacity.OverflowZ);
+            yield return (model.CavityOutline.Select(p => new CadVector3(p.X, p.Y, z)).ToArray(), Closed: true, UiTexts["SoapDish.Ref.Water"], level > capacity.OverflowZ);
+            // Feet under the water are outlined at the water surface.
+            foreach (SoapDishFoot foot in model.Feet.Where(f => f.Length > 0.2 && z > f.Bottom))
+                yield return (foot.Polygon.Select(p => new CadVector3(p.X, p.Y, z)).ToArray(), Closed: true, null, Warning: false);
         }
-
-        private bool YieldFoot()
+        // A conflict that has no matching parts produces nothing.
+        foreach (SoapDishConflict conflict in model.Conflicts)
         {
-            if (bfmt.MoveNext())
+            foreach (SoapDishPart part in model.MemberParts(conflict.Role).Where(p => p.Tag == conflict.Tag))
             {
-                SoapDishFoot current = bfmt.Current;
-                bfmd = (current.Polygon.Select(bfml.ahpg ?? (bfml.ahpg = bfml.ahpj)).ToArray(), Closed: true, null, Warning: false);
-                bfmc = 9;
-                return true;
+                // Only parts of the soapSupport role follow the soap pose; all other parts are
+                // drawn where they stand.
+                CadVector3 move = conflict.Role == "soapSupport" && pose != null ? pose.Support : new CadVector3(0.0, 0.0, 0.0);
+                yield return (part.Outer.Select(p => new CadVector3(p.X + move.X, p.Y + move.Y, part.A0 + move.Z)).ToArray(), Closed: true, null, Warning: true);
+                yield return (part.Outer.Select(p => new CadVector3(p.X + move.X, p.Y + move.Y, part.A1 + move.Z)).ToArray(), Closed: true, null, Warning: true);
             }
-            // The feet are done, so their enumerator is disposed and cleared before moving on to
-            // conflicts.
-            bfmw();
-            bfmt = null;
-            bfml = null;
-            return BeginConflicts();
-        }
-
-        private bool BeginConflicts()
-        {
-            bfmu = model.Conflicts.GetEnumerator();
-            bfmc = -4;
-            return YieldConflictPart();
-        }
-
-        private bool YieldConflictPart()
-        {
-            // The outer loop steps through conflicts and the inner one through each conflict's
-            // member parts. A conflict that has no matching parts produces nothing, and the loop
-            // moves on to the next one.
-            while (true)
-            {
-                if (bfmc == -5)
-                {
-                    if (bfmv.MoveNext())
-                    {
-                        bfmn = new bgb();
-                        bfmn.part = bfmv.Current;
-                        // Only parts of the soapSupport role follow the soap pose; all other parts
-                        // are drawn where they stand.
-                        bfmn.move = ((bfmm.conflict.Role == "soapSupport" && bfmo != null) ? bfmo.Support : new CadVector3(0.0, 0.0, 0.0));
-                        bfmd = (bfmn.part.Outer.Select(bfmn.ahpm).ToArray(), Closed: true, null, Warning: true);
-                        bfmc = 10;
-                        return true;
-                    }
-                    bfmy();
-                    bfmv = null;
-                    bfmm = null;
-                }
-                if (!bfmu.MoveNext())
-                {
-                    bfmx();
-                    // Resetting the struct enumerator to default makes sure a disposed list
-                    // enumerator is never touched again.
-                    bfmu = default(List<SoapDishConflict>.Enumerator);
-                    return false;
-                }
-                bfmm = new bga();
-                bfmm.conflict = bfmu.Current;
-                bfmv = model.MemberParts(bfmm.conflict.Role).Where(bfmm.ahpk ?? (bfmm.ahpk = bfmm.ahpl)).GetEnumerator();
-                bfmc = -5;
-            }
-        }
-
-        private void bfmw()
-        {
-            bfmc = -1;
-            if (bfmt != null)
-            {
-                bfmt.Dispose();
-            }
-        }
-
-        private void bfmx()
-        {
-            bfmc = -1;
-            bfmu.Dispose();
-        }
-
-        private void bfmy()
-        {
-            bfmc = -4;
-            if (bfmv != null)
-            {
-                bfmv.Dispose();
-            }
-        }
-
-        (CadVector3[] Points,bool Closed,string? Label,bool Warning) IEnumerator<(CadVector3[] Points,bool Closed,string? Label,bool Warning)>.Current
-        {
-            [DebuggerHidden]
-            get
-            {
-                return bfmd;
-            }
-        }
-
-        [DebuggerHidden]
-        void IEnumerator.Reset()
-        {
-            throw new NotSupportedException();
-        }
-
-        [DebuggerHidden]
-        IEnumerator<(CadVector3[] Points,bool Closed,string? Label,bool Warning)> IEnumerable<(CadVector3[] Points,bool Closed,string? Label,bool Warning)>.GetEnumerator()
-        {
-            hhd hhd;
-            // The same object is reused for the first enumeration on the thread that created it.
-            // Any other caller gets a new copy, so concurrent enumerations never share state.
-            if (bfmc == -2 && bfme == Environment.CurrentManagedThreadId)
-            {
-                bfmc = 0;
-                hhd = this;
-            }
-            else
-            {
-                hhd = new hhd(0);
-            }
-            hhd.model = bfmg;
-            hhd.viewMode = bfmf;
-            hhd.cleanProgress = bfmh;
-            return hhd;
         }
     }
 

@@ -67,7 +67,7 @@ var chips=BookmarkModeChips("Design.Bookmark.Card.View.",editing);
 // Path stops appear only in path mode with saved relations. Each chip jumps to its progress and is
 // marked active when it equals the current progress.
 if(editing&&_bmkViewMode=="path"&&BookmarkSavedModel(instance)?.Relations is{} rules)
-chips.AddRange(BookmarkPathStops(rules).Select(a=>new DeskPlateChip(BookmarkPhaseName(a.phase),a.progress+"%","Design.Bookmark.Card.Step."+a.phase,new RelayCommand(()=>SetBookmarkProgress(a.progress)),_bmkProgress==a.progress)));
+chips.AddRange(BookmarkPathStops(rules).Select(a=>new DeskPlateChip(BookmarkPhaseName(a.Key),a.Percent+"%","Design.Bookmark.Card.Step."+a.Key,new RelayCommand(()=>SetBookmarkProgress(a.Percent)),_bmkProgress==a.Percent)));
 if(BookmarkParameterResolver.RefOn(instance.Parameters,"pg")){ bool show=BookmarkParameterResolver.RefShown(instance.Parameters,"pg");
     // The command is null when the document cannot be modified, which leaves the chip without an
     // action.

@@ -264,9 +264,9 @@ public sealed partial class CadEditorViewModel : ObservableObject
     /// 打开按动旋钮模板：先经过共享的离开判定，再建编辑会话。
     /// 已在编辑同一实例时不重建。
     /// </summary>
-    private async Task OpenKnobPullIntoSessionAsync(
+    private async Task StartKnobPullCoreAsync(
+        Dictionary<string, TemplateParameterValue>? initial,
         CadPartSetTemplateInstance? existing,
-        Dictionary<string, TemplateParameterValue>? initial = null,
         CancellationToken token = default)
     {
         if (existing is not null && this._session.GetPartSetBlockReason(existing.InstanceId) is { } reason

@@ -483,7 +483,7 @@ public sealed partial class CadEditorViewModel
         // 等待迁移确认的候选须先经用户确认。
         if (edit.IsApplied && _bshAwait is { } awaited
             && ReferenceEquals(edit.Candidate, awaited.Candidate.Instance)
-            && (!await ConfirmBushingMigrationAsync("edit", awaited.Input)
+            && (!await ConfirmBushingMigrationAsync("edit", awaited.Draft)
                 || !Equals(edit, _bshEdit) || !edit.CanOutput))
             return;
         // 未确认时先准备预览候选，再提交。

@@ -528,7 +528,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     /// Returns whether the part keyed by key is visible in the given mode and its Z offset. The
     /// bushing itself is always shown and moves only while the current path row is "mount".
     /// </summary>
-    internal static (bool, double) BushingKeyPose(BushingEvaluation model, string key, string mode, int progress)
+    internal static (bool Found, double Dz) BushingKeyPose(BushingEvaluation model, string key, string mode, int progress)
     {
         var isPathKey = key.StartsWith("path.", StringComparison.Ordinal);
         if (key == "bushing")

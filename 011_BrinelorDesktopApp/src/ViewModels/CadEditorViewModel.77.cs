@@ -175,10 +175,10 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     var penetration = CableOrganizerParameterResolver.PenetrationAt(r.Section, r.Diameter / 2, z);
                     // Any core penetration above 0.01 marks the guide as interfering and swaps the
                     // label for the overlap amount.
-                    if (penetration.Core > 0.01)
+                    if (penetration.Item1 > 0.01)
                         tone = "danger";
-                    label = penetration.Core > 0.01
-                        ? UiTexts.Format("CableOrganizer.Dim.Interference", CableOrganizerParameterResolver.F(Math.Round(penetration.Core, 3)))
+                    label = penetration.Item1 > 0.01
+                        ? UiTexts.Format("CableOrganizer.Dim.Interference", CableOrganizerParameterResolver.F(Math.Round(penetration.Item1, 3)))
                         : UiTexts.Format("CableOrganizer.Dim.InsertAt", progress);
                 }
                 // The cable guide extends 22 beyond each face of the depth so it stays visible

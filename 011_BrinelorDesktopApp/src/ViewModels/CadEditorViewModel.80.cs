@@ -71,8 +71,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
             var metrics = TorviNia.Core.Templates.CableOrganizerParameterResolver.PenetrationAt(route.Section, route.Diameter / 2d, center);
             // An insert depth of 0.01 or less counts as no interference, so tiny rounding overlaps
             // are not reported.
-            viewName = metrics.Depth > 0.01
-                ? CadTexts.Format("CableOrganizer.View.CurrentInterference", _clipInsertProgress, route.Label, ClipMm(metrics.Depth))
+            viewName = metrics.Item1 > 0.01
+                ? CadTexts.Format("CableOrganizer.View.CurrentInterference", _clipInsertProgress, route.Label, ClipMm(metrics.Item1))
                 : CadTexts.Format("CableOrganizer.View.CurrentInsert", _clipInsertProgress, route.Label);
         }
 

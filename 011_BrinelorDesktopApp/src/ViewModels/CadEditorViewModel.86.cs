@@ -38,7 +38,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         _cadPasteSequence = 0;
         if (_session.ManufacturingRestrictedOwner(selected) is var denied and not null)
         {
-            ReportManufacturingRestrictedCopy(denied.Value.ItemName, denied.Value.Items.Count == 0);
+            ReportManufacturingRestrictedCopy(denied.Value.Name, denied.Value.Restrictions.Count == 0);
             NotifyCadClipboardState();
             return;
         }

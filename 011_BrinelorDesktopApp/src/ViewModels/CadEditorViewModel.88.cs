@@ -133,10 +133,10 @@ public sealed partial class CadEditorViewModel
             RotRCommand = new RelayCommand(() => this.CookieCutter2DRotate(-15), Selected),
             DeleteNodeCommand = new RelayCommand(
                 this.CookieCutter2DDeleteNode,
-                () => _cc2d is { } d && this.Cookie2DCanDeleteNode(d)),
+                () => _cc2d is { } d && Cookie2DCanDeleteNode(d)),
             ToggleCommand = new RelayCommand(
                 this.CookieCutter2DToggle,
-                () => _cc2d is { Mode: "inner" } d && this.Cookie2DCanToggle(d)),
+                () => _cc2d is { Mode: "inner" } d && Cookie2DCanToggle(d)),
             KeepOnlyCommand = new RelayCommand(
                 this.CookieCutter2DKeepOnly,
                 () => _cc2d is { Mode: "outer" } d && Cookie2DTarget(d) is { IsRing: true } && d.Rings.Count > 1),
@@ -405,7 +405,7 @@ public sealed partial class CadEditorViewModel
         {
             // Inner items are stored in item coordinates, so they are mapped through the transform
             // before framing; Omega rings are added as they are.
-            var transform = this.Cookie2DTransform(values);
+            var transform = Cookie2DTransform(values);
             var model = this.Cookie2DModel(values)?.Model;
             if (model?.Omega is { Count: > 0 })
             {
@@ -414,7 +414,7 @@ public sealed partial class CadEditorViewModel
 
             foreach (var item in session.Items)
             {
-                points.AddRange(this.Cookie2DItemPaths(item).SelectMany(p => p).Select(transform.Apply));
+                points.AddRange(Cookie2DItemPaths(item).SelectMany(p => p).Select(transform.Apply));
             }
         }
         else
@@ -478,7 +478,7 @@ public sealed partial class CadEditorViewModel
         // The open confirmation dialog is expired only if it belongs to the latest confirmation
         // and was asked for a session other than the current one.
         if (this._cc2dAsk is { } a && a.Ck == this._ccsConfirmSerial
-            && DeskPlateDialog.IsOpen && this._cc2d?.Ck != a.Ask)
+            && DeskPlateDialog.IsOpen && this._cc2d?.Ck != a.Ck)
         {
             DeskPlateDialog.Expire(
                 CadTexts["Design.CookieCutter.2D.Gate.StaleBody"],

@@ -212,7 +212,7 @@ public sealed partial class CadEditorViewModel : ObservableObject {
             names = string.Join(CadTexts["Design.CookieCutter.Arg.ListSeparator"], issues.Take(2)
                 .Select(e => CookieCutterIssueText(e).Split('：')[0]));
         } else if (_ccsFailure is { } f) {
-            names = f.Subject();
+            names = f.Build();
         } else {
             names = CadTexts["Design.CookieCutter.State.Evaluating"];
         }

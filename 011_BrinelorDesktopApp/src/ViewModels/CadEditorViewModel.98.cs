@@ -45,7 +45,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             isSelected: this._ccsViewMode == mode)));
         var animating = this._ccsViewMode == "path";
         if (animating && model?.Relations.Detail is CookieCutterProcessResult)
-            chips.AddRange(this.CookieCutterPathActions(stamped).Select(action => new DeskPlateChip(
+            chips.AddRange(CookieCutterPathActions(stamped).Select(action => new DeskPlateChip(
                 this.CadTexts[$"Design.Path.{action.Item1}"],
                 "",
                 $"Design.Path.{action.Item1}",
@@ -78,13 +78,13 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 viewName = this.CadTexts.Format(
                     "Design.CookieCutter.View.CurrentPath",
                     this._ccsProgress,
-                    this.CookieCutterArgumentText(CookieCutterParameterResolver.Phrase("path." + cookieCutterProcessResult.Phases[at.PhaseIndex].Code)),
-                    this.CookieCutterContactName(this.CookieCutterContactCode(at.State)));
+                    CookieCutterArgumentText(CookieCutterParameterResolver.Phrase("path." + cookieCutterProcessResult.Phases[at.PhaseIndex].Code)),
+                    this.CookieCutterContactName(CookieCutterContactCode(at.State)));
                 // Set when the path frame has a hit away from the intended contact; shown as a
                 // warning.
                 if (at.HasAwayHit)
                     notices.Add(new DeskPlateNotice(PpNoticeKind.Warning,
-                        this.CookieCutterArgumentText(CookieCutterParameterResolver.Phrase("path.allHit")),
+                        CookieCutterArgumentText(CookieCutterParameterResolver.Phrase("path.allHit")),
                         "Design.CookieCutter.View.AwayHit"));
             }
         }
@@ -132,19 +132,19 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 overlay.Clear();
                 return;
             }
-            overlay.Figure = this.CookieCutterSectionFigure(model, section, out var accent);
+            overlay.Figure = CookieCutterSectionFigure(model, section, out var accent);
             overlay.FigureAccent = accent;
             overlay.Caption = this.CadTexts.Format("Design.CookieCutter.View.SectionCaption",
                 this.CadTexts[$"Design.CookieCutter.Section.{section.Id}"],
                 section.Axis.ToString(),
-                this.CcsMm3(section.C));
+                CcsMm3(section.C));
         }
         else
         {
             // The base plate outline is preferred when present; Omega otherwise.
             var omega = cookieCutter.BasePlate ?? cookieCutter.Omega;
             var face = this._ccsViewMode == "face";
-            overlay.Figure = this.CookieCutterRegionFigure(omega, cookieCutter.PatternRegion, face, out var acc);
+            overlay.Figure = CookieCutterRegionFigure(omega, cookieCutter.PatternRegion, face, out var acc);
             overlay.FigureAccent = acc;
             overlay.Caption = this.CadTexts[face ? "Design.CookieCutter.View.faceCaption" : "Design.CookieCutter.View.imprintCaption"];
         }
@@ -277,7 +277,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // Outputs whose role has a diagnostic mesh are swapped for that mesh and its frame. Frames
         // is indexed directly, so it must hold every role that Meshes holds.
         var all = observed.Outputs
-            .Select(x => (this._ccsDiagnostic is { } attempt && attempt.Meshes.TryGetValue(x.Role, out var shownMesh)) ? x with { Mesh = shownMesh, PrintFrame = attempt.Frames[x.Role] } : x)
+            .Select(x => (this._ccsDiagnostic is { } attempt && attempt.Meshes.TryGetValue(x.Role, out var shownMesh)) ? x with { Mesh = shownMesh, PrintFrame = attempt.Poses[x.Role] } : x)
             .ToList();
         foreach (var shown in all)
         {

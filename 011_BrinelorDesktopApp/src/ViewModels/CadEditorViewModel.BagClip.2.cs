@@ -328,7 +328,7 @@ namespace Brinelor.Desktop.App.ViewModels
 
         /// <summary>The diagnostic's model when present, otherwise the cached one.</summary>
         private BagClipModel? BagClipDisplayedModel(CadPartSetTemplateInstance? instance) =>
-            _bgcDiagnostic?.M ?? (instance is null
+            _bgcDiagnostic?.Model ?? (instance is null
                 ? null
                 : BagClipParameterResolver.TryCached(instance.Parameters));
 
@@ -344,7 +344,7 @@ namespace Brinelor.Desktop.App.ViewModels
                 : instance.Outputs;
 
         private bool BagClipDraftReplacesMembers(CadPartSetTemplateInstance instance) =>
-            _bgcDiagnostic is { M: var model }
+            _bgcDiagnostic is { Model: var model }
             && !TemplateDraftSameMembers(model.Members, instance);
 
         /// <summary>Roles of the displayed outputs, or of the known items when no
@@ -358,7 +358,7 @@ namespace Brinelor.Desktop.App.ViewModels
         }
 
         private string BagClipDisplayedStyle(CadPartSetTemplateInstance? shown) =>
-            _bgcDiagnostic?.M.Style ??
+            _bgcDiagnostic?.Model.Style ??
             (shown is null ? null : BagClipParameterResolver.E(shown.Parameters, "style"));
 
         public void SetBagClipViewMode(string? mode)

@@ -69,7 +69,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             var edit = _brhEdit;
             if (edit == null || _brhPanel == null) return false;
             if (!edit.IsApplied || edit.Committed is not { } committed) return true;
-            if (edit.DraftErrors.Count > 0 || _brhDeferredDrafts.Count > 0 || edit.State == TemplateEditState.Editing) return true;
+            if (edit.DraftErrors.Count > 0 || _brhDeferredDrafts.Count > 0 || edit.State == TemplateEditState.Building) return true;
             if (_brhAwait != null) return true;
             // 커밋된 값과 실제 화면 값이 어긋나지 않도록 본문 입력까지 함께 대조한다.
             return BearingHousingParameterResolver.Canonical(BearingHousingValues(), BearingHousingRawInputs()) !=

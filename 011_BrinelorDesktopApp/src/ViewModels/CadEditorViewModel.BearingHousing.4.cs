@@ -204,7 +204,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             diagnostic is not null
             || design is null
             || design.CanUseCurrentResult
-            || (design.DraftErrors.Count == 0 && design.State != TemplateEditState.Editing)
+            || (design.DraftErrors.Count == 0 && design.State != TemplateEditState.Building)
         )
             return snapshot;
         // Preview triangles refer to objects by index, not id, so the housing's ids are mapped to

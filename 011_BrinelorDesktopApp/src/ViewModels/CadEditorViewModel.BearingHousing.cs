@@ -376,7 +376,7 @@ public sealed partial class CadEditorViewModel
         if (_brhCandidate is not { } candidate || _brhTicket is not { } ticket
             || _brhEdit is not { } edit)
             return;
-        var result = edit.RequireCurrentResult();
+        var result = edit.RequireCurrentResult(false);
         // Only a candidate that is still the session's current result is committed, so no second
         // generation happens.
         if (!ReferenceEquals(result, candidate.Instance))

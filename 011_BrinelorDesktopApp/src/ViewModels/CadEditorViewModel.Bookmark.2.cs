@@ -19,8 +19,6 @@ using TorviNia.Core.Templates;
 using TorviNia.Geometry.Templates;
 using TorviNia.Geometry.Templates.Bookmark;
 using TorviNia.Geometry.Templates.DeskPlate;
-using RotationWidget = Brinelor.Desktop.App.Services.RotationWidget;
-using ViewportCompass = Brinelor.Desktop.App.Services.ViewportCompass;
 
 namespace Brinelor.Desktop.App.ViewModels;
 
@@ -199,8 +197,8 @@ public sealed partial class CadEditorViewModel
         var model = BookmarkCurrentModel(values);
         var next = model is null ? null
             : BookmarkParameterResolver.RecordLink(values, model.Facts, kind, BookmarkLinkInfo(),
-                officialBodyGeometry: officialFp,
-                check: BookmarkCheckSummary(model));
+                official: officialFp,
+                summary: BookmarkCheckSummary(model));
         if (next is null)
         { vm.SetLocalizedStatus(() => BmkT("Design.Bookmark.Host.EvidenceNoGeometry")); return; }
         SetBookmarkValues(next);
@@ -221,8 +219,8 @@ public sealed partial class CadEditorViewModel
         var model = BookmarkCurrentModel(values);
         var next = model is null ? null
             : BookmarkParameterResolver.RecordRelink(values, model.Facts, kind, BookmarkLinkInfo(),
-                officialBodyGeometry: officialFp,
-                check: BookmarkCheckSummary(model));
+                official: officialFp,
+                summary: BookmarkCheckSummary(model));
         if (next is null)
         { vm.SetLocalizedStatus(() => BmkT("Design.Bookmark.Host.EvidenceRelinkNone")); return; }
         SetBookmarkValues(next);
@@ -304,7 +302,7 @@ public sealed partial class CadEditorViewModel
         if (_bmkEdit is not { } edit) return;
         // A rebuild starts only if every field parsed and the session is applied or in conflict.
         // `EndEdit` runs right after, without waiting for the rebuild.
-        if (edit.DraftErrors.Count == 0 && edit.State is TemplateEditState.Applied or TemplateEditState.Conflict)
+        if (edit.DraftErrors.Count == 0 && edit.State is TemplateEditState.Draft or TemplateEditState.Stale)
             _ = RebuildBookmarkAsync();
         edit.EndEdit();
     }

@@ -206,6 +206,13 @@ public sealed partial class CadEditorViewModel
         // runs only while it is above zero, so a reading with no leftover ideographs stops the
         // search early.
         var bestLeft = int.MaxValue;
+        // A reading replaces the best one only when it leaves fewer untranslated ideographs.
+        void Consider(string? text)
+        {
+            if (text is null) return;
+            var left = BookmarkResidualHan(text);
+            if (left < bestLeft) { best = text; bestLeft = left; }
+        }
         foreach (var pair in new (string Marker, string Label)[] {
             ("\uff1b", "Design.Bookmark.Arg.ClauseSeparator"),
             (" \u00b7 ", "Design.Bookmark.Arg.ReadingSeparator"),

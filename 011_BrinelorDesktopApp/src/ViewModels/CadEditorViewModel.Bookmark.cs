@@ -294,7 +294,7 @@ public sealed partial class CadEditorViewModel
         // there are no draft errors, no deferred drafts and no queued steps, and the session is in
         // Draft or Rejected.
         if (edit.DraftErrors.Count == 0 && _bmkDeferredDrafts.Count == 0 && !BookmarkQueueBusy
-            && edit.State is TemplateEditState.Draft or TemplateEditState.Rejected)
+            && edit.State is TemplateEditState.Draft or TemplateEditState.Stale)
         {
             if (edit.IsApplied && RestoreCommittedIfUnchanged(edit, BookmarkValues(), edit.Committed?.Parameters))
             {
@@ -331,8 +331,8 @@ public sealed partial class CadEditorViewModel
         var before = BookmarkValues();
         // Text for both the current values and the preset's values is prepared before the plan is
         // computed off the UI thread.
-        await BookmarkTextAsync(before);
-        await BookmarkTextAsync(BookmarkTemplateDefinition.CreatePreset(presetId));
+        await BookmarkTextAsync(before, CancellationToken.None);
+        await BookmarkTextAsync(BookmarkTemplateDefinition.CreatePreset(presetId), CancellationToken.None);
         var plan = await Task.Run(() => BookmarkParameterResolver.PresetSwitch(before, presetId, IsBookmarkImportPending, Bookmark2DIsOpen, BookmarkSwitchEvaluate));
         // After each await the session or panel may have been replaced, and a result for an old
         // session is discarded.

@@ -1,11 +1,8 @@
 using Avalonia.Media.Imaging;
 using Avalonia.Threading;
-using Brinelor.Desktop.App.Models;
 using Brinelor.Desktop.App.Services;
-using Brinelor.Desktop.App.Views.Tooling;
 using Brinelor.Desktop.Cad;
 using Brinelor.Desktop.Workspace;
-using TorviNia.Core.Projects;
 using TorviNia.Core.Templates;
 using TorviNia.Geometry.Templates.Bookmark;
 using SkiaSharp;
@@ -508,7 +505,7 @@ public sealed partial class CadEditorViewModel : global::CommunityToolkit.Mvvm.C
             global::System.Collections.Generic.IReadOnlyList<CadPartSetTemplateInstance> placed;
             try
             {
-                placed = await _session.CommitBookmarkBatchAsync(warm, source: styleSource);
+                placed = await _session.CommitBookmarkBatchAsync(warm, styleSource: styleSource);
             }
             catch
             {

@@ -157,7 +157,7 @@ public sealed partial class CadEditorViewModel
             var poseWord = bracketRecommended
                 ? (instance == null ? BshT("Design.Bushing.Output.PoseFrozen")
                     : BushingPoseName(BushingParameterResolver.Pose(instance.Parameters)))
-                : BushingPhraseFormat("bso.edit");
+                : BushingPhraseFormat("bso.edit", []);
             // Oversized and non-positive extents are reported together, ordered by axis, so the
             // message lists axes in a fixed order whatever the policy returned.
             var extremes = verdict.Over.Concat(verdict.NonPositive).OrderBy(e => (int)e.Axis).ToArray();

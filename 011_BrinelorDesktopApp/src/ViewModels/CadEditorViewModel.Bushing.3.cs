@@ -280,7 +280,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // Draft errors, deferred drafts, a pending state or an awaited build all mean the
             // shown values may not reach the committed set yet.
             if (s.DraftErrors.Count > 0 || _bshDeferredDrafts.Count > 0
-                || s.State == TemplateEditState.Pending || _bshAwait is not null) return true;
+                || s.State == TemplateEditState.Stale || _bshAwait is not null) return true;
             var shownValues = BushingValues();
             var shownRaw = BushingRawInputs();
             // Both sides go through the same canonical form so differences of spelling or ordering

@@ -110,7 +110,7 @@ public sealed partial class CadEditorViewModel
 				var locate = shown == 1 ? BshT("Design.Bushing.Panel.Locate") : BshF("Design.Bushing.Panel.LocateAt", TemplateFieldPlace(vm, BushingIssueField(issue)));
 				// The first locate action keeps a fixed id, so it can be matched across refreshes
 				// even as the issue code changes.
-				actions.Add(new(locate, new AsyncRelayCommand(() => CorrectBushingIssueAsync(issue)), Unique(n == 0 ? "Design.Bushing.Issue.Locate" : "Design.Bushing.Issue.Locate." + issue.Code), Tone: "ghost"));
+				actions.Add(new(locate, new AsyncRelayCommand(() => CorrectBushingIssueAsync(issue)), Unique(n == 0 ? "Design.Bushing.Issue.Locate" : "Design.Bushing.Issue.Locate." + issue.Code), tone: "ghost"));
 				// Only fixes aimed at this issue index are listed, three at most per issue.
 				foreach (var fix in fixes.Where(f => f.Index == n).Select(f => f.Fix).Take(3))
 					actions.Add(new(BushingFixLabel(fix), new AsyncRelayCommand(() => ApplyBushingFixAsync(fix)), Unique("Design.Bushing.Fix." + BushingFixId(fix)), tone: "soft"));

@@ -218,7 +218,7 @@ public sealed partial class CadEditorViewModel
         var relink = BushingParameterResolver.RecordLinked(values, kind);
         // The item tag is the first 8 hex digits of the id in "N" format, or empty when no item id
         // is set; only the "ck" kind carries the model status line.
-        var set = BushingParameterResolver.RecordLink(values, facts, kind, BushingRecordStamp(), _bshItemId != Guid.Empty ? _bshItemId.ToString("N")[..8] : "", status: kind == "ck" ? model.Status.Line() : "");
+        var set = BushingParameterResolver.RecordLink(values, facts, kind, BushingRecordStamp(), _bshItemId != Guid.Empty ? _bshItemId.ToString("N")[..8] : "", summary: kind == "ck" ? model.Status.Line() : "");
         if (set is null) { Report("Design.Bushing.Record.NoGeometry"); return; }
         var version = (set[kind + ".v"] as TemplateTextValue)?.Value ?? "";
         _bshNote = relink ? () => BshF("Design.Bushing.Record.ReLinked", name, version) : () => BshF("Design.Bushing.Record.Linked", name, version);

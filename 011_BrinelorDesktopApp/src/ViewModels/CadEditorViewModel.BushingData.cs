@@ -7,7 +7,6 @@ using TorviNia.Core.Templates;
 using TorviNia.Geometry.Templates.Bushing;
 using Brinelor.Desktop.App.Controls;
 using Brinelor.Desktop.Workspace;
-using static Brinelor.Desktop.App.ViewModels.BushingViewCore;
 
 namespace Brinelor.Desktop.App.ViewModels;
 
@@ -128,7 +127,7 @@ public sealed partial class CadEditorViewModel
         var rin = BushingMechanics.RinAt(c, z);
         // Below z = 0 the outer profile is used for the outer radius, above it the inner one.
         var rout = BushingMechanics.RoutAt(c, z,
-            z < 0 ? BushingProfileSide.Outer : BushingProfileSide.Inner);
+            z < 0 ? BushingProfileSide.Minus : BushingProfileSide.Plus);
         if (!double.IsFinite(rin) || !double.IsFinite(rout)) return null;
         // The midpoint between bore and outer radius splits bore-side from body-side hits; for
         // example rin 5 and rout 9 give a split at radius 7.
@@ -194,7 +193,7 @@ public sealed partial class CadEditorViewModel
             BushingArgumentText(model.Path[a.Index].Name), $"{a.Pct}%",
             "Design.Bushing.Card.Step." + a.Index.ToString(System.Globalization.CultureInfo.InvariantCulture),
             new CommunityToolkit.Mvvm.Input.RelayCommand(() => SetBushingProgress(a.Pct)),
-            Selected: BushingTimeline.At(model.Path, _bshProgress).StepIndex == a.Index)));
+            isSelected: BushingTimeline.At(model.Path, _bshProgress).StepIndex == a.Index)));
         return chips;
     }
 

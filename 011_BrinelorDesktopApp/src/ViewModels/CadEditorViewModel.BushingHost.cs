@@ -363,7 +363,7 @@ namespace Brinelor.Desktop.App.ViewModels
             // A rebuild happens only when no drafts are outstanding, no queued step is running and
             // the session is building or dirty. Otherwise the panel is just refreshed.
             if (edit.DraftErrors.Count == 0 && _bshDeferredDrafts.Count == 0 && !BushingQueueBusy
-                && edit.State is TemplateEditState.Building or TemplateEditState.Dirty)
+                && edit.State is TemplateEditState.Draft or TemplateEditState.Stale)
             {
                 // If the input is unchanged from the commit, the committed result is restored and
                 // the build is marked finished.

@@ -7,7 +7,6 @@ using Brinelor.Desktop.Localization;
 using TorviNia.Core.Models;
 using TorviNia.Core.Templates;
 using TorviNia.Geometry.Templates.Bushing;
-using static Brinelor.Desktop.App.ViewModels.BushingViewCore;
 
 namespace Brinelor.Desktop.App.ViewModels;
 

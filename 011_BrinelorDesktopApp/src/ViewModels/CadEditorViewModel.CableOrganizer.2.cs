@@ -158,13 +158,13 @@ public sealed partial class CadEditorViewModel
         }
         catch (Exception ex) when (ex is InvalidOperationException or InvalidDataException)
         {
-            if (ReferenceEquals(edit, _clipEdit)) _clipPanel?.SetFailureStatus(ex, keepPrevious: true);
+            if (ReferenceEquals(edit, _clipEdit)) _clipPanel?.SetFailureStatus(ex, true);
         }
     }
     private void ApplyCableOrganizer()
     {
         if (_clipCandidate is null || _clipTicket is null || _clipEdit is null || CableOrganizerCountPending) return;
-        var result = _clipEdit.RequireCurrentResult();
+        var result = _clipEdit.RequireCurrentResult(false);
         CommitCableOrganizer(result, _clipCandidate, _clipTicket, null);
         _clipPanel!.IsApplied = true; _clipEdit.EndEdit();
         SelectDesignItems([result.Outputs[0].ItemId]);

@@ -10,7 +10,6 @@ using CableWinderModel = TorviNia.Core.Templates.CableWinderModel;
 using CableWinderParameterResolver = TorviNia.Core.Templates.CableWinderParameterResolver;
 using CableWinderFix = TorviNia.Core.Templates.CableWinderFix;
 using CableWinderNote = TorviNia.Core.Templates.CableWinderNote;
-using CableWinderPathPoint = TorviNia.Core.Templates.CableWinderPathPoint;
 using CadPartSetTemplateInstance = TorviNia.Core.Templates.CadPartSetTemplateInstance;
 using CadPartSetTemplateOutput = TorviNia.Core.Templates.CadPartSetTemplateOutput;
 using TemplateEditSession = TorviNia.Core.Templates.TemplateEditSession<TorviNia.Core.Templates.CadPartSetTemplateInstance>;
@@ -76,7 +75,7 @@ public sealed partial class CadEditorViewModel
                     // a dismissed dialog, ends the action with no changes and no refresh.
                     if (await DeskPlateDialog.AskAsync(CadTexts["DeskPlate.Card.DetachTitle"],
                         CadTexts.Format("CableWinder.Card.DetachBody", instance.SuiteName), "detach",
-                        CadTexts["Template.Card.DetachConfirm"]) != "detach")
+                        CadTexts["Template.Card.DetachConfirm"], []) != "detach")
                         return;
                     // If the panel is editing this instance, it is closed before detaching.
                     // Otherwise the edit session would keep pointing at an instance the session no
@@ -90,7 +89,7 @@ public sealed partial class CadEditorViewModel
                     // untouched.
                     if (await DeskPlateDialog.AskAsync(CadTexts["CableWinder.Card.DeleteTitle"],
                         CadTexts.Format("CableWinder.Card.DeleteBody", instance.SuiteName), "delete",
-                        CadTexts["CableWinder.Card.DeleteConfirm"]) != "delete")
+                        CadTexts["CableWinder.Card.DeleteConfirm"], []) != "delete")
                         return;
                     // The editor is closed before the instance is removed, for the same reason as
                     // with detach.
@@ -208,19 +207,19 @@ public sealed partial class CadEditorViewModel
         var lines = new List<DeskPlateLine>
         {
             new(CadTexts["CableWinder.Summary.Bare"],
-                CadTexts.Format("CableWinder.Summary.BareValue", WindT3(measurements.L("env.x"), measurements.L("env.y"), measurements.L("env.z")),
+                CadTexts.Format("CableWinder.Summary.BareValue", WindT3(measurements.GetValueOrDefault("env.x"), measurements.GetValueOrDefault("env.y"), measurements.GetValueOrDefault("env.z")),
                     bare.Revision ?? 1, shown.ResultVersion),
                 "Design.CableWinder.Summary.Bare"),
             new(CadTexts["CableWinder.Summary.Wound"],
                 measurements.ContainsKey("turns")
-                    ? CadTexts.Format("CableWinder.Summary.WoundValue", WindT3(measurements.L("wound.x"), measurements.L("wound.y"), measurements.L("wound.z")),
-                        WindNumber(measurements.L("turns"), 2), (int)measurements.L("layers"))
+                    ? CadTexts.Format("CableWinder.Summary.WoundValue", WindT3(measurements.GetValueOrDefault("wound.x"), measurements.GetValueOrDefault("wound.y"), measurements.GetValueOrDefault("wound.z")),
+                        WindNumber(measurements.GetValueOrDefault("turns"), 2), (int)measurements.GetValueOrDefault("layers"))
                     : CadTexts["CableWinder.Summary.NotWound"],
                 "Design.CableWinder.Summary.Wound"),
             new(CadTexts["CableWinder.Summary.Pose"], CableWinderPoseText(shown, bare),
                 "Design.CableWinder.Summary.Pose"),
             new(CadTexts["CableWinder.Summary.Capacity"],
-                measurements.ContainsKey("capacity") ? CadTexts.Format("CableWinder.Summary.CapacityValue", CableWinderLength(measurements.L("capacity"), unit)) : "—",
+                measurements.ContainsKey("capacity") ? CadTexts.Format("CableWinder.Summary.CapacityValue", CableWinderLength(measurements.GetValueOrDefault("capacity"), unit)) : "—",
                 "Design.CableWinder.Summary.Capacity"),
             new(CadTexts["PenHolder.Panel.Judge.Model"], CadTexts["CableWinder.Summary.ModelYes"],
                 "Design.CableWinder.Summary.Model"),
@@ -308,8 +307,8 @@ public sealed partial class CadEditorViewModel
             : pending ? "CableWinder.State.Evaluating"
             : _windEdit.State == TemplateEditState.Building ? "DeskPlate.State.Building"
             : _windEdit.State == TemplateEditState.Invalid ? "Template.Host.State.Invalid"
-            : _windEdit.State == TemplateEditState.Evaluated ? (_windEdit.DraftErrors.Count > 0 ? "DeskPlate.State.Uncommitted" : "DeskPlate.State.Pending")
-            : _windEdit.State == TemplateEditState.Comparing ? "DeskPlate.State.Pending"
+            : _windEdit.State == TemplateEditState.Draft ? (_windEdit.DraftErrors.Count > 0 ? "DeskPlate.State.Uncommitted" : "DeskPlate.State.Pending")
+            : _windEdit.State == TemplateEditState.Stale ? "DeskPlate.State.Pending"
             : _windEdit.CanUseCurrentResult ? "DeskPlate.State.Valid" : "DeskPlate.State.Failed";
         var suiteText = CadTexts[suite];
         _windHeader.Phase = CadTexts[_windEdit.IsApplied ? "Template.Host.Phase.Editing" : "Template.Host.Phase.Preview"];

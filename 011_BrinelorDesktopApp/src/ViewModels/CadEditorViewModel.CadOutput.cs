@@ -513,7 +513,7 @@ public sealed partial class CadEditorViewModel
         {
             // On cancellation the button goes back to visible rather than failed, so the user can
             // run the drop again.
-            CadOutputAutoDropState = CadOutputAutoDropState.Visible;
+            CadOutputAutoDropState = CadOutputAutoDropState.Ready;
             throw;
         }
         catch (Exception exception)

@@ -28,7 +28,7 @@ public sealed partial class CadEditorViewModel
         _ccsDelay?.Cancel();
         session.Invalidate();
         InvalidateCookieCutterImport();
-        LoadCookieCutterResources(instance, retainGlobalResources: true);
+        LoadCookieCutterResources(instance, keepSession: true);
         SetCookieCutterValues(instance.Parameters);
         // The updating flag keeps the draft-discard callbacks from being treated as user edits
         // that would start a new step.
@@ -565,7 +565,7 @@ public sealed partial class CadEditorViewModel
         }
         // 优先定位首个草稿错误字段，否则定位失败所属字段。
         var field = session.DraftErrors.Keys.FirstOrDefault() ??
-            (session.State == TemplateEditState.Invalid && _ccsFailure is { Field: { } failedField } ? failedField : null);
+            (session.State == TemplateEditState.Invalid && _ccsFailure is { Param: { } failedField } ? failedField : null);
         if (field is not null)
         {
             // Fire-and-forget: the 2D confirmation may prompt, and the click handler returns

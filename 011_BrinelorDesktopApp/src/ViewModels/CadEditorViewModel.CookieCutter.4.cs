@@ -323,7 +323,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         string text = UiTexts.Format(state.State == "invalid" ? "Design.CookieCutter.Identity.InvalidValue" : "Design.CookieCutter.Identity.BlockedValue",
             name, CookieCutterIdentityReason(state), CookieCutterRuleName(state.Rule), CookieCutterRuleName(CookieCutterGeometryRules.Current));
         // Only the pending state appends the preview clause.
-        return state.State == "pending" ? text + UiTexts["Design.CookieCutter.Arg.ClauseSeparator"] + CookieCutterPhraseText("id.preview") : text;
+        return state.State == "pending" ? text + UiTexts["Design.CookieCutter.Arg.ClauseSeparator"] + CookieCutterPhraseText("id.preview", []) : text;
     }
 
     internal string? CookieCutterSaveProblemText(CadPartSetTemplateInstance instance)

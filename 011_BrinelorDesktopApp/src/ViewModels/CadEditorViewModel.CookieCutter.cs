@@ -174,7 +174,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             return;
         // Leaving the editor triggers a rebuild only when every draft is valid and the session
         // still needs a result or is blocked; the build starts before EndEdit closes the edit.
-        bool pending = edit.DraftErrors.Count == 0 && edit.State is TemplateEditState.NeedsResult or TemplateEditState.BuildBlocked;
+        bool pending = edit.DraftErrors.Count == 0 && edit.State is TemplateEditState.Draft or TemplateEditState.Stale;
         if (pending)
             RebuildCookieCutterAsync();
         edit.EndEdit();

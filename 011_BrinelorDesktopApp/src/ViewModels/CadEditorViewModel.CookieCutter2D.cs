@@ -156,7 +156,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         if (!_ccsTraceImages.TryGetValue(id, out var original)) return null;
         try
         {
-            var decoded = Brinelor.Desktop.Cad.PhotoPlaque.PhotoPlaqueImageDecoder.Decode(original).Image;
+            var decoded = Brinelor.Desktop.Cad.PhotoPlaque.PhotoPlaqueImageDecoder.Decode(original, null).Image;
             if (decoded is null) return null;
             var raster = TorviNia.Core.Templates.PhotoPlaqueImagePreview.Source(
                 decoded,

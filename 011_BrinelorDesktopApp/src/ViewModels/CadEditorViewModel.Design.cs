@@ -69,7 +69,7 @@ public sealed partial class CadEditorViewModel
         // the parent-pick mode armed.
         _assemblyChildToConnect = null;
         RunAssemblyEdit(() => _session.UpdateAssemblyPlacement(
-            document => CadAssemblyPlacement.Connect(document, parent.Id, child)), resetPreview: false);
+            document => CadAssemblyPlacement.Connect(document, parent.Id, child)));
         SetAssemblyHint(string.IsNullOrEmpty(AssemblyError)
             ? "Design.Assembly.Ui.Hint.Connected"
             : "Design.Assembly.Ui.Hint.ConnectFailed");
@@ -233,7 +233,7 @@ public sealed partial class CadEditorViewModel
             source?.ProjectId == _session.Document.ProjectId &&
             source.Revision == _session.Document.Revision)
         {
-            RunAssemblyEdit(() => _session.UpdateAssemblyPlacement(_ => result), resetPreview: false);
+            RunAssemblyEdit(() => _session.UpdateAssemblyPlacement(_ => result));
         }
         SchedulePreviewRefresh(false);
         NotifyStateProperties();

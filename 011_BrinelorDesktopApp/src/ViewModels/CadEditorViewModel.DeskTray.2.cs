@@ -371,7 +371,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             return;
         // RequireCurrentResult is used rather than _trayResult so the commit always uses the
         // session's accepted result.
-        CadPartSetTemplateInstance result = _trayEdit.RequireCurrentResult();
+        CadPartSetTemplateInstance result = _trayEdit.RequireCurrentResult(false);
         CommitDeskTray(result, _trayCandidate, _trayTicket);
         _trayPanel!.IsApplied = true;
         _trayEdit.EndEdit();

@@ -55,7 +55,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
 
                 // SwitchBasis reads the draft, but only values that differ from the current ones
                 // are queued, so unchanged parameters are not rewritten.
-                var draftValues = _trayEdit!.Draft;
+                var draftValues = DeskTrayValues();
                 var first = DeskTrayParameterResolver.Evaluate(draftValues);
                 if (!first.IsValid)
                 {
@@ -87,7 +87,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     break;
                 }
 
-                var change = DeskTrayParameterResolver.SwitchShape(_trayEdit!.Draft, to);
+                var change = DeskTrayParameterResolver.SwitchShape(DeskTrayValues(), to);
                 if (change.NeedsConfirmation
                     && !await ConfirmDeskTraySwitchAsync(change, from, to, true))
                 {
@@ -148,7 +148,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     return;
                 }
 
-                var change = DeskTrayParameterResolver.SwitchLayout(_trayEdit!.Draft, to);
+                var change = DeskTrayParameterResolver.SwitchLayout(DeskTrayValues(), to);
                 // Unlike a shape switch, a layout switch always asks for confirmation.
                 if (!await ConfirmDeskTraySwitchAsync(change, from, to, false))
                 {
@@ -347,7 +347,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // Any scheduled build is cancelled while the dialog is open, so the preview does not
         // rebuild from a draft the user may still reject.
         _trayDelay?.Cancel();
-        var ask = DeskPlateDialog.AskAsync(title, body, "switch", confirm, lines: lines);
+        var ask = DeskPlateDialog.AskAsync(title, body, "switch", confirm, [], details: lines);
         _trayConfirmTask = ask;
         try
         {
@@ -502,7 +502,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // A rebuild runs only when there are no draft errors and the state is Ready or Confirmed;
         // the edit is ended in every case.
         var settled = edit.DraftErrors.Count == 0
-            && edit.State is TemplateEditState.Ready or TemplateEditState.Confirmed;
+            && edit.State is TemplateEditState.Draft or TemplateEditState.Stale;
         if (settled)
         {
             RebuildDeskTrayAsync();

@@ -105,4 +105,7 @@ public sealed partial class CadEditorViewModel
         RefreshViewportDimensions();
         OnPropertyChanged(nameof(DeviceStandFocusRole));
     }
+
+    /// <summary>Text key of an insert phase (descend, seat, lean), as the phase arguments use.</summary>
+    private static string InsertModeKey(string phase) => "DeviceStand.Arg.phase." + phase;
 }

@@ -48,7 +48,7 @@ public sealed partial class CadEditorViewModel
             var decision = whole
                 ? await DeskPlateDialog.AskAsync(CadTexts["DeviceStand.Card.DeleteTitle"],
                     CadTexts.Format("DeviceStand.Card.DeleteBody", suite.SuiteName), "suite",
-                    CadTexts["DeviceStand.Card.DeleteSuite"])
+                    CadTexts["DeviceStand.Card.DeleteSuite"], [])
                 : await DeskPlateDialog.AskAsync(CadTexts["DeviceStand.Card.DeleteMemberTitle"],
                     CadTexts.Format("DeviceStand.Card.DeleteMemberBody", suite.SuiteName), "keep", CadTexts["DeskPlate.Card.Keep"],
                     [("suite", CadTexts["DeviceStand.Card.DeleteSuite"], "danger"),

@@ -21,7 +21,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         var edit = _doorEdit; if (edit == null) return;
         // A rebuild is started only when the draft has no field errors and the last build failed
         // or was superseded; otherwise the existing result is kept as it is.
-        if (edit.DraftErrors.Count == 0 && (edit.State == TemplateEditState.Invalid || edit.State == TemplateEditState.Superseded))
+        if (edit.DraftErrors.Count == 0 && (edit.State == TemplateEditState.Invalid || edit.State == TemplateEditState.Stale))
             _ = RebuildDoorSignAsync();
         edit.EndEdit();
     }
@@ -214,7 +214,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private void ApplyDoorSign()
     {
         if (_doorCandidate == null || _doorTicket == null || _doorEdit == null) return;
-        var result = _doorEdit.RequireCurrentResult();
+        var result = _doorEdit.RequireCurrentResult(false);
         CommitDoorSign(result, _doorCandidate, _doorTicket);
         // The null-forgiving operator relies on TemplateSettings being open whenever an edit and
         // candidate exist.

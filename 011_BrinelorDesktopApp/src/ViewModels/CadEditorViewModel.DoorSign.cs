@@ -7,7 +7,6 @@ using TorviNia.Core.Models;
 using TorviNia.Core.Templates;
 using CommunityToolkit.Mvvm.Input;
 using Brinelor.Desktop.Cad;
-using TorviNia.Geometry.Modeling;
 using TorviNia.Geometry.Templates.DoorSign;
 
 namespace Brinelor.Desktop.App.ViewModels;
@@ -120,8 +119,7 @@ public sealed partial class CadEditorViewModel
     {
         var choice = await DeskPlateDialog.AskAsync(CadTexts["Template.Host.PendingTitle.DoorSign"],
             CadTexts.Format("DoorSign.Host.SwitchBody", _doorEdit is null ? CadTexts["Template.Host.Pending.DraftShort"] : TemplatePendingText(_doorEdit)),
-            qualifier: "continue", highlightQualifier: CadTexts["Template.Host.ContinueFix"],
-            extra: [("discard", CadTexts["Template.Host.DiscardSwitch"], "danger")], mask: null, modal: true);
+            "continue", CadTexts["Template.Host.ContinueFix"], [("discard", CadTexts["Template.Host.DiscardSwitch"], "danger")]);
         if (!string.Equals(choice, "discard", StringComparison.Ordinal)) return;
         CloseDoorSign();
         // The targets are selected only if every one of them still exists after the edit closes;
@@ -154,7 +152,7 @@ public sealed partial class CadEditorViewModel
     private string? DoorSignDimensionBanner()
     {
         var edit = _doorEdit;
-        if (edit is null || edit.CanUseCurrentResult || edit.State == TemplateEditState.Outputting) return null;
+        if (edit is null || edit.CanUseCurrentResult || edit.State == TemplateEditState.Building) return null;
         if (edit.Committed is { } committed)
             return CadTexts.Format("Template.Dim.Banner.CommittedVersion", committed.ResultVersion);
         return _doorResult is null ? null : CadTexts["Template.Dim.Banner.Preview"];
@@ -324,8 +322,7 @@ public sealed partial class CadEditorViewModel
         var edit = _doorEdit;
         if (edit is null || edit.InstanceId != instanceId || edit.CanOutput) return true;
         var choice = await DeskPlateDialog.AskAsync(CadTexts["DoorSign.Card.NotReadyTitle"],
-            CadTexts.Format("DoorSign.Card.NotReadyBody", action), qualifier: "continue", highlightQualifier: CadTexts["Nameplate.Ui.HistoryDraft.Continue"],
-            extra: [("revert", edit.Committed is null ? CadTexts["Template.Host.DiscardPreview"] : CadTexts.Format("DoorSign.Card.RevertAndContinue", edit.Committed.ResultVersion), "danger")], mask: null, modal: true);
+            CadTexts.Format("DoorSign.Card.NotReadyBody", action), "continue", CadTexts["Nameplate.Ui.HistoryDraft.Continue"], [("revert", edit.Committed is null ? CadTexts["Template.Host.DiscardPreview"] : CadTexts.Format("DoorSign.Card.RevertAndContinue", edit.Committed.ResultVersion), "danger")]);
         if (!string.Equals(choice, "revert", StringComparison.Ordinal)) return false;
         if (edit.Committed is null)
         {
@@ -355,7 +352,7 @@ public sealed partial class CadEditorViewModel
                 break;
             case "detach":
                 if (await DeskPlateDialog.AskAsync(CadTexts["DoorSign.Card.DetachTitle"],
-                    CadTexts.Format("DoorSign.Card.DetachBody", instance.SuiteName), qualifier: "detach", highlightQualifier: CadTexts["Template.Card.DetachConfirm"], mask: null, modal: true) != "detach")
+                    CadTexts.Format("DoorSign.Card.DetachBody", instance.SuiteName), "detach", CadTexts["Template.Card.DetachConfirm"], []) != "detach")
                     return;
                 // The edit is closed first, so the synchronizer does not react to its instance
                 // vanishing and report it as removed.
@@ -365,7 +362,7 @@ public sealed partial class CadEditorViewModel
                 break;
             case "delete":
                 if (await DeskPlateDialog.AskAsync(CadTexts["DoorSign.Card.DeleteTitle"],
-                    CadTexts.Format("DoorSign.Card.DeleteBody", instance.SuiteName), qualifier: "delete", highlightQualifier: CadTexts["DoorSign.Card.DeleteTitle"], mask: null, modal: true) != "delete")
+                    CadTexts.Format("DoorSign.Card.DeleteBody", instance.SuiteName), "delete", CadTexts["DoorSign.Card.DeleteTitle"], []) != "delete")
                     return;
                 if (_doorEdit?.InstanceId == instance.InstanceId) CloseDoorSign();
                 await _session.DeletePartSetAsync(instance.InstanceId);

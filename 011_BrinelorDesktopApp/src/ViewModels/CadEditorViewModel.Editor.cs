@@ -243,7 +243,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // The stored geometry failure is shown only when the parameters themselves evaluate as
         // valid but the session still needs a user fix. That means the failure came from building,
         // not from validation.
-        if (model is not null && !pending && model.IsValid && edit.State == TemplateEditState.NeedsUserFix
+        if (model is not null && !pending && model.IsValid && edit.State == TemplateEditState.Invalid
             && _ccsFailure is { } failed)
             notices.Add(new DeskPlateNotice(PpNoticeKind.Danger,
                 CadTexts.Format("Template.Host.OutputBlock.FieldCause", TemplateFieldPlace(vm, failed.Item1), failed.Build()),

@@ -252,7 +252,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         if (!_emtTraceImages.TryGetValue(id, out var bytes)) return null;
         try
         {
-            var decoded = Brinelor.Desktop.Cad.PhotoPlaque.PhotoPlaqueImageDecoder.Decode(bytes).Image;
+            var decoded = Brinelor.Desktop.Cad.PhotoPlaque.PhotoPlaqueImageDecoder.Decode(bytes, null).Image;
             if (decoded is null) return null;
             var raster = TorviNia.Core.Templates.PhotoPlaqueImagePreview.Source(decoded,
                 new("contain", "white", 0, false, false, 0.5, 0.5, 1, 0, 1, 1, 60, 68, .3), 1024).Raster;

@@ -21,9 +21,9 @@ public sealed partial class CadEditorViewModel : ObservableObject
         DeskPlateBlockViewModel block = EmtBlock("proc-readout");
         // Both blocks are cleared before rebuilding, so nothing stale survives when the source
         // loses its relations. The zoom keeps its path state.
-        EmtClear(block, clearPath: true);
+        EmtClear(block, keepProgress: false);
         DeskPlateBlockViewModel zoom = EmtBlock("path-zoom");
-        EmtClear(zoom, clearPath: false);
+        EmtClear(zoom, keepProgress: true);
         List<DeskPlateNotice> notices = [
             new DeskPlateNotice(PpNoticeKind.Info, EmtT("Design.EmbossTool.Path.Rule"), "Design.EmbossTool.Path.Rule"),
         ];
@@ -78,11 +78,11 @@ public sealed partial class CadEditorViewModel : ObservableObject
             }
             if (rel.Absent.Contains("sp"))
             {
-                lines.Add(new(EmtT("Design.EmbossTool.Path.Support"), EmbossToolPhraseText("status.rigid.absent"), "Design.EmbossTool.Path.Support"));
+                lines.Add(new(EmtT("Design.EmbossTool.Path.Support"), EmbossToolPhraseText("status.rigid.absent", []), "Design.EmbossTool.Path.Support"));
             }
             if (rel.Absent.Contains("mt"))
             {
-                lines.Add(new(EmtT("Design.EmbossTool.Path.Material"), EmbossToolPhraseText("status.press.absent"), "Design.EmbossTool.Path.Material"));
+                lines.Add(new(EmtT("Design.EmbossTool.Path.Material"), EmbossToolPhraseText("status.press.absent", []), "Design.EmbossTool.Path.Material"));
             }
             block.Lines = lines;
             block.Actions = [

@@ -125,7 +125,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             {
                 return true;
             }
-            if (edit.DraftErrors.Count > 0 || _emtDeferredDrafts.Count > 0 || edit.State == TemplateEditState.Dirty || _emtAwait.HasValue)
+            if (edit.DraftErrors.Count > 0 || _emtDeferredDrafts.Count > 0 || edit.State == TemplateEditState.Building || _emtAwait.HasValue)
             {
                 return true;
             }

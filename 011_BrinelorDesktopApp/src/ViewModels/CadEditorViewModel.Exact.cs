@@ -6,8 +6,6 @@ using Brinelor.Desktop.Cad;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using TorviNia.Core.Procedural;
-using TorviNia.Core.Commands;
-using TorviNia.Core.Modeling;
 
 namespace Brinelor.Desktop.App.ViewModels;
 
@@ -308,7 +306,7 @@ public sealed partial class CadEditorViewModel
         // Scope 'c' is for create tools, 'e' for tools that need an exact selection, and 'm' for
         // shape-only tools. The order of the checks gives the blocked mixed program priority over
         // the selection reasons.
-        string blocked = rule.Key switch
+        string blocked = rule.Verb switch
         {
             'c' => _session.IsBrepMixedProgramBlocked ? BrepMixedProgramReason : HasMeshSelection ? CadTexts["Brep.Tool.MeshSelected"] : "",
             'e' => _session.IsBrepMixedProgramBlocked ? BrepMixedProgramReason : HasMeshSelection ? CadTexts["Brep.Tool.MeshSelected"] : IsExactSelection ? "" : CadTexts["Brep.Tool.SelectExact"],
@@ -375,7 +373,7 @@ public sealed partial class CadEditorViewModel
         {
             case "Boolean": OpenBooleanPanel(); break;
             case "Array": OpenArrayInteraction(); break;
-            default: await OpenAdvancedKindAsync(tool); break;
+            default: await OpenAdvancedKindAsync(tool, CancellationToken.None); break;
         }
     }
 

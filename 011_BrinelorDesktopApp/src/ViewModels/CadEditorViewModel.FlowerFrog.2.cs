@@ -256,7 +256,7 @@ public sealed partial class CadEditorViewModel
                     }
                     if (await DeskPlateDialog.AskAsync(CadTexts["DeskPlate.Card.DetachTitle"],
                             CadTexts.Format("FlowerFrog.Card.DetachBody", instance.SuiteName), "detach",
-                            CadTexts["Template.Card.DetachConfirm"]) != "detach")
+                            CadTexts["Template.Card.DetachConfirm"], []) != "detach")
                     {
                         return;
                     }
@@ -272,7 +272,7 @@ public sealed partial class CadEditorViewModel
                 case "delete":
                     if (await DeskPlateDialog.AskAsync(CadTexts["FlowerFrog.Card.DeleteTitle"],
                             CadTexts.Format("FlowerFrog.Card.DeleteBody", instance.SuiteName), "suite",
-                            CadTexts["FlowerFrog.Card.Delete"]) != "suite")
+                            CadTexts["FlowerFrog.Card.Delete"], []) != "suite")
                     {
                         return;
                     }
@@ -331,7 +331,7 @@ public sealed partial class CadEditorViewModel
             }
             if (await DeskPlateDialog.AskAsync(CadTexts["FlowerFrog.Card.DeleteTitle"],
                     CadTexts.Format("FlowerFrog.Card.DeleteBody", suite.SuiteName), "suite",
-                    CadTexts["FlowerFrog.Card.Delete"]) != "suite")
+                    CadTexts["FlowerFrog.Card.Delete"], []) != "suite")
             {
                 // Declining one set skips only that set; the remaining sets are still asked.
                 continue;

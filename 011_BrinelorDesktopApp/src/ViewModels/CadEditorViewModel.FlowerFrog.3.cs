@@ -37,10 +37,10 @@ public sealed partial class CadEditorViewModel
         var rules = instance.Measurements;
         // A missing or non-numeric rotation shows as 0.
         var rot = instance.Parameters.TryGetValue("o.rot", out var r) && r is TemplateNumberValue n ? n.Value : 0;
-        return CadTexts.Format("FlowerFrog.Pose.Value", CadTexts[FlowerFrogOutputPoseKey(instance, output.Role)], FfgParameterResolver.R(rot, 2), FgT3(
+        return CadTexts.Format("FlowerFrog.Pose.Value", CadTexts[FlowerFrogOutputPoseKey(instance, output.Role)], FfgParameterResolver.R(rot, 2), FgT3([
             rules.GetValueOrDefault(output.Role + ".print.x"),
             rules.GetValueOrDefault(output.Role + ".print.y"),
-            rules.GetValueOrDefault(output.Role + ".print.z")));
+            rules.GetValueOrDefault(output.Role + ".print.z")]));
     }
 
     private TorviNia.Geometry.Templates.FlowerFrog.FlowerFrogDevice FlowerFrogCurrentDevice()
@@ -81,7 +81,7 @@ public sealed partial class CadEditorViewModel
         var style = FlowerFrogStyleOf(shown);
         var lines = new List<DeskPlateLine>
         {
-            new(CadTexts["FlowerFrog.Summary.Printed"], CadTexts.Format("FlowerFrog.Summary.PrintedValue", FgT3(rules.GetValueOrDefault("env.x"), rules.GetValueOrDefault("env.y"), rules.GetValueOrDefault("env.z")), shown.Outputs.Count, shown.ResultVersion), "Design.FlowerFrog.Summary.Printed"),
+            new(CadTexts["FlowerFrog.Summary.Printed"], CadTexts.Format("FlowerFrog.Summary.PrintedValue", FgT3([rules.GetValueOrDefault("env.x"), rules.GetValueOrDefault("env.y"), rules.GetValueOrDefault("env.z")]), shown.Outputs.Count, shown.ResultVersion), "Design.FlowerFrog.Summary.Printed"),
         };
         foreach (var output in shown.Outputs)
             lines.Add(new DeskPlateLine(FlowerFrogRoleName(output.Role, style), CadTexts.Format("FlowerFrog.Summary.MemberValue", output.Revision.GetValueOrDefault(1), FlowerFrogPoseText(shown, output)), "Design.FlowerFrog.Summary.Member." + output.Role));
@@ -137,7 +137,7 @@ public sealed partial class CadEditorViewModel
         _ffgHeader.SuiteLine = CadTexts.Format("FlowerFrog.Panel.SuiteLine", _ffgName, FlowerFrogPresetOf(style), FlowerFrogStyleName(style));
         _ffgHeader.SummaryLine = shown is null
             ? CadTexts.Format("DeskPlate.Header.NoResult", stateText)
-            : CadTexts.Format("FlowerFrog.Panel.Header", FgT3(shown.Measurements.GetValueOrDefault("env.x"), shown.Measurements.GetValueOrDefault("env.y"), shown.Measurements.GetValueOrDefault("env.z")), shown.ResultVersion, stateText);
+            : CadTexts.Format("FlowerFrog.Panel.Header", FgT3([shown.Measurements.GetValueOrDefault("env.x"), shown.Measurements.GetValueOrDefault("env.y"), shown.Measurements.GetValueOrDefault("env.z")]), shown.ResultVersion, stateText);
         _ffgHeader.Members.Clear();
         // The body chip shows the body output revision, defaulting to 1, or the "new" text when
         // there is no body output; it is selected only while no region is chosen.

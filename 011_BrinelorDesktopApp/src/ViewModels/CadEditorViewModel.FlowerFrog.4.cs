@@ -168,7 +168,7 @@ public sealed partial class CadEditorViewModel
             [
                 new DeskPlateLine(
                     CadTexts["FlowerFrog.Record.Label." + kind],
-                    FlowerFrogEvidenceText(evidence, detail: true),
+                    FlowerFrogEvidenceText(evidence, full: true),
                     "Design.FlowerFrog.Record." + kind + ".State"),
             ];
             if (linked)
@@ -355,7 +355,7 @@ public sealed partial class CadEditorViewModel
         }
 
         SchedulePreviewRefresh(
-            informGates: true);
+            true);
         RefreshFlowerFrogPanel();
     }
 

@@ -343,7 +343,7 @@ public sealed partial class CadEditorViewModel
     {
         if (_ffgEdit is not { } edit || _ffgPanel is null || !_ffgItemIds.ContainsValue(itemId)) return false;
         var path = edit.DraftErrors.Keys.FirstOrDefault() ??
-            (edit.State == TemplateEditState.Invalid ? _ffgFailure?.Field : null);
+            (edit.State == TemplateEditState.Invalid ? _ffgFailure?.PlaceId : null);
         if (path is not null) FlowerFrogLocate(path);
         return true;
     }

@@ -82,6 +82,10 @@ public sealed partial class CadEditorViewModel : ObservableObject
             if (!ShimWedgeSwitchMayConfirm(field) && !await ShimWedgeTurnAsync(earlier, priorCommit, generation)) return;
 
             var updates = new Dictionary<string, TemplateParameterValue>(StringComparer.Ordinal);
+            // A switch field counts as changed when its value differs from the one before the click.
+            static bool ShimWedgeFieldChanged(string switchField, IReadOnlyDictionary<string, TemplateParameterValue> prior,
+                IReadOnlyDictionary<string, TemplateParameterValue> current)
+                => !prior.TryGetValue(switchField, out var old) || !current.TryGetValue(switchField, out var now) || !Equals(old, now);
             Func<string>? draftNote = null;
             switch (field)
             {
@@ -92,7 +96,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     // Computing the style change can be costly, so it runs off the UI thread. The
                     // prior input is taken before this, so the computation never reads state the
                     // UI may change.
-                    var change = await Task.Run(() => ShimWedgeStyleChange(prior, "style", to));
+                    var change = await Task.Run(() => ShimWedgeParameterResolver.StyleSwitch(prior, to));
                     // Once the queue is superseded the dialog is skipped, and confirmed stays
                     // false. The restore below is also skipped in that case, so nothing is written
                     // back.
@@ -127,7 +131,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 {
                     var to = ShimWedgeParameterResolver.E(values, "g.base");
                     var prior = ShimWedgePriorInput(before);
-                    var change = await Task.Run(() => ShimWedgeStyleChange(prior, "g.base", to));
+                    var change = await Task.Run(() => ShimWedgeParameterResolver.BaseSwitch(prior, to));
                     var confirmed = !ShimWedgeSuperseded(generation)
                         && await AskShimWedgeAsync(
                             CadTexts.Format("ShimWedge.BaseChange.Title", ShimWedgeChoiceName("g.base", change.BaseFrom), ShimWedgeChoiceName("g.base", to)),

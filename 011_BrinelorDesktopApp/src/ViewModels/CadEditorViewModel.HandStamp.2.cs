@@ -80,7 +80,7 @@ public sealed partial class CadEditorViewModel
         {
             // A failed decode returns null without caching anything. The same id is therefore
             // decoded again on every refresh.
-            var decoded = PhotoPlaqueImageDecoder.Decode(original).Image;
+            var decoded = PhotoPlaqueImageDecoder.Decode(original, null).Image;
             if (decoded is null)
             {
                 return null;

@@ -40,14 +40,14 @@ public sealed partial class CadEditorViewModel : ObservableObject
         {
             rows.Add(new(
                 CadTexts["Design.HandStamp.Import.Adopt.Keep"],
-                CadTexts.Format("Design.HandStamp.Import.Adopt.Item", token.Label, HandStampArgumentText(token.Text)),
+                CadTexts.Format("Design.HandStamp.Import.Adopt.Item", token.Key, HandStampArgumentText(token.Why)),
                 "Design.HandStamp.Import.Adopt.Keep." + index));
         }
         foreach (var (token, index) in parts.Lost.Select((token, index) => (token, index)))
         {
             rows.Add(new(
                 CadTexts["Design.HandStamp.Import.Adopt.Drop"],
-                CadTexts.Format("Design.HandStamp.Import.Adopt.Item", token.Label, HandStampArgumentText(token.Text)),
+                CadTexts.Format("Design.HandStamp.Import.Adopt.Item", token.Element, HandStampArgumentText(token.Why)),
                 "Design.HandStamp.Import.Adopt.Drop." + index));
         }
         // Only the "adopt" choice counts as consent. Cancel, or any other result, returns false.

@@ -276,7 +276,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             {
                 // The width is measured after the print matrix is applied, so the spacing follows
                 // the laid-out footprint and not the member's raw extent.
-                var local = DeviceStandPrintMatrix(output, angleDegrees: 0);
+                var local = DeviceStandPrintMatrix(output, 0);
                 if (output.Mesh.Vertices.Length == 0) continue;
                 var min = output.Mesh.Vertices.Min(v => Vector3.Transform(new Vector3((float)v.Position.X, (float)v.Position.Y, (float)v.Position.Z), local).X);
                 var max = output.Mesh.Vertices.Max(v => Vector3.Transform(new Vector3((float)v.Position.X, (float)v.Position.Y, (float)v.Position.Z), local).X);

@@ -124,8 +124,8 @@ public sealed partial class CadEditorViewModel
         var values = current is not null
             ? HolidayPendantParameterResolver.RecordLink(before, current.Facts, kind,
                                                          HolidayPendantLinkInfo(),
-                                                         geometryFingerprint: HolidayPendantOfficialGeometry(),
-                                                         checkSummary: current.CheckSummary)
+                                                         official: HolidayPendantOfficialGeometry(),
+                                                         summary: current.CheckSummary)
             : null;
         if (values is null)
         {
@@ -152,8 +152,8 @@ public sealed partial class CadEditorViewModel
         var values = current is not null
             ? HolidayPendantParameterResolver.RecordRelink(before, current.Facts, kind,
                                                            HolidayPendantLinkInfo(),
-                                                           geometryFingerprint: HolidayPendantOfficialGeometry(),
-                                                           checkSummary: current.CheckSummary)
+                                                           official: HolidayPendantOfficialGeometry(),
+                                                           summary: current.CheckSummary)
             : null;
         if (values is null)
         {
@@ -255,7 +255,7 @@ public sealed partial class CadEditorViewModel
         // Ending an edit with clean drafts still flushes an unbuilt draft or a stale build before
         // the edit closes.
         if (edit.DraftErrors.Count == 0
-            && edit.State is TemplateEditState.Draft or TemplateEditState.NeedsRebuild)
+            && edit.State is TemplateEditState.Draft or TemplateEditState.Stale)
             _ = RebuildHolidayPendantAsync();
         edit.EndEdit();
     }
@@ -354,7 +354,7 @@ public sealed partial class CadEditorViewModel
     {
         if (_hpdCandidate is not { } candidate || _hpdTicket is not { } ticket || _hpdEdit is not { } edit)
             return;
-        var result = edit.RequireCurrentResult();
+        var result = edit.RequireCurrentResult(false);
         CommitHolidayPendant(result, candidate, ticket);
         _hpdPanel!.IsApplied = true;
         edit.EndEdit();

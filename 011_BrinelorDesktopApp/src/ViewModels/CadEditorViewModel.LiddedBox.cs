@@ -5,7 +5,6 @@ using Brinelor.Desktop.App.Services;
 using Brinelor.Desktop.Cad;
 using TorviNia.Core.Models;
 using TorviNia.Core.Templates;
-using static Brinelor.Desktop.App.ViewModels.LiddedBoxPresentationCatalog;
 
 namespace Brinelor.Desktop.App.ViewModels;
 
@@ -382,7 +381,7 @@ public sealed partial class CadEditorViewModel
                             CadTexts["DeskPlate.Card.DetachTitle"],
                             CadTexts.Format("LiddedBox.Card.DetachBody", instance.SuiteName),
                             "detach",
-                            CadTexts["Template.Card.DetachConfirm"]) != "detach")
+                            CadTexts["Template.Card.DetachConfirm"], []) != "detach")
                     {
                         return;
                     }
@@ -402,7 +401,7 @@ public sealed partial class CadEditorViewModel
                             CadTexts["LiddedBox.Card.DeleteTitle"],
                             CadTexts.Format("LiddedBox.Card.DeleteBody", instance.SuiteName),
                             "suite",
-                            CadTexts["LiddedBox.Card.DeleteSuite"]) != "suite")
+                            CadTexts["LiddedBox.Card.DeleteSuite"], []) != "suite")
                     {
                         return;
                     }
@@ -472,7 +471,7 @@ public sealed partial class CadEditorViewModel
                     CadTexts["LiddedBox.Card.DeleteTitle"],
                     CadTexts.Format("LiddedBox.Card.DeleteBody", suite.SuiteName),
                     "suite",
-                    CadTexts["LiddedBox.Card.DeleteSuite"])
+                    CadTexts["LiddedBox.Card.DeleteSuite"], [])
                 : await DeskPlateDialog.AskAsync(
                     CadTexts["LiddedBox.Card.DeleteMemberTitle"],
                     CadTexts.Format(

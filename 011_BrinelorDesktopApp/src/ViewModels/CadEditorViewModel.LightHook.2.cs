@@ -496,7 +496,7 @@ public sealed partial class CadEditorViewModel
             CadTexts["LightHook.Host.SwitchBody"],
             "continue",
             CadTexts["Template.Host.ContinueFix"],
-            ("discard", CadTexts["Template.Host.DiscardSwitch"], "danger"));
+            [("discard", CadTexts["Template.Host.DiscardSwitch"], "danger")]);
         if (answer != "discard") return;
         CloseLightHook();
         // The chosen items may have been deleted while the dialog was open, so they are selected
@@ -530,7 +530,7 @@ public sealed partial class CadEditorViewModel
                 CadTexts["Template.Host.PendingTitle.LightHook"],
                 body, "continue",
                 CadTexts["Template.Host.ContinueFix"],
-                ("discard", CadTexts.Format("Template.Host.DiscardAnd", target), "danger"));
+                [("discard", CadTexts.Format("Template.Host.DiscardAnd", target), "danger")]);
             // If the edit changed during the dialog, leaving is allowed only when nothing is open
             // any more; the answer refers to an edit that no longer exists.
             if (!ReferenceEquals(edit, _lhkEdit)) return _lhkEdit is null;

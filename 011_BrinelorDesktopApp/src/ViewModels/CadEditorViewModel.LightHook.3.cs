@@ -117,7 +117,7 @@ public sealed partial class CadEditorViewModel
         var choice = await DeskPlateDialog.AskAsync(
             CadTexts["LightHook.Card.NotReadyTitle"],
             CadTexts.Format("LightHook.Card.NotReadyBody", action),
-            defaultKey: "continue",
+            "continue",
             CadTexts["Nameplate.Ui.HistoryDraft.Continue"],
             actions: [("revert", edit.Committed is null
                 ? CadTexts["Template.Host.DiscardPreview"]
@@ -170,7 +170,7 @@ public sealed partial class CadEditorViewModel
                     var choice = await DeskPlateDialog.AskAsync(
                         CadTexts["DeskPlate.Card.DetachTitle"],
                         CadTexts.Format("LightHook.Card.DetachBody", instance.SuiteName),
-                        defaultKey: "detach",
+                        "detach",
                         CadTexts["Template.Card.DetachConfirm"],
                         actions: [],
                         secondaryDefault: true);
@@ -188,7 +188,7 @@ public sealed partial class CadEditorViewModel
                     var confirm = await DeskPlateDialog.AskAsync(
                         CadTexts["LightHook.Card.DeleteTitle"],
                         CadTexts.Format("LightHook.Card.DeleteBody", instance.SuiteName),
-                        defaultKey: "suite",
+                        "suite",
                         CadTexts["LightHook.Card.Delete"],
                         actions: [],
                         secondaryDefault: true);
@@ -254,7 +254,7 @@ public sealed partial class CadEditorViewModel
             var choice = await DeskPlateDialog.AskAsync(
                 CadTexts["LightHook.Card.DeleteTitle"],
                 CadTexts.Format("LightHook.Card.DeleteBody", suite.SuiteName),
-                defaultKey: "suite",
+                "suite",
                 CadTexts["LightHook.Card.Delete"],
                 actions: [],
                 secondaryDefault: true);

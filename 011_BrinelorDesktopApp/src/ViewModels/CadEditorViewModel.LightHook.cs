@@ -168,7 +168,7 @@ public sealed partial class CadEditorViewModel
         // the state is Dirty or BuildFailed.
         if (edit.DraftErrors.Count == 0 && _lhkDeferredDrafts.Count == 0 &&
             !LightHookQueueBusy &&
-            edit.State is TemplateEditState.Dirty or TemplateEditState.BuildFailed)
+            edit.State is TemplateEditState.Draft or TemplateEditState.Stale)
         {
             // If the values match the committed input again, the committed result is restored and
             // no build is scheduled.
@@ -286,7 +286,7 @@ public sealed partial class CadEditorViewModel
         // Ending the edit with buildable but unbuilt values starts one immediate rebuild before
         // the edit closes.
         if (edit.DraftErrors.Count == 0 && edit.State is
-                TemplateEditState.Dirty or TemplateEditState.BuildFailed)
+                TemplateEditState.Draft or TemplateEditState.Stale)
             _ = RebuildLightHookAsync();
         edit.EndEdit();
     }

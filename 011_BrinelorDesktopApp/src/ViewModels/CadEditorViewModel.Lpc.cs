@@ -248,7 +248,7 @@ public sealed partial class CadEditorViewModel
                 ? output with { Mesh = d, PrintFrame = frame ?? output.PrintFrame } : output;
             // An empty mesh has no print orientation, so the body stays where it is.
             if (shown.Mesh.Vertices.Length != 0)
-                return DeviceStandPrintMatrix(shown);
+                return DeviceStandPrintMatrix(shown, 0);
         }
         return null;
     }

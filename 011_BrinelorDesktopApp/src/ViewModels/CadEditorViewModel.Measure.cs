@@ -25,7 +25,7 @@ public sealed partial class CadEditorViewModel
         // ids untouched but alters what the deletion would affect.
         if (_session.Document.Revision != _deleteDesignItemRevision)
             throw new InvalidOperationException("删除预览后工程已变化，请重新确认影响范围。");
-        await _session.DeleteItemsAsync(_deleteDesignItemIds);
+        await _session.DeleteItemsAsync(_deleteDesignItemIds, CancellationToken.None);
         // The pending ids are cleared only after the awaited delete succeeds, so a failed delete
         // leaves the dialog state intact.
         _deleteDesignItemId = null;

@@ -88,7 +88,7 @@ public sealed partial class CadEditorViewModel {
     }
     private void ApplyStorageBox() {
         if (_boxCandidate is null || _boxTicket is null || _boxEdit is null) return;
-        var result = _boxEdit.RequireCurrentResult();
+        var result = _boxEdit.RequireCurrentResult(false);
         CommitStorageBox(result, _boxCandidate, _boxTicket);
         _boxPanel!.IsApplied = true; _boxEdit.EndEdit();
         // Selection uses the first output, so a result is expected to have at least one.

@@ -161,7 +161,7 @@ public sealed partial class CadEditorViewModel
     {
         if (_nameplateEdit is not { } session) return;
         // Rebuild only when every draft parsed; otherwise the last valid preview stays.
-        if (session.DraftErrors.Count == 0 && session.State is TemplateEditState.Editing or TemplateEditState.Saved) _ = RebuildNameplateAsync();
+        if (session.DraftErrors.Count == 0 && session.State is TemplateEditState.Draft or TemplateEditState.Stale) _ = RebuildNameplateAsync();
         session.EndEdit();
     }
 

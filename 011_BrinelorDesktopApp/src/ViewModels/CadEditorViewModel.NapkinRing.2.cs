@@ -52,7 +52,7 @@ public sealed partial class CadEditorViewModel
         // The panel counts as settled only when there are no draft errors, no deferred drafts, the
         // queue is idle and the session is in Initializing or Clean.
         var settled = edit.DraftErrors.Count == 0 && _nkrDeferredDrafts.Count == 0 && !NapkinRingQueueBusy
-            && edit.State is TemplateEditState.Initializing or TemplateEditState.Clean;
+            && edit.State is TemplateEditState.Draft or TemplateEditState.Stale;
         if (settled)
         {
             // When the values match the committed parameters again, the committed result is

@@ -18,7 +18,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         var c = m.Chain;
         var d = m.Dims;
         var env = model.EnvelopeSize;
-        HandStampBox3 box = model.EnvelopeBox;
+        HandStampBox3 box = model.EnvelopeBox.GetValueOrDefault();
         switch (group)
         {
             case "net":
@@ -72,7 +72,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 var ref2 = model.Relations;
                 // The bundle note needs both a current-set scope and a resolved position;
                 // otherwise a note says whether the ring is standalone or its relation is unknown.
-                if (ref2 is { Scope: NapkinRingScope.CurrentNapkinRingSet } && ref2.Position is { } p)
+                if (ref2 is { Scope: NapkinRingScope.Known } && ref2.Position is { } p)
                 {
                     string shape = n.Section == "ell"
                         ? NkrF("Design.NapkinRing.Dim.BundleEllipse", NapkinRingParameterResolver.R(n.A ?? double.NaN, 2), NapkinRingParameterResolver.R(n.B ?? double.NaN, 2))
@@ -82,7 +82,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                         NkrF("Design.NapkinRing.Dim.Bundle", shape, NapkinRingParameterResolver.R(p.Lb, 2), NapkinRingChoiceName("nk.src", n.Source), gapNote));
                 }
                 else
-                    note("ref.none", new(0, 0, c.L), new(gap, gap, c.L + gap), NkrT(ref2?.Scope == NapkinRingScope.Standalone ? "Design.NapkinRing.Dim.BundleOff" : "Design.NapkinRing.Dim.BundleUnknown"));
+                    note("ref.none", new(0, 0, c.L), new(gap, gap, c.L + gap), NkrT(ref2?.Scope == NapkinRingScope.Off ? "Design.NapkinRing.Dim.BundleOff" : "Design.NapkinRing.Dim.BundleUnknown"));
                 break;
             case "out":
                 note("out.envelope", new(box.X1, box.Y1, box.Z1), new(box.X1 + gap, box.Y1 + gap, box.Z1 + gap),
@@ -120,7 +120,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         NapkinRingRelationResult? rel = model.Relations;
         // Cylinders are only drawn when the relation places this ring in the current set and a
         // position is known; a standalone ring has no bundle to show.
-        if (rel is not { Scope: NapkinRingScope.CurrentNapkinRingSet } || rel.Position is not { } pos) yield break;
+        if (rel is not { Scope: NapkinRingScope.Known } || rel.Position is not { } pos) yield break;
         NapkinRingNapkinSpec n = model.Spec.Napkin;
         // A supplied shown-value map takes precedence over the stored Show flag, so visibility
         // toggled in the editor applies before it is saved.
@@ -232,7 +232,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // The preview clause is only appended for pending instances, and only when that phrase
         // exists.
         return state.State == "pending" && NapkinRingParameterResolver.Phrases.ContainsKey("id.preview")
-            ? text + NkrT("Design.NapkinRing.Arg.ClauseSeparator") + NapkinRingPhraseText("id.preview")
+            ? text + NkrT("Design.NapkinRing.Arg.ClauseSeparator") + NapkinRingPhraseText("id.preview", [])
             : text;
     }
 }

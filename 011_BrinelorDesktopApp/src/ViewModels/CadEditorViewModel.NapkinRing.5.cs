@@ -14,7 +14,6 @@ using TorviNia.Core.Templates;
 using TorviNia.Geometry;
 using TorviNia.Geometry.Templates.NapkinRing;
 using TorviNia.HostContracts;
-using Point2 = TorviNia.Geometry.Point2;
 
 namespace Brinelor.Desktop.App.ViewModels;
 

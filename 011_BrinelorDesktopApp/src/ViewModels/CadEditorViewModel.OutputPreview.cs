@@ -79,7 +79,7 @@ public sealed partial class CadEditorViewModel
         CanAutoDropCadFloatingObjects = _cadOutputFloatingObjectIds.Length > 0;
         CadOutputAutoDropState = CanAutoDropCadFloatingObjects
             ? CadOutputAutoDropState.Ready
-            : CadOutputAutoDropState.Hidden;
+            : CadOutputAutoDropState.NotRequired;
     }
 
     /// <summary>
@@ -136,7 +136,7 @@ public sealed partial class CadEditorViewModel
         _cadOutputPreparedDocument = null;
         CadOutputPreviewSnapshot = null;
         CadOutputPreviewState = CadOutputPreviewState.Loading;
-        CadOutputAutoDropState = CadOutputAutoDropState.Hidden;
+        CadOutputAutoDropState = CadOutputAutoDropState.NotRequired;
         CanConfirmCadOutputPreview = false;
         CanAutoDropCadFloatingObjects = false;
         HasCadOutputPreviewError = false;
@@ -296,7 +296,7 @@ public sealed partial class CadEditorViewModel
         SetCadOutputMeshDetail(detail);
         CadOutputBoundsTone = CadOutputFloatingTone = CadOutputHoleTone = CadOutputMeshTone = PpSemanticTone.Neutral;
         CanAutoDropCadFloatingObjects = false;
-        CadOutputAutoDropState = CadOutputAutoDropState.Hidden;
+        CadOutputAutoDropState = CadOutputAutoDropState.NotRequired;
     }
 
     private Task<DesktopCadManufacturingStlResult> ExportManufacturingStlAsync(

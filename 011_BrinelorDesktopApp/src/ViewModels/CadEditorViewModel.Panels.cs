@@ -1,18 +1,9 @@
 using System.ComponentModel;
-using TorviNia.Core.Import;
-using TorviNia.Core.Placement;
-using TorviNia.Core.Modifiers;
 using TorviNia.Core.Templates;
-using TorviNia.Desktop.Cad;
 using TorviNia.Core.Models;
-using Brinelor.Desktop.Content.Goods;
 using CommunityToolkit.Mvvm.Input;
-using TorviNia.Core.Packaging;
-using TorviNia.Core.Primitives;
 using TorviNia.Core.Geometry;
 using Brinelor.Desktop.App.Services;
-using TorviNia.Core.Templates.Geometry;
-using Brinelor.Desktop.App.Components.Cad;
 
 namespace Brinelor.Desktop.App.ViewModels;
 
@@ -90,7 +81,7 @@ public sealed partial class CadEditorViewModel
         // Output is allowed while no nameplate edit exists.
         _session.TemplateOutputEligibility = () => _nameplateEdit?.CanOutput ?? true;
         FillNameplateChoices(panel);
-        panel.SetBlock("reset-position", new("nameplate.reset-position") { Actions = [new(CadTexts["Nameplate.Action.ResetPosition"], new RelayCommand(ResetNameplatePosition), "Design.Nameplate.ResetPosition", "ghost")] });
+        panel.SetBlock("reset-position", new DeskPlateBlockViewModel("nameplate.reset-position") { Actions = [new(CadTexts["Nameplate.Action.ResetPosition"], new RelayCommand(ResetNameplatePosition), "Design.Nameplate.ResetPosition", "ghost")] });
         RefreshNameplatePatternBlocks();
         panel.FieldChanged += NameplateFieldChanged;
         panel.DraftChanged += NameplateDraftChanged;
@@ -121,13 +112,13 @@ public sealed partial class CadEditorViewModel
         {
             font.FontPreviewGeometry = NameplatePatternLibrary.Thumbnail(new(
                 "font-preview", 1,
-                existing.TextOutline!.Clusters.SelectMany(c => c.Contours).ToArray()));
+                existing.TextOutline!.Clusters.SelectMany(c => c.Contours).ToArray(), ""));
             // An existing nameplate is restored rather than rebuilt: its stored result is accepted
             // under its own input fingerprint and marked committed, so opening it creates no
             // draft.
             var (ticket, _) = _nameplateEdit!.BeginBuild(existing.InputFingerprint);
             _nameplateEdit.TryAccept(ticket, existing, true,
-                new(FaceResolved: _nameplateFace is not null, CanCommit: true));
+                new(_nameplateFace is not null, true));
             _nameplateEdit.ConfirmCommitted(existing);
             panel.SetStatusResource(_nameplateFace is null ? "Nameplate.Ui.MissingFontStatus" : "Nameplate.Ui.Restored");
             UpdateNameplateEligibility();

@@ -95,7 +95,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         case "copy":
           {
             CadPartSetTemplateInstance copy = await _session.CopyPartSetAsync(instance.InstanceId, _session.NextPartSetName(CadTexts["Template.DefaultName.PenHolder"]));
-            SelectDesignItems(copy.Outputs[0].ItemId);
+            SelectDesignItems([copy.Outputs[0].ItemId]);
             SetCadDisplayStatus(DesktopDisplayMessage.Resource("PenHolder.Card.Copied", copy.SuiteName));
             break;
           }
@@ -242,7 +242,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     {
       TemplateEditState.Building => "DeskPlate.State.Building",
       TemplateEditState.Invalid => "Template.Host.State.Invalid",
-      TemplateEditState.DraftReady => (edit.DraftErrors.Count > 0) ? "DeskPlate.State.Uncommitted" : "DeskPlate.State.Pending",
+      TemplateEditState.Draft => (edit.DraftErrors.Count > 0) ? "DeskPlate.State.Uncommitted" : "DeskPlate.State.Pending",
       TemplateEditState.Stale => "DeskPlate.State.Pending",
       _ => edit.CanUseCurrentResult ? "DeskPlate.State.Valid" : "DeskPlate.State.Failed"
     }];
@@ -259,7 +259,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
       {
         penPanel.SelectedTab = penPanel.Tabs.First((TemplateSettingsTabViewModel t) => t.Id == "style");
       }
-    })));
+    }), false));
     string path = _penRegion;
     // The region chip only appears for multi-cell structures (not "S01") while a region is
     // selected.

@@ -142,7 +142,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         edit.TryAccept(
             ticket,
             instance,
-            canDisplay: true,
+            true,
             new TemplateResultCapabilities(true, true));
         edit.ConfirmCommitted(instance);
         _penResult = instance;
@@ -416,7 +416,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // the shown target, otherwise the first label target. The same choice picks the text whose
         // glyphs must be covered.
         var slot = PenHolderTemplateDefinition.LabelId(
-            _penFailure?.Field?.StartsWith("lab.", StringComparison.Ordinal) == true
+            _penFailure?.Key?.StartsWith("lab.", StringComparison.Ordinal) == true
                 ? TargetOf(_penFailure.Value.Key!)
                 : _penTarget ?? PenHolderTemplateDefinition.LabelTargets[0],
             "font");
@@ -424,7 +424,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             PenHolderParameterResolver.T(
                 PenHolderValues(),
                 PenHolderTemplateDefinition.LabelId(
-                    _penFailure?.Field?.StartsWith("lab.", StringComparison.Ordinal) == true
+                    _penFailure?.Key?.StartsWith("lab.", StringComparison.Ordinal) == true
                         ? TargetOf(_penFailure.Value.Key!)
                         : _penTarget ?? PenHolderTemplateDefinition.LabelTargets[0],
                     "text")),

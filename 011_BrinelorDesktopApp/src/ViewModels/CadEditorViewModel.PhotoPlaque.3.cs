@@ -45,7 +45,7 @@ public sealed partial class CadEditorViewModel
             CadTexts["PhotoPlaque.Card.NotReadyTitle"],
             CadTexts.Format("PhotoPlaque.Card.NotReadyBody", action),
             cont, CadTexts["Nameplate.Ui.HistoryDraft.Continue"],
-            (revert, revertLabel, "danger"));
+            [(revert, revertLabel, "danger")]);
         // Any answer other than revert, including a dismissed dialog, stops the action.
         if (answer != revert) return false;
         // With nothing committed to fall back to, discarding means closing the plaque editor, so
@@ -82,7 +82,7 @@ public sealed partial class CadEditorViewModel
                         _session.NextPartSetName(CadTexts["Template.DefaultName.PhotoPlaque"]));
                     // The copy is selected by its first output, which assumes a copied set always
                     // has at least one output.
-                    SelectDesignItems(copy.Outputs[0].ItemId);
+                    SelectDesignItems([copy.Outputs[0].ItemId]);
                     SetCadDisplayStatus(DesktopDisplayMessage.Resource("PhotoPlaque.Card.Copied", copy.SuiteName));
                     break;
                 case "detach":
@@ -96,7 +96,7 @@ public sealed partial class CadEditorViewModel
                     }
                     if (await DeskPlateDialog.AskAsync(CadTexts["DeskPlate.Card.DetachTitle"],
                             CadTexts.Format("PhotoPlaque.Card.DetachBody", instance.SuiteName),
-                            "detach", CadTexts["Template.Card.DetachConfirm"]) != "detach") return;
+                            "detach", CadTexts["Template.Card.DetachConfirm"], []) != "detach") return;
                     // An open edit on this plaque is closed before the session detaches or deletes
                     // it, so the editor does not keep working on a set that has left the session.
                     if (_plqEdit?.InstanceId == instance.InstanceId) ClosePhotoPlaque();
@@ -106,7 +106,7 @@ public sealed partial class CadEditorViewModel
                 case "delete":
                     if (await DeskPlateDialog.AskAsync(CadTexts["PhotoPlaque.Card.DeleteTitle"],
                             CadTexts.Format("PhotoPlaque.Card.DeleteBody", instance.SuiteName),
-                            "suite", CadTexts["PhotoPlaque.Card.Delete"]) != "suite") return;
+                            "suite", CadTexts["PhotoPlaque.Card.Delete"], []) != "suite") return;
                     if (_plqEdit?.InstanceId == instance.InstanceId) ClosePhotoPlaque();
                     await _session.DeletePartSetAsync(instance.InstanceId);
                     ClearDesignItemSelection();
@@ -152,7 +152,7 @@ public sealed partial class CadEditorViewModel
             if (!await EnsurePhotoPlaqueReadyAsync(suite.InstanceId, CadTexts["PhotoPlaque.Card.Action.Delete"])) return true;
             if (await DeskPlateDialog.AskAsync(CadTexts["PhotoPlaque.Card.DeleteTitle"],
                     CadTexts.Format("PhotoPlaque.Card.DeleteBody", suite.SuiteName),
-                    "suite", CadTexts["PhotoPlaque.Card.Delete"]) != "suite") continue;
+                    "suite", CadTexts["PhotoPlaque.Card.Delete"], []) != "suite") continue;
             try
             {
                 if (_plqEdit?.InstanceId == suite.InstanceId) ClosePhotoPlaque();
@@ -203,7 +203,7 @@ public sealed partial class CadEditorViewModel
             : string.Join(CadTexts["PhotoPlaque.Arg.ClauseSeparator"],
                 PhotoPlaqueTemplateDefinition.EvidenceKinds.Select(k => model.Evidence.GetValueOrDefault(k))
                     .Where(r => r is not null)
-                    .Select(r => PhotoPlaqueEvidenceText(r!, geometry: true)));
+                    .Select(r => PhotoPlaqueEvidenceText(r!, full: true)));
         var pose = UseRecommendedPrintPose &&
                    ItemOutputUse == DesktopItemOutputUse.Manufacturing
             ? PhotoPlaquePoseText(instance, output)

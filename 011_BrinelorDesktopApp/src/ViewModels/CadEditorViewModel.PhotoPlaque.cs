@@ -148,7 +148,7 @@ public sealed partial class CadEditorViewModel
         if (edit is null || _plqPanel is null || !_plqItemIds.ContainsValue(itemId)) return false;
         // Draft errors take precedence over a failure field. When neither has a key, the item
         // still counts as handled and nothing is focused.
-        var key = edit.DraftErrors.Keys.FirstOrDefault() ?? (edit.State == TemplateEditState.Invalid ? _plqFailure?.Field : null);
+        var key = edit.DraftErrors.Keys.FirstOrDefault() ?? (edit.State == TemplateEditState.Invalid ? _plqFailure?.Id : null);
         if (key is not null) PhotoPlaqueLocate(key);
         return true;
     }

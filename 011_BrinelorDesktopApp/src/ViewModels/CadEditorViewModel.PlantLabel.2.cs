@@ -51,7 +51,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             return null;
         }
         bool scaled = map.IsScaled;
-        Matrix4x4 placement = model.Placement;
+        Matrix4x4 placement = PoseMatrix(model.Placement);
         Matrix4x4 ownBody = Own("body");
         // Without an insert, insert-side measurements reuse the body frame so they still land on
         // the body.
@@ -112,8 +112,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
         PlantLabelSocketChain? socket = model.Chain;
         // Insert offsets are zero without an insert, so text coordinates reduce to body
         // coordinates.
-        double insert_y = model.IsInsert ? model.InsertShown.Y : 0;
-        double insert_z = model.IsInsert ? model.InsertShown.Z : 0;
+        double insert_y = model.IsInsert ? model.InsertShown.GetValueOrDefault().Y : 0;
+        double insert_z = model.IsInsert ? model.InsertShown.GetValueOrDefault().Z : 0;
         if (viewMode == "path")
         {
             PlantLabelPathPose pose = model.PathPose(kind, progress);
@@ -193,7 +193,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                         {
                             if (viewMode != "explode")
                             {
-                                Note("fit.blocked", (0, model.InsertShown.Y + model.Insert!.Solid.Bounds.Item2.Y, bottom), (pad, model.InsertShown.Y + model.Insert.Solid.Bounds.Item2.Y + pad, bottom + pad),
+                                Note("fit.blocked", (0, model.InsertShown.GetValueOrDefault().Y + model.Insert!.Solid.Bounds.Item2.Y, bottom), (pad, model.InsertShown.GetValueOrDefault().Y + model.Insert.Solid.Bounds.Item2.Y + pad, bottom + pad),
                                     PlantLabelArgumentText(model.BlockedText), ownInsert);
                             }
                             // The guide width is shown in both branches so the socket opening
@@ -270,6 +270,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private static IEnumerable<(CadVector3[] Segment, bool Leading, string? Label, string Tone)>
         PlantLabelBoxEdges(PlantLabelBox box, string tone, string label)
     {
+        CadVector3[] Corner(double z) =>
+            [new(box.X0, box.Y0, z), new(box.X1, box.Y0, z), new(box.X1, box.Y1, z), new(box.X0, box.Y1, z)];
         CadVector3[] low = Corner(box.Z0), high = Corner(box.Z1);
         yield return (high, true, label, tone);
         yield return (low, true, null, tone);

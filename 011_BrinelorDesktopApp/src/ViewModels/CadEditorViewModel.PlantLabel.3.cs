@@ -30,7 +30,7 @@ public sealed partial class CadEditorViewModel
             {
                 new DeskPlateLine(CadTexts["PlantLabel.Fit.Seat"], PlantLabelSeatLine(fitModel), "Design.PlantLabel.Fit.Seat"),
                 new DeskPlateLine(CadTexts["PlantLabel.Fit.Gaps"], CadTexts.Format("PlantLabel.Fit.GapsValue", new object[] { PlMm3(PlantLabelParameterResolver.N(values, "c.w") / 2d), PlMm3(PlantLabelParameterResolver.N(values, "c.z") / 2d), PlMm3(chain.Cover), PlMm3(chain.TabExposed) }), "Design.PlantLabel.Fit.Gaps"),
-                new DeskPlateLine(CadTexts["PlantLabel.Fit.Position"], CadTexts.Format("PlantLabel.Fit.PositionValue", new object[] { PlMm(fitModel.InsertPosition.Y), PlMm3(fitModel.InsertPosition.Z) }), "Design.PlantLabel.Fit.Position"),
+                new DeskPlateLine(CadTexts["PlantLabel.Fit.Position"], CadTexts.Format("PlantLabel.Fit.PositionValue", new object[] { PlMm(fitModel.InsertPosition.GetValueOrDefault().Y), PlMm3(fitModel.InsertPosition.GetValueOrDefault().Z) }), "Design.PlantLabel.Fit.Position"),
             };
             if (fitModel.Lip is { } lip)
             {

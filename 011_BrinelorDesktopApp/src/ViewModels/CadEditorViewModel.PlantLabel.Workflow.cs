@@ -121,7 +121,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         catch (Exception access) when (
             access is NotSupportedException or FormatException or InvalidOperationException or ArgumentException)
         {
-            vm.SetFailureStatus(access, ephemeral: false);
+            vm.SetFailureStatus(access, false);
         }
     }
 
@@ -314,7 +314,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     {
         if (_pltEdit is not { } edit || _pltPanel is null || !_pltItemIds.ContainsValue(itemId)) return false;
         // Draft errors take precedence over a build failure when choosing where to jump.
-        var target = edit.DraftErrors.Keys.FirstOrDefault() ?? (edit.State == TemplateEditState.Invalid ? _pltFailure?.Field : null);
+        var target = edit.DraftErrors.Keys.FirstOrDefault() ?? (edit.State == TemplateEditState.Invalid ? _pltFailure?.Id : null);
         if (target is not null) PlantLabelLocate(target);
         // True means the item belongs to this edit even when there is nothing to locate.
         return true;
@@ -352,7 +352,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             var dirty = !edit.CanOutput;
             ClosePlantLabel();
             SetCadDisplayStatus(DesktopDisplayMessage.Raw(CadTexts[
-                dirty ? "PlantLabel.Host.RemovedPending" : "PlantLabel.Host.Removed"]), ephemeral: false);
+                dirty ? "PlantLabel.Host.RemovedPending" : "PlantLabel.Host.Removed"]));
             return;
         }
         // A matching fingerprint and version mean the document change came from this edit's own

@@ -261,7 +261,7 @@ public sealed partial class CadEditorViewModel
         // queue, and the edit in the Applied or Draft state; otherwise the panel is only
         // refreshed.
         bool settled = edit.DraftErrors.Count == 0 && _pltDeferredDrafts.Count == 0 && !PlantLabelQueueBusy
-            && edit.State is TemplateEditState.Applied or TemplateEditState.Draft;
+            && edit.State is TemplateEditState.Draft or TemplateEditState.Stale;
         if (settled)
         {
             // When the current input still matches the committed parameters, the committed result

@@ -88,7 +88,7 @@ public sealed partial class CadEditorViewModel
         // Draft errors are located before a recorded failure, and the failure only while the state
         // is Failed.
         var field = edit.DraftErrors.Keys.FirstOrDefault()
-            ?? (edit.State == TemplateEditState.Invalid ? _plnFailure?.Field : null);
+            ?? (edit.State == TemplateEditState.Invalid ? _plnFailure?.Action : null);
         if (field is not null)
         {
             PlanterLocate(field);

@@ -4,7 +4,6 @@ using Brinelor.Desktop.Cad;
 using Brinelor.Desktop.Workspace;
 using TorviNia.AiClient;
 using TorviNia.Core.Models;
-using TorviNia.Core.Rendering;
 using TorviNia.Core.Templates;
 using TorviNia.Geometry.Templates.PhotoPlaque;
 

@@ -1,8 +1,6 @@
 using Avalonia.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Brinelor.Desktop.App.Localization;
-using TorviNia.Core.Features;
 using TorviNia.Core.Models;
 using TorviNia.Core.Services;
 using System.Numerics;

@@ -1,6 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using DevicePoint = global::Brinelor.Desktop.Devices.DevicePoint;
 using TorviNia.Core.Models;
 using TorviNia.Core.Services;
 using System.Net.Http;

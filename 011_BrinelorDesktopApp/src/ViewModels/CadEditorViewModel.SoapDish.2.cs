@@ -72,7 +72,7 @@ public sealed partial class CadEditorViewModel
         {
             Title = CadTexts.Format("SoapDish.Card.Title", instance.SuiteName),
             Lines = lines,
-            Members = [.. instance.Outputs.Select(o => new DeskPlateChip(SoapDishRoleName(o.Role), "v" + (o.Revision ?? 1), "Design.SoapDish.Card.Member." + o.Role, new RelayCommand(() => { SelectDesignItems(o.ItemId); RefreshObjectTree(); SchedulePreviewRefresh(true); RefreshDeskPlateItemCard(); }), o.ItemId == item.Id))],
+            Members = [.. instance.Outputs.Select(o => new DeskPlateChip(SoapDishRoleName(o.Role), "v" + (o.Revision ?? 1), "Design.SoapDish.Card.Member." + o.Role, new RelayCommand(() => { SelectDesignItems([o.ItemId]); RefreshObjectTree(); SchedulePreviewRefresh(true); RefreshDeskPlateItemCard(); }), o.ItemId == item.Id))],
             Notices = notices,
             PrimaryActions = primaryActions,
             SuiteActions =
@@ -119,7 +119,7 @@ public sealed partial class CadEditorViewModel
                 case "copy":
                     var copied = await _session.CopyPartSetAsync(instance.InstanceId, _session.NextPartSetName(CadTexts["Template.DefaultName.SoapDish"]));
                     // The first output of the copy is selected so the user lands on the new suite.
-                    SelectDesignItems(copied.Outputs[0].ItemId);
+                    SelectDesignItems([copied.Outputs[0].ItemId]);
                     SetCadDisplayStatus(DesktopDisplayMessage.Resource("SoapDish.Card.Copied", copied.SuiteName));
                     break;
                 case "copy-geometry":

@@ -46,7 +46,7 @@ public sealed partial class CadEditorViewModel
     private void ApplySoapDish()
     {
         if (_sdhCandidate is null || _sdhTicket is null || _sdhEdit is null) return;
-        var result = _sdhEdit.RequireCurrentResult();
+        var result = _sdhEdit.RequireCurrentResult(false);
         CommitSoapDish(result, _sdhCandidate, _sdhTicket);
         _sdhPanel.IsApplied = true;
         _sdhEdit.EndEdit();
@@ -558,7 +558,7 @@ public sealed partial class CadEditorViewModel
         }
         else
         {
-            label = CadTexts[edit.State == TemplateEditState.Measuring
+            label = CadTexts[edit.State == TemplateEditState.Building
                 ? "Template.Host.OutputBlock.Building"
                 : "Template.Host.OutputBlock.NotGenerated"];
         }

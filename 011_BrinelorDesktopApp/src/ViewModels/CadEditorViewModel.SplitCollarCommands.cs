@@ -65,7 +65,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         {
             WarmSplitCollar(instance);
         }
-        lines.AddRange(SplitCollarSummaryLines(instance, detailed: true));
+        lines.AddRange(SplitCollarSummaryLines(instance, evidence: true));
         lines.AddRange(SplitCollarItemConditionLines(instance, output.Role));
         AddSplitCollarItemObservationLines(instance, lines);
         string? lastOutput = null;
@@ -204,7 +204,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     "Design.SplitCollar.Card.Member." + o.Role,
                     o.ItemId == item.Id
                         ? null : new RelayCommand(() => SelectDesignItems([o.ItemId])),
-                    Current: o.ItemId == item.Id)).ToList()
+                    isSelected: o.ItemId == item.Id)).ToList()
             : [];
         AddSplitCollarObservationChips(instance, members);
         return new()
@@ -378,7 +378,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 string.Join(SclT("Design.SplitCollar.Arg.ListSeparator"),
                     block.Members.Select(SplitCollarLockedName)));
         }
-        return SplitCollarPhraseFormat(block.TitleKey);
+        return SplitCollarPhraseFormat(block.TitleKey, []);
     }
 
     /// <summary>

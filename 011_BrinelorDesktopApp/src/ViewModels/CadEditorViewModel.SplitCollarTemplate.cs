@@ -611,7 +611,7 @@ public sealed partial class CadEditorViewModel
         {
             // Failures from the resolver or from writing the values become a status on the panel
             // instead of propagating out of the click.
-            vm.SetFailureStatus(error, observe: false);
+            vm.SetFailureStatus(error, false);
         }
     }
 }

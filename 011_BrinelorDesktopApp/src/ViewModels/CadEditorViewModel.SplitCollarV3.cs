@@ -171,7 +171,7 @@ public sealed partial class CadEditorViewModel
             _sclEdit.TryAccept(
                 ticket,
                 existing,
-                parametersResolved: true,
+                true,
                 new TorviNia.Core.Templates.TemplateResultCapabilities(true, true));
             _sclEdit.ConfirmCommitted(existing);
             SclStatus(panel, "Template.Host.Restored", existing.SuiteName, existing.ResultVersion);

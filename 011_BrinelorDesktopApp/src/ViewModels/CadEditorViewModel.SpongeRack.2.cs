@@ -108,7 +108,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                         {
                             Dim("sponge.margin",
                                 new(model.SpongeX / 2, model.SpongeRestY, level), new(model.SpongeX / 2 + tick, model.SpongeRestY - tick, level + tick * 0.4),
-                                UiTexts.Format("SpongeRack.Dim.Margin", [SrkMm(margin), SrkMm(free.TranslationX), SrkMm(free.TranslationY)]));
+                                UiTexts.Format("SpongeRack.Dim.Margin", [SrkMm(margin), SrkMm(free.left), SrkMm(free.right)]));
                         }
                     }
 
@@ -282,7 +282,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         {
             // References are added for every group. They are converted through the same body
             // transform as the dimensions, so they line up with them.
-            foreach (var (points, emphasized, text, danger) in SpongeRackReferences(model, viewMode, progress))
+            foreach (var (points, emphasized, text, danger) in SpongeRackReferences17(model, viewMode, progress))
             {
                 // The danger tone overrides strong; without either, the tone stays null, which
                 // means the default style.

@@ -65,7 +65,7 @@ public sealed partial class CadEditorViewModel
         async Task Suggest()
         {
             var request = new StencilBridgeSuggestionRequest(
-                edit.Draft, _imports, DesktopCadMachineProfiles.StorageKey(DesktopCadMachineProfiles.ForSettings(_cadSettings)), input, serial);
+                StencilValues(), _imports, DesktopCadMachineProfiles.StorageKey(DesktopCadMachineProfiles.ForSettings(_cadSettings)), input, serial);
             request.Owner = owner;
             try
             {

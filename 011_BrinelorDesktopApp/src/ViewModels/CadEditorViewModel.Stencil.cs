@@ -192,7 +192,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         var official = StencilOfficialGeometry();
         var model = StencilCurrentModel(values);
         var picked = model is null ? null : StencilParameterResolver.RecordLink(
-            values, model.Facts, kind, StencilLinkInfo(), official: official, checkSummary: StencilCheckSummary(model));
+            values, model.Facts, kind, StencilLinkInfo(), official: official, summary: StencilCheckSummary(model));
         if (picked is null)
         {
             vm.SetLocalizedStatus(() => CadTexts["Design.Stencil.Host.EvidenceNoGeometry"]);
@@ -221,7 +221,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         var official = StencilOfficialGeometry();
         var model = StencilCurrentModel(values);
         var relinked = model is null ? null : StencilParameterResolver.RecordRelink(
-            values, model.Facts, kind, StencilLinkInfo(), official: official, checkSummary: StencilCheckSummary(model));
+            values, model.Facts, kind, StencilLinkInfo(), official: official, summary: StencilCheckSummary(model));
         if (relinked is null)
         {
             vm.SetLocalizedStatus(() => CadTexts["Design.Stencil.Host.EvidenceRelinkNone"]);
@@ -328,7 +328,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // Only a clean valid or conflict state rebuilds on edit end; the rebuild is started before
         // EndEdit and not awaited.
         if (edit.DraftErrors.Count == 0 &&
-            edit.State is TemplateEditState.Valid or TemplateEditState.Conflict)
+            edit.State is TemplateEditState.Draft or TemplateEditState.Stale)
         {
             _ = RebuildStencilAsync();
         }

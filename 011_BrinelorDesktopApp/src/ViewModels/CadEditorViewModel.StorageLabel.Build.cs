@@ -108,8 +108,8 @@ public sealed partial class CadEditorViewModel
                 var version2 = generated.ResultVersion;
                 var outputCount = generated.Outputs.Count;
                 panel.SetLocalizedStatus(() => appliedNow
-                    ? StringResources.F("Template.Host.Applied", version2, outputCount)
-                    : StringResources.F("Template.Host.Valid", version2));
+                    ? CadTexts.Format("Template.Host.Applied", version2, outputCount)
+                    : CadTexts.Format("Template.Host.Valid", version2));
                 var notes = generated.Notes.ToArray();
                 if (notes.Length > 0)
                     panel.AppendLocalizedStatus(() => string.Join(" ",
@@ -152,9 +152,9 @@ public sealed partial class CadEditorViewModel
             // A blocked part set, or an error without a field, applies to the whole result.
             // Otherwise the kept version is reported as stale.
             var wholeReason = exception is PartSetBlockedException || field is null;
-            panel.SetLocalizedStatus(() => kept is null ? StringResources.F("Template.Host.Invalid.StorageLabel", message)
-                : wholeReason ? StringResources.F("Template.Host.KeptWhole.StorageLabel", kept, message)
-                    : StringResources.F("Template.Host.KeptStale.StorageLabel", kept, message));
+            panel.SetLocalizedStatus(() => kept is null ? CadTexts.Format("Template.Host.Invalid.StorageLabel", message)
+                : wholeReason ? CadTexts.Format("Template.Host.KeptWhole.StorageLabel", kept, message)
+                    : CadTexts.Format("Template.Host.KeptStale.StorageLabel", kept, message));
         }
         finally
         {

@@ -215,7 +215,7 @@ public sealed partial class CadEditorViewModel
     {
         if (_labelCandidate is not { } document || _labelTicket is null || _labelEdit is null)
             return;
-        var result = _labelEdit.RequireCurrentResult();
+        var result = _labelEdit.RequireCurrentResult(false);
         CommitStorageLabel(result, document, _labelTicket);
         _labelPanel!.IsApplied = true;
         _labelEdit.EndEdit();

@@ -84,7 +84,7 @@ public sealed partial class CadEditorViewModel
         // These two info notices are always shown, whatever the identity or block state.
         notices.Add(new(
             PpNoticeKind.Info,
-            BookmarkPhraseText("realUnverified"),
+            BookmarkPhraseText("realUnverified", []),
             "Design.Bookmark.Card.RealUnverified"));
         notices.Add(new(
             PpNoticeKind.Info,
@@ -277,9 +277,9 @@ public sealed partial class CadEditorViewModel
             BookmarkParameterResolver.R(
                 BookmarkParameterResolver.N(instance.Parameters, "out.rot"),
                 2),
-            BmkT3(measured.GetValueOrDefault(key + ".print.x"),
+            BmkT3([measured.GetValueOrDefault(key + ".print.x"),
                 measured.GetValueOrDefault(key + ".print.y"),
-                measured.GetValueOrDefault(key + ".print.z")));
+                measured.GetValueOrDefault(key + ".print.z")]));
     }
 
     internal string BookmarkOutputNote(CadDocument document, Guid itemId)

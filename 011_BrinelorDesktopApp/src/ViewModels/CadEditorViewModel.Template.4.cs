@@ -72,12 +72,12 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private void ApplyStencil()
     {
         if (_stcCandidate is null || _stcTicket is null || _stcEdit is null) return;
-        var result = _stcEdit.RequireCurrentResult();
+        var result = _stcEdit.RequireCurrentResult(false);
         CommitStencil(result, _stcCandidate, _stcTicket, previous: null);
         _stcPanel!.IsApplied = true;
         _stcEdit.EndEdit();
         // Assumes the result has at least one output; the first output's item is selected.
-        SelectDesignItems(result.Outputs[0].ItemId);
+        SelectDesignItems([result.Outputs[0].ItemId]);
         UpdateStencilEligibility();
         RefreshStencilPanel();
         RefreshViewportDimensions();
@@ -165,7 +165,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         _stcDelay?.Cancel();
         edit.Invalidate();
         InvalidateStencilImport();
-        LoadStencilResources(instance, rebuildSketch: true);
+        LoadStencilResources(instance, keepSession: true);
         SetStencilValues(instance.Parameters);
         _stcUpdating = true;
         try

@@ -231,7 +231,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
 	{
 		var edit = _emtEdit; if (edit is null) return;
 		// A session with a field in error, or still building, ends without a final rebuild.
-		var settlesNow = edit.DraftErrors.Count == 0 && edit.State is TemplateEditState.Ready or TemplateEditState.Diagnostic;
+		var settlesNow = edit.DraftErrors.Count == 0 && edit.State is TemplateEditState.Draft or TemplateEditState.Stale;
 		// The rebuild is started before the session ends and is not awaited.
 		if (settlesNow) RebuildEmbossToolAsync();
 		edit.EndEdit();

@@ -6,5 +6,10 @@ public sealed partial class CadEditorViewModel
 {
     // Placement origin of the part set each template host is editing (set when the host opens,
     // updated from the committed result).
-    private CadVector3 _hstOrigin, _deskOrigin, _stcOrigin, _srkOrigin, _penOrigin, _nkrOrigin, _lidOrigin, _lhkOrigin, _doorOrigin;
+    private CadVector3 _hstOrigin, _deskOrigin, _stcOrigin, _srkOrigin, _penOrigin, _nkrOrigin, _lidOrigin, _lhkOrigin, _doorOrigin, _pclOrigin;
+
+    // Plant-clip host notes: the note shown once after the next build, and the switch-draft note
+    // kept with the hash of the values it was made for.
+    private Func<string>? _pclNote;
+    private (string Hash, Func<string> Text)? _pclSwitchDraftNote;
 }

@@ -153,7 +153,7 @@ public sealed partial class CadEditorViewModel
         status.Notices = [new DeskPlateNotice(PpNoticeKind.Info,
             CadTexts["Design.Stencil.Status.Rule"], "Design.Stencil.Check.Rule"),
             new DeskPlateNotice(PpNoticeKind.Info,
-                StencilPhraseText("realUnverified"), "Design.Stencil.Check.RealUnverified"), .. baseNotices];
+                StencilPhraseText("realUnverified", []), "Design.Stencil.Check.RealUnverified"), .. baseNotices];
         vm.SetBlock("status-readout", status);
 
         var sec = StcBlock("section-readout");

@@ -1,12 +1,9 @@
 using System.Numerics;
 using CommunityToolkit.Mvvm.ComponentModel;
 using TorviNia.Core.Models;
-using TorviNia.Core.Documents;
 using TorviNia.Core.Procedural;
 using TorviNia.Core.Templates;
 using Brinelor.Desktop.App.Services;
-using Brinelor.Desktop.App.Models;
-using Brinelor.Desktop.App.Diagnostics;
 using Brinelor.Desktop.Cad;
 using Brinelor.Desktop.Content;
 using Brinelor.Desktop.Localization;

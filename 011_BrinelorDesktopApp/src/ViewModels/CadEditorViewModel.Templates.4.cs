@@ -31,7 +31,7 @@ public sealed partial class CadEditorViewModel
         bool stillPending = edit.DraftErrors.Count == 0
             && _tcapDeferredDrafts.Count == 0
             && !TubeCapQueueBusy
-            && edit.State is TemplateEditState.ResultInvalid or TemplateEditState.ResultCanceled;
+            && edit.State is TemplateEditState.Draft or TemplateEditState.Stale;
         if (stillPending)
         {
             // When the applied values already match the committed parameters, the committed build
@@ -271,7 +271,7 @@ public sealed partial class CadEditorViewModel
         // Ending the edit with a dropped result and no draft errors starts one more rebuild first,
         // so the result is not left invalid.
         if (edit.DraftErrors.Count == 0
-            && edit.State is TemplateEditState.ResultInvalid or TemplateEditState.ResultCanceled)
+            && edit.State is TemplateEditState.Draft or TemplateEditState.Stale)
         {
             RebuildTubeCapAsync();
         }

@@ -130,7 +130,7 @@ public sealed partial class CadEditorViewModel
                             "Supteulitaja Notapatgur — schita #{0}", "Поддонник — превью #{0}"));
                 var notes = result.Notes.ToArray();
                 if (notes.Length > 0)
-                    vm.AppendLocalizedStatus(() => LocalizationService.Current.Format(
+                    vm.AppendLocalizedStatus(() => CadTexts.Format(
                         result.Regions.Length > 1
                             ? "Template.Host.AreaGenerated"
                             : "Template.Host.BaseAreaGenerated",
@@ -180,9 +180,9 @@ public sealed partial class CadEditorViewModel
                 // since a field error is already pointed out on the panel.
                 var wholeReason = ex is PartSetBlockedException || field is null;
                 vm.SetLocalizedStatus(() => wholeReason && keptVersion is int exact
-                    ? LocalizationService.Current.Format(
+                    ? CadTexts.Format(
                         "Template.Host.KeptRestoredVersion", exact)
-                    : LocalizationService.Current.Get("Template.Host.KeptRestored"));
+                    : CadTexts["Template.Host.KeptRestored"]);
             }
         }
         finally

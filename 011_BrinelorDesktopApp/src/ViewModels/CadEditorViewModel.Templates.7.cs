@@ -156,7 +156,7 @@ public sealed partial class CadEditorViewModel
             _sdhEdit.TryAccept(
                 ticket,
                 existing,
-                parametersResolved: true,
+                true,
                 new TorviNia.Core.Templates.TemplateResultCapabilities(true, true));
             _sdhEdit.ConfirmCommitted(existing);
             panel.SetStatusResource("Template.Host.Restored", existing.SuiteName, existing.ResultVersion);

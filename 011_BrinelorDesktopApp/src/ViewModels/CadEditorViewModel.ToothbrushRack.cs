@@ -7,17 +7,13 @@ using Avalonia.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Brinelor.Desktop.App.Controls;
-using Brinelor.Desktop.App.Import;
 using Brinelor.Desktop.App.Services;
 using Brinelor.Desktop.AiCad;
 using Brinelor.Desktop.Localization;
 using Brinelor.Desktop.Workspace;
-using TorviNia.Ai.Contracts;
-using TorviNia.Core.Ids;
 using TorviNia.Core.Models;
 using TorviNia.Core.Templates;
 using TorviNia.Geometry.Templates;
-using TorviNia.Geometry.Templates.NameplateKeychain;
 using TorviNia.Geometry.Templates.ToothbrushRack;
 using NameplateRectangle = TorviNia.Geometry.Templates.NameplateRectangle;
 

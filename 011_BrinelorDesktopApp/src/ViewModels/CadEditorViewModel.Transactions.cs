@@ -315,7 +315,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 case "detach":
                     if (await DeskPlateDialog.AskAsync(CadTexts["DeskPlate.Card.DetachTitle"],
                             CadTexts.Format("SpongeRack.Card.DetachBody", instance.SuiteName), "detach",
-                            CadTexts["Template.Card.DetachConfirm"]) != "detach")
+                            CadTexts["Template.Card.DetachConfirm"], []) != "detach")
                     {
                         return;
                     }
@@ -334,7 +334,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 case "delete":
                     if (await DeskPlateDialog.AskAsync(CadTexts["SpongeRack.Card.DeleteTitle"],
                             CadTexts.Format("SpongeRack.Card.DeleteBody", instance.SuiteName), "suite",
-                            CadTexts["SpongeRack.Card.Delete"]) != "suite")
+                            CadTexts["SpongeRack.Card.Delete"], []) != "suite")
                     {
                         return;
                     }
@@ -393,7 +393,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             }
             if (await DeskPlateDialog.AskAsync(CadTexts["SpongeRack.Card.DeleteTitle"],
                     CadTexts.Format("SpongeRack.Card.DeleteBody", suite.SuiteName), "suite",
-                    CadTexts["SpongeRack.Card.Delete"]) == "suite")
+                    CadTexts["SpongeRack.Card.Delete"], []) == "suite")
             {
                 try
                 {

@@ -284,7 +284,7 @@ namespace Brinelor.Desktop.App.ViewModels
             await _session.DeletePartSetAsync(suite.InstanceId);
             ClearDesignItemSelection();
             SetCadDisplayStatus(DesktopDisplayMessage.Raw(
-                SclF("Design.SplitCollar.Card.Deleted", suite.SuiteName)), busy: true);
+                SclF("Design.SplitCollar.Card.Deleted", suite.SuiteName)));
             return true;
         }
 
@@ -322,7 +322,7 @@ namespace Brinelor.Desktop.App.ViewModels
                     // A frozen undo/redo effect fails inside its own checkpoint; say what happened
                     // rather than letting it escape as a crash.
                     SetCadDisplayStatus(DesktopDisplayMessage.Resource(
-                        "Cad.Status.OperationFailed", DesktopErrorPresentation.CreateMessage(ex)), busy: true);
+                        "Cad.Status.OperationFailed", DesktopErrorPresentation.CreateMessage(ex)));
                 }
             }
             // The tree, preview and card are refreshed once after all suites have been handled,

@@ -111,7 +111,7 @@ public sealed partial class CadEditorViewModel
         {
             // The oriented image — best fit and scale. The overlay cannot rotate
             // or mirror the preview raster the way the plaque can.
-            var d = PhotoPlaqueImageDecoder.Decode(bytes);
+            var d = PhotoPlaqueImageDecoder.Decode(bytes, null);
             var image = d.Image;
             if (image == null) return null;
             var source = PhotoPlaqueImagePreview.Source(

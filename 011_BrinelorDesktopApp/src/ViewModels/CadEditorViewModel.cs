@@ -232,7 +232,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             catch (Exception error) when (error is InvalidDataException or InvalidOperationException or ArgumentException)
             {
                 SetCadDisplayStatus(DesktopDisplayMessage.Resource("Cad.Status.OperationFailed",
-                    GetCadFailureDetail(error)), announce: false);
+                    GetCadFailureDetail(error)));
                 return;
             }
             finally { IsBusy = false; }

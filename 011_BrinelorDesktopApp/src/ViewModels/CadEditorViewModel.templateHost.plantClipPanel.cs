@@ -153,7 +153,7 @@ public sealed partial class CadEditorViewModel
         // EN: S-05 geometry refusal failure face: the model is valid, the session refused the current geometry.
         // 中文：S-05 几何拒绝失败面：模型有效，会话拒绝了当前几何。
         if (model is not null && !pending && model.IsValid
-            && edit.State == TemplateEditState.ApplyFailed && _pclFailure is { } pf)
+            && edit.State == TemplateEditState.Invalid && _pclFailure is { } pf)
             lines.Add(new DeskPlateNotice(PpNoticeKind.Danger,
                 CadTexts.Format("Template.Host.OutputBlock.FieldCause",
                     TemplateFieldPlace(vm, pf.Message), pf.Detail()), "Design.PlantClip.Issue.Geometry"));

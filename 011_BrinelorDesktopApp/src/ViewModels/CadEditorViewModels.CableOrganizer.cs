@@ -73,7 +73,7 @@ public sealed partial class CadEditorViewModel
             var count = CableOrganizerRoutes.Count(CableOrganizerValues());
             _clipPanel.FooterAction = CableOrganizerCountPending
                 ? new DeskPlateAction(CadTexts.Format("CableOrganizer.Gate.RestoreCountShort", count),
-                    new RelayCommand(() => RestoreCableOrganizerCount()),
+                    new RelayCommand(() => RestoreCableOrganizerCount(null)),
                     "Design.CableOrganizer.Footer.RestoreCount", "soft", "") : null;
             _clipPanel.RefreshDisplayStatus();
         }
@@ -264,7 +264,7 @@ public sealed partial class CadEditorViewModel
     private async Task<bool> RestoreCableOrganizerCountAndSettleAsync()
     {
         var edit = _clipEdit;
-        RestoreCableOrganizerCount();
+        RestoreCableOrganizerCount(null);
         // RestoreCableOrganizerCount may close or replace the session. Comparing references makes
         // sure the result belongs to the same edit.
         if (edit is null || edit != _clipEdit) return false;

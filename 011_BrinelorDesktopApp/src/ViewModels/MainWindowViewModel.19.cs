@@ -52,7 +52,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             SetProtocolStatus("Device.Protocol.SelectUsb");
             return;
         }
-        await ConnectUsbPrinterAsync(SelectedSerialPort, SelectedPrinter.DisplayName, cancellationToken);
+        await ConnectUsbPrinterAsync(SelectedSerialPort, cancellationToken, expectedMachineType: SelectedPrinter.DisplayName);
     }
 
     [RelayCommand]
@@ -228,7 +228,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         var replace = !append || _isBundledDemoWorkspace || !_workspaceService.HasActivePlateObjects;
         // A single expected hash becomes a one-element array that matches the single path; null
         // means no hash check.
-        await LoadModelsCoreAsync(paths, replace: replace, startPageLoading: false, cancellationToken, markDemoWorkspace: false, expectedInputSha256: expectedInputSha256 is null ? null : [expectedInputSha256]);
+        await LoadModelsCoreAsync(paths, replace: replace, isBundledDemo: false, cancellationToken, recordRecent: false, expectedInputSha256: expectedInputSha256 is null ? null : [expectedInputSha256]);
         RefreshLocalLibrary();
         SetLocalizedStatus("Workspace.Status.CadImported", false, Path.GetFileName(path));
     }
@@ -240,12 +240,12 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         await LoadModelsCoreAsync(
             items.Select(static item => item.Path).ToArray(),
             replace: !append || _isBundledDemoWorkspace || !_workspaceService.HasActivePlateObjects,
-            startPageLoading: false,
+            isBundledDemo: false,
             cancellationToken,
-            markDemoWorkspace: false,
+            recordRecent: false,
             expectedInputSha256: items.Select(static item => item.Sha256).ToArray(),
-            legacyTemplateSources: true,
-            suggestedNames: items.Select(static item => item.Name).ToArray());
+            keepRelativeLayout: true,
+            objectNames: items.Select(static item => item.Name).ToArray());
         RefreshLocalLibrary();
     }
 

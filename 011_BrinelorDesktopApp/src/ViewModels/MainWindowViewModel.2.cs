@@ -36,15 +36,8 @@ using Brinelor.Desktop.Update.Core;
 using TorviNia.AiClient;
 using BooleanOperationKind = TorviNia.Core.Models.BooleanOperationKind;
 using ImportedModelLengthUnit = TorviNia.Core.Importing.ImportedModelLengthUnit;
-using CookieCutterParameters = TorviNia.Geometry.Templates.CookieCutter.CookieCutterParameters;
-using CookieCutterPlacement = TorviNia.Geometry.Templates.CookieCutter.CookieCutterPlacement;
-using CookieCutterRadiusUnit = TorviNia.Geometry.Templates.CookieCutter.CookieCutterRadiusUnit;
 using CookieCutterSolidResult = TorviNia.Geometry.Templates.CookieCutter.CookieCutterSolidResult;
-using CookieCutterSttl = TorviNia.Geometry.Templates.CookieCutter.CookieCutterSttl;
-using CookieCutterSttlCursor = TorviNia.Geometry.Templates.CookieCutter.CookieCutterSttlCursor;
 using CookieCutterTextInput = TorviNia.Geometry.Templates.CookieCutter.CookieCutterTextInput;
-using CookieCutterTargetMode = TorviNia.Geometry.Templates.CookieCutter.CookieCutterTargetMode;
-using CookieCutterVector2 = TorviNia.Geometry.Templates.CookieCutter.CookieCutterVector2;
 
 namespace Brinelor.Desktop.App.ViewModels;
 

@@ -58,6 +58,30 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             finally { concurrencyGate.Release(); }
         }));
     }
+    private async Task LoadGalleryThumbnailsAsync(IReadOnlyList<DesktopGalleryCardViewModel> cards, bool allowNetworkImages, CancellationToken cancellationToken)
+    {
+        // Same rules as the theme thumbnails: four at once, a cached image first, the network
+        // only when allowed and the cached copy is stale or missing.
+        using var concurrencyGate = new SemaphoreSlim(4, 4);
+        await Task.WhenAll(cards.Select(async card =>
+        {
+            await concurrencyGate.WaitAsync(cancellationToken);
+            try
+            {
+                DesktopCloudCacheValue<byte[]> cached = card.Item.ThumbnailUri is null ? null : await _cloudCacheStore.LoadImageAsync(card.Item.ThumbnailUri, cancellationToken);
+                if (cached is not null) card.SetThumbnail(cached.Value);
+                if (!allowNetworkImages || cached?.IsFresh == true) return;
+                byte[] payload = await _galleryService.DownloadThumbnailAsync(card.Item, cancellationToken);
+                if (payload is not { Length: > 0 } || card.Item.ThumbnailUri is null) return;
+                card.SetThumbnail(payload);
+                await SaveCacheSafelyAsync(() => _cloudCacheStore.SaveImageAsync(card.Item.ThumbnailUri, payload, cancellationToken));
+            }
+            catch (OperationCanceledException) { throw; }
+            catch { }
+            finally { concurrencyGate.Release(); }
+        }));
+    }
+
     private async Task ApplyGalleryPageAsync(DesktopGalleryPage page, int pageIndex, bool replace, bool allowNetworkImages, CancellationToken cancellationToken)
     {
         // When appending, the ids already shown seed the set, so repeated items from an

@@ -190,7 +190,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
                 PrinterOverrides: new Dictionary<string, string>(_orcaPrinterOverrides, StringComparer.Ordinal),
                 FilamentOverrides: new Dictionary<string, string>(_orcaFilamentOverrides, StringComparer.Ordinal),
                 FilamentProfiles: CaptureFilamentProfiles(),
-                FilamentPaintColors: CaptureFilamentColors())
+                FilamentColors: CaptureFilamentColors())
             {
                 ModelDisplayName = modelDisplayName,
                 LayerEvents = CreateHeightColorChangeEvents()

@@ -33,7 +33,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     {
         // Each plate is checked against the stamp taken at batch start, with material left out. An
         // edit made mid-batch fails this plate rather than slicing mixed inputs.
-        if (!SliceInputsMatchCurrent(context.InputStamp, includeMaterial: false))
+        if (!SliceInputsMatchCurrent(context.InputStamp, false))
             throw new InvalidOperationException("批量切片期间模型、Profile、参数或运行时发生变化。");
         var snapshot = _workspaceService.CreatePlateSnapshot(target.PlateId);
         // A changed object count means the plate was edited after the batch captured its targets.
@@ -93,8 +93,8 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             var preparedObjectRoot = Path.Combine(preparedDirectory, "objects");
             var snapshotInputs = await _workspaceService.ExportPlateSliceObjectsAsync(
                 target.PlateId, preparedObjectRoot, cancellationToken,
-                sourceOnlyMeshes: context.Printer.Engine == SlicerEngineKind.Orca,
-                filamentRelativeMeshes: context.Printer.Engine == SlicerEngineKind.Orca);
+                preserveSourceTopology: context.Printer.Engine == SlicerEngineKind.Orca,
+                preserveMaterialFaceAnnotations: context.Printer.Engine == SlicerEngineKind.Orca);
             // Orca receives only source meshes; the other engines get every exported object.
             var plateInputs = context.Printer.Engine != SlicerEngineKind.Orca
                 ? snapshotInputs

@@ -126,10 +126,10 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         // When the transaction reports no net change, the artifact is kept and the refresh/persist
         // steps below are skipped.
         if (!SlicingGestureArtifactPolicy.TryInvalidateArtifact(
-                isTransientGesture: true,
-                artifactChanged: changed,
-                reasonKey: "Artifact.Stale.PrimeTowerMoved",
-                invalidateArtifact: reason => MarkArtifactStale(
+                true,
+                changed,
+                "Artifact.Stale.PrimeTowerMoved",
+                reason => MarkArtifactStale(
                     DesktopDisplayMessage.Resource(reason),
                     true)))
         {
@@ -334,7 +334,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             _gcodeInspector,
             artifactManifestService: _artifactManifestService);
     private static string SanitizeFileName(string value, string fallback) =>
-        DesktopMultiItemOutput.SafeFileComponent(
+        DesktopMultiItemOutput.SafeFileStem(
             string.IsNullOrWhiteSpace(value) ? fallback : value);
 
     [RelayCommand]
@@ -355,7 +355,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
                     new PrinterDeviceCatalogRefreshOptions(
                         IncludeLocalNetwork: true,
                         IncludeCloudDevices: IsAccountMode,
-                        IncludeMobile: false),
+                        RememberNewLocalDevices: false),
                     cancellationToken);
             var bleTask = _blePeripheralScanner.ScanAsync(
                 TimeSpan.FromSeconds(5),
@@ -434,7 +434,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             new PrinterDeviceCatalogRefreshOptions(
                 IncludeLocalNetwork: includeLocal,
                 IncludeCloudDevices: includeAccount,
-                IncludeMobile: false),
+                RememberNewLocalDevices: false),
             _automaticDeviceDiscoveryCancellation?.Token ?? CancellationToken.None);
         _automaticWifiScanTask = scan;
         // The observer is stored so the scan's outcome is applied and its failures are handled on
@@ -515,7 +515,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
                 new PrinterDeviceCatalogRefreshOptions(
                     IncludeLocalNetwork: true,
                     IncludeCloudDevices: IsAccountMode,
-                    IncludeMobile: false),
+                    RememberNewLocalDevices: false),
                 cancellationToken);
             ApplyManagedPrinterCatalog(snapshot);
         }

@@ -30,19 +30,6 @@ using System.Numerics;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text.Json;
-using AiCadApiException = Brinelor.Desktop.AiCad.AiCadApiException;
-using AiCadClient = Brinelor.Desktop.AiCad.AiCadClient;
-using AiCadClientOptions = Brinelor.Desktop.AiCad.AiCadClientOptions;
-using AiCloudAgentProgressEvent = Brinelor.Desktop.AiCad.AiCloudAgentProgressEvent;
-using AiCloudTokenResponse = Brinelor.Desktop.AiCad.AiCloudTokenResponse;
-using AiModelingGenerationProgressMessage = Brinelor.Desktop.AiCad.AiModelingGenerationProgressMessage;
-using AiModelingGenerationStream = Brinelor.Desktop.AiCad.AiModelingGenerationStream;
-using AiModelingPart = Brinelor.Desktop.AiCad.AiModelingPart;
-using AiModelingStreamEvent = Brinelor.Desktop.AiCad.AiModelingStreamEvent;
-using AiModelingTraceEntry = Brinelor.Desktop.AiCad.AiModelingTraceEntry;
-using AiServiceRequestException = Brinelor.Desktop.AiCad.AiServiceRequestException;
-using AiTextMessage = Brinelor.Desktop.AiCad.AiTextMessage;
-using AiTextToken = Brinelor.Desktop.AiCad.AiTextToken;
 using Brinelor.Desktop.Workspace;
 using Encoding = System.Text.Encoding;
 using Rectangle = Avalonia.Controls.Shapes.Rectangle;
@@ -66,7 +53,7 @@ public sealed partial class MainWindowViewModel
         // Only cylindrical connectors use the style choice. Every other type is stored as Standard
         // whatever the style picker shows.
         var style = type != WorkspaceCutConnectorType.Dowel
-            ? WorkspaceCutConnectorStyle.Standard
+            ? WorkspaceCutConnectorStyle.Prism
             : SelectedCutConnectorStyleChoice.Value;
         // Dovetail connectors are always triangular, so the shape picker is ignored for them.
         var shape = type == WorkspaceCutConnectorType.Dovetail

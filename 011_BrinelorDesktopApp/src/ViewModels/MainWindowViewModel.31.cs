@@ -398,10 +398,10 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         {
             var mode = referenceWorkspace.Mode switch
             {
-                CadReferenceWorkspaceMode.None => DesktopCadReferenceModePreference.None,
+                CadReferenceWorkspaceMode.FollowSlicingTarget => DesktopCadReferenceModePreference.FollowSlicingTarget,
                 CadReferenceWorkspaceMode.PrinterProfile => DesktopCadReferenceModePreference.PrinterProfile,
                 CadReferenceWorkspaceMode.Custom => DesktopCadReferenceModePreference.Custom,
-                _ => DesktopCadReferenceModePreference.Object,
+                _ => DesktopCadReferenceModePreference.Generic,
             };
             // Dimensions are stored only for the profile and manual modes. The other modes write
             // nulls, so stale sizes are not restored later.
@@ -410,9 +410,9 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             await _applicationSettingsStore.UpdateAsync(settings => settings with
             {
                 CadReferenceMode = mode,
-                CadCustomReferenceWidthMillimeters = persistDimensions ? referenceWorkspace.WidthMillimeters : null,
-                CadCustomReferenceDepthMillimeters = persistDimensions ? referenceWorkspace.DepthMillimeters : null,
-                CadCustomReferenceHeightMillimeters = persistDimensions ? referenceWorkspace.HeightMillimeters : null,
+                CadCustomReferenceWidthMillimeters = persistDimensions ? referenceWorkspace.Width : null,
+                CadCustomReferenceDepthMillimeters = persistDimensions ? referenceWorkspace.Depth : null,
+                CadCustomReferenceHeightMillimeters = persistDimensions ? referenceWorkspace.Height : null,
             });
             SetApplicationSettingsStatus(DesktopDisplayMessage.Resource("Settings.Application.Status.ReferenceSaved"));
         }
@@ -534,7 +534,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     private bool ReadyArtifactMatchesCurrentInputs()
     {
         // A missing stamp counts as a mismatch, so an artifact without one is never reused.
-        return _readyArtifactInputStamp is not null && SliceInputsMatchCurrent(_readyArtifactInputStamp);
+        return _readyArtifactInputStamp is not null && SliceInputsMatchCurrent(_readyArtifactInputStamp, true);
     }
 
     private bool HasReusableReadyArtifact()

@@ -601,8 +601,8 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         private PrintPreflightPolicy ResolvePrintPreflightPolicy()
         {
             return IsExternalArtifactSendFlow
-                ? PrintPreflightPolicy.DirectExternalSend
-                : PrintPreflightPolicy.Default;
+                ? PrintPreflightPolicy.UserSelectedExternalGCode
+                : PrintPreflightPolicy.Strict;
         }
 
         internal static bool ShouldExpandSendPreflightDetails(bool preflightPassed)

@@ -271,7 +271,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
 
         // Runtime modes are not restored on entry. Only an unknown scenario, through the default
         // branch, restores them.
-        ResetDebugPresentationState(restoreRuntimeModes: false);
+        ResetDebugPresentationState(false);
         if (page == "cad-editor")
         {
             IsDesignEditorOpen = true;
@@ -296,7 +296,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
 
         // Each scenario starts from a reset state, so scenarios do not build on each other's
         // changes.
-        ResetDebugPresentationState(restoreRuntimeModes: false);
+        ResetDebugPresentationState(false);
         DebugPresentationName = scenario;
         IsDebugPresentationActive = true;
         switch (scenario)
@@ -489,7 +489,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
                     "CORE.THERMAL.HOTEND.HEATING_FAILED",
                     "{\"fixture\":true}",
                     Source: "Local",
-                    Event: debugLogFault));
+                    FaultEvent: debugLogFault));
                 SelectedDeviceLog = DeviceLogs[0];
                 DeviceEndstopSummary = BuildEndstopSummary(new PrinterEndstopSnapshot(
                     true,
@@ -711,7 +711,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             case "device-offline":
                 // The catalog is seeded as online. Only the runtime state below marks the device
                 // offline, so the offline view still has a device to show.
-                SeedDebugManagedPrinterCatalog(online: true);
+                SeedDebugManagedPrinterCatalog(true);
                 ApplyNavigationState("device");
                 SelectedDeviceSection = "status";
                 _lastDeviceRuntimeState = BelrarenPrinterState.Offline;
@@ -726,7 +726,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             // An unrecognised scenario name resets everything, including runtime modes, even
             // though the name and active flag were already set above.
             default:
-                ResetDebugPresentationState(restoreRuntimeModes: true);
+                ResetDebugPresentationState(true);
                 break;
         }
 

@@ -417,11 +417,11 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         _lastDeviceRuntimeSnapshot = new PrinterRuntimeSnapshot(
             BelrarenProtocolKind.Standard,
             state,
-            IsPrinting: true,
-            NozzleCurrentCelsius: 205,
-            NozzleTargetCelsius: 210,
-            BedCurrentCelsius: 58,
-            BedTargetCelsius: 60);
+            IsOnline: true,
+            HotendCurrent: 205,
+            HotendTarget: 210,
+            BedCurrent: 58,
+            BedTarget: 60);
         // Measurements are refreshed after the runtime snapshot is replaced so the displayed
         // temperatures come from these sample values.
         RefreshDeviceRuntimeMeasurements();
@@ -462,16 +462,17 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         ApplyDeviceDiagnostics(new PrinterRuntimeSnapshot(
             BelrarenProtocolKind.Standard,
             state,
-            IsPrinting: true,
-            FaultSnapshot: new WpcpV2FaultSnapshot(
-                supported: true,
-                recorderAvailable: true,
-                currentJournalGeneration: 1,
-                latestFault: fault,
-                cursor: fault.JournalCursor,
-                redirectionsPerformed: 0,
-                redirectionStatus: "degraded",
-                redirectionRetried: false),
+            IsOnline: true,
+            Faults: new WpcpV2FaultSnapshot(
+                StructuredAvailable: true,
+                Active: true,
+                Count: 1,
+                Primary: fault,
+                JournalCursor: fault.JournalCursor,
+                PendingUploadCount: 0,
+                HealthStatus: "degraded",
+                Legacy: false,
+                LegacyCode: null),
             FileName: "calibration-box.gcode",
             ProgressPercent: state == BelrarenPrinterState.Pausing ? 38 : null));
         // Any stored resolution for this event id is removed so the fault shows as unresolved even

@@ -208,7 +208,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             await Task.WhenAll(
                 OnlineTemplateResourceOptions
                     .Select(option =>
-                        _modelingTemplateResourceService.LoadImageAsync(option.Resource.PreviewUrl, cancellationToken))
+                        _modelingTemplateResourceService.LoadImageAsync(option.Resource.ImageUrl, cancellationToken))
                     .ToArray()
                     .Append(coverTask)
                     .Append(drawTask));
@@ -402,7 +402,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
                 // results from superseded renders; a stale bitmap reaching this point is disposed
                 // instead of shown.
                 if (ReferenceEquals(
-                        OnlineTemplateRealtimeScene?.PhotoPreviewRevision,
+                        OnlineTemplateRealtimeScene?.Revision,
                         revision) &&
                     ReferenceEquals(_onlineTemplatePhotoPreviewCancellation, cancellation))
                 {
@@ -575,9 +575,9 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
                 if (!await CadEditor.LoadProjectAsync(
                         path,
                         cancellationToken,
-                        allowNormalSave: false,
-                        allowLegacyMigration: false,
-                        discardUnsavedChanges: discardUnsavedChanges))
+                        false,
+                        false,
+                        discardUnsavedChanges))
                 {
                     IsDesignEditorOpen = wasDesignEditorOpen;
                     return;

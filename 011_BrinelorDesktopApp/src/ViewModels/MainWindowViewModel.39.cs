@@ -14,7 +14,6 @@ using Brinelor.Desktop.App.Resources;
 using Brinelor.Desktop.AiCad;
 using Brinelor.Desktop.Cad;
 using Brinelor.Desktop.Content;
-using CadProject = Brinelor.Desktop.Cad.CadProject;
 using Brinelor.Desktop.Devices;
 using Brinelor.Desktop.Jobs;
 using Brinelor.Desktop.Localization;

@@ -24,7 +24,6 @@ using PriraFen.Core.Printers.Firmware;
 using PriraFen.Core.Printers.Legacy.Belraren;
 using TorviNia.HostContracts;
 using TorviNia.Importing;
-using DesktopConnectionState = Brinelor.Desktop.Devices.DesktopConnectionState;
 
 namespace Brinelor.Desktop.App.ViewModels;
 

@@ -388,7 +388,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             // Checked again after the awaits because the slice result or its inputs may have
             // changed while the candidate was parsed and shown.
             EnsureEditorSource(expected);
-            if (!SliceInputsMatchCurrent(stamp, requireReadyArtifact: true))
+            if (!SliceInputsMatchCurrent(stamp, true))
                 throw new InvalidOperationException(Texts["GCode.Editor.SourceChanged"]);
             // Only the first edit records the original, so repeated edits can always restore the
             // slicer's own output.

@@ -44,7 +44,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             {
                 // The stale artifact is marked before throwing, so the UI stops offering a result
                 // that failed verification even though the caller only sees the exception.
-                MarkArtifactStale(DesktopDisplayMessage.Resource("Artifact.Stale.VerificationFailed"), markReportCurrent: true);
+                MarkArtifactStale(DesktopDisplayMessage.Resource("Artifact.Stale.VerificationFailed"), true);
                 throw new InvalidOperationException($"G-code verification failed: {verification.State}.", new InvalidDataException(verification.Message));
             }
             GCodeExportProgressPercent = 5;
@@ -159,7 +159,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             // show up as neighbours. Each pair of neighbours that snap to the same layer is a
             // conflict, and the first pair found is reported.
             var snapped = HeightColorChangeStops.Select(stop => stop.Height).Where(h => h > 0)
-                .Order().Select(h => (Height: h, Layer: OrcaLayerEvents.Snap(h, first, layer).Layer)).ToArray();
+                .Order().Select(h => (Height: h, Layer: OrcaLayerEvents.Snap(h, first, layer).LayerNumber)).ToArray();
             for (var i = 1; i < snapped.Length; i++)
                 if (snapped[i].Layer == snapped[i - 1].Layer)
                     return Texts.Format("Slice.HeightChange.Conflict.SameLayer", snapped[i - 1].Height, snapped[i].Height, snapped[i].Layer);
@@ -387,7 +387,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         if (heights is null)
         {
             var reason = resolved
-                .Select(x => CadSliceReceive.EvaluateColorChangeHint(x.hint, x.entry)?.Unavailable)
+                .Select(x => CadSliceReceive.EvaluateColorChangeHint(x.hint, x.entry)?.ReasonKey)
                 .FirstOrDefault(key => key is not null)
                 ?? "Layout.CadPause.Reason.NoHeight";
             return DesktopDisplayMessage.Resource("Layout.CadPause.Failed", DesktopDisplayMessage.Resource(reason));
@@ -433,7 +433,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             _restoringHeightColorChange = false;
         }
         // The edit guard is kept here, unlike after user edits.
-        OnHeightColorChangeEdited(resetEditGuard: false);
+        OnHeightColorChangeEdited(false);
         NotifyHeightColorChangeSuggestion();
     }
 

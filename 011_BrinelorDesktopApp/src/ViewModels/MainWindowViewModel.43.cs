@@ -24,7 +24,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     /// as out of date relative to the last slice, except while RestoreHeightColorChange is loading
     /// saved stops.
     /// </summary>
-    private void OnHeightColorChangeEdited(bool geometryChanged)
+    private void OnHeightColorChangeEdited(bool geometryChanged = true)
     {
         if (geometryChanged && !_restoringHeightColorChange)
         {
@@ -49,7 +49,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         {
             MarkArtifactStale(
                 DesktopDisplayMessage.Resource("Artifact.Stale.HeightColorChange"),
-                showMessage: true);
+                true);
             return;
         }
         // Non-geometry edits only dirty the project, and never for the bundled demo workspace.

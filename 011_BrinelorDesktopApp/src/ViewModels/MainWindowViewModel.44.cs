@@ -151,7 +151,7 @@ namespace Brinelor.Desktop.App.ViewModels
             }
 
             ReportCadReceive(overflow, resultAccent, result.Status,
-                pauseFailure is null ? null : DesktopDisplayMessage.Literal(pauseFailure));
+                pauseFailure is null ? null : DesktopDisplayMessage.Raw(pauseFailure));
         }
 
         private CadAccentReceiveResult ApplyReceivedCadAccents(

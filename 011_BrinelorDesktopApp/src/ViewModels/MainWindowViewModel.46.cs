@@ -10,7 +10,6 @@ using Brinelor.Desktop.App.Services;
 using Brinelor.Desktop.Cad;
 using Brinelor.Desktop.Cad.DesignTemplates;
 using Brinelor.Desktop.Cad.DesignTemplates.Online;
-using Brinelor.Desktop.Cad.Geometry;
 using Brinelor.Desktop.Content;
 using Brinelor.Desktop.Devices;
 using Brinelor.Desktop.Jobs;
@@ -19,13 +18,9 @@ using Brinelor.Desktop.Resources;
 using Brinelor.Desktop.Slicing;
 using Brinelor.Desktop.Workspace;
 using TorviNia.Core.Templates;
-using PriraFen.Library;
 using PriraFen.Core;
 using PriraFen.Core.Printers.Legacy.Belraren;
 using PriraFen.Modeling;
-using PriraFen.Modeling.Execution;
-using PriraFen.Printers.Legacy.Reference;
-using PriraFen.Printers.Reference;
 
 namespace Brinelor.Desktop.App.ViewModels;
 
@@ -440,7 +435,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             // A stale list must not replace the parameters of a newer read.
             if (generation != _printerParameterGeneration) return;
             // A full refresh discards unsaved parameter drafts.
-            ApplyPrinterParameterList(parameters, preserveDrafts: false);
+            ApplyPrinterParameterList(parameters, false);
             _printerParametersLoaded = true;
             // The count is the sum of items across all groups, so an empty read reports the Empty
             // message instead of zero.

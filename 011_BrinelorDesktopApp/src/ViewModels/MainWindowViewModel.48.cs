@@ -767,7 +767,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
 
             try
             {
-                await LoadGalleryThumbnailsAsync(cards, allowSkipped: true, cancellationToken);
+                await LoadGalleryThumbnailsAsync(cards, true, cancellationToken);
                 cancellationToken.ThrowIfCancellationRequested();
             }
             catch

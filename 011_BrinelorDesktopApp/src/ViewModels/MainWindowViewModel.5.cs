@@ -116,7 +116,7 @@ public sealed class CadFeatureInputItem
         Asset = asset;
         // Profile inputs reuse the linear-extrusion field set and path inputs reuse the
         // sweep-preview set, so parsing and visibility follow those commands' rules.
-        _parserKind = asset.Kind == CadProceduralInputKind.Profile
+        _parserKind = asset.Kind == CadProceduralInputKind.Section
             ? CadAdvancedGeometryKind.LinearExtrusion
             : CadAdvancedGeometryKind.SweepPreview;
         var fields = CadAdvancedCommandInputs.Describe(_parserKind);
@@ -151,7 +151,7 @@ public sealed class CadFeatureInputItem
         }
         // Only the fields for the asset's own kind are shown; the rest keep their defaults.
         Parameters = [.. fields
-            .Where(field => asset.Kind == CadProceduralInputKind.Profile
+            .Where(field => asset.Kind == CadProceduralInputKind.Section
                 ? field.Id is "section1.shape" or "section1.contours"
                     or "section1.width" or "section1.height"
                 : field.Id is "pathKind" or "segments" or "pathPoints" or

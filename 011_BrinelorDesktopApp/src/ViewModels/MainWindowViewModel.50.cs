@@ -358,7 +358,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         DebugQuickPrintAuditResult = "Running";
         try
         {
-            ResetDebugPresentationState(reseed: false);
+            ResetDebugPresentationState(false);
             IsDebugPresentationActive = true;
             DebugPresentationName = "quick-print-v6-audit";
             _quickPrintWizard.Start();
@@ -452,7 +452,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             }
 
             _quickPrintSuspended = true;
-            ResetDebugPresentationState(reseed: false);
+            ResetDebugPresentationState(false);
             Assert(!_quickPrintSuspended && !IsQuickPrintActive, "debug-reset-clears-suspension");
         }
         catch (Exception exception)
@@ -466,7 +466,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             _debugQuickPrintAnalysis = null;
             CancelQuickPrintChecks();
             EndClosePreparation();
-            ResetDebugPresentationState(reseed: true);
+            ResetDebugPresentationState(true);
             SupportEnabled = support;
             _quickPrintSupportPreference.BeginModel();
             await LanguageSettings.SetPreferenceAsync(language, CancellationToken.None);

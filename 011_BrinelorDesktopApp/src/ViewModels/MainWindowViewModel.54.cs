@@ -250,7 +250,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             exception,
             properties,
             "Error",
-            fatal: false);
+            isFatal: false);
     }
 
     private WorkspaceTaskIdentity CaptureWorkspaceTaskIdentity()

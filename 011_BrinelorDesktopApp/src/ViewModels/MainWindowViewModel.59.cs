@@ -27,7 +27,6 @@ using Avalonia.Media;
 using PriraFen.Modeling;
 using Telrabex.SharpEngine.Vulkan;
 using Avalonia.Remote.Protocol.Viewport;
-using WorkspaceDocument = Brinelor.Desktop.Slicing.WorkspaceDocument;
 using Vector3 = System.Numerics.Vector3;
 using System.Text.Json;
 using PriraFen.Core;

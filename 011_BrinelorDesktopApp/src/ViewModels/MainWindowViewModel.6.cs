@@ -618,7 +618,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     private bool _isSendDialogOpen;
 
     [ObservableProperty]
-    private SendDialogPhase _sendDialogPhase = SendDialogPhase.Choice;
+    private SendDialogPhase _sendDialogPhase = SendDialogPhase.Compose;
 
     [ObservableProperty]
     private bool _isSendTechnicalDetailsVisible;

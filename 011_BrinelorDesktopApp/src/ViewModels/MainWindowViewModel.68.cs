@@ -151,7 +151,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             // overrides, so earlier overrides do not carry over to this material.
             ReplaceOverrides(_orcaFilamentOverrides, value.UserOverrides ?? new Dictionary<string, string>(
                 StringComparer.Ordinal));
-            RefreshProfileSettings(resetCategorySelection: true);
+            RefreshProfileSettings(true);
             MarkArtifactStale(DesktopDisplayMessage.Resource("Artifact.Stale.MaterialProfileChanged"), true);
             QueueSlicerSelectionPersistence();
             // A null argument means no previous printer's state is being saved here; only the

@@ -61,7 +61,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         // quality also skips this block.
         if (!_refreshingProfileSelection && value is not null)
         {
-            RefreshProfileSettings(persistEffectiveOverrides: true);
+            RefreshProfileSettings(true);
 
             // Syncs the preset option to the system entry whose quality id matches, ignoring case.
             // If there is no match, the option becomes null.
@@ -72,7 +72,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             SetActiveParameterPreset("system:" + value.Id);
             MarkArtifactStale(
                 DesktopDisplayMessage.Resource("Artifact.Stale.QualityProfileChanged", System.Array.Empty<object>()),
-                clearPreview: true);
+                true);
             QueueSlicerSelectionPersistence();
             QueueCurrentParameterPersistence();
         }
@@ -112,7 +112,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         {
             MarkArtifactStale(
                 DesktopDisplayMessage.Resource("Artifact.Stale.OrcaFilamentChanged", System.Array.Empty<object>()),
-                clearPreview: true);
+                true);
             QueueSlicerSelectionPersistence();
         }
 
@@ -120,7 +120,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     }
 
     [ObservableProperty]
-    [NotifyCanExecuteChangedFor(nameof(ApplySelectedParameterPresetCommand))]
+    [NotifyCanExecuteChangedFor(nameof(ApplyParameterPresetCommand))]
     [NotifyCanExecuteChangedFor(nameof(UpdateParameterPresetCommand))]
     [NotifyCanExecuteChangedFor(nameof(DeleteParameterPresetCommand))]
     [NotifyCanExecuteChangedFor(nameof(ExportFullParameterPresetCommand))]
@@ -495,7 +495,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         RefreshSlicerInstallation();
         MarkArtifactStale(
             DesktopDisplayMessage.Resource("Artifact.Stale.OrcaVersionChanged", System.Array.Empty<object>()),
-            clearPreview: true);
+            true);
     }
 
     partial void OnAutoSaveSlicingProjectsChanged(bool value)
@@ -761,7 +761,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     [NotifyCanExecuteChangedFor(nameof(SignOutDesktopAccountCommand))]
     [NotifyCanExecuteChangedFor(nameof(RefreshDesktopAccountSessionCommand))]
     [NotifyCanExecuteChangedFor(nameof(OpenDesktopUpdateCatalogCommand))]
-    [NotifyCanExecuteChangedFor(nameof(CheckDesktopUpdateCommand))]
+    [NotifyCanExecuteChangedFor(nameof(CheckForDesktopUpdatesCommand))]
     [NotifyCanExecuteChangedFor(nameof(DownloadAvailableDesktopUpdateCommand))]
     [NotifyCanExecuteChangedFor(nameof(InstallCachedDesktopUpdateCommand))]
     [NotifyCanExecuteChangedFor(nameof(DiscardCachedDesktopUpdateCommand))]

@@ -67,8 +67,8 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             // OnManagedConnectionPreferenceIndexChanged.
             ManagedConnectionPreferenceIndex = value?.ConnectionPreference switch
             {
-                PrinterConnectionPreference.UsbPrioritized => 1,
-                PrinterConnectionPreference.WifiPrioritized => 2,
+                PrinterConnectionPreference.Local => 1,
+                PrinterConnectionPreference.Remote => 2,
                 _ => 0
             };
         }
@@ -117,8 +117,8 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         // above 2 maps to Wi-Fi first.
         var preference = Math.Clamp(value, 0, 2) switch
         {
-            1 => PrinterConnectionPreference.UsbPrioritized,
-            2 => PrinterConnectionPreference.WifiPrioritized,
+            1 => PrinterConnectionPreference.Local,
+            2 => PrinterConnectionPreference.Remote,
             _ => PrinterConnectionPreference.Automatic
         };
 

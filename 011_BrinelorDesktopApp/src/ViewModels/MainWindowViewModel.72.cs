@@ -263,7 +263,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     }
     partial void OnIsHeightColorChangeEnabledChanged(bool value)
     {
-        OnHeightColorChangeEdited(refreshCustomGCode: true);
+        OnHeightColorChangeEdited(true);
     }
     partial void OnIsNavigationCollapsedChanged(bool value)
     {

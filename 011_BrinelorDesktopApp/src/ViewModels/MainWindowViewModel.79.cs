@@ -215,7 +215,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         try
         {
             var progress = new Progress<DeviceTransferProgress>(value =>
-                UpdateTimelapseDownloadProgress(item, value.BytesTransferred, value.TotalBytes));
+                UpdateTimelapseDownloadProgress(item, value.BytesSent, value.TotalBytes));
 
             await using (var researchStream = new FileStream(
                 temporaryPath,

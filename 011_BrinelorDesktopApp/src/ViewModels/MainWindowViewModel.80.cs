@@ -17,6 +17,7 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDisposable
 {
+	[RelayCommand]
 	private async Task SignOutDesktopAccountAsync(CancellationToken cancellationToken)
 	{
 		// Bumping the generation first lets profile work started under the old account recognise

@@ -131,7 +131,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         RefreshParameterPresetOptions();
         MarkArtifactStale(
             DesktopDisplayMessage.Resource("Artifact.Stale.RuntimeActivated"),
-            forceTaskStatus: true);
+            true);
         return true;
     }
 }

@@ -155,7 +155,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             RefreshDualExtrusionEditor();
             MarkArtifactStale(
                 DesktopDisplayMessage.Resource("Preset.Runtime.ArtifactApplied", DesktopDisplayMessage.Raw(preset.Name)),
-                updateStatus: true);
+                true);
             // The reported count is the sum of all three compiled maps. For example, 5 setting, 2
             // printer and 1 filament override report 8.
             SetParameterPresetStatus("Preset.Runtime.Applied", preset.Name, compiledOverrides.Count + orcaPrinterOverrides.Count + orcaFilamentOverrides.Count);
@@ -220,10 +220,10 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             }
             else
             {
-                RefreshProfileSettings(preserveSessionOverride: true);
+                RefreshProfileSettings(true);
                 MarkArtifactStale(
                     DesktopDisplayMessage.Resource("Preset.Runtime.ArtifactSystemRestored", DesktopDisplayMessage.Raw(availableQuality.DisplayName)),
-                    updateStatus: true);
+                    true);
             }
 
             ResetSimplifiedTogglesToProfile();

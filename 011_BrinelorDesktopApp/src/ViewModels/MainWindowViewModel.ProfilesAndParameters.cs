@@ -75,7 +75,7 @@ public sealed partial class MainWindowViewModel
             ReplaceOverrides(
                 _orcaFilamentOverrides,
                 SelectedMaterial?.UserOverrides ?? new Dictionary<string, string>(StringComparer.Ordinal));
-            RefreshProfileSettings(useUserOverrideValues: true);
+            RefreshProfileSettings(true);
         }
         catch (Exception exception)
         {
@@ -213,7 +213,7 @@ public sealed partial class MainWindowViewModel
 
         MarkArtifactStale(
             DesktopDisplayMessage.Resource("Artifact.Stale.MaterialSlotsChanged"),
-            destructive: true);
+            true);
         OnPropertyChanged(nameof(SelectedMaterialSlotText));
         OnPropertyChanged(nameof(FilamentColorPalette));
         OnPropertyChanged(nameof(PreviewLayerColors));
@@ -240,7 +240,7 @@ public sealed partial class MainWindowViewModel
                 _refreshingProfileSelection = false;
             }
 
-            RefreshProfileSettings(useUserOverrideValues: false);
+            RefreshProfileSettings(false);
             QueueSlicerSelectionPersistence();
             QueueCurrentParameterPersistence();
         }

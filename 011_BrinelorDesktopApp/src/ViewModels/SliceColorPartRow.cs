@@ -45,7 +45,7 @@ public sealed class SliceColorPartRow : ObservableObject
         {
             // Manual-split parts are keyed by slot number; other parts use their part name, or
             // "part" when it is null.
-            return Part.Kind == WorkspaceColorPartKind.ManualSplit
+            return Part.Kind == WorkspaceColorPartKind.Manual
                 ? $"manual-{SlotNumber}"
                 : Part.Part ?? "part";
         }

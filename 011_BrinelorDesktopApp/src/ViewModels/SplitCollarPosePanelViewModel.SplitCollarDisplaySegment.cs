@@ -8,7 +8,6 @@ using TorviNia.Geometry.Templates.SplitCollar;
 using PriraFen.Modeling;
 using Brinelor.Desktop.Slicing;
 using Brinelor.Desktop.Cad;
-using PrinterScreenKind = Brinelor.Desktop.Devices.PrinterScreenKind;
 using System.Numerics;
 using Brinelor.Desktop.Localization;
 using Brinelor.Desktop.AiCad;
@@ -19,8 +18,6 @@ using Brinelor.Desktop.Jobs;
 using Brinelor.Desktop.Resources;
 using TorviNia.AiClient;
 using Path = System.IO.Path;
-using SliceEngineSource = Brinelor.Desktop.Slicing.SliceEngineSource;
-using ObjSource = Brinelor.Desktop.Slicing.ObjSource;
 
 namespace Brinelor.Desktop.App.ViewModels;
 

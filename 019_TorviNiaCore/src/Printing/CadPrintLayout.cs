@@ -12,7 +12,9 @@ public enum PrintIssueKind
     UnresolvedHole,
     FloatingObject,
     OutOfBuildVolume,
-    ProceduralNotValidated
+    ProceduralNotValidated,
+    // Names part 011 uses: two output items whose placed bodies overlap.
+    ObjectsOverlap
 }
 
 /// <summary>

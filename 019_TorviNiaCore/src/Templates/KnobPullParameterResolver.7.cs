@@ -512,6 +512,12 @@ public static partial class KnobPullParameterResolver
         }
     }
 
+    /// <summary>
+    /// A requested section id as SectionPlanes names it: surrounding blanks dropped, blank or null
+    /// gives null (no plane asked for).
+    /// </summary>
+    public static string? NormalizeSectionPlaneId(string? id) => string.IsNullOrWhiteSpace(id) ? null : id.Trim();
+
     public static string PositionNameKey(string id) => id switch
     {
         "L" => "pos.L",

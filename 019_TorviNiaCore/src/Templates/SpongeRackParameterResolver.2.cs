@@ -134,7 +134,7 @@ namespace TorviNia.Core.Templates
             holes.HeadDiameter = dk;
             holes.HeadHeight = hk;
             holes.Tool = tool;
-            double margin = holes.Xs.Min(x => Math.Min(x - d / 2 - c.Hw, c.Hw - (x + d / 2))) - r;
+            double margin = holes.Xs.Min(x => Math.Min(x - d / 2 + c.Hw, c.Hw - (x + d / 2))) - r;
             holes.EdgeMargin = margin;
             bool headsKnown = holes.Web >= 1.6 - Eps;
 

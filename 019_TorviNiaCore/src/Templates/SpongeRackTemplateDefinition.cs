@@ -54,7 +54,9 @@ public static class SpongeRackTemplateDefinition
         ("dr.wo", "出口宽", "mm", 12, 3, 60, null, false),
         ("dr.uo", "出口偏移", "mm", 0, -60, 60, null, false),
         ("dr.hs", "出口门槛", "mm", 0, 0, 20, null, false),
-        ("dr.ls", "出水嘴伸出", "mm", 8, 0, 40, null, false),
+        // 5 keeps the spout tip at tb − dr.ls·tan(dr.a) = 2 − 5·tan 4° ≈ 1.65, above the 1.6 that
+        // C-SPR-SPOUT-THIN asks (8 left 1.44, and the default preset was refused).
+        ("dr.ls", "出水嘴伸出", "mm", 5, 0, 40, null, false),
 
         ("dst.n", "接水区近边（离安装面）", "mm", 0, 0, 300, null, false),
         ("dst.d", "接水区远边（离安装面）", "mm", 60, 0, 300, null, false),

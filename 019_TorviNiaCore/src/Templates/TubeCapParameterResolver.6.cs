@@ -39,6 +39,44 @@ public static partial class TubeCapParameterResolver
             : new TubeCapBasisChange(true, changes, "S-TCAP-PLATE-EXT.2", [q.Text(), expected?.Text() ?? Phrase("ev.noGeo"), R(e, 3)], true);
     }
 
+    /// <summary>
+    /// Switches the fit between derived ("der": tube measurement offset by clearance k.c) and free
+    /// ("free": the style's own fit fields). Either way the current evaluated fit is kept: free
+    /// freezes it into the free fields, derived back-computes c from it.
+    /// </summary>
+    public static TubeCapBasisChange FitBasisSwitch(IReadOnlyDictionary<string, TemplateParameterValue> values, string to)
+    {
+        _ = values ?? throw new ArgumentNullException(nameof(values));
+        if (E(values, "fit.by") == to) return Same();
+        var style = E(values, "style");
+        var cap = TubeCapTemplateDefinition.IsCap(style);
+        var model = EvaluateCached(values);
+        if (to == "free")
+        {
+            if (model.Fit is not { } f) return Reject("S-TCAP-FIT-REJECT");
+            var updates = FreeSet(style, f);
+            updates["fit.by"] = new TemplateEnumValue("free");
+            return new TubeCapBasisChange(true, updates, "S-TCAP-FIT-FREE", [Phrase(cap ? "part.cavity" : "part.insert"), f.Text()]);
+        }
+
+        // Deriving needs the adopted tube measurement on the mating side: the outside for a cap,
+        // the bore for a plug.
+        if (!B(values, "t.use")) return Reject("S-TCAP-FIT-REJECT.2");
+        var side = Phrase(cap ? "tube.out" : "tube.in");
+        if ((cap ? model.Tube.Out : model.Tube.In) is not { } source) return Reject("S-TCAP-FIT-REJECT.3", side);
+        if (model.Fit is not { } fit) return Reject("S-TCAP-FIT-REJECT");
+        // c is read from the side length: a cap's fit is c outside the tube, a plug's c inside the bore.
+        var c = cap ? fit.H - source.H : source.H - fit.H;
+        var expected = source.Offset(cap ? c : -c);
+        var changes = new Dictionary<string, TemplateParameterValue>(StringComparer.Ordinal) { ["fit.by"] = new TemplateEnumValue("der"), ["k.c"] = new TemplateNumberValue(Q10(c)) };
+        // Kept as is only when offsetting the tube by c reproduces the fit (H, and R when square)
+        // within 0.0005; otherwise the switch goes ahead flagged as a geometry change.
+        var accepts = expected is not null && Math.Abs(expected.H - fit.H) <= 0.0005 && (!fit.Square || Math.Abs(expected.R - fit.R) <= 0.0005);
+        return accepts
+            ? new TubeCapBasisChange(true, changes, "S-TCAP-FIT-DER", [R(c, 3)])
+            : new TubeCapBasisChange(true, changes, "S-TCAP-FIT-DER.2", [fit.Text(), side, expected?.Text() ?? Phrase("ev.noGeo"), R(c, 3)], true);
+    }
+
     public static TubeCapBasisChange TubeUseSwitch(IReadOnlyDictionary<string, TemplateParameterValue> values, bool on)
     {
         _ = values ?? throw new ArgumentNullException(nameof(values));

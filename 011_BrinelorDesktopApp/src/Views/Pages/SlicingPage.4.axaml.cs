@@ -249,7 +249,7 @@ public sealed partial class SlicingPage : ContentPage
 
         // Handlers are attached before Document is set so a frame raised by that assignment is not
         // missed; the finally block detaches them even on timeout or failure.
-        GpuGCodePreview.RenderSettled += Rendered;
+        GpuGCodePreview.FrameRendered += Rendered;
         GpuGCodePreview.RenderFailed += Failed;
         try
         {
@@ -276,7 +276,7 @@ public sealed partial class SlicingPage : ContentPage
         }
         finally
         {
-            GpuGCodePreview.RenderSettled -= Rendered;
+            GpuGCodePreview.FrameRendered -= Rendered;
             GpuGCodePreview.RenderFailed -= Failed;
         }
     }

@@ -161,8 +161,9 @@ public static partial class CadAdvancedMeshModifier
     /// <summary>
     /// Chamfer: one bisecting plane per selected edge, cutting Distance back along both faces.
     /// Fillet: the circle of radius Distance tangent to both faces, approximated by Segments − 1
-    /// tangent planes. Edges are those whose faces meet at more than HardEdgeAngleDegrees, filtered
-    /// by Edges (Top/Bottom: on the body's highest/lowest Z; Vertical: parallel to Z).
+    /// tangent planes (ExactFillet: Segments chord planes through points of that circle). Edges are
+    /// those whose faces meet at more than HardEdgeAngleDegrees, filtered by Edges (Top/Bottom: on
+    /// the body's highest/lowest Z; Vertical: parallel to Z).
     /// </summary>
     private static CadMeshData Bevel(CadMeshData mesh, CadAdvancedGeometryDefinition definition, bool round, CancellationToken token)
     {
@@ -206,12 +207,14 @@ public static partial class CadAdvancedMeshModifier
                 // Centre of the rolling circle: r inside both planes, in the plane normal to the edge.
                 var centre = a - (pi.N + pj.N) * (r / (1 + cos));
                 var theta = Math.Acos(Math.Clamp(cos, -1, 1));
-                for (var k = 1; k < definition.Segments; k++)
+                // ExactFillet: Segments chord planes, so every corner (tangent lines too) lies on the arc.
+                var exact = definition.Kind == CadAdvancedGeometryKind.ExactFillet;
+                for (var k = exact ? 0 : 1; k < definition.Segments; k++)
                 {
-                    var f = (double)k / definition.Segments;
+                    var f = exact ? (k + .5) / definition.Segments : (double)k / definition.Segments;
                     var n = (pi.N * Math.Sin((1 - f) * theta) + pj.N * Math.Sin(f * theta)) / Math.Sin(theta);
                     n = n.Unit;
-                    planes.Add(new Plane(n, P3.Dot(n, centre) + r));
+                    planes.Add(new Plane(n, P3.Dot(n, centre) + (exact ? r * Math.Cos(theta / definition.Segments / 2) : r)));
                 }
             }
         }

@@ -6,7 +6,7 @@ namespace TorviNia.Geometry;
 
 /// <summary>
 /// 对已有实体的世界网格执行高级修改：倒角/圆角与抽壳（闭合凸多面体，见 .Convex）、细分（.Subdivide）、
-/// 弯曲/扭转/锥化（.Deform）。输出为平面着色的世界网格，由 CadAdvancedGeometryExecutor 归一化。
+/// 弯曲/扭转/锥化（.Deform）、桥接两条开放边界环（.Bridge）。输出为平面着色的世界网格，由 CadAdvancedGeometryExecutor 归一化。
 /// </summary>
 public static partial class CadAdvancedMeshModifier
 {
@@ -25,14 +25,12 @@ public static partial class CadAdvancedMeshModifier
         return definition.Kind switch
         {
             CadAdvancedGeometryKind.Chamfer => Bevel(worldMesh, definition, false, cancellationToken),
-            CadAdvancedGeometryKind.Fillet => Bevel(worldMesh, definition, true, cancellationToken),
+            CadAdvancedGeometryKind.Fillet or CadAdvancedGeometryKind.ExactFillet => Bevel(worldMesh, definition, true, cancellationToken),
             CadAdvancedGeometryKind.Shell => Shell(worldMesh, definition, transform, sourceId, cancellationToken),
             CadAdvancedGeometryKind.Subdivide => Subdivide(worldMesh, definition, cancellationToken),
             CadAdvancedGeometryKind.Bend or CadAdvancedGeometryKind.Twist or CadAdvancedGeometryKind.Taper =>
                 Deform(worldMesh, definition, cancellationToken),
-            // Not written yet (issue 17): no caller-visible rule for these was found.
-            CadAdvancedGeometryKind.Bridge or CadAdvancedGeometryKind.ExactFillet =>
-                throw new NotImplementedException("CAD_ADVANCED_MODIFIER_NOT_WRITTEN: " + definition.Kind),
+            CadAdvancedGeometryKind.Bridge => Bridge(worldMesh, definition, cancellationToken),
             _ => throw new InvalidDataException("该算子不作用于已有实体网格。")
         };
     }

@@ -86,6 +86,8 @@ public enum BelrarenPrinterState
   Finished = 6,
   Offline = 7,
   Error = 8,
+  // Names part 011 uses: a pause asked for and not yet confirmed (its PauseRequested).
+  Pausing = 9,
 }
 
 public enum BelrarenProtocolKind
@@ -96,6 +98,10 @@ public enum BelrarenProtocolKind
   LegacyEspUdpTcp = 3,
   LegacyOctoLikeHttp = 4,
   CloudIot = 5,
+  // Names part 011 uses for printer lines with their own limits (bed cap, jog timeout); no
+  // resolver or transport here selects them.
+  DuxR1100 = 6,
+  First = 7,
 }
 
 /// <summary>

@@ -1,0 +1,174 @@
+using TorviNia.Core.Templates;
+
+namespace Brinelor.Desktop.App.ViewModels;
+
+// Deferred raw drafts (SplitCollar form, CadEditorViewModel.360.cs): a raw value typed while a step is
+// still queued or committing waits until the template's queue is idle, then is applied as a draft
+// unless the session was replaced, the field gained an error or the draft was taken meanwhile.
+public sealed partial class CadEditorViewModel
+{
+    private async Task DeferTubeCapDraftAsync(TemplateEditSession<CadPartSetTemplateInstance> edit, string field)
+    {
+        while (TubeCapQueueBusy || _tcapCommitting) await Task.Delay(25);
+        if (!ReferenceEquals(edit, _tcapEdit) || edit.DraftErrors.ContainsKey(field) ||
+            !_tcapDeferredDrafts.Remove(field, out var raw)) return;
+        edit.ChangeDraft(field, raw);
+        _tcapDelay?.Cancel();
+        ShowTubeCapLastValidForRawInput(edit);
+        UpdateTubeCapEligibility();
+        RefreshTubeCapPanel();
+        RefreshObjectTree();
+        RefreshViewportDimensions();
+        SchedulePreviewRefresh(true);
+    }
+
+    private async Task DeferStencilDraftAsync(TemplateEditSession<CadPartSetTemplateInstance> edit, string field)
+    {
+        while (StencilQueueBusy || _stcCommitting) await Task.Delay(25);
+        if (!ReferenceEquals(edit, _stcEdit) || edit.DraftErrors.ContainsKey(field) ||
+            !_stcDeferredDrafts.Remove(field, out var raw)) return;
+        edit.ChangeDraft(field, raw);
+        _stcDelay?.Cancel();
+        ShowStencilLastValidForRawInput(edit);
+        UpdateStencilEligibility();
+        RefreshStencilPanel();
+        RefreshObjectTree();
+        RefreshViewportDimensions();
+        SchedulePreviewRefresh(true);
+    }
+
+    private async Task DeferNapkinRingDraftAsync(TemplateEditSession<CadPartSetTemplateInstance> edit, string field)
+    {
+        while (NapkinRingQueueBusy || _nkrCommitting) await Task.Delay(25);
+        if (!ReferenceEquals(edit, _nkrEdit) || edit.DraftErrors.ContainsKey(field) ||
+            !_nkrDeferredDrafts.Remove(field, out var raw)) return;
+        edit.ChangeDraft(field, raw);
+        _nkrDelay?.Cancel();
+        ShowNapkinRingLastValidForRawInput(edit);
+        UpdateNapkinRingEligibility();
+        RefreshNapkinRingPanel();
+        RefreshObjectTree();
+        RefreshViewportDimensions();
+        SchedulePreviewRefresh(true);
+    }
+
+    private async Task DeferLightHookDraftAsync(TemplateEditSession<CadPartSetTemplateInstance> edit, string field)
+    {
+        while (LightHookQueueBusy || _lhkCommitting) await Task.Delay(25);
+        if (!ReferenceEquals(edit, _lhkEdit) || edit.DraftErrors.ContainsKey(field) ||
+            !_lhkDeferredDrafts.Remove(field, out var raw)) return;
+        edit.ChangeDraft(field, raw);
+        _lhkDelay?.Cancel();
+        ShowLightHookLastValidForRawInput(edit);
+        UpdateLightHookEligibility();
+        RefreshLightHookPanel();
+        RefreshObjectTree();
+        RefreshViewportDimensions();
+        SchedulePreviewRefresh(true);
+    }
+
+    private async Task DeferKnobPullDraftAsync(TemplateEditSession<CadPartSetTemplateInstance> edit, string field)
+    {
+        while (KnobPullQueueBusy || _kplCommitting) await Task.Delay(25);
+        if (!ReferenceEquals(edit, _kplEdit) || edit.DraftErrors.ContainsKey(field) ||
+            !_kplDeferredDrafts.Remove(field, out var raw)) return;
+        edit.ChangeDraft(field, raw);
+        _kplDelay?.Cancel();
+        ShowKnobPullLastValidForRawInput(edit);
+        UpdateKnobPullEligibility();
+        RefreshKnobPullPanel();
+        RefreshObjectTree();
+        RefreshViewportDimensions();
+        SchedulePreviewRefresh(true);
+    }
+
+    private async Task DeferHolidayPendantDraftAsync(TemplateEditSession<CadPartSetTemplateInstance> edit, string field)
+    {
+        while (HolidayPendantQueueBusy || _hpdCommitting) await Task.Delay(25);
+        if (!ReferenceEquals(edit, _hpdEdit) || edit.DraftErrors.ContainsKey(field) ||
+            !_hpdDeferredDrafts.Remove(field, out var raw)) return;
+        edit.ChangeDraft(field, raw);
+        _hpdDelay?.Cancel();
+        ShowHolidayPendantLastValidForRawInput(edit);
+        UpdateHolidayPendantEligibility();
+        RefreshHolidayPendantPanel();
+        RefreshObjectTree();
+        RefreshViewportDimensions();
+        SchedulePreviewRefresh(true);
+    }
+
+    private async Task DeferEmbossToolDraftAsync(TemplateEditSession<CadPartSetTemplateInstance> edit, string field)
+    {
+        while (EmbossToolQueueBusy || _emtCommitting) await Task.Delay(25);
+        if (!ReferenceEquals(edit, _emtEdit) || edit.DraftErrors.ContainsKey(field) ||
+            !_emtDeferredDrafts.Remove(field, out var raw)) return;
+        edit.ChangeDraft(field, raw);
+        _emtDelay?.Cancel();
+        ShowEmbossToolLastValidForRawInput(edit);
+        UpdateEmbossToolEligibility();
+        RefreshEmbossToolPanel();
+        RefreshObjectTree();
+        RefreshViewportDimensions();
+        SchedulePreviewRefresh(true);
+    }
+
+    private async Task DeferCookieCutterDraftAsync(TemplateEditSession<CadPartSetTemplateInstance> edit, string field)
+    {
+        while (CookieCutterQueueBusy || _ccsCommitting) await Task.Delay(25);
+        if (!ReferenceEquals(edit, _ccsEdit) || edit.DraftErrors.ContainsKey(field) ||
+            !_ccsDeferredDrafts.Remove(field, out var raw)) return;
+        edit.ChangeDraft(field, raw);
+        _ccsDelay?.Cancel();
+        ShowCookieCutterLastValidForRawInput(edit);
+        UpdateCookieCutterEligibility();
+        RefreshCookieCutterPanel();
+        RefreshObjectTree();
+        RefreshViewportDimensions();
+        SchedulePreviewRefresh(true);
+    }
+
+    private async Task DeferCableOrganizerDraftAsync(TemplateEditSession<CadPartSetTemplateInstance> edit, string field)
+    {
+        while (CableOrganizerQueueBusy || _clipCommitting) await Task.Delay(25);
+        if (!ReferenceEquals(edit, _clipEdit) || edit.DraftErrors.ContainsKey(field) ||
+            !_clipDeferredDrafts.Remove(field, out var raw)) return;
+        edit.ChangeDraft(field, raw);
+        _clipDelay?.Cancel();
+        UpdateCableOrganizerEligibility();
+        RefreshCableOrganizerPanel();
+        RefreshObjectTree();
+        RefreshViewportDimensions();
+        SchedulePreviewRefresh(true);
+    }
+
+    private async Task DeferBookmarkDraftAsync(TemplateEditSession<CadPartSetTemplateInstance> edit, string field)
+    {
+        while (BookmarkQueueBusy || _bmkCommitting) await Task.Delay(25);
+        if (!ReferenceEquals(edit, _bmkEdit) || edit.DraftErrors.ContainsKey(field) ||
+            !_bmkDeferredDrafts.Remove(field, out var raw)) return;
+        edit.ChangeDraft(field, raw);
+        _bmkDelay?.Cancel();
+        ShowBookmarkLastValidForRawInput(edit);
+        UpdateBookmarkEligibility();
+        RefreshBookmarkPanel();
+        RefreshObjectTree();
+        RefreshViewportDimensions();
+        SchedulePreviewRefresh(true);
+    }
+
+    private async Task DeferBearingHousingDraftAsync(TemplateEditSession<CadPartSetTemplateInstance> edit, string field)
+    {
+        while (BearingHousingQueueBusy || _brhCommitting) await Task.Delay(25);
+        if (!ReferenceEquals(edit, _brhEdit) || edit.DraftErrors.ContainsKey(field) ||
+            !_brhDeferredDrafts.Remove(field, out var raw)) return;
+        edit.ChangeDraft(field, raw);
+        _brhDelay?.Cancel();
+        ShowBearingHousingLastValidForRawInput(edit);
+        UpdateBearingHousingEligibility();
+        RefreshBearingHousingPanel();
+        RefreshObjectTree();
+        RefreshViewportDimensions();
+        SchedulePreviewRefresh(true);
+    }
+
+}
