@@ -33,6 +33,17 @@ public class CadDesignTests
         }
     }
 
+    // Only a member of a template part set can be copied out as plain geometry.
+    [Fact]
+    public async Task CopyPartSetMemberAsGeometryRefusesAPlainItem()
+    {
+        var session = new CadDesignSession();
+        session.NewEmptyProject("Plain");
+        var before = session.Document;
+        await Assert.ThrowsAsync<InvalidOperationException>(() => session.CopyPartSetMemberAsGeometryAsync(session.Items[0].Id));
+        Assert.Same(before, session.Document);
+    }
+
     // 1,000,000 triangles need 120 bytes each plus the 512 MB reserve: 632,870,912 bytes.
     [Theory]
     [InlineData(700L << 20, false, false)]

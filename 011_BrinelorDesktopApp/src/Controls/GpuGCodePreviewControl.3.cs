@@ -366,7 +366,7 @@ public sealed partial class GpuGCodePreviewControl : UserControl
 			var id = _frameMarker.Mark(
 				FrameMarkerReasons.Render, inputTimestamp);
 			var renderStart = Stopwatch.GetTimestamp();
-			_sceneView.Render();
+			_sceneView.RenderScene();
 			if ((_frameMarker.Pending & FrameMarkerReasons.Upload) == 0 &&
 				Interlocked.CompareExchange(ref GCodePreviewGpuPerformance.RenderOnlyFrameLogFrame, id, 0) == 0)
 			{

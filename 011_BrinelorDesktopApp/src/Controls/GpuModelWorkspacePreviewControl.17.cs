@@ -149,6 +149,9 @@ public sealed partial class GpuModelWorkspacePreviewControl : UserControl
         }
     }
 
+    // A subdividing paint is a material paint with a subdivision path or a height band (002's paint model).
+    private static bool IsSubdivisionPaint(WorkspaceFacePaint paint) => paint.Kind == WorkspaceFacePaintKind.MaterialExtruder && (paint.SubdivisionPath.Length > 0 || paint.HeightBand is not null);
+
     private static IEnumerable<WorkspaceFacePaintTriangle> EnumeratePaintedTriangles(WorkspaceRenderMesh renderMesh, IEnumerable<WorkspaceFacePaint> paints)
     {
         foreach (IGrouping<int, WorkspaceFacePaint> group in paints.GroupBy((WorkspaceFacePaint paint) => paint.TriangleIndex))
@@ -161,12 +164,12 @@ public sealed partial class GpuModelWorkspacePreviewControl : UserControl
                 continue;
             }
 
-            WorkspacePoint3 Corner(int corner) => renderMesh.Mesh.Positions[renderMesh.Mesh.TriangleIndices[offset + corner]];
+            WorkspacePoint3 Corner(int corner) { var position = renderMesh.Mesh.Vertices[renderMesh.Mesh.TriangleIndices[offset + corner]].Position; return new(position.X, position.Y, position.Z); }
 
             WorkspacePoint3 first = Corner(0);
             WorkspacePoint3 second = Corner(1);
             WorkspacePoint3 third = Corner(2);
-            WorkspaceFacePaint[] array = group.Where((WorkspaceFacePaint paint) => paint.Kind != WorkspaceFacePaintKind.SubdivisionNode).ToArray();
+            WorkspaceFacePaint[] array = group.Where((WorkspaceFacePaint paint) => !IsSubdivisionPaint(paint)).ToArray();
             if (array.Length != 0)
             {
                 // Non-subdivision paints on one triangle collapse to the single one with the
@@ -174,7 +177,7 @@ public sealed partial class GpuModelWorkspacePreviewControl : UserControl
                 yield return new WorkspaceFacePaintTriangle(first, second, third, "", array.OrderByDescending((WorkspaceFacePaint paint) => FacePaintPriority(paint.Kind)).First());
             }
 
-            WorkspaceFacePaint[] array2 = group.Where((WorkspaceFacePaint paint) => paint.Kind == WorkspaceFacePaintKind.SubdivisionNode).ToArray();
+            WorkspaceFacePaint[] array2 = group.Where((WorkspaceFacePaint paint) => IsSubdivisionPaint(paint)).ToArray();
             int num = WorkspaceFacePaintTessellator.ResolveDepth(array2);
             if (array2.Length == 0)
             {

@@ -344,7 +344,7 @@ public sealed partial class GpuModelWorkspacePreviewControl : UserControl
             // later dispose whatever was added to the shared list.
             _facePaintBatches[group.Key] = new FacePaintBatch(renderMesh, paints, SectionViewPercent, root, meshes);
             _sceneView.Scene.RootNode.Add(root);
-            foreach (var part in ResolveVisibleFacePaints(paints, renderMesh).ToArray().GroupBy(part => (part.Paint.Kind, part.Paint.ExtruderIndex)))
+            foreach (var part in EnumeratePaintedTriangles(renderMesh, paints).ToArray().GroupBy(part => (part.Paint.Kind, part.Paint.ExtruderIndex)))
             {
                 var bounds = snapshot.Objects.FirstOrDefault(item => item.Id == renderMesh.ObjectId)?.Bounds;
                 var overlay = CreateFacePaintMesh(renderMesh, bounds, SectionViewPercent, part.ToArray());

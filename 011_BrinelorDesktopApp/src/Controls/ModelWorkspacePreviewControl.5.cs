@@ -290,7 +290,7 @@ public sealed partial class ModelWorkspacePreviewControl : Control
         for (int worker = 1; worker < workers; worker++)
         {
             cancellationToken.ThrowIfCancellationRequested();
-            depthBuffer.MergeNearest(frames[worker].Buffer, opaqueOnly: false);
+            depthBuffer.MergeNearest(frames[worker].Buffer);
         }
         double mergeCompleted = stopwatch.Elapsed.TotalMilliseconds;
         // Edges and outlines are drawn only on refined frames, after merging, so they see the

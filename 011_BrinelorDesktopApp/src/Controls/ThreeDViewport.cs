@@ -31,7 +31,7 @@ internal readonly record struct BuildPlateVisualDescriptor(
     /// Only the Unbounded mode reports false, so it still gets centred edges like any other
     /// non-default mode.
     /// </summary>
-    public bool IsBounded => CoordinateOriginMode != Brinelor.Desktop.Workspace.WorkspaceCoordinateOriginMode.Unbounded;
+    public bool IsBounded => CoordinateOriginMode != Brinelor.Desktop.Workspace.WorkspaceCoordinateOriginMode.Generic;
 }
 
 internal readonly record struct BuildPlateAnnotation(

@@ -65,7 +65,7 @@ internal static class HolidayPendantCoverGeometry
         // Bounds are taken over material and accents together, so a graphic that reaches past the
         // body widens the cover.
         var bounds = NameplatePlanarGeometry.Bounds([.. material, .. accents]);
-        return new DoorSignCover(material, accents, TopCap: null, bounds.Left, bounds.Bottom, bounds.Width, bounds.Height);
+        return new DoorSignCover(material, accents, null, bounds.Left, bounds.Bottom, bounds.Width, bounds.Height);
     }
 
     /// <summary>The model's material footprint as domain multi-polygons.</summary>

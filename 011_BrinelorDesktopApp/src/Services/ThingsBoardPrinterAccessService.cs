@@ -405,15 +405,15 @@ public sealed class ThingsBoardPrinterAccessService :
             return null;
         var canAdjust = ReadAttributeBoolean(attributes, "calibration_manual_z_offset");
         return new CalibrationFirmwareCapability(
-            SemanticProtocol: protocol,
-            SupportsIntervention: true,
-            SupportsZOffset: canAdjust,
-            SupportsHeating: true,
-            SupportsMove: canAdjust,
-            MoveStepsMm: canAdjust ? [0.05m, 0.10m] : [],
-            MinZOffsetMm: -20m,
-            MaxZOffsetMm: 20m,
-            SupportsFinalOffset: true);
+            ProtocolVersion: protocol,
+            SupportsInspection: true,
+            SupportsManualZOffset: canAdjust,
+            CanReadCurrentOffset: true,
+            CanPersistOffset: canAdjust,
+            AdjustmentSteps: canAdjust ? [0.05m, 0.10m] : [],
+            MinOffset: -20m,
+            MaxOffset: 20m,
+            RequiresCancelBeforeHome: true);
     }
 
     public async Task<SemanticCalibrationSnapshot?> ReadStateAsync(
@@ -562,7 +562,7 @@ public sealed class ThingsBoardPrinterAccessService :
         return new FilamentOperationSnapshot(
             OperationId: (uint)id,
             Phase: ParseFilamentPhase(phase),
-            Active: ReadAttributeBoolean(attributes, "state_filament_active"),
+            IsActive: ReadAttributeBoolean(attributes, "state_filament_active"),
             CanConfirm: ReadAttributeBoolean(attributes, "state_filament_can_confirm"),
             CanPurgeMore: ReadAttributeBoolean(attributes, "state_filament_can_purge_more"),
             CanResume: ReadAttributeBoolean(attributes, "state_filament_can_resume"),
@@ -645,17 +645,18 @@ public sealed class ThingsBoardPrinterAccessService :
             "log_summary_lastfilament", "log_summary_lasterrors", "log_summary_lastboot"],
             cancellationToken).ConfigureAwait(false);
         var summary = new PrinterDeviceLogSummary(
-            Begin: ReadAttributeInt32(attributes, "log_summary_printbegincount"),
-            End: ReadAttributeInt32(attributes, "log_summary_printendcount"),
-            Cancel: ReadAttributeInt32(attributes, "log_summary_printcancelcount"),
-            Error: ReadAttributeInt32(attributes, "log_summary_errorcount"),
-            TotalTime: ReadAttributeInt64(attributes, "log_summary_totaltime"),
-            TotalFilament: ReadAttributeInt64(attributes, "log_summary_totalfilament"),
-            LastFile: ReadAttributeText(attributes, "log_summary_lastfile"),
-            LastTime: ReadAttributeInt64(attributes, "log_summary_lasttime"),
-            LastFilament: ReadAttributeInt64(attributes, "log_summary_lastfilament"),
-            LastErrors: ReadAttributeText(attributes, "log_summary_lasterrors"),
-            LastBoot: ReadAttributeDateTimeOffset(attributes, "log_summary_lastboot"),
+            TodayCompletedPrints: null,
+            TotalStartedPrints: ReadAttributeInt32(attributes, "log_summary_printbegincount"),
+            TotalCompletedPrints: ReadAttributeInt32(attributes, "log_summary_printendcount"),
+            TotalCancelledPrints: ReadAttributeInt32(attributes, "log_summary_printcancelcount"),
+            ErrorCount: ReadAttributeInt32(attributes, "log_summary_errorcount"),
+            TotalPrintSeconds: ReadAttributeInt64(attributes, "log_summary_totaltime"),
+            TotalFilamentMillimeters: ReadAttributeInt64(attributes, "log_summary_totalfilament"),
+            LastPrintFile: ReadAttributeText(attributes, "log_summary_lastfile"),
+            LastPrintSeconds: ReadAttributeInt64(attributes, "log_summary_lasttime"),
+            LastPrintFilamentMillimeters: ReadAttributeInt64(attributes, "log_summary_lastfilament"),
+            LastError: ReadAttributeText(attributes, "log_summary_lasterrors"),
+            LastBootAt: ReadAttributeDateTimeOffset(attributes, "log_summary_lastboot"),
             Source: "RemoteIot");
         var rows = (await Task.WhenAll(reads).ConfigureAwait(false))
             .SelectMany(items => items)

@@ -453,7 +453,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     /// Falls back to a generic message key when the napkin-ring failure text resolves empty.
     /// </summary>
     private static string NapkinRingFailureKey =>
-        TemplateUiText.Resolve("Design.NapkinRing.Host.MeshFailed") is { Length: > 0 }
+        TemplateUiText.Resolve("Design.NapkinRing.Host.MeshFailed", "") is { Length: > 0 }
             ? "Design.NapkinRing.Host.MeshFailed"
             : "Error.Detail.InvalidState";
 

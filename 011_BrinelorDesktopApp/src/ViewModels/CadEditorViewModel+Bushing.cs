@@ -200,7 +200,7 @@ public sealed partial class CadEditorViewModel
         {
             new(BshT("Design.Bushing.Unlock.Body"), false, "Design.Bushing.Unlock.Body.Intro"),
             new(BshF(
-                    block.ContentLocked
+                    block.IndirectLocked
                         ? "Design.Bushing.Unlock.MemberContent"
                         : "Design.Bushing.Unlock.MemberLine",
                     block.Name,
@@ -218,7 +218,7 @@ public sealed partial class CadEditorViewModel
             var itemId = block.ItemId;
             actions.Add(new DeskPlateAction(
                 BshF("Design.Bushing.Unlock.Member", block.Name, block.Number),
-                block.ProjectReadOnly || block.ContentLocked
+                block.ProjectReadOnly || block.IndirectLocked
                     ? null
                     : new RelayCommand(() => UnlockBushingFromDialog(edit, itemId)),
                 "Design.Bushing.Unlock.Member.bushing",

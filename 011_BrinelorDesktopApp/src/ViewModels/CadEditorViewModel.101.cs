@@ -15,35 +15,24 @@ public sealed partial class CadEditorViewModel : ObservableObject
 
     private static readonly IReadOnlyList<CadBooleanOperationOption> s_booleanOperationOptions = new[]
     {
-        new CadBooleanOperationOption(BooleanOperationKind.Union, "布尔.联集", "合并主体和布尔体：联集", "CAD.Boolean.Union"),
-        new CadBooleanOperationOption(BooleanOperationKind.Difference, "布尔.差集", "主体减去布尔体：差集", "CAD.Boolean.Difference"),
-        new CadBooleanOperationOption(BooleanOperationKind.Intersection, "布尔.交集", "保留主体和布尔体重叠部分：交集", "CAD.Boolean.Intersection")
+        new CadBooleanOperationOption(BooleanOperationKind.Union, "布尔.联集", "合并主体和布尔体：联集"),
+        new CadBooleanOperationOption(BooleanOperationKind.Subtract, "布尔.差集", "主体减去布尔体：差集"),
+        new CadBooleanOperationOption(BooleanOperationKind.Intersect, "布尔.交集", "保留主体和布尔体重叠部分：交集")
     };
 
-    private static readonly IReadOnlyList<CadShapeOption> s_shapeOptions = new[]
-    {
-        new CadShapeOption(CadShapeKind.Box, "CAD.Shape.BoxLabel", 20d, 20d, 30d),
-        new CadShapeOption(CadShapeKind.Cylinder, "CAD.Shape.CylinderLabel", 20d, 20d, 30d),
-        new CadShapeOption(CadShapeKind.Taper, "CAD.Shape.TaperLabel", 20d, 20d, 30d),
-        new CadShapeOption(CadShapeKind.Sphere, "CAD.Shape.SphereLabel", 20d, 20d, 20d),
-        new CadShapeOption(CadShapeKind.Capsule, "CAD.Shape.CapsuleLabel", 20d, 20d, 30d),
-        new CadShapeOption(CadShapeKind.Cone, "CAD.Shape.ConeLabel", 20d, 20d, 30d),
-        new CadShapeOption(CadShapeKind.Torus, "CAD.Shape.TorusLabel", 30d, 30d, 10d),
-        new CadShapeOption(CadShapeKind.SpurGear, "CAD.Shape.GearLabel", 40d, 40d, 8d),
-        new CadShapeOption(CadShapeKind.Threads, "CAD.Shape.ThreadLabel", 16d, 16d, 24d),
-        new CadShapeOption(CadShapeKind.Wedge, "CAD.Shape.WedgeLabel", 20d, 20d, 30d),
-        new CadShapeOption(CadShapeKind.Arc, "CAD.Shape.ArcLabel", 20d, 20d, 30d, ShowsInShapeMenu: true)
-    };
+    // One option per shape catalog entry, so every definition the catalog resolves has its option.
+    private static readonly IReadOnlyList<CadShapeOption> s_shapeOptions = CadShapeCatalog.Entries
+        .Select(entry => new CadShapeOption(entry.DefinitionId, entry.DefinitionId, "Design.Native.Shape." + entry.DefinitionId))
+        .ToArray();
 
     /// <summary>
-    /// A null increment means snapping is off; the other values are in millimetres.
+    /// Values are in millimetres (the session takes steps in (0, 100]).
     /// </summary>
     private static readonly IReadOnlyList<CadSnapIncrementOption> s_snapIncrementOptions = new[]
     {
-        new CadSnapIncrementOption(null, "CAD.Controls.SnapOff", "不自动吸附"),
-        new CadSnapIncrementOption(0.1d, "0.1 mm", "精细定位"),
-        new CadSnapIncrementOption(1d, "1 mm", "常规定位"),
-        new CadSnapIncrementOption(5d, "5 mm", "粗略对齐")
+        new CadSnapIncrementOption(0.1d, "0.1 mm"),
+        new CadSnapIncrementOption(1d, "1 mm"),
+        new CadSnapIncrementOption(5d, "5 mm")
     };
     private Func<CadSliceTransferRequest, CancellationToken, Task>? _sendToSliceHandler;
     private bool _refreshingSelection;
@@ -382,7 +371,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // printer rely on HasReferenceMismatch to decide whether the camera refits.
         var targetChanged = _currentSlicingTarget is null;
         NotifySlicingTargetChanged(id, displayName, buildVolume, targetChanged);
-        RebuildReferenceWorkspaceOptions(ReferenceWorkspaceOptions.Where(option => option.Mode == CadReferenceWorkspaceMode.Slicing));
+        RebuildReferenceWorkspaceOptions(ReferenceWorkspaceOptions.Where(option => option.Mode == CadReferenceWorkspaceMode.FollowSlicingTarget));
         UpdateReferencePresentation();
         var shouldFit = HasReferenceMismatch || targetChanged;
         // The fit request is OR-ed in so a pending fit is kept until a refresh consumes it, even

@@ -93,7 +93,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     {
         // No confirmation callback is passed here. A false result from the save is thrown as
         // cancellation.
-        if (!await SaveProjectCoreAsync(path, null, writeCompressedAuthoringFile: true, cancellationToken))
+        if (!await SaveProjectCoreAsync(path, null, compressed: true, cancellationToken))
         {
             throw new System.OperationCanceledException("工程保存未得到大文件确认。", cancellationToken);
         }
@@ -107,5 +107,5 @@ public sealed partial class CadEditorViewModel : ObservableObject
         System.String path,
         System.Func<System.Int64, System.Threading.CancellationToken, System.Threading.Tasks.Task<bool>> confirmLargeProject,
         System.Threading.CancellationToken cancellationToken = default) =>
-        SaveProjectCoreAsync(path, confirmLargeProject, writeCompressedAuthoringFile: true, cancellationToken);
+        SaveProjectCoreAsync(path, confirmLargeProject, compressed: true, cancellationToken);
 }

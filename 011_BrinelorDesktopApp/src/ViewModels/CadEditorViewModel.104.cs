@@ -46,7 +46,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             DesktopDisplayMessage.Resource("Cad.Status.ProjectLoading"));
         try
         {
-            var loaded = await _session.LoadWithApprovalAsync(path, recovery: recover, cancellationToken: cancellationToken, importCopy: importCopy);
+            var loaded = await _session.LoadWithApprovalAsync(path, null, cancellationToken, importCopy, recover);
             // False means the user declined approval; the current design stays and the method
             // returns false without throwing.
             if (!loaded)

@@ -606,7 +606,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             () => _session.SetGroupLocked(group.Id, !group.IsLocked),
             DesktopDisplayMessage.Resource(group.IsLocked ? "Cad.Status.GroupUnlocked" : "Cad.Status.GroupLocked"),
             cancellationToken,
-            refreshObjectTree: false);
+            false);
     }
 
     [RelayCommand]

@@ -157,7 +157,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         string title;
         // Print mode measures the real, unrotated printed mesh (XY print-face bounds, Z height)
         // so the dimensioned part is the one actually on the plate, not its sprung-open model.
-        var printMesh = outputs.FirstOrDefault(item => item.SemanticRole == role)?.Mesh;
+        var printMesh = outputs.FirstOrDefault(item => item.Role == role)?.Mesh;
         // Print mode needs a mesh with vertices for the shown role; without one it falls through
         // to the group layout below instead of returning empty.
         if (viewMode == "print" && printMesh is { Vertices.Length: > 0 })
@@ -165,7 +165,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             title = UiTexts["BagClip.Dim.Group.Print"];
             // Bounds are taken after placement shift and member matrix, so X, Y and Z are the
             // axis-aligned extents of the posed mesh as drawn, not of the raw vertices.
-            var points = printMesh.Vertices.Select(point => (Vector3)own.Transform(place.ApplyPoint(point.Position.ToVector3()))).ToArray();
+            var points = printMesh.Vertices.Select(point => View(point.Position.X, point.Position.Y, point.Position.Z)).ToArray();
             var min = new Vector3(points.Min(p => p.X), points.Min(p => p.Y), points.Min(p => p.Z));
             var max = new Vector3(points.Max(p => p.X), points.Max(p => p.Y), points.Max(p => p.Z));
             var o = (float)offset;
@@ -354,7 +354,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // so they line up with the posed part.
             foreach (var (points, closed, label, warn, strong) in BagClipReferences(model, viewMode, progress, thicken))
             {
-                refs.Add(new ViewportReference(points.Select(place.ApplyPoint).Select(point => (Vector3)own.Transform(point)).ToArray(), closed, label) { Tone = warn ? "danger" : strong ? "strong" : null });
+                refs.Add(new ViewportReference(points.Select(point => View(point.X, point.Y, point.Z)).ToArray(), closed, label) { Tone = warn ? "danger" : strong ? "strong" : null });
             }
         }
 
@@ -369,26 +369,39 @@ public sealed partial class CadEditorViewModel : ObservableObject
             Measure(baseId, title, (x, cy, cz), (x, cy + diameter / 2, cz), (0, 0, offset));
             // The section circle is an unlabeled strong reference placed with the same transforms
             // as the measure.
-            refs.Add(new ViewportReference(BagClipCircle(x, cy, cz, diameter / 2).Select(point => place.ApplyPoint(point)).Select(point => (Vector3)own.Transform(point)).ToArray(), true, string.Empty) { Tone = "strong" });
+            refs.Add(new ViewportReference(BagClipCircle(x, cy, cz, diameter / 2).Select(point => View(point.X, point.Y, point.Z)).ToArray(), true, string.Empty) { Tone = "strong" });
         }
 
+        // Model points take the placement shift, then the member matrix, so they line up with
+        // the posed part.
+        Vector3 View(double x, double y, double z) =>
+            Vector3.Transform(new Vector3((float)(x + place.X), (float)(y + place.Y), (float)(z + place.Z)), own);
+
+        // Points are already posed; without a value the caption shows the drawn length.
         void Add(string baseId, string title, Vector3 a, Vector3 b, Vector3 off, double? value = null)
         {
-            var viewB = own.Transform(place.ApplyPoint((b.X, b.Y, b.Z)));
-            // The label point is mapped through placement and member matrix, and only its
-            // displacement from b is stored; without a value the caption shows the precision text
-            // instead of a number.
-            items.Add(new ViewportDimension(baseId + ".0", a, off, UiTexts.Format(CadBagClipSaddleTemplate.UiBgcDimItemCaption, title, value is { } measured ? BgcMm3(measured) : BgcDimensionPrecision), new Vector3(viewB.X, viewB.Y, viewB.Z) - b, Value: value));
+            items.Add(new ViewportDimension(ViewportDimensionKind.Linear, a, b, off,
+                title + " " + BgcMm3(value ?? Vector3.Distance(a, b)) + " mm", baseId + ".0"));
         }
 
-        void Measure(string baseId, string title, (double X, double Y, double Z) a, (double X, double Y, double Z) b, (double X, double Y, double Z) off, double? value = null) =>
-            Add(baseId, title, ToVector(a), ToVector(b), ToVector(off), value);
+        void Measure(string baseId, string title, (double X, double Y, double Z) a, (double X, double Y, double Z) b, (double X, double Y, double Z) off, double? value = null)
+        {
+            var from = View(a.X, a.Y, a.Z);
+            Add(baseId, title, from, View(b.X, b.Y, b.Z), View(a.X + off.X, a.Y + off.Y, a.Z + off.Z) - from, value);
+        }
 
         void Note(string baseId, (double X, double Y, double Z) anchor, (double X, double Y, double Z) label, string text) =>
-            Add(baseId, text, ToVector(anchor), ToVector(label), Vector3.Zero);
+            items.Add(new ViewportDimension(ViewportDimensionKind.Diameter, View(anchor.X, anchor.Y, anchor.Z),
+                View(label.X, label.Y, label.Z), Vector3.Zero, text, baseId + ".0"));
 
         static Vector3 ToVector((double X, double Y, double Z) point) => new((float)point.X, (float)point.Y, (float)point.Z);
     }
+
+    /// <summary>A cross-section circle of 32 points about the X axis, in the plane x, centred at (cy, cz).</summary>
+    private static CadVector3[] BagClipCircle(double x, double cy, double cz, double radius) =>
+        Enumerable.Range(0, 32)
+            .Select(i => new CadVector3(x, cy + radius * Math.Cos(i * Math.PI / 16), cz + radius * Math.Sin(i * Math.PI / 16)))
+            .ToArray();
 
     // Dimensions only read cached results: warm the cache in the background, once per
     // distinct input, and let the next projection read it.

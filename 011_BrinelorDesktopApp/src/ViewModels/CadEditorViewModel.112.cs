@@ -404,7 +404,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 CadDesignRecordService.ParameterConstraints(
                     document,
                     item.Definition.Id,
-                    add: !locked);
+                    locked: !locked);
             // The baseline is captured from the document as it was before the change, and the
             // commit is made against it.
             _session.SetDesignConstraints(

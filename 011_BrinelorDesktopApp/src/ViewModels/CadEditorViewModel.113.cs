@@ -55,7 +55,7 @@ public sealed partial class CadEditorViewModel
 			foreach (var path in edit.DraftErrors.Keys.ToArray())
 			{
 				edit.ResolveDraft(path);
-				vm.NotifyDraft(path, false);
+				vm.NotifyDraft(path, false, null);
 			}
 		}
 		finally

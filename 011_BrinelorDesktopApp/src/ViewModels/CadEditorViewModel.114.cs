@@ -239,7 +239,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         {
             var copy = await _session.CopyPartSetAsync(source.InstanceId,
                 _session.NextPartSetName(CadTexts[DeskPlateParameterResolver.E(source.Parameters, "use") == "qr" ? "Template.DefaultName.QrStand" : "Template.DefaultName.DeskPlate"]));
-            await EditDeskPlateAsync(copy, fieldKey: _deskFocusRole);
+            await EditDeskPlateAsync(copy, focusRole: _deskFocusRole);
             SetCadDisplayStatus(DesktopDisplayMessage.Resource("Template.Host.CopiedInstance", copy.SuiteName), false);
         }
         catch (Exception error) when (error is InvalidOperationException or InvalidDataException) { TemplateSettings?.SetFailureStatus(error, false); }
@@ -346,7 +346,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 {
                     // An open output preview stays valid when the listed items still pass the
                     // draft check; a failed check marks it stale and blocks confirmation.
-                    try { EnsureSelectedTemplateDraftAllowed([.. _cadOutputItemIds]); invalidate = false; } catch (InvalidOperationException) { }
+                    try { EnsureSelectedTemplateDraftAllowed(_cadOutputItemIds.ToHashSet()); invalidate = false; } catch (InvalidOperationException) { }
                 }
                 if (invalidate) { MarkCadOutputStale(); CanConfirmCadOutputPreview = false; }
             }

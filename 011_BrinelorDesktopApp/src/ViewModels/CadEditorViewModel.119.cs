@@ -98,7 +98,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             _updatingCadOutputItems = false;
             // Only the first id picks the context label. If it belongs to a template suite, the
             // label names that suite; if not, the whole request counts as a plain selection.
-            var part = _session.FindPartSetByItem(itemIds[0], includeTextAuxiliary: false);
+            var part = _session.FindPartSetByItem(itemIds[0], false);
             CadOutputContextLabel = part is null
                 ? CadTexts["Design.Output.Context.Selection"]
                 : CadTexts.Format("Design.Output.Context.Template", part.Instance.SuiteName);
@@ -169,7 +169,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             return;
         }
         // 模板成品 Item 归其 DeskPlate 所有；删除、作废或重生成只通过 owner 动作进行。
-        var location = _session.FindPartSetByItem(itemId, includeTextAuxiliary: false);
+        var location = _session.FindPartSetByItem(itemId, false);
         // An item that no live part set owns is offered to each frozen-card builder in turn. The
         // first one that returns non-null wins, and if every builder returns null the card is
         // cleared.

@@ -380,7 +380,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     break;
                 case "copy-geometry":
                     var g = await _session.CopyPartSetMemberAsGeometryAsync(itemId);
-                    SelectDesignItems(g);
+                    SelectDesignItems([g]);
                     SetCadDisplayStatus(DesktopDisplayMessage.Resource("Template.Card.CopiedGeometry"));
                     break;
                 case "detach":

@@ -76,41 +76,47 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // mode or unknown group falls through to the overall envelope.
         var assembled = viewMode == "assembled";
         string label;
+        // The label shows the measured length; when scaled it adds the template value.
         void add(
             string path,
             string caption,
             (double X, double Y, double Z) start,
             (double X, double Y, double Z) end,
             (double X, double Y, double Z) leader,
-            double value) => items.Add(new(
-                path,
-                caption,
-                Point(start),
-                Point(end),
-                Point(((start.X + end.X) / 2, (start.Y + end.Y) / 2, (start.Z + end.Z) / 2)),
-                Point(leader),
-                value,
+            double value)
+        {
+            var from = Point(start);
+            var to = Point(end);
+            items.Add(new(
                 ViewportDimensionKind.Linear,
-                scaled));
+                from,
+                to,
+                Point((start.X + leader.X, start.Y + leader.Y, start.Z + leader.Z)) - from,
+                caption + " " + DsMm(Vector3.Distance(from, to)) + " mm"
+                    + (scaled ? UiTexts.Format("Template.Dim.ScaledSuffix", DsMm(value)) : ""),
+                path));
+        }
         void note(
             string path,
             (double X, double Y, double Z) anchor,
             (double X, double Y, double Z) at,
             string text) => items.Add(new(
-                path,
+                ViewportDimensionKind.Diameter,
+                Point(anchor),
+                Point(at),
+                Vector3.Zero,
                 text,
-                Point(anchor),
-                Point(anchor),
-                Point(at),
-                Point(at),
-                0,
-                ViewportDimensionKind.Note,
-                scaled));
-        (double X, double Y, double Z) OnPose(double x, double t, double s) => model.ToModel(x, t, s);
+                path));
+        (double X, double Y, double Z) OnPose(double x, double t, double s)
+        {
+            // t runs normal to the tilted support plane, s along it (the model's side view).
+            var side = model.SupportPoint(t, s);
+            return (x, side.X, side.Y);
+        }
         // All points are built in template model space and mapped to world space here, so overlays
         // follow the item's transform including any scale.
         Vector3[] Model(IEnumerable<(double X, double Y, double Z)> points) =>
-            points.Select(p => map.ToWorld(new Vector3((float)p.X, (float)p.Y, (float)p.Z))).ToArray();
+            points.Select(p => map.Point(p.X, p.Y, p.Z)).ToArray();
         Vector3 Point((double X, double Y, double Z) point) => Model([point])[0];
         switch (group)
         {
@@ -198,7 +204,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 references.Add(new(Model([OnPose(screen.X0, pose.T, screen.S0), OnPose(screen.X1, pose.T, screen.S0), OnPose(screen.X1, pose.T, screen.S1), OnPose(screen.X0, pose.T, screen.S1)]), true, UiTexts["DeviceStand.Dim.Screen"]));
             if (model.CamBox is { } cam) references.AddRange(DeviceStandBoxEdges(cam, Model, UiTexts["DeviceStand.Dim.Cam"]));
         }
-        return new(itemId, group, label, items, references);
+        return new(itemId, group, label, items, references, null);
     }
 
     /// <summary>
@@ -324,7 +330,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     break;
                 case "copy-geometry":
                     var geometryCopy = await _session.CopyPartSetMemberAsGeometryAsync(itemId);
-                    SelectDesignItems(geometryCopy);
+                    SelectDesignItems([geometryCopy]);
                     SetCadDisplayStatus(DesktopDisplayMessage.Resource("Template.Card.CopiedGeometry"), false);
                     break;
                 case "detach":

@@ -103,7 +103,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // line and rule are still shown.
         if (source.HasGeometry)
         {
-            angle.Figure = DeviceStandSideFigure(source, opPlane: false, out var angleAccent);
+            angle.Figure = DeviceStandSideFigure(source, false, out var angleAccent);
             angle.FigureAccent = angleAccent;
             angle.FigureCaption = CadTexts["DeviceStand.Panel.AngleFigure.Caption"];
         }
@@ -313,7 +313,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         {
             // Passing opPlane: true draws the side figure with the op plane. The angle block
             // passes false for the same figure type.
-            support.Figure = DeviceStandSideFigure(source, opPlane: true, out var liftAccent);
+            support.Figure = DeviceStandSideFigure(source, true, out var liftAccent);
             support.FigureAccent = liftAccent;
             support.FigureCaption = CadTexts["DeviceStand.Panel.SideFigure.Caption"];
         }

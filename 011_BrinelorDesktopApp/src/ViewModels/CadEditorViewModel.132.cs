@@ -227,7 +227,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             foreach (var id in _doorEdit.DraftErrors.Keys.ToArray())
             {
                 _doorEdit.ResolveDraft(id);
-                panel.NotifyDraft(id, false);
+                panel.NotifyDraft(id, false, null);
             }
         }
         finally { _doorUpdating = false; }
@@ -235,7 +235,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // session treats the committed result as the current build without rebuilding. It is then
         // confirmed as committed.
         var ticket = _doorEdit.BeginBuild(instance.InputFingerprint).Ticket;
-        _doorEdit.TryAccept(ticket, instance, applyNow: true,
+        _doorEdit.TryAccept(ticket, instance, checksPassed: true,
             new TemplateResultCapabilities(true, true));
         _doorEdit.ConfirmCommitted(instance);
         _doorResult = instance;

@@ -122,7 +122,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         if (newW < widthDefinition.Minimum || newW > widthDefinition.Maximum
             || newH < heightDefinition.Minimum || newH > heightDefinition.Maximum)
         {
-            _doorNote = () => CadTexts.Format("DoorSign.Rules.SwapOutOfRange", DoorSignParameterResolver.F(newW), DoorSignParameterResolver.F(newH), DoorSignParameterResolver.F(widthDefinition.Minimum), DoorSignParameterResolver.F(widthDefinition.Maximum), DoorSignParameterResolver.F(heightDefinition.Minimum), DoorSignParameterResolver.F(heightDefinition.Maximum));
+            _doorNote = () => CadTexts.Format("DoorSign.Rules.SwapOutOfRange", DoorSignParameterResolver.F(newW), DoorSignParameterResolver.F(newH), DoorSignParameterResolver.F(widthDefinition.Minimum.GetValueOrDefault()), DoorSignParameterResolver.F(widthDefinition.Maximum.GetValueOrDefault()), DoorSignParameterResolver.F(heightDefinition.Minimum.GetValueOrDefault()), DoorSignParameterResolver.F(heightDefinition.Maximum.GetValueOrDefault()));
             RefreshDoorSignPanel();
             return;
         }

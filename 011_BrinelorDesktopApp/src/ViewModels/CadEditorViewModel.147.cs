@@ -271,7 +271,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             if (key == "real")
             {
                 var claimValues = new[] { "pr", "fit", "us" }.Select(k => model.Evidence.GetValueOrDefault(k))
-                    .Where(r => r is not null).Select(r => EmbossToolEvidenceText(r, calm: true));
+                    .Where(r => r is not null).Select(r => EmbossToolEvidenceText(r, true));
                 textValue = EmtF("Design.EmbossTool.Status.RealValue", EmbossToolStatusText(st, key),
                                  string.Join(EmtT("Design.EmbossTool.Arg.ClauseSeparator"), claimValues));
             }
@@ -293,7 +293,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         var lines = new List<DeskPlateLine>
         {
             new(EmtT("Design.EmbossTool.Summary.Printed"),
-                EmtF("Design.EmbossTool.Summary.PrintedValue", EmtT3(env.GetValueOrDefault("env.x"), env.GetValueOrDefault("env.y"), env.GetValueOrDefault("env.z")), shown.Outputs.Count, shown.ResultVersion), "Design.EmbossTool.Summary.Printed"),
+                EmtF("Design.EmbossTool.Summary.PrintedValue", EmtT3([env.GetValueOrDefault("env.x"), env.GetValueOrDefault("env.y"), env.GetValueOrDefault("env.z")]), shown.Outputs.Count, shown.ResultVersion), "Design.EmbossTool.Summary.Printed"),
         };
         foreach (var output in shown.Outputs)
             lines.Add(new(EmbossToolRoleName(output.Role), EmtF("Design.EmbossTool.Summary.MemberValue", (output.Revision ?? 1), EmbossToolPoseText(shown, output.Role)), "Design.EmbossTool.Summary.Member." + output.Role));

@@ -46,7 +46,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // the action id.
         actions.Actions = (TorviNia.Core.Templates.BagClipModel.Actions(style).Select(a => new DeskPlateAction(
             CadTexts["BagClip.Action." + a.role],
-            new RelayCommand(() => SetBagClipProgress(a.progress, viewMode: true)),
+            new RelayCommand(() => SetBagClipProgress(a.progress, process: true)),
             "Design.BagClip.Action." + a.role))).ToList();
         BagClipPath? tlPath;
         if (source != null && source.HasGeometry && (tlPath = source.Path) != null)

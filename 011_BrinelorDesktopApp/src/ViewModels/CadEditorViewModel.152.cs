@@ -94,7 +94,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
 		// A roller with a worst relation shows it; otherwise the hint tells apart an assembly in
 		// use but unconfirmed from one not used.
 		vm.SetBlockStatus("fit-readout", roller ? ((source?.Assembly is { } assembly) ? (assembly.Worst.HasValue ? EmbossToolRelationName(assembly.Worst.Value) : EmtT(assembly.Use ? "Design.EmbossTool.Group.Unconfirmed" : "Design.EmbossTool.Group.NotUsed")) : "") : "");
-		string[] evidenceKinds = EmbossToolTemplateDefinition.EvidenceKinds;
+		IReadOnlyList<string> evidenceKinds = EmbossToolTemplateDefinition.EvidenceKinds;
 		foreach (string text in evidenceKinds)
 		{
 			// Record hints appear only for evidence kinds that have an entry in the evaluation.
@@ -131,7 +131,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
 		EmbossToolSwitchPlan plan = await Task.Run(() => EmbossToolParameterResolver.FitPlan(before, fit.ScalePercent, fit.Dx, fit.Dy, EmbossToolSwitchEvaluate));
 		// The identity check runs both before and after the confirmation dialog, because the user
 		// can switch designs while it is open.
-		if (!ReferenceEquals(edit, _emtEdit) || vm != _emtPanel || await AskEmbossToolAsync(EmbossToolArgumentText(plan.Title), EmtF("Design.EmbossTool.Place.FitBody", _emtName), "confirm", EmtT("Design.EmbossTool.Place.FitConfirm"), new (string, string, string)[0], EmbossToolPlanDetails(plan, "Design.EmbossTool.Place.Fit."), highlight: true) != "confirm" || !ReferenceEquals(edit, _emtEdit) || vm != _emtPanel)
+		if (!ReferenceEquals(edit, _emtEdit) || vm != _emtPanel || await AskEmbossToolAsync(EmbossToolArgumentText(plan.Title), EmtF("Design.EmbossTool.Place.FitBody", _emtName), "confirm", EmtT("Design.EmbossTool.Place.FitConfirm"), new (string, string, string)[0], EmbossToolPlanDetails(plan, "Design.EmbossTool.Place.Fit.")) != "confirm" || !ReferenceEquals(edit, _emtEdit) || vm != _emtPanel)
 		{
 			return;
 		}
@@ -228,8 +228,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
 		EmbossToolPathReading embossToolPathReading = model.PathAt((double)progress / 100.0);
 		if (embossToolPathReading == null)
 		{
-			string text = EmbossToolArgumentText(EmbossToolReadout.PathAtText(null, withValues: false));
-			return new EmbossToolBriefText(EmtF("Design.EmbossTool.Path.ProgressHead", progress, text), "", text, flag: false);
+			string text = EmbossToolArgumentText(EmbossToolReadout.PathAtText(null, brief: false));
+			return new EmbossToolBriefText(EmtF("Design.EmbossTool.Path.ProgressHead", progress, text), "", text, Danger: false);
 		}
 		string text2 = EmbossToolReadout.PathAtText(embossToolPathReading);
 		string text3 = EmbossToolParameterResolver.Head(text2);
@@ -238,7 +238,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
 		string text4 = ((text2.Length <= text3.Length) ? "" : text2.Substring(text3.Length + 1));
 		// The last flag is set when the reading is in the default path state or lists any away
 		// entries.
-		return new EmbossToolBriefText(EmtF("Design.EmbossTool.Path.ProgressHead", progress, EmbossToolArgumentText(text3)), EmbossToolArgumentText(text4), EmbossToolArgumentText(EmbossToolReadout.PathAtText(embossToolPathReading, withValues: false)), embossToolPathReading.State == default(EmbossToolPathState) || embossToolPathReading.Away.Count > 0);
+		return new EmbossToolBriefText(EmtF("Design.EmbossTool.Path.ProgressHead", progress, EmbossToolArgumentText(text3)), EmbossToolArgumentText(text4), EmbossToolArgumentText(EmbossToolReadout.PathAtText(embossToolPathReading, brief: false)), embossToolPathReading.State == default(EmbossToolPathState) || embossToolPathReading.Away.Count > 0);
 	}
 
 	private static string EmbossToolLeaderText(EmbossToolBriefText brief)

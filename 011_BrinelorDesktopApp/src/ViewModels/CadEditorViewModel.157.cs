@@ -155,9 +155,9 @@ public sealed partial class CadEditorViewModel : ObservableObject
     {
         // Either batch gate refusing is reported as cancellation, so callers treat it like the
         // user backing out.
-        if (!await PassNapkinRingBatchGateAsync(NkrT("Design.NapkinRing.Target.MobileCopy"), logical: true))
+        if (!await PassNapkinRingBatchGateAsync(NkrT("Design.NapkinRing.Target.MobileCopy"), true))
             throw new OperationCanceledException(cancellationToken);
-        if (!await PassBookmarkBatchGateAsync(BmkT("Design.Bookmark.Target.MobileCopy"), logical: true))
+        if (!await PassBookmarkBatchGateAsync(BmkT("Design.Bookmark.Target.MobileCopy"), true))
             throw new OperationCanceledException(cancellationToken);
         if (!CanExportMobileProject) throw new InvalidOperationException("当前工程不能导出移动副本。");
         // Any earlier preview and confirmation are discarded before a new snapshot is taken.

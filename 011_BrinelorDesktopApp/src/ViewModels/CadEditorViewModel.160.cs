@@ -158,8 +158,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
         var before = FlowerFrogValues();
         var model = FlowerFrogCurrentModel(before);
         var after = model is null ? null : FlowerFrogParameterResolver.RecordLink(before,
-            model.Facts, kind, FlowerFrogLinkInfo(), externalGeometry: FlowerFrogOfficialGeometry(),
-            checkSummary: model.CheckSummary);
+            model.Facts, kind, FlowerFrogLinkInfo(), official: FlowerFrogOfficialGeometry(),
+            summary: model.CheckSummary);
         if (after is null)
         {
             vm.SetLocalizedStatus(() => CadTexts["FlowerFrog.Host.EvidenceNoGeometry"]);
@@ -182,8 +182,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
         var before = FlowerFrogValues();
         var model = FlowerFrogCurrentModel(before);
         var after = model is null ? null : FlowerFrogParameterResolver.RecordRelink(before,
-            model.Facts, kind, FlowerFrogLinkInfo(), externalGeometry: FlowerFrogOfficialGeometry(),
-            checkSummary: model.CheckSummary);
+            model.Facts, kind, FlowerFrogLinkInfo(), official: FlowerFrogOfficialGeometry(),
+            summary: model.CheckSummary);
         if (after is null)
         {
             vm.SetLocalizedStatus(() => CadTexts["FlowerFrog.Host.EvidenceRelinkNone"]);
@@ -326,7 +326,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             var source = _session.Document;
             try
             {
-                var candidate = await _session.PreparePartSetAsync(result, token, discardStaleResult: true);
+                var candidate = await _session.PreparePartSetAsync(result, token);
                 if (source == _session.Document || attempt >= 3) return (source, candidate);
             }
             catch (InvalidOperationException) when (source != _session.Document && attempt < 3 && !token.IsCancellationRequested) { }
@@ -382,7 +382,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 || !Equals(previous.Parameters.GetValueOrDefault("id.log"),
                     result.Parameters.GetValueOrDefault("id.log")));
             _session.CommitPartSet(result, document, style || switchedLog ? Guid.NewGuid() : ticket.EditIdentity,
-                attach: () => _ffgEdit?.CanUseCurrentResult == true);
+                stillEligible: () => _ffgEdit?.CanUseCurrentResult == true);
             _ffgEdit!.ConfirmCommitted(result);
             _ffgResultVersion = result.ResultVersion;
             _ffgMembersNote = previous is null ? null : FlowerFrogMembersNote(previous, result);

@@ -232,7 +232,7 @@ public sealed partial class CadEditorViewModel
         {
             var result = await Task.Run(
                 () => FlowerFrogEvaluator.EvaluateCached(
-                    values, device, cancellation: token), token);
+                    values, device, token: token), token);
             // A newer request may have started or the panel may have been swapped while this ran;
             // stale results are dropped so they never overwrite the model for the current inputs.
             if (token.IsCancellationRequested
@@ -314,7 +314,7 @@ public sealed partial class CadEditorViewModel
                     if (found.Count >= 4) break;
                     foreach (var fix in FlowerFrogFixes.For(
                                  values, model, issue, device,
-                                 cancellation: token))
+                                 token: token))
                         if (!found.Any(x => x.Action == fix.Action))
                             found.Add(fix);
                 }

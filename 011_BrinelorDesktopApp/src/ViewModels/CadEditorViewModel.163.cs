@@ -65,7 +65,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         if (instance.TemplateId != "garden.flower-frog")
         {
             return new FlowerFrogIdentityState("normal", instance.GeneratorVersion, "",
-                false, new Dictionary<string, string>());
+                false, new Dictionary<string, string>(), new Dictionary<string, string>(), null);
         }
         return FlowerFrogGenerator.Identity(instance);
     }
@@ -370,7 +370,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             .. (document.Items ?? [])
                 .Where(i => selected.Contains(i.Id) && FlowerFrogHistoricGeometryInvalid(document, i.Id))
                 .Select(i => TemplateOutputBlockFor(
-                    i.Id, i.Name, "FlowerFrog", default, cause, cause: cause)),
+                    i.Id, i.Name, "FlowerFrog", default, cause, cause, false)),
         ];
     }
 

@@ -440,7 +440,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         Task? priorCommit = queued &&
             (earlier is null || earlier.IsCompleted) &&
             NeedsHandStampPriorCommit(edit, before)
-            ? RebuildHandStampAsync(before, progress: null)
+            ? RebuildHandStampAsync(before, null)
             : null;
         bool registered = false;
         try
@@ -670,8 +670,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             options,
             details: details,
             cancel: cancel,
-            confirmEnabled: confirmEnabled,
-            noteFor: null);
+            confirmEnabled: confirmEnabled);
         // The running ask is kept so it can be found while the dialog is open.
         _hstConfirmTask = ask;
         try

@@ -421,7 +421,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // from the old input are not accepted.
         taken.Invalidate();
         InvalidateHandStampImport();
-        LoadHandStampResources(instance, force: true);
+        LoadHandStampResources(instance, true);
         SetHandStampValues(instance.Parameters);
         _hstUpdating = true;
         try

@@ -73,7 +73,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             Math.Max(model.EnvelopeSize[0], Math.Max(model.EnvelopeSize[1], model.EnvelopeSize[2])) * 0.08,
             3.0,
             8.0);
-        var envelope = model.EnvelopeBox;
+        var envelope = model.EnvelopeBox ?? model.Solid.Box;
         var zNear = envelope.Z1;
         var handleAssembly = model.Members.Contains("handle") && model.HandleSolid is not null;
         var splitBody = model.Spec.Body.Split;
@@ -86,7 +86,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             var box = model.Solid!.Box;
             if (!handleAssembly)
             {
-                add("print.x", UiTexts["Design.HandStamp.Dim.X"],
+                addLinear("print.x", UiTexts["Design.HandStamp.Dim.X"],
                     (box.X0, box.Y0, box.Z0), (box.X1, box.Y0, box.Z0), (0, -handleExtra, 0),
                     box.X1 - box.X0);
                 add("print.size", (box.X1, box.Y1, box.Z1), (box.X1 + handleExtra, box.Y1 + handleExtra, box.Z1 + handleExtra),
@@ -111,7 +111,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                         HstT3(HandStampOutput.MemberEnvelope(model, "handle"))),
                     handleAssembly: true);
             }
-            return new ViewportDimensionSet(itemId, group, groupName, items, references);
+            return new ViewportDimensionSet(itemId, group, groupName, items, references, null);
         }
         switch (group)
         {
@@ -119,7 +119,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // rectangular extent. A group with no content still gets outline labels.
             case "face" when RectExtent(geometry.I) is { } innerFace:
                 groupName = UiTexts["Design.HandStamp.Dim.Group.Face"];
-                add("face.i", UiTexts["Design.HandStamp.Dim.FaceI"],
+                addLinear("face.i", UiTexts["Design.HandStamp.Dim.FaceI"],
                     (innerFace.u0, innerFace.v0, zNear), (innerFace.u1, innerFace.v0, zNear), (0, -handleExtra, 0),
                     innerFace.u1 - innerFace.u0);
                 if (RectExtent(geometry.A) is { } allowedFace)
@@ -141,7 +141,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             {
                 groupName = UiTexts["Design.HandStamp.Dim.Group.Body"];
                 var centerY = (envelope.Y0 + envelope.Y1) / 2;
-                add("body.total", UiTexts["Design.HandStamp.Dim.Total"],
+                addLinear("body.total", UiTexts["Design.HandStamp.Dim.Total"],
                     (envelope.X1, centerY, envelope.Z0), (envelope.X1, centerY, envelope.Z1), (handleExtra, 0, 0),
                     dims.TotalHeight);
                 add("body.chain",
@@ -162,7 +162,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     // mirrored body centre.
                     var flangeZ = -dims.T;
                     var radius = flangeDiameter / 2;
-                    add("body.flange", UiTexts["Design.HandStamp.Dim.Flange"],
+                    addLinear("body.flange", UiTexts["Design.HandStamp.Dim.Flange"],
                         (mirroredCenter.X - radius, mirroredCenter.Y, flangeZ), (mirroredCenter.X + radius, mirroredCenter.Y, flangeZ),
                         (0, -handleExtra, 0), flangeDiameter, handleAssembly: true);
                     // A missing flange thickness is treated as 0, which puts the joint leader on
@@ -176,7 +176,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             }
             case "content" when RectExtent(geometry.G) is { } content:
                 groupName = UiTexts["Design.HandStamp.Dim.Group.Content"];
-                add("content.x", UiTexts["Design.HandStamp.Dim.Content"],
+                addLinear("content.x", UiTexts["Design.HandStamp.Dim.Content"],
                     (content.u0, content.v0, zNear), (content.u1, content.v0, zNear), (0, -handleExtra, 0),
                     content.u1 - content.u0);
                 add("content.stroke", (content.u1, content.v1, zNear), (content.u1 + handleExtra, content.v1 + handleExtra, zNear + handleExtra),
@@ -203,10 +203,10 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 groupName = UiTexts["Design.HandStamp.Dim.Group.Outline"];
                 if (RectExtent(geometry.Q) is { } printed)
                 {
-                    add("outline.x", UiTexts["Design.HandStamp.Dim.FaceX"],
+                    addLinear("outline.x", UiTexts["Design.HandStamp.Dim.FaceX"],
                         (printed.u0, printed.v0, zNear), (printed.u1, printed.v0, zNear), (0, -handleExtra, 0),
                         printed.u1 - printed.u0);
-                    add("outline.y", UiTexts["Design.HandStamp.Dim.FaceY"],
+                    addLinear("outline.y", UiTexts["Design.HandStamp.Dim.FaceY"],
                         (printed.u1, printed.v0, zNear), (printed.u1, printed.v1, zNear), (handleExtra, 0, 0),
                         printed.v1 - printed.v0);
                 }
@@ -233,7 +233,67 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 });
             }
         }
-        return new ViewportDimensionSet(itemId, group, groupName, items, references);
+        return new ViewportDimensionSet(itemId, group, groupName, items, references, null);
+
+        // The print frame stored on the member's output, as the observed preview uses it.
+        CadRigidPose observability(string role) =>
+            instance.Outputs.FirstOrDefault(o => o.Role == role)?.PrintFrame ?? CadRigidPose.Identity;
+
+        // Template-frame points follow the observed body (or handle) into the item's world.
+        Vector3 observeAt(double x, double y, double z, bool handle)
+        {
+            var p = new Vector3((float)x, (float)y, (float)z) + origin;
+            if ((handle ? observeHandle : observe) is { } m)
+            {
+                p = Vector3.Transform(p, m);
+            }
+            return map.Point(p.X, p.Y, p.Z);
+        }
+
+        Vector3 observePoint(CadVector3 p) => observeAt(p.X, p.Y, p.Z, false);
+
+        // The label shows the measured length; when scaled it adds the nominal value.
+        void addLinear(string key, string label, (double X, double Y, double Z) a, (double X, double Y, double Z) b,
+            (double X, double Y, double Z) offset, double value, bool handleAssembly = false)
+        {
+            var start = observeAt(a.X, a.Y, a.Z, handleAssembly);
+            var end = observeAt(b.X, b.Y, b.Z, handleAssembly);
+            var tip = observeAt(a.X + offset.X, a.Y + offset.Y, a.Z + offset.Z, handleAssembly);
+            items.Add(new ViewportDimension(ViewportDimensionKind.Linear, start, end, tip - start,
+                label + " " + HstMm(Vector3.Distance(start, end))
+                    + (scaled ? UiTexts.Format("Template.Dim.ScaledSuffix", HstMm(value)) : ""), key));
+        }
+
+        // A leader from the anchor to the label point, carrying a note.
+        void add(string key, (double X, double Y, double Z) anchor, (double X, double Y, double Z) labelAt, string text,
+            bool handleAssembly = false) =>
+            items.Add(new ViewportDimension(ViewportDimensionKind.Diameter, observeAt(anchor.X, anchor.Y, anchor.Z, handleAssembly),
+                observeAt(labelAt.X, labelAt.Y, labelAt.Z, handleAssembly), Vector3.Zero, PlantLabelWrapLabel(text, 40), key));
+    }
+
+    /// <summary>Millimetre extent (u0, v0, u1, v1) of a planar region; null when it is empty.</summary>
+    private static (double u0, double v0, double u1, double v1)? RectExtent(Clipper2Lib.Paths64 region)
+    {
+        var points = HandStampRings(region).SelectMany(r => r).ToArray();
+        return points.Length == 0
+            ? null
+            : (points.Min(p => p.X), points.Min(p => p.Y), points.Max(p => p.X), points.Max(p => p.Y));
+    }
+
+    /// <summary>A box's wireframe: bottom and top rings and the four upright edges; the label
+    /// rides on the bottom ring only.</summary>
+    private static IEnumerable<(CadVector3[] corners, bool measured, string? label, string? tone)> CurveFrameShapes(
+        double x0, double x1, double y0, double y1, double z0, double z1, string? label, string? tone)
+    {
+        CadVector3[] Ring(double z) => [new(x0, y0, z), new(x1, y0, z), new(x1, y1, z), new(x0, y1, z)];
+        var bottom = Ring(z0);
+        var top = Ring(z1);
+        yield return (bottom, true, label, tone);
+        yield return (top, true, null, tone);
+        for (var i = 0; i < 4; i++)
+        {
+            yield return ([bottom[i], top[i]], false, null, tone);
+        }
     }
 
     internal static string HandStampThreadDimText(HandStampDims dims, double clearance) =>
@@ -287,7 +347,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         if (HandStampParameterResolver.Flag(values, "hn.use", false)
             && model.Model?.Handle is { } handle && model.Solid is not null)
         {
-            var envelope = model.EnvelopeBox;
+            var envelope = model.EnvelopeBox ?? model.Solid.Box;
             // The hand is drawn as a box 10 mm wider than the grip radius on each side. Its Z
             // range starts 2 mm above the envelope height and is 25 mm tall. The box is placed
             // from the envelope's height rather than from Z1.
@@ -318,9 +378,9 @@ public sealed partial class CadEditorViewModel : ObservableObject
     internal HandStampIdentityState HandStampIdentityOf(CadPartSetTemplateInstance instance) =>
         instance.TemplateId == "craft.hand-stamp"
             ? HandStampGenerator.Identity(instance)
-            : new HandStampIdentityState("normal", instance.GeneratorVersion, "",
-                SuiteName: null, FullToken: false,
-                new Dictionary<string, string>(StringComparer.Ordinal));
+            : new HandStampIdentityState("normal", instance.GeneratorVersion, "", "", false,
+                new Dictionary<string, string>(StringComparer.Ordinal),
+                new Dictionary<string, string>(StringComparer.Ordinal), null);
 
     /// <summary>
     /// An invalid identity needs migration only when it was built under an older rule. Invalid

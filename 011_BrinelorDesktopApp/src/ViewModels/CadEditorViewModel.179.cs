@@ -166,10 +166,10 @@ public sealed partial class CadEditorViewModel : ObservableObject
         if (await DeskPlateDialog.AskAsync(revert,
                 CadTexts.Format("Design.HandStamp.Card.NotReadyBody", action),
                 "continue", CadTexts["Nameplate.Ui.HistoryDraft.Continue"],
-                new("revert", edit.Committed is null
+                [("revert", edit.Committed is null
                     ? CadTexts["Template.Host.DiscardPreview"]
                     : CadTexts.Format("DoorSign.Card.RevertAndContinue",
-                        edit.Committed.ResultVersion), "danger")) != "revert")
+                        edit.Committed.ResultVersion), "danger")]) != "revert")
             return false;
         // With no committed state there is nothing to revert to, so the preview is closed and the
         // action is dropped rather than continued on an uncommitted set.
@@ -336,9 +336,9 @@ public sealed partial class CadEditorViewModel : ObservableObject
             HandStampParameterResolver.N(instance.Parameters, "out.rot"), 2);
         return CadTexts.Format("Design.HandStamp.Pose.Value",
             HandStampPoseName(HandStampMemberPose(instance, role)), dir,
-            HstT3(measurements.GetValueOrDefault(role + ".print.x"),
+            HstT3([measurements.GetValueOrDefault(role + ".print.x"),
                 measurements.GetValueOrDefault(role + ".print.y"),
-                measurements.GetValueOrDefault(role + ".print.z")));
+                measurements.GetValueOrDefault(role + ".print.z")]));
     }
 
     internal string HandStampOutputNote(CadDocument document, Guid itemId)

@@ -282,7 +282,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         if (HeadphoneStandSubPhrase(piece) is { } phrase)
             return phrase;
         if (HeadphoneStandTemplateDefinition.NumberKeys.FirstOrDefault(
-                k => HeadphoneStandParameterResolver.ShortLabel(k) == piece) is { } key)
+                k => HeadphoneStandParameterResolver.Label(k) == piece) is { } key)
         {
             var label = Services.TemplateUiText.Resolve(Services.TemplateUiText.FieldKey(
                 Services.HeadphoneStandSettingsPresentation.Definition.AutomationPrefix, key),

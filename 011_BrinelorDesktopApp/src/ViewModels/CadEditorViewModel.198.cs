@@ -249,7 +249,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         instance.TemplateId == "decor.holiday-pendant"
             ? HolidayPendantGenerator.Identity(instance)
             : new HolidayPendantIdentityState("normal", instance.GeneratorVersion,
-                "", false, new Dictionary<string, string>());
+                "", false, new Dictionary<string, string>(), null, null);
 
     /// <summary>
     /// "&amp;&amp;" binds tighter than "||": pending and unknown always need migration, invalid

@@ -214,7 +214,7 @@ public sealed partial class CadEditorViewModel : CommunityToolkit.Mvvm.Component
         // the current bridge account.
         var link = new CadAiProjectLink(designId, version, CadAiDirtyReason.None, null, null)
         { LocalProjectId = localProjectId, OwnerScope = bridge.AccountScope };
-        _session.OpenAiCandidate(snapshot, isNewProject: true, link, displayName);
+        _session.OpenAiCandidate(snapshot, asNewProject: true, link, displayName);
         NotifyAiCadState();
     }
 

@@ -63,13 +63,13 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     var basisTo = LiddedBoxParameterResolver.E(values, "basis");
                     // Reads the values again instead of reusing "values", because earlier awaits
                     // may have changed the draft.
-                    var basisNext = LiddedBoxModelInput(LiddedBoxValues(), session.CommittedValues);
+                    var basisNext = LiddedBoxModelInput(LiddedBoxValues(), session.Committed?.Parameters);
                     var basisBlocked = LiddedBoxParameterResolver.Evaluate(basisNext);
                     if (!basisBlocked.IsValid)
                     {
-                        string BlockedReason(LiddedBoxIssue conflict) => CadTexts.Format(
+                        string BlockedReason(TemplateValidationIssue conflict) => CadTexts.Format(
                             "LiddedBox.Host.ChangeBlocked.BasisConflict", conflict.Code,
-                            conflict.ParameterKeys is { Count: > 0 } keys ? string.Join(", ", keys) : "-");
+                            conflict.ParameterId is { Length: > 0 } key ? key : "-");
                         // The refusal text is passed as a function so it can be re-rendered when
                         // the language changes.
                         await RefuseLiddedBoxStepAsync(vm, "basis", before,
@@ -79,10 +79,11 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     var basisRefusal = LiddedBoxParameterResolver.SwitchBasisRefusal(basisNext, basisTo);
                     if (basisRefusal is not null)
                     {
-                        string BlockedReason(LiddedBoxIssue refusal) => CadTexts.Format(
-                            refusal.Code == "basis-active-lock" ? "LiddedBox.Host.ChangeBlocked.BasisLocked"
-                                : "LiddedBox.Host.ChangeBlocked.BasisConstrained", refusal.Code,
-                            refusal.ParameterKeys is { Count: > 0 } keys ? string.Join(", ", keys) : "-");
+                        // The refusal is [field id, converted value, minimum, maximum, label] of the
+                        // first size that leaves its range (LiddedBoxParameterResolver.SwitchBasisRefusal).
+                        string BlockedReason(IReadOnlyList<string> refusal) => CadTexts.Format(
+                            "LiddedBox.Host.ChangeBlocked.BasisConstrained", refusal[0],
+                            refusal.Count > 1 ? string.Join(", ", refusal.Skip(1)) : "-");
                         await RefuseLiddedBoxStepAsync(vm, "basis", before,
                             () => BlockedReason(basisRefusal));
                         return;
@@ -94,7 +95,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     if (!LiddedBoxFieldCurrent(session, generation)) break;
                     var usageFrom = LiddedBoxParameterResolver.E(before, "usage");
                     var usageTo = LiddedBoxParameterResolver.E(values, "usage");
-                    var usageChange = LiddedBoxParameterResolver.SwitchUsage(LiddedBoxModelInput(LiddedBoxValues(), session.CommittedValues), usageTo);
+                    var usageChange = LiddedBoxParameterResolver.SwitchUsage(LiddedBoxModelInput(LiddedBoxValues(), session.Committed?.Parameters), usageTo);
                     var usageNext = usageChange.Values;
                     string? usageShape = null;
                     bool usageConfirmed;
@@ -145,7 +146,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     if (!LiddedBoxFieldCurrent(session, generation)) break;
                     var shapeFrom = LiddedBoxParameterResolver.E(before, "shape");
                     var shapeTo = LiddedBoxParameterResolver.E(values, "shape");
-                    var choice = LiddedBoxParameterResolver.SwitchShape(LiddedBoxModelInput(LiddedBoxValues(), session.CommittedValues), shapeTo);
+                    var choice = LiddedBoxParameterResolver.SwitchShape(LiddedBoxModelInput(LiddedBoxValues(), session.Committed?.Parameters), shapeTo);
                     var shapeNext = choice.Values;
                     bool shapeConfirmed;
                     if (choice.NeedsLid is { Count: > 0 } needed)
@@ -178,7 +179,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     if (!LiddedBoxFieldCurrent(session, generation)) break;
                     var lidFrom = LiddedBoxParameterResolver.E(before, "lid");
                     var lidTo = LiddedBoxParameterResolver.E(values, "lid");
-                    var lidNext = LiddedBoxModelInput(LiddedBoxValues(), session.CommittedValues);
+                    var lidNext = LiddedBoxModelInput(LiddedBoxValues(), session.Committed?.Parameters);
                     var lidChange = LiddedBoxParameterResolver.SwitchLid(lidNext, lidTo);
                     var lidBlocked = lidChange.Blocked;
                     if (lidBlocked is not null)
@@ -204,7 +205,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 case "part.n":
                     if (LiddedBoxFieldCurrent(session, generation))
                     {
-                        var countValues = LiddedBoxModelInput(LiddedBoxValues(), session.CommittedValues);
+                        var countValues = LiddedBoxModelInput(LiddedBoxValues(), session.Committed?.Parameters);
                         var countChange = LiddedBoxParameterResolver.SwitchCount(countValues,
                             LiddedBoxParameterResolver.E(values, field));
                         // Only a count drop that removes content ("count-gone") needs confirming.
@@ -236,7 +237,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                         && LiddedBoxParameterResolver.B(values, field))
                     {
                         var cell = field[(field.LastIndexOf('.') + 1)..];
-                        var candidate = LiddedBoxParameterResolver.Evaluate(LiddedBoxModelInput(LiddedBoxValues(), session.CommittedValues));
+                        var candidate = LiddedBoxParameterResolver.Evaluate(LiddedBoxModelInput(LiddedBoxValues(), session.Committed?.Parameters));
                         // A lock is refused when the candidate model is invalid or has no cell
                         // with that name.
                         var newCell = candidate.IsValid ? candidate.Cells.FirstOrDefault(c => c.Name == cell) : null;

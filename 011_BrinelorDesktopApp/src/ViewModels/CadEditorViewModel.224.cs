@@ -193,9 +193,9 @@ public sealed partial class CadEditorViewModel : ObservableObject {
         var slot = LiddedBoxTemplateDefinition.TextId(target, "font");
         // A stored non-empty key takes precedence over the saved label's family. An empty text
         // counts as no choice, and the saved label is used instead.
-        if (values.TryGetValue(slot, out var value) && value is TemplateTextValue { Text: not "" } text) {
+        if (values.TryGetValue(slot, out var value) && value is TemplateTextValue { Value: not "" } text) {
             try {
-                return await _nameplateFonts.ResolveAsync(text.Text, token);
+                return await _nameplateFonts.ResolveAsync(text.Value, token);
             } catch (TemplateFontException failure) when (failure.IsFontProblem && !token.IsCancellationRequested) {
                 return null;
             }

@@ -39,7 +39,7 @@ namespace Brinelor.Desktop.App.ViewModels
                 ? BearingHousingTimeline.At(model.Path, progress)
                 : null;
             var activeKey = position?.Row?.Key;
-            var rowClass = position?.Row?.At(position.StepProgress).Class ?? BearingHousingPathClass.Noop;
+            var rowClass = position?.Row?.At(position.StepProgress).Class ?? BearingHousingPathClass.Idle;
             foreach (var primitive in primitives)
             {
                 // The pose is computed per primitive key, and hidden keys are skipped. The offset
@@ -55,8 +55,8 @@ namespace Brinelor.Desktop.App.ViewModels
                 };
                 // The active path row overrides the primitive's own state. A problem row forces
                 // "danger". Other non-noop rows keep an existing state or fall back to "strong".
-                if (primitive.Key == activeKey && rowClass != BearingHousingPathClass.Noop)
-                    wireState = rowClass == BearingHousingPathClass.Problem ? "danger" : wireState ?? "strong";
+                if (primitive.Key == activeKey && rowClass != BearingHousingPathClass.Idle)
+                    wireState = rowClass == BearingHousingPathClass.Pen ? "danger" : wireState ?? "strong";
                 // Bearing, shaft and mount parts are always labelled. Other parts get a label only
                 // when highlighted or active on the path.
                 var label = primitive.Part is "brg" or "shaft" or "mount"
@@ -79,6 +79,44 @@ namespace Brinelor.Desktop.App.ViewModels
             return shapes;
         }
 
+        /// <summary>One reference's wireframe: a cylinder's end rings (a tube's inner rings too) or a
+        /// hex prism's end hexagons, each with four (six) side edges along its axis; a box's rings
+        /// and uprights across its bounds.</summary>
+        private static IEnumerable<(Vector3[] Points, bool Closed)> BearingHousingWireframe(BearingHousingReferencePrimitive p)
+        {
+            // Axis Y: (U, V) are X and Z; axis Z: (U, V) are X and Y.
+            Vector3 At(double u, double v, double a) => p.Axis == BearingHousingCellAxis.Y
+                ? new((float)(p.U + u), (float)a, (float)(p.V + v))
+                : new((float)(p.U + u), (float)(p.V + v), (float)a);
+            Vector3[] Ring(double radius, int sides, double a, double turn) => Enumerable.Range(0, sides)
+                .Select(i => At(radius * Math.Cos(turn + i * 2 * Math.PI / sides), radius * Math.Sin(turn + i * 2 * Math.PI / sides), a))
+                .ToArray();
+            if (p.Shape == BearingHousingReferenceShape.Box)
+            {
+                var b = p.Bounds;
+                Vector3[] Flat(double z) => [new((float)b.X0, (float)b.Y0, (float)z), new((float)b.X1, (float)b.Y0, (float)z), new((float)b.X1, (float)b.Y1, (float)z), new((float)b.X0, (float)b.Y1, (float)z)];
+                var (low, high) = (Flat(b.Z0), Flat(b.Z1));
+                yield return (low, true);
+                yield return (high, true);
+                for (var i = 0; i < 4; i++) yield return ([low[i], high[i]], false);
+                yield break;
+            }
+            var hex = p.Shape == BearingHousingReferenceShape.HexPrism;
+            // A hexagon's corners lie at half the across-flats over cos 30°.
+            var outer = hex ? p.AcrossFlats / Math.Sqrt(3) : p.Radius;
+            var sides = hex ? 6 : 32;
+            var turn = p.Rotation * Math.PI / 180;
+            var (near, far) = (Ring(outer, sides, p.A0, turn), Ring(outer, sides, p.A1, turn));
+            yield return (near, true);
+            yield return (far, true);
+            if (p.Shape == BearingHousingReferenceShape.Tube && p.InnerRadius > 0)
+            {
+                yield return (Ring(p.InnerRadius, sides, p.A0, turn), true);
+                yield return (Ring(p.InnerRadius, sides, p.A1, turn), true);
+            }
+            for (var i = 0; i < sides; i += hex ? 1 : 8) yield return ([near[i], far[i]], false);
+        }
+
         private bool BearingHousingMigrationInFlight(Guid instance, string token) =>
             _brhMigrationInFlight is (var pendingInstance, var pendingToken)
             && pendingInstance == instance && pendingToken == token;
@@ -92,6 +130,8 @@ namespace Brinelor.Desktop.App.ViewModels
                 ? new BearingHousingIdentityState(
                     "normal", instance.GeneratorVersion,
                     string.Empty, null, false,
+                    new Dictionary<string, string>(StringComparer.Ordinal),
+                    new Dictionary<string, string>(StringComparer.Ordinal),
                     new Dictionary<string, string>(StringComparer.Ordinal))
                 : BearingHousingGenerator.Identity(instance);
 

@@ -125,7 +125,7 @@ public sealed partial class CadEditorViewModel : ObservableObject {
 		// The model can pass validation while geometry generation still fails; the recorded
 		// failure is surfaced here so the Invalid state has a visible cause.
 		if (model is not null && !pending && model.IsValid && edit.State == TemplateEditState.Invalid && _lhkFailure is { } failure)
-			notices.Add(new(PpNoticeKind.Danger, CadTexts.Format("Template.Host.OutputBlock.FieldCause", TemplateFieldPlace(vm, failure.Id), failure.Cause.Invoke()), "Design.LightHook.Issue.Geometry"));
+			notices.Add(new(PpNoticeKind.Danger, CadTexts.Format("Template.Host.OutputBlock.FieldCause", TemplateFieldPlace(vm, failure.Field), failure.Message.Invoke()), "Design.LightHook.Issue.Geometry"));
 		var tips = model is null || pending ? System.Array.Empty<DeskPlateNotice>()
 			: model.Notes.Where(n => n.Level == "warn").DistinctBy(n => n.Code + "|" + n.Message)
 				.Select(n => new DeskPlateNotice(PpNoticeKind.Warning, LightHookIssueText(n.Code, n.Message), "Design.LightHook.Tip." + n.Code)).ToArray();

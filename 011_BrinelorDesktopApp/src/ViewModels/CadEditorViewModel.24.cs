@@ -120,7 +120,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         if (BearingHousingSavedModel(instance) is null) WarmBearingHousing(instance);
         // Only the line whose automation id is the J status gets a new value, and only when a
         // saved model exists. All other lines pass through unchanged.
-        lines.AddRange(BearingHousingSummaryLines(instance, allowMissingWarning: true).Select(line =>
+        lines.AddRange(BearingHousingSummaryLines(instance, true).Select(line =>
             line.AutomationId != "Design.BearingHousing.Status.J" ||
             BearingHousingSavedModel(instance) is not { } saved
                 ? line
@@ -268,8 +268,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             BrhF("Design.BearingHousing.Card.NotReadyBody", action),
             "continue", CadTexts["Nameplate.Ui.HistoryDraft.Continue"],
             [("revert", edit.Committed is null ? CadTexts["Template.Host.DiscardPreview"]
-                : CadTexts.Format("DoorSign.Card.RevertAndContinue", edit.Committed.ResultVersion), "danger")],
-            destructiveCancel: true);
+                : CadTexts.Format("DoorSign.Card.RevertAndContinue", edit.Committed.ResultVersion), "danger")]);
         if (reply != "revert") return false;
         // With no committed result, reverting means throwing away the preview. The editor is
         // closed and the action still stops, so the user starts again from a clean state.

@@ -112,7 +112,7 @@ public sealed partial class CadEditorViewModel : ObservableObject {
         // Confirmation stays disabled although the preview opens in the warning state.
         CanConfirmCadOutputPreview = false;
         IsCadOutputPreviewLoading = false;
-        CadOutputPreviewState = CadOutputPreviewState.Warning;
+        CadOutputPreviewState = CadOutputPreviewState.Compiled;
         IsCadOutputPreviewOpen = true;
     }
 

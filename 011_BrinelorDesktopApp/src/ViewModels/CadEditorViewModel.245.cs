@@ -74,7 +74,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         OnPropertyChanged(nameof(CadOutputLayoutFindings));
         IsCadOutputPreviewOpen = true;
         IsCadOutputPreviewLoading = true;
-        CadOutputPreviewState = CadOutputPreviewState.Loading;
+        CadOutputPreviewState = CadOutputPreviewState.NotCompiled;
         // Cancel the previous preparation and bump the generation. An older run still awaiting
         // then sees a newer generation: EnsureCadOutputGenerationCurrent stops it, and the catch
         // and finally blocks leave the newer run's state alone.
@@ -387,9 +387,9 @@ public sealed partial class CadEditorViewModel : ObservableObject
         SetCadOutputPreviewConfirmText(HasCadOutputPreviewWarning && !blocked
             ? GetWarningConfirmText(intent) : GetNormalConfirmText(intent));
         SetCadOutputPreviewMessage(DesktopDisplayMessage.Resource("Cad.Output.Item.Ready", _cadOutputItemIds.Length, triangleCount));
-        CadOutputPreviewState = blocked ? CadOutputPreviewState.Blocked :
-            HasCadOutputPreviewWarning ? CadOutputPreviewState.Warning :
-            generic ? CadOutputPreviewState.ReadyGeneric : CadOutputPreviewState.Ready;
+        CadOutputPreviewState = blocked ? CadOutputPreviewState.Blocking :
+            HasCadOutputPreviewWarning ? CadOutputPreviewState.Compiled :
+            generic ? CadOutputPreviewState.Compiled : CadOutputPreviewState.Compiled;
         // Confirm uses only these stored values, so they are kept only for an unblocked run.
         if (!blocked)
         {
@@ -468,7 +468,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 ? "Cad.Output.Item.PreflightFailed" : "Cad.Output.Item.PreflightFailedOne"));
             // Failures before mesh compiling mean the items cannot be output at all. Later
             // failures are mesh failures.
-            CadOutputPreviewState = geometryStarted ? CadOutputPreviewState.Failed : CadOutputPreviewState.Ineligible;
+            CadOutputPreviewState = geometryStarted ? CadOutputPreviewState.CompileFailed : CadOutputPreviewState.Ineligible;
         }
         finally
         {

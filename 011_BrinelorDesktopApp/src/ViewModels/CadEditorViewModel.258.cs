@@ -92,7 +92,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         if (_nkrFailure is { } nb && model is { IsValid: true } && edit.State == TemplateEditState.Invalid)
             notices.Add(new DeskPlateNotice(PpNoticeKind.Danger,
                 CadTexts.Format("Template.Host.OutputBlock.FieldCause",
-                    TemplateFieldPlace(vm, nb.Field), nb.Cause()),
+                    TemplateFieldPlace(vm, nb.Key), nb.Reason()),
                 "Design.NapkinRing.Issue.Geometry"));
         var noticeItems = model is not null && !pending
             ? model.Warnings.Concat(model.Notes.Where(static n => n.Level == "info"))

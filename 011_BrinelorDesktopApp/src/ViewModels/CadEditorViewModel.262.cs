@@ -104,11 +104,11 @@ public sealed partial class CadEditorViewModel : ObservableObject
 
     /// <summary>The block's import note text, or "" when there is none.</summary>
     internal string NapkinRingImportNoteText
-        => _nkrImportNote?.Text() ?? "";
+        => _nkrImportNote?.Message() ?? "";
 
     /// <summary>The block-level wait outcome text, or "" when there is none.</summary>
     internal string NapkinRingWaitNoteText
-        => _nkrWaitNote?.Text() ?? "";
+        => _nkrWaitNote?.Message() ?? "";
 
     /// <summary>Turns a finished wait into its outcome note and refreshes the panel.</summary>
     private void RefreshNapkinRingImportState()

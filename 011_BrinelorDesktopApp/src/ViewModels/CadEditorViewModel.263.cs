@@ -264,7 +264,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
 
             if (view == "src")
             {
-                foreach (NapkinRingPart part in m.Parts.Where(p => p.Kind == NapkinRingPartKind.Source))
+                foreach (NapkinRingPart part in m.Parts.Where(p => p.Kind == NapkinRingPartKind.Item))
                     content.AddRange(StencilRings(part.Region));
             }
             else
@@ -291,7 +291,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         if (m.Chain.Plain)
             return NkrT("Design.NapkinRing.Layout.Plain");
         if (view == "src")
-            return NkrF("Design.NapkinRing.Layout.CaptionSrc", m.Parts.Count(p => p.Kind == NapkinRingPartKind.Source));
+            return NkrF("Design.NapkinRing.Layout.CaptionSrc", m.Parts.Count(p => p.Kind == NapkinRingPartKind.Item));
         // An empty height part is used when no actual height is known.
         string height = m.Dims.ActualHeight is { } h ? NkrF("Design.NapkinRing.Layout.Height", NkrMm(h)) : "";
         return NkrF("Design.NapkinRing.Layout.CaptionLay", NapkinRingChoiceName("lay", result.Spec.Layout), height);
@@ -305,7 +305,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             return lines;
         // The index counts source parts only, so the line keys stay 0-based and gap-free even when
         // other part kinds come between them.
-        foreach ((NapkinRingPart Part, int Index) in model.Parts.Where(p => p.Kind == NapkinRingPartKind.Source).Select((p, i) => (p, i)))
+        foreach ((NapkinRingPart Part, int Index) in model.Parts.Where(p => p.Kind == NapkinRingPartKind.Item).Select((p, i) => (p, i)))
         {
             string detail;
             // Non-fill items, including a missing item, show their own finite line width,

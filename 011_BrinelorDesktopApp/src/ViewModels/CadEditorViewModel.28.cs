@@ -50,9 +50,9 @@ public sealed partial class CadEditorViewModel : ObservableObject
         _brhHeader.SummaryLine = shown is null
             ? CadTexts.Format("DeskPlate.Header.NoResult", state)
             : BrhF("Design.BearingHousing.Panel.Header",
-                BrhT3(shown.Measurements.GetValueOrDefault("envelope.x"),
+                BrhT3([shown.Measurements.GetValueOrDefault("envelope.x"),
                     shown.Measurements.GetValueOrDefault("envelope.y"),
-                    shown.Measurements.GetValueOrDefault("envelope.z")),
+                    shown.Measurements.GetValueOrDefault("envelope.z")]),
                 shown.ResultVersion, state);
         var structure = BearingHousingParameterResolver.Structure(values);
         var members = new List<DeskPlateChip>();

@@ -253,8 +253,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
             path.Lines = pathLines;
             path.Statuses = pathStatuses;
             path.Actions = new List<DeskPlateAction>(PictureFramePaths.Actions(pfModel.Use).Select(a =>
-                new DeskPlateAction(CadTexts.Format("PictureFrame.Action.Label", PictureFrameArgumentText(a.Label), a.N)!,
-                    new RelayCommand(() => SetPictureFrameProgress(a.N)), "Design.PictureFrame.Action." + a.Id, _pfrViewMode == "path" && _pfrProgress == a.N ? "soft" : "ghost")));
+                new DeskPlateAction(CadTexts.Format("PictureFrame.Action.Label", PictureFrameArgumentText(a.Name), a.Duration)!,
+                    new RelayCommand(() => SetPictureFrameProgress(a.Duration)), "Design.PictureFrame.Action." + a.K, _pfrViewMode == "path" && _pfrProgress == a.Duration ? "soft" : "ghost")));
             // The progress selector is created once and reused, so later refreshes only call Show
             // on it.
             var progress = _pfrPathProgress ??= new("Design.PictureFrame.Path.Progress", SetPictureFrameProgress);

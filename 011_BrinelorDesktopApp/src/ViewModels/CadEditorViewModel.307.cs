@@ -35,8 +35,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
             chips.AddRange(PictureFrameSections.Select(id => new DeskPlateChip(CadTexts["PictureFrame.Section." + id], "", "Design.PictureFrame.View.Section." + id,
                 new RelayCommand(() => SetPictureFrameSection(id)), _pfrSection == id)));
         if (viewPath && observed?.Path is not null)
-            chips.AddRange(PictureFramePaths.Actions(observed.Use).Select(a => new DeskPlateChip(PictureFrameArgumentText(a.State), a.Progress + "%", "Design.PictureFrame.View.Step." + a.Path,
-                new RelayCommand(() => SetPictureFrameProgress(a.Progress)), _pfrProgress == a.Progress)));
+            chips.AddRange(PictureFramePaths.Actions(observed.Use).Select(a => new DeskPlateChip(PictureFrameArgumentText(a.Name), a.Duration + "%", "Design.PictureFrame.View.Step." + a.K,
+                new RelayCommand(() => SetPictureFrameProgress(a.Duration)), _pfrProgress == a.Duration)));
         chips.Add(new DeskPlateChip(CadTexts[_pfrReference switch
             {
             0 => "PictureFrame.View.ReferenceHidden",

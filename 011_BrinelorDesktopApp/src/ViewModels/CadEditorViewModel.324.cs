@@ -313,7 +313,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // These are the style drafts that pass validation, despite the variable name; only they
         // are sent to the background warm-up, because only valid drafts are evaluated for a
         // preview below.
-        var invalidDrafts = drafts.Values.Where(draft => !PlanterParameterResolver.Validate(draft).Issues.Any())
+        var invalidDrafts = drafts.Values.Where(draft => !TemplateParameterValidator.Validate(PlanterTemplateDefinition.Definition, draft).Issues.Any())
             .ToArray();
         if (invalidDrafts.Length > 0)
         {
@@ -334,14 +334,14 @@ public sealed partial class CadEditorViewModel : ObservableObject
             PlanterModel model = null;
             // The model is assigned inside the condition, so it is non-null whenever generated is
             // true. The preview then safely uses model!.
-            var generated = !PlanterParameterResolver.Validate(draft).Issues.Any()
+            var generated = !TemplateParameterValidator.Validate(PlanterTemplateDefinition.Definition, draft).Issues.Any()
                 && (model = PlanterEvaluator.EvaluateCached(draft, device)) is { IsValid: true };
             var preview = generated
                 ? TemplateLineHost.Document(PlanterScheme.Status(model!.Status) + "\n2" +
                     PlanterScheme.Surface(PlanterGenerator.ViewsOf(model)[0].Geometry))
                 : TemplateLineHost.Empty;
             return new TemplateSettingsGraphicOption(style, CadTexts["Planter.Style." + style],
-                preview, visual: generated);
+                preview, field.AutomationId + "." + style);
         }).ToList();
         // Resources are refreshed after GraphicOptions is replaced so the new previews are shown.
         field.RefreshResources();

@@ -546,7 +546,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         if (key == "brg")
         {
             // The bearing withdraws along the shaft so the housing and rings stay visible.
-            return model.Chain.Structure != BearingHousingStructure.TwoPiece
+            return model.Chain.Structure != BearingHousingStructure.Split
                 ? new Vector3(0f, step * 2.4f, 0f)
                 : new Vector3(0f, 0f, step * 2.2f);
         }
@@ -560,7 +560,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // along their own axis. Cap hardware then gets an extra +14 on Z and retainer hardware +14
         // on Y, so it follows its part.
         float d = item.IsScrew ? step * 1.6f : -step;
-        Vector3 offset = item.Axis == BearingHousingCellAxis.Horizontal
+        Vector3 offset = item.Axis == BearingHousingCellAxis.Y
             ? new Vector3(0f, d, 0f)
             : new Vector3(0f, 0f, d);
         if (item.Group is "cap" or "capn")

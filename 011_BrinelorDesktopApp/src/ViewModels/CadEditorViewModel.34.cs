@@ -120,7 +120,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // gives "hl".
             string switchKey = field.Split('.')[0];
             // A missing show flag counts as on.
-            string line = BookmarkParameterResolver.ShowSwitchLine(switchKey, BookmarkParameterResolver.Flag(BookmarkValues(), field, defaultValue: true));
+            string line = BookmarkParameterResolver.ShowSwitchLine(switchKey, BookmarkParameterResolver.Flag(BookmarkValues(), field, fallback: true));
             _bmkPanel.SetLocalizedStatus(() => BookmarkArgumentText(line));
         }
         else HandleBookmarkFieldChangedAsync(field);

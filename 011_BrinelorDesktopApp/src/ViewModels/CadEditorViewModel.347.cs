@@ -207,10 +207,10 @@ public sealed partial class CadEditorViewModel : ObservableObject
         var values = vm.Fields.ToDictionary(p => p.Key, p => p.Value.Parameter.ToContractValue(), StringComparer.Ordinal);
         var drafts = ShimWedgeTemplateDefinition.Styles.ToDictionary(style => style, style =>
         {
-            var input = new Dictionary<string, TemplateParameterValue>(values, StringComparer.Ordinal) { ["style"] = TemplateParameterValue.Text(style) };
+            var input = new Dictionary<string, TemplateParameterValue>(values, StringComparer.Ordinal) { ["style"] = new TemplateEnumValue(style) };
             // Only S03 keeps the bev value from the panel. Every other style's preview is solved
             // with bev set to "off".
-            if (style != "S03") input["bev"] = TemplateParameterValue.Text("off");
+            if (style != "S03") input["bev"] = new TemplateEnumValue("off");
             return input;
         }, StringComparer.Ordinal);
 
@@ -230,8 +230,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
 
         // Options follow the order of Styles. drafts holds a key for each style, so the lookup
         // cannot miss.
-        field.GraphicOptions = [.. ShimWedgeTemplateDefinition.Styles.Select(value => new TemplateSettingsGraphicOption(value,
-            ShimWedgeParameterResolver.ProfileFigure(drafts[value])))];
+        field.GraphicOptions = [.. ShimWedgeTemplateDefinition.Styles.Select(value => new TemplateSettingsGraphicOption(value, ShimWedgeChoiceName("style", value),
+            ShimWedgeParameterResolver.ProfileFigure(drafts[value]), field.AutomationId + "." + value))];
         field.RefreshResources();
     }
 

@@ -287,9 +287,9 @@ public sealed partial class CadEditorViewModel : ObservableObject
             .Select(s => new TemplateSettingsGraphicOption(
                     s,
                     SoapDishParameterResolver.ChineseName(s),
-                    GenericCadGraphicKind.PartSetSelectable,
-                    SoapDishSymbolMarkup.Build(values, SoapDishParameterResolver.Dialect(), s),
-                    SoapDishTemplateDefinition.ShownForStyle(s, values)))
+                    SoapDishParameterResolver.TryCached(new Dictionary<string, TemplateParameterValue>(values, System.StringComparer.Ordinal) { ["style"] = new TemplateEnumValue(s) }) is { } m
+                        ? SoapDishPlanFigure(m, out _) : null,
+                    field.AutomationId + "." + s))
             .ToList();
         // The options list is replaced rather than edited in place, so resources are refreshed
         // explicitly.

@@ -32,7 +32,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                      .Select(location => location.PartSetInstance))
         {
             CadPartSetTemplateOutput[] members = instance.Outputs
-                .Where(member => ids.Contains(member.ChildObjectId)).ToArray();
+                .Where(member => ids.Contains(member.ItemId)).ToArray();
             if (members.Length == 0) continue;
             // A saved evaluation is preferred. Otherwise the model is evaluated again from the
             // instance parameters, with Store off so this evaluation is not kept.
@@ -45,10 +45,10 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // Members of one instance are split into two groups: those exported in the recommended
             // pose and those kept as edited. Each group gets its own output context and its own
             // instance entry, so one instance can appear twice.
-            foreach (IGrouping<bool, CadPartSetTemplateOutput> posed in members.GroupBy(member => recommendedItems.Contains(member.ChildObjectId)))
+            foreach (IGrouping<bool, CadPartSetTemplateOutput> posed in members.GroupBy(member => recommendedItems.Contains(member.ItemId)))
             {
                 TorviNia.Geometry.Templates.SplitCollar.SplitCollarOutputContext? context =
-                    SplitCollarOutputContextFor(instance, [.. posed.Select(member => member.ChildObjectId)], posed.Key, device, document);
+                    SplitCollarOutputContextFor(instance, [.. posed.Select(member => member.ItemId)], posed.Key, device, document);
                 if (context is null || !context.CanExport) continue;
                 // "any" only becomes true for the recommended group. The top-level "pose" is "rec"
                 // if at least one exported instance or frozen item used the recommended pose, and

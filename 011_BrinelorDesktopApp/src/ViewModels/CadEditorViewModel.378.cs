@@ -188,7 +188,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     // The style preview is computed off the UI thread. The input book is captured
                     // first, so later writes do not alter what is judged.
                     SpongeRackStyleChange styleChange = await Task.Run(() =>
-                        SpongeRackParameterResolver.RepresentativeForStyle(prior, styleTo));
+                        SpongeRackParameterResolver.StyleSwitch(prior, styleTo));
                     // A superseded step skips the dialog and counts as not confirmed.
                     bool confirmed = !SpongeRackStepSuperseded() &&
                         await AskSpongeRackAsync(

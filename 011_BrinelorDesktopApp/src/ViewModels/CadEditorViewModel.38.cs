@@ -52,8 +52,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             decision = await AskBookmarkAsync(
                 BmkT("Design.Bookmark.2D.Gate.Title"), lead, "continue",
                 BmkT("Design.Bookmark.2D.Gate.Continue"), actions,
-                new[] { new DeskPlateLine(BmkT("Design.Bookmark.2D.Gate.Line"), line, "Design.Bookmark.2D.Gate.Line") },
-                monospaceBody: true);
+                new[] { new DeskPlateLine(BmkT("Design.Bookmark.2D.Gate.Line"), line, "Design.Bookmark.2D.Gate.Line") });
         }
         finally
         {

@@ -181,6 +181,14 @@ public sealed partial class CadEditorViewModel : ObservableObject
             s.Hist[i] = Stencil2DRetargeted(s.Hist[i]);
         for (var i = 0; i < s.Fut.Count; i++)
             s.Fut[i] = Stencil2DRetargeted(s.Fut[i]);
+        // History and redo entries get the same merge of the mains' lists, and lose a selection
+        // the mains dropped (the EmbossTool/NapkinRing snapshot merge form).
+        Stencil2DSnapshot Stencil2DRetargeted(Stencil2DSnapshot h) => h with
+        {
+            Bridges = Stencil2DMerged(oldBridges, bridges, h.Bridges, b => b.Id, (b, k, v) => b.With(k, v)),
+            Holes = Stencil2DMerged(oldHoles, holes, h.Holes, x => x.Id, (x, k, v) => x.With(k, v)),
+            Sel = h.Sel is { } sel && gone.Contains(sel) ? null : h.Sel,
+        };
         // The new sync baseline is recorded only after the merge, because the merge reads the
         // previous one.
         s.SyncBridges = bridges;

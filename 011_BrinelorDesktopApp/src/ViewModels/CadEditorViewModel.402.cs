@@ -39,7 +39,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
 
     private static int StencilSvgEdges(CookieCutterSvgRoleResult result) => result.Role == "outer"
         ? result.OuterRings.Sum(r => r.Count)
-        : result.Lines.Sum(l => l.Points.Count + (l.Close ? 1 : 0)) + result.Fills.Sum(f => f.Rings.Sum(r => r.Count));
+        : result.Lines.Sum(l => l.Points.Count + (l.Closed ? 1 : 0)) + result.Fills.Sum(f => f.Rings.Sum(r => r.Count));
 
     /// <summary>
     /// Every role but "outer" maps to "inner".

@@ -80,7 +80,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             await Stage("digest");
             // Hashing runs off the UI thread; the hex digest becomes the resource id, so the same
             // bytes always give the same id.
-            var id = await System.Threading.Tasks.Task.Run(() => TorviNia.Core.IO.Digests.Hex(bytes));
+            var id = await System.Threading.Tasks.Task.Run(() => TorviNia.AiServer.Contracts.CadCanonicalJson.ResourceHash(bytes));
             if (!Current())
             {
                 Withdraw();
@@ -248,7 +248,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     }
 
     private StencilEvaluation? StencilDisplayedModel(CadPartSetTemplateInstance? instance)
-        => _stcDiagnostic?.Model ?? (instance is null ? null : StencilSavedModel(instance));
+        => _stcDiagnostic?.Evaluation ?? (instance is null ? null : StencilSavedModel(instance));
 
     private bool StencilObservable => _stcEdit is not null || StencilObservedInstance(_session.Document) is not null;
 

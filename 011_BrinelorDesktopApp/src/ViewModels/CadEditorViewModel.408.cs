@@ -79,7 +79,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     break;
                 case "copy-geometry":
                     var geometry = await _session.CopyPartSetMemberAsGeometryAsync(itemId);
-                    SelectDesignItems(geometry);
+                    SelectDesignItems([geometry]);
                     SetCadDisplayStatus(DesktopDisplayMessage.Resource("Template.Card.CopiedGeometry"));
                     break;
                 case "detach":

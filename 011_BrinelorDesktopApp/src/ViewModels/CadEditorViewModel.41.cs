@@ -94,7 +94,32 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // Shape labels are wrapped at 40 before display; shapes without a label carry none.
             refs.Add(new ViewportReference(points, shape.Closed, shape.Label is null ? null : PlantLabelWrapLabel(shape.Label, 40)) { Tone = shape.Tone });
         }
-        return new ViewportDimensionSet(itemId, group, result, items, refs);
+        return new ViewportDimensionSet(itemId, group, result, items, refs, null);
+
+        // Template points take the placement, then the page's body matrix, into the item's world.
+        Vector3 W(double x, double y, double z)
+        {
+            var q = Vector3.Transform(new Vector3((float)(x + placement.X), (float)(y + placement.Y), (float)(z + placement.Z)), own);
+            return map.Point(q.X, q.Y, q.Z);
+        }
+
+        Vector3 ToViewport(TorviNia.Core.Models.CadVector3 p) => W(p.X, p.Y, p.Z);
+
+        // The label shows the measured length; when scaled it adds the nominal value.
+        void BookmarkLinear(string id, string name, (double, double, double) a, (double, double, double) b, (double, double, double) offset, double nominal, int digits = 3)
+        {
+            var start = W(a.Item1, a.Item2, a.Item3);
+            var end = W(b.Item1, b.Item2, b.Item3);
+            var tip = W(a.Item1 + offset.Item1, a.Item2 + offset.Item2, a.Item3 + offset.Item3);
+            items.Add(new ViewportDimension(ViewportDimensionKind.Linear, start, end, tip - start,
+                name + " " + TorviNia.Core.Templates.BookmarkParameterResolver.R(Vector3.Distance(start, end), digits) + " mm"
+                    + (scaled ? UiTexts.Format("Template.Dim.ScaledSuffix", TorviNia.Core.Templates.BookmarkParameterResolver.R(nominal, digits)) : ""), id));
+        }
+
+        // A "locked" note carries that tone, so the viewport marks it.
+        void BookmarkNote(string id, (double, double, double) at, (double, double, double) toward, string text, string? tone = null) =>
+            items.Add(new ViewportDimension(ViewportDimensionKind.Diameter, W(at.Item1, at.Item2, at.Item3),
+                W(toward.Item1, toward.Item2, toward.Item3), Vector3.Zero, PlantLabelWrapLabel(text, 40), id) { Tone = tone });
     }
 
     /// <summary>

@@ -59,7 +59,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             : null;
         // The selected item must belong to a storage-label part set. Child items are included, so
         // selecting a member of the suite still resolves to that item's id.
-        return itemId is { } id && _session.FindPartSetByItem(id, includeChildren: true)?.Instance.TemplateId
+        return itemId is { } id && _session.FindPartSetByItem(id, true)?.Instance.TemplateId
             == "text-signage.storage-label" ? id : null;
     }
 

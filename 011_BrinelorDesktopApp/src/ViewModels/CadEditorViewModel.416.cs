@@ -140,11 +140,11 @@ public sealed partial class CadEditorViewModel : ObservableObject
         var separator = CadTexts["StorageLabel.Rules.NameSeparator"];
         var none = CadTexts["DoorSign.Rules.None"];
         var lines = new List<DeskPlateLine> {
-            new(what, $"{OptionName(before)} → {OptionName(after)}", "Design.StorageLabel.Switch.Structure"),
+            new(what, $"{StorageLabelStructureName(oldStructure)} → {StorageLabelStructureName(newStructure)}", "Design.StorageLabel.Switch.Structure"),
             new(CadTexts["DoorSign.Panel.Count"], CadTexts.Format("StorageLabel.Rules.CountChange", oldRoles.Count, newRoles.Count), "Design.StorageLabel.Switch.Count"),
-            new(CadTexts["StorageLabel.Rules.Added"], added.Length > 0 ? string.Join(separator, added.Select(RoleName)) : none, "Design.StorageLabel.Switch.Added"),
-            new(CadTexts["StorageLabel.Rules.Removed"], removed.Length > 0 ? string.Join(separator, removed.Select(RoleName)) + CadTexts["StorageLabel.Rules.RemovedNote"] : none, "Design.StorageLabel.Switch.Removed"),
-            new(CadTexts["DoorSign.Rules.Kept"], kept.Length > 0 ? string.Join(separator, kept.Select(RoleName)) : CadTexts["StorageLabel.Rules.NoKept"], "Design.StorageLabel.Switch.Kept"),
+            new(CadTexts["StorageLabel.Rules.Added"], added.Length > 0 ? string.Join(separator, added.Select(StorageLabelRole)) : none, "Design.StorageLabel.Switch.Added"),
+            new(CadTexts["StorageLabel.Rules.Removed"], removed.Length > 0 ? string.Join(separator, removed.Select(StorageLabelRole)) + CadTexts["StorageLabel.Rules.RemovedNote"] : none, "Design.StorageLabel.Switch.Removed"),
+            new(CadTexts["DoorSign.Rules.Kept"], kept.Length > 0 ? string.Join(separator, kept.Select(StorageLabelRole)) : CadTexts["StorageLabel.Rules.NoKept"], "Design.StorageLabel.Switch.Kept"),
             new(CadTexts["DoorSign.Rules.Dormant"], dormant.Count > 0 ? string.Join(CadTexts["DoorSign.Rules.ListSeparator"], dormant) : none, "Design.StorageLabel.Switch.Dormant"),
             new(CadTexts["StorageLabel.Rules.Affected"], references ? CadTexts["StorageLabel.Rules.AffectedRefs"] : removed.Length > 0 ? CadTexts["StorageLabel.Rules.AffectedOutputs"] : none, "Design.StorageLabel.Switch.Affected"),
         };

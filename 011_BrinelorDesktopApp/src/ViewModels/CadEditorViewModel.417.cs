@@ -309,8 +309,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // sourceTriangle becomes null and members get no base colour and full opacity.
         int sourceIndex = snapshot.Objects
             .Select((item, index) => (item.Id, index))
-            .FirstOrDefault(pair => pair.Id == poseSource, (Guid.Empty, -1))
-            .index;
+            .FirstOrDefault(pair => pair.Item1 == poseSource, (Guid.Empty, -1))
+            .Item2;
         WorkspacePreviewTriangle? sourceTriangle = snapshot.PreviewTriangles
             .FirstOrDefault(triangle => triangle.ObjectIndex == sourceIndex);
 

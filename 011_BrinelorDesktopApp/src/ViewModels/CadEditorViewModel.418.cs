@@ -141,7 +141,7 @@ public sealed partial class CadEditorViewModel:ObservableObject
  /// These failures mean the face cannot draw the text, so another font may be able to; other
  /// failure kinds are not handled by switching fonts.
  /// </summary>
- static bool IsCoverableFontFailure(TemplateFontException error)=>error.Kind is TemplateFontFailure.MissingGlyph or TemplateFontFailure.UnsupportedText or TemplateFontFailure.EmptyOutline;
+ static bool IsCoverableFontFailure(TemplateFontException error)=>error.Kind is TemplateFontFailure.MissingGlyph or TemplateFontFailure.TextUnsupported or TemplateFontFailure.NoVectorOutline;
 
  Task<string> AskTemplateHistoryDraftAsync(string titleKey,string name,int version,bool undo)=>DeskPlateDialog.AskAsync(CadTexts[titleKey],CadTexts.Format(undo?"Template.Host.HistoryBody.Undo":"Template.Host.HistoryBody.Redo",name,version),"continue",CadTexts["Template.Host.ContinueFix"],[(undo?"discard-undo":"discard-redo",CadTexts[undo?"Template.Host.HistoryDiscard.Undo":"Template.Host.HistoryDiscard.Redo"],"danger")],null,null,true,null);
 

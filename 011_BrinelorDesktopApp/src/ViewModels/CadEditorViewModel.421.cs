@@ -314,7 +314,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             try
             {
                 var prepared = await _session.PreparePartSetAsync(
-                    result, token, requirePartOrderPreservation: true)
+                    result, token, true)
                     .ConfigureAwait(true);
                 // The source is returned with the prepared copy so callers can check it is still
                 // the current document before using the result.

@@ -230,7 +230,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             : (Guid?)null;
         // The selected item must belong to a part set built from the toothbrush-rack template.
         return sel is { } itemId
-            && _session.FindPartSetByItem(itemId, expand: true)?.Instance.TemplateId
+            && _session.FindPartSetByItem(itemId, true)?.Instance.TemplateId
                 == "kitchen-bath.toothbrush-rack"
                 ? itemId
                 : (Guid?)null;

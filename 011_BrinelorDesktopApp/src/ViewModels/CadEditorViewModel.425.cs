@@ -108,7 +108,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 case "copy-geometry":
                 {
                     var copyId = await _session.CopyPartSetMemberAsGeometryAsync(itemId);
-                    SelectDesignItems(copyId);
+                    SelectDesignItems([copyId]);
                     SetCadDisplayStatus(DesktopDisplayMessage.Resource("Template.Card.CopiedGeometry"), false);
                     break;
                 }

@@ -139,7 +139,7 @@ private void NormalizeToothbrushRackView(CadPartSetTemplateInstance? shown)
             // A cached section is kept only while its print still begins with the output's current
             // mesh fingerprint. A removed role or a changed mesh drops it, so no stale section is
             // drawn.
-            if (output is null || !_tbrSectionCache[role].Print.StartsWith(output.MeshFingerprint, StringComparison.Ordinal))
+            if (output is null || !_tbrSectionCache[role].Item1.StartsWith(output.MeshFingerprint, StringComparison.Ordinal))
                 _tbrSectionCache.Remove(role);
         }
         SchedulePreviewRefresh(true);

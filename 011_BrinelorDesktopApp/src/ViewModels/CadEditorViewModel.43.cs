@@ -198,7 +198,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         var identity = BookmarkIdentityOf(instance);
         if (identity.Ready) { vm.SetBlock("identity", null); return; }
         var block = BmkBlock("identity");
-        BmkClear(block, withActions: false);
+        BmkClear(block, false);
         var notices = new List<DeskPlateNotice>
         {
             new DeskPlateNotice(
@@ -233,8 +233,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 new DeskPlateAction(
                     BmkT("Design.Bookmark.Identity.ConfirmAction"),
                     new AsyncRelayCommand(ConfirmBookmarkIdentityAsync),
-                    AutomationId: "Design.Bookmark.Identity.Confirm",
-                    ToneToken: "soft"),
+                    automationId: "Design.Bookmark.Identity.Confirm",
+                    tone: "soft"),
             }
             : Array.Empty<DeskPlateAction>();
         vm.SetBlock("identity", block);

@@ -58,7 +58,7 @@ else source=(model,output.Mesh,output.MeshFingerprint);
 // The cache key joins the mesh fingerprint, the cut position in round-trip invariant form, and the
 // keeps-low flag, e.g. "draft:ab12|12.5|True". Any change to one of these forces a rebuild.
 var key=source.Fingerprint+'|'+TorviNia.Geometry.Templates.ToothbrushRack.ToothbrushRackGenerator.SectionX(source.Model,_tbrPosition).ToString("R",System.Globalization.CultureInfo.InvariantCulture)+'|'+TorviNia.Geometry.Templates.ToothbrushRack.ToothbrushRackGenerator.SectionKeepsLow(source.Model);
-if(_tbrSectionCache.TryGetValue(output.Role,out var cached)&&cached.Key==key)return cached.Mesh;
+if(_tbrSectionCache.TryGetValue(output.Role,out var cached)&&cached.Item1==key)return cached.Item2;
 try{var mesh=_tbrGenerator.BuildSection(source.Model,output.Role,_tbrPosition,source.Mesh);_tbrSectionCache[output.Role]=(key,mesh);return mesh;}
 catch(Exception ex)when(ex is InvalidOperationException or System.IO.InvalidDataException){_tbrSectionCache.Remove(output.Role);return null;}
 }

@@ -254,7 +254,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                         // background computation never reads the panel.
                         var prior = TubeCapValues();
                         var change = await Task.Run(() =>
-                            TubeCapParameterResolver.StyleChange(prior, to, new TubeCapPartModel()));
+                            TubeCapParameterResolver.StyleChange(prior, to));
                         bool ok = !_tcapBusy && await AskTubeCapAsync(
                             CadTexts.Format("TubeCap.StyleChange.Title",
                                 TubeCapChoiceName("style", change.From), TubeCapChoiceName("style", to)),
@@ -281,7 +281,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                         // joined above. For example, with no first issues it shows the "Done"
                         // text; otherwise it shows the "DoneDraft" text with the joined issue
                         // heads.
-                        _tcapNote = () => change.FirstIssues.Length == 0
+                        _tcapNote = () => change.FirstIssues.Count == 0
                             ? CadTexts.Format("TubeCap.StyleChange.Done", TubeCapChoiceName("style", to))
                             : CadTexts.Format("TubeCap.StyleChange.DoneDraft", TubeCapChoiceName("style", to),
                                 firstIssues);

@@ -325,7 +325,7 @@ public sealed partial class CadEditorViewModel
         {
             reason = CadTexts.Format("Template.Host.OutputBlock.FailureFull",
                 CadTexts.Format("Template.Host.OutputBlock.FieldCause",
-                    TemplateFieldPlace(_tcapPanel, failure.Field), TemplateTrimSentence(failure.Body())));
+                    TemplateFieldPlace(_tcapPanel, failure.Field), TemplateTrimSentence(failure.Message())));
             locatable = failure.Field != null;
         }
         else

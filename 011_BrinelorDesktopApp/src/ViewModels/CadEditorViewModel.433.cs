@@ -209,7 +209,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             return text;
         var lines = new List<string>();
         var current = new StringBuilder();
-        foreach (var word in Wrap(text))
+        foreach (var word in SpacedSpans(text))
         {
             // A word that would push the line past the limit closes the line first; the first word
             // of a line is never moved on, however long.

@@ -95,7 +95,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // frame's values.
         if (!ReferenceEquals(edit, _tcapEdit)
             || _tcapAwait is not { } frame
-            || !ReferenceEquals(edit.Candidate, frame.Candidate))
+            || !ReferenceEquals(edit.Candidate, frame.Instance))
         {
             return;
         }

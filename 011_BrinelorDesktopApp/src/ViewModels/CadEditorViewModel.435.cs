@@ -119,7 +119,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         {
             // Both SyncDerived values and CanOutput are checked: matching inputs alone are not
             // enough when the current draft cannot produce output.
-            if (!TubeCapSameInput(TubeCapParameterResolver.SyncDerived(TubeCapValues()), edit.Committed) || !edit.CanOutput)
+            if (!TubeCapSameInput(TubeCapValues(), edit.Committed) || !edit.CanOutput)
             {
                 var answer = await DeskPlateDialog.AskAsync(CadTexts["TubeCap.Trial.DraftTitle"], CadTexts["TubeCap.Trial.DraftBody"],
                     "finish", CadTexts["TubeCap.Trial.DraftFinish"],
@@ -136,7 +136,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     if (!edit.CanUseCurrentResult) await RebuildTubeCapAsync();         // 回真值预览，参数未改但换过草稿时保险
                     // Rebuilding may fail or the editor may change during the await, so the draft
                     // must be re-checked against the committed values before generating from them.
-                    if (!ReferenceEquals(edit, _tcapEdit) || !edit.CanOutput || !TubeCapSameInput(TubeCapParameterResolver.SyncDerived(TubeCapValues()), edit.Committed))
+                    if (!ReferenceEquals(edit, _tcapEdit) || !edit.CanOutput || !TubeCapSameInput(TubeCapValues(), edit.Committed))
                     { vm.SetLocalizedStatus(() => CadTexts["TubeCap.Trial.DraftNotFinished"]); return; }
                 }
                 else if (answer == "revert") RevertTubeCapToCommitted();
@@ -217,7 +217,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         if (decision.Kind == "same") { vm.SetLocalizedStatus(() => CadTexts["TubeCap.TrialCard.ApplySame"]); return; }
         // Derived values are resynced after the change so the evaluated model and the version plan
         // see consistent inputs.
-        var next = TubeCapParameterResolver.SyncDerived(TubeCapParameterResolver.Apply(before, decision.Changes));
+        var next = TubeCapParameterResolver.Apply(before, decision.Changes);
         var model = await Task.Run(() => TubeCapParameterResolver.EvaluateCached(next));
         // Evaluation ran off the UI thread; if the editor was closed or switched to another part
         // meanwhile, nothing is written and no status is shown.

@@ -126,7 +126,7 @@ public sealed partial class CadEditorViewModel
             var m = det;
             var detailLines = new List<DeskPlateLine>();
             detailLines.Add(new DeskPlateLine(CadTexts["TubeCap.Detail.Lead"], m.Lead.On
-                ? CadTexts.Format("TubeCap.Detail.LeadValue", TcMm(m.Lead.Size), TcMm(m.Lead.Over),
+                ? CadTexts.Format("TubeCap.Detail.LeadValue", TcMm(m.Lead.A), TcMm(m.Lead.R),
                     m.Lip is { } lip ? TcMm3(lip.Value) : "—", TcMm(0.8))
                 : CadTexts["TubeCap.Detail.LeadOff"], "Design.TubeCap.Detail.Lead"));
             detailLines.Add(new DeskPlateLine(CadTexts["TubeCap.Detail.Edge"], m.Cap
@@ -215,7 +215,7 @@ public sealed partial class CadEditorViewModel
             {
                 new DeskPlateLine(CadTexts["TubeCap.Depth.L"],
                     CadTexts.Format("TubeCap.Depth.LValue", TcMm(depth.L),
-                        depthModel.Lead.On ? TcMm(depth.L - depthModel.Lead.Size) : TcMm(depth.L)),
+                        depthModel.Lead.On ? TcMm(depth.L - depthModel.Lead.A) : TcMm(depth.L)),
                     "Design.TubeCap.Depth.L"),
                 new DeskPlateLine(CadTexts["TubeCap.Depth.Straight"],
                     depth.Straight is { } straight

@@ -210,7 +210,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         block.Lines = shown is null ? Array.Empty<DeskPlateLine>() : TubeCapSummaryLines(shown);
         var notices = new List<DeskPlateNotice>();
         // The notice appears only when the derived inputs differ from the shown result.
-        if (shown is not null && !TubeCapSameInput(TubeCapParameterResolver.SyncDerived(values), shown))
+        if (shown is not null && !TubeCapSameInput(values, shown))
         {
             // Its severity is Danger only when the model is invalid and no evaluation is pending.
             // Otherwise it is Warning.

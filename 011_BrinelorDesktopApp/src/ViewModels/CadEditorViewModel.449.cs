@@ -17,7 +17,8 @@ public enum CadOutputPreviewState
     Stale,
     Blocking,
     CompileFailed,
-    Compiled
+    Compiled,
+    Ineligible
 }
 
 public enum CadOutputAutoDropState

@@ -32,7 +32,7 @@ public partial class CadEditorViewModel
             if (layer == "real")
             {
                 var proof = new[] { "pr", "fit", "us" }.Select(model.Evidence.GetValueOrDefault)
-                    .Where(r => r is not null).Select(r => BookmarkEvidenceText(r!, estimated: true));
+                    .Where(r => r is not null).Select(r => BookmarkEvidenceText(r!, true));
                 value = BmkF("Design.Bookmark.Status.RealValue", BookmarkLayerValue(status, layer),
                     string.Join(BmkT("Design.Bookmark.Arg.ClauseSeparator"), proof));
             }
@@ -50,7 +50,7 @@ public partial class CadEditorViewModel
         {
             new(BmkT("Design.Bookmark.Summary.Printed"),
                 BmkF("Design.Bookmark.Summary.PrintedValue",
-                    BmkT3(measured.GetValueOrDefault("env.x"), measured.GetValueOrDefault("env.y"), measured.GetValueOrDefault("env.z")),
+                    BmkT3([measured.GetValueOrDefault("env.x"), measured.GetValueOrDefault("env.y"), measured.GetValueOrDefault("env.z")]),
                     shown.Outputs.Count, shown.ResultVersion),
                 "Design.Bookmark.Summary.Printed"),
         };
@@ -109,7 +109,7 @@ public partial class CadEditorViewModel
         IReadOnlyDictionary<string, TemplateParameterValue> values)
     {
         var block = BmkBlock("preset");
-        BmkClear(block, keepMembers: false);
+        BmkClear(block, false);
         // The preset the working edit reads as, shown as a chip pressed in it.
         var current = BookmarkMatchingPreset(values);
         // A change takes a working edit without draft errors; otherwise the chips carry no command.
@@ -319,7 +319,7 @@ public partial class CadEditorViewModel
             var m = shown.Measurements;
             // The run's own overall envelope in, result revision and status alongside it.
             _bmkHeader.SummaryLine = BmkF("Design.Bookmark.Panel.Header",
-                BmkT3(m.GetValueOrDefault("env.x"), m.GetValueOrDefault("env.y"), m.GetValueOrDefault("env.z")),
+                BmkT3([m.GetValueOrDefault("env.x"), m.GetValueOrDefault("env.y"), m.GetValueOrDefault("env.z")]),
                 shown.ResultVersion, text);
         }
         // The body chip, pressed while no fragment is picked, then one chip per fragment of the style.

@@ -241,7 +241,7 @@ public sealed partial class CadEditorViewModel
             RestoreSelectedReferenceOption();
             return;
         }
-        ApplyReferenceWorkspace(effective, persist: true);
+        ApplyReferenceWorkspace(effective, true);
     }
 
     partial void OnSelectedArchivedInputChanged(CadObject? value)

@@ -127,7 +127,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             }
             _pcoResult = restored;
             _pcoImport = null;
-            _pcoImportNote = (PpNoticeKind.Info, () => PcoF("PatternCoaster.Import.Restored", name));
+            _pcoImportNote = (PpNoticeKind.Info, () => CadTexts.Format("PatternCoaster.Import.Restored", name));
             // Restoring commits the committed parameters; if the panel's current values differ
             // from them, a build is still needed for those values.
             if (!PatternCoasterSameInput(PatternCoasterValues(), restored))
@@ -180,8 +180,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
             bool valid = model.IsValid;
             key = adopt is null ? "PatternCoaster.Import.Valid" : "PatternCoaster.Import.Adopted";
             _pcoImportNote = valid
-                ? (PpNoticeKind.Info, () => PcoF(key, name))
-                : (PpNoticeKind.Warning, () => PcoF("PatternCoaster.Import.Invalid", name));
+                ? (PpNoticeKind.Info, () => CadTexts.Format(key, name))
+                : (PpNoticeKind.Warning, () => CadTexts.Format("PatternCoaster.Import.Invalid", name));
             // When the SVG import changes nothing in canonical form, only a rebuild is scheduled;
             // setting values and signalling a step change would record an edit that did nothing.
             if (PatternCoasterParameterResolver.Canonical(applied) == PatternCoasterParameterResolver.Canonical(before))
@@ -192,7 +192,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             }
             SetPatternCoasterValues(updates);
             vm.RefreshResolution();
-            _pcoNote = valid ? () => PcoF(key, name) : () => PcoF("PatternCoaster.Import.Invalid", name);
+            _pcoNote = valid ? () => CadTexts.Format(key, name) : () => CadTexts.Format("PatternCoaster.Import.Invalid", name);
             PatternCoasterStepChanged("import", before);
             return;
         }

@@ -74,7 +74,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // The summary is empty when no instance is shown; missing envelope measurements fall back
         // to the dictionary default.
         vm.SetBlockStatus("summary", shown is null ? ""
-            : BmkT3(shown.Measurements.GetValueOrDefault("env.x"), shown.Measurements.GetValueOrDefault("env.y"), shown.Measurements.GetValueOrDefault("env.z")));
+            : BmkT3([shown.Measurements.GetValueOrDefault("env.x"), shown.Measurements.GetValueOrDefault("env.y"), shown.Measurements.GetValueOrDefault("env.z")]));
     }
 
     /// <summary>Asks the user to apply the suggested gap settings. Does nothing without an editing session and panel or with draft errors; applies nothing when the values changed while asking.</summary>
@@ -157,7 +157,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         var confirmTask = DeskPlateDialog.AskPickAsync(BmkT("Design.Bookmark.Graphic.Title"), BmkT("Design.Bookmark.Graphic.PickBody"),
             rows, BmkT("Design.Bookmark.Graphic.PickFirst"), r => BmkF("Design.Bookmark.Graphic.Use", r.Title),
             [],
-            new DeskPlateLine(BmkT("Design.Bookmark.Graphic.Source"), BmkT("Design.Bookmark.Graphic.SourceValue"), "Design.Bookmark.Graphic.Source"));
+            [new DeskPlateLine(BmkT("Design.Bookmark.Graphic.Source"), BmkT("Design.Bookmark.Graphic.SourceValue"), "Design.Bookmark.Graphic.Source")]);
         _bmkConfirmTask = confirmTask;
         string? graphicKey;
         // The finally ends the confirmation even when the dialog throws or is cancelled, so the

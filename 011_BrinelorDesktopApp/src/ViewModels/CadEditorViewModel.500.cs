@@ -112,10 +112,10 @@ public sealed partial class CadEditorViewModel : ObservableObject {
                 string.Join(CadTexts["Design.CookieCutter.Arg.ReadingSeparator"], versionPlan.Members.Select(pair => CadTexts.Format(
                     "CookieCutter.VersionMember.Between",
                     CookieCutterRoleName(pair.Key),
-                    pair.Value.before is { } beforeVersion
+                    pair.Value.From is { } beforeVersion
                         ? beforeVersion.ToString()
                         : CadTexts["CookieCutter.VersionMember.Unknown"],
-                    pair.Value.after)))),
+                    pair.Value.To)))),
             "Design.CookieCutter.Identity.Confirm.Versions"));
         lines.Add(new DeskPlateLine(
             CadTexts["Design.CookieCutter.Identity.Confirm.Records"],
@@ -265,10 +265,10 @@ public sealed partial class CadEditorViewModel : ObservableObject {
                 string.Join(CadTexts["FlowerFrog.Arg.ReadingSeparator"], versionPlan.Members.Select(pair => CadTexts.Format(
                     "FlowerFrog.VersionMember.Between",
                     FlowerFrogRoleName(pair.Key, style),
-                    pair.Value.before is { } before
+                    pair.Value.From is { } before
                         ? before.ToString()
                         : CadTexts["FlowerFrog.VersionMember.Unknown"],
-                    pair.Value.after)))),
+                    pair.Value.To)))),
             "Design.FlowerFrog.Identity.Confirm.Versions"));
         lines.Add(new DeskPlateLine(
             CadTexts["FlowerFrog.Identity.Confirm.Records"],

@@ -21,7 +21,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         if (HolidayPendantMigrationInFlight(committed.InstanceId, migrationToken)) return false;
         var memberStates = new Dictionary<string, (int? Required, bool Missing)>(StringComparer.Ordinal);
         // Modal 不能把旧 6 件签名当作「变化后」——它们尚未生成。Current 为 null 表示 6 件从未齐全。
-        var newResult = draft == null ? null : _hpdAwait is { } a && HolidayPendantSameValues(a.Snapshot, draft) ? a.Result : null;
+        var newResult = draft == null ? null : _hpdAwait is { } a && HolidayPendantSameValues(a.Values, draft) ? a.Base : null;
         var style = HolidayPendantParameterResolver.Style(draft ?? committed.Parameters);
         var members = HolidayPendantTemplateDefinition.Members(style);
         bool inputChanged = draft != null && !HolidayPendantSameInput(draft, committed);
@@ -62,7 +62,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 : CadTexts["HolidayPendant.Identity.Confirm.Unchanged"],
             "Design.HolidayPendant.Identity.Confirm.Params"));
         lines.Add(new(CadTexts["HolidayPendant.Identity.Confirm.Versions"],
-            CadTexts.Format("HolidayPendant.Identity.Confirm.VersionsValue", plan.InstanceFrom, plan.InstanceTo, string.Join(CadTexts["HolidayPendant.Arg.ReadingSeparator"], plan.Members.Select(m => $"{m.Key} {m.Value.From}→{m.Value.To}"))),
+            CadTexts.Format("HolidayPendant.Identity.Confirm.VersionsValue", plan.InstanceFrom, plan.InstanceTo, string.Join(CadTexts["HolidayPendant.Arg.ReadingSeparator"], plan.Members.Select(m => $"{m.Key} {m.Value.Before}→{m.Value.After}"))),
             "Design.HolidayPendant.Identity.Confirm.Versions"));
         lines.Add(new(CadTexts["HolidayPendant.Identity.Confirm.Records"], CadTexts["HolidayPendant.Identity.Confirm.RecordsValue"], "Design.HolidayPendant.Identity.Confirm.Records"));
         // When the caller has already asked, the modal is skipped and the decision is treated as

@@ -84,7 +84,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // values; otherwise new fingerprints stay unknown and show as "after build".
             CadPartSetTemplateInstance? newResult = draft is not null
                 && awaited is { } awaiting
-                && PatternCoasterSameValues(awaiting.Values, draft)
+                && PatternCoasterSameValues(awaiting.PriorInput, draft)
                     ? awaiting.Instance : null;
             const string style = "C";
             var roles = PatternCoasterTemplateDefinition.Members(style);

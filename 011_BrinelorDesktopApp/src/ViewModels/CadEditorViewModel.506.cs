@@ -65,8 +65,8 @@ public sealed partial class CadEditorViewModel
         var pending = _pclAwait;
         // A pending rebuild result is reused for the preview only when it was built from exactly
         // these draft values. Otherwise shapes and versions show as unknown until after the build.
-        var result = draft is not null && pending is { } pendingRebuild && PlantClipSameValues(pendingRebuild.Parameters, draft)
-            ? pendingRebuild.Result : null;
+        var result = draft is not null && pending is { } pendingRebuild && PlantClipSameValues(pendingRebuild.Params, draft)
+            ? pendingRebuild.Last : null;
         var style = PlantClipParameterResolver.E(draft ?? committed.Parameters, "style");
         var members = PlantClipTemplateDefinition.Members(style);
         var paramsChanged = draft is not null && !PlantClipSameInput(draft, committed);
@@ -120,7 +120,7 @@ public sealed partial class CadEditorViewModel
         lines.Add(new DeskPlateLine(CadTexts["PlantClip.Identity.Confirm.Versions"],
             CadTexts.Format("PlantClip.Identity.Confirm.VersionsValue",
                 plan.InstanceFrom, plan.InstanceTo, string.Join(CadTexts["PlantClip.Arg.ReadingSeparator"], plan.Members.Select(m =>
-                    $"{PlantClipRoleName(m.Key, committed.Parameters)} v{m.Value.from}→v{m.Value.to}{(m.Value.rebuilt ? CadTexts["PlantClip.Identity.VersionRebuilt"] : CadTexts["PlantClip.Identity.VersionHeld"])}"))),
+                    $"{PlantClipRoleName(m.Key, committed.Parameters)} v{m.Value.BodyFrom}→v{m.Value.BodyTo}{(m.Value.ClipBodyDiffers ? CadTexts["PlantClip.Identity.VersionRebuilt"] : CadTexts["PlantClip.Identity.VersionHeld"])}"))),
             "Design.PlantClip.Identity.Confirm.Versions"));
         lines.Add(new DeskPlateLine(CadTexts["PlantClip.Identity.Confirm.Records"],
             CadTexts["PlantClip.Identity.Confirm.RecordsValue"],

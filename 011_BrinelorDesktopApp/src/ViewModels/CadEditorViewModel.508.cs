@@ -33,7 +33,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 if (template.Outputs.Any(x => set.Contains(x.ItemId))) set.UnionWith(template.Outputs.Select(x => x.ItemId));
             // Only connections with both ends inside the widened set are counted; with no assembly
             // the count is zero.
-            var copyCount = document.Assembly?.Connections.Count(x => set.Contains(x.FromItemId) && set.Contains(x.ToItemId)) ?? 0;
+            var copyCount = document.Assembly?.Connections.Count(x => set.Contains(x.ParentId) && set.Contains(x.ChildId)) ?? 0;
             // The copy itself is given the original selection, not the widened set, which is used
             // only for the connection count.
             var copies = await _session.CopyItemsAsync(_selectedDesignItemIds); SelectDesignItems(copies); RefreshObjectTree(); SchedulePreviewRefresh();

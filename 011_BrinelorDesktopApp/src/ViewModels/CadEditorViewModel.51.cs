@@ -143,7 +143,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         var b = BmkBlock("proc-readout");
         // progress: true also resets the slider slot. The drawable branch then sets it again and
         // the other branch sets it to null.
-        BmkClear(b, progress: true);
+        BmkClear(b, true);
         var notices = new List<DeskPlateNotice>
         {
             new(PpNoticeKind.Info, BmkT("Design.Bookmark.Proc.Rule"), "Design.Bookmark.Proc.Rule"),

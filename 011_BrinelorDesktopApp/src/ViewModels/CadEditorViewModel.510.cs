@@ -50,7 +50,7 @@ namespace Brinelor.Desktop.App.ViewModels
                 // set the same parameter, the value from the earliest step in the list is the one
                 // that stays in the dictionary.
                 for (var i = _penQueuedSteps.Count - 1; i >= 0; i--)
-                    values[_penQueuedSteps[i].ParameterName] = _penQueuedSteps[i].Value;
+                    values[_penQueuedSteps[i].Field] = _penQueuedSteps[i].Value;
 
                 // When no rebuild is needed, a draft typed while this step was waiting is still
                 // applied, and the building flag is cleared because no build will clear it.

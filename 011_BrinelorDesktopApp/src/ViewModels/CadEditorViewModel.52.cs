@@ -291,7 +291,7 @@ namespace Brinelor.Desktop.App.ViewModels
                     // The ticket is taken for the new fingerprint so that TryAccept can match it
                     // against this build.
                     var (ticket, _) = edit.BeginBuild(next.InputFingerprint);
-                    edit.TryAccept(ticket, next, acknowledgeReuse: true,
+                    edit.TryAccept(ticket, next, checksPassed: true,
                         capabilities: new TemplateResultCapabilities(true, true));
                     _session.CommitPartSet(next, candidate, Guid.NewGuid(), () => true);
                     edit.ConfirmCommitted(next);

@@ -76,7 +76,7 @@ public sealed partial class CadEditorViewModel
         _bgcBlocked = null;
         try
         {
-            var model = await System.Threading.Tasks.Task.Run(() => _bgcGenerator!.ModelValues(values), token);
+            var model = await System.Threading.Tasks.Task.Run(() => BagClipParameterResolver.EvaluateCached(values, token), token);
             // The resolution display follows the latest model only while this panel is still
             // current.
             if (ReferenceEquals(vm, _bgcPanel))
@@ -136,7 +136,7 @@ public sealed partial class CadEditorViewModel
                 StringComparer.Ordinal);
             var requestedNotes = roles.ToDictionary(
                 static role => role,
-                _ => BagClipGenerator.MemberOperationToken(),
+                role => BagClipTemplateDefinition.RoleName(role),
                 StringComparer.Ordinal);
             // Re-applying an applied set bumps the version by one, unless the committed result has
             // no input fingerprint; a first build always starts at 1. For example, version 3 with
@@ -156,7 +156,7 @@ public sealed partial class CadEditorViewModel
             token.ThrowIfCancellationRequested();
             var generator = _bgcGenerator;
             var built = await System.Threading.Tasks.Task.Run(
-                () => generator!.Build(request), token);
+                () => generator!.Generate(request, token), token);
             var preview = await PrepareBagClipCandidateAsync(built, token);
             var document = preview.Item1;
             var displayDocument = preview.Item2;
@@ -175,7 +175,7 @@ public sealed partial class CadEditorViewModel
             }
             // A newer value change may already own _bgcEdit; the result is then dropped.
             if (ReferenceEquals(edit, _bgcEdit) && edit.TryAccept(
-                    ticket, built, editorFrameAllowed: true,
+                    ticket, built, true,
                     new TemplateResultCapabilities(true, true)))
             {
                 _bgcDiagnostic = null;

@@ -368,7 +368,7 @@ private async Task RebuildBearingHousingAsync(
                     EditorString.D("Text.WithParenthesized", details), keptVersion));
             // The switch note is appended only when it was stamped for exactly these input values.
             if (_brhSwitchDraftNote is { } switchNote
-                && switchNote.Stamp == CadTemplateInstance.Hash(in values))
+                && switchNote.Input == CadTemplateInstance.Hash(in values))
                 vm.AppendLocalizedStatus(switchNote.Note);
         }
         finally

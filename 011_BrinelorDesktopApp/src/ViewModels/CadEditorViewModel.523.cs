@@ -272,7 +272,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // The seeded draft note applies only while the failing values hash the same as the
             // values it was made for.
             if (_bshSwitchDraftNote is { } seededParam && seededParam.Hash == CadTemplateInstance.Hash(values))
-                vm.AppendLocalizedStatus(seededParam.Text);
+                vm.AppendLocalizedStatus(seededParam.Note);
         }
         finally
         {

@@ -293,8 +293,8 @@ public sealed partial class CadEditorViewModel
                 vm.SetLocalizedStatus(() => CookieCutterNote(ex, keptVersion, wholeReason));
                 // The draft note is added only when it was written for exactly this input.
                 if (_ccsSwitchDraftNote is { } swDraft
-                    && swDraft.Hash == CadTemplateInstance.Hash(normalized))
-                    vm.AppendLocalizedStatus(swDraft.Text);
+                    && swDraft.Item1 == CadTemplateInstance.Hash(normalized))
+                    vm.AppendLocalizedStatus(swDraft.Item2);
             }
         }
         finally

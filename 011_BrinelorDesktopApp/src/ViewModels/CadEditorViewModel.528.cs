@@ -102,7 +102,7 @@ public sealed partial class CadEditorViewModel
             }
 
             var roles = DeviceStandParameterResolver.Members(snapshot);
-            var itemIds = roles.ToDictionary(static role => role, PartSetMemberIds.Values, StringComparer.Ordinal);
+            var itemIds = roles.ToDictionary(static role => role, _ => Guid.NewGuid(), StringComparer.Ordinal);
             var correctionIds = roles.ToDictionary(static role => role, static role => "part." + role + ".model_index",
                 StringComparer.Ordinal);
             // The first build is always version 1. Once applied, the version advances only when
@@ -117,12 +117,12 @@ public sealed partial class CadEditorViewModel
             var generator = _standGenerator;
             // The generator is copied to a local so the background run uses the one present when
             // the build started.
-            var build = await Task.Run(() => generator(request), token);
+            var build = await Task.Run(() => generator.Generate(request, token), token);
             var processed = await PrepareDeviceStandCandidateAsync(build, token);
             if (!edit.IsApplied)
             {
                 // First build: place once so rebuilds stay on the established origin.
-                var placed = PlaceNewPartSet(build, processed.Session);
+                var placed = PlaceNewPartSet(build, processed.Candidate);
                 // PlaceNewPartSet may return a different instance. The prepared candidate was
                 // built from the unplaced result, so it is prepared again, and the new origin is
                 // stored for later rebuilds.
@@ -137,7 +137,7 @@ public sealed partial class CadEditorViewModel
             // Compared after the await because the session document can be replaced while the
             // build runs. The identity check on the edit keeps a discarded edit from reporting
             // this as a project change.
-            if (!ReferenceEquals(processed.Document, _session.Document) && ReferenceEquals(edit, _standEdit))
+            if (!ReferenceEquals(processed.Source, _session.Document) && ReferenceEquals(edit, _standEdit))
             {
                 // An undo rehomed the document under the build: the run was against a layout that no longer exists.
                 throw new TemplateHostFailureException(null, "Template.Host.ProjectChangedDuringBuild");
@@ -152,7 +152,7 @@ public sealed partial class CadEditorViewModel
             }
 
             _standResult = build;
-            _standCandidate = processed.Session;
+            _standCandidate = processed.Candidate;
             _standTicket = ticket;
             _standFailure = null;
             _standItemIds = itemIds;
@@ -166,11 +166,11 @@ public sealed partial class CadEditorViewModel
 
             if (vm.IsApplied)
             {
-                CommitDeviceStand(build, processed.Session, ticket, previous);
+                CommitDeviceStand(build, processed.Candidate, ticket, previous);
             }
             else
             {
-                _session.ShowPartSetPreview(build, processed.Session);
+                _session.ShowPartSetPreview(build, processed.Candidate);
                 FrameNewTemplatePreview(edit.InstanceId);
             }
 
@@ -181,7 +181,7 @@ public sealed partial class CadEditorViewModel
             var displayVersion = build.ResultVersion;
             var displayWasApplied = vm.IsApplied;
             vm.SetLocalizedStatus(() => string.Format(
-                CultureInfo.CurrentCulture, UiTexts[DeviceStandGenerationStatus.KeyFor(displayVersion)]));
+                CultureInfo.CurrentCulture, UiTexts[displayVersion == 1 ? "Template.Host.Created" : "Template.Host.Updated"]));
             if (displayWasApplied)
             {
                 if (_standMembersNote is { } membersHost)
@@ -269,10 +269,10 @@ public sealed partial class CadEditorViewModel
             vm.SetLocalizedStatus(() => string.Format(CultureInfo.CurrentCulture,
                 UiTexts[
                     wholeReason
-                        ? keptVersion == CadTemplateInstance.DraftResultVersion
+                        ? keptVersion is null
                             ? "Template.Host.MeshFailed.NoneApplied"
                             : "Template.Host.MeshFailed"
-                        : keptVersion == CadTemplateInstance.DraftResultVersion
+                        : keptVersion is null
                             ? "Template.Host.MeshFailed.PartNoneApplied.DeviceStand"
                             : "Template.Host.MeshFailed.PartKept.DeviceStand"], DeviceStandMemberNoun()));
         }

@@ -301,7 +301,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 panel.SetLocalizedStatus(() => !editor.IsApplied ? CadTexts[HandStampTemplateDefinition.GenFailedNotApplied]
                     : keptVersion is null ? CadTexts[HandStampTemplateDefinition.GenFailedApplied]
                     : wholeReason ? CadTexts.Format(HandStampTemplateDefinition.GenFailedWhole, keptVersion)
-                    : CadTexts.Format(HandStampTemplateDefinition.GenFailedField, keptVersion, FieldLabel(field!)));
+                    : CadTexts.Format(HandStampTemplateDefinition.GenFailedField, keptVersion, HandStampFieldLabel(field!)));
                 // The switch-away note belongs to this input; when its generation fails the
                 // edits are still in the draft, so the note is repeated.
                 if (_hstSwitchDraftNote is { } draftNote && draftNote.Hash == CadTemplateInstance.Hash(values))

@@ -83,11 +83,11 @@ public sealed partial class CadEditorViewModel : ObservableObject
         vm.SetStatusResource("Template.Host.Building.HolidayPendant");
         UpdateHolidayPendantEligibility();
         _hpdBlocked = null;
-        string? device = HolidayPendantCurrentDevice();
+        HolidayPendantDevice? device = HolidayPendantCurrentDevice();
         try
         {
             var inputs = await HolidayPendantInputsAsync(values, token);
-            var model = await Task.Run(() => _hpdGenerator.Build(values, inputs), token);
+            var model = await Task.Run(() => HolidayPendantEvaluator.EvaluateCached(inputs, device, token), token);
             // The model is kept even when invalid, so the panel can show how its values resolved.
             if (ReferenceEquals(vm, _hpdPanel)) { _hpdLastModel = model; vm.RefreshResolution(); }
             if (!model.IsValid)
@@ -100,9 +100,9 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     // An invalid but drawable model still gets meshes, so its diagnostic view can
                     // show the failing geometry.
                     var meshes = await Task.Run(() =>
-                        _hpdGenerator.TryBuildMeshes(model.Members, out var built) ? built : null, token);
+                        HolidayPendantGenerator.BuildDiagnostic(model, token), token);
                     var roundPoses = meshes?.ToDictionary(
-                        p => p.Key, p => _hpdGenerator.LocalPose(p.Value), StringComparer.Ordinal);
+                        p => p.Key, p => HolidayPendantGenerator.TemplateFrame(model), StringComparer.Ordinal);
                     // Only the newest build of the current edit may replace the diagnostic view.
                     if (ReferenceEquals(edit, _hpdEdit) && edit.Revision == ticket.Revision)
                     {
@@ -130,8 +130,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
             }
             // Stable IDs: existing members keep theirs; new ones mint per role.
             var roles = model.Members;
-            var itemIds = roles.ToDictionary(r => r, r => edit.ItemIdFor(r), StringComparer.Ordinal);
-            var names = roles.ToDictionary(r => r, r => HolidayPendantGenerator.RoleName(r), StringComparer.Ordinal);
+            var itemIds = roles.ToDictionary(r => r, r => _hpdItemIds.TryGetValue(r, out var id) ? id : Guid.NewGuid(), StringComparer.Ordinal);
+            var names = roles.ToDictionary(r => r, r => HolidayPendantTemplateDefinition.RoleName(r, model.Style), StringComparer.Ordinal);
             // A first apply gets version 1. Otherwise the version goes up by one only when the
             // committed stamp has an input fingerprint. For example, 3 with a fingerprint becomes
             // 4, and 3 without one stays 3.
@@ -160,10 +160,10 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // Stops before the costly generate step if a newer edit has already cancelled this
             // build.
             token.ThrowIfCancellationRequested();
-            var result = await Task.Run(() => _hpdGenerator.Generate(request), token);
+            var result = await Task.Run(() => HolidayPendantGenerator.Generate(request, token), token);
             var candidates = await PrepareHolidayPendantCandidateAsync(result, token);
-            var candidate = candidates.Document;
-            var editorMaterialized = candidates.EditorDocument;
+            var candidate = candidates.Source;
+            var editorMaterialized = candidates.Candidate;
             // A new part set may be moved when placed. The candidates are then prepared again from
             // the moved result, and its origin is kept for later builds.
             if (!edit.IsApplied && PlaceNewPartSet(result, editorMaterialized) is var placed

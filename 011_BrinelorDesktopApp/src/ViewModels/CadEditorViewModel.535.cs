@@ -181,7 +181,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             var displayWasApplied = vm.IsApplied;
             // The version is copied into a local so a later result cannot change the text when the
             // status is re-localized.
-            vm.SetLocalizedStatus(() => Format("Template.Host.Updated.LightHook", displayVersion));
+            vm.SetLocalizedStatus(() => CadTexts.Format("Template.Host.Updated.LightHook", displayVersion));
             if (displayWasApplied && _lhkBodyNote is { } bodyNote)
                 vm.AppendLocalizedStatus(bodyNote);
             if (_lhkNote is { } note)

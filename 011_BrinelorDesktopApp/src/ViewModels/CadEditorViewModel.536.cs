@@ -316,8 +316,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // The note for a switched draft is added only when its signature matches this build's
             // input hash, so a note about different input is never shown.
             if (_nkrSwitchDraftNote is { } switchNote
-                && switchNote.Signature == TorviNia.Core.Templates.CadTemplateInstance.Hash(candidate))
-                vm.AppendLocalizedStatus(switchNote.Text);
+                && switchNote.Hash == TorviNia.Core.Templates.CadTemplateInstance.Hash(candidate))
+                vm.AppendLocalizedStatus(switchNote.Note);
         }
         finally
         {

@@ -34,7 +34,7 @@ public sealed partial class CadEditorViewModel
     /// has draft errors or a confirmation is running.
     /// </summary>
     private async Task RebuildPictureFrameAsync(
-        IReadOnlyDictionary<string, TemplateParameterValue>? input = null, HostMigration? migration = null)
+        IReadOnlyDictionary<string, TemplateParameterValue>? input = null, string? migration = null)
     {
         var vm = _pfrPanel;
         var edit = _pfrEdit;
@@ -78,8 +78,8 @@ public sealed partial class CadEditorViewModel
         try
         {
             // Generate the model off the UI thread.
-            var model = await Task.Run(() => PictureFrameGenerator.Generate(
-                new PictureFrameGenerationRequest(edit.InstanceId, values, migration: migration)), token);
+            var model = await Task.Run(() => PictureFrameEvaluator.EvaluateCached(
+                values, startingDevice, token: token), token);
             if (vm == _pfrPanel) { _pfrLastModel = model; vm.RefreshResolution(); }
             if (!model.IsValid)
             {
@@ -87,7 +87,7 @@ public sealed partial class CadEditorViewModel
                 if (model.Drawable && model.Status != null)
                 {
                     var limitedMeshes = await Task.Run(
-                        () => PictureFrameGenerator.LimitedMeshes(model, token), token);
+                        () => PictureFrameGenerator.BuildDiagnostic(model, token), token);
                     var limitedPoses = limitedMeshes?.ToDictionary(
                         p => p.Key, p => model.Poses[p.Key], StringComparer.Ordinal);
                     // The limited meshes are computed asynchronously; they are shown only if no
@@ -128,12 +128,12 @@ public sealed partial class CadEditorViewModel
             var request = new PictureFrameGenerationRequest(edit.InstanceId, values,
                 itemIds, sources, _pfrOrigin, _pfrName, version) { Previous = previous, Model = model,
                 MigrationHow = previous == null ? null : migration,
-                MigrationAt = migration == null ? null : DateTimeOffset.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture) };
-            request.Device = startingDevice;
+                MigrationAt = migration == null ? null : DateTimeOffset.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture),
+                Device = startingDevice };
             // Last cancellation check before the expensive build, so a superseded request does not
             // start it.
             token.ThrowIfCancellationRequested();
-            var result = await Task.Run(() => PictureFrameGenerator.Build(request), token);
+            var result = await Task.Run(() => PictureFrameGenerator.Generate(request, token), token);
             var (document, candidate) = await PreparePictureFrameCandidateAsync(result, token);
             // A new, unapplied part set may be moved by placement; the candidate must then be
             // prepared again because the first one was built at the old origin.

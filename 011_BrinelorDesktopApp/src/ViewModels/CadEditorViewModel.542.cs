@@ -22,7 +22,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     /// Regenerates the plant clip from the form, or from given values, then previews or commits it.
     /// A non-null migration skips the unchanged-input shortcut and is recorded on the request.
     /// </summary>
-    private async Task RebuildPlantClipAsync(IReadOnlyDictionary<string, TemplateParameterValue>? input = null, PlantClipEdit? migration = null)
+    private async Task RebuildPlantClipAsync(IReadOnlyDictionary<string, TemplateParameterValue>? input = null, string? migration = null)
     {
         var vm = _pclPanel;
         var edit = _pclEdit;
@@ -61,10 +61,10 @@ public sealed partial class CadEditorViewModel : ObservableObject
         var (ticket, token) = edit.BeginBuild(CadTemplateInstance.Hash(values));
         vm.IsBuilding = true; vm.SetStatusResource("Template.Host.Building.PlantClip");
         UpdatePlantClipEligibility(); _pclBlocked = null;
-        CadDevicePlacement? device = PlantClipCurrentDevice();
+        var device = PlantClipCurrentDevice();
         try
         {
-            var model = await Task.Run(() => PlantClipGenerator.Generate(values, token), token);
+            var model = await Task.Run(() => PlantClipEvaluator.EvaluateCached(values, device, token: token), token);
             if (ReferenceEquals(vm, _pclPanel)) { _pclLastModel = model; vm.RefreshResolution(); }
             if (!model.IsValid)
             {
@@ -73,10 +73,9 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     // An invalid but drawable model still gets meshes, so the failure can be shown
                     // in the viewport. The vertices and facets are copied off the UI thread.
                     var meshes = await Task.Run(
-                        () => (IReadOnlyDictionary<string, CadMeshData>?)model.Parts.ToDictionary(p => p.Role,
-                            p => new CadMeshData(new CadMesh(StructuredCopy(p.Vertices), StructuredCopy(p.Facets)))),
+                        () => PlantClipGenerator.BuildDiagnostic(model, token),
                         token);
-                    var diag = meshes?.ToDictionary(s => s.Key, s => PlantClipGenerator.PrintFrameOf(model.Parts[s.Key]), StringComparer.Ordinal);
+                    var diag = meshes?.ToDictionary(s => s.Key, s => PlantClipGenerator.TemplateFrame(model, s.Key), StringComparer.Ordinal);
                     // The diagnostic is only stored if no newer build has started since this one.
                     if (edit == _pclEdit && edit.Revision == ticket.Revision)
                     {
@@ -100,8 +99,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
             }
             var roles = model.Members;
             var itemIds = roles.ToDictionary(
-                r => r, r => StableItemId(CadTemplateInstance.Key, edit.InstanceId.ToString("D"), r), StringComparer.Ordinal);
-            var members = roles.ToDictionary(r => r, r => PlantClipGenerator.MemberOf(r),
+                r => r, r => _pclItemIds.TryGetValue(r, out var id) ? id : Guid.NewGuid(), StringComparer.Ordinal);
+            var members = roles.ToDictionary(r => r, r => PlantClipTemplateDefinition.RoleName(r, model.Style),
                 StringComparer.Ordinal);
             // The version stays when the committed instance has no input fingerprint. Otherwise an
             // applied edit bumps it by one, and a first build starts at 1.
@@ -119,7 +118,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     .ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", System.Globalization.CultureInfo.InvariantCulture) };
             // Cancellation is checked before the costlier instantiate step, not after it.
             token.ThrowIfCancellationRequested();
-            var result = await Task.Run(() => PlantClipGenerator.Instantiate(request), token);
+            var result = await Task.Run(() => PlantClipGenerator.Generate(request, token), token);
             var (candidate, candidateTemplate) = await PreparePlantClipCandidateAsync(result, token);
             // Placement of a new part set can move its origin. The candidate is then prepared
             // again so the candidate and the result agree.
@@ -134,10 +133,10 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 throw new TemplateHostFailureException(null, "Template.Host.ProjectChangedDuringBuild");
             // TryAccept fails for a superseded ticket. The result is then dropped silently,
             // because the newer build owns the status.
-            if (!ReferenceEquals(edit, _pclEdit) || !edit.TryAccept(ticket, result, apply: true,
+            if (!ReferenceEquals(edit, _pclEdit) || !edit.TryAccept(ticket, result, true,
                     new TemplateResultCapabilities(
-                        parameters: true,
-                        movement: true)))
+                        true,
+                        true)))
                 return;
             _pclSwitchDraftNote = null;
             _pclFailure = null;
@@ -148,7 +147,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 _pclAwait = (result, candidateTemplate, ticket, values);
                 NormalizePlantClipView(edit.Committed);
                 vm.SetLocalizedStatus(() => string.Format(CadTexts["Status.PlantClip.Updated"],
-                    edit.ResultVersion, CadTemplateInstance.Hash(values)[..8]));
+                    result.ResultVersion, CadTemplateInstance.Hash(values)[..8]));
                 if (_pclNote is { } normalized) { vm.AppendLocalizedStatus(normalized); _pclNote = null; }
                 vm.ClearGenerationIssues();
                 return;
@@ -181,8 +180,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // Version and applied state are captured as locals, so the status lambda reads them as
             // they stand now, even after later builds.
             vm.SetLocalizedStatus(() => displayWasApplied
-                ? string.Format(_localization.GetString(result.Origin is not null
-                    ? "Status.PlantClip.Replaced" : "Status.PlantClip.Accepted"), displayVersion)
+                ? string.Format(CadTexts[result.Origin is not null
+                    ? "Status.PlantClip.Replaced" : "Status.PlantClip.Accepted"], displayVersion)
                 : string.Format(CadTexts["Status.PlantClip.Updated"], displayVersion,
                     CadTemplateInstance.Hash(values)[..8]));
             if (displayWasApplied && _pclMembersNote is { } membersAdvisory)
@@ -227,9 +226,9 @@ public sealed partial class CadEditorViewModel : ObservableObject
             bool wholeReason = exception is PartSetBlockedException || field is null;
             vm.SetLocalizedStatus(() => wholeReason
                 ? string.Format(CadTexts["Status.PlantClip.KeptWhole"],
-                    keptVersion ?? 0, message() ?? _localization.GetString(CadFailureMessages.KeyRefitDefault))
+                    keptVersion ?? 0, message() ?? CadTexts[CadFailureMessages.KeyRefitDefault])
                 : string.Format(CadTexts["Status.PlantClip.KeptLast"],
-                    message() ?? _localization.GetString(CadFailureMessages.KeyRefitDefault)));
+                    message() ?? CadTexts[CadFailureMessages.KeyRefitDefault]));
             // The switch-draft note is only shown if it was made for these exact values.
             if (_pclSwitchDraftNote is { } draft && draft.Hash == CadTemplateInstance.Hash(values))
                 vm.AppendLocalizedStatus(draft.Text);

@@ -40,7 +40,7 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private async Task RebuildPlanterAsync(IReadOnlyDictionary<string, TemplateParameterValue>? input = null, CadPartSetTemplateInstance? migration = null)
+    private async Task RebuildPlanterAsync(IReadOnlyDictionary<string, TemplateParameterValue>? input = null, string? migration = null)
     {
         TemplateSettingsViewModel? vm;
         // Returns without building when there is no panel or edit session, the draft still has
@@ -88,7 +88,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         {
             // Generation runs off the UI thread; cancelling the token ends here as an
             // OperationCanceledException that is swallowed below.
-            var model = await Task.Run(() => PlanterGenerator.Generate(values), ct);
+            var model = await Task.Run(() => PlanterEvaluator.EvaluateCached(values, device, ct), ct);
             if (ReferenceEquals(vm, _plnPanel))
             {
                 // Stored only if the same panel is still shown, so the dimensions of a replaced
@@ -102,8 +102,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 // diagnostic preview before the failure is thrown.
                 if (model.Drawable && model.Status is not null)
                 {
-                    var meshes = await Task.Run(() => PlanterPreview.Build(model), ct);
-                    var frames = meshes?.ToDictionary(p => p.Key, p => PlanterPreviewFrame(p.Value, device), StringComparer.Ordinal);
+                    var meshes = await Task.Run(() => PlanterGenerator.BuildDiagnostic(model, ct), ct);
+                    var frames = meshes?.ToDictionary(p => p.Key, p => PlanterGenerator.TemplateFrame(model, p.Key), StringComparer.Ordinal);
                     if (ReferenceEquals(edit, _plnEdit) && edit.Revision == gen.Revision)
                     {
                         // If either the meshes or the frames are null, the diagnostic is cleared
@@ -133,7 +133,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             var roles = model.Members!;
             // Every member role gets a fresh Guid on each build.
             var ids = roles.ToDictionary(r => r, r => Guid.NewGuid(), StringComparer.Ordinal);
-            var locks = roles.ToDictionary(r => r, r => PlanterRole.Lock(r) ? "none" : "locked", StringComparer.Ordinal);
+            var locks = roles.ToDictionary(r => r, r => PlanterTemplateDefinition.RoleName(r, model.Style), StringComparer.Ordinal);
             // An applied edit goes one past the current result version when the committed instance
             // has a fingerprint and reuses it otherwise; a first build is version 1.
             var revision = edit.IsApplied ? _plnResultVersion + (edit.Committed?.InputFingerprint is null ? 0 : 1) : 1;
@@ -152,7 +152,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // The last cancellation check before creating the result; after this the build is only
             // dropped through the ticket check.
             ct.ThrowIfCancellationRequested();
-            var result = await Task.Run(() => PlanterGenerator.Create(request), ct);
+            var result = await Task.Run(() => PlanterGenerator.Generate(request, ct), ct);
             var (baseDocument, merged) = await PreparePlanterCandidateAsync(result, ct);
             if (!edit.IsApplied)
             {
@@ -173,7 +173,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
 
             // TryAccept rejects a stale ticket; a superseded build returns quietly without
             // touching the result state.
-            if (!ReferenceEquals(edit, _plnEdit) || !edit.TryAccept(gen, result, wasApplied: true, new TemplateResultCapabilities(true, true)))
+            if (!ReferenceEquals(edit, _plnEdit) || !edit.TryAccept(gen, result, true, new TemplateResultCapabilities(true, true)))
                 return;
             _plnSwitchDraftNote = null;
             _plnFailure = null;

@@ -211,7 +211,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             token.ThrowIfCancellationRequested();
 
             var result = await Task.Run(() =>
-                StencilTemplateDefinition.Generate(request), token);
+                StencilGenerator.Generate(request, token), token);
             var (candidate, diagnosticDocument) =
                 await PrepareStencilCandidateAsync(result, token);
 

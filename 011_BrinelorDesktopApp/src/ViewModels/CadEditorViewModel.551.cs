@@ -244,7 +244,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     vm.SetLocalizedStatus(() => string.Join(" ",
                         wholeReason ? CadTexts["Template.Host.Failed.ToothbrushRack"]
                             : CadTexts.Format("Template.Host.FieldFailed.ToothbrushRack",
-                                FieldLabel(field!)),
+                                ToothbrushRackFieldLabel(field!)),
                         keptVersion is null
                             ? CadTexts["Template.Host.FromDefaults.ToothbrushRack"]
                             : CadTexts.Format("Template.Host.KeptVersion", keptVersion)));

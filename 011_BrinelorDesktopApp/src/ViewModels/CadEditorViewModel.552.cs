@@ -63,8 +63,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             }
             // A scheduled delayed build is cancelled because this call builds now.
             _tcapDelay?.Cancel();
-            var values = TubeCapParameterResolver.SyncDerived(
-                input ?? TubeCapValues());
+            var values = input ?? TubeCapValues();
             // Identical input on an applied part reloads the committed result instead of
             // rebuilding; a migration request always rebuilds even when the input matches.
             if (migration is null && edit.IsApplied
@@ -169,7 +168,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 // and the candidate is prepared again for the moved result.
                 if (!edit.IsApplied)
                 {
-                    var placed = PlaceNewPartSet(result, candidate.Preview);
+                    var placed = PlaceNewPartSet(result, candidate.Candidate);
                     if (!ReferenceEquals(placed, result))
                     {
                         result = placed;
@@ -187,7 +186,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 }
                 if (ReferenceEquals(edit, _tcapEdit)
                     && edit.TryAccept(ticket, result,
-                        applied: true, new TemplateResultCapabilities(true, true)))
+                        true, new TemplateResultCapabilities(true, true)))
                 {
                     _tcapFailure = null;
                     if (migrating)
@@ -196,7 +195,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                         // bed; the decision is offered, never forced
                         var body = result.Output("body");
                         _tcapDiagnostic = (model, body.Mesh, body.PrintFrame);
-                        _tcapAwait = (result, candidate.Preview, ticket,
+                        _tcapAwait = (result, candidate.Candidate, ticket,
                             values);
                         NormalizeTubeCapView(edit.Committed);
                         vm.SetLocalizedStatus(() => TubeCapMigrationOfferStatus(values));
@@ -211,16 +210,16 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     _tcapDiagnostic = null;
                     _tcapAwait = null;
                     _tcapResult = result;
-                    _tcapCandidate = candidate.Preview;
+                    _tcapCandidate = candidate.Candidate;
                     _tcapTicket = ticket;
                     // An applied part is committed right away; otherwise only a preview is shown
                     // and framed.
                     if (vm.IsApplied)
-                        CommitTubeCap(result, candidate.Preview, ticket,
+                        CommitTubeCap(result, candidate.Candidate, ticket,
                             previous);
                     else
                     {
-                        _session.ShowPartSetPreview(result, candidate.Preview);
+                        _session.ShowPartSetPreview(result, candidate.Candidate);
                         FrameNewTemplatePreview(edit.InstanceId);
                     }
                     NormalizeTubeCapView(result);

@@ -102,9 +102,9 @@ public sealed partial class CadEditorViewModel : ObservableObject
             {
                 var dropped = string.Join(BmkT("Design.Bookmark.Arg.ClauseSeparator"),
                     BookmarkParameterResolver.SvgDescribe(r.Read)
-                        .dropped.Select(d =>
+                        .Lost.Select(d =>
                             BmkF("Design.Bookmark.Import.Adopt.Item",
-                                d.name, BookmarkArgumentText(d.text))));
+                                d.Element, BookmarkArgumentText(d.Why))));
                 var fatal = string.Join(BmkT("Design.Bookmark.Arg.ClauseSeparator"),
                     r.Read.Fatal.Select(f =>
                         BookmarkArgumentText(f.Message)));

@@ -91,7 +91,7 @@ private string? BookmarkDimensionBanner()=>BookmarkDimensionBannerOf();
 private ViewportDimensionSet BuildBookmarkDimensionSet(CadDocument document,Guid target,string group,bool assembly)
 =>BuildBookmarkDimensions(document,target,group,assembly,_bmkViewMode,_bmkProgress,BookmarkCurrentDevice(),BookmarkDraftModel,WarmBookmark,BookmarkShownValues);
 private ViewportDimensionSet BuildBookmarkReferenceSet(CadDocument document,Guid target,bool assembly)
-=>BuildBookmarkDimensions(document,target,"tool",assembly,_bmkViewMode,_bmkProgress,BookmarkCurrentDevice(),BookmarkDraftModel,WarmBookmark,BookmarkShownValues,showReferenceDimensions:false);
+=>BuildBookmarkDimensions(document,target,"tool",assembly,_bmkViewMode,_bmkProgress,BookmarkCurrentDevice(),BookmarkDraftModel,WarmBookmark,BookmarkShownValues,measures:false);
 public bool BrepKernelAvailable=>_brepRuntimeVerified&&_brepEvaluator.IsAvailable;
 /// <summary>
 /// Apply requires the stored fingerprint to still match the loaded one. A new box (null object id)

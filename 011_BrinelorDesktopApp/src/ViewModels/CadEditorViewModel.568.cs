@@ -155,8 +155,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
         if (existing is not null
             && _lidContexts.TryGetValue((existing.InstanceId, existing.ResultVersion), out var context))
         {
-            _lidRegion = context.Region;
-            _lidTarget = context.Target;
+            _lidRegion = context.Item1;
+            _lidTarget = context.Item2;
         }
         KeepLiddedBoxContext(settings);
         // Copy of the starting values, taken after the context is kept, used to tell later what

@@ -59,7 +59,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             p => p.Key, p => p.Value, StringComparer.Ordinal) ??
             initial ?? LightHookTemplateDefinition.CreatePreset("F17-A");
 
-        _lhkBlocked = _lhkNote = null;
+        _lhkBlocked = null; _lhkNote = null;
         _lhkFailure = null;
         _lhkBodyNote = null;
         _lhkFixes = null; _lhkLastModel = null; _lhkDiagnostic = null;

@@ -122,7 +122,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // An existing result is adopted without being rebuilt: a build ticket is opened for
             // its stored fingerprint, the result is accepted under it and marked as committed, so
             // the edit starts out clean.
-            var restored = _plnEdit.BeginBuild(existing.InputFingerprint).ticket;
+            var restored = _plnEdit.BeginBuild(existing.InputFingerprint).Ticket;
             _ = _plnEdit.TryAccept(restored, existing, true, new TemplateResultCapabilities(CanRestore: true, CanRegenerate: true));
             _plnEdit.ConfirmCommitted(existing);
             panel.SetStatusResource("Template.Host.Restored", existing.SuiteName, existing.ResultVersion);
@@ -205,7 +205,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         {
             // This mirrors the planter restore: the stored result is accepted and confirmed
             // without running a rebuild.
-            var restoredTicket = _shwEdit.BeginBuild(existing.InputFingerprint).ticket;
+            var restoredTicket = _shwEdit.BeginBuild(existing.InputFingerprint).Ticket;
             _ = _shwEdit.TryAccept(restoredTicket, existing, structureChanged: true, new TemplateResultCapabilities(CanRestore: true, CanRegenerate: true));
             _shwEdit.ConfirmCommitted(existing);
             panel.SetStatusResource("Template.Host.Restored", existing.SuiteName, existing.ResultVersion);

@@ -139,7 +139,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         {
             // A "cell" conflict is drawn with the parts tagged "frame".
             string tag = conflict.Tag == "cell" ? "frame" : conflict.Tag;
-            foreach (var part in model.Parts.Where(p => string.Equals(p.Tag, tag, StringComparison.Ordinal) && p.Outer.Count > 2))
+            foreach (var part in model.Parts.Where(p => string.Equals(p.Tag, tag, StringComparison.Ordinal) && p.Outer.Length > 2))
             {
                 yield return (part.Outer.Select(p => new CadVector3(p.X, p.Y, part.Z0)).ToArray(), true, null, true, false);
                 yield return (part.Outer.Select(p => new CadVector3(p.X, p.Y, part.Z1)).ToArray(), true, null, true, false);

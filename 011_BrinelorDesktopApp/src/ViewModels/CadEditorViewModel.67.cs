@@ -321,7 +321,7 @@ public sealed partial class CadEditorViewModel
         // 提交成功：结束编辑并选中新产物。
         _bshPanel!.IsApplied = true;
         edit.EndEdit();
-        if (candidate.Instance.Outputs.Count > 0) SelectDesignItems(candidate.Instance.Outputs[0].ItemId);
+        if (candidate.Instance.Outputs.Count > 0) SelectDesignItems([candidate.Instance.Outputs[0].ItemId]);
         UpdateBushingEligibility();
         RefreshBushingPanel();
         RefreshViewportDimensions();
@@ -435,8 +435,7 @@ public sealed partial class CadEditorViewModel
                 : "Template.Host.HistoryBody.Redo", _bshName, committed.ResultVersion),
             "continue", CadTexts["Template.Host.ContinueFix"],
             [new(undo ? "discard-undo" : "discard-redo", CadTexts[undo ? "Template.Host.HistoryDiscard.Undo"
-                : "Template.Host.HistoryDiscard.Redo"], "danger")],
-            allowCancel: true);
+                : "Template.Host.HistoryDiscard.Redo"], "danger")]);
         // Cancel, continue, or a replaced session all keep the current state.
         if (choice is not ("discard-undo" or "discard-redo") || !Equals(edit, _bshEdit)) return false;
         RevertBushingToCommitted();
@@ -483,7 +482,7 @@ public sealed partial class CadEditorViewModel
         // 等待迁移确认的候选须先经用户确认。
         if (edit.IsApplied && _bshAwait is { } awaited
             && ReferenceEquals(edit.Candidate, awaited.Candidate.Instance)
-            && (!await ConfirmBushingMigrationAsync("edit", awaited.Draft)
+            && (!await MigrateBushingIdentityAsync(awaited.Draft, "edit")
                 || !Equals(edit, _bshEdit) || !edit.CanOutput))
             return;
         // 未确认时先准备预览候选，再提交。

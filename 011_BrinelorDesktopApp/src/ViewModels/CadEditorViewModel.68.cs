@@ -531,7 +531,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // re-anchored candidate as the current result.
             var ticket = edit.BeginBuild(
                 TorviNia.Core.Templates.CadTemplateInstance.Hash(values)).Ticket;
-            edit.TryAccept(ticket, candidate.Instance, resultIsCurrent: true,
+            edit.TryAccept(ticket, candidate.Instance, checksPassed: true,
                 new TemplateResultCapabilities(true, true));
             _bshTicket = ticket;
             _session.ShowPartSetPreview(candidate.Instance, candidate.Document);

@@ -27,9 +27,9 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private string? _bshFixKey;
     private int _bshProfileStamp;
     private long _bshGeneration;
-    private BushingCandidate? _bshCandidate;
+    private Brinelor.Desktop.Cad.BushingCandidate? _bshCandidate;
     private TemplateBuildTicket? _bshTicket;
-    private CadDocument? _bshObservedDocument;
+    private TorviNia.Core.Models.CadDocument? _bshObservedDocument;
     private Func<string>? _bshMembersNote;
     private bool _bshLastStepStructural, _bshCommitting;
     private TorviNia.Core.Models.CadVector3 _bshOrigin;

@@ -46,7 +46,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             _assemblyRegistrationResult = DesktopAssemblyRegistration.PreviewSelection(
                 _session.Document, _session.Document.SelectedObjectIds, AssemblyPurpose);
             SetAssemblyBatchRegistrationSummary("Design.Assembly.Ui.Status.RegistrationPreview", _assemblyRegistrationResult.Items.Count);
-        }, refreshPreview: false);
+        }, false);
     }
 
     [RelayCommand]
@@ -79,7 +79,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             _session.Select(Array.Empty<Guid>());
             _assemblyRegistrationSource = _assemblyRegistrationResult = null;
             SetAssemblyBatchRegistrationSummary("Design.Assembly.Ui.Status.RegistrationDone");
-        }, refreshPreview: false);
+        }, false);
     }
 
 

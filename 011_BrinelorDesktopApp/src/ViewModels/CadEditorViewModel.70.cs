@@ -74,7 +74,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             {
                 var cls = row.At(reading.StepProgress).Class;
                 AddNote("path.reading", (ch.R, 0, ch.ZB), (ch.R + offset * 2, -offset, ch.ZB + offset * 2),
-                    BushingArgumentText(TorviNia.Geometry.Templates.Bushing.BushingTimeline.Text(model.Path, progress)) + BshT("Design.Bushing.Dim.NowSuffix"), cls == TorviNia.Geometry.Templates.Bushing.BushingPathClass.Fail ? "locked" : null);
+                    BushingArgumentText(TorviNia.Geometry.Templates.Bushing.BushingTimeline.Text(model.Path, progress)) + BshT("Design.Bushing.Dim.NowSuffix"), cls == TorviNia.Geometry.Templates.Bushing.BushingPathClass.Pen ? "locked" : null);
             }
         }
         else if (textMode == "apart")
@@ -99,7 +99,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                             : sh.Overlap.Kind == TorviNia.Core.Templates.BushingOverlapKind.Partial ? "partial" : "through";
                         AddNote("fit.shaft", (0, 0, zz), (offset * 2, -offset, zz + offset * 2),
                             BshF("Design.Bushing.Dim.Shaft", BushingGeometryText.Fmt(sh.Ds, 4), BushingGeometryText.Fmt(sh.Cd, 4), BushingGeometryText.Fmt(sh.Cr, 4), BshT("Design.Bushing.Section.Overlap." + overlap)),
-                            sh.Class is TorviNia.Core.Templates.BushingRadialClass.Gap or TorviNia.Core.Templates.BushingRadialClass.Interference ? "locked" : null);
+                            sh.Class is TorviNia.Core.Templates.BushingRadialClass.Sep or TorviNia.Core.Templates.BushingRadialClass.Pen ? "locked" : null);
                     }
                 }
                 if (ch.Mount.On)
@@ -108,7 +108,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     if (m != null)
                         AddNote("fit.mount", (ch.Mount.Rb, 0, ch.Mount.Z1), (ch.Mount.Rb + offset * 2, offset, ch.Mount.Z1 + offset),
                             BshF("Design.Bushing.Dim.Mount", BushingGeometryText.Fmt(m.Db, 4), BushingGeometryText.Fmt(m.Cb, 4), BushingGeometryText.Fmt(m.Cbr, 4)),
-                            m.Class == TorviNia.Core.Templates.BushingRadialClass.Gap ? "locked" : null);
+                            m.Class == TorviNia.Core.Templates.BushingRadialClass.Sep ? "locked" : null);
                 }
                 var stop = model.Stop;
                 if (stop != null)
@@ -178,11 +178,42 @@ public sealed partial class CadEditorViewModel : ObservableObject
         {
             var surface = shape.Points;
             // Labels are wrapped at 40 characters.
-            references.Add(new ViewportReference(surface.Select(map.Point).ToArray(), shape.Closed, shape.Label == null ? null : PlantLabelWrapLabel(BushingArgumentText(shape.Label), 40)) { Tone = shape.Tone });
+            references.Add(new ViewportReference(surface.Select(p => map.Point(p.X + o.X, p.Y + o.Y, p.Z + o.Z)).ToArray(), shape.Closed, shape.Label == null ? null : PlantLabelWrapLabel(BushingArgumentText(shape.Label), 40)) { Tone = shape.Tone });
         }
         // The set keeps the requested group alongside the group name chosen above.
         return new ViewportDimensionSet(itemId, group, group_, items, references, null);
+
+        // Chain coordinates sit at the bushing's placement, lifted with the bushing's own pose.
+        System.Numerics.Vector3 W(double x, double y, double z) => map.Point(x + o.X, y + o.Y, z + o.Z + bushingDz);
+
+        // A "locked" note or dimension carries that tone, so the viewport marks it.
+        void AddWorldNote(string key, System.Numerics.Vector3 anchor, System.Numerics.Vector3 labelAt, string text, string? tone)
+            => items.Add(new ViewportDimension(ViewportDimensionKind.Diameter, anchor, labelAt, System.Numerics.Vector3.Zero,
+                PlantLabelWrapLabel(text, 40), key) { Tone = tone });
+
+        void AddNote(string key, (double X, double Y, double Z) anchor, (double X, double Y, double Z) labelAt, string text, string? tone)
+            => AddWorldNote(key, W(anchor.X, anchor.Y, anchor.Z), W(labelAt.X, labelAt.Y, labelAt.Z), text, tone);
+
+        // The label shows the measured length; when scaled it adds the nominal value.
+        void AddLength(string key, string textKey, (double X, double Y, double Z) a, (double X, double Y, double Z) b,
+            (double X, double Y, double Z) offset, double value, string? tone)
+        {
+            var start = W(a.X, a.Y, a.Z);
+            var end = W(b.X, b.Y, b.Z);
+            var tip = W(a.X + offset.X, a.Y + offset.Y, a.Z + offset.Z);
+            items.Add(new ViewportDimension(ViewportDimensionKind.Linear, start, end, tip - start,
+                BshT(textKey) + " " + BushingGeometryText.Fmt(System.Numerics.Vector3.Distance(start, end), 3)
+                    + (scaled ? UiTexts.Format("Template.Dim.ScaledSuffix", BushingGeometryText.Fmt(value, 3)) : ""), key) { Tone = tone });
+        }
     }
+
+    /// <summary>A horizontal circle of 32 points about the axis at height z.</summary>
+    private static Vector3[] BushingCirclePoints(double radius, double z) =>
+        Enumerable.Range(0, 32).Select(i => BushingCirclePoint(radius, z, i)).ToArray();
+
+    /// <summary>Point i of 32 on the horizontal circle about the axis at height z.</summary>
+    private static Vector3 BushingCirclePoint(double radius, double z, int i) =>
+        new((float)(radius * Math.Cos(i * Math.PI / 16)), (float)(radius * Math.Sin(i * Math.PI / 16)), (float)z);
 
     /// <summary>The reference lines of a drawable bushing in the given view mode, each shifted by its key's pose; a reference whose key has no pose in the mode is not drawn, and print or 2D views draw none.</summary>
     /// <param name="progress">The current position on the path timeline; only read in the path view.</param>
@@ -193,7 +224,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // The current row and its step's class set the tone: the row is drawn strong, a failing step in the danger tone.
         var now = mode == "path" && model.Path.Count > 0 ? TorviNia.Geometry.Templates.Bushing.BushingTimeline.At(model.Path, progress) : null;
         string? current = now?.Row?.Key;
-        var nowClass = now?.Row?.At(now.StepProgress).Class ?? TorviNia.Geometry.Templates.Bushing.BushingPathClass.Pass;
+        var nowClass = now?.Row?.At(now.StepProgress).Class ?? TorviNia.Geometry.Templates.Bushing.BushingPathClass.Sep;
         foreach (var prim in TorviNia.Geometry.Templates.Bushing.BushingReferences.Of(model))
         {
             var pose = BushingKeyPose(model, prim.Key, mode, progress);
@@ -206,7 +237,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // strong on any other non-passing one.
             string? tone = prim.Key == "contact" ? "contact"
                 : prim.Key.StartsWith("path.", System.StringComparison.Ordinal) ? (onRow ? "strong" : null)
-                : onRow && nowClass != TorviNia.Geometry.Templates.Bushing.BushingPathClass.Pass ? nowClass == TorviNia.Geometry.Templates.Bushing.BushingPathClass.Fail ? "danger" : "strong" : null;
+                : onRow && nowClass != TorviNia.Geometry.Templates.Bushing.BushingPathClass.Sep ? nowClass == TorviNia.Geometry.Templates.Bushing.BushingPathClass.Pen ? "danger" : "strong" : null;
             // Only the first wire piece of a reference carries its label, so each reference is
             // labeled once in the view.
             bool labeled = true;
@@ -231,14 +262,14 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     // Only a collar keyed "contact" takes the ring branch below; every other
                     // shape, including other collars, is drawn as two outer circles with four
                     // vertical edges.
-                    if (p.Shape != BushingReferenceShape.Collar || p.Key != "contact")
+                    if (p.Shape != BushingReferenceShape.Tube || p.Key != "contact")
                     {
                         yield return (BushingCirclePoints(p.OuterRadius, p.Z0), true);
                         yield return (BushingCirclePoints(p.OuterRadius, p.Z1), true);
                         // A collar's inner circles are drawn only for an inner radius above the
                         // tolerance; a zero or near-zero inner radius would collapse to a point on
                         // the axis.
-                        if (p.Shape == BushingReferenceShape.Collar && p.InnerRadius > SplitCollarAxisRotationTolerance)
+                        if (p.Shape == BushingReferenceShape.Tube && p.InnerRadius > SplitCollarAxisRotationTolerance)
                         {
                             yield return (BushingCirclePoints(p.InnerRadius, p.Z0), true);
                             yield return (BushingCirclePoints(p.InnerRadius, p.Z1), true);
@@ -262,7 +293,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     break;
                 }
             // A wedge is drawn as a single segment on the axis from Z0 to Z1, with no radii.
-            case BushingReferenceShape.Wedge:
+            case BushingReferenceShape.AxisLine:
                 yield return (new[] { new Vector3(0, 0, (float)p.Z0), new Vector3(0, 0, (float)p.Z1) }, false);
                 break;
         }
@@ -277,7 +308,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     /// <summary>The identity state of an instance: normal at its own generator version for other templates, the generator's reading for a bushing.</summary>
     internal static TorviNia.Core.Templates.BushingIdentityState BushingIdentityOf(TorviNia.Core.Templates.CadPartSetTemplateInstance instance) =>
         instance.TemplateId != "engineering-parts.bushing"
-            ? new TorviNia.Core.Templates.BushingIdentityState("normal", instance.GeneratorVersion, instance.GeneratorVersion, "")
+            ? new TorviNia.Core.Templates.BushingIdentityState("normal", instance.GeneratorVersion, instance.GeneratorVersion, "", null, false, null, null, "")
             : TorviNia.Geometry.Templates.Bushing.BushingGenerator.Identity(instance);
 
     /// <summary>Whether the identity awaits a confirmed migration, as the design session decides.</summary>
@@ -350,7 +381,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // output of this bushing.
             string? reason = BushingSaveProblemText(instance) ?? (BushingCurrentProblemText(instance) is { } cur ? BshF("Design.Bushing.Output.IdentityBlocked", cur) : null);
             if (reason is null) continue;
-            foreach (var output in outputs) blocks.Add(BushingOutputBlockFor(output.ItemId, output.Name, detail: reason, shortReason: reason));
+            foreach (var output in outputs) blocks.Add(BushingOutputBlockFor(output.ItemId, output.Name, null, reason, reason, false));
         }
         return blocks;
     }
@@ -368,7 +399,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // Only the candidate built for this edit is confirmed; anything else stops here.
         if (BushingSameInput(BushingValues(), committed))
         {
-            await ConfirmBushingMigrationAsync("confirm", null);
+            await MigrateBushingIdentityAsync(null, "confirm");
             return;
         }
         // The current result is reused when the edit allows it; otherwise a rebuild runs first so
@@ -378,7 +409,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // another build. Confirming continues only while this edit is still current and its
         // candidate is the one awaited.
         if (edit != _bshEdit || _bshAwait is not { Candidate.Instance: var built } || !ReferenceEquals(edit.Candidate, built)) return;
-        await ConfirmBushingMigrationAsync("edit", _bshAwait.Value.Draft);
+        await MigrateBushingIdentityAsync(_bshAwait.Value.Draft, "edit");
     }
 
     /// <summary>A fingerprint's first eight characters; a missing or shorter one reads as a dash.</summary>

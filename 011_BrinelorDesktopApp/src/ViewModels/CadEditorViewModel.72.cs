@@ -16,7 +16,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private void RefreshBushingPresetBlock(TemplateSettingsViewModel vm, IReadOnlyDictionary<string, TemplateParameterValue> values)
     {
         var existing = BshBlock("preset");
-        BshClear(existing, images: false);
+        BshClear(existing, false);
         var current = BushingMatchingPreset(values);
         // Preset chips and the scene action get commands only when the draft has no errors; a
         // missing session makes this false, and the chips then show disabled with a draft-first

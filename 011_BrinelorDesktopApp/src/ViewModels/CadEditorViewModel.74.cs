@@ -32,7 +32,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // vertex. Any other evaluation gives an empty list.
         if (source.Drawable && source.Solid is { Mesh.Vertices.Length: > 0 } solid)
         {
-            var transform = BushingOutput.Transform(source.Spec, BushingOutputMode.IndependentSolid);
+            var transform = BushingOutput.Transform(source.Spec, BushingOutputMode.Recommended);
             var context = BushingOutputContext.Build(source.Spec, solid, transform, BushingOutputDevice(),
                 _bshProfiles ?? [], _bshFitSource.Status);
             // The matrix is shown only for a 3x3 row-major transform. Anything else shows the
@@ -128,7 +128,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // by two or more options is dropped entirely, so a chip always resolves to exactly one
         // device.
         profiles.AddRange(ReferenceWorkspaceOptions
-            .Where(o => o.Mode == CadReferenceWorkspaceMode.Profile && o.IsAvailable && !string.IsNullOrEmpty(o.SourceId))
+            .Where(o => o.Mode == CadReferenceWorkspaceMode.PrinterProfile && o.IsAvailable && !string.IsNullOrEmpty(o.SourceId))
             .GroupBy(o => o.SourceId, StringComparer.Ordinal)
             .Where(g => g.Count() == 1)
             .Select(g => g.First()));

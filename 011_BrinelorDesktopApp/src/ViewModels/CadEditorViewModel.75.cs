@@ -35,7 +35,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         var lines = new List<DeskPlateLine>
         {
             new(BshT(NS + "State"),
-                BushingArgumentText(BushingParameterResolver.RecordLabel(state, dormant: false)),
+                BushingArgumentText(BushingParameterResolver.RecordLabel(state, false)),
                 ns + "State") { WrapLabel = true }
         };
         if (state.Why.Length > 0)

@@ -126,7 +126,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                                 // The head-height ring is drawn only with a positive head
                                 // diameter, since it reuses that radius.
                                 if (headH > 0)
-                                    references.Add(new(ReferencePath(HorizontalCircle(side * mx, 0, tb + headH, headD / 2)), true));
+                                    references.Add(new(ReferencePath(HorizontalCircle(side * mx, 0, tb + headH, headD / 2)), true, null));
                             }
                             if (toolD > 0)
                                 references.Add(new(ReferencePath(HorizontalCircle(side * mx, 0, tb + Math.Max(headH, 0) + 12, toolD / 2)), true,
@@ -186,36 +186,33 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 double yMove = hy + 22;
                 double diameterRadius=r.Diameter/2;
                 references.Add(new(ReferencePath(Circle(r.X,-yMove,z,diameterRadius)),true,label){Tone=tone});
-                references.Add(new(ReferencePath(Circle(r.X,yMove,z,diameterRadius)),true){Tone=tone});
-                references.Add(new(ReferencePath([(r.X,-yMove,z+diameterRadius),(r.X,yMove,z+diameterRadius)]),false){Tone=tone});
-                references.Add(new(ReferencePath([(r.X,-yMove,z-diameterRadius),(r.X,yMove,z-diameterRadius)]),false){Tone=tone});
+                references.Add(new(ReferencePath(Circle(r.X,yMove,z,diameterRadius)),true,null){Tone=tone});
+                references.Add(new(ReferencePath([(r.X,-yMove,z+diameterRadius),(r.X,yMove,z+diameterRadius)]),false,null){Tone=tone});
+                references.Add(new(ReferencePath([(r.X,-yMove,z-diameterRadius),(r.X,yMove,z-diameterRadius)]),false,null){Tone=tone});
             }
         }
-        return new(itemId, group, GroupTitle, items, references);
+        return new(itemId, group, GroupTitle, items, references, null);
 
         void Add(List<ViewportDimension> list, string id, string label, (double X, double Y, double Z) from,
             (double X, double Y, double Z) to, (double X, double Y, double Z) outside, double value,
             gVector3 s, bool changedScale)
         {
-            var set = new ViewportDimension(id, label,
-                new ViewportPoint(from, to, (Middle(from.X, to.X), Middle(from.Y, to.Y), Middle(from.Z, to.Z)))
-                {
-                    Outside = (outside.X, outside.Y, outside.Z)
-                },
-                BadgeAnchor(from, to, outside),
-                cm => UiTexts.Format("CableOrganizer.Dim.BadgeMm", cm));
+            var start = map.Point(from.X, from.Y, from.Z);
+            var end = map.Point(to.X, to.Y, to.Z);
+            var tip = map.Point(from.X + outside.X, from.Y + outside.Y, from.Z + outside.Z);
             // A scaled object keeps the badge value equal to the parameter value instead of the
             // scaled drawn length.
-            if (changedScale) set = CadViewportDimensionFormatter.Exact(set, BadgeAnchor(from, to, outside), value);
-            list.Add(set);
+            var shown = changedScale ? value : gVector3.Distance(start, end);
+            list.Add(new ViewportDimension(ViewportDimensionKind.Linear, start, end, tip - start,
+                label + " " + UiTexts.Format("CableOrganizer.Dim.BadgeMm", CableOrganizerParameterResolver.F(Math.Round(shown, 3))), id));
         }
-        void Note(string id, (double, double, double) f, (double, double, double) t, string text)
+        void Note(string id, (double X, double Y, double Z) f, (double X, double Y, double Z) t, string text)
         {
-            // Notes reuse the dimension item but show fixed text with no arrows or extension
-            // lines.
-            items.Add(new(id, text, new ViewportPoint(f, t), BadgeAnchor(f, t, null))
-            { Format = _ => text, ShowMeasurementArrows = false, ShowExtensionLines = false });
+            // Notes show fixed text on a leader, with no measured value.
+            items.Add(new(ViewportDimensionKind.Diameter, map.Point(f.X, f.Y, f.Z), map.Point(t.X, t.Y, t.Z), gVector3.Zero, text, id));
         }
+        gVector3[] ReferencePath(IEnumerable<(double X, double Y, double Z)> points)
+            => points.Select(p => map.Point(p.X, p.Y, p.Z)).ToArray();
 
         static double Middle(double a, double b) => (a + b) / 2;
         static IReadOnlyList<(double X, double Y, double Z)> Circle(double x, double y, double z, double radius)
@@ -223,6 +220,13 @@ public sealed partial class CadEditorViewModel : ObservableObject
             {
                 double angle = 2 * Math.PI * index / 48;
                 return (x + radius * Math.Cos(angle), y, z + radius * Math.Sin(angle));
+            }).ToArray();
+        // A circle lying flat (in the XY plane) at height z.
+        static IReadOnlyList<(double X, double Y, double Z)> HorizontalCircle(double x, double y, double z, double radius)
+            => Enumerable.Range(0, 48).Select(index =>
+            {
+                double angle = 2 * Math.PI * index / 48;
+                return (x + radius * Math.Cos(angle), y + radius * Math.Sin(angle), z);
             }).ToArray();
     }
 

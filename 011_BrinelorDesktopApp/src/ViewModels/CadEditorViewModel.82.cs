@@ -259,7 +259,7 @@ public sealed partial class CadEditorViewModel
         // The committed instance goes through the normal build, accept and commit steps, so the
         // edit's state reads as a committed, applied result and no rebuild starts.
         var (ticket, _) = edit.BeginBuild(instance.InputFingerprint);
-        edit.TryAccept(ticket, instance, claimsComplete: true,
+        edit.TryAccept(ticket, instance, checksPassed: true,
             new TemplateResultCapabilities(true, true));
         edit.ConfirmCommitted(instance);
         _windResult = instance;

@@ -297,9 +297,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
 
         Vector3 ToWorld(double x, double y, double z)
         {
-            var position = map.Object.Transform.Position;
-            var point = Vector3.Transform(new Vector3((float)x, (float)y, (float)z), map.Orientation)
-                + new Vector3((float)position.X, (float)position.Y, (float)position.Z);
+            var point = map.Point(x, y, z);
             // With an observe matrix the points are expressed in that view's space, and reference
             // geometry is skipped further down.
             return observe is { } view ? Vector3.Transform(point, view) : point;
@@ -312,24 +310,20 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 + (to.z - from.z) * (to.z - from.z));
             // Zero-length and NaN measurements are skipped.
             if (!(value > 0)) return;
-            items.Add(new ViewportDimension(
-                $"{map.Object.Id:N}:cablewinder:{suffix}", map.Object.Id, label,
-                ToWorld(from.x + offset.x, from.y + offset.y, from.z + offset.z),
-                ToWorld(to.x + offset.x, to.y + offset.y, to.z + offset.z),
-                DimensionKind.Overall, DimensionAxis.Unknown, !scaled, scaled, false,
-                !scaled, Math.Abs(value - nominal) > .0005,
-                value));
+            var start = ToWorld(from.x, from.y, from.z);
+            // The label shows the measured length; when scaled it adds the template value.
+            items.Add(new ViewportDimension(ViewportDimensionKind.Linear, start, ToWorld(to.x, to.y, to.z),
+                ToWorld(from.x + offset.x, from.y + offset.y, from.z + offset.z) - start,
+                label + " " + WindMm(value) + " mm"
+                    + (scaled ? UiTexts.Format("Template.Dim.ScaledSuffix", WindMm(nominal)) : ""),
+                $"{map.Object.Id:N}:cablewinder:{suffix}"));
         }
 
         void Leader(string suffix, (double x, double y, double z) from,
             (double x, double y, double z) to, string label)
         {
-            items.Add(new ViewportDimension(
-                $"{map.Object.Id:N}:cablewinder:{suffix}", map.Object.Id, label,
-                ToWorld(from.x, from.y, from.z), ToWorld(to.x, to.y, to.z),
-                DimensionKind.Overall, DimensionAxis.Unknown, !scaled, scaled, true,
-                !scaled, false,
-                0));
+            items.Add(new ViewportDimension(ViewportDimensionKind.Diameter, ToWorld(from.x, from.y, from.z), ToWorld(to.x, to.y, to.z),
+                Vector3.Zero, label, $"{map.Object.Id:N}:cablewinder:{suffix}"));
         }
 
         // Envelope index 2 is the height; leaders and notes are drawn on this top plane.

@@ -85,13 +85,12 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // objects are part of the session document, and the "not yet in the document" filter would
         // select nothing.
         var snapshot = draft.GetSnapshot();
-        var importPreview = draft.Descriptor.Kind is CadOperationKind.LibrarySource or CadOperationKind.ImportInputs
-            || draft.Descriptor.Id == "ImportInputs";
+        var importPreview = draft.Descriptor.Id == "ImportInputs";
         var selectIds = importPreview
             ? snapshot.Document.Objects
                 .Where(item => _session.Document.Objects.All(source => source.Id != item.Id))
                 .Select(item => item.Id).ToArray()
-            : draft.Descriptor.Kind is CadOperationKind.Move or CadOperationKind.Union
+            : draft.Descriptor.Kind is CadOperationKind.Move or CadOperationKind.Boolean
                 ? [.. snapshot.FrozenTargetIds]
                 : [.. snapshot.Document.SelectedObjectIds];
         // From here on the command is committed, so the later steps only reset the editor state
@@ -109,7 +108,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         SetInteractionMode(CadViewportInteractionMode.Default);
         // Only imports, moves and unions change the selection. If the ids form a whole group, the
         // group is selected instead of its loose members.
-        if (importPreview || draft.Descriptor.Kind is CadOperationKind.Move or CadOperationKind.Union)
+        if (importPreview || draft.Descriptor.Kind is CadOperationKind.Move or CadOperationKind.Boolean)
         {
             var group = CadGroupHierarchy.FindWholeGroup(_session.Document, selectIds);
             if (group is not null) _session.SelectGroup(group.Id);
@@ -160,8 +159,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         try
         {
             var draft = _session.CommandDraft!;
-            var importCommit = draft.Descriptor.Kind == CadOperationKind.LibrarySource
-                || draft.Descriptor.Id == "ImportInputs";
+            var importCommit = draft.Descriptor.Id == "ImportInputs";
             // New-object ids are collected before the apply, for the same reason as in
             // CompleteHandCommandAsync.
             var selectIds = importCommit
@@ -185,7 +183,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             _inspectorCommandSource = null;
             _manualInputSignature = null;
             SetInteractionMode(CadViewportInteractionMode.Default);
-            if (draft.Descriptor.Kind is CadOperationKind.Move or CadOperationKind.Union or CadOperationKind.LibrarySource || draft.Descriptor.Id == "ImportInputs")
+            if (draft.Descriptor.Kind is CadOperationKind.Move or CadOperationKind.Boolean || draft.Descriptor.Id == "ImportInputs")
             {
                 var group = CadGroupHierarchy.FindWholeGroup(_session.Document, selectIds);
                 if (group is not null) _session.SelectGroup(group.Id);

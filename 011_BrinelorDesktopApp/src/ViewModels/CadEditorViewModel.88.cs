@@ -19,7 +19,7 @@ public sealed partial class CadEditorViewModel
     private string? _ccsFixKey;
     private TorviNia.Core.Models.CadVector3 _ccsOrigin;
     private (long Serial, string Target, string Role)? _ccsImportWait;
-    private (PpNoticeKind Kind, Func<string> Text, string Role)? _ccsWaitNote;
+    private (Brinelor.Desktop.App.Controls.PpNoticeKind Kind, Func<string> Text, string Role)? _ccsWaitNote;
     private long _ccsDraftGeneration;
     private long _cc2dSerial;
     private CookieCutter2DViewModel? _cc2dView;

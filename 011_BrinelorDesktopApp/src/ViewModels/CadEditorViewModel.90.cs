@@ -184,7 +184,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         blocks.AddRange((document.Items ?? [])
             .Where(i => selected.Contains(i.Id) && CookieCutterHistoricGeometryInvalid(document, i.Id))
             .Select(i => TemplateOutputBlockFor(i.Id, i.Name, "CookieCutter", null, cause, cause,
-                currentlyBlocked: false)));
+                placeFirst: false)));
         return blocks;
     }
 

@@ -177,7 +177,7 @@ private void RecordCookieCutterOutputs(CadDocument document, IReadOnlyList<Guid>
     internal static string CookieCutterDetail(TorviNia.Core.Templates.CadPartSetTemplateInstance instance) => UiTexts.Format("Design.CookieCutter.Card.Detail",
         CookieCutterChoiceName("mt", TorviNia.Core.Templates.CookieCutterParameterResolver.Structure(instance.Parameters)),
         CookieCutterOuterName(instance.Parameters),
-        CcsT2(instance.Measurements.GetValueOrDefault("cut.x"), instance.Measurements.GetValueOrDefault("cut.y")),
+        CcsT2([instance.Measurements.GetValueOrDefault("cut.x"), instance.Measurements.GetValueOrDefault("cut.y")]),
         instance.ResultVersion);
     private static string CookieCutterOuterName(IReadOnlyDictionary<string, TorviNia.Core.Templates.TemplateParameterValue> values) => TorviNia.Core.Templates.CookieCutterParameterResolver.OuterSource(values) == "lib"
         ? CookieCutterLibraryName(TorviNia.Core.Templates.CookieCutterParameterResolver.LibraryKey(values))
@@ -189,7 +189,7 @@ private void RecordCookieCutterOutputs(CadDocument document, IReadOnlyList<Guid>
     private string CookieCutterPoseText(TorviNia.Core.Templates.CadPartSetTemplateInstance instance, TorviNia.Core.Templates.CadPartSetTemplateOutput output)
         => CadTexts.Format("Design.CookieCutter.Pose.Value", CookieCutterPoseName(instance, output.Role),
             TorviNia.Core.Templates.CookieCutterParameterResolver.R(TorviNia.Core.Templates.CookieCutterParameterResolver.N(instance.Parameters, "out.rot"), 2),
-            CcsT3(instance.Measurements.GetValueOrDefault(output.Role + ".print.x"), instance.Measurements.GetValueOrDefault(output.Role + ".print.y"), instance.Measurements.GetValueOrDefault(output.Role + ".print.z")));
+            CcsT3([instance.Measurements.GetValueOrDefault(output.Role + ".print.x"), instance.Measurements.GetValueOrDefault(output.Role + ".print.y"), instance.Measurements.GetValueOrDefault(output.Role + ".print.z")]));
 
     private TorviNia.Geometry.Templates.CookieCutter.CookieCutterEvaluation? CookieCutterSavedModel(TorviNia.Core.Templates.CadPartSetTemplateInstance instance)
     {
@@ -223,7 +223,7 @@ private void RecordCookieCutterOutputs(CadDocument document, IReadOnlyList<Guid>
         var model = CookieCutterSavedModel(shown); var m = shown.Measurements;
         var list = new List<DeskPlateLine> {
             new(CadTexts["Design.CookieCutter.Summary.Printed"], CadTexts.Format("Design.CookieCutter.Summary.PrintedValue",
-                CcsT3(m.GetValueOrDefault("env.x"), m.GetValueOrDefault("env.y"), m.GetValueOrDefault("env.z")), shown.Outputs.Count, shown.ResultVersion), "Design.CookieCutter.Summary.Printed")
+                CcsT3([m.GetValueOrDefault("env.x"), m.GetValueOrDefault("env.y"), m.GetValueOrDefault("env.z")]), shown.Outputs.Count, shown.ResultVersion), "Design.CookieCutter.Summary.Printed")
         };
         foreach (var output in shown.Outputs) list.Add(new(CookieCutterRoleName(output.Role), CadTexts.Format("Design.CookieCutter.Summary.MemberValue", output.Revision ?? 1, CookieCutterPoseText(shown, output)), "Design.CookieCutter.Summary.Member." + output.Role));
         list.Add(new(CadTexts["Design.CookieCutter.Summary.Style"], CookieCutterDetail(shown), "Design.CookieCutter.Summary.Style"));

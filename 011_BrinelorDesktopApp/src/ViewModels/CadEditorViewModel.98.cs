@@ -79,7 +79,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     "Design.CookieCutter.View.CurrentPath",
                     this._ccsProgress,
                     CookieCutterArgumentText(CookieCutterParameterResolver.Phrase("path." + cookieCutterProcessResult.Phases[at.PhaseIndex].Code)),
-                    this.CookieCutterContactName(CookieCutterContactCode(at.State)));
+                    CookieCutterContactName(CookieCutterContactCode(at.State)));
                 // Set when the path frame has a hit away from the intended contact; shown as a
                 // warning.
                 if (at.HasAwayHit)

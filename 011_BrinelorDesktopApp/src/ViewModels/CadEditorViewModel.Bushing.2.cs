@@ -212,7 +212,7 @@ public sealed partial class CadEditorViewModel
             : BshT("Design.Bushing.Output.EvidencePending");
         // The recommended pose is named only when it is enabled and the output goes to the print
         // plater; otherwise the note says the edit pose is used.
-        var pose = UseRecommendedPrintPose && ItemOutputUse == DesktopItemOutputUse.PrintPlaterOutput
+        var pose = UseRecommendedPrintPose && ItemOutputUse == DesktopItemOutputUse.Manufacturing
             ? BushingPoseName(BushingParameterResolver.Pose(instance.Parameters))
             : BshF("Design.Bushing.Pose.NotRecommended",
                 BushingPoseName("edit"));
@@ -274,7 +274,7 @@ public sealed partial class CadEditorViewModel
             .OfType<TemplateOutputBlock>()
             .Concat(BushingIdentityOutputBlocks(subjects))
             .Concat(BushingFrozenOutputBlocks(subjects))
-            .Concat(BushingOutputGateBlocks(subjects, ItemOutputUse == DesktopItemOutputUse.PrintPlaterOutput))
+            .Concat(BushingOutputGateBlocks(subjects, ItemOutputUse == DesktopItemOutputUse.Manufacturing))
             .ToList();
         // Size blocks are added after the per-id blocks and are computed from all prepared meshes,
         // not only the ids passed in.

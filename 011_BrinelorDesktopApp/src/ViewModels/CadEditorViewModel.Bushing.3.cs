@@ -94,7 +94,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             || BushingSavedModel(instance) is not { Drawable: true } model) return null;
         // The recommended print pose applies only when it is switched on and the item's use is
         // printing.
-        var recommend = UseRecommendedPrintPose && ItemOutputUse == DesktopItemOutputUse.Print;
+        var recommend = UseRecommendedPrintPose && ItemOutputUse == DesktopItemOutputUse.Manufacturing;
         // A device prepared for the current output takes precedence over asking for the output
         // device.
         var device = _cadOutputPreparedBushingDevice ?? BushingOutputDevice();

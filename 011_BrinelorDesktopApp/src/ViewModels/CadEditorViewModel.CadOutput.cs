@@ -29,9 +29,9 @@ public sealed partial class CadEditorViewModel
         CadOutputIntent intent,
         CancellationToken cancellationToken = default)
     {
-        if (!await PassNapkinRingBatchGateAsync(NkrT("Design.NapkinRing.Target.Output"), muteRevisionBump: true))
+        if (!await PassNapkinRingBatchGateAsync(NkrT("Design.NapkinRing.Target.Output")))
             return;
-        if (!await PassBookmarkBatchGateAsync(BmkT("Design.Bookmark.Target.Output"), muteRevisionBump: true))
+        if (!await PassBookmarkBatchGateAsync(BmkT("Design.Bookmark.Target.Output")))
             return;
         if (UseItemOutput(_session.Document))
         {
@@ -96,7 +96,7 @@ public sealed partial class CadEditorViewModel
         OnPropertyChanged(nameof(HasAssembly));
         IsCadOutputPreviewOpen = true;
         IsCadOutputPreviewLoading = true;
-        CadOutputPreviewState = CadOutputPreviewState.Loading;
+        CadOutputPreviewState = CadOutputPreviewState.NotCompiled;
         SetCadDisplayStatus(DesktopDisplayMessage.Resource("Cad.Output.Status.Preparing"));
 
         // Cancel and dispose the previous preparation before linking a new source, so an earlier
@@ -145,7 +145,7 @@ public sealed partial class CadEditorViewModel
             // With a generic platform no bed size is known, so build-volume overflow is dropped
             // rather than reported against an assumed bed.
             var issues = CreatePrintCheckService()
-                .Check(resolvedDocument, bedSizeDeclared: !isGeneric)
+                .Check(resolvedDocument, checkBuildVolume: !isGeneric)
                 .Issues
                 .Where(issue => !isGeneric || issue.Kind != PrintIssueKind.OutOfBuildVolume)
                 .ToArray();
@@ -160,7 +160,7 @@ public sealed partial class CadEditorViewModel
                 _meshCompiler.CanStreamManufacturingStl(resolvedDocument);
             var compiledMesh = streamedStl
                 ? await _meshCompiler.CompileDisplayMeshForOutputAsync(resolvedDocument, operationCancellation).ConfigureAwait(true)
-                : await _meshCompiler.CompileForExportAsync(resolvedDocument, operationCancellation).ConfigureAwait(true);
+                : await _meshCompiler.CompileForExportAsync(resolvedDocument, int.MaxValue, operationCancellation).ConfigureAwait(true);
             EnsureCadOutputGenerationCurrent(generation, snapshot);
             try
             {
@@ -180,7 +180,7 @@ public sealed partial class CadEditorViewModel
             var previewDocument = new CadDocument(
                 [ImportedMeshFactory.Create(compiledMesh, CadTexts["Cad.Output.PreviewMeshName"], "#36C6D3", null, CadVector3.Zero)],
                 new HashSet<Guid>(),
-                groups: [])
+                Groups: [])
             {
                 ProjectId = snapshot.ProjectId,
                 Revision = snapshot.Revision
@@ -189,7 +189,7 @@ public sealed partial class CadEditorViewModel
                 previewDocument,
                 CadOutputBuildVolume,
                 operationCancellation,
-                originMode: isGeneric ? WorkspaceCoordinateOriginMode.CadModelOrigin : WorkspaceCoordinateOriginMode.PrinterPlate
+                originMode: isGeneric ? WorkspaceCoordinateOriginMode.KeepOriginalScene : WorkspaceCoordinateOriginMode.PositiveCorner
             ).ConfigureAwait(true);
             EnsureCadOutputGenerationCurrent(generation, snapshot);
             CadOutputPreviewSnapshot = preview;
@@ -237,12 +237,12 @@ public sealed partial class CadEditorViewModel
             // Blocking outranks warnings, and warnings outrank an unknown platform; Ready means a
             // known platform with no findings.
             CadOutputPreviewState = hasBlocking
-                ? CadOutputPreviewState.Blocked
+                ? CadOutputPreviewState.Blocking
                 : HasCadOutputPreviewWarning
-                    ? CadOutputPreviewState.ReadyWithWarnings
+                    ? CadOutputPreviewState.Compiled
                     : isGeneric
-                        ? CadOutputPreviewState.PlatformUnknown
-                        : CadOutputPreviewState.Ready;
+                        ? CadOutputPreviewState.Compiled
+                        : CadOutputPreviewState.Compiled;
             if (hasBlocking)
             {
                 SetCadOutputPreviewErrorText(DesktopDisplayMessage.Resource("Design.OutputBlockedHint"));
@@ -461,7 +461,7 @@ public sealed partial class CadEditorViewModel
                     }
                     else
                     {
-                        var mesh = await _meshCompiler.CompileForExportAsync(RequirePreparedDocument(), cancellationToken);
+                        var mesh = await _meshCompiler.CompileForExportAsync(RequirePreparedDocument(), int.MaxValue, cancellationToken);
                         // Checked again after the compile await, because the document may have
                         // changed while the mesh was being built.
                         EnsureCadOutputSourceCurrent();
@@ -552,7 +552,7 @@ public sealed partial class CadEditorViewModel
         _cadOutputEffectiveSha256 = null;
         OnPropertyChanged(nameof(IsMultiItemOutput));
         OnPropertyChanged(nameof(IsMultiItemStlExport));
-        CadOutputPreviewState = CadOutputPreviewState.Cancelled;
+        CadOutputPreviewState = CadOutputPreviewState.NotCompiled;
         SetCadOutputChecksNotRun();
         SetCadOutputBlockedSummary(DesktopDisplayMessage.Raw(string.Empty));
     }

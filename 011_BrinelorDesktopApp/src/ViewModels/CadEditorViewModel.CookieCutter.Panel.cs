@@ -171,8 +171,8 @@ public sealed partial class CadEditorViewModel
         CookieCutterContactState.Hit => "hit",
         CookieCutterContactState.Possible => "poss",
         CookieCutterContactState.Unknown => "unk",
-        CookieCutterContactState.PointTouch => "ptouch",
-        CookieCutterContactState.Boundary => "touch",
+        CookieCutterContactState.PossibleTouch => "ptouch",
+        CookieCutterContactState.Touch => "touch",
         _ => "clear",
     };
 
@@ -396,7 +396,7 @@ public sealed partial class CadEditorViewModel
         {
             CookieCutterContactState.Hit => 4,
             CookieCutterContactState.Unknown or CookieCutterContactState.Possible => 3,
-            CookieCutterContactState.Boundary or CookieCutterContactState.PointTouch => 2,
+            CookieCutterContactState.Touch or CookieCutterContactState.PossibleTouch => 2,
             _ => 0,
         };
         var body = new List<System.Numerics.Vector2[]>();

@@ -38,6 +38,12 @@ public sealed partial class CadEditorViewModel
     private HandStampEvaluation? HandStampDisplayedModel(CadPartSetTemplateInstance? instance) =>
         _hstDiagnostic?.Evaluation ?? (instance is null ? null : HandStampSavedModel(instance));
 
+    private void ResetCookieCutterView()
+    {
+        // Every view field goes back to its default and the shared overlay is cleared (HandStamp form).
+        _ccsViewMode = "use"; _ccsProgress = 0; _ccsReference = 2; _ccsTranslucent = false; _ccsSection = "xMid"; _ccsRegion = null; CookieCutterView.Clear();
+    }
+
     public void SetCookieCutterViewMode(string mode)
     {
         if (_ccsEdit is null || _ccsViewMode == mode || !CookieCutterViewModes.Contains(mode)) return;

@@ -171,4 +171,194 @@ public sealed partial class CadEditorViewModel
         SchedulePreviewRefresh(true);
     }
 
+    private async Task DeferBushingDraftAsync(TemplateEditSession<CadPartSetTemplateInstance> edit, string field)
+    {
+        while (BushingQueueBusy || _bshCommitting) await Task.Delay(25);
+        if (!ReferenceEquals(edit, _bshEdit) || edit.DraftErrors.ContainsKey(field) ||
+            !_bshDeferredDrafts.Remove(field, out var raw)) return;
+        edit.ChangeDraft(field, raw);
+        _bshDelay?.Cancel();
+        ShowBushingLastValidForRawInput(edit);
+        UpdateBushingEligibility();
+        RefreshBushingPanel();
+        RefreshObjectTree();
+        RefreshViewportDimensions();
+        SchedulePreviewRefresh(true);
+    }
+
+    private async Task DeferCableWinderDraftAsync(TemplateEditSession<CadPartSetTemplateInstance> edit, string field)
+    {
+        while (CableWinderQueueBusy || _windCommitting) await Task.Delay(25);
+        if (!ReferenceEquals(edit, _windEdit) || edit.DraftErrors.ContainsKey(field) ||
+            !_windDeferredDrafts.Remove(field, out var raw)) return;
+        edit.ChangeDraft(field, raw);
+        _windDelay?.Cancel();
+        UpdateCableWinderEligibility();
+        RefreshCableWinderPanel();
+        RefreshObjectTree();
+        RefreshViewportDimensions();
+        SchedulePreviewRefresh(true);
+    }
+
+    private async Task DeferDeviceStandDraftAsync(TemplateEditSession<CadPartSetTemplateInstance> edit, string field)
+    {
+        while (DeviceStandQueueBusy || _standCommitting) await Task.Delay(25);
+        if (!ReferenceEquals(edit, _standEdit) || edit.DraftErrors.ContainsKey(field) ||
+            !_standDeferredDrafts.Remove(field, out var raw)) return;
+        edit.ChangeDraft(field, raw);
+        _standDelay?.Cancel();
+        UpdateDeviceStandEligibility();
+        RefreshDeviceStandPanel();
+        RefreshObjectTree();
+        RefreshViewportDimensions();
+        SchedulePreviewRefresh(true);
+    }
+
+    private async Task DeferFlowerFrogDraftAsync(TemplateEditSession<CadPartSetTemplateInstance> edit, string field)
+    {
+        while (FlowerFrogQueueBusy || _ffgCommitting) await Task.Delay(25);
+        if (!ReferenceEquals(edit, _ffgEdit) || edit.DraftErrors.ContainsKey(field) ||
+            !_ffgDeferredDrafts.Remove(field, out var raw)) return;
+        edit.ChangeDraft(field, raw);
+        _ffgDelay?.Cancel();
+        ShowFlowerFrogLastValidForRawInput(edit);
+        UpdateFlowerFrogEligibility();
+        RefreshFlowerFrogPanel();
+        RefreshObjectTree();
+        RefreshViewportDimensions();
+        SchedulePreviewRefresh(true);
+    }
+
+    private async Task DeferHandStampDraftAsync(TemplateEditSession<CadPartSetTemplateInstance> edit, string field)
+    {
+        while (HandStampQueueBusy || _hstCommitting) await Task.Delay(25);
+        if (!ReferenceEquals(edit, _hstEdit) || edit.DraftErrors.ContainsKey(field) ||
+            !_hstDeferredDrafts.Remove(field, out var raw)) return;
+        edit.ChangeDraft(field, raw);
+        _hstDelay?.Cancel();
+        ShowHandStampLastValidForRawInput(edit);
+        UpdateHandStampEligibility();
+        RefreshHandStampPanel();
+        RefreshObjectTree();
+        RefreshViewportDimensions();
+        SchedulePreviewRefresh(true);
+    }
+
+    private async Task DeferHeadphoneStandDraftAsync(TemplateEditSession<CadPartSetTemplateInstance> edit, string field)
+    {
+        while (HeadphoneStandQueueBusy || _hphCommitting) await Task.Delay(25);
+        if (!ReferenceEquals(edit, _hphEdit) || edit.DraftErrors.ContainsKey(field) ||
+            !_hphDeferredDrafts.Remove(field, out var raw)) return;
+        edit.ChangeDraft(field, raw);
+        _hphDelay?.Cancel();
+        UpdateHeadphoneStandEligibility();
+        RefreshHeadphoneStandPanel();
+        RefreshObjectTree();
+        RefreshViewportDimensions();
+        SchedulePreviewRefresh(true);
+    }
+
+    private async Task DeferPenHolderDraftAsync(TemplateEditSession<CadPartSetTemplateInstance> edit, string field)
+    {
+        while (PenHolderQueueBusy || _penCommitting) await Task.Delay(25);
+        if (!ReferenceEquals(edit, _penEdit) || edit.DraftErrors.ContainsKey(field) ||
+            !_penDeferredDrafts.Remove(field, out var raw)) return;
+        edit.ChangeDraft(field, raw);
+        _penDelay?.Cancel();
+        UpdatePenHolderEligibility();
+        RefreshPenHolderPanel();
+        RefreshObjectTree();
+        RefreshViewportDimensions();
+        SchedulePreviewRefresh(true);
+    }
+
+    private async Task DeferPictureFrameDraftAsync(TemplateEditSession<CadPartSetTemplateInstance> edit, string field)
+    {
+        while (PictureFrameQueueBusy || _pfrCommitting) await Task.Delay(25);
+        if (!ReferenceEquals(edit, _pfrEdit) || edit.DraftErrors.ContainsKey(field) ||
+            !_pfrDeferredDrafts.Remove(field, out var raw)) return;
+        edit.ChangeDraft(field, raw);
+        _pfrDelay?.Cancel();
+        ShowPictureFrameLastValidForRawInput(edit);
+        UpdatePictureFrameEligibility();
+        RefreshPictureFramePanel();
+        RefreshObjectTree();
+        RefreshViewportDimensions();
+        SchedulePreviewRefresh(true);
+    }
+
+    private async Task DeferPlanterDraftAsync(TemplateEditSession<CadPartSetTemplateInstance> edit, string field)
+    {
+        while (PlanterQueueBusy || _plnCommitting) await Task.Delay(25);
+        if (!ReferenceEquals(edit, _plnEdit) || edit.DraftErrors.ContainsKey(field) ||
+            !_plnDeferredDrafts.Remove(field, out var raw)) return;
+        edit.ChangeDraft(field, raw);
+        _plnDelay?.Cancel();
+        ShowPlanterLastValidForRawInput(edit);
+        UpdatePlanterEligibility();
+        RefreshPlanterPanel();
+        RefreshObjectTree();
+        RefreshViewportDimensions();
+        SchedulePreviewRefresh(true);
+    }
+
+    private async Task DeferShimWedgeDraftAsync(TemplateEditSession<CadPartSetTemplateInstance> edit, string field)
+    {
+        while (ShimWedgeQueueBusy || _shwCommitting) await Task.Delay(25);
+        if (!ReferenceEquals(edit, _shwEdit) || edit.DraftErrors.ContainsKey(field) ||
+            !_shwDeferredDrafts.Remove(field, out var raw)) return;
+        edit.ChangeDraft(field, raw);
+        _shwDelay?.Cancel();
+        ShowShimWedgeLastValidForRawInput(edit);
+        UpdateShimWedgeEligibility();
+        RefreshShimWedgePanel();
+        RefreshObjectTree();
+        RefreshViewportDimensions();
+        SchedulePreviewRefresh(true);
+    }
+
+    private async Task DeferSoapDishDraftAsync(TemplateEditSession<CadPartSetTemplateInstance> edit, string field)
+    {
+        while (SoapDishQueueBusy || _sdhCommitting) await Task.Delay(25);
+        if (!ReferenceEquals(edit, _sdhEdit) || edit.DraftErrors.ContainsKey(field) ||
+            !_sdhDeferredDrafts.Remove(field, out var raw)) return;
+        edit.ChangeDraft(field, raw);
+        _sdhDelay?.Cancel();
+        ShowSoapDishLastValidForRawInput(edit);
+        UpdateSoapDishEligibility();
+        RefreshSoapDishPanel();
+        RefreshObjectTree();
+        RefreshViewportDimensions();
+        SchedulePreviewRefresh(true);
+    }
+
+    private async Task DeferSpongeRackDraftAsync(TemplateEditSession<CadPartSetTemplateInstance> edit, string field)
+    {
+        while (SpongeRackQueueBusy || _srkCommitting) await Task.Delay(25);
+        if (!ReferenceEquals(edit, _srkEdit) || edit.DraftErrors.ContainsKey(field) ||
+            !_srkDeferredDrafts.Remove(field, out var raw)) return;
+        edit.ChangeDraft(field, raw);
+        _srkDelay?.Cancel();
+        ShowSpongeRackLastValidForRawInput(edit);
+        UpdateSpongeRackEligibility();
+        RefreshSpongeRackPanel();
+        RefreshObjectTree();
+        RefreshViewportDimensions();
+        SchedulePreviewRefresh(true);
+    }
+
+    private async Task DeferToothbrushRackDraftAsync(TemplateEditSession<CadPartSetTemplateInstance> edit, string field)
+    {
+        while (ToothbrushRackQueueBusy || _tbrCommitting) await Task.Delay(25);
+        if (!ReferenceEquals(edit, _tbrEdit) || edit.DraftErrors.ContainsKey(field) ||
+            !_tbrDeferredDrafts.Remove(field, out var raw)) return;
+        edit.ChangeDraft(field, raw);
+        _tbrDelay?.Cancel();
+        ShowToothbrushRackLastValidForRawInput(edit);
+        UpdateToothbrushRackEligibility();
+        RefreshToothbrushRackPanel();
+        RefreshObjectTree();
+        RefreshViewportDimensions();
+        SchedulePreviewRefresh(true);
+    }
 }

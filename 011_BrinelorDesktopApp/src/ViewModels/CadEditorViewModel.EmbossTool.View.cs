@@ -219,6 +219,11 @@ public sealed partial class CadEditorViewModel
         return new Vector3((float)o.X, (float)o.Y, (float)o.Z);
     }
 
+    // Spin only turns a roller in the whole and apart views (EmbossToolRollerPose), so only there
+    // does the slider drive the spin instead of the progress.
+    private bool EmbossToolSpinSlider(EmbossToolEvaluation model)
+        => model is { Spec.IsRoller: true } && _emtViewMode is "whole" or "apart";
+
     private static bool EmbossToolBench(EmbossToolEvaluation model, string mode)
     {
         // The bench is the assembled tool standing in its design position, as opposed to being in

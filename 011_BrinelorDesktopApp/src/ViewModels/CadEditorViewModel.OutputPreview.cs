@@ -27,8 +27,8 @@ public sealed partial class CadEditorViewModel
         bool isGeneric)
     {
         var floatingIssues = result.Issues.Where(static issue => issue.Kind == PrintIssueKind.FloatingObject).ToArray();
-        var boundsIssues = result.Issues.Where(static issue => issue.Kind == PrintIssueKind.BuildPlateBounds).ToArray();
-        var holeIssues = result.Issues.Where(static issue => issue.Kind == PrintIssueKind.SmallThroughHole).ToArray();
+        var boundsIssues = result.Issues.Where(static issue => issue.Kind == PrintIssueKind.OutOfBuildVolume).ToArray();
+        var holeIssues = result.Issues.Where(static issue => issue.Kind == PrintIssueKind.UnresolvedHole).ToArray();
 
         // The bounds row is computed normally first and then overwritten when isGeneric, so a
         // generic target always shows Unknown/Neutral however many bounds issues were reported.
@@ -101,9 +101,9 @@ public sealed partial class CadEditorViewModel
             ? successDetail
             : DesktopDisplayMessage.Resource(issues[0].Kind switch
             {
-                PrintIssueKind.BuildPlateBounds => "Cad.Output.Check.BoundsWarning",
+                PrintIssueKind.OutOfBuildVolume => "Cad.Output.Check.BoundsWarning",
                 PrintIssueKind.FloatingObject => "Cad.Output.Check.FloatingWarning",
-                PrintIssueKind.SmallThroughHole => "Cad.Output.Check.HoleWarning",
+                PrintIssueKind.UnresolvedHole => "Cad.Output.Check.HoleWarning",
                 _ => "Cad.Output.Check.GenericWarning"
             }, issues.Count);
     }

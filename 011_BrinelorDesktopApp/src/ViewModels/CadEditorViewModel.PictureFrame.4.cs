@@ -445,7 +445,7 @@ public sealed partial class CadEditorViewModel
         // The recommended print pose is described only when it is enabled and the output is for
         // printing. Otherwise the note names the pose actually used, from the assembly or the
         // edit, next to the recommended one.
-        if (!UseRecommendedPrintPose || ItemOutputUse != DesktopItemOutputUse.Print)
+        if (!UseRecommendedPrintPose || ItemOutputUse != DesktopItemOutputUse.Manufacturing)
         {
             pose = CadTexts.Format("PictureFrame.Pose.NotRecommended",
                 CadTexts[SelectedCadItemPoseSource?.Source == DesktopItemPoseSource.Assembly ? "Design.Item.Pose.Assembly" : "Design.Item.Pose.Edit"],

@@ -105,7 +105,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     items.Add(line);
                 }
             }
-            return new ViewportDimensionSet(itemId, group, group_key, items, references);
+            return new ViewportDimensionSet(itemId, group, group_key, items, references, null);
         }
         string key_prefix = group switch { "text" => "PlantLabel.Dim.Group.Text", "stem" => "PlantLabel.Dim.Group.Stem", "fit" => "PlantLabel.Dim.Group.Fit", _ => "PlantLabel.Dim.Group.Overall" };
         string group_label = UiTexts[key_prefix];
@@ -241,7 +241,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     print_only || label is null ? null : PlantLabelWrapLabel(label, 40)) { Tone = tone });
             }
         }
-        return new ViewportDimensionSet(itemId, group, group_label, items, references);
+        return new ViewportDimensionSet(itemId, group, group_label, items, references, null);
 
         // A note is a zero-offset line with no expected length, so only its text is shown.
         void Note(string key, (double X, double Y, double Z) start, (double X, double Y, double Z) end,

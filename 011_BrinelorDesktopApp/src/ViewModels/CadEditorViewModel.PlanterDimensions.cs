@@ -63,7 +63,16 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // SeatOffset of 3 put the pot floor at Z 9.
         var offset = model.PotShift - model.SeatOffset;
 
+        // A role's frame is the generator's template frame; points go through it (the tray's by
+        // default) and then through the world mapping (PlantClip 310.cs form).
+        Matrix4x4 TransformOf(PlanterModel m, string role) => Brinelor.Desktop.Cad.DesktopAssemblyProjection.ToRowMatrix(PlanterGenerator.TemplateFrame(m, role));
         var ownTray = TransformOf(model, "tray");
+        Vector3 Apply(Matrix4x4? own, Vector3 p, IReadOnlyDictionary<string, CadRigidPose>? frames)
+        {
+            var t = Vector3.Transform(p, own ?? ownTray);
+            return map.Point(t.X, t.Y, t.Z);
+        }
+        static Vector3 V((double X, double Y, double Z) p) => new((float)p.X, (float)p.Y, (float)p.Z);
         // Without a pot, pot-anchored items use the tray transform, so the switch below never
         // needs a null check for it.
         var potOwn = model.Pot is not null ? TransformOf(model, "pot") : ownTray;
@@ -110,11 +119,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 {
                     var a = Apply(own, lo, draftFrames);
                     var b = Apply(own, hi, draftFrames);
-                    items.Add(BlockDim(key, family, a, b, d, new Rgba(0x9A, 0xCC, 0xFF)) with
-                    {
-                        MemberRole = output.Role,
-                        Subgroup = role,
-                    });
+                    items.Add(new ViewportDimension(ViewportDimensionKind.Linear, a, b, Apply(own, lo + d, draftFrames) - a,
+                        UiTexts.Format("Planter.Dim.PrintValue", role, family, PnMm(Vector3.Distance(a, b))), key + "." + output.Role));
                 }
 
                 // The three edges start from a shared min corner and are pushed outward along -Y,
@@ -127,7 +133,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     new Vector3(min.X, max.Y, max.Z), new Vector3(-urgeU, 0f, 0f));
             }
             // Print mode returns here. It never reaches the group switch or the reference solids.
-            return new ViewportDimensionSet(itemId, group, text, items, references);
+            return new ViewportDimensionSet(itemId, group, text, items, references, null);
         }
 
         text = group switch
@@ -144,18 +150,20 @@ public sealed partial class CadEditorViewModel : ObservableObject
         void AddLabel(string key, (double X, double Y, double Z) asmA, (double X, double Y, double Z) asmX,
             string lit, Matrix4x4? own = null)
         {
-            var va = Apply(own, UiModel.AgnMm(asmA.X, asmA.Y, asmA.Z, scaled, off), draftFrames);
-            var vx = Apply(own, UiModel.AgnMm(asmX.X, asmX.Y, asmX.Z, scaled, off), draftFrames);
-            items.Add(ExtentDim(key, va, vx, lit));
+            var va = Apply(own, V(asmA), draftFrames);
+            var vx = Apply(own, V(asmX), draftFrames);
+            items.Add(new ViewportDimension(ViewportDimensionKind.Diameter, va, vx, Vector3.Zero, PlanterWrapLabel(lit), key));
         }
 
         void AddDimension(string key, string family, (double X, double Y, double Z) asmA, (double X, double Y, double Z) asmX,
             (double X, double Y, double Z)d, double value, Matrix4x4? own = null)
         {
-            var va = Apply(own, UiModel.AgnMm(asmA.X, asmA.Y, asmA.Z, scaled), draftFrames);
-            var vx = Apply(own, UiModel.AgnMm(asmX.X, asmX.Y, asmX.Z, scaled), draftFrames);
-            var vd = UiModel.Agno(d.X, d.Y, d.Z, scaled, off);
-            items.Add(BlockDim(key, family, va, vx, vd, new Rgba(0x9A, 0xCC, 0xFF), value));
+            var va = Apply(own, V(asmA), draftFrames);
+            var vx = Apply(own, V(asmX), draftFrames);
+            var vd = Apply(own, V((asmA.X + d.X, asmA.Y + d.Y, asmA.Z + d.Z)), draftFrames) - va;
+            items.Add(new ViewportDimension(ViewportDimensionKind.Linear, va, vx, vd,
+                PlanterWrapLabel(UiTexts.Format("Planter.Dim.Value", family, PnMm(Vector3.Distance(va, vx)))
+                    + (scaled ? UiTexts.Format("Template.Dim.ScaledSuffix", PnMm(value)) : "")), key));
         }
 
         // Path mode needs a pot. Without one, the normal group switch runs instead.
@@ -381,11 +389,22 @@ public sealed partial class CadEditorViewModel : ObservableObject
             foreach (var (p, wrap, inner, tone) in PlanterReferences(model))
             {
                 // References are not text anchors: they never move dimensions or leaders.
-                references.Add(new ViewportReference(p.Select(q => UiModel.Agn(q.X, q.Y, q.Z, scaled)).ToArray(), wrap,
+                references.Add(new ViewportReference(p.Select(q => Apply(null, V((q.X, q.Y, q.Z)), draftFrames)).ToArray(), wrap,
                     referenceAccent || inner is null ? null : PlanterWrapLabel(inner)) { Tone = tone });
             }
         }
-        return new ViewportDimensionSet(itemId, group, text, items, references);
+        return new ViewportDimensionSet(itemId, group, text, items, references, null);
+    }
+
+    /// <summary>
+    /// The reference pot of the fit check as a closed outline at its height; a pot that does not fit
+    /// is drawn in the danger tone, and its cover text is the outline's label.
+    /// </summary>
+    private static IEnumerable<(CadVector3[] P, bool Wrap, string? Inner, string? Tone)> PlanterReferences(PlanterModel model)
+    {
+        if (model.Reference is not { Used: true, Polygon: { Count: > 2 } polygon } reference) yield break;
+        yield return (polygon.Select(q => new CadVector3(q.X, q.Y, reference.Hz ?? 0)).ToArray(), true,
+            reference.CoverText.Length > 0 ? reference.CoverText : null, reference.Fits == false ? "danger" : null);
     }
 
     private bool PlanterMigrationInFlight(Guid instance, string token)

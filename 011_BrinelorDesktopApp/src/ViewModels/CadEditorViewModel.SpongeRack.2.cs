@@ -77,7 +77,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 Print("print.y", UiTexts["SpongeRack.Dim.Y"], new Vector3(hi.X, lo.Y, lo.Z), new Vector3(hi.X, hi.Y, lo.Z), new Vector3(offset, 0, 0));
                 Print("print.z", UiTexts["SpongeRack.Dim.Z"], new Vector3(lo.X, hi.Y, lo.Z), new Vector3(lo.X, hi.Y, hi.Z), new Vector3(-offset, 0, 0));
                 // Print mode returns early, so reference guides are never added to the print set.
-                return new ViewportDimensionSet(itemId, group, heading, items, references);
+                return new ViewportDimensionSet(itemId, group, heading, items, references, null);
             }
         }
 
@@ -290,7 +290,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             }
         }
 
-        return new ViewportDimensionSet(itemId, group, heading, items, references);
+        return new ViewportDimensionSet(itemId, group, heading, items, references, null);
 
         Vector3 Point(double x, double y, double z) =>
             Vector3.Transform(new Vector3((float)x, (float)y, (float)z), own);

@@ -323,7 +323,7 @@ public sealed partial class CadEditorViewModel
         // a separate object; otherwise the note names the pose source actually in use and the pose
         // it would have recommended.
         var assist = UseRecommendedPrintPose
-                     && ItemOutputUse == DesktopItemOutputUse.SeparateObject
+                     && ItemOutputUse == DesktopItemOutputUse.Manufacturing
             ? BookmarkPoseText(instance)
             : BmkF("Design.Bookmark.Pose.NotRecommended",
                 CadTexts[SelectedCadItemPoseSource?.Source == DesktopItemPoseSource.Assembly
@@ -386,7 +386,7 @@ public sealed partial class CadEditorViewModel
             // recommended print pose as a separate object, so under any other pose or output use
             // the state is reported as unknown.
             var packOverride = !UseRecommendedPrintPose
-                               || ItemOutputUse != DesktopItemOutputUse.SeparateObject;
+                               || ItemOutputUse != DesktopItemOutputUse.Manufacturing;
             packValue = packOverride
                 ? BookmarkResolve(
                     BookmarkParameterResolver.ResourceKey("st.unknown"),

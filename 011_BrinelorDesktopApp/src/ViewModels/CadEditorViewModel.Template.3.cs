@@ -116,7 +116,7 @@ public sealed partial class CadEditorViewModel
             }
             // Print view returns here, keeping per-part bounds apart from the group and reference
             // overlays.
-            return new ViewportDimensionSet(itemId, group, printTitle, items, references);
+            return new ViewportDimensionSet(itemId, group, printTitle, items, references, null);
         }
         string title = group switch
         {
@@ -266,7 +266,7 @@ public sealed partial class CadEditorViewModel
                     references.Add(new ViewportReference(clip.Select(AbsoluteVector).ToArray(), isClosed,
                         outsideRef || lbl is null ? null : PictureFrameWrapLabel(lbl)) { Tone = tone ?? (outsideRef ? null : "strong") });
         }
-        return new ViewportDimensionSet(itemId, group, title, items, references);
+        return new ViewportDimensionSet(itemId, group, title, items, references, null);
 
         // 本地坐标换世界坐标, 视口再转绝对.
         Vector3 ZVector(double x, double y, double z)

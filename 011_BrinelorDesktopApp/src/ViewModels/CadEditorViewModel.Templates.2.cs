@@ -31,7 +31,7 @@ public sealed partial class CadEditorViewModel
         // Diameter and face lines appear only when the pen scope is Path and a pen overview
         // exists. Any other scope with relations present collapses to one state line, Off or
         // Unknown.
-        if (rel is not null && rel.PenScope == StencilScope.Path &&
+        if (rel is not null && rel.PenScope == StencilScope.Known &&
             rel.Pen is { } penOverview)
         {
             penLines.Add(new DeskPlateLine(CadTexts["Design.Stencil.Pen.Diameter"],
@@ -83,7 +83,7 @@ public sealed partial class CadEditorViewModel
         var paper = rel?.Paper;
         if (paper is not null)
         {
-            if (paper.Scope == StencilScope.Path)
+            if (paper.Scope == StencilScope.Known)
             {
                 paperLines.Add(new DeskPlateLine(CadTexts["Design.Stencil.Paper.Coverage"],
                     CadTexts.Format("Design.Stencil.Paper.CoverageValue",

@@ -27,11 +27,11 @@ public static class CadGroupedBooleanProjection
                 .Where(item => membership.GetValueOrDefault(item.Id) == group.Id)
                 .ToArray();
             var solids = children
-                .Where(item => item.Role == CadObjectRole.General)
+                .Where(item => item.Role == CadObjectRole.Solid)
                 .ToArray();
             // A group needs at least one general solid and one boolean output to form a
             // difference, and otherwise it adds nothing.
-            if (solids.Length == 0 || !children.Any(item => item.Role == CadObjectRole.BooleanOutput)) continue;
+            if (solids.Length == 0 || !children.Any(item => item.Role == CadObjectRole.Hole)) continue;
             // The "N" format gives 32 hex digits with no dashes, which TryGetGroupId parses back.
             var nodeId = "group-difference:" + group.Id.ToString("N");
             // Boolean outputs are labelled "Input B" and every other member "Input A", unless
@@ -41,11 +41,11 @@ public static class CadGroupedBooleanProjection
                     nodeId,
                     item.Id,
                     item.Name,
-                    item.Role == CadObjectRole.BooleanOutput,
+                    item.Role == CadObjectRole.Hole,
                     !item.IsVisible,
                     true)
-                { RoleText = inputLabel?.Invoke(item.Role == CadObjectRole.BooleanOutput)
-                    ?? (item.Role == CadObjectRole.BooleanOutput ? "Input B" : "Input A") })
+                { RoleText = inputLabel?.Invoke(item.Role == CadObjectRole.Hole)
+                    ?? (item.Role == CadObjectRole.Hole ? "Input B" : "Input A") })
                 .ToArray();
             // Each solid gets its own copy of the row and inputs, with OwnerObjectId set to that
             // solid, so one group shows up under several solids.

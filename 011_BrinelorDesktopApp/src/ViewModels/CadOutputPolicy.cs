@@ -18,7 +18,7 @@ public static class CadOutputPolicyEvaluator
         // Only visible general objects count, and hidden ones or boolean outputs never decide the
         // source.
         var generated = document.Objects
-            .Where(o => o.IsVisible && o.Role == CadObjectRole.General)
+            .Where(o => o.IsVisible && o.Role == CadObjectRole.Solid)
             .ToArray();
         var templateIds = document.DesignData?.DesignSemantics.Templates
             .Where(t => t.CatalogKey.StartsWith("builtin:", StringComparison.Ordinal))

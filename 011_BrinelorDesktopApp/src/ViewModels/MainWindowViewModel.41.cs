@@ -141,7 +141,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         // both are null and the result is false.
         return !IsBusy && !IsPrinterFirmwareOperationBusy && IsIdleControlState(_lastDeviceRuntimeState) &&
             release?.UpdateAvailable == true && capability?.Supported == true &&
-            capability.Transport != FirmwareTransport.None;
+            capability.Transport != FirmwareUpdateTransport.None;
     }
 
     private void ResetPrinterFirmwareState()

@@ -1,3 +1,5 @@
+using System.Diagnostics;
+using Brinelor.Desktop.App.Services;
 using TorviNia.Core.Templates;
 
 namespace Brinelor.Desktop.App.ViewModels;
@@ -45,4 +47,41 @@ public sealed partial class MainWindowViewModel
 
         RefreshDeviceScopedJobs();
     }
+
+    /// <summary>
+    /// USB print timer tick: the elapsed time since the print started, as hours, minutes and
+    /// seconds.
+    /// </summary>
+    private void UpdateUsbPrintDuration(object? sender, EventArgs e) =>
+        UsbPrintElapsed = (DateTimeOffset.UtcNow - _usbPrintStarted).ToString(@"hh\:mm\:ss");
+
+    private void ClearManagedPrinterMutationStatus()
+    {
+        _managedPrinterMutationMessage = DesktopDisplayMessage.Raw(string.Empty);
+        ManagedPrinterMutationStatus = string.Empty;
+    }
+
+    /// <summary>
+    /// Marks a USB ledger job failed with the given message and code; a ledger that cannot be
+    /// written is only traced, so the print result shown to the user is kept.
+    /// </summary>
+    private async Task TryFailLedgerJobAsync(string jobId, string message, string messageCode)
+    {
+        try
+        {
+            await _jobLedgerStore.CompleteDispatchAsync(
+                jobId, false, "LegacyRepRapUsb", null, message, CancellationToken.None, messageCode);
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or InvalidOperationException)
+        {
+            Trace.TraceWarning("Print job ledger update failed: {0}", exception.Message);
+        }
+    }
+
+    private void ReportAutoSaveFailure(Exception exception, string source) =>
+        DesktopCrashTelemetryReporter.ReportBestEffort(_crashTelemetryService, source, exception);
+
+    /// <summary>Deletes the selected workspace objects, in the form of DeleteSelectedModifier.</summary>
+    private void DeleteSelectedWorkspaceObjects() =>
+        ApplyWorkspaceOperation(() => _workspaceService.DeleteSelected(), "Workspace.Operation.Deleted");
 }

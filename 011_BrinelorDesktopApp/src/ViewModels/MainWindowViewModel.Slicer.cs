@@ -69,7 +69,7 @@ public sealed partial class MainWindowViewModel
             return false;
         }
 
-        if (result == WorkspaceColorPartRemapResult.Capacity)
+        if (result == WorkspaceColorPartRemapResult.CapacityReached)
         {
             SetLocalizedStatus("Slice.ColorPart.Status.Capacity", isFailure: true);
             RefreshColorParts();

@@ -1,4 +1,5 @@
 using System.Globalization;
+using TorviNia.Core.Models;
 
 namespace TorviNia.Core.Templates;
 
@@ -75,6 +76,37 @@ public static partial class TubeCapParameterResolver
         return accepts
             ? new TubeCapBasisChange(true, changes, "S-TCAP-FIT-DER", [R(c, 3)])
             : new TubeCapBasisChange(true, changes, "S-TCAP-FIT-DER.2", [fit.Text(), side, expected?.Text() ?? Phrase("ev.noGeo"), R(c, 3)], true);
+    }
+
+    /// <summary>
+    /// Changing the style (fixings and cap shape): the new style is set on the current values and
+    /// both sets are evaluated, so the caller can show what changes before applying Draft.
+    /// </summary>
+    public static TubeCapStyleChange StyleChange(IReadOnlyDictionary<string, TemplateParameterValue> values, string to)
+    {
+        _ = values ?? throw new ArgumentNullException(nameof(values));
+        var from = E(values, "style");
+        var proposed = new Dictionary<string, TemplateParameterValue>(values, StringComparer.Ordinal) { ["style"] = new TemplateEnumValue(to) };
+        var before = EvaluateCached(values);
+        var fresh = EvaluateCached(proposed);
+        // Only the first two issues of the new style are reported.
+        return new TubeCapStyleChange(proposed, from, to, fresh.IsValid, before.EnvelopeSize, fresh.EnvelopeSize,
+            [.. fresh.Issues.Take(2)], [.. fresh.Dormant.Select(d => d.ParameterId).Distinct()]);
+    }
+
+    /// <summary>
+    /// Section planes in model coordinates (axis along Z; n·p &gt; D is cut away): "axis" through
+    /// the axis, "diag" through the corners of a square profile, "cross" across the fit at half
+    /// its length.
+    /// </summary>
+    public static IReadOnlyList<TubeCapSectionPlane> SectionPlanes(TubeCapModel m)
+    {
+        ArgumentNullException.ThrowIfNull(m);
+        var planes = new List<TubeCapSectionPlane> { new("axis", new CadVector3(0, -1, 0), 0) };
+        if (m.Squared)
+            planes.Add(new("diag", new CadVector3(Math.Sqrt(0.5), -Math.Sqrt(0.5), 0), 0));
+        planes.Add(new("cross", new CadVector3(0, 0, 1), double.IsFinite(m.L) ? -m.L / 2 : 0));
+        return planes;
     }
 
     public static TubeCapBasisChange TubeUseSwitch(IReadOnlyDictionary<string, TemplateParameterValue> values, bool on)

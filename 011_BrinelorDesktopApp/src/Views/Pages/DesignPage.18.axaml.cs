@@ -18,9 +18,10 @@ public sealed partial class DesignPage : ContentPage
 {
     public DesignPage()
     {
+        InitializeComponent();
         // Disabling the horizontal scroll bar holds the content to the viewport width, which gives
         // the responsive panel a finite width to lay its columns out against.
-        Content = new ScrollViewer
+        DesignWorkbench.Children.Insert(0, new ScrollViewer
         {
             VerticalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Auto,
             HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled,
@@ -71,7 +72,7 @@ public sealed partial class DesignPage : ContentPage
                     },
                 }
             }
-        };
+        });
     }
 
     private static FuncTemplate<Panel?> CreateControlCardPanelTemplate()

@@ -48,7 +48,7 @@ public sealed partial class DesignPage : ContentPage
             {
                 // Only a click from the parameter dialog forces New insert mode. Other senders
                 // keep the current mode.
-                viewModel.CadEditor.SelectTemplateInsertMode(CadTemplateInsertMode.New);
+                viewModel.CadEditor.SelectTemplateInsertMode(CadTemplateInsertMode.NewItem);
             }
             await viewModel.StartTemplateCadDesignAsync(template);
             // The parameters are hidden only after a successful start. After a cancel or an error
@@ -261,7 +261,7 @@ public sealed partial class DesignPage : ContentPage
             // Only ApplyToSelection asks about unsaved CAD changes, because it edits existing
             // objects. Declining ends the apply without an error.
             if (viewModel.CadEditor.SelectedTemplateInsertModeOption.Mode
-                    == CadTemplateInsertMode.ApplyToSelection
+                    == CadTemplateInsertMode.SelectedParts
                 && !await ConfirmApplyTemplateOverUnsavedCadChangesAsync(viewModel))
             {
                 return;
@@ -672,7 +672,7 @@ public sealed partial class DesignPage : ContentPage
         ShowCadContextMenu(
             anchor,
             editor,
-            eventArgs.ObjectId);
+            eventArgs.ObjectId, null);
     }
 
     private void CadObjectTree_OnItemContextRequested(

@@ -47,7 +47,7 @@ public sealed partial class DesignPage : ContentPage
 
         try
         {
-            await workspace.CadEditor.PrepareMobileProjectAsync(sourceProject: true).ConfigureAwait(true);
+            await workspace.CadEditor.PrepareMobileProjectAsync(preserveSource: true).ConfigureAwait(true);
             workspace.CadEditor.IsCompatibilityCopyDialogOpen = true;
         }
         catch (OperationCanceledException)
@@ -406,7 +406,7 @@ public sealed partial class DesignPage : ContentPage
         var saved = false;
         try
         {
-            saved = await SaveCadProjectAsync(requestIdentity: false).ConfigureAwait(true);
+            saved = await SaveCadProjectAsync(saveAs: false).ConfigureAwait(true);
             if (saved)
             {
                 await viewModel.ShowDesignHubCommand.ExecuteAsync(null).ConfigureAwait(true);
@@ -451,7 +451,7 @@ public sealed partial class DesignPage : ContentPage
             {
                 await viewModel.CancelSelectedTemplatePreviewAsync().ConfigureAwait(true);
             }
-            await viewModel.StartNewCadDesignAsync(allowDiscardUnsaved: true).ConfigureAwait(true);
+            await viewModel.StartNewCadDesignAsync(discardUnsavedChanges: true).ConfigureAwait(true);
             await viewModel.ShowDesignHubCommand.ExecuteAsync(null).ConfigureAwait(true);
             discarded = true;
         }

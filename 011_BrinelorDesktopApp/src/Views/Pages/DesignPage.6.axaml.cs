@@ -179,7 +179,7 @@ public sealed partial class DesignPage : ContentPage
             if (Workspace.CadEditor.IsSimpleEditor)
             {
                 Workspace.CadEditor.SelectedTemplateInsertModeOption = Workspace.CadEditor.TemplateInsertModeOptions
-                    .Single(x => x.Mode == CadTemplateInsertMode.Overwrite);
+                    .Single(x => x.Mode == CadTemplateInsertMode.ReplaceCurrent);
             }
 
             // A template with a style picker stops here, so it is not marked as selected and no

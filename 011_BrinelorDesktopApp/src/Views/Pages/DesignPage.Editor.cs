@@ -298,8 +298,8 @@ public sealed partial class DesignPage
             // else; a standard size without a width lands in the unnamed bucket.
             var group = option.Mode switch
             {
-                CadReferenceWorkspaceMode.EmbeddedPrinter => "Design.ReferenceMenu.Printers",
-                CadReferenceWorkspaceMode.StandardSize when option.Width is not null => "Design.ReferenceMenu.StandardSizes",
+                CadReferenceWorkspaceMode.PrinterProfile => "Design.ReferenceMenu.Printers",
+                CadReferenceWorkspaceMode.Custom when option.Width is not null => "Design.ReferenceMenu.StandardSizes",
                 _ => ""
             };
             // A separator and heading are emitted whenever the bucket changes, so options are

@@ -38,7 +38,7 @@ public sealed partial class SlicingPage : ContentPage
         var viewModel = Workspace;
         if (viewModel is not null)
         {
-            await DesktopPageDialogs.RestoreSlicingDefaultsAsync(this, viewModel);
+            await DesktopPageDialogs.RestoreSlicingDefaultsAsync(this, viewModel, all: false);
         }
     }
 
@@ -252,7 +252,7 @@ public sealed partial class SlicingPage : ContentPage
         // Keys typed into text fields and keys pressed while an overlay blocks the window must
         // reach those targets, so no editor shortcut runs in either case.
         if (Services.EditorShortcutRouter.IsTextOrLocalInput(eventArgs.Source)
-            || Services.EditorShortcutRouter.HasBlockingOverlay((Visual?)TopLevel.GetTopLevel(this) ?? this))
+            || Services.EditorShortcutRouter.HasBlockingOverlay((Control?)TopLevel.GetTopLevel(this) ?? this))
         {
             return;
         }
