@@ -2,7 +2,8 @@ namespace Brinelor.Desktop.Cad;
 using Brinelor.Desktop.Workspace; using TorviNia.Core.Models; using TorviNia.Core.Importing;
 using System.Security.Cryptography; using System.Text; using System.Text.Json;
 public sealed record DesktopAssemblyPartMesh(Guid PartId, string Name, CadPartPurpose Purpose,
-    CadMeshData LocalMesh, CadAppearance Appearance);
+    CadMeshData LocalMesh, CadAppearance Appearance)
+{ public IReadOnlyList<Guid> OutputIds { get; init; } = []; }
 /// <summary>同布局整套打印输入</summary>
 public sealed record DesktopAssemblyPrintSnapshot(Guid ProjectId, long Revision, Guid LayoutId,
     CadAssemblyPrintBatch Batch, CadDocument OutputDocument, IReadOnlyList<string> Excluded)

@@ -276,7 +276,7 @@ public sealed partial class CadEditorViewModel
             // with Store off so that building the manifest writes nothing.
             var evaluation = BushingSavedModel(instance)
                 ?? BushingEvaluator.Evaluate(
-                    BushingInputsFor(instance.Parameters, model: null, format: null) with { Store = false },
+                    BushingInputsFor(instance.Parameters, null, null) with { Store = false },
                     CancellationToken.None);
             // Instances that cannot be drawn, have no envelope, or whose output context has no
             // valid product are left out of the manifest.

@@ -330,6 +330,17 @@ public sealed partial class CadEditorViewModel : ObservableObject
             foreach (var (key, value) in changes)
                 if (!values.TryGetValue(key, out var current) || !Equals(current, value)) updates[key] = value;
         }
+
+        // A rejected switch never goes through: the message shows while the step is current, and
+        // the field is restored once the step has settled and is still current.
+        async Task KnobPullAlertAsync(KnobPullBasisChange change)
+        {
+            if (!KnobPullSuperseded())
+                await AskKnobPullAsync(CadTexts["KnobPull.Basis.RejectTitle"], KnobPullBasisText(change), "keep",
+                    CadTexts["KnobPull.Basis.Keep"], Array.Empty<(string, string, string)>());
+            if (!await EndKnobPullUiGapAsync()) return;
+            if (!KnobPullSuperseded()) await RestoreKnobPullFieldAsync(field, before);
+        }
     }
 
     private IEnumerable<DeskPlateLine> KnobPullStyleDetails(KnobPullStyleChange change)

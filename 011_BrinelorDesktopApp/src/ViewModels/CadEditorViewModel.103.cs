@@ -769,7 +769,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // scan sees its committed state.
         var saveFileLocation = _session.PartSets
             .Select(static x => x.Instance)
-            .FirstOrDefault(static x => PictureFrameMembersText(x) is not null);
+            .FirstOrDefault(x => PictureFrameMembersText(x) is not null);
         if (saveFileLocation is not null)
         {
             // The reported item is the first output whose item id still exists in the document. It
@@ -812,7 +812,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // template's session so that the session's fresh result is included.
         var saveHolidayLocation = _session.PartSets
             .Select(static x => x.Instance)
-            .FirstOrDefault(static x => HolidayPendantSaveProblemText(x) is not null);
+            .FirstOrDefault(x => HolidayPendantSaveProblemText(x) is not null);
         if (saveHolidayLocation is not null)
         {
             throw new TemplateOutputBlockedException(
@@ -851,7 +851,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         }
         var savePatternCoasterLocation = _session.PartSets
             .Select(static x => x.Instance)
-            .FirstOrDefault(static x => PatternCoasterSaveProblemText(x) is not null);
+            .FirstOrDefault(x => PatternCoasterSaveProblemText(x) is not null);
         if (savePatternCoasterLocation is not null)
         {
             throw new TemplateOutputBlockedException(
@@ -906,7 +906,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         }
         var savePhotoPlaqueLocation = _session.PartSets
             .Select(static x => x.Instance)
-            .FirstOrDefault(static x => PhotoPlaqueSaveProblemText(x) is not null);
+            .FirstOrDefault(x => PhotoPlaqueSaveProblemText(x) is not null);
         if (savePhotoPlaqueLocation is not null)
         {
             throw new TemplateOutputBlockedException(
@@ -990,7 +990,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         }
         var saveCookieCutterLocation = _session.PartSets
             .Select(static x => x.Instance)
-            .FirstOrDefault(static x => CookieCutterSaveProblemText(x) is not null);
+            .FirstOrDefault(x => CookieCutterSaveProblemText(x) is not null);
         if (saveCookieCutterLocation is not null)
         {
             throw new TemplateOutputBlockedException(
@@ -1065,7 +1065,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         }
         var saveHandStampLocation = _session.PartSets
             .Select(static x => x.Instance)
-            .FirstOrDefault(static x => HandStampSaveProblemText(x) is not null);
+            .FirstOrDefault(x => HandStampSaveProblemText(x) is not null);
         if (saveHandStampLocation is not null)
         {
             throw new TemplateOutputBlockedException(
@@ -1450,7 +1450,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         }
         var saveBushingLocation = _session.PartSets
             .Select(static x => x.Instance)
-            .FirstOrDefault(static x => BushingSaveProblemText(x) is not null);
+            .FirstOrDefault(x => BushingSaveProblemText(x) is not null);
         if (saveBushingLocation is not null)
         {
             throw new TemplateOutputBlockedException(
@@ -1523,7 +1523,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         }
         var saveSplitCollarLocation = _session.PartSets
             .Select(static x => x.Instance)
-            .FirstOrDefault(static x => SplitCollarSaveProblemText(x) is not null);
+            .FirstOrDefault(x => SplitCollarSaveProblemText(x) is not null);
         if (saveSplitCollarLocation is not null)
         {
             throw new TemplateOutputBlockedException(
@@ -1596,7 +1596,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         }
         var saveBearingHousingLocation = _session.PartSets
             .Select(static x => x.Instance)
-            .FirstOrDefault(static x => BearingHousingSaveProblemText(x) is not null);
+            .FirstOrDefault(x => BearingHousingSaveProblemText(x) is not null);
         if (saveBearingHousingLocation is not null)
         {
             throw new TemplateOutputBlockedException(
@@ -1609,7 +1609,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // written.
         var saveBookmarkLocation = _session.PartSets
             .Select(static x => x.Instance)
-            .FirstOrDefault(static x => BookmarkSaveProblemText(x) is not null);
+            .FirstOrDefault(x => BookmarkSaveProblemText(x) is not null);
         if (saveBookmarkLocation is not null)
         {
             throw new TemplateOutputBlockedException(
@@ -1619,7 +1619,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         }
         var saveNapkinRingPartSetLocation = _session.PartSets
             .Select(static x => x.Instance)
-            .FirstOrDefault(static x => NapkinRingSaveProblemText(x) is not null);
+            .FirstOrDefault(x => NapkinRingSaveProblemText(x) is not null);
         if (saveNapkinRingPartSetLocation is not null)
         {
             throw new TemplateOutputBlockedException(
@@ -1629,7 +1629,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         }
         var saveEmbossToolPartSetLocation = _session.PartSets
             .Select(static x => x.Instance)
-            .FirstOrDefault(static x => EmbossToolSaveProblemText(x) is not null);
+            .FirstOrDefault(x => EmbossToolSaveProblemText(x) is not null);
         if (saveEmbossToolPartSetLocation is not null)
         {
             throw new TemplateOutputBlockedException(
@@ -1639,7 +1639,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         }
         var saveStencilPartSetLocation = _session.PartSets
             .Select(static x => x.Instance)
-            .FirstOrDefault(static x => StencilSaveProblemText(x) is not null);
+            .FirstOrDefault(x => StencilSaveProblemText(x) is not null);
         if (saveStencilPartSetLocation is not null)
         {
             throw new TemplateOutputBlockedException(

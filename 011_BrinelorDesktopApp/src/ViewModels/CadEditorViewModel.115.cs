@@ -310,7 +310,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
 
         var values = DeskPlateValues();
         values["structure"] = new TemplateEnumValue(structure);
-        foreach (var (id, value) in AdaptDeskPlateStructure(values, out var changes))
+        var adapted = AdaptDeskPlateStructure(values, out var changes);
+        foreach (var (id, value) in adapted)
         {
             values[id] = value;
         }
@@ -455,11 +456,11 @@ public sealed partial class CadEditorViewModel : ObservableObject
     {
         try
         {
-            var codes = DeskPlateGenerator.EncodeFaces(values);
+            var codes = DeskPlateGenerator.EncodeFaces(values, null, default);
             var outlines = DeskPlateGenerator.FaceOutlineFor(values);
             foreach (var face in DeskPlateParameterResolver.ContentFaces(values))
             {
-                DeskPlateFaceLayout.Layout(values, face, outlines, texts, patterns, codes.GetValueOrDefault(face));
+                DeskPlateFaceLayout.Layout(values, face, outlines, texts, patterns, codes.GetValueOrDefault(face), default);
             }
 
             return null;
@@ -488,7 +489,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         IReadOnlyDictionary<string, TemplateQrCodeSnapshot> codes;
         try
         {
-            codes = DeskPlateGenerator.EncodeFaces(values);
+            codes = DeskPlateGenerator.EncodeFaces(values, null, default);
         }
         catch (DeskPlateGenerationException)
         {

@@ -124,9 +124,9 @@ public sealed partial class CadEditorViewModel : ObservableObject
             if (outline is not null && source is not null)
             {
                 // Ring index 0 is the outer edge. The ring at Section.NOpen is the top opening.
-                map.Outline = Ring(outline.Ring(0));
-                map.Opening = Ring(outline.Ring(source.Section.NOpen));
-                map.Floor = Ring(source.FloorRing);
+                map.Outline = FlattenRing(outline.Ring(0));
+                map.Opening = FlattenRing(outline.Ring(source.Section.NOpen));
+                map.Floor = FlattenRing(source.FloorRing);
                 // The notch is drawn as one segment across its width along the edge tangent, as
                 // [x0, y0, x1, y1]. For example, center (50, 0), tangent (1, 0) and width 20 give
                 // [40, 0, 60, 0].
@@ -140,7 +140,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     : null;
                 map.Zones = source.Zones.Select(z => new PpDeskTrayZone(
                         z.Id,
-                        Ring(z.Polygon),
+                        FlattenRing(z.Polygon),
                         T2(z.Width, z.Depth),
                         z.IsFixed))
                     .ToArray();

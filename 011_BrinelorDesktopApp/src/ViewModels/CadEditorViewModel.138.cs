@@ -273,6 +273,10 @@ public sealed partial class CadEditorViewModel : ObservableObject
             done?.TrySetResult();
             edit.ReleaseStep(hold);
         }
+
+        // The rebuilds are stale once the edit or panel was replaced or the queue was reset.
+        bool EmbossToolRebuildsStale() => !ReferenceEquals(edit, _emtEdit) || !ReferenceEquals(vm, _emtPanel)
+            || generation != _emtQueueGeneration;
     }
 
     /// <summary>

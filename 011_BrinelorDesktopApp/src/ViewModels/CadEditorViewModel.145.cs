@@ -55,7 +55,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         if (!identity.Ready) notices.Add(new(identity.State == "invalid" ? Controls.PpNoticeKind.Warning : Controls.PpNoticeKind.Info,
             EmbossToolCurrentProblemText(instance) ?? EmbossToolIdentityText(identity),
             "Design.EmbossTool.Card.Identity"));
-        notices.Add(new(Controls.PpNoticeKind.Info, EmbossToolPhraseText("realUnverified"), "Design.EmbossTool.Card.RealUnverified"));
+        notices.Add(new(Controls.PpNoticeKind.Info, EmbossToolPhraseText("realUnverified", []), "Design.EmbossTool.Card.RealUnverified"));
         // More than one output means the roller layout; a single output means the plate layout.
         var layer = EmtT(instance.Outputs.Count > 1 ? "Design.EmbossTool.Card.LayerRoller" : "Design.EmbossTool.Card.LayerPlate");
         notices.Add(new(Controls.PpNoticeKind.Info, layer, "Design.EmbossTool.Card.Layer"));

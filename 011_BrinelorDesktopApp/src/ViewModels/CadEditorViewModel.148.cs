@@ -346,5 +346,25 @@ public sealed partial class CadEditorViewModel : ObservableObject
 
     /// <summary>Подпись исправления: что меняется и проверка результата.</summary>
     /// <param name="fix">Предложенное исправление.</param>
+    /// <summary>Fixes are merged by this key: the sorted key=value set, in HandStampFixAction's form.</summary>
+    internal static string EmbossToolFixAction(EmbossToolFix fix) =>
+        "set:" + string.Join(";", fix.Set
+            .OrderBy(p => p.Key, StringComparer.Ordinal)
+            .Select(p => p.Key + "=" + (p.Value switch
+            {
+                TemplateNumberValue a => a.Value.ToString("R", System.Globalization.CultureInfo.InvariantCulture),
+                TemplateIntegerValue b => b.Value.ToString(System.Globalization.CultureInfo.InvariantCulture),
+                TemplateBooleanValue c => c.Value ? "true" : "false",
+                TemplateEnumValue d => d.Value,
+                TemplateTextValue e => Uri.EscapeDataString(e.Value),
+                _ => "",
+            })));
+
+    /// <summary>Keys plus number values only; the caller keeps ids unique.</summary>
+    private static string EmbossToolFixId(EmbossToolFix fix) =>
+        string.Join(".", fix.Set
+            .OrderBy(p => p.Key, StringComparer.Ordinal)
+            .Select(p => p.Key + (p.Value is TemplateNumberValue a ? "." + a.Value.ToString("R", System.Globalization.CultureInfo.InvariantCulture) : "")));
+
     private static string EmbossToolFixLabel(EmbossToolFix fix) => EmbossToolArgumentText(fix.Label) + EmtT("Design.EmbossTool.Fix.Separator") + EmbossToolArgumentText(fix.Verify);
 }

@@ -151,7 +151,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
 	private async Task<EmbossToolSwitchPlan> EmbossToolClipPlanAsync(IReadOnlyDictionary<string, TemplateParameterValue> prior)
 	{
 		// The text bundle is awaited first; its result is not used here.
-		await EmbossToolTextAsync(prior);
+		await EmbossToolTextAsync(prior, default);
 		return await Task.Run(() => EmbossToolParameterResolver.ClipPlan(prior, EmbossToolSwitchEvaluate));
 	}
 
@@ -186,7 +186,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
 	private async Task FindEmbossToolThinFixesAsync(TemplateSettingsViewModel vm, Dictionary<string, TemplateParameterValue> values, EmbossToolEvaluation model, string key, EmbossToolDevice device)
 	{
 		var owner = CadProjectOwner;
-		EmbossToolTextBundle text = await EmbossToolTextAsync(values);
+		EmbossToolTextBundle text = await EmbossToolTextAsync(values, default);
 		EmbossToolInputs inputs = EmbossToolInputsFor(values, text);
 		IReadOnlyList<EmbossToolFix> fixes = await Task.Run(delegate
 		{

@@ -179,23 +179,23 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // Decompositions are tried in a fixed order: full-width semicolon clauses, " · " readings,
         // "、" lists, a two-part pair, a whole sub-phrase, an embedded issue sentence, then item
         // separators. The first non-null result wins.
-        var sentence = TryFlowerFrogSplit(FlowerFrogTopLevelSplit(piece, "；"), p => string.Join(UiTexts["FlowerFrog.Arg.ClauseSeparator"], p), true, ref fallback);
+        var sentence = ComposeFlowerFrogParts(FlowerFrogTopLevelSplit(piece, "；"), p => string.Join(UiTexts["FlowerFrog.Arg.ClauseSeparator"], p), true, ref fallback);
         if (sentence != null) return (sentence, true);
-        var reading = TryFlowerFrogSplit(FlowerFrogTopLevelSplit(piece, " · "), p => string.Join(UiTexts["FlowerFrog.Arg.ReadingSeparator"], p), true, ref fallback);
+        var reading = ComposeFlowerFrogParts(FlowerFrogTopLevelSplit(piece, " · "), p => string.Join(UiTexts["FlowerFrog.Arg.ReadingSeparator"], p), true, ref fallback);
         if (reading != null) return (reading, true);
-        var list = TryFlowerFrogSplit(FlowerFrogTopLevelSplit(piece, "、"), p => string.Join(UiTexts["StorageLabel.Rules.NameSeparator"], p), true, ref fallback);
+        var list = ComposeFlowerFrogParts(FlowerFrogTopLevelSplit(piece, "、"), p => string.Join(UiTexts["StorageLabel.Rules.NameSeparator"], p), true, ref fallback);
         if (list != null) return (list, true);
         var pairParts = FlowerFrogTopLevelSplit(piece, FlowerFrogPairSeparator.Value);
         // A pair is only attempted when the split yields exactly two top-level parts; otherwise
         // null is passed on.
-        var pair = TryFlowerFrogSplit(pairParts is { Length: 2 } ? pairParts : null,
+        var pair = ComposeFlowerFrogParts(pairParts is { Length: 2 } ? pairParts : null,
             p => UiTexts.Format("FlowerFrog.Arg.pair", p[0], p[1]), false, ref fallback);
         if (pair != null) return (pair, true);
         var sub = FlowerFrogSubPhrase(piece);
         if (sub is { Known: true }) return sub.Value;
         var embedded = FlowerFrogEmbeddedSentence(piece);
         if (embedded != null) return (embedded, true);
-        var itemSeps = TryFlowerFrogSplit(FlowerFrogTopLevelSplit(piece, CoreTmpl.FlowerFrogParameterResolver.Phrase("st.itemSep")),
+        var itemSeps = ComposeFlowerFrogParts(FlowerFrogTopLevelSplit(piece, CoreTmpl.FlowerFrogParameterResolver.Phrase("st.itemSep")),
             p => string.Join(UiTexts["FlowerFrog.Arg.st.itemSep"], p), false, ref fallback);
         if (itemSeps != null) return (itemSeps, true);
         // Only after every exact route fails is the inexact fallback gathered by the split

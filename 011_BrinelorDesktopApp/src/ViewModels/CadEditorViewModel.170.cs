@@ -251,7 +251,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         }
         var result = _hstEdit.RequireCurrentResult(false);
         // The call passes three arguments against a four-parameter signature.
-        CommitHandStamp(result, _hstCandidate, _hstTicket);
+        CommitHandStamp(result, _hstCandidate, _hstTicket, null);
         // The panel is assumed present whenever a candidate and a ticket exist.
         _hstPanel!.IsApplied = true;
         _hstEdit.EndEdit();

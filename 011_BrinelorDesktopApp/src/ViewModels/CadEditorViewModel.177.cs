@@ -425,7 +425,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // defined.
         if (state.State == "pending" && HandStampParameterResolver.Phrases.ContainsKey("id.preview"))
         {
-            text += UiTexts["Design.HandStamp.Arg.ClauseSeparator"] + HandStampPhraseText("id.preview");
+            text += UiTexts["Design.HandStamp.Arg.ClauseSeparator"] + HandStampPhraseText("id.preview", []);
         }
         return text;
     }

@@ -82,7 +82,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         }
         // This notice is always added, whatever the readiness state.
         notices.Add(new DeskPlateNotice(PpNoticeKind.Info,
-            HandStampPhraseText("realUnverified"),
+            HandStampPhraseText("realUnverified", []),
             "Design.HandStamp.Card.RealUnverified"));
         var primaryActions = new List<DeskPlateAction>
         {

@@ -68,9 +68,9 @@ public sealed partial class CadEditorViewModel : ObservableObject
         {
             if (!BearingHousingSwitchMayConfirm(field) && !await AwaitHousingAsync(priorCommit)) return;
             Func<string>? draftNote = null;
-            if (BearingHousingSwitchMayConfirm(field) && GetPanel() != null)
+            if (BearingHousingSwitchMayConfirm(field) && _brhPanel != null)
             {
-                var prior = GetPanel()!.Values;
+                var prior = BearingHousingValues();
                 var to = BearingHousingSwitchValue(values, field);
                 var raw = BearingHousingRawInputs();
                 if (!ReferenceEquals(_brhPlanningEdit, edit)) { _brhPlanningEdit = edit; _brhPlanning = 0; }
@@ -117,9 +117,9 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     draftNote = () => BearingHousingSwitchNote(field, from, to, membersBefore, membersAfter,
                         plan.DroppedRaw);
             }
-            else if (field is "env.shaft.use" or "env.shaft.prod" && GetPanel() != null)
+            else if (field is "env.shaft.use" or "env.shaft.prod" && _brhPanel != null)
             {
-                var beforeValues = GetPanel()!.Values;
+                var beforeValues = BearingHousingValues();
                 var plan = BearingHousingParameterResolver.UseSwitch(beforeValues, field, BearingHousingParameterResolver.Flag(values, field));
                 var lines = plan.Lines;
                 _brhNote = () => string.Join(BrhT("Design.BearingHousing.Arg.ClauseSeparator"), lines.Select(BearingHousingArgumentText));

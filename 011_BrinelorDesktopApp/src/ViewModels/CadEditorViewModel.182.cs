@@ -109,7 +109,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         var polLines = new List<DeskPlateLine>
         {
             new(CadTexts["Design.HandStamp.Pol.Current"],
-                HandStampPhraseText(polICur), "Design.HandStamp.Pol.Current"),
+                HandStampPhraseText(polICur, []), "Design.HandStamp.Pol.Current"),
         };
         var polDir = HstLayerLine(source, "dir", "Design.HandStamp.Pol.Status");
         if (polDir is not null) polLines.Add(polDir);

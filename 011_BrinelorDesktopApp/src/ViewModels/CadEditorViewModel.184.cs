@@ -133,7 +133,7 @@ namespace Brinelor.Desktop.App.ViewModels
             // The caption is only overwritten when a status exists. A null status leaves whatever
             // the clear step left.
             if (statusState != null) statusRead.Caption = HandStampStatusLine(statusState);
-            statusRead.Notices = new[] { new DeskPlateNotice(PpNoticeKind.Info, CadTexts["Design.HandStamp.Status.Rule"], "Design.HandStamp.Check.Rule"), new DeskPlateNotice(PpNoticeKind.Info, HandStampPhraseText("realUnverified"), "Design.HandStamp.Check.RealUnverified"), }.Concat(baseNotices).ToArray();
+            statusRead.Notices = new[] { new DeskPlateNotice(PpNoticeKind.Info, CadTexts["Design.HandStamp.Status.Rule"], "Design.HandStamp.Check.Rule"), new DeskPlateNotice(PpNoticeKind.Info, HandStampPhraseText("realUnverified", []), "Design.HandStamp.Check.RealUnverified"), }.Concat(baseNotices).ToArray();
             vm.SetBlock("status-readout", statusRead);
 
             var sectionRead = HstBlock("section-readout");

@@ -521,7 +521,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         if (!(_hphCandidate != null && _hphTicket != null && _hphEdit != null)) return;
         // Drafts are not allowed here, so only a fully resolved result is committed.
         var result = _hphEdit.RequireCurrentResult(false);
-        CommitHeadphoneStand(result, _hphCandidate, _hphTicket);
+        CommitHeadphoneStand(result, _hphCandidate, _hphTicket, null);
         _hphPanel!.IsApplied = true;
         _hphEdit.EndEdit();
         // The focused role's output is selected, with the first output as the fallback.

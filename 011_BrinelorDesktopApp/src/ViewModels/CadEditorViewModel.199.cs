@@ -209,7 +209,7 @@ namespace Brinelor.Desktop.App.ViewModels
             // A document with no item list gives no blocks.
             blocks.AddRange((document.Items ?? Array.Empty<CadDesignItem>())
                 .Where(i => selected.Contains(i.Id) && HolidayPendantHistoricGeometryInvalid(document, i.Id))
-                .Select(i => TemplateOutputBlockFor(i.Id, i.Name, "HolidayPendant", null, cause, cause)));
+                .Select(i => TemplateOutputBlockFor(i.Id, i.Name, "HolidayPendant", null, cause, cause, false)));
             return blocks;
         }
 

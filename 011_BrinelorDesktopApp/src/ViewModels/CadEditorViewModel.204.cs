@@ -32,7 +32,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         {
             foreach (var check in source.HoleChecks)
                 holeLines.Add(new(HolidayPendantArgumentText(check.Name),
-                    CadTexts.Format("HolidayPendant.Hole.Value", HpMm(check.D), HpMm(check.Net), HolidayPendantArgumentText(check.Which), CadTexts["HolidayPendant.Hole.State." + check.State]),
+                    CadTexts.Format("HolidayPendant.Hole.Value", HpMm(check.R * 2), HpMm(check.Net), HolidayPendantArgumentText(check.Which), CadTexts["HolidayPendant.Hole.State." + check.State]),
                     "Design.HolidayPendant.Hole." + check.Id.Replace(':', '.')));
             // Only the first hole check gets a figure. Every check still gets a line above.
             var currentCheck = source.HoleChecks.FirstOrDefault();

@@ -299,7 +299,7 @@ public sealed partial class CadEditorViewModel
         }
         else
             block.Progress = null;
-        block.Lines = new(new DeskPlateLine(CadTexts["HolidayPendant.View.Current"], mode, "Design.HolidayPendant.View.Current"));
+        block.Lines = [new DeskPlateLine(CadTexts["HolidayPendant.View.Current"], mode, "Design.HolidayPendant.View.Current")];
         if (_hpdReference == 0)
             notices.Add(new(PpNoticeKind.Info, CadTexts["HolidayPendant.View.ReferenceHiddenNote"], "Design.HolidayPendant.View.ReferenceHidden"));
         if (_hpdViewMode == "path")

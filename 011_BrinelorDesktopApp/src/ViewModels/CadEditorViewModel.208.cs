@@ -72,7 +72,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 ? output with
                 {
                     Mesh = mesh,
-                    PrintFrame = current.Frames[output.Role]
+                    PrintFrame = current.Placements[output.Role]
                 }
                 : output;
             var matrix = HolidayPendantMemberMatrix(

@@ -183,8 +183,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // A change of style gets a fresh edit identity. The same style reuses the ticket
             // identity, so repeated applies of one build share an identity.
             var newStyle = previous is not null
-                && KnobPullParameterResolver.ExactText(previous.Parameters, "style")
-                    != KnobPullParameterResolver.ExactText(result.Parameters, "style");
+                && KnobPullParameterResolver.E(previous.Parameters, "style")
+                    != KnobPullParameterResolver.E(result.Parameters, "style");
             _session.CommitPartSet(result, document, newStyle ? Guid.NewGuid() : ticket.EditIdentity,
                 () => _kplEdit?.CanUseCurrentResult == true);
             _kplEdit!.ConfirmCommitted(result);

@@ -24,9 +24,9 @@ public sealed partial class CadEditorViewModel : ObservableObject
 
         DeskPlateBlockViewModel rule = this.KplBlock("style-note");
         KplClear(rule);
-        rule.Notices = new([
+        rule.Notices = [
             new DeskPlateNotice(PpNoticeKind.Info, this.CadTexts["KnobPull.Panel.StyleRule." + (s == "S02" ? "S02" : s == "S03" ? "S03" : "S01")], "Design.KnobPull.Note.style"),
-            new DeskPlateNotice(PpNoticeKind.Info, this.CadTexts["KnobPull.Panel.RealRule"], "Design.KnobPull.Note.real")]);
+            new DeskPlateNotice(PpNoticeKind.Info, this.CadTexts["KnobPull.Panel.RealRule"], "Design.KnobPull.Note.real")];
         vm.SetBlock("style-note", rule);
 
         DeskPlateNotice? notice = this.KnobPullSourceNotice(current, pending, source, shown, "shape");
@@ -69,7 +69,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 readout.Figure = KnobPullFrontFigure(km, out Avalonia.Media.Geometry headFigureAccent);
                 readout.FigureAccent = headFigureAccent;
                 readout.FigureCaption = this.CadTexts["KnobPull.Head.FigureCaption"];
-                readout.Notices = new([new DeskPlateNotice(PpNoticeKind.Info, this.CadTexts["KnobPull.Head.Rule"], "Design.KnobPull.Head.Rule"), .. notices]);
+                readout.Notices = [new DeskPlateNotice(PpNoticeKind.Info, this.CadTexts["KnobPull.Head.Rule"], "Design.KnobPull.Head.Rule"), .. notices];
                 vm.SetBlock("head-readout", readout);
             }
             else
@@ -124,7 +124,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 pullNotices.Add(new(PpNoticeKind.Info, this.CadTexts["KnobPull.Pull.Rule"], "Design.KnobPull.Pull.Rule"));
                 // Pull notices come first, the match hint before the rule, and the source notice
                 // comes last.
-                readout.Notices = new([.. pullNotices, .. notices]);
+                readout.Notices = [.. pullNotices, .. notices];
                 vm.SetBlock("pull-readout", readout);
             }
             else

@@ -71,7 +71,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             var draft = drafts[style];
             // A style without a cached model, or whose model reports blocking issues, shows the
             // unavailable label, with a progress value only while its resolve is still pending.
-            if (KnobPullParameterResolver.TryCached(draft) is not { } model || model.Blocking.Length > 0)
+            if (KnobPullParameterResolver.TryCached(draft) is not { } model || model.Issues.Count > 0)
                 return new TemplateSettingsGraphicOption(style, CadTexts[KnobPullStyleChoiceUnavailableKey], null, "");
             var figure = KnobPullFrontFigure(model, out var accent);
             return new TemplateSettingsGraphicOption(style, KnobPullChoiceName("style", style), figure, "") { BandGeometry = accent };

@@ -240,7 +240,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                         var candidate = LiddedBoxParameterResolver.Evaluate(LiddedBoxModelInput(LiddedBoxValues(), session.Committed?.Parameters));
                         // A lock is refused when the candidate model is invalid or has no cell
                         // with that name.
-                        var newCell = candidate.IsValid ? candidate.Cells.FirstOrDefault(c => c.Name == cell) : null;
+                        var newCell = candidate.IsValid ? candidate.Cells.FirstOrDefault(c => c.Id == cell) : null;
                         if (newCell is null)
                         {
                             await RefuseLiddedBoxStepAsync(vm, field, before, () =>

@@ -172,7 +172,7 @@ public sealed partial class CadEditorViewModel : ObservableObject {
         // The lookup is dropped if the session or panel changed, a newer pick replaced this
         // request, or the slot's face is no longer this exact instance. Without this check, a slow
         // lookup could write an older font over a newer choice.
-        if (edit != _lidEdit || vm != _lidPanel || !_lidFontRequests.TryGetValue(slot, out var pending) || pending.Request != request || !ReferenceEquals(face, _lidFaces.GetValueOrDefault(slot))) return;
+        if (edit != _lidEdit || vm != _lidPanel || !_lidFontRequests.TryGetValue(slot, out var pending) || pending.Item1 != request || !ReferenceEquals(face, _lidFaces.GetValueOrDefault(slot))) return;
         _lidFontRequests.Remove(slot);
         // The key is written only when it differs from the stored value. A null key leaves the
         // value unchanged, but the field is still reported as changed.

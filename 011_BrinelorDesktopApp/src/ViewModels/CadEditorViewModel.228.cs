@@ -215,7 +215,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         var dormant = model.Notes.Where(n => n.Code == "N-LID-DORMANT-FIELD").ToArray();
         if (dormant.Length > 0)
             notices.Add(new DeskPlateNotice(Brinelor.Desktop.App.Controls.PpNoticeKind.Warning,
-                CadTexts.Format("LiddedBox.Panel.DormantInputs", string.Join(CadTexts["Template.Host.ListSeparator"], dormant.Select(n => TemplateFieldPlace(vm, n.ParameterId)))), "Design.LiddedBox.Issue.Dormant"));
+                CadTexts.Format("LiddedBox.Panel.DormantInputs", string.Join(CadTexts["Template.Host.ListSeparator"], dormant.Select(n => TemplateFieldPlace(vm, n.Field)))), "Design.LiddedBox.Issue.Dormant"));
         // With no notices the block is removed, even if fix actions were collected, so actions
         // never show without a reason.
         if (notices.Count == 0) { vm.SetBlock("issues", null); return; }

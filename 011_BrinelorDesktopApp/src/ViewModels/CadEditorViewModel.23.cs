@@ -249,7 +249,8 @@ namespace Brinelor.Desktop.App.ViewModels
                         "BearingHousing",
                         null,
                         blocker,
-                        blocker));
+                        blocker,
+                        false));
             }
             return rows;
         }

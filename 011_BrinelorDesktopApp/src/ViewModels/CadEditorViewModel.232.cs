@@ -196,7 +196,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     var prior = PriorValues();
                     // The style resolution runs off the UI thread. ConfigureAwait(true) returns to
                     // it before the dialog and panel writes.
-                    var change = await Task.Run(() => LightHookParameterResolver.StyleChange(prior, to))
+                    var change = await Task.Run(() => LightHookParameterResolver.StyleSwitch(prior, to))
                         .ConfigureAwait(true);
                     // A superseded session skips the dialog and counts as refused.
                     var confirmed = !IsSuperseded() && await AskLightHookAsync(

@@ -55,7 +55,7 @@ public sealed partial class CadEditorViewModel : ObservableObject {
 		_lhkHeader.SummaryLine = shown is null
 			? CadTexts.Format("DeskPlate.Header.NoResult", CadTexts[mode])
 			: (shown.Measurements is var sm
-				? CadTexts.Format("LightHook.Panel.Header", LhkT3(new([sm.GetValueOrDefault("env.x"), sm.GetValueOrDefault("env.y"), sm.GetValueOrDefault("env.z")])),
+				? CadTexts.Format("LightHook.Panel.Header", LhkT3([sm.GetValueOrDefault("env.x"), sm.GetValueOrDefault("env.y"), sm.GetValueOrDefault("env.z")]),
 					LhkMm(sm.GetValueOrDefault("hook.opening")), sm.TryGetValue("item.narrowest", out var nn) ? LhkMm(nn) : "—", shown.ResultVersion, CadTexts[mode])
 				: "");
 		_lhkHeader.Members.Clear();

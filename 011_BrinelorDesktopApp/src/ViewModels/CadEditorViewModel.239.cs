@@ -149,8 +149,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
         var key = SelectedBooleanOperationOption.Operation switch
         {
             BooleanOperationKind.Union => "Cad.Boolean.Union",
-            BooleanOperationKind.Difference => "Cad.Boolean.Subtract",
-            BooleanOperationKind.Intersection => "Cad.Boolean.Intersect",
+            BooleanOperationKind.Subtract => "Cad.Boolean.Subtract",
+            BooleanOperationKind.Intersect => "Cad.Boolean.Intersect",
             _ => throw new ArgumentOutOfRangeException(nameof(SelectedBooleanOperationOption))
         };
         return DesktopDisplayMessage.Resource(key);

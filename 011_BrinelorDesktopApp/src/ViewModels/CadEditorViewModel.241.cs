@@ -525,7 +525,7 @@ public sealed partial class CadEditorViewModel : ObservableObject {
                 var resource = group.Key switch {
                     CadInterferenceStatus.Interference =>
                         "Cad.Output.Item.LayoutGroup.Interference",
-                    CadInterferenceStatus.Contact =>
+                    CadInterferenceStatus.ContactOrNear =>
                         "Cad.Output.Item.LayoutGroup.Contact",
                     _ => "Cad.Output.Item.LayoutGroup.Unknown"
                 };

@@ -131,12 +131,12 @@ public sealed partial class CadEditorViewModel : ObservableObject
         _updatingCadOutputItems = true;
         try
         {
-            CadItemStlModes = new([
+            CadItemStlModes = [
                 new("separate", CadTexts["Design.Item.Mode.Separate"]),
-                new("merged", CadTexts["Design.Item.Mode.Merged"])]);
-            CadItemPoseSources = new([
+                new("merged", CadTexts["Design.Item.Mode.Merged"])];
+            CadItemPoseSources = [
                 new(DesktopItemPoseSource.Edit, CadTexts["Design.Item.Pose.Edit"]),
-                new(DesktopItemPoseSource.Assembly, CadTexts["Design.Item.Pose.Assembly"])]);
+                new(DesktopItemPoseSource.Assembly, CadTexts["Design.Item.Pose.Assembly"])];
             OnPropertyChanged(nameof(CadItemStlModes));
             OnPropertyChanged(nameof(CadItemPoseSources));
             if (mode is not null) SelectedCadItemStlMode = CadItemStlModes.Single(x => x.Key == mode);
@@ -262,7 +262,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private async void CadOutputChoiceChanged(object? sender, PropertyChangedEventArgs args)
     {
         if (_updatingCadOutputItems || args.PropertyName != nameof(CadOutputItemChoice.IsSelected) || !IsCadOutputPreviewOpen) return;
-        try { await PrepareCadOutputPreviewAsync(CurrentCadOutputIntent.GetValueOrDefault()); }
+        try { await PrepareCadOutputPreviewAsync(CurrentCadOutputIntent); }
         catch (Exception exception) { SetCadOutputPreviewErrorText(DesktopErrorPresentation.CreateMessage(exception)); }
     }
 }

@@ -94,7 +94,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
 
         // Only the capability-frozen raw artifact frame is accepted. Any other frame throws and
         // ends as Ineligible, because geometry has not started.
-        if (_session.AuthoringContext.CoordinateFrame != CadCoordinateFrame.CapabilityFrozenRawArtifactFrame)
+        if (_session.AuthoringContext.CoordinateFrame != CadCoordinateFrame.CenteredBuildPlateV1)
             throw new InvalidOperationException("物品输出不支持未确认或旧坐标框架；请保留原工程，使用当前坐标工程输出。");
         // A detached snapshot keeps every later await working on the same revision, even if the
         // live document is edited meanwhile.
@@ -281,7 +281,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 {
                     var result = await Task.Run(() => CadMeshBoolean.InspectAssemblyPair(
                         projected[i].Mesh, projected[j].Mesh, token: token), token);
-                    if (result.Status != CadInterferenceStatus.Empty)
+                    if (result.Status != CadInterferenceStatus.NoInterferenceDetected)
                         layoutFindings.Add(new(projected[i].ItemId, projected[i].Name,
                             projected[j].ItemId, projected[j].Name, result.Status));
                 }

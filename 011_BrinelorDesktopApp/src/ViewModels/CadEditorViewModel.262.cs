@@ -122,10 +122,10 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 // other finished wait is reported as cancelled.
                 _nkrWaitNote = wait.Serial == _nkrImportCommittedSerial
                     ? (PpNoticeKind.Info,
-                        () => NkrF("Design.NapkinRing.Import.WaitDone", wait.Name),
+                        () => NkrF("Design.NapkinRing.Import.WaitDone", wait.Target),
                         wait.Role)
                     : (PpNoticeKind.Warning,
-                        () => NkrF("Design.NapkinRing.Import.WaitCancelled", wait.Name),
+                        () => NkrF("Design.NapkinRing.Import.WaitCancelled", wait.Target),
                         wait.Role);
             }
         }
@@ -151,7 +151,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
 
         // The name comes from the running import first, then from the adopt question. The role
         // defaults to "art" for the note glyph.
-        var name = _nkrImport?.Item2 ?? _nkrAdopt?.Name ?? "";
+        var name = _nkrImport?.Item2 ?? _nkrAdopt?.source ?? "";
         var role = _nkrImport?.Item3 ?? "art";
         DropNapkinRingImportRequest();
         _nkrImportNote = (PpNoticeKind.Info, () => NkrF("Design.NapkinRing.Import.Cancelled", name), role);
@@ -162,7 +162,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private void DropNapkinRingImportRequest()
     {
         // The revision is read before the fields are cleared, because clearing them loses it.
-        var adopt = _nkrAdopt?.Revision;
+        var adopt = _nkrAdopt?.reference;
         _nkrImport = null;
         _nkrAdopt = null;
         // Bumping the serial gives any later import a different serial from the one dropped here.
@@ -399,7 +399,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     {
         // Zero, negative and non-finite widths are left out. When no line has a usable width, no
         // width row is shown.
-        var widths = result.Lines.Select(l => l.OriginalWidthMm)
+        var widths = result.Lines.Select(l => l.Width)
             .Where(w => w > 0 && double.IsFinite(w))
             .ToList();
         if (widths.Count == 0)

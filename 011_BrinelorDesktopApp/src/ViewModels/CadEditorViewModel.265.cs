@@ -281,5 +281,5 @@ public sealed partial class CadEditorViewModel : ObservableObject
     public bool IsCadOutputAutoDropRunning => CadOutputAutoDropState == CadOutputAutoDropState.Running;
     public bool IsCadOutputAutoDropFailed => CadOutputAutoDropState == CadOutputAutoDropState.Failed;
     public bool IsCadOutputAutoDropSuccess => CadOutputAutoDropState == CadOutputAutoDropState.Success;
-    public CadOutputIntent? CurrentCadOutputIntent { get; private set; }
+    public CadOutputIntent CurrentCadOutputIntent { get; private set; }
 }

@@ -140,7 +140,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // lets a context still be built without the result being stored.
         var evaluation = BearingHousingSavedModel(instance)
                          ?? BearingHousingEvaluator.Evaluate(
-                             BearingHousingInputsFor(instance.Parameters, profile: profile) with
+                             BearingHousingInputsFor(instance.Parameters, null, profile) with
                              {
                                  Store = false
                              });

@@ -273,9 +273,9 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // candidate; otherwise a stale draft would be migrated.
         if (!ReferenceEquals(edit, _pcoEdit) ||
             _pcoAwait is not ({ } awaited) ||
-            !ReferenceEquals(edit.Candidate, awaited.Target)) return;
+            !ReferenceEquals(edit.Candidate, awaited.Instance)) return;
         await ConfirmPatternCoasterMigrationAsync(
-            "edit", awaited.Draft);
+            "edit", awaited.PriorInput);
     }
 
     static IReadOnlyList<double>? PatternCoasterSavedSize(

@@ -32,20 +32,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
         IReadOnlyList<double> Size,
         bool Fits);
 
-    // Source identity under a template instance: instance + role + item.
-    internal sealed record PatternCoasterOutputRecord(
-        Guid ItemId,
-        string Role,
-        int InstanceVersion,
-        int Revision,
-        string Fingerprint,
-        int Rule,
-        string Pose,
-        double Rot,
-        IReadOnlyList<double>? Scale,
-        string Device,
-        string Timestamp,
-        string Action);
     private (string Key, IReadOnlyDictionary<Guid, PatternCoasterOutputFit> Fits)? _cadOutputPatternCoasterFits;
 
     // Plate's own words for the output panel. Role name and rule version come

@@ -352,7 +352,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         }
         if (_pcoImportNote is { } note2)
         {
-            matextNotice.Add(new DeskPlateNotice(note2.Kind, note2.Phrase(), "Design.PatternCoaster.Import.Result"));
+            matextNotice.Add(new DeskPlateNotice(note2.Type, note2.Text(), "Design.PatternCoaster.Import.Result"));
         }
         matextPages.Lines = matextLines;
         matextPages.Actions = PatternCoasterImportActions(values);

@@ -294,11 +294,11 @@ public sealed partial class CadEditorViewModel : ObservableObject
         };
         foreach (var (item, index) in description.Keep.Select((k, i) => (k, i)))
         {
-            lines.Add(new DeskPlateLine(CadTexts["PatternCoaster.Adopt.Keep"], CadTexts.Format("PatternCoaster.Adopt.Item", item.Name, PatternCoasterArgumentText(item.Detail)), "Design.PatternCoaster.Adopt.Keep." + index));
+            lines.Add(new DeskPlateLine(CadTexts["PatternCoaster.Adopt.Keep"], CadTexts.Format("PatternCoaster.Adopt.Item", item.Name, PatternCoasterArgumentText(item.Value)), "Design.PatternCoaster.Adopt.Keep." + index));
         }
         foreach (var (item, index) in description.Drop.Select((d, i) => (d, i)))
         {
-            lines.Add(new DeskPlateLine(CadTexts["PatternCoaster.Adopt.Drop"], CadTexts.Format("PatternCoaster.Adopt.Item", item.Name, PatternCoasterArgumentText(item.Detail)), "Design.PatternCoaster.Adopt.Drop." + index));
+            lines.Add(new DeskPlateLine(CadTexts["PatternCoaster.Adopt.Drop"], CadTexts.Format("PatternCoaster.Adopt.Item", item.Name, PatternCoasterArgumentText(item.Value)), "Design.PatternCoaster.Adopt.Drop." + index));
         }
         var choice = await AskPatternCoasterAsync(
             CadTexts.Format("PatternCoaster.Adopt.Title", name),

@@ -99,11 +99,7 @@ public sealed partial class CadEditorViewModel
                         before,
                         () =>
                         {
-                            return DraftGeometryService.FormatText(
-                                CadTexts["PenHolder.ConflictBeforeFeature"],
-                                conflict.Second is null
-                                    ? [conflict.First]
-                                    : [conflict.First, conflict.Second]);
+                            return CadTexts.Format("PenHolder.ConflictBeforeFeature", conflict.Message);
                         });
                     return;
                 }

@@ -236,7 +236,7 @@ public sealed partial class CadEditorViewModel
         var copy = await _nameplateFonts.IdentityKeyAsync(face);
         // A result is dropped if the edit or panel was replaced, a newer request took the slot, or
         // the face changed while the key was being resolved.
-        if (edit != _penEdit || vm != _penPanel || !_penFontRequests.TryGetValue(slot, out var pending) || pending.Request != request || !ReferenceEquals(face, _penFaces.GetValueOrDefault(slot)))
+        if (edit != _penEdit || vm != _penPanel || !_penFontRequests.TryGetValue(slot, out var pending) || pending.Item1 != request || !ReferenceEquals(face, _penFaces.GetValueOrDefault(slot)))
         {
             return;
         }

@@ -103,7 +103,7 @@ namespace Brinelor.Desktop.App.ViewModels
 			if (array.Length != 0)
 			{
 				notices.Add(new DeskPlateNotice(PpNoticeKind.Warning, CadTexts.Format("PenHolder.Panel.DormantInputs", string.Join(CadTexts["Template.Host.ListSeparator"], from n in array
-					select vm.FieldLabelFor(n.ParameterId) ?? "")), "Design.PenHolder.Issue.Dormant"));
+					select TemplateFieldPlace(vm, n.Field))), "Design.PenHolder.Issue.Dormant"));
 			}
 			// With nothing to report, the block is removed instead of being left with empty
 			// content.

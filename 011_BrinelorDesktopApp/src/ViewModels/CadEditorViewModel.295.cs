@@ -137,7 +137,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // notice with the Design.PhotoPlaque.Import.Wait id is ever shown.
         if (_plqImportWait is { } wait)
         {
-            notices.Add(new DeskPlateNotice(PpNoticeKind.Info, CadTexts.Format("PhotoPlaque.Import.WaitRegistered", new object[] { wait.Name }), "Design.PhotoPlaque.Import.Wait"));
+            notices.Add(new DeskPlateNotice(PpNoticeKind.Info, CadTexts.Format("PhotoPlaque.Import.WaitRegistered", new object[] { wait.Target }), "Design.PhotoPlaque.Import.Wait"));
         }
         else if (_plqWaitNote is { } waitNote)
         {

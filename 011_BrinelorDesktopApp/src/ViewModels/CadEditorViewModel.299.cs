@@ -217,8 +217,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // Diagnostic meshes replace the committed ones role by role, together with their print
         // frames, so the layout measures what is actually shown.
         var outputs = instance.Outputs.Select(x =>
-            _plqDiagnostic is { } d && d.Outputs.TryGetValue(x.Role, out var diagnosticMesh)
-                ? x with { Mesh = diagnosticMesh, PrintFrame = d.Frames[x.Role] }
+            _plqDiagnostic is { } d && d.Mesh.TryGetValue(x.Role, out var diagnosticMesh)
+                ? x with { Mesh = diagnosticMesh, PrintFrame = d.Poses[x.Role] }
                 : x).ToList();
         foreach (var shown in outputs)
         {
@@ -268,7 +268,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // role without a diagnostic mesh keeps its snapshot mesh.
             CadMeshData? mesh = _plqViewMode == "section"
                 ? PhotoPlaqueSectionMesh(instance, output, displayed)
-                : displayed is { } d && d.Outputs.TryGetValue(output.Role, out var diagnosticMesh)
+                : displayed is { } d && d.Mesh.TryGetValue(output.Role, out var diagnosticMesh)
                     ? diagnosticMesh : null;
             if (mesh is not null)
                 snapshot = ReplaceCableOrganizerMesh(snapshot, ids, output.Mesh,

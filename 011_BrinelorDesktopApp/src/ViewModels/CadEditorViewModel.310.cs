@@ -210,7 +210,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 if (E.Style == "S03") Span("body.hs", UiTexts["PlantClip.Dim.Hs"], (E.XR, 0, 0), (E.XR, -E.Hs, 0), (offset, 0, 0), E.Hs, default, false);
                 // The thinnest web in the centro zone is annotated at the first slot. It needs at
                 // least one slot to anchor the leader.
-                if (E.Webs.Where(w => w.Zone == "centro").OrderBy(w => w.Value).FirstOrDefault() is { } browWeb && E.Slots.Count > 0)
+                if (E.Webs.Where(w => w.Kind == "web").OrderBy(w => w.Value).FirstOrDefault() is { } browWeb && E.Slots.Count > 0)
                     Leader("body.web", (E.Slots[0].X, 0, zWind), (E.Slots[0].X + offset, offset, zWind + offset * 0.5),
                         UiTexts.Format("PlantClip.Dim.Web", UiTexts[PlantClipArgKey("web." + browWeb.Id)], PcMm4(browWeb.Value)), default, false);
                 if (model.Closure is { Kind: "face" } cf)

@@ -142,7 +142,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     {
         var edit = _plnEdit;
         if (edit == null || _plnPanel == null || !before.TryGetValue(field, out var v)) return;
-        SetPlanterValues(new() { [field] = v });
+        SetPlanterValues(new Dictionary<string, TemplateParameterValue> { [field] = v });
         edit.ResolveDraft(PlanterTemplateDefinition.BaseOf(field));
         _plnPriorInput = PlanterValues();
         if (field == "style" && _plnPanel is { } panel) FillPlanterStyleChoices(panel);

@@ -58,7 +58,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // Rebuilding awaits, so the user may have closed or switched the edit meanwhile. Go on
         // only while the same session is open and its pending result belongs to the current
         // candidate.
-        if (edit != _plnEdit || _plnAwait is not { } pa || edit.Candidate != pa.Owner) { return; }
+        if (edit != _plnEdit || _plnAwait is not { } pa || edit.Candidate != pa.Shown) { return; }
         await ConfirmPlanterMigrationAsync("edit", pa.Values);
     }
 

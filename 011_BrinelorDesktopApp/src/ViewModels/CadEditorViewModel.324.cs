@@ -140,10 +140,10 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 p.Id == _plnSection && _plnViewMode == "section" ? "soft" : "ghost", "")).ToList();
             var plane = PlanterCurrentPlane(typed3, _plnSection);
             section.Lines = [.. PlanterSectionAreas(typed3, plane)
-                .Select(a => new DeskPlateLine(PlanterRoleName(a.Role, typed3.Style),
+                .Select(a => new DeskPlateLine(PlanterRoleName(a.Name, typed3.Style),
                     CadTexts.Format("Planter.Section.AreaValue",
-                        CadTexts["Planter.Section." + plane.Id], PnArea(a.Value)),
-                    "Design.Planter.Section.Area." + a.Role))];
+                        CadTexts["Planter.Section." + plane.Id], PnArea(a.Area)),
+                    "Design.Planter.Section.Area." + a.Name))];
             section.Figure = PlanterSectionFigure(typed3, plane, out var sectionAccent);
             section.FigureAccent = sectionAccent;
             section.FigureCaption = PlanterArgumentText(plane.Text);
@@ -308,7 +308,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             StringComparer.Ordinal);
         var device = PlanterCurrentDevice();
         var drafts = PlanterTemplateDefinition.Styles.ToDictionary(style => style,
-            style => PlanterParameterResolver.WithValue("style", new TemplateParameterValue(style), values),
+            style => PlanterParameterResolver.WithValue("style", new TemplateEnumValue(style), values),
             StringComparer.Ordinal);
         // These are the style drafts that pass validation, despite the variable name; only they
         // are sent to the background warm-up, because only valid drafts are evaluated for a

@@ -81,8 +81,8 @@ namespace Brinelor.Desktop.App.ViewModels
             {
                 // Every ring in this figure is mirrored in X so the marks stay aligned with the
                 // mirrored bottom region.
-                if (pot.Ring is { } ring) marks.AddRange(TorviNia.Geometry.Templates.NameplatePlanarGeometry.Difference([PnRing(PlanterPlanar.Circle(0, 0, ring.Outer), mirrorX: true)], [PnRing(PlanterPlanar.Circle(0, 0, ring.Inner), mirrorX: true)]));
-                else foreach (var f in pot.Feet) marks.Add(PnRing(pot.FootRect(f), mirrorX: true));
+                if (pot.Ring is { } ring) marks.AddRange(TorviNia.Geometry.Templates.NameplatePlanarGeometry.Difference([PnRing(PlanterPlanar.Circle(0, 0, ring.Outer, 96), mirrorX: true)], [PnRing(PlanterPlanar.Circle(0, 0, ring.Inner, 96), mirrorX: true)]));
+                else foreach (var f in pot.Feet) marks.Add(PnRing(pot.FootRect(f, 0), mirrorX: true));
             }
             var floor = PnRing(pot.InnerAt(pot.Bottom), mirrorX: true);
             // The rim band is 1/220 of the larger outer size, but at least 0.15. For example, Lo =
@@ -91,7 +91,7 @@ namespace Brinelor.Desktop.App.ViewModels
             // Square floors get the band by offsetting the floor inward. Round floors instead
             // subtract a circle of radius FloorRadius - sink.
             if (!pot.Round) marks.AddRange(TorviNia.Geometry.Templates.NameplatePlanarGeometry.Difference([floor], TorviNia.Geometry.Templates.NameplatePlanarGeometry.Offset([floor], -sink)));
-            else marks.AddRange(TorviNia.Geometry.Templates.NameplatePlanarGeometry.Difference([floor], [PnRing(PlanterPlanar.Circle(0, 0, pot.FloorRadius - sink), mirrorX: true)]));
+            else marks.AddRange(TorviNia.Geometry.Templates.NameplatePlanarGeometry.Difference([floor], [PnRing(PlanterPlanar.Circle(0, 0, pot.FloorRadius - sink, 96), mirrorX: true)]));
             return PnFigure(main, marks, out accent);
         }
 

@@ -191,7 +191,7 @@ public sealed partial class CadEditorViewModel
     {
         var main = new List<Vector2[]>(PlRegion(model.Body.Solid.Layers[0].Region));
         if (model.Insert is { } ins)
-            main.AddRange(PlRegion(ins.Solid.Layers[0].Region, model.InsertPosition.Y));
+            main.AddRange(PlRegion(ins.Solid.Layers[0].Region, model.InsertPosition.Value.Y));
         var marks = new List<Vector2[]>();
         var env = model.Envelope;
         // Without an envelope the span defaults to −20…20 mm. Widened by 8 mm on each side this
@@ -245,7 +245,7 @@ public sealed partial class CadEditorViewModel
         // The insert layers are shifted by InsertShown Y and Z so that they sit where the insert
         // is shown relative to the body.
         var marks = model.Insert is { } ins
-            ? model.Insert.Solid.Layers.SelectMany(l => BoundaryPathsMm(l.Region, model.InsertShown.Y, model.InsertShown.Z)).ToList()
+            ? model.Insert.Solid.Layers.SelectMany(l => BoundaryPathsMm(l.Region, model.InsertShown.Value.Y, model.InsertShown.Value.Z)).ToList()
             : new List<Vector2[]>();
         // A 1 mm square keeps the bounds and margin defined when the section is empty.
         if (main.Length == 0)
@@ -271,7 +271,7 @@ public sealed partial class CadEditorViewModel
         if (model.Insert is { } ins)
             yield return ("insert", longitudinal
                 ? global::TorviNia.Geometry.Templates.PlantLabel.PlantLabelPaths.SectionX(ins.Solid.Layers, plane.D)
-                : global::TorviNia.Geometry.Templates.PlantLabel.PlantLabelPaths.SectionY(ins.Solid.Layers, plane.D - model.InsertShown.Y));
+                : global::TorviNia.Geometry.Templates.PlantLabel.PlantLabelPaths.SectionY(ins.Solid.Layers, plane.D - model.InsertShown.Value.Y));
     }
 
     /// <summary>Anzeigename eines Wahlwerts; ein unbekannter Wert zeigt sich

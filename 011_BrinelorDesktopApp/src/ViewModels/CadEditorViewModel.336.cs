@@ -388,7 +388,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         {
             // Points on the insert are shifted by the insert's shown Y offset, so that they line
             // up with the glyph layout coordinates.
-            var onInsert = (point.X, point.Y - model.InsertShown.Y);
+            var onInsert = (point.X, point.Y - model.InsertShown.Value.Y);
             region = model.Layout is { } layout
                 && layout.Glyphs.Any(g => g.Contours.Any(c => PlantLabelPlanar.Inside(onInsert, c)))
                 ? "text"

@@ -279,13 +279,13 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // The lead's mesh is the session's preview while one is being observed —
             // the moved label must come from the geometry it is actually drawn from.
             CadMeshData? member = _pltDiagnostic is var d && d.HasValue &&
-                                  d.Value.Meshes.TryGetValue(output.Role, out CadMeshData? drafted)
+                                  d.Value.BodyMeshes.TryGetValue(output.Role, out CadMeshData? drafted)
                 ? drafted
                 : null;
             CadPartSetTemplateOutput observed = member is null ? output : output with
             {
                 Mesh = member,
-                PrintFrame = _pltDiagnostic!.Value.Poses[output.Role],
+                PrintFrame = _pltDiagnostic!.Value.BodyPoses[output.Role],
             };
             System.Numerics.Matrix4x4? flat = PlantLabelMemberMatrix(
                 observed,

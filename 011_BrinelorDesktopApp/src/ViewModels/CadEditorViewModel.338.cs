@@ -26,7 +26,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             var semantics = _session.Document.DesignData?.DesignSemantics;
             IEnumerable<CadRecordChoice> records = RecordKind?.Value == "assumption"
                 ? (semantics?.Assumptions ?? []).Where(item => !string.IsNullOrEmpty(item.Id)).Select(item => new CadRecordChoice(item.Id, item.Text, ""))
-                : (semantics?.Requirements ?? []).Where(item => !string.IsNullOrEmpty(item.Id)).Select(item => new CadRecordChoice(item.Id, item.Statement, ""));
+                : (semantics?.Requirements ?? []).Where(item => !string.IsNullOrEmpty(item.Id)).Select(item => new CadRecordChoice(item.Id, item.Text, ""));
             // A measurement must attach to an existing requirement, so the "new record" entry is
             // offered only for text records. Records without an id are never listed.
             return IsRecordMeasurement

@@ -66,6 +66,13 @@ public sealed partial class CadEditorViewModel : ObservableObject
     }
     internal static string ShimWedgeChoiceName(string field, string value)
         => TemplateUiText.Resolve(TemplateUiText.ChoiceKey(ShimWedgeSettingsPresentation.Definition.AutomationPrefix, field, value), value);
+    private string ShimWedgeFieldLabel(string id)
+    {
+        id = ShimWedgeTemplateDefinition.BaseOf(id);
+        return _shwPanel?.Fields.TryGetValue(id, out var row) is true
+            ? row.Label
+            : TemplateUiText.Resolve(TemplateUiText.FieldKey(ShimWedgeSettingsPresentation.Definition.AutomationPrefix, id), ShimWedgeParameterResolver.Label(id));
+    }
     private string ShimWedgeIssueText(string code, string message)
     {
         Func<string, string> localize = _shwPanel is { } panel ? panel.LocalizeArgument : ShimWedgeArgumentText;

@@ -92,6 +92,9 @@ public sealed partial class CadEditorViewModel : ObservableObject
         => UiTexts.Format("ShimWedge.Card.Detail", ShimWedgeChoiceName("style", ShimWedgeStyleOf(instance)),
             instance.Outputs.Count, instance.ResultVersion);
 
+    private static string ShimWedgeStyleOf(CadPartSetTemplateInstance instance) =>
+        instance.Parameters.TryGetValue("style", out var v) && v is TemplateEnumValue { Value: var s } && ShimWedgeTemplateDefinition.Styles.Contains(s) ? s : "S01";
+
     /// <summary>
     /// An unknown or missing pose falls back to the "base" text key.
     /// </summary>

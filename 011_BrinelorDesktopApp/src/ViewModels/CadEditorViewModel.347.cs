@@ -38,8 +38,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
             var watched = source;
             groove.Lines =
             [
-                new DeskPlateLine(CadTexts["ShimWedge.Groove.Count"], CadTexts.Format("ShimWedge.Groove.CountValue", layout.Count, string.Join(CadTexts["StorageLabel.Rules.NameSeparator"], layout.Slots.Select(q => SwMm(q.Width)))), "Design.ShimWedge.Groove.Count"),
-                new DeskPlateLine(CadTexts["ShimWedge.Groove.Size"], CadTexts.Format("ShimWedge.Groove.SizeValue", SwMm(input.Slot), SwMm(layout.Length), SwMm(input.Depth), SwMm(layout.Rib), SwMm3(layout.EndMargin)), "Design.ShimWedge.Groove.Size"),
+                new DeskPlateLine(CadTexts["ShimWedge.Groove.Count"], CadTexts.Format("ShimWedge.Groove.CountValue", layout.Count, string.Join(CadTexts["StorageLabel.Rules.NameSeparator"], layout.Slots.Select(q => SwMm(q.X2 - q.X1)))), "Design.ShimWedge.Groove.Count"),
+                new DeskPlateLine(CadTexts["ShimWedge.Groove.Size"], CadTexts.Format("ShimWedge.Groove.SizeValue", SwMm(input.width), SwMm(layout.Length), SwMm(input.depth), SwMm(layout.Rib), SwMm3(layout.EndMargin)), "Design.ShimWedge.Groove.Size"),
                 new DeskPlateLine(CadTexts["ShimWedge.Groove.Residual"], CadTexts.Format("ShimWedge.Groove.ResidualValue", string.Join(CadTexts["StorageLabel.Rules.NameSeparator"], layout.Residuals.Select(SwMm3)), SwMm3(layout.MinResidual), layout.MinResidualAt + 1), "Design.ShimWedge.Groove.Residual"),
                 new DeskPlateLine(CadTexts["ShimWedge.Groove.Area"], CadTexts.Format("ShimWedge.Groove.AreaValue", SwArea(watched.Areas.TopNominal), SwArea(watched.Areas.GrooveOpen), SwArea(watched.Areas.TopMaterial)), "Design.ShimWedge.Groove.Area"),
             ];
@@ -314,8 +314,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // smooth spans.
         for (var i = xs.Count - 1; i >= 0; i--)
         {
-            var zHigh = model.Axis.RadiusAt(xs[i] + 1e-6);
-            var zLow = model.Axis.RadiusAt(xs[i] - 1e-6);
+            var zHigh = model.HeightAt(xs[i] + 1e-6);
+            var zLow = model.HeightAt(xs[i] - 1e-6);
             lower.Add(SwV(xs[i], zHigh * scale));
             if (Math.Abs(zHigh - zLow) > SplitCollarAxisRotationTolerance) lower.Add(SwV(xs[i], zLow * scale));
         }

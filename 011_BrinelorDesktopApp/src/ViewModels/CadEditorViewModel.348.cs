@@ -36,7 +36,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     /// A diagnostic model, when present, takes priority over the cached parameter resolution.
     /// </summary>
     private ShimWedgeModel? ShimWedgeDisplayedModel(CadPartSetTemplateInstance? instance) =>
-        _shwDiagnostic?.Model
+        _shwDiagnostic?.Shim
         ?? (instance is null ? null : ShimWedgeParameterResolver.TryCached(instance.Parameters));
 
     public string ShimWedgeViewMode => _shwEdit is null ? "use" : _shwViewMode;
@@ -378,7 +378,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         }
 
         if (!model.HasGeometry) return result;
-        if (ShimWedgeBodyMatrix(instance, model, _shwViewMode, _shwProgress, _shwDiagnostic?.Mesh, _shwDiagnostic?.Pose) is not
+        if (ShimWedgeBodyMatrix(instance, model, _shwViewMode, _shwProgress, _shwDiagnostic?.Render, _shwDiagnostic?.Pose) is not
             { } bodyDelta) return result;
         var output = instance.Output("body");
         if (output is not { } bodyOutput) return result;

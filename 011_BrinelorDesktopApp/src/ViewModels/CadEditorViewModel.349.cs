@@ -403,7 +403,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         if (_sdhQueuedSteps.Count == 0) return prior;
         var merged = new Dictionary<string, TemplateParameterValue>(prior, StringComparer.Ordinal);
         foreach (var queued in _sdhQueuedSteps)
-            foreach (var (key, value) in queued.After) merged[key] = value;
+            foreach (var (key, value) in queued.Item4) merged[key] = value;
         return merged;
     }
 

@@ -43,7 +43,7 @@ namespace Brinelor.Desktop.App.ViewModels {
             // Draft errors take priority; the recorded failure parameter is used only after a
             // failed apply.
             string? parameter = edit.DraftErrors.Keys.FirstOrDefault()
-                ?? (edit.State == TemplateEditState.Invalid ? _sdhFailure?.parameter : null);
+                ?? (edit.State == TemplateEditState.Invalid ? _sdhFailure?.Field : null);
             if (parameter != null) SoapDishLocate(parameter);
             return true;
         }

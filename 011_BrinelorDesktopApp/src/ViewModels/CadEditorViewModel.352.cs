@@ -241,10 +241,10 @@ public sealed partial class CadEditorViewModel : ObservableObject
         {
             foreach (var spec in SoapDishReferences(model, viewMode, cleanProgress))
             {
-                var vertices = spec.vertices;
-                var loop = spec.loop;
-                var label = spec.label;
-                var strongLine = spec.strongLine;
+                var vertices = spec.Points;
+                var loop = spec.Closed;
+                var label = spec.Label;
+                var strongLine = spec.Warning;
                 references.Add(new ViewportReference(vertices.Select(q => Point(q.X, q.Y, q.Z)).ToArray(), loop, label)
                     { Tone = strongLine ? "danger" : strong ? "strong" : null });
             }

@@ -104,7 +104,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     {
         // Plan coordinates are shifted by Phw in u and flipped in v about Phd, so +v points up in
         // the drawing.
-        Vector2[] Spoke(IEnumerable<CadVector2> p) => p.Select(v => new Vector2((float)(v.U + model.Phw), (float)(model.Phd - v.V))).ToArray();
+        Vector2[] Spoke(IEnumerable<CadVector2> p) => p.Select(v => new Vector2((float)(v.X + model.Phw), (float)(model.Phd - v.Y))).ToArray();
         var rim = Spoke(SoapDishPolygons.RoundedRectangle(model.Hw, model.Hd, model.R, 0, 0));
         var recess = Spoke(SoapDishPolygons.RoundedRectangle(model.Ihw, model.Ihd, model.Ir, 0, 0));
         var plan = new List<Vector2[]>(NameplatePlanarGeometry.Difference([rim], [recess]));
@@ -270,7 +270,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     }
 
     private string SoapDishIssueText(string code, string message)
-        => TemplateSharedText.Resolve(code, message, _sdhPanel?.LocalizeArgument ?? SoapDishArgumentText);
+        => TemplateSharedText.Resolve(code, message, _sdhPanel is { } panel ? panel.LocalizeArgument : SoapDishArgumentText);
 
     // The issue's head: its text up to the first colon or full stop.
     private string SoapDishIssueHead(string code, string message)

@@ -202,11 +202,11 @@ public sealed partial class CadEditorViewModel
         {
             // The clone is only used to resolve a migration context when no stored context exists.
             var base_ = _session.CloneForCandidate();
-            var previous = ticket.Instance;
+            var previous = edit.Committed;
             // Member-body parameters are full-rebuilt too, so one Session owns file change and commit together.
             var candidate = await _session.PrepareSplitCollarAsync(
                 new SplitCollarUpdate(
-                    (CadPartSetTemplateInstance)ticket.Instance.WithParameters(values, previous.ResultVersion, previous),
+                    (CadPartSetTemplateInstance)edit.Committed.WithParameters(values, previous.ResultVersion, previous),
                     values, ticket.Revision)
                 { SuiteName = _sclName, MemberNames = SplitCollarMemberNames(values), Origin = _sclOrigin,
                     Migration = migration is null ? null
@@ -385,7 +385,7 @@ public sealed partial class CadEditorViewModel
             var values = SplitCollarValues();
             var candidate = await _session.PrepareSplitCollarAsync(new SplitCollarUpdate(edit.InstanceId,
                 values, edit.Revision) { SuiteName = _sclName, MemberNames = SplitCollarMemberNames(values),
-                Origin = _sclOrigin, PreviewMembers = _sclMembers, EditSession = _sclEditSession });
+                Origin = _sclOrigin, PreviewMembers = _sclMembers, EditSession = _sclEditSession }, CancellationToken.None);
             if (!ReferenceEquals(edit, _sclEdit) || edit.IsApplied || !edit.CanUseCurrentResult) return false;
             if (_sclCandidate is { } p && _session.IsSplitCollarCandidateCurrent(p)) return true;
             // The rebuilt candidate is kept only if _sclResult did not change during the await and

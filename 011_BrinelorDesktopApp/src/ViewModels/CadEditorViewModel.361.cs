@@ -87,8 +87,8 @@ public sealed partial class CadEditorViewModel
         // refusal, a replaced edit, or loss of output ability during the dialog ends the finish.
         if (edit.IsApplied
             && _sclAwait is { } finishAwait
-            && ReferenceEquals(edit.Candidate, finishAwait.Candidate.Instance)
-            && (!await ConfirmSplitCollarMigrationAsync("edit", finishAwait.Values)
+            && ReferenceEquals(edit.Candidate, finishAwait.C.Instance)
+            && (!await ConfirmSplitCollarMigrationAsync("edit", finishAwait.A)
                 || !ReferenceEquals(edit, _sclEdit)
                 || !edit.CanOutput))
             return;

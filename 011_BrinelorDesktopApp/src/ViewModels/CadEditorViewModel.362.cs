@@ -352,7 +352,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         if (!model.Errors.Any()) return ([], false);
         var key = SplitCollarEvalKey(values, null);
         // Fixes are cached for one key only; a matching key returns them without searching again.
-        if (_sclFixes is { Key: var cached } && cached == key) return (_sclFixes.Value.Fixes, false);
+        if (_sclFixes is { Key: var cached } && cached == key) return (_sclFixes.Value.Items, false);
         // A search restarts only when none has run yet or the key changed, so an in-flight search
         // for the same values is left running.
         if (_sclPanel is not null && (_sclFixCancel is null || _sclFixKey != key))

@@ -392,7 +392,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // active row's key. Other owners are highlighted only when they own the active step:
             // "danger" for an unknown class, "strong" otherwise. An inactive or classless step
             // leaves them untoned.
-            var tone = primitive.Shape == SplitCollarReferenceShape.Contact
+            var tone = primitive.Shape == SplitCollarReferenceShape.FaceY
                 ? "contact"
                 : owner.StartsWith("path.", StringComparison.Ordinal)
                 ? activeKey != null && owner == "path." + activeKey ? "strong" : null
@@ -446,11 +446,11 @@ public sealed partial class CadEditorViewModel
         // reference, in the same Id order. An edited or replaced object or signature therefore
         // forces a new evaluation, even when its content is equal.
         if (signature != null && _sclFrozenScopes.TryGetValue(item.Id, out var cached)
-            && ReferenceEquals(cached.Signature, signature)
-            && cached.Members.Length == members.Length
-            && cached.Members.Zip(members).All(p => ReferenceEquals(p.First, p.Second)))
+            && ReferenceEquals(cached.Item1, signature)
+            && cached.Item2.Length == members.Length
+            && cached.Item2.Zip(members).All(p => ReferenceEquals(p.First, p.Second)))
         {
-            return cached.Scope;
+            return cached.Item3;
         }
         var scope = new SplitCollarFrozenScope(
             SplitCollarSourceScope.Policy(signature),

@@ -61,7 +61,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 actions.Add(new DeskPlateAction(label, new AsyncRelayCommand(() => CorrectSplitCollarIssueAsync(issue)), Unique(i == 0 ? "Design.SplitCollar.Issue.Locate" : "Design.SplitCollar.Issue.Locate." + issue.Code, ids), "ghost"));
                 // Fixes are matched to issues by index into the list, so only the first three
                 // issues can offer fixes, each with at most three.
-                foreach (var fix in fixes.Where(f => f.Issue == i).Select(f => f.Fix).Take(3))
+                foreach (var fix in fixes.Where(f => f.Index == i).Select(f => f.Fix).Take(3))
                     actions.Add(new DeskPlateAction(SplitCollarFixLabel(fix), new AsyncRelayCommand(() => ApplySplitCollarFixAsync(fix)), Unique("Design.SplitCollar.Fix." + SplitCollarFixId(fix), ids), "soft"));
             }
             if (searching)

@@ -78,7 +78,7 @@ public sealed partial class CadEditorViewModel : CommunityToolkit.Mvvm.Component
             var engineering = source is null
                 ? new List<EngineeringBomLine>()
                 : SplitCollarParameterResolver.BomLines(source.Spec!)
-                    .Where(l => l.Purpose == CadPartPurpose.Print)
+                    .Where(l => l.Purpose == CadPartPurpose.Printed)
                     .ToList();
             // Print roles follow the definition's order. A role missing from that list gets index
             // -1 and sorts first.

@@ -259,9 +259,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                         return;
                     InstallJudged(basisSwitch.Changes, independentDelta);
                     // The note names both sponge values, before and after the switch.
-                    _srkNote = () => CadTexts.Format("SpongeRack.Basis.Swapped",
-                        SpongeRackParameterResolver.SpongeValueText(basisSwitch.From, include: false),
-                        SpongeRackParameterResolver.SpongeValueText(basisSwitch.To, include: false));
+                    _srkNote = () => basisSwitch.Message;
                     break;
                 case "s.use":
                     if (!SpongeRackEditAllowed())

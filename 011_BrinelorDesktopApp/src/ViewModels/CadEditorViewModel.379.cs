@@ -348,7 +348,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // The committed instance is reaccepted through a fresh ticket keyed by its own input
         // fingerprint, which puts the edit back into the applied state without a rebuild.
         TemplateBuildTicket ticket = edit.BeginBuild(
-            instance.InputFingerprint).ticket;
+            instance.InputFingerprint).Ticket;
         edit.TryAccept(ticket, instance, true, new TemplateResultCapabilities(true, true));
         edit.ConfirmCommitted(instance);
         _srkResult = instance;

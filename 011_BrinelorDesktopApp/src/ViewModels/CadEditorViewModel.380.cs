@@ -22,6 +22,14 @@ public sealed partial class CadEditorViewModel : ObservableObject
 
     internal static string SpongeRackRoleName(string role) => UiTexts["SpongeRack.Role." + role];
 
+    private string SpongeRackFieldLabel(string id)
+    {
+        id = SpongeRackTemplateDefinition.BaseOf(id);
+        return _srkPanel?.Fields.TryGetValue(id, out var row) is true
+            ? row.Label
+            : TemplateUiText.Resolve(TemplateUiText.FieldKey(SpongeRackSettingsPresentation.Definition.AutomationPrefix, id), SpongeRackParameterResolver.Label(id));
+    }
+
     private string SpongeRackIssueText(string code, string message)
     {
         Func<string, string> localize = _srkPanel is { } panel ? panel.LocalizeArgument : SpongeRackArgumentText;

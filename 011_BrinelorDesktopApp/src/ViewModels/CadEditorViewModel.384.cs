@@ -135,9 +135,9 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // key independent of the user's decimal separator.
         fingerprint += string.Create(CultureInfo.InvariantCulture,
             $"|{SpongeRackGenerator.SectionX(model):R}|{SpongeRackGenerator.SectionKeepsLow(model)}");
-        if (_srkSectionCache is { } cached && cached.Key == fingerprint)
+        if (_srkSectionCache is { } cached && cached.Fingerprint == fingerprint)
         {
-            return cached.Section;
+            return cached.Mesh;
         }
 
         // Infeasible or degenerate sections: advisory display must
@@ -359,7 +359,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         var merged = new Dictionary<string, TemplateParameterValue>(basis, StringComparer.Ordinal);
         foreach (var step in _stcQueuedSteps)
         {
-            foreach (var (key, value) in step.Values)
+            foreach (var (key, value) in step.Item4)
             {
                 merged[key] = value;
             }

@@ -182,6 +182,11 @@ public sealed partial class CadEditorViewModel
     /// apart from an empty text value.
     /// </summary>
     static string StencilArgumentText(string piece) => StencilArgument(piece) ?? piece;
+    private string StencilIssueText(StencilIssue issue)
+    {
+        Func<string, string> localize = _stcPanel is { } panel ? panel.LocalizeArgument : StencilArgumentText;
+        return Brinelor.Desktop.App.Services.TemplateSharedText.Resolve(issue.NativeCode, issue.Message, localize);
+    }
 
     /// <summary>The record's state label, with the reasons it is not current when full.</summary>
     internal static string StencilEvidenceText(StencilEvidence evidence, bool full = true)

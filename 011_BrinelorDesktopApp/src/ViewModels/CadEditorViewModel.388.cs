@@ -208,12 +208,12 @@ public sealed partial class CadEditorViewModel
     private TorviNia.Geometry.Templates.Stencil.StencilModel? Stencil2DPreview(Stencil2DSession s, IReadOnlyDictionary<string, TemplateParameterValue> values)
     {
         // During a drag the cached drag preview is returned as is, without rebuilding.
-        if (s.Drag is not null && s.Preview is { } drag) return drag.M;
+        if (s.Drag is not null && s.Preview is { } drag) return drag.Model;
         var text = Stencil2DTextInputs(values);
         // The cache key joins session key, canonical parameters, mode and whether text inputs
         // exist, so a change to any of them forces a rebuild.
         var key = s.Key + "|" + StencilParameterResolver.Canonical(values) + "|" + s.Mode + "|" + (text is null ? "-" : "t");
-        if (s.Preview is { } pr && pr.W == key) return pr.M;
+        if (s.Preview is { } pr && pr.Id == key) return pr.Model;
         TorviNia.Geometry.Templates.Stencil.StencilModel? m = null;
         try
         {

@@ -20,7 +20,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         if (_stcEdit == null) return null;
         // A pending diagnostic model wins over the last drawn model, so the warning tag describes
         // the candidate that is still in conflict.
-        StencilEvaluation? model = _stcDiagnostic?.Model ?? _stcLastModel;
+        StencilEvaluation? model = _stcDiagnostic?.Evaluation ?? _stcLastModel;
         // Order matters: a viewport warning outranks every other banner, then a pending background
         // preview, and only after that does a usable current result suppress the banner.
         string? issue = StencilViewportWarningTag(model);

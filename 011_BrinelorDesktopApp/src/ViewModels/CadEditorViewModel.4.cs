@@ -192,7 +192,7 @@ public sealed partial class CadEditorViewModel
             {
                 // Planar faces whose normal is perpendicular to a recognized cylinder axis are
                 // skipped. These are flat facets that lie along a cylinder's side.
-                if (cylinders.Any(c => MathF.Abs(Vector3.Dot(ToVector3(c.Frame.Z), ToVector3(candidate.Binding.Direction))) < 0.0001f))
+                if (cylinders.Any(c => MathF.Abs(Vector3.Dot(ToVector3(c.Frame.Z), ToNumericsVector(candidate.Binding.Direction))) < 0.0001f))
                     continue;
                 var boundary = candidate.Boundary;
                 if (boundary.Count < 3) continue;
@@ -229,7 +229,7 @@ public sealed partial class CadEditorViewModel
                 _assemblyFaceFrames.Add(binding, CadRigidPose.FromAxes(FromNumericsVector(centroid),
                     candidate.Binding.Direction, FromNumericsVector(edge)));
                 _assemblyFaceNames.Add(binding, "平面中心");
-                visuals.Add(new(binding, [.. boundary.Select(p => ToVector3(p))], true));
+                visuals.Add(new(binding, [.. boundary.Select(p => ToNumericsVector(p))], true));
             }
             // These fields are recorded before the empty check so that later clicks can compare
             // against this source revision.

@@ -152,6 +152,14 @@ public sealed partial class CadEditorViewModel : ObservableObject
       return lines;
    }
 
+   private static void AddBookmarkBatchWarning(List<BookmarkBatchLine> lines, string id, string text) {
+      lines.Add(new BookmarkBatchLine(text, PpNoticeKind.Warning, true, "Design.Bookmark.Batch.Line." + id));
+   }
+
+   private static void AddBookmarkBatchNote(List<BookmarkBatchLine> lines, string id, string text) {
+      lines.Add(new BookmarkBatchLine(text, PpNoticeKind.Info, false, "Design.Bookmark.Batch.Line." + id));
+   }
+
    internal string BookmarkBatchRowStatus(TorviNia.Core.Templates.BookmarkBatch b,
       TorviNia.Core.Templates.BookmarkBatchRow row) {
       var result = b.Results.GetValueOrDefault(row.Rid);

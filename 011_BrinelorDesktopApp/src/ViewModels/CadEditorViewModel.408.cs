@@ -271,7 +271,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     {
                         panel.SelectedTab = panel.Tabs.First(t => t.Id == "grid");
                     }
-                })));
+                }), false));
         }
         _boxHeader.NotifyMembers();
         vm.HeaderContent = _boxHeader;

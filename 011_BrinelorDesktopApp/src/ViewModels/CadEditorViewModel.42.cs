@@ -155,7 +155,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // The preview phrase is appended only for pending identities, and only when that phrase
         // exists.
         return state.State == "pending" && BookmarkParameterResolver.Phrases.ContainsKey("id.preview")
-            ? text + BmkT("Design.Bookmark.Arg.ClauseSeparator") + BookmarkPhraseText("id.preview") : text;
+            ? text + BmkT("Design.Bookmark.Arg.ClauseSeparator") + BookmarkPhraseText("id.preview", []) : text;
     }
 
     internal string? BookmarkCurrentProblemText(CadPartSetTemplateInstance instance)

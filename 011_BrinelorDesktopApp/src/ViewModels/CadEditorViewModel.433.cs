@@ -11,6 +11,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
 {
     private TorviNia.Core.Templates.TubeCapModel? _tcapLastModel;
     private string? _tcapEvalKey;
+    private CancellationTokenSource? _tcapEvalCancel;
     // Fixes del comprobador, tambien fuera del hilo de UI. Arrancan al
     // reevaluarse el diagnostico y se sirven con vista actualizada cuando
     // acaban.

@@ -70,7 +70,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         string decision = asked ? "confirm" : await AskHolidayPendantAsync(
             CadTexts["HolidayPendant.Identity.Confirm.Title"],
             CadTexts.Format("HolidayPendant.Identity.Confirm.Body", _hpdName),
-            "confirm", CadTexts["HolidayPendant.Identity.Confirm.Action"], lines: lines);
+            "confirm", CadTexts["HolidayPendant.Identity.Confirm.Action"], [], lines);
         // modal 期间用户可能已新建或删除草稿,返回值不足以证明这还是同一份 committed 会话。
         if (decision != "confirm" || !ReferenceEquals(edit, _hpdEdit)) return false;
         var current = _hpdEdit.Committed;

@@ -127,7 +127,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             }
             lines.Add(new DeskPlateLine(CadTexts["PatternCoaster.Identity.Confirm.Params"],
                 paramsChanged ? string.Join(CadTexts["StorageLabel.Rules.NameSeparator"],
-                    draft!.Where(p => !Equals(committed.Parameters.GetValueOrDefault(p.Key), p.Value)).Select(p => $"{PatternCoasterLabel(p.Key)} {ValueText(p.Value)}").Distinct().Take(8)) : CadTexts["PatternCoaster.Identity.Confirm.Unchanged"],
+                    draft!.Where(p => !Equals(committed.Parameters.GetValueOrDefault(p.Key), p.Value)).Select(p => $"{PatternCoasterFieldLabel(p.Key)} {ValueText(p.Value)}").Distinct().Take(8)) : CadTexts["PatternCoaster.Identity.Confirm.Unchanged"],
                 "Design.PatternCoaster.Identity.Confirm.Params"));
             lines.Add(new(CadTexts["PatternCoaster.Identity.Confirm.Versions"],
                 CadTexts.Format("PatternCoaster.Identity.Confirm.VersionsValue", plan.InstanceFrom, plan.InstanceTo,
@@ -140,7 +140,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             var how2 = asked ? "confirm" : await AskPatternCoasterAsync(
                 CadTexts["PatternCoaster.Identity.Confirm.Title"],
                 CadTexts.Format("PatternCoaster.Identity.Confirm.Body", _pcoName), "confirm", CadTexts["PatternCoaster.Identity.Confirm.Action"],
-                lines: lines);
+                [], lines);
             if (how2 != "confirm" || !ReferenceEquals(_pcoEdit, edit)) return false;
             var currentCommitted = edit.Committed;
             var current = currentCommitted is null ? null

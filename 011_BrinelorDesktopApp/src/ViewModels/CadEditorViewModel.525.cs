@@ -214,11 +214,9 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // changed.
             var displayWasApplied = vm.IsApplied;
             vm.SetLocalizedStatus(
-                () => Format(
-                    displayWasApplied
-                        ? Lc.CableWinderApplied
-                        : Lc.CableWinderRestored,
-                    displayVersion));
+                () => displayWasApplied
+                    ? CadTexts.Format("CableWinder.Host.Updated", displayVersion)
+                    : CadTexts["Template.Host.PreviewValid.CableWinder"]);
             if (displayWasApplied && _windMembersNote is { } orphanNote)
                 vm.AppendLocalizedStatus(orphanNote);
             if (_windNote is { } pileNote)
@@ -257,7 +255,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                             StringComparison.Ordinal)
                         ? generationException.Field
                         : null;
-                var refusalMessage = RefusalMessage(exception);
+                var refusalMessage = CableWinderFailureText(exception);
                 if (exception is Brinelor.Desktop.Cad.PartSetBlockedException)
                     _windBlocked = refusalMessage;
                 // A field unknown to the panel is dropped, so no locate call is made for a field
@@ -275,7 +273,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     : [];
                 // The message is stored as a delegate so it is rebuilt in the current language
                 // each time it is shown.
-                _windFailure = (field, () => RefusalMessage(exception), corrections);
+                _windFailure = (field, () => CableWinderFailureText(exception), corrections);
                 _windNote = null;
                 if (vm0.ReportBuildFailure(field) && field is not null)
                     CableWinderLocate(field);
@@ -305,10 +303,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                         .PartSetBlockedException
                     || field is null;
                 vm0.SetLocalizedStatus(
-                    () => wholeReason
-                        ? RefusalMessage(exception) + " – "
-                            + Format(Lc.CableWinderUnchanged, kept)
-                        : RefusalMessage(exception));
+                    () => CableWinderKeptStatus(kept, wholeReason, exception, vm0));
             }
         }
         finally

@@ -132,7 +132,9 @@ public sealed partial class CadEditorViewModel
                 var displayVersion = document.ResultVersion;
                 var displayCount = document.Outputs.Count;
                 var displayWasApplied = vm.IsApplied;
-                vm.SetLocalizedStatus(() => TemplateHostTextPolicy.SuiteBuiltStatus(displayVersion, displayCount, displayWasApplied));
+                vm.SetLocalizedStatus(() => displayWasApplied
+                    ? CadTexts.Format("DeskPlate.Host.Updated", displayVersion, displayCount)
+                    : CadTexts["Template.Host.PreviewValid.DeskPlate"]);
                 var displayNotes = document.Notes.ToArray();
                 if (displayNotes.Length != 0)
                 {
@@ -181,9 +183,7 @@ public sealed partial class CadEditorViewModel
                 // Blocked part sets and failures without a field are described as affecting the
                 // whole plate.
                 var wholeReason = ex is PartSetBlockedException || field is null;
-                vm.SetLocalizedStatus(() => keptVersion is int keptMajor
-                    ? TemplateHostTextPolicy.StatusWithKeptVersion(keptMajor, DeskPlateFailureDetail(ex), wholeReason)
-                    : TemplateHostTextPolicy.StatusWithoutKeptVersion(DeskPlateFailureDetail(ex), wholeReason));
+                vm.SetLocalizedStatus(() => DeskPlateKeptStatus(keptVersion, wholeReason, ex, vm));
             }
         }
         finally

@@ -157,9 +157,9 @@ public sealed partial class CadEditorViewModel : ObservableObject {
 				// lazily and vm.IsApplied may change later.
 				int displayVersion = rebased.ResultVersion;
 				bool displayWasApplied = vm.IsApplied;
-				vm.SetLocalizedStatus(() => TemplateHostStrings.Summary(
-					_hphName, displayVersion,
-					displayWasApplied ? TemplateHostStrings.Applied : TemplateHostStrings.Preview));
+				vm.SetLocalizedStatus(() => displayWasApplied
+					? CadTexts.Format("HeadphoneStand.Host.Updated", displayVersion)
+					: CadTexts["Template.Host.PreviewValid.HeadphoneStand"]);
 				if (displayWasApplied && _hphMembersNote is { } notSplit)
 					vm.AppendLocalizedStatus(notSplit);
 			}
@@ -184,7 +184,7 @@ public sealed partial class CadEditorViewModel : ObservableObject {
 			string? field = (exception as TemplateHostFailureException)?.Field ??
 				((exception as HeadphoneStandGenerationException)?.Code.StartsWith("B-HPH-", StringComparison.Ordinal) == false
 					? (exception as HeadphoneStandGenerationException)?.Field : null);
-			string presentation = GenerationExceptionMessage(exception);
+			string presentation = HeadphoneStandFailureText(exception);
 			if (exception is PartSetBlockedException)
 				_hphBlocked = presentation;
 			if (field != null && !vm.Fields.ContainsKey(field))
@@ -194,7 +194,7 @@ public sealed partial class CadEditorViewModel : ObservableObject {
 					? [correction]
 					: System.Array.Empty<string>();
 			_hphFailure = (field,
-				() => GenerationExceptionMessage(exception), issuePresentations);
+				() => HeadphoneStandFailureText(exception), issuePresentations);
 			_hphNote = null;
 			if (vm.ReportBuildFailure(field) && field is not null)
 				HeadphoneStandLocate(field);
@@ -206,9 +206,7 @@ public sealed partial class CadEditorViewModel : ObservableObject {
 			}], true);
 			int? keptVersion = edit.Committed?.ResultVersion;
 			bool wholeReason = exception is PartSetBlockedException || field == null;
-			vm.SetLocalizedStatus(() => TemplateHostStrings.GenerationFailed(
-				GenerationExceptionMessage(exception), wholeReason,
-				keptVersion is { } mesh ? TemplateHostStrings.Prior(mesh) : null));
+			vm.SetLocalizedStatus(() => HeadphoneStandKeptStatus(keptVersion, wholeReason, exception, vm));
 		}
 		finally {
 			// IsBuilding is cleared only by the latest build for this session, otherwise a newer

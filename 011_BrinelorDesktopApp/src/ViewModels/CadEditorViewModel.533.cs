@@ -278,9 +278,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                         ? generation.Field : null;
                 // A local function lets the stored failure work out its reason again each time it
                 // is shown.
-                string FailureReason() => HolidayPendantBlockedReason(ex,
-                    ex is TemplateHostFailureException
-                        ? HolidayPendantHasDuplicateIdentityBinding() : null);
+                string FailureReason() => HolidayPendantFailureText(ex);
                 var blockedReason = FailureReason();
                 if (ex is PartSetBlockedException) _hpdBlocked = blockedReason;
                 // A field whose base is not on the panel cannot be located, so it is reported as a
@@ -310,10 +308,10 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 // part set.
                 bool wholeReason = ex is PartSetBlockedException || field == null;
                 vm.SetLocalizedStatus(() => wholeReason
-                    ? HolidayPendantFailureReason(v: keptVersion, device: device)
+                    ? HolidayPendantFailureReason(keptVersion, ex)
                     : CadTexts.Format("Template.Host.NamedToo",
-                        HolidayPendantFailureReason(v: keptVersion, device: device),
-                        HolidayPendantParameterLabel(field!)));
+                        HolidayPendantFailureReason(keptVersion, ex),
+                        HolidayPendantFieldLabel(field!)));
                 // The draft note is added only if it was made for exactly these input values.
                 if (_hpdSwitchDraftNote is { } draftNote
                     && draftNote.Hash == CadTemplateInstance.Hash(values))

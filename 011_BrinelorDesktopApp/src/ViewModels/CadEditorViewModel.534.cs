@@ -23,7 +23,6 @@ using Brinelor.Desktop.Resources;
 using Brinelor.Desktop.Slicing;
 using Brinelor.Desktop.Update.Contracts;
 using Brinelor.Desktop.Workspace;
-using TorviNia.Ai;
 using TorviNia.AiClient;
 using TorviNia.Core;
 using TorviNia.Core.Models;
@@ -172,7 +171,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 if (!Equals(authority[slot], present[slot])) changed[slot] = present[slot];
             if (changed.Count > 0) SetLiddedBoxValues(changed);
             _lidPriorInput = LiddedBoxValues();
-            uint displayVersion = produced.ResultVersion;
+            int displayVersion = produced.ResultVersion;
             bool displayWasApplied = vm.IsApplied;
             // The version and applied state are captured now because the status text is produced
             // lazily and may be re-rendered after these change.
@@ -204,13 +203,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             string? field = exception is TemplateHostFailureException host ? host.Field
                 : exception is LiddedBoxGenerationException geometry && !geometry.Code.StartsWith(
                     "B-LID-", StringComparison.Ordinal) ? geometry.Field : null;
-            Func<string> message = () => exception switch
-            {
-                LiddedBoxGenerationException detail => detail.Localize(),
-                PartSetBlockedException blocked => blocked.Presentation(),
-                TemplateHostFailureException localized => localized.Presentation(),
-                _ => exception.Localize()
-            };
+            Func<string> message = () => LiddedBoxFailureText(exception);
             string shown = message();
             if (exception is PartSetBlockedException) _lidBlocked = shown;
             // A field the panel does not show cannot be focused, so it is reported as a general
@@ -230,7 +223,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 Code = (exception as LiddedBoxGenerationException)?.Code
                     ?? (exception as PartSetBlockedException)?.Code
             }], field is null || LiddedBoxInContext(field));
-            uint? keptVersion = session.Committed?.ResultVersion;
+            int? keptVersion = session.Committed?.ResultVersion;
             bool wholeReason = exception is PartSetBlockedException || field is null;
             // The "kept" message appears only when an earlier version survives and the failure
             // concerns a single field.

@@ -279,9 +279,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     // of the whole plaque along with the version kept; otherwise the status
                     // reports a reuse failure.
                     var wholeReason = err is PartSetBlockedException || reasonField is null;
-                    owner.SetLocalizedStatus(() => wholeReason
-                        ? PhotoPlaqueCompleteFailureStatus(PhotoPlaqueFailureMessage(err), keptVersion)
-                        : PhotoPlaqueReuseFailureStatus(PhotoPlaqueFailureMessage(err)));
+                    owner.SetLocalizedStatus(() => PhotoPlaqueKeptStatus(keptVersion, wholeReason, err, owner));
                     if (_plqSwitchDraftNote is { } draftNote && draftNote.Key == CadTemplateInstance.Hash(current))
                         owner.AppendLocalizedStatus(draftNote.Text);
                 }

@@ -18,7 +18,6 @@ using Brinelor.Desktop.App.Services;
 using Brinelor.Desktop.Cad;
 using TorviNia.Core.Models;
 using TorviNia.Core.Templates;
-using Brinelor.Desktop.App.Localization;
 using TorviNia.Geometry.Templates.PictureFrame;
 using SkiaSharp;
 
@@ -164,7 +163,7 @@ public sealed partial class CadEditorViewModel
                     result.Outputs.ToDictionary(o => o.Role, o => o.PrintFrame, StringComparer.Ordinal));
                 _pfrAwait = (result, candidate, ticket, values);
                 NormalizePictureFrameView(edit.Committed);
-                vm.SetLocalizedStatus(() => string.Format(L.Current.StatusPictureFrameReadyFormat, model.L, model.W, model.H));
+                vm.SetLocalizedStatus(() => CadTexts["Template.Host.Pending.Draft"]);
                 var notice = _pfrNote;
                 if (notice != null) { vm.AppendLocalizedStatus(notice); _pfrNote = null; }
                 vm.ClearGenerationIssues();
@@ -200,7 +199,7 @@ public sealed partial class CadEditorViewModel
             _pfrPriorInput = PictureFrameValues(); // the input shown behind a pending edit
             var displayVersion = result.ResultVersion;
             var displayWasApplied = vm.IsApplied;
-            vm.SetLocalizedStatus(() => string.Format(L.Current.StatusPictureFrameReadyFormat, model.L, model.W, model.H));
+            vm.SetLocalizedStatus(() => PictureFrameUpdatedStatus(displayWasApplied, displayVersion));
             if (displayWasApplied && _pfrMembersNote is { } members)
                 vm.AppendLocalizedStatus(members);
             var note = _pfrNote;
@@ -238,12 +237,7 @@ public sealed partial class CadEditorViewModel
             var wholeReason = ex is PartSetBlockedException || field == null;
             // Whole-panel faults mention the kept prior version only when one exists; a version of
             // -1 means there is none to mention.
-            vm.SetLocalizedStatus(() => (wholeReason && keptVersion != -1, _pfrNoPriorPart) switch
-            {
-                (true, true) => string.Format(L.Current.StatusPictureFrameUnavailablePriorPartFormat, keptVersion),
-                (true, _) => L.Current.StatusPictureFrameUnavailable,
-                _ => string.Format(L.Current.StatusTemplateFieldFaultFormat, TemplateProjection.FieldDisplay(field!))
-            });
+            vm.SetLocalizedStatus(() => PictureFrameKeptStatus(keptVersion, wholeReason, ex, vm));
             // A switch would have discarded an unshown model: say so for this input
             if (_pfrSwitchDraftNote is { } discarded &&
                 discarded.Hash == CadTemplateInstance.Hash(values))

@@ -201,9 +201,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             var field = exception is TemplateHostFailureException host ? host.Field
                 : exception is PlantClipGenerationException generation && !generation.Code.StartsWith("B-PCL-", StringComparison.Ordinal) ? generation.Field
                 : null;
-            var message = () => CadFailureMessages.RefitCode(
-                field is null ? null : PlantClipTemplateDefinition.BaseOf(field),
-                exception.Message, _localization);
+            Func<string> message = () => PlantClipFailureText(exception);
             if (exception is PartSetBlockedException) _pclBlocked = message();
             // A field missing from the panel is treated as whole-part, so nothing tries to locate
             // it.
@@ -226,9 +224,9 @@ public sealed partial class CadEditorViewModel : ObservableObject
             bool wholeReason = exception is PartSetBlockedException || field is null;
             vm.SetLocalizedStatus(() => wholeReason
                 ? string.Format(CadTexts["Status.PlantClip.KeptWhole"],
-                    keptVersion ?? 0, message() ?? CadTexts[CadFailureMessages.KeyRefitDefault])
+                    keptVersion ?? 0, message())
                 : string.Format(CadTexts["Status.PlantClip.KeptLast"],
-                    message() ?? CadTexts[CadFailureMessages.KeyRefitDefault]));
+                    message()));
             // The switch-draft note is only shown if it was made for these exact values.
             if (_pclSwitchDraftNote is { } draft && draft.Hash == CadTemplateInstance.Hash(values))
                 vm.AppendLocalizedStatus(draft.Text);

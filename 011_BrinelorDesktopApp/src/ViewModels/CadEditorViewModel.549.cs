@@ -266,16 +266,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                         StringComparer.Ordinal));
                 _stcAwait = (result, diagnosticDocument, ticket, values);
                 NormalizeStencilView();
-                mine.SetLocalizedStatus(() =>
-                    CadTexts.Format(mine.IsApplied
-                        ? "Design.Stencil.Host.CommittedVersion"
-                        : "Design.Stencil.Host.Candidate",
-                        PartSetKey.Compute(values),
-                        PartSetKey.Compute(StencilValues()),
-                        model.FormatVersion == StencilMath.FormatVersion
-                            ? CadText.Translate(_stcSelected, "Design.Stencil.Member.BaseModel")
-                            : CadTexts.Format("Design.Stencil.Member.E12",
-                                CadText.Translate(_stcSelected, "Design.Stencil.Member.BaseModel"), model.FormatVersion)));
+                mine.SetLocalizedStatus(() => CadTexts["Template.Host.Pending.Draft"]);
                 if (_stcNote is { } saveReason)
                 {
                     mine.AppendLocalizedStatus(saveReason);
@@ -330,16 +321,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // fields change.
             var displayVersion = result.ResultVersion;
             var displayWasApplied = mine.IsApplied;
-            mine.SetLocalizedStatus(() => CadTexts.Format(
-                displayWasApplied
-                    ? "Design.Stencil.Host.AppliedVersion"
-                    : "Design.Stencil.Host.Candidate",
-                PartSetKey.Compute(values),
-                PartSetKey.Compute(StencilValues()),
-                displayVersion == StencilMath.FormatVersion
-                    ? CadText.Translate(_stcSelected, "Design.Stencil.Member.BaseModel")
-                    : CadTexts.Format("Design.Stencil.Member.E12",
-                        CadText.Translate(_stcSelected, "Design.Stencil.Member.BaseModel"), displayVersion)));
+            mine.SetLocalizedStatus(() => StencilUpdatedStatus(displayWasApplied, displayVersion));
             if (displayWasApplied && _stcMembersNote is { } memberShares)
             {
                 mine.AppendLocalizedStatus(memberShares);
@@ -377,7 +359,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                         : null);
             // Kept as a delegate so the reason is formatted again when the localized status is
             // re-rendered.
-            Func<string> reason = () => CadExceptionReason(exception);
+            Func<string> reason = () => StencilFailureText(exception);
             var reasonText = reason();
             if (exception is PartSetBlockedException)
             {
@@ -426,7 +408,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 : CadTexts.Format(wholeReason
                     ? "Design.Stencil.Host.BlockedKept"
                     : "Design.Stencil.Host.MeshBlockedKept", reason(),
-                    _session.ResultName, keptVersion));
+                    _stcName, keptVersion));
             // The draft switch note is shown only if it was recorded for these exact values,
             // compared by hash.
             if (_stcSwitchDraftNote is { } switchNote

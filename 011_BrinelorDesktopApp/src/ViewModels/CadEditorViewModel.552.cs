@@ -198,7 +198,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                         _tcapAwait = (result, candidate.Candidate, ticket,
                             values);
                         NormalizeTubeCapView(edit.Committed);
-                        vm.SetLocalizedStatus(() => TubeCapMigrationOfferStatus(values));
+                        vm.SetLocalizedStatus(() => CadTexts["TubeCap.Identity.DraftAwaiting"]);
                         if (_tcapNote is { } decision)
                         {
                             vm.AppendLocalizedStatus(decision);
@@ -236,11 +236,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     // localized lazily and may be rendered after they change.
                     var displayVersion = result.ResultVersion;
                     var displayWasApplied = vm.IsApplied;
-                    vm.SetLocalizedStatus(() =>
-                        T(CadLocalizationMessages
-                            .TubeCapTemplateGeneratedWithRevisionFormat,
-                            T(TubeCapTemplateFacts.TemplateNameResource), displayVersion)
-                        + (TubeCapModel.ShouldDisclose ? "  ·  " + TubeCapModel.ExperimentalDisclosure : ""));
+                    vm.SetLocalizedStatus(() => TubeCapUpdatedStatus(displayWasApplied, displayVersion));
                     if (displayWasApplied && _tcapBodyNote is { } replacementBodyNote)
                         vm.AppendLocalizedStatus(replacementBodyNote);
                     if (_tcapNote is { } replacementNote)
@@ -268,7 +264,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     : exception is TubeCapGenerationException typed
                         && !typed.Code.StartsWith("B-TCAP-", StringComparison.Ordinal)
                         ? typed.Field : null;
-                Func<string> reason = () => exception.TemplateFailureMessage();
+                Func<string> reason = () => TubeCapFailureText(exception);
                 var reasonText = reason();
                 if (exception is PartSetBlockedException)
                     _tcapBlocked = reasonText;
@@ -298,17 +294,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 // field failures name the kept version, or say that nothing was placed.
                 var wholeReason = exception is PartSetBlockedException
                     || field is null;
-                vm.SetLocalizedStatus(() => wholeReason
-                    ? T(CadLocalizationMessages
-                        .TubeCapGenerationFailedKeepingModelFormat,
-                        T(TubeCapTemplateFacts.TemplateNameResource), reason())
-                    : keptVersion is { } stale
-                        ? T(CadLocalizationMessages
-                            .CannotGenerateKeepingTemplateFormat,
-                            T(TubeCapTemplateFacts.TemplateNameResource), reason(), stale)
-                        : T(CadLocalizationMessages
-                            .CannotGenerateNotPlacedFormat,
-                            T(TubeCapTemplateFacts.TemplateNameResource), reason()));
+                vm.SetLocalizedStatus(() => TubeCapKeptStatus(keptVersion, wholeReason, exception, vm));
             }
             finally
             {

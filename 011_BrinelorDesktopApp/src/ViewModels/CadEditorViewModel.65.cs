@@ -59,7 +59,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // The tool is closed before the mesh operation opens, so both editors are never open
             // together.
             this.CloseBrepToolCore();
-            await this.OpenAdvancedKindAsync(meshOperation);
+            await this.OpenAdvancedKindAsync(meshOperation, CancellationToken.None);
             return;
         }
 

@@ -73,8 +73,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
         _assemblyEditingStepId = editingId;
         SetAssemblyStepDraft(new(_assemblyEditingStepId ?? Guid.NewGuid(), AssemblyName, AssemblyStepDescription, targets,
             rotate ? CadExplosionOperation.Rotation : CadExplosionOperation.Translation,
-            rotate ? CadVector3.Zero : new(F("X"), F("Y"), F("Z")), rotate ? new(F("X"), F("Y"), F("Z")) : CadVector3.Zero,
-            rotate ? new(F("AX"), F("AY"), F("AZ")) : new(0, 0, 1), rotate ? F("ANGLE") : 0, AssemblyStepDuration));
+            rotate ? CadVector3.Zero : new(AssemblyValue("X"), AssemblyValue("Y"), AssemblyValue("Z")), rotate ? new(AssemblyValue("X"), AssemblyValue("Y"), AssemblyValue("Z")) : CadVector3.Zero,
+            rotate ? new(AssemblyValue("AX"), AssemblyValue("AY"), AssemblyValue("AZ")) : new(0, 0, 1), rotate ? AssemblyValue("ANGLE") : 0, AssemblyStepDuration));
     }
 
     [RelayCommand]

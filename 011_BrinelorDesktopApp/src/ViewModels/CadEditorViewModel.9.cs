@@ -222,7 +222,7 @@ public sealed partial class CadEditorViewModel
                             return;
                         foreach (var update in change.Changes)
                             updates[update.Key] = update.Value;
-                        _bgcNote = () => change.HasChanges
+                        _bgcNote = () => change.Changes.Count > 0
                             ? BagClipBasisText(change)
                             : CadTexts["BagClip.Host.KeepValues"];
                     }
@@ -256,7 +256,7 @@ public sealed partial class CadEditorViewModel
                             return;
                         foreach (var update in change.Changes)
                             updates[update.Key] = update.Value;
-                        _bgcNote = () => change.HasChanges
+                        _bgcNote = () => change.Changes.Count > 0
                             ? BagClipBasisText(change)
                             : CadTexts["BagClip.Host.KeepValues"];
                     }

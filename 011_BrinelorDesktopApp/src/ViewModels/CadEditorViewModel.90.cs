@@ -233,7 +233,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         if (!identity.Ready)
             cardNotices.Add(new(identity.State == "invalid" ? PpNoticeKind.Danger : PpNoticeKind.Warning,
                 CookieCutterIdentityText(identity), "Design.CookieCutter.Card.Identity"));
-        cardNotices.Add(new(PpNoticeKind.Info, CookieCutterPhraseText("realUnverified"), "Design.CookieCutter.Card.RealUnverified"));
+        cardNotices.Add(new(PpNoticeKind.Info, CookieCutterPhraseText("realUnverified", []), "Design.CookieCutter.Card.RealUnverified"));
         List<DeskPlateAction> actions =
         [
             new(CadTexts["Template.Card.EditTemplate"],

@@ -157,13 +157,13 @@ public sealed partial class CadEditorViewModel : ObservableObject
         [
             new DeskPlateAction(
                 CadTexts["Design.CookieCutter.Outer.Library"],
-                editable ? new AsyncRelayCommand(() => PickCookieCutterLibraryAsync("outer")) : null,
+                editable ? new AsyncRelayCommand(() => PickCookieCutterLibraryAsync("outer", null)) : null,
                 "Design.CookieCutter.Outer.Library",
                 "soft",
                 draftDisabler),
             new DeskPlateAction(
                 CadTexts["Design.CookieCutter.Outer.Sets"],
-                editable ? new AsyncRelayCommand(() => PickCookieCutterLibraryAsync("set")) : null,
+                editable ? new AsyncRelayCommand(() => PickCookieCutterLibraryAsync("set", null)) : null,
                 "Design.CookieCutter.Outer.Sets",
                 "soft",
                 draftDisabler),

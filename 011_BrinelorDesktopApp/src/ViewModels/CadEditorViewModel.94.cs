@@ -150,7 +150,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         status.Notices =
         [
             new DeskPlateNotice(PpNoticeKind.Info, CadTexts["Design.CookieCutter.Status.Rule"], "Design.CookieCutter.Check.Rule"),
-            new DeskPlateNotice(PpNoticeKind.Info, CookieCutterPhraseText("realUnverified"), "Design.CookieCutter.Check.RealUnverified"),
+            new DeskPlateNotice(PpNoticeKind.Info, CookieCutterPhraseText("realUnverified", []), "Design.CookieCutter.Check.RealUnverified"),
             .. modelNotices
         ];
         vm.SetBlock("status-readout", status);

@@ -237,7 +237,7 @@ public sealed partial class CadEditorViewModel
 	{
 		// The key covers parameters, result version and instance, so each distinct state is warmed
 		// once.
-		var key = BushingEvalKey(instance.Parameters) + "|" + instance.ResultVersion + "|" + instance.InstanceId.ToString("N");
+		var key = BushingEvalKey(instance.Parameters, null) + "|" + instance.ResultVersion + "|" + instance.InstanceId.ToString("N");
 		// The same state already in flight is not started twice.
 		if (key == _bshWarmKey) return;
 		_bshWarmKey = key;
@@ -286,6 +286,6 @@ public sealed partial class CadEditorViewModel
 		var evaluation = await BushingEvaluator.EvaluateAsync(BushingInputsFor(instance.Parameters, null, profiles), CancellationToken.None);
 		// The result is remembered under the parameter key alone, so instances with equal
 		// parameters share it.
-		RememberBushingEvaluation(BushingEvalKey(instance.Parameters), evaluation);
+		RememberBushingEvaluation(BushingEvalKey(instance.Parameters, null), evaluation);
 	}
 }

@@ -167,11 +167,11 @@ public sealed partial class CadEditorViewModel : ObservableObject
     /// <summary>半径 r、宽 w 的圆环：外圈，以及内半径为正时的内圈。</summary>
     private static IEnumerable<Vector2[]> BushingCircleBand(double r, double w)
     {
-        yield return StcCircle(r + w / 2);
+        yield return CirclePolygon(r + w / 2);
         // The inner circle is emitted only while r − w/2 stays positive. For a very small radius
         // the band degrades to a single filled disc instead of a circle with a negative radius.
         if (r - w / 2 > 0)
-            yield return StcCircle(r - w / 2);
+            yield return CirclePolygon(r - w / 2);
     }
 
     internal static Avalonia.Media.Geometry BushingSectionFigure(BushingEvaluation model, string plane,
@@ -234,7 +234,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             }
             // Only step and flange stops have a radial ring to mark. It is drawn as a thin band
             // centered on z = 0, mirrored on both sides of the axis.
-            if (model.Stop is { Kind: BushingStopKind.Step or BushingStopKind.Flange } stop &&
+            if (model.Stop is { Kind: BushingStopKind.Contact } stop &&
                 double.IsFinite(stop.Rin) && double.IsFinite(stop.Rout) && stop.Rout > stop.Rin)
             {
                 accentPaths.Add(StcRect(stop.Rin, -line * 2, stop.Rout, line * 2));
@@ -306,10 +306,10 @@ public sealed partial class CadEditorViewModel : ObservableObject
         if (model.Stop is { } st)
         {
             var kind = BushingArgumentText(st.KindName);
-            rows.Add(st.Kind is BushingStopKind.Step or BushingStopKind.Flange
+            rows.Add(st.Kind is BushingStopKind.Contact
                 ? BshF("Design.Bushing.Section.StopRing", kind, BushingGeometryText.Fmt(st.Rin, 3), BushingGeometryText.Fmt(st.Rout, 3), BushingGeometryText.Fmt(st.AreaPi, 4))
-                : st.Kind == BushingStopKind.Gap && double.IsFinite(st.AxialGap)
-                    ? BshF("Design.Bushing.Section.StopGap", kind, BushingGeometryText.Fmt(st.AxialGap, 4))
+                : st.Kind == BushingStopKind.Gap && double.IsFinite(st.Gap)
+                    ? BshF("Design.Bushing.Section.StopGap", kind, BushingGeometryText.Fmt(st.Gap, 4))
                     : BshF("Design.Bushing.Section.Stop", kind));
         }
         if (model.Fit?.Shaft is { } sh)

@@ -503,7 +503,7 @@ namespace Brinelor.Desktop.App.ViewModels
             try
             {
                 // Store is turned off so planning evaluations leave no stored results.
-                var result = BushingEvaluator.Evaluate(BushingInputsFor(values) with { Store = false });
+                var result = BushingEvaluator.Evaluate(BushingInputsFor(values, null) with { Store = false });
                 return new(result.EnvelopeSize, result.Errors.Count());
             }
             catch (Exception ex) when (ex is InvalidOperationException or ArgumentException)

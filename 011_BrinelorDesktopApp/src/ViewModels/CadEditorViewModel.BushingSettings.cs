@@ -159,7 +159,7 @@ public sealed partial class CadEditorViewModel
             .Where(i => selected.Contains(i.Id)
                         && BushingHistoricGeometryInvalid(document, i.Id))
             .Select(i => BushingOutputBlockFor(
-                i.Id, i.Name, null, cause, cause)));
+                i.Id, i.Name, null, cause, cause, false)));
         return [.. blocks];
     }
 

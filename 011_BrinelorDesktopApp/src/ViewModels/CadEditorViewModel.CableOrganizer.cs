@@ -318,7 +318,7 @@ public sealed partial class CadEditorViewModel
                             CableOrganizerChoiceName("entry", oldEntry)),
                         CadTexts.Format("CableOrganizer.EntryChange.Body", _clipName),
                         "confirm", CadTexts["CableOrganizer.Switch.Confirm"], [],
-                        CableOrganizerEntryDetails(change), showCancel: true);
+                        CableOrganizerEntryDetails(change));
                     bool confirmed = choice == "confirm";
                     if (!await WaitLoggedInAsync())
                         return;
@@ -348,7 +348,7 @@ public sealed partial class CadEditorViewModel
                             CableOrganizerChoiceName("mount", oldMount)),
                         CadTexts.Format("CableOrganizer.MountChange.Body", _clipName),
                         "confirm", CadTexts["CableOrganizer.Switch.Confirm"], [],
-                        CableOrganizerMountDetails(change, CableOrganizerValues()), showCancel: true);
+                        CableOrganizerMountDetails(change, CableOrganizerValues()));
                     bool confirmed = choice == "confirm";
                     if (!await WaitLoggedInAsync())
                         return;
@@ -393,8 +393,8 @@ public sealed partial class CadEditorViewModel
                             CadTexts.Format("CableOrganizer.Basis.BlockedTitle",
                                 CableOrganizerBasisTitle(field, currentValue)),
                             CableOrganizerBasisBlockedBody(change), "", "", [],
-                            CableOrganizerBasisBlockedLines(change), showCancel: true,
-                            cancelText: CadTexts["CableOrganizer.Basis.Close"]);
+                            CableOrganizerBasisBlockedLines(change),
+                            cancel: CadTexts["CableOrganizer.Basis.Close"]);
                         if (CableOrganizerQueueStale())
                             return;
 

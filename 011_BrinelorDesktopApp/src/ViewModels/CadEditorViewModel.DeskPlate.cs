@@ -102,8 +102,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
             .Where(i => selected.Contains(i.Id) &&
                         NapkinRingHistoricGeometryInvalid(document, i.Id))
             .Select(i => TemplateOutputBlockFor(
-                i.Id, i.Name, "NapkinRing", cause: cause,
-                outputDescription: cause)));
+                i.Id, i.Name, "NapkinRing", null, cause,
+                cause, false)));
         return [.. blocks];
     }
 }

@@ -75,9 +75,9 @@ public sealed partial class CadEditorViewModel
     /// The settings panel always previews a new item; otherwise the wording follows the session's
     /// insert mode.
     /// </summary>
-    public string TemplateLockBannerDetail => CadTexts[IsTemplateSettingsOpen || _session.TemplateInsertMode == CadTemplateInsertMode.AddNew
+    public string TemplateLockBannerDetail => CadTexts[IsTemplateSettingsOpen || _session.TemplateInsertMode == CadTemplateInsertMode.NewItem
         ? "Design.Lock.PreviewNewItem"
-        : _session.TemplateInsertMode == CadTemplateInsertMode.AddAligned
+        : _session.TemplateInsertMode == CadTemplateInsertMode.AddToCurrent
             ? "Design.Lock.PreviewAdd"
             : "Design.Lock.PreviewReplace"] + " · " + CadTexts["Design.Lock.PreviewScope"];
 

@@ -271,8 +271,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             [
                 ("wait", EmtF("Design.EmbossTool.Import.GateWait", target), "soft"),
                 ("cancel-import", EmtF("Design.EmbossTool.Import.GateCancel", target), "danger"),
-            ],
-            failClosedWhenCurrentUnknown: true);
+            ]);
         // The dialog was awaited, so the session, the import serial or the pending state may have
         // changed meanwhile; any such change voids the answer and the action stays blocked.
         if (edit != _emtEdit || serial != _emtImportSerial || !IsEmbossToolImportPending)

@@ -157,7 +157,7 @@ public sealed partial class CadEditorViewModel
         var r = CookieCutterOuter.MergeRings(s.Rings, s.Ids, sel);
         // An empty or unknown selection is left without a note; only the piece and hole failures
         // tell the user why the merge was refused.
-        if (r.Failure is CookieCutterMergeFailure.Empty or CookieCutterMergeFailure.UnknownId)
+        if (r.Failure is CookieCutterMergeFailure.NoSelection or CookieCutterMergeFailure.NoOverlap)
         {
             return;
         }

@@ -269,6 +269,24 @@ public sealed partial class CadEditorViewModel : ObservableObject
             foreach (var (key, value) in changes)
                 if (!values.TryGetValue(key, out var current) || !Equals(current, value)) updates[key] = value;
         }
+
+        // Notes of a settled style or base switch; a draft result also names its first issues.
+        string ShimWedgeStyleNote(string switchField, string to)
+            => CadTexts.Format("ShimWedge.Host.StyleSwitched", [ShimWedgeChoiceName(switchField, to)]);
+        string ShimWedgeStyleDraftNote(string switchField, string to, string firstIssues)
+            => CadTexts.Format("ShimWedge.Host.StyleSwitchedDraft", [ShimWedgeChoiceName(switchField, to), firstIssues]);
+        string ShimWedgeSwitchNote(string switchField, ShimWedgeBasisChange change) => ShimWedgeBasisText(change);
+
+        // A rejected basis change never commits: the message shows and the field is restored only
+        // while the step is current, and the turn in between releases the step's hold.
+        async Task RefuseShimWedgeSwitchAsync(ShimWedgeBasisChange change)
+        {
+            if (!ShimWedgeSuperseded(generation))
+                await AskShimWedgeAsync(CadTexts["ShimWedge.Basis.RejectTitle"], ShimWedgeBasisText(change), "keep",
+                    CadTexts["ShimWedge.Basis.Keep"], [], null, true, null);
+            if (!await ShimWedgeTurnAsync(earlier, priorCommit, generation)) return;
+            if (!ShimWedgeSuperseded(generation)) await RestoreShimWedgeFieldAsync(field, before);
+        }
     }
 
     /// <summary>

@@ -41,8 +41,7 @@ namespace Brinelor.Desktop.App.ViewModels
             var body = CadTexts.Format("Design.HandStamp.Preset.Body", _hstName);
             if (await AskHandStampAsync(HandStampArgumentText(plan.Title), body, "confirm",
                 CadTexts.Format("Design.HandStamp.Preset.Confirm", HandStampPresetName(presetId)), Array.Empty<(string, string, string)>(),
-                [.. plan.Lines.Select((l, i) => new DeskPlateLine(CadTexts["Design.HandStamp.Preset.Line"], HandStampArgumentText(l), "Design.HandStamp.Preset.Line." + i))],
-                danger: true) != "confirm" ||
+                [.. plan.Lines.Select((l, i) => new DeskPlateLine(CadTexts["Design.HandStamp.Preset.Line"], HandStampArgumentText(l), "Design.HandStamp.Preset.Line." + i))]) != "confirm" ||
                 !ReferenceEquals(edit, _hstEdit) || !ReferenceEquals(vm, _hstPanel)) return;
             // The confirmation dialog awaits the user, so drafts or values may have changed
             // meanwhile. Re-check both against the snapshot taken before planning, and apply
@@ -109,8 +108,7 @@ namespace Brinelor.Desktop.App.ViewModels
             var body = CadTexts.Format("Design.HandStamp.Graphic.Body", _hstName);
             if (await AskHandStampAsync(HandStampArgumentText(plan.Title), body, "confirm",
                 CadTexts.Format("Design.HandStamp.Graphic.Confirm", HandStampGraphicName(graphicKey)), Array.Empty<(string, string, string)>(),
-                [.. lift.Select((l, i) => new DeskPlateLine(CadTexts["Design.HandStamp.Switch.Line"], HandStampArgumentText(l), "Design.HandStamp.Graphic.Line." + i))],
-                danger: true) != "confirm" ||
+                [.. lift.Select((l, i) => new DeskPlateLine(CadTexts["Design.HandStamp.Switch.Line"], HandStampArgumentText(l), "Design.HandStamp.Graphic.Line." + i))]) != "confirm" ||
                 !ReferenceEquals(edit, _hstEdit) || !ReferenceEquals(vm, _hstPanel)) return;
             if (HandStampPendingInput(edit) is not null ||
                 HandStampParameterResolver.Canonical(HandStampValues()) != HandStampParameterResolver.Canonical(before))
@@ -158,8 +156,7 @@ namespace Brinelor.Desktop.App.ViewModels
             var body = CadTexts.Format("Design.HandStamp.Shape.Body", _hstName);
             if (await AskHandStampAsync(HandStampArgumentText(plan.Title), body, "confirm",
                 CadTexts.Format("Design.HandStamp.Shape.Confirm", HandStampShapeName(shapeKey)), Array.Empty<(string, string, string)>(),
-                [.. lift.Select((l, i) => new DeskPlateLine(CadTexts["Design.HandStamp.Switch.Line"], HandStampArgumentText(l), "Design.HandStamp.Shape.Line." + i))],
-                danger: true) != "confirm" ||
+                [.. lift.Select((l, i) => new DeskPlateLine(CadTexts["Design.HandStamp.Switch.Line"], HandStampArgumentText(l), "Design.HandStamp.Shape.Line." + i))]) != "confirm" ||
                 !ReferenceEquals(edit, _hstEdit) || !ReferenceEquals(vm, _hstPanel)) return;
             if (HandStampPendingInput(edit) is not null ||
                 HandStampParameterResolver.Canonical(HandStampValues()) != HandStampParameterResolver.Canonical(before))
@@ -210,7 +207,7 @@ namespace Brinelor.Desktop.App.ViewModels
             "inst=" + _hstEdit?.InstanceId.ToString("N")[..8] +
             string.Concat(_hstItemIds!.OrderBy(static p => p.Key, StringComparer.Ordinal)
                 .Select(p => $";{p.Key}={p.Value.ToString("N")[..8]}" +
-                             $";{p.Key}fp={oqj(p.Key)}")) +
+                             $";{p.Key}fp={HandStampRoleFingerprint(p.Key)}")) +
             ";at=" + DateTimeOffset.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", System.Globalization.CultureInfo.InvariantCulture);
 
         private string? HandStampPendingInput(TemplateEditSession<CadPartSetTemplateInstance> edit)

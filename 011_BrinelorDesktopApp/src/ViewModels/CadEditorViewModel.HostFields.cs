@@ -82,7 +82,7 @@ public sealed partial class CadEditorViewModel
     // Tube cap host.
     private CadDocument? _tcapCandidate, _tcapObservedDocument;
     private TemplateBuildTicket? _tcapTicket;
-    private bool _tcapCommitting;
+    private bool _tcapCommitting, _tcapBusy;
     private long _tcapGeneration;
     private Func<string>? _tcapBodyNote;
     private CadVector3 _tcapOrigin;

@@ -119,11 +119,10 @@ public sealed partial class CadEditorViewModel
             CadTexts.Format("LightHook.Card.NotReadyBody", action),
             "continue",
             CadTexts["Nameplate.Ui.HistoryDraft.Continue"],
-            actions: [("revert", edit.Committed is null
+            options: [("revert", edit.Committed is null
                 ? CadTexts["Template.Host.DiscardPreview"]
                 : CadTexts.Format("DoorSign.Card.RevertAndContinue",
-                    edit.Committed.ResultVersion), "danger")],
-            secondaryDefault: true);
+                    edit.Committed.ResultVersion), "danger")]);
         // Any answer other than "revert" cancels the verb, including the default "continue" and a
         // dismissed dialog. The pending edit is left as it was.
         if (choice != "revert")
@@ -172,8 +171,7 @@ public sealed partial class CadEditorViewModel
                         CadTexts.Format("LightHook.Card.DetachBody", instance.SuiteName),
                         "detach",
                         CadTexts["Template.Card.DetachConfirm"],
-                        actions: [],
-                        secondaryDefault: true);
+                        options: []);
                     if (choice != "detach")
                         return;
                     // The open edit is closed before the suite is detached, so the edit never
@@ -190,8 +188,7 @@ public sealed partial class CadEditorViewModel
                         CadTexts.Format("LightHook.Card.DeleteBody", instance.SuiteName),
                         "suite",
                         CadTexts["LightHook.Card.Delete"],
-                        actions: [],
-                        secondaryDefault: true);
+                        options: []);
                     if (confirm != "suite")
                         return;
                     // The open edit is closed before the suite is deleted, for the same reason as
@@ -256,8 +253,7 @@ public sealed partial class CadEditorViewModel
                 CadTexts.Format("LightHook.Card.DeleteBody", suite.SuiteName),
                 "suite",
                 CadTexts["LightHook.Card.Delete"],
-                actions: [],
-                secondaryDefault: true);
+                options: []);
             // Declining keeps this suite and moves on to the next one.
             if (choice != "suite")
                 continue;

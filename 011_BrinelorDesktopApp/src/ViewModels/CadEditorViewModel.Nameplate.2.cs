@@ -125,7 +125,7 @@ public sealed partial class CadEditorViewModel {
         // The flag is raised while drafts are resolved, so handlers can tell that these
         // notifications come from the reload.
         _boxUpdating = true;
-        try { foreach (var key in edit.DraftErrors.Keys.ToArray()) { edit.ResolveDraft(key); vm.NotifyDraft(key, false); } }
+        try { foreach (var key in edit.DraftErrors.Keys.ToArray()) { edit.ResolveDraft(key); vm.NotifyDraft(key, false, null); } }
         finally { _boxUpdating = false; }
         // Open a build boundary with the committed fingerprint and accept the instance as its
         // result. The edit then matches the committed state without a rebuild.

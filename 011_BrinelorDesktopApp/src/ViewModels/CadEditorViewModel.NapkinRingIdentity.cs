@@ -301,8 +301,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             NkrT("Design.NapkinRing.Identity.Confirm.Title"),
             NkrF("Design.NapkinRing.Identity.Confirm.Body", _nkrName),
             "confirm", NkrT("Design.NapkinRing.Identity.Confirm.Action"),
-            lines: lines,
-            important: true);
+            [], lines);
         if (choice != "confirm" || edit != _nkrEdit)
             return false;
         // Any change to the token, the panel input since asking, or the draft versus the panel

@@ -135,7 +135,7 @@ public sealed partial class CadEditorViewModel
     {
         _cadOutputPreparedDocument = null;
         CadOutputPreviewSnapshot = null;
-        CadOutputPreviewState = CadOutputPreviewState.Loading;
+        CadOutputPreviewState = CadOutputPreviewState.NotCompiled;
         CadOutputAutoDropState = CadOutputAutoDropState.NotRequired;
         CanConfirmCadOutputPreview = false;
         CanAutoDropCadFloatingObjects = false;
@@ -237,7 +237,7 @@ public sealed partial class CadEditorViewModel
         }
         // A Ready preview whose source still matches is left alone. Selection counts only when the
         // document has an assembly.
-        if (CadOutputPreviewState == CadOutputPreviewState.Ready &&
+        if (CadOutputPreviewState == CadOutputPreviewState.Compiled &&
             _session.Document.ProjectId == _cadOutputSourceProjectId &&
             _session.Document.Revision == _cadOutputSourceRevision &&
             (_session.Document.Assembly is null ||

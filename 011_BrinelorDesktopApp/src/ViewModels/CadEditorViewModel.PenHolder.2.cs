@@ -101,7 +101,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
           }
         case "copy-geometry":
           {
-            SelectDesignItems(await _session.CopyPartSetMemberAsGeometryAsync(itemId));
+            SelectDesignItems([await _session.CopyPartSetMemberAsGeometryAsync(itemId)]);
             SetCadDisplayStatus(DesktopDisplayMessage.Resource("Template.Card.CopiedGeometry"));
             break;
           }

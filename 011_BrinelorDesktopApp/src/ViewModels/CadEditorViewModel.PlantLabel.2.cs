@@ -52,6 +52,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
         }
         bool scaled = map.IsScaled;
         Matrix4x4 placement = PoseMatrix(model.Placement);
+        // A member's own frame: the placement, and for the insert the placement with its position.
+        Matrix4x4 Own(string role) => PoseMatrix(PlantLabelGenerator.TemplateFrame(model, role));
         Matrix4x4 ownBody = Own("body");
         // Without an insert, insert-side measurements reuse the body frame so they still land on
         // the body.

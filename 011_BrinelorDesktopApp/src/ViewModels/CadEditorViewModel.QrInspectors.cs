@@ -262,16 +262,16 @@ public sealed partial class CadEditorViewModel : CommunityToolkit.Mvvm.Component
 
     private string ReadbackText(Brinelor.Desktop.Cad.DeskPlateReadbackResult result, TemplateQrCodeSnapshot code) => result.Kind switch
     {
-        Brinelor.Desktop.Cad.DeskPlateReadbackKind.DigitalPassed => CadTexts.Format("DeskPlate.Readback.Passed",
+        Brinelor.Desktop.Cad.DeskPlateReadbackKind.Passed => CadTexts.Format("DeskPlate.Readback.Passed",
             Brinelor.Desktop.Cad.DeskPlateQrReadback.DecoderName, code.PayloadBytes, code.Charset),
         Brinelor.Desktop.Cad.DeskPlateReadbackKind.MeshPassed => CadTexts.Format("DeskPlate.Readback.MeshPassed",
             code.Size, Brinelor.Desktop.Cad.DeskPlateQrReadback.DecoderName),
-        Brinelor.Desktop.Cad.DeskPlateReadbackKind.DigitalDecodeFailed => CadTexts["DeskPlate.Readback.DecodeFailed"],
-        Brinelor.Desktop.Cad.DeskPlateReadbackKind.DigitalContentMismatch => CadTexts["DeskPlate.Readback.ContentMismatch"],
-        Brinelor.Desktop.Cad.DeskPlateReadbackKind.ModelHasNoCode => CadTexts["DeskPlate.Readback.NoCode"],
-        Brinelor.Desktop.Cad.DeskPlateReadbackKind.DigitalModuleMismatch => CadTexts.Format("DeskPlate.Readback.ModuleMismatch", result.Mismatches),
-        Brinelor.Desktop.Cad.DeskPlateReadbackKind.MeshDecodeFailed => CadTexts["DeskPlate.Readback.MeshMismatch"],
-        Brinelor.Desktop.Cad.DeskPlateReadbackKind.MeshMemberMissing => CadTexts["DeskPlate.Readback.MissingMember"],
+        Brinelor.Desktop.Cad.DeskPlateReadbackKind.DecodeFailed => CadTexts["DeskPlate.Readback.DecodeFailed"],
+        Brinelor.Desktop.Cad.DeskPlateReadbackKind.ContentMismatch => CadTexts["DeskPlate.Readback.ContentMismatch"],
+        Brinelor.Desktop.Cad.DeskPlateReadbackKind.NoCode => CadTexts["DeskPlate.Readback.NoCode"],
+        Brinelor.Desktop.Cad.DeskPlateReadbackKind.ModuleMismatch => CadTexts.Format("DeskPlate.Readback.ModuleMismatch", result.Mismatches),
+        Brinelor.Desktop.Cad.DeskPlateReadbackKind.MeshMismatch => CadTexts["DeskPlate.Readback.MeshMismatch"],
+        Brinelor.Desktop.Cad.DeskPlateReadbackKind.MissingMember => CadTexts["DeskPlate.Readback.MissingMember"],
         _ => TemplateSharedText.ResolveFailure(result.Detail, "DeskPlate.Readback.MeshMismatch", (Func<string, string>?)null),
     };
 
@@ -326,7 +326,7 @@ public sealed partial class CadEditorViewModel : CommunityToolkit.Mvvm.Component
                 catch (Exception exception) when (exception is System.IO.InvalidDataException or InvalidOperationException)
                 {
                     _deskReadback[$"mesh.{qrFace}"] = new Brinelor.Desktop.Cad.DeskPlateReadbackResult(
-                        false, null, exception.Message, Brinelor.Desktop.Cad.DeskPlateReadbackKind.ContractInvalid, 0);
+                        false, null, exception.Message, Brinelor.Desktop.Cad.DeskPlateReadbackKind.Unknown, 0);
                 }
             }
             // The fingerprint is stored only after every face has been checked. If VerifyMesh

@@ -110,7 +110,7 @@ public sealed partial class CadEditorViewModel
                             : null);
             if (reason is null) continue;
             foreach (var output in outputs)
-                blocks.Add(TemplateOutputBlockFor(output.ItemId, output.Name, "Stencil", instance.ResultVersion, reason, reason, blocksSelection: false));
+                blocks.Add(TemplateOutputBlockFor(output.ItemId, output.Name, "Stencil", instance.ResultVersion, reason, reason, false));
         }
         return blocks;
     }

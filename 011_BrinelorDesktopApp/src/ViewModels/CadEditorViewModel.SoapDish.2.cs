@@ -124,7 +124,7 @@ public sealed partial class CadEditorViewModel
                     break;
                 case "copy-geometry":
                     var copiedGeometryId = await _session.CopyPartSetMemberAsGeometryAsync(itemId);
-                    SelectDesignItems(copiedGeometryId);
+                    SelectDesignItems([copiedGeometryId]);
                     SetCadDisplayStatus(DesktopDisplayMessage.Resource("Template.Card.CopiedGeometry"));
                     break;
                 case "detach":

@@ -29,7 +29,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         var blocks = new List<TemplateOutputBlock>();
         blocks.AddRange((document.Items ?? Array.Empty<CadDesignItem>()).Where(i => selected.Contains(i.Id)
             && SplitCollarHistoricGeometryInvalid(document, i.Id))
-            .Select(i => SplitCollarOutputBlockFor(i.Id, i.Name, null, cause, cause)));
+            .Select(i => SplitCollarOutputBlockFor(i.Id, i.Name, null, cause, cause, false)));
         return blocks;
     }
 

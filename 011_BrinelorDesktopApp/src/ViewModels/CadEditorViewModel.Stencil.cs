@@ -78,8 +78,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             lines
                 .Select((line, i) => new DeskPlateLine(
                     CadTexts["Design.Stencil.Switch.Line"], StencilArgumentText(line), $"Design.Stencil.Shape.Line.{i}"))
-                .ToArray(),
-            primaryLast: true);
+                .ToArray());
         if (confirm != "confirm" || !ReferenceEquals(edit, _stcEdit) || !ReferenceEquals(vm, _stcPanel))
         {
             return;
@@ -410,7 +409,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // The resolver tells the two layouts apart by reference, so it must receive the exact
         // "before" instance; an equal copy would be mapped to the new layout.
         var frames = StencilBridges.FrameResolver(
-            v => ReferenceEquals(v, before) ? StencilTextInputsOf(prior) : StencilTextInputsOf(next));
+            v => ReferenceEquals(v, before) ? ToStencilTextInputs(prior) : ToStencilTextInputs(next));
         var rebased = StencilBridgeRebase.Rebase(before, values, frames);
         // Reference equality means the rebase moved nothing, so the input is accepted as is.
         if (ReferenceEquals(rebased, values))

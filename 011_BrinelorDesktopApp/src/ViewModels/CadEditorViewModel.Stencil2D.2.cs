@@ -70,7 +70,7 @@ public sealed partial class CadEditorViewModel
         var r = CookieCutterOuter.MergeRings(s.Rings, s.Ids, sel);
         // Missing-selection and missing-second-ring failures return silently. Only piece and hole
         // failures produce a note.
-        if (r.Failure is CookieCutterMergeFailure.NoSelection or CookieCutterMergeFailure.NoSecond) return;
+        if (r.Failure is CookieCutterMergeFailure.NoSelection or CookieCutterMergeFailure.NoOverlap) return;
         if (!r.Ok)
         {
             var pieces = r.PieceCount;

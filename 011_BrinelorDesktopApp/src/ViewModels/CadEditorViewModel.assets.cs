@@ -26,8 +26,8 @@ public sealed partial class CadEditorViewModel
             // number, so route 0 becomes "Dormant.1".
             var lines = change.Dormant
                 .Select(p => new DeskPlateLine(
-                    CableOrganizerRouteName(p.Index),
-                    CableOrganizerValueList(p.Values),
+                    ClipColumnLabel(p.Index),
+                    ClipChangesText(p.Values),
                     "Design.CableOrganizer.DMode.Dormant." + (p.Index + 1).ToString(CultureInfo.InvariantCulture)))
                 .ToArray();
             return await AskCableOrganizerAsync(
@@ -60,9 +60,9 @@ public sealed partial class CadEditorViewModel
                     ? CadTexts["CableOrganizer.DMode.AffectedDormantOnly"]
                     : CadTexts.Format("CableOrganizer.DMode.Affected",
                         string.Join(CadTexts["Template.Host.ListSeparator"], o.Affected.Select(a => a.Values.Count == 0
-                            ? CadTexts.Format("CableOrganizer.DMode.AffectedRouteDormant", CableOrganizerRouteName(a.Index))
-                            : CableOrganizerRouteName(a.Index) + "（" + CableOrganizerValueList(a.Values) + "）")));
-            var pick = string.Join(CadTexts["StorageLabel.Rules.NameSeparator"], o.Indices.Select(CableOrganizerRouteName));
+                            ? CadTexts.Format("CableOrganizer.DMode.AffectedRouteDormant", ClipColumnLabel(a.Index))
+                            : ClipColumnLabel(a.Index) + "（" + ClipChangesText(a.Values) + "）")));
+            var pick = string.Join(CadTexts["StorageLabel.Rules.NameSeparator"], o.Indices.Select(ClipColumnLabel));
             // The row key is "adopt:" plus the first index, and the confirm text below cuts off
             // those six characters with row.Key[6..] to parse the route back. The prefix length
             // and this slice must change together.
@@ -80,8 +80,8 @@ public sealed partial class CadEditorViewModel
             CadTexts.Format("CableOrganizer.DMode.ToEqualBody", rows.Length),
             rows, CadTexts["CableOrganizer.DMode.PickFirst"],
             row => CadTexts.Format("CableOrganizer.DMode.AdoptConfirm",
-                CableOrganizerRouteName(int.Parse(row.Key[6..], CultureInfo.InvariantCulture))),
-            extra: []);
+                ClipColumnLabel(int.Parse(row.Key[6..], CultureInfo.InvariantCulture))),
+            options: []);
         // The pending answer is kept so that other code can await the open confirmation. The
         // finally block ends this confirmation even when the dialog faults or is cancelled.
         _clipConfirmTask = confirm;

@@ -153,90 +153,64 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     [RelayCommand]
     private void UseSeamPaint()
     {
-        SelectedTransformTool = ObjectTransformToolItem.SeamPaint;
+        WorkspaceGizmoMode = WorkspaceGizmoMode.SeamPaint;
     }
 
     [RelayCommand]
     private void UseErasePaint()
     {
-        SelectedTransformTool = ObjectTransformToolItem.EraseAnyPaint;
+        WorkspaceGizmoMode = WorkspaceGizmoMode.ErasePaint;
     }
 
     [RelayCommand]
     private void AddParameterModifier()
     {
-        _workspaceCommandRouter.Dispatch(WorkspaceCommand.AddParameterModificationVolume(
-            SelectedParameterModifierVolumeKind, BuildDefaultParameterModifier(SelectedParameterModifierVolumeKind)));
+        ApplyWorkspaceOperation(() => _workspaceService.AddModifierBox(WorkspaceMeshRole.ParameterModifier), "Workspace.Operation.Transformed");
     }
 
     [RelayCommand]
     private void UpdateSelectedHeightRangeModifier()
     {
+        if (SelectedWorkspaceModifier is null)
+        {
+            SetLocalizedStatus("Workspace.Status.ModifierRequired");
+            return;
+        }
+
         // The two bounds are sorted so the modifier always gets MinZMm less than or equal to
         // MaxZMm, whatever order the user entered them in. For example, 5 and 2 become 2 and 5.
-        var z1 = Math.Min(SelectedModifierHeightRangeZ1, SelectedModifierHeightRangeZ2);
-        var z2 = Math.Max(SelectedModifierHeightRangeZ1, SelectedModifierHeightRangeZ2);
-        // The numbers are written with the invariant culture so that the decimal separator is
-        // always ".", whatever the user's locale. Fields not set here keep the default
-        // height-range values.
-        _workspaceCommandRouter.Dispatch(WorkspaceCommand.UpdateSelectedParameterModificationVolume(
-            PrintParameterModificationVolumeKind.HeightRange, BuildDefaultHeightRangeModifier() with
-            {
-                MinZMm = z1.ToString(System.Globalization.CultureInfo.InvariantCulture),
-                MaxZMm = z2.ToString(System.Globalization.CultureInfo.InvariantCulture),
-                LayerHeightMm = SelectedModifierHeightRangeLayerHeightMm.ToString(System.Globalization.CultureInfo.InvariantCulture),
-                WallCountOverride = SelectedModifierHeightRangeInnerWalls.ToString(System.Globalization.CultureInfo.InvariantCulture),
-                InfillRatioPercent = SelectedModifierHeightRangeInfill.ToString(System.Globalization.CultureInfo.InvariantCulture),
-                Name = $"{L("PrintParameterModifier.HeightRange.DefaultPrefix", "Z")} {SelectedModifierHeightRangeLayerRangeText}",
-            }));
+        var z1 = Math.Min(HeightRangeStartMm, HeightRangeEndMm);
+        var z2 = Math.Max(HeightRangeStartMm, HeightRangeEndMm);
+        ApplyWorkspaceOperation(() => _workspaceService.UpdateHeightRangeModifier(SelectedWorkspaceModifier.Id, z1, z2), "Workspace.Operation.Transformed");
     }
 
     [RelayCommand]
     private void AddSupportEnforcer()
     {
-        _workspaceCommandRouter.Dispatch(WorkspaceCommand.AddParameterModificationVolume(
-            PrintParameterModificationVolumeKind.SupportEnforcer, BuildDefaultSupportConstraintModifier(PrintParameterModificationVolumeKind.SupportEnforcer)));
+        ApplyWorkspaceOperation(() => _workspaceService.AddModifierBox(WorkspaceMeshRole.SupportEnforcer), "Workspace.Operation.Transformed");
     }
 
     [RelayCommand]
     private void AddSupportBlocker()
     {
-        _workspaceCommandRouter.Dispatch(WorkspaceCommand.AddParameterModificationVolume(
-            PrintParameterModificationVolumeKind.SupportBlocker, BuildDefaultSupportConstraintModifier(PrintParameterModificationVolumeKind.SupportBlocker)));
+        ApplyWorkspaceOperation(() => _workspaceService.AddModifierBox(WorkspaceMeshRole.SupportBlocker), "Workspace.Operation.Transformed");
     }
 
     [RelayCommand]
     private void ApplySeamAnchor()
     {
-        // A precise anchor on the selected model's face takes priority. The hovered-paint anchor
-        // is used only as a fallback.
-        if (CanApplySelectedModelFaceSeamAnchor)
-        {
-            _workspaceCommandRouter.Dispatch(WorkspaceCommand.ApplyHoveredPreciseSeamAnchor());
-            return;
-        }
-        if (!CanApplyHoveredSeamPaint)
-        {
-            AddLog(L("Workspace.Seam.AnchorUnavailable", "Move the cursor over the selected model and repeat the click to pin the seam."));
-            return;
-        }
-        _workspaceCommandRouter.Dispatch(WorkspaceCommand.ApplyHoveredSeamAnchor());
+        ApplyWorkspaceOperation(() => _workspaceService.SetSelectedSeamAnchor(SeamAnchorX, SeamAnchorY), "Workspace.Operation.Transformed");
     }
 
     [RelayCommand]
     private void RemoveSeamAnchor()
     {
-        if (!CanRemoveHoveredSeamPaint)
-        {
-            AddLog(L("Workspace.Seam.RemoveAnchorUnavailable", "Move the cursor over an existing pin before removing it."));
-            return;
-        }
-        _workspaceCommandRouter.Dispatch(WorkspaceCommand.RemoveHoveredSeamAnchor());
+        ApplyWorkspaceOperation(() => _workspaceService.RemoveSelectedSeamAnchor(), "Workspace.Operation.Transformed");
     }
 
     [RelayCommand]
     private void ClearAllWorkspaceSelection()
     {
-        ApplyWorkspaceCommand(WorkspaceCommand.ClearSelection(), L("Workspace.Selection.AllCleared", "Object selection cleared"));
+        ClearWorkspaceSelection();
     }
 }

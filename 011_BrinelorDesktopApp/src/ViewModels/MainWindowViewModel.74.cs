@@ -30,18 +30,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     [RelayCommand]
     private void DropModelToBed()
     {
-        if (SelectedModel is null)
-        {
-            return;
-        }
-
-        // Placement history is written in pairs around each mutation: the first call captures the
-        // state before the change, the second the state after it.
-        RecordWorkspaceModelPlacementHistory(SelectedModel);
-        SelectedModel.EnsureResting(GetBuildVolumeVector());
-        RecordWorkspaceModelPlacementHistory(SelectedModel);
-        RenderModelSettingList(preserveScrollPosition: true);
-        StatusText = string.Format(L("MainWindow.Status.Dropped", "Dropped {0} to the bed."), SelectedModel.Name);
+        ApplyWorkspaceOperation(() => _workspaceService.DropSelectedToBed(), "MainWindow.Status.Dropped", SelectedWorkspaceObject?.Name ?? string.Empty);
     }
 
     /// <summary>
@@ -49,121 +38,10 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     /// handled by the local catch blocks rather than by RunBusyAsync.
     /// </summary>
     [RelayCommand]
-    private async Task AutoLayFlatModelAsync(CancellationToken cancellationToken)
+    private Task AutoLayFlatModelAsync(CancellationToken cancellationToken)
     {
-        // The model is captured once, so a selection change during the awaits below still updates
-        // the model that was oriented.
-        var model = SelectedModel;
-        if (model is null)
-        {
-            return;
-        }
-
-        // The slice key is read before orienting so QueueSliceAfterOrientation can compare it with
-        // the key after the change.
-        var previousSliceKey = model.LastSliceKey;
-        RecordWorkspaceModelPlacementHistory(model);
-        StatusText = string.Format(L("MainWindow.Status.AutoOrienting", "Auto orienting {0}..."), model.Name);
-
-        try
-        {
-            var orientationDiagnostics = await _cadWorkspace.AutoOrientModelAsync(model, GetBuildVolumeVector(), modelId: null, cancellationToken);
-            // Build-volume recovery needs a printer profile. Without one, the recovery result is
-            // recorded as not applicable with the reason "no_printer_profile" and no recovery
-            // runs.
-            var recoveryDiagnostics = SelectedPrinter is null
-                ? ModelOrientationRecoveryDiagnostics.NotApplicable("no_printer_profile")
-                : await _cadWorkspace.RecoverModelOrientationForBuildVolumeAsync(
-                    model,
-                    GetValidatedPrintVolume(),
-                    GetBuildVolumeVector(),
-                    $"maincad_auto_orient_flat_{model.Id}",
-                    SelectedPrinter.Id,
-                    cancellationToken);
-            // Orientation and recovery can move the model off the bed, so it is rested again
-            // before the after-state is recorded.
-            model.EnsureResting(GetBuildVolumeVector());
-            RecordWorkspaceModelPlacementHistory(model);
-            RenderAllModelSettings(preserveScrollPosition: true);
-            RefreshModelPreview();
-
-            // The sliced preview and slice diagnostics belong to the old orientation, so they are
-            // cleared before a new slice is queued.
-            model.ClearSlicedPreview();
-            model.OrientationDiagnostics = orientationDiagnostics;
-            model.SliceEligibilityDiagnostics = recoveryDiagnostics;
-            ClearSliceDiagnostics();
-            QueueSliceAfterOrientation(model, previousSliceKey);
-            StatusText = GetAutoOrientationCompletedStatus(model.Name, orientationDiagnostics, recoveryDiagnostics);
-
-            // The result is logged as a warning when the orientation is user-locked, needs review
-            // or has low confidence, or when recovery was attempted and ended in anything other
-            // than NotNeeded or Disabled. Every other result is logged as info.
-            var severity = orientationDiagnostics.Scenario == ModelOrientationScenario.UserLocked ||
-                           orientationDiagnostics.Status is ModelOrientationStatus.NeedsReview or ModelOrientationStatus.LowConfidence ||
-                           (recoveryDiagnostics.Attempted &&
-                            recoveryDiagnostics.ResultStatus is not ModelOrientationRecoveryResultStatus.NotNeeded and not ModelOrientationRecoveryResultStatus.Disabled)
-                ? "warning"
-                : "info";
-            RecordDiagnostic(
-                "orientation",
-                "mesh-orientation",
-                severity,
-                StatusText,
-                "CAD_ORIENTATION_AUTO",
-                "model.orientation",
-                SanitizeLogValue(model.DisplayFilePath),
-                .92d,
-                GetAutoOrientationDiagnosticSecureDetail(model, orientationDiagnostics, recoveryDiagnostics),
-                recommendedAction: GetAutoOrientationRecoveryAction(model, orientationDiagnostics, recoveryDiagnostics));
-        }
-        catch (OperationCanceledException)
-        {
-            // On cancellation only the model status changes. No diagnostic is recorded, and the
-            // placement history holds only the before-state captured at the start.
-            model.Status = L("MainWindow.Status.AutoOrientStopped", "Auto orient stopped.");
-        }
-        catch (Exception ex)
-        {
-            var status = string.Format(L("MainWindow.Status.AutoOrientFailed", "Auto orient failed: {0}"), ex.Message);
-            // A failed run still replaces the model's orientation diagnostics, so the stale
-            // success data from an earlier run is not shown for this model.
-            model.OrientationDiagnostics = new ModelOrientationDiagnostics(
-                DateTimeOffset.Now.ToString("O"),
-                ModelOrientationScenario.Unknown,
-                ModelOrientationStatus.Failed,
-                0f,
-                Array.Empty<float>(),
-                null,
-                false,
-                "failed",
-                80,
-                false,
-                false,
-                null,
-                RecoveryStatus: ModelOrientationRecoveryResultStatus.Failed,
-                RecoveryFailureReason: ex.Message,
-                OrientedAtUtc: DateTimeOffset.UtcNow.ToString("O"));
-            model.Status = status;
-            StatusText = status;
-            // The exception message is sanitized and capped at 180 characters before it goes into
-            // the diagnostic detail.
-            RecordDiagnostic(
-                "orientation",
-                "mesh-orientation",
-                "warning",
-                status,
-                "CAD_ORIENTATION_AUTO",
-                "model.orientation",
-                SanitizeLogValue(model.DisplayFilePath),
-                .88d,
-                new Dictionary<string, object?>
-                {
-                    ["exceptionType"] = ex.GetType().Name,
-                    ["exceptionMessage"] = SanitizeDiagnosticDetailString(ex.Message, 180)
-                },
-                recommendedAction: "retry_auto_orient_or_repair_model");
-        }
+        ApplyWorkspaceOperation(() => _workspaceService.AutoOrientSelected(), "Workspace.Operation.Transformed");
+        return Task.CompletedTask;
     }
 
     /// <summary>
@@ -173,29 +51,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     [RelayCommand]
     private void DuplicateModel()
     {
-        if (SelectedModel is null)
-        {
-            return;
-        }
-
-        if (!CanEditModelWithDiagnostics(SelectedModel, "model.duplicate"))
-        {
-            return;
-        }
-
-        // Duplicate history is recorded for both the source model and the new copy, so a single
-        // undo covers the pair.
-        RecordWorkspaceModelDuplicateHistory(SelectedModel);
-        var duplicate = SelectedModel.Duplicate();
-        Models.Add(duplicate);
-        SelectModel(duplicate);
-        RecordWorkspaceModelDuplicateHistory(duplicate);
-        // This runs after SelectModel(duplicate), so the log entry and the status text read
-        // whatever SelectedModel holds at that point. The path falls back from FilePath to
-        // DisplayFilePath to Name.
-        CoreLogService.Instance.Log("workspace.model.duplicate", SelectedModel.FilePath ?? SelectedModel.DisplayFilePath ?? SelectedModel.Name);
-        SyncToPrimaryWorkspace();
-        StatusText = string.Format(L("MainWindow.Status.Duplicated", "Duplicated {0}."), SelectedModel.Name);
+        ApplyWorkspaceOperation(() => _workspaceService.DuplicateSelected(), "MainWindow.Status.Duplicated", SelectedWorkspaceObject?.Name ?? string.Empty);
     }
 
     /// <summary>
@@ -295,72 +151,34 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     [RelayCommand]
     private void ResetModelRotation()
     {
-        if (SelectedModel is null)
+        if (SelectedWorkspaceObject is null)
         {
             return;
         }
 
-        // Each transform command follows the same order: read the slice key, record history,
-        // mutate, rest the model on the bed, record history, refresh, then queue a slice that
-        // compares against the old key.
-        var previousSliceKey = SelectedModel.LastSliceKey;
-        RecordWorkspaceModelPlacementHistory(SelectedModel);
-        SelectedModel.ResetRotation();
-        // Resetting the rotation can leave the model floating or sunk below the bed, so it is
-        // rested again.
-        SelectedModel.EnsureResting(GetBuildVolumeVector());
-        RecordWorkspaceModelPlacementHistory(SelectedModel);
-        NormalizeWorkspaceSceneSize();
-        RenderAllModelSettings(preserveScrollPosition: true);
-        // Unlike the other transform commands, a rotation reset refreshes the visible slice
-        // preview state instead of clearing the model's sliced preview.
-        RefreshVisibleSlicePreviewState();
-        QueueSliceAfterOrientation(SelectedModel, previousSliceKey);
-        StatusText = string.Format(L("MainWindow.Status.RotationReset", "Rotation reset for {0}."), SelectedModel.Name);
+        ApplyWorkspaceOperation(() => _workspaceService.SetSelectedTransform(SelectedWorkspaceObject.Transform with { RotationX = 0, RotationY = 0, RotationZ = 0 }), "MainWindow.Status.RotationReset", SelectedWorkspaceObject.Name);
     }
 
     [RelayCommand]
     private void ResetModelScale()
     {
-        if (SelectedModel is null)
+        if (SelectedWorkspaceObject is null)
         {
             return;
         }
 
-        var previousSliceKey = SelectedModel.LastSliceKey;
-        RecordWorkspaceModelPlacementHistory(SelectedModel);
-        SelectedModel.ResetScale();
-        SelectedModel.EnsureResting(GetBuildVolumeVector());
-        RecordWorkspaceModelPlacementHistory(SelectedModel);
-        NormalizeWorkspaceSceneSize();
-        RenderAllModelSettings(preserveScrollPosition: true);
-        RefreshModelPreview();
-        SelectedModel.ClearSlicedPreview();
-        ClearSliceDiagnostics();
-        QueueSliceAfterOrientation(SelectedModel, previousSliceKey);
-        StatusText = string.Format(L("MainWindow.Status.ScaleReset", "Scale reset for {0}."), SelectedModel.Name);
+        ApplyWorkspaceOperation(() => _workspaceService.SetSelectedTransform(SelectedWorkspaceObject.Transform with { UniformScale = 1, ScaleX = 1, ScaleY = 1, ScaleZ = 1 }), "MainWindow.Status.ScaleReset", SelectedWorkspaceObject.Name);
     }
 
     [RelayCommand]
     private void RotateModelQuarterTurn(string? axisText)
     {
-        if (SelectedModel is null || !TryParseAxis(axisText, out var axis))
+        if (!Enum.TryParse(axisText, true, out WorkspaceTransformAxis axis))
         {
             return;
         }
 
-        var previousSliceKey = SelectedModel.LastSliceKey;
-        RecordWorkspaceModelPlacementHistory(SelectedModel);
-        SelectedModel.RotateQuarterTurn(axis);
-        SelectedModel.EnsureResting(GetBuildVolumeVector());
-        RecordWorkspaceModelPlacementHistory(SelectedModel);
-        NormalizeWorkspaceSceneSize();
-        RenderAllModelSettings(preserveScrollPosition: true);
-        RefreshModelPreview();
-        SelectedModel.ClearSlicedPreview();
-        ClearSliceDiagnostics();
-        QueueSliceAfterOrientation(SelectedModel, previousSliceKey);
-        StatusText = string.Format(L("MainWindow.Status.QuarterTurned", "Quarter turned {0} on {1}."), axis, SelectedModel.Name);
+        ApplyWorkspaceOperation(() => _workspaceService.RotateSelected(axis == WorkspaceTransformAxis.X ? 90 : 0, axis == WorkspaceTransformAxis.Y ? 90 : 0, axis == WorkspaceTransformAxis.Z ? 90 : 0), "MainWindow.Status.QuarterTurned", axis, SelectedWorkspaceObject?.Name ?? string.Empty);
     }
 
     [RelayCommand]
@@ -418,71 +236,26 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     [RelayCommand]
     private void DeleteModel()
     {
-        if (SelectedModel is null)
-        {
-            return;
-        }
-
-        if (!CanEditModelWithDiagnostics(SelectedModel, "model.delete"))
-        {
-            return;
-        }
-
-        // History and the log entry are written while the model is still in Models, before it is
-        // removed.
-        RecordWorkspaceModelDeleteHistory(SelectedModel);
-        CoreLogService.Instance.Log("workspace.model.delete", SelectedModel.FilePath ?? SelectedModel.DisplayFilePath ?? SelectedModel.Name);
-        Models.Remove(SelectedModel);
-        // Pending history is flushed after the removal, so it does not later refer to a model that
-        // is no longer in the list.
-        FlushWorkspaceHistoryIfPending();
-        // Selection moves to the first remaining model, or to null when the list is now empty.
-        SelectedModel = Models.FirstOrDefault();
-        SyncToPrimaryWorkspace();
-        StatusText = L("MainWindow.Status.ModelDeleted", "Model deleted.");
+        ApplyWorkspaceOperation(() => _workspaceService.DeleteSelected(), "MainWindow.Status.ModelDeleted");
     }
 
     [RelayCommand]
     private void GroupWorkspaceObjects()
     {
         // Grouping needs at least two selected top-level objects, as the status message says.
-        if (!CanGroupWorkspaceObjectItems())
+        if (!CanGroupWorkspaceObjects)
         {
             StatusText = L("MainWindow.Status.GroupNeedsMultipleObjects", "Select at least two top-level objects to group.");
             return;
         }
 
-        // The group operation runs inside a scene history transaction, so undo restores the whole
-        // scene as it was before grouping.
-        RecordWorkspaceSceneHistoryTransaction("workspace.objects.group", L("Main.Status.Grouped", "Grouped objects."), () => _cadWorkspace.GroupObjects(SelectedWorkspaceOutlinerItemIds));
-        SelectWorkspaceScene(WorkspaceScene);
-        ValidateCurrentWorkspaceTopology();
-        WorkspaceStatisticsReport = BuildWorkspaceStatisticsReport();
-        ResetWorkspaceArrangeResult();
-        SyncToPrimaryWorkspace();
-        // This lookup passes only the key. The fallback text "Grouped objects." is supplied by the
-        // earlier L call in the transaction above.
-        StatusText = L("Main.Status.Grouped");
+        ApplyWorkspaceOperation(() => _workspaceService.GroupSelected(), "Main.Status.Grouped");
     }
 
     [RelayCommand]
     private void UngroupWorkspaceObjects()
     {
-        // Only an outliner item flagged IsGroup can be ungrouped. Any other selection just reports
-        // the requirement.
-        if (SelectedWorkspaceOutlinerItem is null || !SelectedWorkspaceOutlinerItem.IsGroup)
-        {
-            StatusText = L("MainWindow.Status.UngroupNeedsGroup", "Select a group to ungroup.");
-            return;
-        }
-
-        RecordWorkspaceSceneHistoryTransaction("workspace.objects.ungroup", L("Main.Status.Ungrouped", "Ungrouped objects."), () => _cadWorkspace.UngroupObjects(SelectedWorkspaceOutlinerItem.GroupId));
-        SelectWorkspaceScene(WorkspaceScene);
-        ValidateCurrentWorkspaceTopology();
-        WorkspaceStatisticsReport = BuildWorkspaceStatisticsReport();
-        ResetWorkspaceArrangeResult();
-        SyncToPrimaryWorkspace();
-        StatusText = L("Main.Status.Ungrouped");
+        ApplyWorkspaceOperation(() => _workspaceService.UngroupSelected(), "Main.Status.Ungrouped");
     }
 
     [RelayCommand]
@@ -497,18 +270,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     [RelayCommand]
     private void AutoArrangeModels()
     {
-        // Arranges every model, not just the selection. No spacing, pattern, locked ids or invalid
-        // ids are given, and the warning and multi-bed choices come from the current settings.
-        ApplyWorkspaceArrangeCore(
-            addToQueue: false,
-            selectedOnly: false,
-            showWorkspace: true,
-            customSpacingMm: null,
-            pattern: LayoutPattern.None,
-            lockedModelIds: null,
-            invalidModelIds: null,
-            skipPlacementWarnings: IgnorePlacementWarnings,
-            useMultipleBeds: UseMultipleBeds);
+        ApplyWorkspaceOperation(() => _workspaceService.ArrangeAll(), "Workspace.Operation.Transformed");
     }
 
     /// <summary>
@@ -516,97 +278,10 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     /// Failure is handled by the error callback, and cancellation is left to RunBusyAsync.
     /// </summary>
     [RelayCommand]
-    private async Task AutoOrientModelAsync(CancellationToken cancellationToken)
+    private Task AutoOrientModelAsync(CancellationToken cancellationToken)
     {
-        var model = SelectedModel;
-        if (model is null)
-        {
-            return;
-        }
-
-        await RunBusyAsync(async ct =>
-        {
-            var previousSliceKey = model.LastSliceKey;
-            RecordWorkspaceModelPlacementHistory(model);
-            ActiveMode = MainWorkspaceMode.Transform;
-            StatusText = string.Format(L("MainWindow.Status.AutoOrienting", "Auto orienting {0}..."), model.Name);
-            var orientationDiagnostics = await _cadWorkspace.AutoOrientModelAsync(model, GetBuildVolumeVector(), modelId: null, ct);
-            var recoveryDiagnostics = SelectedPrinter is null
-                ? ModelOrientationRecoveryDiagnostics.NotApplicable("no_printer_profile")
-                : await _cadWorkspace.RecoverModelOrientationForBuildVolumeAsync(
-                    model,
-                    GetValidatedPrintVolume(),
-                    GetBuildVolumeVector(),
-                    $"maincad_auto_orient_{model.Id}",
-                    SelectedPrinter.Id,
-                    ct);
-            model.EnsureResting(GetBuildVolumeVector());
-            RecordWorkspaceModelPlacementHistory(model);
-            RenderAllModelSettings(preserveScrollPosition: true);
-            RefreshModelPreview();
-            model.ClearSlicedPreview();
-            model.OrientationDiagnostics = orientationDiagnostics;
-            model.SliceEligibilityDiagnostics = recoveryDiagnostics;
-            ClearSliceDiagnostics();
-            QueueSliceAfterOrientation(model, previousSliceKey);
-            StatusText = GetAutoOrientationCompletedStatus(model.Name, orientationDiagnostics, recoveryDiagnostics);
-            var severity = orientationDiagnostics.Scenario == ModelOrientationScenario.UserLocked ||
-                           orientationDiagnostics.Status is ModelOrientationStatus.NeedsReview or ModelOrientationStatus.LowConfidence ||
-                           (recoveryDiagnostics.Attempted &&
-                            recoveryDiagnostics.ResultStatus is not ModelOrientationRecoveryResultStatus.NotNeeded and not ModelOrientationRecoveryResultStatus.Disabled)
-                ? "warning"
-                : "info";
-            RecordDiagnostic(
-                "orientation",
-                "mesh-orientation",
-                severity,
-                StatusText,
-                "CAD_ORIENTATION_AUTO",
-                "model.orientation",
-                SanitizeLogValue(model.DisplayFilePath),
-                .92d,
-                GetAutoOrientationDiagnosticSecureDetail(model, orientationDiagnostics, recoveryDiagnostics),
-                recommendedAction: GetAutoOrientationRecoveryAction(model, orientationDiagnostics, recoveryDiagnostics));
-        }, ex =>
-        {
-            var status = string.Format(L("MainWindow.Status.AutoOrientFailed", "Auto orient failed: {0}"), ex.Message);
-            model.OrientationDiagnostics = new ModelOrientationDiagnostics(
-                DateTimeOffset.Now.ToString("O"),
-                ModelOrientationScenario.Unknown,
-                ModelOrientationStatus.Failed,
-                0f,
-                Array.Empty<float>(),
-                null,
-                false,
-                "failed",
-                80,
-                false,
-                false,
-                null,
-                RecoveryStatus: ModelOrientationRecoveryResultStatus.Failed,
-                RecoveryFailureReason: ex.Message,
-                OrientedAtUtc: DateTimeOffset.UtcNow.ToString("O"));
-            model.Status = status;
-            StatusText = status;
-            RecordDiagnostic(
-                "orientation",
-                "mesh-orientation",
-                "warning",
-                status,
-                "CAD_ORIENTATION_AUTO",
-                "model.orientation",
-                SanitizeLogValue(model.DisplayFilePath),
-                .88d,
-                new Dictionary<string, object?>
-                {
-                    ["exceptionType"] = ex.GetType().Name,
-                    ["exceptionMessage"] = SanitizeDiagnosticDetailString(ex.Message, 180)
-                },
-                recommendedAction: "retry_auto_orient_or_repair_model");
-            // The error callback must return a Task, so a completed task is returned once the
-            // synchronous handling is done.
-            return Task.CompletedTask;
-        }, ct: cancellationToken);
+        ApplyWorkspaceOperation(() => _workspaceService.AutoOrientSelected(), "Workspace.Operation.Transformed");
+        return Task.CompletedTask;
     }
 
     /// <summary>
@@ -657,56 +332,10 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     }
 
     [RelayCommand]
-    private async Task RepairModelAsync(CancellationToken cancellationToken)
+    private Task RepairModelAsync(CancellationToken cancellationToken)
     {
-        var model = SelectedModel;
-        if (model is null)
-        {
-            return;
-        }
-
-        if (!CanRepairMesh())
-        {
-            return;
-        }
-
-        await RunBusyAsync(async ct =>
-        {
-            ActiveMode = MainWorkspaceMode.Repair;
-            MeshCleanupStatusText = L("MainWindow.Status.MeshCleanupRepairing", "Cleaning mesh...");
-            StatusText = string.Format(L("MainWindow.Status.MeshCleanupRepairingFor", "Cleaning mesh for {0}..."), model.Name);
-
-            // The slice key is read before the repair, so a repaired mesh can trigger a new slice
-            // when the key changes.
-            var previousSliceKey = model.LastSliceKey;
-            var result = await _cadWorkspace.RepairModelMeshAsync(model, model.Id, ct);
-            // The model preview is replaced only when the repair succeeded. The cleanup result and
-            // the diagnostic are recorded either way.
-            if (result.Success)
-            {
-                ApplyRepairedModelPreview(model, previousSliceKey);
-            }
-
-            var runtimeRepair = RefreshRepairRuntime();
-            ApplyMeshCleanupResult(result);
-            RecordRepairRuntimeDiagnostic(
-                runtimeRepair,
-                result.Success ? RepairApprovalStatus.NotRequired : RepairApprovalStatus.Unknown,
-                result.Summary,
-                "model.repair");
-        }, ex =>
-        {
-            MeshCleanupStatusText = L("MainWindow.Status.MeshCleanupRepairFailed", "Mesh repair failed.");
-            StatusText = MeshCleanupStatusText;
-            // On an exception the diagnostic reuses the runtime state from the last check, because
-            // no fresh runtime refresh happened.
-            RecordRepairRuntimeDiagnostic(
-                RepairRuntimeChecked,
-                RepairApprovalStatus.Unknown,
-                ex.Message,
-                "model.repair");
-            return Task.CompletedTask;
-        }, cancellationToken);
+        ApplyWorkspaceOperation(() => _workspaceService.RepairSelected(), "Workspace.Operation.Transformed");
+        return Task.CompletedTask;
     }
 
     [RelayCommand]
@@ -796,197 +425,36 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     [RelayCommand]
     private void SplitModelIntoParts()
     {
-        if (SelectedModel is null)
-        {
-            return;
-        }
-
-        // The before-state is recorded against the selected model before it is replaced by its
-        // split parts.
-        RecordWorkspaceModelPlacementHistory(SelectedModel);
-        var sel = SelectedModel;
-        // The workspace returns the new parts and a status message. The Models collection below is
-        // then rebuilt around the original model.
-        var (parts, message) = _cadWorkspace.ReplaceModelWithSplitParts(sel);
-        var collection = Models;
-        // Items are removed from the end until the selected model is the last entry, or until the
-        // collection is empty.
-        while (collection.Count != 0)
-        {
-            var item = collection.Last();
-            if (item == sel)
-            {
-                break;
-            }
-
-            collection.Remove(item);
-        }
-
-        collection.Add(sel);
-        foreach (var item in collection)
-        {
-            if (!ReferenceEquals(item, sel))
-            {
-                continue;
-            }
-
-            collection.RemoveAt(collection.Count - 1);
-            break;
-        }
-
-        for (var i = 0; i < collection.Count; i++)
-        {
-            if (!ReferenceEquals(collection[i], sel))
-            {
-                continue;
-            }
-
-            collection[i] = sel;
-            break;
-        }
-
-        // The split parts are appended after the reordering, so they follow the models that
-        // remain.
-        foreach (var part in parts)
-        {
-            collection.Add(part);
-        }
-
-        RebuildWorkspaceOutliner();
-        // The build state is saved after the outliner is rebuilt, so both reflect the new parts.
-        SaveActiveWorkspaceBuildState();
-        RecordWorkspaceModelPlacementHistory(SelectedModel);
-        StatusText = message;
+        ApplyWorkspaceOperation(() => _workspaceService.SplitSelectedIntoParts(), "Workspace.Operation.Transformed");
     }
 
     [RelayCommand]
     private void UndoWorkspace()
     {
-        // A history entry is applied only when TryUndo succeeds and also returns a non-null entry.
-        if (_workspaceHistory.TryUndo(out var entry) && entry is not null)
+        if (CanUndoWorkspace)
         {
-            ApplyHistoryEntry(entry, isUndo: true);
-            StatusText = string.Format(L("MainWindow.Status.UndoCompleted", "Undid {0}."), entry.Name);
+            ApplyWorkspaceOperation(() => _workspaceService.Undo(), "MainWindow.Status.UndoCompleted", string.Empty);
         }
     }
 
     [RelayCommand]
     private void RedoWorkspace()
     {
-        if (_workspaceHistory.TryRedo(out var entry) && entry is not null)
+        if (CanRedoWorkspace)
         {
-            ApplyHistoryEntry(entry, isUndo: false);
-            StatusText = string.Format(L("MainWindow.Status.RedoCompleted", "Redid {0}."), entry.Name);
+            ApplyWorkspaceOperation(() => _workspaceService.Redo(), "MainWindow.Status.RedoCompleted", string.Empty);
         }
     }
 
     [RelayCommand]
     private void ApplyExactTransform()
     {
-        if (SelectedModel is null)
+        if (_numericTransformPreview?.SelectedObject is not { } preview)
         {
             return;
         }
 
-        if (!CanEditModelWithDiagnostics(SelectedModel, "model.transform"))
-        {
-            return;
-        }
-
-        try
-        {
-            // History is recorded before the snapshot scope opens, so the before-state does not
-            // include any change made inside the scope.
-            RecordWorkspaceModelPlacementHistory(SelectedModel);
-            using var snapshotScope = SelectedModel.BeginSnapshotMutationScope();
-            // Writing the current X and Y back through the setters applies the form values as
-            // absolute positions, with register snapping only when it is requested.
-            if (TrySnapToRegisterRequested)
-            {
-                SelectedModel.SetPositionX(SnapPositionToRegister(SelectedModel.PositionUnitsX));
-                SelectedModel.SetPositionY(SnapPositionToRegister(SelectedModel.PositionUnitsY));
-            }
-            else
-            {
-                SelectedModel.SetPositionX(SelectedModel.PositionUnitsX);
-                SelectedModel.SetPositionY(SelectedModel.PositionUnitsY);
-            }
-
-            if (LockDropToBedOnFormApply)
-            {
-                // Z is zeroed before resting, so dropping to the bed does not depend on the Z
-                // value typed into the form.
-                SelectedModel.SetPositionZ(0);
-                SelectedModel.EnsureResting(GetBuildVolumeVector());
-            }
-
-            RecordWorkspaceModelPlacementHistory(SelectedModel);
-            RenderAllModelSettings(preserveScrollPosition: true);
-            RefreshModelPreview();
-            SelectedModel.ClearSlicedPreview();
-            ClearSliceDiagnostics();
-
-            var snapStatus = TrySnapToRegisterRequested
-                ? L("MainWindow.Status.TransformApplyAlignedToWorkspace", "aligned to workspace")
-                : L("MainWindow.Status.TransformApplyDirect", "direct absolute values");
-            StatusText = string.Format(
-                L("MainWindow.Status.TransformApplied", "Transform applied for {0}: X {1:0.00}, Y {2:0.00}, Z {3:0.00}, scale {4:0.00}%, rotation X {5:0.00} Y {6:0.00} Z {7:0.00}. Mode: {8}."),
-                SelectedModel.Name,
-                SelectedModel.PositionUnitsX,
-                SelectedModel.PositionUnitsY,
-                SelectedModel.PositionUnitsZ,
-                SelectedModel.ScalePercent,
-                SelectedModel.RotationXDegrees,
-                SelectedModel.RotationYDegrees,
-                SelectedModel.RotationZDegrees,
-                snapStatus);
-            RecordDiagnostic(
-                "workflow",
-                "model-transform-apply",
-                "info",
-                StatusText,
-                errorCode: "CAD_TRANSFORM_APPLIED",
-                affectedItemKind: "model.transform",
-                affectedItemLabel: BuildSecureModelLabel(SelectedModel),
-                secureDetail: new Dictionary<string, object?>
-                {
-                    ["positionX"] = SelectedModel.PositionUnitsX,
-                    ["positionY"] = SelectedModel.PositionUnitsY,
-                    ["positionZ"] = SelectedModel.PositionUnitsZ,
-                    ["rotationX"] = SelectedModel.RotationXDegrees,
-                    ["rotationY"] = SelectedModel.RotationYDegrees,
-                    ["rotationZ"] = SelectedModel.RotationZDegrees,
-                    ["scalePercent"] = SelectedModel.ScalePercent,
-                    ["snapToRegister"] = TrySnapToRegisterRequested,
-                    ["lockDropToBed"] = LockDropToBedOnFormApply
-                },
-                rootCauseClassification: "expected_transform_change",
-                recommendedAction: "review_preview_before_slicing");
-            CoreLogService.Instance.Log(
-                "cad.transform.apply",
-                $"positionX={SelectedModel.PositionUnitsX:0.##};positionY={SelectedModel.PositionUnitsY:0.##};positionZ={SelectedModel.PositionUnitsZ:0.##};rotationX={SelectedModel.RotationXDegrees:0.##};rotationY={SelectedModel.RotationYDegrees:0.##};rotationZ={SelectedModel.RotationZDegrees:0.##};scalePercent={SelectedModel.ScalePercent:0.##};snapToRegister={TrySnapToRegisterRequested};lockDropToBed={LockDropToBedOnFormApply}");
-        }
-        catch (Exception ex)
-        {
-            StatusText = string.Format(L("MainWindow.Status.TransformApplyFailed", "Transform apply failed: {0}"), ex.Message);
-            // On failure the model label comes from DescribeModel instead of
-            // BuildSecureModelLabel, and the exception message is capped at 160 characters.
-            RecordDiagnostic(
-                "workflow",
-                "model-transform-apply",
-                "error",
-                StatusText,
-                errorCode: "CAD_TRANSFORM_APPLY_FAILED",
-                affectedItemKind: "model.transform",
-                affectedItemLabel: DescribeModel(SelectedModel),
-                secureDetail: new Dictionary<string, object?>
-                {
-                    ["exceptionType"] = ex.GetType().Name,
-                    ["exceptionMessage"] = SanitizeDiagnosticDetailString(ex.Message, 160)
-                },
-                rootCauseClassification: "transform_apply_failure",
-                recommendedAction: "validate_transform_values_and_retry");
-        }
+        ApplyWorkspaceOperation(() => _workspaceService.SetSelectedTransform(preview.Transform), "Workspace.Operation.Transformed");
     }
 
     [RelayCommand]
