@@ -5,9 +5,9 @@ using Avalonia.Markup.Xaml;
 using Brinelor.Desktop.App.Services;
 using PpButton = Brinelor.Desktop.App.Controls.PpButton;
 using PpIconButton = Brinelor.Desktop.App.Controls.PpIconButton;
-using PpInlineNotice = Brinelor.Desktop.App.Themes.Porcelain.Controls.PpInlineNotice;
-using PpNoticeKind = Brinelor.Desktop.App.Themes.Porcelain.Controls.PpNoticeKind;
-using PpSelectBox = Brinelor.Desktop.App.Themes.Porcelain.Controls.PpSelectBox;
+using PpInlineNotice = Brinelor.Desktop.App.Controls.PpInlineNotice;
+using PpNoticeKind = Brinelor.Desktop.App.Controls.PpNoticeKind;
+using PpSelectBox = Brinelor.Desktop.App.Controls.PpSelectBox;
 using PpSelectionList = Brinelor.Desktop.App.Controls.PpSelectionList;
 using PpTextField = Brinelor.Desktop.App.Controls.PpTextField;
 

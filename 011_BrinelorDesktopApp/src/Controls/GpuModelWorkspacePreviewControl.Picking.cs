@@ -8,7 +8,6 @@ using Telrabex.SharpEngine.AvaloniaUI;
 using Telrabex.SharpEngine.Cameras;
 using Telrabex.SharpEngine.Common;
 using Telrabex.SharpEngine.Core;
-using Telrabex.SharpEngine.GpuBuffers;
 using Telrabex.SharpEngine.Lights;
 using Telrabex.SharpEngine.Materials;
 using Telrabex.SharpEngine.Meshes;
@@ -27,7 +26,6 @@ using Brinelor.Desktop.Content;
 using Brinelor.Desktop.Resources;
 using Brinelor.Desktop.Workspace;
 using TorviNia.Core.Models;
-using TorviNia.Modeling;
 using MatrixTransform = Telrabex.SharpEngine.Transformations.MatrixTransform;
 
 namespace Brinelor.Desktop.App.Controls;

@@ -15,7 +15,6 @@ using Brinelor.Desktop.App.Views;
 using Brinelor.Desktop.AiCad;
 using Brinelor.Desktop.Slicing;
 using Brinelor.Desktop.Workspace;
-using TorviNia.Ai.Contracts;
 using TorviNia.Core.Editing;
 using TorviNia.Core.Importing;
 using TorviNia.Core.Models;

@@ -3,7 +3,6 @@ using CommunityToolkit.Mvvm.Input;
 using TorviNia.Core.Templates;
 using TorviNia.Geometry.Templates.CookieCutter;
 using Brinelor.Desktop.Cad;
-using Brinelor.Desktop.Devices.Safety;
 using Brinelor.Desktop.App.Views;
 using Brinelor.Desktop.Localization;
 

@@ -9,7 +9,6 @@ using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using Brinelor.Desktop.App.Controls;
 using Brinelor.Desktop.App.Services;
-using Brinelor.Desktop.App.Services.Tooltips;
 using Brinelor.Desktop.App.ViewModels;
 using System;
 using System.Collections.Generic;

@@ -7,7 +7,6 @@ using Avalonia.Data;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Styling;
-using Brinelor.Desktop.App.Cad.Workflows;
 using Brinelor.Desktop.App.Controls;
 
 namespace Brinelor.Desktop.App.Views.Pages;

@@ -8,11 +8,9 @@ using Avalonia.Styling;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Brinelor.Desktop.App.Controls;
-using Brinelor.Desktop.App.Models;
 using Brinelor.Desktop.App.ViewModels;
 using Brinelor.Desktop.App.Views;
 using Brinelor.Desktop.Localization;
-using Brinelor.Desktop.Workspace.Project;
 
 namespace Brinelor.Desktop.App.Views.Pages;
 

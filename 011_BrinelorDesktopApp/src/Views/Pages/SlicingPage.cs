@@ -5,7 +5,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Styling;
 using Brinelor.Desktop.App.Controls;
-using Brinelor.Desktop.App.ViewModels.Models.Pages;
 
 namespace Brinelor.Desktop.App.Views.Pages;
 
