@@ -30,6 +30,7 @@ using Brinelor.Desktop.Jobs;
 using Brinelor.Desktop.Cad.DesignTemplates;
 using Brinelor.Desktop.Cad.DesignTemplates.Online;
 using Brinelor.Desktop.Devices;
+using Brinelor.Desktop.Devices.Firmware;
 using Brinelor.Desktop.Localization;
 using Brinelor.Desktop.Slicing;
 using Brinelor.Desktop.Workspace;
@@ -610,8 +611,7 @@ public sealed class App : Application
                 provider.GetRequiredService<DesktopTemplateGeneratorRegistry>(),
                 () => CadDocumentDisplayText.Resolve(texts));
             designSession.NewEmptyProject(
-                texts["Cad.Display.EmptyProject"],
-                markSaved: true);
+                texts["Cad.Display.EmptyProject"]);
             return designSession;
         });
         services.AddSingleton<RecentCadDesignStore>();

@@ -61,7 +61,7 @@ public sealed class DesktopAiCadOptions
 
     private static Uri? ReadOverride()
     {
-        return null;
+        return Uri.TryCreate(Environment.GetEnvironmentVariable(UnifiedUrlEnvironmentVariable), UriKind.Absolute, out var uri) ? uri : null;
     }
 
     /// <summary>

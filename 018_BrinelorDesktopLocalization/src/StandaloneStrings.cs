@@ -35,6 +35,13 @@ internal static class StandaloneStrings {
         return Values.TryGetValue(key, out var languages) ? languages[index] : key;
     }
 
+    /// <summary>Every entry in the language given by languageCode, resolved as Get resolves it.</summary>
+    internal static IReadOnlyDictionary<string, string> Entries(string languageCode) {
+        var entries = new Dictionary<string, string>(StringComparer.Ordinal);
+        foreach (var key in Values.Keys) entries[key] = Get(key, languageCode);
+        return entries;
+    }
+
     // 顺序：简体中文、英语、日语、法语、德语、意大利语、西班牙语、土耳其语、韩语、俄语。
     private static readonly Dictionary<string, string[]> Values = new(StringComparer.Ordinal) {
         // Standalone native process startup and failures

@@ -17,6 +17,22 @@ public sealed record BushingLockBlock(
     /// <summary>Only a writable project whose member carries just the item lock can be unlocked member by member.</summary>
     public bool Unlockable => !ProjectReadOnly && MemberLocked && !IndirectLocked;
 
+    /// <summary>Phrase key of the title (SplitCollarLockBlock form): read-only wins over the member lock.</summary>
+    public string TitleKey => ProjectReadOnly ? "lock.title.readonly" : "lock.title.locked";
+
+    /// <summary>Phrase keys of the lines, one per reason, with the suite or member they name.</summary>
+    public IReadOnlyList<(string Key, object[] Hosts)> LineKeys
+    {
+        get
+        {
+            var lines = new List<(string, object[])>();
+            if (ProjectReadOnly) lines.Add(("lock.line.readonly", [SuiteName]));
+            if (MemberLocked) lines.Add(("lock.line.item", [Name, Number]));
+            if (IndirectLocked) lines.Add(("lock.line.indirect", [Name, Number]));
+            return lines;
+        }
+    }
+
     /// <summary>The read-only reason wins even when the member is also locked.</summary>
     public string Message => ProjectReadOnly
         ? "衬套更新被阻止：工程为只读"

@@ -214,6 +214,8 @@ public sealed partial class CadDesignSession
             executors.Advanced);
     }
 
+    /// <summary>Whether the asset is one of the current document's procedural program inputs.</summary>
+    public bool IsProceduralAssetNode(CadProceduralInputAsset asset) => Document.Procedural?.Program.Inputs.Any(input => input.Id == asset.Id) == true;
     public async Task<CadProceduralEvaluation?> ApplyFeatureProgramAsync(CadProceduralProgram program, CancellationToken cancellationToken = default) => await ApplyFeatureEditAsync(program, cancellationToken);
     public Task<CadProceduralEvaluation?> ReplaceFeatureSourceAsync(string nodeId, CadObject replacement, CancellationToken cancellationToken = default, IReadOnlyList<CadProceduralInputAsset>? replacementInputs = null, bool keepReplacementSize = false)
     {

@@ -86,6 +86,23 @@ public static class DesktopCadBrepBoundaryPatch
     }
 
     /// <summary>
+    /// Writes one coordinate (0 X, 1 Y, 2 Z) of the one listed point at the node and side, through
+    /// SetValue; throws when the node and side do not name exactly one point.
+    /// </summary>
+    public static void SetPosition(JsonObject source, string node, string side, int component, double value)
+    {
+        var point = List(source).Single(p => p.Node == node && p.Side == side);
+        var position = component switch
+        {
+            0 => point.Position with { X = value },
+            1 => point.Position with { Y = value },
+            2 => point.Position with { Z = value },
+            _ => throw new ArgumentOutOfRangeException(nameof(component))
+        };
+        SetValue(source, point, position);
+    }
+
+    /// <summary>
     /// Compares every address field but not the position, so an edited point still matches its
     /// listing.
     /// </summary>

@@ -36,8 +36,13 @@ public static class CloudStandInApp
                 : Results.NotFound();
         });
 
-        // The sign-in (door) service, reached over HTTPS.
-        new DoorService(builder.Configuration.GetSection("Door"), dataRoot).Map(app);
+        // The sign-in (door) service, reached over HTTPS; the services below know their callers by its tokens.
+        var door = new DoorService(builder.Configuration.GetSection("Door"), dataRoot);
+        door.Map(app);
+        new GalleryService(builder.Configuration.GetSection("Gallery"), dataRoot, door).Map(app);
+        new ModelingService(dataRoot, door, app.Logger).Map(app);
+        new AiCadService(builder.Configuration.GetSection("AiCad"), dataRoot, door).Map(app);
+        new AcademyService(dataRoot).Map(app);
         return app;
     }
 }

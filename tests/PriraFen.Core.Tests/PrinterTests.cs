@@ -114,3 +114,15 @@ public class PrinterTests
     public void Esp_transfer_replies_tell_accept_error_and_retry(byte status, BelrarenEspTransferReplyKind kind) =>
         Assert.Equal(kind, BelrarenEspFileTransferProtocol.ParseReply(BelrarenPacketProtocol.Encode((byte)BelrarenEspCommand.FileData, [status])).Kind);
 }
+
+public class LegacyErrorRecordTests
+{
+    [Theory]
+    [InlineData("", PriraFen.Core.Printers.Wpcp.PrinterLegacyErrorRecordDisposition.Suppress)]
+    [InlineData("internal link retry", PriraFen.Core.Printers.Wpcp.PrinterLegacyErrorRecordDisposition.Suppress)]
+    [InlineData("heater timeout printing", PriraFen.Core.Printers.Wpcp.PrinterLegacyErrorRecordDisposition.Fault)]
+    [InlineData("print job cancelled", PriraFen.Core.Printers.Wpcp.PrinterLegacyErrorRecordDisposition.Print)]
+    [InlineData("idle", PriraFen.Core.Printers.Wpcp.PrinterLegacyErrorRecordDisposition.Activity)]
+    public void Legacy_error_records_are_sorted_by_their_text(string text, PriraFen.Core.Printers.Wpcp.PrinterLegacyErrorRecordDisposition expected) =>
+        Assert.Equal(expected, PriraFen.Core.Printers.Wpcp.PrinterLegacyErrorRecordPolicy.Classify(text, null));
+}

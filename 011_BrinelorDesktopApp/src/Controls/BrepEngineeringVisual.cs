@@ -9,4 +9,4 @@ public sealed record BrepEngineeringVisual(
     Guid ObjectId,
     string SourceFingerprint,
     IReadOnlyList<Vector3> Points,
-    bool MaterialPath);
+    bool MaterialPath = false);

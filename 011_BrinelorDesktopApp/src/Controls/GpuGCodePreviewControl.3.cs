@@ -303,7 +303,7 @@ public sealed partial class GpuGCodePreviewControl : UserControl
 		_solidMaterials[color.Packed] = cached;
 		return cached;
 	}
-	private static PreviewLineColor GetFeatureColor(GCodeFeatureKind feature) =>
+	internal static PreviewLineColor GetFeatureColor(GCodeFeatureKind feature) =>
 		feature switch
 		{
 			GCodeFeatureKind.OuterWall => new(255, 118, 40),
@@ -363,11 +363,12 @@ public sealed partial class GpuGCodePreviewControl : UserControl
 			{
 				return;
 			}
-			var id = _frameMarker.Mark(
-				FrameMarkerReasons.Render, inputTimestamp);
+			// The marker exists only in debug input-identity runs; without it the frame has id 0.
+			var id = _frameMarker?.Mark(
+				FrameMarkerReasons.Render, inputTimestamp) ?? 0;
 			var renderStart = Stopwatch.GetTimestamp();
 			_sceneView.RenderScene();
-			if ((_frameMarker.Pending & FrameMarkerReasons.Upload) == 0 &&
+			if (id != 0 && (_frameMarker!.Pending & FrameMarkerReasons.Upload) == 0 &&
 				Interlocked.CompareExchange(ref GCodePreviewGpuPerformance.RenderOnlyFrameLogFrame, id, 0) == 0)
 			{
 				GpuRuntimeDiagnostics.Report(

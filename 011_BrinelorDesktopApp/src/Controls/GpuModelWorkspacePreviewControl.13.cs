@@ -204,55 +204,6 @@ public sealed partial class GpuModelWorkspacePreviewControl : UserControl
         return hitDistance >= distance - MathF.Max(0.5f, distance * 0.005f);
     }
 
-    private void DrawTopologySegment(Vector3 a, Vector3 b, int side, ref DrawTopologySegmentState state)
-    {
-
-        var first = ProjectTopologyPoint(a);
-        var second = ProjectTopologyPoint(b);
-        // A point that cannot be projected (for example behind the camera) yields non-finite
-        // coordinates; such a segment is dropped rather than placed on the canvas.
-        if (!double.IsFinite(first.X)
-            || !double.IsFinite(first.Y)
-            || !double.IsFinite(second.X)
-            || !double.IsFinite(second.Y))
-        {
-            return;
-        }
-
-        // The polyline is positioned by its bounding corner and its points are made relative to
-        // it, so both points always have non-negative local coordinates.
-        var left = Math.Min(first.X, second.X);
-        var top = Math.Min(first.Y, second.Y);
-        var line = new Polyline
-        {
-            Points = new List<Point>(2)
-            {
-                new(first.X - left, first.Y - top),
-                new(second.X - left, second.Y - top)
-            },
-            Stroke = state.brush,
-            StrokeThickness = state.thickness,
-            IsHitTestVisible = false
-        };
-        // Side 1 segments are drawn dashed with equal dash and gap lengths; every other side value
-        // stays solid.
-        if (side == 1)
-            line.StrokeDashArray = new() { state.dash, state.dash };
-        Canvas.SetLeft(line, left);
-        Canvas.SetTop(line, top);
-        // Each segment is recorded in the outline list as well as added to the canvas.
-        _topologyOutlines.Add(line);
-        state.canvas.Children.Add(line);
-    }
-
-    private static WorkspacePoint3 TriangleCornerPoint(int corner, ref FacePaintMeshState mesh, ref FacePaintTriangleState triangle)
-    {
-        // The triangle offset indexes into the flat index buffer, so corner must be 0, 1 or 2 for
-        // the three indices of one triangle.
-        var position = mesh.renderMesh.Mesh.Vertices[mesh.renderMesh.Mesh.TriangleIndices[(int)triangle.offset + corner]].Position;
-        return new WorkspacePoint3(position.X, position.Y, position.Z);
-    }
-
     internal static double? BrepCurvatureMagnitude(DesktopCadBrepDiagnosticVertex v)
     {
         // Both principal curvatures must be present; a vertex missing either has no magnitude

@@ -20,9 +20,7 @@ using Brinelor.Desktop.Workspace;
 using SharpMesh = Telrabex.SharpEngine.Meshes.StandardMesh;
 using Vector3 = System.Numerics.Vector3;
 using Vector4 = System.Numerics.Vector4;
-using WorkspaceColor = Brinelor.Desktop.Workspace.WorkspaceColor;
 using WorkspacePoint3 = Brinelor.Desktop.Workspace.WorkspacePoint3;
-using WorkspaceVector3 = Brinelor.Desktop.Workspace.WorkspaceVector3;
 
 namespace Brinelor.Desktop.App.Controls;
 

@@ -244,7 +244,7 @@ public sealed partial class GpuModelWorkspacePreviewControl : UserControl
                 }
                 reusable.Add(request.Key, new(geometry, sourceTriangles, display));
                 GpuRuntimeDiagnostics.Report(
-                    $"MODEL_CPU_GEOMETRY|triangles={geometry.TriangleIndices.Length / 3}|sourceTriangles={request.Mesh.Mesh.TriangleIndices.Length / 3}|milliseconds={timer.ElapsedMilliseconds}|background=True|lod={display.IsDerived}|cacheHit={display.CacheHit}|relativeError={display.RelativeError}");
+                    $"MODEL_CPU_GEOMETRY|triangles={geometry.TriangleIndices.Length / 3}|sourceTriangles={request.Mesh.Mesh.TriangleIndices.Length / 3}|milliseconds={timer.ElapsedMilliseconds}|background=True|lod={display.IsDerived}|fallback={display.TierFallbackReason}");
             }
             return reusable;
         }

@@ -183,7 +183,7 @@ public sealed partial class ModelWorkspacePreviewControl : Control
             _softwareSurface?.Update(request.Key);
             Interlocked.Exchange(ref _softwareErrorAppearanceVersion, AppErrorAppearanceService.CurrentVersion);
             InvalidateVisual();
-            PreviewRenderTiming.RecordSoftwareSurface("model", request.Key.InputTimestamp);
+            PreviewRenderTiming.RecordSoftwareSurface("model", request.Key.InputTimestamp, request.Key.Width, request.Key.Height);
             // An unrefined frame is followed by a scheduled refined pass, which adds the edge
             // drawing.
             if (!request.Key.Refined)

@@ -24,6 +24,10 @@ private sealed partial record SoftwareFrameKey
  internal SoftwareEdgePassSettings Edges { get; init; }
  internal bool ReuseShading { get; init; }
  internal bool Refined { get; init; }
+ /// <summary>How the refined pass relates to the foreground frame (timing tags only).</summary>
+ internal SoftwarePreviewRefinementSignal Refinement { get; init; }
+ /// <summary>Whether the frame was drawn with transparency forced on (listeners are told when it changes).</summary>
+ internal bool ForcedTransparency { get; init; }
 }
 
 /// <summary>

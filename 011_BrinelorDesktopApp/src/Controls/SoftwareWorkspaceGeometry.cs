@@ -103,7 +103,7 @@ internal static class SoftwareWorkspaceGeometry
         // each face is lifted only once.
         var selected = source.FacePaints
             .Select(paint => (paint.ParentObjectId, paint.TriangleIndex))
-            .Concat(source.ObjectOverlaps.SelectMany(overlap =>
+            .Concat<(Guid ParentObjectId, int TriangleIndex)>(source.ObjectOverlaps.SelectMany(overlap =>
                 overlap.FirstTriangleIndices.Select(index => (overlap.FirstObjectId, index))
                     .Concat(overlap.SecondTriangleIndices.Select(index => (overlap.SecondObjectId, index)))))
             .Where(face => derivedObjects.Contains(face.Item1))

@@ -39,7 +39,7 @@ internal static class DeviceStandCoverGeometry
 
         // Planar silhouettes keep their X,Y points; other parts become a rectangle spanning their
         // Y extent between W0 and W1.
-        Vector2[] Side(DeviceStandPart p) => p.Kind == DeviceStandSolidKind.PlanarSilhouette
+        Vector2[] Side(DeviceStandPart p) => p.Kind == DeviceStandSolidKind.Zp
             ? p.World.Select(w => new Vector2((float)w.X, (float)w.Y)).ToArray()
             : new[]
             {

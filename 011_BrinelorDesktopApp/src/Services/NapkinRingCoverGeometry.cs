@@ -83,7 +83,7 @@ internal static class NapkinRingCoverGeometry
             var domains = NapkinRingContent.FaceDomains(spec);
             // Needs a valid second face; the plaque of that face becomes the outline and the
             // unioned art items become the inner rings.
-            if (!domains.Valid || domains.Face2 is not { } face2) return null;
+            if (!domains.Plain || domains.Plaque is not { } face2) return null;
             var center = NapkinRingContent.ArtCenter(spec);
             var art = CookieCutterPlanar.Union(spec.Art.Items.Select(i =>
                 NapkinRingContent.ItemRegion(i, spec.Art, center)));

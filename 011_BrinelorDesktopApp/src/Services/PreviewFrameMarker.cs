@@ -50,6 +50,22 @@ internal sealed class PreviewFrameMarker : IDisposable
     public static PreviewFrameMarker? Create(SceneView view, Control? owner = null, Action<ulong>? layerInput = null)
         => null;
 
+    private ulong _frame;
+
+    /// <summary>The reasons of the frame marked last (see Mark).</summary>
+    internal FrameMarkerReasons Pending { get; private set; }
+
+    /// <summary>
+    /// Marks the frame about to be drawn: its reasons become Pending, a non-zero input timestamp is
+    /// painted as with SetInput, and the frame's id (1, 2, ...) is returned.
+    /// </summary>
+    internal ulong Mark(FrameMarkerReasons reasons, ulong inputTimestamp)
+    {
+        Pending = reasons;
+        if (inputTimestamp != 0) SetInput(inputTimestamp);
+        return ++_frame;
+    }
+
     internal void Clear()
     {
         _sprites.Begin(true, 0);

@@ -23,6 +23,9 @@ internal readonly struct PreviewRenderTiming : IDisposable
     internal static void RecordSoftwareFrame(string view, ulong input, int triangles, int width, int height,
         double prepareMs, double rasterMs, double mergeMs, double postMs, bool smooth, bool refined) { }
     internal static void RecordSoftwareWorkers(string view, ulong input, IEnumerable<double> milliseconds) { }
+    internal static void RecordSoftwareAcceptance(string view, ulong input, long queuedTicks) { }
+    internal static void RecordSoftwarePublication(string view, ulong input, long start, SoftwarePreviewMetricTags tags) { }
+    internal static void RecordSoftwareHandoff(string view, ulong input, long start, SoftwarePreviewMetricTags tags) { }
     public void Dispose()
     {
         // A zero start marks a default instance that was never started, so nothing is reported.

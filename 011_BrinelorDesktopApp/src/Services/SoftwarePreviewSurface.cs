@@ -31,6 +31,8 @@ internal sealed class SoftwarePreviewSurface<TFrame> : IDisposable
     private long _version;
     private long _drawnVersion;
     private bool _disposed;
+    /// <summary>Callbacks waiting for the next composition of the surface (RequestFrame).</summary>
+    private Action? _frameRequests;
 
     public SoftwarePreviewSurface(Action<TFrame> rendered, string view = "software")
     {
@@ -67,6 +69,27 @@ internal sealed class SoftwarePreviewSurface<TFrame> : IDisposable
         }
     }
 
+    /// <summary>
+    /// Names a new frame for the pixels already published, e.g. a refined key over the same
+    /// raster; it is reported once, like a published frame, when the surface is next drawn.
+    /// </summary>
+    internal void Update(TFrame frame)
+    {
+        lock (_gate)
+        {
+            ObjectDisposedException.ThrowIf(_disposed, this);
+            _frame = frame;
+            _version++;
+        }
+    }
+
+    /// <summary>Runs the callback once, after the surface is next drawn.</summary>
+    internal void RequestFrame(Action rendered)
+    {
+        lock (_gate)
+            _frameRequests += rendered;
+    }
+
     internal ICustomDrawOperation CreateDrawOperation(
         Rect viewport, double renderScale, bool includeMarker = true)
     {
@@ -82,10 +105,13 @@ internal sealed class SoftwarePreviewSurface<TFrame> : IDisposable
     private void Render(ImmediateDrawingContext context, Rect viewport, double renderScale, bool includeMarker)
     {
         TFrame? publish = null;
+        Action? requested;
         lock (_gate)
         {
             if (_bitmap is null || _disposed)
                 return;
+            requested = _frameRequests;
+            _frameRequests = null;
 
             PreviewRenderTiming.RecordSoftwareCompositionNow(_input, "beforeBitmap");
             context.DrawBitmap(_bitmap, new Rect(_bitmap.Size), viewport);
@@ -109,6 +135,7 @@ internal sealed class SoftwarePreviewSurface<TFrame> : IDisposable
         // render path against itself.
         if (publish is not null)
             _rendered(publish);
+        requested?.Invoke();
     }
 
     internal void Clear()

@@ -768,7 +768,7 @@ public sealed class ThingsBoardPrinterAccessService :
                 fileAccepted ? FirmwareUpdateState.Accepted : FirmwareUpdateState.Failed,
                 fileAccepted ? string.Empty : "download_rejected", string.Empty);
         }
-        if (request.Transport != FirmwareUpdateTransport.Ota)
+        if (request.Transport != FirmwareUpdateTransport.CloudFirmwareRpc)
             return new FirmwareCommandResult(false, request.RequestId,
                 FirmwareUpdateState.Failed, "unsupported_transport", string.Empty);
 
@@ -1242,7 +1242,7 @@ public sealed class ThingsBoardPrinterAccessService :
             return BelrarenPrinterState.Printing;
         if (normalized.Contains("cancel", StringComparison.Ordinal) ||
             normalized.Contains("取消", StringComparison.Ordinal))
-            return BelrarenPrinterState.Cancelled;
+            return BelrarenPrinterState.Cancelling;
         if (normalized.Contains("finish", StringComparison.Ordinal) ||
             normalized.Contains("complete", StringComparison.Ordinal) ||
             normalized.Contains("完成", StringComparison.Ordinal))

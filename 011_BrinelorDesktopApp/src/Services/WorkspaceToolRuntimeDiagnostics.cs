@@ -350,13 +350,13 @@ public static class WorkspaceToolRuntimeDiagnostics
             // Smart fill from the top face must select more than one face but fewer than the whole
             // object. Whole-object mode must return exactly the object's triangle count.
             int smartFillFaceCount = selectionWorkspace.AddFacePaintInteractive(WorkspaceFacePaintKind.SupportEnforcer,
-                selectionTriangle.TriangleIndex, selectionPoint, 1, 0, WorkspaceFaceSelectionMode.SmartFill, 1, false, false);
+                selectionTriangle.TriangleIndex, selectionPoint, 1, 0, WorkspaceFaceSelectionMode.FillByAngle, 1, false, false);
             // The selection-mode probes are cancelled rather than committed, so they leave no
             // paint in the selection workspace. Only their returned counts are checked.
             selectionWorkspace.CancelInteractiveEdit();
             selectionWorkspace.BeginInteractiveEdit();
             int objectFillFaceCount = selectionWorkspace.AddFacePaintInteractive(WorkspaceFacePaintKind.MaterialExtruder,
-                selectionTriangle.TriangleIndex, selectionPoint, 1, 1, WorkspaceFaceSelectionMode.WholeObject, 30, false, false);
+                selectionTriangle.TriangleIndex, selectionPoint, 1, 1, WorkspaceFaceSelectionMode.FillConnected, 30, false, false);
             selectionWorkspace.CancelInteractiveEdit();
 
             // This export runs after the project save, so the painted state is both saved and

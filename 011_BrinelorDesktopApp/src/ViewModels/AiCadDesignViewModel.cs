@@ -426,7 +426,7 @@ public sealed partial class AiCadDesignViewModel : ObservableObject
         }
         AiCadStageContext context = Context(design);
         // サーバーが許す操作だけに絞る
-        AiCadActionPlan plan = AiCadStageRules.Actions(design, context).FilterByServer(design.AllowedActions);
+        AiCadActionPlan plan = AiCadStageRules.FilterByServer(AiCadStageRules.Actions(design, context), design.AllowedActions);
         Plan = plan;
         StageLabel = _text.StageLabel(design.Stage);
         StageTone = AiCadText.Tone(design.Stage);
@@ -625,7 +625,7 @@ public sealed partial class AiCadDesignViewModel : ObservableObject
         {
             // Only the actions are rebuilt rather than a full Render, so typing does not clear and
             // rebuild the option list on each key.
-            AiCadActionPlan p = AiCadStageRules.Actions(d, Context(d)).FilterByServer(d.AllowedActions);
+            AiCadActionPlan p = AiCadStageRules.FilterByServer(AiCadStageRules.Actions(d, Context(d)), d.AllowedActions);
             RenderActions(d, p);
         }
         OnPropertyChanged(nameof(Primary));

@@ -21,7 +21,6 @@ using Brinelor.Desktop.Slicing;
 using Brinelor.Desktop.Update.Contracts;
 using Brinelor.Desktop.Update.Core;
 using Brinelor.Desktop.Workspace;
-using TorviNia.Ai.Contracts;
 using TorviNia.AiClient;
 using TorviNia.Core.Exporting;
 using TorviNia.Core.Models;
@@ -1154,9 +1153,9 @@ public sealed partial class CadEditorViewModel : ObservableObject
     /// "single" is the starting colour mode for output.
     /// </summary>
     private string _selectedCadOutputColorKey = "single";
-    private IReadOnlyDictionary<Guid, (string, bool)> _cadOutputAccentItems = new Dictionary<Guid, (string, bool)>();
+    private IReadOnlyDictionary<Guid, (string? BlockReason, bool ManualEngraved)> _cadOutputAccentItems = new Dictionary<Guid, (string? BlockReason, bool ManualEngraved)>();
     private IReadOnlyDictionary<Guid, DesktopColorChangeHint> _cadOutputPauseHints = new Dictionary<Guid, DesktopColorChangeHint>();
-    private IReadOnlyList<(Guid, double?, string)> _cadOutputMergedPauseMembers = Array.Empty<(Guid, double?, string)>();
+    private IReadOnlyList<(Guid ItemId, double? Height, string? Note)> _cadOutputMergedPauseMembers = Array.Empty<(Guid ItemId, double? Height, string? Note)>();
 
     private string _cadOutputTaskName = string.Empty;
 

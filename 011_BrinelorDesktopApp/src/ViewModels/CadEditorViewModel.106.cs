@@ -2,20 +2,15 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Brinelor.Desktop.AiCad;
 using Brinelor.Desktop.App.Services;
-using Brinelor.Desktop.App.Services.Cad;
-using Brinelor.Desktop.App.Services.Ai;
-using Brinelor.Desktop.App.ViewModels.Ai;
 using Brinelor.Desktop.Cad;
 using Brinelor.Desktop.Content;
 using Brinelor.Desktop.Jobs;
 using TorviNia.Core.Models;
 using TorviNia.Core.Operations;
-using TorviNia.Core.Documents;
 using TorviNia.Core.Templates;
 using TorviNia.Geometry;
 using TorviNia.HostContracts;
 using TorviNia.Importing;
-using TorviNia.Ai.Contracts;
 using TorviNia.AiClient;
 
 namespace Brinelor.Desktop.App.ViewModels;
@@ -152,54 +147,13 @@ public sealed partial class CadEditorViewModel : ObservableObject
     /// 模板详情页只提交确定性参数快照。无论资源来自预置、草稿、商店或小助手，
     /// 同一模型边界都是转换为全新 DPSART2 运行快照并使用 AA 的 DRAFT3MF 路由。
     /// </summary>
-    public async Task PreviewTemplateDesignAsync(DesignTemplateDefinition template, IReadOnlyDictionary<string, TemplateParameterValue> parameters, CancellationToken cancellationToken = default)
-    {
-        cancellationToken.ThrowIfCancellationRequested();
-        // The product IDs are compared ordinally, so IDs that differ only in case are treated as
-        // different products.
-        if (!string.Equals(template.ProductId, _session.ProductId, StringComparison.Ordinal)) throw new InvalidOperationException("当前模板或自定义设计不属于本工作区产品。");
-        if (IsManualCommandActive || IsNativeDraftActive) throw new InvalidOperationException("当前还有建模草稿；请先借鉴工作区完成切换。");
-        var compatibility = TemplateCustomizationCapabilities.Describe(template, CadPartSetTemplateProfiles.For(_session.ProductId));
-        // A template that needs manual review on apply is always inserted with AddOrReplace.
-        // Otherwise a PartSet replaces the design and every other kind uses AddOrReplace.
-        var insertMode = compatibility.RequiresManualReviewOnApply
-            ? CadTemplateInsertMode.NewItem
-            : template.Kind == DesignTemplateKind.PartSet
-                ? CadTemplateInsertMode.ReplaceCurrent
-                : CadTemplateInsertMode.NewItem;
-        SelectTemplateInsertMode(insertMode);
-        ClearTemplatePresentationContext();
-        ClearTemplateReedit();
-        var displayName = CadTexts[template.DisplayNameKey];
-        await _session.PreviewDesignTemplateAsync(template,parameters,displayName,cancellationToken);
-        // Every AddOrReplace preview, whether forced by the review rule or not, also marks the
-        // session as needing manual review after apply.
-        if (insertMode == CadTemplateInsertMode.NewItem)
-        {
-            _session.RequireManualReviewAfterTemplateApply();
-            SetCadDisplayStatus(DesktopDisplayMessage.Resource("Cad.Status.TemplateManualReview"));
-        }
-        // The stale flag is cleared only after the session preview succeeds. If the preview
-        // throws, a stale preview stays stale.
-        IsTemplatePreviewStale = false;
-        RefreshObjectTree();
-        await RefreshPreviewAsync(cancellationToken);
-    }
+    public Task PreviewTemplateDesignAsync(DesignTemplateDefinition template, IReadOnlyDictionary<string, TemplateParameterValue> parameters, CancellationToken cancellationToken = default) =>
+        PreviewDesignTemplateAsync(template, parameters, cancellationToken);
 
-    public async Task PreviewExternalTemplateDesignAsync(DesignTemplateDefinition template, TemplateGenerationProposal proposal, CancellationToken cancellationToken = default)
-    {
-        cancellationToken.ThrowIfCancellationRequested();
-        if (!string.Equals(template.ProductId, _session.ProductId, StringComparison.Ordinal)) throw new InvalidOperationException("当前模板或自定义设计不属于本工作区产品。");
-        SelectTemplateInsertMode(CadTemplateInsertMode.ReplaceCurrent);
-        ClearTemplatePresentationContext();
-        ClearTemplateReedit();
-        // The proposal is built with CancellationToken.None, so the caller's token cannot stop it
-        // halfway. The token is honoured only before the call and during the preview refresh.
-        await _session.PreviewExternalTemplateProposalAsync(template, proposal, CancellationToken.None);
-        IsTemplatePreviewStale = false;
-        RefreshObjectTree();
-        await RefreshPreviewAsync(cancellationToken);
-    }
+    /// <summary>An online proposal goes through <see cref="PreviewExternalTemplateAsync"/> (518.cs), the built preview.</summary>
+    public Task PreviewExternalTemplateDesignAsync(DesignTemplateDefinition template, TemplateGenerationProposal proposal, CancellationToken cancellationToken = default) =>
+        PreviewExternalTemplateAsync(template, proposal, cancellationToken);
+
     /// <summary>草稿已由 WorkspaceWindow 校验；此处只切换当前项目，不读写文件。</summary>
     public async Task ApplyTemplatePreviewAsync(string projectName, CancellationToken cancellationToken = default)
     {

@@ -775,20 +775,20 @@ public sealed partial class CadEditorViewModel : ObservableObject
             return;
         }
 
-        await PreviewManualCommandAsync(new CadOperation
+        await PreviewOperationAsync(new CadOperation
         {
             Id = "array",
             Kind = CadOperationKind.CreateLinearArray,
             Axis = axis,
             Count = checked((int)Math.Round(ArrayCount)),
             Spacing = ArraySpacing
-        }, cancellationToken);
+        }, GetOrderedSelectedObjectIds(), cancellationToken);
     }
 
     [RelayCommand]
     private async Task CreateCadCircularArrayAsync(CancellationToken cancellationToken)
     {
-        await PreviewManualCommandAsync(new CadOperation
+        await PreviewOperationAsync(new CadOperation
         {
             Id = "array",
             Kind = CadOperationKind.CreateCircularArray,
@@ -796,13 +796,13 @@ public sealed partial class CadEditorViewModel : ObservableObject
             Count = checked((int)Math.Round(ArrayCount)),
             AngleDegrees = 360 / Math.Max(2, Math.Round(ArrayCount)),
             Center = new CadVector3(ArrayCenterX, ArrayCenterY, ArrayCenterZ)
-        }, cancellationToken);
+        }, GetOrderedSelectedObjectIds(), cancellationToken);
     }
 
     [RelayCommand]
     private async Task CreateCadGridArrayAsync(CancellationToken cancellationToken)
     {
-        await PreviewManualCommandAsync(new CadOperation
+        await PreviewOperationAsync(new CadOperation
         {
             Id = "array",
             Kind = CadOperationKind.CreateGridArray,
@@ -810,7 +810,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             CountY = checked((int)Math.Round(ArrayCountY)),
             Spacing = ArraySpacingX,
             SpacingY = ArraySpacingY
-        }, cancellationToken);
+        }, GetOrderedSelectedObjectIds(), cancellationToken);
     }
 
     [RelayCommand]

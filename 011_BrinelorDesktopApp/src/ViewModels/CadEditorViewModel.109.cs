@@ -63,7 +63,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // An object counts as archived when its presentation is hidden or locked. With no
         // procedural data or presentation, the set is empty and so is the archived list.
         var archivedIds = (document.Procedural?.Presentation?.Objects ?? Array.Empty<CadObjectPresentation>())
-            .Where(presentation => !presentation.Visible || presentation.Locked)
+            .Where(presentation => !presentation.IsVisible || presentation.IsLocked)
             .Select(presentation => presentation.ObjectId)
             .ToHashSet();
         // Only the professional editor collects nested source ids, meaning inputs consumed by
@@ -258,7 +258,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     // A missing revision counts as 1, but the label changes only when the item is
                     // actually one of the instance's outputs.
                     var revision = output?.Revision ?? 1;
-                    if (output is not null) label = CadTexts.Format("Design.Tree.Member.LiddedBox", [label, revision]);
+                    if (output is not null) label = CadTexts.Format("Design.Tree.Member.LiddedBox", label, revision);
                 }
                 if (fleetGroup?.Instance.TemplateId == "stands-holders.device-stand")
                 {

@@ -483,7 +483,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         {
             ["qrSize"] = new TemplateNumberValue(size),
             ["qrLayout"] = new TemplateEnumValue(position),
-            ["nameFrame.visible"] = new TemplateBoolValue(false)
+            ["nameFrame.visible"] = new TemplateBooleanValue(false)
         };
 
         IReadOnlyDictionary<string, TemplateQrCodeSnapshot> codes;

@@ -123,7 +123,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // The project owner can change while generation runs on the thread pool. The result is
             // dropped in that case so the coupons are not added to a different project.
             if (owner != CadProjectOwner) return;
-            await _session.AddFitCouponsAsync(source, coupons.Tongue, coupons.Slot,
+            await _session.GenerateClosedPartFitCouponAsync(source, coupons.Tongue, coupons.Slot,
                 coupons.FitFingerprint);
             RefreshObjectTree();
             SchedulePreviewRefresh(true);

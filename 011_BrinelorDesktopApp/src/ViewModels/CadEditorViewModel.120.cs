@@ -197,7 +197,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 var world = item.EditPose.Compose(item.SourceFrame.Inverse()).Direction(local);
                 // The panel is pushed out by its insert depth plus 6 along that direction. For
                 // example, an insertDepth of 10 moves every object of the panel 16 units.
-                var distance = suite.Instance.Parameters.N("insertDepth") + 6d;
+                var distance = DeskPlateParameterResolver.N(suite.Instance.Parameters, "insertDepth") + 6d;
                 var transform = Matrix4x4.CreateTranslation((float)(world.X * distance), (float)(world.Y * distance), (float)(world.Z * distance));
                 foreach (var cadObject in document.Objects.Where(o => o.ItemId == panel.ItemId)) transforms[cadObject.Id] = transform;
             }
@@ -227,7 +227,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         if (_deskEdit is not { IsApplied: true, Committed: { } instance } || _deskPanel is null || _deskEdit.CanUseCurrentResult)
             return null;
         var candidate = DeskValue("structure");
-        var structure = instance.Parameters.E("structure");
+        var structure = DeskPlateParameterResolver.E(instance.Parameters, "structure");
         if (candidate == structure)
             return null;
         var added = DeskPlateGenerator.RolesFor(candidate).Count;

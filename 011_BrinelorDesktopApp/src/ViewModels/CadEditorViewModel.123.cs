@@ -485,9 +485,9 @@ public sealed partial class CadEditorViewModel : ObservableObject
             resources.Lines = new[]
             {
                 new DeskPlateLine(CadTexts["DeskTray.Panel.Resource.FloorFont"],
-                    DeskTrayResourceState("flFont", DeskTrayParameterResolver.FloorNeedsFont(values), _trayFloorFace), "Design.DeskTray.Resource.FloorFont"),
+                    FontResourceText("flFont", DeskTrayParameterResolver.FloorNeedsFont(values), _trayFloorFace), "Design.DeskTray.Resource.FloorFont"),
                 new DeskPlateLine(CadTexts["DeskTray.Panel.Resource.FrontFont"],
-                    DeskTrayResourceState("frFont", DeskTrayParameterResolver.FrontNeedsFont(values), _trayFrontFace), "Design.DeskTray.Resource.FrontFont"),
+                    FontResourceText("frFont", DeskTrayParameterResolver.FrontNeedsFont(values), _trayFrontFace), "Design.DeskTray.Resource.FrontFont"),
             };
             resources.Notices = new[]
             {
@@ -619,7 +619,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 {
                     continue;
                 }
-                var matches = tools.Matches(id, false);
+                var matches = tools.Matches(id, false, null);
                 // The currently selected pattern stays in the list even when the filter excludes
                 // it, so the picker never loses its selected entry.
                 if (id != selected && !matches)

@@ -209,7 +209,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         var actions = new List<DeskPlateAction>();
 
         void AddFix(string label, string fixAction, string id) =>
-            actions.Add(new DeskPlateAction(label, new RelayCommand(() => ApplyDeviceStandFix(fixAction)), id, "soft", ""));
+            actions.Add(new DeskPlateAction(label, new RelayCommand(() => CorrectDeviceStand(fixAction)), id, "soft", ""));
 
         // At most four rule issues are listed, to keep the block short; the rest stay hidden until
         // these are resolved.
@@ -239,11 +239,11 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // Only the first issue that points at a field gets a locate button, so the block never
         // holds more than one.
         foreach (var issue in model.Issues.Where(i => i.ParameterId is not null).Take(1))
-            actions.Add(new DeskPlateAction(CadTexts["PenHolder.Panel.Locate"], new RelayCommand(() => FocusTemplateField(vm, issue.ParameterId)), "Design.DeviceStand.Issue.LocateRule", "ghost", ""));
+            actions.Add(new DeskPlateAction(CadTexts["PenHolder.Panel.Locate"], new RelayCommand(() => DeviceStandLocate(issue.ParameterId!)), "Design.DeviceStand.Issue.LocateRule", "ghost", ""));
 
         var dormant = model.Notes.Where(n => n.Code.StartsWith("N-STAND-DORMANT", StringComparison.Ordinal)).ToArray();
         if (dormant.Length != 0)
-            notices.Add(new DeskPlateNotice(PpNoticeKind.Warning, CadTexts.Format("DeviceStand.Panel.DormantInputs", string.Join(CadTexts["StorageLabel.Rules.NameSeparator"], dormant.Select(n => DeviceStandFieldLabel(n.ParameterId)).Distinct())), "Design.DeviceStand.Issue.Dormant"));
+            notices.Add(new DeskPlateNotice(PpNoticeKind.Warning, CadTexts.Format("DeviceStand.Panel.DormantInputs", string.Join(CadTexts["StorageLabel.Rules.NameSeparator"], dormant.Select(n => DeviceStandFieldLabel(n.Field)).Distinct())), "Design.DeviceStand.Issue.Dormant"));
 
         // With nothing to report the block is removed, even if fixes were gathered; actions never
         // appear without a notice.

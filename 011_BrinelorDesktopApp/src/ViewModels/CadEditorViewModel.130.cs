@@ -113,8 +113,9 @@ namespace Brinelor.Desktop.App.ViewModels
                 string[] ids = DeviceStandTemplateDefinition.Definition.Parameters.Single(p => p.Id == id).AllowedValues.ToArray();
                 field.GraphicOptions = ids.Select(choice => new TemplateSettingsGraphicOption(
                     choice,
-                    DeviceStandThumbnail(id, choice),
-                    DeviceStandChoiceName(id, choice)))
+                    DeviceStandChoiceName(id, choice),
+                    Brinelor.Desktop.App.Services.NameplatePatternLibrary.Thumbnail(new TemplateVectorRegion(choice, 1, DeviceStandThumbnail(id, choice), "")),
+                    field.AutomationId + "." + choice))
                     .ToArray();
                 // The graphic options are replaced as a whole, so resources are refreshed to
                 // rebuild the previews.

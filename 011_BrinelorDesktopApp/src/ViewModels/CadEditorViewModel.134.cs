@@ -64,14 +64,14 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // Pattern fields get their options from the pattern host so they carry filters and
             // imports; without a host they are left untouched.
             if (id is "frontPattern" or "backPattern") { var host=DoorPatternHost(); if(host!=null) RefreshPatternOptions(host,id=="frontPattern"?"front":"back"); continue; }
-            field.GraphicOptions = allowed.Select(value => new TemplateSettingsGraphicOption(value, Brinelor.Desktop.App.Services.TemplateGraphicText.PatternLabel(value), Thumbnail(value, PreviewSolid((id == "border" ? "border" : "pattern", value)))) { IsSelected = field.Parameter.SelectedOption == value }).ToArray();
+            field.GraphicOptions = allowed.Select(value => new TemplateSettingsGraphicOption(value, Brinelor.Desktop.App.Services.TemplateGraphicText.PatternLabel(value), Thumbnail(value, PreviewSolid((id == "border" ? "border" : "pattern", value))), field.AutomationId + "." + value)).ToArray();
             field.RefreshResources();
         }
     }
     /// <summary>
     /// An empty value is replaced by a placeholder name for the region.
     /// </summary>
-    private static Geometry? Thumbnail(string value, TorviNia.Core.Models.CadVector2[][] rings) => Brinelor.Desktop.App.Services.NameplatePatternLibrary.Thumbnail(new TorviNia.Core.Templates.TemplateVectorRegion(value.Length > 0 ? value : "x", 1, rings));
+    private static Geometry? Thumbnail(string value, TorviNia.Core.Models.CadVector2[][] rings) => Brinelor.Desktop.App.Services.NameplatePatternLibrary.Thumbnail(new TorviNia.Core.Templates.TemplateVectorRegion(value.Length > 0 ? value : "x", 1, rings, ""));
     /// <summary>
     /// Builds a preview on a fixed 90 × 45 plate with no border, so thumbnails differ only by the
     /// overridden field.

@@ -277,7 +277,26 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // The rebuilds are stale once the edit or panel was replaced or the queue was reset.
         bool EmbossToolRebuildsStale() => !ReferenceEquals(edit, _emtEdit) || !ReferenceEquals(vm, _emtPanel)
             || generation != _emtQueueGeneration;
+
+        // A switch rebuilds geometry only when the clicked field really moved from its value
+        // before the click (KnobPullSwitchChanged form).
+        bool EmbossToolRebuildsGeometry()
+            => !before.TryGetValue(field, out var old) || !Equals(old, values[field]);
     }
+
+    /// <summary>
+    /// The raw text of one value, compared when a switch plan's draft is adopted; the
+    /// EmbossToolSwitchValue form for a single value.
+    /// </summary>
+    private static string EmbossToolSwitchRawValue(TemplateParameterValue value) => value switch
+    {
+        TemplateBooleanValue boolean => boolean.Value ? "true" : "false",
+        TemplateEnumValue enumeration => enumeration.Value,
+        TemplateTextValue text => text.Value,
+        TemplateNumberValue number => number.Value.ToString("R", System.Globalization.CultureInfo.InvariantCulture),
+        TemplateIntegerValue integer => integer.Value.ToString(System.Globalization.CultureInfo.InvariantCulture),
+        _ => value.ToString() ?? ""
+    };
 
     /// <summary>
     /// A missing field or an unhandled value type yields an empty string, never null.

@@ -338,9 +338,9 @@ namespace Brinelor.Desktop.App.ViewModels
                 Sk = _emtGeneration,
                 Owner = CadProjectOwner,
                 Mode = mode,
-                Items = new(items.ToArray()),
-                Rings = new((drawing?.Rings ?? Array.Empty<IReadOnlyList<CookieCutterPoint>>()).ToArray()),
-                Ids = new(EmbossToolParameterResolver.DrawIds(drawing).ToArray()),
+                Items = [.. items],
+                Rings = [.. drawing?.Rings ?? Array.Empty<IReadOnlyList<CookieCutterPoint>>()],
+                Ids = [.. EmbossToolParameterResolver.DrawIds(drawing)],
                 From = drawing?.From
             };
             EmbossTool2DLoadReference(session, values);

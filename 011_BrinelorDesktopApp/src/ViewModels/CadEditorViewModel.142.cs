@@ -61,7 +61,7 @@ public sealed partial class CadEditorViewModel
                 RefreshEmbossTool2D();
                 return;
             }
-            var id = EmbossToolParameterResolver.NextDrawId(session.Ids);
+            var id = CookieCutterParameterResolver.NextDrawId(session.Ids);
             var before = session.Rings.Count;
             EmbossTool2DEdit(session, EmtF("Design.EmbossTool.2D.Edit.Append", id), () =>
             {
@@ -313,7 +313,7 @@ public sealed partial class CadEditorViewModel
         if (session == null || EmbossTool2DTarget(session) is not { } paths) return;
         if (paths.IsRing)
         {
-            var id = EmbossToolParameterResolver.NextDrawId(session.Ids);
+            var id = CookieCutterParameterResolver.NextDrawId(session.Ids);
             // A ring copy is offset by (+5, -5) and an item copy by (+3, -3) so the duplicate does
             // not sit exactly over its source; only the item copy is rounded.
             var ring = EmbossTool2DMap(paths.Paths, q => new CookieCutterPoint(q.X + 5, q.Y - 5))[0];

@@ -22,7 +22,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             wrapped = item;
         else
         {
-            var bounds = EmbossToolParameterResolver.Bounds(CadEditorViewModel.EmbossTool2DItemPaths(item).SelectMany<IReadOnlyList<CookieCutterPoint>, CookieCutterPoint>((Func<IReadOnlyList<CookieCutterPoint>, IEnumerable<CookieCutterPoint>>)(p => (IEnumerable<CookieCutterPoint>)p)).Select<CookieCutterPoint, CookieCutterPoint>((Func<CookieCutterPoint, CookieCutterPoint>)(geo!.Transform.Apply)));
+            var bounds = CookieCutterParameterResolver.Bounds(CadEditorViewModel.EmbossTool2DItemPaths(item).SelectMany<IReadOnlyList<CookieCutterPoint>, CookieCutterPoint>((Func<IReadOnlyList<CookieCutterPoint>, IEnumerable<CookieCutterPoint>>)(p => (IEnumerable<CookieCutterPoint>)p)).Select<CookieCutterPoint, CookieCutterPoint>((Func<CookieCutterPoint, CookieCutterPoint>)(geo!.Transform.Apply)));
             // Bounds are taken on the transformed points, so the wrap follows world Y. If the
             // bounds are not finite, the item is returned unchanged.
             if (!double.IsFinite(bounds.Item3))
@@ -88,7 +88,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
 
     private static (double cx, double cy) EmbossTool2DCenter(IReadOnlyList<IReadOnlyList<CookieCutterPoint>> paths)
     {
-        var bounds = EmbossToolParameterResolver.Bounds(paths.SelectMany<IReadOnlyList<CookieCutterPoint>, CookieCutterPoint>((Func<IReadOnlyList<CookieCutterPoint>, IEnumerable<CookieCutterPoint>>)(p => (IEnumerable<CookieCutterPoint>)p)));
+        var bounds = CookieCutterParameterResolver.Bounds(paths.SelectMany<IReadOnlyList<CookieCutterPoint>, CookieCutterPoint>((Func<IReadOnlyList<CookieCutterPoint>, IEnumerable<CookieCutterPoint>>)(p => (IEnumerable<CookieCutterPoint>)p)));
         // Non-finite bounds fall back to the origin.
         return !double.IsFinite(bounds.Item1) ? (0.0, 0.0) : ((bounds.Item1 + bounds.Item2) / 2.0, (bounds.Item3 + bounds.Item4) / 2.0);
     }
@@ -224,8 +224,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
         embossTool2D.ViewBounds = emt2d.View;
         // The title's number is the grid spacing derived from the span, formatted invariantly so
         // the decimal separator does not depend on locale.
-        embossTool2D.Title = EmtF("Design.EmbossTool.2D.Title." + emt2d.Mode, new object[] { PpCookieCutterCanvas.GridSpacingMillimeters(CadEditorViewModel.EmbossTool2DSpan(emt2d)).ToString((IFormatProvider)InvariantCulture.InvariantCulture) });
-        embossTool2D.StatusText = CadEditorViewModel.EmbossTool2DStatus(emt2d, target, geo);
+        embossTool2D.Title = EmtF("Design.EmbossTool.2D.Title." + emt2d.Mode, new object[] { Brinelor.Desktop.App.Controls.PpCookieCutterCanvas.GridSpacingMillimeters(CadEditorViewModel.EmbossTool2DSpan(emt2d)).ToString((IFormatProvider)InvariantCulture.InvariantCulture) });
+        embossTool2D.StatusText = this.EmbossTool2DStatus(emt2d, target, geo);
         embossTool2D.Notice = this._emt2dNote?.Invoke() ?? string.Empty;
         embossTool2D.IsOverlay = true;
         embossTool2D.NotifyCommands();
@@ -290,7 +290,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // Adds a copy of the item moved by (dx, dy) when it lies near the view.
         void Add(CookieCutterItemProjection item, double dx, double dy)
         {
-            var b = TorviNia.Geometry.Templates.CookieCutter.CookieCutterPlanar.Bounds(TorviNia.Geometry.Templates.CookieCutter.CookieCutterPlanar.Paths(item.Paths));
+            var b = TorviNia.Geometry.Templates.CookieCutter.CookieCutterPlanar.Bounds(TorviNia.Geometry.Templates.CookieCutter.CookieCutterPlanar.ToPaths(item.Paths));
             double marginX = s.View.Value.Width * 0.1;
             double marginY = s.View.Value.Height * 0.1;
             var right = b.HasValue ? b.GetValueOrDefault().X1 : 1.0;

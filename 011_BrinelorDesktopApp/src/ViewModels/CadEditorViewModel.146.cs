@@ -66,7 +66,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                    && ItemOutputUse == DesktopItemOutputUse.Manufacturing
             ? EmbossToolPoseText(part, output.Role)
             : EmtF("Design.EmbossTool.Pose.NotRecommended",
-                CadTexts[SelectedCadItemPoseSource?.Source == DesktopItemPoseSource.AssemblyInstance
+                CadTexts[SelectedCadItemPoseSource?.Source == DesktopItemPoseSource.Assembly
                     ? "Design.Item.Pose.Assembly"
                     : "Design.Item.Pose.Edit"],
                 EmbossToolPoseName(output.Role, EmbossToolMemberPose(part, output.Role)));

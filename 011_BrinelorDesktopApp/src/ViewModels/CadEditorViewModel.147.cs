@@ -69,7 +69,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 ItemId: id, Role: old.Role, InstanceVersion: parent.ResultVersion,
                 Revision: old.Revision ?? 1, Geometry: old.GeometryFingerprint ?? old.MeshFingerprint,
                 Rule: parent.GeneratorVersion, Pose: poseForMember,
-                Rotation: turnDegrees, Size: Brinelor.Desktop.Cad.EmbossToolCalculation.DeviceSize(prepared),
+                Rotation: turnDegrees, Size: EmbossToolPreparedExtent(prepared, id),
                 Device: device.Id, Time: now, Action: medium)));
         }
         // When no id matched a part, the stored record is left untouched.

@@ -147,7 +147,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             outerBlock.Actions =
             [
                 new DeskPlateAction(EmtT("Design.EmbossTool.Outer.ImportSvg"), enabled ? new RelayCommand(() => _ = ImportEmbossToolSvgAsync("outer")) : null, "Design.EmbossTool.Import.Outer", "ghost", busy),
-                new DeskPlateAction(EmtT("Design.EmbossTool.Outer.Edit2D"), enabled ? new RelayCommand(EditEmbossToolOuterIn2d) : null, "Design.EmbossTool.Edit2D.Outer", "ghost", busy),
+                new DeskPlateAction(EmtT("Design.EmbossTool.Outer.Edit2D"), enabled ? new RelayCommand(() => OpenEmbossTool2D("outer")) : null, "Design.EmbossTool.Edit2D.Outer", "ghost", busy),
                 .. EmbossToolImportActions("outer", values)
             ];
             vm.SetBlock("outer-source", outerBlock);
@@ -215,7 +215,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             artBlock.Actions =
             [
                 new DeskPlateAction(EmtT("Design.EmbossTool.Art.PickGraphic"), ready ? new AsyncRelayCommand(PickEmbossToolGraphicAsync) : null, "Design.EmbossTool.Art.PickGraphic", "soft", draftFirst),
-                new DeskPlateAction(EmtT(roller ? "Design.EmbossTool.Art.EditUnroll" : "Design.EmbossTool.Art.Edit2D"), enabled ? new RelayCommand(EditEmbossToolArtIn2d) : null, "Design.EmbossTool.Edit2D.Art", "soft", busy),
+                new DeskPlateAction(EmtT(roller ? "Design.EmbossTool.Art.EditUnroll" : "Design.EmbossTool.Art.Edit2D"), enabled ? new RelayCommand(() => OpenEmbossTool2D("art")) : null, "Design.EmbossTool.Edit2D.Art", "soft", busy),
                 new DeskPlateAction(EmtT("Design.EmbossTool.Art.ImportSvg"), enabled ? new RelayCommand(() => _ = ImportEmbossToolSvgAsync("art")) : null, "Design.EmbossTool.Import.Art", "ghost", busy),
                 .. EmbossToolImportActions(artTarget, values)
             ];

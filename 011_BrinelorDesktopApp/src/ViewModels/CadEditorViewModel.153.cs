@@ -3,18 +3,14 @@ using Avalonia.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using TorviNia.AiClient;
-using TorviNia.AiClient.Responses;
-using TorviNia.Ai.Contracts;
 using TorviNia.Core;
 using Brinelor.Desktop;
 using TorviNia.Core.Models;
 using TorviNia.Core.Templates;
 using TorviNia.Geometry;
-using TorviNia.Geometry.Core;
 using TorviNia.Geometry.Templates;
 using TorviNia.Geometry.Templates.EmbossTool;
 using Brinelor.Desktop.Cad;
-using Brinelor.Desktop.Cad.Operations;
 using Brinelor.Desktop.Localization;
 using Brinelor.Desktop.Workspace;
 
@@ -53,7 +49,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
         _ => 0,
     };
 
-    internal sealed record EmbossToolBar(string Id, int Row, int Layer, double T0, double T1, EmbossToolPoint Point);
 
     /// <summary>Полосы работы по строкам, каждая в своём слое: иначе вид показывал бы одну сквозную ось
     /// меж всех строк вперемешку и не объяснил бы зазоров между парами сечений.</summary>
@@ -74,7 +69,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // rather than as an empty band.
         if (!model.Drawable)
             return null;
-        var box = model.EnvelopeBox;
+        var box = model.EnvelopeBox!.Value;
         var rel = model.Relations;
         double top = box.Y0, bottom = box.Y1;
         // The material rectangle widens the frame only in "use" mode, or in "path" mode for a

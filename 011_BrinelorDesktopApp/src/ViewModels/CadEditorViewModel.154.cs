@@ -108,7 +108,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             var pieces = piece.Split(sep).Select(EmbossToolPieceOrPlain).ToArray();
             if (pieces.All(p => p != null))
             {
-                OfferEmbossToolCut(string.Join(EmbossToolResolve(sepKey, sep), pieces), ref best, ref bestLeft);
+                KeepFewestResidualHan(string.Join(EmbossToolResolve(sepKey, sep), pieces), ref best, ref bestLeft);
             }
         }
 
@@ -118,7 +118,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         {
             foreach (var text in EmbossToolPatternTexts(piece))
             {
-                OfferEmbossToolCut(text, ref best, ref bestLeft);
+                KeepFewestResidualHan(text, ref best, ref bestLeft);
                 if (bestLeft == 0)
                 {
                     break;
@@ -130,7 +130,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // nothing better was found.
         if (bestLeft > 0)
         {
-            OfferEmbossToolCut(EmbossToolJoinedText(piece), ref best, ref bestLeft);
+            KeepFewestResidualHan(EmbossToolJoinedText(piece), ref best, ref bestLeft);
         }
 
         // Clearing the whole memo at 8192 entries bounds memory. The result for the current key is

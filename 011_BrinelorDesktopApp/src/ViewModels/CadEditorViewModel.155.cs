@@ -21,7 +21,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private IReadOnlyList<DeskPlateChip> EmbossToolObservationChips(CadPartSetTemplateInstance instance)
     {
         var roller = instance.Outputs.Any(o => o.Role == "roller");
-        var chips = EmbossToolModesOf(roller)
+        var chips = EmbossToolViewModes
             .Select(mode => new DeskPlateChip(
                 EmbossToolViewName(mode, roller), string.Empty,
                 "Design.EmbossTool.Card.View." + mode,

@@ -12,12 +12,9 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using AvaloniaEdit.Document;
 using Microsoft.Extensions.DependencyInjection;
-using TorviNia.Core.Materials;
 using TorviNia.Core.Models;
 using TorviNia.Core.Operations;
-using TorviNia.Core.References;
 using TorviNia.Core.Procedural;
-using TorviNia.Geometry.Primitives;
 using Brinelor.Desktop.Accounts;
 using Brinelor.Desktop.AiCad;
 using Brinelor.Desktop.Cad;
@@ -345,7 +342,7 @@ public sealed partial class CadEditorViewModel
                 // Silent switch: only a status note.
                 case "u.c" or "v.use" or "s.use" or "ob.use" or "g.on" or "c.on" when ConfirmFlowerFrogSwitch():
                     var lines = FlowerFrogParameterResolver.UseSwitchLines(field, FlowerFrogParameterResolver.B(values, field));
-                    _ffgNote = () => FlowerFrog.UseSwitchWarning(CadTexts, lines);
+                    _ffgNote = () => string.Join("\n", lines.Select(FlowerFrogArgumentText));
                     break;
                 case "s.hole" when ConfirmFlowerFrogSwitch():
                     var holeKey = FlowerFrogParameterResolver.T(values, "s.hole");

@@ -102,7 +102,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         FlowerFrogSuggestion plan;
         try
         { plan = await Task.Run(() =>
-            FlowerFrogFixes.SuggestFromVessel(before, device)); }
+            FlowerFrogFixes.Suggest(before, device)); }
         catch (Exception ex) when (ex is InvalidOperationException or ArgumentException)
         { vm.SetFailureStatus(ex, false); return; }
         // The suggestion ran off the UI flow, so the edit or panel may have been replaced

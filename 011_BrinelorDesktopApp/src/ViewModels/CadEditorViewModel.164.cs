@@ -167,7 +167,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         string time = DateTimeOffset.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture);
         string action = intent == CadOutputIntent.Export3mf ? "3mf"
             : intent == CadOutputIntent.SendToSlice ? "slice" : "stl";
-        string defaultPose = pose == DesktopItemPoseSource.CadAssemblyInstance ? "assembly" : "edit";
+        string defaultPose = pose == DesktopItemPoseSource.Assembly ? "assembly" : "edit";
         string deviceName = device.Name;
         foreach (var id in ids)
         {

@@ -27,9 +27,6 @@ using System.Threading;
 using Brinelor.Desktop.Workspace;
 using System.Globalization;
 using TorviNia.Core.Templates;
-using TemplateElementKind = TorviNia.Core.Templates.Deskorganizer.TemplateElementKind;
-using TemplateElementState = TorviNia.Core.Templates.Deskorganizer.TemplateElementState;
-using TrajectoryTemplateInstance = TorviNia.Core.Templates.Deskorganizer.TrajectoryTemplateInstance;
 using TorviNia.Geometry.Templates;
 using TorviNia.Geometry.Templates.FlowerFrog;
 

@@ -5,27 +5,16 @@ using Avalonia.Media.Imaging;
 using Avalonia.Platform.Storage;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Brinelor.Desktop.App.Forms;
 using Brinelor.Desktop.App.Services;
 using Brinelor.Desktop.Cad;
 using Brinelor.Desktop.Content;
 using Brinelor.Desktop.Localization;
 using PriraFen.Modeling;
-using Brinelor.Desktop.Workspace.Saving;
 using PriraFen.Core;
-using PriraFen.Core.Design;
-using PriraFen.Core.Orientation;
 using TorviNia.Core;
-using TorviNia.Core.Association;
-using TorviNia.Core.Measurement;
-using TorviNia.Core.Shapes;
 using TorviNia.Core.Templates;
 using TorviNia.Geometry;
-using PriraFen.Toolpath;
-using PriraFen.Models;
-using PriraFen.Resources;
 using SkiaSharp;
-using TemplateModel = PriraFen.Models.TemplateModel;
 
 namespace Brinelor.Desktop.App.ViewModels;
 
@@ -69,82 +58,16 @@ public sealed partial class CadEditorViewModel : ObservableObject
         CancellationToken token = default) =>
         StartHandStampCoreAsync(values.ToDictionary(p => p.Key, p => p.Value, StringComparer.Ordinal), null, token);
 
-    private async Task StartHandStampCoreAsync(
+    /// <summary>
+    /// Starts a hand stamp session (new or reopened) through <see cref="BeginHandStampAsync"/>
+    /// (566.cs), the start core this part builds.
+    /// </summary>
+    private Task StartHandStampCoreAsync(
         Dictionary<string, TemplateParameterValue>? initial,
         CadPartSetTemplateInstance? existing,
         CancellationToken token,
-        string? role = null)
-    {
-        // One suspension for the engine's unchanged content store before the
-        // session exists, so seed hashing never runs in the constructor.
-        await PrepareHandStampReferenceAsync(role).ConfigureAwait(false);
-        // Checked after the await so a cancellation during preparation stops before any panel or
-        // host is created.
-        token.ThrowIfCancellationRequested();
-        var panel = new TemplateSettingsViewModel(reset: HandStampReset, build: HandStampBuild);
-        var workflow = new DesignTemplateWorkflowController(panel);
-        InteractiveCadTemplateHost<CadPartSetTemplateInstance> host = new(
-            _handStampEngine,
-            workflow,
-            bridge => _handStampBridge = bridge,
-            ToHandStampInput,
-            initial,
-            "Design.HandStamp.Host.EditInvalid");
-        if (existing != null)
-        {
-            // The restore happens before StartAsync, so the start builds from the remembered
-            // instance rather than from the initial values alone.
-            host.Restore(existing, keepVerifiedEvidenceArtifacts: true);
-        }
-
-        SetHandStampStatusResource("Design.HandStamp.Host.Building");
-        var outcome = await host.StartAsync(HandStampValues(), ToHandStampInput, token).ConfigureAwait(false);
-        // A restore is the remembered snapshot, but both paths return only a
-        // built, coherent part set — an empty session must never count as built.
-        if (!outcome.BuildSucceeded || host.Committed == null || host.Session == null)
-        {
-            throw new InvalidOperationException(CadTexts["Design.HandStamp.Host.Failed"]);
-        }
-
-        // Session and panel are assigned only after a successful build; until then the change
-        // handlers see null and do nothing.
-        _hstEdit = host.Session;
-        _hstPanel = panel;
-        var declaration = DesignHandStampBoundaryCatalog.ByRole(role ?? BenchmarkScenarioReport.DeskPlatePreviewBenchmarkRole);
-        _handStampDocument = declaration.CreateModel(CadTexts);
-        panel.ConfigureDocument(_handStampDocument, DeskWorkspaceIntent.Create(declaration.Role));
-        // The original commands are kept so the wrappers below can delegate to them while also
-        // refusing to run during a build or while steps are queued.
-        var reset = panel.ResetCommand as RelayCommand
-            ?? throw new InvalidOperationException("Hand Stamp reset is not replaceable.");
-        var build = panel.BuildCommand as AsyncRelayCommand
-            ?? throw new InvalidOperationException("Hand Stamp build is not replaceable.");
-        // Manual rebuilds are refused by the host while the step queue is busy, matching the
-        // wrapped commands' CanExecute.
-        host.SkipBuildOnManualRebuild = true;
-        host.BeforeManualBuild = () => !HandStampQueueBusy;
-        panel.ResetCommand = new RelayCommand(
-            () => reset.Execute(null),
-            () => reset.CanExecute(null) && !panel.IsBuilding && !HandStampQueueBusy);
-        panel.BuildCommand = new AsyncRelayCommand(
-            () => build.ExecuteAsync(null),
-            () => build.CanExecute(null) && !panel.IsBuilding && !HandStampQueueBusy);
-        RefreshHandStampPanel();
-        _hstName = "Hand Stamp";
-
-        panel.PropertyChanged += (_, args) =>
-        {
-            if (args.PropertyName == nameof(TemplateSettingsViewModel.Fields))
-            {
-                // A stale status is cleared only when a standard build is possible, so a blocking
-                // message stays visible.
-                if (_hstPanel?.CanBuildStandard == true)
-                {
-                    _hstPanel.ClearStatus();
-                }
-            }
-        };
-    }
+        string? role = null) =>
+        BeginHandStampAsync(initial, role, existing, token);
 
     private Dictionary<string, TemplateParameterValue> HandStampValues() =>
         _hstPanel!.Fields.ToDictionary(p => p.Key, p => p.Value.Parameter.ToContractValue(), StringComparer.Ordinal);
@@ -459,7 +382,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // than a side effect.
             if (HandStampSwitchMayConfirm(field) && HandStampSwitchChanged(field, before, values))
             {
-                var prior = HandStampPriorValues(edit, before);
+                var prior = before;
                 var to = HandStampSwitchValue(values, field);
                 var plan = await HandStampSwitchPlanAsync(prior, field, to);
                 var confirmed = HandStampStale() ||
@@ -494,9 +417,9 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 {
                     InvalidateHandStampImport();
                 }
-                // Map values are left out of the reset; only plain values are written back into
-                // the panel.
-                var reset = plan.Draft.Where(p => p.Value is not TemplateMapValue);
+                // Map values were left out of the reset; the template values have no map kind, so
+                // every draft value is written back into the panel.
+                var reset = plan.Draft;
                 var changes = reset.ToDictionary(p => p.Key, p => p.Value, StringComparer.Ordinal);
                 if (changes.Count > 0)
                 {
@@ -505,11 +428,11 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 var from = HandStampSwitchValue(prior, field);
                 if (plan.Ok)
                 {
-                    _hstNote = () => SwitchEffectsNote(from, to, plan.Preset);
+                    _hstNote = () => CadTexts.Format("Design.HandStamp.Host.HandChanged", from, to);
                 }
                 else
                 {
-                    draftNote = () => SwitchDraftNote(plan.Draft.Count == 0 ? null : from, to, plan.Preset);
+                    draftNote = () => CadTexts.Format("Design.HandStamp.Host.HandChangedUnavailable", from, to);
                 }
             }
             else if (field is "pp.use" or "ob.use" or "hn.use" or "tr.use" &&
@@ -519,7 +442,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     field,
                     HandStampParameterResolver.Flag(values, field, false));
                 var lines = switched.Item2;
-                _hstNote = () => string.Join('\n', lines.Select(HandStampSwitchValueText));
+                _hstNote = () => string.Join('\n', lines.Select(HandStampArgumentText));
             }
             if (!await WaitForHandStampInputCommitAsync(priorCommit, earlier, edit, token, before) || HandStampStale())
             {

@@ -284,14 +284,14 @@ public sealed partial class CadEditorViewModel : ObservableObject
         var m = CookieCutterOuter.MergeRings(s.Rings, s.Ids, sel);
         // Selection failures return with no note. Only geometric failures, disconnected pieces or
         // holes, are explained to the user.
-        if (m.Failure is CookieCutterMergeFailure.SelectionInvalid or CookieCutterMergeFailure.NoSelection)
+        if (m.Failure is CookieCutterMergeFailure.NoSelection or CookieCutterMergeFailure.NoOverlap)
         {
             return;
         }
         if (!m.Ok)
         {
             var pieces = m.PieceCount; var holes = m.HoleCount;
-            HandStamp2DSetNote(m.Failure == CookieCutterMergeFailure.Disconnected
+            HandStamp2DSetNote(m.Failure == CookieCutterMergeFailure.Pieces
                 ? () => CadTexts.Format("Design.HandStamp.2D.Note.MergePieces", pieces)
                 : () => CadTexts.Format("Design.HandStamp.2D.Note.MergeHoles", holes));
             return;

@@ -9,7 +9,6 @@ using Brinelor.Desktop.Localization;
 using TorviNia.Core.Templates;
 using TorviNia.Geometry.Templates.HandStamp;
 using TorviNia.HostContracts;
-using PlantNameplateCurveFrameScope = TorviNia.Geometry.Templates.PlantNameplate.PlantNameplateCurveFrameScope;
 
 namespace Brinelor.Desktop.App.ViewModels;
 

@@ -192,7 +192,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         if (_session.IsReadOnly) return;
         CadPartSetTemplateInstance[] instances = CadDesignSession.LocatePartSets(document).Where(x => x.Instance.TemplateId == "craft.hand-stamp").Select(x => x.Instance).ToArray();
         List<(Guid InstanceId, HandStampOutputRecord Record)> prepared2 = [];
-        string time = DateTimeOffset.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture), action = intent == CadOutputIntent.Export3mf ? "3mf" : intent == CadOutputIntent.SendToSlice ? "slice" : "stl", sourcePose = pose == DesktopItemPoseSource.AssemblyCoordinate ? "assembly" : "edit";
+        string time = DateTimeOffset.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture), action = intent == CadOutputIntent.Export3mf ? "3mf" : intent == CadOutputIntent.SendToSlice ? "slice" : "stl", sourcePose = pose == DesktopItemPoseSource.Assembly ? "assembly" : "edit";
         foreach (Guid id in ids)
         {
             CadPartSetTemplateInstance instance = instances.FirstOrDefault(s => s.Outputs.Any(o => o.ItemId == id));

@@ -65,7 +65,7 @@ namespace Brinelor.Desktop.App.ViewModels
                 // Gap, material and coverage lines appear only when the paper reference applies.
                 // Otherwise a single face line tells "not applicable" apart from "unknown", and
                 // any state other than NotApply counts as unknown.
-                if (rp.State == HandStampReferenceScope.Applies)
+                if (rp.State == HandStampReferenceScope.Known)
                 {
                     paperLines.Add(new DeskPlateLine(CadTexts["Design.HandStamp.Paper.Face"],
                         CadTexts.Format("Design.HandStamp.Paper.FaceValue", HandStampPhrase.Fg(rp.Gap), HandStampRender(HandStampProcess.GapClassName(rp.Class)),
@@ -79,7 +79,7 @@ namespace Brinelor.Desktop.App.ViewModels
                 }
                 else
                 {
-                    paperLines.Add(new DeskPlateLine(CadTexts["Design.HandStamp.Paper.Face"], CadTexts[rp.State == HandStampReferenceScope.NotApply ? "Design.HandStamp.Paper.Off" : "Design.HandStamp.Paper.Unknown"], "Design.HandStamp.Paper.FaceLine"));
+                    paperLines.Add(new DeskPlateLine(CadTexts["Design.HandStamp.Paper.Face"], CadTexts[rp.State == HandStampReferenceScope.Off ? "Design.HandStamp.Paper.Off" : "Design.HandStamp.Paper.Unknown"], "Design.HandStamp.Paper.FaceLine"));
                 }
             }
             vm.SetBlock("paper-readout", HstReadout("paper-readout", paperLines,

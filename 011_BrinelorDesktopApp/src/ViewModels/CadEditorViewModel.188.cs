@@ -246,7 +246,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     {
         try
         {
-            await this.StartHeadphoneStandGuardedAsync(initial, existing, role, token);
+            await this.BeginHeadphoneStandAsync(initial, role, existing, token);
         }
         catch (Exception ex) when (ex is IOException or InvalidOperationException or InvalidDataException or ArgumentException or NotSupportedException)
         {

@@ -29,14 +29,6 @@ using TorviNia.Geometry.Templates.BearingHousing;
 using TorviNia.Core.Models;
 using PriraFen.Modeling;
 using SkiaSharp;
-using ModelAnnotationKind = PriraFen.Modeling.ModelAnnotationKind;
-using ModelAngularDimension = PriraFen.Modeling.ModelAngularDimension;
-using ModelDistanceDimension = PriraFen.Modeling.ModelDistanceDimension;
-using ModelEdge = PriraFen.Modeling.ModelEdge;
-using ModelEdgeSet = PriraFen.Modeling.ModelEdgeSet;
-using ModelVertex = PriraFen.Modeling.ModelVertex;
-using ModelVertexPair = PriraFen.Modeling.ModelVertexPair;
-using ModelVertexSet = PriraFen.Modeling.ModelVertexSet;
 
 namespace Brinelor.Desktop.App.ViewModels;
 
@@ -311,7 +303,7 @@ public sealed partial class CadEditorViewModel
                 TemplateParameterKind.Number => new TemplateNumberValue(double.Parse(kv[1], NumberStyles.Float, CultureInfo.InvariantCulture)),
                 TemplateParameterKind.Enum => new TemplateEnumValue(kv[1]),
                 TemplateParameterKind.Boolean => new TemplateBooleanValue(kv[1] == "true"),
-                TemplateParameterKind.TextIdentity => new TemplateTextValue(Uri.UnescapeDataString(kv[1])),
+                TemplateParameterKind.Text => new TemplateTextValue(Uri.UnescapeDataString(kv[1])),
                 _ => throw new FormatException("修正动作参数类型无效。")
             };
         }

@@ -434,7 +434,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         else { cause = CadTexts[edit.State == TemplateEditState.Building
             ? "Template.Host.OutputBlock.Building" : "Template.Host.OutputBlock.NotGenerated"]; }
         // The block reports the committed version, or none when nothing was committed yet.
-        return TemplateOutputBlockFor(itemId, title, nameof(TemplateSuite.HeadphoneStand), edit.Committed?.ResultVersion,
+        return TemplateOutputBlockFor(itemId, title, "HeadphoneStand", edit.Committed?.ResultVersion,
             cause, cause, field);
     }
 

@@ -152,7 +152,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 var b = HeadphoneStandSolid.BoundsOf(part.Pieces);
                 bodies.Add(HphRect(b[0], b[4], b[1], b[5]));
             }
-            foreach (var phone in model.HeadphoneModel(0).Parts.Where(h => h.Kind != "band"))
+            foreach (var phone in model.HeadphoneModel(0, 0, 0).Parts.Where(h => h.Kind != "band"))
             {
                 var b = phone.Solid.Bounds;
                 phones.Add(HphRect(b[0], b[4], b[1], b[5]));

@@ -272,7 +272,7 @@ public sealed partial class CadEditorViewModel
                             CadTexts.Format("HolidayPendant.StyleChange.Confirm",
                                 HolidayPendantStructureName(to)),
                             [],
-                            plan.Lines.Select((t, i) => new DeskPlateLine($"{i + 1}", t)).ToArray(),
+                            plan.Lines.Select((t, i) => new DeskPlateLine($"{i + 1}", t, "Design.HolidayPendant.StyleChange.Line." + i)).ToArray(),
                             confirmEnabled: true) == "confirm";
                     // Waiting here, after the dialog, keeps the restore or apply below from
                     // running before earlier queued steps have finished.
@@ -299,19 +299,19 @@ public sealed partial class CadEditorViewModel
                 case "h.on":
                 case "pt.lock": case "b.lock": case "pt.mir":
                     if (!StillCurrent()) break;
-                    IEnumerable<DeskPlateLine> lines =
+                    IEnumerable<string> lines =
                         HolidayPendantParameterResolver.UseSwitchLines(field,
                             HolidayPendantParameterResolver.B(values, field));
-                    _hpdNote = () => string.Join("\n", lines.Select(line => line.Text));
+                    _hpdNote = () => string.Join("\n", lines.Select(HolidayPendantArgumentText));
                     break;
                 case "r.hole":
                     if (!StillCurrent()) break;
                     string key = HolidayPendantParameterResolver.T(values, "r.hole");
                     string? name = HolidayPendantHoleOptions(values).FirstOrDefault(i => i.id == key).name;
-                    _hpdNote = () => HolidayPendantText("HolidayPendant.Hole.Note", name ?? key,
-                        HolidayPendantText("HolidayPendant.Common.Final"),
-                        HolidayPendantText("HolidayPendant.Common.SampleEstimate"),
-                        HolidayPendantText("HolidayPendant.Common.Unavailable"));
+                    _hpdNote = () => CadTexts.Format("HolidayPendant.Hole.Note", name ?? key,
+                        CadTexts["HolidayPendant.Common.Final"],
+                        CadTexts["HolidayPendant.Common.SampleEstimate"],
+                        CadTexts["HolidayPendant.Common.Unavailable"]);
                     break;
             }
             // Every path checks again after the switch, since a note branch may have run while

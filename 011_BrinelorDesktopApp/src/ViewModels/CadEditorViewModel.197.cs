@@ -2,7 +2,6 @@ using Avalonia.Media.Imaging;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Brinelor.Desktop.Cad;
-using DocumentLibraryCategory = Brinelor.Desktop.Jobs.DocumentLibraryCategory;
 using TorviNia.Core.Editing;
 using Brinelor.Desktop.Jobs;
 using Brinelor.Desktop.Localization;
@@ -12,8 +11,6 @@ using TorviNia.Core.Templates;
 using Brinelor.Desktop.Slicing;
 using TorviNia.Geometry.Templates;
 using TorviNia.Geometry.Templates.HolidayPendant;
-using RawText = Brinelor.Desktop.Localization.RawText;
-using LocalizationKeys = Brinelor.Desktop.Resources.Localization.LocalizationKeys;
 
 namespace Brinelor.Desktop.App.ViewModels;
 

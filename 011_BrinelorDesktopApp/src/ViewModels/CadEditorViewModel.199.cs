@@ -134,8 +134,8 @@ namespace Brinelor.Desktop.App.ViewModels
             // lowercase hex characters. Anything else returns false, even if the mesh would fail
             // the gate.
             if (frozen is null
-                || frozen.TemplateId != HolidayPendantGeometryRules.TemplateId
-                || frozen.Role != HolidayPendantGeometryRules.Role
+                || frozen.TemplateId != HolidayPendantTemplateDefinition.TemplateId
+                || frozen.Role != HolidayPendantTemplateDefinition.BodyRole
                 || !HolidayPendantGeometryRules.IsKnown(frozen.GeneratorVersion)
                 || frozen.GeometryFingerprint is not { Length: SplitCollarFrozenScopeLimit } fingerprint
                 || fingerprint.Any(c => c is not (>= '0' and <= '9' or >= 'a' and <= 'f')))

@@ -2,7 +2,6 @@ using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Brinelor.Desktop.App.Controls;
 using Brinelor.Desktop.App.Services;
-using Brinelor.Desktop.App.Services.LocalFirst;
 using Brinelor.Desktop.Cad;
 using Brinelor.Desktop.Devices;
 using Brinelor.Desktop.Jobs;
@@ -497,7 +496,7 @@ public sealed partial class CadEditorViewModel : CommunityToolkit.Mvvm.Component
     [CommunityToolkit.Mvvm.Input.RelayCommand]
     private void UpdateAssemblyPart() => RunAssemblyEdit(() =>
     {
-        _session.UpdateAssemblyPart(SelectedAssemblyPart!.Id, AssemblyName, AssemblyPurpose);
+        _session.EditAssemblyPart(SelectedAssemblyPart!.Id, AssemblyName, AssemblyPurpose);
         SetAssemblyHint("Design.Assembly.Ui.Hint.UpdatePart");
     });
 

@@ -289,10 +289,10 @@ public sealed partial class CadEditorViewModel : ObservableObject
             if (BearingHousingParameterResolver.SourceKnown(BearingHousingParameterResolver.Source(values, "brg.cr.src"))) yield return "brg.cr.out";
             if (BearingHousingParameterResolver.SourceKnown(BearingHousingParameterResolver.Source(values, "brg.cf.src"))) yield return "brg.cf.out";
         }
-        // The Leg2 structure has no frame mode and no seat lip.
-        if (structure != BearingHousingStructure.Leg2) yield return "fr.mode";
-        if (structure != BearingHousingStructure.Leg2) yield return "seat.lip.on";
-        yield return structure == BearingHousingStructure.Leg1 ? "fl.pat" : "mnt.pat";
+        // The S03 structure has no frame mode and no seat lip.
+        if (structure != BearingHousingStructure.S03) yield return "fr.mode";
+        if (structure != BearingHousingStructure.S03) yield return "seat.lip.on";
+        yield return structure == BearingHousingStructure.S02 ? "fl.pat" : "mnt.pat";
         yield return "hw.tool";
         yield return "env.mount";
         if (BearingHousingParameterResolver.T(values, "env.mount") == "out") yield return "env.mountWhy";

@@ -59,7 +59,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 instance.GeneratorVersion,
                 poseLabel,
                 rotation,
-                prepared.First(x => x.Id == id).AssemblyPose?.Count ?? 0,
+                EmbossToolPreparedExtent(prepared, id),
                 printer,
                 at,
                 kind)));

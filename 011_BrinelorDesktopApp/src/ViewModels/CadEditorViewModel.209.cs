@@ -63,7 +63,7 @@ namespace Brinelor.Desktop.App.ViewModels
 
         private void OnPrimitiveParameterItemPropertyChanged(object? sender, PropertyChangedEventArgs eventArgs)
         {
-            if (eventArgs.PropertyName == nameof(CadParameterValueItemViewModel.Value))
+            if (eventArgs.PropertyName == nameof(CadPrimitiveParameterItem.Value))
                 MarkInspectorDirty();
         }
 
@@ -301,7 +301,7 @@ namespace Brinelor.Desktop.App.ViewModels
                 if (!double.IsFinite(primary) || primary <= 0) return;
                 // Free-axis drags or a locked aspect give uniform scale; otherwise only the
                 // dragged axis gets the factor and the others stay 1.
-                _itemGestureScale = axis == WorkspaceTransformAxis.Free || _gizmoSizeAspectLocked
+                _itemGestureScale = axis == WorkspaceTransformAxis.Uniform || _gizmoSizeAspectLocked
                     ? new(primary, primary, primary)
                     : AxisMask(primary, 1d, axis);
                 var p = _itemGesturePivot;
@@ -442,5 +442,12 @@ namespace Brinelor.Desktop.App.ViewModels
                 NotifyItemPrintPose();
             }
         }
+
+        // The factor goes on the axes the handle acts on (a plane handle: both of its axes); the
+        // other axes keep the rest value.
+        private static CadVector3 AxisMask(double factor, double rest, WorkspaceTransformAxis axis) => new(
+            axis is WorkspaceTransformAxis.X or WorkspaceTransformAxis.XY or WorkspaceTransformAxis.XZ or WorkspaceTransformAxis.Uniform ? factor : rest,
+            axis is WorkspaceTransformAxis.Y or WorkspaceTransformAxis.XY or WorkspaceTransformAxis.YZ or WorkspaceTransformAxis.Uniform ? factor : rest,
+            axis is WorkspaceTransformAxis.Z or WorkspaceTransformAxis.XZ or WorkspaceTransformAxis.YZ or WorkspaceTransformAxis.Uniform ? factor : rest);
     }
 }

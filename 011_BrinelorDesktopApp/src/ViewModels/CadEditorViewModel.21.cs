@@ -10,14 +10,11 @@ using CommunityToolkit.Mvvm.Input;
 using Brinelor.Desktop.App.Services;
 using Brinelor.Desktop.Cad;
 using Brinelor.Desktop.Jobs;
-using TorviNia.Core.DimensionMachine;
 using TorviNia.Core.Templates;
-using TorviNia.Geometry.Cad;
 using TorviNia.Geometry.Templates;
 using Brinelor.Desktop.Resources;
 using TorviNia.Geometry.Templates.BearingHousing;
 using TorviNia.Geometry.Templates.CookieCutter;
-using TorviNia.Geometry.Templates.CoverPlate;
 using Clipper2Lib;
 
 namespace Brinelor.Desktop.App.ViewModels;

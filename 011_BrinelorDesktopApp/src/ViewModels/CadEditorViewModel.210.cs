@@ -185,7 +185,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // Replace keeps just the clicked item. Subtract toggles it, removing it when present and
         // adding it when absent. Any other mode adds it.
         if (mode == WorkspaceSelectionMode.Replace) selection = [selectedItemId];
-        else if (mode == WorkspaceSelectionMode.Subtract) { if (!selection.Remove(selectedItemId)) selection.Add(selectedItemId); }
+        else if (mode == WorkspaceSelectionMode.Toggle) { if (!selection.Remove(selectedItemId)) selection.Add(selectedItemId); }
         else selection.Add(selectedItemId);
         SelectDesignItems(selection);
         RefreshObjectTree();

@@ -26,10 +26,7 @@ using TorviNia.Geometry.Templates.BearingHousing;
 using TorviNia.Geometry.Templates.DoorSign;
 using TorviNia.Geometry.Templates.HandStamp;
 using TorviNia.Importing;
-using static Brinelor.Desktop.Localization.UiText;
 using EditorTemplateParameters = System.Collections.Generic.IReadOnlyDictionary<string, TorviNia.Core.Templates.TemplateParameterValue>;
-using SlicerProfilePreset = Brinelor.Desktop.Slicing.SlicerProfilePreset;
-using SlicerRunResult = Brinelor.Desktop.Slicing.SlicerRunResult;
 
 namespace Brinelor.Desktop.App.ViewModels;
 

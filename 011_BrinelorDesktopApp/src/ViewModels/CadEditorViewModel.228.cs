@@ -158,7 +158,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         var actions = new List<DeskPlateAction>();
         void Add(string label, string action, string blockId)
         {
-            actions.Add(new DeskPlateAction(label, new RelayCommand(() => ApplyLiddedBoxAction(action)), blockId, "soft", ""));
+            actions.Add(new DeskPlateAction(label, new RelayCommand(() => CorrectLiddedBox(action)), blockId, "soft", ""));
         }
         foreach (var draft in edit.DraftErrors.Keys)
         {
@@ -204,14 +204,14 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // The Locate button appears only when the failed field is outside the current context,
             // because a field already in view needs no jump.
             if (failed is not null && !LiddedBoxInContext(failed)) actions.Add(new DeskPlateAction(CadTexts["PenHolder.Panel.Locate"],
-                new RelayCommand(() => GoFailureKeyField(failed)), "Design.LiddedBox.Issue.Locate", "ghost", ""));
+                new RelayCommand(() => LiddedBoxLocate(failed)), "Design.LiddedBox.Issue.Locate", "ghost", ""));
         }
         foreach (var fix in LiddedBoxParameterResolver.Fixes(values, model))
             Add(LiddedBoxFixText(vm, fix), fix.Action, "Design.LiddedBox.Fix." + fix.IssueCode + "." + Id(fix.Action));
         // Take(1) gives a single Locate button even when the grip rule fires more than once.
         foreach (var issue in model.Issues.Where(i => i.Code == LiddedBoxTemplateDefinition.IssueCode.EnvGripTooSmall).Take(1))
             actions.Add(new DeskPlateAction(CadTexts["PenHolder.Panel.Locate"], new RelayCommand(
-                () => vm.GoToField(issue.ParameterId)), "Design.LiddedBox.Issue.LocateRule", "ghost", ""));
+                () => LiddedBoxLocate(issue.ParameterId)), "Design.LiddedBox.Issue.LocateRule", "ghost", ""));
         var dormant = model.Notes.Where(n => n.Code == "N-LID-DORMANT-FIELD").ToArray();
         if (dormant.Length > 0)
             notices.Add(new DeskPlateNotice(Brinelor.Desktop.App.Controls.PpNoticeKind.Warning,

@@ -62,6 +62,10 @@ public sealed partial class CadEditorViewModel : ObservableObject
         }
     }
 
+    /// <summary>Moves a polyline by the hook's path offset (dy, dz); X stays.</summary>
+    private static Point3D[] LhkOffset(Point3D[] poly, double dy, double dz) =>
+        poly.Select(p => new Point3D(p.X, p.Y + dy, p.Z + dz)).ToArray();
+
     /// <summary>Extrudes a section (X/Z) along Y between y0 and y1 (see LhkAlongX).
     /// With a cut plane the section is intersected with it and drawn as the
     /// resulting rectangle.</summary>

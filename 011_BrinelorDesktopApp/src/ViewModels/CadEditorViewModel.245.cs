@@ -263,7 +263,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         documentChecksCompleted = true;
         _cadOutputFloatingObjectIds = Array.Empty<Guid>();
         CanAutoDropCadFloatingObjects = false;
-        CadOutputAutoDropState = CadOutputAutoDropState.Hidden;
+        CadOutputAutoDropState = CadOutputAutoDropState.NotRequired;
         var findings = CadOutputPolicyEvaluator.Evaluate(intent, issues);
         var separateSlice = separate && intent == CadOutputIntent.SendToSlice;
         // In one combined slice job, overlap and out-of-volume findings become blocking. Separate

@@ -30,7 +30,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    internal sealed record BearingHousingOutputFit(string Name, IReadOnlyList<double> Size, bool Fits, bool EngineeringOk);
     private (string Key, IReadOnlyDictionary<Guid, BearingHousingOutputFit> Fits)? _cadOutputBearingHousingFits;
     private JsonElement? BearingHousingOutputsPayload(Dictionary<Guid, List<BearingHousingOutputEntry>> records, JsonObject? manifest)
     {
@@ -105,7 +104,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             string? raw = _currentSlicingTarget.SourceId is { Length: > 0 } id ? id : _currentSlicingTarget.StableKey;
             // The target is mapped only when exactly one available printer option has the same
             // nonempty source id; zero or several matches leave it unmapped.
-            string? target = ReferenceWorkspaceOptions.Where(o => o.Mode == CadReferenceWorkspaceMode.Printer && o.IsAvailable && o.SourceId is { Length: > 0 } && o.SourceId == _currentSlicingTarget.SourceId).ToArray() is { Length: 1 } unique ? unique[0].SourceId : null;
+            string? target = ReferenceWorkspaceOptions.Where(o => o.Mode == CadReferenceWorkspaceMode.PrinterProfile && o.IsAvailable && o.SourceId is { Length: > 0 } && o.SourceId == _currentSlicingTarget.SourceId).ToArray() is { Length: 1 } unique ? unique[0].SourceId : null;
             // A state message is set only when no mapped target exists, telling apart a missing
             // source id from an ambiguous or unavailable one.
             string? state = target is not null ? null : BrhT(_currentSlicingTarget.SourceId is { Length: > 0 } ? "Design.BearingHousing.Output.DeviceUnmapped" : "Design.BearingHousing.Output.DeviceNoProfile");
@@ -143,7 +142,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // counts; 1e-9 absorbs floating rounding at exact-fit sizes.
             bool fitsVolume = size[2] <= volume.Height + 1e-9 && ((shortSide <= volume.Width + 1e-9 && longSide <= volume.Depth + 1e-9)
                 || (shortSide <= volume.Depth + 1e-9 && longSide <= volume.Width + 1e-9));
-            fits[item.ItemId] = new(item.Name, size, fitsVolume, EngineeringSizePolicy.Check(EngineeringSizeScope.BearingHousing, item.Name, size).Ok);
+            fits[item.ItemId] = new(item.Name, size, fitsVolume, EngineeringSizePolicy.Check(EngineeringSizeScope.Member, item.Name, size).Ok);
         }
         // Cached with its key so a later lookup can reject fits made for another revision or
         // volume.
@@ -164,7 +163,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // to the whole item.
             IReadOnlyList<double> size = BearingHousingEnvelope.SizeOf(group.Select(m => BearingHousingEnvelope.Box(m.Mesh, null)).Aggregate(BearingHousingEnvelope.Union));
             string name = group.First().Name;
-            var verdict = EngineeringSizePolicy.Check(EngineeringSizeScope.BearingHousing, name, size);
+            var verdict = EngineeringSizePolicy.Check(EngineeringSizeScope.Member, name, size);
             if (!verdict.Ok)
             {
                 // An oversize axis is reported first; otherwise the verdict must hold a

@@ -36,6 +36,13 @@ public sealed partial class CadEditorViewModel : ObservableObject
     public bool HasSimpleLooseHoles => IsSimpleEditor && LooseOutputHoles.Count > 0;
 
     /// <summary>
+    /// The serialized snapshot of the loose holes (id, item, shape, placement, parameters); a
+    /// different value means the design or its holes changed since the confirmation.
+    /// </summary>
+    private string LooseHoleOutputSignature() => System.Text.Json.JsonSerializer.Serialize(
+        LooseOutputHoles.Select(hole => new { hole.Id, hole.ItemId, hole.ShapeKind, hole.Transform, hole.PrimitiveParameters }));
+
+    /// <summary>
     /// Recomputes the hole list on each read, as do the other members that use LooseOutputHoles.
     /// </summary>
     public string SimpleLooseHoleCount => LooseOutputHoles.Count.ToString(CultureInfo.CurrentCulture);

@@ -154,10 +154,10 @@ public sealed partial class CadEditorViewModel : ObservableObject
         {
             return BearingHousingOutputContext.Build(evaluation.Spec, evaluation.Solids, roles,
                 recommended
-                    ? BearingHousingOutputMode.Manufacturing
+                    ? BearingHousingOutputMode.Recommended
                     : BearingHousingOutputMode.Edit,
                 device, profile: profile,
-                confirmation: _brhFitSource.Status,
+                service: _brhFitSource.Status,
                 editMatrices: recommended
                     ? null
                     : BearingHousingEditMatrices(document ?? _session.Document, instance));

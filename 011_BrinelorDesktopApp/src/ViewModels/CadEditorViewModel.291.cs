@@ -45,6 +45,10 @@ public sealed partial class CadEditorViewModel
         return (ClampCropCentre(cu, spanU / 2), ClampCropCentre(cv, spanV / 2));
     }
 
+    // A centre in 0..1 stays at least half a span from either edge; a span covering the whole source centres it.
+    private static double ClampCropCentre(double centre, double halfSpan) =>
+        halfSpan >= 0.5 ? 0.5 : Math.Clamp(centre, halfSpan, 1 - halfSpan);
+
     // The viewport's drag seam: a move is a delta from the centre captured at drag start, never an absolute value.
     public void MovePhotoPlaqueCrop(string phase, double du, double dv)
     {
@@ -365,7 +369,7 @@ public sealed partial class CadEditorViewModel
 
         // A selected root counts only when it is the single selection and its template id is
         // "decor.photo-plaque".
-        return _pcoEdit is null && _hpdEdit is null && _ffgEdit is null && _pfrEdit is null && _pclEdit is null && _plnEdit is null && _pltEdit is null && _shwEdit is null && _tcapEdit is null && _kplEdit is null && _lhkEdit is null && _bgcEdit is null && _tbrEdit is null && _srkEdit is null && _sdhEdit is null && _hphEdit is null && _windEdit is null && _clipEdit is null && _standEdit is null && _lidEdit is null && _penEdit is null && _trayEdit is null && _boxEdit is null && _doorEdit is null && _labelEdit is null && _deskEdit is null && _nameplateEdit is null && _selectedDesignItemIds is { Length: 1 } ids && _session.FindPartSetByItem(ids[0], mustBeRoot: true)?.Instance.TemplateId == "decor.photo-plaque"
+        return _pcoEdit is null && _hpdEdit is null && _ffgEdit is null && _pfrEdit is null && _pclEdit is null && _plnEdit is null && _pltEdit is null && _shwEdit is null && _tcapEdit is null && _kplEdit is null && _lhkEdit is null && _bgcEdit is null && _tbrEdit is null && _srkEdit is null && _sdhEdit is null && _hphEdit is null && _windEdit is null && _clipEdit is null && _standEdit is null && _lidEdit is null && _penEdit is null && _trayEdit is null && _boxEdit is null && _doorEdit is null && _labelEdit is null && _deskEdit is null && _nameplateEdit is null && _selectedDesignItemIds is { Length: 1 } ids && _session.FindPartSetByItem(ids[0])?.Instance.TemplateId == "decor.photo-plaque"
             ? ids[0]
             : null;
     }

@@ -37,7 +37,7 @@ public sealed partial class CadEditorViewModel
     // A model proved from a throw-away audit; when set, the viewport shows it in place of
     // the saved instance's model.
     private (PhotoPlaqueResult Model, IReadOnlyDictionary<string, CadMeshData> Mesh, IReadOnlyDictionary<string, CadRigidPose> Poses)? _plqDiagnostic;
-    private (TemplateEditSession<CadPartSetTemplateInstance> Edit, long Revision, double Factor, double FocusX, double FocusY)? _plqCrop;
+    private (TemplateEditSession<CadPartSetTemplateInstance> Edit, long Generation, double Cu, double Cv, double Cs)? _plqCrop;
     // Where a crop drag started. Null while not cropping.
     private (double X, double Y)? _plqCropDragStart;
     // The accent layers built for a model, cached against that model.

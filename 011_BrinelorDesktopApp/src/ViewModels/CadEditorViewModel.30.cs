@@ -144,7 +144,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
 					[],
 					[
 						new DeskPlateNotice(Controls.PpNoticeKind.Info,
-							BrhT(structure == BearingHousingStructure.Cover
+							BrhT(structure == BearingHousingStructure.Flange
 								? "Design.BearingHousing.RetFix.RuleS02"
 								: "Design.BearingHousing.RetFix.RuleS01"),
 							"Design.BearingHousing.RetFix.Rule")
@@ -154,7 +154,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
 		// hides the base panel, every other structure the reverse.
 		vm.SetBlock(
 			"base-readout",
-			structure == BearingHousingStructure.Cover
+			structure == BearingHousingStructure.Flange
 				? null
 				: BrhReadout(
 					"base-readout",
@@ -167,7 +167,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
 					]));
 		vm.SetBlock(
 			"flange-readout",
-			structure == BearingHousingStructure.Cover
+			structure == BearingHousingStructure.Flange
 				? BrhReadout(
 					"flange-readout",
 					[],

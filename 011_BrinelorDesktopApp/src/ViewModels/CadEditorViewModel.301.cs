@@ -81,7 +81,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         if (!PictureFrameInputStable(edit)) { vm.SetLocalizedStatus(() => CadTexts["PictureFrame.Host.InputChanged"]); return; }
         // Each suggestion line becomes a quantity row with empty secondary columns.
         var lines = plan.Lines.Select((line, _) =>
-            new DeskPlateLine(line, string.Empty, string.Empty, string.Empty, DeskPlateValueRole.Quantity)).ToArray();
+            new DeskPlateLine(line, string.Empty, string.Empty)).ToArray();
         var answer = await AskPictureFrameAsync(CadTexts["PictureFrame.Suggest.Title"], CadTexts[plan.Ok ? "PictureFrame.Suggest.Body" : "PictureFrame.Suggest.Cannot"], "confirm", CadTexts["PictureFrame.Suggest.Confirm"], [], lines, plan.Ok);
         // The dialog is awaited too, so identity is checked again after it closes, and a refused
         // plan is never applied even if confirmed.
@@ -101,6 +101,17 @@ public sealed partial class CadEditorViewModel : ObservableObject
     /// </summary>
     private string? PictureFramePendingInput(TemplateEditSession<CadPartSetTemplateInstance> edit) =>
         edit.DraftErrors.Keys.FirstOrDefault() ?? _pfrDeferredDrafts.Keys.FirstOrDefault();
+
+    // The edit is still the open one and no typed input is pending (checked again after an await).
+    private bool PictureFrameInputStable(TemplateEditSession<CadPartSetTemplateInstance> edit) =>
+        ReferenceEquals(edit, _pfrEdit) && PictureFramePendingInput(edit) is null;
+
+    // The committed output's geometry fingerprint for a role, cut to 16 digits (PhotoPlaqueItemFingerprint form).
+    private string PictureFrameItemFingerprint(string role)
+    {
+        var f = _pfrEdit?.Committed?.Output(role)?.GeometryFingerprint;
+        return f is { Length: >= 16 } ? f[..16] : "";
+    }
 
     /// <summary>
     /// Fingerprints are supplied only when the committed identity needs migration. Outputs without

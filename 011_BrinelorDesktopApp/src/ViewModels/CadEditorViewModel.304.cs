@@ -224,10 +224,10 @@ private void RefreshPictureFrameShapeBlocks(TemplateSettingsViewModel vm,
             CadTexts.Format("PictureFrame.Frame.LipValue",PfgMm(sizes.Tf),PfgMm3(sizes.Win.R)),
             "Design.PictureFrame.Frame.Lip"));
         if(source!.Outline is {} material)frameLines.Add(new(CadTexts["PictureFrame.Frame.Material"],
-            CadTexts.Format("PictureFrame.Frame.MaterialValue",PfgMm4(material.W),PfgMm4(material.H)),
+            CadTexts.Format("PictureFrame.Frame.MaterialValue",PfgMm4(material.X),PfgMm4(material.Y)),
             "Design.PictureFrame.Frame.Material"));
         if(source.FastWall is {} fast)frameLines.Add(new(CadTexts["PictureFrame.Frame.FastWall"],
-            CadTexts.Format("PictureFrame.Frame.FastWallValue",PfgMm4(fast.W),PfgMm4(fast.H),PfgMm4(fast.Th)),
+            CadTexts.Format("PictureFrame.Frame.FastWallValue",PfgMm4(fast.Inner),PfgMm4(fast.Act),PfgMm4(fast.HoldD)),
             "Design.PictureFrame.Frame.FastWall"));
         if(source.KeyWall is {} keyWall)frameLines.Add(new(CadTexts["PictureFrame.Frame.KeyWall"],
             PfgMm4(keyWall),"Design.PictureFrame.Frame.KeyWall"));

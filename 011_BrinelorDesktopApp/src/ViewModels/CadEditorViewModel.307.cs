@@ -105,12 +105,13 @@ public sealed partial class CadEditorViewModel : ObservableObject
         if (model.Path is null || role == "base")
             return (0, 0, 0);
         var pose = PictureFramePaths.Pose(model, progress);
-        (double x, double y, double z) Step((double X, double Y, double Z) p) => new(p.X + pose.X, p.Y + pose.Y, p.Z + pose.Z);
-        (double x, double y, double z) mount = model.Use == "desk" ? Step(pose.Local("mount")) : (0, 0, 0);
+        // Each part's offset at this progress (the path pose gives one per part; a missing part stays put).
+        (double x, double y, double z) Step(string part) => pose.TryGetValue(part, out var p) ? (p.Item1, p.Item2, p.Item3) : (0, 0, 0);
+        (double x, double y, double z) mount = model.Use == "desk" ? Step("mount") : (0, 0, 0);
         (double x, double y, double z) local = role switch
             {
-            "back" => Step(pose.Local("back")),
-            "keep" => Step(pose.Local("keep")),
+            "back" => Step("back"),
+            "keep" => Step("keep"),
             _ => (0, 0, 0),
             };
         return (local.x + mount.x, local.y + mount.y, local.z + mount.z);
@@ -167,6 +168,17 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // 20 give x = 40+10+20+10 = 80 and width 70, so the first member starts at -35 and the
         // second at 15.
         return found.Rot * Matrix4x4.CreateTranslation(own - width / 2, -(found.Min.Y + found.Max.Y) / 2, -found.Min.Z);
+        }
+    // The member's print-frame rotation and the bounds of its mesh under it (DeviceStandPrintMatrix form);
+    // an empty mesh gives zero bounds.
+    static (Matrix4x4 Rot, Vector3 Min, Vector3 Max) PictureFramePrintBounds(CadPartSetTemplateOutput output)
+        {
+        var rot = PoseMatrix(output.PrintFrame);
+        var points = output.Mesh.Vertices
+            .Select(v => Vector3.Transform(new Vector3((float)v.Position.X, (float)v.Position.Y, (float)v.Position.Z), rot)).ToArray();
+        if (points.Length == 0)
+            return (rot, Vector3.Zero, Vector3.Zero);
+        return (rot, points.Aggregate(Vector3.Min), points.Aggregate(Vector3.Max));
         }
     internal Dictionary<Guid, Matrix4x4> PictureFrameObservationTransforms(CadDocument document)
         {

@@ -457,7 +457,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
 
         // A result awaiting migration must be confirmed before finishing. A refusal, a replaced
         // edit or a result that lost its output ends here without closing.
-        if (edit.IsApplied && _pclAwait is { Instance: var awaited, Values: var awaitedValues }
+        if (edit.IsApplied && _pclAwait is { Last: var awaited, Params: var awaitedValues }
             && ReferenceEquals(edit.Candidate, awaited))
         {
             if (!await ConfirmPlantClipMigrationAsync("edit", awaitedValues)

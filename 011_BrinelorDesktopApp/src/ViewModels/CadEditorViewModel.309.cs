@@ -219,7 +219,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
 		}
 		// The first draft error takes precedence; the failure location is used only when the state
 		// is Failed.
-		var location = edit.DraftErrors.Keys.FirstOrDefault() ?? (edit.State == TemplateEditState.Invalid ? _pclFailure?.Location : null);
+		var location = edit.DraftErrors.Keys.FirstOrDefault() ?? (edit.State == TemplateEditState.Invalid ? _pclFailure?.Message : null);
 		if (location is not null)
 		{
 			PlantClipLocate(location);

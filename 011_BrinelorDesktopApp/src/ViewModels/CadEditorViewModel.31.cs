@@ -36,19 +36,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    /// <summary>
-    /// Status is the head line, Tail the whole-path summary, and ProcessPath both joined. Danger
-    /// drives the critical flag.
-    /// </summary>
-    internal record BearingHousingBriefText(string Status, string Tail, string ProcessPath, bool Danger);
-
-    /// <summary>
-    /// T0 and T1 are fractions of the whole track, from 0 to 1. Layer follows
-    /// BearingHousingClassLayer.
-    /// </summary>
-    internal readonly record struct BearingHousingBar(
-        int Row, int Index, int Layer, double T0, double T1,
-        TorviNia.Geometry.Templates.BearingHousing.BearingHousingPathClass Class, bool Narrow);
     private TorviNia.Geometry.Templates.BearingHousing.BearingHousingEvaluation? _brhBlockSource;
     private DeskPlateNotice? _brhBlockNotice;
     private DeskPlateProgress? _brhPathProgress;
@@ -113,7 +100,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     {
         var profiles = new List<CadReferenceWorkspaceOption>();
         profiles.AddRange(ReferenceWorkspaceOptions
-            .Where(o => o.Mode == CadReferenceWorkspaceMode.Device
+            .Where(o => o.Mode == CadReferenceWorkspaceMode.PrinterProfile
                 && o.IsAvailable
                 && !string.IsNullOrEmpty(o.SourceId))
             .GroupBy(o => o.SourceId!, StringComparer.Ordinal)
@@ -153,8 +140,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
             BearingHousingArgumentText(TorviNia.Geometry.Templates.BearingHousing.BearingHousingTimeline.Summary(model.Path)));
         // The flag is raised when the step under the current progress is critical, or when any
         // part of the path is critical. A critical path is flagged at every progress value.
-        var danger = here.Row.At(here.StepProgress).Class == TorviNia.Geometry.Templates.BearingHousing.BearingHousingPathClass.Critical
-            || TorviNia.Geometry.Templates.BearingHousing.BearingHousingTimeline.Worst(model.Path) == TorviNia.Geometry.Templates.BearingHousing.BearingHousingPathClass.Critical;
+        var danger = here.Row.At(here.StepProgress).Class == TorviNia.Geometry.Templates.BearingHousing.BearingHousingPathClass.Pen
+            || TorviNia.Geometry.Templates.BearingHousing.BearingHousingTimeline.Worst(model.Path) == TorviNia.Geometry.Templates.BearingHousing.BearingHousingPathClass.Pen;
         return new BearingHousingBriefText(BrhF("Design.BearingHousing.Path.ProgressHead", progress, over), whole,
             over + BrhT("Design.BearingHousing.Arg.ClauseSeparator") + whole, danger);
     }
@@ -200,11 +187,11 @@ public sealed partial class CadEditorViewModel : ObservableObject
     /// </summary>
     internal static int BearingHousingClassLayer(TorviNia.Geometry.Templates.BearingHousing.BearingHousingPathClass c) => c switch
     {
-        TorviNia.Geometry.Templates.BearingHousing.BearingHousingPathClass.Critical => 3,
-        TorviNia.Geometry.Templates.BearingHousing.BearingHousingPathClass.Moderate
-            or TorviNia.Geometry.Templates.BearingHousing.BearingHousingPathClass.Severe => 2,
-        TorviNia.Geometry.Templates.BearingHousing.BearingHousingPathClass.Thin
-            or TorviNia.Geometry.Templates.BearingHousing.BearingHousingPathClass.Soft => 1,
+        TorviNia.Geometry.Templates.BearingHousing.BearingHousingPathClass.Pen => 3,
+        TorviNia.Geometry.Templates.BearingHousing.BearingHousingPathClass.Near
+            or TorviNia.Geometry.Templates.BearingHousing.BearingHousingPathClass.Press => 2,
+        TorviNia.Geometry.Templates.BearingHousing.BearingHousingPathClass.Part
+            or TorviNia.Geometry.Templates.BearingHousing.BearingHousingPathClass.Touch => 1,
         _ => 0,
     };
 

@@ -72,7 +72,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
 
         // A member without a frame falls back to the identity matrix, not to the placement. Its
         // measurements are then taken in the model's own axes.
-        Matrix4x4 Own(string role) { var m = model.Member(role); return m is null ? Matrix4x4.Identity : placement * m.FrameMatrix; }
+        Matrix4x4 Own(string role) { var m = model.Member(role); return m is null ? Matrix4x4.Identity : PoseMatrix(PlantClipGenerator.TemplateFrame(model, role)); }
         var ownBody = Own("body");
         // Without a closure member, closure outputs are measured in the body frame. Print spans
         // and member leaders still have a frame to use.

@@ -76,7 +76,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         if (obst is not null)
             obstLines.Add(new DeskPlateLine(CadTexts["PlantClip.Obst.Value"],
                 !obst.Use ? CadTexts["PlantClip.Ref.NotUsed.obst"]
-                : obst.Box is { } b ? CadTexts.Format("PlantClip.Obst.Box", new object[] { PcMm(b.Ox), PcMm(b.Oy), PcMm(b.Oz), PcMm(b.Sx), PcMm(b.Sy), PcMm(b.Sz) })
+                : obst.Box is { } b ? CadTexts.Format("PlantClip.Obst.Box", new object[] { PcMm(b.Min), PcMm(b.YMin), PcMm(b.ZMin), PcMm(b.Max - b.Min), PcMm(b.YMax - b.YMin), PcMm(b.ZMax - b.ZMin) })
                 : CadTexts["PlantClip.Obst.Bad"],
                 "Design.PlantClip.Obst.Value"));
         vm.SetBlock("obst-readout", PclReadout("obst-readout", obstLines,
@@ -115,7 +115,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // progress command and the highlight test, so they always agree. Math.Round rounds
             // halves to even: 12.5 gives 12 and 13.5 gives 14.
             path.Actions = PlantClipPathPlan.Actions(mm.Style)
-                .Select(a => ((Kind: a.Kind, Mm: (int)Math.Round(a.Height))))
+                .Select(a => ((Kind: a.kind, Mm: (int)Math.Round(a.tProg))))
                 .Select(a => new DeskPlateAction(CadTexts.Format("PlantClip.Action.Label", UiTexts[PlantClipArgKey("action." + a.Kind)], a.Mm),
                     new RelayCommand(() => SetPlantClipProgress(a.Mm)),
                     "Design.PlantClip.Action." + a.Kind,
@@ -227,7 +227,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             var userText = PlantClipParameterResolver.E(values, kind + ".st") == "rec";
             // When no record exists, a kind the user marked "rec" shows as "incomplete" and any
             // other kind as "unverified". This way a missing record is never shown as verified.
-            var record = evidence[kind] ?? new PlantClipEvidence(kind, userText ? "incomplete" : "unverified", [], [], "", "");
+            var record = evidence[kind] ?? new PlantClipEvidence(kind, userText ? "incomplete" : "unverified", [], [], "", "", null);
             var rows = new List<DeskPlateLine>
             {
                 new(CadTexts["PlantClip.Record.Label." + kind], PlantClipEvidenceText(record), "Design.PlantClip.Record." + kind + ".State"),

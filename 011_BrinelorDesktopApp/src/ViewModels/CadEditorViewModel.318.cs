@@ -98,11 +98,11 @@ public sealed partial class CadEditorViewModel : ObservableObject {
                 lines.Add(new(CadTexts["Planter.Cap.Rim"], CadTexts.Format("Planter.Cap.VolumeAt", PnMm(cap.Ht), PnMl(cap.Rim.Analytic), PnMl(cap.Rim.Mesh)), "Design.Planter.Cap.Rim"));
                 if (cap.ToH is { } th) lines.Add(new(CadTexts["Planter.Cap.ToH"], CadTexts.Format("Planter.Cap.VolumeAt", PnMm(cap.Effective), PnMl(th.Analytic), PnMl(th.Mesh)), "Design.Planter.Cap.ToH"));
                 if (cap.Outside is { } outv) lines.Add(new(CadTexts["Planter.Cap.OutsideValue"], CadTexts.Format("Planter.Cap.Volume", PnMl(outv.Analytic), PnMl(outv.Mesh)), "Design.Planter.Cap.OutsideValue"));
-                if (cap.Occupancy is { } oc) lines.Add(new(CadTexts["Planter.Cap.Occupancy"], CadTexts.Format("Planter.Cap.OccupancyValue", PnMl(oc.Planter), PnMl(oc.Body),
-                    string.Join(CadTexts["Template.Host.ListSeparator"], oc.Argument.Select(PlanterArgumentText))), "Design.Planter.Cap.Occupancy"));
-                if (cap.Range is { } rg) lines.Add(new(CadTexts["Planter.Cap.Range"], CadTexts.Format("Planter.Cap.RangeValue", PnMm(rg.Choice.Lo), PnMm(rg.Choice.Hi), PnMm(rg.Upper),
-                    rg.Feet is { } f1 ? CadTexts.Format("Planter.Cap.RangePart", CadTexts["Planter.Arg.occ.feet"], PnMm(f1.Lo), PnMm(f1.Hi)) : CadTexts["Planter.Cap.RangeNone"],
-                    rg.Body is { } b2 ? CadTexts.Format("Planter.Cap.RangePart", CadTexts["Planter.Arg.occ.body"], PnMm(b2.Lo), PnMm(b2.Hi)) : CadTexts["Planter.Cap.RangeNone"]), "Design.Planter.Cap.Range"));
+                if (cap.Occupancy is { } oc) lines.Add(new(CadTexts["Planter.Cap.Occupancy"], CadTexts.Format("Planter.Cap.OccupancyValue", PnMl(oc.Analytic), PnMl(oc.Mesh),
+                    string.Join(CadTexts["Template.Host.ListSeparator"], oc.Parts.Select(PlanterArgumentText))), "Design.Planter.Cap.Occupancy"));
+                if (cap.Range is { } rg) lines.Add(new(CadTexts["Planter.Cap.Range"], CadTexts.Format("Planter.Cap.RangeValue", PnMm(rg.Range.Start), PnMm(rg.Range.End), PnMm(rg.MouthY),
+                    rg.FootRange is { } f1 ? CadTexts.Format("Planter.Cap.RangePart", CadTexts["Planter.Arg.occ.feet"], PnMm(f1.Item1), PnMm(f1.Item2)) : CadTexts["Planter.Cap.RangeNone"],
+                    rg.BodyRange is { } b2 ? CadTexts.Format("Planter.Cap.RangePart", CadTexts["Planter.Arg.occ.body"], PnMm(b2.Item1), PnMm(b2.Item2)) : CadTexts["Planter.Cap.RangeNone"]), "Design.Planter.Cap.Range"));
                 // Over and AtRim exclude each other here: an over-target tag wins and shows the
                 // excess, e.g. target 60 mm over height 55 mm shows 5 mm.
                 if (cap.Tag is { Over: true } tg) notices.Add(new(PpNoticeKind.Danger, CadTexts.Format("Planter.Cap.OverNotice", PnMm(tg.Target), PnMm(tg.Ht), PnMm(tg.Target - tg.Ht)), "Design.Planter.Cap.Over"));

@@ -102,8 +102,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // adding, so ids stay unique within the block.
             foreach (var hit in plan.Hits.Take(3))
                 lines.Add(new(CadTexts.Format("Planter.Path.HitAt",
-                    PlanterParameterResolver.R(hit.At, 2)),
-                    PlanterArgumentText(hit.Phrase),
+                    PlanterParameterResolver.R(hit.Source, 2)),
+                    PlanterArgumentText(hit.Message),
                     $"Design.Planter.Path.Interval.{lines.Count}"));
             path.Lines = lines;
             // Each action button jumps to the progress of that stage, rounded to a whole number.
@@ -204,7 +204,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             }
             var explicitRecord = PlanterParameterResolver.E(values, kind + ".st") == "rec";
             var evidence = records[kind] ?? new PlanterEvidence(kind,
-                explicitRecord ? "incomplete" : "unverified", [], [], "");
+                explicitRecord ? "incomplete" : "unverified", [], [], "", null, null);
             var lines = new List<DeskPlateLine>
             {
                 new(CadTexts["Planter.Record.Label." + kind],

@@ -296,7 +296,7 @@ namespace Brinelor.Desktop.App.ViewModels
             // through PlanterSubPhrase.
             var fragment = PlanterParameterResolver.Phrases.FirstOrDefault(p => IsPlanterFragment(p.Key) && p.Value == piece && !p.Value.Contains('{', StringComparison.Ordinal)).Key;
             if (fragment != null) return PlanterArgKey(fragment);
-            var condition = PlanterTemplateDefinition.RecordConditions.FirstOrDefault(c => c.English == piece).Identifier;
+            var condition = PlanterTemplateDefinition.RecordConditions.FirstOrDefault(c => c.Label == piece).Key;
             if (condition != null) return PlanterConditionKey(condition);
             return PlanterConditionGroups.ContainsKey(piece) ? PlanterConditionGroupKey(piece) : null;
         }

@@ -248,7 +248,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 {
                     new(CadTexts["PlantLabel.FontChange.Font"], CadTexts.Format("PlantLabel.FontChange.FontValue", PlantLabelFontName(_pltFace), face.DisplayName), "Design.PlantLabel.FontChange.Font"),
                     new(CadTexts["PlantLabel.FontChange.Height"], CadTexts.Format("PlantLabel.FontChange.HeightValue", pif(oldModel), pif(newModel)), "Design.PlantLabel.FontChange.Height"),
-                    new(CadTexts["PlantLabel.FontChange.Result"], newModel.IsValid ? CadTexts["PlantLabel.FontChange.ResultValid"] : CadTexts.Format("PlantLabel.FontChange.ResultDraft", string.Join(CadTexts["PlantLabel.Arg.ClauseSeparator"], issues.Select(PlantLabelRuleMessage))), "Design.PlantLabel.FontChange.Result"),
+                    new(CadTexts["PlantLabel.FontChange.Result"], newModel.IsValid ? CadTexts["PlantLabel.FontChange.ResultValid"] : CadTexts.Format("PlantLabel.FontChange.ResultDraft", string.Join(CadTexts["PlantLabel.Arg.ClauseSeparator"], issues.Select(i => PlantLabelIssueHead(i.Code, i.Message)))), "Design.PlantLabel.FontChange.Result"),
                     new(CadTexts["PlantLabel.FontChange.Effect"], CadTexts[PlantLabelParameterResolver.IsInsert(before) ? "PlantLabel.FontChange.EffectInsert" : "PlantLabel.FontChange.EffectBody"], "Design.PlantLabel.FontChange.Effect"),
                 };
                 proceed = await AskPlantLabelAsync(
@@ -298,7 +298,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         => instance.TemplateId == "garden.plant-label"
             ? TorviNia.Geometry.Templates.PlantLabel.PlantLabelGenerator.Identity(instance)
             : new TorviNia.Core.Templates.PlantLabelIdentityState("normal", instance.GeneratorVersion, "", false,
-                new Dictionary<string, string>());
+                new Dictionary<string, string>(), new Dictionary<string, string>(), new Dictionary<string, string>());
 
     /// <summary>待定、未知，或按旧规则失效的装置需要迁移。</summary>
     internal static bool PlantLabelNeedsMigration(TorviNia.Core.Templates.PlantLabelIdentityState state)

@@ -77,7 +77,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         var values = PlantLabelValues();
         var evaluated = PlantLabelModelFor(values);
         var fresh = evaluated.Model;
-        var pending = evaluated.Pending;
+        var pending = evaluated.Propose;
         var shown = _pltResult ?? edit.Committed;
         var saved = shown is null ? null : PlantLabelSavedModel(shown);
         // 模型的轻量诊断：读这一份，与健康行、整改码、警示行同一个状态源

@@ -163,7 +163,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
 
         var lines = new System.Collections.Generic.List<string>();
         var current = new System.Text.StringBuilder();
-        foreach (var word in WordsKeepingSeparators(text))
+        foreach (var word in SpacedSpans(text))
         {
             // The current line is flushed before the word would overflow it, but never while the
             // line is still empty.

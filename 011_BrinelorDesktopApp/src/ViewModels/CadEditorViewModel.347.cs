@@ -82,7 +82,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // linking stays off.
         var canLink = source is { HasGeometry: true } && rawInputs.Count == 0 && _shwEdit?.DraftErrors?.Count == 0;
 
-        foreach (var (kind, evidence, id) in new (string Kind, ShimWedgeEvidence? Evidence, string BlockId)[]
+        foreach (var (kind, found, id) in new (string Kind, ShimWedgeEvidence? Evidence, string BlockId)[]
         {
             ("pr", printRecord, "pr-record"),
             ("ev", useRecord, "ev-record")
@@ -93,7 +93,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             var linked = ShimWedgeParameterResolver.E(values, kind + ".st") == "rec";
             // A missing record still gets a block: its state is "incomplete" when the values mark
             // it as linked ("rec"), and "unverified" otherwise.
-            evidence ??= new ShimWedgeEvidence(kind, linked ? "incomplete" : "unverified", Array.Empty<ShimWedgeEvidenceChange>(), Array.Empty<(string, string, string)>(), "", "");
+            var evidence = found ?? new ShimWedgeEvidence(kind, linked ? "incomplete" : "unverified", Array.Empty<ShimWedgeEvidenceChange>(), Array.Empty<(string, string, string)>(), "", "");
 
             var prefix = kind == "pr" ? "ShimWedge.PrintRecord." : "ShimWedge.Evidence.";
             var lines = new List<DeskPlateLine>

@@ -207,11 +207,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
     // Keys a switch can recompute — snapshotted and reverted together with the edited field.
     private static readonly string[] SoapDishDerivedKeys =
     [
-        ShapeThickness, TabNotchWidth, DishRimDiameter, DishFloorRadius, DishOuterRadius, ClearanceRadius,
-        StepHeight, MouthAngle, DishDepthParam, DishClearanceParam, RimHeight, FloorThickness,
-        RibPitch, RibSlotWidth, RibAngle, RibLeadIn,
-        DrainHoleCount, DrainHoleDiameter, DrainHolePitchAngle, DrainHoleStaggerAngle, DrainHoleClearance,
-        EnvelopeGap, PreviewClearance
+        // Every key SoapDishParameterResolver.SyncDerived may write (either basis).
+        "W", "D", "ex", "ey", "dr.a", "dr.dh"
     ];
 
     /// <summary>Starts a session seeded with the named preset (or the default preset when the name is unknown).</summary>

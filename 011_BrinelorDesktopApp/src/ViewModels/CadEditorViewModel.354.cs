@@ -247,4 +247,7 @@ public sealed partial class CadEditorViewModel : ObservableObject {
             }
             vm.SetBlock("waterpath-note", style == "S02" ? SdhNote("waterpath-note", PpNoticeKind.Info, CadTexts["SoapDish.Panel.WaterPath"]) : null);
     }
+
+    // The fix action as an automation-id segment (the siblings' Id form).
+    private static string SoapDishFixActionKey(string action) => action.Replace(':', '.').Replace('=', '.').Replace(';', '.');
 }

@@ -126,7 +126,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 ]));
             }
         }
-        var independent = new List<Vector2[]>(model.Feet.Select(SdhDisk));
+        var independent = new List<Vector2[]>(model.Feet.Select(f => Spoke(f.Polygon)));
         if (model.Drain)
         {
             // Without a spout the drain slot starts at the outer wall (-Hd) and always runs in to
@@ -290,7 +290,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         return SoapDishIssueText("clean.step" + step.ToString(CultureInfo.InvariantCulture), SoapDishParameterResolver.CleanLabel(model, progress));
     }
 
-    public static IReadOnlyList<int> SoapDishCleanSteps { get; } = [.. System.Linq.Enumerable.Range(0, SoapDishModel.CleanStepsCount)];
+    public static IReadOnlyList<int> SoapDishCleanSteps { get; } = [.. System.Linq.Enumerable.Range(0, 3)]; // SoapDishModel.CleanPose stages 0..2
 
     internal static IReadOnlyList<string> SoapDishViewModes(IReadOnlyDictionary<string, TemplateParameterValue> values)
         // The modes follow the effective style the resolver accepts, not the raw parameter.

@@ -524,58 +524,22 @@ public sealed partial class CadEditorViewModel
         return true;
     }
 
+    // Save as: copy the current split collar into a new set named by the session, then edit the copy
+    // (the siblings' form, DuplicatePictureFrameAsync / DuplicateKnobPullAsync).
     private async Task DuplicateSplitCollarAsync()
     {
-        if (_sclEdit?.Committed is not { } inst || _sclResult is null) return;
-        var dir = _vm.ProjectParentDirectory; if (dir is null) return;
+        var edit = _sclEdit;
+        if (edit is not { CanOutput: true } || edit.Committed is not { } committed) return;
         try
         {
-            // Save/Duplicate follow the candidate result. `duplicate_suite` is the only deduped axis.
-            var values = SplitCollarValues();
-            var prepared = await _session.PrepareSplitCollarAsync(new SplitCollarUpdate(Guid.NewGuid(), values,
-                _sclEdit.Revision, "duplicate_suite"){ SuiteName = _sclName, MemberNames = SplitCollarMemberNames(values),
-                Origin = _sclOrigin, PreviewMembers = _sclMembers, EditSession = _sclEditSession });
-            // The session is captured after the await, so the later checks and the accepted
-            // candidate refer to the same edit session.
-            var gate = _sclEdit;
-            if (!ReferenceEquals(gate, _sclEdit) || gate.Committed is null) return;
-            // A candidate that is not current is first synchronized into the document under the
-            // same revision guard. If that fails, nothing is duplicated.
-            if (!_session.IsSplitCollarCandidateCurrent(prepared))
-            {
-                if (!gate.CanUseCurrentResult || prepared.Document is null || _sclTicket is null
-                    || !_session.SyncDocument(prepared.Document, gate.Revision, () => gate.CanUseCurrentResult)) return;
-                gate.TryAccept(_sclTicket, prepared.Instance, true, new TemplateResultCapabilities(true, true));
-                _sclCandidate = prepared;
-                _sclResult = prepared.Instance;
-                _sclMembers = prepared.Members;
-            }
-
-            var duplicate = prepared.Instance;
-            // The new project uses the current project name. Its file name comes from
-            // NextVariantName, based on the committed instance name.
-            var root = new Brinelor.Desktop.Workspace.ProjectItemRecord(_vm.ProjectName,
-                _vm.WorkspaceStore.InsertProject(_vm.ProjectName, false, dir), _vm.ProjectName) { IsProject = false };
-            var project = new Brinelor.Desktop.Workspace.CadWorkspaceRecord(
-                new CadProjectSuite(Guid.NewGuid(), _vm.ProjectName, [duplicate]),
-                _vm.ProjectName, dir, NextVariantName(dir, inst.Name), null);
-            var handle = _vm.ProjectWorkspace.AddCad(dir, project.Suite);
-            var id = _vm.ProjectWorkspace.RecordFor(new ProjectItemKey(ProjectItemKind.CadProject, handle))!.Id;
-            var created = _vm.ProjectWorkspace.CreateWorkspaceItem(id, ProjectItemKind.CadFile, project.FileName, project.FileName);
-            var record = _vm.ProjectWorkspace.RecordFor(created)!;
-            var item = new ProjectItemRecord(project.DisplayName, record.Id, project.FileName, ProjectItemKind.CadFile, 0, false, false, ItemState(record))
-            { CanonicalPath = record.CanonicalPath, CreatedUtc = record.CreatedAtUtc, UpdatedUtc = record.UpdatedAtUtc };
-            DesignItem root2 = Design.AddItem(new DesignItem(project.DisplayName, ProjectItemKind.CadFile, project.FileName) { Attachment = item.Key.ToString() });
-            Design.Save(project, root, [root, item], new DesignItem(_vm.ProjectName, ProjectItemKind.CadProject, "project.selritiaproject") { Attachment = root.Key.ToString() });
-            _vm.ProjectTree.Add(root); _vm.ProjectTree.Add(item);
+            var copy = await _session.CopyPartSetAsync(
+                committed.InstanceId, _session.NextPartSetName(SclT("Design.SplitCollar.DefaultName")));
+            await EditSplitCollarAsync(copy);
+            SetCadDisplayStatus(DesktopDisplayMessage.Raw(SclF("Design.SplitCollar.Host.Copied", copy.SuiteName)));
         }
-        // Failure is reported in the message box instead of a dead, silent override button.
-        catch (IOException failure) { ShowError(CadProjectProblem.DuplicateText(failure)); }
-        catch (Brinelor.Desktop.Cad.PartSetBlockedException blocked)
+        catch (Exception exception) when (exception is InvalidOperationException or InvalidDataException)
         {
-            ShowError(PartSetBlockText(SplitCollarArgumentText(blocked.Message), blocked.Code));
+            _sclPanel?.SetFailureStatus(exception, false);
         }
-        catch (InvalidOperationException failure) { ShowError(SplitCollarArgumentText(failure.Message)); }
-        catch { /* no active row or a cleanly rejected candidate */ }
     }
 }

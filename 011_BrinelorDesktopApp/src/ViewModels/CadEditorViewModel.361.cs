@@ -414,7 +414,7 @@ public sealed partial class CadEditorViewModel
         // Field choice order: a draft error, then the failure field, then the field of the first
         // matching evaluation issue.
         var field = edit.DraftErrors.Keys.FirstOrDefault()
-            ?? (edit.State == TemplateEditState.Invalid ? _sclFailure?.Field : null)
+            ?? (edit.State == TemplateEditState.Invalid ? _sclFailure?.Message : null)
             ?? (issue is null ? null : SplitCollarIssueField(issue));
         if (field is not null) SplitCollarLocate(field);
         return true;

@@ -101,7 +101,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     // A row that is off is reported as clear. Otherwise the class at the current
                     // step progress decides whether the note is locked.
                     var cls = row.Off
-                        ? SplitCollarRelationClass.Clear
+                        ? SplitCollarRelationClass.Sep
                         : SplitCollarTimeline.RowAt(row, position.StepProgress).Class;
                     AddNote(
                         "path.reading",
@@ -109,7 +109,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                         (c.X1, c.Q, c.W),
                         (c.X1 + arrow * 2, c.Q + arrow, c.W + arrow * 2),
                         SplitCollarArgumentText(SplitCollarTimeline.Text(rows, progress)) + SclT("Design.SplitCollar.Dim.NowSuffix"),
-                        locked: cls == SplitCollarRelationClass.Unknown ? "locked" : null);
+                        locked: cls == SplitCollarRelationClass.Unres ? "locked" : null);
                 }
             }
             else if (mode == "apart")
@@ -141,7 +141,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                             (-arrow * 2, -arrow, shaftX1 + arrow * 2),
                             SclF("Design.SplitCollar.Dim.Shaft",
                                  Fmt(c.Shaft.Ds, 4), Fmt(f.Cd, 4), Fmt(f.Cr, 4), Fmt(f.Overlap, 3), Fmt(c.W, 3)),
-                            locked: f.Class == SplitCollarRelationClass.Unknown ? "locked" : null);
+                            locked: f.Class == SplitCollarRelationClass.Unres ? "locked" : null);
                     }
                     else
                     {
@@ -381,7 +381,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         var activeMover = position?.Row is { Off: false } row ? SplitCollarStepMover(row) : null;
         var activeKey = position?.Row is { Off: false } keyRow ? keyRow.Key : null;
         var activeClass = position?.Row is { Off: false } classRow
-            ? SplitCollarTimeline.RowAt(classRow, position.StepProgress).Class : SplitCollarRelationClass.None;
+            ? SplitCollarTimeline.RowAt(classRow, position.StepProgress).Class : SplitCollarRelationClass.Off;
         foreach (var primitive in SplitCollarReferences.Of(model))
         {
             // Primitives that have no pose in this mode and progress are left out.
@@ -396,8 +396,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 ? "contact"
                 : owner.StartsWith("path.", StringComparison.Ordinal)
                 ? activeKey != null && owner == "path." + activeKey ? "strong" : null
-                : activeMover != null && owner == activeMover && activeClass != SplitCollarRelationClass.None
-                ? activeClass == SplitCollarRelationClass.Unknown ? "danger" : "strong" : null;
+                : activeMover != null && owner == activeMover && activeClass != SplitCollarRelationClass.Off
+                ? activeClass == SplitCollarRelationClass.Unres ? "danger" : "strong" : null;
             // A primitive may produce several wire loops. Only the first carries the label, so it
             // is drawn once.
             var labelDone = false;

@@ -33,7 +33,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             var size = SplitCollarMeshSize(group);
             var name = group.First().Name;
             fits[group.Key] = new SplitCollarPreparedFit(name, size, device.Fits(size),
-                EngineeringSizePolicy.Check(EngineeringSizeScope.Item, name, size).Ok);
+                EngineeringSizePolicy.Check(EngineeringSizeScope.Product, name, size).Ok);
         }
 
         // The cache is keyed by the document's output fit key, so SplitCollarPreparedFitOf returns
@@ -187,7 +187,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 }
             }
             var size = SplitCollarMeshSize(group);
-            var verdict = EngineeringSizePolicy.Check(EngineeringSizeScope.Item, name, size);
+            var verdict = EngineeringSizePolicy.Check(EngineeringSizeScope.Product, name, size);
             if (!verdict.Ok)
             {
                 // The pose named in the size message follows the way the item will be output: its
@@ -235,7 +235,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                                 continue;
                             }
                             var memberVerdict = EngineeringSizePolicy.Check(
-                                EngineeringSizeScope.Feature, output.Role, member.Size);
+                                EngineeringSizeScope.Member, output.Role, member.Size);
                             if (!memberVerdict.Ok)
                             {
                                 Add(SclF("Design.SplitCollar.Output.MemberBlock",
@@ -275,7 +275,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             {
                 var envelope = TorviNia.Geometry.Templates.SplitCollar.SplitCollarEnvelope.Box(local).Size;
                 var memberVerdict = EngineeringSizePolicy.Check(
-                    EngineeringSizeScope.Feature, role, envelope);
+                    EngineeringSizeScope.Member, role, envelope);
                 if (!memberVerdict.Ok)
                 {
                     Add(SclF("Design.SplitCollar.Output.MemberBlock",

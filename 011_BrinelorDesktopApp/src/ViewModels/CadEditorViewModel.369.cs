@@ -23,7 +23,7 @@ private TorviNia.Core.Templates.CadPartSetTemplateInstance? _sclResult;
 			_sclRegion = region;
 			OnPropertyChanged(nameof(SplitCollarRegion));
 			var before = vm.SelectedTab;
-			RevealSplitCollarGroup(place.TabId, place.GroupId);
+			RevealSplitCollarGroup(place.Group, place.State);
 			RefreshSplitCollarPanel();
 			RefreshViewportDimensions();
 			var chip = _sclHeader.Members.FirstOrDefault(c => c.AutomationId == "Design.SplitCollar.Region." + region);
@@ -34,7 +34,7 @@ private TorviNia.Core.Templates.CadPartSetTemplateInstance? _sclResult;
 			// posted action checks that the same panel and region are still current, so a later
 			// pick or a panel swap is not overridden.
 			if (!ReferenceEquals(before, vm.SelectedTab))
-				Dispatcher.UIThread.Post(() => { if (ReferenceEquals(vm, _sclPanel) && _sclRegion == region) RevealSplitCollarGroup(place.TabId, place.GroupId); }, DispatcherPriority.ContextIdle);
+				Dispatcher.UIThread.Post(() => { if (ReferenceEquals(vm, _sclPanel) && _sclRegion == region) RevealSplitCollarGroup(place.Group, place.State); }, DispatcherPriority.ContextIdle);
 			vm.SetLocalizedStatus(() => SclF("Design.SplitCollar.Host.RegionPicked", SclT("Design.SplitCollar.Region." + region)));
 		}
 		public void SelectSplitCollarMember(string role)

@@ -138,7 +138,7 @@ public sealed partial class CadEditorViewModel : CommunityToolkit.Mvvm.Component
             {
                 names.Add(new DeskPlateLine(
                     SplitCollarArgumentText(shaft.Name),
-                    SclT(shaft.Purpose == CadPartPurpose.Input
+                    SclT(shaft.Purpose == CadPartPurpose.Purchased
                         ? "Design.SplitCollar.Bom.ShaftIn"
                         : "Design.SplitCollar.Bom.ShaftOut"),
                     "Design.SplitCollar.Bom.Shaft") { WrapLabel = true });

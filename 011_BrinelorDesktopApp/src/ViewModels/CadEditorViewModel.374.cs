@@ -222,9 +222,9 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // Rows that are off are counted but take no part in the worst class.
             var runs = rows.Where(r => !r.Off).ToList();
             // The fold starts from Gap, so a path whose runs are all off reports Gap.
-            var worst = runs.Aggregate(SplitCollarRelationClass.Gap, (m, r) => SplitCollarRelationClasses.Worse(m, r.Worst));
+            var worst = runs.Aggregate(SplitCollarRelationClass.Sep, (m, r) => SplitCollarRelationClasses.Worse(m, r.Worst));
             // Only the first two steps with clipping, embedded or bad-fit contact are named.
-            var steps = runs.Where(r => r.Worst is SplitCollarRelationClass.Clipping or SplitCollarRelationClass.Embedded or SplitCollarRelationClass.BadFit).Select(r => SplitCollarArgumentText(r.Name)).Take(2).ToArray();
+            var steps = runs.Where(r => r.Worst is SplitCollarRelationClass.Touch or SplitCollarRelationClass.ThreadPart or SplitCollarRelationClass.Thread or SplitCollarRelationClass.Pen).Select(r => SplitCollarArgumentText(r.Name)).Take(2).ToArray();
             var why = steps.Length > 0 ? SclF("Design.SplitCollar.Path.WorstSteps", SclClassName(worst), string.Join(SclT("Design.SplitCollar.View.ListSep"), steps)) : SclClassName(worst);
             var off = rows.Count - runs.Count;
             return off > 0 ? SclF("Design.SplitCollar.Path.WholeValueOff", rows.Count, off, runs.Count, why) : SclF("Design.SplitCollar.Path.WholeValue", rows.Count, runs.Count, why);
@@ -250,7 +250,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             var whole = SclF("Design.SplitCollar.Path.WholeBody", SplitCollarPathWhole(model));
             // The flag is set when the current position sits in a bad-fit stretch of a step that
             // is on, or when any row's worst class is bad fit.
-            var inBody = at.Row is { Off: false } row && SplitCollarTimeline.RowAt(row, at.StepProgress).Class == SplitCollarRelationClass.BadFit || rows.Any(r => r.Worst == SplitCollarRelationClass.BadFit);
+            var inBody = at.Row is { Off: false } row && SplitCollarTimeline.RowAt(row, at.StepProgress).Class == SplitCollarRelationClass.Pen || rows.Any(r => r.Worst == SplitCollarRelationClass.Pen);
             return new SplitCollarBriefText(SclF("Design.SplitCollar.Path.ProgressHead", progress, now), whole, now + SclT("Design.SplitCollar.View.ClauseSep") + whole, inBody);
         }
 
@@ -278,17 +278,17 @@ public sealed partial class CadEditorViewModel : ObservableObject
         /// </summary>
         internal static int SplitCollarClassLayer(SplitCollarRelationClass c) => c switch
         {
-            SplitCollarRelationClass.BadFit => 3,
-            SplitCollarRelationClass.Clipping or SplitCollarRelationClass.Embedded => 2,
-            SplitCollarRelationClass.Tight or SplitCollarRelationClass.Close or SplitCollarRelationClass.Clear => 1,
-            SplitCollarRelationClass.NoUse => -1,
+            SplitCollarRelationClass.Pen => 3,
+            SplitCollarRelationClass.Touch or SplitCollarRelationClass.ThreadPart or SplitCollarRelationClass.Thread => 2,
+            SplitCollarRelationClass.Near => 1,
+            SplitCollarRelationClass.Off => -1,
             _ => 0
         };
 
         // Runs narrower than 3 pixels are widened to 3 pixels around their
         // middle and marked; gap and no-use runs keep their width.
         private static SplitCollarDisplaySegment SclSegment(int step, double x0, double x1, SplitCollarRelationClass cls, double start, double end)
-            => x1 - x0 >= 3.0 || cls is SplitCollarRelationClass.Gap or SplitCollarRelationClass.NoUse
+            => x1 - x0 >= 3.0 || cls is SplitCollarRelationClass.Sep or SplitCollarRelationClass.Off
                 ? new SplitCollarDisplaySegment(step, x0, x1, cls, false, start, end)
                 : ((x0 + x1) / 2.0) is var mid ? new SplitCollarDisplaySegment(step, mid - 1.5, mid + 1.5, cls, true, start, end) : default;
 
@@ -355,7 +355,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // reason is shown.
             if (row.Off) return SclF("Design.SplitCollar.Path.RowOff", SplitCollarArgumentText(row.Why ?? row.Step.OffWhy ?? ""));
             var pass = row.Incomplete && row.Why is { Length: > 0 } why ? SclF("Design.SplitCollar.Path.RowIncomplete", SplitCollarArgumentText(why)) : "";
-            var pen = row.Who.TryGetValue(SplitCollarRelationClass.BadFit, out var who) && who.Count > 0 ? SclF("Design.SplitCollar.Path.PenWho", string.Join(SclT("Design.SplitCollar.View.ListSep"), who.Select(SplitCollarArgumentText))) : "";
+            var pen = row.Who.TryGetValue(SplitCollarRelationClass.Pen, out var who) && who.Count > 0 ? SclF("Design.SplitCollar.Path.PenWho", string.Join(SclT("Design.SplitCollar.View.ListSep"), who.Select(SplitCollarArgumentText))) : "";
             // A non-finite distance shows as a dash.
             var gap = double.IsFinite(row.Distance) ? SplitCollarGeometryText.Fmt(row.Distance, 3) : "—";
             // The method text is preferred, then the row's reason, then a dash.

@@ -28,6 +28,14 @@ namespace Brinelor.Desktop.App.ViewModels;
 public sealed partial class CadEditorViewModel : ObservableObject
 {
 
+    // The section plane a view name stands for: "lug", "axis" (through the hole axis), else the body.
+    internal static SplitCollarSectionPlane SplitCollarSectionPlaneOf(string plane) => plane switch
+    {
+        "lug" => SplitCollarSectionPlane.Lug,
+        "axis" => SplitCollarSectionPlane.HoleAxis,
+        _ => SplitCollarSectionPlane.Body,
+    };
+
     /// <summary>
     /// Caption of a section view through the body, the axis or the lug: the plane and its
     /// loop count, what the cut crosses, the hole, bore and gap readings taken from the built
@@ -98,7 +106,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         {
             // At most three body-to-hole relations are listed on the axis section, to keep the
             // caption short.
-            foreach (var row in model.Relations.Where(r => r.Kind == SplitCollarRelationKind.BodyHole && r.Class is SplitCollarRelationClass.Tangent or SplitCollarRelationClass.Gap or SplitCollarRelationClass.Pass).Take(3))
+            foreach (var row in model.Relations.Where(r => r.Kind == SplitCollarRelationKind.BodyHole && r.Class is SplitCollarRelationClass.Tangent or SplitCollarRelationClass.Sep or SplitCollarRelationClass.Pass).Take(3))
             {
                 lines.Add(SclF("Design.SplitCollar.Section.Relation", SplitCollarArgumentText(row.Pair), SplitCollarArgumentText(SplitCollarRelations.Word(row)), SplitCollarArgumentText(SplitCollarRelations.Distance(row))));
             }

@@ -250,7 +250,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // produced here when needed.
         if (model is not null && !pending && model.IsValid && edit.State == TemplateEditState.Invalid && _srkFailure is { } failure)
             notices.Add(new(PpNoticeKind.Danger, CadTexts.Format("Template.Host.OutputBlock.FieldCause",
-                TemplateFieldPlace(vm, failure.Template), failure.Reason()), "Design.SpongeRack.Issue.Geometry"));
+                TemplateFieldPlace(vm, failure.Item1), failure.Item2()), "Design.SpongeRack.Issue.Geometry"));
         // Only "warn" notes become tips, deduplicated on code plus message so that repeated notes
         // for several parts show once.
         DeskPlateNotice[] tipsNotices = model is not null && !pending

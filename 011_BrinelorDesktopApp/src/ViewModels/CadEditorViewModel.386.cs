@@ -223,9 +223,9 @@ public sealed partial class CadEditorViewModel : ObservableObject
         {
             cause = CadTexts.Format("Template.Host.OutputBlock.FailureFull",
                 CadTexts.Format("Template.Host.OutputBlock.FieldCause",
-                    TemplateFieldPlace(_stcPanel, failure.Field),
-                    TemplateTrimSentence(failure.Detail())));
-            hasLocation = failure.Field is not null;
+                    TemplateFieldPlace(_stcPanel, failure.Code),
+                    TemplateTrimSentence(failure.Text())));
+            hasLocation = failure.Code is not null;
         }
         else
         {
@@ -251,7 +251,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // issue of the last model.
         var field = _stcEdit.DraftErrors.Keys.FirstOrDefault()
             ?? (_stcEdit.State == TemplateEditState.Invalid
-                ? _stcFailure?.Field
+                ? _stcFailure?.Code
                 : null)
             ?? (_stcLastModel?.Errors.FirstOrDefault() is { } issue
                 ? StencilIssueField(issue)

@@ -253,7 +253,7 @@ public sealed partial class CadEditorViewModel
     {
         // Expire the open gate prompt only when it is the current confirmation and it asked about
         // a session that is no longer active.
-        if (_stc2dAsk is { } x && x.Ck == _stcConfirmSerial && DeskPlateDialog.IsOpen && _stc2d?.Ck != x.Sk)
+        if (_stc2dAsk is { } x && x.Serial == _stcConfirmSerial && DeskPlateDialog.IsOpen && _stc2d?.Ck != x.Ck)
             DeskPlateDialog.Expire(CadTexts["Design.Stencil.2D.Gate.StaleBody"], CadTexts["Design.Stencil.2D.Gate.Close"]);
     }
     internal bool HandleStencilEscape()

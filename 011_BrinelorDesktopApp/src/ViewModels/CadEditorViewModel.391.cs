@@ -298,7 +298,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     internal StencilBridgeSuggestion? StencilSuggestion
         => _stcSuggestion is { } pair
             && _stcPanel != null
-            && pair.Token == StencilParameterResolver.Canonical(StencilValues())
+            && pair.Cavity == StencilParameterResolver.Canonical(StencilValues())
             ? pair.Suggestion : null;
     string StencilSectionTarget => _stcSection == "hole" ? _stcSelectedHole : _stcSelectedBridge;
     public void SelectStencilBridge(string id)

@@ -256,7 +256,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     /// another candidate does not block this one.
     /// </summary>
     private bool StencilMigrationInFlight(Guid instance, string token) =>
-        _stcMigrationInFlight is { } active && active.InstanceId == instance && active.CandidateToken == token;
+        _stcMigrationInFlight is { } active && active.Item1 == instance && active.Item2 == token;
 
     /// <summary>
     /// Instances of other templates always report a normal identity with no rule or reason.
@@ -362,7 +362,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // The rebuild is awaited, so the edit session or the candidate may have changed meanwhile;
         // the step stops unless the same edit still awaits the same candidate.
         if (edit != _stcEdit || _stcAwait is not { } awaiting || edit.Candidate != awaiting.Candidate) return;
-        await ConfirmStencilMigrationAsync("edit", awaiting.EditorRevision);
+        await ConfirmStencilMigrationAsync("edit", awaiting.Sent);
     }
 
     private static IReadOnlyList<double>? StencilSavedSize(CadPartSetTemplateInstance instance, string role)

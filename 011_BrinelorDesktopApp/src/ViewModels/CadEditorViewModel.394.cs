@@ -62,7 +62,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         var newResult = draft is not null && _stcAwait is { } awaiting
                         && StencilParameterResolver.Canonical(awaiting.Sent, null)
                         == StencilParameterResolver.Canonical(draft, null)
-            ? awaiting.CommittedAtSend : null;
+            ? awaiting.Candidate : null;
         var members = StencilTemplateDefinition.MembersOf(draft ?? committed.Parameters);
         var inputChanged = draft is not null && !StencilSameInput(draft, committed);
         var memberChanges = members.ToDictionary(
@@ -118,7 +118,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         lines.Add(new(CadTexts["Design.Stencil.Identity.Confirm.Versions"],
             CadTexts.Format("Design.Stencil.Identity.Confirm.VersionsValue", versions.InstanceFrom, versions.InstanceTo,
                 string.Join(CadTexts["Design.Stencil.Arg.ReadingSeparator"], versions.Members.Select(p => CadTexts.Format(
-                    p.Value.ResetsIdentity ? "Design.Stencil.Identity.Confirm.MemberIdentity" : "Design.Stencil.Identity.Confirm.MemberVersion",
+                    p.Value.IdentityOnly ? "Design.Stencil.Identity.Confirm.MemberIdentity" : "Design.Stencil.Identity.Confirm.MemberVersion",
                     StencilRoleName(p.Key), p.Value.From, p.Value.To)))),
             "Design.Stencil.Identity.Confirm.Versions"));
         lines.Add(new(CadTexts["Design.Stencil.Identity.Confirm.Records"],

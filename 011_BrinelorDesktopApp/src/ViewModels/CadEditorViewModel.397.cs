@@ -24,7 +24,7 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private (TorviNia.Core.Templates.CadPartSetTemplateInstance, TorviNia.Core.Models.CadDocument, TorviNia.Core.Templates.TemplateBuildTicket, IReadOnlyDictionary<string, TorviNia.Core.Templates.TemplateParameterValue>)? _stcAwait;
+    private (TorviNia.Core.Templates.CadPartSetTemplateInstance Candidate, TorviNia.Core.Models.CadDocument Document, TorviNia.Core.Templates.TemplateBuildTicket Ticket, IReadOnlyDictionary<string, TorviNia.Core.Templates.TemplateParameterValue> Sent)? _stcAwait;
 
     private DeskPlateNotice? StencilSourceNotice(StencilEvaluation? current, bool pending, StencilEvaluation? source, TorviNia.Core.Templates.CadPartSetTemplateInstance? shown, string id)
     {

@@ -137,12 +137,12 @@ public sealed partial class CadEditorViewModel
             IsBusy = true;
             var compiled = await _meshCompiler.CompileAssemblyPartsAsync(source, token, part.Id);
             var geometry = compiled.Single();
-            var cylinders = await Task.Run(() => AssemblyCylinderGeometryRecognizer.Recognize(geometry.LocalMesh), token);
+            var cylinders = await Task.Run(() => DesktopAssemblyCylinderRecognition.Inspect(geometry.LocalMesh, token), token);
             IReadOnlyList<CadTopologySelectionCandidate> candidates = [];
             try
             {
-                candidates = await Task.Run(() => TorviNia.Geometry.CadTopologySelectionRecognizer.Recognize(
-                    geometry.LocalMesh, geometry.OutputIds[0], 0.25, 1.0, CadTopologyRecognitionScope.PlanarFaces), token);
+                candidates = await Task.Run(() => CadAdvancedMeshModifier.InspectConvexSelections(
+                    geometry.LocalMesh, geometry.OutputIds[0], token), token);
             }
             catch (InvalidDataException) when (cylinders.Count > 0) { }
             if (_assemblySourcePreview is null) throw new InvalidOperationException("真实视口尚未准备完成。");
@@ -170,9 +170,9 @@ public sealed partial class CadEditorViewModel
             {
                 foreach (var triangle in cylinder.Triangles)
                 {
-                    var a = ToVector3(triangle[0]);
-                    var b = ToVector3(triangle[1]);
-                    var c = ToVector3(triangle[2]);
+                    var a = ToNumericsVector(triangle[0]);
+                    var b = ToNumericsVector(triangle[1]);
+                    var c = ToNumericsVector(triangle[2]);
                     var normal = Vector3.Normalize(Vector3.Cross(b - a, c - a));
                     // The triangle centroid is stored in bounding-box-normalized coordinates (0..1
                     // per axis). A flat mesh has a zero extent on one axis, and that division
@@ -185,14 +185,14 @@ public sealed partial class CadEditorViewModel
                     // frame. Clicking any facet of the cylinder therefore yields the same anchor.
                     _assemblyFaceFrames.Add(binding, cylinder.Frame);
                     _assemblyFaceNames.Add(binding, cylinder.IsInner ? "圆柱孔轴线" : "圆柱侧面轴线");
-                    visuals.Add(new(binding, [..triangle.Select(v => ToVector3(v))], true));
+                    visuals.Add(new(binding, [..triangle.Select(v => ToNumericsVector(v))], true));
                 }
             }
             foreach (var candidate in candidates.Where(c => c.Binding.Kind == CadTopologyElementKind.Face))
             {
                 // Planar faces whose normal is perpendicular to a recognized cylinder axis are
                 // skipped. These are flat facets that lie along a cylinder's side.
-                if (cylinders.Any(c => MathF.Abs(Vector3.Dot(ToVector3(c.Frame.Z), ToNumericsVector(candidate.Binding.Direction))) < 0.0001f))
+                if (cylinders.Any(c => MathF.Abs(Vector3.Dot(ToNumericsVector(c.Frame.Z), ToNumericsVector(candidate.Binding.Direction))) < 0.0001f))
                     continue;
                 var boundary = candidate.Boundary;
                 if (boundary.Count < 3) continue;

@@ -262,56 +262,9 @@ public sealed partial class CadEditorViewModel : ObservableObject
 	/// </summary>
 	public string? StorageBoxRegion => _boxEdit is null ? null : _boxRegion;
 	public Task StartStorageBoxAsync(string preset, CancellationToken token = default)
-		=> StartStorageBoxCoreAsync(TemplateExampleText.Localize(TorviNia.Core.Templates.StorageBoxTemplateDefinition.CreatePreset(preset), TemplateExampleText.StorageBoxTextIds, null), null, null, token);
+		=> LaunchStorageBoxAsync(null, "size", TemplateExampleText.Localize(TorviNia.Core.Templates.StorageBoxTemplateDefinition.CreatePreset(preset), TemplateExampleText.StorageBoxTextIds, null), token);
 	public Task EditStorageBoxAsync(CadPartSetTemplateInstance instance, string? tab = null, CancellationToken token = default)
-		=> StartStorageBoxCoreAsync(null, instance, tab, token);
-	private async Task StartStorageBoxCoreAsync(
-		Dictionary<string, TemplateParameterValue>? initial,
-		CadPartSetTemplateInstance? existing,
-		string? tab,
-		CancellationToken token)
-	{
-		TemplateEditSession<CadPartSetTemplateInstance> edit;
-		try
-		{
-			// When there is no existing instance, the caller always supplies preset values, hence
-			// the null-forgiving operator.
-			edit = existing is null ? StorageBoxTemplateSession.Create(initial!) : StorageBoxTemplateSession.Edit(existing);
-			StorageBoxTemplateSession.Validate(edit);
-			_boxFace = await TemplateExampleText.OpenStorageBoxAsync(edit.Draft, token);
-			var missingFont = StorageBoxMissingFontStatus(existing ?? edit.Committed);
-			if (missingFont is not null) EditStatus = ResourceKeys.TemplateStatusMissingFont;
-			var localization = EditHost(new StorageBoxEditorHost(), out var panel);
-			edit.Preview(localization);
-			// Session fields are set only after creation, validation, font loading and the first
-			// preview have succeeded. A failure therefore leaves no half-opened box session,
-			// though the font face may already be replaced.
-			_boxEdit = edit;
-			_boxRegion = StorageBoxTemplateGeometry.RegionIdentity.Outside;
-			_boxPanel = panel;
-			if (_boxPanel is not null && missingFont is not null) _boxPanel.StatusLocator = missingFont;
-			if (_boxPanel is not null) _boxPanel.ValuesChanged += UpdateStorageBoxPanel;
-			SelectStorageBoxTab(tab);
-			SchedulePreviewRefresh();
-			RefreshViewportDimensions();
-		}
-		catch (LocalizedException exception)
-		{
-			StatusMessage = TemplateExampleText.TemplateStatus(exception.ResourceKey, exception.Arguments);
-			return;
-		}
-		catch (Exception)
-		{
-			StatusMessage = TemplateExampleText.TemplateStatus(TemplateExampleText.InternalFailureResource);
-			return;
-		}
-		// The status is cleared and visibility notified only on success. Both catch branches
-		// return early with a status message.
-		StatusMessage = null;
-		OnPropertyChanged(nameof(IsNoSelectionPanelVisible));
-		OnPropertyChanged(nameof(IsObjectPanelVisible));
-		OnPropertyChanged(nameof(StorageBoxInstanceId));
-	}
+		=> LaunchStorageBoxAsync(instance, tab ?? "size", null, token);
 	private Func<string?>? StorageBoxMissingFontStatus(CadPartSetTemplateInstance instance)
 	{
 		// No warning is needed when the template has no text outlines or a font face was opened.

@@ -81,6 +81,10 @@ public sealed partial class CadEditorViewModel : ObservableObject
         }
     }
 
+    // A closed or replaced edit or panel overtakes the change being handled.
+    private bool StorageBoxEditSuperseded(TemplateEditSession<CadPartSetTemplateInstance> edit, TemplateSettingsViewModel? vm) =>
+        !ReferenceEquals(edit, _boxEdit) || !ReferenceEquals(vm, _boxPanel);
+
     private async Task HandleStorageBoxFieldCoreAsync(string field)
     {
         if (_boxUpdating)

@@ -262,11 +262,11 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 references.Add(new ViewportReference(AddFrame([
                     (spaceX, spaceY, countableFloor), (spaceXMax, spaceY, countableFloor),
                     (spaceXMax, spaceYMax, countableFloor), (spaceX, spaceYMax, countableFloor)]),
-                    true));
+                    true, string.Empty));
                 // Vertical edges join the floor frame and the top frame at each of the four
                 // corners.
                 foreach (var (px, py) in new[] { (spaceX, spaceY), (spaceXMax, spaceY), (spaceXMax, spaceYMax), (spaceX, spaceYMax) })
-                    references.Add(new ViewportReference(AddFrame([(px, py, 0), (px, py, countableFloor)]), false));
+                    references.Add(new ViewportReference(AddFrame([(px, py, 0), (px, py, countableFloor)]), false, string.Empty));
                 AddStorageBoxSegment("space.w", UiTexts["StorageBox.Dim.SpaceW"], (spaceX, spaceY, 0), (spaceXMax, spaceY, 0),
                     (0, -dimensionOffset, 0), countable, false);
                 AddStorageBoxSegment("space.d", UiTexts["StorageBox.Dim.SpaceD"], (spaceXMax, spaceY, 0), (spaceXMax, spaceYMax, 0),
@@ -315,7 +315,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
 
         // Items and references are filled by the local helpers during the switch, so they must run
         // before this return.
-        return new ViewportDimensionSet(itemId, group, label, items, references);
+        return new ViewportDimensionSet(itemId, group, label, items, references, null);
     }
 
 

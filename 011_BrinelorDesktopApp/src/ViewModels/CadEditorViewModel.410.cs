@@ -224,7 +224,7 @@ public sealed partial class CadEditorViewModel
                         if (id != "none" && !NameplatePatternLibrary.IsAvailable(id))
                                 continue;
 
-                        var matches = tools.Matches(id, false);
+                        var matches = tools.Matches(id, false, null);
                         // The selected pattern is kept even when the filter excludes it, so the
                         // current choice stays visible in the list.
                         if (id != selected && !matches)

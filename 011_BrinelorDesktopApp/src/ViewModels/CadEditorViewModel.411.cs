@@ -61,6 +61,9 @@ public sealed partial class CadEditorViewModel : ObservableObject
         => StartStorageLabelCoreAsync(
             TemplateExampleText.Localize(StorageLabelTemplateDefinition.CreatePreset(preset), TemplateExampleText.StorageLabelTextIds), null, null, token);
 
+    // Each open of the label editor gets the next generation (the _boxGeneration form).
+    private long _labelGeneration;
+
     public Task EditStorageLabelAsync(CadPartSetTemplateInstance instance, string? role = null, CancellationToken token = default)
         => StartStorageLabelCoreAsync(null, instance, role, token);
 

@@ -244,9 +244,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         return Block(summary, tooltip, canFix);
 
         TemplateOutputBlock Block(string blockSummary, string blockTooltip, bool blockCanFix) =>
-            new(string.Format(CultureInfo.CurrentCulture, CadTexts["Template.Host.OutputBlock.Item"], itemName),
-                CadTexts["Template.Host.OutputBlock.Title"], blockSummary, blockTooltip, blockCanFix,
-                CadTexts["Template.Host.OutputBlock.Action"], () => CloseStorageLabel());
+            TemplateOutputBlockFor(itemId, itemName, "StorageLabel", edit.Committed?.ResultVersion, blockSummary, blockTooltip, false);
     }
 
     // The card's summary names a real cause: the blocked fields when the edit has any, otherwise the last

@@ -130,8 +130,21 @@ public sealed partial class CadEditorViewModel : ObservableObject
             if (scaled || double.IsNaN(mm) || double.IsInfinity(mm)
                 || !group.Split(',').Contains("all") && !group.Split(',').Contains("fit")
                     && !(role == "label" && group.Split(',').Contains("label"))) return;
-            items.Add(new(id, label, start, end, mm, ViewportDimensionKind.Length, (float)offset));
+            items.Add(new(ViewportDimensionKind.Linear, W(start), W(end), Vector3.Zero,
+                label + " " + StorageLabelParameterResolver.F(Math.Round(mm, 2)) + " mm", group + "/" + id));
         }
+        // Template-local millimetres to the item's world pose.
+        Vector3 W(Vector3 local) => map.Point(local.X, local.Y, local.Z);
+        // A hole reference is drawn as its rim: a closed circle of the radius around the centre in
+        // the label's X-Z plane.
+        void Hole(string label, Vector3 centre, double radius, int count, string unit, int row, int column)
+            => references.Add(new(Enumerable.Range(0, 32).Select(i => W(centre + new Vector3(
+                (float)(radius * Math.Cos(i * Math.PI / 16)), 0, (float)(radius * Math.Sin(i * Math.PI / 16))))).ToArray(),
+                true, label));
+        // A zero-offset marker carries its hint after the label.
+        void Marker(string id, string label, Vector3 start, Vector3 end, double mm, double offset, string? hint)
+            => items.Add(new(ViewportDimensionKind.Diameter, W(start), W(end), Vector3.Zero,
+                hint is null ? label : label + " " + hint, group + "/" + id));
         var m = instance.Measurements;
         var values = instance.Parameters;
         var structure = StorageLabelParameterResolver.Structure(values);
@@ -178,7 +191,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 m["suite.clip.lip.opening"], width / 2 + 42);
             // The slot length is drawn only for the suite structure, not for other structures that
             // reach this layout.
-            if (structure == StorageLabelParameterResolver.StructureSuite)
+            if (structure == "S03")
                 Len("slot.length", UiTexts["StorageLabel.Dim.SlotLength"],
                     Sc(-width / 2, 0, -(front == 0 && lh > 0 ? base0 : 0) - hook), Sc(-width / 2, 0, -(front == 0 && lh > 0 ? base0 : 0) - hook + m["suite.slot.length"]),
                     m["suite.slot.length"], -width / 2 - 12 - (front == 0 && lh > 0 ? 6 * base0 + 4 * hook : 0));
@@ -247,11 +260,11 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     m["label.icon.height"], ox - 56);
                 // Hole references carry a centre, a radius, a rounded count and a unit text. The
                 // last two numbers are passed through unchanged.
-                references.Add(new(ViewportDimensionKind.Hole, UiTexts["StorageLabel.Ref.HookTrough"],
-                    Sc(0, 0, 0), hook / 2, (int)Math.Round(m["hook.lip"]), UiTexts["StorageLabel.Unit.ConstantHoleDiameter"], 0, 0));
-                references.Add(new(ViewportDimensionKind.Hole, UiTexts["StorageLabel.Ref.FrontFaceIconVoid"],
+                Hole(UiTexts["StorageLabel.Ref.HookTrough"],
+                    Sc(0, 0, 0), hook / 2, (int)Math.Round(m["hook.lip"]), UiTexts["StorageLabel.Unit.ConstantHoleDiameter"], 0, 0);
+                Hole(UiTexts["StorageLabel.Ref.FrontFaceIconVoid"],
                     Sc(width / 2 - hook / 2, 0, -labelH + m["label.icon.bottom"] + hook / 2),
-                    hook / 2, (int)Math.Round(m["label.icon.width"]), UiTexts["StorageLabel.Unit.ConstantHoleDiameter"], 0, 1));
+                    hook / 2, (int)Math.Round(m["label.icon.width"]), UiTexts["StorageLabel.Unit.ConstantHoleDiameter"], 0, 1);
             }
             // From here, width means the label plate width, not the holder width used above.
             // Moving any holder line below this point would measure the wrong part.
@@ -308,39 +321,39 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // The frame marker is zero-length and added directly to items, so it bypasses the
             // scale and group filter. Only the "label" role shows it.
             if (role == "label")
-                items.Add(new(structure == StorageLabelParameterResolver.StructurePolo
+                Marker(structure == StorageLabelParameterResolver.StructurePolo
                     ? "frame-polo" : "frame-label",
                     structure == StorageLabelParameterResolver.StructurePolo
                         ? UiTexts["StorageLabel.Dim.FrameLabelPolo"]
                         : UiTexts["StorageLabel.Dim.FrameLabelK2"],
-                    Sc(-width / 2, 0, -labelH), Sc(-width / 2, 0, -labelH), 0, ViewportDimensionKind.Marker, -40,
-                    frameHint));
+                    Sc(-width / 2, 0, -labelH), Sc(-width / 2, 0, -labelH), 0, -40,
+                    frameHint);
             // The internal slot reference is drawn only when there is no unsupported span.
             if (flexCell <= 0)
-                references.Add(new(ViewportDimensionKind.Hole, UiTexts["StorageLabel.Ref.InternalSlot"],
+                Hole(UiTexts["StorageLabel.Ref.InternalSlot"],
                     Sc(0, 0, -(front == 0 && lh > 0 ? base0 : 0) - hook - 22), 12,
-                    (int)Math.Round(flexInner), UiTexts["StorageLabel.Unit.DiameterPerOpening"], 1, 2));
-            references.Add(new(ViewportDimensionKind.Hole, UiTexts["StorageLabel.Ref.InsertClip"],
+                    (int)Math.Round(flexInner), UiTexts["StorageLabel.Unit.DiameterPerOpening"], 1, 2);
+            Hole(UiTexts["StorageLabel.Ref.InsertClip"],
                 Sc(0, 0, -(front == 0 && lh > 0 ? base0 : 0) - hook + m["insert.clip.offset"] + m["insert.clip.height"] / 2),
                 m["insert.clip.height"] / 2, (int)Math.Round(m["insert.clip.gap"]),
-                UiTexts["StorageLabel.Unit.ReturnOpening"], 0, 3));
+                UiTexts["StorageLabel.Unit.ReturnOpening"], 0, 3);
             if (front > 0)
             {
-                references.Add(new(ViewportDimensionKind.Hole, UiTexts.Format("StorageLabel.Ref.HookTroughDepth", m["holder.width"]),
+                Hole(UiTexts.Format("StorageLabel.Ref.HookTroughDepth", m["holder.width"]),
                     Sc(0, -m["holder.width"] / 2, 0), hook / 2,
-                    (int)Math.Round(m["hook.lip"]), UiTexts["StorageLabel.Unit.ConstantHoleDiameter"], 0, 4));
-                references.Add(new(ViewportDimensionKind.Hole, UiTexts["StorageLabel.Ref.IconSlot"],
+                    (int)Math.Round(m["hook.lip"]), UiTexts["StorageLabel.Unit.ConstantHoleDiameter"], 0, 4);
+                Hole(UiTexts["StorageLabel.Ref.IconSlot"],
                     Sc(0, 0, -labelH + m["label.icon.bottom"] + hook / 2), hook / 2,
-                    (int)Math.Round(m["label.icon.width"]), UiTexts["StorageLabel.Unit.ConstantHoleDiameter"], 0, 1));
+                    (int)Math.Round(m["label.icon.width"]), UiTexts["StorageLabel.Unit.ConstantHoleDiameter"], 0, 1);
             }
             var arm = m["holder.arm.z"];
             // Each transverse window port on the holder gets its own hole reference at the arm
             // height.
             foreach (var window in instance.Output("holder").Ports.OfType<TransverseWindowPort>())
-                references.Add(new(ViewportDimensionKind.Hole,
+                Hole(
                     UiTexts["StorageLabel.Ref.LockingPlateWebWindow"],
                     Sc(window.Offset, 0, -arm), window.Width / 2,
-                    (int)Math.Round(window.Width), UiTexts["StorageLabel.Unit.OwnWidth"], 1, 2));
+                    (int)Math.Round(window.Width), UiTexts["StorageLabel.Unit.OwnWidth"], 1, 2);
             return UiTexts["StorageLabel.Dim.SetTitleSpanned"];
         }
 
@@ -375,16 +388,16 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 Sc(-width / 2, 0, -total + m["label.icon.bottom"]), m["label.icon.bottom"], -48);
             // The glossary frame marker also skips the Len filter. The lip hint is attached only
             // when the status lip is positive.
-            items.Add(new("frame", UiTexts.Format("StorageLabel.Dim.FrameHintSingle", m["label.width"]),
-                Sc(-width / 2, 0, -total), Sc(-width / 2, 0, 0), 0, ViewportDimensionKind.Marker, -36,
+            Marker("frame", UiTexts.Format("StorageLabel.Dim.FrameHintSingle", m["label.width"]),
+                Sc(-width / 2, 0, -total), Sc(-width / 2, 0, 0), 0, -36,
                 m["label.status.lip"] > 0
                 ? string.Format(
                     UiTexts["StorageLabel.Dim.FrameHintSingleWithLip"],
                     m["label.status.lip"])
-                : null));
-            references.Add(new(ViewportDimensionKind.Hole, UiTexts["StorageLabel.Ref.IconSlot"],
+                : null);
+            Hole(UiTexts["StorageLabel.Ref.IconSlot"],
                 Sc(width / 2 - m["label.icon.width"] / 2, 0, -total + m["label.icon.bottom"] + m["label.icon.height"] / 2),
-                m["label.icon.height"] / 2, (int)Math.Round(m["label.icon.width"]), UiTexts["StorageLabel.Unit.ConstantHoleDiameter"], 0, 0));
+                m["label.icon.height"] / 2, (int)Math.Round(m["label.icon.width"]), UiTexts["StorageLabel.Unit.ConstantHoleDiameter"], 0, 0);
             return UiTexts["StorageLabel.Dim.SetTitleGlossary"];
         }
     }
@@ -668,25 +681,27 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private async Task RunStorageLabelActionAsync(string action, CadPartSetTemplateInstance instance, Guid itemId)
     {
         // Every action first requires that the open edit of this instance is outputtable.
-        if (!await EnsureStorageLabelReadyAsync(instance.InstanceId, DeskPlateText("DeskPlate.Action." + action))) return;
+        if (!await EnsureStorageLabelReadyAsync(instance.InstanceId, CadTexts["DeskPlate.Action." + action])) return;
         switch (action)
         {
             // Copy runs only when the dialog returns a mode. The copy is limited to the AI
             // selection scope only when that scope is enabled and has a context.
             case "copy" when await DeskPlateDialog.AskAsync(CadTexts["StorageLabel.Card.CopyTitle"], CadTexts.Format("StorageLabel.Card.CopyBody", instance.SuiteName),
                 "copy", CadTexts["DeskPlate.Card.Copy"], []) is { } mode:
-                if (OpenStorageLabel(_session.CopyPartSet(instance.InstanceId, itemId,
-                    _aiSelectionScopeEnabled && AiSelectionContext is not null)))
-                    SetStatus(UiTexts.Format("Design.Label.Copied3", mode == "copy" ? UiTexts["Design.Label.FitMode.Copy"] : UiTexts["Design.Label.FitMode.Track"], instance.SuiteName));
+                var copy = await _session.CopyPartSetAsync(instance.InstanceId,
+                    _session.NextPartSetName(CadTexts["Template.DefaultName.StorageLabel"]));
+                await EditStorageLabelAsync(copy);
+                SetCadDisplayStatus(DesktopDisplayMessage.Raw(UiTexts.Format("Design.Label.Copied3", mode == "copy" ? UiTexts["Design.Label.FitMode.Copy"] : UiTexts["Design.Label.FitMode.Track"], instance.SuiteName)));
                 break;
             case "copy-geometry":
-                ReplaceStorageLabelGeometry(instance.InstanceId, itemId);
+                SelectDesignItems([await _session.CopyPartSetMemberAsGeometryAsync(itemId)]);
                 break;
             // The dialog must confirm "detach" and the session must report success; only then are
             // the preview and card refreshed.
             case "detach" when await DeskPlateDialog.AskAsync(CadTexts["StorageLabel.Card.DetachTitle"], CadTexts.Format("StorageLabel.Card.DetachBody", instance.SuiteName),
-                "detach", CadTexts["DeskPlate.Card.Detach"], []) == "detach" && _session.DetachPartSet(instance.InstanceId):
-                { SchedulePreviewRefresh(true); RefreshDeskPlateItemCard(); SetStatus(UiTexts["Design.Label.Detached"]); }
+                "detach", CadTexts["DeskPlate.Card.Detach"], []) == "detach":
+                await _session.DetachPartSetAsync(instance.InstanceId);
+                { SchedulePreviewRefresh(true); RefreshDeskPlateItemCard(); SetCadDisplayStatus(DesktopDisplayMessage.Raw(UiTexts["Design.Label.Detached"])); }
                 break;
             // The coupon action requires at least one piece and a chosen piece. The inspector id
             // is unique per instance and piece. Its payload includes the result version, so a
@@ -716,10 +731,13 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // items the session removed.
             case "delete" when await DeskPlateDialog.AskAsync(CadTexts["StorageLabel.Card.DeleteTitle"], CadTexts.Format("StorageLabel.Card.DeleteBody", instance.SuiteName),
                 "delete", CadTexts["Common.Delete"], [("delete-item", CadTexts["StorageLabel.Card.DeleteSingle"], "ghost")]) is { } choice && choice != "cancel":
-                var removed = _session.DeletePartSet(instance.InstanceId, choice == "delete-set");
-                _session.ClearSelection(); RefreshObjectTree(); SchedulePreviewRefresh(true);
-                SetStatus(string.Format(CultureInfo.InvariantCulture,
-                    UiTexts["StorageLabel.Delete.Status"], instance.SuiteName, removed.Length));
+                // "delete-item" removes only this member (the set is detached first); any other choice the whole set.
+                if (choice == "delete-item") await _session.DetachPartSetAndDeleteMemberAsync(instance.InstanceId, itemId);
+                else await _session.DeletePartSetAsync(instance.InstanceId);
+                var removed = choice == "delete-item" ? 1 : instance.Outputs.Count;
+                ClearDesignItemSelection(); RefreshObjectTree(); SchedulePreviewRefresh(true);
+                SetCadDisplayStatus(DesktopDisplayMessage.Raw(string.Format(CultureInfo.InvariantCulture,
+                    UiTexts["StorageLabel.Delete.Status"], instance.SuiteName, removed)));
                 break;
         }
     }

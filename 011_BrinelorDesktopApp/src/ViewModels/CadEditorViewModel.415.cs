@@ -302,7 +302,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 .Single(p => p.Id == id).AllowedValues.ToArray();
             // The value doubles as the option label here; display text is resolved later through
             // RefreshResources.
-            field.GraphicOptions = ids.Select(value => new TemplateSettingsGraphicOption(value, value)).ToArray();
+            field.GraphicOptions = ids.Select(value => new TemplateSettingsGraphicOption(value, value, null, field.AutomationId + "." + value)).ToArray();
             field.RefreshResources();
         }
     }

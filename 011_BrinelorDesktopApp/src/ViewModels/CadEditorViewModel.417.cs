@@ -324,7 +324,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             if (mesh.Vertices.Length != 0)
             {
                 var (min, max) = DeskPlateGeometryKit.Bounds(mesh);
-                renderMeshes.Add(sourceMesh.Value with
+                renderMeshes.Add(sourceMesh! with
                 {
                     ObjectId = id,
                     Name = name,
@@ -338,7 +338,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 // absent), so preview triangles and object bounds land where the pose source is
                 // drawn; SourceBounds keeps the untransformed extents.
                 Vector3[] world = mesh.Vertices
-                    .Select(vertex => Vector3.Transform(new Vector3((float)vertex.X, (float)vertex.Y, (float)vertex.Z), transform))
+                    .Select(vertex => Vector3.Transform(new Vector3((float)vertex.Position.X, (float)vertex.Position.Y, (float)vertex.Position.Z), transform))
                     .ToArray();
 
                 WorkspacePoint3 Point(int vertex)
@@ -350,7 +350,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 // Taken before the add so the new object's index equals its position in objects,
                 // which is what each triangle's ObjectIndex refers to.
                 int objectIndex = objects.Count;
-                objects.Add(sourceObject.Value with
+                objects.Add(sourceObject! with
                 {
                     Id = id,
                     Name = name,

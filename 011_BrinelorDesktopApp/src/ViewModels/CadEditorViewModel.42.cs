@@ -50,8 +50,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // to 0 below the plate. Each band takes its state from the matching row kind.
         foreach (var (gapKind, band, lo2, hi2) in new[]
         {
-            (BookmarkRowKind.Gap, "up", page.Gz, page.Gz + page.Pu),
-            (BookmarkRowKind.Plate, "lo", -page.Pl, 0.0),
+            (BookmarkRowKind.Up, "up", page.Gz, page.Gz + page.Pu),
+            (BookmarkRowKind.Lo, "lo", -page.Pl, 0.0),
         })
         {
             var across = BookmarkPageState(at, gapKind);
@@ -63,8 +63,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 ? BmkF("Design.Bookmark.Page.Label", rowName, source)
                 : BmkF("Design.Bookmark.Page.LabelState", rowName,
                     BookmarkArgumentText(BookmarkRelationClassifier.Name(across!.Class)));
-            foreach (var shape in BookmarkPageBox(
-                page.X0, page.X1, page.Y0, page.E, lo2, hi2, caption, tone, band))
+            foreach (var shape in BoxOutline(
+                page.X0, page.Y0, page.X1, page.E, hi2, caption, tone, band, lo2))
                 yield return shape;
         }
         if (rel.Row("rest") == null) yield break;

@@ -80,7 +80,7 @@ namespace Brinelor.Desktop.App.ViewModels;
 						var prior = step.PriorValues();
 						// The change preview is computed off the UI thread; only the dialog and
 						// the merge below touch view-model state.
-						var change = await Task.Run(() => ToothbrushRackStyleChangeFor(prior, to));
+						var change = await Task.Run(() => TorviNia.Core.Templates.ToothbrushRackParameterResolver.StyleSwitch(prior, to));
 						// A superseded step never shows the dialog, and "confirmed" is false for
 						// it, so it falls into the restore branch, where the Superseded check
 						// stops it from restoring.
@@ -109,7 +109,7 @@ namespace Brinelor.Desktop.App.ViewModels;
 					{
 						var to = TorviNia.Core.Templates.ToothbrushRackParameterResolver.E(step.values, "rk.form");
 						var prior = step.PriorValues();
-						var change = await Task.Run(() => ToothbrushRackFormChangeFor(prior, to));
+						var change = await Task.Run(() => TorviNia.Core.Templates.ToothbrushRackParameterResolver.FormSwitch(prior, to));
 						var confirmed = !step.Superseded()
 							&& await AskToothbrushRackAsync(
 								CadTexts.Format("ToothbrushRack.FormChange.Title", ToothbrushRackChoiceName("rk.form", change.From), ToothbrushRackChoiceName("rk.form", to)),

@@ -76,7 +76,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             PrintDim("print.x", UiTexts["ToothbrushRack.Dim.X"], new Vector3(mMn.X, mMn.Y, mMn.Z), new Vector3(mMx.X, mMn.Y, mMn.Z), new Vector3(0, -pad, 0));
             PrintDim("print.y", UiTexts["ToothbrushRack.Dim.Y"], new Vector3(mMx.X, mMn.Y, mMn.Z), new Vector3(mMx.X, mMx.Y, mMn.Z), new Vector3(pad, 0, 0));
             PrintDim("print.z", UiTexts["ToothbrushRack.Dim.Z"], new Vector3(mMn.X, mMx.Y, mMn.Z), new Vector3(mMn.X, mMx.Y, mMx.Z), new Vector3(-pad, 0, 0));
-            return new ViewportDimensionSet(itemId, group, groupTitle, items, references);
+            return new ViewportDimensionSet(itemId, group, groupTitle, items, references, null);
         }
 
         var hw = model.Hw; var hd = model.Hd;
@@ -186,7 +186,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 Leader("drain.dest", (0, -hd, 0), (lead, -hd - lead, lead), UiTexts["ToothbrushRack.Dim.Dest." + drip.Item1]);
             if (point is not null && ring is not null)
             {
-                var opening = model.Openings.FirstOrDefault(o => !o.IsDrain);
+                var opening = model.Openings.FirstOrDefault(o => o.Kind != "slot");
                 if (opening is not null && double.IsFinite(ring.OutletInscribed))
                     Leader("drain.outlet", (opening.X, opening.Y, model.ZRest), (opening.X + lead, opening.Y - lead, model.ZRest + lead), UiTexts.Format("ToothbrushRack.Dim.Outlet", shownLabel, TbrMm(ring.OutletInscribed)));
             }
@@ -211,7 +211,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             foreach (var (coords, isLoop, tone, danger, strongLoop) in ToothbrushRackReferences(model, viewMode, progress, cur))
                 references.Add(new ViewportReference(coords.Select(RackVector).ToArray(), isLoop, tone) { Tone = danger ? "danger" : strong || strongLoop ? "strong" : null });
 
-        return new ViewportDimensionSet(itemId, group, groupTitle, items, references);
+        return new ViewportDimensionSet(itemId, group, groupTitle, items, references, null);
 
         // Every local helper maps rack coordinates through the same map, member matrix and scale
         // flag, so all annotations share the member's placement.

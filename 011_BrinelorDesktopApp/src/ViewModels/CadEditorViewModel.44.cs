@@ -181,7 +181,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 instance.ResultVersion, output.Revision ?? 1, output.GeometryFingerprint ?? output.MeshFingerprint,
                 instance.GeneratorVersion, inPlace ? BookmarkParameterResolver.Pose(instance.Parameters) : editPose,
                 inPlace ? BookmarkParameterResolver.N(instance.Parameters, "out.rot") : 0,
-                prepared.First(m => m.MeshId == id).Size, device.Id, utc,
+                EmbossToolPreparedExtent(prepared, id), device.Id, utc,
                 action, BookmarkCheckRules.Current)));
         }
         if (pending.Count == 0) return;

@@ -397,6 +397,9 @@ public sealed partial class CadEditorViewModel : ObservableObject
         && !IsScribbleInteractionMode
         && !IsAssemblyEditor;
 
+    // The project whose design start screen was skipped.
+    private Guid? _designStartSkippedProject;
+
     /// <summary>
     /// Skipping hides the start screen only for the current project; opening another project shows
     /// it again.

@@ -14,7 +14,7 @@ namespace Brinelor.Desktop.App.ViewModels;
 public sealed partial class CadEditorViewModel : ObservableObject
 {
     private IViewportDimensionProvider ActiveDimensionProvider() =>
-        DimensionProviders.FirstOrDefault(provider => provider.HasTarget());
+        DimensionProviders.FirstOrDefault(provider => provider.Target() is not null);
     /// <summary>Translate a saved group key across providers (a template "main" section
     /// for a part is the dropdown's "outline" group; each provider exposes its own default).</summary>
     private static string MapDimensionGroup(
@@ -283,6 +283,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private static TemplateFaceView? Mapped(
         ViewportWorldMapping? map, System.Numerics.Vector3 normal, System.Numerics.Vector3 up) =>
         map is null ? null : new TemplateFaceView(map.Direction(normal), map.Direction(up));
+
+    private string? _viewportPoseText;
 
     /// <summary>Hint comparing the target item's shown pose with its recommended print
     /// pose; the up-axis math is in <see cref="FrontSurfaceAxes"/>.</summary>

@@ -10,10 +10,10 @@ public sealed partial class CadEditorViewModel : ObservableObject
     /// be empty.
     /// </summary>
     [ObservableProperty]
-    private CadTemplateInsertModeOption _selectedTemplateInsertModeOption = CadTemplateInsertModeOptions.Defaults[0];
+    private CadTemplateInsertModeOption _selectedTemplateInsertModeOption = s_templateInsertModeOptions[0];
 
     [ObservableProperty]
-    private CadBooleanOperationOption _selectedBooleanOperationOption = CadBooleanOperationOptions.Defaults[0];
+    private CadBooleanOperationOption _selectedBooleanOperationOption = s_booleanOperationOptions[0];
 
     [ObservableProperty]
     private bool _isBooleanRunning;
@@ -36,7 +36,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private string _groupName = string.Empty;
 
     [ObservableProperty]
-    private CadObjUnitOption _selectedObjUnitOption = CadObjUnitOptions.Defaults[0];
+    private CadObjUnitOption _selectedObjUnitOption = s_objUnitOptions[0];
 
     /// <summary>
     /// Starts on the fourth default snap increment rather than the first; this throws at

@@ -232,7 +232,7 @@ public partial class CadEditorViewModel
             if (mapped && Matrix4x4.Invert(source, out var sourceInverse))
             {
                 var member = Vector3.Transform(point, sourceInverse);
-                var frame = model.TemplateFrame().Origin;
+                var frame = BookmarkGenerator.TemplateFrame(model).Origin;
                 // The member point is shifted by the suite origin and the model's template frame
                 // origin so it lands in the model's own planar coordinates, for example member X
                 // 12 with origin X 2 and frame X 3 gives 7.

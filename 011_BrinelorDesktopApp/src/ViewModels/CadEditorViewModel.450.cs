@@ -219,6 +219,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
         OnPropertyChanged(nameof(AssemblyShowName));
         OnPropertyChanged(nameof(AssemblyStepParametersText));
     }
+    private bool _restoringAssemblySection;
+
     /// <summary>
     /// Switching tabs follows the same rule as switching parts: unfinished input reverts the tab
     /// under _restoringAssemblySection and reports an error.

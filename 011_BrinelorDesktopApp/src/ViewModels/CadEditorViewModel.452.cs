@@ -229,7 +229,7 @@ public sealed partial class CadEditorViewModel
         }
         // The slicing build plate option stands for the current slicing target when there is one,
         // and falls back to the option itself otherwise.
-        var effective = value.Mode == CadReferenceWorkspaceMode.SlicingBuildPlate
+        var effective = value.Mode == CadReferenceWorkspaceMode.FollowSlicingTarget
             ? _currentSlicingTarget ?? value
             : value;
         // An option that is unavailable, or one with no width (except "last selected"), is

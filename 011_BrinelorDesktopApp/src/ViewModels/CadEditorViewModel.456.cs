@@ -732,10 +732,10 @@ public sealed partial class CadEditorViewModel : ObservableObject
 
     private static readonly IReadOnlyList<CadTemplateInsertModeOption> s_templateInsertModeOptions =
     [
-        new(Brinelor.Desktop.Cad.CadTemplateInsertMode.AddAsNewTemplateInstance, "New item"),
-        new(Brinelor.Desktop.Cad.CadTemplateInsertMode.AddToTemplateInstance, "Add"),
-        new(Brinelor.Desktop.Cad.CadTemplateInsertMode.ReplacePart, "Replace item"),
-        new(Brinelor.Desktop.Cad.CadTemplateInsertMode.Replace, "Replace")
+        new(Brinelor.Desktop.Cad.CadTemplateInsertMode.NewItem, "New item"),
+        new(Brinelor.Desktop.Cad.CadTemplateInsertMode.AddToCurrent, "Add"),
+        new(Brinelor.Desktop.Cad.CadTemplateInsertMode.ReplaceItem, "Replace item"),
+        new(Brinelor.Desktop.Cad.CadTemplateInsertMode.ReplaceCurrent, "Replace")
     ];
 
     private static readonly IReadOnlyList<CadObjUnitOption> s_objUnitOptions =

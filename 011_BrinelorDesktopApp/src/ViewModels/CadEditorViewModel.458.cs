@@ -196,7 +196,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private static IReadOnlyList<CookieCutterItem> MergeEmbossTool2DItems(IReadOnlyList<CookieCutterItem> work, IReadOnlyList<CookieCutterItem> old, IReadOnlyList<CookieCutterItem> items)
         => Stencil2DMerged(old, items, work, i => i.Id, (i, name, value) => i.With(name, value));
     private static EmbossTool2DSnapshot MergeEmbossTool2DSnapshot(EmbossTool2DSnapshot h, IReadOnlyList<CookieCutterItem> old, IReadOnlyList<CookieCutterItem> items, IReadOnlySet<string> gone)
-    { var m = h with { Items = MergeEmbossTool2DItems(h.Items, old, items) }; var s = h.Sel; m.Sel = s is not null && gone.Contains(s) ? null : h.Sel; return m; }
+    { var m = h with { Items = MergeEmbossTool2DItems(h.Items, old, items) }; var s = h.Sel; return m with { Sel = s is not null && gone.Contains(s) ? null : h.Sel }; }
     // 刀路幽灵。
     private static void AddEmbossTool2DGhost(CookieCutterItemProjection item, double dx, double dy, List<CookieCutterItemProjection> ghosts, CookieCutterWorldRect view)
     {
@@ -212,7 +212,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         ghosts.Add(item with { Id = item.Id + "#" + ghosts.Count.ToString(System.Globalization.CultureInfo.InvariantCulture), Paths = paths, IsSelected = false });
     }
     private static bool IsEmbossToolRefShown(string kind, bool fallback, IReadOnlySet<string>? shown)
-        => shown is not null ? TorviNia.Core.Templates.EmbossToolParameterResolver.RefShown(shown, kind) : fallback;
+        => shown is not null ? shown.Contains(kind) : fallback;
     private static string EmbossToolEntryString(string name, System.Text.Json.JsonElement entry)
         => entry.TryGetProperty(name, out var v) && v.ValueKind == System.Text.Json.JsonValueKind.String ? v.GetString() ?? "" : "";
     private static int? EmbossToolEntryInt(string name, int min, System.Text.Json.JsonElement entry)

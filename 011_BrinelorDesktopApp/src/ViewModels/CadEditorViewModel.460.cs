@@ -11,12 +11,8 @@ using CommunityToolkit.Mvvm.Input;
 using Brinelor.Desktop.Accounts;
 using Brinelor.Desktop.Cad;
 using TorviNia.Core.Geometry;
-using TorviNia.Core.Interop;
 using TorviNia.Core.Models;
 using TorviNia.Core.Operations;
-using TorviNia.Core.Plan;
-using TorviNia.Core.Preview;
-using TorviNia.Core.Mesh;
 using TorviNia.Importing;
 using TorviNia.Core.Templates;
 using TorviNia.Geometry.Templates;
@@ -24,12 +20,6 @@ using TorviNia.Geometry.Templates;
 public sealed partial class CadEditorViewModel : ObservableObject {
 	long _nkrFinishRequest;
 
-	/// <summary>Formats one stored light-hook value in millimeters, or the localized
-	/// unknown text when the value is not known.</summary>
-	string LightHookValue(string key, ref LightHookBuildState state) =>
-		!LightHookParameterResolver.Known(state.values, key)
-			? CadTexts["LightHook.Body.Unknown"]
-			: LhkMm(LightHookParameterResolver.N(state.values, key));
 	Task RebuildNameplate() => RebuildNameplateAsync();
 	void CancelNameplateFinish() {
 		// Bumping the request counter makes any finish that is still in flight see a newer request
@@ -228,11 +218,6 @@ public sealed partial class CadEditorViewModel : ObservableObject {
 	/// </summary>
 	bool NapkinRingCanOutput() => (ActiveTemplateEdit?.CanOutput ?? true) && !NapkinRingOutputPending;
 
-	/// <summary>True when a queued wave no longer matches the open session, settings
-	/// panel and generation.</summary>
-	bool IsStaleNapkinRingWave(ref NapkinRingArgs a) =>
-		!ReferenceEquals(a.edit, _nkrEdit) || !ReferenceEquals(a.vm, _nkrPanel) ||
-		a.generation != _nkrQueueGeneration;
 
 	/// <summary>
 	/// Whether the 2D Decor editor is open and belongs to this design.
@@ -251,39 +236,15 @@ public sealed partial class CadEditorViewModel : ObservableObject {
 		NapkinRing2DSnapshot r = h with { Items = MergeNapkinRingItems(h.Items, ref a) };
 		// The selection is cleared when the selected item is among the removed ids, so the
 		// snapshot never points at an item that no longer exists.
-		r.Sel = h.Sel is { } s && a.gone.Contains(s) ? null : h.Sel;
+		r = r with { Sel = h.Sel is { } s && a.gone.Contains(s) ? null : h.Sel };
 		return r;
 	}
 
-	static string NapkinRingEntryString(string name, ref PathVizState a) =>
-		a.entry.TryGetProperty(name, out JsonElement v)
-			&& v.ValueKind == JsonValueKind.String
-				? v.GetString() ?? ""
-				: "";
 
-	/// <summary>
-	/// Returns null for a missing value, a non-number, a value outside the int range, or a value
-	/// below min.
-	/// </summary>
-	static int? NapkinRingEntryInt(string name, int min, ref PathVizState a) =>
-		a.entry.TryGetProperty(name, out JsonElement v)
-			&& v.ValueKind == JsonValueKind.Number
-			&& v.TryGetInt32(out int n) && n >= min
-				? n
-				: null;
 
 	void OpenNapkinRingArt() => OpenNapkinRing2D("art");
 	void ImportNapkinRingArt() => ImportNapkinRingSvg("art");
 
-	static void KeepBestNapkinRingText(string? text, ref NapkinRingTextLocaleCandidate a) {
-		if (text is null) return;
-		// Only a candidate with strictly fewer residual Han characters replaces the best, so on a
-		// tie the earliest candidate is kept.
-		int left = NapkinRingResidualHan(text);
-		if (left >= a.left) return;
-		a.best = text;
-		a.left = left;
-	}
 	/// <summary>Project, revision and loose hole ids of the current document.</summary>
 	string PatternCoasterIdentity() =>
 		$"{_session.Document.ProjectId:N}/{_session.Document.Revision}/" +
@@ -303,27 +264,11 @@ public sealed partial class CadEditorViewModel : ObservableObject {
 		// of a partial prefix.
 		return fingerprint is { Length: >= 16 } ? fingerprint[..16] : "";
 	}
-	/// <summary>True when a queued request no longer matches the open session, its
-	/// panel and the latest generation.</summary>
-	bool IsStalePatternCoasterQueue(ref PcoDebounce a) =>
-		!ReferenceEquals(a.edit, _pcoEdit) || !ReferenceEquals(a.vm, _pcoPanel) ||
-		a.generation != _pcoQueueGeneration;
 
 	internal static System.Numerics.Vector3 CoasterPoint(double x, double y, double z, System.Numerics.Matrix4x4 a) =>
 		System.Numerics.Vector3.Transform(new((float)x, (float)y, (float)z), a);
 
-	static string CoasterEntryString(string name, ref CoasterFeedbackEntry a) =>
-		a.entry.TryGetProperty(name, out JsonElement v)
-			&& v.ValueKind == JsonValueKind.String
-				? v.GetString() ?? ""
-				: "";
 
-	static int? CoasterEntryInt(string name, int min, ref CoasterFeedbackEntry a) =>
-		a.entry.TryGetProperty(name, out JsonElement v)
-			&& v.ValueKind == JsonValueKind.Number
-			&& v.TryGetInt32(out int n) && n >= min
-				? n
-				: null;
 
 	/// <summary>Replaces the feedback separators in an action name.</summary>
 	internal static string CoasterFeedbackAction(string action) => action
@@ -335,24 +280,6 @@ public sealed partial class CadEditorViewModel : ObservableObject {
 			$"Design.PatternCoaster.Action.{a.Step}",
 			_pcoViewMode == "path" && _pcoProgress == a.Steps ? "soft" : "ghost", "");
 
-	/// <summary>Joins a merged split when one exists, otherwise the parts' values when
-	/// every part is keyed; a non-canonical join may be kept as the fallback.</summary>
-	static string? PatternCoasterJoin(string[] parts, string? sep,
-		Func<string[], string> join, bool fallback, ref PatternCoasterParseState a) {
-		// null means no join; a single part or a null array never joins.
-		if (parts is not { Length: > 1 }) return null;
-		if (sep is not null && PatternCoasterMergedSplit(parts, sep) is { } rest)
-			return join(rest);
-		(string Value, bool Keyed, bool Canonical)[] items = parts.Select(PatternCoasterPart).ToArray();
-		if (!items.All(i => i.Keyed))
-			return null;
-		string value = join(items.Select(i => i.Value).ToArray());
-		// A non-canonical join is returned only through a.fallback, and only the first such value
-		// is kept.
-		if (items.All(i => i.Canonical)) return value;
-		if (fallback && a.fallback is null) a.fallback = value;
-		return null;
-	}
 
 	TemplateParameterResolution ResolvePenHolder(
 		IReadOnlyDictionary<string, TemplateParameterValue> v) =>
@@ -364,9 +291,6 @@ public sealed partial class CadEditorViewModel : ObservableObject {
 		if (panel is not null) panel.ShowDiscardDraft = false;
 	}
 	bool PenHolderCanOutput() => ActiveTemplateEdit?.CanOutput ?? true;
-	bool IsStalePenHolderQueue(ref PenHolderBuildState a) =>
-		!ReferenceEquals(a.edit, _penEdit) || !ReferenceEquals(a.vm, _penPanel) ||
-		a.generation != _penQueueGeneration;
 
 	/// <summary>Plan-space center of one pen-holder cell.</summary>
 	internal static CadVector2 PenHolderCellCenter(PenHolderCell cell) =>
@@ -390,9 +314,6 @@ public sealed partial class CadEditorViewModel : ObservableObject {
 	/// <summary>One slot segment: the slot's short id and its output fingerprint.</summary>
 	string PhotoPlaqueSlotSegment(KeyValuePair<string, Guid> p) =>
 		";" + p.Key + "=" + p.Value.ToString("N")[..8] + ";" + p.Key + "fp=" + PhotoPlaqueFingerprint(p.Key);
-	bool IsStalePhotoPlaqueQueue(ref PlaqueBuildState a) =>
-		!ReferenceEquals(a.edit, _plqEdit) || !ReferenceEquals(a.vm, _plqPanel) ||
-		a.generation != _plqQueueGeneration;
 
 	/// <summary>Keeps a normalized center inside the unit range for the given
 	/// half-size; a half-size of .5 or more pins the center.</summary>
@@ -420,18 +341,7 @@ public sealed partial class CadEditorViewModel : ObservableObject {
 			}, false, null, tone);
 	}
 
-	static string PlaqueEntryString(string name, ref PhotoPlaqueChips a) =>
-		a.entry.TryGetProperty(name, out JsonElement v)
-			&& v.ValueKind == JsonValueKind.String
-				? v.GetString() ?? ""
-				: "";
 
-	static int? PlaqueEntryInt(string name, int min, ref PhotoPlaqueChips a) =>
-		a.entry.TryGetProperty(name, out JsonElement v)
-			&& v.ValueKind == JsonValueKind.Number
-			&& v.TryGetInt32(out int n) && n >= min
-				? n
-				: null;
 
 	/// <summary>Replaces the feedback separators in an action name.</summary>
 	internal static string PlaqueFeedbackAction(string action) => action

@@ -27,9 +27,9 @@ public sealed partial class CadEditorViewModel : ObservableObject
             {
                 Number = numbers.TryGetValue(row.Edge.Key, out var number)
                 ? number
-                : null
+                : null,
+                Label = owner.DescribeBrepEdgeForPick(row)
             };
-            v.Label = owner.DescribeBrepEdgeForPick(row);
             return v;
         }
         public Vector3 TransformPoint(CadVector3 p) => Vector3.Transform(new Vector3((float)p.X, (float)p.Y, (float)p.Z), matrix);

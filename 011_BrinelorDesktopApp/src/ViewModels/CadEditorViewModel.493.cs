@@ -155,7 +155,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         internal Vector3 WorldPoint(double x, double y, double z)
         {
             var placed = placement.Point(new CadVector3(x, y, z));
-            var local = OwnPoint(placed.X, placed.Y, placed.Z, own);
+            var local = TransformPoint(placed.X, placed.Y, placed.Z, own);
             return map.Point(local.X, local.Y, local.Z);
         }
 
@@ -181,7 +181,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             items.Add(new ViewportDimension(ViewportDimensionKind.Diameter, WorldPoint(at.X, at.Y, at.Z),
                 WorldPoint(toward.X, toward.Y, toward.Z), Vector3.Zero, KnobPullWrapLabel(text, 40), id));
 
-        internal Vector3 LocalPoint(CadMeshVertex v) => OwnPoint(v.Position.X, v.Position.Y, v.Position.Z, own);
+        internal Vector3 LocalPoint(CadMeshVertex v) => TransformPoint(v.Position.X, v.Position.Y, v.Position.Z, own);
 
         /// <summary>
         /// Points here are already in own space, so only the world mapping is applied, and no

@@ -180,7 +180,7 @@ public sealed partial class CadEditorViewModel
             [
                 .. plan.Lines,
                 BshF("Design.Bushing.J01.AdoptDh", BushingParameterResolver.R(before.Dh, 3), BushingParameterResolver.R(after.Dh, 3)),
-                BshF("Design.Bushing.J01.AdoptWall", BushingWallText(before), BushingWallText(after)),
+                BshF("Design.Bushing.J01.AdoptWall", WallMinimumText(before), WallMinimumText(after)),
                 check
             ],
             Ok = issues != null && issues.Count == 0

@@ -62,7 +62,7 @@ public sealed partial class CadEditorViewModel
         // The template closes only if the user agrees to discard and the passed edit is the first
         // active template edit in this order.
         if (await AskDiscardPatternDraftAsync("Template.PatternDraft.CloseBody", "Template.PatternDraft.DiscardClose") &&
-            edit == (object?)(_doorEdit ?? _labelEdit ?? _deskEdit ?? _nameplateEdit ?? _lidEdit))
+            edit == ((object?)_doorEdit ?? (object?)_labelEdit ?? (object?)_deskEdit ?? (object?)_nameplateEdit ?? _lidEdit))
         {
             close();
         }

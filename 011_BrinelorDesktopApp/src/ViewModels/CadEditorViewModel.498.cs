@@ -15,12 +15,12 @@ public sealed partial class CadEditorViewModel : ObservableObject
 private static IEnumerable<(Vector3[] Polyline,bool Closed)> RefPrim(BearingHousingReferencePrimitive p){
 Vector3 q(double x,double y,double z)=>new((float)x,(float)y,(float)z);
 Vector3 ring(double radius,double z,int i){var a=i*Math.PI*2/24;return q(p.U+Math.Cos(a)*radius,p.V+Math.Sin(a)*radius,z);}
-if(p.Shape==BearingHousingReferenceShape.Hexagon){
+if(p.Shape==BearingHousingReferenceShape.HexPrism){
 var pts=BearingHousingHardwareLayout.HexagonRing(p.U,p.V,p.AcrossFlats,p.Rotation);
 yield return(pts.Select(v=>q(v.X,v.Y,p.A0)).ToArray(),true);
 yield return(pts.Select(v=>q(v.X,v.Y,p.A1)).ToArray(),true);
 foreach(var v in pts)yield return(new[]{q(v.X,v.Y,p.A0),q(v.X,v.Y,p.A1)},false);}
-else if(p.Shape==BearingHousingReferenceShape.Rectangle){
+else if(p.Shape==BearingHousingReferenceShape.Box){
 var b=p.Bounds;
 Vector3[] rect(double z)=>new[]{new Vector3((float)b.X0,(float)b.Y0,(float)z),new Vector3((float)b.X1,(float)b.Y0,(float)z),new Vector3((float)b.X1,(float)b.Y1,(float)z),new Vector3((float)b.X0,(float)b.Y1,(float)z)};
 yield return(rect(b.Z1),true);
@@ -31,7 +31,7 @@ yield return(Enumerable.Range(0,24).Select(i=>ring(p.Radius,p.A0,i)).ToArray(),t
 yield return(Enumerable.Range(0,24).Select(i=>ring(p.Radius,p.A1,i)).ToArray(),true);
 // Inner rings are drawn only for circles with a real bore, so a near-zero inner radius adds no
 // lines.
-if(p.Shape==BearingHousingReferenceShape.Circle&&p.InnerRadius>SplitCollarAxisRotationTolerance){
+if(p.Shape==BearingHousingReferenceShape.Tube&&p.InnerRadius>SplitCollarAxisRotationTolerance){
 yield return(Enumerable.Range(0,24).Select(i=>ring(p.InnerRadius,p.A0,i)).ToArray(),true);
 yield return(Enumerable.Range(0,24).Select(i=>ring(p.InnerRadius,p.A1,i)).ToArray(),true);}
 // Four vertical edges at every sixth of the 24 ring points, 90 degrees apart.
@@ -81,12 +81,12 @@ async Task<IReadOnlyList<CadOperation>> BuildInspectorEditOperationsAsync(CadObj
 {
 var signature=InspectorInputSignature();
 var requestedSize=new CadVector3(SizeX,SizeY,SizeZ);
-var primitive=source.ShapeKind==CadShapeKind.Imported?new CadPrimitiveParameters():BuildPrimitiveParameters(source.PrimitiveParameters??CadPrimitiveParameters.ForShape(source.ShapeKind));
+var primitive=source.ShapeKind==CadShapeKind.ImportedMesh?new CadPrimitiveParameters():BuildPrimitiveParameters(source.PrimitiveParameters??CadPrimitiveParameters.ForShape(source.ShapeKind));
 var position=new CadVector3(PositionX,PositionY,PositionZ);
 var rotation=new CadVector3(RotationX,RotationY,RotationZ);
 // Custom shapes resolve their actual scale asynchronously; when the aspect lock is on, other
 // shapes derive size from the current size and the request.
-var size=source.ShapeKind==CadShapeKind.Custom?await ResolveActualInspectorScaleAsync(source,primitive,requestedSize,token).ConfigureAwait(false):
+var size=source.ShapeKind==CadShapeKind.CustomMesh?await ResolveActualInspectorScaleAsync(source,primitive,requestedSize,token).ConfigureAwait(false):
 IsSizeAspectLocked?ResolveAspectLockedSize(source.Transform.Size,requestedSize):requestedSize;
 var transform=new CadTransform(position,rotation,size) { MirrorScale=source.Transform.MirrorScale };
 // Dropping only happens when rotation or size changed, so a plain position edit keeps the Z the
@@ -95,7 +95,7 @@ if(IsSimpleEditor&&IsSimpleAutoDropEnabled&&(transform.RotationDegrees!=source.T
 {
 // Custom shapes can only be measured by compiling the mesh with the new transform and parameters;
 // other shapes take their lowest point from the transform itself.
-var preDropMinZ=source.ShapeKind==CadShapeKind.Custom?(await _meshCompiler.MeasureObjectDimensionsAsync(source with{Transform=transform,PrimitiveParameters=primitive},token).ConfigureAwait(false)).WorldBounds.MinZ:transform.MinimumZ;
+var preDropMinZ=source.ShapeKind==CadShapeKind.CustomMesh?(await _meshCompiler.MeasureObjectDimensionsAsync(source with{Transform=transform,PrimitiveParameters=primitive},token).ConfigureAwait(false)).WorldBounds.MinZ:transform.MinimumZ;
 // Shifts the object down by its lowest Z so its bottom rests at zero. For example, a minimum Z of
 // 3.5 moves a position Z of 10 to 6.5.
 transform=transform with{Position=transform.Position with{Z=transform.Position.Z-preDropMinZ}};
@@ -110,9 +110,9 @@ name=PortableFileName.LimitUtf16(name,80);
 var operations=new List<CadOperation> {
  new() { Id="transform", Kind=CadOperationKind.SetTransform, Transform=transform },
  new() { Id="name", Kind=CadOperationKind.Rename, Name=name },
- new() { Id="role", Kind=CadOperationKind.SetRole, Role=IsSimpleEditor ? IsHoleRole ? CadObjectRole.SubtractionVolume : CadObjectRole.BaseSolid : source.Role },
+ new() { Id="role", Kind=CadOperationKind.SetRole, Role=IsSimpleEditor ? IsHoleRole ? CadObjectRole.Hole : CadObjectRole.Solid : source.Role },
  new() { Id="appearance", Kind=CadOperationKind.SetAppearance, Appearance=source.Appearance with { BaseColorHex=ColorHex, Opacity=Math.Clamp(NumericParameterPresentation.FromPercent(OpacityPercent),0,1) } }};
-if(source.ShapeKind!=CadShapeKind.Imported)operations.Add(new() { Id="parameters", Kind=CadOperationKind.SetPrimitiveParameters, PrimitiveParameters=primitive });
+if(source.ShapeKind!=CadShapeKind.ImportedMesh)operations.Add(new() { Id="parameters", Kind=CadOperationKind.SetPrimitiveParameters, PrimitiveParameters=primitive });
 if(source.ShapeKind==CadShapeKind.Text)operations.Add(new() { Id="text", Kind=CadOperationKind.SetText, Text=string.IsNullOrWhiteSpace(TextContent)?source.Text:TextContent.Trim(),TextFontFamily=SelectedFont });
 // A transform identical to the current one is dropped so no redundant transform operation is
 // emitted; the other operations are always kept.

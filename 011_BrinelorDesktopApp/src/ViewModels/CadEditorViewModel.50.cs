@@ -222,7 +222,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         var when = at.Length > head.Length ? at[(head.Length + 1)..] : "";
         return new BookmarkBriefText(BmkF("Design.Bookmark.Proc.ProgressHead", progress, BookmarkArgumentText(head)), BookmarkArgumentText(when),
             BookmarkArgumentText(BookmarkReadout.PathAtText(reading, false)),
-            reading.State == BookmarkPathState.Collide || reading.Away.Count > 0);
+            reading.State == BookmarkPathState.Hit || reading.Away.Count > 0);
     }
 
     static string BookmarkPhaseName(string phase) => BookmarkResolve(BookmarkParameterResolver.ResourceKey("phase." + phase), BookmarkParameterResolver.PhaseName(phase));

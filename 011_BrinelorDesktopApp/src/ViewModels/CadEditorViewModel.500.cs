@@ -55,12 +55,9 @@ public sealed partial class CadEditorViewModel : ObservableObject {
         var roleInputs = roles.ToDictionary(r => r, r => {
             var output = newResult?.Output(r);
             return (
-                before: CookieCutterContractVersion(committed, r),
-                contract: output is null || string.Equals(
-                    output.InputContractToken, QueryContract(r),
-                    StringComparison.Ordinal),
-                usageAdded: output?.Role == CookieCutterUsageFenceRole
-                    && !CookieCutterUsageFenceActive(committed));
+                before: MemberRevision(committed, r),
+                contract: output is not null && output.GeometryFingerprint != committed.Output(r)?.GeometryFingerprint,
+                usageAdded: output is not null && committed.Output(r) is null);
         }, StringComparer.Ordinal);
         var versionPlan = CookieCutterParameterResolver.VersionPlan(
             resultVersion, sameInput, true, roleInputs);
@@ -205,8 +202,9 @@ public sealed partial class CadEditorViewModel : ObservableObject {
         // The pending state changes the rule text and how an unchanged signature is described.
         bool pending = identity.State == "pending";
         var roleInputs = roles.ToDictionary(r => r,
-            r => (before: FlowerFrogContractVersion(committed, r),
-                  contract: FlowerFrogInputContractSame(committed, r, style)),
+            r => (before: MemberRevision(committed, r),
+                  contract: (draft is null ? identity.Current?.GetValueOrDefault(r) : newResult?.Output(r)?.GeometryFingerprint) is not { } now
+                      || now != committed.Output(r)?.GeometryFingerprint),
             StringComparer.Ordinal);
         var versionPlan = FlowerFrogParameterResolver.VersionPlan(
             resultVersion, sameInput, true, roleInputs);
@@ -239,9 +237,12 @@ public sealed partial class CadEditorViewModel : ObservableObject {
                 value, "Design.FlowerFrog.Identity.Confirm.Signature." + role));
             lines.Add(new DeskPlateLine(
                 CadTexts.Format("FlowerFrog.Identity.Confirm.ShapeOf", member),
-                CadTexts.Format("FlowerFrog.Identity.Confirm.OldFromMesh",
-                    FlowerFrogShapeText(before))
-                + Ltr(" -> ") + FlowerFrogShapeText(newResult?.Output(role)),
+                CadTexts.Format("FlowerFrog.Identity.Confirm.ShapeValue",
+                    FlowerFrogSavedSize(committed, role) is { } saved
+                        ? CadTexts.Format("FlowerFrog.Identity.Confirm.OldFromMesh", FgT3(saved))
+                        : CadTexts["FlowerFrog.Identity.Confirm.OldUnknown"],
+                    newResult is not null && FlowerFrogSavedSize(newResult, role) is { } built
+                        ? FgT3(built) : CadTexts["FlowerFrog.Identity.Confirm.AfterBuild"]),
                 "Design.FlowerFrog.Identity.Confirm.Shape." + role));
         }
         // When the input changed, lists the keys whose value is missing from or unequal to the
@@ -321,4 +322,9 @@ public sealed partial class CadEditorViewModel : ObservableObject {
                && ffgEdit.Committed is { } migrated
                && FlowerFrogIdentityOf(migrated).Ready;
     }
+
+    // The member's saved revision for the version plans above: a committed output without a
+    // revision reports revision 1, no committed output reports none (as 474's MemberState).
+    private static int? MemberRevision(CadPartSetTemplateInstance instance, string role)
+        => instance.Output(role) is { } output ? output.Revision ?? 1 : null;
 }

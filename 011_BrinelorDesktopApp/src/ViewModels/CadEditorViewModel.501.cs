@@ -101,5 +101,22 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // This returns true only if the same edit is still current and its rebuilt committed set
         // reports a ready identity.
         return ReferenceEquals(edit, _hpdEdit) && edit.Committed is { } rebuilt && HolidayPendantIdentityOf(rebuilt).Ready;
+
+        // Saved size of the member against the awaited result's size (HandStamp/EmbossTool form).
+        string RoleShapeState(string role)
+        {
+            var fromValue = HolidayPendantSavedSize(committed, role);
+            var toValue = newResult is not null ? HolidayPendantSavedSize(newResult, role) : null;
+            var from = fromValue is null ? CadTexts["HolidayPendant.Identity.Confirm.OldUnknown"] : CadTexts.Format("HolidayPendant.Identity.Confirm.OldFromMesh", HpT3(fromValue));
+            var to = toValue is null ? CadTexts["HolidayPendant.Identity.Confirm.AfterBuild"] : HpT3(toValue);
+            return CadTexts.Format("HolidayPendant.Identity.Confirm.ShapeValue", from, to);
+        }
+
+        // Identity parameters ("id.") never count as changes; keys missing from the committed set
+        // are ignored.
+        bool HolidayPendantIsChanged(KeyValuePair<string, TemplateParameterValue> p)
+            => !p.Key.StartsWith("id.", StringComparison.Ordinal) && committed.Parameters.TryGetValue(p.Key, out var known) && !Equals(known, p.Value);
+
+        string HolidayPendantParameterLabel(KeyValuePair<string, TemplateParameterValue> p) => HolidayPendantFieldLabel(p.Key);
     }
 }

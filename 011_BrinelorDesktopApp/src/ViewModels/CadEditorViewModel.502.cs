@@ -289,7 +289,7 @@ public sealed partial class CadEditorViewModel
                         () => IsCadOutputExportStillCurrent(generation, ids, document, scope),
                         cancellation,
                         scope.PoseSource,
-                        preparedRecommendedItems: _cadOutputPreparedRecommendedItems);
+                        recommendedPoseItems: _cadOutputPreparedRecommendedItems);
                 }
                 else
                 {
@@ -302,7 +302,7 @@ public sealed partial class CadEditorViewModel
                 break;
             case CadOutputIntent.SendToSlice:
                 if (_sendToSliceHandler is null) throw new InvalidOperationException("尚未配置切片工作区。 ");
-                string sliceSourceMode = scope.PoseSource == DesktopItemPoseSource.EditDraft
+                string sliceSourceMode = scope.PoseSource == DesktopItemPoseSource.Edit
                     ? "edit" : "assembly";
                 // Separate handoff only happens when there is more than one item. A single item
                 // always goes down the merged path, even when separate mode is selected.
@@ -328,13 +328,13 @@ public sealed partial class CadEditorViewModel
                         cancellation.ThrowIfCancellationRequested();
                         if (!IsCadOutputExportStillCurrent(generation, ids, document, scope))
                             throw new InvalidOperationException("交接前物品源已改变，请重新预检。");
-                        var batchItems = outputs.Select(static x => new CadSliceTransferItem(x.StlPath, x.Name, x.ObjectId, x.Sha256)
+                        var batchItems = outputs.Select(x => new CadSliceTransferItem(Path.Combine(directory, x.FileName), x.ItemId, x.Name, x.Sha256)
                         {
-                            Accent = x.Accent is { } fx
-                                ? new CadSliceAccentFaces(TemplateAccentTriangles.Encode(fx.Triangles), fx.TriangleCount, fx.Engraved, fx.PartCount)
-                                { EngravedTriangles = fx.EngravedTriangles is { Length: > 0 } et ? TemplateAccentTriangles.Encode(et) : null }
+                            Accent = x.AccentTriangles is { } fx
+                                ? new CadSliceAccentFaces(TemplateAccentTriangles.Encode(fx), x.TriangleCount, x.AccentEngraved == true)
+                                { EngravedTriangles = x.AccentEngravedTriangles is { Count: > 0 } et ? TemplateAccentTriangles.Encode(et) : null }
                                 : null,
-                            ColorChange = x.ColorChange,
+                            ColorChange = colorChanges.GetValueOrDefault(x.ItemId),
                         }).ToArray();
                         // The batch revision is the SHA-256 of the per-item STL hashes joined by
                         // newlines, in output order. Reordering items or changing any one file

@@ -91,7 +91,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             bool paramsChanged = draft is not null && !PatternCoasterSameInput(draft, committed);
             var versions = roles.ToDictionary(r => r, role =>
             {
-                var current = committed.Output(role)?.CalculatedResult.DefinitionVersion;
+                var current = committed.Output(role)?.Revision;
                 // Without a draft the expected fingerprint comes from the identity's current map;
                 // with one it comes from the awaited result, and a member counts as changed only
                 // when a known fingerprint differs.
@@ -99,7 +99,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 return (current, changed: result is not null && result != committed.Output(role)?.GeometryFingerprint);
             }, StringComparer.Ordinal);
             var plan = PatternCoasterParameterResolver.VersionPlan(
-                committed.ResultVersion, paramsChanged, requiresRebuild: true, versions);
+                committed.ResultVersion, paramsChanged, migrationConfirmed: true, versions);
             var lines = new List<DeskPlateLine>
             {
                 new(CadTexts["PatternCoaster.Identity.Confirm.Rule"],
@@ -170,5 +170,25 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // report a ready identity; a rebuild that ran but left the identity unready returns
             // false.
             return ReferenceEquals(_pcoEdit, edit) && edit.Committed is { } result && PatternCoasterIdentityOf(result).Ready;
+
+            // Saved size of the member against the awaited result's size (HandStamp/EmbossTool form).
+            string PatternCoasterShape(string role)
+            {
+                var fromValue = PatternCoasterSavedSize(committed, role);
+                var toValue = newResult is not null ? PatternCoasterSavedSize(newResult, role) : null;
+                var from = fromValue is null ? CadTexts["PatternCoaster.Identity.Confirm.OldUnknown"] : CadTexts.Format("PatternCoaster.Identity.Confirm.OldFromMesh", CstT3(fromValue));
+                var to = toValue is null ? CadTexts["PatternCoaster.Identity.Confirm.AfterBuild"] : CstT3(toValue);
+                return CadTexts.Format("PatternCoaster.Identity.Confirm.ShapeValue", from, to);
+            }
+
+            static string ValueText(TorviNia.Core.Templates.TemplateParameterValue value) => value switch
+            {
+                TorviNia.Core.Templates.TemplateNumberValue n => n.Value.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture),
+                TorviNia.Core.Templates.TemplateIntegerValue i => i.Value.ToString(System.Globalization.CultureInfo.InvariantCulture),
+                TorviNia.Core.Templates.TemplateEnumValue e => e.Value,
+                TorviNia.Core.Templates.TemplateTextValue t => t.Value,
+                TorviNia.Core.Templates.TemplateBooleanValue b => b.Value ? "1" : "0",
+                _ => value.ToString() ?? ""
+            };
         }
 }

@@ -42,9 +42,9 @@ public sealed partial class CadEditorViewModel : ObservableObject
         {
             if (committed.Output(r) == null)
                 return ((int?)null, false);
-            switch (PhotoPlaqueIdentityKnowledge.StateFor(committed, r, this.ReleaseGeometryRules))
+            switch (PhotoPlaqueMemberState(r))
             {
-                case PhotoPlaqueIdentityKnowledge.MemberIdentityState.Current:
+                case "current":
                     return ((int?)null, false);
                 default:
                     return ((int?)committed.ResultVersion, true);
@@ -54,9 +54,14 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // analysis above.
         PhotoPlaqueVersionPlan versionPlan = PhotoPlaqueParameterResolver.VersionPlan(resultVersion, paramsMoved, true, (IReadOnlyDictionary<string, (int? from, bool changed)>)analysis);
 
+        // A member is current when its saved signature equals the identity's signature under the
+        // current rule.
+        string PhotoPlaqueMemberState(string role) =>
+            identity.Current?.GetValueOrDefault(role) is { } now && now == committed.Output(role)?.GeometryFingerprint ? "current" : "changed";
+
         string ShapeText(string role) => committed.Output(role) == null
             ? this.CadTexts["PhotoPlaque.Identity.Confirm.NewMember"]
-            : PhotoPlaqueIdentityKnowledge.StateFor(committed, role, this.ReleaseGeometryRules) == PhotoPlaqueIdentityKnowledge.MemberIdentityState.Current
+            : PhotoPlaqueMemberState(role) == "current"
                 ? this.CadTexts["PhotoPlaque.Identity.Confirm.ShapeKept"]
                 : this.CadTexts["PhotoPlaque.Identity.Confirm.ShapeRebuilt"];
 
@@ -86,8 +91,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 }).Select(p =>
                 {
                     string name;
-                    if (parameterPresentationMetadataByName.TryGetValue(p.Key, out TemplatePresentationMetadata meta) &&
-                        !string.IsNullOrEmpty(name = meta.DisplayName))
+                    if (!string.IsNullOrEmpty(name = PhotoPlaqueFieldLabel(p.Key)))
                         return name;
                     return p.Key;
                 }).Distinct<string>().Take(8))

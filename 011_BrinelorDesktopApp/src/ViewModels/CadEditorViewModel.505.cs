@@ -52,7 +52,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         var sameValues = draft is not null && !PictureFrameSameInput(draft, committed);
         var memberVersions = members.ToDictionary(
             r => r,
-            role => newResult is null ? identity.Reason?.RejectedMembers.GetValueOrDefault(role) : ((int?)null, false));
+            PictureFrameMemberState);
         var plan = PictureFrameParameterResolver.VersionPlan(version, sameValues, true, memberVersions);
         var lines = new List<DeskPlateLine>
         {
@@ -86,15 +86,14 @@ public sealed partial class CadEditorViewModel : ObservableObject
                         PictureFrameShortFingerprint(output.GeometryFingerprint),
                         signature is null ? CadTexts["PictureFrame.Identity.Confirm.AfterBuild"] : PictureFrameShortFingerprint(signature));
             lines.Add(new DeskPlateLine(CadTexts.Format("PictureFrame.Identity.Confirm.SignatureOf", roleName), signatureLine, $"Design.PictureFrame.Identity.Confirm.Signature.{role}"));
-            lines.Add(new DeskPlateLine(CadTexts.Format("PictureFrame.Identity.Confirm.ShapeOf", roleName), PictureFrameFingerprintLabel(role), $"Design.PictureFrame.Identity.Confirm.Shape.{role}"));
+            lines.Add(new DeskPlateLine(CadTexts.Format("PictureFrame.Identity.Confirm.ShapeOf", roleName), PictureFrameShapeLine(role), $"Design.PictureFrame.Identity.Confirm.Shape.{role}"));
         }
         lines.Add(new DeskPlateLine(
             CadTexts["PictureFrame.Identity.Confirm.Params"],
             sameValues
                 ? string.Join(CadTexts["StorageLabel.Rules.NameSeparator"],
-                    draft!.Where(e => !string.Equals(e.Value.Value, committed.Parameters.GetValueOrDefault(e.Key).Value, StringComparison.Ordinal)
-                        && !string.Equals(e.Value.ValueSource, committed.Parameters.GetValueOrDefault(e.Key).ValueSource, StringComparison.Ordinal))
-                        .Select(PictureFrameValueChange).Distinct(StringComparer.Ordinal).Take(8))
+                    draft!.Where(IsChangedPictureFrameParameter)
+                        .Select(p => PictureFrameFieldLabel(p.Key)).Distinct(StringComparer.Ordinal).Take(8))
                 : CadTexts["PictureFrame.Identity.Confirm.Unchanged"],
             "Design.PictureFrame.Identity.Confirm.Params"));
         lines.Add(new DeskPlateLine(
@@ -106,7 +105,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                         PictureFrameRoleName(kv.Key, style),
                         kv.Value.TagFrom > 0 ? kv.Value.TagFrom.ToString() : CadTexts["PictureFrame.Identity.Confirm.VersionNew"],
                         kv.Value.TagTo,
-                        CadTexts[kv.Value.Changes ? "PictureFrame.Identity.Confirm.VersionChanges" : "PictureFrame.Identity.Confirm.VersionSame"])))),
+                        CadTexts[kv.Value.Mapped ? "PictureFrame.Identity.Confirm.VersionChanges" : "PictureFrame.Identity.Confirm.VersionSame"])))),
             "Design.PictureFrame.Identity.Confirm.Versions"));
         lines.Add(new DeskPlateLine(CadTexts["PictureFrame.Identity.Confirm.Records"], CadTexts["PictureFrame.Identity.Confirm.RecordsValue"], "Design.PictureFrame.Identity.Confirm.Records"));
         // When the caller already asked, the dialog is skipped and the answer is taken as confirm.
@@ -133,8 +132,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         {
             // The status closure re-reads the language on each render and keeps the saved message
             // while the language is unchanged.
-            _pfrPanel?.SetLocalizedStatus(() => _pfrLang != CadTexts.Language ? _pfrMsg
-                : $"{CadTexts["PictureFrame.Identity.StaleApply"]}.{(PictureFrameMigrationInFlight(committed.InstanceId, newToken) ? $" {CadTexts["PictureFrame.Identity.Pending.InFlight"]}" : "")}");
+            _pfrPanel?.SetLocalizedStatus(() => $"{CadTexts["PictureFrame.Identity.StaleApply"]}.{(PictureFrameMigrationInFlight(committed.InstanceId, newToken) ? $" {CadTexts["PictureFrame.Identity.Pending.InFlight"]}" : "")}");
             return false;
         }
         // Checked again after the await: another path may have claimed this same token while the
@@ -148,5 +146,34 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // True only when the same edit is still open and its rebuilt result reports a ready
         // identity; a finished rebuild alone does not count as current.
         return ReferenceEquals(edit, _pfrEdit) && edit.Committed is { } c && PictureFrameIdentityOf(c).Ready;
+
+        // The member's revision and whether it changes (474's IdentityConfirmScope.MemberState): with a
+        // draft the fingerprint comes from the new build result, without one from the identity
+        // state; a null fingerprint, or no committed output, counts as changed.
+        (int?, bool) PictureFrameMemberState(string role)
+        {
+            string? fingerprint = draft != null ? newResult?.Output(role)?.GeometryFingerprint : identity.Current?.GetValueOrDefault(role);
+            var output = committed.Output(role);
+            return (output?.Revision ?? (output != null ? 1 : default(int?)), fingerprint == null || output == null || fingerprint != output.GeometryFingerprint);
+        }
+
+        // "id." parameters and keys absent from the committed parameters never count as changed.
+        bool IsChangedPictureFrameParameter(KeyValuePair<string, TemplateParameterValue> p)
+            => !p.Key.StartsWith("id.", StringComparison.Ordinal) && committed.Parameters.TryGetValue(p.Key, out var known) && !Equals(known, p.Value);
+
+        // Saved size against the built size (474's ShapeLine).
+        string PictureFrameShapeLine(string role)
+        {
+            IReadOnlyList<double>? saved = PictureFrameSavedSize(committed, role);
+            IReadOnlyList<double>? built = newResult is null
+                ? (draft is null && identity.Current?.GetValueOrDefault(role) is not null ? (PictureFrameSavedSize(committed, role) is { } known && identity.SameSignature(role) ? known : null) : null)
+                : PictureFrameSavedSize(newResult, role);
+            string oldText = saved is null ? CadTexts["PictureFrame.Identity.Confirm.OldUnknown"] : CadTexts.Format("PictureFrame.Identity.Confirm.OldFromMesh", PfgT3(saved));
+            string newText = built is null ? CadTexts["PictureFrame.Identity.Confirm.AfterBuild"] : PfgT3(built);
+            // Sizes within 1e-6 on every paired dimension count as the same shape.
+            if (saved is not null && built is not null && saved.Zip(built).All(p => Math.Abs(p.First - p.Second) <= 1e-06))
+                return CadTexts.Format("PictureFrame.Identity.Confirm.ShapeSame", oldText);
+            return CadTexts.Format("PictureFrame.Identity.Confirm.ShapeValue", oldText, newText);
+        }
     }
 }

@@ -73,7 +73,7 @@ public sealed partial class CadEditorViewModel
         // The natural version rule — the same PlantClipParameterResolver.VersionPlan the product runs —
         // so the previewed and the actual versions agree by construction.
         var changes = members.ToDictionary(r => r,
-            r => (result?.Output(r)?.ResultVersion is { } g ? (int?)g : null, identity.Current?.TryGetValue(r, out var f) == true && f != committedSignatures[r]),
+            r => (result?.Output(r)?.Revision is { } g ? (int?)g : null, identity.Current?.TryGetValue(r, out var f) == true && f != committedSignatures[r]),
             StringComparer.Ordinal);
         var plan = PlantClipParameterResolver.VersionPlan(committedVersion, paramsChanged, true, changes);
         // The user's one trust decision: which detection rule computed their signature vocabulary —
@@ -108,19 +108,19 @@ public sealed partial class CadEditorViewModel
             // or whose outline is the same, says so; a role whose shape changed states why it gets
             // a version, outside the vessel lineage.
             lines.Add(new DeskPlateLine(CadTexts.Format("PlantClip.Identity.Confirm.ShapeOf", who),
-                PlantClipShapeNote(committed, result, role), $"Design.PlantClip.Identity.Confirm.Shape.{role}"));
+                PlantClipShapeNote(role), $"Design.PlantClip.Identity.Confirm.Shape.{role}"));
         }
         // Lists at most eight distinct changed parameter names. Keys present in the draft but
         // absent from the committed set count as changed.
         lines.Add(new DeskPlateLine(CadTexts["PlantClip.Identity.Confirm.Params"], paramsChanged
             ? string.Join(CadTexts["StorageLabel.Rules.NameSeparator"],
                 draft!.Where(p => !committed.Parameters.TryGetValue(p.Key, out var value) || !value.Equals(p.Value))
-                    .Select(p => PlantClipArgName(p.Key)).Distinct().Take(8))
+                    .Select(p => PlantClipFieldLabel(p.Key)).Distinct().Take(8))
             : CadTexts["PlantClip.Identity.Confirm.Unchanged"], "Design.PlantClip.Identity.Confirm.Params"));
         lines.Add(new DeskPlateLine(CadTexts["PlantClip.Identity.Confirm.Versions"],
             CadTexts.Format("PlantClip.Identity.Confirm.VersionsValue",
                 plan.InstanceFrom, plan.InstanceTo, string.Join(CadTexts["PlantClip.Arg.ReadingSeparator"], plan.Members.Select(m =>
-                    $"{PlantClipRoleName(m.Key, committed.Parameters)} v{m.Value.BodyFrom}→v{m.Value.BodyTo}{(m.Value.ClipBodyDiffers ? CadTexts["PlantClip.Identity.VersionRebuilt"] : CadTexts["PlantClip.Identity.VersionHeld"])}"))),
+                    $"{PlantClipRoleName(m.Key, style)} v{m.Value.BodyFrom}→v{m.Value.BodyTo}{(m.Value.ClipBodyDiffers ? CadTexts["PlantClip.Identity.VersionRebuilt"] : CadTexts["PlantClip.Identity.VersionHeld"])}"))),
             "Design.PlantClip.Identity.Confirm.Versions"));
         lines.Add(new DeskPlateLine(CadTexts["PlantClip.Identity.Confirm.Records"],
             CadTexts["PlantClip.Identity.Confirm.RecordsValue"],
@@ -154,5 +154,21 @@ public sealed partial class CadEditorViewModel
         try { await RebuildPlantClipAsync(draft ?? committed.Parameters, how); }
         finally { if (PlantClipMigrationInFlight(committed.InstanceId, migrationToken)) _pclMigrationInFlight = null; }
         return ReferenceEquals(_pclEdit, edit) && _pclEdit!.Committed is { } final && PlantClipIdentityOf(final).Ready;
+
+        // Saved size against the built size (475's PlantClipStepScope.ShapeText).
+        string PlantClipShapeNote(string role)
+        {
+            IReadOnlyList<double>? saved = PlantClipSavedSize(committed, role);
+            IReadOnlyList<double>? built = result is not null
+                ? PlantClipSavedSize(result, role)
+                : draft is null && identity.Current?.GetValueOrDefault(role) is not null && PlantClipSavedSize(committed, role) is { } known && identity.SameSignature(role)
+                    ? known : null;
+            string oldText = saved is null ? CadTexts["PlantClip.Identity.Confirm.OldUnknown"] : CadTexts.Format("PlantClip.Identity.Confirm.OldFromMesh", PcT3(saved));
+            string newText = built is null ? CadTexts["PlantClip.Identity.Confirm.AfterBuild"] : PcT3(built);
+            // Sizes that match within 1e-6 on every axis are shown once as unchanged.
+            if (saved is not null && built is not null && saved.Zip(built).All(p => Math.Abs(p.First - p.Second) <= 1E-06))
+                return CadTexts.Format("PlantClip.Identity.Confirm.ShapeSame", oldText);
+            return CadTexts.Format("PlantClip.Identity.Confirm.ShapeValue", oldText, newText);
+        }
     }
 }

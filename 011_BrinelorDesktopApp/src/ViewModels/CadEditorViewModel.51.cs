@@ -184,7 +184,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 // Rows that are resting or already clear of the target are left out, so only rows
                 // with something to report are listed.
                 lines.AddRange(st.Rows.Where(r => r.State
-                    is not BookmarkPathState.Resting and not BookmarkPathState.TargetClear)
+                    is not BookmarkPathState.Idle and not BookmarkPathState.Clear)
                     .Select(r => new DeskPlateLine(BookmarkArgumentText(r.Name), BookmarkRowText(r), "Design.Bookmark.Proc.Row." + r.Id)));
                 if (st.Away.Count > 0)
                     lines.Add(new(BmkT("Design.Bookmark.Proc.Away"), string.Join(BmkT("Design.Bookmark.Arg.ListSeparator"),

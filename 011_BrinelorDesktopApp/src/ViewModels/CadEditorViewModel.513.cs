@@ -76,13 +76,13 @@ public sealed partial class CadEditorViewModel : ObservableObject
         var path = progress is { } p
             ? model.PathPose(p) : null;
         var refs = path?.Refs.Where(
-            r => r.Bad).ToArray() ?? [];
+            r => r.State == "hit").ToArray() ?? [];
         bool supportBad = model.Status["fit"].State == "bad"
             || model.Status["support"].State == "bad"
-            || refs.Any(r => r.Key is "fit" or "support");
+            || refs.Any(r => r.Obj is "fit" or "support");
         bool stemBad = model.Status["stem"].State == "bad"
-            || refs.Any(r => r.Key == "stem");
-        bool innerBad = refs.Any(r => r.Key == "inner");
+            || refs.Any(r => r.Obj == "stem");
+        bool innerBad = refs.Any(r => r.Obj == "inner");
         // Without the ring the fallback neck depth is just 8, e.g. Gh = 12 with the ring gives 20.
         double height = plate.RingOn ? plate.Gh : 0;
         string? tone = supportBad ? "danger" : null;

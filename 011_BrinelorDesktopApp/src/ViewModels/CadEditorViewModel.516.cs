@@ -152,9 +152,9 @@ public sealed partial class CadEditorViewModel : ObservableObject
         try
         {
             var elementKind = kind ==
-                CadAdvancedGeometryKind.Edge
-                ? CadTopologyElementKind.Edge
-                : CadTopologyElementKind.Face;
+                CadAdvancedGeometryKind.Shell
+                ? CadTopologyElementKind.Face
+                : CadTopologyElementKind.Edge;
             var candidates =
                 await _meshCompiler.InspectTopologyAsync(
                     inputObject, inspectionCancellation.Token);
@@ -180,7 +180,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             TopologySelections.Clear();
             var count = 0;
             foreach (var candidate in candidates.Where(candidate =>
-                candidate.ElementKind == elementKind))
+                candidate.Binding.Kind == elementKind))
             {
                 var item = new CadTopologySelectionItem(
                     candidate,
@@ -264,11 +264,11 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 await GetAssemblyInspectionGeometryAsync(
                     snapshot, operationCancellation.Token);
             var partA = meshes.FirstOrDefault(
-                mesh => mesh.Id == first.Value) ??
+                mesh => mesh.PartId == first.Value) ??
                 throw AssemblyFailure(
                     "Design.Assembly.Inspection.NeedGeometry");
             var partB = meshes.FirstOrDefault(
-                mesh => mesh.Id == second.Value) ??
+                mesh => mesh.PartId == second.Value) ??
                 throw AssemblyFailure(
                     "Design.Assembly.Inspection.NeedGeometry");
             var poses = CadAssemblyPlacement.Evaluate(
@@ -276,8 +276,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // The distance computation runs on the thread pool to keep the UI responsive; the
             // token only stops it if not yet started.
             var report = await Task.Run(
-                () => AssemblyPartDistanceMeasurer.Measure(
-                    partA, partB, poses),
+                () => MeasureAssemblyParts(
+                    partA, partB, poses, operationCancellation.Token),
                 operationCancellation.Token);
             operationCancellation.Token.
                 ThrowIfCancellationRequested();
@@ -345,26 +345,33 @@ public sealed partial class CadEditorViewModel : ObservableObject
     /// Outlines a band between two heights on the section: a closed 48-point ring at z0 (carrying
     /// the label), a closed ring at z1, and four open vertical ticks joining them.
     /// </summary>
-    private static IEnumerable<NapkinRingBundleShape> zBand(
+    private static IEnumerable<NapkinRingBundleShape> NapkinRingCylinder(
         NapkinRingBundleSection section, double z1, double z0,
         string? label, string tone, string segment)
     {
         yield return new NapkinRingBundleShape(
             Enumerable.Range(0, 48)
-                .Select(ring => section.Cylindrical(ring * 360.0 / 48, z0))
+                .Select(ring => NapkinRingSectionPoint(section, ring * 360.0 / 48, z0))
                 .ToArray(), true, label, tone, segment);
         yield return new NapkinRingBundleShape(
             Enumerable.Range(0, 48)
-                .Select(ring => section.Cylindrical(ring * 360.0 / 48, z1))
+                .Select(ring => NapkinRingSectionPoint(section, ring * 360.0 / 48, z1))
                 .ToArray(), true, null, tone, segment);
         // Every 12th sample gives ticks at 0, 90, 180 and 270 degrees.
         for (var ring = 0; ring < 48; ring += 12)
         {
             yield return new NapkinRingBundleShape(new[]
             {
-                section.Cylindrical(ring * 360.0 / 48, z0),
-                section.Cylindrical(ring * 360.0 / 48, z1)
+                NapkinRingSectionPoint(section, ring * 360.0 / 48, z0),
+                NapkinRingSectionPoint(section, ring * 360.0 / 48, z1)
             }, false, null, tone, segment);
         }
+    }
+
+    // The point of the bundle section's outline at the given angle (degrees), at height z.
+    private static CadVector3 NapkinRingSectionPoint(NapkinRingBundleSection section, double degrees, double z)
+    {
+        var (x, y) = NapkinRingSection2D.Point(section, degrees * Math.PI / 180);
+        return new CadVector3(x, y, z);
     }
 }

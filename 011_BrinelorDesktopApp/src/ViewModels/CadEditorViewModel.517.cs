@@ -10,6 +10,14 @@ public sealed partial class CadEditorViewModel : ObservableObject
     /// Splits a polyline into the runs on the non-negative side of the plane. Each run comes back
     /// open, since clipping breaks the loop.
     /// </summary>
+    // Contours within this distance of the section plane count as lying on it.
+    private const double SectionWorldToleranceMm = 1e-6;
+
+    // Signed distance of a point from the section plane (Normal·p = D, as PictureFrameGenerator.BuildSection
+    // places it); the kept side is non-negative.
+    private static double PictureFrameSectionSide(PictureFrameSectionPlane plane, CadVector3 point)
+        => plane.Normal.X * point.X + plane.Normal.Y * point.Y + plane.Normal.Z * point.Z - plane.D;
+
     private static IEnumerable<ValueTuple<CadVector3[], bool>> BuildSectionGraphicsHitSegments(
         PictureFrameSectionPlane plane,
         CadVector3[] points,
@@ -28,7 +36,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         CadVector3[] scanPoints = closed ? [.. points, points[0]] : points;
         // A contour lying within tolerance of the plane is returned whole rather than clipped to
         // nothing.
-        if (scanPoints.All(point => Math.Abs(plane.ToPlaneHorizontal(point)) <= SectionWorldToleranceMm))
+        if (scanPoints.All(point => Math.Abs(PictureFrameSectionSide(plane, point)) <= SectionWorldToleranceMm))
         {
             yield return (points, closed);
             yield break;
@@ -38,11 +46,11 @@ public sealed partial class CadEditorViewModel : ObservableObject
         for (int index = 0; index < scanPoints.Length; index++)
         {
             CadVector3 point = scanPoints[index];
-            double value = plane.ToPlaneHorizontal(point);
+            double value = PictureFrameSectionSide(plane, point);
             if (index > 0)
             {
                 CadVector3 previous = scanPoints[index - 1];
-                double previousValue = plane.ToPlaneHorizontal(previous);
+                double previousValue = PictureFrameSectionSide(plane, previous);
                 // The distance check stops division by zero when both values sit at the sign
                 // boundary.
                 if ((previousValue >= 0d) != (value >= 0d) && Math.Abs(previousValue - value) > 1e-12)

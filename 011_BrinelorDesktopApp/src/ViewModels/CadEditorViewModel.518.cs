@@ -98,7 +98,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     /// Runs one typed numeric edit off the UI thread; generation and baseline are captured first so
     /// results are handed back tagged with the request they belong to.
     /// </summary>
-    private async Task PreviewActualNumericValueAsync(CadDocument document, CadObject item, string kind, TransformAxis axis, double value)
+    private async Task PreviewActualNumericTransformAsync(CadDocument document, CadObject item, string kind, TransformAxis axis, double value)
     {
         var generation = _actualNumericPreviewGeneration;
         var baseline = _numericPreviewBaseline;
@@ -204,7 +204,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             throw new InvalidOperationException($"在线模板预览包含 {triangleCount} 个三角面，超过 250000 的安全上限。");
         }
         CadTemplateInsertMode mode = SelectedTemplateInsertModeOption.Mode;
-        bool flag = mode == CadTemplateInsertMode.Append || mode == CadTemplateInsertMode.Insert;
+        bool flag = mode == CadTemplateInsertMode.AddToCurrent || mode == CadTemplateInsertMode.NewPart;
         SetCadDisplayStatus(DesktopDisplayMessage.Resource(flag ? "Cad.Status.TemplatePreviewAdd" : "Cad.Status.TemplatePreviewReplace", DesktopDisplayMessage.Raw(template.Name)), false);
     }
 }

@@ -118,7 +118,7 @@ namespace Brinelor.Desktop.App.ViewModels
             await PreviewOperationAsync(new CadOperation
             {
                 Id = "group-transform",
-                Kind = CadOperationKind.SelectionTransform,
+                Kind = CadOperationKind.SetTransforms,
                 Transforms = array.Select((Guid id) => transformed.GetRequiredObject(id).Transform).ToArray()
             }, array, cancellationToken);
         }
@@ -138,7 +138,7 @@ namespace Brinelor.Desktop.App.ViewModels
             SetTemplatePresentationContext(template.Name, result.Document.Objects.Select((CadObject item) => item.Id));
             IsTemplatePreviewStale = false;
             RefreshObjectTree();
-            await RefreshPreviewAsync(cancellationToken, updateCamera: true, forcePresentationRefresh: true);
+            await RefreshPreviewAsync(cancellationToken, true, true);
             TemplateGenerationCapabilities capabilities = _session.GetTemplateCapabilities(template.Contract);
             // The triangle limit can only be checked after the preview is refreshed, because the
             // count comes from the refreshed snapshot. A missing snapshot counts as zero and
@@ -152,13 +152,13 @@ namespace Brinelor.Desktop.App.ViewModels
                 _session.DiscardTemplateProposal();
                 ClearTemplatePresentationContext();
                 RefreshObjectTree();
-                await RefreshPreviewAsync(cancellationToken, updateCamera: true, forcePresentationRefresh: true);
+                await RefreshPreviewAsync(cancellationToken, true, true);
                 throw new InvalidOperationException($"模板预览包含 {triangleCount} 个三角面，超过 {capabilities.MaximumTriangleCount} 的安全上限。");
             }
             CadTemplateInsertMode mode = SelectedTemplateInsertModeOption.Mode;
             // Both add modes report the "add" status; every other mode is reported as a
             // replacement.
-            bool flag = mode == CadTemplateInsertMode.AddToCurrentModel || mode == CadTemplateInsertMode.AddAndFinish;
+            bool flag = mode == CadTemplateInsertMode.AddToCurrent || mode == CadTemplateInsertMode.NewPart;
             SetCadDisplayStatus(DesktopDisplayMessage.Resource(flag ? "Cad.Status.TemplatePreviewAdd" : "Cad.Status.TemplatePreviewReplace", DesktopDisplayMessage.Raw(template.Name)), false);
         }
 
@@ -185,7 +185,7 @@ namespace Brinelor.Desktop.App.ViewModels
             SetTemplatePresentationContext(template.Name, result.Document.Objects.Select((CadObject item) => item.Id));
             IsTemplatePreviewStale = false;
             RefreshObjectTree();
-            await RefreshPreviewAsync(cancellationToken, updateCamera: true, forcePresentationRefresh: true);
+            await RefreshPreviewAsync(cancellationToken, true, true);
             // Capabilities come from the recorded definition, not the dialog's template, so the
             // limit matches what the re-edit actually generates.
             TemplateGenerationCapabilities capabilities = _session.GetTemplateCapabilities(activeTemplateReedit.Definition);
@@ -195,7 +195,7 @@ namespace Brinelor.Desktop.App.ViewModels
                 _session.DiscardTemplateProposal();
                 ClearTemplatePresentationContext();
                 RefreshObjectTree();
-                await RefreshPreviewAsync(cancellationToken, updateCamera: true, forcePresentationRefresh: true);
+                await RefreshPreviewAsync(cancellationToken, true, true);
                 throw new InvalidOperationException($"模板预览包含 {triangleCount} 个三角面，超过 {capabilities.MaximumTriangleCount} 的安全上限。");
             }
             SetCadDisplayStatus(DesktopDisplayMessage.Resource("Cad.Status.TemplateReeditPreview", DesktopDisplayMessage.Raw(template.Name)), false);

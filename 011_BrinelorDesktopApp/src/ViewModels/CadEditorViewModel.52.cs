@@ -63,6 +63,8 @@ namespace Brinelor.Desktop.App.ViewModels
             // used, which requires at least one phase.
             var phase = rel.Phases.FirstOrDefault(p => s >= p.T0 && s <= p.T1) ?? rel.Phases[0];
             var span = Math.Max(phase.T1 - phase.T0, 1e-12);
+            // The progress band shows the current phase across the whole track width.
+            double BookmarkPx(double t) => Math.Clamp((t - phase.T0) / span, 0, 1) * 100;
             var present = rel.Rows.FirstOrDefault(r => r.Kind != BookmarkRowKind.Unknown
                 && r.Runs.Any(q => q.Class is not (BookmarkRelationClass.Equivalent or BookmarkRelationClass.Close)))
                 ?? rel.Rows.FirstOrDefault();

@@ -205,8 +205,7 @@ public sealed partial class CadEditorViewModel
                 _bgcPriorInput = BagClipValues();
                 var displayVersion = built.ResultVersion;
                 var displayWasApplied = vm.IsApplied;
-                vm.SetLocalizedStatus(() => MembersText(
-                    displayDocument, displayVersion, displayWasApplied));
+                vm.SetLocalizedStatus(() => BagClipUpdatedStatus(displayVersion, displayWasApplied));
                 // Keep the currently visible operation ahead of a note.
                 if (displayWasApplied && _bgcMembersNote is { } memberNote) vm.AppendLocalizedStatus(memberNote);
                 if (_bgcNote is { } note)

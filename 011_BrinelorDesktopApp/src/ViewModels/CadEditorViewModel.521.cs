@@ -13,20 +13,9 @@ using Brinelor.Desktop.App.Services;
 using Brinelor.Desktop.Cad;
 using Brinelor.Desktop.Jobs;
 using TorviNia.Core;
-using TorviNia.Core.Errors;
-using TorviNia.Core.Materialization;
 using TorviNia.Core.Models;
-using TorviNia.Core.Plugins;
-using TorviNia.Core.Primitives;
 using TorviNia.Core.Templates;
-using TorviNia.Geometry.Intents;
 using TorviNia.Geometry.Templates.BearingHousing;
-using TorviNia.Geometry.Templates.CeilingLamp;
-using TorviNia.Geometry.Templates.Coupling;
-using TorviNia.Geometry.Templates.Gear;
-using TorviNia.Geometry.Templates.MotorMount;
-using TorviNia.Geometry.Templates.PipeBend;
-using TorviNia.Geometry.Templates.Spring;
 
 namespace Brinelor.Desktop.App.ViewModels;
 

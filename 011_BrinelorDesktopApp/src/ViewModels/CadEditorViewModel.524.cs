@@ -94,7 +94,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             var generator = _clipGenerator;
             // The generator runs off the UI thread on locals captured above, so it never reads
             // fields that a newer call may reassign while it runs.
-            var slot = await Task.Run(() => generator(slotRequest, token), token);
+            var slot = await Task.Run(() => generator.Generate(slotRequest, token), token);
             var (document, candidate) = await PrepareCableOrganizerCandidateAsync(slot, token);
             // First publication only: the user-dragged origin is an
             // authoring decision and survives later regenerations.
@@ -144,9 +144,9 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 // Version and applied state are captured now, so re-localizing the status later
                 // does not read changed state.
                 vm.SetLocalizedStatus(() =>
-                    (displayWasApplied ? L("Template.Status.Updated.CableOrganizer")
-                        : L("Template.Status.Generated.CableOrganizer"))
-                    + " · " + L("Template.Host.ResultVersion", displayVersion));
+                    (displayWasApplied ? CadTexts["Template.Status.Updated.CableOrganizer"]
+                        : CadTexts["Template.Status.Generated.CableOrganizer"])
+                    + " · " + CadTexts.Format("Template.Host.ResultVersion", displayVersion));
                 // Members changing (Number/OuterDiameter) append the Members
                 // note to the same status.
                 if (displayWasApplied && _clipMembersNote is { } membersNote)
@@ -212,10 +212,10 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 // The keep message carries the visible whole-file/field reason,
                 // while the field badge keeps the exact repair.
                 vm.SetLocalizedStatus(() => wholeReason
-                    ? L("Template.Host.KeptLast.CableOrganizer", keptVersion!.Value)
-                      + ": " + L("Template.Host.RetryAfterEdit", CableOrganizerFailurePresentation(exception))
-                    : L("Template.Host.MeshFailed.CableOrganizer")
-                      + " · " + L("Template.Host.KeptLast.CableOrganizer", keptVersion!.Value));
+                    ? CadTexts.Format("Template.Host.KeptLast.CableOrganizer", keptVersion!.Value)
+                      + ": " + CadTexts.Format("Template.Host.RetryAfterEdit", CableOrganizerFailurePresentation(exception))
+                    : CadTexts["Template.Host.MeshFailed.CableOrganizer"]
+                      + " · " + CadTexts.Format("Template.Host.KeptLast.CableOrganizer", keptVersion!.Value));
             }
         }
         finally

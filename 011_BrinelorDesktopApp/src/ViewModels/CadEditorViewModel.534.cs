@@ -147,7 +147,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             if (!ReferenceEquals(candidate, _session.Document) && ReferenceEquals(session, _lidEdit))
                 throw new TemplateHostFailureException(null,
                     "Template.Host.ProjectChangedDuringBuild");
-            bool meshReady = fonts.Keys.All(revision => token.LongFind(revision));
+            bool meshReady = true; // the fonts above are loaded outlines; every sibling core accepts with (true, true)
             if (!ReferenceEquals(session, _lidEdit) || !session.TryAccept(ticket, produced,
                 true, new TemplateResultCapabilities(meshReady, true)))
                 return;

@@ -106,10 +106,10 @@ public sealed partial class CadEditorViewModel : ObservableObject
             {
                 // The evaluated model plus its real preview meshes and its print frame become
                 // the diagnostic shown for the rejected build.
-                CadMeshData? diagnosticModel = result.Drawable && !result.Pending ? result.Model : null;
+                TorviNia.Geometry.Templates.NapkinRing.NapkinRingModel? diagnosticModel = result.Drawable && !result.Pending ? result.Model : null;
                 if (diagnosticModel is not null)
                 {
-                    var diagnosticMeshes = await Task.Run(() => BuildNapkinRingPreview(diagnosticModel), token);
+                    IReadOnlyDictionary<string, CadMeshData>? diagnosticMeshes = await Task.Run(() => new Dictionary<string, CadMeshData>(StringComparer.Ordinal) { ["body"] = NapkinRingGenerator.BuildMember(diagnosticModel, token) }, token);
                     IReadOnlyDictionary<string, CadRigidPose> diagnosticPoses = new Dictionary<string, CadRigidPose>(StringComparer.Ordinal)
                     {
                         ["body"] = NapkinRingGenerator.PrintFrame(
@@ -178,7 +178,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // This is the last cancellation check before the heavy generation runs on the thread
             // pool.
             token.ThrowIfCancellationRequested();
-            var built = await Task.Run(() => NapkinRingGenerator.Build(request), token);
+            var built = await Task.Run(() => NapkinRingGenerator.Generate(request, token), token);
             var (source, prepared) = await PrepareNapkinRingCandidateAsync(built, token);
             // Only a new (not yet applied) part set is seated; an applied one stays exactly
             // where it is.
@@ -257,8 +257,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 var displayVersion = built.ResultVersion;
                 var displayWasApplied = vm.IsApplied;
                 vm.SetLocalizedStatus(() => displayWasApplied
-                    ? NkrT("Design.NapkinRing.Host.Applied", displayVersion)
-                    : NkrT("Design.NapkinRing.Host.Preview", displayVersion));
+                    ? NkrF("Design.NapkinRing.Host.Applied", displayVersion)
+                    : NkrF("Design.NapkinRing.Host.Preview", displayVersion));
                 if (displayWasApplied && _nkrMembersNote is { } membersNote)
                     vm.AppendLocalizedStatus(membersNote);
                 if (_nkrNote is { } note) { vm.AppendLocalizedStatus(note); _nkrNote = null; }
@@ -280,7 +280,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     ? g.Field : null;
             // The message is wrapped in a delegate so the failure state can re-render it when the
             // text is localized again.
-            Func<string> failureMessage = () => Net(ex);
+            Func<string> failureMessage = () => NapkinRingFailureText(ex);
             var failureText = failureMessage();
             // A blocked part set keeps its text apart from other failures so the eligibility
             // update can report why the build is blocked.
@@ -306,13 +306,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // A blocked set or a failure with no field is reported without pointing at a bad
             // input.
             var wholeReason = ex is Brinelor.Desktop.Cad.PartSetBlockedException || correction is null;
-            vm.SetLocalizedStatus(() => keptVersion is { } kept
-                ? (wholeReason ? NkrT("Design.NapkinRing.Host.FailedKept", kept)
-                    : FailureWithBadInput(
-                        NkrT("Design.NapkinRing.Host.FailedKept", kept), correction))
-                : (wholeReason ? NkrT("Design.NapkinRing.Host.Failed", Net(ex))
-                    : FailureWithBadInput(
-                        NkrT("Design.NapkinRing.Host.Failed", Net(ex)), correction)));
+            vm.SetLocalizedStatus(() => NapkinRingKeptStatus(keptVersion, wholeReason, ex, vm));
             // The note for a switched draft is added only when its signature matches this build's
             // input hash, so a note about different input is never shown.
             if (_nkrSwitchDraftNote is { } switchNote

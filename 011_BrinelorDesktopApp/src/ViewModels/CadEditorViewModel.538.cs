@@ -88,7 +88,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             var generator = _penGenerator;
             // The generator is captured into a local so a later reassignment of the field cannot
             // change what the background task calls.
-            var attached = await Task.Run(() => generator(request), token);
+            var attached = await Task.Run(() => generator.Generate(request, token), token);
             var (document, candidate) = await PreparePenHolderCandidateAsync(attached, token);
 
             // "Add new" places the part set; applied outputs keep their placement.
@@ -179,9 +179,9 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 _ => null
             };
             var field = Faulting(ex);
-            string Header() => ex is TemplateHostFailureException f1 ? (f1.Presentation ?? CadTexts[f1.DescriptionKey, f1.Arguments])
-                : ex is TorviNia.Geometry.Templates.PenHolder.PenHolderGenerationException g1 ? CadTexts[g1.Code, g1.Arguments]
-                : ex is Brinelor.Desktop.Cad.PartSetBlockedException b1 ? CadTexts[b1.Code]
+            string Header() => ex is TemplateHostFailureException f1 ? f1.Presentation.Format(CadTexts)
+                : ex is TorviNia.Geometry.Templates.PenHolder.PenHolderGenerationException g1 ? TemplateGenerationText(g1.Code, g1.Message)
+                : ex is Brinelor.Desktop.Cad.PartSetBlockedException b1 ? PartSetBlockText(b1.Message, b1.Code)
                 : ex.Message;
             var header = Header();
             if (ex is Brinelor.Desktop.Cad.PartSetBlockedException)

@@ -343,7 +343,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             return null;
         // The text part's own region is preferred; the raw content text is used only when no text
         // part exists.
-        var region = model.Parts.FirstOrDefault(p => p.Kind == BookmarkContentPartKind.Text)?.Region
+        var region = model.Parts.FirstOrDefault(p => p.Kind == BookmarkContentPartKind.Glyph)?.Region
             ?? model.Content.Text;
         // A plane counts only when it crosses the text region and also crosses at least one marked
         // cell of the field profile.

@@ -88,7 +88,7 @@ public sealed partial class CadEditorViewModel
                     var limitedMeshes = await Task.Run(
                         () => PictureFrameGenerator.BuildDiagnostic(model, token), token);
                     var limitedPoses = limitedMeshes?.ToDictionary(
-                        p => p.Key, p => model.Poses[p.Key], StringComparer.Ordinal);
+                        p => p.Key, p => PictureFrameGenerator.TemplateFrame(model, p.Key), StringComparer.Ordinal);
                     // The limited meshes are computed asynchronously; they are shown only if no
                     // newer revision began in the meantime.
                     if (edit == _pfrEdit && edit.Revision == ticket.Revision)

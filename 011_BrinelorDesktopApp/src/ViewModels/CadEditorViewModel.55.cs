@@ -340,7 +340,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             if (view == "src")
             {
                 // Source view: the stamped parts.
-                foreach (var part in model.Parts.Where(p => p.Kind == BookmarkContentPartKind.Stamp))
+                foreach (var part in model.Parts.Where(p => p.Kind == BookmarkContentPartKind.Item))
                 {
                     edge.AddRange(StencilRings(part.Region));
                 }
@@ -398,7 +398,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             case "src":
                 // The count uses the same stamp filter as the src figure, so the caption matches
                 // the parts that are drawn.
-                return BmkF("Design.Bookmark.Layout.CaptionSrc", viewName, model.Parts.Count(p => p.Kind == BookmarkContentPartKind.Stamp));
+                return BmkF("Design.Bookmark.Layout.CaptionSrc", viewName, model.Parts.Count(p => p.Kind == BookmarkContentPartKind.Item));
             default:
                 // Without an actual height the height fragment is an empty string, not a
                 // placeholder.
@@ -424,7 +424,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // The index counts stamped parts only, so the item keys stay dense (0, 1, 2 …) even when
         // non-stamp parts sit between them.
         foreach (var (part, index) in model.Parts
-            .Where(part => part.Kind == BookmarkContentPartKind.Stamp)
+            .Where(part => part.Kind == BookmarkContentPartKind.Item)
             .Select((part, index) => (part, index)))
         {
             string detail;

@@ -258,4 +258,10 @@ public sealed partial class CadEditorViewModel : ObservableObject
         catch (Exception ex) when (ex is InvalidOperationException or ArgumentException)
         { panel.SetFailureStatus(ex, false); }
     }
+
+    /// <summary>The edge count and the 60000 limit, both with invariant group separators (EmbossToolSvgTooComplexText form).</summary>
+    private static string BookmarkEdgeRejection(int edges)
+        => BmkF("Design.Bookmark.Import.Reject.edges",
+            edges.ToString("N0", System.Globalization.CultureInfo.InvariantCulture),
+            60000.ToString("N0", System.Globalization.CultureInfo.InvariantCulture));
 }

@@ -11,7 +11,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
 {
     /// <summary>Reads, checks and parses a user SVG for the given artwork role, asks for a unit or
     /// for accepting lossy content where needed, and commits it while the import is still current.</summary>
-    private async Task ImportHandStampSvgRoleAsync(
+    private async Task RunHandStampSvgImportAsync(
         TemplateEditSession<CadPartSetTemplateInstance> edit,
         TemplateSettingsViewModel vm,
         string name,
@@ -60,7 +60,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
 
             run.SetStage("digest");
             await run.PauseAsync("digest");
-            var source = await Task.Run(() => HandStampSvgSourceText(bytes));
+            var source = await Task.Run(() => DecodeHandStampSvg(bytes));
             if (!run.IsCurrent())
             {
                 run.Abandon();
@@ -80,7 +80,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             var outerLength = HandStampParameterResolver.N(HandStampValues(), "o.L");
             var options = new HandStampSvgRoleOptions(
                 double.IsFinite(outerLength) && outerLength > 0d ? outerLength : 44d, null, null);
-            var result = await Task.Run(() => HandStampReadSvgRole(source, options));
+            var result = await Task.Run(() => HandStampParameterResolver.SvgForRole(source, run.CoreRole, options));
             if (!run.IsCurrent())
             {
                 run.Abandon();
@@ -124,7 +124,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     : options with { FitShortSide = HandStampFitSide(HandStampValues()) };
                 // The same source is parsed again with the chosen unit, so the result that is
                 // checked and committed reflects that unit.
-                result = await Task.Run(() => HandStampReadSvgRole(source, chosen));
+                result = await Task.Run(() => HandStampParameterResolver.SvgForRole(source, run.CoreRole, chosen));
                 if (!run.IsCurrent())
                 {
                     run.Abandon();

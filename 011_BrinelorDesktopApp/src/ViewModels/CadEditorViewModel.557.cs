@@ -255,4 +255,10 @@ public sealed partial class CadEditorViewModel : ObservableObject
 
     private async Task YieldNapkinRingImportAsync(string stage)
         => await (NapkinRingImportGateForTests?.Invoke(stage) ?? Task.CompletedTask).ConfigureAwait(true);
+
+    /// <summary>The edge count and the 60000 limit, both with invariant group separators (EmbossToolSvgTooComplexText form).</summary>
+    private static string NapkinRingEdgeBudgetText(int edges)
+        => NkrF("Design.NapkinRing.Import.Reject.edges",
+            edges.ToString("N0", System.Globalization.CultureInfo.InvariantCulture),
+            60000.ToString("N0", System.Globalization.CultureInfo.InvariantCulture));
 }

@@ -23,15 +23,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 public sealed partial class CadEditorViewModel : ObservableObject {
 	#region SPONGE_RACK_CAD
 	/// <summary>
-	/// The printee is captured before the rebuild so the sync step can compare against it. If the
-	/// rebuild fails, the method returns and no geometry is synced.
-	/// </summary>
-	public async Task TryRebuildSpongeRackTemplateAsync(string role, CancellationToken token, Dictionary<string, TemplateParameterValue>? initial = null) {
-		var existing = SlicingQuoteCalculatorService.FindPrintee(SelectedDocument, role);
-		if (!await TryRebuildCadPartTemplateAsync(CadPartSetModelTemplateService.SpongeRackDefinition, role, token, initial)) return;
-		await SlicingQuoteCalculatorService.SyncPrinteeTemplateGeometryAsync(SelectedDocument, role, SlicingQuoteCalculatorService.SpongeRackParameters(Document.TemplateInstances[CadPartGeometryService.CadRoleProperty(role)]), existing);
-	}
-	/// <summary>
 	/// Yields (outline, closed, label, force) tuples, where force marks a shape for highlighting.
 	/// The print view yields nothing at all.
 	/// </summary>
@@ -39,7 +30,7 @@ public sealed partial class CadEditorViewModel : ObservableObject {
 		if (viewMode == "print") yield break;
 		var halfWidth = model.Hw;
 		var halfDepth = model.Hd;
-		var conflicts = model.Conflicts.Select(c => c.ReferenceName).ToHashSet(StringComparer.Ordinal);
+		var conflicts = model.Conflicts.Select(c => c.Tag).ToHashSet(StringComparer.Ordinal);
 		if (model.SpongeOn && model.SpongeRadius is { } spongeRadius) {
 			var offset = viewMode == "path" ? model.PathPose(progress).Move : new CadVector3(0, 0, 0);
 			// The sponge is forced when it is listed as a conflict, or in path view when the
@@ -77,7 +68,7 @@ public sealed partial class CadEditorViewModel : ObservableObject {
 		if (model.Style == "S02" && model.Edge is { } edgeSolid) {
 			var force = viewMode == "install" && model.HangCheck?.Hit is { } hang && Math.Abs(hang.Progress - progress) <= 1.5;
 			foreach (var part in edgeSolid.Solids) {
-				var outline = part.Solid.Polygon.Select(p => new CadVector2(p.X, p.Z)).ToArray();
+				var outline = part.Solid.Polygon.Select(p => new CadVector2(p.X, p.Y)).ToArray();
 				var label = UiTexts[part.IsObstacle ? "SpongeRack.Ref.Obstacle" : "SpongeRack.Ref.Edge"];
 				foreach (var item in SrkAlongX(outline, -halfWidth - 10, halfWidth + 10, label, force)) yield return item;
 			}
@@ -115,7 +106,7 @@ public sealed partial class CadEditorViewModel : ObservableObject {
 		if ((model.Style is "S02" or "S03") && model.Drip is { } drip) {
 			var dripZ = -5d;
 			// Drip highlighting reads Issues, not Conflicts.
-			var dripIssue = model.Issues.Any(i => i.ReferenceName == "drip");
+			var dripIssue = model.Issues.Any(i => i.Code == "C-SPR-DRIP-MISS");
 			yield return (new CadVector3[] { new(-halfWidth, SpongeRackDripY(drip, drip.Near), dripZ), new(halfWidth, SpongeRackDripY(drip, drip.Near), dripZ), new(halfWidth, SpongeRackDripY(drip, drip.Far), dripZ), new(-halfWidth, SpongeRackDripY(drip, drip.Far), dripZ) }, true, UiTexts["SpongeRack.Ref.Drip"], dripIssue);
 			// The catch zone is drawn only when both bounds exist and far is strictly greater than
 			// near.
@@ -127,14 +118,14 @@ public sealed partial class CadEditorViewModel : ObservableObject {
 		// on any axis other than z or y yield nothing. A name that appears in several conflicts is
 		// drawn once for each of them.
 		foreach (var conflict in model.Conflicts) {
-			foreach (var part in model.Parts.Where(p => p.Name == conflict.ReferenceName)) {
+			foreach (var part in model.Parts.Where(p => p.Tag == conflict.Tag)) {
 				if (part.Axis == 'z') {
-					yield return (part.Outer.Select(q => new CadVector3(q.X, q.Y, part.Start)).ToArray(), true, null, true);
-					yield return (part.Outer.Select(q => new CadVector3(q.X, q.Y, part.End)).ToArray(), true, null, true);
+					yield return (part.Outer.Select(q => new CadVector3(q.X, q.Y, part.A0)).ToArray(), true, null, true);
+					yield return (part.Outer.Select(q => new CadVector3(q.X, q.Y, part.A1)).ToArray(), true, null, true);
 				}
 				else if (part.Axis == 'y') {
-					yield return (part.Outer.Select(q => new CadVector3(q.X, part.Start, q.Y)).ToArray(), true, null, true);
-					yield return (part.Outer.Select(q => new CadVector3(q.X, part.End, q.Y)).ToArray(), true, null, true);
+					yield return (part.Outer.Select(q => new CadVector3(q.X, part.A0, q.Y)).ToArray(), true, null, true);
+					yield return (part.Outer.Select(q => new CadVector3(q.X, part.A1, q.Y)).ToArray(), true, null, true);
 				}
 			}
 		}

@@ -11,23 +11,18 @@ using Brinelor.Desktop.App.Services;
 using Brinelor.Desktop.Cad;
 using Brinelor.Desktop.Localization;
 using Brinelor.Desktop.Resources;
-using Brinelor.Desktop.Content.Validation;
 using TorviNia.HostContracts;
-using Brinelor.Desktop.Jobs.Services;
 using Brinelor.Desktop.Update.Contracts;
 using Brinelor.Desktop.Update.Core;
 using Brinelor.Desktop.Workspace;
-using Brinelor.Desktop.Slicing.Cli;
 using Brinelor.Desktop.Devices;
 using TorviNia.Core.Printing;
-using TorviNia.Core.Models3d;
 using TorviNia.Importing;
 using Telrabex.SharpEngine.Common;
 using Telrabex.SharpEngine.Core;
 using Telrabex.SharpEngine.Utilities;
 using CadEditingCore;
 using TorviNia.Core.Templates;
-using TorviNia.Core.Templates.NaturalLanguage;
 
 namespace Brinelor.Desktop.App.ViewModels;
 

@@ -6,6 +6,7 @@ using TorviNia.Core.Procedural;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
+using System.Globalization;
 
 namespace Brinelor.Desktop.App.ViewModels;
 
@@ -54,7 +55,142 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // prefixed parameters.
         foreach (var parameter in DesktopCadBrepParameters.List(input)
             .Where(x => x.Node == nodeId || (instance is not "" && x.Node.StartsWith(instance + ".", StringComparison.Ordinal))))
-            BrepFields.Add(new BrepParameterField(parameter, CanApplyBrep));
+            AddField(parameter);
+
+        void AddField(DesktopCadBrepParameter @field)
+        {
+            var path = @field.Path;
+            // The part before any '[' names the parameter family, and the bracketed tail such as
+            // "[1]" is kept as the label suffix; a path without brackets gets an empty label.
+            var elements = path.Split('[')[0];
+            var label = path.Contains('[') ? path[path.IndexOf('[')..] : "";
+            // A three-character tail like "[2]" on a vector-valued parameter becomes " Z", so
+            // "origin[0]" shows as the origin field plus " X".
+            if (elements is "origin" or "size" or "displacement" or "axisOrigin" or "axisDirection"
+                && label.Length == 3
+                && label[1] is >= '0' and <= '2')
+                label = " " + "XYZ"[label[1] - '0'];
+            // Loft guide offsets are four values read as X1, Y1, X2, Y2: index 3 gives "XY"[3 / 2]
+            // = 'Y' and 3 % 2 + 1 = 2, so the suffix is " Y2".
+            if (elements == "offsets"
+                && node["kind"]?.GetValue<string>() == "loftGuide"
+                && label.Length == 3
+                && label[1] is >= '0' and <= '3')
+                label = " " + "XY"[(label[1] - '0') / 2] +
+                        ((label[1] - '0') % 2 + 1);
+            // Degrees are shown as the symbol and ratios carry no unit; any other unit text passes
+            // through unchanged.
+            var unit = @field.Unit == "degrees" ? "°" : @field.Unit == "ratio" ? "" : @field.Unit;
+            // Picks the text-resource prefix for the default label, so only these node kinds read
+            // their field names from their own resource group.
+            var domain = node["kind"]?.GetValue<string>() switch
+            {
+                "pathRectSweep" => "Brep.Path.Field.",
+                "extendFace" => "Brep.Extension.Field.",
+                "splitFace" => "Brep.Intersection.Field.",
+                _ => "Brep.Field."
+            };
+            string name;
+            if (node["kind"]?.GetValue<string>() == "trimFace")
+            {
+                // Splitting on brackets and dots with empties removed puts the numeric parts of a
+                // trim path at odd positions; indexes 1 and 3 are shown one-based, and a 0 at
+                // index 5 means U, anything else V.
+                var index = path.Split(['[', ']', '.'], StringSplitOptions.RemoveEmptyEntries);
+                name = CadTexts.Format("Brep.Trim.Vertex",
+                    int.Parse(index[1], CultureInfo.InvariantCulture) + 1,
+                    int.Parse(index[3], CultureInfo.InvariantCulture) + 1,
+                    index[5] == "0" ? "U" : "V");
+            }
+            else if (node["kind"]?.GetValue<string>() == "sketchChamfer" && elements == "distances")
+            {
+                // The digit inside the label is the corner distance index, shown one-based.
+                name = CadTexts.Format("Brep.SketchCorner.Distance", label[1] - '0' + 1);
+            }
+            else if (node["kind"]?.GetValue<string>() == "cornerSetback")
+            {
+                // Setback radii and distances are numbered by edge pair, so index 0, 1 and 2 map
+                // to "1–2", "1–3" and "2–3"; an index above 2 throws.
+                name = elements == "cornerRadius"
+                    ? CadTexts["Brep.CornerSetback.Radius"]
+                    : CadTexts.Format(
+                        elements == "radii" ? "Brep.CornerSetback.EdgeRadius" : "Brep.CornerSetback.Distance",
+                        new[] { "1–2", "1–3", "2–3" }[label[1] - '0']);
+            }
+            else if (node["kind"]?.GetValue<string>() == "arcRectSweep" && node["version"].GetValue<int>() == 2
+                && elements is "widths" or "heights" or "twists")
+                name = CadTexts[$"Brep.Arc.Field.{elements}"] + label;
+            else if (node["kind"]?.GetValue<string>() == "revolveProfile" && elements == "angle")
+                name = CadTexts["Brep.Revolve.Field.angle"];
+            else if (node["kind"]?.GetValue<string>() == "localTrimPatch")
+                name = CadTexts.Format("Brep.LocalTrim.Displacement",
+                    int.Parse(path.AsSpan(6, path.IndexOf(']') - 6), CultureInfo.InvariantCulture) + 1);
+            else if (node["kind"]?.GetValue<string>() == "externalSolid")
+            {
+                // Program parameters are looked up by the path with the "programParams." prefix
+                // removed, and the raw key is the label when no metadata label exists.
+                var metadata = node["parameters"]?["programParamMeta"]?[path["programParams.".Length..]];
+                var parameter = (string?)metadata?["label"] ?? path["programParams.".Length..];
+                name = parameter;
+            }
+            else
+                name = CadTexts[domain + elements] + label;
+            // External solids get their limits, type and hint from the program metadata, so they
+            // leave before the generic limits below.
+            if (node["kind"]?.GetValue<string>() == "externalSolid")
+            {
+                var metadata = node["parameters"]?["programParamMeta"]?[path["programParams.".Length..]];
+                var programType = (string?)metadata?["type"] ?? "number";
+                var minimum = metadata?["min"]?.GetValue<double>();
+                var maximum = metadata?["max"]?.GetValue<double>();
+                var reason = ((string?)metadata?["range_reason"] ?? "").Trim();
+                // The range hint appears only when both limits are present and the value is not a
+                // toggle; a blank range reason falls back to the plain range text.
+                var tip = minimum is double minValue && maximum is double maxValue && programType != "bool"
+                    ? reason.Length > 0
+                        ? string.Format(CadTexts["Brep.Program.RangeReason"], FormatBrepNumber(minValue), FormatBrepNumber(maxValue), unit.Length > 0 ? " " + unit : "", reason)
+                        : string.Format(CadTexts["Brep.Program.Range"], FormatBrepNumber(minValue), FormatBrepNumber(maxValue), unit.Length > 0 ? " " + unit : "")
+                    : "";
+                // The basis line is appended under the range hint, or stands alone when there is
+                // no range.
+                var basis = ((string?)metadata?["basis"] ?? "").Trim();
+                if (basis.Length > 0)
+                    tip = (tip.Length > 0 ? tip + "\n" : "") +
+                        string.Format(CadTexts["Brep.Program.Basis"], basis);
+                // Copied into locals so the change callback keeps this field's own path and unit.
+                var name2 = path;
+                var unit2 = @field.Unit;
+                BrepFields.Add(new BrepNumberField(name,
+                        $"Design.Brep.Parameter.{instance}.{path}",
+                        programType == "bool" ? "" : unit, _brepParameterEdit.Value(@field),
+                        changed =>
+                        {
+                            // Drops edits that arrive after the input document was replaced or
+                            // another node was selected, so a stale field cannot write into the
+                            // wrong node.
+                            if (input != _brepInput || SelectedBrepNode?.Value != nodeId) return;
+                            SetBrepParameter(nodeId, name2, changed);
+                        })
+                { IsToggle = programType == "bool", Minimum = programType == "bool" ? 0 : minimum ?? -10000, Maximum = programType == "bool" ? 1 : maximum ?? 10000, Note = tip, DecimalPlaces = programType is "int" or "bool" ? 0 : 4, Step = programType is "int" or "bool" || unit2 is "mm" or "degrees" ? 1 : Stencil2DBridgeWidthStep });
+                return;
+            }
+            BrepFields.Add(new BrepNumberField(name,
+                $"Design.Brep.Parameter.{instance}.{path}", unit,
+                _brepParameterEdit.Value(@field), changed =>
+                {
+                    if (input != _brepInput || SelectedBrepNode?.Value != nodeId) return;
+                    SetBrepParameter(nodeId, path, changed);
+                })
+            {
+                // Tolerance may not go below a fixed floor and is capped by the current input
+                // tolerance; one-sided distances must stay positive, up to 1000, and local trim
+                // displacement is held to ±16.
+                Minimum = elements == "tolerance" ? SplitCollarAxisRotationTolerance : elements is "positiveDistance" or "negativeDistance" ? .0001 : node["kind"]?.GetValue<string>() == "localTrimPatch" ? -16 : -10000,
+                Maximum = elements == "tolerance" ? input["tolerance"].GetValue<double>() : elements is "positiveDistance" or "negativeDistance" ? 1000 : node["kind"]?.GetValue<string>() == "localTrimPatch" ? 16 : 10000,
+                DecimalPlaces = elements == "tolerance" ? 9 : 4,
+                Step = elements == "tolerance" ? 1e-7 : Stencil2DBridgeWidthStep
+            });
+        }
     }
 
     internal string ProgramFailureReason(DesktopCadBrepException error)
@@ -245,52 +381,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
         if (!location.Complete)
             message += "\n" + CadTexts["Brep.FailureLocationIncomplete"];
         return message;
-    }
-
-    private async Task RecordBrepFailureAsync(CadBrepEditTicket ticket, string raw, long generation, CadBrepBuildError error)
-    {
-        // A null ticket or null raw payload records nothing and does not touch the UI thread.
-        if (ticket is null || raw is null)
-            return;
-        try
-        {
-            await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() =>
-            {
-                // Only a ticket still open for this generation, sequence and busy id may replace
-                // the input with the unproved state. A stale ticket falls through and keeps the
-                // current input.
-                if (ticket.IsOpen(generation, _brepSequence, _brepBusyId))
-                    _brepInput = InspectionEvidenceProjection.LeaveUnproved(_brepPatch, _brepSewing, raw, DesktopCadBrepErrorCodes.TargetPreparationFailed);
-                // The patch and sewing are re-derived from whatever input is now current, whether
-                // or not it was just replaced. RetainState then rebuilds the input from those two.
-                _brepPatch = InspectionEvidenceProjection.PreparePatch(_brepPatch, _brepInput);
-                _brepSewing = InspectionEvidenceProjection.PrepareSewing(_brepSewing, _brepInput);
-                _brepInput = InspectionEvidenceProjection.RetainState(_brepPatch, _brepSewing);
-                // Fail reports whether this call ended the edit. The follow-up recording runs only
-                // when it did, so a second failure for the same ticket adds no evidence record.
-                // The operation id is cut to its first 8 characters in the message.
-                var ended = ticket.Fail(generation, _brepSequence, _brepBusyId,
-                    DesktopSpatialOperationError.Create(error.Code, $"Operation {ticket.OperationId.ToString()[..8]}: {BrepFailureReason(error.Code)}.", ["Keep the current body and edit a highlighted parameter."], DesktopSpatialFailureScope.CurrentDocument));
-                if (ended)
-                {
-                    var current = BrepProofBacktrackSession.CheckpointForEdit(_brepInput);
-                    var id = InspectionEvidenceProjection.Record(ticket.Snapshot, ticket.OperationId, raw, DesktopCadBrepErrorCodes.TargetPreparationFailed, current.Target, current.Sewing, current.BoundaryPatch, changed: false, DesktopBrepFailureProjection.Create(error));
-                    InspectionEvidenceProjection.AttachFailureProjection(WorkspaceCadTarget.Machining, id, DesktopBrepFailureProjection.Create(error));
-                    // Patch and sewing are derived again after the checkpoint and record.
-                    // RetainOnly then keeps only the addresses these two still reference.
-                    _brepPatch = InspectionEvidenceProjection.PreparePatch(_brepPatch, _brepInput);
-                    _brepSewing = InspectionEvidenceProjection.PrepareSewing(_brepSewing, _brepInput);
-                    InspectionEvidenceProjection.RetainOnly(InspectionEvidenceProjection.RetainedAddresses(_brepPatch).Concat(InspectionEvidenceProjection.RetainedAddresses(_brepSewing)));
-                    replaceInspectionAssessmentSession(InspectionAssessmentSession);
-                    clearInspectionAssessmentChanged();
-                    ressetCadViewerToWorkspaceBounds(show: true);
-                    InspectionRestart.RefreshIfLatestRequest(this, ticket.Snapshot);
-                }
-            });
-        }
-        catch (InvalidOperationException)
-        {
-        }
     }
 
     public bool HasBrepPatchPoints => BrepPatchPoints.Count > 0;

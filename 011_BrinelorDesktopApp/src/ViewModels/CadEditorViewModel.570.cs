@@ -89,7 +89,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         }
         _nkrObservedDocument = _session.Document;
         _nkrResult = existing;
-        LoadNapkinRingResources(existing, switchDraft: false);
+        LoadNapkinRingResources(existing, keepSession: false);
         ResetNapkinRingView();
         // This snapshot is a separate copy taken after the missing sources are filled. Later field
         // edits on the panel's input then do not alter it.

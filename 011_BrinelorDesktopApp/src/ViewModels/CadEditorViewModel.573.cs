@@ -69,7 +69,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         PlanterTemplateDefinition.FillMissingSources(raw);
         // These values belong to the previous session and are cleared so that notes, failures or a
         // cached model cannot carry over into this one.
-        _plnBlocked = _plnNote = null; _plnSwitchDraftNote = null; _plnFailure = null; _plnMembersNote = null; _plnFixes = null; _plnLastModel = null; _plnDiagnostic = null;
+        _plnBlocked = null; _plnNote = null; _plnSwitchDraftNote = null; _plnFailure = null; _plnMembersNote = null; _plnFixes = null; _plnLastModel = null; _plnDiagnostic = null;
         _plnName = existing?.SuiteName ?? _session.NextPartSetName(CadTexts["Template.DefaultName.Planter"]);
         _plnOrigin = existing?.Origin ?? _session.PlatformOrigin;
         _plnResultVersion = existing?.ResultVersion ?? 1;
@@ -123,7 +123,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // its stored fingerprint, the result is accepted under it and marked as committed, so
             // the edit starts out clean.
             var restored = _plnEdit.BeginBuild(existing.InputFingerprint).Ticket;
-            _ = _plnEdit.TryAccept(restored, existing, true, new TemplateResultCapabilities(CanRestore: true, CanRegenerate: true));
+            _ = _plnEdit.TryAccept(restored, existing, true, new TemplateResultCapabilities(true, true));
             _plnEdit.ConfirmCommitted(existing);
             panel.SetStatusResource("Template.Host.Restored", existing.SuiteName, existing.ResultVersion);
             RefreshPlanterPanel();
@@ -162,7 +162,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             ? (initial ?? ShimWedgeTemplateDefinition.CreatePreset("F20-A"))
             : existing.Parameters.ToDictionary(p => p.Key, p => p.Value, StringComparer.Ordinal);
         ShimWedgeTemplateDefinition.FillMissingSources(raw);
-        _shwBlocked = _shwNote = null; _shwSwitchDraftNote = null; _shwFailure = null; _shwBodyNote = null; _shwFixes = null; _shwLastModel = null; _shwDiagnostic = null;
+        _shwBlocked = null; _shwNote = null; _shwSwitchDraftNote = null; _shwFailure = null; _shwBodyNote = null; _shwFixes = null; _shwLastModel = null; _shwDiagnostic = null;
         _shwName = existing?.SuiteName ?? _session.NextPartSetName(CadTexts["Template.DefaultName.ShimWedge"]);
         _shwOrigin = existing?.Origin ?? _session.PlatformOrigin;
         _shwResultVersion = existing?.ResultVersion ?? 1;
@@ -206,7 +206,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // This mirrors the planter restore: the stored result is accepted and confirmed
             // without running a rebuild.
             var restoredTicket = _shwEdit.BeginBuild(existing.InputFingerprint).Ticket;
-            _ = _shwEdit.TryAccept(restoredTicket, existing, structureChanged: true, new TemplateResultCapabilities(CanRestore: true, CanRegenerate: true));
+            _ = _shwEdit.TryAccept(restoredTicket, existing, structureChanged: true, new TemplateResultCapabilities(true, true));
             _shwEdit.ConfirmCommitted(existing);
             panel.SetStatusResource("Template.Host.Restored", existing.SuiteName, existing.ResultVersion);
             RefreshShimWedgePanel();

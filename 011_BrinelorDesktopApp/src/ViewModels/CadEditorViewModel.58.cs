@@ -187,7 +187,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         var primitive = kind switch
         {
             "cylinder" => DesktopCadBrepPrimitiveKind.Cylinder,
-            "guidedRectLoft" => DesktopCadBrepPrimitiveKind.GuidedRectLoft,
+            "guidedRectLoft" => DesktopCadBrepPrimitiveKind.GuidedRectangle,
             "bezierPlate" => DesktopCadBrepPrimitiveKind.BezierPlate,
             "nurbsPlate" => DesktopCadBrepPrimitiveKind.NurbsPlate,
             "nurbsRuledShell" => DesktopCadBrepPrimitiveKind.NurbsRuledShell,
@@ -196,9 +196,9 @@ public sealed partial class CadEditorViewModel : ObservableObject
             "quadraticBoundaryShell" => DesktopCadBrepPrimitiveKind.QuadraticBoundaryShell,
             "trimmedSurfaceShell" => DesktopCadBrepPrimitiveKind.TrimmedSurfaceShell,
             "intersectedSurfaceShell" => DesktopCadBrepPrimitiveKind.IntersectedSurfaceShell,
-            "arcRectSweep" => DesktopCadBrepPrimitiveKind.ArcRectSweep,
-            "pathRectSweep" => DesktopCadBrepPrimitiveKind.PathRectSweep,
-            "sketchExtrusion" => DesktopCadBrepPrimitiveKind.SketchExtrusion,
+            "arcRectSweep" => DesktopCadBrepPrimitiveKind.ArcRectangleSweep,
+            "pathRectSweep" => DesktopCadBrepPrimitiveKind.PathRectangleSweep,
+            "sketchExtrusion" => DesktopCadBrepPrimitiveKind.ConstrainedSketchExtrusion,
             "sketchLoft" => DesktopCadBrepPrimitiveKind.SketchLoft,
             "spatialSketchLoft" => DesktopCadBrepPrimitiveKind.SpatialSketchLoft,
             "spatialGuidedSketchLoft" => DesktopCadBrepPrimitiveKind.SpatialGuidedSketchLoft,

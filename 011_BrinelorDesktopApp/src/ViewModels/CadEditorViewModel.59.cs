@@ -8,24 +8,16 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Avalonia.Controls;
 using Avalonia.Media;
-using Brinelor.Desktop.App.Accessibility;
 using Brinelor.Desktop.App.Controls;
-using Brinelor.Desktop.App.Infrastructure;
-using Brinelor.Desktop.App.Models;
 using Brinelor.Desktop.AiCad;
 using Brinelor.Desktop.Cad;
 using Brinelor.Desktop.Content;
 using Brinelor.Desktop.Localization;
 using TorviNia.Core.Ai;
-using TorviNia.Core.Ai.Tools;
 using TorviNia.Core.Geometry;
-using TorviNia.Core.HostContracts;
-using TorviNia.Core.Materials;
 using TorviNia.Core.Models;
 using TorviNia.Core.Procedural;
-using PriraFen.Core.Models;
 using PriraFen.Modeling;
-using PriraFen.Modeling.Csg;
 
 namespace Brinelor.Desktop.App.ViewModels;
 
@@ -62,7 +54,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             int component = i;
             double value = i == 0 ? point.Position.X : i == 1 ? point.Position.Y : point.Position.Z;
             BrepPointFields.Add(new BrepNumberField("XYZ"[i].ToString(), $"Design.Brep.ControlPoint.{i}", "mm", value,
-                nextValue => SetBrepControlPoint(CadDesignParameterSets.BrepControlPoint, component, nextValue)));
+                nextValue => SetBrepControlPoint(component, nextValue)));
         }
 
         var node = input["nodes"]!.AsArray().Single(x => x!["id"]!.GetValue<string>() == point.Node)!;
@@ -73,8 +65,58 @@ public sealed partial class CadEditorViewModel : ObservableObject
         {
             double weight = DesktopCadBrepControlPoints.ReadWeight(input, point.Node, point.U, point.V);
             BrepPointFields.Add(new BrepNumberField(CadTexts["Brep.ControlPoint.Weight"], "Design.Brep.ControlPoint.Weight", "", weight,
-                value => SetBrepControlPoint(CadDesignParameterSets.BrepControlPoint, 3, value))
+                value => SetBrepControlPoint(3, value))
             { Minimum = 0.000001, Maximum = 1000000, DecimalPlaces = 6 });
+        }
+
+        // Edits that arrive after the input, the selected point or the node moved on are dropped;
+        // component 3 is the weight.
+        void SetBrepControlPoint(int component, double changed)
+        {
+            if (input != _brepInput || selected != SelectedBrepControlPoint
+                || SelectedBrepNode?.Value != point.Node) return;
+            if (component == 3)
+            {
+                // An unchanged weight returns before any write, so no rebuild is triggered.
+                if (DesktopCadBrepControlPoints.ReadWeight(input, point.Node, point.U, point.V) == changed) return;
+                try
+                {
+                    DesktopCadBrepControlPoints.SetWeight(input, point.Node, point.U, point.V, changed);
+                }
+                catch (InvalidDataException e)
+                {
+                    BrepStatus = BrepFailedText("", BrepFailureReason(e.Message));
+                    return;
+                }
+            }
+            else
+            {
+                var original = EditableBrepPoints(input).Single(x => x.Node == point.Node && x.U == point.U && x.V == point.V).Position;
+                var updated = new CadVector3(
+                    component == 0 ? changed : original.X,
+                    component == 1 ? changed : original.Y,
+                    component == 2 ? changed : original.Z);
+                if (updated == original) return;
+                try
+                {
+                    // Local-region points store only a height, so just the changed value is
+                    // written there, whatever component was edited.
+                    if (localRegion)
+                        DesktopCadBrepRegionControlPoints.SetHeight(input, point.Node, point.U, point.V, changed);
+                    else
+                        DesktopCadBrepControlPoints.SetValue(input, point.Node, point.U, point.V, updated);
+                }
+                catch (InvalidDataException e)
+                {
+                    BrepStatus = BrepFailedText("", BrepFailureReason(e.Message));
+                    return;
+                }
+            }
+            _brepInputGeneration++;
+            _brepCancellation?.Cancel();
+            ClearBrepEdges();
+            ApplyBrepCommand.NotifyCanExecuteChanged();
+            ApplyBrepToolCommand.NotifyCanExecuteChanged();
         }
     }
     static IEnumerable<DesktopCadBrepControlPoint> EditableBrepPoints(JsonObject input) =>
@@ -322,8 +364,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
         var kind = mode switch
         {
             "fillet" => DesktopCadBrepEdgeFeatureKind.Fillet,
-            "equal" => DesktopCadBrepEdgeFeatureKind.EqualDistanceChamfer,
-            "distances" => DesktopCadBrepEdgeFeatureKind.DistanceChamfer,
+            "equal" => DesktopCadBrepEdgeFeatureKind.EqualChamfer,
+            "distances" => DesktopCadBrepEdgeFeatureKind.TwoDistanceChamfer,
             "distanceAngle" => DesktopCadBrepEdgeFeatureKind.DistanceAngleChamfer,
             _ => throw new ArgumentOutOfRangeException(nameof(mode))
         };

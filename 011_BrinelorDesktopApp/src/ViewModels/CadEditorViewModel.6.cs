@@ -96,8 +96,8 @@ public string AssemblyPlacementStatus { get => _assemblyPlacementStatusMessage.F
     /// flagged for review, or unknown ids, are refused.
     /// </summary>
     public void SelectAssemblyMateAnchor(Guid id) { var anchor = _session.Document.Assembly?.Anchors.SingleOrDefault(a => a.Id == id); if (anchor is null || anchor.RequiresReview) { AssemblyError = CadTexts["Design.Assembly.Ui.Error.AnchorNeedsReview"]; return; } if (anchor.OccurrenceId == SelectedAssemblyPart?.Id) { CancelAssemblyMate(); AssemblyChildAnchor = AssemblyChildAnchorChoices.Single(a => a.Id == id); AssemblyParentAnchor = null; SetAssemblyHint("Design.Assembly.Ui.Hint.ChildAnchor"); } else if (AssemblyChildAnchor is not null) { AssemblyParentAnchor = AssemblyParentAnchorChoices.Single(a => a.Id == id); PreviewAssemblyMateCommand.Execute(null); } else AssemblyError = CadTexts["Design.Assembly.Ui.Error.PickChildAnchorFirst"]; }
-    public IReadOnlyList<AssemblyAnchorChoice> AssemblyChildAnchorChoices => [.. AssemblyAnchorChoices.Where(a => a.OccurrenceId == SelectedAssemblyPart?.Id)];
-    public IReadOnlyList<AssemblyAnchorChoice> AssemblyParentAnchorChoices => [.. AssemblyAnchorChoices.Where(a => a.OccurrenceId != SelectedAssemblyPart?.Id)];
+    public IReadOnlyList<AssemblyAnchorChoice> AssemblyChildAnchorChoices => [.. AssemblyAnchorChoices.Where(IsAnchorOnSelectedPart)];
+    public IReadOnlyList<AssemblyAnchorChoice> AssemblyParentAnchorChoices => [.. AssemblyAnchorChoices.Where(IsEligibleParentAnchor)];
     /// <summary>
     /// Fingerprint of every mate input, compared at confirm time. Offsets use round-trip "R"
     /// formatting with the invariant culture so a tiny numeric change still alters the signature

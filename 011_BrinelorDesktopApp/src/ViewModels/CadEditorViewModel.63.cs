@@ -267,10 +267,10 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     ? Array.Empty<string>()
                     : BrepEdges.Where(x => x.IsSelected).Select(x => x.Edge.Key).ToArray(),
                 !HasBrepFaceRound && BrepFlipReference,
-                stopEdgeKeys: SelectedControlledFillet is null
+                stopKeys: SelectedControlledFillet is null
                     ? null
                     : BrepFilletStops.Where(x => x.IsStop).Select(x => x.Key).ToArray(),
-                variableStartKey: HasBrepVariableFillet
+                variableStart: HasBrepVariableFillet
                     ? SelectedBrepVariableStart?.Value
                     : null,
                 roundFaces: HasBrepFaceRound ? SelectedBrepRoundFaces : null);

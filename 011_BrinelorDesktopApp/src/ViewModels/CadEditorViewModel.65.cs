@@ -396,7 +396,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     this.DescribeBrepNode(id, kind),
                     this.DescribeBrepNodeSummary(kind, node["parameters"]),
                     problem,
-                    this.BrepProcessedKinds.Contains(kind)));
+                    BrepProcessedKinds.Contains(kind)));
             }
         }
         catch (Exception ex) when (ex is JsonException or InvalidOperationException or NullReferenceException)

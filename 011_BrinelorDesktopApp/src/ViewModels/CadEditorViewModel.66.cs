@@ -134,7 +134,7 @@ public sealed partial class CadEditorViewModel: ObservableObject
                         SelectedBrepVariableStart!.Value,
                         [0, .5, 1],
                         BrepVariableRadii,
-                        collapsedTangent: true)
+                        true)
                     : DesktopCadBrepVariableFillet.ChangeStations(_brepInput.ToJsonString(BrepOptions), SelectedBrepNode!.Value, SelectedBrepVariableStation!.Value, insert.Value);
                 var next = JsonNode.Parse(operation)!.AsObject();
                 // The revision from the current input is carried onto the rebuilt JSON so the

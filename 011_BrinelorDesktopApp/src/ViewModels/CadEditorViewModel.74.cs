@@ -262,10 +262,10 @@ public sealed partial class CadEditorViewModel : ObservableObject
             return BshT("Design.Bushing.Path.WholeNone");
         // The fold starts from class A, so with at least one row the result is never better than
         // A.
-        var worst = rows.Aggregate(BushingPathClass.ClassA, (m, r) => BushingPath.Max(m, r.Worst));
+        var worst = rows.Aggregate(BushingPathClass.Sep, (m, r) => BushingPath.Max(m, r.Worst));
         // Steps count as bad when their worst class is D or a not-physical or not-actuatable B, or
         // when their coverage is below full. At most the first two bad step names are listed.
-        var bad = rows.Where(r => r.Worst is BushingPathClass.ClassD
+        var bad = rows.Where(r => r.Worst is BushingPathClass.Pen
             or BushingPathClass.ClassBNotPhysical or BushingPathClass.ClassBNotActuatable || r.Coverage < 1).Select(r => BushingArgumentText(r.Name)).Take(2).ToArray();
         var w = BushingArgumentText(BushingPath.ClassName(worst));
         return bad.Length == 0
@@ -287,8 +287,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
         var whole = BshF("Design.Bushing.Path.WholeBody", BushingPathWhole(model));
         // The pen flag is raised when the current point is class D or when any step anywhere
         // reaches class D.
-        var pen = at.Row.At(at.StepProgress).Class == BushingPathClass.ClassD
-            || model.Path.Any(r => r.Worst == BushingPathClass.ClassD);
+        var pen = at.Row.At(at.StepProgress).Class == BushingPathClass.Pen
+            || model.Path.Any(r => r.Worst == BushingPathClass.Pen);
         return new BushingBriefText(BshF("Design.Bushing.Path.ProgressHead", progress, step), whole,
             step + BshT("Design.Bushing.Arg.ClauseSeparator") + whole, pen);
     }
@@ -315,7 +315,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     /// </summary>
     internal static int BushingClassLayer(BushingPathClass c) => c switch
     {
-        BushingPathClass.ClassD => 3,
+        BushingPathClass.Pen => 3,
         BushingPathClass.ClassC or BushingPathClass.ClassBNotPhysical or BushingPathClass.ClassBNotActuatable => 2,
         BushingPathClass.ClassB or BushingPathClass.ClassBNotCertified => 1,
         _ => 0
@@ -348,7 +348,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
 
     static string BushingRowValue(BushingPathRow row)
     {
-        var who = row.Who.TryGetValue(BushingPathClass.ClassD, out var w) && w.Count > 0
+        var who = row.Who.TryGetValue(BushingPathClass.Pen, out var w) && w.Count > 0
             ? BshF("Design.Bushing.Path.PenWho", string.Join(BshT("Design.Bushing.Arg.ListSeparator"), w.Select(BushingArgumentText)))
             : "";
         return BshF("Design.Bushing.Path.RowValueFull",

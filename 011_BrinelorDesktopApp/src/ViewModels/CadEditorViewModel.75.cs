@@ -469,7 +469,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         {
             actions.Add(new(BshF(NS + "Adopt", BushingParameterResolver.R(adoptGrade.DiameterCompensation, 3)),
                             _bshEdit is not null && BushingPendingInput(_bshEdit) is null
-                                ? new AsyncRelayCommand(() => AdoptBushingJ01Async(adoptProfile, adoptGrade))
+                                ? new AsyncRelayCommand(() => AdoptBushingCompensationAsync(adoptProfile, adoptGrade))
                                 : null,
                             NS + "Adopt", tone: "soft", reason: BshT(NS + "AdoptPending")));
         }

@@ -152,7 +152,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         (_clipEdit?.DraftErrors.ContainsKey("n") ?? false) || _clipDeferredDrafts.ContainsKey("n");
 
     internal string? CableOrganizerCountText =>
-        _clipPanel is { } panel && panel.Fields.TryGetValue("n", out var field) ? field.RawDraftText : null;
+        _clipPanel is { } panel && panel.Fields.TryGetValue("n", out var @field) ? @field.RawDraftText : null;
 
     /// <summary>
     /// The invalid text is quoted along with the limit of 8; empty or missing text gets the plain
@@ -284,11 +284,11 @@ public sealed partial class CadEditorViewModel : ObservableObject
         var full = CadTexts.Format("CableOrganizer.Route.MaxReached", 8);
         routes.SetActions(
         [
-            RouteAction("Add", "soft", () => _ = RunCableOrganizerRouteOpAsync("add"), count < 8, full),
-            RouteAction("Copy", "ghost", () => _ = RunCableOrganizerRouteOpAsync("copy"), count < 8, full),
-            RouteAction("Delete", "danger", () => _ = RunCableOrganizerRouteOpAsync("delete"), count > 1, CadTexts["CableOrganizer.Route.KeepOne"]),
-            RouteAction("Up", "ghost", () => _ = RunCableOrganizerRouteOpAsync("up"), _clipSlot > 1, CadTexts["CableOrganizer.Route.First"]),
-            RouteAction("Down", "ghost", () => _ = RunCableOrganizerRouteOpAsync("down"), _clipSlot < count, CadTexts["CableOrganizer.Route.Last"]),
+            RouteAction("Add", "soft", () => _ = StepCableOrganizerRoutesAsync("add"), count < 8, full),
+            RouteAction("Copy", "ghost", () => _ = StepCableOrganizerRoutesAsync("copy"), count < 8, full),
+            RouteAction("Delete", "danger", () => _ = StepCableOrganizerRoutesAsync("delete"), count > 1, CadTexts["CableOrganizer.Route.KeepOne"]),
+            RouteAction("Up", "ghost", () => _ = StepCableOrganizerRoutesAsync("up"), _clipSlot > 1, CadTexts["CableOrganizer.Route.First"]),
+            RouteAction("Down", "ghost", () => _ = StepCableOrganizerRoutesAsync("down"), _clipSlot < count, CadTexts["CableOrganizer.Route.Last"]),
         ]);
         routes.Notices = pending
             ? [new DeskPlateNotice(PpNoticeKind.Warning, CableOrganizerCountReason(), "Design.CableOrganizer.Route.CountPending")]
@@ -300,10 +300,10 @@ public sealed partial class CadEditorViewModel : ObservableObject
 
         // While blocked, every action shows the block reason instead of its own disabled reason.
         DeskPlateAction RouteAction(string name, string variant, Action run, bool enabled, string reason) =>
-            new(CadTexts["CableOrganizer.Route." + name], variant,
+            new(CadTexts["CableOrganizer.Route." + name],
                 new RelayCommand(run, () => enabled && blocked.Length == 0),
-                blocked.Length > 0 ? blocked : enabled ? "" : reason,
-                "Design.CableOrganizer.Route." + name);
+                "Design.CableOrganizer.Route." + name, variant,
+                blocked.Length > 0 ? blocked : enabled ? "" : reason);
     }
 
     /// <summary>

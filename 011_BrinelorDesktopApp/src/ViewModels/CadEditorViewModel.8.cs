@@ -157,7 +157,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     }
     public void CommitAssemblyStepRow(AssemblyStepRow row)
     {
-        EditAssemblySteps(list => list.Select(x => x.Id != row.Id ? x : x with { Name = row.Name, DurationSeconds = row.Duration }).ToArray(), true);
+        EditAssemblySteps(list => list.Select(x => x.Id != row.Id ? x : x with { Name = row.Name, DurationSeconds = row.Duration.Value }).ToArray(), true);
     }
     public void ReorderAssemblyStep(Guid sourceId, Guid targetId, long revision)
     {

@@ -221,8 +221,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
     {
         // The section mesh is built in instance space, and it is moved by minus the origin so it
         // lands in the same frame as the local mesh it replaces.
-        var mesh = sectionLocal.WithTransform(Matrix4x4.CreateTranslation(
-            (float)-origin.X, (float)-origin.Y, (float)-origin.Z));
+        var mesh = DeskPlateGeometryKit.Transform(sectionLocal, TorviNia.Core.Models.CadRigidPose.Identity with
+            { Origin = new TorviNia.Core.Models.CadVector3(-origin.X, -origin.Y, -origin.Z) });
         var renderMeshes = snapshot.RenderMeshes.ToList();
         var replaced = new Dictionary<Guid, Matrix4x4?>();
         for (var i = 0; i < renderMeshes.Count; i++)

@@ -286,7 +286,7 @@ public sealed partial class CadEditorViewModel
                         await AskCableWinderAsync(CadTexts["CableWinder.LengthChange.BlockedTitle"], CableWinderLengthBlockedBody(lengthChange), "", "", [], cancel: CadTexts["CableWinder.LengthChange.Close"], details: CableWinderLengthBlockedLines(lengthChange));
                         if (CableWinderStepStale()) return;
                         await RefuseCableWinderStepAsync(vm, field, before,
-                            () => CadTexts.Format("CableWinder.LengthChange.Blocked", lengthChange.Diagnostics[0].Message));
+                            () => CadTexts.Format("CableWinder.LengthChange.Blocked", lengthChange.Invalid[0].Message));
                         return;
                     }
                     if (!await RegisterCompletedAsync() || CableWinderStepStale()) return;

@@ -378,7 +378,8 @@ public sealed partial class CadEditorViewModel
             // Rotation is forced to zero so the reference outline is shown unrotated in the
             // drawing plane.
             var evaluated = CookieCutterModel.OuterOf(
-                specification with { Outer = specification.Outer with { Rotation = 0 } });
+                specification with { Outer = specification.Outer with { Rotation = 0 } },
+                TorviNia.Geometry.Templates.CookieCutter.CookieCutterAssetStore.Embedded);
             // A reference that has errors or no rings is left null, which also keeps
             // ConvertCommand disabled.
             if (evaluated.HasErrors || evaluated.RawRings.Count == 0)

@@ -195,7 +195,7 @@ public sealed partial class CadEditorViewModel : ObservableObject {
             if (edit != _ccsEdit || vm != _ccsPanel) return false;
         }
         // Evaluation dirty with no draft error: evaluate the current pending request first.
-        if (edit.DraftErrors is [] && !edit.CanUseCurrentResult) await RebuildCookieCutterAsync();
+        if (edit.DraftErrors.Count == 0 && !edit.CanUseCurrentResult) await RebuildCookieCutterAsync();
         if (edit != _ccsEdit || vm != _ccsPanel) return false;
         if (edit.CanUseCurrentResult) return true;
         // Still unusable after the rebuild: name the first issues, the last failure or the

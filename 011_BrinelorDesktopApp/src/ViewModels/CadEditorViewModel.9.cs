@@ -346,7 +346,7 @@ public sealed partial class CadEditorViewModel
     {
         yield return new DeskPlateLine(CadTexts["BagClip.StyleChange.Members"],
             CadTexts.Format("BagClip.StyleChange.MembersValue",
-                new object[] { SurfaceCountText(change.MembersFrom), SurfaceCountText(change.MembersTo) }),
+                new object[] { BagClipRoleNames(change.MembersFrom), BagClipRoleNames(change.MembersTo) }),
             "Design.BagClip.StyleChange.Members");
         // Only an applied edit has existing members to retire or add. Before that, a single
         // preview row stands in for the id details.

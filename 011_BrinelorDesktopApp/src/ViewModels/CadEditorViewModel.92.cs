@@ -10,9 +10,6 @@ using Brinelor.Desktop.Cad;
 using Brinelor.Desktop.Jobs;
 using Brinelor.Desktop.Localization;
 using Brinelor.Desktop.Slicing;
-using StlFile = TorviNia.Geometry.Meshing.StlFile;
-using StlReader = TorviNia.Geometry.Meshing.StlReader;
-using StlTriangle = TorviNia.Geometry.Meshing.StlTriangle;
 using System.Text.Json;
 using Brinelor.Desktop.Devices;
 
@@ -36,7 +33,7 @@ private void RecordCookieCutterOutputs(CadDocument document, IReadOnlyList<Guid>
         // eviction stay chronological.
         var time = DateTimeOffset.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", System.Globalization.CultureInfo.InvariantCulture);
     var action = intent == CadOutputIntent.Export3mf ? "3mf" : intent == CadOutputIntent.SendToSlice ? "slice" : "stl";
-        var ruleBasePose = pose == DesktopItemPoseSource.AssemblyItem ? "assembly" : "edit";
+        var ruleBasePose = pose == DesktopItemPoseSource.Assembly ? "assembly" : "edit";
         foreach (var id in ids)
         {
             // Ids that no cookie-cutter instance outputs are skipped, so a mixed export records
@@ -56,7 +53,7 @@ private void RecordCookieCutterOutputs(CadDocument document, IReadOnlyList<Guid>
             records.Add((instance.InstanceId, new CookieCutterOutputRecord(id, output.Role,
                 instance.ResultVersion,
                 output.Revision ?? 1, output.GeometryFingerprint ?? output.MeshFingerprint,
-                instance.GeneratorVersion, rule, rotation, PreparedItemSize(prepared, id), device.Id, time, action)));
+                instance.GeneratorVersion, rule, rotation, EmbossToolPreparedExtent(prepared, id), device.Id, time, action)));
         }
 
         // When no id matched, the stored history is not rewritten or pruned.

@@ -17,7 +17,6 @@ using TorviNia.Geometry;
 using TorviNia.HostContracts;
 using Brinelor.Desktop.Jobs;
 using TorviNia.Core.Templates;
-using DeviceEntryOption = TorviNia.Geometry.Templates.Devices.DeviceEntryOption;
 using TorviNia.AiClient;
 using PriraFen.Modeling.Catalog;
 using AvaloniaColor = Avalonia.Media.Color;

@@ -81,11 +81,7 @@ public sealed partial class CadEditorViewModel
     /// parent and child anchor pickers both pick from this list.
     /// </summary>
     [ObservableProperty]
-    private IReadOnlyList<AssemblyAnchorChoice> _assemblyAnchorChoices =
-    [
-        new("Child", 0),
-        new("Parent", 1)
-    ];
+    private IReadOnlyList<AssemblyAnchorChoice> _assemblyAnchorChoices = [];
     #endregion Explosion animation, batch setup, camera view, and section state.
 
     [ObservableProperty]

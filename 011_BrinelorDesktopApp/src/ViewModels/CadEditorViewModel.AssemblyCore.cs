@@ -21,7 +21,7 @@ public sealed partial class CadEditorViewModel
     private Workspace.ModelWorkspaceSnapshot? _assemblySourcePreview;
     private CadDocument? _assemblyRegistrationSource;
     private CadDocument? _assemblyRegistrationResult;
-    private CadPartPurpose _assemblyRegistrationPurpose = CadPartPurpose.Component;
+    private CadPartPurpose _assemblyRegistrationPurpose = CadPartPurpose.Part;
     private long _brhFinishRequest;
     private long _bmkQueueGeneration;
     private long _bmkFinishRequest;
@@ -222,7 +222,7 @@ public sealed partial class CadEditorViewModel
                                 AssemblyIncludeDescendants),
                             AssemblyAction.Id == "translate-step"
                                 ? CadExplosionOperation.Translation
-                                : CadExplosionOperation.Rotate,
+                                : CadExplosionOperation.Rotation,
                             AssemblyAction.Id == "translate-step"
                                 ? RigidDelta()
                                 : CadVector3.Zero,

@@ -20,14 +20,14 @@ public sealed partial class CadEditorViewModel
         // untouched and AssemblyError as it was.
         if (!await PassNapkinRingBatchGateAsync(
             NkrT("Design.NapkinRing.Target.PrintLayout"),
-            layoutBoundariesChanged: true))
+            true))
         {
             return;
         }
 
         if (!await PassBookmarkBatchGateAsync(
             BmkT("Design.Bookmark.Target.PrintLayout"),
-            layoutBoundariesChanged: true))
+            true))
         {
             return;
         }
@@ -265,7 +265,7 @@ public sealed partial class CadEditorViewModel
     [RelayCommand]
     private void ReviewAssemblyAnchor()
     {
-        RunAssemblyEdit(ReviewFirstSelectedAssemblyAnchor);
+        RunAssemblyEdit(OverrideAssemblyAnchor);
     }
     public string AssemblyCreateLayoutText =>
         CadTexts["Design.Assembly.Ui.CreateLayoutText1"];
@@ -362,7 +362,7 @@ public sealed partial class CadEditorViewModel
     [RelayCommand]
     private void ApplyAssemblyAction()
     {
-        RunAssemblyEdit(ApplySelectedAssemblyAction);
+        RunAssemblyEdit(ApplyAssemblyDraft);
     }
 
     [RelayCommand]

@@ -180,7 +180,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             if (double.IsFinite(chain.Ds))
             {
                 // 축방향 멈춤은 S3 구조이거나 ret 부재가 실린 조합에만 있다.
-                bool retaining = structure == BearingHousingStructure.S3 ||
+                bool retaining = structure == BearingHousingStructure.S03 ||
                     BearingHousingParameterResolver.Members(shown.Parameters).Contains("ret");
                 lines.Add(new DeskPlateLine(BrhT("Design.BearingHousing.Summary.Seat"),
                     BrhF("Design.BearingHousing.Summary.SeatValue", BrhMm3(chain.Ds), BrhMm3(model.Derived("d.cr"))), "Design.BearingHousing.Summary.Seat") { WrapLabel = true });

@@ -609,7 +609,7 @@ public sealed partial class CadEditorViewModel
         // Glyph building runs outside the lock. Two callers can both miss and build; the last
         // store wins, and both bundles are equivalent.
         var outlines = new Dictionary<string, TemplateTextOutline>(StringComparer.Ordinal);
-        var lines = await BookmarkLineGlyphsAsync(BookmarkParameterResolver.NameText(values),
+        var lines = await EmbossToolLineGlyphsAsync(1, BookmarkParameterResolver.NameText(values),
             BookmarkParameterResolver.NameFont(values), outlines, token).ConfigureAwait(true);
         var bundle = new BookmarkTextBundle(lines, outlines);
         lock (_bmkTextGate)

@@ -161,4 +161,25 @@ public sealed partial class CadEditorViewModel
         }
         RefreshViewportDimensions();
     }
+
+    /// <summary>Copies the committed part set past the gates and edits the copy (NapkinRing form).</summary>
+    private async Task DuplicateBookmarkAsync()
+    {
+        if (_bmkEdit is not { CanOutput: true, Committed: { } source }) return;
+        if (!await PassBookmarkLifecycleGateAsync(BmkT("Design.Bookmark.Target.Copy"))) return;
+        // The gate awaits, so the edit is checked again after it.
+        if (_bmkEdit is not { CanOutput: true }) return;
+        if (!await PassNapkinRingBatchGateAsync(NkrT("Design.NapkinRing.Target.Copy"), true)) return;
+        if (!await PassBookmarkBatchGateAsync(BmkT("Design.Bookmark.Target.Copy"), true)) return;
+        try
+        {
+            var copy = await _session.CopyPartSetAsync(source.InstanceId, _session.NextPartSetName(BmkT("Design.Bookmark.DefaultName")));
+            await EditBookmarkAsync(copy);
+            SetCadDisplayStatus(DesktopDisplayMessage.Raw(BmkF("Design.Bookmark.Host.Copied", copy.SuiteName)), false);
+        }
+        catch (Exception error) when (error is InvalidOperationException or InvalidDataException)
+        {
+            _bmkPanel?.SetFailureStatus(error, false);
+        }
+    }
 }

@@ -211,6 +211,20 @@ public sealed partial class CadEditorViewModel
         // The clicked field really moved from its value before the click.
         bool BookmarkFieldChanged()
             => !before.TryGetValue(field, out var old) || !Equals(old, values[field]);
+
+        // The input a switch changes away from: the values before the click.
+        Dictionary<string, TemplateParameterValue> PriorFileBookmark()
+            => new(before, StringComparer.Ordinal);
+
+        // A source choice by its display name, and a resource key by its text.
+        string SourceLabel(string value) => BookmarkChoiceName(field, value);
+        string Key(string key) => BmkT(key);
+
+        // The host note of a switch, and of a switch whose new combination still has issues.
+        string BookmarkSwitchNote(string switchField, string from, string to)
+            => BmkF("Design.Bookmark.Host.Switched", BookmarkChoiceName(switchField, from), BookmarkChoiceName(switchField, to));
+        string? BookmarkSwitchRefusal(string switchField, string from, string to)
+            => BmkF("Design.Bookmark.Host.SwitchedDraft", BookmarkChoiceName(switchField, to), vm.FormatIssues(vm.Resolution.Issues));
     }
 
     private static string? BookmarkEmptySource(IReadOnlyDictionary<string, TemplateParameterValue> values, string field, string to)

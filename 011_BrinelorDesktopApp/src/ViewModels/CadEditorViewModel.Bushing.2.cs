@@ -56,7 +56,7 @@ public sealed partial class CadEditorViewModel
                 name,
                 size,
                 volumeFits,
-                EngineeringSizePolicy.Check(EngineeringSizeScope.AssemblyFit, name, size).Ok);
+                EngineeringSizePolicy.Check(EngineeringSizeScope.Member, name, size).Ok);
         }
 
         // The cache is keyed by the document fingerprint, so BushingPreparedFitOf returns these
@@ -86,7 +86,7 @@ public sealed partial class CadEditorViewModel
         // for a missing item, a failed assembly evaluation and a failed matrix extraction, so all
         // three reach callers as one unsupported edit transform.
         if (edited == null) return BushingOutput.EditByMatrix([double.NaN, 0, 0, 0, 1, 0, 0, 0, 1]);
-        var preferResolved = SelectedCadItemPoseSource?.Source == DesktopItemPoseSource.Resolved;
+        var preferResolved = SelectedCadItemPoseSource?.Source == DesktopItemPoseSource.Assembly;
         CadAssembly? assembly;
         var pose = edited.EditPose;
         // The resolved assembly pose replaces the stored edit pose only when the selected pose
@@ -151,7 +151,7 @@ public sealed partial class CadEditorViewModel
             }
             var size = BushingEnvelope.SizeOf(group.Select(m => BushingEnvelope.Box(m.Mesh))
                 .Aggregate(BushingEnvelope.Union));
-            var verdict = EngineeringSizePolicy.Check(EngineeringSizeScope.AssemblyFit, name, size);
+            var verdict = EngineeringSizePolicy.Check(EngineeringSizeScope.Member, name, size);
             if (verdict.Ok) continue;
             var instance = bushings.FirstOrDefault(i => i.Outputs.Any(o => o.ItemId == group.Key));
             var poseWord = bracketRecommended
@@ -258,7 +258,7 @@ public sealed partial class CadEditorViewModel
         // A model that cannot be drawn, or whose solid has no vertices, gives no context.
         if (!evaluation.Drawable || evaluation.Solid?.Mesh is not { Vertices.Length: > 0 }) return null;
         var transform = recommended
-            ? BushingOutput.Transform(evaluation.Spec, BushingOutputMode.PrintPose)
+            ? BushingOutput.Transform(evaluation.Spec, BushingOutputMode.Recommended)
             : BushingEditTransformOf(document ?? _session.Document, member.ItemId);
         return BushingOutputContext.Build(
             evaluation.Spec, evaluation.Solid, transform, device,

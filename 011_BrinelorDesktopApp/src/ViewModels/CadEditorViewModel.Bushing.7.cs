@@ -156,7 +156,7 @@ public sealed partial class CadEditorViewModel
             // A restored result is fed through the normal ticket path: a build is begun with the
             // saved fingerprint, the saved instance is accepted as its output and marked
             // committed, so the session starts clean rather than dirty.
-            var (restoreTicket, _, _) = _bshEdit!.BeginBuild(existing.InputFingerprint);
+            var (restoreTicket, _) = _bshEdit!.BeginBuild(existing.InputFingerprint);
             _bshEdit.TryAccept(restoreTicket, existing, true, new TemplateResultCapabilities(true, true));
             _bshEdit.ConfirmCommitted(existing);
             BshStatus(panel, "Template.Host.Restored", existing.SuiteName, existing.ResultVersion);
@@ -170,5 +170,24 @@ public sealed partial class CadEditorViewModel
             await RebuildBushingAsync(null, null);
         }
         RefreshViewportDimensions();
+    }
+
+    /// <summary>Copies the committed result and edits the copy (CableWinder form).</summary>
+    private async Task DuplicateBushingAsync()
+    {
+        // Only a committed result whose edit can output is copied, so a copy never carries an
+        // unfinished draft.
+        if (_bshEdit is not { CanOutput: true } || _bshEdit.Committed is not { } committed) return;
+        try
+        {
+            var copy = await _session.CopyPartSetAsync(committed.InstanceId,
+                _session.NextPartSetName(BshT("Design.Bushing.DefaultName")));
+            await EditBushingAsync(copy);
+            SetCadDisplayStatus(DesktopDisplayMessage.Raw(BshF("Design.Bushing.Host.Copied", copy.SuiteName)), false);
+        }
+        catch (Exception ex) when (ex is InvalidOperationException or InvalidDataException)
+        {
+            _bshPanel?.SetFailureStatus(ex, false);
+        }
     }
 }

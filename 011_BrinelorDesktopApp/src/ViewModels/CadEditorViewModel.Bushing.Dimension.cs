@@ -75,7 +75,7 @@ public sealed partial class CadEditorViewModel
         {
             var sourceId = target.SourceId is { Length: > 0 } id ? id : target.StableKey;
             var matches = ReferenceWorkspaceOptions
-                .Where(o => o.Mode == CadReferenceWorkspaceMode.PrintableModel && o.IsAvailable
+                .Where(o => o.Mode == CadReferenceWorkspaceMode.PrinterProfile && o.IsAvailable
                     && o.SourceId is { Length: > 0 }
                     && o.SourceId == target.SourceId)
                 .ToArray();

@@ -127,7 +127,7 @@ namespace Brinelor.Desktop.App.ViewModels
                 Func<string>? draftNote = null;
                 if (BushingSwitchMayConfirm(field) && BushingPartChanged())
                 {
-                    var prior = FinishBushingPrior(priorCommit);
+                    var prior = before;
                     var to = BushingSwitchValue(values, field);
                     var raw = BushingRawInputs();
                     // The planning counter belongs to one session. It resets when a different
@@ -142,8 +142,8 @@ namespace Brinelor.Desktop.App.ViewModels
                     BushingSwitchPlan plan;
                     try
                     {
-                        plan = await Task.Run(() => BushingParameterResolver.Switch(field, prior, to,
-                            BushingSwitchEvaluate, raw));
+                        plan = await Task.Run(() => BushingParameterResolver.DimensionSwitch(prior, field, to,
+                            BushingSwitchEvaluate, raw: raw));
                     }
                     finally
                     {

@@ -132,7 +132,7 @@ public sealed partial class CadEditorViewModel
             var original = _session.Document;
             try
             {
-                var candidate = await _session.PreparePartSetAsync(result, token, activate: false);
+                var candidate = await _session.PreparePartSetAsync(result, token);
                 if (ReferenceEquals(original, _session.Document) || attempt >= 3) return (original, candidate);
             }
             catch (InvalidOperationException) when (!ReferenceEquals(original, _session.Document)

@@ -288,7 +288,7 @@ public sealed partial class CadEditorViewModel
 
                     // A choice that matches no option, such as a dismissed dialog, counts as no
                     // pick.
-                    var picked = change.Options.FirstOrDefault(o => o.RawValue == choice);
+                    var picked = change.Options.FirstOrDefault(o => o.Code == choice);
                     // No option picked: the field goes back to its value
                     // before the click.
                     if (picked is null)
@@ -305,7 +305,7 @@ public sealed partial class CadEditorViewModel
 
                     CableOrganizerApplyOptionChange(picked.Values, changes);
                     _clipNote = () => CadTexts.Format("CableOrganizer.DiameterMode.ReviewNote",
-                        CableOrganizerChoiceName("dmode", picked.RawValue));
+                        CableOrganizerChoiceName("dmode", picked.Code));
                     break;
                 }
                 case "entry" when CableOrganizerForegroundCurrent():

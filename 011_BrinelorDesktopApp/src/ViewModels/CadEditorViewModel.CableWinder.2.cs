@@ -400,7 +400,7 @@ public sealed partial class CadEditorViewModel
         var dormant = model?.Notes.Where(n => n.Code == "N-WIND-DORMANT-FIELD").ToArray() ?? [];
         if (dormant.Length > 0)
             notices.Add(new(PpNoticeKind.Warning,
-                CadTexts.Format("CableWinder.Panel.DormantInputs", string.Join(CadTexts["StorageLabel.Rules.NameSeparator"], dormant.Select(n => CableWinderFieldLabel(n.Subject)).Distinct())),
+                CadTexts.Format("CableWinder.Panel.DormantInputs", string.Join(CadTexts["StorageLabel.Rules.NameSeparator"], dormant.Select(n => CableWinderFieldLabel(n.Field)).Distinct())),
                 "Design.CableWinder.Issue.Dormant"));
 
         // With no notices the block is removed, even if a locate action or fixes were collected.

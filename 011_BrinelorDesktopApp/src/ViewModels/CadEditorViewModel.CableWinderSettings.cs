@@ -258,42 +258,33 @@ public sealed partial class CadEditorViewModel
         field.GraphicOptions = CableWinderTemplateDefinition.Styles
             .Select(style =>
             {
-                var shape = CableWinderPresets.Shape(style, CableWinderParameterResolver.Norm(values));
-                var thumbnail = CableWinderStyleThumbnail(shape);
-                var label = CableWinderChoiceName(CableWinderParameterResolver.Style, style);
-                // A style whose bullet is the dash placeholder shows just its name.
-                var caption = CableWinderParameterResolver.Bullet(style) == "—"
-                    ? label
-                    : CadTexts.Format("CableWinder.Style.Choice.Caption",
-                        label,
-                        CableWinderParameterResolver.Bullet(style));
-                var accessibility = CadTexts.Format("CableWinder.Style.Choice.Accessibility",
-                    label,
-                    CableWinderFieldLabel("bullet"),
-                    CableWinderParameterResolver.Bullet(style));
-                // An empty thumbnail has no bounds, and Min/Max would throw on it, so no size is
-                // passed.
+                var draft = new Dictionary<string, TemplateParameterValue>(values, StringComparer.Ordinal)
+                {
+                    ["style"] = new TemplateEnumValue(style)
+                };
+                var model = CableWinderParameterResolver.TryCached(draft)
+                    ?? CableWinderParameterResolver.EvaluateCached(draft);
+                var thumbnail = model.Shape is { } shape ? CableWinderStyleThumbnail(shape) : Array.Empty<CadVector2[]>();
+                var label = CableWinderChoiceName("style", style);
+                // An empty thumbnail has no bounds, and Min/Max would throw on it, so the style
+                // shows just its name.
                 if (thumbnail.Length == 0)
                 {
-                    return new TemplateSettingsGraphicOption(
-                        style,
-                        accessibility,
-                        caption,
-                        thumbnail);
+                    return new TemplateSettingsGraphicOption(style, label, null, "");
                 }
-                // The option size is the thumbnail's bounding box, max minus min in both axes.
+                // The figure is drawn from the thumbnail's bounding box, max minus min in both axes;
+                // a box wider than tall gets a wide tile.
+                var rings = thumbnail.Select(ring => ring.Select(p => WindV(p.X, p.Y)).ToArray()).ToArray();
                 var min = new Vector2(
                     (float)thumbnail.Min(v => v.Min(p => p.X)),
                     (float)thumbnail.Min(v => v.Min(p => p.Y)));
                 var max = new Vector2(
                     (float)thumbnail.Max(v => v.Max(p => p.X)),
                     (float)thumbnail.Max(v => v.Max(p => p.Y)));
-                return new TemplateSettingsGraphicOption(
-                    style,
-                    accessibility,
-                    caption,
-                    thumbnail,
-                    max - min);
+                return new TemplateSettingsGraphicOption(style, label, FigureGeometry(rings, min.X, max.Y), "")
+                {
+                    IsWide = max.X - min.X > max.Y - min.Y
+                };
             })
             .ToArray();
         field.RefreshResources();

@@ -189,7 +189,7 @@ public sealed partial class CadEditorViewModel
                 previewDocument,
                 CadOutputBuildVolume,
                 operationCancellation,
-                originMode: isGeneric ? WorkspaceCoordinateOriginMode.KeepOriginalScene : WorkspaceCoordinateOriginMode.PositiveCorner
+                coordinateOriginMode: isGeneric ? WorkspaceCoordinateOriginMode.KeepOriginalScene : WorkspaceCoordinateOriginMode.PositiveCorner
             ).ConfigureAwait(true);
             EnsureCadOutputGenerationCurrent(generation, snapshot);
             CadOutputPreviewSnapshot = preview;

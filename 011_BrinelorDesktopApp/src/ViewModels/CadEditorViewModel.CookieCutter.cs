@@ -26,11 +26,18 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private Func<string>? _ccsNote;
     private Func<string>? _ccsMembersNote;
 
+    // The committed output's geometry fingerprint for a role, cut to 16 digits (HandStampRoleFingerprint form).
+    private string CookieCutterRoleFingerprint(string role)
+    {
+        var f = _ccsEdit?.Committed?.Output(role)?.GeometryFingerprint;
+        return f is { Length: >= 16 } ? f[..16] : "";
+    }
+
     private string CookieCutterLinkInfo()
     {
         return "inst=" + _ccsEdit?.InstanceId.ToString("N")[..8]
             + string.Concat(_ccsItemIds.OrderBy(p => p.Key, StringComparer.Ordinal).Select(p =>
-                ";" + p.Key + "=" + p.Value.ToString("N")[..8] + ";" + p.Key + "fp=" + Ogc.FingerprintCadMesh(Document.Get<CadMeshData>(p.Value)!)))
+                ";" + p.Key + "=" + p.Value.ToString("N")[..8] + ";" + p.Key + "fp=" + CookieCutterRoleFingerprint(p.Key)))
             + ";at=" + DateTimeOffset.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", System.Globalization.CultureInfo.InvariantCulture);
     }
 
@@ -258,7 +265,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             try
             {
                 CadDocument candidate = await _session.PreparePartSetAsync(
-                    result, token, fastApply: true);
+                    result, token);
                 if (ReferenceEquals(source, _session.Document) || attempt >= 3)
                     return (source, candidate);
             }

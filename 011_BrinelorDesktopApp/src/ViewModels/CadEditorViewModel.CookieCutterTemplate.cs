@@ -189,7 +189,7 @@ public sealed partial class CadEditorViewModel
             // fingerprint without rebuilding, so the saved geometry and version stay as they were.
             var ticket = _ccsEdit.BeginBuild(existing.InputFingerprint).Ticket;
             _ = _ccsEdit.TryAccept(ticket, existing, true, new TemplateResultCapabilities(true, true));
-            _ = _ccsEdit.ConfirmCommitted(existing);
+            _ccsEdit.ConfirmCommitted(existing);
             panel.SetStatusResource("Template.Host.Restored",
                 existing.SuiteName,
                 existing.ResultVersion);

@@ -207,4 +207,23 @@ public partial class CadEditorViewModel
         }
         RefreshViewportDimensions();
     }
+
+    // Option lists of the tray's graphic choice fields (FillDeskPlateChoices form): the allowed values
+    // come from the template definition; pattern fields keep only patterns the library has, with
+    // their thumbnails.
+    private void FillDeskTrayChoices(TemplateSettingsViewModel vm)
+    {
+        foreach (var field in vm.Fields.Values.Where(f => f.IsGraphic))
+        {
+            var allowed = DeskTrayTemplateDefinition.Definition.Parameters.Single(p => p.Id == field.Parameter.Id).AllowedValues;
+            var pattern = field.Parameter.Id is "flPat" or "frPat";
+            if (pattern)
+                allowed = allowed.Where(x => x == "none" || NameplatePatternLibrary.IsAvailable(x)).ToArray();
+            field.GraphicOptions = allowed.Select(x => new TemplateSettingsGraphicOption(x,
+                CadTexts["Template.Choice." + x],
+                pattern && x != "none" ? NameplatePatternLibrary.Thumbnail(NameplatePatternLibrary.Load(x)) : null,
+                "Design.DeskTray." + field.Parameter.Id + "." + x)).ToArray();
+            field.RefreshResources();
+        }
+    }
 }

@@ -63,7 +63,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     // An invalid result is expected to carry at least one issue; only the first is
                     // shown.
                     var conflict = first.Issues[0];
-                    vm.SetLocalizedStatus(() => CadTexts.Format(conflict.MessageKey, conflict.MessageArgument));
+                    vm.SetLocalizedStatus(() => TemplateIssueText(vm, conflict.Code, conflict.Message));
                     return;
                 }
 
@@ -225,7 +225,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     is { } small)
                 {
                     RestoreDeskTrayField("ax2", before);
-                    vm.SetLocalizedStatus(() => CadTexts.Format(small.MessageKey, small.MessageArgument));
+                    vm.SetLocalizedStatus(() => TemplateIssueText(vm, small.Code, small.Message));
                     return;
                 }
 

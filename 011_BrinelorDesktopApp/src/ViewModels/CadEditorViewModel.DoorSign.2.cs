@@ -138,13 +138,20 @@ public sealed partial class CadEditorViewModel : ObservableObject
         return true;
     }
 
+    // Every content face still holds the purpose's start values (each start key of that face, e.g.
+    // frontTitle or backPattern, equal in the values).
+    private static bool IsDoorSignPurposeStartValues(IReadOnlyDictionary<string, TorviNia.Core.Templates.TemplateParameterValue> values,
+        IReadOnlyList<string> faces, IReadOnlyDictionary<string, TorviNia.Core.Templates.TemplateParameterValue> start)
+        => faces.All(face => start.Where(p => p.Key.StartsWith(face, StringComparison.Ordinal))
+            .All(p => values.TryGetValue(p.Key, out var value) && Equals(value, p.Value)));
+
     private static bool IsDoorSignPurposeStartContent(IReadOnlyDictionary<string, TorviNia.Core.Templates.TemplateParameterValue> values, string purpose)
     {
         var faces = TorviNia.Core.Templates.DoorSignParameterResolver.ContentFaces(values);
         var start = TorviNia.Core.Templates.DoorSignTemplateDefinition.PurposeStart(purpose);
         if (IsDoorSignPurposeStartValues(values, faces, start)) { return true; }
         // Start content in any of the catalogued languages also counts as untouched.
-        return Brinelor.Desktop.Localization.DesktopLanguageCatalog.Languages.Any(language => IsDoorSignPurposeStartValues(values, faces, Brinelor.Desktop.App.Services.TemplateExampleText.Localize(start, Brinelor.Desktop.App.Services.TemplateExampleText.DoorSignTextIds, language.Culture)));
+        return Brinelor.Desktop.Localization.DesktopLanguageCatalog.Languages.Any(language => IsDoorSignPurposeStartValues(values, faces, Brinelor.Desktop.App.Services.TemplateExampleText.Localize(start, Brinelor.Desktop.App.Services.TemplateExampleText.DoorSignTextIds, new Brinelor.Desktop.Localization.DesktopLocalizationService(language.Culture))));
     }
 
     private async System.Threading.Tasks.Task<bool> ConfirmDoorSignStructureAsync(IReadOnlyDictionary<string, TorviNia.Core.Templates.TemplateParameterValue>? before, IReadOnlyDictionary<string, TorviNia.Core.Templates.TemplateParameterValue> after)
@@ -289,4 +296,16 @@ public sealed partial class CadEditorViewModel : ObservableObject
         if (choice == "keep") { updates["autoMarginX"] = new TorviNia.Core.Templates.TemplateNumberValue(mx); if (four) { updates["autoMarginY"] = new TorviNia.Core.Templates.TemplateNumberValue(my); } _doorNote = () => CadTexts.Format("DoorSign.Rules.HoleKeepChanged", SelectedDoorModeLabel()); }
         return true;
     }
+
+    // The automatic solution gives the fixed pitch when twice its offsets equal the pitch (no vertical
+    // pitch, 0, for two holes).
+    private static bool SameDoorSignPitch((double X, double Y)? derived, double px, double py)
+        => derived is { } d && Math.Abs(2 * d.X - px) <= SplitCollarAxisRotationTolerance
+            && (py == 0 || Math.Abs(2 * d.Y - py) <= SplitCollarAxisRotationTolerance);
+
+    // A horizontal and, for four holes, vertical value pair in the resolver's number format.
+    private static string PitchText(double x, double y)
+        => y == 0
+            ? TorviNia.Core.Templates.DoorSignParameterResolver.F(x)
+            : TorviNia.Core.Templates.DoorSignParameterResolver.F(x) + " × " + TorviNia.Core.Templates.DoorSignParameterResolver.F(y);
 }

@@ -11,6 +11,9 @@ using TorviNia.HostContracts;
 namespace Brinelor.Desktop.App.ViewModels;
 public sealed partial class CadEditorViewModel
 {
+	// The generator's own code for a mesh that could not be made (EmbossToolGenerator.MeshCode, private in 016).
+	private const string EmbossToolMeshCode = "N-EMB-MESH-INVALID";
+
 	private async Task RebuildEmbossToolAsync(IReadOnlyDictionary<string, TemplateParameterValue>? input = null, string? migration = null)
 	{
 		var vm = _emtPanel; var edit = _emtEdit;
@@ -79,13 +82,11 @@ public sealed partial class CadEditorViewModel
 						foreach (var role in model.Members)
 						{
 							token.ThrowIfCancellationRequested();
-							result[role] = InputGeometryMeshDataFactory.Create(
-								InputGeometrySolid.CreateCylinderZ(new CadPoint3(0, 0, 0), 0.2, 0.2, 32, role),
-								$"emboss/solids/{role}");
+							result[role] = TorviNia.Geometry.Templates.DeviceStand.DeviceStandGeometry.Cylinder(0, 0, 0.2, 0, 0.2, 32);
 						}
 						return result;
 					}, token);
-					var poses = model.Members.ToDictionary(r => r, r => new CadRigidPose(new CadPoint3(0, 0, 0)), StringComparer.Ordinal);
+					var poses = model.Members.ToDictionary(r => r, r => CadRigidPose.Identity, StringComparer.Ordinal);
 					// The diagnostic is shown only if no newer build has started on this edit.
 					if (ReferenceEquals(edit, _emtEdit) && edit.Revision == ticket.Revision)
 					{
@@ -137,7 +138,7 @@ public sealed partial class CadEditorViewModel
 			// Checked before handing work to the pool so a cancelled build skips generation
 			// entirely.
 			token.ThrowIfCancellationRequested();
-			var resultPart = await Task.Run(() => EmbossToolGenerator.Generate(request, CreateId), token);
+			var resultPart = await Task.Run(() => EmbossToolGenerator.Generate(request, token), token);
 			var (doc, candidate) = await PrepareEmbossToolCandidateAsync(resultPart, token);
 			// Placement can move a new part set; the candidate is then rebuilt from the moved
 			// result so both agree.
@@ -216,13 +217,13 @@ public sealed partial class CadEditorViewModel
 			var field = exception is TemplateHostFailureException hostFailure
 				? hostFailure.Field
 				: exception is EmbossToolGenerationException generation && generation.Code != EmbossToolMeshCode ? generation.Field : null;
-			var presentation = Presentation(exception);
+			var presentation = EmbossToolFailureText(exception);
 			if (exception is PartSetBlockedException) _emtBlocked = presentation;
 			// A field not present on the panel cannot be located, so the failure is reported as
 			// whole-part.
 			if (field != null && !vm.Fields.ContainsKey(TorviNia.Core.Templates.EmbossToolTemplateDefinition.BaseOf(field))) field = null;
 			IReadOnlyList<string> correction = (exception as TemplateHostFailureException)?.Correction is { } correctionKey ? [correctionKey] : Array.Empty<string>();
-			_emtFailure = (field, () => Presentation(exception), correction);
+			_emtFailure = (field, () => EmbossToolFailureText(exception), correction);
 			_emtNote = null;
 			if (vm.ReportBuildFailure(field) && field != null) EmbossToolLocate(field);
 			vm.ReportGenerationIssues([new(field, exception.Message, correction.FirstOrDefault(), EmbossToolFailureKey) {

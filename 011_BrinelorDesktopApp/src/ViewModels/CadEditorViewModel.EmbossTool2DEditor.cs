@@ -99,7 +99,7 @@ public sealed partial class CadEditorViewModel
         {
             return;
         }
-        var r = EmbossToolParameterResolver.ToggleItemKind(item);
+        var r = CookieCutterParameterResolver.ToggleItemKind(item);
         if (!r.Ok || r.Item is not { } converted)
         {
             EmbossTool2DSetNote(() => EmtT(r.Why == "open" ? "Design.EmbossTool.2D.Note.ToggleOpen" : "Design.EmbossTool.2D.Note.ToggleEmpty"));
@@ -245,11 +245,11 @@ public sealed partial class CadEditorViewModel
         // The search starts just after the stored counter and skips numbers that are already in
         // use, so the id returned is always one no item has yet.
         var n = s.N + 1;
-        while (used.Contains(EmbossToolParameterResolver.ItemId("draw", "s" + n.ToString(CultureInfo.InvariantCulture))))
+        while (used.Contains(CookieCutterParameterResolver.ItemId("draw", "s" + n.ToString(CultureInfo.InvariantCulture))))
         {
             n++;
         }
-        return (EmbossToolParameterResolver.ItemId("draw", "s" + n.ToString(CultureInfo.InvariantCulture)), n);
+        return (CookieCutterParameterResolver.ItemId("draw", "s" + n.ToString(CultureInfo.InvariantCulture)), n);
     }
 
     // 線は点列＋副線を輪廓と同じ「路」として扱う。

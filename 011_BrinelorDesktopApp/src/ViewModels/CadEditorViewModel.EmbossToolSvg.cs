@@ -105,7 +105,7 @@ public sealed partial class CadEditorViewModel
 
     private string? EmbossToolSvgWidthText(CookieCutterSvgRoleResult result)
     {
-        var widths = result.Lines.Select(l => l.DeclaredWidth).Where(w => w > 0 && double.IsFinite(w)).ToList();
+        var widths = result.Lines.Select(l => l.ScaledWidth).Where(w => w > 0 && double.IsFinite(w)).ToList();
         // Outlines have no stroke width line; only positive, finite declared widths count.
         if (result.Role == "outer" || widths.Count == 0) return null;
         var thinnest = widths.Min();

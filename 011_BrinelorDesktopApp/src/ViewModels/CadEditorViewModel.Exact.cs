@@ -279,6 +279,9 @@ public sealed partial class CadEditorViewModel
     public bool IsExactSelection => SelectedExactSource != null;
     public bool HasMeshSelection => _session.Document.SelectedObjectIds.Count > 0 && _session.Document.SelectedObjectIds.Any(IsMeshObject);
 
+    // A selected object is a mesh when it carries mesh data (imported or baked meshes) rather than an exact source.
+    private bool IsMeshObject(Guid id) => _session.Document.Objects.FirstOrDefault(o => o.Id == id)?.MeshData is not null;
+
     /// <summary>
     /// There is an exact source only for a single selected object. A multi-selection is never
     /// treated as exact.

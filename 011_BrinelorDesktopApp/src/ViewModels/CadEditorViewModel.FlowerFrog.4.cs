@@ -409,7 +409,7 @@ public sealed partial class CadEditorViewModel
 
                 // The accent band is the original outline minus its inset copy, and both are
                 // sampled at 96 segments so the two edges line up.
-                rings.AddRange(NameplatePlanarGeometry.Difference([FgRing(TorviNia.Geometry.Templates.FlowerFrog.FlowerFrogShapes.Polygon(raw, clockwiseDownward: false, segments: 96))], [FgRing(TorviNia.Geometry.Templates.FlowerFrog.FlowerFrogShapes.Polygon(rebuilt, clockwiseDownward: false, segments: 96))]));
+                rings.AddRange(NameplatePlanarGeometry.Difference([FgRing(TorviNia.Geometry.Templates.FlowerFrog.FlowerFrogShapes.Polygon(raw, cavity: false, segments: 96))], [FgRing(TorviNia.Geometry.Templates.FlowerFrog.FlowerFrogShapes.Polygon(rebuilt, cavity: false, segments: 96))]));
             }
         }
 

@@ -68,7 +68,7 @@ public sealed partial class CadEditorViewModel
             // region chip are never selected together.
             _hstHeader.Members.Add(new DeskPlateChip(HandStampRoleName(role, asym),
                 output is not null ? "v" + output.Revision.GetValueOrDefault(1).ToString(CultureInfo.InvariantCulture) : CadTexts["Design.HandStamp.Panel.MemberNew"],
-                "Design.HandStamp.Member." + role, new RelayCommand(() => OpenHandStampMember(role)),
+                "Design.HandStamp.Member." + role, new RelayCommand(() => FocusHandStampRole(role)),
                 _hstRegion is null && _hstFocusRole == role));
         }
         // The attached path shows only "attach." regions and every other path shows only the rest,
@@ -77,7 +77,7 @@ public sealed partial class CadEditorViewModel
             _hstPath == HandStampPath.Attached ? candidate.StartsWith("attach.", StringComparison.Ordinal)
                                                : !candidate.StartsWith("attach.", StringComparison.Ordinal)))
             _hstHeader.Members.Add(new DeskPlateChip(CadTexts["Design.HandStamp.Region." + region], "",
-                "Design.HandStamp.Region." + region, new RelayCommand(() => OpenHandStampRegion(region)),
+                "Design.HandStamp.Region." + region, new RelayCommand(() => SelectHandStampRegion(region)),
                 _hstRegion == region));
         _hstHeader.NotifyMembers();
         vm.HeaderContent = _hstHeader;

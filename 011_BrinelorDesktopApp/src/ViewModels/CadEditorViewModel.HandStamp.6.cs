@@ -66,7 +66,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private string? HandStampSvgWidthText(CookieCutterSvgRoleResult result)
     {
         var widths = result.Lines
-            .Select(line => line.NominalWidthMillimeters)
+            .Select(line => line.ScaledWidth)
             .Where(width => width > 0 && double.IsFinite(width))
             .ToList();
         // Outer outlines carry no stroke width to report. Widths that are zero, negative or

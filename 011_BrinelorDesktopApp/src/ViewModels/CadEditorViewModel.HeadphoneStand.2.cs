@@ -398,7 +398,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         var members = new HashSet<Guid>(ActiveGroup.MemberObjectIds);
         // Only part objects in the active group count. Guides are excluded again per mesh below.
         var objectIds = new HashSet<Guid>(_session.PreviewDocument.Objects
-            .Where(item => members.Contains(item.Id) && item.Role == CadObjectRole.Part)
+            .Where(item => members.Contains(item.Id) && item.Role == CadObjectRole.Solid)
             .Select(item => item.Id));
         if (objectIds.Count == 0)
             return null;

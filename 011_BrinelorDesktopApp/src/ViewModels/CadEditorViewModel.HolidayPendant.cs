@@ -61,7 +61,7 @@ public sealed partial class CadEditorViewModel
         }
         // 一律先給預覽再讓使用者決定
         lines = plan.Lines.Select((line, index) => new DeskPlateLine(
-            index == 0 ? CadTexts["HolidayPendant.Suggest.Title"] : null, line, false)).ToArray();
+            index == 0 ? CadTexts["HolidayPendant.Suggest.Title"] : null, line, "Design.HolidayPendant.Suggest.Line." + index)).ToArray();
         var action = await AskHolidayPendantAsync(
             CadTexts["HolidayPendant.Suggest.Title"],
             CadTexts[plan.Ok ? "HolidayPendant.Suggest.Body" : "HolidayPendant.Suggest.Cannot"],
@@ -315,7 +315,7 @@ public sealed partial class CadEditorViewModel
             var source = _session.Document;
             try
             {
-                var candidate = await _session.PreparePartSetAsync(result, token, mintGenerated: true);
+                var candidate = await _session.PreparePartSetAsync(result, token);
                 // Retry only while the session document changed under the preparation; after three
                 // retries the candidate is returned even if the document moved again, so callers
                 // must still compare the returned source with the current document.
@@ -358,7 +358,7 @@ public sealed partial class CadEditorViewModel
         CommitHolidayPendant(result, candidate, ticket);
         _hpdPanel!.IsApplied = true;
         edit.EndEdit();
-        SelectDesignItems(new(result.Output(_hpdFocusRole)?.ItemId ?? result.Outputs[0].ItemId));
+        SelectDesignItems([result.Output(_hpdFocusRole)?.ItemId ?? result.Outputs[0].ItemId]);
         UpdateHolidayPendantEligibility();
         RefreshHolidayPendantPanel();
         RefreshViewportDimensions();

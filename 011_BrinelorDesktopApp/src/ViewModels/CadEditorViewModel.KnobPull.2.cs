@@ -55,7 +55,7 @@ public sealed partial class CadEditorViewModel
         _kplBlocked = null;
         try
         {
-            var model = await Task.Run(() => KnobPullGenerator.Resolve(values), cancellation);
+            var model = await Task.Run(() => KnobPullParameterResolver.EvaluateCached(values, cancellation), cancellation);
             // Publish the resolved model only to the panel that started this build.
             if (ReferenceEquals(vm, _kplPanel)) { _kplLastModel = model; vm.RefreshResolution(); }
             if (!model.IsValid)
@@ -66,9 +66,9 @@ public sealed partial class CadEditorViewModel
                     // Build the diagnostic mesh only when the invalid model can still be drawn.
                     // Pose measurement is skipped when the mesh could not be built.
                     var generatedMesh = await Task.Run(() =>
-                        meshGenerator.BuildShifted(model), cancellation);
+                        meshGenerator.BuildDiagnostic(model, cancellation), cancellation);
                     var diagnosticPose = generatedMesh == null ? null
-                        : await Task.Run(() => meshGenerator.MeasurePose(model), cancellation);
+                        : await Task.Run(() => KnobPullDisplayPlacement(model, generatedMesh), cancellation);
                     // A newer revision owns the view, so this diagnostic is dropped rather than
                     // shown over it.
                     if (ReferenceEquals(edit, _kplEdit)
@@ -103,7 +103,7 @@ public sealed partial class CadEditorViewModel
             cancellation.ThrowIfCancellationRequested();
             var generator = _kplGenerator;
             var part = await Task.Run(() =>
-                generator.Generate(request, _autoSyncCuts, cancellation), cancellation);
+                generator.Generate(request, cancellation), cancellation);
             var (authored, nextCandidate) = await PrepareKnobPullCandidateAsync(part, cancellation);
             // A new part may be moved to avoid overlap. The candidate must then be prepared again
             // so it matches the moved origin.
@@ -138,7 +138,7 @@ public sealed partial class CadEditorViewModel
             var displayedApplied = vm.IsApplied;
             // Capture the version and applied flag now, because the status closure is evaluated
             // lazily and later builds change these values.
-            vm.SetLocalizedStatus(() => KnobPullStatus.Built(displayedApplied, displayedVersion));
+            vm.SetLocalizedStatus(() => KnobPullUpdatedText(displayedApplied, displayedVersion));
             if (displayedApplied && _kplBodyNote is { } applyNote)
                 vm.AppendLocalizedStatus(applyNote);
             if (_kplNote is { } carried)
@@ -163,7 +163,7 @@ public sealed partial class CadEditorViewModel
                 : ex is KnobPullGenerationException generation
                     && !generation.Code.StartsWith("B-KNP-", StringComparison.Ordinal)
                     ? generation.Field : null;
-            Func<string> presentation = () => (ex as TemplateHostFailureException)?.Presentation ?? ex.Message;
+            Func<string> presentation = () => KnobPullFailureText(ex);
             if (ex is PartSetBlockedException) _kplBlocked = presentation();
             // A field the panel does not show cannot be located, so the failure falls back to
             // whole-part.
@@ -180,7 +180,7 @@ public sealed partial class CadEditorViewModel
                     ?? (ex as PartSetBlockedException)?.Code }], true);
             var keptVersion = edit.Committed?.ResultVersion;
             var wholeReason = ex is PartSetBlockedException || field == null;
-            vm.SetLocalizedStatus(() => KnobPullStatus.Failed(ex.Message, keptVersion, wholeReason));
+            vm.SetLocalizedStatus(() => KnobPullKeptText(vm, keptVersion, wholeReason, ex));
         }
         finally
         {

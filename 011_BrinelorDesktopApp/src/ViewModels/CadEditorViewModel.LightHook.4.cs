@@ -21,7 +21,7 @@ public sealed partial class CadEditorViewModel
     private void RefreshLightHookMountBlocks(TemplateSettingsViewModel vm, IReadOnlyDictionary<string, TemplateParameterValue> values, LightHookModel? current, bool pending,
         LightHookModel? source, CadPartSetTemplateInstance shown)
     {
-        var style = LightHookParameterResolver.Text(values, "style");
+        var style = LightHookParameterResolver.E(values, "style");
         var notice = LightHookSourceNotice(current, pending, source, shown, "mount");
         // Source notice is appended after each block's own notices, so every visible block carries
         // it.

@@ -228,9 +228,9 @@ public sealed partial class CadEditorViewModel
             return;
         Dictionary<string, TemplateParameterValue> values = vm.Fields.ToDictionary(p => p.Key, p => p.Value.Parameter.ToContractValue(), StringComparer.Ordinal);
         // 清单绝不阻塞界面；未命中的候选体在背景补齐。
-        Dictionary<string, Dictionary<string, TemplateParameterValue>> drafts = LightHookTemplateDefinition.Styles.ToDictionary(style => style, style => LightHookParameterResolver.WithStyle(values, style), StringComparer.Ordinal);
+        Dictionary<string, Dictionary<string, TemplateParameterValue>> drafts = LightHookTemplateDefinition.Styles.ToDictionary(style => style, style => new Dictionary<string, TemplateParameterValue>(values, StringComparer.Ordinal) { ["style"] = new TemplateEnumValue(style) }, StringComparer.Ordinal);
         // Styles with no cached model are warmed in the background; meanwhile the list renders at
-        // once from the cache or a preview, keeping the UI responsive.
+        // once from the cache, keeping the UI responsive.
         Dictionary<string, TemplateParameterValue>[] missing = [.. drafts.Values.Where(d => LightHookParameterResolver.TryCached(d) == null)];
         if (missing.Length > 0)
         {
@@ -246,32 +246,28 @@ public sealed partial class CadEditorViewModel
             .. LightHookTemplateDefinition.Styles.Select(style =>
             {
                 Dictionary<string, TemplateParameterValue> draft = drafts[style];
-                LightHookModel? model = LightHookParameterResolver.TryCached(draft) ?? LightHookParameterResolver.Preview(draft);
+                LightHookModel? model = LightHookParameterResolver.TryCached(draft);
                 // A style is drawn only when its model is valid, has geometry, actually resolved
-                // to that style, and a pack is available; otherwise it shows the missing text
+                // to that style; otherwise it shows the missing text
                 // without a figure.
-                bool ready = model is { HasGeometry: true, IsValid: true } && model.Style == style && LightHookParameterResolver.FindPack() != null;
+                bool ready = model is { HasGeometry: true, IsValid: true } && model.Style == style;
                 if (!ready)
-                    return new TemplateSettingsGraphicOption { Value = style, Text = CadTexts["Template.Choice." + style], Description = CadTexts["LightHook.Style.Missing"] };
+                    return new TemplateSettingsGraphicOption(style, CadTexts["Template.Choice." + style], null, "") { Description = CadTexts["LightHook.Style.Missing"] };
                 // A generation failure on one style is logged and degrades that choice to the
                 // missing text, so the remaining styles still render.
                 try
                 {
-                    LightHookGenerated generated = LightHookGenerator.Generate(model);
-                    return new TemplateSettingsGraphicOption
+                    var figure = LightHookSideFigure(model, out var accent);
+                    return new TemplateSettingsGraphicOption(style, CadTexts["Template.Choice." + style], figure, "")
                     {
-                        Value = style,
-                        Text = CadTexts["Template.Choice." + style],
                         Description = CadTexts[style == "S03" ? "LightHook.Style.DescriptionRequired" : "LightHook.Style.DescriptionOptional"],
-                        Figure = LightHookGenerator.ShapeFigure(generated.Shape, out Avalonia.Media.IBrush accent),
-                        FigureAccent = accent,
-                        FigureCaption = CadTexts["LightHook.Style.FigureCaption"]
+                        BandGeometry = accent
                     };
                 }
-                catch (Exception ex) when (HandledBackgroundFailure(ex))
+                catch (Exception ex) when (ex is InvalidOperationException or System.IO.InvalidDataException or ArgumentException)
                 {
-                    OperationLogService.Warning(CadTexts.Format("LightHook.Style.PreviewFailed", style, DataModelLocalization.Text(DataModelText.Exception, ex.Message)), "Diagnostics.LightHook.StylePreview");
-                    return new TemplateSettingsGraphicOption { Value = style, Text = CadTexts["Template.Choice." + style], Description = CadTexts["LightHook.Style.Missing"] };
+                    Brinelor.Desktop.App.Services.CadFailureDiagnostics.ReportTemplateFailure("LightHook", ex);
+                    return new TemplateSettingsGraphicOption(style, CadTexts["Template.Choice." + style], null, "") { Description = CadTexts["LightHook.Style.Missing"] };
                 }
             })
         ];

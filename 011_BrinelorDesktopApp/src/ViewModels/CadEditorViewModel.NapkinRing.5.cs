@@ -567,4 +567,24 @@ public sealed partial class CadEditorViewModel
             return _nkrTextCache.TryGetValue(key, out var text) ? text : null;
         }
     }
+
+    private async Task<NapkinRingTextBundle?> NapkinRingTextAsync(IReadOnlyDictionary<string, TemplateParameterValue> values, CancellationToken token = default)
+    {
+        if (!NapkinRingParameterResolver.TextOn(values)) { return null; }
+        var key = NapkinRingTextKey(values);
+        lock (_nkrTextGate)
+        {
+            if (_nkrTextCache.TryGetValue(key, out var cached)) return cached;
+        }
+        var outlines = new Dictionary<string, TemplateTextOutline>(StringComparer.Ordinal);
+        var name = await EmbossToolLineGlyphsAsync(1, NapkinRingParameterResolver.NameText(values),
+            NapkinRingParameterResolver.NameFont(values), outlines, token);
+        var bundle = new NapkinRingTextBundle(name, outlines);
+        lock (_nkrTextGate)
+        {
+            if (_nkrTextCache.Count > SplitCollarFrozenScopeLimit) _nkrTextCache.Clear();
+            _nkrTextCache[key] = bundle;
+        }
+        return bundle;
+    }
 }

@@ -25,7 +25,7 @@ namespace Brinelor.Desktop.App.ViewModels
         private long _nkr2dSerial;
 
         /// <summary>A committed 2D geometry change (undo snapshot / future snapshot).</summary>
-        private sealed record NapkinRing2DSnapshot(IReadOnlyList<CookieCutterItem> Items, string Sel, CookieCutterNodeRef? Node);
+        private sealed record NapkinRing2DSnapshot(IReadOnlyList<CookieCutterItem> Items, string Sel, string Label);
 
         /// <summary>Snapshots taken at the start of a drag gesture.</summary>
         private sealed record GeoDrag(List<List<CookieCutterPoint>> Rings0, List<List<List<CookieCutterPoint>>> Undo, List<List<List<CookieCutterPoint>>> Fut, string Sel0, CookieCutterNodeRef? Node0, string Item0);

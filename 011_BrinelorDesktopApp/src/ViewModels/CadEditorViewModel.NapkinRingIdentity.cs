@@ -91,13 +91,13 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // The gate is async: the active editor may have changed while this method was waiting, so
         // the edit is compared again after each gate.
         if (!await PassNapkinRingBatchGateAsync(
-                NkrT("Design.NapkinRing.Target.Migrate"), order: true) ||
+                NkrT("Design.NapkinRing.Target.Migrate"), true) ||
             edit != _nkrEdit)
             return;
         // The gate is async: the active editor may have changed while this
         // method was waiting.
         if (!await PassBookmarkBatchGateAsync(
-                BmkT("Design.Bookmark.Target.Migrate"), order: true) ||
+                BmkT("Design.Bookmark.Target.Migrate"), true) ||
             edit != _nkrEdit)
             return;
 
@@ -280,7 +280,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             NkrF("Design.NapkinRing.Identity.Confirm.VersionsValue",
                 plan.InstanceFrom, plan.InstanceTo,
                 string.Join(NkrT("Design.NapkinRing.Arg.ReadingSeparator"), plan.Members.Select(p => NkrF(
-                    p.Value.IdentityChanged
+                    p.Value.Shared
                         ? "Design.NapkinRing.Identity.Confirm.MemberIdentity"
                         : "Design.NapkinRing.Identity.Confirm.MemberVersion",
                     NapkinRingRoleName(p.Key),

@@ -45,11 +45,13 @@ public sealed partial class CadEditorViewModel
         OnPropertyChanged(nameof(IsGroupNameDirty));
     }
 
+    private IReadOnlyList<PpTabItem>? _simpleRoleOptions;
+
     // Simple mode sees domain vocabulary, not the project enum names.
     public IReadOnlyList<PpTabItem> SimpleRoleOptions => _simpleRoleOptions ??=
     [
-        new(CadTexts["ObjectRole.Solid"], TestTag: "Design.Simple.Role.Solid", Tag: "Solid"),
-        new(CadTexts["ObjectRole.Hole"], TestTag: "Design.Simple.Role.Hole", Tag: "Hole")
+        new(CadTexts["ObjectRole.Solid"], LocalizationKey: "Design.Simple.Role.Solid", Value: "Solid"),
+        new(CadTexts["ObjectRole.Hole"], LocalizationKey: "Design.Simple.Role.Hole", Value: "Hole")
     ];
 
     /// <summary>

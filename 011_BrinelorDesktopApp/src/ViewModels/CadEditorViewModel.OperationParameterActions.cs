@@ -13,14 +13,14 @@ public sealed partial class CadEditorViewModel
     public partial CadFeatureParameterItem? OperationParameter { get; set; }
 
     /// <summary>
-    /// Operation and target filters start at All, so no choice is narrowed until the user picks
-    /// one.
+    /// Operation and target start unset; opening the operation picks the first of each, so no choice
+    /// is narrowed until then.
     /// </summary>
     [ObservableProperty]
-    public partial CadParameterOperationChoice ParameterOperation { get; set; } = CadParameterOperationChoice.All;
+    public partial CadParameterOperationChoice ParameterOperation { get; set; } = null!;
 
     [ObservableProperty]
-    public partial CadParameterTargetChoice ParameterTarget { get; set; } = CadParameterTargetChoice.All;
+    public partial CadParameterTargetChoice ParameterTarget { get; set; } = null!;
 
     [ObservableProperty]
     public partial CadFeatureParameterItem? RebindSource { get; set; }

@@ -359,7 +359,7 @@ public sealed partial class CadEditorViewModel
                         "label.column.pad.shape" => PenShapeThumbnail(v),
                         "label.hybrid.pad.style" => PenBasisThumbnail(v),
                         "label.column.pad.style" => PenBasisThumbnail(v),
-                        "rim" => PenRimIcon(v),
+                        "rim" => PenRimThumbnail(v),
                         "surf" => PenSurfaceThumbnail(v),
                         _ => null,
                     }, field.AutomationId + "." + v)

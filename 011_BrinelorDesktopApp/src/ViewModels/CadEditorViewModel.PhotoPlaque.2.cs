@@ -275,7 +275,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         _plqCrop = (edit, _plqDraftGeneration,
             PhotoPlaqueParameterResolver.N(values, "im.cu"), PhotoPlaqueParameterResolver.N(values, "im.cv"), PhotoPlaqueParameterResolver.N(values, "im.cs"));
         _plqCropDragStart = null;
-        PhotoPlaqueViewport.ShowScale(_plqCrop.Value.Scale);
+        PhotoPlaqueViewport.ShowScale(_plqCrop.Value.Cs);
         RefreshPhotoPlaqueViewport();
         UpdatePhotoPlaqueEligibility();
         RefreshPhotoPlaquePanel();

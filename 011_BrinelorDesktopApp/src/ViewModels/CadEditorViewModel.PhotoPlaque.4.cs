@@ -21,7 +21,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private TorviNia.Core.Templates.CadPartSetTemplateInstance? _plqResult;
     private (string Id, Func<string> The, IReadOnlyList<string> Path)? _plqFailure;
     private (TorviNia.Core.Templates.CadPartSetTemplateInstance Committed, TorviNia.Core.Models.CadDocument Document, TorviNia.Core.Templates.TemplateBuildTicket Ticket, IReadOnlyDictionary<string, TorviNia.Core.Templates.TemplateParameterValue> Values)? _plqAwait;
-    private (long Panel, string Value, string? Role)? _plqImport;   // import running
+    private (long Serial, string Name, string? Stage)? _plqImport;   // import running
     private (long Panel, string Role)? _plqAdopt;                   // adoption pending
 
     private string PhotoPlaquePresetOf(IReadOnlyDictionary<string, TorviNia.Core.Templates.TemplateParameterValue> values)

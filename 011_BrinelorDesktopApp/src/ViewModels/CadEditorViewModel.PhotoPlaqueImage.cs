@@ -118,7 +118,7 @@ public sealed partial class CadEditorViewModel
         if (_plqImport is not { } import) return;
         // The source is copied out because the notice text is built later, after the import tuple
         // has been cleared.
-        var source = import.Source;
+        var source = import.Name;
         _plqImport = null;
         _plqAdopt = null;
         ++_plqImportSerial;

@@ -12,10 +12,10 @@ public sealed partial class CadEditorViewModel
     {
         // Without picture-frame dimensions or the reference group there is nothing to place, so
         // the overlay yields nothing at all.
-        if (model.Dims is not PictureFrameDimsPm d || model.References is not PictureFrameReferences r) yield break;
+        if (model.Dims is not PictureFrameDims d || model.References is not PictureFrameReferences r) yield break;
         // A pose is taken only in "path" view and only when the model has a path; in every other
         // view the parts stay at rest unless exploded.
-        PictureFramePose? pose = viewMode == "path" && model.Path is not null ? PictureFramePaths.Pose(model, progress) : null;
+        IReadOnlyDictionary<string, (double dY, double dX, double dZ, bool Hidden)>? pose = viewMode == "path" && model.Path is not null ? PictureFramePaths.Pose(model, progress) : null;
         bool explode = viewMode == "explode";
         (PictureFrameBox? photo, PictureFrameBox? sheet, IReadOnlyList<PictureFrameBox> glass, string tag) = PictureFramePaths.ReferenceBoxes(model);
         bool sheetBad = model.Status["fit"].State == "bad";
@@ -168,6 +168,30 @@ public sealed partial class CadEditorViewModel
                 yield return (new[] { PictureFramePoint(0, c.Y, c.Z - s, centrePose), PictureFramePoint(0, c.Y, c.Z + s, centrePose) }, false, null, centreBad ? "danger" : null, false);
             }
         }
+    }
+
+    // A screw along Y (axis at x, z) from y0 to y1: its two end circles (closed) and four side lines, moved with the part.
+    private static IEnumerable<(CadVector3[] Points, bool Closed)> PictureFrameCylinderY(
+        double x, double z, double r, double y0, double y1, (double, double, double) move)
+    {
+        CadVector3 At(double a, double y) => PictureFramePoint(x + System.Math.Cos(a) * r, y, z + System.Math.Sin(a) * r, move);
+        CadVector3[] Ring(double y) => Enumerable.Range(0, 24).Select(i => At(System.Math.PI * 2 * i / 24, y)).ToArray();
+        yield return (Ring(y0), true);
+        yield return (Ring(y1), true);
+        for (int i = 0; i < 4; i++)
+            yield return (new[] { At(System.Math.PI / 2 * i, y0), At(System.Math.PI / 2 * i, y1) }, false);
+    }
+
+    // The same screw along Z (axis at x, y) from z0 to z1.
+    private static IEnumerable<(CadVector3[] Points, bool Closed)> PictureFrameCylinderZ(
+        double x, double y, double r, double z0, double z1, (double, double, double) move)
+    {
+        CadVector3 At(double a, double z) => PictureFramePoint(x + System.Math.Cos(a) * r, y + System.Math.Sin(a) * r, z, move);
+        CadVector3[] Ring(double z) => Enumerable.Range(0, 24).Select(i => At(System.Math.PI * 2 * i / 24, z)).ToArray();
+        yield return (Ring(z0), true);
+        yield return (Ring(z1), true);
+        for (int i = 0; i < 4; i++)
+            yield return (new[] { At(System.Math.PI / 2 * i, z0), At(System.Math.PI / 2 * i, z1) }, false);
     }
 
     // A frame point shifted by its part's move (the explode offset or the path pose).

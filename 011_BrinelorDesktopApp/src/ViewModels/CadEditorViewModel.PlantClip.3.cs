@@ -66,7 +66,7 @@ public sealed partial class CadEditorViewModel
             CadOutputIntent.SendToSlice => "slice",
             _ => "stl",
         };
-        var poseScope = pose == DesktopItemPoseSource.ClampAssembly ? "assembly" : "edit";
+        var poseScope = pose == DesktopItemPoseSource.Assembly ? "assembly" : "edit";
         var created = new List<(Guid Instance, PlantClipOutputRecord Record)>();
         // Second-precision UTC in a fixed format; the trimming step compares these strings
         // ordinally, so the format must stay fixed-width.

@@ -118,7 +118,7 @@ public sealed partial class CadEditorViewModel
     /// (<see cref="PlanterSavedModel"/>).
     /// </summary>
     private PlanterModel? PlanterDisplayedModel(CadPartSetTemplateInstance? instance)
-        => _plnDiagnostic?.model ?? (instance is null ? null : PlanterSavedModel(instance));
+        => _plnDiagnostic?.Source ?? (instance is null ? null : PlanterSavedModel(instance));
 
     public void SetPlanterViewMode(string mode)
     {

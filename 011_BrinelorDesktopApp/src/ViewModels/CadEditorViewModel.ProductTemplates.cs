@@ -126,7 +126,7 @@ public sealed partial class CadEditorViewModel
                     var lines = TorviNia.Core.Templates.PhotoPlaqueParameterResolver.UseSwitchLines(
                         field,
                         TorviNia.Core.Templates.PhotoPlaqueParameterResolver.B(values, field));
-                    _plqNote = () => CadTexts["PhotoPlaque.UseSwitch.Requires", string.Join(' ', lines)];
+                    _plqNote = () => CadTexts.Format("PhotoPlaque.UseSwitch.Requires", string.Join(' ', lines));
                     break;
             }
 
@@ -156,6 +156,34 @@ public sealed partial class CadEditorViewModel
             done?.TrySetResult();
             edit.ReleaseStep(hold);
         }
+
+        // Waiting on the predecessors happens once per call (Bookmark form); later calls only
+        // recheck that the step still holds.
+        async System.Threading.Tasks.Task<bool> WaitStepAsync()
+        {
+            if (!registered)
+            {
+                registered = true;
+                if (earlier is not null) await earlier.ConfigureAwait(true);
+                if (priorCommit is not null) await priorCommit.ConfigureAwait(true);
+            }
+            return PhotoPlaqueSynchronizationSucceeded();
+        }
+
+        // The step still holds while the session and panel are the same and the queue generation
+        // has not moved on; without the panel check only the session and generation count.
+        // The dimensions a switch changes away from are those of the input before the click.
+        Dictionary<string, TemplateParameterValue> PhotoPlaqueDimensionValues()
+            => new(before, StringComparer.Ordinal);
+
+        // The plan's first line carries the caption; the rest follow under it.
+        DeskPlateLine PhotoPlaqueDetailLine(string line, bool first)
+            => new(first ? CadTexts["PhotoPlaque.DimensionChange.Line"] : "", PhotoPlaqueArgumentText(line),
+                "Design.PhotoPlaque.DimensionChange.Line" + (first ? ".First" : ""));
+
+        bool PhotoPlaqueSynchronizationSucceeded(bool panel = true)
+            => ReferenceEquals(_plqEdit, edit) && (!panel || ReferenceEquals(_plqPanel, vm))
+                && _plqQueueGeneration == generation;
     }
 
     private static string ChoiceText(IReadOnlyDictionary<string, TemplateParameterValue> values,
@@ -280,6 +308,13 @@ public sealed partial class CadEditorViewModel
         string.Concat(_plqItemIds.OrderBy(p => p.Key, StringComparer.Ordinal)
             .Select(p => $";{p.Key}={p.Value.ToString("N")[..8]}" + $";{p.Key}fp={PhotoPlaqueItemFingerprint(p.Key)}")) +
         ";at=" + DateTimeOffset.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture);
+
+    // The committed output's geometry fingerprint for a role, cut to 16 digits (HandStampRoleFingerprint form).
+    private string PhotoPlaqueItemFingerprint(string role)
+    {
+        var f = _plqEdit?.Committed?.Output(role)?.GeometryFingerprint;
+        return f is { Length: >= 16 } ? f[..16] : "";
+    }
 
     private string? PhotoPlaquePendingInput(TemplateEditSession<CadPartSetTemplateInstance> edit)
         => edit.DraftErrors.Keys.FirstOrDefault()
@@ -420,122 +455,17 @@ public sealed partial class CadEditorViewModel
         TemplateEditSession<CadPartSetTemplateInstance> edit,
         string field)
     {
-        TorviNia.Core.Models.CadDocument? retained = null;
-        try
-        {
-            // The loop exits when the session is replaced, when reference changes are refused, or
-            // when no step, reference operation or cancellation remains.
-            while (_plqEdit is { } current && ReferenceEquals(current, edit))
-            {
-                if (!TryAcceptPhotoPlaqueReferenceChanges(edit)) break;
-                if (!PhotoPlaqueStepPending(edit, PhotoPlaqueValues())
-                    && !PhotoPlaqueReferenceOperationActive && _plqCancellationRequest is null) break;
-                var waitSlice = edit.CancellationToken.CanBeCanceled
-                    ? edit.CancellationToken
-                    : CancellationToken.None;
-                await PhotoPlaqueReferenceDecisionObserved(waitSlice);
-            }
-
-            if (_plqEdit is not { } active || !ReferenceEquals(active, edit)
-                || !_plqDeferredDrafts.TryGetValue(field, out var text))
-            {
-                // When the session went away, a preview document that is still observed is taken
-                // so the finally can dispose it.
-                retained = CadPreviewSession.IsObservedDocument("TemplateEvaluation", _session.PreviewDocument)
-                    ? _session.TakePreviewOutgoing()
-                    : null;
-                return;
-            }
-
-            _plqDeferredDrafts.Remove(field);
-            var cancelled = false;
-            if (!cancelled)
-            {
-                // If the formula may not be discarded, this returns with the deferred text already
-                // removed, so the draft is dropped.
-                if (!CanDiscardPhotoPlaqueFormula()) return;
-                cancelled = DiscardPhotoPlaqueFormula();
-                if (cancelled)
-                {
-                    // Parameter restoration is a real input replacement; its
-                    // geometry is not promoted here.
-                    await WaitForPhotoPlaqueBeforeStateLocksAsync(CancellationToken.None);
-                    if (_plqEdit is not { } drained || !ReferenceEquals(drained, edit)) return;
-                    retained = null;
-                    UpdatePhotoPlaqueEditControls();
-                }
-            }
-
-            if (!cancelled && PhotoPlaqueReferencesChanged)
-                HandlePhotoPlaqueReferencesChanged();
-            if (cancelled)
-            {
-                _plqCancellationRequest = null;
-                // An undo backup is taken only when none exists and no retained document replaced
-                // it; either way, the result is disposed.
-                if (!_backup.CanUndo) DisposeAfterDocumentReplacement(retained == null ? BackupUndo() : null);
-                DisposeAfterDocumentReplacement(retained);
-                FlushPhotoPlaqueDeferredDrafts();
-                UpdatePhotoPlaqueEligibility();
-                RefreshPhotoPlaquePanel();
-                await DiscardCompletedPhotoPlaqueReferenceChanges(edit);
-                return;
-            }
-
-            // Operations accepted under an older revision finish before calculation.
-            await WaitForPhotoPlaqueBeforeStateLocksAsync(CancellationToken.None);
-            if (_plqEdit is not { } applied || !ReferenceEquals(applied, edit)) return;
-            var referenceChanged = PhotoPlaqueReferencesChanged;
-            if (referenceChanged)
-            {
-                PhotoPlaqueViewState? viewState = null;
-                if (edit.AcceptReferenceChanges().IsApplied)
-                {
-                    viewState = _plqGuard is null
-                        ? PhotoPlaqueViewStateOfCurrentDocument()
-                        : await TryReadPhotoPlaqueObjectViewState(edit, _plqGuard);
-                    if (viewState is null || _plqEdit is not { } afterViewState || !ReferenceEquals(afterViewState, edit))
-                        return;
-                }
-                // A reference change that yields no view state or no model replacement abandons
-                // the draft.
-                if (viewState is null || !ReplacePhotoPlaqueModel(BackupUndo(), retained, viewState)) return;
-                SyncPhotoPlaqueViewControls(viewState);
-                retained = null;
-            }
-            // The draft goes into the session only after any model replacement, so it is checked
-            // against the current references.
-            edit.ChangeDraft(field, text);
-            if (referenceChanged)
-            {
-                RefreshObjectTree();
-                RefreshViewportDimensions();
-                SchedulePreviewRefresh(true);
-            }
-            ShowPhotoPlaqueLastValidForRawInput(edit);
-        }
-        catch (OperationCanceledException) when (edit.CancellationToken.IsCancellationRequested)
-        {
-            // This handles cancellation of the edit session itself; other cancellations fall
-            // through to the general handler.
-            _plqDeferredDrafts.Remove(field);
-            CancelPhotoPlaqueEditFromModel();
-            DisposeAfterDocumentReplacement(retained);
-            retained = null;
-        }
-        catch (Exception error)
-        {
-            // The wait owns the deferred text; a late failure never orphans it.
-            _plqDeferredDrafts.Remove(field);
-            if (_plqEdit is { } current && ReferenceEquals(current, edit)) PhotoPlaqueOperationFailed(error);
-        }
-        finally
-        {
-            // Any document still retained at this point is disposed on every path; the paths that
-            // hand it over first clear it to null.
-            DisposeAfterDocumentReplacement(retained);
-            UpdatePhotoPlaqueEditControls();
-        }
+        while (PhotoPlaqueQueueBusy || _plqCommitting) await System.Threading.Tasks.Task.Delay(25);
+        if (!ReferenceEquals(edit, _plqEdit) || edit.DraftErrors.ContainsKey(field) ||
+            !_plqDeferredDrafts.Remove(field, out var raw)) return;
+        edit.ChangeDraft(field, raw);
+        _plqDelay?.Cancel();
+        ShowPhotoPlaqueLastValidForRawInput(edit);
+        UpdatePhotoPlaqueEligibility();
+        RefreshPhotoPlaquePanel();
+        RefreshObjectTree();
+        RefreshViewportDimensions();
+        SchedulePreviewRefresh(true);
     }
 
     /// <summary>

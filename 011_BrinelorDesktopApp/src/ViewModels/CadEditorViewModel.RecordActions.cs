@@ -13,20 +13,20 @@ public sealed partial class CadEditorViewModel
     public partial bool IsRecordEditorOpen { get; set; }
 
     /// <summary>
-    /// A new record defaults to the size kind with its localized name.
+    /// A new record defaults to the first kind (requirement) with its localized name.
     /// </summary>
     [ObservableProperty]
-    public partial NativeChoice<string> RecordKind { get; set; } = new(CadRecordKinds.Size, CadText.Text(TextKey.CadRecordSizeName));
+    public partial NativeChoice<string> RecordKind { get; set; } = new("requirement", UiTexts["Design.Record.Requirements"]);
 
     /// <summary>
-    /// Guid.Empty marks the "new record" entry rather than an existing record.
+    /// A null id marks the "new record" entry rather than an existing record.
     /// </summary>
     [ObservableProperty]
-    public partial CadRecordChoice RecordSelection { get; set; } = new(Guid.Empty, CadText.Text(TextKey.CadRecordNewName), CadText.Text(TextKey.CadRecordNewMarker));
+    public partial CadRecordChoice RecordSelection { get; set; } = new(null!, UiTexts["Design.Record.New"], "");
 
     /// <summary>
-    /// Measurements start on distance.
+    /// Opening the record editor picks the first measurement target.
     /// </summary>
     [ObservableProperty]
-    public partial CadMeasurementTarget MeasurementTarget { get; set; } = CadMeasurementTarget.Distance;
+    public partial CadMeasurementTarget MeasurementTarget { get; set; } = null!;
 }

@@ -175,7 +175,7 @@ public sealed partial class CadEditorViewModel
         // A draft error key wins over a failure field; the failure field is used only in the
         // Failed state.
         var field = edit.DraftErrors.Keys.FirstOrDefault() ??
-            (edit.State == TemplateEditState.Invalid ? _shwFailure?.FieldKey : null);
+            (edit.State == TemplateEditState.Invalid ? _shwFailure?.ParameterId : null);
         if (field is not null) ShimWedgeLocate(field);
         return true;
     }
@@ -276,7 +276,7 @@ public sealed partial class CadEditorViewModel
         var choice = await DeskPlateDialog.AskAsync(CadTexts["Template.Host.PendingTitle.ShimWedge"],
             CadTexts["ShimWedge.Host.SwitchBody"],
             "continue", CadTexts["Template.Host.ContinueFix"],
-            new("discard", CadTexts["Template.Host.DiscardSwitch"], "danger"));
+            [("discard", CadTexts["Template.Host.DiscardSwitch"], "danger")]);
         if (choice != "discard") return;
         CloseShimWedge();
         // Targets are reselected only if every one still exists; otherwise the selection is
@@ -297,7 +297,7 @@ public sealed partial class CadEditorViewModel
                 TemplateKeptText("Template.Host.Kept.ShimWedge", edit.Committed), target);
             var choice = await DeskPlateDialog.AskAsync(CadTexts["Template.Host.PendingTitle.ShimWedge"], body,
                 "continue", CadTexts["Template.Host.ContinueFix"],
-                new("discard", CadTexts.Format("Template.Host.DiscardAnd", target), "danger"));
+                [("discard", CadTexts.Format("Template.Host.DiscardAnd", target), "danger")]);
             // If the session changed while the dialog was open, the answer no longer applies;
             // leaving proceeds only if no session remains.
             if (!ReferenceEquals(edit, _shwEdit)) return _shwEdit is null;

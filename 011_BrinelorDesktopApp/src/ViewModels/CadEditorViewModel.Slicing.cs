@@ -37,7 +37,7 @@ public sealed partial class CadEditorViewModel
                       && cached.Key == StencilOutputFitKey(document)
                       && cached.Fits.TryGetValue(itemId, out var fit)
             ? StencilResolve(StencilParameterResolver.ResourceKey(fit.Fits ? "st.ok" : "st.out"), StencilParameterResolver.StateWord(fit.Fits ? "ok" : "out"))
-            : UseRecommendedPrintPose && ItemOutputUse == DesktopItemOutputUse.FlatMfgStencil
+            : UseRecommendedPrintPose && ItemOutputUse == DesktopItemOutputUse.Manufacturing
                 ? StencilStatusText(status, "mfg")
                 : StencilResolve(StencilParameterResolver.ResourceKey("st.unknown"), StencilParameterResolver.StateWord("unknown"));
         return StencilStatusLine(status, ["geom", "content", "conn", "reach", "path", "paper"]) + UiTexts["Design.Stencil.Arg.ReadingSeparator"]
@@ -271,7 +271,7 @@ public sealed partial class CadEditorViewModel
             : intent == CadOutputIntent.SendToSlice
                 ? "slice"
                 : "stl";
-        var loadedPose = pose == DesktopItemPoseSource.LoadedAssemblyTransform
+        var loadedPose = pose == DesktopItemPoseSource.Assembly
             ? "assembly"
             : "edit";
 
@@ -300,7 +300,7 @@ public sealed partial class CadEditorViewModel
             var itemPose = recommendedItems.Contains(id) ? StencilMemberPose(instance, output.Role) : loadedPose;
             // The stored origin rotation is the instance's "out.rot" only for recommended-pose
             // items; loaded or edited poses record 0.
-            var origin = recommendedItems.Contains(id) ? instance.Parameters.N("out.rot") : 0.0;
+            var origin = recommendedItems.Contains(id) ? StencilParameterResolver.N(instance.Parameters, "out.rot") : 0.0;
             records.Add((instance.InstanceId, new StencilOutputRecord(
                 id, output.Role, instance.ResultVersion, output.Revision ?? 1,
                 output.GeometryFingerprint ?? output.MeshFingerprint, instance.GeneratorVersion,

@@ -166,7 +166,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             return null;
         }
         if (_selectedDesignItemIds.Length == 0) return null;
-        var location = _session.FindPartSetByItem(_selectedDesignItemIds[0], includeDeleted: true);
+        var location = _session.FindPartSetByItem(_selectedDesignItemIds[0]);
         // Both checks are needed: the first selected item must belong to a split-collar set, and
         // every selected item must be one of that set's outputs. A mixed selection gets no
         // dimensions.

@@ -193,7 +193,7 @@ public sealed partial class CadEditorViewModel
                 ? target.SourceId!
                 : target.StableKey;
             var available = ReferenceWorkspaceOptions.Where(option =>
-                    option.Mode == CadReferenceWorkspaceMode.BuildMachine
+                    option.Mode == CadReferenceWorkspaceMode.PrinterProfile
                     && option.IsAvailable
                     && option.SourceId is { Length: > 0 }
                     && option.SourceId == target.SourceId)

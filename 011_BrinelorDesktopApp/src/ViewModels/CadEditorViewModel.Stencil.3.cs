@@ -55,37 +55,31 @@ public sealed partial class CadEditorViewModel
         // parameter state it was computed from.
         var input = StencilParameterResolver.Canonical(values, null);
         // The serial increments before any await, so each request carries a number higher than
-        // every earlier one; the suggestion service receives it with the request.
+        // every earlier one; a finished run checks it before keeping its answer.
         var serial = ++_stcSuggestSerial;
-        var owner = CadProjectOwner;
         var task = Suggest();
         _stcSuggestTask = task;
         await task;
 
         async Task Suggest()
         {
-            var request = new StencilBridgeSuggestionRequest(
-                StencilValues(), _imports, DesktopCadMachineProfiles.StorageKey(DesktopCadMachineProfiles.ForSettings(_cadSettings)), input, serial);
-            request.Owner = owner;
             try
             {
-                var result = await _invocation.SuggestStencilBridgesAsync(request).ConfigureAwait(false);
-                if ((result.Success || result.Cancelled) && _projectState.PossibleStateHasChanged(request.Owner))
-                {
-                    _stcSuggestion = (input, result.Suggestion);
-                }
-                else
-                {
-                    _stcSuggestion = null;
-                }
-                StencilSuggestionChanged();
+                // The bridge suggester works on the evaluated spec of the current input, off the
+                // UI thread.
+                var inputs = StencilInputsSync(values);
+                var device = StencilCurrentDevice();
+                var suggestion = await Task.Run(() => StencilBridgeSuggest.Suggest(
+                    StencilEvaluator.EvaluateCached(inputs, device).Spec, inputs.Text));
+                // A slower run never overwrites the answer to a newer request.
+                if (serial != _stcSuggestSerial) return;
+                _stcSuggestion = (input, suggestion);
             }
-            catch (Exception exception) when (exception is not OutOfMemoryException and not StackOverflowException and not ThreadAbortException)
+            catch (Exception exception) when (exception is InvalidOperationException or System.IO.InvalidDataException or ArgumentException)
             {
-                _invocation.NoteSuppressedError("picking-stencil-bridge-suggestion", null);
                 _stcSuggestion = null;
-                StencilSuggestionChanged();
             }
+            RefreshStencilPanel();
         }
     }
 

@@ -8,7 +8,7 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel
 {
-	private IDesktopLocalizationService CadTexts { get; } = Brinelor.Desktop.Localization.DesktopLocalization.For("Cad");
+	private IDesktopLocalizationService CadTexts { get; } = App.GetLanguageContext().Texts;
 
 	private void Stencil2DRememberSelection(Stencil2DSession s)
 	{

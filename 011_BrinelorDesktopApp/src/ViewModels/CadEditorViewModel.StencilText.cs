@@ -28,6 +28,14 @@ public sealed partial class CadEditorViewModel : ObservableObject
         return limited ? UiTexts.Format("Design.Stencil.Status.Lim", word, StencilArgumentText(lim)) : word;
     }
 
+    internal static string StencilStatusLine(StencilStatus status, IReadOnlyList<string>? keys = null)
+        => string.Join(UiTexts["Design.Stencil.Arg.ReadingSeparator"],
+            (keys ?? StencilParameterResolver.StatusLineLayers)
+                .Where(k => status.Has(k))
+                .Select(k => UiTexts.Format("Design.Stencil.Status.Item",
+                    StencilResolve(StencilParameterResolver.ResourceKey("lay.short." + k), StencilParameterResolver.LayerName(k, true)),
+                    StencilStatusWord(status, k))));
+
     internal static string StencilStatusDetail(StencilStatus status, string key)
     {
         var why = status.Why.TryGetValue(key, out var reason) && reason.Length > 0 ? StencilArgumentText(reason) : "";

@@ -37,7 +37,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             var source = _session.Document;
             try
             {
-                var candidate = await _session.PreparePartSetAsync(result, token, preferExactReuse: true);
+                var candidate = await _session.PreparePartSetAsync(result, token);
                 if (!ReferenceEquals(source, _session.Document) && attempt < 3) continue;
                 return (source, candidate);
             }

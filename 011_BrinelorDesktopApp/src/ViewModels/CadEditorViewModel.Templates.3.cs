@@ -176,7 +176,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // Collects object ids for the source item and all of its recorded outputs; Distinct guards
         // against an object matching both conditions.
         var ids = _session.Document.Objects
-            .Where(o => o.ItemId == record.ItemId || record.OutputItemIds.Contains(o.ItemId))
+            .Where(o => record.ObjectIds.Contains(o.Id))
             .Select(o => o.Id).Distinct().ToArray();
         ActiveTemplateReedit = new CadTemplateReeditContext(
             record,
@@ -187,46 +187,13 @@ public sealed partial class CadEditorViewModel : ObservableObject
         return ActiveTemplateReedit;
     }
 
-    public async Task PreviewTemplateReeditAsync(
+    // The same preview as PreviewDesignTemplateReeditAsync (CadEditorViewModel.519.cs), under the name the
+    // main window calls.
+    public Task PreviewTemplateReeditAsync(
         DesignTemplateDefinition template,
         IReadOnlyDictionary<string, TemplateParameterValue> parameters,
         CancellationToken cancellationToken = default)
-    {
-        if (ActiveTemplateReedit is not { } reedit)
-            throw new InvalidOperationException(_catalog.GetText("Cad.Status.TemplateReeditMissingContext"));
-        ArgumentNullException.ThrowIfNull(template);
-        ArgumentNullException.ThrowIfNull(parameters);
-        // Yields first so the caller's continuation runs before the host operation starts.
-        await Task.Yield();
-        await RunCadHostOperationAsync(async () =>
-        {
-            await _session.SetStatusAsync(_catalog.GetText("Cad.Status.TemplateReeditPreviewing"), cancellationToken);
-            DraftCadState = _session.BuildHostState();
-            TemplateEditApplied?.Invoke(this, new TemplateEditAppliedEventArgs(
-                DraftCadState, _activeCadFilePath, zoomExtents: false,
-                TemplateReeditRestore: new CadTemplateReeditPreview(reedit.Source, reedit.SelectedItemIds)));
-            return true;
-        });
-        // A cancelled operation returns silently without setting a blocked status.
-        if (LastCadHostStatusCode == "cancelled") return;
-        if (LastCadToolResult is not { Success: true })
-        {
-            var reason = ActiveDocumentContext.ResolveCoreMessage(
-                _lastCadToolResult?.Message ?? _lastCadToolResult?.Error);
-            // A core reason already keyed as the blocked-reason resource is reused with its own
-            // arguments instead of being wrapped a second time in the generic blocked message.
-            var message = reason.Kind == DesktopDisplayMessageKind.Resource &&
-                reason.Key == "Cad.Status.TemplateReeditBlocked.Reason"
-                ? DesktopDisplayMessage.Resource("Cad.Status.TemplateReeditBlocked.Reason", reason.Arguments.ToArray())
-                : DesktopDisplayMessage.Resource("Cad.Status.TemplateReeditBlocked", reason);
-            SetCadDisplayStatus(message, false);
-            return;
-        }
-        // Initial parameters are applied only after a successful preview; ActiveTemplateReedit is
-        // read again because it may have been cleared while awaiting.
-        DesignParameters = ActiveTemplateReedit?.InitialParameters ?? DesignParameters;
-        SelectTemplate(template);
-    }
+        => PreviewDesignTemplateReeditAsync(template, parameters, cancellationToken);
 
     public void ClearTemplateReedit()
     {

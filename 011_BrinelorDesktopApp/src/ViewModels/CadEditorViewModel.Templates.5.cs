@@ -17,7 +17,7 @@ public sealed partial class CadEditorViewModel
     /// Builds, previews or commits the desk tray from the panel values. Returns at once while draft
     /// errors exist or a confirmation is pending.
     /// </summary>
-    async Task BuildDeskTrayAsync()
+    async Task RebuildDeskTrayAsync()
     {
         var vm = _trayPanel;
         var edit = _trayEdit;
@@ -73,7 +73,7 @@ public sealed partial class CadEditorViewModel
                 edit.InstanceId, values, outlines, art, _trayItemId, _trayName, _trayOrigin, resultVersion);
             token.ThrowIfCancellationRequested();
             var generator = _trayGenerator;
-            var result = await Task.Run(() => generator(request), token);
+            var result = await Task.Run(() => generator.Generate(request, token), token);
             var (candidateSource, preparedCandidate) = await PrepareDeskTrayCandidateAsync(result, token);
             // A new, unapplied part set may be moved to a free spot; when placement returns a
             // different result, the origin is remembered and the candidate is prepared again for
@@ -196,4 +196,21 @@ public sealed partial class CadEditorViewModel
             RefreshViewportDimensions();
         }
     }
+
+    // The desk tray's failure text (the CableWinderFailureText form): generator issues by code, blocked part
+    // sets, else the host text.
+    private string BuildFailureText(Exception exception) => exception switch
+    {
+        DeskTrayGenerationException generation => TemplateGenerationText(generation.Code, generation.Message),
+        PartSetBlockedException blocked => PartSetBlockText(blocked.Message, blocked.Code),
+        _ => TemplateSharedText.ResolveFailure(exception, "Template.Host.MeshFailed.DeskTray")
+    };
+
+    // The status line in the tray's regional wording (Hungarian, Romanian or Russian by the UI language,
+    // Hungarian otherwise), with the result version.
+    private string RegionText(int version, string hu, string ro, string ru) => string.Format(
+        System.Globalization.CultureInfo.CurrentCulture,
+        CadTexts.LanguageCode.StartsWith("ru", StringComparison.OrdinalIgnoreCase) ? ru
+            : CadTexts.LanguageCode.StartsWith("ro", StringComparison.OrdinalIgnoreCase) ? ro : hu,
+        version);
 }

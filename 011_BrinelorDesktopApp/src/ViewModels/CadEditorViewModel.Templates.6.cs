@@ -60,7 +60,7 @@ public sealed partial class CadEditorViewModel : CommunityToolkit.Mvvm.Component
             timings["FontAndResolve"] = timer.Elapsed.TotalMilliseconds; timer.Restart();
             // Generation runs off the UI thread; the token only prevents the start, it does not
             // stop a generation already running.
-            var instance = await Task.Run(() => generator.Generate(_machine.ActiveProfile.AutomaticSurface, outline, values, pattern), token);
+            var instance = await Task.Run(() => generator.Generate(edit.InstanceId, values, outline, pattern, token), token);
             var sources = NameplatePatternSourcesSnapshot();
             if (sources is not null) instance = instance with { PatternSources = sources };
             timings["Geometry"] = timer.Elapsed.TotalMilliseconds; timer.Restart();
@@ -103,7 +103,7 @@ public sealed partial class CadEditorViewModel : CommunityToolkit.Mvvm.Component
             if (ReferenceEquals(edit, _nameplateEdit) && edit.TryFail(ticket))
             {
                 Brinelor.Desktop.App.Services.CadFailureDiagnostics.ReportTemplateFailure("Nameplate", exception); var rawDiagnostic = exception.Message; var fallback = Brinelor.Desktop.App.Services.DesktopErrorPresentation.CreateMessage(exception);
-                settings.SetLocalizedStatus(() => CadTexts.Format("Nameplate.Ui.UpdateBlocked", Brinelor.Desktop.App.Services.DesktopErrorPresentation.Localize(exception, CadTexts, fallback)));
+                settings.SetLocalizedStatus(() => CadTexts.Format("Nameplate.Ui.UpdateBlocked", fallback.Format(CadTexts)));
                 // A generation failure names its field only when the settings have that field,
                 // otherwise the issue is reported with no field.
                 var field = exception is Brinelor.Desktop.App.Services.TemplateHostFailureException f ? f.Field : exception is TorviNia.Geometry.Templates.NameplateGenerationException g && settings.Fields.ContainsKey(g.Field) ? g.Field : null;

@@ -118,7 +118,7 @@ public sealed partial class CadEditorViewModel
             ? role
             : ToothbrushRackTemplateDefinition.Members(
                 ToothbrushRackParameterResolver.E(editValues, "style")!)[0];
-        _tbrPosition = ToothbrushRackParameterResolver.CurrentPosition(editValues);
+        _tbrPosition = ToothbrushRackParameterResolver.CurrentPosition(editValues, null);
         // An ordinal copy of the starting input, kept apart from editValues, which the panel
         // edits.
         _tbrPriorInput = editValues.ToDictionary(

@@ -114,7 +114,7 @@ public sealed partial class CadEditorViewModel
     {
         // The recommended pose counts only while output is in prepare mode with recommended poses
         // turned on.
-        var recommended = UseRecommendedPrintPose && ItemOutputUse == Brinelor.Desktop.Cad.DesktopItemOutputUse.Prepare;
+        var recommended = UseRecommendedPrintPose && ItemOutputUse == Brinelor.Desktop.Cad.DesktopItemOutputUse.Manufacturing;
         // 输出准备换过设备时整套输出换设备；局部选择意见也必须读同一份活设备。
         var device = _cadOutputPreparedSplitCollarDevice ?? SplitCollarOutputDevice();
         var pose = SplitCollarFrozenTransformOf(document, item, recommended);

@@ -357,26 +357,21 @@ private void FillToothbrushRackStyleChoices(TemplateSettingsViewModel vm)
 		p => p.Key,
 		p => p.Value.Parameter.ToContractValue(),
 		StringComparer.Ordinal);
-	var descriptor = ToothbrushRackTemplateDefinition.Descriptor;
 	field.GraphicOptions = new List<TemplateSettingsGraphicOption>(
 		ToothbrushRackTemplateDefinition.Styles
 			.Select(style =>
 			{
-				var preview = ToothbrushRackIllustrationService.Preview(
-					descriptor,
-					ToothbrushRackParameterResolver.WithChoice(
-						ToothbrushRackParameterResolver.WithBaseline(values),
-						ToothbrushRackTemplateDefinition.StyleParameter,
-						style),
-					DefaultTemplateLocalization);
-				var label = ToothbrushRackParameterResolver.ResolveChoiceLabel(
-					descriptor.Parameters[ToothbrushRackTemplateDefinition.StyleParameter],
-					style,
-					DefaultTemplateLocalization);
-				return new TemplateSettingsGraphicOption(
-					preview.ResourceKey,
-					label,
-					Translation(preview.Region));
+				var draft = new Dictionary<string, TemplateParameterValue>(values, StringComparer.Ordinal)
+				{
+					["style"] = new TemplateEnumValue(style)
+				};
+				var model = ToothbrushRackParameterResolver.TryCached(draft)
+					?? ToothbrushRackParameterResolver.EvaluateCached(draft);
+				var label = ToothbrushRackChoiceName("style", style);
+				if (!model.HasGeometry)
+					return new TemplateSettingsGraphicOption(style, label, null, "");
+				var figure = ToothbrushRackPlanFigure(model, _tbrPosition, out var accent);
+				return new TemplateSettingsGraphicOption(style, label, figure, "") { BandGeometry = accent };
 			}));
 	// The option list has just been replaced, so the field reloads its resources to show the new
 	// previews.

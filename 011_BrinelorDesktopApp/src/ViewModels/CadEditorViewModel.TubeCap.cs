@@ -354,9 +354,9 @@ public sealed partial class CadEditorViewModel
     private static string TubeCapEvidenceChange(string piece)
     {
         foreach (var c in TubeCapTemplateDefinition.RecordConditions
-            .OrderByDescending(c => c.Zh.Length))
+            .OrderByDescending(c => c.Group.Length))
         {
-            var prefix = c.Zh + " ";
+            var prefix = c.Group + " ";
             if (!piece.StartsWith(prefix, StringComparison.Ordinal))
             {
                 continue;
@@ -368,7 +368,7 @@ public sealed partial class CadEditorViewModel
                 continue;
             }
             return UiTexts.Format("TubeCap.Arg.ev.change",
-                UiTexts[TubeCapConditionKey(c.Id)],
+                UiTexts[TubeCapConditionKey(c.Key)],
                 TubeCapArgumentText(rest[..arrow]),
                 TubeCapArgumentText(rest[(arrow + 3)..]));
         }
@@ -445,7 +445,7 @@ public sealed partial class CadEditorViewModel
             return TubeCapArgKey(id);
         }
         var cond = TubeCapTemplateDefinition.RecordConditions
-            .FirstOrDefault(c => c.Zh == piece).Id;
+            .FirstOrDefault(c => c.Group == piece).Key;
         if (cond != null)
         {
             return TubeCapConditionKey(cond);

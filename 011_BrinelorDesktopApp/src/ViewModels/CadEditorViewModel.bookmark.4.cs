@@ -175,7 +175,7 @@ public sealed partial class CadEditorViewModel
 
     internal bool Bookmark2DIsOpen => Bookmark2DCurrentState != Bookmark2DState.None;
 
-    internal bool Bookmark2DHasContent => Bookmark2DCurrentState is Bookmark2DState.Draft or Bookmark2DState.Preview;
+    internal bool Bookmark2DHasContent => Bookmark2DCurrentState is Bookmark2DState.Unadopted or Bookmark2DState.Stroke;
 
     internal Task<bool> PassBookmark2DGateAsync(string target) =>
         PassBookmark2DGateAsync(

@@ -53,8 +53,8 @@ public sealed partial class CadEditorViewModel
             ?? initial ?? StorageBoxTemplateDefinition.CreatePreset("F05-A");
         // Per-edit state from any earlier box must be cleared before the new edit begins.
         _boxBlocked = null; _boxNote = null; _boxRefusal = null; _boxFailure = null; _boxOutlineCache.Clear();
-        _boxSavedOutlines = existing?.TextOutlines ?? new();
-        _boxSavedPatterns = existing?.Patterns ?? new();
+        _boxSavedOutlines = existing?.TextOutlines ?? new Dictionary<string, TemplateTextOutline>();
+        _boxSavedPatterns = existing?.Patterns ?? new Dictionary<string, TemplateVectorRegion>();
         _boxName = existing?.SuiteName ?? _session.NextPartSetName(CadTexts["Template.DefaultName.StorageBox"]);
         _boxOrigin = existing?.Origin ?? _session.PlatformOrigin; _boxResultVersion = existing?.ResultVersion ?? 1;
         _boxItemId = existing?.Outputs[0].ItemId ?? Guid.NewGuid();

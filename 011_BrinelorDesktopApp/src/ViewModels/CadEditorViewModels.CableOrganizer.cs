@@ -135,7 +135,7 @@ public sealed partial class CadEditorViewModel
         // treats the request as handled.
         if (edit is null || _clipPanel is null || itemId != _clipItemId) return false;
         var key = edit.DraftErrors.Keys.FirstOrDefault()
-            ?? (edit.State == TemplateEditState.Invalid ? _clipFailure?.Key : null);
+            ?? (edit.State == TemplateEditState.Invalid ? _clipFailure?.Parameter : null);
         if (key is not null) CableOrganizerLocate(key);
         return true;
     }

@@ -258,6 +258,11 @@ public sealed partial class CadEditorViewModel
             && SplitCollarIdentityOf(done).Ready;
     }
 
+    // One member as text: its role's name and the short id of its item (the host messages' "role
+    // number" form).
+    private static string Token(string role, Guid itemId) =>
+        SplitCollarRoleName(role) + " " + SplitCollarParameterResolver.ShortId(itemId);
+
     // The member set as text: active print members, purchased members and,
     // when any exist, the dormant print and purchased members.
     internal static string SplitCollarMemberListText(SplitCollarMemberSet members)

@@ -71,6 +71,28 @@ public sealed partial class DoorSignPatternToolsViewModel : ObservableObject
         return search.Split(' ', StringSplitOptions.RemoveEmptyEntries).All(part => text.Contains(part, StringComparison.CurrentCultureIgnoreCase));
     }
 
+    /// <summary>
+    /// Built-in patterns in display order: the recent category lists the most recently used first
+    /// and the favourite category in favourite order (TemplateFavorites); every other category
+    /// keeps the catalog order. Ids not in the list go after it, in catalog order.
+    /// </summary>
+    public IEnumerable<string> OrderPatterns(IEnumerable<string> ids)
+    {
+        IReadOnlyList<string>? order = Category switch
+        {
+            RecentCategory => Favorites?.RecentPatterns,
+            FavoriteCategory => Favorites?.FavoritePatterns,
+            _ => null
+        };
+        if (order is null) return ids;
+        var rank = new Dictionary<string, int>(StringComparer.Ordinal);
+        for (var i = 0; i < order.Count; i++) rank.TryAdd(order[i], i);
+        return ids.Select((id, index) => (Id: id, Index: index))
+            .OrderBy(item => rank.TryGetValue(item.Id, out var position) ? position : int.MaxValue)
+            .ThenBy(item => item.Index)
+            .Select(item => item.Id);
+    }
+
     public void UpdateEmptyText(int matched, string? retained)
     {
         // A no-match message shows only when a filter is active; with "全部" and no search an empty

@@ -776,17 +776,17 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     public IReadOnlyList<PrinterFilamentActionOption> PrinterFilamentActions { get; } =
     [
         new(
-            DesktopUiTextKeys.DeviceFilamentLoad,
-            DesktopUiTextKeys.DeviceFilamentLoadDescription,
+            ControlLanguageSubscription.ResolveTexts()["Device.Filament.Runtime.Operation.Load"],
+            ControlLanguageSubscription.ResolveTexts()["Device.Filament.Runtime.Operation.LoadHint"],
             FilamentOperationKind.Load),
         new(
-            DesktopUiTextKeys.DeviceFilamentUnload,
-            DesktopUiTextKeys.DeviceFilamentUnloadDescription,
+            ControlLanguageSubscription.ResolveTexts()["Device.Filament.Runtime.Operation.Unload"],
+            ControlLanguageSubscription.ResolveTexts()["Device.Filament.Runtime.Operation.UnloadHint"],
             FilamentOperationKind.Unload),
         new(
-            DesktopUiTextKeys.DeviceFilamentSpoolmanRefresh,
-            DesktopUiTextKeys.DeviceFilamentSpoolmanRefreshDescription,
-            FilamentOperationKind.SpoolmanRefresh)
+            ControlLanguageSubscription.ResolveTexts()["Device.Filament.Runtime.Operation.Change"],
+            ControlLanguageSubscription.ResolveTexts()["Device.Filament.Runtime.Operation.ChangeHint"],
+            FilamentOperationKind.Change)
     ];
     public IReadOnlyList<PrinterFilamentMaterialOption> PrinterFilamentMaterials { get; } =
     [
@@ -981,7 +981,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     private DesktopDisplayMessage _slicingOperationSummaryMessage =
         SlicingOperationPresentation.Summary(false);
     private DesktopDisplayMessage _slicingOperationStageMessage =
-        SlicingOperationPresentation.Stage(SliceStage.None);
+        SlicingOperationPresentation.Stage(SliceStage.Preparing);
 
     public ObservableCollection<RecentSlicingProject> RecentSlicingProjects { get; } = new();
 
@@ -1222,7 +1222,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         {
             // Only changes to unsaved state or project title reach the shell. Other CAD editor
             // property changes are ignored here.
-            if (args.PropertyName is nameof(CadEditorViewModel.HasUnsavedChanges) or nameof(CadEditorViewModel.ProjectTitle))
+            if (args.PropertyName is nameof(CadEditorViewModel.IsDirty) or nameof(CadEditorViewModel.ProjectTitle))
             {
                 NotifyShellProjectChanged();
             }

@@ -188,7 +188,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
                     : Texts.Format(
                         "Shell.Device.State",
                         deviceName,
-                        Texts["Printer.State." + (Enum.IsDefined(_lastDeviceRuntimeState) ? _lastDeviceRuntimeState.ToString() : "Unknown")]);
+                        Texts["Printer.State." + (Enum.IsDefined(_lastDeviceRuntimeState.GetValueOrDefault()) ? _lastDeviceRuntimeState.GetValueOrDefault().ToString() : "Unknown")]);
             }
 
             // A locked target that is neither connecting nor confirmed reads as retrying. Without
@@ -207,7 +207,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
 
     public bool IsUsbManagementNoticeVisible =>
         IsCurrentDeviceWorkspaceVisible
-        && LockedPrintTarget?.Selection.Protocol == BelrarenProtocolKind.UsbCdcJson;
+        && LockedPrintTarget?.Selection.Protocol == BelrarenProtocolKind.LegacyRepRapUsb;
 
     /// <summary>
     /// The files and filament sections show their own scope notice. Other sections report ready
@@ -242,7 +242,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
                         BelrarenPrinterState.Offline => Texts["Printer.State.Offline"],
                         _ => IsAutomaticPrinterConnecting
                             ? Texts["Device.Runtime.Title.Connecting"]
-                            : IsDeviceRuntimeAvailable && LockedPrintTarget?.Selection.Protocol == BelrarenProtocolKind.UsbCdcJson
+                            : IsDeviceRuntimeAvailable && LockedPrintTarget?.Selection.Protocol == BelrarenProtocolKind.LegacyRepRapUsb
                                 ? Texts["Device.Runtime.UsbConnected"]
                                 : LockedPrintTarget is not null
                                     ? Texts["Device.Runtime.Title.NotRead"]
@@ -271,7 +271,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             BelrarenPrinterState.Finished => Texts["Device.Runtime.Description.Finished"],
             BelrarenPrinterState.Error => Texts["Device.Runtime.Description.Error"],
             BelrarenPrinterState.Offline => Texts["Device.Runtime.Description.Offline"],
-            _ when IsDeviceRuntimeAvailable && LockedPrintTarget?.Selection.Protocol == BelrarenProtocolKind.UsbCdcJson
+            _ when IsDeviceRuntimeAvailable && LockedPrintTarget?.Selection.Protocol == BelrarenProtocolKind.LegacyRepRapUsb
                 => Texts["Device.Runtime.UsbTemperatureOnly"],
             _ when LockedPrintTarget is not null => Texts["Device.Runtime.Description.Refresh"],
             _ => Texts["Device.Runtime.Description.SelectPrinter"]
@@ -301,7 +301,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     /// </summary>
     public bool IsDeviceRuntimeConnectionPending =>
         IsCurrentDeviceWorkspaceVisible
-        && (!HasUsbPrintJob || LockedPrintTarget?.Selection.Protocol != BelrarenProtocolKind.UsbCdcJson)
+        && (!HasUsbPrintJob || LockedPrintTarget?.Selection.Protocol != BelrarenProtocolKind.LegacyRepRapUsb)
         && !IsDeviceRuntimeAvailable;
 
     public string DeviceHotendCurrentText => DeviceTemperatureText.Format(_lastDeviceRuntimeSnapshot?.HotendCurrent);

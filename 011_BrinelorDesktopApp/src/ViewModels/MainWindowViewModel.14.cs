@@ -36,7 +36,6 @@ using Brinelor.Desktop.Slicing;
 using Brinelor.Desktop.Update.Contracts;
 using Brinelor.Desktop.Workspace;
 using TorviNia.HostContracts;
-using TorviNia.Ai.Contracts;
 using TorviNia.Core;
 using TorviNia.Geometry;
 using TorviNia.Importing;
@@ -343,7 +342,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
 
     public bool IsSnapCutConnector => SelectedCutConnectorTypeChoice.Value == WorkspaceCutConnectorType.Snap;
 
-    public bool CanEditCutConnectorStyle => SelectedCutConnectorTypeChoice.Value == WorkspaceCutConnectorType.Dovetail;
+    public bool CanEditCutConnectorStyle => SelectedCutConnectorTypeChoice.Value == WorkspaceCutConnectorType.Plug;
 
     public bool CanEditCutConnectorShape => !IsSnapCutConnector;
 

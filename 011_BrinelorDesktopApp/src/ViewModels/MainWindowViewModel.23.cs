@@ -52,7 +52,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             || snapshot.SeamAnchors.Count > 0
             || snapshot.SurfaceMarks.Any(mark => mark.Kind == WorkspaceSurfaceMarkKind.MaterialExtruder
                 && !objectsWithMaterialFacePaint.Contains(mark.ParentObjectId))
-            || snapshot.FacePaints.Any(paint => paint.Kind == WorkspaceFacePaintKind.HeightRange);
+            || snapshot.FacePaints.Any(paint => paint.HeightBand is not null);
         if (context.Printer.Engine == SlicerEngineKind.Orca && unsupportedByOrcaV4)
             throw new InvalidOperationException($"Plate“{target.PlateName}”包含 Orca Job 3MF 尚未适配的修改器或表面标记。");
         var requiredSlot = snapshot.SurfaceMarks

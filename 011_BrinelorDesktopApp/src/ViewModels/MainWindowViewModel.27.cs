@@ -23,7 +23,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
 
 
     public bool IsDeviceAdvancedManagementCardVisible =>
-        IsDeviceManagementVisible && DeviceSettingsSupport.IsPanelVisible;
+        IsDeviceManagementVisible && _printerManagerCapabilities.CanReadDeviceSettings;
 
 
     /// <summary>
@@ -32,21 +32,15 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     /// </summary>
     public bool IsDeviceRuntimeFaulted =>
         !IsDebugPresentationActive &&
-        (_lastDeviceRuntimeSnapshot?.IsPrinterInError == true ||
-         DevicePresentationCoordinator.IsFaulted(
-            IsDebugPresentationActive,
-            IsDeviceRuntimeAvailable,
-            IsPrinterConnectionConfirmed,
-            _lastDeviceRuntimeState));
+        IsDeviceRuntimeAvailable &&
+        IsPrinterConnectionConfirmed &&
+        _lastDeviceRuntimeState is BelrarenPrinterState.Error;
 
 
     public bool IsDeviceRuntimePassive =>
         !IsDebugPresentationActive &&
-        DevicePresentationCoordinator.IsPassive(
-            IsDebugPresentationActive,
-            IsDeviceRuntimeAvailable,
-            IsPrinterConnectionConfirmed,
-            _lastDeviceRuntimeState);
+        IsDeviceRuntimeAvailable &&
+        !IsPrinterConnectionConfirmed;
 
 
     /// <summary>
@@ -72,7 +66,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     /// </summary>
     public bool CanResumePrinter =>
         !IsDebugPresentationActive && IsDeviceRuntimeAvailable && !IsDeviceRuntimeBusy &&
-        _lastDeviceRuntimeState is BelrarenPrinterState.Paused or BelrarenPrinterState.PauseRequested;
+        _lastDeviceRuntimeState is BelrarenPrinterState.Paused or BelrarenPrinterState.Pausing;
 
 
     public string DeviceJogHintText =>
@@ -82,30 +76,30 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
 
 
     public bool CanUploadDeviceFile =>
-        DeviceFileInventoryController.CanUploadFile(
-            IsDeviceAccessBusy,
-            IsDebugPresentationActive,
-            IsDeviceControlJobLocked,
-            DeviceProfile?.Capabilities.SupportsTransferChecksum == true,
-            SelectedPrintingFile,
-            _lastDeviceRuntimeState);
+        !IsDebugPresentationActive
+        && !IsBusy
+        && !IsDeviceFileOperationBusy
+        && !IsDeviceControlLockedByFault
+        && IsPrinterConnectionConfirmed
+        && _printerManagerCapabilities.CanUploadFiles
+        && IsIdleControlState(_lastDeviceRuntimeState);
 
 
     public bool CanStartSelectedDeviceFile =>
-        DeviceFileInventoryController.CanPrepareStartFromFileCenter(
-            IsDeviceAccessBusy,
-            IsDebugPresentationActive,
-            IsDeviceControlJobLocked,
-            SelectedDeviceFile?.IsSelected == true);
+        !IsDebugPresentationActive
+        && !IsBusy
+        && !IsDeviceFileOperationBusy
+        && !IsDeviceControlLockedByFault
+        && IsPrinterConnectionConfirmed
+        && _printerManagerCapabilities.CanStartStoredFile
+        && SelectedDeviceFile?.IsSelected == true;
 
 
     public bool CanDeleteSelectedDeviceFile =>
-        DeviceFileInventoryController.CanOpenDeleteConfirmation(
-            IsDeviceFileDeleteDialogBusy,
-            IsDeviceAccessBusy,
-            IsDebugPresentationActive,
-            IsDeviceControlJobLocked,
-            SelectedDeviceFile?.IsSelected == true);
+        !IsDeviceFileDeleteDialogBusy
+        && CanDeleteSelectedDeviceFiles
+        && !IsDeviceControlLockedByFault
+        && SelectedDeviceFile?.IsSelected == true;
 
 
     public string DeviceFileCountText =>
@@ -117,19 +111,20 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
 
 
     public bool HasMoreDeviceFiles =>
-        _deviceFileListing.HasMore;
+        _hasMoreDeviceFiles;
 
 
     public bool CanLoadMoreDeviceFiles =>
-        DeviceFileInventoryController.CanLoadNextPage(
-            HasMoreDeviceFiles,
-            IsDeviceAccessBusy,
-            IsDebugPresentationActive,
-            IsDeviceControlJobLocked);
+        HasMoreDeviceFiles
+        && !IsDebugPresentationActive
+        && !IsBusy
+        && !IsDeviceFileOperationBusy
+        && IsPrinterConnectionConfirmed
+        && _printerManagerCapabilities.CanListFiles;
 
 
     public string RemoveManagedPrinterButtonText =>
-        SelectedManagedCloudPrinter?.Bound is true ? "解绑" : "删除";
+        SelectedManagedPrinter?.CloudDeviceId is not null ? "解绑" : "删除";
 
 
     /// <summary>
@@ -170,8 +165,8 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         // The timelapse hook fires only on an edge from an active job state (Printing,
         // PauseRequested, Paused, CancelRequested) to Idle or Stopped. Repeated idle snapshots do
         // not retrigger it.
-        if (previousState is BelrarenPrinterState.Printing or BelrarenPrinterState.PauseRequested or BelrarenPrinterState.Paused or BelrarenPrinterState.Cancelling &&
-            snapshot.State is BelrarenPrinterState.Idle or BelrarenPrinterState.Stopped)
+        if (previousState is BelrarenPrinterState.Printing or BelrarenPrinterState.Pausing or BelrarenPrinterState.Paused or BelrarenPrinterState.Cancelling &&
+            snapshot.State is BelrarenPrinterState.Idle or BelrarenPrinterState.Finished)
         {
             OnPrintEndedForTimelapse();
         }
@@ -357,21 +352,12 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             "Z-" => (0d, 0d, -distance),
             _ => throw new ArgumentException("Point movement direction must be X+/X-/Y+/Y-/Z+/Z-.", nameof(direction))
         };
-        // The jog timeout depends on the locked target's protocol and the axis: 1000 ms for Primo,
-        // 3000 ms for any Z move, 600 ms for First, 900 ms otherwise. The value must still pass
-        // the accepted-range check in ExecuteDeviceControlAsync.
-        var timeoutMilliseconds = LockedPrintTarget?.Selection.Protocol == BelrarenProtocolKind.Primo
-            ? 1_000
-            : Math.Abs(z) > 0
-                ? 3_000
-                : LockedPrintTarget?.Selection.Protocol == BelrarenProtocolKind.First ? 600 : 900;
         return ExecuteDeviceControlAsync(new PrinterControlRequest(
             CreateControlRequestId("jog"),
             PrinterControlCommand.Jog,
             XMillimeters: x,
             YMillimeters: y,
-            ZMillimeters: z,
-            TimeoutMilliseconds: timeoutMilliseconds), cancellationToken);
+            ZMillimeters: z), cancellationToken);
     }
 
 
@@ -407,63 +393,17 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             return;
         }
 
-        if (SelectedDeviceTarget is not { } target)
-        {
-            // A request goes only to the selected target, and only if its identity still equals
-            // the live connection's key. This stops a command from reaching a different printer
-            // after the selection changed.
-            SetDeviceControlStatus("Device.Control.TargetUnavailable");
-            return;
-        }
-
-        if (!IsDeviceRuntimeAvailable ||
-            DeviceTargetSelection.IdentityFor(target.Selection) is not { } selectedIdentity ||
-            !string.Equals(selectedIdentity, IdentityKeyOrNull(), StringComparison.Ordinal))
+        // A request goes only to the locked target while its runtime is available, and only for a
+        // command the connected printer supports.
+        if (LockedPrintTarget is not { } target || !IsDeviceRuntimeAvailable)
         {
             SetDeviceControlStatus("Device.Control.TargetUnavailable");
             return;
         }
 
-        if (!DeviceConnectionState.IsApplicationTimeoutWithinAcceptedPrinterRange(
-                target.Selection.Protocol,
-                request.TimeoutMilliseconds))
-        {
-            SetDeviceControlStatus("Device.Control.Failure.InvalidParam");
-            return;
-        }
-
-        // A command with no capability mapping checks None and is reported as unsupported.
-        if (!DeviceSupports(request.Command switch
-            {
-                PrinterControlCommand.Pause => PrinterControlCapability.Pause,
-                PrinterControlCommand.Resume => PrinterControlCapability.Resume,
-                PrinterControlCommand.Cancel => PrinterControlCapability.CancelJob,
-                PrinterControlCommand.SetHotendTemperature => PrinterControlCapability.HotendHeat,
-                PrinterControlCommand.SetBedTemperature => PrinterControlCapability.BedHeat,
-                PrinterControlCommand.Jog => PrinterControlCapability.Jog,
-                PrinterControlCommand.Home => PrinterControlCapability.Home,
-                PrinterControlCommand.DisableMotors => PrinterControlCapability.DisableMotors,
-                _ => PrinterControlCapability.None
-            }))
+        if (!_printerManagerCapabilities.Control.Supports(request.Command))
         {
             SetDeviceControlStatus("Device.Control.Unsupported");
-            return;
-        }
-
-        // The dispatch scope is disposed when the method exits, on every path, including after the
-        // awaited call throws. A result other than Entered means another dispatch or a
-        // presentation won the race after the earlier checks, so the request is dropped with a
-        // matching status.
-        using var dispatchCoordination =
-            BeginDeviceControlDispatch("Device.Control.TargetChanged");
-        if (dispatchCoordination.Result is not DeviceControlDispatchCoordinationResult.Entered)
-        {
-            SetDeviceControlStatus(dispatchCoordination.Result switch
-            {
-                DeviceControlDispatchCoordinationResult.Busy => "Device.Control.Busy",
-                DeviceControlDispatchCoordinationResult.PresentationActive => "Device.Control.DebugBlocked",
-                _ => "Device.Control.TargetChanged"
-            });
             return;
         }
 
@@ -471,14 +411,14 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         try
         {
             var result = await _printerManager
-                .ControlAsync(request, cancellationToken);
+                .ExecuteControlAsync(request, cancellationToken);
             SetDeviceControlStatus(result.Accepted
-                ? result.StateAfter is { } stateAfter
-                    ? IsIdleControlState(stateAfter)
+                ? result.Snapshot is { } stateAfter
+                    ? IsIdleControlState(stateAfter.State)
                         ? "Device.Control.AcceptedIdle"
                         : "Device.Control.Accepted"
                     : "Device.Control.Accepted"
-                : ResolveDeviceControlFailureKey(result.ErrorCode, result.ErrorDetailExcerpt));
+                : ResolveDeviceControlFailureKey(null, result.Message));
             // The status is read back after every reply, accepted or not. This keeps the displayed
             // state in step with the printer rather than with the optimistic result text.
             await TryRefreshDeviceStatusAfterRejectionAsync(target);
@@ -718,12 +658,12 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
 
 
     private static bool IsIdleControlState(BelrarenPrinterState? state) =>
-        state is BelrarenPrinterState.Idle or BelrarenPrinterState.Stopped;
+        state is BelrarenPrinterState.Idle or BelrarenPrinterState.Finished;
 
 
     private static bool CanSetTemperatureInState(BelrarenPrinterState? state) =>
         IsIdleControlState(state)
-        || state is BelrarenPrinterState.Printing or BelrarenPrinterState.PauseRequested;
+        || state is BelrarenPrinterState.Printing or BelrarenPrinterState.Pausing;
 
 
     /// <summary>

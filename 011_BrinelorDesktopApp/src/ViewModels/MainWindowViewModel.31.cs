@@ -409,10 +409,10 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
                 DesktopCadReferenceModePreference.Custom;
             await _applicationSettingsStore.UpdateAsync(settings => settings with
             {
-                CadReferenceMode = mode,
-                CadCustomReferenceWidthMillimeters = persistDimensions ? referenceWorkspace.Width : null,
-                CadCustomReferenceDepthMillimeters = persistDimensions ? referenceWorkspace.Depth : null,
-                CadCustomReferenceHeightMillimeters = persistDimensions ? referenceWorkspace.Height : null,
+                LastCadReferenceMode = mode,
+                LastCadReferenceWidth = persistDimensions ? referenceWorkspace.Width : null,
+                LastCadReferenceDepth = persistDimensions ? referenceWorkspace.Depth : null,
+                LastCadReferenceHeight = persistDimensions ? referenceWorkspace.Height : null,
             });
             SetApplicationSettingsStatus(DesktopDisplayMessage.Resource("Settings.Application.Status.ReferenceSaved"));
         }

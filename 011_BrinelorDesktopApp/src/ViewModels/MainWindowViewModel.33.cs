@@ -161,7 +161,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             "LAN B",
             "TINA2C",
             new BelrarenProtocolSelection(
-                BelrarenProtocolKind.Legacy,
+                BelrarenProtocolKind.LegacyOctoLikeHttp,
                 "http://127.0.0.1/",
                 "DEBUG-LAN-B",
                 true,
@@ -484,7 +484,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
                     global::System.Text.Json.JsonSerializer.SerializeToElement(new { fixture = 1 }),
                     "status_bar");
                 DeviceLogs.Add(new PrinterDeviceLogEntry(
-                    PrinterDeviceLogKind.Machine,
+                    PrinterDeviceLogKind.Error,
                     1,
                     "CORE.THERMAL.HOTEND.HEATING_FAILED",
                     "{\"fixture\":true}",

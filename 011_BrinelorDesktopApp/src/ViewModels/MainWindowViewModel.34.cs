@@ -415,7 +415,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         DeviceRuntimeStatusText = $"Debug 展示 · {stateText}";
         DeviceRuntimeFileName = "calibration-box.gcode";
         _lastDeviceRuntimeSnapshot = new PrinterRuntimeSnapshot(
-            BelrarenProtocolKind.Standard,
+            BelrarenProtocolKind.WpcpV2,
             state,
             IsOnline: true,
             HotendCurrent: 205,
@@ -460,7 +460,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             "status_bar");
         // Progress is given only when pausing, so a failed fault shows no progress value.
         ApplyDeviceDiagnostics(new PrinterRuntimeSnapshot(
-            BelrarenProtocolKind.Standard,
+            BelrarenProtocolKind.WpcpV2,
             state,
             IsOnline: true,
             Faults: new WpcpV2FaultSnapshot(

@@ -410,7 +410,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
                         ref _onlineTemplatePhotoPreviewImage,
                         bitmap,
                         nameof(OnlineTemplatePhotoPreviewImage),
-                        nameof(HasOnlineTemplatePhotoPreview));
+                        nameof(HasOnlineTemplatePhotoPreviewImage));
                     ClearOnlineTemplateResourceStatus();
                     return;
                 }

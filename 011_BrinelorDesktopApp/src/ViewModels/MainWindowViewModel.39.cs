@@ -10,7 +10,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Brinelor.Desktop.Accounts;
 using Brinelor.Desktop.App.Services;
-using Brinelor.Desktop.App.Resources;
 using Brinelor.Desktop.AiCad;
 using Brinelor.Desktop.Cad;
 using Brinelor.Desktop.Content;
@@ -23,15 +22,11 @@ using Brinelor.Desktop.Update.Core;
 using Brinelor.Desktop.Workspace;
 using System.IO;
 using Avalonia.Platform.Storage;
-using TorviNia.Ai.Contracts;
-using TorviNia.Core.Cad;
 using TorviNia.HostContracts;
 using TorviNia.Importing;
 using TorviNia.Geometry;
-using PriraFen.Core.Printers.Belraren;
 using PriraFen.Core.Printers.Wpcp;
 using PriraFen.Core.Printers.Legacy.Belraren;
-using PriraFen.Core.Printers.Info;
 using PriraFen.Modeling;
 using Clipper2Lib;
 using System.Threading.Tasks.Sources;
@@ -211,7 +206,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         _designStatusKey = key;
         _designStatusArguments = arguments;
         OnPropertyChanged(nameof(DesignStatus));
-        OnPropertyChanged(nameof(ConnectionPageStatus));
     }
 
     private string FormatDesignDisplayStatus(
@@ -321,7 +315,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             // NotReconnectionRequired is shown as unresolved.
             return primary is not null
                 && _deviceFaultResolutions.TryGetValue(primary.EventId, out var state)
-                ? state is PrinterFaultResolutionState.NotReconnectionRequired
+                ? state is PrinterFaultResolutionState.HandledLocally
                     ? Texts["Device.Fault.Resolution.Handled"]
                     : Texts["Device.Fault.Resolution.Unresolved"]
                 : Texts["Device.Fault.Resolution.Unmarked"];
@@ -436,7 +430,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     {
         if (_deviceFaults?.Primary is not { } fault) return;
         _deviceFaultResolutions[fault.EventId] =
-            PrinterFaultResolutionState.NotReconnectionRequired;
+            PrinterFaultResolutionState.HandledLocally;
         OnPropertyChanged(nameof(StructuredDeviceFaultResolutionText));
     }
 

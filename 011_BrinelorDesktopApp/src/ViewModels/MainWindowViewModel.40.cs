@@ -250,7 +250,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         && !IsDebugPresentationActive
         && !IsPrinterFilamentOperationBusy
         && _activePrinterFilamentOperationId > 0
-        && LockedPrintTarget?.Selection.Protocol == BelrarenProtocolKind.Wlp;
+        && LockedPrintTarget?.Selection.Protocol == BelrarenProtocolKind.WpcpV2;
 
     [RelayCommand]
     private async Task RefreshPrinterFilamentOperationAsync(CancellationToken cancellationToken)

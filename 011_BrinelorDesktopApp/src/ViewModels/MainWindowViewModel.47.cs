@@ -229,7 +229,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
                       !IsDeviceControlLockedByFault &&
                       _printerManagerCapabilities.CanEditPrinterParameters;
         foreach (var item in PrinterParameterGroups.SelectMany(group => group.Items))
-            item.UpdateEditability(canEdit, _lastDeviceRuntimeState);
+            item.UpdateEditability(canEdit, _lastDeviceRuntimeState ?? PriraFen.Core.Printers.Legacy.Belraren.BelrarenPrinterState.Unknown);
         OnPropertyChanged(nameof(IsPrinterParameterPrintingHintVisible));
     }
 
@@ -331,9 +331,9 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             : HasPrintPreparationBlockingIssues
                 ? Texts["Slice.Readiness.Status.Action"]
                 : _workspaceCheckStatus is WorkspaceCheckStatus.Unknown
-                    or WorkspaceCheckStatus.Invalid
+                    or WorkspaceCheckStatus.Failed
                     or WorkspaceCheckStatus.ExportFailed
-                    or WorkspaceCheckStatus.PreviewFailed
+                    or WorkspaceCheckStatus.CheckFailed
                     ? Texts[$"Workspace.Check.{_workspaceCheckStatus}"]
                     : HasPrintPreparationAdvisories
                         ? Texts["Slice.Readiness.Status.Advice"]
@@ -345,9 +345,9 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     public PpSemanticTone PrintPreparationTone => IsPrintPreparationChecking || IsPrintPreparationAdjusting
         ? PpSemanticTone.Brand
         : HasPrintPreparationBlockingIssues ||
-          _workspaceCheckStatus is WorkspaceCheckStatus.Invalid
+          _workspaceCheckStatus is WorkspaceCheckStatus.Failed
               or WorkspaceCheckStatus.ExportFailed
-              or WorkspaceCheckStatus.PreviewFailed
+              or WorkspaceCheckStatus.CheckFailed
           ? PpSemanticTone.Danger
           : _workspaceCheckStatus is WorkspaceCheckStatus.Unknown
               ? PpSemanticTone.Info
@@ -371,7 +371,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         !IsPrintPreparationChecking && !IsPrintPreparationAdjusting &&
         WorkspaceSnapshot?.Objects is { Count: > 0 } &&
         _workspaceCheckStatus is WorkspaceCheckStatus.Unknown or WorkspaceCheckStatus.ExportFailed
-            or WorkspaceCheckStatus.PreviewFailed;
+            or WorkspaceCheckStatus.CheckFailed;
 
     [RelayCommand(IncludeCancelCommand = true)]
     private async Task ContinuePrintPreparationAsync(CancellationToken cancellationToken)
@@ -392,7 +392,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         {
             Trace.TraceError($"Print preparation continuation failed: {exception.GetType().Name}");
             SetLocalizedStatus("Slice.Readiness.CheckFailed", isFailure: true);
-            _workspaceCheckStatus = WorkspaceCheckStatus.PreviewFailed;
+            _workspaceCheckStatus = WorkspaceCheckStatus.CheckFailed;
             if (WorkspaceSnapshot is { } failed)
                 ApplyPrintPreparationChecks(failed, _printPreparationGeometry, geometryPending: false);
         }
@@ -532,7 +532,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             Trace.TraceError($"Automatic print preparation check failed: {exception.GetType().Name}");
             if (!cancellation.IsCancellationRequested && WorkspaceSnapshot is { } inspected)
             {
-                _workspaceCheckStatus = WorkspaceCheckStatus.PreviewFailed;
+                _workspaceCheckStatus = WorkspaceCheckStatus.CheckFailed;
                 WorkspaceSnapshot = inspected with { CheckStatus = _workspaceCheckStatus };
                 ApplyPrintPreparationChecks(WorkspaceSnapshot, _printPreparationGeometry, geometryPending: false);
                 SetLocalizedStatus("Slice.Readiness.CheckFailed", isFailure: true);

@@ -117,8 +117,8 @@ public sealed class CadFeatureInputItem
         // Profile inputs reuse the linear-extrusion field set and path inputs reuse the
         // sweep-preview set, so parsing and visibility follow those commands' rules.
         _parserKind = asset.Kind == CadProceduralInputKind.Section
-            ? CadAdvancedGeometryKind.LinearExtrusion
-            : CadAdvancedGeometryKind.SweepPreview;
+            ? CadAdvancedGeometryKind.Extrude
+            : CadAdvancedGeometryKind.Sweep;
         var fields = CadAdvancedCommandInputs.Describe(_parserKind);
         // Defaults cover every field of the parser kind, including hidden ones, so Values always
         // hands the parser a complete set.

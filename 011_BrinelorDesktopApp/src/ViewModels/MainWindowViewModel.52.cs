@@ -54,7 +54,7 @@ public sealed partial class MainWindowViewModel
 	{
 		try
 		{
-			ReplaceRecentSlicingProjects(await _workspaceService.TouchSlicingProjectAsync(path, DateTimeOffset.UtcNow, cancellationToken).ConfigureAwait(false));
+			ReplaceRecentSlicingProjects(await _recentSlicingProjectStore.RecordAsync(path, WorkspaceSnapshot?.Plates.Sum(plate => plate.ObjectCount) ?? 0, cancellationToken).ConfigureAwait(false));
 		}
 		catch (Exception exception) when (exception is ArgumentException or InvalidOperationException or IOException or PathTooLongException or NotSupportedException or UnauthorizedAccessException)
 		{

@@ -410,7 +410,7 @@ public string UsbPowerHint => Texts[OperatingSystem.IsWindows()
 /// </summary>
 public bool CanRequestUsbStop => IsUsbPrintActive && _usbPrintControl is not null && !_usbPrintControl.IsStopRequested;
 public bool IsDeviceOperationBusy => IsBusy || IsUsbPrintActive;
-public bool IsUsbPrintTarget => LockedPrintTarget?.Selection.Protocol == BelrarenProtocolKind.LegacyDm;
+public bool IsUsbPrintTarget => LockedPrintTarget?.Selection.Protocol == BelrarenProtocolKind.LegacyRepRapUsb;
 
 [RelayCommand]
 private void ConfirmUsbStop()

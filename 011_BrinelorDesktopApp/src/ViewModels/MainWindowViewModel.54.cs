@@ -19,7 +19,6 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Brinelor.Desktop.Accounts;
 using Brinelor.Desktop.App.Services;
-using Brinelor.Desktop.Appearance;
 using Brinelor.Desktop.Cad;
 using Brinelor.Desktop.Content;
 using Brinelor.Desktop.Devices;
@@ -30,10 +29,8 @@ using Brinelor.Desktop.Update;
 using Brinelor.Desktop.Update.Contracts;
 using Brinelor.Desktop.Update.Core;
 using Brinelor.Desktop.Workspace;
-using TorviNia.Ai.Contracts;
 using TorviNia.AiClient;
 using TorviNia.Core;
-using TorviNia.Fragments;
 using TorviNia.HostContracts;
 using TorviNia.Importing;
 using PriraFen.Core;
@@ -760,11 +757,10 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         {
             var modelPath = GetBundledDemoModelPath();
             await LoadModelsCoreAsync(
-                new NonEmptyList<string>(modelPath),
-                one: true,
-                navigateOnSuccess: true,
-                cancellationToken: cancellationToken,
-                isBundledDemo: true);
+                [modelPath],
+                replace: true,
+                isBundledDemo: true,
+                cancellationToken: cancellationToken);
             // The flag is set in memory before the save, so a failed save still stops the demo
             // from showing again during this session.
             HasShownSlicingFirstUseDemo = true;

@@ -38,7 +38,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     /// Defaults to the shared prime volume constant from DualFilamentRemapPreparer.
     /// </summary>
     [ObservableProperty]
-    private double _dualPrimeTowerMinimumVolume = Slicing.DualFilamentRemapPreparer.DefaultPrimeVolumeMillimetersCubed;
+    private double _dualPrimeTowerMinimumVolume = CuraDualExtrusionSettings.CreateX40Default().PrimeTowerMinimumVolume;
 
     [ObservableProperty]
     private string _dualExtrusionStatus = LoaderText("Loader.StatusTypeModel", "Open a 3MF or STL model.");

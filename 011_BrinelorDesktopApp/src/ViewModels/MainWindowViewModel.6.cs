@@ -11,33 +11,24 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.DependencyInjection;
 using TorviNia.AiClient;
-using TorviNia.Ai.Contracts;
 using TorviNia.Geometry;
 using TorviNia.HostContracts;
-using TorviNia.Core.Cad;
 using TorviNia.Core.Models;
-using TorviNia.Core.Tools;
-using TorviNia.Core.Units;
-using TorviNia.Extensions.LayOnFace;
-using TorviNia.Extensions.MeasurePlus;
 using TorviNia.Importing;
 using PriraFen.Core.Printers.Calibration;
 using PriraFen.Core.Printers.Firmware;
 using PriraFen.Core.Printers.Legacy.Belraren;
-using PriraFen.Core.Printers.Usb;
 using PriraFen.Core.Printers.Wpcp;
 using Brinelor.Desktop.App.Controls;
 using Brinelor.Desktop.App.Services;
 using Brinelor.Desktop.App.Views;
 using Brinelor.Desktop.Accounts;
-using Brinelor.Desktop.Clipboard;
 using Brinelor.Desktop.Content;
 using Brinelor.Desktop.Content.Modeling;
 using Brinelor.Desktop.Cad;
 using Brinelor.Desktop.Cad.DesignTemplates;
 using Brinelor.Desktop.Cad.DesignTemplates.Online;
 using Brinelor.Desktop.Devices;
-using Brinelor.Desktop.Cad.Refinement;
 using Brinelor.Desktop.Devices.Camera;
 using Brinelor.Desktop.Jobs;
 using Brinelor.Desktop.Resources;
@@ -67,8 +58,8 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     /// data, so renaming it means previously stored values are no longer found under it.
     /// </summary>
     private const string CadSourcePropertyKey = "cad.source.v1";
-    private CadSliceSource _cadSliceSource = CadSliceSource.Default;
-    private CalibrationSessionState _printerCalibrationState = CalibrationSessionState.Empty;
+    private CadSliceSource? _cadSliceSource;
+    private CalibrationSessionState? _printerCalibrationState;
     /// <summary>
     /// DateTimeOffset.MinValue means no confirmation is pending: any current time is later than it,
     /// so the window always reads as expired. The same sentinel is used by the other
@@ -139,7 +130,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     /// Starts as Empty rather than null, so code reading the catalog before any runtime scan needs
     /// no null check.
     /// </summary>
-    private SlicerRuntimeCatalogSnapshot _runtimeCatalog = SlicerRuntimeCatalogSnapshot.Empty;
+    private SlicerRuntimeCatalogSnapshot? _runtimeCatalog;
     private LocalSlicerInstallation? _installation;
     private SliceResult? _lastSliceResult;
     private SlicingInputStamp? _readyArtifactInputStamp;
@@ -182,7 +173,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     private int _sliceOperationActive;
     private int _printOperationActive;
     private int _gCodeExportOperationActive;
-    private string _cadWorkspaceTaskName = LocalizationCatalog.GetString("CadWorkspace.DefaultTaskName");
+    private string _cadWorkspaceTaskName = ControlLanguageSubscription.ResolveTexts()["CadWorkspace.DefaultTaskName"];
     private Task<PrinterDeviceCatalogSnapshot?>? _automaticWifiScanTask;
     /// <summary>
     /// Declared volatile so a write made during disposal is seen by reads on other threads without
@@ -205,7 +196,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     private bool _currentParameterStatesLoaded;
     private bool _restoringCurrentParameters;
     private bool _updatingSettingFilters;
-    private string _selectedSettingCategoryName = LocalizationCatalog.GetString("SettingsPlanner.AllCategories");
+    private string _selectedSettingCategoryName = ControlLanguageSubscription.ResolveTexts()["SettingsPlanner.AllCategories"];
     private int _settingScopeCount;
     private int _settingModifiedCount;
     private int _settingInvalidCount;
@@ -660,7 +651,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     private bool _canStartPrint;
 
     private string _sendDialogTargetName =
-        LocalizationCatalog.GetString("SendDialog.SourceSelection.CurrentTargetFallback");
+        ControlLanguageSubscription.ResolveTexts()["SendDialog.SourceSelection.CurrentTargetFallback"];
 
     private string _sendPresentationArtifactMachine = string.Empty;
 

@@ -2,24 +2,13 @@ using Telrabex.SharpEngine.Common;
 using Telrabex.SharpEngine.SceneNodes;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Brinelor.Desktop.Cad;
-using Brinelor.Desktop.Content.Catalog;
-using Brinelor.Desktop.Content.Project;
-using Brinelor.Desktop.Content.Sessions;
-using Brinelor.Desktop.Content.Slicing;
-using Brinelor.Desktop.Content.Storage;
-using Brinelor.Desktop.Content.Workspace;
 using Brinelor.Desktop.Devices;
 using Brinelor.Desktop.Jobs;
-using Brinelor.Desktop.Jobs.Integration;
 using Brinelor.Desktop.Localization;
 using Brinelor.Desktop.Slicing;
 using Brinelor.Desktop.Workspace;
-using Brinelor.Desktop.Workspace.Viewer;
 using TorviNia.Core.Models;
-using TorviNia.Core.Models.Materials;
-using TorviNia.Core.Models.SharingModel;
 using TorviNia.Core.Operations;
-using TorviNia.Core.Sessions;
 using TorviNia.Geometry;
 using TorviNia.Importing;
 using System.Runtime.CompilerServices;
@@ -52,8 +41,8 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             SyncWorkspaceArrayDraftFromSelection();
         }
 
-        PublishWorkspaceArrayState();
-        PublishWorkspaceObjectState();
+        NotifyWorkspaceArrayState();
+        OnPropertyChanged(nameof(IsWorkspaceSpecialEditorOverlayVisible));
     }
 
     /// <summary>
@@ -63,7 +52,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     private double _workspaceArrayCenterZ = 10;
 
     [ObservableProperty]
-    private WorkspaceFaceSelectionMode _faceSelectionMode = WorkspaceFaceSelectionMode.VisibleFaces;
+    private WorkspaceFaceSelectionMode _faceSelectionMode = WorkspaceFaceSelectionMode.Brush;
 
     /// <summary>
     /// Vertical faces only starts enabled and horizontal faces only starts disabled; nothing here

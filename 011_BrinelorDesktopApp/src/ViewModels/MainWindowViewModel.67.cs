@@ -1,21 +1,13 @@
 using CommunityToolkit.Mvvm.ComponentModel;
-using Brinelor.Desktop.App.Comparison;
 using Brinelor.Desktop.App.Controls;
-using Brinelor.Desktop.App.Diagnostics;
-using Brinelor.Desktop.App.MachineProfiles;
-using Brinelor.Desktop.App.Mesh;
 using Brinelor.Desktop.App.Services;
-using Brinelor.Desktop.App.Settings;
-using Brinelor.Desktop.App.Settings.Machine;
 using Brinelor.Desktop.Cad;
 using Brinelor.Desktop.Localization;
 using Brinelor.Desktop.Resources;
 using Brinelor.Desktop.Devices;
 using Brinelor.Desktop.Jobs;
-using Brinelor.Desktop.Devices.Printers;
 using Brinelor.Desktop.Slicing;
 using Brinelor.Desktop.Workspace;
-using Brinelor.Desktop.Workspace.Slicing;
 
 namespace Brinelor.Desktop.App.ViewModels;
 
@@ -34,15 +26,10 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     /// template without that placeholder would have to drop the argument here.
     /// </summary>
     [ObservableProperty]
-    private string _meshDiagnosisErrorText = LocalizedStringCatalog.Default.Format(
-        DesktopStringIds.App.ViewModels.MainWindowViewModel.MeshDiagnosisErrorTextDefaultTemplate,
-        0
-    );
+    private string _meshDiagnosisErrorText = ControlLanguageSubscription.ResolveTexts().Format("Mesh.Diagnosis.Error", 0);
 
     [ObservableProperty]
-    private string _meshGuidanceStage = LocalizedStringCatalog.Default.Get(
-        DesktopStringIds.App.ViewModels.MainWindowViewModel.MeshGuidanceStageDefault
-    );
+    private string _meshGuidanceStage = ControlLanguageSubscription.ResolveTexts()["Mesh.Guidance.Stage.Waiting"];
 
     /// <summary>
     /// Separate from IsMeshRepairRunning, so the confirmation prompt and the running repair are
@@ -56,19 +43,13 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     /// placeholder to it would also need an argument here.
     /// </summary>
     [ObservableProperty]
-    private string _meshRepairErrorText = LocalizedStringCatalog.Default.Format(
-        DesktopStringIds.App.ViewModels.MainWindowViewModel.MeshRepairErrorTextDefaultTemplate
-    );
+    private string _meshRepairErrorText = ControlLanguageSubscription.ResolveTexts()["Mesh.Repair.Error"];
 
     [ObservableProperty]
-    private string _meshRepairStage = LocalizedStringCatalog.Default.Get(
-        DesktopStringIds.App.ViewModels.MainWindowViewModel.MeshRepairStageDefault
-    );
+    private string _meshRepairStage = ControlLanguageSubscription.ResolveTexts()["Mesh.Repair.Stage.Ready"];
 
     [ObservableProperty]
-    private string _printerParameterStatusText = LocalizedStringCatalog.Default.Get(
-        DesktopStringIds.App.ViewModels.MainWindowViewModel.PrinterParameterStatusTextDefault
-    );
+    private string _printerParameterStatusText = ControlLanguageSubscription.ResolveTexts()["Device.Parameters.Hint"];
 
     /// <summary>
     /// Starts as Info so the first status shown uses the neutral style before any parameter
@@ -87,14 +68,10 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     private DesktopGalleryCardViewModel? _selectedProfileModel;
 
     [ObservableProperty]
-    private string _debugQuickPrintAuditResult = LocalizedStringCatalog.Default.Get(
-        DesktopStringIds.App.ViewModels.MainWindowViewModel.DebugQuickPrintAuditResultDefault
-    );
+    private string _debugQuickPrintAuditResult = string.Empty;
 
     [ObservableProperty]
-    private string _closePreparationStage = LocalizedStringCatalog.Default.Get(
-        DesktopStringIds.App.ViewModels.MainWindowViewModel.ClosePreparationStageDefault
-    );
+    private string _closePreparationStage = string.Empty;
 
     /// <summary>
     /// Separate from the running flag, so the view can show a cancel request while the operation is
@@ -104,29 +81,19 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     private bool _isSlicingOperationCancelling;
 
     [ObservableProperty]
-    private string _slicingOperationTitle = LocalizedStringCatalog.Default.Get(
-        DesktopStringIds.App.ViewModels.MainWindowViewModel.SlicingOperationTitleDefault
-    );
+    private string _slicingOperationTitle = SlicingOperationPresentation.Title(false).Format(ControlLanguageSubscription.ResolveTexts());
 
     [ObservableProperty]
-    private string _slicingOperationItemName = LocalizedStringCatalog.Default.Get(
-        DesktopStringIds.App.ViewModels.MainWindowViewModel.SlicingOperationItemNameDefault
-    );
+    private string _slicingOperationItemName = string.Empty;
 
     [ObservableProperty]
-    private string _slicingOperationSummaryText = LocalizedStringCatalog.Default.Get(
-        DesktopStringIds.App.ViewModels.MainWindowViewModel.SlicingOperationSummaryTextDefault
-    );
+    private string _slicingOperationSummaryText = SlicingOperationPresentation.Summary(false).Format(ControlLanguageSubscription.ResolveTexts());
 
     [ObservableProperty]
-    private string _slicingOperationStageText = LocalizedStringCatalog.Default.Get(
-        DesktopStringIds.App.ViewModels.MainWindowViewModel.SlicingOperationStageTextDefault
-    );
+    private string _slicingOperationStageText = SlicingOperationPresentation.Stage(SliceStage.Preparing).Format(ControlLanguageSubscription.ResolveTexts());
 
     [ObservableProperty]
-    private string _slicingOperationElapsedText = LocalizedStringCatalog.Default.Get(
-        DesktopStringIds.App.ViewModels.MainWindowViewModel.SlicingOperationElapsedTextDefault
-    );
+    private string _slicingOperationElapsedText = SlicingOperationPresentation.Elapsed(TimeSpan.Zero).Format(ControlLanguageSubscription.ResolveTexts());
 
     /// <summary>
     /// Starts at 0 and stays at that value until a download reports progress.
@@ -135,14 +102,10 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     private double _timelapseDownloadPercent;
 
     [ObservableProperty]
-    private string _timelapseDownloadText = LocalizedStringCatalog.Default.Get(
-        DesktopStringIds.App.ViewModels.MainWindowViewModel.TimelapseDownloadTextDefault
-    );
+    private string _timelapseDownloadText = string.Empty;
 
     [ObservableProperty]
-    private string _timelapseStatusText = LocalizedStringCatalog.Default.Get(
-        DesktopStringIds.App.ViewModels.MainWindowViewModel.TimelapseStatusTextDefault
-    );
+    private string _timelapseStatusText = ControlLanguageSubscription.ResolveTexts()["Device.Timelapse.Hint"];
 
     /// <summary>
     /// Separate from IsTimelapseDeleteBusy: this flag covers the open confirmation prompt, the busy
@@ -152,7 +115,5 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     private bool _isTimelapseDeleteConfirmationOpen;
 
     [ObservableProperty]
-    private string _timelapseDeleteConfirmationText = LocalizedStringCatalog.Default.Get(
-        DesktopStringIds.App.ViewModels.MainWindowViewModel.TimelapseDeleteConfirmationTextDefault
-    );
+    private string _timelapseDeleteConfirmationText = string.Empty;
 }

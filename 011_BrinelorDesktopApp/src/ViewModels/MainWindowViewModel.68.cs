@@ -2,23 +2,13 @@ using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Brinelor.Desktop.App.Services;
-using Brinelor.Desktop.App.Slicing;
 using PriraFen.Modeling;
-using PriraFen.Modeling.BrinelorModeling;
 using TorviNia.AiClient;
 using Brinelor.Desktop.Cad;
-using Brinelor.Desktop.Cad.Ai;
-using Brinelor.Desktop.Cad.AssemblyViewing;
-using TorviNia.Core.Primitives;
-using TorviNia.Core.Serialization;
 using Brinelor.Desktop.Content;
-using Brinelor.Desktop.Content.Models;
-using Brinelor.Desktop.Content.Repositories;
-using PriraFen.Core.Contracts;
 using Brinelor.Desktop.Devices;
 using Brinelor.Desktop.Jobs;
 using Brinelor.Desktop.Localization;
-using Brinelor.Desktop.BrinelorModeling;
 using Brinelor.Desktop.Resources;
 using Brinelor.Desktop.Slicing;
 using Brinelor.Desktop.Update.Contracts;
@@ -174,7 +164,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
 
         // Typing an SSID selects a scanned network only on an exact match. The selection is
         // reassigned only when it actually differs, which avoids a redundant change notification.
-        var matchedNetwork = Tina2cWifiScanner.FindExactMatch(Tina2cWifiNetworks, value);
+        var matchedNetwork = Tina2cWifiNetworks.FirstOrDefault(network => string.Equals(network.Ssid, value, StringComparison.Ordinal));
         if (matchedNetwork is not null && !ReferenceEquals(matchedNetwork, SelectedTina2cWifiNetwork))
         {
             SelectedTina2cWifiNetwork = matchedNetwork;

@@ -4,20 +4,13 @@ using Brinelor.Desktop.App.Controls;
 using Brinelor.Desktop.App.Services;
 using Brinelor.Desktop.Content;
 using Brinelor.Desktop.Cad;
-using Brinelor.Desktop.Cad.Editing;
-using Brinelor.Desktop.Cad.Elements;
 using Brinelor.Desktop.Devices;
 using Brinelor.Desktop.Jobs;
 using Brinelor.Desktop.Slicing;
 using Brinelor.Desktop.Workspace;
 using System.Text.Json;
 using TorviNia.Core.Templates;
-using TorviNia.Core.FileSystem;
 using TorviNia.Core.Editing;
-using TorviNia.Core.Tools.Generation;
-using TorviNia.Core.Meshing;
-using TorviNia.Core.History;
-using TorviNia.Core.Serialization;
 using TorviNia.Geometry;
 using Brinelor.Desktop.Update;
 using Brinelor.Desktop.Update.Contracts;
@@ -47,8 +40,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(ProfileSelectionSummary))]
-    [NotifyPropertyChangedFor(nameof(ProfileSelectionGuidance))]
-    [NotifyPropertyChangedFor(nameof(ProfileSelectionStatus))]
     private SlicerPresetOption? _selectedQuality;
 
     partial void OnSelectedQualityChanged(SlicerPresetOption? value)
@@ -84,14 +75,10 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(ProfileSelectionSummary))]
-    [NotifyPropertyChangedFor(nameof(SupportsAutomatedSlicing))]
-    [NotifyCanExecuteChangedFor(nameof(ReslicePreviewCommand))]
-    [NotifyCanExecuteChangedFor(nameof(PreparePrintSubmissionCommand))]
-    [NotifyCanExecuteChangedFor(nameof(SendSelectedPrintJobsCommand))]
+    [NotifyCanExecuteChangedFor(nameof(SliceCommand))]
+    [NotifyCanExecuteChangedFor(nameof(OpenSendDialogCommand))]
     [NotifyCanExecuteChangedFor(nameof(RequeueSelectedHistoryJobCommand))]
-    [NotifyPropertyChangedFor(nameof(CanSendSelectedPrintJobs))]
     [NotifyPropertyChangedFor(nameof(CanRequeueSelectedHistoryJob))]
-    [NotifyPropertyChangedFor(nameof(IsHeightColorChangeInDeviceParametersVisible))]
     private SlicerPresetOption? _selectedOrcaBedType;
 
     partial void OnSelectedOrcaBedTypeChanged(SlicerPresetOption? value)
@@ -121,9 +108,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
 
     [ObservableProperty]
     [NotifyCanExecuteChangedFor(nameof(ApplyParameterPresetCommand))]
-    [NotifyCanExecuteChangedFor(nameof(UpdateParameterPresetCommand))]
     [NotifyCanExecuteChangedFor(nameof(DeleteParameterPresetCommand))]
-    [NotifyCanExecuteChangedFor(nameof(ExportFullParameterPresetCommand))]
     private SlicerParameterPreset? _selectedParameterPreset;
 
     partial void OnSelectedParameterPresetChanged(SlicerParameterPreset? value)
@@ -169,42 +154,22 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     partial void OnParameterPresetNameChanged(string value) => NotifyParameterPresetState();
 
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(IsHomePageVisible))]
-    [NotifyPropertyChangedFor(nameof(IsAccountPageVisible))]
-    [NotifyPropertyChangedFor(nameof(IsQuickPrintPageVisible))]
-    [NotifyPropertyChangedFor(nameof(IsProfileLibraryPageVisible))]
-    [NotifyPropertyChangedFor(nameof(IsDesignPageVisible))]
-    [NotifyPropertyChangedFor(nameof(IsLearningPageVisible))]
-    [NotifyPropertyChangedFor(nameof(IsMaterialPageVisible))]
-    [NotifyPropertyChangedFor(nameof(IsDeviceRemotePageVisible))]
-    [NotifyPropertyChangedFor(nameof(IsJobsPageVisible))]
-    [NotifyPropertyChangedFor(nameof(IsSettingsPageVisible))]
-    [NotifyPropertyChangedFor(nameof(IsPersonalPrinterPageVisible))]
-    [NotifyPropertyChangedFor(nameof(IsPersonalPrinterModuleActive))]
-    [NotifyPropertyChangedFor(nameof(IsConnectionAssistantVisible))]
-    [NotifyPropertyChangedFor(nameof(IsInitialPrinterSetupGuideStepVisible))]
-    [NotifyPropertyChangedFor(nameof(IsWifiSetupGuideStepVisible))]
-    [NotifyPropertyChangedFor(nameof(IsPrinterConnectionGuideStepVisible))]
-    [NotifyPropertyChangedFor(nameof(IsTransferModelGuideStepVisible))]
-    [NotifyPropertyChangedFor(nameof(IsPrintOperationGuideStepVisible))]
-    [NotifyPropertyChangedFor(nameof(IsPrinterGuideRuntimeStepVisible))]
-    [NotifyPropertyChangedFor(nameof(IsPageHeaderVisible))]
-    private string _currentPage = PageHome;
+    [NotifyPropertyChangedFor(nameof(IsHomePage))]
+    [NotifyPropertyChangedFor(nameof(IsProfilePage))]
+    [NotifyPropertyChangedFor(nameof(IsDesignPage))]
+    [NotifyPropertyChangedFor(nameof(IsAcademyPage))]
+    [NotifyPropertyChangedFor(nameof(IsDevicePage))]
+    [NotifyPropertyChangedFor(nameof(IsSettingsPage))]
+    private string _currentPage = "home";
 
     partial void OnCurrentPageChanged(string value) => NotifyQuickPrintPresentation();
 
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(CurrentMaterialDiameterDescription))]
-    [NotifyPropertyChangedFor(nameof(CurrentMaterialNozzleDescription))]
-    [NotifyPropertyChangedFor(nameof(CurrentMaterialTempDescription))]
     private SlicerPresetOption? _selectedMaterial;
 
     partial void OnLibrarySearchChanged(string value) => ApplyLibraryFilter();
 
     [ObservableProperty]
-    [NotifyCanExecuteChangedFor(nameof(OpenSelectedGalleryModelCommand))]
-    [NotifyCanExecuteChangedFor(nameof(ToggleSelectedGalleryFavoriteCommand))]
-    [NotifyCanExecuteChangedFor(nameof(CopySelectedGalleryLinkCommand))]
     private DesktopGalleryCardViewModel? _selectedGalleryModel;
 
     partial void OnSelectedGalleryModelChanged(
@@ -223,10 +188,8 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(IsProfileModelListEmpty))]
-    [NotifyCanExecuteChangedFor(nameof(RefreshProfileModelsCommand))]
+    [NotifyCanExecuteChangedFor(nameof(RefreshProfileCommand))]
     [NotifyCanExecuteChangedFor(nameof(LoadMoreProfileModelsCommand))]
-    [NotifyCanExecuteChangedFor(nameof(PreviousProfileModelPageCommand))]
-    [NotifyCanExecuteChangedFor(nameof(NextProfileModelPageCommand))]
     private bool _isProfileBusy;
 
     partial void OnIsProfileBusyChanged(bool value)
@@ -251,22 +214,10 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     [NotifyPropertyChangedFor(nameof(SelectedDesignTemplateDisplayName))]
     [NotifyPropertyChangedFor(nameof(SelectedDesignTemplateDisplayDescription))]
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(SelectedDesignTemplateName))]
-    [NotifyPropertyChangedFor(nameof(SelectedDesignTemplateCategory))]
-    [NotifyPropertyChangedFor(nameof(SelectedDesignTemplateSummary))]
-    [NotifyPropertyChangedFor(nameof(SelectedDesignTemplateAuthor))]
-    [NotifyPropertyChangedFor(nameof(SelectedDesignTemplateHasAuthor))]
     [NotifyPropertyChangedFor(nameof(SelectedDesignTemplateVersion))]
-    [NotifyPropertyChangedFor(nameof(SelectedDesignTemplateAttribution))]
     [NotifyPropertyChangedFor(nameof(SelectedDesignTemplateProvenance))]
     [NotifyPropertyChangedFor(nameof(IsSelectedDesignTemplateOnlineProvider))]
-    [NotifyPropertyChangedFor(nameof(IsSelectedDesignTemplateDirectProcedural))]
-    [NotifyPropertyChangedFor(nameof(SelectedDesignGeneratedPartCount))]
-    [NotifyPropertyChangedFor(nameof(SelectedDesignPracticalPartCount))]
-    [NotifyPropertyChangedFor(nameof(SelectedDesignCraftPartCount))]
-    [NotifyPropertyChangedFor(nameof(CanModifyCurrentDesignTemplateParameters))]
-    [NotifyCanExecuteChangedFor(nameof(ApplyDesignTemplateCommand))]
-    [NotifyCanExecuteChangedFor(nameof(ReplaceDesignTemplateCommand))]
+    [NotifyCanExecuteChangedFor(nameof(GenerateDesignModelCommand))]
     private DesignTemplateDefinition? _selectedDesignTemplate;
 
     partial void OnSelectedDesignTemplateChanged(DesignTemplateDefinition? value)
@@ -331,8 +282,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     }
 
     [ObservableProperty]
-    [NotifyCanExecuteChangedFor(nameof(ApplyDesignTemplateCommand))]
-    [NotifyCanExecuteChangedFor(nameof(ReplaceDesignTemplateCommand))]
+    [NotifyCanExecuteChangedFor(nameof(GenerateDesignModelCommand))]
     private bool _isDesignBusy;
 
     partial void OnIsDesignTemplateParametersVisibleChanged(bool value)
@@ -356,29 +306,24 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     }
 
     [ObservableProperty]
-    [NotifyCanExecuteChangedFor(nameof(ApplyDesignTemplateCommand))]
+    [NotifyCanExecuteChangedFor(nameof(GenerateDesignModelCommand))]
     private string _designResultState = "empty";
 
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(DesignResultMessage))]
-    private string _designResultDetail = DesktopDisplayMessage.Resource("Design.Empty.ResultDetail", System.Array.Empty<object>());
+    private string _designResultDetail = DesktopDisplayMessage.Resource("Design.Empty.ResultDetail", System.Array.Empty<object>()).Format(ControlLanguageSubscription.ResolveTexts());
 
 
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(IsDesignTemplateRecommendationEmpty))]
     private string _designTemplateSearch = string.Empty;
 
     partial void OnDesignTemplateSearchChanged(string value) => ApplyDesignTemplateFilter();
 
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(AllDesignTemplateFilterDescription))]
-    [NotifyPropertyChangedFor(nameof(IsDesignTemplateRecommendationEmpty))]
     private bool _showPracticalPartsOnly;
 
     partial void OnShowPracticalPartsOnlyChanged(bool value) => ApplyDesignTemplateFilter();
 
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(AllDesignTemplateFilterDescription))]
     private DesignTemplateFilterOption _selectedDesignTemplateCategoryFilter = null!;
 
     partial void OnSelectedDesignTemplateCategoryFilterChanged(DesignTemplateFilterOption value)
@@ -395,9 +340,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
 
 
     [ObservableProperty]
-    [NotifyCanExecuteChangedFor(nameof(LoadMoreAcademyArticlesCommand))]
-    [NotifyCanExecuteChangedFor(nameof(SelectAcademyCategoryCommand))]
-    [NotifyCanExecuteChangedFor(nameof(OpenRecommendedModuleCommand))]
+    [NotifyCanExecuteChangedFor(nameof(SelectAcademyAreaCommand))]
     [NotifyPropertyChangedFor(nameof(IsAcademyOverviewEmpty))]
     private bool _isAcademyOnlineBusy;
 
@@ -418,7 +361,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     partial void OnIsAcademyArticleOpenChanged(bool value) => OnPropertyChanged(nameof(IsAcademyOverviewVisible));
 
     [ObservableProperty]
-    private DesktopThemeOption _selectedThemeOption = DesktopThemeOptions.Default;
+    private DesktopThemeOption _selectedThemeOption = null!;
 
     partial void OnSelectedThemeOptionChanged(DesktopThemeOption value)
     {
@@ -429,7 +372,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     }
 
     [ObservableProperty]
-    private DesktopUiScaleOption _selectedUiScaleOption = DesktopUiScaleOptions.Default;
+    private DesktopUiScaleOption _selectedUiScaleOption = null!;
 
     partial void OnSelectedUiScaleOptionChanged(DesktopUiScaleOption value)
     {
@@ -447,7 +390,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     [NotifyPropertyChangedFor(nameof(DesktopAccountRegionSummary))]
     [NotifyPropertyChangedFor(nameof(IsDesktopAccountLoginAvailable))]
     [NotifyPropertyChangedFor(nameof(CanSignInDesktopAccount))]
-    private DesktopAccountRegionOption _selectedAccountRegionOption = DesktopAccountRegionOptions.Default;
+    private DesktopAccountRegionOption _selectedAccountRegionOption = null!;
 
     partial void OnSelectedAccountRegionOptionChanged(DesktopAccountRegionOption value)
     {
@@ -472,15 +415,14 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     }
 
     [ObservableProperty]
-    private DesktopStartupPageOption _selectedStartupPageOption = DesktopStartupPageOptions.Default;
+    private DesktopStartupPageOption _selectedStartupPageOption = null!;
 
     partial void OnSelectedStartupPageOptionChanged(DesktopStartupPageOption value)
         => ApplyAndPersistAppearance();
 
     [ObservableProperty]
-    [NotifyCanExecuteChangedFor(nameof(ReslicePreviewCommand))]
-    [NotifyCanExecuteChangedFor(nameof(PreparePrintSubmissionCommand))]
-    [NotifyCanExecuteChangedFor(nameof(SendSelectedPrintJobsCommand))]
+    [NotifyCanExecuteChangedFor(nameof(SliceCommand))]
+    [NotifyCanExecuteChangedFor(nameof(OpenSendDialogCommand))]
     private SlicerRuntimeDescriptor? _selectedOrcaRuntime;
 
     partial void OnSelectedOrcaRuntimeChanged(SlicerRuntimeDescriptor? value)
@@ -506,7 +448,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(IsPrintPreparationChecksDisabledMessageVisible))]
-    [NotifyPropertyChangedFor(nameof(IsPrintPreparationCheckPanelVisible))]
+    [NotifyPropertyChangedFor(nameof(IsPrintPreparationCardVisible))]
     private bool _automaticPrintPreparationChecksEnabled;
 
     partial void OnAutomaticPrintPreparationChecksEnabledChanged(bool value)
@@ -526,11 +468,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     }
 
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(IsMeshGuidanceActionsVisible))]
-    [NotifyPropertyChangedFor(nameof(IsMeshGuidanceGateVisible))]
-    [NotifyPropertyChangedFor(nameof(IsMeshGuidanceMetricsVisible))]
-    [NotifyPropertyChangedFor(nameof(IsMeshGuidanceNextGearsVisible))]
-    [NotifyPropertyChangedFor(nameof(IsMeshGuidanceProblemSummaryVisible))]
     private bool _automaticMeshDiagnosisEnabled;
 
     partial void OnAutomaticMeshDiagnosisEnabledChanged(bool value)
@@ -549,12 +486,10 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     }
 
     [ObservableProperty]
-    [NotifyCanExecuteChangedFor(nameof(RefreshDeviceCatalogCommand))]
-    [NotifyPropertyChangedFor(nameof(CanShowEmptyDeviceCurrentCard))]
+    [NotifyCanExecuteChangedFor(nameof(ScanDevicesCommand))]
     private bool _isDeviceCatalogBusy;
 
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(CanShowEmptyDeviceCurrentCard))]
     private bool _automaticLocalDeviceDiscoveryEnabled;
 
     partial void OnAutomaticLocalDeviceDiscoveryEnabledChanged(bool value)
@@ -594,7 +529,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     }
 
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(CanInvertViewportBothAxes))]
     private DesktopRenderingModePreference _renderingMode = DesktopRenderingModePreference.Automatic;
 
     partial void OnRenderingModeChanged(DesktopRenderingModePreference value)
@@ -607,18 +541,12 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     }
 
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(ViewportInvertedHorizontalRotationAngleDegrees))]
-    [NotifyPropertyChangedFor(nameof(CanInvertViewportBothAxes))]
-    [NotifyPropertyChangedFor(nameof(AreOpenGlViewportControlsVisible))]
     private bool _invertViewportHorizontalRotation;
 
     partial void OnInvertViewportHorizontalRotationChanged(bool value)
         => ApplyViewportInputPreferencesAndPersist();
 
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(ViewportInvertedVerticalRotationAngleDegrees))]
-    [NotifyPropertyChangedFor(nameof(CanInvertViewportBothAxes))]
-    [NotifyPropertyChangedFor(nameof(AreOpenGlViewportControlsVisible))]
     private bool _invertViewportVerticalRotation;
 
     partial void OnInvertViewportVerticalRotationChanged(bool value)
@@ -644,7 +572,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     [NotifyPropertyChangedFor(nameof(IsAddDeviceUsbTabSelected))]
     [NotifyPropertyChangedFor(nameof(IsAddDeviceProvisioningTabSelected))]
     [NotifyPropertyChangedFor(nameof(SelectedAddDeviceSegment))]
-    private string _selectedAddDeviceTab = AddDeviceTabLan;
+    private string _selectedAddDeviceTab = "lan";
 
     partial void OnSelectedAddDeviceTabChanged(string value)
     {
@@ -673,7 +601,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     [NotifyPropertyChangedFor(nameof(IsPrinterParameterCardVisible))]
     [NotifyPropertyChangedFor(nameof(IsTimelapseCardVisible))]
     [NotifyPropertyChangedFor(nameof(SelectedDeviceSectionSegment))]
-    private string _selectedDeviceSection = DeviceSectionStatus;
+    private string _selectedDeviceSection = "status";
 
     partial void OnSelectedDeviceSectionChanged(string value)
     {
@@ -760,14 +688,9 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     [NotifyCanExecuteChangedFor(nameof(SignInDesktopAccountCommand))]
     [NotifyCanExecuteChangedFor(nameof(SignOutDesktopAccountCommand))]
     [NotifyCanExecuteChangedFor(nameof(RefreshDesktopAccountSessionCommand))]
-    [NotifyCanExecuteChangedFor(nameof(OpenDesktopUpdateCatalogCommand))]
+    [NotifyCanExecuteChangedFor(nameof(OpenDesktopUpdateManagerCommand))]
     [NotifyCanExecuteChangedFor(nameof(CheckForDesktopUpdatesCommand))]
-    [NotifyCanExecuteChangedFor(nameof(DownloadAvailableDesktopUpdateCommand))]
-    [NotifyCanExecuteChangedFor(nameof(InstallCachedDesktopUpdateCommand))]
-    [NotifyCanExecuteChangedFor(nameof(DiscardCachedDesktopUpdateCommand))]
-    [NotifyCanExecuteChangedFor(nameof(CancelDesktopUpdateTaskCommand))]
-    [NotifyCanExecuteChangedFor(nameof(SynchronizeWpcpLocalAccessCommand))]
-    [NotifyCanExecuteChangedFor(nameof(IssueWpcpLocalCodeCommand))]
+    [NotifyCanExecuteChangedFor(nameof(UpgradeDesktopCommand))]
     [NotifyPropertyChangedFor(nameof(CanSignInDesktopAccount))]
     [NotifyPropertyChangedFor(nameof(CanChangeWpcpLocalAccess))]
     [NotifyPropertyChangedFor(nameof(CanChangeDesktopAccountRegion))]
@@ -790,7 +713,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     partial void OnManualPrinterIpAddressChanged(string value) => OnPropertyChanged(nameof(CanAddManualPrinter));
 
     [ObservableProperty]
-    [NotifyCanExecuteChangedFor(nameof(ExportSelectedHistoryGCodeCommand))]
     [NotifyCanExecuteChangedFor(nameof(RequeueSelectedHistoryJobCommand))]
     [NotifyPropertyChangedFor(nameof(CanRequeueSelectedHistoryJob))]
     private LocalPrintJobRecord? _selectedHistoryJob;
@@ -798,7 +720,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     partial void OnSelectedHistoryJobChanged(LocalPrintJobRecord? value) => OnPropertyChanged(nameof(CanRequeueSelectedHistoryJob));
 
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(SliceParameterMode))]
+    [NotifyPropertyChangedFor(nameof(SliceParameterModeIndex))]
     private bool _isProfessionalMode;
 
     partial void OnIsProfessionalModeChanged(bool value)
@@ -808,7 +730,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     }
 
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(SliceParameterMode))]
+    [NotifyPropertyChangedFor(nameof(SliceParameterModeIndex))]
     private bool _isSimpleMode = true;
 
     partial void OnIsSimpleModeChanged(bool value) => OnPropertyChanged(nameof(SliceParameterModeIndex));
@@ -886,20 +808,8 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     [NotifyPropertyChangedFor(nameof(HasWorkspaceProject))]
     [NotifyPropertyChangedFor(nameof(HasMultipleWorkspaceSelection))]
     [NotifyPropertyChangedFor(nameof(CanScaleSelectionAlongWorldAxes))]
-    [NotifyPropertyChangedFor(nameof(IsMeshOptimizationBlocked))]
-    [NotifyPropertyChangedFor(nameof(IsMeshOptimizationToolbarActive))]
-    [NotifyPropertyChangedFor(nameof(IsMeshOptimizationOperationVisible))]
     [NotifyPropertyChangedFor(nameof(CanOpenMeshOptimization))]
-    [NotifyPropertyChangedFor(nameof(ShowMeshOptimizationPopup))]
-    [NotifyPropertyChangedFor(nameof(SuggestOptimizedMeshForCrowdedLayer))]
-    [NotifyPropertyChangedFor(nameof(CanApplyMeshOptimization))]
-    [NotifyPropertyChangedFor(nameof(MeshOptimizationBlockedReason))]
-    [NotifyPropertyChangedFor(nameof(MeshOptimizationButtonDescription))]
-    [NotifyPropertyChangedFor(nameof(IsHeightColorChangeInDeviceParametersVisible))]
-    [NotifyCanExecuteChangedFor(nameof(ToggleHeightColorChangeSuggestionCommand))]
-    [NotifyCanExecuteChangedFor(nameof(ToggleHeightColorChangeInAiCadCommand))]
-    [NotifyCanExecuteChangedFor(nameof(ToggleHeightColorChangeInDeviceParametersCommand))]
-    [NotifyCanExecuteChangedFor(nameof(ToggleDeviceIntelligentOptimizationCommand))]
+    [NotifyPropertyChangedFor(nameof(CanApplyMeshOptimizationCandidate))]
     private ModelWorkspaceSnapshot? _workspaceSnapshot;
 
     /// <summary>

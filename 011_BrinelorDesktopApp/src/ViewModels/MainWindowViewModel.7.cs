@@ -334,8 +334,8 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     public bool CanConfirmPrinterCalibrationInspection => CanRefreshPrinterCalibration
         && _printerCalibrationState is
         {
-            Capability.Protocol: PriraFen.Core.Printers.Calibration.CalibrationProtocol.DenseFour,
-            Phase: PriraFen.Core.Printers.Calibration.CalibrationPagePhase.Prepare,
+            Capability.Protocol: PriraFen.Core.Printers.Calibration.CalibrationProtocol.LegacyGCode,
+            Phase: PriraFen.Core.Printers.Calibration.CalibrationPagePhase.PreparingInspection,
         };
 
     /// <summary>
@@ -345,12 +345,12 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     public bool CanOpenPrinterCalibrationAdjustment => CanRefreshPrinterCalibration
         && _printerCalibrationState is
         {
-            Phase: PriraFen.Core.Printers.Calibration.CalibrationPagePhase.Inspect,
+            Phase: PriraFen.Core.Printers.Calibration.CalibrationPagePhase.InspectionReady,
         }
         && _printerCalibrationState.Capability.SupportsManualZOffset;
 
     public bool CanMovePrinterCalibration => CanRefreshPrinterCalibration
-        && _printerCalibrationState?.Phase == PriraFen.Core.Printers.Calibration.CalibrationPagePhase.Adjust;
+        && _printerCalibrationState?.Phase == PriraFen.Core.Printers.Calibration.CalibrationPagePhase.AdjustingOffset;
 
     /// <summary>
     /// Saving is allowed exactly when moving is, that is, in the Adjust phase.

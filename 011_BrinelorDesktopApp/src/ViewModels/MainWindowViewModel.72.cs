@@ -20,10 +20,8 @@ using Brinelor.Desktop.Jobs;
 using Brinelor.Desktop.Localization;
 using Brinelor.Desktop.Slicing;
 using Brinelor.Desktop.Workspace;
-using Brinelor.Desktop.App.Capabilities;
 using Brinelor.Desktop.App.Controls;
 using Brinelor.Desktop.App.Services;
-using Brinelor.Desktop.App.Storage;
 
 namespace Brinelor.Desktop.App.ViewModels;
 
@@ -438,7 +436,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     partial void OnUsbPrintFileNameChanged(string value)
     {
         OnPropertyChanged(nameof(HomeCurrentTaskName));
-        OnPropertyChanged(nameof(UsbPrintTitle));
     }
     partial void OnUsbPrintPercentChanged(double value)
     {

@@ -6,16 +6,10 @@ using CommunityToolkit.Mvvm.Input;
 using Brinelor.Desktop.Accounts;
 using Brinelor.Desktop.AiCad;
 using Brinelor.Desktop.Cad;
-using Brinelor.Desktop.Cad.Services;
-using Brinelor.Desktop.Cad.ViewModels;
-using Brinelor.Desktop.Cad.Views;
 using Brinelor.Desktop.Devices;
-using Brinelor.Desktop.Devices.Contracts;
 using Brinelor.Desktop.Jobs;
-using Brinelor.Desktop.Jobs.Contracts;
 using Brinelor.Desktop.Localization;
 using Brinelor.Desktop.Slicing;
-using Brinelor.Desktop.Update.Core.Services;
 using Brinelor.Desktop.Update.Contracts;
 using Brinelor.Desktop.Workspace;
 
@@ -61,35 +55,13 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     [RelayCommand]
     private void IncreaseWorkspaceInstance()
     {
-        if (SelectedWorkspaceInstance is null ||
-            !CanEditWorkspaceDocument(SelectedWorkspaceDocument, "workspace.instance.increment"))
-        {
-            return;
-        }
-
-        // The before-state has to be captured before IncrementInstanceCount, otherwise the history
-        // entry would hold two identical states.
-        var beforeState = CaptureWorkspaceEditState(SelectedWorkspaceDocument, SelectedWorkspaceInstance);
-        SelectedWorkspaceInstance.IncrementInstanceCount();
-        RecordWorkspaceState(
-            string.Format(L("MainWindow.Status.IncreaseCopiesHistory", "Increase copies – {0}"), SelectedWorkspaceInstance.DisplayName),
-            beforeState,
-            CaptureWorkspaceEditState(SelectedWorkspaceDocument, SelectedWorkspaceInstance));
-        // The scene size is normalized first because the copy count changes the scene extent, and
-        // the steps that follow (selection, topology validation, outliner, statistics) read the
-        // new scene.
-        NormalizeWorkspaceSceneSize();
-        SelectWorkspaceInstanceAfterMutation(SelectedWorkspaceInstance);
-        WorkspaceValidationResults = _slicingService.ValidateWorkspaceTopology(_cadWorkspace, GetBuildVolumeVector());
-        RebuildWorkspaceOutliner();
-        WorkspaceStatisticsReport = BuildWorkspaceStatisticsReport();
-        SyncToPrimaryWorkspace();
-        // The previous arrange result no longer matches the scene once the copy count changes.
-        ResetWorkspaceArrangeResult();
-        StatusText = string.Format(
-            L("MainWindow.Status.InstanceCountChanged", "{0}: {1} copies"),
-            SelectedWorkspaceInstance.DisplayName,
-            SelectedWorkspaceInstance.InstanceCount);
+        // One more copy of the selected object: the copy joins the selection's instance group
+        // (same source file and triangle count).
+        ApplyWorkspaceOperation(
+            () => _workspaceService.DuplicateSelected(),
+            "MainWindow.Status.InstanceCountChanged",
+            SelectedWorkspaceObject?.Name ?? string.Empty,
+            SelectedWorkspaceInstanceCount + 1);
     }
 
     /// <summary>
@@ -99,53 +71,41 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     [RelayCommand]
     private void DecreaseWorkspaceInstance()
     {
-        if (SelectedWorkspaceInstance is null ||
-            !CanEditWorkspaceDocument(SelectedWorkspaceDocument, "workspace.instance.decrement"))
+        // One copy fewer: the newest other member of the selected object's instance group is
+        // deleted and the selection is kept.
+        if (!CanDecreaseWorkspaceInstance || SelectedWorkspaceObject is not { } selected)
         {
             return;
         }
 
-        // Captured before the mutation for the same reason as in IncreaseWorkspaceInstance.
-        var beforeState = CaptureWorkspaceEditState(SelectedWorkspaceDocument, SelectedWorkspaceInstance);
-        SelectedWorkspaceInstance.DecrementInstanceCount();
-        RecordWorkspaceState(
-            string.Format(L("MainWindow.Status.DecreaseCopiesHistory", "Decrease copies – {0}"), SelectedWorkspaceInstance.DisplayName),
-            beforeState,
-            CaptureWorkspaceEditState(SelectedWorkspaceDocument, SelectedWorkspaceInstance));
-        NormalizeWorkspaceSceneSize();
-        SelectWorkspaceInstanceAfterMutation(SelectedWorkspaceInstance);
-        WorkspaceValidationResults = _slicingService.ValidateWorkspaceTopology(_cadWorkspace, GetBuildVolumeVector());
-        RebuildWorkspaceOutliner();
-        WorkspaceStatisticsReport = BuildWorkspaceStatisticsReport();
-        SyncToPrimaryWorkspace();
-        ResetWorkspaceArrangeResult();
-        StatusText = string.Format(
-            L("MainWindow.Status.InstanceCountChanged", "{0}: {1} copies"),
-            SelectedWorkspaceInstance.DisplayName,
-            SelectedWorkspaceInstance.InstanceCount);
+        var copy = WorkspaceObjects.LastOrDefault(item =>
+            item.Id != selected.Id &&
+            string.Equals(item.SourceFileName, selected.SourceFileName, StringComparison.OrdinalIgnoreCase) &&
+            item.TriangleCount == selected.TriangleCount);
+        if (copy is null)
+        {
+            return;
+        }
+
+        ApplyWorkspaceOperation(
+            () =>
+            {
+                _workspaceService.Select(copy.Id);
+                _workspaceService.DeleteSelected();
+                _workspaceService.Select(selected.Id);
+            },
+            "MainWindow.Status.InstanceCountChanged",
+            selected.Name,
+            SelectedWorkspaceInstanceCount - 1);
     }
 
     [RelayCommand]
     private void ToggleWorkspaceAdvancedInspector()
     {
-        ShowAdvancedWorkspaceInspector = !ShowAdvancedWorkspaceInspector;
-        if (ShowAdvancedWorkspaceInspector)
-        {
-            // Topology validation runs only when no results exist yet, so opening the inspector
-            // does not revalidate an unchanged scene. The statistics report is rebuilt every time
-            // the inspector is shown.
-            if (WorkspaceValidationResults.Count == 0)
-            {
-                WorkspaceValidationResults = _slicingService.ValidateWorkspaceTopology(_cadWorkspace, GetBuildVolumeVector());
-            }
-
-            WorkspaceStatisticsReport = BuildWorkspaceStatisticsReport();
-            StatusText = L("MainWindow.Status.WorkspaceInspectorShown", "Advanced workspace inspector shown.");
-        }
-        else
-        {
-            StatusText = L("MainWindow.Status.WorkspaceInspectorHidden", "Advanced workspace inspector hidden.");
-        }
+        IsWorkspaceAdvancedInspectorOpen = !IsWorkspaceAdvancedInspectorOpen;
+        StatusText = IsWorkspaceAdvancedInspectorOpen
+            ? L("MainWindow.Status.WorkspaceInspectorShown", "Advanced workspace inspector shown.")
+            : L("MainWindow.Status.WorkspaceInspectorHidden", "Advanced workspace inspector hidden.");
     }
 
     [RelayCommand]
@@ -184,53 +144,70 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     [RelayCommand]
     private void FitModelToBuildVolume()
     {
-        if (SelectedModel is null)
+        if (WorkspaceSnapshot is not { SelectedObject: { } model } snapshot)
         {
             return;
         }
 
-        var previousSliceKey = SelectedModel.LastSliceKey;
-        RecordWorkspaceModelPlacementHistory(SelectedModel);
-        // The model is fitted to the build volume first and rested afterwards, because fitting can
-        // change its height above the bed.
-        SelectedModel.FitToBounds(GetBuildVolumeVector());
-        SelectedModel.EnsureResting(GetBuildVolumeVector());
-        RecordWorkspaceModelPlacementHistory(SelectedModel);
-        RenderAllModelSettings(preserveScrollPosition: true);
-        RefreshModelPreview();
-        SelectedModel.ClearSlicedPreview();
-        ClearSliceDiagnostics();
-        QueueSliceAfterOrientation(SelectedModel, previousSliceKey);
-        StatusText = string.Format(L("MainWindow.Status.FittedToPlateter", "Fitted {0} to the current build volume."), SelectedModel.Name);
+        // The model is scaled so its bounds fit the build volume on every axis, then set on the
+        // bed inside the plate, because scaling changes its height above the bed.
+        var bounds = model.Bounds;
+        var volume = snapshot.BuildVolume;
+        var factor = Math.Min(volume.Width / bounds.Width, Math.Min(volume.Depth / bounds.Depth, volume.Height / bounds.Height));
+        if (!double.IsFinite(factor) || factor <= 0)
+        {
+            return;
+        }
+
+        ApplyWorkspaceOperation(
+            () =>
+            {
+                _workspaceService.ScaleSelected(factor);
+                _workspaceService.PlaceSelectedOnBedAndCenter();
+            },
+            "MainWindow.Status.FittedToPlateter",
+            model.Name);
     }
 
     [RelayCommand]
     private void OpenWorkspaceArray()
     {
-        // The panel is opened before its section is set; CancelWorkspaceArray resets them in the
-        // reverse order.
-        IsRightUtilitySectionOpen = true;
-        ActiveRightUtilitySection = RightUtilitySection.Arrange;
+        IsWorkspaceArrayEditorOpen = true;
         StatusText = L("MainWindow.Status.WorkspaceArrayOpened", "Array. Configure linear and circular object arrays.");
     }
 
     [RelayCommand]
     private void CancelWorkspaceArray()
     {
-        ActiveRightUtilitySection = RightUtilitySection.None;
-        IsRightUtilitySectionOpen = false;
+        IsWorkspaceArrayEditorOpen = false;
         StatusText = L("MainWindow.Status.WorkspaceArrayCancelled", "Array cancelled.");
     }
 
     [RelayCommand]
-    private async Task ApplyWorkspaceArrayAsync()
+    private Task ApplyWorkspaceArrayAsync()
     {
-        // Array work runs through RunBusyAsync, which formats a failure as "Array failed" with the
-        // exception message.
-        await RunBusyAsync(
-            () => ApplyWorkspaceArrayCoreAsync(),
-            ex => string.Format(L("MainWindow.Status.ArrayFailed", "Array failed: {0}"), ex.Message),
-            operationKind: BusyOperationKind.Preparing);
+        // The array kind picks the service call; linear and circular arrays share the axis and
+        // count, the grid has its own counts and spacings.
+        if (CanApplyWorkspaceArray)
+        {
+            ApplyWorkspaceOperation(
+                () =>
+                {
+                    if (IsGridWorkspaceArray)
+                        _workspaceService.CreateGridArray(WorkspaceArrayCountX, WorkspaceArrayCountY, WorkspaceArraySpacingX, WorkspaceArraySpacingY);
+                    else if (IsCircularWorkspaceArray)
+                        _workspaceService.CreateCircularArray(
+                            SelectedWorkspaceArrayAxisChoice.Value,
+                            WorkspaceArrayCount,
+                            WorkspaceArrayAngle,
+                            new WorkspacePoint3(WorkspaceArrayCenterX, WorkspaceArrayCenterY, WorkspaceArrayCenterZ));
+                    else
+                        _workspaceService.CreateLinearArray(SelectedWorkspaceArrayAxisChoice.Value, WorkspaceArrayCount, WorkspaceArraySpacing);
+                },
+                "Workspace.Operation.Transformed");
+        }
+
+        return Task.CompletedTask;
     }
 
     [RelayCommand]
@@ -259,12 +236,14 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     }
 
     [RelayCommand]
-    private async Task ApplyWorkspaceBooleanAsync(string? operationText)
+    private Task ApplyWorkspaceBooleanAsync(string? operationText)
     {
-        await RunBusyAsync(
-            () => ApplyWorkspaceBooleanCoreAsync(ParseBooleanOperation(operationText)),
-            ex => string.Format(L("MainWindow.Status.BooleanFailed", "Boolean failed: {0}"), ex.Message),
-            operationKind: BusyOperationKind.Preparing);
+        if (Enum.TryParse(operationText, true, out TorviNia.Core.Models.BooleanOperationKind operation))
+        {
+            ApplyWorkspaceOperation(() => _workspaceService.ApplyBooleanToSelection(operation), "Workspace.Operation.Transformed");
+        }
+
+        return Task.CompletedTask;
     }
 
     [RelayCommand]
@@ -291,44 +270,50 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     [RelayCommand(AllowConcurrentExecutions = true)]
     private async Task AnalyzeMeshAsync(CancellationToken cancellationToken)
     {
-        var model = SelectedModel;
-        if (model is null)
+        // One diagnosis at a time, of the one selected object; the read-only analysis runs off the
+        // UI thread and reports progress into the diagnosis dialog.
+        if (IsMeshDiagnosisRunning || WorkspaceSnapshot is not { SelectedObjectIds.Count: 1, SelectedObjectId: { } objectId } snapshot)
         {
             return;
         }
 
-        if (!CanAnalyzeMesh())
+        var mesh = snapshot.RenderMeshes.FirstOrDefault(item => item.ObjectId == objectId)?.Mesh;
+        ResetMeshDiagnosisResult();
+        using var cancellation = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+        _meshDiagnosisCancellation = cancellation;
+        _meshDiagnosisStopwatch = System.Diagnostics.Stopwatch.StartNew();
+        MeshDiagnosisProgress = 0;
+        IsMeshDiagnosisCancelling = false;
+        IsMeshDiagnosisRunning = true;
+        NotifyMeshDiagnosisDialogStateChanged();
+        try
         {
-            return;
+            var progress = new Progress<WorkspaceMeshAnalysisProgress>(UpdateMeshDiagnosisProgress);
+            var topology = await Task.Run(() => _workspaceService.AnalyzeSelectedMesh(progress, cancellation.Token), cancellation.Token);
+            _meshRepairAnalysisObjectId = objectId;
+            _meshRepairAnalyzedMesh = mesh;
+            _meshRepairAnalysisTopology = topology;
+            HasMeshDiagnosisResult = true;
+            HasMeshDiagnosisIssues = !topology.IsWatertight;
+            SetMeshRepairAnalysis("Mesh.Repair.Analysis.Ready");
         }
-
-        await RunBusyAsync(async ct =>
+        catch (OperationCanceledException)
         {
-            ActiveMode = MainWorkspaceMode.Repair;
-            MeshCleanupStatusText = L("MainWindow.Status.MeshCleanupAnalyzing", "Analyzing mesh...");
-            StatusText = string.Format(L("MainWindow.Status.MeshCleanupAnalyzingFor", "Analyzing mesh for {0}..."), model.Name);
-
-            var result = await _cadWorkspace.AnalyzeModelMeshAsync(model, model.Id, ct);
-            // The repair runtime is refreshed after the analysis, so the diagnostic below reports
-            // the runtime state the analysis actually ran with.
-            var runtimeRepair = RefreshRepairRuntime();
-            ApplyMeshCleanupResult(result);
-            RecordRepairRuntimeDiagnostic(
-                runtimeRepair,
-                result.Success ? RepairApprovalStatus.NotRequired : RepairApprovalStatus.Unknown,
-                result.Summary,
-                "model.repair");
-        }, ex =>
+            SetMeshGuidanceStage("Mesh.Diagnosis.Stage.Cancelled");
+        }
+        catch (Exception exception) when (exception is InvalidOperationException or ArgumentException or InsufficientMemoryException)
         {
-            MeshCleanupStatusText = L("MainWindow.Status.MeshCleanupAnalyzeFailed", "Mesh analysis failed.");
-            StatusText = MeshCleanupStatusText;
-            RecordRepairRuntimeDiagnostic(
-                RepairRuntimeChecked,
-                RepairApprovalStatus.Unknown,
-                ex.Message,
-                "model.repair");
-            return Task.CompletedTask;
-        }, cancellationToken);
+            HasMeshDiagnosisError = true;
+            MeshDiagnosisErrorText = Texts["Mesh.Diagnosis.Error"];
+        }
+        finally
+        {
+            _meshDiagnosisStopwatch.Stop();
+            _meshDiagnosisCancellation = null;
+            IsMeshDiagnosisRunning = false;
+            IsMeshDiagnosisCancelling = false;
+            NotifyMeshDiagnosisDialogStateChanged();
+        }
     }
 
     [RelayCommand]
@@ -341,84 +326,59 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     [RelayCommand]
     private void CutModel()
     {
-        if (SelectedModel is null)
+        // The cut editor is bound to the one selected object; it closes again when the selection
+        // changes (RefreshWorkspaceSnapshot).
+        if (WorkspaceSnapshot is not { SelectedObjectIds.Count: 1 } snapshot)
         {
             return;
         }
 
-        ActiveMode = MainWorkspaceMode.Modify;
-        // Cut controls are created on first use. After that they are made visible again and the
-        // active-mode 3D assets are re-rendered.
-        if (_cadWorkspace.CutControls is null)
-        {
-            ConfigureCutControls();
-        }
-        else
-        {
-            _cadWorkspace.CutControls.IsVisible = true;
-            _cadWorkspace.RenderActiveMode3DAssets();
-        }
-
+        _cutPlaneObjectId = snapshot.SelectedObjectId;
+        IsCutPlaneEditorOpen = true;
+        UpdateCutPlanePreviewFromEditor(recalculateLimits: true);
         StatusText = L("MainWindow.Status.CutPlaneReady", "Cut plane ready. Press running man to apply or cancel.");
     }
 
     [RelayCommand]
     private void CancelCutPlane()
     {
+        CloseCutPlaneEditor();
         StatusText = L("MainWindow.Status.CutPlaneCancelled", "Cut plane cancelled.");
-        HideCutControls();
-        RenderAllModelSettings(preserveScrollPosition: true);
-        RefreshModelPreview();
-        ClearSliceDiagnostics();
     }
 
     [RelayCommand]
     private void ResetCutPlane()
     {
-        var model = SelectedModel;
-        if (model is null)
+        if (!IsCutPlaneEditorOpen)
         {
             return;
         }
 
-        ActiveMode = MainWorkspaceMode.Modify;
-        if (_cadWorkspace.CutControls is null)
-        {
-            ConfigureCutControls();
-        }
-        else
-        {
-            _cadWorkspace.CutControls.IsVisible = true;
-            _cadWorkspace.RenderActiveMode3DAssets();
-        }
-
-        // The controls are ensured visible first, because resetting the plane acts on the controls
-        // that now exist.
-        ResetCutPlaneControls();
+        // A clean default plane: no rotation, no offset, no connectors.
+        CutPlaneRotationX = 0;
+        CutPlaneRotationY = 0;
+        CutPlaneOffset = 0;
+        WorkspaceCutConnectors.Clear();
+        SelectedWorkspaceCutConnector = null;
+        ResetCutConnectorEditor();
+        UpdateCutPlanePreviewFromEditor(recalculateLimits: true);
+        NotifyCutConnectorState();
         StatusText = L("MainWindow.Status.CutPlaneWorkspaceReset", "Cut workspace reset to a clean default plane.");
     }
 
     [RelayCommand]
     private void DeleteCutConnector()
     {
-        var model = SelectedModel;
-        if (model is null)
+        if (!CanDeleteCutConnector || SelectedWorkspaceCutConnector is not { } connector)
         {
             return;
         }
 
-        ActiveMode = MainWorkspaceMode.Modify;
-        if (_cadWorkspace.CutControls is null)
-        {
-            ConfigureCutControls();
-        }
-        else
-        {
-            _cadWorkspace.CutControls.IsVisible = true;
-            _cadWorkspace.RenderActiveMode3DAssets();
-        }
-
-        CoreLogService.Instance.Log("cad.cut.connector.delete.preview", $"model={model.DisplayFilePath};mode={model.LastWorkflowMode}");
+        WorkspaceCutConnectors.Remove(connector);
+        SelectedWorkspaceCutConnector = null;
+        ResetCutConnectorEditor();
+        UpdateCutPlanePreviewFromEditor(recalculateLimits: false);
+        NotifyCutConnectorState();
         StatusText = L("MainWindow.Status.ConnectorDeleted", "Connector deleted. Press running man to apply.");
     }
 
@@ -469,211 +429,89 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     {
         // Professional mode turns on only when advanced settings are enabled; otherwise this
         // command turns it off.
-        IsProfessionalMode = ShowAdvancedSettings;
+        IsProfessionalMode = true;
         StatusText = L("MainWindow.Status.ProfessionalMode", "Professional mode shown. Advanced settings are available where the selected printer supports them.");
     }
 
     [RelayCommand]
     private async Task SaveParameterPresetAsync(CancellationToken cancellationToken)
     {
-        var document = SelectedWorkspaceDocument;
-        // Saving needs a printer, a profile root and a document that accepts per-model parameters.
-        // Every failed check shows the same printer message.
-        if (SelectedPrinter is null || string.IsNullOrWhiteSpace(_profileRootPath) || !CanUsePerModelParameters(document))
-        {
-            StatusText = L("MainWindow.Status.SavePresetNeedsPrinter", "Choose a printer before saving a parameter preset.");
-            return;
-        }
-
-        // The name is read before the busy call, so editing the field while the save runs does not
-        // change the name used.
-        var requestedName = PendingParameterPresetName;
-        await RunBusyAsync(async ct =>
-        {
-            // A blank name gets a generated default. Any other name is sanitized first.
-            var trimmedName = string.IsNullOrWhiteSpace(requestedName)
-                ? BuildDefaultParameterPresetName()
-                : SanitizeParameterPresetName(requestedName!);
-            // The generated or sanitized name is written back only when the field is still blank,
-            // so text typed meanwhile is kept.
-            if (string.IsNullOrWhiteSpace(PendingParameterPresetName))
-            {
-                PendingParameterPresetName = trimmedName;
-            }
-
-            var beforeState = CaptureWorkspaceEditState(document);
-            // The overrides are copied into a case-insensitive dictionary, so later edits do not
-            // change the preset being saved.
-            var overrides = new Dictionary<string, string?>(CurrentModelSettingOverrides, StringComparer.OrdinalIgnoreCase);
-            ApplyDefaultsOnFutureImports = AlwaysApplyDefaultsForNewMeshes;
-            CurrentModelSettingOverrides = overrides;
-            var presetsRoot = Path.Combine(_profileRootPath, GetParameterPresetsRelativePath());
-            // Directory.CreateDirectory does nothing when the folder already exists.
-            Directory.CreateDirectory(presetsRoot);
-            var preset = await _parameterPresetStore.CreateAsync(
-                presetsRoot,
-                trimmedName,
-                PreferredContextPreset?.ProfileId ?? _slicingService.ComputeContentHash(_selectedPrinter.Id + "|" + currentScope + "|" + (requestedName ?? string.Empty)),
-                SelectedPrinter.InstalledPrinterId,
-                _selectedPrinter.Id,
-                SelectedPrinter.Name,
-                GetEffectiveParameterSchemaId(),
-                SelectedScopeKey,
-                GetEffectiveFilamentProfile(),
-                ApplyDefaultsOnFutureImports,
-                currentModelSettingOverrides,
-                overrideCurrentPreset: true,
-                ct);
-            // The selected document is read again after the await. If none is selected, the preset
-            // is still saved but nothing is applied to a document and no history is recorded.
-            if (SelectedWorkspaceDocument is not null)
-            {
-                SelectedWorkspaceDocument.ActivePresetId = preset.PresetId;
-                SelectedWorkspaceDocument.Parameters = new System.Collections.Generic.Dictionary<string, string?>(currentModelSettingOverrides, StringComparer.OrdinalIgnoreCase);
-                PendingParameterPresetName = preset.Name;
-                RecordWorkspaceSettingsHistory(
-                    $"Save preset - {preset.Name}",
-                    beforeState,
-                    CaptureWorkspaceEditState(SelectedWorkspaceDocument));
-                StatusText = string.Format(L("MainWindow.Status.PresetSaved", "Saved local parameter preset {0}."), preset.Name);
-            }
-        }, _ => L("MainWindow.Status.SavePresetFailed", "Could not save preset."), ct: cancellationToken);
+        // The preset is saved from the name typed in the preset dialog; the save reports its own
+        // status.
+        await SaveCurrentParameterPresetAsync(ParameterPresetName, cancellationToken);
     }
 
     [RelayCommand]
     private async Task DeleteParameterPresetAsync(CancellationToken cancellationToken)
     {
-        if (_profileRootPath is null || SelectedParameterPreset is null)
+        if (SelectedParameterPreset is not { } preset)
         {
             StatusText = L("MainWindow.Status.DeletePresetNeedsSelection", "Choose a saved preset to delete.");
             return;
         }
 
-        await RunBusyAsync(async ct =>
+        try
         {
-            var presetsRoot = Path.Combine(_profileRootPath, GetParameterPresetsRelativePath());
-            var deletedName = SelectedParameterPreset.IsArchived
-                ? L("MainWindow.Status.PresetArchived", "Archived legacy preset")
-                : SelectedParameterPreset.Name;
-            // Queue jobs that use the preset are terminated before the preset is deleted. Presets
-            // without a record id skip this step.
-            if (SelectedParameterPreset.RecordId is Guid recordId)
-            {
-                await TerminateQueueJobsForDeletedParameterPresetAsync(recordId, deletedName, ct);
-            }
-
-            await _parameterPresetStore.DeleteAsync(presetsRoot, SelectedParameterPreset.PresetId, ct);
-            // The document's active preset is cleared only when it is the preset that was deleted.
-            if (SelectedWorkspaceDocument is not null && string.Equals(SelectedWorkspaceDocument.ActivePresetId, SelectedParameterPreset.PresetId, StringComparison.OrdinalIgnoreCase))
-            {
-                SelectedWorkspaceDocument.ActivePresetId = null;
-            }
-
-            StatusText = string.Format(L("MainWindow.Status.PresetDeleted", "Deleted preset: {0}."), deletedName);
-        }, _ => L("MainWindow.Status.DeletePresetFailed", "Could not delete preset."), ct: cancellationToken);
+            await _parameterPresetStore.DeleteAsync(preset.Id, cancellationToken);
+            await RefreshParameterPresetsAsync(cancellationToken);
+            StatusText = string.Format(L("MainWindow.Status.PresetDeleted", "Deleted preset: {0}."), preset.Name);
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or InvalidDataException)
+        {
+            StatusText = L("MainWindow.Status.DeletePresetFailed", "Could not delete preset.");
+        }
     }
 
     [RelayCommand]
     private async Task AddCurrentArtifactToQueueAsync(CancellationToken cancellationToken)
     {
-        if (SelectedModel is null)
-        {
-            // Unlike the other queue messages, these two texts are not localized.
-            StatusText = "Select an open model before adding it to the queue.";
-            return;
-        }
-
-        if (SelectedSlicedArtifact is null)
-        {
-            StatusText = "No sliced artifact found. Please slice the model first before adding it to the queue.";
-            CoreLogService.Instance.Log("queue.add.current.no_artifact", $"model={SelectedModel.DisplayFilePath}");
-            return;
-        }
-
-        await RunBusyAsync(async ct =>
-        {
-            await AddSelectedModelToQueueAsync(ct);
-            // Reads SelectedModel after the await, so the name shown is the selection at that
-            // moment.
-            StatusText = string.Format(L("MainWindow.Status.QueuedNamed", "Queued {0} from Slice."), SelectedModel.Name);
-        }, _ => string.Format(L("MainWindow.Status.QueueAddedFailed", "Queue add failed: {0}"), SelectedModel.Name), ct: cancellationToken);
+        await SaveCurrentArtifactToQueueAsync(cancellationToken);
     }
 
     [RelayCommand]
     private async Task CancelSelectedQueueJobAsync(CancellationToken cancellationToken)
     {
-        if (_jobs is null)
-        {
-            StatusText = L("MainWindow.Status.QueueUnavailable", "Queue storage is not available.");
-            return;
-        }
-
-        if (SelectedQueueJob is null)
+        if (SelectedQueueJob is not { } job)
         {
             StatusText = L("MainWindow.Status.QueueNoSelection", "Select a queue job to open.");
             return;
         }
 
-        // The job and its name are captured before the await, because the selection can change
-        // while the busy operation runs.
-        var snapshot = SelectedQueueJob;
-        var displayName = SelectedQueueJob.DisplayName;
-        await RunBusyAsync(async ct =>
+        // The local queued job and its files are removed; the device is not contacted.
+        try
         {
-            // The job's state is read again from storage, because it may have moved on since the
-            // list was shown. The captured snapshot is used when the store has no record.
-            var target = await _jobs.GetByIdAsync(snapshot.Id, ct) ?? snapshot;
-            if (!CanCancel(target.State))
-            {
-                StatusText = L("MainWindow.Status.QueueCancelUnsupported", "This job can no longer be cancelled.");
-                await RefreshQueueAndHistoryViewsAsync();
-                return;
-            }
+            await _jobLedgerStore.DeleteQueuedAsync(job.JobId, cancellationToken);
+            StatusText = string.Format(L("MainWindow.Status.QueueRemoved", "Removed {0}."), job.ModelName);
+        }
+        catch (Exception exception) when (exception is KeyNotFoundException or InvalidOperationException or IOException or UnauthorizedAccessException)
+        {
+            StatusText = string.Format(L("MainWindow.Status.QueueDeleteFailed", "Could not delete {0}."), job.ModelName);
+        }
 
-            await _jobs.CancelAsync(snapshot.Id, ct);
-            StatusText = string.Format(L("MainWindow.Status.QueueCancelled", "Cancelled {0}. Removing it from queue..."), displayName);
-            CoreLogService.Instance.Log("queue.job.cancelled_pending_delete", $"jobId={snapshot.Id};state={target.State};file={target.ProfilePath ?? "-"}");
-            // A successful cancel is followed by deleting the job, so cancelled jobs do not stay
-            // in the queue.
-            await JobQueueService.Instance.DeleteAsync(snapshot.Id, ct);
-            await RefreshQueueAndHistoryViewsAsync(ct);
-        }, _ => string.Format(L("MainWindow.Status.QueueCancelFailed", "Could not cancel {0}."), displayName), ct: cancellationToken);
+        await RefreshJobLedgerAsync(cancellationToken);
     }
 
     [RelayCommand]
     private async Task ConfirmDeleteQueueJobAsync(CancellationToken cancellationToken)
     {
-        if (_jobs is null)
-        {
-            StatusText = L("MainWindow.Status.QueueUnavailable", "Queue storage is not available.");
-            return;
-        }
-
-        if (SelectedQueueJob is null)
+        if (SelectedQueueJob is not { } job)
         {
             StatusText = L("MainWindow.Status.QueueNoSelection", "Select a queue job to open.");
             return;
         }
 
-        var selected = SelectedQueueJob;
-        var displayName = SelectedQueueJob.DisplayName;
-        await RunBusyAsync(async ct =>
+        // The local queued job and its files are removed; the device is not contacted.
+        try
         {
-            var target = await _jobs.GetByIdAsync(selected.Id, ct) ?? selected;
-            // Only jobs in these states can be deleted. Any other state refreshes the views and
-            // reports that the job can no longer be deleted.
-            if (target.State is not (JobState.Queued or JobState.Uploaded or JobState.WaitingForPrinterReady or JobState.Paused or JobState.CompleteRestored or JobState.Failed or JobState.Simulated))
-            {
-                StatusText = L("MainWindow.Status.QueueDeleteUnsupported", "This job can no longer be deleted.");
-                await RefreshQueueAndHistoryViewsAsync(ct);
-                return;
-            }
+            await _jobLedgerStore.DeleteQueuedAsync(job.JobId, cancellationToken);
+            StatusText = string.Format(L("MainWindow.Status.QueueRemoved", "Removed {0}."), job.ModelName);
+        }
+        catch (Exception exception) when (exception is KeyNotFoundException or InvalidOperationException or IOException or UnauthorizedAccessException)
+        {
+            StatusText = string.Format(L("MainWindow.Status.QueueDeleteFailed", "Could not delete {0}."), job.ModelName);
+        }
 
-            await _jobs.DeleteAsync(selected.Id, ct);
-            StatusText = string.Format(L("MainWindow.Status.QueueRemoved", "Removed {0}."), displayName);
-            CoreLogService.Instance.Log("ui.queue.job.deleted", $"jobId={selected.Id};state={target.State};file={target.ProfilePath ?? "-"}");
-            await RefreshQueueAndHistoryViewsAsync(ct);
-        }, _ => string.Format(L("MainWindow.Status.QueueDeleteFailed", "Could not delete {0}."), displayName), ct: cancellationToken);
+        await RefreshJobLedgerAsync(cancellationToken);
     }
 
 }

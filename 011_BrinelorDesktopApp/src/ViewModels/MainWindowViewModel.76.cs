@@ -38,39 +38,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDisposable
 {
-    /// <summary>
-    /// The delay is settable from inside the assembly, so the wait before refreshing timelapses
-    /// after a print can be changed.
-    /// </summary>
-    internal static TimeSpan TimelapseRefreshDelayAfterPrint { get; set; } = TimeSpan.FromSeconds(5);
-
-    private static readonly IReadOnlyList<SegmentedOption> DeviceJogStepOptions =
-    [
-        new("0.1", "DeviceJogStep01"),
-        new("1", "DeviceJogStep1"),
-        new("10", "DeviceJogStep10")
-    ];
-    private static readonly HashSet<string> DebugPreviewPageKeys = new(StringComparer.Ordinal)
-    {
-        "home",
-        "library",
-        "design",
-        "cad-editor",
-        "slice",
-        "device",
-        "queue",
-        "history",
-        "academy",
-        "profile",
-        "settings",
-        "test"
-    };
-    private static readonly IReadOnlyList<Brinelor.Desktop.App.Controls.PpTabItem> s_designTemplateSourceOptions =
-    [
-        new Brinelor.Desktop.App.Controls.PpTabItem("本地", null, true, "Design.Hub.TemplateSource.Local", DesignTemplateSourceFilter.Local),
-        new Brinelor.Desktop.App.Controls.PpTabItem("在线", null, true, "Design.Hub.TemplateSource.Online", DesignTemplateSourceFilter.Online)
-    ];
-
     private void HandleDevicePrintDispatchProgress(PrintDispatchProgress value)
     {
         ProgressPercent = value.Percent;

@@ -121,7 +121,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
                     ApplyConnectedPrinterSelection(managedPrinter);
                     await RememberSuccessfulPrinterConnectionAsync(
                         managedPrinter,
-                        BelrarenProtocolKind.WpcpUsb,
+                        BelrarenProtocolKind.LegacyRepRapUsb,
                         cancellationToken);
                 }
             }
@@ -176,7 +176,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         // The status refresh runs after the busy flag is cleared, and only when the locked target
         // really uses the USB protocol.
         if (IsPrinterConnectionConfirmed &&
-            LockedPrintTarget?.Selection.Protocol == BelrarenProtocolKind.WpcpUsb)
+            LockedPrintTarget?.Selection.Protocol == BelrarenProtocolKind.LegacyRepRapUsb)
         {
             await RefreshDeviceStatusAsync(cancellationToken);
         }
@@ -345,12 +345,12 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             TryGetAuthenticatedCacheIdentity(out var region, out var userId))
         {
             // Cache write failures are absorbed so that the fetched page is still applied.
-            await SaveCacheSafelyAsync(() => _galleryCollectionCacheStore.SavePageAsync(region, userId, pageIndex, page, cancellationToken));
+            await SaveCacheSafelyAsync(() => _cloudCacheStore.SaveCollectionPageAsync(region, userId, pageIndex, GalleryPageSize, page, cancellationToken, language));
         }
         else
         {
             var query = CreateGalleryCacheQuery(pageIndex, language);
-            await SaveCacheSafelyAsync(() => _galleryPageCacheStore.SavePageAsync(query, page, cancellationToken));
+            await SaveCacheSafelyAsync(() => _cloudCacheStore.SaveGalleryPageAsync(query, page, cancellationToken));
         }
 
         // The page is applied after caching, so a cancel here leaves a cached page that was never

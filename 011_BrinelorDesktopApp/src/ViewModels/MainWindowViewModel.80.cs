@@ -134,7 +134,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
 			Progress<PlateBatchSliceProgress> progress = new Progress<PlateBatchSliceProgress>(batchProgress => ReportPlateBatchSliceProgress(batchProgress, context));
 			PlateBatchSliceResult batchResult = await batchSlicingService.SliceAsync(
 				targets,
-				(target, token) => CreatePlateSliceRequestAsync(context, target, token),
+				(target, token) => PreparePlateSliceRequestAsync(target, context, token),
 				(request, sliceProgress, token) => slicingService.SliceAsync(request, sliceProgress, token),
 				progress,
 				cancellationToken);

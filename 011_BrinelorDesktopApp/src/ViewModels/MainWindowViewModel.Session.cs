@@ -57,4 +57,19 @@ public sealed partial class MainWindowViewModel
         OnPropertyChanged(nameof(DeviceQueueCountText));
         OnPropertyChanged(nameof(DeviceHistoryCountText));
     }
+
+    /// <summary>
+    /// Logs one slicing attempt: the sanitized telemetry values, and for a failure the redacted
+    /// failure detail beneath them.
+    /// </summary>
+    private Task TryWriteSlicingLogAsync(string eventName, SlicingTelemetryReport report, string level)
+    {
+        var values = SlicingTelemetryPayloadBuilder.Build(report, AppContext.BaseDirectory);
+        var detail = string.Join(";", values.Select(pair => pair.Key + "=" + pair.Value));
+        var failure = SlicingTelemetryPayloadBuilder.BuildFailureDetail(report);
+        return TryWriteApplicationLogAsync(
+            level,
+            eventName,
+            failure.Length == 0 ? detail : detail + Environment.NewLine + failure);
+    }
 }

@@ -1,5 +1,6 @@
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.Input;
+using Brinelor.Desktop.App.Services;
 using Brinelor.Desktop.Content;
 using Brinelor.Desktop.Slicing;
 using Brinelor.Desktop.Workspace;

@@ -159,4 +159,30 @@ public sealed partial class MainWindowViewModel
         _sendPresentationTargetMachine = targetMachine ?? string.Empty;
         _sendPresentationProtocol = protocol ?? string.Empty;
     }
+
+    // Language change: the runtime lines (device protocol, slicer runtime, diagnostics) are
+    // formatted again from their kept messages.
+    private void RefreshRuntimeTextPresentation()
+    {
+        ProtocolStatus = _protocolMessage.Format(Texts);
+        RefreshSlicerRuntimeStatusPresentation();
+        RefreshDesktopDiagnostics();
+    }
+
+    // Language change: every send-dialog text is formatted again from its kept message.
+    private void RefreshSendTextPresentation()
+    {
+        SendDialogTitle = _sendDialogTitleDisplay.Format(Texts);
+        SendDialogDeviceSummary = _sendDialogDeviceSummaryDisplay.Format(Texts);
+        SendDialogDeviceName = _sendDialogDeviceNameDisplay.Format(Texts);
+        SendDialogDeviceStatus = _sendDialogDeviceStatusDisplay.Format(Texts);
+        SendDialogConnectionDetails = _sendDialogConnectionDetailsDisplay.Format(Texts);
+        SendArtifactTechnicalDetails = _sendArtifactTechnicalDetailsDisplay.Format(Texts);
+        SendArtifactMetadataSummary = _sendArtifactMetadataSummaryDisplay.Format(Texts);
+        SendPreflightSummary = _sendPreflightSummaryDisplay.Format(Texts);
+        SendTargetSummary = _sendTargetSummaryDisplay.Format(Texts);
+        SendArtifactStatus = _sendArtifactStatusDisplay.Format(Texts);
+        SendFailureTechnicalDetails = _sendFailureTechnicalDetailsDisplay.Format(Texts);
+        DispatchStatus = _dispatchStatusDisplay.Format(Texts);
+    }
 }

@@ -600,6 +600,16 @@ public sealed partial class TemplateSettingsViewModel : ObservableObject, IDispo
         RevealedBlockId = blockId;
     }
 
+    /// <summary>
+    /// The view reports that it has laid out and shown the revealed block; the request is then
+    /// consumed, unless another block was revealed meanwhile.
+    /// </summary>
+    public void RevealedBlockPrepared(string blockId)
+    {
+        if (RevealedBlockId == blockId)
+            RevealedBlockId = null;
+    }
+
     /// <summary>模板参数解析结果（铭牌显示态）。</summary>
     public TemplateParameterResolution Resolution { get; private set; }
 

@@ -106,4 +106,12 @@ internal sealed partial class CadObjectTreeSelectionRelay
 
         return rows;
     }
+
+    /// <summary>
+    /// The same rows in any order: the tree's selection order need not match the editor's, where
+    /// the primary row comes last.
+    /// </summary>
+    private static bool SameRows(IReadOnlyList<CadObjectTreeItem> first, IReadOnlyList<CadObjectTreeItem> second) =>
+        first.Count == second.Count
+        && new HashSet<CadObjectTreeItem>(first, ReferenceEqualityComparer.Instance).SetEquals(second);
 }

@@ -12,7 +12,6 @@ using Avalonia.VisualTree;
 using Brinelor.Desktop.App.Controls;
 using Brinelor.Desktop.App.Services;
 using Brinelor.Desktop.App.ViewModels;
-using Brinelor.Desktop.App.ViewModels.Pages;
 using Brinelor.Desktop.App.Views.Pages;
 using System;
 using System.Collections.Generic;

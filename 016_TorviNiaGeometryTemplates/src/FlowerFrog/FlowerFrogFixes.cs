@@ -234,6 +234,23 @@ public static class FlowerFrogFixes
         return new FlowerFrogSuggestion(changes.Count > 0, changes, reasons, changes.Count > 0 ? result : null);
     }
 
+    /// <summary>
+    /// True while the plan is still what Suggest gives for the current values and device: the same
+    /// outcome, the same changes and the same lines. Any difference makes the plan stale.
+    /// </summary>
+    public static bool SuggestionFitsCurrentFacts(
+        FlowerFrogSuggestion plan,
+        IReadOnlyDictionary<string, TemplateParameterValue> values,
+        FlowerFrogDevice? device = null,
+        CancellationToken token = default)
+    {
+        ArgumentNullException.ThrowIfNull(plan);
+        var fresh = Suggest(values, device, token);
+        return fresh.Ok == plan.Ok && fresh.Changes.Count == plan.Changes.Count &&
+            fresh.Changes.All(p => plan.Changes.TryGetValue(p.Key, out var value) && Equals(value, p.Value)) &&
+            fresh.Lines.SequenceEqual(plan.Lines, StringComparer.Ordinal);
+    }
+
     public static FlowerFrogStyleSwitch StyleSwitch(
         IReadOnlyDictionary<string, TemplateParameterValue> values, string to, FlowerFrogDevice? device = null,
         CancellationToken token = default)

@@ -1,5 +1,6 @@
 using System.IO;
 using System.Numerics;
+using TorviNia.Core.Exporting;
 using TorviNia.Core.Models;
 using TorviNia.Core.Templates;
 using TorviNia.Geometry.Templates.DeskPlate;
@@ -11,6 +12,94 @@ public sealed class StorageLabelGenerator
 {
     private DeskPlateBooleanKernel booleanKernel;
     public StorageLabelGenerator(DeskPlateBooleanKernel kernel) { booleanKernel = kernel; }
+    public CadPartSetTemplateInstance Generate(StorageLabelGenerationRequest request, CancellationToken token = default)
+    {
+        ArgumentNullException.ThrowIfNull(request);
+        var values = request.Parameters;
+        var resolution = StorageLabelParameterResolver.Resolve(values);
+        if (!resolution.IsValid)
+        {
+            // Only the first issue is reported, together with its correction action if one exists.
+            var issue = resolution.Issues[0];
+            throw new StorageLabelGenerationException(issue.ParameterId, issue.Code, issue.Message,
+                resolution.CorrectionActions.GetValueOrDefault(issue.ParameterId));
+        }
+        token.ThrowIfCancellationRequested();
+        // Only the slots and patterns the current parameters need are taken, and an outline whose
+        // text no longer equals the parameter counts as missing.
+        var texts = StorageLabelParameterResolver.RequiredTextSlots(values).ToDictionary(slot => slot, slot =>
+            request.Texts.TryGetValue(slot, out var outline) && outline.Text == StorageLabelParameterResolver.T(values, slot)
+                ? outline
+                : throw new StorageLabelGenerationException(StorageLabelParameterResolver.FontParameter(slot), "W-FONT-MISSING", "缺少文字轮廓，请选择本机可用字体。"),
+            StringComparer.Ordinal);
+        var patterns = StorageLabelParameterResolver.RequiredPatterns(values).ToDictionary(p => p.Slot, p =>
+            request.Patterns.TryGetValue(p.Slot, out var region) && region.AssetId == p.Id
+                ? region
+                : throw new StorageLabelGenerationException("pattern", "W-PATTERN-MISSING", "图案素材缺失，请重新选择图案。"),
+            StringComparer.Ordinal);
+        var measures = new Dictionary<string, double>(StringComparer.Ordinal);
+        var notes = new List<string>(StorageLabelParameterResolver.Warnings(values));
+        var members = new List<(string Role, CadMeshData Solid, CadRigidPose Fit, string Datum)>();
+        var accentFaces = new Dictionary<string, TemplateAccentFace>(StringComparer.Ordinal);
+        try
+        {
+            if (StorageLabelParameterResolver.Structure(values) == "S03")
+                BuildHolderSet(values, texts, patterns, measures, notes, members, accentFaces, token);
+            else
+                BuildLabel(values, texts, patterns, StorageLabelParameterResolver.N(values, "relief"), measures, notes, members, accentFaces, token);
+        }
+        catch (StorageLabelGenerationException error) when (error.Code is "C-TXT-AUTO-MIN" or "C-LAYOUT-CROWD" && error.Correction is null)
+        {
+            // A crowded face without its own fix is offered the smallest larger size that fits.
+            var fix = WidthFix(values, texts, patterns, token);
+            if (fix is null) throw;
+            throw new StorageLabelGenerationException(error.Field, error.Code, error.Message, fix) { Others = error.Others };
+        }
+        token.ThrowIfCancellationRequested();
+        var outputs = new List<CadPartSetTemplateOutput>();
+        // The use envelope covers every member in assembled placement.
+        var useMin = new CadVector3(double.MaxValue, double.MaxValue, double.MaxValue);
+        var useMax = new CadVector3(double.MinValue, double.MinValue, double.MinValue);
+        foreach (var (role, solid, fit, datum) in members)
+        {
+            token.ThrowIfCancellationRequested();
+            var topology = StlMeshAdvancedRepair.AnalyzeReadOnly(solid, cancellationToken: token);
+            var validated = true;
+            try { StlMeshValidator.Validate(solid); }
+            catch (InvalidDataException) { validated = false; }
+            // Any member that is not closed, not one piece or inside out aborts the whole set.
+            if (!validated || !topology.IsWatertight || topology.ConnectedComponentCount != 1 || topology.SignedVolume <= 0)
+                throw new StorageLabelGenerationException("structure", "B-MEMBER-FAIL", RoleName(role) + "的融合结果未通过网格闭合检查，本次未更新，整套保持上次有效结果。可调整边框、尺寸或文字后重试。", null);
+            var (min, max) = DeskPlateGeometryKit.Bounds(solid);
+            useMin = new CadVector3(Math.Min(useMin.X, min.X), Math.Min(useMin.Y, min.Y), Math.Min(useMin.Z, min.Z));
+            useMax = new CadVector3(Math.Max(useMax.X, max.X), Math.Max(useMax.Y, max.Y), Math.Max(useMax.Z, max.Z));
+            if (!request.ItemIds.TryGetValue(role, out var itemId) || itemId == Guid.Empty)
+                throw new InvalidOperationException("缺少成员物品身份。");
+            var name = request.MemberNames.TryGetValue(role, out var memberName) ? memberName : request.SuiteName;
+            TemplateAccentFace[] accents = accentFaces.TryGetValue(role, out var face) ? [face] : [];
+            var (raised, engraved) = TemplateAccentTagger.TagParts(solid, accents, token);
+            outputs.Add(new CadPartSetTemplateOutput(role, itemId, name, solid, fit, CadTemplateInstance.Hash(solid))
+            {
+                PrintPose = datum,
+                AccentTriangles = TemplateAccentTriangles.Encode(raised),
+                AccentPlanes = TemplateAccentTagger.Planes(accents),
+                AccentEngraved = TemplateAccentTagger.Engraved(accents),
+                AccentEngravedTriangles = engraved.Length == 0 ? null : TemplateAccentTriangles.Encode(engraved)
+            });
+        }
+        measures["use.minX"] = useMin.X; measures["use.maxX"] = useMax.X; measures["use.minY"] = useMin.Y; measures["use.maxY"] = useMax.Y; measures["use.minZ"] = useMin.Z; measures["use.maxZ"] = useMax.Z;
+        measures["use.x"] = useMax.X - useMin.X; measures["use.y"] = useMax.Y - useMin.Y; measures["use.z"] = useMax.Z - useMin.Z;
+        // One ordinal copy of the parameters feeds both the instance and its fingerprint.
+        var parameters = values.ToDictionary(p => p.Key, p => p.Value, StringComparer.Ordinal);
+        var qrCodes = new Dictionary<string, TemplateQrCodeSnapshot>(StringComparer.Ordinal);
+        var instance = new CadPartSetTemplateInstance(request.InstanceId, StorageLabelTemplateDefinition.TemplateId, 1, 1, 1,
+            parameters, texts, patterns, qrCodes, outputs, request.Origin, measures, notes.Distinct().ToList(), request.SuiteName,
+            CadPartSetTemplateInstance.ComputeInputFingerprint(StorageLabelTemplateDefinition.TemplateId, parameters, texts, patterns, qrCodes,
+                outputs.Select(x => (x.Role, x.ItemId)), request.Origin, 1))
+        { ResultVersion = request.ResultVersion };
+        instance.Validate();
+        return instance;
+    }
     public const double ContentEmbed = 0.02;
     public static CadRigidPose SidePose { get; } = new(CadVector3.Zero, new CadVector3(0, 0, 1), new CadVector3(1, 0, 0), new CadVector3(0, 1, 0));
     public static CadRigidPose FacePose(double x0, double y0, double z0) => new(new CadVector3(x0, y0, z0), new CadVector3(1, 0, 0), new CadVector3(0, 0, 1), new CadVector3(0, -1, 0));

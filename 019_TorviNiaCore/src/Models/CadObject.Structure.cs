@@ -17,5 +17,7 @@ public enum CadObjectRole
     Physical = Solid,
     Production = Solid,
     Final = Solid,
-    ReferenceGeometry = Solid
+    ReferenceGeometry = Solid,
+    // Part 011 names it: the object that keeps an imported raw file's original.
+    RawFileOriginal = 2
 }

@@ -33,7 +33,11 @@ public enum CadPartPurpose
     ManufacturedPart = Printed,
     MergeBody = Printed,
     Target = Printed,
-    ConnectorCandidate = Printed
+    ConnectorCandidate = Printed,
+    // Names part 011 uses: an assembly part registered by default is a printed part; a throw-away
+    // probe item only stands for context.
+    Machine = Printed,
+    Unknown = Reference
 }
 
 public enum CadReferenceWorkspaceMode

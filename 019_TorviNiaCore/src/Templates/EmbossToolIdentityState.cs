@@ -20,6 +20,8 @@ public sealed record EmbossToolIdentityState(
 
     public bool Ready => State == "normal";
 
+    public bool SignatureMismatch => Reason == "id.why.mismatch";
+
     /// <summary>Only pending or unknown states can migrate, and never with an invalid structure.</summary>
     public bool Migratable => State is "pending" or "unknown" && !StructureInvalid;
 

@@ -62,6 +62,20 @@ public static partial class TubeCapParameterResolver
     }
 
     /// <summary>
+    /// The path's state at a progress percent: the way out mirrors the way in (a depth reached at
+    /// t on the way in is left at 100 - t), so a hit or maybe at t covers t..100 - t; "hit" wins
+    /// over "maybe", anything else is "miss".
+    /// </summary>
+    public static string PathStateAt(TubeCapPath path, int percent)
+    {
+        ArgumentNullException.ThrowIfNull(path);
+        static bool Covers(double t, int p) => t <= p && p <= 100 - t;
+        return path.Hits.Any(h => Covers(h.Progress, percent)) ? "hit"
+            : path.Maybes.Any(m => Covers(m.Progress, percent)) ? "maybe"
+            : "miss";
+    }
+
+    /// <summary>
     /// Last step of Evaluate: the real-world note and the status lines (structure, fit, seat, path)
     /// read from the codes and notes raised so far.
     /// </summary>

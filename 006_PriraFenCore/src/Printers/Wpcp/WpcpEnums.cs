@@ -15,4 +15,6 @@ public enum PrinterLegacyErrorRecordDisposition
   Fault = 0,
   Print = 1,
   Activity = 2,
+  // A record that is not shown in the device log (011's cloud log reader skips it).
+  Suppress = 3,
 }

@@ -30,8 +30,8 @@ public sealed partial class BrepToolPanel : UserControl
                 DecimalPlaces = 4,
                 DisplayDecimalPlaces = 4,
                 Step = 0.1,
-                [!PpTextField.InputAutomationIdProperty] = new Binding(nameof(BrepNumberField.FieldKey)),
-                [!AutomationProperties.AutomationIdProperty] = new Binding(nameof(BrepNumberField.FieldKey)),
+                [!PpTextField.InputAutomationIdProperty] = new Binding(nameof(BrepNumberField.InputAutomationId)),
+                [!AutomationProperties.AutomationIdProperty] = new Binding(nameof(BrepNumberField.AutomationId)),
                 [!AutomationProperties.NameProperty] = new Binding(nameof(BrepNumberField.Label))
             };
             // Both layouts send typing that is not yet committed to the same handler, so it
@@ -41,7 +41,7 @@ public sealed partial class BrepToolPanel : UserControl
             {
                 Theme = (ControlTheme?)this.FindResource("Pp.Theme.PropertyEditorRow.CadScalar"),
                 [!PropertyEditorRow.LabelProperty] = new Binding(nameof(BrepNumberField.Label)),
-                [!PropertyEditorRow.UnitProperty] = new Binding(nameof(BrepNumberField.UnitText)),
+                [!PropertyEditorRow.UnitProperty] = new Binding(nameof(BrepNumberField.Unit)),
                 Content = editor
             };
         });
@@ -58,8 +58,8 @@ public sealed partial class BrepToolPanel : UserControl
                 [!PpNumericEditor.DecimalPlacesProperty] = new Binding(nameof(BrepNumberField.DecimalPlaces)),
                 [!PpNumericEditor.DisplayDecimalPlacesProperty] = new Binding(nameof(BrepNumberField.DecimalPlaces)),
                 Step = 0.1,
-                [!PpTextField.InputAutomationIdProperty] = new Binding(nameof(BrepNumberField.FieldKey)),
-                [!AutomationProperties.AutomationIdProperty] = new Binding(nameof(BrepNumberField.FieldKey)),
+                [!PpTextField.InputAutomationIdProperty] = new Binding(nameof(BrepNumberField.InputAutomationId)),
+                [!AutomationProperties.AutomationIdProperty] = new Binding(nameof(BrepNumberField.AutomationId)),
                 [!AutomationProperties.NameProperty] = new Binding(nameof(BrepNumberField.Label))
             };
             editor.UncommittedTextChanged += Number_OnDraftChanged;
@@ -67,7 +67,7 @@ public sealed partial class BrepToolPanel : UserControl
             {
                 Theme = (ControlTheme?)this.FindResource("Pp.Theme.PropertyEditorRow.CadScalar"),
                 [!PropertyEditorRow.LabelProperty] = new Binding(nameof(BrepNumberField.Label)),
-                [!PropertyEditorRow.UnitProperty] = new Binding(nameof(BrepNumberField.UnitText)),
+                [!PropertyEditorRow.UnitProperty] = new Binding(nameof(BrepNumberField.Unit)),
                 Content = editor
             };
         });

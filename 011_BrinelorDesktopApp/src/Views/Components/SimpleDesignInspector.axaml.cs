@@ -163,7 +163,7 @@ public sealed partial class SimpleDesignInspector : UserControl
         // transform on screen.
         if (!field.HasUncommittedText ||
             !field.Session.TryRead(out var snapshot) ||
-            snapshot.Value is not double numeric)
+            snapshot.Value is not decimal numeric)
         {
             editor.RestoreNumericTransformPreview();
             return;
@@ -176,7 +176,7 @@ public sealed partial class SimpleDesignInspector : UserControl
             editor.PreviewNumericTransform(
                 tag[0],
                 axis,
-                numeric,
+                (double)numeric,
                 editor.HasActiveGroup);
     }
 

@@ -327,7 +327,7 @@ public partial class TemplateSettingsPanel : UserControl
         {
             // Each explicit tab change pans back to the top.
             Dispatcher.UIThread.Post(
-                () => BodyArea.SetOffset(new Vector(BodyArea.Offset.X, 0)));
+                () => BodyArea.Offset = new Vector(BodyArea.Offset.X, 0));
         }
 
         if (args.PropertyName
@@ -339,7 +339,7 @@ public partial class TemplateSettingsPanel : UserControl
                     .ShouldReturnToMainRange(
                         _subscribed?.FocusedFieldId))
                 {
-                    BodyArea.SetOffset(new Vector(BodyArea.Offset.X, 0));
+                    BodyArea.Offset = new Vector(BodyArea.Offset.X, 0);
                 }
             });
         }
@@ -546,7 +546,7 @@ public partial class TemplateSettingsPanel : UserControl
         if (editor.Value is { } value)
         {
             field.SetOptionalValue(value);
-            session.NotifyDraft(field.Parameter.Id, false);
+            session.NotifyDraft(field.Parameter.Id, false, null);
             // A rebuild runs only for debounced commits; an explicit apply commits without
             // rebuilding here.
             if (_committingDebouncedInput)
@@ -557,7 +557,7 @@ public partial class TemplateSettingsPanel : UserControl
         else if (field.IsOptional)
         {
             field.ClearOptional();
-            session.NotifyDraft(field.Parameter.Id, false);
+            session.NotifyDraft(field.Parameter.Id, false, null);
             if (_committingDebouncedInput)
             {
                 session.RebuildCommand?.Execute(null);

@@ -97,7 +97,8 @@ public sealed partial class NameplateGalleryView : UserControl
             // The copy is saved to a separate file, so the main project at _project stays
             // unchanged.
             var path = Path.Combine(Path.GetDirectoryName(_project)!, "missing-font.selritiax");
-            await _session.SaveCompressedAsync(path);
+            // The gallery's small test project never needs the large-project confirmation.
+            await _session.SaveCompressedAsync(path, (_, _) => System.Threading.Tasks.Task.FromResult(true));
             await _editor.LoadProjectAsync(path);
             // Single() assumes the reloaded project holds exactly one procedural node and throws
             // otherwise.
@@ -129,7 +130,7 @@ public sealed partial class NameplateGalleryView : UserControl
                     panel.Fields["height"].Parameter.NumericValue = 65;
                     panel.Fields["border"].Parameter.SelectedOption = "double";
                     panel.Fields["pattern"].Parameter.SelectedOption = "flower";
-                    await panel.RebuildCommand.ExecuteAsync(null);
+                    if (panel.RebuildCommand is CommunityToolkit.Mvvm.Input.IAsyncRelayCommand rebuild) await rebuild.ExecuteAsync(null);
                     if (!panel.CanApply) throw new InvalidOperationException(panel.Status);
                 }
                 // Iteration -1 is an unrecorded warm-up edit, so the 30 recorded rows (iterations

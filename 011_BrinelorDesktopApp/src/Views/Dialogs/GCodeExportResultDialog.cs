@@ -8,6 +8,13 @@ namespace Brinelor.Desktop.App.Views.Dialogs;
 
 public sealed partial class GCodeExportResultDialog : Window
 {
+    public GCodeExportResultDialog()
+    {
+        InitializeComponent();
+        Opened += OnDialogOpened;
+        KeyDown += OnDialogKeyDown;
+    }
+
     public GCodeExportResultDialog(GCodeExportResultDialogViewModel viewModel)
         : this()
     {

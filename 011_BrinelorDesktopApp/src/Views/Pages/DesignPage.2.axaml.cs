@@ -361,13 +361,13 @@ public sealed partial class DesignPage : ContentPage
         // The design comes from the clicked control's data context. Clicks on controls bound to
         // anything else are ignored before any prompt.
         if (Workspace is not { } viewModel
-            || sender is not Control { DataContext: CadRecentDesign design }
+            || sender is not Control { DataContext: RecentCadDesignProject design }
             || !await ConfirmDiscardUnsavedCadChangesAsync(viewModel))
         {
             return;
         }
 
-        try { await viewModel.OpenRecentCadDesignAsync(design); }
+        try { await viewModel.OpenRecentCadDesignAsync(design, discardUnsavedChanges: true); }
         catch (Exception exception)
         {
             await ShowErrorAsync(
@@ -390,10 +390,10 @@ public sealed partial class DesignPage : ContentPage
         try
         {
             // The result of the removal becomes the current project path selection. A sender with
-            // no CadRecentDesign context passes null to the removal.
+            // no RecentCadDesignProject context passes null to the removal.
             viewModel.SelectCurrentCadProjectPath(
                 await viewModel.RemoveRecentCadDesignAsync(
-                    (sender as Control)?.DataContext as CadRecentDesign));
+                    (sender as Control)?.DataContext as RecentCadDesignProject));
         }
         catch (Exception exception)
         {
@@ -522,10 +522,10 @@ public sealed partial class DesignPage : ContentPage
         // The Napkin Ring and bookmark gates run before the save file picker.
         if (!await viewModel.CadEditor.PassNapkinRingBatchGateAsync(
                 CadEditorViewModel.NkrT("Design.NapkinRing.Target.Save"),
-                acceptAuditableCurrent: true)
+                true)
             || !await viewModel.CadEditor.PassBookmarkBatchGateAsync(
                     CadEditorViewModel.BmkT("Design.Bookmark.Target.Save"),
-                    acceptAuditableCurrent: true)
+                    true)
             || !await viewModel.CadEditor.PassNapkinRingSaveGateAsync(
                     UiText(saveAs ? "Preset.SaveAs" : "Design.File.SaveSelritia"))
             || !await viewModel.CadEditor.PassBookmarkSaveGateAsync(

@@ -24,7 +24,7 @@ public sealed partial class DesignPage : ContentPage
             Theme = FindTheme("Pp.Theme.PropertyEditorRow.DesignScalar"),
         };
         ApplyDesignText(row, PropertyEditorRow.LabelProperty, "CadParameterName");
-        row.Bind(PropertyEditorRow.UnitProperty, new Binding(nameof(CadParameterEditorMetadata.Unit)));
+        row.Bind(PropertyEditorRow.UnitProperty, new Binding("Unit"));
 
         var editor = new PpNumericEditor();
         row.Content = editor;
@@ -32,19 +32,19 @@ public sealed partial class DesignPage : ContentPage
         editor.CommitEdit += InspectorNumeric_OnCommitted;
         editor.UncommittedTextChanged += ArrayNumericInput_OnUncommittedTextChanged;
         editor.Theme = FindTheme("Pp.Theme.NumericEditor.DesignScalar");
-        editor.Bind(PpNumericEditor.ValueProperty, new Binding(nameof(CadParameterEditorMetadata.Value)));
-        editor.Bind(PpNumericEditor.MinimumProperty, new Binding(nameof(CadParameterEditorMetadata.NumericMinimum)));
-        editor.Bind(PpNumericEditor.MaximumProperty, new Binding(nameof(CadParameterEditorMetadata.NumericMaximum)));
-        editor.Bind(PpNumericEditor.DecimalPlacesProperty, new Binding(nameof(CadParameterEditorMetadata.DecimalPlaces)));
-        editor.Bind(PpNumericEditor.StepProperty, new Binding(nameof(CadParameterEditorMetadata.NumericStep)));
+        editor.Bind(PpNumericEditor.ValueProperty, new Binding("Value"));
+        editor.Bind(PpNumericEditor.MinimumProperty, new Binding("NumericMinimum"));
+        editor.Bind(PpNumericEditor.MaximumProperty, new Binding("NumericMaximum"));
+        editor.Bind(PpNumericEditor.DecimalPlacesProperty, new Binding("DecimalPlaces"));
+        editor.Bind(PpNumericEditor.StepProperty, new Binding("NumericStep"));
         // Dragging moves the value in the same increments as the step buttons, because both bind
         // to NumericStep.
-        editor.Bind(PpNumericEditor.DragQuantumProperty, new Binding(nameof(CadParameterEditorMetadata.NumericStep)));
+        editor.Bind(PpNumericEditor.DragQuantumProperty, new Binding("NumericStep"));
         // The parameter name is used as the automation id on both the inner input and the editor
         // itself, so each row can be found by its parameter.
-        editor.Bind(PpTextField.InputAutomationIdProperty, new Binding(nameof(CadParameterEditorMetadata.Name)));
+        editor.Bind(PpTextField.InputAutomationIdProperty, new Binding("Name"));
         ApplyDesignText(editor, AutomationProperties.NameProperty, "CadParameter");
-        editor.Bind(AutomationProperties.AutomationIdProperty, new Binding(nameof(CadParameterEditorMetadata.Name)));
+        editor.Bind(AutomationProperties.AutomationIdProperty, new Binding("Name"));
 
         return row;
     }

@@ -370,13 +370,13 @@ public sealed partial class DesignPage : ContentPage
                 return;
             }
             if (viewModel.CadEditor.InterceptForNapkinRingBatch(
-                    CadEditorViewModel.NkrT("Design.NapkinRing.Target.BackHome"), pendingCommit: true,
+                    CadEditorViewModel.NkrT("Design.NapkinRing.Target.BackHome"), true,
                     () => CadBackToDesignHubButton_OnClick(sender, eventArgs)))
             {
                 return;
             }
             if (viewModel.CadEditor.InterceptForBookmarkBatch(
-                    CadEditorViewModel.BmkT("Design.Bookmark.Target.BackHome"), pendingCommit: true,
+                    CadEditorViewModel.BmkT("Design.Bookmark.Target.BackHome"), true,
                     () => CadBackToDesignHubButton_OnClick(sender, eventArgs)))
             {
                 return;

@@ -211,7 +211,7 @@ public sealed partial class DesignPage
         {
             Theme = ResolveTheme("Pp.Theme.TextField.Default"),
             Label = UiText("Design.ProjectTitle"),
-            Text = project.Title,
+            Text = project.Name,
             MaxLength = 180,
             InputAutomationId = "RecentCadRenameInput",
             SelectAllOnFocus = true

@@ -124,10 +124,11 @@ namespace Brinelor.Desktop.App.Views.Pages
         /// reference, so the binding does not keep the scope alive.
         /// </summary>
         private static Binding CardBinding(string path, INameScope? nameScope) =>
+            // Avalonia 12 bindings have no NameScope: ElementName resolves in the target's own
+            // name scope once the binding is attached.
             new Binding("DataContext." + path)
             {
-                ElementName = "TimelapseCardRoot",
-                NameScope = new WeakReference<INameScope?>(nameScope)
+                ElementName = "TimelapseCardRoot"
             };
 
         /// <summary>

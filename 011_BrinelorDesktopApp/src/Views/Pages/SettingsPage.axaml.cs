@@ -12,14 +12,6 @@ public sealed partial class SettingsPage : ContentPage
 {
     private GridLength? _regularNavigationWidth;
 
-    private async void RestoreSlicingDefaults_OnClick(object? sender, RoutedEventArgs e)
-    {
-        if (DataContext is SettingsShellViewModel viewModel)
-        {
-            await viewModel.RestoreSlicingDefaultsAsync();
-        }
-    }
-
     public SettingsPage()
     {
         InitializeComponent(loadXaml: true);

@@ -366,7 +366,7 @@ public sealed partial class SlicingPage
                 compatiblePrinter, await configurationStore.LoadAsync(),
                 domain == OrcaSettingDomain.Filament ? viewModel.SelectedMaterial?.UserConfigurationId : null,
                 viewModel.CreateOrcaApplicabilityContext(), viewModel.Texts,
-                titleKey: titleKey);
+                titleResourceKey: titleKey);
             var result = await new OrcaProfileSettingsDialog(content, configurationStore).ShowDialog<OrcaProfileSettingsDialogResult?>(owner);
             viewModel.RefreshOrcaUserProfileConfigurations(await configurationStore.LoadAsync());
             if (result is not null)

@@ -228,7 +228,8 @@ public sealed partial class SlicingPage : ContentPage
         {
             // Cancellation while loading the startup preview is silent; other failures show only
             // the exception message.
-            await DesktopStartupPreview.LoadAsync(viewModel);
+            if (viewModel is not null)
+                await UsePreviewAutomationArguments(viewModel);
         }
         catch (OperationCanceledException)
         {

@@ -88,6 +88,8 @@ public enum BelrarenPrinterState
   Error = 8,
   // Names part 011 uses: a pause asked for and not yet confirmed (its PauseRequested).
   Pausing = 9,
+  // A resume asked for and not yet confirmed (011's parameter rules name it).
+  Resuming = 10,
 }
 
 public enum BelrarenProtocolKind
