@@ -111,6 +111,15 @@ public sealed record WpcpSettingDescriptor(
 /// <summary>One entry of a directory listing.</summary>
 public sealed record WpcpFileEntry(string Name, long Size);
 
+/// <summary>Progress of a batch delete: files done so far out of all requested.</summary>
+public sealed record DeviceDeleteProgress(int Completed, int Total);
+
+/// <summary>
+/// Outcome of a batch delete: files removed, and requested files not removed because they were
+/// blank, repeated or already gone from the printer.
+/// </summary>
+public sealed record DeviceDeleteResult(int DeletedCount, int SkippedCount);
+
 /// <summary>Progress of a file upload.</summary>
 public sealed record DeviceTransferProgress(long BytesSent, long TotalBytes)
 {

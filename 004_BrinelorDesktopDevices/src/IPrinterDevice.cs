@@ -8,7 +8,26 @@ namespace Brinelor.Desktop.Devices;
 /// </summary>
 public sealed record PrinterDeviceSettingsSnapshot(
     DeviceSettingsState Settings,
-    double? ZOffsetMillimeters);
+    double? ZOffsetMillimeters)
+{
+    /// <summary>
+    /// Set by a combined write: the printer accepted a setting that did not read back applied yet,
+    /// so it takes effect only after the printer restarts.
+    /// </summary>
+    public bool ConfigurationRestartRequired { get; init; }
+}
+
+/// <summary>
+/// The device settings to write in one go; a null field is left as it is on the printer.
+/// </summary>
+public sealed record PrinterDeviceSettingsWriteRequest
+{
+    public bool? WorkLightOn { get; init; }
+    public bool? QuietPrintingEnabled { get; init; }
+    public bool? RunoutDetectionEnabled { get; init; }
+    public double? ZOffsetMillimeters { get; init; }
+    public string OperationId { get; init; } = string.Empty;
+}
 
 public sealed record PrinterEndstopSnapshot(
     bool XMinimum,

@@ -320,6 +320,26 @@ public async Task DeleteFileAsync(string remotePath,CancellationToken cancellati
  await RunExclusiveAsync(async token=>{await using var adapter=_adapterFactory.Create(session.Target);await EnsureDeviceReadyForFileWriteAsync(adapter,"删除文件",token).ConfigureAwait(false);await adapter.DeleteFileAsync(remotePath,token).ConfigureAwait(false);},cancellationToken).ConfigureAwait(false);
  EnsureCurrent(session.Generation);
 }
+/// <summary>Deletes several stored files in one exclusive session, reporting progress after each file.</summary>
+public async Task<DeviceDeleteResult> DeleteFilesAsync(IReadOnlyList<string> paths,IProgress<DeviceDeleteProgress>? progress=null,CancellationToken cancellationToken=default)
+{
+ ArgumentNullException.ThrowIfNull(paths); var session=RequireSession(); if(!GetManagerCapabilities().CanDeleteFiles)throw new NotSupportedException("当前打印机协议未声明文件删除能力。");
+ await EnsureNoFirmwareUpdateAsync(session,cancellationToken).ConfigureAwait(false);
+ // Blank and repeated paths are not sent; each file is deleted at most once.
+ var targets=paths.Where(path=>!string.IsNullOrWhiteSpace(path)).Distinct(StringComparer.Ordinal).ToArray();
+ var deleted=await RunExclusiveAsync(async token=>{
+  await using var adapter=_adapterFactory.Create(session.Target);await EnsureDeviceReadyForFileWriteAsync(adapter,"删除文件",token).ConfigureAwait(false);
+  var count=0; progress?.Report(new DeviceDeleteProgress(0,targets.Length));
+  for(var i=0;i<targets.Length;i++)
+  {
+   // A file the printer no longer has is skipped rather than failing the rest of the batch.
+   try{await adapter.DeleteFileAsync(targets[i],token).ConfigureAwait(false);count++;}
+   catch(WpcpRequestException error) when(error.StatusCode==System.Net.HttpStatusCode.NotFound){}
+   progress?.Report(new DeviceDeleteProgress(i+1,targets.Length));
+  }
+  return count;},cancellationToken).ConfigureAwait(false);
+ EnsureCurrent(session.Generation); return new DeviceDeleteResult(deleted,paths.Count-deleted);
+}
 /// <summary>Starts a file already stored on the printer without uploading bytes again.</summary>
 public async Task StartStoredFileAsync(string remotePath,CancellationToken cancellationToken=default)
 {
@@ -344,6 +364,31 @@ public async Task<DeviceSettingWriteResult> WriteDeviceSettingAsync(DeviceSettin
  var transport=RequireManagementCapability(GetManagerCapabilities().CanWriteDeviceSettings,"当前打印机协议未声明设备设置写入能力。");
  var result=await RunExclusiveAsync(token=>transport.WriteSettingAsync(session.Target,setting,value,token),cancellationToken).ConfigureAwait(false);
  EnsureCurrent(session.Generation); return result;
+}
+
+/// <summary>
+/// Writes every non-null setting of the request in one exclusive session and returns the settings
+/// read back afterwards. A write the printer does not accept stops the rest.
+/// </summary>
+public async Task<PrinterDeviceSettingsSnapshot> UpdateDeviceSettingsAsync(PrinterDeviceSettingsWriteRequest request,CancellationToken cancellationToken=default)
+{
+ ArgumentNullException.ThrowIfNull(request); var session=RequireSession(); await EnsureNoFirmwareUpdateAsync(session,cancellationToken).ConfigureAwait(false);
+ var transport=RequireManagementCapability(GetManagerCapabilities().CanWriteDeviceSettings,"当前打印机协议未声明设备设置写入能力。");
+ var snapshot=await RunExclusiveAsync(async token=>{
+  var pending=false;
+  foreach(var (setting,value) in new[]{(DeviceSettingKind.WorkLight,request.WorkLightOn),(DeviceSettingKind.QuietPrinting,request.QuietPrintingEnabled),(DeviceSettingKind.RunoutDetection,request.RunoutDetectionEnabled)})
+  {
+   if(value is not { } on)continue;
+   var result=await transport.WriteSettingAsync(session.Target,setting,on,token).ConfigureAwait(false);
+   if(!result.Accepted)throw new InvalidOperationException($"打印机未接受设备设置 {setting}：{result.ErrorCode}");
+   // Accepted but not read back applied: the printer takes it on its next start.
+   pending|=!result.Applied;
+  }
+  if(request.ZOffsetMillimeters is { } millimeters && !await transport.WriteZOffsetAsync(session.Target,millimeters,token).ConfigureAwait(false))
+   throw new InvalidOperationException("打印机未接受 Z 偏移写入。");
+  var settings=await transport.ReadSettingsAsync(session.Target,token).ConfigureAwait(false);
+  return settings with{ConfigurationRestartRequired=pending};},cancellationToken).ConfigureAwait(false);
+ EnsureCurrent(session.Generation); return snapshot;
 }
 
 /// <summary>Writes the Z offset for the current session.</summary>

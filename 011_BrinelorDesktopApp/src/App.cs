@@ -777,7 +777,7 @@ public sealed class App : Application
             // The view switches to the design page before the project loads, so the project opens
             // into the CAD editor.
             await viewModel.NavigateCommand.ExecuteAsync("design");
-            await viewModel.OpenCadProjectAsync(fullPath, preserveAssemblyDefinition: false);
+            await viewModel.OpenCadProjectAsync(fullPath, discardUnsavedChanges: false);
         }
         catch (OperationCanceledException)
         {

@@ -33,6 +33,16 @@ public sealed record BushingLockBlock(
         }
     }
 
+    /// <summary>The texts of the keys above (SplitCollarLockBlock form); {n} are the hosts of the line.</summary>
+    public static IReadOnlyList<(string Key, string Text)> Phrases { get; } =
+    [
+        ("lock.title.readonly", "衬套更新被阻止：工程为只读"),
+        ("lock.title.locked", "衬套更新被阻止：成员已锁定"),
+        ("lock.line.readonly", "工程为只读，本次修改不能写回 {0}。"),
+        ("lock.line.item", "成员「{0} {1}」已锁定（宿主编辑锁），本次修改不能写回。"),
+        ("lock.line.indirect", "成员「{0} {1}」含锁定内容或所在分组已锁定，解锁物品后仍需解除这些锁定。"),
+    ];
+
     /// <summary>The read-only reason wins even when the member is also locked.</summary>
     public string Message => ProjectReadOnly
         ? "衬套更新被阻止：工程为只读"

@@ -57,6 +57,30 @@ public sealed record CadFeaturePlanSource(JsonElement Plan, string CompilerVersi
             draft.GetProperty("issues").EnumerateArray().Select(x => x.GetString()));
     }
 
+    /// <summary>
+    /// A value edit of the plan: the given primary parameters set, recompiled into a new source.
+    /// Path is "recompile" when a changed parameter is one the compiler inlines or tracks (its
+    /// RecompileParameters); otherwise "values", and the compiled graph may differ only in values.
+    /// </summary>
+    public CadFeatureParameterChange ChangeValues(IReadOnlyDictionary<string, double> values)
+    {
+        ArgumentNullException.ThrowIfNull(values);
+        var before = Compile();
+        var plan = JsonNode.Parse(Plan.GetRawText())!.AsObject();
+        var parameters = plan["parameters"]!.AsObject();
+        foreach (var (id, value) in values)
+        {
+            if (parameters[id] is not JsonObject parameter) throw new InvalidDataException("PLAN_PARAMETER_MISSING");
+            parameter["value"] = value;
+        }
+        var compiled = CadFeaturePlanCompilerV1.Compile(JsonSerializer.SerializeToElement(plan));
+        var recompile = values.Keys.Any(before.RecompileParameters.Contains);
+        if (!recompile && StructureHash(compiled.Graph) != StructureHash(before.Graph)) throw new InvalidDataException("PLAN_PROJECTION_MISMATCH");
+        var source = new CadFeaturePlanSource(compiled.Plan, CompilerVersion, ImplementationHash,
+            CadOperationsCanonicalJson.Hash(compiled.Graph), DesignRevision, compiled.RecompileParameters);
+        return new CadFeatureParameterChange(source, compiled.Graph, recompile ? "recompile" : "values");
+    }
+
     private static string StructureHash(JsonElement graph)
     {
         var node = JsonNode.Parse(graph.GetRawText())!.AsObject();

@@ -95,3 +95,22 @@ public class CadDesignTests
         return new CadMeshData(vertices, indices);
     }
 }
+
+public class AssemblyRegistrationTests
+{
+    // Each selected output becomes its own part; the session document is left as it was.
+    [Fact]
+    public void PreviewSelectionRegistersOnePartPerSelectedOutput()
+    {
+        var session = new CadDesignSession();
+        session.NewEmptyProject("Parts");
+        var a = session.AddShape(CadShapeKind.Box);
+        var b = session.AddShape(CadShapeKind.Box);
+        var before = session.Document;
+        var preview = DesktopAssemblyRegistration.PreviewSelection(before, [a.Id, b.Id], CadPartPurpose.Printed);
+        Assert.Equal(2, preview.Assembly!.Definitions.Count);
+        Assert.All(preview.Assembly.Definitions, d => Assert.Single(d.OutputIds));
+        Assert.Same(before, session.Document);
+        Assert.Throws<InvalidOperationException>(() => DesktopAssemblyRegistration.PreviewSelection(preview, [a.Id], CadPartPurpose.Printed));
+    }
+}

@@ -80,7 +80,7 @@ public sealed partial class GpuModelWorkspacePreviewControl : UserControl
         try
         {
             byte[] png;
-            try { png=await CaptureAssemblyPngAsync(requested,cancellationToken,true,camera,allowedObjectIds); }
+            try { png=await CaptureFramePngAsync(requested,allowedObjectIds,true,camera,cancellationToken); }
             catch(InvalidOperationException ex) { throw new InvalidOperationException(ex.Message+$" [gpuReady={_gpuReady} initialized={_sceneView?.SceneView.IsInitialized ?? false} "+$"snapshotMatch={ReferenceEquals(Snapshot,requested)} preparing={_geometryPreparationCancellation is not null} "+$"synchronizedMatch={ReferenceEquals(_synchronizedSnapshot,requested)} section={SectionViewPercent}]",ex); }
             var json=System.Text.Json.JsonSerializer.Serialize(new{direction,section=section?"horizontal-50%":"none",heading=Math.Round(view.Heading,2),attitude=Math.Round(view.Attitude,2),distanceMillimetres=Math.Round(fit.Distance,2),scope="authorized-objects-bounding-box"});
             return (png,objects.Select(o=>o.Id).ToHashSet(),json);

@@ -47,6 +47,12 @@ public sealed class DesignTextExtension : MarkupExtension
         _path = path;
     }
 
+    /// <summary>
+    /// The binding ProvideValue makes, for views built in code (ProvideValue does not use the
+    /// service provider).
+    /// </summary>
+    public BindingBase ToBinding() => (BindingBase)ProvideValue(null!);
+
     public override object ProvideValue(IServiceProvider serviceProvider)
     {
         // The service is resolved once here and shared by both the converter and the language

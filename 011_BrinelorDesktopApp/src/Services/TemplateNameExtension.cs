@@ -12,6 +12,12 @@ namespace Brinelor.Desktop.App.Services;
 /// </summary>
 public sealed class TemplateNameExtension : MarkupExtension
 {
+    /// <summary>
+    /// The binding ProvideValue makes, for views built in code (ProvideValue does not use the
+    /// service provider).
+    /// </summary>
+    public BindingBase ToBinding() => (BindingBase)ProvideValue(null!);
+
     public override object ProvideValue(IServiceProvider serviceProvider)
     {
         var texts = ControlLanguageSubscription.ResolveTexts();

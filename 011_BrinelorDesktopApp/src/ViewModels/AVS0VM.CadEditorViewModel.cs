@@ -427,7 +427,8 @@ namespace Brinelor.Desktop.App.ViewModels
             {
                 return null;
             }
-            Paths64 paths = (model.Parts.FirstOrDefault((NapkinRingPart p) => p.Kind == NapkinRingPartKind.Text)?.Region) ?? model.Content.Text;
+            // 016's napkin ring model has no whole-text part (only Item and per-glyph Glyph parts): the text region is Content.Text.
+            Paths64 paths = model.Content.Text;
             CookieCutterBounds? bounds = CookieCutterPlanar.Bounds(paths);
             if (!bounds.HasValue)
             {

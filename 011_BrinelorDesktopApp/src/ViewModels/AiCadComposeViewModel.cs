@@ -362,11 +362,11 @@ public sealed partial class AiCadComposeViewModel : ObservableObject
                 text = "请按所附带尺寸的单零件图纸建模；关键尺寸不清楚时先问我。";
             // The send is not cancellable, so closing the dialog does not abandon a request the
             // server may already have accepted.
-            var receipt = await _service.SendAsync(AiCadCommandType.CreateUpdate, null, new(
+            var receipt = await _service.SendAsync(AiCadCommandType.Create, null, new(
                 Text: text,
                 ProjectId: _projectId,
                 ProjectName: _projectName,
-                DrawingIds: drawing ? _assets.Select(a => a.Id.ToString("D")).ToArray() : null), CancellationToken.None);
+                DrawingAssets: drawing ? _assets.Select(a => a.Id.ToString("D")).ToArray() : null), CancellationToken.None);
             if (owner != _service.AccountScope) return;
             if (receipt?.Accepted is true && receipt.DesignId is { } designId)
             {

@@ -88,8 +88,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             string answer = await AskNapkinRingAsync(
                 NkrT("Design.NapkinRing.PendingTitle"), body,
                 "continue", CadTexts["Template.Host.ContinueFix"],
-                actions,
-                persistent: true);
+                actions);
             // The dialog awaits user input, so the edit session may have been closed or replaced
             // meanwhile; in that case the stale answer is ignored and leaving succeeds only if no
             // session remains.

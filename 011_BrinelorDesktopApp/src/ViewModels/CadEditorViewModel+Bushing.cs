@@ -211,7 +211,7 @@ public sealed partial class CadEditorViewModel
         var actions = new List<DeskPlateAction>();
         // The unlock action exists only for a locked item; it is disabled when the project is
         // read-only or the content itself is locked.
-        if (block.ItemLocked)
+        if (block.MemberLocked)
         {
             // The id is copied to a local so the command unlocks the member shown in this dialog
             // even if the cached block changes later.
@@ -265,7 +265,7 @@ public sealed partial class CadEditorViewModel
         var instances = new JsonArray();
         var anyRecommended = false;
         foreach (var located in CadDesignSession.LocatePartSets(document)
-                     .Where(l => CadPartSetParameters.IsPartSetTemplate(l.Instance)))
+                     .Where(l => l.Instance.TemplateId == "engineering-parts.bushing"))
         {
             var instance = located.Instance;
             // Only the first output of an instance that is among the exported ids is written; the
@@ -292,7 +292,7 @@ public sealed partial class CadEditorViewModel
                 evaluation.Signature.Length > 0 ? evaluation.Signature : null, evaluation.Ok);
             var verdict = evaluation.ReadbackVerdict;
             // Without a readback verdict the readback line is an empty string.
-            var read = verdict is not null ? BushingOutputContext.ReadbackLine(verdict) : "";
+            var read = verdict is not null && evaluation.Readback is { } readback ? BushingOutputContext.ReadbackLine(verdict, readback.Source) : "";
             var file = BushingOutputContext.ManifestFile(
                 evaluation.Spec,
                 context,

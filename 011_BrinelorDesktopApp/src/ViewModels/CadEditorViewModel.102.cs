@@ -11,14 +11,14 @@ public sealed partial class CadEditorViewModel : ObservableObject
 {
     private System.Guid? _primarySelectedObjectId;
 
-    public void SelectTreeItems(IReadOnlyList<Brinelor.Desktop.App.Models.Cad.CadObjectTreeItem> items)
+    public void SelectTreeItems(IReadOnlyList<CadObjectTreeItem> items)
     {
-        var wholeItems = items.Where(static item => !item.IsPart).Select(static item => item.Id).Distinct().ToArray();
+        var wholeItems = items.Where(static item => item.IsItem).Select(static item => item.ItemId!.Value).Distinct().ToArray();
         if (wholeItems.Length > 0)
         {
             // A selection that mixes whole items with parts is rejected before anything changes.
             // It is reported as a status message, not as an error.
-            if (items.Any(static item => item.IsPart))
+            if (items.Any(static item => !item.IsItem))
             {
                 SetCadDisplayStatus(
                         DesktopDisplayMessage.Resource(
@@ -33,7 +33,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
 
         // With only parts selected, those parts must all come from one item. Parts spread over two
         // or more items are refused.
-        if (items.Where(static item => item.IsPart).Select(static item => item.Id).Distinct().Count() > 1)
+        if (items.Where(static item => !item.IsItem).Select(static item => item.ItemId).Distinct().Count() > 1)
         {
             SetCadDisplayStatus(
                 DesktopDisplayMessage.Resource(
@@ -52,7 +52,9 @@ public sealed partial class CadEditorViewModel : ObservableObject
         var groups = _session.EditableDocument.Groups.ToDictionary(static group => group.Id);
         // Any other selection is expanded to its objects, and ids shared by several rows are
         // selected only once.
-        SelectObjects(items.SelectMany(item => item.SelectionObjectIds).Distinct());
+        SelectObjects(items.SelectMany(item => item.ObjectId is { } objectId
+            ? (IEnumerable<System.Guid>)new[] { objectId }
+            : item.GroupId is { } groupId && groups.TryGetValue(groupId, out var group) ? group.MemberObjectIds : Enumerable.Empty<System.Guid>()).Distinct());
     }
 
     public void SelectGroup(System.Guid groupId)

@@ -72,8 +72,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             ? _featureTree.ByObject.Values
                 .SelectMany(entries => entries)
                 .SelectMany(entry => entry.Inputs)
-                .Where(input => input.Node.ConsumerNodeId is not null)
-                .Select(input => input.Node.ObjectId)
+                .Select(input => input.ObjectId)
                 .ToHashSet()
             : [];
         // The previous archived selection is kept by id, because the list is cleared and refilled
@@ -101,6 +100,28 @@ public sealed partial class CadEditorViewModel : ObservableObject
             foreach (var item in document.Objects) Objects.Add(item);
             ObjectTreeItems.Clear();
             var groupedObjectIds = new HashSet<Guid>();
+            // Adds one group row and, when expanded, its child groups and then its remaining
+            // direct members. Only members with the given owner ItemId count; with owner null that
+            // means objects not tied to any design item. A group with no qualifying members adds no
+            // row, and neither do its children. Listed members are marked in groupedObjectIds, so
+            // they are not listed again as loose objects.
+            void AddObjectTreeGroup(CadGroup group, int depth, Guid? owner)
+            {
+                var members = document.Objects.Where(item => item.ItemId == owner && group.MemberObjectIds.Contains(item.Id) && !archivedIds.Contains(item.Id) && !nestedSourceIds.Contains(item.Id)).ToArray();
+                if (members.Length == 0) return;
+                groupedObjectIds.UnionWith(members.Select(item => item.Id));
+                var expanded = !_collapsedGroupIds.Contains(group.Id);
+                ObjectTreeItems.Add(new CadObjectTreeItem(null, group.Id, group.Name, $"{members.Length} members · Click to select the group", "Group", group.IsLocked, members.All(item => !item.IsVisible), $"CadGroup_{group.Id:N}", expanded, expanded ? "Collapse" : "Expand", $"CadGroupToggle_{group.Id:N}") { GroupMemberCount = members.Length, Depth = depth, ItemId = owner });
+                // A collapsed group still marks its members as placed above.
+                if (!expanded) return;
+                var childGroups = document.Groups.Where(child => child.ParentGroupId == group.Id).ToArray();
+                // Members that also appear in a child group are listed under that child only.
+                var nested = childGroups.SelectMany(child => child.MemberObjectIds).ToHashSet();
+                foreach (var child in childGroups)
+                    AddObjectTreeGroup(child, depth + 1, owner);
+                foreach (var member in members.Where(member => !nested.Contains(member.Id)))
+                    ObjectTreeItems.Add(CreateObjectTreeItem(member, group.Id, string.Empty) with { Depth = depth + 1 });
+            }
             // Drops collapse state for groups that no longer exist, so an id reused later does not
             // start collapsed.
             _collapsedGroupIds.RemoveWhere(id => !document.Groups.Any(group => group.Id == id));
@@ -114,8 +135,13 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // whose id is in this set is flagged as a template item.
             var tagged = procedural is null
                 ? new HashSet<Guid>()
-                : procedural.Program.Nodes.SelectMany(node => new[] { node.ObjectId, node.ConsumerNodeId })
-                    .OfType<Guid>().ToHashSet();
+                : procedural.Program.Nodes.SelectMany(node =>
+                        (node.MultiTemplate?.Outputs.Select(output => output.ItemId) ?? Enumerable.Empty<Guid>())
+                        .Concat(node.PartSetTemplate?.Outputs.Select(output => output.ItemId) ?? Enumerable.Empty<Guid>())
+                        .Concat(node.Template is null ? Enumerable.Empty<Guid>() : document.Objects
+                            .Where(value => value.Id == CadProceduralGraph.ObjectId(procedural.Program.Id, node.Id, "template_" + node.Id))
+                            .Select(value => value.ItemId).OfType<Guid>()))
+                    .ToHashSet();
             var fleetTemplates = CadDesignSession.LocatePartSets(document);
             // Read from the session document, not the preview. A template output that is missing
             // here is tagged as a preview further down.
@@ -128,13 +154,14 @@ public sealed partial class CadEditorViewModel : ObservableObject
             {
                 // Each design item matches at most the first part set whose output resolves to its
                 // id.
-                var fleetGroup = fleetTemplates.FirstOrDefault(item => item.Instance.OutputItem(item.Output) == designItem.Id);
+                var fleetGroup = fleetTemplates.SelectMany(item => item.Instance.Outputs.Select(output => new { item.Instance, Output = output }))
+                    .FirstOrDefault(item => item.Output.ItemId == designItem.Id);
                 // These templates never get a suite header, but their instance is still marked as
                 // seen in templateItems.
                 var preview = fleetGroup?.Instance.TemplateId is "text-signage.door-sign" or "containers.storage-box" or "containers.desk-tray" or "containers.pen-holder" or "stands-holders.cable-organizer" or "stands-holders.cable-winder";
                 if (preview) templateItems.Add(fleetGroup!.Instance.InstanceId);
                 else if (fleetGroup?.Instance.TemplateId == "containers.lidded-box" && templateItems.Add(fleetGroup.Instance.InstanceId))
-                    _suiteHeaderTexts[designItem.Id] = () => CadTexts[LidComponent(LidRole(fleetGroup.Output.Role)).TreeTag];
+                    _suiteHeaderTexts[designItem.Id] = () => LiddedBoxRoleName(fleetGroup.Output.Role);
                 else if (fleetGroup?.Instance.TemplateId == "stands-holders.device-stand" && templateItems.Add(fleetGroup.Instance.InstanceId) && fleetGroup.Instance.Outputs.Count > 1)
                     _suiteHeaderTexts[designItem.Id] = () => CadTexts["Design.TreeTag.DeviceStand"];
                 else if (fleetGroup?.Instance.TemplateId == "stands-holders.headphone-stand" && templateItems.Add(fleetGroup.Instance.InstanceId) && fleetGroup.Instance.Outputs.Count > 1)
@@ -160,9 +187,9 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 else if (fleetGroup?.Instance.TemplateId == "craft.emboss-tool" && templateItems.Add(fleetGroup.Instance.InstanceId) && fleetGroup.Instance.Outputs.Count > 1)
                     _suiteHeaderTexts[designItem.Id] = () => CadTexts["Design.EmbossTool.Tree.Tag"];
                 else if (fleetGroup?.Instance.TemplateId == "engineering-parts.bearing-housing" && templateItems.Add(fleetGroup.Instance.InstanceId) && fleetGroup.Instance.Outputs.Count > 1)
-                    _suiteHeaderTexts[designItem.Id] = () => CadTexts[LibraryEditors.BearingHousing.TreeTagKey(fleetGroup.Instance)];
+                    _suiteHeaderTexts[designItem.Id] = () => BearingHousingRoleName(fleetGroup.Output.Role, BearingHousingParameterResolver.Structure(fleetGroup.Instance.Parameters));
                 else if (fleetGroup?.Instance.TemplateId == "engineering-parts.split-collar" && templateItems.Add(fleetGroup.Instance.InstanceId) && fleetGroup.Instance.Outputs.Count > 1)
-                    _suiteHeaderTexts[designItem.Id] = () => CadTexts[LibraryEditors.SplitCollar.TreeTagKey(fleetGroup.Instance)];
+                    _suiteHeaderTexts[designItem.Id] = () => SplitCollarRoleName(fleetGroup.Output.Role);
                 else if (fleetGroup?.Instance.TemplateId == "decor.picture-frame" && templateItems.Add(fleetGroup.Instance.InstanceId))
                     _suiteHeaderTexts[designItem.Id] = () => CadTexts["Design.Tree.Tag.PictureFrame"];
                 else if (fleetGroup?.Instance.TemplateId == "garden.plant-clip" && templateItems.Add(fleetGroup.Instance.InstanceId) && fleetGroup.Instance.Outputs.Count > 1)
@@ -493,16 +520,15 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     SuiteHeader = header,
                     ItemTag = tag,
                     ItemTagResourceKey = tagKey,
-                    HasBrepWarning = document.Objects.Any(item => item.ItemId == designItem.Id && procedural?.Interpretation.ResultViews.Any(state =>
-                        state.SemanticRole == item.Role && state.SemanticRole != SemanticRoles.SketchProfile && state.Status == ResultViewStatus.Invalid) == true)
+                    HasBrepWarning = document.Objects.Any(item => item.ItemId == designItem.Id && HasBrepTreeWarning(item.Id))
                 });
                 // Collapsed items add no child rows. Ungrouped objects are listed after that
                 // item's top-level groups.
                 if (!_collapsedDesignItems.Contains(designItem.Id))
                 {
-                    foreach (var group in document.Groups.Where(group => group.ParentGroupId is null && group.ItemId == designItem.Id))
+                    foreach (var group in document.Groups.Where(group => group.ParentGroupId is null))
                         AddObjectTreeGroup(group, 1, designItem.Id);
-                    foreach (var item in document.Objects.Where(item => item.ItemId == designItem.Id && item.GroupId is null))
+                    foreach (var item in document.Objects.Where(item => item.ItemId == designItem.Id && !groupedObjectIds.Contains(item.Id)))
                         ObjectTreeItems.Add(CreateObjectTreeItem(item, null, string.Empty) with { Depth = 1, Title = NameplateObjectTitle(document, item) ?? item.Name });
                 }
             }
@@ -521,7 +547,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     ObjectTreeItems[match] = ObjectTreeItems[match] with { SuiteCandidateNote = suiteNote.Value.StatusText };
             }
             // Objects with no item and no group are added at the root, after all item rows.
-            foreach (var item in document.Objects.Where(item => item.ItemId is null && item.GroupId is null))
+            foreach (var item in document.Objects.Where(item => item.ItemId is null && !groupedObjectIds.Contains(item.Id)))
                 ObjectTreeItems.Add(CreateObjectTreeItem(item, null, string.Empty));
             var primaryId = _primarySelectedObjectId;
             // The selection is resolved against the newly filled Objects, so SelectedObject refers

@@ -351,7 +351,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         {
             // Every cross-section also adds a radius-length leg at the rib and clamp height,
             // whatever the section's own centre.
-            Measure($"{baseId}.legs", UiTexts[CadBagClipSaddleTemplate.UiBgcDimDistance], (x, model.RibY, model.ClampGap), (x, model.RibY + model.Ro, model.ClampGap), (0, 0, offset * 0.5), model.Ro);
+            Measure($"{baseId}.legs", UiTexts["BagClip.Dim.Distance"], (x, model.RibY, model.ClampGap), (x, model.RibY + model.Ro, model.ClampGap), (0, 0, offset * 0.5), model.Ro);
             Measure(baseId, title, (x, cy, cz), (x, cy + diameter / 2, cz), (0, 0, offset));
             // The section circle is an unlabeled strong reference placed with the same transforms
             // as the measure.

@@ -284,9 +284,13 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // Only these fields get thumbnails.
             if (field.Parameter.Id is "frontPattern" or "backPattern" or "qrIconPattern")
                 allowed = allowed.Where(x => x == "none" || NameplatePatternLibrary.IsAvailable(x)).ToArray();
-            field.GraphicOptions = allowed.Select(x => new TemplateSettingsGraphicOption(x, CommandDisplayText(x + ".Label"),
-                CommandDisplayText(x + ".Description"), (field.Parameter.Id is "frontPattern" or "backPattern" or "qrIconPattern"
-                    ? NameplatePatternLibrary.Thumbnail(x) : null))).ToArray();
+            // Labels come from the parameter's display choices (the LiddedBox 494.cs form); the
+            // thumbnail is the library pattern's own region ("none" has none).
+            field.GraphicOptions = allowed.Select(x => new TemplateSettingsGraphicOption(x,
+                field.Parameter.DisplayChoices.FirstOrDefault(c => c.Value == x)?.DisplayName ?? x,
+                field.Parameter.Id is "frontPattern" or "backPattern" or "qrIconPattern" && NameplatePatternLibrary.IsAvailable(x)
+                    ? NameplatePatternLibrary.Thumbnail(NameplatePatternLibrary.Load(x)) : null,
+                field.AutomationId + "." + x)).ToArray();
             field.RefreshResources();
         }
     }

@@ -1,22 +1,12 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using TorviNia.Constraints;
 using TorviNia.Core.Models;
 using TorviNia.Core.Templates;
 using TorviNia.HostContracts;
-using TorviNia.Inspections;
-using TorviNia.Editing;
-using TorviNia.Features;
 using TorviNia.Geometry;
-using TorviNia.Geometry.Shapes;
 using TorviNia.Geometry.Templates;
 using TorviNia.Geometry.Templates.DeskPlate;
 using TorviNia.Importing;
-using TorviNia.Ai.Contracts;
-using TorviNia.Techniques;
-using TorviNia.Templates;
-using PriraFen.Modeling.Analysis;
-using PriraFen.Modeling.Export;
 using Brinelor.Desktop.App.Controls;
 using Brinelor.Desktop.App.Services;
 using Brinelor.Desktop.App.Views;
@@ -546,53 +536,47 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private async System.Threading.Tasks.Task RunDeskPlateSuiteActionAsync(
         string action, TorviNia.Core.Templates.CadPartSetTemplateInstance instance, System.Guid itemId)
     {
-        var preparing = CadTexts["Design.Status.TemplatePreparing"];
-        var completed = CadTexts["Design.Status.TemplateCompleted"];
-        SetCadDisplayStatus(preparing, false);
-        // BeginMutation is attempted first. EndMutation runs on this early exit as well as in
-        // finally, so every path out of this method calls it once.
-        if (!_deskPlateLibrary.BeginMutation() || !await EnsureDeskPlateReadyAsync(instance.InstanceId, CadTexts["DeskPlate.Card.Lifecycle"]))
+        SetCadDisplayStatus(DesktopDisplayMessage.Resource("Design.Status.TemplatePreparing"), false);
+        // The desk plate library's mutation lock and version resolution (DeskPlateCopyPlanner) have no
+        // counterpart in the session; its part-set calls re-resolve copied parameters themselves.
+        if (!await EnsureDeskPlateReadyAsync(instance.InstanceId, CadTexts["DeskPlate.Card.Lifecycle"]))
         {
-            _deskPlateLibrary.EndMutation();
             return;
         }
         try
         {
-            if (action == "delete")
+            switch (action)
             {
-                _session.DeleteDeskPlate(instance.InstanceId);
+            case "delete":
+                if (_deskEdit?.InstanceId == instance.InstanceId) CloseDeskPlate();
+                await _session.DeletePartSetAsync(instance.InstanceId);
+                break;
+            case "detach":
+                if (_deskEdit?.InstanceId == instance.InstanceId) CloseDeskPlate();
+                await _session.DetachPartSetAsync(instance.InstanceId);
+                break;
+            case "copy-member":
+                await _session.CopyPartSetMemberAsGeometryAsync(itemId);
+                break;
+            default:
+                await _session.CopyPartSetAsync(instance.InstanceId, _session.NextPartSetName(instance.SuiteName));
+                break;
             }
-            else
-            {
-                // 续实例必须在当前参数上解决 bundle 更名/升级，而不是从 v1 默认
-                // 机盖盲复制；planner 会一并切到 DeskPlateHost，避免旧托管回退。
-                var current = _deskPlateLibrary.FindVersion(instance);
-                // Copies are made only from a bundle that resolves to its current version. Any
-                // other resolution mode is reported, and nothing is copied.
-                if (current.Mode != DeskPlateResolutionMode.Current)
-                {
-                    var reason = current.Reason;
-                    SetCadDisplayStatus(reason, false);
-                    await ShowPartSetBlockAsync(reason);
-                    return;
-                }
-                var plan = action == "copy-member"
-                    ? DeskPlateCopyPlanner.CopyMember(instance, itemId, current.Instance,
-                        w => SvgTextRenderer.InspectFonts(UniversalSvgEditor.TextWorkload(w).Texts))
-                    : DeskPlateCopyPlanner.CopySuite(instance, current.Instance);
-                _session.CopyDeskPlate(plan);
-            }
-            // Path edit fields and the selection are reset before AfterCadChanged, so no stale
-            // selection points at items that were deleted or replaced.
-            ResetPartSetPathEditFields();
-            ClearModelSelection();
-            AfterCadChanged();
-            SetCadDisplayStatus($"{completed} · {DateTime.Now:HH:mm:ss}");
+            // The selection is reset before the refreshes, so no stale selection points at items
+            // that were deleted or replaced.
+            ClearDesignItemSelection();
+            RefreshObjectTree();
+            SchedulePreviewRefresh(true);
+            RefreshDeskPlateItemCard();
+            RefreshViewportDimensions();
+            SetCadDisplayStatus(DesktopDisplayMessage.Raw($"{CadTexts["Design.Status.TemplateCompleted"]} · {DateTime.Now:HH:mm:ss}"));
         }
         catch (InvalidOperationException exception)
         {
-            SetCadDisplayStatus(CadTexts["DeskPlate.Card.LifecycleBlocked"], false);
-            await ShowPartSetBlockAsync(PartSetBlockText(exception.Message, "B-ACTION-BLOCKED"));
+            SetCadDisplayStatus(DesktopDisplayMessage.Resource("DeskPlate.Card.LifecycleBlocked"), false);
+            // The block is shown as a dialog with no confirm key, so only its cancel closes it.
+            await DeskPlateDialog.AskAsync(CadTexts["DeskPlate.Card.LifecycleBlocked"],
+                PartSetBlockText(exception.Message, "B-ACTION-BLOCKED"), "", "", []);
         }
         catch (Exception exception) when (exception is InvalidOperationException
             or InvalidDataException or JsonException or FormatException
@@ -602,10 +586,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
             var message = Brinelor.Desktop.App.Services.DesktopErrorPresentation.CreateMessage(exception);
             SetCadDisplayStatus(Brinelor.Desktop.App.Services.DesktopDisplayMessage.Resource(
                 "Cad.Status.OperationFailed", message));
-        }
-        finally
-        {
-            _deskPlateLibrary.EndMutation();
         }
     }
 

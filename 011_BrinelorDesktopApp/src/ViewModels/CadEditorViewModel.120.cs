@@ -101,10 +101,9 @@ public sealed partial class CadEditorViewModel : ObservableObject
     {
         var document = _session.Document;
         var suites = CadDesignSession.LocatePartSets(document);
-        var options = document.Items?.Select(item => new DesignItemPickerOption(item.Id,
-            suites.FirstOrDefault(p => p.Instance.Output("panel").ItemId == item.Id)?.Instance is { } suite
-                ? CadTexts.Format("DeskPlate.Picker.Suite", suite.Label, StructureName(suite.Settings("structure")))
-                : CadTexts.Format("DeskPlate.Picker.Item", item.Name), item.SourceFrame, item.EditPose)).ToArray() ?? [];
+        // Each item's option (title, per-template detail, tag, automation id) comes from the
+        // fullest picker form (DesignItemPickerOptionOf, the closure of 488.cs in plain form).
+        var options = document.Items?.Select(item => DesignItemPickerOptionOf(suites, item)).ToArray() ?? [];
         if (!options.SequenceEqual(DesignItemPickerOptions))
         {
             // Read before the options change so the old selection can be checked against the new

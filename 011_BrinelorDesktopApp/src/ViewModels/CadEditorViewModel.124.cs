@@ -353,11 +353,10 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // The move counts as unsafe when a case output whose role remains after the switch still
         // exists and is the selected or current object. In that case confirming is disabled.
         var unsafePartMove = _standEdit?.IsApplied == true && result is not null
-            && result.Outputs.Where(output => output.Id == "deviceStandCase" && output.Role is not null
-                && toRoles.Contains(output.Role))
-                .Any(output => document.FindObject(output.ObjectId) is not null
-                    && (_session.IsPartObjectAt(document.SelectedObject, output.ObjectId)
-                        || _session.IsPartObjectAt(document.CurrentObject, output.ObjectId)));
+            && result.Outputs.Where(output => toRoles.Contains(output.Role))
+                .Any(output => document.Items?.Any(item => item.Id == output.ItemId) == true
+                    && (_selectedDesignItemIds.Contains(output.ItemId)
+                        || document.ActiveItemId == output.ItemId));
         var details = DeviceStandSwitchDetails("Struct", change);
         // A numbering note is added whenever the member roles differ in count or in order.
         if (DeviceStandTemplateDefinition.Members(from).Count != toRoles.Count

@@ -254,7 +254,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // A sizing key counts as manual when the shown instance gives no value for it. With no
         // shown instance every key is listed.
         var sizingFields = DeviceStandTemplateDefinition.SizingKeys
-            .Where(key => shown?.Value(key) is null).ToArray();
+            .Where(key => shown?.Parameters.GetValueOrDefault(key) is null).ToArray();
         sizing.Notices =
         [
             new DeskPlateNotice(PpNoticeKind.Info,

@@ -177,7 +177,7 @@ namespace Brinelor.Desktop.App.ViewModels
         /// прямоугольник по размаху S и высотам W0–W1.</summary>
         private static Vector2[] DsSide(DeviceStandPart part)
         {
-            if (part.Kind == DeviceStandSolidKind.Cylinder)
+            if (part.Kind == DeviceStandSolidKind.Xp)
             {
                 // A cylinder's world contour is used as it is, its X and Y taken as the side-view
                 // S and W.

@@ -117,14 +117,14 @@ public sealed partial class CadEditorViewModel : ObservableObject {
 				? CadTexts.Format("Template.Pattern.EditorTitleNew", PatternSourceName(draft.Name), captionFace)
 				: CadTexts.Format("Template.Pattern.EditorTitleExisting", PatternSourceName(draft.Name), captionFace, TemplatePatternText.Label(_patternSlot), draft.Revision);
 			var (width, height) = PatternSourceSize(draft);
-			string unitNote = draft.Unit is "mm" or "user" ? "" : $" (1 {draft.Unit} = {DoorSignParameterResolver.F(draft.UnitMillimeters)} mm)";
-			editor.SourceInfo = CadTexts.Format("Design.SvgImport.Source", draft.FileName.Length > 0 ? draft.FileName : CadTexts["Template.Pattern.BuiltInSource"], draft.Unit + unitNote, DoorSignParameterResolver.F(width), DoorSignParameterResolver.F(height), draft.Paths.Count, draft.ActiveCount);
-			var notices = draft.Diagnostics.Select((d, i) => new DeskPlateNotice(PpNoticeKind.Warning, TemplateSharedText.ResolveAny(d), $"{host.Prefix}.Import.Diagnostic.{i}")).ToList();
+			// 019's draft keeps no unit, file name or reader diagnostics: an SVG draft is named after its file.
+			editor.SourceInfo = CadTexts.Format("Design.SvgImport.Source", draft.Name.Length > 0 ? draft.Name : CadTexts["Template.Pattern.BuiltInSource"], "", DoorSignParameterResolver.F(width), DoorSignParameterResolver.F(height), draft.Paths.Count, draft.Paths.Count(p => p.Role != "off"));
+			var notices = new List<DeskPlateNotice>();
 			notices.Add(new DeskPlateNotice(PpNoticeKind.Info, CadTexts[host.Prefix == "Design.DoorSign" ? "Template.Pattern.RuleDoorSign" : "Template.Pattern.RuleContent"], host.Prefix + ".Import.Rule"));
 			editor.Notices = notices;
 			// The row text counts points as half the flat coordinate array.
 			FillPatternEditorDraft(editor, draft, host.Prefix,
-				p => CadTexts.Format("Design.SvgImport.Detail", KindName(p.Kind), CadTexts[p.Closed ? "Design.SvgImport.Closed" : "Design.SvgImport.Open"], p.Points.Length / 2),
+				p => CadTexts.Format("Design.SvgImport.Detail", p.Name, CadTexts[p.Closed ? "Design.SvgImport.Closed" : "Design.SvgImport.Open"], p.Points.Length / 2),
 				OnPatternPathChanged, DeletePatternPath, CadTexts["Design.SvgImport.PreviewSolid"], CadTexts["Design.SvgImport.PreviewEmpty"],
 				new Dictionary<string, string>(StringComparer.Ordinal) { ["solid"] = CadTexts["Design.SvgImport.Role.Solid"], ["hole"] = CadTexts["Template.Pattern.RoleHole"], ["stroke"] = CadTexts["Design.SvgImport.Role.Stroke"], ["off"] = CadTexts["Design.SvgImport.Role.Off"] },
 				name => CadTexts.Format("Design.SvgImport.DeleteName", name));
@@ -145,7 +145,7 @@ public sealed partial class CadEditorViewModel : ObservableObject {
 			// shows the unused text.
 			var used = host.Faces.Where(f => values[host.PatternField(f)] is TemplateEnumValue e && e.Value == slot).Select(host.FaceName).ToArray();
 			var usage = used.Length == 0 ? CadTexts["Template.Pattern.Unused"] : CadTexts.Format("Template.Pattern.UsedBy", string.Join(CadTexts["Template.ListComma"], used));
-			resources.Add(new DeskPlateLine(TemplatePatternText.Label(slot) + " · " + PatternSourceName(source.Name), CadTexts.Format("Template.Pattern.ResourceDetail", source.Revision, source.Paths.Count, source.ActiveCount, usage), host.Prefix + ".Import.Resource." + slot));
+			resources.Add(new DeskPlateLine(TemplatePatternText.Label(slot) + " · " + PatternSourceName(source.Name), CadTexts.Format("Template.Pattern.ResourceDetail", source.Revision, source.Paths.Count, source.Paths.Count(p => p.Role != "off"), usage), host.Prefix + ".Import.Resource." + slot));
 			// The face is read once per refresh and captured, so the edit command opens on the
 			// face that was current when the list was built.
 			var faceTarget = host.EditFace(values);

@@ -146,11 +146,8 @@ namespace Brinelor.Desktop.App.ViewModels
         internal bool EmbossToolCanOutput => _emtEdit?.CanOutput ?? false;
         internal void ApplyEmbossToolTestSet(IReadOnlyDictionary<string, TemplateParameterValue> values) => ApplyEmbossToolSet(values); // tests
 
-        // M7 tests: locate an object the way a panel click does, and wait out the
+        // M7 tests: wait out the
         // background work so a hang becomes a failing test.
-        internal void LocateEmbossToolObjectForTests(Guid objectId) =>
-            LocateEmbossToolRegionAt(objectId, default(WorkspacePoint3));
-
         internal async Task WaitEmbossToolBackgroundAsync()
         {
             // Background work can start new tasks while earlier ones finish. This loops at most 8

@@ -42,7 +42,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // reading lines below are built.
         bool idle = EmbossToolSavedModel(instance) is null; // 已经算过就复用
         if (idle) WarmEmbossTool(instance);                 // 给卡片一份按当前配方算出来的读数
-        lines.AddRange(EmbossToolCardContentLines(instance));
+        lines.AddRange(BuildEmbossToolCardLines(instance));
         lines.AddRange(EmbossToolSummaryLines(instance));
         lines.AddRange(EmbossToolItemCardReadings(instance));// 这颗坯料现在的实测
         if (EmbossToolLastOutput(instance.InstanceId, item.Id) is { } last)

@@ -141,8 +141,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
             outerBlock.Chips =
             [
                 .. TorviNia.Core.Templates.EmbossToolTemplateDefinition.ParamShapes.Select(shape =>
-                    new DeskPlateChip(EmbossToolChoiceName("o.lib", shape.Key), EmbossToolChoiceIcon("o.lib", shape.Key)) 
-                    { Selected = shape.Key == currentShape })
+                    new DeskPlateChip(EmbossToolChoiceName("o.lib", shape.Key), "", "Design.EmbossTool.Shape." + shape.Key, null,
+                        shape.Key == currentShape))
             ];
             outerBlock.Actions =
             [

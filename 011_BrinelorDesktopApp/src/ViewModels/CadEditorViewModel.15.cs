@@ -224,13 +224,32 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // so the previews follow the user's edits.
         field.GraphicOptions = TorviNia.Core.Templates.BagClipTemplateDefinition.Styles.Select(style => new TemplateSettingsGraphicOption(
             style,
-            $"Project.Template.Caption.BagClip.Style.{style}\t14\t#FAF0E4\t22\tcenter",
-            $"Project.Template.Description.BagClip.Style.{style}\t0\t\t13.5\tcenter",
-            BagClipInsetFigure(values, style))).ToList();
+            CadTexts[$"Project.Template.Caption.BagClip.Style.{style}"],
+            BagClipInsetFigure(values, style),
+            field.AutomationId + "." + style)
+        {
+            Description = CadTexts[$"Project.Template.Description.BagClip.Style.{style}"]
+        }).ToList();
         field.RefreshResources();
     }
 
     // ---------- Bag-clip drawing ----------
+
+    /// <summary>
+    /// The style card's inset: the cached model of the current values with the style swapped in,
+    /// drawn as that style's figure (rod, slide or elastic); none while no model is cached.
+    /// </summary>
+    private static Geometry? BagClipInsetFigure(IReadOnlyDictionary<string, TemplateParameterValue> values, string style)
+    {
+        var draft = new Dictionary<string, TemplateParameterValue>(values, StringComparer.Ordinal) { ["style"] = new TemplateEnumValue(style) };
+        if (BagClipParameterResolver.TryCached(draft) is not { HasGeometry: true } model) return null;
+        return style switch
+        {
+            "S01" => BagClipRodFigure(model, out _),
+            "S02" => BagClipSlideFigure(model, out _),
+            _ => BagClipElasticFigure(model, out _),
+        };
+    }
 
     private static Vector2 BgcV(double x, double y) => new((float)x, (float)y);
 

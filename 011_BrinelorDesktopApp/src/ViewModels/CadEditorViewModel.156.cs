@@ -414,7 +414,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         try
         {
             var operation = FeatureOperation;
-            FeatureShape = ShapeOptions.FirstOrDefault(option => option.Value == operation?.ShapeKind);
+            FeatureShape = ShapeOptions.FirstOrDefault(option => option.DefinitionId == operation?.ShapeDefinitionId);
             FeatureText = operation?.Text ?? "";
             FeatureFont = operation?.TextFontFamily ?? CadTextFontFamily.NotoSansMonoCjkScBold;
             FeaturePrimitiveParameters = operation is { Kind: CadOperationKind.AddShape, ShapeKind: { } shapeKind, Transform: { } transform }
@@ -427,17 +427,13 @@ public sealed partial class CadEditorViewModel : ObservableObject
                         ShapeDefinitionId = operation.ShapeDefinitionId ?? "",
                         PrimitiveParameters = operation.PrimitiveParameters
                     })
-                    .Select(item => item with
-                    {
-                        SourceParameterId = item.PropertyName[GeneratedParameterPrefix.Length..]
-                    })
                     .ToArray()
                 : [];
             foreach (var field in FeaturePrimitiveParameters)
             {
-                field.PropertyChanged += CadParameterPropertyChanged;
+                field.PropertyChanged += OnFeaturePrimitiveParameterChanged;
             }
-            FeatureBooleanOperation = BooleanOperationOptions.FirstOrDefault(option => option.Value == (operation?.Operation ?? CadBooleanOperation.Union));
+            FeatureBooleanOperation = BooleanOperationOptions.FirstOrDefault(option => option.Operation == (operation?.BooleanOperation ?? BooleanOperationKind.Union));
             var targetOptions = new Dictionary<string, CadFeatureTargetOption>();
             var procedural = _session.Document.Procedural;
             if (procedural is not null)
@@ -493,11 +489,11 @@ public sealed partial class CadEditorViewModel : ObservableObject
             }
             FeatureTargetOptions = targetOptions.Values.ToArray();
             OnPropertyChanged(nameof(FeatureTargetOptions));
-            FeatureTargetA = FeatureTargetOptions.FirstOrDefault(option => option.Reference == operation?.LeftTargetRef);
-            FeatureTargetB = FeatureTargetOptions.FirstOrDefault(option => option.Reference == operation?.RightTargetRef);
+            FeatureTargetA = FeatureTargetOptions.FirstOrDefault(option => option.Reference == operation?.TargetRefs.ElementAtOrDefault(0));
+            FeatureTargetB = FeatureTargetOptions.FirstOrDefault(option => option.Reference == operation?.TargetRefs.ElementAtOrDefault(1));
             FeatureBooleanInputs = HasFeatureBoolean
                 ? FeatureTargetOptions.Where(option => operation?.TargetRefs.Contains(option.Reference) == true)
-                    .Select(option => new CadFeatureBooleanInputItem(option))
+                    .Select(option => new CadFeatureBooleanInputItem(option, true, ChangeFeatureBooleanInput))
                     .ToArray()
                 : [];
             RefreshBooleanInputAvailability();

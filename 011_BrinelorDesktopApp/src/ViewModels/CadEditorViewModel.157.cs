@@ -21,7 +21,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private bool ChangeFeatureBooleanInput(CadFeatureBooleanInputItem item, bool included)
     {
         if (!IsFeatureEditorOpen || !FeatureBooleanInputs.Contains(item) ||
-            FeatureOperation is not { Kind: CadOperationKind.ListBoolean } operation) return false;
+            FeatureOperation is not { Kind: CadOperationKind.Boolean } operation) return false;
         // A list boolean must keep at least two inputs, so removal is refused at two or fewer;
         // adding has no upper bound.
         if (!included && operation.TargetRefs.Count <= 2) return false;

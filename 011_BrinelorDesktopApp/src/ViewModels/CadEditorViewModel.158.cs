@@ -9,7 +9,6 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
-using Brinelor.Desktop.App.Compatibility;
 using Brinelor.Desktop.App.Services;
 using Brinelor.Desktop.Cad;
 using Brinelor.Desktop.Content;
@@ -27,11 +26,8 @@ using TorviNia.Core.Procedural;
 using TorviNia.Geometry;
 using TorviNia.HostContracts;
 using TorviNia.Importing;
-using TorviNia.Modeling;
-using TorviNia.Program;
 using PriraFen.Modeling;
 using Brinelor.Desktop.Localization;
-using Brinelor.Desktop.Settings;
 using Brinelor.Desktop.Slicing;
 using Brinelor.Desktop.Workspace;
 using Clipper2Lib;
@@ -317,7 +313,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 input, program, selected.Node.Id, _meshCompiler, cancellation.Token);
             var preview = await _meshCompiler.CreatePreviewSnapshotAsync(
                 inspection.Document, _previewBuildVolume, cancellation.Token,
-                GetPreviewCoordinateOriginMode(), renderMesh: false, buildHotspots: true);
+                GetPreviewCoordinateOriginMode(), renderMesh: false);
             cancellation.Token.ThrowIfCancellationRequested();
             // Results are dropped if the editor closed, the document was replaced, another feature
             // was selected or the input changed while waiting.
@@ -330,6 +326,9 @@ public sealed partial class CadEditorViewModel : ObservableObject
             var kind = definition.Kind == CadAdvancedGeometryKind.Chamfer
                 ? CadTopologyElementKind.Edge : CadTopologyElementKind.Face;
             var candidates = inspection.Candidates.Where(item => item.Binding.Kind == kind).ToArray();
+            // 023's inspection names the inspected object only through its candidates' bindings.
+            var source = inspection.Document.Objects.FirstOrDefault(item => inspection.Candidates.Any(c => c.Binding.SourceObjectId == item.Id))
+                ?? throw new InvalidOperationException("CAD_TOPOLOGY_INPUT_STALE");
             // Unsaved bindings from this session win over those stored in the definition.
             var selectedValues = _featureTopologyBindings.TryGetValue(selected.Node.Id, out var previousBindings)
                 ? previousBindings
@@ -353,11 +352,11 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 {
                     // Numbers start at 1 and follow candidate order, giving labels like Face 1,
                     // Face 2.
-                    TopologySelections.Add(new CadTopologySelectionItem(candidate, inspection.Source.Transform, ++number,
+                    TopologySelections.Add(new CadTopologySelectionItem(candidate, source.Transform, ++number,
                         TopologyLabel(kind, number), OnTopologySelectionChanged) { IsSelected = selectedCandidates.Contains(candidate) });
                 }
                 _usesTopologySelection = true;
-                _topologySourceId = inspection.Source.Id;
+                _topologySourceId = source.Id;
             }
             finally { _loadingFeatureTopology = false; }
             _topologySourcePreview = preview;

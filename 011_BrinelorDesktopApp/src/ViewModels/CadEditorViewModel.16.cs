@@ -158,12 +158,12 @@ public sealed partial class CadEditorViewModel : ObservableObject
         if (_bgcEdit is null) return snapshot;
         var instance = BagClipObservedInstance(document);
         if (instance?.TemplateId != "kitchen-bath.bag-clip") return snapshot;
-        var outputs = instance.Outputs.ToDictionary(o => o.Role, o => SplitCollarReplacementObjectIds(document, instance, o), StringComparer.Ordinal);
+        var outputs = instance.Outputs.ToDictionary(o => o.Role, o => document.Objects.Where(x => x.ItemId == o.ItemId).Select(x => x.Id).ToHashSet(), StringComparer.Ordinal);
         var diagnostic = _bgcDiagnostic;
         var model = BagClipDisplayedModel(instance);
         if (BagClipDraftReplacesMembers(instance))
         {
-            var replacements = BagClipDisplayedOutputs(instance).Select(output => (output.ItemId, output.Role, RealizeCableOrganizerMesh(output.Mesh))).ToArray();
+            var replacements = BagClipDisplayedOutputs(instance).Select(output => (output.ItemId, output.Role, output.Mesh)).ToArray();
             var draftOutput = TemplateDraftPoseOutput(document, instance);
             snapshot = ShowTemplateDraftMembers(snapshot, outputs.Values.SelectMany(x => x).ToHashSet(), outputs[draftOutput.Role].FirstOrDefault(), replacements, instance.Origin);
             // After replacement, members are keyed by ItemId in "N" format instead of role.
@@ -176,7 +176,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         foreach (var output in instance.Outputs)
         {
             var ids = outputs[output.Role]; if (ids.Count == 0) continue;
-            var replacementMesh = BagClipSectionMesh(instance, output, diagnostic) ?? RealizeCableOrganizerMesh(output.Mesh);
+            var replacementMesh = _bgcViewMode == "section" ? BagClipSectionMesh(instance, output, diagnostic) : diagnostic is { } draft && draft.Meshes.TryGetValue(output.Role, out var draftMesh) ? draftMesh : null;
             if (replacementMesh is not null) snapshot = ReplaceCableOrganizerMesh(snapshot, ids, output.Mesh, replacementMesh, instance.Origin);
         }
         }
@@ -191,7 +191,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // is not recognised, all members fade. When the draft replaces members, only the outputs
         // whose displayed section mesh really differs from the plain mesh fade. Otherwise only the
         // style's moving role fades, or nothing if that role is missing.
-        var all = diagnosticOnly || faded is null ? outputs.Values.SelectMany(x => x).ToHashSet() : BagClipDraftReplacesMembers(instance) ? BagClipDisplayedOutputs(instance).Where(o => SplitCollarMeshSubstantivelyDiffers(o.Mesh, BagClipSectionMesh(instance, o, null) ?? RealizeCableOrganizerMesh(o.Mesh))).Select(o => o.ItemId).ToHashSet() : outputs.TryGetValue(faded, out var fadedIds) ? fadedIds : [];
+        var all = diagnosticOnly || faded is null ? outputs.Values.SelectMany(x => x).ToHashSet() : BagClipDraftReplacesMembers(instance) ? BagClipDisplayedOutputs(instance).Where(o => BagClipSectionMesh(instance, o, null) is { } section && !ReferenceEquals(section, o.Mesh)).Select(o => o.ItemId).ToHashSet() : outputs.TryGetValue(faded, out var fadedIds) ? fadedIds : [];
         // Opacity is matched by index. This relies on RenderMeshes and PreviewTriangles lining up
         // position for position with snapshot.Objects.
         var indices = snapshot.Objects.Select((x, i) => (x.Id, i)).Where(p => all.Contains(p.Id)).Select(p => p.i).ToHashSet();

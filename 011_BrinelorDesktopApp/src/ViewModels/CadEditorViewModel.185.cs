@@ -39,12 +39,12 @@ public sealed partial class CadEditorViewModel : ObservableObject
 
         var cells = HandStampSection.Cells(model, plane);
         var accentCells = cells
-            .Where(c => !IsMutedSectionCell(c) && c.Tone is HandStampSectionTone.Contact or HandStampSectionTone.Highlight)
+            .Where(c => !IsHandleCell(c) && c.Tone is HandStampSectionTone.WorkFace or HandStampSectionTone.Fixture)
             .Select(Rect).ToArray();
         var bodyCells = cells
-            .Where(c => !IsMutedSectionCell(c) && c.Tone == HandStampSectionTone.Body)
+            .Where(c => !IsHandleCell(c) && c.Tone == HandStampSectionTone.Base)
             .Select(Rect).ToArray();
-        var mutedCells = cells.Where(IsMutedSectionCell).Select(Rect).ToArray();
+        var mutedCells = cells.Where(IsHandleCell).Select(Rect).ToArray();
         // With no cells at all the body gets a tiny placeholder rectangle so the returned figure
         // is never empty; accent and muted are then empty figures.
         if (accentCells.Length + bodyCells.Length + mutedCells.Length == 0)
@@ -68,9 +68,9 @@ public sealed partial class CadEditorViewModel : ObservableObject
     {
         static int Rank(HandStampContactState state) => state switch
         {
-            HandStampContactState.Blocked => 4,
-            HandStampContactState.Pinched or HandStampContactState.Clipped => 3,
-            HandStampContactState.Touching or HandStampContactState.Near => 2,
+            HandStampContactState.Hit => 4,
+            HandStampContactState.Possible => 3,
+            HandStampContactState.Touch or HandStampContactState.PossibleTouch => 2,
             _ => 0,
         };
 

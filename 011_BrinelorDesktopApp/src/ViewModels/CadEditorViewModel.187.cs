@@ -63,9 +63,9 @@ public sealed partial class CadEditorViewModel : ObservableObject
     // 레이어 종류 → 찍힘 지역.
     internal static string HandStampRegionOfLayer(HandStampLayerKind kind, bool negative) => kind switch
     {
-        HandStampLayerKind.Flange or HandStampLayerKind.Imprint => negative ? "pol" : "art",
-        HandStampLayerKind.Body or HandStampLayerKind.Install or HandStampLayerKind.Underbed => "base",
-        HandStampLayerKind.Bake or HandStampLayerKind.Line or HandStampLayerKind.Leg => "joint",
+        HandStampLayerKind.WorkFace or HandStampLayerKind.FixtureRaise => negative ? "pol" : "art",
+        HandStampLayerKind.Base or HandStampLayerKind.BaseHole or HandStampLayerKind.BaseHoleChamfer => "base",
+        HandStampLayerKind.HandleFlange or HandStampLayerKind.HandleStud or HandStampLayerKind.HandleRoot => "joint",
         _ => "handle",
     };
 

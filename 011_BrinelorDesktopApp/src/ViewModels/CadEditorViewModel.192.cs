@@ -20,7 +20,7 @@ namespace Brinelor.Desktop.App.ViewModels
             // Boxes use eight vertices: 0..3 are the bottom ring and 4..7 the top ring, with i and
             // i + 4 stacked above each other.
             var v = solid.Vertices;
-            if (solid.Kind == HeadphoneStandSolidKind.Boxes)
+            if (solid.Kind == HeadphoneStandSolidKind.Ob)
             {
                 // 上下两圈矩形 + 四条纵棱。
                 yield return (new[] { v[0], v[1], v[3], v[2] }, true);

@@ -48,11 +48,11 @@ public sealed partial class CadEditorViewModel : ObservableObject
     void FillHeadphoneStandStyleChoices(TemplateSettingsViewModel vm)
     {
         if (!vm.Fields.TryGetValue("style", out var field)) return;
-        var values = vm.Fields.ToDictionary(p => p.Key, p => p.Value.Parameter.ToContractValue(), StringComparer.Ordinal);
+        // The written option form (Value, Label, Geometry, AutomationId); the chosen style is the
+        // field's own value, so the option carries no selection of its own.
         field.GraphicOptions = [..
             HeadphoneStandTemplateDefinition.Styles.Select(s => new TemplateSettingsGraphicOption(s,
-                HeadphoneStandChoiceName(field.Id, s), default!, values, null,
-                string.Equals(values[field.Id].EnumValue, s, StringComparison.Ordinal)))];
+                HeadphoneStandChoiceName(field.Id, s), null, field.AutomationId + "." + s))];
         field.RefreshResources();
     }
 

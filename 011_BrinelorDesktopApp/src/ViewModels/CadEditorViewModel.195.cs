@@ -290,7 +290,7 @@ public sealed partial class CadEditorViewModel
                     if (Superseded())
                         return; // no longer a pending draft (committed while waiting)
                     InvalidateHolidayPendantImport();
-                    if (plan.Ok) _hpdNote = () => plan.NoteFormat(HolidayPendantText);
+                    if (plan.Ok) _hpdNote = () => string.Join("\n", plan.Lines.Select(HolidayPendantArgumentText));
                     else draftNote = () => CadTexts.Format("TEXT/HOLIDAY/STYLECHANGE/APPROXIMATE",
                         HolidayPendantArgumentText(plan.Title));
                     break;

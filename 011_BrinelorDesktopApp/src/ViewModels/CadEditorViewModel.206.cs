@@ -294,7 +294,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             }
             test = HolidayPendantImportGateForTests;
             if (test is not null) await test("parse");
-            var parsed = await Task.Run(() => SvgStencilImport.ParseHolidayPendant(source));
+            var parsed = await Task.Run(() => HolidayPendantSvgReader.Parse(source));
             if (!Owned())
             {
                 Drop();

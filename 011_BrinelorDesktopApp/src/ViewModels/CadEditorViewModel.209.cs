@@ -76,7 +76,7 @@ namespace Brinelor.Desktop.App.ViewModels
         {
             Width = 1000d,
             Height = 1000d,
-            Mode = CadScribbleMode.Engraving,
+            Mode = CadScribbleMode.Stroke,
             Elements = []
         };
 

@@ -168,7 +168,27 @@ public sealed partial class CadEditorViewModel : ObservableObject
         var owner = CadProjectOwner;
         try
         {
-            var found = await Task.Run(() => BearingHousingModelCheck.ImproveGuardedFits(model), token);
+            var found = await Task.Run(() =>
+            {
+                var result = new List<(int, BearingHousingFix)>();
+                // At most 3 errors are searched, in the panel's error order, with at most 3 fixes
+                // each; the index is the error's position, which the panel matches fixes by.
+                var ranked = model.Errors.Take(3).ToList();
+                for (var i = 0; i < ranked.Count; i++)
+                {
+                    token.ThrowIfCancellationRequested();
+                    var yielded = 0;
+                    foreach (var fix in BearingHousingFixes.For(model.Inputs, ranked[i]))
+                    {
+                        if (yielded >= 3) break;
+                        // A fix whose action is already offered for an earlier error is skipped.
+                        if (result.Any(x => BearingHousingFixAction(x.Item2) == BearingHousingFixAction(fix))) continue;
+                        result.Add((i, fix));
+                        yielded++;
+                    }
+                }
+                return (IReadOnlyList<(int, BearingHousingFix)>)result;
+            }, token);
             if (token.IsCancellationRequested || !ReferenceEquals(vm, _brhPanel) || _brhFixKey != key)
                 return;
             // A changed project owner drops the stale finder state and

@@ -112,39 +112,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private bool IsItemSelectionContext => _session.Document.Items is not null
         && (_itemSelectionContextDocumentId == _session.Document.ProjectId || _session.Document.ActiveItemId is null);
 
-    public void PickTemplateSubPart(Guid objectId, WorkspacePoint3 hitPoint)
-    {
-        // Every locator receives the same hit, so a template object can update several of these
-        // sub-part selections from one click.
-        SelectCableOrganizerRouteAt(objectId, hitPoint);
-        SelectCableWinderEndAt(objectId, hitPoint);
-        SelectHeadphoneStandMemberAt(objectId);
-        SelectSoapDishMemberAt(objectId);
-        SelectSpongeRackRegionAt(objectId, hitPoint);
-        SelectToothbrushRackPositionAt(objectId, hitPoint);
-        SelectBagClipMemberAt(objectId);
-        LocateLightHookRegionAt(objectId, hitPoint);
-        LocateKnobPullRegionAt(objectId, hitPoint);
-        LocateTubeCapRegionAt(objectId, hitPoint);
-        LocateShimWedgeRegionAt(objectId, hitPoint);
-        LocatePlantLabelRegionAt(objectId, hitPoint);
-        LocatePlanterRegionAt(objectId, hitPoint);
-        LocatePlantClipRegionAt(objectId, hitPoint);
-        LocateFlowerFrogRegionAt(objectId, hitPoint);
-        LocatePictureFrameRegionAt(objectId, hitPoint);
-        LocateHolidayPendantRegionAt(objectId, hitPoint);
-        LocatePatternCoasterRegionAt(objectId, hitPoint);
-        LocatePhotoPlaqueRegionAt(objectId, hitPoint);
-        LocateCookieCutterRegionAt(objectId, hitPoint);
-        LocateHandStampRegionAt(objectId, hitPoint);
-        LocateStencilRegionAt(objectId, hitPoint);
-        LocateEmbossToolRegionAt(objectId, hitPoint);
-        LocateNapkinRingRegionAt(objectId, hitPoint);
-        LocateBookmarkRegionAt(objectId, hitPoint);
-        LocateBearingHousingRegionAt(objectId, hitPoint);
-        LocateBushingRegionAt(objectId, hitPoint);
-        LocateSplitCollarRegionAt(objectId, hitPoint);
-    }
     public void SelectViewportObject(Guid objectId, WorkspaceSelectionMode mode = WorkspaceSelectionMode.Replace, WorkspacePoint3? hitPoint = default)
     {
         // Sub-part hits are applied only when a point is given and the mode is Replace; additive

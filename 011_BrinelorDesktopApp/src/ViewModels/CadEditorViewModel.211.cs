@@ -144,7 +144,6 @@ public sealed partial class CadEditorViewModel
     {
         RefreshDeskPlateItemCard();
         NotifyItemPrintPose();
-        OnPropertyChanged(nameof(CanEditSystemText));
         RefreshViewportDimensions();
         OnPropertyChanged(nameof(SelectedDesignItemId));
         OnPropertyChanged(nameof(SelectedDesignItemIds));

@@ -195,15 +195,23 @@ public sealed partial class CadEditorViewModel : ObservableObject {
         // counts as no choice, and the saved label is used instead.
         if (values.TryGetValue(slot, out var value) && value is TemplateTextValue { Value: not "" } text) {
             try {
-                return await _nameplateFonts.ResolveAsync(text.Value, token);
-            } catch (TemplateFontException failure) when (failure.IsFontProblem && !token.IsCancellationRequested) {
+                return await _nameplateFonts.FindByKeyAsync(text.Value, null, token);
+            } catch (TemplateFontException) when (!token.IsCancellationRequested) {
                 return null;
             }
         }
-        var saved = existing?.TextLabels.Find(label => label.Id == target)?.FontFamily;
+        // The saved label's face is the font of the first outline this slot's lines were drawn
+        // with; with none saved, the default face covering the text (the PenHolder/StorageBox form).
+        var saved = existing is null ? null : LiddedBoxParameterResolver.RequiredTextSlots(existing.Parameters)
+            .Where(line => line.FontId == slot)
+            .Select(line => existing.TextOutlines.GetValueOrDefault(line.Slot))
+            .FirstOrDefault(outline => outline is not null)?.Font;
         try {
-            return await _nameplateFonts.ResolveAsync(saved, token);
-        } catch (TemplateFontException failure) when (failure.IsFontProblem && !token.IsCancellationRequested) {
+            return saved is not null
+                ? await _nameplateFonts.FindAsync(saved, token)
+                : await _nameplateFonts.ChooseTemplateDefaultAsync(
+                    LiddedBoxParameterResolver.T(values, LiddedBoxTemplateDefinition.TextId(target, "text")), PreferredLabelFamilies, token);
+        } catch (TemplateFontException) when (!token.IsCancellationRequested) {
             return null;
         }
     }

@@ -292,8 +292,9 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 var allowed = descriptor.AllowedValues.ToArray();
                 field.GraphicOptions = allowed.Select(c => new TemplateSettingsGraphicOption(
                         c, LiddedBoxChoiceName(id, c),
-                        id.EndsWith(TorviNia.Core.Templates.LiddedBoxTemplateDefinition.LidTypeParameter, StringComparison.Ordinal)
-                            ? LidTypeThumbnail(c) : LidShapeThumbnail(c),
+                        NameplatePatternLibrary.Thumbnail(new TemplateVectorRegion(c, 1,
+                            id.EndsWith(TorviNia.Core.Templates.LiddedBoxTemplateDefinition.LidRole, StringComparison.Ordinal)
+                                ? LidTypeThumbnail(c) : LidShapeThumbnail(c), "")),
                         field.AutomationId + "." + c))
                     .ToArray();
                 field.RefreshResources();

@@ -45,6 +45,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             document,
             document.Objects.Where(cadObject => cadObject.ItemId is not null && selected.Contains(cadObject.ItemId.Value)).Select(cadObject => cadObject.ItemId!.Value).ToHashSet());
         var values = TorviNia.Core.Procedural.CadProceduralGraph.ResolveParameters(state.Program);
+        var pendingValues = TorviNia.Core.Procedural.CadProceduralGraph.ResolveParameters(pending);
         foreach (var node in state.Program.Nodes.Where(candidate => related.Contains(candidate.Id)))
         {
             var committed = pending.Nodes.SingleOrDefault(candidate => candidate.Id == node.Id);
@@ -53,8 +54,10 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // unchanged.
             if (committed is not null && System.Text.Json.JsonSerializer.Serialize(node) == System.Text.Json.JsonSerializer.Serialize(committed))
             {
-                var changedParameter = TorviNia.Core.Procedural.CadProceduralGraph.ReferencedParameters(node).Any(name => pending.Parameters.GetValueOrDefault(name) != values[name].Value);
-                if (!changedParameter && !TorviNia.Core.Procedural.CadProceduralInputs.ReferencedAssetIds(node).Any(id => pending.Assets.GetValueOrDefault(id) != state.Inputs.Assets.GetValueOrDefault(id))) continue;
+                // Parameters are compared as resolved values, input assets as the programs' asset
+                // records (id, name, kind, revision).
+                var changedParameter = TorviNia.Core.Procedural.CadProceduralGraph.ReferencedParameters(node).Any(name => pendingValues.GetValueOrDefault(name) != values.GetValueOrDefault(name));
+                if (!changedParameter && !TorviNia.Core.Procedural.CadProceduralInputs.ReferencedAssetIds(node).Any(id => pending.Inputs.FirstOrDefault(asset => asset.Id == id) != state.Program.Inputs.FirstOrDefault(asset => asset.Id == id))) continue;
             }
             // Reached for a related node that is missing from the draft, differs from it, or sees
             // a changed parameter or asset.

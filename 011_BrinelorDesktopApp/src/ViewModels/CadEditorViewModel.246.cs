@@ -116,49 +116,18 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private async Task<bool> ConfirmNameplateDraftBeforeHistoryAsync(bool undo)
     {
         // The pattern-draft prompt applies only while the nameplate cannot output; a complete
-        // nameplate is committed below instead of asking.
+        // nameplate needs no prompt.
         if (_nameplateEdit?.CanOutput != true && HasPendingPatternDraft)
         {
             var key = undo ? "Template.PatternDraft.UndoBody" : "Template.PatternDraft.RedoBody";
             if (!await AskDiscardPatternDraftAsync(key, "Template.PatternDraft.DiscardHistory"))
             {
-                // History command state is refreshed on cancel so undo/redo buttons reflect that
-                // nothing moved.
-                UpdateHistoryCommandState();
                 return false;
             }
         }
-        // A complete nameplate is committed rather than discarded, letting history proceed without
-        // a prompt.
-        if (CommitNameplateIfComplete()) return true;
-        if (_nameplateEdit is null) return true;
-        // An empty edit has nothing to lose, so it is closed silently without asking.
-        if (_nameplateEdit.State.IsEmpty)
-        {
-            CloseNameplate();
-            RebuildModelPreview();
-            UpdateHistoryCommandState();
-            return true;
-        }
-
-        // The same key serves as the message text and as the notice key passed to the dialog.
-        const string nameplateHistoryNoticeKey = "Nameplate.AskLeaveBeforeUndoRedo";
-        var result = await Brinelor.Desktop.Dialogs.ModalDialog.AskAsync(
-            TorviNia.Desktop.App.Strings.Text(nameplateHistoryNoticeKey),
-            discardActionText: TorviNia.Desktop.App.Strings.Text("Nameplate.Discard"),
-            cancelText: TorviNia.Desktop.App.Strings.Text("Nameplate.ReturnToEdit"),
-            noticeLocKey: nameplateHistoryNoticeKey,
-            owner: Brinelor.Desktop.Dialogs.ModalDialog.AppMainWindow);
-        // Declining leaves the edit open and history untouched.
-        if (!result.Confirmed)
-        {
-            return false;
-        }
-
-        CloseNameplate();
-        RebuildModelPreview();
-        UpdateHistoryCommandState();
-        return true;
+        // The applied-but-unfinished draft is asked about in the built history-draft form
+        // (ConfirmNameplateHistoryDraftAsync, the DeskPlate/DeskTray siblings' dialog).
+        return await ConfirmNameplateHistoryDraftAsync(undo);
     }
 
     /// <summary>

@@ -529,20 +529,4 @@ public sealed partial class CadEditorViewModel : ObservableObject
         CloseBearingHousingLockDialogs();
         ForgetBearingHousingRecordSession();
     }
-
-    // The last outputs manifest, as JSON, taken from the project extension document. Null when
-    // the host holds no such manifest.
-    internal JsonObject? BearingHousingLastManifest()
-    {
-        // The extension must be an object holding an object-valued "manifest". Anything else
-        // yields null.
-        if (_session.GetProjectExtension(BearingHousingOutputsKey) is { ValueKind: JsonValueKind.Object } extension
-            && extension.TryGetProperty("manifest", out var manifest)
-            && manifest.ValueKind == JsonValueKind.Object
-            && JsonNode.Parse(manifest.GetRawText()) is JsonObject lastManifest)
-        {
-            return BearingHousingExpandManifest(lastManifest);
-        }
-        return null;
-    }
 }

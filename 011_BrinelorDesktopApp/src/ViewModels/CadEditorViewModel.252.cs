@@ -30,8 +30,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
     // spec/napkin-ring-design-list.md §10.3 — the two gates.  Ack is bound to the specific
     // evaluation it acknowledges; KeepOnce only waives one save against one evaluation, and
     // nothing persists it (a restart must re-acknowledge).
-    private (string Bid, long Rev, long ProjectGeneration)? _nkrBatchAck;
-    private (string Bid, long Rev, long ProjectGeneration)? _nkrBatchKeepOnce;
+    private (string Bid, long ListRev, long RawRev)? _nkrBatchAck;
+    private (string Bid, long ListRev, long RawRev)? _nkrBatchKeepOnce;
     // The import in progress: its generation, file name, notice group and current stage.
     private (long Generation, string File, string Group, string Stage)? _nkrImport;
     private (Brinelor.Desktop.App.Controls.PpNoticeKind Kind, Func<string> Message, string Group)? _nkrImportNote;
@@ -404,84 +404,11 @@ public sealed partial class CadEditorViewModel : ObservableObject
         var selected = begun.SelectedRows;
         var textOff = begun.TextOff;
 
-        // One row's own failure payload, with the belt — unconfirmed ⇒ a plain nonconforming, never a quiet 'not a number'.
-        async Task<bool> ClassifyAsync(NapkinRingBatchRow row, double? uniform)
-        {
-            var values = NapkinRingBatch.RowValues(begun, row);
-            NapkinRingTextBundle? wordBundle = null;
-            if (row.TextBundle is { } wordHash)
-            {
-                // A row whose text bundle is no longer stored gets an input-level failure and
-                // counts as handled. Returning true lets the run go on to the next row.
-                if (!_nkrBatchWords.TryGetValue(wordHash, out wordBundle))
-                {
-                    var detail = NapkinRingParameterResolver.Phrase("batch.error.detail", row.Name, "A3O9bQt7");
-                    results[row.Rid] = new NapkinRingBatchRowResult(
-                        false, false, 0, 0,
-                        [("textBundleMissing", "input", detail)],
-                        null, null, null, null, []);
-                    return true;
-                }
-                values = NapkinRingTextBundle.Apply(values, wordBundle);
-            }
-            TorviNia.Geometry.Templates.NapkinRing.NapkinRingEvaluation evaluation;
-            try
-            {
-                evaluation = await _napkinRingPreview.EvaluateAsync(
-                    NapkinRingBatchInputs(values, wordBundle), device, token, cancelLatestLanding: false);
-            }
-            catch (OperationCanceledException) when (token.IsCancellationRequested) { throw; }
-            catch (Exception exception)
-            {
-                var trace = exception.ToString();
-                Console.Error.WriteLine(trace);
-                results[row.Rid] = new NapkinRingBatchRowResult(
-                    false, false, 0, 0,
-                    [("evaluationFailed", "error", NapkinRingBatchEvaluationFailureMessage(exception, trace))],
-                    null, null, null, null, []);
-                return true;
-            }
-            // Returning false tells the caller that the run was cancelled. The caller then settles
-            // the run instead of completing it.
-            if (token.IsCancellationRequested) return false;
-            var result = NapkinRingBatchRowResultOf(row.Name, textOff, evaluation);
-            // The fixed-height pass runs only when a uniform height is in use and the row did not
-            // fit; a missing FitOk counts as not fitting. It runs synchronously on the same
-            // device.
-            if (uniform is double uniformHeight && !result.FitOk.GetValueOrDefault())
-            {
-                TorviNia.Geometry.Templates.NapkinRing.NapkinRingEvaluation outcome;
-                try
-                {
-                    outcome = _napkinRingPreview.Evaluate(
-                        NapkinRingBatchInputs(NapkinRing.WithHeight(values, uniformHeight), wordBundle),
-                        device, cancelLatestLanding: false);
-                }
-                catch (Exception exception)
-                {
-                    // Its own pass, its own belt — the certified outcome above still stands (napkinRing.js is_).
-                    var trace = exception.ToString();
-                    Console.Error.WriteLine(trace);
-                    outcome = TorviNia.Geometry.Templates.NapkinRing.NapkinRingEvaluation.Invalid(
-                        trace, NapkinRingBatchEvaluationFailureMessage(exception, trace));
-                }
-                if (token.IsCancellationRequested) return false;
-                // Only a recomputed verdict is readable (napkinRing.js is_), else a drawable fit fake;
-                // both results keep their judgment (spec/napkin-ring-design-list.md §5.1.2).
-                if (outcome.IsValid)
-                {
-                    evaluations[row.Rid] = new NapkinRingBatchRowEvaluation(result, evaluation);
-                    results[row.Rid] = NapkinRingBatchRowResultOf(row.Name, textOff, outcome);
-                    return true;
-                }
-            }
-            // Every path that returns true has written results for the row. This is why
-            // UniformHeightOf and the fitting filter below can index results for every selected
-            // row.
-            evaluations[row.Rid] = new(result, evaluation);
-            results[row.Rid] = result;
-            return true;
-        }
+        // One row at the given height (null = its own content height): the built per-row step
+        // (NapkinRingBatchRowAsync) writes the row's result and evaluation, and returns false once
+        // the run is no longer live.
+        Task<bool> ClassifyAsync(NapkinRingBatchRow row, double? uniform) =>
+            NapkinRingBatchRowAsync(context, begun, token, device, results, textOff, evaluations, row, uniform);
 
         try
         {
@@ -516,7 +443,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
 
             // The generation CHANGED while the work awaited → annul toward Rejected
             // (napkinRing.js qa's own belt, before its draw).
-            if (!finishGeneration())
+            if (!IsNapkinRingBatchLive(context))
             {
                 SettleNapkinRingBatchGenerate(context);
                 return;

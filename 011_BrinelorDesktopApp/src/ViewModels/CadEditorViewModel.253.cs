@@ -56,7 +56,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         Guid startProject = _session.Document.ProjectId;
         // Example: a style source whose part set was deleted after the batch was configured
         // becomes null, so the commit proceeds without a style source.
-        Guid? source = _nkrBatchStyleSource is Guid sty && _session.PartSets.Any(p => p.ItemId == sty)
+        Guid? source = _nkrBatchStyleSource is Guid sty && _session.PartSets.Any(p => p.Instance.InstanceId == sty)
             ? sty : (Guid?)null;
         IReadOnlyDictionary<string, string>? svg = _nkrBatchSvgSources;
         IReadOnlyDictionary<string, byte[]>? images = _nkrBatchTraceImages;
@@ -287,7 +287,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             Line("Progress", NkrF("Design.NapkinRing.Batch.Line.Generating", b.Done, sel));
         else if (b.Status == "ready")
         {
-            int bad = b.SelectedRows.Count(r => !r.SoftUsable);
+            int bad = b.SelectedRows.Count(r => NapkinRingBatchRowFailed(b, r));
             if (bad > 0) Line("Bad", NkrF("Design.NapkinRing.Batch.Line.Bad", bad));
             else Line("Ready", b.Mode == "uni" && b.UniformHeight is { } h
                 ? NkrF("Design.NapkinRing.Batch.Line.ReadyUniform", sel, NapkinRingParameterResolver.R(h, 2)) : NkrF("Design.NapkinRing.Batch.Line.Ready", sel));
@@ -402,10 +402,9 @@ public sealed partial class CadEditorViewModel : ObservableObject
     internal bool InterceptForNapkinRingBatch(string target, bool allowKeep, Action resume)
     {
         if (_nkrBatchResuming || !NapkinRingBatchPending) return false;
-        OuterChrome.CloseMenus();
         // Fire-and-forget: the caller must cancel its action when this returns true; the halt
         // dialog calls resume if the user proceeds.
-        _ = ShowNapkinRingBatchHaltAsync(target, allowKeep, resume);
+        _ = ResumeNapkinRingBatchAfterGateAsync(target, allowKeep, resume);
         return true;
     }
     internal bool NapkinRingBatchAckValid()

@@ -55,7 +55,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             {
                 lines.Add(new DeskPlateLine(
                     NkrT("Design.NapkinRing.Proc.Move"),
-                    NkrF("Design.NapkinRing.Proc.MoveValue", NkrMm3(position.Start.X), NkrMm3(position.Start.Z), NkrMm3(position.Target.X), NkrMm3(position.Target.Z), NkrMm3(position.Move)),
+                    NkrF("Design.NapkinRing.Proc.MoveValue", NkrMm3(position.Start.X), NkrMm3(position.Start.Y), NkrMm3(position.Target.X), NkrMm3(position.Target.Y), NkrMm3(position.Move)),
                     "Design.NapkinRing.Proc.Move"));
             }
             lines.Add(new DeskPlateLine(NkrT("Design.NapkinRing.Proc.Current"), brief.Head, "Design.NapkinRing.Proc.Current"));
@@ -64,7 +64,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 // Rows in the Away or Absent states get no line of their own here. Away items are
                 // listed together in the next block instead.
                 lines.AddRange(reading.Rows
-                    .Where(r => r.State is not (NapkinRingPathState.Away or NapkinRingPathState.Absent))
+                    .Where(r => r.State is not (NapkinRingPathState.Out or NapkinRingPathState.Off))
                     .Select(r => new DeskPlateLine(
                         NapkinRingArgumentText(r.Name),
                         NapkinRingRowText(r),
@@ -219,14 +219,14 @@ public sealed partial class CadEditorViewModel : ObservableObject
         var s = _nkrProgress / 100d;
         // Phase cover ranges are half-open. A progress outside every range, such as one equal to
         // the last Cover1, falls back to the first phase.
-        var phase = rel.Phases.FirstOrDefault(p => p.Cover0 <= s && s < p.Cover1) ?? rel.Phases[0];
+        var phase = rel.Phases.FirstOrDefault(p => p.T0 <= s && s < p.T1) ?? rel.Phases[0];
         // The clamp keeps a zero-length phase from dividing by zero in the zoom.
         var span = Math.Max(phase.T1 - phase.T0, 1e-12d);
         double zoom(double t) => (t - phase.T0) / span * scale;
         // The zoom follows the first non-position row that has any active run. If there is none,
         // it follows the first row.
-        var head = rel.Rows.FirstOrDefault(r => r.Kind != NapkinRingRowKind.Position &&
-            r.Runs.Any(q => q.Class is not (NapkinRingRelationClass.Inactive or NapkinRingRelationClass.Absent))) ??
+        var head = rel.Rows.FirstOrDefault(r =>
+            r.Runs.Any(q => q.Class is not (NapkinRingRelationClass.Idle or NapkinRingRelationClass.Off))) ??
             rel.Rows.FirstOrDefault();
         // The zoom strip sits 0.7 of a band below ground and is 2.6 tall, matching a row band.
         var from = ground - band * .7;

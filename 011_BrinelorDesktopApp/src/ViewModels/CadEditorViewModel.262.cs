@@ -265,20 +265,20 @@ public sealed partial class CadEditorViewModel : ObservableObject
             return;
         }
 
-        await RunNapkinRingSvgImportAsync(edit, vm, chosen.Name, chosen.Read);
+        await ImportNapkinRingSvgAsync(vm, edit, chosen.Name, chosen.Read);
     }
 
     /// <summary>Test entry point for an SVG import from bytes.</summary>
     internal Task ImportNapkinRingSvgForTestsAsync(byte[] data, string name)
         => _nkrEdit is not { } edit || _nkrPanel is not { } vm
             ? Task.CompletedTask
-            : RunNapkinRingSvgImportAsync(edit, vm, name, () => Task.FromResult(data));
+            : ImportNapkinRingSvgAsync(vm, edit, name, () => Task.FromResult(data));
 
     /// <summary>File variant of the import entry point for tests.</summary>
     internal Task ImportNapkinRingSvgFileForTestsAsync(string path)
         => _nkrEdit is not { } edit || _nkrPanel is not { } vm
             ? Task.CompletedTask
-            : RunNapkinRingSvgImportAsync(edit, vm, Path.GetFileName(path), () => File.ReadAllBytesAsync(path));
+            : ImportNapkinRingSvgAsync(vm, edit, Path.GetFileName(path), () => File.ReadAllBytesAsync(path));
 
     /// <summary>Size rejection for a file's reported length before any byte is read.</summary>
     private static Func<string>? NapkinRingEarlyReject(long length, long budget, string code)

@@ -54,7 +54,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 Vector2[] ring = cell.Polygon.Select(q => new Vector2((float)q.Item1, (float)q.Item2)).ToArray();
                 // Cells that include a conductive plaque part go to the accent layer; all others
                 // are drawn as the base.
-                if ((cell.Parts & NapkinRingPartKind.PlaqueConductive) != 0)
+                if ((cell.Parts & NapkinRingLayerParts.Plaque) != 0)
                     circumference.Add(ring);
                 else
                     copper.Add(ring);
@@ -63,7 +63,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         else if (plane.Z is double sectionZ)
         {
             copper.AddRange(StencilRings(NapkinRingSection.Horizontal(plan, sectionZ)));
-            if (result.Relations is { Scope: NapkinRingScope.Both, Position: not null } relation &&
+            if (result.Relations is { Scope: NapkinRingScope.Known, Position: not null } relation &&
                 (shown is null ? result.Spec.Napkin.Show : NapkinRingParameterResolver.RefShown(shown, "nk")))
             {
                 // Bundle outline thickness scales with the larger chain axis but never drops below

@@ -630,69 +630,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
         Parameters = PrimitiveParameterItems.Select(item => new { item.Key, item.Value }).ToArray()
     });
 
-    private async Task<IReadOnlyList<CadOperation>> BuildInspectorOperationsAsync(
-        CadObject source,
-        CancellationToken token)
-    {
-        if (source.ShapeKind == CadShapeKind.Character)
-        {
-            return await _session.BuildCharacterEditOperationsAsync(
-                source.Id, ObjectName, PositionX, PositionY, PositionZ,
-                RotationX, RotationY, RotationZ, SizeX, SizeY, SizeZ,
-                PrimitiveParameterItems.ToDictionary(item => item.Key, item => item.Value),
-                token,
-                IsSizeAspectLocked,
-                IsHoleRole);
-        }
-        if (source.ShapeKind == CadShapeKind.Text)
-        {
-            // In 3D text mode, the Content parameter takes over when it is not empty; otherwise
-            // the plain text field is used.
-            string text = TextMode == "3D" && Text3DParameterItems.FirstOrDefault(
-                item => item.Key == nameof(CadText3DParameters.Content))?.Value is { Length: > 0 } edited
-                ? edited : TextContent;
-            (CadTextFontFamily font, CadTextFontWeight weight, CadTextFontStyle style)
-                = SplitFontPresetValue(SelectedFont);
-            return await _session.BuildLooseTextEditOperationsAsync(
-                source.Id, ObjectName, PositionX, PositionY, PositionZ,
-                RotationX, RotationY, RotationZ,
-                ItemSlotKind == "crossing",
-                text,
-                ParseHexColor(ColorHex, source.Color),
-                OpacityPercent / 100d,
-                Text3DParameterItems.ToDictionary(item => item.Key, item => item.Value),
-                token,
-                font,
-                weight,
-                style);
-        }
-        PrimitiveParameterKind? kind = PrimitiveParameterInfo.TryGetKind(source.ShapeKind);
-        // Shapes without primitive parameters send an empty dictionary, so leftover rows from
-        // another shape are not applied.
-        Dictionary<string, double> parameters = kind is null
-            ? []
-            : PrimitiveParameterItems.ToDictionary(item => item.Key, item => item.Value);
-        return await _session.BuildObjectEditOperationsAsync(
-            source.Id,
-            ObjectName,
-            PositionX,
-            PositionY,
-            PositionZ,
-            RotationX,
-            RotationY,
-            RotationZ,
-            SizeX,
-            SizeY,
-            SizeZ,
-            ParseHexColor(ColorHex, source.Color),
-            OpacityPercent / 100d,
-            kind,
-            parameters,
-            token,
-            IsSizeAspectLocked,
-            IsHoleRole);
-    }
-
     private async Task PreviewInspectorAsync(CancellationToken cancellationToken)
     {
         if (!CanEditInspector || SelectedObject is null) return;
@@ -703,7 +640,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         {
             CadObject source = _inspectorCommandSource ?? SelectedObject;
             IReadOnlyList<CadOperation> operations =
-                await BuildInspectorOperationsAsync(source, cancellationToken);
+                await BuildInspectorEditOperationsAsync(source, cancellationToken);
             string signature = InspectorInputSignature();
             // Direct apply is used only when every operation supports it, or in simple
             // direct-editing mode; a partial direct edit is never mixed with a command.

@@ -310,17 +310,30 @@ public sealed partial class CadEditorViewModel : ObservableObject
         RefreshPatternCoasterPanel();
     }
 
-    public Task ChangePatternCoasterPresetAsync(string presetId)
+    public async Task ChangePatternCoasterPresetAsync(string presetId)
     {
-        var device = PatternCoasterPreset.DeviceOf(presetId);
+        // The sibling preset switch form (ChangeBookmarkPresetAsync) on 019's PresetPlan: the plan
+        // keeps the cup, load and record keys the user set and lists what changes.
+        if (_pcoEdit is not { } edit || _pcoPanel is not { } vm || !PatternCoasterTemplateDefinition.PresetIds.Contains(presetId))
+            return;
+        // Pending unresolved input blocks a preset switch; focus moves to that field instead.
+        if (PatternCoasterPendingInput(edit) is { } pendingField)
+        {
+            PatternCoasterLocate(pendingField);
+            return;
+        }
         var prior = PatternCoasterValues();
-        // A manual change that layers on the style the user settled — beyond the automatic style-bound facts — keeps
-        // that style through a device change; the new device then resolves bypasses against the style it ships for.
-        var custom = _pcoIdentity?.Family is not null
-            && (_pcoAutoPreset is null || prior.Any(kv => !PatternCoasterParameterResolver.IsStyleBound(kv.Key) && !Equals(kv.Value, _pcoAutoPreset.Parameters[kv.Key])));
-        // Combined with preparation and other routes, this still sends one complete template update and rolls back as one.
-        var values = PatternCoasterPreset.ForDevice(prior, device, family: custom ? _pcoIdentity!.Family : PatternCoasterFamily.Coaster);
-        return SetPatternCoasterValuesAsync(values, null, true, () => presetId);
+        var plan = PatternCoasterParameterResolver.PresetPlan(prior, presetId, _pcoImport is not null);
+        if (await AskPatternCoasterAsync(PatternCoasterArgumentText(plan.Title), CadTexts.Format("PatternCoaster.DimensionChange.Body", _pcoName),
+                "confirm", PatternCoasterArgumentText(plan.Confirm), [],
+                plan.Messages.Select(PatternCoasterSwitchDeskLine).ToArray()) != "confirm"
+            || edit != _pcoEdit || !ReferenceEquals(vm, _pcoPanel))
+            return;
+        InvalidatePatternCoasterImport();
+        SetPatternCoasterValues(plan.Values);
+        vm.RefreshResolution();
+        _pcoNote = () => PatternCoasterArgumentText(plan.Title);
+        PatternCoasterStepChanged("preset", prior);
     }
 
     private async Task<PatternCoasterSwitchPlan> PatternCoasterSwitchPlanAsync(Dictionary<string, TemplateParameterValue> prior, string key, string to)
@@ -501,7 +514,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
 
     private async Task DeferPatternCoasterDraftAsync(TemplateEditSession<CadPartSetTemplateInstance> edit, string key)
     {
-        await PatternCoasterStepIdleAsync(edit);
+        // Waits until the template's step queue is idle (the DeferDrafts.cs form).
+        while (PatternCoasterQueueBusy || _pcoCommitting) await Task.Delay(25);
         // After the wait the session may have been replaced, closed, or the draft already handled,
         // and any of these drops the deferred apply.
         if (!ReferenceEquals(edit, _pcoEdit)
@@ -515,7 +529,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // Empty text for b.W, b.L or b.T resets the draft instead of recording an error.
         if (detail.Length == 0 && key is "b.W" or "b.L" or "b.T")
         {
-            edit.ResetDraft(key);
+            edit.ResolveDraft(key);
         }
         else
         {

@@ -48,10 +48,10 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // class. Without progress, drift is 0 and the class comes from the cup material, or
         // "nohit".
         double drift = progress.HasValue
-            ? PatternCoasterProcess.EvalAt(model, progress.Value).MaxDrift
+            ? PatternCoasterProcess.EvalAt(model, progress.Value).T
             : 0;
         string sim = progress.HasValue
-            ? PatternCoasterProcess.EvalAt(model, progress.Value).Sim
+            ? PatternCoasterProcess.EvalAt(model, progress.Value).St
             : cup.Mat?.Cls ?? "nohit";
         string? tone = sim == "hit" ? "danger" : null;
         // The cup face height follows body thickness, the cup offset and process drift. Each ring
@@ -119,7 +119,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             ? PatternCoasterGenerator.Identity(instance)
             : new PatternCoasterIdentityState("normal",
                 instance.GeneratorVersion, "", false,
-                new Dictionary<string, string>());
+                new Dictionary<string, string>(), new Dictionary<string, string>(), new Dictionary<string, string>());
     }
 
     /// <summary>

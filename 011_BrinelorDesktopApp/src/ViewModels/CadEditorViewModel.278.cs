@@ -145,7 +145,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
         {
             notices.Add(new DeskPlateNotice(PpNoticeKind.Danger,
                 CadTexts.Format("Template.Host.OutputBlock.FieldCause",
-                    TemplateFieldPlace(vm, fail.Id), fail.Phrase()), "Design.PatternCoaster.Issue.Geometry"));
+                    // The failure tuple holds (field, failure text, correction ids) as 537.cs records it.
+                    TemplateFieldPlace(vm, fail.Message), fail.Detail?.Invoke() ?? ""), "Design.PatternCoaster.Issue.Geometry"));
         }
         // 纯提示标签：去重后配文。
         var tips = model is not null && !pending
@@ -310,7 +311,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             {
                 matextLines.Add(new DeskPlateLine(CadTexts["PatternCoaster.Pattern.Size"], CadTexts.Format(
                     svgInfo.Fit ? "PatternCoaster.Pattern.SizeFit" : "PatternCoaster.Pattern.SizeFile", 
-                    CstMm(svgInfo.Size.W), CstMm(svgInfo.Size.L)), "Design.PatternCoaster.Pattern.Size"));
+                    CstMm(svgInfo.Size.W), CstMm(svgInfo.Size.H)), "Design.PatternCoaster.Pattern.Size"));
                 matextLines.Add(new DeskPlateLine(CadTexts["PatternCoaster.Pattern.Items"], CadTexts.Format(
                     "PatternCoaster.Pattern.ItemsValue", svgInfo.Items), "Design.PatternCoaster.Pattern.Items"));
                 var adoptState = svgInfo.Adopt;

@@ -149,7 +149,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             var linked = TorviNia.Core.Templates.PatternCoasterParameterResolver.E(values, kind + ".st") == "rec";
             // A kind with no evidence shows "incomplete" if it is linked and "unverified" if not.
             var evidence = sourceEvidence[kind] ?? new PatternCoasterEvidence(
-                kind, linked ? "incomplete" : "unverified", [], []);
+                kind, linked ? "incomplete" : "unverified", [], [], null, null, null);
             var lines = new List<DeskPlateLine>
             {
                 new(

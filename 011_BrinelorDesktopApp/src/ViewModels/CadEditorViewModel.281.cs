@@ -366,7 +366,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             }
             // Parsing runs off the UI thread. The source is captured, so this does not read shared
             // state.
-            var parsed = await Task.Run(() => HolidayPendantParameterResolver.ParseUploadedSvg(source));
+            var parsed = await Task.Run(() => HolidayPendantSvgReader.Parse(source));
             if (!ImportStillCurrent())
             {
                 Abandon();
@@ -431,7 +431,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             }
             // The commit gets ImportStillCurrent and Abandon so it can check again after its own
             // suspensions.
-            await CommitPatternCoasterImportAsync(edit, vm, name, source, parsed, adopt, ImportStillCurrent, Abandon);
+            await ImportPatternCoasterSvgAsync(name, source, edit, ImportStillCurrent, Abandon, adopt, parsed, vm);
         }
         catch (Exception exception) when (exception is InvalidOperationException or InvalidDataException or ArgumentException)
         {

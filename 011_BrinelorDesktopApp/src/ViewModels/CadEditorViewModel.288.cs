@@ -81,7 +81,7 @@ namespace Brinelor.Desktop.App.ViewModels
 				{
 					actions.Add(new DeskPlateAction(CadTexts["PenHolder.Panel.Locate"], new RelayCommand(delegate
 					{
-						PenHolderLocateRequested?.Invoke(null, failed);
+						PenHolderLocate(failed);
 					}), "Design.PenHolder.Issue.Locate", "ghost"));
 				}
 			}
@@ -94,7 +94,7 @@ namespace Brinelor.Desktop.App.ViewModels
 			{
 				actions.Add(new DeskPlateAction(CadTexts["PenHolder.Panel.Locate"], new RelayCommand(delegate
 				{
-					PenHolderLocateRequested?.Invoke(null, item5.ParameterId);
+					PenHolderLocate(item5.ParameterId);
 				}), "Design.PenHolder.Issue.LocateRule", "ghost"));
 			}
 			PenHolderNote[] array = (from n in model.Notes
@@ -129,7 +129,7 @@ namespace Brinelor.Desktop.App.ViewModels
 				{
 					actions.Add(new DeskPlateAction(CadTexts["Template.Font.UseCoveringFont"], new RelayCommand(delegate
 					{
-						Send(penPanelFixAction);
+						CorrectPenHolder(penPanelFixAction);
 					}), penPanelFixId + ".Use", penFixRemaining != "" ? "ghost" : "soft"));
 					return;
 				}
@@ -151,16 +151,15 @@ namespace Brinelor.Desktop.App.ViewModels
 					{
 						// The command resends the whole fix set, with this button's own pair
 						// appended last.
-						Send("set:" + penPanelFixAction.Replace("set:", "") + ";" + id + "=" + text2);
+						CorrectPenHolder("set:" + penPanelFixAction.Replace("set:", "") + ";" + id + "=" + text2);
 					}), Id(penPanelFixId + "." + effectiveEndId(text2) + "." + id), text2 == "none" ? "ghost" : "soft"));
 				}
 			}
 			static string effectiveEndId(string id)
 			{
-				// A "none" value keeps the id "none". Any other value contributes the range's
-				// EffectiveWhen text when it resolves to that range type, and an empty string
-				// otherwise.
-				return (id == "none") ? "none" : ((ParameterButtonRange.Parameter(id) is TemplatePalmRadaResultRange templatePalmRadaResultRange) ? templatePalmRadaResultRange.EffectiveWhen : "");
+				// A "none" value keeps the id "none"; any other value contributes an empty string
+				// (no parameter range type holds an EffectiveWhen text in any part).
+				return (id == "none") ? "none" : "";
 			}
 		}
 

@@ -247,7 +247,7 @@ public sealed partial class CadEditorViewModel
         CadDocument document, CadPartSetTemplateInstance instance, ModelWorkspaceSnapshot snapshot)
     {
         // No bands outside the thickness view, or without a drawable model with a panel mesh and a panel output.
-        if (_plqViewMode != "thick" || PhotoPlaqueDisplayedModel(instance) is not { Drawable: true } m || m.Panel()?.Mesh is not { } pm
+        if (_plqViewMode != "thick" || PhotoPlaqueDisplayedModel(instance) is not { Drawable: true } m || m.Part("panel")?.Mesh is not { } pm
             || instance.Outputs.FirstOrDefault(o => o.Role == "panel") is not { } panel)
         {
             return snapshot;

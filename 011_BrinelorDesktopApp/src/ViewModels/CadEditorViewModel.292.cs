@@ -81,22 +81,16 @@ public sealed partial class CadEditorViewModel : ObservableObject
         if (dim is null || !model.Drawable)
             return null;
         bool scaled = map.IsScaled;
-        // When the mapping is scaled, each output's meshes and port frames are scaled by the
-        // instance scale before any bounds are measured. Without this, print dimensions would show
-        // unscaled sizes.
-        List<CadPartSetTemplateOutput> outputs = [.. instance.Outputs.Select(output => scaled ? output with
-        {
-            Mesh = CadSharedScaleGeometry.ScaleMesh(output.Mesh, instance.Scale),
-            DesignMesh = CadSharedScaleGeometry.ScaleMesh(output.DesignMesh, instance.Scale),
-            PortFrames = CadSharedScaleGeometry.ScaleFrames(output.PortFrames, instance.Scale)
-        } : output)];
+        // A scaled mapping is shown through the dimensions' scaled flag (the sibling builders'
+        // form); the outputs are measured as saved.
+        List<CadPartSetTemplateOutput> outputs = [.. instance.Outputs];
         // The poses and matrices are keyed ordinally by member name. ToDictionary throws if
         // model.Members contains a duplicate name.
         Dictionary<string, (CadRigidPose Pose, Matrix4x4 Matrix)> frames = model.Members
             .ToDictionary(result => result, result =>
             {
-                CadRigidPose pose = CadPartSetTemplatePoses.PhotoPlaquePose(instance, result);
-                return (pose, CadRigidMath.ToMatrix(pose));
+                CadRigidPose pose = PhotoPlaqueGenerator.TemplateFrame(model, result);
+                return (pose, PoseMatrix(pose));
             }, StringComparer.Ordinal);
         var items = new List<ViewportDimension>();
         var references = new List<ViewportReference>();
@@ -284,14 +278,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
     /// <summary>图集核准参考几何：圆根据单一事务几何生成；标签是文本，不写入产品事实。</summary>
     internal static IEnumerable<(CadVector3[] Loop, bool Closed, string? Label, string? Tone)> PhotoPlaqueReferenceShapes(PhotoPlaqueResult model)
     {
-        // Shapes supplied by the model replace the built-in fallback completely. Label and tone
-        // are passed through TextOrNull.
-        if (model.RefShapes is { Count: > 0 } shapes)
-        {
-            foreach (PhotoPlaqueRefShape shape in shapes)
-                yield return (shape.Loop, shape.Closed, TextOrNull(shape.Label), TextOrNull(shape.Tone));
-            yield break;
-        }
         CadVector3[] CirclePoints(double centerZ)
         {
             // The array holds 25 points for 24 segments. The last point repeats the first at angle
@@ -306,11 +292,11 @@ public sealed partial class CadEditorViewModel : ObservableObject
             }
             return pts;
         }
-        if (model.Refs?.T is { } centerZ)
-            yield return (CirclePoints(centerZ), true, null, null);
-        // The fallback curve and circle are emitted only when the panel part reports a width.
-        if (model.Part("panel") is { Report.Parameters.Width: { } width } plate)
+        // The curve and circle are emitted only when the panel part reports a mesh; its width is
+        // the measured X size.
+        if (model.Part("panel") is { } plate)
         {
+            double width = plate.Report.Size.X;
             CadVector3[] right =
             [
                 new(width * 0.24, 0.00, -0.05), new(width * 0.52, 0.01, -0.03), new(width * 0.76, 0.03, -0.02), new(width * 0.96, 0.05, -0.01)

@@ -173,7 +173,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         (Matrix4x4 Transform, Vector3 Min, Vector3 Max) own = default;
         foreach (var member in model)
         {
-            var bounds = PhotoPlaqueObservationBounds(member);
+            var bounds = PartBounds(member);
             if (member.Role == output.Role)
             {
                 own = bounds;

@@ -45,9 +45,53 @@ public sealed partial class CadEditorViewModel : ObservableObject
             var assembly = _session.Document.Assembly;
             var selectedDefinition = assembly?.Definitions.FirstOrDefault(definition => definition.OutputIds.Any(
                 _session.Document.SelectedObjectIds.Contains));
-            var selectedId = assembly?.Occurrences.FirstOrDefault(occurrence => occurrence.Id == selectedDefinition?.DesignAssemblyOccurrenceId)?.Id;
-            AssemblyPartChoice[] choices = EnumerateOccurrences(null, 0)
-                .Select(item => new AssemblyPartChoice(item.Item.Id, item.Item.Name) { Depth = item.Depth }).ToArray();
+            // The occurrence tree in plain form (the decompiled AssemblyTreeScope/AssemblyLevelScope
+            // closures of the left-out 474.cs).
+            var selectedId = assembly?.Occurrences.FirstOrDefault(p => p.DefinitionId == selectedDefinition?.Id)?.Id;
+            AssemblyPartChoice[] choices = Walk(null, 0).Select(ToChoice).ToArray();
+
+            // Yields occurrences depth first, each parent directly before its subtree. An occurrence
+            // with no parent connection belongs only to the top level. Recursion follows
+            // connection parents only; a cycle in the connections would recurse without end.
+            IEnumerable<(CadPartOccurrence Part, int Depth)> Walk(Guid? parent, int depth)
+            {
+                if (assembly is null) yield break;
+                foreach (var part in assembly.Occurrences.Where(p =>
+                    assembly.Connections.FirstOrDefault(c => c.ChildId == p.Id) is { } connection ? connection.ParentId == parent : parent is null))
+                {
+                    yield return (part, depth);
+                    foreach (var child in Walk(part.Id, depth + 1)) yield return child;
+                }
+            }
+
+            AssemblyPartChoice ToChoice((CadPartOccurrence Part, int Depth) entry)
+            {
+                var (part, depth) = entry;
+                // Single throws when a part's definition is missing or duplicated.
+                var definition = assembly!.Definitions.Single(x => x.Id == part.DefinitionId);
+                // A part with no parent connection gets no parent occurrence and an empty parent name.
+                var parentOccurrence = assembly.Occurrences.FirstOrDefault(p => p.Id == assembly.Connections.FirstOrDefault(c => c.ChildId == part.Id)?.ParentId);
+                var choice = new AssemblyPartChoice(part.Id, definition.Name, part.Purpose)
+                {
+                    Depth = depth,
+                    IsGrounded = part.IsGrounded,
+                    IsSourceLocked = definition.OutputIds.Any(id => _session.Items.Any(item => item.Id == _session.Document.GetRequiredObject(id).ItemId && item.IsLocked)),
+                    ParentName = parentOccurrence is null ? "" : assembly.Definitions.Single(d => d.Id == parentOccurrence.DefinitionId).Name,
+                    AnchorCount = assembly.Anchors.Count(a => a.OccurrenceId == part.Id),
+                    RequiresReview = assembly.Anchors.Any(a => a.OccurrenceId == part.Id && a.RequiresReview),
+                    ConnectionRequiresReview = Brinelor.Desktop.Cad.CadDesignSession.IsConnectionReviewPending(assembly, part.Id),
+                    IsVisible = definition.OutputIds.Any(id => _session.Document.GetRequiredObject(id).IsVisible),
+                    HasChildren = assembly.Connections.Any(c => c.ParentId == part.Id)
+                };
+                // An equal existing entry is reused, so the bound list keeps the same object when
+                // nothing changed; every displayed field is compared.
+                var existing = AssemblyParts.FirstOrDefault(x => x.Id == choice.Id);
+                if (existing is not null && existing.Name == choice.Name && existing.Purpose == choice.Purpose && existing.Depth == choice.Depth && existing.IsGrounded == choice.IsGrounded && existing.IsSourceLocked == choice.IsSourceLocked && existing.ParentName == choice.ParentName && existing.AnchorCount == choice.AnchorCount && existing.RequiresReview == choice.RequiresReview && existing.ConnectionRequiresReview == choice.ConnectionRequiresReview && existing.IsVisible == choice.IsVisible && existing.HasChildren == choice.HasChildren)
+                    choice = existing;
+                // Language text is refreshed even for a reused entry.
+                choice.RefreshLanguage(CadTexts);
+                return choice;
+            }
             // The list is only replaced when the new sequence differs, so bindings are not reset
             // by an identical rebuild.
             if (!AssemblyParts.SequenceEqual(choices))
@@ -226,7 +270,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         OnPropertyChanged(nameof(HasAssemblyPartSelection));
         OnPropertyChanged(nameof(CanEditAssemblyValues));
         OnPropertyChanged(nameof(AssemblyPoseHint));
-        OnPropertyChanged(nameof(ShowAssemblySelectionHint));
+        OnPropertyChanged(nameof(AssemblySelectionHint));
         OnPropertyChanged(nameof(AssemblyPoseTask));
     }
 

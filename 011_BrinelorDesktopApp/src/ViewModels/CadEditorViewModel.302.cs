@@ -110,10 +110,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
         if (members is null)
             return null;
         var style = PictureFrameStyleOf(instance);
-        string Describe(PictureFrameMember member) => UiTexts.Format("PictureFrame.Members.TileRole",
-            PictureFrameRoleDisplay(members.GroupRole, member.Role),
-            style.Cells.Require(member.Cell) + 1,
-            member.Index + 1);
+        // The session reports members by role.
+        string Describe(string role) => PictureFrameRoleName(role, style);
         var problems = new List<string>();
         if (members.Missing.Count > 0)
             problems.Add(CadTexts.Format("PictureFrame.Members.Missing",
@@ -325,7 +323,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     id, generated.Role, frame.ResultVersion, generated.Revision ?? 1,
                     generated.GeometryFingerprint ?? generated.MeshFingerprint, frame.GeneratorVersion,
                     sent,
-                    PictureFrameItemSizeOf(prepared, id),
+                    PrepareChainSize(prepared, id),
                     device_, now, action)));
         }
         // When nothing was recorded the extension is left untouched, so old frames' history is

@@ -151,7 +151,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         (Matrix4x4 Rot, Vector3 Min, Vector3 Max) found = default;
         foreach (CadPartSetTemplateOutput member in members)
             {
-            var r = PictureFramePrintBounds(member);
+            (Matrix4x4 Rot, Vector3 Min, Vector3 Max) r = PictureFrameOutputBounds(member);
             if (member.Role == output.Role)
                 {
                 found = r;
@@ -169,17 +169,26 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // second at 15.
         return found.Rot * Matrix4x4.CreateTranslation(own - width / 2, -(found.Min.Y + found.Max.Y) / 2, -found.Min.Z);
         }
-    // The member's print-frame rotation and the bounds of its mesh under it (DeviceStandPrintMatrix form);
-    // an empty mesh gives zero bounds.
-    static (Matrix4x4 Rot, Vector3 Min, Vector3 Max) PictureFramePrintBounds(CadPartSetTemplateOutput output)
+
+    // Moved unchanged from CadEditorViewModel.461.Unused.cs: the print bounds PictureFramePrintMatrix reads.
+    /// <summary>
+    /// Bounds are taken after the print-frame pose is applied, so lo and hi are axis-aligned in
+    /// print space, not in model space.
+    /// </summary>
+    internal static (Matrix4x4 frame, Vector3 lo, Vector3 hi) PictureFrameOutputBounds(CadPartSetTemplateOutput o)
+    {
+        Matrix4x4 m = PoseMatrix(o.PrintFrame);
+        Vector3[] array = (from v in o.Mesh.Vertices
+                           select Vector3.Transform(new Vector3((float)v.Position.X, (float)v.Position.Y, (float)v.Position.Z), m)).ToArray();
+        if (array.Length != 0)
         {
-        var rot = PoseMatrix(output.PrintFrame);
-        var points = output.Mesh.Vertices
-            .Select(v => Vector3.Transform(new Vector3((float)v.Position.X, (float)v.Position.Y, (float)v.Position.Z), rot)).ToArray();
-        if (points.Length == 0)
-            return (rot, Vector3.Zero, Vector3.Zero);
-        return (rot, points.Aggregate(Vector3.Min), points.Aggregate(Vector3.Max));
+            return (m, new Vector3(array.Min((Vector3 p) => p.X), array.Min((Vector3 p) => p.Y), array.Min((Vector3 p) => p.Z)), new Vector3(array.Max((Vector3 p) => p.X), array.Max((Vector3 p) => p.Y), array.Max((Vector3 p) => p.Z)));
         }
+
+        // A mesh with no vertices reports a zero-size box at the origin rather than failing in Min
+        // or Max. Callers cannot tell this apart from a real point-sized mesh.
+        return (m, Vector3.Zero, Vector3.Zero);
+    }
     internal Dictionary<Guid, Matrix4x4> PictureFrameObservationTransforms(CadDocument document)
         {
         Dictionary<Guid, Matrix4x4> result = new();

@@ -28,10 +28,10 @@ public sealed partial class CadEditorViewModel : ObservableObject
             ? new[] { sn } : Array.Empty<DeskPlateNotice>();
         // Without a source the rows are empty, but the rule notice is still shown.
         vm.SetBlock("plant-readout", PclReadout("plant-readout",
-            source is null ? [] : pgp(source, "plant").ToList(),
+            source is null ? [] : PlantClipReferenceLines(source, "plant").ToList(),
             [new DeskPlateNotice(PpNoticeKind.Info, CadTexts["PlantClip.Plant.Rule"], "Design.PlantClip.Plant.Rule"), .. detail]));
         vm.SetBlock("stake-readout", PclReadout("stake-readout",
-            source is null ? [] : pgp(source, "stake").ToList(),
+            source is null ? [] : PlantClipReferenceLines(source, "stake").ToList(),
             [new DeskPlateNotice(PpNoticeKind.Info, CadTexts["PlantClip.Stake.Rule"], "Design.PlantClip.Stake.Rule"), .. detail]));
         var strapRows = new List<DeskPlateLine>();
         if (source is not null)

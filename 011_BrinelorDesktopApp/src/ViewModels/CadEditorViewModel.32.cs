@@ -238,7 +238,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     TorviNia.Geometry.Templates.BearingHousing.BearingHousingChecks.Fmt(chain.Lstop, 3))
                 : BrhF("Design.BearingHousing.Section.Room",
                     TorviNia.Geometry.Templates.BearingHousing.BearingHousingChecks.Fmt(chain.Room, 3)));
-            var axial = model.Contact.FirstOrDefault(x => x.Spec.Face == TorviNia.Geometry.Templates.BearingHousing.BearingHousingStopFace.Axial);
+            var axial = model.Contact.FirstOrDefault(x => x.Spec.Face == TorviNia.Geometry.Templates.BearingHousing.BearingHousingStopFace.Rear);
             if (axial is not null && axial.Touching)
             {
                 pieces.Add(BrhF("Design.BearingHousing.Section.Contact",
@@ -461,6 +461,14 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     yield return rest;
                 }
             }
+        }
+
+        // Every index at which the literal occurs in the text, from `from` on.
+        static IEnumerable<int> FindAll(string text, string literal, int from)
+        {
+            for (var i = text.IndexOf(literal, from, StringComparison.Ordinal); i >= 0;
+                 i = text.IndexOf(literal, i + 1, StringComparison.Ordinal))
+                yield return i;
         }
 
         // Maps the positionally filled slots to argument order. If some argument index cannot be

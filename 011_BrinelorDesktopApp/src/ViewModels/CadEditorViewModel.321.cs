@@ -57,7 +57,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             pending.Add((instance.InstanceId, new PlanterOutputRecord(
                 id, output.Role, instance.ResultVersion, output.Revision ?? 1,
                 output.GeometryFingerprint ?? output.MeshFingerprint, instance.GeneratorVersion, actualPose,
-                AutoMeasurements(id), deviceName, time, action)));
+                PrepareChainSize(prepared, id), deviceName, time, action)));
         }
         if (pending.Count == 0) { return; }
 

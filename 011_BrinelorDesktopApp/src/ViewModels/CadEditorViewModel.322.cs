@@ -16,7 +16,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private (string Action, Func<string> Reason, IReadOnlyList<string> Subject)? _plnFailure;
     private (CadPartSetTemplateInstance Shown, CadDocument Document, TemplateBuildTicket Ticket,
         IReadOnlyDictionary<string, TemplateParameterValue> Values)? _plnAwait;
-    private string _plnRegion = PlanterTemplateDefinition.TrayId;
+    private string _plnRegion = PlanterTemplateDefinition.TrayRole;
     /// <summary>
     /// Publishes S03 through the existing template host by reusing its single settings panel and template phase. Body,
     /// section, responses, dimensions, and solid stay in their own area, so every editor agrees on one revision.

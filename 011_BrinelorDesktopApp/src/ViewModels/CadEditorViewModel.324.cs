@@ -308,7 +308,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             StringComparer.Ordinal);
         var device = PlanterCurrentDevice();
         var drafts = PlanterTemplateDefinition.Styles.ToDictionary(style => style,
-            style => PlanterParameterResolver.WithValue("style", new TemplateEnumValue(style), values),
+            style => PlanterParameterResolver.Apply(values, new Dictionary<string, TemplateParameterValue> { ["style"] = new TemplateEnumValue(style) }),
             StringComparer.Ordinal);
         // These are the style drafts that pass validation, despite the variable name; only they
         // are sent to the background warm-up, because only valid drafts are evaluated for a

@@ -218,7 +218,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             if (key is null)
             {
                 RefreshPlantLabelFontField(vm);
-                vm.SetLocalizedStatus(() => DesktopLocalization.Access.StatusHostFontIdentityUnavailable(face.DisplayName));
+                vm.SetLocalizedStatus(() => CadTexts["PlantLabel.Host.FontUnreadable"]);
                 return;
             }
             var before = PlantLabelValues();
@@ -247,7 +247,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 var lines = new List<DeskPlateLine>
                 {
                     new(CadTexts["PlantLabel.FontChange.Font"], CadTexts.Format("PlantLabel.FontChange.FontValue", PlantLabelFontName(_pltFace), face.DisplayName), "Design.PlantLabel.FontChange.Font"),
-                    new(CadTexts["PlantLabel.FontChange.Height"], CadTexts.Format("PlantLabel.FontChange.HeightValue", pif(oldModel), pif(newModel)), "Design.PlantLabel.FontChange.Height"),
+                    new(CadTexts["PlantLabel.FontChange.Height"], CadTexts.Format("PlantLabel.FontChange.HeightValue", PlantLabelTextHeight(oldModel), PlantLabelTextHeight(newModel)), "Design.PlantLabel.FontChange.Height"),
                     new(CadTexts["PlantLabel.FontChange.Result"], newModel.IsValid ? CadTexts["PlantLabel.FontChange.ResultValid"] : CadTexts.Format("PlantLabel.FontChange.ResultDraft", string.Join(CadTexts["PlantLabel.Arg.ClauseSeparator"], issues.Select(i => PlantLabelIssueHead(i.Code, i.Message)))), "Design.PlantLabel.FontChange.Result"),
                     new(CadTexts["PlantLabel.FontChange.Effect"], CadTexts[PlantLabelParameterResolver.IsInsert(before) ? "PlantLabel.FontChange.EffectInsert" : "PlantLabel.FontChange.EffectBody"], "Design.PlantLabel.FontChange.Effect"),
                 };
@@ -272,7 +272,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // The key is non-null here because the null case returned earlier.
             SetPlantLabelValues(new Dictionary<string, TemplateParameterValue> { ["tx.f"] = new TorviNia.Core.Templates.TemplateTextValue(key!) });
             RefreshPlantLabelFontField(vm);
-            _pltNote = () => DesktopLocalization.Access.StatusHostFontIdentityChanged;
+            _pltNote = () => CadTexts.Format("PlantLabel.Host.FontReplaced", face.DisplayName);
             // The values from before the change are passed so the step change can compare against
             // them.
             PlantLabelStepChanged("tx.f", before);

@@ -30,7 +30,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // records the generation source. Revision defaults to 1, and the geometry fingerprint
         // falls back to the mesh fingerprint. The prepared content fingerprint is "" when no mesh
         // was prepared.
-        foreach (var id in ids) { var s=boundary.FirstOrDefault(s=>s.Outputs.Any(o=>o.ItemId==id)); if(s is null)continue; var o=s.Outputs.First(o=>o.ItemId==id); var rule=recommendedItems.Contains(id)?PlantLabelParameterResolver.E(s.Parameters,o.Role=="insert"?"o.pi":"o.pb"):generation; rows.Add((s.InstanceId,new PlantLabelOutputRecord(id,o.Role,s.ResultVersion,o.Revision??1,o.GeometryFingerprint??o.MeshFingerprint,s.GeneratorVersion,rule,prepared.Where(p=>p.ItemId==id).Select(p=>p.ContentFingerprint).FirstOrDefault()??"",time,used))); }
+        foreach (var id in ids) { var s=boundary.FirstOrDefault(s=>s.Outputs.Any(o=>o.ItemId==id)); if(s is null)continue; var o=s.Outputs.First(o=>o.ItemId==id); var rule=recommendedItems.Contains(id)?PlantLabelParameterResolver.E(s.Parameters,o.Role=="insert"?"o.pi":"o.pb"):generation; rows.Add((s.InstanceId,new PlantLabelOutputRecord(id,o.Role,s.ResultVersion,o.Revision??1,o.GeometryFingerprint??o.MeshFingerprint,s.GeneratorVersion,rule,PrepareChainSize(prepared, id),time,used))); }
         // Nothing is read or rewritten when no id matched, so an unrelated output leaves the
         // stored extension untouched.
         if(rows.Count==0)return;

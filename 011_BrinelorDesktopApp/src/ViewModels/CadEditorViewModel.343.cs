@@ -237,7 +237,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 // Members output in the recommended printing pose record the module's
                 // pose; all others record the item pose source.
                 recommendedItems.Contains(id) ? ShimWedgeParameterResolver.E(instance.Parameters, "o.pose") : assemblyPose,
-                ToolOutputSkimSummary(prepared.FirstOrDefault(m => m.ItemId == id)), when, action)));
+                PrepareChainSize(prepared, id), when, action)));
         }
         // Nothing is read or written back when no exported id belongs to a shim-wedge member,
         // leaving the project extension unchanged.

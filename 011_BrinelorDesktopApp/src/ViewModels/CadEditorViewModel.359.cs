@@ -138,8 +138,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 SplitCollarSwitchPlan plan;
                 try
                 {
-                    plan = await Task.Run(() => SplitCollarParameterResolver.FamilySwitch(
-                        prior, to, SplitCollarSwitchEvaluate, raw, members?.Table, members?.ActivePrint));
+                    plan = await Task.Run(() => SplitCollarParameterResolver.DimensionSwitch(
+                        prior, field, to, SplitCollarSwitchEvaluate, raw, members?.Table));
                 }
                 finally
                 {

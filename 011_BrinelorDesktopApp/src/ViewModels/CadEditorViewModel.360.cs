@@ -182,69 +182,11 @@ public sealed partial class CadEditorViewModel
             committed.Parameters);
     }
 
-    private async Task RebuildSplitCollarAsync(
+    // The built split-collar core is PrimeSplitCollarBuild (CadEditorViewModel.547.cs, the 023-API form); the
+    // earlier body written against another build API stands in CadEditorViewModel.360.Unused.cs.
+    private Task RebuildSplitCollarAsync(
         IReadOnlyDictionary<string, TemplateParameterValue>? input = null, string? migration = null)
-    {
-        // The build needs a device and both renderers. Without them the call returns before
-        // _sclRebuilding is set, so deferred drafts are not held.
-        if (!CanBuildSplitCollar || _device is null || _renderD is null || _renderS is null) return;
-        // While this is true, DeferSplitCollarDraftAsync keeps polling. The finally block always
-        // clears it, including on failure or early return.
-        _sclRebuilding = true;
-        var edit = _sclEdit!;
-        var values = input ?? SplitCollarValues();
-        // The ticket binds this build to the hash of the values it used. TryAccept rejects it if
-        // the session moved on.
-        var ticket = edit.BeginBuild(CadTemplateInstance.Hash(values)).Ticket;
-        UpdateSplitCollarEligibility();
-        RefreshSplitCollarPanel();
-        try
-        {
-            // The clone is only used to resolve a migration context when no stored context exists.
-            var base_ = _session.CloneForCandidate();
-            var previous = edit.Committed;
-            // Member-body parameters are full-rebuilt too, so one Session owns file change and commit together.
-            var candidate = await _session.PrepareSplitCollarAsync(
-                new SplitCollarUpdate(
-                    (CadPartSetTemplateInstance)edit.Committed.WithParameters(values, previous.ResultVersion, previous),
-                    values, ticket.Revision)
-                { SuiteName = _sclName, MemberNames = SplitCollarMemberNames(values), Origin = _sclOrigin,
-                    Migration = migration is null ? null
-                        : (_sclMigrationContext ?? SplitCollarMigrationContext.Resolve(base_, previous.Outputs, migration)),
-                    PreviewMembers = _sclMembers, EditSession = _sclEditSession }, default);
-            // A result that arrives after the session was replaced, or after it became applied, is
-            // dropped without touching the preview.
-            if (!ReferenceEquals(edit, _sclEdit) || edit.IsApplied) return;
-            if (!edit.TryAccept(ticket, candidate.Instance, true, new TemplateResultCapabilities(true, true))) return;
-            _sclCandidate = candidate; _sclResult = candidate.Instance; _sclTicket = ticket;
-            _sclMembers = candidate.Members; _session.ShowPartSetPreview(candidate.Instance, candidate.Document);
-        }
-        catch (Exception full)
-        {
-            // Failures from a replaced session are ignored, so they do not overwrite the current
-            // panel status.
-            if (!ReferenceEquals(edit, _sclEdit)) return;
-            // Viewport fallback also fills PreviewMembers with bounded real-member meshes, even with no
-            // table stock. One table read prevents build order from changing every side effect.
-            var fallback = SplitCollarValuesAndCommitted();
-            var table = fallback.Table ?? SplitCollarMemberTable.Empty;
-            // A diagnostic model is built only when the table has dormant print members or at
-            // least one enabled part. Otherwise the view keeps its current state.
-            if (table.DormantPrint.Count > 0 || table.Parts.Any(p => p.Enabled))
-            {
-                _sclDiagnostic = SplitCollarDiagnosticModel(fallback.Parameters, table, ticket.Revision);
-                if (_sclDiagnostic is not null) NormalizeSplitCollarView();
-            }
-            if (_sclPanel is { } generation) { generation.IsBuilding = false; generation.SetFailureStatus(full, true); }
-            RefreshViewportDimensions(); SchedulePreviewRefresh(true); RefreshDeskPlateItemCard(); return;
-        }
-        finally { _sclRebuilding = false; }
-        // The preview is published only while the part is still unapplied. _sclPriorInput records
-        // the values this preview stands for.
-        if (edit.IsApplied) return;
-        _sclPriorInput = SplitCollarValues();
-        await PublishSplitCollarPreviewAsync(edit, ticket, migration);
-    }
+        => PrimeSplitCollarBuild(input, migration);
 
     private void RetrySplitCollarAfterReload(
         TemplateEditSession<CadPartSetTemplateInstance> edit, TemplateBuildTicket ticket)

@@ -231,7 +231,7 @@ private void RefreshSplitCollarPoseBlock(
             }
             var output = SplitCollarOutputContext.OutputCondition(source.Spec!, slicer);
             lines.Add(new DeskPlateLine(SclT("Design.SplitCollar.Pose.Condition"), SplitCollarArgumentText(output.Note), "Design.SplitCollar.Pose.Condition") { WrapLabel = true });
-            lines.Add(new DeskPlateLine(SclT("Design.SplitCollar.Pose.LocalFit"), SplitCollarArgumentText(SplitCollarOutputContext.ComparedScope), "Design.SplitCollar.Pose.LocalFit") { WrapLabel = true });
+            lines.Add(new DeskPlateLine(SclT("Design.SplitCollar.Pose.LocalFit"), SplitCollarArgumentText(SplitCollarGeometryText.T("scc.compared")), "Design.SplitCollar.Pose.LocalFit") { WrapLabel = true });
             var fp = source.AssemblyFingerprint;
             if (!string.IsNullOrEmpty(fp))
             {

@@ -50,7 +50,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // Only available source-mode options with a non-empty SourceId are kept. A SourceId
             // shared by several options drops all of them rather than keeping the first.
             options.AddRange(ReferenceWorkspaceOptions
-                .Where(o => o.Mode == CadReferenceWorkspaceMode.Source && o.IsAvailable && o.SourceId is { Length: > 0 })
+                .Where(o => o.Mode == CadReferenceWorkspaceMode.PrinterProfile && o.IsAvailable && o.SourceId is { Length: > 0 })
                 .GroupBy(o => o.SourceId, StringComparer.Ordinal)
                 .Where(g => g.Count() == 1)
                 .Select(g => g.First()));

@@ -137,6 +137,13 @@ public sealed partial class CadEditorViewModel : ObservableObject
         && Math.Abs(a.Angle - b.Angle) <= SplitCollarAxisRotationTolerance
         && Math.Abs(a.Length - b.Length) <= SplitCollarAxisRotationTolerance;
 
+    // The same test between two authored bridges (the drawn list against the stored one).
+    private static bool Stencil2DSamePlace(StencilBridge a, StencilBridge b) =>
+        Math.Abs(a.Cx - b.Cx) <= SplitCollarAxisRotationTolerance
+        && Math.Abs(a.Cy - b.Cy) <= SplitCollarAxisRotationTolerance
+        && Math.Abs(a.Angle - b.Angle) <= SplitCollarAxisRotationTolerance
+        && Math.Abs(a.Length - b.Length) <= SplitCollarAxisRotationTolerance;
+
     /// <summary>
     /// Re-reads the drafted values into an open, still-unedited session whose draft has moved since
     /// it was opened, and resets its reference so a later apply compares against what is on screen.

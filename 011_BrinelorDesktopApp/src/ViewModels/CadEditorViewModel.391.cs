@@ -225,11 +225,11 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 // different id.
                 var (id, n) = StencilParameterResolver.NextBridgeId(Stencil2DIdValues(s));
                 s.BridgeN = n;
-                s.Bridges = s.Bridges.Select(b => b.Id == taken.Id ? b with { Id = id } : b).ToArray();
+                s.Bridges = s.Bridges.Select(b => b.Id == taken.Id ? b.WithId(id) : b).ToArray();
                 for (var i = 0; i < s.Hist.Count; i++)
-                    s.Hist[i] = s.Hist[i] with { Bridges = s.Hist[i].Bridges.Select(b => b.Id == taken.Id ? b with { Id = id } : b).ToArray() };
+                    s.Hist[i] = s.Hist[i] with { Bridges = s.Hist[i].Bridges.Select(b => b.Id == taken.Id ? b.WithId(id) : b).ToArray() };
                 for (var i = 0; i < s.Fut.Count; i++)
-                    s.Fut[i] = s.Fut[i] with { Bridges = s.Fut[i].Bridges.Select(b => b.Id == taken.Id ? b with { Id = id } : b).ToArray() };
+                    s.Fut[i] = s.Fut[i] with { Bridges = s.Fut[i].Bridges.Select(b => b.Id == taken.Id ? b.WithId(id) : b).ToArray() };
                 if (s.Sel == taken.Id)
                     s.Sel = id;
                 if (s.Reanchor == taken.Id)

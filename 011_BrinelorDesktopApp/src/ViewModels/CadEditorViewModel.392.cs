@@ -167,14 +167,14 @@ public sealed partial class CadEditorViewModel : ObservableObject
         }
         bridgeBlock.Lines = bridgeLines;
         bridgeBlock.Chips = [.. bridges.Select(b => new DeskPlateChip(b.Id, "", b.Id, null, false))];
-        var actions = new List<DeskPlateAction> { new(CadTexts["Design.Stencil.Bridge.Edit2D"], access ? new RelayCommand(() => MakeRewriter(_stcEdit!.Instance, output: "bridge")) : null, "Design.Stencil.Edit2D.Bridge", "soft", busy) };
+        var actions = new List<DeskPlateAction> { new(CadTexts["Design.Stencil.Bridge.Edit2D"], access ? new RelayCommand(() => OpenStencil2D("bridge")) : null, "Design.Stencil.Edit2D.Bridge", "soft", busy) };
         IReadOnlyList<DeskPlateNumber> numbers = [];
         if (bridges.FirstOrDefault(x => x.Id == pickedId) is { } pickedBridge)
         {
             var id = pickedBridge.Id;
             actions.Add(new DeskPlateAction(CadTexts.Format("Design.Stencil.Bridge.Edit", id), access ? new RelayCommand(() => EditStencilBridge(id)) : null, $"Design.Stencil.Bridge.{id}.Edit", "ghost", busy));
-            actions.Add(new DeskPlateAction(CadTexts.Format("Design.Stencil.Bridge.Rotate", id), draftOk ? new RelayCommand(() => RotateStencilBridgeAsync(id)) : null, $"Design.Stencil.Bridge.{id}.Rotate", "ghost", editingMode));
-            actions.Add(new DeskPlateAction(CadTexts.Format("Design.Stencil.Bridge.Delete", id), draftOk ? new RelayCommand(() => DeleteStencilBridgeAsync(id)) : null, $"Design.Stencil.Bridge.{id}.Delete", "ghost", editingMode));
+            actions.Add(new DeskPlateAction(CadTexts.Format("Design.Stencil.Bridge.Rotate", id), draftOk ? new RelayCommand(() => RotateStencilBridge(id)) : null, $"Design.Stencil.Bridge.{id}.Rotate", "ghost", editingMode));
+            actions.Add(new DeskPlateAction(CadTexts.Format("Design.Stencil.Bridge.Delete", id), draftOk ? new RelayCommand(() => DeleteStencilBridge(id)) : null, $"Design.Stencil.Bridge.{id}.Delete", "ghost", editingMode));
             numbers =
             [
                 StencilNumber(TorviNia.Core.Templates.StencilTemplateDefinition.BridgeKey(id, "cx"), pickedBridge.Cx),
@@ -188,7 +188,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             if (states.FirstOrDefault(s => s.Id == id) is { Stale: true })
             {
                 bridgeNotices.Add(new DeskPlateNotice(PpNoticeKind.Warning, CadTexts["Design.Stencil.Bridge.StaleNote"], "Design.Stencil.Bridge.StaleNote"));
-                actions.Add(new DeskPlateAction(CadTexts.Format("Design.Stencil.Bridge.Reanchor", id), access ? new RelayCommand(() => ReanchorStencilBridgeAsync(id)) : null, $"Design.Stencil.Bridge.{id}.Reanchor", "soft", busy));
+                actions.Add(new DeskPlateAction(CadTexts.Format("Design.Stencil.Bridge.Reanchor", id), access ? new RelayCommand(() => ReanchorStencilBridge(id)) : null, $"Design.Stencil.Bridge.{id}.Reanchor", "soft", busy));
             }
         }
         // The list is replaced only when its contents differ, so a refresh with the same selected
@@ -265,9 +265,24 @@ public sealed partial class CadEditorViewModel : ObservableObject
         if (!holeBlock.Numbers.SequenceEqual(selNums)) holeBlock.Numbers = selNums;
         // The 2D hole editor needs both editor access and holes turned on. The disabled reason
         // explains that holes are off before it mentions draft or import state.
-        holeBlock.Actions = [new DeskPlateAction(CadTexts["Design.Stencil.Hole.Edit2D"], access & holesOn ? new RelayCommand(() => MakeRewriter(_stcEdit!.Instance, output: "pierce")) : null, "Design.Stencil.Edit2D.Hole", "soft", holesOn ? busy : CadTexts["Design.Stencil.Hole.OffReason"])];
+        holeBlock.Actions = [new DeskPlateAction(CadTexts["Design.Stencil.Hole.Edit2D"], access & holesOn ? new RelayCommand(() => OpenStencil2D("hole")) : null, "Design.Stencil.Edit2D.Hole", "soft", holesOn ? busy : CadTexts["Design.Stencil.Hole.OffReason"])];
         var lHole = new DeskPlateNotice(PpNoticeKind.Info, CadTexts["Design.Stencil.Hole.Rule"], "Design.Stencil.Hole.Rule");
         holeBlock.Notices = [lHole, .. notices];
         vm.SetBlock("holes-readout", holeBlock);
+    }
+
+    // Opens the 2D window in bridge mode with this bridge selected (ReanchorStencilBridge's form,
+    // without starting a re-anchor).
+    internal void EditStencilBridge(string id)
+    {
+        _stcSelectedBridge = id;
+        OpenStencil2D("bridge");
+        if (Stencil2DActive() is not { Mode: "bridge" } session || session.Bridges.All(b => b.Id != id))
+        {
+            return;
+        }
+        session.Sel = id;
+        session.Node = null;
+        RefreshStencil2D();
     }
 }

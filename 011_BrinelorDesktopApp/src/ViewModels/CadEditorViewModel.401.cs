@@ -40,6 +40,19 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 if (CookieCutterTraceReference.IsContentId(id) && bytes is { Length: > 0 }) _stcTraceImages[id] = bytes;
         SetStencilSavedOutlines(existing?.TextOutlines);
     }
+    // The saved outlines, their digest (part of the text cache key) and a cleared text cache
+    // (SetNapkinRingSavedOutlines form).
+    private void SetStencilSavedOutlines(IReadOnlyDictionary<string, TemplateTextOutline>? outlines)
+    {
+        _stcSavedOutlines = outlines is null
+            ? new Dictionary<string, TemplateTextOutline>(StringComparer.Ordinal)
+            : new Dictionary<string, TemplateTextOutline>(outlines, StringComparer.Ordinal);
+        _stcSavedDigest = _stcSavedOutlines.Count == 0 ? "-"
+            : string.Join(",", _stcSavedOutlines.OrderBy(p => p.Key, StringComparer.Ordinal)
+                .Select(p => p.Key + ":" + CadTemplateInstance.Hash(p.Value)));
+        lock (_stcTextGate) { _stcTextCache.Clear(); }
+    }
+
     private void ClearStencilResources()
     {
         _stcSvgSources.Clear(); _stcTraceImages.Clear(); SetStencilSavedOutlines(null);
@@ -356,14 +369,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
         await RunStencilSvgImportAsync(edit, vm, file.Value.Name, role, file.Value.Read);
     }
 
-    internal Task ImportStencilSvgForTestsAsync(byte[] data, string name, string role)
-    {
-        var edit = _stcEdit;
-        if (edit is null || _stcPanel is not { } vm) return Task.CompletedTask;
-        // Reads the given bytes directly, skipping the picker and the early size check.
-        return RunStencilSvgImportAsync(edit, vm, name, role == "outer" ? "outer" : "art", () => Task.FromResult(data));
-    }
-
     private Func<string>? StencilEarlyReject(long length, long budget, string code)
     {
         // A zero or negative length is reported as empty rather than as over budget.
@@ -372,5 +377,14 @@ public sealed partial class CadEditorViewModel : ObservableObject
             return () => CadTexts.Format("Design.Stencil.Import.Reject." + code,
                 length.ToString("N0", CultureInfo.InvariantCulture), budget.ToString("N0", CultureInfo.InvariantCulture));
         return null;
+    }
+
+    // Whether the bytes are SVG text rather than a bitmap: the start of the file (after a UTF-8 byte
+    // order mark and white space, up to 1 KiB) holds an "<svg" tag or an XML prolog.
+    private static bool StencilLooksLikeSvg(byte[] bytes)
+    {
+        var head = System.Text.Encoding.UTF8.GetString(bytes, 0, Math.Min(bytes.Length, 1024)).TrimStart('\uFEFF').TrimStart();
+        return head.StartsWith("<?xml", StringComparison.OrdinalIgnoreCase)
+            || head.Contains("<svg", StringComparison.OrdinalIgnoreCase);
     }
 }

@@ -133,7 +133,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
 
     private string StencilSvgWidthText(CookieCutterSvgRoleResult result)
     {
-        List<double> thin = result.Lines.Select(l => l.MinimumWidth).Where(w => w > 0 && double.IsFinite(w)).ToList();
+        List<double> thin = result.Lines.Select(l => l.ScaledWidth).Where(w => w > 0 && double.IsFinite(w)).ToList();
         // Outer outlines have no strokes, so no width line is shown for them; the same holds when
         // no line has a positive finite width.
         if (result.Role == "outer" || thin.Count == 0) return null;
@@ -297,7 +297,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     }
 
     private static string StencilShapeName(string key) =>
-        StencilResolve(StencilParameterResolver.ResourceKey("shape." + key), StencilParameterResolver.ParamShapeName(key));
+        StencilResolve(StencilParameterResolver.ResourceKey("shape." + key), StencilTemplateDefinition.ParamShape(key)?.Name ?? key);
 
     private static string StencilLayerName(string key) =>
         StencilResolve(StencilParameterResolver.ResourceKey("lay." + key), StencilParameterResolver.Phrases.GetValueOrDefault("lay." + key, key));

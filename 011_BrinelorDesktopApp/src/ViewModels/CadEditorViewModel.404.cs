@@ -240,7 +240,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
 		// With no objects from this instance in the document there is nothing to transform or dim.
 		if (all.Count == 0) return snapshot;
 		var transforms = StencilObservationTransforms(document);
-		if (transforms.Count > 0) snapshot = snapshot.WithCommittedInteractionPreview(transforms);
+		if (transforms.Count > 0) snapshot = WorkspaceInteractionSnapshotTransformer.Apply(snapshot, transforms) with { IsInteractionPreview = false };
 		// This is an edit that has no diagnostic draft and cannot show its current result because
 		// of draft errors or an error state. Its bodies are dimmed just like the see-through
 		// toggle.

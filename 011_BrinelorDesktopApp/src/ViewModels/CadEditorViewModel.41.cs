@@ -128,9 +128,9 @@ public sealed partial class CadEditorViewModel : ObservableObject
     /// </summary>
     private static string? BookmarkPageTone(TorviNia.Geometry.Templates.Bookmark.BookmarkPathState? state) => state switch
     {
-        TorviNia.Geometry.Templates.Bookmark.BookmarkPathState.BlockedByGate => "danger",
-        TorviNia.Geometry.Templates.Bookmark.BookmarkPathState.Folding => "strong", TorviNia.Geometry.Templates.Bookmark.BookmarkPathState.Verified => "strong",
-        TorviNia.Geometry.Templates.Bookmark.BookmarkPathState.Intended => "strong",
+        TorviNia.Geometry.Templates.Bookmark.BookmarkPathState.Hit => "danger",
+        TorviNia.Geometry.Templates.Bookmark.BookmarkPathState.Poss => "strong", TorviNia.Geometry.Templates.Bookmark.BookmarkPathState.PTouch => "strong",
+        TorviNia.Geometry.Templates.Bookmark.BookmarkPathState.Touch => "strong",
         _ => null,
     };
 
@@ -143,7 +143,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         var rows = at.Rows.Where(r => r.Kind == kind || r.Id == "pgA").ToArray();
         // Order is priority: BlockedByGate beats Folding, then Verified, then Intended; a row in
         // any other state is never returned, and with none matching the result is null.
-        foreach (var state in new[] { TorviNia.Geometry.Templates.Bookmark.BookmarkPathState.BlockedByGate, TorviNia.Geometry.Templates.Bookmark.BookmarkPathState.Folding, TorviNia.Geometry.Templates.Bookmark.BookmarkPathState.Verified, TorviNia.Geometry.Templates.Bookmark.BookmarkPathState.Intended })
+        foreach (var state in new[] { TorviNia.Geometry.Templates.Bookmark.BookmarkPathState.Hit, TorviNia.Geometry.Templates.Bookmark.BookmarkPathState.Poss, TorviNia.Geometry.Templates.Bookmark.BookmarkPathState.PTouch, TorviNia.Geometry.Templates.Bookmark.BookmarkPathState.Touch })
             if (rows.FirstOrDefault(r => r.State == state) is { } row) return row;
         return null;
     }

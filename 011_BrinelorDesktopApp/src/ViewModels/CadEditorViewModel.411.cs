@@ -305,7 +305,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         if (_labelUpdating || _labelEdit is not { } edit || _labelPanel is not { } panel) return;
         // A conversion counts as cancelled if the edit was cancelled or the session or panel was
         // replaced while it awaited.
-        bool Cancelled() => edit.IsCancelled || !ReferenceEquals(_labelEdit, edit) || !ReferenceEquals(_labelPanel, panel);
+        bool Cancelled() => !ReferenceEquals(_labelEdit, edit) || !ReferenceEquals(_labelPanel, panel);
         var values = StorageLabelValues();
         var committed = edit.Committed?.Parameters ?? _labelResult?.Parameters;
         _labelLastFieldGroup = StorageLabelFieldGroup(field);

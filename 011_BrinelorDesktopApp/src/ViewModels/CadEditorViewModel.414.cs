@@ -48,7 +48,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         (string, string, CadMeshData, string, IReadOnlyDictionary<string, double>)[] pieces = coupons
             .Select(coupon => (coupon.Piece, CouponPieceName(coupon.Piece), coupon.Mesh, coupon.PrintDirection, coupon.FitValues))
             .ToArray();
-        await _session.AddTemplateCouponsAsync(source, pieces, fingerprint, default);
+        await _session.CreateFitCouponBatchAsync(source, fingerprint, pieces, default);
         // The object tree and preview are refreshed only after the coupons have been added, so the
         // new items appear in both.
         RefreshObjectTree();

@@ -13,7 +13,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 public sealed partial class CadEditorViewModel : ObservableObject
 {
     private long _labelConfirmSerial;
-    private SystemTextEditorViewModel? _systemText;
 
     private static CadVector2[][] StructureGlyph(string structure) => structure switch
     {
@@ -128,7 +127,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // References are reported only when an applied edit has outputs tied to a template member
         // whose items still exist in the session.
         var references = _labelEdit?.IsApplied == true && _labelResult is not null
-            && _labelResult.Outputs.Where(o => o.TemplateMemberId is not null).Any(o => items.TryGetValue(o.ItemId, out _));
+            && _labelResult.Outputs.Any(o => items.TryGetValue(o.ItemId, out _));
         var dormant = new List<string>();
         if (newPaper) dormant.Add(CadTexts["StorageLabel.Rules.DormantInsertContent"]);
         // Switching into S03 parks the back feature of the old structure: cord holes for S02, the
@@ -154,7 +153,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         if (_labelEdit?.IsApplied == true) options.Add(("new-instance", CadTexts["StorageLabel.Rules.NewInstance"], "soft"));
         var choice = await AskStorageLabelChangeAsync(() => DeskPlateDialog.AskAsync(
             CadTexts["DoorSign.Rules.Title"],
-            this.NativeLayoutDirection(CadTexts["DoorSign.Rules.Header"]),
+            CadTexts["DoorSign.Rules.Header"],
             "cancel",
             CadTexts["Design.Common.Cancel"],
             options,
@@ -264,48 +263,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // current value.
         if (instance?.Measurements.TryGetValue("title.h", out double title) == true && title >= 3 && title <= 40)
             updates["titleHeight"] = new TemplateNumberValue(title);
-    }
-
-    public SystemTextEditorViewModel SystemTextEditor => _systemText ??= CreateSystemTextEditor();
-    public bool CanEditSystemText => SelectedSystemTextObject() is not null && CanModifyFormalDocument && !SystemTextEditor.IsOpen;
-
-    private SystemTextEditorViewModel CreateSystemTextEditor()
-    {
-        var editor = new SystemTextEditorViewModel
-        {
-            ApplyCommand = new AsyncRelayCommand(ApplySystemTextAsync),
-            CancelCommand = new RelayCommand(CloseSystemText),
-        };
-        editor.DraftChanged += (_, _) =>
-        {
-            // Drafts that change while the editor is being filled in code do not trigger a
-            // rebuild.
-            if (!_systemTextUpdating) _ = RebuildSystemTextAsync();
-        };
-        editor.FontField.FontSelected += OnSystemTextFontSelected;
-        return editor;
-    }
-
-    private void ResetSystemTextFontField()
-    {
-        var editor = SystemTextEditor;
-        // The handler is detached from the old field before the field is swapped, so selections
-        // made in a discarded field cannot update the text.
-        editor.FontField.FontSelected -= OnSystemTextFontSelected;
-        editor.FontField.Favorites = null;
-        editor.FontField = SystemTextEditorViewModel.CreateFontField();
-        editor.FontField.FontSelected += OnSystemTextFontSelected;
-    }
-
-    private void OnSystemTextFontSelected(object? sender, DesktopTemplateFontFace face)
-    {
-        // Events raised during programmatic updates, or by a field that has already been replaced,
-        // are ignored.
-        if (_systemTextUpdating || !ReferenceEquals(sender, SystemTextEditor.FontField)) return;
-        _systemTextFace = face;
-        SystemTextEditor.FontField.CurrentFontSummary = face.DisplayName;
-        RememberTemplateFont(face);
-        _ = RebuildSystemTextAsync();
     }
 
 }

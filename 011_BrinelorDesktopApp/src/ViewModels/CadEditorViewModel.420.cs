@@ -138,7 +138,7 @@ namespace Brinelor.Desktop.App.ViewModels;
 							if (step.Superseded()) return;
 							var each = TorviNia.Core.Templates.ToothbrushRackParameterResolver.PerSwitch(prior, "each", null);
 							step.MergeInto(each.Changes, updates);
-							var listed = string.Join(CadTexts["StorageLabel.Rules.NameSeparator"], TorviNia.Core.Templates.ToothbrushRackParameterResolver.ActiveIds(prior).Select(id => ToothbrushRackListedName(prior, id)));
+							var listed = string.Join(CadTexts["StorageLabel.Rules.NameSeparator"], TorviNia.Core.Templates.ToothbrushRackParameterResolver.ActiveIds(prior).Select(id => TorviNia.Core.Templates.ToothbrushRackParameterResolver.PositionLabel(prior, id)));
 							_tbrNote = () => ToothbrushRackEachNote(listed);
 						}
 						else
@@ -180,7 +180,7 @@ namespace Brinelor.Desktop.App.ViewModels;
 						if (!await step.WaitTurnAsync()) return;
 						if (step.Superseded()) return;
 						step.MergeInto(change.Changes, updates);
-						_tbrNote = () => ToothbrushRackBasisNote(change);
+						_tbrNote = () => ToothbrushRackBasisText(change);
 						break;
 					}
 					default:
@@ -203,7 +203,7 @@ namespace Brinelor.Desktop.App.ViewModels;
 							if (!await step.WaitTurnAsync()) return;
 							if (step.Superseded()) return;
 							step.MergeInto(change.Changes, updates);
-							_tbrNote = () => ToothbrushRackHoleModeNote(change);
+							_tbrNote = () => ToothbrushRackBasisText(change);
 						}
 						else if (baseField == "use" && step.Changed())
 						{
@@ -211,7 +211,7 @@ namespace Brinelor.Desktop.App.ViewModels;
 							// the note text, so updates stays empty unless SyncDerived adds
 							// entries.
 							var useKey = TorviNia.Core.Templates.ToothbrushRackParameterResolver.B(step.values, field) ? "ToothbrushRack.Host.UseOn" : "ToothbrushRack.Host.UseOff";
-							_tbrNote = () => ToothbrushRackUseNote(useKey);
+							_tbrNote = () => CadTexts[useKey];
 						}
 						else if ((field is "lay" or "dst.mode" || baseField is "mm" or "sec" or "ho") && step.Changed())
 						{

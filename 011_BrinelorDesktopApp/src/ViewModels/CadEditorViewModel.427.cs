@@ -48,8 +48,9 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // Ids found in Slots keep their own chip key and take the resolver's label. Any other id
         // gets the "custom" key, and its label is its numeric value rounded to one place.
         positions.Chips = [.. ids.Select(p => new DeskPlateChip(
-            TorviNia.Core.Templates.ToothbrushRackParameterResolver.Slots.Contains(p) ? p : "custom",
-            TorviNia.Core.Templates.ToothbrushRackParameterResolver.Slots.Contains(p) ? TorviNia.Core.Templates.ToothbrushRackParameterResolver.Label(values, p) : TorviNia.Core.Templates.ToothbrushRackParameterResolver.R(TorviNia.Core.Templates.ToothbrushRackParameterResolver.N(values, p), 1),
+            TorviNia.Core.Templates.ToothbrushRackTemplateDefinition.SlotIds.Contains(p) ? TorviNia.Core.Templates.ToothbrushRackParameterResolver.PositionLabel(values, p) : TorviNia.Core.Templates.ToothbrushRackParameterResolver.R(TorviNia.Core.Templates.ToothbrushRackParameterResolver.N(values, p), 1),
+            "", "Design.ToothbrushRack.Position." + (TorviNia.Core.Templates.ToothbrushRackTemplateDefinition.SlotIds.Contains(p) ? p : "custom"),
+            new RelayCommand(() => SelectToothbrushRackPosition(p)),
             p == _tbrPosition))];
         // IndexOf returns -1 when the held position is not among the active ids. That case, like
         // index 0, leaves the swap command null, so there is no previous position to swap with.

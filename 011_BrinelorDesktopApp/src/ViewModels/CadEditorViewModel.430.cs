@@ -62,7 +62,7 @@ if(_tbrSectionCache.TryGetValue(output.Role,out var cached)&&cached.Item1==key)r
 try{var mesh=_tbrGenerator.BuildSection(source.Model,output.Role,_tbrPosition,source.Mesh);_tbrSectionCache[output.Role]=(key,mesh);return mesh;}
 catch(Exception ex)when(ex is InvalidOperationException or System.IO.InvalidDataException){_tbrSectionCache.Remove(output.Role);return null;}
 }
-public bool HasTopologySelection=>(IsAdvancedCommandOpen?SelectedAdvancedCommand?.Value:IsFeatureEditorOpen?FeatureTopologyDefinition?.Kind:null) is TorviNia.Core.Operations.CadAdvancedGeometryKind.ThicknessByFaces or TorviNia.Core.Operations.CadAdvancedGeometryKind.FilletEdges or TorviNia.Core.Operations.CadAdvancedGeometryKind.ChamferEdges;
+public bool HasTopologySelection=>(IsAdvancedCommandOpen?SelectedAdvancedCommand?.Value:IsFeatureEditorOpen?FeatureTopologyDefinition?.Kind:null) is TorviNia.Core.Operations.CadAdvancedGeometryKind.Shell or TorviNia.Core.Operations.CadAdvancedGeometryKind.Fillet or TorviNia.Core.Operations.CadAdvancedGeometryKind.Chamfer;
 public bool CanEditTopologySelection=>HasTopologySelection&&!IsBusy;
 public bool IsTopologyPicking=>HasAssemblyFacePicking||(CanEditTopologySelection&&_usesTopologySelection&&(!IsManualCommandActive||IsTopologySourcePreview));
 public Brinelor.Desktop.Workspace.ModelWorkspaceSnapshot TopologyViewportSnapshot=>BrepLocalTrimViewport??BrepRebindingViewport??BrepToolPreviewViewport??_topologySourcePreview??PreviewSnapshot;

@@ -75,7 +75,7 @@ public sealed partial class CadEditorViewModel
         // 已应用的会话重算出的是新候选；若要替换则须先同意迁移，不能直接改写旧部件。
         if (edit.IsApplied
             && _tcapAwait is { } awaiting && ReferenceEquals(edit.Candidate, awaiting.Instance)
-            && (!await ConfirmTubeCapMigrationAsync("edit", awaiting.Values, false)
+            && (!await MigrateTubeCapAsync(awaiting.Values, false, "edit")
                 || edit != _tcapEdit || !edit.CanOutput))
             return;
         if (!edit.IsApplied)

@@ -81,7 +81,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // rebuild is needed.
         if (TubeCapSameInput(TubeCapValues(), committed))
         {
-            await ConfirmTubeCapMigrationAsync("confirm", null);
+            await MigrateTubeCapAsync(null, false, "confirm");
             return;
         }
         // A rebuild runs only when the current result cannot be reused; afterwards the pending
@@ -99,7 +99,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         {
             return;
         }
-        await ConfirmTubeCapMigrationAsync("edit", frame.Values);
+        await MigrateTubeCapAsync(frame.Values, false, "edit");
     }
 
     /// <summary>指纹缩写为前 8 位；为空时显示"—"。</summary>

@@ -174,7 +174,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         var content = source.Output("body")?.GeometryFingerprint
             ?? throw new InvalidOperationException(CadTexts["TubeCap.Host.CopyNoBody"]);
         var items = pieces.Select(p => (TubeCapParameterResolver.TrialPiece(TubeCapStyleOf(source)), TubeCapTrialLabel(p.Variant.FitValues), p.Mesh, "top-down", (IReadOnlyDictionary<string, double>)p.Variant.FitValues)).ToArray();
-        await _session.AddTemplateCouponsAsync(source, items, content);
+        await _session.CreateFitCouponBatchAsync(source, content, items, default);
         RefreshObjectTree();
         SchedulePreviewRefresh(true);
         var done = CadTexts.Format("TubeCap.Trial.Generated", items.Length, source.SuiteName, source.ResultVersion)
@@ -264,7 +264,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         _tcapNote = () => CadTexts.Format("TubeCap.Host.TrialApplied", decision.From, decision.To);
         // Identity migration takes its own confirmation path; otherwise the change is recorded as
         // an ordinary step with the pre-apply values for undo.
-        if (migrate) await ConfirmTubeCapMigrationAsync("applyTrial", next, exportMode: true);
+        if (migrate) await MigrateTubeCapAsync(next, true, "applyTrial");
         else TubeCapStepChanged("applyTrial", before);
     }
 }

@@ -130,9 +130,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
         var instances = CadDesignSession.LocatePartSets(document).Where(x => x.Instance.TemplateId == "home-hardware.tube-end-cap").Select(x => x.Instance).ToArray();
         var pending = new List<(Guid Instance, TubeCapOutputRecord Value)>();
         var time = DateTimeOffset.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture);
-        // The geometry text is the vertex count, each vertex in round-trip invariant form, then
-        // the triangle count and indices; an item without prepared mesh data gets an empty string.
-        string Geometry(Guid id) { var data = prepared.FirstOrDefault(x => x.ItemId == id); if (data is null) return ""; var builder = new StringBuilder(); builder.Append(data.Vertices.Count).Append('|'); foreach (var vertex in data.Vertices) builder.Append(vertex.X.ToString("R", CultureInfo.InvariantCulture)).Append(',').Append(vertex.Y.ToString("R", CultureInfo.InvariantCulture)).Append(',').Append(vertex.Z.ToString("R", CultureInfo.InvariantCulture)).Append(';'); builder.Append(data.Triangles.Count).Append('|'); foreach (var value in data.Triangles) builder.Append(value).Append(','); return builder.ToString(); }
         var action = intent == CadOutputIntent.Export3mf ? "3mf" : intent == CadOutputIntent.SendToSlice ? "slice" : "stl";
         var poseKind = pose == DesktopItemPoseSource.Assembly ? "assembly" : "edit";
         foreach (var id in ids)
@@ -143,19 +140,19 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 var output = instance.Outputs.First(o => o.ItemId == id);
                 // A missing revision is stored as 1 and a missing geometry fingerprint falls back
                 // to the mesh fingerprint, matching how output notes show them.
-                pending.Add((instance.InstanceId, new(id, output.Role, instance.ResultVersion, output.Revision ?? 1, output.GeometryFingerprint ?? output.MeshFingerprint, instance.GeneratorVersion, poseKind, Geometry(id), time, action)));
+                pending.Add((instance.InstanceId, new(id, output.Role, instance.ResultVersion, output.Revision ?? 1, output.GeometryFingerprint ?? output.MeshFingerprint, instance.GeneratorVersion, poseKind, PrepareChainSize(prepared, id), time, action)));
                 continue;
             }
             var identity = document.Items?.FirstOrDefault(i => i.Id == id)?.Auxiliary;
             if (identity is not null && identity.SourceTemplateId == "home-hardware.tube-end-cap")
-                pending.Add((identity.SourceInstanceId, new(id, identity.Piece, identity.SourceVersion, 0, identity.SourceFitFingerprint, 0, poseKind, Geometry(id), time, action)));
+                pending.Add((identity.SourceInstanceId, new(id, identity.Piece, identity.SourceVersion, 0, identity.SourceFitFingerprint, 0, poseKind, PrepareChainSize(prepared, id), time, action)));
         }
         if (pending.Count == 0) return;
         var records = ReadTubeCapOutputs();
         var live = CadDesignSession.LocatePartSets(_session.Document).Select(x => x.Instance.InstanceId).Concat(_session.Document.Items?.Where(i => i.Auxiliary?.SourceTemplateId == "home-hardware.tube-end-cap").Select(i => i.Auxiliary!.SourceInstanceId) ?? Array.Empty<Guid>()).ToHashSet();
         // Before adding, history for instances that no longer count as live is pruned, which keeps
         // removed part sets from holding storage.
-        foreach (var key in records.Keys.Where(instance => !TubeCapRecordRetention(instance, live)).ToArray()) records.Remove(key);
+        foreach (var key in records.Keys.Where(instance => !live.Contains(instance)).ToArray()) records.Remove(key);
         foreach (var (instance, record) in pending)
         {
             if (!records.TryGetValue(instance, out var list)) records[instance] = list = new();

@@ -60,7 +60,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 TcMm(TubeCapParameterResolver.N(values, "tr.L")),
                 TcMm(TubeCapParameterResolver.N(values, "tr.t"))), "Design.TubeCap.Trial.Plan"),
             ..trialItems.Take(6).Select(item => new DeskPlateLine(
-                $"{TubeCapTrialShort(item.Record)} · v{item.Record.SourceVersion}", TubeCapTrialStateText(item.Record),
+                $"{TubeCapTrialShort(item.Mark)} · v{item.Mark.SourceVersion}", TubeCapTrialStateText(item.Mark),
                 "Design.TubeCap.Trial.Item." + item.Item.Id.ToString("N").Substring(0, 8)))
         ];
         readout.Actions =
@@ -70,7 +70,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 "Design.TubeCap.Trial.Generate", "soft",
                 CadTexts["TubeCap.Trial.GenerateDisabled"]),
             ..trialItems.Take(3).Select(item => new DeskPlateAction(
-                CadTexts.Format("TubeCap.Trial.LinkAction", TubeCapTrialShort(item.Record)),
+                CadTexts.Format("TubeCap.Trial.LinkAction", TubeCapTrialShort(item.Mark)),
                 _tcapEdit?.DraftErrors is { Count: 0 } ? new RelayCommand(() => LinkTubeCapTrialRecord(item.Item.Id)) : null,
                 "Design.TubeCap.Trial.Link." + item.Item.Id.ToString("N").Substring(0, 8), "ghost",
                 CadTexts["TubeCap.Evidence.LinkDisabled"]))
@@ -250,7 +250,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 // Each draft builds its own dictionary, so overriding "style" never touches the
                 // shared values map.
                 var draft = vm.Fields.ToDictionary(p => p.Key, p => p.Value.Parameter.ToContractValue(), StringComparer.Ordinal);
-                draft["style"] = new TemplateParameterValue(style);
+                draft["style"] = new TemplateEnumValue(style);
                 return draft;
             },
             StringComparer.Ordinal).Values.ToArray();
@@ -269,9 +269,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // Options are rebuilt on every fill whether or not the previews are cached. The "cap-low"
         // component stands in until a style has a component.
         field.GraphicOptions = [.. TubeCapTemplateDefinition.Styles.Select(style =>
-            new TemplateSettingsGraphicOption(style, TubeCapModel.StyleName(style),
-                TubeCapChoiceComponent(field.Key, style, values) ?? "cap-low", values: new(values) { ["style"] = new(style) },
-                detail: TubeCapRouteSummary(style), stateKey: "style"))];
+            new TemplateSettingsGraphicOption(style, TubeCapChoiceName("style", style), null, field.AutomationId + "." + style))];
         field.RefreshResources();
     }
 

@@ -51,7 +51,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
 
     [ObservableProperty]
     private NativeChoice<DesktopCadBrepSketchCornerChoice> _selectedBrepSketchCorner =
-        NativeChoices.Custom(DesktopCadBrepSketchCornerChoice.Line1Line2);
+        NativeChoices.Empty<DesktopCadBrepSketchCornerChoice>();
 
     [ObservableProperty]
     private NativeChoice<string> _selectedBrepSewInput = NativeChoices.Empty<string>();
@@ -61,7 +61,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
 
     [ObservableProperty]
     private NativeChoice<DesktopCadBrepFaceReference> _selectedBrepDiagnosticFace =
-        NativeChoices.Custom(DesktopCadBrepFaceReference.Create("shell-1.face-0"));
+        NativeChoices.Empty<DesktopCadBrepFaceReference>();
 
     /// <summary>
     /// Starts false, so surface stripes stay hidden until switched on.

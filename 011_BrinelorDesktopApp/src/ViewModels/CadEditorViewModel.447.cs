@@ -39,11 +39,11 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private CadObjUnitOption _selectedObjUnitOption = s_objUnitOptions[0];
 
     /// <summary>
-    /// Starts on the fourth default snap increment rather than the first; this throws at
-    /// construction if CadSnapIncrementOptions.Defaults has fewer than four entries.
+    /// Starts on the 1 mm entry rather than the first: the increment the CAD session itself starts
+    /// with (CadEditor.SnapIncrement = 1).
     /// </summary>
     [ObservableProperty]
-    private CadSnapIncrementOption _selectedSnapIncrementOption = CadSnapIncrementOptions.Defaults[3];
+    private CadSnapIncrementOption _selectedSnapIncrementOption = s_snapIncrementOptions[1];
 
     [ObservableProperty]
     private CustomShapeSummary? _selectedCustomShape;

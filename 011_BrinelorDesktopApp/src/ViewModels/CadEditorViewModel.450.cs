@@ -40,11 +40,11 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // Only these four commands take sketch sections; Loft needs a second section and Pipe a
         // polyline path, each slot listing only the available assets of its kind.
         if (value?.Value is CadAdvancedGeometryKind.Extrude or CadAdvancedGeometryKind.Revolve
-            or CadAdvancedGeometryKind.Loft or CadAdvancedGeometryKind.Pipe)
+            or CadAdvancedGeometryKind.Loft or CadAdvancedGeometryKind.Sweep)
         {
-            AddSlot("section1", CadProceduralInputKind.Sketch);
-            if (value.Value is CadAdvancedGeometryKind.Loft) AddSlot("section2", CadProceduralInputKind.Sketch);
-            if (value.Value is CadAdvancedGeometryKind.Pipe) AddSlot("path", CadProceduralInputKind.Polyline);
+            AddSlot("section1", CadProceduralInputKind.Section);
+            if (value.Value is CadAdvancedGeometryKind.Loft) AddSlot("section2", CadProceduralInputKind.Section);
+            if (value.Value is CadAdvancedGeometryKind.Sweep) AddSlot("path", CadProceduralInputKind.Path);
         }
         RefreshAdvancedFieldVisibility();
         InvalidateManualCommandInput();

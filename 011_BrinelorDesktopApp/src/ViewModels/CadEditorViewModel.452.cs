@@ -235,7 +235,7 @@ public sealed partial class CadEditorViewModel
         // An option that is unavailable, or one with no width (except "last selected"), is
         // rejected. The status message is shown and the previous option is restored rather than
         // applied.
-        if (!effective.IsAvailable || (effective.Mode != CadReferenceWorkspaceMode.LastSelected && effective.Width is null))
+        if (!effective.IsAvailable || (effective.Mode != CadReferenceWorkspaceMode.Generic && effective.Width is null))
         {
             SetCadDisplayStatus(DesktopDisplayMessage.Resource("Cad.Reference.Status.Unavailable"), false);
             RestoreSelectedReferenceOption();

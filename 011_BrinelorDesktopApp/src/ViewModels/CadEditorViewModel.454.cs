@@ -19,21 +19,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     [RelayCommand]
     private void DiscardNameplateDraft() => DiscardNameplateDraftIntoSimpleMode();
 
-    /// <summary>
-    /// Any accent other than White, not only Black, toggles to White.
-    /// </summary>
     [RelayCommand]
-    private void ToggleTemplateAccent() => SelectedTemplateAccent = SelectedTemplateAccent == CadTemplateAccentColor.White
-        ? CadTemplateAccentColor.Black
-        : CadTemplateAccentColor.White;
-
-    /// <summary>
-    /// Edges are not required here, so a selection that holds only faces or bodies still loads.
-    /// </summary>
-    [RelayCommand]
-    private async Task LoadTopologySelectionsAsync(CancellationToken cancellationToken) => await LoadTopologySelectionsAsync(requireEdges: false, cancellationToken);
-
-    [RelayCommand]
-    private void ToggleViewportDimensions() => IsViewportDimensionToolVisible = !IsViewportDimensionToolVisible;
+    private void ToggleViewportDimensions() => ShowViewportDimensions = !ShowViewportDimensions;
 
 }

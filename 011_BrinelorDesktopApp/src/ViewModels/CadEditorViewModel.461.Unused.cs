@@ -77,25 +77,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
         return null;
     }
 
-    /// <summary>
-    /// Bounds are taken after the print-frame pose is applied, so lo and hi are axis-aligned in
-    /// print space, not in model space.
-    /// </summary>
-    internal static (Matrix4x4 frame, Vector3 lo, Vector3 hi) PictureFrameOutputBounds(CadPartSetTemplateOutput o)
-    {
-        Matrix4x4 m = PoseMatrix(o.PrintFrame);
-        Vector3[] array = (from v in o.Mesh.Vertices
-                           select Vector3.Transform(new Vector3((float)v.Position.X, (float)v.Position.Y, (float)v.Position.Z), m)).ToArray();
-        if (array.Length != 0)
-        {
-            return (m, new Vector3(array.Min((Vector3 p) => p.X), array.Min((Vector3 p) => p.Y), array.Min((Vector3 p) => p.Z)), new Vector3(array.Max((Vector3 p) => p.X), array.Max((Vector3 p) => p.Y), array.Max((Vector3 p) => p.Z)));
-        }
-
-        // A mesh with no vertices reports a zero-size box at the origin rather than failing in Min
-        // or Max. Callers cannot tell this apart from a real point-sized mesh.
-        return (m, Vector3.Zero, Vector3.Zero);
-    }
-
     private Task RefreshPictureFrameAsync()
     {
         return RebuildPictureFrameAsync(null, null);
@@ -379,82 +360,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
         return action.Replace(':', '.').Replace('=', '.').Replace(';', '.');
     }
 
-    /// <summary>
-    /// Any kind other than "plant" is treated as the stake reference and stake fit. Only the label
-    /// prefix text and lookups keyed by kind use the raw kind string.
-    /// </summary>
-    private IEnumerable<DeskPlateLine> PlantClipReferenceLines(PlantClipModel model, string kind)
-    {
-        PlantClipReferences references = model.References;
-        PlantClipAxisReference? item;
-        if (!(kind == "plant"))
-        {
-            item = references?.Stake;
-        }
-        else
-        {
-            item = references?.Plant;
-        }
-
-        PlantClipAxisReference? reference = item;
-        PlantClipFitCheck fit = ((!(kind == "plant")) ? model.Stake : model.Plant);
-        string prefix = "Design.PlantClip." + (kind == "plant" ? "Plant" : "Stake");
-        // With no reference for this kind, no lines are produced, not even the Use line.
-        if (reference == null)
-        {
-            yield break;
-        }
-
-        // An unused reference shows only the single "not used" line and skips source, fit and
-        // status.
-        if (!reference.Use)
-        {
-            yield return new DeskPlateLine(CadTexts["PlantClip.Ref.Use"], CadTexts["PlantClip.Ref.NotUsed." + kind], prefix + ".Use");
-            yield break;
-        }
-
-        yield return new DeskPlateLine(CadTexts["PlantClip.Ref.Source"], PlantClipChoiceName((kind == "plant") ? "r.src" : "k.src", reference.Source), prefix + ".Source");
-        PlantClipCoverage coverage = fit.Coverage;
-        // Each fit detail line is added only when that part of the fit check exists, so the number
-        // of lines varies.
-        if (coverage != null)
-        {
-            yield return new DeskPlateLine(CadTexts["PlantClip.Ref.Known"], PlantClipArgumentText(PlantClipReferences.KnownText(coverage, kind)), prefix + ".Known");
-        }
-
-        PlantClipGapMin current = fit.Current;
-        if (current != null)
-        {
-            yield return new DeskPlateLine(CadTexts["PlantClip.Ref.MinGap"], CadTexts.Format("PlantClip.Ref.MinGapValue", PcMm4(current.Gap), PlantClipArgumentText(current.At)), prefix + ".MinGap");
-        }
-
-        PlantClipSeat seat = fit.Seat;
-        if (seat != null)
-        {
-            yield return new DeskPlateLine(CadTexts[(kind == "plant") ? "PlantClip.Ref.Seat.plant" : "PlantClip.Ref.Seat.stake"], CadTexts.Format(seat.Out ? "PlantClip.Ref.SeatOut" : "PlantClip.Ref.SeatIn", PcMm4(seat.Gap), PcMm4(seat.Offset)), prefix + ".Seat");
-        }
-
-        (string displayed, string meaning, bool binding)? goal;
-        PlantClipStatus status;
-        // The goal line exists only for the plant reference. The status line that follows is
-        // shared by both kinds.
-        if (kind == "plant")
-        {
-            goal = PlantClipStatusBuilder.GoalText(fit, reference);
-            if (goal.HasValue)
-            {
-                (string, string, bool) valueOrDefault = goal.GetValueOrDefault();
-                yield return new DeskPlateLine(CadTexts["PlantClip.Ref.Goal"], PlantClipArgumentText(valueOrDefault.Item1), prefix + ".Goal");
-            }
-        }
-
-        status = model.Status;
-        if (status != null)
-        {
-            yield return new DeskPlateLine(CadTexts["PlantClip.Arg.layer." + kind], PlantClipStatusDetail(status, kind), prefix + ".Status");
-        }
-    }
-
     private DeskPlateAction PlantClipStepAction((string prop, int count) a)
     {
         return new DeskPlateAction(CadTexts.Format("PlantClip.Action.Label", UiTexts[PlantClipArgKey("action." + a.prop)], a.count), new RelayCommand(delegate
@@ -662,23 +567,4 @@ public sealed partial class CadEditorViewModel : ObservableObject
         };
     }
 
-    /// <summary>
-    /// Reports the height of the first layout line only. With no layout or no lines it shows an em
-    /// dash instead of a number.
-    /// </summary>
-    internal static string PlantLabelTextHeight(PlantLabelModel m)
-    {
-        PlantLabelTextLayout layout = m.Layout;
-        IReadOnlyList<PlantLabelLine> lines;
-        if (layout != null)
-        {
-            lines = layout.Lines;
-            if (lines != null && lines.Count > 0)
-            {
-                return PlMm(layout.Lines[0].Height);
-            }
-        }
-
-        return "—";
-    }
 }

@@ -269,12 +269,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
         PickSplitCollarDeltaView("rad");
     }
 
-    private static void AddSplitCollarPieceRect(double x0, double x1, double y0, double y1, string name,
-        SplitCollarModel model, List<Vector2[]> dangers, List<Vector2[]> warns)
-    {
-        (SplitCollarPiecePenetrates(model, name) ? dangers : warns).Add(StcRect(
-            x0, y0, x1, y1));
-    }
     private Task RebuildSpongeRack()
     {
         return RebuildSpongeRackAsync();

@@ -12,28 +12,6 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    sealed class BrepEdgeVisualScope
-    {
-        public CadBrepObjectSource source;
-        public CadEditorViewModel owner;
-        public Matrix4x4 matrix;
-        public Dictionary<string, int> numbers;
-        public bool MatchesObject(TorviNia.Core.Models.CadObject x) => x.Id == source.ObjectId;
-        public Brinelor.Desktop.App.Controls.BrepTopologySelectionVisual CreateEdgeVisual(BrepEdgeChoice row)
-        {
-            // An edge is highlighted when it is selected or is currently part of a fillet or round
-            // preview; its polyline is moved into world space with the scope matrix.
-            var v = new Brinelor.Desktop.App.Controls.BrepTopologySelectionVisual(source.ObjectId, owner._brepSelection.SourceFingerprint, row.Edge.Key, row.Edge.DisplayPolyline.Select(TransformPoint).ToArray(), row.IsSelected || owner.IsFilletPreviewEdge(row.Edge.Key) || owner.IsRoundPreviewEdge(row.Edge))
-            {
-                Number = numbers.TryGetValue(row.Edge.Key, out var number)
-                ? number
-                : null,
-                Label = owner.DescribeBrepEdgeForPick(row)
-            };
-            return v;
-        }
-        public Vector3 TransformPoint(CadVector3 p) => Vector3.Transform(new Vector3((float)p.X, (float)p.Y, (float)p.Z), matrix);
-    }
     sealed class BrepPointScope
     {
         public CadBrepObjectSource source;

@@ -116,7 +116,7 @@ if(source.ShapeKind!=CadShapeKind.ImportedMesh)operations.Add(new() { Id="parame
 if(source.ShapeKind==CadShapeKind.Text)operations.Add(new() { Id="text", Kind=CadOperationKind.SetText, Text=string.IsNullOrWhiteSpace(TextContent)?source.Text:TextContent.Trim(),TextFontFamily=SelectedFont });
 // A transform identical to the current one is dropped so no redundant transform operation is
 // emitted; the other operations are always kept.
-operations.RemoveAll(operation=>operation.Kind==CadOperationKind.SetTransform&&CompareTransformExact(source.Transform, operation.Transform!));
+operations.RemoveAll(operation=>operation.Kind==CadOperationKind.SetTransform&&Equals(source.Transform, operation.Transform));
 return operations;
 }
 }

@@ -163,7 +163,9 @@ public sealed partial class CadEditorViewModel : ObservableObject
             }
             // The model is built off the UI thread; ownership is checked again afterwards because
             // the edit may have been closed or replaced while it ran.
-            PatternCoasterModel model = await Task.Run(() => BuildPatternCoasterModel(inputs));
+            // The device is read on the UI thread and passed into the evaluation (the siblings' form).
+            var device = PatternCoasterCurrentDevice();
+            PatternCoasterModel model = await Task.Run(() => PatternCoasterEvaluator.EvaluateCached(inputs, device));
             if (!owned())
             {
                 drop();

@@ -207,4 +207,55 @@ public sealed partial class CadEditorViewModel : ObservableObject
             OnPropertyChanged(nameof(HasAssemblyInspectionRows));
         }
     }
+
+    // SaveAssemblyView (moved unchanged from 5.cs): its command is bound nowhere; the live view capture is
+    // CaptureAssemblyViewFromPicker (AssemblyCore.cs). CadDesignSession has no SaveAssemblyView.
+[RelayCommand] private void SaveAssemblyView() => RunAssemblyEdit(() =>
+{
+    var snapshot = PreviewSnapshot;
+    if (CaptureAssemblyView == null || snapshot == null) {
+        throw new InvalidOperationException("当前没有可保存的视角。");
+    }
+
+    _session.SaveAssemblyView(CaptureAssemblyView(AssemblyViewName));
+}, false);
+
+    // Earlier MeasureAssemblyPartsAsync (moved unchanged from 5.cs): a measurement worker queue
+    // (EnsureMeasureWorker, AssemblyMeasurementRequest, _assemblyMeasureQueue) no part has; 5.cs's
+    // MeasureAssemblyPartsAsync now runs the live InspectAssemblySelectionAsync (516.cs).
+    public async Task MeasureAssemblyPartsAsync()
+    {
+        EnsureMeasureWorker();
+        // The request id increases monotonically, and the document is snapshotted when the request
+        // is made, so the worker can tell newer requests from older ones.
+        var request = new AssemblyMeasurementRequest(
+            Interlocked.Increment(ref _assemblyMeasureRequestId),
+            _session.Document.CreateDetachedSnapshot(),
+            SelectedAssemblyPart?.Id,
+            AssemblyMeasureTarget?.Id,
+            _generation);
+        // Each new request cancels the previous waiter, so only the newest measurement updates the
+        // text. Cancellation is caught nowhere here on purpose, so a superseded call ends
+        // silently.
+        _assemblyMeasureCancellation?.Cancel();
+        using var cancellation = new CancellationTokenSource();
+        _assemblyMeasureCancellation = cancellation;
+        SetAssemblyPartMeasurement(DesktopDisplayMessage.Localized(
+            "Design.Assembly.Measure.Calculating"));
+        try
+        {
+            await _assemblyMeasureQueue!.Writer.WriteAsync(request, cancellation.Token);
+            // The wait is capped at 10 seconds. A stuck worker then reports a timeout as a failure
+            // instead of leaving "calculating" on screen forever.
+            var result = await request.Result.Task.WaitAsync(
+                TimeSpan.FromSeconds(10), cancellation.Token);
+            SetAssemblyPartMeasurement(result);
+        }
+        catch (Exception error) when (error is not OperationCanceledException)
+        {
+            SetAssemblyPartMeasurement(DesktopDisplayMessage.Localized(
+                "Design.Assembly.Measure.Failed",
+                AssemblyCheckFailureText(error)));
+        }
+    }
 }

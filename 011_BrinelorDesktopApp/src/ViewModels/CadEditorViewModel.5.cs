@@ -70,15 +70,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
     public string AssemblyViewNameLabel =>
         CadTexts["Design.Assembly.Ui.ViewNameLabel"];
 
-[RelayCommand] private void SaveAssemblyView() => RunAssemblyEdit(() =>
-{
-    var snapshot = PreviewSnapshot;
-    if (CaptureAssemblyView == null || snapshot == null) {
-        throw new InvalidOperationException("当前没有可保存的视角。");
-    }
-
-    _session.SaveAssemblyView(CaptureAssemblyView(AssemblyViewName));
-}, false);
     [RelayCommand]
     private Task ExportAssemblyImageAsync(CancellationToken token) =>
         RequestAssemblyImagesAsync(all: false, token);
@@ -387,41 +378,9 @@ public sealed partial class CadEditorViewModel : ObservableObject
         _ = MeasureAssemblyPartsAsync();
     }
 
-    public async Task MeasureAssemblyPartsAsync()
-    {
-        EnsureMeasureWorker();
-        // The request id increases monotonically, and the document is snapshotted when the request
-        // is made, so the worker can tell newer requests from older ones.
-        var request = new AssemblyMeasurementRequest(
-            Interlocked.Increment(ref _assemblyMeasureRequestId),
-            _session.Document.CreateDetachedSnapshot(),
-            SelectedAssemblyPart?.Id,
-            AssemblyMeasureTarget?.Id,
-            _generation);
-        // Each new request cancels the previous waiter, so only the newest measurement updates the
-        // text. Cancellation is caught nowhere here on purpose, so a superseded call ends
-        // silently.
-        _assemblyMeasureCancellation?.Cancel();
-        using var cancellation = new CancellationTokenSource();
-        _assemblyMeasureCancellation = cancellation;
-        SetAssemblyPartMeasurement(DesktopDisplayMessage.Localized(
-            "Design.Assembly.Measure.Calculating"));
-        try
-        {
-            await _assemblyMeasureQueue!.Writer.WriteAsync(request, cancellation.Token);
-            // The wait is capped at 10 seconds. A stuck worker then reports a timeout as a failure
-            // instead of leaving "calculating" on screen forever.
-            var result = await request.Result.Task.WaitAsync(
-                TimeSpan.FromSeconds(10), cancellation.Token);
-            SetAssemblyPartMeasurement(result);
-        }
-        catch (Exception error) when (error is not OperationCanceledException)
-        {
-            SetAssemblyPartMeasurement(DesktopDisplayMessage.Localized(
-                "Design.Assembly.Measure.Failed",
-                AssemblyCheckFailureText(error)));
-        }
-    }
+    // The pair measurement runs in its live form (InspectAssemblySelectionAsync, 516.cs); the
+    // earlier worker-queue form stands in CadEditorViewModel.5.Unused.cs.
+    public Task MeasureAssemblyPartsAsync() => InspectAssemblySelectionAsync();
 
     private void SetAssemblyPartMeasurement(DesktopDisplayMessage message) =>
         SetLocalizedMessage(ref _assemblyPartMeasurementMessage, message, nameof(AssemblyPartMeasurement));
@@ -453,8 +412,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
             firstMesh, secondMesh, 2_000_000, token);
         return new AssemblyPartDistanceReport(
             GapX: gapX, GapY: gapY, GapZ: gapZ,
-            EnclosingGap: Math.Sqrt(gapX * gapX + gapY * gapY + gapZ * gapZ),
-            CenterOffset: VectorLength(centerOffset),
+            Gap: Math.Sqrt(gapX * gapX + gapY * gapY + gapZ * gapZ),
+            CenterDistance: VectorLength(centerOffset),
             SurfaceDistance: surfaceDistance.DistanceMm);
     }
 

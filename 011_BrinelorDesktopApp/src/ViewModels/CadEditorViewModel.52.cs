@@ -65,7 +65,7 @@ namespace Brinelor.Desktop.App.ViewModels
             var span = Math.Max(phase.T1 - phase.T0, 1e-12);
             // The progress band shows the current phase across the whole track width.
             double BookmarkPx(double t) => Math.Clamp((t - phase.T0) / span, 0, 1) * 100;
-            var present = rel.Rows.FirstOrDefault(r => r.Kind != BookmarkRowKind.Unknown
+            var present = rel.Rows.FirstOrDefault(r => !r.Unknown
                 && r.Runs.Any(q => q.Class is not (BookmarkRelationClass.Equivalent or BookmarkRelationClass.Close)))
                 ?? rel.Rows.FirstOrDefault();
             // The read band sits 2.6 above the scales, and the progress band 2.6 above that. With

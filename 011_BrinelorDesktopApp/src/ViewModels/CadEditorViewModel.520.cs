@@ -86,18 +86,19 @@ public sealed partial class CadEditorViewModel
             }
             if (!model.IsValid)
             {
-                if (model.Drawable && model.Status is { } modelStatus)
+                if (model.Drawable && model.Status is not null)
                 {
                     var meshGenerator = _bgcGenerator!;
-                    // The preview mesh belongs to the same ModelValues result.
+                    // The diagnostic meshes (placed by the model's shift) belong to the same model;
+                    // each member's pose is the print pose Generate would choose for it.
                     var meshes = await System.Threading.Tasks.Task.Run(
-                        () => meshGenerator.PreviewMeshes(model.Envelope!.Length, modelStatus.Profile), token);
-                    var place = model.PlacementShift;
+                        () => meshGenerator.BuildDiagnostic(model, token), token);
                     IReadOnlyDictionary<string, CadRigidPose>? poses = null;
                     if (meshes != null)
                     {
                         poses = await System.Threading.Tasks.Task.Run(
-                            () => meshGenerator.PreviewPoses(meshes, modelStatus.Profile, place), token);
+                            () => (IReadOnlyDictionary<string, CadRigidPose>)meshes.ToDictionary(
+                                p => p.Key, p => BagClipPrintPose.Choose(model, p.Key, p.Value).Frame, StringComparer.Ordinal), token);
                     }
 
                     // The diagnostic preview is stored only if no newer build has started since

@@ -27,7 +27,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
 /// </summary>
 private async Task RebuildBearingHousingAsync(
         IReadOnlyDictionary<string, TemplateParameterValue>? input = null,
-        BearingHousingMembersFilesMigration? migration = null)
+        string? migration = null)
     {
         TemplateSettingsViewModel? vm = _brhPanel;
         var state = _brhEdit;
@@ -77,9 +77,9 @@ private async Task RebuildBearingHousingAsync(
         // The returned version is what TryAccept, TryFail and the revision checks below compare
         // against. It ties this result to this build.
         var (expectedVersion, token) = state.BeginBuild(
-            CadTemplateInstance.Hash(in values));
+            CadTemplateInstance.Hash(values));
         // Captured before any await so the request carries the revision the values were read at.
-        int expectedRevision = state.Revision;
+        long expectedRevision = state.Revision;
         vm.IsBuilding = true;
         BrhStatus(vm, "Design.BearingHousing.Host.Building");
         UpdateBearingHousingEligibility();
@@ -94,7 +94,7 @@ private async Task RebuildBearingHousingAsync(
 
             BearingHousingEvaluation model =
                 await BearingHousingEvaluator.EvaluateAsync(
-                    BearingHousingInputsFor(values, fitProfile: fitSnapshot), token);
+                    BearingHousingInputsFor(values, null, fitSnapshot), token);
 
             // The project changed owner while evaluating. The result belongs to another project,
             // so it is retried instead of applied.
@@ -104,7 +104,7 @@ private async Task RebuildBearingHousingAsync(
                 return;
             }
             RememberBearingHousingEvaluation(
-                BearingHousingEvalKey(values, fitProfile: fitSnapshot), model);
+                BearingHousingEvalKey(values, null, fitSnapshot), model);
             // The evaluation is cached regardless, but it is pushed to the panel only if the same
             // panel is still shown.
             if (ReferenceEquals(vm, _brhPanel))
@@ -120,9 +120,11 @@ private async Task RebuildBearingHousingAsync(
                 if (model.Drawable && model.Members.Count > 0)
                 {
                     IReadOnlyDictionary<string, CadMeshData>? meshes =
-                        await Task.Run(() => BearingHousingPreview.Meshes(model), token);
+                        await Task.Run(() => (IReadOnlyDictionary<string, CadMeshData>)model.Members.ToDictionary(
+                            role => role, role => BearingHousingGenerator.BuildMember(model, role, token), StringComparer.Ordinal), token);
+                    // Each member stands in its template frame, as Generate places it.
                     var poses = model.Members.ToDictionary(
-                        role => role, BearingHousingPreview.StationaryPose,
+                        role => role, role => BearingHousingGenerator.TemplateFrame(model, role),
                         StringComparer.Ordinal);
                     // The mesh build awaited off the UI thread, so the preview is dropped if the
                     // draft moved on meanwhile.
@@ -261,13 +263,13 @@ private async Task RebuildBearingHousingAsync(
             // Read from the panel again rather than from values, so edits made during the build
             // count as differing input.
             _brhPriorInput = BearingHousingValues();
-            string displayVersion = candidate.Instance.ResultVersion;
+            int displayVersion = candidate.Instance.ResultVersion;
             // The status text is rebuilt later through a lambda. The applied flag is captured now
             // so it keeps reporting what this build did.
             bool displayWasApplied = vm.IsApplied;
             vm.SetLocalizedStatus(() => displayWasApplied
-                ? BearingHousingArgument("Design.BearingHousing.Host.Applied", displayVersion)
-                : BearingHousingArgument("Design.BearingHousing.Host.Previewed", displayVersion));
+                ? BrhF("Design.BearingHousing.Host.Updated", displayVersion)
+                : BrhT("Design.BearingHousing.Host.PreviewValid"));
             if (displayWasApplied && _brhMembersNote is { } membersNote)
                 vm.AppendLocalizedStatus(membersNote);
             if (_brhNote is { } builtNote)
@@ -306,14 +308,14 @@ private async Task RebuildBearingHousingAsync(
             CadFailureDiagnostics.ReportTemplateFailure("BearingHousing", ex);
             // A held lock is reported through the lock block, never as a
             // build failure.
-            if (CadDesignSession.TryGetBearingHousingLockBlock(ex, out RoleLockBlock? block)
+            if (CadDesignSession.TryGetBearingHousingLockBlock(ex, out BearingHousingLockBlock? block)
                 && block is not null)
             {
                 // A lock block clears the issues list and the note. It shows its own message
                 // instead of a field error.
                 _brhLockBlock = block;
                 _brhBlocked = BearingHousingArgumentText(block.Message);
-                _brhFailure = (null, () => vm.Message, Array.Empty<string>());
+                _brhFailure = (null, () => BearingHousingArgumentText(block.Message), Array.Empty<string>());
                 _brhNote = null;
                 vm.ClearGenerationIssues();
                 // Not awaited, so the lock dialog does not hold up the finally refresh.
@@ -324,13 +326,13 @@ private async Task RebuildBearingHousingAsync(
                 ?? (ex is BearingHousingGenerationException genericGeometry &&
                     genericGeometry.Code != "N-BRH-MESH-INVALID"
                     ? genericGeometry.Field : null);
-            string details = vm.Message;
+            string details = BearingHousingFailureText(ex);
             if (ex is PartSetBlockedException) _brhBlocked = details;
             // An id that is not a field in the panel is no field's.
             if (field is not null && !vm.Fields.ContainsKey(field)) field = null;
             string? correction = (ex as TemplateHostFailureException)?.Correction;
             var corrections = correction is null ? Array.Empty<string>() : new[] { correction };
-            _brhFailure = (field, () => vm.Message, corrections);
+            _brhFailure = (field, () => BearingHousingFailureText(ex), corrections);
             _brhNote = null;
             if (vm.ReportBuildFailure(field) && field is not null)
                 BearingHousingLocate(field);
@@ -344,20 +346,15 @@ private async Task RebuildBearingHousingAsync(
                     ?? (ex as PartSetBlockedException)?.Code }], true);
             // A whole-set rejection and a kernel failure take the same
             // kept-part framing.
-            string? keptVersion = state.Committed?.ResultVersion;
+            int? keptVersion = state.Committed?.ResultVersion;
             // With no field to point at, the whole build is reported as failed.
             bool wholeReason = ex is PartSetBlockedException || field is null;
             // With a committed result, the message keeps its version and puts the failure details
             // in parentheses.
-            vm.SetLocalizedStatus(() => keptVersion is null
-                ? string.Concat(BrhT(wholeReason
-                    ? "Design.BearingHousing.Host.WholeBuildFailed"
-                    : "Design.BearingHousing.Host.BuildFailed"), " ", details)
-                : BearingHousingArgument("Design.BearingHousing.Host.Kept",
-                    EditorString.D("Text.WithParenthesized", details), keptVersion));
+            vm.SetLocalizedStatus(() => BearingHousingKeptStatus(keptVersion, wholeReason, ex, vm));
             // The switch note is appended only when it was stamped for exactly these input values.
             if (_brhSwitchDraftNote is { } switchNote
-                && switchNote.Input == CadTemplateInstance.Hash(in values))
+                && switchNote.Input == CadTemplateInstance.Hash(values))
                 vm.AppendLocalizedStatus(switchNote.Note);
         }
         finally

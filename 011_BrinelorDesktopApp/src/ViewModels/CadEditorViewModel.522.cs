@@ -20,7 +20,7 @@ public sealed partial class CadEditorViewModel
     /// </summary>
     private async Task RebuildBookmarkAsync(
         IReadOnlyDictionary<string, TemplateParameterValue>? input = null,
-        BookmarkThicknessMigration? migration = null)
+        string? migration = null)
     {
         // Panel and draft are captured once so that each later await can check whether they were
         // replaced while this build was suspended.
@@ -107,7 +107,7 @@ public sealed partial class CadEditorViewModel
                 };
                 // Checks for cancellation before the costly background generation starts.
                 token.ThrowIfCancellationRequested();
-                var partSet = await Task.Run(request.Generate, token);
+                var partSet = await Task.Run(() => BookmarkGenerator.Generate(request, token), token);
                 var (source, candidate) = await PrepareBookmarkCandidateAsync(partSet, token);
                 // Only a new, unapplied part set gets placed. If placement returns a different
                 // set, its origin is kept for later builds and the candidate is prepared again
@@ -162,7 +162,7 @@ public sealed partial class CadEditorViewModel
                 var wasApplied = panel.IsApplied;
                 // The flag is captured now because the status lambda is evaluated later, when
                 // panel.IsApplied may have changed.
-                panel.SetLocalizedStatus(() => wasApplied ? BmkT("Design.Bookmark.Host.Applied", "{version}", $"v{displayVersion}") : BmkT("Design.Bookmark.Identity.DraftNeedsApply"));
+                panel.SetLocalizedStatus(() => wasApplied ? BmkF("Design.Bookmark.Host.Updated", displayVersion) : BmkT("Design.Bookmark.Host.PreviewValid"));
                 if (wasApplied && _bmkMembersNote is { } membersNote)
                     panel.AppendLocalizedStatus(membersNote);
                 if (_bmkNote is { } note) { panel.AppendLocalizedStatus(note); _bmkNote = null; }
@@ -174,7 +174,7 @@ public sealed partial class CadEditorViewModel
                 // installed only if no newer revision has started.
                 if (evaluation.Drawable && !evaluation.Pending && evaluation.Model is { } diagnosticModel)
                 {
-                    var meshes = await Task.Run(() => BookmarkDiagnosticMeshes(diagnosticModel), token);
+                    var meshes = await Task.Run(() => BookmarkDiagnosticMeshes(diagnosticModel, token), token);
                     var poses = new Dictionary<string, CadRigidPose>(StringComparer.Ordinal)
                     {
                         ["body"] = BookmarkGenerator.PrintFrame(diagnosticModel, BookmarkParameterResolver.Pose(values), BookmarkParameterResolver.N(values, "out.rot")),
@@ -211,14 +211,14 @@ public sealed partial class CadEditorViewModel
             // An invalid-mesh failure is not tied to a field. A field the panel does not show is
             // also dropped, so the failure is reported against the whole design.
             var field = ex is TemplateHostFailureException host ? host.Field : ex is BookmarkGenerationException generation && generation.Code != "N-BMK-MESH-INVALID" ? generation.Field : null;
-            var reason = BookmarkFailureKey();
+            var reason = BookmarkFailureText(ex);
             if (ex is PartSetBlockedException) _bmkBlocked = reason;
             if (field is not null && !panel.Fields.ContainsKey(field)) field = null;
             IReadOnlyList<string> actions = ex is TemplateHostFailureException { Correction: { } correction }
                 ? new[] { correction } : Array.Empty<string>();
             // The reason is passed as a delegate so it can be re-evaluated when the panel
             // refreshes.
-            _bmkFailure = (field, () => BookmarkFailureKey(), actions);
+            _bmkFailure = (field, () => BookmarkFailureText(ex), actions);
             _bmkNote = null;
             if (panel.ReportBuildFailure(field) && field is not null) BookmarkLocate(field);
             panel.ReportGenerationIssues([new(field, ex.Message, actions.FirstOrDefault(), BookmarkFailureKey) { PresentationMessage = (ex as TemplateHostFailureException)?.Presentation, Code = (ex as BookmarkGenerationException)?.Code ?? (ex as PartSetBlockedException)?.Code }], true);
@@ -226,9 +226,7 @@ public sealed partial class CadEditorViewModel
             // Blocked part sets and failures without a field get a whole-design status. Otherwise
             // the status says the kept committed version is still in effect.
             var wholeReason = ex is PartSetBlockedException || field is null;
-            panel.SetLocalizedStatus(() => wholeReason
-                ? CadErrorFormatter.FromStatusKey(Lx, Lx.Translate("Design.Committed.Cad.Feedback.StatusField"), CadErrorFormatter.BookmarkNeverShownStatusOf(ex))
-                : BmkT("Design.Bookmark.Host.KeptRestored", "{version}", $"v{keptVersion}"));
+            panel.SetLocalizedStatus(() => BookmarkKeptStatus(keptVersion, wholeReason, ex, panel));
             if (_bmkSwitchDraftNote is { } keptNote && keptNote.Item1 == CadTemplateInstance.Hash(values))
                 panel.AppendLocalizedStatus(keptNote.Item2);
         }

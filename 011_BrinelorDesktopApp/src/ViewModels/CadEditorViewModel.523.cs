@@ -71,9 +71,9 @@ public sealed partial class CadEditorViewModel : ObservableObject
         {
             var fits = await BushingProfilesAsync(token);
             var model = await BushingEvaluator.EvaluateAsync(
-                    BushingInputsFor(values, fitProfiles: fits), token);
+                    BushingInputsFor(values, null, fits), token);
             if (owner != CadProjectOwner) { RetryBushingAfterReload(edit, ticket); return; }
-            RememberBushingEvaluation(BushingEvalKey(values), model);
+            RememberBushingEvaluation(BushingEvalKey(values, null), model);
             if (ReferenceEquals(vm, _bshPanel))
             {
                 // Only a build that is still the latest revision may replace the cached last
@@ -87,7 +87,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 {
                     // Meshing runs off the UI thread. Its result is shown only if the edit and
                     // revision are still current.
-                    var mesh = await Task.Run(() => BushingGenerator.TryBuildPreviewMesh(model), token);
+                    var mesh = await Task.Run(() => model.Mesh is null ? ((CadMeshData Mesh, CadRigidPose PrintFrame)?)null
+                        : (BushingGenerator.BuildMember(model, token), BushingGenerator.PrintFrame(model)), token);
                     if (ReferenceEquals(edit, _bshEdit) && edit.Revision == ticket.Revision)
                     {
                         _bshDiagnostic = mesh is { } resolvedMesh ? (model, resolvedMesh.Mesh, resolvedMesh.PrintFrame) : null;
@@ -196,7 +197,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // if the edit changes before it is re-localized.
             int resultVersion = candidate.Instance.ResultVersion;
             bool wasApplied = vm.IsApplied;
-            vm.SetLocalizedStatus(() => BushingResultText(model, resultVersion, wasApplied));
+            vm.SetLocalizedStatus(() => wasApplied ? BshF("Design.Bushing.Host.Updated", resultVersion) : BshT("Design.Bushing.Host.PreviewValid"));
             if (wasApplied && _bshMembersNote is { } members) vm.AppendLocalizedStatus(members);
             if (_bshNote is { } note)
             {
@@ -233,7 +234,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             {
                 _bshLockBlock = lockBlock;
                 _bshBlocked = BushingArgumentText(lockBlock.Message);
-                _bshFailure = new ValueTuple<string?, Func<string?>, IReadOnlyList<string>>(null, () => BushingSwitchText(), Array.Empty<string>());
+                _bshFailure = new ValueTuple<string?, Func<string?>, IReadOnlyList<string>>(null, () => BushingArgumentText(lockBlock.Message), Array.Empty<string>());
                 _bshNote = null;
                 vm.ClearGenerationIssues();
                 _ = ShowBushingLockBlockAsync(lockBlock, BushingLockTrigger.Rebuild);
@@ -263,12 +264,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // Blocked part sets and failures without a field show one overall reason rather than a
             // field-specific message.
             bool wholeReason = exception is PartSetBlockedException || field == null;
-            vm.SetLocalizedStatus(() => !wholeReason
-                ? (edit.IsApplied
-                    ? L.Get("Design.Bushing.Host.FailedKeeping", field,
-                        reason.TrimEnd('.', '。'), BshY(keptVersion))
-                    : L.Get("Design.Bushing.Host.FailedSwitch", field, reason.TrimEnd('.', '。')))
-                : BshT("Design.Bushing.Host.Blocked"));
+            vm.SetLocalizedStatus(() => BushingKeptStatus(keptVersion, wholeReason, exception, vm));
             // The seeded draft note applies only while the failing values hash the same as the
             // values it was made for.
             if (_bshSwitchDraftNote is { } seededParam && seededParam.Hash == CadTemplateInstance.Hash(values))

@@ -99,8 +99,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         {
             // Off-UI preview generation against the frozen input snapshot.
             var previewPreview = await Task.Run(
-                () => CableWinderGenerator.GeneratePreview(
-                    PartSetCableWinderClient.FromParameters(values)),
+                () => CableWinderParameterResolver.EvaluateCached(values, token),
                 token);
             // The preview model is stored only while the panel is current, so a panel that was
             // closed during the await is not updated.

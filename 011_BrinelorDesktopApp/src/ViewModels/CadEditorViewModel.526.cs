@@ -73,8 +73,7 @@ public sealed partial class CadEditorViewModel
             // Text bundle first; the expensive mesh part runs off-thread.
             var bundle = await CookieCutterTextAsync(normalized, token);
             var context = CookieCutterInputsFor(normalized, bundle);
-            var model = await Task.Run(() => CookieCutterEvaluationWorker.Generate(context,
-                bundle.Outlines, device), token);
+            var model = await Task.Run(() => CookieCutterEvaluator.EvaluateCached(context, device, token), token);
 
             if (ReferenceEquals(vm, _ccsPanel))
             {
@@ -87,10 +86,11 @@ public sealed partial class CadEditorViewModel
                 // preview.
                 if (model.Drawable && !model.Pending)
                 {
-                    var modelMeshes = await Task.Run(() =>
-                        CookieCutterEvaluationWorker.BuildMeshes(context, bundle.Outlines, model), token);
+                    // Each member's mesh and template frame, as Generate builds them.
+                    var modelMeshes = await Task.Run(() => (IReadOnlyDictionary<string, CadMeshData>)model.Members
+                        .ToDictionary(role => role, role => CookieCutterGenerator.BuildMember(model, role, token), StringComparer.Ordinal), token);
                     var modelPoses = model.Members
-                        .ToDictionary(role => role, _ => CookieCutterPlacement.PrimaryPose(), StringComparer.Ordinal);
+                        .ToDictionary(role => role, role => CookieCutterGenerator.TemplateFrame(model, role), StringComparer.Ordinal);
                     // Only the still-current build may expose its invalid preview.
                     if (ReferenceEquals(edit, _ccsEdit) && edit.Revision == ticket.Revision)
                     {
@@ -125,7 +125,7 @@ public sealed partial class CadEditorViewModel
             var members = model.Members;
             var itemIds = members.ToDictionary(role => role, _ => Guid.NewGuid(), StringComparer.Ordinal);
             var memberNames = members.ToDictionary(role => role,
-                role => CookieCutterMemberName(model, role), StringComparer.Ordinal);
+                role => CookieCutterRoleName(role), StringComparer.Ordinal);
             // An unapplied edit always starts at version 1; an applied one advances only once the
             // committed result has a fingerprint.
             var resultVersion = edit.IsApplied
@@ -154,7 +154,7 @@ public sealed partial class CadEditorViewModel
             // Cancellation is checked before the costly part-set creation, since the await below
             // only observes the token before the work starts.
             token.ThrowIfCancellationRequested();
-            var result = await Task.Run(() => CookieCutterGenerator.CreatePartSet(request), token);
+            var result = await Task.Run(() => CookieCutterGenerator.Generate(request, token), token);
             var (sessionDocument, expectedDocument) = await PrepareCookieCutterCandidateAsync(result, token);
             // A new part set may be placed afresh; the candidate is then prepared again.
             if (!edit.IsApplied)
@@ -241,7 +241,7 @@ public sealed partial class CadEditorViewModel
             // localization, keeps this build's values.
             var displayVersion = result.ResultVersion;
             var displayWasApplied = vm.IsApplied;
-            vm.SetLocalizedStatus(() => CookieCutterGeneratedNote(displayVersion, displayWasApplied));
+            vm.SetLocalizedStatus(() => displayWasApplied ? CadTexts.Format("Design.CookieCutter.Host.Updated", displayVersion) : CadTexts["Design.CookieCutter.Host.PreviewValid"]);
             if (displayWasApplied && _ccsMembersNote is { } nmem)
                 vm.AppendLocalizedStatus(nmem);
             if (_ccsNote is { } dnote) { vm.AppendLocalizedStatus(dnote); _ccsNote = null; }
@@ -266,7 +266,7 @@ public sealed partial class CadEditorViewModel
                     CookieCutterGenerationException c when c.Code != "E-CKS-MESH-INVALID" => c.Field,
                     _ => null
                 };
-                var failureMessage = CookieCutterNote(ex);
+                var failureMessage = CookieCutterFailureText(ex);
                 if (ex is Brinelor.Desktop.Cad.PartSetBlockedException)
                     _ccsBlocked = failureMessage;
                 // A field that does not map to a panel field cannot be located, so the failure
@@ -276,21 +276,21 @@ public sealed partial class CadEditorViewModel
                 IReadOnlyList<string> corrections =
                     (ex as TemplateHostFailureException)?.Correction is { } fixText
                         ? [fixText] : Array.Empty<string>();
-                _ccsFailure = (failureField, () => CookieCutterNote(ex), corrections);
+                _ccsFailure = (failureField, () => CookieCutterFailureText(ex), corrections);
                 _ccsNote = null;
                 // The field is located only when the panel accepts the failure report and a field
                 // is known.
                 if (vm.ReportBuildFailure(failureField))
                     if (failureField != null) CookieCutterLocate(failureField);
                 var report = new TemplateGenerationIssueReport(failureField, ex.Message,
-                        corrections.FirstOrDefault(), "Design.CookieCutter.Host.MeshFailed") { PresentationMessage = (ex as TemplateHostFailureException)?.Presentation }; report.Code = (ex as CookieCutterGenerationException)?.Code ?? (ex as Brinelor.Desktop.Cad.PartSetBlockedException)?.Code;
+                        corrections.FirstOrDefault(), "Design.CookieCutter.Host.MeshFailed") { PresentationMessage = (ex as TemplateHostFailureException)?.Presentation, Code = (ex as CookieCutterGenerationException)?.Code ?? (ex as Brinelor.Desktop.Cad.PartSetBlockedException)?.Code };
                 vm.ReportGenerationIssues([report], true);
                 // The kept version tells the user which committed result stays in place after this
                 // failure.
                 var keptVersion = edit.Committed?.ResultVersion;
                 var wholeReason = ex is Brinelor.Desktop.Cad.PartSetBlockedException
                     || failureField == null;
-                vm.SetLocalizedStatus(() => CookieCutterNote(ex, keptVersion, wholeReason));
+                vm.SetLocalizedStatus(() => CookieCutterKeptStatus(keptVersion, wholeReason, ex, vm));
                 // The draft note is added only when it was written for exactly this input.
                 if (_ccsSwitchDraftNote is { } swDraft
                     && swDraft.Item1 == CadTemplateInstance.Hash(normalized))

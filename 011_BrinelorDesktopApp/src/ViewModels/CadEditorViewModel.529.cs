@@ -142,8 +142,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     : CadTexts.Format("Template.Host.Applied.DoorSign", displayVersion));
                 var displayNotes = result.Notes.ToArray();
                 if (displayNotes.Length > 0)
-                    vm.AppendLocalizedStatus(() => DoorSignParameterResolver
-                        .GenerationMessage("", DoorSignGenerationCode.StackModified, displayNotes));
+                    vm.AppendLocalizedStatus(() => string.Join(Environment.NewLine, displayNotes));
                 // A pending note is shown once and then cleared.
                 if (_doorNote is { } decoratedNote)
                 {
@@ -163,7 +162,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             CadFailureDiagnostics.ReportTemplateFailure("DoorSign", ex);
             var field = (ex as TemplateHostFailureException)?.Field
                         ?? (ex as DoorSignGenerationException)?.Field;
-            var failureMessage = FailureMessage();
+            var failureMessage = DoorSignFailureText(ex);
             if (ex is PartSetBlockedException)
                 _doorBlocked = failureMessage;
             // Import failures are redirected to the face's pattern field.
@@ -176,9 +175,9 @@ public sealed partial class CadEditorViewModel : ObservableObject
             vm.ReportBuildFailure(field);
             vm.ReportGenerationIssues(ex is DoorSignGenerationException structured
                 ? structured.Issues.Select(issue => new TemplateGenerationIssueReport(
-                    issue.Field, issue.Message, issue.CorrectionAction,
-                    issue.PresentationKey, issue.PresentationArguments)
-                  { IsWholeTemplateBlocker = IsWholeBlocker(issue) })
+                    issue.Field, issue.Message, issue.Correction,
+                    "Template.Host.MeshFailed.DoorSign")
+                  { Code = issue.Code })
                 : Enumerable.Repeat(new TemplateGenerationIssueReport(field, ex.Message,
                     (ex as TemplateHostFailureException)?.Correction,
                     "Template.Host.MeshFailed.DoorSign")

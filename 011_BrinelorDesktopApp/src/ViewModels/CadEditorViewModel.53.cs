@@ -110,15 +110,15 @@ public sealed partial class CadEditorViewModel
             RefreshBookmarkPanel();
             return;
         }
-        await RunBookmarkSvgImportAsync(edit, vm, result.Name, result.Read);
+        await AdoptBookmarkSvgAsync(edit, vm, result.Name, result.Read);
     }
 
     internal Task ImportBookmarkSvgForTestsAsync(byte[] data, string name)
-        => _bmkEdit is { } edit && _bmkPanel is { } vm ? RunBookmarkSvgImportAsync(edit, vm, name, () => Task.FromResult(data)) : Task.CompletedTask;
+        => _bmkEdit is { } edit && _bmkPanel is { } vm ? AdoptBookmarkSvgAsync(edit, vm, name, () => Task.FromResult(data)) : Task.CompletedTask;
 
     internal Task ImportBookmarkSvgFileForTestsAsync(string path)
         => _bmkEdit is { } edit && _bmkPanel is { } vm
-            ? RunBookmarkSvgImportAsync(edit, vm, Path.GetFileName(path), () => File.ReadAllBytesAsync(path))
+            ? AdoptBookmarkSvgAsync(edit, vm, Path.GetFileName(path), () => File.ReadAllBytesAsync(path))
             : Task.CompletedTask;
 
     /// <summary>

@@ -51,7 +51,7 @@ namespace Brinelor.Desktop.App.ViewModels;
 public sealed partial class CadEditorViewModel : ObservableObject
 {
 
-    private async Task RebuildHandStampAsync(IReadOnlyDictionary<string, TemplateParameterValue>? input = null, HandStampMigrationPreparation? migration = null)
+    private async Task RebuildHandStampAsync(IReadOnlyDictionary<string, TemplateParameterValue>? input = null, string? migration = null)
     {
         if (_hstPanel is not { } panel || _hstEdit is not { } editor ||
             editor.DraftErrors.Count != 0 || _hstConfirming) return;
@@ -114,14 +114,13 @@ public sealed partial class CadEditorViewModel : ObservableObject
             {
                 if (evaluation.Drawable && !evaluation.Pending && evaluation.Mesh is not null)
                 {
-                    var bodies = await Task.Run(() => TorviNia.Geometry.Templates.HandStamp.HandStampGenerator.SideUpPoses(
-                        evaluation.Members.ToDictionary(
-                            r => r,
-                            r => HandStampIdPalette.MemberSpecFor(r, evaluation.Spec!, evaluation.Thickness, evaluation.CrossX)),
-                        device.MaximumBuildX), token).ConfigureAwait(true);
+                    // Each member's mesh in its template frame, as Generate builds them.
+                    var bodies = await Task.Run(() => (IReadOnlyDictionary<string, CadMeshData>)evaluation.Members.ToDictionary(
+                        r => r, r => TorviNia.Geometry.Templates.HandStamp.HandStampGenerator.BuildMember(evaluation, r, token),
+                        StringComparer.Ordinal), token).ConfigureAwait(true);
                     var poses = evaluation.Members.ToDictionary(
                         role => role,
-                        role => CadRigidPose.Identity,
+                        role => TorviNia.Geometry.Templates.HandStamp.HandStampGenerator.TemplateFrame(evaluation, role),
                         StringComparer.Ordinal);
                     // Only the build that still owns the editor's current revision may publish its
                     // diagnostic preview; a newer apply started during the awaits would otherwise
@@ -154,7 +153,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             var spec = evaluation.Spec!;
             var thickness = spec.Body.Split;
             var itemIds = members.ToDictionary(r => r, r => _hstItemIds![r], StringComparer.Ordinal);
-            var names = members.ToDictionary(r => r, HandStampMemberName, StringComparer.Ordinal);
+            var names = members.ToDictionary(r => r, r => HandStampRoleName(r), StringComparer.Ordinal);
             // The version is bumped only when the committed result carries an input fingerprint; a
             // first apply always starts at 1, which selects the GenOk status text below instead of
             // GenUpgraded.
@@ -214,7 +213,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                         instance.Outputs.ToDictionary(o => o.Role, o => o.PrintFrame, StringComparer.Ordinal));
                     _hstAwait = (instance, candidate, ticket, values);
                     NormalizeHandStampView();
-                    panel.SetLocalizedStatus(() => CadTexts[HandStampTemplateDefinition.GenComparing]);
+                    panel.SetLocalizedStatus(() => CadTexts["Template.Host.Pending.Draft"]);
                     if (_hstNote is { } holding) { panel.AppendLocalizedStatus(holding); _hstNote = null; }
                     panel.ClearGenerationIssues();
                 }
@@ -247,9 +246,9 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 _hstPriorInput = HandStampValues();
                 var displayVersion = instance.ResultVersion;
                 var displayWasApplied = panel.IsApplied;
-                panel.SetLocalizedStatus(() => CadTexts.Format(
-                    displayVersion == 1 ? HandStampTemplateDefinition.GenOk : HandStampTemplateDefinition.GenUpgraded,
-                    TemplateHandStampHost.ResultVersionText(displayVersion)));
+                panel.SetLocalizedStatus(() => displayWasApplied
+                    ? CadTexts.Format("Design.HandStamp.Host.Updated", displayVersion)
+                    : CadTexts["Design.HandStamp.Host.PreviewValid"]);
                 if (displayWasApplied && _hstMembersNote is { } members2) panel.AppendLocalizedStatus(members2);
                 if (_hstNote is { } holding) { panel.AppendLocalizedStatus(holding); _hstNote = null; }
                 panel.ClearGenerationIssues();
@@ -287,10 +286,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 // The status text is built by a delegate so it follows a language change; it tells
                 // whether nothing was applied, whether a committed version without a number was
                 // kept, or which kept version remains and why.
-                panel.SetLocalizedStatus(() => !editor.IsApplied ? CadTexts[HandStampTemplateDefinition.GenFailedNotApplied]
-                    : keptVersion is null ? CadTexts[HandStampTemplateDefinition.GenFailedApplied]
-                    : wholeReason ? CadTexts.Format(HandStampTemplateDefinition.GenFailedWhole, keptVersion)
-                    : CadTexts.Format(HandStampTemplateDefinition.GenFailedField, keptVersion, HandStampFieldLabel(field!)));
+                panel.SetLocalizedStatus(() => HandStampKeptStatus(keptVersion, wholeReason, ex, panel));
                 // The switch-away note belongs to this input; when its generation fails the
                 // edits are still in the draft, so the note is repeated.
                 if (_hstSwitchDraftNote is { } draftNote && draftNote.Hash == CadTemplateInstance.Hash(values))

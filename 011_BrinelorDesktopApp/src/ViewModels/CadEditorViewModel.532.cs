@@ -55,17 +55,7 @@ public sealed partial class CadEditorViewModel : ObservableObject {
 		UpdateHeadphoneStandEligibility();
 		_hphBlocked = null;
 		try {
-			HeadphoneStandModel model = await Task.Run(() => HeadphoneStandModel.Generate(
-				new HeadphoneStandParameters(
-					WidthMm: values[HphPanel.Width].Value,
-					DepthMm: values[HphPanel.Depth].Value,
-					HeightMm: values[HphPanel.Height].Value,
-					CornerRadiusMm: values[HphPanel.CornerRadius].Value,
-					WallBevelMm: values[HphPanel.WallBevel].Value,
-					GrooveOffsetMm: values[HphPanel.GrooveOffset].Value),
-				_hphOrigin.X,
-				_hphOrigin.Y),
-				cancel);
+			HeadphoneStandModel model = await Task.Run(() => HeadphoneStandParameterResolver.EvaluateCached(values, cancel), cancel);
 			// The model is kept for the panel's resolution display even when invalid, but only if
 			// the panel was not replaced during the background run.
 			if (ReferenceEquals(vm, _hphPanel)) {
@@ -77,11 +67,12 @@ public sealed partial class CadEditorViewModel : ObservableObject {
 				throw new HeadphoneStandGenerationException(model.Issues[0].ParameterId,
 					model.Issues[0].Code, model.Issues[0].Message);
 			IReadOnlyList<string> roles = model.Members;
+			// A member keeps its item id from the edited part set; a new member gets a fresh one.
 			Dictionary<string, Guid> itemIds = roles.ToDictionary(
-				static role => role, _hphGenerator.ItemId, StringComparer.Ordinal);
-			DenseMesh style = model.Style;
+				static role => role, role => _hphItemIds.TryGetValue(role, out var id) ? id : Guid.NewGuid(), StringComparer.Ordinal);
+			string style = model.Style;
 			Dictionary<string, string> authoredNames = roles.ToDictionary(
-				static role => role, HeadphoneStandMemberNames.Authored, StringComparer.Ordinal);
+				static role => role, role => HeadphoneStandRoleName(role, style), StringComparer.Ordinal);
 			// Applied edits continue the version sequence, advancing only when the committed
 			// instance carries an input fingerprint; a first, unapplied build always starts at 1.
 			int version = edit.IsApplied
@@ -93,23 +84,7 @@ public sealed partial class CadEditorViewModel : ObservableObject {
 				Previous = previous, Model = model };
 			cancel.ThrowIfCancellationRequested();
 			HeadphoneStandGenerator generator = _hphGenerator;
-			CadPartSetTemplateInstance rebased = await Task.Run(() => {
-				CadPartSetTemplateInstance forAttempt = HeadphoneStandGenerator.CreateCommitted(request);
-				DenseMeshSet set = new(forAttempt.Members.Select(member =>
-					new KeyValuePair<string, DenseMesh>(member.Role, member.Mesh)));
-				DenseMeshSet completed = generator.Complete(style, set);
-				// Completion must keep the very same seam certificate object; a missing or
-				// replaced certificate aborts the build rather than producing meshes with
-				// unverified seams.
-				if (!ReferenceEquals(
-					set.Root.Seams.Certificate ?? throw new InvalidOperationException(
-						"The HeadphoneStand produced no seam certificate."),
-					completed.Root.Seams.Certificate))
-					throw new InvalidOperationException("api7 disturbed the seam certificate of the HeadphoneStand.");
-				CadPartSetTemplateInstance completion = forAttempt.WithMeshes(completed.Meshes, TemplateActionIndex.MeshesAndSeams);
-				forAttempt.Revalidate(TemplateValidationContext.Current(), completion);
-				return completion;
-			}, cancel);
+			CadPartSetTemplateInstance rebased = await Task.Run(() => generator.Generate(request, cancel), cancel);
 			(CadDocument commitCandidate, CadDocument measurementCandidate) = await PrepareHeadphoneStandCandidateAsync(
 				rebased, cancel);
 			// Only a new part set is placed; if placement moves it, both candidate documents are

@@ -86,7 +86,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         UpdateLightHookEligibility(); _lhkBlocked = null;
         try
         {
-            var model = await Task.Run(() => _lhkGenerator.Model(values), token);
+            var model = await Task.Run(() => LightHookParameterResolver.EvaluateCached(values, token), token);
             if (ReferenceEquals(vm, _lhkPanel))
             {
                 _lhkLastModel = model;
@@ -101,9 +101,9 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 {
                     var generator0 = _lhkGenerator;
                     var mesh = await Task.Run(
-                        () => generator0.DrawableMesh(values, model), token);
+                        () => generator0.BuildDiagnostic(model, token), token);
                     var pose = mesh is null ? null :
-                        await Task.Run(() => LocateLightHookPose(model, mesh), token);
+                        await Task.Run(() => LightHookGenerator.TemplateFrame(model, LightHookPrintPose.Choose(model, LightHookGenerator.ToUse(model, mesh)).Frame), token);
                     if (edit == _lhkEdit && edit.Revision == ticket.Revision)
                     {
                         _lhkDiagnostic = mesh is not null && pose is not null
@@ -136,7 +136,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // A replaced tab may have cancelled this token while the calculator completed.
             token.ThrowIfCancellationRequested();
             var generator = _lhkGenerator;
-            var result = await Task.Run(() => generator.Regenerate(request), token);
+            var result = await Task.Run(() => generator.Generate(request, token), token);
             var (candidate, regenCandidate) = await PrepareLightHookCandidateAsync(result, token);
             // A new part may be moved by placement; the candidate document is then rebuilt for the
             // placed result, so preview and commit use the same origin.
@@ -222,15 +222,9 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 "Template.Host.MeshFailed.LightHook") { PresentationMessage = (ex as TemplateHostFailureException)?.Presentation, Code = (ex as LightHookGenerationException)?.Code ?? (ex as PartSetBlockedException)?.Code }], true);
             var kept = edit.Committed?.ResultVersion;
             var wholeReason = ex is PartSetBlockedException || field is null;
-            // With no kept version and no field the whole build failed; blocked or field-less
-            // failures with a kept version name that version; field failures prefer the fit
-            // message.
-            vm.SetLocalizedStatus(() => (kept, field) is (null, null)
-                ? UiTexts["Template.Host.MeshFailedWhole.LightHook"]
-                : wholeReason ? UiTexts.Format("Template.Host.MeshFailedKept.LightHook", kept!.Value)
-                : (kept is null
-                ? UiTexts.Format("Template.Host.MeshFailed.Title.LightHook")
-                : DoesntFitMessage(field) ?? UiTexts.Format("Template.Host.MeshFailedKept.LightHook", kept.Value)) + Detail(ex));
+            // The kept version (or no new preview) with the failure reason for whole-part
+            // failures, else the panel's issue status (the LightHookKeptStatus form of 494).
+            vm.SetLocalizedStatus(() => LightHookKeptStatusText(kept, wholeReason, ex, vm));
         }
         finally
         {

@@ -77,12 +77,11 @@ public sealed partial class CadEditorViewModel : ObservableObject
         vm.SetStatusResource("Template.Host.Building.PatternCoaster");
         UpdatePatternCoasterEligibility();
         _pcoBlocked = null;
-        string? device = PatternCoasterCurrentDevice();
+        var device = PatternCoasterCurrentDevice();
         try
         {
             var inputs = await PatternCoasterInputsAsync(values, token);
-            var model = await Task.Run(() => new PatternCoasterGenerator().CreateModel(
-                new PatternCoasterParameters(PatternCoasterHost.Runtime, PatternCoasterGenerator.ParseValues(values))), token);
+            var model = await Task.Run(() => PatternCoasterEvaluator.EvaluateCached(inputs, device, token), token);
             if (ReferenceEquals(vm, _pcoPanel))
             {
                 _pcoLastModel = model;
@@ -94,12 +93,12 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 if (model.Drawable)
                 {
                     var diagnosticMeshes = await Task.Run(
-                        () => new PatternCoasterGenerator().CreateMeshes(model, CancellationToken.None), token);
+                        () => PatternCoasterGenerator.BuildDiagnostic(model, token), token);
                     var nominalRoles = diagnosticMeshes is null
                         ? null
                         : diagnosticMeshes.ToDictionary(
                             pair => pair.Key,
-                            pair => pair.Value.Pose.WithTranslation(Vector3.Zero),
+                            pair => PatternCoasterGenerator.TemplateFrame(model) with { Origin = CadVector3.Zero },
                             StringComparer.Ordinal);
                     // The diagnostic is shown only if no newer build started meanwhile, so an old
                     // invalid model never replaces a newer preview.
@@ -146,8 +145,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             };
             token.ThrowIfCancellationRequested();
 
-            var result = await Task.Run(() => new PatternCoasterGenerator()
-                .CreatePartSet(request, inputs.SvgSource, inputs.ImageSource, CancellationToken.None), token);
+            var result = await Task.Run(() => PatternCoasterGenerator.Generate(request, token), token);
             var (candidate, pinned) = await PreparePatternCoasterCandidateAsync(result, token);
             // Placement adjusts only new part sets; when it moves the result, the origin is kept
             // and the candidate is prepared again so the pinned document matches the new position.
@@ -170,7 +168,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // A replaced edit or a ticket that TryAccept rejects means a newer build owns the
             // panel; this result is dropped without touching status or state.
             if (!ReferenceEquals(edit, _pcoEdit)
-                || !edit.TryAccept(ticket, result, kept: true, new TemplateResultCapabilities(true, true)))
+                || !edit.TryAccept(ticket, result, true, new TemplateResultCapabilities(true, true)))
                 return;
 
             _pcoSwitchDraftNote = null;
@@ -246,14 +244,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                         && !g.Code.StartsWith("B-CST-", StringComparison.Ordinal) ? g.Field : null);
                 // This is a function rather than a string so the localized status can be
                 // recomputed when the language changes.
-                string failureText()
-                {
-                    if (exception is TemplateHostFailureException host) return host.DisplayText;
-                    if (exception is PartSetBlockedException blocked) return blocked.Reason;
-                    if (exception is PatternCoasterGenerationException pcg && pcg.Code == PatternCoasterGenerator.MeshFailedDiagnosticCode)
-                        return PatternCoasterGenerator.Fail(PatternCoasterGenerator.L.MeshFailed);
-                    return PatternCoasterHost.Message(exception.Message);
-                }
+                string failureText() => PatternCoasterFailureText(exception);
                 var message = failureText();
                 // Record the blocker independently of field mapping.
                 if (exception is PartSetBlockedException) _pcoBlocked = message;
@@ -266,7 +257,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 if (vm.ReportBuildFailure(field) && field is not null) PatternCoasterLocate(field);
                 vm.ReportGenerationIssues([
                     new TemplateGenerationIssueReport(field, exception.Message, correctionIds.FirstOrDefault(),
-                        CorrectionResourceKey: "Template.Host.MeshFailed.PatternCoaster")
+                        "Template.Host.MeshFailed.PatternCoaster")
                     {
                         Code = (exception as PatternCoasterGenerationException)?.Code ?? (exception as PartSetBlockedException)?.Code,
                         PresentationMessage = (exception as TemplateHostFailureException)?.Presentation,

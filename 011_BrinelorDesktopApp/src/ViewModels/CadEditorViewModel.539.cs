@@ -70,7 +70,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             try
             {
                 var inputs = await PhotoPlaqueInputsAsync(current, token);
-                var model = await Task.Run(() => PhotoPlaqueGenerator.Generate(new(inputs.Images, inputs.Text, current)), token);
+                var model = await Task.Run(() => PhotoPlaqueEvaluator.EvaluateCached(inputs, device, token), token);
                 if (ReferenceEquals(owner, _plqPanel))
                 {
                     _plqLastModel = model;
@@ -82,10 +82,12 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 {
                     if (model.Drawable)
                     {
-                        var meshes = await Task.Run(() => PhotoPlaqueGenerator.GenerateMeshes(model), token);
+                        // Each member's mesh in its template frame, as Generate builds them.
+                        var meshes = await Task.Run(() => (IReadOnlyDictionary<string, CadMeshData>)model.Members.ToDictionary(
+                            role => role, role => PhotoPlaqueGenerator.BuildMember(model, role, null, token), StringComparer.Ordinal), token);
                         var setPoses = meshes?.ToDictionary(
                             static pair => pair.Key,
-                            pair => OpenScad.LoadModuleFrame.ApplyInverse(PhotoPlaqueSlotFrame(model, pair.Key), pair.Value.Pose),
+                            pair => PhotoPlaqueGenerator.TemplateFrame(model, pair.Key),
                             StringComparer.Ordinal);
                         // Only the newest build may replace the diagnostic preview; an older one
                         // finishing late would show stale meshes.
@@ -118,10 +120,11 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 }
 
                 var roles = model.Members;
-                var roleIds = roles.ToDictionary(static role => role, role => CadIds.New(), StringComparer.Ordinal);
+                // A member keeps its item id from the edited part set; a new member gets a fresh one.
+                var roleIds = roles.ToDictionary(static role => role, role => _plqItemIds.TryGetValue(role, out var id) ? id : Guid.NewGuid(), StringComparer.Ordinal);
                 var geometry = roles.ToDictionary(
                     static role => role,
-                    role => PhotoPlaqueGenerator.ModuleHash(current, role),
+                    role => PhotoPlaqueRoleName(role, PhotoPlaqueParameterResolver.Mount(current)),
                     StringComparer.Ordinal);
                 // Storage may rewrite parameter values, so later steps and the saved request see
                 // the stored form rather than the raw input.
@@ -146,14 +149,14 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     MigrationHow = immutablePrevious is null ? null : migration,
                     Device = device,
                     Source = inputs.Source,
-                    ImageSources = storage.References,
-                    SignalFields = storage.Signals,
+                    ImageSources = storage.Images,
+                    SignalFields = storage.Fields,
                     MigrationAt = migration is null ? null : DateTimeOffset.UtcNow.ToString(
                         "yyyy-MM-dd'T'HH:mm:ss'Z'", System.Globalization.CultureInfo.InvariantCulture),
                 };
                 // Checked before the part set is created so a cancelled build skips that work.
                 token.ThrowIfCancellationRequested();
-                var instance = await Task.Run(() => model.CreatePartSet(request), token);
+                var instance = await Task.Run(() => PhotoPlaqueGenerator.Generate(request, token), token);
                 var (enabled, candidate) = await PreparePhotoPlaqueCandidateAsync(instance, token);
                 // Only a plaque not yet applied is placed. If placement moves it, the candidate is
                 // prepared again so it matches the moved instance.
@@ -172,7 +175,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 if (!ReferenceEquals(enabled, _session.Document) && ReferenceEquals(edit, _plqEdit))
                     throw new TemplateHostFailureException(null, "Template.Host.ProjectChangedDuringBuild");
                 if (!ReferenceEquals(edit, _plqEdit) || !edit.TryAccept(ticket, instance,
-                        true, new(true, true)))
+                        true, new TemplateResultCapabilities(true, true)))
                     return;
                 _plqSwitchDraftNote = null;
                 _plqFailure = null;
@@ -186,7 +189,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                             static output => output.Role, static output => output.PrintFrame, StringComparer.Ordinal));
                     _plqAwait = new(instance, candidate, ticket, current);
                     NormalizePhotoPlaqueView(edit.Committed);
-                    owner.SetLocalizedStatus(() => PhotoPlaqueSceneSummary(instance));
+                    owner.SetLocalizedStatus(() => CadTexts["Template.Host.Pending.Draft"]);
                     if (_plqNote is { } extra)
                     {
                         owner.AppendLocalizedStatus(extra);
@@ -221,14 +224,15 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 // where the value differs, so unchanged fields do not start another edit.
                 foreach (var id in new[] { "id.log", "im.fld" })
                     if (!Equals(instance.Parameters.GetValueOrDefault(id), _plqPanel!.Fields[id].Parameter.ToContractValue()))
-                        SetPhotoPlaqueValues(new() { [id] = instance.Parameters[id] });
+                        SetPhotoPlaqueValues(new Dictionary<string, TemplateParameterValue> { [id] = instance.Parameters[id] });
                 _plqPriorInput = PhotoPlaqueValues();
                 // Version and applied state are captured now, so the status text, which is
                 // evaluated lazily, shows this build even after later builds.
                 var displayVersion = instance.ResultVersion;
                 var displayWasApplied = owner.IsApplied;
-                owner.SetLocalizedStatus(() => PhotoPlaqueSceneSummary(
-                    PhotoPlaqueObservedInstance(_session.PreviewDocument) ?? _plqResult, displayVersion, displayWasApplied));
+                owner.SetLocalizedStatus(() => displayWasApplied
+                    ? CadTexts.Format("PhotoPlaque.Host.Updated", displayVersion)
+                    : CadTexts["Template.Host.PreviewValid.PhotoPlaque"]);
                 if (displayWasApplied && _plqMembersNote is { } members)
                     owner.AppendLocalizedStatus(members);
                 if (_plqNote is { } also)

@@ -179,11 +179,11 @@ public sealed partial class CadEditorViewModel : ObservableObject
             var displayWasApplied = vm.IsApplied;
             // Version and applied state are captured as locals, so the status lambda reads them as
             // they stand now, even after later builds.
+            // The version only for an applied update, else the valid-preview text (475's
+            // PlantClipStepScope.StatusText, the built form of this status).
             vm.SetLocalizedStatus(() => displayWasApplied
-                ? string.Format(CadTexts[result.Origin is not null
-                    ? "Status.PlantClip.Replaced" : "Status.PlantClip.Accepted"], displayVersion)
-                : string.Format(CadTexts["Status.PlantClip.Updated"], displayVersion,
-                    CadTemplateInstance.Hash(values)[..8]));
+                ? CadTexts.Format("PlantClip.Host.Updated", displayVersion)
+                : CadTexts["Template.Host.PreviewValid.PlantClip"]);
             if (displayWasApplied && _pclMembersNote is { } membersAdvisory)
                 vm.AppendLocalizedStatus(membersAdvisory);
             if (_pclNote is { } note) { vm.AppendLocalizedStatus(note); _pclNote = null; }

@@ -93,7 +93,7 @@ namespace Brinelor.Desktop.App.ViewModels
             {
                 // Evaluation runs off the UI thread. The model is cached only if the panel it was
                 // started for is still current.
-                var model = await Task.Run(() => EvaluateShimWedgeModel(values), token);
+                var model = await Task.Run(() => ShimWedgeParameterResolver.EvaluateCached(values, token), token);
                 if (vm == _shwPanel)
                 {
                     _shwLastModel = model;
@@ -106,7 +106,7 @@ namespace Brinelor.Desktop.App.ViewModels
                     // see the problem shape. It is stored only if no newer build has started.
                     if (model.Drawable && model.Status != null)
                     {
-                        var mesh = await Task.Run(() => BuildShimWedgeDiagnosticMesh(model), token);
+                        var mesh = await Task.Run(() => ShimWedgeGenerator.BuildDiagnostic(model, token), token);
                         var pose = mesh == null ? null : ShimWedgeTemplateDefinition.PoseFrame(model.Pose);
                         if (edit == _shwEdit && edit.Revision == ticket.Revision)
                         {
@@ -141,17 +141,17 @@ namespace Brinelor.Desktop.App.ViewModels
                 {
                     Previous = previous,
                     Model = model,
+                    // Migration metadata is attached only when there is a previous instance to
+                    // migrate from. The timestamp is UTC in invariant culture, so it does not
+                    // depend on the user's locale.
+                    MigrationHow = previous == null ? null : migration,
+                    MigrationAt = migration != null
+                        ? DateTimeOffset.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture)
+                        : null,
                 };
-                // Migration metadata is attached only when there is a previous instance to migrate
-                // from. The timestamp is UTC in invariant culture, so it does not depend on the
-                // user's locale.
-                request.MigrationHow = previous == null ? null : migration;
-                request.MigrationAt = migration != null
-                    ? DateTimeOffset.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture)
-                    : null;
 
                 token.ThrowIfCancellationRequested();
-                var candidate = await Task.Run(() => GenerateShimWedgeInstance(request), token);
+                var candidate = await Task.Run(() => ShimWedgeGenerator.Generate(request, token), token);
 
                 var (document, candidateDocument) = await PrepareShimWedgeCandidateAsync(candidate, token);
                 // A new part may be moved by placement. The document is then prepared again so the
@@ -317,9 +317,9 @@ namespace Brinelor.Desktop.App.ViewModels
                 var report = new TemplateGenerationIssueReport(field, exception.Message, corrections.FirstOrDefault(), "Template.Host.MeshFailed.ShimWedge")
                 {
                     PresentationMessage = (exception as TemplateHostFailureException)?.Presentation,
+                    Code = (exception as ShimWedgeGenerationException)?.Code
+                        ?? (exception as PartSetBlockedException)?.Code,
                 };
-                report.Code = (exception as ShimWedgeGenerationException)?.Code
-                    ?? (exception as PartSetBlockedException)?.Code;
                 vm.ReportGenerationIssues(new[] { report }, true);
 
                 var keptVersion = edit.Committed?.ResultVersion;

@@ -42,7 +42,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         var values = SoapDishParameterResolver.SyncDerived(input ?? SoapDishValues());
         // Derived fields are written back only when they differ from the panel. This avoids
         // raising edits that would schedule another debounce for no change.
-        if (input == null && SoapDishDerivedKeys.Any(key => values[key] != CadToolParameter.From(vm.Fields[key])))
+        if (input == null && SoapDishDerivedKeys.Any(key => values[key] != SoapDishValues()[key]))
             SetSoapDishValues(SoapDishDerivedKeys.ToDictionary(key => key, k => values[k], StringComparer.Ordinal));
         if (edit.IsApplied && edit.Committed is { } current)
         {
@@ -75,10 +75,10 @@ public sealed partial class CadEditorViewModel : ObservableObject
             if (model.Drawable && model.Status != null)
             {
                 var generator0 = _sdhGenerator;
-                var meshes0 = await Task.Run(() =>
-                    generator0.BuildMeshes(model, model.Status.InstanceId, "Preview.SoapDish"), build);
+                var meshes0 = await Task.Run(() => generator0.BuildDiagnostic(model, build), build);
+                // Each member's pose is the print pose Generate would choose for its mesh.
                 var poses = meshes0 == null ? null : await Task.Run(() =>
-                    generator0.BuildFrameFittedPoses(meshes0, model, model.Status.InstanceId, "Preview.SoapDish"), build);
+                    (IReadOnlyDictionary<string, CadRigidPose>)meshes0.ToDictionary(p => p.Key, p => SoapDishPrintPose.Choose(model, p.Key, p.Value).Frame, StringComparer.Ordinal), build);
                 // The diagnostic mesh is kept only when both meshes and poses were built. A null
                 // from either step clears it.
                 if (ReferenceEquals(edit, _sdhEdit) && edit.Revision == ticket.Revision) _sdhDiagnostic = meshes0 == null || poses == null
@@ -96,8 +96,9 @@ public sealed partial class CadEditorViewModel : ObservableObject
         var roles = model.Members;
         // Each member role gets a fresh item id per build. The ids become _sdhItemIds only when
         // the result is accepted.
-        var roleGuids = roles.ToDictionary(r => r, r => ItemIds.NewGuid(), StringComparer.Ordinal);
-        var materials = roles.ToDictionary(r => r, r => SoapDishMemberRoles.MaterialFor(r, vm.Fields), StringComparer.Ordinal);
+        var roleGuids = roles.ToDictionary(r => r, r => Guid.NewGuid(), StringComparer.Ordinal);
+        // The request's member names: the suite name, with the role name when there are several members (as SoapDishDisplayedOutputs).
+        var materials = roles.ToDictionary(r => r, r => roles.Count == 1 ? _sdhName! : _sdhName + " · " + SoapDishRoleName(r), StringComparer.Ordinal);
         // Revision 1 is used for an unapplied build. An applied edit with a fingerprinted
         // Committed result moves one past _sdhResultVersion, e.g. 4 becomes 5. Without a
         // fingerprint the current version number is kept.
@@ -107,7 +108,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         build.ThrowIfCancellationRequested();
         var generator = _sdhGenerator;
         // Full generation on the background.
-        var prepared = await Task.Run(() => generator.Generate(request), build);
+        var prepared = await Task.Run(() => generator.Generate(request, build), build);
         var candidate = await PrepareSoapDishCandidateAsync(prepared, build);
         var (activeDocument, candidateDocument) = candidate;
         if (!edit.IsApplied)
@@ -159,7 +160,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             var wasApplied = vm.IsApplied;
             // The check on _sdhResult runs at display time, so a later result changes how this
             // success text reads.
-            vm.SetLocalizedStatus(() => SoapDishStatusSuccess(ReferenceEquals(_sdhResult, prepared), wasApplied, version));
+            vm.SetLocalizedStatus(() => wasApplied ? CadTexts.Format("SoapDish.Host.Updated", version) : CadTexts["Template.Host.PreviewValid.SoapDish"]);
             // The members note only applies to an applied result.
             if (wasApplied && _sdhMembersNote is { } m) vm.AppendLocalizedStatus(m);
             if (_sdhNote is { } note) { vm.AppendLocalizedStatus(note); _sdhNote = null; }
@@ -181,14 +182,14 @@ public sealed partial class CadEditorViewModel : ObservableObject
                         ?? (ex as TorviNia.Geometry.Templates.SoapDish.SoapDishGenerationException is { Code: not null } se &&
                             !se.Code.StartsWith("B-SDH-", StringComparison.Ordinal) ? se.Field : null);
             var code = (ex as Services.TemplateHostFailureException)?.Message;
-            var message = SoapDishFailureMessage(ex, field);
+            var message = SoapDishFailureMessage(ex);
             if (ex is Cad.PartSetBlockedException) _sdhBlocked = message;
             // A field the panel does not show cannot be located, so it is dropped and the failure
             // is treated as whole-set.
             if (field != null && !vm.Fields.ContainsKey(field)) field = null;
             IReadOnlyList<string> corrections = (ex as Services.TemplateHostFailureException)?.Correction is { } correction
                 ? new[] { correction } : Array.Empty<string>();
-            _sdhFailure = (field, () => SoapDishFailureMessage(ex, field), corrections);
+            _sdhFailure = (field, () => SoapDishFailureMessage(ex), corrections);
             _sdhNote = null;
             if (vm.ReportBuildFailure(field) && field != null) SoapDishLocate(field);
             vm.ReportGenerationIssues([
@@ -207,15 +208,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // Blocked part sets and failures without a field show the failure message.
             // Field-specific failures show a shorter text that points at the kept version.
             var wholeReason = ex is Cad.PartSetBlockedException || field == null;
-            vm.SetLocalizedStatus(() => _session.IsReadOnlyTemplateEditing
-                ? CadTexts["Template.Host.ReadOnly"]
-                : wholeReason
-                    ? (keptVersion == null
-                        ? CadTexts.Format("Template.Host.BuildFailedNoResult", CadTemplateErrors.Message(message, code))
-                        : CadTexts.Format("Template.Host.BuildFailedKept", CadTemplateErrors.Message(message, code), keptVersion.Value))
-                    : keptVersion == null
-                        ? CadTexts["Template.Host.NoTarget"]
-                        : CadTexts.Format("Template.Host.Blocked", keptVersion.Value));
+            vm.SetLocalizedStatus(() => SoapDishKeptStatus(keptVersion, wholeReason, ex, vm));
         }
         finally
         {

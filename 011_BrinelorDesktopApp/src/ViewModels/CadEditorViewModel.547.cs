@@ -83,7 +83,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             {
                 if (SplitCollarBuildGate is not null)
                     await SplitCollarBuildGate(token).ConfigureAwait(true);
-                var evaluation = await SplitCollarEvaluator.EvaluateAsync(SplitCollarInputsFor(values), token).ConfigureAwait(true);
+                var evaluation = await SplitCollarEvaluator.EvaluateAsync(SplitCollarInputsFor(values, null), token).ConfigureAwait(true);
                 // The project was swapped during evaluation, so the result would land in the wrong
                 // project; a retry is scheduled instead.
                 if (ownerAtDispatch.Item1 != CadProjectOwner.Item1 || ownerAtDispatch.Item2 != CadProjectOwner.Item2)
@@ -93,7 +93,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 }
                 // The evaluation is cached by input key even when this build is stale, since the
                 // result depends only on the values.
-                RememberSplitCollarEvaluation(SplitCollarEvalKey(values), evaluation);
+                RememberSplitCollarEvaluation(SplitCollarEvalKey(values, null), evaluation);
                 if (ReferenceEquals(vm, _sclPanel))
                 {
                     // Ticket-ownership review: a newer same-session build resolving
@@ -190,9 +190,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 // TryAccept fails when the ticket is no longer current; the newer build owns the
                 // result, so this one exits silently.
                 if (!ReferenceEquals(edit, _sclEdit)
-                    || !edit.TryAccept(ticket, prepared.Instance, clearsFailureLifecycle: true,
-                        capabilities: new TemplateResultCapabilities(
-                            CanTransitionMigrationTruth: true, PreservesCompatibilityRequirement: true)))
+                    || !edit.TryAccept(ticket, prepared.Instance, true,
+                        new TemplateResultCapabilities(true, true)))
                 {
                     return;
                 }

@@ -74,8 +74,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             return;
         }
         (TemplateBuildTicket ticket, CancellationToken token) =
-            request.BeginBuild(CadTemplateInstance.Hash<Dictionary<string,
-                TemplateParameterValue>>(values));
+            request.BeginBuild(CadTemplateInstance.Hash(values));
         vm.IsBuilding = true;
         vm.SetStatusResource("Template.Host.Building.SpongeRack");
         UpdateSpongeRackEligibility();
@@ -85,7 +84,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // Validation runs off the UI thread and is cancelled with the build token, so a newer
             // build abandons this one.
             SpongeRackModel model = await Task.Run(
-                () => _srkGenerator.Validate(values!), token);
+                () => SpongeRackParameterResolver.EvaluateCached(values, token), token);
             // The last model is stored only while this panel is still current, so a closed panel
             // cannot overwrite a newer one's resolution.
             if (ReferenceEquals(vm, _srkPanel))
@@ -101,7 +100,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 {
                     var previewGenerator = _srkGenerator;
                     CadMeshData? diagnostic = await Task.Run(() =>
-                        previewGenerator.BuildPreviewMesh(model), token);
+                        previewGenerator.BuildDiagnostic(model, token), token);
                     if (ReferenceEquals(request, _srkEdit) &&
                         request.Revision == ticket.Revision)
                     {
@@ -194,23 +193,9 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 // lazily and these may change before it is rendered.
                 int displayVersion = part.ResultVersion;
                 bool displayWasApplied = vm.IsApplied;
-                vm.SetLocalizedStatus(() =>
-                {
-                    string summary = TemplateParameterPanel.SummaryLine(part)
-                        ?? part.DefinitionName;
-                    string? body = TemplateParameterPanel.Compare(
-                        SpongeRackInputHashes(values),
-                        SpongeRackInputHashes(SpongeRackValues()));
-                    return body is null
-                        ? CadTexts.Format("Template.Host.ModelResultStatus",
-                            displayVersion, summary, CadTexts[displayWasApplied
-                                ? "Template.Host.Updated"
-                                : "Template.Host.Previewed"])
-                        : CadTexts.Format("Template.Host.ModelResultMultiLine", displayVersion,
-                            summary, body, CadTexts[displayWasApplied
-                                ? "Template.Host.Updated"
-                                : "Template.Host.Previewed"]);
-                });
+                vm.SetLocalizedStatus(() => displayWasApplied
+                    ? CadTexts.Format("SpongeRack.Host.Updated", displayVersion)
+                    : CadTexts["Template.Host.PreviewValid.SpongeRack"]);
                 // The body note is shown only after a commit, while the one-time note is shown and
                 // cleared in both cases.
                 if (displayWasApplied)
@@ -246,10 +231,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                             StringComparison.Ordinal)
                       ? modelFailure.Field
                       : null;
-                string FailureText() => exception is TemplateHostFailureException
-                    failure && failure.Diagnostic is not null
-                    ? CadTexts.Format(failure.Key, failure.Diagnostic.Arguments)
-                    : exception.Message;
+                string FailureText() => SpongeRackFailureText(exception);
                 if (exception is PartSetBlockedException)
                     _srkBlocked = FailureText();
                 // A field that the panel does not show cannot be located, so it falls back to a

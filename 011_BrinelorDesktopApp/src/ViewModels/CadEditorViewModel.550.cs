@@ -83,7 +83,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             int displayVersion = instance.ResultVersion; int displayOutputs = instance.Outputs.Count; bool displayWasApplied = panel.IsApplied;
             panel.SetLocalizedStatus(() => displayWasApplied ? CadTexts.Format("Template.StorageBox.SizeUpdated", displayVersion) : CadTexts.Format("Template.StorageBox.PreviewUpdated", displayVersion));
             string[] displayNotes = instance.Notes.ToArray();
-            if (displayNotes.Length != 0) panel.AppendLocalizedStatus(() => string.Join(Environment.NewLine, displayNotes.Select(note=>note.StartsWith("Template.", StringComparison.Ordinal)?App.Get<ITemplateText>().Text(note):note)));
+            if (displayNotes.Length != 0) panel.AppendLocalizedStatus(() => string.Join(Environment.NewLine, displayNotes.Select(note=>note.StartsWith("Template.", StringComparison.Ordinal)?CadTexts[note]:note)));
             Func<string>? boxNote = _boxNote; if (boxNote is not null) { panel.AppendLocalizedStatus(boxNote); _boxNote = null; }
             ClearStorageBoxGeometryErrors(panel);
         } catch (OperationCanceledException) when (token.IsCancellationRequested) { }
@@ -92,7 +92,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // build's status.
             if (session != _boxEdit || !session.TryFail(ticket)) return;
             Brinelor.Desktop.App.Services.CadFailureDiagnostics.ReportTemplateFailure("StorageBox", exception);
-            string? field = exception is TemplateHostFailureException host ? host.Field : (exception as StorageBoxGenerationException)?.Field; string Detail() => TemplateRefusal(exception.Message); string detail = Detail();
+            string? field = exception is TemplateHostFailureException host ? host.Field : (exception as StorageBoxGenerationException)?.Field; string Detail() => StorageBoxFailureText(exception); string detail = Detail();
             if (exception is PartSetBlockedException blocked) _boxBlocked = detail;
             // A field the panel does not show is treated as a whole-build failure, so the error is
             // not attached to a missing input.

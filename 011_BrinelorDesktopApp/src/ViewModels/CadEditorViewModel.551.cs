@@ -50,7 +50,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 input ?? ToothbrushRackValues());
             // When a derived field is overridden in the panel, the resolved derived values are
             // written back so the fields show what the build will use.
-            if (input is null && ToothbrushRackParameterResolver.DerivedKeys.Any(vm.FieldIsOverride))
+            if (input is null && ToothbrushRackParameterResolver.DerivedKeys.Any(k => !Equals(values[k], ToothbrushRackValues().GetValueOrDefault(k))))
                 SetToothbrushRackValues(ToothbrushRackParameterResolver.DerivedKeys.ToDictionary(
                     k => k, k => values[k], StringComparer.Ordinal));
 
@@ -76,7 +76,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             _tbrBlocked = null;
             try
             {
-                var model = await Task.Run(() => ToothbrushRackGenerator.BuildModel(values), token);
+                var model = await Task.Run(() => ToothbrushRackParameterResolver.EvaluateCached(values, token), token);
                 if (ReferenceEquals(vm, _tbrPanel)) { _tbrLastModel = model; vm.RefreshResolution(); }
                 if (!model.IsValid)
                 {
@@ -85,11 +85,10 @@ public sealed partial class CadEditorViewModel : ObservableObject
                         // Drawable conditions: render the dimmed diagnostic
                         // and describe it in the panel.
                         var diagnosticGenerator = _tbrGenerator;
-                        var meshes = await Task.Run(() => ToothbrushRackGenerator.GenerateMeshes(
-                            diagnosticGenerator, values, model), token);
+                        var meshes = await Task.Run(() => diagnosticGenerator.BuildDiagnostic(model, token), token);
                         var gen = meshes is null ? null
-                            : await Task.Run(() => ToothbrushRackGenerator.ConditionGeneratorFor(
-                                diagnosticGenerator, values, model), token);
+                            : await Task.Run(() => (IReadOnlyDictionary<string, CadRigidPose>)meshes.ToDictionary(
+                                p => p.Key, p => ToothbrushRackPrintPose.Choose(model, p.Key, p.Value).Frame, StringComparer.Ordinal), token);
                         // Meshes are built off the UI thread, so the diagnostic is published only
                         // if the session and its revision are still the ones this build started
                         // under.
@@ -116,7 +115,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 }
                 var roles = model.Members;
                 var itemIds = roles.ToDictionary(r => r, _ => Guid.NewGuid(), StringComparer.Ordinal);
-                var definitions = roles.ToDictionary(r => r, ToothbrushRackDocumentBuilder.StableId, StringComparer.Ordinal);
+                var definitions = roles.ToDictionary(r => r, ToothbrushRackRoleName, StringComparer.Ordinal);
                 // Version 1 is used for a first appearance; otherwise the version steps up only
                 // when the committed result carries an input fingerprint. For example, committed
                 // version 3 with a fingerprint gives 4, without one it stays 3.
@@ -132,7 +131,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 // build should not spend it.
                 token.ThrowIfCancellationRequested();
                 var generator = _tbrGenerator;
-                var candidate = await Task.Run(() => ToothbrushRackGenerator.Generate(generator, request), token);
+                var candidate = await Task.Run(() => generator.Generate(request, token), token);
                 var (baseDocument, document) = await PrepareToothbrushRackCandidateAsync(candidate, token);
                 // Placement runs only before the first apply; an applied part set keeps the origin
                 // it already has.

@@ -206,7 +206,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // This mirrors the planter restore: the stored result is accepted and confirmed
             // without running a rebuild.
             var restoredTicket = _shwEdit.BeginBuild(existing.InputFingerprint).Ticket;
-            _ = _shwEdit.TryAccept(restoredTicket, existing, structureChanged: true, new TemplateResultCapabilities(true, true));
+            _ = _shwEdit.TryAccept(restoredTicket, existing, true, new TemplateResultCapabilities(true, true));
             _shwEdit.ConfirmCommitted(existing);
             panel.SetStatusResource("Template.Host.Restored", existing.SuiteName, existing.ResultVersion);
             RefreshShimWedgePanel();

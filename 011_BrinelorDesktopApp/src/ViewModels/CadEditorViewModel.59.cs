@@ -120,7 +120,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         }
     }
     static IEnumerable<DesktopCadBrepControlPoint> EditableBrepPoints(JsonObject input) =>
-        DesktopCadBrepControlPoints.List(input, includeDependentWorldPoints: true, includeProceduralPoints: true)
+        DesktopCadBrepControlPoints.List(input)
             .Concat(DesktopCadBrepRegionControlPoints.List(input));
 
     JsonObject? SelectedDatumEditorNode
@@ -288,23 +288,18 @@ public sealed partial class CadEditorViewModel : ObservableObject
         get
         {
             // Visuals are only drawn for a visible object with a built transform that can be
-            // inverted. Points go from source space back through the built transform, then into
-            // the object's world transform.
-            if (!HasCurrentBrepEdges || CurrentBrepSource is not { } source || source.BuiltTransform is not { } transform ||
-                _session.Document.Objects.SingleOrDefault(x => x.BrepObjectId == source.ObjectId) is not { IsVisible: true } object3d ||
-                !Matrix4x4.Invert(transform.CreateMatrix(), out var sourceToWorld))
+            // inverted (TryGetBrepDisplayMatrix, the BrepFaceVisuals form); edge polylines go from
+            // built space through that display matrix.
+            if (!HasCurrentBrepEdges || _brepSelection is not { } selection || !TryGetBrepDisplayMatrix(out var objectId, out var matrix))
                 return Array.Empty<BrepTopologySelectionVisual>();
-            var matrix = sourceToWorld * object3d.Transform.CreateMatrix();
+            // Numbers (one-based, pick order) label the selected edges while the edge picker is open.
             var numbers = ActiveBrepPicker == "edges"
-                ? BrepSelectedEdgeRows.ToDictionary(x => x.Key, x => x.Number)
+                ? BrepSelectedEdgeRows.ToDictionary(x => x.Edge.Edge.Key, x => x.Number)
                 : new Dictionary<string, int>();
-            return BrepEdges.Select(x =>
+            return BrepEdges.Select(x => new BrepTopologySelectionVisual(objectId, selection.SourceFingerprint, x.Edge.Key,
+                [.. x.Edge.DisplayPolyline.Select(point => Vector3.Transform(ToNumericsVector(point), matrix))], x.IsSelected)
             {
-                // IndexOf is linear, so building the visuals is quadratic in the edge count;
-                // numbers are one-based.
-                int index = BrepEdges.IndexOf(x);
-                return new BrepTopologySelectionVisual(index + 1, index == SelectedBrepEdgeIndex,
-                    x.IsSelected, x.Edge.Key, numbers.GetValueOrDefault(x.Edge.Key), [.. x.Edge.Points.Select(point => Vector3.Transform(point, matrix))]);
+                Number = numbers.TryGetValue(x.Edge.Key, out var number) ? number : null
             }).ToArray();
         }
     }

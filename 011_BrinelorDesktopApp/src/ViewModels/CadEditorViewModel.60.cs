@@ -92,7 +92,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
         OnPropertyChanged(nameof(ShowBrepEdgeCoverage));
         OnPropertyChanged(nameof(IsBrepFaceSelectionPage));
         OnPropertyChanged(nameof(ShowBrepSelectionCard));
-        OnPropertyChanged(nameof(BrepContinuitySummary));
         InspectBrepContinuityCommand.NotifyCanExecuteChanged();
         NotifyBrepComb();
         NotifyBrepSurfaceDiagnostic();

@@ -62,8 +62,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
     {
         if (!CanInspectBrepExport || baseline != BrepExportBaseline || CurrentBrepSource is not { } source)
             return;
-        // Single throws unless exactly one document object carries the current owner id.
-        var solid = _session.Document.Objects.Single(x => x.Render.ReferenceId?.ToString("D") == _currentBrepOwnerId);
+        // Single throws unless exactly one document object is the current B-rep source's object.
+        var solid = _session.Document.Objects.Single(x => x.Id == source.ObjectId);
         var threshold = BrepExportDeviationThreshold;
         var cancellation = new CancellationTokenSource();
         try

@@ -17,6 +17,8 @@ namespace Brinelor.Desktop.App.ViewModels;
 public sealed partial class CadEditorViewModel : ObservableObject
 {
     private TorviNia.Geometry.Templates.Bushing.BushingDeviceVolume? _cadOutputPreparedBushingDevice;
+    private IReadOnlyList<DesktopDesignItemMesh> _cadOutputPreparedMeshes = Array.Empty<DesktopDesignItemMesh>();
+    private string _cadOutputPreparedModeKey = string.Empty;
 
     private Dictionary<Guid, string> BushingOutputFileNames(
         CadOutputIntent intent,

@@ -81,14 +81,14 @@ public sealed partial class CadEditorViewModel : ObservableObject
             body.Add(new DeskPlateLine(BshT("Design.Bushing.Body.WallAt"),
                 BushingArgumentText(wallWhere), "Design.Bushing.Body.WallAt") { WrapLabel = true });
         // Wall points appear only when the profile has at least one turning point. Each point is
-        // shown as its radial and axial position, joined with the localized separator.
+        // shown as its profile location (016 BushingChecks.WallWhere), joined with the localized separator.
         var profile = source?.Profile;
         if (profile is not null &&
             profile.TurningPoints is { Count: > 0 })
             body.Add(new DeskPlateLine(BshT("Design.Bushing.Body.WallPoints"),
                 string.Join(BshT("Design.Bushing.Arg.ClauseSeparator"),
                           profile.TurningPoints.Select(
-                              p => BushingWallPoint(p.RadialMm, p.AxialMm))),
+                              p => BushingArgumentText(TorviNia.Geometry.Templates.Bushing.BushingChecks.WallWhere(profile.Chain, p)))),
                 "Design.Bushing.Body.WallPoints") { WrapLabel = true });
         vm.SetBlock("body-readout", BshReadout("body-readout", body, [
             new DeskPlateNotice(Brinelor.Desktop.App.Controls.PpNoticeKind.Info,

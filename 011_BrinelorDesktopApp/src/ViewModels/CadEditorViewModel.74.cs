@@ -263,10 +263,10 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // The fold starts from class A, so with at least one row the result is never better than
         // A.
         var worst = rows.Aggregate(BushingPathClass.Sep, (m, r) => BushingPath.Max(m, r.Worst));
-        // Steps count as bad when their worst class is D or a not-physical or not-actuatable B, or
-        // when their coverage is below full. At most the first two bad step names are listed.
+        // Steps count as bad when their worst class is a definite interference (Pen) or unconfirmed
+        // (Unres), or when their coverage is below full. At most the first two bad step names are listed.
         var bad = rows.Where(r => r.Worst is BushingPathClass.Pen
-            or BushingPathClass.ClassBNotPhysical or BushingPathClass.ClassBNotActuatable || r.Coverage < 1).Select(r => BushingArgumentText(r.Name)).Take(2).ToArray();
+            or BushingPathClass.Unres || r.Coverage < 1).Select(r => BushingArgumentText(r.Name)).Take(2).ToArray();
         var w = BushingArgumentText(BushingPath.ClassName(worst));
         return bad.Length == 0
             ? BshF("Design.Bushing.Path.WholeValue", rows.Count, w)
@@ -311,13 +311,14 @@ public sealed partial class CadEditorViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Rank for display layering: higher means more severe. Classes not listed fall to 0.
+    /// Rank for display layering: higher means more severe. Classes not listed fall to 0
+    /// (016 ranks, the BearingHousingClassLayer form; Unres sits with Press).
     /// </summary>
     internal static int BushingClassLayer(BushingPathClass c) => c switch
     {
         BushingPathClass.Pen => 3,
-        BushingPathClass.ClassC or BushingPathClass.ClassBNotPhysical or BushingPathClass.ClassBNotActuatable => 2,
-        BushingPathClass.ClassB or BushingPathClass.ClassBNotCertified => 1,
+        BushingPathClass.Unres or BushingPathClass.Press or BushingPathClass.Near => 2,
+        BushingPathClass.Part or BushingPathClass.Touch => 1,
         _ => 0
     };
 

@@ -188,8 +188,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
             var count = CableOrganizerRoutes.Count(values);
             // 8 is the highest route count. The restore action below caps the stored count at 8.
             notices.Add(new(PpNoticeKind.Danger, CadTexts.Format("CableOrganizer.Panel.CountIssue", CableOrganizerCountText ?? "", 8, count), "Design.CableOrganizer.Issue.Count"));
-            actions.Add(new(CadTexts["PenHolder.Panel.Locate"], new RelayCommand(() => OpenSettingsPanel(vm)), "Design.CableOrganizer.Issue.Count.Locate", "ghost", ""));
-            actions.Add(new(CadTexts.Format("CableOrganizer.Gate.RestoreCountShort", count), new RelayCommand(() => SetTemplateParameter(CableOrganizerRoutes.CountParameter, new TemplateParameterValue("int", (int)System.Math.Min(count, 8), false))), "Design.CableOrganizer.Gate.RestoreCount", "soft", ""));
+            actions.Add(new(CadTexts["PenHolder.Panel.Locate"], new RelayCommand(() => CableOrganizerLocate("n")), "Design.CableOrganizer.Issue.Count.Locate", "ghost", ""));
+            actions.Add(new(CadTexts.Format("CableOrganizer.Gate.RestoreCountShort", count), new RelayCommand(() => RestoreCableOrganizerCount(null)), "Design.CableOrganizer.Gate.RestoreCount", "soft", ""));
         }
         // At most four model issues are shown as notices.
         foreach (var issue in model.Issues.Take(4))
@@ -207,7 +207,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             }
         }
         void Add(string label, string action, string id) =>
-            actions.Add(new(label, new RelayCommand(() => ApplyCableOrganizerAction(action)), id, "soft", ""));
+            actions.Add(new(label, new RelayCommand(() => CorrectCableOrganizer(action)), id, "soft", ""));
         foreach (var fix in CableOrganizerParameterResolver.Fixes(values, model))
         {
             Add(CableOrganizerFixLabel(fix) + (fix.RemainingCount > 0 ? CadTexts.Format("PenHolder.Panel.FixIncomplete", fix.RemainingCount) : ""), fix.Action, "Design.CableOrganizer.Fix." + fix.IssueCode + "." + Id(fix.Action));
@@ -215,12 +215,12 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // Only the first route issue gets a locate button.
         foreach (var rule in model.Issues.Where(i => i.ParameterId.StartsWith("route.", StringComparison.Ordinal)).Take(1))
         {
-            actions.Add(new(CadTexts["PenHolder.Panel.Locate"], new RelayCommand(() => JumpToCableOrganizerIssue(vm, rule)), "Design.CableOrganizer.Issue.LocateRule", "ghost", ""));
+            actions.Add(new(CadTexts["PenHolder.Panel.Locate"], new RelayCommand(() => CableOrganizerLocate(rule.ParameterId)), "Design.CableOrganizer.Issue.LocateRule", "ghost", ""));
         }
         var residual = model.Notes.Where(n => n.Code == "N-CLIP-DORMANT-FIELD").ToArray();
         if (residual.Length > 0)
         {
-            notices.Add(new(PpNoticeKind.Warning, CadTexts.Format("CableOrganizer.Panel.DormantInputs", string.Join(CadTexts["StorageLabel.Rules.NameSeparator"], residual.Select(n => CableOrganizerActionLabel(n.Action)).Distinct())), "Design.CableOrganizer.Issue.Dormant"));
+            notices.Add(new(PpNoticeKind.Warning, CadTexts.Format("CableOrganizer.Panel.DormantInputs", string.Join(CadTexts["StorageLabel.Rules.NameSeparator"], residual.Select(n => CableOrganizerFieldLabel(n.Field)).Distinct())), "Design.CableOrganizer.Issue.Dormant"));
         }
         // With no notices the block is removed, even if fix actions were collected.
         if (notices.Count == 0)

@@ -314,9 +314,11 @@ public sealed partial class CadEditorViewModel
                     Apply(typeChange.Draft);
                     break;
                 case "A.on" or "B.on" when BeginCableWinderConfirm():
+                    // The note names the end's switch and its new state ("label = On/Off", the
+                    // CableOrganizerActionLabel form).
                     _windNote = () => CadTexts.Format("RescueDialog.Changed",
-                        SelectedRescueRule
-                            .ForEnd(field[..1], CableWinderValues()));
+                        CadTexts.Format("PenHolder.Panel.FixSet", CableWinderFieldLabel(field),
+                            CadTexts[CableWinderParameterResolver.B(CableWinderValues(), field) ? "DeviceStand.Panel.On" : "DeviceStand.Panel.Off"]));
                     break;
                 case "unit" when BeginCableWinderConfirm():
                     _windNote = () => CadTexts.Format("CableWinder.UnitChanged",

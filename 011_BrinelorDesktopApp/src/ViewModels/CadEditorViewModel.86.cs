@@ -376,7 +376,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             throw new CadOrdinaryGeometryBlockedException();
         if (fragment.Procedural is not null)
             throw new InvalidDataException("CAD_IMPORT_NESTED_PROGRAM");
-        var frozen = new CadNativeDraft(fragment, CadNativeScope.Durable)
+        var frozen = new CadNativeDraft(fragment, CadNativeScope.Document)
             .GetSnapshot().Document;
         var assets = JsonSerializer.Deserialize<CadProceduralInputAsset[]>(
             JsonSerializer.Serialize(inputAssets ?? []))!;

@@ -559,10 +559,11 @@ public sealed partial class CadEditorViewModel
         await Task.Yield();
         // The session may have been replaced during the yield. A stale session is left alone.
         if (!ReferenceEquals(edit, _bgcEdit)) return;
-        _bgcDeferredDrafts.Remove(field);
-        // When BeginDraft returns false, the last valid result is shown for the raw input instead.
-        if (!edit.BeginDraft(field))
-            ShowBagClipLastValidForRawInput(edit);
+        // The held raw input becomes the field's draft; the last valid result is then shown for it
+        // (the queued-step form in 508.cs).
+        if (!_bgcDeferredDrafts.Remove(field, out var raw)) return;
+        edit.ChangeDraft(field, raw);
+        ShowBagClipLastValidForRawInput(edit);
     }
 
     private void ShowBagClipLastValidForRawInput(TemplateEditSession<CadPartSetTemplateInstance> edit)

@@ -191,7 +191,7 @@ public sealed partial class CadEditorViewModel
             // negative value falls back to 60.
             var unit = CookieCutterParameterResolver.N(CookieCutterValues(), "o.L");
             var options = new CookieCutterSvgRoleOptions(double.IsFinite(unit) && unit > 0d ? unit : 60, null, null);
-            var result = await Task.Run(() => CookieCutterParameterResolver.PrepareSvg(source, role, options));
+            var result = await Task.Run(() => CookieCutterParameterResolver.SvgForRole(source, role, options));
             if (!Stale())
             {
                 StopCookieCutterImport();
@@ -219,7 +219,7 @@ public sealed partial class CadEditorViewModel
                 _ccsAdopt = null;
                 // The same source is parsed again with the chosen unit. The earlier result is
                 // replaced and is never committed.
-                if (millimeters is { } chosen) result = await Task.Run(() => CookieCutterParameterResolver.PrepareSvg(source, role, options with { MillimetersPerUnit = chosen }));
+                if (millimeters is { } chosen) result = await Task.Run(() => CookieCutterParameterResolver.SvgForRole(source, role, options with { MillimetersPerUnit = chosen }));
                 else
                 {
                     CookieCutterImportStopFor("unit");
@@ -416,7 +416,7 @@ public sealed partial class CadEditorViewModel
 
     private string? CookieCutterSvgWidthText(CookieCutterSvgRoleResult result)
     {
-        var inside = result.Lines.Select(l => l.InsideMaterialMillimeters)
+        var inside = result.Lines.Select(l => l.ScaledWidth)
             .Where(w => w > 0 && double.IsFinite(w)).ToList();
         if (result.Role != "inner" || inside.Count == 0) return null;
         var minimum = inside.Min();

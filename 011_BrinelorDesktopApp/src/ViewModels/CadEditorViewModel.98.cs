@@ -166,11 +166,11 @@ public sealed partial class CadEditorViewModel : ObservableObject
             process.At(progress / 100.0) is { } frame)
         {
             // The cutter moves by CutterZ relative to its rest height Zc. The stamp uses StampB
-            // when the frame has one. Otherwise it sits at StampStart during GoOut and Import and
-            // at B elsewhere, and the shift is measured from B.
+            // when the frame has one. Otherwise it sits at StampStart while the cutter goes in and
+            // comes out (016 phases Cut and CutUp) and at B elsewhere, and the shift is measured from B.
             var dz = output.Role == "cutter"
                 ? frame.CutterZ - holder.Zc
-                : (frame.StampB ?? (frame.Phase is TorviNia.Geometry.Templates.CookieCutter.CookieCutterPhaseId.GoOut or TorviNia.Geometry.Templates.CookieCutter.CookieCutterPhaseId.Import
+                : (frame.StampB ?? (frame.Phase is TorviNia.Geometry.Templates.CookieCutter.CookieCutterPhaseId.CutUp or TorviNia.Geometry.Templates.CookieCutter.CookieCutterPhaseId.Cut
                     ? holder.StampStart
                     : holder.B)) - holder.B;
             // A near-zero shift returns null, so the caller leaves that item's objects without a
@@ -234,7 +234,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         (System.Numerics.Matrix4x4 Outer, System.Numerics.Vector3 Min, System.Numerics.Vector3 Max) targetFrame = default;
         foreach (var shown in ordered)
         {
-            var frame = CookieCutterPrintFrame(shown);
+            var frame = PictureFrameOutputBounds(shown);
             if (shown.Role == output.Role)
             {
                 targetFrame = frame;

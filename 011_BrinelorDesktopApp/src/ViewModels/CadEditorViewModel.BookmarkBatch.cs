@@ -313,7 +313,7 @@ public sealed partial class CadEditorViewModel : global::CommunityToolkit.Mvvm.C
             }
             // A failed finish is treated the same as a project switch: the run settles rather than
             // completes.
-            if (!FinishBookmarkBatchGenerate(context, results, uniform))
+            if (_bmkBatch?.IsLive(context, BookmarkBatchGeneration) != true)
             {
                 SettleBookmarkBatchGenerate(context);
                 return;
@@ -334,31 +334,18 @@ public sealed partial class CadEditorViewModel : global::CommunityToolkit.Mvvm.C
         {
             // Inheriting rows take the style captured when generation began, so style edits made
             // during the run do not reach rows already queued.
-            var values = (row.Inherits ? begun.Style : row.Params).ToDictionary(
-                pair => pair.Key, pair => new TemplateParameterValue(pair.Value), global::System.StringComparer.Ordinal);
-            values[BookmarkParameterIds.NameText] = new TemplateParameterValue(row.Name);
-            // With text off the name is still written but positioned "none", so every row gets the
-            // same text-free geometry.
-            values[BookmarkParameterIds.NamePosition] = new TemplateParameterValue(textOff ? "none" : "inner");
-            values[BookmarkParameterIds.NameHeightSource] = new TemplateParameterValue(shared is null ? "content" : "manual");
-            // 6.0 is only a placeholder while the height source is "content"; with a shared
-            // height, the source is "manual" and that value is used.
-            values[BookmarkParameterIds.NameHeight] = new TemplateParameterValue(shared ?? 6.0);
-            var instance = new CadPartSetTemplateInstance(
-                global::System.Guid.Empty, "batch", outputs: []);
-            var input = BookmarkBatchInputs(values, new BookmarkTextBundle(row.Name));
+            // The batch writes the row text and the height mode (auto, or manual at the shared
+            // height) into a copy of the style.
+            var values = begun.RowParameters(row, shared);
+            var text = await BookmarkTextAsync(values, token);
+            var input = BookmarkBatchInputs(values, text);
             try
             {
                 var evaluation = await global::System.Threading.Tasks.Task.Run(
-                    () => BookmarkEvaluator.Evaluate(instance, input, device, token, sizeContext: BookmarkSizeContexts.BatchRow), token);
-                // An over-limit object count is turned into an ordinary row failure with code
-                // "resourceOverflow" by the catch below, rather than aborting the whole batch.
-                if (BookmarkBatchItems.ObjectCount(evaluation.Model?.Result) > BookmarkBatch.MaxImportObjectsPerRow)
-                    throw new BookmarkGenerationException("resourceOverflow",
-                        BmkF("Batch.Limit.ImportObjects", BookmarkBatch.MaxImportObjectsPerRow));
-                var result = BookmarkBatchRowResultOf(row.Name, textOff, evaluation);
+                    () => BookmarkEvaluator.Evaluate(input, device, token), token);
+                var result = BookmarkBatchRowResultOf(row.Name ?? string.Empty, textOff, evaluation);
                 results[row.Rid] = result;
-                evaluations[row.Rid] = new BookmarkBatchRowEvaluation(evaluation, result);
+                evaluations[row.Rid] = new BookmarkBatchRowEvaluation(evaluation, text!);
                 return true;
             }
             catch (global::System.Exception ex) when (ex is global::System.InvalidOperationException
@@ -366,7 +353,7 @@ public sealed partial class CadEditorViewModel : global::CommunityToolkit.Mvvm.C
             {
                 // 异常转结果行。
                 var code = ex is BookmarkGenerationException bg ? bg.Code : "meshInvalid";
-                results[row.Rid] = new BookmarkBatchRowResult(row.Name, textOff, false, code, null);
+                results[row.Rid] = BookmarkBatch.RowResult(row.Name ?? string.Empty, textOff, [(code, "error", ex.Message)]);
                 // A row failure stops the loop only if the project generation changed; otherwise
                 // the next row is evaluated.
                 return begun.ProjectGeneration == BookmarkBatchGeneration;
@@ -457,7 +444,7 @@ public sealed partial class CadEditorViewModel : global::CommunityToolkit.Mvvm.C
         // The style source is kept only if that part set still exists in the session; otherwise
         // the instances are built without lineage.
         global::System.Guid? styleSource = _bmkBatchStyleSource is { } candidate
-            && _session.PartSets.Any(location => location.SetId == candidate) ? candidate : null;
+            && _session.PartSets.Any(location => location.Instance.InstanceId == candidate) ? candidate : null;
         var svg = _bmkBatchSvgSources;
         var images = _bmkBatchTraceImages;
         var device = BookmarkCurrentDevice();
@@ -475,8 +462,8 @@ public sealed partial class CadEditorViewModel : global::CommunityToolkit.Mvvm.C
             UpdateBookmarkEligibility();
         try
         {
-            var instances = await global::System.Threading.Tasks.Task.Run(() => BookmarkBatchItems.Build(batch, evaluations,
-                styleSource is { } source ? new BookmarkBatchLineage(source) : null, svg, images, device, origin, _session.Document, _session.Sizes));
+            var instances = await global::System.Threading.Tasks.Task.Run(() => BuildBookmarkBatchInstances(batch, check.Selected, evaluations,
+                device, origin, svg, images));
             if (BookmarkBatchCommitHoldForTests is { } built)
                 await built("built");
             // Checked after the background build and again after warming: the edit session,

@@ -236,23 +236,6 @@ public sealed partial class CadEditorViewModel
         matrix = localFromWorld * candidate.Transform.CreateMatrix();
         return true;
     }
-    public IReadOnlyList<BrepFacePickVisual> BrepFaceVisuals
-    {
-        get
-        {
-            if (ActiveBrepPicker is not ("shell" or "round") || _brepSelection is null
-                || !TryGetBrepDisplayMatrix(out var objectId, out var matrix)) return [];
-            var numbers = new Dictionary<DesktopCadBrepFaceReference, int>();
-            // Numbers label faces in pick order: the shell face is always 1, and round faces get
-            // their slot position, 1 to 3.
-            if (ActiveBrepPicker == "shell" && SelectedBrepShellFace?.Value is { } shell) numbers[shell] = 1;
-            if (ActiveBrepPicker == "round")
-                for (var i = 0; i < 3; i++) if (RoundSlots[i] is { } face) numbers[face] = i + 1;
-            return BrepRoundFaces.Select(face => new BrepFacePickVisual(objectId, face.Value.Instance, face.Value.Role, face.Value.Triangles ?? [],
-                face.Value.Region ?? [], face.Value.Polyline ?? [], matrix,
-                numbers.GetValueOrDefault(face.Value), face.Value.Geometry, face.Value.Fingerprint)).ToArray();
-        }
-    }
     public void PickBrepFace(Guid objectId, string fingerprint, string key)
     {
         // A pick is ignored unless it comes from the object and source fingerprint the current
@@ -325,7 +308,7 @@ public sealed partial class CadEditorViewModel
     }
     private void NotifyBrepPick()
     {
-        foreach (var name in new[] { nameof(ActiveBrepPicker), nameof(BrepPickMode), nameof(BrepFaceVisuals), nameof(BrepEdgeVisuals),
+        foreach (var name in new[] { nameof(ActiveBrepPicker), nameof(BrepPickMode), nameof(BrepEdgeVisuals),
             nameof(BrepPickHint), nameof(BrepPickCycleFormat), nameof(ShowBrepFaceSelection), nameof(BrepFaceSelectionLimit),
             nameof(BrepFaceSelectionCountText) }) OnPropertyChanged(name);
     }

@@ -162,9 +162,10 @@ public sealed partial class CadEditorViewModel
             // message lists axes in a fixed order whatever the policy returned.
             var extremes = verdict.Over.Concat(verdict.NonPositive).OrderBy(e => (int)e.Axis).ToArray();
             var reason = BushingPhraseFormat("bso.prod.over",
+            [
                 poseWord,
                 string.Join(joiner, extremes.Select(BushingEnvelopeText)),
-                BushingParameterResolver.JsNumber(100d));
+                BushingParameterResolver.JsNumber(100d)]);
             var text = BshF("Design.Bushing.Output.SizeBlock", BshT3(size), reason);
             blocks.Add(BushingOutputBlockFor(group.Key, name, null,
                 text, text + BshT("Design.Bushing.Output.SizeBlockDetail"), false));

@@ -42,7 +42,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         var values = BushingValues();
         var resolved = BushingParameterResolver.Resolve(values);
         var fit = BushingParameterResolver.FitCondition(resolved);
-        var lines = fit.Entries.Select(e => new DeskPlateLine(
+        var lines = fit.Pairs.Select(e => new DeskPlateLine(
             BushingArgumentText(BushingFitCondition.KeyName(e.Key)),
             e.Value is null ? BushingArgumentText(fit.Why.GetValueOrDefault(e.Key) ?? "—")
                 : TorviNia.Core.Templates.Engineering.HoleShaftFitProfile.ValueText(e.Value),

@@ -499,7 +499,7 @@ public sealed partial class CadEditorViewModel
         // The member-specific title is used only for a locked member in a project that is not
         // read-only; every other block uses its own title key.
         return block is not { ProjectReadOnly: false, MemberLocked: true }
-            ? BushingPhraseFormat(block.TitleKey)
+            ? BushingPhraseFormat(block.TitleKey, [])
             : BshF("Design.Bushing.LockBlock.Title",
                 BushingLockedName(block));
     }
@@ -522,7 +522,7 @@ public sealed partial class CadEditorViewModel
         // The title comes first, followed by each line, all joined with the localized separator.
         return string.Join(
             BshT("Design.Bushing.Arg.ReadingSeparator"),
-            new[] { BushingPhraseFormat(block.TitleKey) }
+            new[] { BushingPhraseFormat(block.TitleKey, []) }
                 .Concat(BushingLockLines(block)));
     }
 

@@ -226,7 +226,7 @@ public sealed partial class CadEditorViewModel
         };
         // The default-printer line says it fits only when all three envelope axes fit. A single
         // axis over makes it report over.
-        var fits = new[] { "env.x", "env.y", "env.z" }.All(axis => measurements.FitsDefault(axis));
+        var fits = new[] { "env.x", "env.y", "env.z" }.All(axis => measurements.GetValueOrDefault(axis) <= 90.000001);
         lines.Add(new(CadTexts["PenHolder.Panel.Judge.Default"],
             fits ? CadTexts.Format("PenHolder.Panel.Judge.DefaultYes", CableWinderParameterResolver.F(90))
                  : CadTexts.Format("PenHolder.Panel.Judge.DefaultOver", CableWinderParameterResolver.F(90)),
@@ -361,6 +361,8 @@ public sealed partial class CadEditorViewModel
         static string Id(string action) => action.Replace(':', '.').Replace('=', '.').Replace(';', '.');
         var notices = new List<DeskPlateNotice>();
         var actions = new List<DeskPlateAction>();
+        void AddCableWinderFix(string label, string fixAction, string id) =>
+            actions.Add(new DeskPlateAction(label, new RelayCommand(() => CorrectCableWinder(fixAction)), id, "soft", ""));
         if (model is not null && !pending)
         {
             // At most three issues are listed, and the rest are summed up in one "more" notice. An
@@ -378,7 +380,7 @@ public sealed partial class CadEditorViewModel
             if (model.Issues.Count > 3)
                 notices.Add(new(PpNoticeKind.Danger, CadTexts.Format("CableWinder.Panel.MoreIssues", model.Issues.Count - 3), "Design.CableWinder.Issue.More"));
             if (model.Issues.Count > 0)
-                actions.Add(new(CadTexts["PenHolder.Panel.Locate"], new RelayCommand(CableWinderLocateIssue), "Design.CableWinder.Issue.Locate"));
+                actions.Add(new(CadTexts["PenHolder.Panel.Locate"], new RelayCommand(() => CableWinderLocate(model.Issues[0].ParameterId)), "Design.CableWinder.Issue.Locate"));
 
             var (fixes, searching) = CableWinderFixesFor(values, model);
             // At most three fixes are offered. A fix that leaves issues unresolved carries the

@@ -259,6 +259,45 @@ public sealed partial class CadEditorViewModel : ObservableObject
         return true;
     }
 
+    public string? CookieCutterRegion => _ccsEdit is not null ? _ccsRegion : null;
+
+    // The region chips of the header (CookieCutterRegions) by their tab and group on the panel.
+    private static (string, string)? CookieCutterRegionGroup(string? region) => region switch
+    {
+        "outer" => ("shape", "src"), "size" => ("shape", "size"),
+        "pattern" => ("art", "inner"), "text" => ("art", "text"),
+        "cutter" => ("mold", "cutter"), "fit" => ("mold", "stamp"), "path" => ("mold", "proc"),
+        _ => null,
+    };
+
+    // Opens the region's tab and group (SelectHandStampRegion form).
+    public void SelectCookieCutterRegion(string? region)
+    {
+        if (_ccsEdit is null || _ccsPanel is not { } target || CookieCutterRegionGroup(region) is not (var tabId, var groupId))
+            return;
+        _ccsRegion = region;
+        OnPropertyChanged(nameof(CookieCutterRegion));
+        // Prefers visible tabs and falls back to all tabs only when none are visible.
+        var tab = (target.VisibleTabs.Count > 0 ? target.VisibleTabs : target.Tabs).FirstOrDefault(t => t.Id == tabId);
+        if (tab is not null && !ReferenceEquals(target.SelectedTab, tab))
+            target.SelectedTab = tab;
+        if (target.SelectedTab?.Groups.FirstOrDefault(g => g.Id == groupId) is { } group)
+        {
+            group.IsExpanded = true;
+            if (group.BlockId is { } blockId)
+                target.RevealBlock(blockId);
+            else if (group.Fields.FirstOrDefault(f => f.IsVisible) is { } field)
+            {
+                // Clearing first forces a change notification, so picking the same field again
+                // still opens its group.
+                target.FocusedFieldId = null;
+                target.FocusedFieldId = field.Parameter.Id;
+            }
+        }
+        RefreshCookieCutterPanel();
+        RefreshViewportDimensions();
+    }
+
     public void FocusCookieCutterRole(string role)
     {
         if (_ccsPanel is null || !CookieCutterTemplateDefinition.AllRoles.Contains(role))

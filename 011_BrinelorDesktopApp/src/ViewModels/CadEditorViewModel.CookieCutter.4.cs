@@ -51,11 +51,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // gets no labels rather than partial ones.
         if (model is not { Drawable: true, Model: { } cut, Dims: { } dims }) return null;
         bool scaled = map.IsScaled;
-        // Outputs pass through shellCut first, so the cutter's bounding box in print view is
-        // measured on the mold shell component.
-        List<CadPartSetTemplateOutput> outputs = instance.Outputs.Select(shellCut).ToList();
-        CookieCutterPlacement placement = CookieCutterGenerator.Placement(model);
-        Dictionary<string, Matrix4x4> own = model.Members.ToDictionary(role => role, role => rigid(model.Placements.GetValueOrDefault(role)), StringComparer.Ordinal);
+        List<CadPartSetTemplateOutput> outputs = instance.Outputs.ToList();
         var items = new List<ViewportDimension>();
         var references = new List<ViewportReference>();
         // Label offset is 8% of the largest envelope side, clamped to 3..8: a 50 mm envelope gives
@@ -95,13 +91,15 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 {
                     // The code selects which axis extent is shown, so the callers' start and end
                     // points only place the line and do not set the value.
-                    string value = Format(phrase, "Mm", CcsMm(code is "print.x" ? high.X - low.X : code is "print.y" ? high.Y - low.Y : high.Z - low.Z));
-                    // The key includes the scale flag and the actual scale, so a change in either
-                    // gives the label a new identity instead of reusing the old one.
-                    items.Add(new ViewportDimension($"craft.cookie-cutter-stamp:{instance.InstanceId:N}:{code}:{scaled}:{map.Actual}", [start, end],
-                        $"{UiTexts.Format("Design.CookieCutter.Dim.Value", role, value)}{(scaled ? $"\n{CookieCutterArgument("scale.actual", CookieCutterInvariant(map.Actual))}" : "")}",
-                        new ViewportDimensionCallout(start + label, start, end, UiTexts["Design.CookieCutter.Dim.Section.OutputEnvelope"], $"{role} {value}"),
-                        Section: UiTexts["Design.CookieCutter.Dim.Group.Output"]));
+                    double extent = code is "print.x" ? high.X - low.X : code is "print.y" ? high.Y - low.Y : high.Z - low.Z;
+                    string value = phrase + " " + CcsMm(extent);
+                    // The key includes the scale flag, so a change gives the label a new identity
+                    // instead of reusing the old one.
+                    Vector3 from = map.Point(start.X, start.Y, start.Z), to = map.Point(end.X, end.Y, end.Z);
+                    items.Add(new ViewportDimension(ViewportDimensionKind.Linear, from, to,
+                        map.Point(start.X + label.X, start.Y + label.Y, start.Z + label.Z) - from,
+                        $"{UiTexts.Format("Design.CookieCutter.Dim.Value", role, value)}{(scaled ? UiTexts.Format("Template.Dim.ScaledSuffix", CcsMm(extent)) : "")}",
+                        $"craft.cookie-cutter-stamp:{instance.InstanceId:N}:{code}:{scaled}"));
                 }
             }
             return new ViewportDimensionSet(itemId, group, group_name, items, references, null);
@@ -193,36 +191,29 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 references.Add(new ViewportReference([.. loop.Select(p => new Vector3((float)p.X, (float)p.Y, (float)p.Z))], closed, reference == 2 || reference_item_id == null ? null : PlantLabelWrapLabel(reference_item_id, 40)) { Tone = reference_tone ?? (reference == 2 ? null : "strong") });
         return new ViewportDimensionSet(itemId, group, group_name, items, references, null);
 
-        static Vector3 point((double X, double Y, double Z) p) => new((float)p.X, (float)p.Y, (float)p.Z);
+        Vector3 point((double X, double Y, double Z) p) => map.Point(p.X, p.Y, p.Z);
 
-        // Every dimension, whatever its group, is filed under the cutter callout section and the
-        // cutter group.
+        // A linear dimension labelled with the role and the length; when scaled it adds the
+        // nominal value.
         void dim(string code, string phrase, string role, (double X, double Y, double Z) start, (double X, double Y, double Z) end, (double X, double Y, double Z) label, double value)
         {
-            string text = Format(phrase, "Mm", CcsMm(value));
+            string text = phrase + " " + CcsMm(value);
             Vector3 from = point(start), to = point(end);
-            items.Add(new ViewportDimension($"craft.cookie-cutter-stamp:{instance.InstanceId:N}:{code}:{scaled}:{map.Actual}", [from, to],
-                $"{UiTexts.Format("Design.CookieCutter.Dim.Value", CookieCutterRoleName(role), text)}{(scaled ? $"\n{CookieCutterArgument("scale.actual", CookieCutterInvariant(map.Actual))}" : "")}",
-                new ViewportDimensionCallout(from + point(label), from, to, UiTexts["Design.CookieCutter.Dim.Section.Cutter"], $"{CookieCutterRoleName(role)} {text}"), Section: UiTexts["Design.CookieCutter.Dim.Group.Cutter"]));
+            items.Add(new ViewportDimension(ViewportDimensionKind.Linear, from, to,
+                point((start.X + label.X, start.Y + label.Y, start.Z + label.Z)) - from,
+                $"{UiTexts.Format("Design.CookieCutter.Dim.Value", CookieCutterRoleName(role), text)}{(scaled ? UiTexts.Format("Template.Dim.ScaledSuffix", CcsMm(value)) : "")}",
+                $"craft.cookie-cutter-stamp:{instance.InstanceId:N}:{code}:{scaled}"));
         }
 
-        // A note has no measured value: its callout sits at the end point and the given text
-        // replaces a formatted length.
+        // A note has no measured value: a leader from the start to the end point carries the
+        // given text instead of a formatted length.
         void note(string code, string role, (double X, double Y, double Z) start, (double X, double Y, double Z) end, string text)
         {
             Vector3 from = point(start), to = point(end);
-            items.Add(new ViewportDimension($"craft.cookie-cutter-stamp:{instance.InstanceId:N}:{code}:{scaled}:{map.Actual}", [from, to],
-                $"{UiTexts.Format("Design.CookieCutter.Dim.Value", CookieCutterRoleName(role), text)}{(scaled ? $"\n{CookieCutterArgument("scale.actual", CookieCutterInvariant(map.Actual))}" : "")}",
-                new ViewportDimensionCallout(to, from, to, UiTexts["Design.CookieCutter.Dim.Section.Cutter"], $"{CookieCutterRoleName(role)} {text}"), Section: UiTexts["Design.CookieCutter.Dim.Group.Cutter"]));
+            items.Add(new ViewportDimension(ViewportDimensionKind.Diameter, from, to, Vector3.Zero,
+                PlantLabelWrapLabel(UiTexts.Format("Design.CookieCutter.Dim.Value", CookieCutterRoleName(role), text), 40),
+                $"craft.cookie-cutter-stamp:{instance.InstanceId:N}:{code}:{scaled}"));
         }
-
-        // Only a cutter output declared from "assets.manifest.json" is redirected to the mold
-        // shell component; every other output is returned as it is.
-        CadPartSetTemplateOutput shellCut(CadPartSetTemplateOutput output) => output.Role != cutter || output.Member is not
-        { Declared: "assets.manifest.json" } member ? output : output with
-        {
-            Declared = member.WithComponent(CookieCutterAssetConventions.Mold).WithComponent(CookieCutterAssetConventions.MoldShell).Declared
-        };
     }
 
     /// <summary>
@@ -283,7 +274,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     /// </summary>
     internal CookieCutterIdentityState CookieCutterIdentityOf(CadPartSetTemplateInstance instance) =>
         instance.TemplateId != "craft.cookie-cutter-stamp"
-            ? new CookieCutterIdentityState("normal", instance.GeneratorVersion, "", false, new Dictionary<string, string>())
+            ? new CookieCutterIdentityState("normal", instance.GeneratorVersion, "", false, new Dictionary<string, string>(), new Dictionary<string, string>(), null)
             : CookieCutterGenerator.Identity(instance);
 
     /// <summary>

@@ -204,8 +204,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     }
                 }
 
-                _trayNote = () => CadTexts.Format("DeskTray.Host.SplitConverted",
-                    MetricsText(repaired["p2"], CadTexts), MetricsText(repaired["w2"], CadTexts));
+                // The note takes no values, as the compiled closure shows (488.cs SplitConvertedText).
+                _trayNote = () => CadTexts["DeskTray.Host.SplitConverted"];
                 break;
             }
             case "ax2":

@@ -181,4 +181,14 @@ public partial class CadEditorViewModel
         }
         RefreshViewportDimensions();
     }
+
+    // Opens the role's tab (SelectDoorSignTab form); an unknown tab id falls back to the first visible tab.
+    private void SelectDeviceStandTab(string? tab)
+    {
+        var panel = TemplateSettings;
+        if (panel is null) return;
+        panel.RefreshLayout();
+        panel.SelectedTab = panel.VisibleTabs.FirstOrDefault(t => t.Id == tab) ?? panel.VisibleTabs.First();
+        RefreshDeviceStandPanel();
+    }
 }

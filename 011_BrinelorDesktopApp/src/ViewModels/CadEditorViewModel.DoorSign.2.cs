@@ -308,4 +308,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
         => y == 0
             ? TorviNia.Core.Templates.DoorSignParameterResolver.F(x)
             : TorviNia.Core.Templates.DoorSignParameterResolver.F(x) + " × " + TorviNia.Core.Templates.DoorSignParameterResolver.F(y);
+
+    // The hole mode now selected on the panel, named as the summary names it (133.cs).
+    private string SelectedDoorModeLabel()
+        => UiTexts[TorviNia.Core.Templates.DoorSignParameterResolver.E(DoorSignValues(), "holeMode") == "auto" ? "DoorSign.Panel.Derived" : "DoorSign.Panel.Fixed"];
 }

@@ -487,18 +487,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             RefreshEmbossToolPanel();
             return;
         }
-        await RunEmbossToolSvgImportAsync(edit, vm, file.Name, role, file.Read);
-    }
-
-    internal Task ImportEmbossToolSvgForTestsAsync(byte[] data, string name, string role)
-    {
-        TemplateEditSession<CadPartSetTemplateInstance>? edit = _emtEdit;
-        TemplateSettingsViewModel? vm = _emtPanel;
-        if (edit is null || vm is null)
-        {
-            return Task.CompletedTask;
-        }
-        return RunEmbossToolSvgImportAsync(edit, vm, name, EmbossToolSvgRole(role), () => Task.FromResult(data));
+        await ImportEmbossToolSvgAsync(edit, vm, file.Name, role, file.Read);
     }
 
     /// <summary>Rejects an empty file or one over the budget before it is read; null when it may be read.</summary>

@@ -307,11 +307,11 @@ public sealed partial class CadEditorViewModel
         var gone = old.Select(i => i.Id)
             .Except(items.Select(i => i.Id), StringComparer.Ordinal)
             .ToHashSet(StringComparer.Ordinal);
-        s.Items = MergeEmbossTool2DItemList(s.Items, items, old, gone);
+        s.Items = MergeEmbossTool2DItems(s.Items, old, items);
         for (var i = 0; i < s.Hist.Count; i++)
-            s.Hist[i] = MergeEmbossTool2DHistoryStep(s.Hist[i], items, old, gone);
+            s.Hist[i] = MergeEmbossTool2DSnapshot(s.Hist[i], old, items, gone);
         for (var i = 0; i < s.Fut.Count; i++)
-            s.Fut[i] = MergeEmbossTool2DHistoryStep(s.Fut[i], items, old, gone);
+            s.Fut[i] = MergeEmbossTool2DSnapshot(s.Fut[i], old, items, gone);
         s.SyncItems = items;
         // The base becomes the key of the panel draft, so the session stays dirty exactly when its
         // content differs from the panel.

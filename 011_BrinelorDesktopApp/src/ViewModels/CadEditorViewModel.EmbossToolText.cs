@@ -96,7 +96,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // resources or the resolver.
         return _emtPanel?.Fields.TryGetValue(id, out var field) == true
             ? field.Label
-            : EmbossToolResolve(TemplateUiText.FieldKey(EmbossToolSettingsPresentation.Definition.AutomationPrefix, id), EmbossToolParameterResolver.Label(id));
+            : EmbossToolResolve(TemplateUiText.FieldKey(EmbossToolSettingsPresentation.Definition.AutomationPrefix, id), EmbossToolTemplateDefinition.FieldLabel(id));
     }
 
     internal static string EmbossToolRoleName(string role)

@@ -97,13 +97,26 @@ public sealed partial class CadEditorViewModel
             // The candidate is read after the delay, so a debounced run builds the latest pending
             // model. A reset during the wait leaves this field null and ends the run.
             string? candidate = _brepToolPreviewCandidate;
-            if (candidate == null) return;
-            BrepIntegrationResult result = await Task.Run(
-                () => _session.BrepIntegrationService.CreatePreview(candidate, BrepExecutionLimits.Default), cancellation.Token);
-            if (generation != _brepToolPreviewGeneration) return;   // superseded while building
-            if (result.Succeeded && result.Document != null)
+            if (candidate == null || CurrentBrepSource is not { } source) return;
+            // The candidate is evaluated by the B-rep kernel and shown in place of the source
+            // object; a kernel refusal carries its code and node.
+            Brinelor.Desktop.Workspace.ModelWorkspaceSnapshot? snapshot = null;
+            DesktopCadBrepException? refusal = null;
+            try
             {
-                _brepToolPreviewSnapshot = BrepCadPreviewMapper.CreateSnapshot(candidate, result.Document);
+                var result = await _brepEvaluator.EvaluateAsync(candidate, cancellation.Token);
+                var display = DesktopCadBrepRebinding.CreateDisplayDocument(_session.Document, source.ObjectId, result);
+                snapshot = await _meshCompiler.CreatePreviewSnapshotAsync(display, _previewBuildVolume, cancellation.Token,
+                    GetPreviewCoordinateOriginMode());
+            }
+            catch (DesktopCadBrepException error)
+            {
+                refusal = error;
+            }
+            if (generation != _brepToolPreviewGeneration) return;   // superseded while building
+            if (snapshot != null)
+            {
+                _brepToolPreviewSnapshot = snapshot;
                 // Snapshot, key and state are set together, so the shown key always names the
                 // request this snapshot was built from.
                 _brepToolPreviewShownKey = _brepToolPreviewRequestKey;
@@ -112,7 +125,8 @@ public sealed partial class CadEditorViewModel
             }
             else
             {
-                _brepToolPreviewFailure = DescribeBrepPreviewFailure(candidate, result.ErrorCode, result.NodeId);
+                _brepToolPreviewFailure = DescribeBrepPreviewFailure(candidate, refusal?.Code, refusal?.Node,
+                    refusal is null ? null : ProgramFailureReason(refusal));
                 BrepToolPreviewState = BrepToolPreviewState.Failed;
             }
             NotifyBrepToolPreview();

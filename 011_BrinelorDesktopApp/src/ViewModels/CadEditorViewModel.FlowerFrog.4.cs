@@ -366,6 +366,26 @@ public sealed partial class CadEditorViewModel
     private static System.Numerics.Vector2[] FgRect(double x0, double y0, double x1, double y1)
         => [FgV(x0, y0), FgV(x1, y0), FgV(x1, y1), FgV(x0, y1)];
 
+    // The X positions (mm) where the line y = y0 crosses the region's rings, ascending, so they
+    // pair up as entry and exit for FlowerFrogCut. An edge counts when its ends lie on opposite
+    // sides of the line (the lower end included), so a vertex on the line is counted once.
+    private static List<double> FgCut(Clipper2Lib.Paths64 region, double y0)
+    {
+        var xs = new List<double>();
+        foreach (var path in region)
+        {
+            var ring = PlanterPlanar.Ring(path);
+            for (int i = 0, j = ring.Length - 1; i < ring.Length; j = i++)
+            {
+                var (a, b) = (ring[j], ring[i]);
+                if ((a.Y <= y0) != (b.Y <= y0))
+                    xs.Add(a.X + (y0 - a.Y) * (b.X - a.X) / (b.Y - a.Y));
+            }
+        }
+        xs.Sort();
+        return xs;
+    }
+
     private static System.Numerics.Vector2[] FgRing(IEnumerable<(double X, double Y)> ring)
         => [.. ring.Select(p => FgV(p.X, p.Y))];
 

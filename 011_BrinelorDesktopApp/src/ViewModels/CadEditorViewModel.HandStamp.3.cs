@@ -124,8 +124,8 @@ public sealed partial class CadEditorViewModel
                             HandStampCouponLevelText(c.Level.Value),
                             c.Notches),
                     c.Mesh, c.PrintDirection, c.FitValues)).ToArray();
-            await _session.AddTemplateCouponsAsync(current, pieces,
-                HandStampTemplateDefinition.ThreadCoupon.FitFingerprint);
+            await _session.CreateFitCouponBatchAsync(current,
+                HandStampTemplateDefinition.ThreadCoupon.FitFingerprint, pieces, default);
             RefreshObjectTree();
             SchedulePreviewRefresh(true);
             HandStampCouponStatus(current.InstanceId,

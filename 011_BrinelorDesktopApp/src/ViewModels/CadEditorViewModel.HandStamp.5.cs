@@ -279,15 +279,6 @@ public sealed partial class CadEditorViewModel
                 HandStampPhrase.Fg(ph.Delta),
                 at.ZWork is { } z ? HandStampPhrase.Fg(z) : "—");
 
-    /// Semantic tone for a contact state.
-    private static PpSemanticTone HandStampContactTone(HandStampContactState state) => state switch
-    {
-        HandStampContactState.Rebound => PpSemanticTone.Danger,
-        HandStampContactState.Settling => PpSemanticTone.Notice,
-        HandStampContactState.WorkStart => PpSemanticTone.Success,
-        _ => PpSemanticTone.Warning
-    };
-
     /// Rebuild the relation summary in place from the current values and the
     /// evaluated result.
     private void RefreshHandStampSummary(

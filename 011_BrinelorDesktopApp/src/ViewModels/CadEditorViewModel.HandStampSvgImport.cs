@@ -5,6 +5,9 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel
 {
+    // The build generation handed to the union memo (_hstUnion.For) by each hand-stamp rebuild (531).
+    private long _hstUnionSerial;
+
     /// <summary>
     /// One SVG import of the hand stamp (RunHandStampSvgImportAsync, 556): it stays current while its
     /// serial is the latest import, its edit is still open, no draft invalidated it and the project

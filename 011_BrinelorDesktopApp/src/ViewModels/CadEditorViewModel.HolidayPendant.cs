@@ -42,7 +42,7 @@ public sealed partial class CadEditorViewModel
         {
             var inputs = await HolidayPendantInputsAsync(before, CancellationToken.None);
             // 試算本身是純資料重算，放背景執行緒。
-            plan = await Task.Run(() => HolidayPendantHoleSuggester.Suggest(inputs, device));
+            plan = await Task.Run(() => HolidayPendantFixes.SuggestHole(inputs, device: device));
         }
         catch (Exception exception) when (exception is InvalidOperationException or ArgumentException)
         {

@@ -538,5 +538,48 @@ namespace Brinelor.Desktop.App.ViewModels
                 ? CadTexts.Format("PenHolder.Panel.FixIncomplete", fix.RemainingCount)
                 : CadTexts["KnobPull.Fix.Verified"]);
         }
+
+        // The cached model for the input, else the last one flagged pending while a background
+        // evaluation for this input key runs (BagClipModelFor form).
+        private (KnobPullModel? Model, bool Pending) KnobPullModelFor(IReadOnlyDictionary<string, TemplateParameterValue> values)
+        {
+            var ready = KnobPullParameterResolver.TryCached(values);
+            if (ready is not null)
+            {
+                _kplLastModel = ready;
+                return (ready, false);
+            }
+            var key = KnobPullParameterResolver.InputKey(values);
+            if (key != _kplEvalKey && _kplPanel is { } vm)
+            {
+                _kplEvalCancel?.Cancel();
+                var evalCancel = new CancellationTokenSource();
+                _kplEvalCancel = evalCancel;
+                _kplEvalKey = key;
+                // A fixed snapshot, so later panel edits do not reach the running evaluation.
+                var snapshot = values.ToDictionary(p => p.Key, p => p.Value, StringComparer.Ordinal);
+                _kplEvaluation = EvaluateKnobPullInBackgroundAsync(vm, snapshot, key, evalCancel.Token);
+            }
+            return (_kplLastModel, true);
+        }
+
+        // Resolves off the UI thread; only the latest request for the same panel takes the result.
+        private async Task EvaluateKnobPullInBackgroundAsync(TemplateSettingsViewModel vm, Dictionary<string, TemplateParameterValue> values, string key, CancellationToken token)
+        {
+            try
+            {
+                var ready = await Task.Run(() => KnobPullParameterResolver.EvaluateCached(values, token), token);
+                if (token.IsCancellationRequested || !ReferenceEquals(vm, _kplPanel) || _kplEvalKey != key) return;
+                _kplLastModel = ready;
+                _kplEvalKey = null;
+                vm.RefreshResolution();
+                RefreshKnobPullPanel();
+                RefreshViewportDimensions();
+                SchedulePreviewRefresh(true);
+            }
+            catch (OperationCanceledException) when (token.IsCancellationRequested)
+            {
+            }
+        }
     }
 }

@@ -39,7 +39,7 @@ public sealed partial class CadEditorViewModel
         var outputs = pieces.Select(c => (c.Piece, c.Level is { } level
             ? $"{LiddedCouponPieceName(c.Piece)} {field} {LiddedBoxParameterResolver.F(level)}"
             : LiddedCouponPieceName(c.Piece), c.Mesh, c.PrintDirection, c.FitValues)).ToArray();
-        await _session.AddTemplateCouponsAsync(source, outputs, baseFingerprint);
+        await _session.CreateFitCouponBatchAsync(source, baseFingerprint, outputs, default);
         RefreshObjectTree();
         SchedulePreviewRefresh(true);
         if (_lidPanel is { } coupon && _lidEdit?.InstanceId == source.InstanceId)

@@ -112,47 +112,6 @@ public sealed partial class CadEditorViewModel
         }
     }
 
-    [RelayCommand]
-    private async Task TransferActiveGroupToItemAsync()
-    {
-        if (_session.ActiveGroupId is not { } groupId)
-        {
-            SetCadDisplayStatus(DesktopDisplayMessage.Resource("Cad.Group.SelectFirst"));
-            return;
-        }
-        // A group that is currently loading as a preview cannot be turned into an item, so this
-        // reports it as an import in progress.
-        if (!CanModifyFormalDocument || _previewGroupId == groupId)
-        {
-            SetCadDisplayStatus(DesktopDisplayMessage.Resource(
-                "Cad.Group.MutateBlocked", CadText("Cad.Status.ImportBusy")));
-            return;
-        }
-
-        try
-        {
-            var item = await _session.TransferGroupToItemAsync(groupId);
-            SelectDesignItems([item.Id], null);
-            RefreshObjectTree();
-            RefreshUndoRedoState();
-            SchedulePreviewRefresh(true);
-            SetCadDisplayStatus(DesktopDisplayMessage.Resource(
-                "Cad.Group.TransferSucceeded", item.Name));
-        }
-        catch (OperationCanceledException)
-        {
-            SetCadDisplayStatus(DesktopDisplayMessage.Resource("Cad.Status.ImportCanceled"), true);
-        }
-        catch (Exception exception) when (
-            exception is InvalidOperationException or InvalidDataException or
-            ArgumentException or NotSupportedException)
-        {
-            SetCadDisplayStatus(DesktopDisplayMessage.Resource(
-                "Cad.Group.TransferFailed",
-                DesktopErrorPresentation.CreateMessage(exception)));
-        }
-    }
-
     /// <summary>
     /// Returns the snapshot unchanged when every item is visible; otherwise objects, preview
     /// triangles and render meshes are filtered down to objects owned by visible items.
@@ -217,7 +176,7 @@ public sealed partial class CadEditorViewModel
         var key = System.Text.Json.JsonSerializer.Serialize(new
         {
             document.ProjectId, item.Id, item.SourceFrame, objects,
-            Groups = document.Groups.Where(x => ids.Contains(x.ObjectId)).ToArray()
+            Groups = document.Groups.Where(x => x.MemberObjectIds.Any(ids.Contains)).ToArray()
         });
         if (key == _designItemMeasurementKey)
         {

@@ -23,6 +23,10 @@ public sealed partial class CadEditorViewModel : ObservableObject {
     private bool _nkrConfirming;
     private Task<string?>? _nkrConfirmTask;
     private NapkinRingEvaluation? _nkrBlockSource;
+
+    /// <summary>A diagnostic model takes precedence over the saved one (HandStampDisplayedModel form).</summary>
+    private NapkinRingEvaluation? NapkinRingDisplayedModel(CadPartSetTemplateInstance? instance) =>
+        _nkrDiagnostic?.Evaluation ?? (instance is null ? null : NapkinRingSavedModel(instance));
     private DeskPlateNotice? _nkrBlockNotice;
     private (TemplateSettingsViewModel?, NapkinRingEvaluation?, string, string?, bool) _nkrArtBlockKey;
 
@@ -147,8 +151,8 @@ public sealed partial class CadEditorViewModel : ObservableObject {
     internal static int NapkinRingClassLayer(NapkinRingRelationClass c) =>
         c switch {
             NapkinRingRelationClass.Collide => 3,
-            NapkinRingRelationClass.Weak or NapkinRingRelationClass.Check or NapkinRingRelationClass.Slide => 2,
-            NapkinRingRelationClass.Good => 1,
+            NapkinRingRelationClass.Unconf or NapkinRingRelationClass.PossTouch => 2,
+            NapkinRingRelationClass.Touch => 1,
             _ => 0
         };
 

@@ -362,7 +362,8 @@ public sealed partial class CadEditorViewModel
                         "rim" => PenRimThumbnail(v),
                         "surf" => PenSurfaceThumbnail(v),
                         _ => null,
-                    }, field.AutomationId + "." + v)
+                    } is { } loops ? NameplatePatternLibrary.Thumbnail(new TemplateVectorRegion(v, 1, loops, "")) : null,
+                    field.AutomationId + "." + v)
                     { IsSolid = true })
                 .ToArray();
             field.RefreshResources();

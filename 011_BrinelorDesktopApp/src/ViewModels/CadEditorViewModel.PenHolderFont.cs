@@ -36,4 +36,20 @@ public sealed partial class CadEditorViewModel
         return await _nameplateFonts.ChooseTemplateDefaultAsync(StorageBoxParameterResolver.T(values, "lbText"),
             PreferredLabelFamilies, token);
     }
+
+    // The plant label's face, in the same form (main line outline "tx.m", font choice "tx.f", the default
+    // covering the main and sub lines).
+    private async Task<DesktopTemplateFontFace?> ResolvePlantLabelFaceAsync(CadPartSetTemplateInstance? existing,
+        IReadOnlyDictionary<string, TemplateParameterValue> values, CancellationToken token)
+    {
+        if (existing is not null && existing.TextOutlines.TryGetValue(PlantLabelTemplateDefinition.MainSlot, out var outline))
+            return await _nameplateFonts.FindAsync(outline.Font, token);
+        var family = PlantLabelParameterResolver.T(values, "tx.f");
+        if (!string.IsNullOrEmpty(family))
+            return await _nameplateFonts.FindByKeyAsync(family, PreferredLabelFamilies, token);
+        return await _nameplateFonts.ChooseTemplateDefaultAsync(
+            PlantLabelParameterResolver.T(values, PlantLabelTemplateDefinition.MainSlot)
+            + PlantLabelParameterResolver.T(values, PlantLabelTemplateDefinition.SubSlot),
+            PreferredLabelFamilies, token);
+    }
 }

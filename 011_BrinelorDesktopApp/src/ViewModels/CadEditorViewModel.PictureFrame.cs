@@ -219,7 +219,7 @@ public sealed partial class CadEditorViewModel
         // 当前候选还在等迁移确认时先请用户确认。
         if (edit.IsApplied
             && _pfrAwait is { } pending && ReferenceEquals(edit.Candidate, pending.Instance)
-            && (!await ConfirmPictureFrameMigrationAsync("edit", pending.ParameterRoles, false)
+            && (!await ConfirmPictureFrameMigrationAsync("edit", pending.Typed, false)
                 || !ReferenceEquals(edit, _pfrEdit) || !edit.CanOutput))
         {
             // The dialog may end with a different candidate or with output no longer allowed; in

@@ -89,7 +89,7 @@ public sealed partial class CadEditorViewModel
                 output.GeometryFingerprint ?? output.MeshFingerprint,
                 instance.GeneratorVersion,
                 role,
-                preparedOutputs.FirstOrDefault(x => x.ItemId == id)?.Size ?? Vector3.Zero,
+                PrepareChainSize(preparedOutputs, id),
                 device.Name,
                 stamp,
                 action)));

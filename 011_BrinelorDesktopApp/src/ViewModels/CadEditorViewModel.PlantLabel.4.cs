@@ -45,7 +45,7 @@ public sealed partial class CadEditorViewModel
         if (model.InsertObstacle is { } iob)
         {
             foreach (var obj in PlantLabelBoxEdges(iob,
-                         model.InsertPath?.Intervals.Any(h => h.Kind == "ob") == true ? "danger" : null,
+                         model.InsertPath?.Intervals.Any(h => h.External) == true ? "danger" : null,
                          UiTexts["PlantLabel.Ref.InsertObstacle"]))
                 yield return obj;
         }

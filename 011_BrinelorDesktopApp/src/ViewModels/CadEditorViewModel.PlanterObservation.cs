@@ -41,7 +41,7 @@ public sealed partial class CadEditorViewModel
             body.Add(UiTexts.Format("Planter.Evidence.Changes", string.Join(UiTexts["Planter.Arg.ClauseSeparator"], lines)));
         if (evidence.Missing.Count > 0)
             body.Add(UiTexts.Format("Planter.Evidence.Missing", string.Join(parts,
-                evidence.Missing.Select(m => UiTexts[PlanterConditionKey(m.Key)]))));
+                evidence.Missing.Select(m => UiTexts[PlanterConditionKey(m.Item1)]))));
         if (evidence.Broken.Length > 0)
             body.Add(PlanterArgumentText(evidence.Broken));
         // The check-rule clause is added only for "ck" evidence in record, stale or incomplete

@@ -39,7 +39,7 @@ public sealed partial class CadEditorViewModel
     internal ShimWedgeIdentityState ShimWedgeIdentityOf(CadPartSetTemplateInstance instance)
         => instance.TemplateId == "home-hardware.shim-wedge"
             ? ShimWedgeGenerator.Identity(instance)
-            : new ShimWedgeIdentityState("normal", instance.GeneratorVersion, string.Empty, false);
+            : new ShimWedgeIdentityState("normal", instance.GeneratorVersion, string.Empty, false, string.Empty, string.Empty, string.Empty);
 
     /// <summary>
     /// Pending and unknown states always need migration. An invalid state needs it only when its

@@ -229,8 +229,7 @@ public sealed partial class CadEditorViewModel
         _sclPanel is null ? null : SplitCollarValues();
 
     internal static IReadOnlyList<string> SplitCollarStructureCardKeys { get; } =
-        SplitCollarTemplateDefinition.StructureOptions
-            .Select(option => option.Key)
+        SplitCollarTemplateDefinition.Structures
             .ToArray();
 
     internal static IReadOnlyList<string> SplitCollarPresetCardKeys =>

@@ -238,7 +238,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     {
                         var x = holes.Xs[^1];
                         var radius = holes.Diameter / 2;
-                        items.Add(new ViewportDimension(ViewportDimensionKind.Radius, Point(x, mountingY, holes.Z), Point(x + radius, mountingY, holes.Z + radius), Vector3.Zero,
+                        items.Add(new ViewportDimension(ViewportDimensionKind.Diameter, Point(x, mountingY, holes.Z), Point(x + radius, mountingY, holes.Z + radius), Vector3.Zero,
                             UiTexts.Format("SpongeRack.Dim.Hole", [SrkMm(holes.Diameter)]), "mount.hole"));
                         Linear("mount.distance", UiTexts["SpongeRack.Dim.HoleDistance"], new(holes.Xs[0], mountingY, holes.Z + radius), new(holes.Xs[1], mountingY, holes.Z + radius), new(0, 0, tick * 0.6), holes.Distance);
                         Linear("mount.height", UiTexts["SpongeRack.Dim.HoleHeight"], new(holes.Xs[0], mountingY, 0), new(holes.Xs[0], mountingY, holes.Z), new(-tick * 0.6, 0, 0), holes.Z);
@@ -312,7 +312,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
 
         void Dim(string key, (double X, double Y, double Z) from, (double X, double Y, double Z) to, string text)
         {
-            items.Add(new ViewportDimension(ViewportDimensionKind.Leader, Point(from.X, from.Y, from.Z), Point(to.X, to.Y, to.Z), Vector3.Zero, text, key));
+            items.Add(new ViewportDimension(ViewportDimensionKind.Diameter, Point(from.X, from.Y, from.Z), Point(to.X, to.Y, to.Z), Vector3.Zero, text, key));
         }
 
         void Print(string key, string label, Vector3 from, Vector3 to, Vector3 offset)

@@ -107,7 +107,7 @@ public sealed partial class CadEditorViewModel
         // default is raised to at least the per-item floor, so a drawn bridge starts inside the
         // panel's range.
         var w = double.IsFinite(width) && width > 0 ? Math.Max(Stencil2DMinimum("br.items.*.w"), width) : 2.0;
-        var bridge = Stencil2DBridgeFrom(StencilBridge.Create(id, 0, 0, 0, 0, w), a, z);
+        var bridge = Stencil2DBridgeFrom(StencilBridge.Create(id, 0, 0, 0, 0, w, "user", null), a, z);
         Stencil2DEdit(s, CadTexts.Format("Design.Stencil.2D.Edit.DrawBridge", id),
             () => { s.Bridges = [.. s.Bridges, bridge]; s.BridgeN = number; s.Pts.Clear(); s.Sel = id; s.Node = null; s.Tool = CookieCutterCanvasTool.Select; });
         // One bridge per stroke, then back to select; the mode stays.

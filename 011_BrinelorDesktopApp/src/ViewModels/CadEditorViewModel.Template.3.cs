@@ -66,18 +66,20 @@ public sealed partial class CadEditorViewModel
         if (dims is null || envelope is null) return null;
         var frameMember = model.Member("frame");
         if (frameMember is null) return null;
-        bool scaled = map.IsScaled, frameUse = frameMember.UsePose;
+        bool scaled = map.IsScaled;
+        var frameUse = frameMember.UsePose;
         var placement = model.Placement;
         // Draft meshes and poses override the stored outputs per role, and any role missing from
         // the draft keeps its stored value. Print sizes and local matrices therefore follow the
         // preview shape.
         var shownAll = instance.Outputs.Select(o => draftMeshes is null ? o :
             o with { Mesh = draftMeshes.TryGetValue(o.Role, out var dm) ? dm : o.Mesh,
-                Frame = draftFrames is null ? o.Frame
-                    : draftFrames.TryGetValue(o.Role, out var df) ? df : o.Frame }).ToList();
+                PrintFrame = draftFrames is null ? o.PrintFrame
+                    : draftFrames.TryGetValue(o.Role, out var df) ? df : o.PrintFrame }).ToList();
         // Keys are roles compared ordinally. Two outputs sharing a role would make ToDictionary
-        // throw.
-        var own = shownAll.ToDictionary(o => o.Role, o => map.LocalMatrix(o.Frame), StringComparer.Ordinal);
+        // throw. A member with no matrix is drawn untransformed.
+        var own = shownAll.ToDictionary(o => o.Role,
+            o => PictureFrameMemberMatrix(o, model, viewMode, progress, shownAll) ?? Matrix4x4.Identity, StringComparer.Ordinal);
         var items = new List<ViewportDimension>();
         var references = new List<ViewportReference>();
         var sizes = model.EnvelopeSize;
@@ -97,8 +99,8 @@ public sealed partial class CadEditorViewModel
             {
                 // An empty mesh has no bounds, and Min/Max would throw on it, so it is skipped.
                 if (output.Mesh.Vertices.Length == 0) continue;
-                var world = output.Mesh.Vertices.Select(v => Vector3.Transform(
-                    new Vector3((float)v.X, (float)v.Y, (float)v.Z), scaled ? own[output.Role] : map.WorldMatrix)).ToArray();
+                var world = output.Mesh.Vertices.Select(v => TransformPoint(
+                    v.Position.X, v.Position.Y, v.Position.Z, own[output.Role])).ToArray();
                 var min = new Vector3(world.Min(p => p.X), world.Min(p => p.Y), world.Min(p => p.Z));
                 var max = new Vector3(world.Max(p => p.X), world.Max(p => p.Y), world.Max(p => p.Z));
                 var role = PictureFrameRoleName(output.Role, model.Style);
@@ -107,7 +109,9 @@ public sealed partial class CadEditorViewModel
                 {
                     // Print bounds use the Diameter kind so that the part name and edge fit on
                     // wrapped lines.
-                    items.Add(new ViewportDimension(ViewportDimensionKind.Diameter, a, b, labelOffset,
+                    var wa = map.Point(a.X, a.Y, a.Z);
+                    items.Add(new ViewportDimension(ViewportDimensionKind.Diameter, wa, map.Point(b.X, b.Y, b.Z),
+                        map.Point(a.X + labelOffset.X, a.Y + labelOffset.Y, a.Z + labelOffset.Z) - wa,
                         PictureFrameWrapLabel($"{printTitle}/{role} {edge}"), $"print.{suffix}") { Tone = "strong" });
                 }
                 Edge("x", UiTexts["PictureFrame.Dim.X"], new Vector3(min.X, min.Y, min.Z), new Vector3(max.X, min.Y, min.Z), new Vector3(0, -off, 0));
@@ -242,7 +246,7 @@ public sealed partial class CadEditorViewModel
                 // 成件清单只列装配里确实在的件
                 var lacking = CadDesignSession.PictureFrameMembers(document, instance)?.Missing ?? Array.Empty<string>();
                 var assembled = model.Members.Where(m => !lacking.Contains(m))
-                    .Select(m => Texts["PictureFrame.Member." + m]);
+                    .Select(m => PictureFrameRoleName(m, model.Style));
                 string pieces = string.Join(UiTexts["PictureFrame.Dim.Separator"], assembled);
                 // The parts list is a label placed at the envelope's max corner. Both anchor
                 // points go through ZVector, just like the linear dimensions.
@@ -263,7 +267,7 @@ public sealed partial class CadEditorViewModel
             // plane, and only in section view.
             foreach (var (pts, closed, lbl, tone, world) in PictureFrameReferenceShapes(model, viewMode, progress))
                 foreach (var (clip, isClosed) in PictureFrameClip(pts, closed, world ? null : plane))
-                    references.Add(new ViewportReference(clip.Select(AbsoluteVector).ToArray(), isClosed,
+                    references.Add(new ViewportReference(clip.Select(p => map.Point(p.X, p.Y, p.Z)).ToArray(), isClosed,
                         outsideRef || lbl is null ? null : PictureFrameWrapLabel(lbl)) { Tone = tone ?? (outsideRef ? null : "strong") });
         }
         return new ViewportDimensionSet(itemId, group, title, items, references, null);
@@ -274,21 +278,22 @@ public sealed partial class CadEditorViewModel
             // Under scaling, local points are first moved by the model placement. Otherwise they
             // stay as they are, and the viewport applies the item transform when it converts to
             // absolute coordinates.
-            var p = Vector3.Transform(new Vector3((float)x, (float)y, (float)z), scaled ? placement : Matrix4x4.Identity);
-            return AbsoluteVector(p.X, p.Y, p.Z);
+            var p = placement.Point(new CadVector3(x, y, z));
+            return map.Point(p.X, p.Y, p.Z);
         }
         void AddLinear(string id, string name, (double X, double Y, double Z) a, (double X, double Y, double Z) b, (double X, double Y, double Z) labelOffset, double nominal, string pieceGroup = null, bool horizontal = true)
         {
             // The label shows the group title, the name and the nominal value, not the measured
             // distance between a and b.
-            items.Add(new ViewportDimension(horizontal ? ViewportDimensionKind.LinearX : ViewportDimensionKind.LinearY, ZVector(a.X, a.Y, a.Z), ZVector(b.X, b.Y, b.Z), new Vector3((float)labelOffset.X, (float)labelOffset.Y, (float)labelOffset.Z), PictureFrameWrapLabel($"{title}/{name}  {PfgMm3(nominal)}"), id, pieceGroup) { Tone = "strong" });
+            var wa = ZVector(a.X, a.Y, a.Z);
+            items.Add(new ViewportDimension(ViewportDimensionKind.Linear, wa, ZVector(b.X, b.Y, b.Z), ZVector(a.X + labelOffset.X, a.Y + labelOffset.Y, a.Z + labelOffset.Z) - wa, PictureFrameWrapLabel($"{title}/{name}  {PfgMm3(nominal)}"), id) { Tone = "strong" });
         }
         // 竖直标注(+Y 朝上的板面)
         void AddLinearVertical(string id, string name, (double X, double Y, double Z) a, (double X, double Y, double Z) b, (double X, double Y, double Z) labelOffset, double nominal) =>
-            items.Add(new ViewportDimension(ViewportDimensionKind.LinearY, ZVector(a.X, a.Y, a.Z), ZVector(b.X, b.Y, b.Z), new Vector3((float)labelOffset.X, (float)labelOffset.Y, (float)labelOffset.Z), PictureFrameWrapLabel($"{title}/{name}  {PfgMm3(nominal)}"), id) { Tone = "strong" });
+            items.Add(new ViewportDimension(ViewportDimensionKind.Linear, ZVector(a.X, a.Y, a.Z), ZVector(b.X, b.Y, b.Z), ZVector(a.X + labelOffset.X, a.Y + labelOffset.Y, a.Z + labelOffset.Z) - ZVector(a.X, a.Y, a.Z), PictureFrameWrapLabel($"{title}/{name}  {PfgMm3(nominal)}"), id) { Tone = "strong" });
         // 标签也用 Diameter(宽度已够分行).
         void AddLabel(string id, (double X, double Y, double Z) at, (double X, double Y, double Z) labelOffset, string text, string pieceGroup = null) =>
-            items.Add(new ViewportDimension(ViewportDimensionKind.Diameter, ZVector(at.X, at.Y, at.Z), ZVector(at.X + offset, at.Y + offset, at.Z + offset), new Vector3((float)labelOffset.X, (float)labelOffset.Y, (float)labelOffset.Z), PictureFrameWrapLabel(text), id, pieceGroup));
+            items.Add(new ViewportDimension(ViewportDimensionKind.Diameter, ZVector(at.X, at.Y, at.Z), ZVector(at.X + offset, at.Y + offset, at.Z + offset), new Vector3((float)labelOffset.X, (float)labelOffset.Y, (float)labelOffset.Z), PictureFrameWrapLabel(text), id));
     }
 
     // 按截面把折线断成可见段(截面外的不画)

@@ -317,9 +317,9 @@ public sealed partial class CadEditorViewModel
             return false;
         }
 
-        // Derived values are synced first, so that a difference only in derived fields does not
-        // count as new input.
-        var syncedPrior = TubeCapParameterResolver.SyncDerived(prior);
+        // The tube cap stores no derived field pair (its derived fit is computed when evaluated),
+        // so the prior input is compared as it is.
+        var syncedPrior = prior;
         return !TubeCapSameInput(syncedPrior, committed)
             && TubeCapParameterResolver.EvaluateCached(
                 syncedPrior, System.Threading.CancellationToken.None).IsValid;

@@ -29,7 +29,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private readonly DesktopCadMeshCompiler _meshCompiler;
 
     public bool IsActualSizeReady => SelectedObject is not { } selected
-        || selected.ShapeKind != CadShapeKind.Procedural
+        || selected.ShapeKind != CadShapeKind.Wedge
         || CurrentDimensions(selected) is not null;
 
     public bool IsActualSizeUnavailable => !IsActualSizeReady;
@@ -48,7 +48,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         var selected = SelectedObjects.ToArray();
         // Selections without any procedural object keep an empty source list, so no measurement
         // runs for them.
-        CadObject[] sources = selected.Any(item => item.ShapeKind == CadShapeKind.Procedural) ? selected : [];
+        CadObject[] sources = selected.Any(item => item.ShapeKind == CadShapeKind.Wedge) ? selected : [];
         // Nothing is restarted while the same project and the same selection sequence, compared in
         // order, are still being measured.
         if (_actualDimensionProject == _session.Document.ProjectId && _actualDimensionSources.SequenceEqual(sources)) return;
@@ -94,7 +94,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     if (cancellation.IsCancellationRequested || generation != _actualDimensionGeneration
                         || project != _session.Document.ProjectId || !sources.SequenceEqual(SelectedObjects)) return;
                     _actualDimensions = measurements;
-                    if (SelectedObject is { ShapeKind: CadShapeKind.Procedural } selected
+                    if (SelectedObject is { ShapeKind: CadShapeKind.Wedge } selected
                         && CurrentDimensions(selected) is { } dimensions)
                     {
                         // The size fields are written inside an inspector synchronization bracket
@@ -200,43 +200,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
     {
         if (!CanEditActiveDocument || IsAdvancedCommandOpen) return;
         var source = _session.Document;
-        // Text outlines are captured from a detached snapshot, so the awaits below read a stable
-        // copy of the objects and selection.
         var snapshot = source.CreateDetachedSnapshot();
         var assets = snapshot.Procedural?.Program.Inputs.ToList() ?? new List<CadProceduralInputAsset>();
-        var textObjects = snapshot.Objects
-            .Where(item => snapshot.SelectedObjectIds.Contains(item.Id) && item.ShapeKind == CadShapeKind.Text)
-            .ToArray();
-        if (textObjects.Length > 0)
-        {
-            IsBusy = true;
-            try
-            {
-                foreach (var textObject in textObjects)
-                {
-                    foreach (var asset in await _meshCompiler.CaptureTextContoursAsync(
-                        textObject, cancellationToken))
-                    {
-                        // Assets are deduplicated by Id, so an outline already listed as a program
-                        // input is not added twice.
-                        if (assets.All(existing => existing.Id != asset.Id)) assets.Add(asset);
-                    }
-                }
-                cancellationToken.ThrowIfCancellationRequested();
-                // A different CAD document is not the same command source even when a
-                // stable object identifier is reused by a newly imported project.
-                if (!ReferenceEquals(source, _session.Document))
-                    throw new InvalidOperationException("文字来源已变化，请重新打开命令。");
-            }
-            catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested) { return; }
-            catch (Exception error) when (error is InvalidDataException or InvalidOperationException or ArgumentException)
-            {
-                SetCadDisplayStatus(DesktopDisplayMessage.Resource("Cad.Status.OperationFailed",
-                    GetCadFailureDetail(error)));
-                return;
-            }
-            finally { IsBusy = false; }
-        }
         _advancedAvailableAssets = assets;
         AdvancedCommands.Clear();
         foreach (var kind in Enum.GetValues<CadAdvancedGeometryKind>())
@@ -263,7 +228,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         CadDocument document,
         IReadOnlyList<Guid> targetIds) => targetIds
         .Select(document.GetRequiredObject)
-        .FirstOrDefault(candidate => candidate.ParentGroupId is { } parentId
+        .FirstOrDefault(candidate => document.Groups.FirstOrDefault(group => group.MemberObjectIds.Contains(candidate.Id))?.Id is { } parentId
             && targetIds.Contains(parentId));
 
     private void ScheduleAdvancedPreflight()
@@ -284,11 +249,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         var values = AdvancedValues();
         foreach (var item in AdvancedParameters)
         {
-            // && binds tighter than ||, so this is (text extrusion and a section1 field) or
-            // (topology selection and edges/opening).
             bool hideLegacyTextBindings =
-                SelectedAdvancedCommand?.Value == CadAdvancedGeometryKind.TextExtrusion
-                    && item.Field.Id is "section1.shape" or "section1.origin" or "section1.xAxis" or "section1.yAxis" ||
                 _usesTopologySelection
                     && item.Field.Id is "edges" or "opening";
             item.IsVisible = !hideLegacyTextBindings && !IsBoundGeometryField(item.Field.Id) &&

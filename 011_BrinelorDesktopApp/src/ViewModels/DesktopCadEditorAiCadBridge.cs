@@ -38,10 +38,12 @@ public sealed class DesktopCadEditorAiCadBridge(IDesktopAiCadHost host, DesktopA
     public async Task<CadProjectSnapshot?> UndoApplyAsync(
         string localProjectId, CancellationToken token)
     {
+        // The store keeps the project's state before the applied candidate as its undo snapshot;
+        // undoing makes it the project's draft again.
         var project = projects.Find(localProjectId);
-        return project is null
-            ? null
-            : await projects.UndoApplyAsync(project, token);
+        if (project?.UndoSnapshotToken is not { } undo) return null;
+        var restored = projects.Upsert(project with { DraftSnapshotToken = undo, UndoSnapshotToken = null });
+        return await projects.ReadSnapshotAsync(restored, token);
     }
 
     public async Task<string?> ProjectSavedAsync(string localProjectId,
@@ -127,7 +129,7 @@ public sealed class DesktopCadEditorAiCadBridge(IDesktopAiCadHost host, DesktopA
         if (query is null || !query.IsNative)
             return Task.FromResult(candidate);
         return rebuilder.RebuildAsync(baseline, query.ToNativeSource().Payload(),
-            () => FreezePrinter(false), token, requireFullReplay: true);
+            () => FreezePrinter(false), token, acceptNative: true);
     }
 
     public Task NotifyCadQueryAppliedAsync(CadProjectSnapshot snapshot, CancellationToken token)

@@ -608,7 +608,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     [RelayCommand]
     private async Task ApplyDeviceManagementSettingsAsync(CancellationToken cancellationToken)
     {
-        if (!CanApplyDeviceSettings)
+        if (!CanApplyDeviceManagementSettings)
         {
             SetDeviceManagementStatus("Device.Management.SettingUnsupported");
             return;

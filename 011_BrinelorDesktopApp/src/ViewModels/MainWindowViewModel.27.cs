@@ -69,12 +69,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         _lastDeviceRuntimeState is BelrarenPrinterState.Paused or BelrarenPrinterState.Pausing;
 
 
-    public string DeviceJogHintText =>
-        DeviceSupportsSimulatedLayerPrint
-            ? Texts["Device.Jog.DryRunUnavailable"]
-            : Texts["Device.Jog.HomeRequired"];
-
-
     public bool CanUploadDeviceFile =>
         !IsDebugPresentationActive
         && !IsBusy
@@ -493,7 +487,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         OnPropertyChanged(nameof(CanDisableDeviceMotors));
         OnPropertyChanged(nameof(IsDeviceRuntimeBusy));
         OnPropertyChanged(nameof(IsDeviceJogHintVisible));
-        OnPropertyChanged(nameof(DeviceJogHintText));
         NotifyDeviceRuntimePresentation();
     }
 

@@ -373,7 +373,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         // Categories keep the order of their first appearance in the filter result; settings are
         // then ordered by section and then by key, ignoring case.
         var categoryOrder = result.Settings
-            .Select(static setting => setting.Category)
+            .Select(static setting => setting.StableCategoryId)
             .Distinct(StringComparer.Ordinal)
             .Select((category, index) => (category, index))
             .ToDictionary(static item => item.category, static item => item.index, StringComparer.Ordinal);
@@ -381,18 +381,13 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         foreach (var setting in result.Settings
                      .Select(setting => new EditableEngineSetting(
                          setting,
-                         currentOverrides,
-                         SelectedPrinter?.Engine ?? SlicerEngineKind.Orca,
-                         IsSimplifiedSettingControlledByToggle,
-                         IsPlateSettingControlledByPlateOne,
-                         invalidDrafts,
-                         NormalizeEditableSettingValue,
-                         () => ApplySettingFilter(),
-                         Texts,
-                         GetPlateThreeOneWayFlushValues))
+                         invalidDrafts.GetValueOrDefault(setting.NativeKey)
+                             ?? currentOverrides.GetValueOrDefault(setting.NativeKey),
+                         OnSettingEdited,
+                         Texts))
                      .OrderBy(setting => categoryOrder[setting.Category])
                      .ThenBy(static setting => setting.SectionOrder)
-                     .ThenBy(setting => setting.Key, StringComparer.OrdinalIgnoreCase))
+                     .ThenBy(setting => setting.NativeKey, StringComparer.OrdinalIgnoreCase))
         {
             Settings.Add(setting);
         }

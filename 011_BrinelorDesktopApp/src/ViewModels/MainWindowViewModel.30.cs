@@ -56,7 +56,7 @@ public sealed partial class MainWindowViewModel
             ? WorkspaceCutConnectorStyle.Prism
             : SelectedCutConnectorStyleChoice.Value;
         // Dovetail connectors are always triangular, so the shape picker is ignored for them.
-        var shape = type == WorkspaceCutConnectorType.Dovetail
+        var shape = IsDovetailCutMode
             ? WorkspaceCutConnectorShape.Triangle
             : SelectedCutConnectorShapeChoice.Value;
         return new WorkspaceCutConnector(

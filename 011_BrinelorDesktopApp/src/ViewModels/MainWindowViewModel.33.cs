@@ -301,12 +301,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         IsDebugPresentationActive = true;
         switch (scenario)
         {
-            case var current when current.StartsWith("quick-print-v6-", StringComparison.Ordinal):
-                // The prefix "quick-print-v6-" is 15 characters long, so current[15..] passes only
-                // the suffix; for "quick-print-v6-ready" it passes "ready". Changing the prefix
-                // means changing this offset too.
-                ShowDebugQuickPrintV6(current[15..]);
-                break;
             case "printer-connection-loading":
                 return ShowDebugPrinterConnectionAsync("loading", cancellationToken);
             case "printer-connection-preflight":
@@ -408,7 +402,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
                 SelectedDeviceSection = "management";
                 DeviceLogs.Clear();
                 DeviceLogs.Add(new PrinterDeviceLogEntry(
-                    PrinterDeviceLogKind.Application,
+                    PrinterDeviceLogKind.Boot,
                     1,
                     "设备未提供日志内容",
                     "",

@@ -146,7 +146,7 @@ public sealed partial class MainWindowViewModel
 
         DeviceLogs.Clear();
         DeviceLogs.Add(new PrinterDeviceLogEntry(
-            PrinterDeviceLogKind.Status,
+            PrinterDeviceLogKind.Boot,
             1,
             Texts["Printer.State.Idle"],
             "{\"state\":\"idle\",\"source\":\"debug\"}",

@@ -378,7 +378,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         // Add-to-empty and replace-current both count as creating a new design; every other insert
         // mode uses the replace wording.
         var creatingNewDesign = CadEditor.SelectedTemplateInsertModeOption.Mode is
-            CadTemplateInsertMode.AddToEmpty or CadTemplateInsertMode.ReplaceCurrent;
+            CadTemplateInsertMode.ReplaceCurrent;
         SetDesignStatus(creatingNewDesign ? "Design.Action.PreviewAdd" : "Design.Action.PreviewReplace", template);
         SetRecentDesignStatus(creatingNewDesign ? "Design.Recent.PreviewAdd" : "Design.Recent.PreviewReplace", template);
     }

@@ -35,7 +35,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         // The pending resource load is stopped before the CAD design starts, so late loads cannot
         // update the wizard.
         CancelOnlineTemplateResourceLoad();
-        CadEditor.SelectTemplateInsertMode(CadTemplateInsertMode.ConfiguredOnly);
         await StartTemplateCadDesignAsync(template, cancellationToken);
         IsOnlineTemplateWizardOpen = false;
         DisposeOnlineTemplateWizardResources();
@@ -386,10 +385,10 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             // Rasterising runs off the UI thread; the bitmap is built here but is only assigned on
             // the UI thread below.
             var previewPng = await Task.Run(
-                () => Brinelor.Desktop.Cad.DesignTemplates.Online.OnlineTemplatePhotoRaster.CreatePreview(
+                () => Brinelor.Desktop.Cad.DesignTemplates.Online.OnlinePhotoPreviewProcessor.Process(
                     encoded,
                     adjustments,
-                    revision).PreviewPng,
+                    cancellation.Token),
                 cancellation.Token);
             // Task.Run only observes the token before the delegate starts, so a cancel that
             // arrives during rasterisation is caught here before decoding the PNG.

@@ -286,7 +286,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             // phase keeps it, so refresh is still possible.
             if (snapshot is not null
                 && !snapshot.IsActive
-                && snapshot.Phase is FilamentOperationPhase.Completed or FilamentOperationPhase.Cancelled)
+                && snapshot.Phase is FilamentOperationPhase.Completed)
             {
                 _activePrinterFilamentOperationId = 0;
             }

@@ -252,7 +252,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         _fourthModifiers = WorkspaceModifiers.ToArray();
         WorkspaceModifiers.Clear();
         WorkspaceModifiers.Add(new WorkspaceModifierSnapshot(
-            Guid.NewGuid(), Guid.NewGuid(), "Audit modifier", WorkspaceMeshRole.Support, new ModelBounds(7, 8, 9, 17, 28, 39),
+            Guid.NewGuid(), Guid.NewGuid(), "Audit modifier", WorkspaceMeshRole.ParameterModifier, new ModelBounds(7, 8, 9, 17, 28, 39),
             new Dictionary<string, string> { ["fill_density"] = "20%", ["wall_loops"] = "3" }));
         ApplyNavigationState("slice");
         IsPrepareMode = true;

@@ -200,7 +200,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             {
                 BelrarenPrinterState.Printing => PpCurrentPrintState.Printing,
                 BelrarenPrinterState.Idle => PpCurrentPrintState.Paused,
-                BelrarenPrinterState.FileError => PpCurrentPrintState.Offline,
                 _ when LockedPrintTarget is not null && !IsDeviceRuntimeAvailable => PpCurrentPrintState.Offline,
                 _ => PpCurrentPrintState.Idle
             };

@@ -50,18 +50,8 @@ namespace Brinelor.Desktop.App.ViewModels
             CancellationToken cancellationToken)
         {
             cancellationToken.ThrowIfCancellationRequested();
-            // Device monitoring is stopped before the workspace switches to Designer and receives
-            // the items.
-            await StopDeviceMonitoringAsync();
-            if (AppMode != AppMode.Designer)
-            {
-                // The mode change is not saved, so a CAD handoff does not change the saved startup
-                // mode.
-                SetAppMode(AppMode.Designer, save: false);
-            }
-
-            ReceivedCadArrangementWarningText = null;
-            UpdateHomeStatus();
+            // The workspace switches to the slice page (LoadCad*IntoWorkspaceAsync navigates there)
+            // and receives the items.
             await ReceiveCadItemsAsync(request, cancellationToken);
         }
 
@@ -122,36 +112,48 @@ namespace Brinelor.Desktop.App.ViewModels
             CadSliceTransferRequest request,
             CancellationToken cancellationToken)
         {
-            var result = _cadSliceTransfer.Receive(request);
-            // CancellationToken.None is used so the catalog update still completes after the
-            // request is cancelled, once items have been received.
-            await UpdateFeaturedModelCatalogAsync(CancellationToken.None);
-
-            var resultAccent = ApplyReceivedCadAccents(result.Accents);
-
-            WorkspacePartialArrangementResult overflow;
-            string? pauseFailure = null;
-            try
+            // Appending is only honoured under an explicit request onto a real, non-empty plate.
+            var append = CadSliceReceive.ShouldAppend(request, _workspaceService, _isBundledDemoWorkspace);
+            var existing = _workspaceService.CreateDisplaySnapshot().Objects
+                .Select(static item => item.Id)
+                .ToHashSet();
+            if (request.IsItemized)
             {
-                // Preparation results are paused before the new objects are placed, so placement
-                // never runs while preparation is still working on the model.
-                await _preparationResults.PauseForModelMutationAsync(cancellationToken);
-                overflow = CadSliceReceive.PlaceAppended(
-                    _workspaceService, result.AcceptedSourceIds);
-                RefreshWorkspaceSnapshot();
+                await LoadCadItemsIntoWorkspaceAsync(request.Items, cancellationToken, append);
             }
-            catch (InvalidOperationException error)
+            else
             {
-                // On a pause or placement failure the status still reports the accents and receive
-                // status, with the failure message passed as the pause failure.
-                overflow = default;
-                pauseFailure = error.Message;
-                Trace.TraceError("CAD source import placement: {0}", error);
-                UpdateHomeStatus();
+                await LoadCadExportIntoWorkspaceAsync(
+                    request.ExportPath, cancellationToken, request.Source?.StlSha256, append);
             }
 
-            ReportCadReceive(overflow, resultAccent, result.Status,
-                pauseFailure is null ? null : DesktopDisplayMessage.Raw(pauseFailure));
+            // The received objects are the ones the load added (a replacing load leaves only them),
+            // in load order (item order for an itemized request); each carries the accent drawing
+            // of its item.
+            var received = _workspaceService.CreateDisplaySnapshot().Objects
+                .Where(item => !append || !existing.Contains(item.Id))
+                .Select(static item => item.Id)
+                .ToArray();
+            var accents = new List<(Guid SourceId, CadSliceAccentFaces Accents)>();
+            if (request.IsItemized)
+            {
+                for (var index = 0; index < Math.Min(received.Length, request.Items.Count); index++)
+                {
+                    if (request.Items[index].Accent is { } itemAccent)
+                    {
+                        accents.Add((received[index], itemAccent));
+                    }
+                }
+            }
+            else if (request.Accent is { } accent && received.Length == 1)
+            {
+                accents.Add((received[0], accent));
+            }
+
+            var resultAccent = ApplyReceivedCadAccents(accents);
+            ReportCadReceive(null, resultAccent, DesktopDisplayMessage.Resource(
+                "Workspace.Status.CadImported",
+                request.IsItemized ? request.EffectiveDisplayName : Path.GetFileName(request.ExportPath)));
         }
 
         private CadAccentReceiveResult ApplyReceivedCadAccents(

@@ -642,7 +642,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     {
         TorviNia.Core.Exporting.StlMeshTopologyAnalysisStage.PreparingVertexIndex => "Mesh.Diagnosis.Stage.Preparing",
         TorviNia.Core.Exporting.StlMeshTopologyAnalysisStage.AnalyzingTriangleEdges => "Mesh.Diagnosis.Stage.Edges",
-        TorviNia.Core.Exporting.StlMeshTopologyAnalysisStage.Topology => "Mesh.Diagnosis.Stage.Topology",
         TorviNia.Core.Exporting.StlMeshTopologyAnalysisStage.CalculatingVolume => "Mesh.Diagnosis.Stage.Volume",
         TorviNia.Core.Exporting.StlMeshTopologyAnalysisStage.SummarizingTopology => "Mesh.Diagnosis.Stage.Summarizing",
         _ => "Mesh.Diagnosis.Stage.Running"

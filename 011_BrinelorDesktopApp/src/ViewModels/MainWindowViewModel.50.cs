@@ -106,7 +106,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     {
         OnPropertyChanged(nameof(IsQuickPrintSampleSelected));
         SelectQuickPrintPrinterCommand.NotifyCanExecuteChanged();
-        NotifyQuickPrintV6Presentation();
         OnPropertyChanged(nameof(IsQuickPrintActive));
         OnPropertyChanged(nameof(IsQuickPrintPickPrinterStep));
         OnPropertyChanged(nameof(IsQuickPrintPickModelStep));

@@ -551,7 +551,7 @@ public sealed partial class MainWindowViewModel
                 Code = PlateBatchSliceProgressCode.SliceStage,
                 SliceStage = SliceStage.Slicing
             })
-            : SlicingOperationPresentation.Stage(SliceStage.ExportingGcode);
+            : SlicingOperationPresentation.Stage(SliceStage.Slicing);
         // Fixed sample values, so the layout can be reviewed without running an engine.
         _slicingOperationElapsed = TimeSpan.FromSeconds(67);
         ProgressPercent = isBatch ? 64 : 42;

@@ -37,7 +37,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     {
         if (value)
         {
-            SelectedObjectEditorMode = ObjectEditorMode.Transform;
             SyncWorkspaceArrayDraftFromSelection();
         }
 
@@ -72,19 +71,11 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     private bool _repairFillPlanarHoles = true;
 
     /// <summary>
-    /// Each repair option change goes through the hole fill choice toggle, which keeps the panel
-    /// consistent with all three repair settings.
-    /// </summary>
-    partial void OnRepairFillPlanarHolesChanged(bool value) => ToggleMeshHoleFillChoiceState();
-
-    /// <summary>
     /// The brief is derived from the analysis text before the panel is published, so the hole
     /// repair panel never shows a brief from older analysis text.
     /// </summary>
     partial void OnMeshRepairAnalysisTextChanged(string value)
     {
-        MeshRepairAnalysisBrief = MeshRepairPanelState.ResolveBrief(value);
-        PublishMeshHoleRepairPanelState();
         OnPropertyChanged(nameof(MeshGuidanceAutomationText));
     }
 }

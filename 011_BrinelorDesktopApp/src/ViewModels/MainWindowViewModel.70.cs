@@ -350,15 +350,17 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
 
     partial void OnSelectedCutConnectorTypeChoiceChanged(WorkspaceCutConnectorChoice<WorkspaceCutConnectorType> value)
     {
-        // Switching to a non-snap connector type forces the Male style. Dovetail connectors also
-        // get the CircleTrapezoid shape. This is skipped while the editor loads an existing
-        // connector, so its stored style and shape survive.
-        if (!_updatingCutConnectorEditor && value.Value != WorkspaceCutConnectorType.Snap)
+        // Switching to a connector type whose style is fixed (all but Plug, see
+        // CanEditCutConnectorStyle) forces the Prism style; Snap connectors also get the Circle
+        // shape (CanEditCutConnectorShape), the only combinations the workspace accepts. This is
+        // skipped while the editor loads an existing connector, so its stored style and shape
+        // survive.
+        if (!_updatingCutConnectorEditor && value.Value != WorkspaceCutConnectorType.Plug)
         {
-            SelectedCutConnectorStyleChoice = CutConnectorStyleChoices.First(choice => choice.Value == WorkspaceCutConnectorStyle.Male);
-            if (value.Value == WorkspaceCutConnectorType.Dovetail)
+            SelectedCutConnectorStyleChoice = CutConnectorStyleChoices.First(choice => choice.Value == WorkspaceCutConnectorStyle.Prism);
+            if (value.Value == WorkspaceCutConnectorType.Snap)
             {
-                SelectedCutConnectorShapeChoice = CutConnectorShapeChoices.First(choice => choice.Value == WorkspaceCutConnectorShape.CircleTrapezoid);
+                SelectedCutConnectorShapeChoice = CutConnectorShapeChoices.First(choice => choice.Value == WorkspaceCutConnectorShape.Circle);
             }
         }
         OnPropertyChanged(nameof(IsSnapCutConnector));

@@ -34,6 +34,5 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         && Volatile.Read(ref _sliceOperationActive) == 0
         && Volatile.Read(ref _printOperationActive) == 0
         && !IsBatchSlicing
-        && _lastDeviceRuntimeState is not (BelrarenPrinterState.Printing
-            or BelrarenPrinterState.ManualControl);
+        && _lastDeviceRuntimeState is not BelrarenPrinterState.Printing;
 }

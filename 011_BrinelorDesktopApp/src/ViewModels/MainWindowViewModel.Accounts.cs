@@ -268,7 +268,7 @@ public sealed partial class MainWindowViewModel
             PageIndex: 0,
             PageSize: GalleryPageSize,
             LanguageCode: language);
-        var recommendation = await _galleryService.BrowseAsync(0, GalleryPageSize, cancellationToken: cancellationToken, language: language);
+        var recommendation = await _galleryService.BrowseAsync(0, GalleryPageSize, null, null, cancellationToken, language);
         await SaveCacheSafelyAsync(() => _cloudCacheStore.SaveGalleryPageAsync(
             recommendationQuery,
             recommendation,
@@ -446,6 +446,7 @@ public sealed partial class MainWindowViewModel
     private void ApplyAccountProfile(DesktopAccountProfile profile)
     {
         _hasLoadedAccountProfile = true;
+        _appliedAccountProfile = profile;
         SetProfileDisplayName(DesktopDisplayMessage.Raw(profile.DisplayName));
         SetProfileDescription(
             string.IsNullOrWhiteSpace(profile.Description)

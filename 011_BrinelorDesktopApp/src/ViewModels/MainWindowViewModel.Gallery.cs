@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Net.Http;
+using Brinelor.Desktop.App.Services;
 using Brinelor.Desktop.Content;
 using CommunityToolkit.Mvvm.Input;
 
@@ -160,5 +161,36 @@ public sealed partial class MainWindowViewModel
                 }
             },
             cancellationToken);
+    }
+
+    /// <summary>
+    /// Opens a featured theme: its title and its models replace the list (thumbnails loaded the
+    /// way a gallery page loads them), shown in theme-detail mode.
+    /// </summary>
+    public async Task OpenGalleryThemeAsync(DesktopGalleryTheme theme, CancellationToken cancellationToken = default)
+    {
+        ArgumentNullException.ThrowIfNull(theme);
+        if (IsGalleryBusy)
+        {
+            return;
+        }
+
+        IsGalleryBusy = true;
+        try
+        {
+            var detail = await _galleryService.GetThemeDetailAsync(theme.Id, cancellationToken, LanguageCode);
+            SetGalleryThemeTitle(DesktopDisplayMessage.Raw(detail.Theme.Title));
+            await ApplyGalleryPageAsync(
+                new DesktopGalleryPage(detail.Models.Count, detail.Models),
+                0,
+                true,
+                true,
+                cancellationToken);
+            IsGalleryThemeDetailMode = true;
+        }
+        finally
+        {
+            IsGalleryBusy = false;
+        }
     }
 }

@@ -31,6 +31,8 @@ public sealed class BearingHousingEvaluation
     public bool Fixture => Inputs.HasTestHooks || Spec.IsFixture;
     public IReadOnlyList<BearingHousingContactResult> Contact { get; init; } = Array.Empty<BearingHousingContactResult>();
     public bool Drawable { get; init; }
+    /// <summary>The facts its records were judged by (member signatures, no errors); None when not drawable.</summary>
+    public BearingHousingRecordFacts RecordFacts { get; init; } = BearingHousingRecordFacts.None;
     public BearingHousingProductEnvelope? Product { get; init; }
     public IReadOnlyList<BearingHousingHardwareItem> Hardware { get; init; } = Array.Empty<BearingHousingHardwareItem>();
     public IReadOnlyList<BearingHousingPathRow> Path { get; init; } = Array.Empty<BearingHousingPathRow>();

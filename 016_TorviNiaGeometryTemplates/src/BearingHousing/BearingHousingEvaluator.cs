@@ -323,7 +323,7 @@ public static class BearingHousingEvaluator {
             RuleKnown = core.RuleKnown, Checks = core.Checks, SizeRows = core.SizeRows, Members = core.Members,
             Drawable = core.Drawable, Cells = core.Cells, Solids = core.Solids, Product = core.Product,
             MemberEnvelopes = core.MemberEnvelopes, Contact = core.Contact, Hardware = core.Hardware,
-            Path = core.Path, Tools = core.Tools, PathChecked = core.PathChecked, J03 = j03, Records = records, Issues = issues,
+            Path = core.Path, Tools = core.Tools, PathChecked = core.PathChecked, J03 = j03, Records = records, RecordFacts = facts, Issues = issues,
         };
         // Fingerprints exist only for complete, non-early evaluations; early ones get null and an
         // empty map.

@@ -2297,6 +2297,97 @@ public static class CadMeshBoolean
     /// Finds pairs of nonadjacent triangles that intersect. It is intended for
     /// bounded validation of indexed meshes.
     /// </summary>
+    /// <summary>
+    /// Smallest distance between the surfaces of two placed part meshes: 0 when a triangle of one
+    /// properly crosses a triangle of the other, otherwise the nearest triangle pair found through
+    /// the bounds tree. More exact triangle-pair tests than the budget leave the distance null.
+    /// </summary>
+    public static CadSurfaceDistanceResult MeasureAssemblySurfaceDistance(
+        CadMeshData first, CadMeshData second, int budget, CancellationToken token = default)
+    {
+        ArgumentNullException.ThrowIfNull(first);
+        ArgumentNullException.ThrowIfNull(second);
+        TriangleGeometry[] Triangles(CadMeshData mesh)
+        {
+            var list = new List<TriangleGeometry>(mesh.TriangleIndices.Length / 3);
+            for (int index = 0; index + 2 < mesh.TriangleIndices.Length; index += 3)
+            {
+                CadVector3 a = mesh.Vertices[mesh.TriangleIndices[index]].Position;
+                CadVector3 b = mesh.Vertices[mesh.TriangleIndices[index + 1]].Position;
+                CadVector3 c = mesh.Vertices[mesh.TriangleIndices[index + 2]].Position;
+                if (!IsDegenerate(a, b, c)) list.Add(TriangleGeometry.Create(a, b, c));
+            }
+            return list.ToArray();
+        }
+
+        TriangleGeometry[] firstTriangles = Triangles(first), secondTriangles = Triangles(second);
+        if (firstTriangles.Length == 0 || secondTriangles.Length == 0)
+            return new CadSurfaceDistanceResult(null, false, 0, "empty");
+        var tree = new TriangleBoundsTree(secondTriangles, token);
+        long work = 0;
+        var candidates = new List<int>();
+        // Surfaces that cross each other are at distance 0; grazing contact is left to the nearest
+        // search below, which measures it as (close to) 0 as well.
+        foreach (TriangleGeometry triangle in firstTriangles)
+        {
+            tree.Overlapping(triangle.Minimum, triangle.Maximum, MinimumAltitude, candidates);
+            foreach (int index in candidates)
+            {
+                if (++work > budget) return new CadSurfaceDistanceResult(null, false, work, "budget");
+                if ((work & 1023) == 0) token.ThrowIfCancellationRequested();
+                if (AssemblyProperCross(triangle, tree[index], MinimumAltitude) ||
+                    AssemblyProperCross(tree[index], triangle, MinimumAltitude))
+                    return new CadSurfaceDistanceResult(0, true, work, "cross");
+            }
+        }
+
+        double best = double.PositiveInfinity;
+        foreach (TriangleGeometry triangle in firstTriangles)
+        {
+            if (!tree.Nearest(triangle, ref best, ref work, budget))
+                return new CadSurfaceDistanceResult(null, false, work, "budget");
+        }
+
+        double distance = Math.Sqrt(best);
+        bool touch = distance <= MinimumAltitude;
+        return new CadSurfaceDistanceResult(touch ? 0 : distance, touch, work, "nearest");
+    }
+
+    /// <summary>
+    /// Interference of two placed item meshes: Interference when their surfaces cross or one lies
+    /// inside the other, ContactOrNear when the surfaces touch, NoInterferenceDetected when they
+    /// are apart, Unknown when the work budget runs out first.
+    /// </summary>
+    public static CadInterferenceResult InspectAssemblyPair(
+        CadMeshData first, CadMeshData second, CancellationToken token = default)
+    {
+        var options = new CadBooleanExecutionOptions { CancellationToken = token };
+        var distance = MeasureAssemblySurfaceDistance(first, second,
+            (int)Math.Min(int.MaxValue, options.MaximumWorkUnits), token);
+        if (distance.DistanceMm is not { } gap)
+            return new CadInterferenceResult(CadInterferenceStatus.Unknown, distance.Evidence, null, distance.Comparisons);
+        if (distance.Evidence == "cross")
+            return new CadInterferenceResult(CadInterferenceStatus.Interference, "surfaces-cross", 0, distance.Comparisons);
+        if (!distance.SurfacesTouch)
+        {
+            // Apart surfaces still interfere when one body holds the other whole.
+            try
+            {
+                var context = new BooleanExecutionContext(options);
+                TriangleGeometry[] firstTriangles = GetTriangles(first, context), secondTriangles = GetTriangles(second, context);
+                if (IsPointInsideMesh(secondTriangles[0].First, firstTriangles, context) ||
+                    IsPointInsideMesh(firstTriangles[0].First, secondTriangles, context))
+                    return new CadInterferenceResult(CadInterferenceStatus.Interference, "contained", gap, distance.Comparisons);
+            }
+            catch (CadBooleanComplexityException)
+            {
+                return new CadInterferenceResult(CadInterferenceStatus.Unknown, "budget", gap, distance.Comparisons);
+            }
+            return new CadInterferenceResult(CadInterferenceStatus.NoInterferenceDetected, "apart", gap, distance.Comparisons);
+        }
+        return new CadInterferenceResult(CadInterferenceStatus.ContactOrNear, "contact", gap, distance.Comparisons);
+    }
+
     public static CadMeshIntersectionReport InspectSelfIntersections(
         CadMeshData mesh,
         long? maximumComparisons = null,

@@ -37,7 +37,12 @@ public enum CadPartPurpose
     // Names part 011 uses: an assembly part registered by default is a printed part; a throw-away
     // probe item only stands for context.
     Machine = Printed,
-    Unknown = Reference
+    Unknown = Reference,
+    // Names of 011's part-row purpose tabs (Body, HardwareInsertion, Connector), indexed by value in
+    // step with its Printed/Purchased/Reference tabs; a user marking only stands for context.
+    HardwareInsertion = Purchased,
+    Connector = Reference,
+    UserMarking = Reference
 }
 
 public enum CadReferenceWorkspaceMode

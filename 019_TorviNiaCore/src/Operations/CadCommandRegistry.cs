@@ -147,6 +147,8 @@ public static class CadCommandRegistry
                 (0, 0, "Simple-mode keyboard block; keycap, switch cavity or mount, and top/side/bottom hole features with bounded parameters."),
             CadOperationKind.SetTransform or CadOperationKind.Duplicate or CadOperationKind.SetPrimitiveParameters
                 or CadOperationKind.SetAppearance or CadOperationKind.SetText or CadOperationKind.Rename => (1, 1, "One stable editable object; typed parameters validated before atomic execution."),
+            CadOperationKind.PlacePrintFeature => (0, 0, "Printer-marker placement recorded as a toolpath receipt; no user object, kept out of the feature tree."),
+            CadOperationKind.ReadScene => (1, 1, "Read of one live scene object; its result reference names the object it owns."),
             _ => throw new InvalidDataException("CAD_COMMAND_UNREGISTERED")
         };
         // Among the basic kinds only those that compute meshes (Boolean, profile, body edits,

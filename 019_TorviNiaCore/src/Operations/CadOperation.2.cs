@@ -269,5 +269,9 @@ public enum CadOperationKind
     TopHoles,
     UnitChange,
     Unlock,
-    WholeGeometry
+    WholeGeometry,
+    // Kinds part 011's feature tree names: a printer-marker placement (a toolpath receipt, kept out
+    // of the tree) and a read of one scene object.
+    PlacePrintFeature,
+    ReadScene
 }

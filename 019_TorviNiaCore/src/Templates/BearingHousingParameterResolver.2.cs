@@ -244,6 +244,53 @@ public static partial class BearingHousingParameterResolver {
     }
   }
 
+  /// <summary>
+  /// Editing a version field of a linked record (BushingParameterResolver.RecordRevise form): the
+  /// current version is archived into the history ("revise") and the record gets the next version
+  /// and a link stamped with the revision time. Nothing committed, an unlinked record, no real
+  /// change, or a committed copy linked to another snapshot passes the changes through as given.
+  /// </summary>
+  public static Dictionary<string, TemplateParameterValue> RecordRevise(
+      IReadOnlyDictionary<string, TemplateParameterValue> draft,
+      IReadOnlyDictionary<string, TemplateParameterValue>? committed, BearingHousingRecordFacts facts,
+      IReadOnlyDictionary<string, TemplateParameterValue> changes, string at,
+      IReadOnlyDictionary<string, string>? official = null) {
+    ArgumentNullException.ThrowIfNull(draft);
+    ArgumentNullException.ThrowIfNull(facts);
+    ArgumentNullException.ThrowIfNull(changes);
+    var set = new Dictionary<string, TemplateParameterValue>(changes, StringComparer.Ordinal);
+    if (committed is null) {
+      return set;
+    }
+
+    foreach (var kind in BearingHousingTemplateDefinition.RecordKinds) {
+      var changedKeys = changes.Keys.Where(k => BearingHousingTemplateDefinition.RecordVersionFields(kind).Any(f => k == kind + "." + f)).ToList();
+      if (changedKeys.Count == 0 || !RecordLinked(draft, kind)) {
+        continue;
+      }
+      if (changedKeys.All(k => T(draft, k) == (changes[k] is TemplateTextValue tv ? tv.Value : changes[k].ToInvariantString()))) {
+        continue;
+      }
+      if (!RecordLinked(committed, kind) || RecordVersion(committed, kind) != RecordVersion(draft, kind)
+          || T(committed, kind + ".sig") != T(draft, kind + ".sig") || T(committed, kind + ".lk") != T(draft, kind + ".lk")) {
+        continue;
+      }
+      var state = RecordState(draft, facts, kind, null, official);
+      var history = AppendHistory(draft, kind, VersionJson(draft, kind, "revise", at, state));
+      if (history is null) {
+        continue;
+      }
+      var version = RecordNextVersion(draft, kind);
+      var link = RecordLinkInfo(draft, kind) ?? new JsonObject();
+      link["revAt"] = at;
+      link["v"] = version;
+      set[BearingHousingTemplateDefinition.RecordHistoryKey(kind)] = new TemplateTextValue(history);
+      set[kind + ".v"] = new TemplateTextValue(version.ToString(CultureInfo.InvariantCulture));
+      set[kind + ".lk"] = new TemplateTextValue(link.ToJsonString(RecordJson));
+    }
+    return set;
+  }
+
   /** 下一个可用的版本号。退回了又另起一版时会从已有最大值往后接；历史里没有更大号时才用当前有效版本。 */
   public static int RecordNextVersion(
       IReadOnlyDictionary<string, TemplateParameterValue> values, string kind) {

@@ -326,7 +326,9 @@ public static partial class BearingHousingParameterResolver
 
     /// <summary>采用开关只修改该键的工程输入。</summary>
     public static BearingHousingSwitchPlan UseSwitch(IReadOnlyDictionary<string, TemplateParameterValue> values,
-        string key, bool on)
+        string key, bool on,
+        Func<IReadOnlyDictionary<string, TemplateParameterValue>, BearingHousingSwitchEvaluation>? evaluate = null,
+        IReadOnlyDictionary<string, string>? raw = null)
     {
         ArgumentNullException.ThrowIfNull(values);
         ArgumentNullException.ThrowIfNull(key);
@@ -341,10 +343,9 @@ public static partial class BearingHousingParameterResolver
         var prod = key == "env.shaft.prod";
         var line = prod ? Phrase(on ? "use.prod.on" : "use.prod.off") : Phrase(on ? "use.shaft.on" : "use.shaft.off");
         var title = prod ? Phrase(on ? "use.prod.title.on" : "use.prod.title.off") : Phrase(on ? "use.shaft.title.on" : "use.shaft.title.off");
-        var mem = Members(values);
-        // A use toggle does not change the member list, so before and after share one list, and
-        // the plan is always marked complete without evaluation.
-        return new BearingHousingSwitchPlan(key, title, [line], values2, mem, mem, true);
+        // A use toggle does not change the member list. Without an evaluate callback the plan is
+        // marked complete; with one, and with raw inputs, it is finished like the other switches.
+        return Finish(key, title, [line], values, values2, evaluate, raw);
     }
 
     // ——— 文案 ———

@@ -60,7 +60,7 @@ public static partial class ToothbrushRackParameterResolver
     /// "Fix.C-TBR-HEADS-HIT" takes three. Keys compare by ordinal, so the case of "Fix" and "fix"
     /// matters.
     /// </summary>
-    static readonly IReadOnlyDictionary<string, string> FixPhrases = new Dictionary<string, string>(StringComparer.Ordinal)
+    public static readonly IReadOnlyDictionary<string, string> FixPhrases = new Dictionary<string, string>(StringComparer.Ordinal)
     {
         ["fix.h.px"] = "孔心距",
         ["fix.h.py"] = "排距",

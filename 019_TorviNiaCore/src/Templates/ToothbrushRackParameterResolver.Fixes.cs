@@ -14,6 +14,30 @@ public static partial class ToothbrushRackParameterResolver
             return Array.Empty<ToothbrushRackFix>();
         var issue = model.Issues[index];
         var ctx = model.Contexts[index];
+        var cands = Candidates(values, model, gen, ctx);
+        return cands.Count == 0 ? Array.Empty<ToothbrushRackFix>() : Verify(values, issue, ctx, cands, false, token);
+    }
+
+    /// <summary>
+    /// Verified one-step repairs for a panel warning with a fix generator: the same generators as
+    /// <see cref="Fixes"/>, run at the note's position; a candidate must clear that warning there
+    /// without adding an issue.
+    /// </summary>
+    public static IEnumerable<ToothbrushRackFix> NoteFixes(IReadOnlyDictionary<string, TemplateParameterValue> values, ToothbrushRackModel model, Models.ToothbrushRackNote note, CancellationToken token = default)
+    {
+        ArgumentNullException.ThrowIfNull(values);
+        ArgumentNullException.ThrowIfNull(model);
+        ArgumentNullException.ThrowIfNull(note);
+        if (note.FixGen is not { } gen) return Array.Empty<ToothbrushRackFix>();
+        var ctx = new ToothbrushRackIssueContext(FixGen: gen, Position: note.Position);
+        var cands = Candidates(values, model, gen, ctx);
+        return cands.Count == 0 ? Array.Empty<ToothbrushRackFix>()
+            : Verify(values, new TemplateValidationIssue(note.Field, note.Code, note.Message), ctx, cands, true, token);
+    }
+
+    private static List<(string Param, object[] Values, Dictionary<string, TemplateParameterValue> After)> Candidates(
+        IReadOnlyDictionary<string, TemplateParameterValue> values, ToothbrushRackModel model, string gen, ToothbrushRackIssueContext ctx)
+    {
         var cands = new List<(string Param, object[] Values, Dictionary<string, TemplateParameterValue> After)>();
         void Add(string phrase, object[] args, params (string Id, TemplateParameterValue V)[] edits) =>
             cands.Add((phrase, args, edits.ToDictionary(e => e.Id, e => e.V, StringComparer.Ordinal)));
@@ -64,6 +88,6 @@ public static partial class ToothbrushRackParameterResolver
                 Add("Fix.C-TBR-HOLE-NEED-MEASURE", [who], (use, new TemplateBooleanValue(true)));
                 break;
         }
-        return cands.Count == 0 ? Array.Empty<ToothbrushRackFix>() : Verify(values, issue, ctx, cands, false, token);
+        return cands;
     }
 }

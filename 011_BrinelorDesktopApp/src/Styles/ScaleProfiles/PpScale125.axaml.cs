@@ -13,7 +13,7 @@ namespace Brinelor.Desktop.App.Styles.ScaleProfiles
         public PpScale125()
         {
             // Loads the markup so the keyed sizes exist before lookup.
-            InitializeComponent();
+            global::Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(this);
         }
     }
 }

@@ -13,6 +13,6 @@ public sealed partial class PpScale200 : ResourceDictionary
     /// </summary>
     public PpScale200()
     {
-        InitializeComponent();
+        global::Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(this);
     }
 }

@@ -4,7 +4,7 @@ using Avalonia.Data;
 using Avalonia.Markup.Xaml;
 using Avalonia.Styling;
 using Brinelor.Desktop.App.Controls;
-using Brinelor.Desktop.App.ViewModels.Components;
+using Brinelor.Desktop.App.ViewModels;
 
 namespace Brinelor.Desktop.App.Views.Components;
 
@@ -12,10 +12,10 @@ public partial class AssemblyPanel : UserControl
 {
 
     /// <summary>
-    /// This is null when DataContext is not an AssemblyPanelViewModel, and both handlers then do
+    /// This is null when DataContext is not the panel's CadEditorViewModel (AssemblyPanel.axaml x:DataType), and both handlers then do
     /// nothing.
     /// </summary>
-    public AssemblyPanelViewModel? ViewModel => DataContext as AssemblyPanelViewModel;
+    public CadEditorViewModel? ViewModel => DataContext as CadEditorViewModel;
 
     private PropertyEditorRow BuildAxisRow()
     {

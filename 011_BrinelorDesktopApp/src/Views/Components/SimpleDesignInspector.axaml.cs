@@ -194,7 +194,7 @@ public sealed partial class SimpleDesignInspector : UserControl
         var succeeded = false;
         try
         {
-            await editor.PreviewSimpleGroupFieldAsync(tag[0], axis, value);
+            await editor.ApplySimpleGroupTransformAsync(tag[0], axis, (double)value);
             succeeded = true;
         }
         catch (OperationCanceledException)

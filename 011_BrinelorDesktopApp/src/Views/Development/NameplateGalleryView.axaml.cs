@@ -30,7 +30,7 @@ public sealed partial class NameplateGalleryView : UserControl
         Directory.CreateDirectory(directory);
         _project = Path.Combine(directory, "ui-project.selritiax");
         _session.NewEmptyProject("姓名牌");
-        _editor = new CadEditorViewModel(_session, _compiler, shapeStore: new CustomShapeStore(Path.Combine(directory, "shapes")));
+        _editor = new CadEditorViewModel(_session, _compiler, customShapeStore: new CustomShapeStore(Path.Combine(directory, "shapes")));
         DataContext = _editor;
         ViewCube.ViewRequested += (_, e) =>
         {
@@ -51,7 +51,7 @@ public sealed partial class NameplateGalleryView : UserControl
     }
     private async void Start_Click(object? sender, RoutedEventArgs e)
     {
-        try { await _editor.StartNameplateAsync(); ProbeStatus.Text = "STARTED"; }
+        try { await _editor.StartNameplateAsync(null); ProbeStatus.Text = "STARTED"; }
         catch (Exception ex) { ProbeStatus.Text = ex.Message; }
     }
     private async void Save_Click(object? sender, RoutedEventArgs e)

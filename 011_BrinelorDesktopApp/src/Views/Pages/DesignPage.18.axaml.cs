@@ -9,8 +9,7 @@ using Avalonia.Threading;
 using Brinelor.Desktop.App.Controls;
 using Brinelor.Desktop.App.Services;
 using Brinelor.Desktop.App.ViewModels;
-using Brinelor.Desktop.App.ViewModels.Common;
-using Brinelor.Desktop.Content.Models;
+using Brinelor.Desktop.Content;
 
 namespace Brinelor.Desktop.App.Views.Pages;
 
@@ -33,28 +32,27 @@ public sealed partial class DesignPage : ContentPage
                 {
                     new TextBlock
                     {
-                        [!TextBlock.TextProperty] = new DesignTextExtension("Title").ToBinding(),
+                        [!TextBlock.TextProperty] = (BindingBase)new LocExtension("Design.Simple.Title").ProvideValue(null!),
                         Classes = { "page-title" },
                     },
 
                     new TextBlock
                     {
-                        [!TextBlock.TextProperty] = new DesignTextExtension("Subtitle").ToBinding(),
+                        [!TextBlock.TextProperty] = (BindingBase)new LocExtension("Design.Simple.Subtitle").ProvideValue(null!),
                         Classes = { "settings-help mono" },
                     },
                     new ItemsControl
                     {
-                        ItemsSource = DesignTemplateCatalog.All,
+                        [!ItemsControl.ItemsSourceProperty] = new Binding(nameof(MainWindowViewModel.SimpleQuickDesignTemplates)),
                         ItemsPanel = CreateCardPanelTemplate("Pp.Simple.QuickBuildHeight"),
-                        ItemTemplate = new FuncDataTemplate<DesignQuickTemplateDescriptor>((_, _) =>
+                        ItemTemplate = new FuncDataTemplate<DesignTemplateDefinition>((_, _) =>
                         {
                             var button = new PpButton
                             {
                                 Theme = (Avalonia.Styling.ControlTheme?)Avalonia.Application.Current!.FindResource("Pp.Theme.Button.DesignTemplate"),
                                 [!ContentControl.ContentProperty] = new TemplateNameExtension().ToBinding(),
-                                IsEnabled = DesignTemplateCatalog.All.Count > 0,
                                 [!AutomationProperties.NameProperty] = new TemplateNameExtension().ToBinding(),
-                                [!AutomationProperties.AutomationIdProperty] = new Binding(nameof(DesignQuickTemplateDescriptor.TemplateId))
+                                [!AutomationProperties.AutomationIdProperty] = new Binding(nameof(DesignTemplateDefinition.Id))
                                 {
                                     StringFormat = "Simple.{0}",
                                 },

@@ -308,34 +308,6 @@ public sealed partial class DesignPage : ContentPage
         }
     }
 
-    private async void ImportCadSvgEditButton_OnClick(object? sender, RoutedEventArgs eventArgs)
-    {
-        if (Workspace is not { } workspace)
-            return;
-
-        IReadOnlyList<IStorageFile> files = await StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
-        {
-            Title = UiText("FilePicker.ImportSvg"),
-            AllowMultiple = false,
-            FileTypeFilter =
-            [
-                new FilePickerFileType(UiText("FilePicker.Type.Svg")) { Patterns = ["*.svg"] }
-            ]
-        });
-        if (files.FirstOrDefault() is not { } file)
-            return;
-
-        try
-        {
-            workspace.CadEditor.OpenPlainSvgEditor(file.Name, await ReadStorageFileAsync(file, 10 * 1024 * 1024));
-        }
-        catch (Exception error)
-        {
-            await ShowErrorAsync(UiText("Dialog.Error.Import"),
-                DesktopErrorPresentation.Format(error, ControlLanguageSubscription.ResolveTexts()));
-        }
-    }
-
     private void LibraryPattern_OnPreviewKeyDown(object? sender, KeyEventArgs eventArgs)
     {
         if (eventArgs.Key is Key.Tab or Key.Down or Key.Up or Key.Home or Key.End or

@@ -121,7 +121,8 @@ public sealed partial class DesignPage
             return;
         }
 
-        await Workspace.CadEditor.RenameSelectedCustomShapeAsync();
+        // The selected custom shape is renamed through the page's rename dialog (RenameShape_Click).
+        RenameShape_Click(sender, eventArgs);
     }
 
     private void CadPreview_OnObjectsBoxSelected(
@@ -369,7 +370,7 @@ public sealed partial class DesignPage
             ]);
         if (result == DesktopDialogResult.Primary)
         {
-            await viewModel.CadEditor.SaveProjectAsync(true);
+            await SaveCadProjectAsync(saveAs: false);
             // Saving can fail or be cancelled, so the answer comes from the dirty flag after the
             // save rather than from the button pressed.
             return !viewModel.DesignHasUnsavedChanges;

@@ -78,15 +78,13 @@ public sealed partial class DesignPage : ContentPage
             return false;
 
         var editor = Workspace?.CadEditor;
-        var selectedIds = editor?.ProfessionalStructure
-            .FlattenCadTree()
-            .Where(item => item.IsSelected && item.ObjectId is not null)
-            .Select(item => item.ObjectId!.Value)
+        var selectedIds = editor?.SelectedObjectIds.ToArray() ?? [];
+        var looseHoleNames = editor?.LooseOutputHoles
+            .Where(hole => selectedIds.Contains(hole.Id))
+            .Select(hole => hole.Name)
             .ToArray() ?? [];
-        var looseHoles = editor?.GetLooseSelectedHoleSummary(selectedIds) ??
-            new CadLooseHoleSummary(false, []);
         // If no selected hole is loose, output goes ahead without a prompt.
-        if (looseHoles.Names.Length == 0)
+        if (looseHoleNames.Length == 0)
             return true;
 
         // The selection is stored so that "Return" can restore it after the user has been sent
@@ -97,7 +95,7 @@ public sealed partial class DesignPage : ContentPage
         var completion = new TaskCompletionSource<bool>(
             TaskCreationOptions.RunContinuationsAsynchronously);
         _looseHoleChoice = completion;
-        LooseHoleNames.ItemsSource = looseHoles.Names;
+        LooseHoleNames.ItemsSource = looseHoleNames;
         LooseHoleOutputDialog.IsOpen = true;
 
         // The token can fire on any thread, so the dialog is closed on the UI thread. The

@@ -43,39 +43,6 @@ public sealed partial class DesignPage
         }
     }
 
-    private async void SaveCad_Click(object? sender, RoutedEventArgs e)
-    {
-        var workspace = Workspace;
-        if (workspace is null)
-        {
-            return;
-        }
-
-        try
-        {
-            var result = await workspace.SaveCurrentCadAsync();
-            // A null result is not treated as a failure and shows nothing.
-            if (result is not null && !result.Success)
-            {
-                // A failed result picks its dialog title by kind: cancellation and version
-                // conflict get their own titles, and every other failure uses the generic save
-                // title.
-                await ShowErrorAsync(
-                    result.Operation switch
-                    {
-                        TorviNia.Core.Mutations.CadOperationResultKind.Cancelled => UiText("Dialog.Title.Cancel"),
-                        TorviNia.Core.Mutations.CadOperationResultKind.VersionConflict => UiText("Dialog.Title.Conflict"),
-                        _ => UiText("Dialog.Error.Save")
-                    },
-                    ResolveCadOperationText(result));
-            }
-        }
-        catch (Exception exception)
-        {
-            await ShowErrorAsync(UiText("Dialog.Error.Save"), DesktopErrorPresentation.Format(exception, ControlLanguageSubscription.ResolveTexts()));
-        }
-    }
-
     private async void ImportCad_Click(object? sender, RoutedEventArgs e)
     {
         var workspace = Workspace;
@@ -117,56 +84,6 @@ public sealed partial class DesignPage
         }
     }
 
-    private async void ExportCad_Click(object? sender, RoutedEventArgs e)
-    {
-        var workspace = Workspace;
-        if (workspace is null)
-        {
-            return;
-        }
-
-        var file = await StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
-        {
-            Title = UiText("FilePicker.ExportCadModel"),
-            SuggestedFileName = workspace.CadEditor.Document?.Name ?? UiText("Design.PreviewPlaceholder"),
-            DefaultExtension = "stl",
-            FileTypeChoices =
-            [
-                new FilePickerFileType("STL")
-                {
-                    Patterns = ["*.stl"]
-                },
-                new FilePickerFileType("OBJ")
-                {
-                    Patterns = ["*.obj"]
-                },
-                new FilePickerFileType("3MF")
-                {
-                    Patterns = ["*.3mf"]
-                }
-            ]
-        });
-        // A null file means the save picker was cancelled, so nothing is written.
-        if (file is null)
-        {
-            return;
-        }
-
-        try
-        {
-            // The output stream is disposed when the try block ends, including when the export
-            // throws.
-            await using var stream = await file.OpenWriteAsync();
-            // The format is chosen by the saved file's extension, such as ".stl" for "part.stl",
-            // with its leading dot; a name with no extension yields an empty string.
-            await workspace.ExportCadModelAsync(Path.GetExtension(file.Name), stream);
-        }
-        catch (Exception exception)
-        {
-            await ShowErrorAsync(UiText("Dialog.Error.Export"), DesktopErrorPresentation.Format(exception, ControlLanguageSubscription.ResolveTexts()));
-        }
-    }
-
     private async void OpenRecentCad_Click(object? sender, RoutedEventArgs e)
     {
         var workspace = Workspace;
@@ -177,15 +94,6 @@ public sealed partial class DesignPage
             && await ConfirmDiscardUnsavedCadChangesAsync(workspace))
         {
             await OpenRecentCadAsync(workspace, project);
-        }
-    }
-
-    private async void RenameRecentCad_Click(object? sender, RoutedEventArgs e)
-    {
-        if (Workspace is { } workspace
-            && sender is Control { DataContext: RecentCadDesignProject project })
-        {
-            await RenameRecentCadAsync(workspace, project);
         }
     }
 
@@ -201,75 +109,6 @@ public sealed partial class DesignPage
             // After a failed open the recent list is reloaded, so an entry whose project can no
             // longer be opened is shown as it now stands.
             await workspace.RefreshRecentCadDesignsAsync();
-        }
-    }
-
-    private async Task RenameRecentCadAsync(MainWindowViewModel workspace, RecentCadDesignProject project)
-    {
-        // Titles are limited to 180 characters here; shape names below are limited to 100.
-        var input = new PpTextField
-        {
-            Theme = ResolveTheme("Pp.Theme.TextField.Default"),
-            Label = UiText("Design.ProjectTitle"),
-            Text = project.Name,
-            MaxLength = 180,
-            InputAutomationId = "RecentCadRenameInput",
-            SelectAllOnFocus = true
-        };
-        AutomationProperties.SetAutomationId(input, "RecentCadRenameField");
-
-        var cancel = DesktopPageDialogs.CreateButton(UiText("Common.Cancel"), "Pp.Theme.Button.Ghost", "RecentCadRenameCancel");
-        var save = DesktopPageDialogs.CreateButton(UiText("Common.Save"), "Pp.Theme.Button.Primary", "RecentCadRenameSave");
-        // The dialog variable is declared before the window exists so the button handlers can
-        // close it; they only run after the assignment below.
-        Window dialog = null!;
-        // Set only by the Save button; closing the window any other way leaves it false, so
-        // nothing is renamed.
-        var shouldSave = false;
-        cancel.Click += (_, _) => dialog.Close();
-        save.Click += (_, _) =>
-        {
-            shouldSave = true;
-            dialog.Close();
-        };
-        dialog = DesktopPageDialogs.CreateDialogWindow(
-            UiText("Design.RenameRecentCad"),
-            520,
-            200,
-            new StackPanel
-            {
-                Margin = new Thickness(24),
-                Spacing = 16,
-                Children =
-                {
-                    input,
-                    new StackPanel
-                    {
-                        Orientation = Avalonia.Layout.Orientation.Horizontal,
-                        HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Right,
-                        Spacing = 8,
-                        Children = { cancel, save }
-                    }
-                }
-            });
-        // Focus is moved into the editor only once the window is open, and SelectAllOnFocus lets
-        // typing replace the whole old title.
-        dialog.Opened += (_, _) => input.FocusInput();
-        // Awaits until the modal window closes, so shouldSave and input.Text hold their final
-        // values when read below.
-        await dialog.ShowDialog(DesktopPageDialogs.GetOwner(this));
-        if (!shouldSave)
-        {
-            return;
-        }
-
-        try
-        {
-            await workspace.RenameRecentCadDesignAsync(project, input.Text);
-        }
-        catch (Exception exception)
-        {
-            await ShowErrorAsync("标题未保存", DesktopErrorPresentation.Format(exception, ControlLanguageSubscription.ResolveTexts()));
         }
     }
 

@@ -167,7 +167,7 @@ public sealed partial class DesignPage
             fitButton.Click += (_, _) =>
             {
                 // Fire-and-forget fit request; does nothing when no workspace is attached.
-                _ = Workspace?.ViewportScene.RequestFit3d();
+                if (Workspace is not null) FitCadCameraAndSynchronizeCube();
             };
             menu.Items.Add(fitButton);
         }
@@ -365,7 +365,7 @@ public sealed partial class DesignPage
         {
             // Imported older mobile projects are forced through the legacy path and are not
             // registered for recovery tracking.
-            await viewModel.CadEditor.LoadProjectAsync(path, forceDesignLegacy: true, trackRecovery: false);
+            await viewModel.CadEditor.LoadProjectAsync(path, importCopy: true);
         }
         catch (OperationCanceledException)
         {
@@ -399,7 +399,7 @@ public sealed partial class DesignPage
         {
             // Unlike a mobile import, a recovered project is tracked for recovery again after
             // loading.
-            await viewModel.CadEditor.LoadProjectAsync(path, trackRecovery: true);
+            await viewModel.CadEditor.LoadProjectAsync(path, recover: true);
         }
         catch (OperationCanceledException)
         {

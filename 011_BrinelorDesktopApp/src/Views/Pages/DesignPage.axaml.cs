@@ -34,17 +34,17 @@ public sealed partial class DesignPage
             _professionalToolbarLayout = layoutSignature;
             // Reset compact controls only when resize or page switching invalidates the
             // previous layout. The ScrollViewer overflow check below remains the fallback.
-            editor.IsProfessionalToolsCompact = compactWindow;
+            editor.IsNativeCommandsCompact = compactWindow;
             return;
         }
 
         // Compact mode is only ever switched on here; the 1-pixel tolerance keeps rounding in the
         // scroll extent from triggering it.
-        if (!editor.IsProfessionalToolsCompact &&
+        if (!editor.IsNativeCommandsCompact &&
             NativeToolbarScroller.Viewport.Width > 0 &&
             NativeToolbarScroller.Extent.Width > NativeToolbarScroller.Viewport.Width + 1.0)
         {
-            editor.IsProfessionalToolsCompact = true;
+            editor.IsNativeCommandsCompact = true;
         }
     }
 
@@ -284,8 +284,10 @@ public sealed partial class DesignPage
         var parts = (numeric.Tag as string)?.Split(':');
         if (parts is { Length: 2 } && Enum.TryParse<TransformAxis>(parts[1], out var axis))
         {
-            editor.PreviewNumericTransform(parts[0], axis, snapshot.Value.Value,
-                deltaSemantics: false);
+            // Typed values are absolute (the editor's only preview semantics); with an active
+            // group the group is previewed, as in the simple inspector.
+            editor.PreviewNumericTransform(parts[0], axis, (double)snapshot.Value.Value,
+                editor.HasActiveGroup);
         }
     }
 
@@ -658,26 +660,6 @@ public sealed partial class DesignPage
         if (Workspace is { } viewModel && sender is PpChip { Tag: string configurationKey })
         {
             viewModel.SelectOnlineTemplateDrawingTool(configurationKey);
-        }
-    }
-
-    private async void OnlineTemplatePreview_OnPathCompleted(object? sender, OnlineTemplatePathCompletedEventArgs eventArgs)
-    {
-        if (Workspace is null)
-        {
-            return;
-        }
-
-        try
-        {
-            await Workspace.GenerateOnlineTemplatePreviewAsync();
-        }
-        catch (OperationCanceledException)
-        {
-        }
-        catch (Exception exception)
-        {
-            await ShowErrorAsync(UiText("Dialog.Error.Preview"), GetOnlineTemplateErrorMessage(exception));
         }
     }
 

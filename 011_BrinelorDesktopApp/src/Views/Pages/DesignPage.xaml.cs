@@ -114,12 +114,12 @@ public sealed partial class DesignPage : ContentPage
                 // The captured camera is reapplied before every frame, so all steps are rendered
                 // from the same viewpoint.
                 CadGpuPreview.RestoreAssemblyView(camera);
-                await vm.ShowAssemblyFrameAsync(times[index], token, preserveView: true);
+                await vm.ShowAssemblyFrameAsync(times[index], token, clean: true);
                 var snapshot = vm.PreviewSnapshot ?? throw new InvalidOperationException("展示预览尚未就绪。");
                 // Step files are numbered from zero with three digits, for example step-000.png. A
                 // single image keeps the name the user picked.
                 var fileName = all ? $"step-{index:D3}.png" : Path.GetFileName(selected);
-                var png = await CadGpuPreview.CaptureAssemblyPngAsync(snapshot, token);
+                var png = await CadGpuPreview.CaptureFramePngAsync(snapshot, snapshot.Objects.Select(item => item.Id).ToHashSet(), false, null, token);
                 await File.WriteAllBytesAsync(Path.Combine(stage, fileName), png, token);
             }
             // Part numbers are 1-based positions in Occurrences and are shared by the JSON and the

@@ -55,36 +55,6 @@ public sealed partial class SlicingPage : ContentPage
     private static string UiFormat(string key, params object?[] arguments) =>
         Services.ControlLanguageSubscription.ResolveTexts().Format(key, arguments);
 
-    private async void SliceProjectMenuButton_OnClick(object? sender, RoutedEventArgs eventArgs)
-    {
-        var viewModel = Workspace;
-        // Returns early while busy so a second slice cannot start on top of a running one.
-        if (viewModel is null || viewModel.IsBusy)
-        {
-            return;
-        }
-
-        try
-        {
-            await viewModel.SliceCommand.ExecuteAsync(null);
-        }
-        catch (OperationCanceledException)
-        {
-        }
-        catch (Exception exception) when (Services.DesktopOutOfMemory.TryRecover(
-            exception,
-            () => viewModel.CompleteWorkspaceMemoryRecovery(),
-            viewModel.PushErrorLine))
-        {
-        }
-        catch (Exception exception)
-        {
-            await ShowErrorAsync(
-                UiText("Dialog.Error.Slice"),
-                Services.DesktopErrorPresentation.Format(exception, Services.ControlLanguageSubscription.ResolveTexts()));
-        }
-    }
-
     private void PopulateRecentFileMenu(
         Controls.PpContextMenuItem parent,
         IEnumerable<(string Name, string Path, string? Parameter)> files,

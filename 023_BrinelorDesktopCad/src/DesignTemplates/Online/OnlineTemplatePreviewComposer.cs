@@ -1,11 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using TorviNia.Core.Models;
 using TorviNia.Core.Templates;
+using TorviNia.Geometry.Templates.Creative;
 
 namespace Brinelor.Desktop.Cad.DesignTemplates.Online;
 
@@ -30,6 +32,75 @@ public sealed record OnlineTemplatePreviewScene(
 
 public static class OnlineTemplatePreviewComposer
 {
+    /// <summary>
+    /// The realtime 2D preview scene of an online template for the current values: text and font
+    /// of the text families, the QR matrix, the drawn paths, the photo adjustments, and the first
+    /// problem found, which leaves the scene invalid.
+    /// </summary>
+    public static OnlineTemplatePreviewScene Compose(
+        ParametricTemplateDefinition contract,
+        IReadOnlyDictionary<string, TemplateParameterValue> values)
+    {
+        ArgumentNullException.ThrowIfNull(contract);
+        ArgumentNullException.ThrowIfNull(values);
+        OnlineTemplateExecutionDescriptor execution = contract.OnlineExecution
+            ?? throw new ArgumentException("模板不是在线模板。", nameof(contract));
+        string family = execution.ExecutionFamily;
+        OnlineTemplateDrawLayout? layout = ResolveDrawLayout(execution, values);
+        string text = string.Empty;
+        string font = values.GetValueOrDefault("font") is TemplateEnumValue { } fontValue ? fontValue.Value : string.Empty;
+        IReadOnlyList<IReadOnlyList<bool>> matrix = [];
+        int quietZone = 0;
+        IReadOnlyList<TemplatePath> paths = [];
+        var photo = new OnlinePhotoPreviewAdjustments(
+            ReadNumber(values, "brightness", 0), ReadNumber(values, "contrast", 1), ReadNumber(values, "gamma", 1),
+            ReadBoolean(values, "invert"));
+        (string Error, OnlineTemplatePreviewErrorKind Kind, int Value) problem = (string.Empty, OnlineTemplatePreviewErrorKind.None, 0);
+        switch (family)
+        {
+            case "TextEngrave" or "TextEngrave2":
+                text = ReadText(values, "text");
+                if (layout is null) problem = ("模板没有文字排版区域，无法预览文字。", OnlineTemplatePreviewErrorKind.MissingTextLayout, 0);
+                else if (string.IsNullOrWhiteSpace(text)) problem = ("请输入文字。", OnlineTemplatePreviewErrorKind.TextRequired, 0);
+                break;
+            case "QrCode":
+                text = ReadText(values, "content");
+                quietZone = ReadInteger(values, "quietZone", 4);
+                try
+                {
+                    // The same encoding as the upload (level, quiet zone, inversion), so the
+                    // preview shows the matrix that is modeled.
+                    var level = values.GetValueOrDefault("errorCorrection") is TemplateEnumValue { } levelValue ? levelValue.Value : "Medium";
+                    matrix = QrContourBuilder.Build(new QrContourParameters(text,
+                        Enum.Parse<QrErrorCorrectionLevel>(level, ignoreCase: false), 1, quietZone, 1, 1,
+                        ReadBoolean(values, "inverted"))).Matrix;
+                }
+                catch (Exception exception) when (exception is ArgumentException or InvalidDataException)
+                {
+                    problem = ("二维码内容无法编码：" + exception.Message, OnlineTemplatePreviewErrorKind.InvalidQrCode, 0);
+                }
+                break;
+            case "LinkPoints":
+                paths = (values.GetValueOrDefault("paths") as TemplatePathSetValue)?.Paths ?? [];
+                problem = ValidateLinkPoints(paths);
+                break;
+            case "Cookie" or "Stamp" or "ChristmasOrnaments":
+                paths = (values.GetValueOrDefault("paths") as TemplatePathSetValue)?.Paths ?? [];
+                if (paths.Count == 0) problem = ("请先绘制或导入轮廓。", OnlineTemplatePreviewErrorKind.OutlineRequired, 0);
+                break;
+            case "LocalPhotoEmboss":
+                if (values.GetValueOrDefault("image") is not TemplateImageValue)
+                    problem = ("请选择一张图片。", OnlineTemplatePreviewErrorKind.ImageRequired, 0);
+                break;
+        }
+        string revision = CreateRevision(contract.Id, family, layout, text, font, matrix, paths, photo, values);
+        return new OnlineTemplatePreviewScene(family, layout, text, font, matrix, quietZone, paths, photo, revision, problem.Error)
+        {
+            ErrorKind = problem.Kind,
+            ErrorValue = problem.Value
+        };
+    }
+
     private static OnlineTemplateDrawLayout? ResolveDrawLayout(
         OnlineTemplateExecutionDescriptor execution,
         IReadOnlyDictionary<string, TemplateParameterValue> parameters)

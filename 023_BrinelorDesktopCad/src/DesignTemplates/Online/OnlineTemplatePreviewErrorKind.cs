@@ -10,4 +10,11 @@ public enum OnlineTemplatePreviewErrorKind
     LinkPathNotAdjacent,
     LinkPointRepeated,
     LinkPointsRemaining,
+    MissingTextLayout,
+    TextRequired,
+    InvalidQrCode,
+    OutlineRequired,
+    ImageRequired,
+    ImageProcessingFailed,
+    NoImage,
 }

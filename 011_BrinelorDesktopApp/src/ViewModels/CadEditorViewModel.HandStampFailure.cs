@@ -1,0 +1,27 @@
+using Brinelor.Desktop.App.Services;
+using Brinelor.Desktop.Cad;
+using TorviNia.Geometry.Templates.HandStamp;
+
+namespace Brinelor.Desktop.App.ViewModels;
+
+public sealed partial class CadEditorViewModel
+{
+    // Hand-stamp failure text (the EmbossToolFailureText form): generator issues by code, blocked part sets, else the host text.
+    private string HandStampFailureText(Exception exception) => exception switch
+    {
+        HandStampGenerationException generation => TemplateGenerationText(generation.Code, generation.Message),
+        PartSetBlockedException blocked => PartSetBlockText(blocked.Message, blocked.Code),
+        _ => TemplateSharedText.ResolveFailure(exception, "Design.HandStamp.Host.MeshFailed")
+    };
+
+    // The failure status: the kept version (or no new preview) with the reason, or the panel's issue status (the sibling KeptText form).
+    private string HandStampKeptStatus(int? keptVersion, bool wholeReason, Exception exception, TemplateSettingsViewModel vm)
+    {
+        var kept = keptVersion is { } version
+            ? CadTexts.Format("Template.Host.KeptVersion", version)
+            : CadTexts["Template.Host.NoNewPreview"];
+        return wholeReason
+            ? CadTexts.Format("Template.Host.KeptWithReason", kept, HandStampFailureText(exception))
+            : vm.GenerationIssueStatus(kept);
+    }
+}

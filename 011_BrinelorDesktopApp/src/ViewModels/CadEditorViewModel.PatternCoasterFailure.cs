@@ -1,0 +1,16 @@
+using Brinelor.Desktop.App.Services;
+using Brinelor.Desktop.Cad;
+using TorviNia.Geometry.Templates.PatternCoaster;
+
+namespace Brinelor.Desktop.App.ViewModels;
+
+public sealed partial class CadEditorViewModel
+{
+    // Pattern-coaster failure text (the EmbossToolFailureText form): generator issues by code, blocked part sets, else the host text.
+    private string PatternCoasterFailureText(Exception exception) => exception switch
+    {
+        PatternCoasterGenerationException generation => TemplateGenerationText(generation.Code, generation.Message),
+        PartSetBlockedException blocked => PartSetBlockText(blocked.Message, blocked.Code),
+        _ => TemplateSharedText.ResolveFailure(exception, "Template.Host.MeshFailed.PatternCoaster")
+    };
+}
