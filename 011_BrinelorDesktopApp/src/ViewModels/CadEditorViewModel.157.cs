@@ -65,7 +65,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // transform whose kind is Feature or Geometry; every other node gets an empty list.
         if (SelectedFeature?.Node is not
             { Blocks: [CadCodeOperationBlock { Bindings: null, Template: { Transform: { } transform } template }] } node ||
-            template.Kind is not (CadOperationKind.Feature or CadOperationKind.Geometry)) return;
+            template.Kind is not (CadOperationKind.AddShape or CadOperationKind.SetTransform)) return;
         // Ranges: position ±10 000 length units, rotation ±36 000 degrees (one hundred turns),
         // size from 0.001 so a dimension never reaches zero.
         var fields = new[]

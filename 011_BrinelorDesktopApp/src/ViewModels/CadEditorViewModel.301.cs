@@ -73,7 +73,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         var before = PictureFrameValues();
         var device = PictureFrameCurrentDevice();
         PictureFrameSuggestion plan;
-        try { plan = await Task.Run(() => PictureFrameServices.Suggest(_cadModelingService, before, device)); }
+        try { plan = await Task.Run(() => PictureFrameFixes.Suggest(before, device, default(CancellationToken))); }
         catch (Exception exc) when (exc is InvalidOperationException or ArgumentException) { vm.SetFailureStatus(exc, false); return; }
         // The await can outlive the session or the panel; a result computed for a replaced edit is
         // dropped.

@@ -198,6 +198,20 @@ namespace Brinelor.Desktop.App.ViewModels
             return null;
         }
 
+        // The head before the cut must translate fully; the tail may fall back to its original text
+        // (PatternCoasterSuffixSplit's Joined form).
+        static string? PictureFrameSuffixTail(string piece, int cut)
+        {
+            if (PictureFrameArgumentCore(piece[..cut]) is not (var head, true))
+                return null;
+            return head + PictureFrameArgumentText(piece[cut..]);
+        }
+
+        // A registered ending counts only when it is strictly shorter than the piece, so the head is
+        // never empty (PatternCoasterSuffixSplit form).
+        static bool PictureFrameSuffixCandidate(string piece, string fragment) =>
+            fragment.Length < piece.Length && piece.EndsWith(fragment, StringComparison.Ordinal);
+
         static string[] PictureFrameTopLevelSplit(string piece, string separator)
         {
             // No splits on separators nested inside brackets.

@@ -176,34 +176,13 @@ public sealed partial class CadEditorViewModel : ObservableObject
     public Task EditShimWedgeAsync(CadPartSetTemplateInstance instance, CancellationToken token = default) =>
         StartShimWedgeCoreAsync(initial: null, existing: instance, token);
 
-    private async Task StartShimWedgeCoreAsync(
+    // The built open is DoOpenShimWedgeAsync (CadEditorViewModel.573.cs); the earlier body written against
+    // another prepare/apply API stands in CadEditorViewModel.339.Unused.cs.
+    private Task StartShimWedgeCoreAsync(
         Dictionary<string, TemplateParameterValue>? initial,
         CadPartSetTemplateInstance? existing,
         CancellationToken token)
-    {
-        var prepared = await Brinelor.Desktop.App.FastClients.TemplateSettings.PrepareShimWedgeAsync(
-            initial, values: null, existing, token).ConfigureAwait(true);
-        // The item id is taken before Apply runs, so it is set even if attaching fails.
-        _shwItemId = prepared.Edit.InstanceId;
-        Brinelor.Desktop.App.FastClients.TemplateSettings.Apply(
-            prepared,
-            attach: edit =>
-            {
-                // Attaching a new draft clears queue state left over from any earlier draft before
-                // the draft itself is stored.
-                _shwLastStepStructural = false;
-                _shwQueuedSteps.Clear();
-                _shwStepQueue = null;
-                _shwEdit = edit;
-            },
-            bind: panel =>
-            {
-                _shwPanel = panel;
-                // The handlers are added on every bind and are never removed here.
-                panel.PropertyChanged += ShimWedgeFieldChanged;
-                panel.StepChanged += ShimWedgeStepChanged;
-            });
-    }
+        => DoOpenShimWedgeAsync(existing, token, initial);
 
     private Dictionary<string, TemplateParameterValue> ShimWedgeValues() =>
         _shwPanel!.Fields.ToDictionary(

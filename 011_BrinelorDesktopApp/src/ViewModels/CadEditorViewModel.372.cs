@@ -100,7 +100,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
         vm.SetBlock("shaft-readout", SclReadout("shaft-readout", shaftLines,
             [.. shaftNotices, .. noticeTail]));
         // --- 紧固件 / Fasteners: the whole evaluation, reading by reading.
-        string th = SplitCollarParameterResolver.ThreadSource(values);
         var fastLines = new List<DeskPlateLine>();
         // The e reading is listed first and is skipped when the evaluation has no value for it.
         DeskPlateLine? eLine = SplitCollarReading(

@@ -303,7 +303,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                         "env.mode" => "SpongeRack.Host.SeparateChoice",
                         "dst.mode" => "SpongeRack.Host.RideChoice",
                         _ => "SpongeRack.Host.ShapeChoice"
-                    }, SpongeRackParameterResolver.RTT(choice));
+                    }, SpongeRackChoiceName(field, choice));
                     break;
                 case "b.win" or "k.ob" or "dr.keep":
                     if (!SpongeRackEditAllowed())

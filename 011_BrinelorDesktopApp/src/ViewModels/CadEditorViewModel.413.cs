@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Brinelor.Desktop.App.Controls;
-using Brinelor.Desktop.App.Services.Localization;
 using Brinelor.Desktop.App.Services;
 using Brinelor.Desktop.App.Views;
 using Brinelor.Desktop.Cad;
@@ -15,17 +14,12 @@ using Brinelor.Desktop.Content;
 using Brinelor.Desktop.Localization;
 using Brinelor.Desktop.Slicing;
 using TorviNia.Core;
-using TorviNia.Core.Exchange;
 using TorviNia.Core.Models;
 using TorviNia.Core.Operations;
 using TorviNia.Core.Templates;
 using TorviNia.Geometry;
-using TorviNia.Geometry.Feasibility;
-using TorviNia.Geometry.Import;
 using TorviNia.Geometry.Templates.StorageLabel;
 using TorviNia.HostContracts;
-using TorviNia.Profiles;
-using TorviNia.View3D;
 
 namespace Brinelor.Desktop.App.ViewModels;
 

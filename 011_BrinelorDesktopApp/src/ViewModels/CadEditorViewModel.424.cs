@@ -208,7 +208,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         }
 
         if (referenceShown)
-            foreach (var (coords, isLoop, tone, danger, strongLoop) in ToothbrushRackReferences(model, viewMode, progress, cur))
+            foreach (var (coords, isLoop, tone, danger, strongLoop) in ToothbrushRackReference(viewMode, model, progress, cur))
                 references.Add(new ViewportReference(coords.Select(RackVector).ToArray(), isLoop, tone) { Tone = danger ? "danger" : strong || strongLoop ? "strong" : null });
 
         return new ViewportDimensionSet(itemId, group, groupTitle, items, references, null);

@@ -270,38 +270,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
             CadTexts["TubeCap.Region." + region]));
     }
 
-    /// <summary>Localiza la región bajo un punto tocado del objeto editado y
-    /// la selecciona; solo en las vistas «use», «section» y «bare».</summary>
-    private void LocateTubeCapRegionAt(Guid objectId, WorkspacePoint3 hit)
-    {
-        // Picking only applies in views where the body sits in its modelled place. "path" shifts
-        // it and "print" reposes it, so a hit there would map to the wrong region.
-        if (_tcapEdit is null || _tcapPanel is null
-            || _tcapViewMode is not ("use" or "section" or "bare"))
-            return;
-        var document = _session.PreviewDocument;
-        // The hit must belong to the item being edited. Hits on other objects are ignored.
-        if (document.Objects.FirstOrDefault(o => o.Id == objectId)?.ItemId != _tcapItemId)
-            return;
-        var item = document.Items?.FirstOrDefault(i => i.Id == _tcapItemId);
-        if (item is null)
-            return;
-        var instance = TubeCapObservedInstance(document);
-        var model = TubeCapDisplayedModel(instance);
-        if (instance is null || model is null || !model.HasGeometry)
-            return;
-        // The hit is in world space. Inverting EditPose composed with the inverse SourceFrame
-        // brings it into the item's frame. If that matrix cannot be inverted, the pick is dropped.
-        if (!Matrix4x4.Invert(PoseMatrix(item.EditPose.Compose(item.SourceFrame.Inverse())), out var toItem))
-            return;
-        var local = Vector3.Transform(new Vector3((float)hit.X, (float)hit.Y, (float)hit.Z), toItem);
-        // The instance origin is subtracted, then the placement is undone, so RegionAt receives a
-        // point in model coordinates.
-        var point = model.Placement.Inverse().Point(new CadVector3(
-            local.X - instance.Origin.X, local.Y - instance.Origin.Y, local.Z - instance.Origin.Z));
-        SelectTubeCapRegion(TubeCapParameterResolver.RegionAt(model, point));
-    }
-
     /// <summary>Etiqueta localizada de una vista; lo desconocido se muestra
     /// como «use».</summary>
     private static string TubeCapViewName(string mode) => UiTexts[

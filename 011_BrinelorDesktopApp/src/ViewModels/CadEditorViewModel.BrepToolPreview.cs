@@ -353,7 +353,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                         "op:Fillet" => DesktopCadBrepEdgeFeatureKind.Fillet,
                         "op:Equal" => DesktopCadBrepEdgeFeatureKind.EqualChamfer,
                         "op:Distances" => DesktopCadBrepEdgeFeatureKind.TwoDistanceChamfer,
-                        _ => DesktopCadBrepEdgeFeatureKind.AngleChamfer,
+                        _ => DesktopCadBrepEdgeFeatureKind.DistanceAngleChamfer,
                     };
                     return DesktopCadBrepEditing.AppendEdgeFeature(
                         source!.SourceJson, _brepSelection!,

@@ -309,10 +309,10 @@ public sealed partial class CadEditorViewModel : ObservableObject
     {
         // A period of zero or less means there is no seam, so nothing can cross it.
         if (geo.Period <= 0) return false;
-        var unrolled = TorviNia.Core.Templates.EmbossToolParameterResolver.Bounds(EmbossTool2DItemPaths(item).SelectMany(p => p).Select(geo.Transform.Apply));
+        var unrolled = TorviNia.Core.Templates.CookieCutterParameterResolver.Bounds(EmbossTool2DItemPaths(item).SelectMany(p => p).Select(geo.Transform.Apply));
         // An empty or non-finite bounds result counts as not crossing; otherwise the item crosses
         // when its unrolled span goes below 0 or beyond one period.
-        return double.IsFinite(unrolled.MinD) && (unrolled.MinD < 0 || unrolled.MaxD > geo.Period);
+        return double.IsFinite(unrolled.Bottom) && (unrolled.Bottom < 0 || unrolled.Top > geo.Period);
     }
 
     private void EmbossTool2DStateMaybeChanged()

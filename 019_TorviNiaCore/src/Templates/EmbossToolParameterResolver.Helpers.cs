@@ -69,6 +69,22 @@ public static partial class EmbossToolParameterResolver
     public static string CanonicalContent(string key, string text) =>
         CookieCutterParameterResolver.CanonicalContent(key, text);
 
+    public static string CropKey(
+        IEnumerable<CookieCutterItem> items,
+        IEnumerable<IEnumerable<CookieCutterPoint>> rings,
+        IEnumerable<string> ids
+    ) => CookieCutterParameterResolver.CropKey(items, rings, ids);
+
+    public static string CropKeyOf(IReadOnlyDictionary<string, TemplateParameterValue> values)
+    {
+        ArgumentNullException.ThrowIfNull(values);
+        var drawing = Drawing(values);
+        return CropKey(
+            Items(values) ?? Array.Empty<CookieCutterItem>(),
+            drawing?.Rings ?? Array.Empty<IReadOnlyList<CookieCutterPoint>>(),
+            DrawIds(drawing));
+    }
+
     public static IReadOnlyList<string> DrawIds(CookieCutterDrawing? drawing) =>
         CookieCutterParameterResolver.DrawIds(drawing);
 

@@ -348,17 +348,6 @@ public sealed partial class DesignPage : ContentPage
         }
     }
 
-    private void CadPreview_OnObservationObjectPicked(object? sender, WorkspaceObjectSelectedEventArgs eventArgs)
-    {
-        if (Workspace is not { } viewModel
-            || eventArgs.HitPoint is not { } hitPoint)
-        {
-            return;
-        }
-
-        viewModel.CadEditor.PickTemplateSubPart(eventArgs.ObjectId, hitPoint);
-    }
-
     private void CadBackToDesignHubButton_OnClick(object? sender, RoutedEventArgs eventArgs)
     {
         if (Workspace is { } viewModel)

@@ -487,4 +487,15 @@ public sealed partial class DesignPage : ContentPage
                 DesktopErrorPresentation.Format(error, ControlLanguageSubscription.ResolveTexts()));
         }
     }
+
+    private void CadPreview_OnObservationObjectPicked(object? sender, WorkspaceObjectSelectedEventArgs eventArgs)
+    {
+        if (Workspace is not { } viewModel
+            || eventArgs.HitPoint is not { } hitPoint)
+        {
+            return;
+        }
+
+        viewModel.CadEditor.PickTemplateSubPart(eventArgs.ObjectId, hitPoint);
+    }
 }
