@@ -10,7 +10,7 @@ public sealed partial class CadEditorViewModel
     /// head boxes and the obstacle box. State is "danger" or null; nothing is yielded without both
     /// shape and references.
     /// </summary>
-    public IEnumerable<(CadVector3[] Points, bool Loop, string? Label, string? State)> PlantClipObjects(PlantClipModel model,
+    public static IEnumerable<(CadVector3[] Points, bool Loop, string? Label, string? State)> PlantClipObjects(PlantClipModel model,
         int? progress = null)
     {
         var shape = model.Shape;
