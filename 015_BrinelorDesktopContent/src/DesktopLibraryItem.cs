@@ -13,4 +13,13 @@ public sealed record DesktopLibraryItem(
 {
     /// <summary>True for a model downloaded from the online gallery.</summary>
     public bool IsCloud => Source == DesktopLibraryItemSource.Gallery;
+
+    /// <summary>
+    /// Stable per file and free of the raw path: the upper-cased full path hashed, as the home
+    /// page's library entries (HomeRecentModelViewModel.FromLibraryItem) name theirs; prefixed like
+    /// DesktopGalleryItem's "GalleryModel_".
+    /// </summary>
+    public string AutomationId =>
+        "LibraryModel_" + Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(
+            System.Text.Encoding.UTF8.GetBytes(FullPath.ToUpperInvariant())))[..12];
 }

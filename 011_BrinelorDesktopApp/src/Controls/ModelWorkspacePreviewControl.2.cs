@@ -750,7 +750,7 @@ public sealed partial class ModelWorkspacePreviewControl : Control
                 snapshot.ObjectOverlaps));
         // The version bump makes the renderer rebuild error visuals without the suppressed
         // objects.
-        _softwareErrorAppearanceVersion++;
+        _softwareErrorAppearanceVersion = AppErrorAppearanceService.Advance();
         _transientHiddenWorkspaceErrorVisualCount =
             snapshot.BuildVolumeViolations.Count(violation =>
                     _suppressedWorkspaceErrorObjectIds.Contains(violation.ObjectId)) +
@@ -777,7 +777,7 @@ public sealed partial class ModelWorkspacePreviewControl : Control
     private void ReleaseWorkspaceErrorSuppression()
     {
         _suppressedWorkspaceErrorObjectIds.Clear();
-        _softwareErrorAppearanceVersion++;
+        _softwareErrorAppearanceVersion = AppErrorAppearanceService.Advance();
         _workspaceErrorSuppressionSourceSnapshot = null;
         _workspaceErrorGestureState.Release();
     }

@@ -5,6 +5,7 @@ using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Input;
+using Avalonia.Metadata;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
@@ -90,6 +91,12 @@ public sealed partial class PpDialogHost : TemplatedControl
     private TopLevel? _topLevel;
     private readonly ControlLanguageSubscription _language;
 
+    public static readonly StyledProperty<bool> CompactProperty =
+        AvaloniaProperty.Register<PpDialogHost, bool>(nameof(Compact));
+
+    public static readonly StyledProperty<bool> ActionsSeparatorProperty =
+        AvaloniaProperty.Register<PpDialogHost, bool>(nameof(ActionsSeparator), true);
+
     public static readonly StyledProperty<string> ErrorAutomationIdProperty =
         AvaloniaProperty.Register<PpDialogHost, string>(nameof(ErrorAutomationId), "PpDialogErrorNotice");
 
@@ -107,6 +114,8 @@ public sealed partial class PpDialogHost : TemplatedControl
         CanCancelWhileLoadingProperty.Changed.AddClassHandler<PpDialogHost>(static (dialog, _) => dialog.UpdateLoadingState(dialog.IsLoading));
         HasErrorProperty.Changed.AddClassHandler<PpDialogHost>(static (dialog, _) => dialog.UpdateErrorState());
         ErrorTextProperty.Changed.AddClassHandler<PpDialogHost>(static (dialog, _) => dialog.UpdateErrorState());
+        CompactProperty.Changed.AddClassHandler<PpDialogHost>(static (dialog, _) => dialog.UpdatePseudoClasses());
+        ActionsSeparatorProperty.Changed.AddClassHandler<PpDialogHost>(static (dialog, _) => dialog.UpdatePseudoClasses());
     }
 
     /// <summary>
@@ -191,6 +200,7 @@ public sealed partial class PpDialogHost : TemplatedControl
         set => SetValue(ErrorTextProperty, value);
     }
 
+    [Content]
     public object? DetailContent
     {
         get => GetValue(DetailContentProperty);
@@ -219,6 +229,22 @@ public sealed partial class PpDialogHost : TemplatedControl
     {
         get => GetValue(CancelAutomationIdProperty);
         set => SetValue(CancelAutomationIdProperty, value);
+    }
+
+    /// <summary>
+    /// Compact and ActionsSeparator only set the ":compact" and ":actions-separator"
+    /// pseudo-classes, for the dialog theme to tighten spacing and show the rule above the actions.
+    /// </summary>
+    public bool Compact
+    {
+        get => GetValue(CompactProperty);
+        set => SetValue(CompactProperty, value);
+    }
+
+    public bool ActionsSeparator
+    {
+        get => GetValue(ActionsSeparatorProperty);
+        set => SetValue(ActionsSeparatorProperty, value);
     }
 
     public string ErrorAutomationId
@@ -454,6 +480,8 @@ public sealed partial class PpDialogHost : TemplatedControl
     {
         PseudoClasses.Set(":normal", Kind == PpDialogKind.Normal);
         PseudoClasses.Set(":danger", Kind == PpDialogKind.Danger);
+        PseudoClasses.Set(":compact", Compact);
+        PseudoClasses.Set(":actions-separator", ActionsSeparator);
     }
 
     private void OnLoadingChanged(bool isLoading)

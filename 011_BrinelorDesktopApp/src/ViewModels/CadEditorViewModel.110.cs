@@ -52,12 +52,12 @@ public sealed partial class CadEditorViewModel : ObservableObject
         RotationX = item.Transform.RotationDegrees.X;
         RotationY = item.Transform.RotationDegrees.Y;
         RotationZ = item.Transform.RotationDegrees.Z;
-        // A coordinate system shows sizes only when current dimensions exist, and then uses their
-        // local size instead of the transform size. If none exist, the previous size values are
-        // left untouched.
-        if (item.ShapeKind != CadShapeKind.CoordinateSystem || CurrentDimensions(item) is not null)
+        // A measured object (Wedge, the kind IsActualSizeReady measures) shows sizes only when current
+        // dimensions exist, and then uses their local size instead of the transform size. If none
+        // exist, the previous size values are left untouched.
+        if (item.ShapeKind != CadShapeKind.Wedge || CurrentDimensions(item) is not null)
         {
-            var size = item.ShapeKind == CadShapeKind.CoordinateSystem
+            var size = item.ShapeKind == CadShapeKind.Wedge
                 ? CurrentDimensions(item)!.LocalSize
                 : item.Transform.Size;
             SizeX = size.X;

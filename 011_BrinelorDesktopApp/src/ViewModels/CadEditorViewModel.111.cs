@@ -316,7 +316,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
             _session.GetAbsolutePlacementCenter();
             return true;
         }
-        catch (InvalidOperationException) when (_session.AuthoringContext.CoordinateFrame is TorviNia.HostContracts.Models.CadCoordinateFrameKind.ExportedPreview or TorviNia.HostContracts.Models.CadCoordinateFrameKind.MergedPreview)
+        // The frames 023 GetAbsolutePlacementCenter can refuse: all but the centred plate and the imported origin.
+        catch (InvalidOperationException) when (_session.AuthoringContext.CoordinateFrame is not (CadCoordinateFrame.CenteredBuildPlateV1 or CadCoordinateFrame.ImportedReferenceOrigin))
         {
             SetCadDisplayStatus(DesktopDisplayMessage.Resource("Cad.Coordinates.Unconfirmed"));
             return false;

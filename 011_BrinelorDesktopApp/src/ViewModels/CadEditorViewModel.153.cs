@@ -42,10 +42,11 @@ public sealed partial class CadEditorViewModel : ObservableObject
     /// реестр заливок: одноконтурный (слой 1), двуконтурный (отмывка, 2) и открытый фронт (3).</summary>
     internal static int EmbossToolClassLayer(EmbossToolRelationClass c) => c switch
     {
-        EmbossToolRelationClass.SheetExceedsRoller or EmbossToolRelationClass.PartialPass => 3,
-        EmbossToolRelationClass.BoundedRoll or EmbossToolRelationClass.Press or
-            EmbossToolRelationClass.Coiled or EmbossToolRelationClass.Washout or EmbossToolRelationClass.Polar => 2,
-        EmbossToolRelationClass.GrooveCouple or EmbossToolRelationClass.FullLockClosed => 1,
+        // Classes by 016 EmbossToolReadout.StateOf: Hit -> 3; Poss/Unknown/PTouch and Press -> 2; Touch/Held -> 1.
+        EmbossToolRelationClass.Pen or EmbossToolRelationClass.NoHold => 3,
+        EmbossToolRelationClass.Unconf or EmbossToolRelationClass.Press or
+            EmbossToolRelationClass.PossTouch or EmbossToolRelationClass.Unk or EmbossToolRelationClass.HeldPart => 2,
+        EmbossToolRelationClass.Touch or EmbossToolRelationClass.Held => 1,
         _ => 0,
     };
 
@@ -54,7 +55,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     /// меж всех строк вперемешку и не объяснил бы зазоров между парами сечений.</summary>
     internal static IReadOnlyList<EmbossToolBar> EmbossToolBars(EmbossToolRelationResult rel) =>
         rel.Rows.SelectMany((row, i) => !row.NoInterval
-            ? row.Runs.Where(r => r.Class is not(EmbossToolRelationClass.Disjoint or EmbossToolRelationClass.Untouching))
+            ? row.Runs.Where(r => r.Class is not(EmbossToolRelationClass.Sep or EmbossToolRelationClass.Free))
                 .Select(r => new EmbossToolBar(row.Id, i, EmbossToolClassLayer(r.Class), r.T0, r.T1, r.Point))
             : [])
             .ToList();
@@ -317,8 +318,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // A gap or bound that is missing or not finite yields an empty piece, so the row text
         // joins only the parts that exist.
         var gap = r.Gap is { } g && double.IsFinite(g) ? EmbossToolArgumentText(EmbossToolRelationText.T("rel.read.gap", EmbossToolParameterResolver.G(g))) : "";
-        // The lower bound is shown only for rows of the Unclosable kind.
-        var low = r.Tau is { } tau && double.IsFinite(tau) && r.Kind == EmbossToolRowKind.Unclosable
+        // The lower bound is shown only for material rows (016 EmbossToolReadout form).
+        var low = r.Tau is { } tau && double.IsFinite(tau) && r.Kind == EmbossToolRowKind.Mat
             ? EmbossToolArgumentText(EmbossToolRelationText.T("rel.read.low", EmbossToolParameterResolver.G(tau))) : "";
         return cls + gap + low
             + (string.IsNullOrEmpty(r.Why) ? "" : EmbossToolArgumentText(EmbossToolRelationText.T("rel.read.why", r.Why)));

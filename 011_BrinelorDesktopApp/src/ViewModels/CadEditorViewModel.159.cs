@@ -347,7 +347,7 @@ public sealed partial class CadEditorViewModel
                 case "s.hole" when ConfirmFlowerFrogSwitch():
                     var holeKey = FlowerFrogParameterResolver.T(values, "s.hole");
                     var hole = FlowerFrogHoles.ByKey(FlowerFrogHoles.Build(values), holeKey);
-                    _ffgNote = () => CadTexts.Format("FlowerFrog.SlotHoleSwitch.Status", CadTexts["FlowerFrog.Hole." + holeKey] + CadTexts.Format("FlowerFrog.Hole.Detail", hole.D, hole.Pitch));
+                    _ffgNote = () => CadTexts.Format("FlowerFrog.SlotHoleSwitch.Status", CadTexts["FlowerFrog.Hole." + holeKey] + CadTexts.Format("FlowerFrog.Hole.Detail", hole.D, FlowerFrogHolePitch(values, hole)));
                     break;
             }
             // This last check covers the cases that never reached the dialog, such as silent

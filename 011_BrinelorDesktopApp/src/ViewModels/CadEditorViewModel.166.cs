@@ -12,9 +12,9 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel : ObservableObject
 {
-    private static readonly Regex FlowerFrogHan = new(@"\p{Script=Han}",
+    private static readonly Regex FlowerFrogHan = new(@"\p{IsCJKUnifiedIdeographs}",
         RegexOptions.CultureInvariant | RegexOptions.Compiled);
-    private static readonly Regex FlowerFrogKana = new(@"[\p{Script=Hiragana}\p{Script=Katakana}]",
+    private static readonly Regex FlowerFrogKana = new(@"[\p{IsHiragana}\p{IsKatakana}]",
         RegexOptions.CultureInvariant | RegexOptions.Compiled);
 
     private void FlowerFrogPathFigure(FrogGeo.FlowerFrogModel model, FrogGeo.FlowerFrogPath plan, DeskPlateBlockViewModel block)

@@ -279,15 +279,12 @@ public sealed partial class CadEditorViewModel : CommunityToolkit.Mvvm.Component
         block.Images = Array.Empty<DeskPlateImage>();
     }
     /// <summary>
-    /// Four directions for each of straight and turn, plus a single finish step whose direction is
-    /// 0.
+    /// One step per process phase (016 HandStampPhase), each at the first whole percent of the path
+    /// that 016 HandStampProcess.PhaseAt reads as that phase.
     /// </summary>
     internal static IReadOnlyList<(string step, int dir)> HandStampPathActions { get; } =
     [
-        (HandStampControlAction.Straight, 0), (HandStampControlAction.Straight, 1),
-        (HandStampControlAction.Straight, 2), (HandStampControlAction.Straight, 3),
-        (HandStampControlAction.Turn, 0), (HandStampControlAction.Turn, 1),
-        (HandStampControlAction.Turn, 2), (HandStampControlAction.Turn, 3),
-        (HandStampControlAction.Finish, 0)
+        .. Enum.GetValues<HandStampPhase>().Select(phase => (phase.ToString(),
+            Enumerable.Range(0, 101).First(percent => HandStampProcess.PhaseAt(1, percent / 100.0).Phase == phase)))
     ];
 }

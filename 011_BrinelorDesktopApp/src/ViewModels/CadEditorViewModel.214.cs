@@ -279,7 +279,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 foreach (var item in KnobPullReferences(model, viewMode, progress, sectionPlane))
         {
                 // On the front face or in a section, required reference items are left out.
-                if (!((frontFace || sectionPlane is not null) && item.Required))
+                // (Required = the prism side edges, SegmentAccents, which collapse there.)
+                if (!((frontFace || sectionPlane is not null) && item.SegmentAccents))
             references.Add(new ViewportReference(item.Points.Select(p => P(p.X, p.Y, p.Z)).ToArray(), item.Closed, frontFace || item.Label == null ? null : KnobPullWrapLabel(item.Label, 40)) { Tone = item.Tone });
         }
         }

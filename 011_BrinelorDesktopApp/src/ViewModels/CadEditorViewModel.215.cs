@@ -139,25 +139,10 @@ public sealed partial class CadEditorViewModel : ObservableObject
         string? Label, string Tone, bool SegmentAccents)> KnobPullReferences(
         KnobPullModel model, string viewMode, int progress,
         TorviNia.Core.Templates.KnobPullSectionPlane? cut = null)
-    {
-        // Progress is a percentage, so 50 becomes 0.5 for the StickOut calls. Any view mode not
-        // listed falls back to the path outlines.
-        IEnumerable<KnobPullPrism> prisms = viewMode switch
-        {
-            KnobPullViewModes.Portal => model.StickOutPortal(progress / 100.0),
-            KnobPullViewModes.Clearance => model.StickOutClearance(progress / 100.0),
-            _ => model.StickOutPath(progress / 100.0)
-        };
-        foreach (KnobPullPrism prism in prisms)
-        {
-            // Prisms with zero or negative length along the axis are skipped before any lines are
-            // built.
-            if (prism.A1 <= prism.A0) continue;
-            foreach ((TorviNia.Core.Models.CadVector3[] points, bool closed, string? label,
-                string tone, bool accents) in KpPrismLines(prism, cut))
-                yield return (points, closed, label, tone, accents);
-        }
-    }
+        // The reference prisms of the view mode at the progress (board, holes, nut, screw, tool,
+        // obstacles, finger, free space), built by 515.cs KpContextLines.
+        => KpContextLines(viewMode, model, progress, cut)
+            .Select(line => (line.Pts, line.Aux, line.Ref, line.Overlay!, line.Surface));
 
     private DeskPlateItemCardViewModel KnobPullItemCard(
         TorviNia.Core.Models.CadDesignItem item, TorviNia.Core.Templates.CadPartSetTemplateInstance instance)

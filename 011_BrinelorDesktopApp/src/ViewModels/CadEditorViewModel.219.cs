@@ -79,6 +79,9 @@ public sealed partial class CadEditorViewModel : ObservableObject
         field.RefreshResources();
     }
 
+    // Text key of a style choice that has no valid model (yet); sibling form "CableWinder.Clip.Unavailable".
+    private const string KnobPullStyleChoiceUnavailableKey = "KnobPull.StyleChoice.Unavailable";
+
     private async Task WarmKnobPullStyleChoicesAsync(TemplateSettingsViewModel vm, IReadOnlyList<Dictionary<string, TemplateParameterValue>> drafts, string key)
     {
         // These exception types are swallowed so one failing style does not stop the refill check

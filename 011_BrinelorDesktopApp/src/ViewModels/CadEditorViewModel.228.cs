@@ -209,7 +209,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
         foreach (var fix in LiddedBoxParameterResolver.Fixes(values, model))
             Add(LiddedBoxFixText(vm, fix), fix.Action, "Design.LiddedBox.Fix." + fix.IssueCode + "." + Id(fix.Action));
         // Take(1) gives a single Locate button even when the grip rule fires more than once.
-        foreach (var issue in model.Issues.Where(i => i.Code == LiddedBoxTemplateDefinition.IssueCode.EnvGripTooSmall).Take(1))
+        // The grip rule whose room is too small: 019's C-LID-NOTCH-HIGH (the lid-removal notch too low).
+        foreach (var issue in model.Issues.Where(i => i.Code == "C-LID-NOTCH-HIGH").Take(1))
             actions.Add(new DeskPlateAction(CadTexts["PenHolder.Panel.Locate"], new RelayCommand(
                 () => LiddedBoxLocate(issue.ParameterId)), "Design.LiddedBox.Issue.LocateRule", "ghost", ""));
         var dormant = model.Notes.Where(n => n.Code == "N-LID-DORMANT-FIELD").ToArray();

@@ -224,8 +224,9 @@ public sealed partial class CadEditorViewModel : ObservableObject
 
     private void UpdateCadOutputItemChoices(CadDocument document, bool resetSelection)
     {
-        var roots = TorviNia.Core.Editing.CadAssemblyService.OutputRoots(document).ToHashSet();
-        var evaluated = document.Items.Select(item => { var eligibility = TorviNia.Core.Editing.CadAssemblyService.Evaluate(document, item.Id); return (Item: item, CanSelect: roots.Contains(item.Id) && eligibility.CanBeTemplateRoot, Reason: eligibility.Reason); }).ToArray();
+        // Output roots are object ids; an item is a root when one of its objects is.
+        var roots = TorviNia.Core.Editing.CadAssemblyService.OutputRoots(document).Select(id => document.GetRequiredObject(id).ItemId).ToHashSet();
+        var evaluated = document.Items.Select(item => { var eligibility = EvaluateCadOutputItem(document, item.Id); return (Item: item, CanSelect: roots.Contains(item.Id) && eligibility.CanBeTemplateRoot, Reason: eligibility.Reason); }).ToArray();
         // Returns early when ids, labels, selectability and details are all unchanged, so a
         // language refresh keeps the existing choice objects and their selections.
         if (!resetSelection &&

@@ -86,7 +86,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     }
 
     internal void ImportNapkinRingSvg(string? role) => ImportNapkinRingSvgAsync();
-    internal void ImportNapkinRingTrace() => ImportNapkinRingTraceAsync();
+    internal void ImportNapkinRingTrace() => _ = ImportNapkinRingTraceAsync();
 
     /// <summary>The independent design window — napkinRing.js gs.win. Null until first opened.</summary>
     public NapkinRingBatchViewModel NapkinRingBatchWindow => _nkrBatchWindow ??= new NapkinRingBatchViewModel(this);

@@ -299,6 +299,103 @@ public sealed partial class CadEditorViewModel : ObservableObject
     }
 
     /// <summary>
+    /// 보낸 Item마다 현재 출력 맥락을 이력에 기록한다. 추천 자세 여부로 묶어 맥락을 만들고,
+    /// 문서에 더 없는 인스턴스의 이력은 지우며, Item마다 최근 6개만 남긴다.
+    /// 읽기 전용 세션이거나 기록할 것이 없으면 아무것도 쓰지 않는다.
+    /// </summary>
+    private void RecordBearingHousingOutputs(CadDocument document, IReadOnlyList<Guid> ids,
+        CadOutputIntent intent, IReadOnlyCollection<Guid> recommendedItems,
+        BearingHousingOutputDevice device, string? exportPath = null)
+    {
+        if (_session.IsReadOnly)
+        {
+            return;
+        }
+
+        var instances = CadDesignSession.LocatePartSets(document)
+            .Where(x => x.Instance.TemplateId == "engineering-parts.bearing-housing")
+            .Select(x => x.Instance)
+            .ToArray();
+        var recorded = new List<(Guid InstanceId, BearingHousingOutputEntry Entry)>();
+        // A single timestamp is shared by every entry and the manifest of one call. This keeps
+        // entries from the same send recognisable as one batch.
+        var recordedAt = DateTimeOffset.UtcNow;
+        var sentToSlice = intent == CadOutputIntent.SendToSlice;
+        foreach (var instance in instances)
+        {
+            var outputs = instance.Outputs.Where(o => ids.Contains(o.ItemId)).ToArray();
+            if (outputs.Length == 0)
+            {
+                continue;
+            }
+
+            // Items are split by whether they use the recommended pose. One instance can therefore
+            // produce up to two contexts, one for manufacturing and one for edit mode, and each
+            // role is recorded under its group's context.
+            foreach (var group in outputs.GroupBy(o => recommendedItems.Contains(o.ItemId)))
+            {
+                var context = BearingHousingOutputContextFor(instance,
+                    [.. group.Select(o => o.Role)], group.Key, device, document);
+                if (context is null)
+                {
+                    continue;
+                }
+
+                foreach (var output in group)
+                {
+                    recorded.Add((instance.InstanceId, BearingHousingOutputContext.Entry(context,
+                        output.Role, instance.ResultVersion, output.Revision ?? 1,
+                        instance.GeneratorVersion, sentToSlice, recordedAt,
+                        output.ItemId.ToString("N"))));
+                }
+            }
+        }
+
+        // If no group produced a context, the stored extension is left untouched. No manifest is
+        // written and no stale history is pruned.
+        if (recorded.Count == 0)
+        {
+            return;
+        }
+
+        var history = ReadBearingHousingOutputs();
+        var live = CadDesignSession.LocatePartSets(_session.Document)
+            .Select(x => x.Instance.InstanceId)
+            .ToHashSet();
+        // Pruning is checked against the session document, not the document passed in. Any
+        // instance no longer there loses its whole history on this write, including instances that
+        // are not part of this send.
+        foreach (var stale in history.Keys.Where(k => !live.Contains(k)).ToArray())
+        {
+            history.Remove(stale);
+        }
+
+        foreach (var (instanceId, entry) in recorded)
+        {
+            if (!history.TryGetValue(instanceId, out var entries))
+            {
+                history[instanceId] = entries = new List<BearingHousingOutputEntry>();
+            }
+
+            entries.Add(entry);
+            // Trimming counts entries per item, not per instance. This lets several items of one
+            // instance share a list without pushing out each other's history.
+            var sameItem = entries.Where(r => r.Item == entry.Item).ToArray();
+            foreach (var old in sameItem.Take(Math.Max(0, sameItem.Length - 6)))
+            {
+                // Only the newest six entries per item survive. With eight entries for one item,
+                // the two oldest are removed; with six or fewer, Math.Max yields zero and nothing
+                // is removed.
+                entries.Remove(old);
+            }
+        }
+
+        _session.SetProjectExtension(BearingHousingOutputsKey,
+            BearingHousingOutputsPayload(history,
+                BearingHousingManifestFor(document, ids, intent, recommendedItems, device, exportPath, recordedAt)));
+    }
+
+    /// <summary>
     /// 출력 조건 상세. 목표 설비 적합, 이번 조건, 끼워맞춤 용도를 적고,
     /// 조건이 프로젝트와 다르면 그 차이를, 본체(또는 본체가 없는 묶음)에는 부품표 줄을 덧붙인다.
     /// </summary>

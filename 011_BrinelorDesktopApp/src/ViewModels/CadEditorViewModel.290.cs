@@ -50,12 +50,14 @@ public sealed partial class CadEditorViewModel : ObservableObject {
         // by 2 mm on each side: with U0 = 10 and U1 = 50, x0 is 8, x1 is 52 and width is 44.
         double width = area.Kind == "pad" ? model.W / 2 : area.U1 - area.U0 + 4;
         double x0 = area.Kind == "pad" ? -model.W / 2 : area.U0 - 2, x1 = area.Kind == "pad" ? model.W / 2 : area.U1 + 2;
-        List<Vector2[]> surface = [BoxRect(x0, 0, x1, area.TopHeight)];
+        // The surface reaches the top of the wall behind the label: 019 LabelArea's Depth (the
+        // lowest cell height; Z1 sits the relief below it).
+        List<Vector2[]> surface = [BoxRect(x0, 0, x1, area.Depth)];
         // The notch is cut only for the "S04-T1" target. The cut reaches 1 mm above the top, so it
         // opens through the top edge.
         if (model.Notch is PenHolderNotch notch && area.Target == "S04-T1")
             surface = NameplatePlanarGeometry.Difference(surface,
-                new Vector2[][] { BoxRect(notch.Offset - notch.Width / 2, notch.Bottom, notch.Offset + notch.Width / 2, area.TopHeight + 1) }).ToList();
+                new Vector2[][] { BoxRect(notch.Offset - notch.Width / 2, notch.Bottom, notch.Offset + notch.Width / 2, area.Depth + 1) }).ToList();
         // The line width scales with the label but never drops below 0.3 mm. A width of 44 gives
         // 0.55.
         double seam = Math.Max(0.3, width / 80);
@@ -67,7 +69,7 @@ public sealed partial class CadEditorViewModel : ObservableObject {
             callouts.Add(BoxRect(minU, m[prefix + "minV"], m[prefix + "maxU"], m[prefix + "maxV"])); // measured text extent
         if (m is not null && m.TryGetValue(prefix + "pad.w", out _))
             callouts.AddRange(Outline(new Vector2[][] { BoxRect(m[prefix + "u0"] - 2.5, m[prefix + "v0"] - 2.5, m[prefix + "u1"] + 2.5, m[prefix + "v1"] + 2.5) }, seam));
-        double left = x0 - 1, below = area.TopHeight + 1;
+        double left = x0 - 1, below = area.Depth + 1;
         accent = FigureGeometry(callouts.Count > 0 ? NameplatePlanarGeometry.Union(callouts) : Array.Empty<Vector2[]>(), left, below);
         return FigureGeometry(surface, left, below);
     }

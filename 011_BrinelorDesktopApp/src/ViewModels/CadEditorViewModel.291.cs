@@ -330,6 +330,10 @@ public sealed partial class CadEditorViewModel
         }
     }
 
+    // Pixel width of the backlight raster: it fills the same viewport image as the crop view,
+    // so it takes the crop view's side (PhotoPlaque.2.cs).
+    private const int PhotoPlaqueBacklightWidth = PhotoPlaqueCropSide;
+
     // The back view's backlight preview and whether it may be occluded, cached per model so the bitmap is not rebuilt on every refresh.
     private (IImage Image, bool Occluded)? PhotoPlaqueBacklightPreview(
         TorviNia.Geometry.Templates.PhotoPlaque.PhotoPlaqueResult model)

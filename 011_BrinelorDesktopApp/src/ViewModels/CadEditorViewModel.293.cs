@@ -138,59 +138,82 @@ public sealed partial class CadEditorViewModel : ObservableObject
         TemplateSettingsViewModel vm, string name, Func<Task<byte[]>> read)
     {
         bool owned() => edit == _plqEdit && vm == _plqPanel;
-        // Every await below is followed by an ownership check, because the user can close the
-        // panel or switch to another instance while the picker, read, dialog or evaluation is
-        // pending. Results that land for a stale session are dropped rather than written into the
-        // current one.
-        await vm.RunAsync($"PlqImport{++_plqImportSerial}", async ct =>
+        // One import runs at a time under a serial (the napkin-ring/hand-stamp import form): a
+        // cancel or a newer import moves _plqImportSerial on, and this run then stops after its
+        // next await without touching state. Results for a stale session are dropped.
+        var serial = ++_plqImportSerial;
+        bool current() => serial == _plqImportSerial && owned();
+        _plqImport = (serial, name, "read");
+        _plqImportNote = null;
+        _plqWaitNote = null;
+        RefreshPhotoPlaqueImportState();
+        try
         {
             byte[] bytes = await read();
-            vm.CheckCanceled(ct);
-            if (!owned())
+            if (!current())
                 return;
-            PhotoPlaqueImageRef probe = PhotoPlaqueImageInspector.Probe(bytes, name);
-            // Only jpeg, png and webp continue. Any other probed format ends with a warning and no
-            // parameter change.
-            if (probe.Format is not ("jpeg" or "png" or "webp"))
-                // 提示中附上文件前 12 字节的十六进制。
+            _plqImport = (serial, name, "decode");
+            RefreshPhotoPlaqueImportState();
+            // 023 PhotoPlaqueImageDecoder inspects the bytes (format by header, size and pixel
+            // budgets, losses) and decodes them off the UI thread.
+            var decoded = await Task.Run(() => Brinelor.Desktop.Cad.PhotoPlaque.PhotoPlaqueImageDecoder.Decode(bytes, name));
+            if (!current())
+                return;
+            if (decoded.Inspection is { Accepted: false } refused && refused.Reject == refused.Sniff.Type)
+                // An unsupported format names the real type and the file's first 12 bytes in hex.
                 _plqImportNote = (PpNoticeKind.Warning, () =>
                     CadTexts.Format("PhotoPlaque.Import.Unsupported", name,
-                        CadTexts["PhotoPlaque.Format." + probe.Format],
-                        Convert.ToHexString(bytes.AsSpan(0, Math.Min(bytes.Length, 12))))
-                    + PhotoPlaqueImageInspector.ConvertHint(probe.Format, name));
+                        CadTexts["PhotoPlaque.Format." + refused.Sniff.Type],
+                        Convert.ToHexString(bytes.AsSpan(0, Math.Min(bytes.Length, 12)))));
+            else if (decoded.Image is not { } picture || decoded.Inspection is not { } probe || decoded.Sha256 is not { } sha)
+            {
+                var code = decoded.Reject ?? PhotoPlaqueImageCodes.DecodeFail;
+                _plqImportNote = (PpNoticeKind.Danger, () =>
+                    CadTexts.Format("PhotoPlaque.Import.Rejected", name, CadTexts["PhotoPlaque.Reject." + code]));
+            }
             else
             {
-                // An earlier adoption of the same hash and lossy set is looked up before asking.
-                // It is carried into the new parameters, so a confirmed lossy image keeps its
-                // adoption record.
-                PhotoPlaqueAdoptDecision? prior = PhotoPlaqueExistingAdoption(probe.Sha, probe.Lossy);
-                // The confirmation dialog appears only when the probe reports lossy traits.
-                // Declining leaves the parameters untouched and only posts an info note.
-                if (probe.Lossy.Count > 0 && !await AskPhotoPlaqueAdoptAsync(name, probe.Lossy, Thumbs(bytes)))
+                // An earlier adoption of the same hash and lossy set is carried into the new
+                // parameters; a lossy image is asked about first, with the adopt previews.
+                PhotoPlaqueAdoptDecision? prior = PhotoPlaqueExistingAdoption(sha, probe.Lossy);
+                var sameContent = PhotoPlaqueParameterResolver.ImageResource(PhotoPlaqueValues())?.Sha == sha;
+                if (probe.Lossy.Count > 0 && !await AskPhotoPlaqueAdoptAsync(name, probe.Lossy,
+                        PhotoPlaqueAdoptImages(PhotoPlaqueAdoptPreviewRasters(picture, PhotoPlaqueValues(), sameContent))))
+                {
+                    if (!current())
+                        return;
                     _plqImportNote = (PpNoticeKind.Info, () =>
                         CadTexts.Format("PhotoPlaque.Import.Cancelled", name));
+                }
                 else
                 {
-                    // Transfer is set to the content hash so the stored reference identifies the
-                    // bytes themselves rather than the file they came from.
-                    PhotoPlaqueImageRef image = probe with { Transfer = probe.Sha };
-                    // This check runs before the expensive evaluation, so images rejected on cheap
-                    // grounds never reach the worker thread.
-                    string? reject = PhotoPlaquePreEvaluationReject(image);
-                    if (reject is not null)
-                        _plqImportNote = (PpNoticeKind.Danger, () =>
-                            CadTexts.Format("PhotoPlaque.Import.Rejected", name,
-                                CadTexts["PhotoPlaque.Reject." + reject]));
-                    else
-                    {
-                        await CommitPhotoPlaqueImportAsync(edit, vm, name, bytes, image, prior, owned);
+                    if (!current())
                         return;
-                    }
+                    // The resource id comes from the content hash; an id already bound to other
+                    // bytes falls back to a longer prefix.
+                    var image = new PhotoPlaqueImageRef(
+                        PhotoPlaqueImageInspector.ResourceId(sha, id => PhotoPlaqueImageBytes(id) is { } held ? PhotoPlaqueImageInspector.Sha256Hex(held) : null),
+                        sha, name, probe.Type!, picture.Width, picture.Height, picture.Orientation, probe.Lossy, 1);
+                    await CommitPhotoPlaqueImportAsync(edit, vm, name, bytes, image, prior, current);
+                    return;
                 }
             }
-            if (owned())
+            if (current())
+            {
+                _plqImport = null;
                 RefreshPhotoPlaqueImportState();
-        }, busyKey: "PlqImport");
+            }
+        }
+        catch (Exception x) when (x is InvalidOperationException or InvalidDataException or ArgumentException or IOException)
+        {
+            if (serial == _plqImportSerial && ReferenceEquals(edit, _plqEdit))
+            {
+                _plqImport = null;
+                _plqAdopt = null;
+                vm.SetFailureStatus(x, false);
+                RefreshPhotoPlaqueImportState();
+            }
+        }
     }
 
     private async Task CommitPhotoPlaqueImportAsync(
@@ -294,14 +317,15 @@ public sealed partial class CadEditorViewModel : ObservableObject
         };
         if (PhotoPlaqueParameterResolver.MigrationLog(instance.Parameters).Item1 is { Count: >= 1 } log)
         {
-            // Only the most recent migration is summarised on the card.
+            // Only the most recent migration is summarised on the card. Each member shows its two
+            // counts in the record's order (019 log b0/b1: SigV, CompV).
             PhotoPlaqueMigration last = log[^1];
             lines.Add(new DeskPlateLine(CadTexts["PhotoPlaque.Card.Migration"],
                 CadTexts.Format("PhotoPlaque.Card.MigrationValue", PhotoPlaqueRuleName(last.RuleFrom ?? 0),
                     PhotoPlaqueRuleName(last.RuleTo), last.InstanceFrom, last.InstanceTo,
                     string.Join(CadTexts["Template.Host.ListSeparator"],
                         last.Members.Select(m => CadTexts.Format("PhotoPlaque.Card.MigrationMember",
-                            PhotoPlaqueRoleName(m.Key, style), m.Value.FinalTokenCount, m.Value.ApplyCount)))), "Design.PhotoPlaque.Card.Migration"));
+                            PhotoPlaqueRoleName(m.Key, style), m.Value.SigV, m.Value.CompV)))), "Design.PhotoPlaque.Card.Migration"));
         }
         // 形状摘要取自已缓存的模型；尚无缓存时先预热。
         PhotoPlaqueResult? doneModel = PhotoPlaqueSavedModel(instance);

@@ -165,13 +165,12 @@ public sealed partial class CadEditorViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Order ranks the image source kinds used in the resource line: original, decoding, saved
-    /// field, demo, missing field, bad.
+    /// The path steps (id, percent): the lift profile of 016 PhotoPlaqueProcess.DeltaAtProgress
+    /// descends over 0..45, holds 0 over 45..55 and rises back over 55..100 (Stencil's
+    /// start/hold/holdEnd/done form, 399.cs).
     /// </summary>
-    internal static IReadOnlyList<(string Action, int Order)> PhotoPlaquePathActions { get; } =
-    [
-        ("orig", 0), ("decoding", 1), ("saved", 2), ("demo", 3), ("fldMissing", 4), ("bad", 5),
-    ];
+    internal static IReadOnlyList<(string Key, int Progress)> PhotoPlaquePathActions { get; } =
+        [("start", 0), ("hold", 45), ("holdEnd", 55), ("done", 100)];
 
     /// <summary>
     /// Blocks are created lazily and cached per id. Their key carries the "plq." prefix.

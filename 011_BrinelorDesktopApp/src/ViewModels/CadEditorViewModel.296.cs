@@ -106,10 +106,10 @@ private void RefreshPhotoPlaqueMountBlocks(
         // The step button matching the current progress is highlighted only while the view mode is
         // "path".
         path.Actions = [.. PhotoPlaquePathActions.Select(a => new DeskPlateAction(
-            CadTexts.Format("PhotoPlaque.Action.Label", UiTexts[$"PhotoPlaque.Step.{a.Id}"], a.P),
-            new RelayCommand(() => SetPhotoPlaqueProgress(a.P)),
-            $"Design.PhotoPlaque.Action.{a.Id}",
-            _plqViewMode == "path" && _plqProgress == a.P ? "soft" : "ghost",
+            CadTexts.Format("PhotoPlaque.Action.Label", UiTexts[$"PhotoPlaque.Step.{a.Key}"], a.Progress),
+            new RelayCommand(() => SetPhotoPlaqueProgress(a.Progress)),
+            $"Design.PhotoPlaque.Action.{a.Key}",
+            _plqViewMode == "path" && _plqProgress == a.Progress ? "soft" : "ghost",
             ""))];
         // The progress control is created once and kept, so the slider is not replaced on every
         // refresh; Show only updates its value and label.

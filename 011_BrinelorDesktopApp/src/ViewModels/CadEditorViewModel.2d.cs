@@ -423,7 +423,7 @@ public sealed partial class CadEditorViewModel
 
         // A missing ring or too few rings returns silently; only geometric failures, such as split
         // pieces or holes, explain themselves in a note.
-        if (r.Failure is CookieCutterMergeFailure.RingMissing or CookieCutterMergeFailure.NotEnough)
+        if (r.Failure is CookieCutterMergeFailure.NoSelection or CookieCutterMergeFailure.NoOverlap)
         {
             return;
         }

@@ -22,7 +22,7 @@ namespace Brinelor.Desktop.App.ViewModels
     public sealed partial class CadEditorViewModel : ObservableObject
     {
 
-        static readonly Regex PictureFrameHan = new(@"\p{Han}", RegexOptions.CultureInvariant | RegexOptions.Compiled);
+        static readonly Regex PictureFrameHan = new(@"\p{IsCJKUnifiedIdeographs}", RegexOptions.CultureInvariant | RegexOptions.Compiled);
 
         static readonly Regex PictureFrameKana = new(@"[\p{IsHiragana}\p{IsKatakana}]", RegexOptions.CultureInvariant | RegexOptions.Compiled);
 

@@ -66,7 +66,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // Only styles whose geometry differs from the current values need a background warm-up.
         // The current style is already evaluated.
         var candidates = drafts.Values
-            .Where(v => !PlantClipTemplateDefinition.SameGeometry(v, values))
+            .Where(v => PlantClipParameterResolver.InputKey(v) != PlantClipParameterResolver.InputKey(values))
             .ToArray();
         if (candidates.Length > 0)
         {
@@ -80,7 +80,9 @@ public sealed partial class CadEditorViewModel : ObservableObject
             }
         }
 
-        field.GraphicOptions = new(PlantClipTemplateDefinition.Styles.Select(style =>
+        // One card per style with its cross-section (the axial figure) as the thumbnail, in the sibling
+        // TemplateSettingsGraphicOption form; a style that does not evaluate is listed without one.
+        field.GraphicOptions = PlantClipTemplateDefinition.Styles.Select(style =>
         {
             PlantClipModel? model = null;
             try
@@ -92,25 +94,9 @@ public sealed partial class CadEditorViewModel : ObservableObject
             catch (Exception ex) when (ex is InvalidOperationException or InvalidDataException or ArgumentException)
             {
             }
-            CadThumbnailBuilder.Output? thumb = null;
-            if (model?.IsValid == true)
-            {
-                PlantClipLoopModel? loop = model.PrimaryLoop;
-                // The accent rectangle is drawn only when the primary loop has a warning. It is a
-                // strip inset 0.8 mm from each side, between 1.4 mm and 0.2 mm below YB.
-                thumb = ThumbFigure(s => PcFigure(new[] { PcRect(loop.XL, loop.YF, loop.XR, loop.YB) }, loop.Warning is null ? Array.Empty<Vector2[]>() : new[] { PcRect(loop.XL + 0.8, loop.YB - 1.4, loop.XR - 0.8, loop.YB - 0.2) }, out var accent));
-            }
-            var facts = new List<(string Term, string Value)>(PlantClipTemplateDefinition.AxisLocks.Select(lock_ =>
-                (PlantClipFieldLabel(lock_.Field), PlantClipChoiceName(lock_.Field, ((TemplateEnumValue)drafts[style][lock_.Field]).Value))));
-            // At most one support field is added to the facts: the first one whose draft value
-            // differs geometrically from the current value.
-            var supported = PlantClipTemplateDefinition.SupportFields.FirstOrDefault(f => values.ContainsKey(f) && !PlantClipTemplateDefinition.SameGeometry(drafts[style][f], values[f]));
-            if (supported is not null)
-            {
-                facts.Add((PlantClipFieldLabel(supported), PlantClipChoiceName(supported, ((TemplateEnumValue)drafts[style][supported]).Value)));
-            }
-            return CadOutputPreviewSelection.NewChoice(new DeskPlateRef(UiTexts["PlantClip.Style." + style], Items: facts), UiTexts["PlantClip.Style." + style], UiTexts["PlantClip.Style." + style], "", thumb?.Kind, thumb?.Data, thumb?.Suggestion, thumb?.Diagnostics);
-        }).ToArray());
+            var thumb = model?.IsValid == true ? PlantClipAxialFigure(model, out _) : null;
+            return new TemplateSettingsGraphicOption(style, UiTexts["PlantClip.Style." + style], thumb, field.AutomationId + "." + style);
+        }).ToList();
         field.RefreshResources();
     }
 

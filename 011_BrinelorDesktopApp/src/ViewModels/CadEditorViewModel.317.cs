@@ -124,6 +124,10 @@ public sealed partial class CadEditorViewModel : ObservableObject
 
         // The input the click is judged against, copied so later writes do not alter it.
         Dictionary<string, TemplateParameterValue> IdentityPrior() => new(before, StringComparer.Ordinal);
+
+        // Only an applied planter has committed pieces a switch can keep or drop, so only it asks
+        // (the sibling BeginCableWinderConfirm form).
+        bool PlanterHasPresets() => edit.IsApplied;
     }
 
     private async Task RestorePlanterFieldAsync(string field, IReadOnlyDictionary<string, TemplateParameterValue> before)

@@ -336,10 +336,10 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // true. The preview then safely uses model!.
             var generated = !TemplateParameterValidator.Validate(PlanterTemplateDefinition.Definition, draft).Issues.Any()
                 && (model = PlanterEvaluator.EvaluateCached(draft, device)) is { IsValid: true };
-            var preview = generated
-                ? TemplateLineHost.Document(PlanterScheme.Status(model!.Status) + "\n2" +
-                    PlanterScheme.Surface(PlanterGenerator.ViewsOf(model)[0].Geometry))
-                : TemplateLineHost.Empty;
+            // The card shows the style's first section (the section block's own figure); none when not generated.
+            var preview = generated && model!.Tray is not null && PlanterGenerator.SectionPlanes(model) is { Count: > 0 } planes
+                ? PlanterSectionFigure(model, planes[0], out _)
+                : null;
             return new TemplateSettingsGraphicOption(style, CadTexts["Planter.Style." + style],
                 preview, field.AutomationId + "." + style);
         }).ToList();

@@ -58,7 +58,7 @@ public sealed partial class CadEditorViewModel
         // so the panel values are never changed.
         var drafts = TorviNia.Core.Templates.PlantLabelTemplateDefinition.Styles.ToDictionary(style => style, style => new Dictionary<string, TemplateParameterValue>(values, StringComparer.Ordinal) { ["style"] = new TemplateEnumValue(style) }, StringComparer.Ordinal);
         // Only styles whose artifact is not yet in the cache are precomputed.
-        var uncached = drafts.Values.Where(draft => global::Brinelor.Desktop.App.Services.PlantLabelArtifactCache.Sdf(draft, text) is null).ToArray();
+        var uncached = drafts.Values.Where(draft => text is null || PlantLabelEvaluator.TryCached(draft, text) is null).ToArray();
         if (uncached.Length > 0)
         {
             var key = TorviNia.Core.Templates.PlantLabelParameterResolver.InputKey(values);
@@ -181,8 +181,8 @@ public sealed partial class CadEditorViewModel
         {
             // The line width can only grow here. An offset ring of 10000 mm² raises it to at least
             // 0.04 mm.
-            line = Math.Max(line, PlantLabelPlanar.Area(
-                PlantLabelPlanar.Offset(ring, line / 2.0)) / 10000.0 * 0.04);
+            line = Math.Max(line, TorviNia.Geometry.Templates.NameplatePlanarGeometry.Offset([ring], line / 2.0)
+                .Sum(r => Math.Abs(PlantLabelPlanar.Area(r.Select(p => ((double)p.X, (double)p.Y)).ToList()))) / 10000.0 * 0.04);
         }
     }
 
@@ -234,6 +234,10 @@ public sealed partial class CadEditorViewModel
         var face = PlFigure(main.ToArray(), claimed, out accent);
         return face;
     }
+
+    /// <summary>A region's rings in millimetres (PlantLabelPlanar.U), shifted by (du, dv).</summary>
+    private static IEnumerable<Vector2[]> BoundaryPathsMm(Clipper2Lib.Paths64 region, double du, double dv)
+        => region.Select(r => r.Select(p => PlV(PlantLabelPlanar.U(p.X) + du, PlantLabelPlanar.U(p.Y) + dv)).ToArray());
 
     /// <summary>Schnittfigur von Schild und Einschub in der gewählten Ebene;
     /// ein leerer Schnitt zeigt ein Platzhalterquadrat.</summary>

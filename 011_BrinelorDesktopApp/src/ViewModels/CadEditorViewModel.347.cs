@@ -231,7 +231,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // Options follow the order of Styles. drafts holds a key for each style, so the lookup
         // cannot miss.
         field.GraphicOptions = [.. ShimWedgeTemplateDefinition.Styles.Select(value => new TemplateSettingsGraphicOption(value, ShimWedgeChoiceName("style", value),
-            ShimWedgeParameterResolver.ProfileFigure(drafts[value]), field.AutomationId + "." + value))];
+            ShimWedgeStyleFigure(drafts[value]), field.AutomationId + "." + value))];
         field.RefreshResources();
     }
 

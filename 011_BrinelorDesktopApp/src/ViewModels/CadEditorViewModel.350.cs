@@ -100,7 +100,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                         var to = SoapDishParameterResolver.E(values, "style");
                         var prior = SoapDishStableClickInput();
                         var change = await Task.Run(
-                            () => vm.Resolution.PlanStyle(to, prior, new(), Stopwatch.StartNew(), TimeSpan.Zero));
+                            () => SoapDishParameterResolver.StyleSwitch(prior, to));
                         // If a newer click superseded this one while the style plan was computed,
                         // no dialog is shown and the result counts as declined.
                         var confirmed = !SoapDishClickSuperseded()

@@ -183,7 +183,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 var cadDraft = plan.Draft
                     .Where(p => _sclPanel.Fields.TryGetValue(p.Key, out var f)
                         && !IsSplitCollarPartNameField(p.Key)
-                        && (f is not EnumTemplateParameterField e || e.IsReachable))
+                        && (!f.Parameter.IsSelection || p.Value is not TemplateEnumValue option
+                            || f.Parameter.AllowedValues.Contains(option.Value)))
                     .ToDictionary(p => p.Key, p => p.Value, StringComparer.Ordinal);
                 if (cadDraft.Count > 0)
                 {
@@ -248,7 +249,15 @@ public sealed partial class CadEditorViewModel : ObservableObject
             if (priorCommit is not null) await priorCommit.ConfigureAwait(true);
             return ReferenceEquals(edit, _sclEdit);
         }
+
+        // Only an applied split collar has committed members a switch can keep or drop, so only it
+        // asks (the sibling BeginCableWinderConfirm form); every split-collar switch is a dimension step.
+        bool SplitCollarSwitchAllowed(string step) => edit.IsApplied;
     }
+
+    // The member table "mem.ids" holds the parts' names and ids; it is written only through
+    // SplitCollarMemberTables, never as a panel value.
+    private static bool IsSplitCollarPartNameField(string key) => key == "mem.ids";
 
     private SplitCollarMemberSet? SplitCollarCurrentMembers()
     {

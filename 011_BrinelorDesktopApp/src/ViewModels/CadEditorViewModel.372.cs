@@ -144,10 +144,10 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // adds no summary line.
         if (source is not null && source.Relations is { Count: > 0 }) {
             SplitCollarEvaluation real = source;
-            // Spec-class rows are hidden unless they bear load. The summary shows the total and
+            // Separated (Sep, the 016 rows' own "nothing to show" class; once "Spec") rows are hidden unless they bear load. The summary shows the total and
             // the visible count, so for example 7 rows with 2 hidden spec rows reads 7 and 5.
             List<SplitCollarRelationRow> visible =
-                real.Relations.Where(r => r.Class != SplitCollarRelationClass.Spec || r.Bearing).ToList();
+                real.Relations.Where(r => r.Class != SplitCollarRelationClass.Sep || r.Bearing).ToList();
             fastLines.Add(new DeskPlateLine(SclT("Design.SplitCollar.Fast.Relations"),
                 SclF("Design.SplitCollar.Fast.RelationsValue",
                     real.Relations.Count, visible.Count),

@@ -175,6 +175,10 @@ public sealed partial class CadEditorViewModel
         // The queue was reset, or the edit replaced, while this edit was suspended.
         bool StencilQueueChanged(long stepGeneration, TemplateEditSession<CadPartSetTemplateInstance> stepEdit) =>
             stepGeneration != _stcQueueGeneration || !ReferenceEquals(stepEdit, _stcEdit);
+
+        // The input the switch is judged against, copied so later writes do not alter it (the
+        // sibling Planter IdentityPrior form).
+        Dictionary<string, TemplateParameterValue> StripePropsForSwitch() => new(before, StringComparer.Ordinal);
     }
 
     /// <summary>

@@ -127,8 +127,28 @@ public sealed partial class CadEditorViewModel : ObservableObject
         catch (Exception e) when (e is InvalidOperationException or ArgumentException or InvalidDataException) { }
         if (m is null || !m.HasMaterial) return bridges;
         var list = new List<StencilBridge>();
-        list.AddRange(bridges.Select(b => b with { Anchor = StencilBridges.Anchor(m, b, frames) }));
+        list.AddRange(bridges.Select(b => Stencil2DAnchor(m, b, frames, values) is { } anchor ? b.WithAnchor(anchor) : b));
         return list;
+    }
+
+    // The island a drawn bridge holds (016 StencilBridgeSuggest's anchor form): the floating island of the bridge-less
+    // model its centre line crosses most, tied to the root, or to the island when it also crosses another floating
+    // one; its frame comes from the frame resolver. A bridge crossing no floating island keeps its anchor.
+    private static StencilAnchor? Stencil2DAnchor(StencilModel m, StencilBridge b, StencilFrameResolver frames,
+        IReadOnlyDictionary<string, TemplateParameterValue> values)
+    {
+        if (!double.IsFinite(b.Cx) || !double.IsFinite(b.Cy) || !double.IsFinite(b.Angle) || !double.IsFinite(b.Length))
+            return b.Anchor;
+        double angle = b.Angle * Math.PI / 180, h = b.Length / 2;
+        var from = new CookieCutterPoint(b.Cx - h * Math.Cos(angle), b.Cy - h * Math.Sin(angle));
+        var to = new CookieCutterPoint(b.Cx + h * Math.Cos(angle), b.Cy + h * Math.Sin(angle));
+        var crossed = m.Islands.Where(k => !k.Connected)
+            .Select(k => (Island: k, Length: StencilChords.Length(k.Region, from, to)))
+            .Where(x => x.Length > 0).OrderByDescending(x => x.Length).ToList();
+        if (crossed.Count == 0) return b.Anchor;
+        var island = crossed[0].Island;
+        return new StencilAnchor(island.Key, crossed.Count > 1 ? "island" : "root",
+            frames(values, island.Key) ?? StencilFrame.Identity);
     }
 
     private static bool Stencil2DSamePlace(StencilBridge a, StencilBridgePlacement b) =>

@@ -129,7 +129,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 title = UiTexts["Design.Stencil.Dim.Group.Bridge"];
                 // Only bridges still present are labelled, although the group is chosen by the
                 // count in the measured dimensions.
-                foreach (StencilBridgeState bridge in stencil.LiveBridges.Where(item => item.Present))
+                foreach (StencilBridgeState bridge in stencil.LiveBridges.Where(item => item.Placement is not null))
                 {
                     CookieCutterPoint width = bridge.WidthAt;
                     items.Add(Linear($"bridge.{bridge.Id}",

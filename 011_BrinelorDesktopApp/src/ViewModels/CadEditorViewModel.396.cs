@@ -271,6 +271,15 @@ public sealed partial class CadEditorViewModel : ObservableObject
         if (StencilParameterResolver.Canonical(current, null) != StencilParameterResolver.Canonical(defaults, null))
             return null;
         return id;
+
+        // The preset-owned design keys: all but what 019 StencilParameterResolver.PresetSwitch carries
+        // over from the current values (sourced references and tr, mv./out., id.log, res.lost, the
+        // evidence records, the dormant drawn/imported outer data).
+        static bool pod(string key) =>
+            !StencilTemplateDefinition.SourcedReferenceKeys.Append("tr").Any(r => key == r || key.StartsWith(r + ".", StringComparison.Ordinal))
+            && !key.StartsWith("mv.", StringComparison.Ordinal) && !key.StartsWith("out.", StringComparison.Ordinal)
+            && key is not ("id.log" or "res.lost" or "o.draw" or "o.svg")
+            && !StencilTemplateDefinition.EvidenceKinds.Any(kind => key.StartsWith(kind + ".", StringComparison.Ordinal));
     }
 
     private void RefreshStencilPresetBlock(TemplateSettingsViewModel vm, IReadOnlyDictionary<string, TemplateParameterValue> values)

@@ -91,19 +91,22 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 break;
             // Openings feed both the accent and the danger layer, so they are drawn in both.
             case "reach" when result.Reach is { } reach:
-                accentRings = reach.Openings.SelectMany(StencilRings).ToArray();
-                dangerRings = reach.Openings.SelectMany(StencilRings).ToArray();
+                // Each opening's definitely reached axis region in the accent, its only possibly reached one in red.
+                accentRings = reach.Openings.SelectMany(o => StencilRings(o.AxisDefinite)).ToArray();
+                dangerRings = reach.Openings.SelectMany(o => StencilRings(o.AxisPossible)).ToArray();
                 break;
             case "path" when result.Relations is { } relations:
                 // The stroke half width is 1/240 of the larger box side with a floor of 0.15; a
                 // 120 mm box gives 0.5. A missing box counts as 1 on that side.
                 half = Math.Max(0.15, Math.Max(model.BoxO?.Width ?? 1d, model.BoxO?.Height ?? 1d) / 240d);
-                accentRings = relations.Strokes.SelectMany(s => new[] { StcRect(s.X0 - half, s.Y0 - half, s.X1 + half, s.Y1 + half) }).ToArray();
-                dangerRings = relations.Strokes.SelectMany(s => StcBand(s.Points, half)).ToArray();
+                // Each stroke's ends (First/Last of its points; an empty stroke has none) frame the accent box.
+                accentRings = relations.Strokes.Where(s => s.Stroke.Points.Count > 0).SelectMany(s => new[] { StcRect(s.Stroke.First.X - half, s.Stroke.First.Y - half, s.Stroke.Last.X + half, s.Stroke.Last.Y + half) }).ToArray();
+                dangerRings = relations.Strokes.SelectMany(s => StcBand(s.Stroke.Points, half)).ToArray();
                 break;
             default:
-                accentRings = model.LiveBridges.Where(b => b.Half > 0d).SelectMany(b => new[] { StcRect(b.X - b.Half, b.Y - b.Half, b.X + b.Half, b.Y + b.Half) }).ToArray();
-                dangerRings = model.Islands.Where(i => i.Half > 0d).SelectMany(i => new[] { StcRect(i.X - i.Half, i.Y - i.Half, i.X + i.Half, i.Y + i.Half) }).ToArray();
+                // The live bridges' own rings in the accent, the floating (unconnected) islands' regions in red.
+                accentRings = model.LiveBridges.Where(b => b.Ring is { Count: > 2 }).Select(b => b.Ring!.Select(p => StcV(p.X, p.Y)).ToArray()).ToArray();
+                dangerRings = model.Islands.Where(i => !i.Connected).SelectMany(i => StencilRings(i.Region)).ToArray();
                 break;
         }
         // With nothing to frame, a tiny 0.01 square stands in for the main figure and the side

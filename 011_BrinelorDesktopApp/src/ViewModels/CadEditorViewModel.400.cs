@@ -171,10 +171,11 @@ public sealed partial class CadEditorViewModel : ObservableObject
 	// Слой фигуры по классу пера: 0 — не рисуется, 1..3 — слои подсветки.
 	private static int StencilClassLayer(StencilPenClass cls) => cls switch
 	{
-		StencilPenClass.Empty => 0,
-		StencilPenClass.HighResistance => 3,
-		StencilPenClass.FiniteResistance or StencilPenClass.Touch => 2,
-		StencilPenClass.OhmZero => 1,
+		// 016 StencilPenClasses order: Penetrating > Unconfirmed > Unknown > PossibleTouch > Touch.
+		StencilPenClass.Separated => 0,
+		StencilPenClass.Penetrating => 3,
+		StencilPenClass.Unconfirmed or StencilPenClass.Unknown or StencilPenClass.Touch => 2,
+		StencilPenClass.PossibleTouch => 1,
 		_ => 0,
 	};
 
@@ -214,13 +215,13 @@ public sealed partial class CadEditorViewModel : ObservableObject
 		// 0.075, so a cell never lands on a step boundary.
 		for (int i = 0; i < 100; i++)
 		{
-			// Connector rows are ignored, so they never colour the strip.
-			var states = StencilProcess.PathAt(rel, (i + 0.5) / 100d).Rows.Where(r => r.Kind != StencilRowKind.Connector).Select(r => r.State).ToArray();
-			// The worst state wins: FaultLow gives 3, High or Unstable gives 2, Low or Grounded
-			// gives 1, otherwise 0.
-			int c = states.Contains(StencilContactState.FaultLow) ? 3
-				: (states.Contains(StencilContactState.High) || states.Contains(StencilContactState.Unstable)) ? 2
-				: (states.Contains(StencilContactState.Low) || states.Contains(StencilContactState.Grounded)) ? 1 : 0;
+			// Pen-obstacle rows (016: not checked) are ignored, so they never colour the strip.
+			var states = StencilProcess.PathAt(rel, (i + 0.5) / 100d).Rows.Where(r => r.Kind != StencilRowKind.PenObstacle).Select(r => r.State).ToArray();
+			// The worst state wins (016 StencilProcess.PathOrder): Hit gives 3, Possible or Unknown
+			// gives 2, PossibleTouch or Touch gives 1, otherwise 0.
+			int c = states.Contains(StencilContactState.Hit) ? 3
+				: (states.Contains(StencilContactState.Possible) || states.Contains(StencilContactState.Unknown)) ? 2
+				: (states.Contains(StencilContactState.PossibleTouch) || states.Contains(StencilContactState.Touch)) ? 1 : 0;
 			// Cells with no flagged state are drawn as a thin baseline bar; flagged cells get a
 			// full-height bar.
 			layers[c].Add(c == 0 ? StcRect(i, -3, i + 1, -2.4) : StcRect(i, -4.2, i + 1, -1.2));

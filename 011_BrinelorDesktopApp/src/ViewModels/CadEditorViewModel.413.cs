@@ -315,9 +315,10 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // The frame marker is zero-length and added directly to items, so it bypasses the
             // scale and group filter. Only the "label" role shows it.
             if (role == "label")
-                Marker(structure == StorageLabelParameterResolver.StructurePolo
+                // The two S03 frames: paper insert (019 IsPaper) or printed label.
+                Marker(StorageLabelParameterResolver.IsPaper(values)
                     ? "frame-polo" : "frame-label",
-                    structure == StorageLabelParameterResolver.StructurePolo
+                    StorageLabelParameterResolver.IsPaper(values)
                         ? UiTexts["StorageLabel.Dim.FrameLabelPolo"]
                         : UiTexts["StorageLabel.Dim.FrameLabelK2"],
                     Sc(-width / 2, 0, -labelH), Sc(-width / 2, 0, -labelH), 0, -40,
@@ -340,14 +341,6 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     Sc(0, 0, -labelH + m["label.icon.bottom"] + hook / 2), hook / 2,
                     (int)Math.Round(m["label.icon.width"]), UiTexts["StorageLabel.Unit.ConstantHoleDiameter"], 0, 1);
             }
-            var arm = m["holder.arm.z"];
-            // Each transverse window port on the holder gets its own hole reference at the arm
-            // height.
-            foreach (var window in instance.Output("holder").Ports.OfType<TransverseWindowPort>())
-                Hole(
-                    UiTexts["StorageLabel.Ref.LockingPlateWebWindow"],
-                    Sc(window.Offset, 0, -arm), window.Width / 2,
-                    (int)Math.Round(window.Width), UiTexts["StorageLabel.Unit.OwnWidth"], 1, 2);
             return UiTexts["StorageLabel.Dim.SetTitleSpanned"];
         }
 
@@ -641,8 +634,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     "Design.StorageLabel.Coupon.Stale")] : [],
             PrimaryActions = source is not null
                 ? [new(CadTexts["DeskPlate.CouponCard.Regenerate"],
-                    IsTemplateSettingsOpen ? null : new AsyncRelayCommand(() => EditStorageLabelAsync(source,
-                        source.Outputs.First(o => o.ItemId == coupon.SourceItemId).Role)),
+                    IsTemplateSettingsOpen ? null : new AsyncRelayCommand(() => EditStorageLabelAsync(source)),
                     "Design.StorageLabel.Coupon.Regenerate", "soft", CadTexts["Template.Card.FinishSessionFirst"])] : []
         };
 
@@ -697,29 +689,20 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 await _session.DetachPartSetAsync(instance.InstanceId);
                 { SchedulePreviewRefresh(true); RefreshDeskPlateItemCard(); SetCadDisplayStatus(DesktopDisplayMessage.Raw(UiTexts["Design.Label.Detached"])); }
                 break;
-            // The coupon action requires at least one piece and a chosen piece. The inspector id
-            // is unique per instance and piece. Its payload includes the result version, so a
-            // newer version produces a different payload.
+            // The coupon action requires at least one piece and a chosen piece.
             case "coupon" when StorageLabelCouponGenerator.Pieces(instance.Parameters) is { Count: > 0 } pieces && await DeskPlateDialog.AskAsync(
                 CadTexts["StorageLabel.Card.CouponTitle"], CadTexts.Format("StorageLabel.Card.CouponBody", instance.SuiteName),
                 "create", CadTexts["StorageLabel.Card.Coupon"],
                 options: pieces.Select(p => (p, CouponPieceName(p), (string?)null)).ToArray()) is { } piece:
-                OpenInspector("task-storagelabel-coupon-" + instance.InstanceId + "-" + piece,
-                    $"{instance.InstanceId}|{instance.ResultVersion}|{piece}", (_, _) =>
-                    {
-                        // The coupon is created and selected before the tree and preview are
-                        // refreshed, so the refresh shows it selected.
-                        var coupon = _session.CreateFitCouponManually(instance.InstanceId, piece);
-                        SelectDesignItems(coupon.ItemId);
-                        RefreshObjectTree();
-                        SchedulePreviewRefresh(true);
-                        // The status bar text is formatted with the invariant culture. The text
-                        // returned to the inspector uses the current culture.
-                        SetStatus(string.Format(CultureInfo.InvariantCulture,
-                            UiTexts["StorageLabel.Coupon.Status"], instance.SuiteName, CouponPieceName(piece)));
-                        return string.Format(CultureInfo.CurrentCulture,
-                            UiTexts["StorageLabel.Coupon.Status"], instance.SuiteName, CouponPieceName(piece));
-                    }, static _ => { });
+                {
+                    // The coupon is created and selected before the tree and preview are
+                    // refreshed, so the refresh shows it selected.
+                    SelectDesignItems(await CreateStorageLabelCouponAsync(instance, piece));
+                    RefreshObjectTree();
+                    SchedulePreviewRefresh(true);
+                    SetCadDisplayStatus(DesktopDisplayMessage.Resource("StorageLabel.Coupon.Status",
+                        instance.SuiteName, CouponPieceName(piece)));
+                }
                 break;
             // Any choice other than "cancel", or no choice, deletes. The status reports how many
             // items the session removed.

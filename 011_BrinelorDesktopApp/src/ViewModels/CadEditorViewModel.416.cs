@@ -154,14 +154,12 @@ public sealed partial class CadEditorViewModel : ObservableObject
         var choice = await AskStorageLabelChangeAsync(() => DeskPlateDialog.AskAsync(
             CadTexts["DoorSign.Rules.Title"],
             CadTexts["DoorSign.Rules.Header"],
-            "cancel",
-            CadTexts["Design.Common.Cancel"],
-            options,
-            null,
-            lines,
-            what == CadTexts["StorageLabel.Switch"],
+            // DeskPlateDialog form: confirm key "confirm" (the answer read below) with the caller's action text.
+            "confirm",
             what,
-            _labelEdit?.IsApplied == true ? CadTexts["StorageLabel.Switch"] : null));
+            options,
+            lines,
+            CadTexts["Design.Common.Cancel"]));
         if (choice == "new-instance")
         {
             // The new instance is started without awaiting it, and the method returns false so the

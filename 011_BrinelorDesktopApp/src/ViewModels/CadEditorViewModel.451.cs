@@ -328,7 +328,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     }
 
     [ObservableProperty]
-    private string colorHex = DesktopTheme.Role;
+    private string colorHex = new CadAppearance().BaseColorHex;
 
     partial void OnColorHexChanged(string value) => MarkInspectorDirty();
 

@@ -66,7 +66,7 @@ namespace Brinelor.Desktop.App.ViewModels
             // The progress band shows the current phase across the whole track width.
             double BookmarkPx(double t) => Math.Clamp((t - phase.T0) / span, 0, 1) * 100;
             var present = rel.Rows.FirstOrDefault(r => !r.Unknown
-                && r.Runs.Any(q => q.Class is not (BookmarkRelationClass.Equivalent or BookmarkRelationClass.Close)))
+                && r.Runs.Any(q => q.Class is not (BookmarkRelationClass.Idle or BookmarkRelationClass.Off)))
                 ?? rel.Rows.FirstOrDefault();
             // The read band sits 2.6 above the scales, and the progress band 2.6 above that. With
             // scalesTop at -11.4, readY is -14.0 and progressY is -16.6.
@@ -74,7 +74,7 @@ namespace Brinelor.Desktop.App.ViewModels
             var progressY = readY - 2.6;
             parts[0].Add(StcRect(0, progressY + 1.04, 100, progressY + 1.56));
             if (present is not null)
-                foreach (var bar in present.Runs.Where(q => q.Class != BookmarkRelationClass.Missing))
+                foreach (var bar in present.Runs.Where(q => q.Class != BookmarkRelationClass.Unk)) // Unk: the data-missing class
                 {
                     var li = BookmarkClassLayer(bar.Class);
                     if (bar.Point)

@@ -80,33 +80,3 @@ public partial class CadEditorViewModel
         OnPropertyChanged(nameof(CanConfirmCustomReference));
     }
 }
-
-public sealed partial class CadOutputItemChoice
-{
-    public string Label
-    {
-        get => field;
-        init => field = value;
-    }
-    public bool CanSelect
-    {
-        get => field;
-        init => field = value;
-    }
-    public string AutomationId
-    {
-        get => field;
-        init => field = value;
-    }
-    public string Detail
-    {
-        get => field;
-        init => field = value;
-    }
-    public bool HasDetail => string.IsNullOrWhiteSpace(Detail) is false;
-    public string DetailAutomationId
-    {
-        get => field;
-        init => field = value;
-    }
-}

@@ -162,8 +162,8 @@ public sealed partial class CadEditorViewModel
         BearingHousingEvaluation? source)
         => source is null
             ? (null, null)
-            : (source.Contact.FirstOrDefault(c => c.Spec.Face == BearingHousingStopFace.Spigot),
-                source.Contact.FirstOrDefault(c => c.Spec.Face == BearingHousingStopFace.Step));
+            : (source.Contact.FirstOrDefault(c => c.Spec.Face == BearingHousingStopFace.Rear),
+                source.Contact.FirstOrDefault(c => c.Spec.Face == BearingHousingStopFace.Front));
 
     private static string BearingHousingContactValue(BearingHousingContactResult contact)
         => contact.Outside > SplitCollarAxisRotationTolerance

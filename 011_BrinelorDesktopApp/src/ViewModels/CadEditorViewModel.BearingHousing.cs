@@ -24,8 +24,8 @@ public sealed partial class CadEditorViewModel
     private string BearingHousingMembersSuffix(
         IReadOnlyList<string> before, IReadOnlyList<string> after)
     {
-        // Without a panel the structure defaults to SpacedBearing.
-        var structure = _brhPanel is null ? BearingHousingStructure.SpacedBearing
+        // Without a panel the structure defaults to S01 (PillowBlock), the structure parser's fallback.
+        var structure = _brhPanel is null ? BearingHousingStructure.PillowBlock
             : BearingHousingParameterResolver.Structure(BearingHousingValues());
         var added = after.Except(before, StringComparer.Ordinal).ToArray();
         var retired = before.Except(after, StringComparer.Ordinal).ToArray();

@@ -145,10 +145,10 @@ public sealed partial class CadEditorViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Zebra is offered only when a current diagnostic exists and none of its vertices came from an
-    /// "analysis" method.
+    /// Zebra is offered only when a current diagnostic exists and every vertex was evaluated (023
+    /// leaves Reason null only on a vertex with normal and curvatures).
     /// </summary>
-    public bool CanShowBrepSurfaceZebra => CurrentSurfaceDiagnostic?.Vertices.All(static vertex => !vertex.Method.StartsWith("analysis", StringComparison.Ordinal)) == true;
+    public bool CanShowBrepSurfaceZebra => CurrentSurfaceDiagnostic?.Vertices.All(static vertex => vertex.Reason is null) == true;
     private bool CanQueryBrepSurfaceDiagnostic => CanQueryBrepEdges && HasCurrentBrepEdges
         && SelectedBrepDiagnosticFace is not null && BrepShellFaces.Contains(SelectedBrepDiagnosticFace);
     private bool CanClearBrepSurfaceDiagnostic => _brepSurfaceDiagnostic is not null
@@ -167,16 +167,17 @@ public sealed partial class CadEditorViewModel : ObservableObject
         {
             var diagnostic = CurrentSurfaceDiagnostic;
             if (diagnostic is null) return "";
-            // Deviation min and max use only non-analysis vertices; the last argument counts the
-            // excluded vertices, and "—" stands in when none remain.
-            var deviations = diagnostic.Vertices.Where(static vertex => !vertex.Method.StartsWith("analysis", StringComparison.Ordinal))
-                .Select(static vertex => vertex.Deviation).ToArray();
+            // Curvature min and max use only evaluated vertices (023 DesktopCadBrepDiagnosticVertex
+            // has curvatures, no deviation); the last argument counts the excluded vertices, and
+            // "—" stands in when none remain.
+            var evaluated = diagnostic.Vertices.Where(static vertex => vertex.Reason is null
+                && vertex.MinimumCurvature is not null && vertex.MaximumCurvature is not null).ToArray();
             return CadTexts.Format(ShowBrepSurfaceZebra && CanShowBrepSurfaceZebra
                     ? "Brep.SurfaceDiagnostic.ZebraSummary" : "Brep.SurfaceDiagnostic.Summary",
                 diagnostic.Vertices.Count, diagnostic.Indices.Count / 3,
-                deviations.Length == 0 ? "—" : $"{deviations.Min():0.###}",
-                deviations.Length == 0 ? "—" : $"{deviations.Max():0.###}",
-                diagnostic.Vertices.Count - deviations.Length);
+                evaluated.Length == 0 ? "—" : $"{evaluated.Min(static vertex => vertex.MinimumCurvature!.Value):0.###}",
+                evaluated.Length == 0 ? "—" : $"{evaluated.Max(static vertex => vertex.MaximumCurvature!.Value):0.###}",
+                diagnostic.Vertices.Count - evaluated.Length);
         }
     }
     public BrepSurfaceDiagnosticVisual? BrepSurfaceDiagnosticVisual

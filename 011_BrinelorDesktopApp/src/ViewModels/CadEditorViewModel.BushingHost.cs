@@ -173,7 +173,7 @@ namespace Brinelor.Desktop.App.ViewModels
                     // The whole-values entry is excluded. Only individual parameters from the plan
                     // are written here.
                     var planned = plan.Draft.Where(p => !string.Equals(p.Key,
-                        CadPartSetTemplateInstance.WholeValuesProperty, StringComparison.Ordinal))
+                        nameof(CadPartSetTemplateInstance.Parameters), StringComparison.Ordinal)) // the instance property holding the whole value set
                         .ToDictionary(p => p.Key, p => p.Value, StringComparer.Ordinal);
                     if (planned.Count > 0)
                         SetBushingValues(planned);

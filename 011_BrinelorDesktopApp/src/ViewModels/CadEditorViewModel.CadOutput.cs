@@ -356,7 +356,7 @@ public sealed partial class CadEditorViewModel
         if (_cadOutputItemIds != null)
         {
             IsCadOutputPreviewLoading = true;
-            try { await ConfirmMultiItemOutputAsync(exportPath, cancellationToken); }
+            try { await ConfirmCadOutputAsync(exportPath, cancellationToken); }
             finally { IsCadOutputPreviewLoading = false; }
             return;
         }

@@ -137,9 +137,10 @@ public sealed partial class CadEditorViewModel
         var strokeLines = new List<DeskPlateLine>();
         if (source?.Thin is { } thinStroke)
         {
+            // 016 fills Thin in order: edge Te, wall Tw, stamp base (S02 only), inner width (S02 only), their minimum.
             strokeLines.Add(new(
                 CadTexts["Design.CookieCutter.Stroke.Thin"],
-                CadTexts.Format("Design.CookieCutter.Stroke.ThinValue", CcsMm(thinStroke.Inner), CcsMm(thinStroke.Outer), thinStroke.MinInner is { } minInner ? CcsMm(minInner) : "—", thinStroke.MinOuter is { } minOuter ? CcsMm(minOuter) : "—", CcsMm(thinStroke.Gap)),
+                CadTexts.Format("Design.CookieCutter.Stroke.ThinValue", CcsMm(thinStroke.Height), CcsMm(thinStroke.ThinE), thinStroke.ThinF is { } minInner ? CcsMm(minInner) : "—", thinStroke.ThickE is { } minOuter ? CcsMm(minOuter) : "—", CcsMm(thinStroke.ThickF)),
                 "Design.CookieCutter.Stroke.Thin"));
             // The thin-segment line is added only when at least one segment is listed, so an empty
             // list adds no line.

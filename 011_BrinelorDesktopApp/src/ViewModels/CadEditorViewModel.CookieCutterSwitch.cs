@@ -178,10 +178,10 @@ public sealed partial class CadEditorViewModel
                                              "Design.History.Choice",
                                              CookieCutterChoiceName(field, from),
                                              CookieCutterChoiceName(field, to))
-                                         + CookieCutterStepAdoptionNote(edit.Basis.ResultVersion);
+                                         + CookieCutterStepAdoptionNote(edit.Committed?.ResultVersion);
                     else
                         draftNote = () => CadTexts.Format("Design.CookieCutter.Host.Returned", _ccsName)
-                                          + CookieCutterStepAdoptionNote(edit.Basis.ResultVersion);
+                                          + CookieCutterStepAdoptionNote(edit.Committed?.ResultVersion);
                     break;
                 }
                 // 使用の切替
@@ -195,7 +195,7 @@ public sealed partial class CadEditorViewModel
                         var (_, useLines) = CookieCutterParameterResolver.UseSwitch(
                             field,
                             CookieCutterParameterResolver.Flag(values, field, false));
-                        _ccsNote = () => CadTexts.Format("Design.History.Dimension", CookieCutterUseName(field))
+                        _ccsNote = () => CadTexts.Format("Design.History.Dimension", CookieCutterFieldLabel(field))
                                          + Environment.NewLine
                                          + string.Join(Environment.NewLine, useLines);
                     }

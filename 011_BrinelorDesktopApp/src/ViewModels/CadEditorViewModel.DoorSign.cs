@@ -193,7 +193,7 @@ public sealed partial class CadEditorViewModel
             var rad = angle * Math.PI / 180;
             line(id, title, (cx, cy, 0), (cx + r * Math.Cos(rad), cy + r * Math.Sin(rad), 0), (0, 0, r * .45), Mm(r));
         }
-        Point p(double x, double y, double z) => Project(x, y, z, assemblyView);
+        Vector3 p(double x, double y, double z) => map.Point(x, y, z);
         void mountDimensions()
         {
             if (mount != "screw") return;

@@ -260,8 +260,8 @@ public sealed partial class CadEditorViewModel
         {
             text += EmtT("Design.EmbossTool.Arg.ReadingSeparator") + EmbossToolArgumentText(note);
         }
-        // The face area is appended only for "produces" relations with a positive face area.
-        if (row.Class == EmbossToolRelationClass.Produces && row.Face is { Area: > 0 } face)
+        // The face area is appended only for touching (face-producing) relations, as 016's axTouch phrase with a positive face area.
+        if (row.Class == EmbossToolRelationClass.Touch && row.Face is { Area: > 0 } face)
         {
             text += EmtF("Design.EmbossTool.Fit.RowFace", EmtMm(face.Area));
         }

@@ -54,7 +54,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             if (at is not null)
             {
                 // Rows that are not added or are omitted are left out of the readout lines.
-                lines.AddRange(at.Rows.Where(r => r.State is not (EmbossToolPathState.NotAdded or EmbossToolPathState.Omitted))
+                lines.AddRange(at.Rows.Where(r => r.State is not (EmbossToolPathState.Out or EmbossToolPathState.Off))
                     .Select(r => new DeskPlateLine(EmbossToolArgumentText(r.Name), EmbossToolRowText(r), $"Design.EmbossTool.Path.Row.{r.Id}")));
                 if (at.Away.Count > 0)
                 {
@@ -204,8 +204,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
         {
             return null;
         }
-        List<EmbossToolRelationRow> rows = [.. rel.Rows.Where(r => r.Kind != EmbossToolRowKind.Edge && !r.Off)];
-        // Among rows that are not edges and not off, the dominant row is the one whose runs
+        List<EmbossToolRelationRow> rows = [.. rel.Rows.Where(r => r.Kind != EmbossToolRowKind.Mat && !r.Off)];
+        // Among rows that are not the material row (016 EmbossToolReadout's Mat exclusion) and not off, the dominant row is the one whose runs
         // touching this segment have the highest class rank. A row with no touching runs ranks 0.
         // If every row is excluded, it falls back to the first row of all, which may be null.
         EmbossToolRelationRow? dominant = rows.Count > 0

@@ -287,13 +287,13 @@ public sealed partial class CadEditorViewModel
         // coupon for each descriptor, and finally sorted by level for display.
         foreach (var row in coupons
             .Where(r => r.Coupon.SourceInstanceId == session.InstanceId)
-            .Reverse().DistinctBy(r => HandStampCouponDescriptor(r.Coupon.Name ?? string.Empty))
-            .OrderBy(r => HandStampCouponLevel(r.Auxiliary)))
+            .Reverse().DistinctBy(r => HandStampCouponLevel(r.Coupon))
+            .OrderBy(r => HandStampCouponLevel(r.Coupon)))
         {
             var item = row.Item;
             // The null-forgiving Value assumes every listed coupon carries a level; a coupon
             // without one would throw here.
-            var level = HandStampCouponLevel(row.Auxiliary)!.Value;
+            var level = HandStampCouponLevel(row.Coupon)!.Value;
             var same = HandStampCouponSameLevel(values, level);
             actions.Add(new DeskPlateAction(
                 CadTexts.Format("Design.HandStamp.CouponCard.Adopt",

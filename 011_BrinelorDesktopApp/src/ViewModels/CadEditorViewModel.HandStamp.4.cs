@@ -73,9 +73,9 @@ public sealed partial class CadEditorViewModel
         }
         // The attached path shows only "attach." regions and every other path shows only the rest,
         // so the two region sets are never mixed.
+        // The hand stamp has no attached path (no HandStampPath state or "attach." region exists in 016/019), so the other-path set is shown.
         foreach (string region in HandStampRegions.Where(candidate =>
-            _hstPath == HandStampPath.Attached ? candidate.StartsWith("attach.", StringComparison.Ordinal)
-                                               : !candidate.StartsWith("attach.", StringComparison.Ordinal)))
+            !candidate.StartsWith("attach.", StringComparison.Ordinal)))
             _hstHeader.Members.Add(new DeskPlateChip(CadTexts["Design.HandStamp.Region." + region], "",
                 "Design.HandStamp.Region." + region, new RelayCommand(() => SelectHandStampRegion(region)),
                 _hstRegion == region));

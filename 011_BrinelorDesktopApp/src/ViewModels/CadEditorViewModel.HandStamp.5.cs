@@ -425,7 +425,8 @@ public sealed partial class CadEditorViewModel
         // otherwise.
         Paths64 outer = view switch
         {
-            "work" => model.LayersOf(HandStampLayerKind.Tube) is { Count: > 0 } t
+            // The tube is 016's raised fixture layer beside the work face (HandStampLayerKind has no Tube).
+            "work" => model.LayersOf(HandStampLayerKind.FixtureRaise) is { Count: > 0 } t
                 ? t[0].Region : model.Q,
             _ => model.Q
         };

@@ -57,7 +57,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         ? UiTexts.Format("HeadphoneStand.Arg.step.padDir", UiTexts["HeadphoneStand.Arg.dir." + (hit.Direction ?? "in")])
         : UiTexts["HeadphoneStand.Arg.step." + hit.Step];
 
-    public static System.Collections.Generic.IReadOnlyList<int> HeadphoneStandPickSteps { get; } = HeadphoneStandPickTimeline.PhaseBoundaries;
+    public static System.Collections.Generic.IReadOnlyList<int> HeadphoneStandPickSteps { get; } = [0, 50, 100]; // phase boundaries of 019 HeadphoneStandModel.PickPose/PickPhase (in/drop below 50, down from 50)
 
     /// <summary>The observations this assembly offers; style S01 has no install observation.</summary>
     internal static System.Collections.Generic.IReadOnlyList<string> HeadphoneStandViewModes(

@@ -394,7 +394,7 @@ public sealed partial class CadEditorViewModel
 		}
 
 		var values = HolidayPendantValues();
-		var next = HolidayPendantParameterResolver.AddBridge(values, 0, 0, 0);
+		var next = HolidayPendantParameterResolver.AddBridge(values, 0, 0, 0, 0, 2); // the bridge slot descriptors' defaults (019: coordinates 0, width 2)
 		// A null result means the bridge count is already at its maximum.
 		if (next is null)
 		{

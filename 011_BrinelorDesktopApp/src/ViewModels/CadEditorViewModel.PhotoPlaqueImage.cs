@@ -147,7 +147,7 @@ public sealed partial class CadEditorViewModel
         // Lists at most six other images; the image already in use is left out.
         foreach (var (id, label) in PhotoPlaqueProjectImages().Where(i => i.Id != currentId).Take(6))
             actions.Add(new(CadTexts.Format("PhotoPlaque.Import.UseResource", label),
-                enabled ? new AsyncRelayCommand(() => ReuseProjectImageAsync(id)) : null,
+                enabled ? new AsyncRelayCommand(() => UsePhotoPlaqueImageAsync(id)) : null,
                 "Design.PhotoPlaque.Import.Use." + id, "ghost",
                 CadTexts["PhotoPlaque.Import.Disabled"]));
         return actions;

@@ -147,7 +147,7 @@ public sealed partial class CadEditorViewModel
     /// <summary>
     /// "mid" is always offered first, ahead of the generator's own planes.
     /// </summary>
-    public static IReadOnlyList<string> PictureFrameSections { get; } = ["mid", .. PictureFrameGenerator.Planes.Select(p => p.Id)];
+    public static IReadOnlyList<string> PictureFrameSections { get; } = ["mid", "rail", "cross", "plane"]; // the plane ids of 016 PictureFrameGenerator.SectionPlanes(model), "mid" first
 
     /// <summary>
     /// With no frame being edited, the inspection getters report their defaults instead of any

@@ -8,7 +8,7 @@ namespace Brinelor.Desktop.App.ViewModels;
 public sealed partial class CadEditorViewModel
 {
     /// <summary>Drawing overlay: photo, sheet, screws, nuts and the wall or desk references.</summary>
-    private IEnumerable<(CadVector3[] Points, bool Closed, string? Label, string? Style, bool Fill)> PictureFrameOverlay(PictureFrameModel model, string viewMode, int progress)
+    private static IEnumerable<(CadVector3[] Points, bool Closed, string? Label, string? Style, bool Fill)> PictureFrameOverlay(PictureFrameModel model, string viewMode, int progress)
     {
         // Without picture-frame dimensions or the reference group there is nothing to place, so
         // the overlay yields nothing at all.

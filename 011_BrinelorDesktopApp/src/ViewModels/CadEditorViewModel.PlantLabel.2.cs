@@ -102,8 +102,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 AddPrintLine("print.z", UiTexts["PlantLabel.Dim.Z"], new Vector3(min.X, max.Y, min.Z), new Vector3(min.X, max.Y, max.Z), new Vector3(-offset, 0, 0));
                 void AddPrintLine(string key, string suffix, Vector3 start, Vector3 end, Vector3 anchorOffset)
                 {
-                    var line = new ViewportDimension($"{role}.{key}", $"{role}  {suffix}", start, end, LinearMode.Fixed,
-                        null, anchorOffset, null, placement, scaled: scaled);
+                    var line = PlantLabelDimension(map, $"{role}.{key}", $"{role}  {suffix}", start, end,
+                        null, anchorOffset, placement, scaled);
                     items.Add(line);
                 }
             }
@@ -258,10 +258,17 @@ public sealed partial class CadEditorViewModel : ObservableObject
         void Add(string key, string role, (double X, double Y, double Z) start, (double X, double Y, double Z) end,
                  (double X, double Y, double Z) offset, double? expected = null, Matrix4x4? own = null)
         {
-            items.Add(new ViewportDimension($"{group}.{key}", $"{key}  {role}", new Vector3((float)start.X, (float)start.Y, (float)start.Z),
-                new Vector3((float)end.X, (float)end.Y, (float)end.Z), LinearMode.Fixed,
+            items.Add(PlantLabelDimension(map, $"{group}.{key}", $"{key}  {role}", new Vector3((float)start.X, (float)start.Y, (float)start.Z),
+                new Vector3((float)end.X, (float)end.Y, (float)end.Z),
                 expected is { } value ? System.Math.Round(value, 3) : null, new Vector3((float)offset.X, (float)offset.Y, (float)offset.Z),
-                null, own ?? placement, scaled: scaled));
+                own ?? placement, scaled));
+        }
+
+        // Reference points are in the label's placement frame, mapped into the item's world.
+        Vector3 ToVector(CadVector3 p)
+        {
+            var q = Vector3.Transform(new Vector3((float)p.X, (float)p.Y, (float)p.Z), placement);
+            return map.Point(q.X, q.Y, q.Z);
         }
     }
 

@@ -104,7 +104,7 @@ public sealed partial class CadEditorViewModel
                     if (!PlantLabelChoiceAvailable(field, PlantLabelParameterResolver.E(values, field)))
                         break;
                     string to = PlantLabelParameterResolver.E(values, "style");
-                    Dictionary<string, TemplateParameterValue> prior = PlantLabelSwitchSource(before);
+                    Dictionary<string, TemplateParameterValue> prior = new(before, StringComparer.Ordinal);
                     (IReadOnlyList<DeskPlateLine> plan, bool planValid, Func<string> planIssues) = await PlantLabelSwitchPlanAsync(prior, to).ConfigureAwait(true);
                     // With a settlement pending no dialog is shown, and the switch counts as
                     // unconfirmed.
@@ -142,7 +142,8 @@ public sealed partial class CadEditorViewModel
                 }
                 case "en.use":
                 {
-                    if (PlantLabelChoiceAvailable(field, PlantLabelParameterResolver.E(values, field)))
+                    // en.use is a flag (019 Flag descriptor): E() would throw on its boolean value, so no choice value is passed.
+                    if (PlantLabelChoiceAvailable(field, null))
                     {
                         bool used = PlantLabelParameterResolver.B(values, "en.use");
                         _pltNote = () => CadTexts.Format("PlantLabel.Host.AdoptedUsed", used);

@@ -200,11 +200,15 @@ public sealed partial class CadEditorViewModel
             if (character is '(' or '（') { if (depth++ == 0) firstOpen = index; continue; }
             if (character is ')' or '）') { if (--depth < 0) return null; }
         }
+        // Sibling form (PatternCoasterSuffixSplit): the head must translate fully, the tail is translated
+        // on its own (or kept); no PhotoPlaqueEachPart exists in any part.
+        string? Joined(int cut)
+            => PhotoPlaqueArgumentCore(piece[..cut]) is (string head, true) ? head + PhotoPlaqueArgumentText(piece[cut..]) : null;
         if (depth == 0 && firstOpen > 0 && piece[^1] is ')' or '）'
-            && PhotoPlaqueEachPart(piece[(firstOpen + 1)..], value => PhotoPlaqueFixedFragments.Value.ContainsKey(value)) is { } whole)
+            && Joined(firstOpen) is { } whole)
             return whole;
-        foreach (var stem in PhotoPlaqueFixedFragments.Value.Keys.Where(value => !value.EndsWith(")", StringComparison.Ordinal) && !value.EndsWith("）", StringComparison.Ordinal)).OrderByDescending(value => value.Length))
-            if (PhotoPlaqueEachPart(piece[..^stem.Length], value => PhotoPlaqueFixedFragments.Value.ContainsKey(value) || ScaleTextPattern().IsMatch(value) || MyriadTextPattern().IsMatch(value)) is { } rewritten)
+        foreach (var stem in PhotoPlaqueFixedFragments.Value.Keys.Where(value => value.Length < piece.Length && piece.EndsWith(value, StringComparison.Ordinal) && !value.EndsWith(")", StringComparison.Ordinal) && !value.EndsWith("）", StringComparison.Ordinal)).OrderByDescending(value => value.Length))
+            if (Joined(piece.Length - stem.Length) is { } rewritten)
                 return rewritten;
         return null;
     }

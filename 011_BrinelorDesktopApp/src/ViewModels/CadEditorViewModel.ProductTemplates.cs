@@ -279,14 +279,9 @@ public sealed partial class CadEditorViewModel
 
     public async System.Threading.Tasks.Task ChangePhotoPlaquePresetAsync(string presetId)
     {
-        var accepted = EnqueuePhotoPlaqueOperationAsync(
-            $"{Cad.CadStrings.Current.PhotoPlaque.Title} preset {presetId}", async () =>
-        {
-            InvalidatePhotoPlaqueImport();
-            await HandlePhotoPlaquePresetCoreAsync(presetId);
-        });
-        // Only acceptance into the operation queue is awaited, not the preset change itself.
-        await accepted.Accepted;
+        // 011 has no operation queue (no Enqueue*OperationAsync in any part): the preset change runs directly.
+        InvalidatePhotoPlaqueImport();
+        await HandlePhotoPlaquePresetCoreAsync(presetId);
     }
 
     private async Task<PhotoPlaqueSwitchPlan> PhotoPlaqueSwitchPlanAsync(

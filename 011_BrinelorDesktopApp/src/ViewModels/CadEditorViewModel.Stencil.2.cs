@@ -252,7 +252,8 @@ public sealed partial class CadEditorViewModel
         // Only reached while a re-anchor is armed, so Reanchor is set here.
         var id = s.Reanchor!;
         var values = StencilValues();
-        var (islands, _) = IslandPreview(values);
+        // The islands of the 2D preview the pick was made on (390.cs projects the same preview.Islands).
+        IReadOnlyList<TorviNia.Geometry.Templates.Stencil.StencilIslandState> islands = Stencil2DPreview(s, values)?.Islands ?? [];
         // A contour containing the point wins; otherwise the nearest boundary within 2 mm.
         var island = islands.FirstOrDefault(i => CookieCutterPlanar.Contains(i.Region, world))
             ?? islands.Select(i => (i, d: CookieCutterPlanar.BoundaryDistance(i.Region, world)))

@@ -326,6 +326,6 @@ public sealed partial class CadEditorViewModel
         // Once the plane has cut an outline, every piece is emitted as open, even if the input was
         // closed. A piece with a single point cannot form a segment, so it goes through ClosePoint
         // instead of being drawn as a line.
-        foreach (var p in runs) yield return (p.Length >= 2 ? p : CadModelEvaluation.ClosePoint(p), false);
+        foreach (var p in runs) yield return (p.Length >= 2 ? p : new[] { p[0], p[0] }, false); // a lone point closed on itself
     }
 }

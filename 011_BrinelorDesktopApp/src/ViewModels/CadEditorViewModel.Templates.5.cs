@@ -131,7 +131,7 @@ public sealed partial class CadEditorViewModel
                 var notes = result.Notes.ToArray();
                 if (notes.Length > 0)
                     vm.AppendLocalizedStatus(() => CadTexts.Format(
-                        result.Regions.Length > 1
+                        DeskTrayParameterResolver.RegionIds(result.Parameters).Count > 1 /* the layout's regions (019) */
                             ? "Template.Host.AreaGenerated"
                             : "Template.Host.BaseAreaGenerated",
                         notes.Length));

@@ -90,7 +90,10 @@ public sealed partial class CadEditorViewModel : CommunityToolkit.Mvvm.Component
                 // The body size can differ from the generated measurements by more than 0.001, for
                 // example a 5 mm thickness coming out as 3 mm, and that is reported as a depth
                 // clamp.
-                var finalSize = candidate.Objects.Single(o => o.Id == "nameplate-body").Transform.Size;
+                // The body object's id as 023 PlaceTemplateInstanceAsync derives it: program id / template node id / "template_" + node id.
+                var bodyNode = candidate.Procedural!.Program.Nodes.First(n => n.Template?.InstanceId == instance.InstanceId).Id;
+                var bodyId = TorviNia.Core.Procedural.CadProceduralGraph.ObjectId(candidate.Procedural.Program.Id, bodyNode, "template_" + bodyNode);
+                var finalSize = candidate.Objects.Single(o => o.Id == bodyId).Transform.Size;
                 if (Math.Abs(finalSize.X - instance.Measurements.Width) > 0.001 || Math.Abs(finalSize.Y - instance.Measurements.Height) > 0.001 || Math.Abs(finalSize.Z - instance.Measurements.Thickness) > 0.001)
                     settings.AppendLocalizedStatus(() => settings.IsApplied ? CadTexts.Format("Nameplate.Ui.UpdatedDepthClamped", finalSize.Z, instance.Measurements.Thickness) : CadTexts.Format("Nameplate.Ui.PreviewDepthClamped", finalSize.Z, instance.Measurements.Thickness));
             }

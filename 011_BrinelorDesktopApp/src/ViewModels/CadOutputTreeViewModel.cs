@@ -21,6 +21,32 @@ public sealed partial class CadOutputItemChoice(
     /// Rows start selected, so every item is included until the user unchecks it.
     /// </summary>
     [ObservableProperty] private bool _isSelected = true;
+    public string Label
+    {
+        get => field;
+        init => field = value;
+    } = label;
+    public bool CanSelect
+    {
+        get => field;
+        init => field = value;
+    } = canSelect;
+    public string AutomationId
+    {
+        get => field;
+        init => field = value;
+    } = $"Design.Output.Item.{id:N}";
+    public string Detail
+    {
+        get => field;
+        init => field = value;
+    } = detail ?? "";
+    public bool HasDetail => string.IsNullOrWhiteSpace(Detail) is false;
+    public string DetailAutomationId
+    {
+        get => field;
+        init => field = value;
+    } = $"Design.Output.Item.{id:N}." + (detailKind ?? "Detail");
 }
 
 /// <summary>An item's STL scope choice: the scope key plus the label it reads by on the combo.</summary>

@@ -140,7 +140,8 @@ public sealed partial class DesignTemplateCardViewModel : ObservableObject, IDis
             var series = DesignTemplateDisplayText.SeriesCategory(entry, _texts);
             if (entry.Code is null)
                 return $"{category} · {series}";
-            return entry.Group == DesignSeriesGroup.Standard
+            // Standard = 015's Home (the group every other group than Engineering/Fixture maps to, DesignSeriesCatalog.GroupId).
+            return entry.Group == DesignSeriesGroup.Home
                 ? $"{entry.Code} · {series}"
                 : $"{entry.Code} · {_texts["Design.Series.SizeLimit"]}";
         }

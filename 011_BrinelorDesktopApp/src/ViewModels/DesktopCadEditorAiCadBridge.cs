@@ -64,8 +64,7 @@ public sealed class DesktopCadEditorAiCadBridge(IDesktopAiCadHost host, DesktopA
         if (ownerScope != AccountScope) return null;
         if (saved.DesignId is not null)
         {
-            await session.SendAsync(AiCadCommandType.BindProject, saved.DesignId,
-                new(ProjectHandle: saved.ProjectId, ProjectName: displayName, Spec: saved.Spec), token);
+            await workspace.BindSavedProjectAsync(saved.DesignId, saved.ProjectId, displayName, token);
         }
         bool cloudMirror = snapshot.Document.OperationsSource?.CloudServiceId
             == "ai-cad-server-cn";

@@ -19,7 +19,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             onlineOption.IsVisible = false;
         // A selection of the online category is moved to the first filter option, which assumes
         // the option list is never empty.
-        if (SelectedDesignTemplateCategoryFilter.Id == "v3-online")
+        if (SelectedDesignTemplateCategoryFilter?.Id == "v3-online")
             SelectedDesignTemplateCategoryFilter = DesignTemplateCategoryFilterOptions[0];
         // The catalog refresh marker is reset only when visibility actually changes, so repeated
         // calls with the same value do not force another catalog load.

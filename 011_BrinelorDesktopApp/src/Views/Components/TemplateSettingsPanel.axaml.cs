@@ -335,7 +335,7 @@ public partial class TemplateSettingsPanel : UserControl
         {
             Dispatcher.UIThread.Post(() =>
             {
-                if (Design.Template.ViewportVisibilityProgramme
+                if (ViewportVisibilityProgramme
                     .ShouldReturnToMainRange(
                         _subscribed?.FocusedFieldId))
                 {

@@ -43,7 +43,7 @@ public sealed partial class DesignPage : ContentPage
                     },
                     new ItemsControl
                     {
-                        [!ItemsControl.ItemsSourceProperty] = new Binding(nameof(MainWindowViewModel.SimpleQuickDesignTemplates)),
+                        [!ItemsControl.ItemsSourceProperty] = new Binding("Workspace." + nameof(MainWindowViewModel.SimpleQuickDesignTemplates)),
                         ItemsPanel = CreateCardPanelTemplate("Pp.Simple.QuickBuildHeight"),
                         ItemTemplate = new FuncDataTemplate<DesignTemplateDefinition>((_, _) =>
                         {

@@ -3,7 +3,7 @@ using Avalonia.Interactivity;
 using Avalonia.Styling;
 using Brinelor.Desktop.App.Controls;
 using Brinelor.Desktop.App.Services;
-using Brinelor.Desktop.Workspace.ViewModels;
+using System.Linq;
 
 namespace Brinelor.Desktop.App.Views.Pages;
 
@@ -15,8 +15,11 @@ public sealed partial class SlicingPage : ContentPage
     /// </summary>
     private void SettingCategory_OnClick(object? sender, RoutedEventArgs e)
     {
-        if (sender is PpButton { Tag: string category })
-            ViewModel.SelectCategoryCommand.Execute(category);
+        // Ported onto the built page's model: the workspace's setting category of that name is selected
+        // (SelectSettingCategory); the markup's buttons are plain Buttons, PpButton derives from Button.
+        if (sender is Button { Tag: string category }
+            && Workspace?.SettingCategories.FirstOrDefault(option => option.Name == category) is { } selected)
+            Workspace.SelectSettingCategory(selected);
 
         // Marked handled even when the Tag is not a string, so the click never bubbles to
         // ancestors.
