@@ -212,7 +212,6 @@ internal class BinaryRecord
 
         // The product kinds LicenseManager compares with; their numbers are not in the first commit,
         // so they take values no stored record carries.
-        None = Unknown,
         Perpetual = 101,
         PerpetualTeam = 102,
         PerpetualSite = 103,

@@ -225,7 +225,7 @@ internal class LicenseManager
 
         CodeTable.TryLookup(productName, out var productRevision, out var productKind);
 
-        if (productRevision == -1 || productKind == BinaryRecord.RecordKind.None)
+        if (productRevision == -1 || productKind == BinaryRecord.RecordKind.Unknown)
         {
             Toast.Show(string.Concat(ResourceStringDecryptor.Decrypt("", 62881), productName, ResourceStringDecryptor.Decrypt("", 59245)), null, 580f);
             return;

@@ -46,6 +46,6 @@ internal static class CodeTable
     public static void TryLookup(string? productName, out int productRevision, out BinaryRecord.RecordKind productKind)
     {
         productRevision = -1;
-        productKind = BinaryRecord.RecordKind.None;
+        productKind = BinaryRecord.RecordKind.Unknown;
     }
 }

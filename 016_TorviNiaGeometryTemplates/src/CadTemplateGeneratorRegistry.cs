@@ -371,7 +371,7 @@ public sealed class CadTemplateGeneratorRegistry
             // next index, so reordering or inserting calls inside a generator changes the ids of
             // every later object for the same inputs.
             var index = _objectIndex++;
-            return CadObject.Create(CadShapeKind.MeshData, name) with
+            return CadObject.Create(CadShapeKind.Combined, name) with
             {
                 Id = StableGuid(_inputHash, $"{_definition.GeneratorId}:{index}"),
                 Role = role,
@@ -412,7 +412,7 @@ public sealed class CadTemplateGeneratorRegistry
             };
             // If no primitive parameters are given, the shape's defaults are used. A MeshData kind
             // gets none, because it has no primitive.
-            item = item with { PrimitiveParameters = primitive ?? (kind == CadShapeKind.MeshData
+            item = item with { PrimitiveParameters = primitive ?? (kind == CadShapeKind.Combined
                 ? null
                 : CadPrimitiveParameters.ForShape(kind)) };
             // Positions are also relative to the workspace centre here. With no z, the object sits
@@ -589,7 +589,7 @@ public sealed class CadTemplateGeneratorRegistry
         return
         [
             s.Solid(CadShapeKind.RoundedBox, "铭牌底座", width, depth, baseThickness),
-            s.Solid(CadShapeKind.Cuboid, "铭牌立面", width, faceThickness, height, 0, centerY, baseThickness + height / 2, normal),
+            s.Solid(CadShapeKind.Box, "铭牌立面", width, faceThickness, height, 0, centerY, baseThickness + height / 2, normal),
             s.Solid(CadShapeKind.Text, "铭牌文字", labelLength, textHeight, label, 0,
                 centerY - Math.Sin(inclination) * zOffset - Math.Cos(inclination) * (faceThickness + label) / 2,
                 baseThickness + height / 2 + Math.Cos(inclination) * zOffset - Math.Sin(inclination) * (faceThickness + label) / 2,
@@ -645,8 +645,8 @@ public sealed class CadTemplateGeneratorRegistry
         Ensure(bore + 4 < diameter * innerRatio, "中心孔必须小于星形轮内径并保留至少 2 mm 实体。 ");
         return
         [
-            s.Solid(CadShapeKind.Star, "星形轮", diameter, diameter, thickness,
-                primitive: CadPrimitiveParameters.ForShape(CadShapeKind.Star) with { StarPoints = s.I("points"), InnerRadiusRatio = innerRatio }),
+            s.Solid(CadShapeKind.StarPrism, "星形轮", diameter, diameter, thickness,
+                primitive: CadPrimitiveParameters.ForShape(CadShapeKind.StarPrism) with { StarPoints = s.I("points"), InnerRadiusRatio = innerRatio }),
             s.Hole(CadShapeKind.Cylinder, "中心孔", bore, bore, thickness + 2)
         ];
     }
@@ -839,8 +839,8 @@ public sealed class CadTemplateGeneratorRegistry
         Ensure(thickness * 2 < Math.Min(width, height) && diameter + thickness * 2 < Math.Min(width, height), "L 型支架板厚或孔径过大。 ");
         return
         [
-            s.Solid(CadShapeKind.Cuboid, "L 型支架底板", length, width, thickness),
-            s.Solid(CadShapeKind.Cuboid, "L 型支架立板", length, thickness, height, 0, -(width - thickness) / 2, height / 2),
+            s.Solid(CadShapeKind.Box, "L 型支架底板", length, width, thickness),
+            s.Solid(CadShapeKind.Box, "L 型支架立板", length, thickness, height, 0, -(width - thickness) / 2, height / 2),
             s.Hole(CadShapeKind.Cylinder, "底板安装孔", diameter, diameter, thickness + 2, -length * 0.28),
             s.Hole(CadShapeKind.Cylinder, "立板安装孔", diameter, diameter, thickness + 2, length * 0.28, -(width - thickness) / 2, height * 0.55, 90)
         ];
@@ -855,7 +855,7 @@ public sealed class CadTemplateGeneratorRegistry
         return
         [
             s.Solid(CadShapeKind.RoundedBox, "面板线夹", width, depth, height),
-            s.Hole(CadShapeKind.Cuboid, "面板卡槽", width - wall * 2, panel, height + 2, y: -depth * 0.25),
+            s.Hole(CadShapeKind.Box, "面板卡槽", width - wall * 2, panel, height + 2, y: -depth * 0.25),
             s.Hole(CadShapeKind.Cylinder, "线缆孔", cable, cable, height + 2, y: depth * 0.18)
         ];
     }
@@ -1049,7 +1049,7 @@ public sealed class CadTemplateGeneratorRegistry
             Ensure(s.N("boreDiameter") > 0 && slotWidth < s.N("boreDiameter"), "键槽需要有效中心孔且宽度必须小于孔径。 ");
             // The slot cutter is centred on the bore edge at x = bore / 2. It is as long as the
             // bore diameter and 2 taller than the gear face.
-            items.Add(s.Hole(CadShapeKind.Cuboid, "键槽", slotWidth, s.N("boreDiameter"), s.N("faceWidth") + 2,
+            items.Add(s.Hole(CadShapeKind.Box, "键槽", slotWidth, s.N("boreDiameter"), s.N("faceWidth") + 2,
                 x: s.N("boreDiameter") / 2));
         }
         return items;

@@ -17,7 +17,7 @@ public static class CadCoordinateFrameTransformer
             throw new ArgumentOutOfRangeException(nameof(source));
         }
 
-        if (source == CadCoordinateFrame.Unconfirmed || target == CadCoordinateFrame.Unconfirmed)
+        if (source == CadCoordinateFrame.UnspecifiedLegacyV1 || target == CadCoordinateFrame.UnspecifiedLegacyV1)
         {
             throw new InvalidOperationException("旧项目坐标尚未由用户确认，不能执行坐标转换。");
         }
@@ -37,8 +37,8 @@ public static class CadCoordinateFrameTransformer
         // Only two confirmed frames reach here. Centred to zero-based shifts by minus half the
         // bed, any other pair by plus half. A 200 x 180 bed gives (-100, -90, 0) or (+100, +90,
         // 0).
-        double xSign = source == CadCoordinateFrame.CenteredMillimeters &&
-                       target == CadCoordinateFrame.ZeroBasedMillimeters
+        double xSign = source == CadCoordinateFrame.CenteredBuildPlateV1 &&
+                       target == CadCoordinateFrame.LegacyPositiveXYV1
             ? -1
             : 1;
         var translateToTarget = new CadVector3(

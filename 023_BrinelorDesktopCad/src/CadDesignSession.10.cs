@@ -189,7 +189,7 @@ public sealed partial class CadDesignSession
     // raised to version 1 below.
     if (snapshot.AuthoringContext.HoleEvaluationVersion == 0)
     {
-      if (snapshot.Document.Objects.Any(item => item.Role == CadObjectRole.HoleTool))
+      if (snapshot.Document.Objects.Any(item => item.Role == CadObjectRole.Hole))
         throw new CadHoleSemanticsCompatibilityException();
     }
     snapshot = snapshot with
@@ -458,7 +458,7 @@ public sealed partial class CadDesignSession
     // build plate centre at zero. Other frames need a bounded workspace, e.g. 200 x 180 gives (100, 90, 0).
     switch (_authoringContext.CoordinateFrame)
     {
-      case CadCoordinateFrame.UnknownLegacy:
+      case CadCoordinateFrame.UnspecifiedLegacyV1:
         throw new InvalidOperationException("旧项目的坐标解释尚未确认，不能新增、导入或居中对象。");
       case CadCoordinateFrame.ImportedReferenceOrigin:
       case CadCoordinateFrame.CenteredBuildPlateV1:
@@ -506,7 +506,7 @@ public sealed partial class CadDesignSession
       CadShapeKind.Cylinder => "圆柱",
       CadShapeKind.Sphere => "球体",
       CadShapeKind.Cone => "圆锥",
-      CadShapeKind.TruncatedCone => "圆台",
+      CadShapeKind.Frustum => "圆台",
       CadShapeKind.TriangularPrism => "三棱柱",
       CadShapeKind.RoundedBox => "圆角方块",
       CadShapeKind.Torus => "圆环",

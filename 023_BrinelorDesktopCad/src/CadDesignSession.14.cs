@@ -58,7 +58,7 @@ public sealed partial class CadDesignSession
         var items = Items.Where(x => x.Id != itemId).ToArray();
         // A document always keeps at least one item. Deleting the last one replaces it with a new
         // empty main-body item.
-        if (items.Length == 0) items = [new CadDesignItem(Guid.NewGuid(), NextItemName([]), TorviNia.Core.Models.CadPartPurpose.MainBody, CadRigidPose.Identity)];
+        if (items.Length == 0) items = [new CadDesignItem(Guid.NewGuid(), NextItemName([]), TorviNia.Core.Models.CadPartPurpose.Printed, CadRigidPose.Identity)];
         Commit(next with { Items = items, ActiveItemId = PreserveActiveItem(next, items),
             Brep = RemoveBrepSources(next.Brep, removed), Objects = next.Objects.Where(x => !removed.Contains(x.Id)).ToArray(), Groups = next.Groups.Where(x => !removedGroups.Contains(x.Id)).ToArray(), SelectedObjectIds = new HashSet<Guid>() });
     }
@@ -137,7 +137,7 @@ public sealed partial class CadDesignSession
         // This checks the lock state of items that hold the moved objects.
         if (Document.Items?.Any(item => item.IsLocked && Document.Objects.Any(o => o.ItemId == item.Id && members.Contains(o.Id))) == true) throw new InvalidOperationException("包含锁定物体的物品不能接收转移。");
         // With no target, a new manufactured part at identity pose receives the content (as TransferObjectsToItemAsync does).
-        var newItem = targetItemId is null ? new CadDesignItem(Guid.NewGuid(), NextItemName(source.Items ?? []), CadPartPurpose.ManufacturedPart, CadRigidPose.Identity) : null;
+        var newItem = targetItemId is null ? new CadDesignItem(Guid.NewGuid(), NextItemName(source.Items ?? []), CadPartPurpose.Printed, CadRigidPose.Identity) : null;
         var next = PrepareItemTransfer(newItem is null ? source : source with { Items = source.Items!.Append(newItem).ToArray() }, members, targetItemId ?? newItem!.Id, true);
         // Exactly one item must own the moved objects after preparation. When no target is given,
         // this is the item created by the transfer.

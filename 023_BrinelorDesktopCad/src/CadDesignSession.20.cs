@@ -23,7 +23,7 @@ public sealed partial class CadDesignSession
             var objects = ResolveEditableObjects(ids);
             // Only text models need the asynchronous measurement; every other shape goes straight
             // to the synchronous path with no measured bounds.
-            if (!objects.Any(obj => obj.ShapeKind == CadShapeKind.TextModel))
+            if (!objects.Any(obj => obj.ShapeKind == CadShapeKind.Text))
             {
                 return CreatePlatformPlacementOperation(ids, center);
             }

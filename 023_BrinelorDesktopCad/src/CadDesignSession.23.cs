@@ -81,7 +81,7 @@ public sealed partial class CadDesignSession
                     // trimmed before use.
                     string name = string.IsNullOrWhiteSpace(regenerated[index].Name)
                         ? NextItemName(items) : regenerated[index].Name.Trim();
-                    CadDesignItem item = new(Guid.NewGuid(), name, CadPartPurpose.Standard, CadRigidPose.Identity);
+                    CadDesignItem item = new(Guid.NewGuid(), name, CadPartPurpose.Purchased, CadRigidPose.Identity);
                     items.Add(item);
                     owner = item.Id;
                 }

@@ -76,8 +76,8 @@ public sealed partial class CadDesignSession
                 source.ResultVersion,
                 role,
                 role);
-            var item = new CadDesignItem(Guid.NewGuid(), name, CadPartPurpose.Part, CadRigidPose.Identity) { Auxiliary = auxiliary };
-            var obj = CadObject.Create(CadShapeKind.Part, name) with
+            var item = new CadDesignItem(Guid.NewGuid(), name, CadPartPurpose.Printed, CadRigidPose.Identity) { Auxiliary = auxiliary };
+            var obj = CadObject.Create(CadShapeKind.Combined, name) with
             {
                 Id = Guid.NewGuid(),
                 ItemId = item.Id,

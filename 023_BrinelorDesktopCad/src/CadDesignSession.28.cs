@@ -47,10 +47,10 @@ public sealed partial class CadDesignSession
             var normalized = new CadMeshData(piece.Geometry.Vertices.Select(v => v with { Position = new CadVector3((v.Position.X - center.X) / size.X, (v.Position.Y - center.Y) / size.Y, (v.Position.Z - center.Z) / size.Z) }).ToArray(), piece.Geometry.TriangleIndices);
             var auxiliary = new CadAuxiliaryItemInfo("fit-coupon", piece.ComponentName, source.InstanceId, source.SuiteName, source.ResultVersion, fitFingerprint, Value("t") > 0 ? Value("t") : Value("media"), Value("c") > 0 ? Value("c") : Value("cl"), Value("dep"), 0, piece.PieceRole) { SourceTemplateId = source.TemplateId, FitValues = new Dictionary<string, double>(fit, StringComparer.Ordinal) };
             var name = _documentNames().CreateFitCouponName(source.SuiteName, source.ResultVersion, piece.ComponentName, piece.FaceId);
-            var item = new CadDesignItem(Guid.NewGuid(), name, CadPartPurpose.Entity, CadRigidPose.Identity) { Auxiliary = auxiliary };
+            var item = new CadDesignItem(Guid.NewGuid(), name, CadPartPurpose.Printed, CadRigidPose.Identity) { Auxiliary = auxiliary };
             // Shifting by half the X and Z size places the piece's minimum corner at the running
             // offset, with its base resting at the origin height.
-            var obj = CadObject.Create(CadShapeKind.Mesh, name) with { Id = Guid.NewGuid(), ItemId = item.Id, MeshData = normalized, PrimitiveParameters = null, Transform = new CadTransform(origin + new CadVector3(offset + size.X / 2, 0, size.Z / 2), CadVector3.Zero, size) };
+            var obj = CadObject.Create(CadShapeKind.Combined, name) with { Id = Guid.NewGuid(), ItemId = item.Id, MeshData = normalized, PrimitiveParameters = null, Transform = new CadTransform(origin + new CadVector3(offset + size.X / 2, 0, size.Z / 2), CadVector3.Zero, size) };
             offset += size.X + 8; created.Add((item, obj));
         }
         token.ThrowIfCancellationRequested();

@@ -142,7 +142,7 @@ public sealed partial class CadDesignSession
         if (resultDocument.Groups.Any(group =>
             !group.IsBooleanDisabled)
             && resultDocument.Objects.Any(item =>
-                item.Role == CadObjectRole.Physical)
+                item.Role == CadObjectRole.Solid)
             && operations.Any(operation =>
                 operation.Kind is not (CadOperationKind.BuildBooleanGroup
                     or CadOperationKind.RebuildBooleanGroup

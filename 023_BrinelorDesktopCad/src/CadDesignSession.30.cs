@@ -51,7 +51,7 @@ public sealed partial class CadDesignSession
         await geometryScope.DisposeAsync();
         // A preview mesh is built only when some group takes part in booleans and a production
         // object exists.
-        if (evaluated.Document.Groups.Any(group => !group.IsBooleanDisabled) && evaluated.Document.Objects.Any(item => item.Role == CadObjectRole.Production))
+        if (evaluated.Document.Groups.Any(group => !group.IsBooleanDisabled) && evaluated.Document.Objects.Any(item => item.Role == CadObjectRole.Solid))
         {
             using var compiler = new DesktopCadMeshCompiler();
             await compiler.CreatePreviewSnapshotAsync(evaluated.Document, cancellationToken: cancellationToken);

@@ -49,7 +49,7 @@ public sealed partial class CadDesignSession {
         // The rebuilt base needs at least one item, so a fresh target item stands in when none of
         // the outputs still exists.
         if(generatedItems.Length==0)
-            generatedItems=[new(Guid.NewGuid(),NextItemName([]),CadPartPurpose.Target,CadRigidPose.Identity)];
+            generatedItems=[new(Guid.NewGuid(),NextItemName([]),CadPartPurpose.Printed,CadRigidPose.Identity)];
         var program=state.Program with { Nodes=state.Program.Nodes.Where(item=>item.Id!=node.Id).ToArray() };
         // The base drops its assembly because the assembly computed above is reattached after
         // evaluation.

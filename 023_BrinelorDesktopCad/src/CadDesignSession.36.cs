@@ -59,7 +59,7 @@ public sealed partial class CadDesignSession
                 // in this batch.
                 if (!itemIds.Add(output.ItemId))
                     throw new InvalidOperationException("成套模板成员身份与已有物品冲突。");
-                items.Add(new CadDesignItem(output.ItemId, output.Name, CadPartPurpose.Part,
+                items.Add(new CadDesignItem(output.ItemId, output.Name, CadPartPurpose.Printed,
                     CadRigidPose.Identity));
             }
             // The feature has no inputs and no code blocks; its geometry comes from the attached
@@ -130,7 +130,7 @@ public sealed partial class CadDesignSession
             {
                 if (!itemIds.Add(output.ItemId))
                     throw new InvalidOperationException("成套模板成员身份与已有物品冲突。");
-                items.Add(new CadDesignItem(output.ItemId, output.Name, CadPartPurpose.Part,
+                items.Add(new CadDesignItem(output.ItemId, output.Name, CadPartPurpose.Printed,
                     CadRigidPose.Identity));
             }
             suites.Add(new CadFeatureNode(suiteId, instance.SuiteName,

@@ -38,7 +38,7 @@ public sealed partial class CadDesignSession
             }
             // The replacement starts from an empty item list, so the name is the first generated
             // one. Every fragment object is moved onto this single item.
-            item = new(Guid.NewGuid(), NextItemName(Array.Empty<CadDesignItem>()), CadPartPurpose.Fixture, CadRigidPose.Identity);
+            item = new(Guid.NewGuid(), NextItemName(Array.Empty<CadDesignItem>()), CadPartPurpose.Printed, CadRigidPose.Identity);
             var replacement = fragment with
             {
                 ProjectId = source.ProjectId,
@@ -68,7 +68,7 @@ public sealed partial class CadDesignSession
                 }
                 else
                 {
-                    partItems[i] = new CadDesignItem(Guid.NewGuid(), itemName, CadPartPurpose.Fixture, CadRigidPose.Identity);
+                    partItems[i] = new CadDesignItem(Guid.NewGuid(), itemName, CadPartPurpose.Printed, CadRigidPose.Identity);
                     items.Add(partItems[i]);
                 }
             }
@@ -99,7 +99,7 @@ public sealed partial class CadDesignSession
             }
             else
             {
-                item = new(Guid.NewGuid(), NextItemName(source.Items ?? []), CadPartPurpose.Fixture, CadRigidPose.Identity);
+                item = new(Guid.NewGuid(), NextItemName(source.Items ?? []), CadPartPurpose.Printed, CadRigidPose.Identity);
                 target = source with { Items = (source.Items ?? []).Append(item).ToArray(), ActiveItemId = item.Id };
             }
         }

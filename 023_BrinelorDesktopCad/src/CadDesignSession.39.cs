@@ -69,7 +69,7 @@ public sealed partial class CadDesignSession
             }
         foreach (var output in instance.Outputs.Where(o => currentItems.All(i => i.Id != o.ItemId)))
         {
-            var item = new CadDesignItem(output.ItemId, output.Name, CadPartPurpose.Generic, CadRigidPose.Identity);
+            var item = new CadDesignItem(output.ItemId, output.Name, CadPartPurpose.Printed, CadRigidPose.Identity);
             // For these templates, new members go where the set's first old member stood. The
             // index advances so several new members keep their order, and it is clamped because
             // removals can shorten the list.

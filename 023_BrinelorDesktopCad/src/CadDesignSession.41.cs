@@ -70,7 +70,7 @@ public sealed partial class CadDesignSession
                     .Append(new CadDesignItem(
                         targetId,
                         NextItemName(source.Items),
-                        CadPartPurpose.ManufacturedPart,
+                        CadPartPurpose.Printed,
                         CadRigidPose.Identity))
                     .ToArray()
             };

@@ -14,7 +14,7 @@ public sealed partial class CadDesignSession
 {
     public CadDocument Document => _editor.Document;
     public CadProjectAuthoringContext AuthoringContext => _authoringContext;    public bool RequiresLegacyCoordinateInterpretation =>
-        _authoringContext.CoordinateFrame == CadCoordinateFrame.Legacy;
+        _authoringContext.CoordinateFrame == CadCoordinateFrame.UnspecifiedLegacyV1;
     public CadProjectSnapshot CreateProjectSnapshot() => new(
         Document with { DesignData = Document.DesignData ?? new CadDesignArchiveData() },
         _authoringContext, 0) { SourceVersion = 6, BusinessMetadata = _projectBusinessMetadata };

@@ -61,8 +61,8 @@ public sealed partial class CadDesignSession {
     }
 
     public void SetLegacyCoordinateInterpretation(CadCoordinateFrame coordinateFrame) {
-        if (coordinateFrame is not CadCoordinateFrame.CenteredSharedHeightPlane and
-            not CadCoordinateFrame.LegacyPositivePlane)
+        if (coordinateFrame is not CadCoordinateFrame.CenteredBuildPlateV1 and
+            not CadCoordinateFrame.LegacyPositiveXYV1)
             throw new ArgumentOutOfRangeException(nameof(coordinateFrame));
         if (!RequiresLegacyCoordinateInterpretation)
             throw new InvalidOperationException("当前项目已经具有明确坐标框架。");
@@ -72,15 +72,15 @@ public sealed partial class CadDesignSession {
     }
 
     public bool MigrateLegacyPositiveToCentered() {
-        if (_authoringContext.CoordinateFrame is not CadCoordinateFrame.LegacyPositivePlane)
+        if (_authoringContext.CoordinateFrame is not CadCoordinateFrame.LegacyPositiveXYV1)
             throw new InvalidOperationException("只有已确认的旧正坐标项目可以执行中心坐标迁移。");
         var previousAuthoring = _authoringContext;
         var transformed = CadCoordinateFrameTransformer.Transform(
-            Document, CadCoordinateFrame.LegacyPositivePlane,
-            CadCoordinateFrame.CenteredSharedHeightPlane,
+            Document, CadCoordinateFrame.LegacyPositiveXYV1,
+            CadCoordinateFrame.CenteredBuildPlateV1,
             previousAuthoring.ReferenceWorkspace);
         _authoringContext = previousAuthoring with {
-            CoordinateFrame = CadCoordinateFrame.CenteredSharedHeightPlane
+            CoordinateFrame = CadCoordinateFrame.CenteredBuildPlateV1
         };
         // Clearing the path detaches the migrated result from the file it was opened from.
         ProjectPath = null;
@@ -94,7 +94,7 @@ public sealed partial class CadDesignSession {
         // restores both.
         Commit(transformed, new CadCoordinateFrameUndoEntry(
             previousAuthoring.CoordinateFrame,
-            CadCoordinateFrame.CenteredSharedHeightPlane));
+            CadCoordinateFrame.CenteredBuildPlateV1));
         return true;
     }
 
@@ -111,7 +111,7 @@ public sealed partial class CadDesignSession {
     public void NewNameTag() {
         FormatReadOnlyReason = null;
         IsReadOnly = false;
-        _authoringContext = _authoringContext with { CoordinateFrame = CadCoordinateFrame.CenteredSharedHeightPlane };
+        _authoringContext = _authoringContext with { CoordinateFrame = CadCoordinateFrame.CenteredBuildPlateV1 };
         LoadStarterDocument();
     }
 
@@ -194,7 +194,7 @@ public sealed partial class CadDesignSession {
         // size on all three axes. Text only counts if it is not blank.
         var firstGeometry = Document.Objects.FirstOrDefault(item => item.MeshData is { } mesh
             ? mesh.TriangleIndices.Length != 0
-            : item.ShapeKind != CadShapeKind.Polyline && item.Transform.Size.X > 0
+            : item.ShapeKind != CadShapeKind.Scribble && item.Transform.Size.X > 0
                 && item.Transform.Size.Y > 0 && item.Transform.Size.Z > 0
                 && (item.ShapeKind != CadShapeKind.Text || !string.IsNullOrWhiteSpace(item.Text)));
         // With no such geometry yet, naming stays pending until a later call.
@@ -258,7 +258,7 @@ public sealed partial class CadDesignSession {
             Appearance = new CadAppearance("#F5B544", 1d, null)
         };
         var hole = CadObject.Create(CadShapeKind.Cylinder, names.Hole) with {
-            Role = CadObjectRole.Negative, Transform = new CadTransform(new CadVector3(centerX - 27, centerY, 3), CadVector3.Zero, new CadVector3(6, 6, 8)),
+            Role = CadObjectRole.Hole, Transform = new CadTransform(new CadVector3(centerX - 27, centerY, 3), CadVector3.Zero, new CadVector3(6, 6, 8)),
             Appearance = new CadAppearance("#E95F66", .78, null)
         };
         var document = new CadDocument([plate, label, hole], new HashSet<Guid> { plate.Id }) {
@@ -334,7 +334,7 @@ public sealed partial class CadDesignSession {
             Transform = new CadTransform(new CadVector3(centerX + width * .06, centerY, height + Math.Max(1, height * .45) / 2), CadVector3.Zero, new CadVector3(width * .50, depth * .42, Math.Max(1, height * .45)))
         };
         // A negative cylinder twice the plate height cuts fully through the plate.
-        var hole = CreateObject(CadShapeKind.Cylinder, "挂孔", centerX - width * .38, centerY, Math.Max(4, depth * .24), Math.Max(4, depth * .24), height * 2) with { Role = CadObjectRole.Negative };
+        var hole = CreateObject(CadShapeKind.Cylinder, "挂孔", centerX - width * .38, centerY, Math.Max(4, depth * .24), Math.Max(4, depth * .24), height * 2) with { Role = CadObjectRole.Hole };
         return [plate, text, hole];
     }
 
@@ -343,7 +343,7 @@ public sealed partial class CadDesignSession {
         // The cavity leaves 2 mm walls on each side. With height 10 it is centred at 6.5, spans
         // 1.5 to 11.5 and leaves a 1.5 mm floor.
         var cavity = CreateObject(CadShapeKind.Box, name + "内腔", centerX, centerY, Math.Max(1, width - 4), Math.Max(1, depth - 4), Math.Max(1, height)) with {
-            Role = CadObjectRole.Negative,
+            Role = CadObjectRole.Hole,
             Transform = new CadTransform(new CadVector3(centerX, centerY, height * .65), CadVector3.Zero, new CadVector3(Math.Max(1, width - 4), Math.Max(1, depth - 4), Math.Max(1, height)))
         };
         return [box, cavity];
@@ -354,7 +354,7 @@ public sealed partial class CadDesignSession {
         // The transform replaces the size given to CreateObject, so the cavity's Z size is max(1,
         // height). With height 50 it is centred at 27 and spans 2 to 52, leaving a 2 mm floor.
         var cavity = CreateObject(CadShapeKind.Cylinder, "罐体内腔", centerX, centerY, Math.Max(1, width - 4), Math.Max(1, depth - 4), Math.Max(1, height - 2)) with {
-            Role = CadObjectRole.Negative,
+            Role = CadObjectRole.Hole,
             Transform = new CadTransform(new CadVector3(centerX, centerY, height / 2 + 2), CadVector3.Zero, new CadVector3(Math.Max(1, width - 4), Math.Max(1, depth - 4), Math.Max(1, height)))
         };
         return [body, cavity];
@@ -364,10 +364,10 @@ public sealed partial class CadDesignSession {
         // The tooth count is rounded and clamped to 6–120, so for example 3.4 becomes 6 and 200
         // becomes 120.
         var safeTeeth = Math.Clamp((int)Math.Round(teeth), 6, 120);
-        var body = CreateObject(CadShapeKind.Star, "齿轮", centerX, centerY, width, width, height) with {
-            PrimitiveParameters = CadPrimitiveParameters.ForShape(CadShapeKind.Star) with { StarPoints = safeTeeth, InnerRadiusRatio = .82 }
+        var body = CreateObject(CadShapeKind.StarPrism, "齿轮", centerX, centerY, width, width, height) with {
+            PrimitiveParameters = CadPrimitiveParameters.ForShape(CadShapeKind.StarPrism) with { StarPoints = safeTeeth, InnerRadiusRatio = .82 }
         };
-        var bore = CreateObject(CadShapeKind.Cylinder, "中心孔", centerX, centerY, Math.Max(3, width * .18), Math.Max(3, width * .18), height * 2) with { Role = CadObjectRole.Negative };
+        var bore = CreateObject(CadShapeKind.Cylinder, "中心孔", centerX, centerY, Math.Max(3, width * .18), Math.Max(3, width * .18), height * 2) with { Role = CadObjectRole.Hole };
         return [body, bore];
     }
 
@@ -376,7 +376,7 @@ public sealed partial class CadDesignSession {
         // Three slots are placed at offsets of −0.26, 0 and +0.26 of the width, named 1 to 3. With
         // width 100 the offsets are −26, 0 and 26.
         for (var index = -1; index <= 1; index++)
-            objects.Add(CreateObject(CadShapeKind.Cylinder, $"线槽 {index + 2}", centerX + index * width * .26, centerY, Math.Max(3, depth * .28), Math.Max(3, depth * .28), height * 2) with { Role = CadObjectRole.Negative });
+            objects.Add(CreateObject(CadShapeKind.Cylinder, $"线槽 {index + 2}", centerX + index * width * .26, centerY, Math.Max(3, depth * .28), Math.Max(3, depth * .28), height * 2) with { Role = CadObjectRole.Hole });
         return objects;
     }
 

@@ -40,7 +40,7 @@ public sealed partial class CadDesignSession
         CadDesignItem[] items = Items.Where(x => x.Id != itemId).ToArray();
         // The base document is never left with zero items; a fresh connector-candidate item keeps
         // it valid after the last one is removed.
-        if (items.Length == 0) items = [new CadDesignItem(Guid.NewGuid(), NextItemName(), CadPartPurpose.ConnectorCandidate, CadRigidPose.Identity)];
+        if (items.Length == 0) items = [new CadDesignItem(Guid.NewGuid(), NextItemName(), CadPartPurpose.Printed, CadRigidPose.Identity)];
         CadDocument reducedBase = state.BaseDocument with
         {
             Items = items, ActiveItemId = PreserveActiveItem(source, items),

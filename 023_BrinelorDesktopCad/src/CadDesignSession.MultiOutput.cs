@@ -106,7 +106,7 @@ public sealed partial class CadDesignSession
                 : source.Items.Single(i => i.Id == clone.Outputs.Single(x => x.Key == output.Key).ItemId);
             baseItems.Add(template is not null
                     ? template with { Id = output.ItemId, Name = template.Name + _documentNames().CopySuffix, IsLocked = false }
-                    : new CadDesignItem(output.ItemId, output.Key, CadPartPurpose.MergeBody, CadRigidPose.Identity));
+                    : new CadDesignItem(output.ItemId, output.Key, CadPartPurpose.Printed, CadRigidPose.Identity));
         }
 
         var nodeId = oldNode?.Id ?? "multi_" + id.ToString("N");

@@ -60,7 +60,7 @@ public sealed partial class CadDesignSession
         }
         // An empty item list is never left behind. Deleting the last item replaces it with a fresh
         // Body item at the identity pose.
-        CadDesignItem[] items = [.. Items.Where(x => x.Id != itemId)]; if (items.Length == 0) items = [new(Guid.NewGuid(), NextItemName([]), CadPartPurpose.Body, CadRigidPose.Identity)];
+        CadDesignItem[] items = [.. Items.Where(x => x.Id != itemId)]; if (items.Length == 0) items = [new(Guid.NewGuid(), NextItemName([]), CadPartPurpose.Printed, CadRigidPose.Identity)];
         CadDocument baseWithoutDeletedOutputs = state.BaseDocument with
         {
             Items = items,

@@ -115,7 +115,7 @@ public sealed partial class CadDesignSession
         // different hole semantics. It is refused rather than converted. A snapshot with the same
         // version but no cutters still opens.
         if (candidate.AuthoringContext.HoleEvaluationVersion == 0 &&
-            candidate.Document.Objects.Any(item => item.Role == CadObjectRole.HoleCutter))
+            candidate.Document.Objects.Any(item => item.Role == CadObjectRole.Hole))
             throw new CadHoleSemanticsCompatibilityException();
         // Legacy item data is migrated before the editor sees the document. Everything loaded
         // below reads the migrated form.

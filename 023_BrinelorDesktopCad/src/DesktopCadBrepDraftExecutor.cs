@@ -75,7 +75,7 @@ public sealed class DesktopCadBrepDraftExecutor
         CadDocument Document(string sourceJson, CadMeshData preview)
         {
             string sourceFingerprint = CadBrepDocumentState.Fingerprint(sourceJson);
-            CadObject built = CadAdvancedGeometryExecutor.FromWorld(preview, request.Name, CadObjectRole.ReferenceGeometry) with
+            CadObject built = CadAdvancedGeometryExecutor.FromWorld(preview, request.Name, CadObjectRole.Solid) with
             { Id = request.ObjectId, ItemId = program.Item };
             CadObject output = existing == null ? built : existing with
             { MeshData = built.MeshData, Transform = DesktopCadBrepExport.Place(existing.Transform, previous!.BuiltTransform ?? existing.Transform, built.Transform) };

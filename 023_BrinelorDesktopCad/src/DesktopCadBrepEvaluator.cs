@@ -228,7 +228,7 @@ public sealed class DesktopCadBrepEvaluator : IDesktopCadBrepEvaluator
         {
             ProjectId = source.ReadProgram().Project,
             Brep = new CadBrepDocumentState(1, [source]),
-            Items = [new CadDesignItem(source.ItemId, "Candidate", CadPartPurpose.Body, CadRigidPose.Identity)],
+            Items = [new CadDesignItem(source.ItemId, "Candidate", CadPartPurpose.Printed, CadRigidPose.Identity)],
             ActiveItemId = source.ItemId
         };
         using DesktopCadMeshCompiler compiler = new(_runtimeDirectory);

@@ -28,7 +28,7 @@ public static class DesktopCadGeometryWorker
         ArgumentNullException.ThrowIfNull(document); cancellationToken.ThrowIfCancellationRequested();
         var snapshot = new TorviNia.Core.Procedural.CadNativeDraftSnapshot(Guid.NewGuid(), Guid.NewGuid(), document.ProjectId, document.Revision, 0, TorviNia.Core.Procedural.CadNativeDraftState.Editable, document, new Dictionary<string, Guid>(), 0, 0);
         CadObject[] materialized;
-        if (IsConfigured) materialized = (await InspectOrRenderAsync(new(Guid.NewGuid(), new CadAdvancedGeometryDefinition(), null!, "Bake geometry", CadObjectRole.PartSolid) { Kind = DesktopCadWorkerKind.Materialize, Snapshot = DesktopCadWorkerSnapshot.From(snapshot) }, cancellationToken).ConfigureAwait(false)).MaterializedObjects ?? throw new InvalidDataException("CAD_WORKER_MISSING_MATERIALIZED_OBJECTS");
+        if (IsConfigured) materialized = (await InspectOrRenderAsync(new(Guid.NewGuid(), new CadAdvancedGeometryDefinition(), null!, "Bake geometry", CadObjectRole.Solid) { Kind = DesktopCadWorkerKind.Materialize, Snapshot = DesktopCadWorkerSnapshot.From(snapshot) }, cancellationToken).ConfigureAwait(false)).MaterializedObjects ?? throw new InvalidDataException("CAD_WORKER_MISSING_MATERIALIZED_OBJECTS");
         else
         {
             using var compiler = new DesktopCadMeshCompiler();
@@ -38,7 +38,7 @@ public static class DesktopCadGeometryWorker
         cancellationToken.ThrowIfCancellationRequested();
         // The materialized result must keep the same object ids in the same order. Each object
         // must be a plain mesh with no primitive parameters and no generated source.
-        if (materialized.Length != document.Objects.Count || !materialized.Select(item => item.Id).SequenceEqual(document.Objects.Select(item => item.Id)) || materialized.Any(item => item.ShapeKind is not CadShapeKind.Mesh || item.MeshData is null || item.PrimitiveParameters is not null || item.GeneratedSource is not null)) throw new InvalidDataException("CAD_WORKER_INVALID_MATERIALIZATION");
+        if (materialized.Length != document.Objects.Count || !materialized.Select(item => item.Id).SequenceEqual(document.Objects.Select(item => item.Id)) || materialized.Any(item => item.ShapeKind is not CadShapeKind.Combined || item.MeshData is null || item.PrimitiveParameters is not null || item.GeneratedSource is not null)) throw new InvalidDataException("CAD_WORKER_INVALID_MATERIALIZATION");
         // Procedural data is dropped because every object is now baked mesh, and the new document
         // is validated before it is returned.
         var result = document with { Objects = materialized, Procedural = null }; TorviNia.Core.Services.CadDocumentValidator.Validate(result); return result;
@@ -105,7 +105,7 @@ public static class DesktopCadGeometryWorker
             return editor.ReplaceWithCombinedResult(ids, result.Name, result.Transform, result.MeshData);
         }
         var document = editor.Document;
-        var result2 = ExecuteAsync(new(Guid.NewGuid(), new(), null!, "Boolean", CadObjectRole.PartSolid) { Kind = DesktopCadWorkerKind.Boolean, BooleanOperation = operation, TargetObjectIds = [.. ids], Snapshot = new(Guid.NewGuid(), Guid.NewGuid(), document.ProjectId, document.Revision, 0, [.. document.Objects], [.. document.Groups], [.. document.SelectedObjectIds]) }, cancellationToken: token).GetAwaiter().GetResult(); token.ThrowIfCancellationRequested();
+        var result2 = ExecuteAsync(new(Guid.NewGuid(), new(), null!, "Boolean", CadObjectRole.Solid) { Kind = DesktopCadWorkerKind.Boolean, BooleanOperation = operation, TargetObjectIds = [.. ids], Snapshot = new(Guid.NewGuid(), Guid.NewGuid(), document.ProjectId, document.Revision, 0, [.. document.Objects], [.. document.Groups], [.. document.SelectedObjectIds]) }, cancellationToken: token).GetAwaiter().GetResult(); token.ThrowIfCancellationRequested();
         return editor.ReplaceWithCombinedResult(ids, result2.Name, result2.Transform, result2.MeshData);
     }
     public static CadObject ExecuteProfile(CadProfileDefinition profile, string name, CadObjectRole role, CadTransform transform, CancellationToken token)
@@ -237,7 +237,7 @@ public static class DesktopCadGeometryWorker
             if (_duration <= TimeSpan.Zero || _duration > TimeSpan.FromSeconds(30)) throw new ArgumentOutOfRangeException(nameof(maximumDuration));
             // Without a host, the scope falls back to the regular executors. With a host, every
             // call reuses one session process.
-            Executors = _host is null ? CreateExecutors() : new((editor, operation, ids, token) => { var document = editor.Document; var request = new DesktopCadGeometryRequest(Guid.NewGuid(), new(), null!, "Boolean", CadObjectRole.PartSolid) { Kind = DesktopCadWorkerKind.Boolean, BooleanOperation = operation, TargetObjectIds = [.. ids], Snapshot = new(Guid.NewGuid(), Guid.NewGuid(), document.ProjectId, document.Revision, 0, [.. document.Objects], [.. document.Groups], [.. document.SelectedObjectIds]) }; var result = ExecuteAsync(request, token).GetAwaiter().GetResult(); token.ThrowIfCancellationRequested(); return editor.ReplaceWithCombinedResult(ids, result.Name, result.Transform, result.MeshData); }, (profile, name, role, transform, token) => ExecuteAsync(new(Guid.NewGuid(), new(), null!, name, role) { Kind = DesktopCadWorkerKind.ExtrudeProfile, Profile = profile, Transform = transform }, token).GetAwaiter().GetResult(), (definition, source, name, role, token) => ExecuteAsync(new(Guid.NewGuid(), definition, source, name, role), token).GetAwaiter().GetResult());
+            Executors = _host is null ? CreateExecutors() : new((editor, operation, ids, token) => { var document = editor.Document; var request = new DesktopCadGeometryRequest(Guid.NewGuid(), new(), null!, "Boolean", CadObjectRole.Solid) { Kind = DesktopCadWorkerKind.Boolean, BooleanOperation = operation, TargetObjectIds = [.. ids], Snapshot = new(Guid.NewGuid(), Guid.NewGuid(), document.ProjectId, document.Revision, 0, [.. document.Objects], [.. document.Groups], [.. document.SelectedObjectIds]) }; var result = ExecuteAsync(request, token).GetAwaiter().GetResult(); token.ThrowIfCancellationRequested(); return editor.ReplaceWithCombinedResult(ids, result.Name, result.Transform, result.MeshData); }, (profile, name, role, transform, token) => ExecuteAsync(new(Guid.NewGuid(), new(), null!, name, role) { Kind = DesktopCadWorkerKind.ExtrudeProfile, Profile = profile, Transform = transform }, token).GetAwaiter().GetResult(), (definition, source, name, role, token) => ExecuteAsync(new(Guid.NewGuid(), definition, source, name, role), token).GetAwaiter().GetResult());
         }
         internal CadNativeGeometryExecutors Executors { get; }
         internal async Task<CadObject> ExecuteAsync(DesktopCadGeometryRequest request, CancellationToken token = default)

@@ -30,7 +30,7 @@ public static class DesktopItemOutputEligibility
         // The Length check catches ids that match no item, because selectedItems holds only items
         // that exist. Any use may export items that are not printable except Manufacturing.
         if (!Enum.IsDefined(use) || selectedItems.Length != selected.Count ||
-            (use == DesktopItemOutputUse.Manufacturing && selectedItems.Any(x => x.Purpose != CadPartPurpose.Printable)))
+            (use == DesktopItemOutputUse.Manufacturing && selectedItems.Any(x => x.Purpose != CadPartPurpose.Printed)))
             throw new InvalidOperationException("制造输出只能选择存在的打印物品。");
         // The pose must be marked as saved and the item must have an occurrence; a missing
         // assembly makes the comparison non-false and so rejects it.

@@ -69,7 +69,7 @@ public static class DesktopMultiItemOutput
             meshes.Add((await compiler.CompileItemAsync(document, id, cancellationToken, poseSource).ConfigureAwait(false)).Mesh);
         }
         return await WriteMergedPreparedAsync(document, itemIds,
-            [.. itemIds.Select((id, index) => new DesktopDesignItemMesh(id, document.Items.Single(x => x.Id == id).Name, meshes[index], CadPartPurpose.Printable))],
+            [.. itemIds.Select((id, index) => new DesktopDesignItemMesh(id, document.Items.Single(x => x.Id == id).Name, meshes[index], CadPartPurpose.Printed))],
             path, centerAndDrop, stillCurrent, cancellationToken, poseSource).ConfigureAwait(false);
     }
 
@@ -274,7 +274,7 @@ public static class DesktopMultiItemOutput
         if (itemIds.Count == 0 || itemIds.Count != itemIds.Distinct().Count()
             || prepared.Count != itemIds.Count
             || prepared.Where((item, index) => item.ItemId != itemIds[index]
-                || item.Purpose != CadPartPurpose.Printable).Any())
+                || item.Purpose != CadPartPurpose.Printed).Any())
             throw new InvalidDataException("预检网格和冻结的打印物品集合不一致。");
         foreach (var item in prepared) StlMeshValidator.Validate(item.Mesh);
     }

@@ -477,8 +477,8 @@ public static class DesktopProjectArchive
             // 加工语义时不得作为可编辑文档继续保存。
             if (snapshot.Document.Objects.Count == 0 || snapshot.Document.Procedural is not null ||
                 snapshot.Document.Groups.Count > 0 || snapshot.Document.Objects.Any(item =>
-                    item.ShapeKind != CadShapeKind.CustomMesh || item.MeshData is null ||
-                    item.GeneratedSource is not null || item.Role != CadObjectRole.Final))
+                    item.ShapeKind != CadShapeKind.Combined || item.MeshData is null ||
+                    item.GeneratedSource is not null || item.Role != CadObjectRole.Solid))
                 throw new InvalidDataException("桌面工程包含未知能力，且没有可独立验证的最终几何。");
             snapshot = snapshot with { ReadOnlyReason = "工程包含当前版本不支持的能力，仅查看已验证的最终网格。" };
         }

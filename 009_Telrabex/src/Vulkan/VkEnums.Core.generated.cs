@@ -828,7 +828,6 @@ namespace Telrabex.Vulkan
         VideoEncodeDpb = 1000299002,
         AttachmentFeedbackLoopOptimal = 1000339000,
         ShadingRateOptimal = 1000164003,
-        PresentSrcKHR = PresentSrc,
     }
     #endregion
 
@@ -901,7 +900,6 @@ namespace Telrabex.Vulkan
         ImageViewType1DArray = 4,
         ImageViewType2DArray = 5,
         ImageViewTypeCubeArray = 6,
-        View2D = ImageViewType2D,
     }
     #endregion
 
@@ -1251,7 +1249,6 @@ namespace Telrabex.Vulkan
         SampleCount16 = 0x10,
         SampleCount32 = 0x20,
         SampleCount64 = 0x40,
-        _1 = SampleCount1,
     }
     #endregion
 

@@ -154,7 +154,7 @@ public sealed partial class GpuModelWorkspacePreviewControl : UserControl
     private readonly List<StandardMesh> _buildVolumeViolationMeshes = [];
     private readonly List<StandardMesh> _gizmoMeshes = [];
     private readonly List<Polyline> _topologyOutlines = [];
-    private readonly PpViewportDimensionLayer _dimensionLayer;
+    private readonly PpViewportDimensionLayer _dimensionLayer = new();
     private readonly ViewportCameraInteractionController _cameraInteraction = new();
     private PointerCameraController _cameraController;
     private TargetPositionCamera _camera;

@@ -268,9 +268,9 @@ public static class CadDisplayText
         IDesktopLocalizationService texts)
         => texts[frame switch
         {
-            CadCoordinateFrame.Unconfirmed => "Cad.Coordinates.Unconfirmed",
-            CadCoordinateFrame.Positive => "Cad.Coordinates.Positive",
-            CadCoordinateFrame.Centered => "Design.CenteredCoordinates",
+            CadCoordinateFrame.UnspecifiedLegacyV1 => "Cad.Coordinates.Unconfirmed",
+            CadCoordinateFrame.LegacyPositiveXYV1 => "Cad.Coordinates.Positive",
+            CadCoordinateFrame.CenteredBuildPlateV1 => "Design.CenteredCoordinates",
             _ => "Cad.Coordinates.Unknown"
         }];
 }

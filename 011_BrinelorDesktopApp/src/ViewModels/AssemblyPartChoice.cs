@@ -137,12 +137,12 @@ public sealed record AssemblyPartChoice(
     /// </summary>
     public IReadOnlyList<PpTabItem> PurposeOptions { get; } =
     [
-        new("", Value: CadPartPurpose.Body),
-        new("", Value: CadPartPurpose.HardwareInsertion),
-        new("", Value: CadPartPurpose.Connector)
+        new("", Value: CadPartPurpose.Printed),
+        new("", Value: CadPartPurpose.Purchased),
+        new("", Value: CadPartPurpose.Reference)
     ];
 
-    public bool HasSpecialPurpose => Purpose != CadPartPurpose.Body;
+    public bool HasSpecialPurpose => Purpose != CadPartPurpose.Printed;
     /// <summary>
     /// Indexes by the enum's numeric value, so the order of PurposeOptions must match the
     /// CadPartPurpose values; a purpose past the list's end throws.

@@ -65,7 +65,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     ("edgeRadiusRatio", "Edge radius ratio", 0.01, 0.49, 2, "CadEdgeRadiusRatio"),
                     ("radialSegments", "Radial segments", 8, 128, 0, "CadRadialSegments"),
                     ("verticalSegments", "Vertical segments", 3, 64, 0, "CadVerticalSegments")],
-                TorviNia.Core.Models.CadShapeKind.Star => [
+                TorviNia.Core.Models.CadShapeKind.StarPrism => [
                     ("starPoints", "Star points", 3, 32, 0, "CadStarPoints"),
                     ("innerRadiusRatio", "Inner radius ratio", Stencil2DBridgeWidthStep, 0.9, 2, "CadInnerRadiusRatio"),
                     ("twistDegrees", "Twist angle °", -180, 180, 1, "CadTwistDegrees"),
@@ -172,7 +172,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             TorviNia.Core.Models.CadShapeKind.Hemisphere => "Hemisphere",
             TorviNia.Core.Models.CadShapeKind.Capsule => "Capsule",
             TorviNia.Core.Models.CadShapeKind.RoundedCylinder => "Rounded Cylinder",
-            TorviNia.Core.Models.CadShapeKind.Star => "Star Prism",
+            TorviNia.Core.Models.CadShapeKind.StarPrism => "Star Prism",
             _ => shapeKind.ToString()
         }
     };
@@ -203,7 +203,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             TorviNia.Core.Models.CadShapeKind.Hemisphere => "CadAddHemisphere",
             TorviNia.Core.Models.CadShapeKind.Capsule => "CadAddCapsule",
             TorviNia.Core.Models.CadShapeKind.RoundedCylinder => "CadAddRoundedCylinder",
-            TorviNia.Core.Models.CadShapeKind.Star => "CadAddStar",
+            TorviNia.Core.Models.CadShapeKind.StarPrism => "CadAddStar",
             _ => "CadAddShape"
         }
     };

@@ -170,7 +170,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         double globalWidth = EmbossToolParameterResolver.N(values, "k.w");
         embossTool2D.Mode = emt2d.Mode switch
         {
-            "art" => CookieCutterCanvasMode.Inner,
+            "art" => CookieCutterCanvasMode.Draw,
             "outer" => CookieCutterCanvasMode.Outer,
             _ => CookieCutterCanvasMode.Unroll,
         };

@@ -206,7 +206,7 @@ public sealed partial class CadEditorViewModel
         var transform = art ? HandStamp2DTransform(values) : HandStamp2DIdentity;
         double globalWidth = HandStampParameterResolver.N(values, "k.w");
         var model = art ? HandStamp2DModel(values)?.Model : null;
-        canvas.Mode = art ? CookieCutterCanvasMode.Art : CookieCutterCanvasMode.Outer;
+        canvas.Mode = art ? CookieCutterCanvasMode.Draw : CookieCutterCanvasMode.Outer;
         canvas.Tool = s.Tool;
         canvas.FillToolLabel = CadTexts[art ? "Design.HandStamp.2D.Tool.Fill" : "Design.HandStamp.2D.Tool.FillOuter"];
         var rings = new List<CookieCutterRingProjection>();

@@ -47,7 +47,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         }
         var transform = geo.Transform;
         var globalWidth = NapkinRingParameterResolver.N(values, "k.w");
-        view.Mode = CookieCutterCanvasMode.Inner;
+        view.Mode = CookieCutterCanvasMode.Draw;
         view.Tool = s.Tool;
         view.FillToolLabel = NkrT("Design.NapkinRing.2D.Tool.Fill");
         view.HasTwoContexts = false;

@@ -91,7 +91,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
 			// Without a split body or retainer nothing stops the bearing at the front, so the same
 			// gap is labelled as free room instead of a gap.
 			frontLines.Add(new DeskPlateLine(
-				structure != BearingHousingStructure.Split && !hasRetainer
+				structure != BearingHousingStructure.S03 && !hasRetainer
 					? BrhT("Design.BearingHousing.Front.Room")
 					: BearingHousingDerivedName("d.gAx"),
 				BearingHousingParameterResolver.R(
@@ -105,7 +105,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
 		if (frontContact is not null && source is not null)
 		{
 			frontLines.Add(new DeskPlateLine(
-				BrhT(structure == BearingHousingStructure.Split
+				BrhT(structure == BearingHousingStructure.S03
 					? "Design.BearingHousing.Contact.FrontHalf"
 					: "Design.BearingHousing.Contact.FrontCover"),
 				frontContact.Touching
@@ -118,7 +118,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
 				WrapLabel = true
 			});
 		}
-		var frontRuleKey = structure == BearingHousingStructure.Split
+		var frontRuleKey = structure == BearingHousingStructure.S03
 			? "Design.BearingHousing.Front.RuleS03"
 			: hasRetainer
 				? "Design.BearingHousing.Front.RuleRet"
@@ -138,13 +138,13 @@ public sealed partial class CadEditorViewModel : ObservableObject
 		// bodies clamp at the halves and hide it.
 		vm.SetBlock(
 			"retfix-readout",
-			hasRetainer && structure != BearingHousingStructure.Split
+			hasRetainer && structure != BearingHousingStructure.S03
 				? BrhReadout(
 					"retfix-readout",
 					[],
 					[
 						new DeskPlateNotice(Controls.PpNoticeKind.Info,
-							BrhT(structure == BearingHousingStructure.Flange
+							BrhT(structure == BearingHousingStructure.S02
 								? "Design.BearingHousing.RetFix.RuleS02"
 								: "Design.BearingHousing.RetFix.RuleS01"),
 							"Design.BearingHousing.RetFix.Rule")
@@ -154,7 +154,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
 		// hides the base panel, every other structure the reverse.
 		vm.SetBlock(
 			"base-readout",
-			structure == BearingHousingStructure.Flange
+			structure == BearingHousingStructure.S02
 				? null
 				: BrhReadout(
 					"base-readout",
@@ -167,7 +167,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
 					]));
 		vm.SetBlock(
 			"flange-readout",
-			structure == BearingHousingStructure.Flange
+			structure == BearingHousingStructure.S02
 				? BrhReadout(
 					"flange-readout",
 					[],
@@ -219,7 +219,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
 			BrhReadout("mount-readout", toolLines, [.. mountNotices, .. notices]));
 		vm.SetBlock(
 			"split-readout",
-			structure == BearingHousingStructure.Split
+			structure == BearingHousingStructure.S03
 				? BrhReadout(
 					"split-readout",
 					[],
@@ -331,7 +331,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
 			var fitHasRetainer = fitMembers.Contains("ret");
 			// A split body or retainer fixes the cover, which turns the axial gap into a stop
 			// distance paired with d.Lstop.
-			var fitCoverFixed = fitStructure == BearingHousingStructure.Split ||
+			var fitCoverFixed = fitStructure == BearingHousingStructure.S03 ||
 				fitHasRetainer;
 			if (double.IsFinite(
 				source.Derived("d.gAx")))

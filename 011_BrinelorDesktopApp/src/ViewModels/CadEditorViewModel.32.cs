@@ -219,7 +219,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             pieces.Add(BrhF("Design.BearingHousing.Section.SeatWall",
                 TorviNia.Geometry.Templates.BearingHousing.BearingHousingChecks.Fmt(chain.Ds, 3),
                 TorviNia.Geometry.Templates.BearingHousing.BearingHousingChecks.Fmt(chain.Wall, 2)));
-            if (chain.Structure == TorviNia.Core.Templates.BearingHousingStructure.Split)
+            if (chain.Structure == TorviNia.Core.Templates.BearingHousingStructure.S03)
             {
                 pieces.Add(BrhF("Design.BearingHousing.Section.Split",
                     TorviNia.Geometry.Templates.BearingHousing.BearingHousingChecks.Fmt(chain.SplitGap, 3)));

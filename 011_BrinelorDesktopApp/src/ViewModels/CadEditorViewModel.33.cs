@@ -546,7 +546,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         if (key == "brg")
         {
             // The bearing withdraws along the shaft so the housing and rings stay visible.
-            return model.Chain.Structure != BearingHousingStructure.Split
+            return model.Chain.Structure != BearingHousingStructure.S03
                 ? new Vector3(0f, step * 2.4f, 0f)
                 : new Vector3(0f, 0f, step * 2.2f);
         }

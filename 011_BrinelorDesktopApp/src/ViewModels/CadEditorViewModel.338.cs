@@ -204,7 +204,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
 
     public bool CanMigrateLegacyCoordinates
         => CanModifyFormalDocument
-            && _session.AuthoringContext.CoordinateFrame == CadCoordinateFrame.LegacyPositivePlane
+            && _session.AuthoringContext.CoordinateFrame == CadCoordinateFrame.LegacyPositiveXYV1
             && _session.AuthoringContext.ReferenceWorkspace.IsBounded;
     public bool CanEditCustomReference
     {
@@ -359,7 +359,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         if (!CanModifyFormalDocument) return;
         // The stored numbers are kept and read as positive-origin, so no preview rebuild is
         // forced. Switching to centered does force one.
-        _session.SetLegacyCoordinateInterpretation(CadCoordinateFrame.LegacyPositivePlane);
+        _session.SetLegacyCoordinateInterpretation(CadCoordinateFrame.LegacyPositiveXYV1);
         UpdateReferencePresentation();
         SetCadDisplayStatus(Brinelor.Desktop.App.Services.DesktopDisplayMessage.Resource("Cad.Reference.Status.LegacyPositiveSelected"), false);
     }
@@ -368,7 +368,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private void UseCenteredCoordinates()
     {
         if (!CanModifyFormalDocument) return;
-        _session.SetLegacyCoordinateInterpretation(CadCoordinateFrame.Centered);
+        _session.SetLegacyCoordinateInterpretation(CadCoordinateFrame.CenteredBuildPlateV1);
         UpdateReferencePresentation();
         SchedulePreviewRefresh(true);
         SetCadDisplayStatus(Brinelor.Desktop.App.Services.DesktopDisplayMessage.Resource("Cad.Reference.Status.CenteredSelected"), false);

@@ -49,7 +49,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             return WorkspaceCoordinateOriginMode.Generic;
         }
 
-        return _session.AuthoringContext.CoordinateFrame == CadCoordinateFrame.Centered
+        return _session.AuthoringContext.CoordinateFrame == CadCoordinateFrame.CenteredBuildPlateV1
             ? WorkspaceCoordinateOriginMode.Centered
             : WorkspaceCoordinateOriginMode.PositiveCorner;
     }
@@ -66,7 +66,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // front-left-bottom frame for output.
         var document = _session.AuthoringContext.ReferenceWorkspace.Mode is CadReferenceWorkspaceMode.Generic
             ? _session.Document
-            : _session.CreateOutputDocument(CadCoordinateFrame.Positive);
+            : _session.CreateOutputDocument(CadCoordinateFrame.LegacyPositiveXYV1);
         // The simple editor leaves loose holes out of the output document.
         return IsSimpleEditor
             ? Brinelor.Desktop.Cad.CadSimpleOutputPolicy.ExcludeLooseHoles(document)

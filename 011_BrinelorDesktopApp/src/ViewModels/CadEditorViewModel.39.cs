@@ -316,7 +316,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         }
         var transform = geo.Transform;
         double globalWidth = TorviNia.Core.Templates.BookmarkParameterResolver.N(values, "k.w");
-        vm.Mode = CookieCutterCanvasMode.Inner;
+        vm.Mode = CookieCutterCanvasMode.Draw;
         vm.Tool = s.Tool;
         vm.FillToolLabel = BmkT("Design.Bookmark.2D.Tool.Fill");
         vm.HasTwoContexts = false;

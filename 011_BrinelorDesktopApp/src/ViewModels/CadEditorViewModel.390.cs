@@ -137,7 +137,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         view.HasContextSwitch = true;
         view.Mode = s.Mode switch
         {
-            "art" => CookieCutterCanvasMode.Inner,
+            "art" => CookieCutterCanvasMode.Draw,
             "outer" => CookieCutterCanvasMode.Outer,
             "bridge" => CookieCutterCanvasMode.Bridge,
             _ => CookieCutterCanvasMode.Hole,

@@ -248,7 +248,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // A printable item counts only if at least one document object belongs to it. A
             // printable item with no geometry yet is left out of the printed total.
             var printedItems = _session.Items.Count(item =>
-                item.Purpose == CadPartPurpose.Printable &&
+                item.Purpose == CadPartPurpose.Printed &&
                 document.Objects.Any(value => value.ItemId == item.Id));
             return
             [

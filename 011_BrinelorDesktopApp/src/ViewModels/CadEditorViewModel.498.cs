@@ -81,12 +81,12 @@ async Task<IReadOnlyList<CadOperation>> BuildInspectorEditOperationsAsync(CadObj
 {
 var signature=InspectorInputSignature();
 var requestedSize=new CadVector3(SizeX,SizeY,SizeZ);
-var primitive=source.ShapeKind==CadShapeKind.ImportedMesh?new CadPrimitiveParameters():BuildPrimitiveParameters(source.PrimitiveParameters??CadPrimitiveParameters.ForShape(source.ShapeKind));
+var primitive=source.ShapeKind==CadShapeKind.Combined?new CadPrimitiveParameters():BuildPrimitiveParameters(source.PrimitiveParameters??CadPrimitiveParameters.ForShape(source.ShapeKind));
 var position=new CadVector3(PositionX,PositionY,PositionZ);
 var rotation=new CadVector3(RotationX,RotationY,RotationZ);
 // Custom shapes resolve their actual scale asynchronously; when the aspect lock is on, other
 // shapes derive size from the current size and the request.
-var size=source.ShapeKind==CadShapeKind.CustomMesh?await ResolveActualInspectorScaleAsync(source,primitive,requestedSize,token).ConfigureAwait(false):
+var size=source.ShapeKind==CadShapeKind.Combined?await ResolveActualInspectorScaleAsync(source,primitive,requestedSize,token).ConfigureAwait(false):
 IsSizeAspectLocked?ResolveAspectLockedSize(source.Transform.Size,requestedSize):requestedSize;
 var transform=new CadTransform(position,rotation,size) { MirrorScale=source.Transform.MirrorScale };
 // Dropping only happens when rotation or size changed, so a plain position edit keeps the Z the
@@ -95,7 +95,7 @@ if(IsSimpleEditor&&IsSimpleAutoDropEnabled&&(transform.RotationDegrees!=source.T
 {
 // Custom shapes can only be measured by compiling the mesh with the new transform and parameters;
 // other shapes take their lowest point from the transform itself.
-var preDropMinZ=source.ShapeKind==CadShapeKind.CustomMesh?(await _meshCompiler.MeasureObjectDimensionsAsync(source with{Transform=transform,PrimitiveParameters=primitive},token).ConfigureAwait(false)).WorldBounds.MinZ:transform.MinimumZ;
+var preDropMinZ=source.ShapeKind==CadShapeKind.Combined?(await _meshCompiler.MeasureObjectDimensionsAsync(source with{Transform=transform,PrimitiveParameters=primitive},token).ConfigureAwait(false)).WorldBounds.MinZ:transform.MinimumZ;
 // Shifts the object down by its lowest Z so its bottom rests at zero. For example, a minimum Z of
 // 3.5 moves a position Z of 10 to 6.5.
 transform=transform with{Position=transform.Position with{Z=transform.Position.Z-preDropMinZ}};
@@ -112,7 +112,7 @@ var operations=new List<CadOperation> {
  new() { Id="name", Kind=CadOperationKind.Rename, Name=name },
  new() { Id="role", Kind=CadOperationKind.SetRole, Role=IsSimpleEditor ? IsHoleRole ? CadObjectRole.Hole : CadObjectRole.Solid : source.Role },
  new() { Id="appearance", Kind=CadOperationKind.SetAppearance, Appearance=source.Appearance with { BaseColorHex=ColorHex, Opacity=Math.Clamp(NumericParameterPresentation.FromPercent(OpacityPercent),0,1) } }};
-if(source.ShapeKind!=CadShapeKind.ImportedMesh)operations.Add(new() { Id="parameters", Kind=CadOperationKind.SetPrimitiveParameters, PrimitiveParameters=primitive });
+if(source.ShapeKind!=CadShapeKind.Combined)operations.Add(new() { Id="parameters", Kind=CadOperationKind.SetPrimitiveParameters, PrimitiveParameters=primitive });
 if(source.ShapeKind==CadShapeKind.Text)operations.Add(new() { Id="text", Kind=CadOperationKind.SetText, Text=string.IsNullOrWhiteSpace(TextContent)?source.Text:TextContent.Trim(),TextFontFamily=SelectedFont });
 // A transform identical to the current one is dropped so no redundant transform operation is
 // emitted; the other operations are always kept.

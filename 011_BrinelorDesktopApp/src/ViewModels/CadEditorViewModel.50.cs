@@ -242,9 +242,9 @@ public sealed partial class CadEditorViewModel : ObservableObject
     /// <summary>Relation class → bar layer: the more severe the class, the higher the layer.</summary>
     internal static int BookmarkClassLayer(BookmarkRelationClass c) => c switch
     {
-        BookmarkRelationClass.Major => 3,
+        BookmarkRelationClass.Pen => 3,
         BookmarkRelationClass.Touch or BookmarkRelationClass.PossTouch or BookmarkRelationClass.Unconf => 2,
-        BookmarkRelationClass.OutOfRange => 1,
+        BookmarkRelationClass.Out => 1,
         _ => 0, // normal and unknown classes
     };
 
@@ -257,7 +257,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         var bars = new List<BookmarkBar>();
         // Point runs are never flagged narrow; the row index is kept so bars keep their row order
         // on the track.
-        bars.AddRange(rel.Rows.SelectMany((row, i) => row.Runs.Where(r => r.Class is not (BookmarkRelationClass.Off /* not checked: under review */ or BookmarkRelationClass.Unresolved)).Select(r => new BookmarkBar(row.Id, i, BookmarkClassLayer(r.Class), r.T0, r.T1, r.Point, !r.Point && narrow.Contains((row.Id, r.T0, r.T1))))));
+        bars.AddRange(rel.Rows.SelectMany((row, i) => row.Runs.Where(r => r.Class is not (BookmarkRelationClass.Off /* not checked: under review */ or BookmarkRelationClass.Unk)).Select(r => new BookmarkBar(row.Id, i, BookmarkClassLayer(r.Class), r.T0, r.T1, r.Point, !r.Point && narrow.Contains((row.Id, r.T0, r.T1))))));
         return bars;
     }
 

@@ -191,7 +191,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     /// connection gets disconnect, otherwise connect.
     /// </summary>
     public void ConnectAssemblyRow(AssemblyPartChoice row) { SelectedAssemblyPart = AssemblyParts.Single(p => p.Id == row.Id); ChooseAssemblyTool(_session.Document.Assembly!.Connections.Any(c => c.ChildId == row.Id) ? "disconnect" : "connect"); }
-    public void RegisterAssemblyRow(AssemblySourceChoice row) { SelectedAssemblySource = row; AssemblyPurpose = CadPartPurpose.Machine; RegisterAssembly(); }
+    public void RegisterAssemblyRow(AssemblySourceChoice row) { SelectedAssemblySource = row; AssemblyPurpose = CadPartPurpose.Printed; RegisterAssembly(); }
     public string AssemblySelectionHint => _assemblySelectionMessage.Format(CadTexts);
     void SetAssemblyHint(string key, params object?[] args)
     {
@@ -205,7 +205,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     public string AssemblyUnassignedEmptyText => CadTexts["Design.Assembly.Ui.UnassignedEmptyText1"];
     public string AssemblyBatchEntryText => CadTexts["Design.Assembly.Ui.BatchEntryText1"];
     [RelayCommand] void ToggleAssemblyIneligible() => AssemblyIneligibleExpanded = !AssemblyIneligibleExpanded;
-    [RelayCommand] void OpenAssemblyBatchRegistration() { AssemblySection = AssemblySections[0]; AssemblyRegistrationExpanded = true; AssemblyPurpose = CadPartPurpose.Machine; PreviewAssemblyRegistrationCommand.Execute(null); }
+    [RelayCommand] void OpenAssemblyBatchRegistration() { AssemblySection = AssemblySections[0]; AssemblyRegistrationExpanded = true; AssemblyPurpose = CadPartPurpose.Printed; PreviewAssemblyRegistrationCommand.Execute(null); }
     public PpTabItem SelectedAssemblyPurpose
     {
         get => AssemblyPurposeOptions[(int)AssemblyPurpose];

@@ -47,7 +47,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         {
             Items = [
                 ..document.Items,
-                new CadDesignItem(probe, "probe", CadPartPurpose.Unknown, CadRigidPose.Identity)
+                new CadDesignItem(probe, "probe", CadPartPurpose.Reference, CadRigidPose.Identity)
             ],
             Objects = [
                 ..document.Objects,

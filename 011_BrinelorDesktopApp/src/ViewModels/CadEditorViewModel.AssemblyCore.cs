@@ -21,7 +21,7 @@ public sealed partial class CadEditorViewModel
     private Workspace.ModelWorkspaceSnapshot? _assemblySourcePreview;
     private CadDocument? _assemblyRegistrationSource;
     private CadDocument? _assemblyRegistrationResult;
-    private CadPartPurpose _assemblyRegistrationPurpose = CadPartPurpose.Part;
+    private CadPartPurpose _assemblyRegistrationPurpose = CadPartPurpose.Printed;
     private long _brhFinishRequest;
     private long _bmkQueueGeneration;
     private long _bmkFinishRequest;

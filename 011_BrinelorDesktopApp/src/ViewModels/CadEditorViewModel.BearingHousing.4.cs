@@ -279,7 +279,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 double.IsFinite(d.MountHoleD) ? d.MountHoleD : 0.0
             ) / 2.0
             + 1.5;
-        var horizontal = d.Structure == BearingHousingStructure.Flange; // S02: MountPoints gives flange holes in X/Z
+        var horizontal = d.Structure == BearingHousingStructure.S02; // S02: MountPoints gives flange holes in X/Z
         foreach (var m in BearingHousingMechanics.MountPoints(d))
         {
             // On a horizontal housing the mount points lie in the X/Z plane; otherwise they lie in

@@ -25,7 +25,7 @@ public sealed partial class CadEditorViewModel
         IReadOnlyList<string> before, IReadOnlyList<string> after)
     {
         // Without a panel the structure defaults to S01 (PillowBlock), the structure parser's fallback.
-        var structure = _brhPanel is null ? BearingHousingStructure.PillowBlock
+        var structure = _brhPanel is null ? BearingHousingStructure.S01
             : BearingHousingParameterResolver.Structure(BearingHousingValues());
         var added = after.Except(before, StringComparer.Ordinal).ToArray();
         var retired = before.Except(after, StringComparer.Ordinal).ToArray();

@@ -109,7 +109,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             BushingArgumentText(BushingOutputContext.J01Label(prepared.J01))));
         // The condition note only where the fit is known and the device differs from the
         // project's (or is not confirmed).
-        if (prepared.J01.State != HoleShaftFitState.Unknown
+        if (prepared.J01.State != HoleShaftFitState.None
             && (prepared.Condition.Device is null || prepared.Condition.Device != prepared.Condition.ProjectDevice))
             parts.Add(BushingArgumentText(prepared.ConditionNote));
         parts.AddRange(BushingBomLines(instance, model, prepared));

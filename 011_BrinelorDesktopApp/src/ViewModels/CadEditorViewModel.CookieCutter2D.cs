@@ -39,7 +39,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         var transform = inner ? Cookie2DTransform(values) : Cookie2DIdentity;
         double globalWidth = CookieCutterParameterResolver.N(values, "k.w");
         var cut = inner ? Cookie2DModel(values)?.Model : null;
-        view.Mode = inner ? CookieCutterCanvasMode.Inner : CookieCutterCanvasMode.Outer;
+        view.Mode = inner ? CookieCutterCanvasMode.Draw : CookieCutterCanvasMode.Outer;
         view.Tool = s.Tool;
         view.FillToolLabel = CadTexts[inner ? "Design.CookieCutter.2D.Tool.Fill" : "Design.CookieCutter.2D.Tool.FillOuter"];
         var rings = new List<CookieCutterRingProjection>();

@@ -139,7 +139,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             NapkinRingRowReading? row = NapkinRingSegmentState(rel, at, s.Id);
             // Boundary is shown as danger, every other known state as strong; with no row the
             // plain source label is used.
-            string? tone = row?.State switch { NapkinRingPathState.Hit => "danger", NapkinRingPathState.Touching or NapkinRingPathState.Poss or NapkinRingPathState.Ok => "strong", _ => null }; // 016 states: boundary = Hit, denied = Poss
+            string? tone = row?.State switch { NapkinRingPathState.Hit => "danger", NapkinRingPathState.Touch or NapkinRingPathState.Poss or NapkinRingPathState.Clear => "strong", _ => null }; // 016 states: boundary = Hit, denied = Poss
             string name = NkrT("Design.NapkinRing.Bundle." + s.Id);
             string label = tone == null
                 ? NkrF("Design.NapkinRing.Bundle.Label", name, source)
@@ -179,7 +179,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         NapkinRingRowReading[] rows = at.Rows.Where(r => rel.Row(r.Id)?.Segment == segment).ToArray();
         // Rows are checked in order of severity, so a zone touching the boundary reports that even
         // when other rows of the same segment are fine.
-        foreach (NapkinRingPathState s in new[] { NapkinRingPathState.Hit, NapkinRingPathState.Touching, NapkinRingPathState.Poss, NapkinRingPathState.Ok })
+        foreach (NapkinRingPathState s in new[] { NapkinRingPathState.Hit, NapkinRingPathState.Touch, NapkinRingPathState.Poss, NapkinRingPathState.Clear })
             if (rows.FirstOrDefault(r => r.State == s) is { } row) return row;
         return null;
     }

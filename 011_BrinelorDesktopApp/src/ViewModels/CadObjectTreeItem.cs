@@ -32,7 +32,7 @@ public sealed record CadObjectTreeItem(
     /// Empty items always get a note; filled ones get one unless their purpose is UserMarking,
     /// including when ItemPurpose is null.
     /// </summary>
-    public bool HasItemTreeNote => IsItem && (IsEmptyItem || ItemPurpose != CadPartPurpose.UserMarking);
+    public bool HasItemTreeNote => IsItem && (IsEmptyItem || ItemPurpose != CadPartPurpose.Reference);
     public CadPartPurpose? ItemPurpose { get; init; }
     public bool IsTemplateItem { get; init; }
     public string SuiteHeader { get; init; } = string.Empty;

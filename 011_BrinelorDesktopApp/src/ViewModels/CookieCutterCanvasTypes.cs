@@ -89,14 +89,12 @@ public enum CookieCutterCanvasTool
     Trace
 }
 
-/// <summary>What the canvas edits: outer rings, inner drawing (Inner and Art name Draw), the
+/// <summary>What the canvas edits: outer rings, inner drawing, the
 /// unrolled face, stencil bridges or holes.</summary>
 public enum CookieCutterCanvasMode
 {
     Outer,
     Draw,
-    Inner = Draw,
-    Art = Draw,
     Unroll,
     Bridge,
     Hole

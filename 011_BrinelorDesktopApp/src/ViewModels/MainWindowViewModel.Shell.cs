@@ -25,6 +25,20 @@ public sealed partial class MainWindowViewModel
     [RelayCommand]
     private void OpenLoginDialog() => IsLoginDialogOpen = true;
 
+    /// <summary>Closes the sign-in dialog; the app goes on in its current mode.</summary>
+    [RelayCommand]
+    private void CloseLoginDialog() => IsLoginDialogOpen = false;
+
+    /// <summary>The user chose local mode: the choice is stored and both start dialogs close.</summary>
+    [RelayCommand]
+    private async Task ChooseLocalModeAsync(CancellationToken cancellationToken)
+    {
+        IsModeSelectionVisible = false;
+        IsLoginDialogOpen = false;
+        await _appModeService.EnterLocalModeAsync(cancellationToken);
+        RefreshAppModePresentation();
+    }
+
     /// <summary>
     /// The user chose account mode: with a live session the app enters account mode at once,
     /// otherwise the sign-in dialog opens (a successful sign-in enters account mode).

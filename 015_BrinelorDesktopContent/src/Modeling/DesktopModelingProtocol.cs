@@ -51,16 +51,32 @@ public sealed class DesktopModelingRegionClients
     {
         ArgumentNullException.ThrowIfNull(resourceClient);
         ArgumentNullException.ThrowIfNull(taskClient);
-        ChinaPolicy = new ModelingNetworkPolicy(
-            new Uri("https://api.modeling-cn.example/modeling-service/"),
-            ResourceHosts);
-        GlobalPolicy = new ModelingNetworkPolicy(
-            new Uri("https://modeling-global.example/modeling-service/"),
-            ResourceHosts);
+        ChinaPolicy = Policy("CN", "https://api.modeling-cn.example/modeling-service/");
+        GlobalPolicy = Policy("GLOBAL", "https://modeling-global.example/modeling-service/");
         _chinaCatalog = new ModelingCatalogClient(resourceClient, ChinaPolicy);
         _globalCatalog = new ModelingCatalogClient(resourceClient, GlobalPolicy);
         _chinaTasks = new ModelingTaskClient(taskClient, ChinaPolicy);
         _globalTasks = new ModelingTaskClient(taskClient, GlobalPolicy);
+    }
+
+    /// <summary>
+    /// Other than public distributions, a region's modeling service address may be set with
+    /// BRINELOR_DESKTOP_[CN|GLOBAL_]MODELING_BASE_URL, as the academy and sign-in addresses are;
+    /// that host then also serves the task's resources.
+    /// </summary>
+    private static ModelingNetworkPolicy Policy(string regionName, string defaultBaseUrl)
+    {
+        var configured = DesktopDistributionPolicy.IsPublic
+            ? null
+            : new[] { $"BRINELOR_DESKTOP_{regionName}_MODELING_BASE_URL", "BRINELOR_DESKTOP_MODELING_BASE_URL" }
+                .Select(Environment.GetEnvironmentVariable)
+                .FirstOrDefault(value => !string.IsNullOrWhiteSpace(value))?.Trim();
+        if (configured is null)
+            return new ModelingNetworkPolicy(new Uri(defaultBaseUrl), ResourceHosts);
+        var baseUri = new Uri(configured.TrimEnd('/') + "/", UriKind.Absolute);
+        return new ModelingNetworkPolicy(
+            baseUri,
+            new HashSet<string>(ResourceHosts.Append(baseUri.Host), StringComparer.OrdinalIgnoreCase));
     }
 
     public ModelingNetworkPolicy ChinaPolicy { get; }

@@ -20,7 +20,7 @@ public static class BearingHousingCells
     {
         ArgumentNullException.ThrowIfNull(c);
         // The split structure never has a retainer, even if RetainerOn is set.
-        return c.Structure == BearingHousingStructure.Split
+        return c.Structure == BearingHousingStructure.S03
             ? new[] { BodyRole, CapRole }
             : c.RetainerOn
                 ? new[] { BodyRole, RetRole }
@@ -37,11 +37,11 @@ public static class BearingHousingCells
         var bore = BearingHousingProfile.Of(c).Segments;
         switch (role)
         {
-            case BodyRole: return c.Structure == BearingHousingStructure.Flange ? FlangeBody(c, bore) : StandBody(c, bore);
-            case CapRole when c.Structure == BearingHousingStructure.Split: return SplitCap(c, bore);
+            case BodyRole: return c.Structure == BearingHousingStructure.S02 ? FlangeBody(c, bore) : StandBody(c, bore);
+            case CapRole when c.Structure == BearingHousingStructure.S03: return SplitCap(c, bore);
             // Must match MemberRoles: a retainer exists only when the structure is not split and
             // the retainer is on.
-            case RetRole when c.Structure != BearingHousingStructure.Split && c.RetainerOn: return Retainer(c);
+            case RetRole when c.Structure != BearingHousingStructure.S03 && c.RetainerOn: return Retainer(c);
             default: throw new ArgumentException(
                 "结构 " + c.Structure + " 没有成员 " + role + "。", nameof(role));
         }
@@ -100,7 +100,7 @@ public static class BearingHousingCells
 
     private static BearingHousingMemberCells StandBody(BearingHousingChain c, IReadOnlyList<BearingHousingBoreSegment> bp)
     {
-        var split = c.Structure == BearingHousingStructure.Split;
+        var split = c.Structure == BearingHousingStructure.S03;
         var prof = BodyProfile(c, split ? "low" : "full");
         var buf = bp.Select(q => new BearingHousingYSegment(q.Y0, q.Y1, prof, q.R0, q.R1, c.AxisX, c.AxisZ, c.N, ZoneKey(q.Zone))).ToList();
         var foot = BearingHousingCurves.Rect(-c.BaseW / 2.0, c.BaseW / 2.0, c.BaseYc - c.BaseD / 2.0, c.BaseYc + c.BaseD / 2.0);

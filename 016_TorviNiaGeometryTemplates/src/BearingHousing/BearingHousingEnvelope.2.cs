@@ -202,7 +202,7 @@ public static class BearingHousingEnvelope
             }
 
             parts.Add(new BearingHousingProductPart(role, BearingHousingTemplateDefinition.RoleName(role, spec.Structure),
-                CadPartPurpose.Structural, Box(solid.Mesh), true, true));
+                CadPartPurpose.Printed, Box(solid.Mesh), true, true));
         }
 
         foreach (var item in purchased)

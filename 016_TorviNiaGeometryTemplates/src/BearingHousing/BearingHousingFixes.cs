@@ -109,8 +109,8 @@ public static class BearingHousingFixes
         var fixes = new List<BearingHousingFix>();
         var spec = BearingHousingParameterResolver.Resolve(inputs.Values, inputs.Raw);
         var chain = spec.Chain;
-        var flange = chain.Structure == BearingHousingStructure.Flange;
-        var split = chain.Structure == BearingHousingStructure.Split;
+        var flange = chain.Structure == BearingHousingStructure.S02;
+        var split = chain.Structure == BearingHousingStructure.S03;
         var nutH = chain.Hardware.NutH;
 
         void Nom(string label, params (string key, object value)[] set) => fixes.Add(Make(label, set));
@@ -424,7 +424,7 @@ public static class BearingHousingFixes
         var kind = BearingHousingTemplateDefinition.Definition.Parameters.FirstOrDefault(p => p.Id == key)?.Kind;
         return kind switch
         {
-            TemplateParameterKind.Enumeration => new TemplateEnumValue((string)value),
+            TemplateParameterKind.Enum => new TemplateEnumValue((string)value),
             TemplateParameterKind.Boolean => new TemplateBooleanValue((bool)value),
             _ => new TemplateTextValue(Convert.ToString(value, CultureInfo.InvariantCulture) ?? "")
         };

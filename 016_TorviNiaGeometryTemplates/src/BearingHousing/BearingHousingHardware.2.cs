@@ -24,7 +24,7 @@ public static class BearingHousingHardwareLayout
         var items = new List<BearingHousingHardwareItem>();
         var hs = c.Hardware;
         double axisZ = c.AxisZ;
-        bool flanged = c.Structure == BearingHousingStructure.Flanged;
+        bool flanged = c.Structure == BearingHousingStructure.S02;
         foreach (var mp in BearingHousingMechanics.MountPoints(c))
             items.Add(flanged
                 ? Screw(c, "mnt:" + mp.Key, "mnt", BearingHousingCellAxis.Y,
@@ -44,7 +44,7 @@ public static class BearingHousingHardwareLayout
                     BearingHousingGeometryText.T("bhw.ret", key), true, "ret"));
                 // On a pillow block the retainer nut bears on the Y0 face. Other structures recess
                 // it by RetPocket into a pocket, which also selects the pocket label.
-                items.Add(c.Structure == BearingHousingStructure.PillowBlock
+                items.Add(c.Structure == BearingHousingStructure.S01
                     ? Nut(hs, "retn:" + key, "retn", BearingHousingCellAxis.Y,
                         sgn * c.RetX, axisZ, c.Y0, -1,
                         BearingHousingGeometryText.T("bhw.retn", key))
@@ -169,12 +169,12 @@ public static class BearingHousingHardwareLayout
         var parts = new List<BearingHousingEnvelopePart>();
         // The bearing is always added and always counted as in product, even though it is supplied
         // separately. Its box is the full outer diameter over 0..B.
-        parts.Add(new BearingHousingEnvelopePart(BearingKey, BearingName, CadPartPurpose.Standard,
+        parts.Add(new BearingHousingEnvelopePart(BearingKey, BearingName, CadPartPurpose.Purchased,
             new HandStampBox3(c.AxisX - c.R, c.AxisX + c.R, 0, c.B,
                               c.AxisZ - c.R, c.AxisZ + c.R),
             true, null));
         foreach (var it in items)
-            parts.Add(new BearingHousingEnvelopePart(it.Key, it.Name, CadPartPurpose.Standard,
+            parts.Add(new BearingHousingEnvelopePart(it.Key, it.Name, CadPartPurpose.Purchased,
                 BoxOf(it), it.InProduct, it.Group));
         // The shaft is added only when it is enabled and D, L and Y0 are all finite, so NaN or
         // infinite sizes silently drop it. A shaft that is not a product part is classed as a
@@ -185,7 +185,7 @@ public static class BearingHousingHardwareLayout
             double rr = sh.D / 2;
             parts.Add(new BearingHousingEnvelopePart(ShaftKey,
                 BearingHousingGeometryText.T("bhw.shaft", sh.Product ? BearingHousingGeometryText.T("bhw.shaft.product") : BearingHousingGeometryText.T("bhw.shaft.env")),
-                sh.Product ? CadPartPurpose.Standard : CadPartPurpose.Reference,
+                sh.Product ? CadPartPurpose.Purchased : CadPartPurpose.Reference,
                 new HandStampBox3(c.AxisX - rr, c.AxisX + rr, sh.Y0, sh.Y0 + sh.L,
                                   c.AxisZ - rr, c.AxisZ + rr),
                 sh.Product, null));

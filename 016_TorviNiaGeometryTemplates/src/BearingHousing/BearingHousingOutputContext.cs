@@ -146,11 +146,11 @@ public sealed record BearingHousingOutputContext
         var brg = spec.Bearing.Ok
             ? T("bho.outer.brg", F(c.D, 2), F(c.InnerD, 2), F(c.B, 2), F(c.Ds, 3))
             : T("bho.outer.brgUnk");
-        var outer = spec.Structure == BearingHousingStructure.Flange
+        var outer = spec.Structure == BearingHousingStructure.S02
             ? T("bho.outer.flange", F(c.FlangeW, 1), F(c.FlangeH, 1))
             : T("bho.outer.hc", F(c.Hc, 2));
         var cap = c.RetainerOn ? T("bho.outer.ret")
-            : spec.Structure == BearingHousingStructure.SplitHousing ? T("bho.outer.cap")
+            : spec.Structure == BearingHousingStructure.S03 ? T("bho.outer.cap")
             : string.Empty;
         return T("bho.outer",
             BearingHousingTemplateDefinition.StructureName(spec.StructureKey).Split(' ')[0], brg, outer, cap);

@@ -85,14 +85,14 @@ public static class BearingHousingReferences
             var st = tools is null
                 ? null
                 : System.Linq.Enumerable.FirstOrDefault(tools, v => v.Key == h.Key)?.StateKey;
-            list.Add(Cylinder(h.Key, "tool", CadPartPurpose.InspectionExtension, ToolLabel + " · " + h.Name,
+            list.Add(Cylinder(h.Key, "tool", CadPartPurpose.Reference, ToolLabel + " · " + h.Name,
                 h.Axis, h.U, h.V, tp, h.ToolRadius, st));
         }
 
         // The shaft is drawn only when enabled and all of D, L and Y0 are finite, centred on the
         // bearing axis from Y0 to Y0 + L.
         if (shaft is { Use: true } sh && double.IsFinite(sh.D) && double.IsFinite(sh.L) && double.IsFinite(sh.Y0))
-            list.Add(Cylinder("shaft", "shaft", CadPartPurpose.InspectionExtension, ShaftLabel,
+            list.Add(Cylinder("shaft", "shaft", CadPartPurpose.Reference, ShaftLabel,
                 BearingHousingCellAxis.Y, c.AxisX, c.AxisZ, new BearingHousingSpan(sh.Y0, sh.Y0 + sh.L), sh.D / 2d));
 
         if (productBox is { } b)
@@ -113,7 +113,7 @@ public static class BearingHousingReferences
             // The axis is always Z with A0..A1 taken from the box's Z range, even for the plate,
             // whose thickness lies along Y.
             list.Add(new BearingHousingReferencePrimitive("mount", "mount", BearingHousingReferenceShape.Box,
-                CadPartPurpose.InspectionExtension, label, BearingHousingCellAxis.Z, 0d, 0d, bottom.Z0, bottom.Z1, 0d, 0d, 0d, 0d, bottom, null));
+                CadPartPurpose.Reference, label, BearingHousingCellAxis.Z, 0d, 0d, bottom.Z0, bottom.Z1, 0d, 0d, 0d, 0d, bottom, null));
         }
 
         return list;

@@ -117,9 +117,9 @@ public static class BookmarkClearance
     }
 
     private static BookmarkRelationClass BoxClass(double v)
-        => v > NumEps ? BookmarkRelationClass.Kolizja
-         : Math.Abs(v) <= NumEps ? BookmarkRelationClass.Stykanie
-         : BookmarkRelationClass.Luka;
+        => v > NumEps ? BookmarkRelationClass.Pen
+         : Math.Abs(v) <= NumEps ? BookmarkRelationClass.Touch
+         : BookmarkRelationClass.Sep;
 }
 
 /// Kawalek materialu: obrys i otwory.

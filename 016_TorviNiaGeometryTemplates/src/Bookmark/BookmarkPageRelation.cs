@@ -179,12 +179,12 @@ public static class BookmarkPageRelation {
         : klass == BookmarkRelationClass.Touch && side == BookmarkPageSide.Lo
           ? (cl.InWindow ? cl.Area : 0) : (double?)null;
       return new(klass, margin, margin, margin,
-        klass == BookmarkRelationClass.Clear ? BookmarkPart.None : cl.Part,
+        klass == BookmarkRelationClass.Sep ? BookmarkPart.None : cl.Part,
         false, null, null, cl.Top, dc, cl.InWindow, face);
     }
     var b = Bound(field, page, dc);
     var bound = side switch { BookmarkPageSide.Up => b.Up, BookmarkPageSide.Lo => b.Lo, _ => b.All };
-    var part = bound.Class == BookmarkRelationClass.Clear ? BookmarkPart.None
+    var part = bound.Class == BookmarkRelationClass.Sep ? BookmarkPart.None
       : bound.WLo is { Part: not BookmarkPart.None } pose ? pose.Part : cl.Part;
     return new(bound.Class, margin, bound.LoL, bound.HiU, part, true,
       bound.LoU < -1e-7 ? bound.WLo : null,

@@ -18,13 +18,13 @@ public static class BookmarkReadout
     /// <summary>判定類 → 狀態（Path 的陳述值）；逐類對應，其餘報 Unknown。</summary>
     public static BookmarkPathState StateOf(BookmarkRelationClass c) => c switch
     {
-        BookmarkRelationClass.Hit => BookmarkPathState.Hit,
+        BookmarkRelationClass.Pen => BookmarkPathState.Hit,
         BookmarkRelationClass.Unconf => BookmarkPathState.Poss,
-        BookmarkRelationClass.Unknown => BookmarkPathState.Unknown,
-        BookmarkRelationClass.PTouch => BookmarkPathState.PTouch,
+        BookmarkRelationClass.Unk => BookmarkPathState.Unknown,
+        BookmarkRelationClass.PossTouch => BookmarkPathState.PTouch,
         BookmarkRelationClass.Touch => BookmarkPathState.Touch,
-        BookmarkRelationClass.Clear => BookmarkPathState.Clear,
-        BookmarkRelationClass.Outside => BookmarkPathState.Out,
+        BookmarkRelationClass.Sep => BookmarkPathState.Clear,
+        BookmarkRelationClass.Out => BookmarkPathState.Out,
         BookmarkRelationClass.Idle => BookmarkPathState.Idle,
         BookmarkRelationClass.Off => BookmarkPathState.Off,
         _ => BookmarkPathState.Unknown,
@@ -74,7 +74,7 @@ public static class BookmarkReadout
             : known;
         // Only rows whose worst class over the whole range is Hit but that are not Hit at s are
         // listed, so the reading can report a collision that happens elsewhere on the path.
-        var hitNames = r.Rows.Where(x => x.Worst == BookmarkRelationClass.Hit && x.At(s).Class != BookmarkRelationClass.Hit).Select(x => x.Name).ToList();
+        var hitNames = r.Rows.Where(x => x.Worst == BookmarkRelationClass.Pen && x.At(s).Class != BookmarkRelationClass.Pen).Select(x => x.Name).ToList();
         // known 那一級的列名並列。
         var face = known != BookmarkPathState.Clear ? string.Join("、", vis.Where(x => x.State == known).Select(x => x.Name)) : null;
         return new BookmarkPathReading(s, ph.Phase, BookmarkParameterResolver.PhaseName(ph.Key), f, state, known, face, unknown.Select(x => x.Name).ToList(), judged.Count, all, hitNames, r.PoseOf(s));
@@ -155,7 +155,7 @@ public static class BookmarkReadout
     {
         ArgumentNullException.ThrowIfNull(r);
         var rows = r.Rows;
-        var bad = rows.Where(x => x.Worst == BookmarkRelationClass.Hit).ToList();
+        var bad = rows.Where(x => x.Worst == BookmarkRelationClass.Pen).ToList();
         // Any Hit row overrides everything else, so the Possible, touch and unknown summaries are
         // not shown.
         if (bad.Count > 0)
@@ -167,7 +167,7 @@ public static class BookmarkReadout
         if (r.Rows.Count == 0) return BookmarkRelationText.T("bmr.proc.off");
         var unk = rows.Where(x => x.Unknown).Select(x => BookmarkRelationText.T("bmr.proc.unkItem", x.Name, x.Why ?? "")).ToList();
         var poss = rows.Where(x => x.Worst == BookmarkRelationClass.Unconf).Select(x => x.Name).ToList();
-        var ptouch = rows.Where(x => x.Worst == BookmarkRelationClass.PTouch).Select(x => x.Name).ToList();
+        var ptouch = rows.Where(x => x.Worst == BookmarkRelationClass.PossTouch).Select(x => x.Name).ToList();
         var touch = rows.Where(x => x.Worst == BookmarkRelationClass.Touch).Select(x => x.Name).ToList();
         // Only the strongest non-Hit level is named; weaker levels that are also present are left
         // out of the sentence.
@@ -204,7 +204,7 @@ public static class BookmarkReadout
             {
                 // Point runs and states that mean no contact are skipped, so only visible contact
                 // or uncertainty windows are checked for being too narrow.
-                if (run.Point || (run.Class is BookmarkRelationClass.Clear or BookmarkRelationClass.Off or BookmarkRelationClass.Idle or BookmarkRelationClass.Outside)) continue;
+                if (run.Point || (run.Class is BookmarkRelationClass.Sep or BookmarkRelationClass.Off or BookmarkRelationClass.Idle or BookmarkRelationClass.Out)) continue;
                 // Width in pixels is the fraction of the track times the track width. Example: a
                 // 0.002 run on a 1200 px track is 2.4 px, which is under the default 3 and so
                 // counts as narrow.

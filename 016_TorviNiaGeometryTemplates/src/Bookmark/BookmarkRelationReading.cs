@@ -126,5 +126,5 @@ public sealed class BookmarkRelationRow
     }
 
     /// <summary>最差等级为穿插。</summary>
-    public bool Bad => Worst == BookmarkRelationClass.Penetration;
+    public bool Bad => Worst == BookmarkRelationClass.Pen;
 }

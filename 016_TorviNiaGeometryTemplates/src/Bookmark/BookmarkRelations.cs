@@ -120,14 +120,14 @@ public static class BookmarkRelations
     }
     private static BookmarkRelationRow UnknownRow(string id, string name, string why)
     {
-        var unknown = new BookmarkRelationReading(BookmarkRelationClass.Unknown, why, null, null, null);
+        var unknown = new BookmarkRelationReading(BookmarkRelationClass.Unk, why, null, null, null);
         return new BookmarkRelationRow(id, name, BookmarkRowKind.All, BookmarkRelationText.T("bmr.basis.unk"), null, _ => unknown, Array.Empty<double>()) { Unknown = true, Why = why };
     }
     private static BookmarkRelationResult Finish(BookmarkRelationInput input, List<BookmarkRelationRow> rows, BookmarkScope scope, IReadOnlyList<string>? missing = null, IReadOnlyList<string>? inputBad = null, bool rangeInvalid = false, BookmarkPageReference? page = null, BookmarkProcessPosition? position = null, BookmarkTarget? target = null)
     {
         bool damage = rows.Any(x => x.Worst == BookmarkRelationClass.Pen);
         bool potential = rows.Any(x => x.Worst == BookmarkRelationClass.Unconf || x.Unknown);
-        bool possible = rows.Any(x => x.Worst == BookmarkRelationClass.Possible);
+        bool possible = rows.Any(x => x.Worst == BookmarkRelationClass.PossTouch);
         bool clear = rows.Any(x => x.Worst == BookmarkRelationClass.Touch);
         // The order sets precedence: Damage, then Potential (unknown rows count here), then
         // Possible. With no rows at all the result is Unknown, and Seal is reached only when every
@@ -197,7 +197,7 @@ public static class BookmarkRelations
                 Add(o, "pgPoss", "warn", fld, "pgPoss", new[] { row.Name, win, detail, row.Basis }, row, runs);
                 continue;
             }
-            if (row.Worst == BookmarkRelationClass.Possible) { Add(o, "pgPTouch", "info", page.ErrG > 0 ? "pg.eG" : "pg.ez", "pgPTouch", new[] { row.Name, win }, row, runs); continue; }
+            if (row.Worst == BookmarkRelationClass.PossTouch) { Add(o, "pgPTouch", "info", page.ErrG > 0 ? "pg.eG" : "pg.ez", "pgPTouch", new[] { row.Name, win }, row, runs); continue; }
             if (row.Worst == BookmarkRelationClass.Touch) { Add(o, "pgTouch", "info", "pg.Gz", "pgTouch", new[] { row.Name, win }, row, runs); continue; }
         }
         if (r.Target is { } t)

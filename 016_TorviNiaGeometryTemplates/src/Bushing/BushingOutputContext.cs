@@ -462,8 +462,8 @@ public sealed record BushingOutputContext
         };
         // 方案的零件与几何参考全部从同一份 BomLines 渲染。
         var lines = BushingParameterResolver.BomLines(spec);
-        var shapes = lines.Where(l => l.Purpose == CadPartPurpose.Ordinary).ToList();
-        var references = lines.Where(l => l.Purpose == CadPartPurpose.AuxiliaryGeometry).ToList();
+        var shapes = lines.Where(l => l.Purpose == CadPartPurpose.Printed).ToList();
+        var references = lines.Where(l => l.Purpose == CadPartPurpose.Reference).ToList();
         // The same Line format is used for the reference geometry and for the ordinary parts, so
         // that both lists in the BOM read alike.
         string Line(EngineeringBomLine l) => T("bso.bom.line", l.Name, l.SpecSource, l.SourceNote);

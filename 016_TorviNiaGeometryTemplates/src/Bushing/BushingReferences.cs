@@ -31,7 +31,7 @@ public static class BushingReferences
         {
             bool p = s.InProduct;
             // A shaft that is in the product counts as a Body; otherwise it is display-only.
-            r.Add(Ring("shaft", BushingReferenceShape.Cylinder, p ? CadPartPurpose.Body : CadPartPurpose.Reference,
+            r.Add(Ring("shaft", BushingReferenceShape.Cylinder, p ? CadPartPurpose.Printed : CadPartPurpose.Reference,
                 BushingGeometryText.T(p ? "bsr.shaftProd" : "bsr.shaft"), 0, s.Rs, s.Zs, s.Z1));
         }
         var m = c.Mount;

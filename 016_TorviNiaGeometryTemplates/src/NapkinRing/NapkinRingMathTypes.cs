@@ -29,9 +29,7 @@ public enum NapkinRingScope { Off, Unknown, Known }
 
 public enum NapkinRingTargetState { Ok, Off, Uncovered, Maybe, Part }
 
-public enum NapkinRingPathState { Hit, Poss, PTouch, Touch, Clear, Out, Unknown, Off, Idle,
-    // Names part 011 uses for a zone's reading: touching, and fine (separated).
-    Touching = Touch, Ok = Clear }
+public enum NapkinRingPathState { Hit, Poss, PTouch, Touch, Clear, Out, Unknown, Off, Idle }
 
 public enum NapkinRingPathConclusion { Ok, Touch, PossibleTouch, Unknown, Hit, Off }
 

@@ -19,12 +19,12 @@ public static class NapkinRingReadout
     /// <summary>关系类 → 路径状态；端口 switch，未知枚举 → Unknown。</summary>
     public static NapkinRingPathState StateOf(NapkinRingRelationClass c) => c switch
     {
-        NapkinRingRelationClass.Hit => NapkinRingPathState.Hit,
-        NapkinRingRelationClass.Poss => NapkinRingPathState.Poss,
-        NapkinRingRelationClass.Unknown => NapkinRingPathState.Unknown,
-        NapkinRingRelationClass.PTouch => NapkinRingPathState.PTouch,
+        NapkinRingRelationClass.Pen => NapkinRingPathState.Hit,
+        NapkinRingRelationClass.Unconf => NapkinRingPathState.Poss,
+        NapkinRingRelationClass.Unk => NapkinRingPathState.Unknown,
+        NapkinRingRelationClass.PossTouch => NapkinRingPathState.PTouch,
         NapkinRingRelationClass.Touch => NapkinRingPathState.Touch,
-        NapkinRingRelationClass.Clear => NapkinRingPathState.Clear,
+        NapkinRingRelationClass.Sep => NapkinRingPathState.Clear,
         NapkinRingRelationClass.Out => NapkinRingPathState.Out,
         NapkinRingRelationClass.Idle => NapkinRingPathState.Idle,
         NapkinRingRelationClass.Off => NapkinRingPathState.Off,
@@ -77,7 +77,7 @@ public static class NapkinRingReadout
             : kst;
         // Lists rows whose worst state over the whole path is Hit but which do not hit at s, so
         // the reading can name them as away at this point.
-        var away = r.Rows.Where(x => x.Worst == NapkinRingRelationClass.Hit && x.At(s).Class != NapkinRingRelationClass.Hit)
+        var away = r.Rows.Where(x => x.Worst == NapkinRingRelationClass.Pen && x.At(s).Class != NapkinRingRelationClass.Pen)
                          .Select(x => new NapkinRingAwayRow(x.Name)).ToList();
         // Names only the rows sharing the deciding state kst; null when nothing outranks Clear.
         var proc = kst != NapkinRingPathState.Clear
@@ -134,7 +134,7 @@ public static class NapkinRingReadout
         var rows = r.Rows;
         // Any row whose worst state is Hit decides the text alone; Poss, Touch and unknown rows
         // are then not reported.
-        var bad = rows.Where(x => x.Worst == NapkinRingRelationClass.Hit).ToList();
+        var bad = rows.Where(x => x.Worst == NapkinRingRelationClass.Pen).ToList();
         if (bad.Count > 0) return NapkinRingRelationText.T("nkr.proc.bad", string.Join("；", bad.Select(x =>
             x.Who.Count > 0 ? NapkinRingRelationText.T("nkr.proc.itemWho", x.Name, string.Join("、", x.Who), NapkinRingRelationClassifier.Name(x.Worst))
                             : NapkinRingRelationText.T("nkr.proc.item", x.Name, NapkinRingRelationClassifier.Name(x.Worst)))));
@@ -142,8 +142,8 @@ public static class NapkinRingReadout
         // relation reads as off.
         if (rows.Count == 0) return NapkinRingRelationText.T("nkr.proc.off");
         var unk = rows.Where(x => x.Unknown).Select(x => NapkinRingRelationText.T("nkr.proc.unkItem", x.Name, x.Why ?? "")).ToList();
-        var poss = rows.Where(x => x.Worst == NapkinRingRelationClass.Poss).Select(x => x.Name).ToList();
-        var pt = rows.Where(x => x.Worst == NapkinRingRelationClass.PTouch).Select(x => x.Name).ToList();
+        var poss = rows.Where(x => x.Worst == NapkinRingRelationClass.Unconf).Select(x => x.Name).ToList();
+        var pt = rows.Where(x => x.Worst == NapkinRingRelationClass.PossTouch).Select(x => x.Name).ToList();
         var tch = rows.Where(x => x.Worst == NapkinRingRelationClass.Touch).Select(x => x.Name).ToList();
         var prefix = poss.Count > 0 ? NapkinRingRelationText.T("nkr.proc.poss", string.Join("、", poss))
             : pt.Count > 0 ? NapkinRingRelationText.T("nkr.proc.ptouch", string.Join("、", pt))

@@ -50,9 +50,9 @@ public sealed class NapkinRingRelationRow
     public NapkinRingRelationClass Worst { get; }
     public IReadOnlyList<string> Who { get; }
     /// <summary>
-    /// A row counts as bad only when its worst class is Bad.
+    /// A row counts as bad only when its worst class is Pen.
     /// </summary>
-    public bool Bad => Worst == NapkinRingRelationClass.Bad;
+    public bool Bad => Worst == NapkinRingRelationClass.Pen;
 }
 public sealed record NapkinRingRelationInput(
     NapkinRingRingShape Ring,

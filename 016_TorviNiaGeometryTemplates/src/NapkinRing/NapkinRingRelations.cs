@@ -311,17 +311,17 @@ public static class NapkinRingRelations
                 :
                 nk.Section == "ell" ? "nk.A" : "nk.D";
 
-            if (row.Worst == NapkinRingRelationClass.Hit)
+            if (row.Worst == NapkinRingRelationClass.Pen)
             {
-                var runs = row.RunsOf(NapkinRingRelationClass.Hit);
+                var runs = row.RunsOf(NapkinRingRelationClass.Pen);
                 var span = NapkinRingReadout.RunsText(runs);
                 Add("nkHit", "error", field,
                     NapkinRingParameterResolver.Phrase("nkHit", row.Name, who, span, row.Basis),
                     [row.Name, who, span, row.Basis], row, runs);
             }
-            else if (row.Worst == NapkinRingRelationClass.Possible)
+            else if (row.Worst == NapkinRingRelationClass.Unconf)
             {
-                var runs = row.RunsOf(NapkinRingRelationClass.Possible);
+                var runs = row.RunsOf(NapkinRingRelationClass.Unconf);
                 var span = NapkinRingReadout.RunsText(runs);
                 var at = runs.Count > 0 ? NapkinRingReadout.WitnessText(row.At((runs[0].T0 + runs[0].T1) / 2).Witness) : "";
                 var wit = at.Length > 0 ? NapkinRingParameterResolver.Phrase("nkPoss.wit", at) : "";
@@ -333,9 +333,9 @@ public static class NapkinRingRelations
                     NapkinRingParameterResolver.Phrase("nkPoss", row.Name, span, wit, row.Basis),
                     [row.Name, span, wit, row.Basis], row, runs);
             }
-            else if (row.Worst == NapkinRingRelationClass.Till)
+            else if (row.Worst == NapkinRingRelationClass.PossTouch)
             {
-                var runs = row.RunsOf(NapkinRingRelationClass.Till);
+                var runs = row.RunsOf(NapkinRingRelationClass.PossTouch);
                 var span = NapkinRingReadout.RunsText(runs);
                 Add("nkPTouch", "info", "nk.eD",
                     NapkinRingParameterResolver.Phrase("nkPTouch", row.Name, span), [row.Name, span], row, runs);
@@ -355,7 +355,7 @@ public static class NapkinRingRelations
         {
             if (tgt.State == NapkinRingTargetState.Off)
             {
-                var has = r.Rows.Any(x => x.Worst == NapkinRingRelationClass.Hit);
+                var has = r.Rows.Any(x => x.Worst == NapkinRingRelationClass.Pen);
                 var cause = NapkinRingParameterResolver.Phrase(has ? "nkPos.pen" : "nkPos.none");
                 Add("nkPos", "warn", "nk.x", NapkinRingParameterResolver.Phrase("nkPos", cause), [cause]);
             }
@@ -465,7 +465,7 @@ public static class NapkinRingRelations
             : (NapkinRingWitness?)null;
         return new NapkinRingReading(
             cls, null, n.C, ci, nArea, b.LoL, b.HiU,
-            cls == NapkinRingRelationClass.Clear ? [] : [NapkinRingRelationText.T("nkr.who.ring")], wit,
+            cls == NapkinRingRelationClass.Sep ? [] : [NapkinRingRelationText.T("nkr.who.ring")], wit,
             any, v.FrontZ, v.BackZ, b.How, v.CapReached);
     }
 
@@ -483,7 +483,7 @@ public static class NapkinRingRelations
         var whoKind = b0.Who ?? v.Nominal.PlaqueName;
         return new NapkinRingReading(
             cls, null, c, null, null, b.LoL, b.HiU,
-            cls != NapkinRingRelationClass.Clear && whoKind is not null ? [whoKind] : [],
+            cls != NapkinRingRelationClass.Sep && whoKind is not null ? [whoKind] : [],
             wit, any, v.FrontZ, v.BackZ, b0.How, v.CapReached);
     }
 
@@ -495,7 +495,7 @@ public static class NapkinRingRelations
         var wit = new NapkinRingWitness(b.LoU < -eps ? b.WitnessLo : null, b.HiL > eps ? b.WitnessHi : null);
         return new NapkinRingReading(
             cls, null, v.Nominal.Union, null, null, b.LoL, b.HiU,
-            cls != NapkinRingRelationClass.Clear ? [b.Who ?? NapkinRingRelationText.T("nkr.who.ring")] : [], wit,
+            cls != NapkinRingRelationClass.Sep ? [b.Who ?? NapkinRingRelationText.T("nkr.who.ring")] : [], wit,
             true, v.FrontZ, v.BackZ, b.How, v.CapReached);
     }
 
@@ -522,9 +522,9 @@ public static class NapkinRingRelations
 
     private static NapkinRingRelationRow UnknownRow(string id, string name, string why)
     {
-        var u = new NapkinRingReading(NapkinRingRelationClass.Unknown, why, null, null, null, null, null, null, null,
+        var u = new NapkinRingReading(NapkinRingRelationClass.Unk, why, null, null, null, null, null, null, null,
             false, null, null, null, false);
-        var runs = NapkinRingTimeline.RunsOf(Array.Empty<double>(), _ => NapkinRingRelationClass.Unknown);
+        var runs = NapkinRingTimeline.RunsOf(Array.Empty<double>(), _ => NapkinRingRelationClass.Unk);
         return new NapkinRingRelationRow(id, name, NapkinRingRowKind.All, NapkinRingRelationText.T("nkr.basis.unk"),
             null, null, _ => u, runs, NapkinRingTimeline.WorstOf(runs), Array.Empty<string>())
         {
@@ -547,15 +547,15 @@ public static class NapkinRingRelations
         // Precedence is Hit, then Possible or any unknown row, then Till. An empty row list is
         // Unknown, but only after those checks. Touch ranks below that, and PathClear is the
         // fallback.
-        var para = rows.Any(r => r.Worst == NapkinRingRelationClass.Hit) ? NapkinRingPathConclusion.Hit
-            : rows.Any(r => r.Worst == NapkinRingRelationClass.Possible || r.Unknown) ? NapkinRingPathConclusion.PossibleTouch
-            : rows.Any(r => r.Worst == NapkinRingRelationClass.Till) ? NapkinRingPathConclusion.PossibleTouch
+        var para = rows.Any(r => r.Worst == NapkinRingRelationClass.Pen) ? NapkinRingPathConclusion.Hit
+            : rows.Any(r => r.Worst == NapkinRingRelationClass.Unconf || r.Unknown) ? NapkinRingPathConclusion.PossibleTouch
+            : rows.Any(r => r.Worst == NapkinRingRelationClass.PossTouch) ? NapkinRingPathConclusion.PossibleTouch
             : rows.Count == 0 ? NapkinRingPathConclusion.Unknown
             : rows.Any(r => r.Worst == NapkinRingRelationClass.Touch) ? NapkinRingPathConclusion.Touch
             : NapkinRingPathConclusion.Ok;
 
         // 取各行中最坏的关系类别。
-        var total = NapkinRingRelationClass.Clear;
+        var total = NapkinRingRelationClass.Sep;
         // Rank decides which class is worst. Unknown rows keep their own Worst class here rather
         // than forcing Unknown.
         foreach (var r in rows)

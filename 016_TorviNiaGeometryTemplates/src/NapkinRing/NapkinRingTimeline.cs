@@ -161,7 +161,7 @@ public static class NapkinRingTimeline
     {
         ArgumentNullException.ThrowIfNull(runs);
         // With no runs the result is Empty.
-        var worst = NapkinRingRelationClass.Empty;
+        var worst = NapkinRingRelationClass.Sep;
         foreach (var r in runs)
         {
             if (NapkinRingRelationClassifier.Rank(r.Class) > NapkinRingRelationClassifier.Rank(worst))

@@ -116,7 +116,7 @@ public static class SplitCollarHardwareLayout
             foreach (var item in Items(c))
             {
                 list.Add(new SplitCollarEnvelopePart(
-                    item.Role, item.Name, CadPartPurpose.Product, BoxOf(item), InProduct: true));
+                    item.Role, item.Name, CadPartPurpose.Printed, BoxOf(item), InProduct: true));
             }
         }
         var sh = c.Shaft;
@@ -129,7 +129,7 @@ public static class SplitCollarHardwareLayout
             var r = sh.Radius;
             list.Add(new SplitCollarEnvelopePart(
                 "shaft", sh.InProduct ? "有限轴（显式计入成品 · 另备件）" : "有限轴（外部环境参考）",
-                sh.InProduct ? CadPartPurpose.Product : CadPartPurpose.EnvironmentReference,
+                sh.InProduct ? CadPartPurpose.Printed : CadPartPurpose.Reference,
                 new HandStampBox3(-r, r, -r, r, sh.Z0, sh.Z1), InProduct: sh.InProduct));
         }
         return list;

@@ -42,10 +42,10 @@ public static class SplitCollarSourceScope {
         // rather than Inside.
         if (frozen?.SourceConditions is null || frozen.SourceConditions.Count is 0)
             return Unknown(SplitCollarGeometryText.T("scs.noCondition"), null,
-                SplitCollarSourceConditionStatus.Absent);
+                SplitCollarSourceConditionStatus.Missing);
         var status = SplitCollarSourceCondition.Read(frozen.SourceConditions, out var cond);
-        if (status is not SplitCollarSourceConditionStatus.Present || cond is null) {
-            var key = status is SplitCollarSourceConditionStatus.Absent
+        if (status is not SplitCollarSourceConditionStatus.Ok || cond is null) {
+            var key = status is SplitCollarSourceConditionStatus.Missing
                 ? "scs.noCondition"
                 : "scs.unreadable";
             return Unknown(SplitCollarGeometryText.T(key), null, status);
@@ -87,7 +87,7 @@ public static class SplitCollarSourceScope {
         ArgumentNullException.ThrowIfNull(cond);
         ArgumentNullException.ThrowIfNull(localMesh);
         const SplitCollarSourceConditionStatus present =
-            SplitCollarSourceConditionStatus.Present;
+            SplitCollarSourceConditionStatus.Ok;
         // An empty local mesh has no box to measure.
         if (localMesh.Vertices.Length is 0)
             return Unknown(SplitCollarGeometryText.T("scs.noMesh"), cond, present);
@@ -248,7 +248,7 @@ public static class SplitCollarSourceScope {
         if (frozen is null)
             return new(false, false, null, null, SplitCollarGeometryText.T("scs.policy.none"));
         if (SplitCollarSourceCondition.Read(frozen.SourceConditions, out var cond)
-            is not SplitCollarSourceConditionStatus.Present || cond is null)
+            is not SplitCollarSourceConditionStatus.Ok || cond is null)
             return new(false, false, null, null, SplitCollarGeometryText.T("scs.policy.source"));
         var identity = cond.Identity;
         if (!string.IsNullOrEmpty(identity.Policy)) {

@@ -18,15 +18,5 @@ public enum CadCoordinateFrame
     // Y-up / Z-up frames of scanned (Reality Mapper) and Windows 3D content.
     ImportedReferenceOrigin,
     RealityMapperYUp,
-    WindowsZUp,
-    // Names parts 011 and 023 use for the frames above.
-    CenteredSharedHeightPlane = CenteredBuildPlateV1,
-    CenteredMillimeters = CenteredBuildPlateV1,
-    Centered = CenteredBuildPlateV1,
-    LegacyPositivePlane = LegacyPositiveXYV1,
-    ZeroBasedMillimeters = LegacyPositiveXYV1,
-    Positive = LegacyPositiveXYV1,
-    Legacy = UnspecifiedLegacyV1,
-    UnknownLegacy = UnspecifiedLegacyV1,
-    Unconfirmed = UnspecifiedLegacyV1
+    WindowsZUp
 }

@@ -25,22 +25,5 @@ public enum CadShapeKind
     Capsule,
     RoundedCylinder,
     StarPrism,
-    Scribble,
-    /// <summary>A shape given as a triangle mesh: the combined-mesh kind (no primitive parameters,
-    /// shape definition GeneratedMesh); v3 files accept no kind past Scribble.</summary>
-    Mesh = Combined,
-    // Names part 016 uses.
-    Cuboid = Box,
-    Star = StarPrism,
-    MeshData = Mesh,
-    // Names part 023 uses.
-    Prism = TriangularPrism,
-    Pipe = Tube,
-    Composite = Combined,
-    TextModel = Text,
-    TruncatedCone = Frustum,
-    Polyline = Scribble,
-    CustomMesh = Mesh,
-    ImportedMesh = Mesh,
-    Part = Mesh
+    Scribble
 }

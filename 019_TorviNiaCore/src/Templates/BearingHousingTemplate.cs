@@ -6,9 +6,7 @@ using TorviNia.Core.Validation;
 
 namespace TorviNia.Core.Templates;
 
-public enum BearingHousingStructure { S01, S02, S03,
-    // Names part 016 uses: S01 the pillow block on its base, S02 the flange, S03 the split housing.
-    PillowBlock = S01, Flange = S02, Flanged = S02, Split = S03, SplitHousing = S03 }
+public enum BearingHousingStructure { S01, S02, S03 }
 /// <summary>
 /// None is the first member, so a default-initialized value reads as no state rather than a fit
 /// result.

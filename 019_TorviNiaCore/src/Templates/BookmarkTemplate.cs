@@ -20,12 +20,7 @@ public delegate Dictionary<string, TemplateParameterValue> BookmarkGraphicAdopte
 /// Relation classes ordered from clear separation through contact and penetration to unknown,
 /// inactive and out-of-scope outcomes.
 /// </summary>
-public enum BookmarkRelationClass { Sep, Touch, PossTouch, Unconf, Pen, Unk, Off, Idle, Out,
-    // Names part 016 uses for the same classes.
-    Hit = Pen, Penetration = Pen, Kolizja = Pen, Clear = Sep, Luka = Sep, Stykanie = Touch, PTouch = PossTouch, Possible = PossTouch,
-    Unknown = Unk, Outside = Out,
-    // Names part 011 uses: the most severe class, a run beyond the known range, an unresolved run.
-    Major = Pen, OutOfRange = Out, Unresolved = Unk }
+public enum BookmarkRelationClass { Sep, Touch, PossTouch, Unconf, Pen, Unk, Off, Idle, Out }
 
 /// <summary>
 /// Style identifiers are opaque codes; their meaning lives in the template, not in these names.

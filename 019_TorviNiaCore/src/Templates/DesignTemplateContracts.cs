@@ -40,9 +40,7 @@ public enum TemplateParameterKind
     Image,
     StandardSize,
     PathSet,
-    PartSelection,
-    /// <summary>Part 016's name for <see cref="Enum"/>.</summary>
-    Enumeration = Enum
+    PartSelection
 }
 
 /// <summary>

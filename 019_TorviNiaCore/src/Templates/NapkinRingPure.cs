@@ -21,11 +21,6 @@ public enum NapkinRingRelationClass
     Idle,
     /// <summary>已知范围内未相遇（范围外未核对）。</summary>
     Out,
-    // Names other parts use for the same classes.
-    Clear = Sep, Empty = Sep, Till = PossTouch, PTouch = PossTouch, Poss = Unconf, Possible = Unconf,
-    Hit = Pen, Bad = Pen, Unknown = Unk,
-    // Name part 011 uses for the most severe class of its run bars.
-    Collide = Pen,
 }
 
 /// <summary>关系分类器的稳定机器键与排序秩。</summary>

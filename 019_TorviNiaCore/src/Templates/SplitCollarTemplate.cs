@@ -36,10 +36,7 @@ public enum SplitCollarSourceConditionStatus
 {
     Ok,
     Missing,
-    Unreadable,
-    // Names other parts use for the same states.
-    Present = Ok,
-    Absent = Missing,
+    Unreadable
 }
 
 public enum SplitCollarStructure

@@ -133,7 +133,7 @@ public class GpuSwapChain : GpuDeviceComponent
                                                  usage,                             // usage
                                                  MemoryPropertyFlags.DeviceLocal,   // requiredProperties
                                                  1,                                 // mipLevels
-                                                 SampleCountFlags._1,               // samplesCount
+                                                 SampleCountFlags.SampleCount1,               // samplesCount
                                                  ImageTiling.Optimal,               // imageTiling
                                                  ImageLayout.Undefined,             // imageLayout
                                                  ImageAspectFlags.Color,            // aspectFlags

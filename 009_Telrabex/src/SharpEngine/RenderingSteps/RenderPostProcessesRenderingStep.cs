@@ -70,7 +70,7 @@ public class RenderPostProcessesRenderingStep : RenderingStep
         // Otherwise, we use SwapChain's images
         var finalSourceImageLayout = SceneView.Surface.IsNull()
                                          ? ImageLayout.TransferSrcOptimal
-                                         : ImageLayout.PresentSrcKHR;
+                                         : ImageLayout.PresentSrc;
 
         if (renderingContext.CurrentGpuRenderPass is not null)
             renderingContext.CurrentGpuRenderPass.EndRenderPass(renderingContext);

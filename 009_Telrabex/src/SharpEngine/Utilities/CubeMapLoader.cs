@@ -252,7 +252,7 @@ public static class CubeMapLoader
         var images = new GpuImage[6];
         for (int i = 0; i < 6; i++)
         {
-            images[i] = cubeMapImage.CopyWithNewImageView(ImageViewType.View2D,
+            images[i] = cubeMapImage.CopyWithNewImageView(ImageViewType.ImageViewType2D,
                 baseArrayLayer: i,
                 layerCount: 1,
                 name: $"{cubeMapImage.Name}_FaceView{i}");

@@ -89,7 +89,7 @@ public static class CadAdvancedGeometryExecutor
             };
         }
 
-        var result = CadObject.Create(CadShapeKind.Mesh, name) with
+        var result = CadObject.Create(CadShapeKind.Combined, name) with
         {
             Role = role,
             PrimitiveParameters = null,

@@ -13,6 +13,4 @@ public enum HoleShaftFitComparison { Checked, Miss, Unk }
 /// Fit states separate a size mismatch from process, condition, format, source, stale and service
 /// failures.
 /// </summary>
-public enum HoleShaftFitState { None, Missing, Match, Size, Process, Condition, Format, Source, Stale, Service,
-    // Name part 011 uses for "no fit state" (the bushing output notes test it as 016 tests None).
-    Unknown = None }
+public enum HoleShaftFitState { None, Missing, Match, Size, Process, Condition, Format, Source, Stale, Service }

@@ -207,7 +207,7 @@ public sealed class OnlineGeneratedMeshImporter
             }).ToArray(),
             (int[])mesh.TriangleIndices.Clone());
 
-        return CadObject.Create(CadShapeKind.ImportedMesh, $"{definition.Id} 结果 {index + 1}") with
+        return CadObject.Create(CadShapeKind.Combined, $"{definition.Id} 结果 {index + 1}") with
         {
             PrimitiveParameters = null,
             MeshData = normalized,

@@ -37,10 +37,10 @@ public static class CadMeshFactory
             CadShapeKind.Sphere => CadParameterizedMeshFactory.CreateSphere(parameters.RadialSegments, parameters.VerticalSegments),
             CadShapeKind.Cone => CadParameterizedMeshFactory.CreateFrustum(parameters.RadialSegments, parameters.TopRadiusRatio),
             CadShapeKind.Frustum => CadParameterizedMeshFactory.CreateFrustum(parameters.RadialSegments, parameters.TopRadiusRatio),
-            CadShapeKind.Prism => CreateTriangularPrism(),
+            CadShapeKind.TriangularPrism => CreateTriangularPrism(),
             CadShapeKind.RoundedBox => CreateRoundedBox(parameters),
             CadShapeKind.Torus => CreateTorus(parameters),
-            CadShapeKind.Pipe => MeshFactory.CreateTubeMesh(
+            CadShapeKind.Tube => MeshFactory.CreateTubeMesh(
                 new Vector3(0, -0.5f, 0),
                 0.5f,
                 (float)(0.5 * (1.0 - parameters.WallThicknessRatio)),
@@ -62,7 +62,7 @@ public static class CadMeshFactory
                 parameters.VerticalSegments,
                 parameters.EdgeRadiusRatio),
             CadShapeKind.StarPrism => CreateStarPrism(parameters),
-            CadShapeKind.Composite => throw new ArgumentException("组合网格必须由布尔运算结果提供。", nameof(shapeKind)),
+            CadShapeKind.Combined => throw new ArgumentException("组合网格必须由布尔运算结果提供。", nameof(shapeKind)),
             _ => throw new ArgumentOutOfRangeException(nameof(shapeKind))
         };
 
@@ -70,7 +70,7 @@ public static class CadMeshFactory
         // Start angle is applied only to shapes whose seam is around Y. StarPrism uses the angle
         // inside its own outline, and for other shapes the value is ignored.
         bool applyStart = Math.Abs(parameters.StartAngleDegrees) > 1e-6 &&
-            (shapeKind is CadShapeKind.Cylinder or CadShapeKind.Cone or CadShapeKind.Frustum or CadShapeKind.Pipe);
+            (shapeKind is CadShapeKind.Cylinder or CadShapeKind.Cone or CadShapeKind.Frustum or CadShapeKind.Tube);
         if (!applyStart)
         {
             return mesh;
