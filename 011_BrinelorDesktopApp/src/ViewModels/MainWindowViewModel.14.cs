@@ -398,6 +398,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         await RefreshRecentCadDesignsAsync(cancellationToken);
         await RefreshRecentSlicingProjectsAsync(cancellationToken);
         await RefreshRecentModelsAsync(cancellationToken);
+        IsBusy = false;
         // On the slicing page the demo workspace loads only when no recent slicing project could
         // be opened automatically.
         if (IsSlicingPage && !await TryAutoOpenRecentSlicingProjectAsync(cancellationToken))
