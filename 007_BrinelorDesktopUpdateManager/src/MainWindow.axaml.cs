@@ -50,7 +50,9 @@ namespace Brinelor.Desktop.UpdateManager
             Avalonia.Automation.AutomationProperties.SetName(Check, texts["Settings.Update.CheckAction"]);
             Avalonia.Automation.AutomationProperties.SetName(CloseButton, texts["Common.Close"]);
             Upgrade.IsEnabled = false;
-            Opened += async (_, _) => await CheckAsync();
+            // A start message (the --rollback-app result) is the status text at start; the first
+            // check would overwrite it, so it runs only without one (the Check button still runs it).
+            Opened += async (_, _) => { if (App.StartupMessage.Length > 0) Status.Text = App.StartupMessage; else await CheckAsync(); };
             // While a check or install runs, closing is refused; the Close button is disabled by
             // SetBusy for the same span.
             Closing += (_, args) => { if (_busy) args.Cancel = true; };

@@ -1,4 +1,8 @@
 using System.Net;
+using Avalonia;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Headless;
+using Avalonia.Threading;
 using Brinelor.CloudStandIn;
 using Brinelor.Desktop.Update.Contracts;
 using Brinelor.Desktop.Update.Core;
@@ -83,6 +87,21 @@ public sealed class UpdateManagerTests : IDisposable
         Assert.Equal(exitCode, Program.Main(["--rollback-app-headless", "--root=" + Root]));
         var current = await Store.ReadCurrentAsync();
         Assert.Equal(earlierHealthy ? "1.0.0" : "1.1.0", current!.Components[UpdateComponentIds.AppCore].Version);
+    }
+
+    [Fact]
+    public async Task RollbackStartShowsTheRollbackResultAsTheStatusText()
+    {
+        await Store.CommitAsync(Activation(1, "1.0.0", ActivationHealth.Healthy));
+        await Store.CommitAsync(Activation(2, "1.1.0", ActivationHealth.Healthy));
+        var lifetime = new ClassicDesktopStyleApplicationLifetime { Args = ["--rollback-app", "--root=" + Root] };
+
+        Program.BuildAvaloniaApp().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false }).SetupWithLifetime(lifetime);
+        var window = Assert.IsType<MainWindow>(lifetime.MainWindow);
+        window.Show();
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.Equal(App.Texts.Format("UpdateManager.Startup.RollbackDone", 3L), window.Status.Text);
     }
 
     private ActivationState Activation(long sequence, string appVersion, ActivationHealth health)
