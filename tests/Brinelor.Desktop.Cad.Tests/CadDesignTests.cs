@@ -63,19 +63,45 @@ public class CadDesignTests
         Assert.Equal(1_000_000L * 120 + (512L << 20), error.NeededBytes);
     }
 
+    // A 20 mm cube less a 10 mm cylinder through it whose axis lies on the cube's side: half the cylinder's
+    // cross-section times the cube's height is cut away.
     [Fact]
-    public void UnionThroughStandInKeepsBothBodies()
+    public void SubtractingAnOverlappingCylinderRemovesTheCutPart()
     {
-        var result = ManifoldCadMeshBoolean.Union(Cube(0), Cube(5));
-        Assert.Equal(24, result.TriangleIndices.Length / 3);
-        Assert.Equal(6, result.Vertices.Max(v => v.Position.X), 6);
+        var session = new CadDesignSession();
+        session.NewEmptyProject("Cut");
+        var cube = CadObject.Create(CadShapeKind.Box, "Cube") with { Transform = new(new(0, 0, 10), CadVector3.Zero, new(20, 20, 20)) };
+        var cylinder = CadObject.Create(CadShapeKind.Cylinder, "Hole") with { Transform = new(new(10, 0, 10), CadVector3.Zero, new(10, 10, 30)) };
+        var document = session.Document.Add(cube).Add(cylinder);
+        using var compiler = new DesktopCadMeshCompiler();
+        var result = compiler.ComputeBoolean(document, BooleanOperationKind.Subtract, [cube.Id, cylinder.Id]);
+        var size = result.Transform.Size;
+        var cut = Volume(compiler.CompileObjectForOperation(cylinder)) / 30 * 20 / 2;
+        Assert.Equal(8000 - cut, Volume(result.MeshData) * size.X * size.Y * size.Z, 3);
     }
 
     [Fact]
-    public void SubtractThroughStandInKeepsSolidWhenCutterMissesAndRefusesOverlap()
+    public void UnionOfOverlappingCubesCountsTheOverlapOnce()
     {
-        Assert.Equal(12, ManifoldCadMeshBoolean.Subtract(Cube(0), Cube(5)).TriangleIndices.Length / 3);
-        Assert.ThrowsAny<InvalidOperationException>(() => ManifoldCadMeshBoolean.Subtract(Cube(0), Cube(0.5)));
+        Assert.Equal(1.5, Volume(ManifoldCadMeshBoolean.Union(Cube(0), Cube(0.5))), 9);
+    }
+
+    [Fact]
+    public void IntersectionOfOverlappingCubesKeepsTheOverlap()
+    {
+        Assert.Equal(0.5, Volume(ManifoldCadMeshBoolean.Intersect(Cube(0), Cube(0.5))), 9);
+    }
+
+    // Enclosed volume of a closed, outward-wound mesh (sum of signed tetrahedra from the origin).
+    static double Volume(CadMeshData mesh)
+    {
+        var volume = 0d;
+        for (var i = 0; i < mesh.TriangleIndices.Length; i += 3)
+        {
+            var (a, b, c) = (mesh.Vertices[mesh.TriangleIndices[i]].Position, mesh.Vertices[mesh.TriangleIndices[i + 1]].Position, mesh.Vertices[mesh.TriangleIndices[i + 2]].Position);
+            volume += (a.X * (b.Y * c.Z - b.Z * c.Y) - a.Y * (b.X * c.Z - b.Z * c.X) + a.Z * (b.X * c.Y - b.Y * c.X)) / 6;
+        }
+        return volume;
     }
 
     // A closed unit cube at x offset dx, outward winding.
