@@ -1,16 +1,6 @@
 namespace Brinelor.Desktop.Slicing;
 
-public enum SlicerEngineKind
-{
-    Cura,
-    Orca,
-    // Names part 011 uses (printer profiles, engine branches). This part has no runner for them:
-    // LocalSlicingService and SimplifiedSlicerOverrideMapper refuse them.
-    PrusaSlic3r,
-    PrusaSlicer,
-    StandardMarlin,
-    AnycubicOpenSource
-}
+public enum SlicerEngineKind { Cura, Orca }
 
 /// <summary>
 /// Failures carry a resource key and format arguments instead of text, so messages are localized by

@@ -97,6 +97,28 @@ public sealed class ProfileAndJobTests : IDisposable
         Assert.Equal(4, reader.ReadToEnd().Split("<triangle ").Length - 1);
     }
 
+    [Fact]
+    public async Task CubeSlicesThroughTheStandInRuntimeIntoOneLayerPerLayerHeight()
+    {
+        var bundle = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!Directory.Exists(Path.Combine(bundle.FullName, "stubs", "SlicerRuntime"))) bundle = bundle.Parent!;
+        Assert.True(new SlicerRuntimeRegistry(Path.Combine(bundle.FullName, "stubs", "SlicerRuntime"))
+            .TryCreateInstallation(null, "", out var installation));
+        // A 20 mm cube on the ME40 plate: corner i has x = bit 2, y = bit 1, z = bit 0.
+        int[][] quads = [[0, 1, 3, 2], [4, 6, 7, 5], [0, 4, 5, 1], [2, 3, 7, 6], [0, 2, 6, 4], [1, 5, 7, 3]];
+        var cube = WriteFile("cube.stl", "solid c\n" + string.Concat(quads.SelectMany(q => new[] { q[..3], new[] { q[0], q[2], q[3] } })
+            .Select(face => "facet normal 0 0 0\nouter loop\n" + string.Concat(face.Select(i =>
+                $"vertex {100 + 20 * (i >> 2)} {100 + 20 * (i >> 1 & 1)} {20 * (i & 1)}\n")) + "endloop\nendfacet\n")) + "endsolid c\n");
+
+        var result = await new LocalSlicingService(installation!, new OrcaProfileCompiler(), new SlicerProcessHost(), new GCodeInspector())
+            .SliceAsync(new SliceRequest(SlicerEngineKind.Orca, cube, Path.Combine(_root, "cube.gcode"),
+                installation!.OrcaProfilesDirectory, "Generic PLA @ME40", "0.20mm Normal @ME40", "ME40", "",
+                new Dictionary<string, string> { ["layer_height"] = "0.15" }, ObjectInputs: [new SliceObjectInput(Guid.NewGuid(), cube)]));
+
+        Assert.True(result.Success, string.Join("\n", result.Issues.Select(issue => issue.Message)));
+        Assert.Equal(133, result.Summary!.LayerCount); // a 0.2 mm first layer, then 19.8 mm in 0.15 mm layers
+    }
+
     [Theory]
     [InlineData(SlicerEngineKind.Orca)]
     [InlineData(SlicerEngineKind.Cura)]
@@ -126,13 +148,5 @@ public sealed class ProfileAndJobTests : IDisposable
         Assert.Equal("model-TINA2S-PLA.gcode", Path.GetFileName(second));
         Assert.NotEqual(Path.GetDirectoryName(first), Path.GetDirectoryName(second));
         Assert.Equal(Path.Combine(_root, "ready"), Path.GetDirectoryName(Path.GetDirectoryName(first)));
-    }
-
-    [Theory]
-    [InlineData(SlicerEngineKind.PrusaSlicer)]
-    [InlineData(SlicerEngineKind.StandardMarlin)]
-    public void EnginesWithoutARunnerAreRefused(SlicerEngineKind engine)
-    {
-        Assert.Throws<ArgumentOutOfRangeException>(() => SimplifiedSlicerOverrideMapper.Create(engine, 20, false, false));
     }
 }

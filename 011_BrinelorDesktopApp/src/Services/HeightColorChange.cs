@@ -41,7 +41,7 @@ public static class HeightColorChangeCapabilities
     /// <summary>True for a printer that has a single material path and could pause for one.</summary>
     public static bool AppliesTo(PrinterProfileOption printer) =>
         printer is not null
-        && printer.Engine == SlicerEngineKind.StandardMarlin
+        && printer.Engine == SlicerEngineKind.Orca
         && printer.ExtruderCount <= 1
         && printer.MaterialSlotCount <= 1
         && !printer.IsSingleExtruderMultiMaterial;

@@ -88,7 +88,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         if (context.Printer.Engine != SlicerEngineKind.Orca)
             await _workspaceService.ExportPlateSliceInputAsync(target.PlateId, preparedModelTargetPath, cancellationToken);
         IReadOnlyList<SliceObjectInput>? objectInputs = null;
-        if (context.Printer.Engine is SlicerEngineKind.PrusaSlicer or SlicerEngineKind.Orca)
+        if (context.Printer.Engine == SlicerEngineKind.Orca)
         {
             var preparedObjectRoot = Path.Combine(preparedDirectory, "objects");
             var snapshotInputs = await _workspaceService.ExportPlateSliceObjectsAsync(

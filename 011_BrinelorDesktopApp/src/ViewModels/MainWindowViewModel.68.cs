@@ -87,10 +87,10 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             WorkspaceGizmoMode = WorkspaceGizmoMode.Select;
             SetLocalizedStatus("Slice.Paint.Status.UnsupportedSupportExited");
         }
-        // Object scope stays valid only for the Orca and Anycubic engines, and modifier scope only
-        // for Orca. Any other engine, or no printer at all, falls back to global scope.
+        // Object and modifier scope stay valid only for Orca. Any other engine, or no printer at
+        // all, falls back to global scope.
         if (IsObjectSettingsScope
-                && value?.Engine is not SlicerEngineKind.Orca and not SlicerEngineKind.AnycubicOpenSource
+                && value?.Engine is not SlicerEngineKind.Orca
             || IsModifierSettingsScope && value?.Engine != SlicerEngineKind.Orca)
         {
             IsObjectSettingsScope = false;
