@@ -1,7 +1,8 @@
-using Avalonia;
-using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
+using Brinelor.Desktop.App.Controls;
 using Brinelor.Desktop.App.Services;
 using Brinelor.Desktop.App.ViewModels;
 using Brinelor.Desktop.App.Views;
@@ -10,27 +11,39 @@ using Brinelor.Desktop.Update.Core;
 namespace Brinelor.Desktop.App.Tests;
 
 /// <summary>The app started through App with the real runtime services, as Program.Main joins them.</summary>
-public sealed class AppStartTests
+[Collection(nameof(HeadlessApp))]
+public sealed class AppStartTests(HeadlessApp app)
 {
     [Fact]
-    public void App_ShowsTheMainWindowAndOpensEveryPage()
+    public void App_ShowsTheMainWindowAndOpensEveryPage() => app.Run(VisitPages);
+
+    [Fact]
+    public void MainWindow_IsNotBusyOnceTheWorkspaceIsInitialized() => app.Run(() =>
     {
-        Exception? failure = null;
-        var thread = new Thread(() =>
-        {
-            try
-            {
-                StartAndVisitPages();
-            }
-            catch (Exception exception)
-            {
-                failure = exception;
-            }
-        });
-        thread.Start();
-        Assert.True(thread.Join(TimeSpan.FromMinutes(3)), "the app did not finish its start");
-        Assert.Null(failure);
-    }
+        var viewModel = Assert.IsType<MainWindowViewModel>(app.Window.DataContext);
+        // The window starts busy and initializes its workspace once shown.
+        RunUntil(() => !viewModel.IsBusy);
+        // From that start state again, whatever the other tests did meanwhile.
+        viewModel.IsBusy = true;
+
+        RunUntilDone(viewModel.InitializeWorkspaceAsync());
+
+        Assert.False(viewModel.IsBusy);
+    });
+
+    [Fact]
+    public void DialogHost_OpenedByTheCode_ShowsItsConfirmButton() => app.Run(() =>
+    {
+        var dialog = Assert.IsType<PpDialogHost>(app.Window.FindControl<PpDialogHost>("CloseLargeProjectDialog"));
+
+        dialog.Open("message", "continue", "cancel");
+        Dispatcher.UIThread.RunJobs();
+
+        var confirm = dialog.GetVisualDescendants().OfType<PpButton>().Single(button => button.Name == "PART_ConfirmButton");
+        Assert.True(confirm.IsEffectivelyVisible);
+        Assert.Equal("continue", confirm.Content);
+        dialog.IsOpen = false;
+    });
 
     [Fact]
     public void Main_RejectsDiagnosticsFlagsWithExitCode64()
@@ -54,23 +67,12 @@ public sealed class AppStartTests
         Assert.Equal(0, Environment.ExitCode);
     }
 
-    private static void StartAndVisitPages()
+    private void VisitPages()
     {
-        var root = Path.Combine(Path.GetTempPath(), "brinelor-app-tests", Guid.NewGuid().ToString("N"));
-        string[] args = ["--root=" + root];
-        // Its own instance name, so the lock and pipe are apart from any copy running on this machine.
-        Environment.SetEnvironmentVariable(DesktopInstanceNames.IsolationVariable, Path.GetFileName(root));
-        var runtimeServices = DesktopRuntimeServices.Create(args);
-        App.SetRuntimeServices(runtimeServices);
-        var lifetime = new ClassicDesktopStyleApplicationLifetime { Args = args };
-
-        AppBuilder.Configure<App>()
-            .UseSkia()
-            .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false })
-            .SetupWithLifetime(lifetime);
-
-        var window = Assert.IsType<MainWindow>(lifetime.MainWindow);
-        var viewModel = Assert.IsType<MainWindowViewModel>(window.DataContext);
+        var root = app.Root;
+        var runtimeServices = app.RuntimeServices;
+        var lifetime = app.Lifetime;
+        var viewModel = Assert.IsType<MainWindowViewModel>(app.Window.DataContext);
         var failures = new List<Exception>();
         var presenter = runtimeServices.ExceptionBoundary.RecoverableFailurePresenter;
         runtimeServices.ExceptionBoundary.RecoverableFailurePresenter = exception =>
@@ -78,8 +80,6 @@ public sealed class AppStartTests
             failures.Add(exception);
             presenter?.Invoke(exception);
         };
-        window.Show();
-        Dispatcher.UIThread.RunJobs();
         foreach (var page in new[] { "home", "design", "slice", "device", "queue", "history", "profile", "settings", "academy" })
         {
             RunUntilDone(viewModel.NavigateCommand.ExecuteAsync(page));
@@ -113,7 +113,6 @@ public sealed class AppStartTests
         gallery.Show();
         Dispatcher.UIThread.RunJobs();
         gallery.Close();
-        window.Close();
     }
 
     private static void RunUntilDone(Task task)

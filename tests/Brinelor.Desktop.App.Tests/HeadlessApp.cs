@@ -1,0 +1,92 @@
+using System.Collections.Concurrent;
+using System.Runtime.ExceptionServices;
+using Avalonia;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Headless;
+using Avalonia.Threading;
+using Brinelor.Desktop.App.Services;
+using Brinelor.Desktop.App.Views;
+using Brinelor.Desktop.Update.Core;
+
+namespace Brinelor.Desktop.App.Tests;
+
+/// <summary>
+/// The App started through App with the real runtime services, as Program.Main joins them, and its
+/// main window shown. Avalonia sets up once per process, so the tests share it: their steps run in
+/// turn on its own UI thread. Every test class that needs the app joins the collection below.
+/// </summary>
+[CollectionDefinition(nameof(HeadlessApp))]
+public sealed class HeadlessAppCollection : ICollectionFixture<HeadlessApp>;
+
+public sealed class HeadlessApp : IDisposable
+{
+    private readonly BlockingCollection<Action> _steps = [];
+
+    public HeadlessApp()
+    {
+        new Thread(() =>
+        {
+            foreach (var step in _steps.GetConsumingEnumerable())
+            {
+                step();
+            }
+        }) { IsBackground = true }.Start();
+        Run(Start);
+    }
+
+    public string Root { get; } = Path.Combine(Path.GetTempPath(), "brinelor-app-tests", Guid.NewGuid().ToString("N"));
+
+    internal DesktopRuntimeServices RuntimeServices { get; private set; } = null!;
+
+    public ClassicDesktopStyleApplicationLifetime Lifetime { get; private set; } = null!;
+
+    public MainWindow Window => Assert.IsType<MainWindow>(Lifetime.MainWindow);
+
+    /// <summary>Runs the steps on the UI thread and hands back their failure.</summary>
+    public void Run(Action steps)
+    {
+        ExceptionDispatchInfo? failure = null;
+        using var done = new ManualResetEventSlim();
+        _steps.Add(() =>
+        {
+            try
+            {
+                steps();
+            }
+            catch (Exception exception)
+            {
+                failure = ExceptionDispatchInfo.Capture(exception);
+            }
+            finally
+            {
+                done.Set();
+            }
+        });
+        Assert.True(done.Wait(TimeSpan.FromMinutes(3)), "the app did not finish its steps");
+        failure?.Throw();
+    }
+
+    public void Dispose()
+    {
+        Run(() => Window.Close());
+        _steps.CompleteAdding();
+    }
+
+    private void Start()
+    {
+        string[] args = ["--root=" + Root];
+        // Its own instance name, so the lock and pipe are apart from any copy running on this machine.
+        Environment.SetEnvironmentVariable(DesktopInstanceNames.IsolationVariable, Path.GetFileName(Root));
+        RuntimeServices = DesktopRuntimeServices.Create(args);
+        App.SetRuntimeServices(RuntimeServices);
+        Lifetime = new ClassicDesktopStyleApplicationLifetime { Args = args };
+
+        AppBuilder.Configure<App>()
+            .UseSkia()
+            .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false })
+            .SetupWithLifetime(Lifetime);
+
+        Window.Show();
+        Dispatcher.UIThread.RunJobs();
+    }
+}
