@@ -28,7 +28,8 @@ public static class DesktopItemExchangeOutput
     {
         string full = Path.GetFullPath(destination);
         if (!string.Equals(Path.GetExtension(full), "." + format, StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException("Export path does not match required extension.");
-        TorviNia.Core.Models.CadRigidPose? translation = null;
+        // Without centring the meshes keep their place (the identity pose).
+        TorviNia.Core.Models.CadRigidPose? translation = TorviNia.Core.Models.CadRigidPose.Identity;
         if (centerAndDrop)
         {
             CadVector3[] points = [.. prepared.SelectMany(x => x.Mesh.Vertices).Select(v => v.Position)];

@@ -18,10 +18,15 @@ public sealed partial class DesignPage : ContentPage
     public DesignPage()
     {
         InitializeComponent();
+        InitializeDisabledActionFeedback();
+        TemplateStyleOptionList.ItemTemplate = new FuncDataTemplate<DesignTemplateDefinition>((_, _) => BuildTemplateStyleOption());
+        TemplateStyleOptionList.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)BuildTemplateStyleItemsPanel());
         // Disabling the horizontal scroll bar holds the content to the viewport width, which gives
-        // the responsive panel a finite width to lay its columns out against.
-        DesignWorkbench.Children.Insert(0, new ScrollViewer
+        // the responsive panel a finite width to lay its columns out against. The list sits in the
+        // left column under the printer pane.
+        DesignHubPanes.Children.Insert(0, new ScrollViewer
         {
+            [Grid.RowProperty] = 1,
             VerticalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Auto,
             HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled,
             Padding = new Avalonia.Thickness(0, 0, 8, 0),

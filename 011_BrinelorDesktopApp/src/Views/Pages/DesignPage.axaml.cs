@@ -671,10 +671,10 @@ public sealed partial class DesignPage
         }
         try
         {
-            // When no style picker opens, the template is simply selected here, without starting a
-            // design as the full selector does.
+            // When no style picker opens, the template is selected and its parameters are shown,
+            // without starting a design as the full selector does; 生成模板 starts it from there.
             if (!await TryOpenTemplateStylePickerAsync(Workspace, definition))
-                Workspace.SelectedDesignTemplate = definition;
+                Workspace.SelectDesignTemplate(definition);
         }
         catch (Exception exception)
         {

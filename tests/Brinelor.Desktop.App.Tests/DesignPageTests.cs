@@ -1,0 +1,52 @@
+using Avalonia.Controls;
+using Avalonia.Interactivity;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using Brinelor.Desktop.App.Controls;
+using Brinelor.Desktop.App.ViewModels;
+using Brinelor.Desktop.App.Views.Pages;
+using Brinelor.Desktop.Content;
+using Brinelor.Desktop.Content.DesignTemplates;
+using static Brinelor.Desktop.App.Tests.AppStartTests;
+
+namespace Brinelor.Desktop.App.Tests;
+
+/// <summary>The design page of the started app, as a user reaches it.</summary>
+[Collection(nameof(HeadlessApp))]
+public sealed class DesignPageTests(HeadlessApp app)
+{
+    [Fact]
+    public void Template_StyleChosen_OpensTheEditorWithTheDesign() => app.Run(() =>
+    {
+        var viewModel = Assert.IsType<MainWindowViewModel>(app.Window.DataContext);
+        RunUntil(() => !viewModel.IsBusy);
+        if (viewModel.IsLoginDialogOpen)
+            viewModel.CloseLoginDialogCommand.Execute(null);
+        RunUntilDone(viewModel.NavigateCommand.ExecuteAsync("design"));
+        RunUntilDone(viewModel.ShowDesignHubCommand.ExecuteAsync(null));
+        DesignPage? page = null;
+        RunUntil(() => (page = app.Window.GetVisualDescendants().OfType<DesignPage>().FirstOrDefault(p => p.IsEffectivelyVisible)) is not null);
+        // The tube cap's family: its generation needs no font.
+        var template = page!.GetVisualDescendants().OfType<PpButton>().First(button =>
+            button.DataContext is DesignTemplateDefinition definition && BuiltInLocalTemplateProvider.TubeCapStart(definition.Id) is not null);
+
+        template.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        PpButton? style = null;
+        RunUntil(() => (style = page.GetVisualDescendants().OfType<PpButton>().FirstOrDefault(button =>
+            button.IsEffectivelyVisible && button.Name is null
+            && button.FindAncestorOfType<PpDialogHost>()?.Name == "TemplateStylePicker")) is not null);
+        style!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+        ModelWorkspacePreviewControl? preview = null;
+        RunUntil(() =>
+        {
+            Dispatcher.UIThread.RunJobs();
+            preview = page.GetVisualDescendants().OfType<ModelWorkspacePreviewControl>()
+                .FirstOrDefault(control => control.Name == "CadSoftwarePreview");
+            return preview?.Snapshot is { RenderMeshes.Count: > 0 };
+        });
+        Assert.True(viewModel.IsDesignEditorOpen);
+        Assert.False(viewModel.IsTemplateStylePickerOpen);
+        Assert.True(preview!.FindAncestorOfType<PpDeferredContent>()!.IsEffectivelyVisible);
+    });
+}
