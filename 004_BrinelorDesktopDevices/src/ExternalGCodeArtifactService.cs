@@ -9,8 +9,8 @@ public sealed record ExternalGCodeArtifact(PrintArtifactReference Artifact, stri
 /// <summary>
 /// Prepares a G-code file that did not come from this app's slicer for sending: it has no
 /// manifest, so the artifact is identified by the file's SHA-256, and the machine type is read
-/// from the ";machine_type=" line of the firmware metadata header when present (empty otherwise,
-/// which the send preflight then reports as a machine mismatch).
+/// from the ";machine_type=" line of the firmware metadata header. A file whose header names no
+/// machine type is refused: the job ledger keeps every job under its machine type.
 /// </summary>
 public sealed partial class ExternalGCodeArtifactService
 {
@@ -49,12 +49,17 @@ public sealed partial class ExternalGCodeArtifactService
             }
         }
 
+        if (machineType.Length == 0)
+        {
+            throw new InvalidDataException("G-code 文件头未注明机型（;machine_type=）。");
+        }
+
         var artifact = new PrintArtifactReference(
             "external-" + sha256[..16].ToLowerInvariant(),
             fullPath,
             sha256,
             true,
-            machineType.Length == 0 ? null : machineType)
+            machineType)
         {
             ModelDisplayName = Path.GetFileNameWithoutExtension(fullPath)
         };

@@ -1,10 +1,14 @@
 // Plain stand-in: the local device-management protocol (settings, parameter lines, Z offset,
-// endstops, logs, parameters, timelapse videos, firmware status over the LAN) is in no part of
-// the program, and a printer is a device that is not rebuilt. Every read and write reports that
-// the protocol is not supported here; PrinterManager passes the NotSupportedException on and the
-// app's device-management, log, parameter and timelapse commands show their read/write-failed
-// status. No camera descriptor is offered, so the LAN camera capability stays off.
+// endstops, logs, parameters, firmware status over the LAN) is in no part of the program, and a
+// printer is a device that is not rebuilt. Every such read and write reports that the protocol is
+// not supported here; PrinterManager passes the NotSupportedException on and the app's
+// device-management, log and parameter commands show their read/write-failed status. No camera
+// descriptor is offered, so the legacy LAN camera capability stays off. A WPCP printer's timelapse
+// videos and live-camera signalling go through the WPCP client, which holds those calls.
+using System.Net;
+using Brinelor.Desktop.Devices.Camera;
 using PriraFen.Core.Printers.Firmware;
+using PriraFen.Core.Printers.Legacy.Belraren;
 using PriraFen.Core.Printers.Settings;
 
 namespace Brinelor.Desktop.Devices;
@@ -13,8 +17,11 @@ public sealed class LocalPrinterDeviceManagementTransport : IPrinterDeviceManage
 {
     private const string Unsupported = "此构建不含打印机本地管理协议。";
 
+    private readonly HttpClient _httpClient;
+
     public LocalPrinterDeviceManagementTransport(HttpClient httpClient)
     {
+        _httpClient = httpClient;
     }
 
     public Task<PrinterDeviceSettingsSnapshot> ReadSettingsAsync(PrintDispatchTarget target, CancellationToken cancellationToken = default)
@@ -55,7 +62,7 @@ public sealed class LocalPrinterDeviceManagementTransport : IPrinterDeviceManage
         => throw new NotSupportedException(Unsupported);
 
     public Task<IReadOnlyList<PrinterTimelapseVideo>> ReadTimelapseVideosAsync(PrintDispatchTarget target, CancellationToken cancellationToken = default)
-        => throw new NotSupportedException(Unsupported);
+        => Wpcp(target).GetTimelapseVideosAsync(cancellationToken);
 
     public Task<long> DownloadTimelapseVideoAsync(
         PrintDispatchTarget target,
@@ -63,10 +70,10 @@ public sealed class LocalPrinterDeviceManagementTransport : IPrinterDeviceManage
         Stream destination,
         IProgress<DeviceTransferProgress>? progress = null,
         CancellationToken cancellationToken = default)
-        => throw new NotSupportedException(Unsupported);
+        => Wpcp(target).DownloadTimelapseVideoAsync(name, destination, progress, cancellationToken);
 
     public Task DeleteTimelapseVideoAsync(PrintDispatchTarget target, string name, CancellationToken cancellationToken = default)
-        => throw new NotSupportedException(Unsupported);
+        => Wpcp(target).DeleteTimelapseVideoAsync(Guid.NewGuid().ToString("N"), name, cancellationToken);
 
     public Task<PrinterFirmwareUpdateSnapshot> ReadFirmwareUpdateStatusAsync(PrintDispatchTarget target, CancellationToken cancellationToken = default)
         => throw new NotSupportedException(Unsupported);
@@ -76,4 +83,17 @@ public sealed class LocalPrinterDeviceManagementTransport : IPrinterDeviceManage
     /// "no camera", so it must not throw.
     /// </summary>
     public PrinterCameraDescriptor GetCameraDescriptor(PrintDispatchTarget target) => null!;
+
+    public LanCameraLiveEndpoint? CreateLiveCameraEndpoint(PrintDispatchTarget target)
+        => target.Selection.Protocol == BelrarenProtocolKind.WpcpV2 && IPAddress.TryParse(target.Selection.Endpoint, out var address)
+            ? new LanCameraLiveEndpoint(new WpcpLanCameraSignaling(Wpcp(target)), address)
+            : null;
+
+    /// <summary>The WPCP client of a WPCP printer, as DefaultPrintTransportAdapterFactory reaches it.</summary>
+    private WpcpClient Wpcp(PrintDispatchTarget target) => target.Selection.Protocol == BelrarenProtocolKind.WpcpV2
+        ? new WpcpClient(
+            _httpClient,
+            Uri.TryCreate(target.Selection.Endpoint, UriKind.Absolute, out var uri) ? uri : new Uri($"http://{target.Selection.Endpoint}/"),
+            target.AccessCode)
+        : throw new NotSupportedException(Unsupported);
 }

@@ -19,7 +19,7 @@ namespace Brinelor.Desktop.App.Controls
     public sealed partial class AddDeviceDialogContent : UserControl
     {
         /// <summary>
-        /// The markup is bound at compile time to AddDeviceDialogViewModel, so the DataContext
+        /// The markup is bound at compile time to MainWindowViewModel, so the DataContext
         /// handed down from the host must be that type. Visibility follows IsAddDeviceDialogOpen,
         /// so the instance stays alive while hidden.
         /// </summary>

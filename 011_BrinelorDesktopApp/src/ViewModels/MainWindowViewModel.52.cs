@@ -561,4 +561,43 @@ public sealed partial class MainWindowViewModel
 			IsTina2cProvisioningBusy = false;
 		}
 	}
+
+	/// <summary>The add-device dialog's Wi-Fi scan: the networks the selected printer sees, read over BLE.</summary>
+	[RelayCommand]
+	private async Task ScanTina2cWifiNetworksAsync(CancellationToken cancellationToken)
+	{
+		if (!CanScanTina2cWifi || SelectedBlePeripheral is null)
+		{
+			SetTina2cProvisioningStatus("Tina2c.Status.SelectPrinter");
+			return;
+		}
+		if (_blePeripheralScanner is not ITina2cProvisioningService provisioningService)
+		{
+			SetTina2cProvisioningStatus("Tina2c.Status.ReadUnsupported");
+			return;
+		}
+		IsTina2cProvisioningBusy = true;
+		SetTina2cProvisioningStatus("Tina2c.Status.ScanningWifi");
+		try
+		{
+			var networks = await provisioningService.ScanWifiAsync(SelectedBlePeripheral.DeviceId, cancellationToken);
+			Tina2cWifiNetworks.Clear();
+			foreach (var network in networks)
+				Tina2cWifiNetworks.Add(network);
+			SetTina2cProvisioningStatus("Tina2c.Status.WifiScanned", networks.Count);
+		}
+		catch (OperationCanceledException)
+		{
+			SetTina2cProvisioningStatus("Tina2c.Status.ReadCancelled");
+		}
+		catch (Exception exception)
+		{
+			Trace.TraceWarning("TINA2C Wi-Fi scan failed: {0}", exception);
+			SetTina2cProvisioningStatus("Tina2c.Status.ReadFailed");
+		}
+		finally
+		{
+			IsTina2cProvisioningBusy = false;
+		}
+	}
 }

@@ -9,7 +9,7 @@ public sealed partial class MainWindowViewModel
     /// <summary>
     /// Connects to a managed device: a USB device through its port (the USB identity probe), a LAN
     /// device by probing its discovery record. A confirmed LAN probe locks the target, selects and
-    /// remembers the device; a failed one leaves no target. Cancellation propagates to the caller.
+    /// remembers the device; a failed or unanswered one leaves no target. Cancellation propagates to the caller.
     /// </summary>
     private async Task ConnectPrinterAsync(ManagedPrinterDevice device, CancellationToken cancellationToken)
     {
@@ -37,6 +37,12 @@ public sealed partial class MainWindowViewModel
         {
             var probe = await _printerManager.ProbeAsync(discovery.Record, cancellationToken);
             cancellationToken.ThrowIfCancellationRequested();
+            // Nothing at the address answered a protocol the app speaks: no target is locked.
+            if (!probe.Selection.IsLocked)
+            {
+                SetProtocolStatus("Device.Protocol.Offline");
+                return;
+            }
             LockedPrintTarget = new PrintDispatchTarget(
                 device.DisplayName,
                 probe.ResolvedMachineType,

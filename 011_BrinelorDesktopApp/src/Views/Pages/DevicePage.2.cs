@@ -75,10 +75,10 @@ namespace Brinelor.Desktop.App.Views.Pages
             {
                 Theme = this.FindResource("Pp.TextTheme.Micro") as ControlTheme
             };
-            dateText.Bind(TextBlock.TextProperty, new Binding("DateText"));
+            dateText.Bind(TextBlock.TextProperty, new Binding("DetailText"));
             BindResource(dateText, TextBlock.ForegroundProperty, "Pp.Brush.Text.Secondary");
             dateText.TextTrimming = TextTrimming.CharacterEllipsis;
-            dateText.Bind(PpToolTip.TipProperty, new Binding("DateText"));
+            dateText.Bind(PpToolTip.TipProperty, new Binding("DetailText"));
             textPanel.Children.Add(dateText);
 
             var downloadButton = new PpButton();
@@ -86,25 +86,25 @@ namespace Brinelor.Desktop.App.Views.Pages
             downloadButton.Theme = this.FindResource("Pp.Theme.Button.BrandSoft") as ControlTheme;
             // The handler is registered for both direct and bubbling routes and skips events
             // already marked handled.
-            downloadButton.AddHandler(Button.ClickEvent, DownloadTimelapseVideoButton_OnClick, RoutingStrategies.Direct | RoutingStrategies.Bubble, false);
-            // Enabled state comes from the card's Device value, not from the row item, so every
-            // row on a card enables or disables together.
-            downloadButton.Bind(InputElement.IsEnabledProperty, CardBinding("Device", nameScope));
+            downloadButton.AddHandler(Button.ClickEvent, OnDownloadTimelapseVideoClick, RoutingStrategies.Direct | RoutingStrategies.Bubble, false);
+            // Enabled state comes from the card's CanOperateTimelapseVideos, not from the row item, so
+            // every row on a card enables or disables together.
+            downloadButton.Bind(InputElement.IsEnabledProperty, CardBinding("CanOperateTimelapseVideos", nameScope));
             downloadButton.VerticalAlignment = VerticalAlignment.Center;
-            downloadButton.Bind(AutomationProperties.AutomationIdProperty, new Binding("Device"));
+            downloadButton.Bind(AutomationProperties.AutomationIdProperty, new Binding("DownloadAutomationId"));
             SetContent(downloadButton, new LocExtension("Common.Download").ProvideValue(serviceProvider));
             grid.Children.Add(downloadButton);
 
             var deleteButton = new PpButton();
             Grid.SetColumn(deleteButton, 3);
             deleteButton.Theme = this.FindResource("Pp.Theme.Button.DangerOutline") as ControlTheme;
-            deleteButton.Bind(Button.CommandProperty, CardBinding("DeleteTimelapseVideoCommand", nameScope));
+            deleteButton.Bind(Button.CommandProperty, CardBinding("RequestDeleteTimelapseVideoCommand", nameScope));
             // An empty binding path passes the row's own DataContext, so the command receives the
             // video item to delete.
             deleteButton.Bind(Button.CommandParameterProperty, new Binding());
-            deleteButton.Bind(InputElement.IsEnabledProperty, CardBinding("Device", nameScope));
+            deleteButton.Bind(InputElement.IsEnabledProperty, CardBinding("CanOperateTimelapseVideos", nameScope));
             deleteButton.VerticalAlignment = VerticalAlignment.Center;
-            deleteButton.Bind(AutomationProperties.AutomationIdProperty, new Binding("Device"));
+            deleteButton.Bind(AutomationProperties.AutomationIdProperty, new Binding("DeleteAutomationId"));
             SetContent(deleteButton, new LocExtension("Common.Delete").ProvideValue(serviceProvider));
             grid.Children.Add(deleteButton);
 
@@ -120,15 +120,13 @@ namespace Brinelor.Desktop.App.Views.Pages
 
         /// <summary>
         /// Resolves against the element named TimelapseCardRoot in the given name scope, reaching
-        /// the card's DataContext instead of the row item's. The scope is held through a weak
-        /// reference, so the binding does not keep the scope alive.
+        /// the card's DataContext instead of the row item's.
         /// </summary>
         private static Binding CardBinding(string path, INameScope? nameScope) =>
-            // Avalonia 12 bindings have no NameScope: ElementName resolves in the target's own
-            // name scope once the binding is attached.
+            // Avalonia 12 bindings carry no name scope, so the card is found in it and bound as the source.
             new Binding("DataContext." + path)
             {
-                ElementName = "TimelapseCardRoot"
+                Source = nameScope?.Find("TimelapseCardRoot")
             };
 
         /// <summary>

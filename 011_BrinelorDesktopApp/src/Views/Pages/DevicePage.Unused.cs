@@ -16,8 +16,8 @@ using System.IO;
 
 namespace Brinelor.Desktop.App.Views.Pages;
 
-// Handler moved unchanged out of DevicePage.axaml.cs: no markup or code wires it (its only wiring stood in the
-// checked-in XAML builder DevicePage.2.cs BuildTimelapseVideoItem, called nowhere, left out). Left out of the build (011_remove.txt).
+// Handler moved unchanged out of DevicePage.axaml.cs: no markup or code wires it (DevicePage.2.cs BuildTimelapseVideoItem, its
+// one wiring, now wires the built OnDownloadTimelapseVideoClick). Left out of the build (011_remove.txt).
 public sealed partial class DevicePage : ContentPage
 {
 

@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
+using Avalonia.Controls.Templates;
 using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
 using Avalonia.Platform.Storage;
@@ -47,6 +48,10 @@ public sealed partial class DevicePage : ContentPage
             TemperaturePresetHasFocus("hotend:");
         DeviceBedNumericField.IsWithinCompositeEdit = () =>
             TemperaturePresetHasFocus("bed:");
+        // The timelapse rows come from the page's row builder, reaching the card (TimelapseCardRoot)
+        // through the page's name scope; its text extension reads no services.
+        TimelapseVideoList.ItemTemplate = new FuncDataTemplate<TimelapseVideoItemViewModel>(
+            (_, _) => BuildTimelapseVideoItem(null!, NameScope.GetNameScope(this)));
     }
 
     /// <summary>

@@ -1,0 +1,11 @@
+// STAND-IN: not a real printer. A small local process standing in for a Belraren LAN printer, so
+// the desktop app's printer pages can be run and tested without one. It announces itself on UDP the
+// way the app's discovery listens (PriraFen.Core BelrarenDiscoveryProtocol: "WTIP:… WTNAME:…
+// WTTYPE:… WTID:…" to port 5090) and answers the WPCP v2 HTTP calls that
+// Brinelor.Desktop.Devices.WpcpClient makes (api/v2/manifest, state, command, file, files, camera),
+// keeping the files it is sent and a print job that job.start/pause/resume/cancel change.
+// The app reaches it at http://<Address>/ (the WPCP client has no port setting, so HttpPort stays
+// 80 for the app), found by discovery or added by that address. Settings: --Key=value (Address,
+// HttpPort, AnnounceTo, AnnounceSeconds, Name, MachineType, Model, DeviceId, PrintSeconds,
+// DataDirectory; defaults in PrinterStandInApp). The server is built by PrinterStandInApp.
+Brinelor.PrinterStandIn.PrinterStandInApp.Create(args).Run();
