@@ -115,13 +115,13 @@ public sealed class AppStartTests(HeadlessApp app)
         gallery.Close();
     }
 
-    private static void RunUntilDone(Task task)
+    internal static void RunUntilDone(Task task)
     {
         RunUntil(() => task.IsCompleted);
         task.GetAwaiter().GetResult();
     }
 
-    private static void RunUntil(Func<bool> condition)
+    internal static void RunUntil(Func<bool> condition)
     {
         var deadline = DateTime.UtcNow.AddSeconds(30);
         while (!condition() && DateTime.UtcNow < deadline)

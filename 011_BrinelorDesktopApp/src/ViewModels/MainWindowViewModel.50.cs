@@ -141,6 +141,16 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         OnPropertyChanged(nameof(QuickPrintStep2Tone));
         OnPropertyChanged(nameof(QuickPrintStep3Tone));
         OnPropertyChanged(nameof(QuickPrintStep4Tone));
+        OnPropertyChanged(nameof(CanEditQuickPrintSettings));
+        OnPropertyChanged(nameof(CanChangeQuickPrintSelection));
+        OnPropertyChanged(nameof(QuickPrintQualityChoices));
+        OnPropertyChanged(nameof(QuickPrintSupportEnabled));
+        OnPropertyChanged(nameof(QuickPrintSupportText));
+        OnPropertyChanged(nameof(QuickPrintMaterialText));
+        OnPropertyChanged(nameof(QuickPrintBlockingReason));
+        OnPropertyChanged(nameof(IsQuickPrintSlicingProgressVisible));
+        OnPropertyChanged(nameof(QuickPrintSubmittedModel));
+        OnPropertyChanged(nameof(QuickPrintSubmittedPrinter));
     }
 
     private SlicingReadinessResult EvaluateCurrentSliceReadiness()

@@ -175,7 +175,7 @@ public sealed partial class MainWindow : Window
                     await viewModel.InitializeWorkspaceAsync();
                     if (HasCommandLinePreview())
                     {
-                        await GetOrCreateSlicingPage(viewModel).TryOpenCommandLinePreviewAsync(viewModel);
+                        await GetOrCreateSlicingPage(viewModel).TryOpenCommandLinePreviewAsync(viewModel, this);
                     }
                     _workspaceInitialized = true;
                     break;

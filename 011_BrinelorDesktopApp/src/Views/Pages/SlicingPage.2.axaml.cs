@@ -295,7 +295,11 @@ public sealed partial class SlicingPage
 
         try
         {
-            await workspace.ImportModelsAsync(droppedFiles);
+            // A single 3MF opens as a project, as Home's picker opens it; models are imported.
+            if (droppedFiles is [var project] && Path.GetExtension(project).Equals(".3mf", StringComparison.OrdinalIgnoreCase))
+                await workspace.LoadWorkspaceProjectAsync(project);
+            else
+                await workspace.ImportModelsAsync(droppedFiles);
         }
         catch (Exception ex)
         {
@@ -322,7 +326,8 @@ public sealed partial class SlicingPage
                 .Select(static item => item.TryGetLocalPath())
                 .Where(static path =>
                     path is not null
-                    && Path.GetExtension(path).Equals(".stl", StringComparison.OrdinalIgnoreCase))
+                    && (Path.GetExtension(path).Equals(".stl", StringComparison.OrdinalIgnoreCase)
+                        || Path.GetExtension(path).Equals(".3mf", StringComparison.OrdinalIgnoreCase)))
                 .Select(static path => Path.GetFullPath(path!))
                 .Distinct(StringComparer.OrdinalIgnoreCase)
                 .ToArray()

@@ -641,14 +641,14 @@ public sealed partial class SlicingPage : ContentPage
 
     private void TransformNumeric_OnCommitted(object? sender, EventArgs eventArgs)
     {
-        // The live preview is cleared before applying, even when the command cannot execute, so a
-        // preview never lingers after commit.
-        Workspace?.ClearNumericWorkspacePreview();
+        // The command applies the live preview, which is then cleared even when the command cannot
+        // execute, so a preview never lingers after commit.
         if (Workspace is { } viewModel
             && viewModel.ApplyExactTransformCommand.CanExecute(null))
         {
             viewModel.ApplyExactTransformCommand.Execute(null);
         }
+        Workspace?.ClearNumericWorkspacePreview();
     }
 
     private void TransformNumeric_OnCanceled(object? sender, EventArgs e)

@@ -192,12 +192,12 @@ public sealed partial class SlicingPage : ContentPage
         PreviewViewCube.ViewRequested -= PreviewViewCube_OnViewRequested;
     }
 
-    internal async Task TryOpenCommandLinePreviewAsync(MainWindowViewModel? viewModel)
+    internal async Task TryOpenCommandLinePreviewAsync(MainWindowViewModel? viewModel, Window owner)
     {
         try
         {
             // Cancellation while loading the startup preview is silent; other failures show only
-            // the exception message.
+            // the exception message, owned by the main window (this page may not be in it yet).
             if (viewModel is not null)
                 await UsePreviewAutomationArguments(viewModel);
         }
@@ -206,7 +206,7 @@ public sealed partial class SlicingPage : ContentPage
         }
         catch (Exception exception)
         {
-            await ShowErrorAsync(UiText("Dialog.Error.Load"), exception.Message);
+            await DesktopPageDialogs.ShowErrorAsync(owner, UiText("Dialog.Error.Load"), exception.Message);
         }
     }
 
