@@ -11,7 +11,6 @@ using Brinelor.Desktop.Update.Core;
 namespace Brinelor.Desktop.App.Tests;
 
 /// <summary>The app started through App with the real runtime services, as Program.Main joins them.</summary>
-[Collection(nameof(HeadlessApp))]
 public sealed class AppStartTests(HeadlessApp app)
 {
     [Fact]

@@ -8,15 +8,15 @@ using Brinelor.Desktop.App.Services;
 using Brinelor.Desktop.App.Views;
 using Brinelor.Desktop.Update.Core;
 
+[assembly: AssemblyFixture(typeof(Brinelor.Desktop.App.Tests.HeadlessApp))]
+
 namespace Brinelor.Desktop.App.Tests;
 
 /// <summary>
 /// The App started through App with the real runtime services, as Program.Main joins them, and its
 /// main window shown. Avalonia sets up once per process, so the tests share it: their steps run in
-/// turn on its own UI thread. Every test class that needs the app joins the collection below.
+/// turn on its own UI thread. Each test class that needs the app takes it in its constructor.
 /// </summary>
-[CollectionDefinition(nameof(HeadlessApp))]
-public sealed class HeadlessAppCollection : ICollectionFixture<HeadlessApp>;
 
 public sealed class HeadlessApp : IDisposable
 {
