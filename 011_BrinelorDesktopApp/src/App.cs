@@ -620,8 +620,18 @@ public sealed class App : Application
         services.AddSingleton<RecentModelStore>();
         services.AddSingleton<DesktopCadMeshCompiler>();
         services.AddSingleton<LegacyTemplateStlExportService>();
+        // The editor gets the AI CAD bridge and the AI CAD workspace over the one UI service
+        // (design and library interface alike).
         services.AddSingleton(provider =>
-            ActivatorUtilities.CreateInstance<CadEditorViewModel>(provider));
+        {
+            var editor = ActivatorUtilities.CreateInstance<CadEditorViewModel>(provider);
+            editor.AttachAiCad(provider.GetRequiredService<ICadEditorAiCadBridge>());
+            var aiCad = provider.GetRequiredService<DesktopAiCadUiService>();
+            editor.AttachAiCadWorkspace(new AiCadWorkspaceViewModel(aiCad, aiCad,
+                new CadEditorAiCadTarget(editor, provider.GetRequiredService<AiCadProjectStore>()),
+                new AiCadText(provider.GetRequiredService<IDesktopLocalizationService>())));
+            return editor;
+        });
         services.AddSingleton<UdpPrinterDiscoveryService>();
         services.AddSingleton<IPrinterDiscoveryService>(provider =>
             provider.GetRequiredService<UdpPrinterDiscoveryService>());

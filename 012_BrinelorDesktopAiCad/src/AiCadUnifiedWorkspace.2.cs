@@ -123,7 +123,7 @@ public sealed partial class AiCadUnifiedWorkspace : IDisposable
         try
         {
             requestAccount = Account;
-            var record = await Load(id, token, true);
+            var record = type == AiCadCommandType.Create && id is null ? await NewDesign(payload, token) : await Load(id, token, true);
             Check(record);
             // The cloud takes three kinds of command: a cancel, a job for a confirmed plan, and a
             // message turn for every other command.
@@ -158,6 +158,22 @@ public sealed partial class AiCadUnifiedWorkspace : IDisposable
             record.DeliveryRejection = null; record.Updated = DateTimeOffset.UtcNow; await Save(record, token); await Deliver(record, true, token); return ToReceipt(record);
         }
         finally { gate.Release(); }
+    }
+
+    /// <summary>A new design (Create names no design yet): its record, with the design session opened under the record's session command.</summary>
+    private async Task<Record> NewDesign(AiCadCommandPayload payload, CancellationToken token)
+    {
+        var text = payload.Text ?? string.Empty;
+        var record = new Record
+        {
+            Id = "ops-" + Guid.NewGuid().ToString("N"), Account = requestAccount!, Original = text,
+            Title = text.Length > 24 ? text[..24] : text, SessionCommand = Guid.NewGuid(),
+            Capabilities = await gateway.CapabilitiesAsync(token)
+        };
+        record.FrozenPrinter = CurrentPrinter(record);
+        record.Session = await gateway.CreateSessionAsync(record.SessionCommand, token);
+        await Save(record, token);
+        return record;
     }
 
     private async Task Deliver(Record record, bool allowSubmit, CancellationToken token)

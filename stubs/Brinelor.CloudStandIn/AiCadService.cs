@@ -8,10 +8,11 @@
 //   POST sessions                  a design session (one per Idempotency-Key), the caller's open design
 //   GET  sessions/{id}
 //   POST designs/{id}/end {expectedVersion}   ends it; another version -> 409 VERSION_CONFLICT
-//   POST sessions/{id}/messages, POST tasks   402 QUOTA_EXHAUSTED without allowance left, else
+//   POST sessions/{id}/messages, POST tasks   402 DAILY_QUOTA_EXHAUSTED without allowance left, else
 //                                  503 MODEL_UNAVAILABLE (nothing is generated here)
 //   GET  library?hidden=&search=&cursor=      the caller's designs, filtered by every search word, 20 a page
 //   POST library/{id} {title, hidden}, DELETE library/{id}, GET library/{id}/history, GET library/storage
+//   GET  library/resolve?project=&origin=     {state, item}: the caller's design of that project or task/session, else unlinked
 //   GET  tasks?before=             the task history of the caller's designs, newest first
 // Every call needs an access token of the stand-in's sign-in service (else 401 LOGIN_REQUIRED).
 // Designs are files <DataDirectory>/aicad/users/<userId>/library/<id>.json ({title, state,
@@ -110,6 +111,11 @@ public sealed class AiCadService(IConfigurationSection settings, string dataDire
                 designs.Skip(start).Take(LibraryPageSize).Select(design => Item(design, User(request))).ToArray(),
                 start + LibraryPageSize < designs.Length ? (start + LibraryPageSize).ToString() : null), Json);
         });
+        cad.MapGet("/library/resolve", (HttpRequest request, Guid? project, Guid? origin) =>
+            Designs(User(request)).FirstOrDefault(design => (project is not null && design.File.ProjectId == project)
+                || (origin is not null && (design.File.TaskId == origin || design.File.SessionId == origin))) is { } found
+                ? Results.Json(new CadDesignLibraryAssociation("linked", Item(found, User(request))), Json)
+                : Results.Json(new CadDesignLibraryAssociation("unlinked", null), Json));
         cad.MapGet("/library/storage", (HttpRequest request) => Results.Json(Storage(User(request)), Json));
         cad.MapGet("/library/{id}/history", (HttpRequest request, string id) =>
             Designs(User(request)).FirstOrDefault(design => design.Id == id) is { } design
@@ -157,7 +163,7 @@ public sealed class AiCadService(IConfigurationSection settings, string dataDire
     {
         var quota = Quota();
         return quota.Allowance - quota.Reserved - quota.Charged <= 0
-            ? Error("QUOTA_EXHAUSTED", StatusCodes.Status402PaymentRequired)
+            ? Error("DAILY_QUOTA_EXHAUSTED", StatusCodes.Status402PaymentRequired)
             : Error("MODEL_UNAVAILABLE", StatusCodes.Status503ServiceUnavailable);
     }
 

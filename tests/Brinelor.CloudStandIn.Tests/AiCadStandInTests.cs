@@ -37,7 +37,7 @@ public sealed class AiCadStandInTests
         Assert.Equal(["Old stand"], hidden.Items.Select(item => item.Title));
         Assert.Null(before.Active);
         Assert.Equal((session.Id, "open"), (after.Active.SessionId, after.Active.State));
-        Assert.Equal(("QUOTA_EXHAUSTED", 402), (refused.Code, refused.Status));
+        Assert.Equal(("DAILY_QUOTA_EXHAUSTED", 402), (refused.Code, refused.Status));
         Assert.Equal(("LOGIN_REQUIRED", 401), (signedOut.Code, signedOut.Status));
     }
 }

@@ -662,12 +662,14 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     }
 
     [ObservableProperty]
+    [NotifyCanExecuteChangedFor(nameof(SignInDesktopAccountCommand))]
     [NotifyPropertyChangedFor(nameof(CanSignInDesktopAccount))]
     private string _desktopLoginEmail = string.Empty;
 
     partial void OnDesktopLoginEmailChanged(string value) => OnPropertyChanged(nameof(CanSignInDesktopAccount));
 
     [ObservableProperty]
+    [NotifyCanExecuteChangedFor(nameof(SignInDesktopAccountCommand))]
     [NotifyPropertyChangedFor(nameof(CanSignInDesktopAccount))]
     private string _desktopLoginPassword = string.Empty;
 

@@ -36,6 +36,7 @@ public sealed partial class MainWindowViewModel
 
             RefreshDesktopAccountPresentation();
             InvalidateGalleryAccountState();
+            RefreshAppModePresentation();
         }
         finally
         {

@@ -100,6 +100,7 @@ public sealed partial class MainWindowViewModel
     }
 
     /// <summary>Back to the gallery list; a detail card no longer listed is disposed by the selection change.</summary>
+    [RelayCommand]
     private void CloseGalleryModelDetail()
     {
         IsGalleryModelDetailMode = false;

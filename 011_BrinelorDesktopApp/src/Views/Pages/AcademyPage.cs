@@ -50,6 +50,8 @@ public sealed partial class AcademyPage : ContentPage
     public AcademyPage()
     {
         InitializeComponent();
+        collectionsList.ItemsPanel = CompactCardsPanel;
+        collectionsList.ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<DesktopAcademyResource>((_, _) => BuildResourceCard());
     }
 
     private void AcademyArticle_OnClick(object? sender, RoutedEventArgs eventArgs)

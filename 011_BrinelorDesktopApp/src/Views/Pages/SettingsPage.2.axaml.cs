@@ -31,6 +31,15 @@ public sealed partial class SettingsPage : ContentPage
         await DesktopPageDialogs.RestoreSlicingDefaultsAsync(this, viewModel.Workspace, true);
     }
 
+    private async void Language_OnSelectionChanged(object? sender, SelectionChangedEventArgs e)
+    {
+        if (DataContext is SettingsPageViewModel viewModel && sender is ComboBox { SelectedValue: string code }
+            && code != viewModel.Workspace.LanguageCode)
+        {
+            await viewModel.Workspace.LanguageSettings.SetPreferenceAsync(code);
+        }
+    }
+
     private Control CreateSettingsListRow()
     {
         var row = new ListRow();
