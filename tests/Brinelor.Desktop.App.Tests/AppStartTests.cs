@@ -11,7 +11,6 @@ using Brinelor.Desktop.Update.Core;
 namespace Brinelor.Desktop.App.Tests;
 
 /// <summary>The app started through App with the real runtime services, as Program.Main joins them.</summary>
-[Collection(nameof(HeadlessApp))]
 public sealed class AppStartTests(HeadlessApp app)
 {
     [Fact]
@@ -115,13 +114,13 @@ public sealed class AppStartTests(HeadlessApp app)
         gallery.Close();
     }
 
-    private static void RunUntilDone(Task task)
+    internal static void RunUntilDone(Task task)
     {
         RunUntil(() => task.IsCompleted);
         task.GetAwaiter().GetResult();
     }
 
-    private static void RunUntil(Func<bool> condition)
+    internal static void RunUntil(Func<bool> condition)
     {
         var deadline = DateTime.UtcNow.AddSeconds(30);
         while (!condition() && DateTime.UtcNow < deadline)
