@@ -5,7 +5,6 @@ using Brinelor.PrinterStandIn;
 namespace Brinelor.Desktop.App.Tests;
 
 /// <summary>A LAN printer (the printer stand-in, in-process) through the started app's view model.</summary>
-[Collection(nameof(HeadlessApp))]
 public sealed class PrinterStandInTests(HeadlessApp app)
 {
     [Fact]
