@@ -12,7 +12,6 @@ using static Brinelor.Desktop.App.Tests.AppStartTests;
 namespace Brinelor.Desktop.App.Tests;
 
 /// <summary>The design page of the started app, as a user reaches it.</summary>
-[Collection(nameof(HeadlessApp))]
 public sealed class DesignPageTests(HeadlessApp app)
 {
     [Fact]
