@@ -74,8 +74,9 @@ public sealed class DesktopTemplateFontService
     private static FaceInfo ReadFallbackInfo() => new(true, false, new Dictionary<string,FontLocalizedNames>()) { NeedsDisambiguation = true };
     private static FaceInfo ReadInfo(SKTypeface face)
     {
-        // A face that has this table is recorded as variable.
-        bool variable = face.GetTableTags().Contains(0x66766172u);
+        // A face that has this table is recorded as variable; a face with no SFNT tables at all (a
+        // Type 1 face that fontconfig lists on Linux) has none to read and is not.
+        bool variable = face.TryGetTableTags(out var tags) && tags.Contains(0x66766172u);
         var names = new Dictionary<string,FontLocalizedNames>(StringComparer.Ordinal);
         if (face.TryGetTableData(0x6e616d65, out byte[]? data) && data?.Length > 0)
             foreach (var group in NameLanguageGroups) if (FontNameTable.Read(data, group) is { } item && (item.Family is not null || item.Style is not null)) names[group] = item;

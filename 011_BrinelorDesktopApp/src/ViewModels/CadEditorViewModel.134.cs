@@ -64,7 +64,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // Pattern fields get their options from the pattern host so they carry filters and
             // imports; without a host they are left untouched.
             if (id is "frontPattern" or "backPattern") { var host=DoorPatternHost(); if(host!=null) RefreshPatternOptions(host,id=="frontPattern"?"front":"back"); continue; }
-            field.GraphicOptions = allowed.Select(value => new TemplateSettingsGraphicOption(value, Brinelor.Desktop.App.Services.TemplateGraphicText.PatternLabel(value), Thumbnail(value, PreviewSolid((id == "border" ? "border" : "pattern", value))), field.AutomationId + "." + value)).ToArray();
+            field.GraphicOptions = allowed.Select(value => new TemplateSettingsGraphicOption(value, Brinelor.Desktop.App.Services.TemplateGraphicText.PatternLabel(value), Thumbnail(value, PreviewSolid((id, value))), field.AutomationId + "." + value)).ToArray();
             field.RefreshResources();
         }
     }

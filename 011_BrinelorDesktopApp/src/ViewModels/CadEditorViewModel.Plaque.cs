@@ -132,7 +132,9 @@ public sealed partial class CadEditorViewModel
 
         string? Relay(string[]? parts, string? separator, Func<string[], string> join, bool fallOn)
         {
-            if (parts == null) return null;
+            // A piece with no top-level separator splits into itself alone, which is no split (as
+            // the sibling templates read a single part); relaying it would recurse on the piece.
+            if (parts is not { Length: > 1 }) return null;
             var eligible = parts.Select(PhotoPlaquePart).ToArray();
             if (eligible.Any(e => !e.ok)
                 || fallOn && eligible.All(e => !e.phrase))

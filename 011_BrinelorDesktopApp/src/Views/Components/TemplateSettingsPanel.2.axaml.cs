@@ -164,9 +164,10 @@ public partial class TemplateSettingsPanel : UserControl
 
     /// <summary>
     /// Paths are resolved by reflection against the item's DataContext at run time, so a misspelt
-    /// name fails only as a binding error.
+    /// name fails only as a binding error. A binding made in code has no XAML type resolver, so the one
+    /// type a path names ($parent[ListBoxItem]) is resolved here.
     /// </summary>
-    private static ReflectionBinding CreateBinding(string path) => new ReflectionBinding { Path = path };
+    private static ReflectionBinding CreateBinding(string path) => new ReflectionBinding { Path = path, TypeResolver = (_, _) => typeof(ListBoxItem) };
 
     /// <summary>
     /// Returns null when the key is missing or not a ControlTheme, leaving the control on its

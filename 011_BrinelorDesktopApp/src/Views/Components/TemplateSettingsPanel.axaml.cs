@@ -49,6 +49,7 @@ public partial class TemplateSettingsPanel : UserControl
     public TemplateSettingsPanel()
     {
         InitializeComponent();
+        AddItemTemplates();
         DataContextChanged += (_, _) => Subscribe();
         AddHandler(Controls.PpTextField.CompositionChangedEvent, Text_CompositionChanged);
         // handledEventsToo: the toggle and the apply button can mark their clicks handled before
@@ -319,12 +320,14 @@ public partial class TemplateSettingsPanel : UserControl
                 }
             });
         }
+        ShowSelectedTab();
     }
 
     void ViewModel_Changed(object? sender, System.ComponentModel.PropertyChangedEventArgs args)
     {
         if (args.PropertyName == nameof(TemplateSettingsViewModel.SelectedTab))
         {
+            ShowSelectedTab();
             // Each explicit tab change pans back to the top.
             Dispatcher.UIThread.Post(
                 () => BodyArea.Offset = new Vector(BodyArea.Offset.X, 0));

@@ -21,6 +21,8 @@ public sealed partial class DesignPage : ContentPage
         InitializeDisabledActionFeedback();
         TemplateStyleOptionList.ItemTemplate = new FuncDataTemplate<DesignTemplateDefinition>((_, _) => BuildTemplateStyleOption());
         TemplateStyleOptionList.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)BuildTemplateStyleItemsPanel());
+        // The template blocks' image cards (DeskPlateImage) show through the page's photo preview.
+        DataTemplates.Add(new FuncDataTemplate<DeskPlateImage>((_, _) => BuildPhotoPlaquePreview()));
         // Disabling the horizontal scroll bar holds the content to the viewport width, which gives
         // the responsive panel a finite width to lay its columns out against. The list sits in the
         // left column under the printer pane.

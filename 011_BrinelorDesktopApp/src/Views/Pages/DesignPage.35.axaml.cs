@@ -39,7 +39,7 @@ namespace Brinelor.Desktop.App.Views.Pages
             image.Bind(Layoutable.HeightProperty, image.GetResourceObservable("Pp.Template.ImagePreviewHeight"));
             image.Bind(PpPhotoPlaqueImageView.SourceProperty, new Binding("Image"));
             image.Bind(PpPhotoPlaqueImageView.FrameProperty, new Binding("Frame"));
-            image.Bind(PpPhotoPlaqueImageView.PixelatedProperty, new Binding("IsPixelated"));
+            image.Bind(PpPhotoPlaqueImageView.PixelatedProperty, new Binding("Pixelated"));
             // The caption doubles as the accessible name, so screen readers announce the same text
             // shown below the image.
             image.Bind(AutomationProperties.NameProperty, new Binding("Caption"));

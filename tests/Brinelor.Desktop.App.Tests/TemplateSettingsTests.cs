@@ -1,0 +1,60 @@
+using Avalonia.VisualTree;
+using Brinelor.Desktop.App.ViewModels;
+using Brinelor.Desktop.App.Views.Components;
+using Brinelor.Desktop.App.Views.Pages;
+using Brinelor.Desktop.Content.DesignTemplates;
+using TorviNia.Core.Templates;
+using static Brinelor.Desktop.App.Tests.AppStartTests;
+
+namespace Brinelor.Desktop.App.Tests;
+
+/// <summary>Templates started on the design page the way its style chooser starts them.</summary>
+public sealed class TemplateSettingsTests(HeadlessApp app)
+{
+    [Fact]
+    public void StorageBox_SettingsPanelShowsItsCellMap() => app.Run(() =>
+    {
+        var settings = StartStyle(BuiltInLocalTemplateProvider.StorageBoxId);
+        try
+        {
+            settings.SelectedTab = settings.Tabs.Single(tab => tab.Id == "grid");
+
+            RunUntil(() => app.Window.GetVisualDescendants().OfType<TemplateSettingsPanel>().Any(panel =>
+                panel.IsEffectivelyVisible && panel.GetVisualDescendants().OfType<StorageBoxCellMapView>().Any()));
+        }
+        finally
+        {
+            settings.CancelCommand?.Execute(null);
+        }
+    });
+
+    [Fact]
+    public void DoorSign_FillsItsShapeChoicesWithPreviews() => app.Run(() =>
+    {
+        var settings = StartStyle(BuiltInLocalTemplateProvider.DoorSignId);
+        try
+        {
+            var shape = settings.Fields["shape"];
+            Assert.Equal(DoorSignTemplateDefinition.Shapes, shape.GraphicOptions.Select(option => option.Value));
+            Assert.All(shape.GraphicOptions, option => Assert.NotNull(option.Geometry));
+        }
+        finally
+        {
+            settings.CancelCommand?.Execute(null);
+        }
+    });
+
+    private TemplateSettingsViewModel StartStyle(string templateId)
+    {
+        var viewModel = Assert.IsType<MainWindowViewModel>(app.Window.DataContext);
+        RunUntil(() => !viewModel.IsBusy);
+        if (viewModel.IsLoginDialogOpen)
+            viewModel.CloseLoginDialogCommand.Execute(null);
+        RunUntilDone(viewModel.NavigateCommand.ExecuteAsync("design"));
+        RunUntil(() => app.Window.GetVisualDescendants().OfType<DesignPage>().Any(page => page.IsEffectivelyVisible));
+        // A template another test left open is closed first, as its own cancel does.
+        viewModel.CadEditor.TemplateSettings?.CancelCommand?.Execute(null);
+        RunUntilDone(viewModel.StartTemplateStyleAsync(DesignTemplateCatalogService.StyleOptions(templateId)[0]));
+        return Assert.IsType<TemplateSettingsViewModel>(viewModel.CadEditor.TemplateSettings);
+    }
+}
