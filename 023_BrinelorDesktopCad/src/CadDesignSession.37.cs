@@ -193,12 +193,13 @@ public sealed partial class CadDesignSession {
 
     /// <summary>
     /// Same steps as PrepareBushingDocumentAsync: the ticket and the member and identity checks,
-    /// then the generated instance goes into a candidate copy of the document.
+    /// then the generated instance goes into a candidate copy of the document. The members checked
+    /// are those of the instance already in the project; a new one has none yet.
     /// </summary>
     async Task<CadDocument> PrepareBearingHousingDocumentAsync(CadPartSetTemplateInstance instance, BearingHousingTicket ticket, BearingHousingUpdate update, CancellationToken token) {
         EnsureWritable();
         EnsureBearingHousingTicket(ticket, update.InputRevision);
-        if (BearingHousingMemberProblem(Document, instance) is { } member) throw new PartSetBlockedException(BearingHousingMemberBlockCode, member);
+        if (PartSets.FirstOrDefault(p => p.Instance.InstanceId == instance.InstanceId)?.Instance is { } formal && BearingHousingMemberProblem(Document, formal) is { } member) throw new PartSetBlockedException(BearingHousingMemberBlockCode, member);
         if (BearingHousingIdentityProblem(instance) is { } identity) throw new PartSetBlockedException(BearingHousingIdentityBlockCode, identity);
         return await PreviewPartSetAsync(instance, update.FollowAutoNames, token).ConfigureAwait(true);
     }

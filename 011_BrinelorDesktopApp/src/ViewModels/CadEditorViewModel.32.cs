@@ -416,8 +416,9 @@ public sealed partial class CadEditorViewModel : ObservableObject
 
         // `args` is shared across the whole recursion. Each level overwrites its own slot before
         // it goes deeper, so a split yielded from `Finish` reflects only the current path. A
-        // caller must read it before asking for the next one.
-        var args = new string[count];
+        // caller must read it before asking for the next one. Slots after an empty literal are
+        // never walked, so they stay empty.
+        var args = Enumerable.Repeat("", count).ToArray();
         var given = 0;
         foreach (var hit in Walk(0, literals[0].Length))
         {
@@ -471,18 +472,19 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 yield return i;
         }
 
-        // Maps the positionally filled slots to argument order. If some argument index cannot be
-        // found, it yields a two-element fallback instead of a full split.
+        // `Walk` has filled each slot at its argument index; every argument index must be among
+        // the slots. If some argument index cannot be found, it yields a two-element fallback
+        // instead of a full split.
         IEnumerable<string[]> Finish(int at)
         {
             for (var i = 0; i < count; i++)
             {
                 var assigned = false;
-                for (var j = at; j < slots.Length; j += 2)
+                for (var j = 0; j < slots.Length; j++)
                 {
                     if (slots[j] == i)
                     {
-                        args[i] = args[j];
+                        args[i] = args[slots[j]];
                         assigned = true;
                         break;
                     }

@@ -190,7 +190,7 @@ public static partial class BearingHousingParameterResolver
             RetX = V("ret.x"), RetEarR = V("ret.r"), RetHoleD = V("ret.hd"), RetScrewL = V("ret.L"), RetPocket = V("ret.pk"), RetPocketClear = V("ret.pc"),
             BaseHc = V("base.Hc"), BaseW = V("base.W"), BaseD = V("base.D"), BaseT = V("base.T"), BaseYc = V("base.yc"), BaseWeb = V("base.web"), BaseRootFillet = V("base.rf"),
             MountPx = V("mnt.px"), MountPy = V("mnt.py"), FlangeW = V("fl.W"), FlangeH = V("fl.H"), FlangeT = V("fl.t"), FlangeRc = V("fl.rc"), FlangePx = V("fl.px"), FlangePz = V("fl.pz"),
-            MountHoleD = V("mnt.hd"), MountCbD = V("mnt.cb"), MountCbH = V("mnt.ch"), MountScrewL = V("m.L"),
+            MountHoleD = V("mnt.hd"), MountCbD = V("mnt.cbD"), MountCbH = V("mnt.cbH"), MountScrewL = V("mnt.L"),
             SplitGap = V("sp.g"), SplitEarH = V("sp.h"), SplitXo = V("sp.xo"), SplitXh = V("sp.xh"), SplitHoleD = V("sp.hd"), SplitScrewL = V("sp.L"),
         };
     }

@@ -375,12 +375,13 @@ public sealed partial record CadPartSetTemplateInstance
             (maxX + minX) / 2,
             (maxY + minY) / 2,
             (maxZ + minZ) / 2);
-        // The vertices are shifted so that the box centre sits at the local origin. The triangle
-        // indices are reused unchanged, because only positions move.
+        // The vertices are shifted so that the box centre sits at the local origin and scaled to a
+        // unit box, as the transform's size restores the real size. The triangle indices are
+        // reused unchanged, because only positions move.
         var local = new CadMeshData(
             mesh.Vertices.Select(v => v with
             {
-                Position = v.Position - center
+                Position = new CadVector3((v.Position.X - center.X) / size.X, (v.Position.Y - center.Y) / size.Y, (v.Position.Z - center.Z) / size.Z)
             }).ToArray(),
             mesh.TriangleIndices);
         return CadObject.Create(CadShapeKind.Combined, output.Name) with
