@@ -5,7 +5,10 @@
  * libcgal-dev), on exact-construction meshes so chained booleans stay exact:
  *   - a mesh is taken in as a polygon soup whose equal points are merged, and must come out closed;
  *   - union, difference (the first operand less all later ones) and intersection fold the
- *     operands left to right; results are handed back as double positions and triangle indices.
+ *     operands left to right; results are handed back as double positions and triangle indices;
+ *   - like Manifold's own topology cleanup, a result is rounded to doubles and its edges shorter than
+ *     0.5 um collapsed and its near-flat slivers flipped, so nearly coincident operand faces leave no
+ *     slivers that the managed side's weld (0.25 um) and degenerate-triangle drop would open.
  * Progress runs from 0 to 1 over the folded steps; a cancel request is checked before and during
  * each step and makes the boolean return PM_CANCELLED. Status codes match the managed PmStatus enum.
  */
@@ -13,6 +16,7 @@
 #include <CGAL/Surface_mesh.h>
 #include <CGAL/Polygon_mesh_processing/corefinement.h>
 #include <CGAL/Polygon_mesh_processing/repair_polygon_soup.h>
+#include <CGAL/Polygon_mesh_processing/repair_degeneracies.h>
 #include <CGAL/Polygon_mesh_processing/orient_polygon_soup.h>
 #include <CGAL/Polygon_mesh_processing/polygon_soup_to_polygon_mesh.h>
 #include <atomic>
@@ -178,6 +182,13 @@ EXPORT int pm_boolean_many(void *context, int operation, void **operands, uint64
         visitor.check();
         pm_mesh *m = new pm_mesh();
         m->mesh = std::move(current);
+        for (Mesh::Vertex_index v : m->mesh.vertices())
+        {
+            const Kernel::Point_3 &p = m->mesh.point(v);
+            m->mesh.point(v) = Kernel::Point_3(CGAL::to_double(p.x()), CGAL::to_double(p.y()), CGAL::to_double(p.z()));
+        }
+        PMP::experimental::remove_almost_degenerate_faces(m->mesh, std::cos(CGAL_PI * 179.9 / 180), 1.0, 0.0005,
+                                                           CGAL::parameters::flip_triangle_height_threshold(0.00025));
         m->mesh.collect_garbage();
         c->progress = 1.0;
         *result = m;

@@ -1,6 +1,9 @@
 using Brinelor.Desktop.Cad;
 using TorviNia.Core.Models;
+using TorviNia.Core.Exporting;
 using TorviNia.Core.Templates;
+using TorviNia.Geometry.Templates.DeskPlate;
+using TorviNia.Geometry.Templates.PenHolder;
 using TorviNia.Native.Manifold;
 
 namespace Brinelor.Desktop.Cad.Tests;
@@ -90,6 +93,19 @@ public class CadDesignTests
     public void IntersectionOfOverlappingCubesKeepsTheOverlap()
     {
         Assert.Equal(0.5, Volume(ManifoldCadMeshBoolean.Intersect(Cube(0), Cube(0.5))), 9);
+    }
+
+    // The round-rim pen holder's shell and rim ring meet on nearly coincident faces: their union must come back closed.
+    [Fact]
+    public void PenHolderShellAndRimUnionStaysClosed()
+    {
+        var values = PenHolderTemplateDefinition.CreatePreset("F07-F");
+        values["surf"] = new TemplateEnumValue("smooth");
+        var kernel = new DeskPlateBooleanKernel((meshes, _) => ManifoldCadMeshBoolean.UnionMany(meshes),
+            (solid, cutters, _) => ManifoldCadMeshBoolean.SubtractMany([solid, .. cutters]));
+        var instance = new PenHolderGenerator(kernel).Generate(new(Guid.NewGuid(), values, new Dictionary<string, TemplateTextOutline>(),
+            new Dictionary<string, TemplateVectorRegion>(), Guid.NewGuid(), "Pens", CadVector3.Zero, 1));
+        Assert.True(StlMeshAdvancedRepair.AnalyzeReadOnly(Assert.Single(instance.Outputs).Mesh).IsWatertight);
     }
 
     // Enclosed volume of a closed, outward-wound mesh (sum of signed tetrahedra from the origin).
