@@ -205,7 +205,8 @@ static BushingVersionPlan BushingPlan(CadPartSetTemplateInstance? formal,CadPart
 async Task<CadDocument> PrepareBushingDocumentAsync(CadPartSetTemplateInstance instance,BushingTicket ticket,BushingUpdate update,CancellationToken token)
 {
     EnsureWritable();EnsureBushingTicket(ticket,update.InputRevision);
-    var memberProblem=BushingMemberProblem(Document,instance);
+    // The members checked are those of the instance already in the project; a new one has none yet.
+    var memberProblem=PartSets.FirstOrDefault(p=>p.Instance.InstanceId==instance.InstanceId)?.Instance is { } formal?BushingMemberProblem(Document,formal):null;
     if(memberProblem is not null)throw new PartSetBlockedException(BushingMemberBlockCode,memberProblem);
     var identityProblem=BushingIdentityProblem(instance);
     if(identityProblem is not null)throw new PartSetBlockedException(BushingIdentityBlockCode,identityProblem);

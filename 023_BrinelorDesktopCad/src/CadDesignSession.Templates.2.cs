@@ -218,13 +218,14 @@ public sealed partial class CadDesignSession
 
     /// <summary>
     /// Same steps as PrepareBushingDocumentAsync: the ticket and the member and identity checks,
-    /// then the generated instance goes into a candidate copy of the document.
+    /// then the generated instance goes into a candidate copy of the document. The members checked
+    /// are those of the instance already in the project; a new one has none yet.
     /// </summary>
     private async Task<CadDocument> PrepareSplitCollarDocumentAsync(CadPartSetTemplateInstance instance, SplitCollarTicket ticket, SplitCollarUpdate update, CancellationToken token)
     {
         EnsureWritable();
         EnsureSplitCollarTicket(ticket, update.InputRevision, update.EditSession);
-        if (SplitCollarMemberProblem(Document, instance) is { } member) throw new PartSetBlockedException(SplitCollarMemberBlockCode, member);
+        if (PartSets.FirstOrDefault(p => p.Instance.InstanceId == instance.InstanceId)?.Instance is { } formal && SplitCollarMemberProblem(Document, formal) is { } member) throw new PartSetBlockedException(SplitCollarMemberBlockCode, member);
         if (SplitCollarIdentityProblem(Document, instance) is { } identity) throw new PartSetBlockedException(SplitCollarIdentityBlockCode, identity);
         return await PreviewPartSetAsync(instance, update.FollowAutoNames, token).ConfigureAwait(true);
     }

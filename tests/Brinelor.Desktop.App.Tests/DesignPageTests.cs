@@ -48,4 +48,36 @@ public sealed class DesignPageTests(HeadlessApp app)
         Assert.False(viewModel.IsTemplateStylePickerOpen);
         Assert.True(preview!.FindAncestorOfType<PpDeferredContent>()!.IsEffectivelyVisible);
     });
+
+    [Fact]
+    public void NameTag_WidthTyped_DesignFollows_OutOfRangeRefused() => app.Run(() =>
+    {
+        var viewModel = Assert.IsType<MainWindowViewModel>(app.Window.DataContext);
+        RunUntil(() => !viewModel.IsBusy);
+        if (viewModel.IsLoginDialogOpen)
+            viewModel.CloseLoginDialogCommand.Execute(null);
+        RunUntilDone(viewModel.NavigateCommand.ExecuteAsync("design"));
+        viewModel.CadEditor.TemplateSettings?.CancelCommand?.Execute(null);
+        RunUntilDone(viewModel.StartTemplateStyleAsync(DesignTemplateCatalogService.StyleOptions(BuiltInLocalTemplateProvider.NameplateId)[0]));
+        PpNumericEditor? width = null;
+        ModelWorkspacePreviewControl? preview = null;
+        double Width() => preview!.Snapshot!.Objects.Sum(o => o.Bounds.MaxX - o.Bounds.MinX);
+        RunUntil(() =>
+        {
+            width = app.Window.GetVisualDescendants().OfType<PpNumericEditor>().FirstOrDefault(editor =>
+                editor.IsEffectivelyVisible && editor.DataContext is TemplateSettingsFieldViewModel { Parameter.Id: "width" });
+            preview = app.Window.GetVisualDescendants().OfType<ModelWorkspacePreviewControl>().FirstOrDefault(control => control.Name == "CadSoftwarePreview");
+            return width is not null && preview?.Snapshot is { Objects.Count: > 0 } && viewModel.CadEditor.TemplateSettings?.IsBuilding == false;
+        });
+        var before = Width();
+
+        width!.DraftText = "90";
+        RunUntil(() => Width() > before + 19);
+        width.DraftText = "200";
+
+        Assert.False(width.TryCommit());
+        Assert.False(string.IsNullOrEmpty(width.ErrorText));
+        Assert.Equal(90, viewModel.CadEditor.TemplateSettings!.Fields["width"].Parameter.NumericValue);
+        viewModel.CadEditor.TemplateSettings.CancelCommand?.Execute(null);
+    });
 }

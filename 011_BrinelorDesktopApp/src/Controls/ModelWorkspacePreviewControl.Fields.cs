@@ -20,6 +20,9 @@ namespace Brinelor.Desktop.App.Controls;
 
 public sealed partial class ModelWorkspacePreviewControl : Control
 {
+    // A new snapshot is drawn at once; the draw also starts its full software geometry.
+    static ModelWorkspacePreviewControl() => AffectsRender<ModelWorkspacePreviewControl>(SnapshotProperty);
+
     public ModelWorkspacePreviewControl()
     {
         _language = new ControlLanguageSubscription(this, InvalidateVisual);

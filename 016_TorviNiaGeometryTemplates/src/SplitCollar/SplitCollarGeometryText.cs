@@ -16,7 +16,7 @@ namespace TorviNia.Geometry.Templates.SplitCollar;
 /// </summary>
 public static class SplitCollarGeometryText
 {
-    /// <summary>Core base table (the entries that <see cref="T"/> can look up).</summary>
+    /// <summary>Core base table (with the geometry registrations, the entries that <see cref="T"/> can look up).</summary>
     private static readonly (string Key, string Text)[] Base =
     {
         ("sck.dh.ok", "最终净孔 Dh＝{0}"),
@@ -493,7 +493,7 @@ public static class SplitCollarGeometryText
     }
 
     /// <summary>
-    /// Looks a key up in the Core base table; <paramref name="args"/>, when given, are
+    /// Looks a key up in the full phrase set; <paramref name="args"/>, when given, are
     /// substituted with <see cref="CultureInfo.InvariantCulture"/>.  A key that is not
     /// in the table throws <see cref="KeyNotFoundException"/> — never a silent Chinese
     /// fallback.
@@ -503,11 +503,10 @@ public static class SplitCollarGeometryText
         // A null key is rejected up front with ArgumentNullException, rather than surfacing from
         // the dictionary indexer.
         ArgumentNullException.ThrowIfNull(key);
-        // This index is built only from Base, so keys registered in BuildRegistered ("scx.*", the
-        // class words and the tag items) appear in Phrases but are not reachable through T. The
-        // indexer throws KeyNotFoundException for them. The first access builds the dictionary;
-        // ToDictionary throws if Base ever holds the same key twice, and Lazy would then cache
-        // that failure for every later call.
+        // This index is built from Phrases, so keys registered in BuildRegistered ("scx.*", the
+        // class words and the tag items) are reachable through T as well as the Base keys. The
+        // first access builds the dictionary; ToDictionary throws if Phrases ever holds the same
+        // key twice, and Lazy would then cache that failure for every later call.
         var format = LazyIndex.Value[key];
         // Format only runs when at least one argument is passed. With no arguments, or a null
         // array, the stored text comes back untouched, so placeholders like "{0}" stay literal
@@ -520,9 +519,9 @@ public static class SplitCollarGeometryText
             : format;
     }
 
-    /// <summary>Index consulted by <see cref="T"/>, built from the base table.</summary>
+    /// <summary>Index consulted by <see cref="T"/>, built from the full phrase set.</summary>
     private static readonly Lazy<Dictionary<string, string>> LazyIndex = new(() =>
-        Base.ToDictionary(p => p.Key, p => p.Text, StringComparer.Ordinal));
+        Phrases.ToDictionary(p => p.Key, p => p.Text, StringComparer.Ordinal));
 
     /// <summary>Whether <paramref name="key"/> is in the index (no lookup side effect).</summary>
     public static bool Has(string key) => key != null && LazyIndex.Value.ContainsKey(key);
