@@ -552,6 +552,9 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         OnPropertyChanged(nameof(HasPrintPreparationAdvisories));
         OnPropertyChanged(nameof(PrintPreparationAutomationText));
         OnPropertyChanged(nameof(CanContinuePrintPreparation));
+        // A finished check decides whether quick print may slice.
+        OnPropertyChanged(nameof(CanQuickPrintSlice));
+        OnPropertyChanged(nameof(QuickPrintBlockingReason));
     }
 
     private IEnumerable<IReadOnlyDictionary<string, string>> ObjectMotionOverrides =>

@@ -48,6 +48,14 @@ public sealed partial class MainWindowViewModel
 
         var submissionMode = IsSendDialogOpen ? SelectedPrintSubmissionMode : PrintSubmissionMode.UploadAndStart;
         var policy = ResolvePrintPreflightPolicy();
+        // Quick print's send step admits one submission and then moves on, as RunUsbPrintAsync does.
+        var quick = IsQuickPrintSendStep && !IsSendDialogOpen;
+        if (quick && !_quickPrintWizard.BeginSubmitting(artifact.ArtifactId))
+        {
+            return;
+        }
+
+        var completed = false;
         SendDialogPhase = SendDialogPhase.Sending;
         LocalPrintJobRecord? record = null;
         try
@@ -75,6 +83,7 @@ public sealed partial class MainWindowViewModel
                     result.Message,
                     CancellationToken.None);
                 SendDialogPhase = SendDialogPhase.Success;
+                completed = true;
                 SetDispatchStatusText("Send.Runtime.Result.TaskAccepted");
                 SetSendArtifactStatusText("Send.Runtime.Artifact.AcceptedFile", result.RemoteName);
             }
@@ -109,6 +118,21 @@ public sealed partial class MainWindowViewModel
         }
         finally
         {
+            if (quick)
+            {
+                if (completed)
+                {
+                    _quickPrintSubmittedJob = record;
+                    _quickPrintSubmittedJobId = record?.JobId;
+                    _quickPrintSubmittedDeviceId = target.Selection.DeviceId;
+                    _quickPrintWizard.Complete();
+                }
+                else
+                {
+                    _quickPrintWizard.SubmissionFailed();
+                }
+                NotifyQuickPrintPresentation();
+            }
             await RefreshJobLedgerAsync(CancellationToken.None);
         }
     }
