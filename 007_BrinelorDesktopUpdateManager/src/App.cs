@@ -102,7 +102,7 @@ public sealed class App : Application
                     Console.Error.WriteLine(StartupMessage);
                     // This replaces any rollback message, and the non-zero code tells the waiting
                     // launcher that no marker was written.
-                    desktop.Shutdown(23);
+                    Environment.Exit(23);
                 }
             }
         }

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Net;
 using Avalonia;
 using Avalonia.Controls.ApplicationLifetimes;
@@ -102,6 +103,32 @@ public sealed class UpdateManagerTests : IDisposable
         Dispatcher.UIThread.RunJobs();
 
         Assert.Equal(App.Texts.Format("UpdateManager.Startup.RollbackDone", 3L), window.Status.Text);
+        // The window's controls take their Pp.Theme.UpdateManager.* themes, not Fluent's sizes.
+        Assert.Equal(new Thickness(16, 8), window.Upgrade.Padding);
+        Assert.Equal(8, window.Progress.MinHeight);
+    }
+
+    [Fact]
+    public void AnUnwritableReadyFileExitsWith23()
+    {
+        // The program's own executable, on an X display of its own (Xvfb writes the free number it took).
+        using var xvfb = Process.Start(new ProcessStartInfo("Xvfb", "-displayfd 1 -screen 0 800x600x24") { RedirectStandardOutput = true })!;
+        try
+        {
+            var start = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "Brinelor.Desktop.UpdateManager"),
+                ["--root=" + Root, "--manager-ready-file", "/dev/null/ready.txt"]);
+            start.Environment["DISPLAY"] = ":" + xvfb.StandardOutput.ReadLine();
+            using var manager = Process.Start(start)!;
+            if (!manager.WaitForExit(TimeSpan.FromMinutes(1)))
+            {
+                manager.Kill();
+            }
+            Assert.Equal(23, manager.ExitCode);
+        }
+        finally
+        {
+            xvfb.Kill();
+        }
     }
 
     private ActivationState Activation(long sequence, string appVersion, ActivationHealth health)
