@@ -1,12 +1,18 @@
 using System.Collections.Concurrent;
 using System.Runtime.ExceptionServices;
 using Avalonia;
+using Avalonia.Automation;
+using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using Brinelor.Desktop.App.Services;
+using Brinelor.Desktop.App.ViewModels;
 using Brinelor.Desktop.App.Views;
 using Brinelor.Desktop.Update.Core;
+using CommunityToolkit.Mvvm.Input;
+using static Brinelor.Desktop.App.Tests.AppStartTests;
 
 [assembly: AssemblyFixture(typeof(Brinelor.Desktop.App.Tests.HeadlessApp))]
 
@@ -16,6 +22,7 @@ namespace Brinelor.Desktop.App.Tests;
 /// The App started through App with the real runtime services, as Program.Main joins them, and its
 /// main window shown. Avalonia sets up once per process, so the tests share it: their steps run in
 /// turn on its own UI thread. Each test class that needs the app takes it in its constructor.
+/// Its app data is a fresh home under Root, and its first start is made as a new user makes it.
 /// </summary>
 
 public sealed class HeadlessApp : IDisposable
@@ -77,6 +84,12 @@ public sealed class HeadlessApp : IDisposable
         string[] args = ["--root=" + Root];
         // Its own instance name, so the lock and pipe are apart from any copy running on this machine.
         Environment.SetEnvironmentVariable(DesktopInstanceNames.IsolationVariable, Path.GetFileName(Root));
+        // Its own home, so settings, recents, printers and logs (LocalApplicationData, Documents) stay
+        // out of the user's; the folders exist, as GetFolderPath gives none for a missing one.
+        var home = Path.Combine(Root, "home");
+        Environment.SetEnvironmentVariable("HOME", home);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(home, ".local", "share")).FullName);
+        Directory.CreateDirectory(Path.Combine(home, "Documents"));
         RuntimeServices = DesktopRuntimeServices.Create(args);
         App.SetRuntimeServices(RuntimeServices);
         Lifetime = new ClassicDesktopStyleApplicationLifetime { Args = args };
@@ -88,5 +101,14 @@ public sealed class HeadlessApp : IDisposable
 
         Window.Show();
         Dispatcher.UIThread.RunJobs();
+
+        // The first start's mode choice: local mode, which also closes the sign-in box behind it.
+        var viewModel = Assert.IsType<MainWindowViewModel>(Window.DataContext);
+        RunUntil(() => !viewModel.IsBusy);
+        var local = Window.GetVisualDescendants().OfType<Button>()
+            .Single(button => AutomationProperties.GetAutomationId(button) == "ModeSelectionLocalButton");
+        Assert.True(local.IsEffectivelyVisible);
+        RunUntilDone(Assert.IsAssignableFrom<IAsyncRelayCommand>(local.Command).ExecuteAsync(null));
+        Assert.False(viewModel.IsModeSelectionVisible || viewModel.IsLoginDialogOpen);
     }
 }
