@@ -20,7 +20,7 @@ public sealed partial class ModelWorkspaceService
             throw new InvalidOperationException("阵列至少需要选中一个源对象。");
         }
 
-        var selectedGroups = ActivePlate.Groups.Where(group => _selectedObjectIds.Contains(group.Id)).ToArray();
+        var selectedGroups = ActivePlate.Groups.Where(group => group.MemberObjectIds.Any(_selectedObjectIds.Contains)).ToArray();
         // A group is copied only when every one of its members is a source. Otherwise its member
         // ids would be missing from idMap and the copied group could not be built.
         if (selectedGroups.Any(group => group.MemberObjectIds.Any(id => !_selectedObjectIds.Contains(id))))

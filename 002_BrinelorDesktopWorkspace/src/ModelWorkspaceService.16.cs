@@ -5,11 +5,6 @@ namespace Brinelor.Desktop.Workspace;
 
 public sealed partial class ModelWorkspaceService
 {
-    private sealed partial record ValidatedCutGroove
-    {
-        public double HalfSpan { get; init; }
-    }
-
     private sealed record MaterialPaintGroup(
         int ExtruderIndex,
         int LastPaintIndex,

@@ -95,6 +95,20 @@ public sealed class WorkspaceTests : IDisposable
         await Assert.ThrowsAsync<FileNotFoundException>(() => new ModelWorkspaceService().LoadAsync([path]));
     }
 
+    [Fact]
+    public async Task DovetailCutGivesTheLowerPartItsTongue()
+    {
+        var workspace = new ModelWorkspaceService();
+        await workspace.LoadAsync([WriteBoxStl("box.stl", 20, 20, 20)]);
+
+        var result = workspace.CutSelectedByPlane(new WorkspaceCutPlane(new(10, 10, 10), new(0, 0, 1)), [], new WorkspaceCutGroove(Width: 4, Depth: 3));
+
+        // The tongue's strip reaches its half span each way along the section (with no span it is
+        // flat and the cut fails), so the 10 mm lower part gains its 3 mm tongue.
+        Assert.Equal(2, result.KeptPartCount);
+        Assert.Equal(13, workspace.CreateSnapshot().Objects.Max(item => item.Bounds.MaxZ - item.Bounds.MinZ), 3);
+    }
+
     public static TheoryData<WorkspaceCutPlane, Type> InvalidCutPlanes => new()
     {
         { new WorkspaceCutPlane(new(10, 10, 50), new(0, 0, 1)), typeof(ArgumentOutOfRangeException) },
