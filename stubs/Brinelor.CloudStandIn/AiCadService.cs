@@ -17,7 +17,9 @@
 // Every call needs an access token of the stand-in's sign-in service (else 401 LOGIN_REQUIRED).
 // Designs are files <DataDirectory>/aicad/users/<userId>/library/<id>.json ({title, state,
 // updatedAt, hidden, projectId, sessionId, taskId, jobId, fileId, acceptedFile, partial,
-// thumbnailHash, tasks: [{taskId, sessionId, state, prompt, createdAt, updatedAt}]}); the storage
+// thumbnailHash, tasks: [{taskId, sessionId, state, prompt, createdAt, updatedAt}]}), <id> being
+// p- and the design's projectId as 32 lowercase hex digits (part 005's gateway takes only p- or s-
+// and 32 lowercase hex digits), e.g. p-0f8e2c4a9b1d4e6f8a2b3c4d5e6f7a8b.json; the storage
 // used is the size of the user's folder. Design sessions are kept in memory. Errors carry the
 // service's JSON error body {code, retryable}.
 using System.Collections.Concurrent;

@@ -66,6 +66,46 @@ public sealed class AppStartTests(HeadlessApp app)
         Assert.Equal(0, Environment.ExitCode);
     }
 
+    [Fact]
+    public void Main_SeedsTheHomeTestDataAndReportsSuccess()
+    {
+        Program.Main(["--seed-home-test-data"]);
+
+        var report = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Brinelor Desktop", "home-seed-result.json");
+        using var result = System.Text.Json.JsonDocument.Parse(File.ReadAllText(report));
+        Assert.True(result.RootElement.GetProperty("Success").GetBoolean(), result.RootElement.ToString());
+    }
+
+    [Fact]
+    public void DesignGallery_ShowsItsSegmentedControlsAndSwitchesThemeAndScale() => app.Run(() =>
+    {
+        // The design gallery's window content, as App builds it for --design-gallery.
+        var view = new Brinelor.Desktop.App.Views.Development.DesignGalleryView
+        {
+            DataContext = new Brinelor.Desktop.App.ViewModels.Development.DesignGalleryViewModel(new DesktopThemeService())
+        };
+        var gallery = new Window { Content = view };
+        gallery.Show();
+        Dispatcher.UIThread.RunJobs();
+        try
+        {
+            Assert.All(new[] { "GallerySegmentedTwo", "GallerySegmentedThree", "GalleryTabs" }, name =>
+                Assert.NotEmpty(view.FindControl<PpSegmentedControl>(name)!.GetVisualDescendants().OfType<ListBoxItem>()));
+
+            view.FindControl<ComboBox>("GalleryThemeBox")!.SelectedItem = Brinelor.Desktop.Content.DesktopThemePreference.Dark;
+            view.FindControl<ComboBox>("GalleryScaleBox")!.SelectedItem = Brinelor.Desktop.Content.DesktopUiScalePreference.Scale200;
+            Dispatcher.UIThread.RunJobs();
+
+            Assert.Equal(Avalonia.Styling.ThemeVariant.Dark, gallery.ActualThemeVariant);
+            Assert.Equal(26, view.FontSize);
+        }
+        finally
+        {
+            new DesktopThemeService().Apply(Brinelor.Desktop.Content.DesktopThemePreference.System, Brinelor.Desktop.Content.DesktopUiScalePreference.Scale100);
+            gallery.Close();
+        }
+    });
+
     private void VisitPages()
     {
         var root = app.Root;

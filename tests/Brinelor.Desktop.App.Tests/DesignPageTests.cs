@@ -80,4 +80,29 @@ public sealed class DesignPageTests(HeadlessApp app)
         Assert.Equal(90, viewModel.CadEditor.TemplateSettings!.Fields["width"].Parameter.NumericValue);
         viewModel.CadEditor.TemplateSettings.CancelCommand?.Execute(null);
     });
+
+    [Fact]
+    public void AiCadLibrary_MessageSet_IsShownWhileTheListIsNotEmpty() => app.Run(() =>
+    {
+        var viewModel = Assert.IsType<MainWindowViewModel>(app.Window.DataContext);
+        RunUntil(() => !viewModel.IsBusy);
+        if (viewModel.IsLoginDialogOpen)
+            viewModel.CloseLoginDialogCommand.Execute(null);
+        RunUntilDone(viewModel.NavigateCommand.ExecuteAsync("design"));
+        var library = viewModel.CadEditor.AiCad!.Library;
+        library.IsOpen = true;
+        // A refusal such as Open's, with the list not (yet) empty.
+        library.Message = "refused";
+        try
+        {
+            Assert.False(library.IsEmpty);
+            RunUntil(() => app.Window.GetVisualDescendants().OfType<Brinelor.Desktop.App.Views.Components.AiCadLibraryDialog>()
+                .SelectMany(dialog => dialog.GetVisualDescendants().OfType<TextBlock>()).Any(text => text.Text == "refused" && text.IsEffectivelyVisible));
+        }
+        finally
+        {
+            library.Message = string.Empty;
+            library.IsOpen = false;
+        }
+    });
 }

@@ -29,7 +29,7 @@ public static class HomeTestDataSeeder
         var designsDirectory = Path.Combine(libraryRoot, "Designs");
         var projectsDirectory = Path.Combine(libraryRoot, "Projects");
         var modelsDirectory = Path.Combine(libraryRoot, "Models");
-        var designPath = Path.Combine(designsDirectory, "姓名挂牌-验收.selritia");
+        var designPath = Path.Combine(designsDirectory, "姓名挂牌-验收.selritiax");
         var slicingPaths = Enumerable.Range(1, 6)
             .Select(index => Path.Combine(projectsDirectory, $"首页最近项目-{index:00}-验收.3mf"))
             .ToArray();
