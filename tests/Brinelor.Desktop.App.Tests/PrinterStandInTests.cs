@@ -1,6 +1,10 @@
+using Avalonia.Automation;
+using Avalonia.Controls;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using Brinelor.Desktop.App.ViewModels;
 using Brinelor.PrinterStandIn;
+using CommunityToolkit.Mvvm.Input;
 
 namespace Brinelor.Desktop.App.Tests;
 
@@ -33,6 +37,85 @@ public sealed class PrinterStandInTests(HeadlessApp app)
 
             Assert.Contains(viewModel.DeviceFiles, file => file.Name == "part.gcode");
             // The printer list of this machine is left as it was (removing takes two presses).
+            RunUntilDone(viewModel.RemoveManagedPrinterCommand.ExecuteAsync(null));
+            RunUntilDone(viewModel.RemoveManagedPrinterCommand.ExecuteAsync(null));
+        }
+        finally
+        {
+            RunUntilDone(printer.StopAsync());
+        }
+    });
+
+    [Fact]
+    public void PrinterAddedByAddress_TakesAnUploadAndStaysConnectableWhenTheListIsReloaded() => app.Run(() =>
+    {
+        var viewModel = Assert.IsType<MainWindowViewModel>(app.Window.DataContext);
+        var data = Directory.CreateTempSubdirectory("brinelor-app-tests-printer-").FullName;
+        // It announces itself where the app does not listen, so only its typed address reaches it.
+        var printer = PrinterStandInApp.Create([$"--DataDirectory={data}", "--Address=127.0.44.1", "--AnnounceTo=127.0.44.1:9"]);
+        RunUntilDone(printer.StartAsync());
+        try
+        {
+            RunUntil(() => !viewModel.IsLanDiscoveryBusy && !viewModel.IsBusy && !viewModel.IsPrinterConnecting);
+            viewModel.ManualPrinterIpAddress = "127.0.44.1";
+            RunUntilDone(viewModel.AddManualPrinterCommand.ExecuteAsync(null));
+            Assert.True(viewModel.IsPrinterConnectionConfirmed);
+
+            var gcode = Path.Combine(data, "part.gcode");
+            File.WriteAllText(gcode, "M140 S60\nM104 S205\nG28\nG1 X20 Y20 Z0.3 F3000\nG1 X40 Y20 E1\n");
+            RunUntilDone(viewModel.RefreshDeviceStatusCommand.ExecuteAsync(null));
+            RunUntilDone(viewModel.UploadDeviceFileCommand.ExecuteAsync(gcode));
+            Assert.Contains(viewModel.DeviceFiles, file => file.Name == "part.gcode");
+
+            // A scan reloads the list from the saved catalog, as a restart does: the printer is there and can connect.
+            RunUntilDone(viewModel.ScanLanPrintersCommand.ExecuteAsync(null));
+            Assert.Equal("manual:127.0.44.1", viewModel.SelectedManagedPrinter?.StableId);
+            Assert.True(viewModel.CanProbeSelectedDevice);
+            RunUntilDone(viewModel.RemoveManagedPrinterCommand.ExecuteAsync(null));
+            RunUntilDone(viewModel.RemoveManagedPrinterCommand.ExecuteAsync(null));
+        }
+        finally
+        {
+            RunUntilDone(printer.StopAsync());
+        }
+    });
+
+    [Fact]
+    public void SendDialog_FileOnlyLeavesThePrinterIdleAndViewStatusSendsNothing() => app.Run(() =>
+    {
+        var viewModel = Assert.IsType<MainWindowViewModel>(app.Window.DataContext);
+        var data = Directory.CreateTempSubdirectory("brinelor-app-tests-printer-").FullName;
+        var printer = PrinterStandInApp.Create([$"--DataDirectory={data}", "--Address=127.0.44.2", "--AnnounceTo=127.0.44.2:9"]);
+        RunUntilDone(printer.StartAsync());
+        try
+        {
+            RunUntil(() => !viewModel.IsLanDiscoveryBusy && !viewModel.IsBusy && !viewModel.IsPrinterConnecting);
+            viewModel.ManualPrinterIpAddress = "127.0.44.2";
+            RunUntilDone(viewModel.AddManualPrinterCommand.ExecuteAsync(null));
+            var gcode = Path.Combine(data, "only.gcode");
+            // Its own content each run, so its job (named by the file's hash) is a new one.
+            File.WriteAllText(gcode, $";machine_type=TP34\n; {Guid.NewGuid()}\nM140 S60\nG28\nG1 X20 Y20 Z0.3 F3000\n");
+            RunUntilDone(viewModel.OpenExternalGCodeSendDialogCommand.ExecuteAsync(gcode));
+            RunUntilDone(viewModel.SelectSendOnlyCommand.ExecuteAsync(null));
+            var primary = app.Window.GetVisualDescendants().OfType<Button>()
+                .Single(button => AutomationProperties.GetAutomationId(button) == "SendDialogPrimaryButton");
+            RunUntilDone(Assert.IsAssignableFrom<IAsyncRelayCommand>(primary.Command).ExecuteAsync(null));
+
+            Assert.Equal(SendDialogPhase.Success, viewModel.SendDialogPhase);
+            var sent = Path.Combine(data, "tf", "only.gcode");
+            Assert.True(File.Exists(sent));
+            using var http = new HttpClient();
+            var state = http.GetStringAsync("http://127.0.44.2/api/v2/state");
+            RunUntilDone(state);
+            Assert.Contains("\"state\":\"idle\"", state.Result);
+
+            // "View status" shows the Device page and sends nothing again.
+            File.Delete(sent);
+            RunUntilDone(viewModel.NavigateCommand.ExecuteAsync("home"));
+            RunUntilDone(Assert.IsAssignableFrom<IAsyncRelayCommand>(primary.Command).ExecuteAsync(null));
+            Assert.False(viewModel.IsSendDialogOpen);
+            Assert.Equal("device", viewModel.CurrentPage);
+            Assert.False(File.Exists(sent));
             RunUntilDone(viewModel.RemoveManagedPrinterCommand.ExecuteAsync(null));
             RunUntilDone(viewModel.RemoveManagedPrinterCommand.ExecuteAsync(null));
         }

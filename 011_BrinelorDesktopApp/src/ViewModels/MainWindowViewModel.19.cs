@@ -27,7 +27,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         SendDialogPhase = SendDialogPhase.Compose;
         IsSaveToQueueSelected = false;
         IsQueueSaveCompleted = false;
-        SelectedPrintSubmissionMode = PrintSubmissionMode.UploadAndStart;
+        SelectedPrintSubmissionMode = PrintSubmissionMode.UploadOnly;
         IsSendConnectionChooserVisible = LockedPrintTarget is null;
         UpdateSendDialogTargetPresentation(LockedPrintTarget);
         await RefreshSendPreflightAsync(cancellationToken);

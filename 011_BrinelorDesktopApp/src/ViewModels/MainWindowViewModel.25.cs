@@ -40,6 +40,15 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         ArgumentNullException.ThrowIfNull(snapshot);
         if (IsDebugPresentationActive && _debugCurrentManagedPrinter is not null)
             return;
+        // A printer added by its address ("manual:<ip>") is found by no scan, so the catalog keeps no
+        // discovery for it: its typed address is given back as one, so it stays connectable.
+        snapshot = snapshot with
+        {
+            Devices = snapshot.Devices.Select(device => device.LocalDiscovery is null && device.LocalIpAddress is { } address
+                    && device.StableId.StartsWith("manual:", StringComparison.Ordinal)
+                ? device with { LocalDiscovery = CreateManualDiscovery(address), IsLocalReachable = true }
+                : device).ToArray()
+        };
         // Once the user has picked a printer or a print target is locked, the startup preference
         // is ignored. Otherwise the startup printer wins over the current selection, which wins
         // over the catalog's own choice.
@@ -449,6 +458,12 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         IsWpcpPrivateMode = state.IsPrivate;
     }
 
+    /// <summary>A manually typed address is used as both the record's id and its IP.</summary>
+    private static DiscoveredPrinter CreateManualDiscovery(string address) => new(
+        new BelrarenDiscoveryRecord(address, "手动地址", string.Empty, address, string.Empty),
+        address,
+        DateTimeOffset.UtcNow);
+
     [RelayCommand]
     private async Task AddManualPrinterAsync(CancellationToken cancellationToken)
     {
@@ -459,11 +474,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         }
 
         var address = ManualPrinterIpAddress.Trim();
-        // A manually typed address is used as both the record's id and its IP.
-        var discovered = new DiscoveredPrinter(
-            new BelrarenDiscoveryRecord(address, address, string.Empty, string.Empty, "手动地址"),
-            address,
-            DateTimeOffset.UtcNow);
+        var discovered = CreateManualDiscovery(address);
         // An existing discovery entry with the same IP is reused, so adding the same address twice
         // does not create duplicates.
         var existing = DiscoveredPrinters.FirstOrDefault(item => string.Equals(item.Record.IpAddress, address, StringComparison.OrdinalIgnoreCase));

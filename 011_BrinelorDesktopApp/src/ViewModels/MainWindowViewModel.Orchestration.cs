@@ -613,6 +613,33 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         IsExternalArtifactSendFlow = false;
     }
 
+    /// <summary>
+    /// The send dialog's primary button does what SendPrimaryActionText says: after a success it
+    /// closes the dialog and shows the printer's status (read again, nothing is sent), after a
+    /// failure it sends again, after a queue save it shows the queue, and otherwise it sends.
+    /// </summary>
+    [RelayCommand]
+    private async Task InvokeSendPrimaryActionAsync(CancellationToken cancellationToken)
+    {
+        if (SendDialogPhase == SendDialogPhase.Success)
+        {
+            CloseSendDialog();
+            SelectedDeviceSection = "status";
+            await NavigateAsync("device", cancellationToken);
+            await RefreshDeviceStatusAsync(cancellationToken);
+        }
+        else if (SendDialogPhase != SendDialogPhase.Failure && IsSaveToQueueSelected && IsQueueSaveCompleted)
+        {
+            CloseSendDialog();
+            await NavigateAsync("queue", cancellationToken);
+        }
+        else
+        {
+            // Through the command, so that CancelSendWait still cancels the send.
+            await StartPrintCommand.ExecuteAsync(null);
+        }
+    }
+
     [RelayCommand]
     private void CancelSendWait()
     {
