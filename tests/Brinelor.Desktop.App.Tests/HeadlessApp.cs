@@ -10,6 +10,7 @@ using Avalonia.VisualTree;
 using Brinelor.Desktop.App.Services;
 using Brinelor.Desktop.App.ViewModels;
 using Brinelor.Desktop.App.Views;
+using Brinelor.Desktop.Slicing;
 using Brinelor.Desktop.Update.Core;
 using CommunityToolkit.Mvvm.Input;
 using static Brinelor.Desktop.App.Tests.AppStartTests;
@@ -90,6 +91,10 @@ public sealed class HeadlessApp : IDisposable
         Environment.SetEnvironmentVariable("HOME", home);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(home, ".local", "share")).FullName);
         Directory.CreateDirectory(Path.Combine(home, "Documents"));
+        // The slicer runtime README starts the app with: the repo's stand-in bundle, read once at start.
+        var repository = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(repository.FullName, "Brinelor.Desktop.sln"))) repository = repository.Parent!;
+        Environment.SetEnvironmentVariable(SlicerRuntimeRegistry.SlicerRootEnvironmentVariable, Path.Combine(repository.FullName, "stubs", "SlicerRuntime"));
         RuntimeServices = DesktopRuntimeServices.Create(args);
         App.SetRuntimeServices(RuntimeServices);
         Lifetime = new ClassicDesktopStyleApplicationLifetime { Args = args };

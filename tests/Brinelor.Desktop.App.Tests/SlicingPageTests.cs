@@ -1,6 +1,7 @@
 using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Headless;
+using Avalonia.Input;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Brinelor.Desktop.App.ViewModels;
@@ -39,5 +40,29 @@ public sealed class SlicingPageTests(HeadlessApp app)
         });
         var slice = page!.GetVisualDescendants().OfType<Button>().Single(button => button.Command == viewModel.SliceCommand);
         Assert.True(slice.IsEffectivelyVisible && slice.IsEffectivelyEnabled);
+    });
+
+    [Fact]
+    public void LayerHeightTyped_KeepsEveryKeystroke() => app.Run(() =>
+    {
+        var viewModel = Assert.IsType<MainWindowViewModel>(app.Window.DataContext);
+        RunUntil(() => !viewModel.IsBusy);
+        if (viewModel.IsLoginDialogOpen)
+            viewModel.CloseLoginDialogCommand.Execute(null);
+        RunUntilDone(viewModel.NavigateCommand.ExecuteAsync("slice"));
+        // The layer_height row's number box, as the page shows it.
+        TextBox? box = null;
+        RunUntil(() => (box = app.Window.GetVisualDescendants().OfType<SlicingPage>().Where(p => p.IsEffectivelyVisible)
+            .SelectMany(p => p.GetVisualDescendants()).OfType<TextBox>().FirstOrDefault(b => b.IsEffectivelyVisible
+                && b.DataContext is EditableEngineSetting { NativeKey: "layer_height" })) is not null);
+
+        box!.Focus();
+        app.Window.KeyPressQwerty(PhysicalKey.A, RawInputModifiers.Control);
+        foreach (var key in "0.16")
+            app.Window.KeyTextInput(key.ToString());
+        app.Window.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.None);
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.Equal(0.16m, viewModel.Settings.Single(setting => setting.NativeKey == "layer_height").ExactNumericValue);
     });
 }
