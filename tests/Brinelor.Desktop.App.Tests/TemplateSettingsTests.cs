@@ -1,4 +1,9 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Input;
 using Avalonia.VisualTree;
+using Brinelor.Desktop.App.Controls;
 using Brinelor.Desktop.App.ViewModels;
 using Brinelor.Desktop.App.Views.Components;
 using Brinelor.Desktop.App.Views.Pages;
@@ -37,6 +42,35 @@ public sealed class TemplateSettingsTests(HeadlessApp app)
             var shape = settings.Fields["shape"];
             Assert.Equal(DoorSignTemplateDefinition.Shapes, shape.GraphicOptions.Select(option => option.Value));
             Assert.All(shape.GraphicOptions, option => Assert.NotNull(option.Geometry));
+        }
+        finally
+        {
+            settings.CancelCommand?.Execute(null);
+        }
+    });
+
+    [Fact]
+    public void NameTag_PatternClickedInTheFullList_BecomesTheDesignsPattern() => app.Run(() =>
+    {
+        var settings = StartStyle(BuiltInLocalTemplateProvider.NameplateId);
+        try
+        {
+            settings.SelectedTab = settings.Tabs.Single(tab => tab.Id == "pattern");
+            ListBoxItem? star = null;
+            RunUntil(() => !settings.IsBuilding && (star = app.Window.GetVisualDescendants().OfType<ListBoxItem>().FirstOrDefault(item =>
+                item.DataContext is TemplateSettingsGraphicOption { Value: "star" }
+                && item.FindAncestorOfType<PpSelectionList>()?.DataContext is TemplateSettingsFieldViewModel { Parameter.Id: "pattern" })) is not null);
+            star!.BringIntoView();
+            RunUntil(() => star.IsEffectivelyVisible);
+            var point = star.TranslatePoint(new Point(star.Bounds.Width / 2, star.Bounds.Height / 2), app.Window)!.Value;
+            var built = false;
+            settings.PropertyChanged += (_, e) => built |= e.PropertyName == nameof(settings.IsBuilding) && settings.IsBuilding;
+
+            app.Window.MouseDown(point, MouseButton.Left);
+            app.Window.MouseUp(point, MouseButton.Left);
+
+            RunUntil(() => built && !settings.IsBuilding);
+            Assert.Equal("star", settings.Fields["pattern"].Parameter.SelectedOption);
         }
         finally
         {

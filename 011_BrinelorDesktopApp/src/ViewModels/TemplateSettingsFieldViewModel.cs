@@ -1,6 +1,7 @@
 using System.ComponentModel;
 using System.Windows.Input;
 using Avalonia.Media;
+using Avalonia.Threading;
 using Brinelor.Desktop.App.Services;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
@@ -203,13 +204,15 @@ public sealed partial class TemplateSettingsFieldViewModel : ObservableObject
     [ObservableProperty, NotifyPropertyChangedFor(nameof(SelectedGraphicOption))]
     private IReadOnlyList<TemplateSettingsGraphicOption> _graphicOptions = [];
 
-    /// <summary>The option of the parameter's current value; choosing one writes its value.</summary>
+    /// <summary>The option of the parameter's current value; choosing one writes its value once the
+    /// list's selection change is over: the write makes hosts rebuild <see cref="GraphicOptions"/>,
+    /// and a list given new items in mid-change selects its previous option again.</summary>
     public TemplateSettingsGraphicOption? SelectedGraphicOption
     {
         get => GraphicOptions.FirstOrDefault(option => option.Value == Parameter.SelectedOption);
         set
         {
-            if (value is not null) Parameter.SelectedOption = value.Value;
+            if (value is not null) Dispatcher.UIThread.Post(() => Parameter.SelectedOption = value.Value);
         }
     }
 
