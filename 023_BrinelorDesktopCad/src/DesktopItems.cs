@@ -225,7 +225,7 @@ public static class DesktopMultiItemOutput
                 var stl = await Task.Run(() => StlMeshExporter.Export(item.Mesh), cancellationToken).ConfigureAwait(false);
                 // The mesh written is checked with the exporter's own geometry check.
                 StlMeshValidator.Validate(item.Mesh);
-                var fileName = SafeFileName(item.Name, item.ItemId.ToString("N")[..8]);
+                var fileName = SafeFileName(item.Name, "-" + item.ItemId.ToString("N")[..8] + ".stl");
                 // Case-insensitive names remain unique on macOS/Windows too.
                 if (!seenFiles.Add(fileName)) throw new InvalidOperationException("输出文件名发生不可接受的碰撞。");
                 await writeStagedFileAsync(Path.Combine(stage, fileName), stl.Data, cancellationToken).ConfigureAwait(false);

@@ -7,6 +7,7 @@ using Brinelor.Desktop.App.ViewModels;
 using Brinelor.Desktop.App.Views.Pages;
 using Brinelor.Desktop.Content;
 using Brinelor.Desktop.Content.DesignTemplates;
+using CommunityToolkit.Mvvm.Input;
 using static Brinelor.Desktop.App.Tests.AppStartTests;
 
 namespace Brinelor.Desktop.App.Tests;
@@ -80,4 +81,58 @@ public sealed class DesignPageTests(HeadlessApp app)
         Assert.Equal(90, viewModel.CadEditor.TemplateSettings!.Fields["width"].Parameter.NumericValue);
         viewModel.CadEditor.TemplateSettings.CancelCommand?.Execute(null);
     });
+
+    [Fact]
+    public void ConvertAction_OpensItsDialog_ConfirmConvertsAndTheDesignSavesAgain() => app.Run(() =>
+    {
+        var viewModel = Assert.IsType<MainWindowViewModel>(app.Window.DataContext);
+        var editor = StartNameTagDesign(viewModel);
+        RunUntil(() => editor.CanRequestSimpleConversion);
+        var dialog = app.Window.GetVisualDescendants().OfType<PpDialogHost>().Single(host => host.Name == "ModeDowngradeDialog");
+
+        editor.RequestSimpleConversionCommand.Execute(null);
+        Dispatcher.UIThread.RunJobs();
+        Assert.True(dialog.IsOpen && !editor.CanSaveProject);
+        dialog.GetVisualDescendants().OfType<PpButton>().Single(button => button.Name == "PART_ConfirmButton")
+            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+        RunUntil(() => !dialog.IsOpen || editor.ModeChoiceError.Length > 0);
+        Assert.Equal("", editor.ModeChoiceError);
+        Assert.True(editor.IsSimpleEditor && editor.CanSaveProject);
+    });
+
+    [Fact]
+    public void SendToSlicing_TypedTaskName_ShowsOnTheSlicePage() => app.Run(() =>
+    {
+        var viewModel = Assert.IsType<MainWindowViewModel>(app.Window.DataContext);
+        var editor = StartNameTagDesign(viewModel);
+        RunUntil(() => editor.CanUseManufacturingOutput);
+        var dialog = app.Window.GetVisualDescendants().OfType<PpDialogHost>().Single(host => host.Name == "CadOutputPreviewDialog");
+        RunUntilDone(editor.PrepareCadOutputPreviewAsync(CadOutputIntent.SendToSlice));
+        RunUntil(() => editor.CanConfirmNamedCadOutputPreview);
+
+        dialog.GetVisualDescendants().OfType<PpTextField>().Single().Text = "pettag-slice";
+        dialog.GetVisualDescendants().OfType<PpButton>().Single(button => button.Name == "PART_ConfirmButton")
+            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+        SlicingPage? page = null;
+        RunUntil(() => (page = app.Window.GetVisualDescendants().OfType<SlicingPage>().FirstOrDefault(p => p.IsEffectivelyVisible)) is not null
+            && page.GetVisualDescendants().OfType<TextBlock>().Any(text => text.Text == "pettag-slice" && text.IsEffectivelyVisible));
+        Assert.Equal("pettag-slice", viewModel.SliceWorkspaceTitle);
+    });
+
+    // A name tag started from its first style and finished with its settings' Done.
+    private static CadEditorViewModel StartNameTagDesign(MainWindowViewModel viewModel)
+    {
+        RunUntil(() => !viewModel.IsBusy);
+        if (viewModel.IsLoginDialogOpen)
+            viewModel.CloseLoginDialogCommand.Execute(null);
+        RunUntilDone(viewModel.NavigateCommand.ExecuteAsync("design"));
+        viewModel.CadEditor.TemplateSettings?.CancelCommand?.Execute(null);
+        RunUntilDone(viewModel.StartTemplateStyleAsync(DesignTemplateCatalogService.StyleOptions(BuiltInLocalTemplateProvider.NameplateId)[0]));
+        var editor = viewModel.CadEditor;
+        RunUntil(() => editor.TemplateSettings?.IsBuilding == false);
+        RunUntilDone(((IAsyncRelayCommand)editor.TemplateSettings!.ApplyAndCloseCommand!).ExecuteAsync(null));
+        return editor;
+    }
 }

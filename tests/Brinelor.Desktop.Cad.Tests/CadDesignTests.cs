@@ -95,6 +95,28 @@ public class CadDesignTests
         Assert.Equal(0.5, Volume(ManifoldCadMeshBoolean.Intersect(Cube(0), Cube(0.5))), 9);
     }
 
+    // A two-item design written as separate STL files names each <item name>-<first 8 of its id>.stl.
+    [Fact]
+    public async Task SeparateItemOutputWritesNamedStlFiles()
+    {
+        var session = new CadDesignSession();
+        session.NewEmptyProject("Two");
+        Guid[] items = [await session.AddShapeToNewItemAsync("basic.box", "Box"), await session.AddShapeToNewItemAsync("basic.cylinder", "Can")];
+        var folder = Path.Combine(Path.GetTempPath(), $"cad-{Guid.NewGuid():N}");
+        try
+        {
+            using var compiler = new DesktopCadMeshCompiler();
+            await DesktopMultiItemOutput.WriteSeparateAsync(compiler, session.Document, items, folder, true, () => true);
+
+            var expected = items.Select(id => $"{session.Items.Single(item => item.Id == id).Name}-{id.ToString("N")[..8]}.stl");
+            Assert.Equal(expected.Order(), Directory.GetFiles(folder).Select(Path.GetFileName).Order());
+        }
+        finally
+        {
+            if (Directory.Exists(folder)) Directory.Delete(folder, true);
+        }
+    }
+
     // The round-rim pen holder's shell and rim ring meet on nearly coincident faces: their union must come back closed.
     [Fact]
     public void PenHolderShellAndRimUnionStaysClosed()

@@ -219,7 +219,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         }
     }
 
-    private async Task LoadCadExportIntoWorkspaceAsync(string path, CancellationToken cancellationToken, string? expectedInputSha256 = null, bool append = false) {
+    private async Task LoadCadExportIntoWorkspaceAsync(string path, CancellationToken cancellationToken, string? expectedInputSha256 = null, bool append = false, string? objectName = null) {
         await NavigateAsync("slice", cancellationToken);
         var paths = new[] { path };
         // The workspace is replaced unless appending was asked for, and even then it is replaced
@@ -228,7 +228,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         var replace = !append || _isBundledDemoWorkspace || !_workspaceService.HasActivePlateObjects;
         // A single expected hash becomes a one-element array that matches the single path; null
         // means no hash check.
-        await LoadModelsCoreAsync(paths, replace: replace, isBundledDemo: false, cancellationToken, recordRecent: false, expectedInputSha256: expectedInputSha256 is null ? null : [expectedInputSha256]);
+        await LoadModelsCoreAsync(paths, replace: replace, isBundledDemo: false, cancellationToken, recordRecent: false, expectedInputSha256: expectedInputSha256 is null ? null : [expectedInputSha256], objectNames: objectName is null ? null : [objectName]);
         RefreshLocalLibrary();
         SetLocalizedStatus("Workspace.Status.CadImported", false, Path.GetFileName(path));
     }

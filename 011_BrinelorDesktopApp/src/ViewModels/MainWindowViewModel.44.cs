@@ -124,8 +124,10 @@ namespace Brinelor.Desktop.App.ViewModels
             else
             {
                 await LoadCadExportIntoWorkspaceAsync(
-                    request.ExportPath, cancellationToken, request.Source?.StlSha256, append);
+                    request.ExportPath, cancellationToken, request.Source?.StlSha256, append, request.EffectiveDisplayName);
             }
+            // The slicing task takes the name typed in the CAD output dialog.
+            RememberCadWorkspaceTaskName(request.EffectiveDisplayName);
 
             // The received objects are the ones the load added (a replacing load leaves only them),
             // in load order (item order for an itemized request); each carries the accent drawing

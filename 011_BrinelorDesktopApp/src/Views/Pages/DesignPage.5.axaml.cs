@@ -64,6 +64,12 @@ public sealed partial class DesignPage : ContentPage
         Workspace?.CadEditor.ContinueSimpleReadOnlyCommand.Execute(null);
     }
 
+    private async void ModeDowngrade_OnConfirmed(object? sender, RoutedEventArgs e)
+    {
+        if (Workspace?.CadEditor is { } editor)
+            await editor.ConvertToSimpleMeshesCommand.ExecuteAsync(null);
+    }
+
     private void ModeDowngrade_OnClosed(object? sender, RoutedEventArgs e)
     {
         Workspace?.CadEditor.CancelModeDowngradeCommand.Execute(null);
