@@ -168,8 +168,8 @@ public static class NameplatePlanarGeometry
         return conformed;
     }
 
-    public static Vector2[][] Offset(IEnumerable<Vector2[]> source, double distance) =>
-        Rings(Clipper.InflatePaths(Paths(source), distance * Scale, JoinType.Miter, EndType.Polygon, 2.0, 200));
+    public static Vector2[][] Offset(IEnumerable<Vector2[]> source, double distance, JoinType join = JoinType.Miter) =>
+        Rings(Clipper.InflatePaths(Paths(source), distance * Scale, join, EndType.Polygon, 2.0, 200));
 
     public static NameplateRectangle Bounds(IEnumerable<Vector2[]> rings)
     {

@@ -263,8 +263,8 @@ public static class DoorSignFaceLayout
                 }
                 // Growing the text by just under 2 mm before the intersection test means the
                 // pattern must stay about 2 mm clear of the text outline, not just its bounding
-                // box.
-                if (NameplatePlanarGeometry.Intersects(NameplatePlanarGeometry.Offset(textManual, PatternGap - 0.001), artFinal))
+                // box. The growth has round corners, so a glyph corner reaches no further.
+                if (NameplatePlanarGeometry.Intersects(NameplatePlanarGeometry.Offset(textManual, PatternGap - 0.001, Clipper2Lib.JoinType.Round), artFinal))
                 {
                     return null;
                 }
