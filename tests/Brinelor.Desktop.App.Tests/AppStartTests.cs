@@ -136,8 +136,14 @@ public sealed class AppStartTests(HeadlessApp app)
         RunUntilDone(viewModel.SaveCadProjectAsync(project));
         using var instanceLock = new DesktopSingleInstanceLock();
         Assert.True(instanceLock.TryAcquire());
+        // Waited for until the editor has loaded it, so the load does not run on into a later test.
+        var loading = false;
+        void Loading(object? sender, System.ComponentModel.PropertyChangedEventArgs e) =>
+            loading |= e.PropertyName == nameof(CadEditorViewModel.IsBusy) && viewModel.CadEditor.IsBusy;
+        viewModel.CadEditor.PropertyChanged += Loading;
         RunUntilDone(Task.Run(() => Program.Main(["--open-project=" + project])));
-        RunUntil(() => viewModel.CurrentPage == "design" && viewModel.IsDesignEditorOpen);
+        RunUntil(() => viewModel.CurrentPage == "design" && viewModel.IsDesignEditorOpen && loading && !viewModel.CadEditor.IsBusy);
+        viewModel.CadEditor.PropertyChanged -= Loading;
         Assert.Equal(0, Environment.ExitCode);
         Assert.Empty(failures);
 

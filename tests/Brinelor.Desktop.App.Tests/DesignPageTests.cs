@@ -146,7 +146,8 @@ public sealed class DesignPageTests(HeadlessApp app)
         Assert.Equal("pettag-slice", viewModel.SliceWorkspaceTitle);
     });
 
-    // A name tag started from its first style and finished with its settings' Done.
+    // A name tag started from its first style in a new project (File → New, Discard: a style started
+    // in an open design is added to it) and finished with its settings' Done.
     private static CadEditorViewModel StartNameTagDesign(MainWindowViewModel viewModel)
     {
         RunUntil(() => !viewModel.IsBusy);
@@ -154,6 +155,7 @@ public sealed class DesignPageTests(HeadlessApp app)
             viewModel.CloseLoginDialogCommand.Execute(null);
         RunUntilDone(viewModel.NavigateCommand.ExecuteAsync("design"));
         viewModel.CadEditor.TemplateSettings?.CancelCommand?.Execute(null);
+        RunUntilDone(viewModel.StartNewCadDesignAsync(discardUnsavedChanges: true));
         RunUntilDone(viewModel.StartTemplateStyleAsync(DesignTemplateCatalogService.StyleOptions(BuiltInLocalTemplateProvider.NameplateId)[0]));
         var editor = viewModel.CadEditor;
         RunUntil(() => editor.TemplateSettings?.IsBuilding == false);
