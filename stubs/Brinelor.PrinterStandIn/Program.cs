@@ -3,7 +3,8 @@
 // way the app's discovery listens (PriraFen.Core BelrarenDiscoveryProtocol: "WTIP:… WTNAME:…
 // WTTYPE:… WTID:…" to port 5090) and answers the WPCP v2 HTTP calls that
 // Brinelor.Desktop.Devices.WpcpClient makes (api/v2/manifest, state, command, file, files, camera),
-// keeping the files it is sent and a print job that job.start/pause/resume/cancel change.
+// keeping the files it is sent, a print job that job.start/pause/resume/cancel change, its heaters
+// (thermal.set_hotend/set_bed) and its axes (motion.home/jog/motors.disable).
 // The app reaches it at http://<Address>/ (the WPCP client has no port setting, so HttpPort stays
 // 80 for the app), found by discovery or added by that address. Settings: --Key=value (Address,
 // HttpPort, AnnounceTo, AnnounceSeconds, Name, MachineType, Model, DeviceId, PrintSeconds,

@@ -1,7 +1,10 @@
 using Avalonia.Automation;
 using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Input;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
+using Brinelor.Desktop.App.Controls;
 using Brinelor.Desktop.App.ViewModels;
 using Brinelor.PrinterStandIn;
 using CommunityToolkit.Mvvm.Input;
@@ -125,21 +128,118 @@ public sealed class PrinterStandInTests(HeadlessApp app)
         }
     });
 
-    private static void RunUntilDone(Task task)
+    [Fact]
+    public void SendDialog_SaveToQueue_QueuesTheSlicedJobForThePrinterAndSendsItNothing() => app.Run(() =>
     {
-        RunUntil(() => task.IsCompleted);
+        var viewModel = Assert.IsType<MainWindowViewModel>(app.Window.DataContext);
+        var data = Directory.CreateTempSubdirectory("brinelor-app-tests-printer-").FullName;
+        var printer = PrinterStandInApp.Create([$"--DataDirectory={data}", "--Address=127.0.44.54", "--AnnounceTo=127.0.44.54:9"]);
+        RunUntilDone(printer.StartAsync());
+        try
+        {
+            RunUntil(() => !viewModel.IsLanDiscoveryBusy && !viewModel.IsBusy && !viewModel.IsPrinterConnecting);
+            if (viewModel.IsLoginDialogOpen)
+                viewModel.CloseLoginDialogCommand.Execute(null);
+            viewModel.ManualPrinterIpAddress = "127.0.44.54";
+            RunUntilDone(viewModel.AddManualPrinterCommand.ExecuteAsync(null));
+            Assert.True(viewModel.IsPrinterConnectionConfirmed);
+            RunUntilDone(viewModel.NavigateCommand.ExecuteAsync("slice"));
+            var model = Path.Combine(data, "queued-part.stl");
+            File.Copy(Path.Combine(AppContext.BaseDirectory, "Assets", "demo-cylinder.stl"), model);
+            RunUntilDone(viewModel.ImportModelsAsync([model]));
+            RunUntilDone(viewModel.SliceCommand.ExecuteAsync(null), seconds: 120);
+            Assert.True(viewModel.IsArtifactReady);
+
+            var queuedBefore = viewModel.QueueJobs.Select(job => job.JobId).ToArray();
+            RunUntilDone(viewModel.OpenSendDialogCommand.ExecuteAsync(null));
+            var buttons = app.Window.GetVisualDescendants().OfType<Button>().ToArray();
+            var queueOption = buttons.Single(button => AutomationProperties.GetAutomationId(button) == "SendDialogSaveToQueueOption");
+            var primary = buttons.Single(button => AutomationProperties.GetAutomationId(button) == "SendDialogPrimaryButton");
+            Assert.True(queueOption.IsEffectivelyVisible);
+            RunUntilDone(Assert.IsAssignableFrom<IAsyncRelayCommand>(queueOption.Command).ExecuteAsync(null));
+            RunUntil(() => primary.IsEffectivelyEnabled);
+            RunUntilDone(Assert.IsAssignableFrom<IAsyncRelayCommand>(primary.Command).ExecuteAsync(null));
+
+            Assert.True(viewModel.IsQueueSaveCompleted);
+            var job = Assert.Single(viewModel.QueueJobs, job => !queuedBefore.Contains(job.JobId));
+            Assert.Equal("127.0.44.54", job.TargetName);
+            Assert.Empty(Directory.GetFiles(Path.Combine(data, "tf")));
+            // "View queue" shows the Queue page with the job.
+            RunUntilDone(Assert.IsAssignableFrom<IAsyncRelayCommand>(primary.Command).ExecuteAsync(null));
+            Assert.Equal("queue", viewModel.CurrentPage);
+            RunUntilDone(viewModel.CancelSelectedQueueJobCommand.ExecuteAsync(null));
+            RunUntilDone(viewModel.RemoveManagedPrinterCommand.ExecuteAsync(null));
+            RunUntilDone(viewModel.RemoveManagedPrinterCommand.ExecuteAsync(null));
+        }
+        finally
+        {
+            RunUntilDone(printer.StopAsync());
+        }
+    });
+
+    [Fact]
+    public void DevicePage_HotendTargetTypedAndApplied_BecomesThePrintersTargetAndItHeats() => app.Run(() =>
+    {
+        var viewModel = Assert.IsType<MainWindowViewModel>(app.Window.DataContext);
+        var data = Directory.CreateTempSubdirectory("brinelor-app-tests-printer-").FullName;
+        var printer = PrinterStandInApp.Create([$"--DataDirectory={data}", "--Address=127.0.44.55", "--AnnounceTo=127.0.44.55:9"]);
+        RunUntilDone(printer.StartAsync());
+        try
+        {
+            RunUntil(() => !viewModel.IsLanDiscoveryBusy && !viewModel.IsBusy && !viewModel.IsPrinterConnecting);
+            if (viewModel.IsLoginDialogOpen)
+                viewModel.CloseLoginDialogCommand.Execute(null);
+            viewModel.ManualPrinterIpAddress = "127.0.44.55";
+            RunUntilDone(viewModel.AddManualPrinterCommand.ExecuteAsync(null));
+            RunUntilDone(viewModel.NavigateCommand.ExecuteAsync("device"));
+            RunUntilDone(viewModel.SelectDeviceSectionCommand.ExecuteAsync("status"));
+            PpNumericEditor? hotend = null;
+            RunUntil(() => (hotend = app.Window.GetVisualDescendants().OfType<PpNumericEditor>()
+                .FirstOrDefault(editor => editor.Name == "DeviceHotendNumericField" && editor.IsEffectivelyVisible && editor.IsEffectivelyEnabled)) is not null);
+            var apply = app.Window.GetVisualDescendants().OfType<Button>()
+                .Single(button => AutomationProperties.GetAutomationId(button) == "DeviceApplyHotendButton");
+
+            // Typed into the field, then its Apply pressed.
+            hotend!.GetVisualDescendants().OfType<TextBox>().First().Focus();
+            app.Window.KeyPressQwerty(PhysicalKey.A, RawInputModifiers.Control);
+            foreach (var key in "200")
+                app.Window.KeyTextInput(key.ToString());
+            apply.Focus();
+            app.Window.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.None);
+
+            using var http = new HttpClient();
+            double Reading(string name)
+            {
+                var state = http.GetStringAsync("http://127.0.44.55/api/v2/state");
+                RunUntilDone(state);
+                return System.Text.Json.JsonDocument.Parse(state.Result).RootElement.GetProperty("temperature_c").GetProperty(name).GetDouble();
+            }
+            RunUntil(() => Reading("hotend_target") == 200);
+            RunUntil(() => Reading("hotend_current") > 30);
+            RunUntilDone(viewModel.RemoveManagedPrinterCommand.ExecuteAsync(null));
+            RunUntilDone(viewModel.RemoveManagedPrinterCommand.ExecuteAsync(null));
+        }
+        finally
+        {
+            RunUntilDone(printer.StopAsync());
+        }
+    });
+
+    private static void RunUntilDone(Task task, int seconds = 30)
+    {
+        RunUntil(() => task.IsCompleted, seconds);
         task.GetAwaiter().GetResult();
     }
 
-    private static void RunUntil(Func<bool> condition)
+    private static void RunUntil(Func<bool> condition, int seconds = 30)
     {
-        var deadline = DateTime.UtcNow.AddSeconds(30);
+        var deadline = DateTime.UtcNow.AddSeconds(seconds);
         while (!condition() && DateTime.UtcNow < deadline)
         {
             Dispatcher.UIThread.RunJobs();
             Thread.Sleep(5);
         }
         Dispatcher.UIThread.RunJobs();
-        Assert.True(condition(), "the app did not get there in 30 s");
+        Assert.True(condition(), $"the app did not get there in {seconds} s");
     }
 }

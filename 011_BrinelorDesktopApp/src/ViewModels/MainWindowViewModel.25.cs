@@ -458,9 +458,9 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         IsWpcpPrivateMode = state.IsPrivate;
     }
 
-    /// <summary>A manually typed address is used as both the record's id and its IP.</summary>
+    /// <summary>A manually typed address is used as the record's IP, its name and its id.</summary>
     private static DiscoveredPrinter CreateManualDiscovery(string address) => new(
-        new BelrarenDiscoveryRecord(address, "手动地址", string.Empty, address, string.Empty),
+        new BelrarenDiscoveryRecord(address, address, string.Empty, address, "手动地址"),
         address,
         DateTimeOffset.UtcNow);
 

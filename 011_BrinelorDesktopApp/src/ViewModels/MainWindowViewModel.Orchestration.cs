@@ -616,7 +616,8 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     /// <summary>
     /// The send dialog's primary button does what SendPrimaryActionText says: after a success it
     /// closes the dialog and shows the printer's status (read again, nothing is sent), after a
-    /// failure it sends again, after a queue save it shows the queue, and otherwise it sends.
+    /// failure it sends again, after a queue save it shows the queue, with "save to queue" chosen it
+    /// saves the job to the queue (the printer is not contacted), and otherwise it sends.
     /// </summary>
     [RelayCommand]
     private async Task InvokeSendPrimaryActionAsync(CancellationToken cancellationToken)
@@ -632,6 +633,10 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         {
             CloseSendDialog();
             await NavigateAsync("queue", cancellationToken);
+        }
+        else if (SendDialogPhase != SendDialogPhase.Failure && IsSaveToQueueSelected)
+        {
+            IsQueueSaveCompleted = await SaveCurrentArtifactToQueueAsync(cancellationToken);
         }
         else
         {
