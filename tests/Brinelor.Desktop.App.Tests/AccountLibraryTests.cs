@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Net;
 using Avalonia.Automation;
 using Avalonia.Controls;
@@ -7,12 +8,15 @@ using Avalonia.VisualTree;
 using Brinelor.CloudStandIn;
 using Brinelor.Desktop.App.Controls;
 using Brinelor.Desktop.App.ViewModels;
+using Brinelor.Desktop.App.Views.Pages;
+using Brinelor.Desktop.Content;
+using Brinelor.Desktop.Localization;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.AspNetCore.Builder;
 
 namespace Brinelor.Desktop.App.Tests;
 
-/// <summary>Sign-in and the Library page against the cloud stand-in, through the started app.</summary>
+/// <summary>Sign-in, the Library page and the Settings page's reset against the cloud stand-in, through the started app.</summary>
 public sealed class AccountLibraryTests(HeadlessApp app) : IClassFixture<AccountLibraryTests.CloudStandIn>
 {
     [Fact]
@@ -54,6 +58,38 @@ public sealed class AccountLibraryTests(HeadlessApp app) : IClassFixture<Account
             .Single(control => AutomationProperties.GetAutomationId(control) == "GalleryModelList");
         Assert.Equal(["Dragon", "Vase"], list.GetVisualDescendants().OfType<TextBlock>()
             .Select(text => text.Text).Where(text => text is "Dragon" or "Vase"));
+        SignOut(viewModel);
+    });
+
+    [Fact]
+    public void SettingsReset_BringsThemeLanguageAndStartPageBackToTheirDefaults_AndKeepsTheSignIn() => app.Run(() =>
+    {
+        var viewModel = Assert.IsType<MainWindowViewModel>(app.Window.DataContext);
+        viewModel.DesktopLoginEmail = CloudStandIn.Email;
+        viewModel.DesktopLoginPassword = CloudStandIn.Password;
+        RunUntilDone(viewModel.SignInDesktopAccountCommand.ExecuteAsync(null));
+        RunUntilDone(viewModel.NavigateCommand.ExecuteAsync("settings"));
+        var page = app.Window.GetVisualDescendants().OfType<SettingsPage>().Single(p => p.IsEffectivelyVisible);
+        var boxes = page.GetVisualDescendants().OfType<ComboBox>().ToArray();
+        var theme = boxes.Single(box => ReferenceEquals(box.ItemsSource, viewModel.ThemeOptions));
+        var language = boxes.Single(box => AutomationProperties.GetAutomationId(box) == "SettingsLanguageBox");
+        var startPage = boxes.Single(box => AutomationProperties.GetAutomationId(box) == "SettingsStartupPageBox");
+        var reset = page.GetVisualDescendants().OfType<Button>()
+            .Single(button => AutomationProperties.GetAutomationId(button) == "SettingsResetButton");
+
+        theme.SelectedItem = viewModel.ThemeOptions.Single(option => option.Value == DesktopThemePreference.Dark);
+        language.SelectedValue = "fr-FR";
+        startPage.SelectedItem = viewModel.StartupPageOptions.Single(option => option.Value == DesktopStartupPage.Academy);
+        RunUntil(() => viewModel.LanguageCode == "fr-FR");
+        RunUntilDone(Assert.IsAssignableFrom<IAsyncRelayCommand>(reset.Command).ExecuteAsync(null));
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.Equal(DesktopThemePreference.Light, Assert.IsType<DesktopThemeOption>(theme.SelectedItem).Value);
+        var defaultLanguage = DesktopLanguageCatalog.Resolve(null, CultureInfo.CurrentUICulture.Name);
+        Assert.Equal(defaultLanguage, viewModel.LanguageCode);
+        Assert.Equal(defaultLanguage, language.SelectedValue);
+        Assert.Equal(DesktopStartupPage.Home, Assert.IsType<DesktopStartupPageOption>(startPage.SelectedItem).Value);
+        Assert.True(viewModel.IsDesktopAccountAuthenticated);
         SignOut(viewModel);
     });
 

@@ -14,7 +14,7 @@ public sealed partial class DesignPage
 {
     /// <summary>
     /// The context menu of a selected design item (ShowCadContextMenu form): rename, edit its
-    /// geometry, show/hide and lock the items, delete. Anchored at the row's bounds when given,
+    /// geometry or its template's parameters, show/hide and lock the items, delete. Anchored at the row's bounds when given,
     /// else at the pointer.
     /// </summary>
     private void ShowDesignItemContextMenu(Control source, CadEditorViewModel editor, Rect? placementRect = null)
@@ -40,6 +40,8 @@ public sealed partial class DesignPage
         AddContextMenuItem(menu, UiText("Design.Context.EditItem"), editor.EditDesignItemCommand,
             editor.IsSingleDesignItemSelected && editor.SelectedDesignItemId is not null,
             editor.SelectedDesignItemId, automationId: "CadContextEditItem");
+        AddContextMenuItem(menu, UiText("Design.Context.EditTemplateParameters"), Workspace?.EditItemTemplateParametersCommand,
+            editor.CanEditTemplateParameters, automationId: "CadContextEditTemplateParameters");
         AddContextMenuSeparator(menu);
         AddContextMenuItem(menu, UiText("Design.Context.ToggleItemVisibility"), editor.ToggleDesignItemVisibilityCommand, true,
             automationId: "CadContextToggleItemVisibility");
