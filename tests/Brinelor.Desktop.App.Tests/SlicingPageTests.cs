@@ -1,3 +1,4 @@
+using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Headless;
@@ -65,4 +66,111 @@ public sealed class SlicingPageTests(HeadlessApp app)
 
         Assert.Equal(0.16m, viewModel.Settings.Single(setting => setting.NativeKey == "layer_height").ExactNumericValue);
     });
+
+    [Fact]
+    public void ToolStripArray_LinearArrayOfThree_AddsTwoCopies() => app.Run(() =>
+    {
+        var (viewModel, page) = OpenSlicePageWith("arrayed-part.stl", File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "Assets", "demo-cylinder.stl")));
+        var before = viewModel.WorkspaceObjects.Count;
+
+        // The tool strip's Array opens the array editor in the special-editor panel; its default is a
+        // linear array of 3 along X.
+        Click(page, "SliceToolArray");
+        Assert.Equal(3, viewModel.WorkspaceArrayCount);
+        Click(page, "SliceArrayApplyButton");
+
+        RunUntil(() => viewModel.WorkspaceObjects.Count == before + 2);
+        Assert.Equal(3, viewModel.WorkspaceObjects.Count(item => item.Name.StartsWith("arrayed-part", StringComparison.Ordinal)));
+    });
+
+    [Fact]
+    public void BrokenModel_AnalysedAndRepaired_IsWatertight() => app.Run(() =>
+    {
+        var (viewModel, page) = OpenSlicePageWith("holed-box.stl", HoledBoxStl());
+
+        Click(page, "SliceToolAnalyzeMesh");
+        RunUntil(() => viewModel.HasMeshDiagnosisResult);
+        Assert.True(viewModel.HasMeshDiagnosisIssues);
+        Click(page, "SliceMeshRepairButton");
+        Click(page, "SliceMeshRepairConfirmButton");
+        RunUntil(() => !viewModel.IsMeshRepairConfirmationOpen);
+        Click(page, "SliceToolAnalyzeMesh");
+
+        RunUntil(() => viewModel.HasMeshDiagnosisResult);
+        Assert.False(viewModel.HasMeshDiagnosisIssues);
+    });
+
+    // The Slice page with a model imported and selected.
+    private (MainWindowViewModel ViewModel, SlicingPage Page) OpenSlicePageWith(string name, byte[] stl)
+    {
+        var viewModel = Assert.IsType<MainWindowViewModel>(app.Window.DataContext);
+        RunUntil(() => !viewModel.IsBusy);
+        if (viewModel.IsLoginDialogOpen)
+            viewModel.CloseLoginDialogCommand.Execute(null);
+        RunUntilDone(viewModel.NavigateCommand.ExecuteAsync("slice"));
+        SlicingPage? page = null;
+        RunUntil(() => (page = app.Window.GetVisualDescendants().OfType<SlicingPage>().FirstOrDefault(p => p.IsEffectivelyVisible)) is not null);
+        var model = Path.Combine(Directory.CreateDirectory(app.Root).FullName, name);
+        File.WriteAllBytes(model, stl);
+        RunUntilDone(viewModel.ImportModelsAsync([model]));
+        RunUntil(() => viewModel.WorkspaceSnapshot?.SelectedObject?.Name == Path.GetFileNameWithoutExtension(name) && !viewModel.IsBusy);
+        return (viewModel, page!);
+    }
+
+    // A mouse click in the middle of the page's button with this automation id, once it shows.
+    private void Click(SlicingPage page, string automationId)
+    {
+        Button? button = null;
+        RunUntil(() =>
+        {
+            AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+            button = page.GetVisualDescendants().OfType<Button>().FirstOrDefault(candidate =>
+                AutomationProperties.GetAutomationId(candidate) == automationId);
+            button?.BringIntoView();
+            return button is { IsEffectivelyVisible: true, IsEffectivelyEnabled: true };
+        });
+        var target = button!;
+        var point = target.TranslatePoint(new Point(target.Bounds.Width / 2, target.Bounds.Height / 2), app.Window)!.Value;
+        app.Window.MouseDown(point, MouseButton.Left);
+        app.Window.MouseUp(point, MouseButton.Left);
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    // A closed 20 mm box of 5 mm squares with one square of its top left open: a hole the default
+    // repair fills.
+    private static byte[] HoledBoxStl()
+    {
+        var triangles = new List<float[]>();
+        void Face(float[] origin, float[] u, float[] v, bool holed)
+        {
+            for (var i = 0; i < 4; i++)
+                for (var j = 0; j < 4; j++)
+                {
+                    if (holed && (i, j) == (1, 2))
+                        continue;
+                    float[] At(int a, int b) => [.. Enumerable.Range(0, 3).Select(k => origin[k] + (u[k] * a + v[k] * b) * 5)];
+                    triangles.Add([.. At(i, j), .. At(i + 1, j), .. At(i + 1, j + 1)]);
+                    triangles.Add([.. At(i, j), .. At(i + 1, j + 1), .. At(i, j + 1)]);
+                }
+        }
+        Face([0, 0, 0], [0, 1, 0], [1, 0, 0], false);
+        Face([0, 0, 20], [1, 0, 0], [0, 1, 0], true);
+        Face([0, 0, 0], [1, 0, 0], [0, 0, 1], false);
+        Face([0, 20, 0], [0, 0, 1], [1, 0, 0], false);
+        Face([0, 0, 0], [0, 0, 1], [0, 1, 0], false);
+        Face([20, 0, 0], [0, 1, 0], [0, 0, 1], false);
+        using var stream = new MemoryStream();
+        using var writer = new BinaryWriter(stream);
+        writer.Write(new byte[80]);
+        writer.Write(triangles.Count);
+        foreach (var triangle in triangles)
+        {
+            writer.Write(new byte[12]);
+            foreach (var coordinate in triangle)
+                writer.Write(coordinate);
+            writer.Write((ushort)0);
+        }
+        writer.Flush();
+        return stream.ToArray();
+    }
 }

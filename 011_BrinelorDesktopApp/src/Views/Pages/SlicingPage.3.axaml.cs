@@ -325,6 +325,18 @@ public sealed partial class SlicingPage : ContentPage
         }
     }
 
+    private void ModelWorkspacePreview_OnSurfacePaint(
+        object? sender,
+        WorkspaceSurfacePaintEventArgs eventArgs)
+    {
+        // The measure tool's click completes at once; its picked point starts or ends the
+        // measurement.
+        if (eventArgs is { Mode: Brinelor.Desktop.Workspace.WorkspaceGizmoMode.Measure, Phase: WorkspaceGizmoGesturePhase.Completed })
+        {
+            Workspace?.SelectMeasurementPoint(eventArgs.ObjectId, eventArgs.Position);
+        }
+    }
+
     private void ModelWorkspacePreview_OnContextMenuRequested(
         object? sender,
         WorkspaceContextMenuRequestedEventArgs eventArgs)
