@@ -3,7 +3,8 @@
 // BRINELOR_DESKTOP_ACADEMY_BASE_URL):
 //   GET academy/api/academy?machine=&lang=  -> {beginnerCourses, deviceVideos, manuals, stemLevels:
 //        [{levelNumber, usesLegacyFallback, courses}], warnings}, each course a resource {id, kind,
-//        title, subtitle, url, imageUrl, badge, lessonNumber, levelNumber}
+//        title, subtitle, url, imageUrl, badge, lessonNumber, levelNumber}, kind one of Video, Lesson,
+//        ChallengeLevel, ShowcaseVideo (part 015 refuses the whole answer for any other)
 // Content is read on each call from <DataDirectory>/academy/academy[.<lang>].json (the language's
 // file when there is one): {beginnerCourses, manuals, stemLevels, deviceVideos: {<machine>: [...]}}.
 // Device videos are those listed under the machine's name (case-insensitive); a machine with none
