@@ -71,8 +71,8 @@ public sealed class DesktopPrinterCalibrationTransport : ICalibrationTransport
         return new CalibrationDeviceObservation(
             target.DeviceId,
             DateTimeOffset.UtcNow,
-            runtime.IsOnline && !busy,
-            busy);
+            busy,
+            runtime.IsOnline && !busy);
     }
 
     /// <summary>只读当前传输支持的 Z offset；不可用时返回 null，不能伪造成功或跳过验收。</summary>
@@ -243,7 +243,7 @@ public sealed class DesktopPrinterCalibrationTransport : ICalibrationTransport
         // Operational and Paused are the only states that allow a write. An offline printer or any
         // other state throws an exception instead of returning false.
         var safeToAdjust = runtime.IsOnline && runtime.State is
-            PriraFen.Core.Printers.Legacy.Belraren.BelrarenPrinterState.Printing or
+            PriraFen.Core.Printers.Legacy.Belraren.BelrarenPrinterState.Idle or
             PriraFen.Core.Printers.Legacy.Belraren.BelrarenPrinterState.Paused;
         if (!safeToAdjust)
             throw new InvalidOperationException(

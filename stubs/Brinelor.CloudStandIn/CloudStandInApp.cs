@@ -43,6 +43,7 @@ public static class CloudStandInApp
         new ModelingService(dataRoot, door, app.Logger).Map(app);
         new AiCadService(builder.Configuration.GetSection("AiCad"), dataRoot, door).Map(app);
         new AcademyService(dataRoot).Map(app);
+        new FirmwareCatalogService(dataRoot).Map(app);
         return app;
     }
 }

@@ -8,6 +8,7 @@
 // service (api/v1/login...), DoorService, over HTTPS with the stand-in's own certificate; the model
 // gallery (gallery/...), GalleryService; the online templates and modeling tasks
 // (modeling-service/...), ModelingService; the AI CAD service's account-level calls
-// (api/v1/cad/...), AiCadService. Telemetry needs no server: the Countly stand-in sends nothing.
+// (api/v1/cad/...), AiCadService; the printer firmware catalog and its images (firmware/v2/...),
+// FirmwareCatalogService. Telemetry needs no server: the Countly stand-in sends nothing.
 // The server is built by CloudStandInApp.
 Brinelor.CloudStandIn.CloudStandInApp.Create(args).Run();

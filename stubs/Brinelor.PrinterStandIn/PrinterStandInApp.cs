@@ -16,16 +16,24 @@ public static class PrinterStandInApp
         var dataDirectory = Path.GetFullPath(string.IsNullOrWhiteSpace(settings["DataDirectory"])
             ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Brinelor.PrinterStandIn")
             : settings["DataDirectory"]!);
-        var printer = new StandInPrinter(dataDirectory, TimeSpan.FromSeconds(settings.GetValue("PrintSeconds", 300)));
+        var printer = new StandInPrinter(dataDirectory, TimeSpan.FromSeconds(settings.GetValue("PrintSeconds", 300)),
+            settings.GetValue("FirmwareBytesPerSecond", 64 * 1024));
         var model = settings["Model"] ?? "TINA2SV14";
+        // Protocol=esp: a legacy printer that answers the ESP control protocol on UDP (EspPort) instead of WPCP.
+        var esp = string.Equals(settings["Protocol"], "esp", StringComparison.OrdinalIgnoreCase);
+        if (esp)
+            builder.Services.AddHostedService(_ => new EspControlServer(new IPEndPoint(address, settings.GetValue("EspPort", 5060)), printer));
         builder.Services.AddHostedService(_ => new DiscoveryAnnouncer(
             address,
             IPEndPoint.Parse(settings["AnnounceTo"] ?? "127.255.255.255:5090"),
             TimeSpan.FromSeconds(settings.GetValue("AnnounceSeconds", 2)),
-            $"WTIP:{address} WTNAME:{settings["Name"] ?? "StandIn-Printer"} WTTYPE:{settings["MachineType"] ?? "TP34"} WTID:{settings["DeviceId"] ?? "STANDIN0001"} WTPV:2"));
+            $"WTIP:{address} WTNAME:{settings["Name"] ?? "StandIn-Printer"} WTTYPE:{settings["MachineType"] ?? "TP34"} WTID:{settings["DeviceId"] ?? "STANDIN0001"} WTPV:{(esp ? 1 : 2)}"));
 
         var app = builder.Build();
         app.Logger.LogInformation("Printer stand-in {Model} at http://{Address}/, files in {Directory}", model, address, dataDirectory);
+        // The legacy printer answers on its ESP port only; its HTTP port serves nothing.
+        if (esp)
+            return app;
 
         // What the printer is and what it answers; the commands are the ones StandInPrinter.Execute carries out.
         app.MapGet("/api/v2/manifest", () => Results.Json(new
@@ -34,8 +42,8 @@ public static class PrinterStandInApp
             device = new { model, firmware_family = "standin" },
             auth = new { local_access_mode = "public", private_supported = false },
             commands = StandInPrinter.Commands,
-            features = new { files = true, timelapse = true, camera_live = true, heated_bed = true, firmware_update = false },
-            firmware = new { wifi = "standin", core = "standin" },
+            features = new { files = true, timelapse = true, camera_live = true, heated_bed = true, firmware_update = true },
+            firmware = new { wifi = printer.FirmwareVersions["wifi"], core = printer.FirmwareVersions["core"] },
             manifest_revision = 1
         }));
         app.MapGet("/api/v2/state", () => Results.Json(printer.ReadState()));

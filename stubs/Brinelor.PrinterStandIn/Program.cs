@@ -4,9 +4,13 @@
 // WTTYPE:… WTID:…" to port 5090) and answers the WPCP v2 HTTP calls that
 // Brinelor.Desktop.Devices.WpcpClient makes (api/v2/manifest, state, command, file, files, camera),
 // keeping the files it is sent, a print job that job.start/pause/resume/cancel change, its heaters
-// (thermal.set_hotend/set_bed) and its axes (motion.home/jog/motors.disable).
+// (thermal.set_hotend/set_bed), its axes (motion.home/jog/motors.disable), filament operations
+// (filament.load/unload/change/cancel), firmware updates (firmware.update, the image downloaded from
+// the url the app passes on) and a fault written to <DataDirectory>/fault.json. With Protocol=esp it
+// is instead a legacy printer answering part 006's ESP control protocol on UDP port EspPort (5060):
+// status, temperatures, version and G-code, with the Z probe offset it keeps (calibration).
 // The app reaches it at http://<Address>/ (the WPCP client has no port setting, so HttpPort stays
 // 80 for the app), found by discovery or added by that address. Settings: --Key=value (Address,
 // HttpPort, AnnounceTo, AnnounceSeconds, Name, MachineType, Model, DeviceId, PrintSeconds,
-// DataDirectory; defaults in PrinterStandInApp). The server is built by PrinterStandInApp.
+// DataDirectory, FirmwareBytesPerSecond, Protocol, EspPort; defaults in PrinterStandInApp). The server is built by PrinterStandInApp.
 Brinelor.PrinterStandIn.PrinterStandInApp.Create(args).Run();

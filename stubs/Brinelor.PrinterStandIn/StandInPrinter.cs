@@ -6,7 +6,8 @@
 // toward it at a heater's rate (toward room temperature when the target is 0); a print's end turns
 // both heaters off. motion.home homes the given axes to 0, motion.jog moves homed axes (not below
 // 0), motion.motors.disable makes every axis unhomed; the state reports the homed axes and the
-// position.
+// position. Filament operations, firmware updates and faults are in StandInPrinter.Maintenance.cs,
+// the G-code of the legacy (ESP) protocol in StandInPrinter.GCode.cs.
 using System.Globalization;
 using System.Text.Json;
 using System.Text.RegularExpressions;
@@ -16,7 +17,8 @@ namespace Brinelor.PrinterStandIn;
 public sealed partial class StandInPrinter
 {
     public static readonly string[] Commands = ["job.start", "job.pause", "job.resume", "job.cancel", "file.delete",
-        "thermal.set_hotend", "thermal.set_bed", "motion.jog", "motion.home", "motion.motors.disable"];
+        "thermal.set_hotend", "thermal.set_bed", "motion.jog", "motion.home", "motion.motors.disable",
+        "filament.load", "filament.unload", "filament.change", "filament.cancel", "firmware.update"];
     private const double RoomTemperature = 25;
     private const double HotendMaximum = 250;
     private const double BedMaximum = 120;
@@ -25,6 +27,7 @@ public sealed partial class StandInPrinter
     private const double BedRate = 1;
     private readonly object _gate = new();
     private readonly TimeSpan _printDuration;
+    private readonly string _dataDirectory;
     private readonly string _cardDirectory;
     private readonly string _timelapseDirectory;
     private long _sequence;
@@ -40,8 +43,12 @@ public sealed partial class StandInPrinter
     private readonly double[] _position = new double[3];
     private readonly bool[] _homed = new bool[3];
 
-    public StandInPrinter(string dataDirectory, TimeSpan printDuration)
+    public StandInPrinter(string dataDirectory, TimeSpan printDuration, int firmwareBytesPerSecond = 64 * 1024)
     {
+        _dataDirectory = Directory.CreateDirectory(dataDirectory).FullName;
+        _firmwareBytesPerSecond = firmwareBytesPerSecond;
+        _firmwareVersions = ReadFirmwareVersions();
+        _zOffset = ReadSavedZOffset();
         _cardDirectory = Directory.CreateDirectory(Path.Combine(dataDirectory, "tf")).FullName;
         _timelapseDirectory = Directory.CreateDirectory(Path.Combine(dataDirectory, "timelapse")).FullName;
         _printDuration = printDuration;
@@ -83,13 +90,13 @@ public sealed partial class StandInPrinter
                 job["elapsed_s"] = Math.Round(printed.TotalSeconds);
                 job["remain_s"] = Math.Round((_printDuration - printed).TotalSeconds);
             }
-            return new Dictionary<string, object?>
+            var state = new Dictionary<string, object?>
             {
                 ["seq"] = ++_sequence,
                 ["core_online"] = true,
                 ["printer"] = new
                 {
-                    state = _state,
+                    state = ReportedState(),
                     busy = false,
                     homed_axes = string.Concat("xyz".Where((_, axis) => _homed[axis])),
                     position_mm = new { x = _position[0], y = _position[1], z = _position[2] }
@@ -102,8 +109,12 @@ public sealed partial class StandInPrinter
                     bed_target = _bedTarget
                 },
                 ["job"] = job,
-                ["storage"] = new { present = true, mounted = true }
+                ["storage"] = new { present = true, mounted = true },
+                ["activities"] = Activities()
             };
+            if (ReadFault() is { } fault)
+                state["error"] = fault;
+            return state;
         }
     }
 
@@ -178,6 +189,10 @@ public sealed partial class StandInPrinter
                 case "motion.motors.disable":
                     Array.Clear(_homed);
                     return ("completed", null);
+                case "filament.load" or "filament.unload" or "filament.change" or "filament.cancel":
+                    return ExecuteFilament(command, parameters);
+                case "firmware.update":
+                    return StartFirmwareUpdate(parameters);
                 default:
                     return ("unsupported", $"Unknown command {command}.");
             }
@@ -205,6 +220,7 @@ public sealed partial class StandInPrinter
         _heatersReadAt = now;
         _hotendCurrent = Approach(_hotendCurrent, Math.Max(_hotendTarget, RoomTemperature), HotendRate * seconds);
         _bedCurrent = Approach(_bedCurrent, Math.Max(_bedTarget, RoomTemperature), BedRate * seconds);
+        AdvanceFilament(now);
     }
 
     private static double Approach(double current, double target, double step) =>

@@ -44,6 +44,12 @@ public sealed class HeadlessApp : IDisposable
 
     public string Root { get; } = Path.Combine(Path.GetTempPath(), "brinelor-app-tests", Guid.NewGuid().ToString("N"));
 
+    /// <summary>
+    /// The update service root the app starts with (BRINELOR_UPDATE_ROOT, which the app reads once
+    /// at start): a free port on this machine, where a test can start the cloud stand-in.
+    /// </summary>
+    public Uri UpdateRoot { get; } = FreeLoopbackRoot();
+
     internal DesktopRuntimeServices RuntimeServices { get; private set; } = null!;
 
     public ClassicDesktopStyleApplicationLifetime Lifetime { get; private set; } = null!;
@@ -95,6 +101,7 @@ public sealed class HeadlessApp : IDisposable
         var repository = new DirectoryInfo(AppContext.BaseDirectory);
         while (!File.Exists(Path.Combine(repository.FullName, "Brinelor.Desktop.sln"))) repository = repository.Parent!;
         Environment.SetEnvironmentVariable(SlicerRuntimeRegistry.SlicerRootEnvironmentVariable, Path.Combine(repository.FullName, "stubs", "SlicerRuntime"));
+        Environment.SetEnvironmentVariable("BRINELOR_UPDATE_ROOT", UpdateRoot.AbsoluteUri);
         RuntimeServices = DesktopRuntimeServices.Create(args);
         App.SetRuntimeServices(RuntimeServices);
         Lifetime = new ClassicDesktopStyleApplicationLifetime { Args = args };
@@ -115,5 +122,14 @@ public sealed class HeadlessApp : IDisposable
         Assert.True(local.IsEffectivelyVisible);
         RunUntilDone(Assert.IsAssignableFrom<IAsyncRelayCommand>(local.Command).ExecuteAsync(null));
         Assert.False(viewModel.IsModeSelectionVisible || viewModel.IsLoginDialogOpen);
+    }
+
+    private static Uri FreeLoopbackRoot()
+    {
+        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return new Uri($"http://127.0.0.1:{port}/");
     }
 }

@@ -5,6 +5,7 @@ using Avalonia.Input;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Brinelor.Desktop.App.Controls;
+using Brinelor.CloudStandIn;
 using Brinelor.Desktop.App.ViewModels;
 using Brinelor.PrinterStandIn;
 using CommunityToolkit.Mvvm.Input;
@@ -216,6 +217,127 @@ public sealed class PrinterStandInTests(HeadlessApp app)
             }
             RunUntil(() => Reading("hotend_target") == 200);
             RunUntil(() => Reading("hotend_current") > 30);
+            RunUntilDone(viewModel.RemoveManagedPrinterCommand.ExecuteAsync(null));
+            RunUntilDone(viewModel.RemoveManagedPrinterCommand.ExecuteAsync(null));
+        }
+        finally
+        {
+            RunUntilDone(printer.StopAsync());
+        }
+    });
+
+    [Fact]
+    public void DevicePage_FirmwareUpdate_NeedsTwoPressesAndRunsToTheRestartConfirmationWithThePrinterOnTheNewVersion() => app.Run(() =>
+    {
+        var viewModel = Assert.IsType<MainWindowViewModel>(app.Window.DataContext);
+        var data = Directory.CreateTempSubdirectory("brinelor-app-tests-printer-").FullName;
+        // The catalog (the cloud stand-in at the update root the app started with) holds motor firmware 1.1.0.
+        var images = Directory.CreateDirectory(Path.Combine(data, "cloud", "firmware", "Tina2025Legacy")).FullName;
+        File.WriteAllBytes(Path.Combine(images, "motor-1.1.0.bin"), System.Security.Cryptography.RandomNumberGenerator.GetBytes(96 * 1024));
+        var cloud = CloudStandInApp.Create([$"--DataDirectory={data}/cloud", $"--UpdateFeed:DataDirectory={data}/cloud/update",
+            $"--Urls={app.UpdateRoot.GetLeftPart(UriPartial.Authority)}"]);
+        var printer = PrinterStandInApp.Create([$"--DataDirectory={data}/printer", "--Address=127.0.44.56", "--AnnounceTo=127.0.44.56:9",
+            "--DeviceId=FIRMWARE56", "--FirmwareBytesPerSecond=32768"]);
+        RunUntilDone(cloud.StartAsync());
+        RunUntilDone(printer.StartAsync());
+        using var http = new HttpClient();
+        string CoreVersion()
+        {
+            var manifest = http.GetStringAsync("http://127.0.44.56/api/v2/manifest");
+            RunUntilDone(manifest);
+            return System.Text.Json.JsonDocument.Parse(manifest.Result).RootElement.GetProperty("firmware").GetProperty("core").GetString()!;
+        }
+        try
+        {
+            RunUntil(() => !viewModel.IsLanDiscoveryBusy && !viewModel.IsBusy && !viewModel.IsPrinterConnecting);
+            if (viewModel.IsLoginDialogOpen)
+                viewModel.CloseLoginDialogCommand.Execute(null);
+            viewModel.ManualPrinterIpAddress = "127.0.44.56";
+            RunUntilDone(viewModel.AddManualPrinterCommand.ExecuteAsync(null));
+            RunUntilDone(viewModel.NavigateCommand.ExecuteAsync("device"));
+            RunUntilDone(viewModel.SelectDeviceSectionCommand.ExecuteAsync("management"));
+            Dispatcher.UIThread.RunJobs();
+            Button Find(string id) => app.Window.GetVisualDescendants().OfType<Button>().Single(button => AutomationProperties.GetAutomationId(button) == id);
+            Task Press(Button button) => Assert.IsAssignableFrom<IAsyncRelayCommand>(button.Command).ExecuteAsync(button.CommandParameter);
+            var check = Find("DeviceFirmwareCheckButton");
+            var update = Find("DeviceMotorFirmwareUpdateButton");
+            Assert.True(check.IsEffectivelyVisible);
+            RunUntilDone(Press(check));
+            Assert.True(update.IsEffectivelyEnabled);
+
+            // One press only asks for the confirmation, which lapses: nothing is sent to the printer.
+            RunUntilDone(Press(update));
+            Assert.Equal(viewModel.Texts["Device.ConfirmFirmwareUpdate"], update.Content);
+            RunUntil(() => viewModel.PrinterFirmwareCatalogStatusText == viewModel.Texts["Device.Firmware.Runtime.ConfirmationExpired"], 20);
+            Assert.Equal(viewModel.Texts["Device.UpdateMotorFirmware"], update.Content);
+            Assert.Equal("1.0.0", CoreVersion());
+
+            // Two presses update: the printer downloads the image and asks for its restart to be confirmed.
+            var statuses = new List<string>();
+            viewModel.PropertyChanged += (_, change) =>
+            {
+                if (change.PropertyName == nameof(MainWindowViewModel.PrinterFirmwareCatalogStatusText))
+                    statuses.Add(viewModel.PrinterFirmwareCatalogStatusText);
+            };
+            RunUntilDone(Press(update));
+            RunUntilDone(Press(update), seconds: 60);
+            Assert.Contains(viewModel.Texts["Device.Firmware.Runtime.Monitor.AwaitingConfirmation"], statuses);
+            Assert.Equal("1.1.0", CoreVersion());
+            // The printer reports the new version: a new check finds it up to date and no update waiting.
+            RunUntilDone(Press(check));
+            Assert.Equal(viewModel.Texts["Device.Firmware.Runtime.Catalog.UpToDate"], viewModel.PrinterFirmwareCatalogStatusText);
+            Assert.False(update.IsEffectivelyEnabled);
+            RunUntilDone(viewModel.RemoveManagedPrinterCommand.ExecuteAsync(null));
+            RunUntilDone(viewModel.RemoveManagedPrinterCommand.ExecuteAsync(null));
+        }
+        finally
+        {
+            RunUntilDone(printer.StopAsync());
+            RunUntilDone(cloud.StopAsync());
+        }
+    });
+
+    [Fact]
+    public void DevicePage_Calibration_StartedAdjustedAndSaved_TheLegacyPrinterKeepsTheOffset() => app.Run(() =>
+    {
+        var viewModel = Assert.IsType<MainWindowViewModel>(app.Window.DataContext);
+        var data = Directory.CreateTempSubdirectory("brinelor-app-tests-printer-").FullName;
+        // A legacy (ESP) Tina2C, found on the LAN as its announcement names it.
+        var printer = PrinterStandInApp.Create([$"--DataDirectory={data}", "--Address=127.0.44.57", "--Protocol=esp", "--MachineType=TINA2C",
+            "--DeviceId=CALIBRATE57", "--AnnounceSeconds=1"]);
+        RunUntilDone(printer.StartAsync());
+        try
+        {
+            RunUntil(() => !viewModel.IsLanDiscoveryBusy && !viewModel.IsBusy && !viewModel.IsPrinterConnecting);
+            if (viewModel.IsLoginDialogOpen)
+                viewModel.CloseLoginDialogCommand.Execute(null);
+            RunUntilDone(viewModel.ScanLanPrintersCommand.ExecuteAsync(null));
+            viewModel.SelectedLocalDeviceCandidate = Assert.Single(viewModel.LanDeviceCandidates, candidate => candidate.SerialNumber == "CALIBRATE57");
+            RunUntilDone(viewModel.AddSelectedLocalDeviceCommand.ExecuteAsync(null));
+            viewModel.SelectedManagedPrinter = Assert.Single(viewModel.ManagedPrinters, device => device.SerialNumber == "CALIBRATE57");
+            RunUntilDone(viewModel.NavigateCommand.ExecuteAsync("device"));
+            RunUntilDone(viewModel.SelectDeviceSectionCommand.ExecuteAsync("management"));
+            RunUntil(() => !viewModel.IsPrinterConnecting && !viewModel.IsBusy);
+            RunUntilDone(viewModel.ProbeSelectedDeviceCommand.ExecuteAsync(null));
+            Dispatcher.UIThread.RunJobs();
+            Button Find(string id) => app.Window.GetVisualDescendants().OfType<Button>().Single(button => AutomationProperties.GetAutomationId(button) == id);
+            Task Press(string id)
+            {
+                var button = Find(id);
+                Assert.True(button.IsEffectivelyEnabled, id + " is not enabled");
+                return Assert.IsAssignableFrom<IAsyncRelayCommand>(button.Command).ExecuteAsync(button.CommandParameter);
+            }
+
+            // Started in two presses, its inspection position confirmed, the offset raised a step and saved.
+            RunUntilDone(Press("DeviceCalibrationStartButton"));
+            RunUntilDone(Press("DeviceCalibrationStartButton"));
+            RunUntilDone(Press("DeviceCalibrationConfirmInspectionButton"));
+            RunUntilDone(Press("DeviceCalibrationAdjustButton"));
+            RunUntilDone(Press("DeviceCalibrationMoveUp005Button"));
+            RunUntilDone(Press("DeviceCalibrationSaveButton"));
+            // The printer keeps the saved offset (its M500 store).
+            Assert.Contains("0.05", File.ReadAllText(Path.Combine(data, "eeprom.json")));
+            RunUntilDone(Press("DeviceCalibrationExitButton"));
             RunUntilDone(viewModel.RemoveManagedPrinterCommand.ExecuteAsync(null));
             RunUntilDone(viewModel.RemoveManagedPrinterCommand.ExecuteAsync(null));
         }

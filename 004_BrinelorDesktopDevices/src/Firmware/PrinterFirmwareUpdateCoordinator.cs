@@ -32,6 +32,15 @@ public sealed class PrinterFirmwareUpdateCoordinator(
                 FirmwareCapabilityCatalog.GetProfile(FirmwareFamily.Unknown, mode, 0, false), "inventory_unavailable");
         }
 
+        // A request that waits for its version (FirmwareMonitorPolicy.RequiresVersionConfirmation)
+        // ends once the printer reports the version it installed.
+        foreach (var channel in new[] { FirmwareChannel.Motor, FirmwareChannel.Wifi })
+        {
+            if (await sessionStore.GetAsync(deviceId, channel, cancellationToken).ConfigureAwait(false) is { } active
+                && string.Equals(active.TargetVersion, channel == FirmwareChannel.Motor ? inventory.MotorVersion : inventory.WifiVersion, StringComparison.Ordinal))
+                await sessionStore.RemoveAsync(active, CancellationToken.None).ConfigureAwait(false);
+        }
+
         var family = FirmwareFamilyResolver.Resolve(inventory);
         var result = await catalog.CheckAsync(inventory, family, deviceId, accountProvider() ?? string.Empty, cancellationToken).ConfigureAwait(false);
         var capability = FirmwareCapabilityCatalog.GetProfile(family, mode, inventory.UpdateProtocol, result.Release?.AllowTina2CWifiLocal ?? false);

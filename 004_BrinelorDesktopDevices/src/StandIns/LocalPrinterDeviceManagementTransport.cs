@@ -4,7 +4,9 @@
 // not supported here; PrinterManager passes the NotSupportedException on and the app's
 // device-management, log and parameter commands show their read/write-failed status. No camera
 // descriptor is offered, so the legacy LAN camera capability stays off. A WPCP printer's timelapse
-// videos and live-camera signalling go through the WPCP client, which holds those calls.
+// videos and live-camera signalling go through the WPCP client, which holds those calls. An ESP
+// printer's parameter lines are its firmware's M503 report, read through the ESP client's G-code
+// exchange (the calibration reads its Z offset from them).
 using System.Net;
 using Brinelor.Desktop.Devices.Camera;
 using PriraFen.Core.Printers.Firmware;
@@ -27,8 +29,14 @@ public sealed class LocalPrinterDeviceManagementTransport : IPrinterDeviceManage
     public Task<PrinterDeviceSettingsSnapshot> ReadSettingsAsync(PrintDispatchTarget target, CancellationToken cancellationToken = default)
         => throw new NotSupportedException(Unsupported);
 
-    public Task<IReadOnlyList<string>> ReadParameterLinesAsync(PrintDispatchTarget target, CancellationToken cancellationToken = default)
-        => throw new NotSupportedException(Unsupported);
+    public async Task<IReadOnlyList<string>> ReadParameterLinesAsync(PrintDispatchTarget target, CancellationToken cancellationToken = default)
+    {
+        if (target.Selection.Protocol != BelrarenProtocolKind.LegacyEspUdpTcp || !IPAddress.TryParse(target.Selection.Endpoint, out var address))
+            throw new NotSupportedException(Unsupported);
+        var report = await new LegacyEspPrinterClient(address, target.EspControlPort, target.EspFilePort)
+            .SendGCodeAsync("M503", cancellationToken).ConfigureAwait(false);
+        return report.RawText.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+    }
 
     public Task<DeviceSettingWriteResult> WriteSettingAsync(
         PrintDispatchTarget target,

@@ -188,6 +188,8 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         NotifyDeviceControlState();
         NotifyDeviceFileState();
         NotifyPrinterFilamentState();
+        NotifyPrinterCalibrationState();
+        NotifyPrinterFirmwareState();
         RefreshPrinterParameterEditability();
         NotifyHomePrintPresentation();
 

@@ -7,8 +7,8 @@ using Brinelor.Desktop.Slicing;
 namespace Brinelor.Desktop.App.ViewModels;
 
 /// <summary>
-/// The quick-print, USB-print, timelapse, desktop-update and failure-diagnosis members that the
-/// live flow calls or binds. MainWindowViewModel.75.cs/.76.cs hold an earlier form of these
+/// The quick-print, USB-print, timelapse, desktop-update, failure-diagnosis and filament-start
+/// members that the live flow calls or binds. MainWindowViewModel.75.cs/.76.cs hold an earlier form of these
 /// commands, written against a task-dispatch/update-gate/route-activation model no part has; the
 /// members here follow the live state (quick-print wizard, UsbPrintControl, timelapse generation).
 /// </summary>
@@ -241,5 +241,61 @@ public sealed partial class MainWindowViewModel
         IsFailureDiagnosisOpen = true;
         // Opening the panel always restarts the flow at the symptom step.
         IsFailureDiagnosisSuggestionVisible = false;
+    }
+
+    /// <summary>
+    /// Starts the selected filament operation with the selected material in two presses, as the
+    /// start button's text tells: the first arms a ten-second confirmation (which
+    /// ExpirePrinterFilamentConfirmationAsync lets lapse), a second inside it starts. An accepted
+    /// operation is the one refresh and stop then follow.
+    /// </summary>
+    [RelayCommand]
+    private async Task StartPrinterFilamentOperationAsync(CancellationToken cancellationToken)
+    {
+        if (!CanStartPrinterFilamentOperation
+            || SelectedPrinterFilamentAction is not { } action
+            || SelectedPrinterFilamentMaterial is not { } material)
+        {
+            return;
+        }
+
+        var operation = PrinterFilamentPresentation.Operation(action.Value);
+        if (!IsPrinterFilamentConfirmationPending || DateTimeOffset.UtcNow > _printerFilamentConfirmationExpiresAt)
+        {
+            _printerFilamentConfirmationExpiresAt = DateTimeOffset.UtcNow.AddSeconds(10);
+            IsPrinterFilamentConfirmationPending = true;
+            SetPrinterFilamentStatus(DesktopDisplayMessage.Resource("Device.Filament.Runtime.ConfirmStart", operation));
+            _ = ExpirePrinterFilamentConfirmationAsync(_printerFilamentConfirmationExpiresAt);
+            return;
+        }
+
+        IsPrinterFilamentConfirmationPending = false;
+        IsPrinterFilamentOperationBusy = true;
+        SetPrinterFilamentStatus(DesktopDisplayMessage.Resource("Device.Filament.Runtime.Starting", operation));
+        try
+        {
+            var result = await _printerManager.StartFilamentOperationAsync(action.Value, material.Value, cancellationToken);
+            if (result.Accepted)
+            {
+                _activePrinterFilamentOperationId = result.OperationId;
+            }
+            SetPrinterFilamentStatus(result.Accepted
+                ? DesktopDisplayMessage.Resource("Device.Filament.Runtime.StartAccepted", operation)
+                : DesktopDisplayMessage.Resource("Device.Filament.Runtime.StartRejected", PrinterFilamentPresentation.Error(result.Error)));
+        }
+        catch (OperationCanceledException)
+        {
+            SetPrinterFilamentStatus(DesktopDisplayMessage.Resource("Device.Filament.Runtime.StartCancelled"));
+        }
+        catch (Exception exception)
+        {
+            Trace.TraceError($"Printer filament start failed: {exception}");
+            SetPrinterFilamentStatus(DesktopDisplayMessage.Resource("Device.Filament.Runtime.StartFailed", PrinterFilamentPresentation.Failure(exception)));
+        }
+        finally
+        {
+            IsPrinterFilamentOperationBusy = false;
+            NotifyPrinterFilamentState();
+        }
     }
 }
