@@ -59,13 +59,14 @@ public sealed partial class CadDesignSession
     public async Task<CadDocument> PrepareTemplateInstanceAsync(
         CadTemplateInstance instance,
         CancellationToken token = default,
-        CadVector3? newPlacement = null)
+        CadVector3? newPlacement = null,
+        CadTemplateInsertMode insertMode = CadTemplateInsertMode.AddToCurrent)
     {
         EnsureWritable();
         if (Document.Procedural?.ReadOnlyReason is not null)
             throw new InvalidOperationException("工程为只读，不能修改模板实例。");
         var source = Document;
-        var candidate = await PlaceTemplateInstanceAsync(instance, token, newPlacement);
+        var candidate = await PlaceTemplateInstanceAsync(instance, token, newPlacement, insertMode);
         CadDesignArchiveContract.Validate(candidate);
         // Remembers which document each candidate was built from, so CommitTemplateInstance can
         // reject candidates whose source is no longer the current document.

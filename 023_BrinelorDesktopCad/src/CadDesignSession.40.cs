@@ -10,7 +10,8 @@ public sealed partial class CadDesignSession {
     public async Task<CadDocument> PlaceTemplateInstanceAsync(
         CadTemplateInstance instance,
         CancellationToken token,
-        CadVector3? newPlacement = null) {
+        CadVector3? newPlacement = null,
+        CadTemplateInsertMode insertMode = CadTemplateInsertMode.AddToCurrent) {
         EnsureWritable();
         EnsureNoCommandCandidate(true);
 
@@ -59,8 +60,10 @@ public sealed partial class CadDesignSession {
             "template_" + id);
 
         // Note All: on an empty object list this is true, so a fresh design item is added and made
-        // active to receive the nameplate.
-        var hasOwnedObject = Document.Objects.All(object_ => object_.Id == objectId);
+        // active to receive the nameplate; a nameplate not yet in the design asked for as a new
+        // item gets one too.
+        var hasOwnedObject = Document.Objects.All(object_ => object_.Id == objectId)
+            || insertMode == CadTemplateInsertMode.NewItem && Document.Objects.All(object_ => object_.Id != objectId);
         var baseDocument = before?.BaseDocument ?? Document;
         if (hasOwnedObject && Document.Items is { } designItems) {
             var targetItem = new CadDesignItem(

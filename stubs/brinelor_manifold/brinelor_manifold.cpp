@@ -9,9 +9,15 @@
  *   - like Manifold's own topology cleanup, a result is rounded to doubles and its edges shorter than
  *     0.5 um collapsed and its near-flat slivers flipped, so nearly coincident operand faces leave no
  *     slivers that the managed side's weld (0.25 um) and degenerate-triangle drop would open.
+ *   - an operand with exactly the faces of the result so far adds nothing to a union or an
+ *     intersection (A ∪ A = A ∩ A = A) and is passed over: corefining a mesh with its own copy, every
+ *     face coincident with one of its own, takes CGAL minutes;
+ *   - CGAL's own assertions are off (CGAL_NDEBUG), as in a release build, which makes corefinement
+ *     about three times faster.
  * Progress runs from 0 to 1 over the folded steps; a cancel request is checked before and during
  * each step and makes the boolean return PM_CANCELLED. Status codes match the managed PmStatus enum.
  */
+#define CGAL_NDEBUG
 #include <CGAL/Exact_predicates_exact_constructions_kernel.h>
 #include <CGAL/Surface_mesh.h>
 #include <CGAL/Polygon_mesh_processing/corefinement.h>
@@ -19,6 +25,8 @@
 #include <CGAL/Polygon_mesh_processing/repair_degeneracies.h>
 #include <CGAL/Polygon_mesh_processing/orient_polygon_soup.h>
 #include <CGAL/Polygon_mesh_processing/polygon_soup_to_polygon_mesh.h>
+#include <algorithm>
+#include <array>
 #include <atomic>
 #include <cstdint>
 #include <cstring>
@@ -70,6 +78,31 @@ struct Visitor : PMP::Corefinement::Default_visitor<Mesh>
     void intersection_of_coplanar_faces_step() const { check(); }
     void edge_face_intersections_step() const { check(); }
 };
+
+// The mesh's triangles as point triples, each turned to start at its least point (keeping its
+// orientation), sorted: two meshes with the same list bound the same solid.
+static std::vector<std::array<Kernel::Point_3, 3>> sorted_faces(const Mesh &mesh)
+{
+    std::vector<std::array<Kernel::Point_3, 3>> faces;
+    faces.reserve(mesh.number_of_faces());
+    for (Mesh::Face_index f : mesh.faces())
+    {
+        std::array<Kernel::Point_3, 3> t;
+        int k = 0;
+        for (Mesh::Vertex_index v : CGAL::vertices_around_face(mesh.halfedge(f), mesh))
+            if (k < 3) t[k++] = mesh.point(v);
+        std::rotate(t.begin(), std::min_element(t.begin(), t.end()), t.end());
+        faces.push_back(t);
+    }
+    std::sort(faces.begin(), faces.end());
+    return faces;
+}
+
+static bool same_faces(const Mesh &a, const Mesh &b)
+{
+    return a.number_of_faces() == b.number_of_faces() && a.number_of_vertices() == b.number_of_vertices()
+        && sorted_faces(a) == sorted_faces(b);
+}
 
 static int fail(pm_context *context, int status, const char *text)
 {
@@ -172,6 +205,7 @@ EXPORT int pm_boolean_many(void *context, int operation, void **operands, uint64
             c->progress = visitor.step / visitor.steps;
             visitor.check();
             Mesh operand = static_cast<pm_mesh *>(operands[i])->mesh, out;
+            if (operation != PM_DIFFERENCE && same_faces(current, operand)) continue;
             auto np = CGAL::parameters::visitor(visitor);
             bool done = operation == PM_UNION ? PMP::corefine_and_compute_union(current, operand, out, np)
                 : operation == PM_DIFFERENCE ? PMP::corefine_and_compute_difference(current, operand, out, np)

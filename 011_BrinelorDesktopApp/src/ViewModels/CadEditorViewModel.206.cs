@@ -25,8 +25,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     private long _hpdDraftGeneration;
     private (PpNoticeKind Kind, Func<string> Text)? _hpdImportNote;
     private static readonly Lazy<string> HolidayPendantPairSeparator = new(
-        () => TorviNia.Core.Templates.HolidayPendantParameterResolver.Phrase(
-            "value.sep", System.Array.Empty<object>()));
+        () => Regex.Replace(TorviNia.Core.Templates.HolidayPendantParameterResolver.Phrases["pair"], @"\{\d+\}", ""));
 
     private void HolidayPendantPathFigure(HolidayPendantPath plan, DeskPlateBlockViewModel block)
     {

@@ -202,19 +202,9 @@ public sealed partial class CadEditorViewModel : ObservableObject
             {
                 var exchange = await _meshCompiler.CompileItemExchangeAsync(snapshot, id, poseSource, token);
                 visual.AddRange(exchange);
-                var vertices = new List<CadMeshVertex>(); var indices = new List<int>();
-                foreach (var mesh in exchange)
-                {
-                    // Indices of each part are shifted by the vertices already merged. For
-                    // example, after an 8-vertex part, index 0 of the next part becomes 8. The
-                    // checked addition throws OverflowException, which is reported below against
-                    // this item.
-                    var offset = vertices.Count;
-                    vertices.AddRange(mesh.Mesh.Vertices);
-                    indices.AddRange(mesh.Mesh.TriangleIndices.Select(index => checked(index + offset)));
-                }
-                var item = snapshot.Items.Single(x => x.Id == id);
-                meshes.Add(new(id, item.Name, new(vertices.ToArray(), indices.ToArray()), item.Purpose));
+                // The exchange parts stay apart for OBJ and GLB; the item's mesh for STL and 3MF
+                // is its parts united into one solid, so overlapping parts leave no inner faces.
+                meshes.Add(await _meshCompiler.CompileItemAsync(snapshot, id, token, poseSource));
             }
             else
             {

@@ -152,7 +152,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             var members = evaluation.Members;
             var spec = evaluation.Spec!;
             var thickness = spec.Body.Split;
-            var itemIds = members.ToDictionary(r => r, r => _hstItemIds![r], StringComparer.Ordinal);
+            var itemIds = members.ToDictionary(r => r, r => _hstItemIds.TryGetValue(r, out var id) ? id : Guid.NewGuid(), StringComparer.Ordinal);
             var names = members.ToDictionary(r => r, r => HandStampRoleName(r), StringComparer.Ordinal);
             // The version is bumped only when the committed result carries an input fingerprint; a
             // first apply always starts at 1, which selects the GenOk status text below instead of

@@ -221,7 +221,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // The applied flag and version are captured so the localized status lambda shows this
             // build even if the panel changes later.
             var displayWasApplied = vm.IsApplied;
-            vm.SetLocalizedStatus(() => CadTexts.Format(displayWasApplied ? "Template.Host.Applied" : "Template.Host.MeshInvalid", displayVersion));
+            vm.SetLocalizedStatus(() => CadTexts.Format(displayWasApplied ? "Template.Host.Applied" : "Template.Host.PreviewValid.PatternCoaster", displayVersion));
             if (displayWasApplied && _pcoMembersNote is { } members) vm.AppendLocalizedStatus(members);
             if (_pcoNote is { } warning) { vm.AppendLocalizedStatus(warning); _pcoNote = null; }
             vm.ClearGenerationIssues();

@@ -67,11 +67,11 @@ public sealed partial class CadEditorViewModel : CommunityToolkit.Mvvm.Component
             var oldDoc = _session.Document;
             // Prepared once with the last placement; an unapplied preview may then be moved to a
             // free spot and prepared a second time with that placement.
-            var candidate = await _session.PrepareTemplateInstanceAsync(instance, token, _nameplatePlacement);
+            var candidate = await _session.PrepareTemplateInstanceAsync(instance, token, _nameplatePlacement, SelectedTemplateInsertModeOption.Mode);
             if (!settings.IsApplied)
             {
                 var placement = FreeNameplatePlacement(candidate);
-                if (placement is { } value) { _nameplatePlacement = value; candidate = await _session.PrepareTemplateInstanceAsync(instance, token, value); }
+                if (placement is { } value) { _nameplatePlacement = value; candidate = await _session.PrepareTemplateInstanceAsync(instance, token, value, SelectedTemplateInsertModeOption.Mode); }
             }
             timings["FeatureGraph"] = timer.Elapsed.TotalMilliseconds; timer.Restart();
             // Compared with the document captured before preparation, so a document edited during

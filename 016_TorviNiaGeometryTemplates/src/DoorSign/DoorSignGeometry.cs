@@ -158,9 +158,9 @@ public static class DoorSignGeometry
             safe = NameplatePlanarGeometry.Difference(safe, holeKeepout);
         if (safe.Length == 0)
             throw new DoorSignGenerationException(shape == "circle" ? "diameter" : mount == "knob" ? "knobWidth" : "width", "C-SAFE-EMPTY", "主板扣除边框、孔余量和装饰后没有可放内容的区域：请增大主板或减小边框/留量。");
-        // Outline plus ears, ring and top ornament are merged before holes are cut, so holes in
-        // ears and rings are cut too.
-        var body = NameplatePlanarGeometry.Union(outline.Concat(extras));
+        // The plate outline (not the deco inner frame) plus ears, ring and top ornament are merged
+        // before holes are cut, so holes in ears and rings are cut too.
+        var body = NameplatePlanarGeometry.Union(plateOutline.Concat(extras));
         var holeCircles = holes.Select(x => Circle(x.X, x.Y, x.Radius)).ToArray();
         var solid = NameplatePlanarGeometry.Difference(body, holeCircles);
         if (solid.Length == 0) throw new DoorSignGenerationException("thickness", "C-SOLID-EMPTY", "主板实体为空。");

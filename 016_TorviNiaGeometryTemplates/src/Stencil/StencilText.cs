@@ -41,7 +41,7 @@ public static class StencilText
     {
         ArgumentNullException.ThrowIfNull(line);
         var laid = HandStampText.Layout(Input(line), glyphs is null ? null : Separated(glyphs));
-        var placed = laid.Glyphs.Select(g => new StencilGlyph(g.Id, laid.Line, g.Index, g.Scalar, g.Region, Contours(g.Region)))
+        var placed = laid.Glyphs.Select(g => new StencilGlyph(StencilParameterResolver.GlyphKey(laid.Line, g.Index, g.Scalar), laid.Line, g.Index, g.Scalar, g.Region, Contours(g.Region)))
             .ToArray();
         return new StencilTextLine(laid.Line, laid.State, laid.Region, placed, laid.Width, laid.Height, laid.Scale, laid.Missing);
     }

@@ -73,6 +73,9 @@ public sealed class StorageLabelGenerator
             var (min, max) = DeskPlateGeometryKit.Bounds(solid);
             useMin = new CadVector3(Math.Min(useMin.X, min.X), Math.Min(useMin.Y, min.Y), Math.Min(useMin.Z, min.Z));
             useMax = new CadVector3(Math.Max(useMax.X, max.X), Math.Max(useMax.Y, max.Y), Math.Max(useMax.Z, max.Z));
+            // Each member's size is taken in its print pose, unlike the use envelope.
+            var (printMin, printMax) = DeskPlateGeometryKit.Bounds(DeskPlateGeometryKit.Transform(solid, fit));
+            measures[role + ".x"] = printMax.X - printMin.X; measures[role + ".y"] = printMax.Y - printMin.Y; measures[role + ".z"] = printMax.Z - printMin.Z;
             if (!request.ItemIds.TryGetValue(role, out var itemId) || itemId == Guid.Empty)
                 throw new InvalidOperationException("缺少成员物品身份。");
             var name = request.MemberNames.TryGetValue(role, out var memberName) ? memberName : request.SuiteName;

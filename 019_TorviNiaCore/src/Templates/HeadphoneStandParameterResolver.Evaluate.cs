@@ -223,8 +223,7 @@ public static partial class HeadphoneStandParameterResolver
             m.Envelope = HeadphoneStandEnvelope.Of(HeadphoneStandSolid.BoundsOf(m.Parts.SelectMany(p => p.Pieces)));
             foreach (var role in m.Members)
             {
-                var shift = m.LocalShift(role);
-                var pieces = m.MemberParts(role).SelectMany(p => p.Pieces).Select(p => p.Move(shift)).ToList();
+                var pieces = m.MemberParts(role).SelectMany(p => p.Pieces).ToList();
                 if (pieces.Count > 0) m.MemberEnvelopes[role] = HeadphoneStandEnvelope.Of(HeadphoneStandSolid.BoundsOf(pieces));
             }
             m.InstalledEnvelope = HeadphoneStandEnvelope.Of(HeadphoneStandSolid.BoundsOf(

@@ -18,7 +18,7 @@ public static partial class LiddedBoxParameterResolver
         // A non-finite number, or a type, allowlist or unknown-key issue, stops resolution here
         // with every field hidden and no fixes, because the range and model steps read these
         // values as numbers and known keys.
-        if (definition.Parameters.Any(p => double.TryParse(E(copy, p.Id), System.Globalization.CultureInfo.InvariantCulture, out var d) && !double.IsFinite(d)) || initial.Any(i => i.Code is "type" or "finite" or "allowlist" or "unknown"))
+        if (definition.Parameters.Any(p => copy[p.Id] is TemplateNumberValue { Value: var d } && !double.IsFinite(d)) || initial.Any(i => i.Code is "type" or "finite" or "allowlist" or "unknown"))
             return new(new ReadOnlyDictionary<string, TemplateParameterValue>(copy), new ReadOnlyDictionary<string, TemplateResolvedField>(fields), initial.ToArray(), new ReadOnlyDictionary<string, string>(new Dictionary<string, string>()));
 
         var shape = E(copy, "shape");

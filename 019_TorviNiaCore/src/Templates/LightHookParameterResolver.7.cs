@@ -10,7 +10,7 @@ public static partial class LightHookParameterResolver
         var result = new List<LightHookObstacle>();
         foreach (var part in m.Parts.Where(q => q.Tag is "hook" or "fillet" or "gusset"))
         {
-            result.Add(new(Q(part.Outline), Phrase("part." + part.Tag), part.Tag, "h.o"));
+            result.Add(new(Q(m, part.Outline), Phrase("part." + part.Tag), part.Tag, "h.o"));
         }
 
         var yLift = m.ZC;

@@ -15,8 +15,9 @@ public static partial class LightHookParameterResolver
     private static string? P(IReadOnlyDictionary<string, TemplateParameterValue> p, string key) =>
         p.GetValueOrDefault(key) is TemplateEnumValue e ? e.Value : null;
 
-    /// <summary>A part outline as a fresh array for the obstacle list.</summary>
-    private static CadVector2[] Q(IReadOnlyList<CadVector2> outline) => [.. outline];
+    /// <summary>A part outline as a fresh array for the obstacle list, in the hook's own frame the item path
+    /// uses (y from the face at YF, z from ZC).</summary>
+    private static CadVector2[] Q(LightHookModel m, IReadOnlyList<CadVector2> outline) => [.. outline.Select(v => new CadVector2(v.X - m.YF, v.Y - m.ZC))];
 
     /// <summary>Order-independent text key of the values; equal keys evaluate alike.</summary>
     public static string InputKey(IReadOnlyDictionary<string, TemplateParameterValue> values)
@@ -131,7 +132,7 @@ public static partial class LightHookParameterResolver
         if (m.HasGeometry)
         {
             m.Envelope = LightHookEnvelope.Of(b);
-            var size = m.Envelope.Size;
+            var size = m.EnvelopeSize = m.Envelope.Size;
             var text = string.Join("×", size.Select(s => R(s, 1)));
             m.Default90 = size.All(s => s <= 90 + Eps);
             c.Info("N-LHK-DEF90", m.Default90 ? Phrase(m.Style == "S03" ? "N-LHK-DEF90.2" : "N-LHK-DEF90", text) : Phrase("N-LHK-DEF90.3", text), "h.b");

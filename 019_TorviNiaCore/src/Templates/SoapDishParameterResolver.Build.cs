@@ -405,7 +405,7 @@ public static partial class SoapDishParameterResolver
             if (m.Drain) m.EnvelopeDrain = SoapDishEnvelope.Of(SoapDishSolid.BoundsOf(m.Parts.SelectMany(p => p.Pieces)));
             foreach (var role in m.Members)
             {
-                var env = SoapDishEnvelope.Of(BoundsOf(m.MemberParts(role).SelectMany(p => p.Pieces), -m.LocalZ(role)));
+                var env = SoapDishEnvelope.Of(BoundsOf(m.MemberParts(role).SelectMany(p => p.Pieces), 0));
                 m.MemberEnvelopes[role] = env;
                 m.MemberSizes[role] = env.Size;
             }

@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Interactivity;
@@ -70,10 +71,18 @@ public sealed partial class DesignPage : ContentPage
                             return button;
                         }),
                     },
-                    new TextBlock
+                    // Where a template started here enters the open design (a new item or the current one).
+                    new PpSelectBox
                     {
-                        [!TextBlock.TextProperty] = new DesignTextExtension("InsertMode").ToBinding(),
-                        Classes = { "settings-help" },
+                        Theme = (Avalonia.Styling.ControlTheme?)Avalonia.Application.Current!.FindResource("Pp.Theme.SelectBox.Design"),
+                        [!ItemsControl.ItemsSourceProperty] = new Binding("Workspace.CadEditor." + nameof(CadEditorViewModel.TemplateInsertModeOptions)),
+                        [!SelectingItemsControl.SelectedItemProperty] = new Binding("Workspace.CadEditor." + nameof(CadEditorViewModel.SelectedTemplateInsertModeOption)) { Mode = BindingMode.TwoWay },
+                        [!Avalonia.Input.InputElement.IsEnabledProperty] = new Binding("Workspace.CadEditor." + nameof(CadEditorViewModel.CanChooseTemplateInsertMode)),
+                        ItemTemplate = new FuncDataTemplate<CadTemplateInsertModeOption>((_, _) => new TextBlock
+                        {
+                            [!TextBlock.TextProperty] = new DesignTextExtension("InsertMode").ToBinding(),
+                            Classes = { "settings-help" },
+                        }),
                     },
                 }
             }

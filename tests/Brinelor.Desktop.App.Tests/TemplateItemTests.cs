@@ -1,0 +1,141 @@
+using Avalonia.Controls;
+using Avalonia.Interactivity;
+using Avalonia.VisualTree;
+using Brinelor.Desktop.App.Controls;
+using Brinelor.Desktop.App.ViewModels;
+using Brinelor.Desktop.App.Views.Pages;
+using Brinelor.Desktop.Cad;
+using Brinelor.Desktop.Content;
+using Brinelor.Desktop.Content.DesignTemplates;
+using CommunityToolkit.Mvvm.Input;
+using TorviNia.Core.Exporting;
+using static Brinelor.Desktop.App.Tests.AppStartTests;
+
+namespace Brinelor.Desktop.App.Tests;
+
+/// <summary>Templates started on the design page into a new design, finished with Done and exported.</summary>
+public sealed class TemplateItemTests(HeadlessApp app)
+{
+    [Theory]
+    [InlineData(BuiltInLocalTemplateProvider.HolidayPendantId)]
+    [InlineData(BuiltInLocalTemplateProvider.HandStampId)]
+    [InlineData(BuiltInLocalTemplateProvider.StorageLabelId)]
+    public void FirstStyle_Builds_DoneExportsAClosedStl(string templateId) => app.Run(() =>
+    {
+        var viewModel = NewDesign();
+        RunUntilDone(viewModel.StartTemplateStyleAsync(DesignTemplateCatalogService.StyleOptions(templateId)[0]));
+        var settings = Assert.IsType<TemplateSettingsViewModel>(viewModel.CadEditor.TemplateSettings);
+        RunUntil(() => !settings.IsBuilding && settings.CanFinish);
+
+        RunUntilDone(((IAsyncRelayCommand)settings.ApplyAndCloseCommand!).ExecuteAsync(null));
+
+        Assert.Null(viewModel.CadEditor.TemplateSettings);
+        Assert.True(ExportStl(viewModel.CadEditor).IsWatertight);
+    });
+
+    [Fact]
+    public void PatternCoaster_FirstStyle_StatusTellsAValidPreview() => app.Run(() =>
+    {
+        var viewModel = NewDesign();
+        RunUntilDone(viewModel.StartTemplateStyleAsync(DesignTemplateCatalogService.StyleOptions(BuiltInLocalTemplateProvider.PatternCoasterId)[0]));
+        var settings = Assert.IsType<TemplateSettingsViewModel>(viewModel.CadEditor.TemplateSettings);
+        try
+        {
+            RunUntil(() => !settings.IsBuilding && settings.CanFinish);
+
+            Assert.Equal(Brinelor.Desktop.App.Services.ControlLanguageSubscription.ResolveTexts().Format("Template.Host.PreviewValid.PatternCoaster", 1), settings.DisplayStatus);
+        }
+        finally
+        {
+            settings.CancelCommand?.Execute(null);
+        }
+    });
+
+    [Fact]
+    public void SecondNameTag_NewItemChosenOnTheTemplateList_GoesToItsOwnItemBesideTheFirst() => app.Run(() =>
+    {
+        var viewModel = NewDesign();
+        var editor = viewModel.CadEditor;
+        StartNameTag(viewModel, editor.TemplateInsertModeOptions.Single(option => option.Mode == CadTemplateInsertMode.NewItem));
+        StartNameTag(viewModel, editor.TemplateInsertModeOptions.Single(option => option.Mode == CadTemplateInsertMode.NewItem));
+
+        var (first, second) = (editor.Objects[^2], editor.Objects[^1]);
+        Assert.NotEqual(first.ItemId, second.ItemId);
+        Assert.True(first.Transform.MaximumY <= second.Transform.MinimumY || second.Transform.MaximumY <= first.Transform.MinimumY
+            || first.Transform.MaximumX <= second.Transform.MinimumX || second.Transform.MaximumX <= first.Transform.MinimumX);
+    });
+
+    [Fact]
+    public void TwoNameTagsInOneItem_ExportAClosedStl() => app.Run(() =>
+    {
+        var viewModel = NewDesign();
+        var editor = viewModel.CadEditor;
+        StartNameTag(viewModel, editor.TemplateInsertModeOptions.Single(option => option.Mode == CadTemplateInsertMode.NewItem));
+        StartNameTag(viewModel, editor.TemplateInsertModeOptions.Single(option => option.Mode == CadTemplateInsertMode.AddToCurrent));
+        Assert.Equal(editor.Objects[^2].ItemId, editor.Objects[^1].ItemId);
+
+        var stl = ExportStl(editor);
+        Assert.True(stl.IsWatertight);
+        Assert.Equal(1, stl.ConnectedComponentCount);
+    });
+
+    private MainWindowViewModel NewDesign()
+    {
+        var viewModel = Assert.IsType<MainWindowViewModel>(app.Window.DataContext);
+        RunUntil(() => !viewModel.IsBusy);
+        if (viewModel.IsLoginDialogOpen)
+            viewModel.CloseLoginDialogCommand.Execute(null);
+        RunUntilDone(viewModel.NavigateCommand.ExecuteAsync("design"));
+        viewModel.CadEditor.TemplateSettings?.CancelCommand?.Execute(null);
+        RunUntilDone(viewModel.StartNewCadDesignAsync(discardUnsavedChanges: true));
+        return viewModel;
+    }
+
+    // Back on the design hub, the insert choice is made in the box under the template list, then the
+    // name tag's first style is started from its button and finished with Done.
+    private void StartNameTag(MainWindowViewModel viewModel, CadTemplateInsertModeOption insertMode)
+    {
+        RunUntilDone(viewModel.ShowDesignHubCommand.ExecuteAsync(null));
+        DesignPage? page = null;
+        RunUntil(() => (page = app.Window.GetVisualDescendants().OfType<DesignPage>().FirstOrDefault(p => p.IsEffectivelyVisible)) is not null);
+        PpSelectBox? choice = null;
+        RunUntil(() => (choice = page!.GetVisualDescendants().OfType<PpSelectBox>().FirstOrDefault(box =>
+            box.IsEffectivelyVisible && ReferenceEquals(box.ItemsSource, viewModel.CadEditor.TemplateInsertModeOptions))) is not null);
+        Assert.True(choice!.IsEnabled);
+        choice.SelectedItem = insertMode;
+        Assert.Same(insertMode, viewModel.CadEditor.SelectedTemplateInsertModeOption);
+
+        page!.GetVisualDescendants().OfType<PpButton>().First(button =>
+                button.DataContext is DesignTemplateDefinition { Id: BuiltInLocalTemplateProvider.NameplateId })
+            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        PpButton? style = null;
+        RunUntil(() => (style = page!.GetVisualDescendants().OfType<PpButton>().FirstOrDefault(button =>
+            button.IsEffectivelyVisible && button.Name is null
+            && button.FindAncestorOfType<PpDialogHost>()?.Name == "TemplateStylePicker")) is not null);
+        style!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        TemplateSettingsViewModel? settings = null;
+        RunUntil(() => (settings = viewModel.CadEditor.TemplateSettings) is { IsBuilding: false, CanFinish: true });
+        RunUntilDone(((IAsyncRelayCommand)settings!.ApplyAndCloseCommand!).ExecuteAsync(null));
+    }
+
+    // File → Export STL: the output check with its items in one file, then its confirm with the
+    // chosen path; the file as read back.
+    private static StlMeshTopologyReport ExportStl(CadEditorViewModel editor)
+    {
+        editor.SelectedCadItemStlMode = editor.CadItemStlModes.Single(mode => mode.Key == "merged");
+        RunUntilDone(editor.PrepareCadOutputPreviewAsync(CadOutputIntent.ExportStl));
+        RunUntil(() => !editor.IsCadOutputPreviewLoading);
+        Assert.True(editor.CanConfirmCadOutputPreview, editor.CadOutputPreviewErrorText + " " + editor.CadOutputMeshDetail);
+        var path = Path.Combine(Path.GetTempPath(), $"template-item-{Guid.NewGuid():N}.stl");
+        try
+        {
+            RunUntilDone(editor.ConfirmCadOutputPreviewAsync(path));
+            return StlMeshAdvancedRepair.AnalyzeReadOnly(
+                StlMeshImporter.Import(File.ReadAllBytes(path), StlMeshImporter.DesktopMaximumTriangleCount));
+        }
+        finally
+        {
+            File.Delete(path);
+        }
+    }
+}
