@@ -7,6 +7,7 @@ using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Brinelor.Desktop.App.ViewModels;
 using Brinelor.Desktop.App.Views.Pages;
+using Brinelor.Desktop.Slicing;
 using static Brinelor.Desktop.App.Tests.AppStartTests;
 
 namespace Brinelor.Desktop.App.Tests;
@@ -100,6 +101,60 @@ public sealed class SlicingPageTests(HeadlessApp app)
         Assert.False(viewModel.HasMeshDiagnosisIssues);
     });
 
+    [Fact]
+    public void PlateStrip_PlatesAddedRenamedSlicedOpenedDuplicatedAndDeleted() => app.Run(() =>
+    {
+        var cylinder = File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "Assets", "demo-cylinder.stl"));
+        var (viewModel, page) = OpenSlicePageWith("plate-part.stl", cylinder);
+        var before = viewModel.WorkspacePlates.Count;
+
+        // A plate, renamed in the strip's name box, with a model on it; then another plate with a model.
+        Click(page, "SlicePlateAdd");
+        RunUntil(() => viewModel.WorkspacePlates.Count == before + 1);
+        var name = page.GetVisualDescendants().OfType<TextBox>().Single(box => AutomationProperties.GetAutomationId(box) == "SlicePlateName");
+        name.Focus();
+        app.Window.KeyPressQwerty(PhysicalKey.A, RawInputModifiers.Control);
+        foreach (var key in "Second")
+            app.Window.KeyTextInput(key.ToString());
+        Click(page, "SlicePlateRename");
+        RunUntil(() => viewModel.SelectedWorkspacePlate?.Name == "Second");
+        var second = viewModel.SelectedWorkspacePlate!.Id;
+        ImportOnActivePlate(viewModel, "second-part.stl", cylinder);
+        Click(page, "SlicePlateAdd");
+        RunUntil(() => viewModel.WorkspacePlates.Count == before + 2);
+        ImportOnActivePlate(viewModel, "third-part.stl", cylinder);
+
+        // All plates sliced; the renamed plate's result, picked in the results strip, opens into the preview.
+        Click(page, "SlicePlateSliceAll");
+        RunUntil(() => viewModel.HasPlateBatchSliceResults && !viewModel.IsBusy);
+        var result = page.GetVisualDescendants().OfType<ListBox>().Single(list => AutomationProperties.GetAutomationId(list) == "SlicePlateBatchResults")
+            .GetVisualDescendants().OfType<ListBoxItem>().Single(item => item.DataContext is PlateBatchSliceItem { Target.PlateName: "Second" });
+        var point = result.TranslatePoint(new Point(result.Bounds.Width / 2, result.Bounds.Height / 2), app.Window)!.Value;
+        app.Window.MouseDown(point, MouseButton.Left);
+        app.Window.MouseUp(point, MouseButton.Left);
+        Click(page, "SlicePlateOpenResult");
+        RunUntil(() => viewModel.WorkspaceSnapshot?.ActivePlateId == second && viewModel.IsArtifactReady && !viewModel.IsBusy);
+        Assert.True(viewModel.IsPreviewMode);
+        Assert.NotNull(viewModel.PreviewDocument);
+
+        // The renamed plate duplicated with its model, and the copy deleted.
+        Click(page, "SlicePlateDuplicate");
+        RunUntil(() => viewModel.WorkspacePlates.Count == before + 3);
+        Assert.Single(viewModel.WorkspaceObjects);
+        Click(page, "SlicePlateDelete");
+        RunUntil(() => viewModel.WorkspacePlates.Count == before + 2);
+        Assert.Contains(viewModel.WorkspacePlates, plate => plate.Name == "Second");
+    });
+
+    // A model imported onto the active plate, as the page's import does.
+    private void ImportOnActivePlate(MainWindowViewModel viewModel, string name, byte[] stl)
+    {
+        var model = Path.Combine(Directory.CreateDirectory(app.Root).FullName, name);
+        File.WriteAllBytes(model, stl);
+        RunUntilDone(viewModel.ImportModelsAsync([model]));
+        RunUntil(() => viewModel.WorkspaceSnapshot?.SelectedObject?.Name == Path.GetFileNameWithoutExtension(name) && !viewModel.IsBusy);
+    }
+
     // The Slice page with a model imported and selected.
     private (MainWindowViewModel ViewModel, SlicingPage Page) OpenSlicePageWith(string name, byte[] stl)
     {
@@ -110,10 +165,7 @@ public sealed class SlicingPageTests(HeadlessApp app)
         RunUntilDone(viewModel.NavigateCommand.ExecuteAsync("slice"));
         SlicingPage? page = null;
         RunUntil(() => (page = app.Window.GetVisualDescendants().OfType<SlicingPage>().FirstOrDefault(p => p.IsEffectivelyVisible)) is not null);
-        var model = Path.Combine(Directory.CreateDirectory(app.Root).FullName, name);
-        File.WriteAllBytes(model, stl);
-        RunUntilDone(viewModel.ImportModelsAsync([model]));
-        RunUntil(() => viewModel.WorkspaceSnapshot?.SelectedObject?.Name == Path.GetFileNameWithoutExtension(name) && !viewModel.IsBusy);
+        ImportOnActivePlate(viewModel, name, stl);
         return (viewModel, page!);
     }
 

@@ -335,6 +335,34 @@ public sealed partial class SlicingPage : ContentPage
         {
             Workspace?.SelectMeasurementPoint(eventArgs.ObjectId, eventArgs.Position);
         }
+
+        // A paint tool's stroke (supports, seam, colour, eraser): the press begins it, each move paints
+        // the point under the pointer, the release commits it and a cancelled gesture drops it.
+        if (Workspace is not { } viewModel
+            || eventArgs.Mode is not (Brinelor.Desktop.Workspace.WorkspaceGizmoMode.SupportEnforcerPaint
+                or Brinelor.Desktop.Workspace.WorkspaceGizmoMode.SupportBlockerPaint
+                or Brinelor.Desktop.Workspace.WorkspaceGizmoMode.SeamPaint
+                or Brinelor.Desktop.Workspace.WorkspaceGizmoMode.MaterialPaint
+                or Brinelor.Desktop.Workspace.WorkspaceGizmoMode.ErasePaint))
+        {
+            return;
+        }
+
+        switch (eventArgs.Phase)
+        {
+            case WorkspaceGizmoGesturePhase.Started:
+                viewModel.BeginSurfacePaint(eventArgs.ObjectId, eventArgs.Mode, eventArgs.Position, eventArgs.BrushRadius, eventArgs.TriangleIndex);
+                break;
+            case WorkspaceGizmoGesturePhase.Updated:
+                viewModel.UpdateSurfacePaint(eventArgs.Mode, eventArgs.Position, eventArgs.BrushRadius, eventArgs.TriangleIndex);
+                break;
+            case WorkspaceGizmoGesturePhase.Completed:
+                viewModel.CommitSurfacePaint();
+                break;
+            case WorkspaceGizmoGesturePhase.Cancelled:
+                viewModel.CancelSurfacePaint();
+                break;
+        }
     }
 
     private void ModelWorkspacePreview_OnContextMenuRequested(
