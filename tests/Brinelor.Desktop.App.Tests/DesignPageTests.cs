@@ -1,4 +1,7 @@
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
@@ -7,6 +10,7 @@ using Brinelor.Desktop.App.ViewModels;
 using Brinelor.Desktop.App.Views.Pages;
 using Brinelor.Desktop.Content;
 using Brinelor.Desktop.Content.DesignTemplates;
+using Avalonia.Automation;
 using CommunityToolkit.Mvvm.Input;
 using static Brinelor.Desktop.App.Tests.AppStartTests;
 
@@ -145,6 +149,152 @@ public sealed class DesignPageTests(HeadlessApp app)
             && page.GetVisualDescendants().OfType<TextBlock>().Any(text => text.Text == "pettag-slice" && text.IsEffectivelyVisible));
         Assert.Equal("pettag-slice", viewModel.SliceWorkspaceTitle);
     });
+
+    [Fact]
+    public void Duplicate_DraftedEdit_IsKeptWithTheReviewPanelsApply() => app.Run(() =>
+    {
+        var viewModel = Assert.IsType<MainWindowViewModel>(app.Window.DataContext);
+        var (page, editor) = StartEmptyProfessionalDesign(viewModel);
+        AddShape(page, editor, "basic.box");
+
+        app.Window.KeyPressQwerty(PhysicalKey.D, RawInputModifiers.Control);
+        RunUntil(() => editor.CanApplyManualCommand);
+        Assert.True(Named<PpFloatingPanel>(page, "CadCommandReviewPanel").IsEffectivelyVisible);
+        Click(Named<PpButton>(page, "CadManualApply"));
+
+        RunUntil(() => !editor.IsManualCommandActive);
+        Assert.Equal(2, editor.Objects.Count);
+        Assert.True(editor.CanSaveProject);
+    });
+
+    [Fact]
+    public void Boolean_BoxLessSphere_GivesOneClosedBody_AndEscapeClosesItsPanel() => app.Run(() =>
+    {
+        var viewModel = Assert.IsType<MainWindowViewModel>(app.Window.DataContext);
+        var (page, editor) = StartEmptyProfessionalDesign(viewModel);
+        AddShape(page, editor, "basic.box");
+        AddShape(page, editor, "basic.sphere");
+        // The two object rows of the tree: a click, then a Ctrl+click.
+        var tree = Named<PpSelectionList>(page, "CadFormalObjectTree");
+        var titles = editor.Objects.Select(item => item.Name).ToArray();
+        ListBoxItem Row(string title) => tree.GetVisualDescendants().OfType<ListBoxItem>()
+            .First(row => row.DataContext is CadObjectTreeItem { ObjectId: not null } item && item.Title == title);
+        Click(Row(titles[0]));
+        Click(Row(titles[1]), RawInputModifiers.Control);
+        Assert.Equal(2, editor.SelectionCount);
+        var panel = Named<PpFloatingPanel>(page, "CadBooleanPanel");
+        Click(Named<PpButton>(page, "CadBooleanPanelButton"));
+        RunUntil(() => panel.IsEffectivelyVisible);
+
+        panel.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Escape });
+        Assert.False(editor.IsBooleanPanelOpen || panel.IsVisible);
+        Click(Named<PpButton>(page, "CadBooleanPanelButton"));
+        RunUntil(() => panel.IsEffectivelyVisible);
+        panel.GetVisualDescendants().OfType<PpSelectBox>().Single().SelectedItem = editor.BooleanOperationOptions
+            .Single(option => option.Operation == TorviNia.Core.Models.BooleanOperationKind.Subtract);
+        Click(Named<PpButton>(page, "CadBooleanApply"));
+        RunUntil(() => editor.CanApplyManualCommand);
+        Click(Named<PpButton>(page, "CadManualApply"));
+
+        RunUntil(() => !editor.IsManualCommandActive);
+        // Closed: every edge (its two end points) is shared by exactly two triangles.
+        var body = Assert.Single(editor.Objects).MeshData!;
+        string Point(int index) => body.Vertices[body.TriangleIndices[index]].Position is var p
+            ? FormattableString.Invariant($"{p.X:R},{p.Y:R},{p.Z:R}") : "";
+        var edges = Enumerable.Range(0, body.TriangleIndices.Length).Select(index =>
+        {
+            var (a, b) = (Point(index), Point(index - index % 3 + (index + 1) % 3));
+            return string.CompareOrdinal(a, b) < 0 ? a + "|" + b : b + "|" + a;
+        }).GroupBy(edge => edge);
+        Assert.All(edges, edge => Assert.Equal(2, edge.Count()));
+    });
+
+    [Fact]
+    public void LinearArray_ThreeAt20mm_IsPreviewedAndAppliedFromItsPanel() => app.Run(() =>
+    {
+        var viewModel = Assert.IsType<MainWindowViewModel>(app.Window.DataContext);
+        var (page, editor) = StartEmptyProfessionalDesign(viewModel);
+        AddShape(page, editor, "basic.box");
+        Click(Named<PpButton>(page, "CadArrayPanelButton"));
+        RunUntil(() => Named<PpFloatingPanel>(page, "CadArrayPanel").IsEffectivelyVisible);
+
+        Named<PpNumericEditor>(page, "CadArrayCount").DraftText = "3";
+        Named<PpNumericEditor>(page, "CadArraySpacing").DraftText = "20";
+        Click(Named<PpButton>(page, "CadArrayPreview"));
+        RunUntil(() => editor.CanApplyManualCommand);
+        Click(Named<PpButton>(page, "CadArrayApply"));
+
+        RunUntil(() => !editor.IsManualCommandActive);
+        Assert.Equal([0d, 20d, 40d], editor.Objects.Select(item => item.Transform.Position.X).Order());
+    });
+
+    [Fact]
+    public void AdvancedShell_TypedDistance_IsPreviewedAndApplied_AnOutOfRangeOneRefused() => app.Run(() =>
+    {
+        var viewModel = Assert.IsType<MainWindowViewModel>(app.Window.DataContext);
+        var (page, editor) = StartEmptyProfessionalDesign(viewModel);
+        AddShape(page, editor, "basic.box");
+        Click(Named<PpButton>(page, "CadAdvancedCommandButton"));
+        RunUntil(() => Named<PpFloatingPanel>(page, "CadCommandReviewPanel").IsEffectivelyVisible);
+        Named<PpSelectBox>(page, "CadAdvancedCommand").SelectedItem = editor.AdvancedCommands
+            .Single(command => command.Value == TorviNia.Core.Operations.CadAdvancedGeometryKind.Shell);
+        PpNumericEditor? distance = null;
+        RunUntil(() => (distance = page.GetVisualDescendants().OfType<PpNumericEditor>().FirstOrDefault(editor =>
+            editor.IsEffectivelyVisible && editor.DataContext is CadAdvancedParameterItem { Field.Id: "distance" })) is not null);
+
+        distance!.DraftText = "2000";
+        Click(Named<PpButton>(page, "CadManualPreview"));
+        Assert.False(string.IsNullOrEmpty(distance.ErrorText));
+        Assert.False(editor.IsManualCommandActive);
+        distance.DraftText = "2";
+        Click(Named<PpButton>(page, "CadManualPreview"));
+        RunUntil(() => editor.CanApplyManualCommand);
+        Click(Named<PpButton>(page, "CadManualApply"));
+
+        RunUntil(() => !editor.IsManualCommandActive);
+        // The shelled box: its five outer faces, five inner ones and the rim.
+        Assert.Equal(28 * 3, Assert.Single(editor.Objects).MeshData!.TriangleIndices.Length);
+    });
+
+    // A new empty design (File → New, Discard) in the professional editor, as File → Design.Mode.Professional sets it.
+    private (DesignPage Page, CadEditorViewModel Editor) StartEmptyProfessionalDesign(MainWindowViewModel viewModel)
+    {
+        RunUntil(() => !viewModel.IsBusy);
+        if (viewModel.IsLoginDialogOpen)
+            viewModel.CloseLoginDialogCommand.Execute(null);
+        RunUntilDone(viewModel.NavigateCommand.ExecuteAsync("design"));
+        viewModel.CadEditor.TemplateSettings?.CancelCommand?.Execute(null);
+        RunUntilDone(viewModel.StartNewCadDesignAsync(discardUnsavedChanges: true));
+        var editor = viewModel.CadEditor;
+        editor.SelectedEditorMode = editor.EditorModeOptions[1];
+        DesignPage? page = null;
+        RunUntil(() => (page = app.Window.GetVisualDescendants().OfType<DesignPage>().FirstOrDefault(p => p.IsEffectivelyVisible)) is not null
+            && editor.IsProfessionalEditor && !editor.IsBusy);
+        return (page!, editor);
+    }
+
+    // A shape from the shape library, applied from the review panel.
+    private void AddShape(DesignPage page, CadEditorViewModel editor, string definitionId)
+    {
+        var count = editor.Objects.Count;
+        Click(page.GetVisualDescendants().OfType<PpButton>().First(button => button.DataContext is CadShapeOption { DefinitionId: var id } && id == definitionId));
+        RunUntil(() => editor.CanApplyManualCommand);
+        Click(Named<PpButton>(page, "CadManualApply"));
+        RunUntil(() => !editor.IsManualCommandActive && editor.Objects.Count == count + 1);
+    }
+
+    private static T Named<T>(DesignPage page, string name) where T : Control =>
+        page.GetVisualDescendants().OfType<T>().Single(control => control.Name == name || AutomationProperties.GetAutomationId(control) == name);
+
+    // A left click at the middle of the control, as the pointer gives it.
+    private void Click(Control control, RawInputModifiers modifiers = RawInputModifiers.None)
+    {
+        RunUntil(() => control.IsEffectivelyVisible && control.IsEffectivelyEnabled && control.Bounds.Width > 0);
+        var point = control.TranslatePoint(new Point(control.Bounds.Width / 2, control.Bounds.Height / 2), app.Window)!.Value;
+        app.Window.MouseDown(point, MouseButton.Left, modifiers);
+        app.Window.MouseUp(point, MouseButton.Left, modifiers);
+        Dispatcher.UIThread.RunJobs();
+    }
 
     // A name tag started from its first style in a new project (File → New, Discard: a style started
     // in an open design is added to it) and finished with its settings' Done.

@@ -83,6 +83,24 @@ public class CadDesignTests
         Assert.Equal(8000 - cut, Volume(result.MeshData) * size.X * size.Y * size.Z, 3);
     }
 
+    // An advanced-geometry request sets no Kind (DesktopCadGeometryWorker.Execute): the worker runs it
+    // as advanced geometry and answers with the shelled box.
+    [Fact]
+    public async Task GeometryWorkerRunsAnAdvancedRequestThatSetsNoKind()
+    {
+        var box = CadObject.Create(CadShapeKind.Box, "Box") with { Transform = new(new(0, 0, 10), CadVector3.Zero, new(20, 20, 20)) };
+        var kind = TorviNia.Core.Operations.CadAdvancedGeometryKind.Shell;
+        var definition = CadAdvancedCommandInputs.Parse(kind, CadAdvancedCommandInputs.Describe(kind).ToDictionary(field => field.Id, field => field.DefaultValue));
+        var payload = System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(new DesktopCadGeometryRequest(Guid.NewGuid(), definition, box, "Shell", CadObjectRole.Solid));
+        using var input = new MemoryStream([.. BitConverter.GetBytes(payload.Length), .. payload]);
+        using var output = new MemoryStream();
+
+        await DesktopCadGeometryWorker.RunAsync(input, output);
+
+        using var response = System.Text.Json.JsonDocument.Parse(output.ToArray().AsMemory(4));
+        Assert.Equal("OK", response.RootElement.GetProperty("Status").GetString());
+    }
+
     [Fact]
     public void UnionOfOverlappingCubesCountsTheOverlapOnce()
     {

@@ -448,7 +448,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             return;
         }
 
-        await PreviewOperationAsync(new CadOperation { Id = "duplicate", Kind = CadOperationKind.Duplicate }, GetOrderedSelectedObjectIds(), cancellationToken);
+        await PreviewOperationAsync(new CadOperation { Id = "duplicate", Kind = CadOperationKind.DuplicateSelection }, GetOrderedSelectedObjectIds(), cancellationToken);
     }
 
     [RelayCommand(CanExecute = nameof(CanEditSelection))]
@@ -585,7 +585,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
 
         // Duplicates every member of the active group, whatever the current selection is.
         await PreviewOperationAsync(
-            new CadOperation { Id = "duplicateGroup", Kind = CadOperationKind.Duplicate },
+            new CadOperation { Id = "duplicateGroup", Kind = CadOperationKind.DuplicateSelection },
             group.MemberObjectIds,
             cancellationToken);
     }

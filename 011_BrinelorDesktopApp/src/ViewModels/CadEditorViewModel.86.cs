@@ -267,7 +267,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         !IsBusy
         && !IsBooleanRunning
         && (IsFeatureEditorOpen || (IsAdvancedCommandOpen && _session.CommandDraft is null)
-            || _session.CommandDraft?.GetSnapshot().State is CadCommandDraftState.Editing or CadCommandDraftState.Ready);
+            || _session.CommandDraft?.GetSnapshot().State is CadCommandDraftState.InputRequired or CadCommandDraftState.Editing or CadCommandDraftState.Ready);
     public bool CanApplyManualCommand => CanPreviewManualCommand &&
         _manualInputSignature is not null && _manualInputSignature == CurrentManualInputSignature() &&
         _session.CanApplyCommand;

@@ -57,6 +57,12 @@ public sealed partial class CadNativeDraft
                 try
                 {
                     var token = executionCancellation.Token;
+                    // Boolean and profile work may use either executor source (CheckOperation lets
+                    // both through); the geometry executors' cancelable forms run with this call's token.
+                    var booleanExecutor = _booleanExecutor ?? (_geometryExecutors?.Boolean is { } geometryBoolean
+                        ? new CadOperationBooleanExecutor((editor, operation, ids) => geometryBoolean(editor, operation, ids, token)) : null);
+                    var profileExecutor = _profileExecutor ?? (_geometryExecutors?.Profile is { } geometryProfile
+                        ? new CadOperationProfileExecutor((profile, name, role, transform) => geometryProfile(profile, name, role, transform, token)) : null);
                     if (request.Brep is not null) throw new NativeGuardException("UNSUPPORTED_OPERATION");
                     CadDocument result;
                     Dictionary<string, Guid> resultReferences;
@@ -68,7 +74,7 @@ public sealed partial class CadNativeDraft
                         var state = working.Procedural;
                         var evaluation = await CadProceduralEvaluator.EvaluateAsync(
                             state?.BaseDocument ?? working with { Procedural = null }, program, state,
-                            _booleanExecutor, _profileExecutor, advancedExecutor: _advancedExecutor,
+                            booleanExecutor, profileExecutor, advancedExecutor: _advancedExecutor,
                             operationGuard: CheckOperation, cancellationToken: token).ConfigureAwait(false);
                         result = evaluation.Document;
                         resultReferences = result.Procedural?.OutputBindings.ToDictionary(pair => pair.Key, pair => pair.Value, StringComparer.Ordinal)
@@ -79,7 +85,7 @@ public sealed partial class CadNativeDraft
                     else
                     {
                         var execution = await Task.Run(() => CadOperationExecutor.Execute(working, request.Operations, false,
-                            _booleanExecutor, _profileExecutor, references, workplane, CheckOperation, _advancedExecutor,
+                            booleanExecutor, profileExecutor, references, workplane, CheckOperation, _advancedExecutor,
                             _budget.UnmeteredLocalTask, token), token).ConfigureAwait(false);
                         result = execution.Document;
                         resultReferences = new Dictionary<string, Guid>(execution.ObjectReferences, StringComparer.Ordinal);

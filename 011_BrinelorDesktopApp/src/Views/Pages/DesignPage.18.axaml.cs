@@ -23,6 +23,9 @@ public sealed partial class DesignPage : ContentPage
         TemplateStyleOptionList.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)BuildTemplateStyleItemsPanel());
         // The template blocks' image cards (DeskPlateImage) show through the page's photo preview.
         DataTemplates.Add(new FuncDataTemplate<DeskPlateImage>((_, _) => BuildPhotoPlaquePreview()));
+        // The boolean card's operation (its header and its choices) and the advanced command's input rows.
+        DataTemplates.Add(new FuncDataTemplate<CadBooleanOperationOption>((_, _) => BuildCadBooleanHeader(null!)));
+        DataTemplates.Add(new FuncDataTemplate<CadAdvancedParameterItem>((_, _) => BuildAdvancedCommandInputTemplate()));
         // Disabling the horizontal scroll bar holds the content to the viewport width, which gives
         // the responsive panel a finite width to lay its columns out against. The list sits in the
         // left column under the printer pane.

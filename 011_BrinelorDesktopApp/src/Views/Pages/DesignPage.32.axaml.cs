@@ -22,6 +22,8 @@ public sealed partial class DesignPage : ContentPage
     private StackPanel BuildAdvancedCommandInputTemplate()
     {
         var panel = new StackPanel();
+        // Fields the command's current values leave inactive are hidden (CadAdvancedParameterItem.IsVisible).
+        panel.Bind(Visual.IsVisibleProperty, new Binding("IsVisible"));
         // Spacing comes from a resource observable rather than a fixed value, so a theme change
         // updates the gap without rebuilding the panel.
         panel.Bind(StackPanel.SpacingProperty, panel.GetResourceObservable("Pp.Space.4"));
@@ -32,20 +34,20 @@ public sealed partial class DesignPage : ContentPage
             TextWrapping = TextWrapping.Wrap,
         };
         caption.Bind(TextBlock.TextProperty, new Binding("Label"));
-        caption.Bind(Visual.IsVisibleProperty, new Binding("IsCaption"));
+        caption.Bind(Visual.IsVisibleProperty, new Binding("IsChoice"));
         panel.Children.Add(caption);
 
         var textRow = new PropertyEditorRow { Theme = FindTheme("Pp.Theme.PropertyEditorRow.Stacked") };
         textRow.Bind(PropertyEditorRow.LabelProperty, new Binding("Label"));
         textRow.Bind(PropertyEditorRow.UnitProperty, new Binding("Unit"));
-        textRow.Bind(Visual.IsVisibleProperty, new Binding("IsTextInput"));
+        textRow.Bind(Visual.IsVisibleProperty, new Binding("IsText"));
         var textField = new PpTextField
         {
             Theme = FindTheme("Pp.Theme.TextField.Design"),
             MaxLength = 65536,
         };
         textField.Bind(PpTextField.TextProperty, new Binding("Text") { Mode = BindingMode.TwoWay });
-        textField.Bind(PpToolTip.TipProperty, new Binding("ToolTip"));
+        textField.Bind(PpToolTip.TipProperty, new Binding("InputHelp"));
         textField.Bind(PpTextField.InputAutomationIdProperty, new Binding("InputAutomationId"));
         textField.Bind(AutomationProperties.NameProperty, new Binding("Label"));
         textField.Bind(AutomationProperties.AutomationIdProperty, new Binding("AutomationId"));
@@ -55,20 +57,20 @@ public sealed partial class DesignPage : ContentPage
         var scalarRow = new PropertyEditorRow { Theme = FindTheme("Pp.Theme.PropertyEditorRow.CadScalar") };
         scalarRow.Bind(PropertyEditorRow.LabelProperty, new Binding("Label"));
         scalarRow.Bind(PropertyEditorRow.UnitProperty, new Binding("Unit"));
-        scalarRow.Bind(Visual.IsVisibleProperty, new Binding("IsScalarInput"));
+        scalarRow.Bind(Visual.IsVisibleProperty, new Binding("IsNumeric"));
         var scalarEditor = new PpNumericEditor
         {
             Theme = FindTheme("Pp.Theme.NumericEditor.Default"),
             UseExactValue = true,
         };
-        scalarEditor.Bind(PpNumericEditor.ExactValueProperty, new Binding("Value"));
-        scalarEditor.Bind(PpNumericEditor.MinimumProperty, new Binding("Range.Minimum"));
-        scalarEditor.Bind(PpNumericEditor.MaximumProperty, new Binding("Range.Maximum"));
-        scalarEditor.Bind(PpNumericEditor.DecimalPlacesProperty, new Binding("DecimalPlaces"));
-        scalarEditor.Bind(PpNumericEditor.StepProperty, new Binding("Step"));
+        scalarEditor.Bind(PpNumericEditor.ExactValueProperty, new Binding("ExactValue"));
+        scalarEditor.Bind(PpNumericEditor.MinimumProperty, new Binding("Field.Minimum"));
+        scalarEditor.Bind(PpNumericEditor.MaximumProperty, new Binding("Field.Maximum"));
+        scalarEditor.Bind(PpNumericEditor.DecimalPlacesProperty, new Binding("NumericDecimalPlaces"));
+        scalarEditor.Bind(PpNumericEditor.StepProperty, new Binding("NumericStep"));
         // Dragging moves the value by the same amount as one step, so a drag and the step buttons
         // always agree.
-        scalarEditor.Bind(PpNumericEditor.DragQuantumProperty, new Binding("Step"));
+        scalarEditor.Bind(PpNumericEditor.DragQuantumProperty, new Binding("NumericStep"));
         scalarEditor.Bind(PpTextField.InputAutomationIdProperty, new Binding("InputAutomationId"));
         scalarEditor.Bind(AutomationProperties.NameProperty, new Binding("Label"));
         scalarEditor.Bind(AutomationProperties.AutomationIdProperty, new Binding("AutomationId"));
@@ -81,17 +83,17 @@ public sealed partial class DesignPage : ContentPage
         var presetRow = new PropertyEditorRow { Theme = FindTheme("Pp.Theme.PropertyEditorRow.Numeric") };
         presetRow.Bind(PropertyEditorRow.LabelProperty, new Binding("Label"));
         presetRow.Bind(PropertyEditorRow.UnitProperty, new Binding("Unit"));
-        presetRow.Bind(Visual.IsVisibleProperty, new Binding("IsPresetInput"));
+        presetRow.Bind(Visual.IsVisibleProperty, new Binding("IsNumericPreset"));
         var presets = new PpNumericPresets
         {
             Theme = FindTheme("Pp.Theme.NumericPresets.Default"),
             AllowCustom = false,
             PresetSource = "CadAdvancedCommandInputs",
         };
-        presets.Bind(PpNumericPresets.ValueProperty, new Binding("Value"));
-        presets.Bind(PpNumericPresets.PresetsProperty, new Binding("Presets"));
-        presets.Bind(PpNumericPresets.MinimumProperty, new Binding("Range.Minimum"));
-        presets.Bind(PpNumericPresets.MaximumProperty, new Binding("Range.Maximum"));
+        presets.Bind(PpNumericPresets.ValueProperty, new Binding("ExactValue"));
+        presets.Bind(PpNumericPresets.PresetsProperty, new Binding("NumericPresets"));
+        presets.Bind(PpNumericPresets.MinimumProperty, new Binding("Field.Minimum"));
+        presets.Bind(PpNumericPresets.MaximumProperty, new Binding("Field.Maximum"));
         presets.Bind(AutomationProperties.NameProperty, new Binding("Label"));
         presets.Bind(AutomationProperties.AutomationIdProperty, new Binding("AutomationId"));
         presetRow.Content = presets;
@@ -100,7 +102,7 @@ public sealed partial class DesignPage : ContentPage
         var axisRow = new PropertyEditorRow { Theme = FindTheme("Pp.Theme.PropertyEditorRow.DesignAxis") };
         axisRow.Bind(PropertyEditorRow.LabelProperty, new Binding("Label"));
         axisRow.Bind(PropertyEditorRow.UnitProperty, new Binding("Unit"));
-        axisRow.Bind(Visual.IsVisibleProperty, new Binding("IsAxisInput"));
+        axisRow.Bind(Visual.IsVisibleProperty, new Binding("IsVector"));
         // The panel arranges the three axis fields, using the shared gap and a minimum field width
         // taken from resources.
         var axisPanel = new PpAdaptiveNumericPanel();
@@ -109,18 +111,18 @@ public sealed partial class DesignPage : ContentPage
         axisPanel.Bind(AutomationProperties.AutomationIdProperty, new Binding("AutomationId"));
         // Each axis binds to its own value and automation id path, while the row's automation id
         // stays on the panel that holds all three.
-        axisPanel.Children.Add(CreateAxisEditor("X", "X", "XInputAutomationId"));
-        axisPanel.Children.Add(CreateAxisEditor("Y", "Y", "YInputAutomationId"));
-        axisPanel.Children.Add(CreateAxisEditor("Z", "Z", "ZInputAutomationId"));
+        axisPanel.Children.Add(CreateAxisEditor("VectorX", "X", "VectorXInputId"));
+        axisPanel.Children.Add(CreateAxisEditor("VectorY", "Y", "VectorYInputId"));
+        axisPanel.Children.Add(CreateAxisEditor("VectorZ", "Z", "VectorZInputId"));
         axisRow.Content = axisPanel;
         panel.Children.Add(axisRow);
 
         // The drop-down is added without a row, so it shows no label or unit of its own and relies
         // on the caption or the name given to automation.
         var selectBox = new PpSelectBox { Theme = FindTheme("Pp.Theme.SelectBox.Design") };
-        selectBox.Bind(ItemsControl.ItemsSourceProperty, new Binding("Options"));
-        selectBox.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedOption") { Mode = BindingMode.TwoWay });
-        selectBox.Bind(Visual.IsVisibleProperty, new Binding("IsSelectInput"));
+        selectBox.Bind(ItemsControl.ItemsSourceProperty, new Binding("Choices"));
+        selectBox.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedChoice") { Mode = BindingMode.TwoWay });
+        selectBox.Bind(Visual.IsVisibleProperty, new Binding("IsChoice"));
         selectBox.Bind(AutomationProperties.NameProperty, new Binding("Label"));
         selectBox.Bind(AutomationProperties.AutomationIdProperty, new Binding("AutomationId"));
         panel.Children.Add(selectBox);

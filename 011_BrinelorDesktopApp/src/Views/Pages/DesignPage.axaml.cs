@@ -127,6 +127,11 @@ public sealed partial class DesignPage
         }
     }
 
+    private void CadBooleanPanel_OnCloseRequested(object? sender, EventArgs eventArgs)
+    {
+        Workspace?.CadEditor.CloseBooleanPanelCommand.Execute(null);
+    }
+
     private async void CadFeaturePanel_OnCloseRequested(object? sender, EventArgs eventArgs)
     {
         var viewModel = Workspace;
