@@ -44,6 +44,7 @@ public static class CloudStandInApp
         new AiCadService(builder.Configuration.GetSection("AiCad"), dataRoot, door).Map(app);
         new AcademyService(dataRoot).Map(app);
         new FirmwareCatalogService(dataRoot).Map(app);
+        new PrinterCloudService(dataRoot, door).Map(app);
         return app;
     }
 }

@@ -9,6 +9,7 @@
 // gallery (gallery/...), GalleryService; the online templates and modeling tasks
 // (modeling-service/...), ModelingService; the AI CAD service's account-level calls
 // (api/v1/cad/...), AiCadService; the printer firmware catalog and its images (firmware/v2/...),
-// FirmwareCatalogService. Telemetry needs no server: the Countly stand-in sends nothing.
+// FirmwareCatalogService; the signed-in account's printers (iot-service/api/...), PrinterCloudService.
+// Telemetry needs no server: the Countly stand-in sends nothing.
 // The server is built by CloudStandInApp.
 Brinelor.CloudStandIn.CloudStandInApp.Create(args).Run();

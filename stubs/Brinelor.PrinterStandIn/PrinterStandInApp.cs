@@ -12,7 +12,9 @@ public static class PrinterStandInApp
         builder.Logging.AddFilter("Microsoft.AspNetCore", LogLevel.Warning);
         var settings = builder.Configuration;
         var address = IPAddress.Parse(settings["Address"] ?? "127.0.0.1");
-        builder.WebHost.UseUrls($"http://{address}:{settings.GetValue("HttpPort", 80)}");
+        // Protocol=usb: a printer on a USB serial line (UsbSerialLine); it has no network service, so its HTTP port is any free one.
+        var usb = string.Equals(settings["Protocol"], "usb", StringComparison.OrdinalIgnoreCase);
+        builder.WebHost.UseUrls($"http://{address}:{settings.GetValue("HttpPort", usb ? 0 : 80)}");
         var dataDirectory = Path.GetFullPath(string.IsNullOrWhiteSpace(settings["DataDirectory"])
             ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Brinelor.PrinterStandIn")
             : settings["DataDirectory"]!);
@@ -23,16 +25,21 @@ public static class PrinterStandInApp
         var esp = string.Equals(settings["Protocol"], "esp", StringComparison.OrdinalIgnoreCase);
         if (esp)
             builder.Services.AddHostedService(_ => new EspControlServer(new IPEndPoint(address, settings.GetValue("EspPort", 5060)), printer));
-        builder.Services.AddHostedService(_ => new DiscoveryAnnouncer(
-            address,
-            IPEndPoint.Parse(settings["AnnounceTo"] ?? "127.255.255.255:5090"),
-            TimeSpan.FromSeconds(settings.GetValue("AnnounceSeconds", 2)),
-            $"WTIP:{address} WTNAME:{settings["Name"] ?? "StandIn-Printer"} WTTYPE:{settings["MachineType"] ?? "TP34"} WTID:{settings["DeviceId"] ?? "STANDIN0001"} WTPV:{(esp ? 1 : 2)}"));
+        if (usb)
+            builder.Services.AddHostedService(services => new UsbSerialLine(printer, dataDirectory, settings.GetValue("BaudRate", 115200),
+                settings["MachineType"] ?? "TINA2S", settings["Uuid"], settings["UsbPort"], services.GetRequiredService<ILogger<UsbSerialLine>>()));
+        else
+            builder.Services.AddHostedService(_ => new DiscoveryAnnouncer(
+                address,
+                IPEndPoint.Parse(settings["AnnounceTo"] ?? "127.255.255.255:5090"),
+                TimeSpan.FromSeconds(settings.GetValue("AnnounceSeconds", 2)),
+                $"WTIP:{address} WTNAME:{settings["Name"] ?? "StandIn-Printer"} WTTYPE:{settings["MachineType"] ?? "TP34"} WTID:{settings["DeviceId"] ?? "STANDIN0001"} WTPV:{(esp ? 1 : 2)}"));
 
         var app = builder.Build();
-        app.Logger.LogInformation("Printer stand-in {Model} at http://{Address}/, files in {Directory}", model, address, dataDirectory);
-        // The legacy printer answers on its ESP port only; its HTTP port serves nothing.
-        if (esp)
+        if (!usb)
+            app.Logger.LogInformation("Printer stand-in {Model} at http://{Address}/, files in {Directory}", model, address, dataDirectory);
+        // The legacy printer answers on its ESP port only, the USB printer on its serial line; their HTTP port serves nothing.
+        if (esp || usb)
             return app;
 
         // What the printer is and what it answers; the commands are the ones StandInPrinter.Execute carries out.

@@ -3,7 +3,8 @@
 // none is named), G0/G1 move homed axes (G90 absolute, G91 relative, G92 sets the current position),
 // G29 probes the bed (homed axes only), M104/M109 and M140/M190 set the heaters' targets, M18/M84
 // turn the motors off, M851 Z sets the Z probe offset, M500 saves it (<DataDirectory>/eeprom.json,
-// read again at start) and M503 reports it. Every answer ends with "ok" unless the line is refused.
+// read again at start) and M503 reports it; G21, M82/M83 and the fan's M106/M107 are taken as they
+// are. Every answer ends with "ok" unless the line is refused.
 using System.Globalization;
 using System.Text.Json;
 
@@ -31,6 +32,26 @@ public sealed partial class StandInPrinter
         {
             Advance();
             return string.Create(CultureInfo.InvariantCulture, $"T:{_hotendCurrent:0.0} B:{_bedCurrent:0.0}");
+        }
+    }
+
+    /// <summary>The temperatures as Marlin reports them over USB: each heater's reading and target.</summary>
+    public string MarlinTemperatures()
+    {
+        lock (_gate)
+        {
+            Advance();
+            return string.Create(CultureInfo.InvariantCulture, $"T:{_hotendCurrent:0.0} /{_hotendTarget:0.0} B:{_bedCurrent:0.0} /{_bedTarget:0.0} @:0 B@:0");
+        }
+    }
+
+    /// <summary>A heater still more than a degree below its target (what M109 and M190 wait for).</summary>
+    public bool IsHeating(bool bed)
+    {
+        lock (_gate)
+        {
+            Advance();
+            return bed ? _bedCurrent < _bedTarget - 1 : _hotendCurrent < _hotendTarget - 1;
         }
     }
 
@@ -92,7 +113,7 @@ public sealed partial class StandInPrinter
                     return "echo:Settings Stored\nok";
                 case "M503":
                     return string.Create(CultureInfo.InvariantCulture, $"echo:; Z-Probe Offset (mm):\necho:  M851 Z{_zOffset:0.000}\nok");
-                case "M1" or "G12" or "M410":
+                case "M1" or "G12" or "M410" or "G21" or "M82" or "M83" or "M106" or "M107":
                     return "ok";
                 default:
                     return $"echo:Unknown command: \"{line}\"\nok";

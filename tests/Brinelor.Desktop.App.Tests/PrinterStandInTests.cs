@@ -347,6 +347,102 @@ public sealed class PrinterStandInTests(HeadlessApp app)
         }
     });
 
+    [Fact]
+    public void UsbPrinter_AddedOnTheUsbTab_PrintsASlicedModelLineByLineThroughItsJobCard() => app.Run(() =>
+    {
+        var viewModel = Assert.IsType<MainWindowViewModel>(app.Window.DataContext);
+        var data = Directory.CreateTempSubdirectory("brinelor-app-tests-usb-").FullName;
+        var before = System.IO.Ports.SerialPort.GetPortNames();
+        // The USB printer stand-in (a TINA2S reporting no serial number of its own), plugged in while the app runs.
+        var printer = PrinterStandInApp.Create(["--Protocol=usb", $"--DataDirectory={data}"]);
+        RunUntilDone(printer.StartAsync());
+        try
+        {
+            var port = Assert.Single(System.IO.Ports.SerialPort.GetPortNames().Except(before));
+            RunUntil(() => !viewModel.IsLanDiscoveryBusy && !viewModel.IsBusy && !viewModel.IsPrinterConnecting);
+            if (viewModel.IsLoginDialogOpen)
+                viewModel.CloseLoginDialogCommand.Execute(null);
+            RunUntilDone(viewModel.NavigateCommand.ExecuteAsync("device"));
+            viewModel.OpenAddDeviceDialogCommand.Execute(null);
+            viewModel.SelectedAddDeviceSegment = 1;
+            // The USB tab lists the port once the app's device scan has seen it.
+            RunUntil(() => viewModel.SerialPorts.Any(candidate => candidate.PortName == port), 40);
+            viewModel.SelectedSerialPort = viewModel.SerialPorts.Single(candidate => candidate.PortName == port);
+            viewModel.SelectedPrinter = viewModel.Printers.Single(profile => profile.DisplayName == "TINA2S");
+            viewModel.UsbPrinterSerialNumberDraft = "TS2USB0058";
+            RunUntilDone(viewModel.LockSelectedUsbCommand.ExecuteAsync(null));
+            Assert.Single(viewModel.ManagedPrinters, device => device.SerialNumber == "TS2USB0058" && device.MachineType == "TINA2S");
+            viewModel.CloseAddDeviceDialogCommand.Execute(null);
+
+            RunUntilDone(viewModel.NavigateCommand.ExecuteAsync("slice"));
+            var model = Path.Combine(data, "usb-block.stl");
+            File.WriteAllBytes(model, BlockStl());
+            RunUntilDone(viewModel.LoadModelsAsync([model]));
+            RunUntilDone(viewModel.SliceCommand.ExecuteAsync(null), seconds: 120);
+            Assert.True(viewModel.IsArtifactReady);
+
+            RunUntilDone(viewModel.NavigateCommand.ExecuteAsync("device"));
+            RunUntilDone(viewModel.OpenSendDialogCommand.ExecuteAsync(null));
+            var primary = app.Window.GetVisualDescendants().OfType<Button>()
+                .Single(button => AutomationProperties.GetAutomationId(button) == "SendDialogPrimaryButton");
+            RunUntil(() => primary.IsEffectivelyEnabled);
+            var percents = new List<double>();
+            viewModel.PropertyChanged += (_, change) =>
+            {
+                if (change.PropertyName == nameof(MainWindowViewModel.UsbPrintPercent))
+                    percents.Add(viewModel.UsbPrintPercent);
+            };
+            var print = Assert.IsAssignableFrom<IAsyncRelayCommand>(primary.Command).ExecuteAsync(null);
+            RunUntil(() => viewModel.IsUsbPrintActive);
+            // The Device page's button opens the job card, which follows the print.
+            var details = app.Window.GetVisualDescendants().OfType<Button>()
+                .Single(button => AutomationProperties.GetAutomationId(button) == "DeviceUsbPrintDetailsButton");
+            details.Command!.Execute(null);
+            Dispatcher.UIThread.RunJobs();
+            var progress = app.Window.GetVisualDescendants().OfType<UsbPrintJobCard>().Single()
+                .GetVisualDescendants().OfType<PpProgressBar>().Single(bar => AutomationProperties.GetAutomationId(bar) == "UsbPrintProgress");
+            Assert.True(progress.IsEffectivelyVisible);
+            // The printer's heaters take their time (M190, M109: over a minute), then the lines go.
+            RunUntilDone(print, seconds: 150);
+            Assert.Equal(100, progress.Value);
+            Assert.Contains(percents, percent => percent is > 0 and < 100);
+            // Every G-code line of the sliced file reached the printer, in order.
+            var job = Assert.Single(viewModel.HistoryJobs, record => record.TargetName == port);
+            var lines = File.ReadLines(job.GCodePath).Select(line => line.Split(';')[0].Trim()).Where(line => line.Length > 0);
+            Assert.Contains(string.Join('\n', lines), string.Join('\n', File.ReadAllLines(Path.Combine(data, "usb-received.gcode"))));
+            viewModel.AcknowledgeUsbPrintResultCommand.Execute(null);
+            RunUntilDone(viewModel.RemoveManagedPrinterCommand.ExecuteAsync(null));
+            RunUntilDone(viewModel.RemoveManagedPrinterCommand.ExecuteAsync(null));
+        }
+        finally
+        {
+            RunUntilDone(printer.StopAsync());
+        }
+    });
+
+    // A 10 x 10 x 2 mm block (binary STL, its normals left for the reader): a print of a few hundred lines.
+    private static byte[] BlockStl()
+    {
+        int[][] faces = [[0, 2, 3, 1], [4, 5, 7, 6], [0, 1, 5, 4], [2, 6, 7, 3], [0, 4, 6, 2], [1, 3, 7, 5]];
+        using var stream = new MemoryStream();
+        using var writer = new BinaryWriter(stream);
+        writer.Write(new byte[80]);
+        writer.Write(12);
+        foreach (var face in faces)
+            foreach (int[] triangle in new[] { new[] { face[0], face[1], face[2] }, [face[0], face[2], face[3]] })
+            {
+                writer.Write(new byte[12]);
+                foreach (var corner in triangle)
+                {
+                    writer.Write((corner & 1) * 10f);
+                    writer.Write((corner >> 1 & 1) * 10f);
+                    writer.Write((corner >> 2 & 1) * 2f);
+                }
+                writer.Write((ushort)0);
+            }
+        return stream.ToArray();
+    }
+
     private static void RunUntilDone(Task task, int seconds = 30)
     {
         RunUntil(() => task.IsCompleted, seconds);

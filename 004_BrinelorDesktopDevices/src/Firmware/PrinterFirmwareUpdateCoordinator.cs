@@ -168,7 +168,9 @@ public sealed class PrinterFirmwareUpdateCoordinator(
     public Task<FirmwareUpdateRequest?> GetAnyActiveRequestAsync(PrinterSessionSnapshot session, CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(session);
-        return sessionStore.GetAnyAsync(DeviceIdOf(session.Target), cancellationToken);
+        // A USB target carries no device id (BelrarenProtocolResolver.ResolveUsb): no update is ever submitted for it.
+        var deviceId = DeviceIdOf(session.Target);
+        return string.IsNullOrWhiteSpace(deviceId) ? Task.FromResult<FirmwareUpdateRequest?>(null) : sessionStore.GetAnyAsync(deviceId, cancellationToken);
     }
 
     private static FirmwareConnectionMode ModeOf(PrintDispatchTarget target)
