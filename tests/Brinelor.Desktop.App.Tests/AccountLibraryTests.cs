@@ -14,10 +14,13 @@ using Brinelor.Desktop.Localization;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.AspNetCore.Builder;
 
+// One stand-in for the run: the TLS layer trusts the first one's certificate only (DesignPageTests signs in too).
+[assembly: AssemblyFixture(typeof(Brinelor.Desktop.App.Tests.AccountLibraryTests.CloudStandIn))]
+
 namespace Brinelor.Desktop.App.Tests;
 
 /// <summary>Sign-in, the Library page and the Settings page's reset against the cloud stand-in, through the started app.</summary>
-public sealed class AccountLibraryTests(HeadlessApp app) : IClassFixture<AccountLibraryTests.CloudStandIn>
+public sealed class AccountLibraryTests(HeadlessApp app)
 {
     [Fact]
     public void SignIn_IsEnabledByBothFieldsAndTheNavigationThenShowsLibraryAndProfile() => app.Run(() =>
