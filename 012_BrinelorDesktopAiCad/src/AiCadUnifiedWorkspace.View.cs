@@ -31,7 +31,7 @@ public sealed partial class AiCadUnifiedWorkspace
             record.CandidateVersion > 0 ? record.CandidateVersion : null,
             project is null ? null! : new AiCadAcceptedRef(record.CandidateVersion, project.CreatedAt, project.DesignId ?? record.Id),
             null!, null!, null!, null!, null, record.DeliveryRejection ?? record.Job?.ErrorCode ?? record.Interaction?.ErrorCode!,
-            [], record.ProjectId ?? project?.ProjectId!, record.SavedName ?? project?.DisplayName!,
+            AllowedAt(stage), record.ProjectId ?? project?.ProjectId!, record.SavedName ?? project?.DisplayName!,
             string.Empty, record.PendingCommand is { } pending ? [pending.ToString("D")] : [])
         {
             SyncIssue = record.SyncIssue,
@@ -60,6 +60,23 @@ public sealed partial class AiCadUnifiedWorkspace
         { Interaction.Graph: not null } => AiCadStage.Confirm,
         { Interaction: not null } => AiCadStage.NeedsInfo,
         _ => AiCadStage.Analyzing
+    };
+
+    /// <summary>The commands a stage allows, by the first commit's fake server's table (part 006); a record holds
+    /// no rerun grant, so Incomplete and Cancelled allow Revise alone.</summary>
+    private static AiCadCommandType[] AllowedAt(AiCadStage stage) => stage switch
+    {
+        AiCadStage.NeedsInfo => [AiCadCommandType.Answer, AiCadCommandType.Revise, AiCadCommandType.Replace],
+        AiCadStage.Confirm => [AiCadCommandType.Confirm, AiCadCommandType.Revise, AiCadCommandType.Replace],
+        AiCadStage.AwaitingSource => [AiCadCommandType.ResumeUpload],
+        AiCadStage.Building => [AiCadCommandType.Cancel],
+        AiCadStage.Review => [AiCadCommandType.Accept, AiCadCommandType.Revise, AiCadCommandType.RejectCandidate, AiCadCommandType.Readapt],
+        AiCadStage.Applied => [AiCadCommandType.SavedReceipt],
+        AiCadStage.Saved or AiCadStage.Incomplete or AiCadStage.Cancelled => [AiCadCommandType.Revise],
+        AiCadStage.Rejected or AiCadStage.Unsupported => [AiCadCommandType.Replace],
+        AiCadStage.Service => [AiCadCommandType.RetryService],
+        AiCadStage.Unknown => [AiCadCommandType.QueryUnknown],
+        _ => []
     };
 
     /// <summary>The receipt of the command just sent: accepted once nothing is left pending or rejected.</summary>

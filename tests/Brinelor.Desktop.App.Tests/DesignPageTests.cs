@@ -156,6 +156,53 @@ public sealed class DesignPageTests(HeadlessApp app)
     });
 
     [Fact]
+    public void AiCadDesign_IncompleteOpenedThroughThePage_OffersReviseThatOpensItsSheet() => app.Run(() =>
+    {
+        var viewModel = Assert.IsType<MainWindowViewModel>(app.Window.DataContext);
+        RunUntil(() => !viewModel.IsBusy);
+        var aiCad = viewModel.CadEditor.AiCad!;
+        PpTabsUnderline? tabs = null;
+        try
+        {
+            viewModel.DesktopLoginEmail = AccountLibraryTests.CloudStandIn.Email;
+            viewModel.DesktopLoginPassword = AccountLibraryTests.CloudStandIn.Password;
+            RunUntilDone(viewModel.SignInDesktopAccountCommand.ExecuteAsync(null));
+            RunUntilDone(viewModel.NavigateCommand.ExecuteAsync("design"));
+            // A design whose turn failed (Incomplete), whose only allowed command is Revise.
+            var account = ((IAiCadDesignService)typeof(AiCadWorkspaceViewModel)
+                .GetField("_service", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(aiCad)!).AccountScope;
+            var folder = Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+                "Brinelor Desktop Global", "AI", "unified", "CAD", "unified-workspace",
+                Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(account)))));
+            const string id = "ops-cccccccc00004eee8fff000000000002";
+            File.WriteAllText(Path.Combine(folder.FullName, id + ".json"), $$"""
+                {"id":"{{id}}","account":"{{account}}","original":"Hook","title":"Hook","session":null,
+                 "interaction":{"id":"cccccccc-0000-4eee-8fff-000000000002","sessionId":"33333333-4444-4555-8666-777777777778","state":"failed","reply":null,"errorCode":null,"planId":null,"sessionVersion":0,"graph":null},
+                 "previousGenerations":[],"eventCursors":{},"messages":[],"receiptDeliveries":[],"cloudAcceptances":[],"updated":"2026-12-13T10:00:00+00:00"}
+                """);
+            var page = app.Window.GetVisualDescendants().OfType<DesignPage>().Single(p => p.IsEffectivelyVisible);
+            tabs = page.GetVisualDescendants().OfType<PpTabsUnderline>().Single(control => AutomationProperties.GetAutomationId(control) == "DesignDockTabs");
+
+            RunUntilDone(aiCad.OpenDesignAsync(id));
+            tabs.SelectedItem = viewModel.CadEditor.DockTabs[1];
+            Button? revise = null;
+            RunUntil(() => (revise = page.GetVisualDescendants().OfType<Button>().FirstOrDefault(button =>
+                AutomationProperties.GetAutomationId(button) == "AiCadDesignPrimaryButton" && button.IsEffectivelyVisible && button.IsEnabled)) is not null);
+            revise!.Command!.Execute(revise.CommandParameter);
+
+            Assert.True(aiCad.Design.IsReviseOpen);
+        }
+        finally
+        {
+            aiCad.Design.CloseSheetsCommand.Execute(null);
+            if (tabs is not null) tabs.SelectedItem = viewModel.CadEditor.DockTabs[0];
+            aiCad.CloseGuideCommand.Execute(null);
+            RunUntilDone(viewModel.SignOutDesktopAccountCommand.ExecuteAsync(null));
+            viewModel.CloseLoginDialogCommand.Execute(null);
+        }
+    });
+
+    [Fact]
     public void ConvertAction_OpensItsDialog_ConfirmConvertsAndTheDesignSavesAgain() => app.Run(() =>
     {
         var viewModel = Assert.IsType<MainWindowViewModel>(app.Window.DataContext);
