@@ -32,7 +32,7 @@ public partial class AssemblyPanel : UserControl
     {
         var border = new Border { Tag = "StepRow" };
         BindResource(border, Decorator.PaddingProperty, "Pp.Thickness.Inset2");
-        border.Bind(AutomationProperties.AutomationIdProperty, new Binding("StepPanelAutomationId"));
+        border.Bind(AutomationProperties.AutomationIdProperty, new Binding("AutomationId"));
 
         var rowPanel = new StackPanel();
         border.Child = rowPanel;
@@ -52,23 +52,23 @@ public partial class AssemblyPanel : UserControl
         var nameButton = new PpButton();
         header.Children.Add(nameButton);
         nameButton.Theme = FindTheme("Pp.Theme.Button.AssemblyInline");
-        nameButton.Bind(ContentControl.ContentProperty, new Binding("StepNumberLabel"));
+        nameButton.Bind(ContentControl.ContentProperty, new Binding("OrderText"));
         nameButton.AddHandler(InputElement.KeyDownEvent, StepDrag_KeyDown, StepRowRouting);
-        nameButton.Bind(PpToolTip.TipProperty, new Binding("StepDragToolTip"));
-        nameButton.Bind(AutomationProperties.NameProperty, new Binding("StepDragToolTip"));
-        nameButton.Bind(AutomationProperties.AutomationIdProperty, new Binding("StepNameButtonAutomationId"));
+        nameButton.Bind(PpToolTip.TipProperty, new Binding("DragLabel"));
+        nameButton.Bind(AutomationProperties.NameProperty, new Binding("DragLabel"));
+        nameButton.Bind(AutomationProperties.AutomationIdProperty, new Binding("DragAutomationId"));
 
         var expandButton = new PpButton();
         header.Children.Add(expandButton);
         Grid.SetColumn(expandButton, 1);
         expandButton.Theme = FindTheme("Pp.Theme.Button.DesignTreeRow");
-        expandButton.Bind(PpButton.IsSelectedProperty, new Binding("IsStepSelected"));
+        expandButton.Bind(PpButton.IsSelectedProperty, new Binding("IsPlaybackCurrent"));
         expandButton.AddHandler(PpButton.ClickEvent, new EventHandler<RoutedEventArgs>(StepExpand_Click), StepRowRouting);
-        expandButton.Bind(PpToolTip.TipProperty, new Binding("DetailsStepName"));
-        expandButton.Bind(AutomationProperties.NameProperty, new Binding("DetailsStepName"));
+        expandButton.Bind(PpToolTip.TipProperty, new Binding("Name"));
+        expandButton.Bind(AutomationProperties.NameProperty, new Binding("Name"));
         // The StringFormat suffix keeps the expand button's automation id distinct from the row
-        // border's, which binds the same StepPanelAutomationId without a suffix.
-        expandButton.Bind(AutomationProperties.AutomationIdProperty, new Binding("StepPanelAutomationId") { StringFormat = "{0}.Expand" });
+        // border's, which binds the same AutomationId without a suffix.
+        expandButton.Bind(AutomationProperties.AutomationIdProperty, new Binding("AutomationId") { StringFormat = "{0}.Expand" });
 
         var expandContent = new Grid
         {
@@ -84,49 +84,49 @@ public partial class AssemblyPanel : UserControl
         var titleText = new TextBlock();
         expandContent.Children.Add(titleText);
         titleText.Theme = FindTheme("Pp.TextTheme.DesignSection");
-        titleText.Bind(TextBlock.TextProperty, new Binding("DetailsStepName"));
+        titleText.Bind(TextBlock.TextProperty, new Binding("Name"));
         titleText.TextTrimming = TextTrimming.CharacterEllipsis;
         titleText.VerticalAlignment = VerticalAlignment.Center;
 
-        // Both chevrons sit in column 1 and bind to opposite values of IsStepExpanded, so exactly
+        // Both chevrons sit in column 1 and bind to opposite values of IsExpanded, so exactly
         // one is visible at a time. The "!" prefix negates the bound value.
-        expandContent.Children.Add(CreateChevron("Pp.Icon.Action.ChevronDown", "IsStepExpanded"));
-        expandContent.Children.Add(CreateChevron("Pp.Icon.Action.ChevronRight", "!IsStepExpanded"));
+        expandContent.Children.Add(CreateChevron("Pp.Icon.Action.ChevronDown", "IsExpanded"));
+        expandContent.Children.Add(CreateChevron("Pp.Icon.Action.ChevronRight", "!IsExpanded"));
 
-        rowPanel.Children.Add(CreateSummary("StepDescriptionSummary"));
-        rowPanel.Children.Add(CreateSummary("StepStatusSummary"));
+        rowPanel.Children.Add(CreateSummary("MotionSummary"));
+        rowPanel.Children.Add(CreateSummary("TargetSummary"));
 
         var detailsPanel = new StackPanel();
         rowPanel.Children.Add(detailsPanel);
         // Details are only hidden when the step is collapsed, not removed, so their bindings stay
         // active while collapsed.
-        detailsPanel.Bind(IsVisibleProperty, new Binding("IsStepExpanded"));
+        detailsPanel.Bind(IsVisibleProperty, new Binding("IsExpanded"));
         BindResource(detailsPanel, StackPanel.SpacingProperty, "Pp.Space.4");
 
         var nameField = new PpTextField();
         detailsPanel.Children.Add(nameField);
         nameField.Theme = FindTheme("Pp.Theme.TextField.Design");
-        // TwoWay writes typed renames back to DetailsStepName. The title text and the expand
+        // TwoWay writes typed renames back to Name. The title text and the expand
         // button's tooltip bind to the same path, so they update as the user types.
-        nameField.Bind(PpTextField.TextProperty, new Binding("DetailsStepName") { Mode = BindingMode.TwoWay });
+        nameField.Bind(PpTextField.TextProperty, new Binding("Name") { Mode = BindingMode.TwoWay });
         nameField.AddHandler(InputElement.GotFocusEvent, Step_GotFocus, StepRowRouting);
         nameField.AddHandler(InputElement.KeyUpEvent, StepName_KeyUp, StepRowRouting);
-        nameField.Bind(AutomationProperties.NameProperty, new Binding("StepNameLabel"));
-        nameField.Bind(AutomationProperties.AutomationIdProperty, new Binding("StepNameAutomationId"));
-        nameField.Bind(PpTextField.InputAutomationIdProperty, new Binding("StepNameInputAutomationId"));
+        nameField.Bind(AutomationProperties.NameProperty, new Binding("NameLabel"));
+        nameField.Bind(AutomationProperties.AutomationIdProperty, new Binding("NameAutomationId"));
+        nameField.Bind(PpTextField.InputAutomationIdProperty, new Binding("NameInputAutomationId"));
 
         var numberFields = new ItemsControl();
         detailsPanel.Children.Add(numberFields);
-        numberFields.Bind(ItemsControl.ItemsSourceProperty, new Binding("AssemblyNumberFields"));
+        numberFields.Bind(ItemsControl.ItemsSourceProperty, new Binding("Fields"));
         // The template ignores the item and the namespace arguments. Each row is built the same
         // way and picks up its values from the AssemblyNumberField set as its DataContext.
-        numberFields.ItemTemplate = new FuncDataTemplate<AssemblyNumberField>((_, _) => BuildNumberFieldRow(serviceProvider));
+        numberFields.ItemTemplate = new FuncDataTemplate<AssemblyNumberField>((_, _) => BuildScalarParameterRow());
 
         var numberRow = new PropertyEditorRow();
         detailsPanel.Children.Add(numberRow);
         numberRow.Theme = FindTheme("Pp.Theme.PropertyEditorRow.CadScalar");
-        numberRow.Bind(PropertyEditorRow.LabelProperty, new Binding("StepNumberField.Label"));
-        numberRow.Bind(PropertyEditorRow.UnitProperty, new Binding("StepNumberField.Unit"));
+        numberRow.Bind(PropertyEditorRow.LabelProperty, new Binding("Duration.Label"));
+        numberRow.Bind(PropertyEditorRow.UnitProperty, new Binding("Duration.Unit"));
 
         var numberEditor = new PpNumericEditor();
         numberRow.Content = numberEditor;
@@ -134,7 +134,7 @@ public partial class AssemblyPanel : UserControl
         // example, stepping down from 0.05 cannot produce a value below the 0.01 minimum.
         numberEditor.Step = 0.1;
         numberEditor.Theme = FindTheme("Pp.Theme.NumericEditor.Default");
-        numberEditor.Bind(PpNumericEditor.ValueProperty, new Binding("StepNumberField.Value") { Mode = BindingMode.TwoWay });
+        numberEditor.Bind(PpNumericEditor.ValueProperty, new Binding("Duration.Value") { Mode = BindingMode.TwoWay });
         numberEditor.Minimum = 0.01;
         numberEditor.Maximum = 3600;
         numberEditor.DecimalPlaces = 3;
@@ -142,9 +142,9 @@ public partial class AssemblyPanel : UserControl
         numberEditor.BeginEdit += Step_BeginEdit;
         numberEditor.CommitEdit += StepNumber_Commit;
         numberEditor.UncommittedTextChanged += Number_UncommittedTextChanged;
-        numberEditor.Bind(AutomationProperties.NameProperty, new Binding("StepNumberField.Label"));
-        numberEditor.Bind(AutomationProperties.AutomationIdProperty, new Binding("StepNumberField.AutomationId"));
-        numberEditor.Bind(PpTextField.InputAutomationIdProperty, new Binding("StepNumberField.InputAutomationId"));
+        numberEditor.Bind(AutomationProperties.NameProperty, new Binding("Duration.Label"));
+        numberEditor.Bind(AutomationProperties.AutomationIdProperty, new Binding("Duration.AutomationId"));
+        numberEditor.Bind(PpTextField.InputAutomationIdProperty, new Binding("Duration.InputAutomationId"));
 
         var detailsButton = new PpButton();
         detailsPanel.Children.Add(detailsButton);
@@ -155,7 +155,7 @@ public partial class AssemblyPanel : UserControl
         SetOrBind(detailsButton, ContentControl.ContentProperty, new LocExtension("Design.Assembly.Compact.Details").ProvideValue(serviceProvider));
         detailsButton.AddHandler(PpButton.ClickEvent, new EventHandler<RoutedEventArgs>(StepDetails_Click), StepRowRouting);
         SetOrBind(detailsButton, AutomationProperties.NameProperty, new LocExtension("Design.Assembly.Compact.Details").ProvideValue(serviceProvider));
-        detailsButton.Bind(AutomationProperties.AutomationIdProperty, new Binding("StepPanelAutomationId") { StringFormat = "{0}.Details" });
+        detailsButton.Bind(AutomationProperties.AutomationIdProperty, new Binding("AutomationId") { StringFormat = "{0}.Details" });
 
         return border;
     }

@@ -1,4 +1,5 @@
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
@@ -21,6 +22,14 @@ public partial class AssemblyPanel : UserControl
     public AssemblyPanel()
     {
         InitializeComponent();
+        // The lists' rows come from the panel's builders. The step row's service provider only
+        // reaches LocExtension, which does not read it.
+        StepRows.ItemTemplate = new FuncDataTemplate<AssemblyStepRow>((_, _) => BuildStepRow(null!));
+        VectorRows.ItemTemplate = new FuncDataTemplate<AssemblyVectorRow>((_, _) => BuildAxisRow());
+        foreach (var rows in new[] { ScalarRows, MeasurementRows, PrintRows })
+        {
+            rows.ItemTemplate = new FuncDataTemplate<AssemblyNumberField>((_, _) => BuildNumericPropertyRow());
+        }
         // Tunnel routing with handledEventsToo set lets the panel see presses and releases before
         // child controls such as buttons mark them handled, which would otherwise stop drag
         // detection.

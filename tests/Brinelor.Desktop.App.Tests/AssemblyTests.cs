@@ -1,0 +1,89 @@
+using Avalonia;
+using Avalonia.Automation;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Input;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using Brinelor.Desktop.App.Controls;
+using Brinelor.Desktop.App.ViewModels;
+using Brinelor.Desktop.App.Views.Pages;
+using Brinelor.Desktop.Content.DesignTemplates;
+using CommunityToolkit.Mvvm.Input;
+using static Brinelor.Desktop.App.Tests.AppStartTests;
+
+namespace Brinelor.Desktop.App.Tests;
+
+/// <summary>The design editor's assembly mode, reached through its mode switch.</summary>
+public sealed class AssemblyTests(HeadlessApp app)
+{
+    [Fact]
+    public void Step_AddedOnAPart_PlaysThroughAndMovesThePart() => app.Run(() =>
+    {
+        var viewModel = Assert.IsType<MainWindowViewModel>(app.Window.DataContext);
+        RunUntil(() => !viewModel.IsBusy);
+        if (viewModel.IsLoginDialogOpen)
+            viewModel.CloseLoginDialogCommand.Execute(null);
+        RunUntilDone(viewModel.NavigateCommand.ExecuteAsync("design"));
+        viewModel.CadEditor.TemplateSettings?.CancelCommand?.Execute(null);
+        RunUntilDone(viewModel.StartNewCadDesignAsync(discardUnsavedChanges: true));
+        var editor = viewModel.CadEditor;
+        // Two name tags: two items, so two parts.
+        for (var i = 0; i < 2; i++)
+        {
+            RunUntilDone(viewModel.StartTemplateStyleAsync(DesignTemplateCatalogService.StyleOptions(BuiltInLocalTemplateProvider.NameplateId)[0]));
+            RunUntil(() => editor.TemplateSettings?.IsBuilding == false);
+            RunUntilDone(((IAsyncRelayCommand)editor.TemplateSettings!.ApplyAndCloseCommand!).ExecuteAsync(null));
+        }
+        DesignPage? page = null;
+        RunUntil(() => (page = app.Window.GetVisualDescendants().OfType<DesignPage>().FirstOrDefault(p => p.IsEffectivelyVisible)) is not null && !editor.IsBusy);
+
+        Click(Named<PpSegmentedControl>(page!, "CadEditorModeSwitch").GetVisualDescendants().OfType<ListBoxItem>().Last());
+        RunUntil(() => editor.IsAssemblyEditor && editor.AssemblyParts.Count == 2);
+        Click(Named<PpSelectionList>(page!, "Design.Assembly.Parts").GetVisualDescendants().OfType<ListBoxItem>().First());
+        var part = Assert.IsType<AssemblyPartChoice>(editor.SelectedAssemblyPart);
+        Click(Named<PpSegmentedControl>(page!, "Design.Assembly.Sections").GetVisualDescendants().OfType<ListBoxItem>().Last());
+        Click(Named<PpButton>(page!, "Design.Assembly.Step.translate-step"));
+        page!.GetVisualDescendants().OfType<PpTextField>().Single(field => field.InputAutomationId == "Design.Assembly.StepForm.Name.Input").Text = "Lift";
+        var duration = Named<PpNumericEditor>(page!, "Design.Assembly.StepForm.Duration");
+        duration.DraftText = "2";
+        Assert.True(duration.TryCommit());
+        // The translation fields start at a 30 mm lift: previewed, then confirmed.
+        Click(Named<PpButton>(page!, "Design.Assembly.Action.Apply"));
+        Click(Named<PpButton>(page!, "Design.Assembly.StepDraft.Confirm"));
+        var step = Assert.Single(editor.AssemblySteps);
+        Assert.Equal("Lift", step.Text);
+        Assert.Contains(page!.GetVisualDescendants().OfType<Control>(), row => row.IsEffectivelyVisible
+            && AutomationProperties.GetAutomationId(row) == "Design.Assembly.StepRow." + step.Id.ToString("N"));
+
+        var preview = Named<ModelWorkspacePreviewControl>(page!, "CadSoftwarePreview");
+        double Top() => preview.Snapshot!.Objects.Where(o => editor.AssemblySourceDocument.Objects.Any(x => x.Id == o.Id && x.ItemId == part.Id)).Max(o => o.Bounds.MaxZ);
+        Click(Named<PpButton>(page!, "Design.Assembly.Reset"));
+        RunUntil(() => editor.AssemblyExplosionTime == 0 && preview.Snapshot is not null);
+        var rest = Top();
+        Click(Named<PpButton>(page!, "Design.Assembly.Play"));
+        RunUntil(() => editor.IsAssemblyPlaying && editor.AssemblyExplosionTime > 0);
+        Click(Named<PpButton>(page!, "Design.Assembly.Pause"));
+        var paused = editor.AssemblyExplosionTime;
+        Assert.False(editor.IsAssemblyPlaying);
+        Assert.InRange(paused, 0.0001, 1.9999);
+        Click(Named<PpButton>(page!, "Design.Assembly.Play"));
+        RunUntil(() => !editor.IsAssemblyPlaying && editor.AssemblyExplosionTime == 2);
+        RunUntil(() => Math.Abs(Top() - rest - 30) < 0.01);
+    });
+
+    private static T Named<T>(DesignPage page, string name) where T : Control =>
+        page.GetVisualDescendants().OfType<T>().Single(control => control.Name == name || AutomationProperties.GetAutomationId(control) == name);
+
+    // A left click at the middle of the control, scrolled into view, as the pointer gives it.
+    private void Click(Control control)
+    {
+        RunUntil(() => control.IsEffectivelyVisible && control.IsEffectivelyEnabled && control.Bounds.Width > 0);
+        control.BringIntoView();
+        Dispatcher.UIThread.RunJobs();
+        var point = control.TranslatePoint(new Point(control.Bounds.Width / 2, control.Bounds.Height / 2), app.Window)!.Value;
+        app.Window.MouseDown(point, MouseButton.Left);
+        app.Window.MouseUp(point, MouseButton.Left);
+        Dispatcher.UIThread.RunJobs();
+    }
+}
