@@ -218,11 +218,12 @@ public sealed class DesignPageTests(HeadlessApp app)
         var (page, editor) = StartEmptyProfessionalDesign(viewModel);
         AddShape(page, editor, "basic.box");
         AddShape(page, editor, "basic.sphere");
-        // The two object rows of the tree: a click, then a Ctrl+click.
+        // The two object rows of the tree (their title lines; the features are listed under them): a click, then a Ctrl+click.
         var tree = Named<PpSelectionList>(page, "CadFormalObjectTree");
         var titles = editor.Objects.Select(item => item.Name).ToArray();
-        ListBoxItem Row(string title) => tree.GetVisualDescendants().OfType<ListBoxItem>()
-            .First(row => row.DataContext is CadObjectTreeItem { ObjectId: not null } item && item.Title == title);
+        TextBlock Row(string title) => tree.GetVisualDescendants().OfType<ListBoxItem>()
+            .First(row => row.DataContext is CadObjectTreeItem { ObjectId: not null } item && item.Title == title)
+            .GetVisualDescendants().OfType<TextBlock>().First(text => text.Text == title);
         Click(Row(titles[0]));
         Click(Row(titles[1]), RawInputModifiers.Control);
         Assert.Equal(2, editor.SelectionCount);

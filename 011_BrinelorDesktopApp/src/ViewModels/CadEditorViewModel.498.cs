@@ -114,9 +114,12 @@ var operations=new List<CadOperation> {
  new() { Id="appearance", Kind=CadOperationKind.SetAppearance, Appearance=source.Appearance with { BaseColorHex=ColorHex, Opacity=Math.Clamp(NumericParameterPresentation.FromPercent(OpacityPercent),0,1) } }};
 if(source.ShapeKind!=CadShapeKind.Combined)operations.Add(new() { Id="parameters", Kind=CadOperationKind.SetPrimitiveParameters, PrimitiveParameters=primitive });
 if(source.ShapeKind==CadShapeKind.Text)operations.Add(new() { Id="text", Kind=CadOperationKind.SetText, Text=string.IsNullOrWhiteSpace(TextContent)?source.Text:TextContent.Trim(),TextFontFamily=SelectedFont });
-// A transform identical to the current one is dropped so no redundant transform operation is
-// emitted; the other operations are always kept.
-operations.RemoveAll(operation=>operation.Kind==CadOperationKind.SetTransform&&Equals(source.Transform, operation.Transform));
+// A transform, parameter set or text identical to the current one is dropped so no redundant
+// operation is emitted (the object-edit command takes no parameter or text kind); the other
+// operations are always kept.
+operations.RemoveAll(operation=>operation.Kind==CadOperationKind.SetTransform&&Equals(source.Transform, operation.Transform)
+ ||operation.Kind==CadOperationKind.SetPrimitiveParameters&&Equals(source.PrimitiveParameters??CadPrimitiveParameters.ForShape(source.ShapeKind),operation.PrimitiveParameters)
+ ||operation.Kind==CadOperationKind.SetText&&operation.Text==source.Text&&operation.TextFontFamily==source.TextFontFamily);
 return operations;
 }
 }

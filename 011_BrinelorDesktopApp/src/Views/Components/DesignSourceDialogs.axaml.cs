@@ -120,4 +120,14 @@ public sealed partial class DesignSourceDialogs : UserControl
 
         viewModel.CloseParameterOperationCommand.Execute(null);
     }
+
+    private void CoordinateMigration_OnApply(object? sender, RoutedEventArgs e)
+    {
+        (DataContext as CadEditorViewModel)?.ConfirmCoordinateMigration();
+    }
+
+    private void CoordinateMigration_OnClosed(object? sender, RoutedEventArgs e)
+    {
+        (DataContext as CadEditorViewModel)?.CloseCoordinateMigrationDialog();
+    }
 }

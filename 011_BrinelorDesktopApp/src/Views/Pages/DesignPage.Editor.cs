@@ -129,6 +129,19 @@ public sealed partial class DesignPage
             AddContextMenuItem(menu, UiText("Design.MirrorX"), editor.MirrorCadSelectionCommand, editor.CanEditSelection, "X", "CadContextMirrorX");
             AddContextMenuItem(menu, UiText("Design.MirrorY"), editor.MirrorCadSelectionCommand, editor.CanEditSelection, "Y", "CadContextMirrorY");
             AddContextMenuItem(menu, UiText("Design.MirrorZ"), editor.MirrorCadSelectionCommand, editor.CanEditSelection, "Z", "CadContextMirrorZ");
+            AddContextMenuItem(menu, UiText("Design.SaveAsMyShape"), editor.SaveCadSelectionAsCustomShapeCommand, editor.CanSaveCustomShape, automationId: "CadContextSaveMyShape");
+            AddContextMenuItem(menu, UiText("Design.Context.EditTemplateInstance"), editor.EditTemplateInstanceCommand, editor.CanEditTemplateInstance, automationId: "CadContextEditTemplateInstance");
+            // Alignment of a multi-selection along each axis: to the selection's bounds, or to the
+            // primary object ("axis:position", as TryParseAlignment reads it).
+            if (editor.IsMultiSelection)
+            {
+                AddContextMenuSeparator(menu);
+                foreach (var axis in new[] { "X", "Y", "Z" })
+                    foreach (var position in new[] { "Minimum", "Center", "Maximum" })
+                        AddContextMenuItem(menu, UiText($"Design.Align.{axis}.{position}"), editor.AlignCadSelectionCommand, editor.CanEditSelection, $"{axis}:{position}", $"CadContextAlign.{axis}.{position}");
+                foreach (var axis in new[] { "X", "Y", "Z" })
+                    AddContextMenuItem(menu, UiText($"Design.AlignToPrimary.{axis}"), editor.AlignCadToPrimaryCommand, editor.CanEditSelection, $"{axis}:Center", $"CadContextAlignToPrimary.{axis}");
+            }
             AddContextMenuSeparator(menu);
             AddContextMenuItem(menu, UiText("Design.Group"), editor.GroupCadSelectionCommand, editor.CanGroupSelection, automationId: "CadContextGroup");
             AddContextMenuItem(menu, UiText("Design.Ungroup"), editor.UngroupCadSelectionCommand, editor.CanUngroupSelection, automationId: "CadContextUngroup");
@@ -158,11 +171,17 @@ public sealed partial class DesignPage
             AddContextMenuItem(menu, UiText("Design.Simple.AddText"), editor.AddCadShapeCommand, editor.CanAddOrdinaryShape, "basic.text", "CadContextAddText");
             AddContextMenuSeparator(menu);
             AddContextMenuItem(menu, UiText("Design.Simple.ShowAll"), editor.ShowAllCadObjectsCommand, editor.CanEditActiveDocument, automationId: "CadContextShowAll");
+            AddContextMenuItem(menu, UiText("Design.Simple.SelectLooseHoles"), editor.SelectSimpleLooseHolesCommand, editor.CanSelectActiveDocument, automationId: "CadContextSelectLooseHoles");
         }
         else
         {
             AddContextMenuItem(menu, UiText("Design.Context.SetWorkplane"), editor.UseCadWorkplaneToolCommand, editor.CanEditActiveDocument, automationId: "CadContextWorkplane");
             AddContextMenuItem(menu, UiText("Design.ResetWorkplane"), editor.ResetCadWorkplaneCommand, editor.CanEditActiveDocument, automationId: "CadContextResetWorkplane");
+            AddContextMenuItem(menu, UiText("Common.Select"), editor.UseCadSelectToolCommand, true, automationId: "CadContextSelectTool");
+            AddContextMenuItem(menu, UiText("Design.View.Dimensions"), editor.ToggleViewportDimensionsCommand, true, automationId: "CadContextDimensions");
+            AddContextMenuSeparator(menu);
+            AddContextMenuItem(menu, UiText("Design.Item.New"), editor.CreateDesignItemCommand, editor.CanModifyFormalDocument, automationId: "CadContextNewItem");
+            AddContextMenuItem(menu, UiText("Design.Item.EndEdit"), editor.EndDesignItemEditCommand, editor.HasActiveDesignItemContext, automationId: "CadContextEndItemEdit");
             var fitButton = CreateContextMenuItem(UiText("Common.FitAll"), automationId: "CadContextFit");
             fitButton.Click += (_, _) =>
             {
@@ -191,6 +210,8 @@ public sealed partial class DesignPage
         AddContextMenuItem(menu, UiText("Slice.Mirror"), editor.ToggleMirrorInteractionCommand, editor.CanTransformSelection, automationId: "CadContextMirror");
         AddContextMenuSeparator(menu);
         AddContextMenuItem(menu, UiText("Common.Duplicate"), editor.DuplicateCadObjectCommand, editor.CanEditSelection, automationId: "CadContextDuplicate");
+        AddContextMenuItem(menu, UiText("Design.SaveAsMyShape"), editor.SaveCadSelectionAsCustomShapeCommand, editor.CanSaveCustomShape, automationId: "CadContextSaveMyShape");
+        AddContextMenuItem(menu, UiText("Design.Context.EditTemplateInstance"), editor.EditTemplateInstanceCommand, editor.CanEditTemplateInstance, automationId: "CadContextEditTemplateInstance");
         AddContextMenuItem(menu, editor.VisibilityActionText, editor.ToggleCadVisibilityCommand, editor.CanToggleSelectedVisibility, automationId: "CadContextVisibility");
         AddContextMenuItem(menu, UiText("Common.Delete"), editor.DeleteCadObjectCommand, editor.CanEditSelection, automationId: "CadContextDelete");
     }
@@ -241,6 +262,17 @@ public sealed partial class DesignPage
         AddContextMenuSeparator(menu);
         AddFileMenuItem(menu, UiText("Project.DesignRecord"), "CadFileDesignRecord", async (_, _) => await viewModel.CadEditor.OpenDesignArchiveCommand.ExecuteAsync(null), true);
         AddFileMenuItem(menu, UiText("Project.Recover"), "CadFileRecover", RecoverProject_OnClick, true);
+        AddFileMenuItem(menu, UiText("Design.Record.Title"), "CadFileRecordEditor", (_, _) => viewModel.CadEditor.OpenRecordEditorCommand.Execute(null), viewModel.CadEditor.CanEditActiveDocument);
+        if (viewModel.CadEditor.IsProfessionalEditor)
+            AddFileMenuItem(menu, UiText("Design.Dsl.Title"), "CadFileDesignDsl", (_, _) => viewModel.CadEditor.OpenDesignDslCommand.Execute(null), viewModel.CadEditor.CanOpenDesignDsl);
+        if (viewModel.CadEditor.CanMigrateLegacyCoordinates)
+            AddFileMenuItem(menu, UiText("Design.Coordinates.Migrate"), "CadFileCoordinateMigration", (_, _) => viewModel.CadEditor.OpenCoordinateMigrationCommand.Execute(null), true);
+        // A document whose stored coordinates could be read either way asks which reading holds.
+        if (viewModel.CadEditor.RequiresLegacyCoordinateInterpretation)
+        {
+            AddFileMenuItem(menu, UiText("Cad.Coordinates.UseCentered"), "CadFileUseCenteredCoordinates", (_, _) => viewModel.CadEditor.UseCenteredCoordinatesCommand.Execute(null), viewModel.CadEditor.CanModifyFormalDocument);
+            AddFileMenuItem(menu, UiText("Cad.Coordinates.Positive"), "CadFileUseLegacyCoordinates", (_, _) => viewModel.CadEditor.UseLegacyPositiveCoordinatesCommand.Execute(null), viewModel.CadEditor.CanModifyFormalDocument);
+        }
         // Only shown outside professional mode, since in that mode there is nothing to switch up
         // to.
         if (!viewModel.CadEditor.IsProfessionalEditor)

@@ -14,7 +14,7 @@ public sealed partial class DesignPage
 {
     /// <summary>
     /// The context menu of a selected design item (ShowCadContextMenu form): rename, edit its
-    /// geometry or its template's parameters, show/hide and lock the items, delete. Anchored at the row's bounds when given,
+    /// geometry or its template's parameters, place it on the platform, show/hide and lock the items, delete. Anchored at the row's bounds when given,
     /// else at the pointer.
     /// </summary>
     private void ShowDesignItemContextMenu(Control source, CadEditorViewModel editor, Rect? placementRect = null)
@@ -42,6 +42,9 @@ public sealed partial class DesignPage
             editor.SelectedDesignItemId, automationId: "CadContextEditItem");
         AddContextMenuItem(menu, UiText("Design.Context.EditTemplateParameters"), Workspace?.EditItemTemplateParametersCommand,
             editor.CanEditTemplateParameters, automationId: "CadContextEditTemplateParameters");
+        AddContextMenuSeparator(menu);
+        AddContextMenuItem(menu, UiText("Design.Context.CenterOnPlatform"), editor.PlaceDesignContextCommand, editor.CanPlaceDesignContext, "center", "CadContextPlaceItemCenter");
+        AddContextMenuItem(menu, UiText("Slicing.Context.DropToBed"), editor.PlaceDesignContextCommand, editor.CanPlaceDesignContext, "drop", "CadContextPlaceItemDrop");
         AddContextMenuSeparator(menu);
         AddContextMenuItem(menu, UiText("Design.Context.ToggleItemVisibility"), editor.ToggleDesignItemVisibilityCommand, true,
             automationId: "CadContextToggleItemVisibility");

@@ -1,0 +1,132 @@
+using Avalonia;
+using Avalonia.Automation;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Input;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using Brinelor.Desktop.App.Controls;
+using Brinelor.Desktop.App.ViewModels;
+using Brinelor.Desktop.App.Views.Pages;
+using static Brinelor.Desktop.App.Tests.AppStartTests;
+
+namespace Brinelor.Desktop.App.Tests;
+
+/// <summary>The design editor's feature editor and custom shapes, driven through the page.</summary>
+public sealed class CadEditorToolTests(HeadlessApp app)
+{
+    [Fact]
+    public void FeatureTree_BoxNodeOpened_TypedSizeIsPreviewedAndApplied_AnOutOfRangeOneRefused() => app.Run(() =>
+    {
+        var viewModel = Assert.IsType<MainWindowViewModel>(app.Window.DataContext);
+        var (page, editor) = StartEmptyProfessionalDesign(viewModel);
+        AddShape(page, editor, "basic.box");
+        // The box's tree row shows its feature; a click opens it in the feature editor.
+        PpButton? node = null;
+        RunUntil(() => (node = page.GetVisualDescendants().OfType<PpButton>().FirstOrDefault(button =>
+            button.DataContext is CadFeatureTreeEntry entry && AutomationProperties.GetAutomationId(button) == entry.AutomationId)) is not null);
+        Click(node!);
+        RunUntil(() => Named<PpFloatingPanel>(page, "CadFeaturePanel").IsEffectivelyVisible);
+        PpNumericEditor? size = null;
+        RunUntil(() => (size = page.GetVisualDescendants().OfType<PpNumericEditor>().FirstOrDefault(field =>
+            field.IsEffectivelyVisible && field.DataContext is CadFeatureParameterItem { Definition.Name: "sizeX" })) is not null);
+
+        size!.DraftText = "-5";
+        Click(Named<PpButton>(page, "CadFeaturePreview"));
+        Assert.False(string.IsNullOrEmpty(size.ErrorText));
+        Assert.False(editor.CanApplyManualCommand);
+        size.DraftText = "30";
+        Click(Named<PpButton>(page, "CadFeaturePreview"));
+        RunUntil(() => editor.CanApplyManualCommand);
+        Click(Named<PpButton>(page, "CadFeatureApply"));
+
+        RunUntil(() => !editor.IsFeatureEditorOpen && !editor.IsManualCommandActive);
+        Assert.Equal(30, Assert.Single(editor.Objects).Transform.Size.X, 3);
+    });
+
+    [Fact]
+    public void CustomShape_SavedFromTheObjectMenu_IsInsertedAsANewItem() => app.Run(() =>
+    {
+        var viewModel = Assert.IsType<MainWindowViewModel>(app.Window.DataContext);
+        var (page, editor) = StartEmptyProfessionalDesign(viewModel);
+        AddShape(page, editor, "basic.box");
+        var tree = Named<PpSelectionList>(page, "CadFormalObjectTree");
+        var row = tree.GetVisualDescendants().OfType<ListBoxItem>().First(item => item.DataContext is CadObjectTreeItem { ObjectId: not null });
+        Click(row, button: MouseButton.Right);
+        var save = Assert.IsType<PpContextMenu>(tree.ContextMenu).Items.OfType<PpContextMenuItem>()
+            .Single(item => AutomationProperties.GetAutomationId(item) == "CadContextSaveMyShape");
+        Click(save);
+        RunUntil(() => editor.SelectedCustomShape is not null);
+
+        Click(Named<PpButton>(page, "CadShowMyShapes"));
+        Click(Named<PpButton>(page, "CadCustomShapeInsertAsNewItem"));
+        RunUntil(() => !editor.IsBusy && editor.Objects.Count == 2);
+        // The inserted copy is the saved box, in an item of its own.
+        Assert.Equal(editor.Objects[0].Transform.Size, editor.Objects[1].Transform.Size);
+        Assert.NotEqual(editor.Objects[0].ItemId, editor.Objects[1].ItemId);
+        Click(Named<PpButton>(page, "CadShowShapes"));
+    });
+
+    [Fact]
+    public void ProfessionalInspector_TypedBoxSize_IsAppliedThroughTheReviewPanel() => app.Run(() =>
+    {
+        var viewModel = Assert.IsType<MainWindowViewModel>(app.Window.DataContext);
+        var (page, editor) = StartEmptyProfessionalDesign(viewModel);
+        AddShape(page, editor, "basic.box");
+        // The item's row, then the box's title line in the tree: the inspector shows the box.
+        var tree = Named<PpSelectionList>(page, "CadFormalObjectTree");
+        Click(tree.GetVisualDescendants().OfType<ListBoxItem>().First(row => row.DataContext is CadObjectTreeItem { IsItem: true }));
+        var box = Assert.Single(editor.Objects).Name;
+        Click(tree.GetVisualDescendants().OfType<TextBlock>().First(text => text.DataContext is CadObjectTreeItem { ObjectId: not null } && text.Text == box));
+        var size = Named<PpNumericEditor>(page, "CadInspectorSizeX");
+        RunUntil(() => size.Value == 30);
+
+        size.DraftText = "40";
+        Assert.True(size.TryCommit());
+        RunUntil(() => editor.CanApplyManualCommand);
+        Click(Named<PpButton>(page, "CadManualApply"));
+
+        RunUntil(() => !editor.IsManualCommandActive);
+        Assert.Equal(40, Assert.Single(editor.Objects).Transform.Size.X, 3);
+    });
+
+    // A new empty design (File → New, Discard) in the professional editor, as DesignPageTests starts it.
+    private (DesignPage Page, CadEditorViewModel Editor) StartEmptyProfessionalDesign(MainWindowViewModel viewModel)
+    {
+        RunUntil(() => !viewModel.IsBusy);
+        if (viewModel.IsLoginDialogOpen)
+            viewModel.CloseLoginDialogCommand.Execute(null);
+        RunUntilDone(viewModel.NavigateCommand.ExecuteAsync("design"));
+        viewModel.CadEditor.TemplateSettings?.CancelCommand?.Execute(null);
+        RunUntilDone(viewModel.StartNewCadDesignAsync(discardUnsavedChanges: true));
+        var editor = viewModel.CadEditor;
+        editor.SelectedEditorMode = editor.EditorModeOptions[1];
+        DesignPage? page = null;
+        RunUntil(() => (page = app.Window.GetVisualDescendants().OfType<DesignPage>().FirstOrDefault(p => p.IsEffectivelyVisible)) is not null
+            && editor.IsProfessionalEditor && !editor.IsBusy);
+        return (page!, editor);
+    }
+
+    // A shape from the shape library, applied from the review panel.
+    private void AddShape(DesignPage page, CadEditorViewModel editor, string definitionId)
+    {
+        var count = editor.Objects.Count;
+        Click(page.GetVisualDescendants().OfType<PpButton>().First(button => button.DataContext is CadShapeOption { DefinitionId: var id } && id == definitionId));
+        RunUntil(() => editor.CanApplyManualCommand);
+        Click(Named<PpButton>(page, "CadManualApply"));
+        RunUntil(() => !editor.IsManualCommandActive && editor.Objects.Count == count + 1);
+    }
+
+    private static T Named<T>(DesignPage page, string name) where T : Control =>
+        page.GetVisualDescendants().OfType<T>().Single(control => control.Name == name || AutomationProperties.GetAutomationId(control) == name);
+
+    // A click at the middle of the control, as the pointer gives it.
+    private void Click(Control control, RawInputModifiers modifiers = RawInputModifiers.None, MouseButton button = MouseButton.Left)
+    {
+        RunUntil(() => control.IsEffectivelyVisible && control.IsEffectivelyEnabled && control.Bounds.Width > 0);
+        var point = control.TranslatePoint(new Point(control.Bounds.Width / 2, control.Bounds.Height / 2), app.Window)!.Value;
+        app.Window.MouseDown(point, button, modifiers);
+        app.Window.MouseUp(point, button, modifiers);
+        Dispatcher.UIThread.RunJobs();
+    }
+}
