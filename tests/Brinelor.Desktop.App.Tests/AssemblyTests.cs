@@ -46,7 +46,7 @@ public sealed class AssemblyTests(HeadlessApp app)
         Click(Named<PpButton>(page!, "Design.Assembly.Step.translate-step"));
         page!.GetVisualDescendants().OfType<PpTextField>().Single(field => field.InputAutomationId == "Design.Assembly.StepForm.Name.Input").Text = "Lift";
         var duration = Named<PpNumericEditor>(page!, "Design.Assembly.StepForm.Duration");
-        duration.DraftText = "2";
+        duration.DraftText = "10";
         Assert.True(duration.TryCommit());
         // The translation fields start at a 30 mm lift: previewed, then confirmed.
         Click(Named<PpButton>(page!, "Design.Assembly.Action.Apply"));
@@ -66,9 +66,9 @@ public sealed class AssemblyTests(HeadlessApp app)
         Click(Named<PpButton>(page!, "Design.Assembly.Pause"));
         var paused = editor.AssemblyExplosionTime;
         Assert.False(editor.IsAssemblyPlaying);
-        Assert.InRange(paused, 0.0001, 1.9999);
+        Assert.InRange(paused, 0.0001, 9.9999);
         Click(Named<PpButton>(page!, "Design.Assembly.Play"));
-        RunUntil(() => !editor.IsAssemblyPlaying && editor.AssemblyExplosionTime == 2);
+        RunUntil(() => !editor.IsAssemblyPlaying && editor.AssemblyExplosionTime == 10);
         RunUntil(() => Math.Abs(Top() - rest - 30) < 0.01);
     });
 

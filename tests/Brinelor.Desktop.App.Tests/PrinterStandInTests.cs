@@ -149,7 +149,7 @@ public sealed class PrinterStandInTests(HeadlessApp app)
             File.Copy(Path.Combine(AppContext.BaseDirectory, "Assets", "demo-cylinder.stl"), model);
             RunUntilDone(viewModel.ImportModelsAsync([model]));
             RunUntilDone(viewModel.SliceCommand.ExecuteAsync(null), seconds: 120);
-            Assert.True(viewModel.IsArtifactReady);
+            Assert.True(viewModel.IsArtifactReady, viewModel.StatusText);
 
             var queuedBefore = viewModel.QueueJobs.Select(job => job.JobId).ToArray();
             RunUntilDone(viewModel.OpenSendDialogCommand.ExecuteAsync(null));
@@ -379,7 +379,7 @@ public sealed class PrinterStandInTests(HeadlessApp app)
             File.WriteAllBytes(model, BlockStl());
             RunUntilDone(viewModel.LoadModelsAsync([model]));
             RunUntilDone(viewModel.SliceCommand.ExecuteAsync(null), seconds: 120);
-            Assert.True(viewModel.IsArtifactReady);
+            Assert.True(viewModel.IsArtifactReady, viewModel.StatusText);
 
             RunUntilDone(viewModel.NavigateCommand.ExecuteAsync("device"));
             RunUntilDone(viewModel.OpenSendDialogCommand.ExecuteAsync(null));
