@@ -135,17 +135,22 @@ public sealed partial class CadDesignSession
             .Select(candidate => TransformItemSource(candidate.Transform, item.SourceFrame, bounds.Center, factor))
             .ToArray();
         var batch = CreateItemBatchSession(source);
-        await batch.ApplyDirectOperationsAsync(
-            [
-                new CadOperation
-                {
-                    Id = "item-transform",
-                    Kind = CadOperationKind.SetTransform,
-                    Transforms = transforms
-                }
-            ],
-            objects.Select(x => x.Id).ToArray(),
-            token);
+        // One single-target SetTransform per object: the form the validator and the direct-edit
+        // allow-list take.
+        for (var index = 0; index < objects.Length; index++)
+        {
+            await batch.ApplyDirectOperationsAsync(
+                [
+                    new CadOperation
+                    {
+                        Id = "item-transform",
+                        Kind = CadOperationKind.SetTransform,
+                        Transform = transforms[index]
+                    }
+                ],
+                [objects[index].Id],
+                token);
+        }
         token.ThrowIfCancellationRequested();
         // Checked again after the await, since a command candidate may have appeared while the
         // batch ran.

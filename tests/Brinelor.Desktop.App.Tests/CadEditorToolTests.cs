@@ -90,6 +90,50 @@ public sealed class CadEditorToolTests(HeadlessApp app)
         Assert.Equal(40, Assert.Single(editor.Objects).Transform.Size.X, 3);
     });
 
+    [Fact]
+    public void DesignItem_CreatedFromTheEmptySpaceMenu_IsMirroredAndResizedAfterConversion() => app.Run(() =>
+    {
+        var viewModel = Assert.IsType<MainWindowViewModel>(app.Window.DataContext);
+        var (page, editor) = StartEmptyProfessionalDesign(viewModel);
+        // A right click on the empty viewport (off its middle, where the start hint is): New item, then a box into it.
+        var viewport = page.GetVisualDescendants().OfType<ModelWorkspacePreviewControl>().First(control => control.IsEffectivelyVisible);
+        var empty = viewport.TranslatePoint(new Point(viewport.Bounds.Width / 6, viewport.Bounds.Height * 2 / 3), app.Window)!.Value;
+        app.Window.MouseDown(empty, MouseButton.Right);
+        app.Window.MouseUp(empty, MouseButton.Right);
+        Dispatcher.UIThread.RunJobs();
+        Click(Assert.IsType<PpContextMenu>(viewport.ContextMenu).Items.OfType<PpContextMenuItem>()
+            .Single(item => AutomationProperties.GetAutomationId(item) == "CadContextNewItem"));
+        var itemId = Assert.IsType<Guid>(editor.SelectedDesignItemId);
+        AddShape(page, editor, "basic.box");
+        Assert.Equal(itemId, Assert.Single(editor.Objects).ItemId);
+        // Shapes come as a feature program; File → Convert to simple meshes allows direct edits.
+        editor.RequestSimpleConversionCommand.Execute(null);
+        Click(app.Window.GetVisualDescendants().OfType<PpDialogHost>().Single(host => host.Name == "ModeDowngradeDialog")
+            .GetVisualDescendants().OfType<PpButton>().Single(button => button.Name == "PART_ConfirmButton"));
+        RunUntil(() => editor.IsSimpleEditor && !editor.IsBusy);
+        editor.SelectedEditorMode = editor.EditorModeOptions[1];
+        RunUntil(() => editor.IsProfessionalEditor && !editor.IsBusy);
+
+        var tree = Named<PpSelectionList>(page, "CadFormalObjectTree");
+        Control ItemRow() => tree.GetVisualDescendants().OfType<ListBoxItem>().First(row => row.DataContext is CadObjectTreeItem { IsItem: true } treeItem && treeItem.ItemId == itemId);
+        Click(ItemRow());
+        var mirrorX = page.GetVisualDescendants().OfType<PpButton>().Single(button => Equals(button.CommandParameter, "X") && button.Command == editor.MirrorDesignItemCommand);
+        Click(mirrorX);
+        RunUntil(() => !editor.IsDesignItemGeometryBusy && Assert.Single(editor.Objects).Transform.MirrorScale.X < 0 || editor.DesignItemGeometryError.Length > 0);
+        Assert.Equal("", editor.DesignItemGeometryError);
+
+        Click(ItemRow());
+        var sizeX = Named<PpNumericEditor>(page, "CadItemSizeX");
+        RunUntil(() => sizeX.Value == 30 && editor.CanEditDesignItemGeometry);
+        sizeX.DraftText = "45";
+        Assert.True(sizeX.TryCommit());
+        Click(Named<PpButton>(page, "CadItemResize"));
+        RunUntil(() => !editor.IsDesignItemGeometryBusy && Assert.Single(editor.Objects).Transform.Size.X > 44 || editor.DesignItemGeometryError.Length > 0);
+        Assert.Equal("", editor.DesignItemGeometryError);
+        Assert.Equal(45, Assert.Single(editor.Objects).Transform.Size.X, 3);
+        Assert.True(Assert.Single(editor.Objects).Transform.MirrorScale.X < 0);
+    });
+
     // A new empty design (File → New, Discard) in the professional editor, as DesignPageTests starts it.
     private (DesignPage Page, CadEditorViewModel Editor) StartEmptyProfessionalDesign(MainWindowViewModel viewModel)
     {
