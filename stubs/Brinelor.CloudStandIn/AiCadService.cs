@@ -3,13 +3,15 @@
 // that part 012's AI CAD pages make on opening (reached at http://127.0.0.1:5098/, part 012's local
 // development address, or over the stand-in's HTTPS port):
 //   GET  capabilities, drawings/capabilities, service   what this stand-in serves
-//   GET  quota                     {day, allowance, reserved, charged}: AiCad:DailyAllowance (0 unless set), none charged
-//   GET  designs/recovery          {active}: the caller's open design session, or null
+//   GET  quota                     {day, allowance, reserved, charged}: no allowance, none charged
+//   GET  designs/recovery          {active, session, interactionId, userMessages}: the caller's open design
+//                                  session with its turns (its latest turn's id and prompts), or null
 //   POST sessions                  a design session (one per Idempotency-Key), the caller's open design
 //   GET  sessions/{id}
 //   POST designs/{id}/end {expectedVersion}   ends it; another version -> 409 VERSION_CONFLICT
-//   POST sessions/{id}/messages, POST tasks   402 DAILY_QUOTA_EXHAUSTED without allowance left, else
-//                                  503 MODEL_UNAVAILABLE (nothing is generated here)
+//   POST sessions/{id}/messages, POST tasks   402 DAILY_QUOTA_EXHAUSTED: the stand-in grants no allowance
+//                                  (it stands in for a paid service, so it answers unpaid; nothing is generated)
+//   GET  interactions/{id}         a turn of the caller's sessions, or a task of the caller's designs
 //   GET  library?hidden=&search=&cursor=      the caller's designs, filtered by every search word, 20 a page
 //   POST library/{id} {title, hidden}, DELETE library/{id}, GET library/{id}/history, GET library/storage
 //   GET  library/resolve?project=&origin=     {state, item}: the caller's design of that project or task/session, else unlinked
@@ -17,11 +19,13 @@
 // Every call needs an access token of the stand-in's sign-in service (else 401 LOGIN_REQUIRED).
 // Designs are files <DataDirectory>/aicad/users/<userId>/library/<id>.json ({title, state,
 // updatedAt, hidden, projectId, sessionId, taskId, jobId, fileId, acceptedFile, partial,
-// thumbnailHash, tasks: [{taskId, sessionId, state, prompt, createdAt, updatedAt}]}), <id> being
+// thumbnailHash, active, tasks: [{taskId, sessionId, state, prompt, createdAt, updatedAt}]}), <id> being
 // p- and the design's projectId as 32 lowercase hex digits (part 005's gateway takes only p- or s-
 // and 32 lowercase hex digits), e.g. p-0f8e2c4a9b1d4e6f8a2b3c4d5e6f7a8b.json; the storage
-// used is the size of the user's folder. Design sessions are kept in memory. Errors carry the
-// service's JSON error body {code, retryable}.
+// used is the size of the user's folder. Design sessions are kept in memory; a design whose file
+// says "active": true with a sessionId is the user's open design session (version 1, its turns the
+// file's tasks of that session) until it is ended, which writes "active": false to the file. Errors
+// carry the service's JSON error body {code, retryable}.
 using System.Collections.Concurrent;
 using System.Text.Json;
 using TorviNia.AiServer.Contracts;
@@ -62,7 +66,9 @@ public sealed class AiCadService(IConfigurationSection settings, string dataDire
         cad.MapGet("/designs/recovery", (HttpRequest request) =>
         {
             var open = OpenSession(User(request));
-            return Results.Json(new CadDesignRecovery(open is null ? null! : Active(open), open is null ? null : Session(open)), Json);
+            return Results.Json(open is null
+                ? new CadDesignRecovery(null!, null)
+                : new CadDesignRecovery(Active(open), Session(open), open.Turns.LastOrDefault()?.Id, UserMessages: open.Prompts.ToArray()), Json);
         });
         cad.MapPost("/sessions", (HttpRequest request) =>
         {
@@ -76,7 +82,7 @@ public sealed class AiCadService(IConfigurationSection settings, string dataDire
             {
                 foreach (var open in _sessions.Values.Where(item => item.UserId == userId && item.State == "open"))
                 {
-                    open.End();
+                    End(open);
                 }
                 return new DesignSession(Guid.NewGuid(), userId);
             });
@@ -94,11 +100,27 @@ public sealed class AiCadService(IConfigurationSection settings, string dataDire
             {
                 return Error("VERSION_CONFLICT", StatusCodes.Status409Conflict);
             }
-            session.End();
+            End(session);
             return Results.Json(Active(session), Json);
         });
         cad.MapPost("/sessions/{id:guid}/messages", Generate);
         cad.MapPost("/tasks", Generate);
+        cad.MapGet("/interactions/{id:guid}", (HttpRequest request, Guid id) =>
+        {
+            var userId = User(request);
+            if (_sessions.Values.Where(session => session.UserId == userId).SelectMany(session => session.Turns)
+                    .FirstOrDefault(turn => turn.Id == id) is { } turn)
+            {
+                return Results.Json(turn, Json);
+            }
+            var design = Designs(userId).Select(design => design.File)
+                .FirstOrDefault(file => file.TaskId == id || file.Tasks?.Any(task => task.TaskId == id) == true);
+            var task = design?.Tasks?.FirstOrDefault(task => task.TaskId == id);
+            return design is null
+                ? Error("INTERACTION_NOT_FOUND", StatusCodes.Status404NotFound)
+                : Results.Json(new CadUnifiedInteraction(id, task?.SessionId ?? design.SessionId ?? Guid.Empty,
+                    task?.State ?? design.State ?? "saved", string.Empty, null, null, 0, null), Json);
+        });
 
         cad.MapGet("/library", (HttpRequest request, bool hidden, string? search, string? cursor) =>
         {
@@ -160,17 +182,41 @@ public sealed class AiCadService(IConfigurationSection settings, string dataDire
         });
     }
 
-    /// <summary>Nothing is generated here: without allowance left the quota refuses, else the missing model does.</summary>
-    private IResult Generate()
+    /// <summary>Nothing is generated here, and the stand-in grants no allowance: the quota refuses every turn.</summary>
+    private static IResult Generate() => Error("DAILY_QUOTA_EXHAUSTED", StatusCodes.Status402PaymentRequired);
+
+    /// <summary>Ends a session; one placed in a design file is written back as no longer active.</summary>
+    private static void End(DesignSession session)
     {
-        var quota = Quota();
-        return quota.Allowance - quota.Reserved - quota.Charged <= 0
-            ? Error("DAILY_QUOTA_EXHAUSTED", StatusCodes.Status402PaymentRequired)
-            : Error("MODEL_UNAVAILABLE", StatusCodes.Status503ServiceUnavailable);
+        session.End();
+        if (session.PlacedIn is { } path && File.Exists(path))
+        {
+            var file = JsonSerializer.Deserialize<DesignFile>(File.ReadAllBytes(path), Json)!;
+            File.WriteAllBytes(path, JsonSerializer.SerializeToUtf8Bytes(file with { Active = false }, Json));
+        }
+    }
+
+    /// <summary>The open design sessions placed in the user's design files, taken in with their turns.</summary>
+    private void TakePlaced(string userId)
+    {
+        foreach (var design in Designs(userId).Where(design => design.File is { Active: true, SessionId: not null }))
+        {
+            var id = design.File.SessionId!.Value;
+            _sessions.GetOrAdd(userId + "/placed/" + id, _ =>
+            {
+                var session = new DesignSession(id, userId, design.Path);
+                foreach (var task in (design.File.Tasks ?? []).Where(task => task.SessionId == id).OrderBy(task => task.CreatedAt))
+                {
+                    session.Prompts.Add(task.Prompt);
+                    session.Turns.Add(new CadUnifiedInteraction(task.TaskId, id, task.State, string.Empty, null, null, session.Version, null));
+                }
+                return session;
+            });
+        }
     }
 
     private CadUnifiedQuota Quota() =>
-        new(DateOnly.FromDateTime(DateTime.UtcNow), Math.Max(0, settings.GetValue("DailyAllowance", 0)), 0, 0);
+        new(DateOnly.FromDateTime(DateTime.UtcNow), 0, 0, 0);
 
     private CadDesignStorage Storage(string userId)
     {
@@ -205,11 +251,17 @@ public sealed class AiCadService(IConfigurationSection settings, string dataDire
             : [];
     }
 
-    private DesignSession? OpenSession(string userId) =>
-        _sessions.Values.Where(session => session.UserId == userId && session.State == "open").MaxBy(session => session.CreatedAt);
+    private DesignSession? OpenSession(string userId)
+    {
+        TakePlaced(userId);
+        return _sessions.Values.Where(session => session.UserId == userId && session.State == "open").MaxBy(session => session.CreatedAt);
+    }
 
-    private DesignSession? Find(string userId, Guid id) =>
-        _sessions.Values.FirstOrDefault(session => session.UserId == userId && session.Id == id);
+    private DesignSession? Find(string userId, Guid id)
+    {
+        TakePlaced(userId);
+        return _sessions.Values.FirstOrDefault(session => session.UserId == userId && session.Id == id);
+    }
 
     private static CadUnifiedSession Session(DesignSession session) => new(session.Id, session.Version, session.State);
 
@@ -222,10 +274,13 @@ public sealed class AiCadService(IConfigurationSection settings, string dataDire
     private static bool SafeName(string name) =>
         name.Length > 0 && name != "." && name != ".." && name.IndexOfAny(['/', '\\']) < 0;
 
-    private sealed class DesignSession(Guid id, string userId)
+    private sealed class DesignSession(Guid id, string userId, string? placedIn = null)
     {
         public Guid Id { get; } = id;
         public string UserId { get; } = userId;
+        public string? PlacedIn { get; } = placedIn;
+        public List<string> Prompts { get; } = [];
+        public List<CadUnifiedInteraction> Turns { get; } = [];
         public DateTimeOffset CreatedAt { get; } = DateTimeOffset.UtcNow;
         public long Version { get; private set; } = 1;
         public string State { get; private set; } = "open";
@@ -243,5 +298,6 @@ public sealed class AiCadService(IConfigurationSection settings, string dataDire
     private sealed record Design(string Id, string Path, DesignFile File);
 
     private sealed record DesignFile(string? Title, string? State, DateTimeOffset UpdatedAt, bool Hidden, Guid? ProjectId, Guid? SessionId,
-        Guid? TaskId, Guid? JobId, Guid? FileId, bool AcceptedFile, bool Partial, string? ThumbnailHash, CadUnifiedTaskSummary[]? Tasks);
+        Guid? TaskId, Guid? JobId, Guid? FileId, bool AcceptedFile, bool Partial, string? ThumbnailHash, CadUnifiedTaskSummary[]? Tasks,
+        bool Active = false);
 }

@@ -140,8 +140,8 @@ public sealed class DesignPageTests(HeadlessApp app)
             var page = app.Window.GetVisualDescendants().OfType<DesignPage>().Single(p => p.IsEffectivelyVisible);
             tabs = page.GetVisualDescendants().OfType<PpTabsUnderline>().Single(control => AutomationProperties.GetAutomationId(control) == "DesignDockTabs");
 
+            // Opening a design brings up the AI CAD dock itself, with the editor not (yet) open.
             RunUntilDone(aiCad.OpenDesignAsync(id));
-            tabs.SelectedItem = viewModel.CadEditor.DockTabs[1];
 
             RunUntil(() => page.GetVisualDescendants().OfType<TextBlock>().Any(text =>
                 AutomationProperties.GetAutomationId(text) == "AiCadDesignTitle" && text.Text == "Bottle opener" && text.IsEffectivelyVisible));

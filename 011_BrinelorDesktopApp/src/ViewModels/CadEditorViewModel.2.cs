@@ -153,6 +153,8 @@ public sealed partial class CadEditorViewModel : CommunityToolkit.Mvvm.Component
             workspace.OnDockHidden();
         workspace.Compose.DesignCreated += (_, _) => OnAiCadDesignStarted();
         workspace.Compose.ActiveDesignRequested += (_, _) => OnAiCadDesignStarted();
+        // A design opened from the library, history or compose asks for the dock, whether or not the editor is open.
+        workspace.DockRequested += (_, _) => IsAiCadDockOpen = true;
         OnPropertyChanged(nameof(AiCad));
         OnPropertyChanged(nameof(HasAiCadDock));
     }
