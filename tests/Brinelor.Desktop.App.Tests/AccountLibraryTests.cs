@@ -19,7 +19,7 @@ using Microsoft.AspNetCore.Builder;
 
 namespace Brinelor.Desktop.App.Tests;
 
-/// <summary>Sign-in, the Library page and the Settings page's reset against the cloud stand-in, through the started app.</summary>
+/// <summary>Sign-in, the Library page, the Settings page's reset and the academy's featured article against the cloud stand-in, through the started app.</summary>
 public sealed class AccountLibraryTests(HeadlessApp app)
 {
     [Fact]
@@ -96,6 +96,29 @@ public sealed class AccountLibraryTests(HeadlessApp app)
         SignOut(viewModel);
     });
 
+    // The academy's articles (the knowledge file the app ships in its language) are loaded from the start and the
+    // first is featured on the Academy page; the featured button opens that article.
+    [Fact]
+    public void AcademyPage_FeaturesTheKnowledgeBasesFirstArticle_AndItsButtonOpensIt() => app.Run(() =>
+    {
+        var viewModel = Assert.IsType<MainWindowViewModel>(app.Window.DataContext);
+        RunUntilDone(viewModel.InitializeWorkspaceAsync());
+        RunUntilDone(viewModel.NavigateCommand.ExecuteAsync("academy"));
+        AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+        Dispatcher.UIThread.RunJobs();
+        var page = app.Window.GetVisualDescendants().OfType<AcademyPage>().Single(p => p.IsEffectivelyVisible);
+        var featured = page.GetVisualDescendants().OfType<Button>()
+            .Single(button => ReferenceEquals(button.Command, viewModel.OpenFeaturedAcademyArticleCommand));
+
+        Assert.True(featured.IsEffectivelyVisible);
+        Assert.Equal(viewModel.AcademyArticles[0].Title, featured.Content);
+        featured.Command!.Execute(null);
+
+        Assert.True(viewModel.IsAcademyArticleOpen);
+        Assert.Same(viewModel.AcademyArticles[0], viewModel.SelectedAcademyArticle);
+        viewModel.BackToAcademyOverviewCommand.Execute(null);
+    });
+
     private static void SignOut(MainWindowViewModel viewModel)
     {
         RunUntilDone(viewModel.SignOutDesktopAccountCommand.ExecuteAsync(null));
@@ -157,6 +180,7 @@ public sealed class AccountLibraryTests(HeadlessApp app)
             Environment.SetEnvironmentVariable("BRINELOR_DESKTOP_DOOR_CLIENT_SECRET", "stand-in-client-secret");
             Environment.SetEnvironmentVariable("BRINELOR_DESKTOP_GALLERY_BASE_URL",
                 new UriBuilder(root) { Host = Dns.GetHostName(), Path = "/gallery/" }.Uri.AbsoluteUri);
+            Environment.SetEnvironmentVariable("BRINELOR_DESKTOP_ACADEMY_BASE_URL", new Uri(root, "academy/").AbsoluteUri);
         }
 
         [System.Runtime.InteropServices.DllImport("libc")]
@@ -164,7 +188,7 @@ public sealed class AccountLibraryTests(HeadlessApp app)
 
         public void Dispose()
         {
-            foreach (var name in new[] { "BRINELOR_DESKTOP_DOOR_BASE_URL", "BRINELOR_DESKTOP_DOOR_CLIENT_ID", "BRINELOR_DESKTOP_DOOR_CLIENT_SECRET", "BRINELOR_DESKTOP_GALLERY_BASE_URL" })
+            foreach (var name in new[] { "BRINELOR_DESKTOP_DOOR_BASE_URL", "BRINELOR_DESKTOP_DOOR_CLIENT_ID", "BRINELOR_DESKTOP_DOOR_CLIENT_SECRET", "BRINELOR_DESKTOP_GALLERY_BASE_URL", "BRINELOR_DESKTOP_ACADEMY_BASE_URL" })
             {
                 Environment.SetEnvironmentVariable(name, null);
             }

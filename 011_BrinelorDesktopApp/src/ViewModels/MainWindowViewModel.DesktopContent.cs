@@ -17,6 +17,13 @@ public sealed partial class MainWindowViewModel
         cancellationToken.ThrowIfCancellationRequested();
         try
         {
+            // The articles ship with the app, one knowledge file a language; the first is featured.
+            var knowledgePath = Path.Combine(AppContext.BaseDirectory, "Assets", "Academy", $"knowledge.{contentRequest.LanguageCode}.json");
+            if (File.Exists(knowledgePath))
+            {
+                _academySourceArticles = await _contentService.LoadAcademyAsync(knowledgePath, contentRequest.CancellationToken, contentRequest.LanguageCode);
+            }
+            FeaturedAcademyArticle = _academySourceArticles.FirstOrDefault();
             ReplaceCollection(AcademyArticles, _academySourceArticles);
             RebuildAcademySections();
             await RefreshAcademyOnlineAsync(contentRequest.CancellationToken);
