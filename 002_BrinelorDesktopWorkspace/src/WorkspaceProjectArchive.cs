@@ -238,6 +238,10 @@ internal static class WorkspaceProjectArchive
             writer.WriteAttributeString("name", LimitText(item.Name, 256));
             writer.WriteStartElement("mesh", CoreNamespace);
             writer.WriteStartElement("vertices", CoreNamespace);
+            // A 3MF mesh is closed by its vertex indices, so a position the display mesh repeats at
+            // a crease (one vertex per normal) is written once and the triangles share it.
+            var writtenIndexOfPosition = new Dictionary<CadVector3, int>();
+            var writtenIndices = new int[item.Mesh.Vertices.Length];
             for (int vertexIndex = 0; vertexIndex < item.Mesh.Vertices.Length; vertexIndex++)
             {
                 // Polls cancellation once every 4096 vertices so a 30M-vertex mesh does not pay
@@ -247,6 +251,11 @@ internal static class WorkspaceProjectArchive
                     cancellationToken.ThrowIfCancellationRequested();
                 }
                 CadVector3 position = item.Mesh.Vertices[vertexIndex].Position;
+                if (writtenIndexOfPosition.TryGetValue(position, out writtenIndices[vertexIndex]))
+                {
+                    continue;
+                }
+                writtenIndices[vertexIndex] = writtenIndexOfPosition[position] = writtenIndexOfPosition.Count;
                 writer.WriteStartElement("vertex", CoreNamespace);
                 writer.WriteAttributeString("x", Format(position.X));
                 writer.WriteAttributeString("y", Format(position.Y));
@@ -264,9 +273,9 @@ internal static class WorkspaceProjectArchive
                     cancellationToken.ThrowIfCancellationRequested();
                 }
                 writer.WriteStartElement("triangle", CoreNamespace);
-                writer.WriteAttributeString("v1", item.Mesh.TriangleIndices[index].ToString(CultureInfo.InvariantCulture));
-                writer.WriteAttributeString("v2", item.Mesh.TriangleIndices[index + 1].ToString(CultureInfo.InvariantCulture));
-                writer.WriteAttributeString("v3", item.Mesh.TriangleIndices[index + 2].ToString(CultureInfo.InvariantCulture));
+                writer.WriteAttributeString("v1", writtenIndices[item.Mesh.TriangleIndices[index]].ToString(CultureInfo.InvariantCulture));
+                writer.WriteAttributeString("v2", writtenIndices[item.Mesh.TriangleIndices[index + 1]].ToString(CultureInfo.InvariantCulture));
+                writer.WriteAttributeString("v3", writtenIndices[item.Mesh.TriangleIndices[index + 2]].ToString(CultureInfo.InvariantCulture));
                 writer.WriteEndElement();
             }
             writer.WriteEndElement();

@@ -164,6 +164,27 @@ public sealed class WorkspaceTests : IDisposable
     }
 
     [Fact]
+    public async Task SavedUnionIsOneBodyClosedByItsVertexIndices()
+    {
+        var workspace = new ModelWorkspaceService();
+        await workspace.LoadAsync([WriteBoxStl("a.stl", 10, 10, 10), WriteBoxStl("b.stl", 10, 10, 10, 5)]);
+        workspace.SelectAllModels();
+        workspace.ApplyBooleanToSelection(BooleanOperationKind.Union);
+        string project = Path.Combine(_directory, "union.3mf");
+        await workspace.SaveProjectAsync(project, new Dictionary<string, string>());
+
+        // In the 3MF every edge (a pair of vertex indices) is shared by exactly two triangles.
+        using var archive = System.IO.Compression.ZipFile.OpenRead(project);
+        using var model = archive.GetEntry("3D/3dmodel.model")!.Open();
+        var triangles = System.Xml.Linq.XDocument.Load(model).Descendants().Where(element => element.Name.LocalName == "triangle")
+            .Select(triangle => new[] { "v1", "v2", "v3" }.Select(name => (int)triangle.Attribute(name)!).ToArray()).ToArray();
+        var edgeUses = triangles.SelectMany(corners => Enumerable.Range(0, 3)
+                .Select(corner => (Math.Min(corners[corner], corners[(corner + 1) % 3]), Math.Max(corners[corner], corners[(corner + 1) % 3]))))
+            .GroupBy(edge => edge).Select(edge => edge.Count());
+        Assert.All(edgeUses, uses => Assert.Equal(2, uses));
+    }
+
+    [Fact]
     public async Task SavingRewritesTheTaskIdentityThatUndoRestores()
     {
         var workspace = new ModelWorkspaceService();
