@@ -91,6 +91,18 @@ public sealed class CadEditorToolTests(HeadlessApp app)
     });
 
     [Fact]
+    public void ProfessionalInspector_ShapeJustAdded_ShowsItsNameAndSize() => app.Run(() =>
+    {
+        var viewModel = Assert.IsType<MainWindowViewModel>(app.Window.DataContext);
+        var (page, editor) = StartEmptyProfessionalDesign(viewModel);
+        // Nothing selected before: the added box becomes the selection, and the inspector shows it at once.
+        AddShape(page, editor, "basic.box");
+        Assert.Equal(Assert.Single(editor.Objects).Name, page.GetVisualDescendants().OfType<PpTextField>()
+            .Single(field => field.InputAutomationId == "CadInspectorName").Text);
+        Assert.Equal(30, Named<PpNumericEditor>(page, "CadInspectorSizeX").Value);
+    });
+
+    [Fact]
     public void DesignItem_CreatedFromTheEmptySpaceMenu_IsMirroredAndResizedAfterConversion() => app.Run(() =>
     {
         var viewModel = Assert.IsType<MainWindowViewModel>(app.Window.DataContext);

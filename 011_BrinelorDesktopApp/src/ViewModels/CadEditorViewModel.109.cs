@@ -87,9 +87,9 @@ public sealed partial class CadEditorViewModel : ObservableObject
         OnPropertyChanged(nameof(HasArchivedInputs));
         OnPropertyChanged(nameof(CanRestoreArchivedInput));
         var selectedIds = document.SelectedObjectIds.ToHashSet();
-        // When the primary object has left the selection, the first selected object in document
-        // order takes its place. If nothing is selected, it becomes null.
-        if (_primarySelectedObjectId.HasValue && !selectedIds.Contains(_primarySelectedObjectId.Value))
+        // When there is no primary object or it has left the selection, the first selected object
+        // in document order takes its place. If nothing is selected, it becomes null.
+        if (!_primarySelectedObjectId.HasValue || !selectedIds.Contains(_primarySelectedObjectId.Value))
             _primarySelectedObjectId = document.Objects.Where(item => selectedIds.Contains(item.Id)).Select(item => (Guid?)item.Id).FirstOrDefault();
         // Set while Objects and the tree are cleared and refilled. The finally block below resets
         // it even if building the tree throws.
