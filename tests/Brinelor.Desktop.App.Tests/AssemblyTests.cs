@@ -3,6 +3,7 @@ using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Input;
+using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Brinelor.Desktop.App.Controls;
@@ -21,6 +22,68 @@ public sealed class AssemblyTests(HeadlessApp app)
     public void Step_AddedOnAPart_PlaysThroughAndMovesThePart() => app.Run(() =>
     {
         var viewModel = Assert.IsType<MainWindowViewModel>(app.Window.DataContext);
+        var (page, editor) = StartAssemblyWithAPartSelected(viewModel);
+        var part = Assert.IsType<AssemblyPartChoice>(editor.SelectedAssemblyPart);
+        Click(Named<PpSegmentedControl>(page, "Design.Assembly.Sections").GetVisualDescendants().OfType<ListBoxItem>().Last());
+        Click(Named<PpButton>(page, "Design.Assembly.Step.translate-step"));
+        page.GetVisualDescendants().OfType<PpTextField>().Single(field => field.InputAutomationId == "Design.Assembly.StepForm.Name.Input").Text = "Lift";
+        var duration = Named<PpNumericEditor>(page, "Design.Assembly.StepForm.Duration");
+        duration.DraftText = "10";
+        Assert.True(duration.TryCommit());
+        // The translation fields start at a 30 mm lift: previewed, then confirmed.
+        Click(Named<PpButton>(page, "Design.Assembly.Action.Apply"));
+        Click(Named<PpButton>(page, "Design.Assembly.StepDraft.Confirm"));
+        var step = Assert.Single(editor.AssemblySteps);
+        Assert.Equal("Lift", step.Text);
+        Assert.Contains(page.GetVisualDescendants().OfType<Control>(), row => row.IsEffectivelyVisible
+            && AutomationProperties.GetAutomationId(row) == "Design.Assembly.StepRow." + step.Id.ToString("N"));
+
+        var preview = Named<ModelWorkspacePreviewControl>(page, "CadSoftwarePreview");
+        double Top() => preview.Snapshot!.Objects.Where(o => editor.AssemblySourceDocument.Objects.Any(x => x.Id == o.Id && x.ItemId == part.Id)).Max(o => o.Bounds.MaxZ);
+        Click(Named<PpButton>(page, "Design.Assembly.Reset"));
+        RunUntil(() => editor.AssemblyExplosionTime == 0 && preview.Snapshot is not null);
+        var rest = Top();
+        Click(Named<PpButton>(page, "Design.Assembly.Play"));
+        RunUntil(() => editor.IsAssemblyPlaying && editor.AssemblyExplosionTime > 0);
+        Click(Named<PpButton>(page, "Design.Assembly.Pause"));
+        var paused = editor.AssemblyExplosionTime;
+        Assert.False(editor.IsAssemblyPlaying);
+        Assert.InRange(paused, 0.0001, 9.9999);
+        Click(Named<PpButton>(page, "Design.Assembly.Play"));
+        RunUntil(() => !editor.IsAssemblyPlaying && editor.AssemblyExplosionTime == 10);
+        RunUntil(() => Math.Abs(Top() - rest - 30) < 0.01);
+    });
+
+    [Fact]
+    public void SelectedPart_SentToSlicing_ReachesTheSlicePageAlone() => app.Run(() =>
+    {
+        var viewModel = Assert.IsType<MainWindowViewModel>(app.Window.DataContext);
+        var (page, editor) = StartAssemblyWithAPartSelected(viewModel);
+        var part = Assert.IsType<AssemblyPartChoice>(editor.SelectedAssemblyPart);
+        var before = viewModel.WorkspaceObjects.Count;
+        RunUntil(() => editor.CanOutputAssemblyPart);
+        Click(Named<PpButton>(page, "Design.Assembly.Print.Slice"));
+        var dialog = app.Window.GetVisualDescendants().OfType<PpDialogHost>().Single(host => host.Name == "CadOutputPreviewDialog");
+        RunUntil(() => editor.CanConfirmNamedCadOutputPreview);
+        // The dialog's item list takes the chosen part and leaves the other items out.
+        foreach (var choice in editor.CadOutputItemChoices.Where(choice => choice.CanSelect && choice.IsSelected != (choice.Id == part.Id)).ToArray())
+        {
+            Click(dialog.GetVisualDescendants().OfType<CheckBox>().Single(box => AutomationProperties.GetAutomationId(box) == choice.AutomationId));
+            RunUntil(() => editor.CanConfirmNamedCadOutputPreview);
+        }
+        Assert.Equal([part.Id], editor.CadOutputItemChoices.Where(choice => choice.IsSelected).Select(choice => choice.Id));
+        dialog.GetVisualDescendants().OfType<PpButton>().Single(button => button.Name == "PART_ConfirmButton")
+            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+        RunUntil(() => app.Window.GetVisualDescendants().OfType<SlicingPage>().Any(p => p.IsEffectivelyVisible)
+            && viewModel.WorkspaceObjects.Count > before && !viewModel.IsBusy);
+        Assert.Equal(before + 1, viewModel.WorkspaceObjects.Count);
+    });
+
+    // A new design of two name tags (two items, so two parts) switched to assembly mode through
+    // the editor's mode switch, with the first part chosen in the parts tree.
+    private (DesignPage Page, CadEditorViewModel Editor) StartAssemblyWithAPartSelected(MainWindowViewModel viewModel)
+    {
         RunUntil(() => !viewModel.IsBusy);
         if (viewModel.IsLoginDialogOpen)
             viewModel.CloseLoginDialogCommand.Execute(null);
@@ -38,39 +101,15 @@ public sealed class AssemblyTests(HeadlessApp app)
         DesignPage? page = null;
         RunUntil(() => (page = app.Window.GetVisualDescendants().OfType<DesignPage>().FirstOrDefault(p => p.IsEffectivelyVisible)) is not null && !editor.IsBusy);
 
-        Click(Named<PpSegmentedControl>(page!, "CadEditorModeSwitch").GetVisualDescendants().OfType<ListBoxItem>().Last());
+        var modes = Named<PpSegmentedControl>(page!, "CadEditorModeSwitch").GetVisualDescendants().OfType<ListBoxItem>().ToArray();
+        // A design left in assembly mode by an earlier test is taken out of it first, so the switch registers the new parts.
+        if (editor.IsAssemblyEditor)
+            Click(modes[1]);
+        Click(modes[^1]);
         RunUntil(() => editor.IsAssemblyEditor && editor.AssemblyParts.Count == 2);
         Click(Named<PpSelectionList>(page!, "Design.Assembly.Parts").GetVisualDescendants().OfType<ListBoxItem>().First());
-        var part = Assert.IsType<AssemblyPartChoice>(editor.SelectedAssemblyPart);
-        Click(Named<PpSegmentedControl>(page!, "Design.Assembly.Sections").GetVisualDescendants().OfType<ListBoxItem>().Last());
-        Click(Named<PpButton>(page!, "Design.Assembly.Step.translate-step"));
-        page!.GetVisualDescendants().OfType<PpTextField>().Single(field => field.InputAutomationId == "Design.Assembly.StepForm.Name.Input").Text = "Lift";
-        var duration = Named<PpNumericEditor>(page!, "Design.Assembly.StepForm.Duration");
-        duration.DraftText = "10";
-        Assert.True(duration.TryCommit());
-        // The translation fields start at a 30 mm lift: previewed, then confirmed.
-        Click(Named<PpButton>(page!, "Design.Assembly.Action.Apply"));
-        Click(Named<PpButton>(page!, "Design.Assembly.StepDraft.Confirm"));
-        var step = Assert.Single(editor.AssemblySteps);
-        Assert.Equal("Lift", step.Text);
-        Assert.Contains(page!.GetVisualDescendants().OfType<Control>(), row => row.IsEffectivelyVisible
-            && AutomationProperties.GetAutomationId(row) == "Design.Assembly.StepRow." + step.Id.ToString("N"));
-
-        var preview = Named<ModelWorkspacePreviewControl>(page!, "CadSoftwarePreview");
-        double Top() => preview.Snapshot!.Objects.Where(o => editor.AssemblySourceDocument.Objects.Any(x => x.Id == o.Id && x.ItemId == part.Id)).Max(o => o.Bounds.MaxZ);
-        Click(Named<PpButton>(page!, "Design.Assembly.Reset"));
-        RunUntil(() => editor.AssemblyExplosionTime == 0 && preview.Snapshot is not null);
-        var rest = Top();
-        Click(Named<PpButton>(page!, "Design.Assembly.Play"));
-        RunUntil(() => editor.IsAssemblyPlaying && editor.AssemblyExplosionTime > 0);
-        Click(Named<PpButton>(page!, "Design.Assembly.Pause"));
-        var paused = editor.AssemblyExplosionTime;
-        Assert.False(editor.IsAssemblyPlaying);
-        Assert.InRange(paused, 0.0001, 9.9999);
-        Click(Named<PpButton>(page!, "Design.Assembly.Play"));
-        RunUntil(() => !editor.IsAssemblyPlaying && editor.AssemblyExplosionTime == 10);
-        RunUntil(() => Math.Abs(Top() - rest - 30) < 0.01);
-    });
+        return (page!, editor);
+    }
 
     private static T Named<T>(DesignPage page, string name) where T : Control =>
         page.GetVisualDescendants().OfType<T>().Single(control => control.Name == name || AutomationProperties.GetAutomationId(control) == name);
