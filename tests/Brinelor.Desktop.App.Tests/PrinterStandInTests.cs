@@ -147,7 +147,8 @@ public sealed class PrinterStandInTests(HeadlessApp app)
             RunUntilDone(viewModel.NavigateCommand.ExecuteAsync("slice"));
             var model = Path.Combine(data, "queued-part.stl");
             File.Copy(Path.Combine(AppContext.BaseDirectory, "Assets", "demo-cylinder.stl"), model);
-            RunUntilDone(viewModel.ImportModelsAsync([model]));
+            // Opened on its own, so models earlier tests left on the plate don't crowd it.
+            RunUntilDone(viewModel.LoadModelsAsync([model]));
             RunUntilDone(viewModel.SliceCommand.ExecuteAsync(null), seconds: 120);
             Assert.True(viewModel.IsArtifactReady, viewModel.StatusText);
 
