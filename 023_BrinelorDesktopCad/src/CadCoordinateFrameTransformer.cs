@@ -34,13 +34,13 @@ public static class CadCoordinateFrameTransformer
             throw new InvalidOperationException("坐标转换需要先选择具有有限宽度和深度的参考平台。");
         }
 
-        // Only two confirmed frames reach here. Centred to zero-based shifts by minus half the
-        // bed, any other pair by plus half. A 200 x 180 bed gives (-100, -90, 0) or (+100, +90,
-        // 0).
+        // Only two confirmed frames reach here. The zero-based frame's origin is the bed's
+        // front-left corner, so centred to zero-based shifts by plus half the bed, any other pair
+        // by minus half. A 200 x 180 bed gives (+100, +90, 0) or (-100, -90, 0).
         double xSign = source == CadCoordinateFrame.CenteredBuildPlateV1 &&
                        target == CadCoordinateFrame.LegacyPositiveXYV1
-            ? -1
-            : 1;
+            ? 1
+            : -1;
         var translateToTarget = new CadVector3(
             xSign * referenceWorkspace.Width!.Value / 2,
             xSign * referenceWorkspace.Depth!.Value / 2,

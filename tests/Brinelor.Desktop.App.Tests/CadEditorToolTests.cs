@@ -146,6 +146,29 @@ public sealed class CadEditorToolTests(HeadlessApp app)
         Assert.True(Assert.Single(editor.Objects).Transform.MirrorScale.X < 0);
     });
 
+    [Fact]
+    public void ViewStrip_ReferenceDetailsShowTheSummary_AndLibraryFoldsItsLists() => app.Run(() =>
+    {
+        var viewModel = Assert.IsType<MainWindowViewModel>(app.Window.DataContext);
+        var (page, editor) = StartEmptyProfessionalDesign(viewModel);
+        AddShape(page, editor, "basic.box");
+        // The button tells the page that the summary's visibility may have changed, and the summary shows.
+        var toldShow = false;
+        editor.PropertyChanged += (_, change) => toldShow |= change.PropertyName == nameof(editor.ShowReferenceDetails);
+        if (editor.IsReferenceDetailsExpanded) Click(Named<PpButton>(page, "CadViewReferenceDetails"));
+        toldShow = false;
+        Click(Named<PpButton>(page, "CadViewReferenceDetails"));
+        Assert.True(toldShow);
+        Assert.True(page.GetVisualDescendants().OfType<TextBlock>().Single(text => text.Text == editor.DesignReferenceSummary).IsEffectivelyVisible);
+
+        var shapes = page.GetVisualDescendants().OfType<ItemsControl>().Single(control => control.Name == "NativeShapeLibrary");
+        Assert.True(shapes.IsEffectivelyVisible);
+        Click(Named<PpButton>(page, "CadLibraryToggle"));
+        Assert.False(shapes.IsEffectivelyVisible);
+        Click(Named<PpButton>(page, "CadShowShapes"));
+        Assert.True(shapes.IsEffectivelyVisible);
+    });
+
     // A new empty design (File → New, Discard) in the professional editor, as DesignPageTests starts it.
     private (DesignPage Page, CadEditorViewModel Editor) StartEmptyProfessionalDesign(MainWindowViewModel viewModel)
     {

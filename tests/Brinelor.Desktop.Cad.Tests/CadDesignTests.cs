@@ -195,4 +195,17 @@ public class AssemblyRegistrationTests
         Assert.Same(before, session.Document);
         Assert.Throws<InvalidOperationException>(() => DesktopAssemblyRegistration.PreviewSelection(preview, [a.Id], CadPartPurpose.Printed));
     }
+
+    // The old zero-based frame has its origin at the bed's front-left corner: an object there is
+    // at minus half the bed once centred, and the bed's middle is at half the bed in that frame.
+    [Fact]
+    public void LegacyPositiveCornerMigratesToMinusHalfTheBed()
+    {
+        var bed = new CadReferenceWorkspaceSnapshot(CadReferenceWorkspaceMode.Custom, "Bed", 200, 180, 200);
+        var document = new CadDocument([CadObject.Create(CadShapeKind.Box, "Box")], new HashSet<Guid>());
+        var centred = CadCoordinateFrameTransformer.Transform(document, CadCoordinateFrame.LegacyPositiveXYV1, CadCoordinateFrame.CenteredBuildPlateV1, bed);
+        Assert.Equal((-100d, -90d), (centred.Objects[0].Position.X, centred.Objects[0].Position.Y));
+        var positive = CadCoordinateFrameTransformer.Transform(document, CadCoordinateFrame.CenteredBuildPlateV1, CadCoordinateFrame.LegacyPositiveXYV1, bed);
+        Assert.Equal((100d, 90d), (positive.Objects[0].Position.X, positive.Objects[0].Position.Y));
+    }
 }

@@ -586,6 +586,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     [ObservableProperty]
     private bool _isNativeLibraryExpanded;
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(ShowReferenceDetails))]
     private bool _isReferenceDetailsExpanded;
     private CadObject? _inspectorCommandSource;
     private string? _featureBakeTarget;
