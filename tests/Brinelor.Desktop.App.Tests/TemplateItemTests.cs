@@ -122,6 +122,9 @@ public sealed class TemplateItemTests(HeadlessApp app)
     // chosen path; the file as read back.
     private static StlMeshTopologyReport ExportStl(CadEditorViewModel editor)
     {
+        // The setter records a choice only when the mode changes, and an earlier output may have left
+        // "merged" picked for one item; so the other mode is passed through first.
+        editor.SelectedCadItemStlMode = editor.CadItemStlModes.First(mode => mode.Key != "merged");
         editor.SelectedCadItemStlMode = editor.CadItemStlModes.Single(mode => mode.Key == "merged");
         RunUntilDone(editor.PrepareCadOutputPreviewAsync(CadOutputIntent.ExportStl));
         RunUntil(() => !editor.IsCadOutputPreviewLoading);
