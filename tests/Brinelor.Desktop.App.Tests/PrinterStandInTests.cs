@@ -166,10 +166,21 @@ public sealed class PrinterStandInTests(HeadlessApp app)
             var job = Assert.Single(viewModel.QueueJobs, job => !queuedBefore.Contains(job.JobId));
             Assert.Equal("127.0.44.54", job.TargetName);
             Assert.Empty(Directory.GetFiles(Path.Combine(data, "tf")));
-            // "View queue" shows the Queue page with the job.
+            // "View queue" shows the Queue page with the job; its delete asks first, naming the job, and Confirm removes it.
             RunUntilDone(Assert.IsAssignableFrom<IAsyncRelayCommand>(primary.Command).ExecuteAsync(null));
             Assert.Equal("queue", viewModel.CurrentPage);
+            viewModel.SelectedQueueJob = Assert.Single(viewModel.QueueJobs, queued => queued.JobId == job.JobId);
             RunUntilDone(viewModel.CancelSelectedQueueJobCommand.ExecuteAsync(null));
+            QueueDeleteConfirmationContent? confirmation = null;
+            RunUntil(() => (confirmation = app.Window.GetVisualDescendants().OfType<QueueDeleteConfirmationContent>()
+                .SingleOrDefault(content => content.IsEffectivelyVisible)) is not null);
+            Assert.Contains(confirmation!.GetVisualDescendants().OfType<TextBlock>(), text => text.Text == job.ModelName);
+            Assert.Contains(viewModel.QueueJobs, queued => queued.JobId == job.JobId);
+            var confirm = confirmation.GetVisualDescendants().OfType<Button>()
+                .Single(button => AutomationProperties.GetAutomationId(button) == "ConfirmQueueDeleteButton");
+            RunUntilDone(Assert.IsAssignableFrom<IAsyncRelayCommand>(confirm.Command).ExecuteAsync(null));
+            Assert.DoesNotContain(viewModel.QueueJobs, queued => queued.JobId == job.JobId);
+            Assert.False(Directory.Exists(job.QueueArtifactDirectory));
             RunUntilDone(viewModel.RemoveManagedPrinterCommand.ExecuteAsync(null));
             RunUntilDone(viewModel.RemoveManagedPrinterCommand.ExecuteAsync(null));
         }

@@ -445,11 +445,52 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     }
 
     [RelayCommand]
+    private async Task CancelSelectedQueueJobAsync(CancellationToken cancellationToken)
+    {
+        if (SelectedQueueJob is null)
+        {
+            return;
+        }
+
+        // Only jobs still in the Queued state can be deleted; any other state only sets a status.
+        if (SelectedQueueJob.State != LocalPrintJobState.Queued)
+        {
+            SetLocalizedStatus("Workspace.Status.QueueSubmitting");
+            return;
+        }
+
+        // The job id is held until the user confirms, so a change of selection in the meantime
+        // does not change which job is deleted.
+        _pendingQueueDeleteJobId = SelectedQueueJob.JobId;
+        QueueDeleteConfirmationName = SelectedQueueJob.ModelName;
+        IsQueueDeleteConfirmationOpen = true;
+        await Task.CompletedTask;
+    }
+
+    [RelayCommand]
     private void CloseQueueDeleteConfirmation()
     {
         _pendingQueueDeleteJobId = null;
         QueueDeleteConfirmationName = string.Empty;
         IsQueueDeleteConfirmationOpen = false;
+    }
+
+    [RelayCommand]
+    private async Task ConfirmDeleteQueueJobAsync(CancellationToken cancellationToken)
+    {
+        var jobId = _pendingQueueDeleteJobId;
+        if (jobId is null)
+        {
+            CloseQueueDeleteConfirmation();
+            return;
+        }
+
+        // The confirmation stays open if the delete throws, because the close only runs after the
+        // delete succeeds.
+        await _jobLedgerStore.DeleteQueuedAsync(jobId, cancellationToken);
+        CloseQueueDeleteConfirmation();
+        await RefreshJobLedgerAsync(cancellationToken);
+        SetLocalizedStatus("Workspace.Status.QueueDeleted");
     }
 
     [RelayCommand]

@@ -11,7 +11,13 @@ public sealed class QueuePageViewModel : DesktopPageViewModel
     public QueuePageViewModel(MainWindowViewModel workspace)
         : base(workspace, "queue", "队列")
     {
+        DeleteConfirmation = new QueueDeleteConfirmationViewModel(workspace);
     }
+
+    /// <summary>
+    /// The confirmation the page shows before a queued job is deleted.
+    /// </summary>
+    public QueueDeleteConfirmationViewModel DeleteConfirmation { get; }
 
     internal override Task ActivateAsync(CancellationToken cancellationToken) => Workspace.ActivateJobsPageAsync(cancellationToken);
 }
