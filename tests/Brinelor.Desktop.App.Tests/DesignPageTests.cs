@@ -259,6 +259,30 @@ public sealed class DesignPageTests(HeadlessApp app)
     });
 
     [Fact]
+    public void Delete_AppliedShape_DesignSavesAndReopensWithoutIt() => app.Run(() =>
+    {
+        var viewModel = Assert.IsType<MainWindowViewModel>(app.Window.DataContext);
+        var (page, editor) = StartEmptyProfessionalDesign(viewModel);
+        AddShape(page, editor, "basic.box");
+        AddShape(page, editor, "basic.cylinder");
+        var box = editor.Objects[0].Id;
+
+        // The cylinder just added is the selection.
+        app.Window.KeyPressQwerty(PhysicalKey.Delete, RawInputModifiers.None);
+        RunUntil(() => editor.CanApplyManualCommand);
+        Click(Named<PpButton>(page, "CadManualApply"));
+        RunUntil(() => !editor.IsManualCommandActive);
+        var path = Path.Combine(app.Root, "deleted.selritiax");
+        var saved = viewModel.SaveCompressedCadProjectAsync(path, (_, _) => Task.FromResult(true));
+        RunUntilDone(saved);
+        Assert.True(saved.Result);
+        RunUntilDone(viewModel.OpenCadProjectAsync(path, discardUnsavedChanges: true));
+
+        RunUntil(() => !editor.IsBusy);
+        Assert.Equal(box, Assert.Single(editor.Objects).Id);
+    });
+
+    [Fact]
     public void Boolean_BoxLessSphere_GivesOneClosedBody_AndEscapeClosesItsPanel() => app.Run(() =>
     {
         var viewModel = Assert.IsType<MainWindowViewModel>(app.Window.DataContext);

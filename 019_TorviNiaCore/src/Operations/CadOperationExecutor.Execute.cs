@@ -54,7 +54,8 @@ public static partial class CadOperationExecutor
             present.Count(id => !originalIds.Contains(id)),
             modifiedIds.Count(present.Contains))
         {
-            ObjectReferences = bound,
+            // A name goes with its object: the names of objects the operations removed are not handed on.
+            ObjectReferences = bound.Where(pair => present.Contains(pair.Value)).ToDictionary(pair => pair.Key, pair => pair.Value, StringComparer.Ordinal),
             Workplane = editor.Workplane
         };
     }
