@@ -189,9 +189,10 @@ public sealed class CadCommandDraft
             {
                 // Checked per target so cancelling a large selection stops between items.
                 token.ThrowIfCancellationRequested();
-                // Explicit identity: retention is a deliberate escape from try-me-out.
+                // Explicit identity: retention is a deliberate escape from try-me-out. A retained
+                // input is archived out of sight: hidden, as archived inputs stay.
                 document = CadProceduralPresentation.SetObject(
-                    document, target, archived: true);
+                    document, target, visible: false, archived: true);
             }
             // An operation count of 1 stands for the single retention step however many targets it
             // covers.
