@@ -372,6 +372,36 @@ public sealed class DesignPageTests(HeadlessApp app)
         Assert.Equal(28 * 3, Assert.Single(editor.Objects).MeshData!.TriangleIndices.Length);
     });
 
+    [Fact]
+    public void AdvancedRevolve_TypedAngle_IsPreviewedAndApplied_AnOutOfRangeOneRefused() => app.Run(() =>
+    {
+        var viewModel = Assert.IsType<MainWindowViewModel>(app.Window.DataContext);
+        var (page, editor) = StartEmptyProfessionalDesign(viewModel);
+        Click(Named<PpButton>(page, "CadAdvancedCommandButton"));
+        RunUntil(() => Named<PpFloatingPanel>(page, "CadCommandReviewPanel").IsEffectivelyVisible);
+        Named<PpSelectBox>(page, "CadAdvancedCommand").SelectedItem = editor.AdvancedCommands
+            .Single(command => command.Value == TorviNia.Core.Operations.CadAdvancedGeometryKind.Revolve);
+        PpNumericEditor? angle = null;
+        RunUntil(() => (angle = page.GetVisualDescendants().OfType<PpNumericEditor>().FirstOrDefault(editor =>
+            editor.IsEffectivelyVisible && editor.DataContext is CadAdvancedParameterItem { Field.Id: "angle" })) is not null);
+        // The box is reached in the card, as a click reaches it.
+        angle!.BringIntoView();
+        Click(angle);
+
+        angle.DraftText = "5000";
+        Click(Named<PpButton>(page, "CadManualPreview"));
+        Assert.False(string.IsNullOrEmpty(angle.ErrorText));
+        Assert.False(editor.IsManualCommandActive);
+        angle.DraftText = "180";
+        Click(Named<PpButton>(page, "CadManualPreview"));
+        RunUntil(() => editor.CanApplyManualCommand);
+        Click(Named<PpButton>(page, "CadManualApply"));
+
+        RunUntil(() => !editor.IsManualCommandActive);
+        // The 10 mm square 10 to 20 mm off the axis, turned half way: 40 mm across, 20 mm deep.
+        Assert.Equal(20, Assert.Single(editor.Objects).Transform.Size.Y, 1);
+    });
+
     // A new empty design (File → New, Discard) in the professional editor, as File → Design.Mode.Professional sets it.
     private (DesignPage Page, CadEditorViewModel Editor) StartEmptyProfessionalDesign(MainWindowViewModel viewModel)
     {

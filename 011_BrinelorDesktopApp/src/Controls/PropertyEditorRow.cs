@@ -49,7 +49,9 @@ public class PropertyEditorRow : ContentControl
             Grid.SetColumn(unit, 2);
             return new Grid
             {
-                ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto"),
+                // Label and editor share the row, so a long label is trimmed rather than pushing
+                // the editor out of a narrow card.
+                ColumnDefinitions = new ColumnDefinitions("*,*,Auto"),
                 ColumnSpacing = 8,
                 Children = { label, editor, unit },
             };

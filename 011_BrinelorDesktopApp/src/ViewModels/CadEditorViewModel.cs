@@ -204,7 +204,9 @@ public sealed partial class CadEditorViewModel : ObservableObject
         var assets = snapshot.Procedural?.Program.Inputs.ToList() ?? new List<CadProceduralInputAsset>();
         _advancedAvailableAssets = assets;
         AdvancedCommands.Clear();
-        foreach (var kind in Enum.GetValues<CadAdvancedGeometryKind>())
+        // Only the commands whose inputs the card can take: the named solids and re-runs the
+        // operation validator knows have no input description.
+        foreach (var kind in Enum.GetValues<CadAdvancedGeometryKind>().Where(kind => Brinelor.Desktop.Cad.CadAdvancedCommandInputs.Describe(kind).Count > 0))
         {
             AdvancedCommands.Add(new NativeChoice<CadAdvancedGeometryKind>(kind, CadTexts[$"Advanced.Command.{kind}"]));
         }

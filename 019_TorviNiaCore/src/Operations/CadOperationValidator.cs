@@ -70,8 +70,12 @@ public static class CadOperationValidator
                     }
                     switch (advanced.Kind)
                     {
+                        // These kinds build a new named object, so they take no target and give a
+                        // result (the registry's generative advanced commands).
                         case CadAdvancedGeometryKind.Sweep
                         or CadAdvancedGeometryKind.Loft
+                        or CadAdvancedGeometryKind.Extrude
+                        or CadAdvancedGeometryKind.Revolve
                         or CadAdvancedGeometryKind.AppearanceMesh
                         or CadAdvancedGeometryKind.TaperedCapsule
                         or CadAdvancedGeometryKind.RoundedCube
@@ -85,7 +89,10 @@ public static class CadOperationValidator
                             break;
                         // These kinds modify exactly one existing body in place, so they take one
                         // target and no result.
-                        case CadAdvancedGeometryKind.ExactFillet or CadAdvancedGeometryKind.Shell:
+                        case CadAdvancedGeometryKind.ExactFillet or CadAdvancedGeometryKind.Shell
+                        or CadAdvancedGeometryKind.Chamfer or CadAdvancedGeometryKind.Fillet
+                        or CadAdvancedGeometryKind.Subdivide or CadAdvancedGeometryKind.Bend
+                        or CadAdvancedGeometryKind.Twist or CadAdvancedGeometryKind.Taper:
                             RequireTargets(operation, 1);
                             RequireNoResult(operation);
                             break;
