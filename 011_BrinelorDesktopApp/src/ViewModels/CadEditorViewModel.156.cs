@@ -354,7 +354,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
 
     /// <summary>
     /// Awaiting the current task guarantees no rebuild is applying when manual preview starts; a
-    /// command draft is opened only if none exists.
+    /// command draft is opened only if none exists, and a previewed one goes back to editing.
     /// </summary>
     private async Task PauseFeatureRebuildAsync(bool manualPreview = false)
     {
@@ -367,6 +367,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             {
                 _session.BeginCommand("EditProgram", []);
             }
+            _session.CommandDraft?.ContinueEditing();
         }
         NotifyFeatureRebuildState();
     }

@@ -654,6 +654,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // An existing command draft is reused, so repeated previews build on the same command.
             CadCommandDraft command = _session.CommandDraft ??
                 _session.BeginCommand("EditObject", [source.Id]);
+            command.ContinueEditing();
             _inspectorCommandSource = source;
             // Clear the applied signature before awaiting the preview, so a failed
             // preview leaves no stale baseline behind.

@@ -331,6 +331,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             _manualInputSignature = null;
             var draft = _session.CommandDraft ?? _session.BeginCommand("ImportInputs");
             ownedDraft = draft;
+            draft.ContinueEditing();
             IsBusy = true;
             NotifyManualCommandState();
             var receipt = await draft.PreviewImportBatchAsync(fragments, fileNames, cancellationToken);

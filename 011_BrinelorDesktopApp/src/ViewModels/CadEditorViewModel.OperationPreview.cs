@@ -45,6 +45,7 @@ public sealed partial class CadEditorViewModel
             _manualInputSignature = null;
             var draft = _session.CommandDraft ?? _session.BeginCommand(CadCommandRegistry.For(operation).Id, targets);
             ownedDraft = draft;
+            draft.ContinueEditing();
             IsBusy = true;
             NotifyManualCommandState();
             var receipt = await draft.PreviewWithCapturedInputsAsync(operation, capturedInputs ?? [], cancellationToken);

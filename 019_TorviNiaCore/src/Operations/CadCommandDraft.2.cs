@@ -678,6 +678,22 @@ public sealed class CadCommandDraft
         }
     }
 
+    /// <summary>
+    /// Takes new inputs after a preview: a ready preview goes back to editing through its native
+    /// candidate, so the next preview replaces it and Apply waits for that one. A draft in any
+    /// other state is left as it is.
+    /// </summary>
+    public void ContinueEditing()
+    {
+        lock (_sync)
+        {
+            if (_state != CadCommandDraftState.Ready) return;
+            _candidate!.ContinueEditing(_candidate.DraftRevision);
+            _state = CadCommandDraftState.Editing;
+        }
+        Changed?.Invoke(this, EventArgs.Empty);
+    }
+
     /// <summary>Commits the exact preview candidate within one workspace context.</summary>
     public void Apply(CadDocument formalDocument, long expectedPreviewRevision, Action<CadDocument> commit,
         bool hostContextIsCurrent = true)
