@@ -406,8 +406,9 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // present in the program.
             FeatureChangeSummary = FeatureDeletionImpact;
             ReplaceFeatureInputs(CadProceduralGraphEditor.Remove(BuildFeatureInput(), SelectedFeature!.Node.Id, true));
-            ScheduleFeatureRebuild();
-            await WaitForFeatureRebuildAsync();
+            // Previewed as the editor's draft, so Apply keeps the deletion and Discard leaves the
+            // design as it was.
+            await PreviewFeaturesAsync(cancellationToken);
         }
         catch (Exception ex) when (ex is InvalidDataException or InvalidOperationException)
         {
