@@ -189,9 +189,10 @@ public sealed class CadCommandDraft
             {
                 // Checked per target so cancelling a large selection stops between items.
                 token.ThrowIfCancellationRequested();
-                // Explicit identity: retention is a deliberate escape from try-me-out.
+                // Explicit identity: retention is a deliberate escape from try-me-out. A retained
+                // input is archived out of sight: hidden, as archived inputs stay.
                 document = CadProceduralPresentation.SetObject(
-                    document, target, archived: true);
+                    document, target, visible: false, archived: true);
             }
             // An operation count of 1 stands for the single retention step however many targets it
             // covers.
@@ -675,6 +676,22 @@ public sealed class CadCommandDraft
             }
             Changed?.Invoke(this, EventArgs.Empty);
         }
+    }
+
+    /// <summary>
+    /// Takes new inputs after a preview: a ready preview goes back to editing through its native
+    /// candidate, so the next preview replaces it and Apply waits for that one. A draft in any
+    /// other state is left as it is.
+    /// </summary>
+    public void ContinueEditing()
+    {
+        lock (_sync)
+        {
+            if (_state != CadCommandDraftState.Ready) return;
+            _candidate!.ContinueEditing(_candidate.DraftRevision);
+            _state = CadCommandDraftState.Editing;
+        }
+        Changed?.Invoke(this, EventArgs.Empty);
     }
 
     /// <summary>Commits the exact preview candidate within one workspace context.</summary>
