@@ -101,7 +101,7 @@ public sealed class TemplateItemTests(HeadlessApp app)
         PpSelectBox? choice = null;
         RunUntil(() => (choice = page!.GetVisualDescendants().OfType<PpSelectBox>().FirstOrDefault(box =>
             box.IsEffectivelyVisible && ReferenceEquals(box.ItemsSource, viewModel.CadEditor.TemplateInsertModeOptions))) is not null);
-        Assert.True(choice!.IsEnabled);
+        RunUntil(() => choice!.IsEnabled);
         choice.SelectedItem = insertMode;
         Assert.Same(insertMode, viewModel.CadEditor.SelectedTemplateInsertModeOption);
 
