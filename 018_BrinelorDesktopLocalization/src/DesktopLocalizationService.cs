@@ -20,8 +20,14 @@ public sealed class DesktopLocalizationService : IDesktopLocalizationService
 
     public string this[string key] => StandaloneStrings.Get(key, LanguageCode);
 
+    /// <summary>
+    /// The key's text with the arguments put in; a key with no text shows as itself followed by
+    /// the arguments, so its values are not lost.
+    /// </summary>
     public string Format(string key, params object[] arguments) =>
-        string.Format(CultureInfo.CurrentCulture, this[key], arguments);
+        this[key] is var text && text == key && arguments.Length > 0
+            ? string.Join(' ', [key, .. arguments.Select(argument => string.Format(CultureInfo.CurrentCulture, "{0}", argument))])
+            : string.Format(CultureInfo.CurrentCulture, text, arguments);
 
     public void SetLanguage(string languageCode)
     {
