@@ -3,8 +3,10 @@ using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Input;
+using Avalonia.Media.Imaging;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
+using Brinelor.Desktop.App.Controls;
 using Brinelor.Desktop.App.ViewModels;
 using Brinelor.Desktop.App.Views.Pages;
 using Brinelor.Desktop.Slicing;
@@ -87,7 +89,7 @@ public sealed class SlicingPageTests(HeadlessApp app)
     [Fact]
     public void BrokenModel_AnalysedAndRepaired_IsWatertight() => app.Run(() =>
     {
-        var (viewModel, page) = OpenSlicePageWith("holed-box.stl", HoledBoxStl());
+        var (viewModel, page) = OpenSlicePageWith("holed-box.stl", BoxStl(holed: true));
 
         Click(page, "SliceToolAnalyzeMesh");
         RunUntil(() => viewModel.HasMeshDiagnosisResult);
@@ -146,6 +148,60 @@ public sealed class SlicingPageTests(HeadlessApp app)
         Assert.Contains(viewModel.WorkspacePlates, plate => plate.Name == "Second");
     });
 
+    [Fact]
+    public void WorkspacePreview_ClickOnTheDrawnCube_PicksIt() => app.Run(() =>
+    {
+        var path = Path.Combine(Directory.CreateDirectory(app.Root).FullName, "picked-cube.stl");
+        File.WriteAllBytes(path, BoxStl(holed: false));
+        var workspace = new Brinelor.Desktop.Workspace.ModelWorkspaceService();
+        RunUntilDone(workspace.LoadAsync([path]));
+        workspace.ClearSelection();
+        var snapshot = workspace.CreateSnapshot();
+        var cube = snapshot.Objects.Single().Id;
+        // The page's workspace preview, laid out; the camera focused on the cube, whose refresh draws the
+        // frame (with the control not yet on screen, no other frame is drawn).
+        var preview = new ModelWorkspacePreviewControl { Snapshot = snapshot };
+        var size = new Size(900, 500);
+        preview.Measure(size);
+        preview.Arrange(new Rect(size));
+        RunUntilDone(preview.EnsureSoftwareGeometryAsync(snapshot));
+        preview.FocusObjects([cube]);
+        for (var settled = DateTime.UtcNow.AddSeconds(1); DateTime.UtcNow < settled; Thread.Sleep(5))
+            Dispatcher.UIThread.RunJobs();
+
+        // The cube as drawn: the pixels of its orange shades, in blocks (not the coloured fringes of text).
+        using var frame = new RenderTargetBitmap(new PixelSize((int)size.Width, (int)size.Height));
+        frame.Render(preview);
+        var bytes = new byte[(int)size.Width * (int)size.Height * 4];
+        var handle = System.Runtime.InteropServices.GCHandle.Alloc(bytes, System.Runtime.InteropServices.GCHandleType.Pinned);
+        frame.CopyPixels(new PixelRect(frame.PixelSize), handle.AddrOfPinnedObject(), bytes.Length, (int)size.Width * 4);
+        handle.Free();
+        var (red, blue) = frame.Format == Avalonia.Platform.PixelFormat.Bgra8888 ? (2, 0) : (0, 2);
+        bool Orange(int x, int y) => (y * (int)size.Width + x) * 4 is var pixel
+            && bytes[pixel + red] > bytes[pixel + 1] + 40 && bytes[pixel + 1] > bytes[pixel + blue] + 25;
+        List<Point> drawn = [.. from y in Enumerable.Range(0, (int)size.Height - 1)
+                                from x in Enumerable.Range(0, (int)size.Width - 1)
+                                where Orange(x, y) && Orange(x + 1, y) && Orange(x, y + 1) && Orange(x + 1, y + 1)
+                                select new Point(x, y)];
+        Assert.NotEmpty(drawn);
+        var centre = new Point(drawn.Average(point => point.X), drawn.Average(point => point.Y));
+        Point[] corners = [drawn.MinBy(point => point.X), drawn.MaxBy(point => point.X), drawn.MinBy(point => point.Y), drawn.MaxBy(point => point.Y)];
+
+        // On screen, each click 3 px inside the drawn outline picks the cube.
+        var window = new Window { Width = size.Width, Height = size.Height, Content = preview };
+        window.Show();
+        Guid? picked = null;
+        preview.ObjectSelected += (_, selected) => picked = selected.ObjectId;
+        foreach (var point in corners.Select(corner => corner + (centre - corner) * (3 / Point.Distance(centre, corner))).Prepend(centre))
+        {
+            picked = null;
+            window.MouseDown(point, MouseButton.Left);
+            window.MouseUp(point, MouseButton.Left);
+            Assert.True(picked == cube, $"a click at {point} on the cube drawn at {corners[0].X}-{corners[1].X}, {corners[2].Y}-{corners[3].Y} missed it");
+        }
+        window.Close();
+    });
+
     // A model imported onto the active plate, as the page's import does.
     private void ImportOnActivePlate(MainWindowViewModel viewModel, string name, byte[] stl)
     {
@@ -188,9 +244,9 @@ public sealed class SlicingPageTests(HeadlessApp app)
         Dispatcher.UIThread.RunJobs();
     }
 
-    // A closed 20 mm box of 5 mm squares with one square of its top left open: a hole the default
-    // repair fills.
-    private static byte[] HoledBoxStl()
+    // A closed 20 mm box of 5 mm squares, when holed with one square of its top left open: a hole the
+    // default repair fills.
+    private static byte[] BoxStl(bool holed)
     {
         var triangles = new List<float[]>();
         void Face(float[] origin, float[] u, float[] v, bool holed)
@@ -206,7 +262,7 @@ public sealed class SlicingPageTests(HeadlessApp app)
                 }
         }
         Face([0, 0, 0], [0, 1, 0], [1, 0, 0], false);
-        Face([0, 0, 20], [1, 0, 0], [0, 1, 0], true);
+        Face([0, 0, 20], [1, 0, 0], [0, 1, 0], holed);
         Face([0, 0, 0], [1, 0, 0], [0, 0, 1], false);
         Face([0, 20, 0], [0, 0, 1], [1, 0, 0], false);
         Face([0, 0, 0], [0, 0, 1], [0, 1, 0], false);

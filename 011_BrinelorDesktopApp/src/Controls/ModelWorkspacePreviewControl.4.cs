@@ -484,10 +484,6 @@ public sealed partial class ModelWorkspacePreviewControl : Control
         // input submit at most one software frame per dispatch.
         _softwareInputScheduler ??= new CoalescedFrameScheduler(callback =>
             Dispatcher.Post(callback, Avalonia.Threading.DispatcherPriority.Render));
-        _softwareInputScheduler.Request(() =>
-        {
-            if (Snapshot is { } snapshot && Bounds.Width > 0 && Bounds.Height > 0)
-                SubmitSoftwareFrame(snapshot, CreateProjection(snapshot, Bounds));
-        });
+        _softwareInputScheduler.Request(SetSoftwareFrameContext);
     }
 }
