@@ -202,6 +202,34 @@ public sealed class SlicingPageTests(HeadlessApp app)
         window.Close();
     });
 
+    [Fact]
+    public void ObjectLayerHeight_IsSlicedForThatObject() => app.Run(() =>
+    {
+        var (viewModel, page) = OpenSlicePageWith("first-layered-cube.stl", BoxStl(holed: false));
+        Click(page, "SlicePlateAdd");
+        ImportOnActivePlate(viewModel, "layered-cube.stl", BoxStl(holed: false));
+
+        // The object's own layer height, typed in the object scope's layer_height row.
+        Click(page, "SliceScopeObject");
+        TextBox? box = null;
+        RunUntil(() => (box = page.GetVisualDescendants().OfType<TextBox>().FirstOrDefault(b => b.IsEffectivelyVisible
+            && b.DataContext is EditableEngineSetting { NativeKey: "layer_height" })) is not null);
+        box!.Focus();
+        app.Window.KeyPressQwerty(PhysicalKey.A, RawInputModifiers.Control);
+        foreach (var key in "0.1")
+            app.Window.KeyTextInput(key.ToString());
+        app.Window.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.None);
+        Click(page, "SliceScopeGlobal");
+        var slice = page.GetVisualDescendants().OfType<Button>().Single(button => button.Command == viewModel.SliceCommand);
+        var point = slice.TranslatePoint(new Point(slice.Bounds.Width / 2, slice.Bounds.Height / 2), app.Window)!.Value;
+        app.Window.MouseDown(point, MouseButton.Left);
+        app.Window.MouseUp(point, MouseButton.Left);
+
+        // Its layers follow the first layer's 0.2 mm at 0.1 mm.
+        RunUntil(() => viewModel is { IsArtifactReady: true, IsBusy: false, PreviewDocument: not null });
+        Assert.Equal([0.2, 0.3, 0.4], viewModel.PreviewDocument!.Layers.Take(3).Select(layer => Math.Round(layer.Z, 3)));
+    });
+
     // A model imported onto the active plate, as the page's import does.
     private void ImportOnActivePlate(MainWindowViewModel viewModel, string name, byte[] stl)
     {
