@@ -327,7 +327,7 @@ public static class CadMeshBoolean
     }
 
     /// <summary>
-    /// Triangles with squared cross-product length at or below 1e-10 are skipped, because
+    /// Triangles with cross-product length at or below 1e-10 (squared, 1e-20) are skipped, because
     /// CsgPlane.FromPoints would throw on them.
     /// </summary>
     private static List<CsgPolygon> ToPolygons(
@@ -1084,7 +1084,7 @@ public static class CadMeshBoolean
         CadVector3 first, CadVector3 second, CadVector3 third)
     {
         CadVector3 normal = Cross(second - first, third - first);
-        return Dot(normal, normal) <= 1e-10;
+        return Dot(normal, normal) <= 1e-20;
     }
 
     private static CadVector3 Normalize(CadVector3 value)
