@@ -51,6 +51,36 @@ public sealed class TemplateItemTests(HeadlessApp app)
         }
     });
 
+    // The style cards' warm-up refills them once when it ends; that refill starts no other warm-up,
+    // so the cards stay as they are afterwards.
+    [Theory]
+    [InlineData(BuiltInLocalTemplateProvider.PlanterId)]
+    [InlineData(BuiltInLocalTemplateProvider.PlantClipId)]
+    public void FirstStyle_StyleThumbnailWarmUpEnds(string templateId) => app.Run(() =>
+    {
+        var viewModel = NewDesign();
+        var editor = viewModel.CadEditor;
+        RunUntilDone(viewModel.StartTemplateStyleAsync(DesignTemplateCatalogService.StyleOptions(templateId)[0]));
+        var settings = Assert.IsType<TemplateSettingsViewModel>(editor.TemplateSettings);
+        try
+        {
+            RunUntil(() => !settings.IsBuilding && settings.CanFinish);
+            RunUntilDone(templateId == BuiltInLocalTemplateProvider.PlanterId ? editor.WaitPlanterBackgroundAsync() : editor.WaitPlantClipBackgroundAsync());
+            var style = settings.Fields["style"];
+            var cards = style.GraphicOptions;
+            Assert.Contains(cards, card => card.Geometry is not null);
+
+            var until = DateTime.UtcNow.AddSeconds(1);
+            RunUntil(() => DateTime.UtcNow >= until);
+
+            Assert.Same(cards, style.GraphicOptions);
+        }
+        finally
+        {
+            settings.CancelCommand?.Execute(null);
+        }
+    });
+
     [Fact]
     public void SecondNameTag_NewItemChosenOnTheTemplateList_GoesToItsOwnItemBesideTheFirst() => app.Run(() =>
     {

@@ -63,10 +63,10 @@ public sealed partial class CadEditorViewModel : ObservableObject
         var device = PlantClipCurrentDevice();
         var drafts = PlantClipTemplateDefinition.Styles
             .ToDictionary(style => style, style => new Dictionary<string, TemplateParameterValue>(values, StringComparer.Ordinal) { ["style"] = new TemplateEnumValue(style) }, StringComparer.Ordinal);
-        // Only styles whose geometry differs from the current values need a background warm-up.
-        // The current style is already evaluated.
+        // Only styles not yet in the evaluator cache need a background warm-up, so the refill after
+        // a finished warm-up finds none and starts no other.
         var candidates = drafts.Values
-            .Where(v => PlantClipParameterResolver.InputKey(v) != PlantClipParameterResolver.InputKey(values))
+            .Where(v => PlantClipEvaluator.TryCached(v, device) is null)
             .ToArray();
         if (candidates.Length > 0)
         {

@@ -310,10 +310,11 @@ public sealed partial class CadEditorViewModel : ObservableObject
         var drafts = PlanterTemplateDefinition.Styles.ToDictionary(style => style,
             style => PlanterParameterResolver.Apply(values, new Dictionary<string, TemplateParameterValue> { ["style"] = new TemplateEnumValue(style) }),
             StringComparer.Ordinal);
-        // These are the style drafts that pass validation, despite the variable name; only they
-        // are sent to the background warm-up, because only valid drafts are evaluated for a
-        // preview below.
-        var invalidDrafts = drafts.Values.Where(draft => !TemplateParameterValidator.Validate(PlanterTemplateDefinition.Definition, draft).Issues.Any())
+        // These are the style drafts that pass validation and are not yet cached, despite the
+        // variable name; only they are sent to the background warm-up, because only valid drafts
+        // are evaluated for a preview below, and the refill after a finished warm-up finds none.
+        var invalidDrafts = drafts.Values.Where(draft => !TemplateParameterValidator.Validate(PlanterTemplateDefinition.Definition, draft).Issues.Any()
+                && PlanterEvaluator.TryCached(draft, device) is null)
             .ToArray();
         if (invalidDrafts.Length > 0)
         {
