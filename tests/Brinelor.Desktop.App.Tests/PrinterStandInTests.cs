@@ -181,6 +181,8 @@ public sealed class PrinterStandInTests(HeadlessApp app)
             RunUntilDone(Assert.IsAssignableFrom<IAsyncRelayCommand>(confirm.Command).ExecuteAsync(null));
             Assert.DoesNotContain(viewModel.QueueJobs, queued => queued.JobId == job.JobId);
             Assert.False(Directory.Exists(job.QueueArtifactDirectory));
+            // The Queue page's count badge follows the list.
+            Assert.Contains(app.Window.GetVisualDescendants().OfType<PpBadge>(), badge => Equals(badge.Content, viewModel.LocalQueueCountText));
             RunUntilDone(viewModel.RemoveManagedPrinterCommand.ExecuteAsync(null));
             RunUntilDone(viewModel.RemoveManagedPrinterCommand.ExecuteAsync(null));
         }

@@ -32,8 +32,8 @@ public sealed partial class MainWindowViewModel
 
     /// <summary>
     /// Reloads the local job ledger: active jobs (queued or submitting) fill the queue list, all
-    /// others the history list, newest first as the store returns them; the device-scoped lists
-    /// follow.
+    /// others the history list, newest first as the store returns them; their counts and the
+    /// device-scoped lists follow.
     /// </summary>
     private async Task RefreshJobLedgerAsync(CancellationToken cancellationToken)
     {
@@ -45,6 +45,7 @@ public sealed partial class MainWindowViewModel
             (job.IsActive ? QueueJobs : HistoryJobs).Add(job);
         }
 
+        RefreshJobTextPresentation();
         RefreshDeviceScopedJobs();
     }
 
