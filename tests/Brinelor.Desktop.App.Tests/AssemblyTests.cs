@@ -19,7 +19,7 @@ namespace Brinelor.Desktop.App.Tests;
 public sealed class AssemblyTests(HeadlessApp app)
 {
     [Fact]
-    public void Step_AddedOnAPart_PlaysThroughAndMovesThePart() => app.Run(() =>
+    public void Step_AddedOnAPart_PlaysThroughAndMovesThePart() => RunThenLeaveAssemblyMode(() =>
     {
         var viewModel = Assert.IsType<MainWindowViewModel>(app.Window.DataContext);
         var (page, editor) = StartAssemblyWithAPartSelected(viewModel);
@@ -55,7 +55,7 @@ public sealed class AssemblyTests(HeadlessApp app)
     });
 
     [Fact]
-    public void SelectedPart_SentToSlicing_ReachesTheSlicePageAlone() => app.Run(() =>
+    public void SelectedPart_SentToSlicing_ReachesTheSlicePageAlone() => RunThenLeaveAssemblyMode(() =>
     {
         var viewModel = Assert.IsType<MainWindowViewModel>(app.Window.DataContext);
         var (page, editor) = StartAssemblyWithAPartSelected(viewModel);
@@ -78,6 +78,22 @@ public sealed class AssemblyTests(HeadlessApp app)
         RunUntil(() => app.Window.GetVisualDescendants().OfType<SlicingPage>().Any(p => p.IsEffectivelyVisible)
             && viewModel.WorkspaceObjects.Count > before && !viewModel.IsBusy);
         Assert.Equal(before + 1, viewModel.WorkspaceObjects.Count);
+    });
+
+    // The tests share one app, and the editor keeps its mode from design to design: each test here
+    // ends, in its own steps, in professional mode (which other tests choose too), so the next test's
+    // new design doesn't open in the assembly view.
+    private void RunThenLeaveAssemblyMode(Action steps) => app.Run(() =>
+    {
+        try
+        {
+            steps();
+        }
+        finally
+        {
+            var editor = Assert.IsType<MainWindowViewModel>(app.Window.DataContext).CadEditor;
+            editor.SelectedEditorMode = editor.EditorModeOptions[1];
+        }
     });
 
     // A new design of two name tags (two items, so two parts) switched to assembly mode through
