@@ -402,6 +402,33 @@ public sealed class DesignPageTests(HeadlessApp app)
         Assert.Equal(20, Assert.Single(editor.Objects).Transform.Size.Y, 1);
     });
 
+    [Fact]
+    public void OutputDialog_FloatingBox_ShowsTheWarningAndTheFloatingCheck() => app.Run(() =>
+    {
+        var viewModel = Assert.IsType<MainWindowViewModel>(app.Window.DataContext);
+        var (page, editor) = StartEmptyProfessionalDesign(viewModel);
+        AddShape(page, editor, "basic.box");
+        // The box just added is the inspector's; raised 20 mm, it floats above the bed.
+        var z = Named<PpNumericEditor>(page, "CadInspectorPositionZ");
+        z.DraftText = "20";
+        Assert.True(z.TryCommit());
+        RunUntil(() => editor.CanApplyManualCommand);
+        Click(Named<PpButton>(page, "CadManualApply"));
+        RunUntil(() => !editor.IsManualCommandActive && editor.CanUseManufacturingOutput);
+
+        RunUntilDone(editor.PrepareCadOutputPreviewAsync(CadOutputIntent.ExportStl));
+        RunUntil(() => !editor.IsCadOutputPreviewLoading);
+        var dialog = app.Window.GetVisualDescendants().OfType<PpDialogHost>().Single(host => host.Name == "CadOutputPreviewDialog");
+        Dispatcher.UIThread.RunJobs();
+        var summary = dialog.GetVisualDescendants().OfType<PpInlineNotice>().Single(notice => AutomationProperties.GetAutomationId(notice) == "CadOutputWarningSummary");
+        Assert.True(summary.IsEffectivelyVisible && !string.IsNullOrEmpty(summary.Message));
+        var floating = dialog.GetVisualDescendants().OfType<PpBadge>().Single(badge => AutomationProperties.GetAutomationId(badge) == "CadOutputFloatingStatus");
+        Assert.Equal(PpSemanticTone.Warning, floating.Tone);
+        Assert.StartsWith("Cad.Output.Check.FloatingWarning", dialog.GetVisualDescendants().OfType<TextBlock>()
+            .Single(text => AutomationProperties.GetAutomationId(text) == "CadOutputFloatingDetail").Text);
+        editor.IsCadOutputPreviewOpen = false;
+    });
+
     // A new empty design (File → New, Discard) in the professional editor, as File → Design.Mode.Professional sets it.
     private (DesignPage Page, CadEditorViewModel Editor) StartEmptyProfessionalDesign(MainWindowViewModel viewModel)
     {

@@ -66,8 +66,7 @@ public class PpSideNavigation : UserControl
         foreach (var item in items)
         {
             var icon = new SvgIcon { Source = item.IconKey, Width = 20, Height = 20, HorizontalAlignment = HorizontalAlignment.Center };
-            if (this.TryFindResource("Pp.Brush.Text.Primary", out var foreground) && foreground is IBrush brush)
-                icon.Foreground = brush;
+            icon.Bind(SvgIcon.ForegroundProperty, icon.GetResourceObservable("Pp.Brush.Text.Primary"));
             var label = new TextBlock { Text = item.Label, FontSize = 11, TextAlignment = TextAlignment.Center, TextWrapping = TextWrapping.Wrap };
             var button = new Button
             {
@@ -99,9 +98,9 @@ public class PpSideNavigation : UserControl
         {
             var selected = string.IsNullOrEmpty(key) ? item.IsSelected : item.Key == key;
             button.Classes.Set("selected", selected);
-            button.Background = !selected ? Brushes.Transparent
-                : this.TryFindResource("Pp.Brush.Brand.Subtle", out var value) && value is IBrush brush ? brush
-                : new SolidColorBrush(Color.FromArgb(40, 0, 120, 215));
+            // Bound to the resource, so the selected item's background follows a theme change.
+            button.Bind(BackgroundProperty, button.GetResourceObservable("Pp.Brush.Brand.Subtle", value => !selected ? Brushes.Transparent
+                : value as IBrush ?? new SolidColorBrush(Color.FromArgb(40, 0, 120, 215))));
         }
     }
 }

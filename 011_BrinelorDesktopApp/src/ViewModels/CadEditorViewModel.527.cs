@@ -62,17 +62,17 @@ public sealed partial class CadEditorViewModel
             values["fontMain"] = new TemplateTextValue(usableFont);
             values["fontSub"] = new TemplateTextValue(usableSubtitleFont);
             var roles = DeskPlateGenerator.RolesFor(DeskPlateParameterResolver.E(values, "structure"));
-            // Item ids and temp file paths are fresh for every build, one per role, keyed by exact
-            // role name.
+            // Item ids are fresh for every build and member names follow the suite and the role,
+            // one per role, keyed by exact role name.
             var itemIds = roles.ToDictionary(r => r, _ => Guid.NewGuid(), StringComparer.Ordinal);
-            var paths = roles.ToDictionary(r => r, _ => Path.Combine(Path.GetTempPath(), $"brinelor-desk-{Guid.NewGuid():N}.brep"), StringComparer.Ordinal);
+            var names = roles.ToDictionary(r => r, r => _deskSuiteName + (r == "body" ? "" : " · " + DeskRole(r)), StringComparer.Ordinal);
             // A fresh part set starts at version 1. An applied one keeps its version number and
             // moves up by one only when a committed result already has an input fingerprint.
             var resultVersion = edit.IsApplied
                 ? _deskResultVersion + (edit.Committed?.InputFingerprint is not null ? 1 : 0)
                 : 1;
             var request = new DeskPlateGenerationRequest(
-                edit.InstanceId, values, texts, vectorRegions, itemIds, paths, _deskOrigin, _deskSuiteName, resultVersion)
+                edit.InstanceId, values, texts, vectorRegions, itemIds, names, _deskOrigin, _deskSuiteName, resultVersion)
             { PreviousQr = _deskLastQr };
             token.ThrowIfCancellationRequested();
             var generator = _deskGenerator;
