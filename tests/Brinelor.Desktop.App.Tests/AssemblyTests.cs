@@ -28,7 +28,8 @@ public sealed class AssemblyTests(HeadlessApp app)
         Click(Named<PpButton>(page, "Design.Assembly.Step.translate-step"));
         page.GetVisualDescendants().OfType<PpTextField>().Single(field => field.InputAutomationId == "Design.Assembly.StepForm.Name.Input").Text = "Lift";
         var duration = Named<PpNumericEditor>(page, "Design.Assembly.StepForm.Duration");
-        duration.DraftText = "10";
+        // Long enough that the pause lands mid-way, as the first frame of playback can take seconds here.
+        duration.DraftText = "20";
         Assert.True(duration.TryCommit());
         // The translation fields start at a 30 mm lift: previewed, then confirmed.
         Click(Named<PpButton>(page, "Design.Assembly.Action.Apply"));
@@ -48,9 +49,9 @@ public sealed class AssemblyTests(HeadlessApp app)
         Click(Named<PpButton>(page, "Design.Assembly.Pause"));
         var paused = editor.AssemblyExplosionTime;
         Assert.False(editor.IsAssemblyPlaying);
-        Assert.InRange(paused, 0.0001, 9.9999);
+        Assert.InRange(paused, 0.0001, 19.9999);
         Click(Named<PpButton>(page, "Design.Assembly.Play"));
-        RunUntil(() => !editor.IsAssemblyPlaying && editor.AssemblyExplosionTime == 10);
+        RunUntil(() => !editor.IsAssemblyPlaying && editor.AssemblyExplosionTime == 20);
         RunUntil(() => Math.Abs(Top() - rest - 30) < 0.01);
     });
 
