@@ -186,11 +186,13 @@ public sealed class CadEditorToolTests(HeadlessApp app)
         return (page!, editor);
     }
 
-    // A shape from the shape library, applied from the review panel.
+    // A shape from the shape library, scrolled into view and applied from the review panel.
     private void AddShape(DesignPage page, CadEditorViewModel editor, string definitionId)
     {
         var count = editor.Objects.Count;
-        Click(page.GetVisualDescendants().OfType<PpButton>().First(button => button.DataContext is CadShapeOption { DefinitionId: var id } && id == definitionId));
+        var shape = page.GetVisualDescendants().OfType<PpButton>().First(button => button.DataContext is CadShapeOption { DefinitionId: var id } && id == definitionId);
+        shape.BringIntoView();
+        Click(shape);
         RunUntil(() => editor.CanApplyManualCommand);
         Click(Named<PpButton>(page, "CadManualApply"));
         RunUntil(() => !editor.IsManualCommandActive && editor.Objects.Count == count + 1);

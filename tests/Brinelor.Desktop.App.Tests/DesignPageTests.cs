@@ -429,6 +429,46 @@ public sealed class DesignPageTests(HeadlessApp app)
         editor.IsCadOutputPreviewOpen = false;
     });
 
+    [Fact]
+    public void Hub_NewDesignButton_AsksOverUnsavedChanges_ThenOpensAnEmptyDesign() => app.Run(() =>
+    {
+        var viewModel = Assert.IsType<MainWindowViewModel>(app.Window.DataContext);
+        var (page, editor) = StartEmptyProfessionalDesign(viewModel);
+        AddShape(page, editor, "basic.box");
+        // The hub with the box unsaved, as the editor's own ways back leave it.
+        RunUntilDone(viewModel.ShowDesignHubCommand.ExecuteAsync(null));
+        var newDesign = Named<PpButton>(page, "DesignHubNewCad");
+        Window Prompt()
+        {
+            Window? dialog = null;
+            RunUntil(() => (dialog = app.Lifetime.Windows.FirstOrDefault(w => AutomationProperties.GetAutomationId(w) == "DesktopDialog")) is not null);
+            return dialog!;
+        }
+        void Answer(Window dialog, string choice) => dialog.GetVisualDescendants().OfType<PpButton>()
+            .Single(button => AutomationProperties.GetAutomationId(button) == "DesktopDialog." + choice).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+        Click(newDesign);
+        Answer(Prompt(), "Cancel");
+        RunUntil(() => !app.Lifetime.Windows.Any(w => AutomationProperties.GetAutomationId(w) == "DesktopDialog"));
+        Assert.False(viewModel.IsDesignEditorOpen);
+        Assert.Single(editor.Objects);
+
+        Click(newDesign);
+        Answer(Prompt(), "Secondary");
+        RunUntil(() => viewModel.IsDesignEditorOpen && editor.Objects.Count == 0 && !viewModel.DesignHasUnsavedChanges);
+        Assert.True(page.GetVisualDescendants().OfType<PpDeferredContent>().Single(c => c.Name == "DeferredEditor").IsEffectivelyVisible);
+    });
+
+    [Fact]
+    public void Library_LastShape_ScrollsIntoView_AndIsAddedClearOfTheAiCadStrip() => app.Run(() =>
+    {
+        var viewModel = Assert.IsType<MainWindowViewModel>(app.Window.DataContext);
+        var (page, editor) = StartEmptyProfessionalDesign(viewModel);
+        var last = Named<ItemsControl>(page, "NativeShapeLibrary").GetVisualDescendants().OfType<PpButton>().Last();
+
+        AddShape(page, editor, Assert.IsType<CadShapeOption>(last.DataContext).DefinitionId);
+    });
+
     // A new empty design (File → New, Discard) in the professional editor, as File → Design.Mode.Professional sets it.
     private (DesignPage Page, CadEditorViewModel Editor) StartEmptyProfessionalDesign(MainWindowViewModel viewModel)
     {
@@ -446,11 +486,13 @@ public sealed class DesignPageTests(HeadlessApp app)
         return (page!, editor);
     }
 
-    // A shape from the shape library, applied from the review panel.
+    // A shape from the shape library, scrolled into view and applied from the review panel.
     private void AddShape(DesignPage page, CadEditorViewModel editor, string definitionId)
     {
         var count = editor.Objects.Count;
-        Click(page.GetVisualDescendants().OfType<PpButton>().First(button => button.DataContext is CadShapeOption { DefinitionId: var id } && id == definitionId));
+        var shape = page.GetVisualDescendants().OfType<PpButton>().First(button => button.DataContext is CadShapeOption { DefinitionId: var id } && id == definitionId);
+        shape.BringIntoView();
+        Click(shape);
         RunUntil(() => editor.CanApplyManualCommand);
         Click(Named<PpButton>(page, "CadManualApply"));
         RunUntil(() => !editor.IsManualCommandActive && editor.Objects.Count == count + 1);
