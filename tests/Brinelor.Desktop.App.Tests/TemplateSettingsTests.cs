@@ -78,7 +78,24 @@ public sealed class TemplateSettingsTests(HeadlessApp app)
         }
     });
 
-    private TemplateSettingsViewModel StartStyle(string templateId)
+    [Theory]
+    [InlineData("craft.cookie-cutter-stamp.f29-b")] // the paw set's files, its inner fills
+    [InlineData("craft.cookie-cutter-stamp.f29-c")] // its record blocks and its text
+    [InlineData("craft.cookie-cutter-stamp.f29-d")] // the carrot set's files, its inner lines
+    public void CookieCutter_StyleBuildsFinishable(string styleId) => app.Run(() =>
+    {
+        var settings = StartStyle(BuiltInLocalTemplateProvider.CookieCutterId, styleId);
+        try
+        {
+            RunUntil(() => !settings.IsBuilding && settings.CanFinish);
+        }
+        finally
+        {
+            settings.CancelCommand?.Execute(null);
+        }
+    });
+
+    private TemplateSettingsViewModel StartStyle(string templateId, string? styleId = null)
     {
         var viewModel = Assert.IsType<MainWindowViewModel>(app.Window.DataContext);
         RunUntil(() => !viewModel.IsBusy);
@@ -88,7 +105,7 @@ public sealed class TemplateSettingsTests(HeadlessApp app)
         RunUntil(() => app.Window.GetVisualDescendants().OfType<DesignPage>().Any(page => page.IsEffectivelyVisible));
         // A template another test left open is closed first, as its own cancel does.
         viewModel.CadEditor.TemplateSettings?.CancelCommand?.Execute(null);
-        RunUntilDone(viewModel.StartTemplateStyleAsync(DesignTemplateCatalogService.StyleOptions(templateId)[0]));
+        RunUntilDone(viewModel.StartTemplateStyleAsync(DesignTemplateCatalogService.StyleOptions(templateId).First(style => styleId is null || style.Id == styleId)));
         return Assert.IsType<TemplateSettingsViewModel>(viewModel.CadEditor.TemplateSettings);
     }
 }

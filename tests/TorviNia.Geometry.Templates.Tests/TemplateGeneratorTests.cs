@@ -2,6 +2,7 @@ using TorviNia.Core.Exporting;
 using TorviNia.Core.Models;
 using TorviNia.Core.Templates;
 using TorviNia.Geometry.Templates.Bushing;
+using TorviNia.Geometry.Templates.CookieCutter;
 using TorviNia.Geometry.Templates.DeskPlate;
 using TorviNia.Geometry.Templates.ShimWedge;
 using TorviNia.Geometry.Templates.TubeCap;
@@ -38,6 +39,20 @@ public class TemplateGeneratorTests
         Assert.True(report.IsWatertight);
         Assert.Equal(1, report.ConnectedComponentCount);
         Assert.True(report.SignedVolume > 0);
+    }
+
+    [Fact]
+    public void CookieCutterOutlinePickedFromTheLibraryBuildsClosedSolid()
+    {
+        var values = CookieCutterTemplateDefinition.CreateDefaults();
+        values["o.lib"] = new TemplateTextValue(CookieCutterTemplateDefinition.Library.First(e => e.Kind == "original").Key);
+        var ids = new Dictionary<string, Guid> { [CookieCutterTemplateDefinition.CutterRole] = Guid.NewGuid() };
+
+        var instance = CookieCutterGenerator.Generate(new(Guid.NewGuid(), values, ids, new Dictionary<string, string>(), new(0, 0, 0), "suite", 1));
+
+        var report = StlMeshAdvancedRepair.AnalyzeReadOnly(Assert.Single(instance.Outputs).Mesh);
+        Assert.True(report.IsWatertight);
+        Assert.Equal(1, report.ConnectedComponentCount);
     }
 
     [Fact]

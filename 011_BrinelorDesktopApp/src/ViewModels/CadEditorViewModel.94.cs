@@ -214,7 +214,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             var linked = ChoiceText(values, kind + ".st") == "rec";
             // A kind with no evidence gets a placeholder state. It is "incomplete" when a record
             // is linked and "unverified" when none is, so the block still shows one state line.
-            var ev = evidence[kind] ?? new CookieCutterEvidence(kind, linked ? "incomplete" : "unverified", [], [], null, null, null);
+            var ev = evidence[kind] ?? new CookieCutterEvidence(kind, linked ? "incomplete" : "unverified", [], [], "", null, null);
             var lines = new List<DeskPlateLine>
             {
                 new(CookieCutterResolve(CookieCutterParameterResolver.ResourceKey("rec." + kind), CookieCutterTemplateDefinition.RecordName(kind)), CookieCutterEvidenceText(ev, true), "Design.CookieCutter.Record." + kind + ".State")

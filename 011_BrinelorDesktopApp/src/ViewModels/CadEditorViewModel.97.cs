@@ -551,6 +551,7 @@ namespace Brinelor.Desktop.App.ViewModels
                     .Where(r => !char.IsWhiteSpace((char)r.Value))
                     .Select(r => r.ToString())
                     .Distinct()
+                    .Where(r => !DesktopTemplateFontService.Covers(face, r))
                     .ToArray();
                 if (missing.Length > 0)
                 {

@@ -289,13 +289,13 @@ public static class CookieCutterFit
                 overlapArea, null, null);
         }
 
-        // Negative face clearance with no area overlap means the layer only pokes out along its
-        // edges, so the fit is judged against Ω joined with the grip region.
+        // Negative face clearance with no area overlap means the layer lies off Ω, so it is an
+        // off class, judged against Ω joined with the grip region.
         var foot = SignRange(SFoot, sx, sy, ex, ey, DefaultBudget, ct);
         var g00 = SFoot(sx, sy);
-        var cls2 = foot.Class == CookieCutterSignClass.Positive ? CookieCutterFitClass.Clear
-            : foot.Class == CookieCutterSignClass.Zero ? CookieCutterFitClass.Touch
-            : r0 < 1e-12 ? CookieCutterFitClass.Touch
+        var cls2 = foot.Class == CookieCutterSignClass.Positive ? CookieCutterFitClass.Off
+            : foot.Class == CookieCutterSignClass.Zero ? CookieCutterFitClass.OffTouch
+            : r0 < 1e-12 ? CookieCutterFitClass.OffTouch
             : CookieCutterFitClass.Possible;
         return new CookieCutterLayerFit(layerRef, layer.Z0, layer.Z1, s0, face,
             cls2, overlapArea, foot, g00);
@@ -337,19 +337,19 @@ public static class CookieCutterFit
             fits.Add(LayerFit(l, omega, gripLayer.Region, sx, sy, ex, ey, cancellationToken));
         }
 
-        // The base layer decides between OffHit and Touch/Clear; when no layer is StampBase, the
+        // The base layer decides between Off and Touch/Clear; when no layer is StampBase, the
         // first stamp layer takes that role.
         var basefit = fits.FirstOrDefault(f => f.Layer.Kind == CookieCutterLayerKind.StampBase) ?? fits[0];
-        // Priority runs Hit/OffHit, then Possible, then Unconfirmed, then base clear-or-touch
-        // (reported as OffHit), then any Touch, then Clear; the order matters, since a later test
-        // sees only what earlier ones let through.
+        // Priority runs Hit/OffHit, then Possible, then Unconfirmed, then a base off Ω (Off or
+        // OffTouch, reported as Off), then any Touch, then Clear; the order matters, since a later
+        // test sees only what earlier ones let through.
         var layerStatus = fits.Any(f => f.Class == CookieCutterFitClass.Hit || f.Class == CookieCutterFitClass.OffHit)
             ? CookieCutterFitStatus.Hit
             : fits.Any(f => f.Class == CookieCutterFitClass.Possible)
                 ? CookieCutterFitStatus.Possible
                 : fits.Any(f => f.Class == CookieCutterFitClass.Unconfirmed)
                     ? CookieCutterFitStatus.Unconfirmed
-                    : basefit.Class is CookieCutterFitClass.Clear or CookieCutterFitClass.Touch
+                    : basefit.Class is CookieCutterFitClass.Off or CookieCutterFitClass.OffTouch
                         ? CookieCutterFitStatus.Off
                         : fits.Any(f => f.Class == CookieCutterFitClass.Touch)
                             ? CookieCutterFitStatus.Touch
