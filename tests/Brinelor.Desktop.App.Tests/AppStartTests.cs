@@ -166,15 +166,15 @@ public sealed class AppStartTests(HeadlessApp app)
         task.GetAwaiter().GetResult();
     }
 
-    internal static void RunUntil(Func<bool> condition)
+    internal static void RunUntil(Func<bool> condition, int seconds = 30)
     {
-        var deadline = DateTime.UtcNow.AddSeconds(30);
+        var deadline = DateTime.UtcNow.AddSeconds(seconds);
         while (!condition() && DateTime.UtcNow < deadline)
         {
             Dispatcher.UIThread.RunJobs();
             Thread.Sleep(5);
         }
         Dispatcher.UIThread.RunJobs();
-        Assert.True(condition(), "the app did not get there in 30 s");
+        Assert.True(condition(), $"the app did not get there in {seconds} s");
     }
 }

@@ -76,8 +76,9 @@ public sealed class AssemblyTests(HeadlessApp app)
         dialog.GetVisualDescendants().OfType<PpButton>().Single(button => button.Name == "PART_ConfirmButton")
             .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
+        // The part's output and the Slice page's load can take a minute on a busy machine.
         RunUntil(() => app.Window.GetVisualDescendants().OfType<SlicingPage>().Any(p => p.IsEffectivelyVisible)
-            && viewModel.WorkspaceObjects.Count > before && !viewModel.IsBusy);
+            && viewModel.WorkspaceObjects.Count > before && !viewModel.IsBusy, 90);
         Assert.Equal(before + 1, viewModel.WorkspaceObjects.Count);
     });
 

@@ -1,3 +1,4 @@
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.VisualTree;
@@ -74,6 +75,57 @@ public sealed class TemplateItemTests(HeadlessApp app)
             RunUntil(() => DateTime.UtcNow >= until);
 
             Assert.Same(cards, style.GraphicOptions);
+        }
+        finally
+        {
+            settings.CancelCommand?.Execute(null);
+        }
+    });
+
+    // The header's Apply commits the pot and its tray and keeps the panel open: the view still shows both.
+    [Fact]
+    public void Planter_FirstStyle_AppliedFromTheHeader_StaysInTheView() => app.Run(() =>
+    {
+        var viewModel = NewDesign();
+        var editor = viewModel.CadEditor;
+        RunUntilDone(viewModel.StartTemplateStyleAsync(DesignTemplateCatalogService.StyleOptions(BuiltInLocalTemplateProvider.PlanterId)[0]));
+        var settings = Assert.IsType<TemplateSettingsViewModel>(editor.TemplateSettings);
+        try
+        {
+            RunUntil(() => !settings.IsBuilding && settings.CanFinish);
+
+            RunUntilDone(viewModel.ApplySelectedTemplatePreviewAsync());
+
+            Assert.Same(settings, editor.TemplateSettings);
+            Assert.Equal(editor.Objects.Select(o => o.Id).Order(), editor.PreviewSnapshot!.Objects.Select(o => o.Id).Order());
+        }
+        finally
+        {
+            settings.CancelCommand?.Execute(null);
+        }
+    });
+
+    // A landed preview comes to the view in two refreshes, two snapshots of the same geometry; the second arrives
+    // while the view still builds the first's triangles, and that build serves it.
+    [Fact]
+    public void StorageBox_PreviewShownAgainDuringTheViewsBuild_IsDrawn() => app.Run(() =>
+    {
+        var viewModel = NewDesign();
+        RunUntilDone(viewModel.StartTemplateStyleAsync(DesignTemplateCatalogService.StyleOptions(BuiltInLocalTemplateProvider.StorageBoxId)[0]));
+        var settings = Assert.IsType<TemplateSettingsViewModel>(viewModel.CadEditor.TemplateSettings);
+        try
+        {
+            RunUntil(() => !settings.IsBuilding && settings.CanFinish && viewModel.CadEditor.PreviewSnapshot is { RenderMeshes.Count: > 0 });
+            var first = viewModel.CadEditor.PreviewSnapshot!;
+            var preview = new ModelWorkspacePreviewControl { Snapshot = first };
+            preview.Measure(new Size(900, 500));
+            preview.Arrange(new Rect(0, 0, 900, 500));
+
+            var building = preview.EnsureSoftwareGeometryAsync(first);
+            preview.Snapshot = first with { };
+            RunUntilDone(building);
+
+            Assert.True(preview.TryGetSoftwareSurface(preview.Snapshot, out _, out _));
         }
         finally
         {

@@ -351,10 +351,12 @@ public sealed partial class ModelWorkspacePreviewControl : Control
                 .ConfigureAwait(false);
             await Dispatcher.InvokeAsync(() =>
             {
-                // The result is stored only if this build is still the current one and the
-                // snapshot and quality tier have not changed since it started.
+                // The result is stored only if this build is still the current one, the shown
+                // snapshot still has the geometry it was built for (a later snapshot of the same
+                // geometry shares this build) and the quality tier has not changed since it started.
                 if (!ReferenceEquals(_softwareGeometryCancellation, cancellation)
-                    || !ReferenceEquals(Snapshot, snapshot)
+                    || Snapshot is not { } shown
+                    || !HasSameSoftwareGeometry(snapshot, shown)
                     || _softwareQuality.Tier != _pendingSoftwareTier)
                     return;
 

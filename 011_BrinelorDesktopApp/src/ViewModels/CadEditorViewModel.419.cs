@@ -48,9 +48,13 @@ public sealed partial class CadEditorViewModel : ObservableObject
         else
         {
             var proposal = _session.TemplateProposal;
-            // With no proposal, the current selection stands in for the template's objects.
+            var applied = AppliedPartSetMembers();
+            // With no proposal, an applied part set whose panel stays open, or else the current selection, stands in
+            // for the template's objects.
             ids = proposal?.Document.Objects.Select(item => item.Id).ToHashSet()
-                ?? document.SelectedObjectIds.ToHashSet();
+                ?? (applied.Count > 0
+                    ? document.Objects.Where(o => o.ItemId is { } id && applied.Contains(id)).Select(o => o.Id).ToHashSet()
+                    : document.SelectedObjectIds.ToHashSet());
         }
         var nameplateEdit = _nameplateEdit;
         // While a nameplate edit is open, it replaces the set chosen above; the view narrows to

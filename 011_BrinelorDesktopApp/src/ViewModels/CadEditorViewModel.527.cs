@@ -62,9 +62,10 @@ public sealed partial class CadEditorViewModel
             values["fontMain"] = new TemplateTextValue(usableFont);
             values["fontSub"] = new TemplateTextValue(usableSubtitleFont);
             var roles = DeskPlateGenerator.RolesFor(DeskPlateParameterResolver.E(values, "structure"));
-            // Item ids are fresh for every build and member names follow the suite and the role,
+            // A role keeps the item id it already has (an applied set's members stay the same
+            // items) and a new role gets a fresh one; member names follow the suite and the role,
             // one per role, keyed by exact role name.
-            var itemIds = roles.ToDictionary(r => r, _ => Guid.NewGuid(), StringComparer.Ordinal);
+            var itemIds = roles.ToDictionary(r => r, r => _deskItemIds.TryGetValue(r, out var id) ? id : Guid.NewGuid(), StringComparer.Ordinal);
             var names = roles.ToDictionary(r => r, r => _deskSuiteName + (r == "body" ? "" : " · " + DeskRole(r)), StringComparer.Ordinal);
             // A fresh part set starts at version 1. An applied one keeps its version number and
             // moves up by one only when a committed result already has an input fingerprint.

@@ -131,8 +131,9 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 throw new PlanterGenerationException(firstIssue.ParameterId, firstIssue.Code, firstIssue.Message);
             }
             var roles = model.Members!;
-            // Every member role gets a fresh Guid on each build.
-            var ids = roles.ToDictionary(r => r, r => Guid.NewGuid(), StringComparer.Ordinal);
+            // A member role keeps the item id it already has (an applied set's members stay the same
+            // items) and a new role gets a fresh Guid.
+            var ids = roles.ToDictionary(r => r, r => _plnItemIds.TryGetValue(r, out var id) ? id : Guid.NewGuid(), StringComparer.Ordinal);
             var locks = roles.ToDictionary(r => r, r => PlanterTemplateDefinition.RoleName(r, model.Style), StringComparer.Ordinal);
             // An applied edit goes one past the current result version when the committed instance
             // has a fingerprint and reuses it otherwise; a first build is version 1.
