@@ -33,6 +33,26 @@ public sealed class TemplateItemTests(HeadlessApp app)
         Assert.True(ExportStl(viewModel.CadEditor).IsWatertight);
     });
 
+    // The ribbed pen holder's ribs stand on its wall, the charging stand's channel cuts its ledge,
+    // the spool's clip mouths keep their rounded flanges open and the square planter's base is capped.
+    [Theory]
+    [InlineData(BuiltInLocalTemplateProvider.PenHolderId, "f07-e")]
+    [InlineData(BuiltInLocalTemplateProvider.DeviceStandId, "f09-b")]
+    [InlineData(BuiltInLocalTemplateProvider.CableWinderId, "f11-d")]
+    [InlineData(BuiltInLocalTemplateProvider.PlanterId, "f22-c")]
+    public void Style_Builds_DoneExportsAClosedStl(string templateId, string style) => app.Run(() =>
+    {
+        var viewModel = NewDesign();
+        RunUntilDone(viewModel.StartTemplateStyleAsync(DesignTemplateCatalogService.StyleOptions(templateId).Single(option => option.Id == templateId + "." + style)));
+        var settings = Assert.IsType<TemplateSettingsViewModel>(viewModel.CadEditor.TemplateSettings);
+        RunUntil(() => !settings.IsBuilding && settings.CanFinish);
+
+        RunUntilDone(((IAsyncRelayCommand)settings.ApplyAndCloseCommand!).ExecuteAsync(null));
+
+        Assert.Null(viewModel.CadEditor.TemplateSettings);
+        Assert.True(ExportStl(viewModel.CadEditor).IsWatertight);
+    });
+
     [Fact]
     public void PatternCoaster_FirstStyle_StatusTellsAValidPreview() => app.Run(() =>
     {

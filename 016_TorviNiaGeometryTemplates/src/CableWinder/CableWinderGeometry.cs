@@ -9,8 +9,8 @@ namespace TorviNia.Geometry.Templates.CableWinder;
 /// The winder body in its local frame. A flat winder is its spliced outline loop
 /// (<see cref="CableWinderModel.Loop"/>) from z = 0 to <c>T</c>; a spool is the bottom flange
 /// (0..Tf), the drum (Tf..Tf+Win) and the top flange, each flange from its spliced loop
-/// (<see cref="CableWinderModel.FlangeLoops"/>). A vertex's <c>R</c> (capped by <c>Lim</c>) rounds
-/// the top and bottom rims of the wall that starts at it: the wall is pulled in by
+/// (<see cref="CableWinderModel.FlangeLoops"/>). A vertex's <c>R</c> (capped by half its <c>Lim</c>)
+/// rounds the top and bottom rims of the wall that starts at it: the wall is pulled in by
 /// <c>r - sqrt(r² - (r - h)²)</c> at height <c>h</c> from the face, so the full outline is met only
 /// between the rounds and no vertex leaves the declared loop.
 /// </summary>
@@ -70,14 +70,18 @@ public static class CableWinderGeometry
         if (loop.Count < 3 || !(t > 0)) throw new InvalidDataException("绕线器轮廓或厚度无效。");
         var pts = new List<CadVector2>(loop.Count);
         var radii = new List<double>(loop.Count);
+        var limits = new List<double>(loop.Count);
         foreach (var v in loop)
         {
             // Repeated points (within 1e-9) would give a zero-length wall; the first one is kept.
             if (pts.Count > 0 && CableWinderMath.Dist(pts[^1], v.P) <= 1e-9) continue;
             pts.Add(v.P);
-            radii.Add(Math.Clamp(Math.Min(v.R, 0.9 * v.Lim), 0, t / 2));
+            // A pulled fillet keeps half its radius, so the miter of a smooth turn next to it
+            // cannot fold it.
+            limits.Add(0.5 * v.Lim);
+            radii.Add(Math.Clamp(Math.Min(v.R, limits[^1]), 0, t / 2));
         }
-        if (pts.Count > 1 && CableWinderMath.Dist(pts[^1], pts[0]) <= 1e-9) { pts.RemoveAt(pts.Count - 1); radii.RemoveAt(radii.Count - 1); }
+        if (pts.Count > 1 && CableWinderMath.Dist(pts[^1], pts[0]) <= 1e-9) { pts.RemoveAt(pts.Count - 1); radii.RemoveAt(radii.Count - 1); limits.RemoveAt(limits.Count - 1); }
         int n = pts.Count;
         if (n < 3) throw new InvalidDataException("绕线器轮廓或厚度无效。");
         double area = 0;
@@ -85,9 +89,9 @@ public static class CableWinderGeometry
         double sign = area >= 0 ? 1 : -1;
 
         // A vertex joins two walls; where they meet at a smooth turn it takes the larger of their
-        // rounds so both walls are pulled in with it.
+        // rounds so both walls are pulled in with it, within its own fillet limit.
         var r = new double[n];
-        for (int i = 0; i < n; i++) r[i] = Math.Max(radii[i], radii[(i - 1 + n) % n]);
+        for (int i = 0; i < n; i++) r[i] = Math.Max(radii[i], Math.Min(radii[(i - 1 + n) % n], limits[i]));
         // Inward miter of each vertex: a pull of d moves the vertex by d * miter, keeping both
         // walls parallel to themselves; very sharp corners are capped at 4 d. At a corner (walls
         // turning by more than 30 degrees) each wall keeps its own pull instead and the vertex

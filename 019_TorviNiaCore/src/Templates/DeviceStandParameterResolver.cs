@@ -116,14 +116,14 @@ public static partial class DeviceStandParameterResolver
         {
             var ls = part.LocalSolid();
             if (!env.Any(s => DeviceStandConvex.Penetration(ls, s.Solid) > 0.01)
-                && !(c.Along && part.Tag == "lip" && part.Kind == DeviceStandSolidKind.Box && Math.Min(part.A1, xc + halfWidth) - Math.Max(part.A0, xc - halfWidth) > 1e-6))
+                && !(c.Along && part.Tag == "lip" && part.Kind == DeviceStandSolidKind.Xp && Math.Min(part.A1, xc + halfWidth) - Math.Max(part.A0, xc - halfWidth) > 1e-6))
             {
                 out_.Add(part);
                 continue;
             }
 
             if (!c.Along || Protect(part.Tag)) { out_.Add(part); continue; }
-            if (part.Kind == DeviceStandSolidKind.Box)
+            if (part.Kind == DeviceStandSolidKind.Xp)
             {
                 var cutA = xc - halfWidth;
                 var cutB = xc + halfWidth;

@@ -88,7 +88,8 @@ public static class CadContourExtruder
 
     /// <summary>
     /// Triangulates exact rings with Clipper's triangulator and checks that the triangles cover the
-    /// rings' boundary exactly. Throws <see cref="InvalidDataException"/> when that fails.
+    /// rings' boundary exactly. Clipper's triangulator (a beta) drops vertices of some valid rings;
+    /// those rings go to the ear clipper. Throws <see cref="InvalidDataException"/> when that fails.
     /// </summary>
     public static Paths64 TriangulateExactPaths(Paths64 paths, bool useDelaunay)
     {
@@ -98,7 +99,8 @@ public static class CadContourExtruder
             throw new InvalidDataException("轮廓无法三角化。");
         foreach (var t in triangles)
             if (t.Count == 3 && Cross(t[0], t[1], t[2]) < 0) t.Reverse();
-        return CadExactContourTriangulation.PreserveAndValidateBoundary(oriented, triangles);
+        try { return CadExactContourTriangulation.PreserveAndValidateBoundary(oriented, triangles); }
+        catch (InvalidDataException) { return TriangulateExactPathsByEarClipping(oriented); }
     }
 
     /// <summary>
