@@ -35,10 +35,12 @@ public sealed class TemplateItemTests(HeadlessApp app)
     });
 
     // The ribbed pen holder's ribs stand on its wall, the charging stand's channel cuts its ledge,
-    // the spool's clip mouths keep their rounded flanges open and the square planter's base is capped.
+    // the spool's clip mouths keep their rounded flanges open, the cross winder's rounded notch
+    // floors keep clear of its clips and the square planter's base is capped.
     [Theory]
     [InlineData(BuiltInLocalTemplateProvider.PenHolderId, "f07-e")]
     [InlineData(BuiltInLocalTemplateProvider.DeviceStandId, "f09-b")]
+    [InlineData(BuiltInLocalTemplateProvider.CableWinderId, "f11-c")]
     [InlineData(BuiltInLocalTemplateProvider.CableWinderId, "f11-d")]
     [InlineData(BuiltInLocalTemplateProvider.PlanterId, "f22-c")]
     public void Style_Builds_DoneExportsAClosedStl(string templateId, string style) => app.Run(() =>

@@ -9,10 +9,10 @@ namespace TorviNia.Geometry.Templates.CableWinder;
 /// The winder body in its local frame. A flat winder is its spliced outline loop
 /// (<see cref="CableWinderModel.Loop"/>) from z = 0 to <c>T</c>; a spool is the bottom flange
 /// (0..Tf), the drum (Tf..Tf+Win) and the top flange, each flange from its spliced loop
-/// (<see cref="CableWinderModel.FlangeLoops"/>). A vertex's <c>R</c> (capped by half its <c>Lim</c>)
-/// rounds the top and bottom rims of the wall that starts at it: the wall is pulled in by
-/// <c>r - sqrt(r² - (r - h)²)</c> at height <c>h</c> from the face, so the full outline is met only
-/// between the rounds and no vertex leaves the declared loop.
+/// (<see cref="CableWinderModel.FlangeLoops"/>). A vertex's <c>R</c> (capped by half its <c>Lim</c>,
+/// and at a corner by the corner's clearance) rounds the top and bottom rims of the wall that starts
+/// at it: the wall is pulled in by <c>r - sqrt(r² - (r - h)²)</c> at height <c>h</c> from the face,
+/// so the full outline is met only between the rounds and no vertex leaves the declared loop.
 /// </summary>
 public static class CableWinderGeometry
 {
@@ -87,6 +87,18 @@ public static class CableWinderGeometry
         double area = 0;
         for (int i = 0; i < n; i++) { var a = pts[i]; var b = pts[(i + 1) % n]; area += a.X * b.Y - b.X * a.Y; }
         double sign = area >= 0 ? 1 : -1;
+
+        // At a corner the pulled vertex runs along the other wall, so the two walls there are
+        // rounded no further than the corner's clearance to the rest of the outline, less that
+        // part's own round: the pulled corner cannot meet it.
+        for (int i = 0; i < n; i++)
+        {
+            int p = (i - 1 + n) % n;
+            var n0 = InwardNormal(pts[p], pts[i], sign); var n1 = InwardNormal(pts[i], pts[(i + 1) % n], sign);
+            if (Math.Abs(n0.X * n1.Y - n0.Y * n1.X) <= 0.5) continue;
+            double c = Math.Max(0, Enumerable.Range(0, n).Where(j => j != i && j != p).Min(j => CableWinderMath.SegmentDistance(pts[i], pts[j], pts[(j + 1) % n]) - radii[j]));
+            radii[i] = Math.Min(radii[i], c); radii[p] = Math.Min(radii[p], c);
+        }
 
         // A vertex joins two walls; where they meet at a smooth turn it takes the larger of their
         // rounds so both walls are pulled in with it, within its own fillet limit.
