@@ -116,6 +116,9 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         DateTimeOffset expectedExpiration)
     {
         await Task.Delay(TimeSpan.FromSeconds(10)).ConfigureAwait(false);
+        // The timer's clock is coarser than the wall clock the stamp comes from, so the delay can end a few
+        // milliseconds before the stamp; it waits on until the stamp has passed.
+        while (DateTimeOffset.UtcNow < expectedExpiration) await Task.Delay(TimeSpan.FromMilliseconds(10)).ConfigureAwait(false);
         await Dispatcher.UIThread.InvokeAsync(() =>
         {
             // The delay task is not cancelled when the user re-arms or confirms, so this callback
