@@ -20,6 +20,9 @@ internal static partial class Program
             Environment.ExitCode = 64;
             return;
         }
+        // On Linux GetFolderPath gives an empty path for a missing folder, so the local data folder
+        // is made first, as Windows always has it; the worker's request check needs the host's root.
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create);
         if (OwnedWorkerGuard.TryRun(args))
             return;
         if (DesktopCadGeometryWorker.TryRun(args))

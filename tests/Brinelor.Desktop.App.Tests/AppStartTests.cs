@@ -67,6 +67,31 @@ public sealed class AppStartTests(HeadlessApp app)
     }
 
     [Fact]
+    public void Executable_OnAHomeWithoutItsLocalDataFolder_ClearsTheCacheUnderThatHome()
+    {
+        // A new user's home: no ~/.local/share yet. The working directory holds a folder of the cache's name.
+        var root = Path.Combine(Path.GetTempPath(), "brinelor-app-tests", Guid.NewGuid().ToString("N"));
+        var home = Directory.CreateDirectory(Path.Combine(root, "home")).FullName;
+        var work = Directory.CreateDirectory(Path.Combine(root, "work")).FullName;
+        var elsewhere = Path.Combine(work, "Brinelor Desktop Global", "DerivedMeshes", "keep.txt");
+        Directory.CreateDirectory(Path.GetDirectoryName(elsewhere)!);
+        File.WriteAllText(elsewhere, "not the cache");
+        var start = new System.Diagnostics.ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "Brinelor.Desktop.App"), "--clear-derived-mesh-cache")
+        {
+            WorkingDirectory = work,
+        };
+        start.Environment["HOME"] = home;
+        start.Environment.Remove("XDG_DATA_HOME");
+
+        using var app = System.Diagnostics.Process.Start(start)!;
+        Assert.True(app.WaitForExit(60_000));
+
+        Assert.Equal(0, app.ExitCode);
+        Assert.True(Directory.Exists(Path.Combine(home, ".local", "share")));
+        Assert.True(File.Exists(elsewhere));
+    }
+
+    [Fact]
     public void Main_SeedsTheHomeTestDataAndReportsSuccess()
     {
         Program.Main(["--seed-home-test-data"]);

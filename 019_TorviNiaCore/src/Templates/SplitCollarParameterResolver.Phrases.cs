@@ -5,10 +5,10 @@ public static partial class SplitCollarParameterResolver
     /// <summary>
     /// The split collar's own texts are not part of the code: keys shared with the bearing housing
     /// read its entries, any other key reads as itself. Not shared: the housing's texts that name its
-    /// bearing parts.
+    /// bearing parts, and its range text, which takes a fourth value that the collar's range check has not.
     /// </summary>
     private static readonly Lazy<IReadOnlyDictionary<string, string>> LazyPhrases =
-        new(() => new KeyEchoPhraseTable(BearingHousingParameterResolver.Phrases, "scope.purchased", "switch.keep"));
+        new(() => new KeyEchoPhraseTable(BearingHousingParameterResolver.Phrases, "scope.purchased", "switch.keep", "field.range"));
 
     /// <summary>
     /// Distinct placeholder numbers {n} in a phrase pattern: "{0}{1}{0}" gives 2, a null pattern 0.
