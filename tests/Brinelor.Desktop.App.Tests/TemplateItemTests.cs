@@ -10,6 +10,7 @@ using Brinelor.Desktop.Content;
 using Brinelor.Desktop.Content.DesignTemplates;
 using CommunityToolkit.Mvvm.Input;
 using TorviNia.Core.Exporting;
+using TorviNia.Core.Templates;
 using static Brinelor.Desktop.App.Tests.AppStartTests;
 
 namespace Brinelor.Desktop.App.Tests;
@@ -125,6 +126,42 @@ public sealed class TemplateItemTests(HeadlessApp app)
         {
             settings.CancelCommand?.Execute(null);
         }
+    });
+
+    // After the header's Apply, a field moved by a step rebuilds the applied set, which lands in the design
+    // with the new value as its second version, and Done closes the panel.
+    [Theory]
+    [InlineData(BuiltInLocalTemplateProvider.DeviceStandId, "dW")]
+    [InlineData(BuiltInLocalTemplateProvider.SoapDishId, "s.L")]
+    [InlineData(BuiltInLocalTemplateProvider.ToothbrushRackId, "n")]
+    [InlineData(BuiltInLocalTemplateProvider.BagClipId, "bag.w")]
+    [InlineData(BuiltInLocalTemplateProvider.PlantLabelId, "h.W")]
+    [InlineData(BuiltInLocalTemplateProvider.PictureFrameId, "ph.w")]
+    [InlineData(BuiltInLocalTemplateProvider.PatternCoasterId, "b.D")]
+    [InlineData(BuiltInLocalTemplateProvider.CookieCutterId, "o.L")]
+    [InlineData(BuiltInLocalTemplateProvider.EmbossToolId, "o.W")]
+    public void FirstStyle_AppliedFromTheHeader_FieldChangeRebuilds_DoneCloses(string templateId, string field) => app.Run(() =>
+    {
+        var viewModel = NewDesign();
+        var editor = viewModel.CadEditor;
+        RunUntilDone(viewModel.StartTemplateStyleAsync(DesignTemplateCatalogService.StyleOptions(templateId)[0]));
+        var settings = Assert.IsType<TemplateSettingsViewModel>(editor.TemplateSettings);
+        RunUntil(() => !settings.IsBuilding && settings.CanFinish, 120);
+        RunUntilDone(viewModel.ApplySelectedTemplatePreviewAsync());
+        var parameter = settings.Fields[field].Parameter;
+        var moved = parameter.NumericValue + parameter.Step;
+
+        parameter.NumericValue = moved;
+
+        RunUntil(() => Assert.Single(editor.Session.PartSets).Instance.Parameters[field] switch
+        {
+            TemplateNumberValue number => number.Value,
+            TemplateIntegerValue count => count.Value,
+            _ => double.NaN,
+        } == moved && !settings.IsBuilding, 90);
+        Assert.Equal(2, editor.Session.PartSets[0].Instance.ResultVersion);
+        RunUntilDone(((IAsyncRelayCommand)settings.ApplyAndCloseCommand!).ExecuteAsync(null));
+        Assert.Null(editor.TemplateSettings);
     });
 
     // A landed preview comes to the view in two refreshes, two snapshots of the same geometry; the second arrives

@@ -307,7 +307,7 @@ public sealed partial class CadEditorViewModel
             }
 
             IReadOnlyList<string> roles = model.Members;
-            Dictionary<string, Guid> itemIds = roles.ToDictionary(r => r, _ => Guid.NewGuid(), StringComparer.Ordinal);
+            Dictionary<string, Guid> itemIds = roles.ToDictionary(r => r, r => this._pltItemIds.TryGetValue(r, out var id) ? id : Guid.NewGuid(), StringComparer.Ordinal);
             Dictionary<string, string> texts = roles.ToDictionary(r => r, r => roles.Count == 1 ? this._pltName!
                 : this._pltName + " · " + PlantLabelRoleName(r, model.Style), StringComparer.Ordinal);
             // A first result is number 1. An applied edit goes up by one only when its committed

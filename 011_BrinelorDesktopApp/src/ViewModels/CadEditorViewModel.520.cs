@@ -133,7 +133,7 @@ public sealed partial class CadEditorViewModel
             var roles = model.Members;
             var itemIds = roles.ToDictionary(
                 static role => role,
-                _ => Guid.NewGuid(),
+                role => _bgcItemIds.TryGetValue(role, out var id) ? id : Guid.NewGuid(),
                 StringComparer.Ordinal);
             var requestedNotes = roles.ToDictionary(
                 static role => role,

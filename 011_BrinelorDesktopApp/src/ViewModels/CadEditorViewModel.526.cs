@@ -123,7 +123,7 @@ public sealed partial class CadEditorViewModel
                 throw new CookieCutterGenerationException(issue.ParameterId, issue.Code, issue.Message);
             }
             var members = model.Members;
-            var itemIds = members.ToDictionary(role => role, _ => Guid.NewGuid(), StringComparer.Ordinal);
+            var itemIds = members.ToDictionary(role => role, role => _ccsItemIds.TryGetValue(role, out var id) ? id : Guid.NewGuid(), StringComparer.Ordinal);
             var memberNames = members.ToDictionary(role => role,
                 role => CookieCutterRoleName(role), StringComparer.Ordinal);
             // An unapplied edit always starts at version 1; an applied one advances only once the

@@ -102,7 +102,7 @@ public sealed partial class CadEditorViewModel
             }
 
             var roles = DeviceStandParameterResolver.Members(snapshot);
-            var itemIds = roles.ToDictionary(static role => role, _ => Guid.NewGuid(), StringComparer.Ordinal);
+            var itemIds = roles.ToDictionary(static role => role, role => _standItemIds.TryGetValue(role, out var id) ? id : Guid.NewGuid(), StringComparer.Ordinal);
             var correctionIds = roles.ToDictionary(static role => role, static role => "part." + role + ".model_index",
                 StringComparer.Ordinal);
             // The first build is always version 1. Once applied, the version advances only when

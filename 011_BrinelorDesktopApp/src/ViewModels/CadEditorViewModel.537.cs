@@ -126,7 +126,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             }
 
             var roles = model.Members;
-            var memberIds = roles.ToDictionary(role => role, _ => Guid.NewGuid(), StringComparer.Ordinal);
+            var memberIds = roles.ToDictionary(role => role, role => _pcoItemIds.TryGetValue(role, out var id) ? id : Guid.NewGuid(), StringComparer.Ordinal);
             var roleModels = roles.ToDictionary(role => role, role => role, StringComparer.Ordinal);
             // The version increases only when the applied result already has an input fingerprint;
             // an unapplied edit always starts at 1.

@@ -115,7 +115,8 @@ public sealed partial class CadEditorViewModel
                 throw new PictureFrameGenerationException(issue.ParameterId, issue.Code, issue.Message);
             }
             var roles = model.Members;
-            var itemIds = roles.ToDictionary(r => r, _ => Guid.NewGuid(), StringComparer.Ordinal);
+            var itemIds = roles.ToDictionary(r => r, r => _pfrItemIds.TryGetValue(r, out var id) || _pfrStartIds.TryGetValue(r, out id) ? id : Guid.NewGuid(),
+                StringComparer.Ordinal);
             var sources = roles.ToDictionary(r => r, r => r, StringComparer.Ordinal);
             // An applied edit bumps the version only when the committed result has an input
             // fingerprint; e.g. version 3 with a fingerprint becomes 4, without one it stays 3. A

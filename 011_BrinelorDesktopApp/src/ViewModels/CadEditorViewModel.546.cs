@@ -94,9 +94,9 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 issue.ParameterId, issue.Code, issue.Message);
         }
         var roles = model.Members;
-        // Each member role gets a fresh item id per build. The ids become _sdhItemIds only when
-        // the result is accepted.
-        var roleGuids = roles.ToDictionary(r => r, r => Guid.NewGuid(), StringComparer.Ordinal);
+        // A member role keeps the item id it already has and a new role gets a fresh one. The ids
+        // become _sdhItemIds only when the result is accepted.
+        var roleGuids = roles.ToDictionary(r => r, r => _sdhItemIds.TryGetValue(r, out var id) ? id : Guid.NewGuid(), StringComparer.Ordinal);
         // The request's member names: the suite name, with the role name when there are several members (as SoapDishDisplayedOutputs).
         var materials = roles.ToDictionary(r => r, r => roles.Count == 1 ? _sdhName! : _sdhName + " · " + SoapDishRoleName(r), StringComparer.Ordinal);
         // Revision 1 is used for an unapplied build. An applied edit with a fingerprinted

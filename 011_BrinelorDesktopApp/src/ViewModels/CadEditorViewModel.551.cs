@@ -114,7 +114,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     throw new ToothbrushRackGenerationException(first.ParameterId, first.Code, first.Message);
                 }
                 var roles = model.Members;
-                var itemIds = roles.ToDictionary(r => r, _ => Guid.NewGuid(), StringComparer.Ordinal);
+                var itemIds = roles.ToDictionary(r => r, r => _tbrItemIds.TryGetValue(r, out var id) ? id : Guid.NewGuid(), StringComparer.Ordinal);
                 var definitions = roles.ToDictionary(r => r, ToothbrushRackRoleName, StringComparer.Ordinal);
                 // Version 1 is used for a first appearance; otherwise the version steps up only
                 // when the committed result carries an input fingerprint. For example, committed

@@ -114,7 +114,7 @@ public sealed partial class CadEditorViewModel
 			}
 			// Evaluation and part-set generation both run off-thread and both are cancellable.
 			var roles = model.Members;
-			var itemIds = roles.ToDictionary(r => r, _ => Guid.NewGuid(), StringComparer.Ordinal);
+			var itemIds = roles.ToDictionary(r => r, EmbossToolItemId, StringComparer.Ordinal);
 			var roleDisplayNames = roles.ToDictionary(r => r, r => EmtT($"{_emtKeyPrefix}Member.{r}"), StringComparer.Ordinal);
 			// Applied results bump the version only when the committed result has an input
 			// fingerprint; a first preview is always version 1.
