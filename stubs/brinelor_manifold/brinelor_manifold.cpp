@@ -221,8 +221,13 @@ EXPORT int pm_boolean_many(void *context, int operation, void **operands, uint64
             const Kernel::Point_3 &p = m->mesh.point(v);
             m->mesh.point(v) = Kernel::Point_3(CGAL::to_double(p.x()), CGAL::to_double(p.y()), CGAL::to_double(p.z()));
         }
-        PMP::experimental::remove_almost_degenerate_faces(m->mesh, std::cos(CGAL_PI * 179.9 / 180), 1.0, 0.0005,
-                                                           CGAL::parameters::flip_triangle_height_threshold(0.00025));
+        // A pass does not queue again a face that one of its own flips turns into a cap on the
+        // flipped edge, so such a sliver can outlast it; while a pass reports faces left, the
+        // cleanup runs again, at most three passes.
+        for (int pass = 0; pass < 3; pass++)
+            if (PMP::experimental::remove_almost_degenerate_faces(m->mesh, std::cos(CGAL_PI * 179.9 / 180), 1.0, 0.0005,
+                                                                  CGAL::parameters::flip_triangle_height_threshold(0.00025)))
+                break;
         m->mesh.collect_garbage();
         c->progress = 1.0;
         *result = m;
