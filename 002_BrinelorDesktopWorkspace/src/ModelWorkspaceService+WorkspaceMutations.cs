@@ -138,12 +138,13 @@ public sealed partial class ModelWorkspaceService
             // clippingBounds. The repair then closes the cut face into a closed half.
             CadMeshData clipped = CadMeshBoolean.Intersect(planeMesh, CreateAxisAlignedBox(clippingBounds), null);
             CadMeshData repaired = StlMeshRepair.Repair(clipped, CancellationToken.None);
+            System.Numerics.Matrix4x4.Invert(inverseAlignment, out System.Numerics.Matrix4x4 forwardAlignment);
             CadMeshData localMesh = new(repaired.Vertices.Select(vertex =>
             {
                 // Undoes TransformMeshToPlane: take off the M43 Z shift, apply the inverse
                 // alignment, then add the plane point back.
                 System.Numerics.Vector3 position = System.Numerics.Vector3.Transform(
-					ToVector3(vertex.Position) - new System.Numerics.Vector3(0, 0, inverseAlignment.M43),
+					ToVector3(vertex.Position) - new System.Numerics.Vector3(0, 0, forwardAlignment.M43),
 					inverseAlignment);
                 if (!float.IsFinite(inverseAlignment.M43))
                 {
