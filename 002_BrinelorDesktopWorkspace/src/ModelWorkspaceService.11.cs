@@ -464,7 +464,7 @@ public sealed partial class ModelWorkspaceService
         double topAngleStep = topAngle / 10d;
         // The waist radius follows an ellipse between the bottom radius and the bulged middle
         // radius. At angle 0 it equals the bottom radius, and at 90° it equals (1 + Bulge) × r.
-        double flattening = (bottomLength - middleLength) / middleLength;
+        double flattening = (bottomLength - middleLength) / bottomLength;
         double flatteningSquared = Math.Pow(1 - flattening, 2);
         double rotation = connector.Connector.RotationDegrees * Math.PI / 180d;
         // These are capacity hints only. Each sub-mesh adds 2 + 21 × 3 vertices.
