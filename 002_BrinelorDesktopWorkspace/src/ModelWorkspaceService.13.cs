@@ -69,9 +69,9 @@ public sealed partial class ModelWorkspaceService
             // is 1% to 10000%. Otherwise the whole transform is rejected before any item is
             // touched.
             if (new[] { scaleFactorX, scaleFactorY, scaleFactorZ }.Any(scale => scale is < 0.01 or > 100) ||
-                selected.Any(item => item.Transform.UniformScale * scaleFactorX * scaleFactorX is < 0.01 or > 100 ||
-                                     item.Transform.UniformScale * scaleFactorY * scaleFactorY is < 0.01 or > 100 ||
-                                     item.Transform.UniformScale * scaleFactorZ * scaleFactorZ is < 0.01 or > 100))
+                selected.Any(item => item.Transform.UniformScale * scaleFactorX is < 0.01 or > 100 ||
+                                     item.Transform.UniformScale * scaleFactorY is < 0.01 or > 100 ||
+                                     item.Transform.UniformScale * scaleFactorZ is < 0.01 or > 100))
             {
                 throw new ArgumentOutOfRangeException(nameof(targetPrimaryTransform), "组合缩放会使成员超出 1% 到 10000% 的允许范围。");
             }
@@ -82,8 +82,8 @@ public sealed partial class ModelWorkspaceService
             if (!Matrix4x4.Invert(CreateRotationMatrix(baseline.Transform), out var inverseBaselineRotation))
                 throw new InvalidOperationException("无法反算组合的主选旋转。");
             var deltaRotation = inverseBaselineRotation * CreateRotationMatrix(targetPrimaryTransform);
-            // Factors within 1e-7 of each other count as uniform scaling. In that case every scale
-            // component collapses to one combined value.
+            // Factors within 1e-7 of each other count as uniform scaling. In that case only the
+            // uniform scale takes the factor and the per-axis scales are kept.
             var uniformScale = Math.Abs(scaleFactorX - scaleFactorY) <= 1e-7 && Math.Abs(scaleFactorX - scaleFactorZ) <= 1e-7;
             // The pivot is the centre of the union of the members' transformed bounds. It is taken
             // from the baseline items, so it does not move while the members are rewritten.
@@ -118,9 +118,9 @@ public sealed partial class ModelWorkspaceService
                             RotationY = item.Transform.RotationY + targetPrimaryTransform.RotationY - baseline.Transform.RotationY,
                             RotationZ = item.Transform.RotationZ + targetPrimaryTransform.RotationZ - baseline.Transform.RotationZ,
                             UniformScale = uniformScale ? combinedScale : item.Transform.UniformScale,
-                            ScaleX = uniformScale ? combinedScale : item.Transform.ScaleX * scaleFactorX,
-                            ScaleY = uniformScale ? combinedScale : item.Transform.ScaleY * scaleFactorY,
-                            ScaleZ = uniformScale ? combinedScale : item.Transform.ScaleZ * scaleFactorZ
+                            ScaleX = uniformScale ? item.Transform.ScaleX : item.Transform.ScaleX * scaleFactorX,
+                            ScaleY = uniformScale ? item.Transform.ScaleY : item.Transform.ScaleY * scaleFactorY,
+                            ScaleZ = uniformScale ? item.Transform.ScaleZ : item.Transform.ScaleZ * scaleFactorZ
                         }),
                         TransformedBoundsCache = null
                     };
