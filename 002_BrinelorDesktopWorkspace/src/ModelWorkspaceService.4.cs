@@ -119,12 +119,14 @@ public sealed partial class ModelWorkspaceService
                 }
                 // 普通槽位的基底记录可以合法地没有子路径和高度带，不能仅凭两者为空就判为默认。
                 var needsRecord = extruder != 0 || cell.Path.Length != 0 || cell.HeightBand is not null;
+                var dropped = stack.Where(paint => (paint.ExtruderIndex == extruder || !needsRecord) &&
+                    paint.SubdivisionPath == cell.Path &&
+                    paint.HeightBand == cell.HeightBand).ToList();
                 // The capacity check projects the plate count after this cell: pending adds minus
-                // pending removals, less this object's stack entries, plus one when a new record
+                // pending removals, less the records this cell replaces, plus one when a new record
                 // is needed.
                 var estimatedCount = ActivePlate.FacePaints.Count - removed.Count + added.Count -
-                    stack.Count(paint => paint.ParentObjectId == item.Id &&
-                        paint.Kind == WorkspaceFacePaintKind.MaterialExtruder) + (needsRecord ? 1 : 0);
+                    dropped.Count + (needsRecord ? 1 : 0);
                 // When the limit would be passed the cell is skipped and the flag is raised, but
                 // the loop goes on, so later cells that need no record can still be applied.
                 if (estimatedCount > MaximumFacePaintsPerPlate)
@@ -133,11 +135,17 @@ public sealed partial class ModelWorkspaceService
                     continue;
                 }
                 // Only records with the same extruder, path and height band are dropped from the
-                // working stack, so the new record lands on top and records for other extruders
-                // stay below it.
-                stack.RemoveAll(paint => paint.ExtruderIndex == extruder &&
-                    paint.SubdivisionPath == cell.Path &&
-                    paint.HeightBand == cell.HeightBand);
+                // working stack and the plate, so the new record lands on top and records for other
+                // extruders stay below it; when no record is written, those with the same path and
+                // height band are dropped as well.
+                foreach (var old in dropped)
+                {
+                    if (!added.Remove(old.Id))
+                    {
+                        removed.Add(old.Id);
+                    }
+                }
+                stack.RemoveAll(paint => dropped.Contains(paint));
                 if (needsRecord)
                 {
                     var paint = new WorkspaceFacePaint(
