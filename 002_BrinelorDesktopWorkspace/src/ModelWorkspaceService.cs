@@ -372,11 +372,18 @@ public sealed partial class ModelWorkspaceService
         // which returns the whole object to the main body.
         if (target == ObjectExtruderOrDefault(item))
         {
-            if (confined.Length == 0) return WorkspaceColorPartRemapResult.Unchanged;
+            if (confined.Length == 0 && MaterialPaintsOf(item.Id).All(paint => paint.ExtruderIndex == target))
+                return WorkspaceColorPartRemapResult.Unchanged;
             RecordUndoState();
             ActivePlate.FacePaints.RemoveAll(paint
                 => paint.ParentObjectId == item.Id && paint.Part != "main"
                                                    && paint.Kind == WorkspaceFacePaintKind.MaterialExtruder);
+            for (var index = 0; index < ActivePlate.FacePaints.Count; index++)
+            {
+                var paint = ActivePlate.FacePaints[index];
+                if (paint.ParentObjectId == item.Id && paint.Kind == WorkspaceFacePaintKind.MaterialExtruder)
+                    ActivePlate.FacePaints[index] = paint with { ExtruderIndex = target };
+            }
             return WorkspaceColorPartRemapResult.Remapped;
         }
 
@@ -389,7 +396,7 @@ public sealed partial class ModelWorkspaceService
             .ToHashSet();
         var triangles = item.Mesh.TriangleIndices.Length / 3;
         var newFaces = Enumerable.Range(0, triangles).Where(triangle => !covered.Contains(triangle)).ToArray();
-        if (newFaces.Length == 0 && confined.All(paint => paint.ExtruderIndex == target))
+        if (newFaces.Length == 0 && MaterialPaintsOf(item.Id).All(paint => paint.ExtruderIndex == target))
             return WorkspaceColorPartRemapResult.Unchanged;
         // The capacity check runs before the undo state is recorded, so a CapacityReached result
         // leaves no empty history entry.
@@ -400,8 +407,8 @@ public sealed partial class ModelWorkspaceService
         for (var index = 0; index < ActivePlate.FacePaints.Count; index++)
         {
             var paint = ActivePlate.FacePaints[index];
-            if (paint.ParentObjectId == item.Id && paint.Part != "main"
-                                                && paint.Kind == WorkspaceFacePaintKind.MaterialExtruder)
+            if (paint.ParentObjectId == item.Id
+                && paint.Kind == WorkspaceFacePaintKind.MaterialExtruder)
                 ActivePlate.FacePaints[index] = paint with { ExtruderIndex = target };
         }
 
