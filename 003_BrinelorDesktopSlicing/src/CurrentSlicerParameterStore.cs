@@ -128,7 +128,7 @@ public sealed class CurrentSlicerParameterStore
             CurrentSlicerParameterState validated;
             // Validation errors are rethrown as InvalidDataException so the recovery path
             // quarantines instead of failing the caller.
-            try { validated = Validate(state); }
+            try { validated = Validate(state ?? throw new InvalidDataException("当前参数存档包含空条目。")); }
             catch (ArgumentException exception) { throw new InvalidDataException("当前参数存档包含无效字段。", exception); }
             // The NUL separator keeps engine and printer name from running together into an
             // ambiguous key; comparison ignores case to match SaveAsync.
