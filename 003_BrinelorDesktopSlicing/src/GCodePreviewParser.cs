@@ -444,7 +444,7 @@ public sealed class GCodePreviewParser
                         zTouched = true;
                         break;
                     case 'E':
-                        nextExtrusion = absoluteExtrusion
+                        nextExtrusion = absoluteExtrusion && absoluteXyz
                             ? number
                             : totalExtrusion + number;
                         eTouched = true;
