@@ -75,10 +75,12 @@ public static class OrcaSettingApplicabilityEvaluator
         }
 
         // Brim children are greyed out when the type is a "no brim" value, or when brim_width is
-        // present but not positive.
+        // present but not positive; brim_width itself only by the type, so it can be raised again.
         if (nativeKey.StartsWith("brim_", StringComparison.Ordinal)
             && nativeKey != "brim_type"
-            && !IsBrimEnabled(effectiveValues))
+            && (nativeKey == "brim_width"
+                ? IsOneOf(effectiveValues, "brim_type", "no_brim", "none")
+                : !IsBrimEnabled(effectiveValues)))
         {
             return Disabled("启用边缘后此参数才生效");
         }
@@ -129,9 +131,10 @@ public static class OrcaSettingApplicabilityEvaluator
             return Disabled("启用回抽后此参数才生效");
         }
 
-        // Every key beginning with "z_hop", z_hop_types included, is greyed out when the type
-        // reads as none or "0".
+        // Every key beginning with "z_hop", except the z_hop_types selector, is greyed out when the
+        // type reads as none or "0".
         if (nativeKey.StartsWith("z_hop", StringComparison.Ordinal)
+            && nativeKey != "z_hop_types"
             && IsOneOf(effectiveValues, "z_hop_types", "None", "none", "0"))
             return Disabled("选择 Z 抬升方式后此参数才生效");
 
