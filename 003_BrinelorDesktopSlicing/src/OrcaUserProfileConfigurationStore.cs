@@ -363,10 +363,14 @@ public sealed class OrcaUserProfileConfigurationStore
         {
             throw;
         }
+        catch (IOException)
+        {
+            throw;
+        }
         catch (Exception exception) when (
             exception is JsonException or IOException or InvalidDataException or ArgumentException)
         {
-            // Any read, parse, size, version or duplicate failure moves the store aside and
+            // Any parse, size, version or duplicate failure moves the store aside and
             // reports an empty library, so the next save starts a fresh file instead of failing
             // forever on the damaged one.
             QuarantineCorruptStore();
@@ -400,6 +404,10 @@ public sealed class OrcaUserProfileConfigurationStore
                     _jsonOptions,
                     cancellationToken).ConfigureAwait(false);
                 await stream.FlushAsync(cancellationToken).ConfigureAwait(false);
+                if (stream.Length > MaximumStoreBytes)
+                {
+                    throw new InvalidOperationException("用户配置存档超过大小上限。请先删除不再使用的配置。");
+                }
             }
 
             // Writing to a uniquely named temporary file and then moving it over the store means
