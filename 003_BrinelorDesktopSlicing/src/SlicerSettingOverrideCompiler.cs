@@ -349,8 +349,8 @@ public sealed class SlicerSettingOverrideCompiler
             return;
         }
 
-        // Number items get no bound check. Other kinds, such as objects, are accepted once their
-        // kind matches.
+        // Number items are bounded like scalar values. Other kinds, such as objects, are accepted
+        // once their kind matches.
         if (baseline.ValueKind == JsonValueKind.Number &&
             (!candidate.TryGetDouble(out var candidateElementNumber) || !double.IsFinite(candidateElementNumber)))
         {
@@ -359,6 +359,13 @@ public sealed class SlicerSettingOverrideCompiler
                 $"Item {index + 1} of setting {definition.NativeKey} requires a valid number.",
                 definition.NativeKey,
                 index + 1);
+        }
+
+        if (baseline.ValueKind == JsonValueKind.Number)
+        {
+            var boundedNumber = candidate.GetDouble();
+            ValidateBound(definition.NativeKey, boundedNumber, definition.MinimumValue, isMinimum: true);
+            ValidateBound(definition.NativeKey, boundedNumber, definition.MaximumValue, isMinimum: false);
         }
     }
 
