@@ -102,6 +102,7 @@ public abstract class H264DecoderBase : IH264VideoDecoder, IDisposable
                     // rather than tearing it down now and wedging the stream.
                     // It is torn down together with its successor, at the
                     // next key frame that can actually open one.
+                    _resync = true;
                     return;
                 }
 
