@@ -364,7 +364,7 @@ public sealed class LanCameraLiveSession : IAsyncDisposable
                 return;
             }
             catch (Exception error) when (
-                error is System.Net.Http.HttpRequestException or IOException or OperationCanceledException)
+                error is System.Net.Http.HttpRequestException or IOException or OperationCanceledException or WpcpRequestException)
             {
                 // Only consecutive failures count; a successful check resets the count, and three
                 // in a row end the session.
@@ -490,7 +490,7 @@ public sealed class LanCameraLiveSession : IAsyncDisposable
                 using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(2));
                 await _endpoint.Signaling.CloseAsync(session, timeout.Token).ConfigureAwait(false);
             }
-            catch (Exception error) when (error is System.Net.Http.HttpRequestException or IOException or OperationCanceledException)
+            catch (Exception error) when (error is System.Net.Http.HttpRequestException or IOException or OperationCanceledException or WpcpRequestException)
             {
                 _diagnostic?.Invoke($"camera_session_close {error.GetType().Name}");
             }
