@@ -803,7 +803,7 @@ private async Task MonitorAsync(PrinterSessionSnapshot session,CancellationToken
    { try{ if(session.Target.Selection.Protocol!=BelrarenProtocolKind.LegacyRepRapUsb || Volatile.Read(ref _usbDispatchActive)==0){var runtime=await _statusService.ReadAsync(session.Target,cancellationToken).ConfigureAwait(false);PublishRuntime(session.Generation,runtime);}} finally { _operationGate.Release(); } }
   }
   catch(OperationCanceledException) when(cancellationToken.IsCancellationRequested) { return; }
-  catch(Exception ex) when(ex is HttpRequestException or IOException or UnauthorizedAccessException or InvalidDataException or System.Text.Json.JsonException or System.Net.Sockets.SocketException or TimeoutException) { PublishRuntime(session.Generation,null,ex.Message); }
+  catch(Exception ex) when(ex is HttpRequestException or IOException or UnauthorizedAccessException or InvalidDataException or System.Text.Json.JsonException or System.Net.Sockets.SocketException or TimeoutException or WpcpRequestException or OperationCanceledException) { PublishRuntime(session.Generation,null,ex.Message); }
   // WaitForNextTickAsync returns false once the timer is disposed; that ends the loop as well.
   try { if(!await timer.WaitForNextTickAsync(cancellationToken).ConfigureAwait(false)) return; } catch(OperationCanceledException) when(cancellationToken.IsCancellationRequested) { return; }
  }
