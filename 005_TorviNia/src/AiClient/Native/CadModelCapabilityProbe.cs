@@ -63,6 +63,7 @@ public static class CadModelCapabilityProbe
                     && echoedNonce.ValueKind == JsonValueKind.String
                     && echoedNonce.GetString() == nonce
                     && arguments.TryGetProperty("length_mm", out var length)
+                    && length.ValueKind == JsonValueKind.Number
                     && length.TryGetDouble(out var dimension)
                     && dimension == 10;
                 if (structured)
