@@ -133,12 +133,13 @@ public sealed class FileAiConversationRecordStore : IAiConversationRecordStore, 
             // Binary search for the smallest trim count whose serialized output fits in
             // MaximumBytes. Each unit removes one message, or drops a whole conversation once only
             // its last message is left. Example: 3 conversations with 50, 10 and 0 messages give
-            // an upper bound of 50 + 10 + 1 = 61.
-            var lower = 1;
+            // 50 + 10 + 1 = 61 units and an upper bound of 60.
+            var lower = 0;
             // A conversation with no messages still counts as 1, because dropping it takes one
-            // unit in CreateTrimmedCopy. Trimming by this many units empties the list, so the
-            // search always has a fitting upper end.
-            var upper = conversations.Sum(item => Math.Max(item.Messages.Count, 1));
+            // unit in CreateTrimmedCopy. Trimming by one unit less than the total keeps only the
+            // last message of the most recent conversation; if even that does not fit, the search
+            // ends there and the check below throws.
+            var upper = conversations.Sum(item => Math.Max(item.Messages.Count, 1)) - 1;
             while (lower < upper)
             {
                 var middle = lower + (upper - lower) / 2;
