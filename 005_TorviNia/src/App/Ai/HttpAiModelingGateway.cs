@@ -356,7 +356,12 @@ public sealed class HttpAiModelingGateway : IAiModelingGateway, IAiAssistedJobGa
             {
                 request.Headers.Authorization = new AuthenticationHeaderValue("Device", identity.DeviceCredential);
             }
-            using var response = await _clientFactory.CreateClient(HttpClientName)
+            var registrationClient = _clientFactory.CreateClient(HttpClientName);
+            if (registrationClient.BaseAddress != _endpoint)
+            {
+                throw new InvalidOperationException("AI 端点在请求期间发生变化，请重新建立网关。");
+            }
+            using var response = await registrationClient
                 .SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
             if (!response.IsSuccessStatusCode)
             {
@@ -719,7 +724,10 @@ public sealed class HttpAiModelingGateway : IAiModelingGateway, IAiAssistedJobGa
         else if (identity.DeviceCredential is { Length: > 0 } device)
             request.Headers.Authorization = new AuthenticationHeaderValue("Device", device);
         else throw new AiGatewayException("AI_AUTH_REQUIRED", "请先登录账号后再使用 AI 建模。");
-        var response = await _clientFactory.CreateClient(HttpClientName).SendAsync(request, HttpCompletionOption.ResponseHeadersRead, token);
+        var client = _clientFactory.CreateClient(HttpClientName);
+        if (client.BaseAddress != _endpoint)
+            throw new InvalidOperationException("AI 端点在请求期间发生变化，请重新建立网关。");
+        var response = await client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, token);
         // The response is disposed here because the caller never receives it when the status is a
         // failure.
         if (!response.IsSuccessStatusCode)
