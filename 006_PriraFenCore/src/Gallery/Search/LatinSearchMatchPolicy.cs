@@ -21,10 +21,10 @@ public static class LatinSearchMatchPolicy
         var combined = string.Join(
             "\n",
             fields.Where(value => !string.IsNullOrEmpty(value)));
-        // If the plain substring is absent, the hit is kept because it matched through other
-        // means, such as fields not passed here.
+        // If the plain substring is absent, the hit is dropped because the given fields
+        // do not contain the token.
         if (!combined.Contains(query, StringComparison.OrdinalIgnoreCase))
-            return true;
+            return false;
 
         // Letter boundaries with an optional trailing 's' block Head/Headphones
         // while keeping House/Houses, within a 100 ms time budget.
