@@ -297,7 +297,7 @@ public sealed class GuideVideoCacheService : IAsyncDisposable
     public async ValueTask DisposeAsync()
     {
         // Only the first caller runs the teardown; later calls return at once, even while the
-        // first is still clearing.
+        // first is still stopping downloads.
         if (Interlocked.Exchange(ref _disposeStarted, 1) != 0)
         {
             return;
@@ -305,7 +305,37 @@ public sealed class GuideVideoCacheService : IAsyncDisposable
 
         try
         {
-            await ClearCacheAsync(CancellationToken.None).ConfigureAwait(false);
+            await _clearGate.WaitAsync(CancellationToken.None).ConfigureAwait(false);
+            Task<GuideVideoCacheResult>[] inflightDownloads;
+            lock (_cacheStateLock)
+            {
+                // Downloads are stopped at shutdown, but the persisted cache is kept for later runs.
+                _clearing = true;
+                _cacheGeneration++;
+                inflightDownloads = [.. _inflightDownloads.Values.Select(operation => operation.Completion)];
+                _inflightDownloads.Clear();
+                _downloadCts.Cancel();
+            }
+
+            foreach (var prefetch in _prefetchTokens.ToArray())
+            {
+                if (_prefetchTokens.TryRemove(prefetch.Key, out var cancellationSource))
+                {
+                    cancellationSource.Cancel();
+                    cancellationSource.Dispose();
+                }
+            }
+
+            if (inflightDownloads.Length > 0)
+            {
+                try
+                {
+                    await Task.WhenAll(inflightDownloads).WaitAsync(TimeSpan.FromSeconds(5)).ConfigureAwait(false);
+                }
+                catch (TimeoutException)
+                {
+                }
+            }
         }
         finally
         {
