@@ -6,10 +6,10 @@ public static class WrappedTextInputPolicy
     {
         ArgumentOutOfRangeException.ThrowIfNegativeOrZero(maximumLines);
 
-        // Splitting on any whitespace drops empty entries, so "a\n\nb" gives 2 parts, not 3.
+        // Splitting on line breaks drops empty entries, so "a\n\nb" gives 2 parts, not 3.
         var lines = (text ?? string.Empty).Split(
-            (char[]?)null,
-            StringSplitOptions.RemoveEmptyEntries);
+            new[] { "\r\n", "\r", "\n" },
+            StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
         normalized = string.Join(' ', lines);
         // Empty or whitespace-only text is rejected; normalized still holds the space-joined
         // result.
