@@ -298,8 +298,17 @@ public sealed class CalibrationService : ICalibrationService
             // This loading phase is only visible internally, since the gate blocks callers until
             // it is replaced below.
             state = current with { Phase = CalibrationPagePhase.LoadingOffset };
-            var offset = await transport.ReadLegacyOffsetAsync(current.Target, cancellationToken)
-                .ConfigureAwait(false);
+            decimal? offset;
+            try
+            {
+                offset = await transport.ReadLegacyOffsetAsync(current.Target, cancellationToken)
+                    .ConfigureAwait(false);
+            }
+            catch
+            {
+                state = current;
+                throw;
+            }
             // An offset outside the capability limits is treated as unreadable and returns to
             // InspectionReady rather than starting from an unsafe value.
             if (offset is null ||
