@@ -16,7 +16,7 @@ public static class PrinterFaultHistoryPresentation
             deviceId,
             fault.EventId,
             fault.JournalCursor,
-            string.IsNullOrWhiteSpace(fault.JournalCursor) ? fault.Lifecycle : string.Empty,
+            fault.Lifecycle,
             string.IsNullOrWhiteSpace(fault.JournalCursor)
                 ? PrinterFaultPresentation.RepeatCount(fault).ToString(CultureInfo.InvariantCulture)
                 : string.Empty
