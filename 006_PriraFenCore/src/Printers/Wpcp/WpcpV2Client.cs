@@ -163,7 +163,7 @@ public sealed class WpcpV2Client
             new WpcpV2FileEntry(
                 item.GetProperty("name").GetString() ?? string.Empty,
                 item.GetProperty("type").GetString() ?? string.Empty,
-                item.TryGetProperty("size", out var size) && size.TryGetInt64(out var bytes) ? bytes : 0)).ToArray();
+                item.TryGetProperty("size", out var size) && size.ValueKind == JsonValueKind.Number && size.TryGetInt64(out var bytes) ? bytes : 0)).ToArray();
     }
 
     public async Task UploadFileAsync(string path, Stream content, CancellationToken cancellationToken = default)
@@ -261,7 +261,7 @@ public sealed class WpcpV2Client
     /// string.
     /// </summary>
     private static double? OptionalDouble(JsonElement parent, string name)
-        => parent.TryGetProperty(name, out var value) && value.TryGetDouble(out var number) ? number : null;
+        => parent.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.Number && value.TryGetDouble(out var number) ? number : null;
 
     private static string? OptionalString(JsonElement parent, string name)
         => parent.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String ? value.GetString() : null;
