@@ -248,12 +248,14 @@ public static class WpcpV2DiagnosticsParser
     /// an int and yields 0.
     /// </summary>
     private static int OptionalInt32(JsonElement parent, string name)
-        => parent.TryGetProperty(name, out var value) && value.TryGetInt32(out var result)
+        => parent.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.Number
+           && value.TryGetInt32(out var result)
             ? result
             : 0;
 
     private static long OptionalInt64(JsonElement parent, string name)
-        => parent.TryGetProperty(name, out var value) && value.TryGetInt64(out var result)
+        => parent.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.Number
+           && value.TryGetInt64(out var result)
             ? result
             : 0;
 
@@ -261,7 +263,8 @@ public static class WpcpV2DiagnosticsParser
     /// Negative numbers do not fit and read as 0; for example, -1 gives 0.
     /// </summary>
     private static uint OptionalUInt32(JsonElement parent, string name)
-        => parent.TryGetProperty(name, out var value) && value.TryGetUInt32(out var result)
+        => parent.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.Number
+           && value.TryGetUInt32(out var result)
             ? result
             : 0;
 
