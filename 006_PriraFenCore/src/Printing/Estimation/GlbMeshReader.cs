@@ -1,5 +1,6 @@
 using System.Buffers.Binary;
 using System.Numerics;
+using System.Runtime.CompilerServices;
 using System.Text.Json;
 using System.Linq;
 
@@ -345,6 +346,10 @@ internal static class GlbMeshReader
         CancellationToken cancellationToken)
     {
         cancellationToken.ThrowIfCancellationRequested();
+        if (!RuntimeHelpers.TryEnsureSufficientExecutionStack())
+        {
+            throw new PrintEstimateException("GLB node 层级过深。");
+        }
         // ancestors holds only the current path, not every visited node. A node shared by two
         // parents is allowed and expanded once per path, while a node that reaches itself is a
         // cycle.
