@@ -28,10 +28,24 @@ internal static class PrintLayerSampler {
 			(int)Math.Ceiling(geometry.Dimensions.Z / layerHeight)
 		);
 		var actualSampleCount = Math.Min(sampleCount, totalLayers);
-		// Merge distance for endpoints, scaled to the footprint. A 200 mm wide model gives 0.0002;
-		// tiny models fall back to 1e-7.
+		// Merge distance for endpoints, scaled to the footprint and to the largest absolute X/Y
+		// coordinate, so float spacing far from the origin stays well below it. A 200 mm wide
+		// model at the origin gives 0.0002; tiny models fall back to 1e-7.
+		var coordinateMagnitude = Math.Max(
+			Math.Max(
+				Math.Abs((double)geometry.BoundsMin.X),
+				Math.Abs((double)geometry.BoundsMin.X + geometry.Dimensions.X)
+			),
+			Math.Max(
+				Math.Abs((double)geometry.BoundsMin.Y),
+				Math.Abs((double)geometry.BoundsMin.Y + geometry.Dimensions.Y)
+			)
+		);
 		var tolerance = Math.Max(
-			Math.Max(geometry.Dimensions.X, geometry.Dimensions.Y) * 1e-6,
+			Math.Max(
+				Math.Max(geometry.Dimensions.X, geometry.Dimensions.Y) * 1e-6,
+				coordinateMagnitude * 1e-6
+			),
 			1e-7
 		);
 		var areas = new double[actualSampleCount];
