@@ -9,7 +9,7 @@ public static class FollowRelationPresentationPolicy
     {
         // Either flag counts as following; the mutual label is shown only when showMutualState is
         // set, and null flags count as not following.
-        if (showMutualState && (isFollowedByCurrent == true || isMutualFollowWithCurrent == true))
+        if (showMutualState && isMutualFollowWithCurrent == true)
             return FollowRelationButtonState.Mutual;
         return (isFollowedByCurrent == true || isMutualFollowWithCurrent == true)
             ? FollowRelationButtonState.Followed
