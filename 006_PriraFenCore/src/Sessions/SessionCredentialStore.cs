@@ -126,8 +126,16 @@ public sealed class VersionedCredentialStore
             lock (_sync) if (_storage.ReadVersion() != next.Version) return false;
             // The secret is written before the version here, the reverse of Replace, so the old
             // pair stays readable until the new one is complete.
-            await _storage.WriteSecretAsync(Serialize(next), token).ConfigureAwait(false);
-            token.ThrowIfCancellationRequested();
+            try
+            {
+                await _storage.WriteSecretAsync(Serialize(next), token).ConfigureAwait(false);
+                token.ThrowIfCancellationRequested();
+            }
+            finally
+            {
+                // A revoke or newer replace during the write must not leave this payload behind.
+                lock (_sync) if (_storage.ReadVersion() != next.Version) _storage.RemoveSecret();
+            }
             lock (_sync) return _storage.ReadVersion() == next.Version;
         }
         finally { _writer.Release(); }
@@ -148,19 +156,35 @@ public sealed class VersionedCredentialStore
         {
             lock (_sync) if (_storage.ReadVersion() != expected.Version || !isCurrent()) return null;
             var next = new SessionCredentialSnapshot(Guid.NewGuid().ToString("N"), replacement);
-            await _storage.WriteSecretAsync(Serialize(next), cancellationToken).ConfigureAwait(false);
-            cancellationToken.ThrowIfCancellationRequested();
-            lock (_sync)
+            var committed = false;
+            try
             {
-                // Checked again after the write because a replace or revoke during it must win;
-                // the orphaned payload then fails the version match on read.
-                if (_storage.ReadVersion() != expected.Version || !isCurrent()) return null;
-                _storage.WriteVersion(next.Version);
-                publish(next);
-                return next;
+                await _storage.WriteSecretAsync(Serialize(next), cancellationToken).ConfigureAwait(false);
+                cancellationToken.ThrowIfCancellationRequested();
+                lock (_sync)
+                {
+                    // Checked again after the write because a replace or revoke during it must win;
+                    // the orphaned payload is then restored or removed.
+                    if (_storage.ReadVersion() != expected.Version || !isCurrent()) return null;
+                    _storage.WriteVersion(next.Version);
+                    committed = true;
+                    publish(next);
+                    return next;
+                }
+            }
+            finally
+            {
+                if (!committed) await RestoreAsync(expected).ConfigureAwait(false);
             }
         }
         finally { _writer.Release(); }
+    }
+    private async Task RestoreAsync(SessionCredentialSnapshot expected)
+    {
+        bool keep;
+        lock (_sync) keep = _storage.ReadVersion() == expected.Version;
+        if (keep) await _storage.WriteSecretAsync(Serialize(expected), CancellationToken.None).ConfigureAwait(false);
+        lock (_sync) if (_storage.ReadVersion() != expected.Version) _storage.RemoveSecret();
     }
     public void Revoke(Action? publish = null)
     {
