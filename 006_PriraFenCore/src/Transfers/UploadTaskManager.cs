@@ -40,14 +40,14 @@ public sealed class UploadTaskManager
         var permit = policy.CaptureUploadPreparation(); var id = Guid.NewGuid();
         using var preparing = CancellationTokenSource.CreateLinkedTokenSource(preparationToken, permit.Cancellation);
         var prepared = await PrepareAsync(id, definition.Files, preparing.Token).ConfigureAwait(false);
-        var items = prepared;
+        var items = prepared; var preparedId = id; var recorded = false;
         // Example key: "E|A|R|K|AB12...:1024;CD34...:2048". File order matters, so the same files
         // listed in another order give a different key.
         var identity = definition.Edition + "|" + definition.AccountScope + "|" + definition.Region + "|" + definition.Kind + "|" + string.Join(";", items.Select(x => x.File.Sha256 + ":" + x.File.Length));
         // The key is built from content fingerprints, not paths, so two runs of the same files for
         // the same edition, account, region and kind are refused while the first is still admitted
         // in this process. The key is removed only in the outer finally.
-        if (!admissions.TryAdd(identity, 0)) throw new InvalidOperationException("TRANSFER_ALREADY_RUNNING");
+        if (!admissions.TryAdd(identity, 0)) { DeletePreparedSnapshots(preparedId); throw new InvalidOperationException("TRANSFER_ALREADY_RUNNING"); }
         try
         {
             var records = await store.ReadAllAsync(null, preparing.Token, false).ConfigureAwait(false);
@@ -79,7 +79,7 @@ public sealed class UploadTaskManager
             // From here on the record id is used, which differs from the snapshot directory id
             // when resuming. Active tracking, network registration and the host request all follow
             // the record id.
-            id = record.Id;
+            id = record.Id; recorded = true;
             policy.AdmitUploadPreparation(permit);
             using var network = policy.RegisterTransfer(id, () => definition.IdentityIsCurrent() && (consentAllowed?.Invoke() ?? true));
             IUploadHostLease? platform = null; UploadExecution? execution = null;
@@ -101,7 +101,15 @@ public sealed class UploadTaskManager
             finally
             { current.Value = null; try { if (execution is not null) { await execution.CloseAsync().ConfigureAwait(false); if (execution.IsCompleted) DeleteConfirmedSnapshots(execution.Items); } } finally { active.TryRemove(id, out _); if (platform is not null) await platform.DisposeAsync().ConfigureAwait(false); } }
         }
-        finally { admissions.TryRemove(identity, out _); }
+        finally { admissions.TryRemove(identity, out _); if (!recorded) DeletePreparedSnapshots(preparedId); }
+    }
+    private void DeletePreparedSnapshots(Guid id)
+    {
+        try { Directory.Delete(Path.Combine(filesDirectory, id.ToString("N")), true); }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            System.Diagnostics.Trace.TraceWarning("Unused upload snapshot cleanup deferred: {0}", ex.GetType().Name);
+        }
     }
     private async Task<UploadItem[]> PrepareAsync(Guid id, IReadOnlyList<string> paths, CancellationToken token)
     {
