@@ -48,7 +48,16 @@ public sealed class RangeDownloader(HttpClient httpClient)
                 if (new FileInfo(etagPath).Length > 512) { throw new InvalidDataException("续传 ETag 无效。"); }
                 var etag = await File.ReadAllTextAsync(etagPath, cancellationToken).ConfigureAwait(false);
                 currentEtag = etag.Trim();
-                request.Headers.IfRange = new(currentEtag);
+                // A weak or unreadable tag cannot serve as If-Range, so the download restarts from zero.
+                if (System.Net.Http.Headers.EntityTagHeaderValue.TryParse(currentEtag, out var parsedEtag) && !parsedEtag.IsWeak) {
+                    request.Headers.IfRange = new(parsedEtag);
+                }
+                else {
+                    DeletePartial(partial, etagPath);
+                    currentEtag = null;
+                    position = 0;
+                    request.Headers.Range = null;
+                }
             }
         }
         using var response = ticketExpiresAt is null ? await httpClient.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cancellationToken).ConfigureAwait(false)
