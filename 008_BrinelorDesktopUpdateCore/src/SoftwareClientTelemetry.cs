@@ -169,6 +169,7 @@ public sealed class SoftwareClientTelemetry : ISoftwareClientTelemetry, ISoftwar
             // Files are sent oldest first by creation time, at most 50 per call. A backlog of 120
             // events therefore needs three successful calls to drain.
             foreach (var path in Directory.EnumerateFiles(folder, "*.json")
+                .Where(p => new FileInfo(p).Length <= 16 * 1024)
                 .OrderBy(File.GetCreationTimeUtc).Take(50))
             {
                 // Oversized files are skipped but not deleted, so they stay in the folder and
