@@ -271,10 +271,13 @@ public abstract class Material : InitializedSceneComponent, IDisposable
     {
         var clonedMaterial = (Material)CreateClone();
 
-        clonedMaterial._sceneDirtyFlags = SceneDirtyFlags.All; // init all the values - this will be initialized when the material will be added to the SceneObject
-        // -1 keeps the clone from referring to the source material's GPU slot.
-        clonedMaterial._materialBlockIndex = -1;
-        clonedMaterial._materialIndex = -1;
+        if (this.Scene == null)
+        {
+            clonedMaterial._sceneDirtyFlags = SceneDirtyFlags.All; // init all the values - this will be initialized when the material will be added to the SceneObject
+            // -1 keeps the clone from referring to the source material's GPU slot.
+            clonedMaterial._materialBlockIndex = -1;
+            clonedMaterial._materialIndex = -1;
+        }
 
         if (name != null)
             clonedMaterial.Name = name;
@@ -285,6 +288,10 @@ public abstract class Material : InitializedSceneComponent, IDisposable
     protected override ComponentBase CreateClone()
     {
         var clone = (Material)base.CreateClone();
+
+        clone._sceneDirtyFlags = SceneDirtyFlags.All;
+        clone._materialBlockIndex = -1;
+        clone._materialIndex = -1;
 
         // A clone of a material that belongs to a scene is initialized for that same scene.
         if (this.Scene != null)
