@@ -349,6 +349,8 @@ public class PixelMaterial : Material, IPixelMaterial, IVertexColorMaterial, ITr
         }
 
         DiffuseTextureSampler = gpuSampler;
+
+        NotifyMaterialComplexChange();
     }
 
     /// <summary>
