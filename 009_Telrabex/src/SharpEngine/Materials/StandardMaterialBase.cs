@@ -380,7 +380,7 @@ public abstract class StandardMaterialBase : Material, ITransparentMaterial, IDi
                 value.Disposing += OnDiffuseTextureDisposing;
 
                 if (!_isHasTransparencySet)
-                    HasTransparency |= value.HasTransparentPixels; // HasTransparency from texture can be changed when Opacity was set explicitly; Use |= to not set _isHasTransparencySet to true
+                    OrHasTransparencyFromTexture(value.HasTransparentPixels); // HasTransparency from texture can be changed when Opacity was set explicitly; the helper does not set _isHasTransparencySet to true
             }
 
             // Unless DiffuseColor was set explicitly, White is used so the texture is not tinted.
@@ -484,6 +484,15 @@ public abstract class StandardMaterialBase : Material, ITransparentMaterial, IDi
         }
     }
 
+    private void OrHasTransparencyFromTexture(bool hasTransparentPixels)
+    {
+        if (!hasTransparentPixels || _hasTransparency)
+            return;
+
+        _hasTransparency = true;
+        NotifyMaterialComplexChange();
+    }
+
     protected virtual void OnDiffuseTextureDisposing(object? sender, bool disposing)
     {
         var disposedObject = sender as GpuImage;
@@ -568,7 +577,12 @@ public abstract class StandardMaterialBase : Material, ITransparentMaterial, IDi
         
         // The setter validates the image and clears ownership. Ownership is restored at the end of
         // this method.
-        DiffuseTexture = new GpuImage(gpuDevice, rawImageData, true, imageSource);
+        var newTexture = new GpuImage(gpuDevice, rawImageData, true, imageSource);
+
+        if (_isDiffuseTextureCreatedByMaterial && _diffuseTexture is not null && !_diffuseTexture.IsSceneCached && !_diffuseTexture.IsGpuDeviceCached)
+            DisposeDiffuseTextureIfCreatedWithMaterial(disposeTexture: true);
+
+        DiffuseTexture = newTexture;
 
         DiffuseTextureSamplerType = samplerType;
         // Fetches a sampler for every type, including Mirror, even when the material has no Scene
@@ -576,7 +590,7 @@ public abstract class StandardMaterialBase : Material, ITransparentMaterial, IDi
         DiffuseTextureSampler = gpuDevice.SamplerFactory.GetSampler(_diffuseTextureSamplerType); // set even when Scene (and Scene.GpuDevice) are not initialized
 
         // Transparent pixels can only turn HasTransparency on here, never off.
-        HasTransparency |= rawImageData.HasTransparentPixels ?? false; // HasTransparency from texture can be changed when Opacity was set explicitly; Use |= to not set _isHasTransparencySet to true
+        OrHasTransparencyFromTexture(rawImageData.HasTransparentPixels ?? false); // HasTransparency from texture can be changed when Opacity was set explicitly; the helper does not set _isHasTransparencySet to true
 
         _alphaClipThreshold = alphaClipThreshold;
         _lazyLoadedTextureInfo = null; // cancel lazy load
@@ -820,8 +834,9 @@ public abstract class StandardMaterialBase : Material, ITransparentMaterial, IDi
         }
 
         // Applies texture defaults only when a texture is now assigned. For a background load this
-        // also runs on the texture that was already set.
-        FreezeParametersIfLoadedSynchronously();
+        // is done in LoadTextureAction once the texture is ready.
+        if (!loadInBackground)
+            FreezeParametersIfLoadedSynchronously();
 
         return DiffuseTexture;
     }
@@ -854,7 +869,7 @@ public abstract class StandardMaterialBase : Material, ITransparentMaterial, IDi
             _opacity = 1f;
 
         if (!_isHasTransparencySet)
-            HasTransparency |= DiffuseTexture.HasTransparentPixels; // HasTransparency from texture can be changed when Opacity was set explicitly; Use |= to not set _isHasTransparencySet to true
+            OrHasTransparencyFromTexture(DiffuseTexture.HasTransparentPixels); // HasTransparency from texture can be changed when Opacity was set explicitly; the helper does not set _isHasTransparencySet to true
 
 
         // Runs after the DiffuseTexture setter has cleared ownership, so the loaded image is again
