@@ -260,7 +260,7 @@ public class GeometryMesh : StandardMesh
         else
             _normals = MeshUtils.CalculateNormals(_positions, true);
 
-        AvailableDataChannels &= ~MeshDataChannelTypes.Normals;
+        AvailableDataChannels |= MeshDataChannelTypes.Normals;
     }
 
     /// <summary>
