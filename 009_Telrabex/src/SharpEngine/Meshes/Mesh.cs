@@ -693,6 +693,10 @@ public abstract class Mesh : InitializedSceneComponent, IDisposable
         {
             UnregisterVertexBufferDispose();
         }
+        else if (VertexBuffer != null)
+        {
+            DisposeVertexBuffer();
+        }
 
         if (vertexBuffer == null)
         {
