@@ -2881,9 +2881,9 @@ public static class MeshFactory
             var shape0Vertices = allPolygons[0]; // the first polygon is the outer shape and the other polygons are holes
             var shape0VerticesLength = shape0Vertices.Length;
             var prev = shape0Vertices[0];
-            for (int i = 1; i < shape0VerticesLength - 1; ++i)
+            for (int i = 1; i <= shape0VerticesLength; ++i)
             {
-                var next = shape0Vertices[i];
+                var next = shape0Vertices[i % shape0VerticesLength];
                 sum += (prev.X * next.Y) - (next.X * prev.Y);
                 prev = next;
             }
