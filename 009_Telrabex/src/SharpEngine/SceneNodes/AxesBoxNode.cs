@@ -1812,6 +1812,8 @@ public class AxesBoxNode : GroupNode
         if (!disposing)
             return;
 
+        DisconnectCameraEventHandler();
+
         foreach (var axisWithLabelsNode in _allAxes)
         {
             // Axes already disposed elsewhere are skipped, so none is disposed twice.
