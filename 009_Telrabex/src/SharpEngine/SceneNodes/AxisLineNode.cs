@@ -265,19 +265,21 @@ public class AxisLineNode : GroupNode
     /// <param name="name">optional string with name of the node</param>
     public AxisLineNode(Vector3 position, float length, string? name = null) : base(name)
     {
+        _length = length;
+
         // Each line ends in an arrow cap that marks the positive direction of its axis. X, Y and Z
         // start red, green and blue.
-        xAxisLineNode = new LineNode(position, new Vector3(length, 0, 0), Colors.Red, DefaultAxisLineThickness, "XAxisLine")
+        xAxisLineNode = new LineNode(position, position + new Vector3(length, 0, 0), Colors.Red, DefaultAxisLineThickness, "XAxisLine")
         {
             EndLineCap = LineCap.ArrowAnchor
         };
 
-        yAxisLineNode = new LineNode(position, new Vector3(0, length, 0), Colors.Green, DefaultAxisLineThickness, "YAxisLine")
+        yAxisLineNode = new LineNode(position, position + new Vector3(0, length, 0), Colors.Green, DefaultAxisLineThickness, "YAxisLine")
         {
             EndLineCap = LineCap.ArrowAnchor
         };
 
-        zAxisLineNode = new LineNode(position, new Vector3(0, 0, length), Colors.Blue, DefaultAxisLineThickness, "ZAxisLine")
+        zAxisLineNode = new LineNode(position, position + new Vector3(0, 0, length), Colors.Blue, DefaultAxisLineThickness, "ZAxisLine")
         {
             EndLineCap = LineCap.ArrowAnchor
         };
