@@ -572,7 +572,7 @@ public abstract class AxisWithLabelsBaseNode : GroupNode, IDisposable
 
             _valueDisplayCulture = value;
 
-            RequestUpdateValuesPositions();
+            RequestTickValuesRegeneration();
         }
     }
 
@@ -1012,7 +1012,7 @@ public abstract class AxisWithLabelsBaseNode : GroupNode, IDisposable
         }
 
         // Snap maximumValue to majorTicksStep
-        if (this.SnapMaximumValueToMajorTicks)
+        if (this.SnapMaximumValueToMajorTicks && this.MajorTicksStep > 0)
         {
             // Snapping is measured from the minimum, not from 0. With min 2, max 10 and step 3,
             // the difference is 8, the remainder 2, and the used maximum 11.
@@ -1150,9 +1150,9 @@ public abstract class AxisWithLabelsBaseNode : GroupNode, IDisposable
         else
             this.majorTickValues = customMajorTickValues.ToList();
 
-        useCustomMajorTickValues = true;
+        useCustomMajorTickValues = customMajorTickValues != null;
 
-        if (!useCustomValueLabels)
+        if (!useCustomValueLabels || customMajorTickValues == null)
             UpdateTickValues();
 
         UpdateTicksMultiLinePositions();
@@ -1185,7 +1185,11 @@ public abstract class AxisWithLabelsBaseNode : GroupNode, IDisposable
         else
             this.minorTickValues = customMinorTickValues.ToList();
 
-        useCustomMinorTickValues = true;
+        useCustomMinorTickValues = customMinorTickValues != null;
+
+        if (customMinorTickValues == null)
+            UpdateTickValues();
+
         // No label regeneration is needed here, because labels come only from major ticks.
         UpdateTicksMultiLinePositions();
     }
