@@ -162,8 +162,10 @@ public class CornerWireBoxNode : WireBoxNode
             var lineVector = endLinePosition - startLinePosition;
             // In absolute mode the length is used as is. If it exceeds half the edge, the two
             // pieces of that edge overlap.
-            var lineLength = _isLineLengthRelative ? _lineLength * lineVector.Length() : _lineLength;
-            lineVector = Vector3.Normalize(lineVector);
+            var edgeLength = lineVector.Length();
+            var lineLength = _isLineLengthRelative ? _lineLength * edgeLength : _lineLength;
+            if (edgeLength > 0)
+                lineVector = Vector3.Normalize(lineVector);
 
             // The per-edge layout is [start, start + length] followed by [end - length, end]. Both
             // pieces point inward along the edge.
