@@ -592,11 +592,14 @@ public class GroupNode : SceneNode, IList<SceneNode>, IList
 
         BoundingBox newBoundingBox;
 
-        // When the group's box is still undefined, the child's box is taken as it is. Otherwise
-        // the child's box is first passed through this node's Transform and then merged into the
-        // existing box.
+        // The child's box is first passed through this node's Transform. When the group's box is
+        // still undefined, that box is taken as it is. Otherwise it is merged into the existing
+        // box.
         if (localBoundingBox.IsUndefined)
         {
+            if (Transform != null && !Transform.IsIdentity)
+                childLocalBoundingBox.Transform(Transform);
+
             newBoundingBox = childLocalBoundingBox;
         }
         else
