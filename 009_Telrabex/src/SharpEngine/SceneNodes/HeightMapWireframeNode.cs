@@ -142,7 +142,7 @@ public class HeightMapWireframeNode : LineBaseNode
             if (_horizontalLineFrequency == value)
                 return;
 
-            CheckIfPositiveOrZero((float)value, nameof(HorizontalLineFrequency));
+            CheckIfNonZeroPositive((float)value, nameof(HorizontalLineFrequency));
 
             _horizontalLineFrequency = value;
             NotifyChange(SceneNodeDirtyFlags.MeshDirty);
@@ -166,7 +166,7 @@ public class HeightMapWireframeNode : LineBaseNode
             if (_verticalLineFrequency == value)
                 return;
 
-            CheckIfPositiveOrZero((float)value, nameof(VerticalLineFrequency));
+            CheckIfNonZeroPositive((float)value, nameof(VerticalLineFrequency));
 
             _verticalLineFrequency = value;
             NotifyChange(SceneNodeDirtyFlags.MeshDirty);
@@ -387,8 +387,8 @@ public class HeightMapWireframeNode : LineBaseNode
             }
         }
 
-        var boundingBox = new BoundingBox(new Vector3(centerPosition.X - 0.5f * size.X, centerPosition.Y, centerPosition.Z - 0.5f * size.Z),
-                                          new Vector3(centerPosition.X + 0.5f * size.X, centerPosition.Y + size.Y, centerPosition.Z + 0.5f * size.Z));
+        var boundingBox = new BoundingBox(new Vector3(centerPosition.X - 0.5f * size.X, centerPosition.Y - 0.5f * size.Y, centerPosition.Z - 0.5f * size.Z),
+                                          new Vector3(centerPosition.X + 0.5f * size.X, centerPosition.Y + 0.5f * size.Y + _wireframeOffset, centerPosition.Z + 0.5f * size.Z));
 
         var mesh = GetMesh();
         // A new mesh is created only when none exists or the point array was reallocated.
