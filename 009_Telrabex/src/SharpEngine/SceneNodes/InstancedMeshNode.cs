@@ -88,6 +88,7 @@ public class InstancedMeshNode : RenderedNode, IInstancedNode, IRayHitTestedObje
                 return;
 
             _startInstanceIndex = value;
+            _isLocalTransformDirty = true;
             // Changing the drawn range recomputes the bounds for the new range.
             UpdateRenderingItemInstances(invalidateBounds: true);
         }
@@ -416,11 +417,13 @@ public class InstancedMeshNode : RenderedNode, IInstancedNode, IRayHitTestedObje
     {
         _startInstanceIndex = startInstanceIndex;
         _instancesCount = instancesCount;
+        _isLocalTransformDirty = true;
         UpdateRenderingItemInstances(invalidateBounds: false);
 
         // The supplied box replaces the computed one because invalidateBounds is false above. It
         // should cover only instances start..start+count-1.
         _instancesDataBoundingBox = boundingBox; // Set the bounding box only for range of instances that will be displayed
+        UpdateLocalBoundingBox();
     }
 
     /// <summary>
@@ -1196,18 +1199,22 @@ public class InstancedMeshNode : RenderedNode, IInstancedNode, IRayHitTestedObje
         // They are rebuilt when the instance buffer was rebuilt, on the first test, or when the
         // count no longer matches the cache length. Otherwise the cached boxes are reused and only
         // the ray is tested again.
-        if (_isLocalTransformDirty || _localIntersectionBoundingBoxes == null || _localIntersectionBoundingBoxes.Length != _instancesCount)
+        var startInstanceIndex = _startInstanceIndex;
+        var instancesCount = _instancesCount;
+        ValidateInstancesData(ref startInstanceIndex, ref instancesCount);
+
+        if (_isLocalTransformDirty || _localIntersectionBoundingBoxes == null || _localIntersectionBoundingBoxes.Length != instancesCount)
         {
             // _isLocalTransformDirty or first time check or _instancesDataCount changed - optimize bounding box calculation
-            if (_localIntersectionBoundingBoxes == null || _localIntersectionBoundingBoxes.Length < _instancesCount)
-                _localIntersectionBoundingBoxes = new BoundingBox[_instancesCount];
+            if (_localIntersectionBoundingBoxes == null || _localIntersectionBoundingBoxes.Length < instancesCount)
+                _localIntersectionBoundingBoxes = new BoundingBox[instancesCount];
 
-            for (var i = 0; i < _instancesCount; i++)
+            for (var i = 0; i < instancesCount; i++)
             {
                 // Cache slot i holds the instance at array index _startInstanceIndex + i.
                 // InstanceHit stores the array index, so later lookups into _instancesData need no
                 // offset.
-                var instanceIndex = i + _startInstanceIndex;
+                var instanceIndex = i + startInstanceIndex;
 
                 // The mesh box is moved by the instance World matrix into node-local space. The
                 // ray is already in that space.
@@ -1226,7 +1233,7 @@ public class InstancedMeshNode : RenderedNode, IInstancedNode, IRayHitTestedObje
         }
         else
         {
-            for (var i = 0; i < _instancesCount; i++)
+            for (var i = 0; i < instancesCount; i++)
         {
                 // Uses the boxes from the last rebuild. The hit index is again offset by
                 // _startInstanceIndex so it matches the rebuild branch.
@@ -1234,7 +1241,7 @@ public class InstancedMeshNode : RenderedNode, IInstancedNode, IRayHitTestedObje
             if (!hasIntersection)
                     continue;
 
-                _sortedIntersectedItems.Add(new InstanceHit(i + _startInstanceIndex, distance));
+                _sortedIntersectedItems.Add(new InstanceHit(i + startInstanceIndex, distance));
             }
         }
 
