@@ -667,8 +667,8 @@ namespace Telrabex.SharpEngine.SceneNodes
                         charIndex = emptyIndexStack.Pop();
                         instancedChar.instances[charIndex] = characterInstanceData;
 
-                        if (instancedText.HasBackSide)
-                            instancedChar.indices[charIndex] = charIndex; // using index so that the renderer can access back face position from a buffer
+                        if (instancedText.HasBackSide && !instancedChar.indices.Contains(charIndex))
+                            instancedChar.indices.Add(charIndex); // using index so that the renderer can access back face position from a buffer
                     }
                     else
                     {
