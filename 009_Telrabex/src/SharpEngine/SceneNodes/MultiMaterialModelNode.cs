@@ -133,6 +133,9 @@ public class MultiMaterialModelNode : RenderedNode, IRayHitTestedObject
 
         var subMesh = new SubMesh(GetMaterialIndex(material), startIndexLocation, indexCount, subMeshName);
 
+        if (!subMeshBoundingBox.IsUndefined)
+            subMesh.BoundingBox = subMeshBoundingBox;
+
         if (backMaterial != null)
         {
             int backMaterialIndex = GetMaterialIndex(backMaterial);
@@ -150,6 +153,10 @@ public class MultiMaterialModelNode : RenderedNode, IRayHitTestedObject
 
             if (subMesh.BoundingBox != BoundingBox.Undefined)
                 localBoundingBox.Add(subMesh.BoundingBox);
+        }
+        else if (CalculateActualBoundingBox)
+        {
+            localBoundingBox.Add(subMeshBoundingBox);
         }
 
         NotifyChange(SceneNodeDirtyFlags.MaterialChanged);
@@ -743,6 +750,9 @@ public class MultiMaterialModelNode : RenderedNode, IRayHitTestedObject
             return null;
 
         var hitResult = triangleHittedModel.GetClosestHitResult(ref localRay, hitTestContext);
+
+        if (hitResult == null)
+            return null;
 
         // A hit on triangles that no sub-mesh draws returns null here, so the following loop keeps
         // asking the mesh for further hits.
