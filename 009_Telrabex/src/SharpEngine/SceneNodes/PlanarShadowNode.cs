@@ -35,7 +35,7 @@ public class PlanarShadowNode : GroupNode
     /// <summary>
     /// Shared by every shadow child whose source has no transform of its own. ApplyShadowMatrix
     /// writes the shadow matrix into it, so one SetMatrix call moves all those children at once.
-    /// The constructor does not give it the shadow matrix.
+    /// The constructor gives it the default shadow matrix.
     /// </summary>
     private MatrixTransform _identityTransform = new MatrixTransform();
     private Matrix4x4 _shadowMatrix;
@@ -112,6 +112,7 @@ public class PlanarShadowNode : GroupNode
         // onto the plane. A later change of Plane does not rebuild this matrix until a light or
         // matrix is applied.
         _shadowMatrix = MathUtils.GetDirectionalLightShadowMatrix(in plane.Normal, in plane);   // in constructor we created the transformation with a direction light
+        _identityTransform.SetMatrix(_shadowMatrix);
     }
 
     /// <summary>
