@@ -44,5 +44,7 @@ public sealed class RootNode : GroupNode
             if (Scene is not null && !Scene.IsDisposing)
                 throw new InvalidOperationException("It is not allowed to dispose the RootNode without disposing the Scene object! Allowed options are: call RootNode.DisposeAllChildren or RootNodeDisposeChildren; dispose the Scene with RootNode; disconnect each RootNode's child and dispose it.");
         }
+
+        base.Dispose(disposing);
     }
 }
