@@ -183,16 +183,8 @@ public class WireBoxNode : MultiLineBaseNode
         var localWireBoxPositions = MathUtils.GetCenterPosition(position, PositionType, size, new Vector3(1, 0, 0), new Vector3(0, 1, 0));
         var localBBox = FillBoxPositions(localWireBoxPositions, size, positions);
 
-        BoundingBox globalBoundingBox;
-
-        // SetPositions receives the box in transformed space when a Transform is set, and in local
-        // space otherwise.
-        if (Transform == null)
-            globalBoundingBox = localBBox;
-        else
-            globalBoundingBox = Transform.TransformBoundingBox(localBBox);
-
-        SetPositions(positions, globalBoundingBox);
+        // SetPositions receives the local box; it applies the Transform itself.
+        SetPositions(positions, localBBox);
     }
 
     /// <summary>
