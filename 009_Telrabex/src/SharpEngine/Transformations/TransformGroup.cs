@@ -362,6 +362,20 @@ public class TransformGroup : Transform, IList<Transform>, IList
     {
         // Removing first clears ParentTransform, so writing the same instance back to its own
         // index is allowed. Each step recomputes the matrix, so Changed can be raised twice.
+        if (index < 0 || index >= _transforms.Count)
+            throw new ArgumentOutOfRangeException(nameof(index));
+
+        if (newTransform == null)
+            throw new ArgumentNullException(nameof(newTransform));
+
+        if (newTransform.ParentTransform != null && !ReferenceEquals(_transforms[index], newTransform))
+        {
+            if (newTransform.ParentTransform == this)
+                throw new InvalidOperationException("The Transform is already added to this TransformGroup");
+
+            throw new InvalidOperationException("Cannot add the Transform to a TransformGroup because it was already added to another TransformGroup");
+        }
+
         RemoveTransform(index);
         InsertTransform(newTransform, index);
     }
