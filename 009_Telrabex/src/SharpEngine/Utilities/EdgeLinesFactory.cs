@@ -704,7 +704,7 @@ public class EdgeLinesFactory
                                     // line.
                                     if (movementRate > 1) // line is longer than otherLine
                                     {
-                                        line.DefinedPartJ += FloatImprecisionTolerance / movementRate;
+                                        line.DefinedPartJ += 1f / movementRate + FloatImprecisionTolerance;
                                         otherLine.DefinedPartJ = 1f;
 
                                         shorterLine = line;
