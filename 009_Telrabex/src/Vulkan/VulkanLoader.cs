@@ -130,10 +130,15 @@ public static class VulkanLoader
                 }
 
                 Log.Fatal?.Write(LogSource, new SharpEngineException(errorMessage));
+                throw new SharpEngineException(errorMessage);
             }
 
             if (!exportLoaded || _vkGetInstanceProcAddrPtr == IntPtr.Zero)
-                Log.Fatal?.Write(LogSource, new SharpEngineException($"Cannot get the address of the vkGetInstanceProcAddr function from Vulkan loader library '{loaderLibraryName}'."));
+            {
+                var exportErrorMessage = $"Cannot get the address of the vkGetInstanceProcAddr function from Vulkan loader library '{loaderLibraryName}'.";
+                Log.Fatal?.Write(LogSource, new SharpEngineException(exportErrorMessage));
+                throw new SharpEngineException(exportErrorMessage);
+            }
 
             // Later calls skip this step once the pointer is non-zero.
             Telrabex.Vulkan.Vk.LoadStaticCallbacks(_vkGetInstanceProcAddrPtr);
