@@ -70,7 +70,7 @@ internal class D3D11SwapchainImage : ISwapchainImage, IAsyncDisposable
             : SharedHandleType.GlobalSharedHandle;
 
         _dx11Texture = SharedTexture.Create(
-            d3d11Device, size.Width, size.Height, ImageFormat.Rgba8Unorm, sharedTextureFlags,
+            d3d11Device, size.Width, size.Height, ImageFormat.Bgra8Unorm, sharedTextureFlags,
             ResourceOptionFlags.Flag8 | ResourceOptionFlags.Flag32, out var hr);
 
         // This retry path runs only when a Vulkan device is already known, and that happens only
@@ -90,7 +90,7 @@ internal class D3D11SwapchainImage : ISwapchainImage, IAsyncDisposable
                 Log.Info?.Write(LogSrc, "OutOfMemoryOccured event handler reported to freed some memory - trying to allocate again.");
 
                 _dx11Texture = SharedTexture.Create(
-                    d3d11Device, size.Width, size.Height, ImageFormat.Rgba8Unorm, sharedTextureFlags,
+                    d3d11Device, size.Width, size.Height, ImageFormat.Bgra8Unorm, sharedTextureFlags,
                     ResourceOptionFlags.Flag8 | ResourceOptionFlags.Flag32, out hr);
             }
         }
@@ -122,7 +122,7 @@ internal class D3D11SwapchainImage : ISwapchainImage, IAsyncDisposable
 
         if (_platformHandle != null)
         {
-            // Avalonia is told BGRA although the texture is created as Rgba8Unorm; the Vulkan
+            // Avalonia is told BGRA, matching the Bgra8Unorm texture; the Vulkan
             // import below also uses B8G8R8A8, so the two sides agree on BGRA.
             _imageProperties = new PlatformGraphicsExternalImageProperties
             {
@@ -237,11 +237,12 @@ internal class D3D11SwapchainImage : ISwapchainImage, IAsyncDisposable
                     _dx11KeyedMutex = KeyedMutex.Null;
                 }
 
-                // The handle passed to CloseHandle is the one from GetNtSharedHandle or
-                // GetSharedHandle.
+                // Only the NT handle from GetNtSharedHandle is passed to CloseHandle; a
+                // global handle from GetSharedHandle is not closed.
                 if (_sharedPointer != nint.Zero)
                 {
-                    NativeMethods.CloseHandleChecked(_sharedPointer);
+                    if (_usedSharedTextureFlags.HasFlag(SharedHandleType.NtHandle))
+                        NativeMethods.CloseHandleChecked(_sharedPointer);
                     _sharedPointer = nint.Zero;
                 }
 
