@@ -837,8 +837,8 @@ public class SharpEngineSceneView : Control, IDisposable, IAsyncDisposable, ISha
 
         var (controlWidth, controlHeight) = GetControlSize();
 
-        int renderWidth = (int)(controlWidth * _dpiScaleX);
-        int renderHeight = (int)(controlHeight * _dpiScaleY);
+        int renderWidth = (int)Math.Ceiling((double)controlWidth * _dpiScaleX);
+        int renderHeight = (int)Math.Ceiling((double)controlHeight * _dpiScaleY);
 
         return (renderWidth, renderHeight);
     }
