@@ -398,7 +398,6 @@ public sealed partial class ModelWorkspacePreviewControl : Control
         base.OnKeyDown(eventArgs);
         if (_isPrimeTowerDragging && eventArgs.Key == Key.Escape)
         {
-            var originalPreview = PrimeTowerPreview;
             _isPrimeTowerDragging = false;
             _dragProjection = null;
             _capturedPointer?.Capture(null);
@@ -407,8 +406,8 @@ public sealed partial class ModelWorkspacePreviewControl : Control
                 this,
                 new WorkspacePrimeTowerMoveEventArgs(
                     WorkspaceGizmoGesturePhase.Cancelled,
-                    originalPreview?.X ?? 0d,
-                    originalPreview?.Y ?? 0d));
+                    _primeTowerStartX,
+                    _primeTowerStartY));
             InvalidateVisual();
             eventArgs.Handled = true;
             return;
