@@ -442,7 +442,7 @@ public sealed partial class ModelWorkspacePreviewControl : Control
     {
         // Slot zero holds the published base color; otherwise the
         // deterministic color cycle is used.
-        if (filamentColors is { Count: > 1 } &&
+        if (filamentColors is { Count: > 0 } &&
             Avalonia.Media.Color.TryParse(filamentColors[0], out Avalonia.Media.Color baseColor))
             return baseColor;
 
