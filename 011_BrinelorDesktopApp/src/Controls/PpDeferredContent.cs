@@ -54,6 +54,7 @@ public sealed class PpDeferredContent : Decorator
         if (LoadWhenInViewport && !IsContentCreated)
         {
             _scrollViewer = this.FindAncestorOfType<ScrollViewer>();
+            EffectiveViewportChanged += OnEffectiveViewportChanged;
             // 只有内容还没创建时才挂 ScrollChanged，
             // 创建完内容后立即解绑，避免后续布局/滚动噪声继续混进回调通路。
             if (_scrollViewer is not null)
@@ -96,6 +97,7 @@ public sealed class PpDeferredContent : Decorator
             _scrollViewer.ScrollChanged -= OnScrollChanged;
         }
 
+        EffectiveViewportChanged -= OnEffectiveViewportChanged;
         _scrollViewer = null;
     }
 
