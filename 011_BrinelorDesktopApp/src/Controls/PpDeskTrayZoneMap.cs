@@ -148,7 +148,7 @@ public sealed class PpDeskTrayZoneMap : Control
 
     static PpDeskTrayZoneMap()
     {
-        AffectsRender<PpDeskTrayZoneMap>(ZonesProperty, OutlineProperty, OpeningProperty, FloorProperty, NotchProperty, IsCandidateProperty, SelectedIdProperty, RimBrushProperty, ZoneBrushProperty, SelectedBrushProperty, DividerBrushProperty, FixedBrushProperty, TextBrushProperty, SelectedTextBrushProperty, FocusBrushProperty, MarksProperty, MarkBrushProperty);
+        AffectsRender<PpDeskTrayZoneMap>(ZonesProperty, OutlineProperty, OpeningProperty, FloorProperty, NotchProperty, IsCandidateProperty, SelectedIdProperty, RimBrushProperty, ZoneBrushProperty, SelectedBrushProperty, DividerBrushProperty, FixedBrushProperty, TextBrushProperty, SelectedTextBrushProperty, FocusBrushProperty, MarksProperty, MarkBrushProperty, IsKeyboardFocusWithinProperty);
         // The control must be focusable to receive arrow keys.
         FocusableProperty.OverrideDefaultValue<PpDeskTrayZoneMap>(true);
     }
