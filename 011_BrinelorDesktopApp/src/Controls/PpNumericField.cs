@@ -157,6 +157,13 @@ public sealed class PpNumericField : PpTextField
             return true;
         }
 
+        if (IsMixed && string.IsNullOrEmpty(text))
+        {
+            HasError = false;
+            ErrorText = null;
+            return true;
+        }
+
         // Out-of-range input is rejected, not clamped, and the message shows both limits formatted
         // with the current DecimalPlaces.
         if (string.IsNullOrEmpty(text) ||
