@@ -180,7 +180,7 @@ public sealed class PpOverlayScrollViewer : ContentControl
     protected override Size ArrangeOverride(Size finalSize)
     {
         var arranged = base.ArrangeOverride(finalSize);
-        UpdateThumb();
+        UpdateThumb(arranged.Height);
         return arranged;
     }
 
@@ -263,10 +263,12 @@ public sealed class PpOverlayScrollViewer : ContentControl
         _idleTimer.Start();
     }
 
-    private void UpdateThumb()
+    private void UpdateThumb() => UpdateThumb(Bounds.Height);
+
+    private void UpdateThumb(double height)
     {
         if (_scrollViewer is null || _thumb is null
-            || Bounds.Height <= 0)
+            || height <= 0)
         {
             return;
         }
@@ -283,8 +285,8 @@ public sealed class PpOverlayScrollViewer : ContentControl
             return;
         }
 
-        var thumbHeight = CalculateThumbHeight(extent, viewport, Bounds.Height, ThumbMinLength);
-        var track = Math.Max(0, Bounds.Height - thumbHeight);
+        var thumbHeight = CalculateThumbHeight(extent, viewport, height, ThumbMinLength);
+        var track = Math.Max(0, height - thumbHeight);
         // Example: offset 150 of maximum 600 on a 200px track puts the thumb top at 50.
         var top = maximum <= 0 ? 0 : _scrollViewer.Offset.Y / maximum * track;
         // MinHeight is set too so a template style cannot keep the thumb taller than the computed
