@@ -54,7 +54,8 @@ public sealed class PpPenHolderHeightChart : Control
             TextBrushProperty,
             LineBrushProperty,
             FocusBrushProperty,
-            LabelSizeProperty);
+            LabelSizeProperty,
+            InputElement.IsKeyboardFocusWithinProperty);
         InputElement.FocusableProperty.OverrideDefaultValue<PpPenHolderHeightChart>(true);
     }
 
