@@ -47,7 +47,7 @@ public sealed class PpStorageBoxCellMap : Control
     {
         AffectsRender<PpStorageBoxCellMap>(CellsProperty, CavityWidthProperty, CavityDepthProperty, InnerRadiusProperty, SelectedIdProperty,
             CellBrushProperty, SelectedBrushProperty, DividerBrushProperty, FixedBrushProperty, TextBrushProperty,
-            SelectedTextBrushProperty, FocusBrushProperty);
+            SelectedTextBrushProperty, FocusBrushProperty, IsKeyboardFocusWithinProperty);
         FocusableProperty.OverrideDefaultValue<PpStorageBoxCellMap>(true);
     }
 
