@@ -36,7 +36,7 @@ public sealed class PpTemplateChoicePanel : Panel, INavigableContainer
     {
         var columns = Columns(availableSize.Width);
         // Under unbounded width the panel asks for exactly one minimum item width per column.
-        var width = double.IsFinite(availableSize.Width) ? availableSize.Width : columns * MinimumItemWidth;
+        var width = double.IsFinite(availableSize.Width) ? availableSize.Width : columns * Math.Max(1, MaximumColumns == 2 ? MinimumWideItemWidth : MinimumItemWidth);
         // Every row gets the height of the tallest child, so the grid stays uniform.
         // ArrangeOverride reuses this value.
         _rowHeight = 0;
