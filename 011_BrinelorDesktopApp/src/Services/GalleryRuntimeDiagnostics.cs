@@ -134,7 +134,7 @@ public static class GalleryRuntimeDiagnostics
 
             payload = summary;
         }
-        catch (Exception exception) when (exception is not OperationCanceledException)
+        catch (Exception exception) when (exception is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
         {
             payload = new
             {
