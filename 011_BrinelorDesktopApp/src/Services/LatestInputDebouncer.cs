@@ -22,7 +22,7 @@ internal sealed class LatestInputDebouncer<T> : IDisposable
         // The swap happens under the lock but the old source is cancelled outside it; only the
         // newest value survives the delay.
         lock (_sync) { previous = _source; _source = source; }
-        previous?.Cancel();
+        try { previous?.Cancel(); } catch (ObjectDisposedException) { }
         // Fire-and-forget; cancellation ends quietly and other exceptions stay on the discarded
         // task.
         _ = RunAsync(value, callback, source);
@@ -33,7 +33,7 @@ internal sealed class LatestInputDebouncer<T> : IDisposable
     {
         CancellationTokenSource? current;
         lock (_sync) { current = _source; _source = null; }
-        current?.Cancel();
+        try { current?.Cancel(); } catch (ObjectDisposedException) { }
     }
 
     /// <summary>Cancels pending work.</summary>
