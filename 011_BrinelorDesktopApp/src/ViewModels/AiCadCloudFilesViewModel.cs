@@ -21,6 +21,7 @@ public sealed partial class AiCadCloudFilesViewModel : ObservableObject
     private Guid _project;
     private Guid? _next;
     private bool _busy;
+    private int _generation;
     /// <summary>
     /// Account scope captured when the panel opened; a result that arrives after the scope changed
     /// is dropped rather than shown under another account.
@@ -53,6 +54,7 @@ public sealed partial class AiCadCloudFilesViewModel : ObservableObject
     public async Task OpenAsync(Guid projectId)
     {
         _project = projectId;
+        _generation++;
         _next = null;
         _owner = _service.AccountScope;
         Items.Clear();
@@ -63,9 +65,10 @@ public sealed partial class AiCadCloudFilesViewModel : ObservableObject
 
     private async Task ReadAsync(Guid? cursor)
     {
-        // One request at a time, and nothing is read once the account scope no longer matches the
-        // one the panel opened with.
-        if (_busy || _owner != _service.AccountScope) return;
+        // One request at a time, except that a first page from a newer open supersedes an older read,
+        // and nothing is read once the account scope no longer matches the one the panel opened with.
+        if ((_busy && cursor is not null) || _owner != _service.AccountScope) return;
+        var generation = _generation;
         _busy = true;
         try
         {
@@ -75,7 +78,7 @@ public sealed partial class AiCadCloudFilesViewModel : ObservableObject
                 CancellationToken.None);
             // The scope is checked again after the await because the account can change while the
             // request is in flight.
-            if (_owner != _service.AccountScope) return;
+            if (generation != _generation || _owner != _service.AccountScope) return;
             // A null cursor means the first page, so it replaces the list instead of appending to
             // it.
             if (cursor is null) Items.Clear();
@@ -112,13 +115,14 @@ public sealed partial class AiCadCloudFilesViewModel : ObservableObject
         catch (Exception ex) when (ex is IOException or HttpRequestException or
             InvalidOperationException or InvalidDataException or OperationCanceledException)
         {
-            Status = ex is InvalidDataException
-                ? _text.T("Library.InvalidData")
-                : _text.Error(ex, "Library.ReadLater");
+            if (generation == _generation)
+                Status = ex is InvalidDataException
+                    ? _text.T("Library.InvalidData")
+                    : _text.Error(ex, "Library.ReadLater");
         }
         finally
         {
-            _busy = false;
+            if (generation == _generation) _busy = false;
             OnPropertyChanged(nameof(HasMore));
         }
     }
