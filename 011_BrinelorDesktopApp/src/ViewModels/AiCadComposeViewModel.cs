@@ -170,7 +170,7 @@ public sealed partial class AiCadComposeViewModel : ObservableObject
             IsDrawingMode = _assets.Count > 0;
             RenderDrawings();
         }
-        catch (Exception ex) when (ex is IOException or InvalidDataException or HttpRequestException or InvalidOperationException or OperationCanceledException)
+        catch (Exception ex) when (ex is IOException or InvalidDataException or HttpRequestException or InvalidOperationException or OperationCanceledException or System.Text.Json.JsonException)
         {
             DrawingStatus = _t.T("Drawing.ResumeFailed");
         }
