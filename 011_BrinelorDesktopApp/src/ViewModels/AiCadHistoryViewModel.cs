@@ -23,6 +23,7 @@ public sealed partial class AiCadHistoryViewModel : ObservableObject
     private Guid? _before;
     private bool _busy;
     private string _owner;
+    private int _generation;
 
     [ObservableProperty]
     private bool _isOpen;
@@ -60,6 +61,8 @@ public sealed partial class AiCadHistoryViewModel : ObservableObject
         // from the newest task.
         _before = null;
         _owner = service.AccountScope;
+        _generation++;
+        _busy = false;
         Items.Clear();
         HasMore = false;
         IsOpen = true;
@@ -70,6 +73,7 @@ public sealed partial class AiCadHistoryViewModel : ObservableObject
     public async Task ReadAsync(bool head)
     {
         var item = _item;
+        var generation = _generation;
         // Overlapping reads are dropped, not queued. A load-more tap while a read is in flight
         // simply does nothing.
         if (item is null || _busy || _owner != service.AccountScope)
@@ -83,7 +87,7 @@ public sealed partial class AiCadHistoryViewModel : ObservableObject
             var tasks = await service.HistoryAsync(item.Id, head ? null : _before, CancellationToken.None);
             // The account may have switched during the await. Results fetched under the old scope
             // are discarded without touching Items or Status.
-            if (_owner != service.AccountScope)
+            if (_owner != service.AccountScope || generation != _generation)
             {
                 return;
             }
@@ -114,11 +118,17 @@ public sealed partial class AiCadHistoryViewModel : ObservableObject
         }
         catch (Exception error) when (error is IOException or HttpRequestException or InvalidOperationException or OperationCanceledException)
         {
-            Status = text.T("Library.ReadFailed");
+            if (generation == _generation)
+            {
+                Status = text.T("Library.ReadFailed");
+            }
         }
         finally
         {
-            _busy = false;
+            if (generation == _generation)
+            {
+                _busy = false;
+            }
             // IsEmpty reads _busy, which raises no change itself, so it is announced here after
             // every read, including failed ones.
             OnPropertyChanged(nameof(IsEmpty));
