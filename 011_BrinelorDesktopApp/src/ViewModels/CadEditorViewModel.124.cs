@@ -77,6 +77,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // running, so it never overlaps a queued step.
         var priorCommit = queued && (earlier is null || earlier.IsCompleted) && NeedsDeviceStandPriorCommit(edit, before)
             ? RebuildDeviceStandAsync(before) : null;
+        // A started rebuild counts as the earlier step, so every queue wait below also waits for it.
+        earlier = priorCommit ?? earlier;
         // This flag is never read in the shown code.
         var registered = false;
         try
