@@ -68,8 +68,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     internal IReadOnlyList<DeskPlateLine> DeviceStandSummaryLines(CadPartSetTemplateInstance shown)
     {
         var m = shown.Measurements;
-        // Missing measurements read as zero here, while the device text indexes them directly and
-        // so expects every part's sizes to be present.
+        // Missing measurements read as zero here, as they do in the device text.
         double M(string key) => m.GetValueOrDefault(key);
         var m0 = DeviceStandParameterResolver.Evaluate(shown.Parameters);
         var lines = new List<DeskPlateLine>
@@ -89,9 +88,9 @@ public sealed partial class CadEditorViewModel : ObservableObject
         lines.Add(new(CadTexts["DeviceStand.Panel.UsageState"], CadTexts[m0.Usage == "tablet" ? "DeviceStand.Panel.UsageTablet" : "DeviceStand.Panel.UsagePhone"], "Design.DeviceStand.Summary.Usage"));
         lines.Add(new(CadTexts["PenHolder.Panel.Judge.Model"], CadTexts["DeviceStand.Panel.Judge.ModelYes"], "Design.DeviceStand.Summary.Model"));
         // The default-size verdict holds only when the whole envelope and every part's three sizes
-        // were measured; it does not compare the values against 90.
+        // were measured and none of them exceeds 90.
         bool fine = new[] { "env.x", "env.y", "env.z" }
-            .Concat(shown.Outputs.SelectMany(o => new[] { o.Role + ".x", o.Role + ".y", o.Role + ".z" })).All(m.ContainsKey);
+            .Concat(shown.Outputs.SelectMany(o => new[] { o.Role + ".x", o.Role + ".y", o.Role + ".z" })).All(k => m.TryGetValue(k, out var size) && size <= 90);
         lines.Add(new(CadTexts["PenHolder.Panel.Judge.Default"], fine ? CadTexts.Format("PenHolder.Panel.Judge.DefaultYes", DeviceStandParameterResolver.F(90)) : CadTexts.Format("PenHolder.Panel.Judge.DefaultOver", DeviceStandParameterResolver.F(90)), "Design.DeviceStand.Summary.Default"));
         lines.Add(new(CadTexts["PenHolder.Panel.Judge.Device"], DeviceStandDeviceText(shown), "Design.DeviceStand.Summary.Target"));
         lines.Add(new(CadTexts["DeskPlate.Summary.Count"], CadTexts.Format("DeviceStand.Summary.CountValue", shown.Outputs.Count), "Design.DeviceStand.Summary.Count"));
@@ -113,7 +112,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 shown.Outputs.Select(o => CadTexts.Format(
                     "DeviceStand.Panel.TargetPiece",
                     DeviceStandRoleName(o.Role),
-                    DsT3(m[o.Role + ".x"], m[o.Role + ".y"], m[o.Role + ".z"])))));
+                    DsT3(m.GetValueOrDefault(o.Role + ".x"), m.GetValueOrDefault(o.Role + ".y"), m.GetValueOrDefault(o.Role + ".z"))))));
     }
 
     /// <summary> 판의 머리와 블록 전체를 다시 그린다. </summary>
