@@ -189,8 +189,13 @@ namespace Brinelor.Desktop.App.ViewModels
                 // overwrites the current one.
                 if (token.IsCancellationRequested
                     || !ReferenceEquals(vm, _emtPanel)
-                    || _emtEvalKey != key
-                    || CadProjectOwner != owner) return;
+                    || _emtEvalKey != key) return;
+                if (CadProjectOwner != owner)
+                {
+                    _emtEvalKey = null;
+                    vm.RefreshResolution();
+                    return;
+                }
                 _emtLastModel = model;
                 // Clearing the key lets the next resolution pass start a fresh evaluation instead
                 // of treating this key as still running.
@@ -288,6 +293,15 @@ namespace Brinelor.Desktop.App.ViewModels
             }
             catch (OperationCanceledException) when (token.IsCancellationRequested)
             {
+            }
+            catch (Exception ex) when (ex is InvalidOperationException or InvalidDataException or ArgumentException)
+            {
+                // A failed search is stored as an empty result for this key, so the panel stops
+                // reporting a running search and no retry loop starts.
+                if (!ReferenceEquals(vm, _emtPanel) || _emtFixKey != key) return;
+                _emtFixes = (key, System.Array.Empty<EmbossToolFix>());
+                _emtFixCancel = null;
+                RefreshEmbossToolPanel();
             }
         }
 
