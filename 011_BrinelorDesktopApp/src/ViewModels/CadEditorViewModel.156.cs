@@ -200,7 +200,14 @@ public sealed partial class CadEditorViewModel : ObservableObject
             await Task.Delay(450, cancellation.Token);
             // Awaiting the previous task serializes rebuilds, so two ApplyFeatureProgramAsync
             // calls never overlap even when the earlier one was not cancelled in time.
-            await previous;
+            try
+            {
+                await previous;
+            }
+            catch (Exception ex)
+            {
+                Trace.TraceError("{0}", ex);
+            }
             // The token is checked again because it may have been cancelled while waiting on the
             // previous rebuild.
             cancellation.Token.ThrowIfCancellationRequested();
