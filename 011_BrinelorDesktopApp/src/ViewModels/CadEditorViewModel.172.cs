@@ -294,6 +294,18 @@ public sealed partial class CadEditorViewModel : ObservableObject
         }
         catch (OperationCanceledException) when (token.IsCancellationRequested)
         { }
+        catch (Exception ex) when (ex is InvalidOperationException or InvalidDataException or ArgumentException)
+        {
+            // A failed search is stored as an empty result for this key, so the panel stops
+            // reporting a running search and no retry loop starts. A superseded run is ignored.
+            if (!ReferenceEquals(vm, _hstPanel) || _hstFixKey != key)
+            {
+                return;
+            }
+            _hstFixes = (key, []);
+            _hstFixCancel = null;
+            RefreshHandStampPanel();
+        }
     }
 
     internal async Task WaitHandStampBackgroundAsync()
