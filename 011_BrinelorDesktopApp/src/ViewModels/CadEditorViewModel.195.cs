@@ -260,7 +260,7 @@ public sealed partial class CadEditorViewModel
                 case "st":
                     if (!StillCurrent()) break;
                     Dictionary<string, TemplateParameterValue> complete =
-                        HolidayPendantValues();
+                        new(before, StringComparer.Ordinal);
                     string fromStructure = HolidayPendantParameterResolver.Structure(complete);
                     string to = HolidayPendantParameterResolver.Structure(values);
                     HolidayPendantSwitchPlan plan =
