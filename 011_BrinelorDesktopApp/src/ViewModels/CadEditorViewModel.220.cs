@@ -450,6 +450,11 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // Picking a foot also selects its side, so the side view follows the picked foot.
             _kplSide = region == "footL" ? "L" : "R";
             OnPropertyChanged(nameof(KnobPullSide));
+            RefreshKnobPullObservation();
+            if (_kplViewMode == "section" && _kplSection == "nut")
+            {
+                SchedulePreviewRefresh(true);
+            }
         }
         // Hidden tabs are searched only when no tab is visible, so a region normally selects among
         // the tabs shown.
