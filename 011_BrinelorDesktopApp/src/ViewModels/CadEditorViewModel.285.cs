@@ -227,7 +227,13 @@ public sealed partial class CadEditorViewModel
         UpdatePenHolderEligibility();
         // The seed is incremented before it is passed, so the stored request number and the call
         // argument are the same value.
-        _penFontRequests[slot] = (++_penFontRequestSeed, ApplyPenHolderFontAsync(slot, face, vm, edit, _penFontRequestSeed));
+        var request = ++_penFontRequestSeed;
+        _penFontRequests[slot] = (request, Task.CompletedTask);
+        var applying = ApplyPenHolderFontAsync(slot, face, vm, edit, request);
+        if (_penFontRequests.TryGetValue(slot, out var pending) && pending.Item1 == request)
+        {
+            _penFontRequests[slot] = (request, applying);
+        }
     }
 
     // Only the newest request for a slot may store its result.
