@@ -115,8 +115,8 @@ public sealed partial class CadEditorViewModel
         await Task.Delay(TemplateSettingsViewModel.DefaultChangeDelay);
         // The deferred text is applied only if the same edit session is open and the queued text
         // and the panel text both still equal the text captured before the delay. The field must
-        // also not have gained a draft error meanwhile; otherwise the newer state wins and this
-        // call does nothing.
+        // also not have gained a draft error meanwhile; otherwise the newer state wins. When only
+        // the queued text moved on, the delay starts again for the newer text.
         if (ReferenceEquals(edit, _pltEdit) && _pltDeferredDrafts.TryGetValue(field, out var queued)
             && queued == text && _pltPanel is { } panel
             && panel.Fields.TryGetValue(field, out var current) && current.Text == text
@@ -126,6 +126,9 @@ public sealed partial class CadEditorViewModel
             edit.ChangeDraft(field, text);
             ShowPlantLabelLastValidForRawInput(edit);
         }
+        else if (ReferenceEquals(edit, _pltEdit) && _pltDeferredDrafts.TryGetValue(field, out var latest)
+            && latest != text)
+            _ = DeferPlantLabelDraftAsync(edit, field);
     }
 
     private void ShowPlantLabelLastValidForRawInput(TemplateEditSession<CadPartSetTemplateInstance> edit)
