@@ -153,7 +153,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
 
         IEnumerable<string[]> Split(int at, int index)
         {
-            var tail = literals[1..].Sum(l => l.Length);
+            var tail = literals[(index + 1)..].Sum(l => l.Length);
             if (index == slots.Length)
             {
                 // A reading counts only if the closing literal reaches exactly to the end of the
@@ -166,9 +166,9 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // come.
             for (var length = 1; at + length + tail <= piece.Length; length++)
             {
-                // inner separators are at least a character apart, so an empty run can
-                // only join the neighbour on the other side to make one of them
-                if (!lastSlot && (length == 0 || literals[index + 1].Contains(piece[at + length]))) continue;
+                // a run before an inner literal must end exactly where that literal
+                // stands in the piece
+                if (!lastSlot && string.CompareOrdinal(piece, at + length, literals[index + 1], 0, literals[index + 1].Length) != 0) continue;
                 args[slots[index]] = piece.Substring(at, length);
                 foreach (var rest in Split(at + length + literals[index + 1].Length, index + 1)) yield return rest;
             }
