@@ -125,7 +125,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // the columns split into.
             if (m.Form == "holes" && m.Layout is { } lay)
                 sizeLines.Add(new(CadTexts["ToothbrushRack.Size.Derived"], ToothbrushRackParameterResolver.E(values, "layBy") == "pitch"
-                        ? CadTexts.Format("ToothbrushRack.Size.DerivedOuter", TbrMm(ToothbrushRackParameterResolver.N(values, "W")), TbrMm(ToothbrushRackParameterResolver.N(values, "D")))
+                        ? CadTexts.Format("ToothbrushRack.Size.DerivedOuter", TbrMm(m.W), TbrMm(m.D))
                         : CadTexts.Format("ToothbrushRack.Size.DerivedPitch", double.IsFinite(lay.Pitch) ? TbrMm(lay.Pitch) : "—", double.IsFinite(lay.RowPitch) ? TbrMm(lay.RowPitch) : "—"), "Design.ToothbrushRack.Size.Derived"));
             // For a two-part model the assembly format is used, followed by one line per member
             // size. The tray height prints as a dash when there is no tray.
