@@ -112,7 +112,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         var eps = 1e-6 * Math.Max(1.0, hi - lo);
         List<(double A, double B)> Gaps(Func<TorviNia.Core.Models.CadVector2, bool> pick)
         {
-            var angs = ring.Where(pick).Select(p => Math.Atan2(p.Y, p.X)).OrderBy(a => a).ToList();
+            var angs = ring.Where(pick).Select(p => alongY ? Math.Atan2(p.X, p.Y) : Math.Atan2(p.Y, p.X)).OrderBy(a => a).ToList();
             // Repeating the first angle plus 2π closes the circle, so the gap that wraps past ±π
             // is included; a single point yields one full-turn gap.
             angs = angs.Concat(angs.Take(1).Select(a => a + Math.PI * 2)).ToList();
@@ -131,10 +131,10 @@ public sealed partial class CadEditorViewModel : ObservableObject
             if (best is null || Math.Abs(c) < Math.Abs(best.Value)) best = c;
         }
         var theta = best ?? lowGaps.MinBy(r => Math.Abs(r.A)).A;
-        // In the X case sine and cosine are swapped, so theta is measured from the other axis.
+        // In the Y case sine and cosine are swapped, so theta is measured from the other axis.
         TorviNia.Core.Models.CadVector2 PointAt(double a) => alongY
-            ? new TorviNia.Core.Models.CadVector2(Math.Cos(theta) * a, Math.Sin(theta) * a)
-            : new TorviNia.Core.Models.CadVector2(Math.Sin(theta) * a, Math.Cos(theta) * a);
+            ? new TorviNia.Core.Models.CadVector2(Math.Sin(theta) * a, Math.Cos(theta) * a)
+            : new TorviNia.Core.Models.CadVector2(Math.Cos(theta) * a, Math.Sin(theta) * a);
         return (PointAt(lo), PointAt(hi));
     }
     internal static double[] Flatten(TorviNia.Core.Models.CadVector2[] ring) => ring.SelectMany(p => new[] { p.X, p.Y }).ToArray();
