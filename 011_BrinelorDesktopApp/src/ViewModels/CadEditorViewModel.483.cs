@@ -339,7 +339,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             d.Id == assembly.Occurrences.Single(partScope.matchOccurrence ??= p =>
                 p.Id == partScope.part.Id).DefinitionId;
         internal Vector3 ToPoint(CadVector3 p) => CadEditorViewModel.ToScenePoint(pose.Point(p));
-        internal Vector3 ToDirection(CadVector3 p) => CadEditorViewModel.ToSceneDirection(pose.Point(p));
+        internal Vector3 ToDirection(CadVector3 p) => CadEditorViewModel.ToSceneDirection(pose.Direction(p));
     }
     private sealed class BrepContinuityEdgeScope
     {
