@@ -187,10 +187,10 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // nested source. This predicate reads groupedObjectIds lazily, so it sees additions made
         // by addGroup.
         bool visible(CadObject item) => (document.Items == null || !item.ItemId.HasValue) && !groupedObjectIds.Contains(item.Id) && !archivedIds.Contains(item.Id) && !nestedSourceIds.Contains(item.Id);
-        // Only root groups qualify here. They need the same two-member, all-members-known rule
-        // used when the seed set was built above, and nested groups are reached through addGroup's
+        // Only root groups qualify here. They need at least two members, all present in the
+        // document, and nested groups are reached through addGroup's
         // recursion.
-        foreach (CadGroup group in document.Groups.Where(group => !group.ParentGroupId.HasValue && group.MemberObjectIds.Count >= 2 && group.MemberObjectIds.All(groupedObjectIds.Contains)))
+        foreach (CadGroup group in document.Groups.Where(group => !group.ParentGroupId.HasValue && group.MemberObjectIds.Count >= 2 && group.MemberObjectIds.All(id => document.Objects.Any(item => item.Id == id))))
         {
             addGroup(group, 0, null);
         }
