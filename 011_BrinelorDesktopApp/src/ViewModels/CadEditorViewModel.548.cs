@@ -47,17 +47,17 @@ public sealed partial class CadEditorViewModel : ObservableObject
         }
 
         _srkDelay?.Cancel();
+        var source = input ?? SpongeRackValues();
         IReadOnlyDictionary<string, TemplateParameterValue> values =
-            SpongeRackParameterResolver.SyncDerived(input ??
-                SpongeRackValues());
+            SpongeRackParameterResolver.SyncDerived(source);
         // Write derived values back to the panel only when some derived key was missing, so a
         // complete set does not trigger another edit.
         if (input is null &&
             SpongeRackParameterResolver.DerivedKeys.Any(key =>
-                !values.ContainsKey(key)))
+                !source.ContainsKey(key) && values.ContainsKey(key)))
         {
             SetSpongeRackValues(
-                SpongeRackParameterResolver.DerivedKeys.ToDictionary(
+                SpongeRackParameterResolver.DerivedKeys.Where(values.ContainsKey).ToDictionary(
                     key => key,
                     key => values[key],
                     StringComparer.Ordinal));
