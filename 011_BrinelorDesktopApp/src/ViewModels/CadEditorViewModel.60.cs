@@ -263,7 +263,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 cancellation.Token.ThrowIfCancellationRequested();
                 // A finished but outdated run must not overwrite the cleared inspection or the
                 // status set by newer work.
-                if (!IsCurrentBrepWork(cancellation, inputGeneration)) return;
+                if (!IsCurrentBrepWork(cancellation, inputGeneration) || generation != _brepEngineeringGeneration) return;
                 _brepEngineeringInspection = inspection;
                 BrepStatus = CadTexts["Brep.Ready"];
             }
