@@ -309,13 +309,13 @@ public sealed partial class CadEditorViewModel
             JsonNode? Segment(JsonNode? reference) => reference?["segment"]?.GetValue<string>() is { } id
                 ? segments.FirstOrDefault(s => s!["id"]!.GetValue<string>() == id)
                 : null;
-            static string Summary(JsonNode? segment)
+            string Summary(JsonNode? segment)
             {
                 if (segment is null) return "?";
                 var start = segment["start"]!.GetValue<int>();
                 // A segment's end point is the next point index, wrapping to 0 after the last, so
                 // the profile is treated as closed; with 4 points, start 3 gives P3–P0.
-                var end = (start + 1) % segment["parameters"]!["points"]!.AsArray().Count;
+                var end = (start + 1) % sketch["parameters"]!["points"]!.AsArray().Count;
                 return $"P{start}–P{end}";
             }
             return $"{sketch["id"]!.GetValue<string>()} / {Summary(Segment(corner["parameters"]!["segments"]![0]))} → {Summary(Segment(corner["parameters"]!["segments"]![1]))}";
