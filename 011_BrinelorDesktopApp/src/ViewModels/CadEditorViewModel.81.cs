@@ -254,7 +254,7 @@ public sealed partial class CadEditorViewModel
             {
                 case "style" when BeginCableWinderConfirm():
                     var to = CableWinderParameterResolver.E(values, "style");
-                    var prior = CableWinderInputBeforeClick(values);
+                    var prior = before;
                     var change = await Task.Run(() => CableWinderParameterResolver.StyleSwitch(prior, to));
                     // Once the panel has started cancellation tracking, the dialog is never shown
                     // and the change counts as declined.
@@ -278,7 +278,7 @@ public sealed partial class CadEditorViewModel
                     break;
                 case "lexp" when BeginCableWinderConfirm():
                     to = CableWinderParameterResolver.E(values, field);
-                    var lengthChange = CableWinderParameterResolver.LengthSwitch(CableWinderInputBeforeClick(values), to);
+                    var lengthChange = CableWinderParameterResolver.LengthSwitch(before, to);
                     // A blocked length change only informs the user. The dialog has no confirm
                     // button, and the field is put back with the first diagnostic as the reason.
                     if (lengthChange.Blocked)
@@ -298,7 +298,7 @@ public sealed partial class CadEditorViewModel
                     // "A".
                     var end = field[..1];
                     to = CableWinderParameterResolver.E(values, field);
-                    prior = CableWinderInputBeforeClick(values);
+                    prior = before;
                     var typeChange = await Task.Run(() => CableWinderParameterResolver.ClipTypeSwitch(prior, end, to));
                     confirmed = !CableWinderStepStale() &&
                         await AskCableWinderAsync(CadTexts.Format("CableWinder.TypeChange.Title", end, CableWinderChoiceName(field, to)),
