@@ -33,6 +33,7 @@ public sealed partial class CadEditorViewModel
         }
 
         AssemblyError = "";
+        var ownsBusy = false;
         try
         {
             // Checked inside the try so these refusals appear as AssemblyError rather than
@@ -44,6 +45,7 @@ public sealed partial class CadEditorViewModel
             if (!platform.IsBounded)
                 throw new InvalidOperationException("请先在设计页选择明确尺寸的目标参考平台。");
             IsBusy = true;
+            ownsBusy = true;
             // The document reference is captured before the await; the session may move on while
             // meshes compile.
             var meshes = await _meshCompiler.CompileAssemblyPartsAsync(document, cancellationToken);
@@ -77,9 +79,10 @@ public sealed partial class CadEditorViewModel
         }
         finally
         {
-            // Cleared on every path, including failures and exceptions not caught above, so the
-            // editor never stays busy.
-            IsBusy = false;
+            // Cleared on every path where this command set it, including failures and exceptions
+            // not caught above, so the editor never stays busy.
+            if (ownsBusy)
+                IsBusy = false;
         }
     }
 
