@@ -218,7 +218,7 @@ public sealed partial class CadEditorViewModel
     {
         var snapshots = BearingHousingProjectSnapshots(values);
         var reference = BearingHousingParameterResolver.T(values, "spec.ref").Trim();
-        // The first option has an empty key and means unlink; picking it is ignored by the pick
+        // The first option has an empty key and means unlink; picking it clears the link in the pick
         // handler.
         var options = new List<DeskPlateSelectorOption> { new("", BrhT("Design.BearingHousing.Spec.PickNone")) };
         options.AddRange(snapshots.Select(s => new DeskPlateSelectorOption(s.Key,
@@ -269,7 +269,7 @@ public sealed partial class CadEditorViewModel
     private async Task BearingHousingSpecPickedAsync(
         TemplateEditSession<CadPartSetTemplateInstance> edit, string key)
     {
-        if (edit is null || !ReferenceEquals(edit, _brhEdit) || _brhPanel is null || key.Length == 0) return;
+        if (edit is null || !ReferenceEquals(edit, _brhEdit) || _brhPanel is null) return;
         var values = BearingHousingValues();
         // Re-picking the linked key is skipped only while its snapshot is still stored; if the
         // snapshot is missing, the pick re-links to restore it.
