@@ -283,6 +283,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // For example, with a hole margin of 3 and mx 2.5, the lower bound 3 fails.
         var keepable = mx >= Math.Max(2, edge) - SplitCollarAxisRotationTolerance && mx <= 20 && (!four || my >= Math.Max(2, edge) - SplitCollarAxisRotationTolerance && my <= 20) && SameDoorSignPitch(TorviNia.Geometry.Templates.DoorSign.DoorSignGeometry.SolveAuto(outline, four, radius, mx, four ? my : 0, edge), px, py);
         var options = new List<(string, string, string)>();
+        if (keepable) { options.Add(("keep", CadTexts.Format("DoorSign.Rules.ReverseValue", PitchText(mx, my)), "soft")); }
         if (derived is { } automatic) { options.Add(("derived", CadTexts.Format("DoorSign.Rules.UseDerived", TorviNia.Core.Templates.DoorSignParameterResolver.F(px), TorviNia.Core.Templates.DoorSignParameterResolver.F(2 * automatic.X), four ? CadTexts.Format("DoorSign.Rules.VerticalChange", TorviNia.Core.Templates.DoorSignParameterResolver.F(py), TorviNia.Core.Templates.DoorSignParameterResolver.F(2 * automatic.Y)) : ""), "soft")); }
         else { options.Add(("derived", CadTexts["DoorSign.Rules.SwitchAnyway"], "soft")); }
         var lines = new List<DeskPlateLine>
