@@ -231,13 +231,13 @@ public sealed partial class CadEditorViewModel
 				Code = (exception as EmbossToolGenerationException)?.Code ?? (exception as PartSetBlockedException)?.Code
 			}], true);
 			// Measured once here, not when the status is read later.
-			var keptVersion = edit.Committed?.ResultVersion;
+			var keptVersion = edit.Committed?.ResultVersion; var keptApplied = edit.IsApplied;
 			// Blocked part sets and failures with no field are worded as affecting the whole
 			// result.
 			var wholeReason = exception is PartSetBlockedException || field is null;
 			vm.SetLocalizedStatus(() => EmtT(keptVersion is { } kv
-				? (wholeReason ? $"{_emtKeyPrefix}Host.Kept{(_emtEdit.IsApplied ? "Whole" : "Draft")}.v{kv}"
-					: $"{_emtKeyPrefix}Host.KeptMember{(_emtEdit.IsApplied ? "Whole" : "Draft")}.v{kv}")
+				? (wholeReason ? $"{_emtKeyPrefix}Host.Kept{(keptApplied ? "Whole" : "Draft")}.v{kv}"
+					: $"{_emtKeyPrefix}Host.KeptMember{(keptApplied ? "Whole" : "Draft")}.v{kv}")
 				: $"{_emtKeyPrefix}Host.NothingToKeep"));
 			// A switch that just lost this build says what is still there to confirm, only while this build is the one it restaged.
 			if (_emtSwitchDraftNote is { } switchDraft && switchDraft.Hash == CadTemplateInstance.Hash(values))
