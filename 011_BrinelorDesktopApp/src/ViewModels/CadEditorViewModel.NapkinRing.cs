@@ -203,7 +203,7 @@ public sealed partial class CadEditorViewModel
         NapkinRingOwnerToken CaptureNapkinRingOwner() => owner;
     }
 
-    internal static System.Collections.Generic.IReadOnlyList<string> NapkinRingSwitchFields { get; } = ["nk.use", "tr.use", "nk.src", "graphic", "import"];
+    internal static System.Collections.Generic.IReadOnlyList<string> NapkinRingSwitchFields { get; } = ["nk.use", "tr.use", "nk.src", "i.src", "graphic", "import"];
     static bool NapkinRingSwitchMayConfirm(string field) => NapkinRingSwitchFields.Contains(field);
 
     internal static bool IsNapkinRingStructuralField(string field) => NapkinRingSwitchFields.Contains(field) || field is "t1.am" or "bd.on" or "nk.sh" or "nk.kn" or "mv.zm" or "lay" or "r.fo" or "nk.use" or "tr.use" or "nk.src" or "preset" or "nk.cov" or "pr.mat" or "import" or "out.pose" or "evidence" or "tr.keep" or "graphic" or "content" or "correction";
