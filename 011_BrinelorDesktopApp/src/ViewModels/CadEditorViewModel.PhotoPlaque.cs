@@ -121,7 +121,7 @@ public sealed partial class CadEditorViewModel
         var owner = _session.PartSets.FirstOrDefault(x => x.Instance.InstanceId == edit.InstanceId)?.Instance;
         // An item belongs to this plaque either through the owner's outputs or through the
         // role-to-item map. Any other item is not blocked by this session.
-        if (owner is null || !owner.Outputs.Any(o => o.ItemId == itemId) && !_plqItemIds.ContainsValue(itemId)) return null;
+        if ((owner is null || !owner.Outputs.Any(o => o.ItemId == itemId)) && !_plqItemIds.ContainsValue(itemId)) return null;
         var name = _session.Items.FirstOrDefault(i => i.Id == itemId)?.Name ?? _plqName;
         string cause; bool whole = false;
         var errors = edit.DraftErrors.ToArray();
