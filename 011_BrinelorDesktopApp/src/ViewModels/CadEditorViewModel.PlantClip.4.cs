@@ -104,5 +104,8 @@ public sealed partial class CadEditorViewModel
     }
 
     private static CadVector3[] PlantClipXYPt(double cx, double cy, double dy, double z) =>
-        new[] { new CadVector3(cx - dy, cy, z) };
+        Enumerable.Range(0, 64)
+            .Select(i => Math.PI + 2 * Math.PI * i / 64)
+            .Select(t => new CadVector3(cx + dy * Math.Cos(t), cy + dy * Math.Sin(t), z))
+            .ToArray();
 }
