@@ -167,7 +167,7 @@ public sealed partial class CadEditorViewModel
                 // Size must be absent (empty), or exactly three finite numbers; a present but
                 // non-array "s" yields null and the row is discarded. Any non-numeric or
                 // non-finite element became NaN above and also discards the row.
-                if (size is not (null or [_, _, _])
+                if (size is not (null or [] or [_, _, _])
                     || size is not null && !size.All(double.IsFinite)) continue;
                 if (!Guid.TryParseExact(Text("i"), "N", out var itemId)
                     || Count("iv", 1) is not { } instanceVersion
