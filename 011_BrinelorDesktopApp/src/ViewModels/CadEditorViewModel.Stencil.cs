@@ -49,8 +49,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         {
             ["o.src"] = new TemplateEnumValue("lib"),
         };
-        var plan = await Task.Run(() => StencilParameterResolver.DimensionSwitch(
-            basis, "o.lib", shapeKey, StencilSwitchEvaluate));
+        var plan = await StencilSwitchPlanAsync(basis, "o.lib", shapeKey);
         if (!ReferenceEquals(edit, _stcEdit) || !ReferenceEquals(vm, _stcPanel))
         {
             return;
