@@ -136,6 +136,7 @@ public sealed partial class CadEditorViewModel
                 // left out instead of failing the whole build.
                 try { texts[slot] = await StorageLabelOutlineAsync(slot, StorageLabelParameterResolver.T(values, slot), StorageLabelParameterResolver.T(values, StorageLabelParameterResolver.FontParameter(slot)), token); }
                 catch (StorageLabelGenerationException) { }
+                catch (TemplateHostFailureException) { }
             }
         var patterns = new Dictionary<string, TemplateVectorRegion>(StringComparer.Ordinal);
         foreach (var (parameter, assetId) in StorageLabelParameterResolver.RequiredPatterns(values))
