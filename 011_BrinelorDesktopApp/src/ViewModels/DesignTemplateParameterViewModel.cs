@@ -118,6 +118,11 @@ public partial class DesignTemplateParameterViewModel : ObservableObject
                 viewModel.SelectionChanged += OnPartSelectionChanged;
                 return viewModel;
             }).ToArray();
+            _complexValue = new TemplatePartSelectionValue(
+                PartSelectionGroups.ToDictionary(
+                    group => group.GroupId,
+                    group => group.SelectedOption ?? string.Empty,
+                    StringComparer.Ordinal));
         }
     }
 
