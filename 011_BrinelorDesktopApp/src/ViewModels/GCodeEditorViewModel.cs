@@ -283,7 +283,7 @@ public sealed partial class GCodeEditorViewModel : ObservableObject, IDisposable
         }
         // For the final layer with no shutdown line, this returns the last marker, or else the
         // last character. Empty text yields -1, which is reported as not found.
-        return requested == int.MaxValue ? Math.Max(lastLayer, text.Length - 1) : -1;
+        return requested == int.MaxValue ? (lastLayer >= 0 ? lastLayer : text.Length - 1) : -1;
     }
 
     [RelayCommand]
