@@ -500,7 +500,8 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         {
             SetDeviceFileStatus("Device.File.DeleteCancelled");
         }
-        catch (Exception exception) when (exception is IOException or HttpRequestException or InvalidDataException or InvalidOperationException)
+        catch (Exception exception) when (exception is IOException or HttpRequestException or JsonException or InvalidDataException or
+            InvalidOperationException or SocketException or TimeoutException)
         {
             // A failed delete returns before the close call below, so the dialog stays open and
             // shows the error.
@@ -646,8 +647,8 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         {
             var updated = await _printerManager.UpdateDeviceSettingsAsync(request, cancellationToken);
             _lastDeviceSettingsSnapshot = updated;
-            // When no restart is needed, an empty string is passed as the note argument.
-            SetDeviceManagementStatus("Device.Management.Applied", updated.ConfigurationRestartRequired ? "Device.Management.RestartNote" : string.Empty);
+            // When no restart is needed, an empty message is passed as the note argument.
+            SetDeviceManagementStatus("Device.Management.Applied", updated.ConfigurationRestartRequired ? DesktopDisplayMessage.Resource("Device.Management.RestartNote") : DesktopDisplayMessage.Empty);
         }
         catch (OperationCanceledException)
         {
