@@ -750,6 +750,21 @@ public sealed partial class MainWindowViewModel
         }
 
         var ratio = value / currentSize;
+        // The bounds reflect the applied scale, while the editor percent may differ from it, so the
+        // ratio is taken against the size the editor currently shows.
+        if (WorkspaceSnapshot?.SelectedObject?.Transform is { } transform)
+        {
+            var (appliedPercent, editorPercent) = axis switch
+            {
+                WorkspaceTransformAxis.X => (transform.EffectiveScaleX * 100.0, ModelScaleXPercent),
+                WorkspaceTransformAxis.Y => (transform.EffectiveScaleY * 100.0, ModelScaleYPercent),
+                _ => (transform.EffectiveScaleZ * 100.0, ModelScaleZPercent)
+            };
+            if (appliedPercent > 0 && editorPercent > 0)
+            {
+                ratio *= appliedPercent / editorPercent;
+            }
+        }
         _synchronizingModelScale = true;
         try
         {
