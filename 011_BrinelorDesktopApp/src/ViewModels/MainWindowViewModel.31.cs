@@ -71,7 +71,9 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             // Range values are relative to the parent's bottom. The end is clamped between the
             // start and the parent's height, so a modifier extending past the object is shown
             // clipped.
-            HeightRangeStartMm = Math.Max(0, modifier.Bounds.MinZ - target.Bounds.MinZ);
+            HeightRangeStartMm = Math.Min(
+                Math.Max(0, modifier.Bounds.MinZ - target.Bounds.MinZ),
+                target.Bounds.Height);
             HeightRangeEndMm = Math.Clamp(
                 modifier.Bounds.MaxZ - target.Bounds.MinZ,
                 HeightRangeStartMm,
