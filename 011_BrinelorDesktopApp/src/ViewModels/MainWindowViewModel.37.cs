@@ -508,10 +508,10 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         // caller's token. It is disposed when the method exits, so the finally block must stop
         // publishing it.
         using var linked = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
-        // A previous source still held here is disposed before replacement. Cancel on a disposed
-        // source throws, so the field must never point at one that a finished run already
-        // disposed.
-        _modelingTaskCancellation?.Dispose();
+        // A previous source still held here is cancelled before replacement, and its own run
+        // disposes it. Cancel on a disposed source throws, so the field must never point at one
+        // that a finished run already disposed.
+        _modelingTaskCancellation?.Cancel();
         _modelingTaskCancellation = linked;
         IsModelingTaskActive = true;
         SetModelingTaskStatus("Modeling.Status.Resuming", template.Name);
