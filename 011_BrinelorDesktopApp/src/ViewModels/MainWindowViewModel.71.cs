@@ -86,8 +86,10 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         {
             SetSendTargetSummaryText("Send.Runtime.Device.NotSelected");
             SetProtocolStatus("Device.Protocol.SelectPrinter");
-            // With no printer selected, the shell status and probe notifications below are
-            // skipped.
+            // With no printer selected, the shell status and probe notifications are raised here
+            // before returning.
+            OnPropertyChanged(nameof(ShellDeviceStatusText));
+            OnPropertyChanged(nameof(CanProbeSelectedDevice));
             return;
         }
         else
