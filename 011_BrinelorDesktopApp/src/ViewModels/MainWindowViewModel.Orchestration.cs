@@ -383,7 +383,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     [RelayCommand]
     private async Task OpenSelectedQueueJobAsync(CancellationToken cancellationToken)
     {
-        if (SelectedQueueJob is null)
+        if (SelectedQueueJob is not { } queueJob)
         {
             SetLocalizedStatus("Workspace.Status.QueueSelectionRequired");
             return;
@@ -393,8 +393,8 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         // artifact id and SHA-256 must match the ledger entry. This keeps a replaced or edited
         // file from being sent under the job's name.
         var verification = await _artifactManifestService.VerifyGCodeAsync(
-            SelectedQueueJob.ManifestPath,
-            SelectedQueueJob.GCodePath,
+            queueJob.ManifestPath,
+            queueJob.GCodePath,
             cancellationToken);
         if (!verification.CanSend || verification.Manifest is null)
         {
@@ -403,8 +403,8 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             return;
         }
 
-        if (!string.Equals(verification.Manifest.ArtifactId, SelectedQueueJob.ArtifactId, StringComparison.Ordinal) ||
-            !string.Equals(verification.Manifest.GCodeSha256, SelectedQueueJob.GCodeSha256, StringComparison.OrdinalIgnoreCase))
+        if (!string.Equals(verification.Manifest.ArtifactId, queueJob.ArtifactId, StringComparison.Ordinal) ||
+            !string.Equals(verification.Manifest.GCodeSha256, queueJob.GCodeSha256, StringComparison.OrdinalIgnoreCase))
         {
             SetLocalizedStatus("Workspace.Status.QueueIdentityMismatch", true);
             return;
@@ -412,19 +412,19 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
 
         _queuedArtifactReference = new PrintArtifactReference(
             verification.Manifest.ArtifactId,
-            SelectedQueueJob.GCodePath,
+            queueJob.GCodePath,
             verification.Manifest.GCodeSha256,
             true,
-            SelectedQueueJob.MachineType)
+            queueJob.MachineType)
         {
-            ModelDisplayName = verification.Manifest.ModelDisplayName ?? SliceOutputPathFactory.GetModelName(SelectedQueueJob.ModelName),
+            ModelDisplayName = verification.Manifest.ModelDisplayName ?? SliceOutputPathFactory.GetModelName(queueJob.ModelName),
             RequiredMotionBlock = verification.Manifest.RequiredMotionBlock
         };
         // Only one artifact source is active at a time. The external references are cleared here,
         // just as the queued reference is cleared in the other send flows.
         _externalArtifactReference = null;
         _externalArtifactDraft = null;
-        _activeQueueJobId = SelectedQueueJob.JobId;
+        _activeQueueJobId = queueJob.JobId;
         IsQueueJobSendFlow = true;
         IsExternalArtifactSendFlow = false;
         // The dialog state is reset the same way as in OpenSendDialogAsync, so nothing from an
