@@ -48,6 +48,7 @@ public sealed partial class GCodeInspector
         double? filamentMm = null;
         var extrudedFilamentMm = 0.0;
         var absoluteExtrusion = true;
+        var absoluteXyz = true;
         var toolIndex = 0;
         // Tool 0 is seeded because E moves before any T command are charged to tool 0;
         // TrackFilamentUsage indexes this map without a lookup guard.
@@ -84,6 +85,7 @@ public sealed partial class GCodeInspector
                 TrackFilamentUsage(
                     line,
                     ref absoluteExtrusion,
+                    ref absoluteXyz,
                     ref toolIndex,
                     toolStates,
                     ref extrudedFilamentMm);
@@ -281,6 +283,7 @@ public sealed partial class GCodeInspector
     private static void TrackFilamentUsage(
         string line,
         ref bool absoluteExtrusion,
+        ref bool absoluteXyz,
         ref int toolIndex,
         IDictionary<int, ToolExtrusionState> states,
         ref double totalExtrusion)
@@ -318,6 +321,13 @@ public sealed partial class GCodeInspector
             return;
         }
 
+        // G91 makes E relative as well, whatever M82 said; G90 hands E back to the M82/M83 mode.
+        if (command is "G90" or "G91")
+        {
+            absoluteXyz = command == "G90";
+            return;
+        }
+
         // Safe without a lookup because tool 0 is seeded and every accepted T command adds its
         // entry before it is selected.
         var state = states[toolIndex];
@@ -340,8 +350,8 @@ public sealed partial class GCodeInspector
 
         // Absolute mode measures against the last E of this tool; relative mode takes the value as
         // the delta. E.g. E10 after E12 is a 2 mm retraction.
-        var delta = absoluteExtrusion ? readValue - state.Position : readValue;
-        state.Position = absoluteExtrusion ? readValue : state.Position + readValue;
+        var delta = absoluteExtrusion && absoluteXyz ? readValue - state.Position : readValue;
+        state.Position = absoluteExtrusion && absoluteXyz ? readValue : state.Position + readValue;
 
         if (delta < 0)
         {
