@@ -78,6 +78,26 @@ public sealed class GCodeTests : IDisposable
     }
 
     [Fact]
+    public void InspectorCountsExtrusionOfARelativePositioningMoveAsADelta()
+    {
+        // Under G91 the E1 of the last move is 1 mm more, although M82 is in force: 3 mm in all.
+        var text = Sample.Replace("; filament used [mm] = 123.4\n", string.Empty)
+            .Replace("G1 X10 Y20 E3.0", "G91\nG1 X-10 E1\nG90");
+
+        Assert.Equal(3, new GCodeInspector().Inspect(Write(text)).Summary.FilamentUsedMillimeters);
+    }
+
+    [Fact]
+    public async Task PreviewReadsARetractionUnderRelativePositioningAsADelta()
+    {
+        using var document = await new GCodePreviewParser().ParseAsync(Write(Sample.Replace("G1 X20 Y20 E2.0", "G1 X20 Y20 E2.0\nG91\nG1 E-0.8\nG90")));
+
+        var retraction = Assert.Single(document.Layers.SelectMany(layer => layer.RetractionMarkers),
+            marker => marker.Kind == GCodeRetractionKind.Retract);
+        Assert.Equal(0.8, retraction.AmountMillimeters, 6);
+    }
+
+    [Fact]
     public async Task PreviewParsesLayersAndBuildsExtrusionTubes()
     {
         using var document = await new GCodePreviewParser().ParseAsync(Write(Sample));
