@@ -185,6 +185,22 @@ public sealed class WorkspaceTests : IDisposable
     }
 
     [Fact]
+    public async Task ErasingAHeightBandRemovesTheMaterialPaintedThere()
+    {
+        var workspace = new ModelWorkspaceService();
+        await workspace.LoadAsync([WriteBoxStl("box.stl", 10, 10, 10)]);
+        var bounds = workspace.CreateSnapshot().Objects[0].Bounds;
+        var below = new WorkspacePoint3((bounds.MinX + bounds.MaxX) / 2, bounds.MinY, bounds.MinZ - 1);
+
+        workspace.BeginInteractiveEdit();
+        Assert.Equal(12, workspace.AddFacePaintInteractive(WorkspaceFacePaintKind.MaterialExtruder, 0, below, 20, 2, WorkspaceFaceSelectionMode.HeightRange));
+        Assert.True(workspace.EraseMaterialFacePaintInteractive(0, below, 20, WorkspaceFaceSelectionMode.HeightRange));
+        workspace.CommitInteractiveEdit();
+
+        Assert.Empty(workspace.CaptureFacePaints());
+    }
+
+    [Fact]
     public async Task SavingRewritesTheTaskIdentityThatUndoRestores()
     {
         var workspace = new ModelWorkspaceService();
