@@ -201,6 +201,18 @@ public sealed class WorkspaceTests : IDisposable
     }
 
     [Fact]
+    public async Task ScalingTwoObjectsTwentyfoldMakesEachTwentyTimesAsWide()
+    {
+        var workspace = new ModelWorkspaceService();
+        await workspace.LoadAsync([WriteBoxStl("a.stl", 10, 10, 10), WriteBoxStl("b.stl", 10, 10, 10)]);
+        workspace.SelectAllModels();
+
+        workspace.ScaleSelected(20);
+
+        Assert.All(workspace.CreateSnapshot().Objects, item => Assert.Equal(200, item.Bounds.MaxX - item.Bounds.MinX, 3));
+    }
+
+    [Fact]
     public async Task SavingRewritesTheTaskIdentityThatUndoRestores()
     {
         var workspace = new ModelWorkspaceService();
