@@ -17,7 +17,12 @@ public class PrinterTests
         public Task<bool> SendLegacyGCodeAsync(CalibrationDeviceTarget t, string gcode, CancellationToken c) { GCode.Add(gcode); return Task.FromResult(true); }
         public Task<CalibrationDeviceObservation> ReadDeviceObservationAsync(CalibrationDeviceTarget t, CancellationToken c) =>
             Task.FromResult(new CalibrationDeviceObservation(t.DeviceId, DateTimeOffset.UtcNow.AddSeconds(1), false, true));
-        public Task<decimal?> ReadLegacyOffsetAsync(CalibrationDeviceTarget t, CancellationToken c) => Task.FromResult<decimal?>(Offset);
+        public Exception? NextOffsetReadFailure { get; set; }
+        public Task<decimal?> ReadLegacyOffsetAsync(CalibrationDeviceTarget t, CancellationToken c)
+        {
+            var failure = NextOffsetReadFailure; NextOffsetReadFailure = null;
+            return failure is null ? Task.FromResult<decimal?>(Offset) : Task.FromException<decimal?>(failure);
+        }
         public Task<bool> MoveLegacyZAsync(CalibrationDeviceTarget t, decimal delta, CancellationToken c) => Task.FromResult(true);
         public Task<bool> SaveLegacyOffsetAsync(CalibrationDeviceTarget t, decimal final, CancellationToken c) { Offset = final; return Task.FromResult(true); }
         public Task<SemanticCalibrationSnapshot> ReadSemanticStateAsync(CalibrationDeviceTarget t, CancellationToken c) => Task.FromResult(Semantic!);
@@ -43,6 +48,20 @@ public class PrinterTests
 
         Assert.Equal(CalibrationPagePhase.Saved, state.Phase);
         Assert.Equal(-1.25m, printer.Offset);
+    }
+
+    [Fact]
+    public async Task Opening_the_adjustment_again_after_a_failed_offset_read_succeeds()
+    {
+        var printer = new Printer(-1.20m);
+        var service = new CalibrationService(printer);
+        await service.InitializeAndPrepareAsync(new CalibrationDeviceTarget("p1", CalibrationPrinterModel.Tina2S, CalibrationConnectionKind.Local), default);
+        await service.ConfirmInspectionPositionAsync(default);
+        printer.NextOffsetReadFailure = new TimeoutException();
+
+        await Assert.ThrowsAsync<TimeoutException>(() => service.OpenAdjustmentAsync(default));
+
+        Assert.Equal(CalibrationPagePhase.AdjustingOffset, (await service.OpenAdjustmentAsync(default)).Phase);
     }
 
     [Fact]
