@@ -109,6 +109,20 @@ public sealed class AiModelingTests : IDisposable
         Assert.Equal("m3", messages[0].UserText);
     }
 
+    [Fact]
+    public async Task Record_store_keeps_earlier_history_when_one_message_exceeds_the_size_limit()
+    {
+        using var store = new FileAiConversationRecordStore(Path.Combine(_root, "history.json"));
+        var kept = Guid.NewGuid();
+        await store.AppendAsync("project", kept, "small", Reply(kept, "r"), default);
+
+        var large = Guid.NewGuid();
+        await Assert.ThrowsAsync<IOException>(() =>
+            store.AppendAsync("project", large, new string('x', FileAiConversationRecordStore.MaximumBytes), Reply(large, "r"), default));
+
+        Assert.Equal(kept, Assert.Single(await store.ListAsync("project", default)).ConversationId);
+    }
+
     private static readonly AiQuotaResponse Quota = new(10, 1, 9, DateTimeOffset.UtcNow.AddDays(1));
 
     private static SubmitModelingMessageResponse Reply(Guid conversationId, string sceneRevision) =>
