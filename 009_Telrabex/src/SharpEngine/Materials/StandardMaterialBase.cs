@@ -449,8 +449,10 @@ public abstract class StandardMaterialBase : Material, ITransparentMaterial, IDi
             _diffuseTextureSamplerType = CommonSamplerTypes.Other;
         }
 
-        // Writes the sampler directly. No sampler lookup and no change notification happen here.
+        // Writes the sampler directly. No sampler lookup happens here.
         DiffuseTextureSampler = gpuSampler;
+
+        NotifyMaterialComplexChange();
     }
 
     private void DisposeDiffuseTextureIfCreatedWithMaterial(bool disposeTexture)
