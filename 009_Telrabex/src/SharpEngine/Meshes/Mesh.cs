@@ -785,6 +785,10 @@ public abstract class Mesh : InitializedSceneComponent, IDisposable
         {
             UnregisterIndexBufferDispose();
         }
+        else if (IndexBuffer != null)
+        {
+            DisposeIndexBuffer();
+        }
 
         if (indexBuffer == null)
         {
