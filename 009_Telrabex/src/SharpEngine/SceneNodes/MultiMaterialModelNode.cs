@@ -188,6 +188,10 @@ public class MultiMaterialModelNode : RenderedNode, IRayHitTestedObject
                 if (subMeshToAdd.BoundingBox != BoundingBox.Undefined)
                     localBoundingBox.Add(subMeshToAdd.BoundingBox);
             }
+            else
+            {
+                localBoundingBox.Add(subMeshBoundingBox);
+            }
         }
 
         NotifyChange(SceneNodeDirtyFlags.MaterialChanged);
