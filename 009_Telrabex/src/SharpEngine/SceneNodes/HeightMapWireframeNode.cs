@@ -244,6 +244,9 @@ public class HeightMapWireframeNode : LineBaseNode
                                   string? name = null)
         : base(name)
     {
+        CheckIfNonZeroPositive((float)horizontalLineFrequency, nameof(horizontalLineFrequency));
+        CheckIfNonZeroPositive((float)verticalLineFrequency, nameof(verticalLineFrequency));
+
         _centerPosition        = centerPosition;
         _size                  = size;
         _heightData            = heightData;
