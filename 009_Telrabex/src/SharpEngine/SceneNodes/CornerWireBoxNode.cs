@@ -176,13 +176,6 @@ public class CornerWireBoxNode : WireBoxNode
             linePositions[edgeIndex * 4 + 3] = endLinePosition;
         }
 
-        BoundingBox newBoundingBox;
-
-        if (Transform == null)
-            newBoundingBox = boundingBox;
-        else
-            newBoundingBox = Transform.TransformBoundingBox(boundingBox);
-
-        SetPositions(linePositions, newBoundingBox);
+        SetPositions(linePositions, boundingBox);
     }
 }
