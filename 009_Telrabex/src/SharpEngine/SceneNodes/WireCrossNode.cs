@@ -250,14 +250,6 @@ public class WireCrossNode : MultiLineBaseNode
         var localBBox = new BoundingBox(new Vector3(posX - halfLineLength, posY - halfLineLength, posZ - halfLineLength),
                                         new Vector3(posX + halfLineLength, posY + halfLineLength, posZ + halfLineLength));
 
-        BoundingBox globalBBox;
-
-        // SetPositions receives the box in transformed space when a Transform is set.
-        if (Transform == null)
-            globalBBox = localBBox;
-        else
-            globalBBox = Transform.TransformBoundingBox(localBBox);
-
-        SetPositions(positions, globalBBox);
+        SetPositions(positions, localBBox);
     }
 }
