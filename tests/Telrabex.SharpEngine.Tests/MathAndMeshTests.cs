@@ -1,6 +1,7 @@
 using System.Numerics;
 using Telrabex.SharpEngine.Common;
 using Telrabex.SharpEngine.Meshes;
+using Telrabex.SharpEngine.SceneNodes;
 using Telrabex.SharpEngine.Utilities;
 
 namespace Telrabex.SharpEngine.Tests;
@@ -73,5 +74,53 @@ public class MathAndMeshTests
         var plane = new Plane(Vector3.UnitY, 0); // y = 0
 
         Assert.Equal(expected, MathUtils.GetPlaneIntersection(plane, box));
+    }
+
+    [Fact]
+    public void Extruded_side_walls_do_not_depend_on_the_outline_start_vertex()
+    {
+        // The same counter-clockwise square outline, once starting at (10, 0) and once at (11, 1).
+        var fromFirstCorner = new[] { new Vector2(10, 0), new Vector2(11, 0), new Vector2(11, 1), new Vector2(10, 1) };
+        var fromThirdCorner = new[] { new Vector2(11, 1), new Vector2(10, 1), new Vector2(10, 0), new Vector2(11, 0) };
+
+        Assert.Equal(SideWallOrientation(fromFirstCorner), SideWallOrientation(fromThirdCorner));
+    }
+
+    // +1 when every side triangle faces away from the prism center, -1 when every one faces inward.
+    private static int SideWallOrientation(Vector2[] outline)
+    {
+        var extrudeVector = new Vector3(0, 0, 1);
+        var mesh = MeshFactory.CreateExtrudedMesh(outline, Triangulator.Triangulate(outline).ToArray(), new[] { outline },
+                                                  isSmooth: false, flipNormals: false, modelOffset: Vector3.Zero,
+                                                  extrudeVector: extrudeVector, shapeYVector: new Vector3(0, 1, 0));
+        var vertices = mesh.Vertices!;
+        var indices = mesh.TriangleIndices!;
+        var center = mesh.BoundingBox.GetCenterPosition();
+
+        var signs = new HashSet<int>();
+        for (int i = 0; i < indices.Length; i += 3)
+        {
+            var p1 = vertices[indices[i]].Position;
+            var p2 = vertices[indices[i + 1]].Position;
+            var p3 = vertices[indices[i + 2]].Position;
+            var normal = Vector3.Cross(p2 - p1, p3 - p1);
+            if (MathF.Abs(Vector3.Dot(Vector3.Normalize(normal), extrudeVector)) > 0.5f)
+                continue; // bottom or top face
+
+            signs.Add(MathF.Sign(Vector3.Dot(normal, (p1 + p2 + p3) / 3 - center)));
+        }
+
+        return Assert.Single(signs);
+    }
+
+    [Fact]
+    public void AxisLineNode_lines_start_at_the_position_and_have_the_given_length()
+    {
+        var axisLineNode = new AxisLineNode(new Vector3(10, 20, 30), 50);
+
+        Assert.Equal(50, axisLineNode.Length);
+        Assert.Equal(new Vector3(60, 20, 30), ((LineNode)axisLineNode[0]).EndPosition);
+        Assert.Equal(new Vector3(10, 70, 30), ((LineNode)axisLineNode[1]).EndPosition);
+        Assert.Equal(new Vector3(10, 20, 80), ((LineNode)axisLineNode[2]).EndPosition);
     }
 }
