@@ -95,6 +95,19 @@ public sealed class TemplateSettingsTests(HeadlessApp app)
         }
     });
 
+    [Fact]
+    public void TwoColumnChoicePanel_UnderUnboundedWidth_KeepsItsChoicesInsideItsHeight() => app.Run(() =>
+    {
+        var panel = new PpTemplateChoicePanel { MaximumColumns = 2 };
+        panel.Children.Add(new Border { Height = 40 });
+        panel.Children.Add(new Border { Height = 40 });
+
+        panel.Measure(Size.Infinity);
+        panel.Arrange(new Rect(panel.DesiredSize));
+
+        Assert.All(panel.Children, child => Assert.True(child.Bounds.Bottom <= panel.DesiredSize.Height));
+    });
+
     private TemplateSettingsViewModel StartStyle(string templateId, string? styleId = null)
     {
         var viewModel = Assert.IsType<MainWindowViewModel>(app.Window.DataContext);
