@@ -1,5 +1,6 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Headless;
 using Avalonia.Input;
 using Avalonia.Interactivity;
@@ -52,6 +53,26 @@ public sealed class DesignPageTests(HeadlessApp app)
         Assert.True(viewModel.IsDesignEditorOpen);
         Assert.False(viewModel.IsTemplateStylePickerOpen);
         Assert.True(preview!.FindAncestorOfType<PpDeferredContent>()!.IsEffectivelyVisible);
+    });
+
+    [Fact]
+    public void DeferredContent_LoadWhenInViewport_CreatesItsContentWithoutAScroll() => app.Run(() =>
+    {
+        var deferred = new PpDeferredContent
+        {
+            LoadWhenInViewport = true,
+            ContentTemplate = new FuncDataTemplate<object>((_, _) => new TextBlock()),
+        };
+        var window = new Window { Width = 200, Height = 200, Content = deferred };
+        try
+        {
+            window.Show();
+            RunUntil(() => deferred.IsContentCreated, 5);
+        }
+        finally
+        {
+            window.Close();
+        }
     });
 
     [Fact]
