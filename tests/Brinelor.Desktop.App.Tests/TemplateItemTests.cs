@@ -164,6 +164,31 @@ public sealed class TemplateItemTests(HeadlessApp app)
         Assert.Null(editor.TemplateSettings);
     });
 
+    // A charging stand measured wider than 90 is told to be over the default size, not within it.
+    [Fact]
+    public void DeviceStand_WiderThan90_SummaryTellsOverTheDefault() => app.Run(() =>
+    {
+        var viewModel = NewDesign();
+        var editor = viewModel.CadEditor;
+        RunUntilDone(viewModel.StartTemplateStyleAsync(DesignTemplateCatalogService.StyleOptions(BuiltInLocalTemplateProvider.DeviceStandId)[0]));
+        var settings = Assert.IsType<TemplateSettingsViewModel>(editor.TemplateSettings);
+        try
+        {
+            RunUntil(() => !settings.IsBuilding && settings.CanFinish, 120);
+            RunUntilDone(viewModel.ApplySelectedTemplatePreviewAsync());
+            var stand = Assert.Single(editor.Session.PartSets).Instance;
+            var wide = stand with { Measurements = new Dictionary<string, double>(stand.Measurements) { ["env.x"] = 120 } };
+
+            var verdict = editor.DeviceStandSummaryLines(wide).Single(line => line.AutomationId == "Design.DeviceStand.Summary.Default");
+
+            Assert.Equal(Brinelor.Desktop.App.Services.ControlLanguageSubscription.ResolveTexts().Format("PenHolder.Panel.Judge.DefaultOver", DeviceStandParameterResolver.F(90)), verdict.Value);
+        }
+        finally
+        {
+            settings.CancelCommand?.Execute(null);
+        }
+    });
+
     // A landed preview comes to the view in two refreshes, two snapshots of the same geometry; the second arrives
     // while the view still builds the first's triangles, and that build serves it.
     [Fact]
