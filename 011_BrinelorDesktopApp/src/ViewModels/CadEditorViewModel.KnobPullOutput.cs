@@ -13,9 +13,9 @@ public sealed partial class CadEditorViewModel
         CadPartSetTemplateInstance? storedInstance =
             _session.PartSets.FirstOrDefault(candidate =>
                 candidate.Instance.InstanceId == edit.InstanceId)?.Instance;
-        if (storedInstance is null ||
-            (!storedInstance.Outputs.Any(output => output.ItemId == itemId) &&
-             _kplItemId != itemId)) return null;
+        if ((storedInstance is null ||
+             !storedInstance.Outputs.Any(output => output.ItemId == itemId)) &&
+            _kplItemId != itemId) return null;
         string? label = _session.Items.FirstOrDefault(i => i.Id == itemId)?.Name ?? _kplName;
         string causes;
         bool locatable = false;
