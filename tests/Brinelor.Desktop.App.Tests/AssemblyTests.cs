@@ -82,6 +82,25 @@ public sealed class AssemblyTests(HeadlessApp app)
         Assert.Equal(before + 1, viewModel.WorkspaceObjects.Count);
     });
 
+    [Fact]
+    public void PrintLayout_RefusedWhileTheEditorIsBusy_LeavesItBusy() => RunThenLeaveAssemblyMode(() =>
+    {
+        var viewModel = Assert.IsType<MainWindowViewModel>(app.Window.DataContext);
+        var (_, editor) = StartAssemblyWithAPartSelected(viewModel);
+        // Another operation holds the editor busy while the layout is asked for.
+        editor.IsBusy = true;
+        try
+        {
+            RunUntilDone(editor.CreateAssemblyPrintLayoutCommand.ExecuteAsync(null));
+            Assert.NotEqual("", editor.AssemblyError);
+            Assert.True(editor.IsBusy);
+        }
+        finally
+        {
+            editor.IsBusy = false;
+        }
+    });
+
     // The tests share one app, and the editor keeps its mode from design to design: each test here
     // ends, in its own steps, in professional mode (which other tests choose too), so the next test's
     // new design doesn't open in the assembly view.
