@@ -93,7 +93,7 @@ public sealed partial class MainWindowViewModel
         var values = GetDesignTemplateParameterValues();
         var uploads = new OnlineModelingUploadBuilder(_designTemplateAssetStore).Build(template.Contract, values, cancellationToken);
         using var linked = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
-        _modelingTaskCancellation?.Dispose();
+        _modelingTaskCancellation?.Cancel();
         _modelingTaskCancellation = linked;
         IsModelingTaskActive = true;
         try
