@@ -230,6 +230,16 @@ public sealed class SlicingPageTests(HeadlessApp app)
         Assert.Equal([0.2, 0.3, 0.4], viewModel.PreviewDocument!.Layers.Take(3).Select(layer => Math.Round(layer.Z, 3)));
     });
 
+    // The G-code editor's last-layer jump lands on the last layer marker when no shutdown line follows.
+    [Fact]
+    public void GCodeEditor_LastLayerJump_LandsOnTheLastLayerMarker()
+    {
+        const string gcode = ";LAYER:0\nG1 X1\n;LAYER:1\nG1 X2\n";
+
+        Assert.Equal(gcode.IndexOf(";LAYER:1", StringComparison.Ordinal),
+            GCodeEditorViewModel.FindLayerOffset(gcode, int.MaxValue, CancellationToken.None));
+    }
+
     // A model imported onto the active plate, as the page's import does.
     private void ImportOnActivePlate(MainWindowViewModel viewModel, string name, byte[] stl)
     {
