@@ -245,6 +245,32 @@ public sealed class TemplateItemTests(HeadlessApp app)
         Assert.Equal(1, stl.ConnectedComponentCount);
     });
 
+    // A stencil output fact stored with an empty size, as one for an item without a prepared mesh is
+    // written, is read back with the project's output history.
+    [Fact]
+    public void StencilOutputHistory_RecordWithEmptySize_IsReadBack() => app.Run(() =>
+    {
+        var editor = NewDesign().CadEditor;
+        var instance = Guid.NewGuid();
+        editor.Session.SetProjectExtension(CadEditorViewModel.StencilOutputsKey, System.Text.Json.JsonSerializer.SerializeToElement(
+            new Dictionary<string, object>
+            {
+                ["v"] = 1,
+                ["items"] = new Dictionary<string, object>
+                {
+                    [instance.ToString("N")] = new[]
+                    {
+                        new Dictionary<string, object>
+                        {
+                            ["i"] = Guid.NewGuid().ToString("N"), ["iv"] = 1, ["v"] = 1, ["g"] = 0, ["s"] = Array.Empty<double>()
+                        }
+                    }
+                }
+            }));
+
+        Assert.Single(editor.ReadStencilOutputs()[instance]);
+    });
+
     private MainWindowViewModel NewDesign()
     {
         var viewModel = Assert.IsType<MainWindowViewModel>(app.Window.DataContext);
