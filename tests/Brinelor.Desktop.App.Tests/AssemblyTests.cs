@@ -61,7 +61,8 @@ public sealed class AssemblyTests(HeadlessApp app)
         var viewModel = Assert.IsType<MainWindowViewModel>(app.Window.DataContext);
         var (page, editor) = StartAssemblyWithAPartSelected(viewModel);
         var part = Assert.IsType<AssemblyPartChoice>(editor.SelectedAssemblyPart);
-        var before = viewModel.WorkspaceObjects.Count;
+        // A plate that holds only the first-use demo is replaced, any other plate is added to.
+        var before = viewModel.WorkspaceObjects.Select(item => item.Id).ToHashSet();
         RunUntil(() => editor.CanOutputAssemblyPart);
         Click(Named<PpButton>(page, "Design.Assembly.Print.Slice"));
         var dialog = app.Window.GetVisualDescendants().OfType<PpDialogHost>().Single(host => host.Name == "CadOutputPreviewDialog");
@@ -78,8 +79,8 @@ public sealed class AssemblyTests(HeadlessApp app)
 
         // The part's output and the Slice page's load can take a minute on a busy machine.
         RunUntil(() => app.Window.GetVisualDescendants().OfType<SlicingPage>().Any(p => p.IsEffectivelyVisible)
-            && viewModel.WorkspaceObjects.Count > before && !viewModel.IsBusy, 90);
-        Assert.Equal(before + 1, viewModel.WorkspaceObjects.Count);
+            && viewModel.WorkspaceObjects.Any(item => !before.Contains(item.Id)) && !viewModel.IsBusy, 90);
+        Assert.Single(viewModel.WorkspaceObjects, item => !before.Contains(item.Id));
     });
 
     [Fact]
