@@ -66,7 +66,8 @@ public sealed partial class MainWindowViewModel
                 SelectedPrinter.Material);
             // The restored quality id is tried before the printer's default. If neither is
             // compatible, the first quality is used, or null for an empty catalog.
-            var resolvedQuality = FindCompatibleQuality(_restoredQualityProfileId ?? SelectedPrinter.Quality)
+            var resolvedQuality = (_restoredQualityProfileId is null ? null : FindCompatibleQuality(_restoredQualityProfileId))
+                ?? FindCompatibleQuality(SelectedPrinter.Quality)
                 ?? Qualities.FirstOrDefault();
             SelectedQuality = resolvedQuality;
             _refreshingProfileSelection = false;
