@@ -80,7 +80,11 @@ public partial class OrcaProfileSettingsDialogViewModel : ObservableObject
                 pair => pair.Key,
                 pair => pair.Value,
                 StringComparer.Ordinal);
-        _baseOverrides = new Dictionary<string, string>(StringComparer.Ordinal);
+        // Opened on the built-in option, its overrides are what switching back to it restores;
+        // opened on a saved configuration, the built-in option is the bare baseline.
+        _baseOverrides = selectedConfigurationId is null
+            ? new Dictionary<string, string>(_draftOverrides, StringComparer.Ordinal)
+            : new Dictionary<string, string>(StringComparer.Ordinal);
         _applicabilityContext = applicabilityContext is null
             ? new Dictionary<string, string>(StringComparer.Ordinal)
             : new Dictionary<string, string>(applicabilityContext, StringComparer.Ordinal);
