@@ -44,10 +44,23 @@ public sealed partial class NameplateGalleryView : UserControl
         };
         DetachedFromVisualTree += (_, _) =>
         {
-            // On detach, any unapplied draft is dropped before the compiler is disposed.
+            // On detach, any unapplied draft is dropped; the compiler is kept for a later attach.
             _editor.DiscardNameplateDraftCommand.Execute(null);
-            _compiler.Dispose();
         };
+        AttachedToVisualTree += (_, _) =>
+        {
+            // The compiler is disposed once the hosting window closes.
+            if (TopLevel.GetTopLevel(this) is Window window)
+            {
+                window.Closed -= HostWindow_Closed;
+                window.Closed += HostWindow_Closed;
+            }
+        };
+    }
+    private void HostWindow_Closed(object? sender, EventArgs e)
+    {
+        _editor.DiscardNameplateDraftCommand.Execute(null);
+        _compiler.Dispose();
     }
     private async void Start_Click(object? sender, RoutedEventArgs e)
     {
