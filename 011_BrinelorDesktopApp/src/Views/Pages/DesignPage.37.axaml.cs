@@ -30,7 +30,7 @@ public sealed partial class DesignPage : ContentPage
                     [!Visual.IsVisibleProperty] = new Binding("!IsIconOnly"),
                     [!ContentControl.ContentProperty] = new Binding("General"),
                     [!Button.CommandProperty] = new Binding("SetGeneralDesignCommand"),
-                    [!Button.IsEnabledProperty] = new Binding("IsGeneralDesign"),
+                    [!Button.IsEnabledProperty] = new Binding("!IsGeneralDesign"),
                     HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Left,
                     [!Avalonia.Automation.AutomationProperties.NameProperty] = new Binding("General"),
                     [!Avalonia.Automation.AutomationProperties.AutomationIdProperty] = new Binding("AutomationId")
@@ -41,7 +41,7 @@ public sealed partial class DesignPage : ContentPage
                     [!Visual.IsVisibleProperty] = new Binding("IsIconOnly"),
                     [!ContentControl.ContentProperty] = new Binding("General"),
                     [!Button.CommandProperty] = new Binding("SetGeneralDesignCommand"),
-                    [!Button.IsEnabledProperty] = new Binding("IsGeneralDesign"),
+                    [!Button.IsEnabledProperty] = new Binding("!IsGeneralDesign"),
                     HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Left,
                     [!Avalonia.Automation.AutomationProperties.NameProperty] = new Binding("General"),
                     [!Avalonia.Automation.AutomationProperties.AutomationIdProperty] = new Binding("AutomationId")
