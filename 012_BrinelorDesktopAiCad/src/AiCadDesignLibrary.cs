@@ -142,9 +142,9 @@ public sealed class AiCadDesignLibrary(AiCadProjectStore projects, AiCadUnifiedW
         foreach (var item in page.Items)
         {
             remote[item.Id] = item;
-            // Each fetched item overwrites the local title and hidden preference with what the
-            // server reported for this listing.
-            preferences[item.Id] = new(item.Title, hidden);
+            // Each fetched item keeps any stored title and takes the hidden preference from the
+            // listing the server reported it in.
+            preferences[item.Id] = new(preferences.GetValueOrDefault(item.Id)?.Title, hidden);
         }
         // A merged head page keeps the existing cursor so paging continues after what was already
         // loaded, unless the server reports no further pages.
