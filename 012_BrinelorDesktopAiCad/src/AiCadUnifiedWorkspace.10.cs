@@ -114,7 +114,8 @@ public sealed partial class AiCadUnifiedWorkspace : IDisposable
             // A reply whose text is already shown is not added again. When the text differs, it
             // replaces the message with the same server id, if there is one.
             if (response.Reply is { Length: > 0 } reply
-                && !record.Messages.Any(m => m.Text == reply))
+                && !record.Messages.Any(m => m.Text == reply)
+                && !record.Messages.Any(m => m.CommandId == response.Id.ToString("D")))
                 record.Messages.Add(new(AiCadMessageRole.Ai, reply, DateTimeOffset.UtcNow, response.Id.ToString("D")));
             else if (response.Reply is { Length: > 0 } replacement
                 && record.Messages.FindIndex(m => m.CommandId == response.Id.ToString("D")) is { } index and >= 0)
