@@ -41,9 +41,9 @@ public sealed partial class AiCadUnifiedWorkspace : IDisposable
             }
             var file = await gateway.FileAsync(projectId, fileId, token);
             CheckFileOwner(account);
-            // A historical pick that is also the current head must still match the head's recorded
+            // Any pick that is also the current head must still match the head's recorded
             // hash; any id mismatch means the two responses describe different files.
-            if (head.ProjectId != projectId || file.Id != fileId || file.ProjectId != projectId || file.DocumentId != projectId || historical && head.FileId == fileId && file.Sha256 != head.FileHash)
+            if (head.ProjectId != projectId || file.Id != fileId || file.ProjectId != projectId || file.DocumentId != projectId || head.FileId == fileId && file.Sha256 != head.FileHash)
             {
                 throw new InvalidDataException("FILE_HEAD_RESPONSE_MISMATCH");
             }
