@@ -25,7 +25,7 @@ public sealed partial class AiCadUnifiedWorkspace:IDisposable{
             if(a is null){
                 // Only one pending acceptance per job is allowed. A save-as-new cannot start while
                 // the other mode's result is still unverified.
-                if(record.CloudAcceptances.SingleOrDefault(x=>x.Job==job.Id&&x.AsNewProject==!asNew)is not null)
+                if(record.CloudAcceptances.SingleOrDefault(x=>x.Job==job.Id&&x.AsNewProject==!asNew)is { Conflict:false,Accepted:null })
                     throw new InvalidOperationException("原接受操作结果尚未核实，请先恢复原操作，再选择另存。");
                 CadCloudProject? current;Guid project;
                 if(asNew){
