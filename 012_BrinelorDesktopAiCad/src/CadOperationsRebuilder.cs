@@ -291,11 +291,19 @@ public sealed class CadOperationsRebuilder : IDisposable
             {
                 if (pending.Dispatched)
                 {
-                    pending = pending with
+                    CadUnifiedJob legacyJob;
+                    try
                     {
-                        Job = await gateway.CommandAsync<CadUnifiedJob>(
-                            "create_legacy_job", pending.Command, token)
-                    };
+                        legacyJob = await gateway.CommandAsync<CadUnifiedJob>(
+                            "create_legacy_job", pending.Command, token);
+                    }
+                    catch (CadUnifiedException notFound) when (notFound.Status == 404)
+                    {
+                        // 原命令尚未建任务：以持久化的同一 Command 和请求重新提交。
+                        RequireAccount(account);
+                        legacyJob = await gateway.CreateLegacyJobAsync(pending.Command, pending.Request, token);
+                    }
+                    pending = pending with { Job = legacyJob };
                 }
                 else
                 {
