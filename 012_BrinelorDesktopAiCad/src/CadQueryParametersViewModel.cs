@@ -75,7 +75,11 @@ public sealed class CadQueryParametersViewModel : INotifyPropertyChanged, IDispo
     public string QuotaText
     {
         get => localize(quotaText);
-        private set => quotaText = value;
+        private set
+        {
+            quotaText = value;
+            PropertyChanged?.Invoke(this, new(nameof(QuotaText)));
+        }
     }
 
     public async Task RefreshQuotaAsync()
