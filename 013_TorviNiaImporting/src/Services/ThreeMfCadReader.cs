@@ -61,6 +61,7 @@ public static class ThreeMfCadReader
             if (!objects.TryAdd(Integer(value, "id"), value)) throw new InvalidDataException("3MF 对象 ID 重复。");
         var output = new List<CadObject>();
         var totalVertices = 0; var totalIndices = 0;
+        var empty = new HashSet<int>();
 
         void Add(int id, Matrix4x4 transform, HashSet<int> ancestors)
         {
@@ -69,10 +70,13 @@ public static class ThreeMfCadReader
             // Output is capped at 4096 meshes across the whole build.
             if (!objects.TryGetValue(id, out var value) || ancestors.Count >= 32 || !ancestors.Add(id) || output.Count >= 4096)
                 throw new InvalidDataException("3MF 组件循环、缺失或超过预算。");
+            if (empty.Contains(id)) return;
             if (value.Element(Core + "components") is { } components)
             {
+                var before = output.Count;
                 foreach (var component in components.Elements(Core + "component"))
                     Add(Integer(component, "objectid"), Transform(component) * transform, new HashSet<int>(ancestors));
+                if (output.Count == before) empty.Add(id);
                 return;
             }
 
