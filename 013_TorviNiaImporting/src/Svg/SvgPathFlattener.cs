@@ -64,6 +64,7 @@ public static partial class SvgPathFlattener
                     // without a new command letter is rejected.
                     FinishContour(true);
                     current = start;
+                    AddPoint(start);
                     previousCommand = command;
                     command = '\0';
                     continue;
@@ -185,8 +186,8 @@ public static partial class SvgPathFlattener
                     var rx = MathF.Abs(Number());
                     var ry = MathF.Abs(Number());
                     var rotation = Number();
-                    var largeArc = Number() != 0;
-                    var sweep = Number() != 0;
+                    var largeArc = Flag();
+                    var sweep = Flag();
                     var arcTarget = ReadPoint(relative, current);
                     // Arc points come through AddPoint, so the same finite check, dedup and point
                     // cap apply.
@@ -215,6 +216,22 @@ public static partial class SvgPathFlattener
                 throw new InvalidDataException("SVG path 包含无效数值。");
 
             return number;
+        }
+
+        bool Flag()
+        {
+            // A flag is a single digit, so "01" or "11.5" carries the next values after it.
+            if (index < tokens.Length && !IsCommand(tokens[index]))
+            {
+                var token = tokens[index];
+                if (token.Length > 1 && token[0] is '0' or '1' && token[1..] != "." && !char.IsAsciiLetter(token[1]))
+                {
+                    tokens[index] = token[1..];
+                    return token[0] == '1';
+                }
+            }
+
+            return Number() != 0;
         }
 
         Vector2 ReadPoint(bool isRelative, Vector2 origin)
