@@ -107,6 +107,7 @@ public sealed class LocalDesktopContentService
             var destination = CreateAvailablePath(
                 modelsDirectory,
                 info.Name);
+            var created = false;
             try
             {
                 await using var input = new FileStream(
@@ -125,13 +126,14 @@ public sealed class LocalDesktopContentService
                     FileShare.None,
                     128 * 1024,
                     FileOptions.Asynchronous | FileOptions.WriteThrough);
+                created = true;
                 await input.CopyToAsync(output, cancellationToken).ConfigureAwait(false);
                 await output.FlushAsync(cancellationToken).ConfigureAwait(false);
             }
             catch
             {
                 // Removes the partial copy on failure or cancellation, then rethrows.
-                File.Delete(destination);
+                if (created) File.Delete(destination);
                 throw;
             }
             imported.Add(destination);
