@@ -209,7 +209,7 @@ public sealed class RecentModelStore
             return true;
         }
         catch (Exception exception) when (exception is ArgumentException
-            or IOException or UnauthorizedAccessException)
+            or IOException or UnauthorizedAccessException or InvalidDataException)
         {
             return false;
         }
