@@ -335,8 +335,8 @@ public static class BearingHousingCells
                 double ssum = 0;
                 for (var t = 0; t < n && ssum < bestSum; t++)
                 {
-                    var ddx = i[t].X - paired[(t + shift) % n].X;
-                    var ddy = i[t].Y - paired[(t + shift) % n].Y;
+                    var ddx = (double)(i[t].X - paired[(t + shift) % n].X);
+                    var ddy = (double)(i[t].Y - paired[(t + shift) % n].Y);
                     ssum += ddx * ddx + ddy * ddy;
                 }
                 if (ssum < bestSum) { bestSum = ssum; best0 = shift; }
@@ -345,8 +345,8 @@ public static class BearingHousingCells
             for (var k = 0; k < n; k++)
             {
                 var p = paired[(k + best0) % n];
-                var ddx = i[k].X - p.X;
-                var ddy = i[k].Y - p.Y;
+                var ddx = (double)(i[k].X - p.X);
+                var ddy = (double)(i[k].Y - p.Y);
                 // Every vertex of a cone ring may move at most tol between the two ends; a larger
                 // move cannot be lofted point to point, so the segment is rejected.
                 if (Math.Sqrt(ddx * ddx + ddy * ddy) > tol)
