@@ -55,6 +55,7 @@ public static class BearingHousingPath
         ArgumentNullException.ThrowIfNull(c);
 
         var o = EmptySets();
+        o[BearingHousingPathClass.Part] = new List<BearingHousingSpan>();
         const double eps = 0.0000001;
         foreach (var q in BearingHousingProfile.Of(c).Segments)
         {
@@ -116,6 +117,7 @@ public static class BearingHousingPath
         ArgumentNullException.ThrowIfNull(c);
 
         var o = EmptySets();
+        o[BearingHousingPathClass.Part] = new List<BearingHousingSpan>();
         const double eps = 0.0000001;
         var g = double.IsFinite(gap) ? gap : 0;
         var r2 = c.R * c.R;
