@@ -214,8 +214,8 @@ public static class CableOrganizerGeometry
         if (model.IsScrew && halfWidth - b > 1e-6)
         {
             var thickness = model.EarThickness;
-            adds.Add(FanPrismZ([new(b - Overlap, -halfDepth), new(halfWidth, -halfDepth), new(halfWidth, halfDepth), new(b - Overlap, halfDepth)], 0, thickness));
-            adds.Add(FanPrismZ([new(-halfWidth, -halfDepth), new(-b + Overlap, -halfDepth), new(-b + Overlap, halfDepth), new(-halfWidth, halfDepth)], 0, thickness));
+            adds.Add(FanPrismZ([new(b - Overlap, section ? 0 : -halfDepth), new(halfWidth, section ? 0 : -halfDepth), new(halfWidth, halfDepth), new(b - Overlap, halfDepth)], 0, thickness));
+            adds.Add(FanPrismZ([new(-halfWidth, section ? 0 : -halfDepth), new(-b + Overlap, section ? 0 : -halfDepth), new(-b + Overlap, halfDepth), new(-halfWidth, halfDepth)], 0, thickness));
             var segments = CircleSegments(model.MountHole / 2);
             foreach (var side in new[] { 1.0, -1.0 })
             {
