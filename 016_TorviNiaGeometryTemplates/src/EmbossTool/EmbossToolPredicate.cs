@@ -83,7 +83,7 @@ public sealed class EmbossToolRollerBody
         // With no pieces a negative chain keeps the bare radius R0, so Rt equals Rc and
         // HasReliefLayer is false.
         Rc = hasPieces || !chain.Neg ? neck : chain.R0;
-        Rt = hasPieces ? neck + chain.A : neck;
+        Rt = hasPieces ? neck + chain.A : Rc;
         Rb = chain.Db / 2;
         // Splits the circumference C0 into 256 u-bins; with C0 = 512 each bin is 2 wide.
         _binWidth = chain.C0 / Bins;
