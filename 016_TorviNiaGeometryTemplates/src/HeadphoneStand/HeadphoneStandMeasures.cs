@@ -181,7 +181,7 @@ public static class HeadphoneStandMeasures
         var outside = Cast(body, new CadVector3(saddle.Chord / 2.0, model.Ys0, 1000), down);
         // Both distances start at the same height, so the difference is the depth by which the
         // middle sits lower, e.g. 995 minus 992 gives 3.
-        return across.Count == 0 || outside.Count == 0 ? null : outside[0] - across[0];
+        return across.Count == 0 || outside.Count == 0 ? null : across[0] - outside[0];
     }
 
     /// <summary>
