@@ -306,7 +306,7 @@ public static class HolidayPendantEvaluator
         }
 
         // ── 内容 ──
-        var before = model.Issues.Count(i => i.Level == "error");
+        var before = model.Issues.Count(i => i.Level == "error") - errors.Count();
         var items = new List<HolidayPendantContent>();
         var assetHoles = new List<HolidayPendantHole>();
         var contentFail = Content(c, v, body, inputs, items, assetHoles, token);
