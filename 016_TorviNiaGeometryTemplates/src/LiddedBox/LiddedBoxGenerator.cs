@@ -356,7 +356,7 @@ public sealed class LiddedBoxGenerator
                 // Non-bow blocks draw the shared top pattern, sized by block width, at the block
                 // centre.
                 var outlines = LiddedBoxGeometry.Pattern(patterns[LiddedBoxTemplateDefinition.DecoId("top", "pat")], block.W, block.Cx, block.Cy);
-                if (block.Raised) raisedPattern = outlines;
+                if (block.Raised) raisedPattern = [.. raisedPattern, .. outlines];
                 else engraved = [.. engraved, .. outlines];
             }
         }
@@ -381,7 +381,7 @@ public sealed class LiddedBoxGenerator
         foreach (var block in model.Front.Blocks)
         {
             var outlines = LiddedBoxGeometry.Pattern(patterns[LiddedBoxTemplateDefinition.DecoId("front", "pat")], block.W, block.Cx, block.Cy);
-            if (raisedMode) raisedPattern = outlines;
+            if (raisedMode) raisedPattern = [.. raisedPattern, .. outlines];
             else engraved = [.. engraved, .. outlines];
         }
         return new PlaneArt(raised, raisedPattern, rel, engraved, dep, Array.Empty<Vector2[]>(), 0);
