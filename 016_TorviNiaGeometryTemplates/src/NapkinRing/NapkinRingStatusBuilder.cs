@@ -178,6 +178,8 @@ public static class NapkinRingStatusBuilder
             Put(st, "tex", "bad", null, Why(TextureCodes, 2));
         else if (sp.IsPlain)
             Put(st, "tex", "na", T("nks.tex.plain"), null);
+        else if (!r.Drawable)
+            Put(st, "tex", pending, null, T("nks.noSolid"));
         else
         {
             var tw = Warn(TextureWarnings);
