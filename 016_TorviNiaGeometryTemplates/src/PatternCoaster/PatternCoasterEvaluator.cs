@@ -249,9 +249,9 @@ namespace TorviNia.Geometry.Templates.PatternCoaster
             var items = model.Items = PatternCoasterShapes.Items(v, m, inputs.SvgSource, svgNotes, out var svgInfo, out var dots); // 主体已建，避免重算
             model.Svg = svgInfo; model.DotsMid = dots;
             foreach (var n in svgNotes) ctx.Add(n.Level, n.Proto, "pt.src", "cup", "pattern", n.Phrase, n.Args);
-            // Any error reported so far, whether from range, shape or SVG, stops evaluation before
-            // height bands and mesh work. Only the status is built.
-            if (model.Issues.Any(i => i.Level == "error")) { PatternCoasterStatusBuilder.Build(model, inputs.SvgSource); return model; }
+            // Any shape or SVG error reported so far stops evaluation before height bands and mesh
+            // work; range errors on reference fields do not. Only the status is built.
+            if (model.Issues.Any(i => i.Level == "error" && i.Proto != "range")) { PatternCoasterStatusBuilder.Build(model, inputs.SvgSource); return model; }
             token.ThrowIfCancellationRequested();
 
             // 高度带（§6.4 zz/floorL/floorX）
