@@ -320,7 +320,7 @@ public static class PatternCoasterProcess
         var txt = prefix + Text(o) + preC;
         return (
             o.St == "hit" ? "hit" : o.St == "unk" || !o.Ok ? "unk" : tgt?.St == "out" ? "miss" :
-            o.St == "ok" ? "ok" : o.St == "mtouch" ? "mtouch" : "touch",
+            o.St == "ok" ? "ok" : o.St == "none" ? "none" : o.St == "mtouch" ? "mtouch" : "touch",
             txt,
             tgt?.St == "out");
     }
