@@ -42,10 +42,10 @@ public static partial class PictureFrameFixes
         // The depth is only raised, never lowered; a non-finite current depth is left untouched.
         if (double.IsFinite(oldD) && oldD < needD - 1e-9)
         {
-            double rd = Math.Round(needD, 2, MidpointRounding.AwayFromZero);
+            double rd = Math.Ceiling((needD - 1e-9) * 100) / 100;
             ch["s.d"] = Num(rd);
             lines.Add(PictureFrameParameterResolver.Phrase("sug.depth",
-                PictureFrameParameterResolver.R(oldD, 3), PictureFrameParameterResolver.R(needD, 2)));
+                PictureFrameParameterResolver.R(oldD, 3), PictureFrameParameterResolver.R(rd, 2)));
         }
         if (lines.Count == 0)
         { lines.Add(PictureFrameParameterResolver.Phrase("sug.same")); }
