@@ -341,7 +341,7 @@ public sealed class PictureFrameGenerator
             ? new CadVector3(0, 0, 1) : new CadVector3(1, 0, 0), wx));
         // With wx and axisX unit and perpendicular, this cross product is already unit length and
         // completes a right-handed basis.
-        var axisZ = Cross(wx, axisX);
+        var axisZ = Cross(axisX, wx);
         var slab = DeskPlateGeometryKit.Transform(box,
             new CadRigidPose(origin, axisX, wx, axisZ));
         try
