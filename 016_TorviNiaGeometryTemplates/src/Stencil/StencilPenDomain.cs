@@ -230,7 +230,7 @@ public sealed class StencilPenDomain
         // strictly inside (z, t), so the top sample at t never enters them.
         var inSk = env.Where(x => x.q <= z + ze && x.e.Rectangle).Select(x => x.e.R!.Value).ToList();
         var cyl = env.Where(x => x.q > z + ze && x.e.Rc.HasValue && x.q < t - ze).Select(x => x.e.Rc!.Value).ToList();
-        var tap2 = env.Where(x => x.q > z + ze && x.q < t - ze && !x.e.Rectangle).Select(x => x.e.Rc!.Value).ToList();
+        var tap2 = env.Where(x => x.q > z + ze && x.q < t - ze && !x.e.Rectangle && x.e.Rc.HasValue).Select(x => x.e.Rc!.Value).ToList();
 
         d.RmaxIn = d.HasIn && (inSk.Count > 0 || cyl.Count > 0)
             ? inSk.Concat(cyl).Max() : null;
