@@ -122,10 +122,10 @@ public static class StencilRelations
 
         // 別の障害物
         var ob = input.Obstacle;
-        // Scope is Off whenever Use is false, even if Known is true. The Known branch below still
-        // runs in that case and adds an obstacle row.
+        // Scope is Off whenever Use is false, even if Known is true. No obstacle row is added in
+        // that case.
         var oScope = !ob.Use ? StencilScope.Off : ob.Known ? StencilScope.Known : StencilScope.Unknown;
-        if (ob.Known)
+        if (ob.Use && ob.Known)
         {
             // The obstacle size is given as full extents and halved here. Negative or non-finite
             // errors are clamped to 0 by Err.
