@@ -309,6 +309,11 @@ public static class StencilStatusBuilder
     // ——— paper ———
     private static void Paper(StencilEvaluation r, StencilStatus st, StencilModel model, List<StencilIssue> warns)
     {
+        if (r.Relations is null)
+        {
+            st.Value["paper"] = "unknown"; st.Why["paper"] = StencilParameterResolver.Phrase("status.unbuilt");
+            return;
+        }
         var rel = r.Relations.Paper;
         var pwhy = "";
         if (rel.Scope == StencilScope.Off)
