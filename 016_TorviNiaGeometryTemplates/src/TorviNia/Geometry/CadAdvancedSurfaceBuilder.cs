@@ -238,9 +238,9 @@ public static class CadAdvancedSurfaceBuilder
         else
         {
             if (!double.IsFinite(path.Radius) || path.Radius is <= 0 or > 10000 ||
-                !double.IsFinite(path.AngleDegrees) || path.AngleDegrees is <= 0 or >= 360 ||
-                !double.IsFinite(path.Turns) || path.Turns is <= 0 or > 100 ||
-                !double.IsFinite(path.Pitch) || path.Pitch is <= 0 or > 10000)
+                (path.Kind == CadPathKind.Arc && (!double.IsFinite(path.AngleDegrees) || path.AngleDegrees is <= 0 or >= 360)) ||
+                (path.Kind != CadPathKind.Arc && (!double.IsFinite(path.Turns) || path.Turns is <= 0 or > 100 ||
+                !double.IsFinite(path.Pitch) || path.Pitch is <= 0 or > 10000)))
                 throw new InvalidDataException("圆弧或螺旋路径参数无效。");
             var origin = Vector(path.Origin);
             result = new Vector3[path.Segments + 1];
