@@ -205,6 +205,10 @@ public static class CadScribbleGeometryBuilder
 
             path[^1] = path[0];
             ValidateSimpleContour(path);
+            if (!Clipper.IsPositive(path))
+            {
+                path.Reverse();
+            }
             return [path];
         }
 
