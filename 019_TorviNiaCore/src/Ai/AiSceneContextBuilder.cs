@@ -77,12 +77,12 @@ public static class AiSceneContextBuilder
         CadDocument document, IReadOnlyList<CadObject> sourceObjects,
         Dictionary<Guid, (string Id, string Name)> groupByMember)
     {
-        // Selected objects must each stay individually addressable, so more than 128 selected
-        // objects cannot fit and are rejected.
+        // Selected objects must each stay individually addressable, and one entry is reserved for
+        // the trailing aggregate, so more than 127 selected objects cannot fit and are rejected.
         var selected = document.SelectedObjectIds.Where(id => sourceObjects.Any(item => item.Id == id)).ToHashSet();
-        if (selected.Count > 128)
+        if (selected.Count > 127)
         {
-            throw new InvalidOperationException("AI 修改所选对象时最多支持 128 个选中对象。");
+            throw new InvalidOperationException("AI 修改所选对象时最多支持 127 个选中对象。");
         }
 
         var entries = new List<(CadObject? Item, CadObject[] Members, string? GroupId, string? GroupName)>(128);
