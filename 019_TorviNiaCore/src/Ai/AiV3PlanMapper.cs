@@ -54,7 +54,7 @@ public static class AiV3PlanMapper
             {
                 CadOperationKind.AddShape or CadOperationKind.Duplicate or CadOperationKind.Boolean or CadOperationKind.ExtrudeProfile => 1,
                 CadOperationKind.CreateLinearArray or CadOperationKind.CreateCircularArray => operation.Count,
-                CadOperationKind.CreateGridArray => operation.Count * operation.CountY,
+                CadOperationKind.CreateGridArray => (long)operation.Count * operation.CountY,
                 _ => 0
             };
             // The sum is widened to long so that a large array count cannot overflow int and wrap
@@ -62,7 +62,7 @@ public static class AiV3PlanMapper
             // compare against 128, so the exact excess is not needed.
             if ((long)total + delta > 128)
                 return 129;
-            total += delta;
+            total += (int)delta;
         }
         return total;
     }
