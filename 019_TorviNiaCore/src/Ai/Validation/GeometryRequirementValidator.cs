@@ -610,7 +610,7 @@ public static class GeometryRequirementValidator
         switch(requirement.Measure)
         {
             case "section_outer_width":case "section_outer_height":case "section_hole_count":case "section_hole_diameter":case "section_area":
-                var section=GeometryMeshMeasurements.Section(mesh,Get(p,"section"),token);
+                var section=GeometryMeshMeasurements.Section(mesh,Get(p??throw new MeasurementException("TARGET_PARAMETER_MISSING:section"),"section"),token);
                 RequireComplete(section);
                 var outer=section.Contours.Where(x=>!x.IsHole).ToArray();
                 var holes=section.Contours.Where(x=>x.IsHole).ToArray();
