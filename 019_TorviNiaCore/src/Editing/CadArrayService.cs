@@ -122,9 +122,9 @@ public static class CadArrayService
         if ((long)sourceBrepObjects.Length * copySetCount + (document.Brep?.Sources.Count ?? 0) > 64)
             throw new InvalidOperationException("BREP_SOURCE_COUNT_LIMIT");
         var copiedBrepSources = new List<CadBrepObjectSource>();
-        // Only groups whose members are all sources are copied. A group that also holds objects
+        // Only groups that have members, all of them sources, are copied. A group that also holds objects
         // outside the selection gets no copy, so its array copies come out ungrouped.
-        var sourceGroups = document.Groups.Where(group => group.MemberObjectIds.All(sourceIdSet.Contains)).ToArray();
+        var sourceGroups = document.Groups.Where(group => group.MemberObjectIds.Any() && group.MemberObjectIds.All(sourceIdSet.Contains)).ToArray();
         var newObjects = new List<CadObject>(checked(sources.Length * copySetCount));
         var newGroups = new List<CadGroup>(checked(sourceGroups.Length * copySetCount));
         for (var setIndex = 1; setIndex <= copySetCount; setIndex++)
