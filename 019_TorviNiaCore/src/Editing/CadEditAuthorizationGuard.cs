@@ -85,20 +85,20 @@ public static class CadEditAuthorizationGuard
                     throw new InvalidDataException("CONSTRAINT_VIOLATION: affected feature authorization");
                 }
             }
-            foreach (var direct in (before.DirectEdits ?? []).Concat(after.DirectEdits ?? [])
-                         .Select(x => (x.ObjectId, x.AfterNodeId)).Distinct())
+        }
+        foreach (var direct in (before?.DirectEdits ?? []).Concat(after?.DirectEdits ?? [])
+                     .Select(x => (x.ObjectId, x.AfterNodeId)).Distinct())
+        {
+            var b = before?.DirectEdits?.SingleOrDefault(x => x.ObjectId == direct.ObjectId && x.AfterNodeId == direct.AfterNodeId);
+            var c = after?.DirectEdits?.SingleOrDefault(x => x.ObjectId == direct.ObjectId && x.AfterNodeId == direct.AfterNodeId);
+            // A direct edit is keyed by object and anchor node together, so both the object
+            // and the node must be editable, and neither may be locked or protected.
+            if (!Same(b, c) && (locked.Contains(direct.ObjectId) ||
+                                    !authorization.EditableObjectIds.Contains(direct.ObjectId) ||
+                                    authorization.ProtectedFeatureIds.Contains(direct.AfterNodeId, StringComparer.Ordinal) ||
+                                    !authorization.EditableFeatureIds.Contains(direct.AfterNodeId, StringComparer.Ordinal)))
             {
-                var b = before.DirectEdits?.SingleOrDefault(x => x.ObjectId == direct.ObjectId && x.AfterNodeId == direct.AfterNodeId);
-                var c = after.DirectEdits?.SingleOrDefault(x => x.ObjectId == direct.ObjectId && x.AfterNodeId == direct.AfterNodeId);
-                // A direct edit is keyed by object and anchor node together, so both the object
-                // and the node must be editable, and neither may be locked or protected.
-                if (!Same(b, c) && (locked.Contains(direct.ObjectId) ||
-                                        !authorization.EditableObjectIds.Contains(direct.ObjectId) ||
-                                        authorization.ProtectedFeatureIds.Contains(direct.AfterNodeId, StringComparer.Ordinal) ||
-                                        !authorization.EditableFeatureIds.Contains(direct.AfterNodeId, StringComparer.Ordinal)))
-                {
-                    throw new InvalidDataException("CONSTRAINT_VIOLATION: direct edit authorization");
-                }
+                throw new InvalidDataException("CONSTRAINT_VIOLATION: direct edit authorization");
             }
         }
         // Archived records admit no authorized change; any difference is rejected.
