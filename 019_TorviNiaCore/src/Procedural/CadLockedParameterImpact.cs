@@ -238,8 +238,8 @@ internal sealed record CadLockedParameterImpact(
             {
                 CadNumberConstant => false,
                 CadNumberVariable variable => variable.Name == parameterId,
-                CadNumberBinary binary => DependsOn(binary.Left, variables) || DependsOn(binary.Right, variables),
-                CadNumberFunctionExpression function => DependsOn(function.Argument, variables),
+                CadNumberBinary binary => DependsOn(binary.Left, new()) || DependsOn(binary.Right, new()),
+                CadNumberFunctionExpression function => DependsOn(function.Argument, new()),
                 _ => throw new InvalidDataException("未知约束数值表达式。"),
             };
 
