@@ -93,9 +93,10 @@ public static class CadProceduralEvaluator
         // Edits with no anchor node apply to the base, so they are always baked. Anchored edits
         // are baked only when their anchor node is in the baked set.
         var edits = state.DirectEdits?.Where(edit => edit.AfterNodeId is null || baked.Contains(edit.AfterNodeId)).ToArray();
+        var bakedProgram = state.Program with { Nodes = nodes.Where(node => baked.Contains(node.Id)).ToArray() };
         var materialized = await EvaluateAsync(state.BaseDocument,
-            state.Program with { Nodes = nodes.Where(node => baked.Contains(node.Id)).ToArray() },
-            state with { DirectEdits = edits, Presentation = null }, booleanExecutor, profileExecutor,
+            bakedProgram,
+            state with { Program = bakedProgram, DirectEdits = edits, Presentation = null }, booleanExecutor, profileExecutor,
             state.EnvironmentFingerprint, advancedExecutor, cancellationToken: cancellationToken).ConfigureAwait(false);
         var baked0 = CadProceduralPresentation.Apply(Bake(materialized.Document), state.Presentation, true);
         if (materializeBase is not null)
