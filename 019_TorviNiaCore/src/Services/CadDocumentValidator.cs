@@ -24,7 +24,9 @@ public static class CadDocumentValidator
             throw new InvalidDataException("项目对象数量超过 10000 个安全上限。");
         if (document.Groups.Count > MaximumGroupCount)
             throw new InvalidDataException("项目逻辑组数量超过 5000 个安全上限。");
-        // Assembly validation runs before the per-object null and ID checks below.
+        if (document.Objects.Any(item => item == null)) throw new InvalidDataException("项目对象列表包含空对象。");
+        if (document.Groups.Any(group => group == null)) throw new InvalidDataException("项目逻辑组列表包含空组。");
+        // Assembly validation runs before the per-object ID checks below.
         Editing.CadAssemblyService.Validate(document);
 
         var ids = document.Objects.Select(item => item.Id).ToArray();
