@@ -199,9 +199,8 @@ public static partial class CadProjectFileService
                     ProjectPublicationRecovery.ResolveAfterPublication(attempt);
                     await ObserveHostCompletionAsync(completion).ConfigureAwait(false);
                     ProjectPublicationRecovery.Clear(attempt);
-                    // Returns false on every successful path, so the bool result does not show
-                    // whether the save succeeded.
-                    return false;
+                    // Returns true once the save has been published.
+                    return true;
                 }
                 catch (InvalidOperationException validationException)
                 when (attempt is not null
