@@ -233,15 +233,16 @@ public static partial class BagClipParameterResolver
             token.ThrowIfCancellationRequested();
             var ps = m.PathPose(t);
             st = "ok";
+            var pressStart = press.Count;
             void Rxy(string id, int step, string msg, bool hardB, string part, string param, string? fGen)
             {
                 // The first hard hit in a pose discards press records gathered earlier in that
                 // pose, so press lists only what follows the hard hit. A pose already marked hit
-                // or maybe keeps its state.
-                if (hardB && st is not ("hit" or "maybe"))
+                // keeps its state.
+                if (hardB && st != "hit")
                 {
                     st = "hit";
-                    press.Clear();
+                    press.RemoveRange(pressStart, press.Count - pressStart);
                     pk.Clear();
                 }
                 var k = id + "|" + step;
