@@ -50,7 +50,7 @@ public static partial class BushingParameterResolver
                 // Only scalar JSON values are kept for the link content; nested objects and arrays
                 // are dropped before the conversion to strings.
                 parts.Add(Phrase("ev.linkContent", content_(linkContent.Where(p => p.Value is JsonValue)
-                    .ToDictionary(p => p.Key, p => p.Value!.GetValue<string>(), StringComparer.Ordinal))));
+                    .ToDictionary(p => p.Key, p => p.Value!.AsValue().TryGetValue(out string? s) ? s : p.Value!.ToJsonString(), StringComparer.Ordinal))));
             }
             parts.Add(Phrase("ev.versionContent", content_(v.Content)));
             parts.Add(v.Condition != null
