@@ -447,8 +447,20 @@ public static class CableOrganizerParameterResolver
     {
         ArgumentNullException.ThrowIfNull(values);
         Work work = new(values);
-        IReadOnlySet<string> active = ActiveKeys(values);
-        foreach (TemplateValidationIssue issue in TemplateParameterValidator.Validate(CableOrganizerTemplateDefinition.Definition, values).Issues)
+        IReadOnlySet<string> active;
+        IEnumerable<TemplateValidationIssue> missing = [];
+        // When a mode field is missing or mistyped the active set cannot be derived, so every
+        // field is treated as active and validation reports the problem.
+        try { active = ActiveKeys(values); }
+        catch (Exception error) when (error is KeyNotFoundException or InvalidCastException)
+        {
+            active = new HashSet<string>(CableOrganizerTemplateDefinition.Definition.Parameters.Select(p => p.Id), StringComparer.Ordinal);
+            // Mode and count fields are not marked required, so the validator does not report them
+            // missing; they are reported here like a required field and stop evaluation below.
+            missing = new[] { "n", "dmode", "entry", "mount", "expr", "mpos", "lenMode" }
+                .Where(id => !values.ContainsKey(id)).Select(id => new TemplateValidationIssue(id, "required", "参数不能为空。"));
+        }
+        foreach (TemplateValidationIssue issue in TemplateParameterValidator.Validate(CableOrganizerTemplateDefinition.Definition, values).Issues.Concat(missing))
         {
             TemplateParameterDescriptor? descriptor = CableOrganizerTemplateDefinition.Definition.Parameters.FirstOrDefault(p => p.Id == issue.ParameterId);
             // mm range violations that lie within Tol of the bound are ignored, in line with the
@@ -1503,6 +1515,8 @@ public static class CableOrganizerParameterResolver
 
         public void Note(string field, string code, string message, string? route = null) => Notes.Add(new CableOrganizerNote(field, code, message, route));
 
+        private string Mode(string id) => V.TryGetValue(id, out TemplateParameterValue? value) && value is TemplateEnumValue mode ? mode.Value : "";
+
         public void Setup()
         {
             Screw = E(V, "mount") == "screw";
@@ -1536,11 +1550,11 @@ public static class CableOrganizerParameterResolver
         {
             CableOrganizerModel m = new()
             {
-                DiameterMode = E(V, "dmode"),
-                EntryMode = E(V, "entry"),
-                Mount = E(V, "mount"),
-                LengthMode = E(V, "lenMode"),
-                MountPosition = E(V, "mpos"),
+                DiameterMode = Mode("dmode"),
+                EntryMode = Mode("entry"),
+                Mount = Mode("mount"),
+                LengthMode = Mode("lenMode"),
+                MountPosition = Mode("mpos"),
                 Count = CableOrganizerRoutes.Count(V),
                 Issues = Issues, Contexts = Contexts, Notes = Notes,
             };
