@@ -5,8 +5,8 @@ public sealed class CadTemplateBuildCoordinator<TSnapshot> : IDisposable where T
 {
     private readonly TemplateEditSession<TSnapshot> _session;
     /// <summary>
-    /// Each call receives the ticket and token from the session's BeginBuild, and a cancelled token
-    /// ends the attempt without any event.
+    /// Each call receives the ticket from the session's BeginBuild and a token linked to its token,
+    /// and a cancelled token ends the attempt without any event.
     /// </summary>
     private readonly Func<TemplateBuildTicket, CancellationToken, Task<CadTemplateBuildOutcome<TSnapshot>>> _build;
     private readonly Func<TimeSpan, CancellationToken, Task> _delay;
@@ -21,6 +21,7 @@ public sealed class CadTemplateBuildCoordinator<TSnapshot> : IDisposable where T
     private CancellationTokenSource? _debounceCts;
     private string? _pending;
     private bool _running;
+    private CancellationTokenSource? _runCts;
     private bool _disposed;
     /// <summary>
     /// Starts completed so WhenIdleAsync returns at once before the first request. Request replaces
@@ -89,6 +90,7 @@ public sealed class CadTemplateBuildCoordinator<TSnapshot> : IDisposable where T
             _pending = null;
             _debounceCts?.Cancel();
             _debounceCts = null;
+            _runCts?.Cancel();
             // Does not clear _running, so an in-flight build keeps the idle task incomplete until
             // the drain loop exits.
             SignalIdleIfQuiet();
@@ -154,8 +156,10 @@ public sealed class CadTemplateBuildCoordinator<TSnapshot> : IDisposable where T
                     // new request cannot slip between them unseen.
                     if (fingerprint is null) { _running = false; SignalIdleIfQuiet(); return; }
                     _running = true;
+                    _runCts = new CancellationTokenSource();
                 }
-                await RunOneAsync(fingerprint).ConfigureAwait(false);
+                try { await RunOneAsync(fingerprint).ConfigureAwait(false); }
+                finally { lock (_gate) { _runCts?.Dispose(); _runCts = null; } }
             }
         }
         finally { _slot.Release(); }
@@ -164,11 +168,14 @@ public sealed class CadTemplateBuildCoordinator<TSnapshot> : IDisposable where T
     private async Task RunOneAsync(string fingerprint)
     {
         (TemplateBuildTicket ticket, CancellationToken token) request;
+        CancellationTokenSource run;
+        lock (_gate) run = _runCts!;
         request = await MarshalAsync(() => _session.BeginBuild(fingerprint)).ConfigureAwait(false);
+        using var linked = CancellationTokenSource.CreateLinkedTokenSource(request.token, run.Token);
         Exception? error;
         CadTemplateBuildOutcome<TSnapshot> outcome;
-        try { outcome = await _build(request.ticket, request.token).ConfigureAwait(false); error = null; }
-        catch (OperationCanceledException) when (request.token.IsCancellationRequested) { return; }
+        try { outcome = await _build(request.ticket, linked.Token).ConfigureAwait(false); error = null; }
+        catch (OperationCanceledException) when (linked.Token.IsCancellationRequested) { return; }
         catch (Exception exception) { error = exception; outcome = default!; }
         if (error is null)
         {
@@ -176,7 +183,7 @@ public sealed class CadTemplateBuildCoordinator<TSnapshot> : IDisposable where T
             {
                 // Acceptance is decided on the marshal context, so the _disposed check and the
                 // session update happen in one step there.
-                var completed = !_disposed && _session.TryAccept(request.ticket, outcome.Snapshot, outcome.ChecksPassed, outcome.Capabilities);
+                var completed = !_disposed && !run.IsCancellationRequested && _session.TryAccept(request.ticket, outcome.Snapshot, outcome.ChecksPassed, outcome.Capabilities);
                 Completed?.Invoke(request.ticket, outcome, completed);
                 return completed;
             }).ConfigureAwait(false);
