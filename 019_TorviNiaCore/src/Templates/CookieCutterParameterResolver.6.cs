@@ -60,11 +60,11 @@ public static partial class CookieCutterParameterResolver
         // rounded to 4 decimals.
         var lines = read.Lines.Select<CookieCutterSvgLine, (string, IReadOnlyList<CookieCutterPoint>, bool, double, double)>(line => (
             line.Id,
-            line.Points.Select(p => new CookieCutterPoint(Fixed(cx + p.X * scale2, 4), Fixed(cy - p.Y * scale2, 4))).ToList(),
+            line.Points.Select(p => new CookieCutterPoint(Fixed((p.X - cx) * scale2, 4), Fixed((cy - p.Y) * scale2, 4))).ToList(),
             line.Closed,
             line.Width * scale2,
             line.Width)).ToList();
-        var fills = read.Fills.Select(fill => fill with { Rings = fill.Rings.Select(ring => ring.Select(p => new CookieCutterPoint(Fixed(cx + p.X * scale2, 4), Fixed(cy - p.Y * scale2, 4))).ToList()).ToList() }).ToList();
+        var fills = read.Fills.Select(fill => fill with { Rings = fill.Rings.Select(ring => ring.Select(p => new CookieCutterPoint(Fixed((p.X - cx) * scale2, 4), Fixed((cy - p.Y) * scale2, 4))).ToList()).ToList() }).ToList();
         return new CookieCutterSvgRoleResult(fills.Count + lines.Count > 0, role, read, scale2, scaleUnits, false, [], lines, fills);
     }
 
