@@ -60,7 +60,7 @@ public static partial class DeviceStandParameterResolver
     /// rounding.
     /// </summary>
     static void CheckStability(Work w){var support=new List<CadVector2>();var desk=w.ZOff+1e-6;
-        foreach(var part in w.Parts){if(part.Kind==DeviceStandSolidKind.Zp){if(part.W0<=desk)support.AddRange(part.World);continue;}var under=part.World.Where(q=>q.Y<=desk).ToList();if(under.Count>0){support.Add(new(part.W0,under.Min(q=>q.X)));support.Add(new(part.W1,under.Max(q=>q.X)));}}
+        foreach(var part in w.Parts){if(part.Kind==DeviceStandSolidKind.Zp){if(part.W0<=desk)support.AddRange(part.World);continue;}var under=part.World.Where(q=>q.Y<=desk).ToList();if(under.Count>0){support.Add(new(part.W0,under.Min(q=>q.X)));support.Add(new(part.W1,under.Max(q=>q.X)));support.Add(new(part.W0,under.Max(q=>q.X)));support.Add(new(part.W1,under.Min(q=>q.X)));}}
         // Pads replace the base footprint only with at least three hosted pockets, a positive pad
         // extension and no pad placement issue; each pad becomes a 16-point circle of radius
         // pad.d/2 around its pocket, shifted by YMid.
