@@ -308,7 +308,7 @@ public static partial class EmbossToolParameterResolver // 小工具两真相三
             bucket.Items.Add(Phrase($"ev.short.{c.Key}") + " " + RecordShow(c.Key, w));
         }
 
-        return Phrase("ev.condText", same, string.Join("；", diffParts.Select(p => p.Group)));
+        return Phrase("ev.condText", same, string.Join("；", diffParts.Select(p => Phrase("ev.group", p.Group, string.Join("、", p.Items)))));
     }
 
     public static IReadOnlyList<string> LineLayoutKeys(int line) =>
