@@ -167,7 +167,7 @@ public sealed record HoleShaftFitProfile
         if (profile.TryGetProperty("grades", out var gradesV) && gradesV.ValueKind == JsonValueKind.Array)
             foreach (var g in gradesV.EnumerateArray())
                 if (g.ValueKind == JsonValueKind.Object &&
-                    g.TryGetProperty("no", out var noV) && noV.TryGetInt32(out var no) &&
+                    g.TryGetProperty("no", out var noV) && noV.ValueKind == JsonValueKind.Number && noV.TryGetInt32(out var no) &&
                     Num(g, "val") is { } val)
                 {
                     var sem = Str(g, "sem");
@@ -182,7 +182,7 @@ public sealed record HoleShaftFitProfile
             var st = Str(resV, "st");
             // A grade that is missing or not an Int32 leaves the trial result with no grade
             // instead of discarding the result.
-            int? grade = resV.TryGetProperty("grade", out var gv) && gv.TryGetInt32(out var g) ? g : null;
+            int? grade = resV.TryGetProperty("grade", out var gv) && gv.ValueKind == JsonValueKind.Number && gv.TryGetInt32(out var g) ? g : null;
             result = new HoleShaftFitResult(st, grade, Str(resV, "at"), Str(resV, "obs"));
         }
         // The raw JSON text is kept rather than a parsed value, so a later reader can tell a
