@@ -328,8 +328,17 @@ public sealed class HeadphoneStandSolid
             HeadphoneStandSolidKind.Zp =>
                 w.Z > A0 && w.Z < A1
                 && HeadphoneStandPlanar.Inside(new CadVector2(w.X, w.Y), Polygon),
-            _ => false,
+            _ => WithinSlab(w, 0) && WithinSlab(w, 1) && WithinSlab(w, 2),
         };
+    }
+
+    private bool WithinSlab(CadVector3 w, int i)
+    {
+        var axis = BoxAxes[i];
+        var half = i == 0 ? Half.X : i == 1 ? Half.Y : Half.Z;
+        var len2 = axis.X * axis.X + axis.Y * axis.Y + axis.Z * axis.Z;
+        var t = (w.X - Center.X) * axis.X + (w.Y - Center.Y) * axis.Y + (w.Z - Center.Z) * axis.Z;
+        return Math.Abs(t) < half * len2;
     }
 
     /// <summary>各分离轴上投影重叠量的最小值。正值为凸体重叠 (离 0 越近越接近触碰)。</summary>
