@@ -355,7 +355,8 @@ public static partial class KnobPullParameterResolver
             Add("P", m.P); Add("fx", m.Fx); Add("fz", m.Fz); Add("yu", m.Yu); Add("bz", m.Bz); Add("bt", m.Bt); Add("ri", m.Ri); Add("fr", m.Fr);
         }
         Add("Wp", m.Pocket.Wp); Add("Hp", m.Pocket.Hp); Add("We", m.Pocket.We); Add("s", m.Pocket.S); Add("dc", m.Pocket.Dc); Add("b", m.Pocket.B);
-        return Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(sb.ToString())))[..EvaluationCacheCapacity];
+        // 32 hex digits, the length saved evidence snapshots hold for "geo".
+        return Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(sb.ToString())))[..32];
     }
 
     public static bool EvidenceApplies(IReadOnlyDictionary<string, TemplateParameterValue> values, string key)
