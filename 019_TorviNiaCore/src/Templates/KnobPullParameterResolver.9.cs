@@ -15,6 +15,7 @@ public static partial class KnobPullParameterResolver
         w.Info("N-KNP-DEF90",Phrase(m.Default90?"N-KNP-DEF90":"N-KNP-DEF90.2",env),m.Knob?"k.D":"u.P");
         var ev=EvidenceState(values,m,null);m.Evidence=ev;if(ev.State=="stale") w.Warn("N-KNP-EV-STALE",Phrase("N-KNP-EV-STALE",EvidenceWhy(ev)),"ev.st");if(ev.State=="incomplete") w.Warn("N-KNP-EV-INCOMPLETE",Phrase("N-KNP-EV-INCOMPLETE",EvidenceWhy(ev)),"ev.st");
         var any=new HashSet<string>(FitCodes.Concat(ChainCodes).Concat(PathCodes).Concat(GripCodes),StringComparer.Ordinal);var set=m.Issues;var warns=m.Notes.Where(n=>n.Level=="warn").ToList();
+        var seen=new HashSet<string>(m.Notes.Select(n=>n.Code).Concat(set.Select(i=>i.Code)),StringComparer.Ordinal);
         // Structure is "bad" whenever any fit, chain, path or grip code appears, even one that is
         // only a warning. Drawable, by contrast, looks only at error severity.
         bool knownBad=set.Any(i=>any.Contains(i.Code));
@@ -27,22 +28,22 @@ public static partial class KnobPullParameterResolver
             // "ok" needs more than having no fit issue. There must be no snug, loose-rotation or
             // hole-offset notice, the board layer must be on, the spec must be present and paired,
             // and the nut must not be nominal. Anything short of that is "partial".
-            fitS=anyBad?"bad":!any.Overlaps(new[]{"N-KNP-NUT-SNUG","N-KNP-ROT-LOOSE","N-KNP-HOLE-OFFSET"}) && m.BoardUse&&m.Spec.Item4&&m.Spec.Item3.HasValue&&!m.Nut.Nominal?"ok":"partial";
+            fitS=anyBad?"bad":!seen.Overlaps(new[]{"N-KNP-NUT-SNUG","N-KNP-ROT-LOOSE","N-KNP-HOLE-OFFSET"}) && m.BoardUse&&m.Spec.Item4&&m.Spec.Item3.HasValue&&!m.Nut.Nominal?"ok":"partial";
         }
         else fitS="unknown";
-        if(fitS=="partial"){if(any.Overlaps(new[]{"N-KNP-HOLE-OFFSET"}))fitW.Add(Phrase("why.fit.offset"));
-            if(any.Overlaps(new[]{"N-KNP-NUT-SNUG"}))fitW.Add(Phrase("why.fit.snug"));if(any.Overlaps(new[]{"N-KNP-ROT-LOOSE"}))fitW.Add(Phrase("why.fit.rot"));
+        if(fitS=="partial"){if(seen.Overlaps(new[]{"N-KNP-HOLE-OFFSET"}))fitW.Add(Phrase("why.fit.offset"));
+            if(seen.Overlaps(new[]{"N-KNP-NUT-SNUG"}))fitW.Add(Phrase("why.fit.snug"));if(seen.Overlaps(new[]{"N-KNP-ROT-LOOSE"}))fitW.Add(Phrase("why.fit.rot"));
             if(!m.BoardUse)fitW.Add(Phrase("why.fit.board"));if(m.Spec.Item3==null)fitW.Add(Phrase("why.fit.spec"));else if(!m.Spec.Item4)fitW.Add(Phrase("why.fit.paired"));
             if(m.Nut!=null&&m.Nut.Nominal)fitW.Add(Phrase("why.fit.nominal"));}
         // chain
         var a=m.Chain;var chainIssues=set.Where(i=>ChainCodes.Contains(i.Code)).ToList();
         // The order matters. Chain issues win first, then an unknown axial chain, and only then do
         // the soft notices or unknown entries downgrade the result to "partial".
-        string chainS=chainIssues.Count>0?"bad":!a.Known?"unknown":(any.Overlaps(new[]{"N-KNP-TIP-NEAR","N-KNP-BEAR-LOW","N-KNP-BEAR-RANGE","N-KNP-HEAD-SEAT-THIN","N-KNP-BOARD-LOW"})|| a.Unknown.Count>0)?"partial":"ok";
+        string chainS=chainIssues.Count>0?"bad":!a.Known?"unknown":(seen.Overlaps(new[]{"N-KNP-TIP-NEAR","N-KNP-BEAR-LOW","N-KNP-BEAR-RANGE","N-KNP-HEAD-SEAT-THIN","N-KNP-BOARD-LOW"})|| a.Unknown.Count>0)?"partial":"ok";
         var chainW=new List<string>();if(chainIssues.Count>0)chainW.Add(string.Join("、",chainIssues.Select(i=>i.Code).Distinct().Select(c=>Phrase("why.chain."+c))));
         if(!a.Known) chainW.Add(Phrase("why.chain.axial",string.Join("、",a.Why)));if(a.Unknown.Count>0)chainW.Add(string.Join("、",a.Unknown.Select(UnknownHead).Distinct()));
-        if(any.Overlaps(new[]{"N-KNP-TIP-NEAR"}))chainW.Add(Phrase("why.chain.tipNear"));if(any.Overlaps(new[]{"N-KNP-BEAR-LOW","N-KNP-BEAR-RANGE"}))chainW.Add(Phrase("why.chain.bear"));
-        if(any.Overlaps(new[]{"N-KNP-HEAD-SEAT-THIN"}))chainW.Add(Phrase("why.chain.headThin"));if(any.Overlaps(new[]{"N-KNP-BOARD-LOW"}))chainW.Add(Phrase("why.chain.boardLow"));
+        if(seen.Overlaps(new[]{"N-KNP-TIP-NEAR"}))chainW.Add(Phrase("why.chain.tipNear"));if(seen.Overlaps(new[]{"N-KNP-BEAR-LOW","N-KNP-BEAR-RANGE"}))chainW.Add(Phrase("why.chain.bear"));
+        if(seen.Overlaps(new[]{"N-KNP-HEAD-SEAT-THIN"}))chainW.Add(Phrase("why.chain.headThin"));if(seen.Overlaps(new[]{"N-KNP-BOARD-LOW"}))chainW.Add(Phrase("why.chain.boardLow"));
         var pp=m.Path;
         // A path hit counts as "bad" even when no path issue code is present. With the hardware
         // layer off, the path can be "partial" at best, because fasteners are not modelled.
@@ -50,7 +51,7 @@ public static partial class KnobPullParameterResolver
         var pathW=new List<string>();if(pathS=="partial"){if(!m.HardwareUse) pathW.Add(Phrase("why.path.hw"));if(pp.Maybes.Count>0)pathW.Add(Phrase("why.path.maybe"));if(pp.Close!=null)pathW.Add(Phrase("why.path.close"));pathW.AddRange(pp.Unknown);}
         // grip
         bool g=set.Any(i=>GripCodes.Contains(i.Code));
-        string gripS=g?"bad":!m.FingerUse?"partial":any.Contains("N-KNP-GRIP-CLOSE")?"partial":"ok";
+        string gripS=g?"bad":!m.FingerUse?"partial":seen.Contains("N-KNP-GRIP-CLOSE")?"partial":"ok";
         var gripW=new List<string>();if(gripS=="partial") gripW.Add(Phrase(m.FingerUse?"why.grip.close":"why.grip.off"));
         m.Status=new KnobPullStatus(envS,fitS,fitW,chainS,chainW,pathS,pathW,gripS,gripW,ev.State);
         w.Info("N-KNP-REAL-UNVERIFIED",Phrase("N-KNP-REAL-UNVERIFIED"),"ev.st");
