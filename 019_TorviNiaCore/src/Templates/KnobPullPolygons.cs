@@ -501,7 +501,7 @@ public static class KnobPullPolygons
             return 0;
         }
 
-        var inter = ClipConvex(lens, polygon);
+        var inter = ClipConvex(polygon, lens);
         return inter.Length < 3 ? 0.0 : Math.Abs(Area(inter));
     }
 
