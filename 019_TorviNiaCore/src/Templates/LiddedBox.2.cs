@@ -46,9 +46,9 @@ namespace TorviNia.Core.Templates
             switch (shape)
             {
                 case "rrect":
-                // A square goes through the rrect path with the given d. Nothing here forces d to
-                // equal w.
+                // A square goes through the rrect path with w for both sides, so d is ignored.
                 case "square":
+                    if (shape == "square") { d = w; }
                     DeskTrayOutline? rr = DeskTrayOutline.Create("rrect", w, d, 0, r, 0, 0, 0, out reason);
                     return rr is null ? null : new LiddedBoxOutline(shape, w, d, rr.Corner, rr, null);
                 case "circle":
