@@ -63,12 +63,12 @@ public static partial class PhotoPlaqueParameterResolver
                 $"{Phrase("ev.short." + condition.Family)} "
                 + RecordShow(condition.Family, value));
         }
-        // Only the segment names are joined into the text; a group's collected texts do not appear
-        // in the result.
+        // Each segment name is joined with its group's collected texts into the result.
         return Phrase(
             "ev.condText",
             statedCount,
-            string.Join("；", groups.Select(static g => g.Seg)));
+            string.Join("；", groups.Select(
+                static g => g.Seg + "：" + string.Join("，", g.Texts))));
     }
 
     /// <summary>
