@@ -217,7 +217,7 @@ public static class PhotoPlaquePngCodec
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 // Inflation stops once expected bytes are filled, so an oversized stream never
-                // grows the result array; surplus still feeds the checksum below.
+                // grows the result array; any surplus is rejected below.
                 if (length < expected)
                 {
                     // Reads are capped at 1 MiB, so the int cast never overflows even when
@@ -234,14 +234,15 @@ public static class PhotoPlaquePngCodec
                 }
                 else
                 {
-                    // 收满预期长度后的数据只解压到丢弃缓冲区，仅用于 Adler-32 校验
+                    // 收满预期长度后若仍有数据即视为损坏，不再继续解压
                     var n = zs.Read(sink, 0, sink.Length);
                     if (n == 0)
                     {
                         break;
                     }
 
-                    Adler(sink.AsSpan(0, n), ref s1, ref s2);
+                    throw new PhotoPlaqueImageException(
+                        "corrupt", "图像数据解压失败");
                 }
             }
         }
@@ -251,7 +252,7 @@ public static class PhotoPlaquePngCodec
                 "corrupt", "图像数据解压失败", e);
         }
 
-        // Adler-32 covers every decompressed byte, including those past expected, and is compared
+        // Adler-32 covers every decompressed byte and is compared
         // with the big-endian trailer in the last four bytes of the zlib stream.
         var adler = (uint)((s2 << 16) | s1);
         // Fewer than six bytes cannot hold the two-byte zlib header plus the four-byte trailer.
