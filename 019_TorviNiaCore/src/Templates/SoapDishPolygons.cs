@@ -363,7 +363,8 @@ public static class SoapDishPolygons
                     double v = side == 0 ? gap.A : gap.B;
                     // A gap end strictly inside the span becomes a new split pair. An end within
                     // 1e-9 of the span start marks the existing pair instead, so no zero-length
-                    // band is created. A value lying on the span end is not handled in this span.
+                    // band is created. An end B on or past the span end marks the next pair as the
+                    // gap end, unless that pair starts another run along the same side.
                     if (v > coord0 + 1e-9 && v < coord1 - 1e-9)
                     {
                         var split = Make(gap.Side, v, p.O, p.I);
@@ -373,6 +374,10 @@ public static class SoapDishPolygons
                     else if (Math.Abs(v - coord0) <= 1e-9)
                     {
                         if (side == 0) p.GapStart = true; else p.GapEnd = true;
+                    }
+                    else if (side == 1 && v >= coord1 - 1e-9 && n.Tag != gap.Side)
+                    {
+                        n.GapEnd = true;
                     }
                 }
             }
