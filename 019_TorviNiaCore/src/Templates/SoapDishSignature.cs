@@ -16,7 +16,7 @@ public static class SoapDishSignature
         foreach (SoapDishPart p in model.MemberParts(role))
         {
             // Convex vertex strings are sorted, so vertex order never affects the signature.
-            if (p.Axis == 'c') { List<string> ps = [.. p.Convex.Vertices.Select(v => { var (x, y) = Xf(v.X, v.Y); return mix(x) + "," + mix(y) + "," + mix(v.Z + oz); })]; ps.Sort(StringComparer.Ordinal); parts.Add(p.Tag + ":cv:" + string.Join(";", ps)); continue; }
+            if (p.Axis == 'c') { List<string> ps = [.. p.Convex.Vertices.Select(v => { var (x, y) = Xf(v.X, v.Y); return mix(x).ToString(CultureInfo.InvariantCulture) + "," + mix(y).ToString(CultureInfo.InvariantCulture) + "," + mix(v.Z + oz).ToString(CultureInfo.InvariantCulture); })]; ps.Sort(StringComparer.Ordinal); parts.Add(p.Tag + ":cv:" + string.Join(";", ps)); continue; }
             Func<CadVector2, CadVector2> map;
             char nax; double na0, na1;
             if (p.Axis == 'z') { nax = 'z'; na0 = p.A0 + oz; na1 = p.A1 + oz; map = q => { var (x, y) = Xf(q.X, q.Y); return new CadVector2(x, y); }; }
@@ -25,7 +25,7 @@ public static class SoapDishSignature
                   1 => ('y', ou0, ou1, (Func<CadVector2, CadVector2>)(q => { var m = new CadVector2(q.X, q.Y + oz); return new CadVector2(-m.X, m.Y); })),
                   2 => ('x', -ou1, -ou0, (Func<CadVector2, CadVector2>)(q => { var m = new CadVector2(q.X, q.Y + oz); return new CadVector2(-m.X, m.Y); })),
                   _ => ('y', -ou1, -ou0, (Func<CadVector2, CadVector2>)(q => new CadVector2(q.X, q.Y + oz))) }; }
-            string base0 = p.Tag + ":" + nax + ":" + mix(na0) + "," + mix(na1) + ":" + Canon(p.Outer.Select(map));
+            string base0 = p.Tag + ":" + nax + ":" + mix(na0).ToString(CultureInfo.InvariantCulture) + "," + mix(na1).ToString(CultureInfo.InvariantCulture) + ":" + Canon(p.Outer.Select(map));
             if (p.Holes.Count > 0) { List<string> hh = p.Holes.Select(h => Canon(h.Select(map))).OrderBy(s => s, StringComparer.Ordinal).ToList(); base0 += "|孔:" + string.Join("/", hh); }
             parts.Add(base0); }
         // Sorting makes the result independent of part order.
