@@ -742,10 +742,10 @@ public static class StorageBoxParameterResolver
                 case "C-LOCK-NOREM":
                     if (model.Layout.Allocation is { } a)
                     {
-                        // The last locked strip is released; a conflict or no-remainder error
-                        // implies at least one lock, so Last finds one.
-                        var last = Enumerable.Range(1, a.Count).Last(i => B(values, StorageBoxTemplateDefinition.LockParameter(i)));
-                        Add($"解除 {(a.Axis == "x" ? $"A{last}" : $"{Rows[last - 1]}1")} 锁定", $"set:{StorageBoxTemplateDefinition.LockParameter(last)}=false");
+                        // The last locked strip, if any, is released; a no-remainder error can
+                        // also arise with no lock when the dividers alone fill the span.
+                        var last = Enumerable.Range(1, a.Count).LastOrDefault(i => B(values, StorageBoxTemplateDefinition.LockParameter(i)));
+                        if (last > 0) Add($"解除 {(a.Axis == "x" ? $"A{last}" : $"{Rows[last - 1]}1")} 锁定", $"set:{StorageBoxTemplateDefinition.LockParameter(last)}=false");
                         if (issue.Code == "C-LOCK-CONFLICT")
                         {
                             var fixedSpan = a.Locked + (a.Count - 1) * model.Td;
