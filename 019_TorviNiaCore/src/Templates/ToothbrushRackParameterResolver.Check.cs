@@ -21,6 +21,7 @@ public static partial class ToothbrushRackParameterResolver
                 q => q.Pieces.Select(p => (Solid: p, Part: q))).ToList();
         double plateZ0 = c.L.ZGuideBottom, plateZ1 = c.L.ZGuideTop;
         double chamber = holes ? c.L.ZGuideTop : c.H;
+        bool ceilingShown = false;
         foreach (var s in c.Slots)
         {
             token.ThrowIfCancellationRequested();
@@ -154,9 +155,9 @@ public static partial class ToothbrushRackParameterResolver
             {
                 m.Conflicts.Add(new ToothbrushRackConflict("pull", s.Id,
                     hit.Other is { } o2 && hit.IsBrush ? o2 : null));
-                // With a shared retreat only the first slot reports the ceiling, so the same error
-                // is not repeated per brush.
-                if (hit.IsCeiling && c.Same && c.Slots.IndexOf(s) > 0)
+                // With a shared retreat only the first slot that reaches the ceiling reports it, so
+                // the same error is not repeated per brush.
+                if (hit.IsCeiling && c.Same && ceilingShown)
                     continue;       // the shared retreat is reported once
                 if (hit.IsCeiling)
                 {
@@ -171,6 +172,7 @@ public static partial class ToothbrushRackParameterResolver
                         "env.top",
                         new ToothbrushRackIssueContext(["H"], "pullHit", s.Id, null,
                             hit.Progress, false));
+                    ceilingShown = true;
                     continue;
                 }
                 // Progress up to 60 is the lift stage; beyond it the brush is sliding out.
