@@ -333,7 +333,7 @@ public static class ToothbrushRackPolygons
     {
         // From the clamped inner radius (ringInner + bar)/2, dividing by 1 + √2 gives the quad's
         // half-side; the clearance bar/2 is then subtracted. For ringInner = 10, bar = 0 the side
-        // is about 8.28.
+        // is about 4.14.
         double inner = (ringInner / 2 + bar / 2) / (1 + Math.Sqrt(2));
         return 2 * Math.Max(0, inner - bar / 2);
     }
