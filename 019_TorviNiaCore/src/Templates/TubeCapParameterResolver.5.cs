@@ -187,7 +187,7 @@ public static partial class TubeCapParameterResolver
         string saved, int rule, int instance, int body)
         => Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(
             (draft == null ? "confirm" : "edit|" + Canonical(draft)) + "|" + saved + "|" + rule.ToString(CultureInfo.InvariantCulture) + "|" +
-            instance.ToString(CultureInfo.InvariantCulture) + "|" + body.ToString(CultureInfo.InvariantCulture)))).Substring(0, EvaluationCacheCapacity);
+            instance.ToString(CultureInfo.InvariantCulture) + "|" + body.ToString(CultureInfo.InvariantCulture)))).Substring(0, 32);
 
     /// <summary>
     /// id.log 读回：没有记录 → ([], true)；坏 JSON / 错槽型 / 非有限值 → ([], false)
