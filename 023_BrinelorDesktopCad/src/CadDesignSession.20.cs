@@ -157,10 +157,10 @@ public sealed partial class CadDesignSession
                     {
                         dx = 0;
                         dy = 0;
-                        dz = -offset.Min(p => p.Z);
+                        dz = offset.Min(p => p.Z);
                     }
 
-                    return obj.Transform with { Position = obj.Transform.Position + new CadVector3(-dx, -dy, -dz) };
+                    return obj.Transform with { Position = obj.Transform.Position + common + new CadVector3(-dx, -dy, -dz) };
                 }).ToArray()
             };
         }
