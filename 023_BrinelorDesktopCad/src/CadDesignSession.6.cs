@@ -278,7 +278,7 @@ public sealed partial class CadDesignSession
         }
         // Cancel must finish before clearing, so the dedicated session is released before a new
         // command can begin.
-        await _commandDraft.CancelAsync().ConfigureAwait(false);
+        await _commandDraft.CancelAsync().ConfigureAwait(true);
         ClearCommand();
         SessionChanged?.Invoke(this, EventArgs.Empty);
     }
