@@ -88,7 +88,7 @@ public sealed partial class CadDesignSession
         ArgumentException.ThrowIfNullOrWhiteSpace(candidatePath);
         EnsureDslEditable();
         var previous = Document;
-        var snapshot = await DesktopProjectFileService.LoadAsync(candidatePath, _projectBudget, cancellationToken).ConfigureAwait(false);
+        var snapshot = await DesktopProjectFileService.LoadAsync(candidatePath, _projectBudget, cancellationToken);
         cancellationToken.ThrowIfCancellationRequested();
         // The await can let another project replace Document. Comparing references here rejects a
         // candidate that was loaded against a session that has since moved on.
