@@ -160,9 +160,9 @@ public static class DesktopCadBrepExport
         // Exact GPU results are already mirrored by the shared world matrix. Apply only the change between
         // the rebuilt and displayed mirror state, otherwise an unchanged mirrored object is mirrored twice.
         var localDelta = new Vector3(
-            (float)((next.Position.X - built.Position.X) * scale.X * current.MirrorScale.X),
-            (float)((next.Position.Y - built.Position.Y) * scale.Y * current.MirrorScale.Y),
-            (float)((next.Position.Z - built.Position.Z) * scale.Z * current.MirrorScale.Z));
+            (float)((next.Position.X - built.Position.X) * scale.X * current.MirrorScale.X * built.MirrorScale.X),
+            (float)((next.Position.Y - built.Position.Y) * scale.Y * current.MirrorScale.Y * built.MirrorScale.Y),
+            (float)((next.Position.Z - built.Position.Z) * scale.Z * current.MirrorScale.Z * built.MirrorScale.Z));
         // Position, size and mirror are neutralized so TransformNormal rotates the offset without
         // scaling or mirroring it again.
         var normalMatrix = current with
