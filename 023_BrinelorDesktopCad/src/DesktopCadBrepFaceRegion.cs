@@ -19,7 +19,7 @@ public static class DesktopCadBrepFaceRegion
         var top = new { instance = frame.Instance, role = "Top" };   // explicit semantic role, not face index
         // The two patches split the top face at u = 0.5 and cover v from 0 to 1.
         var left = N("left", "faceRegionPatch", new { reference = top, u = new double[] { 0, .5 }, v = new double[] { 0, 1 }, order = 4 }, ["frame"], ref nodes);
-        var right = N("right", "faceRegionPatch", new { reference = top, u = new double[] { .5, 1 }, v = new double[] { 0, 1 }, order = 0 }, ["frame"], ref nodes);
+        var right = N("right", "faceRegionPatch", new { reference = top, u = new double[] { .5, 1 }, v = new double[] { 0, 1 }, order = 4 }, ["frame"], ref nodes);
         var sewn = N("sew", "sewFaces", new { tolerance = 1e-6 }, ["left", "right"], ref nodes);
         var shell = N("thick", "thicken", new { thickness = 2.5 }, ["sew"], ref nodes);
         // The window box spans x 15 to 25 and z -5 to 15, so it passes through the whole thickened
