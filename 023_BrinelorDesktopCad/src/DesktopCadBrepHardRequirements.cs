@@ -78,7 +78,7 @@ public sealed partial record DesktopCadBrepHardRequirements(
                 // More than one envelope reading in a single sentence means no single value can be
                 // trusted. The envelope and its source are dropped, whatever earlier sentences
                 // set.
-                if (EnvelopePattern().Matches(sentence).Count > 1)
+                if (dims.Length > 1)
                 {
                     // Conflicting envelopes: there is no single truthful value, so the
                     // envelope is dropped and flagged as ambiguous.
