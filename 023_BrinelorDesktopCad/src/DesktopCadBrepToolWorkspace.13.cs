@@ -274,6 +274,24 @@ public sealed partial class DesktopCadBrepToolWorkspace
         try
         {
             EnsurePersistenceHealthy();
+            localRegion = _localRegion;
+            nextRegion = ((localRegion == null) ? null : localRegion with
+            {
+                ReplacementInstance = ((source == localRegion.Scope.Source) ? null : localRegion.ReplacementInstance)
+            });
+            if (nextRegion != null)
+            {
+                ValidateLocalRegionState(nextRegion, source);
+            }
+            localTrim = _localTrim;
+            nextTrim = ((localTrim == null) ? null : localTrim with
+            {
+                InsertedInstance = ((source == localTrim.Scope.Source) ? null : localTrim.InsertedInstance)
+            });
+            if (nextTrim != null)
+            {
+                ValidateLocalTrimState(nextTrim, source);
+            }
             // Without a creation authority, the target must keep the same project and item as the
             // current source, so rollback can't move the workspace to another item.
             if (_creation == null)
