@@ -356,25 +356,28 @@ public sealed partial class DesktopCadBrepToolWorkspace
         var frozen = FreezeCheckpoint(checkpoint);
         // Availability is checked before any rebuild work starts.
         await evaluator.CheckAvailabilityAsync(cancellationToken).ConfigureAwait(false);
-        // The first evaluation starts from scratch; later ones rebuild from the previous result.
-        var workspace = await RestoreCoreAsync(frozen, (source, previous, token) => previous is null
-                ? evaluator.EvaluateAsync(source, token)
-                : evaluator.RebuildAsync(source, previous, token),
-            cancellationToken).ConfigureAwait(false);
-        workspace._inspectContinuity = evaluator.InspectContinuityAsync;
-        workspace._regionEvaluator = evaluator;
         // An inserted trim patch is not stored in the checkpoint, so it is re-inserted and its
-        // proof re-validated against the restored source.
+        // proof re-validated against the restored source before saved selections are checked.
+        DesktopCadBrepResult? inserted = null;
         if (frozen.LocalTrim is { InsertedInstance: not null } local)
         {
-            var inserted = await evaluator.InsertLocalTrimPatchAsync(
+            inserted = await evaluator.InsertLocalTrimPatchAsync(
                 frozen.Source, local.Scope.Source, local.Scope.TargetInstance, cancellationToken)
                 .ConfigureAwait(false);
             cancellationToken.ThrowIfCancellationRequested();
             DesktopCadBrepLocalTrimAuthor.ValidateProof(
                 local.Scope.Source, frozen.Source, local.Scope.TargetInstance, inserted);
-            workspace._result = inserted;
         }
+        // The first evaluation starts from scratch, or uses the re-inserted patch for the restored
+        // source; later ones rebuild from the previous result.
+        var workspace = await RestoreCoreAsync(frozen, (source, previous, token) => previous is null
+                ? (inserted is { } patched && source == frozen.Source
+                    ? Task.FromResult(patched)
+                    : evaluator.EvaluateAsync(source, token))
+                : evaluator.RebuildAsync(source, previous, token),
+            cancellationToken).ConfigureAwait(false);
+        workspace._inspectContinuity = evaluator.InspectContinuityAsync;
+        workspace._regionEvaluator = evaluator;
         return workspace;
     }
     internal static async Task<DesktopCadBrepToolWorkspace> RestoreCoreAsync(
