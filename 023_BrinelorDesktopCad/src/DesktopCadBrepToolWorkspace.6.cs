@@ -407,12 +407,11 @@ public sealed partial class DesktopCadBrepToolWorkspace
             var schemaOptions =
             new JsonSchemaExporterOptions
             {
-                TransformSchemaNode = static (_, node) =>
+                TransformSchemaNode = static (context, node) =>
                 {
-                    // Any non-empty schema node whose "type" is missing or not the string "object"
-                    // is forced to "object". This also overwrites nodes typed as arrays, strings
-                    // or numbers.
-                    if (node is JsonObject
+                    // A non-empty root schema node whose "type" is missing or not the string
+                    // "object" is forced to "object". Nested nodes keep their exported type.
+                    if (context.Path.IsEmpty && node is JsonObject
                         {
                             Count: > 0
                         } obj &&
