@@ -436,13 +436,26 @@ public static class DesktopCadBrepWorker
                     });
                 // stderr is drained at the same time as the exchange, so the worker cannot block
                 // on a full pipe. It also supplies progress counts and the kernel trace tail.
-                diagnostics = DrainDiagnosticsAsync(
-                    process.StandardError.BaseStream,
-                    completedNodes,
-                    lifetime.Token,
-                    performance,
-                    process.Id,
-                    stderrTail);
+                diagnostics = Task.Run(async () =>
+                {
+                    try
+                    {
+                        await DrainDiagnosticsAsync(
+                            process.StandardError.BaseStream,
+                            completedNodes,
+                            lifetime.Token,
+                            performance,
+                            process.Id,
+                            stderrTail).ConfigureAwait(false);
+                    }
+                    catch (InvalidDataException exception)
+                    {
+                        // A diagnostics limit ends the exchange and the worker at once.
+                        memoryFailure ??= exception;
+                        lifetime.Cancel();
+                        if (!process.HasExited) process.Kill(true);
+                    }
+                });
                 // Frame format: a 4-byte little-endian length, then the JSON bytes.
                 byte[] length = new byte[4];
                 BinaryPrimitives.WriteInt32LittleEndian(length, request.Data.Length);
