@@ -33,8 +33,8 @@ public sealed record DesktopCadBrepContinuityEdge(
             while (root.TryGetProperty("method", out var method)
                 && method.GetString() is "bezier-oriented-boundary-v1" or "rational-constant-boundary-jets-v1")
                 root = root.GetProperty("normalizedCertificate");
-            // Returns null only without a certificate; a certificate lacking the bound yields 0.
-            return root.TryGetProperty("curvatureUpperBound", out var bound) ? bound.GetDouble() : 0;
+            // Returns null without a certificate or when the certificate lacks the bound.
+            return root.TryGetProperty("curvatureUpperBound", out var bound) ? bound.GetDouble() : (double?)null;
         }
     }
 }
