@@ -219,7 +219,7 @@ public static class DesktopMultiItemOutput
             // The id suffix makes that unlikely, and a collision still aborts rather than
             // overwriting a sibling.
             var seenFiles = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            foreach (var item in ProjectPlacement(prepared, true, centerAndDrop))
+            foreach (var item in ProjectPlacement(prepared, !keepRelativeLayout, centerAndDrop))
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 var stl = await Task.Run(() => StlMeshExporter.Export(item.Mesh), cancellationToken).ConfigureAwait(false);
