@@ -276,6 +276,8 @@ public static class DesktopProjectFileService
             {
                 if (!fileError)
                 {
+                    // The finally block deletes the temporary file before the failure propagates.
+                    fileError = true;
                     throw new IOException("工程或图纸保存失败。", cause);
                 }
 
@@ -308,7 +310,7 @@ public static class DesktopProjectFileService
         }
         finally
         {
-            // Runs only if a cleanup attempt was started and did not finish.
+            // Runs after a failure whose temporary file no cleanup above has deleted.
             if (fileError && !temporaryDeleted)
             {
                 try
