@@ -292,10 +292,10 @@ public static class DesktopTemplateAccentOutput
         ArgumentNullException.ThrowIfNull(mesh);
         ArgumentNullException.ThrowIfNull(planes);
         var points = mesh.Vertices.Select(v => v.Position).ToArray();
-        // Slabs extend 10 units beyond the farthest vertex from the origin, so each box covers the
+        // Slabs extend 10 units beyond the farthest vertex from their plane origin, so each box covers the
         // whole part in its plane whatever the part's position.
-        var reach = 10 + points.Max(p => Math.Sqrt((p.X * p.X) + (p.Y * p.Y) + (p.Z * p.Z)));
-        var slabs = planes.Select(plane => Slab(plane, reach, token)).ToArray();
+        double Reach(CadVector3 o) => 10 + points.Max(p => Math.Sqrt(((p.X - o.X) * (p.X - o.X)) + ((p.Y - o.Y) * (p.Y - o.Y)) + ((p.Z - o.Z) * (p.Z - o.Z))));
+        var slabs = planes.Select(plane => Slab(plane, Reach(plane.Origin), token)).ToArray();
         var options = new CadBooleanExecutionOptions { CancellationToken = token };
         // Each slab is intersected on its own and empty results are dropped, so a plane that
         // misses the part does not make the split fail.
