@@ -212,7 +212,7 @@ namespace TorviNia.Rendering.Geometry
                 ? Math.Max(MathF.Sin(angle), 0.0001f)
                 : 1f;
             var bulgeNormalize = 0.5f;
-            List<Vector2> profile = new() { new(0f, -0.5f), new(0.5f * MathF.Sin(angle) / horizontalScale, -0.5f) };
+            List<Vector2> profile = new() { new(0f, -0.5f), new(angle <= MathF.PI * 0.5f ? 0.5f : 0.5f * MathF.Sin(angle), -0.5f) };
 
             // Latitude counts down so that the profile runs from the bottom center up to the apex.
             // CreateRevolvedMesh expects this order to produce outward normals.
@@ -352,6 +352,8 @@ namespace TorviNia.Rendering.Geometry
                 // A single-vertex ring is a pole and is joined to its neighbor by a fan. The
                 // winding order differs at the bottom and top poles so that both fans face
                 // outward.
+                if (current.Length == 1 && next.Length == 1)
+                    continue;
                 if (current.Length == 1)
                 {
                     for (int radial = 0; radial < radialSegments; radial++)
