@@ -1286,7 +1286,7 @@ public static partial class AiV3PlanContractValidator
     }
     private static void ValidateArray(int? count, double? value)
     {
-        if (count is not >= 2 and <= MaximumRepeatCount || !IsFinite(value)) throw new InvalidDataException("AI v3 阵列参数无效。");
+        if (count is not (>= 2 and <= MaximumRepeatCount) || !IsFinite(value)) throw new InvalidDataException("AI v3 阵列参数无效。");
     }
     private static void ValidateTransform(AiTransformDto? transform, bool required)
     {
