@@ -470,7 +470,7 @@ public sealed record CadDesignIntent(
         // Fails when no messages are given. It also fails when any message states a thickness
         // followed by a digit, because the user then gave the value.
         return messages != null && !messages.Any(message => Regex.IsMatch(message,
-            @"(?:壁厚|底厚|底板厚|隔板厚|wall\s*thickness|bottom\s*thickness|divider\s*thickness)\s*(?:为|是|采用|=)?\s*\d",
+            @"(?:壁厚|底厚|底板厚|隔板厚|wall\s*thickness|bottom\s*thickness|divider\s*thickness)度?\s*(?:为|是|采用|=|is)?\s*\d",
             RegexOptions.IgnoreCase | RegexOptions.CultureInvariant));
     }
 
