@@ -45,7 +45,7 @@ public sealed record CadEffectiveRequirement(
         && Value is null
         && Relation is null
         && IsOnlyLoadWaiver(Text)
-        && Quote!.Split(ScopeClauseSeparators, StringSplitOptions.RemoveEmptyEntries)
+        && Quote is not null && Quote.Split(ScopeClauseSeparators, StringSplitOptions.RemoveEmptyEntries)
             .Any(IsExplicitLoadWaiver);
 
     static bool IsExplicitLoadWaiver(string text) => Regex.IsMatch(
