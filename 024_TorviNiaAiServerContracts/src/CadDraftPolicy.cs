@@ -226,8 +226,8 @@ public static class CadDraftPolicy
         // here.
         if (manifest.TryGetProperty("source_kind", out var kind) && kind.GetString() == "cadquery_python_v1")
         {
-            var qualification = manifest.GetProperty("qualification");
-            var adopted = qualification.TryGetProperty("user_adoption", out var adopted_object) && adopted_object.TryGetProperty("policy", out var adopted_policy) && adopted_policy.GetString() == "native-actions-v43-3";
+            var has_qualification = manifest.TryGetProperty("qualification", out var qualification) && qualification.ValueKind == System.Text.Json.JsonValueKind.Object;
+            var adopted = has_qualification && qualification.TryGetProperty("user_adoption", out var adopted_object) && adopted_object.TryGetProperty("policy", out var adopted_policy) && adopted_policy.GetString() == "native-actions-v43-3";
             return (english ? "Independent solid checks · " : "独立实体检查 · ") + VisualReviewText(manifest, english) +
                 (adopted ? (english ? " · User adopted for trial; use unverified" : " · 用户已采用试制；实物使用未核验") : (english ? " · Physical use requires judgment" : " · 实物使用需判断"));
         }
