@@ -38,6 +38,7 @@ public static class CadFeaturePlanCompilerV1
         private readonly Dictionary<string, JsonNode> primary = new(StringComparer.Ordinal);
         private readonly Dictionary<string, JsonElement> derived = new(StringComparer.Ordinal);
         private readonly HashSet<string> recompile = new(StringComparer.Ordinal);
+        private readonly HashSet<string> trackedFeatures = new(StringComparer.Ordinal);
         private readonly JsonObject parameters = new();
         private Dictionary<string, JsonElement> features = new(StringComparer.Ordinal);
         private int expandedNodes;
@@ -117,7 +118,7 @@ public static class CadFeaturePlanCompilerV1
                     // (0,0,5) and max (10,20,15) give a 10×20×10 box translated by (5,10,5).
                     node = new JsonObject
                     {
-                        ["translation"] = new JsonArray(Arithmetic("div", Arithmetic("add", low[0], high[0]), JsonValue.Create(2)), Arithmetic("div", Arithmetic("add", low[1], high[1]), JsonValue.Create(2)), low[2].DeepClone()),
+                        ["translation"] = new JsonArray(Arithmetic("div", Arithmetic("add", low[0], high[0]), JsonValue.Create(2.0)), Arithmetic("div", Arithmetic("add", low[1], high[1]), JsonValue.Create(2.0)), low[2].DeepClone()),
                         ["axis"] = new JsonArray((JsonNode)0, (JsonNode)0, (JsonNode)1), ["angle"] = 0
                     };
                     inputs = new JsonArray(JsonValue.Create(box)!); type = "transform";
@@ -282,6 +283,7 @@ public static class CadFeaturePlanCompilerV1
             {
                 // A feature reference marks every parameter used anywhere in that feature's
                 // params.
+                if (!trackedFeatures.Add(feature.GetString()!)) return;
                 var definition = features[feature.GetString()!];
                 foreach (var property in definition.GetProperty("params").EnumerateObject()) TrackTree(property.Value);
             }
