@@ -113,7 +113,7 @@ public static class CadPythonParameterEffect
         var combined = CadPythonGoals.Evaluate(after, manifest);
         // The checkpoint check applies only to an identical-source rebuild that carries no
         // checkpoint of its own.
-        if (before.Code != after.Code || before.Checkpoint is not null) return combined;
+        if (before.Code != after.Code || after.Checkpoint is not null) return combined;
         if (manifest.GetProperty("candidate_mode").GetString() != "checkpoint") return combined;
         // The previously verified artifact does not prove that this identical-source rebuild completed.
         return new(combined.Results.Append(new("execution", "violated", "terminated_execution", "本次同源码重建在检查点后终止，未完成本次修改；原稿保留。")).ToArray());
