@@ -77,6 +77,7 @@ public class SvgImportTests
     [InlineData("M0 0 L4 0 L4 4 L0 0", 3)] // a repeated start point closes the contour
     [InlineData("M0 0 Q2 2 4 0 Z", 17)]    // 16 steps per curve
     [InlineData("M0 0 A2 2 0 0 1 4 0 Z", 17)] // a half turn is 16 arc steps
+    [InlineData("M0 0A2 2 0 014 0Z", 17)]     // arc flags packed without separators
     public void Flatten_ReadsPathCommands(string pathData, int points)
     {
         var contour = Assert.Single(SvgPathFlattener.Flatten(pathData));
