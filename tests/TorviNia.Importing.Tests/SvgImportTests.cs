@@ -86,6 +86,15 @@ public class SvgImportTests
             Assert.All(contour, point => Assert.Equal(2, Vector2.Distance(point, new Vector2(2, 0)), 3));
     }
 
+    [Fact]
+    public void Flatten_DrawingAfterCloseStartsAtThePreviousStart()
+    {
+        var contours = SvgPathFlattener.Flatten("M0 0 L4 0 L4 4 Z L0 4 L-4 4 Z");
+
+        Assert.Equal(2, contours.Count);
+        Assert.Equal([new Vector2(0, 0), new Vector2(0, 4), new Vector2(-4, 4)], contours[1]);
+    }
+
     [Theory]
     [InlineData("<!DOCTYPE svg [<!ENTITY x \"y\">]><svg xmlns=\"http://www.w3.org/2000/svg\"><rect width=\"1\" height=\"1\"/></svg>")]
     [InlineData("<html><rect width=\"1\" height=\"1\"/></html>")]
