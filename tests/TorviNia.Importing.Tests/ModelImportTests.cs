@@ -71,6 +71,22 @@ public class ModelImportTests
         Assert.Equal(25, tetra.Transform.Position.X, 4); // x spans 2..3 cm
     }
 
+    [Fact]
+    public void ThreeMf_RepeatedComponentsEndingInAnEmptyObject_ImportQuickly()
+    {
+        // Objects 2..21 each use the next one four times; object 22 has no components at all.
+        var chain = string.Concat(Enumerable.Range(2, 20).Select(id =>
+            $"<object id=\"{id}\"><components>" +
+            string.Concat(Enumerable.Repeat($"<component objectid=\"{id + 1}\"/>", 4)) +
+            "</components></object>")) + "<object id=\"22\"><components/></object>";
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+
+        var result = ThreeMfCadReader.Read(ThreeMf(TetraObject + chain,
+            "<item objectid=\"1\"/><item objectid=\"2\"/>"), timeout.Token);
+
+        Assert.Equal("tetra", Assert.Single(result.Document.Objects).Name);
+    }
+
     [Theory]
     [InlineData("<object id=\"2\"><components><component objectid=\"2\"/></components></object>", "<item objectid=\"2\"/>", "millimeter")]
     [InlineData(TetraObject, "<item objectid=\"9\"/>", "millimeter")]
