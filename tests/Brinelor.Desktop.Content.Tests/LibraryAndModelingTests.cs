@@ -32,6 +32,20 @@ public sealed class LibraryAndModelingTests : IDisposable
     }
 
     [Fact]
+    public async Task RecentModelsDropAFileThatBecameEmpty()
+    {
+        Write("Models/kept.stl", "solid");
+        Write("Models/emptied.stl", "solid");
+        var store = new RecentModelStore(Path.Combine(_root, "recent.json"));
+        await store.RecordAsync([Path.Combine(_root, "Models/kept.stl"), Path.Combine(_root, "Models/emptied.stl")]);
+        Write("Models/emptied.stl", "");
+
+        var models = await store.LoadAsync();
+
+        Assert.Equal("kept", Assert.Single(models).Name);
+    }
+
+    [Fact]
     public async Task ModelingTaskPollsUntilCompletedAndJournalsIt()
     {
         var gateway = new FakeGateway(ModelingStatus.Waiting, ModelingStatus.Executing, ModelingStatus.Completed);
