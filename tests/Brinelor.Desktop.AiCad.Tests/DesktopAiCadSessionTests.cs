@@ -3,6 +3,7 @@ using System.Text;
 using System.Text.Json;
 using Brinelor.Desktop.AiCad;
 using Brinelor.Desktop.AiCad.Models;
+using TorviNia.AiServer.Contracts;
 using TorviNia.Core.Models;
 
 namespace Brinelor.Desktop.AiCad.Tests;
@@ -48,6 +49,25 @@ public class DesktopAiCadSessionTests
         Assert.Equal(["a cup", "10 cm tall"], view.Messages.Select(m => m.Text));
         Assert.Equal("How tall should the cup be?", view.AiNote);
         Assert.Equal(AiCadStage.NeedsInfo, view.Stage);
+    }
+
+    [Fact]
+    public async Task A_read_library_page_lists_an_online_design_under_its_title_without_the_file_suffix()
+    {
+        var item = new CadDesignLibraryItem("p-" + Guid.NewGuid().ToString("N"), Guid.NewGuid(), null, null, null, "Cup.selritia",
+            "completed", DateTimeOffset.UtcNow, null, null, true, false, "", false);
+        var server = new Server(request => Task.FromResult(request.RequestUri!.AbsolutePath.EndsWith("/library")
+            ? Json(new CadDesignLibraryPage([item], null))
+            : new HttpResponseMessage(HttpStatusCode.NotFound) { Content = new StringContent("""{"code":"NOT_FOUND"}""") }));
+        var host = new Host(Directory.CreateTempSubdirectory().FullName);
+        var printers = new DesktopAiCadPrinterContext(host);
+        var projects = new AiCadProjectStore(host);
+        using var workspace = new AiCadUnifiedWorkspace(host.Options, projects, host, server, printers.CurrentPrinter, printers.CurrentBuildSpace);
+        var library = new AiCadDesignLibrary(projects, workspace);
+
+        await library.ReadAsync(true, CancellationToken.None);
+
+        Assert.Equal("Cup", Assert.Single(library.Entries()).Title);
     }
 
     private static HttpResponseMessage Json(object value) =>
