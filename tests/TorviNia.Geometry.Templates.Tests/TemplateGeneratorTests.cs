@@ -1,8 +1,10 @@
+using System.Numerics;
 using TorviNia.Core.Exporting;
 using TorviNia.Core.Models;
 using TorviNia.Core.Templates;
 using TorviNia.Geometry.Templates.Bushing;
 using TorviNia.Geometry.Templates.CookieCutter;
+using TorviNia.Geometry.Templates.Creative;
 using TorviNia.Geometry.Templates.DeskPlate;
 using TorviNia.Geometry.Templates.ShimWedge;
 using TorviNia.Geometry.Templates.TubeCap;
@@ -53,6 +55,17 @@ public class TemplateGeneratorTests
         var report = StlMeshAdvancedRepair.AnalyzeReadOnly(Assert.Single(instance.Outputs).Mesh);
         Assert.True(report.IsWatertight);
         Assert.Equal(1, report.ConnectedComponentCount);
+    }
+
+    [Fact]
+    public void OrnamentOfTwoSeparateFiguresCutsItsHangingHoleIntoOneOfThem()
+    {
+        static Vector2[] Square(float x0) => [new(x0, 0), new(x0 + 10, 0), new(x0 + 10, 10), new(x0, 10)];
+
+        var mesh = OrnamentGenerator.Generate([Square(0), Square(30)], 4, 2.4, 4);
+
+        // The two bordered figures end at x 14 and start at x 26; nothing may stand between them.
+        Assert.DoesNotContain(mesh.Vertices, v => v.Position.X > 14.5 && v.Position.X < 25.5);
     }
 
     [Fact]
