@@ -1,4 +1,5 @@
 using TorviNia.Core.Templates;
+using TorviNia.Geometry.Templates.BearingHousing;
 using TorviNia.Geometry.Templates.DoorSign;
 using TorviNia.Geometry.Templates.HandStamp;
 using TorviNia.Geometry.Templates.Stencil;
@@ -38,4 +39,19 @@ public class PresetGeometryTests
         Assert.False(Assert.Single(model.Bridges).Stale);
         Assert.True(Assert.Single(model.Islands).Connected);
     }
+
+    [Fact]
+    public void BearingHousingLipFlushWithTheBearingStillChecksTheInsertionPath()
+    {
+        var values = BearingHousingTemplateDefinition.CreateDefaults();
+        values["seat.lip.on"] = new TemplateBooleanValue(true);
+        // Half the default ΔD of 0.3: the lip's bore is exactly the bearing's outer radius.
+        values["seat.lip.h"] = new TemplateNumberValue(0.15);
+
+        var evaluation = BearingHousingEvaluator.Evaluate(values);
+
+        Assert.DoesNotContain(evaluation.Issues, i => i.Code == "internal");
+        Assert.True(evaluation.PathChecked);
+    }
+
 }
