@@ -2,6 +2,7 @@ using TorviNia.Core.Templates;
 using TorviNia.Geometry.Templates.BearingHousing;
 using TorviNia.Geometry.Templates.DoorSign;
 using TorviNia.Geometry.Templates.HandStamp;
+using TorviNia.Geometry.Templates.HolidayPendant;
 using TorviNia.Geometry.Templates.Stencil;
 
 namespace TorviNia.Geometry.Templates.Tests;
@@ -54,4 +55,17 @@ public class PresetGeometryTests
         Assert.True(evaluation.PathChecked);
     }
 
+    [Fact]
+    public void HolidayPendantRopeDiameterOutOfRangeStillBuildsTheBody()
+    {
+        var values = HolidayPendantTemplateDefinition.CreateDefaults();
+        values["tx.on"] = new TemplateBooleanValue(false);
+        values["r.d"] = new TemplateNumberValue(25);
+
+        var model = HolidayPendantEvaluator.Evaluate(new HolidayPendantInputs(values));
+
+        Assert.Contains(model.Issues, i => i.Proto == "range" && i.Field == "r.d");
+        Assert.True(model.Drawable);
+        Assert.NotEmpty(model.Layers);
+    }
 }
