@@ -130,6 +130,8 @@ public static class BookmarkStatusBuilder {
 
         if (Has(TextureCodes)) {
             Put(st, "tex", "bad", null, Why(TextureCodes, 2));
+        } else if (!r.Drawable) {
+            Put(st, "tex", pend, null, BookmarkStatusText.T("bms.noSolid"));
         } else {
             var issues = Warn(TextureWarnings);
             // With no warnings and content switched off, the row is ok but says blank content is
