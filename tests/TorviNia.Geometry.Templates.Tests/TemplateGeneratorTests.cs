@@ -6,6 +6,7 @@ using TorviNia.Geometry.Templates.Bushing;
 using TorviNia.Geometry.Templates.CookieCutter;
 using TorviNia.Geometry.Templates.Creative;
 using TorviNia.Geometry.Templates.DeskPlate;
+using TorviNia.Geometry.Templates.PictureFrame;
 using TorviNia.Geometry.Templates.ShimWedge;
 using TorviNia.Geometry.Templates.TubeCap;
 
@@ -66,6 +67,18 @@ public class TemplateGeneratorTests
 
         // The two bordered figures end at x 14 and start at x 26; nothing may stand between them.
         Assert.DoesNotContain(mesh.Vertices, v => v.Position.X > 14.5 && v.Position.X < 25.5);
+    }
+
+    [Fact]
+    public void PictureFrameSectionCutsWithAnOutwardFacingSlab()
+    {
+        var model = PictureFrameEvaluator.Evaluate(PictureFrameTemplateDefinition.CreateDefaults());
+        CadMeshData? slab = null;
+        var generator = new PictureFrameGenerator(new((_, _) => throw new InvalidOperationException("union"), (mesh, cutters, _) => { slab = Assert.Single(cutters); return mesh; }));
+
+        generator.BuildSection(model, PictureFrameGenerator.SectionPlanes(model)[0], new CadMeshData([], []));
+
+        Assert.True(StlMeshAdvancedRepair.AnalyzeReadOnly(slab!).SignedVolume > 0);
     }
 
     [Fact]
