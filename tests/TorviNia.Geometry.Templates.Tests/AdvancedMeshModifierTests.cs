@@ -51,4 +51,23 @@ public class AdvancedMeshModifierTests
         // Corners lie on the rolling circle about x 2, z 18: the 45° one at (2 − √2, 18 + √2).
         Assert.Contains(mesh.Vertices, v => Math.Abs(v.Position.X - (2 - Math.Sqrt(2))) < 1e-3 && Math.Abs(v.Position.Z - (18 + Math.Sqrt(2))) < 1e-3);
     }
+
+    [Fact]
+    public void ArcPathSamplesWithoutHelixParameters()
+    {
+        var path = CadAdvancedSurfaceBuilder.SamplePath(new CadPathDefinition
+        { Kind = CadPathKind.Arc, Radius = 10, AngleDegrees = 90, Turns = 0, Pitch = 0, Segments = 8 });
+        Assert.Equal(9, path.Length);
+        Assert.Equal(10, path[0].X, 3);
+        Assert.Equal(10, path[^1].Y, 3);
+    }
+
+    [Fact]
+    public void HelixPathSamplesWithoutArcAngle()
+    {
+        var path = CadAdvancedSurfaceBuilder.SamplePath(new CadPathDefinition
+        { Kind = CadPathKind.Helix, Radius = 10, AngleDegrees = 0, Turns = 2, Pitch = 5, Segments = 16 });
+        Assert.Equal(17, path.Length);
+        Assert.Equal(10, path[^1].Z, 3);
+    }
 }
