@@ -163,7 +163,7 @@ namespace TorviNia.Core.Templates
                 if (LinkText("sum", lk) is { Length: > 0 } sum) parts.Add(Phrase("ev.summaryAt", sum));
                 if (lk?["content"] is JsonObject linkContent)
                     parts.Add(Phrase("ev.linkContent", ContentText(linkContent
-                        .Where(p => p.Value is JsonValue).ToDictionary(p => p.Key, p => p.Value!.GetValue<string>(), StringComparer.Ordinal))));
+                        .Where(p => p.Value is JsonValue).ToDictionary(p => p.Key, p => p.Value!.AsValue().TryGetValue(out string? s) ? s : p.Value!.ToJsonString(), StringComparer.Ordinal))));
                 parts.Add(Phrase("ev.versionContent", ContentText(entry.Content)));
                 parts.Add(entry.Condition is { } condition
                     ? Phrase("ev.conditionAt", RecordConditionText(condition, entry.Format, kind))
