@@ -57,6 +57,19 @@ public class SoapDishResolverTests
         Assert.Equal("set:g.n=7", SoapDishParameterResolver.Fixes(values, model, 0)[0].Action);
     }
 
+    // F13-A: outer straight 40 − 4 = 36; uo 30 with wo 12 puts the outlet's right end on the straight's end.
+    [Fact]
+    public void OutletEndingAtTheStraightEndKeepsTheWallAboveTheSill()
+    {
+        var values = SoapDishTemplateDefinition.CreatePreset("F13-A");
+        values["dr.uo"] = new TemplateNumberValue(30);
+
+        var model = SoapDishParameterResolver.Evaluate(values);
+
+        Assert.True(model.IsValid, model.Issues.FirstOrDefault()?.Message);
+        Assert.All(model.Parts.Where(p => p.Tag == "wall"), p => Assert.NotEmpty(p.Pieces));
+    }
+
     [Fact]
     public void CollectingTrayHoldsWaterBelowTheGrid()
     {
