@@ -1,3 +1,4 @@
+using TorviNia.Core.Models;
 using TorviNia.Core.Templates;
 
 namespace TorviNia.Core.Tests;
@@ -28,6 +29,15 @@ public class KnobPullRackTests
         var values = KnobPullTemplateDefinition.CreatePreset("F18-A");
         values[key] = new TemplateNumberValue(value);
         Assert.Contains(KnobPullParameterResolver.Evaluate(values).Issues, i => i.Code == code);
+    }
+
+    // The lens of r 3 circles at x 0 and 2 lies inside the slab; the notch at its top is concave but
+    // clear of the lens, so the overlap is the whole lens.
+    [Fact]
+    public void LensOverlapWithAConcaveOutlineCountsTheWholeLens()
+    {
+        CadVector2[] slab = [new(-1.5, -5), new(3.5, -5), new(3.5, 5), new(2, 5), new(2, 4), new(0, 4), new(0, 5), new(-1.5, 5)];
+        Assert.Equal(KnobPullPolygons.LensArea(3, 3, 2), KnobPullPolygons.PolyLensArea(slab, 3, 0, 3, 2), 2);
     }
 
     [Theory]
