@@ -12,6 +12,22 @@ public class PresetResolveTests
         Assert.True(resolution.IsValid, resolution.Issues.FirstOrDefault()?.Message);
     }
 
+    // Wo 30 leaves an inner width of 25.2, and five 6 mm dividers of six unlocked strips fill it.
+    [Fact]
+    public void StorageBoxStripsFilledByDividersAloneOfferNoUnlock()
+    {
+        var values = StorageBoxTemplateDefinition.CreatePreset("F05-B");
+        values[StorageBoxTemplateDefinition.LockParameter(1)] = new TemplateBooleanValue(false);
+        values["Wo"] = new TemplateNumberValue(30);
+        values["n4"] = new TemplateIntegerValue(6);
+        values["td"] = new TemplateNumberValue(6);
+
+        var model = StorageBoxParameterResolver.Evaluate(values);
+
+        Assert.Equal("C-LOCK-NOREM", Assert.Single(model.Issues).Code);
+        Assert.DoesNotContain(StorageBoxParameterResolver.Fixes(values, model), f => f.IssueCode == "C-LOCK-NOREM");
+    }
+
     // The generators compare each built member with its envelope where it sits in the assembly.
     [Fact]
     public void MemberEnvelopes_LieWhereTheMembersSitInTheAssembly()
