@@ -113,6 +113,20 @@ public class CadDesignTests
         Assert.Equal(0.5, Volume(ManifoldCadMeshBoolean.Intersect(Cube(0), Cube(0.5))), 9);
     }
 
+    // Dropping floating objects one by one rests each of them on the platform, whatever height it
+    // started at.
+    [Fact]
+    public void DroppingObjectsIndividuallyRestsEachOnThePlatform()
+    {
+        var session = new CadDesignSession();
+        session.NewEmptyProject("Drop");
+        Guid[] ids = [Raise(session, session.AddShape(CadShapeKind.Box), 5), Raise(session, session.AddShape(CadShapeKind.Box), 12)];
+
+        Assert.True(session.DropObjectsIndividuallyToPlatform(ids));
+
+        Assert.All(ids, id => Assert.Equal(0, session.Document.GetRequiredObject(id).Transform.MinimumZ, 6));
+    }
+
     // A two-item design written as separate STL files names each <item name>-<first 8 of its id>.stl.
     [Fact]
     public async Task SeparateItemOutputWritesNamedStlFiles()
@@ -146,6 +160,14 @@ public class CadDesignTests
         var instance = new PenHolderGenerator(kernel).Generate(new(Guid.NewGuid(), values, new Dictionary<string, TemplateTextOutline>(),
             new Dictionary<string, TemplateVectorRegion>(), Guid.NewGuid(), "Pens", CadVector3.Zero, 1));
         Assert.True(StlMeshAdvancedRepair.AnalyzeReadOnly(Assert.Single(instance.Outputs).Mesh).IsWatertight);
+    }
+
+    // Lifts a selected object by dz through the inspector and returns its id.
+    static Guid Raise(CadDesignSession session, CadObject shape, double dz)
+    {
+        var transform = shape.Transform with { Position = shape.Transform.Position with { Z = shape.Transform.Position.Z + dz } };
+        session.ApplyInspector(new(shape.Name, transform, shape.Role, shape.Appearance, shape.Text, shape.TextFontFamily));
+        return shape.Id;
     }
 
     // Enclosed volume of a closed, outward-wound mesh (sum of signed tetrahedra from the origin).
