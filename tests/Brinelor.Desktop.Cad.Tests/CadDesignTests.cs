@@ -162,6 +162,16 @@ public class CadDesignTests
         Assert.True(StlMeshAdvancedRepair.AnalyzeReadOnly(Assert.Single(instance.Outputs).Mesh).IsWatertight);
     }
 
+    // A groove size written in the envelope's three-number form is local: the overall envelope in
+    // the same sentence still stands and is not flagged ambiguous.
+    [Fact]
+    public void EnvelopeStandsBesideALocalGrooveSizeInOneSentence()
+    {
+        var requirements = DesktopCadBrepHardRequirements.Parse(["整体100×60×20mm，顶面开一个10×5×3mm的槽"]);
+        Assert.Equal([100d, 60d, 20d], requirements.Envelope);
+        Assert.False(requirements.EnvelopeAmbiguous);
+    }
+
     // Lifts a selected object by dz through the inspector and returns its id.
     static Guid Raise(CadDesignSession session, CadObject shape, double dz)
     {
