@@ -504,8 +504,8 @@ public static partial class ShimWedgeParameterResolver
         // The hash input binds the draft's canonical form (or the fixed "confirm" marker when
         // there is no draft), the saved fingerprint, the rule and both counters, so a token minted
         // for one snapshot no longer matches once any of them moves. The hex digest is cut to
-        // EvaluationCacheCapacity characters, so the token length follows that constant.
+        // 32 characters.
         return Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(
-            (draft is null ? "confirm" : "edit|" + Canonical(draft)) + "|" + saved + "|" + rule.ToString(System.Globalization.CultureInfo.InvariantCulture) + "|" + instance.ToString(System.Globalization.CultureInfo.InvariantCulture) + "|" + body.ToString(System.Globalization.CultureInfo.InvariantCulture))))[..EvaluationCacheCapacity];
+            (draft is null ? "confirm" : "edit|" + Canonical(draft)) + "|" + saved + "|" + rule.ToString(System.Globalization.CultureInfo.InvariantCulture) + "|" + instance.ToString(System.Globalization.CultureInfo.InvariantCulture) + "|" + body.ToString(System.Globalization.CultureInfo.InvariantCulture))))[..32];
     }
 }
