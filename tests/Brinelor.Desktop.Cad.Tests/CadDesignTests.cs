@@ -149,6 +149,35 @@ public class CadDesignTests
         }
     }
 
+    // A separate export that keeps the relative layout moves every item by one shared offset: the can,
+    // placed 50 mm to the right of the box, is still 50 mm further right in its own file.
+    [Fact]
+    public async Task SeparateItemOutputKeepingTheLayoutKeepsTheSpacingBetweenItems()
+    {
+        var session = new CadDesignSession();
+        session.NewEmptyProject("Two");
+        Guid[] items = [await session.AddShapeToNewItemAsync("basic.box", "Box"), await session.AddShapeToNewItemAsync("basic.cylinder", "Can")];
+        var folder = Path.Combine(Path.GetTempPath(), $"cad-{Guid.NewGuid():N}");
+        try
+        {
+            using var compiler = new DesktopCadMeshCompiler();
+            var prepared = new List<DesktopDesignItemMesh>();
+            foreach (var id in items) prepared.Add(await compiler.CompileItemAsync(session.Document, id));
+            prepared[1] = prepared[1] with { Mesh = DesktopAssemblyGeometry.Transform(prepared[1].Mesh, CadRigidPose.Identity with { Origin = new CadVector3(50, 0, 0) }) };
+            static double CentreX(IEnumerable<CadVector3> points) => (points.Min(p => p.X) + points.Max(p => p.X)) / 2;
+
+            var outputs = await DesktopMultiItemOutput.WriteSeparatePreparedAsync(session.Document, items, prepared, folder, true, () => true, keepRelativeLayout: true);
+
+            var written = outputs.Select(output => CentreX(StlPoints(File.ReadAllBytes(Path.Combine(folder, output.FileName))))).ToArray();
+            var expected = CentreX(prepared[1].Mesh.Vertices.Select(v => v.Position)) - CentreX(prepared[0].Mesh.Vertices.Select(v => v.Position));
+            Assert.Equal(expected, written[1] - written[0], 3);
+        }
+        finally
+        {
+            if (Directory.Exists(folder)) Directory.Delete(folder, true);
+        }
+    }
+
     // The round-rim pen holder's shell and rim ring meet on nearly coincident faces: their union must come back closed.
     [Fact]
     public void PenHolderShellAndRimUnionStaysClosed()
@@ -178,6 +207,17 @@ public class CadDesignTests
         var transform = shape.Transform with { Position = shape.Transform.Position with { Z = shape.Transform.Position.Z + dz } };
         session.ApplyInspector(new(shape.Name, transform, shape.Role, shape.Appearance, shape.Text, shape.TextFontFamily));
         return shape.Id;
+    }
+
+    // Vertex positions of a binary STL: an 80-byte header, a count, then 50 bytes a triangle.
+    static IEnumerable<CadVector3> StlPoints(byte[] stl)
+    {
+        for (var offset = 84 + 12; offset < stl.Length; offset += 50)
+            for (var corner = 0; corner < 3; corner++)
+            {
+                var at = offset + corner * 12;
+                yield return new CadVector3(BitConverter.ToSingle(stl, at), BitConverter.ToSingle(stl, at + 4), BitConverter.ToSingle(stl, at + 8));
+            }
     }
 
     // Enclosed volume of a closed, outward-wound mesh (sum of signed tetrahedra from the origin).
