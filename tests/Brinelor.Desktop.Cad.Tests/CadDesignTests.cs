@@ -178,6 +178,27 @@ public class CadDesignTests
         }
     }
 
+    // A save whose final move fails (the target name is taken by a folder) reports the failure and
+    // leaves no temporary file beside the target.
+    [Fact]
+    public async Task FailedProjectSaveThrowsAndLeavesNoTemporaryFile()
+    {
+        var session = new CadDesignSession();
+        session.NewEmptyProject("Saved");
+        var folder = Path.Combine(Path.GetTempPath(), $"cad-{Guid.NewGuid():N}");
+        Directory.CreateDirectory(Path.Combine(folder, "Saved.selritiax"));
+        try
+        {
+            await Assert.ThrowsAsync<IOException>(() => DesktopProjectFileService.SaveAtomicAsync(
+                session.CreateProjectSnapshot(), Path.Combine(folder, "Saved.selritiax")));
+            Assert.Empty(Directory.GetFiles(folder));
+        }
+        finally
+        {
+            Directory.Delete(folder, true);
+        }
+    }
+
     // The round-rim pen holder's shell and rim ring meet on nearly coincident faces: their union must come back closed.
     [Fact]
     public void PenHolderShellAndRimUnionStaysClosed()
