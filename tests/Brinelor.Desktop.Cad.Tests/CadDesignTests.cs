@@ -199,6 +199,18 @@ public class CadDesignTests
         }
     }
 
+    // The documented end values of the cap ratio, 0 (flat disk) and 1 (full sphere cap), still
+    // give a mesh whose triangles index real vertices.
+    [Theory]
+    [InlineData(0.0)]
+    [InlineData(1.0)]
+    public void HemisphereAtTheEndsOfTheCapRatioBuildsAMesh(double ratio)
+    {
+        var mesh = TorviNia.Rendering.Geometry.CadParameterizedMeshFactory.CreateHemisphere(16, 8, ratio);
+        Assert.NotEmpty(mesh.TriangleIndices!);
+        Assert.All(mesh.TriangleIndices!, index => Assert.InRange(index, 0, mesh.Vertices!.Length - 1));
+    }
+
     // The round-rim pen holder's shell and rim ring meet on nearly coincident faces: their union must come back closed.
     [Fact]
     public void PenHolderShellAndRimUnionStaysClosed()
