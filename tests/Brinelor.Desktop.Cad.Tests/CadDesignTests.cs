@@ -211,6 +211,16 @@ public class CadDesignTests
         Assert.All(mesh.TriangleIndices!, index => Assert.InRange(index, 0, mesh.Vertices!.Length - 1));
     }
 
+    // An accent plane at the left end of a 200 mm bar near the world origin: the accent slab still
+    // reaches the bar's right end, 200 mm away.
+    [Fact]
+    public void AccentSplitReachesThePartsFarEndFromThePlaneOrigin()
+    {
+        var bar = DeskPlateGeometryKit.Box(-100, -10, 0, 100, 10, 10, default);
+        var (_, accent) = DesktopTemplateAccentOutput.SplitTemplateMesh(bar, [new TemplateAccentPlane(new CadVector3(-100, 0, 5), new CadVector3(0, 0, 1), 10)]);
+        Assert.Equal(100, accent.Vertices.Max(v => v.Position.X), 3);
+    }
+
     // The round-rim pen holder's shell and rim ring meet on nearly coincident faces: their union must come back closed.
     [Fact]
     public void PenHolderShellAndRimUnionStaysClosed()
