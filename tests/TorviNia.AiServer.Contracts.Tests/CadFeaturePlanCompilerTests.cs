@@ -27,4 +27,22 @@ public class CadFeaturePlanCompilerTests
         Assert.Equal(27, body.GetProperty("params").GetProperty("translation")[0].GetDouble());
     }
 
+    // A polygon's side count reads the box's width, and the box's depth reads the polygon's height:
+    // the features refer to each other on different axes, which is no cycle, and the plan compiles.
+    [Fact]
+    public void FeaturesReferringToEachOtherOnDifferentAxesCompile()
+    {
+        using var plan = JsonDocument.Parse("""
+            {"version":"feature-plan-v1","parameters":{},"derived":{},
+             "features":[
+              {"id":"a","type":"box","inputs":[],"params":{"width":10,"depth":{"feature":"b","dimension":"z"},"height":10}},
+              {"id":"b","type":"regular_polygon_extrude","inputs":[],"params":{"sides":{"op":"mul","args":[6,{"op":"div","args":[{"feature":"a","dimension":"x"},{"feature":"a","dimension":"x"}]}]},"apothem":5,"rotation":0,"height":5,"plane":"XY"}}],
+             "outputs":[{"id":"part","name":"Part","feature":"a"}],
+             "checks":[],"constraints":[],"assumptions":[],"omissions":[]}
+            """);
+
+        var graph = CadFeaturePlanCompilerV1.Compile(plan.RootElement).Graph;
+
+        Assert.Equal(6, graph.GetProperty("operations").EnumerateArray().Single(x => x.GetProperty("id").GetString() == "b").GetProperty("params").GetProperty("points").GetArrayLength());
+    }
 }
