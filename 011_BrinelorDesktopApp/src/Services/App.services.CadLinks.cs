@@ -154,7 +154,7 @@ internal static class CadSliceReceive
 
     /// <summary>The marker's value for seeded engravings. Distinguishes them
     /// from engravings authored on the Colors view, whose segment-width
-    /// assignments (ticket 7) use other widths — the same key with another
+    /// assignments use other widths — the same key with another
     /// value stays user-controlled.</summary>
     public const string EngravedSegmentWidth = "0.8";
 
@@ -164,13 +164,13 @@ internal static class CadSliceReceive
 
     /// <summary>
     /// Provenance part name of the engraved sub-pattern riding on the filled
-    /// accent (ticket 24) — its own part so <see cref="AccentPart"/> keeps its
+    /// accent — its own part so <see cref="AccentPart"/> keeps its
     /// in-place replacement while the bitmap decides engraved-ness.
     /// </summary>
     public const string EngravedAccentPart = "accent-engraved";
 
     /// <summary>
-    /// Paints the slicer-side accent drawings (ticket 5a) onto a received
+    /// Paints the slicer-side accent drawings onto a received
     /// upload's own objects. Every accent is validated against the object's
     /// current triangle count — a changed count silently drops that object's
     /// paint instead of corrupting unrelated geometry; a slot outside 1–16
@@ -300,7 +300,7 @@ internal static class CadSliceReceive
     }
 
     /// <summary>
-    /// Decides the color-change hint for one received object (ticket 15.7):
+    /// Decides the color-change hint for one received object:
     /// the un-scaled height conversion, transformed only while the model is
     /// untouched — rotation or scale invalidates it, which the status line
     /// names. Null for an object that is gone between receipt and resolution.
@@ -393,7 +393,7 @@ internal static class CadSliceReceive
     }
 
     /// <summary>
-    /// Finds the workspace object an upload created (ticket 15.7 §2): the
+    /// Finds the workspace object an upload created: the
     /// object whose source file is the export path's name, else the only
     /// object when exactly one exists. Null for an empty workspace — or one
     /// with several objects and no name match, which stays silent rather

@@ -1,4 +1,4 @@
-// StartShimWedgeCoreAsync moved unchanged from CadEditorViewModel.339.cs (s3G, round 4): written against a
+// StartShimWedgeCoreAsync moved unchanged from CadEditorViewModel.339.cs: written against a
 // Brinelor.Desktop.App.FastClients.TemplateSettings prepare/apply API that no part has; the built open is
 // CadEditorViewModel.573.cs DoOpenShimWedgeAsync, which 339's StartShimWedgeCoreAsync now calls.
 using System.ComponentModel;

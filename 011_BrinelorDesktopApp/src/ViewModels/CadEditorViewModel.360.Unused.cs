@@ -69,7 +69,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         catch { /* no active row or a cleanly rejected candidate */ }
     }
 
-    // Earlier RebuildSplitCollarAsync, moved unchanged from CadEditorViewModel.360.cs (lead decision): written against a
+    // Earlier RebuildSplitCollarAsync, moved unchanged from CadEditorViewModel.360.cs: written against a
     // build API no part has (CanBuildSplitCollar/_device/_renderD/_renderS, CloneForCandidate, WithParameters,
     // SplitCollarUpdate.Migration/SplitCollarMigrationContext, SplitCollarValuesAndCommitted, SplitCollarDiagnosticModel,
     // PublishSplitCollarPreviewAsync); 360.cs now runs PrimeSplitCollarBuild (547.cs).

@@ -1,5 +1,5 @@
 // Left out of the build (011_remove.txt): SplitCollarManifestFor and SplitCollarOutputFileNames, moved unchanged from
-// CadEditorViewModel.365.cs (lead decision 4, reachability): called only from RecordSplitCollarOutputs (367.Unused.cs), itself
+// CadEditorViewModel.365.cs: called only from RecordSplitCollarOutputs (367.Unused.cs), itself
 // called only by the left-out 502.cs ConfirmCadOutputAsync; written against an output-manifest/BOM model no part has
 // (SplitCollarOutputContext.Members/AssemblyFingerprint/CanExport, EngineeringBomLine Id/ObjectName/PartId/File/Dimensions/...,
 // CadTemplateSource/CadObjectResult/CadDesignObjectKind, SplitCollarOutput.ProductCheck). 365.cs keeps its two fields.

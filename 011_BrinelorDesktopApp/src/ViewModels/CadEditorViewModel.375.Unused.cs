@@ -1,6 +1,6 @@
 // Left out of the build (011_remove.txt): SplitCollarSectionCaption, moved unchanged from CadEditorViewModel.375.cs: called by
 // no code (no view or caption builder names it); it needs SplitCollarSectionViews and SplitCollarRelationClass.Tangent/Pass,
-// SplitCollarRelationKind.BodyHole, which no part has. SplitCollarSectionPlaneOf beside it was written in session 3 (s3G) for the
+// SplitCollarRelationKind.BodyHole, which no part has. SplitCollarSectionPlaneOf beside it was written for the
 // caption alone and moved with it.
 using System.Collections.Concurrent;
 using System.Globalization;

@@ -1,4 +1,4 @@
-// Moved unchanged from CadEditorViewModel.416.cs (s3G): the system-text editor (SystemTextEditor/CanEditSystemText), bound by no .axaml;
+// Moved unchanged from CadEditorViewModel.416.cs: the system-text editor (SystemTextEditor/CanEditSystemText), bound by no .axaml;
 // its only reader was nameof(CanEditSystemText) in 211.cs's property-change list (dropped). Runs RebuildSystemTextAsync, which no part has.
 using System.Numerics;
 using Avalonia;

@@ -130,7 +130,7 @@ public sealed partial class CadEditorViewModel
         field.RefreshQuickFonts();
     }
 
-    // Moved unchanged from 417.cs (s3G, later): system-text editor state and close, read only by the moved editor (416.Unused.cs / 497.Unused.cs)
+    // Moved unchanged from 417.cs (later): system-text editor state and close, read only by the moved editor (416.Unused.cs / 497.Unused.cs)
     private Guid? _systemTextObjectId;
 
     private CadSystemTextSource? _systemTextOriginal;

@@ -1,4 +1,4 @@
-// Moved unchanged from CadEditorViewModel.497.cs (s3G): ApplySystemTextAsync, the system-text editor's apply command (editor unreached, see 416.Unused.cs);
+// Moved unchanged from CadEditorViewModel.497.cs: ApplySystemTextAsync, the system-text editor's apply command (editor unreached, see 416.Unused.cs);
 // written against a document/system-text API no part has (CadSystemTextGeometry.Create, CadDocument.Metadata, CadFeatureNode.Target/Source).
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;

@@ -191,7 +191,7 @@ public static partial class EmbossToolParameterResolver
 
 	/// <summary>
 	/// The draft number for <paramref name="key"/>, reading the preserved exact text instead of the
-	/// formatted canvas draft when available (REVIEW_ISSUES.md §Issue 1).
+	/// formatted canvas draft when available.
 	/// </summary>
 	public static double Value(IReadOnlyDictionary<string, TemplateParameterValue> values, string key, IReadOnlyDictionary<string, string>? raw)
 

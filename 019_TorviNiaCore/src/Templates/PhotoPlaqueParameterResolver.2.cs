@@ -2,7 +2,7 @@ using System.Globalization;
 
 namespace TorviNia.Core.Templates;
 
-/// <summary>Issue #310 evidence labels plus the #30 record state machine over the #29 plaque snapshot.</summary>
+/// <summary>Evidence labels plus the record state machine over the plaque snapshot.</summary>
 public static partial class PhotoPlaqueParameterResolver
 {
     /// <summary>Compare current public facts with a link-time record. Plain text; DXF writes the states.</summary>

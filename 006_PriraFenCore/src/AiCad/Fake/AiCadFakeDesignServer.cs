@@ -213,7 +213,7 @@ public sealed class AiCadFakeDesignServer
 
     private DateTimeOffset Now => time.GetUtcNow();
 
-    // ---------------------------------------------------------- 命令与读取（E2-H3-T4.1）
+    // ---------------------------------------------------------- 命令与读取
 
     /// <summary>按 commandId 去重：同一 id 返回相同结果且不重复计算步数（§2.4）。</summary>
     public AiCadCommandReceipt Submit(AiCadCommand command)
@@ -256,7 +256,7 @@ public sealed class AiCadFakeDesignServer
         }
     }
 
-    /// <summary>read —— 调用方只看到 AiCadDesignView，不暴露内存内部字段（E2-H3-T4.1）。</summary>
+    /// <summary>read —— 调用方只看到 AiCadDesignView，不暴露内存内部字段。</summary>
     public AiCadDesignView? Read(string designId)
     {
         lock (gate)
@@ -270,7 +270,7 @@ public sealed class AiCadFakeDesignServer
     }
 
     /// <summary>
-    /// list——最近更新在前；不返回内部活动版本号（E2-H3-T4.1、需求单 §2.10）。
+    /// list——最近更新在前；不返回内部活动版本号（需求单 §2.10）。
     /// </summary>
     public IReadOnlyList<AiCadDesignSummary> List()
     {
@@ -958,7 +958,7 @@ public sealed class AiCadFakeDesignServer
                 if (kind is "modeling" or "visual")
                 {
                     // 必要检查不是模型请求；构建模型与检查图片阶段各计一次模型请求
-                    // （E2-H3-T4.3、需求单 §2.15）。
+                    // （需求单 §2.15）。
                     d.Task.RequestsUsed++;
                     ModelRequestCount++;
                 }

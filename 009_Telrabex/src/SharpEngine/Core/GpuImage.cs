@@ -320,13 +320,13 @@ public unsafe class GpuImage : GpuDeviceComponent, IDisposable
             Format      = format,
             Extent      = new Extent3D((uint)width, (uint)height, (uint)imageDepth),
             MipLevels   = (uint)mipsCount,
-            ArrayLayers = isCubeMap ? 6 : (uint)1, // Issue #14: When image will be used with InstanceLayerCount of 2, then also ArrayLayers member of VkImageCreateInfo should be set to 2.
+            ArrayLayers = isCubeMap ? 6 : (uint)1, // When image will be used with InstanceLayerCount of 2, then also ArrayLayers member of VkImageCreateInfo should be set to 2.
             Samples     = sampleCount,
             Tiling      = tiling,
             Usage       = usage,
             InitialLayout = initialImageLayout,
             Flags       = isCubeMap ? ImageCreateFlags.CubeCompatible : ImageCreateFlags.None,
-            SharingMode = SharingMode.Exclusive, // Issue #14: VK_SHARING_MODE_EXCLUSIVE is the best for performance - https://github.com/KhronosGroup/Vulkan-Samples/blob/master/samples/api/multiview/README.md
+            SharingMode = SharingMode.Exclusive, // VK_SHARING_MODE_EXCLUSIVE is the best for performance - https://github.com/KhronosGroup/Vulkan-Samples/blob/master/samples/api/multiview/README.md
         };
 
             
@@ -610,7 +610,7 @@ public unsafe class GpuImage : GpuDeviceComponent, IDisposable
     {
         ImageAspectFlags imageAspectFlags;
 
-        // Issue #14: When VkImageView is used as VkAttachmentDescription, then its VkImageViewCreateInfo.format must match VkAttachmentDescription.format
+        // When VkImageView is used as VkAttachmentDescription, then its VkImageViewCreateInfo.format must match VkAttachmentDescription.format
         if (Array.IndexOf(VulkanDevice.PossibleDepthStencilFormats, format) != -1)
             imageAspectFlags = ImageAspectFlags.Depth | ImageAspectFlags.Stencil;
         else if (Array.IndexOf(VulkanDevice.PossibleDepthFormats, format) != -1)
