@@ -12,7 +12,7 @@ public sealed partial class AiCadUnifiedWorkspace
         return new TaskRecordLookup(this, item, token).FindOrCreateRecordIdAsync();
     }
 
-    /// <summary>Finds or creates the local record of one online library design (the other part is in AiCadUnifiedWorkspace.7.cs).</summary>
+    /// <summary>Finds or creates the local record of one online library design (the other part is in AiCadUnifiedWorkspace.MatchClosures.cs).</summary>
     private sealed partial class TaskRecordLookup(AiCadUnifiedWorkspace workspace, CadDesignLibraryItem design, CancellationToken cancellation)
     {
         private readonly AiCadUnifiedWorkspace arf = workspace;

@@ -1,6 +1,6 @@
 // Fields, CLR wrappers of the styled properties and events of the G-code preview control. The file
 // is added: the control's code reads and writes these names (styled properties are registered in
-// GpuGCodePreviewControl.4.cs); where GpuModelWorkspacePreviewControl has the same name, its
+// GpuGCodePreviewControl.StyledProperties.cs); where GpuModelWorkspacePreviewControl has the same name, its
 // declaration is copied, the rest take the type their uses give them.
 using System;
 using System.Collections.Generic;

@@ -1,7 +1,7 @@
 // Construction and scene set-up of the G-code preview (constructor, GPU initialization scheduling,
 // theme background, build plate, below-plate fade), written from their callers and the sibling forms of
-// GpuModelWorkspacePreviewControl (.3.cs constructor and ApplyThemePalette, .4.cs ScheduleGpuInitialization,
-// .5.cs UpdateBuildPlate, Picking.cs ApplyBelowPlateRendering), with the same materials and colours.
+// GpuModelWorkspacePreviewControl (.Construction.cs constructor and ApplyThemePalette, .CameraAndPropertyChanges.cs ScheduleGpuInitialization,
+// .SceneFeatures.cs UpdateBuildPlate, Picking.cs ApplyBelowPlateRendering), with the same materials and colours.
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -36,7 +36,7 @@ public sealed partial class GpuModelWorkspacePreviewControl : UserControl
         ["Pp.Geometry.Hole.DashOff"] = 3d,
     };
 
-    // CLR wrappers of the styled properties declared in GpuModelWorkspacePreviewControl.13.cs.
+    // CLR wrappers of the styled properties declared in GpuModelWorkspacePreviewControl.StyledProperties.cs.
     public ViewportDimensionSet? DimensionSet
     {
         get => GetValue(DimensionSetProperty);

@@ -1,6 +1,6 @@
 // Pointer-gesture helpers of the GPU workspace preview (plane picking, move/rotation deltas, gizmo hit,
-// box-selection rectangle, rotation guide), written from their callers in .8.cs and the software
-// control's forms (ModelWorkspacePreviewControl.3.cs), with the camera ray in place of the 2D projection.
+// box-selection rectangle, rotation guide), written from their callers in .PointerInput.cs and the software
+// control's forms (ModelWorkspacePreviewControl.HitTestAndDrag.cs), with the camera ray in place of the 2D projection.
 using System;
 using System.Linq;
 using System.Numerics;

@@ -1,6 +1,6 @@
-// Moved out of GpuModelWorkspacePreviewControl.6.cs unchanged (lines 207-609): the on-bed face-paint split, written against
+// Moved out of GpuModelWorkspacePreviewControl.CutPlanePreview.cs unchanged (lines 207-609): the on-bed face-paint split, written against
 // another paint model (WorkspaceRenderMesh.Prisms, WorkspaceFacePaint.Triangles/EnsureOnBed/TrianglePortionDenominator, 4-arg
-// WorkspaceFacePaintTriangle) that 002 lacks; nothing calls it (the paint batches use EnumeratePaintedTriangles, 17.cs).
+// WorkspaceFacePaintTriangle) that 002 lacks; nothing calls it (the paint batches use EnumeratePaintedTriangles, GpuModelWorkspacePreviewControl.FrameCapture.cs).
 using Avalonia.Controls;
 using Telrabex.SharpEngine.Common;
 using Telrabex.SharpEngine.Materials;

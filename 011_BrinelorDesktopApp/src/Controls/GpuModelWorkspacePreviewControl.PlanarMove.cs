@@ -1,4 +1,4 @@
-// PreparePlanarMoveProjection, written from its two callers in .8.cs (object and gizmo press) and the
+// PreparePlanarMoveProjection, written from its two callers in .PointerInput.cs (object and gizmo press) and the
 // fields it fills (_dragPlaneScreenXVector/_dragPlaneScreenYVector beside _dragStartOnPlane).
 using Brinelor.Desktop.Workspace;
 using Point = Avalonia.Point;

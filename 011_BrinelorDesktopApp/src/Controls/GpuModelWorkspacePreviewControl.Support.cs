@@ -1,5 +1,5 @@
 // Added: small members of the GPU preview that its code calls but no file defines, written from the
-// callers and the sibling code (the geometry-preparation job classes in .16.cs, the G-code
+// callers and the sibling code (the geometry-preparation job classes in .GeometryBuildJobs.cs, the G-code
 // preview's frame request, the dimension layer and rotation badge fields, SharpEngine's
 // EdgeLinesFactory for the feature edges).
 using System;

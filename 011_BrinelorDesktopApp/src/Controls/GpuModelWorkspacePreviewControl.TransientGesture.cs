@@ -1,6 +1,6 @@
 // Drag start, transient (pre-commit) preview and completion (release, wheel, gesture, box selection) of gizmo gestures in the GPU workspace preview, written
-// from the callers in .8.cs, the state EndTransientGesturePreview (.9.cs) undoes, and the software
-// control's forms (ModelWorkspacePreviewControl.2.cs/.3.cs): the preview moves the selected objects'
+// from the callers in .PointerInput.cs, the state EndTransientGesturePreview (.GpuLifecycle.cs) undoes, and the software
+// control's forms (ModelWorkspacePreviewControl.PointerInput.cs/.HitTestAndDrag.cs): the preview moves the selected objects'
 // nodes, their face-paint chunks and the selection overlay by the gesture's post transform.
 using System;
 using System.Linq;

@@ -1,4 +1,4 @@
-// Written from its caller (ModelWorkspacePreviewControl.5.cs: the published frame takes the current
+// Written from its caller (ModelWorkspacePreviewControl.SoftwareFrame.cs: the published frame takes the current
 // version into _softwareErrorAppearanceVersion, which keys the frame and its error shading).
 using System.Threading;
 

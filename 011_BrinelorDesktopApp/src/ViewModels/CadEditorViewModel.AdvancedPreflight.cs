@@ -7,7 +7,7 @@ namespace Brinelor.Desktop.App.ViewModels;
 public sealed partial class CadEditorViewModel
 {
     /// <summary>
-    /// Runs the target checks the advanced preview makes (2.cs: a group member outside the
+    /// Runs the target checks the advanced preview makes (CadEditorViewModel.AiCadBridge.cs: a group member outside the
     /// targets, then each target through CadOperationRules) ahead of the preview, and shows the
     /// first failure as the preflight message; a newer schedule cancels this one quietly.
     /// </summary>

@@ -10,7 +10,7 @@ public sealed partial class CadEditorViewModel
 {
     /// <summary>
     /// The bearing housing's measured dimensions and reference lines for the viewport (the
-    /// BuildBushingDimensions form of 70.cs over the bearing housing's chain, hardware, print
+    /// BuildBushingDimensions form of CadEditorViewModel.BushingIdentity.cs over the bearing housing's chain, hardware, print
     /// layout and reference shapes, with the Design.BearingHousing.Dim.* texts): none when the
     /// housing is hidden, has no drawable model or is shown in a 2D section.
     /// </summary>

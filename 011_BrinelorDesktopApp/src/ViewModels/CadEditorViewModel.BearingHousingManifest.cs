@@ -9,7 +9,7 @@ using Brinelor.Desktop.Cad;
 
 namespace Brinelor.Desktop.App.ViewModels;
 
-// The bearing-housing output manifest that RecordBearingHousingOutputs (27.cs) stores with its records, in the form of
+// The bearing-housing output manifest that RecordBearingHousingOutputs (CadEditorViewModel.BearingHousingOutputs.cs) stores with its records, in the form of
 // BushingManifestFor (+Bushing.cs) over 016's BearingHousingOutputContext.ManifestFile / ManifestBom.
 public sealed partial class CadEditorViewModel : ObservableObject
 {

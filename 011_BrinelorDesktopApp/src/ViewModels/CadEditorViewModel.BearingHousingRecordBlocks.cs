@@ -8,7 +8,7 @@ using TorviNia.Geometry.Templates.BearingHousing;
 namespace Brinelor.Desktop.App.ViewModels;
 
 // The bearing housing's record blocks and their link / unlink actions, in the Bushing form
-// (Bushing.6.cs RefreshBushingRecordBlocks, 75.cs RefreshBushingRecordBlock, Bushing.5.cs
+// (CadEditorViewModel.Bushing.RecordSectionTexts.cs RefreshBushingRecordBlocks, CadEditorViewModel.BushingJ01Block.cs RefreshBushingRecordBlock, CadEditorViewModel.Bushing.RecordLinks.cs
 // LinkBushingRecord / UnlinkBushingRecord) over 019 BearingHousingParameterResolver's Record*
 // members and the Design.BearingHousing.Record.* texts.
 public sealed partial class CadEditorViewModel

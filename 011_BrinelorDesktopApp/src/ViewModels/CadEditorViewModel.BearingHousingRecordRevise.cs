@@ -3,7 +3,7 @@ using TorviNia.Core.Templates;
 
 namespace Brinelor.Desktop.App.ViewModels;
 
-// Content revision of a linked bearing-housing record, in the Bushing.5.cs form
+// Content revision of a linked bearing-housing record, in the CadEditorViewModel.Bushing.RecordLinks.cs form
 // (ReviseBushingRecordContentCore / BushingRecordStamp / BushingRecordName) over
 // 019 BearingHousingParameterResolver.RecordRevise and 016 BearingHousingEvaluation.RecordFacts.
 public sealed partial class CadEditorViewModel

@@ -4,7 +4,7 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel
 {
-    // The layout views a bookmark offers: the clip view only for an S03 chain (51.cs shows its
+    // The layout views a bookmark offers: the clip view only for an S03 chain (CadEditorViewModel.BookmarkProcessBlock.cs shows its
     // button only then).
     private static IReadOnlyList<string> BookmarkLayoutViewsOf(BookmarkEvaluation? model) =>
         [.. BookmarkLayoutViews.Where(view => view != "clip" || model?.Model?.Chain is { IsS03: true })];

@@ -7,9 +7,9 @@ namespace Brinelor.Desktop.App.ViewModels;
 public sealed partial class CadEditorViewModel
 {
     // The bookmark's trace reference image import (the emboss tool / hand stamp form of
-    // TraceImport.cs over the bookmark's own import state of 53/554.cs): pick a bitmap, check its
+    // TraceImport.cs over the bookmark's own import state of BookmarkSvgImport/BookmarkSvgAdopt.cs): pick a bitmap, check its
     // size, refuse SVG, decode it off the UI thread, then write "tr" and hold the bytes under the
-    // content id. Every await is followed by the 554.cs currency check.
+    // content id. Every await is followed by the CadEditorViewModel.BookmarkSvgAdopt.cs currency check.
 
     /// <summary>Trace images are held up to 8,000,000 bytes (AddBookmarkTraceImage's limit).</summary>
     private const long BookmarkTraceBudget = 8_000_000;

@@ -418,7 +418,7 @@ public sealed partial class CadEditorViewModel
                     {
                         // For example, going from 5 routes to 3 removes slots 4 and 5.
                         var removed = Enumerable.Range(newCount + 1, oldCount - newCount).ToArray();
-                        // Removing slots that hold their own settings asks first (the 554.cs route
+                        // Removing slots that hold their own settings asks first (the CadEditorViewModel.BookmarkSvgAdopt.cs route
                         // delete check); a refused request puts the old count back.
                         if (removed.Any(slot => CableOrganizerRoutes.HasOwnSettings(before, slot)) &&
                             !await ConfirmCableOrganizerRouteDeleteAsync(before, removed))

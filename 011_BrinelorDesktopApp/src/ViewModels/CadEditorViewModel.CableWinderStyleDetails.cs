@@ -8,7 +8,7 @@ public sealed partial class CadEditorViewModel
 {
     /// <summary>
     /// The style-change dialog's detail lines (CableWinderTypeDetails form): bare size, capacity
-    /// and turns before and after, the two clip sites (457.cs StyleChange* texts), then at most two
+    /// and turns before and after, the two clip sites (CadEditorViewModel.BrepNodeSupersedeGates.cs StyleChange* texts), then at most two
     /// result issues.
     /// </summary>
     private IEnumerable<DeskPlateLine> CableWinderStyleDetails(CableWinderStyleSwitch change)

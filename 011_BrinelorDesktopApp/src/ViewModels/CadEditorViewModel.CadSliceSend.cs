@@ -3,7 +3,7 @@ namespace Brinelor.Desktop.App.ViewModels;
 public sealed partial class CadEditorViewModel
 {
     /// <summary>
-    /// The confirmed single-document send to slicing (the merged handoff form of 502.cs): the
+    /// The confirmed single-document send to slicing (the merged handoff form of CadEditorViewModel.CadOutputConfirm.cs): the
     /// prepared document is written to an owned handoff STL and handed to the slicing workspace
     /// with the task name and the previewed source revision. A failure before the handler takes
     /// the file removes it.

@@ -4,7 +4,7 @@ using TorviNia.Core.Templates;
 namespace Brinelor.Desktop.App.ViewModels;
 
 // Card actions (copy, copy-geometry, swap, detach, delete) of the bookmark, bushing and split-collar
-// cards, in the form of the other templates' Run<T>ActionAsync (SoapDish.2.cs, 145.cs): the readiness
+// cards, in the form of the other templates' Run<T>ActionAsync (CadEditorViewModel.SoapDish.ItemCard.cs, CadEditorViewModel.EmbossToolItemCard.cs): the readiness
 // check first, then the action on the set as it now stands in the session.
 public sealed partial class CadEditorViewModel
 {

@@ -7,9 +7,9 @@ namespace Brinelor.Desktop.App.ViewModels;
 public sealed partial class CadEditorViewModel
 {
     // The cookie cutter's trace reference image import (the emboss tool / hand stamp form of
-    // TraceImport.cs over the cookie cutter's own import state of 95/96.cs): pick a bitmap, check
+    // TraceImport.cs over the cookie cutter's own import state of CookieCutterResources/CookieCutterSvgImport.cs): pick a bitmap, check
     // its size, refuse SVG, decode it off the UI thread, then write "tr" and hold the bytes under
-    // the content id. Every await is followed by the 96.cs currency check.
+    // the content id. Every await is followed by the CadEditorViewModel.CookieCutterSvgImport.cs currency check.
 
     /// <summary>Trace images are held up to 8,000,000 bytes (AddCookieCutterTraceImage's limit).</summary>
     private const long CookieCutterTraceBudget = 8_000_000;

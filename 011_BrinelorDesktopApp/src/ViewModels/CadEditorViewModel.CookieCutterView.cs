@@ -91,7 +91,7 @@ public sealed partial class CadEditorViewModel
     private string CookieCutterViewName(string mode) =>
         CadTexts[$"Design.{mode[..1].ToUpperInvariant()}{mode[1..]}.Title"];
 
-    /// <summary>The views drawn as a 2D overlay (98.cs): the section and the imprint/face figures.</summary>
+    /// <summary>The views drawn as a 2D overlay (CadEditorViewModel.CookieCutterObservationTransforms.cs): the section and the imprint/face figures.</summary>
     private bool IsCookieCutter2DView(string mode) => mode is "section" or "imprint" or "face";
 
     private bool CookieCutter2DCanUseKeys() => CookieCutter2DState != Cookie2DState.None;

@@ -2,7 +2,7 @@ using TorviNia.Core.Templates;
 
 namespace Brinelor.Desktop.App.ViewModels;
 
-// Deferred raw drafts (SplitCollar form, CadEditorViewModel.360.cs): a raw value typed while a step is
+// Deferred raw drafts (SplitCollar form, CadEditorViewModel.SplitCollarDraftRebuild.cs): a raw value typed while a step is
 // still queued or committing waits until the template's queue is idle, then is applied as a draft
 // unless the session was replaced, the field gained an error or the draft was taken meanwhile.
 public sealed partial class CadEditorViewModel

@@ -6,7 +6,7 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel
 {
-    // Plain form of the decompiler closure PickerOptionScope.ToPickerOption (CadEditorViewModel.488.cs,
+    // Plain form of the decompiler closure PickerOptionScope.ToPickerOption (CadEditorViewModel.DeskTrayScopes.cs,
     // left out of the build): one design-item picker option per item, titled by the item and detailed
     // by the template of the part set that outputs it.
     private DesignItemPickerOption DesignItemPickerOptionOf(IReadOnlyList<CadPartSetLocation> suites, CadDesignItem item)

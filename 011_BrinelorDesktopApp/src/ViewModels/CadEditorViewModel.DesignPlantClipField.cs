@@ -6,8 +6,8 @@ namespace Brinelor.Desktop.App.ViewModels;
 public sealed partial class CadEditorViewModel
 {
     /// <summary>
-    /// One plant-clip field step, in the HandlePlanterFieldCoreAsync form of 317.cs, with the step
-    /// commit of the left-out closure class 475.cs (PlantClipCommitScope.CommitQueuedStepAsync):
+    /// One plant-clip field step, in the HandlePlanterFieldCoreAsync form of CadEditorViewModel.PlanterDraftBuild.cs, with the step
+    /// commit of the left-out closure class CadEditorViewModel.PlantClipScopes.cs (PlantClipCommitScope.CommitQueuedStepAsync):
     /// a step on an applied design is queued behind the earlier one; a style switch asks first
     /// with 016 PlantClipFixes.StyleSwitch, a mode switch applies 019 ModeSwitch, a use toggle
     /// notes its lines; then the panel refreshes and the clip rebuilds.
@@ -119,7 +119,7 @@ public sealed partial class CadEditorViewModel
             return restored;
         }
 
-        // Commits this step once (475.cs CommitQueuedStepAsync): a queued step first waits for the
+        // Commits this step once (CadEditorViewModel.PlantClipScopes.cs CommitQueuedStepAsync): a queued step first waits for the
         // prior commit and the earlier step, rebuilding the input it starts from when needed; then
         // the draft field is resolved, a structural step ends the edit and the hold is released.
         async Task<bool> CommitAsync()

@@ -9,9 +9,9 @@ public sealed partial class CadEditorViewModel
 {
     /// <summary>
     /// The desk plate's panel outline and base dimensions for the viewport. Ported from the left-out closure
-    /// DeskDimensionScope (486.cs: MappingFor/AddLinear/AddCallout/FacePoint/AddFaceLinear/AddOutlineDimensions/
+    /// DeskDimensionScope (CadEditorViewModel.DeskSuiteScopes.cs: MappingFor/AddLinear/AddCallout/FacePoint/AddFaceLinear/AddOutlineDimensions/
     /// AddBaseDimensions), its fields filled from the instance (panel width/height/angle/thickness, the face outline's
-    /// bounds, the generator's measurements) and the nameplate builder's gap rule (248.cs). Null for an item of
+    /// bounds, the generator's measurements) and the nameplate builder's gap rule (CadEditorViewModel.NameplateDimensionsPatterns.cs). Null for an item of
     /// another template or a hidden item.
     /// </summary>
     internal static ViewportDimensionSet? BuildDeskPlateDimensions(CadDocument document, Guid itemId, string group, bool assemblyView)

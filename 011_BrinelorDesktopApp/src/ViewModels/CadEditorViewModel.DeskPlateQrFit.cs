@@ -10,7 +10,7 @@ public sealed partial class CadEditorViewModel
     /// On switching to the QR stand: when the current QR size and layout conflict with the face
     /// content (DeskPlateQrLayoutConflict), the largest QR edge from the current one down to the
     /// descriptor minimum, in 1 mm steps, that fits in the current layout or another one (top, left,
-    /// right) is written, with the "shrunk" note. The search is the left-out 486.cs DeskQrFit form
+    /// right) is written, with the "shrunk" note. The search is the left-out CadEditorViewModel.DeskSuiteScopes.cs DeskQrFit form
     /// (Candidate / Fits / CurrentTotal). When nothing fits the values stay, and the build reports
     /// the conflict.
     /// </summary>

@@ -15,8 +15,8 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 // Another version of the desk tray's font resolution and rebuild, written against a template API no part has
 // (_trayTemplates.Create, DesktopTemplateFontService.Resolve, TemplateSettingsViewModel.Suite/Parameters()/SetValues,
-// TryAcceptFailure, explicit-regeneration recovery). The built forms: ResolveTrayFontAsync (CadEditorViewModel.552.cs)
-// and RebuildDeskTrayAsync (CadEditorViewModel.Templates.5.cs). Left out.
+// TryAcceptFailure, explicit-regeneration recovery). The built forms: ResolveTrayFontAsync (CadEditorViewModel.TubeCapRebuild.cs)
+// and RebuildDeskTrayAsync (CadEditorViewModel.Templates.DeskTrayRebuild.cs). Left out.
 public sealed partial class CadEditorViewModel
 {
     private async Task<DesktopTemplateFontFace?> ResolveDeskTrayFontAsync(

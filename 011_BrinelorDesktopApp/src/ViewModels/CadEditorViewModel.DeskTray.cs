@@ -204,7 +204,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     }
                 }
 
-                // The note takes no values, as the compiled closure shows (488.cs SplitConvertedText).
+                // The note takes no values, as the compiled closure shows (CadEditorViewModel.DeskTrayScopes.cs SplitConvertedText).
                 _trayNote = () => CadTexts["DeskTray.Host.SplitConverted"];
                 break;
             }

@@ -4,9 +4,9 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel
 {
-    // The dimension state BuildDeskTrayDimensions (121.cs) fills: template points go straight through the
+    // The dimension state BuildDeskTrayDimensions (CadEditorViewModel.DeskTrayItemCard.cs) fills: template points go straight through the
     // world mapping (the tray has no member matrix, so reference and member points map alike), in the
-    // KnobPullDimensionBuilder (493.cs) form; a callout is the leader-with-text (Diameter) item.
+    // KnobPullDimensionBuilder (CadEditorViewModel.KnobPullKeyboardSteps.cs) form; a callout is the leader-with-text (Diameter) item.
     private sealed class PpDesignDimensions
     {
         public string region = null!;

@@ -6,7 +6,7 @@ public sealed partial class CadEditorViewModel
 {
     /// <summary>
     /// Structure, orientation, usage and sizing switches on an applied edit ask the user first
-    /// (124.cs); they skip the early queue wait so the dialog can appear at once.
+    /// (CadEditorViewModel.DeviceStandFieldCore.cs); they skip the early queue wait so the dialog can appear at once.
     /// </summary>
     private static bool DeviceStandSwitchMayConfirm(string field) => field is "struct" or "orient" or "usage" or "sizing";
 

@@ -2,13 +2,13 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel
 {
-    // The provider array DimensionProviders (443.cs) builds once and keeps.
+    // The provider array DimensionProviders (CadEditorViewModel.DimensionProviderList.cs) builds once and keeps.
     private IViewportDimensionProvider[]? _dimensionProviders;
 
     // The cookie cutter's view mode as its dimension builder reads it (KnobPullViewMode form).
     private string CookieCutterViewMode => _ccsEdit is not null ? _ccsViewMode : "use";
 
-    // The knob/pull dimension groups: the groups BuildKnobPullDimensions (214.cs) titles, after "auto".
+    // The knob/pull dimension groups: the groups BuildKnobPullDimensions (CadEditorViewModel.KnobPullDimensions.cs) titles, after "auto".
     private static ViewportDimensionGroupOption[] KnobPullDimensionGroups => DimensionGroups("knobpull",
         ("auto", "Template.Dim.Group.AutoShort"), ("overall", "KnobPull.Dim.Group.Overall"),
         ("shape", "KnobPull.Dim.Group.Shape"), ("mount", "KnobPull.Dim.Group.Mount"),

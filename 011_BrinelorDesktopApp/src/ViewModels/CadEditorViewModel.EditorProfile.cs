@@ -4,7 +4,7 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 /// <summary>
 /// The CAD editor's starting values, by section and key (read once by the editor's field initializers).
-/// Array defaults are the workspace array's (MainWindowViewModel.10.cs); the export-inspection threshold is the
+/// Array defaults are the workspace array's (MainWindowViewModel.Collections.cs); the export-inspection threshold is the
 /// example value 023's DesktopCadBrepToolCatalog gives for inspect_export.
 /// </summary>
 internal static class CadEditorProfile

@@ -9,7 +9,7 @@ public sealed partial class CadEditorViewModel
 {
     /// <summary>
     /// The emboss tool's measured dimensions for the viewport (the BuildHandStampDimensions form
-    /// of 177.cs over the emboss tool's members, 016 EmbossToolDims and print layout, with the
+    /// of CadEditorViewModel.HandStampDimensions.cs over the emboss tool's members, 016 EmbossToolDims and print layout, with the
     /// Design.EmbossTool.Dim.* texts), per group: shape (plate or roller and yoke, full
     /// envelope), pitch (texture depth), fit (yoke G and S), kit and output. A live draft wins
     /// when drawable, then the values the panel shows, then the saved inputs; on a cache miss the

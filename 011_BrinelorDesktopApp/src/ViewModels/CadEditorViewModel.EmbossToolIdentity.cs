@@ -6,7 +6,7 @@ using TorviNia.Geometry.Templates.EmbossTool;
 
 namespace Brinelor.Desktop.App.ViewModels;
 
-// Identity helpers of the emboss tool, in the form of the hand stamp's (177.cs/178.cs).
+// Identity helpers of the emboss tool, in the form of the hand stamp's (CadEditorViewModel.HandStampDimensions.cs/HandStampIdentityFreeze.cs).
 public sealed partial class CadEditorViewModel
 {
     /// <summary>

@@ -5,7 +5,7 @@ using TorviNia.Core.Templates;
 
 namespace Brinelor.Desktop.App.ViewModels;
 
-// The emboss-tool settings panel refresh, in the form of RefreshNapkinRingPanel (257.cs): header
+// The emboss-tool settings panel refresh, in the form of RefreshNapkinRingPanel (CadEditorViewModel.NapkinRingPresetRegions.cs): header
 // (phase, suite line, summary, member chips) and then every block of the panel.
 public sealed partial class CadEditorViewModel
 {

@@ -12,7 +12,7 @@ public sealed partial class CadEditorViewModel
     /// <summary>
     /// Builds the flower frog from the panel values (or the given input): evaluate, generate,
     /// prepare the candidate, then preview or commit it (the RebuildHolidayPendantAsync form; the
-    /// FlowerFrog specifics are those of the closure scopes of the left-out 492.cs).
+    /// FlowerFrog specifics are those of the closure scopes of the left-out CadEditorViewModel.FlowerFrogScopes.cs).
     /// </summary>
     private async Task RebuildFlowerFrogAsync(
         IReadOnlyDictionary<string, TemplateParameterValue>? input = null, string? migration = null)

@@ -4,7 +4,7 @@ public sealed partial class CadEditorViewModel
 {
     /// <summary>
     /// The unit world direction the front surface faces under <paramref name="pose"/>: the local -Y front of
-    /// FrontFrame's generic rule (444.cs), so two poses face the same way when these directions agree.
+    /// FrontFrame's generic rule (CadEditorViewModel.ViewportFocus.cs), so two poses face the same way when these directions agree.
     /// </summary>
     internal static (double, double, double) FrontSurfaceAxes(TorviNia.Core.Models.CadRigidPose pose)
     {

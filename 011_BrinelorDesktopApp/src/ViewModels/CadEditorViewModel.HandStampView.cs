@@ -4,7 +4,7 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel
 {
-    /// <summary>The views drawn as a 2D overlay (187.cs): the section and the imprint/face figures.</summary>
+    /// <summary>The views drawn as a 2D overlay (CadEditorViewModel.HandStampRegionView.cs): the section and the imprint/face figures.</summary>
     private static bool IsHandStamp2DView(string mode) => mode is "section" or "imprint" or "face";
 
     /// <summary>The split view needs a separately built handle; every other view is always offered.</summary>

@@ -4,7 +4,7 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel
 {
-    // Commits a parsed SVG as the pendant's pattern (the PatternCoaster import form of 499.cs):
+    // Commits a parsed SVG as the pendant's pattern (the PatternCoaster import form of CadEditorViewModel.BushingMigrationCoasterSvg.cs):
     // pattern source "svg" with the resource reference, "file" sizing only when the file's units
     // are known, then the usual "import" step.
     private Task CommitHolidayPendantImportAsync(TemplateEditSession<CadPartSetTemplateInstance> edit,

@@ -4,7 +4,7 @@ public sealed partial class CadEditorViewModel
 {
     /// <summary>
     /// The dimension group of an edited field (ToothbrushRackFieldGroup form), after the groups
-    /// BuildKnobPullDimensions (214.cs) draws: head/bridge fields the shape, pitch/feet/offset,
+    /// BuildKnobPullDimensions (CadEditorViewModel.KnobPullDimensions.cs) draws: head/bridge fields the shape, pitch/feet/offset,
     /// nut pocket and board the mount, the screw stack the chain, tools/space/finger the process.
     /// </summary>
     private static string KnobPullFieldGroup(string field, string current) => field switch

@@ -163,7 +163,7 @@ public sealed partial class CadEditorViewModel : ObservableObject {
         var list = new List<NapkinRingBar>();
         // Bars keep the row's index as well as its id, so the order of rows is carried into the
         // bars.
-        list.AddRange(rel.Rows.SelectMany((row, i) => row.Runs.Where(r => r.Class is not (NapkinRingRelationClass.Sep or NapkinRingRelationClass.Off /* covered = not checked, Bookmark 50.cs bar form */)).Select(r
+        list.AddRange(rel.Rows.SelectMany((row, i) => row.Runs.Where(r => r.Class is not (NapkinRingRelationClass.Sep or NapkinRingRelationClass.Off /* covered = not checked, Bookmark CadEditorViewModel.BookmarkGroupHints.cs bar form */)).Select(r
             => new NapkinRingBar(row.Id, i, NapkinRingClassLayer(r.Class), r.T0, r.T1, r.Point))));
         return list;
     }

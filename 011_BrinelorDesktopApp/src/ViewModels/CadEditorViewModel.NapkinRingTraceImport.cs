@@ -8,9 +8,9 @@ namespace Brinelor.Desktop.App.ViewModels;
 public sealed partial class CadEditorViewModel
 {
     // The napkin ring's trace reference image import (the hand-stamp trace import form of
-    // TraceImport.cs over the napkin ring's own import run of 557.cs): pick a bitmap, check its
+    // TraceImport.cs over the napkin ring's own import run of CadEditorViewModel.NapkinRingSvgImport.cs): pick a bitmap, check its
     // size, refuse SVG, decode it off the UI thread, then write "tr" and hold the bytes under the
-    // content id. Every await is followed by the 557.cs currency check.
+    // content id. Every await is followed by the CadEditorViewModel.NapkinRingSvgImport.cs currency check.
 
     /// <summary>Trace images are held up to 8,000,000 bytes (AddNapkinRingTraceImage's limit).</summary>
     private const long NapkinRingTraceBudget = 8_000_000;

@@ -5,7 +5,7 @@ namespace Brinelor.Desktop.App.ViewModels;
 public sealed partial class CadEditorViewModel
 {
     // Per-template sizes of the workshop-output records: width, depth and height of the prepared
-    // item's mesh, the EmbossToolPreparedExtent (490.cs) form; empty when the item has no mesh.
+    // item's mesh, the EmbossToolPreparedExtent (CadEditorViewModel.EmbossToolQueueDrain.cs) form; empty when the item has no mesh.
     private static double[] FlowerFrogModelSize(IReadOnlyList<DesktopDesignItemMesh> prepared, Guid id) =>
         EmbossToolPreparedExtent(prepared, id);
 

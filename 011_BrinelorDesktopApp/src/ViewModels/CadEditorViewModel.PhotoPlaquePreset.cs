@@ -6,7 +6,7 @@ public sealed partial class CadEditorViewModel
 {
     /// <summary>
     /// The preset switch on 019's PhotoPlaqueParameterResolver.PresetPlan, in the sibling form of
-    /// ChangePatternCoasterPresetAsync (269.cs): pending input is located instead, the plan's lines
+    /// ChangePatternCoasterPresetAsync (CadEditorViewModel.PatternCoasterFieldSteps.cs): pending input is located instead, the plan's lines
     /// are confirmed, then the planned values are set as one step.
     /// </summary>
     private async Task HandlePhotoPlaquePresetCoreAsync(string presetId)

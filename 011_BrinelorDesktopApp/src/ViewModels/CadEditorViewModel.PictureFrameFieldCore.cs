@@ -5,8 +5,8 @@ namespace Brinelor.Desktop.App.ViewModels;
 public sealed partial class CadEditorViewModel
 {
     // The picture frame's field handler (the HandleCableWinderFieldCoreAsync / HandlePlanterFieldCoreAsync form),
-    // restored in plain C# from its decompiled closure pieces, which stay left out of the build (472.cs
-    // StyleChangeScope: IsStale/FieldChanged/StyleLine/IsOwnEntry; 473.cs StyleChangeScope.RegisterAsync,
+    // restored in plain C# from its decompiled closure pieces, which stay left out of the build (CadEditorViewModel.PhotoPlaqueImageScopes.cs
+    // StyleChangeScope: IsStale/FieldChanged/StyleLine/IsOwnEntry; CadEditorViewModel.PictureFrameScopes.cs StyleChangeScope.RegisterAsync,
     // StyleSwitchScope.SwitchedText/SwitchedDraftText, ClauseListScope.LinesText).
     private async Task HandlePictureFrameFieldCoreAsync(
         string field, IReadOnlyDictionary<string, TemplateParameterValue>? clickBefore = null)

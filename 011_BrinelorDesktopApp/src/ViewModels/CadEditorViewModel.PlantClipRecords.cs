@@ -8,7 +8,7 @@ using TorviNia.Geometry.Templates.PlantClip;
 namespace Brinelor.Desktop.App.ViewModels;
 
 // The plant clip's evidence-record actions (link, relink, unlink) and their inputs, in the flower
-// frog's form (CadEditorViewModel.160.cs) over PlantClipParameterResolver.RecordLink/Relink/Unlink.
+// frog's form (CadEditorViewModel.FlowerFrogBuild.cs) over PlantClipParameterResolver.RecordLink/Relink/Unlink.
 public sealed partial class CadEditorViewModel
 {
     private PlantClipModel? PlantClipCurrentModel(IReadOnlyDictionary<string, TemplateParameterValue> values)

@@ -4,8 +4,8 @@ using TorviNia.Geometry.Templates.PlantClip;
 
 namespace Brinelor.Desktop.App.ViewModels;
 
-// Moved unchanged from CadEditorViewModel.461.Unused.cs: the plant/stake readout rows that
-// RefreshPlantClipMountBlocks (313.cs) reads (the decompiled call named it pgp).
+// Moved unchanged from CadEditorViewModel.PlantQueueFields.Unused.cs: the plant/stake readout rows that
+// RefreshPlantClipMountBlocks (CadEditorViewModel.PlantClipMountCheckBlocks.cs) reads (the decompiled call named it pgp).
 public sealed partial class CadEditorViewModel
 {
     /// <summary>

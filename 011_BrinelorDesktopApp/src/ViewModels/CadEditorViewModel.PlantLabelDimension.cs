@@ -11,7 +11,7 @@ public sealed partial class CadEditorViewModel
 {
     /// <summary>
     /// One plant-label measurement in the viewport's (Kind, A, B, Offset, Label, Id) form: points in
-    /// the member's own frame go through that frame and the item mapping (HandStamp 177.cs addLinear form).
+    /// the member's own frame go through that frame and the item mapping (HandStamp CadEditorViewModel.HandStampDimensions.cs addLinear form).
     /// A zero-offset line without an expected length is a note and shows its text only; every other
     /// line shows its measured length, with the nominal (expected, else own-frame) length when scaled.
     /// </summary>

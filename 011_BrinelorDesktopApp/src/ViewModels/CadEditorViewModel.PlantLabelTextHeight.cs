@@ -3,8 +3,8 @@ using TorviNia.Geometry.Templates.PlantLabel;
 
 namespace Brinelor.Desktop.App.ViewModels;
 
-// Moved unchanged from CadEditorViewModel.461.Unused.cs: the text height the font-change dialog
-// (329.cs) shows (the decompiled call there named it pif).
+// Moved unchanged from CadEditorViewModel.PlantQueueFields.Unused.cs: the text height the font-change dialog
+// (CadEditorViewModel.PlantLabelFontIdentity.cs) shows (the decompiled call there named it pif).
 public sealed partial class CadEditorViewModel
 {
     /// <summary>

@@ -10,9 +10,9 @@ using TorviNia.Geometry.Templates.Planter;
 namespace Brinelor.Desktop.App.ViewModels;
 
 // Identity-migration confirmations of the planter and the plant label, in the form of the
-// sibling Confirm<Template>MigrationAsync(how, draft, asked = false) (501.cs, 504.cs). Their
-// closure state is the decompiled scopes PlanterIdentityConfirmScope (476.cs) and
-// PlantLabelIdentityScope (477.cs).
+// sibling Confirm<Template>MigrationAsync(how, draft, asked = false) (CadEditorViewModel.HolidayPendantMigrationConfirm.cs, CadEditorViewModel.PhotoPlaqueMigrationConfirm.cs). Their
+// closure state is the decompiled scopes PlanterIdentityConfirmScope (CadEditorViewModel.PlanterScopes.cs) and
+// PlantLabelIdentityScope (CadEditorViewModel.PlantLabelScopes.cs).
 public sealed partial class CadEditorViewModel : ObservableObject
 {
     private async Task<bool> ConfirmPlanterMigrationAsync(string how, IReadOnlyDictionary<string, TemplateParameterValue>? draft, bool asked = false)

@@ -64,7 +64,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
         var offset = model.PotShift - model.SeatOffset;
 
         // A role's frame is the generator's template frame; points go through it (the tray's by
-        // default) and then through the world mapping (PlantClip 310.cs form).
+        // default) and then through the world mapping (PlantClip CadEditorViewModel.PlantClipDimensions.cs form).
         Matrix4x4 TransformOf(PlanterModel m, string role) => Brinelor.Desktop.Cad.DesktopAssemblyProjection.ToRowMatrix(PlanterGenerator.TemplateFrame(m, role));
         var ownTray = TransformOf(model, "tray");
         Vector3 Apply(Matrix4x4? own, Vector3 p, IReadOnlyDictionary<string, CadRigidPose>? frames)

@@ -10,7 +10,7 @@ public sealed partial class CadEditorViewModel
 {
     // The shim wedge's lost panel/viewport helpers, written from 019 ShimWedgeModel (body L/W/H0/H1, groove layout,
     // foot, obstacle, path) in the forms of their siblings (KnobPullFirstSeen, EnumeratePlanterReferenceOverlays,
-    // SwFigure/ShimWedgeProfileFigure of 347.cs).
+    // SwFigure/ShimWedgeProfileFigure of CadEditorViewModel.ShimWedgeGrooveBlocks.cs).
 
     /// <summary>The "first seen" clause of an issue card: where on the slide-in path the issue first fires
     /// (019 ShimWedgeParameterResolver.FirstOnPath), or empty when it has no path point.</summary>
@@ -87,7 +87,7 @@ public sealed partial class CadEditorViewModel
         return figure;
     }
 
-    /// <summary>A style card's thumbnail: the profile of the style's cached model (347.cs ShimWedgeProfileFigure);
+    /// <summary>A style card's thumbnail: the profile of the style's cached model (CadEditorViewModel.ShimWedgeGrooveBlocks.cs ShimWedgeProfileFigure);
     /// none until the warm has solved it.</summary>
     private static Geometry? ShimWedgeStyleFigure(IReadOnlyDictionary<string, TemplateParameterValue> draft) =>
         ShimWedgeParameterResolver.TryCached(draft) is { HasGeometry: true, Body: not null } model

@@ -10,8 +10,8 @@ using TorviNia.Geometry.Templates.SplitCollar;
 
 namespace Brinelor.Desktop.App.ViewModels;
 
-// The split-collar output record that the multi-item output confirm (502.cs ConfirmCadOutputAsync) writes, ported from
-// the left-out 367.Unused.cs form onto 016's split-collar output API (SplitCollarOutput.Transform, SplitCollarEnvelope.Box,
+// The split-collar output record that the multi-item output confirm (CadEditorViewModel.CadOutputConfirm.cs ConfirmCadOutputAsync) writes, ported from
+// the left-out CadEditorViewModel.SplitCollarOutputRecords.Unused.cs form onto 016's split-collar output API (SplitCollarOutput.Transform, SplitCollarEnvelope.Box,
 // SplitCollarDevice.Fits, SplitCollarOutputContext.OutputCondition, the ej-product-100 size policy), in the form of
 // RecordBushingOutputs + BushingManifestFor. 016 has no split-collar pose fingerprint and no frozen-item output
 // model, so "outPoseFp" stays null and frozen items are not recorded (their stored history is kept).

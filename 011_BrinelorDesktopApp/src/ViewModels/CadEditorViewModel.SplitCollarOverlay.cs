@@ -9,7 +9,7 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel
 {
-    // The split collar's 2-D overlay (the RefreshBushingViewOverlay form of Bushing.6.cs): in the section view,
+    // The split collar's 2-D overlay (the RefreshBushingViewOverlay form of CadEditorViewModel.Bushing.RecordSectionTexts.cs): in the section view,
     // the members' mesh read-back slices through the chosen plane (016 SplitCollarReferences.Sections), the
     // plane's title as caption and one chip per section plane.
     private void RefreshSplitCollarViewOverlay(CadPartSetTemplateInstance? instance, SplitCollarEvaluation? model)

@@ -9,7 +9,7 @@ using TorviNia.Geometry.Templates.SplitCollar;
 
 namespace Brinelor.Desktop.App.ViewModels;
 
-// The split-collar record block, in the form of the bushing record block (CadEditorViewModel.75.cs).
+// The split-collar record block, in the form of the bushing record block (CadEditorViewModel.BushingJ01Block.cs).
 public sealed partial class CadEditorViewModel : ObservableObject
 {
     private void RefreshSplitCollarRecordBlock(TemplateSettingsViewModel vm,

@@ -8,7 +8,7 @@ using TorviNia.Core.Templates;
 namespace Brinelor.Desktop.App.ViewModels;
 
 // Session-only observation state of the sponge-rack editor (view mode, progress, reference
-// level, translucency), in the form of the shim-wedge and knob-pull siblings (348.cs, 220.cs).
+// level, translucency), in the form of the shim-wedge and knob-pull siblings (CadEditorViewModel.ShimWedgeViewControls.cs, CadEditorViewModel.KnobPullViewModes.cs).
 public sealed partial class CadEditorViewModel : ObservableObject
 {
     public string SpongeRackViewMode => _srkEdit is null ? SpongeRackDefaultViewMode : _srkViewMode;
@@ -19,7 +19,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
     public string? SpongeRackRegion => _srkEdit is null ? null : _srkRegion;
 
     // The modes the style offers: only the hanging (S02) and screwed (S03) styles have an
-    // install view (383.cs reads install as hang for S02, as screw otherwise).
+    // install view (CadEditorViewModel.SpongeRackObservation.cs reads install as hang for S02, as screw otherwise).
     private static IReadOnlyList<string> SpongeRackViewModes(string? style) =>
         SpongeRackTemplateDefinition.StyleUsage(style ?? "") == "desk"
             ? ["use", "section", "path", "print"]

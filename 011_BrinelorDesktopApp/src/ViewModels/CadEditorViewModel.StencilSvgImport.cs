@@ -8,8 +8,8 @@ namespace Brinelor.Desktop.App.ViewModels;
 public sealed partial class CadEditorViewModel
 {
     /// <summary>
-    /// The stencil's SVG import run (RunCookieCutterSvgImportAsync form, 96.cs, with the stencil's own pieces in
-    /// 402.cs and the Current/Withdraw/SetStage/Fail steps of RunStencilTraceImportAsync, 403.cs): read, decode and
+    /// The stencil's SVG import run (RunCookieCutterSvgImportAsync form, CadEditorViewModel.CookieCutterSvgImport.cs, with the stencil's own pieces in
+    /// CadEditorViewModel.StencilSvgCommit.cs and the Current/Withdraw/SetStage/Fail steps of RunStencilTraceImportAsync, CadEditorViewModel.StencilViewControls.cs): read, decode and
     /// parse on a worker, ask for a unit only when needed, ask for adoption of lossy content, then commit.
     /// </summary>
     private async Task RunStencilSvgImportAsync(

@@ -11,7 +11,7 @@ using TorviNia.Geometry.Templates.Stencil;
 namespace Brinelor.Desktop.App.ViewModels;
 
 // Stencil status texts and the text-outline bundle cache, in the form of the emboss-tool
-// siblings (CadEditorViewModel.154.cs); the glyph lines are shaped by the same HandStamp-based
+// siblings (CadEditorViewModel.EmbossToolArgumentText.cs); the glyph lines are shaped by the same HandStamp-based
 // definitions, so EmbossToolLineGlyphsAsync serves both.
 public sealed partial class CadEditorViewModel : ObservableObject
 {

@@ -5,9 +5,9 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel
 {
-    // The stencil's trace reference image import (the ImportStencilSvgAsync form of 401.cs over the image
+    // The stencil's trace reference image import (the ImportStencilSvgAsync form of CadEditorViewModel.StencilImportState.cs over the image
     // picker of the napkin-ring/hand-stamp trace imports): pick a bitmap, check its size, then run
-    // 403.cs RunStencilTraceImportAsync, which reads, refuses, decodes and writes "tr".
+    // CadEditorViewModel.StencilViewControls.cs RunStencilTraceImportAsync, which reads, refuses, decodes and writes "tr".
     internal void ImportStencilTrace() => _ = ImportStencilTraceAsync();
 
     private async Task ImportStencilTraceAsync()

@@ -8,7 +8,7 @@ public sealed partial class CadEditorViewModel
 {
     /// <summary>
     /// One fit coupon of the chosen piece for a storage-label set (the card's "coupon" action): the
-    /// GenerateStorageLabelCouponsAsync form (414.cs) kept to that piece. Returns the new item ids.
+    /// GenerateStorageLabelCouponsAsync form (CadEditorViewModel.StorageLabelCouponPanel.cs) kept to that piece. Returns the new item ids.
     /// </summary>
     private async Task<IReadOnlyList<Guid>> CreateStorageLabelCouponAsync(CadPartSetTemplateInstance source, string piece)
     {

@@ -8,9 +8,9 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel
 {
-    // Dimension builders of the templates whose own builders are lost (443.cs providers). Each draws the overall
+    // Dimension builders of the templates whose own builders are lost (CadEditorViewModel.DimensionProviderList.cs providers). Each draws the overall
     // sizes of the target item's output, the form of the siblings' print-view sizes (BuildPatternCoasterDimensions,
-    // 273.cs): a live draft mesh of the same role replaces the stored output mesh. Returns null for an item of
+    // CadEditorViewModel.PatternCoasterDimensions.cs): a live draft mesh of the same role replaces the stored output mesh. Returns null for an item of
     // another template, a hidden item or an empty mesh, so the caller shows no stale dimensions.
 
     internal static ViewportDimensionSet? BuildFlowerFrogDimensions(CadDocument document, Guid itemId, string group,
@@ -50,7 +50,7 @@ public sealed partial class CadEditorViewModel
         var points = mesh.Vertices.Select(v => map.Point(v.Position.X, v.Position.Y, v.Position.Z)).ToArray();
         Vector3 lo = new(points.Min(p => p.X), points.Min(p => p.Y), points.Min(p => p.Z));
         Vector3 hi = new(points.Max(p => p.X), points.Max(p => p.Y), points.Max(p => p.Z));
-        // Offset 8% of the largest side, clamped to 3..8 (273.cs).
+        // Offset 8% of the largest side, clamped to 3..8 (CadEditorViewModel.PatternCoasterDimensions.cs).
         var extent = hi - lo;
         var standoff = (float)Math.Clamp(Math.Max(extent.X, Math.Max(extent.Y, extent.Z)) * 0.08, 3, 8);
         var items = new List<ViewportDimension>();

@@ -4,8 +4,8 @@ public sealed partial class CadEditorViewModel
 {
     /// <summary>
     /// A part-set template edit is open, not yet applied, with its preview showing: the template view then narrows to
-    /// that edit's members (419.cs), once the deferred generation has made them. Same session order and conditions as
-    /// NewPartSetPreviewMembers (Templates.3.cs).
+    /// that edit's members (CadEditorViewModel.ToothbrushRackFieldChanges.cs), once the deferred generation has made them. Same session order and conditions as
+    /// NewPartSetPreviewMembers (CadEditorViewModel.Templates.Reedit.cs).
     /// </summary>
     private bool HasTemplateGhostEdit
     {
@@ -21,7 +21,7 @@ public sealed partial class CadEditorViewModel
 
     /// <summary>
     /// The item ids of the open part-set edit's set once it is applied, as the document holds it: while its panel stays
-    /// open the template view narrows to them (419.cs). Empty with no applied edit or when the set is gone.
+    /// open the template view narrows to them (CadEditorViewModel.ToothbrushRackFieldChanges.cs). Empty with no applied edit or when the set is gone.
     /// </summary>
     private IReadOnlySet<Guid> AppliedPartSetMembers()
     {

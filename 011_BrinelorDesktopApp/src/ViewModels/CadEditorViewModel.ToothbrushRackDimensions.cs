@@ -5,7 +5,7 @@ using TorviNia.Core.Models;
 
 public sealed partial class CadEditorViewModel
 {
-    // The helpers of BuildToothbrushRackDimensions (424.cs), in the sibling builders' form (PenHolder 287,
+    // The helpers of BuildToothbrushRackDimensions (CadEditorViewModel.ToothbrushRackDimensionBuild.cs), in the sibling builders' form (PenHolder 287,
     // LightHook 234): rack coordinates go through the member matrix, then the item's world mapping.
     private static Vector3 ToothbrushRackWorld(TemplateWorldMapping map, Matrix4x4 own, bool scaled, CadMeshVertex vertex)
         => ToothbrushRackWorld(map, own, scaled, vertex.Position);

@@ -4,7 +4,7 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 public sealed partial class CadEditorViewModel
 {
-    // Notes of a settled toothbrush-rack switch (ShimWedge StyleSwitched/StyleSwitchedDraft form); 420.cs shows them
+    // Notes of a settled toothbrush-rack switch (ShimWedge StyleSwitched/StyleSwitchedDraft form); CadEditorViewModel.ToothbrushRackFieldQueue.cs shows them
     // through _tbrNote after the step's build.
     private string ToothbrushRackStyleNote(string to, IReadOnlyDictionary<string, TemplateParameterValue> prior,
         ToothbrushRackStyleChange change) => change.ResultValid

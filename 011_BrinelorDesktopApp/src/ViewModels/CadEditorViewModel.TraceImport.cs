@@ -7,7 +7,7 @@ namespace Brinelor.Desktop.App.ViewModels;
 public sealed partial class CadEditorViewModel
 {
     // The trace reference image imports of the emboss tool and the hand stamp (the Stencil
-    // RunStencilTraceImportAsync form of 403.cs; the left-out 491.cs keeps the emboss tool's closures): pick a bitmap, check its size, refuse SVG,
+    // RunStencilTraceImportAsync form of CadEditorViewModel.StencilViewControls.cs; the left-out CadEditorViewModel.EmbossToolImportScopes.cs keeps the emboss tool's closures): pick a bitmap, check its size, refuse SVG,
     // decode it off the UI thread, then write "tr" (name, content id; opacity and offset carried
     // over, scale and keep only for the same image) and hold the bytes under the content id.
     // Every await is followed by a currency check, so a superseded import stops quietly.

@@ -8,7 +8,7 @@ namespace Brinelor.Desktop.App.ViewModels;
 
 /// <summary>
 /// The quick-print, USB-print, timelapse, desktop-update, failure-diagnosis and filament-start
-/// members that the live flow calls or binds. MainWindowViewModel.75.cs/.76.cs hold an earlier form of these
+/// members that the live flow calls or binds. MainWindowViewModel.EarlierFailureDiagnosisCommands.cs/.EarlierPrintFlowCommands.cs hold an earlier form of these
 /// commands, written against a task-dispatch/update-gate/route-activation model no part has; the
 /// members here follow the live state (quick-print wizard, UsbPrintControl, timelapse generation).
 /// </summary>

@@ -4,7 +4,7 @@ using Avalonia.Media;
 
 namespace Brinelor.Desktop.App.Controls;
 
-// The styled properties of PpButton, PpIconButton and PpCheckBox (MainWindowViewModel.83.cs), which
+// The styled properties of PpButton, PpIconButton and PpCheckBox (MainWindowViewModel.PpButtonControls.cs), which
 // their static constructors register and their accessors read.
 public sealed partial class PpButton
 {

@@ -25,7 +25,7 @@ using TorviNia.Core.Models;
 
 namespace Brinelor.Desktop.App.Views.Pages;
 
-// Handlers (and RenameRecentCadAsync, read only by RenameRecentCad_Click) moved unchanged out of DesignPage.2/.6/.Commands/DesignPage.axaml.cs: no markup or code wires them
+// Handlers (and RenameRecentCadAsync, read only by RenameRecentCad_Click) moved unchanged out of DesignPage.CadProjectFiles/.CreateDesign/.Commands/DesignPage.axaml.cs: no markup or code wires them
 // (their only wiring stood in the checked-in XAML builders DesignPage.10/.24, both left out). Left out of the build (011_remove.txt).
 public sealed partial class DesignPage : ContentPage
 {

@@ -16,7 +16,7 @@ using System.IO;
 
 namespace Brinelor.Desktop.App.Views.Pages;
 
-// Handler moved unchanged out of DevicePage.axaml.cs: no markup or code wires it (DevicePage.2.cs BuildTimelapseVideoItem, its
+// Handler moved unchanged out of DevicePage.axaml.cs: no markup or code wires it (DevicePage.TimelapseVideoItem.cs BuildTimelapseVideoItem, its
 // one wiring, now wires the built OnDownloadTimelapseVideoClick). Left out of the build (011_remove.txt).
 public sealed partial class DevicePage : ContentPage
 {
