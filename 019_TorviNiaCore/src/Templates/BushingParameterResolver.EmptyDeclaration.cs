@@ -1,5 +1,0 @@
-namespace TorviNia.Core.Templates;
-
-public static partial class BushingParameterResolver
-{
-}
