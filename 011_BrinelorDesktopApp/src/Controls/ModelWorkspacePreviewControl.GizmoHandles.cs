@@ -19,8 +19,8 @@ public sealed partial class ModelWorkspacePreviewControl : Control
 {
     private static void DrawPolyline(DrawingContext context, IReadOnlyList<Point> points, string color, double thickness)
     {
-        var brush1 = new SolidColorBrush(Color.Parse(color));
-        Pen pen = new Pen(brush1.ToImmutable(), thickness, null, PenLineCap.Flat, PenLineJoin.Miter, 10.0);
+        var brush = new SolidColorBrush(Color.Parse(color));
+        Pen pen = new Pen(brush.ToImmutable(), thickness, null, PenLineCap.Flat, PenLineJoin.Miter, 10.0);
         // Fewer than two points draw nothing.
         for (var i = 1; i < points.Count; i++)
         {
@@ -33,8 +33,8 @@ public sealed partial class ModelWorkspacePreviewControl : Control
     /// </summary>
     private static void DrawGizmoRing(DrawingContext context, IReadOnlyList<Point> points, string color, bool emphasized)
     {
-        var brush1 = new SolidColorBrush(Color.Parse(color));
-        Pen pen = new Pen(brush1.ToImmutable(), (emphasized ? 2.5 : 1.7), null, PenLineCap.Flat, PenLineJoin.Miter, 10.0);
+        var brush = new SolidColorBrush(Color.Parse(color));
+        Pen pen = new Pen(brush.ToImmutable(), (emphasized ? 2.5 : 1.7), null, PenLineCap.Flat, PenLineJoin.Miter, 10.0);
         for (var i = 1; i < points.Count; i++)
         {
             context.DrawLine(pen, points[i - 1], points[i]);
@@ -54,9 +54,9 @@ public sealed partial class ModelWorkspacePreviewControl : Control
             // The policy sees at most 64 samples, matching the ring size used by
             // DrawRotationHandle.
             var points = ring.Take(64).Select((Point point) => new Vector2((float)point.X, (float)point.Y)).ToArray();
-            var num = OrcaViewportInteractionPolicy.SelectRotationEntryIndex(axis, points, center, occupied);
-            occupied.Add(points[num]);
-            return num;
+            var entryIndex = OrcaViewportInteractionPolicy.SelectRotationEntryIndex(axis, points, center, occupied);
+            occupied.Add(points[entryIndex]);
+            return entryIndex;
         }
     }
 
@@ -64,36 +64,36 @@ public sealed partial class ModelWorkspacePreviewControl : Control
     {
         // Wraps any index into 0..63 so negative or overshooting indices still hit the 64-point
         // ring. For example, -1 becomes 63 and 64 becomes 0.
-        int num = (index % 64 + 64) % 64;
-        var point = ring[num];
+        int wrappedIndex = (index % 64 + 64) % 64;
+        var point = ring[wrappedIndex];
         // The tangent is taken from the next and previous samples, with +63 standing for -1 modulo
         // 64. Length is floored at 0.001 so a collapsed ring does not divide by zero.
-        Vector vector = (Vector)(ring[(num + 1) % 64] - ring[(num + 63) % 64]);
-        var num2 = Math.Max(0.001, vector.Length);
-        Vector vector2 = vector / num2;
-        Vector vector3 = new Vector(0.0 - vector2.Y, vector2.X);
-        double num3 = (emphasized ? 16 : 14);
-        double num4 = (emphasized ? 7 : 6);
-        var brush1 = new SolidColorBrush(Color.Parse(color));
-        var brush2 = brush1;
-        var brush3 = brush1;
+        Vector tangent = (Vector)(ring[(wrappedIndex + 1) % 64] - ring[(wrappedIndex + 63) % 64]);
+        var length = Math.Max(0.001, tangent.Length);
+        Vector direction = tangent / length;
+        Vector normal = new Vector(0.0 - direction.Y, direction.X);
+        double arrowLength = (emphasized ? 16 : 14);
+        double arrowHalfWidth = (emphasized ? 7 : 6);
+        var brush = new SolidColorBrush(Color.Parse(color));
+        var forwardBrush = brush;
+        var backwardBrush = brush;
         ImmutablePen immutablePen = new Pen(new SolidColorBrush(Color.Parse("#FFFFFF")).ToImmutable(), (emphasized ? 1.4 : 0.8), null, PenLineCap.Flat, PenLineJoin.Miter, 10.0).ToImmutable();
         // Two triangles point both ways along the tangent, and the square drawn last sits on top
         // of their bases.
         DrawPolygon(context, new Point[3]
         {
-            point + vector2 * num3,
-            point + vector3 * num4,
-            point - vector3 * num4
-        }, brush2, immutablePen);
+            point + direction * arrowLength,
+            point + normal * arrowHalfWidth,
+            point - normal * arrowHalfWidth
+        }, forwardBrush, immutablePen);
         DrawPolygon(context, new Point[3]
         {
-            point - vector2 * num3,
-            point + vector3 * num4,
-            point - vector3 * num4
-        }, brush3, immutablePen);
-        double num5 = (emphasized ? 11 : 9);
-        context.DrawRectangle(brush1, new Pen(new SolidColorBrush(Color.Parse("#FFFFFF")).ToImmutable(), (emphasized ? 1.5 : 1.0), null, PenLineCap.Flat, PenLineJoin.Miter, 10.0).ToImmutable(), new Rect(point.X - num5 / 2.0, point.Y - num5 / 2.0, num5, num5), 1.5, 1.5);
+            point - direction * arrowLength,
+            point + normal * arrowHalfWidth,
+            point - normal * arrowHalfWidth
+        }, backwardBrush, immutablePen);
+        double squareSize = (emphasized ? 11 : 9);
+        context.DrawRectangle(brush, new Pen(new SolidColorBrush(Color.Parse("#FFFFFF")).ToImmutable(), (emphasized ? 1.5 : 1.0), null, PenLineCap.Flat, PenLineJoin.Miter, 10.0).ToImmutable(), new Rect(point.X - squareSize / 2.0, point.Y - squareSize / 2.0, squareSize, squareSize), 1.5, 1.5);
     }
 
     private static void DrawRotationDial(DrawingContext context, GizmoGeometry gizmo, WorkspaceTransformAxis axis, double startAngleDegrees, double deltaAngleDegrees)
@@ -111,73 +111,73 @@ public sealed partial class ModelWorkspacePreviewControl : Control
             _ => "#2F7CF6",
         };
         // 65 samples (0..64) repeat the 0° point at 360° so the polyline closes.
-        Point[] points2 = Enumerable.Range(0, 65).Select((int index) => PointOnProjectedRing(gizmo.RotationCenter, ring, index * 360.0 / 64.0, 1.0)).ToArray();
+        Point[] ringPoints = Enumerable.Range(0, 65).Select((int index) => PointOnProjectedRing(gizmo.RotationCenter, ring, index * 360.0 / 64.0, 1.0)).ToArray();
         // The wide dark stroke is drawn first and the thin white one on top, giving an outlined
         // line.
-        DrawPolyline(context, points2, "#526176", 2.8);
-        DrawPolyline(context, points2, "#FFFFFF", 1.15);
-        Pen pen = new Pen(new SolidColorBrush(Color.Parse("#526176")).ToImmutable(), 2.2, null, PenLineCap.Flat, PenLineJoin.Miter, 10.0);
-        Pen pen2 = new Pen(new SolidColorBrush(Color.Parse("#FFFFFF")).ToImmutable(), 1.05, null, PenLineCap.Flat, PenLineJoin.Miter, 10.0);
-        var brush = new SolidColorBrush(Color.Parse("#526176"));
-        brush.Opacity = 0.65;
-        Pen pen3 = new Pen(brush.ToImmutable(), 2.3, null, PenLineCap.Flat, PenLineJoin.Miter, 10.0);
-        var brush2 = new SolidColorBrush(Color.Parse("#FFFFFF"));
-        brush2.Opacity = 0.92;
-        Pen pen4 = new Pen(brush2.ToImmutable(), 1.05, null, PenLineCap.Flat, PenLineJoin.Miter, 10.0);
+        DrawPolyline(context, ringPoints, "#526176", 2.8);
+        DrawPolyline(context, ringPoints, "#FFFFFF", 1.15);
+        Pen tickPen = new Pen(new SolidColorBrush(Color.Parse("#526176")).ToImmutable(), 2.2, null, PenLineCap.Flat, PenLineJoin.Miter, 10.0);
+        Pen tickHighlightPen = new Pen(new SolidColorBrush(Color.Parse("#FFFFFF")).ToImmutable(), 1.05, null, PenLineCap.Flat, PenLineJoin.Miter, 10.0);
+        var spokeBrush = new SolidColorBrush(Color.Parse("#526176"));
+        spokeBrush.Opacity = 0.65;
+        Pen spokePen = new Pen(spokeBrush.ToImmutable(), 2.3, null, PenLineCap.Flat, PenLineJoin.Miter, 10.0);
+        var spokeHighlightBrush = new SolidColorBrush(Color.Parse("#FFFFFF"));
+        spokeHighlightBrush.Opacity = 0.92;
+        Pen spokeHighlightPen = new Pen(spokeHighlightBrush.ToImmutable(), 1.05, null, PenLineCap.Flat, PenLineJoin.Miter, 10.0);
         // 72 ticks at 5° steps; even ticks (every 10°) reach 1.1 of the radius, odd ones 1.05.
         for (var i = 0; i < 72; i++)
         {
-            Point point = PointOnProjectedRing(gizmo.RotationCenter, ring, i * 5, 1.0);
-            Point point2 = PointOnProjectedRing(gizmo.RotationCenter, ring, i * 5, (i % 2 == 0) ? 1.1 : 1.05);
-            context.DrawLine(pen, point, point2);
-            context.DrawLine(pen2, point, point2);
+            Point tickStart = PointOnProjectedRing(gizmo.RotationCenter, ring, i * 5, 1.0);
+            Point tickEnd = PointOnProjectedRing(gizmo.RotationCenter, ring, i * 5, (i % 2 == 0) ? 1.1 : 1.05);
+            context.DrawLine(tickPen, tickStart, tickEnd);
+            context.DrawLine(tickHighlightPen, tickStart, tickEnd);
         }
         // Eight spokes every 45°, covering the middle third of the radius (1/3 to 2/3).
         for (var j = 0; j < 8; j++)
         {
-            Point point3 = PointOnProjectedRing(gizmo.RotationCenter, ring, j * 45, 0.3333333333333333);
-            Point point4 = PointOnProjectedRing(gizmo.RotationCenter, ring, j * 45, 0.6666666666666666);
-            context.DrawLine(pen3, point3, point4);
-            context.DrawLine(pen4, point3, point4);
+            Point spokeStart = PointOnProjectedRing(gizmo.RotationCenter, ring, j * 45, 0.3333333333333333);
+            Point spokeEnd = PointOnProjectedRing(gizmo.RotationCenter, ring, j * 45, 0.6666666666666666);
+            context.DrawLine(spokePen, spokeStart, spokeEnd);
+            context.DrawLine(spokeHighlightPen, spokeStart, spokeEnd);
         }
         context.DrawLine(new Pen(new SolidColorBrush(Color.Parse("#59636F")).ToImmutable(), 1.2, null, PenLineCap.Flat, PenLineJoin.Miter, 10.0), gizmo.RotationCenter, PointOnProjectedRing(gizmo.RotationCenter, ring, startAngleDegrees, 1.15));
-        var num = startAngleDegrees + deltaAngleDegrees;
+        var endAngleDegrees = startAngleDegrees + deltaAngleDegrees;
         // About one segment per 3° of sweep, never fewer than 2. For example, a delta of 100°
         // gives ceil(33.3) = 34 segments and 35 points.
         var arcSegments = Math.Max(2, (int)Math.Ceiling(Math.Abs(deltaAngleDegrees) / 3.0));
         Point[] points = Enumerable.Range(0, arcSegments + 1).Select((int index) => PointOnProjectedRing(gizmo.RotationCenter, ring, startAngleDegrees + deltaAngleDegrees * (double)index / (double)arcSegments, 1.15)).ToArray();
         DrawPolyline(context, points, color, 3.0);
-        Point point5 = PointOnProjectedRing(gizmo.RotationCenter, ring, num, 1.15);
-        Point[] ring2 = Enumerable.Range(0, 65).Select((int index) => PointOnProjectedRing(gizmo.RotationCenter, ring, index * 360.0 / 64.0, 1.15)).ToArray();
+        Point endPoint = PointOnProjectedRing(gizmo.RotationCenter, ring, endAngleDegrees, 1.15);
+        Point[] handleRing = Enumerable.Range(0, 65).Select((int index) => PointOnProjectedRing(gizmo.RotationCenter, ring, index * 360.0 / 64.0, 1.15)).ToArray();
         // Maps the end angle to the nearest of the 64 ring samples, wrapped for negatives. For
         // example, 95° gives round(16.9) = 17, and -10° gives round(-1.8) = -2, which becomes 62.
-        var handleIndex = ((int)Math.Round(num / 360.0 * 64.0) % 64 + 64) % 64;
-        DrawRotationHandle(context, ring2, handleIndex, color, emphasized: true);
+        var handleIndex = ((int)Math.Round(endAngleDegrees / 360.0 * 64.0) % 64 + 64) % 64;
+        DrawRotationHandle(context, handleRing, handleIndex, color, emphasized: true);
         // The format shows an explicit sign and at most one decimal; zero prints as "0".
         FormattedText formattedText = new FormattedText($"{axis}: {deltaAngleDegrees:+0.#;-0.#;0}°", System.Globalization.CultureInfo.CurrentCulture, FlowDirection.LeftToRight, Typeface.Default, 13.0, new SolidColorBrush(Color.Parse("#FFFFFF")).ToImmutable());
         // The label sits right of the end point when that point is left of or at the center,
         // otherwise left of it, so it extends away from the dial center.
-        double num2 = ((point5.X <= gizmo.RotationCenter.X) ? (point5.X + 12.0) : (point5.X - formattedText.Width - 18.0));
-        double num3 = point5.Y - formattedText.Height - 8.0;
+        double labelX = ((endPoint.X <= gizmo.RotationCenter.X) ? (endPoint.X + 12.0) : (endPoint.X - formattedText.Width - 18.0));
+        double labelY = endPoint.Y - formattedText.Height - 8.0;
         // If the label would end closer than 6 px to the top edge, it moves below the end point.
-        if (num3 < 6.0)
+        if (labelY < 6.0)
         {
-            num3 = point5.Y + 8.0;
+            labelY = endPoint.Y + 8.0;
         }
-        Point location = new Point(num2, num3);
+        Point location = new Point(labelX, labelY);
         context.DrawRectangle(new SolidColorBrush(Color.Parse("#D9272F3A")).ToImmutable(), null, new Rect(location.X - 6.0, location.Y - 3.0, formattedText.Width + 12.0, formattedText.Height + 6.0), 4.0, 4.0);
         context.DrawText(formattedText, location);
     }
 
     private static Point PointOnProjectedRing(Point center, IReadOnlyList<Point> ring, double degrees, double scale)
     {
-        var num = degrees * Math.PI / 180.0;
-        Vector vector = (Vector)(ring[0] - center);
+        var radians = degrees * Math.PI / 180.0;
+        Vector startOffset = (Vector)(ring[0] - center);
         // The ring is sampled at 64 even steps, so index 16 lies a quarter turn from index 0. The
         // two offsets act as conjugate semi-axes of the projected ellipse, and the ring needs more
         // than 16 points.
-        Vector vector2 = (Vector)(ring[16] - center);
-        return center + (vector * Math.Cos(num) + vector2 * Math.Sin(num)) * scale;
+        Vector quarterOffset = (Vector)(ring[16] - center);
+        return center + (startOffset * Math.Cos(radians) + quarterOffset * Math.Sin(radians)) * scale;
     }
 
     private static void DrawPlaneHandle(DrawingContext context, IReadOnlyList<Point> points, string color, bool emphasized)
@@ -190,48 +190,48 @@ public sealed partial class ModelWorkspacePreviewControl : Control
 
     private static bool ContainsPoint(IReadOnlyList<Point> polygon, Point point)
     {
-        var flag = false;
+        var inside = false;
         for (int i = 0, j = polygon.Count - 1; i < polygon.Count; j = i++)
         {
-            var point2 = polygon[i];
-            var point3 = polygon[j];
+            var vertex = polygon[i];
+            var previous = polygon[j];
             // Even-odd ray cast to the right of the point. Pairs straddling the point's Y never
             // have equal Y values, so the division is never by zero. Horizontal edges are skipped,
             // and an empty polygon returns false.
-            if (point2.Y > point.Y != point3.Y > point.Y && point.X < (point3.X - point2.X) * (point.Y - (double)point2.Y) / (point3.Y - (double)point2.Y) + (double)point2.X)
+            if (vertex.Y > point.Y != previous.Y > point.Y && point.X < (previous.X - vertex.X) * (point.Y - (double)vertex.Y) / (previous.Y - (double)vertex.Y) + (double)vertex.X)
             {
-                flag = !flag;
+                inside = !inside;
             }
         }
-        return flag;
+        return inside;
     }
 
     private static double DistanceToPolyline(Point point, IReadOnlyList<Point> points)
     {
         // Fewer than two points leave double.MaxValue, so such a polyline never counts as a hit.
-        double num = double.MaxValue;
+        double distance = double.MaxValue;
         for (var i = 1; i < points.Count; i++)
         {
-            num = Math.Min(num, DistanceToSegment(point, points[i - 1], points[i]));
+            distance = Math.Min(distance, DistanceToSegment(point, points[i - 1], points[i]));
         }
-        return num;
+        return distance;
     }
 
     private static double DistanceToSegment(Point point, Point start, Point end)
     {
-        var num = end.X - (double)start.X;
-        var num2 = end.Y - (double)start.Y;
-        var num3 = num * num + num2 * num2;
+        var dx = end.X - (double)start.X;
+        var dy = end.Y - (double)start.Y;
+        var lengthSquared = dx * dx + dy * dy;
         // Near-zero length segments fall back to point distance to avoid dividing by a tiny
         // squared length.
-        if (num3 <= 1E-06)
+        if (lengthSquared <= 1E-06)
         {
             return DistanceOnScreen(point, start);
         }
         // The projection parameter is clamped to [0,1] so the nearest point stays on the segment,
         // not its infinite line.
-        var t = Math.Clamp((((double)point.X - start.X) * num + ((double)point.Y - start.Y) * num2) / num3, 0.0, 1.0);
-        return DistanceOnScreen(point, new Point(start.X + num * t, start.Y + num2 * t));
+        var t = Math.Clamp((((double)point.X - start.X) * dx + ((double)point.Y - start.Y) * dy) / lengthSquared, 0.0, 1.0);
+        return DistanceOnScreen(point, new Point(start.X + dx * t, start.Y + dy * t));
     }
 
     private static void DrawPolygon(DrawingContext context, IReadOnlyList<Point> points, IBrush brush, IPen? pen)
@@ -261,12 +261,12 @@ public sealed partial class ModelWorkspacePreviewControl : Control
     /// </summary>
     private static ProjectedPoint ProjectWorld(double x, double y, double z, double heading, double attitude)
     {
-        var num = Math.Cos(heading);
-        var num2 = Math.Sin(heading);
-        var num3 = Math.Cos(attitude);
-        var num4 = Math.Sin(attitude);
-        var num5 = x * num2 - y * num;
-        return new ProjectedPoint(x * num + y * num2, num5 * num4 - z * num3, num5 * num3 + z * num4);
+        var cosHeading = Math.Cos(heading);
+        var sinHeading = Math.Sin(heading);
+        var cosAttitude = Math.Cos(attitude);
+        var sinAttitude = Math.Sin(attitude);
+        var rotatedY = x * sinHeading - y * cosHeading;
+        return new ProjectedPoint(x * cosHeading + y * sinHeading, rotatedY * sinAttitude - z * cosAttitude, rotatedY * cosAttitude + z * sinAttitude);
     }
 
     internal static SoftwareProjectedPoint ProjectBuildPoint(WorkspacePoint3 point, float heading, float attitude)
