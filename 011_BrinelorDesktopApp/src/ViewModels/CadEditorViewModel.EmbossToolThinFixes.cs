@@ -76,18 +76,18 @@ public sealed partial class CadEditorViewModel : ObservableObject
 		vm.SetBlockStatus("place-readout", EmbossToolParameterResolver.ArtOn(values) ? EmtF("Design.EmbossTool.Group.Place", EmbossToolParameterResolver.R(EmbossToolParameterResolver.N(values, "i.dx")), EmbossToolParameterResolver.R(EmbossToolParameterResolver.N(values, "i.dy")), EmbossToolParameterResolver.R(EmbossToolParameterResolver.N(values, "i.sc"))) : "");
 		// The stroke readout switches to its warning form when any issue has the code lineThin,
 		// and the count is included.
-		int num = ((source != null) ? source.Issues.Count((EmbossToolIssue i) => i.Code == "lineThin") : 0);
-		vm.SetBlockStatus("stroke-readout", (num > 0) ? EmtF("Design.EmbossTool.Group.StrokeThin", EmbossToolParameterResolver.R(EmbossToolParameterResolver.N(values, "k.w")), num) : EmtF("Design.EmbossTool.Group.Stroke", EmbossToolParameterResolver.R(EmbossToolParameterResolver.N(values, "k.w"))));
-		var array = EmbossToolTemplateDefinition.TextLines;
-		foreach (int num2 in array)
+		int thinLineCount = ((source != null) ? source.Issues.Count((EmbossToolIssue i) => i.Code == "lineThin") : 0);
+		vm.SetBlockStatus("stroke-readout", (thinLineCount > 0) ? EmtF("Design.EmbossTool.Group.StrokeThin", EmbossToolParameterResolver.R(EmbossToolParameterResolver.N(values, "k.w")), thinLineCount) : EmtF("Design.EmbossTool.Group.Stroke", EmbossToolParameterResolver.R(EmbossToolParameterResolver.N(values, "k.w"))));
+		var textLines = EmbossToolTemplateDefinition.TextLines;
+		foreach (int line in textLines)
 		{
 			// A disabled line reads as off; an enabled line with no text reads as empty rather
 			// than showing a blank value.
-			vm.SetBlockStatus("text" + num2.ToString(CultureInfo.InvariantCulture) + "-readout", (!EmbossToolParameterResolver.LineEnabled(values, num2)) ? EmtT("Design.EmbossTool.Group.TextOff") : ((EmbossToolParameterResolver.LineText(values, num2).Length != 0) ? EmtF("Design.EmbossTool.Group.TextOn", EmbossToolParameterResolver.LineText(values, num2)) : EmtT("Design.EmbossTool.Group.TextEmpty")));
+			vm.SetBlockStatus("text" + line.ToString(CultureInfo.InvariantCulture) + "-readout", (!EmbossToolParameterResolver.LineEnabled(values, line)) ? EmtT("Design.EmbossTool.Group.TextOff") : ((EmbossToolParameterResolver.LineText(values, line).Length != 0) ? EmtF("Design.EmbossTool.Group.TextOn", EmbossToolParameterResolver.LineText(values, line)) : EmtT("Design.EmbossTool.Group.TextEmpty")));
 		}
 		vm.SetBlockStatus("trace-readout", EmtT(EmbossToolParameterResolver.Flag(values, "tr.use") ? "Design.EmbossTool.Group.TraceShown" : "Design.EmbossTool.Group.TraceHidden"));
-		double num3 = EmbossToolParameterResolver.N(values, "r.seam");
-		vm.SetBlockStatus("seam-readout", roller ? ((num3 > 0.0) ? EmtF("Design.EmbossTool.Group.SeamBand", EmbossToolParameterResolver.R(EmbossToolParameterResolver.N(values, "r.ph")), EmbossToolParameterResolver.R(num3)) : EmtF("Design.EmbossTool.Group.Seam", EmbossToolParameterResolver.R(EmbossToolParameterResolver.N(values, "r.ph")))) : "");
+		double seam = EmbossToolParameterResolver.N(values, "r.seam");
+		vm.SetBlockStatus("seam-readout", roller ? ((seam > 0.0) ? EmtF("Design.EmbossTool.Group.SeamBand", EmbossToolParameterResolver.R(EmbossToolParameterResolver.N(values, "r.ph")), EmbossToolParameterResolver.R(seam)) : EmtF("Design.EmbossTool.Group.Seam", EmbossToolParameterResolver.R(EmbossToolParameterResolver.N(values, "r.ph")))) : "");
 		// The wrapped hint needs the roller flag and a seam whose Wrapped value is not false.
 		vm.SetBlockStatus("view-readout", (roller && source?.Model?.Seam is { Wrapped: not false }) ? EmtT("Design.EmbossTool.Group.Wrapped") : "");
 		vm.SetBlockStatus("yoke-readout", (roller && source != null && source.Dims != null) ? EmtF("Design.EmbossTool.Group.Yoke", EmtMm(source.Dims.G), EmbossToolParameterResolver.R(EmbossToolParameterResolver.N(values, "y.gr"))) : "");
@@ -231,14 +231,14 @@ public sealed partial class CadEditorViewModel : ObservableObject
 			string text = EmbossToolArgumentText(EmbossToolReadout.PathAtText(null, brief: false));
 			return new EmbossToolBriefText(EmtF("Design.EmbossTool.Path.ProgressHead", progress, text), "", text, Danger: false);
 		}
-		string text2 = EmbossToolReadout.PathAtText(embossToolPathReading);
-		string text3 = EmbossToolParameterResolver.Head(text2);
+		string pathText = EmbossToolReadout.PathAtText(embossToolPathReading);
+		string head = EmbossToolParameterResolver.Head(pathText);
 		// The body is whatever follows the head plus one separator character; when the text is no
 		// longer than its head the body is empty.
-		string text4 = ((text2.Length <= text3.Length) ? "" : text2.Substring(text3.Length + 1));
+		string body = ((pathText.Length <= head.Length) ? "" : pathText.Substring(head.Length + 1));
 		// The last flag is set when the reading is in the default path state or lists any away
 		// entries.
-		return new EmbossToolBriefText(EmtF("Design.EmbossTool.Path.ProgressHead", progress, EmbossToolArgumentText(text3)), EmbossToolArgumentText(text4), EmbossToolArgumentText(EmbossToolReadout.PathAtText(embossToolPathReading, brief: false)), embossToolPathReading.State == default(EmbossToolPathState) || embossToolPathReading.Away.Count > 0);
+		return new EmbossToolBriefText(EmtF("Design.EmbossTool.Path.ProgressHead", progress, EmbossToolArgumentText(head)), EmbossToolArgumentText(body), EmbossToolArgumentText(EmbossToolReadout.PathAtText(embossToolPathReading, brief: false)), embossToolPathReading.State == default(EmbossToolPathState) || embossToolPathReading.Away.Count > 0);
 	}
 
 	private static string EmbossToolLeaderText(EmbossToolBriefText brief)
