@@ -138,17 +138,17 @@ public sealed partial class CadEditorViewModel : ObservableObject
             return new Matrix4x4?();
         CadVector3 origin1 = HandStampGenerator.TemplateFrame(model, "body").Origin;
         CadVector3 origin2 = HandStampGenerator.TemplateFrame(model, "handle").Origin;
-        double num1 = solid.Box.X0 + origin1.X;
-        double num2 = solid.Box.X1 + origin1.X;
-        double num3 = solid.Box.Z1 + origin1.Z;
+        double bodyLeft = solid.Box.X0 + origin1.X;
+        double bodyRight = solid.Box.X1 + origin1.X;
+        double bodyTop = solid.Box.Z1 + origin1.Z;
         // Any role other than "handle" gets the body transform.
         if (!(role != "handle"))
         {
-            double num4 = handleSolid.Box.X0 + origin2.X;
-            double num5 = handleSolid.Box.Z0 + origin2.Z;
-            return new Matrix4x4?(Matrix4x4.CreateTranslation((float)(num2 - num4 + 10.0), 0.0f, (float)-num5));
+            double handleLeft = handleSolid.Box.X0 + origin2.X;
+            double handleBottom = handleSolid.Box.Z0 + origin2.Z;
+            return new Matrix4x4?(Matrix4x4.CreateTranslation((float)(bodyRight - handleLeft + 10.0), 0.0f, (float)-handleBottom));
         }
-        return new Matrix4x4?(Matrix4x4.CreateScale(-1f, 1f, -1f) * Matrix4x4.CreateTranslation((float)(num1 + num2), 0.0f, (float)num3));
+        return new Matrix4x4?(Matrix4x4.CreateScale(-1f, 1f, -1f) * Matrix4x4.CreateTranslation((float)(bodyLeft + bodyRight), 0.0f, (float)bodyTop));
     }
 
     private ModelWorkspaceSnapshot ApplyHandStampObservation(
@@ -193,8 +193,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
             };
         // Ghosting is forced when there is no diagnostic result and the current result cannot be
         // used because of draft errors or a failed preview, so the stale geometry is shown dimmed.
-        bool flag = !diagnostic.HasValue && !hstEdit.CanUseCurrentResult && (hstEdit.DraftErrors.Count > 0 || hstEdit.State == TemplateEditState.Invalid);
-        if (!this._hstTranslucent && !flag)
+        bool forceGhost = !diagnostic.HasValue && !hstEdit.CanUseCurrentResult && (hstEdit.DraftErrors.Count > 0 || hstEdit.State == TemplateEditState.Invalid);
+        if (!this._hstTranslucent && !forceGhost)
             return snapshot;
         // Preview triangles refer to objects by index in snapshot.Objects rather than by id, so
         // the ids are mapped to indices first.
@@ -436,13 +436,13 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // The baseline is the input saved before the last click, or the current values if none was
         // saved. Steps still queued are then applied in order on top of it, so later steps
         // overwrite earlier ones per key.
-        Dictionary<string, TemplateParameterValue> strs = this._hphPriorInput ?? values;
+        Dictionary<string, TemplateParameterValue> baseline = this._hphPriorInput ?? values;
         if (this._hphQueuedSteps.Count == 0)
-            return strs;
-        Dictionary<string, TemplateParameterValue> dictionary = new Dictionary<string, TemplateParameterValue>((IDictionary<string, TemplateParameterValue>)strs, (IEqualityComparer<string>)StringComparer.Ordinal);
-        foreach ((object item1, string _, IReadOnlyDictionary<string, TemplateParameterValue> _, IReadOnlyDictionary<string, TemplateParameterValue> item4) in this._hphQueuedSteps)
+            return baseline;
+        Dictionary<string, TemplateParameterValue> dictionary = new Dictionary<string, TemplateParameterValue>((IDictionary<string, TemplateParameterValue>)baseline, (IEqualityComparer<string>)StringComparer.Ordinal);
+        foreach ((object token, string _, IReadOnlyDictionary<string, TemplateParameterValue> _, IReadOnlyDictionary<string, TemplateParameterValue> updates) in this._hphQueuedSteps)
         {
-            foreach (KeyValuePair<string, TemplateParameterValue> keyValuePair in item4)
+            foreach (KeyValuePair<string, TemplateParameterValue> keyValuePair in updates)
             {
                 string key;
                 TemplateParameterValue parameterValue;
