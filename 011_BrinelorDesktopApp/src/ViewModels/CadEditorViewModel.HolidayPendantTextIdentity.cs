@@ -164,12 +164,12 @@ public sealed partial class CadEditorViewModel : ObservableObject
         // Without a usable installed face, only saved outlines can be used; the first saved
         // outline supplies the displayed font name, otherwise the template's own font name is
         // shown.
-        var text0 = _hpdSavedOutlines.Values.FirstOrDefault();
-        var saved = text0 is null ? HolidayPendantTemplateDefinition.FontName(font) : text0.Font.Family + " " + text0.Font.Face;
+        var firstSaved = _hpdSavedOutlines.Values.FirstOrDefault();
+        var saved = firstSaved is null ? HolidayPendantTemplateDefinition.FontName(font) : firstSaved.Font.Family + " " + firstSaved.Font.Face;
         // The saved "main" outline is reused only when both its text and font family match
         // exactly; every reference class then needs its own saved slot with matching text and
         // family, or it is reported as "noref".
-        if (_hpdSavedOutlines.TryGetValue("main", out var main2) && main2.Text == text && main2.Font.Family == family)
+        if (_hpdSavedOutlines.TryGetValue("main", out var savedMain) && savedMain.Text == text && savedMain.Font.Family == family)
         {
             var references = new List<TemplateTextOutline>();
             foreach (var cls in classes)
@@ -180,14 +180,14 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     "noref", cls));
             return Text(problems.Count > 0
                 ? new(null, Array.Empty<TemplateTextOutline>(), problems, true, saved)
-                : new(main2, references, Array.Empty<HolidayPendantGlyphProblem>(), true, saved));
+                : new(savedMain, references, Array.Empty<HolidayPendantGlyphProblem>(), true, saved));
         }
 
         // Runes already present in a saved main outline of the same family count as known; if
         // every rune is known, the text itself differs, so all non-whitespace runes are reported
         // instead of an empty list.
-        var known = main2 is not null && main2.Font.Family == family
-            ? main2.Text.EnumerateRunes().ToHashSet() : new HashSet<Rune>();
+        var known = savedMain is not null && savedMain.Font.Family == family
+            ? savedMain.Text.EnumerateRunes().ToHashSet() : new HashSet<Rune>();
         var missing = runes.Where(r => !known.Contains(r)).Distinct().ToList();
         if (missing.Count == 0)
             missing = runes.Where(r => !Rune.IsWhiteSpace(r)).Distinct().ToList();
