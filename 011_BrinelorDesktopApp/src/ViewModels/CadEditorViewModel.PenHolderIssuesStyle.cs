@@ -40,9 +40,9 @@ namespace Brinelor.Desktop.App.ViewModels
 				// The model is evaluated on a copy of the values, so the draft number never
 				// reaches the shared dictionary. The ordinal comparer keeps key matching exact and
 				// independent of culture.
-				Dictionary<string, TemplateParameterValue> values2 = values.ToDictionary((KeyValuePair<string, TemplateParameterValue> p) => p.Key, (KeyValuePair<string, TemplateParameterValue> p) => p.Value, StringComparer.Ordinal);
-				values2[draft] = new TemplateNumberValue(result);
-				PenHolderModel   penHolderModel = PenHolderParameterResolver.Evaluate(values2);
+				Dictionary<string, TemplateParameterValue> draftValues = values.ToDictionary((KeyValuePair<string, TemplateParameterValue> p) => p.Key, (KeyValuePair<string, TemplateParameterValue> p) => p.Value, StringComparer.Ordinal);
+				draftValues[draft] = new TemplateNumberValue(result);
+				PenHolderModel   penHolderModel = PenHolderParameterResolver.Evaluate(draftValues);
 				// Only these four codes are reported for a draft value, and only when the issue
 				// belongs to the field being edited. Other issues the draft would cause stay
 				// hidden until the value is committed.
@@ -50,16 +50,16 @@ namespace Brinelor.Desktop.App.ViewModels
 				if (templateValidationIssue != null)
 				{
 					notices.Add(new DeskPlateNotice(PpNoticeKind.Danger, CadTexts.Format("Template.Host.OutputBlock.FieldCause", TemplateFieldPlace(vm, draft), TemplateIssueText(vm, templateValidationIssue.Code, templateValidationIssue.Message)), "Design.PenHolder.Issue.Draft." + templateValidationIssue.Code));
-					foreach (PenHolderFix item2 in PenHolderParameterResolver.Fixes(values2, penHolderModel).Where((PenHolderFix f) => f.IssueCode == templateValidationIssue.Code))
+					foreach (PenHolderFix fix in PenHolderParameterResolver.Fixes(draftValues, penHolderModel).Where((PenHolderFix f) => f.IssueCode == templateValidationIssue.Code))
 					{
-						AddPenHolderFix(TemplateIssueText(vm, "Fix." + item2.IssueCode, item2.Label) + (item2.Complete ? "" : CadTexts.Format("PenHolder.Panel.FixIncomplete", item2.RemainingCount)), item2.Action, "Design.PenHolder.Fix." + item2.IssueCode + "." + Id(item2.Action), item2.Remaining != null ? vm.LocalizeAny(item2.Remaining) : "");
+						AddPenHolderFix(TemplateIssueText(vm, "Fix." + fix.IssueCode, fix.Label) + (fix.Complete ? "" : CadTexts.Format("PenHolder.Panel.FixIncomplete", fix.RemainingCount)), fix.Action, "Design.PenHolder.Fix." + fix.IssueCode + "." + Id(fix.Action), fix.Remaining != null ? vm.LocalizeAny(fix.Remaining) : "");
 					}
 				}
 			}
 			// At most four rule issues are listed, to keep the panel short.
-			foreach (TemplateValidationIssue item3 in model.Issues.Take(4))
+			foreach (TemplateValidationIssue issue in model.Issues.Take(4))
 			{
-				notices.Add(new DeskPlateNotice(PpNoticeKind.Danger, CadTexts.Format("Template.Host.OutputBlock.FieldCause", TemplateFieldPlace(vm, item3.ParameterId), TemplateIssueText(vm, item3.Code, item3.Message)), "Design.PenHolder.Issue." + item3.Code));
+				notices.Add(new DeskPlateNotice(PpNoticeKind.Danger, CadTexts.Format("Template.Host.OutputBlock.FieldCause", TemplateFieldPlace(vm, issue.ParameterId), TemplateIssueText(vm, issue.Code, issue.Message)), "Design.PenHolder.Issue." + issue.Code));
 			}
 			// A geometry failure is shown only when the parameters themselves pass validation and
 			// the edit is in the error state. Otherwise the rule issues above already explain the
@@ -68,13 +68,13 @@ namespace Brinelor.Desktop.App.ViewModels
 			{
 				// The cause is a delegate so its text is produced in the current language each
 				// time the panel refreshes.
-				var (text3, func2, list) = tuple.GetValueOrDefault();
-				notices.Add(new DeskPlateNotice(PpNoticeKind.Danger, CadTexts.Format("Template.Host.OutputBlock.FieldCause", TemplateFieldPlace(vm, text3), func2()), "Design.PenHolder.Issue.Geometry"));
-				foreach (string item4 in list)
+				var (key, detail, corrections) = tuple.GetValueOrDefault();
+				notices.Add(new DeskPlateNotice(PpNoticeKind.Danger, CadTexts.Format("Template.Host.OutputBlock.FieldCause", TemplateFieldPlace(vm, key), detail()), "Design.PenHolder.Issue.Geometry"));
+				foreach (string correction in corrections)
 				{
-					AddPenHolderFix(PenHolderFixLabel(item4), item4, "Design.PenHolder.Fix.Geometry." + Id(item4), "");
+					AddPenHolderFix(PenHolderFixLabel(correction), correction, "Design.PenHolder.Fix.Geometry." + Id(correction), "");
 				}
-				string? failed = text3;
+				string? failed = key;
 				// The locate button is added only when the failing field is not already in
 				// context.
 				if (failed != null && !PenHolderInContext(failed))
@@ -85,24 +85,24 @@ namespace Brinelor.Desktop.App.ViewModels
 					}), "Design.PenHolder.Issue.Locate", "ghost"));
 				}
 			}
-			foreach (PenHolderFix f2 in PenHolderParameterResolver.Fixes(values, model))
+			foreach (PenHolderFix fix in PenHolderParameterResolver.Fixes(values, model))
 			{
-				AddPenHolderFix(TemplateIssueText(vm, "Fix." + f2.IssueCode, f2.Label) + (f2.Complete ? "" : CadTexts.Format("PenHolder.Panel.FixIncomplete", f2.RemainingCount)), f2.Action, "Design.PenHolder.Fix." + f2.IssueCode + "." + Id(f2.Action), f2.Remaining != null ? vm.LocalizeAny(f2.Remaining) : "");
+				AddPenHolderFix(TemplateIssueText(vm, "Fix." + fix.IssueCode, fix.Label) + (fix.Complete ? "" : CadTexts.Format("PenHolder.Panel.FixIncomplete", fix.RemainingCount)), fix.Action, "Design.PenHolder.Fix." + fix.IssueCode + "." + Id(fix.Action), fix.Remaining != null ? vm.LocalizeAny(fix.Remaining) : "");
 			}
 			// Only the first issue that names a parameter gets a locate button.
-			foreach (TemplateValidationIssue item5 in model.Issues.Where((TemplateValidationIssue i) => i.ParameterId != null).Take(1))
+			foreach (TemplateValidationIssue issue in model.Issues.Where((TemplateValidationIssue i) => i.ParameterId != null).Take(1))
 			{
 				actions.Add(new DeskPlateAction(CadTexts["PenHolder.Panel.Locate"], new RelayCommand(delegate
 				{
-					PenHolderLocate(item5.ParameterId);
+					PenHolderLocate(issue.ParameterId);
 				}), "Design.PenHolder.Issue.LocateRule", "ghost"));
 			}
-			PenHolderNote[] array = (from n in model.Notes
+			PenHolderNote[] dormantNotes = (from n in model.Notes
 				where n.Code == "N-PEN-DORMANT-FIELD"
 				select n).ToArray();
-			if (array.Length != 0)
+			if (dormantNotes.Length != 0)
 			{
-				notices.Add(new DeskPlateNotice(PpNoticeKind.Warning, CadTexts.Format("PenHolder.Panel.DormantInputs", string.Join(CadTexts["Template.Host.ListSeparator"], from n in array
+				notices.Add(new DeskPlateNotice(PpNoticeKind.Warning, CadTexts.Format("PenHolder.Panel.DormantInputs", string.Join(CadTexts["Template.Host.ListSeparator"], from n in dormantNotes
 					select TemplateFieldPlace(vm, n.Field))), "Design.PenHolder.Issue.Dormant"));
 			}
 			// With nothing to report, the block is removed instead of being left with empty
@@ -135,24 +135,24 @@ namespace Brinelor.Desktop.App.ViewModels
 				}
 				// Each "id=value" pair in a set action gets its own button, so "set:a=1;b=2"
 				// yields two buttons.
-				foreach (string item6 in penPanelFixAction.Replace("set:", "").Split(';', StringSplitOptions.RemoveEmptyEntries))
+				foreach (string pair in penPanelFixAction.Replace("set:", "").Split(';', StringSplitOptions.RemoveEmptyEntries))
 				{
-					string id = item6.Split('=', 2)[0];
+					string id = pair.Split('=', 2)[0];
 					// A pair without '=' gets an empty value.
-					string text2 = ((item6.Split('=', 2).Length > 1) ? item6.Split('=', 2)[1] : "");
+					string pairValue = ((pair.Split('=', 2).Length > 1) ? pair.Split('=', 2)[1] : "");
 					// The value "auto" on a ".hm" field, and "false" on the two switch fields, get
 					// dedicated labels. The value "none" on a ".mode" or ".nt" field names its
 					// target, meaning the id with its last ".segment" removed; the suffix check
 					// guarantees that a dot exists. Any other pair shows the field label, taken
 					// from the panel if the field is present there and from the resolver
 					// otherwise.
-					string label2 = ((text2 == "auto" && id.EndsWith(".hm", StringComparison.Ordinal)) ? CadTexts["PenHolder.Panel.FixAutoHeight"] : ((!(text2 == "none") || (!id.EndsWith(".mode", StringComparison.Ordinal) && !id.EndsWith(".nt", StringComparison.Ordinal))) ? ((text2 == "false" && id == "s4.ntOn") ? CadTexts["PenHolder.Panel.FixNotchOff"] : ((text2 == "false" && id == "fitOn") ? CadTexts["PenHolder.Panel.FixFitOff"] : CadTexts.Format("PenHolder.Panel.FixSet", (((_penPanel?.Fields.TryGetValue(id, out var value)) == true) ? value.Label : PenHolderParameterResolver.Label(id)), text2))) : CadTexts.Format("PenHolder.Panel.FixLabelOff", PenHolderTargetName(id[..id.LastIndexOf('.')]))));
-					actions.Add(new DeskPlateAction(label2, new RelayCommand(delegate
+					string pairLabel = ((pairValue == "auto" && id.EndsWith(".hm", StringComparison.Ordinal)) ? CadTexts["PenHolder.Panel.FixAutoHeight"] : ((!(pairValue == "none") || (!id.EndsWith(".mode", StringComparison.Ordinal) && !id.EndsWith(".nt", StringComparison.Ordinal))) ? ((pairValue == "false" && id == "s4.ntOn") ? CadTexts["PenHolder.Panel.FixNotchOff"] : ((pairValue == "false" && id == "fitOn") ? CadTexts["PenHolder.Panel.FixFitOff"] : CadTexts.Format("PenHolder.Panel.FixSet", (((_penPanel?.Fields.TryGetValue(id, out var value)) == true) ? value.Label : PenHolderParameterResolver.Label(id)), pairValue))) : CadTexts.Format("PenHolder.Panel.FixLabelOff", PenHolderTargetName(id[..id.LastIndexOf('.')]))));
+					actions.Add(new DeskPlateAction(pairLabel, new RelayCommand(delegate
 					{
 						// The command resends the whole fix set, with this button's own pair
 						// appended last.
-						CorrectPenHolder("set:" + penPanelFixAction.Replace("set:", "") + ";" + id + "=" + text2);
-					}), Id(penPanelFixId + "." + effectiveEndId(text2) + "." + id), text2 == "none" ? "ghost" : "soft"));
+						CorrectPenHolder("set:" + penPanelFixAction.Replace("set:", "") + ";" + id + "=" + pairValue);
+					}), Id(penPanelFixId + "." + effectiveEndId(pairValue) + "." + id), pairValue == "none" ? "ghost" : "soft"));
 				}
 			}
 			static string effectiveEndId(string id)
@@ -205,39 +205,39 @@ namespace Brinelor.Desktop.App.ViewModels
 			vm.SetBlock("shape-note", (structureStyle == "S01") ? PenNote("shape-note", PpNoticeKind.Info, CadTexts["PenHolder.Panel.Choice.shape." + effective.Shape]) : null);
 			vm.SetBlock("basis-note", PenNote("basis-note", PpNoticeKind.Info, CadTexts[(effective.Basis == "inner") ? ((structureStyle == "S01") ? "PenHolder.Panel.BasisNote.InnerSingle" : "PenHolder.Panel.BasisNote.InnerMulti") : "PenHolder.Panel.BasisNote.Outer"] + CadTexts["PenHolder.Panel.BasisNote.Switch"]));
 			DeskPlateBlockViewModel deskPlateBlockViewModel = PenBlock("dims-derived");
-			List<DeskPlateLine> list = [];
+			List<DeskPlateLine> lines = [];
 			if (effective.Outline != null)
 			{
 				if (effective.Basis == "inner")
 				{
-					list.Add(new DeskPlateLine(CadTexts["PenHolder.Panel.Body"], PenOutlineText(effective), "Design.PenHolder.Derived.Body"));
+					lines.Add(new DeskPlateLine(CadTexts["PenHolder.Panel.Body"], PenOutlineText(effective), "Design.PenHolder.Derived.Body"));
 				}
 				else
 				{
 					// When an outline exists, this code expects Cavity to be set. A circle shows
 					// one diameter instead of width by depth.
-					list.Add(new DeskPlateLine(CadTexts[(structureStyle == "S01") ? "PenHolder.Panel.Cavity" : "PenHolder.Panel.InnerSpan"], (effective.Shape == "circle") ? CadTexts.Format("PenHolder.Panel.CavityCircle", PenMm(effective.Cavity!.Width)) : (PenT2(effective.Cavity!.Width, effective.Cavity.Depth) + " mm"), "Design.PenHolder.Derived.Cavity"));
+					lines.Add(new DeskPlateLine(CadTexts[(structureStyle == "S01") ? "PenHolder.Panel.Cavity" : "PenHolder.Panel.InnerSpan"], (effective.Shape == "circle") ? CadTexts.Format("PenHolder.Panel.CavityCircle", PenMm(effective.Cavity!.Width)) : (PenT2(effective.Cavity!.Width, effective.Cavity.Depth) + " mm"), "Design.PenHolder.Derived.Cavity"));
 				}
 				if (effective.Shape == "hex")
 				{
-					list.Add(new DeskPlateLine(CadTexts["PenHolder.Panel.HexVertex"], PenMm(effective.W) + " mm", "Design.PenHolder.Derived.Vertex"));
+					lines.Add(new DeskPlateLine(CadTexts["PenHolder.Panel.HexVertex"], PenMm(effective.W) + " mm", "Design.PenHolder.Derived.Vertex"));
 				}
 				if (effective.Cells.Count > 0)
 				{
 					if (structureStyle == "S01")
 					{
-						list.Add(new DeskPlateLine(CadTexts["PenHolder.Panel.VerticalNet"], PenMm(effective.Cells[0].VerticalNet) + " mm", "Design.PenHolder.Derived.VerticalNet"));
+						lines.Add(new DeskPlateLine(CadTexts["PenHolder.Panel.VerticalNet"], PenMm(effective.Cells[0].VerticalNet) + " mm", "Design.PenHolder.Derived.VerticalNet"));
 					}
 					else
 					{
 						// Multi-cell structures show the tallest cell next to H, because cell
 						// heights may differ.
-						list.Add(new DeskPlateLine(CadTexts["PenHolder.Panel.Highest"], CadTexts.Format("PenHolder.Panel.HighestValue", PenMm(effective.Cells.Max((PenHolderCell c) => c.Height)), PenMm(effective.H)), "Design.PenHolder.Derived.Highest"));
+						lines.Add(new DeskPlateLine(CadTexts["PenHolder.Panel.Highest"], CadTexts.Format("PenHolder.Panel.HighestValue", PenMm(effective.Cells.Max((PenHolderCell c) => c.Height)), PenMm(effective.H)), "Design.PenHolder.Derived.Highest"));
 					}
-					list.Add(new DeskPlateLine(CadTexts["PenHolder.Panel.TotalHeight"], PenMm(effective.TotalHeight) + " mm", "Design.PenHolder.Derived.Total"));
+					lines.Add(new DeskPlateLine(CadTexts["PenHolder.Panel.TotalHeight"], PenMm(effective.TotalHeight) + " mm", "Design.PenHolder.Derived.Total"));
 				}
 			}
-			deskPlateBlockViewModel.Lines = list;
+			deskPlateBlockViewModel.Lines = lines;
 			// Non-S01 structures add a note that heights are set elsewhere.
 			deskPlateBlockViewModel.Notices = ((structureStyle == "S01") ? Array.Empty<DeskPlateNotice>() : [new DeskPlateNotice(PpNoticeKind.Info, CadTexts["PenHolder.Panel.HeightsElsewhere"], "Design.PenHolder.Derived.Heights")]);
 			vm.SetBlock("dims-derived", deskPlateBlockViewModel);
@@ -246,13 +246,13 @@ namespace Brinelor.Desktop.App.ViewModels
 			// Pending is computed by hashing the model input and the shown parameters, both with
 			// ".font" keys removed and both sorted by ordinal key. Sorting makes dictionary order
 			// irrelevant, and a font-only change never marks the result as pending.
-			bool flag = shown != null && CadTemplateInstance.Hash(PenHolderModelInput(currentValues, shown.Parameters)
+			bool pending = shown != null && CadTemplateInstance.Hash(PenHolderModelInput(currentValues, shown.Parameters)
 				.Where((KeyValuePair<string, TemplateParameterValue> p) => !p.Key.EndsWith(".font", StringComparison.Ordinal))
 				.OrderBy((KeyValuePair<string, TemplateParameterValue> p) => p.Key, StringComparer.Ordinal)) != CadTemplateInstance.Hash(shown.Parameters
 				.Where((KeyValuePair<string, TemplateParameterValue> p) => !p.Key.EndsWith(".font", StringComparison.Ordinal))
 				.OrderBy((KeyValuePair<string, TemplateParameterValue> p) => p.Key, StringComparer.Ordinal));
 			List<DeskPlateNotice> notices = [];
-			if (flag)
+			if (pending)
 			{
 				// An invalid model still shows its envelope, but as a conflict warning instead of
 				// a pending note.
