@@ -54,8 +54,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
             double u1 = model.Hw + 10.0;
             // Without a site the front edge is placed past the spout: for example Hd 50 and a
             // spout length of 12 give -87. A negative spout length counts as zero.
-            double num2 = model.Site?.VEdge ?? (0.0 - model.Hd - Math.Max(model.SpoutLength, 0.0) - 25.0);
-            yield return ([new CadVector3(u0, num2, 0.0), new CadVector3(u1, num2, 0.0), new CadVector3(u1, model.Hd + 10.0, 0.0), new CadVector3(u0, model.Hd + 10.0, 0.0)],
+            double frontEdge = model.Site?.VEdge ?? (0.0 - model.Hd - Math.Max(model.SpoutLength, 0.0) - 25.0);
+            yield return ([new CadVector3(u0, frontEdge, 0.0), new CadVector3(u1, frontEdge, 0.0), new CadVector3(u1, model.Hd + 10.0, 0.0), new CadVector3(u0, model.Hd + 10.0, 0.0)],
                 Closed: true, UiTexts["SoapDish.Ref.Counter"], Warning: false);
             SoapDishSite? site = model.Site;
             // Without a site, or with a curb height of zero or less, both curb outlines are
