@@ -557,15 +557,15 @@ public static class PenHolderGeometry
         IReadOnlyDictionary<string, TemplateVectorRegion> patterns, string target)
     {
         TemplateTextOutline? text = null;
-        string text1 = PenHolderTemplateDefinition.LabelId(target, "text");
+        string textId = PenHolderTemplateDefinition.LabelId(target, "text");
         string font = PenHolderTemplateDefinition.LabelId(target, "font");
         string pattern = PenHolderTemplateDefinition.LabelId(target, "pat");
         if (PenHolderParameterResolver.LabelNeedsFont(values, target))
         {
             // The outline must have been generated from exactly the current text. An outline made
             // for older text counts as missing.
-            if (!texts.TryGetValue(text1, out TemplateTextOutline? outline)
-                || outline.Text != PenHolderParameterResolver.T(values, text1))
+            if (!texts.TryGetValue(textId, out TemplateTextOutline? outline)
+                || outline.Text != PenHolderParameterResolver.T(values, textId))
             {
                 throw new PenHolderGenerationException(font, "W-FONT-MISSING",
                     "缺少与当前文字一致的字形轮廓，请选择本机可用字体。");
