@@ -192,8 +192,8 @@ public sealed partial class DesktopCadBrepToolWorkspace
                 double? measured = measurement.Length;
                 if (measured.HasValue)
                 {
-                    double num2 = measured.GetValueOrDefault();
-                    if (!(num2 < length.Min - 1E-06) && !(num2 > length.Max + 1E-06))
+                    double measuredLength = measured.GetValueOrDefault();
+                    if (!(measuredLength < length.Min - 1E-06) && !(measuredLength > length.Max + 1E-06))
                     {
                         return true;
                     }
