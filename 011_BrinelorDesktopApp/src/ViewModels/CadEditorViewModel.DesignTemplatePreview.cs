@@ -158,8 +158,8 @@ namespace Brinelor.Desktop.App.ViewModels
             CadTemplateInsertMode mode = SelectedTemplateInsertModeOption.Mode;
             // Both add modes report the "add" status; every other mode is reported as a
             // replacement.
-            bool flag = mode == CadTemplateInsertMode.AddToCurrent || mode == CadTemplateInsertMode.NewPart;
-            SetCadDisplayStatus(DesktopDisplayMessage.Resource(flag ? "Cad.Status.TemplatePreviewAdd" : "Cad.Status.TemplatePreviewReplace", DesktopDisplayMessage.Raw(template.Name)), false);
+            bool isAddMode = mode == CadTemplateInsertMode.AddToCurrent || mode == CadTemplateInsertMode.NewPart;
+            SetCadDisplayStatus(DesktopDisplayMessage.Resource(isAddMode ? "Cad.Status.TemplatePreviewAdd" : "Cad.Status.TemplatePreviewReplace", DesktopDisplayMessage.Raw(template.Name)), false);
         }
 
         public async Task PreviewDesignTemplateReeditAsync(DesignTemplateDefinition template, IReadOnlyDictionary<string, TemplateParameterValue> parameters, CancellationToken cancellationToken = default)

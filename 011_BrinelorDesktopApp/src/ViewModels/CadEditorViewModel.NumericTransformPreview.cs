@@ -204,7 +204,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             throw new InvalidOperationException($"在线模板预览包含 {triangleCount} 个三角面，超过 250000 的安全上限。");
         }
         CadTemplateInsertMode mode = SelectedTemplateInsertModeOption.Mode;
-        bool flag = mode == CadTemplateInsertMode.AddToCurrent || mode == CadTemplateInsertMode.NewPart;
-        SetCadDisplayStatus(DesktopDisplayMessage.Resource(flag ? "Cad.Status.TemplatePreviewAdd" : "Cad.Status.TemplatePreviewReplace", DesktopDisplayMessage.Raw(template.Name)), false);
+        bool isAddMode = mode == CadTemplateInsertMode.AddToCurrent || mode == CadTemplateInsertMode.NewPart;
+        SetCadDisplayStatus(DesktopDisplayMessage.Resource(isAddMode ? "Cad.Status.TemplatePreviewAdd" : "Cad.Status.TemplatePreviewReplace", DesktopDisplayMessage.Raw(template.Name)), false);
     }
 }
