@@ -132,9 +132,9 @@ public sealed partial class GpuModelWorkspacePreviewControl : UserControl
         finally
         {
             // Visibility and camera are restored even when readback or encoding throws.
-            foreach (KeyValuePair<SceneNode, SceneNodeVisibility> item2 in visibility)
+            foreach (KeyValuePair<SceneNode, SceneNodeVisibility> recorded in visibility)
             {
-                item2.Key.Visibility = item2.Value;
+                recorded.Key.Visibility = recorded.Value;
             }
 
             if (cadAssemblyView != null)
@@ -169,26 +169,26 @@ public sealed partial class GpuModelWorkspacePreviewControl : UserControl
             WorkspacePoint3 first = Corner(0);
             WorkspacePoint3 second = Corner(1);
             WorkspacePoint3 third = Corner(2);
-            WorkspaceFacePaint[] array = group.Where((WorkspaceFacePaint paint) => !IsSubdivisionPaint(paint)).ToArray();
-            if (array.Length != 0)
+            WorkspaceFacePaint[] plainPaints = group.Where((WorkspaceFacePaint paint) => !IsSubdivisionPaint(paint)).ToArray();
+            if (plainPaints.Length != 0)
             {
                 // Non-subdivision paints on one triangle collapse to the single one with the
                 // highest priority.
-                yield return new WorkspaceFacePaintTriangle(first, second, third, "", array.OrderByDescending((WorkspaceFacePaint paint) => FacePaintPriority(paint.Kind)).First());
+                yield return new WorkspaceFacePaintTriangle(first, second, third, "", plainPaints.OrderByDescending((WorkspaceFacePaint paint) => FacePaintPriority(paint.Kind)).First());
             }
 
-            WorkspaceFacePaint[] array2 = group.Where((WorkspaceFacePaint paint) => IsSubdivisionPaint(paint)).ToArray();
-            int num = WorkspaceFacePaintTessellator.ResolveDepth(array2);
-            if (array2.Length == 0)
+            WorkspaceFacePaint[] subdivisionPaints = group.Where((WorkspaceFacePaint paint) => IsSubdivisionPaint(paint)).ToArray();
+            int depth = WorkspaceFacePaintTessellator.ResolveDepth(subdivisionPaints);
+            if (subdivisionPaints.Length == 0)
             {
                 continue;
             }
 
             // With zero depth and no height bands the last subdivision paint covers the whole
             // triangle; extruder index 0 produces no triangle.
-            if (num == 0 && array2.All((WorkspaceFacePaint paint) => paint.HeightBand == null))
+            if (depth == 0 && subdivisionPaints.All((WorkspaceFacePaint paint) => paint.HeightBand == null))
             {
-                WorkspaceFacePaint workspaceFacePaint = array2[^1];
+                WorkspaceFacePaint workspaceFacePaint = subdivisionPaints[^1];
                 if (workspaceFacePaint.ExtruderIndex > 0)
                 {
                     yield return new WorkspaceFacePaintTriangle(first, second, third, "", workspaceFacePaint);
@@ -197,9 +197,9 @@ public sealed partial class GpuModelWorkspacePreviewControl : UserControl
                 continue;
             }
 
-            IReadOnlyList<WorkspaceFacePaintTriangle> readOnlyList = WorkspaceFacePaintTessellator.EnumerateLeaves(first, second, third, num, array2);
+            IReadOnlyList<WorkspaceFacePaintTriangle> leaves = WorkspaceFacePaintTessellator.EnumerateLeaves(first, second, third, depth, subdivisionPaints);
             // Only leaves with a paint and an extruder index above 0 are returned.
-            foreach (WorkspaceFacePaintTriangle leaf in readOnlyList.Where((WorkspaceFacePaintTriangle leaf) => leaf.Paint?.ExtruderIndex > 0))
+            foreach (WorkspaceFacePaintTriangle leaf in leaves.Where((WorkspaceFacePaintTriangle leaf) => leaf.Paint?.ExtruderIndex > 0))
             {
                 yield return leaf;
             }
