@@ -35,11 +35,11 @@ public sealed partial class CadEditorViewModel : ObservableObject
         var touches = new List<Vector2[]>();
         var offers = new List<Vector2[]>();
         var marks = new List<Vector2[]>();
-        for (int obj = 0; obj < 2; obj++)
+        for (int row = 0; row < 2; row++)
         {
-            string prefix = obj == 0 ? "plate" : "stem";
+            string prefix = row == 0 ? "plate" : "stem";
             // Stem band spans y 0 to 3 and plate band 4.6 to 7.6, so the two rows never overlap.
-            double bandBottom = obj == 0 ? 4.6 : 0.0;
+            double bandBottom = row == 0 ? 4.6 : 0.0;
             double boardTop = bandBottom + 3.0;
             // 200 columns of width 0.5 cover progress 0 to 100. Each cell is 0.43 wide, leaving a
             // visible gap.
@@ -51,7 +51,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 foreach (double s in new[] { 0.1, 0.5, 0.9 })
                 {
                     var p = FrogGeo.FlowerFrogPaths.EvaluateAt(plan, x0 + 0.5 * s);
-                    if (obj == 1 && p.Stem == null) { worst = "none"; break; } // 段外
+                    if (row == 1 && p.Stem == null) { worst = "none"; break; } // 段外
                     foreach (var r in p.Refs.Where(r => r.Proc?.StartsWith(prefix, StringComparison.Ordinal) ?? false))
                         if (Rank(r.State) > Rank(worst)) worst = r.State;
                 }
