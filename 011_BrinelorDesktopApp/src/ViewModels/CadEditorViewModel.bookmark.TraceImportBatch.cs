@@ -364,10 +364,10 @@ public sealed partial class CadEditorViewModel
                 PpNoticeKind.Info,
                 BmkF("Design.Bookmark.Import.Busy", importKind, BmkT("Design.Bookmark.Import.Stage." + stage)),
                 "Design.Bookmark.Import.Busy." + group));
-        if (_bmkImportNote is var (kind, text, imageGroup2) && imageGroup2 == group)
-            notices.Add(new(kind, text(), "Design.Bookmark.Import.Note." + group));
-        if (_bmkWaitNote is var (kind2, text2, imageGroup3) && imageGroup3 == group)
-            notices.Add(new(kind2, text2(), "Design.Bookmark.Import.Wait." + group));
+        if (_bmkImportNote is var (noteKind, noteText, noteGroup) && noteGroup == group)
+            notices.Add(new(noteKind, noteText(), "Design.Bookmark.Import.Note." + group));
+        if (_bmkWaitNote is var (waitKind, waitText, waitGroup) && waitGroup == group)
+            notices.Add(new(waitKind, waitText(), "Design.Bookmark.Import.Wait." + group));
         return notices;
     }
 
