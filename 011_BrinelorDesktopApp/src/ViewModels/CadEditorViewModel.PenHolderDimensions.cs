@@ -150,9 +150,9 @@ public sealed partial class CadEditorViewModel : ObservableObject
 
                 if (model.Rim is { } rim)
                 {
-                    var (_, point2) = OutlineExtremes(outline.Ring(0), true);
-                    Note("structure.rim", (point2.X, point2.Y, model.TopAt(point2.X, point2.Y) + rim.K),
-                        (point2.X + 6, point2.Y + 6, model.TopAt(point2.X, point2.Y) + rim.K + 4),
+                    var (_, backPoint) = OutlineExtremes(outline.Ring(0), true);
+                    Note("structure.rim", (backPoint.X, backPoint.Y, model.TopAt(backPoint.X, backPoint.Y) + rim.K),
+                        (backPoint.X + 6, backPoint.Y + 6, model.TopAt(backPoint.X, backPoint.Y) + rim.K + 4),
                         UiTexts.Format("PenHolder.Dim.Rim", PenHolderParameterResolver.F(rim.K)));
                     // The opening is reduced by the rim overhang only on the sides whose exterior
                     // string contains 'L' or 'R'.
@@ -165,8 +165,8 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 // A missing or zero rib count leaves out the rib note.
                 if (measurements.TryGetValue("ribs.count", out var ribs) && ribs > 0)
                 {
-                    var (_, point2) = OutlineExtremes(outline.Ring(0), false);
-                    Note("structure.ribs", (point2.X, point2.Y, h * 0.45), (point2.X + 6, point2.Y - 6, (h * 0.45) + 4),
+                    var (_, rightPoint) = OutlineExtremes(outline.Ring(0), false);
+                    Note("structure.ribs", (rightPoint.X, rightPoint.Y, h * 0.45), (rightPoint.X + 6, rightPoint.Y - 6, (h * 0.45) + 4),
                         UiTexts.Format("PenHolder.Dim.Ribs",
                             PenHolderParameterResolver.F(PenHolderParameterResolver.N(instance.Parameters, "ribW")),
                             PenHolderParameterResolver.F(Math.Round(measurements.GetValueOrDefault("ribs.pitch"), 2)),
