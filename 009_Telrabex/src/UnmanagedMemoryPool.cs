@@ -152,18 +152,18 @@ internal class UnmanagedMemoryPool : IDisposable
             // We can reuse constant values stored in the cache
             if (!ptrCache.TryGetValue(value, out buffer))
             {
-                int num = Encoding.UTF8.GetByteCount(value) + 1;
+                int byteCount = Encoding.UTF8.GetByteCount(value) + 1;
 
                 // Determine the size of the buffer to allocate for storing value.
-                var dest = (byte*)NativeMemory.Alloc((uint)num);
+                var dest = (byte*)NativeMemory.Alloc((uint)byteCount);
 
                 fixed (char* src = value)
                 {
                     // Copy the string into the buffer and pad it with the trailing zero byte.
-                    Encoding.UTF8.GetBytes(src, value.Length, dest, num - 1);
+                    Encoding.UTF8.GetBytes(src, value.Length, dest, byteCount - 1);
                 }
 
-                dest[num - 1] = 0;
+                dest[byteCount - 1] = 0;
 
                 buffer = new IntPtr(dest);
                 ptrCache.Add(value, buffer);

@@ -1021,9 +1021,9 @@ public partial class VulkanMemoryAllocator : Core.GpuDeviceComponent, IVulkanMem
             if (memory == null)
                 continue;
 
-            var num = memory.Name?.Length ?? 0;
-            if (num > maxNameLength)
-                maxNameLength = num;
+            var nameLength = memory.Name?.Length ?? 0;
+            if (nameLength > maxNameLength)
+                maxNameLength = nameLength;
 
             var sizeString = ValueFormatter.FormatValue(memory.Size, true, 0);
             if (sizeString.Length > maxSizeLength)
