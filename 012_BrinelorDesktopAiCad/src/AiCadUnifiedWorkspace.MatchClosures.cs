@@ -232,10 +232,10 @@ public sealed partial class AiCadUnifiedWorkspace : IDisposable
             if (p.DesignId == record.Id)
             {
                 int? fromVersion = p.FromVersion;
-                int num = candidateVersion;
+                int candidate = candidateVersion;
                 // As above, a missing FromVersion never counts as a match, even when the candidate
                 // version is 0.
-                return fromVersion.GetValueOrDefault() == num && fromVersion != null;
+                return fromVersion.GetValueOrDefault() == candidate && fromVersion != null;
             }
 
             return false;
