@@ -16,15 +16,15 @@ public static partial class ShimWedgeParameterResolver
         var f = m.Foot; var ct = m.Contact;
 
         var reasons = new List<string>();
-        var flag = "ok";
+        var structure = "ok";
         // Any issue outside the height, contact and path families makes the structure "bad"; the
         // groove warnings below are then not checked.
         if (m.Issues.Any(i => !any.Contains(i.Code)))
         {
-            flag = "bad";
+            structure = "bad";
             reasons.Add("why.struct.error");
         }
-        if (flag == "ok")
+        if (structure == "ok")
         {
             // Each groove or thinness warning present downgrades "ok" to "partial" and adds its
             // own reason, so several can apply at once.
@@ -38,7 +38,7 @@ public static partial class ShimWedgeParameterResolver
             {
                 if (!warn.Contains(code))
                     continue;
-                flag = "partial";
+                structure = "partial";
                 reasons.Add(key);
             }
         }
@@ -155,7 +155,7 @@ public static partial class ShimWedgeParameterResolver
             (pn, pw) = Stale(pn, pw, pre);
         }
 
-        m.Status = new ShimWedgeStatus(flag, reasons.Select(k => Phrase(k)).ToList(), h, hw, hn, gw, pn, pw, "unverified");
+        m.Status = new ShimWedgeStatus(structure, reasons.Select(k => Phrase(k)).ToList(), h, hw, hn, gw, pn, pw, "unverified");
         w.Info("N-SHW-REAL-UNVERIFIED", Phrase("N-SHW-REAL-UNVERIFIED"), "ev.st", "groove", "checks");
     }
 
