@@ -768,8 +768,8 @@ public static class PlantClipParameterResolver
         if (token == "false") return Phrase("ev.no");
         // The token is parsed back using the invariant culture that wrote it.
         if ((PlantClipTemplateDefinition.IsNumber(key) || key is "x.Dc" or "x.Dp")
-            && double.TryParse(token, NumberStyles.Float, CultureInfo.InvariantCulture, out double num))
-            return R(num, 4);
+            && double.TryParse(token, NumberStyles.Float, CultureInfo.InvariantCulture, out double number))
+            return R(number, 4);
         return key switch
         {
             "style" => token + " " + PlantClipTemplateDefinition.StyleName(token),

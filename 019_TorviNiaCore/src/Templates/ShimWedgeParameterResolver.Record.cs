@@ -132,9 +132,9 @@ public static partial class ShimWedgeParameterResolver
 
         // Numbers are reparsed with the invariant culture, so a stored "0.12345" shows as 0.1235
         // after rounding to four places, whatever the user's locale.
-        if (ShimWedgeTemplateDefinition.NumberKeys.Contains(key) && double.TryParse(token, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var num))
+        if (ShimWedgeTemplateDefinition.NumberKeys.Contains(key) && double.TryParse(token, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var number))
         {
-            return R(num, 4);
+            return R(number, 4);
         }
 
         return key switch
