@@ -51,18 +51,18 @@ public static class DesktopCadBrepConstruction
             var sections = new List<CadConstrainedSketchDefinition>();
             // Each section is turned by yaw about y and tilted by pitch; for yaw 0 and pitch 0 the
             // axes become x = (1,0,0) and y = (0,1,0), the plain sketch frame.
-            foreach (var item2 in new[] { (0d,5d,-2d),(24d,-4d,3d),(51d,6d,-4d),(80d,-3d,5d) }) { double yaw=item2.Item2*Math.PI/180, pitch=item2.Item3*Math.PI/180; sections.Add(CreateSketchDefinition() with { Origin=[0,0,item2.Item1], XAxis=[Math.Cos(yaw),0,-Math.Sin(yaw)], YAxis=[Math.Sin(yaw)*Math.Sin(pitch),Math.Cos(pitch),Math.Cos(yaw)*Math.Sin(pitch)] }); }
+            foreach (var pose in new[] { (0d,5d,-2d),(24d,-4d,3d),(51d,6d,-4d),(80d,-3d,5d) }) { double yaw=pose.Item2*Math.PI/180, pitch=pose.Item3*Math.PI/180; sections.Add(CreateSketchDefinition() with { Origin=[0,0,pose.Item1], XAxis=[Math.Cos(yaw),0,-Math.Sin(yaw)], YAxis=[Math.Sin(yaw)*Math.Sin(pitch),Math.Cos(pitch),Math.Cos(yaw)*Math.Sin(pitch)] }); }
             return DesktopCadBrepSketches.CreateSpatialLoft(project,item,sections,kind==DesktopCadBrepPrimitiveKind.SpatialGuidedSketchLoft,[2,-1,82],[-1,2,78]);
         }
         if (kind is DesktopCadBrepPrimitiveKind.SketchLoft or DesktopCadBrepPrimitiveKind.GuidedSketchLoft or DesktopCadBrepPrimitiveKind.IndependentGuidedSketchLoft)
         {
             var sections = new List<CadConstrainedSketchDefinition>();
-            foreach (var item2 in new[] { (0d,0d,40d,30d),(2d,10d,48d,34d),(-1d,30d,44d,32d),(0d,50d,40d,30d) })
+            foreach (var placement in new[] { (0d,0d,40d,30d),(2d,10d,48d,34d),(-1d,30d,44d,32d),(0d,50d,40d,30d) })
             {
                 CadConstrainedSketchDefinition section = CreateSketchDefinition();
                 // Item3 and Item4 replace the width and height constraints at indices 2 and 5, so
                 // each section can differ in size while the outline stays symmetric.
-                sections.Add(section with { Origin=[item2.Item1,0,item2.Item2], Constraints=section.Constraints.Select((c,i)=>i==2?c with{Value=item2.Item3}:i==5?c with{Value=item2.Item4}:c).ToArray() });
+                sections.Add(section with { Origin=[placement.Item1,0,placement.Item2], Constraints=section.Constraints.Select((c,i)=>i==2?c with{Value=placement.Item3}:i==5?c with{Value=placement.Item4}:c).ToArray() });
             }
             return DesktopCadBrepSketches.CreateLoft(project,item,sections,default,kind!=DesktopCadBrepPrimitiveKind.SketchLoft,kind==DesktopCadBrepPrimitiveKind.IndependentGuidedSketchLoft);
         }
