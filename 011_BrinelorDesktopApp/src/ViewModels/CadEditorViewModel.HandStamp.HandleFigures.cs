@@ -208,16 +208,16 @@ public sealed partial class CadEditorViewModel
         {
             // Progress is kept from 0 to 100, so dividing by 100 gives the path fraction from 0 to
             // 1; for example 40 becomes 0.4.
-            var value0 = HandStampProcess.PathAt(value, _hstProgress / 100.0);
+            var reading = HandStampProcess.PathAt(value, _hstProgress / 100.0);
             var lines = new List<DeskPlateLine>
             {
                 new(CadTexts["Design.HandStamp.Path.Overview"],
                     HandStampPathConclusionName(value), "Design.HandStamp.Path.Overview"),
                 new(CadTexts["Design.HandStamp.Path.Current"],
-                    HandStampRender(HandStampProcess.PathAtText(value0)),
+                    HandStampRender(HandStampProcess.PathAtText(reading)),
                     "Design.HandStamp.Path.Current"),
                 new(CadTexts["Design.HandStamp.Path.Pose"],
-                    HandStampPoseNow(value0), "Design.HandStamp.Path.Pose")
+                    HandStampPoseNow(reading), "Design.HandStamp.Path.Pose")
             };
             var use = HstLayerLine(source!, "use", "Design.HandStamp.Path.Status");
             if (use is not null)
@@ -246,7 +246,7 @@ public sealed partial class CadEditorViewModel
             }
             block.FigureCaption = CadTexts["Design.HandStamp.Path.FigureCaption"];
             // The warning depends on the pose at the current checkpoint, not on the whole path.
-            if (value0.Away.Count > 0)
+            if (reading.Away.Count > 0)
             {
                 notices.Add(new DeskPlateNotice(PpNoticeKind.Warning,
                     CadTexts["Design.HandStamp.Path.AwayHit"],
