@@ -64,7 +64,7 @@ public static class PhotoPlaqueObservation
             // Bin index is capped so n = 1 falls in the last band instead of overflowing.
             groups[Math.Min(bands - 1, (int)Math.Floor(n * bands))].Add(t);
         }
-        var result2 = new List<PhotoPlaqueThicknessBand>();
+        var thicknessBands = new List<PhotoPlaqueThicknessBand>();
         for (int b = 0; b < bands; b++)
         {
             if (groups[b].Count == 0) continue;
@@ -73,9 +73,9 @@ public static class PhotoPlaqueObservation
             double mid = lo + (b + .5) / bands * (hi - lo);
             // Barva pásu podle tloušťky jeho středu.
             var (r,g,bl)=ThicknessColor(mid, lo, hi);
-            result2.Add(new($"#{r:X2}{g:X2}{bl:X2}", groups[b]));
+            thicknessBands.Add(new($"#{r:X2}{g:X2}{bl:X2}", groups[b]));
         }
-        return result2;
+        return thicknessBands;
     }
 
     /// <summary>Pohled PODSVÍCENÍ pro LED boxpanel.</summary>

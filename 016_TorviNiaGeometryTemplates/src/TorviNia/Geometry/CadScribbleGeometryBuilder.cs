@@ -104,11 +104,11 @@ public static class CadScribbleGeometryBuilder
         var center = new Vector2(
             (all.Min(point => point.X) + all.Max(point => point.X)) / 2,
             (all.Min(point => point.Y) + all.Max(point => point.Y)) / 2);
-        var result2 = contours.Select(contour => contour
+        var centred = contours.Select(contour => contour
             .Select(point => point - center)
             .ToArray()).ToArray();
         cancellationToken.ThrowIfCancellationRequested();
-        return result2;
+        return centred;
     }
 
     public static CadVector2[] Simplify(
