@@ -126,15 +126,15 @@ public sealed partial class CadDesignSession
         // The result is built from the evaluated document, but DesignData and the assembly come
         // from the source snapshot. The assembly is the one returned after removable members were
         // checked.
-        var result0 = evaluation.Document with
+        var candidate = evaluation.Document with
         {
             DesignData = source.DesignData,
             Assembly = assembly
         };
-        result0 = result0.WithSelection(newIdSet);
+        candidate = candidate.WithSelection(newIdSet);
         // The candidate is recorded against the document it came from. The session document itself
         // is never modified here.
-        _templateCandidateSources.Add(result0, source);
-        return result0;
+        _templateCandidateSources.Add(candidate, source);
+        return candidate;
     }
 }

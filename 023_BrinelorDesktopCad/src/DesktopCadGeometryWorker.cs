@@ -105,8 +105,8 @@ public static class DesktopCadGeometryWorker
             return editor.ReplaceWithCombinedResult(ids, result.Name, result.Transform, result.MeshData);
         }
         var document = editor.Document;
-        var result2 = ExecuteAsync(new(Guid.NewGuid(), new(), null!, "Boolean", CadObjectRole.Solid) { Kind = DesktopCadWorkerKind.Boolean, BooleanOperation = operation, TargetObjectIds = [.. ids], Snapshot = new(Guid.NewGuid(), Guid.NewGuid(), document.ProjectId, document.Revision, 0, [.. document.Objects], [.. document.Groups], [.. document.SelectedObjectIds]) }, cancellationToken: token).GetAwaiter().GetResult(); token.ThrowIfCancellationRequested();
-        return editor.ReplaceWithCombinedResult(ids, result2.Name, result2.Transform, result2.MeshData);
+        var workerResult = ExecuteAsync(new(Guid.NewGuid(), new(), null!, "Boolean", CadObjectRole.Solid) { Kind = DesktopCadWorkerKind.Boolean, BooleanOperation = operation, TargetObjectIds = [.. ids], Snapshot = new(Guid.NewGuid(), Guid.NewGuid(), document.ProjectId, document.Revision, 0, [.. document.Objects], [.. document.Groups], [.. document.SelectedObjectIds]) }, cancellationToken: token).GetAwaiter().GetResult(); token.ThrowIfCancellationRequested();
+        return editor.ReplaceWithCombinedResult(ids, workerResult.Name, workerResult.Transform, workerResult.MeshData);
     }
     public static CadObject ExecuteProfile(CadProfileDefinition profile, string name, CadObjectRole role, CadTransform transform, CancellationToken token)
     {
