@@ -90,17 +90,17 @@ public sealed partial class CadEditorViewModel : ObservableObject
         BgcClear(stackBlock);
         // The stack figure needs built geometry and an enabled bag; otherwise only its notices
         // remain after clearing.
-        if (source is { HasGeometry: true } value2 && value2.Bag.Use)
+        if (source is { HasGeometry: true } stackSource && stackSource.Bag.Use)
         {
             var sourceLines = new List<DeskPlateLine>();
             sourceLines.Add(new DeskPlateLine(
                 CadTexts["BagClip.Stack.Value"],
-                value2.Bag.By == "meas"
-                    ? CadTexts.Format("BagClip.Stack.Meas", BgcMm3(value2.Bag.T))
-                    : CadTexts.Format("BagClip.Stack.Layers", BagClipParameterResolver.R(value2.Bag.TRaw, 4), value2.Bag.Unit == "um" ? "μm" : "mm", value2.Bag.N ?? 0, BgcMm3(value2.Bag.T)),
+                stackSource.Bag.By == "meas"
+                    ? CadTexts.Format("BagClip.Stack.Meas", BgcMm3(stackSource.Bag.T))
+                    : CadTexts.Format("BagClip.Stack.Layers", BagClipParameterResolver.R(stackSource.Bag.TRaw, 4), stackSource.Bag.Unit == "um" ? "μm" : "mm", stackSource.Bag.N ?? 0, BgcMm3(stackSource.Bag.T)),
                 "Design.BagClip.Stack.Value"));
             // Only the first seal zone is listed, even when the stack has several.
-            foreach (var zone in value2.Bag.Zones.Where(z => z.Kind == "seal").Take(1))
+            foreach (var zone in stackSource.Bag.Zones.Where(z => z.Kind == "seal").Take(1))
             {
                 sourceLines.Add(new DeskPlateLine(
                     CadTexts["BagClip.Stack.Seal"],
@@ -110,7 +110,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     "Design.BagClip.Stack.Seal"));
             }
 
-            if (value2.Bag.Zip is { } zipZone)
+            if (stackSource.Bag.Zip is { } zipZone)
             {
                 sourceLines.Add(new DeskPlateLine(
                     CadTexts["BagClip.Stack.Zip"],
@@ -120,7 +120,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                     "Design.BagClip.Stack.Zip"));
             }
 
-            if (value2.Cover is (var coverWidth, var coverDepth, var coverHeight, var coverDiameter))
+            if (stackSource.Cover is (var coverWidth, var coverDepth, var coverHeight, var coverDiameter))
             {
                 sourceLines.Add(new DeskPlateLine(
                     CadTexts["BagClip.Stack.Cover"],
@@ -131,7 +131,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
             }
 
             stackBlock.Lines = sourceLines;
-            stackBlock.Figure = BagClipCoverFigure(value2, out var figureAccent);
+            stackBlock.Figure = BagClipCoverFigure(stackSource, out var figureAccent);
             stackBlock.FigureAccent = figureAccent;
             stackBlock.FigureCaption = CadTexts["BagClip.Stack.FigureCaption"];
         }
@@ -144,14 +144,14 @@ public sealed partial class CadEditorViewModel : ObservableObject
         BgcClear(sizeBlock);
         // Size lines need geometry and a resolved length; member sizes follow the three fixed
         // lines in dictionary enumeration order.
-        if (source is { HasGeometry: true } value3 && value3.Length is { } length)
+        if (source is { HasGeometry: true } sizeSource && sizeSource.Length is { } length)
         {
             sizeBlock.Lines = new DeskPlateLine[]
             {
                 new(CadTexts["BagClip.Size.Derived"], CadTexts.Format(length.By == "total" ? "BagClip.Size.DerivedEff" : "BagClip.Size.DerivedTotal", BgcMm(length.Le), BgcMm(length.Lt), BgcMm(length.K)), "Design.BagClip.Size.Derived"),
-                new(CadTexts["BagClip.Size.Envelope"], CadTexts.Format(value3.Two ? "BagClip.Size.EnvelopeAssembly" : "BagClip.Size.EnvelopeUnloaded", BgcT3(value3.EnvelopeSize)), "Design.BagClip.Size.Envelope"),
-                new(CadTexts["BagClip.Size.Segment"], CadTexts.Format("BagClip.Size.SegmentValue", BgcMm(value3.Segment.Item1), BgcMm(value3.Segment.Item2), BgcMm(value3.Leff)), "Design.BagClip.Size.Segment"),
-            }.Concat(value3.MemberSizes.Select(kv => new DeskPlateLine(CadTexts.Format("BagClip.Summary.Member", BagClipRoleName(kv.Key)), BgcT3(kv.Value), "Design.BagClip.Size.Member." + kv.Key))).ToArray();
+                new(CadTexts["BagClip.Size.Envelope"], CadTexts.Format(sizeSource.Two ? "BagClip.Size.EnvelopeAssembly" : "BagClip.Size.EnvelopeUnloaded", BgcT3(sizeSource.EnvelopeSize)), "Design.BagClip.Size.Envelope"),
+                new(CadTexts["BagClip.Size.Segment"], CadTexts.Format("BagClip.Size.SegmentValue", BgcMm(sizeSource.Segment.Item1), BgcMm(sizeSource.Segment.Item2), BgcMm(sizeSource.Leff)), "Design.BagClip.Size.Segment"),
+            }.Concat(sizeSource.MemberSizes.Select(kv => new DeskPlateLine(CadTexts.Format("BagClip.Summary.Member", BagClipRoleName(kv.Key)), BgcT3(kv.Value), "Design.BagClip.Size.Member." + kv.Key))).ToArray();
         }
 
         sizeBlock.Notices = [new DeskPlateNotice(PpNoticeKind.Info, CadTexts["BagClip.Size.Rule"], "Design.BagClip.Size.Rule"), .. stateNotices];
