@@ -28,9 +28,9 @@ internal static class DesktopProjectWorkingSet
                 // Per object: 1024 fixed plus 4 bytes per name or text char; a 10-char name with
                 // empty text costs 1064.
                 bytes=checked(bytes+1024+4L*value.Name.Length+4L*value.Text.Length);
-                if(value.MeshData is { } value2&&meshes.Add(value2))
-                    bytes=checked(bytes+256+64L*value2.Vertices.Length+
-                        4L*value2.TriangleIndices.Length);
+                if(value.MeshData is { } mesh&&meshes.Add(mesh))
+                    bytes=checked(bytes+256+64L*mesh.Vertices.Length+
+                        4L*mesh.TriangleIndices.Length);
                 if(value.Appearance.ImportedMaterial is not { } material)continue;
                 byte[]?[] images1=[
                     material.DiffuseTextureData,material.MetallicRoughnessTextureData,
