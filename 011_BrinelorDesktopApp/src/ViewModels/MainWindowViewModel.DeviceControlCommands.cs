@@ -695,8 +695,8 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
 
     private string FormatTemperature(string nameKey, double? current, double? target)
     {
-        var currentText = current is { } value && double.IsFinite(value) ? $"{value:0.#} °C" : "—";
-        var targetText = target is { } value2 && double.IsFinite(value2) ? $"{value2:0.#} °C" : "—";
+        var currentText = current is { } currentValue && double.IsFinite(currentValue) ? $"{currentValue:0.#} °C" : "—";
+        var targetText = target is { } targetValue && double.IsFinite(targetValue) ? $"{targetValue:0.#} °C" : "—";
         return Texts.Format("Device.Runtime.Temperature", Texts[nameKey], currentText, targetText);
     }
 
