@@ -158,7 +158,7 @@ internal static partial class MatrixFormatter
             if (previousNamePadding > 0)
                 currentprefix += new string(' ', previousNamePadding);
 
-            var s = MatrixToStringInMultipleLines(matrices[i], currentprefix, matrixPadderpostfix, numbersOfdecimalPoints: numbersOfdecimalPoints);
+            var s = MatrixToStringInMultipleLines(matrices[i], currentprefix, matrixPadderpostfix + Environment.NewLine, numbersOfdecimalPoints: numbersOfdecimalPoints);
             if (matrixNames != null && matrixNames.Length > i)
             {
                 int len = MatrixLength(s);

@@ -123,4 +123,15 @@ public class MathAndMeshTests
         Assert.Equal(new Vector3(10, 70, 30), ((LineNode)axisLineNode[1]).EndPosition);
         Assert.Equal(new Vector3(10, 20, 80), ((LineNode)axisLineNode[2]).EndPosition);
     }
+
+    [Fact]
+    public void Matrices_formatted_horizontally_put_each_matrix_row_on_its_own_line()
+    {
+        var text = new[] { Matrix4x4.Identity, Matrix4x4.CreateTranslation(1, 2, 3) }.FormatMatricesHorizontally(new[] { "A", "B" });
+
+        var lines = text.Split(Environment.NewLine, StringSplitOptions.RemoveEmptyEntries);
+        Assert.Equal(5, lines.Length); // the names, then the four rows
+        Assert.StartsWith("A", lines[0]);
+        Assert.EndsWith("1.00  2.00  3.00  1.00 !", lines[4]);
+    }
 }
