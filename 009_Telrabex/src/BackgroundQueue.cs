@@ -173,6 +173,7 @@ internal class BackgroundQueue<T> : IDisposable where T : class
             return;
 
         _hasExit = true;
+        _actionCallEvent.Set();
     }
 
     public void Dispose()

@@ -134,4 +134,17 @@ public class MathAndMeshTests
         Assert.StartsWith("A", lines[0]);
         Assert.EndsWith("1.00  2.00  3.00  1.00 !", lines[4]);
     }
+
+    [Fact]
+    public void Background_queue_stops_when_asked_while_it_waits_for_items()
+    {
+        var queueType = typeof(Scene).Assembly.GetType("BackgroundQueue`1")!.MakeGenericType(typeof(string));
+        using var queue = (IDisposable)Activator.CreateInstance(queueType, new Action<string>(_ => { }), null, null, true, 0, null)!;
+        var isRunning = queueType.GetProperty("IsRunning")!;
+
+        Assert.True(SpinWait.SpinUntil(() => (bool)isRunning.GetValue(queue)!, 5000));
+        queueType.GetMethod("RequestStop")!.Invoke(queue, null);
+
+        Assert.True(SpinWait.SpinUntil(() => !(bool)isRunning.GetValue(queue)!, 5000));
+    }
 }
