@@ -316,7 +316,8 @@ internal class LineStyleRenderer : SceneComponent
             renderingItem.VertexCount -= 2;
         }
 
-        var requiresTransparencyPass = _defaultMaterial.HasTransparency || LineRasterizationMode == LineRasterizationModeKHR.RectangularSmooth;
+        var lineColorAlpha = thickLineEffect?.OverrideLineColor?.Alpha ?? (material as ILineMaterial)?.LineColor.Alpha; // the same line color as in UpdateLineColor
+        var requiresTransparencyPass = (lineColorAlpha.HasValue ? lineColorAlpha < 1 : material is StandardMaterial { HasTransparency: true }) || LineRasterizationMode == LineRasterizationModeKHR.RectangularSmooth;
 
         var effectTechnique = GetStandardEffectTechnique(requiresTransparencyPass, hasNormalsAndTextCoords, canUseCustomLinePattern, renderingItemPrimitiveTopology,
                                                          renderingContext, /* out */ out var techniqueIndex);
