@@ -153,6 +153,7 @@ internal class ArrowDragHandle : IPointMapper {
 
 		_arrowMaterial = modelNode.Material;
 		_hitTestModelNode = modelNode;
+		_length = Math.Abs(Vector3.Dot(modelNode.GetMeshBoundingBox().GetSize(), arrowDirection));
 	}
 				
 				

@@ -1,8 +1,11 @@
 using System.Numerics;
+using Telrabex.SharpEngine.Cameras;
 using Telrabex.SharpEngine.Common;
+using Telrabex.SharpEngine.Materials;
 using Telrabex.SharpEngine.Meshes;
 using Telrabex.SharpEngine.SceneNodes;
 using Telrabex.SharpEngine.Utilities;
+using Telrabex.SharpEngine.Vulkan;
 
 namespace Telrabex.SharpEngine.Tests;
 
@@ -146,5 +149,25 @@ public class MathAndMeshTests
         queueType.GetMethod("RequestStop")!.Invoke(queue, null);
 
         Assert.True(SpinWait.SpinUntil(() => !(bool)isRunning.GetValue(queue)!, 5000));
+    }
+
+    [Fact]
+    public void Arrow_drag_handle_made_from_a_model_moves_along_its_direction()
+    {
+        using var device = VulkanDevice.Create();
+        using var scene = new Scene("scene");
+        using var view = new SceneView(scene, "view");
+        view.Initialize(device, 100, 100);
+        view.Camera = new TargetPositionCamera { TargetPosition = Vector3.Zero, Distance = 50, Heading = 0, Attitude = 0 };
+        var arrowNode = new MeshModelNode(MeshFactory.CreateBoxMesh(new Vector3(5, 0, 0), new Vector3(10, 1, 1)), StandardMaterials.Red);
+        scene.RootNode.Add(arrowNode);
+
+        using var eventsManager = new ManualInputEventsManager(view);
+        var handleType = typeof(Scene).Assembly.GetType("ArrowDragHandle")!;
+        var handle = Activator.CreateInstance(handleType, eventsManager, arrowNode, Vector3.UnitX)!;
+        handleType.GetMethod("Push")!.Invoke(handle, new object[] { new Vector2(50, 50) });
+        var moved = (Vector3)handleType.GetMethod("Map")!.Invoke(handle, new object[] { new Vector2(60, 50) })!;
+
+        Assert.True(moved.X > 0, moved.ToString());
     }
 }
