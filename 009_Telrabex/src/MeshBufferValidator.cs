@@ -249,7 +249,7 @@ internal class MeshBufferValidator
 			ReportBufferProblem(ResourceStringDecryptor.Decrypt("", 62549) + meshBufferName + " - CPU bytes length is different than GPU bytes length.");
 		}
 
-		var bytesCount = gpuBytes.Length;
+		var bytesCount = Math.Min(gpuBytes.Length, cpuBytes.Length);
 
 		for (var i = 0; i < bytesCount; i++)
 		{
