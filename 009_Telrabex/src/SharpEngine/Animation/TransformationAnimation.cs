@@ -447,7 +447,8 @@ public class TransformationAnimation : SceneNodeTargetsAnimation
             xRotationKeyframes.KeyframesCount != zRotationKeyframes.KeyframesCount ||
             xRotationKeyframes.KeyframesCount != wRotationKeyframes.KeyframesCount)
         {
-            // if the count is not the same (or if we do not have all values ) - return
+            // if the count is not the same (or if we do not have all values ) - put back the separate rotation tracks and return
+            animationTracks.AddRange(new[] { xRotationKeyframes, yRotationKeyframes, zRotationKeyframes, wRotationKeyframes }.OfType<FloatKeyframesTrack>());
             return;
         }
 
