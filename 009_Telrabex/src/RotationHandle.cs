@@ -174,7 +174,7 @@ internal class RotationHandle : IPointMapper
 
 
     /// <summary>
-    /// Method that is used to calculate the position in 3D on the plane that goes through the provided position and has the handle's axis as its normal.
+    /// Method that is used to calculate the position in 3D on the plane that goes through the provided position and has the handle's axis in world space as its normal.
     /// The method uses SceneView.GetRayFromCamera to get a ray from the provided mouse position and then calls MathUtils.RayPlaneIntersection to get the position.
     /// </summary>
     /// <param name="positionIn2D">mouse position in 2D</param>
@@ -185,6 +185,6 @@ internal class RotationHandle : IPointMapper
     {
         var ray = _manualInputEventsManager.SceneView.GetRayFromCamera(positionIn2D.X, positionIn2D.Y, true);
 
-        return MathUtils.RayPlaneIntersection(in ray.Position, in ray.Direction, in position, in axis, out positionIn3D);
+        return MathUtils.RayPlaneIntersection(in ray.Position, in ray.Direction, in position, in _rotationAxis3D, out positionIn3D);
     }
 }

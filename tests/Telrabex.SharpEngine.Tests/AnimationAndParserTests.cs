@@ -2,9 +2,11 @@ using System.Numerics;
 using System.Text;
 using Telrabex.SharpEngine.Animation;
 using Telrabex.SharpEngine.Cameras;
+using Telrabex.SharpEngine.Common;
 using Telrabex.SharpEngine.SceneNodes;
 using Telrabex.SharpEngine.Transformations;
 using Telrabex.SharpEngine.Utilities;
+using Telrabex.SharpEngine.Vulkan;
 
 namespace Telrabex.SharpEngine.Tests;
 
@@ -26,5 +28,28 @@ public class AnimationAndParserTests
         var quaternion = ((StandardQuaternionTransform)node.Transform!).GetQuaternion();
         Assert.Equal(rotation.Z, quaternion.Z, 4);
         Assert.Equal(rotation.W, quaternion.W, 4);
+    }
+
+    [Fact] // uses the machine's Vulkan device as VulkanDeviceTests do
+    public void ModelRotator_drag_on_a_rotated_circle_gives_the_angle_moved_on_that_circle()
+    {
+        using var device = VulkanDevice.Create();
+        using var scene = new Scene("scene");
+        using var view = new SceneView(scene, "view");
+        view.Initialize(device, 200, 200);
+        view.Camera = new TargetPositionCamera { TargetPosition = Vector3.Zero, Distance = 300, Heading = 30, Attitude = -50 };
+        var inputEventsManager = new ManualInputEventsManager(view);
+        var rotator = new ModelRotator(inputEventsManager);
+        scene.RootNode.Add(rotator.ModelRotatorGroupNode);
+        rotator.SetRotation(90, 0, 0); // the Z circle now lies in the XZ plane
+        view.Render(forceRender: true);
+
+        var start = view.Point3DTo2D(new Vector3(32.5f, 0, 32.5f));
+        var end = view.Point3DTo2D(new Vector3(32.5f, 0, -32.5f)); // 90 degrees further on that circle
+        inputEventsManager.ProcessPointerMoved(start, PointerButtons.None);
+        inputEventsManager.ProcessPointerPressed(start, PointerButtons.Left);
+        inputEventsManager.ProcessPointerMoved(end, PointerButtons.Left);
+
+        Assert.Equal(90f, MathF.Abs(rotator.RotateZ), 1);
     }
 }
