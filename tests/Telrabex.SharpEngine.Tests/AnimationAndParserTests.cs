@@ -30,6 +30,18 @@ public class AnimationAndParserTests
         Assert.Equal(rotation.W, quaternion.W, 4);
     }
 
+    [Fact]
+    public void Camera_translate_with_a_single_Set_starts_from_the_current_position()
+    {
+        var camera = new TargetPositionCamera { TargetPosition = new Vector3(5, 0, 0), Distance = 50 };
+        var animation = AnimationBuilder.CreateCameraAnimation(camera);
+        animation.Set(CameraAnimatedProperties.TranslateX, 10);
+
+        animation.Initialize();
+
+        Assert.Equal(5f, camera.TargetPosition.X, 4);
+    }
+
     [Fact] // uses the machine's Vulkan device as VulkanDeviceTests do
     public void ModelRotator_drag_on_a_rotated_circle_gives_the_angle_moved_on_that_circle()
     {

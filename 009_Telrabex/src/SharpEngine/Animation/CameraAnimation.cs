@@ -168,9 +168,12 @@ public class CameraAnimation : Animation<ICamera>
     // Default value types are float (non-nullable)
     private readonly Dictionary<CameraAnimatedProperties, Func<ICamera, float>> _mapFloatAnimatedPropertyToTargetObjectFunc = new ()
     {
-        { CameraAnimatedProperties.TranslateX,      camera => 0 },
-        { CameraAnimatedProperties.TranslateY,      camera => 0 },
-        { CameraAnimatedProperties.TranslateZ,      camera => 0 },
+        { CameraAnimatedProperties.TranslateX,      camera => camera is ICameraPositionCamera cameraPositionCamera ? cameraPositionCamera.CameraPosition.X
+            : camera is ITargetPositionCamera targetPositionCamera ? targetPositionCamera.TargetPosition.X : 0 },
+        { CameraAnimatedProperties.TranslateY,      camera => camera is ICameraPositionCamera cameraPositionCamera ? cameraPositionCamera.CameraPosition.Y
+            : camera is ITargetPositionCamera targetPositionCamera ? targetPositionCamera.TargetPosition.Y : 0 },
+        { CameraAnimatedProperties.TranslateZ,      camera => camera is ICameraPositionCamera cameraPositionCamera ? cameraPositionCamera.CameraPosition.Z
+            : camera is ITargetPositionCamera targetPositionCamera ? targetPositionCamera.TargetPosition.Z : 0 },
         { CameraAnimatedProperties.Heading,         camera => camera is ISphericalCamera sphericalCamera ? sphericalCamera.Heading : 0 },
         { CameraAnimatedProperties.Attitude,        camera => camera is ISphericalCamera sphericalCamera ? sphericalCamera.Attitude : 0 },
         { CameraAnimatedProperties.Bank,            camera => camera is ISphericalCamera sphericalCamera ? sphericalCamera.Bank : 0 },
