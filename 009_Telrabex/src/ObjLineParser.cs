@@ -202,14 +202,14 @@ internal class ObjLineParser
 
             case 'm':
                 if (_actualLength == 6)
-                    if (_chars[_textOffset + 1] == 't' || _chars[_textOffset + 2] == 'l' || _chars[_textOffset + 3] == 'l' || _chars[_textOffset + 4] == 'i' || _chars[_textOffset + 5] == 'b')
+                    if (_chars[_textOffset + 1] == 't' && _chars[_textOffset + 2] == 'l' && _chars[_textOffset + 3] == 'l' && _chars[_textOffset + 4] == 'i' && _chars[_textOffset + 5] == 'b')
                         Kind = LineKind.MaterialLibrary; // mtllib
 
                 break;
 
             case 'u':
                 if (_actualLength == 6)
-                    if (_chars[_textOffset + 1] == 's' || _chars[_textOffset + 2] == 'e' || _chars[_textOffset + 3] == 'm' || _chars[_textOffset + 4] == 't' || _chars[_textOffset + 5] == 'l')
+                    if (_chars[_textOffset + 1] == 's' && _chars[_textOffset + 2] == 'e' && _chars[_textOffset + 3] == 'm' && _chars[_textOffset + 4] == 't' && _chars[_textOffset + 5] == 'l')
                         Kind = LineKind.UseMaterial; // usemtl
 
                 break;

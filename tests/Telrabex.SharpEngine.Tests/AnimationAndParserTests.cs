@@ -64,4 +64,16 @@ public class AnimationAndParserTests
 
         Assert.Equal(90f, MathF.Abs(rotator.RotateZ), 1);
     }
+
+    [Theory]
+    [InlineData("maplib textures.mpl")]
+    [InlineData("usemap texture.png")]
+    public void Obj_texture_map_directives_are_not_taken_as_material_directives(string line)
+    {
+        var importer = new ObjImporter { IgnoreErrors = true };
+
+        importer.ReadObjFileData(new MemoryStream(Encoding.ASCII.GetBytes(line + "\nv 0 0 0\n")));
+
+        Assert.Equal(new[] { "Invalid file format, ignored line at 1" }, importer.Errors);
+    }
 }
