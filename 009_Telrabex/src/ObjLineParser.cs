@@ -136,6 +136,9 @@ internal class ObjLineParser
         }
 
 
+        if (_actualLength == 0)
+            IsValid = false;
+
         if (_firstChar == '#')
             IsComment = true;
     }

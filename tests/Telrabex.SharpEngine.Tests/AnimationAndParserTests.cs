@@ -76,4 +76,14 @@ public class AnimationAndParserTests
 
         Assert.Equal(new[] { "Invalid file format, ignored line at 1" }, importer.Errors);
     }
+
+    [Fact]
+    public void Obj_line_of_only_spaces_is_skipped_as_blank()
+    {
+        var importer = new ObjImporter { IgnoreErrors = false };
+
+        var data = importer.ReadObjFileData(new MemoryStream(Encoding.ASCII.GetBytes("v 0 0 0\n  \nv 1 0 0\n")));
+
+        Assert.Equal(2, data.Positions.Count);
+    }
 }
