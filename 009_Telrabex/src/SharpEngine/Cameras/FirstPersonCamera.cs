@@ -350,9 +350,9 @@ public class FirstPersonCamera : SphericalCamera, ICameraPositionCamera
     {
         if (animationDurationInMilliseconds <= 0)
         {
-            // Without animation - just set to target Heading and Attitude
-            this.Heading = targetHeading;
-            this.Attitude = targetAttitude;
+            // Without animation - just set to target Heading and Attitude (NaN keeps the current angle)
+            if (!float.IsNaN(targetHeading)) this.Heading = targetHeading;
+            if (!float.IsNaN(targetAttitude)) this.Attitude = targetAttitude;
             return;
         }
 
