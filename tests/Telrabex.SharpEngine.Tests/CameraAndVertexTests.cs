@@ -16,4 +16,13 @@ public class CameraAndVertexTests
         Assert.Equal(30, camera.Heading);
         Assert.Equal(20, camera.Attitude);
     }
+
+    [Fact]
+    public void MatrixCamera_look_and_up_directions_follow_a_look_at_view()
+    {
+        var camera = new MatrixCamera(Matrix4x4.CreateLookAt(Vector3.Zero, new Vector3(1, 0, 0), new Vector3(0, 0, 1)), Matrix4x4.Identity);
+
+        Assert.Equal(new Vector3(1, 0, 0), camera.GetLookDirection());
+        Assert.Equal(new Vector3(0, 0, 1), camera.GetUpDirection());
+    }
 }

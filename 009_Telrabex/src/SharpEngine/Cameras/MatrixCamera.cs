@@ -159,13 +159,13 @@ public class MatrixCamera : ICamera
     /// <inheritdoc />
     public Vector3 GetLookDirection()
     {
-        return Vector3.Normalize(new Vector3(-_view.M31, -_view.M32, -_view.M33));
+        return Vector3.Normalize(new Vector3(-_view.M13, -_view.M23, -_view.M33));
     }
 
     /// <inheritdoc />
     public Vector3 GetUpDirection()
     {
-        return Vector3.Normalize(new Vector3(_view.M21, _view.M22, _view.M23));
+        return Vector3.Normalize(new Vector3(_view.M12, _view.M22, _view.M32));
     }
 
     /// <inheritdoc />
