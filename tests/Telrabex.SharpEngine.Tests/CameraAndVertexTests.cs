@@ -25,4 +25,18 @@ public class CameraAndVertexTests
         Assert.Equal(new Vector3(1, 0, 0), camera.GetLookDirection());
         Assert.Equal(new Vector3(0, 0, 1), camera.GetUpDirection());
     }
+
+    [Fact]
+    public void PositionNormalTextureVertex_keeps_texture_coordinates_from_a_longer_array()
+    {
+        var positions = new[] { new Vector3(0, 0, 0), new Vector3(1, 0, 0) };
+        var normals = new[] { Vector3.UnitZ, Vector3.UnitZ };
+        var textureCoordinates = new[] { new Vector2(0.1f, 0.2f), new Vector2(0.3f, 0.4f), new Vector2(0.5f, 0.6f) };
+
+        var vertices = PositionNormalTextureVertex.CreateArray(positions, normals, textureCoordinates);
+        var verticesWithBounds = PositionNormalTextureVertex.CreateArray(positions, normals, textureCoordinates, out _);
+
+        Assert.Equal(new Vector2(0.3f, 0.4f), vertices[1].TextureCoordinate);
+        Assert.Equal(new Vector2(0.3f, 0.4f), verticesWithBounds[1].TextureCoordinate);
+    }
 }

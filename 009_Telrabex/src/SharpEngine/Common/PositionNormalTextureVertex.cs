@@ -126,7 +126,7 @@ public struct PositionNormalTextureVertex : IEquatable<PositionNormalTextureVert
 
         int count = positions.Length;
 
-        if (normals != null && normals.Length == positions.Length && textureCoordinates != null && textureCoordinates.Length == positions.Length)
+        if (normals != null && textureCoordinates != null)
         {
             for (int i = 0; i < count; i++)
             {
@@ -199,7 +199,7 @@ public struct PositionNormalTextureVertex : IEquatable<PositionNormalTextureVert
         minY = maxY = positions[0].Y;
         minZ = maxZ = positions[0].Z;
 
-        if (normals != null && normals.Length == positions.Length && textureCoordinates != null && textureCoordinates.Length == positions.Length)
+        if (normals != null && textureCoordinates != null)
         {
             for (int i = 0; i < count; i++)
             {
