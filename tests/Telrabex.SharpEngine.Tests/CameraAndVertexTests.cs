@@ -39,4 +39,15 @@ public class CameraAndVertexTests
         Assert.Equal(new Vector2(0.3f, 0.4f), vertices[1].TextureCoordinate);
         Assert.Equal(new Vector2(0.3f, 0.4f), verticesWithBounds[1].TextureCoordinate);
     }
+
+    [Fact]
+    public void RawImageData_CreateOrResize_recreates_the_data_array_when_asked()
+    {
+        var image = RawImageData.CreateOrResize(null, 2, 2, 8);
+        var oldData = image.Data;
+
+        var resized = RawImageData.CreateOrResize(image, 2, 2, 8, alwaysRecreateDataArray: true);
+
+        Assert.NotSame(oldData, resized.Data);
+    }
 }

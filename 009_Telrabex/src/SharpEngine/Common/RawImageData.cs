@@ -175,8 +175,8 @@ public class RawImageData
         {
             rawImageData = existingRawImageData;
 
-            if (rawImageData.Width != width || rawImageData.Height != height || rawImageData.Stride != imageRowStride || rawImageData.Data.Length < dataLength)
-                rawImageData.Resize(width, height, imageRowStride, dataLength, false); // width, height, stride are set inside; data array is created if it is smaller then needed
+            if (alwaysRecreateDataArray || rawImageData.Width != width || rawImageData.Height != height || rawImageData.Stride != imageRowStride || rawImageData.Data.Length < dataLength)
+                rawImageData.Resize(width, height, imageRowStride, dataLength, alwaysRecreateDataArray); // width, height, stride are set inside; data array is created if it is smaller then needed or alwaysRecreateDataArray is set
 
             if (rawImageData.Format != format)
                 rawImageData.ChangeFormat(format);
