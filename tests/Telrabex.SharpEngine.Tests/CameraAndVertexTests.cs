@@ -7,7 +7,7 @@ namespace Telrabex.SharpEngine.Tests;
 public class CameraAndVertexTests
 {
     [Fact]
-    public void FirstPersonCamera_RotateTo_without_animation_keeps_angle_given_as_NaN()
+    public void Cameras_RotateTo_without_animation_keep_angle_given_as_NaN()
     {
         var camera = new FirstPersonCamera { Heading = 30, Attitude = -10 };
 
@@ -15,6 +15,11 @@ public class CameraAndVertexTests
 
         Assert.Equal(30, camera.Heading);
         Assert.Equal(20, camera.Attitude);
+
+        var targetCamera = new TargetPositionCamera { Heading = 30, Attitude = -10 };
+        targetCamera.RotateTo(40, float.NaN);
+        Assert.Equal(40, targetCamera.Heading);
+        Assert.Equal(-10, targetCamera.Attitude);
     }
 
     [Fact]

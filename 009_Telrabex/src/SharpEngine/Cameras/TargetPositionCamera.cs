@@ -770,8 +770,8 @@ public class TargetPositionCamera : SphericalCamera, ITargetPositionCamera
     {
         if (animationDurationInMilliseconds <= 0)
         {
-            Heading = targetHeading;
-            Attitude = targetAttitude;
+            if (!float.IsNaN(targetHeading)) Heading = targetHeading;
+            if (!float.IsNaN(targetAttitude)) Attitude = targetAttitude;
             return;
         }
 
