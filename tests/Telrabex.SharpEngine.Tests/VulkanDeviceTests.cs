@@ -1,9 +1,11 @@
 using System.Numerics;
 using Telrabex.SharpEngine.Cameras;
 using Telrabex.SharpEngine.Common;
+using Telrabex.SharpEngine.Core;
 using Telrabex.SharpEngine.Materials;
 using Telrabex.SharpEngine.SceneNodes;
 using Telrabex.SharpEngine.Vulkan;
+using Telrabex.Vulkan;
 
 namespace Telrabex.SharpEngine.Tests;
 
@@ -32,5 +34,18 @@ public class VulkanDeviceTests
 
         Assert.Equal((32, 32), (image.Width, image.Height));
         Assert.Equal(new byte[] { 0x33, 0x66, 0x99, 0xFF }, image.Data[..4]); // top-left pixel: the background
+    }
+
+    [Fact]
+    public void Buffer_is_read_into_an_array_a_few_bytes_shorter_than_the_buffer()
+    {
+        using var device = VulkanDevice.Create();
+        using var buffer = new GpuBuffer(device, 64, BufferUsageFlags.TransferDst, QueueFlags.Graphics, MemoryPropertyFlags.HostVisible | MemoryPropertyFlags.HostCoherent, typeof(byte), 64);
+        buffer.WriteToBuffer(Enumerable.Range(0, 64).Select(i => (byte)i).ToArray());
+
+        var data = new byte[60];
+        buffer.ReadFromBuffer(data);
+
+        Assert.Equal(Enumerable.Range(0, 60).Select(i => (byte)i), data);
     }
 }

@@ -825,7 +825,7 @@ public unsafe class GpuBuffer : GpuDeviceComponent, IDisposable
             if (IsNonCoherentMemory)
                 InvalidateNonCoherentMemory();
 
-            gpuBufferSpan.CopyTo(data);
+            gpuBufferSpan.Slice(0, Math.Min(gpuBufferSpan.Length, data.Length)).CopyTo(data);
         }
         finally
         {
@@ -857,7 +857,7 @@ public unsafe class GpuBuffer : GpuDeviceComponent, IDisposable
             if (IsNonCoherentMemory)
                 InvalidateNonCoherentMemory();
 
-            gpuBufferSpan.CopyTo(data);
+            gpuBufferSpan.Slice(0, Math.Min(gpuBufferSpan.Length, data.Length)).CopyTo(data);
         }
         finally
         {
