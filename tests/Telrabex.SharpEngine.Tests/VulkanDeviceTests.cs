@@ -48,4 +48,15 @@ public class VulkanDeviceTests
 
         Assert.Equal(Enumerable.Range(0, 60).Select(i => (byte)i), data);
     }
+
+    [Fact]
+    public void Memory_is_allocated_from_the_device_and_allocate_info_alone()
+    {
+        using var device = VulkanDevice.Create();
+        var allocateInfo = new MemoryAllocateInfo { SType = StructureType.MemoryAllocateInfo, AllocationSize = 256, MemoryTypeIndex = 0 };
+
+        using var memory = GpuMemory.TryAllocate(device, allocateInfo, "memory");
+
+        Assert.NotEqual(0UL, memory.DeviceMemory.Handle);
+    }
 }

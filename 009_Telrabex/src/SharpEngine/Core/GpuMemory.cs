@@ -28,7 +28,7 @@ public partial class GpuMemory : GpuDeviceComponent, IDisposable
         _limitMapMemoryAccess = gpuDevice.IsBackgroundBufferUploadSupported || gpuDevice.IsBackgroundImageUploadSupported;
     }
 
-    public GpuMemory TryAllocate(VulkanDevice gpuDevice, in MemoryAllocateInfo memoryAllocateInfo, string name = null)
+    public static GpuMemory TryAllocate(VulkanDevice gpuDevice, in MemoryAllocateInfo memoryAllocateInfo, string name = null)
     {
         return TryAllocate(gpuDevice, in memoryAllocateInfo, isMemoryTypeBitsIncludeDisable: false, memoryProperties: MemoryPropertyFlags.None, isImage: false, isDedicatedAllocation: false, memoryTypeBits: 0, name: name, out _);
     }
