@@ -183,7 +183,7 @@ public class GpuRenderPass : GpuDeviceComponent, IDisposable
         // Recreate framebuffers - if swapChain is null, then framebuffers are created for the render pass that uses images (and not swap chain images)
         RecreateFrameBuffers(finalColorAttachment, msaaColorAttachment, depthStencilAttachment);
 
-        __finalImage   = msaaColorAttachment ?? finalColorAttachment;
+        __finalImage   = finalColorAttachment;
         this.FinalImageLayout = finalImageLayout;
 
         _attachmentsCount = 1 + (msaaColorAttachment != null ? 1 : 0) + (depthStencilAttachment != null ? 1 : 0);
