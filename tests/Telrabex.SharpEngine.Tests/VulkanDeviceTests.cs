@@ -59,4 +59,25 @@ public class VulkanDeviceTests
 
         Assert.NotEqual(0UL, memory.DeviceMemory.Handle);
     }
+
+    [Fact]
+    public void Staging_buffers_add_their_copies_to_the_callers_begun_command_buffer()
+    {
+        using var device = VulkanDevice.Create();
+        using var target = new GpuBuffer(device, 8, BufferUsageFlags.TransferDst, QueueFlags.Graphics, MemoryPropertyFlags.HostVisible | MemoryPropertyFlags.HostCoherent, typeof(int), 2);
+        var commandBuffer = device.BeginGraphicsCommands();
+        using var first = new GpuStagingBuffer(device, commandBuffer, 256);
+        using var second = new GpuStagingBuffer(device, commandBuffer, 256);
+        int firstValue = 7, secondValue = 9;
+
+        first.AddData(ref firstValue, target);
+        first.WriteToGpu(waitUntilFinished: false, beginEndCommandBuffer: false);
+        second.AddData(ref secondValue, target, destinationOffset: 4);
+        second.WriteToGpu(beginEndCommandBuffer: false);
+        device.EndGraphicsCommands();
+
+        var data = new int[2];
+        target.ReadFromBuffer(data);
+        Assert.Equal(new[] { 7, 9 }, data);
+    }
 }

@@ -326,7 +326,7 @@ public class GpuStagingBuffer : GpuBuffer
 
         CommandBuffer commandBuffer = _commandBuffer;
 
-        if (waitUntilFinished || beginEndCommandBuffer)
+        if (beginEndCommandBuffer)
         {
             var commandBufferBeginInfo = new CommandBufferBeginInfo
             {
@@ -360,7 +360,7 @@ public class GpuStagingBuffer : GpuBuffer
             copyCount++;
         }
 
-        if (waitUntilFinished || beginEndCommandBuffer)
+        if (beginEndCommandBuffer)
         {
             Log.LogAndCheckResult(GpuDevice.Vk.EndCommandBuffer(commandBuffer), LogItemPath, "EndCommandBuffer");
 
