@@ -407,7 +407,7 @@ public class GpuSwapChain : GpuDeviceComponent
     
     /// <summary>
     /// Copies image from the provided swapChainImageIndex to provided target image (targetImage).<br />
-    /// The current layout, access mask and stage flags of the source image are read from the first GpuImage (when GpuImages are set) or from the current swap chain image layout.
+    /// The current layout, access mask and stage flags of the source image are read from its GpuImage (when GpuImages are set) or from the current swap chain image layout.
     /// </summary>
     /// <param name="swapChainImageIndex">swap chain image index</param>
     /// <param name="targetImage">target image</param>
@@ -436,7 +436,7 @@ public class GpuSwapChain : GpuDeviceComponent
 
         if (this.GpuImages != null)
         {
-            var sourceGpuImage = this.GpuImages[0];
+            var sourceGpuImage = this.GpuImages[swapChainImageIndex];
             
             currentImageLayout = sourceGpuImage.imageLayout;
             sourceImageCurrentAccessMask = sourceGpuImage.accessFlags;
@@ -513,7 +513,7 @@ public class GpuSwapChain : GpuDeviceComponent
 
         if (this.GpuImages != null)
         {
-            var sourceGpuImage = this.GpuImages[0];
+            var sourceGpuImage = this.GpuImages[swapChainImageIndex];
             
             sourceImageCurrentLayout = sourceGpuImage.imageLayout;
             sourceImageCurrentAccessMask = sourceGpuImage.accessFlags;
