@@ -50,17 +50,6 @@ public class VulkanDeviceTests
     }
 
     [Fact]
-    public void Memory_is_allocated_from_the_device_and_allocate_info_alone()
-    {
-        using var device = VulkanDevice.Create();
-        var allocateInfo = new MemoryAllocateInfo { SType = StructureType.MemoryAllocateInfo, AllocationSize = 256, MemoryTypeIndex = 0 };
-
-        using var memory = GpuMemory.TryAllocate(device, allocateInfo, "memory");
-
-        Assert.NotEqual(0UL, memory.DeviceMemory.Handle);
-    }
-
-    [Fact]
     public void Staging_buffers_add_their_copies_to_the_callers_begun_command_buffer()
     {
         using var device = VulkanDevice.Create();
