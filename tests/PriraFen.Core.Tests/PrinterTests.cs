@@ -132,6 +132,12 @@ public class PrinterTests
     [InlineData((byte)'2', BelrarenEspTransferReplyKind.Retry)]
     public void Esp_transfer_replies_tell_accept_error_and_retry(byte status, BelrarenEspTransferReplyKind kind) =>
         Assert.Equal(kind, BelrarenEspFileTransferProtocol.ParseReply(BelrarenPacketProtocol.Encode((byte)BelrarenEspCommand.FileData, [status])).Kind);
+
+    [Fact]
+    public void A_validated_temperature_reports_no_reading_the_printer_never_gave() =>
+        Assert.Null(PriraFen.Core.Printers.Temperature.TemperatureCommandPolicy.Validate(
+            new(true, 1, true, 260, 100, 1, true, PriraFen.Core.Printers.Temperature.TemperatureCapabilitySource.VerifiedFirmware),
+            PriraFen.Core.Printers.Temperature.TemperatureTargetKind.Tool0, 200).ObservedTemperature);
 }
 
 public class LegacyErrorRecordTests

@@ -26,11 +26,10 @@ public static class TemperatureCommandPolicy
                 TemperatureCommandStatus.OutOfRange, target, temperature);
         }
 
-        // The observed value is the requested one; no device reading is involved here.
+        // No device reading is involved here, so no observed value is reported.
         return new TemperatureCommandResult(
             TemperatureCommandStatus.Confirmed,
             target,
-            temperature,
-            ObservedTemperature: temperature);
+            temperature);
     }
 }
