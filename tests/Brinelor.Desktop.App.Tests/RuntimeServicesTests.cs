@@ -1,3 +1,4 @@
+using Brinelor.Desktop.Accounts;
 using Brinelor.Desktop.App.Services;
 using Brinelor.Desktop.Content;
 using Brinelor.Desktop.Update.Core;
@@ -57,6 +58,35 @@ public sealed class RuntimeServicesTests
 
         Assert.False(await telemetry.InitializationTask);
         await telemetry.StopAsync().WaitAsync(TimeSpan.FromSeconds(1));
+    }
+
+    [Fact]
+    public async Task CloudPrinters_InTheChinaRegionGoOverHttpsByDefault()
+    {
+        var handler = new RecordingHandler();
+        var service = new ThingsBoardPrinterAccessService(new HttpClient(handler), new SignedInSession(), () => DesktopAccountRegion.China);
+
+        await Assert.ThrowsAsync<HttpRequestException>(() => service.GetDevicesAsync());
+
+        Assert.Equal(Uri.UriSchemeHttps, handler.Sent?.Scheme);
+    }
+
+    private sealed class RecordingHandler : HttpMessageHandler
+    {
+        public Uri? Sent { get; private set; }
+
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+        {
+            Sent = request.RequestUri;
+            throw new HttpRequestException("offline");
+        }
+    }
+
+    private sealed class SignedInSession : IDesktopAccountSession
+    {
+        public DesktopAccountSnapshot Snapshot => null!;
+        public string? GetAccessToken() => "token";
+        public string? GetUserId() => "user";
     }
 
     private sealed class RecordingCrashTelemetry : IDesktopCrashTelemetryService

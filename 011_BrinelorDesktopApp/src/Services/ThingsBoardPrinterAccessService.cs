@@ -1507,7 +1507,7 @@ public sealed class ThingsBoardPrinterAccessService :
         };
     private static Uri ResolveBaseAddress(DesktopAccountRegion region)
     {
-        const string legacySignIn = "http://203.0.113.10/iot-service/";
+        const string legacySignIn = "https://203.0.113.10/iot-service/";
         var variable = region == DesktopAccountRegion.China
             ? "BRINELOR_DESKTOP_CN_IOT_BASE_URL"
             : "BRINELOR_DESKTOP_GLOBAL_IOT_BASE_URL";
