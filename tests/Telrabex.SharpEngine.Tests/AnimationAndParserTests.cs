@@ -10,6 +10,7 @@ using Telrabex.SharpEngine.Vulkan;
 
 namespace Telrabex.SharpEngine.Tests;
 
+[Collection("Vulkan device")]
 public class AnimationAndParserTests
 {
     [Fact]

@@ -9,6 +9,7 @@ using Telrabex.SharpEngine.Vulkan;
 
 namespace Telrabex.SharpEngine.Tests;
 
+[Collection("Vulkan device")]
 public class MathAndMeshTests
 {
     [Fact]

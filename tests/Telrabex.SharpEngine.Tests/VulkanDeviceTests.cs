@@ -9,6 +9,7 @@ using Telrabex.Vulkan;
 
 namespace Telrabex.SharpEngine.Tests;
 
+[Collection("Vulkan device")] // one device at a time: the test classes that create one run one after another
 public class VulkanDeviceTests
 {
     [Fact] // the machine's Vulkan device: lavapipe (mesa-vulkan-drivers) on CI
