@@ -34,11 +34,11 @@ public class DepthOnlyEffect : SolidColorEffect, IEffectConstructor<DepthOnlyEff
     }
 
     /// <summary>
-    /// Gets the default built-in StandardEffect.
+    /// Gets the default built-in DepthOnlyEffect.
     /// </summary>
     /// <param name="scene">Current scene</param>
-    /// <returns>StandardEffect</returns>
-    public static StandardEffect GetDefault(Scene scene)
+    /// <returns>DepthOnlyEffect</returns>
+    public static DepthOnlyEffect GetDefault(Scene scene)
     {
         if (scene == null)
             throw new ArgumentNullException(nameof(scene));
@@ -46,7 +46,7 @@ public class DepthOnlyEffect : SolidColorEffect, IEffectConstructor<DepthOnlyEff
         if (scene.GpuDevice == null)
             throw new InvalidOperationException("scene.GpuDevice == null");
 
-        return scene.EffectsManager.GetDefault<StandardEffect>();
+        return scene.EffectsManager.GetDefault<DepthOnlyEffect>();
     }
 
     /// <summary>
