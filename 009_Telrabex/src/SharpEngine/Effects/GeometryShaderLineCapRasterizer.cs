@@ -392,9 +392,8 @@ public class GeometryShaderLineCapRasterizer : SceneComponent
         EnsureStandardTechnique(renderingContext);
 
         techniqueIndex =
-            isTransparent  ? 1 :
-            isHiddenLine   ? 2 :
-            0;
+            (isTransparent ? 1 : 0) +
+            (isHiddenLine  ? 2 : 0);
 
         var effectTechnique = _effectTechniques[techniqueIndex];
 
