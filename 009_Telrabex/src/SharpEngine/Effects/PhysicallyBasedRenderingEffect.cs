@@ -587,7 +587,7 @@ public class PhysicallyBasedRenderingEffect : CommonEffect<StandardEffectTechniq
                 var sampler = texture.TextureSampler;
                 if (sampler == null)
                 {
-                    if (texture.TextureSamplerType == CommonSamplerTypes.Mirror)
+                    if (texture.TextureSamplerType == CommonSamplerTypes.Other)
                         continue;
 
                     sampler = gpuDevice.SamplerFactory.GetSampler(texture.TextureSamplerType);
