@@ -405,6 +405,7 @@ public class PixelEffect : CommonEffect<StandardEffectTechnique>, IEffectConstru
         {
             isTrianglePrimitiveTopology = false;
             vertexColorsBuffer = null;
+            diffuseTexture = null;
             diffuseTextureIncludesAlpha = false;
             isMaterialColorPreMultiplied = false;
             vertexColorsNeedAlpha = false;
