@@ -375,7 +375,7 @@ public class PixelEffect : CommonEffect<StandardEffectTechnique>, IEffectConstru
                 diffuseTextureSampler = pointMaterial.DiffuseTextureSampler;
 
                 // If no TextureSampler is set on the material, try to get sampler by using TextureSamplerType
-                if (diffuseTextureSampler == null && pointMaterial.DiffuseTextureSamplerType != CommonSamplerTypes.Mirror)
+                if (diffuseTextureSampler == null && pointMaterial.DiffuseTextureSamplerType != CommonSamplerTypes.Other)
                     diffuseTextureSampler = gpuDevice.SamplerFactory.GetSampler(pointMaterial.DiffuseTextureSamplerType);
 
                 alphaClipThreshold = pointMaterial.AlphaClipThreshold;
