@@ -272,12 +272,12 @@ public static class Extensions
     {
         var sb = new StringBuilder();
 
-        sb.Append($"var {arrayName} = new Vector4[]").Append(newLine);
+        sb.Append($"var {arrayName} = new Vector2[]").Append(newLine);
         sb.Append("{").Append(newLine);
 
         for (int i = 0; i < positions.Length; i++)
         {
-            sb.AppendFormat(CultureInfo.InvariantCulture, "    new Vector4({0:0.00}f, {1:0.00}f)", positions[i].X, positions[i].Y);
+            sb.AppendFormat(CultureInfo.InvariantCulture, "    new Vector2({0:0.00}f, {1:0.00}f)", positions[i].X, positions[i].Y);
 
             if (i < positions.Length - 1)
             {
@@ -302,12 +302,12 @@ public static class Extensions
     {
         var sb = new StringBuilder();
 
-        sb.Append($"var {arrayName} = new Vector4[]").Append(newLine);
+        sb.Append($"var {arrayName} = new Vector3[]").Append(newLine);
         sb.Append("{").Append(newLine);
 
         for (int i = 0; i < positions.Length; i++)
         {
-            sb.AppendFormat(CultureInfo.InvariantCulture, "    new Vector4({0:0.00}f, {1:0.00}f, {2:0.00}f)", positions[i].X, positions[i].Y, positions[i].Z);
+            sb.AppendFormat(CultureInfo.InvariantCulture, "    new Vector3({0:0.00}f, {1:0.00}f, {2:0.00}f)", positions[i].X, positions[i].Y, positions[i].Z);
 
             if (i < positions.Length - 1)
             {
