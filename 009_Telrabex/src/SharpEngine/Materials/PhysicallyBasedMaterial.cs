@@ -478,12 +478,12 @@ public class PhysicallyBasedMaterial : Material, IPhysicallyBasedMaterial
 
                 TextureMapInfo newTextureMapInfo;
                 // A passed sampler wins, then the sampler held by the replaced entry. If neither
-                // exists and samplerType is not None, the replaced entry's sampler type is kept.
+                // exists and samplerType is Other, the replaced entry's sampler type is kept.
                 if (textureSamperToUse != null)
                 {
                     newTextureMapInfo = new TextureMapInfo(mapType, newTexture, textureSamperToUse);
                 }
-                else if (samplerType != CommonSamplerTypes.Other)
+                else if (samplerType == CommonSamplerTypes.Other)
                 {
                     newTextureMapInfo = new TextureMapInfo(mapType, newTexture, textureMapInfo.TextureSamplerType);
                 }
