@@ -89,7 +89,7 @@ public class VolumeRenderingEffect : CommonEffect<StandardEffectTechnique>, IEff
         // 4. 获取 Shader stages
         var shadersManager = gpuDevice.ShadersManager;
 
-        _volumeRendering_fragmentShaderStageCreateInfo = shadersManager.GetOrCreatePipelineShaderStage(ShadersFolder + "volume_rendering.frag", ShaderStageFlags.Vertex);
+        _volumeRendering_fragmentShaderStageCreateInfo = shadersManager.GetOrCreatePipelineShaderStage(ShadersFolder + "volume_rendering.vert", ShaderStageFlags.Vertex);
         _volumeRendering_grayscaleStageCreateInfo = shadersManager.GetOrCreatePipelineShaderStage(ShadersFolder + "volume_rendering.frag+GRAYSCALE", ShaderStageFlags.Fragment);
         _volumeRendering_rgbaStageCreateInfo = shadersManager.GetOrCreatePipelineShaderStage(ShadersFolder + "volume_rendering.frag+RGBA", ShaderStageFlags.Fragment);
 
