@@ -632,14 +632,16 @@ namespace Telrabex.SharpEngine.Meshes
         /// <returns>Task</returns>
         public Task CreateGpuBuffersAsync(VulkanDevice gpuDevice)
         {
-            // Vertices are required here; TriangleIndices are passed through as they are.
+            // Vertices are required here; without TriangleIndices no index buffer is created (as in RecreateIndexBuffer).
             if (Vertices == null)
                 throw new Exception("Vertices is null");
 
 
             // The vertex and index buffers are created concurrently.
             var resultVertexBufferTask   = gpuDevice.CreateBufferAsync(Vertices, BufferUsageFlags.VertexBuffer, canUseDeviceLocalHostVisibleMemory: true);
-            var resultIndexBufferTask    = gpuDevice.CreateBufferAsync(TriangleIndices, BufferUsageFlags.IndexBuffer,  canUseDeviceLocalHostVisibleMemory: true);
+            var resultIndexBufferTask    = TriangleIndices != null && TriangleIndices.Length > 0
+                                               ? gpuDevice.CreateBufferAsync(TriangleIndices, BufferUsageFlags.IndexBuffer,  canUseDeviceLocalHostVisibleMemory: true)
+                                               : Task.FromResult<GpuBuffer>(null!);
 
             // The continuation runs even when a buffer task fails. In that case, reading Result
             // throws and the returned Task ends faulted.
@@ -650,7 +652,7 @@ namespace Telrabex.SharpEngine.Meshes
             {
                 // This runs on a thread pool thread after both creation tasks have finished.
                 SetVertexBuffer(resultVertexBufferTask.Result, Vertices.Length);
-                SetIndexBuffer(resultIndexBufferTask.Result, TriangleIndices.Length);
+                SetIndexBuffer(resultIndexBufferTask.Result, TriangleIndices?.Length ?? 0);
             });
         }
 
