@@ -417,7 +417,7 @@ namespace Telrabex.SharpEngine.ObjFile
                     textureFileName = FileUtils.FixDirectorySeparator(textureFileName);
 
                     // If fileName is starting with the relative path prefix then remove first two characters
-                    if (textureFileName.StartsWith("" + Path.DirectorySeparatorChar))
+                    if (textureFileName.StartsWith("." + Path.DirectorySeparatorChar))
                         textureFileName = textureFileName.Substring(2);
 
                     // If fileName is starting with the directory separator then remove first character
@@ -554,6 +554,15 @@ namespace Telrabex.SharpEngine.ObjFile
 
                     _diffuseTexturesCache[textureFileName] = gpuImage;
                 }
+
+                if (standardMaterial.DiffuseColor == Color3.Black)
+                    standardMaterial.DiffuseColor = Color3.White;
+            }
+            else
+            {
+                // The texture was already loaded for another material
+                standardMaterial.DiffuseTexture = gpuImage;
+                standardMaterial.HasTransparency |= gpuImage.HasTransparentPixels;
 
                 if (standardMaterial.DiffuseColor == Color3.Black)
                     standardMaterial.DiffuseColor = Color3.White;
