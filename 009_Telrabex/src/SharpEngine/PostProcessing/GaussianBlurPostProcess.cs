@@ -93,10 +93,10 @@ public class GaussianBlurPostProcess : SeparableKernelPostProcess
             offsets[i] = linearFilterStep * i;
         }
 
-        if (weights.Length > 1)
+        if (weights.Length > 0)
         {
             // we need to re-normalize all acsissaes to be from 0 to 1:
-            for (int i = 1; i < weights.Length; i++)
+            for (int i = 0; i < weights.Length; i++)
             {
                 weights[i] /= weightsSum;
             }
