@@ -76,7 +76,7 @@ public class CameraDistanceSortedRenderingLayer : SortedRenderingLayer
     {
         int itemsCount = this.Count;
         if (usedCamera == null || (!forceSorting && (!this.IsSortingEnabled || itemsCount == 0 || (!isSortOrderDirty &&
-                                                                                                  (renderingContext.SceneDirtyFlags & ~(SceneDirtyFlags.CameraChanged | SceneDirtyFlags.CameraPropertiesChanged | SceneDirtyFlags.SortOrderDirty)) != 0 &&
+                                                                                                  (renderingContext.SceneDirtyFlags & ~(SceneDirtyFlags.CameraChanged | SceneDirtyFlags.CameraPropertiesChanged | SceneDirtyFlags.SortOrderDirty)) == 0 &&
                                                                                                   (renderingContext.SceneViewDirtyFlags & SceneViewDirtyFlags.CameraChanged) == 0))))
             return false;
 

@@ -39,7 +39,7 @@ public class MaterialSortedRenderingLayer : SortedRenderingLayer
     {
         if (!forceSorting &&
             (!this.IsSortingEnabled || this.Count == 0 ||
-             (!isSortOrderDirty && (renderingContext.SceneDirtyFlags & ~(SceneDirtyFlags.CameraChanged | SceneDirtyFlags.CameraPropertiesChanged | SceneDirtyFlags.SortOrderDirty)) != 0)))
+             (!isSortOrderDirty && (renderingContext.SceneDirtyFlags & ~(SceneDirtyFlags.CameraChanged | SceneDirtyFlags.CameraPropertiesChanged | SceneDirtyFlags.SortOrderDirty)) == 0)))
             return false;
 
         if (this.Count == 1)
