@@ -412,15 +412,25 @@ public class RenderingLayer : IDisposable, System.Collections.Generic.IEnumerabl
         if (CustomViewport is not { } customViewport)
             return;
         
+        float width, height;
+
         if (IsCustomViewportInRelativeValues)
         {
             // Width and height of CustomViewport are relative values so we need to multiply it with the parent scene's render target size to get the current values
-            CustomCamera.AspectRatio = (customViewport.Width * renderingContext.Width) / (customViewport.Height * renderingContext.Height);
+            width  = customViewport.Width * renderingContext.Width;
+            height = customViewport.Height * renderingContext.Height;
         }
         else
         {
-            CustomCamera.AspectRatio = customViewport.Width / customViewport.Height;
+            width  = customViewport.Width * renderingContext.SupersamplingFactor;
+            height = customViewport.Height * renderingContext.SupersamplingFactor;
         }
+
+        // Negative width and height reduce the parent scene's render target size
+        if (width < 0) width += renderingContext.Width;
+        if (height < 0) height += renderingContext.Height;
+
+        CustomCamera.AspectRatio = width / height;
     }
 
     private void OnCustomCameraChanged(object? sender, EventArgs e)

@@ -71,6 +71,8 @@ public abstract class SortedRenderingLayer : RenderingLayer, ISortedRenderingLay
 
             if (value == false)
                 DisposeSortRelatedData();
+            else
+                isSortOrderDirty = renderingItems.Count > 0; // the sorted indexes were released when sorting was turned off
         }
     }
     

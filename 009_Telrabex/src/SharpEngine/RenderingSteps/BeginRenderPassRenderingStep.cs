@@ -163,7 +163,7 @@ public sealed class BeginRenderPassRenderingStep : RenderingStep
         // We need to pre-multiply the color with alpha
         // If we do this in BlendingCompositeEffect, then we would get artifacts
         var alphaPreMultiplyFactor = AlphaPreMultiplyBackgroundColor 
-                                       ? (MathUtils.IsZero(backgroundColor.Alpha) ? 0 : (1f / backgroundColor.Alpha)) 
+                                       ? backgroundColor.Alpha 
                                        : 1f;
 
         backgroundColor = new Color4(backgroundColor.Red   * alphaPreMultiplyFactor,

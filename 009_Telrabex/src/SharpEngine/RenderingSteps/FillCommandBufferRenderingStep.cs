@@ -72,6 +72,10 @@ public abstract class FillCommandBufferRenderingStep : RenderingStep
             // Update custom viewport if SupersamplingFactor is not 1.0:
             viewport = new Viewport(viewport.X * widthFactor, viewport.Y * heightFactor, viewport.Width * widthFactor, viewport.Height * heightFactor, viewport.MinDepth, viewport.MaxDepth);
 
+            // Negative width and height reduce the scene's viewport size
+            if (viewport.Width < 0) viewport.Width += renderingContext.Width;
+            if (viewport.Height < 0) viewport.Height += renderingContext.Height;
+
             renderingContext.GpuDevice.SetViewport(renderingContext, commandBuffer, viewport, true);
         }
         else
