@@ -117,6 +117,7 @@ public unsafe class RenderShadowMapRenderingStep : RenderingStep
         int previousMatrixIndex = -1;
         Buffer previousVertexBuffer = Buffer.Null;
         Buffer previousIndexBuffer = Buffer.Null;
+        Buffer previousInstanceBuffer = Buffer.Null;
         DescriptorSet previousMatricesDescriptorSet = DescriptorSet.Null;
 
         bool previousWithInstancing = false;
@@ -174,21 +175,22 @@ public unsafe class RenderShadowMapRenderingStep : RenderingStep
                 uint instanceCount = renderingItem.InstanceCount;
 
                 bool withInstancing = instanceCount > 1;
+                var instancingBuffers = renderingItem.AdditionalVertexBuffers;
+
+                if (withInstancing && instancingBuffers is not null && instancingBuffers.Length > 0 && previousInstanceBuffer != instancingBuffers[0])
+                {
+                    vertexBuffer = instancingBuffers[0];
+                    if (vertexBuffer.IsNotNull())
+                    {
+                        vk.CmdBindVertexBuffers(shadowCommandBuffer, 1, 1, &vertexBuffer, &zeroOffset);
+
+                        previousInstanceBuffer = vertexBuffer;
+                        vertexBuffersChangesCount++;
+                    }
+                }
+
                 if (withInstancing != previousWithInstancing)
                 {
-                    var instancingBuffers = renderingItem.AdditionalVertexBuffers;
-
-                    if (withInstancing && instancingBuffers is not null && instancingBuffers.Length > 0)
-                    {
-                        vertexBuffer = instancingBuffers[0];
-                        if (vertexBuffer.IsNotNull())
-                        {
-                            vk.CmdBindVertexBuffers(shadowCommandBuffer, 1, 1, &vertexBuffer, &zeroOffset);
-
-                            vertexBuffersChangesCount++;
-                        }
-                    }
-                    
                     // Bind new PipelineLayout with or without support for instancing
                     currentPipelineLayout = softShadowRenderingProvider.BindShadowPipeline(renderingContext, shadowCommandBuffer, withInstancing);
 
