@@ -109,7 +109,7 @@ public partial class Scene : ComponentBase, ICacheProvider, IDisposable
             }
 
             // Check if there are any pipeline changes
-            var newIsSoftShadowsUsed = HasPendingSceneViewUpdates();
+            var newIsSoftShadowsUsed = ShadowRenderingProvider != null;
             if (newIsSoftShadowsUsed != isSoftShadowsUsed)
             {
                 isSoftShadowsUsed = newIsSoftShadowsUsed;
