@@ -776,7 +776,7 @@ public partial class Scene : ComponentBase, ICacheProvider
     /// For hit results with the same priority, the result that is closer to the ray origin is used.
     /// </para>
     /// <para>
-    /// When no Overlay rendering layer is used, hit-testing stops after the next hittable scene node is farther away from the ray origin than the currently best hit result.
+    /// When no Overlay rendering layer is used and the best hit result is not on the Background rendering layer, hit-testing stops after the next hittable scene node is farther away from the ray origin than the currently best hit result.
     /// </para>
     /// </summary>
     /// <param name="hitTestContext">The hit test context that contains data about performed hit-testing.</param>
@@ -825,11 +825,11 @@ public partial class Scene : ComponentBase, ICacheProvider
                 bestRenderingLayerPriority = renderingLayerPriority;
                 bestHitResult = hitResult;
 
-                // We can stop hit-testing when no overlay layer is used
+                // We can stop hit-testing when no overlay layer is used, the best hit result is not on the background layer
                 // and the next item in hitCandidates has distance bigger than the currently found best hit result
                 // (or when this is the last item).
                 // Otherwise continue testing other hittable scene node
-                if (!useOverlayLayer &&
+                if (!useOverlayLayer && renderingLayerPriority == 1 &&
                     (((i + 1) < hittableSceneNodes.Count && hittableSceneNodes[i + 1].DistanceToCamera >= bestDistance)
                      || (i == hittableSceneNodes.Count - 1)))
                 {
