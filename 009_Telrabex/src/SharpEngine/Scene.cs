@@ -240,7 +240,7 @@ public partial class Scene : ComponentBase, ICacheProvider, IDisposable
 
     private PipelineColorBlendAttachmentState defaultBlendState = CommonStatesManager.OpaqueAttachmentState;
     private PipelineDepthStencilStateCreateInfo defaultOpaqueDepthStencilState = CommonStatesManager.DepthReadWrite;
-    private PipelineDepthStencilStateCreateInfo defaultTransparentDepthStencilState = CommonStatesManager.DepthReadWrite;
+    private PipelineDepthStencilStateCreateInfo defaultTransparentDepthStencilState = CommonStatesManager.DepthRead;
     private PipelineRasterizationStateCreateInfo cullClockwiseState = CommonStatesManager.CullClockwise;
 
     /// <summary>
