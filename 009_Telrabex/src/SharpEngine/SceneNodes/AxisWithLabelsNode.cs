@@ -289,7 +289,7 @@ public class AxisWithLabelsNode : AxisWithLabelsBaseNode
     /// <param name="axisTitle">optional axis title string</param>
     /// <param name="nodeName">optional name for this axis node.</param>
     public AxisWithLabelsNode(string? axisTitle = null, string? nodeName = null)
-        : base(nodeName ?? (axisTitle != null ? axisTitle + "Axis" : nameof(AxisWithLabelsNode)), null)
+        : base(axisTitle, nodeName ?? (axisTitle != null ? axisTitle + "Axis" : nameof(AxisWithLabelsNode)))
     {
         // Only the constructors assign ValueLabelsGroupNode, so it is always set after
         // construction.
@@ -941,6 +941,7 @@ public class AxisWithLabelsNode : AxisWithLabelsBaseNode
 
 
         CloneProperties(newNode);
+        newNode.AxisTitle = clonedAxisTitle ?? ""; // CloneProperties copied this axis's title over the cloned one
 
         // Fields are copied directly so the setters do not request further label updates.
         newNode._adjustFirstLabelPosition  = this._adjustFirstLabelPosition;
