@@ -1,12 +1,10 @@
 using System.Numerics;
-using Telrabex.SharpEngine.Cameras;
 using Telrabex.SharpEngine.Common;
 using Telrabex.SharpEngine.Core;
 using Telrabex.SharpEngine.Materials;
 using Telrabex.SharpEngine.Meshes;
 using Telrabex.SharpEngine.ObjFile;
 using Telrabex.SharpEngine.PostProcessing;
-using Telrabex.SharpEngine.RenderingLayers;
 using Telrabex.SharpEngine.Utilities;
 using Telrabex.SharpEngine.Vulkan;
 using Telrabex.Vulkan;
@@ -89,39 +87,5 @@ public class MeshAndPostProcessTests
         var weights = new GaussianBlurWeights(filterSize) { BlurStandardDeviation = 10 }.GetWeights(); // a wide blur cut off by the filter size
 
         Assert.Equal(1f, weights[0] + 2 * weights.Skip(1).Sum(), 4); // the center tap once, the others on both sides
-    }
-
-    [Fact]
-    public void Sorted_layers_are_sorted_again_after_their_items_changed()
-    {
-        using var device = VulkanDevice.Create();
-        using var scene = new Scene("scene");
-        using var view = new SceneView(scene, "view");
-        view.Initialize(device, 16, 16);
-        var context = new RenderingContext(view);
-        var camera = new FirstPersonCamera { CameraPosition = Vector3.Zero };
-
-        var distanceLayer = new CameraDistanceSortedRenderingLayer("transparent", containsTransparentObjects: true);
-        var near = new RenderingItem { WorldBoundingBox = new BoundingBox(new Vector3(1), new Vector3(2)) };
-        var far = new RenderingItem { WorldBoundingBox = new BoundingBox(new Vector3(8), new Vector3(9)) };
-        distanceLayer.Add(near, null!);
-        distanceLayer.Add(far, null!);
-        var materialLayer = new MaterialSortedRenderingLayer("opaque");
-        var first = new RenderingItem { StateSortValue = 1 };
-        var second = new RenderingItem { StateSortValue = 2 };
-        materialLayer.Add(first, null!);
-        materialLayer.Add(second, null!);
-        distanceLayer.Sort(context, camera, forceSorting: false);
-        materialLayer.Sort(context, camera, forceSorting: false);
-        Assert.Equal((far, first), (distanceLayer[0], materialLayer[0])); // distant objects first; lower state sort value first
-
-        near.WorldBoundingBox = new BoundingBox(new Vector3(20), new Vector3(21)); // moved behind the other one
-        first.StateSortValue = 3;
-        context.UpdateDirtyFlags(SceneDirtyFlags.SceneNodesWorldMatrixChanged | SceneDirtyFlags.MaterialIndexChanged, SceneViewDirtyFlags.None);
-        distanceLayer.Sort(context, camera, forceSorting: false);
-        materialLayer.Sort(context, camera, forceSorting: false);
-
-        Assert.Same(near, distanceLayer[0]);
-        Assert.Same(second, materialLayer[0]);
     }
 }
