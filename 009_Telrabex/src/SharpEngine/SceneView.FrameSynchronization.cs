@@ -408,7 +408,7 @@ public partial class SceneView : SceneComponent, IDisposable
 
         if (needsInFlightFence)
         {
-                if (fences != null && fences.Length == framesInFlightCount)
+                if (fences != null && fences.Length != framesInFlightCount)
                     DestroyFences();
 
                 if (fences == null)

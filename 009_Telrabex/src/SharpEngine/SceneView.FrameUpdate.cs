@@ -49,7 +49,7 @@ public partial class SceneView : SceneComponent, IDisposable
             throw new InvalidOperationException("semaphoresOnSwapChainIndexes are not defined");
 
         var indexOfCommandBuffer = -1;
-        if (swapChainImageIndex > 0)
+        if (swapChainImageIndex >= 0)
         {
             for (var i = 0; i < semaphoresOnSwapChainIndexes.Length; i++)
             {

@@ -208,7 +208,7 @@ public class BezierCurve
                 var p1 = curvePositions[i];
                 var p2 = curvePositions[i + 1];
 
-                var yTangent = Vector3.Normalize(p2 - p0);
+                var yTangent = p2 == p0 ? Vector3.Zero : Vector3.Normalize(p2 - p0); // when the curve returns to p0, p1 is a turning point without a tangent
 
                 // Scale the control points relative to the curve length
                 var p1Handler = p1 - curveScale * yTangent * (p1 - p0).Length(); // point that defines control point for curve between p0 and p1

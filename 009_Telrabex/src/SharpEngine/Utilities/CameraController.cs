@@ -957,7 +957,7 @@ public abstract partial class CameraController
         if (ZoomMode == CameraZoomMode.PointerPosition)
         {
             // The position is restored as RotationCenterPosition in EndPointerProcessing
-            oldCameraRotationCenterPosition = GetRotationCenterPositionFromPointerPosition(pointerPosition, true);
+            oldCameraRotationCenterPosition = GetCameraRotationCenterPosition();
 
 
             if (!UpdateRotationCenterPosition(pointerPosition, true))
@@ -965,9 +965,9 @@ public abstract partial class CameraController
 
             _isResetCirpAfterZoom = true;
 
-            if (oldCameraRotationCenterPosition.HasValue)
+            if (lastCalculatedCameraRotationCenterPosition.HasValue)
             {
-                quickZoomCameraToCirpDistance = (Camera.GetCameraPosition() - oldCameraRotationCenterPosition.Value).Length();
+                quickZoomCameraToCirpDistance = (Camera.GetCameraPosition() - lastCalculatedCameraRotationCenterPosition.Value).Length();
                 isCenterRotationUpdated = true;
             }
         }

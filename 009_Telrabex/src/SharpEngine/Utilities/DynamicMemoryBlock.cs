@@ -267,6 +267,9 @@ public partial class DynamicMemoryBlock<T> : IDynamicMemoryBlock where T : unman
         {
             row -= 1;
             flags = _occupiedFlags[row];
+
+            if (row == _occupiedFlags.Length - 1 && (Capacity & 63) != 0)
+                flags &= ~(UInt64.MaxValue << (Capacity & 63)); // skip the bits after the last valid index (they are marked as occupied)
         } while (flags == 0UL && row > 0);
 
         var b = 1UL << 63; // bit 63
