@@ -364,6 +364,7 @@ public partial class EffectsManager : SceneComponent
                 {
                     _effects[i]                 = null;
                     _removedEffectsCount++;
+                    _effectsReadonlyWrapper = null;
 
                     effect.isMaterialUpdatePending = false;
                     return;

@@ -91,7 +91,7 @@ public static class FileUtils
 		if (ResolveFileInApplicationBaseDirectory && !Path.IsPathRooted(filePath))
 		{
 			// Try application base directory
-			fixedPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, filePath);
+			fixedPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, FixDirectorySeparator(filePath));
 
 			if (File.Exists(fixedPath))
 			{
@@ -104,7 +104,7 @@ public static class FileUtils
 		// We did not find the file by using full relative path
 
 		// Try to find the file in the same directory where executable is located or GlobalFileSearchPaths directory
-		var fileName = Path.GetFileName(filePath);
+		var fileName = Path.GetFileName(FixDirectorySeparator(filePath));
 
 		if (ResolveFileInApplicationBaseDirectory)
 		{

@@ -217,6 +217,13 @@ public class GpuSamplerManager : GpuDeviceComponent
         // Cache sampler (it is shared between different meshes)
         lock (this)
         {
+            // Another thread may have created and cached the same sampler in the meantime - use that one and dispose ours
+            if (_dictSamplerTypeMips.TryGetValue((samplerType, mipsCount), out var cachedSampler))
+            {
+                gpuSamplerDisposeToken.Dispose();
+                return cachedSampler.Component;
+            }
+
             _dictSamplerTypeMips.Add((samplerType, mipsCount), new ComponentWithDisposeToken<GpuSampler>(gpuSampler, gpuSamplerDisposeToken));
         }
 

@@ -503,12 +503,12 @@ public class LineSelectorData
                         // Clip line in a correct way. Just taking the first point of the line and keeping the second point was not correct.
 
                         float clipInterpolation = previousTransformedPoint.Z / (previousTransformedPoint.Z - currentTransformedPoint.Z) * 0.999f;
-                        currentPoint = new Vector3(
+                        var clippedPoint = new Vector3(
                                                    previousPoint.X + (currentPoint.X - previousPoint.X) * clipInterpolation,
                                                    previousPoint.Y + (currentPoint.Y - previousPoint.Y) * clipInterpolation,
                                                    previousPoint.Z + (currentPoint.Z - previousPoint.Z) * clipInterpolation);
 
-                        var clippedTransformedPoint = Vector4.Transform(new Vector4(currentPoint, 1), worldToViewMatrix);
+                        var clippedTransformedPoint = Vector4.Transform(new Vector4(clippedPoint, 1), worldToViewMatrix);
                         nextViewPosition = new Vector2(clippedTransformedPoint.X / (clippedTransformedPoint.W * dpiScaleX), clippedTransformedPoint.Y / (clippedTransformedPoint.W * dpiScaleY));
                     }
                     else
@@ -723,7 +723,7 @@ public class LineSelectorData
         int closestIndex = -1;
         var squaredClosestDistance = float.MaxValue;
 
-        for (int i = 0; i < viewPositionsCount; i += 2)
+        for (int i = 0; i < viewPositionsCount - 1; i += 2) // a LineList with an odd positions count has one unused view position at the end
         {
             var p1 = _viewPositions[i];
             var p2 = _viewPositions[i + 1];

@@ -717,7 +717,7 @@ public static class LineUtils
 
         if (sceneNode is GroupNode groupNode)
         {
-            Transform? combinedTransform = TransformationUtils.CombineTransformations(parentTransform, sceneNode.Transform, true);
+            Transform? combinedTransform = TransformationUtils.CombineTransformations(parentTransform, sceneNode.Transform, updateExistingTransform: false);
 
             Matrix4x4 parentMatrix = combinedTransform is { IsIdentity: false }
                 ? combinedTransform.Value
@@ -742,7 +742,7 @@ public static class LineUtils
     private static void CreateEdgeLinesForModelNode(ModelNode modelNode, EdgeLinesFactory edgeLinesFactory, float edgeStartAngleInDegrees,
                                                     LineMaterial lineMaterial, GroupNode linesRootNode, Transform? parentTransform = null)
     {
-        Transform? combinedTransform = TransformationUtils.CombineTransformations(parentTransform, modelNode.Transform, true);
+        Transform? combinedTransform = TransformationUtils.CombineTransformations(parentTransform, modelNode.Transform, updateExistingTransform: false);
 
         bool hasTransform = combinedTransform is { IsIdentity: false };
 
@@ -753,7 +753,8 @@ public static class LineUtils
             modelNodeMatrix = Matrix4x4.Identity;
 
         var linePositions = new List<Vector3>();
-        AddEdgeLinePositions(modelNode, edgeLinesFactory, edgeStartAngleInDegrees, ref modelNodeMatrix, hasTransform, linePositions);
+        // Positions stay in the ModelNode's space because the combined transform is set to the MultiLineNode below
+        AddEdgeLinePositions(modelNode, edgeLinesFactory, edgeStartAngleInDegrees, ref modelNodeMatrix, hasTransform: false, linePositions);
 
         if (linePositions.Count == 0)
             return;
@@ -761,7 +762,7 @@ public static class LineUtils
         var multiLineNode = new MultiLineNode(linePositions.ToArray(), isLineStrip: false, material: lineMaterial);
 
         if (parentTransform != null || (modelNode.Transform != null && !modelNode.Transform.IsIdentity))
-            multiLineNode.Transform = TransformationUtils.CombineTransformations(parentTransform, modelNode.Transform, true);
+            multiLineNode.Transform = TransformationUtils.CombineTransformations(parentTransform, modelNode.Transform, updateExistingTransform: false);
 
         linesRootNode.Add(multiLineNode);
     }
@@ -785,7 +786,7 @@ public static class LineUtils
     public static void AddEdgeLinePositions(SceneNode sceneNode, float edgeStartAngleInDegrees, List<Vector3> linePositions,
                                             Transform? parentTransform = null)
     {
-        Transform? combinedTransform = TransformationUtils.CombineTransformations(parentTransform, sceneNode.Transform, true);
+        Transform? combinedTransform = TransformationUtils.CombineTransformations(parentTransform, sceneNode.Transform, updateExistingTransform: false);
 
         bool hasTransform = combinedTransform is { IsIdentity: false };
 
