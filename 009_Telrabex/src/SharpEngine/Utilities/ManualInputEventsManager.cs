@@ -1020,9 +1020,9 @@ public class ManualInputEventsManager : IDisposable
 			return;
 
 		if (_eventSourceDragEventArgsCache == null)
-			_eventSourceDragEventArgsCache = new EventSourceDragEventArgs(eventSource, lastRayHitResult, surfaceModelNode, dragSurfacePlaneIndex, dragStartPoint, this.pressedButtons, dragStartPoint, dragCurrentHitPoint);
+			_eventSourceDragEventArgsCache = new EventSourceDragEventArgs(eventSource, lastRayHitResult, surfaceModelNode, dragSurfacePlaneIndex, currentPointerPosition, this.pressedButtons, dragStartPoint, dragCurrentHitPoint);
 		else
-			_eventSourceDragEventArgsCache.UpdateDragState(eventSource, lastRayHitResult, surfaceModelNode, dragSurfacePlaneIndex, dragStartPoint, this.pressedButtons, dragStartPoint, dragCurrentHitPoint);
+			_eventSourceDragEventArgsCache.UpdateDragState(eventSource, lastRayHitResult, surfaceModelNode, dragSurfacePlaneIndex, currentPointerPosition, this.pressedButtons, dragStartPoint, dragCurrentHitPoint);
 
 		eventSource.OnPointerDrag(_eventSourceDragEventArgsCache);
 	}

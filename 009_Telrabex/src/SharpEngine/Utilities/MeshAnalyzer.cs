@@ -260,6 +260,8 @@ namespace Telrabex.SharpEngine.Utilities
 
                 Polygons.Add(meshPolygon);
             }
+
+            FindPartialEdges();
         }
 
         /// <summary>
@@ -283,10 +285,7 @@ namespace Telrabex.SharpEngine.Utilities
 
 
             if (Polygons == null)
-            {
                 Analyze();
-                FindPartialEdges();
-            }
 
 
             var lines = new List<int>();

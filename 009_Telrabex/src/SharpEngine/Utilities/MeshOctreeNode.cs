@@ -139,7 +139,7 @@ namespace Telrabex.SharpEngine.Utilities
 
                 if (hitResult != null)
                 {
-                    if (hitResults.Count > 0 && hitResult.TriangleIndex == hitResults[hitResults.Count - 1].TriangleIndex && triangleArrayOffset > 0)
+                    if (hitResults.Count > 0 && hitResult.TriangleIndex == triangleArrayOffset - 1 && triangleArrayOffset > 0)
                         // Prevent returning the same hit result twice
                         break;
 

@@ -849,7 +849,9 @@ public static class MeshUtils
             var isInverted = Matrix4x4.Invert(transformMatrix, out var inverseMatrix);
             if (isInverted)
             {
-                // Normals are transformed with the inverted matrix and then normalized
+                inverseMatrix = Matrix4x4.Transpose(inverseMatrix);
+
+                // Normals are transformed with the transposed inverted matrix and then normalized
                 for (int i = 0; i < verticesCount; i++)
                 {
                     var vertex = vertices[i];
