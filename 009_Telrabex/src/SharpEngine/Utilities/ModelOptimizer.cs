@@ -174,7 +174,7 @@ public static class ModelOptimizer
             _transforms.Add(transform); // Transform can be null - this is handled in CreateCombinedMesh
 
             _totalVertexCount += (int)mesh.VertexCount;
-            _totalIndexCount += (int)mesh.IndexCount;
+            _totalIndexCount += mesh.IndexCount > 0 ? (int)mesh.IndexCount : (int)mesh.VertexCount; // CreateCombinedMesh creates one index for each vertex of a mesh without indices
 
 
             if (modelName == null)
@@ -283,7 +283,8 @@ public static class ModelOptimizer
                 }
 
 
-                meshBoundingBox.Add(mesh.BoundingBox);
+                mesh.BoundingBox.Transform(meshTransform, out var transformedBoundingBox); // the vertices above are transformed, so the bounds must be too
+                meshBoundingBox.Add(transformedBoundingBox);
             }
 
             return new StandardMesh(vertices, indices, meshBoundingBox);

@@ -520,10 +520,10 @@ public static class ModelUtils
             translationY += modelSizeYOver2;
 
         if ((targetPositionType & PositionTypes.Front) != 0) // Position z is on front side of the model
-            translationZ += modelSizeZOver2;
+            translationZ -= modelSizeZOver2;
 
         if ((targetPositionType & PositionTypes.Back) != 0) // Position z is on back side of the model
-            translationZ -= modelSizeZOver2;
+            translationZ += modelSizeZOver2;
         
         return new Vector3(translationX, translationY, translationZ);
     }

@@ -189,13 +189,13 @@ namespace Telrabex.SharpEngine.Utilities
 
 
             var originalVertices = _originalVertices;
-            float wAmount = 1f / shadowMatrix.M44;
 
             if (planeNormal != _lastPlaneVertex && SimplifyNormalCalculation) // quad is rendered with front side - set the same normal for every shadow mesh vertex
             {
                 for (var i = 0; i < planeVertexCount; i++)
                 {
-                    planeVertices[i].Position = Vector3.Transform(originalVertices[i], shadowMatrix) * wAmount;
+                    var shadowPosition = Vector4.Transform(originalVertices[i], shadowMatrix); // a point light gives each vertex its own w
+                    planeVertices[i].Position = new Vector3(shadowPosition.X, shadowPosition.Y, shadowPosition.Z) / shadowPosition.W;
                     planeVertices[i].Normal = planeNormal;
                 }
 
@@ -205,7 +205,8 @@ namespace Telrabex.SharpEngine.Utilities
             {
                 for (var i = 0; i < planeVertexCount; i++)
                 {
-                    planeVertices[i].Position = Vector3.Transform(originalVertices[i], shadowMatrix) * wAmount;
+                    var shadowPosition = Vector4.Transform(originalVertices[i], shadowMatrix); // a point light gives each vertex its own w
+                    planeVertices[i].Position = new Vector3(shadowPosition.X, shadowPosition.Y, shadowPosition.Z) / shadowPosition.W;
                 }
             }
 

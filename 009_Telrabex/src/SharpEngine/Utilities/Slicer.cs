@@ -431,6 +431,7 @@ public class Slicer
     /// <returns>Group node generated from slice operation</returns>
     public GroupNode? SliceGroupNode(GroupNode? groupNode, Transform? parentTransform = null)
     {
+        initializeSlicedPointsDictionary();
         SliceGroupNode(groupNode, parentTransform, false, out var frontGroupNode, out _);
         return frontGroupNode;
     }
@@ -684,7 +685,8 @@ public class Slicer
         if (CollectIntersectionPoints)
         {
             slicedPositions = new List<Vector3>();
-            _slicedPointsDictionary?.Add(standardMesh, (slicedPositions, transform));
+            if (_slicedPointsDictionary != null)
+                _slicedPointsDictionary[standardMesh] = (slicedPositions, transform); // a mesh shared by several models keeps the points of its last slice
         }
         else
         {
