@@ -118,14 +118,16 @@ public class ManagerAndLineTests
     }
 
     [Fact]
-    public void Creating_edge_lines_in_a_translated_group_leaves_the_model_transform_unchanged()
+    public void Creating_edge_lines_with_a_translated_parent_leaves_the_model_transform_unchanged()
     {
         var modelNode = new MeshModelNode(MeshFactory.CreateBoxMesh(Vector3.Zero, new Vector3(1, 1, 1))) { Transform = new StandardTransform(translateX: 10) };
         var groupNode = new GroupNode { Transform = new TranslateTransform(5, 0, 0) };
         groupNode.Add(modelNode);
 
         LineUtils.CreateEdgeLinesForEachSceneNode(groupNode, 25, new LineMaterial(Colors.Black, 1), new GroupNode());
+        Assert.Equal(10, ((StandardTransform)modelNode.Transform!).TranslateX);
 
+        new EdgeLinesFactory().CreateEdgeLines(modelNode, 25, groupNode.Transform);
         Assert.Equal(10, ((StandardTransform)modelNode.Transform!).TranslateX);
     }
 }

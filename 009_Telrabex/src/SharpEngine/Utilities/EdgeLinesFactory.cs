@@ -122,7 +122,7 @@ public class EdgeLinesFactory
     /// </summary>
     public void AddEdgeLines(SceneNode sceneNode, float edgeStartAngleInDegrees, List<Vector3> linePositions, Transform? parentTransform = null)
     {
-        var combinedTransform = TransformationUtils.CombineTransformations(parentTransform, sceneNode.Transform, updateExistingTransform: true);
+        var combinedTransform = TransformationUtils.CombineTransformations(parentTransform, sceneNode.Transform, updateExistingTransform: false);
 
         // A missing or identity transform skips the per-position transform below.
         bool hasTransformation = combinedTransform != null && !combinedTransform.IsIdentity;
