@@ -550,7 +550,8 @@ public partial class SceneView : SceneComponent, IDisposable
 
         while (true)
         {
-            if (renderingStep == null)
+            // A loop, so that a group that ends as the last child of its parent group also ends the parent
+            while (renderingStep == null)
             {
                 if (renderingStepStack.Count == 0)
                     break; // no more rendering steps to run
@@ -590,7 +591,7 @@ public partial class SceneView : SceneComponent, IDisposable
 
                     renderingStep = stepsGroup.Children.FirstRenderingStep;
                     if (renderingStep == null)
-                        break;
+                        continue; // empty group: it is popped at the top of the loop
 
                     continue;
                 }

@@ -624,7 +624,7 @@ public partial class SceneView : SceneComponent, IDisposable
 
     /// <summary>
     /// RenderToRawImageData renders SceneView to RawImageData object that is returned as the function result.
-    /// If a RawImageData is provided and matches the requested width, height and format, then it will be used (if not, a new RawImageData will be created and returned).
+    /// The provided RawImageData is filled with the rendered image (its size, stride and format are changed when they do not match the rendered image).
     /// </summary>
     /// <param name="rawImageData">Existing RawImageData object to render to it.</param>
     /// <param name="renderNewFrame">If false, no new rendering will be done - the current rendered image will be used.</param>

@@ -66,7 +66,7 @@ public partial class SceneView : SceneComponent, IDisposable
 
         vulkanDevice = gpuDevice; // This must be before Initialize
 
-        Initialize(width, height, dpiScaleX, dpiScaleY, multisampleCount, supersamplingCount, ExternalMemoryHandleTypeFlags.None, ExternalSemaphoreHandleTypeFlags.None, 0);
+        Initialize(width, height, dpiScaleX, dpiScaleY, multisampleCount, supersamplingCount, backBufferSharedHandleType, ExternalSemaphoreHandleTypeFlags.None, 0);
     }
 
     /// <summary>

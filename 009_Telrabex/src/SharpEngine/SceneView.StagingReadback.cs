@@ -54,7 +54,13 @@ public partial class SceneView
                     readBytesCallback = readGpuBuffer;
             });
 
-            rawImageData = new RawImageData(width, height, 4, Telrabex.Vulkan.Format.R8G8B8A8Unorm, readBytesCallback, checkTransparency: true);
+            // The bytes are in the format that RenderToStagingBuffer used (this.Format when format is Undefined, and Bgra when that is also Undefined).
+            var bufferFormat = format == StandardBitmapFormats.Rgba || (format == StandardBitmapFormats.Undefined && this.Format == StandardBitmapFormats.Rgba) ? Telrabex.Vulkan.Format.R8G8B8A8Unorm : Telrabex.Vulkan.Format.B8G8R8A8Unorm;
+
+            // A provided rawImageData is filled (and resized when needed); otherwise a new one is created.
+            rawImageData = RawImageData.CreateOrResize(rawImageData, width, height, width * 4, bufferFormat);
+            Array.Copy(readBytesCallback, rawImageData.Data, width * height * 4);
+            rawImageData.CheckTransparency();
         });
 
         rawImageData ??= RawImageData.Empty;
@@ -142,7 +148,7 @@ public partial class SceneView
 
                 rawImageData = new RawImageData(readGpuImage.Width,
                     readGpuImage.Height,
-                    readBytesData.Length / (readGpuImage.Width * readGpuImage.Height),
+                    readBytesData.Length / readGpuImage.Height,
                     VulkanDevice.GetStandardFormat(readGpuImage.ImageCreateInfo.Format),
                     readBytesData,
                     checkTransparency: true);

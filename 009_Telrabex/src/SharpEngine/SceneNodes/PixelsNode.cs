@@ -604,10 +604,6 @@ namespace Telrabex.SharpEngine.SceneNodes
         /// </summary>
         public void UpdatePositions(BoundingBox newBoundingBox)
         {
-            // localBoundingBox is assigned before UpdateLocalBoundingBox compares it with the
-            // transformed box.
-            localBoundingBox = newBoundingBox;
-
             // The mesh takes the given bounding box instead of computing one from the positions.
             if (mesh != null)
                 mesh.UpdateMesh(newBoundingBox);
