@@ -323,7 +323,7 @@ public class SoftShadowRenderingProvider : SceneComponent, IDisposable
             // We need to recreate only effect techniques - other resources are still valid
             CreateShadowEffectTechnique(Scene, vulkanDevice, IsSpotLight, false);
 
-            if (_spotLightInstancingEffectTechnique != null)
+            if ((IsSpotLight ? _spotLightInstancingEffectTechnique : _directionalLightInstancingEffectTechnique) != null)
                 CreateShadowEffectTechnique(Scene, vulkanDevice, IsSpotLight, true);
 
             _shadowSettingsChanged = false;
@@ -1061,7 +1061,7 @@ public class SoftShadowRenderingProvider : SceneComponent, IDisposable
     }
 
     /// <summary>
-    /// Creates a new effect technique for shadow depth image rendering and disposes the previously created pipelines.
+    /// Creates a new effect technique for shadow depth image rendering and disposes the previously created technique and pipeline of the same kind.
     /// </summary>
     /// <param name="scene"></param>
     /// <param name="gpuDevice"></param>
@@ -1072,8 +1072,6 @@ public class SoftShadowRenderingProvider : SceneComponent, IDisposable
     /// </returns>
     private StandardEffectTechnique CreateShadowEffectTechnique(Scene scene, VulkanDevice gpuDevice, bool isSpotLight, bool isInstancing)
     {
-        DestroyPipelines(gpuDevice);
-
 
 
         var rasterizationState = new PipelineRasterizationStateCreateInfo
@@ -1127,12 +1125,14 @@ public class SoftShadowRenderingProvider : SceneComponent, IDisposable
                 if (_spotLightInstancingEffectTechnique != null)
                     _spotLightInstancingEffectTechnique.Dispose();
                 _spotLightInstancingEffectTechnique = effectTechnique;
+                _instancedSpotPipeline = Pipeline.Null;
             }
             else
             {
                 if (_directionalLightInstancingEffectTechnique != null)
                     _directionalLightInstancingEffectTechnique.Dispose();
                 _directionalLightInstancingEffectTechnique = effectTechnique;
+                _instancedPipeline = Pipeline.Null;
             }
         }
         else
@@ -1142,12 +1142,14 @@ public class SoftShadowRenderingProvider : SceneComponent, IDisposable
                 if (_spotLightEffectTechnique != null)
                     _spotLightEffectTechnique.Dispose();
                 _spotLightEffectTechnique = effectTechnique;
+                _spotPipeline = Pipeline.Null;
             }
             else
             {
                 if (_directionalLightEffectTechnique != null)
                     _directionalLightEffectTechnique.Dispose();
                 _directionalLightEffectTechnique = effectTechnique;
+                _pipeline = Pipeline.Null;
             }
         }
 

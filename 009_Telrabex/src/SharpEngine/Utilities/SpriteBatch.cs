@@ -1001,7 +1001,7 @@ public class SpriteBatch : IDisposable
         else
         {
             positionCenterOffsetY = 0.5f;
-            positionCenterFactorY = -1;
+            positionCenterFactorY = 1;
         }
 
         _spriteCommands.Add(new CoordinateCenterInfo2(

@@ -543,17 +543,23 @@ public class StlImporter
             throw new NullReferenceException("Argument stream cannot be null");
         }
 
-        byte[] buff = new byte[5];
+        byte[] buff = new byte[84];
         
         stream.Seek(0, SeekOrigin.Begin);
 
-        if (stream.Read(buff, 0, buff.Length) < 5)
+        int readBytesCount = stream.ReadAtLeast(buff, buff.Length, throwOnEndOfStream: false);
+
+        if (readBytesCount < 5)
         {
             throw new Exception("Can't read from input stream");
         }
 
         stream.Seek(0, SeekOrigin.Begin);
 
-        return Encoding.ASCII.GetString(buff).Equals("solid", StringComparison.InvariantCultureIgnoreCase);
+        // Binary files can also start with "solid" in their 80-byte header; their length is given by the triangles count after the header
+        if (readBytesCount == buff.Length && stream.Length == 84 + 50L * BitConverter.ToUInt32(buff, 80))
+            return false;
+
+        return Encoding.ASCII.GetString(buff, 0, 5).Equals("solid", StringComparison.InvariantCultureIgnoreCase);
     }
 }

@@ -250,6 +250,7 @@ public static class TextureLoader
         RawImageData? imageData = null;
 
         BackgoundTaskCount++;
+        using var backgroundTaskCountToken = new DisposeToken(() => BackgoundTaskCount--); // also decrements when loading fails
 
         // When there is a SynchronizationContext, the image is loaded on a background thread
         bool hasSynchronizationContext = System.Threading.SynchronizationContext.Current != null;
@@ -308,7 +309,6 @@ public static class TextureLoader
 
         if (gpuDevice.IsDisposed)
         {
-            BackgoundTaskCount--;
             return null!; // can happen when called from CreateTextureAsync with ContinueWith
         }                
 
@@ -329,8 +329,6 @@ public static class TextureLoader
 
         await newGpuImage.CopyDataToImageAsync(imageData, ImageLayout.ShaderReadOnlyOptimal, AccessFlags.ShaderRead, PipelineStageFlags.FragmentShader);
         
-        BackgoundTaskCount--;
-
         if (gpuDevice.IsDisposed)
         {
             // can happen when gpuDevice is disposed

@@ -353,9 +353,9 @@ public static class TransformationUtils
         if (parentTransform == null || parentTransform.IsIdentity)
             return localTransform;
 
-        // If there is no local transform, null is returned
+        // If there is no local transform, the parent transform is returned
         if (localTransform == null)
-            return null;
+            return parentTransform;
 
         return CombineTransformations(parentTransform, localTransform, updateExistingTransform: false);
     }
