@@ -687,9 +687,9 @@ public class Triangulator
                 if (holePointY < minY || holePointY > maxY)
                     continue;
 
-                var yDelta = maxY - minY;
+                var yDelta = nextVertexPosition.Y - vertexPosition.Y;
 
-                var weight = (holePointY - minY) / yDelta;
+                var weight = (holePointY - vertexPosition.Y) / yDelta;
                 var xIntersectPoint = vertexPosition.X + weight * (nextVertexPosition.X - vertexPosition.X);
 
                 var distance = (xIntersectPoint - holePointX); // check if > 0 just for sure

@@ -335,7 +335,7 @@ public class VectorFontFactory
       }
       else
       {
-        if (ffChar.Contours.Length > 1)
+        if (ffChar.Contours.Length != 1)
         {
           var triangulator = new Triangulator(ffChar.Contours, true, false);
           triangulator.Triangulate(out globalVertices, out indices);
@@ -449,7 +449,7 @@ public class VectorFontFactory
       }
       else
       {
-        if (ffChar.Contours.Length > 1)
+        if (ffChar.Contours.Length != 1)
         {
           var triangulator = new Triangulator(ffChar.Contours, true, true);
           triangulator.Triangulate(out vertices, out indices);

@@ -34,7 +34,8 @@ public partial class VulkanMemoryAllocator : Core.GpuDeviceComponent, IVulkanMem
     private uint _maxVulkanMemoryAllocationsCount;
     private bool _storeDisposedAllocationsData;
 
-    private bool gNeedToFreeMemoryInBackgroundThread;
+    [ThreadStatic]
+    private static bool gNeedToFreeMemoryInBackgroundThread;
     private int  _sharedMemoryBlocksCount;
     private int  _dedicatedMemoryBlocksCount;
 

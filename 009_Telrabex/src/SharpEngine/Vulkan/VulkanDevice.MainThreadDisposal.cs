@@ -65,9 +65,14 @@ public partial class VulkanDevice : ComponentBase, IDisposable
         {
             isInitialized = true;
 
-            action();
-
-            isInitialized = false;
+            try
+            {
+                action();
+            }
+            finally
+            {
+                isInitialized = false;
+            }
         }
         else
         {

@@ -303,8 +303,8 @@ namespace Telrabex.SharpEngine.Vulkan
 
             if (!restoreSourceImageLayout)
             {
-                sourceGpuImage.imageLayout = ImageLayout.TransferDstOptimal;
-                sourceGpuImage.accessFlags = AccessFlags.TransferWrite;
+                sourceGpuImage.imageLayout = ImageLayout.TransferSrcOptimal;
+                sourceGpuImage.accessFlags = AccessFlags.TransferRead;
                 sourceGpuImage.stageFlags = PipelineStageFlags.Transfer;
             }
         }
@@ -480,8 +480,8 @@ namespace Telrabex.SharpEngine.Vulkan
 
             if (!restoreSourceImageLayout)
             {
-                sourceGpuImage.imageLayout = ImageLayout.TransferDstOptimal;
-                sourceGpuImage.accessFlags = AccessFlags.TransferWrite;
+                sourceGpuImage.imageLayout = ImageLayout.TransferSrcOptimal;
+                sourceGpuImage.accessFlags = AccessFlags.TransferRead;
                 sourceGpuImage.stageFlags = PipelineStageFlags.Transfer;
             }
         }
