@@ -130,6 +130,8 @@ internal class UnmanagedMemoryPool : IDisposable
                 buffer = new IntPtr(dest);
                 ptrCache.Add(value, buffer);
             }
+
+            ptrUseCount[buffer] = ptrUseCount.GetValueOrDefault(buffer) + 1;
         }
 
         return buffer;
@@ -168,6 +170,8 @@ internal class UnmanagedMemoryPool : IDisposable
                 buffer = new IntPtr(dest);
                 ptrCache.Add(value, buffer);
             }
+
+            ptrUseCount[buffer] = ptrUseCount.GetValueOrDefault(buffer) + 1;
         }
 
         return buffer;
@@ -269,10 +273,12 @@ internal class UnmanagedMemoryPool : IDisposable
         {
             foreach (var pair in ptrCache)
             {
-                if (pair.Value == ptr)
+                // A cached string is shared by all who interned it, so it is freed only by its last user
+                if (pair.Value == ptr && --ptrUseCount[ptr] == 0)
                 {
                     NativeMemory.Free((void*)ptr);
                     ptrCache.Remove(pair.Key);
+                    ptrUseCount.Remove(ptr);
                 }
             }
         }
@@ -295,6 +301,7 @@ internal class UnmanagedMemoryPool : IDisposable
             {
                 NativeMemory.Free((void*)ptr);
                 ptrCache.Remove(value);
+                ptrUseCount.Remove(ptr);
             }
         }
     }
@@ -416,6 +423,7 @@ internal class UnmanagedMemoryPool : IDisposable
                 NativeMemory.Free((void*)ptr);
 
             ptrCache.Clear();
+            ptrUseCount.Clear();
 
             foreach (var memInfo in allocs)
                 NativeMemory.Free((void*)memInfo.Handle);
@@ -427,6 +435,7 @@ internal class UnmanagedMemoryPool : IDisposable
     private const int magicNumber = 0x3D3D3D3D;
 
     private readonly Dictionary<string, IntPtr> ptrCache = new Dictionary<string, IntPtr>();
+    private readonly Dictionary<IntPtr, int> ptrUseCount = new Dictionary<IntPtr, int>();
     private readonly List<AllocationRecord> allocs = new List<AllocationRecord>();
 
     private static readonly string errorSource = typeof(UnmanagedMemoryPool).FullName;

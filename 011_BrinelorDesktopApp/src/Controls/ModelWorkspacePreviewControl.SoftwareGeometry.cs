@@ -361,6 +361,7 @@ public sealed partial class ModelWorkspacePreviewControl : Control
                     return;
 
                 _completeSoftwareTriangles = triangles;
+                _completeSoftwareNormals = softwareNormals;
                 _softwareSpatialIndex = prepared.Index;
                 _completeSoftwareSource = snapshot;
                 _completeSoftwareTier = _softwareQuality.Tier;

@@ -115,7 +115,7 @@ internal static class OrcaViewportInteractionPolicy
                 WorkspaceTransformAxis.X => (primary, 0d, 0d),
                 WorkspaceTransformAxis.Y => (0d, primary, 0d),
                 WorkspaceTransformAxis.Z => (0d, 0d, primary),
-                WorkspaceTransformAxis.XY => (primary, 0d, secondary),
+                WorkspaceTransformAxis.XZ => (primary, 0d, secondary),
                 WorkspaceTransformAxis.YZ => (0d, primary, secondary),
                 _ => (primary, secondary, 0d)
             };

@@ -339,7 +339,7 @@ public unsafe partial class VulkanDevice : ComponentBase, IDisposable
         if (result == Result.Success && resetFence)
             Vk.ResetFences(device, fenceCount: 1, &fence);
 
-        return false;
+        return result == Result.Success;
     }
 
     /// <summary>

@@ -37,8 +37,8 @@ public class VulkanSurfaceProvider : IDisposable
     public VulkanSurfaceProvider(SurfaceKHR vkSurfaceKhr, bool addDefaultSurfaceExtensions = true)
         : this(addDefaultSurfaceExtensions)
     {
-        if (vkSurfaceKhr.IsNotNull())
-            throw new ArgumentException("vkSurfaceKhr needs to be null", nameof(vkSurfaceKhr));
+        if (vkSurfaceKhr.IsNull())
+            throw new ArgumentException("vkSurfaceKhr cannot be null", nameof(vkSurfaceKhr));
 
         this.vkSurfaceKhr = vkSurfaceKhr;
     }
