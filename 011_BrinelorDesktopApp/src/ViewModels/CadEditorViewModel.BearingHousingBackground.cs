@@ -100,9 +100,16 @@ public sealed partial class CadEditorViewModel : ObservableObject
             // Results are dropped if the token was cancelled, the panel was replaced, a newer key
             // started, or the project owner changed id or generation while awaiting; writing them
             // would show another design's model.
-            if (token.IsCancellationRequested || !ReferenceEquals(vm, _brhPanel) || _brhEvalKey != key ||
-                (CadProjectOwner.Project, CadProjectOwner.Generation) != (owner.Project, owner.Generation))
+            if (token.IsCancellationRequested || !ReferenceEquals(vm, _brhPanel) || _brhEvalKey != key)
                 return;
+            // A changed project owner also releases the key and refreshes the panel, so the same
+            // inputs are evaluated again for the new owner instead of waiting on this run.
+            if ((CadProjectOwner.Project, CadProjectOwner.Generation) != (owner.Project, owner.Generation))
+            {
+                _brhEvalKey = null;
+                RefreshBearingHousingPanel();
+                return;
+            }
             // The cache key includes the resolved profile, unlike the key used to start the
             // evaluation, so the lookup in BearingHousingCachedEvaluation finds this entry on the
             // next pass.
