@@ -99,7 +99,7 @@ public sealed partial class CadEditorViewModel : ObservableObject
                 if (baseline == BrepExportBaseline)
                     BrepStatus = CadTexts["Brep.Canceled"];
             }
-            catch (Exception exception) when (exception is InvalidOperationException or IOException or JsonException or TimeoutException or NotSupportedException)
+            catch (Exception exception) when (exception is InvalidOperationException or InvalidDataException or IOException or JsonException or TimeoutException or NotSupportedException)
             {
                 if (baseline == BrepExportBaseline)
                     ReportBrepExportReadFailure(baseline, exception);

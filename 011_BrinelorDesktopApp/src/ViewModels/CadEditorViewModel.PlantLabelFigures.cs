@@ -90,14 +90,15 @@ public sealed partial class CadEditorViewModel
             });
         }
         catch (Exception ex) when (ex is InvalidOperationException or InvalidDataException or ArgumentException) { }
-        // The key is cleared only if no newer warm-up has replaced it, so a later call for the
-        // same input may warm again.
-        if (_pltStyleWarmKey == key) _pltStyleWarmKey = null;
         // The choices are refilled only if the same panel is still open and its input still
         // matches the warmed key. Otherwise the result would belong to other values.
         if (ReferenceEquals(vm, _pltPanel) &&
             TorviNia.Core.Templates.PlantLabelParameterResolver.InputKey(PlantLabelValues()) == key)
             FillPlantLabelStyleChoices(vm);
+        // The key is cleared after the refill, so a style left uncached by a failed evaluation
+        // does not make the refill start another warm-up for the same key. It is cleared only if
+        // no newer warm-up has replaced it, so a later call for the same input may warm again.
+        if (_pltStyleWarmKey == key) _pltStyleWarmKey = null;
     }
 
     /// <summary>Nach Übernahme den Zustand einmal im Worker rechnen und neu
